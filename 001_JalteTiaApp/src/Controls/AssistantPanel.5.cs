@@ -1,0 +1,422 @@
+using System.Globalization;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using JalteTia.Assistant.GallebexCode;
+using JalteTia.Assistant.Mcp;
+
+namespace JalteTia.App.Controls;
+
+/// <summary>
+/// The assistant dock: an AI build chat plus a Gallebex Code terminal, switched
+/// by a mode selector.
+///
+/// <para>Until <see cref="Setup"/> is ready, the panel shows the setup steps,
+/// one action at a time, with the console's words underneath. Only once the
+/// setup is ready does the chat or terminal behind them come to life.</para>
+/// </summary>
+public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
+{
+    public AssistantSetup Setup => fJo;
+
+    /// <summary>
+    /// The headless Gallebex Code session, or null while there is none.
+    /// </summary>
+    public HeadlessSession? Session => fJM;
+
+    public event EventHandler? CloseRequested
+    {
+        add => fJP += value;
+        remove => fJP -= value;
+    }
+
+    public event Action<AssistantMode>? ModeChanged
+    {
+        add => fJp += value;
+        remove => fJp -= value;
+    }
+
+    /// <summary>
+    /// Undoes everything the assistant changed.
+    /// </summary>
+    public Func<string>? UndoAll
+    {
+        get => fJQ;
+        set => fJQ = value;
+    }
+
+    /// <summary>
+    /// Which model the assistant is asked to use.
+    /// </summary>
+    public string? Model
+    {
+        get => fJq;
+        set => fJq = value;
+    }
+
+    /// <summary>
+    /// Whether the panel opens in the terminal rather than the chat.
+    /// </summary>
+    public bool PreferTerminal
+    {
+        get => fJR;
+        set => fJR = value;
+    }
+
+    /// <summary>
+    /// The chat transcript's words, on every kind of message, rounded to half
+    /// points and kept between <see cref="MinChatFontSize"/> and <see cref="MaxChatFontSize"/>.
+    /// <para>This never writes a file: whoever owns the settings picks the number up from <see cref="ChatFontSizeChanged"/>.</para>
+    /// </summary>
+    public double ChatFontSize
+    {
+        get => fJr;
+        set
+        {
+            // Rounds to the nearest half point before clamping, so 13.3 becomes 13.5 and 13.2
+            // becomes 13.0. A value that rounds to the current size changes nothing and raises no
+            // event.
+            double next = Math.Clamp(Math.Round(value * 2) / 2, MinChatFontSize, MaxChatFontSize);
+            if (next == fJr) return;
+
+            fJr = next;
+            // Sets the inherited font size on the transcript panel, so every message that does not
+            // set its own size picks up the new one.
+            TextElement.SetFontSize(fiV, next);
+
+            // Reads the derived long-message size and collapsed height once, after the new size is
+            // stored, so each bubble gets values based on the new size.
+            double longOutput = LongMessageFont;
+            double collapsed = CollapsedHeight;
+            // File lists and diffs are tagged "Files" or "Diff" and keep their own sizing. Every
+            // other bordered bubble is resized.
+            foreach (Border bubble in fiV.Children.OfType<Border>().Where(b => !(b.Tag is "Files" or "Diff")))
+            {
+                // A bubble may wrap its stack in another panel (but not a StackPanel) whose first
+                // child is the StackPanel. In that case the inner stack is used; otherwise the
+                // bubble's own child is used.
+                Control? content = bubble.Child is Panel { Children: [StackPanel inner, ..] } and not StackPanel
+                    ? inner
+                    : bubble.Child;
+                // Only a stack whose first child is a selectable text body holds long output.
+                // Other bubble shapes are left alone.
+                if (content is StackPanel { Children: [SelectableTextBlock body, ..] })
+                {
+                    body.FontSize = longOutput;
+                    // An infinite MaxHeight marks a body that is expanded. It stays unbounded, and
+                    // only collapsed bodies take the new collapsed height.
+                    if (!double.IsInfinity(body.MaxHeight))
+                        body.MaxHeight = collapsed;
+                }
+            }
+
+            // Raised only after the size and every bubble are updated, so a listener that saves
+            // the size sees the panel already in its new state.
+            fJT?.Invoke(next);
+        }
+    }
+
+    public event Action<double>? ChatFontSizeChanged
+    {
+        add => fJT += value;
+        remove => fJT -= value;
+    }
+
+    public event Action? UndockRequested
+    {
+        add => fJt += value;
+        remove => fJt -= value;
+    }
+
+    public event Action? GallebexBrowserRequested
+    {
+        add => fJU += value;
+        remove => fJU -= value;
+    }
+
+    public event Action? MaximizeRequested
+    {
+        add => fJu += value;
+        remove => fJu -= value;
+    }
+
+    public bool IsFloating
+    {
+        get => fJV;
+        set
+        {
+            fJV = value;
+            undockItem.Header = value ? AssistantStrings.DockBackItem : AssistantStrings.UndockMenuItem;
+            maximizeItem.IsVisible = !value;
+        }
+    }
+
+    public bool IsMaximized
+    {
+        get => fJv;
+        set
+        {
+            fJv = value;
+            maximizeItem.Header = value ? AssistantStrings.RestoreItem : AssistantStrings.MaximizeMenuItem;
+        }
+    }
+
+    public bool IsChatVisible => fJf.IsVisible;
+
+    public bool IsTerminalVisible => fJj.IsVisible;
+
+    /// <summary>
+    /// Which surface is showing over the panel - the chat or the terminal.
+    /// </summary>
+    public AssistantMode Mode
+    {
+        // Clamped to 0 because SelectedIndex is -1 while nothing is selected, and that maps to the
+        // first mode.
+        get => (AssistantMode)Math.Max(0, fiQ.SelectedIndex);
+        set
+        {
+            // The flag is raised around the change so that the selection handler can tell a change
+            // set through code from a user's pick. ChooseMode does not set it.
+            fJO = true;
+            fiQ.SelectedIndex = (int)value;
+            fJO = false;
+        }
+    }
+
+    /// <summary>
+    /// What the panel is waiting on, as a title and the object waited on: a plan,
+    /// then an approval, a question, a table review, a running request and
+    /// finally a result card. Null while nothing is pending.
+    /// </summary>
+    internal (string Title, object Waiting)? PendingCard =>
+        fjC is not null ? (AssistantStrings.PlanCardTitle, fjC)
+        : fJk is not null ? (fiX.Classes.Contains("DeleteConfirm") ? AssistantStrings.ConfirmDeleteTitle : AssistantStrings.ConfirmMoveTitle, fJk)
+        : fIK is not null ? (AssistantStrings.QuestionCardTitle, fIK)
+        : fjf is not null ? (AssistantStrings.TableReviewTitle, fjf)
+        : fIL is not null ? (AssistantStrings.AssistantBusy, fIL)
+        : fjF is not null ? (AssistantStrings.ResultCardTitle, fjF)
+        : null;
+
+    public void ChooseMode(AssistantMode mode)
+    {
+        fiQ.SelectedIndex = (int)mode;
+    }
+
+    /// <summary>
+    /// Puts the text in the status line, which shows only for a problem, and
+    /// in the hover text of the status light.
+    /// </summary>
+    public void SetStatus(string text, bool problem = false)
+    {
+        fJK.Text = text;
+        // The text is always stored, but the line shows only for a problem. The tooltip still
+        // carries ordinary messages when a status light exists.
+        fJK.IsVisible = problem;
+        if (fJH is not null)
+            ToolTip.SetTip(fJH, text);
+    }
+
+    /// <summary>
+    /// The last thing <see cref="SetStatus"/> was asked to say.
+    /// </summary>
+    public string StatusText => fJK.Text;
+
+    /// <summary>
+    /// The items of the panel's menu, in the order they were created.
+    /// </summary>
+    internal IReadOnlyList<MenuItem> MenuItems => flyoutItems;
+
+    /// <summary>
+    /// Clicks the menu item with the given name, if it is visible and enabled.
+    /// </summary>
+    internal void ClickMenuItem(string name)
+    {
+        // Throws if no item has that name. Names come from CreateMenuItem, so every menu item made
+        // there can be found.
+        MenuItem item = flyoutItems.First(m => m.Name == name);
+        if (item.IsVisible && item.IsEnabled)
+            item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    private MenuItem CreateMenuItem(string name, string header, Action action)
+    {
+        var item = new MenuItem { Name = name, Header = header };
+        item.Click += (_, _) => action();
+        // Kept in creation order, which is the order MenuItems reports.
+        flyoutItems.Add(item);
+        return item;
+    }
+
+    public Task RefreshAsync() => Setup.RefreshAsync(default);
+
+    private void ShowSurface(Control surface)
+    {
+        fiu.IsVisible = surface == fiu;
+        fJf.IsVisible = surface == fJf;
+        fJj.IsVisible = surface == fJj;
+        // The chat's input controls and actions follow the chat's visibility once they exist.
+        // Before they are built, only the three surfaces are switched.
+        if (chatControls is not null && chatActions is not null)
+        {
+            chatControls.IsVisible = fJf.IsVisible;
+            chatActions.IsVisible = fJf.IsVisible;
+        }
+    }
+
+    private Control BuildSetupView()
+    {
+        var intro = new TextBlock { Text = AssistantStrings.SetupIntro, TextWrapping = TextWrapping.Wrap };
+        intro.Classes.Add(AssistantStrings.LeadClass);
+
+        var scroller = new ScrollViewer
+        {
+            Name = AssistantStrings.SetupViewName,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+        };
+
+        var column = new StackPanel { Margin = new Thickness(10, 8), Spacing = 10 };
+        column.Children.Add(intro);
+        column.Children.Add(fiq);
+        column.Children.Add(fiR);
+        column.Children.Add(fis);
+        column.Children.Add(fir);
+        column.Children.Add(fit);
+        column.Children.Add(fiS);
+
+        scroller.Content = column;
+        return scroller;
+    }
+
+    private void RenderSetup()
+    {
+        int step = Setup.Step;
+        // A failure at install or at a later step marks the current step as broken rather than
+        // current.
+        bool failed = Setup.Stage is SetupStage.InstallFailed or SetupStage.Failed;
+
+        fiq.Children.Clear();
+        // Three steps are numbered from 1. Steps below the current one show as done, and steps
+        // above it are muted.
+        for (int i = 1; i <= 3; i++)
+        {
+            bool done = step > i;
+            bool broken = failed && step == i;
+
+            var badge = new Border
+            {
+                Child = new TextBlock
+                {
+                    Text = done ? AssistantStrings.DoneMark
+                        : broken ? AssistantStrings.FailedMark
+                        : i.ToString(CultureInfo.InvariantCulture),
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
+                },
+            };
+            badge.Classes.Add(AssistantStrings.StepBadgeClass);
+            badge.Classes.Set(AssistantStrings.DoneClass, done);
+            badge.Classes.Set(AssistantStrings.FailedClass, broken);
+            badge.Classes.Set(AssistantStrings.CurrentClass, step == i && !broken);
+
+            var label = new TextBlock
+            {
+                Text = fJW[i - 1],
+                VerticalAlignment = VerticalAlignment.Center,
+                FontWeight = step == i ? FontWeight.SemiBold : (FontWeight)fiO,
+            };
+            if (step < i)
+                label.Classes.Add(AssistantStrings.MutedClass);
+
+            fiq.Children.Add(new StackPanel
+            {
+                Name = $"{AssistantStrings.StepNamePrefix}{i}",
+                Orientation = Orientation.Horizontal,
+                Spacing = 8,
+                Children = { badge, label },
+            });
+        }
+
+        fiR.Text = Setup.Message;
+        fiR.Classes.Set(AssistantStrings.ErrorClass, failed);
+        fis.IsVisible = Setup.IsBusy;
+        fis.IsIndeterminate = Setup.IsBusy;
+        fiT.Text = Setup.Details;
+        // Details are offered only when present and once work has stopped, and the expander always
+        // starts closed after each render.
+        fit.IsVisible = Setup.Details != null && !Setup.IsBusy;
+        fit.IsExpanded = false;
+
+        fir.Children.Clear();
+        switch (Setup.Stage)
+        {
+            case SetupStage.NotInstalled:
+            case SetupStage.InstallFailed:
+                AddInstallActions();
+                break;
+            case SetupStage.SignedOut:
+                AddSignInActions();
+                break;
+            case SetupStage.SigningIn:
+                fir.Children.Add(SetupButton(AssistantStrings.SigningInActionName, AssistantStrings.SigningInActionText, false, CancelSignIn));
+                break;
+            case SetupStage.NotConnected:
+                fir.Children.Add(SetupButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Connect));
+                fir.Children.Add(SetupHint(AssistantStrings.ConnectHint));
+                break;
+            case SetupStage.Failed:
+                // A general failure repeats the actions of the step it happened on. Past sign-in,
+                // that means retrying the connection.
+                if (step == 1)
+                    AddInstallActions();
+                else if (step == 2)
+                    AddSignInActions();
+                else
+                    fir.Children.Add(SetupButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Retry));
+                break;
+            case SetupStage.Ready:
+                // Setup is ready: the setup view is left as it is, and the preferred surface is
+                // shown only if neither the chat nor the terminal is already up.
+                if (!fJf.IsVisible && !fJj.IsVisible)
+                    ShowPreferredSurface();
+                // Returns early so that no "check again" button is added and the visible surface
+                // is not replaced by the setup view.
+                return;
+        }
+
+        bool working = Setup.Stage is SetupStage.Checking or SetupStage.Installing or SetupStage.SigningIn or SetupStage.Connecting;
+        // While a step is running, no "check again" button is offered.
+        if (!working)
+            fir.Children.Add(SetupButton(AssistantStrings.CheckAgainName, AssistantStrings.CheckAgainText, false, CheckAgain));
+
+        // Any stage other than ready takes the panel back to the setup view, even if a chat or
+        // terminal was showing.
+        if (fJf.IsVisible || fJj.IsVisible)
+            ShowSurface(fiu);
+    }
+
+    private void AddInstallActions()
+    {
+        fir.Children.Add(SetupButton(AssistantStrings.InstallButtonName, AssistantStrings.InstallButtonText, true, Install));
+        fir.Children.Add(SetupButton(AssistantStrings.InstallManuallyName, AssistantStrings.InstallManuallyText, false, InstallManually));
+        fir.Children.Add(SetupHint(AssistantStrings.InstallHint));
+    }
+
+    private void AddSignInActions()
+    {
+        fir.Children.Add(SetupButton(AssistantStrings.SignInButtonName, AssistantStrings.SignInButtonText, true, SignIn));
+        fir.Children.Add(SetupButton(AssistantStrings.SignInManuallyName, AssistantStrings.SignInManuallyText, false, SignInManually));
+        fir.Children.Add(SetupHint(AssistantStrings.SignInHint));
+    }
+
+    private static TextBlock SetupHint(string text)
+    {
+        var hint = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap };
+        hint.Classes.Add(AssistantStrings.MutedClass);
+        hint.Classes.Add(AssistantStrings.HintClass);
+        return hint;
+    }
+}

@@ -1,0 +1,51 @@
+using Avalonia.Controls;
+using Avalonia.OpenGL;
+using Avalonia.Rendering.Composition;
+using JalteTia.Assistant.Engineering.Division;
+using JalteTia.Core.Geometry;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+namespace JalteTia.App.Controls;
+public sealed partial class CadCanvas : Control {
+    private async Task ProbeGpuShareAsync() {
+        // Set before any await so a second caller can see the probe is already under way.
+        gpuProbeStarted = true;
+        // A control not yet attached to a composition visual has no compositor; that case counts
+        // as no GPU share.
+        Compositor? compositor = ElementComposition.GetElementVisual(this)?.Compositor;
+        try {
+            gpuShareAvailable = compositor is not null &&
+            await compositor.TryGetRenderInterfaceFeature(typeof(IOpenGlTextureSharingRenderInterfaceContextFeature)) is not null;
+            if (!gpuShareAvailable && gpuStatusMessage is null) {
+                gpuStatusMessage = "No UI-thread GPU share is available on this platform.";
+            }
+        } catch (Exception exception) {
+            gpuShareAvailable = false;
+            // Keeps any earlier status message and records the exception text only when none was
+            // set.
+            gpuStatusMessage ??= exception.Message;
+        }
+        // Sharing alone is not enough: a Skia renderer preference also takes the software fallback
+        // path.
+        if (gpuShareAvailable && rendererPreference is not Scene.RendererPreference.Skia) {
+            RequestRepaint();
+        } else {
+            SoftwareFallback?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
+public sealed record DivisionPreviewParcel(
+    IReadOnlyList<IReadOnlyList<Vector3d>> Pieces,
+    int Aci,
+    string Label,
+    Vector3d LabelAt);
+public sealed record DivisionPreviewHandle(
+    Vector3d Point,
+    bool Fixed,
+    string Tip,
+    AdjustRole? Role = null,
+    bool Locked = false);
+public sealed record DivisionPreviewZone(
+    IReadOnlyList<Vector3d> Shape,
+    IReadOnlyList<Vector3d> Clearance);

@@ -1,0 +1,514 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia.Controls.Documents;
+using Avalonia.Media;
+using JalteTia.App.Services;
+using JalteTia.Assistant.Engineering;
+using SysStopwatch = System.Diagnostics.Stopwatch;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Dt = JalteTia.Core.Model.Document;
+
+namespace JalteTia.App.Controls;
+
+/// <summary>
+/// Project documents — one tab per kind, with a page preview and
+/// paragraph controls.
+/// </summary>
+public sealed partial class DocumentsPanel : DockPanel
+{
+    private void QuickEdit(bool scrollToParagraph, bool keepSelection)
+    {
+        fNF.Stop();
+        var doc = fmJ();
+        if (doc is null) { RefreshNow(); return; }
+        CancelPending();
+        // The generation number is bumped before the background work starts, so an older
+        // calculation still running can be recognised as outdated when it finishes.
+        var generation = ++fNr;
+        var watch = SysStopwatch.StartNew();
+        var docSet = BuildSet(doc);
+        var brand = DocBrand.Of(doc);
+        var cheapSet = CheapSet(docSet, doc);
+        var solids = Solids(docSet);
+        if (solids.Count == 0)
+        {
+            Complete(docSet, brand, new Dictionary<string, IReadOnlyList<DocPage>>(StringComparer.Ordinal));
+            EvaluateEvidence();
+            return;
+        }
+        fNS = generation;
+        fNU = keepSelection;
+        fNu = scrollToParagraph && !keepSelection;
+        if (!keepSelection) fmz.Text = cpk.iqh.aHO();
+        BackgroundWork.GuardAsync(cpk.iqh.uW(), () => CalculateQuickAsync(docSet, cheapSet, solids, brand, generation, watch));
+    }
+
+    public Action<DocWarning>? GoTo
+    {
+        get => fnE;
+        set => fnE = value;
+    }
+
+    public Func<System.Threading.Tasks.Task>? CloseProject
+    {
+        get => fne;
+        set => fne = value;
+    }
+
+    public Func<System.Threading.Tasks.Task>? EditTemplates
+    {
+        get => fnF;
+        set => fnF = value;
+    }
+
+    public Func<System.Threading.Tasks.Task>? EditUrbanTemplates
+    {
+        get => fnf;
+        set => fnf = value;
+    }
+
+    public Func<System.Threading.Tasks.Task>? EditCompany
+    {
+        get => fnG;
+        set => fnG = value;
+    }
+
+    public Action? RestoreCompany
+    {
+        get => fng;
+        set => fng = value;
+    }
+
+    public Func<DocKind, System.Threading.Tasks.Task>? EditDocxModels
+    {
+        get => fnH;
+        set => fnH = value;
+    }
+
+    public Func<System.Threading.Tasks.Task>? GenerateReurbFiles
+    {
+        get => fnh;
+        set => fnh = value;
+    }
+
+    public Func<System.Threading.Tasks.Task>? GenerateReurbCurrent
+    {
+        get => fnI;
+        set => fnI = value;
+    }
+
+    public Func<System.Threading.Tasks.Task>? GenerateUrbanFiles
+    {
+        get => fni;
+        set => fni = value;
+    }
+
+    public Func<System.Threading.Tasks.Task>? GenerateUrbanCurrent
+    {
+        get => fnJ;
+        set => fnJ = value;
+    }
+
+    public Func<string, System.Threading.Tasks.Task>? FetchUrbanSituation
+    {
+        get => fnj;
+        set => fnj = value;
+    }
+
+    public Func<System.Threading.Tasks.Task>? SaveDwgCurrent
+    {
+        get => fnK;
+        set => fnK = value;
+    }
+
+    public Action? InsertAreaTable
+    {
+        get => fnk;
+        set => fnk = value;
+    }
+
+    public DocSet Set
+    {
+        get => fnL;
+        private set => fnL = value;
+    }
+
+    public DocKind Tab => fNH;
+
+    public GeoDoc? Current => Set.Find(fNh ?? string.Empty) ?? DocumentsOf(fNH).FirstOrDefault();
+
+    public IReadOnlyList<DocPage> Pages
+    {
+        get => fnl;
+        private set => fnl = value;
+    }
+
+    public string? SelectedParagraph => fNI;
+
+    public double Zoom => fNi;
+
+    public IReadOnlyCollection<string> Highlighted => fNg;
+
+    public void Refresh()
+    {
+        fNF.Stop();
+        fNF.Start();
+    }
+
+    public void RefreshNow()
+    {
+        fNF.Stop();
+        fNr++;
+        CancelPending();
+        var doc = fmJ();
+        // With no open project the panel shows the empty set and factory branding rather than
+        // stale content.
+        Complete(doc is null ? DocSet.Empty : BuildSet(doc),
+            doc is null ? DocBrand.Factory : DocBrand.Of(doc),
+            new Dictionary<string, IReadOnlyList<DocPage>>(StringComparer.Ordinal));
+        EvaluateEvidence();
+    }
+
+    private void Complete(DocSet docSet, DocBrand brand, Dictionary<string, IReadOnlyList<DocPage>> pages)
+    {
+        var doc = fmJ();
+        Set = docSet;
+        fNp = brand;
+        fNP = pages;
+        fNR = null;
+        fNs = true;
+        // Paragraphs sharing an id across documents keep the first text only, so the dictionary
+        // can be built without duplicate keys.
+        var texts = Set.Documents
+            .SelectMany(d => d.Paragraphs)
+            .GroupBy(p => p.Id)
+            .ToDictionary(g => g.Key, g => g.First().Text, StringComparer.Ordinal);
+        // Changed paragraphs are only marked when an earlier text snapshot exists, so the first
+        // load highlights nothing.
+        if (fNG.Count > 0)
+        {
+            var changed = texts
+                .Where(kv => fNG.TryGetValue(kv.Key, out var before) && before != kv.Value)
+                .Select(kv => kv.Key)
+                .ToHashSet(StringComparer.Ordinal);
+            if (changed.Count > 0)
+            {
+                fNg = changed;
+                fNf.Stop();
+                fNf.Start();
+            }
+        }
+        fNG = texts;
+        // A selection whose paragraph is gone from the new set is dropped before it is selected
+        // again.
+        if (fNI != null && !Set.FindParagraph(fNI).HasValue)
+            fNI = null;
+        RefreshDocumentList();
+        RefreshChanges();
+        Rebuild(false);
+        Select(fNI);
+        fmz.Text = doc is null
+            ? string.Empty
+            : cpk.iqh.aHw() + DateTime.Now.ToString(cpk.iqh.aHX());
+    }
+
+    public void ShowTab(DocKind kind, string? documentId = null)
+    {
+        fNH = kind;
+        // Without an explicit id the first document of the kind is shown, or none if the kind has
+        // no documents.
+        fNh = documentId ?? DocumentsOf(kind).FirstOrDefault()?.Id;
+        fNI = null;
+        ResetScroll();
+        RefreshTabs();
+        RefreshDocumentList();
+        Select(null);
+        Rebuild(false);
+    }
+
+    public bool ShowDocument(string id)
+    {
+        var document = Set.Find(id);
+        if (document is null) return false;
+        ShowTab(document.Kind, document.Id);
+        return true;
+    }
+
+    public void FitWidth()
+    {
+        fNJ = ZoomFit.Width;
+        Rebuild(false);
+    }
+
+    private double? FitZoom()
+    {
+        double width = fmM.Bounds.Width - 2 * fml.Margin.Left - 18;
+        // Returns null when no fit mode is set or the view has no width yet, so the callers keep
+        // the current zoom.
+        if (fNJ == ZoomFit.None || width <= 0) return null;
+        // Without pages yet, the A4 size in points is assumed; the 2 points added to the widest
+        // page keep its border inside the view.
+        float pageWidth = Pages.Count > 0 ? Pages.Max(p => p.Width) + 2f : 597.27563f;
+        // Page sizes are in points and the view in pixels, so 96/72 converts between them; a 595
+        // point page in a 794 pixel wide view gives a zoom of about 1.
+        double zoom = width / (pageWidth * 96f / 72f);
+        if (fNJ == ZoomFit.Page)
+        {
+            double height = fmM.Bounds.Height - 2 * fml.Margin.Top;
+            float pageHeight = Pages.Count > 0 ? Pages.Max(p => p.Height) + 2f : 843.8898f;
+            // Fit to page takes the smaller of the width and height zooms so the whole page shows;
+            // a zero or negative height leaves the width zoom as it is.
+            zoom = height > 0 ? Math.Min(zoom, height / (pageHeight * 96f / 72f)) : zoom;
+        }
+        return zoom;
+    }
+
+    public void SetZoom(double zoom)
+    {
+        fNJ = ZoomFit.None;
+        ApplyZoom(zoom);
+    }
+
+    public int ZoomRebuilds
+    {
+        get => fnM;
+        private set => fnM = value;
+    }
+
+    public void SettleResize()
+    {
+        fNq.Stop();
+        fml.RenderTransform = null;
+        if (FitZoom() is double zoom && NeedsRebuild(zoom))
+            Rebuild(false);
+    }
+
+    private void PreviewResize()
+    {
+        if (FitZoom() is not double zoom || fNQ.Count == 0) return;
+        // The preview scale is relative to the zoom the pages were last built at, so the scale
+        // transform only bridges the gap until the resize settles.
+        double scale = Math.Clamp(zoom, fnm, 3) / fNi;
+        fml.RenderTransformOrigin = new RelativePoint(0.5, 0, RelativeUnit.Relative);
+        // Below the rebuild threshold no transform is applied, as the built pages are close enough
+        // to the new size.
+        fml.RenderTransform = NeedsRebuild(zoom) ? new ScaleTransform(scale, scale) : null;
+    }
+
+    /// <summary>
+    /// True when the clamped zoom differs from the built zoom by at least the threshold fraction,
+    /// e.g. 1.2 against 1.0 is a change of 0.2.
+    /// </summary>
+    private bool NeedsRebuild(double zoom)
+        => Math.Abs(Math.Clamp(zoom, fnm, 3) / fNi - 1) >= fnn;
+
+    private void SetZoomValue(double zoom)
+    {
+        double previous = fNi;
+        fNi = Math.Clamp(zoom, fnm, 3);
+        fmm.Text = (fNi * 100).ToString(cpk.iqh.K()) + cpk.iqh.Pl();
+        // A change smaller than 1e-9 counts as none, so the rebuild counter and the saved scroll
+        // offset stay untouched.
+        if (Math.Abs(fNi - previous) < 1e-9) return;
+        ZoomRebuilds++;
+        double ratio = fNi / previous;
+        double top = fml.Margin.Top;
+        var offset = fmM.Offset;
+        // The scroll offset is scaled with the zoom so the same part of the page stays in view;
+        // the top margin is left out of the scaling and Y never goes below zero. At the origin
+        // nothing is saved.
+        fnO = offset.Y > 0 || offset.X > 0
+            ? new Vector(offset.X * ratio, Math.Max(0, (offset.Y - top) * ratio + top))
+            : (Vector?)null;
+    }
+
+    private void ApplyZoom(double zoom)
+    {
+        SetZoomValue(zoom);
+        Rebuild(false);
+    }
+
+    public void Select(string? paragraphId)
+    {
+        fNI = paragraphId;
+        // Special pelrimex are handled on their own and skip the normal paragraph lookup.
+        if (paragraphId != null && SelectSpecial(paragraphId)) return;
+        if (paragraphId != null)
+        {
+            var key = DocEditing.DataKey(paragraphId);
+            if (key != null)
+            {
+                // A data field with a pending suggestion shows only the suggestion, with the
+                // editor, versions and link controls hidden.
+                var suggestion = Suggestions().FirstOrDefault(s => s.ParagraphId == paragraphId);
+                if (suggestion != null)
+                {
+                    fmP.IsVisible = true;
+                    fmp.Text = GeoPropertyData.Field(key)?.Label ?? key;
+                    fmQ.Text = cpk.iqh.aHx();
+                    fms.IsVisible = false;
+                    fmT.IsVisible = false;
+                    fmU.IsVisible = false;
+                    fmq.IsVisible = false;
+                    fmR.IsVisible = false;
+                    fmy.IsVisible = false;
+                    fmr.IsVisible = true;
+                    fmS.Text = cpk.iqh.aHY() + suggestion.Reason
+                        + cpk.iqh.aHy() + (suggestion.Current.Length == 0 ? cpk.iqh.pW() : suggestion.Current)
+                        + cpk.iqh.aHZ() + suggestion.Proposed;
+                    Rebuild(false);
+                    return;
+                }
+            }
+        }
+
+        var found = paragraphId != null ? Set.FindParagraph(paragraphId) : null;
+        fmP.IsVisible = found.HasValue;
+        if (found is not { } hit)
+        {
+            Rebuild(false);
+            return;
+        }
+        // Selecting a paragraph from another document switches the tab and document list to it.
+        if (hit.Item1.Id != Current?.Id)
+        {
+            fNh = hit.Item1.Id;
+            fNH = hit.Item1.Kind;
+            RefreshTabs();
+            RefreshDocumentList();
+        }
+        var paragraph = hit.Item2;
+        var templateKey = paragraph.TemplateKey;
+        if (templateKey != null)
+            fmp.Text = DocTemplates.LabelOf(templateKey);
+        else if (paragraph.Inserted)
+            fmp.Text = paragraph.Block switch
+            {
+                DocBlock.Description => cpk.iqh.aHz(),
+                DocBlock.Areas => cpk.iqh.ahA(),
+                DocBlock.Identification => cpk.iqh.aha(),
+                DocBlock.Signatures => cpk.iqh.ahB(),
+                _ => cpk.iqh.ahb(),
+            };
+        else
+            fmp.Text = BlockLabel(paragraph.Block);
+        fmQ.Text = ParagraphPosition(paragraph);
+        var editable = paragraph.Editable;
+        fms.IsVisible = editable;
+        fmT.IsVisible = editable;
+        fmU.IsVisible = !editable && LinkOf(paragraph) != null;
+        fms.Text = paragraph.Text;
+        fmt.IsEnabled = paragraph.Edited;
+        fmq.IsVisible = editable && paragraph.Stale;
+        fmR.Text = DocRender.Plain(paragraph.Generated);
+        fmR.IsVisible = false;
+        var proposal = Suggestions().FirstOrDefault(s => s.ParagraphId == paragraph.Id);
+        fmr.IsVisible = proposal != null;
+        fmS.Text = proposal == null
+            ? string.Empty
+            : string.Concat(cpk.iqh.aHY(), proposal.Reason, cpk.iqh.fN(), DocRender.Plain(proposal.Proposed));
+        LoadVersions(paragraph);
+        // The flag stops the list selection change from calling back into Select while the index
+        // is being set.
+        if (!fNj)
+        {
+            fNj = true;
+            fmv.SelectedIndex = Changes().FindIndex(c => c.ParagraphId == paragraph.Id);
+            fNj = false;
+        }
+        Rebuild(false);
+    }
+
+    public IReadOnlyList<DocVersion> Versions
+    {
+        get => fno;
+        private set => fno = value;
+    }
+
+    private void LoadVersions(DocParagraph paragraph)
+    {
+        var doc = fmJ();
+        Versions = doc is null
+            ? Array.Empty<DocVersion>()
+            : DocState.Read(doc, StateRecord).VersionsOf(paragraph.Id);
+        fmy.IsVisible = paragraph.Editable && Versions.Count > 1;
+        var labels = Versions.Select((version, i) => (i + 1).ToString()).ToList();
+        fmX.ItemsSource = labels;
+        fmx.ItemsSource = labels.ToList();
+        // By default the last two versions are compared; with fewer than two the "from" list has
+        // no selection and no diff is shown.
+        fmX.SelectedIndex = Versions.Count >= 2 ? Versions.Count - 2 : -1;
+        fmx.SelectedIndex = Versions.Count - 1;
+        RenderVersionDiff();
+    }
+
+    public DocDiffResult? VersionDiff
+    {
+        get => fnP;
+        private set => fnP = value;
+    }
+
+    private void RenderVersionDiff()
+    {
+        fmY.Children.Clear();
+        VersionDiff = null;
+        int from = fmX.SelectedIndex;
+        int to = fmx.SelectedIndex;
+        // Out of range or unselected indexes leave the diff empty instead of throwing.
+        if (from < 0 || to < 0 || from >= Versions.Count || to >= Versions.Count) return;
+        var diff = DocDiff.Compare(Versions[from].Text, Versions[to].Text);
+        VersionDiff = diff;
+        var colors = CompareColors(this, ActualThemeVariant);
+        fmY.Children.Add(DiffRow(cpk.iqh.ahC(), diff.Before, DiffKind.Removed, colors.RemovedBg, colors.RemovedWord, colors.RemovedText));
+        fmY.Children.Add(DiffRow(cpk.iqh.ahc(), diff.After, DiffKind.Added, colors.AddedBg, colors.AddedWord, colors.AddedText));
+    }
+
+    private static Border DiffRow(string caption, IEnumerable<DiffToken> tokens, DiffKind kind,
+        string background, string wordBackground, string foreground)
+    {
+        var text = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = BrushOf(foreground) };
+        text.Inlines ??= new InlineCollection();
+        text.Inlines.Add(new Run(caption) { FontWeight = FontWeight.Bold });
+        var first = true;
+        foreach (var token in tokens)
+        {
+            // A separator goes between tokens but not before the first one.
+            if (!first) text.Inlines.Add(new Run(cpk.iqh.BM()));
+            first = false;
+            var run = new Run(token.Text);
+            // Only tokens of this row's kind are marked, so unchanged words keep the plain row
+            // style.
+            if (token.Kind == kind)
+            {
+                run.Background = BrushOf(wordBackground);
+                run.TextDecorations = kind == DiffKind.Removed ? TextDecorations.Strikethrough : null;
+                run.FontWeight = kind == DiffKind.Added ? FontWeight.SemiBold : FontWeight.Normal;
+            }
+            text.Inlines.Add(run);
+        }
+        return new Border
+        {
+            Background = BrushOf(background),
+            Padding = new Thickness(4, 2),
+            CornerRadius = new CornerRadius(2),
+            Child = text,
+        };
+    }
+
+    public void RestoreVersion(int index)
+    {
+        // Nothing happens without a selected paragraph or with an index outside the versions list.
+        if (index < 0 || index >= Versions.Count || fNI == null) return;
+        if (Set.FindParagraph(fNI) is not { } found) return;
+        var text = Versions[index].Text;
+        // Restoring text equal to the current text is skipped, so it adds no new version.
+        if (text == found.Item2.Text) return;
+        var now = DateTime.Now;
+        UpdateState(state => state.Restore(found.Item2.Id, text, now, index));
+    }
+}

@@ -1,0 +1,367 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Assistant.Engineering.Compose;
+using JalteTia.Assistant.Engineering.Reurb;
+using JalteTia.Core.Model;
+using JalteTia.Core.Model.Editing;
+
+namespace JalteTia.App.Controls;
+
+public sealed partial class DocumentsPanel : DockPanel
+{
+    /// <summary>The change board's rows over the current document.</summary>
+    public IReadOnlyList<DocChange> Changes => fmZ;
+
+    /// <summary>The data written alongside an accepted suggestion, inside the
+    /// same transaction.</summary>
+    public Action<Transaction, IReadOnlyList<(string ParagraphId, string Data)>>? ApplyData
+    {
+        get => fnp;
+        init => fnp = value;
+    }
+
+    /// <summary>Whether the compare colors are shown over the document.</summary>
+    public bool ShowCompare
+    {
+        get => fmw.IsChecked.GetValueOrDefault();
+        set => fmw.IsChecked = value;
+    }
+
+    /// <summary>The host's export of the change board.</summary>
+    public Func<Task>? ExportChanges
+    {
+        get => fnQ;
+        set => fnQ = value;
+    }
+
+    /// <summary>Applies an edit box's full text as the selected paragraph; an
+    /// unchanged text leaves the document as it is.</summary>
+    public void ApplyEdit(string text,
+        DocOrigin origin = DocOrigin.Generator)
+    {
+        // Only an editable paragraph in the current set takes an edit; a stale selection or a
+        // locked paragraph is ignored.
+        if (fNI is not { } paragraphId ||
+            Set.FindParagraph(paragraphId) is not { Item2: { Editable: true } paragraph }) return;
+
+        // The typed text is compared after normalizing, so input that differs from the paragraph
+        // only in what Normalize removes makes no edit and no commit.
+        if (DocEditing.Normalize(text) == paragraph.Text) return;
+        var at = DateTime.Now;
+        MutateState(state => DocEditing.Edit(state, paragraph, text, at, origin));
+    }
+
+    /// <summary>Restores the selected paragraph's generated value.</summary>
+    public void Revert()
+    {
+        if (fNI is not { } paragraphId) return;
+        var at = DateTime.Now;
+        // A paragraph no longer in the set passes a null generated value to Revert.
+        var generated = Set.FindParagraph(paragraphId)?.Item2.Generated;
+        MutateState(state => DocEditing.Revert(state, paragraphId, generated, at));
+    }
+
+    /// <summary>Keeps the selected paragraph's own edit.</summary>
+    public void KeepMine()
+    {
+        // Keep-mine needs the paragraph to have an edit of its own in the stored state; without
+        // one the call does nothing.
+        if (fNI is not { } paragraphId ||
+            Set.FindParagraph(paragraphId) is not { } found ||
+            fmJ() is not { } document ||
+            !DocState.Read(document, StateRecord).Edits.TryGetValue(paragraphId,
+                out var mine)) return;
+
+        MutateState(state => DocEditing.KeepMine(state, found, paragraphId, mine));
+    }
+
+    /// <param name="accept">Accept also writes the suggestion's data through
+    /// <see cref="ApplyData"/> in the same commit.</param>
+    public void ResolveSuggestions(string paragraphId, bool accept)
+    {
+        var document = fmJ();
+        // With no suggestion on the given paragraph there is nothing to resolve, and no
+        // transaction is opened.
+        if (document is null ||
+            !DocState.Read(document, StateRecord).Suggestions.Any(
+                s => s.Paragraph == paragraphId)) return;
+
+        var at = DateTime.Now;
+        var pelrimex = paragraphId is null ? null : new[] { paragraphId };
+        // Data is read from the state before Resolve runs, so it reflects the suggestions as they
+        // stood before being resolved. A reject writes no data.
+        IReadOnlyList<(string ParagraphId, string Data)> data = accept
+            ? DocEditing.DataOf(DocState.Read(document, StateRecord), pelrimex)
+            : Array.Empty<(string, string)>();
+        // The state write and the suggestion's data share one transaction, so an accepted
+        // suggestion lands as a single commit with its data or not at all.
+        using (var transaction = document.StartTransaction(CommitTitle))
+        {
+            var written = DocState.Write(transaction, document,
+                DocEditing.Resolve(DocState.Read(document, StateRecord), Set, pelrimex, accept, at),
+                StateRecord);
+            if (data.Count > 0)
+                ApplyData?.Invoke(transaction, data);
+            // Nothing is committed when the state did not change and there was no data; disposing
+            // the uncommitted transaction leaves the document untouched.
+            if (written || data.Count > 0)
+                transaction.Commit();
+        }
+        RefreshNow();
+    }
+
+    /// <summary>The suggestions the current document holds — empty when there
+    /// is no document.</summary>
+    private IReadOnlyList<DocSuggestion> GetSuggestions()
+    {
+        var document = fmJ();
+        return document is null
+            ? Array.Empty<DocSuggestion>()
+            : DocState.Read(document, StateRecord).Suggestions;
+    }
+
+    /// <summary>A mutation of the current document's state, committed only when
+    /// it changes something; the panel refreshes either way.</summary>
+    private void MutateState(Func<DocState, DocState> mutate)
+    {
+        var document = fmJ();
+        if (document is null) return;
+
+        using (var transaction = document.StartTransaction(CommitTitle))
+        {
+            if (DocState.Write(transaction, document,
+                    mutate(DocState.Read(document, StateRecord)), StateRecord))
+                transaction.Commit();
+        }
+        RefreshNow();
+    }
+
+    private IEnumerable<GeoDoc> Documents(DocKind kind)
+        => Set.Documents.Where(d => d.Kind == kind);
+
+    private void ApplyKindHighlight()
+    {
+        foreach (var (kind, button) in fmj)
+        {
+            button.IsChecked = kind == fNH;
+            var documents = Documents(kind).Count();
+            var baseTitle = TabTitles.First(t => t.Item1 == kind).Item2;
+            // The count is added only for the kinds with several documents, and only when there is
+            // at least one, e.g. "title (3)".
+            button.Content = baseTitle + (kind is DocKind.LotStatement or DocKind.Boundaries or DocKind.Confrontations && documents > 0
+                ? $" ({documents})"
+                : string.Empty);
+        }
+    }
+
+    private void RefreshSelector()
+    {
+        // The flag stays set while the pickers' sources and indexes are reassigned, and the
+        // finally block clears it even when a refresh throws.
+        fNj = true;
+        try
+        {
+            var current = Current;
+            if (current is not null && current.Kind == fNH) fNh = current.Id;
+
+            if (fNV && fNH is DocKind.Memorial or DocKind.Names && fmJ() is { } lotDocument)
+            {
+                // The lot pick, in lot order; with no lot selected yet the
+                // first one is taken.
+                var choices = ReurbContext.Of(lotDocument).Ordered()
+                    .Select(l => new LotChoice(l)).ToList();
+                fmk.ItemsSource = choices;
+                fmk.SelectedIndex = choices.FindIndex(
+                    c => c.Handle == fNZ);
+                // A remembered lot that is not among the choices, or none at all, falls back to
+                // the first lot so the picker never stands empty while lots exist.
+                if (fmk.SelectedIndex < 0 && choices.Count > 0)
+                {
+                    fNZ = choices[0].Handle;
+                    fmk.SelectedIndex = 0;
+                }
+                fmk.IsVisible = choices.Count > 0;
+                fmL.IsVisible = false;
+            }
+            else if (fNV && fNH is DocKind.Boundaries or DocKind.Confrontations)
+            {
+                // These kinds pick among their own documents.
+                var documents = Documents(fNH).ToList();
+                fmL.ItemsSource = documents.Select(d => d.Label).ToList();
+                fmL.SelectedIndex = documents.FindIndex(d => d.Id == fNh);
+                fmL.IsVisible = documents.Count > 0;
+                fmk.IsVisible = false;
+            }
+            else
+            {
+                // The code pick for the surface kind and the lot pick for the
+                // lot statements, each shown only for its own kind.
+                var surface = Documents(DocKind.Surface).ToList();
+                fmk.ItemsSource = surface.Select(d => d.Label).ToList();
+                fmk.SelectedIndex = surface.FindIndex(d => d.Id == fNh);
+                // The code picker shows only when the surface kind has more than one document to
+                // choose among.
+                fmk.IsVisible = fNH == DocKind.Surface && surface.Count > 1;
+                var lots = Documents(DocKind.LotStatement).ToList();
+                fmL.ItemsSource = lots.Select(d => d.Label).ToList();
+                fmL.SelectedIndex = lots.FindIndex(d => d.Id == fNh);
+                fmL.IsVisible = fNH == DocKind.LotStatement && lots.Count > 0;
+            }
+
+            ApplyKindHighlight();
+            B();
+
+            // The suggestion block shows while there is at least one.
+            var suggestions = GetSuggestions().Count;
+            fmu.IsVisible = suggestions > 0;
+            if (fmu.Children[0] is TextBlock count)
+                count.Text = suggestions == 1
+                    ? Res.DpOneSuggestion
+                    : $"{suggestions} {Res.DpSuggestionsSuffix}";
+            RefreshChanges();
+        }
+        finally { fNj = false; }
+    }
+
+    // ── compare ──────────────────────────────────────────────────────────
+
+    private void BuildChangeBoard()
+    {
+        var first = A(Res.DpBoard1a, Res.DpBoard1b, Res.DpBoard1c);
+        first.Click += h;
+        var second = A(Res.DpBoard2a, Res.DpBoard2b, Res.DpBoard2c);
+        second.Click += I;
+        var third = A(Res.DpBoard3a, Res.DpBoard3b, Res.DpBoard3c);
+        third.Click += i;
+        fmW.SelectionChanged += c;
+        fmw.IsCheckedChanged += J;
+        fmv.SelectionChanged += D;
+
+        var bar = new WrapPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Children = { first, second, fmW, fmw, third },
+        };
+        foreach (var control in bar.Children.OfType<Control>())
+        {
+            control.Margin = new Thickness(0, 0, 4, 2);
+            control.VerticalAlignment = VerticalAlignment.Center;
+        }
+
+        fmV.Content = new StackPanel
+        {
+            Spacing = 2,
+            Children = { bar, fmv },
+        };
+        fmV.Margin = new Thickness(6, 0);
+    }
+
+    /// <summary>Rebuilds the change board: its rows, the counts on its header,
+    /// and the list under the current filter.</summary>
+    private void RefreshChanges()
+    {
+        var document = fmJ();
+        fmZ = document is not null
+            ? DocChanges.Of(Set, DocState.Read(document, StateRecord), null)
+            : Array.Empty<DocChange>();
+
+        // Every row that is not a plain edit counts as revealed in the header.
+        var revealed = fmZ.Count(c => c.Kind != DocChangeKind.Edited);
+        fmV.IsVisible = fmZ.Count > 0;
+        fmV.Header = $"{(fmZ.Count == 1 ? Res.DpOneChange : $"{fmZ.Count} {Res.DpChanges}")}{Res.Sep}{(revealed == 1 ? Res.DpOneReveal : $"{revealed} {Res.DpReveals}")}";
+
+        // The guard flag is saved and restored rather than cleared, because RefreshSelector calls
+        // this while it already holds the flag; clearing it here would end that guard early.
+        var opening = fNj;
+        fNj = true;
+        try
+        {
+            var rows = FilteredRows();
+            fmv.ItemsSource = rows.Select(c => new TextBlock
+            {
+                Text = DocChanges.Describe(c) + Res.Sep +
+                       c.At.ToLocalTime().ToString("dd/MM/yyyy HH:mm"),
+                FontSize = 12,
+                TextWrapping = TextWrapping.Wrap,
+            }).ToList();
+            // Resetting the list's selection raises SelectionChanged; the flag set above marks
+            // that as a refresh rather than a user pick.
+            fmv.SelectedIndex = rows.FindIndex(c => c.ParagraphId == fNh);
+        }
+        finally { fNj = opening; }
+    }
+
+    private List<DocChange> FilteredRows() => fmW.SelectedIndex switch
+    {
+        1 => fmZ.Where(DocChanges.IsChange).ToList(),
+        2 => fmZ.Where(DocChanges.IsReveal).ToList(),
+        3 => fmZ.Where(DocChanges.IsBlank).ToList(),
+        _ => fmZ.ToList(),
+    };
+
+    /// <summary>Walks the change board's rows one by one, wrapping around; a
+    /// filter that hides every row leaves it standing.</summary>
+    public void StepChange(int step)
+    {
+        var rows = FilteredRows();
+        if (rows.Count == 0) return;
+
+        var at = rows.FindIndex(c => c.ParagraphId == fNh);
+        // A paragraph not on the filtered list starts the walk at the first row going forward or
+        // the last row going back.
+        var index = at < 0
+            ? (step > 0 ? 0 : rows.Count - 1)
+            : (at + step + rows.Count) % rows.Count;
+        ShowChange(rows[index]);
+    }
+
+    /// <summary>Selects the changed paragraph, then shows the change at
+    /// background priority, after the view has been laid out.</summary>
+    private void ShowChange(DocChange change)
+    {
+        Select(change.ParagraphId);
+        // Background priority runs the compare and the blink after layout, once the selected
+        // paragraph's spot exists to be found.
+        Dispatcher.UIThread.Post(() =>
+        {
+            ShowCompareChange(change);
+            _GV.ResolveSpot(change.ParagraphId)?.Blink();
+        }, DispatcherPriority.Background);
+    }
+
+    /// <summary>The compare colors, looked up in the host's resources for the
+    /// theme.</summary>
+    public static DocCompareColors CompareColors(IResourceHost host, ThemeVariant theme)
+    {
+        return new(CompChange.At(host, theme), CompChangeStroke.At(host, theme),
+            CompReveal.At(host, theme), CompRevealStroke.At(host, theme),
+            CompBlank.At(host, theme), CompBlankStroke.At(host, theme),
+            CompSpot.At(host, theme));
+    }
+
+    private DocCompareSet? CompareSet(DocSet set, Document? document)
+    {
+        if (!ShowCompare || document is null) return null;
+
+        var delta = DocChanges.Of(set, DocState.Read(document, StateRecord), null);
+        // With no changes there is no compare set, so nothing is colored even while compare is
+        // shown.
+        return delta.Count > 0
+            ? new(delta.ToDictionary(c => c.ParagraphId, StringComparer.Ordinal),
+                  CompareColors(this, ActualThemeVariant))
+            : null;
+    }
+}

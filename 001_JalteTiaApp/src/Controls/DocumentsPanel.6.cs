@@ -1,0 +1,287 @@
+using System.Text;
+using Avalonia;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using SkiaSharp;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Model;
+
+namespace JalteTia.App.Controls;
+
+/// <summary>The Documents tab — an actual rendered document. The chosen document is baked to
+/// pages; what you see here is what prints. Beside the page sit the page tools, the rule checks
+/// and the warnings with the drawings they point at.</summary>
+public sealed partial class DocumentsPanel : DockPanel
+{
+    private void J()
+    {
+        fmo.Children.Clear();
+
+        var src = Current?.Id;
+        // Unplaced warnings sort first. OrderBy is stable, so the order of the others is kept.
+        var warnings = Set.Warnings.OrderBy(w => w.Kind == DocWarningKind.Unplaced ? 0 : 1).ToList();
+        fmO.Header = warnings.Count == 0 ? Str.iqh.ahO() : warnings.Count == 1 ? Str.iqh.ub() : $"{warnings.Count}{Str.iqh.uB()}";
+
+        for (var i = 0; i < warnings.Count; i++)
+        {
+            var w = warnings[i]; // captured per-iteration for the handler below
+            var btn = new Button
+            {
+                Name = $"{Str.iqh.aho()}{i}",
+                Classes = { Str.iqh.rb() },
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
+                Content = new TextBlock { Text = $"{Str.iqh.zO()}{w.Text}", TextWrapping = TextWrapping.Wrap },
+                IsEnabled = w.Target.Length > 0,
+            };
+            if (btn.Content is TextBlock inner) inner.Bind(TextBlock.ForegroundProperty, inner.GetResourceObservable(Str.iqh.RG()));
+            ToolTip.SetTip(btn, w.Target.Length > 0 ? Str.iqh.ahP() : w.Text);
+            btn.Click += (_, _) => fmN.Focus();
+            fmo.Children.Add(btn);
+        }
+    }
+
+    /// <summary>A theme colour with the given alpha; grey when the resource is missing.</summary>
+    private SKColor A(string s, byte t)
+    {
+        // A missing resource, or one that is not a Color (a brush, say), falls back to grey and
+        // keeps the given alpha.
+        if (!this.TryFindResource(s, ActualThemeVariant, out var v) || v is not Avalonia.Media.Color c) c = Avalonia.Media.Colors.Gray;
+        return new SKColor(c.R, c.G, c.B, t);
+    }
+    private void a(bool s = false)
+    {
+        if (Current is not { } doc)
+        {
+            // With no document, the page list, the view cache and the find count are all emptied,
+            // so no leftover page from the last document stays on screen.
+            Pages = Array.Empty<DocPage>();
+            fNQ.Clear(); fNR = null;
+            fml.Children.Clear();
+            fml.Children.Add(new TextBlock
+            {
+                Name = Str.iqh.ahp(),
+                Text = Set.Warnings.FirstOrDefault()?.Text ?? Str.iqh.ahQ(),
+                TextWrapping = TextWrapping.Wrap,
+                MaxWidth = 360,
+            });
+            fmn.Text = string.Empty;
+            return;
+        }
+
+        Pages = this.A(doc);
+        // Before the panel is in a window there is nothing to lay out against. fNT records the
+        // skipped render so it can be done later.
+        if (VisualRoot is null) { fNT = true; return; }
+        fNT = false;
+
+        // A fit from before the window had its size still holds the old viewport, so it is redone now.
+        if (e() is { } fit && this.A(fit)) a(fit);
+        fNq.Stop();
+        fml.RenderTransform = null;
+        // New pages from a fresh layout make every cached view stale, so the cache and the stack
+        // are dropped together. This keeps fNQ and fml.Children in step by index.
+        if (!ReferenceEquals(Pages, fNR)) { fNQ.Clear(); fml.Children.Clear(); fNR = Pages; }
+
+        var find = (fmN.Text ?? string.Empty).Trim();
+        var edited = new HashSet<string>(doc.Paragraphs.Where(p => p.Edited).Select(p => p.Id), StringComparer.Ordinal);
+        var stale = new HashSet<string>(doc.Paragraphs.Where(p => p.Reviewed && p.Stale).Select(p => p.Id), StringComparer.Ordinal);
+        var suggest = new HashSet<string>(G().Select(x => x.Target), StringComparer.Ordinal);
+        var marks = new DocMarks
+        {
+            Edited = this.A(Str.iqh.ahq(), 0xFF),
+            Stale = this.A(Str.iqh.ahR(), 0xFF),
+            Suggested = this.A(Str.iqh.ahq(), 0x3C),
+            Highlight = this.A(Str.iqh.ahR(), 0x6E),
+            Selected = this.A(Str.iqh.ahr(), 0x2D),
+            Found = this.A(Str.iqh.ahR(), 0x96),
+            EditedPelrimex = edited, StalePelrimex = stale, SuggestedPelrimex = suggest,
+            HighlightPelrimex = fNg,
+            SelectedId = fNI,
+            Find = find.Length > 1 ? find : null,
+        };
+
+        // Reconcile page by page. Each page's view is reused while the page is the same object and
+        // repainted only when its own marks differ, so an edit on one page leaves the others alone.
+        var hits = 0; Border? first = null;
+        for (var ix = 0; ix < Pages.Count; ix++)
+        {
+            var page = Pages[ix];
+            var mine = this.A(page, marks);
+            Border frame;
+            // The view is reused only while the laid-out page is the very same object. A fresh
+            // layout gives new page objects, so every view is rebuilt.
+            if (ix < fNQ.Count && ReferenceEquals(fNQ[ix].View.Page, page))
+            {
+                (var view, frame) = fNQ[ix];
+                view.Update(marks, mine);
+                view.SetZoom(fNi);
+            }
+            else
+            {
+                var v = new DocPageView(page, marks, mine) { Name = $"{Str.iqh.ahS()}{page.Number}", Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
+                v.SetZoom(fNi);
+                v.PointerPressed += (_, e) => this.A(v, e);
+                // The slot already has a frame, so only its child is swapped and the frame keeps
+                // its place in the stack.
+                if (ix < fNQ.Count) { frame = fNQ[ix].Frame; frame.Child = v; fNQ[ix] = (v, frame); }
+                else
+                {
+                    frame = new Border { Child = v, BorderThickness = new Thickness(1) };
+                    frame.Bind(Border.BorderBrushProperty, frame.GetResourceObservable(Str.iqh.rD()));
+                    fNQ.Add((v, frame));
+                    fml.Children.Add(frame);
+                }
+            }
+
+            if (marks.Find is { } query)
+            {
+                var matches = page.Items.Count(d => this.A(d, query));
+                hits += matches;
+                if (matches > 0 && first is null) first = frame;
+            }
+        }
+        fmn.Text = marks.Find is null ? string.Empty : hits == 1 ? Str.iqh.ahT() : $"{hits}{Str.iqh.ahs()}";
+
+        // Laying out pulls the scroll back over the whole stack as it is rebuilt.
+        // Where the reader had scrolled is what they were reading, so it is put back before the
+        // render is flushed; otherwise the view strobes through the top of the page once per layout.
+        if (fnO is { } keep)
+        {
+            // The saved offset is cleared first so it is put back once, not on every later render.
+            fnO = null;
+            // The layout is forced now so the extent is already the new stack's height when the
+            // offset is set. Otherwise the offset would be clamped to the old extent.
+            fmM.UpdateLayout();
+            fmM.Offset = keep;
+        }
+
+        // This is posted at background priority so the frame is scrolled to only after the new
+        // pages are laid out.
+        if (s && first is not null) Dispatcher.UIThread.Post(first.BringIntoView, DispatcherPriority.Background);
+    }
+
+    /// <summary>Lays out a document's pages once and keeps them by the document's id.</summary>
+    private IReadOnlyList<DocPage> A(GeoDoc s)
+    {
+        // The cache is keyed only by the document id, so a cached layout stays in use until the
+        // entry is removed.
+        if (fNP.TryGetValue(s.Id, out var hit)) return hit;
+        var p = DocLayout.Pages(s, fNp, null, A(Set, fmJ()));
+        fNP[s.Id] = p;
+        return p;
+    }
+
+    /// <summary>A page's drawn surface depends on the theme, the find text and the marks, so those join
+    /// in it; when they are unchanged, the page's previous frame is still right and is reused as it is.</summary>
+    private string A(DocPage s, DocMarks t)
+    {
+        var h = new StringBuilder();
+        // The theme and the find text go first because a change to either repaints every page,
+        // even one with no marked pelrimex.
+        h.Append(ActualThemeVariant).Append('|').Append(t.Find).Append('|');
+        // Hits can repeat an id; Distinct keeps the key the same however many times the item
+        // appears.
+        foreach (var id in s.Hits.Select(d => d.Id).Distinct(StringComparer.Ordinal))
+        {
+            var b = (t.HighlightPelrimex.Contains(id) ? 1 : 0) | (t.SuggestedPelrimex.Contains(id) ? 2 : 0)
+                  | (id == t.SelectedId ? 4 : 0) | (t.EditedPelrimex.Contains(id) ? 8 : 0) | (t.StalePelrimex.Contains(id) ? 16 : 0);
+            if (b != 0) h.Append(id).Append(':').Append(b).Append(';');
+        }
+        return h.ToString();
+    }
+
+    private void j()
+    {
+        // Page tools.
+        fmP.Bind(Border.BorderBrushProperty, fmP.GetResourceObservable(Str.iqh.rD()));
+        var toPrint = A(Str.iqh.aht(), Str.iqh.ahU(), Str.iqh.ahu());
+        toPrint.Click += j;
+        var flip = A(Str.iqh.ahV(), Str.iqh.ahv(), Str.iqh.ahW());
+        flip.Click += K;
+        var reset = A(Str.iqh.ahw(), Str.iqh.ahX(), Str.iqh.ahx());
+        reset.Click += k;
+        fmq.Child = new StackPanel { Spacing = 4, Children =
+        {
+            new TextBlock { Text = Str.iqh.ahY(), FontWeight = FontWeight.SemiBold },
+            new WrapPanel { Children = { toPrint, flip, reset } },
+            fmR,
+        }};
+        fmq.Bind(Border.BorderBrushProperty, fmq.GetResourceObservable(Str.iqh.RG()));
+
+        var check = A(Str.iqh.ahy(), Str.iqh.tq(), Str.iqh.ahZ());
+        check.Click += L;
+        var correct = A(Str.iqh.ahz(), Str.iqh.aIA(), Str.iqh.aIa());
+        correct.Click += l;
+        fmr.Child = new StackPanel { Spacing = 4, Children =
+        {
+            fmS,
+            new WrapPanel { Children = { check, correct } },
+        }};
+        fmr.Bind(Border.BorderBrushProperty, fmr.GetResourceObservable(Str.iqh.rd()));
+
+        // On-screen keyboard: none of these are easy to reach on a standard layout.
+        var a1 = A(Str.iqh.aIB(), Str.iqh.Fv(), Str.iqh.aIb()); a1.FontWeight = FontWeight.Bold; a1.Click += M;
+        var a2 = A(Str.iqh.aIC(), Str.iqh.aIc(), Str.iqh.aID()); a2.FontStyle = FontStyle.Italic; a2.Click += m;
+        var aa = new Button { Name = Str.iqh.aId(), Content = Str.iqh.adI(), Classes = { Str.iqh.qd() } };
+        ToolTip.SetTip(aa, Str.iqh.aIE());
+        aa.Click += N;
+        fmt.Click += n;
+        ToolTip.SetTip(fmt, Str.iqh.aIe());
+        var a5 = A(Str.iqh.aIF(), Str.iqh.@or(), Str.iqh.aIf());
+        a5.Click += O;
+        fmU.Click += o;
+        fms.KeyDown += A;
+        foreach (var control in new Control[] { a1, a2, aa, fmt })
+            fmT.Children.Add(control);
+
+        var a7 = A(Str.iqh.aIG(), Str.iqh.aIg(), Str.iqh.aIH()); a7.Click += P;
+        fmX.SelectionChanged += d;
+        fmx.SelectionChanged += E;
+        fmy.Child = new StackPanel { Spacing = 4, Children =
+        {
+            new TextBlock { Text = Str.iqh.aIh(), FontWeight = FontWeight.SemiBold },
+            new WrapPanel { Children =
+            {
+                new TextBlock { Text = Str.iqh.aII(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) },
+                fmX,
+                new TextBlock { Text = Str.iqh.aIi(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 4, 0) },
+                fmx,
+                a7,
+            }},
+            fmY,
+        }};
+        fmy.Bind(Border.BorderBrushProperty, fmy.GetResourceObservable(Str.iqh.rD()));
+
+        fmP.Child = new StackPanel { Spacing = 4, Children =
+        {
+            new DockPanel { Children = { A(a5, Dock.Right), fmp } },
+            fmQ, fmq, fmr, fmy,
+            fms, fmT, fmU,
+        }};
+    }
+
+    /// <summary>Wraps the body editor's selection in the given marker and keeps the wrapped text selected.</summary>
+    private void A(string s)
+    {
+        var text = fms.Text ?? string.Empty;
+        // The selection may run backwards, so the ends are ordered first and then clamped to the
+        // text. A stale selection past the end then wraps nothing beyond the text.
+        var from = Math.Min(fms.SelectionStart, fms.SelectionEnd);
+        var substr = Math.Max(fms.SelectionStart, fms.SelectionEnd);
+        from = Math.Clamp(from, 0, text.Length);
+        substr = Math.Clamp(substr, 0, text.Length);
+        // An empty selection inserts the marker twice at the caret. With "abc", the selection 1..2
+        // and "*", this gives "a*b*c".
+        fms.Text = text[..from] + s + text[from..substr] + s + text[substr..];
+        // The selection moves right by one marker so it still covers the same text, now inside the
+        // markers.
+        fms.SelectionStart = from + s.Length;
+        fms.SelectionEnd = substr + s.Length;
+        fms.Focus(NavigationMethod.Unspecified);
+    }
+}

@@ -1,0 +1,10 @@
+using Avalonia;
+
+namespace JalteTia.App.Controls.Terrain3D;
+
+/// <summary>
+/// Record equality compares Outline by reference, not by its points.
+/// </summary>
+public sealed record ViewCubeRegion(ViewCubePart Part,
+    (int Row, int Col, int Band) From, Point[] Outline,
+    bool Face = false, int Turn = 0);

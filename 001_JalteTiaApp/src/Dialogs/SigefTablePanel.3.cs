@@ -1,0 +1,323 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Model;
+using JalteTia.Core.Model.Editing;
+using JalteTia.Editor;
+using JalteTia.Geo.Sigef;
+
+namespace JalteTia.App.Dialogs;
+
+public sealed partial class SigefTablePanel : DockPanel
+{
+  private void A(SigefSnapshot j)
+  {
+    SigefProperty k = j.Property;
+    SigefPerimeter? l = j.Perimeter;
+    foreach (KeyValuePair<string, Control> n in fHD)
+    {
+      SigefTablePanel.eyi o = new();
+      Control p;
+      (o.gAh, p) = (n.Key, n.Value);
+      SigefTablePanel.eyj t = new();
+      string q;
+      string r = o.gAh;
+      if (r == cpk.iqh.ZN())
+      {q = j.Detentor;}
+      else if (r == cpk.iqh.zb())
+      {q = k.TipoPessoaEfetivo;}
+      else if (r == cpk.iqh.zC())
+      {q = l?.Meridiano.Trim() ?? k.Meridiano.Trim();}
+      else if (r == cpk.iqh.zc())
+      {q = l?.Hemisferio ?? k.Hemisferio;}
+      else if (r == cpk.iqh.Zw())
+      {q = k.Gleba.Length > 0 ? k.Gleba : k.Denominacao;}
+      else {q = SigefSheet.Field(o.gAh).Get(k);}
+      t.gAI = q;
+      // Conditional-field visibility.
+      bool u = SigefSheet.Applicable(o.gAh, k);
+      p.IsVisible = u;
+      if (fHE.TryGetValue(o.gAh, out Control? v))
+      {
+        v.IsVisible = u;
+      }
+
+      // Filled fields carry their issues on the input's border; empty ones on the badge,
+      // which shows when the field is required or flagged.
+      bool y = string.IsNullOrWhiteSpace(t.gAI);
+      if (p is ComboBox w)
+      {
+        if (o.gAh == cpk.iqh.FO())
+        {
+          IReadOnlyList<string>? z = SigefSheet.OptionsFor(
+            SigefSheet.Field(o.gAh), SigefModel.Default, k);
+          if (z != null)
+          {
+            List<string> aa = z.Select(SigefTablePanel.ewn.Gyu ?? (SigefTablePanel.ewn.Gyu = SigefTablePanel.ewn.GyP.b)).ToList();
+            // ItemsSource is replaced only when the option list really changed. Reassigning it on
+            // every refresh would rebuild the items and reset the selection.
+            if (!aa.SequenceEqual(fHe[o.gAh]))
+            {
+              fHe[o.gAh] = aa;
+              w.ItemsSource = aa.Select<string, string>(a).ToList();
+            }
+          }
+        }
+
+        // The selection is looked up in the cached list, not in the displayed items. If the
+        // current value is not in that list, FindIndex gives -1 and the combo box shows nothing
+        // selected.
+        IReadOnlyList<string> ab = fHe[o.gAh];
+        w.SelectedIndex = ab.ToList().FindIndex(t.A);
+      }
+      else if (p is TextBox ae)
+      {
+        ae.Text = t.gAI;
+        // Tag keeps the value as loaded, the same way the text box factory sets it.
+        ae.Tag = t.gAI;
+      }
+      else if (o.gAh == cpk.iqh.VR()) {this.C(t.gAI);}
+
+      List<SigefIssue> ac = j.Report.Issues.Where(o.A).ToList();
+      // A filled field shows its issues on the input's border. An empty field gets an empty list
+      // here, so its border resets and its issues go to the badge below.
+      A(p, y ? [] : ac);
+      if (fHd.TryGetValue(o.gAh, out Control? ad))
+      {
+        // The badge stays visible for required fields even when they have no issues. For optional
+        // fields it shows only when the field is empty and has issues.
+        ad.IsVisible = SigefSheet.IsRequired(o.gAh, k) || (y && ac.Count > 0);
+        a(ad, y ? ac : []);
+      }
+    }
+
+    fHh.Text = j.State is { } m
+      ? $"{cpk.iqh.zd()}{m.Vertices.Count}{cpk.iqh.zE()}{GeoPerimeter.FormatArea(m.Area)}{cpk.iqh.ze()}" + cpk.iqh.zF()
+      : cpk.iqh.zD();
+    this.a(j);
+  }
+
+  /// <summary>The perimeter picker + per-perimeter table below the attributes.</summary>
+  private void a(SigefSnapshot j)
+  {
+    SigefTablePanel.eyk h = new();
+    h.gAJ = j;
+    h.gAj = this;
+    // If the snapshot has no glebas, the picker falls back to computing them from the document.
+    // That only happens when an active state exists; otherwise the list is empty.
+    IReadOnlyList<GeoGleba> glebas = j.Glebas.Count > 0
+      ? j.Glebas
+      : fgX() is { } l && j.State is not null ? GeoGlebas.All(l) : new List<GeoGleba>();
+    fHj = glebas;
+    h.gAi = fHj.Count;
+    fHi.ItemsSource = fHj.Select(h.A).ToList();
+    // With no active state, -1 leaves the picker without a selection.
+    fHi.SelectedIndex = j.State is null
+      ? -1
+      : fHj.ToList().FindIndex(h.a);
+    // The picker and its companion control are shown only when there is at least one gleba.
+    fHI.IsVisible = (fHi.IsVisible = h.gAi > 0);
+    fHJ.Children.Clear();
+    fHJ.RowDefinitions.Clear();
+    // The table uses only the snapshot's own glebas. When the picker is filled by the fallback,
+    // the table stays empty and hidden.
+    fHJ.IsVisible = j.Glebas.Count > 0;
+    if (j.Glebas.Count == 0)
+    {
+      return;
+    }
+
+    string[] m = [cpk.iqh.zf(), cpk.iqh.FG(), cpk.iqh.zG(), cpk.iqh.Rd(), cpk.iqh.zg(), cpk.iqh.zH(), cpk.iqh.zh(), cpk.iqh.Fp(), cpk.iqh.FL()];
+    fHJ.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+    for (int n = 0; n < m.Length; n++)
+    {
+      // Columns 5 to 7 hold numbers, so their headers are right-aligned to match the cells.
+      TextBlock p;
+      (p = new(){Text=m[n],FontWeight=FontWeight.SemiBold,Margin=new(4,0,4,4)}).TextAlignment=n is 5 or 6 or 7?TextAlignment.Right:TextAlignment.Left;h.A(p,0,n);
+    }
+
+    foreach (GeoGleba t in j.Glebas)
+    {
+      SigefTablePanel.eyl u = new();
+      u.gAM = h;
+      int v = fHJ.RowDefinitions.Count;
+      fHJ.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+      // The active row is found by comparing references between the row's polyline and the active
+      // state's polyline.
+      bool w = ((object)t.Polyline==j.State?.Polyline);
+      Border bd = new(){Name=w?cpk.iqh.zi():$"{cpk.iqh.zI()}{t.Number}",Background=Brushes.Transparent,Cursor=new(StandardCursorType.Hand)};
+      Border x = bd;
+      if (w)
+      {
+        x.Bind(Border.BackgroundProperty, x.GetResourceObservable(cpk.iqh.rT()));
+      }
+      ToolTip.SetTip(x, cpk.iqh.zJ());
+      u.gAK=t.Number;
+      bd.PointerPressed+=u.A;
+      // This border spans the whole row and is added before the row's cells. That puts it beneath
+      // them, so a click anywhere on the row reaches it.
+      Grid.SetColumnSpan(x,m.Length);
+      u.gAM.A(x,v,0);
+      u.gAk=t;
+      SigefTablePanel.eyl bg = u;
+      bg.gAL = new()
+      {
+        Name = $"{cpk.iqh.zj()}{t.Number}",
+        IsChecked = t.Included,
+        Margin = new(8, 0, 0, 0)
+      };
+      ToolTip.SetTip(u.gAL, cpk.iqh.zK());
+      u.gAL.IsCheckedChanged+=u.A;u.gAM.A(u.gAL,v,0);
+      u.gAM.A(this.A($"{cpk.iqh.zk()}{t.Number}",t.Name,u.A),v,1);
+      u.gAl=t.Container;
+      GeoGleba? y=u.gAl is null ? null : u.gAM.gAJ.Glebas.FirstOrDefault(u.A);
+      TextBlock z=A(y?.Name ?? cpk.iqh.Gk(),false);
+      z.Name=$"{cpk.iqh.zL()}{t.Number}";
+      u.gAM.A(z,v,2);
+      // Internal glebas show the parcel as read-only text; other glebas get an editable box.
+      if(t.Internal) {u.gAM.A(A(t.Parcela,false),v,3);}
+      else {u.gAM.A(this.A($"{cpk.iqh.zl()}{t.Number}",t.Parcela,u.a),v,3);}
+      u.gAM.A(A(t.Lado,false),v,4);
+      // The area is divided by 10000 and rounded to four places, so 12345.6 becomes 1.2346. The
+      // tooltip below shows the plane area divided the same way but not rounded.
+      double ak=Math.Round(t.Area/10000d,4);
+      TextBlock aa=A(ak.ToString(cpk.iqh.bH(),fgw),true);
+      ak=t.State.PlaneArea/10000d;
+      ToolTip.SetTip(aa,$"{cpk.iqh.Ut()}{cpk.iqh.aG()}{ak.ToString(cpk.iqh.bH(),fgw)}{cpk.iqh.zM()}{(t.Holes.Count > 0? cpk.iqh.zm() : string.Empty)}");
+      u.gAM.A(aa,v,5);
+      u.gAM.A(A(t.State.Length.ToString(cpk.iqh.Re(),fgw),true),v,6);
+      u.gAM.A(A(t.State.Vertices.Count.ToString(fgw),true),v,7);
+      string ab=u.gAM.gAJ.SheetOf(t);
+      // A gleba with no sheet name has no sheet issues.
+      List<SigefIssue> ac=ab.Length == 0? [] : [..u.gAM.gAJ.IssuesOfSheet(ab)];
+      int ad=ac.Count(SigefTablePanel.ewn.GyV ?? (SigefTablePanel.ewn.GyV = SigefTablePanel.ewn.GyP.a));
+      Button bw = new()
+      {
+        Name=$"{cpk.iqh.zN()}{t.Number}",
+        Content=t.Included?ad>0?$"{cpk.iqh.zo()}{ad}{cpk.iqh.zP()}":ac.Count>0?$"{cpk.iqh.zO()}{ac.Count}{cpk.iqh.Zq()}":cpk.iqh.zn():cpk.iqh.zp(),
+        HorizontalAlignment=HorizontalAlignment.Left
+      };
+      bw.Classes.Add(cpk.iqh.rb());
+      Button ae = bw;
+      ToolTip.SetTip(ae,w?cpk.iqh.zq():cpk.iqh.zQ());
+      ae.Click+=u.a;
+      u.gAM.A(ae,v,8);
+    }
+  }
+
+  private TextBox A(string j, string k, Action<string> l)
+  {
+    SigefTablePanel.eym m = new();
+    m.gAm = l;
+    m.gAn = this;
+    SigefTablePanel.eym n = m;
+    n.gAN = new TextBox{Name=j,Text=k,Tag=k,Margin=new(2),VerticalAlignment=VerticalAlignment.Center};
+    m.gAN.KeyDown+=m.A;
+    m.gAN.LostFocus+=m.A;
+    return m.gAN;
+  }
+
+  /// <summary>Makes a gleba the active area; the table re-reads.</summary>
+  public void SelectGleba(int number)
+  {
+    SigefTablePanel.eyn j = new();
+    j.gAO = number;
+    Document? k = fgX();
+    if (k is not null && fHj.FirstOrDefault(j.A) is { } l)
+    {
+      GeoGlebas.SetActive(k,l.Polyline);
+      Reload();
+    }
+  }
+
+  /// <summary>Selects the gleba in the drawing and makes it the active area.</summary>
+  public void ClickGleba(int number)
+  {
+    SigefTablePanel.eyo j = new();
+    j.gAo = number;
+    if (fHj.FirstOrDefault(j.A) is { } k)
+    {
+      this.SelectInDrawing?.Invoke(k.Polyline);SelectGleba(j.gAo);
+    }
+  }
+
+  /// <summary>Commits a field for one gleba, making it the active area first.</summary>
+  public bool CommitGleba(GeoGleba g, string key, string value)
+  {
+    // Both commit paths return false while fHk is set.
+    if (fHk || this.fgX() is not {} j){return false;}
+    // The gleba must be made active before committing, because CommitField writes to the active
+    // area.
+    GeoGlebas.SetActive(j,g.Polyline);
+    return CommitField(key,value);
+  }
+
+  // Issue-coloured borders: blocking issues and warnings use different brushes; none resets it.
+  private static void A(Control j, IReadOnlyList<SigefIssue> k)
+  {
+    // An empty list clears the tooltip. A Border has its brush rebound to a resource; other
+    // controls drop their local brush.
+    if (k.Count == 0)
+    {
+      ToolTip.SetTip(j, null);
+      if (j is Border l)
+      {
+        l.Bind(Border.BorderBrushProperty, l.GetResourceObservable(cpk.iqh.rD()));
+        return;
+      }
+      j.ClearValue(TemplatedControl.BorderBrushProperty);
+      return;
+    }
+    ToolTip.SetTip(j,string.Join(cpk.iqh.Cg(),k.Select<SigefIssue, string>(A)));j.Bind(TemplatedControl.BorderBrushProperty,j.GetResourceObservable(k.Any(SigefTablePanel.ewn.Gyv ?? (SigefTablePanel.ewn.Gyv = SigefTablePanel.ewn.GyP.B))? cpk.iqh.rf() : cpk.iqh.RG()));
+  }
+
+  private static void a(Control j, IReadOnlyList<SigefIssue> k)
+  {
+    ToolTip.SetTip(j, k.Count == 0 ? cpk.iqh.ZW() : cpk.iqh.zR()+ string.Join(cpk.iqh.Cg(),k.Select<SigefIssue, string>(A)));
+  }
+
+  /// <summary>True while the field's editor carries an issue border and tooltip.</summary>
+  public bool HasProblemBorder(string key)
+  {
+    // Both checks are needed. The issue path always sets the brush and the tooltip, and the
+    // clearing path removes the tooltip.
+    return FieldEditor(key) is { } j && j.IsSet(TemplatedControl.BorderBrushProperty)
+      && ToolTip.GetTip(j) is not null;
+  }
+
+  private static string A(SigefIssue j) => $"{(j.Severity == SigefSeverity.Blocking? cpk.iqh.zS() : cpk.iqh.zr())}{cpk.iqh.BM()}{j.Message}{cpk.iqh.BM()}{j.Fix}";
+
+  /// <summary>Commits one Document field (a hand-entered SIGEF key).
+  /// True when at least one change was applied.</summary>
+  public bool CommitField(string key, string value)
+  {
+    SigefTablePanel.ewo j = new();
+    j.GZj = key;
+    j.GZK = value;
+    if (this.fHk == true){return false;}
+    // Returns true only when the edit reports at least one applied change. Returns false when
+    // there is no Edit handler.
+    return this.A(j.A).Item1 > 0;
+  }
+
+  private (int Count, List<string> Errors) A(Func<EditorSession, Transaction, (int, List<string>)> body)
+  {
+    if (Edit is null){return (0, []);}
+    (int item1, List<string> list) = Edit(body);
+    // Reload runs after every edit, including ones that failed. The status text is overwritten
+    // only when errors came back; otherwise it keeps its previous message.
+    LastErrors=list;
+    Reload();
+    if (list.Count > 0){fHb.Text=string.Join(cpk.iqh.BM(),list);}
+    return (item1,list);
+  }
+}

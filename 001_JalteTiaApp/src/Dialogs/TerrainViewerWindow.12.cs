@@ -1,0 +1,212 @@
+namespace JalteTia.App.Dialogs;
+
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using JalteTia.App.Controls;
+using JalteTia.App.Controls.Terrain3D;
+using JalteTia.Core.Terrain;
+using JalteTia.Rendering;
+
+public sealed partial class TerrainViewerWindow : UmbrellaWindow {
+    private async Task ExportImageAsync() {
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions {
+            Title = Strings.ExportImageTitle(),
+            SuggestedFileName = Strings.ExportImageFileName(),
+            DefaultExtension = Strings.ImageExtension(),
+            FileTypeChoices = [new FilePickerFileType(Strings.ImageTypeName()) { Patterns = [Strings.ImagePattern()] }]
+        });
+        var path = file?.TryGetLocalPath();
+        if (path == null)
+            return;
+        // A negative SelectedIndex (nothing chosen) falls back to the first size.
+        var (_, width, height) = PngSizes[Math.Max(0, _pngSizeBox.SelectedIndex)];
+        var png = await _view.CaptureAsync(width, height);
+        // Overlays, then legend, then attribution are layered in this order onto the captured
+        // image.
+        await File.WriteAllBytesAsync(path, AddAttribution(AddLegend(AddOverlays(png)), _attributionText.Text));
+        _status.Text = string.Concat(Strings.ImageSavedPrefix(), path);
+    }
+
+    private async Task ToggleVideoRecordingAsync() {
+        // A second press while recording only cancels; cleanup runs in the finally of the call
+        // that started it.
+        if (_videoCts != null) {
+            _videoCts.Cancel();
+            return;
+        }
+        if (!OperatingSystem.IsWindows() || await EnsureWaterAsync() == null)
+            return;
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions {
+            Title = Strings.ExportVideoTitle(),
+            SuggestedFileName = Strings.ExportVideoFileName(),
+            DefaultExtension = Strings.VideoExtension(),
+            FileTypeChoices = [new FilePickerFileType(Strings.VideoTypeName()) { Patterns = [Strings.VideoPattern()] }]
+        });
+        var path = file?.TryGetLocalPath();
+        if (path == null)
+            return;
+        var (_, width, height) = PngSizes[Math.Max(0, _pngSizeBox.SelectedIndex)];
+        // Set before the first await of the recording so a second press during it sees a token to
+        // cancel.
+        _videoCts = new CancellationTokenSource();
+        _recordButton.Content = IconLabel(Strings.RecordIcon(), Strings.StopRecordingLabel());
+        try {
+            var frames = await RecordVideoAsync(path, width, height, _videoCts.Token, OnVideoProgress);
+            _status.Text = string.Concat(Strings.VideoSavedPrefix(), path, Strings.VideoFramesSeparator(), frames.ToString(Invariant), Strings.VideoFramesSuffix());
+        } catch (OperationCanceledException) {
+            _status.Text = Strings.VideoCancelled();
+        } catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException) {
+            _status.Text = ex.Message;
+        } finally {
+            // Disposed and cleared in every outcome so the next press starts a new recording
+            // instead of cancelling a dead token.
+            _videoCts.Dispose();
+            _videoCts = null;
+            _recordButton.Content = IconLabel(Strings.RecordIcon(), Strings.RecordVideoLabel());
+            UpdateCommandStates();
+        }
+    }
+
+    private async Task SendWaterToDrawingAsync() {
+        // Field and event are read into locals once so the null check and the call below use the
+        // same instances across the await.
+        var water = _water;
+        var send = WaterToDrawing;
+        if (water == null || send == null)
+            return;
+        // Stays null when neither rain nor fill level is active; the water analysis is still sent,
+        // and the status omits the depths part.
+        float[] depths = null;
+        var label = string.Empty;
+        var rain = RainScene?.Rain;
+        if (rain != null) {
+            // Cloned so the drawing gets a snapshot that later rain steps cannot change while the
+            // send is awaited.
+            depths = (float[])rain.MaxDepth.Clone();
+            label = string.Concat(
+                Strings.RainLabelPrefix(),
+                rain.Settings.RainMm.ToString(Strings.RainNumberFormat(), Invariant),
+                Strings.RainLabelDuration(),
+                (rain.Settings.DurationSeconds / 60d).ToString(Strings.RainNumberFormat(), Invariant),
+                Strings.RainLabelTime(),
+                FormatDuration(rain.Time),
+                Strings.RainLabelSuffix());
+        } else if (_fillLevelToggle.IsChecked == true) {
+            var level = _fillLevelSlider.Value;
+            // Fill-level depth is the water surface minus ground, floored at zero, so dry cells
+            // stay 0 and invalid cells never get a depth. With level 12.5 and Z 10.0 the depth is
+            // 2.5; with Z 14.0 it is 0.
+            depths = new float[water.Grid.Z.Length];
+            for (var i = 0; i < depths.Length; i++)
+                depths[i] = water.Grid.IsValid(i) ? (float)Math.Max(level - water.Grid.Z[i], 0d) : 0f;
+            label = string.Concat(Strings.FillLabelPrefix(), level.ToString(Strings.FillLevelFormat(), Invariant), Strings.FillLabelSuffix());
+        }
+        await send(water.Analysis, depths, label);
+        _status.Text = string.Concat(Strings.WaterSentPrefix(), depths == null ? string.Empty : Strings.WaterSentDepths(), Strings.WaterSentSuffix());
+    }
+
+    private async Task SetGpuViewAsync(bool on) {
+        _gpuViewToggle.IsChecked = on;
+        _gpuPlayButton.IsEnabled = _gpuResetButton.IsEnabled = on;
+        _gpuRecordButton.IsEnabled = on && OperatingSystem.IsWindows();
+        // Turning off undoes GPU rain mode before hiding the view, then restores the single-column
+        // layout before the panels refresh.
+        if (!on) {
+            if (_gpuRainActive) {
+                _gpuRainActive = false;
+                ClearRain();
+            }
+            _glView.IsVisible = _glBorder.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = false;
+            _view.Clip = null;
+            Grid.SetColumnSpan(_view, 1);
+            UpdateViewLayout();
+            UpdateLegend();
+            UpdateStudyControls();
+            RefreshOverlays();
+            UpdateInfoPanel();
+            return;
+        }
+        // The GPU view needs water data and a drainage study; if water cannot be built the toggle
+        // stays checked but nothing else is shown.
+        if (_water == null && await EnsureWaterAsync() == null)
+            return;
+        if (_studyResult == null || _studyToggle.IsChecked != true)
+            await SetStudyAsync(true);
+        // Waits for any scene rebuild started by the study toggle before the field is handed to
+        // the GPU view.
+        await AfterReady;
+        // The flag keeps ClearRain to one call per mode switch.
+        if (!_gpuRainActive) {
+            _gpuRainActive = true;
+            ClearRain();
+        }
+        // Reference check avoids reloading the same field into the GL view.
+        if (!ReferenceEquals(_glView.Field, _field))
+            _glView.SetField(_field);
+        _glView.AnimateViews = _view.AnimateViews;
+        _glView.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = true;
+        _glView.SetCamera(_view.Camera, false);
+        UpdateViewLayout();
+        UpdateLegend();
+        UpdateStudyControls();
+        RefreshOverlays();
+        UpdateInfoPanel();
+        _status.Text = string.Concat(Strings.GpuViewPrefix(), _gpuSources.Count.ToString(Invariant), Strings.GpuViewSuffix());
+    }
+
+    private async Task SetStudyAsync(bool on) {
+        _studyToggle.IsChecked = on;
+        if (!on) {
+            _studyPanel.IsVisible = false;
+            _studyStill = null;
+            _water?.ShowStill(null);
+            _studyExportButton.IsEnabled = _studyDrawButton.IsEnabled = _gpuViewToggle.IsEnabled = false;
+            UpdateStudyControls();
+            // The rebuild task is kept so a later GPU switch can await it.
+            AfterReady = RebuildSceneAsync();
+            RefreshOverlays();
+            UpdateInfoPanel();
+            return;
+        }
+        // Without drainage data the study stays checked but its panel stays hidden.
+        if (Drainage == null)
+            return;
+        var water = await EnsureWaterAsync();
+        if (water == null)
+            return;
+        ShowDrainage(water);
+        _studyPanel.IsVisible = true;
+        _studyDrawButton.IsEnabled = true;
+        _studyExportButton.IsEnabled = true;
+        RefreshOverlays();
+        UpdateInfoPanel();
+    }
+
+    private async Task RestoreWaterAsync(double? fillLevel, bool showFlow, bool showPonding) {
+        if (fillLevel is { } level) {
+            _fillLevelToggle.IsChecked = true;
+            // Saved levels are clamped because the slider range can differ from when they were
+            // saved.
+            _fillLevelSlider.Value = Math.Clamp(level, _fillLevelSlider.Minimum, _fillLevelSlider.Maximum);
+        } else {
+            _fillLevelToggle.IsChecked = false;
+        }
+        _flowToggle.IsChecked = showFlow;
+        _pondingToggle.IsChecked = showPonding;
+        // Water is built only if some saved setting needs it; non-short-circuit | is fine since
+        // all are plain values.
+        if (!(fillLevel.HasValue | showFlow | showPonding))
+            return;
+        await EnsureWaterAsync();
+        RefreshOverlays();
+        ApplyWaterLevels();
+        UpdateInfoPanel();
+    }
+}

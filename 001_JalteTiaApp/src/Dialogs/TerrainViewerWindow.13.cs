@@ -1,0 +1,222 @@
+using System.Diagnostics;
+using System.Globalization;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using JalteTia.App.Controls;
+using JalteTia.App.Controls.Terrain3D;
+using JalteTia.Assistant.Engineering.Terrain;
+using JalteTia.Core.Terrain;
+using JalteTia.Editor;
+
+namespace JalteTia.App.Dialogs;
+
+/// <summary>지형 보기 창. 비가 오면 물이 어떻게 흐르는지 보고 물길을 넣어 그 흐름을 다시 본다.</summary>
+public sealed partial class TerrainViewerWindow : UmbrellaWindow
+{
+    #region 비 — 뿌려서 지리로 물길을 다시 판다
+
+    /// <summary>비를 뿌리거나, 내리는 비를 멈추거나, 멈춘 비를 다시 이어 간다.</summary>
+    private async Task ButchaRainAsync()
+    {
+        if (await EnsureWaterAsync() == null) return;
+        WaterScene? scene = RainScene;
+        if (scene == null) return;
+
+        // One button cycles: running pauses, paused resumes, and no rain starts new rain.
+        if (scene.Running) scene.Pause();
+        else if (scene.Rain != null) scene.Resume();
+        else scene.StartRain(RainSettings);
+
+        rainGo.IsEnabled = scene.Rain != null;
+        ComRainStatus();
+        ComSnap();
+        ComWaterUi();
+    }
+
+    /// <summary>켜진 물길로 물 장면을 새로 짓는다. 물길이 그대로면 다시 짓지 않는다.</summary>
+    private async Task RebuildDitchWaterAsync()
+    {
+        WaterScene? baseScene = baseWater;
+        if (baseScene == null) return;
+
+        List<DrainageNetworkRoute> routes = ditchCheck.IsChecked.GetValueOrDefault()
+            ? networkRoutes.Where(IsDitchRoute).ToList()
+            : new List<DrainageNetworkRoute>();
+
+        // The key covers each route's options and every point and bottom, so moving or deepening
+        // any ditch forces a rebuild.
+        var hash = new HashCode();
+        foreach (DrainageNetworkRoute route in routes)
+        {
+            hash.Add(route.Plan.Options);
+            for (int i = 0; i < route.Route.Points.Count; i++)
+            {
+                hash.Add(route.Route.Points[i]);
+                hash.Add(route.Route.Bottoms[i]);
+            }
+        }
+        // Empty key means no ditches; any non-empty key, even a hash of zero, counts as having
+        // ditches.
+        string key = routes.Count != 0
+            ? hash.ToHashCode().ToString(CultureInfo.InvariantCulture)
+            : string.Empty;
+
+        // A matching key is enough when no ditches are on; otherwise the scene must already exist,
+        // so a build dropped by a newer key is redone.
+        if (key == ditchKey && (ditchWater != null || key.Length == 0))
+        {
+            // Same ditches but numbers still owed from an earlier pass: compute them here instead
+            // of rebuilding the scene.
+            if (numbersPending && key.Length > 0 && numbersKey != ditchKey)
+            {
+                numbersPending = false;
+                NumbersReady = ComputeNumbers(key, ditchShapes);
+            }
+            return;
+        }
+
+        // Set before the await so a later call with other ditches makes this build stale.
+        ditchKey = key;
+        // Rain state is read before the scene swap so it can be restarted on the new scene
+        // afterwards.
+        bool hadRain = RainScene?.Rain != null;
+        bool wasRunning = RainScene?.Running ?? false;
+        WaterScene? scene = null;
+        float[]? drop = null;
+
+        List<DitchShape> shapes = routes.Select(ToDitchShape).ToList();
+        ditchShapes = shapes;
+        numbersPending = false;
+        // Numbers for the old ditches are cancelled so they cannot land after the new scene.
+        numbersCts?.Cancel();
+        ComNumbers();
+
+        Stopwatch watch = Stopwatch.StartNew();
+        if (key.Length > 0)
+        {
+            ComStatus(hadRain ? "물길을 넣고 비를 다시 뿌리는 중…" : "물길을 넣는 중…", null);
+            (scene, drop) = await Task.Run(() => BuildDitchWater(baseScene, shapes));
+            // Another rebuild started or the window closed during the build; this scene is never
+            // attached, so it is disposed here.
+            if (key != ditchKey || !IsVisible)
+            {
+                scene.Dispose();
+                return;
+            }
+        }
+
+        WaterScene? old = ditchWater;
+        // Rain on the base scene is cleared before the old ditch scene goes, then both restart
+        // together below.
+        if (hadRain) baseWater.ClearRain();
+        old?.Dispose();
+        ditchWater = scene;
+        if (scene != null)
+        {
+            scene.Drop = drop;
+            scene.Speed = baseScene.Speed;
+            scene.Changed += OnDitchWaterChanged;
+            if (terrainView != null) AttachToView(scene);
+        }
+        ComScene();
+
+        if (hadRain)
+        {
+            WaterScene? rain = RainScene;
+            if (rain != null)
+            {
+                RainSettings settings = RainSettings;
+                rain.StartRain(settings);
+                if (rainOnDitches && scene != null) scene.StartRain(settings);
+                // Restarted rain keeps the paused state the user had left it in.
+                if (!wasRunning)
+                {
+                    rain.Pause();
+                    if (rainOnDitches) scene?.Pause();
+                }
+            }
+        }
+
+        rainGo.IsEnabled = RainScene?.Rain != null;
+        ComStatus(null, null);
+        ComSnap();
+        ComWaterUi();
+        AfterSeconds = watch.Elapsed.TotalSeconds;
+
+        if (scene == null)
+        {
+            ditchDelta = null;
+            numbersKey = string.Empty;
+            Comparison = null;
+            ComNumbers();
+        }
+        else
+        {
+            NumbersReady = ComputeNumbers(key, shapes);
+        }
+    }
+
+    /// <summary>도면 쪽 물길 편집을 되돌리고 물 장면을 맞춘다.</summary>
+    private async Task UndoDitchesAsync(bool all)
+    {
+        Func<bool, Task>? undo = Drainage?.Undo;
+        if (undo == null) return;
+        WaterScene? scene = baseWater;
+        if (scene == null) return;
+
+        // Raised for the whole undo, even if it throws, so edits echoed back meanwhile can be told
+        // apart.
+        undoing = true;
+        try
+        {
+            await undo(all);
+        }
+        finally
+        {
+            undoing = false;
+        }
+
+        if (ditchCheck.IsChecked.GetValueOrDefault())
+        {
+            ResetDitches(scene);
+            ShowRoute(null);
+        }
+        ditchNote.Text = all ? "물길 편집을 모두 되돌렸다." : "물길 편집을 되돌렸다.";
+        // Waits for the rebuild the undo sets off before returning.
+        await AfterReady;
+    }
+
+    #endregion
+}
+
+#region 흐름을 잠가 지어낸 것을 만든다
+
+/// <summary>지형 화면이 물길을 다시 짤 때 도면에서 읽는 값.</summary>
+/// <param name="Settings">배수 설정.</param>
+/// <param name="Hydrography">좌표의 수계 값을 돌려준다.</param>
+/// <param name="Blocked">좌표가 막힌 곳인지 알려 준다.</param>
+/// <param name="Routes">도면에 있는 물길.</param>
+public sealed record DrainageContext(
+    TerrainDrainageSettings Settings,
+    Func<double, double, string> Hydrography,
+    Func<double, double, bool> Blocked,
+    IReadOnlyList<DrainageRouteEntity> Routes);
+
+/// <summary>지형 화면과 도면 편집기를 잇는 통로.</summary>
+public sealed class DrainageLink
+{
+    /// <summary>대상 지형 면.</summary>
+    public required string Surface { get; init; }
+
+    /// <summary>지금 도면의 배수 값을 읽는다.</summary>
+    public required Func<DrainageContext> Read { get; init; }
+
+    /// <summary>물길을 붙이거나 고치는 한 번의 바꿈.</summary>
+    public required Func<string, Action<EditorSession, Core.Model.Editing.Transaction>, Task> Edit { get; init; }
+
+    /// <summary>물길 편집을 되돌린다. 없으면 되돌리기를 쓰지 않는다.</summary>
+    public Func<bool, Task>? Undo { get; init; }
+}
+#endregion

@@ -1,0 +1,687 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using JalteTia.App.Commands;
+using JalteTia.App.Controls;
+using JalteTia.App.Dialogs;
+using JalteTia.App.Docking;
+using JalteTia.Assistant.Copilot;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
+using JalteTia.Core.Model.Editing;
+using JalteTia.Core.Plotting;
+using JalteTia.Editor;
+using JalteTia.Geo.Points;
+using JalteTia.IO;
+using JalteTia.Rendering;
+using JalteTia.Rendering.Plotting;
+using JalteTia.Rendering.Settings;
+
+namespace JalteTia.App;
+
+public partial class MainWindow
+{
+    /// <summary>Renders one page of the plot preview at the preview size.</summary>
+    internal byte[] RenderPlotPng(Document document, Layout layout, PageSetup page, bool transparent = false)
+    {
+        return RenderPlotPng(document, layout, page, transparent, fYB, true, false, false);
+    }
+
+    /// <summary>Shows the plot pages; the host returns the preview window.</summary>
+    public Func<IReadOnlyList<PlotPreviewPage>, string, Window>? PlotPreviewDialog
+    {
+        get => fYb;
+        set => fYb = value;
+    }
+
+    public Task ShowPlotPreviewAsync()
+    {
+        return PreviewPlotAsync(null, eY);
+    }
+
+    /// <summary>Preview the active layout (or the given one) as a single page.</summary>
+    internal Task<bool> PreviewPlotAsync(PlotRequest? request, Action plot, Document? document = null, Layout? layout = null)
+    {
+        Document? target = document ?? fva;
+        if (target == null)
+        {
+            WriteLine(cpk.iqh.UJ());
+            return Task.FromResult(false);
+        }
+
+        // The layout argument is honoured only when a document is also given. For the active
+        // document, the layout always comes from the live view.
+        if (document == null)
+        {
+            layout = GaW.Layout?.Layout;
+        }
+
+        // An explicit request's page wins. Otherwise the page is derived from the target document
+        // and layout.
+        PageSetup page = request?.Page ?? A(target, layout);
+        string name = layout?.Name ?? cpk.iqh.Cr();
+        bool transparent = request?.Transparency ?? false;
+        IReadOnlyList<PlotPreviewPage> pages =
+            [new PlotPreviewPage(name, () => RenderPlotPng(target, layout!, page, transparent))];
+        return A(pages, name, plot, null);
+    }
+
+    internal bool PreviewBeforeExport => fYI.PreviewBeforeExport;
+
+    /// <summary>Renders a plot sheet to PNG. The live view's display lists are
+    /// reused when the document and layout are the ones on screen.</summary>
+    internal byte[] RenderPlotPng(Document document, Layout layout, PageSetup page, bool transparent = false,
+        int longSidePixels = 1800, bool useSheetStyles = false, bool filtered = false, bool rebuild = false)
+    {
+        using (PlotBatch batch = new PlotBatch(D(false)))
+        {
+            LayoutFrame? frame = GaW.Layout;
+            // The live display lists are reused only when rebuild is off and the document and
+            // layout are the exact instances on screen. Any other pair is built from scratch by
+            // batch.Add.
+            bool live = !rebuild && ReferenceEquals(document, fva) && ReferenceEquals(frame?.Layout, layout);
+            PageSetup effective = PlotBatch.Effective(page);
+            // With sheet styles off, the table comes from A(effective). With them on, the page's
+            // own style sheet is loaded only when plotting with styles is enabled and a sheet name
+            // is set. Otherwise the plot has no style table.
+            PlotStyleTable? styles = !useSheetStyles
+                ? A(effective)
+                : effective.PlotWithStyles && effective.StyleSheet.Length > 0 ? PlotStyles.Load(effective.StyleSheet) : null;
+            // A live plot uses the on-screen window from bZ(). A rebuilt plot passes null, so it
+            // is not clipped to the current view.
+            Rect2d? window = live ? bZ() : null;
+            PlotOptions options = PlotBatch.Options(effective, styles, transparent, window, filtered ? fYC : null);
+
+            PlotSheet sheet;
+            if (!live)
+            {
+                sheet = batch.Add(document, layout, page, options);
+            }
+            else if (frame == null)
+            {
+                sheet = batch.AddBuilt(document, null, page, GaW.DisplayList, null, options);
+            }
+            else
+            {
+                sheet = batch.AddBuilt(document, layout, page, frame.Model, frame.Paper, options);
+            }
+
+            return PlotRenderer.Png(sheet, PlotDpi(sheet, longSidePixels), null);
+        }
+    }
+
+    /// <summary>The resolution that fits the sheet's longer side into the given pixels.</summary>
+    internal static double PlotDpi(PlotSheet sheet, int longSidePixels)
+    {
+        PlotPlacement placement = PlotRenderer.Place(sheet);
+        // Divides by at least 1 mm, so a zero-sized placement cannot divide by zero. Example: an
+        // A3 sheet with its long side at 420 mm and 1800 pixels gives 1800 × 25.4 / 420 ≈ 108.9
+        // dpi.
+        return longSidePixels * 25.4 / Math.Max(1d, Math.Max(placement.SheetWidthMm, placement.SheetHeightMm));
+    }
+
+    /// <summary>Point profiles, loaded from the settings on first use and saved
+    /// back whenever they change.</summary>
+    public PointProfileLibrary PointProfiles
+    {
+        get
+        {
+            // Lazy load: the Changed handler is hooked exactly once, when the library is first
+            // created.
+            if (fYc == null)
+            {
+                fYc = PointProfileLibrary.FromJson(fVw.Points);
+                fYc.Changed += SavePointProfiles;
+            }
+
+            return fYc;
+        }
+    }
+
+    /// <summary>The survey-points palette while it is docked and visible, or <c>null</c>.</summary>
+    internal PointsPanel? PointsPanel =>
+        Docking.IsVisible(DockManager.PointsPanelId) ? fYD : null;
+
+    /// <summary>Create the palette's content wired to the open document and
+    /// result console.</summary>
+    private PointsPanel CreatePointsPanel() => new PointsPanel(
+        () => Document, () => Editor, D)
+    { Report = WriteLine };
+
+    /// <summary>Offers the edited chain back to its profile's import script.
+    /// Null (the default) declines, so Copilot edits stay in the drawing.</summary>
+    public Func<MessageRequest, Task<string?>>? SurveyEditQuestion
+    {
+        get => fYe;
+        set => fYe = value;
+    }
+
+    /// <summary>Wire the survey edit companions to the window: they act in the
+    /// active drawing, so the answer goes through the surface that owns it.</summary>
+    private void WireSurveyEdits()
+    {
+        WirePointCodeTable();
+        GeoPerimeter.SurveyEdited += OnSurveyEdited;
+        Closed += u;
+    }
+
+    private void OnSurveyEdited(Transaction tx, EditorSession editor, int count)
+    {
+        // Edits are ignored unless they come from this window's editor and are real user edits.
+        // Trial documents, agent transactions, and the new or opened transactions are skipped, as
+        // is the case where fYE is set.
+        if (!ReferenceEquals(editor, fvB) || fYE ||
+            editor.Document.Trial != null || tx.Name.StartsWith(AgentRunner.TransactionPrefix, System.StringComparison.Ordinal) ||
+            tx.Name == Loc.S("tx.new") || tx.Name == Loc.S("tx.opened"))
+        {
+            return;
+        }
+
+        Document document = editor.Document;
+        // Posted rather than awaited, so the offer runs on the UI thread after the current
+        // transaction handler returns.
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => _ = OfferSurveyWritebackAsync(document, count));
+    }
+
+    /// <summary>Offer to fold a just-committed survey-chain edit back into the
+    /// imported script. On the UI thread, after Copilot's turn ends, so the
+    /// profile and the active drawing are settled.</summary>
+    private async Task OfferSurveyWritebackAsync(Document document, int count)
+    {
+        var library = PointProfiles;
+        // Returns quietly when the document does not resolve to a profile with an import script.
+        if (library.ResolveForDocument(document) is not { } resolution)
+        {
+            return;
+        }
+
+        string question = Loc.S("survey.update_profile",
+            count, System.IO.Path.GetFileNameWithoutExtension(resolution.Style.ScriptPath!));
+        // Without a question handler, path stays null and the edit is treated as declined.
+        string? path = SurveyEditQuestion == null
+            ? null
+            : await SurveyEditQuestion(new MessageRequest(Loc.S("survey.edit_title"), question,
+                [MessageAnswer.Yes, MessageAnswer.No]));
+
+        if (path == null)
+        {
+            return; // declined: the edit stays in the drawing
+        }
+
+        // Check the target names the same user the profile does — the script
+        // verifiably resolves to the identical codes (ModelChainMatcher.Test).
+        // Any mismatch, or a drawing without a name, stays a transient edit.
+        string? account = resolution.Profile.Survey.CheckAccount;
+        // A blank check account counts as a mismatch, so no profile without an account is ever
+        // written back.
+        if (string.IsNullOrWhiteSpace(account) || !string.Equals(document.ActiveLeceUser(), account,
+                System.StringComparison.OrdinalIgnoreCase))
+        {
+            MessageRequest request = new(Loc.S("dlg.points.issues.title"), Loc.S("survey.edit_check_mismatch"),
+                [new MessageAnswer(Loc.S("survey.edit_close"), true)]);
+            if (SurveyEditQuestion != null)
+            {
+                await SurveyEditQuestion(request); // the app's styled alert
+            }
+            return;
+        }
+
+        // Scripts inside the profile library folder keep their includes. Scripts elsewhere have
+        // includes inlined, so the written file stands on its own. The prefix test ignores case.
+        bool local = resolution.ScriptPath.StartsWith(
+            System.IO.Path.GetFullPath(library.Folder), System.StringComparison.OrdinalIgnoreCase);
+        string back = MscSurveyWriteback.FormatScript(document, resolution.ScriptPath,
+            resolution.Profile.Survey.SkipCodePattern, inlineIncludes: !local);
+        MscSurveyWriteback.Write(resolution.ScriptPath, back);
+        WriteLine(Loc.S("survey.edit_written", count, resolution.ScriptPath));
+    }
+
+    /// <summary>Shows the import wizard and returns its plan.</summary>
+    public Func<ImportPointsWindow, Task<PointImportPlan>>? ImportPointsDialog
+    {
+        get => fYF;
+        set => fYF = value;
+    }
+
+    /// <summary>Where "Export…" saves; <c>null</c> cancels. The caller chooses
+    /// the codec from the chosen file's extension.</summary>
+    public Func<string, Task<string?>>? ExportPointsPath
+    {
+        get => fYG;
+        set => fYG = value;
+    }
+
+    /// <summary>Load the point code table from the settings and keep it saved.</summary>
+    private void WirePointCodeTable()
+    {
+        // The code table is stored as a member inside the same points JSON as the profiles, so
+        // both are saved together.
+        PointCodeTable.Current = PointCodeTable.FromJson(((JsonNode?)fVw.Points)?[cpk.iqh.BgP()]);
+        PointCodeTable.Changed += OnPointCodeTableChanged;
+        Closed += V;
+    }
+
+    private void OnPointCodeTableChanged()
+    {
+        // Touching PointProfiles makes sure fYc exists before SavePointProfiles dereferences it.
+        _ = PointProfiles;
+        SavePointProfiles();
+    }
+
+    /// <summary>Write the profiles and the code table back to the settings.</summary>
+    private void SavePointProfiles()
+    {
+        JsonObject json = fYc.ToJson();
+        json[cpk.iqh.BgP()] = PointCodeTable.Current.ToJson();
+        // The in-memory settings are updated even when the file cannot be written.
+        fVw.Points = json;
+        // After a settings load error, nothing is written to disk, so a file that failed to parse
+        // is not overwritten.
+        if (fVw.LoadError != null)
+        {
+            return;
+        }
+
+        try
+        {
+            JalteTiaSettings.SaveSection(fVw.WritablePath, cpk.iqh.ajQ(), json);
+        }
+        catch (Exception error) when (error is System.IO.IOException
+                                           or UnauthorizedAccessException
+                                           or JsonException)
+        {
+            WriteLine(cpk.iqh.Bgp() + error.Message);
+        }
+    }
+
+    public Task ImportPointsAsync() => ImportPointsAsync(null);
+
+    /// <summary>Import into the Model (files passed in skip the wizard).
+    /// Offers to delete imported .TXT files afterwards.</summary>
+    public async Task ImportPointsAsync(IReadOnlyList<string>? files)
+    {
+        EditorSession? editor = PointEditor;
+        if (editor == null)
+        {
+            return;
+        }
+
+        Document document = editor.Document;
+        var library = PointProfiles;
+        PointImportState state = new PointImportState(library.ToList(), library.DefaultProfile);
+        // Files passed in skip both the picker and the wizard. Their profiles are resolved
+        // directly.
+        bool directFiles = files != null;
+        files ??= await PickPointFilesAsync();
+        if (files == null)
+        {
+            return;
+        }
+
+        try
+        {
+            // Resolve against the library in hand (saved profiles plus any
+            // pending wizard group) so a throwing script cannot mislabel a
+            // profile that was never written to disk.
+            PointProfile ResolveInGroup(string path) => state.Resolve(path, document, library);
+
+            PointImportPlan plan = directFiles
+                ? PointImportPlan.Resolving(files, ResolveInGroup)
+                : await ImportPointsDialog!(new ImportPointsWindow(
+                    document, ResolveInGroup, files, library.DefaultProfile, state.Groups));
+
+            await ImportPlanAsync(document, editor, plan);
+
+            // Only files that actually imported are reported. Skipped and blocked files are left
+            // out.
+            foreach (PointImportPlan.FileOutcome outcome in plan.Files)
+            {
+                PointImportResult? result = outcome.Result;
+                if (result is not { Outcome: ImportFileOutcome.Imported })
+                {
+                    continue;
+                }
+                WriteLine(Loc.S("points.imported",
+                    System.IO.Path.GetFileName(outcome.File), result.Points.Count));
+            }
+
+            Invalidate();
+        }
+        catch (System.Exception error) when (error is System.IO.IOException
+                                                  or System.UnauthorizedAccessException
+                                                  or System.FormatException
+                                                  or System.ArgumentException
+                                                  or ScriptError
+                                                  or System.Xml.XmlException
+                                                  or System.Text.Json.JsonException
+                                                  or System.NotSupportedException) // XLSX/OpenXml
+        {
+            WriteLine(Loc.S("points.import_failed", error.Message));
+        }
+    }
+
+    internal async Task ImportPlanAsync(Document document, EditorSession editor, PointImportPlan plan)
+    {
+        foreach (PointImportPlan.FileOutcome outcome in plan.Files)
+        {
+            PointImportResult? result = outcome.Result;
+            if (result is not { Outcome: ImportFileOutcome.Imported })
+            {
+                continue;
+            }
+
+            // Each imported file becomes its own point cloud on the editor's active layout, styled
+            // by the profile that resolved it.
+            document.AddAndAdopt(new PointCloudEntity(result.Coordinates.Points, result.ProfileUsed.ResolveStyle(document), editor.ActiveLayoutId));
+        }
+
+        EditorSession.RecordSourceFiles(document, plan.Files.Select(f => f.File));
+
+        // The plan already cleared per-file warnings as they were discovered.
+        if (plan.Files.Any(f => f.Result is { Outcome: ImportFileOutcome.NotPointData }))
+        {
+            WriteLine(Loc.S("points.import_blocked",
+                    string.Join(", ", plan.Files.Where(f => f.Result is { Outcome: ImportFileOutcome.NotPointData })
+                        .Select(f => System.IO.Path.GetFileName(f.File)))));
+        }
+
+        // Only imported text files are offered for deletion. Distinct stops the same path from
+        // being asked about or deleted twice.
+        IReadOnlyList<string> deletable = [.. plan.Files
+                .Select(o => o.Result)
+                .Where(r => r is { Outcome: ImportFileOutcome.Imported } && PointProfiles.IsTextFile(r.File))
+                .Select(r => r!.File)
+                .Distinct()];
+        if (deletable.Count > 0)
+        {
+            string names = string.Join(", ",
+                deletable.Select(System.IO.Path.GetFileName));
+            MessageRequest request = new(Loc.S("points.import_title"),
+                Loc.S("points.delete_ask", names), MessageRequest.Question,
+                new MessageAnswer(Loc.S("common.yes")), new MessageAnswer(Loc.S("common.no")));
+
+            if (await CustomMessageDialog.ConfirmAsync(this, CustomMessageDialog.ImportNotice(
+                    Loc.S("app.name"), 740, MessageRequest.YesNo, false, null, request.Question)))
+            {
+                foreach (string file in deletable)
+                {
+                    // The file's capture facts are erased before the delete attempt, even if the
+                    // delete then fails.
+                    PointCaptureQueue.EraseFacts(file);
+                    // Files that are locked or not permitted are left in place without an error.
+                    try { System.IO.File.Delete(file); }
+                    catch (System.IO.IOException) { }
+                    catch (System.UnauthorizedAccessException) { }
+                }
+            }
+        }
+    }
+
+    /// <summary>Export the Model's current point set through a chosen codec.</summary>
+    public async Task ExportPointsAsync()
+    {
+        EditorSession? editor = PointEditor;
+        if (editor == null)
+        {
+            return;
+        }
+
+        Document document = editor.Document;
+        PointsCommands.CapturedSet model = document.CapturedPoints();
+        string? path = await ExportPointsPath!(System.IO.Path.ChangeExtension(document.FileName, ".csv"));
+        // The path is asked for before the cloud is checked, so an empty point set ends silently
+        // after the dialog.
+        if (path == null || model.Cloud is not { Count: > 0 } cloud)
+        {
+            return;
+        }
+
+        IPointDataCodec codec = PointCodecs.ForPath(path);
+        // A non-null CanSave carries the reason this codec cannot write, and it is reported.
+        if (codec.CanSave is { } unsavable)
+        {
+            WriteLine(Loc.S("points.cannot_save", codec.FormatName, unsavable));
+            return;
+        }
+
+        if (System.IO.Path.GetExtension(path).Equals(".pnt", System.StringComparison.OrdinalIgnoreCase)
+                && new TrueScaleTransform(cloud.ScaleFactor, editor.Document.InsertionBase).TryCheck(500, 500) is null)
+        {
+            WriteLine(Loc.S("points.export_twisted"));
+            return;
+        }
+
+        try
+        {
+            codec.Save(path,
+                new PointSurveyData(cloud.Points, path, editor.Document.ActiveLeceUser(),
+                    Path_native.SafeTitle(editor.Document.Title), IsTrusted: true, cloud.Title),
+                editor.Document.InsertionBase,
+                editor.Document.BasePointName,
+                editor.Document.PointRecords);
+            WriteLine(Loc.S("points.exported", cloud.Points.Count, path));
+        }
+        catch (Exception error) when (error is System.IO.IOException || error is System.UnauthorizedAccessException)
+        {
+            WriteLine(Loc.S("points.export_failed", error.Message));
+        }
+    }
+
+    /// <summary>The open point table window, or <c>null</c>.</summary>
+    internal PointTableWindow? PointTable => fYH;
+
+    /// <summary>Results ▸ Point Table: open (or focus) the COGO point table.</summary>
+    public void ShowPointTable()
+    {
+        // Already open: refresh it, or its cached model lies about the document.
+        if (fYH is { } open)
+        {
+            open.Reload();
+            open.Activate();
+            return;
+        }
+
+        var window = new PointTableWindow(() => Document, () => Editor, d => Document.AddAndAdopt(d));
+        // Clearing the field on close lets the next call build a fresh window.
+        window.Closed += (_, _) => fYH = null;
+        fYH = window;
+        window.Show(this);
+    }
+
+    public void ShowPointsPanel(bool? visible = null)
+    {
+        // Without an explicit value, visibility is set from B for the panel id.
+        Docking.SetVisible(DockManager.PointsPanelId, visible ?? B(DockManager.PointsPanelId));
+    }
+
+    private async Task<IReadOnlyList<string>?> PickPointFilesAsync()
+    {
+        // Multi-select, excluding the app's own outputs (dated screenshots,
+        // the session capture log, this window's exports): re-importing one
+        // would mutate the drawing as feedback into its own input.
+        var dialog = new Avalonia.Platform.Storage.FilePickerOpenOptions
+        {
+            Title = Loc.S("dlg.points.upload_title"),
+            AllowMultiple = true,
+            FileTypeFilter = DocumentStore.SourceFilters(),
+        };
+
+        var result = await (TopLevel.GetTopLevel(this)?.StorageProvider ?? StorageProvider).OpenFilePickerAsync(dialog);
+        if (result.Count == 0)
+        {
+            return null;
+        }
+
+        // Desktop pickers return local paths.
+        var providerHome = EditorSession.OutputFiles();
+        return [.. result.Select(f => f.TryGetLocalPath() ?? f.Path.LocalPath)
+            .Where(t => !t.StartsWith(providerHome, StringComparison.OrdinalIgnoreCase))];
+    }
+
+    /// <summary>Settings profiles, created on first use.</summary>
+    public JalteTia.Rendering.Settings.ProfileStore Profiles =>
+        fYj ?? (fYj = new ProfileStore(fVw));
+
+    /// <summary>Help action for the options panel, set by the host.</summary>
+    public Action? OptionsHelp
+    {
+        get => fYK;
+        set => fYK = value;
+    }
+
+    /// <summary>The live preferences section loaded from the settings.</summary>
+    internal JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection Preferences => fYI;
+
+    /// <summary>The first save format the preferences accept, else DWG 2013.</summary>
+    public CadSaveFormat DefaultSaveFormat =>
+        CadSaveFormat.All.FirstOrDefault(A) ?? CadSaveFormat.Dwg2013;
+
+    private void LoadPreferences()
+    {
+        fYI = fVw.Options ?? new JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection();
+        SectionMemory.Load(fYI.DialogSections);
+        A<Action<Dictionary<string, bool>>>(cpk.iqh.BgQ(), A,
+            () => SectionMemory.Dirty,
+            handler => SectionMemory.Dirty = handler,
+            null);
+        SectionMemory.LoadValues(fYI.DialogState);
+        A<Action<Dictionary<string, string>>>(cpk.iqh.Bgq(), A,
+            () => SectionMemory.ValueDirty,
+            handler => SectionMemory.ValueDirty = handler,
+            null);
+        CD();
+    }
+
+    /// <summary>Applies the tooltip switch and show delay to every tooltipped
+    /// control, including ones created later. Disabling the service mutes all
+    /// tooltips.</summary>
+    private void ApplyToolTips(bool enabled, int delay)
+    {
+        fYk = delay;
+        // The class handler is global and registered once. It reads fYk at the time it fires, so
+        // later delay changes reach new controls too.
+        if (!fYL)
+        {
+            fYL = true;
+
+            // Every tooltipped control in the app, including ones created
+            // after this hook.
+            ToolTip.TipProperty.Changed.AddClassHandler<Control>((control, _) => ToolTip.SetShowDelay(control, fYk));
+        }
+
+        foreach (Control control in this.GetVisualDescendants().OfType<Control>().Where(c => ToolTip.GetTip(c) != null))
+        {
+            ToolTip.SetShowDelay(control, delay);
+        }
+
+        // Applies to this window's tree only. Show delays are still updated while tooltips are
+        // disabled.
+        ToolTip.SetServiceEnabled(this, enabled);
+    }
+
+    private void RefreshLayerViews()
+    {
+        Gar.Attach(fva, GaW.Options.IsDarkBackground);
+        fxB?.Reload();
+    }
+
+    private void ApplyUiScale()
+    {
+        if (Avalonia.Application.Current is not { } application)
+        {
+            return;
+        }
+
+        // The scale is clamped to 100–200 percent. Example: 150 gives a factor of 1.5, so a base
+        // of 12 becomes 18.0.
+        double factor = Math.Clamp(fYI.UiScale, 100, 200) / 100.0;
+        foreach (string key in fYh)
+        {
+            // The first pass removes the application override before reading, so the cached base
+            // is the unscaled theme value. Keys with no double resource are skipped from then on.
+            if (!fYi.ContainsKey(key))
+            {
+                application.Resources.Remove(key);
+                if (this.TryFindResource(key, out object? found) && found is double fk)
+                {
+                    fYi[key] = fk;
+                }
+            }
+
+            if (!fYi.TryGetValue(key, out double bases))
+            {
+                continue;
+            }
+
+            // A positive command-line font size replaces the base for the code token only. It is
+            // still scaled by the factor.
+            double value = key == SizeToken.Code && fYI.CommandLineFontSize > 0
+                ? fYI.CommandLineFontSize
+                : bases;
+            // At a factor of 1 with an unchanged value, the override is removed so the theme
+            // default applies.
+            if (Math.Abs(factor - 1) < 1e-9 && value == bases)
+            {
+                application.Resources.Remove(key);
+                continue;
+            }
+
+            application.Resources[key] = Math.Round(value * factor, 1);
+        }
+
+        // Local typing face of the command card. Empty restores the code line's face.
+        if (string.IsNullOrWhiteSpace(fYI.CommandLineFont))
+        {
+            application.Resources.Remove(Forms.CardType);
+        }
+        else
+        {
+            application.Resources[Forms.CardType] = new Avalonia.Media.FontFamily(fYI.CommandLineFont + Loc.S("theme.mono_suffix"));
+        }
+
+        aq();
+    }
+
+    /// <summary>Whether the OS app theme is dark; true off Windows or when the
+    /// setting cannot be read.</summary>
+    private static bool IsSystemDark()
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return true;
+        }
+
+        try
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(cpk.iqh.BgT());
+            string? value = key?.GetValue(cpk.iqh.Bgt()) as string;
+            // A missing value counts as dark. The theme is light only when the value equals K().
+            return value == null || value != cpk.iqh.K();
+        }
+        catch (Exception fl) when (fl is System.Security.SecurityException or System.IO.IOException or UnauthorizedAccessException)
+        {
+            // Registry access failures fall back to dark, matching the non-Windows default.
+            return true;
+        }
+    }
+
+    /// <summary>ACI color (clamped to 1..255) for the settings palette swatch.</summary>
+    private static SkiaSharp.SKColor AciSwatch(int index)
+    {
+        // Out-of-range indexes are clamped to 1–255 rather than rejected.
+        var rgb = JalteTia.Core.Colors.AciPalette.ToRgb(Math.Clamp(index, 1, 255));
+        return new SkiaSharp.SKColor(rgb.R, rgb.G, rgb.B);
+    }
+
+    /// <summary>A window color as a Skia color.</summary>
+    private static SkiaSharp.SKColor ToSkColor(JalteTia.Rendering.WindowColor color) => new(color.Rgb.R, color.Rgb.G, color.Rgb.B);
+}

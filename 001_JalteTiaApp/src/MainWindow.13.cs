@@ -1,0 +1,366 @@
+using Avalonia.Controls;
+using SkiaSharp;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalteTia.App.Commands;
+using JalteTia.App.Dialogs;
+using JalteTia.App.Services;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Text;
+using JalteTia.Rendering;
+using JalteTia.Rendering.Settings;
+
+namespace JalteTia.App;
+/// <summary>The application window hosting the command line and the drawing canvas.</summary>
+public partial class MainWindow : Window, ICadHost
+{
+    private void ApplyWindowColors(WindowColorScheme scheme)
+    {
+        var pn = this;
+        var borda = scheme;
+        var key = DrawingColorContext;
+
+        var janela = pn.GaW.Overlay;
+        janela.ColoredAxes = borda.TintXyz;
+        janela.SnapMarkerColor = A(borda.Get(key, WindowColorRole.SnapMarkers));
+        janela.AutoTrackColor = A(borda.Get(key, WindowColorRole.AutoTrack));
+
+        // Model and layout contexts always get a crosshair colour from the scheme. Other contexts
+        // get one only when an explicit override exists and is not ACI 7. Otherwise the value is
+        // null, and the canvas chooses its own colour.
+        pn.GaW.CrosshairColor = (key == WindowColors.ContextModel || key == WindowColors.ContextLayout)
+            ? A(borda.Get(key, WindowColorRole.CrosshairCross))
+            : borda.GetOverride(key, WindowColorRole.CrosshairCross) is {} cruz && cruz != WindowColor.FromAci(7)
+                ? A(cruz) : null;
+        // Each grid colour is null when the scheme has no override for this context, so the canvas
+        // falls back to its own grid colours.
+        janela.GridMajorColor = borda.GetOverride(key, WindowColorRole.GridMajor) is {} gFort ? A(gFort) : null;
+        janela.GridMinorColor = borda.GetOverride(key, WindowColorRole.GridMinor) is {} gMeio ? A(gMeio) : null;
+        janela.GridAxisColor = borda.GetOverride(key, WindowColorRole.GridAxis) is {} gEixo ? A(gEixo) : null;
+        // Classic tips are the opposite of modern tips. The dark style is forced whenever modern
+        // tips are on, so DarkDraftingTips only matters in classic mode.
+        janela.ModernTips = !fYI.ClassicDraftingTips;
+        var escuro = janela.ModernTips || fYI.DarkDraftingTips;
+        janela.TipBackgroundColor = A(WindowColorRole.TipBackground, OverlayRenderer.DarkTipBackground, borda, key, escuro);
+        janela.TipBorderColor = A(WindowColorRole.TipBorder, OverlayRenderer.DarkTipBorder, borda, key, escuro);
+        janela.TipTextColor = A(WindowColorRole.TipText, OverlayRenderer.DarkTipText, borda, key, escuro);
+        // The accent, accent text and field colours follow only the dark or light choice. The
+        // colour scheme never changes them.
+        janela.TipAccentColor = escuro ? new SKColor(63, 169, 245) : new SKColor(0, 120, 215);
+        janela.TipAccentTextColor = escuro ? new SKColor(14, 26, 36) : SKColors.White;
+        janela.TipFieldColor = escuro ? new SKColor(fWs, 34, 41) : SKColors.White;
+        janela.WindowAreaColor = A(borda.Get(key, WindowColorRole.SelectWindowArea));
+        janela.CrossingAreaColor = A(borda.Get(key, WindowColorRole.SelectCrossingArea));
+
+        var pano = pn.GaW.Options;
+        pano.GripColor = A(WindowColorRole.GripUnselected, fYI.GripColor, fZA, borda, key, escuro);
+        pano.GripHoverColor = A(WindowColorRole.GripHover, fYI.GripHover, 11, borda, key, escuro);
+        pano.GripHotColor = A(WindowColorRole.GripSelected, fYI.GripHot, 12, borda, key, escuro);
+        // The layout paper colours are always read from the model context, whatever context the
+        // canvas is currently in.
+        pano.LayoutBackground = borda.Get(WindowColors.ContextModel, WindowColorRole.Background).Rgb;
+        pano.PaperColor = borda.Get(WindowColors.ContextModel, WindowColorRole.Paper).Rgb;
+        pano.PaperShadowColor = borda.Get(WindowColors.ContextModel, WindowColorRole.PaperShadow).Rgb;
+        pano.PrintableAreaColor = borda.Get(WindowColors.ContextModel, WindowColorRole.PrintableArea).Rgb;
+
+        pn.CommandLineColors = (
+            borda.GetOverride(WindowColors.ContextCommandLine, WindowColorRole.Background) is { } fundoLinha
+                ? WindowColorBox.ToAvalonia(fundoLinha) : null,
+            borda.GetOverride(WindowColors.ContextCommandLine, WindowColorRole.CommandLineText) is { } textoLinha
+                ? WindowColorBox.ToAvalonia(textoLinha) : null);
+    }
+    private void SaveDialogPlacements()
+    {
+        // Nothing is written when the settings failed to load. This keeps a file that could not be
+        // read from being overwritten with partial data. A null Dialogs section is also skipped.
+        if (fVw.LoadError is not null || fVw.Dialogs == null) return;
+        try
+        {
+            // Only I/O, access and JSON errors are caught and logged. Any other exception
+            // propagates to the caller.
+            JalteTiaSettings.SaveSection(fVw.WritablePath, sectionDialogs, fVw.Dialogs);
+        }
+        catch (Exception excecao) when (excecao is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            AppLog.Error($"{Strings.Current.LogSaveDialogs}{fVw.WritablePath}", excecao);
+        }
+    }
+    private void SaveOptions()
+    {
+        // The in-memory options are always updated, even when the write below is skipped or fails.
+        fVw.Options = fYI;
+        if (fVw.LoadError != null) return;
+        try
+        {
+            JalteTiaSettings.SaveSection(fVw.WritablePath, sectionOptions, fYI);
+            // A successful write clears the warned flag, so a later failure is reported on the
+            // command line again.
+            fYJ = false;
+        }
+        catch (Exception excecao) when (excecao is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            AppLog.Error($"{Strings.Current.LogSaveOptions}{fVw.WritablePath}", excecao);
+            // The command-line warning is shown once per run of failures. The log still records
+            // every failure.
+            if (!fYJ)
+            {
+                WriteLine($"{Strings.Current.LogSettingsNoSave}{fVw.WritablePath}{Strings.Current.SettingsReason}{excecao.Message}");
+                fYJ = true;
+            }
+        }
+    }
+    /// <summary>
+    /// Applies the change, then runs CD, then saves. The write therefore always sees the
+    /// already-changed options.
+    /// </summary>
+    private void UpdateOptions(Action<JalteTiaSettings.OptionsSection> change)
+    {
+        change(fYI);
+        CD();
+        SaveOptions();
+    }
+    /// <summary>
+    /// Each variable is registered with a name, a description, an inclusive minimum and maximum,
+    /// and two members that back it.
+    /// </summary>
+    private void RegisterOptionVariables(SystemVariables variables)
+    {
+        {
+            variables.Register(SystemVariable.Integer("HIDEIND", "Mostra no título da janela se a layout foi alterada desde a abertura do desenho", 1, 100, Fa, @as));
+            variables.Register(SystemVariable.Integer("SNAPPIX", "Mostra os pixels do snap no cursor", 0, fZq, FB, aT));
+            variables.Register(SystemVariable.Integer("AUTOTRACKCOL", "Define a cor linha de dimensões automáticas e do Alinhamento Polar", 1, 255, Fb, at));
+            variables.Register(SystemVariable.Integer("SNAPPTDIST", "Mostra os ScreenTips do snap", 0, 1, FC, aU));
+            variables.Register(SystemVariable.Integer("HIDEPRECISION", "Habilita os Ícones que aparece nos cantos da Janela", 1, 255, Fc, au));
+            variables.Register(SystemVariable.Integer("BLENDMATTE", "Cor da UMBRELLA que aparece nas figuras transversais (raster) ao selecionar", 1, 255, FD, aV));
+            variables.Register(SystemVariable.Integer("HIDEDIST", "Habilita o Modo de Desenho no Modelo ou no Layout", 1, 255, Fd, av));
+            variables.Register(SystemVariable.Integer("HIDEDIFFERENTIAL", "Janela de Notificações, Janela de Notificação para Documento", 1, 32767, FE, aW));
+            variables.Register(SystemVariable.Integer("BLENDUSERDISTANCE", "Cor do perímetro da UMBRELLA que aparece ao selecionar - Adicionar/Subtrair", 0, 1, Fe, aw));
+            variables.Register(SystemVariable.Integer("BLENDGLOSSINESS", "Habilita o mini Menu que aparece ao selecionar um dos Itens", 0, 1, FF, aX));
+            variables.Register(SystemVariable.Integer("BLENDCONTRAST", "Opção para contraste de cores de UMBRELLA que é gerada pelas entidades", 0, 2, Ff, ax));
+            variables.Register(SystemVariable.Integer("MATTECOATING", "Opção Revestimento de Janela", 0, 7, FG, aY));
+            variables.Register(SystemVariable.Integer("BLENDTRANSPARENCY", "Opção Transparência de Janela", 0, 2, Fg, ay));
+            variables.Register(SystemVariable.Integer("MATTEPATTERN", "Cor do papel recebe na Janela (Ícones, Apresentação)", -90, 90, FH, aZ));
+            variables.Register(SystemVariable.Integer("BLENDOPACITY", "Cor do sombreamento do papel recebe na Janela do Layout", 0, 1000000, Fh, az));
+            variables.Register(SystemVariable.Integer("BLENDCOLORBLINDNESS", "Cor dos Limites imprimíveis em Janela do Layout Apresentação", -2, 2, FI, BA));
+            variables.Register(SystemVariable.Integer("BLENDEMISSION", "Cor de fundo de Janela da Página - Layout da Apresentação", 0, 1, Fi, Ba));
+            variables.Register(SystemVariable.Integer("MATTESHAPE", "Mostra a janela de pré-visualização do projeto Antes da impressão", 0, 1, FJ, BB));
+            variables.Register(SystemVariable.Integer("MATTEUSERIOR", "Controla se a Janela da Layout da Apresentação cria uma nova janela ou altera a Janela", 0, 1, Fj, Bb));
+            variables.Register(SystemVariable.Integer("MATTEITERATIONS", "Recupera do desenho e usa o tempo espera até a imagem ser salva", 0, 1, FK, BC));
+            variables.Register(SystemVariable.Integer("MATTESPREADRADIUS", "Estilo da Janela para recuperar o desenho de auto salvamento", 0, 1, Fk, Bc));
+            variables.Register(SystemVariable.Integer("FILLOFFSET", "Emite ao exportar - Habilitar/Desabilitar a Aviso de Corpo Externo", 0, 1, FL, BD));
+            variables.Register(SystemVariable.Integer("ANGULAROFFSET", "Emite ao exportar - Habilitar/Desabilitar a UMBRELLA como ", 0, 1, Fl, Bd));
+            variables.Register(SystemVariable.Integer("HATCHLOOPCHECK", "Menor Janela de Notificação para ser exibido < (2 a 20000)", 0, 31, FM, BE));
+            variables.Register(SystemVariable.Integer("FILEOFFSET", "Emite ao exportar - Habilitar/Desabilitar a lista de Referência da UMBRELLA", 100, 10000, Fm, Be));
+            variables.Register(SystemVariable.Integer("ORDERINDPOS", "Controla a utilização limitada da UMBRELLA no Visualizador", 1, 20, FN, BF));
+            variables.Register(SystemVariable.Integer("ORDEROFFSETPOS", "Emite ao exportar - Habilitar/Desabilitar a transferência de Plotagem", 0, 1, Fn, Bf));
+            variables.Register(SystemVariable.Integer("ACDVPLATFORM", "Emite ao exportar - Habilitar/Desabilitar o log no Diário", 0, 3, FO, BG));
+            variables.Register(SystemVariable.Integer("NAVBARCOLOR", "Emite ao exportar - Habilitar/Desabilitar as janelas Escala, Formato e Página", 0, 1, Fo, Bg));
+            variables.Register(SystemVariable.Integer("BLENDLIGHTNESS", "Tipo de atualização de Janelas", 0, 20, FP, BH));
+            variables.Register(SystemVariable.Integer("MATTECOMPLEXITY", "Habilita Permitir que as opções de atualização do GeoDigital", 0, 20, Fp, Bh));
+            variables.Register(SystemVariable.Integer("CAMOUFLAGEPCT", "Habilita Permitir que não exiba as opções de Atualizações", 0, 2, FQ, BI));
+            variables.Register(SystemVariable.Integer("RASTERWATERMARKSETTINGS", "Habilita Atualizar automaticamente", 1, 20000, Fq, Bi));
+            variables.Register(SystemVariable.Integer("CURVEFAULTGREENTONE", "Intervalo de atualização - Opção Automático", 0, 1, FR, BJ));
+            variables.Register(SystemVariable.Integer("CORRUPTIONSCORE", "Intervalo de atualização - Opção Personalizado", 0, 1, Fr, Bj));
+            variables.Register(SystemVariable.Integer("SCALEFIT", "Habilita o mapa usar quadro de entidades do GeoDigital", 0, 1, FS, BK));
+            variables.Register(SystemVariable.Integer("ROUTEHORIZON", "Mostra as configurações do usuário dentro do Umbrella", 0, 100, Fs, Bk));
+            variables.Register(SystemVariable.Integer("DIMFONT", "Habilita o desenho da parede invisível", 1, 255, FT, BL));
+            variables.Register(SystemVariable.Integer("INFILLSUBTRACT", "Cor do material recebe na Janela ", 1, 255, Ft, Bl));
+        }
+    }
+    /// <summary>
+    /// Only an ACI override in the palette context is returned. A missing override, or one that is
+    /// not ACI, yields the fallback.
+    /// </summary>
+    private int GetPaletteColor(string role, int fallback)
+    {
+        {
+            var borda = fYI.GetWindowColors().GetOverride(WindowColors.ContextPallete, role);
+            return borda is { IsAci: true } cor ? cor.Aci : fallback;
+        }
+    }
+    /// <summary>
+    /// Reads the scheme, sets the role to the ACI colour, then stores the scheme back through
+    /// SetWindowColors so the options section holds the change.
+    /// </summary>
+    private static void SetPaletteColor(JalteTiaSettings.OptionsSection options, string role, int aci)
+    {
+        var borda = options.GetWindowColors();
+        borda.Set(WindowColors.ContextPallete, role, WindowColor.FromAci(aci));
+        options.SetWindowColors(borda);
+    }
+    /// <summary>
+    /// Builds a snapshot for the options dialog. Path lists, dictionaries and folders are copied
+    /// into new containers, so edits made in the dialog do not touch the live option lists until
+    /// they are applied.
+    /// </summary>
+    public OptionsState CurrentOptions()
+    {
+        var pn = this;
+        var opcoes = pn.fYI;
+        // Most fields are copied straight from the options section. A few come from live window
+        // state instead: theme, docking, UCS icon, prompt lines and auto-save minutes.
+        var estado = new OptionsState
+        {
+            SupportPaths = new cpx<string>(opcoes.SupportPaths.ToArray()),
+            ShxPaths = new cpx<string>(pn.fVw.Fonts.ShxSearchPaths.ToArray()),
+            TrueTypePaths = new cpx<string>(pn.fVw.Fonts.TrueTypeSearchPaths.ToArray()),
+            PatternFiles = new cpx<string>([.. pn.fVw.ResolvedHatchPatternFiles()]),
+            LineTypeFiles = new cpx<string>([.. pn.fVw.ResolvedLineTypeFiles()]),
+            TemplateFile = opcoes.TemplateFile,
+            AutoSaveFolder = pn.AutoSaveFolder,
+            LogFolder = AppLog.Directory,
+            EcwSdkFolder = opcoes.EcwSdkFolder,
+            Theme = pn.ThemeSetting,
+            CommandLineDocked = pn.IsCommandLineDocked,
+            LineTypeTextLimit = pn.fWd,
+            CursorSize = opcoes.CursorSize,
+            UcsIcon = pn.GaW.UcsIcon,
+            UiScale = opcoes.UiScale,
+            Animations = opcoes.Animations,
+            ModelBackground = opcoes.ModelBackground,
+            LayoutBackground = opcoes.LayoutBackground,
+            CrosshairColor = opcoes.CrosshairColor,
+            AutoSnapColor = opcoes.AutoSnapColor,
+            ColoredAxes = opcoes.ColoredAxes,
+            SystemCursor = opcoes.SystemCursor,
+            CommandLineFont = opcoes.CommandLineFont,
+            CommandLineFontSize = opcoes.CommandLineFontSize,
+            CliPromptLines = pn.CliPromptLines,
+            ViewRes = opcoes.ViewRes,
+            SmoothZoom = (pn.GaW.ViewTransitions & ViewTransitionKind.Zoom) != 0,
+            ScrollBars = opcoes.ScrollBars,
+            NavBar = opcoes.NavBar,
+            SystemTitleBar = opcoes.SystemTitleBar,
+            ShowTooltips = opcoes.ShowTooltips,
+            TooltipDelay = opcoes.TooltipDelay,
+            ExtendedTooltips = opcoes.ExtendedTooltips,
+            ExtendedTooltipDelay = opcoes.ExtendedTooltipDelay,
+            LayoutTabs = opcoes.LayoutTabs,
+            LayoutPrintableArea = opcoes.LayoutPrintableArea,
+            LayoutPaperBackground = opcoes.LayoutPaperBackground,
+            LayoutPaperShadow = opcoes.LayoutPaperShadow,
+            LayoutPageSetupOnNew = opcoes.LayoutPageSetupOnNew,
+            PreviewBeforeExport = opcoes.PreviewBeforeExport,
+            OpenPdfWhenDone = opcoes.OpenPdfWhenDone,
+            LayoutCreateViewport = opcoes.LayoutCreateViewport,
+            SaveFormat = opcoes.SaveFormat,
+            AutoSaveMinutes = pn.AutoSaveMinutes,
+            CreateBackup = opcoes.CreateBackup,
+            RecentFiles = opcoes.RecentFiles,
+            WarnNotPreserved = opcoes.WarnNotPreserved,
+            DalrodorOutputs = opcoes.DalrodorOutputs,
+            DalrodorReferences = opcoes.DalrodorReferences,
+            DalrodorSignature = opcoes.DalrodorSignature,
+            SuggestDalrodor = opcoes.SuggestDalrodor,
+            WriteLog = opcoes.WriteLog,
+            ErrorDialogs = opcoes.ErrorDialogs,
+            UpdateMode = opcoes.UpdateMode,
+            GeoMapBrightness = opcoes.GeoMapBrightness,
+            GeoMapContrast = opcoes.GeoMapContrast,
+            GeoMapFade = opcoes.GeoMapFade,
+            GeoMapOpacity = opcoes.GeoMapOpacity,
+            GeoMapMonochrome = opcoes.GeoMapMonochrome,
+            GeoConfrontanteColors = opcoes.GeoConfrontanteColors
+        };
+        // Group names are matched case-insensitively, with one entry for every limit group.
+        estado.GeoLimitLineTypes = GeoPerimeter.LimitGroups.ToDictionary(grupo => grupo, grupo => LimitLineType(opcoes, grupo), StringComparer.OrdinalIgnoreCase);
+        estado.GeoDescritivoTemplates = DescritivoTemplates.FromSettings(opcoes.GeoDescritivoTemplates);
+        // A missing credential becomes an empty string, so the dialog never receives null.
+        estado.GeoCredential = opcoes.GeoCredential ?? string.Empty;
+        estado.GeoVertexSeparator = opcoes.GeoVertexSeparator;
+        estado.GeoVertexDigits = opcoes.GeoVertexDigits;
+        estado.GeoSigefOriginalColors = opcoes.GeoSigefOriginalColors;
+        estado.GeoSituation = opcoes.GeoSituation;
+        // Missing style and model names become empty strings.
+        estado.GeoCardStyle = opcoes.GeoCardStyle ?? "";
+        estado.GeoCardStyles = GeoCardStyles.FromSettings(opcoes.GeoCardStyles);
+        estado.GeoTableModel = opcoes.GeoTableModel ?? "";
+        estado.GeoTableModels = GeoTableModels.FromSettings(opcoes.GeoTableModels);
+        estado.GeoSheetScales = A(opcoes);
+        estado.GeoSheetFormat = GeoSheet.NormalizeDefaultFormat(opcoes.GeoSheetFormat);
+        // Unset grid, mark and auto-save flags default to true.
+        estado.GeoSheetGrid = opcoes.GeoSheetGrid ?? true;
+        estado.GeoLimitMarks = opcoes.GeoLimitMarks ?? true;
+        estado.CadastroAutoSave = opcoes.CadastroAutoSave ?? true;
+        estado.CadastroTolerance = b(opcoes);
+        estado.GeoLimitMarkMm = B(opcoes);
+        estado.GeoSheetMinGap = a(opcoes);
+        estado.GeoStampModel = opcoes.GeoStampModel ?? "";
+        estado.GeoStampModels = GeoStampModels.FromSettings(opcoes.GeoStampModels);
+        // The leader distance is kept between 0 and UiGapLogMs.
+        estado.GeoLeaderDistanceMm = Math.Clamp(opcoes.GeoLeaderDistanceMm, 0d, UiGapLogMs);
+        // The card width is clamped to 40–300 mm. For example, 500 becomes 300 and 10 becomes 40.
+        estado.GeoCardMaxWidthMm = Math.Clamp(opcoes.GeoCardMaxWidthMm, 40d, 300d);
+        // Complete fills in any text styles that are absent from the stored settings.
+        estado.GeoTextStyles = GeoTextStyles.Complete(GeoTextStyles.FromSettings(opcoes.GeoTextStyles));
+        estado.AnnotationHeights = AnnotationHeights.From(opcoes.AnnotationHeights);
+        estado.AssistantEnabled = opcoes.AssistantEnabled;
+        estado.AssistantMode = opcoes.AssistantMode;
+        estado.AssistantModel = opcoes.AssistantModel;
+        estado.AssistantTerminal = opcoes.AssistantTerminal;
+        estado.AssistantAutoZoom = opcoes.AssistantAutoZoom;
+        estado.AssistantLive = opcoes.AssistantLive;
+        estado.AssistantVoiceModel = opcoes.AssistantVoiceModel;
+        estado.AssistantVoiceAutoSend = opcoes.AssistantVoiceAutoSend;
+        estado.AssistantVoiceAutoStop = opcoes.AssistantVoiceAutoStop;
+        estado.AssistantVoicePushToTalk = opcoes.AssistantVoicePushToTalk;
+        estado.AssistantVoiceShortcut = opcoes.AssistantVoiceShortcut;
+        estado.AssistantMaxEntities = opcoes.AssistantMaxEntities;
+        estado.AssistantTimeoutSeconds = opcoes.AssistantTimeoutSeconds;
+        estado.AssistantConfirmSeconds = A(opcoes.AssistantConfirmSeconds);
+        estado.AssistantAllowances = pn.AssistantEngine.Session.Allowances;
+        // When no folders are stored, the list holds the single default assistant folder.
+        estado.AssistantFolders = new cpx<string>((opcoes.AssistantFolders ?? new List<string> { DefaultAssistantFolder }).ToArray());
+        estado.AssistantDrawingFolder = opcoes.AssistantDrawingFolder;
+        // Copies the hidden messages, or starts with an empty dictionary when none are stored.
+        estado.HiddenMessages = opcoes.HiddenMessages is { } ocultas
+            ? new Dictionary<string, JalteTiaSettings.HiddenMessage>(ocultas)
+            : new Dictionary<string, JalteTiaSettings.HiddenMessage>();
+        estado.ShortcutMenu = opcoes.ShortcutMenu;
+        estado.ShortcutMenuDuration = opcoes.ShortcutMenuDuration;
+        estado.InsUnitsSource = opcoes.InsUnitsSource;
+        estado.InsUnitsTarget = opcoes.InsUnitsTarget;
+        estado.OsnapCoord = opcoes.OsnapCoord;
+        estado.CombineZoomPan = opcoes.CombineZoomPan;
+        estado.AutoSnap = pn.fVZ.AutoSnap;
+        estado.AutoSnapSize = opcoes.AutoSnapSize;
+        estado.ApBox = opcoes.ApBox;
+        estado.Aperture = pn.fVZ.Aperture;
+        estado.TrackPath = opcoes.TrackPath;
+        estado.DarkDraftingTips = opcoes.DarkDraftingTips;
+        estado.ClassicDraftingTips = opcoes.ClassicDraftingTips;
+        estado.GridUnit = pn.fVZ.GridUnit;
+        estado.SnapUnit = pn.fVZ.SnapUnit;
+        estado.GridMajor = pn.fVZ.GridMajor;
+        estado.PickBox = opcoes.PickBox;
+        estado.SelectionPreview = pn.GaW.SelectionPreview;
+        estado.PickFirst = opcoes.PickFirst;
+        estado.CommandPreview = opcoes.CommandPreview;
+        estado.PickAdd = opcoes.PickAdd;
+        estado.PickAuto = opcoes.PickAuto;
+        estado.PickDrag = opcoes.PickDrag;
+        estado.Grips = opcoes.Grips;
+        estado.GripSize = opcoes.GripSize;
+        estado.GripColor = opcoes.GripColor;
+        estado.GripHover = opcoes.GripHover;
+        estado.GripHot = opcoes.GripHot;
+        estado.GripObjLimit = opcoes.GripObjLimit;
+        estado.SelectionPreviewLimit = opcoes.SelectionPreviewLimit;
+        estado.SelectionCycling = opcoes.SelectionCycling;
+        estado.RolloverTips = opcoes.RolloverTips;
+        estado.LayLockFadeCtl = opcoes.LayLockFadeCtl;
+        estado.SelectionArea = opcoes.SelectionArea;
+        estado.SelectionAreaOpacity = opcoes.SelectionAreaOpacity;
+        estado.SelectionPreviewColor = opcoes.SelectionPreviewColor;
+        estado.UmbrellaHoverGlow = opcoes.UmbrellaHoverGlow;
+        estado.UmbrellaAreaPreview = opcoes.UmbrellaAreaPreview;
+        estado.UnfilteredImages = opcoes.UnfilteredImages;
+        estado.UmbrellaGrid = opcoes.UmbrellaGrid;
+        estado.UmbrellaSnapTip = opcoes.UmbrellaSnapTip;
+        // Copies the colour map with case-insensitive keys. A null map gives an empty one.
+        estado.WindowColors = new Dictionary<string, string>(opcoes.WindowColors ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+        return estado;
+    }
+}

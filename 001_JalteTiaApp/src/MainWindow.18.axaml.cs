@@ -1,0 +1,297 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using JalteTia.App.Controls;
+using JalteTia.App.Dialogs;
+using JalteTia.App.Docking;
+using JalteTia.App.Services;
+using JalteTia.Assistant;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Assistant.Engineering.Urban;
+using JalteTia.Core.Model;
+using static JalteTia.App.Commands.CommandProcessor;
+
+namespace JalteTia.App;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// Returns the panel only while its dock is visible, so callers get null for a hidden panel
+    /// even when one exists.
+    /// </summary>
+    internal UrbanPanel? UrbanPanel
+        => Docking.IsVisible(DockId.Urban) ? fzk : null;
+
+    // Aplica o update pendente.
+    private void ApplyPendingUpdate()
+    {
+        var svc = fzg;
+        if (svc is null)
+            return;
+        try
+        {
+            // The update installs when the forced flag fzh is set or the service is configured to
+            // install on close; with no pending update nothing runs.
+            if (fzH is { } u && (fzh || svc.InstalaAoFechar))
+                svc.Instalar(u.Item1, u.Item2, fzh);
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception
+            or InvalidOperationException or IOException)
+        {
+            AppLog.Error("apply update", ex);
+        }
+        finally
+        {
+            // The service is disposed in every case, including after a logged failure, so it is
+            // used at most once per call.
+            svc.Dispose();
+        }
+    }
+
+    internal void UpdateModeChanged(string mode)
+    {
+        fYI.UpdateMode = mode;
+    }
+
+    internal UpdateInfo PendingUpdateInfo()
+        => Dk();
+
+    private void RegisterUrban()
+    {
+        UrbanCommands.EnsureRegistered();
+        fVz.UrbanConfrontantsDialog = ConfirmConfrontantsAsync;
+    }
+
+    private UrbanPanel NewUrbanPanel()
+    {
+        var urban = new UrbanPanel(fJ)
+        {
+            Run = BB,
+            Chosen = Bb,
+        };
+        return urban;
+    }
+
+    // Mostra/oculta o painel.
+    public void ShowUrban(bool show)
+    {
+        Docking.SetVisible(DockId.Urban, show);
+        if (show)
+            fzk?.Refresh();
+    }
+
+    private bool RibbonOnly(string op)
+    {
+        if (op == CmdCardPanel)
+        {
+            // Toggles the card panel dock rather than forcing it open.
+            ShowUrban(!Docking.IsVisible(DockId.Urban));
+            return true;
+        }
+        if (op == CmdHistory)
+        {
+            // Set before ShowDocuments so the documents panel opens on the urban view.
+            if (fwg is { } docs)
+                docs.PreferUrban = true;
+            ShowDocuments(true);
+            return true;
+        }
+        if (op == CmdBehind)
+        {
+            MinhaFicha();
+            return true;
+        }
+        if (op == CmdUrbanPanel)
+        {
+            BackgroundWork.GuardAsync(Locs.Str("UrbanPanelTask"), RunUrbanAsync);
+            return true;
+        }
+        if (op == CmdUrbanMinhaFicha)
+        {
+            fVW.Submit(CmdUrbanSubmit);
+            return true;
+        }
+        return false;
+    }
+
+    private void MinhaFicha()
+    {
+        var doc = fva;
+        // Skips while another command is running so the new card's transaction does not interleave
+        // with it.
+        if (doc == null || fVW.IsCommandActive)
+            return;
+        var urban = JalteTia.Assistant.Engineering.Urban.UrbanStore.Active(doc);
+        // A new card is only created when the active card has an outline; otherwise the method
+        // just switches to the model panel.
+        if (urban?.Outline != null)
+        {
+            using (var tx = doc.StartTransaction(Eng("Urban rectangle")))
+            {
+                var f = JalteTia.Assistant.Engineering.Urban.UrbanStore.Create(doc, tx);
+                // Novo cadastro no mesmo projeto: herdando os dados do
+                // projeto e da firma do anterior.
+                f.Data.Service = urban.Data.Service;
+                // Only project and firm fields are copied; all other card data starts from what
+                // Create produced.
+                f.Data.Municipality = urban.Data.Municipality;
+                f.Data.State = urban.Data.State;
+                f.Data.Technician = urban.Data.Technician;
+                f.Data.TechnicianTitle = urban.Data.TechnicianTitle;
+                f.Data.Art = urban.Data.Art;
+                f.Data.CoordinateSystem = urban.Data.CoordinateSystem;
+                JalteTia.Assistant.Engineering.Urban.UrbanStore.Write(
+                    tx, f.Entity, f.Data, true);
+                // Commit must come before the message, and leaving the using block without it
+                // abandons the new card.
+                tx.Commit();
+                WriteLine(Locs.Str("UrbanSaved") + f.Data.Title + ".");
+            }
+        }
+        // Runs whether or not a card was created.
+        D(CmdModelPanel);
+    }
+
+    // Aba Códigos Urbanos.
+    private RibbonTabDef BuildUrbanTab()
+    {
+        var id = Locs.Str("RibbonTabUrban");
+        var t = Locs.Str("RibbonTabUrbanTitle");
+        var panels = new System.Collections.Generic.List<RibbonPanelDef>();
+
+        panels.Add(A(Locs.Str("RibbonFichaPanel"), new[]
+        {
+            a(Locs.Str("Btn Cadastro Megaminas"), CmdUrban,
+              Locs.Str("RibbonUrbanPanelTip"),
+              Locs.Str("RibbonUrbanPanelBody")),
+        }, new[]
+        {
+            a(Locs.Str("Sheet Urban Card Title"), CmdCardPanel,
+              Locs.Str("RibbonUrbanCardTip"),
+              Locs.Str("RibbonUrbanCardBody")),
+        }, null) with
+        { KeepLabels = true });
+
+        panels.Add(A(Locs.Str("RibbonModelPanel"), new[]
+        {
+            a(Locs.Str("TipModelTitle"), CmdModelPanel,
+              Locs.Str("RibbonUrbanModelTip"),
+              Locs.Str("RibbonUrbanModelBody")),
+        }, new[]
+        {
+            a(Locs.Str("RibbonUrbanViewLabel"), CmdCardView,
+              Locs.Str("RibbonUrbanViewTip"),
+              Locs.Str("RibbonUrbanViewBody")),
+        }, null) with
+        { KeepLabels = true });
+
+        panels.Add(A(Locs.Str("RibbonUrbanToolsPanel"), new[]
+        {
+            a(Locs.Str("RibbonUrbanToolsLabel"), CmdUrbanTools,
+              Locs.Str("RibbonUrbanToolsTip"),
+              Locs.Str("RibbonUrbanToolsBody")),
+        }, new[]
+        {
+            a(Locs.Str("RibbonUrbanToolsLabel"), CmdUrbanToolsMore,
+              Locs.Str("RibbonUrbanToolsMoreTip"),
+              Locs.Str("RibbonUrbanToolsMoreBody")),
+        }, null) with
+        { KeepLabels = true });
+
+        panels.Add(A(Locs.Str("RibbonUrbanExtraPanel"), new[]
+        {
+            a(Locs.Str("RibbonUrbanExtraLabel"), CmdUrbanExtra,
+              Locs.Str("RibbonUrbanExtraTip"),
+              Locs.Str("RibbonUrbanExtraBody")),
+        }, Array.Empty<RibbonItem>(), null) with
+        { KeepLabels = true });
+
+        // Normas da Firma: só no serviço CQE.
+        if (fzL)
+            panels.Add(A(Locs.Str("RibbonFirmaPanel"), new[]
+            {
+                a(Locs.Str("Btn Company Norms"), CmdNormsCompany,
+                  Locs.Str("RibbonNormsTip"),
+                  Locs.Str("RibbonNormsBody")),
+            }, Array.Empty<RibbonItem>(), null) with
+            { KeepLabels = true });
+
+        panels.Add(A(Locs.Str("RibbonHistoryPanel"),
+            new[]
+            {
+                a(Locs.Str("Btn History"), CmdHistory,
+                  Locs.Str("RibbonUrbanHistoryTip"),
+                  Locs.Str("RibbonUrbanHistoryBody")),
+            },
+            new[]
+            {
+                a(Locs.Str("Btn History"), CmdUrbanPanel,
+                  Locs.Str("RibbonHistoryPanelTip"),
+                  Locs.Str("RibbonHistoryPanelBody")),
+                a(Locs.Str("Btn History"), CmdUrbanMinhaFicha,
+                  Locs.Str("RibbonHistoryEntryTip"),
+                  Locs.Str("RibbonHistoryEntryBody")),
+            }, null) with
+        { KeepLabels = true });
+
+        return new RibbonTabDef(id, t, panels.ToArray(), false);
+    }
+
+    // Troca a aba Códigos Urbanos conforme o serviço do projeto aberto.
+    private void RefreshUrbanTab()
+    {
+        var doc = fva;
+        // A project without an active card, or with no document open, counts as not CQE.
+        var cqe = doc is not null
+            && JalteTia.Assistant.Engineering.Urban.UrbanStore.Active(doc)
+                   ?.Data.Service == Locs.Str("ServiceCQE");
+        // The tabs are rebuilt only when the CQE state flips, since BuildUrbanTab reads fzL to
+        // decide on the firm norms panel.
+        if (cqe == fzL)
+            return;
+        // fzL must be updated before SetTabs so the rebuilt tab reflects the new state.
+        fzL = cqe;
+        GAd.SetTabs(CX());
+    }
+
+    // Gera o documento do projeto ativo e abre a pasta no fim.
+    internal Task WriteActiveDoc()
+    {
+        var doc = fva;
+        var geo = fwg?.Current;
+        // Both an open document and a current section in the documents panel are required; either
+        // missing is reported as nothing to write.
+        if (doc is null || geo is null)
+        {
+            WriteLine(Locs.Str("NothingToWrite"));
+            return Task.CompletedTask;
+        }
+        try
+        {
+            var paths = UrbanExport.Write(doc,
+                UrbanExport.Folder(doc), writePdf: true, sectionId: geo.Id);
+            // An empty result means nothing was exported, so the folder is not opened.
+            if (paths.Count == 0)
+            {
+                WriteLine(Locs.Str("NothingToWrite"));
+                return Task.CompletedTask;
+            }
+            // Only the first path is reported and its folder opened; all outputs are assumed to
+            // share that folder.
+            WriteLine(Locs.Str("UrbanExported") + Path.GetFileName(paths[0]));
+            if (geo.Kind == DocKind.Plan)
+                foreach (var n in UrbanDocBuilder.PlanNotes(doc, true))
+                    WriteLine(n);
+            // Reached only after a non-empty export; failures here are caught and reported like
+            // export failures.
+            OpenGeneratedPath!(Path.GetDirectoryName(paths[0])!);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error("Write docs", ex);
+            WriteLine(Locs.Str("UrbanExportFailed") + ex.Message);
+        }
+        // The work runs synchronously; the returned task is always already completed.
+        return Task.CompletedTask;
+    }
+}

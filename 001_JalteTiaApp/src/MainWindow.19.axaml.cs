@@ -1,0 +1,874 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using SkiaSharp;
+using JalteTia.App.Services;
+using JalteTia.App.Controls;
+using JalteTia.App.Commands;
+using JalteTia.Assistant.Mcp;
+using JalteTia.Core.Colors;
+using JalteTia.Core.LineTypes;
+using JalteTia.Core.Model;
+using JalteTia.Editor;
+using JalteTia.Editor.Commands;
+using JalteTia.Rendering.Settings;
+using JalteTia.Editor.Drafting;
+using JalteTia.Rendering.Text;
+
+namespace JalteTia.App;
+
+/// <summary>Main application window: tabs, Command window, and status bar.</summary>
+public partial class MainWindow : Window, ICadHost
+{
+    private SKColor ResolveThemeColor(string resourceKey)
+    {
+        if (this.TryFindResource(resourceKey, ActualThemeVariant, out var resource) && resource is Color color)
+        {
+            return new SKColor(color.R, color.G, color.B, color.A);
+        }
+
+        // Gray is used when the key is missing or the resource found is not a Color.
+        return SKColors.Gray;
+    }
+
+    private void OnAutoSaveTick(object? sender, EventArgs e)
+    {
+        // A save is skipped while a command is running, so a half-finished edit is never written.
+        // A missed tick is not made up until the next one.
+        if (!fvD && !fVW.IsCommandActive)
+        {
+            BackgroundWork.Run(Strings.Auto, AutoSaveAsync);
+        }
+    }
+
+    private Task AutoSaveAsync()
+    {
+        l();
+        return Task.CompletedTask;
+    }
+
+    private void StopAutoSaveTimer(object? sender, EventArgs e)
+    {
+        fVo?.Stop();
+    }
+
+    private IReadOnlyList<string> GetMentionCandidates(MentionKind kind)
+    {
+        var document = fva;
+        if (document == null)
+        {
+            // With no document there are no candidates, not an error.
+            return [];
+        }
+
+        return kind switch
+        {
+            MentionKind.Layer => [.. document.Layers.Select(layer => layer.Name).Order(StringComparer.OrdinalIgnoreCase)],
+            MentionKind.Block => [.. document.Blocks.Where(block => block.Visible).Select(block => block.Name).Order(StringComparer.OrdinalIgnoreCase)],
+            _ => [],
+        };
+    }
+
+    private object? CaptureRestorePoint()
+    {
+        var document = fva;
+
+        // Null means there was no document to snapshot.
+        return document == null ? null : AssistantEngine.RestorePoint(document);
+    }
+
+    private RestoreCheck CheckRestorePoint(object restorePoint)
+    {
+        // The cast assumes the object came from CaptureRestorePoint. Any other type throws
+        // InvalidCastException.
+        return AssistantEngine.CheckRestore((AssistantRestorePoint)restorePoint);
+    }
+
+    /// <summary>Restores the current document from the captured engine snapshot.</summary>
+    private string RestoreToPoint(object restorePoint, bool force)
+    {
+        // A restore is refused while a command runs, and the busy message is returned instead of a
+        // result.
+        if (fVW.IsCommandActive)
+        {
+            return Strings.CommandBusy;
+        }
+
+        var result = AssistantEngine.RestoreTo((AssistantRestorePoint)restorePoint, force);
+        WriteLine(Strings.AssistantLabel + result);
+        return result;
+    }
+
+    internal static JsonObject? FindNamedObject(JsonNode? node, string name)
+    {
+        if (node is JsonObject obj)
+        {
+            // Returns the object that owns a property with this key, compared case-insensitively,
+            // rather than the property's value. The search is depth-first and the first match
+            // wins, with an object's own keys checked before its children.
+            if (obj.Any(property => string.Equals(property.Key, name, StringComparison.OrdinalIgnoreCase)))
+            {
+                return obj;
+            }
+
+            return obj.Select(property => FindNamedObject(property.Value, name)).FirstOrDefault(found => found != null);
+        }
+
+        if (node is JsonArray array)
+        {
+            return array.Select(item => FindNamedObject(item, name)).FirstOrDefault(found => found != null);
+        }
+
+        return null;
+    }
+
+    private void OnAssistantSplitterPointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        A(e.Pointer);
+    }
+
+    private void OnAssistantSplitterCaptureLost(object? sender, PointerCaptureLostEventArgs e)
+    {
+        fVt = false;
+    }
+
+    private void OnWindowSizeChanged(object? sender, SizeChangedEventArgs e)
+    {
+        // The clamp only ever shrinks the panel. A wider window never grows it back, and a
+        // maximized panel is left alone.
+        if (!IsAssistantMaximized && Gan.Width > ClampAssistantWidth(Gan.Width, WindowWidthForLayout))
+        {
+            Gan.Width = ClampAssistantWidth(Gan.Width, WindowWidthForLayout);
+        }
+    }
+
+    private void OnRefreshPending(object? sender, EventArgs e)
+    {
+        p();
+    }
+
+    private void StoreAssistantPanelWidth(JalteTiaSettings.OptionsSection options)
+    {
+        // Rounded to a whole pixel before being stored in the options.
+        options.AssistantPanelWidth = Math.Round(Gan.Width);
+    }
+
+    private void SaveAssistantPanelWidth(double width)
+    {
+        this.A(options => options.AssistantPanelWidth = width);
+    }
+
+    private void OpenAssistantBrowser()
+    {
+        GallebexBrowserAsync();
+    }
+
+    private void OnCommandInterrupt(object? sender, EventArgs e)
+    {
+        q();
+    }
+
+    private void OnActiveCommandInterrupt(object? sender, EventArgs e)
+    {
+        var activeCommand = fVW.ActiveCommand;
+        // Every active command except "Dwg" is interrupted. When nothing is active, nothing
+        // happens.
+        if (activeCommand != null && activeCommand != "Dwg")
+        {
+            q();
+        }
+    }
+
+    private int? FindShapeNumber(string fontName, string shapeName)
+    {
+        return fVX.ShapeLibrary.Find(fontName)?.ShapeNumberByName(shapeName);
+    }
+
+    private void ScrollCommandHistoryToEnd()
+    {
+        GBJ.ScrollToEnd();
+    }
+
+    private void OnStatusRefresh(object? sender, EventArgs e)
+    {
+        this.s();
+    }
+
+    private int GetGridSize()
+    {
+        return fvA;
+    }
+
+    private void SetGridSize(int value)
+    {
+        // The local copy is updated even with no document open, so the grid size survives until a
+        // drawing exists.
+        fvA = value;
+        SetDrawingSetting(settings => settings.GridSize, (settings, setting) => settings.GridSize = setting, value);
+    }
+
+    private void SetDrawingSetting(Func<DrawingSettings, int> getter, Action<DrawingSettings, int> setter, int value)
+    {
+        // Marks the drawing modified only on a real change, so rewriting the current value leaves
+        // the dirty flag alone. With no document this does nothing.
+        if (fva != null && getter(fva.Settings) != value)
+        {
+            setter(fva.Settings, value);
+            fva.MarkModified();
+        }
+    }
+
+    private int GetLinearUnits()
+    {
+        // Without a document this reports 2; the angular and insertion unit getters report 0.
+        return fva?.Settings.LinearUnits ?? 2;
+    }
+
+    private void SetLinearUnits(int value)
+    {
+        SetDrawingSetting(settings => settings.LinearUnits, (settings, setting) => settings.LinearUnits = setting, value);
+    }
+
+    private int GetAngularUnits()
+    {
+        return fva?.Settings.AngularUnits ?? 0;
+    }
+
+    private void SetAngularUnits(int value)
+    {
+        SetDrawingSetting(settings => settings.AngularUnits, (settings, setting) => settings.AngularUnits = setting, value);
+    }
+
+    private int GetAngularUnitPrecision()
+    {
+        return fva?.Settings.AngularUnitPrecision ?? 0;
+    }
+
+    private void SetAngularUnitPrecision(int value)
+    {
+        SetDrawingSetting(settings => settings.AngularUnitPrecision, (settings, setting) => settings.AngularUnitPrecision = setting, value);
+    }
+
+    private int GetUnitMode()
+    {
+        return (fva?.Settings.UnitMode ?? false) != false
+            ? 1
+            : 0;
+    }
+
+    private void SetUnitMode(int value)
+    {
+        // Only 1 maps to true; any other value, such as 2, stores false. The getter reports 0 or
+        // 1, so a value of 2 still counts as a change and marks the drawing modified.
+        SetDrawingSetting(settings => settings.UnitMode ? 1 : 0, (settings, setting) => settings.UnitMode = setting == 1, value);
+    }
+
+    private int GetAngleClockwise()
+    {
+        return (fva?.Settings.AngleClockwise ?? false) != false
+            ? 1
+            : 0;
+    }
+
+    private void SetAngleClockwise(int value)
+    {
+        SetDrawingSetting(settings => settings.AngleClockwise ? 1 : 0, (settings, setting) => settings.AngleClockwise = setting == 1, value);
+    }
+
+    private double GetAngleBaseDegrees()
+    {
+        // The drawing stores the base angle in radians and this converts to degrees, e.g. π/2
+        // becomes 90. With no document the result is 0.
+        return (fva?.Settings.AngleBase ?? 0) * 180 / Math.PI;
+    }
+
+    private void SetAngleBaseDegrees(double value)
+    {
+        // The change goes through SetUnits with a copied unit set and a label, rather than a
+        // direct field write, so all unit fields are applied together.
+        fva?.SetUnits(DrawingUnitSettings.From(fva.Settings) with
+        {
+            AngleBase = value * Math.PI / 180
+        }, Strings.Settings);
+    }
+
+    private int GetInsertionUnits()
+    {
+        return fva?.Settings.InsertionUnits ?? 0;
+    }
+
+    private void SetInsertionUnits(int value)
+    {
+        fva?.SetUnits(DrawingUnitSettings.From(fva.Settings) with { InsertionUnits = value }, Strings.Settings);
+    }
+
+    private int GetAutoSaveMinutes()
+    {
+        return AutoSaveMinutes;
+    }
+
+    private void SetAutoSaveMinutes(int value)
+    {
+        AutoSaveMinutes = value;
+    }
+
+    private double GetLineTypeScale()
+    {
+        return fva?.Settings.LineTypeScale ?? 1;
+    }
+
+    private void SetLineTypeScale(double value)
+    {
+        if (fva == null)
+        {
+            return;
+        }
+
+        fva.Settings.LineTypeScale = value;
+        fva.MarkModified();
+        // Linetype scale changes the generated pattern, so a regeneration follows the write rather
+        // than just a scene invalidation.
+        RegenAsync();
+    }
+
+    private string GetCurrentLineType()
+    {
+        // With a document the name comes back in double quotes. Without one, the bare ByLayer is
+        // returned.
+        return fva != null
+            ? "\"" + fva.Settings.CurrentLineTypeName + "\""
+            : "ByLayer";
+    }
+
+    private string? SetCurrentLineType(string value)
+    {
+        if (fva == null)
+        {
+            return null;
+        }
+
+        var name = LineTypeTools.NormalizeName(value);
+        // An unknown name yields null here, and the caller gets a message instead of an exception.
+        var lineType = fva.LineTypes[name];
+        if (lineType == null)
+        {
+            return "Unknown linetype " + name + "; load it from the .lin selector first.";
+        }
+
+        fva.Settings.CurrentLineTypeName = lineType.Name;
+        fva.MarkModified();
+        return null;
+    }
+
+    private double GetCurrentLineTypeScale()
+    {
+        return fva?.Settings.CurrentLineTypeScale ?? 1;
+    }
+
+    private void SetCurrentLineTypeScale(double value)
+    {
+        if (fva != null)
+        {
+            fva.Settings.CurrentLineTypeScale = value;
+            fva.MarkModified();
+        }
+    }
+
+    private string GetCurrentColor()
+    {
+        return fva?.Settings.CurrentColor.ToString() ?? "ByLayer";
+    }
+
+    private string? SetCurrentColor(string value)
+    {
+        // Surrounding quotes are stripped before parsing, which lets a quoted getter result be fed
+        // straight back. Invalid input is reported even when no document is open.
+        if (!PropertyEdits.TryParseColor(value.Trim('"'), out var color))
+        {
+            return "Invalid color.";
+        }
+
+        if (fva != null)
+        {
+            fva.Settings.CurrentColor = color;
+            fva.MarkModified();
+        }
+
+        return null;
+    }
+
+    private string GetCurrentLineWeight()
+    {
+        return fva?.Settings.CurrentLineWeight.ToString() ?? "ByLayer";
+    }
+
+    private string? SetCurrentLineWeight(string value)
+    {
+        // Surrounding quotes are stripped before parsing, as for colour. The error message is
+        // returned whether or not a document is open.
+        if (!LineWeight.TryParse(value.Trim('"'), out var lineWeight))
+        {
+            return "Invalid lineweight.";
+        }
+
+        if (fva != null)
+        {
+            fva.Settings.CurrentLineWeight = lineWeight;
+            fva.MarkModified();
+        }
+
+        return null;
+    }
+
+    private string GetCurrentTransparency()
+    {
+        return fva?.Settings.CurrentTransparency ?? "ByLayer";
+    }
+
+    private string? SetCurrentTransparency(string value)
+    {
+        if (!PropertyEdits.TryTransparency(value.Trim('"'), out var transparency))
+        {
+            return "Invalid transparency.";
+        }
+
+        if (fva != null)
+        {
+            fva.Settings.CurrentTransparency = transparency;
+        }
+
+        return null;
+    }
+
+    private double GetThickness()
+    {
+        return fva?.Settings.Thickness ?? 0;
+    }
+
+    private void SetThickness(double value)
+    {
+        if (fva != null)
+        {
+            fva.Settings.Thickness = value;
+            fva.MarkModified();
+        }
+    }
+
+    private int GetPaperSpaceLineTypeScale()
+    {
+        // Lookup order is the active layout's flag, then the drawing setting, then true when there
+        // is no document. A layout value therefore hides the drawing-wide one.
+        return (fva?.ActiveLayout?.PaperSpaceLineTypeScale ?? fva?.Settings.PaperSpaceLineTypeScale ?? true) != false
+            ? 1
+            : 0;
+    }
+
+    private void SetPaperSpaceLineTypeScale(int value)
+    {
+        if (fva != null)
+        {
+            // The drawing setting and the active layout are both written, so the getter reads the
+            // same value whichever source it resolves first.
+            fva.Settings.PaperSpaceLineTypeScale = value == 1;
+            if (fva.ActiveLayout != null)
+            {
+                fva.ActiveLayout.PaperSpaceLineTypeScale = value == 1;
+            }
+
+            fva.MarkModified();
+            // Point display and paper-space scale only change how the scene is drawn, so a scene
+            // invalidation is enough.
+            GaW.InvalidateScene();
+        }
+    }
+
+    private int GetPolylineLineTypeGeneration()
+    {
+        return (fva?.Settings.PolylineLineTypeGeneration ?? false) != false
+            ? 1
+            : 0;
+    }
+
+    private void SetPolylineLineTypeGeneration(int value)
+    {
+        if (fva != null)
+        {
+            fva.Settings.PolylineLineTypeGeneration = value == 1;
+            fva.MarkModified();
+        }
+    }
+
+    private int GetShowLineWeights()
+    {
+        return GaW.Options.ShowLineWeights
+            ? 1
+            : 0;
+    }
+
+    private void SetShowLineWeights(int value)
+    {
+        b(value == 1);
+    }
+
+    private int GetDebugOverlay()
+    {
+        return GaW.ShowDebugOverlay
+            ? 1
+            : 0;
+    }
+
+    private void SetDebugOverlay(int value)
+    {
+        c(value == 1);
+    }
+
+    private int GetCliPromptLines()
+    {
+        return CliPromptLines;
+    }
+
+    private void SetCliPromptLines(int value)
+    {
+        CliPromptLines = value;
+        bb();
+    }
+
+    private int GetZoomFactor()
+    {
+        return GaW.ZoomFactor;
+    }
+
+    private void SetZoomFactor(int value)
+    {
+        GaW.ZoomFactor = value;
+        bb();
+    }
+
+    private int GetPointDisplayMode()
+    {
+        return fva?.Settings.PointDisplayMode ?? 0;
+    }
+
+    private void SetPointDisplayMode(int value)
+    {
+        if (fva != null)
+        {
+            fva.Settings.PointDisplayMode = value;
+            fva.MarkModified();
+            GaW.InvalidateScene();
+        }
+    }
+
+    private double GetPointDisplaySize()
+    {
+        return fva?.Settings.PointDisplaySize ?? 0;
+    }
+
+    private void SetPointDisplaySize(double value)
+    {
+        if (fva != null)
+        {
+            fva.Settings.PointDisplaySize = value;
+            fva.MarkModified();
+            GaW.InvalidateScene();
+        }
+    }
+
+    private int GetImageFrame()
+    {
+        return (fva?.Settings.ImageFrame ?? true) != false
+            ? 1
+            : 0;
+    }
+
+    private void SetImageFrame(int value)
+    {
+        var document = fva;
+
+        // The value is compared as a bool, so a request that matches the current state opens no
+        // transaction and adds no undo step.
+        if (document != null && document.Settings.ImageFrame != (value == 1))
+        {
+            using var transaction = document.StartTransaction(Strings.ImageFrame);
+            var imageFrame = value == 1;
+            // The undo action writes the negation of the new value. That is the prior value only
+            // because the guard above admits only real changes. Record is registered before the
+            // assignment and Commit, so the change belongs to this transaction.
+            transaction.Record(() => document.Settings.ImageFrame = !imageFrame, () => document.Settings.ImageFrame = imageFrame, true);
+            document.Settings.ImageFrame = imageFrame;
+            transaction.Commit();
+            GaW.InvalidateScene();
+        }
+    }
+
+    private int GetMirrorText()
+    {
+        return (fva?.Settings.MirrorText ?? false) != false
+            ? 1
+            : 0;
+    }
+
+    private void SetMirrorText(int value)
+    {
+        if (fva != null && fva.Settings.MirrorText != (value == 1))
+        {
+            fva.Settings.MirrorText = value == 1;
+            fva.MarkModified();
+        }
+    }
+
+    private int GetOsMode()
+    {
+        return fVZ.OsMode;
+    }
+
+    private void SetOsMode(int value)
+    {
+        fVZ.OsMode = value;
+        W();
+    }
+
+    private int GetOrthoMode()
+    {
+        return fVZ.OrthoMode
+            ? 1
+            : 0;
+    }
+
+    private void SetOrthoMode(int value)
+    {
+        fVZ.OrthoMode = value == 1;
+        // Turning ortho on forces polar off so the two constraints never apply together. Turning
+        // ortho off leaves polar off rather than restoring it.
+        if (value == 1)
+        {
+            fVZ.PolarOn = false;
+        }
+
+        W();
+    }
+
+    private int GetAutoSnap()
+    {
+        return fVZ.AutoSnap;
+    }
+
+    private void SetAutoSnap(int value)
+    {
+        fVZ.AutoSnap = value;
+        W();
+    }
+
+    private double GetPolarAngle()
+    {
+        return fVZ.PolarAngle;
+    }
+
+    private void SetPolarAngle(double value)
+    {
+        fVZ.PolarAngle = value;
+    }
+
+    private int GetPolarMode()
+    {
+        return fVZ.PolarMode;
+    }
+
+    private void SetPolarMode(int value)
+    {
+        fVZ.PolarMode = value;
+    }
+
+    private string GetPolarAdditionalAngles()
+    {
+        // Invariant culture keeps the decimal point a period, so the comma stays an unambiguous
+        // separator; for example 15 and 22.5 become "15,22.5".
+        return "\"" + string.Join(",", fVZ.PolarAdditionalAngles.Select(angle => angle.ToString(CultureInfo.InvariantCulture))) + "\"";
+    }
+
+    private int GetAperture()
+    {
+        return fVZ.Aperture;
+    }
+
+    private void SetAperture(int value)
+    {
+        fVZ.Aperture = value;
+    }
+
+    private int GetCopyMode()
+    {
+        return fVZ.CopyMode;
+    }
+
+    private void SetCopyMode(int value)
+    {
+        fVZ.CopyMode = value;
+    }
+
+    private int GetDynMode()
+    {
+        return fVZ.DynMode;
+    }
+
+    private void SetDynMode(int value)
+    {
+        fVZ.DynMode = value;
+        W();
+    }
+
+    private int GetDynPiCoords()
+    {
+        return fVZ.DynPiCoords;
+    }
+
+    private void SetDynPiCoords(int value)
+    {
+        fVZ.DynPiCoords = value;
+    }
+
+    private int GetDynPiFormat()
+    {
+        return fVZ.DynPiFormat;
+    }
+
+    private void SetDynPiFormat(int value)
+    {
+        fVZ.DynPiFormat = value;
+    }
+
+    private int GetDynPrompt()
+    {
+        return fVZ.DynPrompt;
+    }
+
+    private void SetDynPrompt(int value)
+    {
+        fVZ.DynPrompt = value;
+    }
+
+    private int GetDynPiVis()
+    {
+        return fVZ.DynPiVis;
+    }
+
+    private void SetDynPiVis(int value)
+    {
+        fVZ.DynPiVis = value;
+    }
+
+    private int GetDynDiVis()
+    {
+        return fVZ.DynDiVis;
+    }
+
+    private void SetDynDiVis(int value)
+    {
+        fVZ.DynDiVis = value;
+    }
+
+    private int GetDynDiGrip()
+    {
+        return fVZ.DynDiGrip;
+    }
+
+    private void SetDynDiGrip(int value)
+    {
+        fVZ.DynDiGrip = value;
+    }
+
+    private int GetDynInfoTips()
+    {
+        return fVZ.DynInfoTips;
+    }
+
+    private void SetDynInfoTips(int value)
+    {
+        fVZ.DynInfoTips = value;
+    }
+
+    private int GetDynToolTips()
+    {
+        return fVZ.DynToolTips;
+    }
+
+    private void SetDynToolTips(int value)
+    {
+        fVZ.DynToolTips = value;
+    }
+
+    private int GetTrimQuickMode()
+    {
+        return fvb.TrimQuickMode != false
+            ? 1
+            : 0;
+    }
+
+    private void SetTrimQuickMode(int value)
+    {
+        fvb.TrimQuickMode = value == 1;
+    }
+
+    private int GetExtendEdges()
+    {
+        return fvb.ExtendEdges
+            ? 1
+            : 0;
+    }
+
+    private void SetExtendEdges(int value)
+    {
+        fvb.ExtendEdges = value == 1;
+    }
+
+    private int GetProjectionMode()
+    {
+        return fvb.ProjectionMode;
+    }
+
+    private void SetProjectionMode(int value)
+    {
+        fvb.ProjectionMode = value;
+    }
+
+    private int GetOffsetGapType()
+    {
+        return fvb.OffsetGapType;
+    }
+
+    private void SetOffsetGapType(int value)
+    {
+        fvb.OffsetGapType = value;
+    }
+
+    private int GetOffsetErase()
+    {
+        return fvb.OffsetErase
+            ? 1
+            : 0;
+    }
+
+    private void SetOffsetErase(int value)
+    {
+        fvb.OffsetErase = value == 1;
+    }
+
+    private double GetOffsetDistance()
+    {
+        return fvb.OffsetDistance;
+    }
+
+    private void SetOffsetDistance(double value)
+    {
+        fvb.OffsetDistance = value;
+    }
+
+    private double GetFilletRadius()
+    {
+        return fva?.Settings.FilletRadius ?? 0;
+    }
+}

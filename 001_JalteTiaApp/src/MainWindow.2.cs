@@ -1,0 +1,322 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using SkiaSharp;
+using JalteTia.App.Commands;
+using JalteTia.App.Controls;
+using JalteTia.App.Services;
+using JalteTia.App.Services.Voice;
+using JalteTia.Assistant.Mcp;
+using JalteTia.Assistant.Screenshot;
+using JalteTia.Core;
+using JalteTia.Core.ColorBooks;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Enums;
+using JalteTia.Core.Model;
+using JalteTia.Editor;
+using JalteTia.Editor.Commands;
+using JalteTia.Geo;
+using JalteTia.IO.Dwg;
+using JalteTia.Rendering;
+using JalteTia.Rendering.Settings;
+using JalteTia.Rendering.Skia;
+
+namespace JalteTia.App;
+
+public partial class MainWindow : Window, ICadHost
+{
+    public MainWindow() : this(System.Array.Empty<string>())
+    {
+    }
+
+    public static string DefaultAssistantFolder => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), cpk.iqh.BF());
+    internal IAssistantFiles AssistantFileAccess => fVq ??= new AssistantFiles(this);
+    internal Window? AssistantFloatingWindow => fVR;
+    internal double AssistantPanelWidth => Gan.Width;
+    /// <summary>
+    /// A non-finite width falls back to 480, and the result is kept between 360 and the window
+    /// width less AssistantKeepDrawing. On a narrow window the upper bound never drops below 360,
+    /// so the minimum wins.
+    /// </summary>
+    public static double ClampAssistantWidth(double width, double windowWidth) =>
+        Math.Clamp(double.IsFinite(width) ? width : 480, 360, Math.Max(360, windowWidth - AssistantKeepDrawing));
+    /// <summary>
+    /// Before the first layout Bounds is empty, so the set Width is used, and 1280 if even that is
+    /// not finite.
+    /// </summary>
+    double WindowWidthForLayout => Bounds.Width > 0 ? Bounds.Width : double.IsFinite(Width) ? Width : 1280.0;
+
+    internal static Func<IAudioSource> DictationMicrophone
+    {
+        get => fVP;
+        set => fVP = value;
+    }
+    internal static Func<string, ISpeechTranscriber> DictationTranscriber
+    {
+        get => fVp;
+        set => fVp = value;
+    }
+    internal static string DictationFolder
+    {
+        get => fVQ;
+        set => fVQ = value;
+    }
+
+    void n()
+    {
+        Gan.Width = ClampAssistantWidth(fYI.AssistantPanelWidth, WindowWidthForLayout);
+        GaO.PointerPressed += A;
+        GaO.PointerMoved += A;
+        GaO.PointerReleased += A;
+        GaO.PointerCaptureLost += A;
+        SizeChanged += A;
+        Closed += g;
+    }
+    internal void A(double width, bool persist = true)
+    {
+        // A width set here replaces any widened state, so the remembered width is dropped and a
+        // later O() widens again rather than restoring.
+        fVS = null;
+        JalteTia.App.Controls.AssistantPanel? panel = fVK;
+        if (panel is not null) panel.IsMaximized = false;
+        Gan.Width = ClampAssistantWidth(width, WindowWidthForLayout);
+        if (persist) A(c);
+    }
+    /// <summary>Splitter drag — the panel edge keeps pace with the pointer.</summary>
+    void A(object? sender, PointerPressedEventArgs e)
+    {
+        if (!e.GetCurrentPoint(GaO).Properties.IsLeftButtonPressed)
+        {
+            return; // only the primary button starts a drag
+        }
+        fVt = true;
+        fVs = e.GetPosition(this).X;
+        fVT = Gan.Width;
+        e.Pointer.Capture(GaO);
+        e.Handled = true;
+    }
+    void A(object? sender, PointerEventArgs e)
+    {
+        if (fVt)
+        {
+            // The pointer's X is subtracted from the start X because the panel sits on the right:
+            // dragging left by 40 widens a 480 panel to 520.
+            Gan.Width = ClampAssistantWidth(fVT + (fVs - e.GetPosition(this).X), WindowWidthForLayout);
+        }
+    }
+    void A(IPointer pointer)
+    {
+        // Capture loss can arrive after release has already ended the drag, so a second call does
+        // nothing.
+        if (!fVt)
+        {
+            return;
+        }
+        fVt = false;
+        pointer.Capture(null);
+        // The final width is persisted only on release, not on every move.
+        A(Gan.Width);
+    }
+    /// <summary>Widens the panel so it overlays everything but the drawing around
+    /// the command line. Restores the remembered width on the second press.</summary>
+    internal void O()
+    {
+        if (fVR is not null)
+        {
+            return; // a floating panel fills its own window
+        }
+        // A remembered width means the panel is currently widened, so this press restores it.
+        // Clamping applies because the window may have shrunk since then.
+        if (fVS is { } remembered)
+        {
+            fVS = null;
+            Gan.Width = ClampAssistantWidth(remembered, WindowWidthForLayout);
+        }
+        else
+        {
+            fVS = Gan.Width;
+            var sideWidth = GaS.IsVisible ? GaS.Bounds.Width : 0;
+            // The 120 is kept back for the drawing near the command line, along with GaS's width
+            // when it is visible. For example, 1600 - 300 - 120 gives 1180, and the result is
+            // never below 360.
+            Gan.Width = Math.Max(360, WindowWidthForLayout - sideWidth - 120);
+        }
+        JalteTia.App.Controls.AssistantPanel? panel = fVK;
+        if (panel is not null) panel.IsMaximized = IsAssistantMaximized;
+    }
+    /// <summary>Takes the panel out of the main window into its own resizable
+    /// window; a second press docks it back. The chat stays bound throughout.</summary>
+    internal void o()
+    {
+        if (fVR is null)
+        {
+            P();
+            A(options => options.Hm = true);
+        }
+        else
+        {
+            B(true);
+            A(options => options.Hm = false);
+        }
+    }
+    void P()
+    {
+        JalteTia.App.Controls.AssistantPanel panel = I();
+        // P() calls I() before this check, so the panel is obtained even when the window is
+        // already out.
+        if (fVR is not null)
+        {
+            fVR.Activate(); // already out — bring it forward instead
+            return;
+        }
+        if (IsAssistantMaximized)
+        {
+            O(); // drop the overlay first
+        }
+        // The panel has to leave Gan before it becomes the content of the floating window.
+        Gan.Child = null; // a control has a single visual parent
+        Gan.IsVisible = false;
+        Window? floating = null;
+        floating = new JalteTia.App.Controls.UmbrellaWindow
+        {
+            Name = cpk.iqh.aUx(),
+            CloseOnEscape = false,
+            Title = cpk.iqh.acX(),
+            Width = Gan.Width,
+            Height = Math.Max(480, (Bounds.Height > 0 ? Bounds.Height : 800) * 0.85),
+            MinWidth = 360,
+            MinHeight = 360,
+            Icon = Icon,
+            Content = panel,
+        };
+        // Closing the window by its own close button runs this handler too, so the floating state
+        // is cleared here rather than in o().
+        floating.Closed += (_, _) =>
+        {
+            fVR = null;
+            panel.IsFloating = false; // re-show the expander, size the panel back
+            try
+            {
+                // This runs in try so the panel is docked back even if re-applying the width
+                // throws.
+                B(Gan.Width);
+            }
+            finally
+            {
+                // fVr is true only while p() is closing the window. B then sets visibility itself,
+                // so the handler must not re-show the docked panel a second time.
+                if (!fVr) B(true);
+            }
+        };
+        fVR = floating;
+        panel.IsFloating = true;
+        floating.Show(this);
+    }
+    void B(bool visible)
+    {
+        p(); // close the floating window first
+        Gan.IsVisible = visible;
+    }
+    void p()
+    {
+        Window? floating = fVR;
+        if (floating is null) return;
+        // The flag is reset in finally so that a throwing Close cannot leave the Closed handler
+        // suppressing the re-dock for good.
+        fVr = true;
+        try { floating.Close(); } finally { fVr = false; }
+    }
+    void A(JalteTia.App.Controls.AssistantPanel panel)
+    {
+        panel.ResolveMention = A;
+        panel.MentionNames = A;
+        panel.CaptureRestorePoint = Ds;
+        panel.CheckRestorePoint = A;
+        panel.RestoreToPoint = A;
+        panel.Dictation = new Dictation(DictationMicrophone, DictationTranscriber, new SpeechModels(DictationFolder));
+        a(panel);
+    }
+    void a(JalteTia.App.Controls.AssistantPanel panel)
+    {
+        Dictation? dictation = panel.Dictation;
+        if (dictation is not null)
+        {
+            dictation.ModelId = fYI.AssistantVoiceModel;
+            dictation.AutoStop = fYI.AssistantVoiceAutoStop;
+        }
+        panel.VoiceAutoSend = fYI.AssistantVoiceAutoSend;
+        panel.VoicePushToTalk = fYI.AssistantVoicePushToTalk;
+        panel.VoiceShortcutText = fYI.AssistantVoiceShortcut;
+    }
+    void B(JalteTia.App.Controls.AssistantPanel panel)
+    {
+        panel.ChatFontSize = fYI.AssistantFontSize;
+        panel.ChatFontSizeChanged += C;
+        panel.UndockRequested += o;
+        panel.MaximizeRequested += O;
+        panel.GallebexBrowserRequested += DT;
+    }
+    /// <summary>Entities the assistant has highlighted in the drawing.</summary>
+    internal IReadOnlyList<JalteTia.Core.Entities.Entity> AssistantHighlight => fVu;
+    internal CommandProcessor Processor => fVW;
+    void Q()
+    {
+        GaW.SelectionChanged += H;
+        fVW.ActiveCommandChanged += h;
+    }
+    /// <summary>Highlights the entities in the drawing.</summary>
+    internal void A(IReadOnlyList<Entity> entities)
+    {
+        fVu = entities;
+        GaW.SetHighlight(new cpx<Entity>(entities.ToArray()));
+    }
+    void q()
+    {
+        // The highlight is cleared only when something is highlighted, which avoids a needless
+        // SetHighlight.
+        if (fVu.Count > 0) A(System.Array.Empty<Entity>());
+    }
+
+    internal IReadOnlyList<string> CommandHistory => fVx;
+    JalteTia.Core.Hatching.HatchPatternLibrary HatchPatterns =>
+        fvC ??= new(fVw.ResolvedHatchPatternFiles());
+    JalteTia.Core.LineTypes.LineTypeLibrary LineTypes =>
+        fvc ??= new(fVw.ResolvedLineTypeFiles(), f);
+
+    static void A(string path)
+    {
+        try
+        {
+            // The existence check skips missing files. A file removed in between, or locked, still
+            // reaches the catch.
+            if (File.Exists(path)) File.Delete(path);
+        }
+        // Removal is best effort.
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            AppLog.Warn(cpk.iqh.Nu() + path + cpk.iqh.aG() + ex.Message);
+        }
+    }
+    internal static string? A(string json, string key)
+    {
+        System.Text.Json.Nodes.JsonNode? node;
+        try
+        {
+            node = System.Text.Json.Nodes.JsonNode.Parse(json);
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            // Malformed JSON yields null, just like a missing key, so callers cannot tell the two
+            // apart.
+            return null;
+        }
+        System.Text.Json.Nodes.JsonObject? result = A(node, key);
+        // A null node or a key that is not found gives null rather than an empty object.
+        return result?.ToJsonString(JalteTia.Assistant.Mcp.AssistantJson.Options);
+    }
+}

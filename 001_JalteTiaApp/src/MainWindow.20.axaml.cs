@@ -1,0 +1,471 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using JalteTia.App.Commands;
+using JalteTia.App.Dialogs;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Assistant.Engineering.Division;
+using JalteTia.Editor;
+using JalteTia.Editor.Commands;
+using JalteTia.Editor.Input;
+using JalteTia.Core.Colors;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Hatching;
+using JalteTia.Core.Model;
+using JalteTia.Core.Model.Editing;
+using WindowColor = JalteTia.Rendering.WindowColor;
+
+namespace JalteTia.App;
+
+public partial class MainWindow : Window, ICadHost
+{
+    private void SetFilletRadius(double value) => SetOption(s => s.FilletRadius, (s, v) => s.FilletRadius = v, Math.Max(0, value));
+    private int GetTrimMode() => fvb.TrimMode ? 1 : 0;
+    private void SetTrimMode(int value) => fvb.TrimMode = value == 1;
+    private double GetChamferA() => fva?.Settings.ChamferA ?? 0;
+    private void SetChamferA(double value) => SetOption(s => s.ChamferA, (s, v) => s.ChamferA = v, Math.Max(0, value));
+    private double GetChamferB() => fva?.Settings.ChamferB ?? 0;
+    private void SetChamferB(double value) => SetOption(s => s.ChamferB, (s, v) => s.ChamferB = v, Math.Max(0, value));
+    private double GetChamferLength() => fva?.Settings.ChamferLength ?? 0;
+    private void SetChamferLength(double value) => SetOption(s => s.ChamferLength, (s, v) => s.ChamferLength = v, Math.Max(0, value));
+    private double GetChamferAngle() => fva?.Settings.ChamferAngle ?? 0;
+    private void SetChamferAngle(double value) => SetOption(s => s.ChamferAngle, (s, v) => s.ChamferAngle = v, value);
+
+    private int GetAttributeRequest() => fvb.AttributeRequest ? 1 : 0;
+    private void SetAttributeRequest(int value) => fvb.AttributeRequest = value == 1;
+    private int GetAttributeDialog() => fvb.AttributeDialog ? 1 : 0;
+    private void SetAttributeDialog(int value) => fvb.AttributeDialog = value == 1;
+    /// <summary>
+    /// Attribute mode flags live in the low four bits and the lock-position flag in bit 16, so a
+    /// value of 9 with the lock set reads back as 25.
+    /// </summary>
+    private int GetAttributeModes() => (int)fvb.AttributeModes | (fvb.AttributeLockPosition ? 16 : 0);
+    private void SetAttributeModes(int value)
+    {
+        // Only the low four bits become AttributeModes; bit 16 is handled by the next line and
+        // every other bit is dropped.
+        fvb.AttributeModes = (AttributeModes)(value & 0xf);
+        fvb.AttributeLockPosition = (value & 16) != 0;
+    }
+
+    private int GetAttributeDisplay() => (int)(fva?.Settings.AttributeDisplay ?? AttributeDisplay.OneLine);
+    private void SetAttributeDisplay(int value)
+    {
+        // This returns early when there is no document or the value is unchanged, which avoids a
+        // needless modified mark and regen.
+        if (fva == null || (int)fva.Settings.AttributeDisplay == value) return;
+        fva.Settings.AttributeDisplay = (AttributeDisplay)value;
+        fva.MarkModified();
+        // Attribute display changes what is drawn, so the drawing is regenerated; the text size
+        // setter below does not regenerate.
+        RegenAsync();
+    }
+
+    private double GetTextSize() => fva?.Settings.TextSize ?? 2.5;
+    private void SetTextSize(double value)
+    {
+        if (fva == null) return;
+        fva.Settings.TextSize = value;
+        fva.MarkModified();
+    }
+
+    /// <summary>
+    /// The current style name is wrapped on both sides by the BG() text, with Bye() shown when
+    /// there is no document.
+    /// </summary>
+    private string GetTextStyle() => cpk.iqh.BG() + (fva?.Settings.CurrentTextStyleName ?? cpk.iqh.Bye()) + cpk.iqh.BG();
+    private string SetTextStyle(string value)
+    {
+        var name = value.Trim('"');
+        var style = fva?.TextStyles[name];
+        // An unknown style returns a message built around the name; a null return means success,
+        // the same as for the other string setters.
+        if (style == null) return cpk.iqh.ByF() + name + cpk.iqh.atY();
+        fva!.Settings.CurrentTextStyleName = style.Name;
+        fva.MarkModified();
+        return null!;
+    }
+
+    private int GetTextEditMode() => fvb.TextEditMultiple ? 0 : 1;
+    private void SetTextEditMode(int value) => fvb.TextEditMultiple = value == 0;
+    /// <summary>
+    /// An empty insert name is reported as the alq() text, not as an empty string.
+    /// </summary>
+    private string GetInsertName() => fvb.InsertName.Length == 0 ? cpk.iqh.alq() : fvb.InsertName;
+    private string SetInsertName(string value)
+    {
+        // Entering the eR() value clears the insert name, so it reads back as alq().
+        fvb.InsertName = value.Trim('"') == cpk.iqh.eR() ? string.Empty
+            : value.Trim('"');
+        return null!;
+    }
+
+    private string GetHatchName() => fvb.HatchName;
+
+    private string SetHatchName(string value)
+    {
+        // The name is upper-cased before the comparisons and the pattern lookup, so the check
+        // ignores case and the stored name is always upper case.
+        var name = value.Trim('"').ToUpperInvariant();
+        bool option = name == cpk.iqh.awc();
+        bool solid = name == cpk.iqh.Byf() || name == cpk.iqh.BdT();
+        // An unknown pattern leaves every hatch setting unchanged and only returns the message.
+        if (!option && !solid && HatchPatterns.Find(name) == null) return cpk.iqh.ByG();
+        fvb.HatchName = name;
+        fvb.HatchType = option ? HatchPatternType.Custom : HatchPatternType.Predefined;
+        fvb.HatchSolid = solid;
+        // Picking any pattern name turns gradient mode off, so the pattern takes effect on the
+        // next hatch.
+        fvb.HatchGradientActive = false;
+        return null!;
+    }
+
+    private double GetHatchScale() => fvb.HatchScale;
+    private void SetHatchScale(double value) => fvb.HatchScale = value;
+    /// <summary>
+    /// The angle is stored in radians but exchanged as degrees, so a stored value of PI/2 reads as
+    /// 90 and setting 45 stores about 0.785.
+    /// </summary>
+    private double GetHatchAngle() => fvb.HatchAngle * 180 / Math.PI;
+    private void SetHatchAngle(double value) => fvb.HatchAngle = value * Math.PI / 180;
+    private double GetHatchSpacing() => fvb.HatchSpacing;
+    private void SetHatchSpacing(double value) => fvb.HatchSpacing = value;
+    private int GetHatchDouble() => fvb.HatchDouble ? 1 : 0;
+    private void SetHatchDouble(int value) => fvb.HatchDouble = value == 1;
+    private int GetHatchAssociative() => fvb.HatchAssociative ? 1 : 0;
+    private void SetHatchAssociative(int value) => fvb.HatchAssociative = value == 1;
+    /// <summary>
+    /// The external numbering is Normal 0, Outer 1, Ignore 2. Any other stored style reads as 1.
+    /// </summary>
+    private int GetHatchStyle() => fvb.HatchStyle switch
+    {
+        HatchStyle.Normal => 0,
+        HatchStyle.Ignore => 2,
+        _ => 1,
+    };
+    /// <summary>
+    /// Every value other than 0 or 2 falls back to Outer, so out-of-range input never fails.
+    /// </summary>
+    private void SetHatchStyle(int value) => fvb.HatchStyle = value switch
+    {
+        0 => HatchStyle.Normal,
+        2 => HatchStyle.Ignore,
+        _ => HatchStyle.Outer,
+    };
+    private int GetHatchIslandDetection() => fvb.HatchIslandDetection ? 1 : 0;
+    private void SetHatchIslandDetection(int value) => fvb.HatchIslandDetection = value == 1;
+    private int GetHatchRetainBoundary() => fvb.HatchRetainBoundary ? 1 : 0;
+    private void SetHatchRetainBoundary(int value) => fvb.HatchRetainBoundary = value == 1;
+    private int GetHatchSeparate() => fvb.HatchSeparate ? 1 : 0;
+    private void SetHatchSeparate(int value) => fvb.HatchSeparate = value == 1;
+    private int GetHatchDrawOrder() => (int)fvb.HatchDrawOrder;
+    private void SetHatchDrawOrder(int value) => fvb.HatchDrawOrder = (HatchDrawOrder)value;
+    private int GetHatchInheritSourceOrigin() => fvb.HatchInheritSourceOrigin ? 1 : 0;
+    private void SetHatchInheritSourceOrigin(int value) => fvb.HatchInheritSourceOrigin = value == 1;
+    private double GetHatchGapTolerance() => fvb.HatchGapTolerance;
+    /// <summary>
+    /// The gap tolerance is kept between 0 and 5000; setting 8000 stores 5000 and setting -1 stores
+    /// 0.
+    /// </summary>
+    private void SetHatchGapTolerance(double value) => fvb.HatchGapTolerance = Math.Clamp(value, 0, 5000);
+    private string GetHatchTransparency() => fvb.HatchTransparency;
+
+    private string SetHatchTransparency(string value)
+    {
+        var decoded = value.Trim().Trim('"');
+        // An empty value, the value from eR() or the Byg() word (any case) all reset the
+        // transparency to the eR() value.
+        if (decoded is "" || decoded == cpk.iqh.eR()
+            || decoded.Equals(cpk.iqh.Byg(), StringComparison.OrdinalIgnoreCase))
+        {
+            fvb.HatchTransparency = cpk.iqh.eR();
+            return null!;
+        }
+
+        // A value that does not parse leaves the current transparency untouched.
+        if (!PropertyEdits.TryTransparency(decoded, out var transparency)) return cpk.iqh.ByH();
+        fvb.HatchTransparency = transparency;
+        return null!;
+    }
+
+    private string GetHatchColor() => fvb.HatchColor;
+
+    private string SetHatchColor(string value)
+    {
+        CadColor colour = default;
+        var number = value.Trim().Trim('"');
+        if (number is "" || number == cpk.iqh.eR())
+        {
+            fvb.HatchColor = cpk.iqh.eR();
+            return null!;
+        }
+        if (!PropertyEdits.TryParseColor(number, ref colour)) return cpk.iqh.Byh();
+
+        // The colour is stored as text: one of two special words for by-layer and by-block, the
+        // RGB text for a true colour, or else the index as invariant-culture digits.
+        fvb.HatchColor = colour.IsByLayer ? cpk.iqh.CB()
+            : colour.IsByBlock ? cpk.iqh.Cb()
+            : colour.Method == ColorMethod.TrueColor ? colour.Rgb.ToString()
+            : colour.Index.ToString(CultureInfo.InvariantCulture);
+        return null!;
+    }
+
+    private string GetHatchBackground() => fvb.HatchBackground;
+
+    private string SetHatchBackground(string value)
+    {
+        var number = value.Trim().Trim('"');
+        // An empty value or the value from eR() is passed on as it is; anything else must resolve
+        // to a background before it is remembered.
+        if (number is not "" && number != cpk.iqh.eR() && !HatchEditing.BackgroundOf(number).HasValue)
+            return cpk.iqh.ByI();
+        HatchEditing.Remember(fvb, new HatchChange { Background = number });
+        return null!;
+    }
+
+    private string GetHatchLayer() => fvb.HatchLayer;
+
+    private string SetHatchLayer(string value)
+    {
+        var requested = value.Trim().Trim('"');
+        if (requested is "" || requested == cpk.iqh.eR())
+        {
+            fvb.HatchLayer = cpk.iqh.eR();
+            return null!;
+        }
+        // The layer must already exist, and the stored name is the layer's own Name, not the text
+        // that was typed.
+        var layer = fva?.Layers[requested];
+        if (layer is null) return cpk.iqh.Byi() + requested + cpk.iqh.ByJ();
+        fvb.HatchLayer = layer.Name;
+        return null!;
+    }
+
+    private int GetHatchDialogMode() => fvb.HatchDialogMode;
+    private void SetHatchDialogMode(int value) => fvb.HatchDialogMode = value;
+    private int GetHatchQuickPreview() => fvb.HatchQuickPreview ? 1 : 0;
+    /// <summary>
+    /// Changing the preview switch or its timeout restarts the live preview so the new setting
+    /// applies at once.
+    /// </summary>
+    private void SetHatchQuickPreview(int value)
+    {
+        fvb.HatchQuickPreview = value == 1;
+        RestartHatchLivePreview();
+    }
+    private int GetHatchQuickPreviewTimeout() => fvb.HatchQuickPreviewTimeout;
+    private void SetHatchQuickPreviewTimeout(int value)
+    {
+        fvb.HatchQuickPreviewTimeout = value;
+        RestartHatchLivePreview();
+    }
+    private int GetPickStyle() => fvb.PickStyle;
+    private void SetPickStyle(int value) => fvb.PickStyle = value;
+    /// <summary>
+    /// With no document, or when the setting is not false, this reads as 1.
+    /// </summary>
+    private int GetTransparencyDisplay() => fva?.Settings.TransparencyDisplay != false ? 1 : 0;
+    private void SetTransparencyDisplayOption(int value) => SetTransparencyDisplay(value == 1);
+
+    private void OnCommandLineToggle(object? sender, EventArgs e) => ToggleCommandLine();
+
+    private bool AcceptMatch((string Text, IReadOnlyList<Entity> Selection) t)
+        => t.Text == fvJ;
+
+    private Task<WindowColor?> PickWindowColorAsync(WindowColor initial)
+        => new SelectColorWindow(initial).ShowDialog<WindowColor?>(this);
+
+    private void OnRunFirstCommandClick(object? sender, RoutedEventArgs e) => RunCommand(cpk.iqh.Byj());
+    private void OnRunSecondCommandClick(object? sender, RoutedEventArgs e) => RunCommand(cpk.iqh.ByK());
+
+    private void StartNewDrawing() => NewDrawingAsync(cpk.iqh.Bpp());
+    private void StartFromTemplate() => NewFromTemplateAsync(null, null);
+    private void OpenAccount() => AccountAsync();
+    private void StartOpen() => OpenDrawing((string?)null);
+    private void StartBrowse() => OnBrowseClick(null, new RoutedEventArgs());
+    private void ReopenStartPage() => ShowStartPage(true);
+    private void RunFirstStartCommand() => RunCommand(cpk.iqh.aYq());
+    private void RunSecondStartCommand() => RunCommand(cpk.iqh.aYn());
+    private void SetPanelState(bool value) => ApplyPanelState(value);
+
+    private void OnGallebexBrowserClosed(object? sender, EventArgs e) => fWf = null;
+    private void OnPointerActivity(object? sender, PointerEventArgs e) => RefreshHover();
+    private void OnLayoutChanged(object? sender, EventArgs e) => RefreshLayout();
+    private void ScrollHistoryToEnd() => GBJ.ScrollToEnd();
+    private void OnHistoryWindowClosed(object? sender, EventArgs e) => HistoryWindow = null;
+
+    /// <summary>
+    /// The history text is read before the history closes, and the command text is cleared before
+    /// the field is filled, so the chosen line replaces the input and is not joined to it.
+    /// </summary>
+    private void OnHistoryLineUse(object? sender, RoutedEventArgs e)
+    {
+        var text = GBO.Text ?? string.Empty;
+        CloseHistory();
+        SetCommandText(string.Empty, false);
+        fzs.Text = text;
+        fzs.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
+    }
+
+    private void ToggleCommandLineDocking() => SetCommandLineDocked(!IsCommandLineDocked, true);
+
+    private void ToggleCommandLineMode()
+    {
+        fWL = !fWL;
+        UpdateCommandLineMode();
+    }
+
+    private void ToggleHistoryExpanded() => SetHistoryExpanded(!HistoryExpanded);
+
+    private Task<Vector3d?> PickSurveyPointAsync(string prompt)
+    {
+        var doc = fva;
+        // With a document open, picking is limited to survey vertices; with none open, any point
+        // is accepted.
+        return PickPointAsync(prompt, doc != null ? GeoPickFilters.SurveyVertices(doc) : PickFilters.Any, false);
+    }
+
+    private void PreviousDivision() => ShowPreviousDivision();
+    private void NextDivision() => ShowNextDivision();
+
+    private void SetDivisionLabelsHidden(bool hidden)
+    {
+        if (fWX is not { } session) return;
+        session.HideLabels = hidden;
+        RefreshDivision();
+    }
+
+    private void LockDivisionVertices(bool locked)
+    {
+        if (fWX?.Adjust is not { } adjust) return;
+        adjust.Adjuster.LockAll(locked, adjust.FixedPoints);
+        RefreshDivision();
+    }
+
+    private void LeaveDivisionEdit() => SetDivisionEdit(false);
+
+    private void UseDivisionTool(DivisionTool tool) => TriggerDivisionTool(tool);
+
+    /// <summary>
+    /// Point names are sorted case-insensitively so the list order does not depend on letter case.
+    /// </summary>
+    private List<string> SurveyPointNames() => fva is { } doc
+        ? PointSurvey.Points(doc).Select(p => p.Item2.Name).Order(StringComparer.OrdinalIgnoreCase).ToList()
+        : [];
+
+    /// <summary>
+    /// Names come from the glebas and from the glebas tied to division records. Blank names are
+    /// dropped, and duplicates that differ only in case are kept once.
+    /// </summary>
+    private List<string> GlebaNames()
+    {
+        if (fva is not { } doc) return [];
+        return GeoGlebas.All(doc).SelectMany(g => g.Names)
+            .Concat(GeoDivision.All(doc).Select(record => GeoGlebas.Of(doc, record)).OfType<GeoGleba>().SelectMany(g => g.Names))
+            .Where(name => !string.IsNullOrWhiteSpace(name))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+    }
+
+    private void SetDivisionBefore(bool before)
+    {
+        // Nothing is redrawn when there is no session or the before/after state is already set.
+        if (fWX is not { } session || session.Before == before) return;
+        session.Before = before;
+        ShowDivisionBeforeAfter(before);
+        RefreshDivision();
+    }
+
+    private void SelectDivisionCriterion(int index)
+    {
+        if (fWX is not { } session) return;
+        session.Selected = index;
+        RefreshDivision();
+    }
+
+    /// <summary>
+    /// The timer is stopped first so each tick runs once. The pending drag is cleared before it is
+    /// applied, and it is applied only while a drag is still active.
+    /// </summary>
+    private void OnDragTimerTick(object? sender, EventArgs e)
+    {
+        fwB.Stop();
+        if (fwb is { } b && fWX?.Dragging is not null)
+        {
+            fwb = null;
+            MoveDivisionDrag(b.Item2, false);
+        }
+    }
+
+    private void OnAutosaveTimerTick(object? sender, EventArgs e)
+    {
+        fWY.Stop();
+        AutosaveTick();
+    }
+
+    private Document? CurrentDocument() => fva;
+
+    private Task SubmitCommandOneAsync()
+    {
+        fVW.Submit(cpk.iqh.TT());
+        return Task.CompletedTask;
+    }
+
+    private Task SubmitCommandTwoAsync()
+    {
+        fVW.Submit(cpk.iqh.aNT());
+        return Task.CompletedTask;
+    }
+
+    private Task SubmitCommandThreeAsync()
+    {
+        fVW.Submit(cpk.iqh.BVQ());
+        return Task.CompletedTask;
+    }
+
+    private Task SubmitCommandFourAsync()
+    {
+        fVW.Submit(cpk.iqh.Byk());
+        return Task.CompletedTask;
+    }
+
+    private void SubmitCommandFive() => fVW.Submit(cpk.iqh.ByL());
+
+    private Task ReopenAsync()
+    {
+        // With no current tab the reopen uses the drawing tab. The tab is stored before the
+        // command is submitted, so the command can read it.
+        fwL = fwg?.Tab ?? DocKind.Drawing;
+        fVW.Submit(cpk.iqh.BOJ());
+        return Task.CompletedTask;
+    }
+
+    private Task SubmitCommandSixAsync()
+    {
+        fVW.Submit(cpk.iqh.BOk());
+        return Task.CompletedTask;
+    }
+
+    private Task ReopenAsync(DocKind tab)
+    {
+        fwL = tab;
+        fVW.Submit(cpk.iqh.BOJ());
+        return Task.CompletedTask;
+    }
+
+    private void WriteGeoProperties(Transaction transaction, IReadOnlyList<(string, string)> values)
+    {
+        if (fvB is not { } editor) return;
+        // Values are trimmed before writing, and every message that comes back is echoed to the
+        // command line.
+        var messages = GeoPropertyData.Write(editor, transaction, values.Select(v => (v.Item1, v.Item2.Trim())), null, null).Item2;
+        foreach (var message in messages)
+            WriteLine(message);
+    }
+}

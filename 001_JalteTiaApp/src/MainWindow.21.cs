@@ -1,0 +1,266 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using System.Globalization;
+using JalteTia.App.Commands;
+using JalteTia.App.Controls;
+using JalteTia.App.Dialogs;
+using JalteTia.App.Docking;
+using JalteTia.App.Services;
+using JalteTia.App.ViewModels;
+using JalteTia.Assistant.Engineering.Urban;
+using JalteTia.Assistant.Engineering.Terrain;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
+
+namespace JalteTia.App
+{
+    /// <summary>Main editor window: ribbon + command line + canvas.</summary>
+    public partial class MainWindow : Window, ICadHost
+    {
+        private Task PublishAsync(PublishList list) => A(A(list), cpk.iqh.Bmd(), null, null);
+
+        private Task<bool> ConfirmPublishAsync(PublishList list) => A(A(list), cpk.iqh.Bmd(), cpk.iqh.Bmd());
+
+        private Task<bool> RunAsync(ulong? handle, bool flag) => A(handle, flag, null, null);
+
+        private Task<bool> RunAsync(ulong? handle, bool flag, int index) => A(handle, flag, index, null);
+
+        private Task<bool> RunAllAsync() => A((IEnumerable<int>)null);
+
+        private (string, IReadOnlyList<(string, string)>)? DescribeRollover(JalteTia.Core.Entities.Entity entity, Vector3d? point) {
+            if (fva is not { } doc) return null;
+            return TerrainRollover.Describe(doc, entity, point);
+        }
+
+        private void OnEditorIdle(object sender, EventArgs e) {
+            // When Cs() returns true, the idle refresh is skipped entirely.
+            if (Cs()) return;
+            CS();
+            A((ulong?)null);
+        }
+
+        private void OnCommandFinished(object sender, EventArgs e) {
+            CS();
+            if (!fVW.IsCommandActive) Cv();
+        }
+
+        private JalteTia.Core.Model.Document CurrentDocument() => fva;
+
+        private void SubmitCommandText(string text) {
+            // Text starting with this prefix is passed to aa first. Only when aa returns false is
+            // it submitted as a normal command.
+            if (text.StartsWith(cpk.iqh.BiO(), StringComparison.Ordinal) && aa(text)) return;
+            D(text);
+        }
+
+        /// <summary>
+        /// The flag is cleared before Refresh is called. If the panel is null, only the flag
+        /// changes.
+        /// </summary>
+        private void RefreshReurbPanel() { fyE = false; ReurbPanel?.Refresh(); }
+
+        private bool UseGeoConfrontanteColors() => fYI.GeoConfrontanteColors;
+
+        private string GetRibbonVariant(string key) => fYI.RibbonVariants.GetValueOrDefault(key);
+
+        private void SetRibbonVariant(string key, string variant) {
+            fYI.RibbonVariants[key] = variant;
+            Cf();
+        }
+
+        private void OnRibbonStateChanged(object sender, EventArgs e) {
+            string state = GAd.State.ToString();
+            // Stores the enum name with only its first character lowercased, so a state named
+            // "Minimized" is saved as "minimized". The indexing assumes ToString() never returns
+            // an empty string.
+            fYI.RibbonState = char.ToLowerInvariant(state[0]) + state.Substring(1);
+            Cf();
+        }
+
+        private void OnActiveCommandChanged(object sender, EventArgs e) {
+            string command = fVW.ActiveCommand;
+            GAd.SetContextual(cpk.iqh.Fe(), command == cpk.iqh.IH() || command == cpk.iqh.Byp() || command == cpk.iqh.IJ(), true);
+            be();
+        }
+
+        private void OnRibbonContextChanged(object sender, EventArgs e) => be();
+
+        private JalteTia.App.ViewModels.PropertyRowContext BuildPropertyContext() => A(GaW.Selection, false);
+
+        private void OnPropertiesClick(object sender, RoutedEventArgs e) => G(cpk.iqh.axs());
+
+        private string WorkspaceKey() => aB(Workspace);
+
+        private string SetWorkspaceFromInput(string input) {
+            // Input is trimmed and upper-cased before matching, so the comparisons below are
+            // insensitive to case and surrounding spaces. Prefix or exact matches pick one of two
+            // workspaces; anything else returns a message string, while null means success.
+            string key = input.Trim().ToUpperInvariant();
+            if (key.StartsWith(cpk.iqh.ByQ(), StringComparison.Ordinal) || key == cpk.iqh.Byq() || key == cpk.iqh.ByR()) {
+                ApplyWorkspace(cpk.iqh.aUz(), true);
+                return null;
+            }
+            if (key.StartsWith(cpk.iqh.Byr(), StringComparison.Ordinal) || key == cpk.iqh.ByS() || key == cpk.iqh.Bys()) {
+                ApplyWorkspace(cpk.iqh.qE(), true);
+                return null;
+            }
+            return cpk.iqh.ByT();
+        }
+
+        private void OnSelectionCycle(object sender, SelectionCycleEventArgs e) => A(e);
+
+        private void OnLayoutChanged(object sender, EventArgs e) => cC();
+
+        private void OnReportRequested(object sender, EventArgs e) => WriteLine(cpk.iqh.Byt());
+
+        private void OnBackgroundFailed(string context, Exception error) {
+            // A(context, error) always runs on the UI thread. It runs inline when already there;
+            // calls from worker threads are posted and run later.
+            if (Dispatcher.UIThread.CheckAccess()) { A(context, error); }
+            else {
+                Dispatcher.UIThread.Post(() => A(context, error));
+            }
+        }
+
+        /// <summary>
+        /// Unhooks the failure handler and clears every CrashGuard callback, so a failure reported
+        /// after this point reaches no window state.
+        /// </summary>
+        private void DetachCrashGuard(object sender, EventArgs e) {
+            BackgroundWork.Failed -= fZf;
+            CrashGuard.Context = null;
+            CrashGuard.SaveRecovery = null;
+            CrashGuard.ShowDialog = null;
+        }
+
+        private void OnCrashDialogClosed(object sender, EventArgs e) => CrashDialogOpen = null;
+
+        private void OnRecoveryDialogClosed(object sender, EventArgs e) => RecoveryDialog = null;
+
+        private static void AddRecoveryItem(string path, string label, bool flag, List<RecoveryItem> items) {
+            // Paths are compared case-insensitively, so the same file found under two spellings is
+            // listed once. A path that no longer exists is skipped.
+            if (File.Exists(path) && !items.Any(x => string.Equals(x.Path, path, StringComparison.OrdinalIgnoreCase))) {
+                items.Add(new RecoveryItem(path, label, File.GetLastWriteTime(path), flag));
+            }
+        }
+
+        private bool IsUnpinned(string name) => !IsPinned(name);
+
+        private void ShowAllStatusBarItems() {
+            foreach ((string name, _) in StatusBarItems) {
+                SetStatusBarItemVisible(name, true);
+            }
+        }
+
+        private int GetPrecisionStep() => fZM;
+        /// <summary>
+        /// The precision step is stored without passing through A, unlike the line-weight,
+        /// font-size and zoom setters, and only ck() runs afterwards.
+        /// </summary>
+        private void SetPrecisionStep(int value) { fZM = value; ck(); }
+        private int GetLineWeightStep() => fZL;
+        /// <summary>
+        /// Clamps the requested step through A(value, 4, -4) before storing it, then refreshes with
+        /// ck() and bb(); the getter returns the stored value.
+        /// </summary>
+        private void SetLineWeightStep(int value) { fZL = A(value, 4, -4); ck(); bb(); }
+        private int GetFontSizeStep() => fZl;
+        /// <summary>
+        /// The font-size step goes through A(value, 2, -2) before ck() and bb() run.
+        /// </summary>
+        private void SetFontSizeStep(int value) { fZl = A(value, 2, -2); ck(); bb(); }
+        private int GetZoomStep() => fZk;
+        /// <summary>
+        /// The zoom step goes through A(value, 2, -1), so its bounds are not symmetric like the
+        /// other steps. It also calls v(), which the line-weight and font-size setters do not.
+        /// </summary>
+        private void SetZoomStep(int value) { fZk = A(value, 2, -1); ck(); bb(); v(); }
+        private string GetAnnotationScaleLabel() => AnnotationScaleLabel;
+
+        private string TrySetAnnotationScale(string text) {
+            // With no document open there is no project to hold the scale.
+            if (fva == null) return cpk.iqh.UJ();
+            int scale = JalteTia.Core.Model.ProjectData.ParseScale(text);
+            // ParseScale results of zero or below are rejected with a message. A null return from
+            // this method means the scale was applied.
+            if (scale <= 0) return cpk.iqh.ByU();
+            SetProjectScale(scale);
+            return null;
+        }
+
+        private void OnPresentClick(object sender, RoutedEventArgs e) => cl();
+        private bool IsPanelVisible(DockablePanel panel) => Docking.IsVisible(panel.Id);
+        private void OnStartPageClick(object sender, RoutedEventArgs e) => ShowStartPage(true);
+
+        private void OnInputChanged(object sender, EventArgs e) => cs();
+        private void OnInputCommitted(object sender, EventArgs e) { cs(); if (!fVW.IsCommandActive) cr(); }
+        private JalteTia.Core.Model.Document ActiveDocument() => fva;
+        private void SubmitText(string text) => D(text);
+        private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => A(row.Surface, rest);
+
+        private void RunCommandSequence(IReadOnlyList<string> sequence) {
+            // A running command is cancelled before the sequence is submitted, so the sequence
+            // starts from an idle prompt. Focus then returns to the command input.
+            if (fVW.IsCommandActive) fVW.Cancel();
+            fVW.SubmitSequence(sequence);
+            ((InputElement)GBO).Focus();
+        }
+
+        private void RefreshSurfacesPanel() { fZU = false; SurfacesPanel?.Refresh(); }
+
+        internal static string FormatCount(int count, string singular, string plural, CultureInfo culture) =>
+            count.ToString(cpk.iqh.Fq(), culture) + cpk.iqh.BM() + (count == 1 ? singular : plural);
+
+        private void OnCanvasPointerPressed(object sender, PointerPressedEventArgs e) {
+            // A press on the canvas outside the in-place editor finishes the edit with true, and
+            // the event is marked handled so the press does not also act on the canvas.
+            if (GaZ.IsEditing && !GaZ.IsPointerOver) { GaZ.Finish(true); e.Handled = true; }
+        }
+        private bool IsEditingMText() => EditingMText is not null;
+        private JalteTia.App.Controls.RibbonItem EnableWhileEditingMText(JalteTia.App.Controls.RibbonItem item) => item with {
+            Enabled = IsEditingMText
+        };
+        private bool IsSpellCheckOn() => GaZ.SpellCheck;
+        private bool IsRulerShown() => GaZ.ShowRuler;
+        private void OnFindWindowClosed(object sender, EventArgs e) => fza = null;
+        private void OnWindowStateChanged(WindowState state) => DF();
+        private void OnMarginChanged(Thickness margin) => Df();
+        private void OnCommandTextChanged(object sender, TextChangedEventArgs e) => Dh();
+        private void OnCommandGotFocus(object sender, GotFocusEventArgs e) => Dh();
+        private void OnAppearanceChanged(object sender, EventArgs e) => DE();
+        private void RefreshDisplay() => DL();
+        private void RefreshDisplayFromMenu() => DL();
+        private void CheckForUpdates() => UpdatesAsync(false);
+        private void CheckForUpdatesFromMenu() => UpdatesAsync(false);
+        private void MarkPendingAndApply() { fzJ = true; DJ(); }
+        private void CheckForUpdatesFromStatus() => UpdatesAsync(false);
+
+        private void AddStatusButton(string text, string name, Action onClick, bool mini = false) {
+            Button button = new() {
+                Name = name,
+                Content = text,
+                Padding = new Thickness(10, 2),
+            };
+            if (mini) button.Classes.Add("mini");
+            button.Click += (_, _) => onClick();
+            GAH.Children.Add(button);
+        }
+
+        private JalteTia.Core.Model.Document GetDocument() => fva;
+
+        private void SubmitUnlessHandled(string text) { if (!aO(text)) D(text); }
+
+        private void SelectUrbanItem(string id) {
+            // Selection is not changed while a command is active. Nothing happens when no document
+            // is open, the id is unknown or the item has no outline.
+            if (fva is { } doc && !fVW.IsCommandActive) {
+                if (JalteTia.Assistant.Engineering.Urban.UrbanStore.ById(doc, id) is { Outline: { } ring }) GaW.SetSelection([ring]);
+            }
+        }
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Notifications;
+using Avalonia.Input;
+using Avalonia.Styling;
+using Vec = Avalonia.Vector;
+using Key = Avalonia.Input.Key;
+using KeyModifiers = Avalonia.Input.KeyModifiers;
+
+using JalteTia.App.Commands;
+using JalteTia.App.Themes;
+using JalteTia.App.Controls;
+using JalteTia.App.Controls.DashBoardControl;
+using JalteTia.App.TabPages.HomePage;
+using JalteTia.App.Navigation;
+using JalteTia.App.Terminal;
+using JalteTia.App.Text;
+using JalteTia.App.Dialogs;
+using JalteTia.App.DrawingTabs;
+using JalteTia.Core;
+using JalteTia.Core.IO;
+using JalteTia.Geo.Geometry;
+using JalteTia.Assistant;
+using JalteTia.Assistant.Tools;
+using R3d = JalteTia.Rendering;
+
+using FileMgr = JalteTia.Core.IO.DrawingFileManager;
+
+namespace JalteTia.App;
+
+public partial class MainWindow : ICadHost
+{
+	private async void ConfirmAndClose()
+	{
+		if (this._closeConfirmed)
+			return;
+		bool gu = await this.ConfirmCloseAsync();
+		// Declining leaves the window open and the flag unset, so the next request asks again.
+		if (!gu)
+			return;
+		// Set before Close so that a close request raised again finds it set and does not ask a
+		// second time.
+		this._closeConfirmed = true;
+		this.Close();
+	}
+}

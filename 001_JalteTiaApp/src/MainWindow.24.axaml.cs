@@ -1,0 +1,843 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Threading;
+
+using JalteTia.App.Commands;
+using JalteTia.App.Controls;
+using JalteTia.App.Dialogs;
+using JalteTia.App.Services;
+using JalteTia.App.Styling;
+using JalteTia.App.ViewModels;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Assistant.Engineering.SigefParcels;
+using JalteTia.Assistant.Mcp;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
+using JalteTia.Core.Model.Editing;
+using JalteTia.Editor;
+using JalteTia.Editor.Input;
+using JalteTia.Geo.Sigef;
+using JalteTia.Rendering.Settings;
+using JalteTia.Rendering.Targets;
+
+namespace JalteTia.App;
+
+public partial class MainWindow : Window, ICadHost
+{
+    private sealed partial class dam
+    {
+        internal async Task RunPickAsync()
+        {
+            try
+            {
+                // The pick result goes to gXr. A failure is also put into gXr and then rethrown,
+                // so both the awaiter of gXr and the caller of this method see the exception.
+                gXr.TrySetResult(await MainWindow.A(gXS, gXs.Kind, gXT));
+            }
+            catch (Exception ex)
+            {
+                gXr.TrySetException(ex);
+                throw;
+            }
+        }
+    }
+
+    private sealed class RasterImageFlags
+    {
+        public bool ShowImage;
+
+        public bool Transparent;
+
+        internal void ApplyShowImage(RasterImage image)
+        {
+            image.ShowImage = ShowImage;
+        }
+
+        internal void ApplyTransparent(RasterImage image)
+        {
+            image.Transparent = Transparent;
+        }
+    }
+
+    private sealed class LayerComboContext
+    {
+        public MainWindow Owner;
+
+        public ComboBox Combo;
+
+        internal PropertyRowContext GetRowContext()
+        {
+            return Owner.A(Owner.GaW.Selection, true);
+        }
+
+        internal void OnLayerChanged(object sender, SelectionChangedEventArgs e)
+        {
+            Document document;
+            string layerName;
+            Layer layer;
+            // Does nothing while fyn is set, when there is no document, when nothing string-valued
+            // is selected, or when the name has no layer.
+            if (!Owner.fyn && (document = Owner.fva) != null && (layerName = Combo.SelectedItem as string) != null && (layer = document.Layers[layerName]) != null)
+            {
+                // With a selection, the chosen layer is applied to the selected entities. Without
+                // one, it becomes the current layer.
+                if (Owner.GaW.Selection.Count > 0)
+                {
+                    Owner.F(cpk.iqh.Ck(), layerName);
+                }
+                else if (layer != document.CurrentLayer)
+                {
+                    // A non-null return is a message to show. It is written out before Cy runs.
+                    string text = document.SetCurrentLayer(layer);
+                    if (text != null)
+                    {
+                        Owner.WriteLine(text);
+                        Owner.Cy();
+                    }
+                }
+            }
+        }
+    }
+
+    private sealed class PropertyComboContext
+    {
+        public string PropertyName;
+
+        public ComboBox Combo;
+
+        public MainWindow Owner;
+
+        internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!Owner.fyn)
+            {
+                string value = Combo.SelectedItem as string;
+                if (value != null)
+                {
+                    Owner.F(PropertyName, value);
+                }
+            }
+        }
+    }
+
+    private sealed class PropertyEditContext
+    {
+        public string Name;
+
+        public MainWindow Owner;
+
+        public PropertyRow Row;
+
+        internal void Commit()
+        {
+            // One property name goes through a separate overload. Every other name is set by name,
+            // and afterwards the values from fyP are applied in both cases.
+            if (Name == cpk.iqh.Cj())
+            {
+                Owner.A(Row);
+            }
+            else
+            {
+                Owner.A(Row, Name);
+            }
+            Owner.A(Owner.fyP.Values);
+        }
+    }
+
+    private sealed class RowNameMatch
+    {
+        public PropertyRow Row;
+
+        internal bool Matches(ValueTuple<string, string, string> f)
+        {
+            return f.Item1 == Row.Name;
+        }
+    }
+
+    private sealed class WorkspaceItemContext
+    {
+        public string Workspace;
+
+        public MainWindow Owner;
+
+        internal void OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            Owner.ApplyWorkspace(Workspace, true);
+        }
+    }
+
+    private sealed class SelectionCycleContext
+    {
+        public MainWindow Owner;
+
+        public SelectionCycleEventArgs Args;
+
+        internal void OnClosed(object sender, EventArgs e)
+        {
+            // Clears the cycle preview when the popup closes, so no highlighted candidate stays on
+            // screen after the choice.
+            Owner.GaW.PreviewFromCycle(null);
+        }
+    }
+
+    private sealed class SelectionCycleItem
+    {
+        public Entity Candidate;
+
+        public SelectionCycleContext Cycle;
+
+        internal void OnPointerEntered(object sender, PointerEventArgs e)
+        {
+            // Hovering an entry previews that candidate. Clicking it selects it, with Shift passed
+            // along from the cycle event.
+            Cycle.Owner.GaW.PreviewFromCycle(Candidate);
+        }
+
+        internal void OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            Cycle.Owner.A(Candidate, Cycle.Args.Shift);
+        }
+    }
+
+    private sealed class SelectionCyclingSetting
+    {
+        public int Value;
+
+        internal void Apply(JalteTiaSettings.OptionsSection options)
+        {
+            // A zero setting is stored as 2. Any other value is stored negated, so 1 becomes -1
+            // and 3 becomes -3.
+            options.SelectionCycling = ((Value == 0) ? 2 : (-Value));
+        }
+    }
+
+    private sealed class SheetLayoutLookup
+    {
+        public Document Drawing;
+
+        public MainWindow Owner;
+
+        internal ValueTuple<c.ci, Layout> Pair(c.ci sheet)
+        {
+            return new ValueTuple<c.ci, Layout>(sheet, Drawing.FindLayout(sheet.Layout));
+        }
+    }
+
+    private sealed class SheetThumbnailFactory
+    {
+        public c.cJ Settings;
+
+        public SheetLayoutLookup Lookup;
+
+        /// <summary>
+        /// A sheet whose layout was not found still gets a thumbnail entry, but with a null image.
+        /// </summary>
+        internal SheetThumbnail Create(ValueTuple<c.ci, Layout> x)
+        {
+            string layout = x.Item1.Layout;
+            string sheetText = MainWindow.A(x.Item1, Settings.Paper);
+            Layout item = x.Item2;
+            return new SheetThumbnail(layout, sheetText, (item != null) ? Lookup.Owner.A(Lookup.Drawing, item, MainWindow.A(Lookup.Drawing, item), false, fyS, false, false, false) : null);
+        }
+    }
+
+    private sealed class PublishEntryFactory
+    {
+        public string FilePath;
+
+        internal PublishEntry Create(c.ci sheet)
+        {
+            return new PublishEntry(FilePath, sheet.Layout, cpk.iqh.Md());
+        }
+    }
+
+    private sealed class SigefBrowserContext
+    {
+        public MainWindow Owner;
+
+        public SigefBrowserWindow Browser;
+
+        public Func<SigefPageState> pageStateReader;
+
+        internal Task ImportFilesAsync(IReadOnlyList<SigefParcelFile> files, IReadOnlySet<string> keys)
+        {
+            return Owner.A(files, keys, open: false);
+        }
+
+        internal Task OpenParcelAsync(SigefParcelFile file)
+        {
+            return Owner.A(new cpz<SigefParcelFile>(file), null, open: true);
+        }
+
+        internal Task ProcessAsync(string value)
+        {
+            return Owner.ad(value);
+        }
+
+        internal Task SubmitCommandAsync()
+        {
+            Owner.Activate();
+            Owner.fVW.Submit(cpk.iqh.Bmw());
+            return Task.CompletedTask;
+        }
+
+        internal void CloseBrowser(object sender, EventArgs e)
+        {
+            Browser.Close();
+        }
+
+        internal SigefPageState GetPageState()
+        {
+            // Off the UI thread, the page state is read through a synchronous Invoke on the UI
+            // thread. The delegate is cached in pageStateReader so repeated calls reuse one
+            // instance.
+            if (!Dispatcher.UIThread.CheckAccess())
+            {
+                return Dispatcher.UIThread.Invoke(pageStateReader ?? (pageStateReader = ReadPageState));
+            }
+            return Browser.PageState;
+        }
+
+        internal SigefPageState ReadPageState()
+        {
+            return Browser.PageState;
+        }
+
+        internal async Task<SigefPageDownload?> DownloadPageAsync()
+        {
+            // On the UI thread the download is awaited directly. Calling Invoke from the UI thread
+            // here would queue the work behind the current caller.
+            if (Dispatcher.UIThread.CheckAccess())
+            {
+                return await Browser.DownloadPageAsync();
+            }
+            return await Dispatcher.UIThread.InvokeAsync<SigefPageDownload?>(Browser.DownloadPageAsync);
+        }
+    }
+
+    private sealed class SigefExportJob
+    {
+        public SigefSnapshot Snapshot;
+
+        public bool Option;
+
+        public string OutputPath;
+
+        internal string Run(IProgress<WorkProgress> progress, CancellationToken cancellationToken)
+        {
+            progress.Report(new WorkProgress(cpk.iqh.cDC(), 0, 0));
+            byte[] bytes = SigefOds.Generate(Snapshot, Option);
+            // Cancellation is checked only after the bytes are generated and before writing, so a
+            // cancelled export never creates or overwrites the output file.
+            cancellationToken.ThrowIfCancellationRequested();
+            File.WriteAllBytes(OutputPath, bytes);
+            return OutputPath;
+        }
+    }
+
+    private sealed class SigefImportJob
+    {
+        public string FilePath;
+
+        public Document Drawing;
+
+        public EditorSession Session;
+
+        public MainWindow Owner;
+
+        internal byte[] ReadFile(IProgress<WorkProgress> progress, CancellationToken cancellationToken)
+        {
+            progress.Report(new WorkProgress(cpk.iqh.cDc(), 0, 0));
+            return File.ReadAllBytes(FilePath);
+        }
+    }
+
+    private sealed class SigefImportApply
+    {
+        public byte[] Bytes;
+
+        public SigefImportJob Job;
+
+        internal SigefImportResult Apply()
+        {
+            using Transaction transaction = Job.Drawing.StartTransaction(cpk.iqh.jY());
+            SigefImportResult sigefImportResult = SigefOds.Import(Job.Session, transaction, Bytes);
+            // Commits only when the import or the profile fill changed something; a zero total
+            // leaves the transaction uncommitted, so it is disposed at the end of the using block
+            // without an undo step.
+            if (sigefImportResult.Changed + GeoPropertyData.FillFromProfile(Job.Session, transaction, Job.Owner.fYI.GeoProfile) > 0)
+            {
+                transaction.Commit();
+            }
+            return sigefImportResult;
+        }
+    }
+
+    private sealed class SigefMemorialApply
+    {
+        public Document Drawing;
+
+        public EditorSession Session;
+
+        public SigefMemorialPreview Preview;
+
+        public SigefMemorialMode Mode;
+
+        public string Source;
+
+        internal SigefMemorialImportResult Apply()
+        {
+            using Transaction transaction = Drawing.StartTransaction(cpk.iqh.jz());
+            SigefMemorialImportResult sigefMemorialImportResult = SigefMemorialImporter.Import(Session, transaction, Preview, Mode, Source, updateExisting: false, createMissing: true, copyProperties: false);
+            // The transaction is committed only when at least one gleba was imported. With zero
+            // glebas nothing is committed, even when the importer touched other things.
+            if (sigefMemorialImportResult.Glebas > 0)
+            {
+                // Sheet stamps are refreshed only in Import mode, and inside the same transaction,
+                // so the refresh and the import undo together.
+                if (Mode == SigefMemorialMode.Import)
+                {
+                    GeoSheet.RefreshStamps(Session, transaction);
+                }
+                transaction.Commit();
+            }
+            return sigefMemorialImportResult;
+        }
+    }
+
+    private sealed class SigefMemorialAnalyzeJob
+    {
+        public string FilePath;
+
+        internal SigefMemorialPreview Analyze(IProgress<WorkProgress> progress, CancellationToken cancellationToken)
+        {
+            progress.Report(new WorkProgress(cpk.iqh.cDD(), 0, 0));
+            return SigefMemorialImporter.Analyze(File.ReadAllBytes(FilePath));
+        }
+    }
+
+    private sealed class SigefTableContext
+    {
+        public MainWindow Owner;
+
+        public SigefTablePanel Panel;
+
+        internal Document GetDocument()
+        {
+            return Owner.fva;
+        }
+
+        internal void SaveColumnWidths()
+        {
+            Owner.fYI.SigefColumns = Panel.ColumnWidths();
+            Owner.Cf();
+        }
+
+        internal void SaveHiddenColumns()
+        {
+            Owner.fYI.SigefHiddenColumns = Panel.HiddenColumns().ToList();
+            Owner.Cf();
+        }
+
+        internal void SelectEntity(Entity entity)
+        {
+            Owner.GaW.SetSelection(new cpz<Entity>(entity));
+            Owner.GaW.InvalidateVisual();
+        }
+    }
+
+    private sealed class ErrorReport
+    {
+        public string Context;
+
+        public Exception Error;
+
+        public MainWindow Owner;
+
+        internal void Report()
+        {
+            Owner.A(Context, Error);
+        }
+    }
+
+    private sealed class InvalidCharReplacer
+    {
+        public char[] InvalidChars;
+
+        internal char Replace(char value)
+        {
+            // Any character found in InvalidChars becomes '_'. For example, "a:b" becomes "a_b"
+            // when ':' is invalid.
+            if (!InvalidChars.Contains(value))
+            {
+                return value;
+            }
+            return '_';
+        }
+    }
+
+    private sealed class UnexpectedExitReport
+    {
+        public SessionInfo Session;
+
+        public DateTime Started;
+
+        internal Task WriteAsync()
+        {
+            string text = UnexpectedExit.WriteReport(Session, Started);
+            // A null result means no report was written, so nothing is logged.
+            if (text != null)
+            {
+                AppLog.Info("This session ended without closing (process " + Session.ProcessId + ") - its account was recovered: " + text);
+            }
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class RecoveryPathMatch
+    {
+        public string TargetPath;
+
+        internal bool Matches(RecoveryItem item)
+        {
+            return MainWindow.b(item.Path, TargetPath);
+        }
+    }
+
+    private sealed class PathMatch
+    {
+        public string TargetPath;
+
+        internal bool Matches(string path)
+        {
+            return MainWindow.b(path, TargetPath);
+        }
+    }
+
+    private sealed class PathMismatch
+    {
+        public string TargetPath;
+
+        internal bool IsOther(string path)
+        {
+            return !MainWindow.b(path, TargetPath);
+        }
+    }
+
+    private sealed class StartFileFilter
+    {
+        public string SearchText;
+
+        public CompareInfo Compare;
+
+        public CompareOptions Options;
+
+        public MainWindow Owner;
+
+        internal bool MatchesSearch(string path)
+        {
+            // An empty search matches every path. Otherwise the text is looked for only in the
+            // file name, not the directory, using the culture comparer and its options.
+            if (SearchText.Length != 0)
+            {
+                return Compare.IndexOf(Path.GetFileName(path), SearchText, Options) >= 0;
+            }
+            return true;
+        }
+
+        internal IEnumerable<string> Sort(IEnumerable<string> paths)
+        {
+            IEnumerable<string> result;
+            switch (Owner.StartSort)
+            {
+                case "Name":
+                    // "Name" sorts with a case-insensitive culture comparer. "Activity" sorts
+                    // newest first. Any other value keeps the incoming order.
+                    result = paths.OrderBy(csb.gQD.m, StringComparer.Create(CultureInfo.GetCultureInfo(cpk.iqh.bR()), ignoreCase: true));
+                    break;
+                case "Activity":
+                    result = paths.OrderByDescending(csb.gQD.N);
+                    break;
+                default:
+                    result = paths;
+                    break;
+            }
+            return result;
+        }
+
+        internal bool IsUnpinned(string path)
+        {
+            return !Owner.IsPinned(path);
+        }
+    }
+
+    private sealed class PathExclusion
+    {
+        public string TargetPath;
+
+        internal bool IsOther(string path)
+        {
+            return !MainWindow.b(path, TargetPath);
+        }
+
+        internal bool IsOtherFile(string path)
+        {
+            return !MainWindow.b(path, TargetPath);
+        }
+    }
+
+    private sealed class RecentFileActions
+    {
+        public MainWindow Owner;
+
+        public string FilePath;
+
+        public bool Pinned;
+
+        internal void Open()
+        {
+            Owner.OpenFileAsync(FilePath);
+        }
+
+        internal void Locate()
+        {
+            MainWindow.aG(FilePath);
+        }
+
+        internal void TogglePin()
+        {
+            Owner.SetPinned(FilePath, !Pinned);
+        }
+
+        internal void Remove()
+        {
+            Owner.RemoveRecentFile(FilePath);
+        }
+    }
+
+    private sealed class StartFileCard
+    {
+        public MainWindow Owner;
+
+        public string FilePath;
+
+        public bool Pinned;
+
+        public bool UseBrandIcon;
+
+        public Border Card;
+
+        internal void OnPinClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            // Marks the event handled so the click on the pin does not also reach the card
+            // underneath.
+            e.Handled = true;
+            Owner.SetPinned(FilePath, !Pinned);
+        }
+
+        internal Control CreateIcon()
+        {
+            if (!UseBrandIcon)
+            {
+                return new Icon
+                {
+                    Kind = cpk.iqh.aXu(),
+                    Width = 40.0,
+                    Height = 40.0,
+                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+                };
+            }
+            return new BrandIcon
+            {
+                Kind = "umbrella",
+                Width = 48.0,
+                Height = 48.0,
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+            };
+        }
+
+        internal void OnPointerPressed(object sender, PointerPressedEventArgs e)
+        {
+            // Only a left-button press opens the file. Other buttons are left unhandled for the
+            // card's other handlers.
+            if (e.GetCurrentPoint(Card).Properties.IsLeftButtonPressed)
+            {
+                e.Handled = true;
+                _ = Owner.OpenFileAsync(FilePath);
+            }
+        }
+    }
+
+    private sealed class ItemKeyMatch
+    {
+        public string Key;
+
+        internal bool Matches(ValueTuple<string, string> i)
+        {
+            return i.Item1 == Key;
+        }
+    }
+
+    private sealed class StatusItemMatch
+    {
+        public string Key;
+
+        internal bool Matches(ValueTuple<string, string> i)
+        {
+            return i.Item1 == Key;
+        }
+    }
+
+    private sealed class StatusBarToggle
+    {
+        public string Item;
+
+        public MainWindow Owner;
+
+        internal void OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            // Passes true when the item is currently in fZK. The check mark is then set to the
+            // reverse of fZK's membership after the call.
+            Owner.SetStatusBarItemVisible(Item, Owner.fZK.Contains(Item));
+            gYc.IsChecked = !Owner.fZK.Contains(Item);
+        }
+    }
+
+    private sealed class ProjectScaleJob
+    {
+        public Document Drawing;
+
+        public EditorSession Session;
+
+        public int Scale;
+
+        internal ProjectScaleChange Apply()
+        {
+            return MainWindow.A(Drawing, Session, Scale);
+        }
+    }
+
+    private sealed class CustomScalesContext
+    {
+        public CustomScalesWindow Dialog;
+
+        public MainWindow Owner;
+
+        public int Scale;
+
+        internal void SaveScales(JalteTiaSettings.OptionsSection options)
+        {
+            options.CustomScales = Dialog.Scales.ToList();
+        }
+
+        internal Task ApplyScaleAsync()
+        {
+            return Owner.SetProjectScaleAsync(Scale);
+        }
+    }
+
+    private sealed class ScaleMenuItem
+    {
+        public int Scale;
+
+        public MainWindow Owner;
+
+        public Func<Task> applyScale;
+
+        internal void OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            // The scale change runs as an internal command. The delegate is created once and
+            // cached in applyScale.
+            Owner.fVW.RunInternal(cpk.iqh.BQl(), applyScale ?? (applyScale = ApplyAsync));
+        }
+
+        internal Task ApplyAsync()
+        {
+            return Owner.SetProjectScaleAsync(Scale);
+        }
+    }
+
+    private sealed class PolarMenu
+    {
+        public MainWindow Owner;
+
+        public ContextMenu Menu;
+
+        internal void OnSettingsClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            Owner.ShowDraftingSettingsAsync(DraftingSettingsTab.Options);
+        }
+
+        internal void OnOpening(object sender, CancelEventArgs e)
+        {
+            foreach (MenuItem item in Menu.Items.OfType<MenuItem>())
+            {
+                if (item.Tag is double angle)
+                {
+                    // Tag angles are compared with a 1e-9 tolerance instead of exact equality, so
+                    // an angle that went through arithmetic still checks its menu item.
+                    item.IsChecked = Math.Abs(angle - Owner.fVZ.PolarAngle) < 1E-09;
+                }
+            }
+        }
+    }
+
+    private sealed class PolarAngleItem
+    {
+        public double Angle;
+
+        public PolarMenu Menu;
+
+        public Action applyAngle;
+
+        internal string Format(int count)
+        {
+            return (Angle * count).ToString(cpk.iqh.BQT(), CultureInfo.InvariantCulture);
+        }
+
+        internal void OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            Menu.Owner.a(applyAngle ?? (applyAngle = Apply));
+        }
+
+        /// <summary>
+        /// Choosing a polar angle also turns polar tracking on and ortho off, so the angle takes
+        /// effect at once.
+        /// </summary>
+        internal void Apply()
+        {
+            Menu.Owner.fVZ.PolarAngle = Angle;
+            Menu.Owner.fVZ.PolarOn = true;
+            Menu.Owner.fVZ.OrthoMode = false;
+        }
+    }
+
+    private sealed class IsoPlaneMenu
+    {
+        public MainWindow Owner;
+
+        public ContextMenu Menu;
+
+        internal void OnOpening(object sender, CancelEventArgs e)
+        {
+            foreach (MenuItem item in Menu.Items.OfType<MenuItem>())
+            {
+                // An item is checked only while isometric snap is on and its Tag is an int equal
+                // to the current plane. Items without an int Tag are always unchecked.
+                item.IsChecked = Owner.fVZ.IsometricSnap && item.Tag is int plane && plane == Owner.fVZ.IsoPlane;
+            }
+        }
+    }
+}

@@ -1,0 +1,112 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using JalteTia.App.Apparence;
+using JalteTia.App.Chat;
+using JalteTia.App.Commands;
+using JalteTia.App.Toolbars;
+using JalteTia.Assistant;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Editor;
+using JalteTia.Editor.Commands;
+using JalteTia.Editor.Input;
+using JalteTia.Editor.Preview;
+using JalteTia.Editor.Snap;
+using JalteTia.Rendering;
+
+namespace JalteTia.App;
+
+public partial class MainWindow : Window, ICadHost
+{
+    /// <summary>
+    /// Runs the point prompt on the UI thread and hands the answer back as a task the caller can
+    /// await from any thread. A cancelled or failed prompt gives null, not an exception.
+    /// </summary>
+    private Task<Vector3d?> PickPointAsync(EditorSession session, string message)
+    {
+        TaskCompletionSource<Vector3d?> completion = new();
+        Dispatcher.UIThread.InvokeAsync(async () =>
+        {
+            PointPrompt pointPrompt = new()
+            {
+                Message = message,
+            };
+            PromptResult result = await session.GetPointAsync(pointPrompt);
+            // TrySetResult is used because each completion is settled in only one place. An
+            // exception inside the dispatched lambda is never passed to the completion, so the
+            // returned task would stay pending.
+            completion.TrySetResult(result.IsOk ? result.Point : null);
+        });
+        return completion.Task;
+    }
+
+    private Task<PromptResult?> PickObjectAsync(EditorSession session, string message,
+        PickFilter pick, bool groupPicks)
+    {
+        TaskCompletionSource<PromptResult?> completion = new();
+        Dispatcher.UIThread.InvokeAsync(async () =>
+        {
+            PointPrompt pointPrompt = new()
+            {
+                Message = message,
+                Pick = pick,
+                ObjectCursor = true,
+            };
+            PromptResult result = await ObjectPicker.PickAsync(session, pointPrompt, groupPicks);
+            // Only a successful pick is passed on whole. Any other outcome becomes null, so
+            // callers treat null as cancel.
+            completion.TrySetResult(result.IsOk ? result : null);
+        });
+        return completion.Task;
+    }
+
+    /// <summary>
+    /// Returns only the first selected entity's handle, formatted with the invariant culture so the
+    /// text does not depend on the user's locale. An empty selection gives null.
+    /// </summary>
+    private Task<string?> PickEntityHandleAsync(EditorSession session, string message)
+    {
+        TaskCompletionSource<string?> completion = new();
+        Dispatcher.UIThread.InvokeAsync(async () =>
+        {
+            SelectionOutcome outcome = await ObjectSelector.SelectAsync(session, new SelectionOptions
+            {
+                Prompt = message,
+                NextPrompt = message,
+                UsePickFirst = false,
+                AllowLockedLayers = true,
+                Pick = PickFilters.Objects(
+                    entity => entity is not Viewport,
+                    entity => Document!.Layers.CanEdit(entity.Layer),
+                    null,
+                    null),
+            });
+            completion.TrySetResult(outcome.Entities is { Count: > 0 } entities
+                ? entities[0].Handle.ToString(CultureInfo.InvariantCulture)
+                : null);
+        });
+        return completion.Task;
+    }
+
+    private Task<List<Vector3d>?> PickPolylinePointsAsync(EditorSession session, string message)
+    {
+        TaskCompletionSource<List<Vector3d>?> completion = new();
+        Dispatcher.UIThread.InvokeAsync(async () =>
+        {
+            // An empty list, not null, comes back when nothing is traced. The final flag turns on
+            // when the localized message contains the localized word for vertex.
+            List<Vector3d> points = await ObjectSelector.GetPolylinePointsAsync(session, message, 0,
+                message.Contains(Localization.Text("vertex"), StringComparison.Ordinal));
+            completion.TrySetResult(points);
+        });
+        return completion.Task;
+    }
+}

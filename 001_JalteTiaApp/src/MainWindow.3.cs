@@ -1,0 +1,555 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.Runtime;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using JalteTia.App.Commands;
+using JalteTia.App.Controls;
+using JalteTia.App.Dialogs;
+using JalteTia.App.Editing;
+using JalteTia.App.Services;
+using JalteTia.App.ViewModels;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Assistant.Engineering.Reurb;
+using JalteTia.Assistant.Engineering.Terrain;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
+using JalteTia.Core.Model.Editing;
+using JalteTia.Core.Text;
+using JalteTia.Editor;
+using JalteTia.Editor.Commands;
+using JalteTia.Editor.Drafting;
+using JalteTia.Editor.Input;
+using JalteTia.IO;
+using JalteTia.Rendering;
+using JalteTia.Rendering.Settings;
+using JalteTia.Rendering.Text;
+
+
+namespace JalteTia.App;
+
+/// <summary>
+/// The single CAD window: menus, toolbar, canvas, line commands, a command line, and a file
+/// explorer.
+/// </summary>
+public partial class MainWindow : Window, ICadHost
+{
+    /// <param name="args">Optional command-line path to a UDWG/DXF to open on startup.</param>
+    public MainWindow(string[] args)
+    {
+        fwe = false;
+        fVX = bl() ?? new SkiaTextEngine(fVw.ToFontOptions());
+        AvaloniaXamlLoader.Load(this);
+        Icon = Controls.BrandIcon.WindowIcon;
+        UmbrellaWindow.Placements = fVw.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
+        BP();
+        Ck();
+        CN();
+        L();
+
+        // The registry and system variables are created before CommandProcessor, which receives
+        // this window as its host.
+        fvf = BuiltInCommands.CreateRegistry();
+        fvF = T();                    // system variables: defaults + user registrations
+        fVW = new CommandProcessor(this);
+        fVW.PromptChanged += FVW_PromptChanged;
+        fVz = new AppEditorUi(fVW, GaW, WriteLine) { TextScreen = ShowListing };
+        // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
+        GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
+        BL();                                 // options
+        bB();                                 // search
+        aH();                                 // documents
+        aQ();                                 // isometric
+        bU();                                 // weaver
+        bG();                                 // store
+        Be();                                 // tips
+        Cx();                                 // profiles
+        bq();                                 // recent files
+        GaW.Drafting = fVZ;
+        GaW.PreviewBuilder = new PreviewBuilder(fVX);
+        GaW.IsCommandActive = () => fVW.CurrentCommand is not null;
+        GaW.ExpandPick = entities => fwH ? ExpandComponents(entities) : entities;   // the nested-select / rect-include toggle
+        GaW.PointPicked += GaW_PointPicked;
+        GaW.EnterRequested += delegate { fVW.Enter(); };
+        GaW.GripClicked += (_, click) => fVW.PickPoint(click.World);
+        GaW.GripPoints = B;
+        GaW.FormatLength = value => fVB.FormatLinear(value, fvA);
+        GaW.EntityDoubleClicked += GD6;
+        fVz.HatchDialog = ShowHatchDialogAsync;                     // BHATCH's inline dialog
+        fVz.IsRibbonVisible = () => GBj.IsVisible;
+        fVz.MatchPropDialog = ShowMatchPropDialogAsync;             // auto-opens the MATCHPROP dialog
+        fVz.AttributeDialog = ShowAttributeDialogAsync;             // ATTDIA: INSERT prompts in a dialog
+        fVz.LineTypeDialog = ShowLineTypeDialogAsync;               // CELTYPE/LINETYPE with no name
+        fVz.TextEditor = EditTextInPlaceAsync;                      // MTEXT: edit on the canvas, no popup
+        cW();                               // checkerboard backdrop
+        bv();                               // map basemaps (compass + Home)
+        Ch();                               // coordinates
+        cq();                               // contents frames
+        CR();                               // villages list
+        DN();                               // sheets list
+        bo();                               // cloud settings
+
+        this.A(AppEventBus.WindowHideRequested, (window, _) => window.Hide());
+        this.A(AppEventBus.WindowShowRequested, (window, _) => window.Show());
+        GaW.CursorWorldMoved += GaX_CursorWorldMoved;
+        GaW.ZoomInLimitReached += (_, _) => WriteLine(Strings.Get("Prompt.MinZoom"));
+        GaW.SelectionChanged += (_, _) => this.PublishTopics(AppEventBus.SelectionChanged);
+        bH();       // inspector
+        br();       // sheets
+        ab();       // visibility
+        Br();       // terrain
+        bC();       // docking
+        cB();       // block editor
+        by();       // network
+        E();       // hub
+        ch();       // licence
+        GaE.IsChecked = GaW.ShowDebugOverlay;
+        AddHandler(KeyDownEvent, KeyDown_Tips, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, (_, _) => HideToolTip(), RoutingStrategies.Tunnel, true);
+        AddHandler(KeyUpEvent, KeyUp_Tips, RoutingStrategies.Tunnel, true);
+        AddHandler(TextInputEvent, OnWindowTextInput, RoutingStrategies.Tunnel);
+        AddHandler(DragDrop.DropEvent, (_, dropEvent) => Weaver.Run(this, weaver => HandleHotspot(weaver, dropEvent), deferred: true), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+
+        WriteLine(Editing.BoundaryCommands.Hint);
+        LogSettingsLoad();
+
+        // Starts with a blank document that has Model and Layout1 layouts, so a document is
+        // attached before any file opens.
+        var doc = new Document();
+        LayoutEdits.AddInitial(doc, [LayoutNames.Model, LayoutNames.Layout1]);
+        A(doc, D().Build(doc));
+        W();
+        t();
+        Opened += MainWindow_Opened;
+        Closed += MainWindow_Closed;
+    }
+
+    private void LogSettingsLoad()
+    {
+        if (fVw.SourcePath is null) { AppLog.Info("Started with default settings."); return; }
+        if (fVw.LoadError is not null)
+        {
+            WriteLine($"Settings — could not read \"{fVw.SourcePath}\": {fVw.LoadError}. Using defaults.");
+            AppLog.Error($"Settings — could not read \"{fVw.SourcePath}\": {fVw.LoadError}");
+            return;
+        }
+
+        AppLog.Info($"Settings — loaded \"{fVw.SourcePath}\"; shx search paths: {string.Join(", ", fVw.Fonts.ShxSearchPaths)}");
+    }
+
+    /// <summary>The drawing canvas — render into / hit-test against it from outside the class.</summary>
+    public CadCanvas Canvas => GaW;
+
+    public Document Document => fva;
+    internal CommandDefaults Defaults => fvb;
+    public EditorSession Editor => fvB;
+    public SystemVariables Variables => fvF;
+    public CommandRegistry Commands => fvf;
+
+    public void WriteLine(string text)
+    {
+        // Carriage returns are stripped first, so CRLF text splits into lines without trailing \r.
+        foreach (string line in text.Replace("\r", string.Empty, StringComparison.Ordinal).Split('\n'))
+            fVx.Add(line);
+
+        // Only the newest 500 lines are kept. For example, 520 lines drop the oldest 20.
+        if (fVx.Count > 500)
+            fVx.RemoveRange(0, fVx.Count - 500);                    // keep the rolling history bounded
+
+        GBj.Text = string.Join(Environment.NewLine, fVx);          // the scrollback block above the line
+        aR();                                                       // ribbon close readout (visible while collapsed)
+        aS();                                                       // popped-out history window, if open
+        HistoryWindow?.Refresh(fVx);
+        // Scrolling is posted at Background priority so it runs after the text change above has
+        // been laid out.
+        Dispatcher.UIThread.Post(Dt, DispatcherPriority.Background);  // while command input is live, keep the line box below the scrollback
+    }
+
+    /// <summary>
+    /// Runs a blocking, compacting full collection (large object heap included) after a load and
+    /// logs the process private memory before and after. Does nothing while
+    /// <paramref name="thresholdBytes"/> is below the configured minimum.
+    /// </summary>
+    private static void ReclaimAfterLoad(int thresholdBytes)
+    {
+        // The early return compares the argument with the configured minimum fvG. With
+        // thresholdBytes below fvG, nothing is collected and nothing is logged.
+        if (thresholdBytes < fvG)
+            return;
+
+        using Process process = Process.GetCurrentProcess();
+        long before = process.PrivateMemorySize64;
+        Stopwatch timer = Stopwatch.StartNew();
+        // CompactOnce applies to the next blocking full collection only, then resets itself to the
+        // default.
+        GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
+        // This is blocking and compacting, so the UI thread stalls for the time reported in the
+        // log.
+        GC.Collect(GC.MaxGeneration, GCCollectionMode.Aggressive, blocking: true, compacting: true);
+        process.Refresh();
+        // The byte counts are divided by 1048576 (that is, 1024 × 1024) to give MiB. For example,
+        // 524288000 bytes is logged as 500 MB.
+        AppLog.Info(string.Create(CultureInfo.InvariantCulture, $"Load — reclaim at {thresholdBytes}: {before / 1048576} MB private before, {process.PrivateMemorySize64 / 1048576} MB private after, in {timer.ElapsedMilliseconds} ms."));
+    }
+
+    public Task OpenFileAsync(string? path = null)
+        => OpenAsync(path, recover: false);
+
+    public Task RecoverFileAsync(string? path = null)
+        => OpenAsync(path, recover: true);
+
+    /// <summary>
+    /// Opens a drawing, or recovers it when recover is true. A second call that arrives while one
+    /// is in progress returns at once, because fwe is set before the first await. The flag is
+    /// always cleared in the finally block.
+    /// </summary>
+    private async Task OpenAsync(string? path, bool recover)
+    {
+        // This check and the assignment below run before any await, so two overlapping calls
+        // cannot both get past them.
+        if (fwe)
+            return;
+        fwe = true;
+        // The body runs only when BeginBusy hands back a token. Without one, nothing opens and fwe
+        // stays set.
+        if (BeginBusy(Strings.Get("Busy.OpeningFile"), Strings.Get("Busy.OpeningFileFile", Path.GetFileName(path ?? Strings.Get("Busy.Untitled")))) is BusyToken token)
+        {
+            try
+            {
+                FileWebSnapshot snapshot = WriteWebSnapshot();
+
+                await FlushOpenSavesAsync();
+                // Loops only when a package was picked. The package is resolved to a drawing path,
+                // and the next pass opens that path with no picker shown.
+                while (true)
+                {
+                    string? requestedPath = path;
+                    FileDialogFilters filters = FileDialogFilters.Cad;
+                    string[] extensions = FileTypeCatalog.SupportedExtensions(false);
+                    List<FilePickerFileType> list = filters.a(extensions);
+                    // An explicit path skips the picker. A null result means the picker was
+                    // cancelled, and the finally block still runs.
+                    string? selectedFilePath = requestedPath ?? await this.PickFileAsync(list, Strings.Get("Picker.OpenCad"));
+                    if (selectedFilePath == null)
+                    {
+                        return;
+                    }
+                    if (string.Equals(Path.GetExtension(selectedFilePath), AppPackager.PackageExtension, StringComparison.OrdinalIgnoreCase))
+                    {
+                        // A package resolves to a path here. A null result ends the open without
+                        // loading anything.
+                        path = Fo(selectedFilePath);
+                        if (path is null)
+                            return;
+                        continue;
+                    }
+                    string filePath = selectedFilePath;
+                    Document? previous = fva;
+                    if (previous != null)
+                    {
+                        // Pending saves are flushed again once the target is known. If the active
+                        // document was replaced while they flushed, this open gives way and
+                        // returns.
+                        await FlushOpenSavesAsync();
+                        if (fva != previous)
+                        {
+                            return;
+                        }
+                    }
+                    // A snapshot file is painted straight onto the current document instead of
+                    // being loaded. Recover mode always takes the full read path.
+                    if (!recover && Path.GetExtension(filePath).Equals(DrawingSnapshot.Extension, StringComparison.OrdinalIgnoreCase))
+                    {
+                        PaintSnapshot(DrawingSnapshot.Read(filePath), filePath);
+                        fva.ContentChanged();
+                    }
+                    else
+                    {
+                        try
+                        {
+                            // The file is read on a worker thread. In recover mode that result is
+                            // still needed for its warnings and blocks, but the document itself
+                            // comes from Document.Load.
+                            DocumentReadResult readResult = await Task.Run(() => DrawingFiles.ReadResult(filePath));
+                            Document document = (recover ? Document.Load(filePath) : readResult.Document);
+                            ReferenceUnderlays underlays = ReferenceUnderlays.Of(document);
+                            // The outcome dialog is skipped only when there are no translation
+                            // warnings and no reference underlays.
+                            if (readResult.Warnings.Count == 0 && underlays.Count == 0)
+                            {
+                                A(document, null);
+                            }
+                            else
+                            {
+                                UnresolvedReferences unresolved = ReferenceResolver.FindUnresolved(underlays.Build().Add(readResult.Blocks).Add(document.Blocks));
+                                // The block count given to the dialog adds the document's blocks
+                                // to the blocks returned by the read.
+                                JalteTia.App.Dialogs.FileLoadOutcome outcome = await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(filePath), document.Settings.Units, readResult.Warnings, document.Blocks.Blocks.Count + readResult.Blocks.Blocks.Count, underlays.Layers.Count(), new string[2] { Strings.Get("Prompt.ChooseReference"), Strings.Get("Prompt.IgnoreCo") }, document.Settings.XClip.Enabled, underlays.Layers.Count() > 0, unresolved.RevitCheckable, ReferenceResolver.HasKnownAlias(unresolved.Requested))).ShowAsync(this);
+                                // When the dialog is cancelled, the loaded document is dropped and
+                                // the current one stays active.
+                                if (outcome.Kind != JalteTia.App.Dialogs.FileLoadKind.Cancel)
+                                {
+                                    underlays.Apply(document.Blocks, document.XClip, outcome.Menu, AutoXClip: outcome.AutoXClip);
+                                    if (unresolved.Blocks.Count > 0 && ReferenceResolver.Attach(document, unresolved, outcome.Browse, outcome.Decisions))
+                                    {
+                                        await OfferConsolidationAsync(document);
+                                    }
+                                    A(document, null);
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            string failedPath = filePath;
+                            await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(failedPath), null, Array.Empty<JalteTia.Core.Model.FileTranslationWarning>(), 0, 0, new string[1] { Strings.Get("Prompt.TryAnother") }, false, false, Array.Empty<string>())
+                            {
+                                Failed = true,
+                                FailureMessage = ex.Message
+                            }).ShowAsync(this);
+                            // After a read failure, a blank document is attached, preserving
+                            // history, so the window never shows a half-loaded drawing.
+                            A(new Document(), preserveHistory: true);
+                        }
+                    }
+                    // These steps run after both the snapshot path and the load path. They run
+                    // even after a failure or a cancel, so the panels resync with whatever
+                    // document is active.
+                    RunOrDefer(PushCivilDocument);
+                    PushActiveDrawingFile();
+                    ActiveMapFile();
+                    FileWebRestore(snapshot);
+                    Dispatcher.UIThread.Post(delegate
+                    {
+                        // Fitting is posted at Background priority so it runs after the new
+                        // document has been attached and laid out.
+                        FitInitialView(this);
+                    }, DispatcherPriority.Background);
+                    // This is the last step, so compaction happens once the previous document's
+                    // references have been released.
+                    ReclaimAfterLoad(fvE);
+                    break;
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error(Strings.Get("File.OpenFailed"), ex);
+            }
+            finally
+            {
+                fwe = false;
+                // Runs even when the open was cancelled or failed. At this point path can be null
+                // or a package-resolved path.
+                AddOpenDrawing(path);
+                EndBusy(token);
+            }
+        }
+    }
+
+    public async Task RegenAsync()
+    {
+        try
+        {
+            fvB.Hide();
+            fva.ContentChanged();
+            Center();
+            // The choice between building a fresh snapshot and reusing an existing one depends on
+            // CacheLog.IncludeImageSizes.
+            DisplayList value = CacheLog.IncludeImageSizes ? fva.Snapshot(fvB.TextMeasurer) : fva.EnsureSnapshot(fvB.TextMeasurer);
+            ConcurrentDictionary<string, PaneRender> panes = GBN.Panes;
+            using CancellationTokenSource cancellation = new CancellationTokenSource();
+            // Bh runs on a worker thread so the UI stays responsive while the backdrop is built.
+            var behind = await Task.Run(Bh);
+            await Preview.Shared.WarmAsync(ref fukS, ref fukT, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fVB.TextMeasurer), panes, fVZ, value.Settings, fVB.TextMeasurer);
+        }
+        catch (Exception exception)
+        {
+            AppLog.Error(Strings.Get("Error.CouldNotRegen"), exception);
+            return;
+        }
+        WriteLine(Strings.Get("Prompt.RegenComplete"));
+    }
+
+    public void ShowPropertiesPanel(bool? visible = null)
+    {
+        Docking.SetVisible(Strings.Get("Panel.Properties"), visible ?? ShouldShowPanel(Strings.Get("Panel.Properties")));
+    }
+
+    private bool ShouldShowPanel(string panelName)
+    {
+        // Shows the panel when GBo is visible or the panel is currently hidden. Otherwise, it
+        // toggles the panel off.
+        return GBo.IsVisible || !Docking.IsVisible(panelName);
+    }
+
+    /// <summary>
+    /// Every handler added in AttachDocument must be removed here. Otherwise the old document keeps
+    /// this window alive and keeps raising events into it.
+    /// </summary>
+    private void DetachDocument()
+    {
+        if (fva == null)
+        {
+            return;
+        }
+        I(fva);
+        fva.Changed -= A;
+        fva.SpaceChanged -= d;
+        fva.LayoutsChanged -= E;
+        fva.ModifiedChanged -= B;
+        fva.GeoLocationChanged -= b;
+        fva.UnitsChanged -= e;
+        EditorSession session = fvB;
+        if (session != null)
+        {
+            // The select-similar and match-properties settings are kept so the next session for a
+            // new document starts with them.
+            fxq = session.SelectSimilarMode;
+            fxR = session.MatchProperties;
+        }
+        fva = null;
+        fvB = null;
+        fYy = null;
+        Dp();
+    }
+
+    /// <summary>
+    /// Attaching without first calling DetachDocument would leave the previous document's handlers
+    /// subscribed.
+    /// </summary>
+    private void AttachDocument(Document doc)
+    {
+        fva = doc;
+        fYy = null;
+        e(doc);
+        // Zero or a negative value leaves the document's own undo depth unchanged.
+        if (fVw.Editing.UndoLevels > 0)
+        {
+            doc.Undo.Levels = fVw.Editing.UndoLevels;
+        }
+        GeoPerimeter.EnsureReactor();
+        TerrainSurfaces.EnsureReactor();
+        // The writer is set only once, so a writer that was assigned earlier is never replaced.
+        if (PlanDwgFiles.Writer is null)
+            PlanDwgFiles.Writer = A;
+        // The preview callback reads fvB when it is called, not when it is created. This means it
+        // always sees the session assigned here.
+        fvB = new EditorSession(doc, fVz, () => fvB.PreviewList(), fVZ)
+        {
+            TextMeasurer = fVX,
+            Defaults = fvb,
+            WriteDrawing = JalteTia.IO.DrawingFiles.Write,
+            ReadDrawing = JalteTia.IO.DrawingFiles.Read,
+            HatchPatterns = HatchPatterns,
+            LineTypes = LineTypes,
+            Spelling = Spelling,
+            SelectSimilarMode = fxq,
+            MatchProperties = fxR,
+            AnnotationHeights = AnnotationHeights.From(fYI.AnnotationHeights)
+        };
+        fVz.Session = fvB;
+        Cv();               // settings changes now regen the open editor
+        bp();               // font picker tracks the open document
+        Dispatcher.UIThread.Post(RefreshColorMenus);
+        doc.Changed += A;
+        doc.SpaceChanged += d;
+        doc.LayoutsChanged += E;
+        doc.ModifiedChanged += B;
+        doc.GeoLocationChanged += b;
+        doc.UnitsChanged += e;
+        BS();           // sync menu, ruler and messages
+        // The precision is held to 0–8 digits. For example, a stored value of 12 is used as 8, and
+        // -1 is used as 0.
+        fvA = Math.Clamp(doc.Settings.LinearUnitPrecision, 0, 8);
+        h(doc);
+        Bp();
+        v();
+        CO();
+        Bg();
+        Dp();
+        // Subscribed through RunOrDefer, so during a deferred batch the layer hook is added only
+        // when the batch is flushed.
+        RunOrDefer(() => doc.LayerTable.LayerChanged += delegate
+        {
+            ERF();
+        });
+    }
+
+    /// <summary>
+    /// Starts or extends a batch. Each call restarts the two-second timer, so the batch flushes two
+    /// seconds after the last call.
+    /// </summary>
+    internal void BeginDeferredActions()
+    {
+        if (fvg == null)
+        {
+            fvg = new List<Action>();
+        }
+        if (fvH == null)
+        {
+            fvH = new DispatcherTimer(TimeSpan.FromSeconds(2.0), DispatcherPriority.Background, I);
+        }
+        fvH.Stop();
+        fvH.Start();
+    }
+
+    /// <summary>
+    /// While a batch is open, actions are queued in order. Otherwise they run immediately.
+    /// </summary>
+    internal void RunOrDefer(Action action)
+    {
+        List<Action> pending = fvg;
+        if (pending != null)
+        {
+            pending.Add(action);
+            return;
+        }
+        action();
+    }
+
+    internal void FlushDeferredActions()
+    {
+        fvH?.Stop();
+        List<Action> pending = fvg;
+        if (pending == null)
+        {
+            return;
+        }
+        // The list is cleared before the actions run, so any RunOrDefer call made inside an action
+        // runs immediately instead of being queued into the list being enumerated.
+        fvg = null;
+        foreach (Action item in pending)
+        {
+            item();
+        }
+    }
+
+    private void CloseGeoAreals(Document doc)
+    {
+        EditorSession session = fvB;
+        // TryAdd records each document once, so geo areals are closed at most once per document.
+        // Nothing happens without a session.
+        if (session == null || !fvh.TryAdd(doc, new object()))
+        {
+            return;
+        }
+        try
+        {
+            int closed = GeoPerimeter.CloseAll(session);
+            if (closed > 0)
+            {
+                WriteLine(Strings.Get("Prompt.ClosedCadGeoAreals", closed));
+            }
+        }
+        catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException)
+        {
+            AppLog.Error("GeoAreals — could not close the drawing's GeoAreals.", ex);
+        }
+    }
+}

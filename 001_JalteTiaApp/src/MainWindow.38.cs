@@ -1,0 +1,301 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Pipes;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.Skia;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
+using JalteTia.Core.Model.Editing;
+using JalteTia.Geo.Cadastro;
+using JalteTia.Geo.Points;
+using JalteTia.App.Commands;
+using JalteTia.App.Dialogs;
+using JalteTia.App.Dialogs.Tools;
+using JalteTia.Rendering;
+using JalteTia.Editor.Input;
+using JalteTia.Geo.Spatial;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Model.Cad;
+using JalteTia.Editor;
+using JalteTia.IO.Backgrounds;
+using JalteTia.IO.RefTextures;
+using JalteTia.IO.Collaboration;
+using JalteTia.IO.Ribbon;
+using JalteTia.IO.Dwg;
+using JalteTia.IO.Png;
+using JalteTia.IO.Shp;
+using JalteTia.IO.Soft;
+using JalteTia.IO.Xlsx;
+using JalteTia.IO.Ai;
+using JalteTia.IO.Office;
+using JalteTia.IO.Git;
+using System.Collections.Concurrent;
+using JalteTia.IO.Backward.Cb;
+using JalteTia.IO.Backward.Cbuild;
+using JalteTia.IO.Backward.Cbsite;
+using JalteTia.IO.Backward.Dgn;
+using JalteTia.IO.Backward.Gis;
+using JalteTia.IO.Backward.Km;
+using JalteTia.IO.Backward.Obj;
+using JalteTia.IO.Backward.Vrt;
+using JalteTia.Licensing;
+
+namespace JalteTia.App
+{
+    public partial class MainWindow : Window, ICadHost
+    {
+        /// <summary>
+        /// Applies one boundary-panel action (fill, remove stretch, remove, merge, edit) to the
+        /// active document's boundary. It returns silently when there is no session or no boundary.
+        /// </summary>
+        public async Task GeoAction(GeoPanelAction a)
+        {
+            if (!TryGetSession(out Document gTm, out EditorSession sTh, false)) return;
+            GeoState hAy = GeoPerimeter.Read(gTm);
+            if (hAy == null) return;
+            int hAz = hAy.Vertices.Count;
+            // Fill is handled before side matching, so it works even when no side carries the
+            // action's name.
+            if (a != null && a.Kind == GeoPanelActionKind.Fill && a.Stretch != null)
+            {
+                GeoStretch val = a.Stretch!.Value;
+                List<int> list7 = new List<int>();
+                list7.AddRange(val.Sides(hAz));
+                await FillStretch(gTm, sTh, hAy, (IReadOnlyList<int>)list7, false);
+                return;
+            }
+            // The indices of every side matching the action, in ascending order from 0 to the
+            // vertex count. An empty match stops every kind except Fill.
+            List<int> list = Enumerable.ToList<int>(Enumerable.Where<int>(Enumerable.Range(0, hAz), (int i) => SideMatches(hAy, i, a)));
+            if (list.Count == 0)
+            {
+                // This dereferences a.Name, so a null action reaching here would throw. Only the
+                // Fill check above tolerates null.
+                WriteLine("Map '" + a.Name + "' isn't found.");
+                return;
+            }
+            GeoSide hBB = null;
+            CadProperty linkedProperty = null;
+            // Defaults to all matched sides. Only RemoveStretch narrows it.
+            List<int> hBz = list;
+            string whande;
+            switch (a.Kind)
+            {
+                case GeoPanelActionKind.RemoveStretch:
+                    {
+                        if (a.Stretch == null)
+                        {
+                            return;
+                        }
+                        GeoStretch iKh = a.Stretch!.Value;
+                        // Only sides that are both in the stretch and carry this label are
+                        // cleared. If the intersection is empty, the check below aborts without a
+                        // message.
+                        hBz = Enumerable.ToList<int>(Enumerable.Intersect<int>(iKh.Sides(hAz), (IEnumerable<int>)list));
+                        // An empty GeoSide written over sides acts as the "no label" value for
+                        // Remove and RemoveStretch.
+                        hBB = new GeoSide();
+                        whande = "Removed stretch " + GeoPerimeter.StretchText(hAy, iKh) + " of label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(hBz.Count, Enumerable.Sum<int>((IEnumerable<int>)hBz, iKh4 => hAy.SideLength(iKh4))) + ".";
+                        break;
+                    }
+                case GeoPanelActionKind.Remove:
+                    hBB = new GeoSide();
+                    whande = "Removed label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(list.Count, Enumerable.Sum<int>((IEnumerable<int>)list, iKh3 => hAy.SideLength(iKh3))) + ".";
+                    break;
+                case GeoPanelActionKind.Merge:
+                    {
+                        string tCf = a.Target;
+                        if (tCf == null)
+                        {
+                            return;
+                        }
+                        // The target must differ from the source name, ignoring case. If no side
+                        // has the target name, hBB stays null and the merge is dropped silently.
+                        hBB = Enumerable.FirstOrDefault<GeoSide>((IEnumerable<GeoSide>)hAy.Sides, (GeoSide side) => !string.Equals(side.Name, a.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(side.Name, tCf, StringComparison.OrdinalIgnoreCase));
+                        whande = "Merged label '" + a.Name + "' into '" + tCf + "'.";
+                        break;
+                    }
+                case GeoPanelActionKind.Edit:
+                    {
+                        List<GeoStretch> nLQ = GeoPerimeter.Stretches(hAz, (IEnumerable<int>)list);
+                        // A list is never empty here, so list[0] is safe. The dialog starts from
+                        // the first matched side's data.
+                        GeoConfrontanteWindow hBA = new GeoConfrontanteWindow(MainWindow.GeoArea(list.Count, Enumerable.Sum<int>((IEnumerable<int>)list, iKh2 => hAy.SideLength(iKh2))) + " — contíguos: " + GeoPerimeter.StretchCount(nLQ.Count), GeoPerimeter.Names(gTm), hAy.Sides[list[0]], Descritivo.TemplatesOf(hAy), Descritivo.CustomFields((IEnumerable<GeoSide>)hAy.Sides))
+                        {
+                            CardStyle = GeoCardStyles.Resolve(hAy),
+                            FocusField = a.Focus
+                        };
+                        // A test or host hook can replace the modal dialog. When it is null, the
+                        // real window is shown owned by this one.
+                        Func<GeoConfrontanteWindow, Task<GeoSide>> nLO = GeoConfrontanteDialog;
+                        if (nLO != null)
+                        {
+                            hBB = await nLO(hBA);
+                        }
+                        else
+                        {
+                            hBB = await hBA.ShowDialog<GeoSide>((Window)this);
+                        }
+                        // Read even when the dialog is cancelled. It only takes effect if the
+                        // transaction below runs.
+                        linkedProperty = hBA.LinkedProperty;
+                        commandInput.Focus();
+                        if (hBB != null)
+                        {
+                            // If the name is unchanged (case-insensitive), the edit touched only
+                            // remarks and the card.
+                            whande = ((!string.Equals(hBB.Name, a.Name, StringComparison.OrdinalIgnoreCase)) ? ("Edited label '" + a.Name + "' to '" + hBB.Name + "'.") : ("Edited label '" + hBB.Name + "' (remarks + ID card)."));
+                        }
+                        else
+                        {
+                            whande = string.Empty;
+                        }
+                        break;
+                    }
+                default:
+                    return;
+            }
+            if (hBB == null || hBz.Count == 0)
+            {
+                return;
+            }
+            // An empty side from Edit means nothing to apply. Remove uses an empty side on
+            // purpose, so only Edit is filtered.
+            if (a.Kind == GeoPanelActionKind.Edit && hBB.IsEmpty)
+            {
+                return;
+            }
+            using Transaction hBC = gTm.StartTransaction("GEO");
+            if (a.Kind == GeoPanelActionKind.Edit)
+            {
+                // Edit renames by label, not by index, so every side with that name changes
+                // together.
+                GeoPerimeter.Rename(sTh, hBC, hAy, a.Name, hBB);
+            }
+            else
+            {
+                GeoPerimeter.SetSides(sTh, hBC, hAy, (IEnumerable<int>)hBz, hBB);
+            }
+            LinkProperty(gTm, hBC, linkedProperty);
+            hBC.Commit();
+            WriteLine(whande);
+            geoPanel?.Reload();
+        }
+
+        /// <summary>
+        /// Interactive boundary drawing. Pressing Enter or "Nothing" at the first prompt builds
+        /// from survey points instead. "POLYLINE" takes an existing polyline. Otherwise corners are
+        /// picked until done or closed.
+        /// </summary>
+        public async Task GeoAdd()
+        {
+            if (!RequireLicense(LicenseArea.Geo, "Set a project scale before placing points."))
+            {
+                return;
+            }
+            if (!TryGetSession(out Document val, out var session, true))
+            {
+                return;
+            }
+            // Converts the project scale into drawing units. With a scale of 1000 and 1 m per
+            // unit, magnifyingGlass = 1000/1000*1.5/1 = 1.5, giving preview circles of radius
+            // 0.18.
+            double glasses = PaperUnits.MetersPerUnit(val);
+            List<Vector3d> pts = Enumerable.ToList<Vector3d>(Enumerable.Select<(Insert, SurveyPoint), Vector3d>(PointSurvey.Points(val), ((Insert Pt, SurveyPoint Pp) hlLM8) => hlLM8.Pp.Position));
+            double magnifyingGlass = PointSurvey.ProjectScale(val) / 1000.0 * 1.5 / glasses;
+            List<Vector3d> draft = new List<Vector3d>();
+            PickFilter snap = GeoPickFilters.SurveyVertices(val);
+            while (true)
+            {
+                bool isFirst = draft.Count == 0;
+                PromptResult ghk = await session.GetPointAsync(new PointPrompt
+                {
+                    Message = (isFirst ? "Map boundary: select the first corner (it orients the label text)" : "Next corner of the map"),
+                    Keywords = (isFirst ? MainWindow.GeoFirstKeywords : MainWindow.GeoNextKeywords),
+                    AllowNone = true,
+                    Pick = snap,
+                    Preview = ((Vector3d lJB) => draft.Append(lJB).Select((Vector3d p) => (Entity)new Arc(p, 0.12 * magnifyingGlass, 0.0, 360.0)).ToList())
+                });
+                if (ghk.IsCancel)
+                {
+                    geoPanel?.Reload();
+                    break;
+                }
+                // Both branches apply only to the first prompt. Once corners exist, None means
+                // "finish" instead.
+                if (isFirst && (ghk.Status == PromptStatus.None || ghk.IsKeyword("Nothing")))
+                {
+                    await GeoAddFromSurvey(val, session, glasses, magnifyingGlass);
+                    break;
+                }
+                if (isFirst && ghk.IsKeyword("POLYLINE"))
+                {
+                    (Entity, Vector3d)? geoShare = await ObjectSelector.PickOneAsync(session, PickFilters.Of<Polyline>("Select the polyline of the new map:", null, null, "No polyline in the drawing."), "Polyline of the new map", false);
+                    if (geoShare.HasValue && geoShare.Value.Item1 is Polyline polyline)
+                    {
+                        // Arc segments are flattened to their vertices, and the message notes the
+                        // approximation.
+                        CreateGeoMap(val, session, polyline.Vertices.Select((PolylineVertex v) => v.Point).ToList(), "Map from the polyline." + (polyline.Vertices.Any((PolylineVertex v) => !v.IsStraight) ? " (straight approximation)" : string.Empty), null, null);
+                    }
+                    else
+                    {
+                        WriteLine("CANCEL");
+                        geoPanel?.Reload();
+                    }
+                    break;
+                }
+                if (ghk.IsKeyword("UNDO"))
+                {
+                    // Undo on an empty draft does nothing but still refreshes the panel.
+                    if (draft.Count > 0)
+                    {
+                        draft.RemoveAt(draft.Count - 1);
+                    }
+                    geoPanel?.ShowDrawing(draft, glasses);
+                    continue;
+                }
+                if (ghk.Status == PromptStatus.None || ghk.IsKeyword("Done"))
+                {
+                    // Fewer than 3 corners cannot enclose an area, so the loop keeps prompting.
+                    if (draft.Count >= 3)
+                    {
+                        CreateGeoMap(val, session, draft, "Map created.", null, null);
+                        break;
+                    }
+                    WriteLine("A map needs at least 3 points.");
+                    continue;
+                }
+                if (!ghk.IsOk)
+                {
+                    continue;
+                }
+                Vector3d oop3poit = Anchors(ghk.Point);
+                // Picking the first corner again with at least 3 corners closes the map. The first
+                // corner is not appended a second time.
+                if (draft.Count >= 3 && MainWindow.Distance(oop3poit, draft[0]) < 1E-06)
+                {
+                    CreateGeoMap(val, session, draft, "Map closed.", null, null);
+                    break;
+                }
+                // Duplicate corners within 1e-6 are refused. With fewer than 3 corners, this also
+                // catches a click back on the first corner.
+                if (draft.Any((Vector3d p) => MainWindow.Distance(p, oop3poit) < 1E-06))
+                {
+                    WriteLine("Too close to a vertex — keep clear of the points so the text stays legible.");
+                    continue;
+                }
+                draft.Add(oop3poit);
+                geoPanel?.ShowDrawing(draft, glasses);
+            }
+        }
+    }
+}

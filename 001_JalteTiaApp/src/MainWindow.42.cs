@@ -1,0 +1,241 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using JalteTia.App.Dialogs;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Assistant.Mcp;
+using JalteTia.Editor.Lots;
+
+namespace JalteTia.App;
+
+public partial class MainWindow
+{
+    /// <summary>Proposes sheet layouts for the gleba and builds the one the user approves.</summary>
+    public async Task GeoSheetAsync(string? targetLayout)
+    {
+        // Both the document and its editor are required: the proposal window needs the editor for
+        // prechecks and the build writes into the document.
+        var document = ActiveDocument;
+        var editor = ActiveEditor;
+        if (document == null || editor == null) { WriteLine(cpk.Brda(181)); return; }
+        // Sheet layouts cannot be proposed while a block is open for editing, so the command stops
+        // here.
+        if (document.EditingBlock != null)
+        {
+            WriteLine(cpk.Brda(8));
+            return;
+        }
+        var glebas = GeoGlebas.All(document);
+        if (glebas.Count == 0) { WriteLine(cpk.Bi(395)); return; }
+        var settings = GeoPerimeter.Read(document)?.Settings.StampModel;
+        // With no saved sheet options, defaults are built; the situation block is enabled only
+        // when a Google Maps key is set.
+        var options = GeoSheet.Current(document);
+        if (options == null)
+        {
+            options = new GeoSheetOptions(cpk.Brda(183), null, 0, 0d, 0d, null, null);
+            options.Blocks = new GeoBlockOptions().WithSituationDefaults(NonModalDialogs.GeoSituation, GoogleMapsKey != null);
+            options.LimitMarks = GeoPerimeter.LimitMarksOn(document);
+        }
+        var busy = BusyEx(cpk.Brda(500), true);
+        IReadOnlyList<GeoSheetProposal> proposals;
+        try
+        {
+            // Only the first gleba drives proposal generation and the build, while every gleba
+            // polygon is passed to the window for display.
+            proposals = await RunBusyAsync(
+                busy,
+                (progress, token) => GeoSheetProposals.Generate(document, glebas[0], options, progress: progress, cancellationToken: token));
+        }
+        catch (OperationCanceledException)
+        {
+            WriteLine(cpk.Brda(96));
+            return;
+        }
+        catch (Exception error) when (error is InvalidOperationException or ArgumentException)
+        {
+            WriteLine(error.Message);
+            return;
+        }
+        finally
+        {
+            Done(busy);
+        }
+
+        var window = new GeoSheetProposalsWindow(
+            GeoSheetProposals.PrecheckItems(editor, proposals.FirstOrDefault()?.Plan),
+            proposals,
+            sheetOptions => GeoSheet.Plan(document, sheetOptions),
+            GeoSheet.Scales,
+            glebas.Select(gleba => (IReadOnlyList<Core.Geometry.Vector3d>)gleba.Polygon.Vertices).ToList(),
+            StampModels(document, settings),
+            GeoTableModels.Available(GeoPerimeter.Read(document)));
+        window.EditTexts = EditSheetTexts;
+        // An injected dialog delegate replaces the modal window when present, so the flow can run
+        // without showing real UI.
+        var approved = GeoSheetProposalsDialog is { } dialog
+            ? await dialog(window)
+            : await window.ShowDialog<bool>(this);
+        CommandLine.Focus();
+        // A manual request restarts the whole command with a fixed target layout, and its result
+        // replaces this run's.
+        if (window.ManualRequested)
+        {
+            await GeoSheetAsync(cpk.Brda(497));
+            return;
+        }
+        if (window.LinkItem is { } linkItem)
+        {
+            await LinkCheckAsync(linkItem); return;
+        }
+        if (window.LinkRequested is { } linkScale)
+        {
+            LinkAllScales(linkScale); return;
+        }
+        // The build goes ahead only when the user approved and the window supplies both options
+        // and a plan.
+        if (!approved || window.Options is not { } options1 || window.Plan is not { } plan)
+        {
+            return;
+        }
+
+        // A null cadastral choice means the user backed out, so nothing is built.
+        var cadastral = await GeoSheetCadastralAsync(document);
+        if (cadastral is not { } useCadastral)
+        {
+            return;
+        }
+        GeoPerimeter.EnsureReactor();
+        (plan, var mapNote) = await GeoSituationMap.PrepareAsync(document, plan, GoogleMapsKey != null ? GoogleMapsClientFactory(GoogleMapsKey) : null);
+        var notes = new List<string>();
+        GeoSheetResult result;
+        var busy1 = BusyEx(cpk.Brda(500), false);
+        try
+        {
+            // Notes collected while building are reported after the layout summary.
+            result = await RunBusyAsync(
+                busy1,
+                new WorkProgress(cpk.Brda(503), 0, 0),
+                BackgroundToken(),
+                () => GeoSheet.Build(document, glebas[0], options1, plan, notes, useCadastral));
+        }
+        catch (InvalidOperationException error)
+        {
+            WriteLine(error.Message);
+            return;
+        }
+        finally
+        {
+            Done(busy1);
+        }
+        // Only the first created layout is opened; this assumes the build returns at least one
+        // layout.
+        var created = document.FindLayout(result.Layouts[0]);
+        if (created != null)
+        {
+            ShowLayout(created);
+        }
+        var modeName = window.Selected?.Title ?? string.Empty;
+        WriteLine(cpk.Brda(271) + modeName + cpk.Brda(314) + plan.Summary + cpk.Brda(180) + string.Join(cpk.Brda(36), result.Layouts) + cpk.Brda(633) +
+              (plan.Notes.Count > 0 ? cpk.Brda(633) + string.Join(cpk.Brda(633), plan.Notes) : string.Empty) +
+              (plan.Warnings.Count > 0 ? cpk.Brda(633) + string.Join(cpk.Brda(633), plan.Warnings) : string.Empty));
+        if (notes.Count > 0)
+        {
+            WriteLine(ClosureNotesMessage(notes));
+        }
+        if (result.LeadersRemoved > 0)
+        {
+            WriteLine(LabelLeaders.CleanedText(result.LeadersRemoved));
+        }
+        if (mapNote is { })
+        {
+            WriteLine(mapNote);
+        }
+        NavigationModel?.Reload();
+    }
+
+    public async Task SheetSetAsync()
+    {
+        var document = ActiveDocument;
+        var editor = ActiveEditor;
+        if (document is null || editor is null)
+        {
+            WriteLine(cpk.Brda(181));
+            return;
+        }
+        var lots = LotLabeling.Labeled(document).Count();
+        if (lots == 0)
+        {
+            WriteLine(cpk.Brda(466));
+            return;
+        }
+        SheetSetChoice? choice;
+        // The loop returns to the settings dialog until the preview is confirmed with Create or
+        // cancelled; any other preview choice reopens the settings with the last request kept.
+        while (true)
+        {
+            choice = await SheetSetDialog(_sheetSetRequest, document.Settings.Project.Clone(), lots, ProjectForPicker).ShowDialog<SheetSetChoice>(this);
+            if (choice is null)
+            {
+                CommandLine.Focus();
+                return;
+            }
+            // The last choice is stored so the dialog reopens with it on the next pass or the next
+            // run.
+            _sheetSetRequest = choice;
+            ShowLayout(null);
+            var work = await editor.BusyAsync(cpk.Brda(472));
+            var preview = SheetSetPreviews(document, editor, choice);
+            // The busy state ends before the preview dialog opens; a null preview ends the command
+            // with no message.
+            work.Dispose();
+            if (preview is not { } sheets)
+            {
+                return;
+            }
+            var created = await SheetSetPreviewDialog(sheets.Item1, sheets.Item2).ShowDialog<SheetSetPreviewChoice>(this);
+            if (created == SheetSetPreviewChoice.Cancel)
+            {
+                WriteLine(cpk.Brda(76));
+                CommandLine.Focus();
+                return;
+            }
+            if (created == SheetSetPreviewChoice.Create)
+            {
+                break;
+            }
+        }
+        SheetSetResult result;
+        try
+        {
+            using (await editor.BusyAsync(cpk.Brda(471)))
+            {
+                using (editor.UseEntityDefaults())
+                {
+                    // The sheets are created in a single transaction under the editor's entity
+                    // defaults; an exception before the commit leaves it uncommitted.
+                    using var transaction = document.StartTransaction(cpk.Brda(1));
+                    result = SheetSetBuilder.Create(editor, transaction, new SheetSetRequest(choice.Paper, choice.GeneralScale, choice.DetailScale, null, false));
+                    transaction.Commit();
+                }
+            }
+        }
+        catch (ToolArgumentException error)
+        {
+            WriteLine(error.Message);
+            return;
+        }
+        WriteLine(result.Sheets.Count + cpk.Brda(9) + result.Paper + cpk.Brda(49) + result.GeneralScale + cpk.Brda(265) + result.DetailScale + cpk.Brda(77) + result.LotsInDetail + cpk.Brda(53) + result.LotsTotal + cpk.Brda(98) + result.MinTextMm.ToString(cpk.Brda(317)) + cpk.Brda(93));
+        foreach (var warning in result.Warnings) WriteLine(warning);
+        // Only the first sheet's layout is shown, which assumes at least one sheet was created.
+        var created5 = document.FindLayout(result.Sheets[0].Layout);
+        if (created5 is not null) ShowLayout(created5);
+        if (choice.Publish)
+        {
+            await PublishDialog(CalloutsWithNotes(document, result), PublishTarget());
+        }
+        CommandLine.Focus();
+    }
+}

@@ -1,0 +1,399 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Localization;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
+using JalteTia.Geo.Map;
+using JalteTia.Assistant.Engineering.Division;
+using JalteTia.Geo;
+using JalteTia.Geo.Points;
+namespace JalteTia.Assistant.Engineering.Division;
+
+/// <summary>
+/// Conversão JSON→geometria de apoio à divisão: coordenadas de array ou objeto,
+/// lados por ordem ou nome, e as configurações da <see cref="DivisionRequest"/>.
+/// </summary>
+public static partial class GeoDivision
+{
+    private static DivisionSetup BuildSetup(Document ag, GeoGleba ah, JsonObject ai, ISet<string> ignore)
+    {
+        // Cuts work only on a simple outer boundary, so internal parcels and parcels with holes
+        // are rejected before any parsing.
+        if (ah.Internal || ah.Holes.Count > 0)
+        {
+            throw new InvalidOperationException(ah.Name + "é interna/tem furos — cortes sobre contorno externo simples");
+        }
+
+        GeoState aj = ah.State;
+        List<string> ak = [];
+        double metersPerUnit = aj.MetersPerUnit;
+        List<Vector3d> am = aj.Vertices.Select(DelegateCache.VertexPositionAltFn ?? (DelegateCache.VertexPositionAltFn = DelegateCache.Instance.VertexPosition)).ToList();
+        GeoToLatLong? geoToLatLong = aj.ToGeo;
+        // Planar areas apply only when the scale flag is true and the second flag is not also
+        // true; missing flags count as false.
+        bool allowScale = (ai[StringTable.GetCachedString12520()]?.GetValue<bool>() ?? false) && !(ai[StringTable.GetCachedString12521()]?.GetValue<bool>() ?? false);
+        // The geocentric measure is used only when the state has a geo transform and scaling is
+        // off; a null measure means flat areas in drawing units.
+        Func<IReadOnlyList<Vector3d>, double>? measure = geoToLatLong == null || allowScale ? null : new Func<IReadOnlyList<Vector3d>, double>(new AreaMeasure(aj).ComputeGeocentricArea);
+        if (allowScale)
+        {
+            ak.Add("área sem geo (escala opcional ativa) — áreas planas");
+        }
+        else if (geoToLatLong == null)
+        {
+            ak.Add("área sem geo — áreas planas");
+        }
+
+        // 64 defaults are produced so that any realistic parcel list has a name for each index;
+        // the single-parcel path below relies on at least two.
+        List<string> aq = DefaultNames(ag, ah, 64, ignore);
+        if (ai[StringTable.GetString275()] is JsonArray jsonArray)
+        {
+            int num = 0;
+            while (num < jsonArray.Count && num < aq.Count)
+            {
+                string? text = (string?)jsonArray[num];
+                if (text != null && text.Length > 0)
+                {
+                    aq[num] = text;
+                }
+                num++;
+            }
+        }
+
+        List<ParcelSpec> @as = BuildParcels(ag, aj, ai, aq);
+        DivisionRequest value = new DivisionRequest
+        {
+            Boundary = am,
+            Parcels = @as,
+            Direction = ReadDirection(ag, aj, ai[StringTable.DirectionKey()]),
+            Zones = ParseProtectedZones(ag, ai[StringTable.ZonesKey()], metersPerUnit),
+            Access = ParseAccessRule(aj, ai[StringTable.GetCachedString12524()]),
+            MinAreaM2 = ReadAreaHectares(ai[StringTable.GetCachedString12525()]),
+            FmpM2 = ReadAreaHectares(ai[StringTable.GetCachedString12526()]),
+            AllowPieces = ai[StringTable.GetCachedString12527()]?.GetValue<bool>() ?? false,
+            RoundStepM2 = ReadAreaHectares(ai[StringTable.GetCachedString12528()]),
+            ToleranceM2 = Number(ai[StringTable.GetCachedString12529()]) is > 0.0 ? Number(ai[StringTable.GetCachedString12529()]) ?? 1.0 : 1.0,
+            Alternatives = ai[StringTable.AlternativesKey()]?.GetValue<bool>() ?? true,
+            MaxAlternatives = ReadRoundedInt(ai[StringTable.GetCachedString12530()]) ?? 4,
+            MetersPerUnit = metersPerUnit,
+            Measure = measure
+        };
+        List<string> list = [];
+        list.AddRange(Enumerable.Select(Enumerable.Range(0, aj.Vertices.Count), aj.SideName));
+        value.SideNames = new ListReadOnlyView<string>(list);
+        DivisionRequest divisionRequest = value;
+        // The request keeps a deep copy of the input, so later edits to the caller's object do not
+        // reach the setup.
+        JsonObject jsonObject = (ai.DeepClone() as JsonObject)!;
+        return new DivisionSetup(ah, divisionRequest, jsonObject, ak);
+    }
+    private static double? ReadAreaHectares(JsonNode? ag)
+    {
+        // Missing, non-numeric, zero and negative values all become null, which leaves the limit
+        // unset.
+        if (Number(ag) is not > 0.0)
+        {
+            return null;
+        }
+
+        // Input is in hectares and the request holds square metres: 1.5 ha becomes 15000 m².
+        return Number(ag) * 10000.0;
+    }
+
+    public static double? Number(JsonNode? node)
+    {
+        if (node is JsonValue jsonValue)
+        {
+            if (jsonValue.GetValueKind() == System.Text.Json.JsonValueKind.Number)
+            {
+                // Numeric JSON is re-parsed from its raw text with the fixed culture, so the value
+                // does not depend on the machine's locale.
+                return double.TryParse(jsonValue.ToJsonString(), NumberStyles.Float, formatCulture, out double result) ? result : null;
+            }
+
+            if (jsonValue.TryGetValue<string>(out string? text) && Parse(text) is double result2)
+            {
+                return result2;
+            }
+        }
+
+        return null;
+    }
+    private static int? ReadRoundedInt(JsonNode? ag) => Number(ag) is double num ? (int?)Math.Round(num) : null;
+    public static double? Parse(string? text)
+    {
+        string text2 = (text ?? string.Empty).Trim().Replace(StringTable.GetString170(), string.Empty, StringComparison.Ordinal).Replace(StringTable.AreaUnitSuffix(), string.Empty, StringComparison.OrdinalIgnoreCase);
+        // A comma is read as the decimal mark: the separator token is removed first and the comma
+        // then becomes a point. Text without a comma is parsed unchanged.
+        if (text2.Contains(',', StringComparison.Ordinal))
+        {
+            text2 = text2.Replace(StringTable.GetString163(), string.Empty, StringComparison.Ordinal).Replace(',', '.');
+        }
+        return double.TryParse(text2, NumberStyles.Float, formatCulture, out double result) ? (double?)result : null;
+    }
+    /// <summary>
+    /// Próximos nomes para parcelas sem nome, pulando números já ocupados no mapa.
+    /// </summary>
+    public static List<string> DefaultNames(Document d, GeoGleba matrix, int count, ISet<string>? ignore = null)
+    {
+        ExclusionFilter filter = new ExclusionFilter();
+        filter.Target = matrix;
+        filter.ExcludedPelrimex = ignore;
+        HashSet<int> hashSet = Enumerable.Select(Enumerable.Where(Enumerable.Select(Enumerable.Concat(Enumerable.Select(Enumerable.Where(GeoGlebas.All(d), filter.IsIncluded), DelegateCache.GlebaNameFn ?? (DelegateCache.GlebaNameFn = DelegateCache.Instance.GlebaName)), Enumerable.Select(Enumerable.Where(All(d), filter.IsIncluded), DelegateCache.MatrixNameFn ?? (DelegateCache.MatrixNameFn = DelegateCache.Instance.MatrixNameOf))), DelegateCache.MatchPatternFn ?? (DelegateCache.MatchPatternFn = DelegateCache.Instance.MatchIdPattern)), DelegateCache.MatchSuccessFn ?? (DelegateCache.MatchSuccessFn = DelegateCache.Instance.IsSuccess)), DelegateCache.ParseGroupFn ?? (DelegateCache.ParseGroupFn = DelegateCache.Instance.ParseGroupOne)).ToHashSet();
+        Match match = Regex.Match(filter.Target.Name, StringTable.GetCachedString12531(), RegexOptions.IgnoreCase);
+        List<string> list = [];
+        int num = 1;
+        if (match.Success)
+        {
+            list.Add(filter.Target.Name);
+            // The matrix keeps its own name as the first entry. Numbering then resumes above both
+            // its own number and the highest number already used, so a new name never falls below
+            // an existing one.
+            num = Math.Max(int.Parse(match.Groups[1].Value, formatCulture), Enumerable.Max(Enumerable.DefaultIfEmpty(hashSet, 0))) + 1;
+        }
+        while (list.Count < count)
+        {
+            // Numbers already taken are skipped one by one, so gaps are filled only above the
+            // starting number.
+            while (hashSet.Contains(num))
+            {
+                num++;
+            }
+            list.Add($"{StringTable.ParcelNamePrefix()}{num++}");
+        }
+        return list;
+    }
+    private static List<ParcelSpec> BuildParcels(Document ag, GeoState ah, JsonObject ai, List<string> aj)
+    {
+        ParcelNamer namer = new ParcelNamer();
+        namer.Names = aj;
+        List<ParcelSpec> list = [];
+        List<Vector3d> am = ai["fixedPoints"] is JsonArray jsonArray ? ReadPoints(ag, jsonArray) : [];
+        if (ai["parcels"] is JsonArray { Count: > 0 } jsonArray2)
+        {
+            foreach (var (jsonNode, num) in Enumerable.Select(jsonArray2, DelegateCache.PairNodeIndexFn ?? (DelegateCache.PairNodeIndexFn = DelegateCache.Instance.PairNodeWithIndex)))
+            {
+                JsonObject jsonObject = jsonNode as JsonObject ?? throw new InvalidOperationException($"parcels[{num}] deve ser objeto");
+                // An unnamed parcel past the end of the default list reuses the last default name
+                // instead of failing on the index.
+                string item = jsonObject[StringTable.GetString246()]?.GetValue<string>() is string { Length: > 0 } text ? text.Trim() : aj[Math.Min(num, aj.Count - 1)];
+                ParcelSpec item2 = new ParcelSpec(item, ReadAreaHectares(jsonObject[StringTable.AreaHectaresKey()]), Number(jsonObject[StringTable.PercentKey()]), jsonObject[StringTable.GetString61()]?.GetValue<bool>() ?? false)
+                {
+                    // Top-level fixed points go only to the first parcel, and only when it has no
+                    // list of its own. Later parcels without points get an empty list.
+                    FixedPoints = (jsonObject["fixedPoints"] is JsonArray jsonArray3) ? ReadPoints(ag, jsonArray3) : (num == 0 ? am : [])
+                };
+                // FixedSide is rounded and clamped to 0 or 1; any other number is pulled to the
+                // nearer end.
+                item2.FixedSide = ReadRoundedInt(jsonObject[StringTable.FixedSideKey()]) is int value ? Math.Clamp(value, 0, 1) : null;
+                ParcelSpec parcelSpec = item2;
+                // A parcel with no area, percent or rest flag but with fixed points is cut by its
+                // points.
+                if (parcelSpec.AreaM2 == null && parcelSpec.Percent == null && !parcelSpec.Rest && parcelSpec.FixedPoints.Count > 0)
+                {
+                    parcelSpec = parcelSpec with { ByPoints = true };
+                }
+                else if (parcelSpec.AreaM2 == null && parcelSpec.Percent == null && !parcelSpec.Rest)
+                {
+                    // Only the last parcel may be left without a size and become the rest. Any
+                    // earlier one like that is rejected.
+                    parcelSpec = parcelSpec with { Rest = num == jsonArray2.Count - 1 };
+                    if (!parcelSpec.Rest)
+                    {
+                        throw new InvalidOperationException(StringTable.GetString103() + item + StringTable.GetCachedString12534());
+                    }
+                }
+                list.Add(parcelSpec);
+            }
+            return list;
+        }
+        if (ReadRoundedInt(ai[StringTable.GetString176()]) is int ap)
+        {
+            if (ap < 2)
+            {
+                throw new InvalidOperationException("count deve ser >= 2");
+            }
+            // Equal parts are named from the default list, and only the first part receives the
+            // top-level fixed points.
+            List<ParcelSpec> list2 = Enumerable.ToList(Enumerable.Select(AreaDivider.EqualParts(ap, StringTable.EqualPartsPrefix(), 1), namer.RenameParcel));
+            list2[0] = list2[0] with { FixedPoints = am };
+            return list2;
+        }
+        ParcelSpec parcelSpec2;
+        if (ReadAreaHectares(ai[StringTable.AreaHectaresKey()]) is double num2)
+        {
+            parcelSpec2 = new ParcelSpec(aj[0], num2, null, false);
+        }
+        else if (Number(ai[StringTable.PercentKey()]) is double num3)
+        {
+            parcelSpec2 = new ParcelSpec(aj[0], null, num3, false);
+        }
+        else
+        {
+            // Any non-empty point list passes this check; the point count is not tested here.
+            if (am.Count <= 0)
+            {
+                throw new InvalidOperationException("parcel_area_m2 ou percent é obrigatório (ou fixedPoints com 3+ pontos)");
+            }
+            parcelSpec2 = new ParcelSpec(aj[0], null, null, false)
+            {
+                ByPoints = true
+            };
+        }
+        // The single-parcel form always yields two specs: the requested parcel and a rest parcel
+        // named by the second default.
+        ParcelSpec[] obj = [parcelSpec2 with
+        {
+            FixedPoints = am,
+            FixedSide = ReadRoundedInt(ai[StringTable.FixedSideKey()]) is int value2 ? Math.Clamp(value2, 0, 1) : null
+        }, new ParcelSpec(aj[1], null, null, true)];
+        return [.. obj];
+    }
+    public static Vector3d Point(Document d, JsonNode node)
+    {
+        // [x, y] arrays are tried first. Extra elements are ignored and z is always 0.
+        if (node is JsonArray jsonArray && jsonArray.Count >= 2 && Number(jsonArray[0]) is double num && Number(jsonArray[1]) is double num2)
+        {
+            return new Vector3d(num, num2, 0.0);
+        }
+
+        if (node is JsonObject jsonObject)
+        {
+            if ((string?)jsonObject[StringTable.PointNameKey()] is { Length: > 0 } text)
+            {
+                return ResolvePointName(d, text);
+            }
+
+            if (Number(jsonObject[StringTable.GetString954()]) is double num3 && Number(jsonObject[StringTable.GetString955()]) is double num4)
+            {
+                return new Vector3d(num3, num4, 0.0);
+            }
+        }
+
+        if (node is JsonValue jsonValue && jsonValue.TryGetValue<string>(out string? s) && !string.IsNullOrWhiteSpace(s))
+        {
+            return ResolvePointName(d, s.Trim());
+        }
+
+        throw new InvalidOperationException("Ponto de corte inválido: " + node?.ToJsonString() + " — esperado [x, y], nome do ponto ou { \"name\", \"gps\" } | { \"x\", \"y\" }");
+    }
+    private static List<Vector3d> ReadPoints(Document ag, JsonArray ah)
+    {
+        JsonPointReader reader = new JsonPointReader();
+        reader.Document = ag;
+        return Enumerable.ToList(Enumerable.Select(ah, reader.ReadPoint));
+    }
+    private static Vector3d ResolvePointName(Document ag, string ah)
+    {
+        var list = Enumerable.ToList(PointSurvey.Points(ag));
+        List<string> list2 = [];
+        list2.AddRange(Enumerable.Select(list, DelegateCache.SurveyPointNameFn ?? (DelegateCache.SurveyPointNameFn = DelegateCache.Instance.BuildKeyValueJson)));
+        int? num = GeoPerimeter.Match(new ListReadOnlyView<string>(list2), ah);
+        if (num is not int num2)
+        {
+            // A name not found among the survey points in the document falls back to the known
+            // points of the job. A miss in both throws.
+            IReadOnlyDictionary<string, Vector3d>? ao = knownPoints;
+            if (ao == null || !ao.TryGetValue(ah, out Vector3d value))
+            {
+                throw new InvalidOperationException("ponto topográfico '" + ah + "' não encontrado no documento nem no trabalho — use o número ou o GPS em ponto_corte (🔸 divisão) ou em vertice_a/vertice_b");
+            }
+
+            return value;
+        }
+
+        return new Vector3d(list[num2].Item1.InsertPoint.X, list[num2].Item1.InsertPoint.Y, 0.0);
+    }
+    public static int Side(GeoState state, JsonNode? node)
+    {
+        SideNameFilter filter = new SideNameFilter();
+        filter.State = state;
+        int count = state.Vertices.Count;
+        filter.VertexCount = count;
+        // A pair of coordinate pairs picks the side with the lowest cost against that segment.
+        // Missing or unparsable coordinates count as 0.
+        if (node is JsonArray { Count: 2 } jsonArray && jsonArray[0] is JsonArray && jsonArray[1] is JsonArray)
+        {
+            SideCostCalculator calculator = new SideCostCalculator();
+            calculator.SideFilter = filter;
+            double? num = Number(jsonArray[0]![0]);
+            double valueOrDefault = num ?? 0.0;
+            num = Number(jsonArray[0]![1]);
+            calculator.EdgeStart = new Vector3d(valueOrDefault, num ?? 0.0, 0.0);
+            num = Number(jsonArray[1]![0]);
+            double valueOrDefault2 = num ?? 0.0;
+            num = Number(jsonArray[1]![1]);
+            calculator.EdgeEnd = new Vector3d(valueOrDefault2, num ?? 0.0, 0.0);
+            calculator.PlaneNormal = (calculator.EdgeEnd - calculator.EdgeStart).Normalize();
+            calculator.AxisOrigin = (calculator.EdgeStart + calculator.EdgeEnd) * 0.5;
+            return Enumerable.First(Enumerable.OrderBy(Enumerable.Range(0, count), calculator.SideCost));
+        }
+        double? num2 = Number(node);
+        // A JSON number is a 1-based side index. A numeric string is not handled here; it is taken
+        // up again as text below.
+        if (num2.HasValue && node is JsonValue jsonValue && !jsonValue.TryGetValue(out string? _))
+        {
+            int num3 = (int)Math.Round(num2.Value);
+            if (num3 < 1 || num3 > count)
+            {
+                throw new InvalidOperationException($"lado {num3} inválido — informe de 1 a {count}{StringTable.GetString163()}");
+            }
+
+            return num3 - 1;
+        }
+        filter.SideName = ((string?)node ?? string.Empty).Trim();
+        // Digit text is also 1-based. When out of range it is tried as a vertex or side name
+        // instead of being rejected.
+        if (int.TryParse(filter.SideName, NumberStyles.Integer, formatCulture, out int result) && result >= 1 && result <= count)
+        {
+            return result - 1;
+        }
+
+        string[] array = filter.SideName.Split(new char[3] { '→', '>', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (array.Length == 1 && filter.SideName.Contains(StringTable.VertexSeparator(), StringComparison.Ordinal))
+        {
+            array = filter.SideName.Split(StringTable.VertexSeparator(), StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        }
+
+        if (array.Length == 2)
+        {
+            int? num4 = state.Find(array[0]);
+            if (num4.HasValue)
+            {
+                int num5 = num4.Value;
+                num4 = state.Find(array[1]);
+                if (num4 is int num6)
+                {
+                    // Either vertex order names the same side. The modulo lets the last vertex and
+                    // vertex 0 form the closing side.
+                    if ((num5 + 1) % count == num6)
+                    {
+                        return num5;
+                    }
+
+                    if ((num6 + 1) % count == num5)
+                    {
+                        return num6;
+                    }
+
+                    throw new InvalidOperationException(array[0] + "→" + array[1] + " não são vértices consecutivos");
+                }
+            }
+        }
+        // A single name that matches a vertex gives the side that starts at that vertex.
+        if (state.Find(filter.SideName) is int num7)
+        {
+            return num7;
+        }
+        List<int> list = Enumerable.ToList(Enumerable.Where(Enumerable.Range(0, count), filter.HasMatchingSide));
+        if (list.Count <= 0)
+        {
+            throw new InvalidOperationException(StringTable.GetCachedString12551() + filter.SideName + StringTable.GetCachedString12552());
+        }
+
+        // When several sides match the name, the longest in plane units wins.
+        return Enumerable.MaxBy(list, state.PlaneSideLength);
+    }
+}

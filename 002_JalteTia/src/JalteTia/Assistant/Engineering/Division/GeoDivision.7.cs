@@ -1,0 +1,5 @@
+namespace JalteTia.Assistant.Engineering.Division;
+
+public static partial class GeoDivision
+{
+}

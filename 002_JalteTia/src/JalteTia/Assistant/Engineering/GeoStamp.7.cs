@@ -1,0 +1,5 @@
+namespace JalteTia.Assistant.Engineering;
+
+public static partial class GeoStamp
+{
+}

@@ -1,0 +1,37 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
+using JalteTia.Core.Database;
+using JalteTia.Core.ECS;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Project;
+using JalteTia.Editor.Entities;
+using JalteTia.Editor.Manager;
+using JalteTia.Extensions;
+using JalteTia.Rendering;
+
+namespace JalteTia.Assistant.Engineering;
+
+/// <summary>
+/// Field descriptor; Profile and Optional default to false and Hint to empty, so callers only name
+/// the flags that differ.
+/// </summary>
+public sealed record GeoDataField(
+    string Key,
+    string Label,
+    string Group,
+    string Quadro,
+    string Tag,
+    bool Profile = false,
+    bool Optional = false,
+    string Hint = "");
+
+/// <summary>
+/// Value of one field, keeping its descriptor with it.
+/// </summary>
+public sealed record GeoDataValue(
+    GeoDataField Field,
+    string Value,
+    bool FromSheet,
+    bool Missing,
+    bool Applies);

@@ -1,0 +1,551 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Subdivision2 {
+    internal static class GeoSheetToolset {
+        public static System.Collections.Generic.IEnumerable<JalteTia.Assistant.Mcp.ToolDefinition> Definitions() {
+            yield return new JalteTia.Assistant.Mcp.ToolDefinition(
+                Localization.ToolStrings.ceR(),
+                Localization.ToolStrings.cer(),
+                Localization.ToolStrings.ceS(),
+                global::Schemas.SchemaHelpers.BuildObject(
+                [
+                    (Localization.ToolStrings.tr(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.ces()), false),
+                    (Localization.ToolStrings.Xn(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.CO(), global::Schemas.SchemaHelpers.NumberProperty(Localization.ToolStrings.ceT()), false),
+                    (Localization.ToolStrings.CM(), global::Schemas.SchemaHelpers.StringProperty(Localization.ToolStrings.TD()), false),
+                    (Localization.ToolStrings.CL(), global::Schemas.SchemaHelpers.StringProperty(Localization.ToolStrings.TD()), false),
+                    (Localization.ToolStrings.lw(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.XO(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.cek(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.cet()), false),
+                    (Localization.ToolStrings.Xo(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.XP(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.Xp(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.XQ(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.ceU(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.ceu()), false)
+                ]),
+                JalteTia.Assistant.Mcp.ToolKind.Write,
+                SetUpSheet,
+                DescribeSheetArgs)
+            {
+                Timeout = ToolTimeout
+            };
+            yield return new JalteTia.Assistant.Mcp.ToolDefinition(
+                Localization.ToolStrings.ceV(),
+                Localization.ToolStrings.ceL(),
+                Localization.ToolStrings.cev(),
+                global::Schemas.SchemaHelpers.BuildObject([]),
+                JalteTia.Assistant.Mcp.ToolKind.Read,
+                PrecheckAsync,
+                _ => Localization.ToolStrings.ceL())
+            {
+                Timeout = ToolTimeout
+            };
+            yield return new JalteTia.Assistant.Mcp.ToolDefinition(
+                Localization.ToolStrings.GR(),
+                Localization.ToolStrings.ceW(),
+                Localization.ToolStrings.cew(),
+                global::Schemas.SchemaHelpers.BuildObject(
+                [
+                    (Localization.ToolStrings.tr(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.Xn(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.CO(), global::Schemas.SchemaHelpers.NumberProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.XO(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.Xo(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.XP(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.Xp(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.XQ(), global::Schemas.SchemaHelpers.BooleanProperty(Localization.ToolStrings.os()), false),
+                    (Localization.ToolStrings.Xm(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.ceX()), false),
+                    (Localization.ToolStrings.Xv(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.cex()), false),
+                    (Localization.ToolStrings.XV(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.ceY()), false),
+                    (Localization.ToolStrings.XN(), global::Schemas.SchemaHelpers.ObjectProperty(Localization.ToolStrings.cey()), false)
+                ]),
+                JalteTia.Assistant.Mcp.ToolKind.Write,
+                EditSheet,
+                DescribeStyleArgs)
+            {
+                Timeout = ToolTimeout
+            };
+            yield return new JalteTia.Assistant.Mcp.ToolDefinition(
+                Localization.ToolStrings.ceZ(),
+                Localization.ToolStrings.cez(),
+                Localization.ToolStrings.cFA(),
+                global::Schemas.SchemaHelpers.BuildObject([]),
+                JalteTia.Assistant.Mcp.ToolKind.Read,
+                ListStampModels,
+                _ => Localization.ToolStrings.ceM());
+        }
+
+        private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> ListStampModels(JalteTia.Assistant.Mcp.ToolContext f) {
+            var g = f.Document;
+            var h = JalteTia.Assistant.Engineering.GeoPerimeter.Read(g)?.Settings.StampModel;
+            var i = new System.Text.Json.Nodes.JsonObject
+            {
+                [Localization.ToolStrings.KF()] = new System.Text.Json.Nodes.JsonArray(JalteTia.Assistant.Engineering.GeoStampModels.Available(h).Select(StampModelJson).ToArray()),
+                [Localization.ToolStrings.Ke()] = h?.Id ?? JalteTia.Assistant.Engineering.GeoStampModels.UserDefault,
+                [Localization.ToolStrings.XJ()] = JalteTia.Assistant.Engineering.GeoSheet.StampModelOf(g)?.Id,
+                [Localization.ToolStrings.Xj()] = JalteTia.Assistant.Engineering.GeoSheet.SheetStampOf(g) is {} j
+                    ? JalteTia.Assistant.Engineering.GeoStampModels.Find(j, h)?.Name ?? j : null,
+                [Localization.ToolStrings.XK()] = StampMissingJson(g)
+            };
+            return Task.FromResult(JalteTia.Assistant.Mcp.ToolOutcome.Json(i));
+        }
+
+        private static System.Text.Json.Nodes.JsonArray? StampMissingJson(JalteTia.Core.Model.Document f)
+            => JalteTia.Assistant.Engineering.GeoSheet.StampMissing(f) is {Count: > 0} i
+                ? new System.Text.Json.Nodes.JsonArray(i.Select(MissingJson).ToArray())
+                : null;
+
+        /// <summary>
+        /// Builds sheet options by overlaying the call's arguments on g; any argument that is
+        /// absent or blank keeps g's value.
+        /// </summary>
+        private static JalteTia.Assistant.Engineering.GeoSheetOptions ReadOptions(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Assistant.Engineering.GeoSheetOptions g) {
+            var h = f.Args;
+            var i = h.OptionalString(Localization.ToolStrings.tr())?.Trim() is {Length: > 0} j ? j : g.Format;
+            // The format must be the automatic keyword, a custom format or a known ABNT sheet
+            // name; anything else is rejected before planning.
+            if (!string.Equals(i, Localization.ToolStrings.Xk(), StringComparison.OrdinalIgnoreCase)
+                && !JalteTia.Assistant.Engineering.GeoSheet.IsCustom(i)
+                && JalteTia.Core.Model.AbntSheet.Named(i) == null)
+                throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XL() + i + Localization.ToolStrings.Xl());
+            // A missing scale keeps g's; a present but unreadable value reads as 0, which passes
+            // the check and is later reported as an auto-chosen scale.
+            var k = h.Has(Localization.ToolStrings.CO())
+                ? h.Int(Localization.ToolStrings.CO(), 0)
+                : g.Scale;
+            if (k < 0)
+                throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XM());
+            // A blank list or one containing the none keyword gives null, which clears the gleba
+            // selection; omitting the argument keeps g's list.
+            var l = h.OptionalString(Localization.ToolStrings.lw()) is {} m
+                ? (m.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                    is {Length: > 0} n && !n.Any(IsNoneKeyword)
+                    ? n
+                    : null)
+                : g.Glebas;
+            var o = h.OptionalString(Localization.ToolStrings.Xm())?.Trim() is {Length: > 0} p
+                ? ParseDetailSpecs(f.Document, p)
+                : g.Details;
+            // Property info is applied to g before the with-expression, so the fields set there
+            // still win over it.
+            if (h.OptionalString(Localization.ToolStrings.XN())?.Trim() is {Length: > 0} r)
+                g = JalteTia.Assistant.Engineering.GeoPropertyInfo.Apply(g, r);
+            return g with
+            {
+                Format = i,
+                Landscape = h.Has(Localization.ToolStrings.Xn())
+                    ? h.Bool(Localization.ToolStrings.Xn(), false)
+                    : g.Landscape,
+                Scale = k,
+                CustomWidth = h.OptionalDouble(Localization.ToolStrings.CM()) ?? g.CustomWidth,
+                CustomHeight = h.OptionalDouble(Localization.ToolStrings.CL()) ?? g.CustomHeight,
+                Glebas = l,
+                StampModel = h.OptionalString(Localization.ToolStrings.XO())?.Trim() is {Length: > 0} s ? s : g.StampModel,
+                Details = o,
+                FoldMarks = h.Has(Localization.ToolStrings.Xo())
+                    ? h.Bool(Localization.ToolStrings.Xo(), false)
+                    : g.FoldMarks,
+                GridReference = h.Has(Localization.ToolStrings.XP())
+                    ? h.Bool(Localization.ToolStrings.XP(), false)
+                    : g.GridReference,
+                Monochrome = h.Has(Localization.ToolStrings.Xp())
+                    ? h.Bool(Localization.ToolStrings.Xp(), false)
+                    : g.Monochrome,
+                LimitMarks = h.Has(Localization.ToolStrings.XQ())
+                    ? h.Bool(Localization.ToolStrings.XQ(), false)
+                    : g.LimitMarks,
+                Positions = null
+            };
+        }
+
+        internal static IReadOnlyList<JalteTia.Assistant.Engineering.GeoDetailSpec> ParseDetailSpecs(JalteTia.Core.Model.Document f, string g) {
+            // The keyword that means automatic format elsewhere is not accepted for detail views.
+            if (string.Equals(g, Localization.ToolStrings.Xk(), StringComparison.OrdinalIgnoreCase))
+                throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.Xq());
+            // This keyword clears all detail views, returning an empty list rather than editing
+            // the existing ones.
+            if (string.Equals(g, Localization.ToolStrings.Pm(), StringComparison.OrdinalIgnoreCase))
+                return Array.Empty<JalteTia.Assistant.Engineering.GeoDetailSpec>();
+            // Edits start from the specs on the first existing page, so a partial spec list adds
+            // to or replaces letters instead of wiping the other details; with no page, or no
+            // stored specs, it starts empty.
+            var i = JalteTia.Assistant.Engineering.GeoSheet.Pages(f).FirstOrDefault() is {} j
+                ? JalteTia.Assistant.Engineering.GeoSheetDetails.Specs(j.Record) ?? new List<JalteTia.Assistant.Engineering.GeoDetailSpec>()
+                : new List<JalteTia.Assistant.Engineering.GeoDetailSpec>();
+            var x = System.Globalization.CultureInfo.InvariantCulture;
+            foreach (var part in g.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
+                if (part.StartsWith(Localization.ToolStrings.XR(), StringComparison.OrdinalIgnoreCase)) {
+                    // The token is dropped by slicing past its first 8 characters, so this offset
+                    // must match the length of the prefix tested above; the rest is upper-cased so
+                    // letters compare the same as new specs.
+                    var y = part[8..].Trim().ToUpperInvariant();
+                    // Removing a letter that has no current spec is an error rather than a silent
+                    // no-op, so a mistyped letter is reported to the caller.
+                    if (i.RemoveAll(spec => spec.Letter == y) == 0)
+                        throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.Xr() + y + Localization.ToolStrings.be());
+                    continue;
+                }
+                // A spec needs text before '=', so z must be above zero; z of zero (leading '=')
+                // or -1 (none) leaves aa empty and fails the four-number check below.
+                var z = part.IndexOf('=');
+                var aa = z > 0 ? part[(z + 1)..] : string.Empty;
+                var ab = aa.IndexOf('@');
+                var ac = 0;
+                // The text after '@' is a scale denominator: two tokens are stripped before
+                // parsing and it must be a positive integer. With no '@', ac stays 0, meaning no
+                // scale was given.
+                if (ab >= 0
+                    && (!int.TryParse(aa[(ab + 1)..].Replace(Localization.ToolStrings.lA(), string.Empty).Replace(Localization.ToolStrings.be(), string.Empty),
+                            System.Globalization.NumberStyles.Integer,
+                            x,
+                            out ac)
+                        || ac <= 0))
+                    throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XS() + part + Localization.ToolStrings.Xs());
+                var ad = ab >= 0 ? aa[..ab] : aa;
+                var ae = ad.Split(',', StringSplitOptions.TrimEntries);
+                // TryParse writes straight into c by index, and Any forces the whole sequence, so
+                // c holds all four values only when every entry parsed.
+                var c = new double[4];
+                string v;
+                // Exactly four comma-separated invariant-culture numbers are required; "10,20,30"
+                // or "10;20" style input is rejected with the part echoed back.
+                if (z <= 0
+                    || ae.Length != 4
+                    || ae.Select((af, ag) => double.TryParse(af,
+                            System.Globalization.NumberStyles.Float,
+                            x,
+                            out c[ag]))
+                        .Any(ah => !ah))
+                    throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XT() + part + Localization.ToolStrings.Xt());
+                v = part[..z].Trim().ToUpperInvariant();
+                // Corners may come in either order: "30,40,10,20" and "10,20,30,40" both give the
+                // rectangle from (10,20) to (30,40).
+                var w = new JalteTia.Core.Geometry.Rect2d(
+                    Math.Min(c[0], c[2]),
+                    Math.Min(c[1], c[3]),
+                    Math.Max(c[0], c[2]),
+                    Math.Max(c[1], c[3]));
+                // Equal x or equal y values give a zero-width or zero-height box, which is
+                // rejected.
+                if (w.Width <= 0 || w.Height <= 0)
+                    throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XU() + part + Localization.ToolStrings.Xu());
+                // A letter given again replaces its earlier spec, so each letter appears at most
+                // once and the last occurrence wins.
+                i.RemoveAll(ai => ai.Letter == v);
+                i.Add(new JalteTia.Assistant.Engineering.GeoDetailSpec(v, w, ac));
+            }
+            return i;
+        }
+
+        /// <summary>
+        /// Proposal building runs under the host's busy indicator; cancelling it surfaces as an
+        /// argument error so the tool returns a message instead of an unhandled cancellation.
+        /// </summary>
+        private static async System.Threading.Tasks.Task<IReadOnlyList<JalteTia.Assistant.Engineering.GeoSheetProposal>> BuildProposalsAsync(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g, JalteTia.Assistant.Engineering.GeoSheetOptions start, IDictionary<string, string>? absent) {
+            try {
+                return await f.Host.BusyAsync(Localization.ToolStrings.ceQ(),
+                    (progress, token) => JalteTia.Assistant.Engineering.GeoSheetProposals.Build(g, start, absent, progress, token));
+            }
+            catch (OperationCanceledException) {
+                throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.ceq());
+            }
+        }
+
+        /// <summary>
+        /// Read-only precheck: requires at least one gleba, then reports problems for the first
+        /// proposal, the recommended one and all proposals.
+        /// </summary>
+        private static async System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> PrecheckAsync(JalteTia.Assistant.Mcp.ToolContext f) {
+            var g = f.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+            if (JalteTia.Assistant.Engineering.GeoGlebas.All(f.Document).Count == 0)
+                throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.cFa());
+            // The builder fills this dictionary with entries it could not provide; it is sent back
+            // only when not empty.
+            var i = new Dictionary<string, string>();
+            var h = await BuildProposalsAsync(f, g, JalteTia.Assistant.Engineering.GeoSheet.Current(f.Document), i);
+            var j = new System.Text.Json.Nodes.JsonObject
+            {
+                [Localization.ToolStrings.cFB()] = JalteTia.Assistant.Engineering.GeoSheetProposals.Precheck(g, h.FirstOrDefault()?.Plan) is {Count: > 0} k
+                    ? new System.Text.Json.Nodes.JsonArray(k.Select(l => (System.Text.Json.Nodes.JsonNode?)l).ToArray())
+                    : null,
+                [Localization.ToolStrings.Pp()] = h.FirstOrDefault(m => m.Recommended)?.Id,
+                [Localization.ToolStrings.nG()] = h.FirstOrDefault(m => m.Recommended)?.Reason,
+                [Localization.ToolStrings.cFb()] = new System.Text.Json.Nodes.JsonArray(h.Select(m => JalteTia.Assistant.Engineering.GeoSheetProposals.ToJson(m)).ToArray()),
+                [Localization.ToolStrings.cFC()] = i.Count == 0
+                    ? null
+                    : new System.Text.Json.Nodes.JsonObject(new System.Collections.Generic.List<KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>>(i.Select(pair => KeyValuePair.Create<string, System.Text.Json.Nodes.JsonNode?>(pair.Key, pair.Value))))
+            };
+            return JalteTia.Assistant.Mcp.ToolOutcome.Json(j);
+        }
+
+        /// <summary>
+        /// Uses the document's current sheet options, or an automatic format at scale 0 with block
+        /// and limit-mark defaults taken from the host and document.
+        /// </summary>
+        private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> SetUpSheet(JalteTia.Assistant.Mcp.ToolContext f) {
+            var j = JalteTia.Assistant.Engineering.GeoSheet.Current(f.Document)
+                ?? new JalteTia.Assistant.Engineering.GeoSheetOptions(Localization.ToolStrings.Xk(), null, 0, 0d, 0d, null, null)
+                {
+                    Blocks = new JalteTia.Assistant.Engineering.GeoBlockOptions().WithSituationDefaults(f.Host.SituationDefaults, f.Host.MapsClient != null),
+                    LimitMarks = JalteTia.Assistant.Engineering.GeoPerimeter.LimitMarksOn(f.Document)
+                };
+            return ApplySheetAsync(f, j);
+        }
+
+        private static readonly TimeSpan ToolTimeout = TimeSpan.FromSeconds(180);
+
+        private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> EditSheet(JalteTia.Assistant.Mcp.ToolContext f) {
+            // A style argument takes priority and only sets text styles; format, view and rebuild
+            // arguments are then ignored.
+            var style = f.Args.OptionalString(Localization.ToolStrings.XV());
+            if (style is {Length: > 0}) {
+                JalteTia.Assistant.Engineering.GeoPerimeter.EnsureReactor();
+                var k = f.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+                IReadOnlyList<JalteTia.Assistant.Engineering.GeoTextSpec> m;
+                try {
+                    m = JalteTia.Assistant.Engineering.GeoTextStyles.Parse(
+                        JalteTia.Assistant.Engineering.GeoTextStyles.Of(f.Document),
+                        style);
+                }
+                catch (ArgumentException exn) {
+                    // Style parse errors become argument errors so the message reaches the caller.
+                    throw new JalteTia.Assistant.Mcp.ToolArgumentException(exn.Message);
+                }
+                return Task.FromResult(JalteTia.Assistant.Mcp.ToolOutcome.Json(
+                    new System.Text.Json.Nodes.JsonObject
+                    {
+                        [Localization.ToolStrings.bm()] = JalteTia.Assistant.Engineering.GeoTextStyles.Set(
+                            k, m, f.UndoName)
+                    }));
+            }
+            // Every edit other than a style change needs an existing sheet.
+            var h = JalteTia.Assistant.Engineering.GeoSheet.Current(f.Document)
+                ?? throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.wq());
+            var view = f.Args.OptionalString(Localization.ToolStrings.Xv())?.Trim().ToLowerInvariant();
+            // With no view action the current options are re-applied with this call's overrides.
+            if (view is not {Length: > 0})
+                return ApplySheetAsync(f, h);
+            JalteTia.Assistant.Engineering.GeoPerimeter.EnsureReactor();
+            var e = f.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+            // Actions match the trimmed lower-cased text exactly; an unknown action is an argument
+            // error.
+            var result = view switch {
+                _ when view == Localization.ToolStrings.PS() => JalteTia.Assistant.Engineering.GeoSheet.SetViewLocked(e, true),
+                _ when view == Localization.ToolStrings.Ps() => JalteTia.Assistant.Engineering.GeoSheet.SetViewLocked(e, false),
+                _ when view == Localization.ToolStrings.XW() => JalteTia.Assistant.Engineering.GeoSheet.CenterView(e),
+                _ when view == Localization.ToolStrings.Xw() => JalteTia.Assistant.Engineering.GeoSheet.FitView(e),
+                _ when view == Localization.ToolStrings.bo() => RebuildSheet(f, e),
+                _ when view == Localization.ToolStrings.Xx() => RearrangeSheet(f, e),
+                _ when view == Localization.ToolStrings.XX() => TidySheet(f, e),
+                _ when view == Localization.ToolStrings.oQ() => DeleteSheet(f, e),
+                _ => throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XY())
+            };
+            return Task.FromResult(JalteTia.Assistant.Mcp.ToolOutcome.Json(
+                new System.Text.Json.Nodes.JsonObject {[Localization.ToolStrings.bm()] = result}));
+        }
+
+        /// <summary>
+        /// Rebuilds in one undoable transaction and reports the plan, any listed items, and counts
+        /// of cleaned masks and leaders.
+        /// </summary>
+        private static string RebuildSheet(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g) {
+            using var h = g.StartTransaction(f.UndoName);
+            var (k, l, m) = JalteTia.Assistant.Engineering.GeoSheet.Rebuild(g, h);
+            h.Commit();
+            return Localization.ToolStrings.Xy() + k.Plan.Summary + Localization.ToolStrings.be()
+                 + (l.Count > 0
+                     ? Localization.ToolStrings.Xz() + string.Join(Localization.ToolStrings.by(), l) + Localization.ToolStrings.be()
+                     : Localization.ToolStrings.XZ())
+                 + (m > 0
+                     ? Localization.ToolStrings.bH() + JalteTia.Assistant.Engineering.GeoSheetMasks.CleanedText(m)
+                     : string.Empty)
+                 + (k.LeadersRemoved > 0
+                     ? Localization.ToolStrings.bH() + JalteTia.Assistant.Engineering.LabelLeaders.CleanedText(k.LeadersRemoved)
+                     : string.Empty);
+        }
+
+        /// <summary>
+        /// Tidy checks for pages itself since it can be reached without going through the Current
+        /// check.
+        /// </summary>
+        private static string TidySheet(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g) {
+            if (JalteTia.Assistant.Engineering.GeoSheet.Pages(f.Document).Count == 0)
+                throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.wq());
+            using var h = g.StartTransaction(f.UndoName);
+            var i = JalteTia.Assistant.Engineering.GeoSheet.Tidy(g, h);
+            h.Commit();
+            return i;
+        }
+
+        private static string RearrangeSheet(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g) {
+            using var h = g.StartTransaction(f.UndoName);
+            var i = JalteTia.Assistant.Engineering.GeoSheet.Rearrange(g, h);
+            h.Commit();
+            return i;
+        }
+
+        private static string DeleteSheet(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g) {
+            using var h = g.StartTransaction(f.UndoName);
+            var i = JalteTia.Assistant.Engineering.GeoSheet.Delete(g, h);
+            h.Commit();
+            return Localization.ToolStrings.xA() + string.Join(Localization.ToolStrings.by(), i) + Localization.ToolStrings.kR();
+        }
+
+        /// <summary>
+        /// Plans from a named proposal when one is given, otherwise from the options read from the
+        /// arguments, then builds the sheet unless a plan-only flag is set.
+        /// </summary>
+        private static async System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> ApplySheetAsync(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Assistant.Engineering.GeoSheetOptions g) {
+            JalteTia.Assistant.Engineering.GeoPerimeter.EnsureReactor();
+            var h = f.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+            JalteTia.Assistant.Engineering.GeoSheetProposal? chosen = null;
+            IReadOnlyList<JalteTia.Assistant.Engineering.GeoSheetProposal> proposals = Array.Empty<JalteTia.Assistant.Engineering.GeoSheetProposal>();
+            var cek = f.Args.OptionalString(Localization.ToolStrings.cek())?.Trim();
+            // Proposals are built only when a proposal id is given, since building them can be
+            // slow.
+            if (cek is {Length: > 0}) {
+                try {
+                    proposals = await BuildProposalsAsync(f, h, g, null);
+                } catch (Exception exn) when (exn is InvalidOperationException or ArgumentException) {
+                    throw new JalteTia.Assistant.Mcp.ToolArgumentException(exn.Message);
+                }
+            }
+            JalteTia.Assistant.Engineering.GeoSheetPlan p;
+            try {
+                if (cek is {Length: > 0}) {
+                    chosen = JalteTia.Assistant.Engineering.GeoSheetProposals.Find(proposals, cek)
+                        ?? throw new JalteTia.Assistant.Mcp.ToolArgumentException(
+                            Localization.ToolStrings.cFc() + cek + Localization.ToolStrings.cFD() + string.Join(Localization.ToolStrings.by(), proposals.Select(x => x.Id)) + Localization.ToolStrings.be());
+                    // A limit-marks argument is the only override applied on top of a chosen
+                    // proposal; other arguments are ignored in that case.
+                    p = f.Args.Has(Localization.ToolStrings.XQ())
+                        ? chosen.Plan with {Options = chosen.Plan.Options with {LimitMarks = f.Args.Bool(Localization.ToolStrings.XQ(), false)}}
+                        : chosen.Plan;
+                } else {
+                    p = JalteTia.Assistant.Engineering.GeoSheet.Plan(h, ReadOptions(f, g));
+                }
+            } catch (Exception exn) when (exn is InvalidOperationException or ArgumentException) {
+                throw new JalteTia.Assistant.Mcp.ToolArgumentException(exn.Message);
+            }
+            var i = Array.Empty<string>() as IReadOnlyList<string>;
+            string? situation = null;
+            var removedStamps = new List<string>();
+            var leadersRemoved = 0;
+            // When the flag is set, nothing is written: layouts stay empty and the layout and
+            // missing-field entries are null.
+            if (!f.Args.Bool(Localization.ToolStrings.ceU(), false)) {
+                (p, situation) = await JalteTia.Assistant.Engineering.GeoSituationMap.PrepareAsync(f.Document, p, f.Host.MapsClient);
+                using var tr = h.StartTransaction(f.UndoName);
+                JalteTia.Assistant.Engineering.GeoPropertyData.FillFromProfile(h, tr, f.Host.ProfileDefaults);
+                // Extra title blocks are removed in the same transaction as the build, so one undo
+                // restores both.
+                removedStamps = JalteTia.Assistant.Engineering.GeoSheet.RemoveExtraStamps(f.Document, tr);
+                var built = JalteTia.Assistant.Engineering.GeoSheet.Build(h, tr, p);
+                i = built.Layouts;
+                leadersRemoved = built.LeadersRemoved;
+                tr.Commit();
+            }
+            var j = new System.Text.Json.Nodes.JsonObject
+            {
+                [Localization.ToolStrings.aBN()] = p.Format.Describe(p.Landscape),
+                [Localization.ToolStrings.LZ()] = Localization.ToolStrings.lA() + JalteTia.Assistant.Engineering.ProjectScale.Format(p.Scale),
+                [Localization.ToolStrings.cFd()] = string.Join(Localization.ToolStrings.Df(),
+                        new[] {p.Options.AutoFormat ? Localization.ToolStrings.aBN() : null,
+                            p.Options.Scale == 0 ? Localization.ToolStrings.LZ() : null}.OfType<string>()) is {Length: > 0} adj
+                    ? adj
+                    : null,
+                [Localization.ToolStrings.aCN()] = p.Sheets,
+                [Localization.ToolStrings.BTL()] = JalteTia.Assistant.Engineering.GeoSheetProposals.FitText(p),
+                [Localization.ToolStrings.BTM()] = new System.Text.Json.Nodes.JsonArray(JalteTia.Assistant.Engineering.GeoSheetProposals.Contents(p).Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray()),
+                [Localization.ToolStrings.cFE()] = p.Options.Monochrome ? Localization.ToolStrings.cFF() : Localization.ToolStrings.cFe(),
+                [Localization.ToolStrings.cFf()] = p.Options.LimitMarks
+                    ? JalteTia.Assistant.Engineering.GeoGlebas.All(f.Document).Sum(gleba => JalteTia.Assistant.Engineering.GeoPerimeter.LimitMarks(f.Document, gleba.State).Count)
+                    : 0,
+                [Localization.ToolStrings.cFG()] = p.Scheme is {IsColumn: true}
+                    ? $"{Localization.ToolStrings.cFH()}{Localization.ToolStrings.Kb()}{180d.ToString(Localization.ToolStrings.i())}{Localization.ToolStrings.BPs()}"
+                    : Localization.ToolStrings.cFg(),
+                [Localization.ToolStrings.zS()] = f.Args.Bool(Localization.ToolStrings.ceU(), false)
+                    ? null
+                    : new System.Text.Json.Nodes.JsonArray(i.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray()),
+                [Localization.ToolStrings.Kc()] = new System.Text.Json.Nodes.JsonArray(p.Tables.Select(TableToJson).ToArray()),
+                [Localization.ToolStrings.MN()] = p.Warnings.Count > 0
+                    ? new System.Text.Json.Nodes.JsonArray(p.Warnings.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray())
+                    : null,
+                [Localization.ToolStrings.BTo()] = p.Notes.Count > 0
+                    ? new System.Text.Json.Nodes.JsonArray(p.Notes.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray())
+                    : null,
+                [Localization.ToolStrings.ceJ()] = situation,
+                [Localization.ToolStrings.cFh()] = p.Density?.Summary,
+                [Localization.ToolStrings.mW()] = p.Details.Count > 0
+                    ? JalteTia.Assistant.Engineering.GeoSheetDetails.Describe(p.Details)
+                    : null,
+                [Localization.ToolStrings.Blr()] = p.SheetStamp.Name,
+                [Localization.ToolStrings.cFI()] = removedStamps.Count > 0
+                    ? string.Join(Localization.ToolStrings.by(), removedStamps)
+                    : null,
+                [Localization.ToolStrings.cFi()] = leadersRemoved > 0
+                    ? JalteTia.Assistant.Engineering.LabelLeaders.CleanedText(leadersRemoved)
+                    : null,
+                [Localization.ToolStrings.cFJ()] = f.Args.Bool(Localization.ToolStrings.ceU(), false)
+                    ? null
+                    : StampMissingJson(f.Document),
+                [Localization.ToolStrings.cFj()] = chosen == null
+                    ? null
+                    : chosen.Id + (chosen.Recommended
+                        ? Localization.ToolStrings.cFK() + chosen.Reason + Localization.ToolStrings.iT()
+                        : string.Empty),
+                [Localization.ToolStrings.cFk()] = chosen == null
+                    ? null
+                    : new System.Text.Json.Nodes.JsonArray(
+                        proposals.Where(x => x.Id != chosen.Id).Select(ProposalSummary)
+                            .Select(summary => (System.Text.Json.Nodes.JsonNode?)summary).ToArray())
+            };
+            return JalteTia.Assistant.Mcp.ToolOutcome.Json(j);
+        }
+
+        private static string DescribeSheetArgs(JalteTia.Assistant.Mcp.ToolArgs f)
+            => Localization.ToolStrings.ceK() + (f.OptionalString(Localization.ToolStrings.cek()) is {Length: > 0} g
+                ? Localization.ToolStrings.Kb() + g + Localization.ToolStrings.iT()
+                : f.OptionalString(Localization.ToolStrings.tr()) is {Length: > 0} h
+                    ? Localization.ToolStrings.Kb() + h + Localization.ToolStrings.iT()
+                    : string.Empty);
+
+        private static string DescribeStyleArgs(JalteTia.Assistant.Mcp.ToolArgs f)
+            => Localization.ToolStrings.cel()
+                + (f.OptionalString(Localization.ToolStrings.tr()) is {Length: > 0} g
+                    ? Localization.ToolStrings.Kb() + g + Localization.ToolStrings.iT()
+                    : string.Empty);
+
+        private static System.Text.Json.Nodes.JsonNode StampModelJson(JalteTia.Assistant.Engineering.GeoStampModel f)
+        {
+            var g = new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.lO()] = f.Id, [Localization.ToolStrings.lT()] = f.Name, [Localization.ToolStrings.cem()] = JalteTia.Assistant.Engineering.GeoSheetSchemes.IsLateral(f)
+                ? $"{Localization.ToolStrings.cen()}{180d.ToString(Localization.ToolStrings.i())}{Localization.ToolStrings.ceO()}"
+                : Localization.ToolStrings.ceN() };
+            g[Localization.ToolStrings.ceo()] = string.Join(Localization.ToolStrings.by(), f.Rows.SelectMany(RowStyles).Distinct().Select(JalteTia.Assistant.Engineering.GeoStampBoxStyles.Label));
+            g[Localization.ToolStrings.Qr()] = f.Font.Length > 0 ? f.Font : Localization.ToolStrings.ceP();
+            return g;
+        }
+
+        private static IEnumerable<JalteTia.Assistant.Engineering.GeoStampBoxStyle> RowStyles(JalteTia.Assistant.Engineering.GeoStampRow f)
+            => f.Cells.Select(f.StyleOf);
+
+        private static System.Text.Json.Nodes.JsonNode MissingJson(JalteTia.Assistant.Engineering.GeoStampMissing f)
+            => new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.aJQ()] = f.Label, [Localization.ToolStrings.BsY()] = new System.Text.Json.Nodes.JsonArray(f.Missing.Select(StampKeyJson).ToArray()) };
+
+        private static System.Text.Json.Nodes.JsonNode StampKeyJson(string f)
+            => new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.BGm()] = f, [Localization.ToolStrings.Cdd()] = JalteTia.Assistant.Engineering.GeoStamp.HowToFill(f) };
+
+        private static bool IsNoneKeyword(string f)
+            => string.Equals(f, Localization.ToolStrings.jW(), StringComparison.OrdinalIgnoreCase);
+
+        private static System.Text.Json.Nodes.JsonNode TableToJson(JalteTia.Assistant.Engineering.GeoSheetTable f)
+            => new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.jv()] = f.Name, [Localization.ToolStrings.Kd()] = $"{f.Part + 1}{Localization.ToolStrings.iQ()}{f.Parts}", [Localization.ToolStrings.EB()] = f.Rows, [Localization.ToolStrings.aCm()] = f.Sheet };
+
+        private static string ProposalSummary(JalteTia.Assistant.Engineering.GeoSheetProposal f)
+            => $"{f.Id}{Localization.ToolStrings.bf()}{f.Title}{Localization.ToolStrings.Kb()}{f.Metrics}{Localization.ToolStrings.iT()}"
+                + (f.StampProblem != null ? Localization.ToolStrings.cep() : string.Empty);
+    }
+}

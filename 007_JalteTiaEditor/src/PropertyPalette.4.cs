@@ -1,0 +1,492 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalteTia.Core.Colors;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
+
+namespace JalteTia.Editor;
+
+public static partial class PropertyPalette
+{
+    private sealed partial class a
+    {
+        private void AddDimensionRows(Dimension dimension)
+        {
+            var scope = new s();
+
+            scope.bpO = dimension;
+            scope.bpo = this;
+            // The effective style is resolved once against the drawing and every row below reads
+            // from it, so edits to the style after this are not reflected until the rows are
+            // rebuilt.
+            scope.bpP = scope.bpO.EffectiveStyle(ByO);
+
+            // Radial and angular kinds hide or disable several rows below; both flags are computed
+            // once to keep those branches consistent.
+            bool isRadial = scope.bpO.Type == DimensionType.Diameter || scope.bpO.Type == DimensionType.Radius;
+            bool isAngular = scope.bpO.Type == DimensionType.Angular || scope.bpO.Type == DimensionType.Angular3Point;
+
+            int value;
+            string separator, toleranceDisplay;
+            bool hasTolerance, altToleranceDisabled;
+            this.A(aho.aqe.BW(), aho.aqe.BO(), scope.bpO.StyleName, new Func<string, (string, Action)>(scope.A), ByO.DimensionStyles.Select(static style => style.Name).ToList(), false);
+            this.A(aho.aqe.BW(), aho.aqe.bZ(), aho.aqe.BX());
+
+            if (isRadial)
+            {
+                var radialScope = new z();
+
+                radialScope.bQO = scope;
+                radialScope.bQO.b(aho.aqe.Mv(), aho.aqe.MW(), null);
+                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.bK(), aho.aqe.Lt(), false, false);
+                radialScope.bQn = radialScope.bQO.bpP.Real(aho.aqe.Mw());
+                // The sign of the stored value picks the label: positive, negative or zero; the
+                // magnitude is shown in the next row.
+                this.A(aho.aqe.bj(), aho.aqe.MX(), radialScope.bQn > 0.0 ? aho.aqe.MY() : radialScope.bQn < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), new Func<string, (string, Action)>(radialScope.A), new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
+                this.A(aho.aqe.bj(), aho.aqe.My(), B(Math.Abs(radialScope.bQn)), new Func<string, (string, Action)>(radialScope.a), null, false);
+                radialScope.bQO.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
+                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), ByT, true, false);
+                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
+                radialScope.bQO.a(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
+                radialScope.bQO.B(aho.aqe.bj(), aho.aqe.mD(), aho.aqe.md());
+                radialScope.bQO.a(aho.aqe.bj(), aho.aqe.mE(), aho.aqe.me());
+                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mF(), aho.aqe.mf(), false, false);
+                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
+                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mH(), aho.aqe.mh(), false, false);
+            }
+            else
+            {
+                scope.b(aho.aqe.mI(), aho.aqe.mi(), aho.aqe.MW());
+                scope.b(aho.aqe.mJ(), aho.aqe.MW(), aho.aqe.mi());
+                scope.A(aho.aqe.bj(), aho.aqe.bK(), aho.aqe.Lt(), false, false);
+                scope.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
+                scope.B(aho.aqe.bj(), aho.aqe.mj(), aho.aqe.md());
+                scope.A(aho.aqe.bj(), aho.aqe.mK(), aho.aqe.mk(), ByT, true, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mL(), aho.aqe.ma(), ByT, true, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
+                scope.a(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
+                scope.A(aho.aqe.bj(), aho.aqe.ml(), aho.aqe.mM(), false, false);
+                scope.a(aho.aqe.bj(), aho.aqe.mm(), aho.aqe.me());
+                scope.a(aho.aqe.bj(), aho.aqe.mN(), aho.aqe.mn());
+                scope.A(aho.aqe.bj(), aho.aqe.mO(), aho.aqe.mo(), ByT, true, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mP(), aho.aqe.mp(), ByT, true, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mQ(), aho.aqe.mq(), Byt, false, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mR(), aho.aqe.mr(), !scope.bpP.On(aho.aqe.mq()), false);
+                scope.A(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
+                scope.A(aho.aqe.bj(), aho.aqe.mS(), aho.aqe.mf(), false, false);
+                scope.A(aho.aqe.bj(), aho.aqe.ms(), aho.aqe.mh(), false, false);
+            }
+
+            value = scope.bpP.Int(aho.aqe.mT());
+            string colorSection = aho.aqe.bA(), colorName = aho.aqe.mt(), colorValue;
+            // 1 and 0 are special values with their own labels; any other value is shown as an
+            // indexed color.
+            switch (value)
+            {
+                case 1: colorValue = aho.aqe.mu();
+                    break;
+                case 0:
+                    colorValue = aho.aqe.hu();
+                    break;
+                // The index is clamped into 1 to 255 so an out-of-range stored value still maps to
+                // a valid indexed color.
+                default: colorValue = PropertyPalette.ColorText(CadColor.FromIndex(Math.Clamp(scope.bpP.Int(aho.aqe.mU()), 1, 255)));
+                    break;
+            }
+            string noneLabel = aho.aqe.hu(), label = aho.aqe.mu();
+            // The list starts with the two special labels, followed by the shared color names.
+            string[] colorOptions = [noneLabel, label, .. PropertyPalette.BoZ];
+            this.A(colorSection, colorName, colorValue, new Func<string, (string, Action)>(scope.a), colorOptions, false);
+
+            if (!isAngular)
+            {
+                switch (scope.bpP.Int(aho.aqe.mV()))
+                {
+                    case 1: label = aho.aqe.mv();
+                        break;
+                    case 2: label = aho.aqe.mW();
+                        break;
+                    default: label = aho.aqe.mw();
+                        break;
+                }
+                this.A(aho.aqe.bA(), aho.aqe.mX(), label);
+            }
+
+            scope.A(aho.aqe.bA(), aho.aqe.mx(), aho.aqe.mY());
+            scope.A(aho.aqe.bA(), aho.aqe.bk(), aho.aqe.LU(), false, true);
+            scope.A(aho.aqe.bA(), aho.aqe.my(), aho.aqe.mZ(), false, false);
+            scope.A(aho.aqe.bA(), aho.aqe.mz(), aho.aqe.NA(), ByT, false, isRadial);
+            if (!isRadial)
+            {
+                scope.A(aho.aqe.bA(), aho.aqe.Na(), aho.aqe.NB(), new[]
+                {
+                    (0, aho.aqe.Nb()),
+                    (1, aho.aqe.NC()),
+                    (2, aho.aqe.Nc()),
+                    (3, aho.aqe.ND()),
+                    (4, aho.aqe.Nd()),
+                }, false);
+            }
+            scope.A(aho.aqe.bA(), aho.aqe.NE(), aho.aqe.Ne(), new[]
+            {
+                (0, aho.aqe.Nb()),
+                (1, aho.aqe.NF()),
+                (2, aho.aqe.bH()),
+                (3, aho.aqe.Nf()),
+                (4, aho.aqe.NG()),
+            }, isRadial);
+            string styleSection = aho.aqe.bA(), styleName = aho.aqe.Bn(), styleValue = scope.bpP.Text(aho.aqe.Ng());
+            Func<string, (string, Action)> styleChanged = new Func<string, (string, Action)>(scope.B);
+            List<string> styleOptions = ByO.TextStyles.Select(static style => style.Name).ToList();
+            this.A(styleSection, styleName, styleValue, styleChanged, styleOptions, false);
+            scope.A(aho.aqe.bA(), aho.aqe.NH(), aho.aqe.Nh(), ByT, false, isRadial);
+            // The text location is used when set; otherwise the middle point stands in, so X and Y
+            // always have a value.
+            scope.bpp = scope.bpO.TextLocation ?? scope.bpO.TextMiddlePoint;
+            this.A(aho.aqe.bA(), aho.aqe.NI(), scope.bpp.X, new Action<double>(scope.A), false);
+            this.A(aho.aqe.bA(), aho.aqe.Ni(), scope.bpp.Y, new Action<double>(scope.a), false);
+            this.A(aho.aqe.bA(), aho.aqe.NJ(), scope.bpO.TextRotation, new Action<double>(scope.B));
+            this.A(aho.aqe.bA(), aho.aqe.Nj(), scope.bpP.On(aho.aqe.NK()) ? aho.aqe.NL() : aho.aqe.Nk(), new Func<string, (string, Action)>(scope.b), new[] { aho.aqe.Nk(), aho.aqe.NL() }, false);
+            // Angular dimensions format the measurement as an angle; all others go through the
+            // linear formatter.
+            this.A(aho.aqe.bA(), aho.aqe.Cg(), isAngular ? this.aqm(scope.bpO.Measurement) : this.A(scope.bpO.Measurement));
+            this.A(aho.aqe.bA(), aho.aqe.CH(), scope.bpO.TextOverride, new Func<string, (string, Action)>(scope.C), null, false);
+            scope.A(aho.aqe.jt(), aho.aqe.Nl(), aho.aqe.NM(), Byt, false, false);
+            if (!isRadial)
+            {
+                scope.A(aho.aqe.jt(), aho.aqe.Nm(), aho.aqe.NN(), ByT, true, false);
+            }
+            scope.A(aho.aqe.jt(), aho.aqe.Nn(), aho.aqe.NO(), false, true);
+            scope.A(aho.aqe.jt(), aho.aqe.jt(), aho.aqe.No(), new[]
+            {
+                (3, aho.aqe.NP()),
+                (1, aho.aqe.Np()),
+                (2, aho.aqe.bA()),
+                (0, aho.aqe.NQ()),
+            }, isRadial);
+            scope.A(aho.aqe.jt(), aho.aqe.Nq(), aho.aqe.NR(), Byt, false, isRadial);
+            scope.A(aho.aqe.jt(), aho.aqe.Nr(), aho.aqe.NS(), new[]
+            {
+                (0, aho.aqe.Ns()),
+                (1, aho.aqe.NT()),
+                (2, aho.aqe.Nt()),
+            }, false);
+
+            // The stored integer is a character code and is shown as that single character.
+            separator = ((char)scope.bpP.Int(aho.aqe.I())).ToString();
+            this.A(aho.aqe.NU(), aho.aqe.Nu(), separator, new Func<string, (string, Action)>(scope.c), new[] { aho.aqe.ao(), aho.aqe.hU(), aho.aqe.bn() }, false);
+            scope.A(aho.aqe.NU(), aho.aqe.NV(), aho.aqe.Nv(), aho.aqe.Im(), false);
+            if (isAngular)
+            {
+                scope.A(aho.aqe.NU(), aho.aqe.NW(), aho.aqe.Nw(), aho.aqe.NX(), null, null, false);
+                scope.A(aho.aqe.NU(), aho.aqe.Nx(), aho.aqe.NY(), 0, 8, false, aho.aqe.D());
+                scope.A(aho.aqe.NU(), aho.aqe.Ny(), aho.aqe.NZ(), new[]
+                {
+                    (0, aho.aqe.Nz()),
+                    (1, aho.aqe.nA()),
+                    (2, aho.aqe.na()),
+                    (3, aho.aqe.nB()),
+                }, false);
+            }
+            else
+            {
+                if (!isRadial)
+                {
+                    this.A(aho.aqe.NU(), aho.aqe.nb(), scope.bpP.Text(aho.aqe.nC()), new Func<string, (string, Action)>(scope.D), null, false);
+                }
+                scope.A(aho.aqe.NU(), aho.aqe.nc(), aho.aqe.nD(), false, false);
+                scope.A(aho.aqe.NU(), aho.aqe.nd(), aho.aqe.nE(), false, true);
+                if (!isRadial)
+                {
+                    scope.A(aho.aqe.NU(), aho.aqe.ne(), aho.aqe.nF(), true, false);
+                }
+                scope.A(aho.aqe.NU(), aho.aqe.nf(), aho.aqe.nG(), new[]
+                {
+                    (1, aho.aqe.ng()),
+                    (2, aho.aqe.nH()),
+                    (3, aho.aqe.nh()),
+                    (4, aho.aqe.nI()),
+                    (5, aho.aqe.ni()),
+                    (6, aho.aqe.nJ()),
+                }, false);
+                scope.A(aho.aqe.NU(), aho.aqe.T(), aho.aqe.Nw(), aho.aqe.NX(), aho.aqe.nj(), aho.aqe.nK(), false);
+                scope.A(aho.aqe.NU(), aho.aqe.nk(), aho.aqe.h(), 0, 8, false, aho.aqe.nL());
+            }
+
+            if (!isAngular)
+            {
+                var altScope = new aD();
+
+                altScope.bQW = scope;
+                bool altEnabled = altScope.bQW.bpP.On(aho.aqe.nl());
+                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nm(), aho.aqe.nl(), Byt, false, false);
+
+                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nN(), aho.aqe.nn(), new[]
+                {
+                    (1, aho.aqe.ng()),
+                    (2, aho.aqe.nH()),
+                    (3, aho.aqe.nh()),
+                    (4, aho.aqe.nO()),
+                    (5, aho.aqe.no()),
+                    (6, aho.aqe.nI()),
+                    (7, aho.aqe.ni()),
+                    (8, aho.aqe.nJ()),
+                }, !altEnabled);
+
+                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nP(), aho.aqe.np(), 0, 8, !altEnabled, aho.aqe.nL());
+                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nQ(), aho.aqe.nq(), !altEnabled, false);
+                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nR(), aho.aqe.nr(), !altEnabled, true);
+
+                if (!isRadial)
+                {
+                    altScope.bQW.A(aho.aqe.nM(), aho.aqe.nS(), aho.aqe.ns(), true, false);
+                }
+                altScope.bQv = altScope.bQW.bpP.Int(aho.aqe.nT());
+                // Bits 4 and 8 of this integer drive two check boxes; bits 0 and 1 are read below
+                // as a two-bit code.
+                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nt(), (altScope.bQv & 4) != 0, new Action<bool>(altScope.A), !altEnabled);
+                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nU(), (altScope.bQv & 8) != 0, new Action<bool>(altScope.a), !altEnabled);
+                // The low two bits form a code from 0 to 3; code 0 counts as set for both rows, 2
+                // only for the first and 3 only for the second.
+                value = altScope.bQv & 3;
+                this.A(aho.aqe.nM(), aho.aqe.nu(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
+                value = altScope.bQv & 3;
+                this.A(aho.aqe.nM(), aho.aqe.nV(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
+                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nv(), aho.aqe.nW(), aho.aqe.nw(), false);
+                if (!isRadial)
+                {
+                    this.A(aho.aqe.nM(), aho.aqe.nX(), altScope.bQW.bpP.Text(aho.aqe.nx()), new Func<string, (string, Action)>(altScope.bQW.d), null, false);
+                }
+            }
+
+            // The order of tests sets priority: the first flag wins outright; with the second flag
+            // off, the sign of that real picks one of two labels; otherwise equal upper and lower
+            // values, within 1e-12, pick the symmetric label.
+            toleranceDisplay = scope.bpP.On(aho.aqe.nY())
+                ? aho.aqe.Ob()
+                : !scope.bpP.On(aho.aqe.ny())
+                ? scope.bpP.Real(aho.aqe.mZ()) < 0.0
+                    ? aho.aqe.OB()
+                    : aho.aqe.Mg()
+                : Math.Abs(scope.bpP.Real(aho.aqe.nZ()) - scope.bpP.Real(aho.aqe.nz())) < 1e-12
+                ? aho.aqe.Oa()
+                : aho.aqe.OA();
+            // Only the two labels without limits count as having no tolerance; every other choice
+            // enables the limit rows.
+            hasTolerance = toleranceDisplay != aho.aqe.Mg() && toleranceDisplay != aho.aqe.OB();
+            scope.bpq = scope.bpP.Int(aho.aqe.OC());
+            // The alternate tolerance rows need alternate units on, tolerance present and a
+            // non-angular dimension.
+            altToleranceDisabled = isAngular || !scope.bpP.On(aho.aqe.nl()) || !hasTolerance;
+            if (!isAngular)
+            {
+                // Same two-bit code as the alternate units above: 0 or 3 shows the first label.
+                value = scope.bpq & 3;
+                this.A(aho.aqe.Oc(), aho.aqe.OD(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
+            }
+            this.A(aho.aqe.Oc(), aho.aqe.Od(), aho.aqe.OE());
+            this.A(aho.aqe.Oc(), aho.aqe.Oe(), toleranceDisplay, new Func<string, (string, Action)>(scope.E), new[] { aho.aqe.Mg(), aho.aqe.Oa(), aho.aqe.OA(), aho.aqe.Ob(), aho.aqe.OB() }, false);
+            scope.A(aho.aqe.Oc(), aho.aqe.OF(), aho.aqe.nZ(), !hasTolerance, false);
+            scope.A(aho.aqe.Oc(), aho.aqe.Of(), aho.aqe.nz(), !hasTolerance, false);
+            scope.A(aho.aqe.Oc(), aho.aqe.OG(), aho.aqe.Og(), new[]
+            {
+                (0, aho.aqe.OH()),
+                (1, aho.aqe.hv()),
+                (2, aho.aqe.Oh()),
+            }, false);
+            scope.A(aho.aqe.Oc(), aho.aqe.OI(), aho.aqe.Oi(), 0, 8, !hasTolerance, aho.aqe.nL());
+            // Bits 4 and 8 here map to the two check boxes below; the low two bits are decoded
+            // only for non-angular dimensions.
+            scope.bpQ = scope.bpP.Int(aho.aqe.OJ());
+            scope.A(aho.aqe.Oc(), aho.aqe.Oj(), (scope.bpQ & 4) != 0, new Action<bool>(scope.A), !hasTolerance);
+            scope.A(aho.aqe.Oc(), aho.aqe.OK(), (scope.bpQ & 8) != 0, new Action<bool>(scope.a), !hasTolerance);
+            if (!isAngular)
+            {
+                value = scope.bpQ & 3;
+                this.A(aho.aqe.Oc(), aho.aqe.Ok(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
+                value = scope.bpQ & 3;
+                this.A(aho.aqe.Oc(), aho.aqe.OL(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
+            }
+            scope.A(aho.aqe.Oc(), aho.aqe.Ol(), aho.aqe.OM(), !hasTolerance, true);
+            if (!isAngular)
+            {
+                scope.A(aho.aqe.Oc(), aho.aqe.Om(), aho.aqe.ON(), 0, 8, altToleranceDisabled, aho.aqe.nL());
+                scope.A(aho.aqe.Oc(), aho.aqe.On(), (scope.bpq & 4) != 0, new Action<bool>(scope.B), altToleranceDisabled);
+                scope.A(aho.aqe.Oc(), aho.aqe.OO(), (scope.bpq & 8) != 0, new Action<bool>(scope.b), altToleranceDisabled);
+                value = scope.bpq & 3;
+                this.A(aho.aqe.Oc(), aho.aqe.Oo(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
+            }
+        }
+
+        private static (string, string) SplitMeasurement(string text)
+        {
+            int index = text.IndexOf(aho.aqe.Lu(), StringComparison.Ordinal);
+            if (index >= 0)
+            {
+                // The value starts two characters past the match, so the searched separator is
+                // taken to be two characters long.
+                return (text[..index], text[(index + 2)..]);
+            }
+            // With no separator the whole text is the value and the prefix is empty, which
+            // JoinMeasurement turns back into the bare value.
+            return (string.Empty, text);
+        }
+
+        private static string JoinMeasurement(string prefix, string value)
+        {
+            // An empty prefix adds no separator, so splitting and joining round-trip text that
+            // never had one.
+            if (prefix.Length != 0)
+            {
+                return prefix + aho.aqe.Lu() + value;
+            }
+            return value;
+        }
+
+        private void AddRasterImageRows(RasterImage image)
+        {
+            var state = new ah();
+
+            state.bqJ = this;
+            state.bqj = image;
+
+            state.A(aho.aqe.OP(), state.bqj.Brightness, new Action<int>(state.A));
+            state.A(aho.aqe.Op(), state.bqj.Contrast, new Action<int>(state.a));
+            state.A(aho.aqe.OQ(), state.bqj.Fade, new Action<int>(state.B));
+
+            // Displayed size is vector length times pixel count, so a U vector of length 0.5 on
+            // 200 pixels gives a width of 100.
+            state.bqk = state.bqj.UVector.Length * state.bqj.PixelWidth;
+            state.bqL = state.bqj.VVector.Length * state.bqj.PixelHeight;
+            // Rotation comes from the U vector direction in the XY plane, in radians.
+            state.bqK = Math.Atan2(state.bqj.UVector.Y, state.bqj.UVector.X);
+            this.A(aho.aqe.bb(), new Func<string, string>(aif.bof.l), state.bqj.InsertPoint, new Action<Vector3d>(state.A));
+            this.A(aho.aqe.bb(), aho.aqe.bB(), state.bqK, new Action<double>(state.a));
+            this.A(aho.aqe.bb(), aho.aqe.BV(), state.bqk, new Action<double>(state.B), true);
+            this.A(aho.aqe.bb(), aho.aqe.Bv(), state.bqL, new Action<double>(state.b), true);
+            this.aqm(aho.aqe.bb(), aho.aqe.bf(), state.bqk, new Action<double>(state.C), true);
+
+            this.A(aho.aqe.BW(), aho.aqe.bE(), Path.GetFileNameWithoutExtension(state.bqj.FilePath));
+            this.A(aho.aqe.BW(), aho.aqe.Oq(), state.bqj.FilePath);
+            this.A(aho.aqe.BW(), aho.aqe.OR(), state.bqj.ShowImage, new Action<bool>(state.A));
+            this.A(aho.aqe.BW(), aho.aqe.Or(), state.bqj.ClippingOn, new Action<bool>(state.a));
+            this.A(aho.aqe.BW(), aho.aqe.OS(), state.bqj.Transparent, new Action<bool>(state.B));
+        }
+
+        private void AddPaperViewportRows(PaperViewport viewport)
+        {
+            var state = new aJ();
+
+            state.bqN = viewport;
+            this.A(aho.aqe.bb(), new Func<string, string>(aif.bof.M), state.bqN.Center, new Action<Vector3d>(state.A));
+            this.A(aho.aqe.bb(), aho.aqe.Bv(), state.bqN.Height, new Action<double>(state.A), true);
+            this.A(aho.aqe.bb(), aho.aqe.BV(), state.bqN.Width, new Action<double>(state.a), true);
+
+            this.A(aho.aqe.BW(), aho.aqe.Io(), state.bqN.IsOn, new Action<bool>(state.A));
+            this.A(aho.aqe.BW(), aho.aqe.Os(), aho.aqe.BX());
+            this.A(aho.aqe.BW(), aho.aqe.OT(), state.bqN.DisplayLocked, new Action<bool>(state.a));
+            this.A(aho.aqe.BW(), aho.aqe.Ot(), ByO.Settings.AnnotationScale);
+
+            // The current scale is looked up in the preset list; when no preset matches, the
+            // fallback label is shown instead of null.
+            string scaleText = Byu.FirstOrDefault(new Func<(string, double), bool>(state.A)).Item1;
+            this.A(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), new Func<string, (string, Action)>(state.A), Byu.Select(static scale => scale.Item1).ToList(), false);
+
+            this.A(aho.aqe.BW(), aho.aqe.BZ(), state.bqN.Scale.ToString(aho.aqe.Ou(), PropertyPalette.Boy), new Func<string, (string, Action)>(state.a), null, false);
+            this.A(aho.aqe.BW(), aho.aqe.OV(), aho.aqe.Bx());
+            // Reports only whether any layer is frozen in this viewport, not which.
+            this.A(aho.aqe.BW(), aho.aqe.Ov(), state.bqN.FrozenLayers.Count > 0 ? aho.aqe.Bx() : aho.aqe.BX());
+            this.A(aho.aqe.BW(), aho.aqe.OW(), aho.aqe.Ow());
+            this.A(aho.aqe.BW(), aho.aqe.OX(), aho.aqe.Ox());
+            this.A(aho.aqe.BW(), aho.aqe.OY(), aho.aqe.BX());
+        }
+
+        private static bool IsWorldZ(Vector3d normal)
+        {
+            // Tolerance 1e-12 absorbs rounding in a normal that should be exactly along +Z; a
+            // normal along -Z is not accepted.
+            return Math.Abs(normal.X) < 1e-12 && Math.Abs(normal.Y) < 1e-12 && normal.Z > 0.0;
+        }
+
+        /// <summary>Shoelace area including bulge arc segments.</summary>
+        private static double PolylineArea(Polyline polyline)
+        {
+            int count = polyline.Vertices.Count;
+            // Fewer than two vertices enclose nothing; two vertices can still enclose area through
+            // bulge arcs.
+            if (count < 2)
+            {
+                return 0.0;
+            }
+            double area = 0.0;
+            for (int i = 0; i < count; ++i)
+            {
+                PolylineVertex current = polyline.Vertices[i];
+                PolylineVertex next = polyline.Vertices[(i + 1) % count];
+                // Shoelace term for the edge from this vertex to the next; the modulo wraps the
+                // last vertex back to the first, so an open polyline is measured as if closed by a
+                // straight edge.
+                area += ((current.Location.X * next.Location.Y) - (next.Location.X * current.Location.Y)) / 2.0;
+                // Only real segments carry a bulge arc: the last vertex of an open polyline has no
+                // segment, so its bulge is ignored even when nonzero.
+                bool hasSegment = i < count - 1 || polyline.IsClosed;
+                if (hasSegment && Math.Abs(current.Bulge) > 1e-12)
+                {
+                    // Bulge is the tangent of a quarter of the included angle, so 4·atan(bulge)
+                    // gives the signed sweep; a bulge of 1 gives π, a half circle.
+                    double chord = (next.Location - current.Location).Length,
+                        angle = 4.0 * Math.Atan(current.Bulge);
+                    // Chord / (2 sin (|θ| / 2)) gives the arc radius; the segment's
+                    // signed area is r² (|θ| - sin |θ|) / 2 with bulge sign on θ.
+                    double radius = chord / (2.0 * Math.Sin(Math.Abs(angle) / 2.0));
+                    // Example: bulge 1 on a chord of 2 gives radius 1 and adds (π - 0) / 2 ≈
+                    // 1.571, a half disc, with the sign of the bulge.
+                    area += (Math.Sign(current.Bulge) * radius * radius * (Math.Abs(angle) - Math.Sin(Math.Abs(angle)))) / 2.0;
+                }
+            }
+            // The result is signed: counter-clockwise vertex order gives a positive value,
+            // clockwise a negative one.
+            return area;
+        }
+
+        /// <summary>A hatch's area: the largest flattened loop's area minus
+        /// the areas of the other loops, never below zero.</summary>
+        private static double HatchArea(Hatch hatch)
+        {
+            double area = 0.0;
+            var loopAreas = new List<double>();
+            foreach (CurvePath loop in hatch.Loops)
+            {
+                // Each loop is flattened to points before summing, so curved edges add the area of
+                // their polygon approximation.
+                var points = loop.Flatten(64);
+                double loopArea = 0.0;
+                for (int i = 0; i < points.Count; ++i)
+                {
+                    Vector3d p = points[i], q = points[(i + 1) % points.Count];
+                    loopArea += ((p.X * q.Y) - (q.X * p.Y)) / 2.0;
+                }
+                // Loop direction is dropped here, so holes are recognised only by size, not by
+                // winding.
+                loopAreas.Add(Math.Abs(loopArea));
+            }
+            if (loopAreas.Count > 0)
+            {
+                // After the ascending sort the last entry is the largest loop; every other loop is
+                // treated as a hole in it. Loops of 100, 20 and 10 give 70.
+                loopAreas.Sort();
+                area = loopAreas[^1];
+                for (int i = 0; i < loopAreas.Count - 1; ++i)
+                {
+                    area -= loopAreas[i];
+                }
+            }
+            // Clamps to zero when the smaller loops together exceed the largest, and an empty
+            // hatch also yields zero.
+            return Math.Max(0.0, area);
+        }
+    }
+}

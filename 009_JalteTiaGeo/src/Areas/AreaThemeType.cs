@@ -1,0 +1,5 @@
+namespace JalteTia.Geo.Areas
+{
+    /// <summary>A layer's theme type and its label.</summary>
+    public sealed record AreaThemeType(string TypeName, string Label);
+}

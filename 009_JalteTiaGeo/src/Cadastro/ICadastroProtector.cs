@@ -1,0 +1,14 @@
+using Microsoft.Data.Sqlite;
+using JalteTia.Core.Models;
+
+namespace JalteTia.Geo.Cadastro;
+
+/// <summary>
+/// Unprotect must reverse Protect exactly; the cadastro data depends on the two round-tripping byte
+/// for byte.
+/// </summary>
+public interface ICadastroProtector
+{
+    byte[] Protect(byte[] data);
+    byte[] Unprotect(byte[] data);
+}

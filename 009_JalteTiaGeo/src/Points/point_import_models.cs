@@ -1,0 +1,19 @@
+using JalteTia.Core.Models;
+
+namespace JalteTia.Geo.Points;
+
+public enum PreviewRowKind { Data, Header, Comment, Blank, Discarded, Error }
+
+/// <summary>
+/// Warning comes first here, while SigefSeverity puts Error first, so don't compare their numeric
+/// values.
+/// </summary>
+public enum CheckSeverity { Warning, Error }
+public enum CheckKind { InvalidLine, Duplicate, OutOfZone, Absurd, Outlier, Precision, Solution }
+
+/// <summary>
+/// Rename is zero, so a default duplicate policy keeps both points under different names.
+/// </summary>
+public enum DuplicatePolicy { Rename, Skip, Replace }
+public enum LimitType { Artificial, Natural, Inaccessible }
+public enum PerimeterStart { North, First }

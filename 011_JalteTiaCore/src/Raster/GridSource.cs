@@ -1,0 +1,33 @@
+namespace JalteTia.Core.Raster;
+
+/// <summary>
+/// Unknown is zero, so a default value reads as an unset elevation kind.
+/// </summary>
+public enum DemKind
+{
+	Unknown,
+	Surface,
+	Terrain,
+}
+
+/// <summary>
+/// Node-registered elevation storage.
+/// </summary>
+public interface IDemSource : IDisposable
+{
+	int Width { get; }
+
+	int Height { get; }
+
+	GeoTransform NodeTransform { get; }
+
+	/// <summary>
+	/// Callers keep col below Width and row below Height.
+	/// </summary>
+	float Value(int col, int row);
+
+	/// <summary>
+	/// Fills the span along one row from column x0; x0 plus the span length should not pass Width.
+	/// </summary>
+	void ReadRow(int row, int x0, Span<float> values);
+}

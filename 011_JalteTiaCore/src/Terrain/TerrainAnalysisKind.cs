@@ -1,0 +1,11 @@
+namespace JalteTia.Core.Terrain;
+
+/// <summary>
+/// None is zero, so a default value means no analysis.
+/// </summary>
+public enum TerrainAnalysisKind
+{
+	None,
+	Elevation,
+	Slope,
+}
