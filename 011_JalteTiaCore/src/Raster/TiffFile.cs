@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
+using TiffIfd;
 namespace JalteTia.Core.Raster;
 
 public sealed class TiffFile:IDisposable
@@ -110,7 +111,7 @@ public sealed class TiffFile:IDisposable
         // Reads all entries plus the trailing next-directory offset in one call; valueSize doubles
         // as the width of that offset field (4 bytes classic, 8 BigTIFF).
         var raw=ReadBytes(offset+chainBytesPerEntry,n*entrySize+valueSize);
-        var entries=new Dictionary<ushort,A.B>();
+        var entries=new Dictionary<ushort,IfdEntry>();
         for(int i=0;i<n;i++)
         {
             var e=raw.AsSpan(i*entrySize,entrySize);
@@ -121,8 +122,8 @@ public sealed class TiffFile:IDisposable
             long size=TypeSize(type)*count2;
             // Values no wider than the value field sit inline in the entry; larger ones store a
             // file offset, and ValueOffset -1 marks the inline case for ReadEntryBytes.
-            if(size<=valueSize)entries[tag]=new A.B(type,count2,-1,valueBytes[..valueSize].ToArray());
-            else entries[tag]=new A.B(type,count2,BigTiff?(long)ReadUInt64(valueBytes):ReadUInt32(valueBytes),Array.Empty<byte>());
+            if(size<=valueSize)entries[tag]=new IfdEntry(type,count2,-1,valueBytes[..valueSize].ToArray());
+            else entries[tag]=new IfdEntry(type,count2,BigTiff?(long)ReadUInt64(valueBytes):ReadUInt32(valueBytes),Array.Empty<byte>());
         }
         // The next-directory offset follows the last entry; 0 ends the chain in Parse.
         var tail=raw.AsSpan((int)(n*entrySize));
@@ -131,7 +132,7 @@ public sealed class TiffFile:IDisposable
         long[]subIfds=ReadLongs(dir,330);
         return(dir,next,subIfds);
     }
-    private byte[]ReadEntryBytes(A.B entry)
+    private byte[]ReadEntryBytes(IfdEntry entry)
     {
         long size=TypeSize(entry.Type)*entry.Count;
         return entry.ValueOffset>=0?ReadBytes(entry.ValueOffset,size):[..entry.Inline[..(int)size]];

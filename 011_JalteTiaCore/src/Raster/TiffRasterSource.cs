@@ -30,6 +30,8 @@ public sealed class TiffRasterSource : IRasterSource, IDisposable
     public int Width => Tiff.Main.Width;
     public int Height => Tiff.Main.Height;
     public IReadOnlyList<RasterLevel> Levels { get; }
+    /// <summary>True where pixels can come out transparent: an alpha sample, a mask or a NoData value.</summary>
+    public bool HasTransparency => Tiff.Main.AlphaSample >= 0 || _masks[0] is not null || Tiff.Main.NoData is not null;
     /// <summary>Decoded bytes currently held by the block LRU.</summary>
     public long CachedBytes => _cache.Bytes;
 

@@ -176,22 +176,6 @@ public readonly record struct DitchSample(double Station, double X, double Y, do
 }
 
 /// <summary>
-/// The flow state of a stretch of ditch.
-/// </summary>
-public enum DitchState
-{
-    /// <summary>
-    /// Flowing is ordinal zero, the value a default stretch holds.
-    /// </summary>
-    Flowing,
-    Backwatered,
-    /// <summary>
-    /// Flat corresponds to a grade at or below MinSlope.
-    /// </summary>
-    Flat
-}
-
-/// <summary>
 /// A run of a corridor's ditch that holds one state.
 /// </summary>
 /// <param name="From">

@@ -5,19 +5,6 @@ namespace JalteTia.Core.Terrain;
 using JalteTia.Core.Geometry.Primitives;
 using JalteTia.Core.Model.Editing;
 
-/// <summary>
-/// Only Point names an exact XY destination; linked 3D targets count separately as fixtures.
-/// </summary>
-public enum DrainageTargetKind
-{
-	Auto,
-	Natural,
-	Edge,
-	Larger,
-	/// <summary>2D exact-XY discharge destination. Linked 3D targets are counted separately as fixtures.</summary>
-	Point,
-}
-
 public enum DrainageFlowStatus
 {
 	Ok,

@@ -127,7 +127,7 @@ public sealed class GridModel : ISurfaceModel, ITriangleMesh, IDisposable
         return new(x, y, Node(col, row));
     }
 
-    (double Dx, double Dy) ITriangleMesh.VertexGradient(long v)
+    (double Gx, double Gy) ITriangleMesh.VertexGradient(long v)
     {
         // 노드의 격자 차분을 좌표계 기울기로 돌린다.
         var width = _source.Width;

@@ -18,7 +18,7 @@ public interface ITriangleMesh
     SurfacePoint VertexAt(long v);
 
     // Gradiente do vértice.
-    (double surfaceZ, double pendTangente) VertexGradient(long v);
+    (double Gx, double Gy) VertexGradient(long v);
 
     /// <summary>
     /// k ranges over the three sides of t.
@@ -29,6 +29,6 @@ public interface ITriangleMesh
         => false;
 
     // Gradiente por CANTO: por padrão o gradiente do vértice.
-    (double surfaceZ, double pendTangente) CornerGradient(long t, int k, long v)
+    (double Gx, double Gy) CornerGradient(long t, int k, long v)
         => VertexGradient(v);
 }

@@ -426,10 +426,10 @@ public static class VolumeCalculator
 
         public SlopeInfo? SlopeAt(double x, double y) => ElevationAt(x, y) is var z && double.IsNaN(z) ? null : new SlopeInfo(0, 0);
 
-        public IReadOnlyList<ProfileSample> Profile(IReadOnlyList<(double x, double y)> line) => Array.Empty<ProfileSample>();
+        public IReadOnlyList<ProfileSample> Profile(IReadOnlyList<(double X, double Y)> line) => Array.Empty<ProfileSample>();
         public IReadOnlyList<SurfacePoint> LowestPoints(int max = 100) => Array.Empty<SurfacePoint>();
         public void ForEachTriangle(Action<SurfacePoint, SurfacePoint, SurfacePoint> visit,
-            (double minX, double minY, double maxX, double maxY)? area = null)
+            (double MinX, double MinY, double MaxX, double MaxY)? area = null)
         {
             foreach (var (a, b, c) in _tris)
             {
@@ -437,8 +437,8 @@ public static class VolumeCalculator
                 {
                     // This is a bounding-box rejection only. Triangles that touch the window are
                     // still visited.
-                    if (Math.Max(a.X, Math.Max(b.X, c.X)) < w.minX || Math.Min(a.X, Math.Min(b.X, c.X)) > w.maxX
-                        || Math.Max(a.Y, Math.Max(b.Y, c.Y)) < w.minY || Math.Min(a.Y, Math.Min(b.Y, c.Y)) > w.maxY) continue;
+                    if (Math.Max(a.X, Math.Max(b.X, c.X)) < w.MinX || Math.Min(a.X, Math.Min(b.X, c.X)) > w.MaxX
+                        || Math.Max(a.Y, Math.Max(b.Y, c.Y)) < w.MinY || Math.Min(a.Y, Math.Min(b.Y, c.Y)) > w.MaxY) continue;
                 }
                 visit(a, b, c);
             }

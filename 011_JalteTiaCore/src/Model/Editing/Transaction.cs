@@ -13,10 +13,10 @@ namespace JalteTia.Core.Model.Editing;
 public sealed class Transaction : IDisposable
 {
     private readonly Document _doc;
-    private readonly List<Two.IDocumentOperation> _operations = new();
-    private readonly Dictionary<Entity, Two.Modification> _modifications = new(ReferenceEqualityComparer.Instance);
+    private readonly List<IStepAction> _operations = new();
+    private readonly Dictionary<Entity, ModifyEntityStep> _modifications = new(ReferenceEqualityComparer.Instance);
     private readonly HashSet<Entity> _touched = new(ReferenceEqualityComparer.Instance);
-    private readonly Dictionary<Entity, Two.Modification> _modLookup = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<Entity, ModifyEntityStep> _modLookup = new(ReferenceEqualityComparer.Instance);
     private DocumentChange _change = new();
     private bool _finalized;
     private bool _runReactors;
@@ -44,7 +44,7 @@ public sealed class Transaction : IDisposable
     public Entity? Before(Entity entity) => _modLookup.TryGetValue(entity, out var m) ? m.Before : null;
 
     /// <summary>Entities this transaction has added, in operation order.</summary>
-    public IEnumerable<Entity> AddedEntities => _operations.OfType<Two.ObjectAppended>().Select(a => a.Entity);
+    public IEnumerable<Entity> AddedEntities => _operations.OfType<AddEntityStep>().Select(a => a.Entity);
 
     /// <summary>Every entity this transaction modified, erased or replaced.</summary>
     public IReadOnlyCollection<Entity> TouchedEntities => _touched;
@@ -58,7 +58,7 @@ public sealed class Transaction : IDisposable
             entity.Handle = _doc.AllocateHandle();
         owner.Entities.Add(entity);
         // The index is the slot the entity was just appended to, which is the last one.
-        _operations.Add(new Two.ObjectAppended(owner, entity, owner.Entities.Count - 1));
+        _operations.Add(new AddEntityStep(owner, entity, owner.Entities.Count - 1));
         _change.Note(entity, owner, structural: false);
         return entity;
     }
@@ -133,7 +133,7 @@ public sealed class Transaction : IDisposable
         // The indices were collected in ascending order before removal, so undo can put each
         // entity back at its original slot.
         owner.Entities.RemoveAll(doomed.Contains);
-        _operations.Add(new Two.ObjectRemoved(owner, removed));
+        _operations.Add(new RemoveEntitiesStep(owner, removed));
         foreach (var (_, e) in removed)
         {
             _change.Note(e, owner, structural: true);
@@ -160,8 +160,8 @@ public sealed class Transaction : IDisposable
         replacement.SourceHandle = old.SourceHandle;
         replacement.Replaces = old;
         owner.Entities[index] = replacement;
-        Two.ObjectReplaced.Apply(owner, old, replacement);
-        _operations.Add(new Two.ObjectReplaced(owner, old, replacement));
+        ReplaceEntityStep.MoveSortKey(owner, old, replacement);
+        _operations.Add(new ReplaceEntityStep(owner, old, replacement));
         _touched.Add(old);
         _change.Note(old, owner, structural: true);
         _change.Note(replacement, owner, structural: false);
@@ -179,7 +179,7 @@ public sealed class Transaction : IDisposable
             return;
         }
         // The clone is taken before Invalidate, so the before-image holds the untouched state.
-        var modification = new Two.Modification(owner, entity, entity.Clone());
+        var modification = new ModifyEntityStep(owner, entity, entity.Clone());
         entity.Invalidate();
         _modifications[entity] = modification;
         // TryAdd keeps the earliest snapshot. After a savepoint this entity gets a second
@@ -226,7 +226,7 @@ public sealed class Transaction : IDisposable
     public void Record(Action undo, Action redo, bool regenerate = false)
     {
         Guard();
-        _operations.Add(new Two.UndoAction(undo, redo, regenerate));
+        _operations.Add(new ActionStep(undo, redo, regenerate));
         if (regenerate)
             _change.RequiresFullRegen = true;
     }
@@ -252,7 +252,7 @@ public sealed class Transaction : IDisposable
             _operations[i].Undo(_change);
             // A before-snapshot is dropped only if it belongs to the modification being undone. An
             // older snapshot from before an earlier savepoint stays in place.
-            if (_operations[i] is Two.Modification modification && _modLookup.TryGetValue(modification.Entity, out var current)
+            if (_operations[i] is ModifyEntityStep modification && _modLookup.TryGetValue(modification.Entity, out var current)
                 && ReferenceEquals(current, modification))
                 _modLookup.Remove(modification.Entity);
             _operations.RemoveAt(i);
@@ -291,20 +291,20 @@ public sealed class Transaction : IDisposable
         Guard();
         // Reactors run only when something was touched or added, or when RunReactors forces them.
         // Pure setting changes recorded through Record skip them.
-        if (_runReactors || _touched.Count > 0 || _operations.Any(o => o is Two.ObjectAppended))
+        if (_runReactors || _touched.Count > 0 || _operations.Any(o => o is AddEntityStep))
             _doc.BeforeCommit?.Invoke(this);
 
         // The transaction is finalized before the snapshots are frozen. Reactors above can still
         // add operations, but nothing can after this point.
         _finalized = true;
         StampAddedHere();
-        foreach (var m in _operations.OfType<Two.Modification>())
-            m.Finalize();
+        foreach (var m in _operations.OfType<ModifyEntityStep>())
+            m.CaptureAfter();
         _doc.RecordBefores(this);
         // An empty transaction leaves no step in the undo history, but the change is still
         // announced.
         if (_operations.Count > 0)
-            _doc.Undo.Push(new Editing.UndoHistory.Step(Name, _operations.ToArray(), EchoRegenOnUndo));
+            _doc.Undo.Push(new EditStep(Name, _operations.ToArray(), EchoRegenOnUndo));
         _doc.NotifyChanges(_change, raiseEvent: true);
     }
 
@@ -319,11 +319,11 @@ public sealed class Transaction : IDisposable
         {
             switch (op)
             {
-                case Two.ObjectAppended a:
+                case AddEntityStep a:
                     (added ??= new HashSet<Entity>(ReferenceEqualityComparer.Instance)).Add(a.Entity);
                     break;
-                case Two.ObjectRemoved:
-                case Two.ObjectReplaced:
+                case RemoveEntitiesStep:
+                case ReplaceEntityStep:
                     // A removal or replacement anywhere in the journal stops the scan. No
                     // AddedHere flag is set for any entity.
                     return;
@@ -346,8 +346,8 @@ public sealed class Transaction : IDisposable
             return;
         _finalized = true;
         // The snapshots are finalized before the undo loop runs in reverse.
-        foreach (var m in _operations.OfType<Two.Modification>())
-            m.Finalize();
+        foreach (var m in _operations.OfType<ModifyEntityStep>())
+            m.CaptureAfter();
         for (int i = _operations.Count - 1; i >= 0; i--)
             _operations[i].Undo(_change);
         _doc.RecordBefores(this);
