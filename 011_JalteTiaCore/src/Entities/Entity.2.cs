@@ -26,6 +26,9 @@ namespace JalteTia.Core.Entities
 
         internal void MarkEdited() => _editRevision++;
 
+        /// <summary>Readies a fresh entity to join a block: it replaces nothing.</summary>
+        internal void PrepareForAdd() => Replaces = null;
+
         /// <summary>
         /// Initializes a new entity on the specified layer, applying any scoped
         /// <see cref="EntityDefaults"/>.

@@ -113,7 +113,7 @@ public sealed class Document
         {
             // a trial captured this change for its undo entry; buffer it rather than broadcasting,
             // so nothing reacts to — or persists — a mutation that may be about to be rejected
-            trial.Capture(change);
+            trial.Absorb(change);
             return;
         }
         // a regen-requiring change invalidates every derived copy of the geometry — the render
@@ -127,6 +127,19 @@ public sealed class Document
             MarkModified();
         Changed?.Invoke(this, change);
     }
+
+    /// <summary>Hands a transaction's change on; <paramref name="raiseEvent"/> false (a rollback) announces nothing.</summary>
+    internal void NotifyChanges(DocumentChange change, bool raiseEvent)
+    {
+        if (raiseEvent)
+            Publish(change);
+    }
+
+    /// <summary>Called once a transaction is committed or aborted, its before-snapshots final: it is no longer the active one.</summary>
+    internal void RecordBefores(Transaction transaction) => EndTransaction(transaction);
+
+    /// <summary>Announces the change an undo or redo made.</summary>
+    internal void Dispatch(DocumentChange change, bool reachedSavedState) => Publish(change);
 
     private bool _isModified;
 
@@ -181,7 +194,7 @@ public sealed class Document
         Apply(geo);
         // The record itself skips reactors, then RunReactors is switched on for the transaction as
         // a whole. SetUnits does not set it.
-        tx.Record(() => Apply(before), () => Apply(geo), runReactors: false);
+        tx.Record(() => Apply(before), () => Apply(geo));
         tx.RunReactors = true;
         tx.Commit();
         return true;
@@ -214,7 +227,7 @@ public sealed class Document
 
         using Transaction tx = StartTransaction(localName);
         Apply(after);
-        tx.Record(() => Apply(before), () => Apply(after), runReactors: false);
+        tx.Record(() => Apply(before), () => Apply(after));
         tx.Commit();
         return true;
     }
@@ -231,7 +244,7 @@ public sealed class Document
     /// </summary>
     public void TouchEntity(Entity entity)
     {
-        entity.Touch();
+        entity.MarkEdited();
         MarkModified();
     }
 
@@ -519,7 +532,7 @@ public sealed class Document
         if (string.Equals(Settings.CurrentLayerName, oldName, StringComparison.OrdinalIgnoreCase))
             Settings.CurrentLayerName = newName;
 
-        layer.Touch();
+        layer.RaiseChanged();
         OnLayersChanged();
         return null;
     }

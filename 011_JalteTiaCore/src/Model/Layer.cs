@@ -58,6 +58,9 @@ public sealed class Layer
 
     private string lineTypeName = Linetype.Continuous;
 
+    /// <summary>The name of the standard layer every drawing has.</summary>
+    public const string StandardLayerName = "0";
+
     /// <summary>Plotted line weight of the layer.</summary>
     public LineWeight LineWeight
     {

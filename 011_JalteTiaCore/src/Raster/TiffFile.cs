@@ -25,7 +25,7 @@ public sealed class TiffFile:IDisposable
     /// <summary>
     /// Sorted widest first, so index 0 is the overview closest to full resolution.
     /// </summary>
-    public IReadOnlyList<TiffDirectory>Overviews{get{var list=new List<TiffDirectory>();list.AddRange(Directories.Where(IsOverview).OrderByDescending(d=>d.Width));return new wc<TiffDirectory>(list);}}
+    public IReadOnlyList<TiffDirectory>Overviews{get{var list=new List<TiffDirectory>();list.AddRange(Directories.Where(IsOverview).OrderByDescending(d=>d.Width));return list.AsReadOnly();}}
     /// <summary>
     /// A mask is matched only by identical dimensions; the first supported one wins.
     /// </summary>
@@ -219,7 +219,7 @@ public sealed class TiffFile:IDisposable
         int rowBytes=(int)rowBytesLong,size=rowBytes*h;
         // Absent blocks decode as all zeros of the expected size.
         if(raw.Length==0)return new byte[size];
-        if(d.Compression==7)return TiffCodecs.A(d.JpegTables,raw,w,h,d.SamplesPerPixel);
+        if(d.Compression==7)return TiffCodecs.DecodeJpeg(d.JpegTables,raw,w,h,d.SamplesPerPixel);
         var data=d.Compression switch
         {
             1     =>raw,
@@ -235,7 +235,7 @@ public sealed class TiffFile:IDisposable
         // It runs before horizontal differencing, which works on native integers; the float
         // predictor works on byte lanes in file order, so it is skipped there.
         if(d.BitsPerSample>8&&d.Predictor!=3&&LittleEndian!=BitConverter.IsLittleEndian)
-            TiffCodecs.A(data,d.BitsPerSample/8,size);
+            TiffCodecs.ReverseChunks(data,d.BitsPerSample/8,size);
         if(d.Predictor==2)TiffCodecs.UndoHorizontalPredictor(data,w,h,spp,d.BitsPerSample,rowBytes);
         else if(d.Predictor==3)TiffCodecs.UndoFloatPredictor(data,w,h,spp,d.BitsPerSample/8,rowBytes);
         return data;

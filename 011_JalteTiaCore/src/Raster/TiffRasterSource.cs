@@ -209,7 +209,7 @@ public sealed class TiffRasterSource : IRasterSource, IDisposable
                     Tiff.ReadAt(pos, scratch.AsSpan(0, read));
             }
             if (dir.BitsPerSample > 8 && Tiff.LittleEndian != BitConverter.IsLittleEndian)
-                TiffCodecs.SwapInPlace(scratch, dir.BitsPerSample / 8, scratch.Length);
+                TiffCodecs.ReverseChunks(scratch, dir.BitsPerSample / 8, scratch.Length);
             var rgba = TiffPixels.ToRgba(dir, [scratch], count, 1, rangeOverride, null, false);
             rgba.CopyTo(output.AsSpan((int)(((long)(row - y) * width + (x0 - x)) * 4)));
         }

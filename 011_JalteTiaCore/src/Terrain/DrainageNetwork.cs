@@ -88,7 +88,7 @@ public sealed record DrainageNetworkRoute
     /// <summary>The state the drain is in, at the moment it was built.</summary>
     public DrainageFlowStatus Flow { get; init; }
 
-    /// <summary>Why, in a sentence, where <see cref="Flow"/> is not <see cref="DrainageFlowStatus.WillFlow"/>.</summary>
+    /// <summary>Why, in a sentence, where <see cref="Flow"/> is not <see cref="DrainageFlowStatus.Ok"/>.</summary>
     public string FlowReason { get; init; } = string.Empty;
 
     /// <summary>The catchment, by label, where a single drain collects <b>all</b> of its water.</summary>
@@ -148,7 +148,7 @@ public sealed record DrainageNetworkRoute
             return DitchState.Rising;
         //  And one that will never move is dug whatever the ground is doing: no
         //  amount of raising its level will start it.
-        return state != DitchState.Slow && Flow == DrainageFlowStatus.WillFlow ? DitchState.Flows : DitchState.Slow;
+        return state != DitchState.Slow && Flow == DrainageFlowStatus.Ok ? DitchState.Flows : DitchState.Slow;
     }
 
     /// <summary>The same drain, split where the state changes and where the ground

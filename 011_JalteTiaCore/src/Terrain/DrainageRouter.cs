@@ -153,7 +153,7 @@ public static class DrainageRouter
             var stretches = new List<DitchStretch>();
             for (var i = 1; i < samples.Count; i++)
             {
-                if (states[i] == DitchState.Normal) continue;
+                if (states[i] == DitchState.Flows) continue;
                 var first2 = i;
                 while (i + 1 < samples.Count && states[i + 1] == states[first2]) i++;
                 // Each stretch starts at the sample before its first flagged one, so it covers the

@@ -453,7 +453,7 @@ public sealed class GridModel : ISurfaceModel, ITriangleMesh, IDisposable
             .OrderBy(n => n.Z)
             .Take(max)
             .ToList();
-        return new WorkTracked<SurfacePoint>(ranked);
+        return ranked.AsReadOnly();
 
         void ReadNodes(double[] into, int row)
         {

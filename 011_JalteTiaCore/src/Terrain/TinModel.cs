@@ -244,7 +244,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
             // A single vertex makes no segment, so it is skipped.
             if (n < 2) { continue; }
             pelrimex.Clear();
-            if (b.Kind == BreaklineKind.SpotStone)
+            if (b.Kind == TerrainBreakline.Proximity)
             {
                 // With no survey points there is nothing to snap to, so the line is reported with
                 // its first vertex's x and y and then dropped.
@@ -266,7 +266,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
             }
             else
             {
-                double step = b.Kind == BreaklineKind.TopSurface ? spacing : 0;
+                double step = b.Kind == TerrainBreakline.Contour ? spacing : 0;
                 bool havePrev = false;
                 double prevX = 0, prevY = 0;
                 double prevE = 0;
@@ -322,7 +322,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
             var segs = new List<double>();
             foreach (var b in bs)
             {
-                if (b.Kind != BreaklineKind.TopSurface) { continue; }
+                if (b.Kind != TerrainBreakline.Contour) { continue; }
                 for (int i = 0; i + 1 < b.VertexCount; i++)
                 {
                     double dx = b.Vertices[((i + 1) * 3) + 0] - b.Vertices[(i * 3) + 0], dy = b.Vertices[((i + 1) * 3) + 1] - b.Vertices[(i * 3) + 1];
@@ -464,17 +464,16 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
     {
         JalteTia.Core.Work.LongWork.Step(TerrainResources.ApplyingBreaklinesStep, 0.6);
 
-        var cut = new Delaunay.ConstrainedMesh(px, py, pz, tri, hal, null, null);
-        // The flag arguments here and in WithBoundaries differ, and the crease layer read below
-        // comes from this insertion; the ConstrainedMesh code is not shown, so their exact meaning
-        // is left open.
-        foreach (var (p, q) in segments) { cut.ConstrainSegment(p, q, true, false); }
+        var cut = new JalteTia.Core.Rhino.Laminar.LaminarSolver(px, py, pz, tri, hal, null, null);
+        // Breaklines go in as crease edges with the Delaunay property restored around them;
+        // WithBoundaries inserts its edges as cut edges instead.
+        foreach (var (p, q) in segments) { cut.InsertEdge(p, q, true, false); }
         if (cut.Failed > 0) { warnings.Add(new TinWarning(cut.Failed + TerrainResources.BreaklineConstraintsFailed, double.NaN, double.NaN)); }
         if (flatFill)
         {
             // Flat-area minimisation runs only after all breaklines are in place, since it works
             // on the constrained mesh.
-            int plain = cut.MinimizeFlatAreas();
+            int plain = cut.ReduceFlatTriangles();
             if (plain > 0) { warnings.Add(new TinWarning(plain + TerrainResources.FlatAreasMinimized, double.NaN, double.NaN)); }
         }
 
@@ -518,7 +517,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
         var warnings = new List<TinWarning>(Warnings);
         // The constrained mesh starts from this model's arrays together with its active flags and
         // creases; the result below is built from arrays copied out of it.
-        var cut = new Delaunay.ConstrainedMesh(xs, ys, zs, triangles, halfedges, active, creaseEdges);
+        var cut = new JalteTia.Core.Rhino.Laminar.LaminarSolver(xs, ys, zs, triangles, halfedges, active, creaseEdges);
         var edges = new List<(int A, int B)>();
         var hits = new List<CrossingHit>();
         foreach (var ring in SplitAtCrossings(rings.Select(r => r.Ring).ToList()))
@@ -546,7 +545,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
                 }
             }
         }
-        foreach (var (p, q) in edges) { cut.ConstrainSegment(p, q, false, true); }
+        foreach (var (p, q) in edges) { cut.InsertEdge(p, q, false, true); }
 
         int count = cut.Active.Count;
         var keep = new bool[count];
@@ -620,8 +619,8 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
             foreach (var (kind, ring) in rings)
             {
                 bool hit = InsideRing(ring, x, y);
-                if (kind == BoundaryKind.Exclude) { inside = inside && !hit; }
-                else if (kind == BoundaryKind.Include) { inside |= hit; }
+                if (kind == TerrainBoundary.Hide) { inside = inside && !hit; }
+                else if (kind == TerrainBoundary.Show) { inside |= hit; }
                 else { inside &= hit; }
             }
             return inside;
@@ -889,7 +888,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
         // breaklines only contribute vertices.
         if (segments != null && segments.Count > 0 && tri.Length != 0)
         {
-            (tri, half, crease) = ApplyBreaklines(x, y, z, tri, half, segments, options.MinimizeFlatAreas && breaklines!.Any(b => b.Kind == BreaklineKind.TopSurface), warnings);
+            (tri, half, crease) = ApplyBreaklines(x, y, z, tri, half, segments, options.MinimizeFlatAreas && breaklines!.Any(b => b.Kind == TerrainBreakline.Contour), warnings);
         }
 
         var activeTriangles = new bool[tri.Length / 3];

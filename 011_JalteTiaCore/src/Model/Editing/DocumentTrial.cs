@@ -31,7 +31,7 @@ public sealed class DocumentTrial
         _reference = new HashSet<Entity>(_space.Entities, ReferenceEqualityComparer.Instance);
         _handleSeed = document.HandleSeed;
         _documentModified = document.IsModified;
-        document.Undo.Begin(name);
+        document.Undo.BeginGroup(name);
     }
 
     public bool Unsupported { get; private set; }
@@ -75,10 +75,9 @@ public sealed class DocumentTrial
             .Select(e => (e, e.Clone()))
             .ToList();
 
-        var outcome = new DocumentChange();
-        // An empty change is committed, so the trial closes the undo step it opened without
-        // recording edits.
-        _document.Undo.Commit(outcome);
+        // The undo step the trial opened is closed; the aborted transaction left it empty, so it
+        // is dropped without recording edits.
+        _document.Undo.EndGroup();
         _document.Trial = null;
         // The handle seed and modified flag are restored, so the trial leaves no lasting effect on
         // them.

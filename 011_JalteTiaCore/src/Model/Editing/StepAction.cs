@@ -32,13 +32,13 @@ sealed class AddEntityStep : IStepAction
     // prefer the recorded index, fall back to a scan.
     int at = _index < _block.Entities.Count && ReferenceEquals(_block.Entities[_index], _entity) ? _index : _block.Entities.IndexOf(_entity);
     if (at >= 0) _block.Entities.RemoveAt(at);
-    changes.Removed(_entity, _block);
+    changes.Add(_entity, _block, erase: true);
   }
   public void Redo(DocumentChange changes)
   {
     // Clamped so a shorter list does not throw; the entity then goes at the end.
     _block.Entities.Insert(Math.Min(_index, _block.Entities.Count), _entity);
-    changes.Added(_entity, _block);
+    changes.Add(_entity, _block, erase: false);
   }
 }
 
@@ -65,7 +65,7 @@ sealed class RemoveEntitiesStep : IStepAction
       int target = e.Index;
       while (combined.Count < target && liveIdx < live.Count) combined.Add(live[liveIdx++]);
       combined.Add(e.Entity);
-      changes.Added(e.Entity, _block);
+      changes.Add(e.Entity, _block, erase: false);
     }
     while (liveIdx < live.Count) combined.Add(live[liveIdx++]);
     live.Clear();
@@ -77,7 +77,7 @@ sealed class RemoveEntitiesStep : IStepAction
     var removedSet = new HashSet<Entity>(_removed.Select(r => r.Entity), ReferenceEqualityComparer.Instance);
     _block.Entities.RemoveAll(removedSet.Contains);
     foreach (var e in _removed)
-      changes.Removed(e.Entity, _block);
+      changes.Add(e.Entity, _block, erase: true);
   }
 }
 
@@ -102,8 +102,8 @@ sealed class ReplaceEntityStep : IStepAction
     if (at >= 0) _block.Entities[at] = add;
     else _block.Entities.Add(add);
     MoveSortKey(_block, remove, add);
-    changes.Removed(remove, _block);
-    changes.Added(add, _block);
+    changes.Add(remove, _block, erase: true);
+    changes.Add(add, _block, erase: false);
   }
 
   /// <summary>
@@ -156,13 +156,13 @@ sealed class ModifyEntityStep : IStepAction
     // even if CaptureAfter was never called.
     CaptureAfter();
     _entity.RestoreFrom(_before);
-    changes.Changed(_entity, _block);
+    changes.Add(_entity, _block);
   }
   public void Redo(DocumentChange changes)
   {
     if (_addedHere) return;
     _entity.RestoreFrom(_after);
-    changes.Changed(_entity, _block);
+    changes.Add(_entity, _block);
   }
 }
 

@@ -59,7 +59,7 @@ public sealed class Transaction : IDisposable
         owner.Entities.Add(entity);
         // The index is the slot the entity was just appended to, which is the last one.
         _operations.Add(new AddEntityStep(owner, entity, owner.Entities.Count - 1));
-        _change.Note(entity, owner, structural: false);
+        _change.Add(entity, owner, erase: false);
         return entity;
     }
 
@@ -136,7 +136,7 @@ public sealed class Transaction : IDisposable
         _operations.Add(new RemoveEntitiesStep(owner, removed));
         foreach (var (_, e) in removed)
         {
-            _change.Note(e, owner, structural: true);
+            _change.Add(e, owner, erase: true);
             _touched.Add(e);
         }
     }
@@ -163,8 +163,8 @@ public sealed class Transaction : IDisposable
         ReplaceEntityStep.MoveSortKey(owner, old, replacement);
         _operations.Add(new ReplaceEntityStep(owner, old, replacement));
         _touched.Add(old);
-        _change.Note(old, owner, structural: true);
-        _change.Note(replacement, owner, structural: false);
+        _change.Add(old, owner, erase: true);
+        _change.Add(replacement, owner, erase: false);
         return replacement;
     }
 
@@ -175,19 +175,19 @@ public sealed class Transaction : IDisposable
         owner ??= space(entity);
         if (_modifications.ContainsKey(entity))
         {
-            _change.Note(entity, owner);
+            _change.Add(entity, owner);
             return;
         }
         // The clone is taken before Invalidate, so the before-image holds the untouched state.
         var modification = new ModifyEntityStep(owner, entity, entity.Clone());
-        entity.Invalidate();
+        entity.MarkEdited();
         _modifications[entity] = modification;
         // TryAdd keeps the earliest snapshot. After a savepoint this entity gets a second
         // Modification, but Before still returns the first one.
         _modLookup.TryAdd(entity, modification);
         _touched.Add(entity);
         _operations.Add(modification);
-        _change.Note(entity, owner);
+        _change.Add(entity, owner);
     }
 
     /// <summary>

@@ -173,7 +173,7 @@ public sealed class UndoHistory
     if (_preview is not null)
     {
       // The document trial is aborted before throwing so the document is not left mid-edit.
-      _doc.Trial?.Abort();
+      _doc.Trial?.Finish();
       throw new InvalidOperationException("Cannot modify document while a preview session is active. " +
                                           "End the command's inner try-block (via OnCommit / OnCancel) first.");
     }

@@ -317,7 +317,7 @@ namespace JalteTia.Core.Rhino.Laminar
                             var second = Tri[Next(edge)];
                             var apex = Tri[Prev(edge)];
                             var opposite = Tri[Prev(Half[edge])];
-                            if (!Terrain.Delaunay.A(X[first], Y[first], X[second], Y[second], X[apex], Y[apex], X[opposite], Y[opposite]) || !CanFlip(edge))
+                            if (!Terrain.Delaunay.InCircle(X[first], Y[first], X[second], Y[second], X[apex], Y[apex], X[opposite], Y[opposite]) || !CanFlip(edge))
                                 continue;
                             Flip(edge);
                             // After a flip the new diagonal replaces the old pair so later passes

@@ -1,0 +1,64 @@
+// Getters the callers use and no table holds; each returns its own name.
+namespace wa;
+
+internal partial class aab
+{
+    public static string fq() => nameof(fq);
+    public static string fR() => nameof(fR);
+    public static string fr() => nameof(fr);
+    public static string fS() => nameof(fS);
+    public static string fs() => nameof(fs);
+    public static string fT() => nameof(fT);
+    public static string ft() => nameof(ft);
+    public static string fU() => nameof(fU);
+    public static string fu() => nameof(fu);
+    public static string pK() => nameof(pK);
+    public static string pk() => nameof(pk);
+    public static string Pb() => nameof(Pb);
+    public static string pL() => nameof(pL);
+    public static string pM() => nameof(pM);
+    public static string pl() => nameof(pl);
+    public static string pN() => nameof(pN);
+    public static string pm() => nameof(pm);
+    public static string Pz() => nameof(Pz);
+    public static string pn() => nameof(pn);
+    public static string pB() => nameof(pB);
+    public static string pa() => nameof(pa);
+    public static string pO() => nameof(pO);
+    public static string po() => nameof(po);
+    public static string pp() => nameof(pp);
+    public static string pP() => nameof(pP);
+    public static string pQ() => nameof(pQ);
+    public static string pq() => nameof(pq);
+    public static string ia() => nameof(ia);
+    public static string It() => nameof(It);
+    public static string iT() => nameof(iT);
+    public static string iL() => nameof(iL);
+    public static string pz() => nameof(pz);
+    public static string hn() => nameof(hn);
+    public static string eP() => nameof(eP);
+    public static string eo() => nameof(eo);
+    public static string ep() => nameof(ep);
+    public static string eQ() => nameof(eQ);
+    public static string Ot() => nameof(Ot);
+    public static string OU() => nameof(OU);
+    public static string eq() => nameof(eq);
+    public static string eR() => nameof(eR);
+    public static string er() => nameof(er);
+    public static string Mw() => nameof(Mw);
+    public static string MX() => nameof(MX);
+    public static string Mx() => nameof(Mx);
+    public static string JN() => nameof(JN);
+    public static string MY() => nameof(MY);
+    public static string My() => nameof(My);
+    public static string JP() => nameof(JP);
+    public static string MZ() => nameof(MZ);
+    public static string Mz() => nameof(Mz);
+    public static string mA() => nameof(mA);
+    public static string ma() => nameof(ma);
+    public static string mB() => nameof(mB);
+    public static string mb() => nameof(mb);
+    public static string mC() => nameof(mC);
+    public static string HE() => nameof(HE);
+    public static string mc() => nameof(mc);
+}
