@@ -316,10 +316,10 @@ public sealed class RasterImage : Entity
                    PixelHeight.ToString(Strings.FmtPixelCount, System.Globalization.CultureInfo.InvariantCulture);
         yield return new EntityProperty(Strings.CatImage, Strings.PropPath, FilePath);
         yield return new EntityProperty(Strings.CatImage, Strings.PropImageSize, size);
-        yield return new EntityProperty(Strings.CatGeometry, Strings.PropInsertPoint, Fmt(InsertPoint));
+        yield return new EntityProperty(Strings.CatGeometry, Strings.PropInsertPoint, F(InsertPoint));
         // Shown as the world length of the whole image edge, not of a single pixel.
-        yield return new EntityProperty(Strings.CatGeometry, Strings.PropUVector, Fmt(UVector.Length * PixelWidth));
-        yield return new EntityProperty(Strings.CatGeometry, Strings.PropVVector, Fmt(VVector.Length * PixelHeight));
+        yield return new EntityProperty(Strings.CatGeometry, Strings.PropUVector, F(UVector.Length * PixelWidth));
+        yield return new EntityProperty(Strings.CatGeometry, Strings.PropVVector, F(VVector.Length * PixelHeight));
         yield return new EntityProperty(Strings.CatImage, Strings.PropClipping, ClippingOn ? Strings.Yes : Strings.No);
         yield return new EntityProperty(Strings.CatImage, Strings.PropTransparent, Transparent ? Strings.Yes : Strings.No);
     }

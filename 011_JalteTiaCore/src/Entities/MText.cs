@@ -185,14 +185,14 @@ public sealed class MText : Entity
         Vector3d normal = PlanarTransform.TransformNormal(Normal, m);
         Vector3d xTransformed = m.TransformVector(xAxis).Normalize();
         // Under a mirror the transformed X axis would show text reversed, so an angle is chosen
-        // through Text.MirrorAngle from the old and new OCS angles.
+        // through Text.NearestTwin from the old and new OCS angles.
         if (PlanarTransform.IsReflection(m))
         {
             Matrix3d normalFrame = Ocs.FromWorld(normal);
             double oldAngle = Math.Atan2(normalFrame.TransformVector(xAxis).Y, normalFrame.TransformVector(xAxis).X);
             double newAngle = Math.Atan2(normalFrame.TransformVector(xTransformed).Y,
                 normalFrame.TransformVector(xTransformed).X);
-            double angle = Text.MirrorAngle(PlanarTransform.NormalizeAngle(oldAngle),
+            double angle = Text.NearestTwin(PlanarTransform.NormalizeAngle(oldAngle),
                 PlanarTransform.NormalizeAngle(newAngle));
             // The chosen angle is rebuilt in the OCS of the transformed normal so the new X axis
             // lies in the new text plane.

@@ -47,6 +47,15 @@ public readonly record struct Matrix3d(
     public double Determinant =>
         M00 * (M11 * M22 - M12 * M21) - M01 * (M10 * M22 - M12 * M20) + M02 * (M10 * M21 - M11 * M20);
 
+    /// <summary>The images of the unit axes (the columns of the linear part) and of the origin.</summary>
+    public Vector3d XAxis => new(M00, M10, M20);
+    public Vector3d YAxis => new(M01, M11, M21);
+    public Vector3d ZAxis => new(M02, M12, M22);
+    public Vector3d Origin => new(M03, M13, M23);
+
+    /// <summary>The length factor the transform applies in plan (square root of the XY area factor).</summary>
+    public double PlanScale => Math.Sqrt(Math.Abs(M00 * M11 - M01 * M10));
+
     /// <summary>True where the transform flips the XY plane.</summary>
     public bool IsMirroredInPlan => M00 * M11 - M01 * M10 < 0;
 

@@ -114,10 +114,9 @@ namespace JalteTia.Core.Model
 					foreach (Matrix3d transform in insert.GetBlockTransforms())
 					{
 						BlockDefinition? block = insert.Block;
-						EntityContext forBlock = resolved;
 						// The block transform is composed onto the context's transform, so
 						// placements accumulate down nested inserts.
-						forBlock.Transform = resolved.Transform * transform;
+						EntityContext forBlock = resolved with { Transform = resolved.Transform * transform };
 						Walk(block, forBlock, master, visitor);
 					}
 					break;
@@ -125,8 +124,7 @@ namespace JalteTia.Core.Model
 				// Only a dimension with a block has geometry to walk. A dimension without one
 				// falls through to the next case and draws nothing.
 				case Dimension { Block: { } block }:
-					EntityContext forDimension = resolved;
-					forDimension.Transform = resolved.Transform * ((Dimension)entity).BlockTransform;
+					EntityContext forDimension = resolved with { Transform = resolved.Transform * ((Dimension)entity).BlockTransform };
 					Walk(block, forDimension, master, visitor);
 					break;
 
@@ -182,24 +180,20 @@ namespace JalteTia.Core.Model
 			// for.
 			if (!ShowTransparency)
 			{
-				color.TransparencyLayer = null;
-				color.FixedTransparency = 0;
+				color = color with { TransparencyLayer = null, FixedTransparency = 0 };
 			}
 			else if (entity.Transparency.IsByLayer)
 			{
-				color.TransparencyLayer = layer;
-				color.FixedTransparency = 0;
+				color = color with { TransparencyLayer = layer, FixedTransparency = 0 };
 			}
 			else if (entity.Transparency.IsByBlock)
 			{
 				// Wherever the entity draws, its block is what asked to be drawn there.
-				color.TransparencyLayer = parent?.Color.TransparencyLayer;
-				color.FixedTransparency = parent?.Color.FixedTransparency ?? 0;
+				color = color with { TransparencyLayer = parent?.Color.TransparencyLayer, FixedTransparency = parent?.Color.FixedTransparency ?? 0 };
 			}
 			else
 			{
-				color.TransparencyLayer = null;
-				color.FixedTransparency = entity.Transparency.Percent;
+				color = color with { TransparencyLayer = null, FixedTransparency = entity.Transparency.Percent };
 			}
 
 			string lineTypeName;
@@ -224,7 +218,7 @@ namespace JalteTia.Core.Model
 				Color: color,
 				LineTypeName: lineTypeName,
 				LineWeight: lineWeight,
-				MasterEntity: master,
+				Root: master,
 				Depth: depth);
 		}
 	}

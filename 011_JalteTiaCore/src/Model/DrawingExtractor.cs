@@ -162,7 +162,7 @@ public sealed class DrawingExtractor
         this.Copy(entity.LineTypeName);
         switch (copy)
         {
-            case Text text:
+            case Entities.Text text:
                 text.Style = this.Copy(text.Style);
                 break;
             case MText mtext:

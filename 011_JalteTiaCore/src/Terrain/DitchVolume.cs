@@ -161,10 +161,9 @@ public sealed class CarvedSurfaceModel : ISurfaceModel
 
     private SurfacePoint Lower(SurfacePoint p)
     {
-        var result = p;
         // Only vertices are lowered, so between vertices the trench shape is approximated
         // linearly; this is why crossing triangles are subdivided.
-        result.Z = Math.Min(p.Z, carver.DitchZ(p.X, p.Y));
+        var result = p with { Z = Math.Min(p.Z, carver.DitchZ(p.X, p.Y)) };
         return result;
     }
 

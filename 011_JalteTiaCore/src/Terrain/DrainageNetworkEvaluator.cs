@@ -261,9 +261,9 @@ public static class DrainageNetworkEvaluator
             // A route that misses the basin or has no study keeps id 0 and drained volume 0.
             route = route with { AccumulationId = drains, DrainedVolume = daylight };
             // A joined route's destination names the route it joins and the station there.
-            route.Destination = joins[n] == 0
+            route = route with { Destination = joins[n] == 0
                 ? plan.Destination
-                : Localized.Localization.DestinationRoute(joins[n], DrainageRouter.StationLabel(join[n]));
+                : Localized.Localization.DestinationRoute(joins[n], DrainageRouter.StationLabel(join[n])) };
             result[n] = new DrainageNetworkRoute
             {
                 Plan = plan, Route = route, JoinStation = entering,

@@ -158,9 +158,9 @@ public sealed class GridModel : ISurfaceModel, ITriangleMesh, IDisposable
         _transform = source.NodeTransform;
 
         var detNT = _transform.Determinant;
-        // The inverse is (E, -B, -D, b_) / det. A zero determinant makes every entry infinite or
+        // The inverse is (E, -B, -D, A) / det. A zero determinant makes every entry infinite or
         // NaN.
-        _inverse = (_transform.E / detNT, -_transform.B / detNT, -_transform.D / detNT, _transform.b_ / detNT);
+        _inverse = (_transform.E / detNT, -_transform.B / detNT, -_transform.D / detNT, _transform.A / detNT);
 
         // Fewer than three vertices cannot enclose an area, so no clipping is applied in that
         // case.
@@ -199,7 +199,7 @@ public sealed class GridModel : ISurfaceModel, ITriangleMesh, IDisposable
         // The linear part is scaled by stride so that a coarse node lands on the same world point
         // as its original node. The origin (C, F) stays the same.
         var t = new GeoTransform(
-            _transform.C, _transform.b_ * stride, _transform.B * stride,
+            _transform.C, _transform.A * stride, _transform.B * stride,
             _transform.F, _transform.D * stride, _transform.E * stride);
         // The clip polygon is in world coordinates, so it can be passed through unchanged.
         return new(new ArrayDemSource(cols, rows, t, data), _clip, Kind);
@@ -597,10 +597,10 @@ public sealed class GridModel : ISurfaceModel, ITriangleMesh, IDisposable
     {
         // The grid deltas are mapped through the linear part, so the area is in world units. It is
         // half the length of the cross product.
-        var ux = _transform.b_ * (bx - ax) + _transform.B * (by - ay);
+        var ux = _transform.A * (bx - ax) + _transform.B * (by - ay);
         var uy = _transform.D * (bx - ax) + _transform.E * (by - ay);
         var uz = bz - az;
-        var vx = _transform.b_ * (cx_ - ax) + _transform.B * (cy_ - ay);
+        var vx = _transform.A * (cx_ - ax) + _transform.B * (cy_ - ay);
         var vy = _transform.D * (cx_ - ax) + _transform.E * (cy_ - ay);
         var vz = cz - az;
 

@@ -278,7 +278,7 @@ public static class SurfaceRegions
         {
             double area = parts.Sum(p => p.Area[c]);
             var segments = parts.SelectMany(p => p.Cross[c])
-                .OrderBy(s => s.v1.a_).ThenBy(s => s.v1.B).ThenBy(s => s.v2.a_).ToList();
+                .OrderBy(s => s.v1.A).ThenBy(s => s.v1.B).ThenBy(s => s.v2.A).ToList();
             if (segments.Count == 0) continue;
             // Chains with fewer than three points enclose no area and are dropped.
             var chains = SegmentChainer.Join(segments)

@@ -22,10 +22,10 @@ public static class TerrainEdits
         {
             switch (edit.Op)
             {
-                case TerrainEdit.OpDeleteTriangle:
+                case TerrainEdit.DeleteTriangle:
                     tin.DeleteTriangleAt(edit.X1, edit.Y1);
                     break;
-                case TerrainEdit.OpSwapEdge:
+                case TerrainEdit.SwapEdge:
                     tin.SwapEdge(edit.X1, edit.Y1, edit.X2, edit.Y2);
                     break;
             }
@@ -42,7 +42,7 @@ public static class TerrainEdits
         // Excluded XY positions, keyed at 1/1000 resolution, are dropped before the build.
         var excludedKeys = new HashSet<(long X, long Y)>(
             def.Edits
-                .Where(e => e.Op == TerrainEdit.OpExcludePoint)
+                .Where(e => e.Op == TerrainEdit.DeletePoint)
                 .Select(e => ((long)Math.Round(e.X1 * 1000), (long)Math.Round(e.Y1 * 1000))));
         IReadOnlyList<SurfacePoint> candidates = points;
         if (excludedKeys.Count > 0)
@@ -59,10 +59,10 @@ public static class TerrainEdits
         {
             switch (edit.Op)
             {
-                case TerrainEdit.OpDeleteTriangle:
+                case TerrainEdit.DeleteTriangle:
                     tin.DeleteTriangleAt(edit.X1, edit.Y1);
                     break;
-                case TerrainEdit.OpSwapEdge:
+                case TerrainEdit.SwapEdge:
                     tin.SwapEdge(edit.X1, edit.Y1, edit.X2, edit.Y2);
                     break;
             }

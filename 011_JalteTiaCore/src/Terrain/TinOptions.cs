@@ -2,15 +2,14 @@ namespace JalteTia.Core.Terrain;
 
 public sealed record TinBuildOptions
 {
-    public required double MaxEdgeLength { get; init; }
+    public double MaxEdgeLength { get; init; }
     /// <summary>
-    /// Both this and MinimizeFlatAreas are required, so the default true is always overwritten by
-    /// the initializer.
+    /// This and MinimizeFlatAreas default to true; the numeric options default to 0.
     /// </summary>
-    public required bool AutoTrim { get; init; } = true;
-    public required double MinBorderAngle { get; init; }
-    public required double ContourSpacing { get; init; }
-    public required bool MinimizeFlatAreas { get; init; } = true;
+    public bool AutoTrim { get; init; } = true;
+    public double MinBorderAngle { get; init; }
+    public double ContourSpacing { get; init; }
+    public bool MinimizeFlatAreas { get; init; } = true;
 }
 
 public sealed record TinWarning(string Text, double X, double Y);

@@ -31,8 +31,6 @@ public static class MTextFormat
             ObliqueAngle: style?.ObliqueAngle ?? 0.0,
             Tracking: 1.0,
             Color: null,
-            Bold: false,
-            Italic: false,
             Underline: false,
             VerticalAlignment: MTextVerticalAlignment.Bottom);
     }
@@ -155,7 +153,7 @@ public static class MTextFormat
             _paragraphs.Add(_para);
             // The new paragraph keeps the active character format; open groups are not closed at a
             // break.
-            _para = _para.NextParagraph(_fmt);
+            _para = _para.Clone(_fmt);
         }
 
         /// <summary>Emits a tab alignment token in the current format.</summary>
