@@ -5,7 +5,7 @@ internal static class Strings
 {
     public const string Entity_MTEXT = nameof(Entity_MTEXT);
     public const string Entity_MTextDisplay = nameof(Entity_MTextDisplay);
-    public const string NewLine = nameof(NewLine);
+    public const string NewLine = "\n";
     public const string Property_Text = nameof(Property_Text);
     public const string Property_Style = nameof(Property_Style);
     public const string Property_Height = nameof(Property_Height);

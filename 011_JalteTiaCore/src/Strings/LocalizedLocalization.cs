@@ -3,7 +3,7 @@ namespace JalteTia.Core.Localized;
 
 internal static class Localization
 {
-    public const string NetworkReasonSeparator = nameof(NetworkReasonSeparator);
+    public const string NetworkReasonSeparator = "; ";
     public static string NetworkPondAbove(params object?[] args) => nameof(NetworkPondAbove);
     public static string NetworkPondShallow(params object?[] args) => nameof(NetworkPondShallow);
     public static string NetworkJoinAbove(params object?[] args) => nameof(NetworkJoinAbove);

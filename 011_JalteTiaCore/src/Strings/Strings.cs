@@ -13,7 +13,7 @@ internal static class Strings
     public const string Yes = nameof(Yes);
     public const string No = nameof(No);
     public const string EntImage = nameof(EntImage);
-    public const string FmtPixelCount = nameof(FmtPixelCount);
+    public const string FmtPixelCount = "0";
     public const string TimesGlyph = nameof(TimesGlyph);
     public const string CatImage = nameof(CatImage);
     public const string PropPath = nameof(PropPath);

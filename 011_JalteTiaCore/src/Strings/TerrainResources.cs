@@ -13,13 +13,13 @@ internal static class TerrainResources
     public const string ApplyingBoundariesStep = nameof(ApplyingBoundariesStep);
     public const string BoundaryConstraintsFailed = nameof(BoundaryConstraintsFailed);
     public const string DuplicatePointPrefix = nameof(DuplicatePointPrefix);
-    public const string ElevationFormat = nameof(ElevationFormat);
+    public const string ElevationFormat = "0.000";
     public const string DuplicatePointSeparator = nameof(DuplicatePointSeparator);
     public const string DuplicatePointSuffix = nameof(DuplicatePointSuffix);
     public const string DuplicatePointsMerged = nameof(DuplicatePointsMerged);
-    public const string ProgressCulture = nameof(ProgressCulture);
+    public const string ProgressCulture = "pt-BR";
     public const string TriangulatingPrefix = nameof(TriangulatingPrefix);
-    public const string CountFormat = nameof(CountFormat);
+    public const string CountFormat = "N0";
     public const string TriangulatingSuffix = nameof(TriangulatingSuffix);
     public const string PointsSkipped = nameof(PointsSkipped);
 }
