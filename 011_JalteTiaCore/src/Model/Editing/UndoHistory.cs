@@ -426,8 +426,9 @@ public sealed class UndoHistory
   private void DispatchUndo(List<IEntry> disposed, DocumentChange dc)
   {
     HasUndone = true;
-    // The popped list, newest first, becomes the redo stack, replacing any earlier redo entries.
-    _undone = disposed;
+    // The popped list, newest first, goes after the entries undone before it, so Redo (which takes
+    // from the end) replays the oldest undone entry first and an earlier undo stays redoable.
+    _undone = [.. _undone, .. disposed];
     _doc.Dispatch(dc, reachedSavedState: true);
   }
 
