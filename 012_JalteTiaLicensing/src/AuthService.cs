@@ -5,6 +5,8 @@ public enum LoginStepKind
     Done,
     NeedsCode,
     Error,
+    // Nome que o app (splash) usa para o passo concluído.
+    Result = Done,
 }
 
 /// <summary>
@@ -22,6 +24,9 @@ public enum AuthStatus
     SessionEnded,
     NoConnection,
     ServerError,
+    // Os mesmos casos com os nomes que LicenseMonitor usa.
+    Offline = NoConnection,
+    RateLimited = TooManyAttempts,
 }
 
 /// <summary>

@@ -18,6 +18,11 @@ public enum LicenseProblem
     OutroComputador,
     Vencida,
     EmitidaNoFuturo,
+    // Os mesmos problemas com os nomes que LicenseToken usa.
+    App = Aplicativo,
+    Maquina = OutroComputador,
+    Expirada = Vencida,
+    EmissaoFutura = EmitidaNoFuturo,
 }
 
 /// <summary>

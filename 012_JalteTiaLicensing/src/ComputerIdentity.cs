@@ -5,7 +5,7 @@ using Microsoft.Win32;
 namespace JalteTia.Licensing;
 
 /// <summary>
-/// Identifica a máquina. Ancora no relógio de timestamp e, na falta dele, no machine
+/// Identifica a máquina. Ancora no SMBIOS (placa-mãe) e, na falta dele, no machine
 /// guid do Windows ou no nome da máquina. O id é o hash da âncora.
 /// </summary>
 public static class ComputerIdentity
@@ -17,14 +17,14 @@ public static class ComputerIdentity
     public static string CurrentName => Environment.MachineName;
 
     /// <summary>
-    /// Id desta máquina: SHA-256 da âncora do relógio de timestamp, do machine guid do
+    /// Id desta máquina: SHA-256 da âncora do SMBIOS, do machine guid do
     /// Windows ou, por fim, do nome da máquina.
     /// </summary>
     public static string CurrentId()
     {
-        // The order sets priority: the timestamp clock anchor first, then the machine guid, then
+        // The order sets priority: the SMBIOS anchor first, then the machine guid, then
         // the machine name. A change in which source is available changes the id.
-        var anchor = TimestampClock.Read()?.Anchor ?? ReadMachineGuid() ?? "fallback:" + Environment.MachineName;
+        var anchor = HardwareIdentity.HardwareFingerprint.ReadSystemFingerprint()?.Anchor ?? ReadMachineGuid() ?? "fallback:" + Environment.MachineName;
         return ComputeId(anchor);
     }
 

@@ -12,4 +12,20 @@ public enum LicenseArea
     Reurb,
     Terreno,
     AssistenteIa,
+    /// <summary>The user's own account: stays open even while an update is required.</summary>
+    Eu,
+
+    // The same areas under the names the app uses.
+    Export = SalvarExportar,
+    DataIo = SalvarExportar,
+    Plotting = PlotarDocumentos,
+    Publishing = PlotarDocumentos,
+    Professional = Importar,
+    Geo = Georreferenciamento,
+    GeoGlebas = Georreferenciamento,
+    Sigef = Georreferenciamento,
+    NonLiteralDrawing = Georreferenciamento,
+    Areas = Reurb,
+    Terrain = Terreno,
+    Assistant = AssistenteIa,
 }

@@ -87,7 +87,8 @@ public static class LicenseGate
             }
         }
 
-        using LicenseKeys keys = LicenseKeys.LoadEmbedded();
+        // Without the embedded public keys no license verifies, so every area is refused.
+        using LicenseKeys keys = LoadKeys();
 
         // Reuses the last integrity check when there was one.
         GateResult result = Decide(folder, keys, ComputerIdentity.CurrentId(), now, InstallIntegrity.Last ?? InstallIntegrity.CheckInstalled());
@@ -100,6 +101,13 @@ public static class LicenseGate
         }
 
         return result;
+    }
+
+    /// <summary>The embedded public keys, or none when the build doesn't carry them.</summary>
+    static LicenseKeys LoadKeys()
+    {
+        try { return LicenseKeys.LoadEmbedded(); }
+        catch (InvalidOperationException) { return new LicenseKeys(new Dictionary<string, string>()); }
     }
 
     /// <summary>Empties the cache.</summary>
@@ -193,8 +201,8 @@ public static class LicenseGate
     {
         try
         {
-            string licenca = Path.Combine(folder, AccountStore.ArquivoLicença);
-            string estoque = Path.Combine(folder, AccountStore.ArquivoEstoque);
+            string licenca = Path.Combine(folder, AccountStore.LicenseFile);
+            string estoque = Path.Combine(folder, AccountStore.ClockFile);
 
             // A missing file counts as MinValue, so creating it later changes the stamp.
             DateTime dataDaLicenca = File.Exists(licenca) ? File.GetLastWriteTimeUtc(licenca) : DateTime.MinValue;

@@ -68,7 +68,7 @@ public sealed class LicenseMonitor
         ValidationResult? last = session.Last;
         // Any state without a confirmed online license, including a null Last, falls back to the
         // short retry schedule.
-        if (last is null || last.Kind != AuthStatus.Ok || last.Offline)
+        if (last is null || last.Kind != ValidationKind.Liberado || last.Offline)
         {
             var retry = RetryInterval;
             last = session.Last;
@@ -105,7 +105,7 @@ public sealed class LicenseMonitor
         var now0 = clock();
         ValidationResult? last = session.Last;
         // Offline results always force a full validation, never just an access refresh.
-        bool mustValidate = last is null || last.Kind != AuthStatus.Ok || last.Offline || now0 >= sessionOpenedAt + LicenseInterval;
+        bool mustValidate = last is null || last.Kind != ValidationKind.Liberado || last.Offline || now0 >= sessionOpenedAt + LicenseInterval;
         if (!mustValidate)
         {
             AuthStatus status = await session.RefreshAccessAsync(ct).ConfigureAwait(false);

@@ -18,6 +18,8 @@ public enum ModoAtualizacao
 {
     Automatica,
     Manual,
+    // Nome que o app usa.
+    Automatico = Automatica,
 }
 
 public enum SituacaoAtualizacao

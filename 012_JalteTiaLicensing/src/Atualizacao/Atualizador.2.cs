@@ -94,14 +94,14 @@ public sealed class Atualizador : IFonteAtualizacao
             // 404 = nenhum release publicado ainda: condição normal, fala de "em dia".
             if (resposta.StatusCode == HttpStatusCode.NotFound)
             {
-                return new VerificacaoAtualizacao(SituacaoAtualizacao.EmDia, Detalhe: "Não há atualização publicada no canal.");
+                return new VerificacaoAtualizacao(SituacaoAtualizacao.EmDia, Motivo: "Não há atualização publicada no canal.");
             }
 
             if (!resposta.IsSuccessStatusCode)
             {
                 return new VerificacaoAtualizacao(
                     SituacaoAtualizacao.SemConexao,
-                    Detalhe: FormattableString.Invariant($"Servidor respondeu {(int)resposta.StatusCode}."));
+                    Motivo: FormattableString.Invariant($"Servidor respondeu {(int)resposta.StatusCode}."));
             }
 
             // O manifesto é roteiro de download: a URL final também passa pelo filtro de endereço,
@@ -118,7 +118,7 @@ public sealed class Atualizador : IFonteAtualizacao
         {
             // A TaskCanceledException without caller cancellation is the 30-second client timeout,
             // so it counts as offline. Caller cancellation is not caught and propagates.
-            return new VerificacaoAtualizacao(SituacaoAtualizacao.SemConexao, Detalhe: x.GetType().Name);
+            return new VerificacaoAtualizacao(SituacaoAtualizacao.SemConexao, Motivo: x.GetType().Name);
         }
         catch (InvalidDataException)
         {
@@ -344,7 +344,7 @@ public sealed class Atualizador : IFonteAtualizacao
     private VerificacaoAtualizacao Recusar(string motivo)
     {
         _registrar?.Invoke($"Manifesto de atualização recusado: {motivo}.");
-        return new VerificacaoAtualizacao(SituacaoAtualizacao.Recusada, Detalhe: motivo);
+        return new VerificacaoAtualizacao(SituacaoAtualizacao.Recusada, Motivo: motivo);
     }
 
     private static string Hexadecimal(byte[] resumo) =>
