@@ -15,7 +15,7 @@ public interface ILicenseSession
     /// <summary>
     /// Account state can be read at any time, before or after validation.
     /// </summary>
-    AccountInfo Account { get; }
+    AccountInfo? Account { get; }
     /// <summary>
     /// Null until a validation, trial start or login step has produced a result.
     /// </summary>

@@ -104,7 +104,7 @@ public static class LicenseGate
     }
 
     /// <summary>The embedded public keys, or none when the build doesn't carry them.</summary>
-    static LicenseKeys LoadKeys()
+    internal static LicenseKeys LoadKeys()
     {
         try { return LicenseKeys.LoadEmbedded(); }
         catch (InvalidOperationException) { return new LicenseKeys(new Dictionary<string, string>()); }

@@ -5,8 +5,8 @@ using System.Reflection;
 namespace JalteTia.Licensing.Atualizacao;
 /// <summary>
 /// Configuração de atualização resolvida da compilação: canal, endereço e se é
-/// permitido endereço local. Absoluta, sem variável de ambiente, arquivo de
-/// configuração nem registro.
+/// permitido endereço local. Sem metadado de endereço, a base é a do site de
+/// licenças (<see cref="LicensingEnvironment"/>, variável de ambiente).
 /// </summary>
 public static class ConfiguracaoAtualizacao
 {
@@ -29,7 +29,7 @@ public static string Canal
 ? c
 : ManifestoAtualizacao.CanalEstavel;
 /// <summary>Base dos manifestos. Padrão: a do serviço de licenças.</summary>
-public static string Base => Metadado(BaseMetadata) ?? "https://jaltetia.com.br.";
+public static string Base => Metadado(BaseMetadata) ?? LicensingEnvironment.Current.SiteBase.AbsoluteUri;
 /// <summary>
 /// Liga só quando a política de integridade do assembly traz uma raiz de
 /// teste.
