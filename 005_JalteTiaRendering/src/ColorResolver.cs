@@ -22,7 +22,7 @@ public static class ColorResolver
         RgbColor rgb = color.Method switch
         {
             ColorMethod.Index => AciPalette.ToRgb(color.Index, darkBackground),
-            ColorMethod.Rgb => color.Rgb,
+            ColorMethod.TrueColor => color.Rgb,
             _ => darkBackground ? new RgbColor(0xFF, 0xFF, 0xFF) : new RgbColor(0x00, 0x00, 0x00),
         };
         // Alpha comes only from the parameter, never from the stored colour; the default 255 is

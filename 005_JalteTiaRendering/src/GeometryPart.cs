@@ -1,7 +1,6 @@
 using B;
 using System.Runtime.InteropServices;
 using System.Threading;
-using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using SkiaSharp;
 
@@ -49,9 +48,9 @@ public sealed class GeometryPart : IDisposable
     /// Buffers are created on first write, so untouched channels stay null and read as
     /// PathData.Empty through the getters above.
     /// </summary>
-    internal PathData EnsureStroke(PathArena? arena = null) => _stroke ??= new PathData(arena);
-    internal PathData EnsureFill(PathArena? arena = null) => _fill ??= new PathData(arena);
-    internal PathData EnsureArea(PathArena? arena = null) => _area ??= new PathData(arena);
+    internal PathData EnsureStroke(PoolBuffer? arena = null) => _stroke ??= new PathData(arena);
+    internal PathData EnsureFill(PoolBuffer? arena = null) => _fill ??= new PathData(arena);
+    internal PathData EnsureArea(PoolBuffer? arena = null) => _area ??= new PathData(arena);
     internal void AppendPoint(SKPoint point) => (_points ??= new List<SKPoint>(1)).Add(point);
     /// <summary>
     /// The Skia path is built from the packed data once, on first read; later changes to Stroke are

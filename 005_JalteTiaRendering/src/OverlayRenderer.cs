@@ -557,7 +557,7 @@ public sealed partial class OverlayRenderer : IDisposable
     public void DrawCrosshair(SKCanvas canvas, float x, float y,
         float width, float height, bool pickBox = true) =>
         DrawCursor(canvas, x, y, width, height,
-            pickBox ? CursorStyle.PickBox : CursorStyle.Bare);
+            pickBox ? CursorStyle.Idle : CursorStyle.Point);
 
     /// <summary>Draws the given <paramref name="style"/> of the cursor: the crosshair and pick box, or either alone.</summary>
     public void DrawCursor(SKCanvas canvas, float x, float y, float width, float height, CursorStyle style)

@@ -39,7 +39,7 @@ public sealed class PreviewBuilder : IGeometrySink
     public void AddFill(IReadOnlyList<CurvePath> loops, FillKind kind)
     {
         // A loop list with no fill adds nothing, not even its outline.
-        if (kind == FillKind.None) return;
+        if (kind == FillKind.AreaOnly) return;
         foreach (var path in loops)
         {
             PathConverter.Append(_path, path, _origin);

@@ -79,7 +79,7 @@ public sealed class RenderOptions
         RgbColor bg = Background;
         return new SKColor(
             (byte)MathF.Round(color.Red + (bg.R - color.Red) * amount),
-            (byte)MathF.Round(color.Green + (bg.Green(color) - color.Green) * amount),
+            (byte)MathF.Round(color.Green + (bg.G - color.Green) * amount),
             (byte)MathF.Round(color.Blue + (bg.B - color.Blue) * amount),
             color.Alpha);
     }

@@ -70,17 +70,17 @@ public static class FrameTimeline
         return new FluidityStats(
             window.Name,
             Inputs: scenarioInputs.Count,
-            FramesPresented: pacing.Frames,
-            PresentFps: pacing.Fps,
-            P50Ms: Percentile(latencies, 0.50),
-            P95Ms: Percentile(latencies, 0.95),
-            MaxMs: latencies.Count > 0 ? latencies.Max() : 0,
-            PacingMeanMs: pacing.MeanMs,
-            PacingP95Ms: pacing.P95Ms,
-            PacingMaxMs: pacing.MaxMs,
-            RepeatedFrames: inWindow.Count(i => !byCpu[i].DisplayLatencyMs.HasValue),
-            RepeatedMs: pacing.Repeated,
-            GpuBusyMs: Percentile(inWindow.Select(i => byCpu[i].CpuBusyMs).ToList(), 0.50),
+            DisplayedFrames: pacing.Frames,
+            Fps: pacing.Fps,
+            LatencyP50Ms: Percentile(latencies, 0.50),
+            LatencyP95Ms: Percentile(latencies, 0.95),
+            LatencyMaxMs: latencies.Count > 0 ? latencies.Max() : 0,
+            IntervalMeanMs: pacing.MeanMs,
+            IntervalP95Ms: pacing.P95Ms,
+            IntervalMaxMs: pacing.MaxMs,
+            NotDisplayed: inWindow.Count(i => !byCpu[i].DisplayLatencyMs.HasValue),
+            Repeated: pacing.Repeated,
+            CpuBusyMedianMs: Percentile(inWindow.Select(i => byCpu[i].CpuBusyMs).ToList(), 0.50),
             PresentMode: dominantMode ?? "unknown");
     }
 

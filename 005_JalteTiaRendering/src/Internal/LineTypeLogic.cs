@@ -146,9 +146,7 @@ internal static class LineTypeLogic
                 {
                     var startParam = ParameterAt(arc, span.Table, t0 * span.Length);
                     var endParam = ParameterAt(arc, span.Table, t1 * span.Length);
-                    var part = arc;
-                    part.Start = startParam;
-                    part.Sweep = endParam - startParam;
+                    var part = arc with { Start = startParam, Sweep = endParam - startParam };
                     result ??= new CurvePath(part.StartPoint);
                     result.ArcTo(part);
                 }

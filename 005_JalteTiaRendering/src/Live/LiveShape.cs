@@ -49,7 +49,7 @@ public sealed class LiveShape : IDisposable
     public int Group => Entities.Count > 0 ? RuntimeHelpers.GetHashCode(Entities[0].Layer) : 0;
 
     public static bool IsTraced(Entity entity) => entity is Line or Polyline or Arc or Circle or Ellipse or Spline
-        or Text or MText or Dimension or Leader;
+        or JalteTia.Core.Entities.Text or MText or Dimension or Leader;
 
     public static LiveShape Create(DisplayListBuilder builder, Document document, BlockDefinition space, IReadOnlyList<Entity> entities)
     {
@@ -147,7 +147,7 @@ public sealed class LiveShape : IDisposable
 
     private void SortDimensionParts(Dimension dimension)
     {
-        if (dimension.Type != DimensionType.Linear && dimension.Type != DimensionType.Aligned)
+        if (dimension.Type != DimensionType.Rotated && dimension.Type != DimensionType.Aligned)
         {
             return;
         }

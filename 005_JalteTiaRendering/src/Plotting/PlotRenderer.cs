@@ -220,7 +220,7 @@ public static class PlotRenderer
         double centerY = placement.Area.MinY + (placement.SheetHeightMm / 2 - placement.OffsetYMm) / placement.MmPerUnit;
         viewport.Restore((centerX, centerY, pixelsPerUnit));
 
-        var renderer = new SceneRenderer { Options = plotOptions, Images = images, Map = JalteTia.Rendering.PlotMaps.Get(sheet.Document) };
+        var renderer = new SceneRenderer { Options = plotOptions, Images = images, Map = PlotMaps.Get(sheet.Document) };
         try
         {
             if (sheet.Layout != null)

@@ -63,6 +63,56 @@ public sealed class EcwRasterSource : IRasterSource, IDisposable
     public bool HasTransparency => false;
     public RasterEmbeddedGeo Geo => _geo;
 
+    /// <summary>
+    /// RGBA pixels of a region of pyramid level <paramref name="level"/>: the SDK view is set on the
+    /// matching dataset window at the level's size and read line by line (band interleaved);
+    /// one band is grey, alpha is opaque. Pixels outside the image stay transparent black.
+    /// </summary>
+    public byte[] ReadRgba(int level, int x, int y, int width, int height)
+    {
+        level = Math.Clamp(level, 0, _levels.Count - 1);
+        var info = _levels[level];
+        var raster = new byte[(long)width * height * 4];
+        int left = Math.Max(0, x), top = Math.Max(0, y);
+        int right = Math.Min(info.Width, x + width), bottom = Math.Min(info.Height, y + height);
+        if (right <= left || bottom <= top) return raster;
+        double sx = (double)_w / info.Width, sy = (double)_h / info.Height;
+        int bands = Math.Min(Math.Max(_bands, 1), 3);
+        var bandList = new uint[bands];
+        for (int b = 0; b < bands; b++) bandList[b] = (uint)b;
+        int viewWidth = right - left, viewHeight = bottom - top;
+        lock (_nt.Sync)
+        {
+            if (_file == nint.Zero) throw new ObjectDisposedException(nameof(EcwRasterSource));
+            int rc = _nt.SetView(_file, (uint)bands, bandList, (uint)viewWidth, (uint)viewHeight,
+                (uint)Math.Floor(left * sx), (uint)Math.Floor(top * sy),
+                (uint)Math.Min(_w - 1, Math.Ceiling(right * sx) - 1), (uint)Math.Min(_h - 1, Math.Ceiling(bottom * sy) - 1));
+            if (rc != 0) throw new InvalidDataException($"SetView ECW falhou (erro {rc}).");
+            var lines = new nint[bands];
+            var line = new byte[viewWidth];
+            try
+            {
+                for (int b = 0; b < bands; b++) lines[b] = Marshal.AllocHGlobal(viewWidth);
+                for (int row = 0; row < viewHeight; row++)
+                {
+                    if (_nt.ReadLineBil(_file, lines) != 0) break;
+                    long start = ((long)(row + top - y) * width + (left - x)) * 4;
+                    for (int b = 0; b < 3; b++)
+                    {
+                        Marshal.Copy(lines[Math.Min(b, bands - 1)], line, 0, viewWidth);
+                        for (int i = 0; i < viewWidth; i++) raster[start + i * 4 + b] = line[i];
+                    }
+                    for (int i = 0; i < viewWidth; i++) raster[start + i * 4 + 3] = 255;
+                }
+            }
+            finally
+            {
+                foreach (var p in lines) if (p != nint.Zero) Marshal.FreeHGlobal(p);
+            }
+        }
+        return raster;
+    }
+
     /// <summary>Abre o ECW via SDK instalado; lança <see cref="NotSupportedException"/> com a instrução de instalação se ele não estiver presente.</summary>
     public static EcwRasterSource Open(string path)
     {

@@ -304,7 +304,7 @@ namespace JalteTia.Rendering.Text
         }
 
         /// <inheritdoc />
-        public IReadOnlyList<(double X, double Y)>? MeasureInkPoints(
+        public IReadOnlyList<(double, double)>? MeasureInkPoints(
             string text, TextStyle? style, double height, double widthFactor, double obliqueAngle)
         {
             if (string.IsNullOrEmpty(text))
