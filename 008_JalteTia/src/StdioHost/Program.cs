@@ -17,7 +17,7 @@ string folder = InstanceInfo.DefaultFolder();
 for (int i = 0; i < args.Length; i++)
 {
 string arg = args[i];
-if (arg == Resources.StringResources.GetString38())
+if (arg == Resources.StringResources.GetString38() || arg == "--pid") // the app passes --pid (002 BridgeProbe, AssistantWorkspace.McpConfig)
 {
 if (i + 1 < args.Length && int.TryParse(args[i + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
 {

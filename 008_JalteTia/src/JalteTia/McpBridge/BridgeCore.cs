@@ -267,6 +267,29 @@ public sealed partial class BridgeCore
         await RouteRequestAsync(upstream, request, id, StringResources.GetString64()).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Relays a client request to the instance under a fresh upstream key. The answer comes back
+    /// through the reader, where HandleUpstreamAsync restores the client's id.
+    /// </summary>
+    private async Task RouteRequestAsync(InstanceConnection upstream, JsonObject request, JsonNode id, string method)
+    {
+        var key = Interlocked.Increment(ref m_NextUpstreamId);
+        // Registered before sending, so an answer arriving at once finds its entry.
+        m_Pending[key] = new PendingRequest(id.DeepClone(), method, null);
+        var forwarded = (JsonObject)request.DeepClone();
+        forwarded[StringResources.GetString16()] = key;
+        try
+        {
+            await SendUpstreamRawAsync(upstream, forwarded).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException)
+        {
+            // Only the one that removes the entry answers: DisposeUpstream may already have.
+            if (m_Pending.TryRemove(key, out _))
+                await ToolResultAsync(id, StringResources.GetString28(), true).ConfigureAwait(false);
+        }
+    }
+
     // ------------------------------------------------------------------ upstream discovery
 
     /// <summary>

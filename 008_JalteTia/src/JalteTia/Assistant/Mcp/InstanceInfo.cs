@@ -35,7 +35,7 @@ public sealed record InstanceInfo
     /// <summary>Nome de pipe padrao para um processo.</summary>
     public static string PipeName(int processId)
     {
-        return Resources.StringResources.GetString0() + processId.ToString(CultureInfo.InvariantCulture);
+        return PipePrefix + processId.ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>Pasta canonica do descobrimento dentro do perfil do usuario.</summary>
@@ -101,7 +101,7 @@ public sealed record InstanceInfo
                 InstanceInfo? instanceInfo = JsonSerializer.Deserialize<InstanceInfo>(File.ReadAllText(item));
                 // An entry counts only with a positive pid, a pipe name carrying the shared
                 // prefix, and a live process; anything else is skipped without deleting it.
-                if (instanceInfo != null && instanceInfo.ProcessId > 0 && instanceInfo.Pipe.StartsWith(Resources.StringResources.GetString0(), StringComparison.Ordinal) && isAlive(instanceInfo.ProcessId))
+                if (instanceInfo != null && instanceInfo.ProcessId > 0 && instanceInfo.Pipe.StartsWith(PipePrefix, StringComparison.Ordinal) && isAlive(instanceInfo.ProcessId))
                 {
                     list.Add(instanceInfo);
                 }
@@ -143,7 +143,7 @@ public sealed record InstanceInfo
                     InstanceInfo? instanceInfo = JsonSerializer.Deserialize<InstanceInfo>(File.ReadAllText(item));
                     // The file name must equal the pid inside it; a file copied or renamed to
                     // another pid is removed even when that process is alive.
-                    keep = instanceInfo != null && instanceInfo.ProcessId > 0 && instanceInfo.Pipe.StartsWith(Resources.StringResources.GetString0(), StringComparison.Ordinal) && Path.GetFileNameWithoutExtension(item) == instanceInfo.ProcessId.ToString(CultureInfo.InvariantCulture) && isOurs(instanceInfo.ProcessId);
+                    keep = instanceInfo != null && instanceInfo.ProcessId > 0 && instanceInfo.Pipe.StartsWith(PipePrefix, StringComparison.Ordinal) && Path.GetFileNameWithoutExtension(item) == instanceInfo.ProcessId.ToString(CultureInfo.InvariantCulture) && isOurs(instanceInfo.ProcessId);
                 }
                 if (!keep)
                 {
