@@ -55,7 +55,7 @@ public static class Produto
     /// <summary>Pasta padrão conforme o escopo da instalação.</summary>
     public static string PastaPadrao(Escopo escopo)
     {
-        if (escopo == Escopo.TodosUsuarios)
+        if (escopo == Escopo.Maquina)
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Nome);
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                             "Programs", Nome);
