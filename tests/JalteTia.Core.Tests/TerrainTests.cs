@@ -26,6 +26,18 @@ public class TerrainTests
     }
 
     [Fact]
+    public void BreaklineBecomesCreaseEdgesOfTheTin()
+    {
+        var breakline = new TerrainBreakline { Name = "kerb", Vertices = new double[] { 1005, 2005, 100.5, 1035, 2035, 103.5 } };
+
+        var tin = TinModel.Build(Plane(), new TinBuildOptions { AutoTrim = false }, new[] { breakline });
+
+        Assert.True(tin.HasBreaklines);
+        Assert.Equal(27, tin.PointCount);
+        Assert.Equal(102, tin.ElevationAt(1020, 2020), 6);
+    }
+
+    [Fact]
     public void VolumeToElevationSplitsCutAndFill()
     {
         var tin = TinModel.Build(Plane(), new TinBuildOptions { AutoTrim = false });

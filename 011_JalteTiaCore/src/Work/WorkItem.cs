@@ -54,6 +54,9 @@ public sealed class WorkItem : IDisposable
             Report(fraction);
     }
 
+    /// <summary>Replaces the current step's text, leaving the progress as it is.</summary>
+    public void Update(string text) => Text = text;
+
     /// <summary>Sets the progress, clamped to 0..1.</summary>
     public void Report(double fraction)
     {
