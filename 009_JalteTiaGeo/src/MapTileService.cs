@@ -61,9 +61,9 @@ namespace JalteTia.Geo
                 MapTileSession created = kind switch
                 {
                     MapKind.Aerial => await client.CreateSessionAsync("satellite", null, ct).ConfigureAwait(false),
-                    MapKind.Terrain => await client.CreateSessionAsync("terrain", new SingletonList<string>("roadmap"), ct).ConfigureAwait(false),
+                    MapKind.Terrain => await client.CreateSessionAsync("terrain", ["roadmap"], ct).ConfigureAwait(false),
                     MapKind.Road => await client.CreateSessionAsync("roadmap", null, ct).ConfigureAwait(false),
-                    _ => await client.CreateSessionAsync("satellite", new SingletonList<string>("roadmap"), ct).ConfigureAwait(false),
+                    _ => await client.CreateSessionAsync("satellite", ["roadmap"], ct).ConfigureAwait(false),
                 };
                 // Replaces any expiring session for this kind; sessions of other kinds stay
                 // untouched.

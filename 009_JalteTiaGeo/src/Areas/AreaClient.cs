@@ -271,7 +271,7 @@ public sealed class AreaClient : IDisposable
         // is kept.
         done.AddRange(all.GroupBy(a => a.Key, StringComparer.Ordinal).Select(g => g.First()));
 
-        return new ReadOnlyListWrapper<AreaFeature>(done);
+        return [.. done];
     }
 
 
@@ -343,7 +343,7 @@ public sealed class AreaClient : IDisposable
         // id list.
         all.AddRange(themes.Where(t => themeFeatures.ContainsKey(t.Id)).SelectMany(t => themeFeatures[t.Id]));
 
-        return new AreaThemeResult(carCode, new ReadOnlyListWrapper<string>(pelrimex), new ReadOnlyListWrapper<AreaThemeFeature>(all), errors);
+        return new AreaThemeResult(carCode, [.. pelrimex], [.. all], errors);
     }
 
 
@@ -437,7 +437,7 @@ public sealed class AreaClient : IDisposable
                     // stored, so every lookup filters the parent again.
                     all.AddRange(bigger.areas.Where(a => a.Bounds.Intersects(viewBox)));
 
-                    return (new ReadOnlyListWrapper<AreaFeature>(all), false);
+                    return ([.. all], false);
 
                 }
         }

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
-using JalteTia.Geo.Municipios;
+
 using JalteTia.Geo.Sigef;
 
 namespace JalteTia.Geo.Areas;

@@ -39,8 +39,8 @@ public sealed record AreaThemeService(
                 FillOpacity = t.TryGetProperty("fillOpacity", out var o) && o.ValueKind == JsonValueKind.Number
                     ? o.GetDouble() : 0.30,
                 DrawingLayer = ReadStringProperty(t, "drawingLayer"),
-                Types = new ReadOnlyListWrapper<AreaThemeType>(t.GetProperty("types").EnumerateArray()
-                    .Select(y => new AreaThemeType(ReadStringProperty(y, "typeName"), ReadStringProperty(y, "name"))).ToList())
+                Types = [.. t.GetProperty("types").EnumerateArray()
+                    .Select(y => new AreaThemeType(ReadStringProperty(y, "typeName"), ReadStringProperty(y, "name"))).ToList()]
             });
         }
 

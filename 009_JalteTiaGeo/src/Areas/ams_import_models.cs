@@ -14,16 +14,4 @@ public enum AreaFieldKind
     Integer,
 }
 
-/// <summary>
-/// None is the default value, so an unset search kind performs no area search.
-/// </summary>
-public enum AreaSearchKind
-{
-    None,
-    SigefParcel,
-    CarCode,
-    PropertyCode,
-    SnciCertificate,
-    Sipra,
-    Name,
-}
+// AreaSearchKind lives in AreaSearch.cs (this was a repeat of it).

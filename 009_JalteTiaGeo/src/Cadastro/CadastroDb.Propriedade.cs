@@ -403,7 +403,7 @@ public sealed partial class CadastroDb
             var answer = new List<IReadOnlyList<CadVertexHit>>();
             foreach (var (lat, lon) in points)
                 answer.Add(NearVertices(connection, lat, lon, toleranceM, excludeProperty));
-            return new ReadOnlyListView<IReadOnlyList<CadVertexHit>>(answer);
+            return [.. answer];
         }
     }
 

@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using JalteTia.Core.Models;
 
 namespace JalteTia.Geo.Cadastro;
 

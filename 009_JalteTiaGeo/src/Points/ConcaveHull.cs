@@ -54,7 +54,7 @@ public static class ConcaveHull
             var list2 = new List<int>();
             list2.AddRange(list1.Select(i => list[i]));
             // For three or fewer distinct points, K is reported as the distinct point count.
-            return new Result(new ReadOnlyListView<int>(list2), count);
+            return new Result([.. list2], count);
         }
 
         var num3 = 3;
@@ -66,7 +66,7 @@ public static class ConcaveHull
                 ConcaveHull.RefineHull(array1, array2, nums);
                 var list2 = new List<int>();
                 list2.AddRange(nums.Select(i => list[i]));
-                return new Result(new ReadOnlyListView<int>(list2), num3);
+                return new Result([.. list2], num3);
             }
 
             if (num3 >= count - 1)
@@ -84,7 +84,7 @@ public static class ConcaveHull
         ConcaveHull.RefineHull(array1, array2, sortedVertices);
         var list3 = new List<int>();
         list3.AddRange(sortedVertices.Select(i => list[i]));
-        return new Result(new ReadOnlyListView<int>(list3), count);
+        return new Result([.. list3], count);
     }
 
     private static void RefineHull(double[] x, double[] y, List<int> hull)

@@ -373,7 +373,7 @@ public static partial class PointDetector
 			dms,
 			filled.Count(word => DateText().IsMatch(word)),
 			filled.Count(word => TimeText().IsMatch(word)),
-			filled.Count(word => PointCodes.ClassifySolution(word) != PointCode.None && !char.IsDigit(word[0])),
+			filled.Count(word => PointCodes.ClassifySolution(word) != SolutionKind.Unknown && !char.IsDigit(word[0])),
 			filled.Count(word => PointParser.Number(word, decimal_) == null),
 			numbers.Count > 0 ? numbers.OrderBy(value => value).ElementAt(numbers.Count / 2) : 0);
 	}

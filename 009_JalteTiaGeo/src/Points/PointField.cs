@@ -1,4 +1,3 @@
-using JalteTia.Core.Models;
 
 namespace JalteTia.Geo.Points;
 
@@ -8,6 +7,7 @@ namespace JalteTia.Geo.Points;
 public enum PointField
 {
     Ignore,
+    Unused = Ignore,
     Name,
     North,
     East,

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.Surveying;
 
 namespace JalteTia.Geo.Points;
 

@@ -1,4 +1,3 @@
-using JalteTia.Core.Surveying;
 
 namespace JalteTia.Geo.Points;
 

@@ -1,15 +1,14 @@
-using JalteTia.Core.Models;
 
 namespace JalteTia.Geo.Points;
 
-public enum PreviewRowKind { Data, Header, Comment, Blank, Discarded, Error }
+public enum PreviewRowKind { Data, Header, Comment, Blank, Discarded, Error, Invalid = Error }
 
 /// <summary>
 /// Warning comes first here, while SigefSeverity puts Error first, so don't compare their numeric
 /// values.
 /// </summary>
 public enum CheckSeverity { Warning, Error }
-public enum CheckKind { InvalidLine, Duplicate, OutOfZone, Absurd, Outlier, Precision, Solution }
+public enum CheckKind { InvalidLine, Duplicate, OutOfZone, Absurd, Outlier, Precision, Solution, HorizontalMisfit = Outlier }
 
 /// <summary>
 /// Rename is zero, so a default duplicate policy keeps both points under different names.

@@ -219,7 +219,7 @@ public static class SglMath
         LocalFrame frame = LocalFrame.FromPoints(Normalize(exterior), forceH0);
         var local = new List<(double, double, double)>();
         local.AddRange(points.Select(p => frame.ToLocal3(p, forceH0)));
-        return new ReadOnlyListView<(double, double, double)>(local);
+        return [.. local];
     }
 
     // ------------------------------------------------------------------ exact plumbing

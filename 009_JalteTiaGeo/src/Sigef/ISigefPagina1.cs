@@ -30,7 +30,7 @@ public sealed record SigefPageData(
     public static SigefPageData Empty => _empty;
 
     /// <summary>Etiquetas distintas encontradas, mascaradas e truncadas (deduplicadas sem diferenciar maiúsculas).</summary>
-    public IReadOnlyList<string> Labels => new ReadOnlyListView<string>(Pairs.Select(p => SigefPrivacy.MaskAll(p.Label)).Select(static l => l.Length <= 60 ? l : l.Substring(0, 60) + Labels2.StringTable.GetString56()).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
+    public IReadOnlyList<string> Labels => [.. Pairs.Select(p => SigefPrivacy.MaskAll(p.Label)).Select(static l => l.Length <= 60 ? l : l.Substring(0, 60) + StringTable.GetString56()).Distinct(StringComparer.OrdinalIgnoreCase).ToList()];
 
     /// <summary>Extrai pares, links e estrutura de um JSON com <c>variableData</c>, <c>variableLinks</c> e <c>structure</c>.</summary>
     /// <remarks>

@@ -41,7 +41,7 @@ public sealed class OdsSheet
                 .Select(ParseControl));
             // A new list is built on every access, so the controls show the element state at the
             // moment they are read.
-            return new ReadOnlyListView<OdsControl>(res);
+            return [.. res];
         }
     }
 
@@ -573,7 +573,7 @@ public sealed class OdsSheet
                 ?.Attribute(OdsDocument.Form + "label")
             ?? (string?)ele.Attribute(OdsDocument.Form + "current-value") ?? string.Empty;
         bool enabled = (string?)ele.Attribute(OdsDocument.Form + "disabled") != "true";
-        return new OdsControl(sheet, name, kind, index, source, new ReadOnlyListView<string>(options),
+        return new OdsControl(sheet, name, kind, index, source, [.. options],
             value, enabled);
     }
 }

@@ -55,7 +55,7 @@ public static class SigefMunicipios
             .Select(m => (m.Uf, m.Nome));
         var lista = new List<(string Uf, string Nome)>();
         lista.AddRange(at);
-        return new ReadOnlyListView<(string Uf, string Nome)>(lista);
+        return [.. lista];
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public sealed record SigefParcel {
                 // Holes with fewer than three vertices are dropped silently instead of being
                 // subtracted.
                 holesP.AddRange(Holes.Where(h => h.Count >= 3).Select(h => (IReadOnlyList<SglPoint>)ToSglPoints(h)));
-                valor = SglMath.Compute(rings, new ReadOnlyListView<IReadOnlyList<SglPoint>>(holesP), false).RoundedHectares;
+                valor = SglMath.Compute(rings, [.. holesP], false).RoundedHectares;
             } else valor = 0;
             computedAreaCache = (Vertices, Holes, valor);
             return valor;

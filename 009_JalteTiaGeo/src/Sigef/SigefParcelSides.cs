@@ -79,7 +79,7 @@ public static class SigefParcelSides
         // as From.
         result.AddRange(groups.Where(static g => g.Confrontante.Length > 0).Select(g => new SigefStretch(
             ring[g.First].Code, ring[(g.First + g.Vertices) % n].Code, g.Confrontante, g.Vertices)));
-        return new ReadOnlyListView<SigefStretch>(result);
+        return [.. result];
     }
 
     private static bool Same(string a, string b)

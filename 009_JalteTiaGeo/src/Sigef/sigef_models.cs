@@ -1,4 +1,3 @@
-using JalteTia.Core.Models;
 
 namespace JalteTia.Geo.Sigef;
 

@@ -233,14 +233,14 @@ internal static partial class SigefParcelReader
             {
                 parcelNotes.Add(StringTable.GetString239());
             }
-            List<IReadOnlyList<SigefParcelVertex>> holes = rings.Where(((bool Internal, List<VertexRecord> Items) r) => r.Internal && r.Items.Count >= 3).Select(((bool Internal, List<VertexRecord> Items) r) => (IReadOnlyList<SigefParcelVertex>)new ReadOnlyListView<SigefParcelVertex>(r.Items.Select((VertexRecord i) => i.Vertex).ToList())).ToList();
+            List<IReadOnlyList<SigefParcelVertex>> holes = rings.Where(((bool Internal, List<VertexRecord> Items) r) => r.Internal && r.Items.Count >= 3).Select(((bool Internal, List<VertexRecord> Items) r) => (IReadOnlyList<SigefParcelVertex>)[.. r.Items.Select((VertexRecord i) => i.Vertex).ToList()]).ToList();
             if (rings.Count(((bool Internal, List<VertexRecord> Items) r) => r.Internal) > holes.Count)
             {
                 parcelNotes.Add(StringTable.GetString240());
             }
             List<VertexRecord> allRows = [];
             allRows.AddRange(exterior[0].Items.Concat(rings.Where(((bool Internal, List<VertexRecord> Items) r) => r.Internal).SelectMany(((bool Internal, List<VertexRecord> Items) r) => r.Items)));
-            string divergence = ProjectionDivergence(new ReadOnlyListView<VertexRecord>(allRows));
+            string divergence = ProjectionDivergence([.. allRows]);
             if (divergence != null)
             {
                 parcelNotes.Add(divergence);
@@ -250,7 +250,7 @@ internal static partial class SigefParcelReader
             parcels.Add(new SigefParcel
             {
                 Code = group.Key,
-                Vertices = new ReadOnlyListView<SigefParcelVertex>(outer),
+                Vertices = [.. outer],
                 Holes = holes,
                 Notes = parcelNotes
             });
@@ -353,7 +353,7 @@ internal static partial class SigefParcelReader
             {
                 Code = group.Key,
                 Vertices = ToLimitVertices(exterior),
-                Holes = new ReadOnlyListView<IReadOnlyList<SigefParcelVertex>>(holes)
+                Holes = [.. holes]
             });
         }
         return new SigefParcelFile
@@ -398,7 +398,7 @@ internal static partial class SigefParcelReader
             };
             return result;
         }));
-        return new ReadOnlyListView<SigefParcelVertex>(list);
+        return [.. list];
     }
 
     [GeneratedRegex(@"POINT\s*Z?\s*\(\s*(-?[\d.]+(?:[eE]-?\d+)?)\s+(-?[\d.]+(?:[eE]-?\d+)?)", RegexOptions.IgnoreCase)]

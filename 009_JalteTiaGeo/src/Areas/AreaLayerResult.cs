@@ -1,0 +1,5 @@
+namespace JalteTia.Geo.Areas;
+
+public sealed record AreaLayerResult
+{
+}

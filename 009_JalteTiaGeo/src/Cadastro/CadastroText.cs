@@ -1,0 +1,5 @@
+namespace JalteTia.Geo.Cadastro;
+
+public static class CadastroText
+{
+}

@@ -1,0 +1,5 @@
+namespace JalteTia.Geo.Cadastro;
+
+public sealed class DpapiCadastroProtector
+{
+}

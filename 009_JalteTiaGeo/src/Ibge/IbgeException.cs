@@ -1,0 +1,5 @@
+namespace JalteTia.Geo.Ibge;
+
+public sealed class IbgeException : Exception
+{
+}

@@ -1,0 +1,5 @@
+namespace JalteTia.Geo.Licenca;
+
+public static class GeoSeal
+{
+}

@@ -1,0 +1,45 @@
+using System.Text;
+
+namespace JalteTia.Geo.Points;
+
+/// <summary>Text handling of point files: line splitting and encodings.</summary>
+public static class PointText
+{
+    static PointText() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
+    /// <summary>The lines of a text, whatever its line ends (CRLF, LF or CR).</summary>
+    public static string[] Lines(string text) =>
+        (text ?? string.Empty).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
+
+    /// <summary>A canonical encoding name, or null when the name is blank or unknown.</summary>
+    public static string? Normalize(string? name)
+    {
+        if (string.IsNullOrWhiteSpace(name)) return null;
+        try { return Encoding.GetEncoding(name.Trim()).WebName; }
+        catch (ArgumentException) { return null; }
+    }
+
+    /// <summary>The encoding for a name from <see cref="Normalize"/> or <see cref="Detect"/>.</summary>
+    public static Encoding Get(string name) =>
+        name == "utf-8" ? new UTF8Encoding(false) : Encoding.GetEncoding(name);
+
+    /// <summary>
+    /// Guesses the encoding of a file's first bytes: a BOM decides; bytes that are valid UTF-8 read
+    /// as UTF-8; anything else as Windows-1252.
+    /// </summary>
+    public static string Detect(ReadOnlySpan<byte> head)
+    {
+        if (head.StartsWith(new byte[] { 0xEF, 0xBB, 0xBF })) return "utf-8";
+        if (head.StartsWith(new byte[] { 0xFF, 0xFE })) return "utf-16";
+        if (head.StartsWith(new byte[] { 0xFE, 0xFF })) return "utf-16BE";
+        try
+        {
+            new UTF8Encoding(false, true).GetCharCount(head);
+            return "utf-8";
+        }
+        catch (DecoderFallbackException)
+        {
+            return "windows-1252";
+        }
+    }
+}

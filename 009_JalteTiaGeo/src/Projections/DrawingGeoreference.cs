@@ -1,0 +1,5 @@
+namespace JalteTia.Geo.Projections;
+
+public sealed class DrawingGeoreference
+{
+}

@@ -1,0 +1,5 @@
+namespace JalteTia.Geo.Shapes;
+
+public sealed record ShapefilePolygon
+{
+}

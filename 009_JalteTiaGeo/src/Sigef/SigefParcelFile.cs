@@ -1,0 +1,5 @@
+namespace JalteTia.Geo.Sigef;
+
+public sealed record SigefParcelFile
+{
+}
