@@ -10,6 +10,9 @@ public static class CadPersonKeys
     /// old key.
     /// </summary>
     public const string Identity = "identidade", Rg = "rg", RgIssuer = "rg_orgao", RgUf = "rg_uf", Gender = "genero", Nationality = "nacionalidade", MaritalStatus = "estado_civil", Profession = "profissao", Address = "endereco", Street = "endereco_logradouro", Number = "endereco_numero", Complement = "endereco_complemento", District = "endereco_bairro", City = "endereco_municipio", PostalCode = "endereco_cep", Phone = "telefone", Email = "email", Representative = "representante", RepresentativeDocument = "representante_cpf", RepresentativeIdentity = "representante_identidade", RepresentativeRg = "representante_rg", RepresentativeRgIssuer = "representante_rg_orgao", RepresentativeRgUf = "representante_rg_uf", RepresentativeGender = "representante_genero", Estate = "espolio", Notes = "observacoes";
+    /// <summary>Keys of the name and the document in a diff: the two extra keys Label matches
+    /// against StringTable values.</summary>
+    public static readonly string Nome = StringTable.dY(), Cpf = StringTable.dJ();
     /// <summary>Campos capturados do cliente.</summary>
     public static IReadOnlyList<string> All { get; } = [.. new[] { Identity, Rg, RgIssuer, RgUf, Gender, Nationality, MaritalStatus, Profession, Address, Street, Number, Complement, District, City, PostalCode, Phone, Email, Representative, RepresentativeDocument, RepresentativeIdentity, RepresentativeRg, RepresentativeRgIssuer, RepresentativeRgUf, RepresentativeGender, Estate, Notes }];
     /// <summary>
