@@ -1,0 +1,151 @@
+using System.IO.Compression;
+using System.Text;
+using JalteTia.Geo.Cadastro;
+using JalteTia.Geo.Points;
+using JalteTia.Geo.Projections;
+using JalteTia.Geo.Sgl;
+using JalteTia.Geo.Sigef;
+
+namespace JalteTia.Geo.Tests;
+
+public sealed class GeoJobTests
+{
+    private const string PointFile =
+        "P1,7395000.000,685000.000,812.30,MARCO\n" +
+        "P2,7395010.500,685020.250,812.90,CERCA\n" +
+        "P3,7395031.000,685005.750,813.40,CERCA\n" +
+        "P4,7395018.250,684990.000,812.10,MARCO\n";
+
+    [Fact]
+    public void PointFile_IsDetectedParsedAndChecked()
+    {
+        var detection = PointDetector.Detect(PointFile);
+        var profile = detection.Profile;
+        Assert.Equal(PointSeparator.Comma, profile.Separator);
+        Assert.Equal(PointSystemKind.Projected, profile.System);
+        Assert.Equal([PointField.Name, PointField.North, PointField.East, PointField.Elevation, PointField.Description], profile.Columns);
+
+        var parsed = PointParser.Parse(PointFile + "P5,abc,685000,800,X\n", profile, "pts.txt");
+        Assert.Equal(4, parsed.Points.Count);
+        Assert.Equal(7395010.5, parsed.Points[1].North);
+        Assert.Equal("CERCA", parsed.Points[1].Code);
+        var bad = Assert.Single(parsed.Errors);
+        Assert.Equal(5, bad.Line);
+
+        var issues = PointChecks.Run(parsed, profile);
+        var invalid = Assert.Single(issues);
+        Assert.Equal(CheckKind.InvalidLine, invalid.Kind);
+    }
+
+    [Fact]
+    public void Sirgas2000_Utm_RoundTrips_And_Sad69_ShiftsByThreeParameters()
+    {
+        var utm = CoordinateSystems.Find(31983)!;
+        // Central meridian of zone 23 on the equator: E 500 000, N 10 000 000 (south).
+        var (x0, y0) = utm.FromLatLong(0, -45);
+        Assert.Equal(500000, x0, 3);
+        Assert.Equal(10000000, y0, 3);
+
+        // A point in Sao Paulo, forward then back.
+        var (x, y) = utm.FromLatLong(-23.55, -46.63);
+        Assert.InRange(x, 330000, 340000);
+        Assert.InRange(y, 7390000, 7400000);
+        var (lat, lon) = utm.ToLatLong(x, y);
+        Assert.Equal(-23.55, lat, 9);
+        Assert.Equal(-46.63, lon, 9);
+
+        // SAD69 geographic to SIRGAS 2000 with no grid configured: the three-parameter shift,
+        // which moves a point in the south-east by a few tens of metres (about 0.0004 deg).
+        DatumGrids.Configure([]);
+        var sad69 = CoordinateSystems.Find(4618)!;
+        var (sLat, sLon) = sad69.ToLatLong(-46.63, -23.55);
+        Assert.InRange(Math.Abs(sLat - -23.55), 0.0002, 0.001);
+        Assert.InRange(Math.Abs(sLon - -46.63), 0.0002, 0.001);
+        Assert.Equal(-23.55, sad69.FromLatLong(sLat, sLon).y, 9);
+    }
+
+    [Fact]
+    public void SglMath_AreaAndPerimeter_OfAKnownParcel()
+    {
+        // A square of 100 m side near the equator: 1 ha, 400 m.
+        double d = 100 / 110574.0, e = 100 / 111320.0;
+        var ring = new[] { new SglPoint(0, 0), new SglPoint(d, 0), new SglPoint(d, e), new SglPoint(0, e) };
+        var result = SglMath.Compute(ring, null, false);
+        Assert.Equal(1.0, result.Hectares, 2);
+        Assert.Equal(400, result.Perimeter, 0);
+    }
+
+    [Fact]
+    public void OdsWorkbook_IsWrittenAndReadBack()
+    {
+        // The workbook code below the seal: cells written into a document and read back.
+        var document = OdsDocument.Load(MinimalOds("Perimetro"));
+        var sheet = document.Sheets[0];
+        sheet.SetText(0, 0, "Código");
+        sheet.SetText(1, 0, "SG-12345-M-0001");
+        sheet.SetText(1, 3, "-23,5500000");
+        var back = OdsDocument.Load(document.Save());
+        var read = Assert.Single(back.Sheets);
+        Assert.Equal("Perimetro", read.Name);
+        Assert.Equal("SG-12345-M-0001", read.Cell(1, 0).Text);
+        Assert.Equal("-23,5500000", read.Cell(1, 3).Text);
+        Assert.Equal(1, read.FindRow(0, "SG-12345-M-0001"));
+    }
+
+    [Fact]
+    public void SigefWorkbookWriter_IsRefusedBySeal()
+    {
+        Assert.NotNull(JalteTia.Geo.Licenca.GeoSeal.Problem());
+        Assert.ThrowsAny<Exception>(() => SigefOdsWriter.Write(new SigefWorkbook(), null!));
+    }
+
+    [Fact]
+    public void Cadastro_StoresAndFindsPersonAndTechnician()
+    {
+        var folder = Directory.CreateTempSubdirectory("cadastro");
+        try
+        {
+            var db = new CadastroDb(Path.Combine(folder.FullName, "test.db"), new PlainProtector());
+            var personId = db.SavePerson(new CadPerson { Name = "José da Silva", Document = "123.456.789-09" });
+            var hit = Assert.Single(db.SearchPeople("jose silva"));
+            Assert.Equal(personId, hit.Id);
+            Assert.Equal("***.***.*89-09", hit.MaskedDocument);
+            Assert.Equal("José da Silva", db.FindPersonByDocument("12345678909")!.Name);
+
+            var techId = db.SaveTechnician(new CadTechnician { Name = "Ana Souza", Document = "98765432100", Council = "CREA", Credential = "abc1", IsDefault = true });
+            var tech = db.GetTechnician(techId)!;
+            Assert.Equal("ABC1", tech.Credential);
+            Assert.Equal("98765432100", tech.Document);
+            Assert.Equal(techId, db.DefaultTechnician()!.Id);
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            folder.Delete(true);
+        }
+    }
+
+    private sealed class PlainProtector : ICadastroProtector
+    {
+        public byte[] Protect(byte[] data) => data.Select(b => (byte)(b ^ 0x5A)).ToArray();
+        public byte[] Unprotect(byte[] data) => data.Select(b => (byte)(b ^ 0x5A)).ToArray();
+    }
+
+    private static byte[] MinimalOds(string sheetName)
+    {
+        const string content =
+            """<?xml version="1.0" encoding="UTF-8"?><office:document-content xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:table="urn:oasis:names:tc:opendocument:xmlns:table:1.0" xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0" office:version="1.2"><office:body><office:spreadsheet><table:table table:name="NAME"><table:table-row><table:table-cell/></table:table-row></table:table></office:spreadsheet></office:body></office:document-content>""";
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            void Add(string name, string text, CompressionLevel level)
+            {
+                using var s = zip.CreateEntry(name, level).Open();
+                s.Write(Encoding.UTF8.GetBytes(text));
+            }
+            Add("mimetype", "application/vnd.oasis.opendocument.spreadsheet", CompressionLevel.NoCompression);
+            Add("content.xml", content.Replace("NAME", sheetName), CompressionLevel.Optimal);
+        }
+        return ms.ToArray();
+    }
+}
