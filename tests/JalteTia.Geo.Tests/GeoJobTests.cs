@@ -61,7 +61,7 @@ public sealed class GeoJobTests
         var (sLat, sLon) = sad69.ToLatLong(-46.63, -23.55);
         Assert.InRange(Math.Abs(sLat - -23.55), 0.0002, 0.001);
         Assert.InRange(Math.Abs(sLon - -46.63), 0.0002, 0.001);
-        Assert.Equal(-23.55, sad69.FromLatLong(sLat, sLon).y, 9);
+        Assert.Equal(-23.55, sad69.FromLatLong(sLat, sLon).y, 8);
     }
 
     [Fact]

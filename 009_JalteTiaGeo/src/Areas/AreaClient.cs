@@ -201,13 +201,13 @@ public sealed class AreaClient : IDisposable
     {
         var layer = AreaCatalog.Get(layerId);
 
-        var key = layer.Id == AreaCatalog.RlCar ? AreaSearch.NormalizeCar(code) : code.Trim();
+        var key = layer.Id == AreaCatalog.Car ? AreaSearch.NormalizeCar(code) : code.Trim();
 
         // A per-state layer needs a UF taken from the code. Without one, the search fails before
         // any request is made.
         var uf = layer.PerState ? BrazilStates.FromCarCode(key) ?? throw new AreaServiceException("Sim3D.Cad.Licenca.UnsupportedUf")  : null;
 
-        var found = await FetchAsync(AreaWfs.ByField(layer, layer.CodeField, key, like: false, uf, maxFeatures: 5), layer, uf, ct)
+        var found = await FetchAsync(AreaWfs.ByField(layer, layer.CodeField, key, like: false, uf, max: 5), layer, uf, ct)
             .ConfigureAwait(false);
 
         // The code comparison ignores case. If no returned item matches exactly, the first of up
@@ -251,7 +251,7 @@ public sealed class AreaClient : IDisposable
 
             try
             {
-                all.AddRange(await FetchAsync(AreaWfs.ByField(layer, q.Field, q.Value, q.Like, uf, maxFeatures: 20),
+                all.AddRange(await FetchAsync(AreaWfs.ByField(layer, q.Field, q.Value, q.Like, uf, max: 20),
                                               layer, uf, ct).ConfigureAwait(false));
             }
             catch (AreaServiceException e)
@@ -393,7 +393,7 @@ public sealed class AreaClient : IDisposable
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             Requested?.Invoke(new AreaRequestLog(layer: id, uf, watch.Elapsed, 0, false));
-            throw new AreaServiceException("Sim3D.Cad.Licenca.Quadrant" + of + "Sim3D.Cad.Licenca.Silence", transient: true);
+            throw new AreaServiceException("Sim3D.Cad.Licenca.Quadrant" + of + "Sim3D.Cad.Licenca.Silence", timeout: true);
         }
         catch (HttpRequestException)
         {

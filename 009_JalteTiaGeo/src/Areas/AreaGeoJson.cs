@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
-
+using JalteTia.Geo.Municipios;
 using JalteTia.Geo.Sigef;
 
 namespace JalteTia.Geo.Areas;
@@ -38,8 +38,8 @@ public static class AreaGeoJson
             bool semDados = trimmed.Contains("No Data", StringComparison.OrdinalIgnoreCase) || trimmed.Contains("Sem dados", StringComparison.OrdinalIgnoreCase);
             throw new AreaServiceException(
                 semDados
-                    ? $"{layer.LocativeForm} sem quadro no serviço agora."
-                    : $"{layer.LocativeForm} respondeu com tela HTML, não GeoJSON.", false);
+                    ? $"{layer.The} sem quadro no serviço agora."
+                    : $"{layer.The} respondeu com tela HTML, não GeoJSON.", false);
         }
 
         JsonDocument document;
@@ -51,7 +51,7 @@ public static class AreaGeoJson
         }
         catch (JsonException)
         {
-            throw new AreaServiceException($"{layer.LocativeForm} respondeu com JSON inválido.", false);
+            throw new AreaServiceException($"{layer.The} respondeu com JSON inválido.", false);
         }
 
         using (document)
@@ -61,7 +61,7 @@ public static class AreaGeoJson
             // list.
             if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("features", out JsonElement features) || features.ValueKind != JsonValueKind.Array)
             {
-                throw new AreaServiceException($"{layer.LocativeForm} respondeu sem quadro.", false);
+                throw new AreaServiceException($"{layer.The} respondeu sem quadro.", false);
             }
 
             List<AreaFeature> list = new();

@@ -84,21 +84,21 @@ namespace JalteTia.Geo.Areas
             List<AreaSearchQuery> all = Recognize(value) switch
             {
                 AreaSearchKind.SigefParcel => [new AreaSearchQuery(
-                    AreaCatalog.SigefParcelId, "id_parcela", value.ToLowerInvariant())],
+                    AreaCatalog.Sigef, "id_parcela", value.ToLowerInvariant())],
                 AreaSearchKind.CarCode => [new AreaSearchQuery(
-                    AreaCatalog.CarCode, "cod_imovel", NormalizeCar(value))],
+                    AreaCatalog.Car, "cod_imovel", NormalizeCar(value))],
                 AreaSearchKind.PropertyCode =>
                 [
-                    new AreaSearchQuery(AreaCatalog.RuralProperty, "cod_imovel", value),
-                    new AreaSearchQuery(AreaCatalog.SigefParcelId, "codigo_CCI", value),
+                    new AreaSearchQuery(AreaCatalog.Snci, "cod_imovel", value),
+                    new AreaSearchQuery(AreaCatalog.Sigef, "codigo_CCI", value),
                 ],
                 AreaSearchKind.SnciCertificate =>
-                [new AreaSearchQuery(AreaCatalog.RuralProperty, "cod_certificado", value)],
+                [new AreaSearchQuery(AreaCatalog.Snci, "cod_certificado", value)],
                 AreaSearchKind.Sipra =>
                 [new AreaSearchQuery(
-                    AreaCatalog.SipraProperty, "num_cert_sipra", value.ToUpperInvariant())],
+                    AreaCatalog.Assentamentos, "num_cert_sipra", value.ToUpperInvariant())],
                 AreaSearchKind.Name =>
-                [new AreaSearchQuery(AreaCatalog.SipraProperty, "nome_imovel", value, Like: true)],
+                [new AreaSearchQuery(AreaCatalog.Assentamentos, "nome_imovel", value, Like: true)],
                 _ => new List<AreaSearchQuery>(),
             };
 
@@ -110,10 +110,10 @@ namespace JalteTia.Geo.Areas
         /// <summary>The layer a search aims at, or <c>null</c> when there is nothing to ask.</summary>
         public static string LayerFor(string text) => Recognize(text) switch
         {
-            AreaSearchKind.SigefParcel => AreaCatalog.SigefParcelId,
-            AreaSearchKind.CarCode => AreaCatalog.CarCode,
-            AreaSearchKind.PropertyCode or AreaSearchKind.SnciCertificate => AreaCatalog.RuralProperty,
-            AreaSearchKind.Sipra or AreaSearchKind.Name => AreaCatalog.SipraProperty,
+            AreaSearchKind.SigefParcel => AreaCatalog.Sigef,
+            AreaSearchKind.CarCode => AreaCatalog.Car,
+            AreaSearchKind.PropertyCode or AreaSearchKind.SnciCertificate => AreaCatalog.Snci,
+            AreaSearchKind.Sipra or AreaSearchKind.Name => AreaCatalog.Assentamentos,
             _ => null,
         };
 

@@ -1,5 +1,4 @@
 namespace JalteTia.Geo.Ibge;
 
-public sealed class IbgeException : Exception
-{
-}
+/// <summary>The IBGE data could not be had (download or content); the message says why.</summary>
+public sealed class IbgeException(string message, Exception? inner = null) : Exception(message, inner);

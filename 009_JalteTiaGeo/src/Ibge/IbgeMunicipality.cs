@@ -1,5 +1,4 @@
 namespace JalteTia.Geo.Ibge;
 
-public sealed record IbgeMunicipality
-{
-}
+/// <summary>An IBGE municipality: its seven-digit code, its name and its state (UF).</summary>
+public sealed record IbgeMunicipality(string Code, string Name, string State);

@@ -9,12 +9,17 @@ namespace JalteTia.Geo.Points;
 public static class IncraPrecision
 {
     /// <summary>Allowed precision for natural limits.</summary>
-    public static double Natural { get; } = SigefModel.Default
-        .GroupPrecision("natural", "precisions:m.") ?? 3.0;
+    public static double Natural { get; } = ModelPrecision("natural") ?? 3.0;
 
     /// <summary>Allowed precision for artificial limits.</summary>
-    public static double Artificial { get; } = SigefModel.Default
-        .GroupPrecision("artificial", "precisions:m.") ?? 0.50;
+    public static double Artificial { get; } = ModelPrecision("artificial") ?? 0.50;
+
+    // A bundled model that cannot be loaded leaves the built-in fallback in force.
+    private static double? ModelPrecision(string group)
+    {
+        try { return SigefModel.Default.GroupPrecision(group, "precisions:m."); }
+        catch (SigefModelException) { return null; }
+    }
 
     /// <summary>Allowed precision for inaccessible limits.</summary>
     public const double Inaccessible = 7.5;

@@ -34,6 +34,13 @@ public sealed class TransverseMercator
                  4279 * n4 / 630];
     }
 
+    /// <summary>The central meridian, in radians.</summary>
+    public double CentralMeridian => lon0;
+
+    public double FalseEasting => falseEasting;
+
+    public double FalseNorthing => falseNorthing;
+
     /// <summary>Latitude and longitude (radians) to easting and northing.</summary>
     public (double x, double y) Forward(double lat, double lon)
     {

@@ -358,7 +358,7 @@ public static class OrthoPlacement
     public static GeoLocation AssignSystem(CoordinateSystem system, double x, double y)
     {
         (double lat, double lon) = system.ToLatLong(x, y);
-        GeoCoordinateKind kind = system.IsGeographic ? GeoCoordinateKind.Geographic : GeoCoordinateKind.Projected;
+        GeoCoordinateKind kind = system.IsGeographic ? GeoCoordinateKind.Geographic : GeoCoordinateKind.ProjectedGrid;
         // The location is built from the given point and its lat/long. The reference point is then
         // set to the same point.
         GeoLocation location = DrawingGeoreference.Locate(system, new Vector3d(x, y), lat, lon, 0d, kind, 6, 0d, null);
