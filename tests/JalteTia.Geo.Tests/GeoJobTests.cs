@@ -64,6 +64,60 @@ public sealed class GeoJobTests
         Assert.Equal(-23.55, sad69.FromLatLong(sLat, sLon).y, 8);
     }
 
+    [Fact(Skip = "Blocked: 009's Localization.StringTable ships without its encoded data, so its existing getters throw (here SigefParcel.Crs's default, GetString300).")]
+    public void SigefVertexAndLimitFiles_AreMerged()
+    {
+        // The vertex and limit files as the CSV readers give them (their column names are hidden
+        // strings of the part's table, so the CSV text itself is not read here).
+        string[] codes = ["AAA-M-0001", "AAA-M-0002", "AAA-M-0003", "AAA-M-0004"];
+        (double Lon, double Lat)[] at = [(-47.0, -23.0), (-46.999, -23.0), (-46.999, -23.001), (-47.0, -23.001)];
+        const string parcel = "0b5d7f7e-3a4c-4e1f-9c58-2d1f7a3b9e10";
+        var vertices = new SigefParcelFile
+        {
+            FileName = "vertices.csv", Path = "vertices.csv", Format = SigefParcelFormat.Csv, Kind = SigefCsvKind.Vertices,
+            Parcels = [new SigefParcel { Code = parcel, Vertices = [.. codes.Select((c, i) => new SigefParcelVertex { Code = c, Lon = at[i].Lon, Lat = at[i].Lat })] }],
+        };
+        var limits = new SigefParcelFile
+        {
+            FileName = "limites.csv", Path = "limites.csv", Format = SigefParcelFormat.Csv, Kind = SigefCsvKind.Limits,
+            Limits = [.. codes.Select((c, i) => new SigefLimitRow(parcel, c, codes[(i + 1) % 4], "LA1", null, null,
+                "Estrada " + i, false, i + 1, i + 2, at[i].Lon, at[i].Lat, at[(i + 1) % 4].Lon, at[(i + 1) % 4].Lat))],
+        };
+
+        var merged = SigefParcelMerge.Merge(vertices, limits);
+
+        Assert.True(merged.Recognized, merged.Problem);
+        Assert.Equal(SigefCsvKind.Pair, merged.Kind);
+        Assert.Equal("limites.csv", merged.PairPath);
+        var ring = Assert.Single(merged.Parcels).Vertices;
+        Assert.Equal(["LA1", "LA1", "LA1", "LA1"], ring.Select(v => v.Limit));
+        Assert.Equal("Estrada 2", ring[2].Confrontante);
+
+        // Limits of another parcel are refused.
+        var other = SigefParcelMerge.Merge(vertices, limits with { Limits = [limits.Limits[0] with { Parcel = "x" }] });
+        Assert.False(other.Recognized);
+    }
+
+    [Fact(Skip = "Blocked: 009's Localization.StringTable ships without its encoded data, so its existing getters throw (reading back builds the file names with GetString99/GetString481).")]
+    public void PolygonShapefile_IsWrittenAndReadBack()
+    {
+        var folder = Directory.CreateTempSubdirectory("shp");
+        try
+        {
+            var stem = Path.Combine(folder.FullName, "lotes");
+            JalteTia.Geo.Shapes.ShapefilePolygons.Write(stem,
+                [new JalteTia.Geo.Shapes.ShapefilePolygon([new(0, 0, 0), new(10, 0, 0), new(10, 10, 0), new(0, 10, 0)],
+                    new Dictionary<string, string> { ["LOTE"] = "12" })]);
+            var read = Assert.Single(JalteTia.Geo.Shapes.ShapefilePolygons.Read(stem));
+            Assert.Equal("12", read.Attributes["LOTE"]);
+            Assert.Contains(read.Ring, v => v.X == 10 && v.Y == 10);
+        }
+        finally
+        {
+            folder.Delete(true);
+        }
+    }
+
     [Fact]
     public void SglMath_AreaAndPerimeter_OfAKnownParcel()
     {
