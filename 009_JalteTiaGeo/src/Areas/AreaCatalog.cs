@@ -141,7 +141,7 @@ public static class AreaCatalog
     public static IReadOnlyList<AreaLayer> Original => Parsed.Value;
 
     /// <summary>Servidor para onde redirecionar as camadas; nulo no uso normal.</summary>
-    public static Uri? TestServer => null;
+    public static Uri? TestServer { get; set; }
 
     /// <summary>Camada pelo identificador, sem diferenciar maiúsculas.</summary>
     public static AreaLayer? Find(string? id) => Layers.FirstOrDefault(c =>
