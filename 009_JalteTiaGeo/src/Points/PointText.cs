@@ -42,4 +42,22 @@ public static class PointText
             return "windows-1252";
         }
     }
+
+    /// <summary>A text of the point tools by key; each reads as its key.</summary>
+    public static string Pt(string key) => key;
+
+    /// <summary>A text of the point tools by key, with values to fill in; reads as its key.</summary>
+    public static string Fmt(string key, params object?[] args) => key;
+
+    /// <summary>Extensions of the text files read as point files (lower case, with the dot).</summary>
+    public static IReadOnlyList<string> Extensions { get; } = [".txt", ".csv", ".xyz", ".pnt", ".pts", ".dat", ".asc"];
+
+    /// <summary>The text of a point file and the encoding it was read with: the given one, else
+    /// the detected one. A byte-order mark is dropped.</summary>
+    public static (string Text, string Encoding) Decode(byte[] bytes, string? encoding)
+    {
+        var name = Normalize(encoding) ?? Detect(bytes);
+        var text = Get(name).GetString(bytes);
+        return (text.Length > 0 && text[0] == '\uFEFF' ? text[1..] : text, name);
+    }
 }

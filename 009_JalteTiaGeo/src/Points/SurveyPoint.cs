@@ -28,6 +28,10 @@ public sealed record SurveyPoint
     public int? Satellites { get; set; }
     public double? AntennaHeight { get; set; }
     public string Equipment { get; set; } = string.Empty;
+    /// <summary>Positioning method code (SIGEF catalogue), empty when not set.</summary>
+    public string Method { get; set; } = string.Empty;
+    /// <summary>Limit type code (SIGEF catalogue), empty when not set.</summary>
+    public string Limit { get; set; } = string.Empty;
     public string Source { get; set; } = string.Empty;
     public int Line { get; set; }
     public IReadOnlyDictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>(StringComparer.Ordinal);
