@@ -277,6 +277,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         box.Add("Altura", height, GeoSheetSchemes.MmUnit, "Altura do quadro.");
         box.Add("Estilo", sty);
         panel.Children.Add(box);
+        panel.Children.Add(BuildRowFillEditor(i, row));
         panel.Children.Add(BuildRowActions(i, row));
         // Only a cell index that is valid for this row opens the cell editor. A value of -1 means
         // no cell is selected.

@@ -20,7 +20,8 @@ namespace JalteTia.App.Dialogs;
 
 public sealed partial class GeoStampWindow : UmbrellaWindow
 {
-    private Control BuildRowEditor(int i, GeoStampRow j)
+    /// <summary>The fill, accent and corner part of the row editor (see <see cref="BuildRowEditor"/>).</summary>
+    private Control BuildRowFillEditor(int i, GeoStampRow j)
     {
         var k = new FieldGrid(4);
         var l = new PictogramChoice(cpk.iqh.bsf(), false, new[] { (cpk.iqh.UW(), cpk.iqh.bsG(), cpk.iqh.bsg()), (cpk.iqh.FD(), cpk.iqh.bsH(), cpk.iqh.BdU()), (cpk.iqh.Fe(), cpk.iqh.bsh(), cpk.iqh.Bjo()), (cpk.iqh.bCP(), cpk.iqh.bCI(), cpk.iqh.bsI()) });

@@ -10,13 +10,6 @@ namespace JalteTia.App.Dialogs;
 
 public sealed partial class GeoStampWindow : UmbrellaWindow
 {
-    /// <summary>Why the pane opened.</summary>
-    public enum Purpose
-    {
-        Change,
-        Options,
-    }
-
     /// <summary>Why the preview repainted.</summary>
     private enum Scope
     {

@@ -290,7 +290,6 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void HeightChanged(object? sender, EventArgs e) => Recompute();
     private void NumberChanged(object? sender, double value) => Recompute();
-    private Task<WindowColor?> PickColor(WindowColor current) => PickColor(current, true);
     private void WeightChanged(object? sender, EventArgs e) => Recompute();
 
     private void MoveRowUp(object? s, Avalonia.Interactivity.RoutedEventArgs e) => MoveRow(GPS, -1);

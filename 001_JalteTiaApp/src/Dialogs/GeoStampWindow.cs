@@ -26,10 +26,11 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     public const string SignaturesHelp = "Áreas reservadas para a assinatura digital pelo gov.br: o selo da assinatura é carimbado no PDF e precisa de um espaço vazio. Cada assinante tem uma área de no mínimo 64 × 20 mm no papel (o selo do gov.br tem 58 × 16 mm), com o título em cima e o nome e o documento embaixo, fora do selo. A altura é calculada e fica travada: a área nunca diminui (se a folha ficar curta, o espaço livre encolhe e aparece um aviso). A guia tracejada \"Assinatura gov.br\" aparece só na tela e no PDF de revisão (PDFREVISAO), nunca no PDF a assinar.";
 
     /// <summary>
-    /// Which flow the window serves: designing and applying title-block styles, or
-    /// confirming the automatic title-block fill.
+    /// Which flow the window serves (why the pane opened): designing and applying title-block
+    /// styles, confirming the automatic title-block fill, changing the stamp of a drawing, or
+    /// picking one.
     /// </summary>
-    public enum Purpose { Options, AutoFill }
+    public enum Purpose { Options, AutoFill, Change, Pick }
 
     private readonly List<GeoStampModel> _models;
     private readonly HashSet<string> _styleMakers;

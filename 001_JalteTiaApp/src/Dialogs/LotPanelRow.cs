@@ -1,12 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
-using JalteTia.Core.Database;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
 using JalteTia.Rendering;
 using JalteTia.Rendering.Gpu;
-using Viewport2DRenderer = JalteTia.Rendering.GpuCanvasControl;
 
 namespace JalteTia.App.Dialogs;
 

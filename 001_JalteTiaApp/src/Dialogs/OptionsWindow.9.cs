@@ -110,7 +110,9 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         target.Text = await action();
     }
 
-    private async Task RunDatabaseActionAsync(string action)
+    /// <summary>Runs one database action from the database settings.</summary>
+    /// <param name="action">Name of the database action.</param>
+    public async Task RunDatabaseActionAsync(string action)
     {
         var database = _host.Database;
         // Without a database handler, a status message is shown instead of running the action.

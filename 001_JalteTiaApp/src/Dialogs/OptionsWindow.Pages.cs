@@ -275,10 +275,6 @@ public sealed partial class OptionsWindow
     /// <summary>Current database status line, or empty.</summary>
     public string DatabaseStatus => DataSourceStatus.Text ?? string.Empty;
 
-    /// <summary>Runs one database action from the database settings.</summary>
-    /// <param name="action">Name of the database action.</param>
-    public Task RunDatabaseActionAsync(string action) => RunDatabaseOperationAsync(action);
-
     /// <summary>
     /// False when the host gives no availability callback.
     /// </summary>

@@ -24,7 +24,7 @@ public sealed class PointsPanel : DockPanel
     public const double RowHeight = 20;
     public const double SplitterWidth = 4;
 
-    public static readonly string[] Headers = ["Nome", "Tipo", "Norte", "Este"];
+    public static readonly string[] Headers = ["Nome", "Tipo", "Cota", "Precisão"];
 
     private static readonly string[] TypeLabels = ["P", "M", "V"];
     private static readonly SigefVertexType[] TypeOrder =
