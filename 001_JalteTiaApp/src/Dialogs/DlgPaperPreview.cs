@@ -76,7 +76,7 @@ namespace JalteTia.App.Dialogs
             // World extents that are not fitted to the paper are only checked against the whole
             // sheet. Every other case is first checked for size against the printable area, then
             // for position.
-            if (page.Area == PlotArea.WorldExtent && !page.FitToPaper)
+            if (page.Area == PlotArea.Extents && !page.FitToPaper)
             {
                 // The tolerance keeps rounding in the scale from raising a warning for an area
                 // that fits exactly.

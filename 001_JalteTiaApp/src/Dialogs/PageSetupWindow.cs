@@ -83,7 +83,7 @@ public sealed partial class PageSetupWindow : UmbrellaWindow
 
     public PageSetupWindow(string name, PageSetup page, PlotDialogContext? context = null)
     {
-        _context = context ?? new PlotDialogContext();
+        _context = context ?? PlotDialogContext.None;
         // Cloned so edits made in the dialog never touch the caller's page until a result is
         // returned.
         _page = page.Clone();
@@ -121,7 +121,7 @@ public sealed partial class PageSetupWindow : UmbrellaWindow
 
         // Without a previous request the defaults are one copy, background on, 200 DPI, and no
         // window pick.
-        PlotRequest last = _context.Last ?? new PlotRequest(_page, 1, true, false, false, 200, PickWindow: false);
+        PlotRequest last = _context.Last ?? new PlotRequest(_page, 1, true, false, false, 200) { PickWindow = false };
         _copiesBox.Value = last.Copies;
         _backgroundCheck.IsChecked = last.Background;
         _transparencyCheck.IsChecked = last.Transparency;

@@ -54,6 +54,18 @@ public sealed class PlotDialogContext
     public required Action<PageSetup>? ApplyToLayout { get; init; }
     /// <summary>The last completed plot request; null until one completes.</summary>
     public PlotRequest? Last { get; init; }
+
+    /// <summary>
+    /// The world of a dialog opened without a drawing behind it: no printers, styles or saved
+    /// setups; an added setup is handed back as is, an import finds nothing, a preview is declined.
+    /// </summary>
+    public static PlotDialogContext None => new()
+    {
+        Printers = [], PlotStyles = [], NamedSetups = [], Plot = false, Model = false,
+        EditStyle = Task.FromResult, AddSetup = Task.FromResult,
+        ImportSetups = () => Task.FromResult<IReadOnlyList<PageSetup>>([]),
+        Preview = _ => Task.FromResult(false), Thumbnail = (_, _) => null, ApplyToLayout = null,
+    };
 }
 /// <summary>What the Plot dialog asks of a plot: the page, the number of copies, whether it runs
 /// in the background, whether transparency is plotted, whether the plot is saved to the layout,

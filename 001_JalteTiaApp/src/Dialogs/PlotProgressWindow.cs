@@ -11,6 +11,7 @@ public sealed partial class PlotProgressWindow : UmbrellaWindow
 {
     private readonly CancellationTokenSource _cts = new();
     private readonly TextBlock _text = new() { Name = "txtPlotProgress", TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+    private readonly Button _cancel;
     private readonly ProgressBar _bar = new() { Name = "prgPlotProgress", Minimum = 0, Height = 8, Margin = new Avalonia.Thickness(0, 10, 0, 0) };
     private readonly string _title;
     private readonly int _count;

@@ -226,7 +226,7 @@ public sealed class ProjectSetupWindow : UmbrellaWindow
         {
             return null;
         }
-        GeoLocation? location=DrawingGeoreference.Locate(System, _input.DrawingPoint, c.Lat, c.Lon, 0, GeoCoordinateKind.Projected, Units, 0, GeoFormat.SuggestTimeZone(c.Lat, c.Lon));
+        GeoLocation? location=DrawingGeoreference.Locate(System, _input.DrawingPoint, c.Lat, c.Lon, 0, GeoCoordinateKind.ProjectedGrid, Units, 0, GeoFormat.SuggestTimeZone(c.Lat, c.Lon));
         return new(location, Units, System.Epsg, false);
     }
 
