@@ -178,6 +178,7 @@ public sealed class DisplayListBuilder : IGeometrySink
         walker.Walk([entity], (Entity leaf, in EntityContext ctx) =>
         {
             _context = ctx;
+            _list.LeafCount++;
             leaf.BuildGeometry(_geometryContext!, ctx.Transform, this);
         });
         _geometry = null;
@@ -185,7 +186,6 @@ public sealed class DisplayListBuilder : IGeometrySink
         root.TrimToFit();
         _list.Entities.Add(root);
         _list.ByEntity[entity] = root;
-        _list.LeafCount++;
         if (root.HasBounds)
         {
             var world = _list.WorldBounds(root);
@@ -334,7 +334,8 @@ public sealed class DisplayListBuilder : IGeometrySink
         g.HasOrigin = true;
     }
 
-    private VisibilityKey Visibility() => new(_context.EffectiveLayer, _context.AncestorLayers);
+    // Top-level entities share the empty ancestor array, so their keys compare equal.
+    private VisibilityKey Visibility() => new(_context.EffectiveLayer, _context.AncestorLayers.Length == 0 ? [] : _context.AncestorLayers);
 
     private ResolvedColor Color()
     {

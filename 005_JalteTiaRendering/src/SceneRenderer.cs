@@ -32,17 +32,17 @@ public sealed class SceneRenderer : IDisposable
     public FrameStats LastFrame { get; private set; }
 
     /// <summary>
-    /// Renders <paramref name="list"/> through <paramref name="vp"/>. Entities in
-    /// <paramref name="hidden"/> are left out (they are drawn elsewhere, e.g. while transformed).
-    /// With <paramref name="final"/> the raster images are waited for at full size (exports).
+    /// Renders <paramref name="list"/> through <paramref name="vp"/>, then the glow and white core
+    /// over the <paramref name="selection"/>. With <paramref name="final"/> the raster images are
+    /// asked for at least at full size (exports).
     /// </summary>
-    public FrameStats Render(SKCanvas canvas, Viewport vp, DisplayList? list, Entity[]? hidden = null, bool final = false)
+    public FrameStats Render(SKCanvas canvas, Viewport vp, DisplayList? list, Entity[]? selection = null, bool final = false)
     {
         var watch = Stopwatch.StartNew();
         canvas.Clear(Options.BackgroundSk);
         DrawMap(canvas, vp);
         Underlay?.Invoke(canvas, vp);
-        var stats = list is null || list.IsDisposed ? default : DrawList(canvas, vp, list, hidden, null, final);
+        var stats = list is null || list.IsDisposed ? default : DrawList(canvas, vp, list, selection, null, final);
         LastFrame = stats with { DrawTime = watch.Elapsed };
         return LastFrame;
     }
@@ -56,7 +56,7 @@ public sealed class SceneRenderer : IDisposable
     /// paper space (or paper first when <see cref="LayoutFrame.PaperFirst"/>). The printable area
     /// frame is the overlay's.
     /// </summary>
-    public FrameStats RenderLayout(SKCanvas canvas, LayoutFrame frame, Viewport paper, Viewport? active = null, Entity[]? hidden = null)
+    public FrameStats RenderLayout(SKCanvas canvas, LayoutFrame frame, Viewport paper, Viewport? active = null, Entity[]? selection = null)
     {
         var watch = Stopwatch.StartNew();
         var saved = Options;
@@ -80,19 +80,19 @@ public sealed class SceneRenderer : IDisposable
         try
         {
             if (frame.PaperFirst && frame.Paper is { } first)
-                stats = Add(stats, DrawList(canvas, paper, first, hidden, null, true));
+                stats = Add(stats, DrawList(canvas, paper, first, frame.Active is null ? selection : null, null, true));
             if (frame.Model is { } model)
             {
                 foreach (var pane in frame.Panes(paper, active))
                 {
                     canvas.Save();
                     canvas.ClipRect(pane.Clip, SKClipOperation.Intersect, true);
-                    stats = Add(stats, DrawList(canvas, pane.View, frame.ModelFor(pane, model), hidden, pane.Frozen, true));
+                    stats = Add(stats, DrawList(canvas, pane.View, frame.ModelFor(pane, model), frame.Active is not null ? selection : null, pane.Frozen, true));
                     canvas.Restore();
                 }
             }
             if (!frame.PaperFirst && frame.Paper is { } last)
-                stats = Add(stats, DrawList(canvas, paper, last, hidden, null, true));
+                stats = Add(stats, DrawList(canvas, paper, last, frame.Active is null ? selection : null, null, true));
         }
         finally
         {
@@ -112,18 +112,17 @@ public sealed class SceneRenderer : IDisposable
         return LayoutFrame.ScreenRect(paper, page.Sheet);
     }
 
-    private FrameStats DrawList(SKCanvas canvas, Viewport vp, DisplayList list, Entity[]? hidden,
+    private FrameStats DrawList(SKCanvas canvas, Viewport vp, DisplayList list, Entity[]? selection,
                                 IReadOnlySet<Layer>? frozen, bool final)
     {
         var visible = Rect2d.FromBox(vp.VisibleWorldBounds);
-        var hiddenSet = hidden is { Length: > 0 } ? new HashSet<Entity>(hidden, ReferenceEqualityComparer.Instance) : null;
         bool dark = Options.IsDarkBackground && !Options.Plotting;
         int drawn = 0, culled = 0;
 
         foreach (var image in list.Images)
         {
-            if (!Shown(image.Visibility, frozen, vp) || hiddenSet?.Contains(image.Root.Root) == true) continue;
-            DrawImage(canvas, vp, list, image, dark, final);
+            if (Shown(image.Visibility, frozen, vp))
+                DrawImage(canvas, vp, list, image, dark, final);
         }
 
         foreach (var batch in list.Batches)
@@ -137,28 +136,46 @@ public sealed class SceneRenderer : IDisposable
             canvas.Save();
             canvas.SetMatrix(canvas.TotalMatrix.PreConcat(ViewMatrix(vp, batch.Origin)));
             SetupPaint(batch, vp, dark);
-            if (hiddenSet is not null && batch.Members.Any(m => hiddenSet.Contains(m.Root)))
-            {
-                // Members being drawn elsewhere are skipped by drawing the others part by part.
-                bool stroke = batch.Kind is BatchKind.Stroke or BatchKind.WideStroke;
-                foreach (var member in batch.Members)
-                {
-                    if (hiddenSet.Contains(member.Root)) continue;
-                    foreach (var part in member.Parts)
-                        if (part.Visibility == batch.Visibility)
-                            canvas.DrawPath(stroke ? part.StrokePath : part.FillPath, _paint);
-                }
-            }
-            else
-            {
-                canvas.DrawPath(batch.Path, _paint);
-            }
+            canvas.DrawPath(batch.Path, _paint);
             canvas.Restore();
             drawn++;
         }
 
-        int points = DrawPoints(canvas, vp, list, hiddenSet, frozen, dark);
+        int points = DrawPoints(canvas, vp, list, frozen, dark);
+        if (selection is { Length: > 0 }) DrawSelection(canvas, vp, list, selection, frozen);
         return new FrameStats(drawn, culled, points, TimeSpan.Zero);
+    }
+
+    /// <summary>
+    /// The selection: a 6 px glow in the selection colour at three quarters of its alpha, then a
+    /// white 1.5 px core, over the strokes and fill outlines of the selected entities.
+    /// </summary>
+    private void DrawSelection(SKCanvas canvas, Viewport vp, DisplayList list, Entity[] selection, IReadOnlySet<Layer>? frozen)
+    {
+        var glow = Options.SelectionGlowColor;
+        foreach (var (color, width) in new[] { (glow.WithAlpha((byte)(glow.Alpha * 0.75f)), 6f), (SKColors.White, 1.5f) })
+        {
+            _paint.Reset();
+            _paint.IsAntialias = true;
+            _paint.IsStroke = true;
+            _paint.StrokeCap = SKStrokeCap.Round;
+            _paint.StrokeJoin = SKStrokeJoin.Round;
+            _paint.Color = color;
+            _paint.StrokeWidth = width / (float)vp.Scale;
+            foreach (var entity in selection)
+            {
+                if (!list.ByEntity.TryGetValue(entity, out var geometry)) continue;
+                canvas.Save();
+                canvas.SetMatrix(canvas.TotalMatrix.PreConcat(ViewMatrix(vp, geometry.Origin)));
+                foreach (var part in geometry.Parts)
+                {
+                    if (!Shown(part.Visibility, frozen, vp)) continue;
+                    if (!part.Stroke.IsEmpty) canvas.DrawPath(part.StrokePath, _paint);
+                    if (!part.Fill.IsEmpty) canvas.DrawPath(part.FillPath, _paint);
+                }
+                canvas.Restore();
+            }
+        }
     }
 
     private bool Shown(VisibilityKey key, IReadOnlySet<Layer>? frozen, Viewport vp)
@@ -210,8 +227,7 @@ public sealed class SceneRenderer : IDisposable
         return Options.LineWeightPixels(mm * Options.LineWeightScale);
     }
 
-    private int DrawPoints(SKCanvas canvas, Viewport vp, DisplayList list, HashSet<Entity>? hidden,
-                           IReadOnlySet<Layer>? frozen, bool dark)
+    private int DrawPoints(SKCanvas canvas, Viewport vp, DisplayList list, IReadOnlySet<Layer>? frozen, bool dark)
     {
         int mode = list.Document.Settings.PointDisplayMode;
         if ((mode & 7) == 1 && (mode & 96) == 0) return 0;
