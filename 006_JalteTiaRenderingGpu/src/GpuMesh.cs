@@ -382,12 +382,12 @@ public sealed class GpuMesh
 
         switch (batch.Kind)
         {
-            case BatchKind.Hairline:
+            case BatchKind.Stroke:
                 // Open outlines: fan fill must not synthesize a closing edge.
                 return new BatchGeometry(version, band, hasCurves,
                     FlattenSegments(path, tolerance), [], evenOdd, bounds);
 
-            case BatchKind.Stroke:
+            case BatchKind.WideStroke:
             {
                 // The stroke's outline is fed to the fan, so the fill pass
                 // draws the full stroke width.

@@ -272,7 +272,7 @@ namespace JalteTia.Rendering.Gpu
             LastFrame = new GpuFrameInfo(_passes, _target.Mesh!.SegmentCount, _target.Mesh.FillCount,
                 _target.Mesh.Band, _target.Rebuild is not null, _target.BuildTime);
             EvictImages();
-            stats.DrawTime = Stopwatch.GetElapsedTime(t0);
+            stats = stats with { DrawTime = Stopwatch.GetElapsedTime(t0) };
             return stats;
         }
 
@@ -516,9 +516,9 @@ namespace JalteTia.Rendering.Gpu
                 drawn++;
                 // A stroke narrower than one pixel at this scale draws as hairline segments
                 // instead of its fill outline.
-                bool asLine = batch.Kind == BatchKind.Stroke
+                bool asLine = batch.Kind == BatchKind.WideStroke
                     && batch.WorldWidth * vp.Scale < 1; // sub-pixel stroke -> line segments
-                if (batch.Kind == BatchKind.Line || asLine)
+                if (batch.Kind == BatchKind.Stroke || asLine)
                 {
                     if (range.SegmentCount > 0)
                     {
@@ -541,8 +541,8 @@ namespace JalteTia.Rendering.Gpu
                     continue;
                 SKColor fillColor = batch.Kind switch
                 {
-                    BatchKind.Background => Options.BackgroundSk,
-                    BatchKind.Masked => ColorResolver.ToSkColor(Options.Shown(batch.Color), dark, 64),
+                    BatchKind.MaskFill => Options.BackgroundSk,
+                    BatchKind.PatternFill => ColorResolver.ToSkColor(Options.Shown(batch.Color), dark, 64),
                     _ => ColorResolver.ToSkColor(Options.Shown(batch.Color), dark, 255)
                 };
                 var batchView = ViewAt(batch.Origin);
@@ -858,7 +858,7 @@ namespace JalteTia.Rendering.Gpu
                 var color = Options.FadeLocked(ColorResolver.ToSkColor(Options.Shown(batch.Color), dark, 255),
                     batch.Visibility.EffectiveLayer);
                 float width = 1f;
-                if (batch.Kind == BatchKind.Line && Options.ShowLineWeights)
+                if (batch.Kind == BatchKind.Stroke && Options.ShowLineWeights)
                     width = Options.LineWeightPixels(batch.LineWeight.Millimeters) * pixelsPerUnit;
                 int dashSlot = mesh.Ranges[i].DashSlot;
                 // Dashes shorter on screen than the minimum period draw solid. This avoids a
@@ -1837,7 +1837,7 @@ namespace JalteTia.Rendering.Gpu
             {
                 if (!reuse || uploadedRows != h)
                 {
-                    gl.TexImage2D(GlConst.Texture2D, 0, GlConst.RgbA32f, w, h, GlConst.Rgba, GlConst.Float, dataPtr);
+                    gl.TexImage2D(GlConst.Texture2D, 0, GlConst.Rgba32F, w, h, GlConst.Rgba, GlConst.Float, dataPtr);
                     uploadedRows = h;
                 }
                 else

@@ -16,6 +16,12 @@ public static partial class TerrainMeshBuilder
 	/// </summary>
 	public const int MaxGridVertices = 4_000_000;
 
+	/// <summary>Floats per vertex: position, normal and texture coordinate (3 + 3 + 2).</summary>
+	public const int FloatsPerVertex = 8;
+
+	/// <summary>The discipline prefix of civil layer names (C-TOPO and the like).</summary>
+	private const string CivilPrefix = "C-";
+
 	/// <summary>
 	/// <paramref name="surface"/> คือบล็อกที่มีโพลีไลน์คอนทัวร์; ถ้าเป็น null จะไม่มีคอนทัวร์.
 	/// </summary>

@@ -1,4 +1,5 @@
 using JalteTia.Rendering.Gpu.Gl;
+using GlConstants = JalteTia.Rendering.Gpu.Gl.GlConst;
 
 namespace JalteTia.Rendering.Gpu;
 
@@ -374,7 +375,7 @@ void main() { color = vColor; }";
         var mvp = ViewProjection(camera, (float)width / Math.Max(1, height), Exaggeration);
 
         gl.Enable(GlConstants.DepthTest);
-        gl.DepthFunc(GlConstants.Lequal);
+        gl.DepthFunc(GlConstants.LessEqual);
         gl.DepthMask(true);
         gl.Disable(GlConstants.Blend);
 

@@ -1,25 +1,12 @@
 using System.Runtime.InteropServices;
 using System.Text;
+using static JalteTia.Rendering.Gpu.Gl.GlConst;
 
 namespace JalteTia.Rendering.Gpu.Gl;
 
 /// <summary>The OpenGL ES 3 wrappers the renderers call, each on an entry point the loader resolves.</summary>
 public sealed unsafe partial class GlApi
 {
-    private const int Renderbuffer = 0x8D41;
-    private const int Framebuffer = 0x8D40;
-    private const int ColorAttachment0 = 0x8CE0;
-    private const int Texture2D = 0x0DE1;
-    private const int ColorBufferBit = 0x4000;
-    private const int Nearest = 0x2600;
-    private const int Rgba = 0x1908;
-    private const int UnsignedByte = 0x1401;
-    private const int FloatType = 0x1406;
-    private const int VertexShader = 0x8B31;
-    private const int FragmentShader = 0x8B30;
-    private const int CompileStatus = 0x8B81;
-    private const int LinkStatus = 0x8B82;
-
     private readonly delegate* unmanaged<int, void> _activeTexture, _enable, _disable, _clear, _depthFunc, _generateMipmap,
         _readBuffer, _stencilMask, _clearStencil;
     private readonly delegate* unmanaged<int, uint, void> _bindBuffer, _bindFramebuffer, _bindTexture, _bindRenderbuffer;
@@ -216,10 +203,10 @@ public sealed unsafe partial class GlApi
     public void ColorMask(bool r, bool g, bool b, bool a) => _colorMask(r ? (byte)1 : (byte)0, g ? (byte)1 : (byte)0, b ? (byte)1 : (byte)0, a ? (byte)1 : (byte)0);
     public void Finish() => _finish();
 
-    public void VertexAttribPointer(uint index, int size, int type, bool normalized, int stride, int offset) =>
+    public void VertexAttribPointer(uint index, int size, int type, bool normalized, int stride, nint offset) =>
         _vertexAttribPointer(index, size, type, normalized ? (byte)1 : (byte)0, stride, offset);
 
-    public void VertexAttribIPointer(uint index, int size, int type, int stride, int offset) =>
+    public void VertexAttribIPointer(uint index, int size, int type, int stride, nint offset) =>
         _vertexAttribIPointer(index, size, type, stride, offset);
 
     public void VertexAttribDivisor(uint index, uint divisor) => _vertexAttribDivisor(index, divisor);
@@ -309,7 +296,7 @@ public sealed unsafe partial class GlApi
     /// <summary>Reads RGBA floats from the bound read framebuffer.</summary>
     public void ReadPixelsFloat(int x, int y, int width, int height, float[] buffer)
     {
-        fixed (float* p = buffer) _readPixels(x, y, width, height, Rgba, FloatType, p);
+        fixed (float* p = buffer) _readPixels(x, y, width, height, Rgba, Float, p);
     }
 
     /// <summary>Storage for the bound renderbuffer; zero samples gives a single-sample buffer.</summary>

@@ -178,6 +178,9 @@ public static class GlConst
     /// <summary>Unidade de textura GL_TEXTURE0.</summary>
     public const int Texture0 = 0x84C0;
 
+    /// <summary>Unidades de textura 1 e 2.</summary>
+    public const int Texture1 = 0x84C1, Texture2 = 0x84C2;
+
     /// <summary>Parâmetro GL_UNPACK_ALIGNMENT.</summary>
     public const int UnpackAlignment = 0x0CF5;
 
@@ -228,6 +231,9 @@ public static class GlConst
 
     /// <summary>Pino GL_COLOR_ATTACHMENT0.</summary>
     public const int ColorAttachment0 = 0x8CE0;
+
+    /// <summary>Segundo anexo de cor.</summary>
+    public const int ColorAttachment1 = 0x8CE1;
 
     /// <summary>Pino GL_DEPTH_STENCIL_ATTACHMENT.</summary>
     public const int DepthStencilAttachment = 0x821A;

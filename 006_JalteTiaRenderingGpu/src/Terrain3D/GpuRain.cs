@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using JalteTia.Core.Terrain;
 using JalteTia.Rendering.Gpu.Gl;
+using gl = JalteTia.Rendering.Gpu.Gl.GlConst;
 
 namespace JalteTia.Rendering.Gpu.Terrain3D;
 
@@ -531,7 +532,7 @@ public sealed class GpuRain : IRainAccelerator, IDisposable
     /// This reads only the snapshot stored by the last Advance. It needs neither the lock nor the
     /// GL context.
     /// </summary>
-    public (double Infiltrated, double Escaped) Totals()
+    public (double RainfallIn, double VolumeM3) Totals()
     {
         return _totals.Value;
     }
