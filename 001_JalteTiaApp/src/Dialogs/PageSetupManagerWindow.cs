@@ -17,6 +17,9 @@ public sealed partial class PageSetupManagerWindow : UmbrellaWindow
     private readonly Layout _layout;
     private readonly Func<Action<Transaction>, bool> _edit;
     private readonly ListBox _list;
+    private readonly Button Guu;
+    private readonly Button GuV;
+    private readonly CheckBox Guy;
     private readonly TextBlock _currentName;
     private readonly TextBlock _device;
     private readonly TextBlock _type;

@@ -217,7 +217,7 @@ public sealed class UmbrellaMessage : UmbrellaWindow
         // A warning is drawn as a triangle, any other icon as a round badge; the glyph sits
         // over whichever shape is drawn.
         Shape badge = icon == MessageIcon.Warning
-            ? new Path { Data = Geometry.Parse(ElementStyle.WarningTrianglePath), Stretch = Stretch.Fill }
+            ? new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse(ElementStyle.WarningTrianglePath), Stretch = Stretch.Fill }
             : new Ellipse();
         badge.Bind(Shape.FillProperty, badge.GetResourceObservable(bgKey));
         var mark = new TextBlock
