@@ -65,7 +65,7 @@ public static class OrthoReprojector
         try
         {
             // Declare every pyramid level up front so the reduce can run interleaved with the fill.
-            var shape = new PyramidCascade(outWidth, outHeight, Tile, Tile, (_, _, _, _) => { }, forWriting: true);
+            var shape = new PyramidCascade(outWidth, outHeight, Tile, Tile, (_, _, _, _) => { }, emitLevel0: true);
             images = new List<TiffWriter.TiffImage>();
             for (var level = 0; level < shape.Levels.Count; level++)
             {
@@ -88,7 +88,7 @@ public static class OrthoReprojector
             }
 
             var cascade = new PyramidCascade(outWidth, outHeight, Tile, Tile,
-                (level, tx, ty, tile) => writer.WriteBlock(images[level], tx, ty, tile), forWriting: true);
+                (level, tx, ty, tile) => writer.WriteBlock(images[level], tx, ty, tile), emitLevel0: true);
             // This is one tile-row of RGBA. Parallel tiles write disjoint column ranges of it, so
             // no locking is needed.
             var band = new byte[outWidth * (Tile * 4L)];

@@ -16,6 +16,9 @@ public sealed record RasterEmbeddedGeo(
 /// being recognised from its first bytes rather than by its extension being trusted.</summary>
 public static class RasterFormats
 {
+    /// <summary>The names formats go by: the TIFF format here, MrSID where a format for it is registered.</summary>
+    public const string GeoTiff = "TIFF", MrSid = "MrSID";
+
     /// <summary>The registered formats, in the order a file is matched against them.</summary>
     private static readonly List<IRasterFormat> Registered =
     [
