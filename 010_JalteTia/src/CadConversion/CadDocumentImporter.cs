@@ -139,7 +139,7 @@ namespace CadConversion
                 ? global::Resources.StringTable.GetString15()
                 : header.CurrentTextStyleName;
             // Attribute visibility values outside 0..2 fall back to Normal.
-            settings.AttributeDisplay = (global::JalteTia.Core.Entities.AttributeDisplay)(int)header.AttributeVisibility is >= 0 and <= 2
+            settings.AttributeDisplay = (int)header.AttributeVisibility is >= 0 and <= 2
                 ? (global::JalteTia.Core.Entities.AttributeDisplay)(int)header.AttributeVisibility
                 : global::JalteTia.Core.Entities.AttributeDisplay.Normal;
             settings.InsertionBase = new global::JalteTia.Core.Geometry.Vector3d(header.ModelSpaceInsertionBase.X,
@@ -613,7 +613,7 @@ namespace CadConversion
         }
         private global::JalteTia.Core.Entities.Polyline ConvertLwPolyline(global::ACadSharp.Entities.LwPolyline source)
         {
-            var target = new global::JalteTia.Core.Entities.Polyline(this.ResolveLayer(source), global::JalteTia.Core.Entities.PolylineKind.LwPolyline)
+            var target = new global::JalteTia.Core.Entities.Polyline(this.ResolveLayer(source), global::JalteTia.Core.Entities.PolylineKind.Lightweight)
             {
                 IsClosed = source.IsClosed,
                 LineTypeGeneration = source.Flags.HasFlag(global::ACadSharp.Entities.LwPolylineFlags.Plinegen),
@@ -715,7 +715,7 @@ namespace CadConversion
             target.Value = source.Tag ?? string.Empty;
             target.Prompt = source.Prompt ?? string.Empty;
             target.DefaultValue = source.Value ?? string.Empty;
-            target.Modes = source.Flags;
+            target.Modes = (global::JalteTia.Core.Entities.AttributeModes)source.Flags;
             target.LockPosition = source.IsLocked;
             return target;
         }
@@ -723,7 +723,7 @@ namespace CadConversion
         {
             var target = this.ApplyTextProperties(new global::JalteTia.Core.Entities.AttributeReference(
                 this.ResolveLayer(source), source.Tag ?? string.Empty, source.Value ?? string.Empty, ToVector3d(source.InsertPoint), source.Height), source);
-            target.Modes = source.Flags;
+            target.Modes = (global::JalteTia.Core.Entities.AttributeModes)source.Flags;
             target.LockPosition = source.IsLocked;
             // Attributes inside inserts are not passed through ConvertEntity, so their common
             // properties are copied here and the source is tracked here.
@@ -744,7 +744,7 @@ namespace CadConversion
                 Normal = ToNormalVector(source.Normal),
                 LineSpacingFactor = source.LineSpacing > 0 ? source.LineSpacing : 1,
                 LineSpacingStyle = source.LineSpacingStyle == global::ACadSharp.Entities.LineSpacingStyleType.Exact
-                    ? global::JalteTia.Core.Entities.MTextLineSpacingStyle.Exact : global::JalteTia.Core.Entities.MTextLineSpacingStyle.AtLeast,
+                    ? global::JalteTia.Core.Entities.MTextLineSpacingStyle.Exactly : global::JalteTia.Core.Entities.MTextLineSpacingStyle.AtLeast,
                 Style = this.ResolveTextStyle(source.Style),
                 Background = ConvertBackgroundFill(source.BackgroundFillFlags),
                 BackgroundColor = ConvertColor(source.BackgroundColor),
@@ -753,12 +753,12 @@ namespace CadConversion
         }
         /// <summary>
         /// The window-colour flag is checked first, so when both flags are set the result is
-        /// PlotStyleColor. ToBackgroundFillFlags writes both flags back for that case.
+        /// WindowColor. ToBackgroundFillFlags writes both flags back for that case.
         /// </summary>
         internal static global::JalteTia.Core.Entities.MTextBackground ConvertBackgroundFill(global::ACadSharp.Entities.BackgroundFillFlags flags)
         {
-            if (flags.HasFlag(global::ACadSharp.Entities.BackgroundFillFlags.UseDrawingWindowColor)) return global::JalteTia.Core.Entities.MTextBackground.PlotStyleColor;
-            if (flags.HasFlag(global::ACadSharp.Entities.BackgroundFillFlags.UseBackgroundFillColor)) return global::JalteTia.Core.Entities.MTextBackground.DrawingWindowColor;
+            if (flags.HasFlag(global::ACadSharp.Entities.BackgroundFillFlags.UseDrawingWindowColor)) return global::JalteTia.Core.Entities.MTextBackground.WindowColor;
+            if (flags.HasFlag(global::ACadSharp.Entities.BackgroundFillFlags.UseBackgroundFillColor)) return global::JalteTia.Core.Entities.MTextBackground.Color;
             return global::JalteTia.Core.Entities.MTextBackground.None;
         }
         internal static global::ACadSharp.Entities.BackgroundFillFlags ToBackgroundFillFlags(global::JalteTia.Core.Entities.MTextBackground background, global::ACadSharp.Entities.BackgroundFillFlags existing)
@@ -768,9 +768,9 @@ namespace CadConversion
             var retained = existing & global::ACadSharp.Entities.BackgroundFillFlags.TextFrame;
             return background switch
             {
-                global::JalteTia.Core.Entities.MTextBackground.PlotStyleColor =>
+                global::JalteTia.Core.Entities.MTextBackground.WindowColor =>
                     retained | global::ACadSharp.Entities.BackgroundFillFlags.UseBackgroundFillColor | global::ACadSharp.Entities.BackgroundFillFlags.UseDrawingWindowColor,
-                global::JalteTia.Core.Entities.MTextBackground.DrawingWindowColor =>
+                global::JalteTia.Core.Entities.MTextBackground.Color =>
                     retained | global::ACadSharp.Entities.BackgroundFillFlags.UseBackgroundFillColor,
                 _ => retained,
             };
@@ -884,9 +884,9 @@ namespace CadConversion
                 PatternName = source.Pattern?.Name ?? global::Resources.StringTable.GetString27(),
                 PatternAngle = source.PatternAngle,
                 PatternScale = source.PatternScale,
-                PatternType = source.PatternType,
+                PatternType = (global::JalteTia.Core.Hatching.HatchPatternType)source.PatternType,
                 IsDouble = source.IsDouble,
-                Style = source.Style,
+                Style = (global::JalteTia.Core.Hatching.HatchStyle)source.Style,
                 IsAssociative = source.IsAssociative,
                 Normal = ToNormalVector(source.Normal),
                 BackgroundColor = BackgroundColorStore.GetBackgroundColor(source),
@@ -977,7 +977,7 @@ namespace CadConversion
                         var verts = polyline.Vertices;
                         if (verts.Count == 0) break;
 
-                        var poly = new global::JalteTia.Core.Entities.Polyline(_document.DefaultLayer, global::JalteTia.Core.Entities.PolylineKind.LwPolyline)
+                        var poly = new global::JalteTia.Core.Entities.Polyline(_document.DefaultLayer, global::JalteTia.Core.Entities.PolylineKind.Lightweight)
                         {
                             IsClosed = true,
                             Elevation = elevation,

@@ -41,6 +41,12 @@ internal sealed class DocumentSession
             pending.Add((entity.Handle, entity));
     }
 
+    /// <summary>Tracks the stored entity a design entity is linked to, if it has one.</summary>
+    public void TrackEntity(JalteTia.Core.Entities.Entity design)
+    {
+        if (links.TryGetValue(design, out var stored)) TrackEntity(stored);
+    }
+
     /// <summary>
     /// Grows the handle and link tables ahead of <paramref name="estimated"/> bulk
     /// registrations.

@@ -137,10 +137,10 @@ internal sealed partial class DrawingConverter
 			case global::JalteTia.Core.Entities.Polyline polyline2:
 				switch (polyline2.Kind)
 				{
-				case global::JalteTia.Core.Entities.PolylineKind.Light:
+				case global::JalteTia.Core.Entities.PolylineKind.Lightweight:
 					entity2 = new global::ACadSharp.Entities.LwPolyline();
 					break;
-				case global::JalteTia.Core.Entities.PolylineKind.TwoD:
+				case global::JalteTia.Core.Entities.PolylineKind.Polyline2D:
 					entity2 = new global::ACadSharp.Entities.Polyline2D();
 					break;
 				// Any polyline kind other than Light or TwoD becomes a 3D polyline. IsSameKind
@@ -217,7 +217,7 @@ internal sealed partial class DrawingConverter
 				global::JalteTia.Core.Entities.Circle => t is global::ACadSharp.Entities.Circle && !(t is global::ACadSharp.Entities.Arc), 
 				global::JalteTia.Core.Entities.Ellipse => t is global::ACadSharp.Entities.Ellipse, 
 				global::JalteTia.Core.Entities.Point => t is global::ACadSharp.Entities.Point, 
-				global::JalteTia.Core.Entities.Polyline polyline => (polyline.Kind == global::JalteTia.Core.Entities.PolylineKind.Light) ? (t is global::ACadSharp.Entities.LwPolyline) : ((polyline.Kind != global::JalteTia.Core.Entities.PolylineKind.TwoD) ? (t is global::ACadSharp.Entities.Polyline3D) : (t is global::ACadSharp.Entities.Polyline2D)), 
+				global::JalteTia.Core.Entities.Polyline polyline => (polyline.Kind == global::JalteTia.Core.Entities.PolylineKind.Lightweight) ? (t is global::ACadSharp.Entities.LwPolyline) : ((polyline.Kind != global::JalteTia.Core.Entities.PolylineKind.Polyline2D) ? (t is global::ACadSharp.Entities.Polyline3D) : (t is global::ACadSharp.Entities.Polyline2D)), 
 				global::JalteTia.Core.Entities.Spline => t is global::ACadSharp.Entities.Spline, 
 				global::JalteTia.Core.Entities.AttributeDefinition => t is global::ACadSharp.Entities.AttributeDefinition, 
 				global::JalteTia.Core.Entities.AttributeReference => t is global::ACadSharp.Entities.AttributeEntity, 
@@ -245,7 +245,7 @@ internal sealed partial class DrawingConverter
 			string item;
 			do
 			{
-				item = $"{global::Resources.StringTable.GetString23()}{++blockCounter}";
+				item = $"{(global::Resources.StringTable.GetString23())}{++blockCounter}";
 			}
 			while (cadDocument.BlockRecords.Contains(item));
 			blockRecord.Name = item;

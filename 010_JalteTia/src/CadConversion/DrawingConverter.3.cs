@@ -89,7 +89,7 @@ internal sealed partial class DrawingConverter
         // Fewer than two source clip vertices falls back to the full-image box.
         var vertices = source.ClipBoundary.Count < 2
             ? new List<XY> { new(-0.5, -0.5), new(source.PixelWidth - 0.5, source.PixelHeight - 0.5) }
-            : source.ClipBoundary.Select(x => new XY(x.X, x.Y)).ToList();
+            : source.ClipBoundary.Select(x => new XY(x.U, x.V)).ToList();
         if (target.ClipBoundaryVertices.Count != vertices.Count || target.ClipBoundaryVertices.Zip(vertices).Any(x => !x.First.Equals(x.Second)))
             target.ClipBoundaryVertices = vertices;
         AssignIfChanged(source.ClippingOn, target.ClippingState && target.Flags.HasFlag(ImageDisplayFlags.UseClippingBoundary), () => target.ClippingState = source.ClippingOn);
@@ -144,7 +144,7 @@ internal sealed partial class DrawingConverter
         // 1000.0000005 count as equal. Pattern lines are compared by count only.
         bool patternMatches = !empty
             && target.IsSolid == isSolid
-            && target.PatternType == source.PatternType
+            && target.PatternType == (ACadSharp.Entities.HatchPatternType)source.PatternType
             && target.IsDouble == source.IsDouble
             && string.Equals(target.Pattern?.Name, patternName, StringComparison.OrdinalIgnoreCase)
             && Math.Abs(target.PatternAngle - source.PatternAngle) <= 1e-9
@@ -153,7 +153,7 @@ internal sealed partial class DrawingConverter
         if (!patternMatches)
         {
             target.IsSolid = isSolid;
-            target.PatternType = source.PatternType;
+            target.PatternType = (ACadSharp.Entities.HatchPatternType)source.PatternType;
             target.IsDouble = source.IsDouble;
             target.PatternAngle = source.PatternAngle;
             target.PatternScale = source.PatternScale;

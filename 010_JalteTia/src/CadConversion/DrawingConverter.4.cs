@@ -54,7 +54,7 @@ internal sealed partial class DrawingConverter
     {
         AssignIfChanged(polyline.IsClosed, lw.IsClosed, () => lw.IsClosed = polyline.IsClosed);
         AssignIfChanged(polyline.LineTypeGeneration, lw.Flags.HasFlag(LwPolylineFlags.Plinegen),
-            () => lw.Flags = Polyline.ApplyFlagGroup(lw.Flags, LwPolylineFlags.Plinegen,
+            () => lw.Flags = ApplyFlagGroup(lw.Flags, LwPolylineFlags.Plinegen,
                 polyline.LineTypeGeneration));
         AssignIfChanged(polyline.ConstantWidth, lw.ConstantWidth, () => lw.ConstantWidth = polyline.ConstantWidth);
         AssignIfChanged(polyline.Elevation, lw.Elevation, () => lw.Elevation = polyline.Elevation);
@@ -92,7 +92,7 @@ internal sealed partial class DrawingConverter
     {
         AssignIfChanged(polyline.IsClosed, pl.IsClosed, () => pl.IsClosed = polyline.IsClosed);
         AssignIfChanged(polyline.LineTypeGeneration, pl.Flags.HasFlag(PolylineFlags.ContinuousLinetypePattern),
-            () => pl.Flags = Polyline.ApplyFlagGroup(pl.Flags, PolylineFlags.ContinuousLinetypePattern,
+            () => pl.Flags = ApplyFlagGroup(pl.Flags, PolylineFlags.ContinuousLinetypePattern,
                 polyline.LineTypeGeneration));
         AssignIfChanged(polyline.Elevation, pl.Elevation, () => pl.Elevation = polyline.Elevation);
         AssignIfChanged(polyline.Normal, CadDocumentImporter.ToNormalVector(pl.Normal), () => pl.Normal = ToXyz(polyline.Normal));
@@ -301,10 +301,10 @@ internal sealed partial class DrawingConverter
         // Any style other than Exact counts as AtLeast for comparison, and only these two values
         // are ever written back.
         var spacing = target.LineSpacingStyle == LineSpacingStyleType.Exact
-            ? MTextLineSpacingStyle.Exact
+            ? MTextLineSpacingStyle.Exactly
             : MTextLineSpacingStyle.AtLeast;
         AssignIfChanged(text.LineSpacingStyle, spacing,
-            () => target.LineSpacingStyle = text.LineSpacingStyle == MTextLineSpacingStyle.Exact
+            () => target.LineSpacingStyle = text.LineSpacingStyle == MTextLineSpacingStyle.Exactly
                 ? LineSpacingStyleType.Exact
                 : LineSpacingStyleType.AtLeast);
 

@@ -11,6 +11,7 @@ using Layer = JalteTia.Core.Model.Layer;
 using JalteTia.Core.Colors;
 using TextHorizontalAlignment = JalteTia.Core.Entities.TextHorizontalAlignment;
 using TextVerticalAlignment = JalteTia.Core.Entities.TextVerticalAlignment;
+using TextStyle = ACadSharp.Tables.TextStyle;
 
 namespace CadConversion
 {
@@ -71,7 +72,7 @@ namespace CadConversion
         /// </summary>
         internal static Color ToColor(CadColor s) => s.IsByLayer
                 ? Color.ByLayer
-                : s.IsByBlock ? Color.ByBlock : s.Method != ColorMethod.ByRgb ? new Color(s.Index) : new Color(
+                : s.IsByBlock ? Color.ByBlock : s.Method != ColorMethod.TrueColor ? new Color(s.Index) : new Color(
                     s.Rgb.R,
                     s.Rgb.G,
                     s.Rgb.B
@@ -207,7 +208,7 @@ namespace CadConversion
 
             switch (s.Type)
             {
-                case DimensionType.Linear:
+                case DimensionType.Rotated:
                     t = new ACadSharp.Entities.DimensionLinear();
 
                     break;
@@ -227,12 +228,12 @@ namespace CadConversion
 
                     break;
 
-                case DimensionType.AngularTwoLines:
+                case DimensionType.Angular:
                     t = new ACadSharp.Entities.DimensionAngular2Line();
 
                     break;
 
-                case DimensionType.AngularThreePoint:
+                case DimensionType.Angular3Point:
                     t = new ACadSharp.Entities.DimensionAngular3Pt();
 
                     break;

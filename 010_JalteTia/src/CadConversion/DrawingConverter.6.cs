@@ -628,7 +628,7 @@ internal sealed partial class DrawingConverter
 
         public void ApplyAttributeVisibility()
         {
-            targetHeader.AttributeVisibility = sourceSettings.AttributeDisplay;
+            targetHeader.AttributeVisibility = (ACadSharp.Header.AttributeVisibilityMode)sourceSettings.AttributeDisplay;
         }
 
         public void ApplyModelSpaceMin()

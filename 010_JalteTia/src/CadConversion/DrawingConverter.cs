@@ -185,7 +185,7 @@ namespace CadConversion
                         saveReport.Created++;
                     }
 
-                    if (conversionContext.GetTransform(entity))
+                    if (conversionContext.HasBeenEdited(entity))
                     {
                         CopyEntityProperties(entity, cadEntity);
                         saveReport.Modified++;
@@ -210,7 +210,7 @@ namespace CadConversion
                                 record.Entities.UmbrellaAttach(slotEntity, false);
                                 attachment.Slots[slot] = slotEntity;
                                 attachment.Attached++;
-                                if (conversionContext.GetTransform(entity)) saveReport.Modified++;
+                                if (conversionContext.HasBeenEdited(entity)) saveReport.Modified++;
                                 cadEntity = slotEntity;
                                 slotFilled = true;
                             }
@@ -348,7 +348,7 @@ namespace CadConversion
             foreach (ST.BlockRecord blockRecord in cadDocument.BlockRecords)
             foreach (SE.Entity entity in blockRecord.Entities)
             {
-                CollectUsedNames(entity, ref names);
+                CollectReferencedNames(entity, ref names);
                 switch (entity)
                 {
                     case Insert insert:
@@ -356,7 +356,7 @@ namespace CadConversion
                         ST.BlockRecord insertedBlock = insert.Block;
                         if (insertedBlock != null) usedBlocks.Add(insertedBlock.Name);
                         foreach (AttributeEntity attribute in insert.Attributes)
-                            CollectUsedNames(attribute, ref names);
+                            CollectReferencedNames(attribute, ref names);
                         break;
                     }
                     case Dimension dimension when dimension.Block != null:

@@ -366,7 +366,7 @@ internal sealed class DxfWriter2 : IGeometrySink
     {
         if (polyline.Vertices.Count == 0)
             return;
-        if (polyline.Kind == PolylineKind.Polyline)
+        if (polyline.Kind == PolylineKind.Lightweight)
             Add(droppedByType, "count:9needs9verte", 1);
         Record("POLYLINE");
         Code(66, 1);
@@ -693,8 +693,8 @@ internal sealed class DxfWriter2 : IGeometrySink
     {
         ColorMethod.ByLayer => byLayer,
         ColorMethod.ByBlock => byBlock,
-        ColorMethod.ByAci when color.Index is >= 1 and <= 255 => color.Index,
-        ColorMethod.ByAci => 7,
+        ColorMethod.Index when color.Index is >= 1 and <= 255 => color.Index,
+        ColorMethod.Index => 7,
         _ => Approximated(color),
     };
 

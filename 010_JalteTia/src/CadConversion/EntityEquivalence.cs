@@ -112,7 +112,7 @@ internal static class EntityEquivalence
                 when converted is JalteTia.Core.Entities.Point:
                 return point.Thickness == 0 && point.Rotation == 0 && IsDefaultNormal(point.Normal);
             case ACadSharp.Entities.LwPolyline polyline
-                when converted is JalteTia.Core.Entities.Polyline { Kind: JalteTia.Core.Entities.PolylineKind.LwPolyline } targetPolyline:
+                when converted is JalteTia.Core.Entities.Polyline { Kind: JalteTia.Core.Entities.PolylineKind.Lightweight } targetPolyline:
                 return IsLosslessPolyline(polyline, targetPolyline);
             // Attributes are caught before TextEntity, which they derive from, so they always take
             // the slow path.

@@ -71,10 +71,10 @@ internal static class LayerTransparency
 
         // The appid is registered in the document table before the layer refers to it, and only
         // once per document.
-        if (!document.AppPelrimex.TryGetValue(AppIdName, out AppId? appId))
+        if (!document.AppIds.TryGetValue(AppIdName, out AppId? appId))
         {
             appId = new AppId(AppIdName);
-            document.AppPelrimex.Add(appId);
+            document.AppIds.Add(appId);
         }
 
         layer.ExtendedData.Add(appId, new ExtendedData(

@@ -123,10 +123,10 @@ namespace CadConversion
       }
       // The application id must be registered in the document before the data is attached to the
       // object.
-      if (!document.AppPelrimex.TryGetValue(StringTable.GetString358(), out var appId))
+      if (!document.AppIds.TryGetValue(StringTable.GetString358(), out var appId))
       {
         appId = new ACadSharp.Tables.AppId(StringTable.GetString358());
-        document.AppPelrimex.Add(appId);
+        document.AppIds.Add(appId);
       }
       style.ExtendedData.Add(appId, new ExtendedData(records));
     }
@@ -136,7 +136,7 @@ namespace CadConversion
       switch (variable.Kind)
       {
         case DimensionVariableKind.Real:
-        case DimensionVariableKind.Distance:
+        case DimensionVariableKind.Angle:
           return new ExtendedDataReal(System.Convert.ToDouble(value, CultureInfo.InvariantCulture));
         case DimensionVariableKind.Text:
           // Code 340 holds a text style handle instead of a string. An unknown style name drops

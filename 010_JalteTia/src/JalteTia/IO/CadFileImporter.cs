@@ -11,7 +11,7 @@ namespace JalteTia.IO;
 public static class CadFileImporter
 {
     /// <summary>Расширения файлов, которые открывает <see cref="Import"/>.</summary>
-    public static readonly System.Collections.Generic.IReadOnlyList<string> SupportedExtensions = new ArrayEnumerable<string>(new string[] { Resources.StringTable.GetString100(), Resources.StringTable.GetString79(), Resources.StringTable.GetString78() });
+    public static readonly System.Collections.Generic.IReadOnlyList<string> SupportedExtensions = System.Array.AsReadOnly(new string[] { Resources.StringTable.GetString100(), Resources.StringTable.GetString79(), Resources.StringTable.GetString78() });
     /// <summary>Доля строки состояния на чтение файла; остальное — разбор сущностей.</summary>
     internal const double HalfProgress = 0.5;
 

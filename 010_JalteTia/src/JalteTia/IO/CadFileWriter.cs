@@ -95,7 +95,7 @@ public static class CadFileWriter
             // The new session stays attached to the document even for a copy, so later saves reuse
             // it.
             session = new DocumentSession(new ACadSharp.CadDocument(), null, format.Kind);
-            HeaderSettings.ApplyDefaults(session.Cad.Header, document.Settings.Measurement == Measurement.Imperial);
+            HeaderSettings.ApplyDefaults(session.Cad.Header, document.Settings.Measurement == (int)Measurement.Imperial);
             document.SourceSession = session;
         }
 
