@@ -103,13 +103,17 @@ public class CadObjectCollection<T> : IEnumerable<T> where T : CadObject
         foreach (T item in items.ToList()) Remove(item);
     }
 
-    /// <summary>Adds an object that keeps the handle it carries, optionally without document registration.</summary>
-    public void UmbrellaAttach(T item, bool register)
+    /// <summary>
+    /// Adds an object without the owner check of <see cref="Add"/>. It keeps the handle it carries
+    /// when that handle is free; <paramref name="checkOwner"/> true refuses an object another owner holds.
+    /// </summary>
+    public void UmbrellaAttach(T item, bool checkOwner)
     {
+        if (checkOwner && item.Owner is not null && !ReferenceEquals(item.Owner, Owner))
+            throw new ArgumentException($"Object {item.Handle:X} already has an owner.", nameof(item));
         item.Owner = Owner;
         items.Add(item);
-        if (register || item.Handle == 0) Owner.Document?.RegisterObject(item);
-        else Owner.Document?.RegisterObject(item);
+        Owner.Document?.RegisterObject(item);
     }
 
     /// <summary>Removes every member the predicate picks (visited in order) and answers how many went.</summary>

@@ -40,7 +40,6 @@ public readonly struct Transparency : IEquatable<Transparency>
 {
     public static Transparency ByLayer => new(-1);
     public static Transparency ByBlock => new(100);
-    public static Transparency Opaque => new(0);
 
     public Transparency(short value) { Value = value; }
 

@@ -1,5 +1,5 @@
-// Part of the ACadSharp stand-in: the DIMSTYLE group codes and header variable names of the
-// dimension style properties, shared by the DXF reader and writer.
+// Stands in for the dimension-variable table inside ACadSharp's DXF code: the DIMSTYLE group codes and header
+// variable names of the dimension style properties, shared by the DXF reader and writer.
 using System.Globalization;
 using System.Reflection;
 using ACadSharp.Tables;

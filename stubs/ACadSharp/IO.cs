@@ -73,8 +73,6 @@ public static class DwgReader
     public static CadDocument Read(Stream stream, DwgReaderConfiguration configuration, NotificationEventHandler notification = null) =>
         throw new CadNotSupportedException("Reading DWG files is not supported by this build; open or save the drawing as DXF.");
 
-    public static CadDocument Read(string path, NotificationEventHandler notification = null) =>
-        Read(Stream.Null, new DwgReaderConfiguration(), notification);
 }
 
 /// <summary>DWG writing is not implemented here: every call refuses.</summary>

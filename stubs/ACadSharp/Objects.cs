@@ -52,13 +52,6 @@ public class CadDictionary : NonGraphicalObject, IEnumerable<NonGraphicalObject>
     /// <summary>Adds under the object's own name.</summary>
     public void Add(NonGraphicalObject value) => Add(value.Name, value);
 
-    public bool TryAdd(NonGraphicalObject value)
-    {
-        if (ContainsKey(value.Name)) return false;
-        Add(value);
-        return true;
-    }
-
     public bool Remove(string name) => Remove(name, out _);
 
     public bool Remove(string name, out NonGraphicalObject removed)
@@ -279,7 +272,6 @@ public class Layout : PlotSettings
     public XYZ MaxExtents { get; set; }
     public double Elevation { get; set; }
     public BlockRecord AssociatedBlock { get; set; }
-    public Viewport Viewport => AssociatedBlock?.Viewports.FirstOrDefault();
 }
 
 /// <summary>Draw order of a block's entities (ACAD_SORTENTS).</summary>

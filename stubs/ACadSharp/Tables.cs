@@ -42,14 +42,6 @@ public abstract class Table<T> : CadObject, IEnumerable<T> where T : TableEntry
         Document?.RegisterObject(entry);
     }
 
-    /// <summary>Adds the entry when no entry has its name; answers the entry the table holds.</summary>
-    public T TryAdd(T entry)
-    {
-        if (TryGetValue(entry.Name, out T existing)) return existing;
-        Add(entry);
-        return entry;
-    }
-
     /// <summary>Removes the entry with that name; null when there is none.</summary>
     public virtual T Remove(string name)
     {
@@ -216,7 +208,6 @@ public class BlockRecord : TableEntry
     public bool IsExplodable { get; set; } = true;
     public bool CanScale { get; set; } = true;
     public BlockTypeFlags Flags { get => BlockEntity.Flags; set => BlockEntity.Flags = value; }
-    public bool IsAnonymous => Flags.HasFlag(BlockTypeFlags.Anonymous);
     /// <summary>The viewports among the entities.</summary>
     public IEnumerable<Viewport> Viewports => Entities.OfType<Viewport>();
     /// <summary>The draw-order table in the block's extension dictionary, if any.</summary>
