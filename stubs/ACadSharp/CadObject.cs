@@ -127,8 +127,10 @@ public class CadObjectCollection<T> : IEnumerable<T> where T : CadObject
     /// <summary>Puts the members in the given order; members not named keep their place at the end.</summary>
     public void UmbrellaReorder(IEnumerable<T> order)
     {
-        List<T> ordered = order.Where(o => items.Contains(o)).Distinct().ToList();
-        ordered.AddRange(items.Where(i => !ordered.Contains(i)));
+        HashSet<T> members = new(items, ReferenceEqualityComparer.Instance);
+        HashSet<T> placed = new(ReferenceEqualityComparer.Instance);
+        List<T> ordered = order.Where(o => members.Contains(o) && placed.Add(o)).ToList();
+        ordered.AddRange(items.Where(placed.Add));
         items.Clear();
         items.AddRange(ordered);
     }
