@@ -18,9 +18,11 @@ public class CadDocument
     /// <summary>A new drawing with the default tables, layouts and dictionaries.</summary>
     public CadDocument() : this(true) { }
 
-    internal CadDocument(bool createDefaults)
+    /// <param name="createDefaults">Adds the default tables entries, blocks, layouts and dictionaries.</param>
+    /// <param name="firstHandle">Seed for the handles of the tables and root dictionary the document starts with.</param>
+    internal CadDocument(bool createDefaults, ulong firstHandle = 1)
     {
-        Header = new CadHeader(this);
+        Header = new CadHeader(this) { HandleSeed = firstHandle };
         BlockRecords = Attach(new BlockRecordsTable());
         Layers = Attach(new LayersTable());
         LineTypes = Attach(new LineTypesTable());
@@ -82,6 +84,17 @@ public class CadDocument
         if (obj.Handle >= Header.HandleSeed) Header.HandleSeed = obj.Handle + 1;
         foreach (CadObject child in obj.Children()) RegisterObject(child);
         if (obj is Layout { AssociatedBlock: { } block } && !BlockRecords.Contains(block.Name)) BlockRecords.Add(block);
+    }
+
+    /// <summary>Gives every object whose handle is at or above <paramref name="from"/> a new one from the seed.</summary>
+    internal void Rehandle(ulong from)
+    {
+        foreach (CadObject obj in objects.Values.Where(o => o.Handle >= from).ToList())
+        {
+            objects.Remove(obj.Handle);
+            obj.Handle = Header.HandleSeed++;
+            objects[obj.Handle] = obj;
+        }
     }
 
     internal void UnregisterObject(CadObject obj)

@@ -41,7 +41,9 @@ public static class DxfReader
         private readonly List<(int Code, string Value)> pairs = new();
         private readonly DxfReaderConfiguration config;
         private readonly NotificationEventHandler notify;
-        private readonly CadDocument doc = new(false);
+        /// <summary>First handle of the objects the reader's document starts with, far above any file's handles.</summary>
+        private const ulong StartHandles = 0x7FFF_0000_0000;
+        private readonly CadDocument doc = new(false, StartHandles);
         private readonly Dictionary<ulong, CadObject> byHandle = new();
         private readonly List<Action> deferred = new();
         private readonly List<(NonGraphicalObject Object, ulong Owner)> objects = new();
@@ -1332,7 +1334,11 @@ public static class DxfReader
                 if (holder.Document is not null) doc.RegisterObject(xd);
             }
             EnsureDefaults();
-            foreach (CadObject o in doc.AllObjects) if (o.Handle >= doc.Header.HandleSeed) doc.Header.HandleSeed = o.Handle + 1;
+            // Objects the file gave no handle keep the reader's start handles until here; they follow the file's handles.
+            ulong fileSeed = doc.Header.HandleSeed >= StartHandles ? 1 : doc.Header.HandleSeed;
+            foreach (CadObject o in doc.AllObjects) if (o.Handle < StartHandles && o.Handle >= fileSeed) fileSeed = o.Handle + 1;
+            doc.Header.HandleSeed = fileSeed;
+            doc.Rehandle(StartHandles);
         }
 
         /// <summary>Entries every drawing has, added when the file lacks them (files of other programs, R12).</summary>
