@@ -90,8 +90,6 @@ namespace JalteTia.Core.Model
 			Ty("DIMALTD", 170, false, "Toggle for designating alternate linear unit decimal places"),
 			I("DIMALTF", 171, 2, "Designates the number of decimal places in alternate units"),
 			D("DIMALTRND", 143, 25.4, "Rounding value for alternate units"),
-			D("DIMALTTZ", -1, 100.0, "Accepted for standards compatibility"),
-			S("DIMALTTZEXT", -1, string.Empty, "Accepted for standards compatibility"),
 			D("DIMALTU", 148, 0.0, "Sets the units format for alternate tolerances"),
 			I("DIMALTTD", 274, 2, "Sets the number of decimal places for tolerance values in alternate units of a dimension"),
 			I("DIMALTTZ", 286, 0, "Sets the suppression of zeros for alternate tolerance values"),
