@@ -23,7 +23,7 @@ namespace JalteTia.Editor;
 /// Per-document editor state: the pieces a command works with. It is the only place commands touch
 /// the document, the UI, and the transaction machinery.
 /// </summary>
-public sealed class EditorSession
+public sealed partial class EditorSession
 {
     /// <summary>Wire the exact tests once, before any hit test or snap.</summary>
     static EditorSession()

@@ -144,7 +144,7 @@ internal abstract class GizmoTransformCommand
 
         foreach (var m in BuildMatrices())
         {
-            _previewCopies.AddRange(EntityCopier.CopyTransformed(_tx, _session.Document, Selection, m, _session.TextOptions));
+            _previewCopies.AddRange(JalteTia.Editor.Commands.LinearTransforms.Copy(_tx, _session.Document, Selection, m, _session.TextOptions));
         }
         // Flush runs once, after all copies for every matrix have been added.
         _tx.Flush();

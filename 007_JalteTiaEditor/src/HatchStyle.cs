@@ -1,6 +1,6 @@
 namespace JalteTia.Editor;
 
-internal sealed record HatchStyle(
+public sealed record HatchStyle(
     string Name,
     JalteTia.Core.Hatching.HatchPatternType Type,
     bool Solid,

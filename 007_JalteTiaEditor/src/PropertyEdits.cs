@@ -18,7 +18,7 @@ namespace JalteTia.Editor;
 /// entità (proprietà generali) o sulle variabili di default (proprietà del
 /// documento). Le modifiche alle entità passano per Transaction.Modify.
 /// </summary>
-public static class PropertyEdits
+public static partial class PropertyEdits
 {
     public const string LocalName = "PROPRIEDADES";
     private static readonly CultureInfo Ci = CultureInfo.InvariantCulture;

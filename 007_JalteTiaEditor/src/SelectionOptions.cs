@@ -6,7 +6,7 @@ namespace JalteTia.Editor;
 /// <summary>
 /// How an object selection prompts and what it accepts.
 /// </summary>
-public sealed class SelectionOptions {
+public sealed partial class SelectionOptions {
   /// <summary>The first prompt shown.</summary>
   public string Prompt { get; init; } = Strings.SpecifyFirstCornerPromptNoPreSel;
 

@@ -98,7 +98,7 @@ public sealed class ArrayPolarCommand : EditorCommand
 
             for (var item = 0; item < _count; item++)
             {
-                var rotationMatrix = MatrixHelper.Rotation(_center, Step * item);
+                var rotationMatrix = LinearTransforms.Rotate(_center, Step * item);
                 for (var row = 0; row < _rowCount; row++)
                 {
                     for (var level = 0; level < _levelCount; level++)
@@ -112,7 +112,7 @@ public sealed class ArrayPolarCommand : EditorCommand
                         // its elevation. Each level adds level spacing in Z. For example, row 2
                         // with spacing 10 and elevation 1, on level 1 with spacing 5, gives an
                         // offset of forward·20 plus Z = 7.
-                        var extra = MatrixHelper.Translation(
+                        var extra = LinearTransforms.Move(
                             (forward * (row * _rowSpacing)) +
                             new Vector3d(0.0, 0.0, (row * _rowElevation) + (level * _levelSpacing)));
                         // The offset is applied before the rotation, so row and level displacement
@@ -126,7 +126,7 @@ public sealed class ArrayPolarCommand : EditorCommand
                         // When items are not reoriented, only the base point's rotated position is
                         // used, as a pure translation, so each copy keeps its original
                         // orientation.
-                        yield return MatrixHelper.Translation(rotationMatrix.Transform(BasePoint) - BasePoint) * extra;
+                        yield return LinearTransforms.Move(rotationMatrix.Transform(BasePoint) - BasePoint) * extra;
                     }
                 }
             }

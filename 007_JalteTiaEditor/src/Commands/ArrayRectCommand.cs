@@ -298,7 +298,7 @@ public sealed class ArrayRectCommand : EditorCommand
             var deslocamento = rotacao.TransformVector(new Vector3d(
               coluna * this.columnSpacing, linha * this.rowSpacing, 0)) + new Vector3d(0, 0, linha * this.rowElevation + nivel * this.levelSpacing);
 
-            yield return MatrixHelper.Translation(deslocamento);
+            yield return LinearTransforms.Move(deslocamento);
           }
     }
   }

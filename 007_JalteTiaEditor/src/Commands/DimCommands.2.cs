@@ -6,7 +6,6 @@ using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor.Input;
 using JalteTia.Editor.Prompts;
-using JalteTia.Editor.Selection;
 
 namespace JalteTia.Editor.Commands;
 

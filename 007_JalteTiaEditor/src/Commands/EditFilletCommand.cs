@@ -350,7 +350,7 @@ internal sealed class EditFilletCommand
             if (changed)
             {
                 _savepoints.Push(_transaction.Savepoint());
-                CurveEdits.Apply(_transaction, polyline, [(segments, polyline.IsClosed)], true);
+                JalteTia.Editing.GeometryHelper.SplitBoundary(_transaction, polyline, [(segments, polyline.IsClosed)], true);
                 _transaction.Flush();
             }
 
@@ -373,7 +373,7 @@ internal sealed class EditFilletCommand
             return;
         }
         foreach (var (entity, segments, closed) in plan.Edits)
-            CurveEdits.Apply(_transaction, entity, [(segments, closed)], true);
+            JalteTia.Editing.GeometryHelper.SplitBoundary(_transaction, entity, [(segments, closed)], true);
         foreach (var entity in plan.Erase)
             _transaction.Erase(entity, null);
         var bridge = plan.Bridge;

@@ -1,4 +1,3 @@
-using JalteTia.Editor.Text;
 
 namespace JalteTia.Editor.Commands;
 

@@ -235,8 +235,8 @@ public static partial class GripEdit
             Keywords = GripKeywords,
             BasePoint = basePoint,
             AllowNone = true,
-            Preview = point => global::DrawingAssetsTransform.Preview(entities,
-                global::DrawingAssetsTransform.Translation(point - basePoint), null)
+            Preview = point => LinearTransforms.Preview(entities,
+                LinearTransforms.Move(point - basePoint), null)
         });
 
         var step = ParseStep(result);
@@ -244,7 +244,7 @@ public static partial class GripEdit
             return step.Value.Kind == StepKind.Reference ? new EditStep(StepKind.Retry) : step.Value;
 
         return Place(session, entities, state, GripMode.Move,
-            global::DrawingAssetsTransform.Translation(result.Point - basePoint));
+            LinearTransforms.Move(result.Point - basePoint));
     }
 
     private static async Task<EditStep> ScaleStepAsync(EditorSession session, List<Entity> entities, EditBase state)
@@ -266,8 +266,8 @@ public static partial class GripEdit
                 // Near-zero distances are skipped in the preview, so it never shows a collapsed
                 // zero-factor scale.
                 return distance > 1e-12
-                    ? global::DrawingAssetsTransform.Preview(entities,
-                        global::DrawingAssetsTransform.Scale(basePoint, distance / reference), session.TextOptions)
+                    ? LinearTransforms.Preview(entities,
+                        LinearTransforms.Scale(basePoint, distance / reference), session.TextOptions)
                     : Array.Empty<Entity>();
             }
         });
@@ -296,7 +296,7 @@ public static partial class GripEdit
         }
 
         return Place(session, entities, state, GripMode.Scale,
-            global::DrawingAssetsTransform.Scale(basePoint, result.Value / reference));
+            LinearTransforms.Scale(basePoint, result.Value / reference));
     }
 
     private static async Task<EditStep> MirrorStepAsync(EditorSession session, List<Entity> entities, EditBase state)
@@ -309,8 +309,8 @@ public static partial class GripEdit
             BasePoint = basePoint,
             AllowNone = true,
             Preview = point => ArcMath.Distance2d(basePoint, point) > 1e-12
-                ? global::DrawingAssetsTransform.Preview(entities,
-                    global::DrawingAssetsTransform.Mirror(basePoint, point), session.TextOptions)
+                ? LinearTransforms.Preview(entities,
+                    LinearTransforms.Mirror(basePoint, point), session.TextOptions)
                 : Array.Empty<Entity>()
         });
 
@@ -327,7 +327,7 @@ public static partial class GripEdit
         }
 
         return Place(session, entities, state, GripMode.Mirror,
-            global::DrawingAssetsTransform.Mirror(basePoint, result.Point));
+            LinearTransforms.Mirror(basePoint, result.Point));
     }
 
     /// <summary>
@@ -340,10 +340,10 @@ public static partial class GripEdit
         using (var transaction = session.StartTransaction(UndoName(mode)))
         {
             if (state.Copy)
-                global::DrawingAssetsTransform.CopyTransformed(transaction, session.Document, entities, transform,
+                LinearTransforms.Copy(transaction, session.Document, entities, transform,
                     session.TextOptions);
             else
-                global::DrawingAssetsTransform.Transform(transaction, entities, transform, session.TextOptions);
+                LinearTransforms.Apply(transaction, entities, transform, session.TextOptions);
             transaction.Commit();
         }
 

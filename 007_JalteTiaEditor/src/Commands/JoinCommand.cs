@@ -310,7 +310,7 @@ public sealed class JoinCommand : EditorCommand
         if (matches.Count > 0)
         {
             using var transaction = session.StartTransaction(LocalName);
-            CurveWriter.Apply(transaction, source, [(join, isClosed)], true);
+            JalteTia.Editing.GeometryHelper.SplitBoundary(transaction, source, [(join, isClosed)], true);
             transaction.Erase(matches);
             transaction.Commit();
         }
@@ -321,7 +321,7 @@ public sealed class JoinCommand : EditorCommand
     {
         // The full circle is written as one arc segment from 0 to Tau.
         List<Seg> segments = [new ArcSeg(arc.Center, arc.Radius, 0, System.Math.Tau)];
-        CurveWriter.Apply(transaction, arc, [(segments, false)], false);
+        JalteTia.Editing.GeometryHelper.SplitBoundary(transaction, arc, [(segments, false)], false);
     }
 
     private static bool MatchesCenter(Arc arc, Arc source) =>

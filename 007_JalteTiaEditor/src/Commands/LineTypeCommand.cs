@@ -277,7 +277,7 @@ public sealed class LineTypeCommand : EditorCommand
                 {
                     Message = Strings.LineType_ReloadPrompt() + lineType.Name + Strings.LineType_ReloadPromptTail(),
                     Keywords = YesNoKeywords,
-                    Default = Strings.Yes(),
+                    Default = Strings.Yes,
                 });
                 // Cancel at the reload question stops the rest of the list, but types already
                 // loaded in this loop stay in the transaction.
@@ -286,7 +286,7 @@ public sealed class LineTypeCommand : EditorCommand
                     return;
                 }
 
-                if (answer.IsKeyword(Strings.No()))
+                if (answer.IsKeyword(Strings.No))
                 {
                     continue;
                 }
@@ -503,14 +503,14 @@ public sealed class LineTypeCommand : EditorCommand
                     {
                         Message = Strings.LineType_CreateOverwritePrompt(),
                         Keywords = YesNoKeywords,
-                        Default = Strings.No(),
+                        Default = Strings.No,
                     });
                     if (action.IsCancel)
                     {
                         return;
                     }
 
-                    if (action.IsKeyword(Strings.No()))
+                    if (action.IsKeyword(Strings.No))
                     {
                         continue;
                     }

@@ -44,8 +44,8 @@ public sealed class MirrorCommand : EditorCommand
             // While the cursor sits on the first point there is no mirror line yet, so the preview
             // shows nothing instead of building a reflection.
             if (ArcMath.Distance2d(a, b) <= 1e-12) return Array.Empty<JalteTia.Core.Entities.Entity>();
-            var m = EntityTransformer.Reflection(a, b);
-            return EntityTransformer.Transform(sel, m, s.TextOptions);
+            var m = LinearTransforms.Mirror(a, b);
+            return LinearTransforms.Preview(sel, m, s.TextOptions);
         }
 
         var p2 = await s.GetPointAsync(new PointPrompt
@@ -80,15 +80,15 @@ public sealed class MirrorCommand : EditorCommand
         // Any non-cancel answer proceeds, including accepting the default to keep the originals.
         if (keep.IsCancel) return;
 
-        var m = EntityTransformer.Reflection(a, p2.Point);
+        var m = LinearTransforms.Mirror(a, p2.Point);
         using var tx = s.StartTransaction(LocalName);
         // Choosing delete transforms the selected objects in place; any other answer leaves them
         // and adds reflected copies to the document. Both run inside one transaction, so either
         // outcome undoes as a single step.
         if (keep.IsKeyword(Res.MirrorChoiceDelete))
-            EntityTransformer.Apply(tx, sel, m, s.TextOptions);
+            LinearTransforms.Apply(tx, sel, m, s.TextOptions);
         else
-            EntityTransformer.Mirror(tx, s.Document, sel, m, s.TextOptions);
+            LinearTransforms.Copy(tx, s.Document, sel, m, s.TextOptions);
         tx.Commit();
     }
 }

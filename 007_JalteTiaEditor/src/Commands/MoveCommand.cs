@@ -75,7 +75,7 @@ public sealed class MoveCommand : EditorCommand
                 }
                 // Without a custom preview, the selection is drawn moved by the offset through the
                 // same Displacer.Move used for the real move, but outside any transaction.
-                return Displacer.Move(entities, Displacer.Point(offset), session.TextOptions);
+                return LinearTransforms.Preview(entities, LinearTransforms.Move(offset), session.TextOptions);
             }
         });
 
@@ -141,7 +141,7 @@ public sealed class MoveCommand : EditorCommand
         // name, so the move undoes as a single step.
         using (Transaction transaction = session.StartTransaction(LocalName))
         {
-            Displacer.Move(transaction, entities, Displacer.Point(displacement.Value), session.TextOptions);
+            LinearTransforms.Apply(transaction, entities, LinearTransforms.Move(displacement.Value), session.TextOptions);
             transaction.Commit();
         }
     }

@@ -79,8 +79,8 @@ namespace JalteTia.Editor.Commands
             using var tr = s.StartTransaction(LocalName);
             foreach (var e in ins.Block.DrawOrder())
             {
-                var draw = BPropCommand.Snapshot(e, doc);
-                BPropCommand.Transform(draw, toBlock, s.TextOptions);
+                var draw = LinearTransforms.CloneForDocument(e, doc);
+                LinearTransforms.TransformOne(draw, toBlock, s.TextOptions);
                 tr.Add(draw);
             }
             // The original visibility is kept so closing restores it rather than forcing the
@@ -141,7 +141,7 @@ namespace JalteTia.Editor.Commands
                     var def = BlockCommand.Snapshot(e, doc);
                     // Each copy is moved back into block coordinates so it lands at the same place
                     // inside the definition.
-                    BPropCommand.Transform(def, open.ToBlock, s.TextOptions);
+                    LinearTransforms.TransformOne(def, open.ToBlock, s.TextOptions);
                     content.Add(def);
                 }
                 BlockCommand.FillDefinition(tr, open.Insert.Block,

@@ -57,7 +57,7 @@ public sealed class RotateCommand : EditorCommand
                 BasePoint = bp.Point,
                 Default = defaults.RotateAngle,
                 InvalidMessage = App.sde.kT(),
-                Preview = _ => BlockTransform.Preview(selection!,
+                Preview = _ => LinearTransforms.Preview(selection!,
                     Matrix3d.Rotation(bp.Point, ArcMath.AngleOf(bp.Point, _)), s.TextOptions),
             }).ConfigureAwait(false);
 
@@ -90,7 +90,7 @@ public sealed class RotateCommand : EditorCommand
                     Keywords = NewAngleKeywords,
                     BasePoint = bp.Point,
                     Default = defaults.RotateNewAngle,
-                    Preview = _ => BlockTransform.Preview(selection!,
+                    Preview = _ => LinearTransforms.Preview(selection!,
                         Matrix3d.Rotation(bp.Point, ArcMath.AngleOf(bp.Point, _) - refR.Value), s.TextOptions)
                 }).ConfigureAwait(false);
 
@@ -140,10 +140,10 @@ public sealed class RotateCommand : EditorCommand
             {
                 // With the copy flag set, the originals stay and the transformed copies are added.
                 if (preserveOriginal)
-                    DisplaceSession.CopyAndTransform(
+                    LinearTransforms.Copy(
                         tx, s.Document, selection, matrix, s.TextOptions);
                 else
-                    BlockTransform.Apply(
+                    LinearTransforms.Apply(
                         tx, selection, matrix, s.TextOptions);
                 tx.Commit();
             }

@@ -52,7 +52,7 @@ public sealed class ScaleCommand : EditorCommand
                     // would collapse the selection.
                     return d <= 1e-12
                         ? (IReadOnlyList<Entity>)Array.Empty<Entity>()
-                        : BlockTransform.Preview(selection!, Matrix3d.Scale(bp.Point, d), s.TextOptions);
+                        : LinearTransforms.Preview(selection!, Matrix3d.Scale(bp.Point, d), s.TextOptions);
                 }
             }).ConfigureAwait(false);
 
@@ -90,7 +90,7 @@ public sealed class ScaleCommand : EditorCommand
                         // The preview factor is the cursor distance over the reference, so a
                         // reference of 2 with the cursor 5 away previews a factor of 2.5.
                         var factor = dd / refR.Value;
-                        return BlockTransform.Preview(selection!, Matrix3d.Scale(bp.Point, factor), s.TextOptions);
+                        return LinearTransforms.Preview(selection!, Matrix3d.Scale(bp.Point, factor), s.TextOptions);
                     }
                 }).ConfigureAwait(false);
 
@@ -125,10 +125,10 @@ public sealed class ScaleCommand : EditorCommand
             try
             {
                 if (preserveOriginal)
-                    DisplaceSession.CopyAndTransform(
+                    LinearTransforms.Copy(
                         tx, s.Document, selection, matrix, s.TextOptions);
                 else
-                    BlockTransform.Apply(
+                    LinearTransforms.Apply(
                         tx, selection, matrix, s.TextOptions);
                 tx.Commit();
             }

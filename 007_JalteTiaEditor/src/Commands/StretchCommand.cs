@@ -116,7 +116,7 @@ public sealed class StretchCommand : EditorCommand
             // decides, and an object without grips tests the zero vector.
             case Circle or Text or MText or Insert or Point: // âncora no primeiro ponto-agarra
                 Vector3d center = e.GetGripPoints().FirstOrDefault();
-                if (pointSelected(center)) EntityTransform.Apply(e, EntityTransform.Translation(d), text);
+                if (pointSelected(center)) LinearTransforms.TransformOne(e, LinearTransforms.Move(d), text);
                 return;
             case Dimension dim when DimensionBuilder.Supports(dim):
                 // Com os três pontos de definição dentro a cota move-se inteira; parcial ⇒ só os
@@ -124,7 +124,7 @@ public sealed class StretchCommand : EditorCommand
                 bool fs = pointSelected(dim.FirstPoint), fe = pointSelected(dim.SecondPoint), fd = pointSelected(dim.DefinitionPoint);
                 // If all three definition points are inside, the dimension is translated whole,
                 // text included, and the block is not marked stale.
-                if (fs & fe & fd) { EntityTransform.Apply(dim, EntityTransform.Translation(d), text); return; }
+                if (fs & fe & fd) { LinearTransforms.TransformOne(dim, LinearTransforms.Move(d), text); return; }
                 if (!fs && !fe && !fd) return;
                 dim.FirstPoint += fs ? d : Vector3d.Zero;
                 dim.SecondPoint += fe ? d : Vector3d.Zero;
@@ -139,7 +139,7 @@ public sealed class StretchCommand : EditorCommand
                 // A grip list that is empty never moves, because the count check runs before
                 // TrueForAll.
                 if (pts is { Count: > 0 } && pts.TrueForAll(p => pointSelected(p)))
-                    EntityTransform.Apply(e, EntityTransform.Translation(d), text);
+                    LinearTransforms.TransformOne(e, LinearTransforms.Move(d), text);
                 return;
         }
     }

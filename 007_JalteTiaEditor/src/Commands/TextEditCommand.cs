@@ -22,25 +22,25 @@ namespace JalteTia.Editor.Commands;
 public sealed class TextEditCommand : EditorCommand
 {
     private static readonly KeywordList Loop = KeywordList.Parse(
-        Aho.aqe.xv(), Aho.aqe.xW());
+        aho.aqe.xv(), aho.aqe.xW());
 
     /// <summary>
     /// Keywords of the single/multiple editing mode prompt.
     /// </summary>
     private static readonly KeywordList ValueRetain = KeywordList.Parse(
-        Aho.aqe.xw(), Aho.aqe.xX());
+        aho.aqe.xw(), aho.aqe.xX());
 
     /// <inheritdoc />
-    public override string Name => Aho.aqe.xT();
+    public override string Name => aho.aqe.xT();
 
     /// <inheritdoc />
-    public override string LocalName => Aho.aqe.xt();
+    public override string LocalName => aho.aqe.xt();
 
     /// <inheritdoc />
-    public override IReadOnlyList<string> Aliases => new[] { Aho.aqe.xU(), Aho.aqe.xu() };
+    public override IReadOnlyList<string> Aliases => new[] { aho.aqe.xU(), aho.aqe.xu() };
 
     /// <inheritdoc />
-    public override string Description => Aho.aqe.xV();
+    public override string Description => aho.aqe.xV();
 
     /// <inheritdoc />
     public override async Task RunAsync(EditorSession s)
@@ -60,9 +60,9 @@ public sealed class TextEditCommand : EditorCommand
             return;
         }
 
-        s.WriteLine(Aho.aqe.agt() + (original.TextEditMultiple
-            ? Aho.aqe.agu()
-            : Aho.aqe.agU()));
+        s.WriteLine(aho.aqe.agt() + (original.TextEditMultiple
+            ? aho.aqe.agu()
+            : aho.aqe.agU()));
 
         using Transaction transaction = s.StartTransaction(LocalName);
         // Holds the savepoint taken before each successful edit, newest on top. Undo pops one and
@@ -72,7 +72,7 @@ public sealed class TextEditCommand : EditorCommand
         {
             UserInput input = await s.Ui.GetInputAsync(new InputRequest
             {
-                Prompt = Aho.aqe.agV(),
+                Prompt = aho.aqe.agV(),
                 Kind = InputKind.Selection,
                 Keywords = Loop,
                 Pick = PickFilters.Any,
@@ -91,13 +91,13 @@ public sealed class TextEditCommand : EditorCommand
                     return;
 
                 case TextInput t when Loop.Match(t.Text.Trim()) is { } keyword:
-                    if (keyword == Aho.aqe.BA())
+                    if (keyword == aho.aqe.BA())
                     {
                         // With no edits recorded there is nothing to roll back, so a message is
                         // shown and the loop goes on.
                         if (rejectedSavepoints.Count == 0)
                         {
-                            s.WriteLine(Aho.aqe.agv());
+                            s.WriteLine(aho.aqe.agv());
                             continue;
                         }
                         transaction.RollbackTo(rejectedSavepoints.Pop());
@@ -105,13 +105,13 @@ public sealed class TextEditCommand : EditorCommand
                     }
                     PromptResult frame = await s.GetKeywordAsync(new KeywordPrompt
                     {
-                        Message = Aho.aqe.agW()
-                                  + (original.TextEditMultiple ? Aho.aqe.agu() : Aho.aqe.agU())
-                                  + Aho.aqe.pi(),
+                        Message = aho.aqe.agW()
+                                  + (original.TextEditMultiple ? aho.aqe.agu() : aho.aqe.agU())
+                                  + aho.aqe.pi(),
                         Keywords = ValueRetain,
                         Default = original.TextEditMultiple
-                            ? Aho.aqe.ui()
-                            : Aho.aqe.agw(),
+                            ? aho.aqe.ui()
+                            : aho.aqe.agw(),
                     });
                     // Cancelling the mode prompt ends the whole command and keeps the edits made
                     // so far.
@@ -122,17 +122,17 @@ public sealed class TextEditCommand : EditorCommand
                     }
                     // This is written to the session defaults, so the chosen mode carries over to
                     // later runs of the command.
-                    original.TextEditMultiple = frame.Keyword == Aho.aqe.ui();
+                    original.TextEditMultiple = frame.Keyword == aho.aqe.ui();
                     continue;
 
                 // Only the first keyword tolerates leading underscores. Each of the three words
                 // selects the last selectable entity in the current space.
                 case TextInput t when string.Equals(t.Text.Trim().TrimStart('_'),
-                                           Aho.aqe.SY(), StringComparison.OrdinalIgnoreCase)
+                                           aho.aqe.SY(), StringComparison.OrdinalIgnoreCase)
                                       || string.Equals(t.Text.Trim(),
-                                           Aho.aqe.LD(), StringComparison.OrdinalIgnoreCase)
+                                           aho.aqe.LD(), StringComparison.OrdinalIgnoreCase)
                                       || string.Equals(t.Text.Trim(),
-                                           Aho.aqe.agX(), StringComparison.OrdinalIgnoreCase):
+                                           aho.aqe.agX(), StringComparison.OrdinalIgnoreCase):
                     entity = s.Document.CurrentSpace.Entities.LastOrDefault(EditorSession.IsSelectable);
                     break;
 
@@ -148,7 +148,7 @@ public sealed class TextEditCommand : EditorCommand
                     break;
 
                 default:
-                    s.WriteLine(Aho.aqe.kw());
+                    s.WriteLine(aho.aqe.kw());
                     continue;
             }
 
@@ -160,8 +160,8 @@ public sealed class TextEditCommand : EditorCommand
                 // Block inserts get their own message. Every other non-editable entity gets the
                 // general one.
                 s.WriteLine(entity is Insert
-                    ? Aho.aqe.agY()
-                    : Aho.aqe.agx());
+                    ? aho.aqe.agY()
+                    : aho.aqe.agx());
                 continue;
             }
 
@@ -227,13 +227,13 @@ public sealed class TextEditCommand : EditorCommand
 
             case AttributeDefinition definition:
             {
-                string? tag = await PromptValueAsync(s, Aho.aqe.agr(), definition.Tag);
+                string? tag = await PromptValueAsync(s, aho.aqe.agr(), definition.Tag);
                 if (tag is null)
                     return false;
-                string? prompt = await PromptValueAsync(s, Aho.aqe.agS(), definition.Prompt);
+                string? prompt = await PromptValueAsync(s, aho.aqe.agS(), definition.Prompt);
                 if (prompt is null)
                     return false;
-                string? defaultValue = await PromptValueAsync(s, Aho.aqe.ags(), definition.DefaultValue);
+                string? defaultValue = await PromptValueAsync(s, aho.aqe.ags(), definition.DefaultValue);
                 if (defaultValue is null)
                     return false;
                 transaction.Modify(definition, null);
@@ -257,7 +257,7 @@ public sealed class TextEditCommand : EditorCommand
                 if (s.Ui.IsInteractive && s.Ui.HasTextEditor)
                     value = await s.Ui.EditTextAsync(new TextEditRequest(text, text.Value, false));
                 else
-                    value = await PromptValueAsync(s, Aho.aqe.agT(), text.Value);
+                    value = await PromptValueAsync(s, aho.aqe.agT(), text.Value);
                 if (value is null)
                     return false;
                 // An empty or unchanged value counts as success but leaves the text untouched.
@@ -285,7 +285,7 @@ public sealed class TextEditCommand : EditorCommand
     private static async Task<string?> PromptValueAsync(EditorSession s, string label, string? currentValue)
     {
         PromptResult result = await s.GetStringAsync(
-            label + Aho.aqe.pl() + currentValue + Aho.aqe.pi(), true);
+            label + aho.aqe.pl() + currentValue + aho.aqe.pi(), true);
         // An empty reply returns currentValue. If currentValue is null, that reply comes back as
         // null, and callers treat null as cancel.
         return result.IsCancel ? null : result.Text.Length == 0 ? currentValue : result.Text;

@@ -619,7 +619,7 @@ internal sealed class TrimExtendCommand
     // original was a selected boundary, its replacements become boundaries.
     private void ReplaceWithPieces(Entity old, List<List<Seg>> pieces, bool closed)
     {
-        List<Entity> replacements = CurveReplacer.Replace(_transaction!, old, pieces.Select(piece => (piece, closed)).ToList(), true);
+        List<Entity> replacements = JalteTia.Editing.GeometryHelper.SplitBoundary(_transaction!, old, pieces.Select(piece => (piece, closed)).ToList(), true);
         MarkChanged(new SingleItemList<Entity>(old), false);
         MarkChanged(replacements, true);
         // Pieces of a chosen boundary are added to both the list and the lazily built set, so they

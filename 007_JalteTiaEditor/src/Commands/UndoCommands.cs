@@ -148,9 +148,9 @@ public sealed class MRedoCommand : EditorCommand
     private static readonly KeywordList Options = KeywordList.Parse(
         Keyword.MultipleCount.Code, Keyword.MultipleCount.Name);
 
-    public override string Name => Commands.MUndo;
-    public override string LocalName => Commands.MUndo;
-    public override string Description => Commands.MUndo;
+    public override string Name => Commands.MRedo;
+    public override string LocalName => Commands.MRedo;
+    public override string Description => Commands.MRedo;
 
     public override async Task RunAsync(EditorSession s)
     {

@@ -1,12 +1,5 @@
 namespace JalteTia.Editor.Input
 {
-public enum FormPictureView
-{
-    Fit = 0,
-
-    Detail = 1
-}
-
 /// <summary>
 /// Size, scale and colours for a picture drawn inside a dialog form.
 /// </summary>

@@ -8,7 +8,7 @@ namespace JalteTia.Editor.Input;
 /// language's spelling. Input with a leading underscore is matched against
 /// <see cref="Global"/>.
 /// </summary>
-public sealed record Keyword(string Local, string Global) {
+public sealed partial record Keyword(string Local, string Global) {
     /// <summary>AutoCAD's "normal abbreviation": the leading capitalized letters of
     /// the local name ("DIAmeter" to "DIA"). The prompt brackets it so the user
     /// can see what to type.</summary>

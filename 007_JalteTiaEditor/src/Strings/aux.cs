@@ -1796,7 +1796,7 @@ namespace JalteTia.Editor.Lots
 {
 	using System;
 
-	using JalteTia.Core.Document;
+	using JalteTia.Core.Model;
 	using JalteTia.Core.Geometry;
 	using JalteTia.Core.Maths;
 
