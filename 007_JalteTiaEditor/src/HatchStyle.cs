@@ -1,6 +1,6 @@
 namespace JalteTia.Editor;
 
-public sealed record HatchStyle(
+internal sealed record HatchPatternSettings(
     string Name,
     JalteTia.Core.Hatching.HatchPatternType Type,
     bool Solid,
@@ -10,12 +10,12 @@ public sealed record HatchStyle(
     bool Double,
     JalteTia.Core.Hatching.HatchGradient? Gradient)
 {
-    public static HatchStyle FromEntity(JalteTia.Core.Entities.Hatch hatch, JalteTia.Editor.CommandDefaults defaults)
+    public static HatchPatternSettings FromEntity(JalteTia.Core.Entities.Hatch hatch, JalteTia.Editor.CommandDefaults defaults)
     {
         bool isSolid = hatch.PatternType == JalteTia.Core.Hatching.HatchPatternType.Solid;
         // A solid pattern keeps its PatternScale as Spacing and takes Scale from the defaults, so
         // a round trip through ApplyToEntity preserves the stored value.
-        return new HatchStyle(
+        return new HatchPatternSettings(
             isSolid ? "SOLID" : hatch.PatternName,
             hatch.PatternType,
             hatch.IsSolid && hatch.Gradient == null,
@@ -26,8 +26,8 @@ public sealed record HatchStyle(
             hatch.Gradient);
     }
 
-    public static HatchStyle FromDefaults(JalteTia.Editor.CommandDefaults defaults)
-        => new HatchStyle(
+    public static HatchPatternSettings FromDefaults(JalteTia.Editor.CommandDefaults defaults)
+        => new HatchPatternSettings(
             defaults.HatchName,
             defaults.HatchType,
             defaults.HatchSolid,

@@ -64,7 +64,7 @@ public static partial class PropertyPalette
 
         private void AddRow(string category, string name, string value, Func<string, (string, Action)>? parse = null, IReadOnlyList<string>? options = null, bool rebuild = false)
         {
-            Byp.Add(new aid(category, name, value, ByQ, parse, options, rebuild));
+            Byp.Add(new PropertyEntry(category, name, value, ByQ, parse, options, rebuild));
         }
 
         private void AddRow(string category, string name, string value)
@@ -110,9 +110,9 @@ public static partial class PropertyPalette
             DistanceRow(category, label(aho.aqe.co()), vector.Z, set == null ? null : z => set(new Vector3d(vector.X, vector.Y, z)), false);
         }
 
-        public List<aid> A(Entity entity)
+        public List<PropertyEntry> A(Entity entity)
         {
-            Byp = new List<aid>();
+            Byp = new List<PropertyEntry>();
             ByQ = entity;
             // Planar entities are editable in their own coordinates only when their normal passes
             // the check; 3D polylines and entities without a normal always count as in plane.

@@ -131,9 +131,8 @@ public sealed class AttdefCommand : EditorCommand
             ? lastText
             : null;
 
-        var (to, proceed) = await TextPropertiesDialog.AskAsync(s,
-            owner: attribOwner is not null,
-            multiline: false);
+        var (to, proceed) = await Draw.TextPrompts.PromptSingleLineTextAsync(s,
+            allowFinish: attribOwner is not null);
         // Cancelled: neither the text form nor a demanded dialog was committed.
         if (to is null && !proceed)
             return;
@@ -147,11 +146,11 @@ public sealed class AttdefCommand : EditorCommand
             LockPosition = d.AttributeLockPosition
         };
         if (to is not null)
-            to.Apply(attdef, s.TextMeasurer);
+            to.ApplyTo(attdef, s.TextMeasurer);
         else
         {
             // Seeded from the last text; the per-attdef modes above stay as typed.
-            TextPropertiesDialog.Apply(attdef, attribOwner!, s.TextMeasurer);
+            TextOptionsForm.CopyAppearance(attdef, attribOwner!, s.TextMeasurer);
             // Reset after copying so the new definition lands on the current layer, not the seed
             // text's layer.
             attdef.Layer = s.Document.CurrentLayer;

@@ -158,7 +158,7 @@ internal static class HatchCommandSupport
 	/// <summary>Fills the hatch dialog from a pattern definition and the
 	/// session defaults.</summary>
 	public static HatchDialogState CreateDialogState(
-		EditorSession session, BM pattern, JalteTia.Core.Hatching.HatchStyle style,
+		EditorSession session, HatchPatternSettings pattern, JalteTia.Core.Hatching.HatchStyle style,
 		bool associative, bool islandDetection, bool separate, bool isEdit, int areaCount)
 	{
 		HatchDialogKind kind = pattern.Gradient is not null ? HatchDialogKind.Gradient
@@ -212,8 +212,8 @@ internal static class HatchCommandSupport
 
 	/// <summary>Builds the pattern definition the hatch dialog describes, the
 	/// angle normalised to one turn.</summary>
-	public static BM ApplyDialogState(
-		HatchDialogState state, BM pattern, CommandDefaults defaults)
+	public static HatchPatternSettings ApplyDialogState(
+		HatchDialogState state, HatchPatternSettings pattern, CommandDefaults defaults)
 	{
 		double angle = state.AngleDegrees * Math.PI / 180;
 		// The angle is brought into [0, 2π) with floor, so negative input wraps upward. For
@@ -269,8 +269,8 @@ internal static class HatchCommandSupport
 	/// user-defined and gradient patterns, followed by scale and angle for a
 	/// library pattern.
 	/// </summary>
-	public static async Task<BM?> PromptPatternAsync(
-		EditorSession session, BM pattern)
+	public static async Task<HatchPatternSettings?> PromptPatternAsync(
+		EditorSession session, HatchPatternSettings pattern)
 	{
 		var library = session.HatchPatterns;
 		while (true)
@@ -388,8 +388,8 @@ internal static class HatchCommandSupport
 	/// The user-defined pattern: angle, then spacing, then whether the lines
 	/// are doubled; each previous value stays the default.
 	/// </summary>
-	private static async Task<BM?> PromptUserDefinedAsync(
-		EditorSession session, BM definition)
+	private static async Task<HatchPatternSettings?> PromptUserDefinedAsync(
+		EditorSession session, HatchPatternSettings definition)
 	{
 		double? angle = await PromptAngleAsync(session,
 			aho.aqe.tq(), definition.Angle);
@@ -426,8 +426,8 @@ internal static class HatchCommandSupport
 	/// The gradient: its name (with a listing keyword), angle and whether it is
 	/// centred; the result also becomes the session's default gradient.
 	/// </summary>
-	private static async Task<BM?> PromptGradientAsync(
-		EditorSession session, BM definition)
+	private static async Task<HatchPatternSettings?> PromptGradientAsync(
+		EditorSession session, HatchPatternSettings definition)
 	{
 		var gradient = definition.Gradient ?? session.Defaults.HatchGradient;
 		while (true)

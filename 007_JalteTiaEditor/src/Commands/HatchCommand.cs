@@ -81,7 +81,7 @@ public class HatchCommand : EditorCommand
         // corner is read from their combined extents. Until then the explicit origin, or null, is
         // used.
         Vector3d? CurrentOrigin() => originCorner != null && boundaries!.Areas.Count != 0
-            ? HatchPrompts.OriginFromCorner(HatchPrompts.LoopExtents(boundaries.Areas.SelectMany(area => area.Loops)), originCorner)
+            ? HatchCommandSupport.CornerPoint(HatchCommandSupport.BoundsOf(boundaries.Areas.SelectMany(area => area.Loops)), originCorner)
             : origin;
 
         while (true)
@@ -111,9 +111,9 @@ public class HatchCommand : EditorCommand
             var keyword = result.Keyword;
             if (keyword == EditorText.HatchPatternKeyword())
             {
-                if (await HatchPrompts.PromptPatternAsync(session, pattern) is not { } chosen)
+                if (await HatchCommandSupport.PromptPatternAsync(session, pattern) is not { } chosen)
                     return;
-                chosen.Store(defaults);
+                chosen.ApplyToDefaults(defaults);
             }
             else if (keyword == EditorText.SelectKeyword())
             {
@@ -175,32 +175,32 @@ public class HatchCommand : EditorCommand
             }
             else if (keyword == EditorText.HatchOriginKeyword())
             {
-                if (await HatchPrompts.PromptOriginAsync(session, origin ?? defaults.HatchOrigin, HatchPrompts.LoopExtents(boundaries.Areas.SelectMany(area => area.Loops))) is not { } chosenOrigin)
+                if (await HatchCommandSupport.PromptOriginAsync(session, origin ?? defaults.HatchOrigin, HatchCommandSupport.BoundsOf(boundaries.Areas.SelectMany(area => area.Loops))) is not { } chosenOrigin)
                     return;
                 originCorner = null;
                 origin = chosenOrigin;
             }
             else if (keyword == EditorText.HatchTransparencyKeyword())
             {
-                if (await HatchPrompts.PromptTransparencyAsync(session, defaults.HatchTransparency) is not { } transparency)
+                if (await HatchCommandSupport.PromptTransparencyAsync(session, defaults.HatchTransparency) is not { } transparency)
                     return;
                 defaults.HatchTransparency = transparency;
             }
             else if (keyword == EditorText.HatchColorKeyword())
             {
-                if (await HatchPrompts.PromptColorAsync(session, defaults.HatchColor) is not { } color)
+                if (await HatchCommandSupport.PromptColorAsync(session, defaults.HatchColor) is not { } color)
                     return;
                 defaults.HatchColor = color;
             }
             else if (keyword == EditorText.LayerKeyword())
             {
-                if (await HatchPrompts.PromptLayerAsync(session, defaults.HatchLayer) is not { } layer)
+                if (await HatchCommandSupport.PromptLayerAsync(session, defaults.HatchLayer) is not { } layer)
                     return;
                 defaults.HatchLayer = layer;
             }
             else if (keyword == EditorText.HatchDrawOrderKeyword())
             {
-                if (await HatchPrompts.PromptDrawOrderAsync(session, defaults.HatchDrawOrder) is not { } drawOrder)
+                if (await HatchCommandSupport.PromptDrawOrderAsync(session, defaults.HatchDrawOrder) is not { } drawOrder)
                     return;
                 defaults.HatchDrawOrder = drawOrder;
             }
@@ -233,7 +233,7 @@ public class HatchCommand : EditorCommand
                 return null;
             if (!originFromExtents || boundaries!.Areas.Count <= 0)
                 return originPoint;
-            return HatchPrompts.OriginFromCorner(HatchPrompts.LoopExtents(boundaries.Areas.SelectMany(area => area.Loops)), defaults.HatchOriginCorner);
+            return HatchCommandSupport.CornerPoint(HatchCommandSupport.BoundsOf(boundaries.Areas.SelectMany(area => area.Loops)), defaults.HatchOriginCorner);
         }
 
         Func<Vector3d, IReadOnlyList<Entity>>? selectionPreview = null;
@@ -242,22 +242,22 @@ public class HatchCommand : EditorCommand
             // The preview lambda captures this copy, so it uses the pattern as it was when the
             // dialog opened, not the value reassigned below.
             var current = pattern;
-            var state = HatchPrompts.CreateDialogState(session, pattern, defaults.HatchStyle, defaults.HatchAssociative, defaults.HatchIslandDetection, defaults.HatchSeparate, false, boundaries.Areas.Count) with
+            var state = HatchCommandSupport.CreateDialogState(session, pattern, defaults.HatchStyle, defaults.HatchAssociative, defaults.HatchIslandDetection, defaults.HatchSeparate, false, boundaries.Areas.Count) with
             {
                 SpecifiedOrigin = specifiedOrigin,
                 OriginPoint = originPoint,
                 OriginFromExtents = originFromExtents,
                 Preview = boundaries.Areas.Count == 0
                     ? null
-                    : new Func<HatchDialogState, IReadOnlyList<Entity>>(dialogState => boundaries.Preview(null, HatchPrompts.FromDialogState(dialogState, current, defaults)))
+                    : new Func<HatchDialogState, IReadOnlyList<Entity>>(dialogState => boundaries.Preview(null, HatchCommandSupport.ApplyDialogState(dialogState, current, defaults)))
             };
             var dialog = await session.Ui.ShowHatchDialogAsync(state);
             if (dialog is null)
                 return;
 
             var result = dialog.State;
-            pattern = HatchPrompts.FromDialogState(result, pattern, defaults);
-            pattern.Store(defaults);
+            pattern = HatchCommandSupport.ApplyDialogState(result, pattern, defaults);
+            pattern.ApplyToDefaults(defaults);
             (defaults.HatchStyle, defaults.HatchAssociative, defaults.HatchIslandDetection, defaults.HatchSeparate) = (result.Style, result.Associative, result.IslandDetection, result.Separate);
             (defaults.HatchColor, defaults.HatchLayer, defaults.HatchTransparency, defaults.HatchDrawOrder) = (result.Color, result.Layer, result.Transparency, result.DrawOrder);
             (defaults.HatchRetainBoundary, defaults.HatchGapTolerance, defaults.HatchInheritSourceOrigin) = (result.RetainBoundary, Math.Clamp(result.GapTolerance, 0d, 5000d), result.InheritSourceOrigin);
@@ -401,8 +401,8 @@ public class HatchCommand : EditorCommand
             // computed so draw order can be placed relative to those objects either way.
             if (hatch.IsAssociative)
                 hatch.BoundaryObjects.AddRange(boundaryObjects);
-            pattern.Apply(hatch, session.HatchPatterns, HatchPrompts.PatternScale(session));
-            HatchPrompts.ApplyProperties(session, hatch);
+            pattern.ApplyToEntity(hatch, session.HatchPatterns, HatchCommandSupport.IsMetric(session));
+            HatchCommandSupport.ApplyDefaults(session, hatch);
             // Pattern segments coming back null means the pattern is too dense to generate.
             // Returning here leaves the transaction uncommitted, so none of the hatches built so
             // far are kept.
@@ -413,11 +413,11 @@ public class HatchCommand : EditorCommand
             }
 
             transaction.Add(hatch, null);
-            HatchPrompts.ApplyDrawOrder(transaction, document, hatch, boundaryObjects, defaults.HatchDrawOrder);
+            HatchCommandSupport.ApplyDrawOrder(transaction, document, hatch, boundaryObjects, defaults.HatchDrawOrder);
             created.Add(hatch);
             if (defaults.HatchRetainBoundary)
             {
-                foreach (var polyline in HatchPrompts.BoundaryPolylines(document.CurrentLayer, hatch.Loops))
+                foreach (var polyline in HatchCommandSupport.ToPolylines(document.CurrentLayer, hatch.Loops))
                     created.Add(transaction.Add(polyline, null));
             }
         }
@@ -446,8 +446,8 @@ public class HatchCommand : EditorCommand
             }
 
             var defaults = session.Defaults;
-            var pattern = HatchPatternSettings.FromHatch(hatch, defaults);
-            pattern.Store(defaults);
+            var pattern = HatchPatternSettings.FromEntity(hatch, defaults);
+            pattern.ApplyToDefaults(defaults);
             defaults.HatchStyle = hatch.Style;
             defaults.HatchColor = HatchEditing.ColorText(hatch.Color);
             defaults.HatchLayer = hatch.Layer.Name;
@@ -485,7 +485,7 @@ public class HatchCommand : EditorCommand
             var keyword = result.Keyword;
             if (keyword == EditorText.HatchStyleKeyword())
             {
-                if (await HatchPrompts.PromptHatchStyleAsync(session, defaults.HatchStyle) is not { } style)
+                if (await HatchCommandSupport.PromptStyleAsync(session, defaults.HatchStyle) is not { } style)
                     return false;
                 defaults.HatchStyle = style;
             }
@@ -538,7 +538,7 @@ public class HatchCommand : EditorCommand
         var result = await session.GetKeywordAsync(new KeywordPrompt
         {
             Message = message + EditorText.YesNoOpen() + (current ? EditorText.YesText() : EditorText.NoText()) + EditorText.YesNoClose(),
-            Keywords = HatchPrompts.YesNoKeywords,
+            Keywords = HatchCommandSupport.YesNoKeywords,
             Default = current ? EditorText.YesKeyword() : EditorText.NoKeyword()
         });
         // Null means cancelled. Any keyword other than Yes, including the default for No, counts
@@ -740,8 +740,8 @@ public class HatchCommand : EditorCommand
                 PatternOrigin = this.getBaselineOrigin() ?? this.session.Defaults.HatchOrigin
             };
             hatch.SetLoops(loops);
-            baseline.Apply(hatch, this.session.HatchPatterns, HatchPrompts.PatternScale(this.session));
-            HatchPrompts.ApplyProperties(this.session, hatch);
+            baseline.ApplyToEntity(hatch, this.session.HatchPatterns, HatchCommandSupport.IsMetric(this.session));
+            HatchCommandSupport.ApplyDefaults(this.session, hatch);
             return hatch;
         }
 

@@ -61,8 +61,8 @@ public sealed class HatchEditCommand : EditorCommand
 
     private async Task EditViaDialogAsync(EditorSession e, Hatch h)
     {
-        var cur = B.BM.A(h, e.Defaults);
-        var state = B.Bm.A(e, cur, h.Style, h.IsAssociative, true, false, true, h.Loops.Count)
+        var cur = HatchPatternSettings.FromEntity(h, e.Defaults);
+        var state = HatchCommandSupport.CreateDialogState(e, cur, h.Style, h.IsAssociative, true, false, true, h.Loops.Count)
             with
             {
                 Color = HatchEditing.ColorText(h.Color),
@@ -80,11 +80,11 @@ public sealed class HatchEditCommand : EditorCommand
             return;
         }
 
-        var applied = B.Bm.A(r.State, cur, e.Defaults);
+        var applied = HatchCommandSupport.ApplyDialogState(r.State, cur, e.Defaults);
         using (Transaction t = e.StartTransaction(LocalName))
         {
             t.Modify(h);
-            applied.A(h, e.HatchPatterns, B.Bm.A(e));
+            applied.ApplyToEntity(h, e.HatchPatterns, HatchCommandSupport.IsMetric(e));
 
             // Each property is applied only when its text differs from that value and parses;
             // otherwise the hatch keeps what it had, so a bad colour or a frozen or unknown layer
@@ -138,13 +138,13 @@ public sealed class HatchEditCommand : EditorCommand
         switch (r.Keyword)
         {
             case var k when k == aho.aqe.acp():
-                var cur = B.BM.A(h, e.Defaults);
-                if ((await B.Bm.A(e, cur)) is not { } nc) return;
-                Apply(e, h, x => nc.A(x, e.HatchPatterns, B.Bm.A(e)));
+                var cur = HatchPatternSettings.FromEntity(h, e.Defaults);
+                if ((await HatchCommandSupport.PromptPatternAsync(e, cur)) is not { } nc) return;
+                Apply(e, h, x => nc.ApplyToEntity(x, e.HatchPatterns, HatchCommandSupport.IsMetric(e)));
                 break;
 
             case "Style":
-                if ((await B.Bm.A(e, h.Style)) is not { } st) return;
+                if ((await HatchCommandSupport.PromptStyleAsync(e, h.Style)) is not { } st) return;
                 Apply(e, h, x => x.Style = st);
                 break;
 
@@ -163,11 +163,11 @@ public sealed class HatchEditCommand : EditorCommand
             case var k when k == aho.aqe.acq():
                 // The origin is set together with a pattern rebuild in one step, so the drawn
                 // lines match the new origin.
-                if ((await B.Bm.A(e, h.PatternOrigin, B.Bm.A(h.Loops))) is not { } o) return;
+                if ((await HatchCommandSupport.PromptOriginAsync(e, h.PatternOrigin, HatchCommandSupport.BoundsOf(h.Loops))) is not { } o) return;
                 Apply(e, h, x =>
                 {
                     x.PatternOrigin = o;
-                    x.RebuildPattern(e.HatchPatterns, B.Bm.A(e));
+                    x.RebuildPattern(e.HatchPatterns, HatchCommandSupport.IsMetric(e));
                 });
                 break;
 
@@ -180,7 +180,7 @@ public sealed class HatchEditCommand : EditorCommand
                 break;
 
             case var k when k == aho.aqe.acR():
-                var trans = await B.Bm.A(e, h.Transparency.ToString());
+                var trans = await HatchCommandSupport.PromptTransparencyAsync(e, h.Transparency.ToString());
                 if (trans is null) return;
                 // The value compared against is replaced by the document's current transparency;
                 // any other text goes to Parse, which may throw on text it cannot read.
@@ -191,7 +191,7 @@ public sealed class HatchEditCommand : EditorCommand
                 break;
 
             case var k when k == aho.aqe.acr():
-                var cText = await B.Bm.a(e, h.Color.IsByLayer ? aho.aqe.Bo() :
+                var cText = await HatchCommandSupport.PromptColorAsync(e, h.Color.IsByLayer ? aho.aqe.Bo() :
                     h.Color.IsByBlock ? aho.aqe.BR() : h.Color.ToString());
                 if (cText is null) return;
                 // Unparsable colour text leaves the hatch colour as it was, but still records an
@@ -202,7 +202,7 @@ public sealed class HatchEditCommand : EditorCommand
                 break;
 
             case var k when k == aho.aqe.Xe():
-                var lText = await B.Bm.B(e, h.Layer.Name);
+                var lText = await HatchCommandSupport.PromptLayerAsync(e, h.Layer.Name);
                 if (lText is null) return;
                 // An unknown layer name keeps the current layer rather than failing.
                 var layer = lText == aho.aqe.ao()
@@ -358,7 +358,7 @@ public sealed class HatchEditCommand : EditorCommand
 
         using (Transaction t = e.StartTransaction(UndoName))
         {
-            var outlines = B.Bm.A(h.Layer, h.Loops);
+            var outlines = HatchCommandSupport.ToPolylines(h.Layer, h.Loops);
             foreach (var outline in outlines)
             {
                 // Outlines take the hatch's normal so they lie in its plane.

@@ -19,7 +19,7 @@ public sealed class TextCommand : EditorCommand
         Text? previousText = defaults.LastText is { } last
             && s.Document.CurrentSpace.Entities.Contains(last) ? last : null;
 
-        var (previousOptions, confirmed) = await TextOptionsForm.RunAsync(s, previousText is not null, true);
+        var (previousOptions, confirmed) = await Draw.TextPrompts.PromptSingleLineTextAsync(s, previousText is not null, true);
         // The command stops only when the form returns no options and was not confirmed;
         // confirming with no options falls back to the previous text.
         if (previousOptions is null && !confirmed)
@@ -79,7 +79,7 @@ public sealed class TextCommand : EditorCommand
     /// Aparência do novo <see cref="Text"/>: copia a do texto colocado nesta execução; sem ele usa as
     /// opções escolhidas; sem opções copia a do texto anterior.
     /// </summary>
-    private static void ApplyTextAppearance(Text text, Text? placedText, TextOptions? options, Text? previousText,
+    private static void ApplyTextAppearance(Text text, Text? placedText, CLI.TextEditState? options, Text? previousText,
         EditorSession session)
     {
         // Texts after the first in one run copy the previous text placed, so chosen options apply

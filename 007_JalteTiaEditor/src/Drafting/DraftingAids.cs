@@ -142,7 +142,7 @@ public static class DraftingAids
 
                 // The first qualifying pair in list order wins. This is not necessarily the
                 // crossing nearest the cursor.
-                if (point == null || OsnapEngine.A(point.Value, cursor) > tolerance)
+                if (point == null || OsnapEngine.Distance(point.Value, cursor) > tolerance)
                 {
                     continue;
                 }

@@ -51,8 +51,8 @@ public sealed class ExactGeometry : JalteTia.Rendering.IExactGeometry
         }
         foreach (var c in curves)
         {
-            if (c is OsnapEngine.Segment seg) { Emit(seg.Start, seg.End); continue; }
-            if (c is not OsnapEngine.ArcCurve arc) continue;
+            if (c is OsnapEngine.SnapSegment seg) { Emit(seg.Start, seg.End); continue; }
+            if (c is not OsnapEngine.SnapArc arc) continue;
             // A zero or negative sweep, or a non-positive radius, yields nothing to draw.
             double sweep = arc.Full ? 2 * Math.PI : OsnapEngine.NormalizeAngle(arc.End - arc.Start);
             if (sweep <= 0 || arc.Radius <= 0) continue;
@@ -89,7 +89,7 @@ public sealed class ExactGeometry : JalteTia.Rendering.IExactGeometry
         return parts;
     }
 
-    private static System.Collections.Generic.List<OsnapEngine.Curve>? Load(Entity entity, object? stamp, Rect2d near)
+    private static System.Collections.Generic.List<OsnapEngine.SnapShape>? Load(Entity entity, object? stamp, Rect2d near)
     {
         // exact curves only for lines, arcs, circles and polylines with at least two vertices
         if (entity is Line or Arc or Circle)

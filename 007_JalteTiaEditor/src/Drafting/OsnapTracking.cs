@@ -34,7 +34,7 @@ public sealed class OsnapTracking
     /// </summary>
     private const double JitterFraction = 0.5;
 
-    private OsnapEngine.akf? hoverCurve;
+    private OsnapEngine.SnapShape? hoverCurve;
 
     private Vector3d hoverAnchor;
 
@@ -94,21 +94,21 @@ public sealed class OsnapTracking
             return false;
         }
 
-        var result = OsnapEngine.A(candidates, cursor, aperture);
+        var result = OsnapEngine.Gather(candidates, cursor, aperture);
 
-        OsnapEngine.akf? hovered = null;
+        OsnapEngine.SnapShape? hovered = null;
         // Starting at the aperture limits the search to curves within the aperture. Because the
         // test is <=, a later curve at equal distance replaces an earlier one.
         var distance = aperture;
 
         foreach (var curve in result.Curves)
         {
-            if (curve is OsnapEngine.B { Smooth: true })
+            if (curve is OsnapEngine.SnapSegment { Smooth: true })
             {
                 continue;
             }
 
-            var offset = OsnapEngine.a(curve, cursor).Item2;
+            var offset = OsnapEngine.Nearest(curve, cursor).Item2;
 
             if (offset <= distance)
             {
@@ -134,7 +134,7 @@ public sealed class OsnapTracking
             return false;
         }
 
-        var moving = OsnapEngine.A(cursor, hoverAnchor) > aperture * JitterFraction;
+        var moving = OsnapEngine.Distance(cursor, hoverAnchor) > aperture * JitterFraction;
 
         // After settling, nothing further happens until a rearmed hover sees real movement.
         if (hoverSettled && !(rearmOnMove && moving))
@@ -194,7 +194,7 @@ public sealed class OsnapTracking
     }
 
     private static (Vector3d Point, bool AtEnd) ResolveTrackPoint(
-        OsnapEngine.akf curve,
+        OsnapEngine.SnapShape curve,
         Vector3d cursor,
         double aperture,
         bool snapToEnds)
@@ -203,8 +203,8 @@ public sealed class OsnapTracking
         // projected point.
         var endpoints = curve switch
         {
-            OsnapEngine.B segment => new[] { segment.A, segment.aup },
-            OsnapEngine.b { Full: false } arc => new[] { arc.A(arc.Start), arc.A(arc.End) },
+            OsnapEngine.SnapSegment segment => new[] { segment.Start, segment.End },
+            OsnapEngine.SnapArc { Full: false } arc => new[] { arc.PointAt(arc.Start), arc.PointAt(arc.End) },
             _ => Array.Empty<Vector3d>()
         };
 
@@ -212,16 +212,16 @@ public sealed class OsnapTracking
         // first.
         if (snapToEnds)
         {
-            foreach (var endpoint in endpoints.OrderBy(point => OsnapEngine.A(point, cursor)))
+            foreach (var endpoint in endpoints.OrderBy(point => OsnapEngine.Distance(point, cursor)))
             {
-                if (OsnapEngine.A(endpoint, cursor) <= aperture)
+                if (OsnapEngine.Distance(endpoint, cursor) <= aperture)
                 {
                     return (endpoint, true);
                 }
             }
         }
 
-        return (OsnapEngine.a(curve, cursor).Item1, false);
+        return (OsnapEngine.Nearest(curve, cursor).Item1, false);
     }
 
     private System.Nullable<Vector3d> hoverPoint;
@@ -288,5 +288,5 @@ public sealed class OsnapTracking
 
     public bool PointPending => hoverPoint != null && !hoverPointSettled;
 
-    internal sealed record AcquiredTrack(OsnapEngine.akf Curve, Vector3d Point, bool AtEnd);
+    internal sealed record AcquiredTrack(OsnapEngine.SnapShape Curve, Vector3d Point, bool AtEnd);
 }

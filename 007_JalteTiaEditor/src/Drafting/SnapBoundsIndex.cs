@@ -26,7 +26,7 @@ internal sealed class SnapBoundsIndex
     private readonly int[] largePelrimex;
     private readonly Rect2d[] bounds;
 
-    public SnapBoundsIndex(IReadOnlyList<OsnapEngine.SimpleEntity> entities)
+    public SnapBoundsIndex(IReadOnlyList<OsnapEngine.SnapShape> entities)
     {
         bounds = new Rect2d[entities.Count];
         double loX = double.MaxValue, loY = double.MaxValue;
@@ -173,17 +173,17 @@ internal sealed class SnapBoundsIndex
         row0 = Row(b.MinY); row1 = Row(b.MaxY);
     }
 
-    internal static Rect2d BoundsOf(OsnapEngine.SimpleEntity b) => b switch
+    internal static Rect2d BoundsOf(OsnapEngine.SnapShape b) => b switch
     {
-        OsnapEngine.SimpleLine ln => new Rect2d(
-            Math.Min(ln.From.X, ln.To.X), Math.Min(ln.From.Y, ln.To.Y),
-            Math.Max(ln.From.X, ln.To.X), Math.Max(ln.From.Y, ln.To.Y)),
-        OsnapEngine.SimpleArc arc => ArcBounds(arc),
+        OsnapEngine.SnapSegment ln => new Rect2d(
+            Math.Min(ln.Start.X, ln.End.X), Math.Min(ln.Start.Y, ln.End.Y),
+            Math.Max(ln.Start.X, ln.End.X), Math.Max(ln.Start.Y, ln.End.Y)),
+        OsnapEngine.SnapArc arc => ArcBounds(arc),
         _ => throw new InvalidOperationException(
             $"Cannot bound simplified OSNAP entity {b.GetType().Name}."),
     };
 
-    private static Rect2d ArcBounds(OsnapEngine.SimpleArc arc)
+    private static Rect2d ArcBounds(OsnapEngine.SnapArc arc)
     {
         if (arc.Full) return Rect2d.Around(arc.Center.X, arc.Center.Y, arc.Radius);
 

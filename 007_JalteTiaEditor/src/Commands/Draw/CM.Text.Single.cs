@@ -17,7 +17,7 @@ internal static class TextPrompts
     /// Returns a placement when a point is picked, Finished=true when an empty entry is allowed to
     /// end the command, and (null, false) on any cancel.
     /// </summary>
-    internal static async Task<(Bo? Placement, bool Finished)> PromptSingleLineTextAsync(EditorSession session, bool allowFinish, bool continuation = false)
+    internal static async Task<(CLI.TextEditState? Placement, bool Finished)> PromptSingleLineTextAsync(EditorSession session, bool allowFinish, bool continuation = false)
     {
         var settings = session.Document.Settings;
         // A missing current style falls back to the first style. This can still be null when there
@@ -161,11 +161,11 @@ internal static class TextPrompts
 
             // For single-point placement, the insert point and the alignment point start at the
             // same place.
-            return (new Bo(insertPoint, insertPoint, height.Value, rotation.Value, style, horizontal, vertical), false);
+            return (new CLI.TextEditState(insertPoint, insertPoint, height.Value, rotation.Value, style, horizontal, vertical), false);
         }
     }
 
-    private static async Task<Bo?> PromptAlignedTextAsync(EditorSession session, TextStyle? style, TextHorizontalAlignment alignment)
+    private static async Task<CLI.TextEditState?> PromptAlignedTextAsync(EditorSession session, TextStyle? style, TextHorizontalAlignment alignment)
     {
         var firstResult = await session.GetPointAsync(new PointPrompt { Message = aho.aqe.Yh() });
         if (!firstResult.IsOk)
@@ -201,7 +201,7 @@ internal static class TextPrompts
         // Rotation comes from the direction between the two picked points, in radians. For (0,0)
         // to (1,1) the result is π/4. Two equal points give 0.
         var rotation = Math.Atan2(secondResult.Point.Y - firstResult.Point.Y, secondResult.Point.X - firstResult.Point.X);
-        return new Bo(firstResult.Point, secondResult.Point, height, rotation, style, alignment, TextVerticalAlignment.Baseline);
+        return new CLI.TextEditState(firstResult.Point, secondResult.Point, height, rotation, style, alignment, TextVerticalAlignment.Baseline);
     }
 
     private static async Task<double?> PromptHeightAsync(EditorSession session, Vector3d basePoint)
