@@ -16,6 +16,9 @@ namespace JalteTia.Core.Annotations { }
 namespace JalteTia.Core.App { }
 namespace JalteTia.Core.Application { }
 namespace JalteTia.Core.Civil { }
+namespace JalteTia.Core.Civil.LandXml { }
+namespace JalteTia.Core.Civil.Plan { }
+namespace JalteTia.Core.Civil.Topology { }
 namespace JalteTia.Core.Commands { }
 namespace JalteTia.Core.Data { }
 namespace JalteTia.Core.Database { }
@@ -24,7 +27,6 @@ namespace JalteTia.Core.Edit { }
 namespace JalteTia.Core.Graphics { }
 namespace JalteTia.Core.IO { }
 namespace JalteTia.Core.Layers { }
-namespace JalteTia.Core.LineTypes { }
 namespace JalteTia.Core.Localization { }
 namespace JalteTia.Core.Math { }
 namespace JalteTia.Core.Maths { }

@@ -490,7 +490,7 @@ public sealed class LineTypeCommand : EditorCommand
                 // definition is shown. The default answer is No, which goes back to the name
                 // prompt rather than writing.
                 var existing = JalteTia.Core.LineTypes.LinFileWriter.FindDefinition(
-                    JalteTia.Core.SupportFileText.Read(path), name);
+                    System.IO.File.ReadAllText(path), name);
                 if (existing is not null)
                 {
                     s.WriteLine(Strings.Quote() + name + Strings.LineType_CreateNameExistsTail());

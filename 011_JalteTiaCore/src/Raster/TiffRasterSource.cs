@@ -30,6 +30,8 @@ public sealed class TiffRasterSource : IRasterSource, IDisposable
     public int Width => Tiff.Main.Width;
     public int Height => Tiff.Main.Height;
     public IReadOnlyList<RasterLevel> Levels { get; }
+    /// <summary>True where pixels can come out transparent: an alpha sample, a mask or a NoData value.</summary>
+    public bool HasTransparency => Tiff.Main.AlphaSample >= 0 || _masks[0] is not null || Tiff.Main.NoData is not null;
     /// <summary>Decoded bytes currently held by the block LRU.</summary>
     public long CachedBytes => _cache.Bytes;
 
@@ -207,7 +209,7 @@ public sealed class TiffRasterSource : IRasterSource, IDisposable
                     Tiff.ReadAt(pos, scratch.AsSpan(0, read));
             }
             if (dir.BitsPerSample > 8 && Tiff.LittleEndian != BitConverter.IsLittleEndian)
-                TiffCodecs.SwapInPlace(scratch, dir.BitsPerSample / 8, scratch.Length);
+                TiffCodecs.ReverseChunks(scratch, dir.BitsPerSample / 8, scratch.Length);
             var rgba = TiffPixels.ToRgba(dir, [scratch], count, 1, rangeOverride, null, false);
             rgba.CopyTo(output.AsSpan((int)(((long)(row - y) * width + (x0 - x)) * 4)));
         }
