@@ -88,7 +88,7 @@ public sealed class CommandDefaults {
     public double HatchAngle { get; set; }
     public double HatchSpacing { get; set; } = 1;
     public bool HatchDouble { get; set; }
-    public HatchStyle HatchStyle { get; set; } = HatchStyle.Standard;
+    public HatchStyle HatchStyle { get; set; } = HatchStyle.Normal;
     public bool HatchIslandDetection { get; set; } = true;
     public bool HatchAssociative { get; set; } = true;
     public bool HatchRetainBoundary { get; set; }

@@ -12,7 +12,7 @@ internal sealed record HatchPatternSettings(
 {
     public static HatchPatternSettings FromEntity(JalteTia.Core.Entities.Hatch hatch, JalteTia.Editor.CommandDefaults defaults)
     {
-        bool isSolid = hatch.PatternType == JalteTia.Core.Hatching.HatchPatternType.Solid;
+        bool isSolid = hatch.IsSolid;
         // A solid pattern keeps its PatternScale as Spacing and takes Scale from the defaults, so
         // a round trip through ApplyToEntity preserves the stored value.
         return new HatchPatternSettings(
@@ -67,7 +67,7 @@ internal sealed record HatchPatternSettings(
         hatch.PatternName = Gradient != null ? "SOLID" : Name;
         // For the Solid pattern type the stored scale carries Spacing, mirroring FromEntity, which
         // reads PatternScale into Spacing for that type.
-        hatch.PatternScale = Type == JalteTia.Core.Hatching.HatchPatternType.Solid ? Spacing : Scale;
+        hatch.PatternScale = Solid ? Spacing : Scale;
         hatch.PatternAngle = Angle;
         hatch.IsDouble = Double;
         // Runs last so the rebuilt pattern sees every field assigned above.

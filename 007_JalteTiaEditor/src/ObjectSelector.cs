@@ -11,7 +11,7 @@ using JalteTia.Rendering;
 
 namespace JalteTia.Editor;
 
-public static class ObjectSelector
+public static partial class ObjectSelector
 {
     public const string SelectPrompt = "Selecionar objetos:";
     public const string RemovePrompt = "Remover objetos:";
@@ -296,7 +296,7 @@ public static class ObjectSelector
     private static IReadOnlyList<Entity> PreviewPolyline(EditorSession session, List<Vector3d> placed, Vector3d to, bool closed)
     {
         // The preview uses the current layer and is never added to the document.
-        Polyline polyline = new(session.Document.CurrentLayer, PolylineKind.Polyline2d) { IsClosed = closed };
+        Polyline polyline = new(session.Document.CurrentLayer, PolylineKind.Polyline2D) { IsClosed = closed };
         foreach (Vector3d vertex in placed.Append(to))
         {
             // Preview vertices are flattened to Z = 0.

@@ -180,7 +180,7 @@ public static partial class PropertyEdits
             new EditableProperty(Strings.GeneralCategory, Strings.LineWeight, settings.CurrentLineWeight.ToString(), delegate(string v)
             {
                 LineWeight result = default;
-                if (!LineWeight.TryParse(v, ref result))
+                if (!LineWeight.TryParse(v, out result))
                 {
                     return Strings.InvalidLineWeight;
                 }
@@ -438,7 +438,7 @@ public static partial class PropertyEdits
                 list.Add(new EditableProperty(Strings.MiscCategory, Strings.StandardScale, ViewportScales.NameOf(paperViewport.Scale), delegate(string v)
                 {
                     double result = 0.0;
-                    return (!ViewportScales.TryParse(v, ref result)) ? Strings.InvalidScale : ApplyToEntities(s, [entity], delegate
+                    return (!ViewportScales.TryParse(v, out result)) ? Strings.InvalidScale : ApplyToEntities(s, [entity], delegate
                     {
                         paperViewport.Scale = result;
                     });

@@ -100,7 +100,7 @@ public static partial class PropertyPalette
             // Editable pattern values come from PropertyEdits keyed by name. With no document
             // every pattern row stays read-only. Duplicate names would make ToDictionary throw.
             Dictionary<string, EditableProperty> editableMap = Byo is null ? new Dictionary<string, EditableProperty>() : PropertyEdits.Geometry(Byo, hatch).ToDictionary(p => p.Name);
-            bool isPatternHatch = hatch.PatternType == HatchPatternType.Pattern;
+            bool isPatternHatch = hatch.PatternType == HatchPatternType.Predefined;
 
             void AddPatternRow(string name, string label, string value, IReadOnlyList<string>? options)
             {

@@ -565,7 +565,7 @@ namespace JalteTia.Editor
                     {
                         return Done(BackgroundFill);
                     }
-                    if (!PropertyPalette.TryParseColor(input, out setter.color) || setter.color.Method != ColorMethod.ByColor)
+                    if (!PropertyPalette.TryParseColor(input, out setter.color) || setter.color.Method != ColorMethod.TrueColor)
                     {
                         return Fail(Lang.TextFillInvalid);
                     }

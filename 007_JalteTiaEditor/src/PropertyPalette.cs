@@ -40,7 +40,7 @@ namespace JalteTia.Editor; public static partial class PropertyPalette
         => e switch
         {
             MText => "MText",
-            Dimension { Type: DimensionType.Linear } => "Linear Dimension",
+            Dimension { Type: DimensionType.Rotated } => "Linear Dimension",
             Dimension { Type: DimensionType.Aligned } => "Aligned Dimension",
             Dimension { Type: DimensionType.Angular } => "Angular Dimension",
             Dimension { Type: DimensionType.Angular3Point } => "3-Point Angular Dimension",

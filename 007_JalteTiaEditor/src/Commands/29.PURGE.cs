@@ -52,7 +52,7 @@ public sealed class PurgeCommand : EditorCommand
     public override string LocalName => aqe.qa();
 
     /// <inheritdoc />
-    public override IReadOnlyList<string> Aliases => new ahp<string>(new[] { aqe.qB(), aqe.qb() });
+    public override IReadOnlyList<string> Aliases => new[] { aqe.qB(), aqe.qb() };
 
     /// <inheritdoc />
     public override string Description => aqe.qC();
@@ -157,10 +157,10 @@ public sealed class PurgeCommand : EditorCommand
         // matched and, if asked, been confirmed.
         List<(string Name, Action Commit)> candidates = target switch
         {
-            _ when target == aqe.qd() => GetUnreferencedBlocks(document).Select(block => (Name: block.Name, Commit: new Action(() => global::B.BJ.a<BlockDefinition>(transaction, document.Blocks, block)))).ToList(),
-            _ when target == aqe.qF() => GetUnusedLayers(document).Select(layer => (Name: layer.Name, Commit: new Action(() => global::B.BJ.a<Layer>(transaction, document.Layers, layer)))).ToList(),
-            _ when target == aqe.qg() => GetUnusedLineTypes(document).Select(lineType => (Name: lineType.Name, Commit: new Action(() => global::B.BJ.a<LineType>(transaction, document.LineTypes, lineType)))).ToList(),
-            _ when target == aqe.qI() => GetUnusedTextStyles(document).Select(style => (Name: style.Name, Commit: new Action(() => global::B.BJ.a<TextStyle>(transaction, document.TextStyles, style)))).ToList(),
+            _ when target == aqe.qd() => GetUnreferencedBlocks(document).Select(block => (Name: block.Name, Commit: new Action(() => TransactionTables.Remove<BlockDefinition>(transaction, document.Blocks, block)))).ToList(),
+            _ when target == aqe.qF() => GetUnusedLayers(document).Select(layer => (Name: layer.Name, Commit: new Action(() => TransactionTables.Remove<Layer>(transaction, document.Layers, layer)))).ToList(),
+            _ when target == aqe.qg() => GetUnusedLineTypes(document).Select(lineType => (Name: lineType.Name, Commit: new Action(() => TransactionTables.Remove<LineType>(transaction, document.LineTypes, lineType)))).ToList(),
+            _ when target == aqe.qI() => GetUnusedTextStyles(document).Select(style => (Name: style.Name, Commit: new Action(() => TransactionTables.Remove<TextStyle>(transaction, document.TextStyles, style)))).ToList(),
             _ when target == aqe.qj() => document.Groups.Where(group => group.Entities.Count == 0).Select(group => (Name: group.Name, Commit: new Action(() => RemoveGroup(transaction, document, group)))).ToList(),
             _ => new List<(string Name, Action Commit)>()
         };
@@ -316,7 +316,7 @@ public sealed class PurgeCommand : EditorCommand
         {
             foreach (Entity entity in block.Entities)
             {
-                foreach (BlockDefinition nested in global::B.BJ.A(entity))
+                foreach (BlockDefinition nested in TransactionTables.BlocksOf(entity))
                 {
                     // A block that refers to itself does not keep itself alive.
                     if (!ReferenceEquals(nested, block))
@@ -328,7 +328,7 @@ public sealed class PurgeCommand : EditorCommand
         }
 
         // External-reference blocks are never offered for purging.
-        return global::B.BJ.A(document).Where(block => !block.IsXref && !referenced.Contains(block)).ToList();
+        return document.Blocks.Where(block => !block.IsXref && !referenced.Contains(block)).ToList();
     }
 
     internal static IEnumerable<Layer> GetUnusedLayers(Document document)

@@ -98,7 +98,7 @@ public sealed class AreaCommand : EditorCommand
 
     private static Polyline BuildPreviewPolygon(EditorSession session, List<Vector3d> corners, Vector3d cursor)
     {
-        var polygon = new Polyline(session.Document.CurrentLayer, PolylineKind.Light) { IsClosed = true };
+        var polygon = new Polyline(session.Document.CurrentLayer, PolylineKind.Lightweight) { IsClosed = true };
         // The cursor is appended as a trailing corner so the preview shows the polygon as it would
         // close after the next click.
         foreach (var corner in corners.Append(cursor)) polygon.Vertices.Add(new PolylineVertex(corner, 0.0, 0.0, 0.0));

@@ -43,7 +43,7 @@ public sealed class AttdefCommand : EditorCommand
             // Invisible/Constant, Verification/Preset, then Lock position.
             s.WriteLine($"{Strings.Dcm_Invisible} {OnOff(modes.HasFlag(AttributeModes.Invisible))}" +
                         $"{Strings.Dcm_Constant} {OnOff(modes.HasFlag(AttributeModes.Constant))}\n" +
-                        $"{Strings.Dcm_Verification} {OnOff(modes.HasFlag(AttributeModes.Verification))}" +
+                        $"{Strings.Dcm_Verification} {OnOff(modes.HasFlag(AttributeModes.Verify))}" +
                         $"{Strings.Dcm_Preset} {OnOff(modes.HasFlag(AttributeModes.Preset))}\n" +
                         $"{Strings.Dcm_LockPosition} {OnOff(d.AttributeLockPosition)}");
 
@@ -68,7 +68,7 @@ public sealed class AttdefCommand : EditorCommand
                     d.AttributeModes ^= AttributeModes.Constant;
                     break;
                 case var k when k == Strings.Attdef_ModeVerification:
-                    d.AttributeModes ^= AttributeModes.Verification;
+                    d.AttributeModes ^= AttributeModes.Verify;
                     break;
                 case var k when k == Strings.Attdef_ModePreset:
                     d.AttributeModes ^= AttributeModes.Preset;

@@ -389,7 +389,7 @@ public sealed class AtteditCommand : EditorCommand
         {
             ColorMethod.ByBlock => Resources.ByBlock,
             ColorMethod.ByLayer => Resources.ByLayer,
-            ColorMethod.ByColor => color.Rgb.ToString(),
+            ColorMethod.TrueColor => color.Rgb.ToString(),
             _ => color.Index.ToString(CultureInfo.InvariantCulture),
         };
 

@@ -26,8 +26,8 @@ public sealed class AttdispCommand : EditorCommand
 
 		(string def, string disp) = mode switch
 		{
-			AttributeDisplay.None => ("N", "N"),
-			AttributeDisplay.All => ("A", "A"),
+			AttributeDisplay.Off => ("N", "N"),
+			AttributeDisplay.On => ("A", "A"),
 			_ => ("U", "U"),
 		};
 
@@ -43,9 +43,9 @@ public sealed class AttdispCommand : EditorCommand
 		// UseAttributeDefinition.
 		var newMode = prompt.Keyword switch
 		{
-			"A" => AttributeDisplay.All,
-			"N" => AttributeDisplay.None,
-			_ => AttributeDisplay.UseAttributeDefinition,
+			"A" => AttributeDisplay.On,
+			"N" => AttributeDisplay.Off,
+			_ => AttributeDisplay.Normal,
 		};
 
 		using var tr = session.StartTransaction(this.LocalName);

@@ -176,7 +176,7 @@ public sealed class BeditCommand : EditorCommand
             if (s.UseDialogs && s.Ui.HasBlockEditDialog)
                 return await s.Ui.ChooseBlockToEditAsync();
 
-            var typed = await s.GetStringAsync(UiStrings.BlockName_PromptNameOrSelect, allowBlank: true);
+            var typed = await s.GetStringAsync(UiStrings.BlockName_PromptNameOrSelect);
             if (typed.IsCancel)
                 return null; // Escape
             if (typed.Text == UiStrings.BlockName_DialogKeyword)

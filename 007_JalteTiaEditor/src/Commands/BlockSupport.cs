@@ -42,7 +42,7 @@ internal static class BlockSupport
     /// </summary>
     public static async Task<bool> ListAsync(EditorSession session)
     {
-        PromptResult prompt = await session.GetStringAsync(Strings.BlockBrowsingInputPrompt, acceptEmpty: false);
+        PromptResult prompt = await session.GetStringAsync(Strings.BlockBrowsingInputPrompt);
         if (prompt.IsCancel)
         {
             return false;

@@ -31,8 +31,8 @@ internal static class HatchCommandSupport
 	/// <summary>The human-readable label of a hatch style.</summary>
 	public static string StyleLabel(JalteTia.Core.Hatching.HatchStyle style) => style switch
 	{
-		JalteTia.Core.Hatching.HatchStyle.NestEven => aho.aqe.bI(),
-		JalteTia.Core.Hatching.HatchStyle.NestOuterOnly => aho.aqe.bh(),
+		JalteTia.Core.Hatching.HatchStyle.Normal => aho.aqe.bI(),
+		JalteTia.Core.Hatching.HatchStyle.Outer => aho.aqe.bh(),
 		_ => aho.aqe.bH()
 	};
 
@@ -56,7 +56,7 @@ internal static class HatchCommandSupport
 		// TryParse fills a ref argument, so the local is initialised first.
 		CadTransparency transparency = default;
 		if (d.HatchTransparency != aho.aqe.ao() &&
-			CadTransparency.TryParse(d.HatchTransparency, ref transparency))
+			CadTransparency.TryParse(d.HatchTransparency, out transparency))
 			created.Transparency = transparency;
 		created.BackgroundColor = JalteTia.Editor.Commands.HatchEditing.BackgroundOf(d.HatchBackground);
 	}
@@ -107,7 +107,7 @@ internal static class HatchCommandSupport
 				return match == aho.aqe.Bo() ? aho.aqe.Bo()
 					: match == aho.aqe.BR() ? aho.aqe.BR() : aho.aqe.ao();
 			if (PropertyEdits.TryParseColor(text, out var color))
-				return color.Method == ColorMethod.Rgb ? color.Rgb.ToString()
+				return color.Method == ColorMethod.TrueColor ? color.Rgb.ToString()
 					: color.Index.ToString(
 						System.Globalization.CultureInfo.InvariantCulture);
 			session.WriteLine(aho.aqe.tb());
@@ -234,7 +234,7 @@ internal static class HatchCommandSupport
 			HatchDialogKind.Solid => pattern with
 			{
 				Name = aho.aqe.iZ(),
-				Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+				Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 				Solid = true,
 				Gradient = null
 			},
@@ -254,7 +254,7 @@ internal static class HatchCommandSupport
 			_ => pattern with
 			{
 				Name = state.PatternName.ToUpperInvariant(),
-				Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+				Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 				Solid = false,
 				Scale = state.Scale,
 				Angle = angle,
@@ -305,7 +305,7 @@ internal static class HatchCommandSupport
 				{
 					Name = aho.aqe.Jv(),
 					Solid = true,
-					Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+					Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 					Gradient = null
 				};
 			}
@@ -323,7 +323,7 @@ internal static class HatchCommandSupport
 				{
 					Name = aho.aqe.iZ(),
 					Solid = true,
-					Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+					Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 					Gradient = null
 				};
 			}
@@ -345,7 +345,7 @@ internal static class HatchCommandSupport
 			return pattern with
 			{
 				Name = name.ToUpperInvariant(),
-				Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+				Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 				Solid = false,
 				Scale = scaleResult.IsOk ? scaleResult.Value : pattern.Scale,
 				Angle = angle.Value,
@@ -508,15 +508,15 @@ internal static class HatchCommandSupport
 		{
 			Message = aho.aqe.tO() + StyleLabel(current) + aho.aqe.pi(),
 			Keywords = StyleKeywords,
-			Default = current == JalteTia.Core.Hatching.HatchStyle.NestEven ? aho.aqe.bI()
-				: current == JalteTia.Core.Hatching.HatchStyle.NestOuterOnly ? aho.aqe.to()
+			Default = current == JalteTia.Core.Hatching.HatchStyle.Normal ? aho.aqe.bI()
+				: current == JalteTia.Core.Hatching.HatchStyle.Outer ? aho.aqe.to()
 				: aho.aqe.tP()
 		});
 		if (r.IsCancel) return null;
 		// Any keyword other than the two named ones gives Ignore.
 		return r.Keyword == aho.aqe.to()
-			? JalteTia.Core.Hatching.HatchStyle.NestOuterOnly
-			: r.Keyword == aho.aqe.bI() ? JalteTia.Core.Hatching.HatchStyle.NestEven
+			? JalteTia.Core.Hatching.HatchStyle.Outer
+			: r.Keyword == aho.aqe.bI() ? JalteTia.Core.Hatching.HatchStyle.Normal
 			: JalteTia.Core.Hatching.HatchStyle.Ignore;
 	}
 
@@ -727,9 +727,9 @@ internal static class HatchCommandSupport
 		foreach (var region in regions)
 		{
 			var polyline = new JalteTia.Core.Entities.Polyline(
-				layer, JalteTia.Core.Entities.PolylineKind.Light)
+				layer, JalteTia.Core.Entities.PolylineKind.Lightweight)
 			{
-				Kind = JalteTia.Core.Entities.PolylineKind.Light,
+				Kind = JalteTia.Core.Entities.PolylineKind.Lightweight,
 				IsClosed = true,
 				Elevation = region.Start.Z
 			};

@@ -197,7 +197,7 @@ namespace JalteTia.Editor.Commands
             // A single transaction per break. If the call below throws, the transaction is
             // disposed without Commit.
             using var t = s.StartTransaction(LocalName);
-            global::B.BQ.A(t, curve.Source, pieces, true);
+            JalteTia.Editing.GeometryHelper.SplitBoundary(t, curve.Source, pieces, true);
             t.Commit();
         }
     }

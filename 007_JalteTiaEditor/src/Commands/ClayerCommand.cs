@@ -18,7 +18,7 @@ public sealed class ClayerCommand : EditorCommand
         DrawingSettings set = s.Document.Settings;
         PromptResult res = await s.GetStringAsync(
             CommandString.Resource(CommandString.CurrentLayer) + s.Document.CurrentLayer.Name +
-            Strings.Resource.Commands.NewCurrentLayerRequired, acceptBlank: false);
+            Strings.Resource.Commands.NewCurrentLayerRequired);
         if (!res.IsOk || res.Text.Length == 0)
             return;
 

@@ -32,9 +32,9 @@ public sealed class CopyCommand : EditorCommand
     // Enter or the Displacement keyword at the base prompt makes one copy by a typed displacement.
     if (basePrompt.Status == PromptStatus.None || basePrompt.IsKeyword(Strings.Keyword_Displacement))
     {
-      if (await MoveCommand.A(s) is { } displacement)
+      if (await MoveCommand.GetDisplacementAsync(s) is { } displacement)
       {
-        global::B.Bn.A(t, s.Document, entities, global::B.Bn.A(displacement), s.TextOptions);
+        LinearTransforms.Copy(t, s.Document, entities, LinearTransforms.Move(displacement), s.TextOptions);
         t.Commit();
       }
       return;
@@ -47,7 +47,7 @@ public sealed class CopyCommand : EditorCommand
       // ends the loop.
       arranged |= ss.Count > 0;
       bool first = !arranged;
-      var point = await s.GetPointAsync(new() { Message = first ? Strings.Prompt_SecondExpandPoint : Strings.Prompt_SecondPoint, Keywords = first ? s_arrayKeywords : s_secondPointKeywords, BasePoint = basePoint, AllowNone = true, Preview = g => global::B.Bn.A(entities, global::B.Bn.A(g - basePoint), s.TextOptions) });
+      var point = await s.GetPointAsync(new() { Message = first ? Strings.Prompt_SecondExpandPoint : Strings.Prompt_SecondPoint, Keywords = first ? s_arrayKeywords : s_secondPointKeywords, BasePoint = basePoint, AllowNone = true, Preview = g => LinearTransforms.Preview(entities, LinearTransforms.Move(g - basePoint), s.TextOptions) });
       if (point.IsKeyword(Strings.Keyword_Array))
       {
         if (await GetArrayCopiesAsync(s, t, entities, basePoint) is not { } vs)
@@ -73,12 +73,12 @@ public sealed class CopyCommand : EditorCommand
       {
         // Enter at the first second-point prompt treats the base point itself as the displacement
         // vector.
-        ss.Add(global::B.Bn.A(t, s.Document, entities, global::B.Bn.A(basePoint), s.TextOptions));
+        ss.Add(LinearTransforms.Copy(t, s.Document, entities, LinearTransforms.Move(basePoint), s.TextOptions));
         break;
       }
       else if (point.IsOk)
       {
-        ss.Add(global::B.Bn.A(t, s.Document, entities, global::B.Bn.A(point.Point - basePoint), s.TextOptions));
+        ss.Add(LinearTransforms.Copy(t, s.Document, entities, LinearTransforms.Move(point.Point - basePoint), s.TextOptions));
         t.Flush();
         if (!multiple)
           break;
@@ -105,7 +105,7 @@ public sealed class CopyCommand : EditorCommand
           Message = fit ? Strings.Prompt_ArrayFitPoint : Strings.Prompt_ArrayPoint,
           Keywords = fit ? s_arrayKeywords : s_fitKeywords,
           BasePoint = point1,
-          Preview = g => Enumerable.Range(1, n - 1).SelectMany(i => global::B.Bn.A(entities, global::B.Bn.A(Step(g) * i), s.TextOptions)).ToList()
+          Preview = g => Enumerable.Range(1, n - 1).SelectMany(i => LinearTransforms.Preview(entities, LinearTransforms.Move(Step(g) * i), s.TextOptions)).ToList()
       });
       // Each keyword toggles between fit and step mode and asks for the point again; the count
       // stays as entered.
@@ -121,7 +121,7 @@ public sealed class CopyCommand : EditorCommand
       // Starts at 1 because the originals sit at step*0; n copies in total includes the originals,
       // so n = 3 adds two new sets.
       for (int i = 1; i < n; ++i)
-        ss.AddRange(global::B.Bn.A(t, s.Document, entities, global::B.Bn.A(step * i), s.TextOptions));
+        ss.AddRange(LinearTransforms.Copy(t, s.Document, entities, LinearTransforms.Move(step * i), s.TextOptions));
       return ss;
     }
   }

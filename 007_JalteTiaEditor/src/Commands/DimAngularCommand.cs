@@ -121,7 +121,7 @@ public sealed class DimAngularCommand : EditorCommand
                 DimensionAssociativity.Link(s, dim, ChordPointCode, circle, DimensionSnap.Center, 0);
                 // The angle, in radians from the X axis, lets the link re-place the first point on
                 // the circle at the same direction. The second point stays unlinked.
-                DimensionAssociativity.Link(s, dim, FirstPointCode, circle, DimensionSnap.AtAngle,
+                DimensionAssociativity.Link(s, dim, FirstPointCode, circle, DimensionSnap.OnCurve,
                     Math.Atan2(offVector.Y, offVector.X));
                 break;
             }
@@ -145,7 +145,7 @@ public sealed class DimAngularCommand : EditorCommand
             {
                 Message = Strings.Get("cmd.DimAngular.prompt3") + Keywords.Display + ": ",
                 Keywords = Keywords,
-                Preview = pt => [DimensionCommandTools.PreviewFor(s, dim, d => SetAt(d, pt))],
+                Preview = pt => [DimensionEdits.Preview(s, dim, d => SetAt(d, pt))],
                 InvalidMessage = Strings.Get("cmd.Rotate.invalidMsg"),
             });
             if (r.IsCancel) return;
@@ -162,9 +162,9 @@ public sealed class DimAngularCommand : EditorCommand
             var text = DimensionTools.AngularMessageText(
                 MeasureAt(s, dim, r.Point, SetAt), dim.EffectiveStyle(s.Document));
             // A false result ends the command without stamping the dimension.
-            if (!await DimensionCommandTools.HandleTypedInputAsync(s, r, dim, text)) return;
+            if (!await DimensionEdits.PromptTextOption(s, r, dim, text)) return;
         }
-        DimensionCommandTools.Stamp(s, dim, LocalName);
+        DimensionEdits.AddDimension(s, dim, LocalName);
 
         s.WriteLine(Strings.Get("cmd.DimAngular.doneMsg")
                     + DimensionTools.AngularMessageText(dim.Measurement, dim.EffectiveStyle(s.Document)));
@@ -176,7 +176,7 @@ public sealed class DimAngularCommand : EditorCommand
     private static double MeasureAt(
         EditorSession s, Dimension dim, Vector3d location, Action<Dimension, Vector3d> setAt)
     {
-        return DimensionCommandTools.PreviewFor(s, dim, d => setAt(d, location)).Measurement;
+        return DimensionEdits.Preview(s, dim, d => setAt(d, location)).Measurement;
     }
 
     /// <summary>Three points: vertex, end on the first ray, end on

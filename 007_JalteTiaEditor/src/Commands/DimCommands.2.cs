@@ -23,7 +23,7 @@ public sealed class DimOrdinateCommand : EditorCommand
     {
         var p1 = await s.GetPointAsync(new PointPrompt { Message = "Specify feature location: " });
         if (!p1.IsOk) return;
-        if (s.Document.Settings.DimensionAssociativity == DimensionAssociativity.Associative)
+        if (s.Document.Settings.DimensionAssociativity == AssociativeDimensions.Linked)
             s.WriteLine("Cannot associate the dimension to the geometry, " +
                         "please use DIMDISASSOCIATE first.");
         var dim = DimensionTools.NewDimension(s, DimensionType.Ordinate);
@@ -39,7 +39,7 @@ public sealed class DimOrdinateCommand : EditorCommand
                 Message = "Specify leader endpoint or " + Keywords.Display + ": ",
                 Keywords = Keywords,
                 BasePoint = p1.Point,
-                Preview = p => [.. AddDimensionCommand.Preview(s, dim, d =>
+                Preview = p => [.. DimensionEdits.Preview(s, dim, d =>
                 {
                     d.SecondPoint = p;
                     // Without a forced datum, the larger offset picks the axis. A cursor offset of
@@ -81,12 +81,12 @@ public sealed class DimOrdinateCommand : EditorCommand
                 // datum at the origin that line 35 also sets.
                 probe.Measurement = Math.Abs(probe.IsOrdinateX ? probe.FirstPoint.X
                                                                : probe.FirstPoint.Y);
-                if (await AddDimensionCommand.TuneDimensionAsync(s, r, dim,
+                if (await DimensionEdits.PromptTextOption(s, r, dim,
                         DimensionTools.MessageText(probe, style))) continue;
                 break;
             }
 
-            AddDimensionCommand.FinalizeDimension(s, dim, LocalName);
+            DimensionEdits.AddDimension(s, dim, LocalName);
             s.WriteLine("Dimension created: " +
                         DimensionTools.MessageText(dim, style));
             break;
@@ -99,7 +99,7 @@ public abstract class SeriesDimensionCommandBase : EditorCommand
     protected abstract bool IsBaseline { get; }
 
     private static bool IsLinearOrAligned(Dimension d) =>
-        d.Type == DimensionType.Linear || d.Type == DimensionType.Aligned;
+        d.Type == DimensionType.Rotated || d.Type == DimensionType.Aligned;
 
     async Task<(Dimension, Vector3d)?> Existing(EditorSession s)
     {
@@ -188,7 +188,7 @@ public abstract class SeriesDimensionCommandBase : EditorCommand
             else if (r.IsOk)
             {
                 var created = Build(s, dim!, origin, r.Point);
-                AddDimensionCommand.FinalizeDimension(s, created, LocalName);
+                DimensionEdits.AddDimension(s, created, LocalName);
                 s.WriteLine("Dimension created: " +
                             DimensionTools.MessageText(created,
                                 created.EffectiveStyle(s.Document)));
@@ -238,7 +238,7 @@ public abstract class SeriesDimensionCommandBase : EditorCommand
             // units along the normal.
             location += normal * (sign * style.BaselineSpacing * style.Scale);
         }
-        var dim = DimensionTools.NewDimension(s, DimensionType.Linear);
+        var dim = DimensionTools.NewDimension(s, DimensionType.Rotated);
         dim.Rotation = rotation;
         dim.FirstPoint = origin;
         dim.SecondPoint = p;

@@ -57,7 +57,7 @@ public sealed class DimEditCommand : EditorCommand
         switch (key)
         {
             case Strings.NEW:
-                var text = await s.GetStringAsync(Strings.DIMEDIT_NewText, allowEmpty: true);
+                var text = await s.GetStringAsync(Strings.DIMEDIT_NewText);
                 if (text.IsCancel) return;
                 // An empty entry or the default marker both become an empty override, so the
                 // dimension shows its measured value again; any other text replaces it as typed.
@@ -105,7 +105,7 @@ public sealed class DimEditCommand : EditorCommand
             // The oblique filter runs after the selection, so other dimension types in the
             // selection set are left out silently rather than rejected; if none remain, the check
             // below ends the command without a transaction.
-            dims = dims.Where(d => d.Type is DimensionType.Linear or DimensionType.Aligned).ToList();
+            dims = dims.Where(d => d.Type is DimensionType.Rotated or DimensionType.Aligned).ToList();
             change = d => d.ObliqueAngle = oblique;
         }
         // An empty selection opens no transaction, so nothing is added to the undo history.
@@ -297,7 +297,7 @@ internal static class DimensionEdits
         var clone = (Dimension)d.Clone();
         edit(clone);
         // The clone is regenerated directly, outside any transaction.
-        new JalteTia.Core.Dimensioning.DimensionBuilder(s.Document, s.TextMeasurer).Regenerate(clone, scaled: false);
+        new JalteTia.Core.Dimensioning.DimensionBuilder(s.Document, s.TextMeasurer).Regenerate(clone, createDefpoints: false);
         return clone;
     }
 

@@ -33,13 +33,13 @@ public sealed partial class DimStyleCommand : EditorCommand
   public override async Task RunAsync(EditorSession s)
   {
     Document document = s.Document;
-    DimStyleSupport.Report(s);
-    List<DimensionVariable> variables = [.. DimStyleSupport.OverriddenVariables(document)];
+    DimStyleHelpers.List(s);
+    List<DimensionVariable> variables = [.. DimStyleHelpers.NonDefaultVariables(document)];
     if (variables.Count > 0)
     {
       s.WriteLine(E39);
       foreach (DimensionVariable v in variables)
-        s.WriteLine(DimStyleSupport.FormatVariable(s, v, document.Settings.DimensionOverrides[v.Name], null));
+        s.WriteLine(DimStyleHelpers.Row(s, v, document.Settings.DimensionOverrides[v.Name], null));
     }
     while (true)
     {
@@ -91,19 +91,19 @@ public sealed partial class DimStyleCommand : EditorCommand
         await RestoreAsync(s, false);
         break;
       case E30:
-        s.WriteLine(DimStyleSupport.Pad(E31, 12)
-          + DimStyleSupport.Pad(d.Settings.DimensionAssociativity == 1 ? E32 : E33, 21)
+        s.WriteLine(DimStyleHelpers.Row(E31, 12)
+          + DimStyleHelpers.Row(d.Settings.DimensionAssociativity == 1 ? E32 : E33, 21)
           + E34);
-        s.WriteLine(DimStyleSupport.Pad(Name, 12)
-          + DimStyleSupport.Pad(d.CurrentDimensionStyle.Name, 21)
+        s.WriteLine(DimStyleHelpers.Row(Name, 12)
+          + DimStyleHelpers.Row(d.CurrentDimensionStyle.Name, 21)
           + E36);
-        DimStyleSupport.ListValues(s, d.CurrentDimensionValues());
+        DimStyleHelpers.Listing(s, d.CurrentDimensionValues());
         break;
       case E37:
         await ApplyToSelectionAsync(s);
         break;
       case E38:
-        await DimStyleSupport.ListStylesAsync(s);
+        await DimStyleHelpers.ListAsync(s);
         break;
     }
   }
@@ -121,7 +121,7 @@ public sealed partial class DimStyleCommand : EditorCommand
       if (result.IsCancel || result.Text.Length == 0) return false;
       if (result.Text == E38)
       {
-        if (!await DimStyleSupport.ListStylesAsync(s)) return false;
+        if (!await DimStyleHelpers.ListAsync(s)) return false;
         continue;
       }
       string name = result.Text;
@@ -166,7 +166,7 @@ public sealed partial class DimStyleCommand : EditorCommand
           () => previousStyle.CopyFrom(currentValues),
           false);
       }
-      DimStyleSupport.SetCurrentStyle(transaction, d, savedStyle.Name, new Dictionary<string, object>());
+      DimStyleHelpers.Record(transaction, d, savedStyle.Name, new Dictionary<string, object>());
 
       // Only an overwrite can change existing dimensions; a new style has no dimensions referring
       // to it yet. Names match case-insensitively.
@@ -195,14 +195,14 @@ public sealed partial class DimStyleCommand : EditorCommand
       string text = result.Text;
       if (text == E38)
       {
-        if (await DimStyleSupport.ListStylesAsync(s)) continue;
+        if (await DimStyleHelpers.ListAsync(s)) continue;
         return;
       }
       if (text.StartsWith('~'))
       {
         DimensionStyle? compared = d.DimensionStyles[text.Substring(1)];
         if (compared is not null)
-          DimStyleSupport.CompareWithCurrent(s, compared);
+          DimStyleHelpers.Compare(s, compared);
         else
           s.WriteLine(E52);
         continue;
@@ -232,7 +232,7 @@ public sealed partial class DimStyleCommand : EditorCommand
         if (named is null)
         {
           s.WriteLine(E52);
-          if (makeCurrent) DimStyleSupport.Report(s);
+          if (makeCurrent) DimStyleHelpers.List(s);
           return;
         }
         style = named;
@@ -242,13 +242,13 @@ public sealed partial class DimStyleCommand : EditorCommand
 
       if (!makeCurrent)
       {
-        DimStyleSupport.ListValues(s, style.With(overrides));
+        DimStyleHelpers.Listing(s, style.With(overrides));
         return;
       }
       using Transaction transaction = s.StartTransaction(LocalName);
-      DimStyleSupport.SetCurrentStyle(transaction, d, style.Name, overrides);
+      DimStyleHelpers.Record(transaction, d, style.Name, overrides);
       transaction.Commit();
-      DimStyleSupport.Report(s);
+      DimStyleHelpers.List(s);
       return;
     }
   }

@@ -18,16 +18,16 @@ internal static class DimStyleHelpers
     /// <summary>Formats a dimension variable value for display.</summary>
     internal static string FormatCurrent(EditorSession session, DimensionVariable v, object? value) => v.Kind switch
     {
-        DimensionVariableKind.Linear => session.FormatLinear(Convert.ToDouble(value, CultureInfo.InvariantCulture)),
-        DimensionVariableKind.YesNo => Convert.ToInt32(value, CultureInfo.InvariantCulture) != 0 ? Strings.DimOn : Strings.DimOff,
-        DimensionVariableKind.ColorIndex => Convert.ToInt32(value, CultureInfo.InvariantCulture) switch
+        DimensionVariableKind.Real => session.FormatLinear(Convert.ToDouble(value, CultureInfo.InvariantCulture)),
+        DimensionVariableKind.OnOff => Convert.ToInt32(value, CultureInfo.InvariantCulture) != 0 ? Strings.DimOn : Strings.DimOff,
+        DimensionVariableKind.Color => Convert.ToInt32(value, CultureInfo.InvariantCulture) switch
         {
             0 => Strings.ColorByBlock,
             256 => Strings.ColorByLayer,
             >= 1 and <= 7 and var index => $"{index} ({AcadColorNames[index - 1]})",
             var code => code.ToString(CultureInfo.InvariantCulture),
         },
-        DimensionVariableKind.Str => string.IsNullOrEmpty((string?)value) ? Strings.DefaultValue : (string)value!,
+        DimensionVariableKind.Text => string.IsNullOrEmpty((string?)value) ? Strings.DefaultValue : (string)value!,
         DimensionVariableKind.Character => ((char)Convert.ToInt32(value, CultureInfo.InvariantCulture)).ToString(),
         DimensionVariableKind.Angle => session.FormatDegrees(DegreesFor(session, Convert.ToDouble(value, CultureInfo.InvariantCulture))),
         DimensionVariableKind.Integer => Convert.ToInt32(value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture),

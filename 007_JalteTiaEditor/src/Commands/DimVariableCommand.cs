@@ -34,8 +34,8 @@ public sealed class DimVariableCommand : EditorCommand
         object? current = document.CurrentDimensionValues()[_variable.Name];
         string hint = _variable.Kind switch
         {
-            DimensionVariableKind.Text or DimensionVariableKind.LinetypeName => Strings.DimValueHintName,
-            DimensionVariableKind.Str => Strings.DimValueHintNone,
+            DimensionVariableKind.Text or DimensionVariableKind.LineType => Strings.DimValueHintName,
+            DimensionVariableKind.Text => Strings.DimValueHintNone,
             _ => string.Empty,
         };
         string formatted = FormatValue(s, current);
@@ -45,7 +45,7 @@ public sealed class DimVariableCommand : EditorCommand
         {
             // Linear values go through the distance prompt so they can be typed or picked, and
             // zero or negative values are accepted.
-            if (_variable.Kind == DimensionVariableKind.Linear)
+            if (_variable.Kind == DimensionVariableKind.Real)
             {
                 PromptResult d = await s.GetDistanceAsync(new DistancePrompt
                 {
@@ -103,13 +103,13 @@ public sealed class DimVariableCommand : EditorCommand
 
     private string FormatValue(EditorSession s, object? value) => _variable.Kind switch
     {
-        DimensionVariableKind.Linear => s.FormatLinear(Convert.ToDouble(value, CultureInfo.InvariantCulture)),
-        DimensionVariableKind.YesNo => Convert.ToInt32(value, CultureInfo.InvariantCulture) != 0 ? Strings.DimOn : Strings.DimOff,
+        DimensionVariableKind.Real => s.FormatLinear(Convert.ToDouble(value, CultureInfo.InvariantCulture)),
+        DimensionVariableKind.OnOff => Convert.ToInt32(value, CultureInfo.InvariantCulture) != 0 ? Strings.DimOn : Strings.DimOff,
         DimensionVariableKind.Angle => (Convert.ToDouble(value, CultureInfo.InvariantCulture) * 180 / Math.PI)
             .ToString("0.##", CultureInfo.InvariantCulture),
         DimensionVariableKind.Character => $"\"{(char)Convert.ToInt32(value, CultureInfo.InvariantCulture)}\"",
-        DimensionVariableKind.LinetypeName => "\"" + LinetypeName((string?)value) + "\"",
-        DimensionVariableKind.Text or DimensionVariableKind.Str => $"\"{value}\"",
+        DimensionVariableKind.LineType => "\"" + LinetypeName((string?)value) + "\"",
+        DimensionVariableKind.Text or DimensionVariableKind.Text => $"\"{value}\"",
         _ => Convert.ToInt32(value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture),
     };
 
@@ -140,7 +140,7 @@ public sealed class DimVariableCommand : EditorCommand
                 return int.TryParse(input, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)
                     ? n
                     : Error(s, Strings.InvalidInteger);
-            case DimensionVariableKind.ColorIndex:
+            case DimensionVariableKind.Color:
                 // Only 0 to 256 are accepted, the range that covers BYBLOCK at 0 and BYLAYER at
                 // 256.
                 if (int.TryParse(input, NumberStyles.Integer, CultureInfo.InvariantCulture, out int color) && color >= 0 && color <= 256)
@@ -149,7 +149,7 @@ public sealed class DimVariableCommand : EditorCommand
                 }
 
                 return Error(s, Strings.DimInvalidColorIndex);
-            case DimensionVariableKind.YesNo:
+            case DimensionVariableKind.OnOff:
                 // Input is upper-cased before matching against the parser constant and both
                 // localized words; anything else gives -1 and an error.
                 int yesNo = input.ToUpperInvariant() switch
@@ -168,7 +168,7 @@ public sealed class DimVariableCommand : EditorCommand
                 // Only the first typed character is kept; the text is never empty here because
                 // empty input ends the loop first.
                 return (int)input[0];
-            case DimensionVariableKind.LinetypeName:
+            case DimensionVariableKind.LineType:
                 // A single dot clears the value to an empty string.
                 if (input == ".")
                 {
@@ -189,7 +189,7 @@ public sealed class DimVariableCommand : EditorCommand
 
                 // The linetype's own stored name is returned, not the text as typed.
                 return linetype != null ? linetype.Name : Error(s, Strings.MsgDimLinetypePrefix + input + Strings.MsgDimUnknownLinetype);
-            case DimensionVariableKind.Str:
+            case DimensionVariableKind.Text:
 
                 return input == "." ? string.Empty : input;
             default:

@@ -96,7 +96,7 @@ public static class DimensionAssociativity {
                 return a.Snap switch {
                     DimensionSnap.Start => line.Start,
                     DimensionSnap.End => line.End,
-                    DimensionSnap.Midpoint => (line.Start + line.End) / 2,
+                    DimensionSnap.Mid => (line.Start + line.End) / 2,
                     _ => null
                 };
             case Arc arc: {
@@ -105,7 +105,7 @@ public static class DimensionAssociativity {
                     DimensionSnap.Start => geometry.PointAt(geometry.Start),
                     DimensionSnap.End => geometry.PointAt(geometry.Start + geometry.Sweep),
                     DimensionSnap.Center => arc.CenterWcs,
-                    DimensionSnap.OnCircle => arc.CenterWcs
+                    DimensionSnap.OnCurve => arc.CenterWcs
                         + new Vector3d(Math.Cos(a.Parameter), Math.Sin(a.Parameter), 0) * arc.Radius,
                     _ => null
                 };
@@ -113,7 +113,7 @@ public static class DimensionAssociativity {
             case Circle circle:
                 return a.Snap switch {
                     DimensionSnap.Center => circle.CenterWcs,
-                    DimensionSnap.OnCircle => circle.CenterWcs
+                    DimensionSnap.OnCurve => circle.CenterWcs
                         + new Vector3d(Math.Cos(a.Parameter), Math.Sin(a.Parameter), 0) * circle.Radius,
                     _ => null
                 };

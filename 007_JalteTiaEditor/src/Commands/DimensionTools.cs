@@ -37,12 +37,12 @@ public static class DimensionTools {
         // Without a transaction the call is a plain build (update false); with one and the layer
         // already present, nothing document-level changes, so no tracking is needed.
         if (tr == null || s.Document.Layers[Res.LayerDimensions] != null) {
-            builder.Regenerate(d, update: tr != null);
+            builder.Regenerate(d, createDefpoints: tr != null);
             return;
         }
         // First dimension in this document: the dimension layer is created along the way,
         // a document-level change that must be recorded in the transaction.
-        DocumentChanges.Track(tr, s.Document, () => { builder.Regenerate(d, update: true); return 0; });
+        DocumentChanges.Track(tr, s.Document, () => { builder.Regenerate(d, createDefpoints: true); return 0; });
     }
 
     /// <summary>

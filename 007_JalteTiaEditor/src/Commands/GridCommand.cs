@@ -61,22 +61,22 @@ public sealed class GridCommand : EditorCommand
                         ds.GridMajor = (int)major.Value;
                     break;
                 case "COmportamento":
-                    var adaptive = await HatchCommand.AskYesNoAsync(s, AdaptivePrompt, ds.GridAdaptive);
+                    var adaptive = await HatchCommand.PromptYesNoAsync(s, AdaptivePrompt, ds.GridAdaptive);
                     if (adaptive is { } adaptiveValue)
                     {
                         ds.GridAdaptive = adaptiveValue;
                         // The subdivision question is asked only when adaptive behaviour is being
                         // switched on.
-                        if (adaptiveValue && await HatchCommand.AskYesNoAsync(s, SubdividePrompt, ds.GridSubdivide) is { } subdivide)
+                        if (adaptiveValue && await HatchCommand.PromptYesNoAsync(s, SubdividePrompt, ds.GridSubdivide) is { } subdivide)
                             ds.GridSubdivide = subdivide;
                     }
                     break;
                 case "Limites":
-                    if (await HatchCommand.AskYesNoAsync(s, LimitsPrompt, ds.GridBeyondLimits) is { } limits)
+                    if (await HatchCommand.PromptYesNoAsync(s, LimitsPrompt, ds.GridBeyondLimits) is { } limits)
                         ds.GridBeyondLimits = limits;
                     break;
                 case "Ucs":
-                    if (await HatchCommand.AskYesNoAsync(s, FollowPrompt, ds.GridFollowDynamicUcs) is { } follow)
+                    if (await HatchCommand.PromptYesNoAsync(s, FollowPrompt, ds.GridFollowDynamicUcs) is { } follow)
                         ds.GridFollowDynamicUcs = follow;
                     break;
                 case "EspaçoGrade":

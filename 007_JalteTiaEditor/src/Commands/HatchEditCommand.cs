@@ -96,7 +96,7 @@ public sealed class HatchEditCommand : EditorCommand
 
             var tr = default(CadTransparency);
             if (r.State.Transparency != aho.aqe.ao() &&
-                CadTransparency.TryParse(r.State.Transparency, ref tr))
+                CadTransparency.TryParse(r.State.Transparency, out tr))
                 h.Transparency = tr;
 
             // Style is assigned after the pattern is applied, so the dialog's style wins over
@@ -353,7 +353,7 @@ public sealed class HatchEditCommand : EditorCommand
         }
 
         // A null answer means cancel; nothing is drawn.
-        bool? associate = await HatchCommand.A(e, aho.aqe.acY(), false);
+        bool? associate = await HatchCommand.PromptYesNoAsync(e, aho.aqe.acY(), false);
         if (associate is null) return;
 
         using (Transaction t = e.StartTransaction(UndoName))

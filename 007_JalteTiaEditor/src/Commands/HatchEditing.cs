@@ -235,7 +235,7 @@ public static class HatchEditing
         // Runs last, after every field is set, so the pattern lines are rebuilt from the final
         // scale, angle, origin and face. The metric flag follows the drawing's measurement
         // setting.
-        h.RebuildPattern(s.HatchPatterns, s.Document.Settings.Measurement == Measurement.Metric);
+        h.RebuildPattern(s.HatchPatterns, s.Document.Settings.Measurement == JalteTia.Core.Model.Measurement.Metric);
     }
 
     /// <summary>
@@ -339,7 +339,7 @@ public static class HatchEditing
         {
             ColorMethod.ByLayer => "",
             ColorMethod.ByBlock => "",
-            ColorMethod.Rgb => c.Rgb.ToString(),
+            ColorMethod.TrueColor => c.Rgb.ToString(),
             _ => c.Index.ToString(System.Globalization.CultureInfo.InvariantCulture),
         };
 

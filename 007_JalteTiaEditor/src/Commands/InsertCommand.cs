@@ -431,7 +431,7 @@ public sealed class InsertCommand : EditorCommand
 
         // Attributes marked NoPrompt keep their default values and are skipped in the prompts.
         List<int> promptable = [.. Enumerable.Range(0, variable.Count)
-            .Where(i => !variable[i].Modes.HasFlag(AttributeModes.NoPrompt))];
+            .Where(i => !variable[i].Modes.HasFlag(AttributeModes.Preset))];
         if (promptable.Count == 0)
             return defaults;
 

@@ -112,7 +112,7 @@ public static class LeaderTools
         var prompt = firstPrompt;
         while (true)
         {
-            var r = await s.GetStringAsync(prompt, allowEmpty: true);
+            var r = await s.GetStringAsync(prompt);
             if (r.IsCancel)
             {
                 return null;

@@ -33,8 +33,8 @@ public static class LineTypeTools
         // Surrounding quotes and a leading underscore are removed, so "_PorCamada" and
         // "\"ByLayer\"" give the same result.
         string name = text.Trim().Trim('"').TrimStart('_');
-        return name.Equals(ByLayerLocal, StringComparison.OrdinalIgnoreCase) || LineType.IsByLayer(name) ? LineType.ByLayer
-            : name.Equals(ByBlockLocal, StringComparison.OrdinalIgnoreCase) || LineType.IsByBlock(name) ? LineType.ByBlock
+        return name.Equals(ByLayerLocal, StringComparison.OrdinalIgnoreCase) || LineType.IsByLayer(name) ? LineType.ByLayerName
+            : name.Equals(ByBlockLocal, StringComparison.OrdinalIgnoreCase) || LineType.IsByBlock(name) ? LineType.ByBlockName
             : name;
     }
 

@@ -59,7 +59,7 @@ public abstract class LinearDimensionCommandBase : EditorCommand
         }
 
         Dimension dimension = DimensionTools.NewDimension(session,
-            IsAligned ? DimensionType.Aligned : DimensionType.Linear);
+            IsAligned ? DimensionType.Aligned : DimensionType.Rotated);
         dimension.FirstPoint = origin;
         dimension.SecondPoint = at;
         // The links are made only after both definition points are set on the new dimension.
@@ -231,7 +231,7 @@ public abstract class LinearDimensionCommandBase : EditorCommand
                     Vector3d horizontalAxis = IsAligned ? (picked.Value.Pick - circle.Center).Normalize() : Vector3d.UnitX;
                     double startAngle = Math.Atan2(horizontalAxis.Y, horizontalAxis.X);
                     return (circle.Center - horizontalAxis * circle.Radius, circle.Center + horizontalAxis * circle.Radius,
-                        PreassociateGeometry(circle, DimensionSnap.AtAngle, DimensionSnap.AtAngle, Math.PI + startAngle, startAngle));
+                        PreassociateGeometry(circle, DimensionSnap.OnCurve, DimensionSnap.OnCurve, Math.PI + startAngle, startAngle));
                 // Polylines with fewer than two vertices have no segment and fall through to the
                 // message.
                 case Polyline polyline when polyline.Vertices.Count > 1:
@@ -261,8 +261,8 @@ public abstract class LinearDimensionCommandBase : EditorCommand
             double endParameter = 0)
             => dimension =>
             {
-                DimensionAssociativity.Link(session, dimension, DimensionSnap.DefinitionPoint, entity, start, startParameter);
-                DimensionAssociativity.Link(session, dimension, DimensionSnap.DefinitionPoint2, entity, end, endParameter);
+                DimensionAssociativity.Link(session, dimension, 13, entity, start, startParameter); // group code 13: first extension line point
+                DimensionAssociativity.Link(session, dimension, 14, entity, end, endParameter); // group code 14: second extension line point
             };
     }
 

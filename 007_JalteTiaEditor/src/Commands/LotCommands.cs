@@ -114,7 +114,7 @@ public sealed class LabelQuadraCommand : EditorCommand
             ?? QuadraLabeling.NextName(document);
 
         var nameResult = await s.GetStringAsync(
-            Strings.Prompt_LabelName(existing), allowEmpty: false);
+            Strings.Prompt_LabelName(existing));
         if (nameResult.IsCancel)
             return;
 

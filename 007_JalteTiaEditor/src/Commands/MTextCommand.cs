@@ -241,7 +241,7 @@ public sealed class MTextCommand : EditorCommand
         var lines = new List<string>();
         while (true)
         {
-            var line = await session.GetStringAsync(CommandNames.MTextPromptText, allowEmpty: true);
+            var line = await session.GetStringAsync(CommandNames.MTextPromptText);
             if (line.IsCancel)
             {
                 return null;
@@ -278,7 +278,7 @@ public sealed class MTextCommand : EditorCommand
 
         while (true)
         {
-            var review = await session.GetStringAsync(CommandNames.MTextSpacingPrompt + currentFactor.ToString(CommandNames.MTextSpacingFormat, CultureInfo.InvariantCulture) + CommandNames.MTextSpacingPromptEnd, allowEmpty: false);
+            var review = await session.GetStringAsync(CommandNames.MTextSpacingPrompt + currentFactor.ToString(CommandNames.MTextSpacingFormat, CultureInfo.InvariantCulture) + CommandNames.MTextSpacingPromptEnd);
             if (review.IsCancel)
             {
                 return null;
@@ -331,7 +331,7 @@ public sealed class MTextCommand : EditorCommand
     {
         while (true)
         {
-            var r = await session.GetStringAsync(CommandNames.MTextStylePrompt + (current?.Name ?? CommandNames.TextStyleStandard) + CommandNames.MTextStylePromptEnd, allowEmpty: false);
+            var r = await session.GetStringAsync(CommandNames.MTextStylePrompt + (current?.Name ?? CommandNames.TextStyleStandard) + CommandNames.MTextStylePromptEnd);
             if (r.IsCancel)
             {
                 return null;
@@ -344,7 +344,7 @@ public sealed class MTextCommand : EditorCommand
             if (r.Text == CommandNames.MTextStyleList)
             {
                 // A false result from the list is treated like a cancel of the style prompt.
-                if (!await UiMessages.RunTextStyleListAsync(session))
+                if (!await CLI.Commands.StyleCommand.RunAsync(session))
                 {
                     return null;
                 }

@@ -9,7 +9,7 @@ namespace JalteTia.Editor.Commands;
 /// <summary>
 /// <c>MVIEW</c> &#8212; cria viewports no layout ativo. A cria&#231;&#227;o nunca altera o model space.
 /// </summary>
-public sealed class MviewCommand : EditorCommand
+public sealed partial class MviewCommand : EditorCommand
 {
     public const string MainPrompt = "Especifique o canto da viewport ou [Ativar/Desativar/AJustar/APlicarcorplotagem/Bloquear/NOvo/Nome/OBjeto/Poligonal/Restaurar/CAmada/2/3/4] <Ajustar>:";
     public const string OppositePrompt = "Especificar canto oposto:";

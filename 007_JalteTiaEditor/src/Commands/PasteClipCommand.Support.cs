@@ -34,7 +34,7 @@ namespace JalteTia.Editor.Commands
         {
             // The offset is point minus the insertion base. For example, base (10,5,0) and point
             // (100,50,0) move everything by (90,45,0).
-            return global::B.Bn.A(content.ModelSpace.DrawOrder().ToList(), Matrix3d.Translation(point - content.Settings.InsertionBase), null);
+            return LinearTransforms.Preview(content.ModelSpace.DrawOrder().ToList(), Matrix3d.Translation(point - content.Settings.InsertionBase), null);
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace JalteTia.Editor.Commands
         {
             // All imported entities are added in one batch of the given transaction, not one by
             // one.
-            return global::B.BJ.A(transaction, session.Document, () =>
+            return transaction.Batch(session.Document, () =>
             {
                 Matrix3d translation = Matrix3d.Translation(offset);
                 List<Entity> added = new();

@@ -161,7 +161,7 @@ public sealed class PolylineCommand : EditorCommand
         /// </summary>
         public Polyline ToPolyline(IEnumerable<PolylineVertex> vertices, bool closed = false)
         {
-            var polyline = new Polyline(layer, PolylineKind.HeavyPolyline)
+            var polyline = new Polyline(layer, PolylineKind.Polyline2D)
             {
                 Elevation = firstPoint.Z,
                 IsClosed = closed,

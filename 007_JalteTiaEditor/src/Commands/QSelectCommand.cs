@@ -177,7 +177,7 @@ public sealed class QSelectCommand : EditorCommand
         // The value is read from the weight even when parsing fails; the caller checks the
         // returned flag.
         var weight = default(JalteTia.Core.Model.LineWeight);
-        var ok = JalteTia.Core.Model.LineWeight.TryParse(text, ref weight);
+        var ok = JalteTia.Core.Model.LineWeight.TryParse(text, out weight);
         value = weight.Value;
         return ok;
     }

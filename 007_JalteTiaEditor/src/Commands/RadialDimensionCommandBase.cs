@@ -25,7 +25,7 @@ public abstract class RadialDimensionCommandBase : EditorCommand
             // normalized, so the dimension falls back to pointing along +X.
             Vector3d template = direction.Length > 1e-12 ? direction.Normalize() : Vector3d.UnitX;
 
-            var dim = DimensionTools.NewDimension(s, IsDiameter ? DimensionType.Diametric : DimensionType.Radius);
+            var dim = DimensionTools.NewDimension(s, IsDiameter ? DimensionType.Diameter : DimensionType.Radius);
             dim.ChordPoint = center + template * circle.Radius;
             // A diameter spans from the chord point through the center to the opposite side; a
             // radius is measured from the center itself.
@@ -43,19 +43,19 @@ public abstract class RadialDimensionCommandBase : EditorCommand
             {
                 var p = await s.GetPointAsync(new PointPrompt
                 {
-                    Message = UiLanguage.SpecifyDimensionLinePrompt() + DimensionPrompts.DimensionOptions.Display + UiLanguage.PromptSuffix(),
-                    Keywords = DimensionPrompts.DimensionOptions,
-                    Preview = pt => new[] { DimensionPrompts.CreatePreview(s, dim, d => d.TextLocation = pt) },
+                    Message = UiLanguage.SpecifyDimensionLinePrompt() + DimensionEdits.TextOptions.Display + UiLanguage.PromptSuffix(),
+                    Keywords = DimensionEdits.TextOptions,
+                    Preview = pt => new[] { DimensionEdits.Preview(s, dim, d => d.TextLocation = pt) },
                     InvalidMessage = UiLanguage.InvalidPointOrOption()
                 });
                 if (p.IsCancel) { return; }
                 if (p.IsOk) { dim.TextLocation = p.Point; break; }
                 // An option that is not handled ends the command; a handled one loops back to ask
                 // for the text location again.
-                if (!await DimensionPrompts.TryHandleDimensionOptionAsync(s, p, dim, message)) { return; }
+                if (!await DimensionEdits.PromptTextOption(s, p, dim, message)) { return; }
             }
 
-            DimensionPrompts.Commit(s, dim, LocalName);
+            DimensionEdits.AddDimension(s, dim, LocalName);
             // The angle is taken from the final chord point so the links match where the dimension
             // was placed, e.g. a chord point straight above the center gives π/2.
             var chordAngle = Math.Atan2(dim.ChordPoint.Y - circle.CenterWcs.Y, dim.ChordPoint.X - circle.CenterWcs.X);
@@ -69,7 +69,7 @@ public abstract class RadialDimensionCommandBase : EditorCommand
             }
             else
             {
-                DimensionAssociativity.Link(s, dim, 10, circle, DimensionSnap.Quadrant, 0.0);
+                DimensionAssociativity.Link(s, dim, 10, circle, DimensionSnap.OnCurve, 0.0);
             }
         }
     }

@@ -107,7 +107,7 @@ public sealed class RotateCommand : EditorCommand
                     }).ConfigureAwait(false);
                     if (!ptR2.IsOk) break;
                     newR = new PromptResult(
-                        PromptStatus.OK,
+                        PromptStatus.Ok,
                         default,
                         ArcMath.AngleOf(ptR.Point, ptR2.Point),
                         null,

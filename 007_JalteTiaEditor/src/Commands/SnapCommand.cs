@@ -28,8 +28,7 @@ public sealed class SnapCommand : EditorCommand
         while (true)
         {
             PromptResult res = await s.GetStringAsync(
-                $"Intervalo do snap ou [{SnapKeywords.Display}] <{s.FormatLinear(d.SnapUnit)}>: ",
-                allowEmpty: false);
+                $"Intervalo do snap ou [{SnapKeywords.Display}] <{s.FormatLinear(d.SnapUnit)}>: ");
             if (res.IsCancel) return;
             string input = res.Text.Trim();
             // Blank input ends the command with nothing changed.
@@ -47,11 +46,11 @@ public sealed class SnapCommand : EditorCommand
                     return;
                 case "Intervalo":
                 {
-                    double? sx = await GridCommand.AskStepAsync(s, "SNAP -- Especificar intervalo do X", d.SnapUnit, d.SnapUnit);
+                    double? sx = await GridCommand.AskSpacingAsync(s, "SNAP -- Especificar intervalo do X", d.SnapUnit, d.SnapUnit);
                     if (sx == null) return;
                     // Both steps are asked before either is stored, so cancelling the Y prompt
                     // leaves the X step unchanged too.
-                    double? sy = await GridCommand.AskStepAsync(s, "SNAP -- Especificar intervalo do Y", d.EffectiveSnapY, d.SnapUnit);
+                    double? sy = await GridCommand.AskSpacingAsync(s, "SNAP -- Especificar intervalo do Y", d.EffectiveSnapY, d.SnapUnit);
                     if (sy == null) return;
                     d.SnapUnit = sx.Value;
                     // A Y step equal to X is stored as 0, so the Y step follows X; reading it back
@@ -62,7 +61,7 @@ public sealed class SnapCommand : EditorCommand
                 }
                 case "IGualAGrade":
                 {
-                    bool? keep = await HatchCommand.AskYesNoAsync(
+                    bool? keep = await HatchCommand.PromptYesNoAsync(
                         s, LegacyPrompt, d.SnapGridLegacy);
                     // A null answer (cancel) leaves the legacy option as it was.
                     if (keep is { } value) d.SnapGridLegacy = value;
@@ -79,7 +78,7 @@ public sealed class SnapCommand : EditorCommand
                     if (kw.IsCancel) return;
                     if (kw.Keyword == "Sim")
                     {
-                        double? d2 = await GridCommand.AskStepAsync(s, "SNAPG -- Especificar distância", d.EffectiveSnapY, d.SnapUnit);
+                        double? d2 = await GridCommand.AskSpacingAsync(s, "SNAPG -- Especificar distância", d.EffectiveSnapY, d.SnapUnit);
                         if (d2 is not { } dist) return;
                         // Isometric snap forces a single distance shared by snap and grid; both Y
                         // steps are cleared to 0 so they track it.

@@ -53,7 +53,7 @@ public sealed class StretchCommand : EditorCommand
         // overlapping regions never move a point twice.
         bool Inside(Vector3d p) => regions.Any(re => re.Contains(p));
 
-        var delta = await MoveCommand.AskDisplacementAsync(s, targets, EditorResources.StretchSecondPoint(),
+        var delta = await MoveCommand.GetDisplacementAsync(s, targets, EditorResources.StretchSecondPoint(),
             StretchCommand.Keywords, EditorResources.UiStretching(),
             (entities, moved) => ApplyStretch(entities, moved, Inside));
         // A cancelled or empty displacement prompt leaves the drawing untouched, because no

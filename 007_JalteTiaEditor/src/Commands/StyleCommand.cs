@@ -46,12 +46,11 @@ public sealed class StyleCommand : EditorCommand
         var settings = doc.Settings;
         while (true)
         {
-            var name = await s.GetStringAsync($"Enter text style name or [?] <{settings.CurrentTextStyleName}>: ",
-                allowEmpty: true);
+            var name = await s.GetStringAsync($"Enter text style name or [?] <{settings.CurrentTextStyleName}>: ");
             if (name.IsCancel) return;
             if (name.Text == "?")
             {
-                if (!await TextStyleList.ListAsync(s)) return;
+                if (!await CLI.Commands.StyleCommand.RunAsync(s)) return;
                 continue;
             }
             var wanted = name.Text.Length == 0 ? settings.CurrentTextStyleName : name.Text;
@@ -66,7 +65,7 @@ public sealed class StyleCommand : EditorCommand
             var work = new TextStyle(existing?.Name ?? wanted);
             if (existing != null) work.CopyFrom(existing);
 
-            var font = await s.GetStringAsync($"Enter font name or font file <{Describe(work)}>: ", allowEmpty: true);
+            var font = await s.GetStringAsync($"Enter font name or font file <{Describe(work)}>: ");
             if (font.IsCancel) return;
             if (font.Text.Length > 0) ApplyFont(work, font.Text, s.TextMeasurer as Rendering.Text.SkiaTextEngine);
 

@@ -49,7 +49,7 @@ public sealed class TextCommand : EditorCommand
             }
             else
             {
-                var input = await s.GetStringAsync(EditorResources.TextPrompt(), allowEmpty: true);
+                var input = await s.GetStringAsync(EditorResources.TextPrompt());
                 if (input.IsCancel || input.Text.Length == 0) return;
                 value = input.Text;
             }

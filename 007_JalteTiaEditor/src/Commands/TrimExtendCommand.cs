@@ -620,7 +620,7 @@ internal sealed class TrimExtendCommand
     private void ReplaceWithPieces(Entity old, List<List<Seg>> pieces, bool closed)
     {
         List<Entity> replacements = JalteTia.Editing.GeometryHelper.SplitBoundary(_transaction!, old, pieces.Select(piece => (piece, closed)).ToList(), true);
-        MarkChanged(new SingleItemList<Entity>(old), false);
+        MarkChanged(new Entity[] { old }, false);
         MarkChanged(replacements, true);
         // Pieces of a chosen boundary are added to both the list and the lazily built set, so they
         // keep acting as edges.
@@ -939,7 +939,7 @@ internal sealed class TrimExtendCommand
                 List<Seg>? segs = CurveOps.TrimRemoved(target, param, entry.Cuts, _command._quickMode);
                 removed = segs is null || segs.Count <= 0
                     ? Empty
-                    : new SingleItemList<Entity>(CurveFactory.Build(entity, segs, false));
+                    : new Entity[] { CurveFactory.Build(entity, segs, false) };
                 _removed[(entity, below, above)] = removed;
             }
 
@@ -963,7 +963,7 @@ internal sealed class TrimExtendCommand
             {
                 List<Seg>? segs = CurveOps.Extend(curve, param, _command.Candidates(curve, param, true), session.Defaults.ExtendEdges);
                 preview = segs is not null
-                    ? new SingleItemList<Entity>(CurveFactory.Build(entity, segs, false))
+                    ? new Entity[] { CurveFactory.Build(entity, segs, false) }
                     : Empty;
                 _extended[(entity, atEnd)] = preview;
             }

@@ -29,7 +29,7 @@ public sealed class UndoCommand : EditorCommand
 
         while (true)
         {
-            PromptResult r = await s.GetStringAsync(CommandString.Resource(Commands.Undo), acceptBlank: false);
+            PromptResult r = await s.GetStringAsync(CommandString.Resource(Commands.Undo));
             if (r.IsCancel)
                 return;
 
@@ -165,7 +165,7 @@ public sealed class MRedoCommand : EditorCommand
 
         while (true)
         {
-            PromptResult r = await s.GetStringAsync(Strings.Resource.Commands.MultipleUndoPrompt, acceptBlank: false);
+            PromptResult r = await s.GetStringAsync(Strings.Resource.Commands.MultipleUndoPrompt);
             if (r.IsCancel)
                 return;
 

@@ -23,7 +23,7 @@ public static class FilletOps
             // a fillet of radius 0 joins the corner itself by a bare vertex
             var points = SegIntersect.Points(s1, s2);
             if (points.Count == 0)
-            { failure = s1 is LineSeg && s2 is LineSeg ? CornerFailure.Parallel : CornerFailure.NoIntersection; return null; }
+            { failure = s1 is LineSeg && s2 is LineSeg ? CornerFailure.Parallel : CornerFailure.Diverge; return null; }
             // Of several crossings, take the one closest to both picks together.
             var cp = points.OrderBy(c => Seg.Dist(c, p1) + Seg.Dist(c, p2)).First();
             return Build(s1, p1, s2, p2, cp, cp, null, out failure);
@@ -65,7 +65,7 @@ public static class FilletOps
             best = built; bestScore = score;
         }
         if (best is null)
-        { failure = sawBeyondEnd ? CornerFailure.TooLarge : CornerFailure.NoIntersection; }
+        { failure = sawBeyondEnd ? CornerFailure.TooLarge : CornerFailure.Diverge; }
         return best;
     }
 

@@ -28,6 +28,9 @@ public static class HatchBoundary
         internal List<Piece> Original { get; }
 
         internal List<Piece> Split { get; }
+
+        /// <summary>How many pieces the tracing walks.</summary>
+        public int EdgeCount => Split.Count;
     }
 
     /// <summary>The pieces of the lines, arcs, circles and polylines among <paramref name="entities"/>.</summary>

@@ -127,6 +127,9 @@ public sealed class InputRequest
 
     public OsnapModes? OsnapOverride { get; init; }
 
+    /// <summary>What a box from <see cref="BasePoint"/> to the cursor selects (window or crossing), when it selects.</summary>
+    public SelectionArea? Selects { get; init; }
+
     public IReadOnlyList<Vector3d> TrackPoints { get; init; } = Array.Empty<Vector3d>();
 
     public bool ObjectCursor { get; init; }
@@ -165,7 +168,11 @@ public sealed record PointInput(Vector3d Point, bool Shift = false, bool Ctrl = 
 }
 
 /// <summary>A vertex a point prompt offers for picking, with the bulge of the piece leaving it.</summary>
-public sealed record PickVertex(Vector3d Position, double Bulge = 0);
+public sealed record PickVertex(Vector3d Position, double Bulge = 0)
+{
+    /// <summary>What a pick of the vertex is called in the tip.</summary>
+    public string Name { get; init; } = string.Empty;
+}
 
 /// <summary>What the in-place text editor edits.</summary>
 public sealed record TextEditRequest(Entity Target, string Value, bool IsNewText)

@@ -51,7 +51,7 @@ public static class InputParser {
 
         int polar = s.IndexOf('<');
         if (polar >= 0) {
-            bool radians = s.AsSpan(polar + 1).StartsWith(UnitFormat.RadianMarker);
+            bool radians = s.AsSpan(polar + 1).StartsWith("r");
             if (!TryParseNumber(s[..polar], out double distance)
                 || !UnitFormat.TryParseAngle(s[(polar + (radians ? 2 : 1))..], out double angleDegrees)) {
                 return false;

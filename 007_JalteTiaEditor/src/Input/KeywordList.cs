@@ -95,7 +95,7 @@ public sealed partial record Keyword(string Local, string Global) {
 /// matching cannot drift apart. Build one with the two parallel strings (slash
 /// separated, as AutoCAD splits them: "DIAmeter/RAdius"), or pass pairs directly.
 /// </summary>
-public sealed class KeywordList {
+public sealed partial class KeywordList {
     /// <summary>Nothing to choose this step (free-form text, repeat entry...).</summary>
     public static readonly KeywordList None = new();
 

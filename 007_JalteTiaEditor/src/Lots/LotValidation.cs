@@ -229,7 +229,7 @@ public static partial class LotValidation
                     inside.Add(mtext.Handle);
                 continue;
             }
-            if (e is not Dimension { Type: DimensionType.Linear or DimensionType.Aligned } dim)
+            if (e is not Dimension { Type: DimensionType.Rotated or DimensionType.Aligned } dim)
                 continue;
 
             // Only a dimension whose two ends sit on a lot outline is judged.

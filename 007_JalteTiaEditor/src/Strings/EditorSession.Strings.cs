@@ -8,21 +8,35 @@ partial class EditorSession
 {
     private static class Strings
     {
-        public static string And => nameof(And);
-        public static string Base => nameof(Base);
-        public static string Enter_a_value_greater_than_0 => nameof(Enter_a_value_greater_than_0);
-        public static string Enter_an_angle_in_which_to_rotate => nameof(Enter_an_angle_in_which_to_rotate);
-        public static string Enter_an_integer_value => nameof(Enter_an_integer_value);
-        public static string First_track_point => nameof(First_track_point);
-        public static string Invalid_keyword => nameof(Invalid_keyword);
-        public static string Invalid_point => nameof(Invalid_point);
-        public static string Invalid_point_5 => nameof(Invalid_point_5);
-        public static string Offset => nameof(Offset);
-        public static string Or => nameof(Or);
-        public static string Specify_a_point_or => nameof(Specify_a_point_or);
-        public static string Specify_an_angle_for_the_reference_line => nameof(Specify_an_angle_for_the_reference_line);
-        public static string The_first_point_of_the_midpointSpecify_for_mid_point => nameof(The_first_point_of_the_midpointSpecify_for_mid_point);
-        public static string The_second_point_of_the_midpointSpecify_for_mid_point => nameof(The_second_point_of_the_midpointSpecify_for_mid_point);
-        public static string Type_coordinates_1_3_or_to_ => nameof(Type_coordinates_1_3_or_to_);
+        public const string And = nameof(And);
+        public const string Base = nameof(Base);
+        public const string Enter_a_value_greater_than_0 = nameof(Enter_a_value_greater_than_0);
+        public const string Enter_an_angle_in_which_to_rotate = nameof(Enter_an_angle_in_which_to_rotate);
+        public const string Enter_an_integer_value = nameof(Enter_an_integer_value);
+        public const string First_track_point = nameof(First_track_point);
+        public const string Invalid_keyword = nameof(Invalid_keyword);
+        public const string Invalid_point = nameof(Invalid_point);
+        public const string Invalid_point_5 = nameof(Invalid_point_5);
+        public const string Offset = nameof(Offset);
+        public const string Or = nameof(Or);
+        public const string Specify_a_point_or = nameof(Specify_a_point_or);
+        public const string Specify_an_angle_for_the_reference_line = nameof(Specify_an_angle_for_the_reference_line);
+        public const string The_first_point_of_the_midpointSpecify_for_mid_point = nameof(The_first_point_of_the_midpointSpecify_for_mid_point);
+        public const string The_second_point_of_the_midpointSpecify_for_mid_point = nameof(The_second_point_of_the_midpointSpecify_for_mid_point);
+        public const string Type_coordinates_1_3_or_to_ = nameof(Type_coordinates_1_3_or_to_);
+    }
+}
+
+partial class EditorSession
+{
+    /// <summary>The session's translator of plain prompt text.</summary>
+    internal TextTranslator Localization => TextTranslator.Instance;
+
+    /// <summary>Translates the command texts written in the drawing language; no table holds translations, so a text stays as written.</summary>
+    internal sealed class TextTranslator
+    {
+        public static readonly TextTranslator Instance = new();
+
+        public string T(string text) => text;
     }
 }

@@ -8,6 +8,6 @@ partial class SelectionOptions
 {
     private static class Strings
     {
-        public static string SpecifyFirstCornerPromptNoPreSel => nameof(SpecifyFirstCornerPromptNoPreSel);
+        public const string SpecifyFirstCornerPromptNoPreSel = nameof(SpecifyFirstCornerPromptNoPreSel);
     }
 }

@@ -80,7 +80,7 @@ internal static class TextPrompts
                 // cancelled.
                 if (styleResult.Text == aho.aqe.CP())
                 {
-                    if (!await BO.A(session))
+                    if (!await CLI.Commands.StyleCommand.RunAsync(session))
                     {
                         return (null, false);
                     }
