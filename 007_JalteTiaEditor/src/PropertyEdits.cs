@@ -671,7 +671,7 @@ public static partial class PropertyEdits
             }
         }
         HatchStyle style = hatch.Style;
-        string name4 = ((style == HatchStyle.OuterIsland) ? Strings.OuterStyle : ((style == HatchStyle.IgnoreIslands) ? Strings.IgnoreStyle : Strings.NormalStyle));
+        string name4 = ((style == HatchStyle.Outer) ? Strings.OuterStyle : ((style == HatchStyle.Ignore) ? Strings.IgnoreStyle : Strings.NormalStyle));
         list.Add(new EditableProperty(Strings.HatchCategory, Strings.IslandDetection, name4, delegate(string v)
         {
             string keyword = Keyword.Normalize(v.Trim());
@@ -687,14 +687,14 @@ public static partial class PropertyEdits
             {
                 return ApplyToHatch(delegate
                 {
-                    hatch.Style = HatchStyle.OuterIsland;
+                    hatch.Style = HatchStyle.Outer;
                 });
             }
             if (keyword == "I" || keyword == Strings.IgnoreKeyword || keyword == Strings.IgnoreKeywordAlt)
             {
                 return ApplyToHatch(delegate
                 {
-                    hatch.Style = HatchStyle.IgnoreIslands;
+                    hatch.Style = HatchStyle.Ignore;
                 });
             }
             return Strings.InvalidHatchStyle;
@@ -727,7 +727,7 @@ public static partial class PropertyEdits
         // report success.
         string? ApplyToDimension(Action<Dimension> update)
         {
-            BlockCommands.Apply(session, [dimension], Strings.ChangePropertiesUndo, update);
+            DimensionEdits.ApplyEdit(session, [dimension], Strings.ChangePropertiesUndo, update);
             return null;
         }
 

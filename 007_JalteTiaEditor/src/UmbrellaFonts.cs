@@ -7,7 +7,7 @@ namespace JalteTia.Editor;
 /// <summary>
 /// The font files the editor relies on.
 /// </summary>
-public static class UmbrellaFonts
+public static partial class UmbrellaFonts
 {
     /// <summary>
     /// The default single-line font.

@@ -157,10 +157,10 @@ public sealed class PurgeCommand : EditorCommand
         // matched and, if asked, been confirmed.
         List<(string Name, Action Commit)> candidates = target switch
         {
-            _ when target == aqe.qd() => GetUnreferencedBlocks(document).Select(block => (Name: block.Name, Commit: new Action(() => TransactionTables.Remove<BlockDefinition>(transaction, document.Blocks, block)))).ToList(),
-            _ when target == aqe.qF() => GetUnusedLayers(document).Select(layer => (Name: layer.Name, Commit: new Action(() => TransactionTables.Remove<Layer>(transaction, document.Layers, layer)))).ToList(),
-            _ when target == aqe.qg() => GetUnusedLineTypes(document).Select(lineType => (Name: lineType.Name, Commit: new Action(() => TransactionTables.Remove<LineType>(transaction, document.LineTypes, lineType)))).ToList(),
-            _ when target == aqe.qI() => GetUnusedTextStyles(document).Select(style => (Name: style.Name, Commit: new Action(() => TransactionTables.Remove<TextStyle>(transaction, document.TextStyles, style)))).ToList(),
+            _ when target == aqe.qd() => GetUnreferencedBlocks(document).Select(block => (Name: block.Name, Commit: new Action(() => BlockSupport.RemoveRecorded<BlockDefinition>(transaction, document.Blocks, block)))).ToList(),
+            _ when target == aqe.qF() => GetUnusedLayers(document).Select(layer => (Name: layer.Name, Commit: new Action(() => BlockSupport.RemoveRecorded<Layer>(transaction, document.Layers, layer)))).ToList(),
+            _ when target == aqe.qg() => GetUnusedLineTypes(document).Select(lineType => (Name: lineType.Name, Commit: new Action(() => BlockSupport.RemoveRecorded<LineType>(transaction, document.LineTypes, lineType)))).ToList(),
+            _ when target == aqe.qI() => GetUnusedTextStyles(document).Select(style => (Name: style.Name, Commit: new Action(() => BlockSupport.RemoveRecorded<TextStyle>(transaction, document.TextStyles, style)))).ToList(),
             _ when target == aqe.qj() => document.Groups.Where(group => group.Entities.Count == 0).Select(group => (Name: group.Name, Commit: new Action(() => RemoveGroup(transaction, document, group)))).ToList(),
             _ => new List<(string Name, Action Commit)>()
         };
@@ -316,7 +316,7 @@ public sealed class PurgeCommand : EditorCommand
         {
             foreach (Entity entity in block.Entities)
             {
-                foreach (BlockDefinition nested in TransactionTables.BlocksOf(entity))
+                foreach (BlockDefinition nested in BlockSupport.ReferencedDefinitions(entity))
                 {
                     // A block that refers to itself does not keep itself alive.
                     if (!ReferenceEquals(nested, block))

@@ -67,7 +67,7 @@ public sealed class ArrayCommand : EditorCommand
         switch (s.Defaults.ArrayType)
         {
             case 1:
-                await ArrayPathCommand.RunAsync(s, LocalName, originals);
+                await ArrayPathCommand.ArrayPathSession(s, LocalName, originals);
                 break;
             case 2:
                 await ArrayPolarCommand.RunAsync(s, LocalName, originals);

@@ -92,7 +92,7 @@ public sealed class AtteditCommand : EditorCommand
         List<(Insert Insert, AttributeReference Attribute)>? targets;
         if (pickOnScreen)
         {
-            targets = await AttributeReferenceFinder.SelectAsync(s, Matches);
+            targets = await BlockSupport.CollectAttributesAsync(s, Matches);
             if (targets == null) return;
             // An empty selection adds a hint to the count message; the command then ends before a
             // transaction is started.
@@ -101,7 +101,7 @@ public sealed class AtteditCommand : EditorCommand
         else
         {
             // Global editing over the whole drawing takes every matching attribute without a pick.
-            targets = AttributeReferenceFinder.Enumerate(s.Document, false).Where(t => Matches(t.Item1, t.Item2)).ToList();
+            targets = BlockSupport.Attributes(s.Document, false).Where(t => Matches(t.Item1, t.Item2)).ToList();
             s.WriteLine($"{targets.Count}{Resources.AttributesSelected}");
         }
 

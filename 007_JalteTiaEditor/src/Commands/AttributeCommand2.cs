@@ -94,12 +94,12 @@ public sealed class PendingBlockImport
 		// and its entities and base point are moved into the existing definition, so existing
 		// references keep pointing at it.
 		var existing = _currentDoc.Blocks[Name];
-		var importedBlock = Transaction.GetObject<BlockDefinition>(transaction, _currentDoc, () =>
+		var importedBlock = BlockSupport.RecordTableAdditions(transaction, _currentDoc, () =>
 			DrawingExtractor.ImportAsBlock(_currentDoc, _sourceDoc, existing != null ? "*" : Name));
 		if (existing != null)
 		{
-			Transaction.Add(transaction, _currentDoc.Blocks, importedBlock);
-			Transaction.Move(transaction, existing, importedBlock.BasePoint, importedBlock.Entities.ToList());
+			BlockSupport.AddRecorded(transaction, _currentDoc.Blocks, importedBlock);
+			BlockSupport.Replace(transaction, existing, importedBlock.BasePoint, importedBlock.Entities.ToList());
 			existing.Units = importedBlock.Units;
 			// Callers receive the existing definition, not the temporary "*" block.
 			importedBlock = existing;

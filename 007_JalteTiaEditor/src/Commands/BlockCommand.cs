@@ -12,7 +12,7 @@ using JalteTia.Editor.Input;
 /// <c>BLOCK</c>: define a reusable <see cref="BlockDefinition"/> from selected entities.
 /// Interactive: block name → base point → entity selection → definition, erasing the selected originals.
 /// </summary>
-public sealed class BlockCommand : EditorCommand {
+public sealed partial class BlockCommand : EditorCommand {
 	/// <inheritdoc/>
 	public override string Name => "BLOCK";
 
@@ -49,7 +49,7 @@ public sealed class BlockCommand : EditorCommand {
 			var existing = doc.Blocks[name];
 			// Layout, anonymous and xref definitions share the block table but cannot be redefined
 			// here, so their names are refused like invalid ones.
-			if(!BlockXrefDefinitions.IsValidName(name) || (existing is { IsLayout: true } or { IsAnonymous: true } or { IsXref: true })) {
+			if(!BlockSupport.Valid(name) || (existing is { IsLayout: true } or { IsAnonymous: true } or { IsXref: true })) {
 				s.WriteLine(Strings.ErrBlockNameInvalid);
 				continue;
 			}
@@ -96,7 +96,7 @@ public sealed class BlockCommand : EditorCommand {
 			}
 			// Stops when the selection references the block being redefined, since putting such
 			// entities inside it would make it contain itself.
-			if(existing is not null && BlockXrefDefinitions.ReferencesContainer(picked, existing)) {
+			if(existing is not null && BlockSupport.Nests(picked, existing)) {
 				s.WriteLine(Strings.ErrBlockSelfReference);
 				s.WriteLine(Strings.ErrBlockNameUnused);
 				return;
@@ -119,9 +119,9 @@ public sealed class BlockCommand : EditorCommand {
 					Units = doc.Settings.InsertionUnits
 				};
 				definition.Entities.AddRange(copySources);
-				tr.AddBlock(doc.Blocks, definition);
+				BlockSupport.AddRecorded(tr, doc.Blocks, definition);
 			} else {
-				tr.RedefineBlock(existing, basePoint, copySources);
+				BlockSupport.Replace(tr, existing, basePoint, copySources);
 			}
 
 			// The originals are erased in the same transaction as the definition, so both are
@@ -147,7 +147,7 @@ public sealed class BlockCommand : EditorCommand {
 	/// allocated from the current document.
 	/// </summary>
 	internal static Entity CloneForDefinition(Entity entity, Document currentDocument) {
-		Entity clone = entity.Clone(currentDocument);
+		Entity clone = entity.Clone();
 		clone.Handle = currentDocument.AllocateHandle();
 		return clone;
 	}

@@ -1,3 +1,4 @@
+using JalteTia.Editor.Input;
 using System.Runtime.CompilerServices;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
@@ -41,7 +42,7 @@ public static class BlockEditor
         if (target != null)
         {
             foreach (var e in target.DrawOrder())
-                working.Entities.Add(BlockCommand.Prepare(e, document)); // independent copies
+                working.Entities.Add(BlockCommand.CloneForDefinition(e, document)); // independent copies
         }
         // Block editing is done outside any layout, so an active layout is cleared before the
         // editing block is set.
@@ -65,11 +66,11 @@ public static class BlockEditor
         var target = state.Target;
         // Unchanged content against an existing target returns before a transaction starts, so no
         // empty undo step is recorded and IsDirty stays as it was.
-        if (target != null && state.Working.Entities.HasSameContentAs(target))
+        if (target != null && BlockCommand.HasSameContent(state.Working.Entities, target))
             return UiStrings.BlockEditorNoChanges; // nothing to write, so nothing to undo
         // The entities are copied again here so the block takes its own copies and later edits in
         // the working block do not reach the saved definition.
-        var entities = state.Working.DrawOrder().Select(e => BlockCommand.Prepare(e, document))
+        var entities = state.Working.DrawOrder().Select(e => BlockCommand.CloneForDefinition(e, document))
             .ToList();
         using var t = s.StartTransaction(UiStrings.BsaveName);
         if (state.Target is null)
@@ -80,14 +81,14 @@ public static class BlockEditor
                 Units = document.Settings.InsertionUnits,
             };
             definition.Entities.AddRange(entities);
-            t.Add(document.Blocks, definition);
+            BlockSupport.AddRecorded(t, document.Blocks, definition);
             // Pointing the state at the new definition makes a second save update it instead of
             // adding another block under the same name.
             state.Target = definition;
         }
         else
         {
-            t.UpdateBlock(state.Target, state.Target.BasePoint, entities);
+            BlockSupport.Replace(t, state.Target, state.Target.BasePoint, entities);
         }
         t.Commit();
         // IsDirty is cleared only after Commit, so a save that throws leaves the close prompt in
@@ -103,7 +104,7 @@ public static class BlockEditor
     {
         // The state is released and removed before the editing block is cleared. After Close,
         // StateOf returns null.
-        state.Release();
+        state.Dispose();
         BUS.Remove(state.Document);
         state.Document.SetEditingBlock(null);
     }
@@ -140,7 +141,7 @@ public sealed class BeditCommand : EditorCommand
         if (name == null)
             return; // Escape
 
-        if (!SelectExistingBlock.IsValid(name))
+        if (!BlockSupport.Valid(name))
         {
             s.WriteLine(UiStrings.BlockName_InvalidName);
             return;
@@ -174,7 +175,7 @@ public sealed class BeditCommand : EditorCommand
         {
             // The block dialog, when enabled.
             if (s.UseDialogs && s.Ui.HasBlockEditDialog)
-                return await s.Ui.ChooseBlockToEditAsync();
+                return await s.Ui.ChooseBlockToEditAsync(string.Empty);
 
             var typed = await s.GetStringAsync(UiStrings.BlockName_PromptNameOrSelect);
             if (typed.IsCancel)
@@ -183,7 +184,7 @@ public sealed class BeditCommand : EditorCommand
             {
                 // When a block is picked from the drawing, the loop prompts again instead of
                 // returning that pick.
-                if (await SelectExistingBlock.PickFromDrawingAsync(s))
+                if (await BlockSupport.ListAsync(s))
                     continue;
                 return null;
             }

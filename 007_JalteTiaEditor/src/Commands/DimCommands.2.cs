@@ -39,7 +39,7 @@ public sealed class DimOrdinateCommand : EditorCommand
                 Message = "Specify leader endpoint or " + Keywords.Display + ": ",
                 Keywords = Keywords,
                 BasePoint = p1.Point,
-                Preview = p => [.. DimensionEdits.Preview(s, dim, d =>
+                Preview = p => [DimensionEdits.Preview(s, dim, d =>
                 {
                     d.SecondPoint = p;
                     // Without a forced datum, the larger offset picks the axis. A cursor offset of

@@ -152,7 +152,7 @@ public sealed partial class DimStyleCommand : EditorCommand
       if (previousStyle is null)
       {
         savedStyle = currentValues.Clone(name);
-        TransactionTables.Add(transaction, d.DimensionStyles, savedStyle);
+        BlockSupport.AddRecorded(transaction, d.DimensionStyles, savedStyle);
       }
       else
       {

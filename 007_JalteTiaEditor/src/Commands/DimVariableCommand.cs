@@ -34,7 +34,7 @@ public sealed class DimVariableCommand : EditorCommand
         object? current = document.CurrentDimensionValues()[_variable.Name];
         string hint = _variable.Kind switch
         {
-            DimensionVariableKind.Text or DimensionVariableKind.LineType => Strings.DimValueHintName,
+            DimensionVariableKind.Block or DimensionVariableKind.LineType => Strings.DimValueHintName,
             DimensionVariableKind.Text => Strings.DimValueHintNone,
             _ => string.Empty,
         };

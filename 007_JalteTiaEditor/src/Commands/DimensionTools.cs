@@ -42,7 +42,7 @@ public static class DimensionTools {
         }
         // First dimension in this document: the dimension layer is created along the way,
         // a document-level change that must be recorded in the transaction.
-        DocumentChanges.Track(tr, s.Document, () => { builder.Regenerate(d, createDefpoints: true); return 0; });
+        BlockSupport.RecordTableAdditions(tr, s.Document, () => { builder.Regenerate(d, createDefpoints: true); return 0; });
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public sealed class ImageClipCommand : EditorCommand
         while (image is null)
         {
             var pick = await ObjectSelector.PickOneAsync(s,
-                PickFilters.Of<RasterImage>(s.Localization.T(SelectPrompt)), OptionPrompt, returnPickingEntity: true);
+                PickFilters.Of<RasterImage>(s.Localization.T(SelectPrompt)), OptionPrompt);
             if (pick is null)
             {
                 return;
@@ -185,7 +185,7 @@ public sealed class ImageClipCommand : EditorCommand
     {
         var sel = await ObjectSelector.PickOneAsync(s,
             PickFilters.Of<Polyline>(s.Localization.T("Select a closed polyline to use as the clipping boundary:")),
-            ImageCommandMessages.ImageClipSelectPolylineMessage(), returnPickingEntity: false);
+            ImageCommandMessages.ImageClipSelectPolylineMessage());
 
         if (sel is not { Entity: Polyline poly })
         {

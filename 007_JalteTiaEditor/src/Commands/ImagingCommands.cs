@@ -102,8 +102,8 @@ public sealed class ImageAttachCommand : EditorCommand
         // The u and v vectors are the pixel axes rotated by rot and scaled to one pixel; v is u
         // turned 90 degrees counter-clockwise, so the image is never skewed.
         var entity = new RasterImage(s.Document.CurrentLayer, path, origin,
-            uDrawing: new Vector3d(cos * mmPerPx, sin * mmPerPx, 0),
-            vDrawing: new Vector3d(-sin * mmPerPx, cos * mmPerPx, 0),
+            uVector: new Vector3d(cos * mmPerPx, sin * mmPerPx, 0),
+            vVector: new Vector3d(-sin * mmPerPx, cos * mmPerPx, 0),
             pixelWidth: pixelWidth, pixelHeight: pixelHeight);
 
         using var tr = s.StartTransaction(LocalName);

@@ -174,7 +174,7 @@ public sealed class InsertCommand : EditorCommand
             // the insert, so cancelling at any earlier prompt leaves the drawing untouched; the
             // reference check skips an import left over for a different block.
             if (s.PendingBlockImport is { } pending && ReferenceEquals(pending.Block, block))
-                insert.Block = pending.Add(transaction);
+                insert.Block = pending.Apply(transaction);
             // Cleared whether or not it was used, so a later run never imports a stale pending
             // block.
             s.PendingBlockImport = null;
@@ -232,7 +232,7 @@ public sealed class InsertCommand : EditorCommand
             {
                 // Listing continues the loop and asks for a name again; a false result ends the
                 // command.
-                if (await BlockSupport.ListBlocksAsync(s))
+                if (await BlockSupport.ListAsync(s))
                     continue;
                 return null;
             }
@@ -283,7 +283,7 @@ public sealed class InsertCommand : EditorCommand
         string? resolved = candidates.FirstOrDefault(File.Exists);
         // An invalid block name is handled the same as a file that is missing or cannot be read,
         // so both give the same message.
-        Document? filePath = resolved is not null && BlockSupport.IsValidBlockName(name) ? s.ReadDrawing?.Invoke(resolved) : null;
+        Document? filePath = resolved is not null && BlockSupport.Valid(name) ? s.ReadDrawing?.Invoke(resolved) : null;
 
         if (filePath is null)
         {

@@ -22,17 +22,17 @@ public sealed class PasteClipCommand : EditorCommand {
     public override string Description => Res.CmdPasteClipDesc;
 
     public override async Task RunAsync(EditorSession s) {
-        if (!CadClipboard.Probe(s, out Document? doc)) return;
+        if (!PasteClipSupport.TryGetContent(s, out Document? doc)) return;
         PromptResult r = await s.GetPointAsync(new PointPrompt {
             Message = Res.MsgPastePoint,
             // The paste content follows the cursor as a placement preview.
-            Preview = p => CadClipboard.PlaceRelative(doc!, p)
+            Preview = p => PasteClipSupport.PlaceAligned(doc!, p)
         });
         if (!r.IsOk) return;
         using Transaction tr = s.StartTransaction(LocalName);
         // The offset moves the copy base onto the picked point; for example, a copy base of
         // (10,5,0) picked at (30,5,0) shifts every entity by (20,0,0).
-        List<Entity> added = CadClipboard.Place(s, tr, doc!, r.Point - doc!.Settings.InsertionBase);
+        List<Entity> added = PasteClipSupport.ImportInto(s, tr, doc!, r.Point - doc!.Settings.InsertionBase);
         tr.Commit();
         s.PreviousSelection = added;
     }
@@ -45,7 +45,7 @@ public sealed class PasteOrigCommand : EditorCommand {
     public override string Description => Res.CmdPasteOrigDesc;
 
     public override Task RunAsync(EditorSession s) {
-        if (!CadClipboard.Probe(s, out Document? doc)) return Task.CompletedTask;
+        if (!PasteClipSupport.TryGetContent(s, out Document? doc)) return Task.CompletedTask;
         // The check runs before a transaction starts, so refusing a paste onto the source document
         // leaves no empty undo step behind.
         if (CadClipboard.CameFrom(s.Document)) {
@@ -54,7 +54,7 @@ public sealed class PasteOrigCommand : EditorCommand {
             return Task.CompletedTask;
         }
         using Transaction tr = s.StartTransaction(LocalName);
-        List<Entity> added = CadClipboard.Place(s, tr, doc!, Vector3d.Zero);
+        List<Entity> added = PasteClipSupport.ImportInto(s, tr, doc!, Vector3d.Zero);
         s.PreviousSelection = added;
         tr.Commit();
         return Task.CompletedTask;
@@ -71,10 +71,10 @@ public sealed class PasteBlockCommand : EditorCommand {
     public override string Description => Res.CmdPasteBlockDesc;
 
     public override async Task RunAsync(EditorSession s) {
-        if (!CadClipboard.Probe(s, out Document? doc)) return;
+        if (!PasteClipSupport.TryGetContent(s, out Document? doc)) return;
         PromptResult r = await s.GetPointAsync(new PointPrompt {
             Message = Res.MsgPastePoint,
-            Preview = p => CadClipboard.PlaceRelative(doc!, p)
+            Preview = p => PasteClipSupport.PlaceAligned(doc!, p)
         });
         if (!r.IsOk) return;
 
@@ -85,7 +85,7 @@ public sealed class PasteBlockCommand : EditorCommand {
         using Transaction tr = s.StartTransaction(LocalName);
         // Track records the document-level changes made in the callback, both the new block
         // definition and the imported entities, so that undo removes them along with the Insert.
-        Entity ins = DocumentChanges.Track(tr, current, () => {
+        Entity ins = BlockSupport.RecordTableAdditions(tr, current, () => {
             BlockDefinition block = new(NewName(current)) {
                 BasePoint = doc!.Settings.InsertionBase,
                 Units = doc!.Settings.InsertionUnits

@@ -138,13 +138,13 @@ namespace JalteTia.Editor.Commands
                 var content = new List<Entity>();
                 foreach (var e in edited)
                 {
-                    var def = BlockCommand.Snapshot(e, doc);
+                    var def = BlockCommand.CloneForDefinition(e, doc);
                     // Each copy is moved back into block coordinates so it lands at the same place
                     // inside the definition.
                     LinearTransforms.TransformOne(def, open.ToBlock, s.TextOptions);
                     content.Add(def);
                 }
-                BlockCommand.FillDefinition(tr, open.Insert.Block,
+                BlockSupport.Replace(tr, open.Insert.Block,
                     open.Insert.Block.BasePoint, content);
             }
             // The temporary entities are erased whether saved or discarded, so the insert alone

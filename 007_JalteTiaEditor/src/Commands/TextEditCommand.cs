@@ -212,7 +212,7 @@ public sealed class TextEditCommand : EditorCommand
             case MText mtext:
             {
                 var adjustments = new MTextAdjustments();
-                string? value = await MTextCommand.EditContentsAsync(s, mtext, mtext.Value, adjustments, 0d);
+                string? value = await MTextCommand.EditMTextAsync(s, mtext, mtext.Value, adjustments, 0d);
                 // Null means cancel and returns false. An empty value, or unchanged text with no
                 // adjustments, returns true but modifies nothing.
                 if (value is null || value.Length == 0 || value == mtext.Value && adjustments.IsEmpty)
@@ -265,7 +265,7 @@ public sealed class TextEditCommand : EditorCommand
                     return true;
                 // When the lot routine handles the new value, it has already done the edit, so the
                 // plain change below is skipped.
-                if (await LotNomenclature.TryEditNumberLabelAsync(s, transaction, text, value))
+                if (await JalteTia.Editor.Lots.LotNomenclature.TryEditNumberLabelAsync(s, transaction, text, value))
                     return true;
                 transaction.Modify(text, null);
                 text.Value = value;

@@ -283,10 +283,10 @@ public static class LotBoundary
 
             var vertices = new List<Vector3d>();
             vertices.AddRange(cycle.Select(c => points[c.Item1]));
-            var vertex = new ValueArray<Vector3d>(vertices);
+            IReadOnlyList<Vector3d> vertex = vertices.ToArray();
             var bulges = new List<double>();
             bulges.AddRange(cycle.Select(c => edgeBulges[c]));
-            var outline = new LotOutline(vertex, new ValueArray<double>(bulges));
+            var outline = new LotOutline(vertex, bulges.ToArray());
             // A two-vertex cycle with straight edges just goes back and forth along one segment
             // and encloses nothing.
             if (outline.Count == 2 && !outline.HasArcs) continue;

@@ -21,6 +21,9 @@ public readonly record struct LotEdge(Vector3d Start, Vector3d End, double Bulge
     /// <summary>Unit vector from start to end (zero for a side of no length).</summary>
     public Vector3d Direction => Chord < 1e-12 ? Vector3d.Zero : new Vector3d((End.X - Start.X) / Chord, (End.Y - Start.Y) / Chord, 0);
 
+    /// <summary>Bearing of the chord, radians clockwise from north.</summary>
+    public double ChordAzimuth => LotGeometry.Azimuth(End - Start);
+
     /// <summary>Radius of the arc; infinite for a straight side.</summary>
     public double Radius => IsArc ? Chord / (2 * Math.Abs(Math.Sin(Sweep / 2))) : double.PositiveInfinity;
 

@@ -253,7 +253,7 @@ public sealed class LotLabelLayout
         // Any omitted center or refused side makes the lot critical; otherwise four right-angled
         // straight sides grade as readable and everything else as constrained.
         var grade = omitted.Count > 0 ? LotClass.Critical
-            : rectangular ? LotClass.Readable : LotClass.Constrained;
+            : rectangular ? LotClass.Regular : LotClass.Irregular;
         string? review = null;
         if (grade == LotClass.Critical) review = measured.Fit is CenterFit.Leader
             or CenterFit.None

@@ -75,7 +75,7 @@ public static class LotLabeling
 
     public static List<Entity> LabelsOf(Document d, Polyline lot) =>
         d.CurrentSpace.Entities.Where(e => LotRecord.Label(e) is { } r &&
-            r.Lot == lot.Handle).ToList();
+            r.Owner == lot.Handle).ToList();
 
     /// <summary>One past the largest numeric <c>UMB_LOTE.Number</c> in the drawing.</summary>
     public static int NextNumber(Document d) =>
@@ -311,7 +311,7 @@ public static class LotLabeling
         var carried = Labeled(d).ToDictionary(x => ((Entity)x.Lot).Handle, x => LotOutline.FromPolyline(x.Lot, 0.01));
         var labelEntities = d.CurrentSpace.Entities.Select(e => (Entity: e, Label: LotRecord.Label(e)))
             .Where(x => x.Label.HasValue)
-            .Select(x => (Entity: x.Entity, Lot: x.Label.Value.Lot)).ToList();
+            .Select(x => (Entity: x.Entity, Lot: x.Label.Value.Owner)).ToList();
         var old = new Dictionary<ulong, List<Entity>>(
             labelEntities.GroupBy(x => x.Lot).ToDictionary(g => g.Key, g => g.Select(x => x.Entity).ToList()));
 
@@ -650,7 +650,7 @@ public static class LotLabeling
     public static List<Entity> Orphans(Document d)
     {
         var live = new HashSet<ulong>(Labeled(d).Select(x => ((Entity)x.Lot).Handle));
-        return d.CurrentSpace.Entities.Where(e => LotRecord.Label(e) is { } r && !live.Contains(r.Lot)).ToList();
+        return d.CurrentSpace.Entities.Where(e => LotRecord.Label(e) is { } r && !live.Contains(r.Owner)).ToList();
     }
 
     internal static bool IsStale(LotRecord record, LotOutline outline) =>

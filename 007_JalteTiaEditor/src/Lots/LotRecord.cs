@@ -174,7 +174,7 @@ public sealed record LotRecord
                         (double?)j["paperMm"] ?? 0,
                         (bool?)j["byRule"] ?? false)))),
                 AreaShown = (bool?)o["areaShown"] ?? true,
-                Fit = Enum.TryParse<CenterFit>((string)o["fit"], out var fi) ? fi : CenterFit.Pole,
+                Fit = Enum.TryParse<CenterFit>((string)o["fit"], out var fi) ? fi : CenterFit.Full,
                 Area = (double?)o["area"] ?? 0,
                 Perimeter = (double?)o["perimeter"] ?? 0,
                 Sides = new List<LotSideRecord>(((o["sides"] as JsonArray ?? new())

@@ -75,7 +75,7 @@ public static partial class LotValidation
         var unlabelled = d.CurrentSpace.Entities.OfType<Polyline>()
             .Where(static p => p.IsClosed && LotRecord.Of(p) is null && IsLot(p)).ToList();
         if (unlabelled.Count > 0)
-            issues.Add(new(LotIssueKind.UnlabeledLot, true,
+            issues.Add(new(LotIssueKind.MissingNumber, true,
                 $"{unlabelled.Count}{CadStrings.MarkerLoteBalaoPapel}{CadStrings.LotLayerLoteamento}{CadStrings.LoteBalaoNaoLoteDraConfigPapel}",
                 new List<ulong>(unlabelled.Select(static p => p.Handle))));
 
@@ -122,12 +122,12 @@ public static partial class LotValidation
         var lotHandles = labelled.Where(static x => x.Lot.SharedOnce).Select(static x => x.Line.Handle).ToHashSet();
         foreach (var g in d.CurrentSpace.Entities.OfType<Text>()
                      .Select(static t => (Text: t, Label: LotRecord.Label(t)))
-                     .Where(x => x.Label is { } label && label.Kind == CadStrings.LotLabelKindUnknown && label.Id is not null && lotHandles.Contains(label.Handle))
-                     .GroupBy(static x => x.Label!.Value.Id)
+                     .Where(x => x.Label is { } label && label.Kind == CadStrings.LotLabelKindUnknown && label.Segment is not null && lotHandles.Contains(label.Owner))
+                     .GroupBy(static x => x.Label!.Value.Segment)
                      .Where(static g => g.Count() > 1))
         {
             var labels = g.Select(static x => x.Text).ToList();
-            issues.Add(new(LotIssueKind.DuplicateLot, true,
+            issues.Add(new(LotIssueKind.DuplicateNumber, true,
                 $"{CadStrings.TodoBalaoDeQuadraUni}{labels[0].Value}{CadStrings.LoteTemCasCCopiaExtras}{labels.Count}{CadStrings.LoteTemCasCCopiaExtras2}",
                 new List<ulong>(labels.Select(static t => t.Handle))));
         }
@@ -139,7 +139,7 @@ public static partial class LotValidation
         // Distinct scale values are listed in ascending order, each carrying the scale prefix and
         // formatted with the invariant culture.
         if (staleScales is { Count: > 0 })
-            issues.Add(new(LotIssueKind.StaleScale, false,
+            issues.Add(new(LotIssueKind.StaleAnnotation, false,
                 $"{staleScales.Count}{CadStrings.LoteBalaoDesatualizadoPelaGeometriaQueAnota}{string.Join(", ", staleScales.Select(static e => ScaleAnnotation.Of(e).Value.Item3).Distinct().Order().Select(static n => CadStrings.ScaleLabelPrefix + n.ToString(CultureInfo.InvariantCulture)))}{CadStrings.DescincavelCambiar2}",
                 new List<ulong>(staleScales.Select(static e => e.Handle))));
 
@@ -176,7 +176,7 @@ public static partial class LotValidation
         // such as 1 and 2 here, are never reported.
         var missing = Enumerable.Range(lo, hi - lo + 1).Where(n => !present.Contains(n)).ToList();
         if (missing.Count > 0)
-            issues.Add(new(LotIssueKind.NonSequential, true,
+            issues.Add(new(LotIssueKind.OutOfOrder, true,
                 $"{name}{CadStrings.FaltandoDeslocarRodarAtribuirSuplantarPapelBalao}{Ranges(missing)}{CadStrings.LoteRenumeraRecontagemDeExtras}{lo}{CadStrings.LoteRenumeraAte}{hi}{CadStrings.DescincavelCambiar2}",
                 Array.Empty<ulong>()));
 
@@ -191,7 +191,7 @@ public static partial class LotValidation
         var rising = order.Zip(order.Skip(1)).All(static p => p.Second == p.First + 1);
         var falling = order.Zip(order.Skip(1)).All(static p => p.Second == p.First - 1);
         if (!rising && !falling)
-            issues.Add(new(LotIssueKind.NonMonotonic, false, name + CadStrings.LoteNumeracaoDeCasa + Ranges(order) + CadStrings.DescincavelCambiar2, numbered.Select(static x => x.Line.Handle).ToList()));
+            issues.Add(new(LotIssueKind.OutOfOrder, false, name + CadStrings.LoteNumeracaoDeCasa + Ranges(order) + CadStrings.DescincavelCambiar2, numbered.Select(static x => x.Line.Handle).ToList()));
     }
 
     /// <summary>Lot-like texts without a lot record standing inside a lot, and linear dimensions with both ends on a lot outline.</summary>
@@ -241,9 +241,9 @@ public static partial class LotValidation
         }
 
         if (inside.Count > 0)
-            issues.Add(new(LotIssueKind.TextOutsideBoundary, true, $"{inside.Count}{CadStrings.BalaoTextoOuCotaEntraNoInte}", inside));
+            issues.Add(new(LotIssueKind.LooseText, true, $"{inside.Count}{CadStrings.BalaoTextoOuCotaEntraNoInte}", inside));
         if (detached.Count > 0)
-            issues.Add(new(LotIssueKind.DetachedDimension, true, $"{detached.Count}{CadStrings.RuleDimensaoPisaOLimiteMasSe}", detached));
+            issues.Add(new(LotIssueKind.LooseDimension, true, $"{detached.Count}{CadStrings.RuleDimensaoPisaOLimiteMasSe}", detached));
     }
 
     private static void CheckQuadras(Document d, List<LotIssue> issues, ITextMeasurer measurer)
@@ -261,7 +261,7 @@ public static partial class LotValidation
             var inner = qbox with { HalfW = qbox.HalfW * .9, HalfH = qbox.HalfH * .9 };
             var crossed = labels.Where(x => x.Box!.Value.Overlaps(inner)).Select(static x => x.Text).ToList();
             if (crossed.Count > 0)
-                issues.Add(new(LotIssueKind.OverlappingLabels, false,
+                issues.Add(new(LotIssueKind.QuadraOverLabel, false,
                     $"{CadStrings.QuadraBalaoCruzaOutroBalao}{q.Name}{CadStrings.QuadraBalaoCruzaOutroBalao2}{crossed.Count}{CadStrings.QuadraBalaoCruzaLista}{string.Join(", ", crossed.Take(3).Select(static t => t.Value))}{')'}",
                     new List<ulong> { e.Handle }.Concat(crossed.Select(static t => t.Handle)).ToList()));
         }

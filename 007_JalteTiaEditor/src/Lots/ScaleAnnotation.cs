@@ -406,7 +406,7 @@ public static partial class ScaleAnnotation
             // Only omissions not required by rule count as losses.
             omittedCount += plan.Omitted.Count(o => !o.ByRule);
             if (!plan.AreaShown ||
-                plan.Fit is CenterFit.NeedsLine or CenterFit.ApexText or CenterFit.NoFit)
+                plan.Fit is CenterFit.Leader or CenterFit.NumberOnly or CenterFit.None)
                 crampedCount++;
             if (detail)
             {

@@ -318,11 +318,11 @@ public static class ProjectStamp
 
         // When exactly one image already has the right path and placement, nothing is rebuilt;
         // only the visibility of the text logo is set.
-        if (placement is { } expected && images.Count == 1
+        if (placement.HasValue && images.Count == 1
             && images[0].FilePath == configured
-            && images[0].InsertPoint.IsAlmostEqualTo(expected.Insertion, 1e-9)
-            && images[0].UVector.IsAlmostEqualTo(expected.U, 1e-9)
-            && images[0].VVector.IsAlmostEqualTo(expected.V, 1e-9))
+            && images[0].InsertPoint.IsAlmostEqualTo(placement.Value.Insertion, 1e-9)
+            && images[0].UVector.IsAlmostEqualTo(placement.Value.U, 1e-9)
+            && images[0].VVector.IsAlmostEqualTo(placement.Value.V, 1e-9))
             return ShowTextLogo(tr, insert, owner, false);
 
         var changed = false;

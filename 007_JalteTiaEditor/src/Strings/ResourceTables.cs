@@ -4,6 +4,12 @@
 
 namespace JalteTia.Editor
 {
+    internal static class ApplicationIdentity
+    {
+        public const string GeoTable = nameof(GeoTable);
+        public const string Outsider = nameof(Outsider);
+    }
+
     internal static class TextStyles
     {
         public const string Question = nameof(Question);
