@@ -1,8 +1,8 @@
 namespace JalteTia.Core.Model;
 
-/// <summary>Values of <see cref="DrawingSettings.Measurement"/> (MEASUREMENT): 0 imperial, 1 metric.</summary>
-public static class Measurement
+/// <summary>MEASUREMENT values: the drawing's unit system (DrawingSettings.Measurement holds it as an int).</summary>
+public enum Measurement
 {
-    public const int Imperial = 0;
-    public const int Metric = 1;
+    Imperial = 0,
+    Metric = 1,
 }
