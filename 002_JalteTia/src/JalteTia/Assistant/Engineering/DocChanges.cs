@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using JalteTia.Core.Docs;
 
 namespace JalteTia.Assistant.Engineering;
 

@@ -1,4 +1,3 @@
-using JalteTia.Geo.Diff;
 
 namespace JalteTia.Assistant.Engineering;
 

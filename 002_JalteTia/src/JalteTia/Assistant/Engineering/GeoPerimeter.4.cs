@@ -2,13 +2,11 @@ using System.Text.Json;
 using Localization;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.GraphicsInterface;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;
 using JalteTia.Editor.Geometry;
-using JalteTia.Geo.Geodesy;
 using JalteTia.Geo.Points;
 
 namespace JalteTia.Assistant.Engineering;

@@ -7,7 +7,6 @@ using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor;
-using JalteTia.Geo.Datums;
 using JalteTia.Geo.Points;
 
 namespace JalteTia.Assistant.Engineering;

@@ -8,7 +8,6 @@ using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Geo.Points;
-using JalteTia.Geo.Polylines;
 using JalteTia.Editor.Input;
 
 /// <summary>Pick filters over parcel sides, stretches, survey points, parcels and cut lines.</summary>

@@ -2,14 +2,12 @@ using System.Globalization;
 using System.IO;
 using System.Text.Json.Nodes;
 using JalteTia.Core.Entities;
-using JalteTia.Core.Extensions;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor;
 using JalteTia.Editor.Sheets;
 using JalteTia.Geo.Points;
 using JalteTia.Geo.Sigef;
-using JalteTia.Geo.Sigef.Sheets;
 
 namespace JalteTia.Assistant.Engineering;
 

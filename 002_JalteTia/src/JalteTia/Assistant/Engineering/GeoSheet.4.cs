@@ -9,7 +9,6 @@ using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
-using JalteTia.Core.Model.Export;
 using JalteTia.Editor;
 
 public static partial class GeoSheet

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using JalteTia.Core.Colors;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.Layout;
 using JalteTia.Core.Model;
 
 namespace JalteTia.Assistant.Engineering;

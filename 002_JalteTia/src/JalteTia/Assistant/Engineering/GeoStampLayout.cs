@@ -1,8 +1,6 @@
-using JalteTia.Core.Contracts;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
-using JalteTia.Geo.Georeferencing;
 
 namespace JalteTia.Assistant.Engineering;
 

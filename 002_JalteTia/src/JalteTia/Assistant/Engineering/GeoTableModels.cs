@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using JalteTia.Engine;
 
 namespace JalteTia.Assistant.Engineering;
 

@@ -2,12 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using JalteTia.Core.Database;
-using JalteTia.Core.ECS;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.Project;
-using JalteTia.Editor.Entities;
-using JalteTia.Editor.Manager;
-using JalteTia.Extensions;
 using JalteTia.Rendering;
 
 namespace JalteTia.Assistant.Engineering;

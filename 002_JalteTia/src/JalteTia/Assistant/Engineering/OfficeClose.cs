@@ -1,4 +1,3 @@
-using JalteTia.Assistant.DataProducts;
 
 namespace JalteTia.Assistant.Engineering;
 

@@ -4,31 +4,7 @@ using Localization;
 
 namespace JalteTia.Assistant.Engineering;
 
-/// <summary>O documento de identificação que está na folha do cliente.</summary>
-public enum IdentityKind
-{
-    /// <summary>Não informado.</summary>
-    None,
-
-    /// <summary>CIN — a carteira de identidade nova.</summary>
-    Cin,
-
-    /// <summary>RG no modelo antigo.</summary>
-    OldRg,
-}
-
-/// <summary>Gênero para conjugar as menções ao cliente nos documentos.</summary>
-public enum Gender
-{
-    /// <summary>Não informado.</summary>
-    Unknown,
-
-    /// <summary>Masculino.</summary>
-    Male,
-
-    /// <summary>Feminino.</summary>
-    Female,
-}
+// IdentityKind and Gender: one copy each, in IdentityKind.cs and Gender.cs.
 
 /// <summary>
 /// Tudo que é da <b>pessoa</b> na ficha — identificação, estado civil, profissão

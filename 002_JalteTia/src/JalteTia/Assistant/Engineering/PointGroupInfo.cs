@@ -1,6 +1,5 @@
 using JalteTia.Core;
 using JalteTia.Core.Entities;
-using JalteTia.Core.Elements;
 
 namespace JalteTia.Assistant.Engineering;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Subdivision2;
-using JalteTia.Assistant.Localization;
 using JalteTia.Assistant.Mcp;
 using JalteTia.Core.Colors;
 using JalteTia.Core.Entities;

@@ -1,9 +1,7 @@
 using System.Globalization;
-using JalteTia.Core.Ai;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
-using JalteTia.Core.Ui;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;
 using JalteTia.Editor.Input;

@@ -2,16 +2,12 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Localization;
-using JalteTia.Apps;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Model.Editing;
-using JalteTia.Core.Model.Layers;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;
-using JalteTia.Editor.Commands.Edit;
-using JalteTia.Editor.Live;
 
 namespace JalteTia.Assistant.Engineering.Division;
 

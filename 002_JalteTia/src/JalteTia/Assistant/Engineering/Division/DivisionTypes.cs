@@ -2,20 +2,7 @@ using JalteTia.Core.Geometry;
 
 namespace JalteTia.Assistant.Engineering.Division;
 
-/// <summary>
-/// Direção de corte. A régua semântica: <see cref="ParallelToSide"/> = "paralelo ao
-/// frente" ⇒ cortes paralelos a `side` (entre os laterais) ⇒ lotes frente-a-fundo
-/// na orientação do quarteirão — a frase matriz "40 lotes em grade. 5 frentes de 12 m".
-/// </summary>
-public enum CutDirectionKind
-{
-    ParallelToSide,      // cortes ∥ a `side` (lotes frente-fundo na orientação da quadra)
-    PerpendicularToSide, // cortes ⟂ a `side` (frentes nesse lado)
-    ParallelToLine,      // geral: `LineA`→`LineB`
-    Pivot,               // leque, todos passam em `Pivot`
-    Free,                // lista explícita de direções de corte
-    Block,               // rotação padrão do bloco (Block.PreferredRotationRad)
-}
+// CutDirectionKind: one copy, in CutDirectionKind.cs.
 
 /// <summary>Pedido de divisão de um quarteirão em lotes.</summary>
 /// <param name="Side">Indexa a polyline FECHADA CCW: lado i = ring[i]→ring[(i+1) mod n].</param>

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using Localization;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
-using JalteTia.Geo.Map;
 using JalteTia.Assistant.Engineering.Division;
 using JalteTia.Geo;
 using JalteTia.Geo.Points;

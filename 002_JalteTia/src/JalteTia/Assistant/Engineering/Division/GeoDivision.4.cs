@@ -7,8 +7,6 @@ using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor;
 using JalteTia.Geo.Points;
-using JalteTia.Geo.Rural.Division;
-using JalteTia.Geo.Rural.Draw;
 using NtsPolygon = NetTopologySuite.Geometries.Polygon;
 
 namespace JalteTia.Assistant.Engineering.Division;

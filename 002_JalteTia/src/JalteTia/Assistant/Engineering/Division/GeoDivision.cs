@@ -2,10 +2,8 @@ using System.Text.Json.Nodes;
 using NetTopologySuite.Geometries;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.Json;
 using JalteTia.Core.Model;
 using JalteTia.Geo.Points;
-using JalteTia.Geo.Survey;
 
 namespace JalteTia.Assistant.Engineering.Division;
 

@@ -11,7 +11,6 @@ using JalteTia.Core.Graphics;
 using JalteTia.Core.Hatching;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
-using JalteTia.Assistant.Engineering.Geo;
 using JalteTia.Geo.Sgl;
 
 namespace JalteTia.Assistant.Engineering.Imagery;

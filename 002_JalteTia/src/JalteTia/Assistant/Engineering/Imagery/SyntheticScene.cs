@@ -5,14 +5,7 @@ using JalteTia.Core.Geometry;
 
 namespace JalteTia.Assistant.Engineering.Imagery;
 
-/// <summary>A colored agricultural block (a field).</summary>
-public sealed record SyntheticPatch(IReadOnlyList<Vector3d> Polygon, SkiaSharp.SKColor Color);
-
-/// <summary>A strip/corridor along its (first-last) axis.</summary>
-public sealed record SyntheticStrip(IReadOnlyList<Vector3d> Axis, double Width, SkiaSharp.SKColor Color);
-
-/// <summary>A ground marker (e.g. an affected-area centre) drawn as a dot.</summary>
-public sealed record SyntheticMarker(Vector3d Center, double Radius, SkiaSharp.SKColor Color);
+// SyntheticPatch, SyntheticStrip and SyntheticMarker: one copy, in MapiDataTypes.cs.
 
 /// <summary>
 /// A declarative synthetic-farm scene: background, fields, strips and markers,

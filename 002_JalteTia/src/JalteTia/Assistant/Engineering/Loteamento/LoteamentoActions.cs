@@ -10,7 +10,6 @@ using AreaTracing;
 using Subdivision2;
 using JalteTia.Assistant.Mcp;
 using JalteTia.Assistant.Mcp.Tools;
-using JalteTia.Assistant.Ui;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
 using JalteTia.Editor.Lots;

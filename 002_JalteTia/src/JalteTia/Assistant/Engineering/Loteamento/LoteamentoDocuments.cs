@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Localization;
 using Subdivision2;
 using SkiaSharp;
-using JalteTia.Assistant.Displaying;
 using JalteTia.Assistant.Engineering.Reurb;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Model;

@@ -8,15 +8,12 @@ using Localization;
 using SkiaSharp;
 using Subdivision2;
 using JalteTia.Core.Colors;
-using JalteTia.Core.Diagnostics;
-using JalteTia.Core.Drawing;
 using System.Text;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Hatching;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
-using JalteTia.Core.Rendering.Native;
 using JalteTia.Core.Text;
 
 namespace JalteTia.Assistant.Engineering.Reurb;

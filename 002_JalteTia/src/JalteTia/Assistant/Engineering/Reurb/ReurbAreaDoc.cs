@@ -1,5 +1,3 @@
-using JalteTia.Assistant.Commands;
-using JalteTia.Assistant.Engineering.Sitec;
 using JalteTia.Core;
 using JalteTia.Editor;
 using JalteTia.Geo;

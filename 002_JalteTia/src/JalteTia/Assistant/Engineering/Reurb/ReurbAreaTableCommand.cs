@@ -1,5 +1,4 @@
 using JalteTia.Core.Entities;
-using JalteTia.Core.Math.Geometry;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;

@@ -1,12 +1,10 @@
 using System.Runtime.InteropServices;
-using JalteTia.Assistant.IO;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor.Commands;
-using JalteTia.Editor.Drawing;
 using JalteTia.Editor.Input;
 using JalteTia.Editor.Lots;
 using JalteTia.Editor.Properties;

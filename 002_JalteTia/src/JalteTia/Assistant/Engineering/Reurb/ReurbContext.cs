@@ -10,7 +10,7 @@ using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Editor.Geometry;
 using JalteTia.Editor.Lots;
-using Strings = global::Resources.StringTable;
+using Strings = global::Localization.StringTable;
 
 namespace JalteTia.Assistant.Engineering.Reurb;
 

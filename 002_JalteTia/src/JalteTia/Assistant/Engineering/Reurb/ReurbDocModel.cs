@@ -4,7 +4,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using SkiaSharp;
-using R = Resources.StringTable;
+using R = Localization.StringTable;
 
 namespace JalteTia.Assistant.Engineering.Reurb;
 

@@ -1,4 +1,3 @@
-using JalteTia.Assistant.Engineering.Sitec;
 using JalteTia.Core;
 
 namespace JalteTia.Assistant.Engineering.Reurb;

@@ -1,6 +1,4 @@
-using JalteTia.Numerics;
 using JalteTia.Core.Model;
-using JalteTia.Geo.Spatial;
 
 namespace JalteTia.Assistant.Engineering.Reurb;
 

@@ -1,5 +1,4 @@
 using JalteTia.Core.Work;
-using JalteTia.Numerics;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;
 using JalteTia.Editor.Input;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Localization;
 using SkiaSharp;
-using JalteTia.Core.Documents;
 
 /// <summary>
 /// Prancheta A4/A3/A2/A1: carimbo, moldura, anotações e quadros de assinatura das plantas.

@@ -4,7 +4,6 @@ using System.Linq;
 using JalteTia.Core.Geometry;
 using JalteTia.Editor.Lots;
 using JalteTia.Rendering;
-using JalteTia.Rendering.Georef;
 using SkiaSharp;
 using Strings = Localization.StringTable;
 namespace JalteTia.Assistant.Engineering.Reurb

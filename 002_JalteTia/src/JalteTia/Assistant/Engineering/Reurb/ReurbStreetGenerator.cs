@@ -15,7 +15,6 @@ using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
-using JalteTia.Core.XData;
 using JalteTia.Editor;
 using JalteTia.Editor.Lots;
 

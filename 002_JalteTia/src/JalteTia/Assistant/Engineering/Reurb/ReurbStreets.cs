@@ -2,7 +2,6 @@ using JalteTia.Assistant.Engineering.Reurb;
 
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.Styling;
 
 namespace JalteTia.Assistant.Engineering.Reurb;
 

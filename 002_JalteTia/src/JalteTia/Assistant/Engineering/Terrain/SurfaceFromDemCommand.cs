@@ -1,10 +1,8 @@
 using System.IO;
 using JalteTia.Core.Entities;
-using JalteTia.Core.Entities.Data;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
-using JalteTia.Core.Reactors;
 using JalteTia.Core.Terrain;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;

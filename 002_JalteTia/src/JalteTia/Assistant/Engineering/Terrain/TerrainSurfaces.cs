@@ -11,7 +11,7 @@ using JalteTia.Editor;
 using JalteTia.Geo.Points;
 using JalteTia.Geo.Projections;
 using JalteTia.Geo.Raster;
-using StringTable = global::Resources.StringTable;
+using StringTable = global::Localization.StringTable;
 
 namespace JalteTia.Assistant.Engineering.Terrain;
 

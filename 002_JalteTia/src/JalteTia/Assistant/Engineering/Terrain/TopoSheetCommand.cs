@@ -1,13 +1,10 @@
 using System.Globalization;
-using JalteTia.Assistant.Settings;
-using JalteTia.Core.Documents;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Terrain;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;
-using JalteTia.Geo.Import;
 
 namespace JalteTia.Assistant.Engineering.Terrain;
 

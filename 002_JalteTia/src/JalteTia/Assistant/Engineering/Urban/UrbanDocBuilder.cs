@@ -1,13 +1,10 @@
 using System.Globalization;
 using Localization;
-using JalteTia.Assistant.Drawing;
 using JalteTia.Assistant.Engineering.Reurb;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Model;
-using JalteTia.Core.Checkpoint;
 using JalteTia.Editor.Lots;
 using JalteTia.Rendering;
-using JalteTia.Rendering.Style;
 
 namespace JalteTia.Assistant.Engineering.Urban;
 

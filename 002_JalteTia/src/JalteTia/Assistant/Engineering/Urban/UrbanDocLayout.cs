@@ -1,7 +1,5 @@
-using JalteTia.Assistant.Drawing;
 using JalteTia.Assistant.Engineering.Reurb;
 using JalteTia.Rendering;
-using JalteTia.Rendering.Style;
 
 namespace JalteTia.Assistant.Engineering.Urban;
 
