@@ -67,7 +67,7 @@ public static class CompanyProfile
     /// <summary>The size, in pixels, an SVG picture’s longer side is rendered at.</summary>
     public const int SvgPixels = 2400;
 
-    private static readonly IReadOnlyList<string> TextTagList = new ArrayReadOnlyList<string>([
+    private static readonly IReadOnlyList<string> TextTagList = new System.Collections.ObjectModel.ReadOnlyCollection<string>([
         Localization.StringTable.ayF(), Localization.StringTable.aAO(), Localization.StringTable.ayf(), Localization.StringTable.ayG(),
         Localization.StringTable.ayg(), Localization.StringTable.ayH(), Localization.StringTable.ayh(), Localization.StringTable.ayI(),
         Localization.StringTable.aAn(), Localization.StringTable.aIh(), Localization.StringTable.ayi(), Localization.StringTable.qp(),
@@ -75,13 +75,13 @@ public static class CompanyProfile
     ]);
 
     /// <summary>The picture tags, i.e. <see cref="CompanyProfile.TextTags"/>’s counterpart: <see cref="Tags"/> is their concatenation, in this order.</summary>
-    private static readonly IReadOnlyList<string> ImageTagList = new ArrayReadOnlyList<string>([
+    private static readonly IReadOnlyList<string> ImageTagList = new System.Collections.ObjectModel.ReadOnlyCollection<string>([
         Localization.StringTable.axT(), Localization.StringTable.axU(), Localization.StringTable.aIK(), Localization.StringTable.axv(),
         Localization.StringTable.axw(), Localization.StringTable.axx(), Localization.StringTable.aYM(), Localization.StringTable.aYk(),
     ]);
 
     /// <summary>Every managed tag, in this order.</summary>
-    private static readonly IReadOnlyList<string> AllTags = new ArrayReadOnlyList<string>([.. CompanyProfile.TextTagList, .. CompanyProfile.ImageTagList]);
+    private static readonly IReadOnlyList<string> AllTags = new System.Collections.ObjectModel.ReadOnlyCollection<string>([.. CompanyProfile.TextTagList, .. CompanyProfile.ImageTagList]);
 
     /// <summary>
     /// Until a resolver is bound, this returns null, which ProfileValue treats as an empty profile.
@@ -255,7 +255,7 @@ public static class CompanyProfile
             // that resolves to the profile's file does not count as the project's own value.
             return !string.Equals(ProjectStamp.ImagePath(d, tag), profile, StringComparison.OrdinalIgnoreCase);
         }));
-        return new ListReadOnlyView<string>(tags);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<string>(tags);
     }
 
     /// <summary>The folder adopted pictures are copied into, or null to leave them where they are.</summary>

@@ -85,11 +85,11 @@ public static partial class DocRender
         var blanksList = new List<string>();
         // Each list keeps one entry per key, in first-seen order, even when a token repeats.
         blanksList.AddRange(blanks.Distinct(StringComparer.Ordinal));
-        var blanksReadOnly = new ListReadOnlyView<string>(blanksList);
+        var blanksReadOnly = new System.Collections.ObjectModel.ReadOnlyCollection<string>(blanksList);
 
         var unresolvedList = new List<string>();
         unresolvedList.AddRange(unresolved.Distinct(StringComparer.Ordinal));
-        var unresolvedReadOnly = new ListReadOnlyView<string>(unresolvedList);
+        var unresolvedReadOnly = new System.Collections.ObjectModel.ReadOnlyCollection<string>(unresolvedList);
 
         return new DocRendered(cleanedText, blanksReadOnly, unresolvedReadOnly);
     }

@@ -66,7 +66,7 @@ public static class DocTemplates
         // only a prefix.
         List<string> result = [.. DocRender.Variables(text).Where(name => !known.Contains(name)).Select(name => StringTable.GetString4556() + name + StringTable.GetString4558()), .. DocRender.Persons(text).Where(name => !people.Contains(name)).Select(name => StringTable.GetString15325() + name)];
         // The list is wrapped so callers cannot cast it back and change it.
-        return new ListReadOnlyView<string>(result);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<string>(result);
     }
 
     /// <summary>Тексти, що відрізняються від затверджених; null, якщо таких немає.</summary>

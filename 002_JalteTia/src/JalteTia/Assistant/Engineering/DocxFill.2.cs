@@ -1,4 +1,5 @@
 using DocumentFormat.OpenXml;
+using Wordprocessing = DocumentFormat.OpenXml.Wordprocessing;
 using Localization;
 
 namespace JalteTia.Assistant.Engineering;

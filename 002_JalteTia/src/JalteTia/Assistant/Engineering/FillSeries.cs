@@ -101,7 +101,7 @@ public static partial class FillSeries
         string prefix = matches[0].Groups["pre"].Value;
         var nums = new List<decimal>();
         nums.AddRange(parts.Select(p => decimal.Parse(p, CultureInfo.InvariantCulture)));
-        return new SeriesFormat(prefix, new ListReadOnlyView<decimal>(nums), width, 0, true);
+        return new SeriesFormat(prefix, new System.Collections.ObjectModel.ReadOnlyCollection<decimal>(nums), width, 0, true);
     }
 
     /// <summary>Fixed culture: drawing numbers ("10.5", "100") are culture-independent text.</summary>

@@ -19,7 +19,7 @@ public static class GeoGlebaLayers
     public const string Suffix = "-G";
 
     /// <summary>As camadas-base que se dividem por gleba.</summary>
-    public static readonly IReadOnlyList<string> Bases = new ArrayReadOnlyList<string>(new[]
+    public static readonly IReadOnlyList<string> Bases = new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[]
     {
         Localization.StringTable.BKK(),
         Localization.StringTable.BKk(),

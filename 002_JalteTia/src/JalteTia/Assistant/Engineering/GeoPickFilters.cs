@@ -55,7 +55,7 @@ public static class GeoPickFilters
                     To = state.Vertices[(f.Index + 1) % count].Position,
                 }));
 
-            return new ListReadOnlyView<PickHit>(ordered);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<PickHit>(ordered);
         },
     };
 
@@ -104,7 +104,7 @@ public static class GeoPickFilters
                     Tag = f.Index,
                 }));
 
-            return new ListReadOnlyView<PickHit>(ordered);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<PickHit>(ordered);
         },
     };
 
@@ -199,7 +199,7 @@ public static class GeoPickFilters
                         Outline = i.Outline,
                     }));
 
-                return new ListReadOnlyView<PickHit>(hits);
+                return new System.Collections.ObjectModel.ReadOnlyCollection<PickHit>(hits);
             },
         };
     }
@@ -245,7 +245,7 @@ public static class GeoPickFilters
             ordered.AddRange(all.OrderBy(static x => x.Distance)
                 .Select(static x => x.Hit));
 
-            return new ListReadOnlyView<PickHit>(ordered);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<PickHit>(ordered);
         },
     };
 }

@@ -99,7 +99,7 @@ public static class GeoRings
         return rings
             .Where(kv => kv.Value.Item2.Count >= 3)
             .Select(kv => new GeoRing(kv.Key, kv.Value.Label,
-                                      new ArrayReadOnlyList<Vector3d>(kv.Value.Item2.Values.ToArray())))
+                                      new System.Collections.ObjectModel.ReadOnlyCollection<Vector3d>(kv.Value.Item2.Values.ToArray())))
             .ToList();
     }
 

@@ -80,7 +80,7 @@ public static partial class GeoSheet
         FormatContext context = new() { MinWidth = format.Size(true).Item1 };
         List<AbntSheet> list = [];
         list.AddRange(AbntSheet.Series.Where(context.IsWideEnough));
-        return new ListReadOnlyView<AbntSheet>(list);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<AbntSheet>(list);
     }
     public static string FormatScales(IEnumerable<int> scales)
     {
@@ -111,7 +111,7 @@ public static partial class GeoSheet
         }
         // Duplicates are dropped and the list is sorted ascending. For example, "5000;1000;5000"
         // gives 1000, 5000.
-        return parsed.Count == 0 ? null : new ListReadOnlyView<int>(new List<int>(parsed.Distinct().Order()));
+        return parsed.Count == 0 ? null : new System.Collections.ObjectModel.ReadOnlyCollection<int>(new List<int>(parsed.Distinct().Order()));
     }
 
     internal static string JoinWithConjunction(IEnumerable<string> items)
@@ -362,7 +362,7 @@ public static partial class GeoSheet
                 int sheet = 1;
                 List<GeoSheetTable> placed = [];
                 placed.AddRange(packed.Item1.SelectMany(placement.StackTables));
-                return new PlanResult(sheet, new ListReadOnlyView<GeoSheetTable>(placed), Array.Empty<string>());
+                return new PlanResult(sheet, new System.Collections.ObjectModel.ReadOnlyCollection<GeoSheetTable>(placed), Array.Empty<string>());
             }
             if (maxRows <= 1)
             {

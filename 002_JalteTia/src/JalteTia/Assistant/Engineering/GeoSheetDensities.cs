@@ -198,7 +198,7 @@ public static class GeoSheetDensities
             leaders, leaderBoxes.Count, overlapCount,
             extent, Math.Round(cost, 3));
         // Niewysiane wierzchołki: nazwa i położenie.
-        res.UnplacedVertices = new ListReadOnlyView<(string, Vector3d)>(unplacedList.Select(i =>
+        res.UnplacedVertices = new System.Collections.ObjectModel.ReadOnlyCollection<(string, Vector3d)>(unplacedList.Select(i =>
             (labels[i].Name, labels[i].Center)).ToList());
         return res;
     }

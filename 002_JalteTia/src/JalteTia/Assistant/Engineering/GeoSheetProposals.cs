@@ -341,7 +341,7 @@ public static class GeoSheetProposals
 
         var list = new List<GeoSheetProposal> { recommended };
         list.AddRange(p.Where(q => !ReferenceEquals(q, best)));
-        return new ListReadOnlyView<GeoSheetProposal>(list);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<GeoSheetProposal>(list);
     }
 
     static string Reason(GeoSheetProposal br, List<GeoSheetProposal> all)
@@ -443,7 +443,7 @@ public static class GeoSheetProposals
         // Density problems are added only when no existing alert already mentions them.
         if (!p.Readable && !a.Any(static w => w.Contains(GeoSheetProposalsFmt.cuo(), StringComparison.Ordinal) || w.Contains(GeoSheetProposalsFmt.cuP(), StringComparison.Ordinal)))
             a.Add(GeoSheetProposalsFmt.BTk() + (p.Plan.Density?.Problems(GeoSheetDensities.MinGapMm) ?? string.Empty));
-        return new ListReadOnlyView<string>(a.Distinct().ToList());
+        return new System.Collections.ObjectModel.ReadOnlyCollection<string>(a.Distinct().ToList());
     }
 
     public static JsonObject ToJson(GeoSheetProposal p) => new()

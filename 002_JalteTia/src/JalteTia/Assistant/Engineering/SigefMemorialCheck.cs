@@ -91,7 +91,7 @@ public static class SigefMemorialCheck
     {
         var list = new List<SigefMemorialParcelCheck>();
         list.AddRange(file.Parcels.Select(Run));
-        return new SigefMemorialCheckResult(new ListReadOnlyView<SigefMemorialParcelCheck>(list));
+        return new SigefMemorialCheckResult(new System.Collections.ObjectModel.ReadOnlyCollection<SigefMemorialParcelCheck>(list));
     }
 
     /// <summary>Checks one parcel against its memorial.</summary>

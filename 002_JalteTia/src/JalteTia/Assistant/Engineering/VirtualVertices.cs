@@ -105,7 +105,7 @@ public static class VirtualVertices
         System.Collections.Generic.List<System.ValueTuple<JalteTia.Core.Entities.Insert, JalteTia.Geo.Points.SurveyPoint>> p = PointSurvey.Points(d).ToList();
         System.Collections.Generic.List<string> q = new();
         q.AddRange(p.Select((x) => x.Item2.Name));
-        System.Nullable<int> n = GeoPerimeter.Match(new ListReadOnlyView<string>(q), name.Trim());
+        System.Nullable<int> n = GeoPerimeter.Match(new System.Collections.ObjectModel.ReadOnlyCollection<string>(q), name.Trim());
         int r;
         if (n.HasValue) {
             r = n.GetValueOrDefault();
@@ -423,7 +423,7 @@ public static class VirtualVertices
                     n2,
                     o2,
                     axis[i].Height.HasValue ? Math.Round(axis[i].SigmaH, 3) : (double?)null,
-                    new ListReadOnlyView<string>(list3)),
+                    new System.Collections.ObjectModel.ReadOnlyCollection<string>(list3)),
                 i,
                 false));
         }
@@ -500,7 +500,7 @@ public static class VirtualVertices
                     Intersect(list7[0].Position, list7[1].Position, r.Position, r2.Position, out double angle);
                     List<string> list8 = new();
                     list8.AddRange(list7.Select((x) => x.Name).Where((x) => x.Length > 0));
-                    list6.Add((item, new JalteTia.Assistant.Engineering.VirtualVertex(v2, SigefVertexType.V, "Interseção da paralela", MeanHeight(list7), n, o, MeanSigmaH(list7), new ListReadOnlyView<string>(list8))
+                    list6.Add((item, new JalteTia.Assistant.Engineering.VirtualVertex(v2, SigefVertexType.V, "Interseção da paralela", MeanHeight(list7), n, o, MeanSigmaH(list7), new System.Collections.ObjectModel.ReadOnlyCollection<string>(list8))
                     {
                         Note = angle < NarrowAngleDeg
                             ? "Ângulo de " + angle.ToString("0.##", Invariant) + "° entre as retas: interseção mal condicionada."
@@ -601,7 +601,7 @@ public static class VirtualVertices
         (double p, double q) = Propagate(IntersectFourPoints, m, PaperUnits.MetersPerUnit(d));
         List<string> names = new();
         names.AddRange(m.Select((x) => x.Name).Where((x) => x.Length > 0));
-        VirtualVertex vertex = new VirtualVertex(o, SigefVertexType.V, "Interseção da paralela", MeanHeight(m), p, q, MeanSigmaH(m), new ListReadOnlyView<string>(names))
+        VirtualVertex vertex = new VirtualVertex(o, SigefVertexType.V, "Interseção da paralela", MeanHeight(m), p, q, MeanSigmaH(m), new System.Collections.ObjectModel.ReadOnlyCollection<string>(names))
         {
             Note = n < NarrowAngleDeg
                 ? "Ângulo de " + n.ToString("0.##", Invariant) + "° entre as retas: interseção mal condicionada."
@@ -731,7 +731,7 @@ public static class VirtualVertices
             names.AddRange(new string[1] { start.Name }.Where((x) => x.Length > 0));
             // Projected vertices carry zero horizontal uncertainty and the start point as their
             // only reference. Place relies on that single reference.
-            return new VirtualVertex(point, SigefVertexType.V, "Projeção", start.Height, 0.0, 0.0, start.Height.HasValue ? 0.0 : (double?)null, new ListReadOnlyView<string>(names))
+            return new VirtualVertex(point, SigefVertexType.V, "Projeção", start.Height, 0.0, 0.0, start.Height.HasValue ? 0.0 : (double?)null, new System.Collections.ObjectModel.ReadOnlyCollection<string>(names))
             {
                 Justification = justification.Trim()
             };
@@ -769,7 +769,7 @@ public static class VirtualVertices
         }
         List<string> names = new();
         names.AddRange(n.Select((x) => x.Name).Where((x) => x.Length > 0));
-        return new VirtualVertex(o, type, "Alinhamento", MeanHeight(n), p, q, MeanSigmaH(n), new ListReadOnlyView<string>(names));
+        return new VirtualVertex(o, type, "Alinhamento", MeanHeight(n), p, q, MeanSigmaH(n), new System.Collections.ObjectModel.ReadOnlyCollection<string>(names));
     }
 
     /// <summary>
@@ -991,7 +991,7 @@ public static class VirtualVertices
                 List<Vector3d> chain = group.Select((x) => x.Position).ToList();
                 int before = (anchor - 1 + count) % count;
                 bool forward = !used.Contains(anchor) && FitsAfter(anchor, chain);
-                bool backward = !used.Contains(before) && FitsAfter(before, new ListReadOnlyView<Vector3d>(chain.AsEnumerable().Reverse().ToList()));
+                bool backward = !used.Contains(before) && FitsAfter(before, new System.Collections.ObjectModel.ReadOnlyCollection<Vector3d>(chain.AsEnumerable().Reverse().ToList()));
                 if (forward && backward) {
                     forward = Vector3d.Distance(chain[chain.Count - 1], ring[(anchor + 1) % count]) <= Vector3d.Distance(chain[chain.Count - 1], ring[before]);
                     backward = !forward;
@@ -1018,7 +1018,7 @@ public static class VirtualVertices
             double areaBefore = state.Area;
             List<(int, Vector3d)> points = new();
             points.AddRange(ordered.Select((x) => (x.Edge, Flatten(x.Created.Insert.InsertPoint))));
-            GeoState after = GeoPerimeter.InsertVertices(s, tr, state, new ListReadOnlyView<(int, Vector3d)>(points));
+            GeoState after = GeoPerimeter.InsertVertices(s, tr, state, new System.Collections.ObjectModel.ReadOnlyCollection<(int, Vector3d)>(points));
             string glebaName = glebas.Count > 1 ? gleba.Name : string.Empty;
             int total = after.Vertices.Count;
             foreach ((int Edge, double Order, VirtualCreated Created, bool OnSide) entry in ordered) {

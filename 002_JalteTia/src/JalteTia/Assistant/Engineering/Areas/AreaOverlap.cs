@@ -197,7 +197,7 @@ public static class AreaOverlap
         var ring = new List<LonLat>();
         // The converter returns (lat, lon). The order is swapped here into LonLat.
         ring.AddRange(points.Select(_ => geo(_)).Select(_ => new LonLat(_.Item2, _.Item1)));
-        return new ListReadOnlyView<LonLat>(ring);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<LonLat>(ring);
     }
 
     /// <summary>
@@ -321,7 +321,7 @@ public static class AreaOverlap
             {
                 var outer = new List<Vector3d>();
                 outer.AddRange(p.Outer.Select(ToLocal));
-                parts.Add(GeometryOps.Valid(GeometryOps.Polygon(new ListReadOnlyView<Vector3d>(outer),
+                parts.Add(GeometryOps.Valid(GeometryOps.Polygon(new System.Collections.ObjectModel.ReadOnlyCollection<Vector3d>(outer),
                     p.Holes.Where(_ => _.Count >= 3).Select(ToLocalRing))));
             }
 
@@ -337,14 +337,14 @@ public static class AreaOverlap
             var outer = ToLonLatRing(polygon.ExteriorRing);
             var holes = new List<IReadOnlyList<LonLat>>();
             holes.AddRange(polygon.InteriorRings.Select(ToLonLatRing));
-            return new AreaPolygon(outer, new ListReadOnlyView<IReadOnlyList<LonLat>>(holes));
+            return new AreaPolygon(outer, new System.Collections.ObjectModel.ReadOnlyCollection<IReadOnlyList<LonLat>>(holes));
         }
 
         private IReadOnlyList<Vector3d> ToLocalRing(IReadOnlyList<LonLat> ring)
         {
             var points = new List<Vector3d>();
             points.AddRange(ring.Select(ToLocal));
-            return new ListReadOnlyView<Vector3d>(points);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<Vector3d>(points);
         }
 
         private IReadOnlyList<LonLat> ToLonLatRing(LineString ring)
@@ -354,7 +354,7 @@ public static class AreaOverlap
             // returns the open ring that AreaPolygon holds. A 5-point closed square becomes 4
             // corners.
             points.AddRange(ring.Coordinates.Take(ring.NumPoints - 1).Select(ToLonLat));
-            return new ListReadOnlyView<LonLat>(points);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<LonLat>(points);
         }
     }
 }

@@ -81,7 +81,7 @@ public static partial class GeoDivision
         };
         List<string> list = [];
         list.AddRange(Enumerable.Select(Enumerable.Range(0, aj.Vertices.Count), aj.SideName));
-        value.SideNames = new ListReadOnlyView<string>(list);
+        value.SideNames = new System.Collections.ObjectModel.ReadOnlyCollection<string>(list);
         DivisionRequest divisionRequest = value;
         // The request keeps a deep copy of the input, so later edits to the caller's object do not
         // reach the setup.
@@ -289,7 +289,7 @@ public static partial class GeoDivision
         var list = Enumerable.ToList(PointSurvey.Points(ag));
         List<string> list2 = [];
         list2.AddRange(Enumerable.Select(list, DelegateCache.SurveyPointNameFn ?? (DelegateCache.SurveyPointNameFn = DelegateCache.Instance.BuildKeyValueJson)));
-        int? num = GeoPerimeter.Match(new ListReadOnlyView<string>(list2), ah);
+        int? num = GeoPerimeter.Match(new System.Collections.ObjectModel.ReadOnlyCollection<string>(list2), ah);
         if (num is not int num2)
         {
             // A name not found among the survey points in the document falls back to the known

@@ -136,7 +136,7 @@ public static partial class GeoDivision
         // stripped of its registry link and moved to the hidden layer.
         List<Entity> entidades = [];
         entidades.AddRange(CollectStateEntities(doc, perimeter));
-        tr.Erase(new ListReadOnlyView<Entity>(entidades), null);
+        tr.Erase(new System.Collections.ObjectModel.ReadOnlyCollection<Entity>(entidades), null);
         tr.Modify(perimeter.Polyline, null);
         perimeter.Polyline.SetAppData(StringTable.GetCachedString6538(), null);
         perimeter.Polyline.Layer = PointSurvey.EnsureLayer(doc, tr, StringTable.GetString1554(), 8);
@@ -212,7 +212,7 @@ public static partial class GeoDivision
         {
             List<Vector3d> poligono = [];
             poligono.AddRange(gleba.Vertices.Select(i => i.Position));
-            NtsPolygon geometria = GeometryOps.Polygon(new ListReadOnlyView<Vector3d>(poligono), null);
+            NtsPolygon geometria = GeometryOps.Polygon(new System.Collections.ObjectModel.ReadOnlyCollection<Vector3d>(poligono), null);
             // The label sits at the polygon's pole of inaccessibility, with precision of a tenth
             // of the text height or a hundredth of the square root of the area, whichever is
             // larger.

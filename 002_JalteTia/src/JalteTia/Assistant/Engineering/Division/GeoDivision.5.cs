@@ -55,7 +55,7 @@ public static partial class GeoDivision
                 && (string?)System.Text.Json.Nodes.JsonNode.Parse(pl)?["uuid"] == rootId));
         // Any earlier table or plain-division drawing tagged with this root's uuid is erased
         // first, so redrawing replaces it instead of stacking copies.
-        tr0.Erase(new ListReadOnlyView<Entity>(stale));
+        tr0.Erase(new System.Collections.ObjectModel.ReadOnlyCollection<Entity>(stale));
 
         var layer = PointSurvey.EnsureLayer(d, tr, AreaLayerService.Name, 7);
         var text = TextMm * CadAssistantHandlers.BlockTools.GetDefaultInsertScale(d) * PaperUnits.UnitsPerMm(d);
@@ -288,7 +288,7 @@ public static partial class GeoDivision
         // Handles are matched case-insensitively because they are stored as hex text.
         var handles = r.Parts.ToHashSet(StringComparer.OrdinalIgnoreCase);
         if ((string?)r.Json["bin"] is { } bin) handles.Add(bin);
-        tr.Erase(new ListReadOnlyView<Entity>([.. d.ModelSpace.Entities.Where(e =>
+        tr.Erase(new System.Collections.ObjectModel.ReadOnlyCollection<Entity>([.. d.ModelSpace.Entities.Where(e =>
             handles.Contains(e.Handle.ToString("X", formatCulture)))]));
         tr.Modify(r.Source);
         // Clearing the division data makes the outline a plain candidate again.

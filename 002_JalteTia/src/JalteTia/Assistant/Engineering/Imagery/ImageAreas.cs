@@ -7,7 +7,6 @@ using SkiaSharp;
 using JalteTia.Core.Colors;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.Graphics;
 using JalteTia.Core.Hatching;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;

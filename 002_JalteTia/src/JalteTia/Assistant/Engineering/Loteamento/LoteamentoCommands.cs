@@ -181,7 +181,7 @@ public static class LoteamentoCommands
         }
     }
 
-    private static readonly IReadOnlyList<EditorCommand> commands = new ArrayReadOnlyList<EditorCommand>(new EditorCommand[]
+    private static readonly IReadOnlyList<EditorCommand> commands = new System.Collections.ObjectModel.ReadOnlyCollection<EditorCommand>(new EditorCommand[]
     {
         new LoteamentoParamsCommand(),
         new LoteamentoGlebaCommand(),

@@ -25,7 +25,7 @@ public sealed class LoteamentoStudio
     /// </summary>
     private static readonly CultureInfo Invariant = CultureInfo.GetCultureInfo("en-US");
 
-    private static readonly IReadOnlyList<FormSide> AllSides = new ArrayReadOnlyList<FormSide>(new[]
+    private static readonly IReadOnlyList<FormSide> AllSides = new System.Collections.ObjectModel.ReadOnlyCollection<FormSide>(new[]
     {
         new FormSide("livre", "Sem frente preferida", default(Vector3d)),
         new FormSide("sul", "Frente pra sul", new Vector3d(0, -1, 0)),
@@ -158,7 +158,7 @@ public sealed class LoteamentoStudio
     {
         OptionState c = Now_;
         c.Measured = c.Original;
-        c.Public = new ListReadOnlyView<Parcel>(c.Original.Seed?.Movable.Select(m => new Parcel(m.Kind, m.Ring)).ToList() ?? []);
+        c.Public = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(c.Original.Seed?.Movable.Select(m => new Parcel(m.Kind, m.Ring)).ToList() ?? []);
         c.Shops = new HashSet<int>();
         c.Side = Sides[0].Key;
         c.Rules = Defaults;
@@ -256,7 +256,7 @@ public sealed class LoteamentoStudio
 
         c.Measured = measured;
         // O que o miolo deixou solto (a sobra da divisa) continua solto: do contrário "Refazer" perde o traçado à mão e o fundo volta colado na borda.
-        c.Public = new ListReadOnlyView<Parcel>(measured.Seed?.Movable.Select(m => new Parcel(m.Kind, m.Ring)).ToList() ?? []);
+        c.Public = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(measured.Seed?.Movable.Select(m => new Parcel(m.Kind, m.Ring)).ToList() ?? []);
         // The key is taken after Public is replaced, so NeedsMeasure turns false for exactly this
         // measured state.
         c.MeasuredKey = KeyOf(c);
@@ -460,7 +460,7 @@ public sealed class LoteamentoStudio
 
         var (lot, _, fit, bad) = pick;
         Vector3d delta = to - from;
-        Ghost = new ListReadOnlyView<Vector3d>(Rings(lot.Ring).Select(p => p + delta).ToList());
+        Ghost = new System.Collections.ObjectModel.ReadOnlyCollection<Vector3d>(Rings(lot.Ring).Select(p => p + delta).ToList());
         DragRing = fit;
         Tip = fit is not null ? "Vai por cima do lote" : bad ? "Por cima de outro (solta do outro lado) ou fora do loteamento" : Block(to, tolerance) >= 0 ? "Não cola por baixo de nada ali — solta na borda oposta" : "Por cima da quadra (fora do miolo)";
         // Returns true both when the area would land in a block and when it would be dropped off
@@ -521,7 +521,7 @@ public sealed class LoteamentoStudio
         {
             // Clicking an area with a different use tool changes its kind. With the same tool, or
             // with "lote", the area is deleted.
-            c.Public = new ListReadOnlyView<Parcel>(Tool_ != "lote" && lot.Kind != Tool_
+            c.Public = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(Tool_ != "lote" && lot.Kind != Tool_
                 ? c.Public.Select(m => ReferenceEquals(m, lot) ? m with { Kind = Tool_ } : m).ToList()
                 : c.Public.Where(m => !ReferenceEquals(m, lot)).ToList());
         }
@@ -548,7 +548,7 @@ public sealed class LoteamentoStudio
                 return false;
             }
 
-            c.Public = new ArrayReadOnlyList<Parcel>([.. c.Public, new Parcel(Tool_, bite)]);
+            c.Public = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>([.. c.Public, new Parcel(Tool_, bite)]);
             c.Shops = ShopsExcept(block);
         }
 
@@ -629,7 +629,7 @@ public sealed class LoteamentoStudio
                 // The edge counts when its inward normal is within 50° of the chosen facing
                 // direction.
                 if (!(Subdivision.Dot(inward, facing.Direction) / inward.Length < Math.Cos(50 * Math.PI / 180)))
-                    touched += track.Intersection(GeometryOps.Line(new ArrayReadOnlyList<Vector3d>(new[] { from, loop[a + 1] }))).Length;
+                    touched += track.Intersection(GeometryOps.Line(new System.Collections.ObjectModel.ReadOnlyCollection<Vector3d>(new[] { from, loop[a + 1] }))).Length;
             }
 
             // A block needs at least 20 m of qualifying border to become a shop.
@@ -771,7 +771,7 @@ public sealed class LoteamentoStudio
         public LoteamentoLotRules Rules { get; set; } = rules;
         public LoteamentoLayoutRules Layout { get; set; } = layout;
         public string Side { get; set; } = Sides[0].Key;
-        public IReadOnlyList<Parcel> Public { get; set; } = new ListReadOnlyView<Parcel>(option.Seed?.Movable.Select(x => new Parcel(x.Kind, x.Ring)).ToList() ?? []);
+        public IReadOnlyList<Parcel> Public { get; set; } = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(option.Seed?.Movable.Select(x => new Parcel(x.Kind, x.Ring)).ToList() ?? []);
         public IReadOnlySet<int> Shops { get; set; } = new HashSet<int>();
         public bool AreasEdited { get; set; }
         public string MeasuredKey { get; set; } = string.Empty;

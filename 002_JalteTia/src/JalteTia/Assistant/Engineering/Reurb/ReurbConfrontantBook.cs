@@ -143,11 +143,11 @@ public static class ReurbConfrontantBook
 
     /// <summary>Os lados do lote JA resolvidos contra o livro.</summary>
     public static IReadOnlyList<ReurbSide> SidesOf(ReurbContext c, ReurbLot lot, ReurbNucleus? nucleus = null)
-    { var list = new List<ReurbSide>(); list.AddRange(c.Sides(lot).Select(f => Resolve(c, lot, f, nucleus))); return new ListReadOnlyView<ReurbSide>(list); }
+    { var list = new List<ReurbSide>(); list.AddRange(c.Sides(lot).Select(f => Resolve(c, lot, f, nucleus))); return new System.Collections.ObjectModel.ReadOnlyCollection<ReurbSide>(list); }
 
     /// <summary>Lados de PERIMETRO ja resolvidos.</summary>
     public static IReadOnlyList<ReurbSide> PerimeterOf(ReurbContext c, ReurbNucleus? nucleus = null)
-    { var list = new List<ReurbSide>(); list.AddRange(c.NucleusSides().Select(f => ResolvePerimeter(c, f, nucleus))); return new ListReadOnlyView<ReurbSide>(list); }
+    { var list = new List<ReurbSide>(); list.AddRange(c.NucleusSides().Select(f => ResolvePerimeter(c, f, nucleus))); return new System.Collections.ObjectModel.ReadOnlyCollection<ReurbSide>(list); }
 
     /// <summary>
     /// AGRUPA lados consecutivos que compartilham o MESMO confrontante (BC+CD+DA com o mesmo

@@ -193,7 +193,7 @@ public static class ReurbMemorial
             Place = place,
         };
         // The strips' own memorials.
-        result.Parts = new ListReadOnlyView<ReurbMemorialData>(parts.Select(p => p.Memorial).ToList());
+        result.Parts = new System.Collections.ObjectModel.ReadOnlyCollection<ReurbMemorialData>(parts.Select(p => p.Memorial).ToList());
         return result;
     }
 
@@ -373,7 +373,7 @@ public static class ReurbMemorial
             var v = m.Vertices[e.From];
             var to = m.Vertices[e.To].Name;
             var arc = e.IsArc ? $"{Meters(e.Development)}{Localization.StringTable.GetString11160()}{Meters(e.Radius)}{Localization.StringTable.GetString11161()}{Meters(e.Distance)}{Localization.StringTable.GetString922()}" : Meters(e.Distance);
-            rows.Add(new ArrayReadOnlyList<string>(new[] { v.Name, Coord(v.Easting), Coord(v.Northing), Azimuth(e.Azimuth), $"{arc}{Localization.StringTable.GetString11162()}{to}", e.Neighbor }));
+            rows.Add(new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] { v.Name, Coord(v.Easting), Coord(v.Northing), Azimuth(e.Azimuth), $"{arc}{Localization.StringTable.GetString11162()}{to}", e.Neighbor }));
         }
         return rows;
     }

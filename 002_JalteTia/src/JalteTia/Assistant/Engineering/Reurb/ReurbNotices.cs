@@ -105,7 +105,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
                     Span = Span(sides, total),
                 });
             }
-            return new ListReadOnlyView<ReurbNoticeItem>(list);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<ReurbNoticeItem>(list);
         }
 
         // Trechos do perímetro: índices consecutivos formam uma faixa.

@@ -137,12 +137,12 @@ public static partial class ReurbPlans
         tables.Memorial = scene.Memorial;
         tables.Entries = new List<DrawBlock>();
         var courses = tables.Memorial.Courses.Select<ReurbCourse, IReadOnlyList<string>>(tables.CourseRow).ToList();
-        tables.AddTableBlock(StringTable.bgK(), new ArrayReadOnlyList<string>(new[] { StringTable.aRI(), StringTable.aRi(), StringTable.aRJ(), StringTable.aRk(), StringTable.CfA(), StringTable.aRl() }), new[] { 0.11f, 0.17f, 0.17f, 0.15f, 0.12f, 0.28f }, courses);
+        tables.AddTableBlock(StringTable.bgK(), new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] { StringTable.aRI(), StringTable.aRi(), StringTable.aRJ(), StringTable.aRk(), StringTable.CfA(), StringTable.aRl() }), new[] { 0.11f, 0.17f, 0.17f, 0.15f, 0.12f, 0.28f }, courses);
         // The comparison table is built only for the service value that has deed data; for every
         // other service it is empty and the block is skipped.
         IReadOnlyList<UrbanCompareRow> compare = scene.Property.Service == StringTable.bGg() ? UrbanDeed.Compare(scene.Property, scene.Memorial) : Array.Empty<UrbanCompareRow>();
         if (compare.Count > 0)
-            tables.AddTableBlock(StringTable.CGu(), new ArrayReadOnlyList<string>(new[] { StringTable.CGV(), StringTable.BGY(), StringTable.CGv(), StringTable.bgM() }), new[] { 0.24f, 0.24f, 0.24f, 0.28f }, UrbanDeed.Cells(compare));
+            tables.AddTableBlock(StringTable.CGu(), new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] { StringTable.CGV(), StringTable.BGY(), StringTable.CGv(), StringTable.bgM() }), new[] { 0.24f, 0.24f, 0.24f, 0.28f }, UrbanDeed.Cells(compare));
         if (scene.IsSplit)
         {
             // The first course is used as the frontage of the whole lot, with 0 when there are no
@@ -154,14 +154,14 @@ public static partial class ReurbPlans
             {
                 area += part.Area;
                 front += part.Frontage;
-                rows.Add(new ArrayReadOnlyList<string>(new[] { part.Name, ReurbMemorial.Meters(part.Area), ReurbMemorial.Meters(part.Frontage) }));
+                rows.Add(new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] { part.Name, ReurbMemorial.Meters(part.Area), ReurbMemorial.Meters(part.Frontage) }));
             }
-            rows.Add(new ArrayReadOnlyList<string>(new[] { StringTable.CGw(), ReurbMemorial.Meters(area), ReurbMemorial.Meters(front) }));
+            rows.Add(new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] { StringTable.CGw(), ReurbMemorial.Meters(area), ReurbMemorial.Meters(front) }));
             // Differences under 0.005 are shown as zero, so rounding noise below half a centimetre
             // in the sum does not print as a negative or tiny area.
             var difference = Math.Abs(area - tables.Memorial.Area) < 0.005 ? 0 : area - tables.Memorial.Area;
-            rows.Add(new ArrayReadOnlyList<string>(new[] { StringTable.bgM(), ReurbMemorial.Meters(difference), string.Empty }));
-            tables.AddTableBlock(StringTable.bgn(), new ArrayReadOnlyList<string>(new[] { StringTable.bgL(), StringTable.bGX(), StringTable.CGX() }), new[] { 0.46f, 0.27f, 0.27f }, rows);
+            rows.Add(new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] { StringTable.bgM(), ReurbMemorial.Meters(difference), string.Empty }));
+            tables.AddTableBlock(StringTable.bgn(), new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] { StringTable.bgL(), StringTable.bGX(), StringTable.CGX() }), new[] { 0.46f, 0.27f, 0.27f }, rows);
         }
         return tables.Entries;
     }

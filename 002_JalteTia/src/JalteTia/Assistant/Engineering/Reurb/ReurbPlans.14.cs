@@ -98,7 +98,7 @@ public static partial class ReurbPlans
         {
             // Every row describes the course by its starting vertex. Arcs show the developed
             // length and radius, and straight courses show the distance.
-            return new[]{Memorial.Vertices[course.From].Name,ReurbMemorial.Coord(Memorial.Vertices[course.From].E),ReurbMemorial.Coord(Memorial.Vertices[course.From].N),ReurbMemorial.Azimuth(course.Azimuth),course.IsArc?ReurbMemorial.Meters(course.Development)+StringTable.GetString16960()+ReurbMemorial.Meters(course.Radius)+StringTable.GetString922():ReurbMemorial.Meters(course.Distance)};
+            return new[]{Memorial.Vertices[course.From].Name,ReurbMemorial.Coord(Memorial.Vertices[course.From].Easting),ReurbMemorial.Coord(Memorial.Vertices[course.From].Northing),ReurbMemorial.Azimuth(course.Azimuth),course.IsArc?ReurbMemorial.Meters(course.Development)+StringTable.GetString16960()+ReurbMemorial.Meters(course.Radius)+StringTable.GetString922():ReurbMemorial.Meters(course.Distance)};
         }
         internal void Draw4(SKCanvas canvas,SKRect rect)
         {
@@ -511,13 +511,13 @@ public static partial class ReurbPlans
         public PageLayout Layout;
         internal void DrawTable(SKCanvas canvas,SKRect rect)
         {
-            ArrayReadOnlyList<string> headers=new(new[]{StringTable.GetString8150(),StringTable.GetString11428(),StringTable.GetString8782(),StringTable.GetString4222()});
+            System.Collections.ObjectModel.ReadOnlyCollection<string> headers=new(new[]{StringTable.GetString8150(),StringTable.GetString11428(),StringTable.GetString8782(),StringTable.GetString4222()});
             // The column fractions add up to 1.0, so the table fills the whole width of the
             // rectangle.
-            ArrayReadOnlyList<float> widths=new(new[]{0.52f,0.1f,0.24f,0.14f});
+            System.Collections.ObjectModel.ReadOnlyCollection<float> widths=new(new[]{0.52f,0.1f,0.24f,0.14f});
             List<IReadOnlyList<string>> rows=new();
             rows.AddRange(Rows.Select(DelegateCache.AreaRowCells2??=DelegateCache.Instance.AreaRowCells));
-            ReurbPlans.DrawTable(canvas,rect,headers,widths,new ListReadOnlyView<IReadOnlyList<string>>(rows),ReurbPlans.CompactTextSize,false);
+            ReurbPlans.DrawTable(canvas,rect,headers,widths,new System.Collections.ObjectModel.ReadOnlyCollection<IReadOnlyList<string>>(rows),ReurbPlans.CompactTextSize,false);
         }
         internal StampSpec BuildStamp(string label)
         {

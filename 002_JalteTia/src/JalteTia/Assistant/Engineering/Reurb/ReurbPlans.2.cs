@@ -160,23 +160,23 @@ public static partial class ReurbPlans
             .ToList();
         // The summary rows come after the hit rows, each with an empty third cell to keep the
         // three-column shape.
-        sheet.Rows.Add(new ArrayReadOnlyList<string>(new[] {
+        sheet.Rows.Add(new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] {
             StringTable.Cfh(), ReurbMemorial.Meters(sheet.Registration.HitSum),
             string.Empty }));
-        sheet.Rows.Add(new ArrayReadOnlyList<string>(new[] {
+        sheet.Rows.Add(new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] {
             StringTable.CfI(), ReurbMemorial.Meters(sheet.Registration.NucleusArea),
             string.Empty }));
-        sheet.Rows.Add(new ArrayReadOnlyList<string>(new[] {
+        sheet.Rows.Add(new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] {
             StringTable.Cfi(), ReurbMemorial.Meters(sheet.Registration.Covered),
             string.Empty }));
-        sheet.Rows.Add(new ArrayReadOnlyList<string>(new[] {
+        sheet.Rows.Add(new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] {
             StringTable.CfJ(), ReurbMemorial.Meters(sheet.Registration.Without),
             string.Empty }));
         // Overlaps of 0.005 or less are treated as rounding noise and get no row. The same
         // threshold gates the overlap and uncovered notes below.
         if (sheet.Registration.Overlap > 0.005)
         {
-            sheet.Rows.Add(new ArrayReadOnlyList<string>(new[] {
+            sheet.Rows.Add(new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] {
                 StringTable.Cfj(), ReurbMemorial.Meters(sheet.Registration.Overlap),
                 string.Empty }));
         }
@@ -430,14 +430,14 @@ public static partial class ReurbPlans
         {
             Title = StringTable.CfP(),
             Sheet = sheet,
-            Rows = new ArrayReadOnlyList<IReadOnlyList<StampField>>(
+            Rows = new System.Collections.ObjectModel.ReadOnlyCollection<IReadOnlyList<StampField>>(
                 new IReadOnlyList<StampField>[] {
-                    new ArrayReadOnlyList<StampField>(new[] {
+                    new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[] {
                         new StampField(StringTable.bBi(), memorial.Subject, 2.2f),
                         new StampField(StringTable.bGX(),
                             ReurbMemorial.Meters(memorial.Area), 1f),
                     }),
-                    new ArrayReadOnlyList<StampField>(new[] {
+                    new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[] {
                         new StampField(StringTable.btI(),
                             OrPlaceholder(nucleus.Name), 1.4f),
                         new StampField(StringTable.Cfc(),
@@ -447,12 +447,12 @@ public static partial class ReurbPlans
                     }),
                     new SingleSequence<StampField>(
                         new StampField(StringTable.bHL(), memorial.System, 1f)),
-                    new ArrayReadOnlyList<StampField>(new[] {
+                    new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[] {
                         new StampField(StringTable.CfQ(), StringTable.Cfq(), 2.45f),
                         new StampField(StringTable.GetString237(),
                             ScaleText(scale), 0.55f),
                     }),
-                    new ArrayReadOnlyList<StampField>(new[] {
+                    new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[] {
                         new StampField(StringTable.CfR(), format, 0.5f),
                         new StampField(StringTable.atS(), info.Date, 0.8f),
                     }),

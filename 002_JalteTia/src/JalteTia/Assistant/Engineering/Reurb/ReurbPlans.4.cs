@@ -222,15 +222,15 @@ public static partial class ReurbPlans
         cells.AddRange(areaRows.Select(DelegateCache.Instance.AreaRowValues));
         // The column fractions add up to 1.0, so the four columns fill maxWidth exactly.
         DrawTable(canvas, new SKRect(left, tableTop, left + maxWidth, tableBottom),
-            new ArrayReadOnlyList<string>(new[]
+            new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[]
             {
                 Resources.StringTable.bAT(),
                 Resources.StringTable.CfU(),
                 Resources.StringTable.bGX(),
                 Resources.StringTable.aoF()
             }),
-            new ArrayReadOnlyList<float>(new[] { 0.52f, 0.1f, 0.24f, 0.14f }),
-            new ListReadOnlyView<IReadOnlyList<string>>(cells), 8.5f, false);
+            new System.Collections.ObjectModel.ReadOnlyCollection<float>(new[] { 0.52f, 0.1f, 0.24f, 0.14f }),
+            new System.Collections.ObjectModel.ReadOnlyCollection<IReadOnlyList<string>>(cells), 8.5f, false);
         y = tableBottom + Mm(4.0);
         DrawTitleBand(canvas, left, y, maxWidth, Resources.StringTable.Cfu());
         y += Mm(13.0);
@@ -270,12 +270,12 @@ public static partial class ReurbPlans
             }
         }
         StampSpec stamp = BuildStamp(nucleus, Resources.StringTable.CfC(),
-            new ArrayReadOnlyList<StampField>(new[]
+            new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[]
             {
                 new StampField(Resources.StringTable.btI(), OrPlaceholder(nucleus.Name), 2f),
                 new StampField(Resources.StringTable.bUf(), ReurbLists.Label(ReurbLists.Modalities, nucleus.Modality), 1f)
             }),
-            new ArrayReadOnlyList<StampField>(new[]
+            new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[]
             {
                 new StampField(Resources.StringTable.Cfc(), OrPlaceholder(perimeter?.Place ?? string.Empty), 1.4f),
                 new StampField(Resources.StringTable.CfD(),
@@ -297,17 +297,17 @@ public static partial class ReurbPlans
         => new()
         {
             Title = title,
-            Rows = new ArrayReadOnlyList<IReadOnlyList<StampField>>(new IReadOnlyList<StampField>[]
+            Rows = new System.Collections.ObjectModel.ReadOnlyCollection<IReadOnlyList<StampField>>(new IReadOnlyList<StampField>[]
             {
                 firstRow,
                 secondRow,
-                new ArrayReadOnlyList<StampField>(new[]
+                new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[]
                 {
                     new StampField(Resources.StringTable.bHL(), systemDescription, 3f),
                     new StampField(Resources.StringTable.GetString237(), ScaleText(scale), 1f),
                     new StampField(Resources.StringTable.CfR(), sheet, 0.7f)
                 }),
-                new ArrayReadOnlyList<StampField>(new[]
+                new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[]
                 {
                     new StampField(Resources.StringTable.CfQ(), Resources.StringTable.Cfq(), 3f),
                     new StampField(Resources.StringTable.atS(), date, 1.7f)
@@ -406,12 +406,12 @@ public static partial class ReurbPlans
         // Text and stamps are enlarged on pages wider than the lot page.
         float num = pageSize.Width > LotPage.Width ? 1.35f : 1f;
         StampSpec stampSpec = BuildStamp(reurbNucleus, Resources.StringTable.Cfd(),
-            new ArrayReadOnlyList<StampField>(new[]
+            new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[]
             {
                 new StampField(Resources.StringTable.btI(), OrPlaceholder(reurbNucleus.Name), 2f),
                 new StampField(Resources.StringTable.bUf(), ReurbLists.Label(ReurbLists.Modalities, reurbNucleus.Modality), 1f)
             }),
-            new ArrayReadOnlyList<StampField>(new[]
+            new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[]
             {
                 new StampField(Resources.StringTable.Cfc(), OrPlaceholder(reurbNucleus.Municipality) + ((reurbNucleus.State.Trim().Length > 0) ? (Resources.StringTable.GetString916() + reurbNucleus.State.Trim()) : string.Empty), 1.3f),
                 new StampField(Resources.StringTable.bYX(), (list.Count == 0) ? Resources.StringTable.Cfw() : (ReurbText.Count(report.Hits.Count, Resources.StringTable.CfE(), Resources.StringTable.Cfe(), true) + Resources.StringTable.CfF()), 1.7f)

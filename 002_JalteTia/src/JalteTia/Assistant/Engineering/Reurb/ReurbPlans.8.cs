@@ -88,7 +88,7 @@ public static partial class ReurbPlans
         // The offset is at least 50 mm in drawing units, or 0.4 % of the lot's size (the square
         // root of its area) when that is larger.
         context.Offset = Math.Max(0.05 / context.Scene.MetersPerUnit, size * 0.004);
-        context.Rings = context.Scene.Neighbors.Select(d => d.Outline).ToList();
+        context.Rings = context.Scene.Neighbors.Select(d => d.Outline.Vertices).ToList();
         for (int index = 0; index < edges.Count; index++)
         {
             LotEdge edge = edges[index];

@@ -8,7 +8,7 @@ using NetTopologySuite.Operation.Overlay;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Editor.Lots;
-using Epx = Localization.StringTable;
+using Epx = global::Localization.StringTable;
 using Geometry = NetTopologySuite.Geometries.Geometry;
 
 /// <summary>

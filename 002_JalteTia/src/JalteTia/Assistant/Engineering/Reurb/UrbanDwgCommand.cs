@@ -24,6 +24,12 @@ public sealed class UrbanDwgCommand : EditorCommand
     /// <summary>The file written by the last run.</summary>
     public static IReadOnlyList<string> LastFiles { get; private set; } = [];
 
+    public override Task RunAsync(EditorSession session)
+    {
+        LastFiles = Write(session.Document, false, session.Ui.WriteLine);
+        return Task.CompletedTask;
+    }
+
     /// <summary>Writes the active urban scene's DWG and returns its path (empty: none).</summary>
     public static IReadOnlyList<string> Write(Document d, bool forRegistry, Action<string> say)
     {

@@ -80,7 +80,7 @@ public sealed class SigefParcelPlan
                               .GroupBy(c => c.Code, StringComparer.OrdinalIgnoreCase)
                               .Select(g => g.First()));
             // Handed out behind a read-only view so callers cannot add to or drop from the list.
-            return new ListReadOnlyView<SigefVertexConflict>(d);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<SigefVertexConflict>(d);
         }
     }
 }

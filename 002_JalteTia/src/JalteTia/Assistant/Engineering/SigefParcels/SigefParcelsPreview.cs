@@ -206,7 +206,7 @@ public static class SigefParcelsPreview
             // Area is measured in screen pixels, not plan units. Because the view is uniformly
             // scaled, the ordering is the same either way, and the smallest containing parcel
             // wins, so a parcel nested inside another one can be picked.
-            double area = Math.Abs(GeometryOps.SignedArea(new ListReadOnlyView<Vector3d>(probe)));
+            double area = Math.Abs(GeometryOps.SignedArea(new System.Collections.ObjectModel.ReadOnlyCollection<Vector3d>(probe)));
             if (area < bestArea) { best = i; bestArea = area; }
         }
         return best;

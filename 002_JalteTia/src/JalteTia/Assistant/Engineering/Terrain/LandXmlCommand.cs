@@ -34,7 +34,7 @@ public sealed class LandXmlCommand(bool import) : EditorCommand
         {
             var path = await TerrainFileInput.PathAsync(
                 s, Localization.StringTable.GetString16239(), Localization.StringTable.GetString16240(),
-                new ArrayReadOnlyList<string>(new[] { Localization.StringTable.GetString16241(), Localization.StringTable.GetString16242() }));
+                new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] { Localization.StringTable.GetString16241(), Localization.StringTable.GetString16242() }));
             // A null path means the prompt was cancelled, so the command stops before any file is
             // read.
             if (path is null) return;

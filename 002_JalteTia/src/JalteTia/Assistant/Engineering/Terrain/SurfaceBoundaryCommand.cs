@@ -19,7 +19,7 @@ public sealed class SurfaceBoundaryCommand : EditorCommand
 
     public override string LocalName => StringTable.CommandLocalName();
 
-    public override IReadOnlyList<string> Aliases => new ArrayReadOnlyList<string>(new[] { StringTable.CommandAlias(), StringTable.CommandShortAlias() });
+    public override IReadOnlyList<string> Aliases => new System.Collections.ObjectModel.ReadOnlyCollection<string>(new[] { StringTable.CommandAlias(), StringTable.CommandShortAlias() });
 
     public override string Description => StringTable.CommandDescription();
 

@@ -1,14 +1,11 @@
 using JalteTia.Core.Terrain;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.IO;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
-using JalteTia.Core.Model.Queries;
 using JalteTia.Core.Terrain;
 using JalteTia.Editor.Commands;
 using JalteTia.Editor;
-using static JalteTia.Core.SelectionPaint.SelectionPaintManager;
 
 namespace JalteTia.Assistant.Engineering.Terrain;
 

@@ -6,7 +6,7 @@ namespace JalteTia.Assistant.Engineering.Terrain;
 public static class TerrainCommands
 {
     // Surface analysis and visualization share one command per mode.
-    private static readonly IReadOnlyList<EditorCommand> all = new ArrayReadOnlyList<EditorCommand>(new EditorCommand[]
+    private static readonly IReadOnlyList<EditorCommand> all = new System.Collections.ObjectModel.ReadOnlyCollection<EditorCommand>(new EditorCommand[]
     {
         new CreateSurfaceCommand(),
         new SurfaceFromDemCommand(),

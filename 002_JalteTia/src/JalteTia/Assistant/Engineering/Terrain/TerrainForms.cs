@@ -62,7 +62,7 @@ public static class TerrainForms
             Label = "Grupos",
             Kind = JalteTia.Editor.Input.FormFieldKind.TextList,
             Value = string.Join('\n', p.Groups.Where(static g => g != StringTable.ByR())),
-            Options = new ListReadOnlyView<JalteTia.Editor.Input.FormOption>([.. PointGroups.All(d).Where(static g => !g.IsAll).Select(static g => new JalteTia.Editor.Input.FormOption(g.Name, PointGroups.Label(g)))]),
+            Options = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormOption>([.. PointGroups.All(d).Where(static g => !g.IsAll).Select(static g => new JalteTia.Editor.Input.FormOption(g.Name, PointGroups.Label(g)))]),
             Tab = tab,
             Section = section,
             EnabledBy = "fonte=grupos"
@@ -200,7 +200,7 @@ public static class TerrainForms
         {
             Key = "suavizar", Label = "Curvas", Kind = JalteTia.Editor.Input.FormFieldKind.Choice,
             Value = sty.Smooth ? "Suavizadas" : "Retas",
-            Options = new ArrayReadOnlyList<JalteTia.Editor.Input.FormOption>(
+            Options = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormOption>(
             [
                 new JalteTia.Editor.Input.FormOption("Suavizadas", "Suavizadas"),
                 new JalteTia.Editor.Input.FormOption("Retas", "Retas")
@@ -268,7 +268,7 @@ public static class TerrainForms
         fields.AddRange(TerrainForms.SourceFields(d, new JalteTia.Core.Terrain.TerrainPointSource { Groups = new SingleSequence<string>(StringTable.ByR()) }, string.Empty, "Definição"));
         fields.AddRange(TerrainForms.StyleFields(new(), new() { AutoContours = true }, string.Empty, false));
         fields.AddRange(TerrainForms.ReferenceFields(TerrainSheet.Suggest(d, new JalteTia.Core.Terrain.TerrainDefinition() { Name = suggestedName, Points = new JalteTia.Core.Terrain.TerrainPointSource() }, System.DateTime.Now), string.Empty, null));
-        r.Fields = new ListReadOnlyView<JalteTia.Editor.Input.FormField>(fields);
+        r.Fields = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormField>(fields);
         // The name must be non-empty and unused; then the source fields are checked.
         r.Validate = v => v.Text("nome").Length == 0 ? "informe o nome"
             : TerrainSurfaces.Find(d, v.Text("nome")) is not null ? $"\"{v.Text("nome")}\" já existe — escolha outro nome"
@@ -732,7 +732,7 @@ public static class TerrainForms
                 ? !removeOther : !removeStandard;
             var remained = new System.Collections.Generic.List<JalteTia.Core.Terrain.TerrainBreakline>();
             remained.AddRange(def.Breaklines.Where(RemoveBrkline));
-            def2 = def2 with { Breaklines = new ListReadOnlyView<JalteTia.Core.Terrain.TerrainBreakline>(remained) };
+            def2 = def2 with { Breaklines = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Core.Terrain.TerrainBreakline>(remained) };
         }
 
         // Geometria e recortes
@@ -913,7 +913,7 @@ public static class TerrainForms
                 // The insert is registered with the transaction before its app data changes, so
                 // the change is part of the undo step.
                 transaction.Modify(insert, session.Document.ModelSpace);
-                ((JalteTia.Core.Entities.Entity)insert).SetAppData("terrain.view", (view with { Surfaces = new ListReadOnlyView<string>([.. view.Surfaces.Select(o => string.Equals(o, oldName, System.StringComparison.OrdinalIgnoreCase) ? newName : o)]) }).ToJson());
+                ((JalteTia.Core.Entities.Entity)insert).SetAppData("terrain.view", (view with { Surfaces = new System.Collections.ObjectModel.ReadOnlyCollection<string>([.. view.Surfaces.Select(o => string.Equals(o, oldName, System.StringComparison.OrdinalIgnoreCase) ? newName : o)]) }).ToJson());
             }
         }
     }
@@ -953,7 +953,7 @@ public static class TerrainForms
                     "nome", Label = "Nome da superfície", Value = suggestedName, Section = "Ortofoto" },
             new() { Key =
                     "rasterKind", Label = "Tipo", Kind = JalteTia.Editor.Input.FormFieldKind.Choice, Value =
-                    StringTable.Xk(), Options = new ArrayReadOnlyList<JalteTia.Editor.Input.FormOption>([
+                    StringTable.Xk(), Options = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormOption>([
                         new JalteTia.Editor.Input.FormOption(StringTable.Xk(), k == JalteTia.Core.Raster.DemKind.DtmBareEarth ? "Solo nu (DTM)" : k == JalteTia.Core.Raster.DemKind.DsmElevation ? StringTable.bnq() : "Automático"),
                         new JalteTia.Editor.Input.FormOption(StringTable.aRz(), StringTable.bNH()), new JalteTia.Editor.Input.FormOption(StringTable.aRZ(), StringTable.bNh())
                     ]), Section = "Ortofoto"
@@ -1018,7 +1018,7 @@ public static class TerrainForms
             Label = title,
             Kind = JalteTia.Editor.Input.FormFieldKind.TextList,
             Value = string.Join('\n', surfaces),
-            Options = new ListReadOnlyView<JalteTia.Editor.Input.FormOption>([.. surfaces.Select(static o => new JalteTia.Editor.Input.FormOption(o, o))]),
+            Options = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormOption>([.. surfaces.Select(static o => new JalteTia.Editor.Input.FormOption(o, o))]),
             Tip =
                 "Originais do documento e superfícies secundárias embutidas."
         };
@@ -1065,7 +1065,7 @@ public static class TerrainForms
         fields.Add(new JalteTia.Editor.Input.FormField { Key = "exagero", Label = "Exagero vertical", Kind = JalteTia.Editor.Input.FormFieldKind.Number, Value =
                 long_ ? StringTable.bhO() : StringTable.aLU(), Unit = StringTable.Lp(), Minimum = 0.1, Maximum = 100, Step = 1, Decimals = 1, Section = StringTable.UA(), Tip = StringTable.bnW() });
         fields.Add(new JalteTia.Editor.Input.FormField { Key = "format", Label = StringTable.bKi(), Kind = JalteTia.Editor.Input.FormFieldKind.Choice, Value =
-                StringTable.bnw(), Options = new ArrayReadOnlyList<JalteTia.Editor.Input.FormOption>([new JalteTia.Editor.Input.FormOption(StringTable.bnw(), StringTable.bnX()), new JalteTia.Editor.Input.FormOption(StringTable.bKj(), StringTable.bnx())]), Section = StringTable.UA() });
+                StringTable.bnw(), Options = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormOption>([new JalteTia.Editor.Input.FormOption(StringTable.bnw(), StringTable.bnX()), new JalteTia.Editor.Input.FormOption(StringTable.bKj(), StringTable.bnx())]), Section = StringTable.UA() });
 
         return new JalteTia.Editor.Input.FormRequest
         {
@@ -1095,7 +1095,7 @@ public static class TerrainForms
         System.Collections.Generic.List<JalteTia.Editor.Input.FormOption> options = [.. surfaces.Select(static o => new JalteTia.Editor.Input.FormOption(o, o))];
         System.Collections.Generic.List<JalteTia.Editor.Input.FormField> fields =
         [
-            new() { Key = "fonte", Label = "Cálculo", Kind = JalteTia.Editor.Input.FormFieldKind.Choice, Value = surfaces.Count > 1 ? "superficies" : "topografica", Options = new ArrayReadOnlyList<JalteTia.Editor.Input.FormOption>(
+            new() { Key = "fonte", Label = "Cálculo", Kind = JalteTia.Editor.Input.FormFieldKind.Choice, Value = surfaces.Count > 1 ? "superficies" : "topografica", Options = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormOption>(
                     [
                         new JalteTia.Editor.Input.FormOption("superficies", "Entre duas superfícies"),
                         new JalteTia.Editor.Input.FormOption("topografica", "Relativa a uma cota"), new JalteTia.Editor.Input.FormOption("hidrologia", "Terraplenagem hidrológica"),
