@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using JalteTia.Assistant.Protocol;
 
 namespace JalteTia.Assistant.GallebexCode;
 

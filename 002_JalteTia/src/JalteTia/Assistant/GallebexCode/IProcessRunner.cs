@@ -27,9 +27,9 @@ public interface IStreamingProcess : IAsyncDisposable
     /// buffered while the reading side waits.</summary>
     Task WriteLineAsync(string line);
 
-    /// <summary>Reads the next standard output line, or the empty string at the end of the
+    /// <summary>Reads the next standard output line, or null at the end of the
     /// stream (the process closed).</summary>
-    Task<string> ReadLineAsync(CancellationToken cancellationToken);
+    Task<string?> ReadLineAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Standard error so far — for diagnostics after the process stops.</summary>
     string ErrorText { get; }

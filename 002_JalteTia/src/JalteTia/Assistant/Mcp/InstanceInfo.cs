@@ -43,7 +43,7 @@ public sealed record InstanceInfo
 
     /// <summary>The pipe name a given process serves on.</summary>
     public static string PipeName(int processId)
-        => StringTable.GetString902() + processId.ToString(CultureInfo.InvariantCulture);
+        => PipePrefix + processId.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>Default folder the advertisements live in.</summary>
     public static string DefaultFolder()
@@ -107,7 +107,7 @@ public sealed record InstanceInfo
                 // A pid of zero or less, or a pipe without the expected prefix, is never offered,
                 // even if the process it names is running.
                 if (info is not null && info.ProcessId > 0
-                    && info.Pipe.StartsWith(StringTable.GetString902(), StringComparison.Ordinal) && isAlive(info.ProcessId))
+                    && info.Pipe.StartsWith(PipePrefix, StringComparison.Ordinal) && isAlive(info.ProcessId))
                     found.Add(info);
             }
             catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
@@ -157,7 +157,7 @@ public sealed record InstanceInfo
                     // name is deleted even when its content is valid, so two files cannot
                     // advertise the same pid.
                     ours = info is not null && info.ProcessId > 0
-                        && info.Pipe.StartsWith(StringTable.GetString902(), StringComparison.Ordinal)
+                        && info.Pipe.StartsWith(PipePrefix, StringComparison.Ordinal)
                         && Path.GetFileNameWithoutExtension(file)
                             == info.ProcessId.ToString(CultureInfo.InvariantCulture)
                         && isOurs(info.ProcessId);

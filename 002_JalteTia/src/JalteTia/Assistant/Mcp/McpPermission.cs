@@ -14,6 +14,8 @@ public enum ToolKind
     Files,
 
     Ask,
+    /// <summary>Edits entities of the drawing in place.</summary>
+    Edit,
 }
 
 public enum ToolLevel
@@ -21,4 +23,8 @@ public enum ToolLevel
     Ok,
     Warning,
     Error,
+    /// <summary>A plain result (the outcome's default).</summary>
+    Normal,
+    /// <summary>A change the tool made to the drawing.</summary>
+    Work,
 }

@@ -6,18 +6,6 @@ using System.Threading.Tasks;
 
 namespace JalteTia.Assistant.Mcp.Remote;
 
-/// <summary>
-/// Off means no connection; Refused means the remote side rejected it.
-/// </summary>
-public enum RemoteBridgeState
-{
-    Off,
-    Connecting,
-    Connected,
-    Waiting,
-    Refused,
-}
-
 public interface IRemoteSocketConnector
 {
     /// <summary>
