@@ -32,5 +32,23 @@ public enum SetupStage
     Ready,
 
     /// <summary>A step ended with an error.</summary>
-    Failed
+    Failed,
+
+    /// <summary>Nothing checked yet (before the first refresh).</summary>
+    Idle,
+
+    /// <summary>The installer ended with an error.</summary>
+    InstallFailed,
+
+    /// <summary>The account reached its usage limit.</summary>
+    LimitReached,
+
+    /// <summary>Ready, but a check reported a warning.</summary>
+    ReadyWithWarnings,
+
+    /// <summary>The account signed out.</summary>
+    SignedOut,
+
+    /// <summary>Signing in.</summary>
+    SigningIn
 }
