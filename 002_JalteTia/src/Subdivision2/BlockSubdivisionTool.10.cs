@@ -75,12 +75,12 @@ internal static partial class BlockSubdivisionTool
 
     private sealed record AllocationLine(string Description, double Area);
 
-    private static double ReadAttributeDouble(string key, double fallback, ref BlockAttributeContext context)
+    private static double ReadDoubleOrDefault(string key, double fallback, ref BlockAttributeContext context)
     {
         // A missing key and unparsable text both fall back, so callers cannot tell them apart.
         // Parsing uses the invariant culture, so "2.5" reads the same under any locale and "2,5"
         // is rejected.
-        if (!context.der.TryGetValue(key, out var text) ||
+        if (!context.attributes.TryGetValue(key, out var text) ||
             !double.TryParse(text, System.Globalization.NumberStyles.Float, Invariant, out double value))
         {
             return fallback;

@@ -15,7 +15,6 @@ using JalteTia.Assistant.Mcp;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
-using JalteTia.Core.Model.Collections;
 using JalteTia.Core.Model.Editing;
 
 namespace Subdivision2 {

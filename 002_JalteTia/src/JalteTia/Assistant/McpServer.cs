@@ -5,7 +5,6 @@ using AreaTracing;
 using Localization;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.Scheduling;
 using JalteTia.Editor.Lots;
 using JalteTia.Geo.Points;
 
