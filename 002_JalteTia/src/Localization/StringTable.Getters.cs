@@ -1,4 +1,4 @@
-// Getters the assistant and tool files use and no table holds (the table's data and decoder are not in the source); each returns its own name.
+// Getters the assistant and tool files use and no table holds (the table's data and decoder are not in the source); each returns its own name. Those Engineering also uses stand in StringTable.Engineering.cs.
 namespace Localization;
 
 internal partial class StringTable
@@ -47,7 +47,6 @@ internal partial class StringTable
     public static string AxisWidthInvalid() => nameof(AxisWidthInvalid);
     public static string BDx() => nameof(BDx);
     public static string BIP() => nameof(BIP);
-    public static string BTC() => nameof(BTC);
     public static string BWc() => nameof(BWc);
     public static string BadFrontHint() => nameof(BadFrontHint);
     public static string Bes() => nameof(Bes);
@@ -411,8 +410,6 @@ internal partial class StringTable
     public static string GetString1033() => nameof(GetString1033);
     public static string GetString1034() => nameof(GetString1034);
     public static string GetString1035() => nameof(GetString1035);
-    public static string GetString10420() => nameof(GetString10420);
-    public static string GetString10421() => nameof(GetString10421);
     public static string GetString1051() => nameof(GetString1051);
     public static string GetString1056() => nameof(GetString1056);
     public static string GetString1057() => nameof(GetString1057);
@@ -1424,6 +1421,7 @@ internal partial class StringTable
     public static string GetString2365() => nameof(GetString2365);
     public static string GetString2366() => nameof(GetString2366);
     public static string GetString2367() => nameof(GetString2367);
+    public static string GetString2368() => nameof(GetString2368);
     public static string GetString2369() => nameof(GetString2369);
     public static string GetString2370() => nameof(GetString2370);
     public static string GetString2371() => nameof(GetString2371);
@@ -1444,7 +1442,6 @@ internal partial class StringTable
     public static string GetString2387() => nameof(GetString2387);
     public static string GetString2388() => nameof(GetString2388);
     public static string GetString2389() => nameof(GetString2389);
-    public static string GetString239() => nameof(GetString239);
     public static string GetString2390() => nameof(GetString2390);
     public static string GetString2391() => nameof(GetString2391);
     public static string GetString2392() => nameof(GetString2392);
@@ -1491,7 +1488,6 @@ internal partial class StringTable
     public static string GetString26() => nameof(GetString26);
     public static string GetString260() => nameof(GetString260);
     public static string GetString2601() => nameof(GetString2601);
-    public static string GetString2608() => nameof(GetString2608);
     public static string GetString2609() => nameof(GetString2609);
     public static string GetString262() => nameof(GetString262);
     public static string GetString264() => nameof(GetString264);
@@ -1585,6 +1581,7 @@ internal partial class StringTable
     public static string GetString2812() => nameof(GetString2812);
     public static string GetString2813() => nameof(GetString2813);
     public static string GetString2814() => nameof(GetString2814);
+    public static string GetString2815() => nameof(GetString2815);
     public static string GetString2816() => nameof(GetString2816);
     public static string GetString2817() => nameof(GetString2817);
     public static string GetString2818() => nameof(GetString2818);
@@ -1610,6 +1607,7 @@ internal partial class StringTable
     public static string GetString2886() => nameof(GetString2886);
     public static string GetString2887() => nameof(GetString2887);
     public static string GetString2911() => nameof(GetString2911);
+    public static string GetString2937() => nameof(GetString2937);
     public static string GetString2960() => nameof(GetString2960);
     public static string GetString2980() => nameof(GetString2980);
     public static string GetString2997() => nameof(GetString2997);
@@ -1761,6 +1759,7 @@ internal partial class StringTable
     public static string GetString3207() => nameof(GetString3207);
     public static string GetString3212() => nameof(GetString3212);
     public static string GetString3215() => nameof(GetString3215);
+    public static string GetString3222() => nameof(GetString3222);
     public static string GetString3225() => nameof(GetString3225);
     public static string GetString3226() => nameof(GetString3226);
     public static string GetString3227() => nameof(GetString3227);
@@ -1784,8 +1783,6 @@ internal partial class StringTable
     public static string GetString3245() => nameof(GetString3245);
     public static string GetString3246() => nameof(GetString3246);
     public static string GetString3247() => nameof(GetString3247);
-    public static string GetString3258() => nameof(GetString3258);
-    public static string GetString3283() => nameof(GetString3283);
     public static string GetString3294() => nameof(GetString3294);
     public static string GetString3295() => nameof(GetString3295);
     public static string GetString3296() => nameof(GetString3296);
@@ -1813,6 +1810,7 @@ internal partial class StringTable
     public static string GetString3333() => nameof(GetString3333);
     public static string GetString3336() => nameof(GetString3336);
     public static string GetString3338() => nameof(GetString3338);
+    public static string GetString3348() => nameof(GetString3348);
     public static string GetString3349() => nameof(GetString3349);
     public static string GetString3354() => nameof(GetString3354);
     public static string GetString3366() => nameof(GetString3366);
@@ -2099,7 +2097,6 @@ internal partial class StringTable
     public static string GetString4331() => nameof(GetString4331);
     public static string GetString4332() => nameof(GetString4332);
     public static string GetString4333() => nameof(GetString4333);
-    public static string GetString4334() => nameof(GetString4334);
     public static string GetString4335() => nameof(GetString4335);
     public static string GetString4336() => nameof(GetString4336);
     public static string GetString4337() => nameof(GetString4337);
@@ -2410,7 +2407,6 @@ internal partial class StringTable
     public static string GetString758() => nameof(GetString758);
     public static string GetString759() => nameof(GetString759);
     public static string GetString761() => nameof(GetString761);
-    public static string GetString762() => nameof(GetString762);
     public static string GetString765() => nameof(GetString765);
     public static string GetString766() => nameof(GetString766);
     public static string GetString767() => nameof(GetString767);
@@ -2566,6 +2562,7 @@ internal partial class StringTable
     public static string GetString886() => nameof(GetString886);
     public static string GetString887() => nameof(GetString887);
     public static string GetString888() => nameof(GetString888);
+    public static string GetString889() => nameof(GetString889);
     public static string GetString890() => nameof(GetString890);
     public static string GetString891() => nameof(GetString891);
     public static string GetString892() => nameof(GetString892);
@@ -2576,7 +2573,6 @@ internal partial class StringTable
     public static string GetString897() => nameof(GetString897);
     public static string GetString900() => nameof(GetString900);
     public static string GetString901() => nameof(GetString901);
-    public static string GetString902() => nameof(GetString902);
     public static string GetString904() => nameof(GetString904);
     public static string GetString905() => nameof(GetString905);
     public static string GetString906() => nameof(GetString906);
@@ -2669,7 +2665,6 @@ internal partial class StringTable
     public static string JoinUndo() => nameof(JoinUndo);
     public static string KQ() => nameof(KQ);
     public static string KS() => nameof(KS);
-    public static string KindKey() => nameof(KindKey);
     public static string Kj() => nameof(Kj);
     public static string Kk() => nameof(Kk);
     public static string Kr() => nameof(Kr);
@@ -2724,7 +2719,6 @@ internal partial class StringTable
     public static string LotsFromText() => nameof(LotsFromText);
     public static string LotsKey() => nameof(LotsKey);
     public static string LotsStep() => nameof(LotsStep);
-    public static string MN() => nameof(MN);
     public static string MaritalStatusKey() => nameof(MaritalStatusKey);
     public static string MatchDescription() => nameof(MatchDescription);
     public static string MatchResultPrefix() => nameof(MatchResultPrefix);
@@ -2787,6 +2781,7 @@ internal partial class StringTable
     public static string PL() => nameof(PL);
     public static string PM() => nameof(PM);
     public static string PN() => nameof(PN);
+    public static string PO() => nameof(PO);
     public static string PP() => nameof(PP);
     public static string PQ() => nameof(PQ);
     public static string PR() => nameof(PR);
@@ -2860,7 +2855,6 @@ internal partial class StringTable
     public static string PolarArrayKind() => nameof(PolarArrayKind);
     public static string PolarCountTooSmall() => nameof(PolarCountTooSmall);
     public static string PositionKey() => nameof(PositionKey);
-    public static string Pp() => nameof(Pp);
     public static string Pr() => nameof(Pr);
     public static string PresetArgument() => nameof(PresetArgument);
     public static string PresetKey() => nameof(PresetKey);
@@ -3436,7 +3430,6 @@ internal partial class StringTable
     public static string aCG() => nameof(aCG);
     public static string aCH() => nameof(aCH);
     public static string aCI() => nameof(aCI);
-    public static string aCN() => nameof(aCN);
     public static string aCa() => nameof(aCa);
     public static string aCb() => nameof(aCb);
     public static string aCc() => nameof(aCc);
@@ -3448,7 +3441,6 @@ internal partial class StringTable
     public static string aDh() => nameof(aDh);
     public static string aEP() => nameof(aEP);
     public static string aET() => nameof(aET);
-    public static string aEU() => nameof(aEU);
     public static string aEV() => nameof(aEV);
     public static string aEW() => nameof(aEW);
     public static string aEX() => nameof(aEX);
@@ -4203,7 +4195,6 @@ internal partial class StringTable
     public static string cmz() => nameof(cmz);
     public static string dU() => nameof(dU);
     public static string dV() => nameof(dV);
-    public static string du() => nameof(du);
     public static string eA() => nameof(eA);
     public static string eC() => nameof(eC);
     public static string eD() => nameof(eD);
@@ -4223,7 +4214,6 @@ internal partial class StringTable
     public static string ep() => nameof(ep);
     public static string eq() => nameof(eq);
     public static string er() => nameof(er);
-    public static string ev() => nameof(ev);
     public static string fa() => nameof(fa);
     public static string fl() => nameof(fl);
     public static string gA() => nameof(gA);
@@ -4245,7 +4235,6 @@ internal partial class StringTable
     public static string kj() => nameof(kj);
     public static string kk() => nameof(kk);
     public static string ku() => nameof(ku);
-    public static string lA() => nameof(lA);
     public static string lI() => nameof(lI);
     public static string lR() => nameof(lR);
     public static string lV() => nameof(lV);
@@ -4256,13 +4245,11 @@ internal partial class StringTable
     public static string mM() => nameof(mM);
     public static string mU() => nameof(mU);
     public static string mV() => nameof(mV);
-    public static string mW() => nameof(mW);
     public static string mX() => nameof(mX);
     public static string mZ() => nameof(mZ);
     public static string mc() => nameof(mc);
     public static string me() => nameof(me);
     public static string my() => nameof(my);
-    public static string nG() => nameof(nG);
     public static string nJ() => nameof(nJ);
     public static string np() => nameof(np);
     public static string nw() => nameof(nw);
@@ -4283,7 +4270,6 @@ internal partial class StringTable
     public static string on() => nameof(on);
     public static string oo() => nameof(oo);
     public static string op() => nameof(op);
-    public static string oq() => nameof(oq);
     public static string ot() => nameof(ot);
     public static string ou() => nameof(ou);
     public static string ov() => nameof(ov);
