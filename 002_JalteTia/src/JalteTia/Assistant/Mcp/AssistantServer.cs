@@ -89,6 +89,11 @@ public sealed class AssistantServer : IAsyncDisposable
     /// <summary>Creates one pipe instance reachable only by the current user.</summary>
     public static NamedPipeServerStream CreatePipe(string name, bool first = false)
     {
+        // Elsewhere than Windows the pipe is a Unix socket in the user's temporary folder, which
+        // carries no access list of its own.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous | (first ? PipeOptions.FirstPipeInstance : PipeOptions.None));
         var security = new PipeSecurity();
         // Protecting the ACL drops inherited entries, so only the rules added below apply to this
         // pipe.
