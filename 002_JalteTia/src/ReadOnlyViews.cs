@@ -5,3 +5,7 @@ using System.Collections.ObjectModel;
 internal sealed class ReadOnlyListView<T>(List<T> list) : ReadOnlyCollection<T>(list);
 
 internal sealed class ReadOnlyArray<T>(T[] items) : ReadOnlyCollection<T>(items);
+
+internal sealed class SingleItemList<T>(T item) : ReadOnlyCollection<T>([item]);
+
+internal sealed class SingleItemSequence<T>(T item) : ReadOnlyCollection<T>([item]);

@@ -4,6 +4,11 @@ using JalteTia.Core.Model;
 
 namespace AreaTracing;
 
+/// <summary>One attribute of a title block: its tag, prompt and default, where it sits (mm), its
+/// height and alignment, and whether it is hidden.</summary>
+internal sealed record TextPromptSpec(string Tag, string Prompt, string Default, double X, double Y, double Height,
+    TextHorizontalAlignment Align, bool Invisible);
+
 internal sealed record TitleBlockDefinition(
     string Name, string Description,
     IReadOnlyList<TextPromptSpec> Attributes,

@@ -102,7 +102,7 @@ internal static partial class BlockSubdivisionTool
         return polygon.Area / Math.Max(1e-9, width * height);
     }
 
-    private static JalteTia.Core.Entities.Text CreateText(string value, JalteTia.Core.Geometry.Vector3d position,
+    private static JalteTia.Core.Entities.Text CreateStyledText(string value, JalteTia.Core.Geometry.Vector3d position,
         JalteTia.Core.Entities.TextHorizontalAlignment alignment, double height,
         ref BlockSubdivisionTool.DrawingState state)
     {

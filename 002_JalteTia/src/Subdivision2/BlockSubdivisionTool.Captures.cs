@@ -1,3 +1,6 @@
+using JalteTia.Core.Model;
+using JalteTia.Editor;
+
 namespace Subdivision2;
 
 internal static partial class BlockSubdivisionTool
@@ -6,5 +9,13 @@ internal static partial class BlockSubdivisionTool
     private struct BlockAttributeContext
     {
         public Dictionary<string, string> attributes;
+    }
+
+    // What every text of a drawn table shares: its layer, its style and the session that measures it.
+    internal struct DrawingState
+    {
+        public Layer CurrentLayer;
+        public TextStyle ActiveTextStyle;
+        public EditorSession Editor2;
     }
 }

@@ -14,6 +14,7 @@ using JalteTia.Editor;
 using JalteTia.Editor.Lots;
 using Point = NetTopologySuite.Geometries.Point;
 using Polygon = NetTopologySuite.Geometries.Polygon;
+using Dimension = JalteTia.Core.Entities.Dimension;
 
 namespace Subdivision2;
 

@@ -464,7 +464,7 @@ internal static partial class PolylineTools
 	}
 
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-	private partial struct LabelPlacementState : System.Runtime.CompilerServices.IAsyncStateMachine
+	private partial struct LabelPlacementState // fields of the state machine the decompiler left beside ApplyToPolygonAsync (PolylineTools.11.cs), which is its plain form
 	{
 		public int State;
 		public System.Runtime.CompilerServices.AsyncTaskMethodBuilder Builder;

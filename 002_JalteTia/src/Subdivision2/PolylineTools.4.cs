@@ -14,6 +14,7 @@ using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Editor.Lots;
+using Point = NetTopologySuite.Geometries.Point;
 
 namespace Subdivision2;
 

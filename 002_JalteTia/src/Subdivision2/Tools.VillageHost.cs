@@ -13,6 +13,7 @@ using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
+using Point = NetTopologySuite.Geometries.Point;
 
 namespace Subdivision2;
 

@@ -1,0 +1,57 @@
+using System.Text.Json.Nodes;
+using JalteTia.Assistant.Mcp;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
+using JalteTia.Editor;
+using JalteTia.Editor.Input;
+using Localization;
+
+namespace JalteTia.Assistant.Tests;
+
+/// <summary>The MCP tool list the engine offers, and one draw_line call from the model changing
+/// the open drawing as one undo step.</summary>
+public sealed class AssistantEngineTests
+{
+    private sealed class Host(Document document) : IAssistantHost
+    {
+        public List<AssistantActivity> Reports { get; } = [];
+        public Task<T> InvokeAsync<T>(Func<Task<T>> work) => work();
+        public Document? Document => document;
+        public string DocumentName => "test";
+        public bool IsCommandActive => false;
+        public AssistantMode Mode => AssistantMode.ApplyDirectly;
+        public EditorSession CreateSession(IEditorUi ui) => new(document, ui, () => null, null);
+        public byte[] RenderPng(int width, int height, BoundingBox3d? area) => [];
+        public (int Width, int Height) ViewSize => (800, 600);
+        public void ZoomTo(BoundingBox3d area) { }
+        public Task<ApprovalDecision> RequestApprovalAsync(ApprovalRequest request, CancellationToken cancellationToken) =>
+            Task.FromResult(ApprovalDecision.Approve);
+        public void Report(AssistantActivity activity) => Reports.Add(activity);
+        public IReadOnlyList<Entity> Selection => [];
+    }
+
+    [Fact]
+    public async Task ToolListAndDrawLineChangeTheDocument()
+    {
+        var document = new Document();
+        var host = new Host(document);
+        var engine = new AssistantEngine(host);
+
+        // Without file services or dialogs, the file and asking tools are not offered.
+        var offered = engine.AvailableTools.ToList();
+        Assert.Contains(offered, t => t.Name == StringTable.GetString416());
+        Assert.DoesNotContain(offered, t => t.Kind is ToolKind.Files or ToolKind.Ask);
+
+        var outcome = await engine.CallForModelAsync(StringTable.GetString416(),
+            new JsonObject { [StringTable.GetString224()] = new JsonArray(new JsonArray(0, 0), new JsonArray(10, 0)) },
+            CancellationToken.None);
+
+        Assert.False(outcome.IsError, outcome.Text);
+        var line = Assert.IsType<Line>(Assert.Single(document.CurrentSpace.Entities));
+        Assert.Equal(10, line.End.X, 6);
+        Assert.Equal(ToolLevel.Work, host.Reports[^1].Level);
+        Assert.NotNull(engine.UndoLastRequest(document));
+        Assert.Empty(document.CurrentSpace.Entities);
+    }
+}
