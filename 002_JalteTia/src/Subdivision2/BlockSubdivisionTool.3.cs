@@ -95,7 +95,7 @@ result[StringTable.afY()] = greenSummary;
 return Task.FromResult(ToolOutcome.Json(result));
 }
 
-static JsonObject? BuildGreenAreaSummary(Polygon parcel, List<(string Label, Entity Entity, Geometry Geometry)> zones, IReadOnlyList<Polygon> blocks, Cw settings) {
+static JsonObject? BuildGreenAreaSummary(Polygon parcel, List<(string Label, Entity Entity, Geometry Geometry)> zones, IReadOnlyList<Polygon> blocks, PlanningParameters settings) {
 // No summary is returned when neither quota is positive.
 if (settings.GreenMinPct <= 0 && settings.InstitutionalMinPct <= 0) return null;
 double parcelArea = parcel.Area;

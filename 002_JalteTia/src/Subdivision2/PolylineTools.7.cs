@@ -10,7 +10,7 @@ namespace Subdivision2;
 
 internal static partial class PolylineTools
 {
-    private static async Task<JsonArray> BuildResultsAsync(ToolContext context, Func<string, ToolDefinition?> makeDefinition, Polygon boundary, string name, Cw settings, JsonObject arguments, string key2)
+    private static async Task<JsonArray> BuildResultsAsync(ToolContext context, Func<string, ToolDefinition?> makeDefinition, Polygon boundary, string name, PlanningParameters settings, JsonObject arguments, string key2)
     {
         var lotGroup = new AllocationContext();
         lotGroup.Outline = boundary;
