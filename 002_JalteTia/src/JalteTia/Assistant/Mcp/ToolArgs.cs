@@ -10,7 +10,7 @@ namespace JalteTia.Assistant.Mcp;
 /// Typed, validating accessor over a tool's JSON arguments. Missing/ill-typed values become structured
 /// tool errors (<see cref="ToolArgumentException"/>) instead of leaking serializer exceptions.
 /// </summary>
-public sealed class ToolArgs
+public sealed partial class ToolArgs
 {
     /// <summary>
     /// A null argument object is treated as empty, so every lookup reports a missing argument
