@@ -12,10 +12,11 @@ namespace JalteTia.Assistant.Mcp;
 public static class ToolActivity
 {
     /// <summary>
-    /// Building the dictionary fails on the first call if two registered tools share a name.
+    /// Two registered tools may share a name; the first one registered gives the title, as it is
+    /// the one a call reaches.
     /// </summary>
     private static readonly Lazy<Dictionary<string, string>> Titles = new(() =>
-        Subdivision2.ToolRegistry.GetTools().ToDictionary(d => d.Name, d => d.Title, StringComparer.Ordinal));
+        Subdivision2.ToolRegistry.GetTools().DistinctBy(d => d.Name).ToDictionary(d => d.Name, d => d.Title, StringComparer.Ordinal));
 
     /// <summary>What <paramref name="toolName"/> does for the user, spoken as a walkthrough step.</summary>
     public static string Describe(string toolName)
