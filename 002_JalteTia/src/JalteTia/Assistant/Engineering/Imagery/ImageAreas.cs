@@ -7,11 +7,9 @@ using SkiaSharp;
 using JalteTia.Core.Colors;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.Graphics;
 using JalteTia.Core.Hatching;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
-using JalteTia.Assistant.Engineering.Geo;
 using JalteTia.Geo.Sgl;
 
 namespace JalteTia.Assistant.Engineering.Imagery;
