@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using System.Globalization;
 using JalteTia.App.Controls;
 using JalteTia.App.Services;
-using JalteTia.App.Theme;
 using JalteTia.Geo;
 using JalteTia.Geo.Areas;
 using JalteTia.Assistant.Engineering.Areas;

@@ -11,7 +11,6 @@ using JalteTia.Geo;
 using JalteTia.Geo.Areas;
 using JalteTia.Geo.Locations;
 using JalteTia.Assistant.Engineering.Areas;
-using UnifiedGeometriaOps = JalteTia.Core.Operations.Geometria.Geometria;
 
 namespace JalteTia.App.Dialogs;
 

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using JalteTia.App.Controls;
 using JalteTia.Assistant.Mcp.Remote;
-using JalteTia.Language;
 
 namespace JalteTia.App.Dialogs;
 

@@ -7,7 +7,6 @@ using System;
 using JalteTia.App.Editors;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
-using JalteTia.App.Geometry;
 using JalteTia.Assistant.Engineering;
 using Avalonia.Media;
 using JalteTia.App.Controls;

@@ -4,7 +4,6 @@ using JalteTia.App.Controls;
 using JalteTia.Assistant;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Mcp;
-using JalteTia.App.UI;
 using JalteTia.Editor.Commands;
 using JalteTia.Core;
 using JalteTia.Core.Documents;

@@ -11,4 +11,7 @@ public sealed partial class PageSetupWindow
     internal static TextBlock Section(string text) => CreateHeader(text);
     internal static TextBlock SectionHeader(string text) => CreateHeader(text);
     internal static TextBlock Hint() => CreateErrorText();
+
+    /// <summary>The style class of a dialog's error line (its own name, like the other keys the dialogs ask of the theme).</summary>
+    internal const string ErrorClass = nameof(ErrorClass);
 }
