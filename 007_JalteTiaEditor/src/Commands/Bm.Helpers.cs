@@ -38,7 +38,7 @@ internal static class HatchCommandSupport
 
 	/// <summary>Whether the drawing uses metric measurement.</summary>
 	public static bool IsMetric(EditorSession session)
-		=> session.Document.Settings.Measurement == JalteTia.Core.Model.Measurement.Metric;
+		=> session.Document.Settings.Measurement == (int)JalteTia.Core.Model.Measurement.Metric;
 
 	/// <summary>Moves a new hatch to the session default layer, colour,
 	/// transparency and background colour.</summary>

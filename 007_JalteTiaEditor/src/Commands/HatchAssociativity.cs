@@ -83,7 +83,7 @@ namespace JalteTia.Editor.Commands
 
                 // The flag chooses metric or imperial pattern definitions from the drawing's
                 // measurement setting.
-                hatch.RebuildPattern(library, document.Settings.Measurement == Measurement.Metric);
+                hatch.RebuildPattern(library, document.Settings.Measurement == (int)Measurement.Metric);
             }
         }
 

@@ -235,7 +235,7 @@ public static class HatchEditing
         // Runs last, after every field is set, so the pattern lines are rebuilt from the final
         // scale, angle, origin and face. The metric flag follows the drawing's measurement
         // setting.
-        h.RebuildPattern(s.HatchPatterns, s.Document.Settings.Measurement == JalteTia.Core.Model.Measurement.Metric);
+        h.RebuildPattern(s.HatchPatterns, s.Document.Settings.Measurement == (int)JalteTia.Core.Model.Measurement.Metric);
     }
 
     /// <summary>

@@ -64,7 +64,7 @@ public sealed class UpdateLotLabelsCommand : EditorCommand
         // for the form this command reports.
         s.Ui.WriteLine(results.Count == 0
             ? Strings.Msg_UpdateLotLabelsNoResult
-            : LabelLotCommand.Summary(results).Replace(Strings.MapSheet, Strings.MapSheet2));
+            : LabelLotCommand.Summarize(results).Replace(Strings.MapSheet, Strings.MapSheet2));
     }
 }
 

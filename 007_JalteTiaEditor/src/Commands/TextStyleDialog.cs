@@ -303,7 +303,7 @@ public static partial class TextStyleDialog
         // new style.
         var before = doc.TextStyles[style.Name];
         using var t = s.StartTransaction(Strings.TextStyle);
-        StyleCommand.Apply(doc, t, before, style);
+        StyleCommand.ApplyStyle(doc, t, before, style);
         t.Commit();
         s.WriteLine(Strings.TextStyle + " " + style.Name + Strings.DashSep + Summary(style));
     }
@@ -400,9 +400,9 @@ public static partial class TextStyleDialog
               || (SystemFonts.FamilyOf(style.FontFile) is { } was && desc.EndsWith(was, StringComparison.OrdinalIgnoreCase));
         // The footer shows the engine's description with its known prefix removed, so that the
         // sample names the font as the user sees it in the list.
-        var shown = desc.StartsWith(SkiaTextEngine.DescPrefixTt, StringComparison.Ordinal)
+        var shown = desc.StartsWith(DescPrefixTt, StringComparison.Ordinal)
              ? Strings.TextStyleSummaryShx + desc[4..]
-             : desc.StartsWith(SkiaTextEngine.DescPref, StringComparison.Ordinal)
+             : desc.StartsWith(DescPref, StringComparison.Ordinal)
                 ? desc[9..]
                 : desc;
         string source;

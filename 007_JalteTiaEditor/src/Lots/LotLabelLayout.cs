@@ -3,7 +3,7 @@ using JalteTia.Core.Geometry;
 namespace JalteTia.Editor.Lots;
 
 /// <summary>Opções do rótulo de lote.</summary>
-public sealed record LotLabelOptions
+public sealed partial record LotLabelOptions
 {
     /// <summary>
     /// Heights are in paper millimetres, so the lot number (2.6) prints larger than the area (1.8)

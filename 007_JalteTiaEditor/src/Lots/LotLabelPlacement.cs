@@ -9,7 +9,7 @@ namespace JalteTia.Editor.Lots;
 /// <param name="PlotScale">The lot's plot scale.</param>
 /// <param name="Options">What to label, built by <see cref="LotLabeling.Options"/> from the lot's record.</param>
 /// <param name="Auto">Whether the labels are placed automatically.</param>
-public sealed record LotLabelSettings(double PlotScale, LotLabelOptions Options, bool Auto = true)
+public sealed partial record LotLabelSettings(double PlotScale, LotLabelOptions Options, bool Auto = true)
 {
     /// <summary>The label settings a lot's record asks for: its plot scale, the label options built from
     /// the record's fields, and its automatic-placement flag.</summary>

@@ -14,7 +14,7 @@ namespace JalteTia.Editor.Lots;
 /// Places the number, area and side labels of the lots in a drawing, records what was placed on
 /// each lot's polyline, and refreshes the labels when lots change or disappear.
 /// </summary>
-public static class LotLabeling
+public static partial class LotLabeling
 {
     /// <summary>
     /// Refers to constants declared further down. Const fields are compile-time values, so the

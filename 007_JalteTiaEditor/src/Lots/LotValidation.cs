@@ -251,10 +251,10 @@ public static partial class LotValidation
         List<(Entity Entity, QuadraRecord Quadra)> quadras = QuadraLabeling.Labeled(d).ToList();
         var labels = d.CurrentSpace.Entities.OfType<Text>()
             .Where(static t => LotRecord.Label(t) is { } label && label.Kind != CadStrings.LotLabelKindQuadra)
-            .Select(t => (Text: t, Box: ScaleAnnotation.LabelBoxOf(t, measurer))).Where(static x => x.Box is not null).ToList();
+            .Select(t => (Text: t, Box: ScaleAnnotation.BoxOf(t, measurer))).Where(static x => x.Box is not null).ToList();
         foreach (var (e, q) in quadras)
         {
-            if (ScaleAnnotation.LabelBoxOf(e, measurer) is not { } qbox)
+            if (ScaleAnnotation.BoxOf(e, measurer) is not { } qbox)
                 continue;
             // The quadra box is shrunk to 90% in each half-extent so that labels only grazing its
             // edge are not counted as overlaps.

@@ -127,7 +127,7 @@ public static partial class ScaleAnnotation
     {
         // The signature each labelled lot has now, keyed by its polyline handle, to compare with
         // the Source stamped on each annotation.
-        var current = LotLabeling.Labeled(d).ToDictionary(x => x.Polyline.Handle, x => x.Record.Signature);
+        var current = LotLabeling.Labeled(d).ToDictionary(x => x.Lot.Handle, x => x.Record.Signature);
         var handles = d.CurrentSpace.Entities.Select(x => x.Handle).ToHashSet();
         // An annotation is stale when its base entity is gone, or when the base still carries a
         // label whose signature differs from the one stamped at annotation time; an empty Source
@@ -179,7 +179,7 @@ public static partial class ScaleAnnotation
 
         // As opções dos rótulos vêm das que a maioria dos lotes já usa; sem lote, das padrão.
         var lots = LotLabeling.Labeled(d)
-            .Select(x => (x.Polyline, x.Record, Outline: LotOutline.FromPolyline(x.Polyline, 0.01)))
+            .Select(x => (Polyline: x.Lot, x.Record, Outline: LotOutline.FromPolyline(x.Lot, 0.01)))
             .Where(x => x.Outline is not null)
             .ToList();
         // The most common combination of label settings among the lots wins; ties go to whichever
