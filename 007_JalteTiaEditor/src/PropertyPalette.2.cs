@@ -17,28 +17,28 @@ public static partial class PropertyPalette
     /// Populates the palette rows: common properties first, then the
     /// geometry rows of the selected entity.
     /// </summary>
-    private sealed partial class a
+    private sealed partial class Builder
     {
-        public a(Document document, EditorSession session)
+        public Builder(Document document, EditorSession session)
         {
-            ByO = document;
-            Byo = session;
-            ByP = ByO.Settings;
+            this.document = document;
+            this.session = session;
+            sheet = document.Settings;
         }
 
         private string FormatDistance(double value) =>
-            UnitFormat.Distance(value, ByP.LinearUnits, ByP.LinearUnitPrecision, 0, false);
+            UnitFormat.Distance(value, sheet.LinearUnits, sheet.LinearUnitPrecision, 0, false);
 
         private string FormatAngle(double value) =>
-            UnitFormat.Angle(value, ByP.AngularUnits, ByP.AngularUnitPrecision, ByP.AngleBase, ByP.AngleClockwise, 0, false);
+            UnitFormat.Angle(value, sheet.AngularUnits, sheet.AngularUnitPrecision, sheet.AngleBase, sheet.AngleClockwise, 0, false);
 
-        private static string FormatInvariant(double value) => value.ToString(aho.aqe.Bl(), Boy);
+        private static string FormatInvariant(double value) => value.ToString(aho.aqe.Bl(), System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Precision is capped at 8 decimal places for the scale text.
         /// </summary>
         private string FormatScale(double value) =>
-            value.ToString(ByP.LinearUnitPrecision > 0 ? aho.aqe.lF() + new string('0', Math.Min(ByP.LinearUnitPrecision, 8)) : aho.aqe.D(), Boy);
+            value.ToString(sheet.LinearUnitPrecision > 0 ? aho.aqe.lF() + new string('0', Math.Min(sheet.LinearUnitPrecision, 8)) : aho.aqe.D(), System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Input is trimmed before parsing, so surrounding spaces are accepted.
@@ -54,7 +54,7 @@ public static partial class PropertyPalette
             // Converts the typed degrees to stored radians by undoing the display convention: the
             // sign flips for clockwise angles, then the angle base is added back. With a base of 0
             // and clockwise off, 90 becomes π/2.
-            radians = (ByP.AngleClockwise ? -angle : angle) + ByP.AngleBase;
+            radians = (sheet.AngleClockwise ? -angle : angle) + sheet.AngleBase;
             return true;
         }
 
@@ -64,7 +64,7 @@ public static partial class PropertyPalette
 
         private void AddRow(string category, string name, string value, Func<string, (string, Action)>? parse = null, IReadOnlyList<string>? options = null, bool rebuild = false)
         {
-            Byp.Add(new PropertyEntry(category, name, value, ByQ, parse, options, rebuild));
+            fields.Add(new PropertyEntry(category, name, value, owner, parse, options, rebuild));
         }
 
         private void AddRow(string category, string name, string value)
@@ -100,7 +100,7 @@ public static partial class PropertyPalette
                     string.Equals(text.Trim(), aho.aqe.Bx(), StringComparison.OrdinalIgnoreCase) ? Apply(() => set(true))
                     : string.Equals(text.Trim(), aho.aqe.BX(), StringComparison.OrdinalIgnoreCase) ? Apply(() => set(false))
                     : default,
-                Boz, false);
+                new[] { aho.aqe.Bx(), aho.aqe.BX() }, false);
         }
 
         private void VectorRows(string category, Func<string, string> label, Vector3d vector, Action<Vector3d>? set)
@@ -110,20 +110,20 @@ public static partial class PropertyPalette
             DistanceRow(category, label(aho.aqe.co()), vector.Z, set == null ? null : z => set(new Vector3d(vector.X, vector.Y, z)), false);
         }
 
-        public List<PropertyEntry> A(Entity entity)
+        public List<PropertyEntry> Build(Entity entity)
         {
-            Byp = new List<PropertyEntry>();
-            ByQ = entity;
+            fields = new List<PropertyEntry>();
+            owner = entity;
             // Planar entities are editable in their own coordinates only when their normal passes
             // the check; 3D polylines and entities without a normal always count as in plane.
             bool inPlane = entity switch
             {
-                Circle circle => A(circle.Normal),
-                Ellipse ellipse => A(ellipse.Normal),
-                Text text => A(text.Normal),
-                MText mtext => A(mtext.Normal),
-                Insert insert => A(insert.Normal),
-                Polyline polyline => polyline.Is3D || A(polyline.Normal),
+                Circle circle => IsWorldZ(circle.Normal),
+                Ellipse ellipse => IsWorldZ(ellipse.Normal),
+                Text text => IsWorldZ(text.Normal),
+                MText mtext => IsWorldZ(mtext.Normal),
+                Insert insert => IsWorldZ(insert.Normal),
+                Polyline polyline => polyline.Is3D || IsWorldZ(polyline.Normal),
                 _ => true,
             };
             CommonRows(entity);
@@ -139,7 +139,7 @@ public static partial class PropertyPalette
                 // extra editable rows below are not added for them.
                 case Polyline:
                     GeometryRows(entity);
-                    return Byp;
+                    return fields;
                 case Arc arc:
                     ArcRows(arc, inPlane);
                     break;
@@ -147,60 +147,60 @@ public static partial class PropertyPalette
                     CircleRows(circle, inPlane);
                     break;
                 case Ellipse ellipse:
-                    A(ellipse, inPlane);
+                    DrawEllipseProperties(ellipse, inPlane);
                     break;
                 case Spline spline:
-                    A(spline);
+                    DrawSplineProperties(spline);
                     break;
                 case Hatch hatch:
-                    A(hatch);
+                    DrawHatchProperties(hatch);
                     break;
                 case AttributeReference or AttributeDefinition:
                     GeometryRows(entity);
                     break;
                 case Text text:
-                    A(text, inPlane);
+                    DrawTextProperties(text, inPlane);
                     break;
                 case MText mtext:
-                    A(mtext, inPlane);
+                    DrawMTextProperties(mtext, inPlane);
                     break;
                 case Insert insert:
-                    A(insert, inPlane);
+                    DrawInsertProperties(insert, inPlane);
                     break;
                 case Point point:
                     VectorRows(aho.aqe.bb(), static axis => $"{S("Snap_Location")} {axis}", point.Location, location => point.Location = location);
                     break;
                 case Dimension dimension:
-                    A(dimension);
+                    AddDimensionRows(dimension);
                     break;
                 case RasterImage image:
-                    A(image);
+                    AddRasterImageRows(image);
                     break;
                 case PaperViewport viewport when !viewport.IsPaperView:
-                    A(viewport);
+                    AddPaperViewportRows(viewport);
                     break;
                 // Unhandled entity types return early for the same reason: the generic list
                 // already includes their editable geometry.
                 default:
                     GeometryRows(entity);
-                    return Byp;
+                    return fields;
             }
             // Attribute entities are excluded because GeometryRows has already added their
             // editable rows.
-            if (Byo != null && entity is not (AttributeReference or AttributeDefinition))
+            if (session != null && entity is not (AttributeReference or AttributeDefinition))
             {
-                foreach (EditableProperty property in PropertyEdits.Extra(Byo, entity))
+                foreach (EditableProperty property in PropertyEdits.Extra(session, entity))
                     EditableRow(property);
             }
-            return Byp;
+            return fields;
         }
 
         private void GeometryRows(Entity entity)
         {
             // Without a session nothing is editable, so every property is shown read-only.
-            var editable = Byo == null
+            var editable = session == null
                 ? new Dictionary<(string, string), EditableProperty>()
-                : PropertyEdits.Geometry(Byo, entity).ToDictionary(property => (property.Category, property.Name));
+                : PropertyEdits.Geometry(session, entity).ToDictionary(property => (property.Category, property.Name));
             // Tracks which editable properties matched a listed property, so the loop below
             // appends only those with no matching display row and none appears twice.
             var shown = new HashSet<(string, string)>();
@@ -223,29 +223,29 @@ public static partial class PropertyPalette
 
         private void EditableRow(EditableProperty property)
         {
-            AddRow(property.Category, property.Name, property.Value, text => property.Parse(text), null, true);
+            AddRow(property.Category, property.Name, property.Value, text => (property.Apply(text), null), null, true);
         }
 
         private void CommonRows(Entity entity)
         {
             // Layer names are offered as options, but a typed name is matched without regard to
             // case against the document's layers, and an unknown name is rejected.
-            var layers = ByO.Layers.Select(layer => layer.Name).ToList();
+            var layers = document.Layers.Select(layer => layer.Name).ToList();
             var lineTypes = new List<string> { aho.aqe.Cb(), aho.aqe.CC() };
             // The two fixed entries always come first; line types with the same names, in any
             // case, are dropped so they are not listed twice.
-            lineTypes.AddRange(ByO.LineTypes.Select(lineType => lineType.Name)
+            lineTypes.AddRange(document.LineTypes.Select(lineType => lineType.Name)
                 .Where(name => !string.Equals(name, aho.aqe.Cb(), StringComparison.OrdinalIgnoreCase)
                             && !string.Equals(name, aho.aqe.CC(), StringComparison.OrdinalIgnoreCase)));
             var lineWeights = new List<string> { aho.aqe.Cb(), aho.aqe.CC(), aho.aqe.bd() };
-            lineWeights.AddRange(LineWeight.Standard.Select(weight => LineWeightText(weight)));
+            lineWeights.AddRange(LineWeight.Standard.Select(weight => LineWeightText(new LineWeight(weight))));
 
-            string[] colours = [aho.aqe.Cb(), aho.aqe.CC(), .. BoZ, aho.aqe.lf()];
+            string[] colours = [aho.aqe.Cb(), aho.aqe.CC(), .. ColorNames, aho.aqe.lf()];
             AddRow(aho.aqe.Bi(), aho.aqe.Bj(), ColorText(entity.Color),
                 text => TryParseColor(text, out var color) ? Apply(() => entity.Color = color) : default,
-                new ahp<string>(colours), false);
+                colours, false);
             AddRow(aho.aqe.Bi(), aho.aqe.BJ(), entity.Layer.Name,
-                text => ByO.Layers.FirstOrDefault(layer => string.Equals(layer.Name, text.Trim(), StringComparison.OrdinalIgnoreCase)) is { } layer
+                text => document.Layers.FirstOrDefault(layer => string.Equals(layer.Name, text.Trim(), StringComparison.OrdinalIgnoreCase)) is { } layer
                     ? Apply(() => entity.Layer = layer)
                     : default,
                 layers, false);
@@ -256,11 +256,11 @@ public static partial class PropertyPalette
             ScaleRow(aho.aqe.Bi(), aho.aqe.Bk(), entity.LineTypeScale, entity is Insert ? null : scale => entity.LineTypeScale = scale, true);
             AddRow(aho.aqe.Bi(), aho.aqe.lG(), aho.aqe.lg());
             AddRow(aho.aqe.Bi(), aho.aqe.BM(), LineWeightText(entity.LineWeight),
-                text => TryParseLineWeight(text, out var weight) ? Apply(() => entity.LineWeight = weight) : default,
+                text => LineWeight.TryParse(text, out var weight) ? Apply(() => entity.LineWeight = weight) : default,
                 lineWeights, false);
             AddRow(aho.aqe.Bi(), aho.aqe.BL(), TransparencyText(entity.Transparency),
-                text => TryParseTransparency(text, out var transparency) ? Apply(() => entity.Transparency = transparency) : default,
-                new ahp<string>(new[] { aho.aqe.Cb(), aho.aqe.CC(), aho.aqe.D(), aho.aqe.lH(), aho.aqe.lh(), aho.aqe.lI(), aho.aqe.li(), aho.aqe.lJ(), aho.aqe.lj(), aho.aqe.lK(), aho.aqe.lk(), aho.aqe.lL() }),
+                text => JalteTia.Core.Colors.CadTransparency.TryParse(text, out var transparency) ? Apply(() => entity.Transparency = transparency) : default,
+                new[] { aho.aqe.Cb(), aho.aqe.CC(), aho.aqe.D(), aho.aqe.lH(), aho.aqe.lh(), aho.aqe.lI(), aho.aqe.li(), aho.aqe.lJ(), aho.aqe.lj(), aho.aqe.lK(), aho.aqe.lk(), aho.aqe.lL() },
                 false);
             AddRow(aho.aqe.Bi(), aho.aqe.ll(), string.Empty);
             // Dimensions stop after the association row and get none of the rows below.
@@ -294,7 +294,7 @@ public static partial class PropertyPalette
             int count = polyline.Vertices.Count;
             // The selected vertex index is kept per polyline outside the row list, so it survives
             // a rebuild of the palette; a new polyline starts at vertex 0.
-            var state = BPA.GetValue(polyline, static _ => new StrongBox<int>(0));
+            var state = EntityCounters.GetValue(polyline, static _ => new StrongBox<int>(0));
             // The stored index is clamped because vertices may have been removed since it was set;
             // with no vertices it stays 0 and the rows show a default vertex.
             int index = Math.Clamp(state.Value, 0, Math.Max(0, count - 1));
@@ -302,8 +302,8 @@ public static partial class PropertyPalette
             // The row shows a 1-based number but stores a 0-based index, so entering 3 selects
             // Vertices[2]; values outside 1..count are rejected, and the rebuild flag redraws the
             // vertex rows for the new index.
-            AddRow(aho.aqe.bb(), aho.aqe.lo(), (index + 1).ToString(Boy),
-                text => int.TryParse(text.Trim(), NumberStyles.Integer, Boy, out var number) && number >= 1 && number <= count
+            AddRow(aho.aqe.bb(), aho.aqe.lo(), (index + 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                text => int.TryParse(text.Trim(), NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var number) && number >= 1 && number <= count
                     ? Apply(() => state.Value = number - 1)
                     : default,
                 null, true);
@@ -321,14 +321,14 @@ public static partial class PropertyPalette
             DistanceRow(aho.aqe.bb(), aho.aqe.bv(), polyline.ConstantWidth, width => polyline.ConstantWidth = width, false);
             DistanceRow(aho.aqe.bb(), aho.aqe.lR(), polyline.Elevation, elevation => polyline.Elevation = elevation, false);
             var curve = PlanarCurve.From(polyline);
-            AddRow(aho.aqe.bb(), aho.aqe.bY(), FormatDistance(Math.Abs(A(polyline))));
+            AddRow(aho.aqe.bb(), aho.aqe.bY(), FormatDistance(Math.Abs(PolylineArea(polyline))));
             AddRow(aho.aqe.bb(), aho.aqe.bV(), FormatDistance(curve?.Length ?? 0d));
             BoolRow(aho.aqe.BW(), aho.aqe.bW(), polyline.IsClosed, closed => polyline.IsClosed = closed);
             AddRow(aho.aqe.BW(), aho.aqe.lr(), polyline.LineTypeGeneration ? aho.aqe.bD() : aho.aqe.bc(),
                 text => string.Equals(text.Trim(), aho.aqe.bD(), StringComparison.OrdinalIgnoreCase) ? Apply(() => polyline.LineTypeGeneration = true)
                     : string.Equals(text.Trim(), aho.aqe.bc(), StringComparison.OrdinalIgnoreCase) ? Apply(() => polyline.LineTypeGeneration = false)
                     : default,
-                new ahp<string>(new[] { aho.aqe.bD(), aho.aqe.bc() }), false);
+                new[] { aho.aqe.bD(), aho.aqe.bc() }, false);
         }
 
         private void ArcRows(Arc arc, bool inPlane)
@@ -345,7 +345,7 @@ public static partial class PropertyPalette
             AngleRow(aho.aqe.bb(), aho.aqe.ls(), arc.EndAngle, inPlane ? (double angle) => arc.EndAngle = angle : null);
             // Sweep is formatted with a base of 0 and counter-clockwise, because it is an angle
             // difference rather than a direction.
-            AddRow(aho.aqe.bb(), aho.aqe.lT(), UnitFormat.Angle(arc.Sweep, ByP.AngularUnits, ByP.AngularUnitPrecision, 0d, false, 0, false));
+            AddRow(aho.aqe.bb(), aho.aqe.lT(), UnitFormat.Angle(arc.Sweep, sheet.AngularUnits, sheet.AngularUnitPrecision, 0d, false, 0, false));
             // Arc length is radius times sweep in radians; a radius of 2 with a sweep of π/2 gives
             // π ≈ 3.14.
             AddRow(aho.aqe.bb(), aho.aqe.lt(), FormatDistance(arc.Radius * arc.Sweep));

@@ -11,7 +11,7 @@ namespace JalteTia.Editor;
 
 public static partial class PropertyPalette
 {
-    private sealed partial class a
+    private sealed partial class Builder
     {
         private void AddDimensionRows(Dimension dimension)
         {
@@ -22,7 +22,7 @@ public static partial class PropertyPalette
             // The effective style is resolved once against the drawing and every row below reads
             // from it, so edits to the style after this are not reflected until the rows are
             // rebuilt.
-            scope.bpP = scope.bpO.EffectiveStyle(ByO);
+            scope.bpP = scope.bpO.EffectiveStyle(document);
 
             // Radial and angular kinds hide or disable several rows below; both flags are computed
             // once to keep those branches consistent.
@@ -32,7 +32,7 @@ public static partial class PropertyPalette
             int value;
             string separator, toleranceDisplay;
             bool hasTolerance, altToleranceDisabled;
-            this.A(aho.aqe.BW(), aho.aqe.BO(), scope.bpO.StyleName, new Func<string, (string, Action)>(scope.A), ByO.DimensionStyles.Select(static style => style.Name).ToList(), false);
+            this.A(aho.aqe.BW(), aho.aqe.BO(), scope.bpO.StyleName, new Func<string, (string, Action)>(scope.A), document.DimensionStyles.Select(static style => style.Name).ToList(), false);
             this.A(aho.aqe.BW(), aho.aqe.bZ(), aho.aqe.BX());
 
             if (isRadial)
@@ -48,7 +48,7 @@ public static partial class PropertyPalette
                 this.A(aho.aqe.bj(), aho.aqe.MX(), radialScope.bQn > 0.0 ? aho.aqe.MY() : radialScope.bQn < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), new Func<string, (string, Action)>(radialScope.A), new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
                 this.A(aho.aqe.bj(), aho.aqe.My(), B(Math.Abs(radialScope.bQn)), new Func<string, (string, Action)>(radialScope.a), null, false);
                 radialScope.bQO.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
-                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), ByT, true, false);
+                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), PrimaryChoices, true, false);
                 radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
                 radialScope.bQO.a(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
                 radialScope.bQO.B(aho.aqe.bj(), aho.aqe.mD(), aho.aqe.md());
@@ -64,16 +64,16 @@ public static partial class PropertyPalette
                 scope.A(aho.aqe.bj(), aho.aqe.bK(), aho.aqe.Lt(), false, false);
                 scope.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
                 scope.B(aho.aqe.bj(), aho.aqe.mj(), aho.aqe.md());
-                scope.A(aho.aqe.bj(), aho.aqe.mK(), aho.aqe.mk(), ByT, true, false);
-                scope.A(aho.aqe.bj(), aho.aqe.mL(), aho.aqe.ma(), ByT, true, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mK(), aho.aqe.mk(), PrimaryChoices, true, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mL(), aho.aqe.ma(), PrimaryChoices, true, false);
                 scope.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
                 scope.a(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
                 scope.A(aho.aqe.bj(), aho.aqe.ml(), aho.aqe.mM(), false, false);
                 scope.a(aho.aqe.bj(), aho.aqe.mm(), aho.aqe.me());
                 scope.a(aho.aqe.bj(), aho.aqe.mN(), aho.aqe.mn());
-                scope.A(aho.aqe.bj(), aho.aqe.mO(), aho.aqe.mo(), ByT, true, false);
-                scope.A(aho.aqe.bj(), aho.aqe.mP(), aho.aqe.mp(), ByT, true, false);
-                scope.A(aho.aqe.bj(), aho.aqe.mQ(), aho.aqe.mq(), Byt, false, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mO(), aho.aqe.mo(), PrimaryChoices, true, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mP(), aho.aqe.mp(), PrimaryChoices, true, false);
+                scope.A(aho.aqe.bj(), aho.aqe.mQ(), aho.aqe.mq(), SecondaryChoices, false, false);
                 scope.A(aho.aqe.bj(), aho.aqe.mR(), aho.aqe.mr(), !scope.bpP.On(aho.aqe.mq()), false);
                 scope.A(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
                 scope.A(aho.aqe.bj(), aho.aqe.mS(), aho.aqe.mf(), false, false);
@@ -98,7 +98,7 @@ public static partial class PropertyPalette
             }
             string noneLabel = aho.aqe.hu(), label = aho.aqe.mu();
             // The list starts with the two special labels, followed by the shared color names.
-            string[] colorOptions = [noneLabel, label, .. PropertyPalette.BoZ];
+            string[] colorOptions = [noneLabel, label, .. ColorNames];
             this.A(colorSection, colorName, colorValue, new Func<string, (string, Action)>(scope.a), colorOptions, false);
 
             if (!isAngular)
@@ -118,7 +118,7 @@ public static partial class PropertyPalette
             scope.A(aho.aqe.bA(), aho.aqe.mx(), aho.aqe.mY());
             scope.A(aho.aqe.bA(), aho.aqe.bk(), aho.aqe.LU(), false, true);
             scope.A(aho.aqe.bA(), aho.aqe.my(), aho.aqe.mZ(), false, false);
-            scope.A(aho.aqe.bA(), aho.aqe.mz(), aho.aqe.NA(), ByT, false, isRadial);
+            scope.A(aho.aqe.bA(), aho.aqe.mz(), aho.aqe.NA(), PrimaryChoices, false, isRadial);
             if (!isRadial)
             {
                 scope.A(aho.aqe.bA(), aho.aqe.Na(), aho.aqe.NB(), new[]
@@ -140,9 +140,9 @@ public static partial class PropertyPalette
             }, isRadial);
             string styleSection = aho.aqe.bA(), styleName = aho.aqe.Bn(), styleValue = scope.bpP.Text(aho.aqe.Ng());
             Func<string, (string, Action)> styleChanged = new Func<string, (string, Action)>(scope.B);
-            List<string> styleOptions = ByO.TextStyles.Select(static style => style.Name).ToList();
+            List<string> styleOptions = document.TextStyles.Select(static style => style.Name).ToList();
             this.A(styleSection, styleName, styleValue, styleChanged, styleOptions, false);
-            scope.A(aho.aqe.bA(), aho.aqe.NH(), aho.aqe.Nh(), ByT, false, isRadial);
+            scope.A(aho.aqe.bA(), aho.aqe.NH(), aho.aqe.Nh(), PrimaryChoices, false, isRadial);
             // The text location is used when set; otherwise the middle point stands in, so X and Y
             // always have a value.
             scope.bpp = scope.bpO.TextLocation ?? scope.bpO.TextMiddlePoint;
@@ -154,10 +154,10 @@ public static partial class PropertyPalette
             // linear formatter.
             this.A(aho.aqe.bA(), aho.aqe.Cg(), isAngular ? this.aqm(scope.bpO.Measurement) : this.A(scope.bpO.Measurement));
             this.A(aho.aqe.bA(), aho.aqe.CH(), scope.bpO.TextOverride, new Func<string, (string, Action)>(scope.C), null, false);
-            scope.A(aho.aqe.jt(), aho.aqe.Nl(), aho.aqe.NM(), Byt, false, false);
+            scope.A(aho.aqe.jt(), aho.aqe.Nl(), aho.aqe.NM(), SecondaryChoices, false, false);
             if (!isRadial)
             {
-                scope.A(aho.aqe.jt(), aho.aqe.Nm(), aho.aqe.NN(), ByT, true, false);
+                scope.A(aho.aqe.jt(), aho.aqe.Nm(), aho.aqe.NN(), PrimaryChoices, true, false);
             }
             scope.A(aho.aqe.jt(), aho.aqe.Nn(), aho.aqe.NO(), false, true);
             scope.A(aho.aqe.jt(), aho.aqe.jt(), aho.aqe.No(), new[]
@@ -167,7 +167,7 @@ public static partial class PropertyPalette
                 (2, aho.aqe.bA()),
                 (0, aho.aqe.NQ()),
             }, isRadial);
-            scope.A(aho.aqe.jt(), aho.aqe.Nq(), aho.aqe.NR(), Byt, false, isRadial);
+            scope.A(aho.aqe.jt(), aho.aqe.Nq(), aho.aqe.NR(), SecondaryChoices, false, isRadial);
             scope.A(aho.aqe.jt(), aho.aqe.Nr(), aho.aqe.NS(), new[]
             {
                 (0, aho.aqe.Ns()),
@@ -222,7 +222,7 @@ public static partial class PropertyPalette
 
                 altScope.bQW = scope;
                 bool altEnabled = altScope.bQW.bpP.On(aho.aqe.nl());
-                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nm(), aho.aqe.nl(), Byt, false, false);
+                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nm(), aho.aqe.nl(), SecondaryChoices, false, false);
 
                 altScope.bQW.A(aho.aqe.nM(), aho.aqe.nN(), aho.aqe.nn(), new[]
                 {
@@ -388,14 +388,14 @@ public static partial class PropertyPalette
             this.A(aho.aqe.BW(), aho.aqe.Io(), state.bqN.IsOn, new Action<bool>(state.A));
             this.A(aho.aqe.BW(), aho.aqe.Os(), aho.aqe.BX());
             this.A(aho.aqe.BW(), aho.aqe.OT(), state.bqN.DisplayLocked, new Action<bool>(state.a));
-            this.A(aho.aqe.BW(), aho.aqe.Ot(), ByO.Settings.AnnotationScale);
+            this.A(aho.aqe.BW(), aho.aqe.Ot(), document.Settings.AnnotationScale);
 
             // The current scale is looked up in the preset list; when no preset matches, the
             // fallback label is shown instead of null.
-            string scaleText = Byu.FirstOrDefault(new Func<(string, double), bool>(state.A)).Item1;
-            this.A(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), new Func<string, (string, Action)>(state.A), Byu.Select(static scale => scale.Item1).ToList(), false);
+            string scaleText = ScaleChoices.FirstOrDefault(new Func<(string, double), bool>(state.A)).Item1;
+            this.A(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), new Func<string, (string, Action)>(state.A), ScaleChoices.Select(static scale => scale.Item1).ToList(), false);
 
-            this.A(aho.aqe.BW(), aho.aqe.BZ(), state.bqN.Scale.ToString(aho.aqe.Ou(), PropertyPalette.Boy), new Func<string, (string, Action)>(state.a), null, false);
+            this.A(aho.aqe.BW(), aho.aqe.BZ(), state.bqN.Scale.ToString(aho.aqe.Ou(), System.Globalization.CultureInfo.InvariantCulture), new Func<string, (string, Action)>(state.a), null, false);
             this.A(aho.aqe.BW(), aho.aqe.OV(), aho.aqe.Bx());
             // Reports only whether any layer is frozen in this viewport, not which.
             this.A(aho.aqe.BW(), aho.aqe.Ov(), state.bqN.FrozenLayers.Count > 0 ? aho.aqe.Bx() : aho.aqe.BX());

@@ -13,7 +13,7 @@ namespace JalteTia.Editor;
 
 public static partial class PropertyPalette
 {
-    private sealed partial class a
+    private sealed partial class Builder
     {
         private static readonly string[] PrimaryChoices =
         [

@@ -229,7 +229,7 @@ namespace JalteTia.Editor; public static partial class PropertyPalette
                 return ByLayer;
             case ColorMethod.ByBlock:
                 return ByBlock;
-            case ColorMethod.ByIndex:
+            case ColorMethod.Index:
                 // Indexes 1 to 7 map to ColorNames; for example index 3 gives "Verde" and index 30
                 // gives "Cor 30".
                 return color.Index < 1 || color.Index > 7

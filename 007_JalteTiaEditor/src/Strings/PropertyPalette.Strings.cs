@@ -9,6 +9,6 @@ partial class PropertyPalette
     private static class Strings
     {
         public static string Get(string key) => key;
-        public static string GetFormat(object? a0, object? a1) => nameof(GetFormat);
+        public static string GetFormat(string key, params object?[] args) => key + " " + string.Join(" ", args);
     }
 }

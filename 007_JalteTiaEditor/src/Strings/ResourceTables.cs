@@ -1960,7 +1960,7 @@ namespace JalteTia.Editor.Scripting
 namespace aho
 {
     /// <summary>Hidden-string getters the callers use and no table holds; each returns its own name.</summary>
-    internal static class aqe
+    internal static partial class aqe
     {
         public static string BA() => nameof(BA);
         public static string BJ() => nameof(BJ);
