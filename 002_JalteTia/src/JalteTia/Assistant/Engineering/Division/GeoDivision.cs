@@ -66,7 +66,7 @@ public static partial class GeoDivision
         if (!cuts.Settle(ExceptLastAreas(rq, cuts.TotalM2)))
             return new DivisionPlan { MatrixAreaM2 = cuts.TotalM2, MatrixPlaneAreaM2 = matrixPlane,
                 Error = "Ajuste inválido: " + cuts.Fail };
-        var solution = global::JalteTia.Assistant.Division.AreaDivider.FromPieces(
+        var solution = AreaDivider.FromPieces(
             rq, [.. cuts.Parts.Select(p => (IReadOnlyList<Vector3d>)p)], "Ajuste manual por linhas paralelas");
         if (solution == null)
             return new DivisionPlan { MatrixAreaM2 = cuts.TotalM2, MatrixPlaneAreaM2 = matrixPlane, Error = "Marcas de área inválidas." };

@@ -66,12 +66,12 @@ public sealed class CreateSurfaceCommand : EditorCommand
         else if (k.IsKeyword("編碼"))
         {
             // 自動列出圖面上已有的編碼
-            var found = PointSurvey.Points(doc).Select(p => TerrainSurfaces.CodeOf(p.Survey.Description))
+            var found = PointSurvey.Points(doc).Select(p => TerrainSurfaces.CodeOf(p.Point.Description))
                 .Where(c => c.Length > 0).Distinct().Order().ToList();
             if (found.Count > 0) s.WriteLine("圖面編碼：" + string.Join('、', found));
             var v = await s.GetStringAsync("編碼 (保留,逗號分隔；- 開頭為排除) <全部>: ", true);
             if (!v.IsOk) return;
-            var toks = v.Text.Split(',', ';', ' ',
+            var toks = v.Text.Split([',', ';', ' '],
                 StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             src = src with
             {
@@ -95,7 +95,7 @@ public sealed class CreateSurfaceCommand : EditorCommand
             if (await ObjectSelector.SelectAsync(s) is not { } sel) return;
             // Only inserts tagged with the terrain app data or plain points count; handles are
             // stored as invariant uppercase hex.
-            var hs = sel.Where(e => e is Insert { } i && i.GetAppData(TerrainApp.Tag) is not null || e is Point)
+            var hs = sel.Where(e => e is Insert { } i && i.GetAppData(PointSurvey.RecordName) is not null || e is Point)
                 .Select(e => e.Handle.ToString("X", System.Globalization.CultureInfo.InvariantCulture)).ToList();
             if (hs.Count == 0) { s.WriteLine("未選取到高程點。"); return; }
             // Set when any plain point is among the selection, so those are read as CAD points
