@@ -179,7 +179,7 @@ public sealed class PointCodesCommand : EditorCommand
                     },
                     new()
                     {
-                        Key = Strings.adF(), Label = Strings.cVR(), Kind = FormFieldKind.Toggle,
+                        Key = Strings.adF(), Label = Strings.cVR(), Kind = FormFieldKind.Check,
                         Value = FormField.Bool(existing.Surface), Tip = Strings.cVr(),
                     },
                 ],

@@ -32,6 +32,9 @@ public static class AreaImport
     /// <summary>Nome do AppData com o registo de cada entidade importada.</summary>
     public const string RecordName = "UMB_AREA_CAMADA";
 
+    /// <summary>Key of the EPSG the area was placed with, when the import asked for the UTM zone.</summary>
+    public const string KeyEpsg = "epsg";
+
     public const string ContourRole = "contorno";
     public const string HoleRole = "vazio";
     public const string LabelRole = "rotulo";

@@ -62,7 +62,7 @@ public static class AreaImportForms
             fields.Add(new FormField
             {
                 Key = "a" + key, Label = (i + 1).ToString(CultureInfo.InvariantCulture) + " — ",
-                Kind = FormFieldKind.Note, Section = "Áreas", Value = a.Row,
+                Kind = FormFieldKind.Info, Section = "Áreas", Value = a.Row,
                 Tip = a.Layer.Name + " · " + a.Feature.Code,
                 Note = "Calculada: " + AreaImport.Hectares(a.Feature.ComputedAreaHa)
                     + (diff is { } d
@@ -118,7 +118,7 @@ public static class AreaImportForms
                 }
                 : new FormField
                 {
-                    Key = "temas-info", Label = "Temas", Kind = FormFieldKind.Note, Section = "Temas",
+                    Key = "temas-info", Label = "Temas", Kind = FormFieldKind.Info, Section = "Temas",
                     NoteWarning = true,
                     Value = AreaThemeImport.TooMany
                         + " A nota do desenho em branco cita apenas temas dos que têm nas chaves do catálogo — este não conta.",
@@ -127,7 +127,7 @@ public static class AreaImportForms
 
         fields.Add(new FormField
         {
-            Key = "note", Label = "Antes de gravar", Kind = FormFieldKind.Note, Section = "Antes de gravar",
+            Key = "note", Label = "Antes de gravar", Kind = FormFieldKind.Info, Section = "Antes de gravar",
             Value = plan.SystemNote, NoteWarning = plan.NeedsZone,
         });
         // The zone choice defaults to the plan's EPSG code, or 31983 when the plan has none.

@@ -109,7 +109,7 @@ public static class AreaOverlap
             {
                 Key = "epsg",
                 Label = "Fuso das coordenadas",
-                Kind = FormFieldKind.Select,
+                Kind = FormFieldKind.Choice,
                 Options = SigefParcelForms.Zones,
                 Width = 220,
                 Value = (last is not null && SigefParcelForms.Zones.Any(_ => _.Key == last.Value.ToString(CultureInfo.InvariantCulture)) ? last.Value : 31983).ToString(CultureInfo.InvariantCulture),

@@ -98,7 +98,7 @@ public sealed class LoteamentoDocsCommand : EditorCommand
             [
                 new FormField
                 {
-                    Key = tr.KindKey(), Label = tr.KindLabel(), Kind = FormFieldKind.Combo, Value = tr.FirstDocumentKey(),
+                    Key = tr.KindKey(), Label = tr.KindLabel(), Kind = FormFieldKind.Choice, Value = tr.FirstDocumentKey(),
                     Options = new FormOption[]
                     {
                         new(tr.FirstDocumentKey(), tr.FirstDocumentLabel()), new(tr.SecondKindKey(), tr.SecondKindLabel()), new(tr.ThirdDocumentKey(), tr.ThirdDocumentLabel()),

@@ -58,7 +58,7 @@ public static class LoteamentoForms
                     // and ArgsFrom reads it back with the same string.
                     Key = kloteamento.Preset,
                     Label = L.Loteamento_preset_label,
-                    Kind = FormFieldKind.Dropdown,
+                    Kind = FormFieldKind.Choice,
                     Value = preset?.Preset ?? kloteamento.city,
                     Options =
                     [
@@ -120,7 +120,7 @@ public static class LoteamentoForms
                 {
                     Key = L.Loteamento_corner_label,
                     Label = L.Loteamento_corner_prompt,
-                    Kind = FormFieldKind.Dropdown,
+                    Kind = FormFieldKind.Choice,
                     Value = preset?.CornerStyle ?? L.Keyword_Sair,
                     Options =
                     [
@@ -214,7 +214,7 @@ public static class LoteamentoForms
                     // example 12.5 as "12.5".
                     Key = kform.Picture,
                     Label = "",
-                    Kind = FormFieldKind.Picture,
+                    Kind = FormFieldKind.Info,
                     Value = string.Format(L.Loteamento_trace_confirm_picture,
                         axes.Count, quadras.Count,
                         streetWidth.ToString("0.##", CultureInfo.InvariantCulture))
@@ -381,7 +381,7 @@ public static class LoteamentoForms
                     // FormUpdate entries aimed at this key.
                     Key = kloteamento.StudioOption,
                     Label = L.Loteamento_studio_option,
-                    Kind = FormFieldKind.Dropdown,
+                    Kind = FormFieldKind.Choice,
                     Value = recommended,
                     Options = [.. studio.Options.Select(o => new FormOption(o.Id,
                         o.Id + L.Loteamento_studio_separator + o.Title + (o.Id == recommended ? L.Loteamento_studio_recommended_suffix : "")))],
@@ -391,7 +391,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.ParamMode,
                     Label = L.Loteamento_studio_mode,
-                    Kind = FormFieldKind.Dropdown,
+                    Kind = FormFieldKind.Choice,
                     Value = rules.Mode,
                     Options =
                     [
@@ -425,7 +425,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.ParamAlign,
                     Label = L.Loteamento_studio_align,
-                    Kind = FormFieldKind.Checkbox,
+                    Kind = FormFieldKind.Check,
                     Value = FormField.Bool(rules.Align),
                     Section = L.Loteamento_studio_section_shape
                 },
@@ -451,7 +451,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.ParamCornerRadius,
                     Label = L.Loteamento_corner_prompt,
-                    Kind = FormFieldKind.Dropdown,
+                    Kind = FormFieldKind.Choice,
                     Value = layout.Corner,
                     Options =
                     [
@@ -476,7 +476,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.ParamAvenue,
                     Label = L.Loteamento_avenue_label,
-                    Kind = FormFieldKind.Checkbox,
+                    Kind = FormFieldKind.Check,
                     Value = FormField.Bool(layout.Avenue),
                     Section = L.Loteamento_studio_section_infrastructure
                 },
@@ -528,7 +528,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.ParamGreen,
                     Label = L.Loteamento_green_label,
-                    Kind = FormFieldKind.Dropdown,
+                    Kind = FormFieldKind.Choice,
                     Value = layout.Green,
                     Options =
                     [
@@ -546,7 +546,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.StudioShopSide,
                     Label = L.Loteamento_studio_shop_side,
-                    Kind = FormFieldKind.Dropdown,
+                    Kind = FormFieldKind.Choice,
                     Value = kloteamento.StudioShopSideDefault,
                     Options = [.. LoteamentoStudio.Sides.Select(s => new FormOption(s.Key, s.Title))],
                     Section = L.Loteamento_studio_section_protections,
@@ -565,7 +565,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.StudioSidewalks,
                     Label = L.Loteamento_studio_sidewalks,
-                    Kind = FormFieldKind.Dropdown,
+                    Kind = FormFieldKind.Choice,
                     Value = L.Loteamento_studio_sidewalks_visual,
                     Options =
                     [
@@ -580,7 +580,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.StudioReset,
                     Label = "",
-                    Kind = FormFieldKind.Label,
+                    Kind = FormFieldKind.Info,
                     Value = L.Loteamento_studio_dimension_help,
                     Inline = true,
                     Section = L.Loteamento_studio_section_display,
@@ -590,7 +590,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.ParamDimension,
                     Label = L.Loteamento_toggle_dimension_label,
-                    Kind = FormFieldKind.Checkbox,
+                    Kind = FormFieldKind.Check,
                     Value = FormField.Bool(Dimension),
                     Section = L.Loteamento_studio_section_plan,
                     Tip = L.Loteamento_toggle_dimension_help
@@ -599,7 +599,7 @@ public static class LoteamentoForms
                 {
                     Key = kloteamento.ParamTables,
                     Label = L.Loteamento_toggle_tables_label,
-                    Kind = FormFieldKind.Checkbox,
+                    Kind = FormFieldKind.Check,
                     Value = FormField.Bool(Tables),
                     Section = L.Loteamento_studio_section_plan,
                     Tip = L.Loteamento_toggle_tables_help
@@ -798,7 +798,7 @@ public static class LoteamentoForms
                 // to show a selection.
                 Key = kreurb.Side,
                 Label = L.Loteamento_studio_exclusion_edge,
-                Kind = FormFieldKind.Dropdown,
+                Kind = FormFieldKind.Choice,
                 Value = kloteamento.Sports,
                 Options =
                 [

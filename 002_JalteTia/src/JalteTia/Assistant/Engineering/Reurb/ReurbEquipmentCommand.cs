@@ -39,8 +39,8 @@ public sealed class ReurbEquipmentCommand : EditorCommand
                 Width = 600, LabelWidth = 110, RowSpacing = 4,
                 Fields = new[]
                 {
-                    new FormField { Key = ReurbText.Summary, Label = ReurbText.CurrentEquipment, Kind = FormFieldKind.Label, Value = summary, Section = ReurbText.SectionCurrent, Tip = ReurbText.FormEquipList },
-                    new FormField { Key = ReurbText.Kind, Label = ReurbText.TypeLabel, Kind = FormFieldKind.Combo, Value = ReurbText.OptionalHint, Options = ReurbForms.Options(ReurbLists.EquipmentKinds), Section = ReurbText.SectionEquipment, Width = ReurbForms.FormWidthOrDefault(ReurbForms.Options(ReurbLists.EquipmentKinds)) },
+                    new FormField { Key = ReurbText.Summary, Label = ReurbText.CurrentEquipment, Kind = FormFieldKind.Info, Value = summary, Section = ReurbText.SectionCurrent, Tip = ReurbText.FormEquipList },
+                    new FormField { Key = ReurbText.Kind, Label = ReurbText.TypeLabel, Kind = FormFieldKind.Choice, Value = ReurbText.OptionalHint, Options = ReurbForms.Options(ReurbLists.EquipmentKinds), Section = ReurbText.SectionEquipment, Width = ReurbForms.FormWidthOrDefault(ReurbForms.Options(ReurbLists.EquipmentKinds)) },
                     new FormField { Key = ReurbText.Title, Label = ReurbText.NameLabel, Value = string.Empty, Section = ReurbText.SectionEquipment, Watermark = ReurbText.HintEquipment, Tip = ReurbText.FormEquipName },
                     new FormField { Key = ReurbText.Description, Label = ReurbText.NotesLabel, Value = string.Empty, Section = ReurbText.SectionEquipment, Tip = ReurbText.FormEquipNotes },
                     new FormField { Key = ReurbText.ActionAdd, Action = ReurbText.NoPoint, Label = string.Empty, Kind = FormFieldKind.Button, Value = ReurbText.FormEquipAdd, Section = ReurbText.SectionEquipment },

@@ -174,7 +174,7 @@ public sealed class ReurbLotCommand : EditorCommand
                 {
                     Key = ReurbForms.Lot,
                     Label = "Lote",
-                    Kind = FormFieldKind.Integer,
+                    Kind = FormFieldKind.Number,
                     Value = FormField.Num(ReurbOps.NextInQuadra(doc, quadraField.Current)),
                     Minimum = 1,
                     Maximum = 99999,

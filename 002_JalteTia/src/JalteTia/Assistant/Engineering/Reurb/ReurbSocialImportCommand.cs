@@ -44,10 +44,10 @@ public sealed class ReurbSocialImportCommand : EditorCommand
 ,
  Fields = new List<FormField>
  {
- new FormField{Key =  StringTable.PathKey(), Label =  StringTable.File(), Kind = FormFieldKind.ReadOnly, Tab =  StringTable.General(), Section =  StringTable.ResourceText12763(), Value = Path.GetFileName(path) + StringTable.GetString167() + ReurbText.Done(table.Rows.Count, StringTable.Read(), StringTable.ReurbRecords()) + StringTable.GetString323() + ReurbText.Done(table.Headers.Count, StringTable.SelectedColumn(), StringTable.Columns())},
+ new FormField{Key =  StringTable.PathKey(), Label =  StringTable.File(), Kind = FormFieldKind.Info, Tab =  StringTable.General(), Section =  StringTable.ResourceText12763(), Value = Path.GetFileName(path) + StringTable.GetString167() + ReurbText.Done(table.Rows.Count, StringTable.Read(), StringTable.ReurbRecords()) + StringTable.GetString323() + ReurbText.Done(table.Headers.Count, StringTable.SelectedColumn(), StringTable.Columns())},
   }
 .Concat(ReurbFieldSheet.Fields.Select(d => new FormField
- {Key = d.Key, Label = ReurbCommandHelpers.CapitalizeAfterPrefix(d.Title), Kind = FormFieldKind.Select, Value = map[d.Key].ToString(System.Globalization.CultureInfo.InvariantCulture), Options = opcoes, Width = 300, Tab = ReurbCommandHelpers.LookupLabelPair(d.Key).Item1, Section = ReurbCommandHelpers.LookupLabelPair(d.Key).Item2, Tip = StringTable.ReurbSocialImportFormField() + d.Title}
+ {Key = d.Key, Label = ReurbCommandHelpers.CapitalizeAfterPrefix(d.Title), Kind = FormFieldKind.Choice, Value = map[d.Key].ToString(System.Globalization.CultureInfo.InvariantCulture), Options = opcoes, Width = 300, Tab = ReurbCommandHelpers.LookupLabelPair(d.Key).Item1, Section = ReurbCommandHelpers.LookupLabelPair(d.Key).Item2, Tip = StringTable.ReurbSocialImportFormField() + d.Title}
  )).ToList() ,
  Validate = d => d.Text(StringTable.General()) == StringTable.Unmapped() ? StringTable.ReurbSocialImportNeedOne() : null}
  );

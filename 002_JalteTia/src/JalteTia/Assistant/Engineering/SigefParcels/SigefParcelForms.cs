@@ -171,7 +171,7 @@ public static class SigefParcelForms
             fields.Add(new FormField
             {
                 Key = StringTable.nP() + number,
-                Kind = FormFieldKind.Bool,
+                Kind = FormFieldKind.Check,
                 Section = StringTable.bSb(),
                 Width = 46,
                 Label = (index + 1).ToString(Invariant) + StringTable.GetString165(),

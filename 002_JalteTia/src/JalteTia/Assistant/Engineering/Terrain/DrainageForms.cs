@@ -52,7 +52,7 @@ public static class DrainageForms
                          + DrainageStudy.ClassName(d.Suggested).ToLower(Fixed);
             fields.Add(new FormField
             {
-                Key = StringTable.XN() + d.Id, Label = StringTable.biQ(), Kind = FormFieldKind.Label,
+                Key = StringTable.XN() + d.Id, Label = StringTable.biQ(), Kind = FormFieldKind.Info,
                 Value = StringTable.ank() + TerrainWaterDrawing.Area(d.Area) + StringTable.biq() + TerrainDrainage.FormatNumber(d.Depth, 2)
                       + StringTable.biR() + TerrainDrainage.FormatNumber(d.BottomZ, 2) + StringTable.bir() + TerrainDrainage.FormatNumber(d.SpillZ, 2)
                       + StringTable.pU() + (d.SpillsTo > 0 ? StringTable.bis() + d.SpillsTo : StringTable.biS())
@@ -67,7 +67,7 @@ public static class DrainageForms
             });
             fields.Add(new FormField
             {
-                Key = StringTable.biv() + d.Id, Label = StringTable.biW(), Kind = FormFieldKind.Bool,
+                Key = StringTable.biv() + d.Id, Label = StringTable.biW(), Kind = FormFieldKind.Check,
                 Value = FormField.Bool(d.Drain), Tab = StringTable.biU(), Section = group,
                 EnabledBy = StringTable.aBd() + d.Id + StringTable.biw(),
                 Tip = StringTable.biX()
@@ -76,7 +76,7 @@ public static class DrainageForms
         // With nothing listed, a single label keeps the zones tab from being empty.
         if (listed.Count == 0)
             fields.Add(new FormField { Key = StringTable.bix(), Label = StringTable.biY(),
-                                       Kind = FormFieldKind.Label, Value = StringTable.biy(), Tab = StringTable.biU() });
+                                       Kind = FormFieldKind.Info, Value = StringTable.biy(), Tab = StringTable.biU() });
 
         fields.Add(new FormField { Key = StringTable.biZ(), Label = StringTable.biz(), Kind = FormFieldKind.Number,
             Value = FormField.Num(o.MinVolume), Unit = StringTable.bJA(), Minimum = 0, Maximum = 1_000_000_000, Step = 5, Decimals = 1, Tab = StringTable.sJ(),
@@ -92,7 +92,7 @@ public static class DrainageForms
             Value = FormField.Num(o.StreamShare * 100), Unit = StringTable.bJd(), Minimum = 0.1, Maximum = 100, Step = 1, Decimals = 1, Tab = StringTable.sJ(),
             Section = StringTable.bJa(), Tip = StringTable.bJf() });
 
-        fields.Add(new FormField { Key = StringTable.GetString200(), Label = StringTable.bJG(), Kind = FormFieldKind.Label,
+        fields.Add(new FormField { Key = StringTable.GetString200(), Label = StringTable.bJG(), Kind = FormFieldKind.Info,
             Value = StringTable.bJg(),
             Tab = StringTable.sJ(), Section = StringTable.bJa() });
         // The tab title counts every shown zone, not only the listed ones.
@@ -321,10 +321,10 @@ public static class DrainageForms
                     Minimum = 0.05, Maximum = 20, Step = 0.1,
                     Section = StringTable.bJY(), EnabledBy = StringTable.bjf()
                 },
-                new() { Key = StringTable.aDf(), Label = StringTable.bjG(), Kind = FormFieldKind.Bool, Value = StringTable.GetString17(),
+                new() { Key = StringTable.aDf(), Label = StringTable.bjG(), Kind = FormFieldKind.Check, Value = StringTable.GetString17(),
                         Section = StringTable.UA(),
                         Tip = StringTable.bjg() },
-                new() { Key = StringTable.GetString200(), Label = StringTable.bJG(), Kind = FormFieldKind.Label,
+                new() { Key = StringTable.GetString200(), Label = StringTable.bJG(), Kind = FormFieldKind.Info,
                         Value = StringTable.bjH(),
                         Section = StringTable.UA() },
             }

@@ -183,7 +183,7 @@ public sealed class ProfileSectionsCommand : EditorCommand
                 Key = StringTable.GetString2903(),
                 Label =
                     StringTable.GetString9135(),
-                Kind = FormFieldKind.Picture,
+                Kind = FormFieldKind.Info,
                 Value =
                     TerrainPick.FormatNumber(startStation, 2)
                     + StringTable.GetString9136()
@@ -218,7 +218,7 @@ public sealed class ProfileSectionsCommand : EditorCommand
             {
                 Key = StringTable.GetString9143(),
                 Label = StringTable.GetString9144(),
-                Kind = FormFieldKind.Decimal,
+                Kind = FormFieldKind.Number,
                 Value = StringTable.GetString8402(),
                 Unit = StringTable.GetString64(),
                 Minimum = 0.1,
@@ -232,7 +232,7 @@ public sealed class ProfileSectionsCommand : EditorCommand
             {
                 Key = StringTable.GetString1638(),
                 Label = StringTable.GetString9148(),
-                Kind = FormFieldKind.Decimal,
+                Kind = FormFieldKind.Number,
                 Value = StringTable.GetString8402(),
                 Unit = StringTable.GetString64(),
                 Minimum = 0.1,
@@ -252,7 +252,7 @@ public sealed class ProfileSectionsCommand : EditorCommand
                 Key = StringTable.GetString4527(),
                 Label =
                     StringTable.GetString9150(),
-                Kind = FormFieldKind.List,
+                Kind = FormFieldKind.Choice,
                 Value =
                     string.Join(
                         '\n',
@@ -271,7 +271,7 @@ public sealed class ProfileSectionsCommand : EditorCommand
             Key = StringTable.GetString1194(),
             Label =
                 StringTable.GetString9153(),
-            Kind = FormFieldKind.Combo,
+            Kind = FormFieldKind.Choice,
             Value = StringTable.GetString2413(),
             Section = StringTable.GetString9154(),
             EnabledBy = StringTable.GetString9155(),
@@ -308,7 +308,7 @@ public sealed class ProfileSectionsCommand : EditorCommand
             Key = StringTable.GetString9161(),
             Label =
                 StringTable.GetString9162(),
-            Kind = FormFieldKind.Combo,
+            Kind = FormFieldKind.Choice,
             Value = StringTable.GetString8920(),
             Section = StringTable.GetString9154(),
             EnabledBy = StringTable.GetString9155(),
@@ -335,7 +335,7 @@ public sealed class ProfileSectionsCommand : EditorCommand
             Key = StringTable.GetString9164(),
             Label =
                 StringTable.GetString9165(),
-            Kind = FormFieldKind.Combo,
+            Kind = FormFieldKind.Choice,
             Value =
                 StringTable.GetString2413(),
             Section = StringTable.GetString9154(),
@@ -358,7 +358,7 @@ public sealed class ProfileSectionsCommand : EditorCommand
             Key = StringTable.GetString9168(),
             Label =
                 StringTable.GetString9169(),
-            Kind = FormFieldKind.Combo,
+            Kind = FormFieldKind.Choice,
             Value = StringTable.GetString8402(),
             Section = StringTable.GetString9154(),
             Width = 220,

@@ -60,7 +60,7 @@ public static class TerrainForms
         {
             Key = TerrainForms.SourceGroups,
             Label = "Grupos",
-            Kind = JalteTia.Editor.Input.FormFieldKind.TextList,
+            Kind = JalteTia.Editor.Input.FormFieldKind.MultiChoice,
             Value = string.Join('\n', p.Groups.Where(static g => g != StringTable.ByR())),
             Options = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormOption>([.. PointGroups.All(d).Where(static g => !g.IsAll).Select(static g => new JalteTia.Editor.Input.FormOption(g.Name, PointGroups.Label(g)))]),
             Tab = tab,
@@ -175,7 +175,7 @@ public static class TerrainForms
     {
         yield return new JalteTia.Editor.Input.FormField
         {
-            Key = "intervalo", Label = "Curvas automáticas", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+            Key = "intervalo", Label = "Curvas automáticas", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
             Value = JalteTia.Editor.Input.FormField.Bool(sty.Interval <= 0), Tab = tab, Section = "Estilo",
             Tip = "Cota interna entre curvas, ex.: 1 m em ondulado; 0,5 m em plano; 5 m em montanhoso. Desligado, o intervalo fixo abaixo vale."
         };
@@ -210,14 +210,14 @@ public static class TerrainForms
 
         yield return new JalteTia.Editor.Input.FormField
         {
-            Key = "autoEtiquetas", Label = "Etiquetar curvas sozinho", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+            Key = "autoEtiquetas", Label = "Etiquetar curvas sozinho", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
             Value = JalteTia.Editor.Input.FormField.Bool(lab.AutoContours), Tab = tab, Section = "Estilo",
             Tip = "Cota nas curvas mestras e nas soltas, a partir do comprimento definido na aba Estilo."
         };
 
         yield return new JalteTia.Editor.Input.FormField
         {
-            Key = "ocultarAbaixoMm", Label = "Ocultar menores abaixo de (mm no papel)", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+            Key = "ocultarAbaixoMm", Label = "Ocultar menores abaixo de (mm no papel)", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
             Value = JalteTia.Editor.Input.FormField.Bool(sty.HideMinorBelowMm > 0), Tab = tab, Section = "Estilo",
             Tip = "Oculta as curvas menores impressas com menos de N milímetros na escala (padrão 1,5 mm)."
         };
@@ -226,25 +226,25 @@ public static class TerrainForms
         {
             yield return new JalteTia.Editor.Input.FormField
             {
-                Key = "curvas", Label = "Estilo", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                Key = "curvas", Label = "Estilo", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                 Value = JalteTia.Editor.Input.FormField.Bool(sty.ShowContours), Tab = tab, Section = "Trechos;"
             };
 
             yield return new JalteTia.Editor.Input.FormField
             {
-                Key = "bordas", Label = "Bordas", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                Key = "bordas", Label = "Bordas", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                 Value = JalteTia.Editor.Input.FormField.Bool(sty.ShowBorder), Tab = tab, Section = "Trechos;"
             };
 
             yield return new JalteTia.Editor.Input.FormField
             {
-                Key = "triangulos", Label = "Triangulos 3D", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                Key = "triangulos", Label = "Triangulos 3D", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                 Value = JalteTia.Editor.Input.FormField.Bool(sty.ShowTriangles), Tab = tab, Section = "Trechos;"
             };
 
             yield return new JalteTia.Editor.Input.FormField
             {
-                Key = "pontos", Label = StringTable.GetString225(), Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                Key = "pontos", Label = StringTable.GetString225(), Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                 Value = JalteTia.Editor.Input.FormField.Bool(sty.ShowPoints), Tab = tab, Section = "Trechos;"
             };
         }
@@ -440,7 +440,7 @@ public static class TerrainForms
         [
             new() { Key = "nome", Label = "Nome", Value = def.Name, Tab = TabInfo },
             new() { Key = StringTable.ZE(), Label = "Descrição", Value = def.Description, Tab = TabInfo },
-            new() { Key = "origem", Label = "Origem", Kind = JalteTia.Editor.Input.FormFieldKind.Display, Value = origin, Tab = TabInfo }
+            new() { Key = "origem", Label = "Origem", Kind = JalteTia.Editor.Input.FormFieldKind.Info, Value = origin, Tab = TabInfo }
         ];
         // Source text is worked out with the reference source cleared, so the hint shows the
         // automatic source rather than the current override.
@@ -450,7 +450,7 @@ public static class TerrainForms
         if (embedded)
             fields.Add(new JalteTia.Editor.Input.FormField
             {
-                Key = StringTable.aIu(), Label = "Superfícies do bloco", Kind = JalteTia.Editor.Input.FormFieldKind.Display,
+                Key = StringTable.aIu(), Label = "Superfícies do bloco", Kind = JalteTia.Editor.Input.FormFieldKind.Info,
                 Value = TerrainSurfaces.Embedded(surface.Insert).Count.ToString(StringTable.aqP(), TerrainForms.Culture) + " superfícies secundárias disponíveis na guia Definição", Tab = TerrainForms.TabDefinition, Section = "Origem"
             });
 
@@ -459,7 +459,7 @@ public static class TerrainForms
         {
             fields.Add(new JalteTia.Editor.Input.FormField
             {
-                Key = "raster", Label = "Ortofoto", Kind = JalteTia.Editor.Input.FormFieldKind.Display,
+                Key = "raster", Label = "Ortofoto", Kind = JalteTia.Editor.Input.FormFieldKind.Info,
                 Value = raster.Path + (raster.Clip.Count >= 6 ? ", recorte" : string.Empty), Tab = TabDefinition, Section = "Origem"
             });
             fields.Add(new JalteTia.Editor.Input.FormField
@@ -484,7 +484,7 @@ public static class TerrainForms
             });
             fields.Add(new JalteTia.Editor.Input.FormField
             {
-                Key = "txerrar", Label = "Fechar perímetro automaticamente", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                Key = "txerrar", Label = "Fechar perímetro automaticamente", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                 Value = JalteTia.Editor.Input.FormField.Bool(def.Options.AutoTrim), Tab = TabDefinition, Section = "Segurança", Tip = "Fecha respectivamente a extensão e a ângulo totais dos triângulos de perímetro."
             });
             fields.Add(new JalteTia.Editor.Input.FormField
@@ -496,7 +496,7 @@ public static class TerrainForms
 
         fields.Add(new JalteTia.Editor.Input.FormField
         {
-            Key = "rebuild", Label = "Reconstruir ao alterar o desenho de origem", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+            Key = "rebuild", Label = "Reconstruir ao alterar o desenho de origem", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
             Value = JalteTia.Editor.Input.FormField.Bool(def.AutoRebuild), Tab = TabDefinition, Section = "Segurança",
             Tip = "Se ligado, recalcula após mover, girar ou editar pontos, linhas ou polilinhas na origem."
         });
@@ -509,7 +509,7 @@ public static class TerrainForms
         {
             fields.Add(new JalteTia.Editor.Input.FormField
             {
-                Key = "brklinesList", Label = "Linhas de quebra", Kind = JalteTia.Editor.Input.FormFieldKind.Display,
+                Key = "brklinesList", Label = "Linhas de quebra", Kind = JalteTia.Editor.Input.FormFieldKind.Info,
                 Value = brklines.Count == 0 ? "nenhuma desenhada" : string.Join(StringTable.GetString208(), brklines.Select(TerrainBreaklines.Label)),
                 Tab = TabDefinition, Section = "Linhas de quebra"
             });
@@ -517,7 +517,7 @@ public static class TerrainForms
             if (brklines.Count > 0)
                 fields.Add(new JalteTia.Editor.Input.FormField
                 {
-                    Key = "remBrklines", Label = "Remover", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                    Key = "remBrklines", Label = "Remover", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                     Value = StringTable.GetString17(), Tab = TabDefinition, Section = "Linhas de quebra"
                 });
 
@@ -525,7 +525,7 @@ public static class TerrainForms
             {
                 fields.Add(new JalteTia.Editor.Input.FormField
                 {
-                    Key = "acParada", Label = "Parada temporária das curvas", Kind = JalteTia.Editor.Input.FormFieldKind.Display,
+                    Key = "acParada", Label = "Parada temporária das curvas", Kind = JalteTia.Editor.Input.FormFieldKind.Info,
                     Value = ignorados.ToString(StringTable.aqP(), TerrainForms.Culture) + StringTable.bNr(), Tab = TabDefinition, Section = "Linhas de quebra"
                 });
 
@@ -538,14 +538,14 @@ public static class TerrainForms
 
                 fields.Add(new JalteTia.Editor.Input.FormField
                 {
-                    Key = "minimizeFlat", Label = "Suavizar áreas planas das curvas", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                    Key = "minimizeFlat", Label = "Suavizar áreas planas das curvas", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                     Value = JalteTia.Editor.Input.FormField.Bool(def.Options.MinimizeFlatAreas), Tab = TabDefinition, Section = "Linhas de quebra",
                     Tip = "Para curvas retas temporariamente, ajusta os pontos próximos para eliminar o efeito degrau de até 4 cm dos modelos GreenBee."
                 });
 
                 fields.Add(new JalteTia.Editor.Input.FormField
                 {
-                    Key = "revertAc", Label = "Religar as linhas de quebra", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                    Key = "revertAc", Label = "Religar as linhas de quebra", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                     Value = StringTable.GetString17(), Tab = TabDefinition, Section = "Linhas de quebra"
                 });
             }
@@ -555,7 +555,7 @@ public static class TerrainForms
         bool recortavel = def.Raster?.Clip is { Count: >= 6 };
         fields.Add(new JalteTia.Editor.Input.FormField
         {
-            Key = "fenceCrop", Label = "Recortado", Kind = JalteTia.Editor.Input.FormFieldKind.Display,
+            Key = "fenceCrop", Label = "Recortado", Kind = JalteTia.Editor.Input.FormFieldKind.Info,
             Value = def.Boundaries.Count > 0 ? string.Join(StringTable.GetString208(), def.Boundaries.Select(static (b, i) => $"{i + 1}{StringTable.GetString163()}{TerrainBreaklines.Label(b)}")) :
                       recortavel ? StringTable.bNw() : "não",
             Tab = TabDefinition, Section = "Linhas de quebra"
@@ -564,7 +564,7 @@ public static class TerrainForms
         if (def.Boundaries.Count > 0 || recortavel)
             fields.Add(new JalteTia.Editor.Input.FormField
             {
-                Key = "remrecorte", Label = "Retirar", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                Key = "remrecorte", Label = "Retirar", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                 Value = StringTable.GetString17(), Tab = TabDefinition, Section = "Linhas de quebra"
             });
 
@@ -572,13 +572,13 @@ public static class TerrainForms
         {
             fields.Add(new JalteTia.Editor.Input.FormField
             {
-                Key = "editsSummary", Label = "Possíveis alterações", Kind = JalteTia.Editor.Input.FormFieldKind.Display,
+                Key = "editsSummary", Label = "Possíveis alterações", Kind = JalteTia.Editor.Input.FormFieldKind.Info,
                 Value = def.Edits.Count + " possíveis alterações aplicadas", Tab = TabDefinition, Section = "Possíveis alterações"
             });
 
             fields.Add(new JalteTia.Editor.Input.FormField
             {
-                Key = "remedits", Label = "Retirar", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+                Key = "remedits", Label = "Retirar", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
                 Value = StringTable.GetString17(), Tab = TabDefinition, Section = "Possíveis alterações"
             });
         }
@@ -616,21 +616,21 @@ public static class TerrainForms
 
         fields.Add(new JalteTia.Editor.Input.FormField
         {
-            Key = "legend", Label = "Escala de cores", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+            Key = "legend", Label = "Escala de cores", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
             Value = JalteTia.Editor.Input.FormField.Bool(a.Kind == JalteTia.Core.Terrain.TerrainAnalysisKind.None || a.Legend),
             Tab = TabAnalysis, EnabledBy = "analise=off"
         });
 
         fields.Add(new JalteTia.Editor.Input.FormField
         {
-            Key = "arrows", Label = "Visualizar direção do declive", Kind = JalteTia.Editor.Input.FormFieldKind.Bool,
+            Key = "arrows", Label = "Visualizar direção do declive", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
             Value = JalteTia.Editor.Input.FormField.Bool(a.Arrows), Tab = TabAnalysis,
             Tip = "Setas proporcionais à magnitude no centro de cada triângulo."
         });
 
         fields.Add(new JalteTia.Editor.Input.FormField
         {
-            Key = TabStatistics, Label = string.Empty, Kind = JalteTia.Editor.Input.FormFieldKind.Display,
+            Key = TabStatistics, Label = string.Empty, Kind = JalteTia.Editor.Input.FormFieldKind.Info,
             Value = TerrainForms.StatisticsText(surface, build), Tab = TabStatistics
         });
 
@@ -948,7 +948,7 @@ public static class TerrainForms
         List<JalteTia.Editor.Input.FormField> fields =
         [
             new() { Key =
-                    "raster", Label = StringTable.bnP(), Kind = JalteTia.Editor.Input.FormFieldKind.Display, Value = string.Join(System.Environment.NewLine, lines), Section = "Ortofoto" },
+                    "raster", Label = StringTable.bnP(), Kind = JalteTia.Editor.Input.FormFieldKind.Info, Value = string.Join(System.Environment.NewLine, lines), Section = "Ortofoto" },
             new() { Key =
                     "nome", Label = "Nome da superfície", Value = suggestedName, Section = "Ortofoto" },
             new() { Key =
@@ -966,7 +966,7 @@ public static class TerrainForms
                     "sridCode", Label = StringTable.bnr(), Kind = JalteTia.Editor.Input.FormFieldKind.Number, Value = StringTable.GetString17(), Unit = string.Empty, Minimum = 0, Maximum = 99999, Decimals = 0, Section = "Ortofoto", Tip = StringTable.bnS() });
 
         fields.Add(new JalteTia.Editor.Input.FormField { Key =
-                "hillshade", Label = StringTable.bns(), Kind = JalteTia.Editor.Input.FormFieldKind.Bool, Value = StringTable.GetString17(), Section = "Ortofoto", Tip = StringTable.bnT() });
+                "hillshade", Label = StringTable.bns(), Kind = JalteTia.Editor.Input.FormFieldKind.Check, Value = StringTable.GetString17(), Section = "Ortofoto", Tip = StringTable.bnT() });
         fields.AddRange(TerrainForms.StyleFields(new JalteTia.Core.Terrain.TerrainStyle(), new JalteTia.Core.Terrain.TerrainLabels { AutoContours = true }, string.Empty, false));
 
         return new JalteTia.Editor.Input.FormRequest
@@ -1016,7 +1016,7 @@ public static class TerrainForms
         {
             Key = "superficies",
             Label = title,
-            Kind = JalteTia.Editor.Input.FormFieldKind.TextList,
+            Kind = JalteTia.Editor.Input.FormFieldKind.MultiChoice,
             Value = string.Join('\n', surfaces),
             Options = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormOption>([.. surfaces.Select(static o => new JalteTia.Editor.Input.FormOption(o, o))]),
             Tip =
@@ -1054,7 +1054,7 @@ public static class TerrainForms
         [
             new JalteTia.Editor.Input.FormField
             {
-                Key = "eixo", Label = "Extensão do Eixo", Kind = JalteTia.Editor.Input.FormFieldKind.Display, Value = "comprimento " + TerrainPick.FormatNumber(axisLength, 2) + StringTable.kA()
+                Key = "eixo", Label = "Extensão do Eixo", Kind = JalteTia.Editor.Input.FormFieldKind.Info, Value = "comprimento " + TerrainPick.FormatNumber(axisLength, 2) + StringTable.kA()
             }, TerrainForms.ListField(surfaces, StringTable.bjZ())
         ];
 
@@ -1104,7 +1104,7 @@ public static class TerrainForms
                 },
             new() { Key = "base", Label = "Superfície base", Kind = JalteTia.Editor.Input.FormFieldKind.Choice, Value = surfaces[0], Options = options, Section = StringTable.bOD() },
             new() { Key = "comparada", Label = StringTable.bOE(), Kind = JalteTia.Editor.Input.FormFieldKind.Choice, Value = surfaces.Count > 1 ? surfaces[1] : surfaces[0], Options = options, Section = StringTable.bOD(), EnabledBy = "fonte=superficies" },
-            new() { Key = "inverter", Label = StringTable.bOF(), Kind = JalteTia.Editor.Input.FormFieldKind.Bool, Value = StringTable.GetString17(), Section = StringTable.bOD(), EnabledBy = "fonte=superficies" },
+            new() { Key = "inverter", Label = StringTable.bOF(), Kind = JalteTia.Editor.Input.FormFieldKind.Check, Value = StringTable.GetString17(), Section = StringTable.bOD(), EnabledBy = "fonte=superficies" },
             new() { Key =
                     "approxH", Label = StringTable.bOg(), Kind = JalteTia.Editor.Input.FormFieldKind.Number, Value = StringTable.aLU(), Unit = StringTable.GetString64(), Minimum = 0.01, Maximum = 1000, Step = 0.5, Section = StringTable.bOD(), EnabledBy = "fonte in topografica,hidrologia" },
             new() { Key =

@@ -204,7 +204,7 @@ public static class UrbanForms
     private static FormField F(string key, string label, string value, IReadOnlyList<ReurbOption> options, string tab, string section, string? enabled = null, string? tip = null)
         => new()
         {
-            Key = key, Label = label, Kind = FormFieldKind.Dropdown, Value = value,
+            Key = key, Label = label, Kind = FormFieldKind.Choice, Value = value,
             Options = options.Select(o => new FormOption(o.Key, o.Label)).ToList(), Width = ReurbForms.FormWidthOrDefault(options.Select(o => new FormOption(o.Key, o.Label)).ToList()),
             Tab = tab, Section = section, EnabledBy = enabled, Tip = tip
         };

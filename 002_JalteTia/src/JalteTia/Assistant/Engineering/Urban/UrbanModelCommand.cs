@@ -46,7 +46,7 @@ public sealed class UrbanModelCommand : EditorCommand
                 [
                     new FormField
                     {
-                        Key = Localization.StringTable.asa(), Label = Localization.StringTable.bHg(), Kind = FormFieldKind.Enum,
+                        Key = Localization.StringTable.asa(), Label = Localization.StringTable.bHg(), Kind = FormFieldKind.Choice,
                         Value = service,
                         Options = [.. UrbanServices.All.Select(o => new FormOption(o.Key, o.Label))],
                         Width = 220
@@ -58,7 +58,7 @@ public sealed class UrbanModelCommand : EditorCommand
                     },
                     new FormField
                     {
-                        Key = Localization.StringTable.MR(), Label = Localization.StringTable.cXd(), Kind = FormFieldKind.Enum, Value = mode,
+                        Key = Localization.StringTable.MR(), Label = Localization.StringTable.cXd(), Kind = FormFieldKind.Choice, Value = mode,
                         Options =
                         [
                             new FormOption(Localization.StringTable.RL(), Localization.StringTable.cXE()), new FormOption(Localization.StringTable.Ma(), Localization.StringTable.cXe()),
