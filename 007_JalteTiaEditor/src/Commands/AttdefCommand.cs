@@ -43,7 +43,7 @@ public sealed class AttdefCommand : EditorCommand
             // Invisible/Constant, Verification/Preset, then Lock position.
             s.WriteLine($"{Strings.Dcm_Invisible} {OnOff(modes.HasFlag(AttributeModes.Invisible))}" +
                         $"{Strings.Dcm_Constant} {OnOff(modes.HasFlag(AttributeModes.Constant))}\n" +
-                        $"{Strings.Dcm_Verification} {OnOff(modes.HasFlag(AttributeModes.Verification))}" +
+                        $"{Strings.Dcm_Verification} {OnOff(modes.HasFlag(AttributeModes.Verify))}" +
                         $"{Strings.Dcm_Preset} {OnOff(modes.HasFlag(AttributeModes.Preset))}\n" +
                         $"{Strings.Dcm_LockPosition} {OnOff(d.AttributeLockPosition)}");
 
@@ -68,7 +68,7 @@ public sealed class AttdefCommand : EditorCommand
                     d.AttributeModes ^= AttributeModes.Constant;
                     break;
                 case var k when k == Strings.Attdef_ModeVerification:
-                    d.AttributeModes ^= AttributeModes.Verification;
+                    d.AttributeModes ^= AttributeModes.Verify;
                     break;
                 case var k when k == Strings.Attdef_ModePreset:
                     d.AttributeModes ^= AttributeModes.Preset;
@@ -131,9 +131,8 @@ public sealed class AttdefCommand : EditorCommand
             ? lastText
             : null;
 
-        var (to, proceed) = await TextPropertiesDialog.AskAsync(s,
-            owner: attribOwner is not null,
-            multiline: false);
+        var (to, proceed) = await Draw.TextPrompts.PromptSingleLineTextAsync(s,
+            allowFinish: attribOwner is not null);
         // Cancelled: neither the text form nor a demanded dialog was committed.
         if (to is null && !proceed)
             return;
@@ -147,11 +146,11 @@ public sealed class AttdefCommand : EditorCommand
             LockPosition = d.AttributeLockPosition
         };
         if (to is not null)
-            to.Apply(attdef, s.TextMeasurer);
+            to.ApplyTo(attdef, s.TextMeasurer);
         else
         {
             // Seeded from the last text; the per-attdef modes above stay as typed.
-            TextPropertiesDialog.Apply(attdef, attribOwner!, s.TextMeasurer);
+            TextOptionsForm.CopyAppearance(attdef, attribOwner!, s.TextMeasurer);
             // Reset after copying so the new definition lands on the current layer, not the seed
             // text's layer.
             attdef.Layer = s.Document.CurrentLayer;
