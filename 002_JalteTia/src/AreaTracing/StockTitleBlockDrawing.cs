@@ -207,8 +207,8 @@ internal static class TitleBlockCatalog
     public static BlockDefinition CreateBlock(Document document, TitleBlockDefinition drawing, TextStyle style)
     {
         // Block geometry goes on layer 0 when the document has it, otherwise on the default layer.
-        var layer = document.Layers[Layer.ZeroLayerName] ?? document.DefaultLayer;
-        var block = new BlockDefinition(drawing.Name) { Description = drawing.Description, Units = DrawingUnits.Millimeters };
+        var layer = document.Layers[Layer.StandardLayerName] ?? document.DefaultLayer;
+        var block = new BlockDefinition(drawing.Name) { Description = drawing.Description, Units = 4 }; // insertion units 4: millimetres
         // The drawing is added first, so the attribute definitions follow the geometry in the
         // entity list.
         drawing.Draw(block, layer, style);
@@ -220,7 +220,7 @@ internal static class TitleBlockCatalog
                 DefaultValue = attribute.Default,
                 Value = attribute.Default,
                 Style = style,
-                Modes = attribute.Invisible ? AttributeModes.Invisible : AttributeModes.Visible
+                Modes = attribute.Invisible ? AttributeModes.Invisible : AttributeModes.None
             };
             // Rewrites the insert point and alignment point to the same spot, so alignments other
             // than Left keep the field at the spec position.

@@ -1,4 +1,4 @@
-// Getters the assistant and tool files use and no table holds (the table's data and decoder are not in the source); each returns its own name. Those Engineering also uses stand in StringTable.Engineering.cs.
+// Getters the assistant and tool files use and no table holds (the table's data and decoder are not in the source); each returns its own name. Those StringTable.Engineering.cs holds are left to it.
 namespace Localization;
 
 internal partial class StringTable
@@ -1421,6 +1421,7 @@ internal partial class StringTable
     public static string GetString2365() => nameof(GetString2365);
     public static string GetString2366() => nameof(GetString2366);
     public static string GetString2367() => nameof(GetString2367);
+    public static string GetString2368() => nameof(GetString2368);
     public static string GetString2369() => nameof(GetString2369);
     public static string GetString2370() => nameof(GetString2370);
     public static string GetString2371() => nameof(GetString2371);
@@ -1580,6 +1581,7 @@ internal partial class StringTable
     public static string GetString2812() => nameof(GetString2812);
     public static string GetString2813() => nameof(GetString2813);
     public static string GetString2814() => nameof(GetString2814);
+    public static string GetString2815() => nameof(GetString2815);
     public static string GetString2816() => nameof(GetString2816);
     public static string GetString2817() => nameof(GetString2817);
     public static string GetString2818() => nameof(GetString2818);
@@ -1605,6 +1607,7 @@ internal partial class StringTable
     public static string GetString2886() => nameof(GetString2886);
     public static string GetString2887() => nameof(GetString2887);
     public static string GetString2911() => nameof(GetString2911);
+    public static string GetString2937() => nameof(GetString2937);
     public static string GetString2960() => nameof(GetString2960);
     public static string GetString2980() => nameof(GetString2980);
     public static string GetString2997() => nameof(GetString2997);
@@ -1756,6 +1759,7 @@ internal partial class StringTable
     public static string GetString3207() => nameof(GetString3207);
     public static string GetString3212() => nameof(GetString3212);
     public static string GetString3215() => nameof(GetString3215);
+    public static string GetString3222() => nameof(GetString3222);
     public static string GetString3225() => nameof(GetString3225);
     public static string GetString3226() => nameof(GetString3226);
     public static string GetString3227() => nameof(GetString3227);
@@ -1806,6 +1810,7 @@ internal partial class StringTable
     public static string GetString3333() => nameof(GetString3333);
     public static string GetString3336() => nameof(GetString3336);
     public static string GetString3338() => nameof(GetString3338);
+    public static string GetString3348() => nameof(GetString3348);
     public static string GetString3349() => nameof(GetString3349);
     public static string GetString3354() => nameof(GetString3354);
     public static string GetString3366() => nameof(GetString3366);
@@ -2557,6 +2562,7 @@ internal partial class StringTable
     public static string GetString886() => nameof(GetString886);
     public static string GetString887() => nameof(GetString887);
     public static string GetString888() => nameof(GetString888);
+    public static string GetString889() => nameof(GetString889);
     public static string GetString890() => nameof(GetString890);
     public static string GetString891() => nameof(GetString891);
     public static string GetString892() => nameof(GetString892);
@@ -2775,6 +2781,7 @@ internal partial class StringTable
     public static string PL() => nameof(PL);
     public static string PM() => nameof(PM);
     public static string PN() => nameof(PN);
+    public static string PO() => nameof(PO);
     public static string PP() => nameof(PP);
     public static string PQ() => nameof(PQ);
     public static string PR() => nameof(PR);
