@@ -18,7 +18,7 @@ namespace JalteTia.Editor;
 /// entità (proprietà generali) o sulle variabili di default (proprietà del
 /// documento). Le modifiche alle entità passano per Transaction.Modify.
 /// </summary>
-public static class PropertyEdits
+public static partial class PropertyEdits
 {
     public const string LocalName = "PROPRIEDADES";
     private static readonly CultureInfo Ci = CultureInfo.InvariantCulture;
@@ -180,7 +180,7 @@ public static class PropertyEdits
             new EditableProperty(Strings.GeneralCategory, Strings.LineWeight, settings.CurrentLineWeight.ToString(), delegate(string v)
             {
                 LineWeight result = default;
-                if (!LineWeight.TryParse(v, ref result))
+                if (!LineWeight.TryParse(v, out result))
                 {
                     return Strings.InvalidLineWeight;
                 }
@@ -438,7 +438,7 @@ public static class PropertyEdits
                 list.Add(new EditableProperty(Strings.MiscCategory, Strings.StandardScale, ViewportScales.NameOf(paperViewport.Scale), delegate(string v)
                 {
                     double result = 0.0;
-                    return (!ViewportScales.TryParse(v, ref result)) ? Strings.InvalidScale : ApplyToEntities(s, [entity], delegate
+                    return (!ViewportScales.TryParse(v, out result)) ? Strings.InvalidScale : ApplyToEntities(s, [entity], delegate
                     {
                         paperViewport.Scale = result;
                     });
@@ -671,7 +671,7 @@ public static class PropertyEdits
             }
         }
         HatchStyle style = hatch.Style;
-        string name4 = ((style == HatchStyle.OuterIsland) ? Strings.OuterStyle : ((style == HatchStyle.IgnoreIslands) ? Strings.IgnoreStyle : Strings.NormalStyle));
+        string name4 = ((style == HatchStyle.Outer) ? Strings.OuterStyle : ((style == HatchStyle.Ignore) ? Strings.IgnoreStyle : Strings.NormalStyle));
         list.Add(new EditableProperty(Strings.HatchCategory, Strings.IslandDetection, name4, delegate(string v)
         {
             string keyword = Keyword.Normalize(v.Trim());
@@ -687,14 +687,14 @@ public static class PropertyEdits
             {
                 return ApplyToHatch(delegate
                 {
-                    hatch.Style = HatchStyle.OuterIsland;
+                    hatch.Style = HatchStyle.Outer;
                 });
             }
             if (keyword == "I" || keyword == Strings.IgnoreKeyword || keyword == Strings.IgnoreKeywordAlt)
             {
                 return ApplyToHatch(delegate
                 {
-                    hatch.Style = HatchStyle.IgnoreIslands;
+                    hatch.Style = HatchStyle.Ignore;
                 });
             }
             return Strings.InvalidHatchStyle;
@@ -727,7 +727,7 @@ public static class PropertyEdits
         // report success.
         string? ApplyToDimension(Action<Dimension> update)
         {
-            BlockCommands.Apply(session, [dimension], Strings.ChangePropertiesUndo, update);
+            DimensionEdits.ApplyEdit(session, [dimension], Strings.ChangePropertiesUndo, update);
             return null;
         }
 
