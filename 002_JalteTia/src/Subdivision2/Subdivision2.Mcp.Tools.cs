@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using Schemas;
 using JalteTia.Assistant.Mcp;
 using JalteTia.Core.Entities;
+using JalteTia.Core.LineTypes;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Core.Text;
