@@ -10,7 +10,7 @@ namespace JalteTia.App.Services;
 /// conta na tela sobre a própria licença (prazo do teste, sua pendência na conta,
 /// vagas em uso) não pode depender de montar uma janela para ser conferido.
 /// </summary>
-internal static class LicenseTexts
+internal static partial class LicenseTexts
 {
     public const string Copyright = "© 2026 Cedro Geotecnologia";
     public const string DevelopmentMode = "Modo de desenvolvimento";
@@ -117,7 +117,7 @@ internal static class LicenseTexts
 /// Abre os endereços das páginas de licença no navegador padrão. A ação pode ser
 /// trocada por quem precisar de outro abridor.
 /// </summary>
-internal static class LicenseLinks
+internal static partial class LicenseLinks
 {
     /// <summary>
     /// The property has a setter so another opener, for example in tests, can replace the browser

@@ -1,0 +1,36 @@
+using JalteTia.App.Services;
+
+namespace JalteTia.App;
+
+/// <summary>Supervised background work: a failure is written to the log under the work's name.</summary>
+public static class BackgroundWork
+{
+    /// <summary>Runs <paramref name="work"/>, logging a failure under <paramref name="name"/> and
+    /// passing it on to whoever awaits; a cancellation is not a failure.</summary>
+    public static async Task GuardAsync(string name, Func<Task> work)
+    {
+        try
+        {
+            await work();
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            AppLog.Error("tarefa em segundo plano falhou: " + name, ex);
+            throw;
+        }
+    }
+
+    /// <summary>Starts <paramref name="work"/> off the calling thread; its failure is logged and
+    /// ends there, so the returned task always completes.</summary>
+    public static Task Run(string name, Func<Task> work) => Task.Run(async () =>
+    {
+        try
+        {
+            await GuardAsync(name, work);
+        }
+        catch (Exception)
+        {
+            // Already logged by GuardAsync.
+        }
+    });
+}
