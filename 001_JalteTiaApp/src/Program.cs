@@ -55,7 +55,7 @@ internal static class Program
         // covered.
         CrashGuard.InstallProcessHandlers();
         // A notice-only launch: the previous session already crashed, so only the notice is shown.
-        if (args.Contains(CrashGuard.NoticeOnlyArgument, StringComparer.OrdinalIgnoreCase))
+        if (args.Contains(CrashGuard.NoticeArgument, StringComparer.OrdinalIgnoreCase))
         {
             App.CrashNoticeOnly = true;
             // Returns before the session marker, exit hook and recovery flags are set, so showing
@@ -76,8 +76,8 @@ internal static class Program
         // Armed only once a real session is about to start.
         UnexpectedExit.InstallProcessExitHook();
         CrashGuard.NoticeOnFatal = true;
-        MainWindow.OfferRecoveryOnStart = true;
-        MainWindow.RestoreInterfaceLayout = true;
+        // The main window's recovery offer and layout restore are armed by App when it creates
+        // the main window for this session (App.MainWindow.cs).
 
         var startedUtc = DateTime.UtcNow;
         AppLog.Info($"processo iniciado: v{CrashGuard.Version} pid {Environment.ProcessId}, args [{string.Join(' ', args)}");
@@ -139,7 +139,7 @@ internal static class Program
             // Missing display settings fall back to defaults rather than failing startup.
             var display = JalteTiaSettings.Load().Display ?? new JalteTiaSettings.DisplaySection();
 
-            var setup = PresentationSetup.For(
+            var setup = PresentationSetup.Default(
                 display.LowLatency ? PresentationSetup.LowLatencyNative : PresentationSetup.DefaultNative,
                 display.Gpu);
             builder = builder.With(setup.Options);
