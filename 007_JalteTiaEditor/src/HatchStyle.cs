@@ -1,6 +1,6 @@
 namespace JalteTia.Editor;
 
-internal sealed record HatchStyle(
+internal sealed record HatchPatternSettings(
     string Name,
     JalteTia.Core.Hatching.HatchPatternType Type,
     bool Solid,
@@ -10,12 +10,12 @@ internal sealed record HatchStyle(
     bool Double,
     JalteTia.Core.Hatching.HatchGradient? Gradient)
 {
-    public static HatchStyle FromEntity(JalteTia.Core.Entities.Hatch hatch, JalteTia.Editor.CommandDefaults defaults)
+    public static HatchPatternSettings FromEntity(JalteTia.Core.Entities.Hatch hatch, JalteTia.Editor.CommandDefaults defaults)
     {
-        bool isSolid = hatch.PatternType == JalteTia.Core.Hatching.HatchPatternType.Solid;
+        bool isSolid = hatch.IsSolid;
         // A solid pattern keeps its PatternScale as Spacing and takes Scale from the defaults, so
         // a round trip through ApplyToEntity preserves the stored value.
-        return new HatchStyle(
+        return new HatchPatternSettings(
             isSolid ? "SOLID" : hatch.PatternName,
             hatch.PatternType,
             hatch.IsSolid && hatch.Gradient == null,
@@ -26,8 +26,8 @@ internal sealed record HatchStyle(
             hatch.Gradient);
     }
 
-    public static HatchStyle FromDefaults(JalteTia.Editor.CommandDefaults defaults)
-        => new HatchStyle(
+    public static HatchPatternSettings FromDefaults(JalteTia.Editor.CommandDefaults defaults)
+        => new HatchPatternSettings(
             defaults.HatchName,
             defaults.HatchType,
             defaults.HatchSolid,
@@ -67,7 +67,7 @@ internal sealed record HatchStyle(
         hatch.PatternName = Gradient != null ? "SOLID" : Name;
         // For the Solid pattern type the stored scale carries Spacing, mirroring FromEntity, which
         // reads PatternScale into Spacing for that type.
-        hatch.PatternScale = Type == JalteTia.Core.Hatching.HatchPatternType.Solid ? Spacing : Scale;
+        hatch.PatternScale = Solid ? Spacing : Scale;
         hatch.PatternAngle = Angle;
         hatch.IsDouble = Double;
         // Runs last so the rebuilt pattern sees every field assigned above.

@@ -8,7 +8,7 @@ namespace JalteTia.Editor.Input;
 /// language's spelling. Input with a leading underscore is matched against
 /// <see cref="Global"/>.
 /// </summary>
-public sealed record Keyword(string Local, string Global) {
+public sealed partial record Keyword(string Local, string Global) {
     /// <summary>AutoCAD's "normal abbreviation": the leading capitalized letters of
     /// the local name ("DIAmeter" to "DIA"). The prompt brackets it so the user
     /// can see what to type.</summary>
@@ -95,7 +95,7 @@ public sealed record Keyword(string Local, string Global) {
 /// matching cannot drift apart. Build one with the two parallel strings (slash
 /// separated, as AutoCAD splits them: "DIAmeter/RAdius"), or pass pairs directly.
 /// </summary>
-public sealed class KeywordList {
+public sealed partial class KeywordList {
     /// <summary>Nothing to choose this step (free-form text, repeat entry...).</summary>
     public static readonly KeywordList None = new();
 
