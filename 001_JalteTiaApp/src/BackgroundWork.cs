@@ -20,17 +20,30 @@ public static class BackgroundWork
         }
     }
 
-    /// <summary>Starts <paramref name="work"/> off the calling thread; its failure is logged and
-    /// ends there, so the returned task always completes.</summary>
-    public static Task Run(string name, Func<Task> work) => Task.Run(async () =>
+    /// <summary>Starts <paramref name="work"/> without holding up the caller: posted to the caller's
+    /// synchronization context (the UI thread, so the work may touch controls), or to the thread
+    /// pool when there is none (before the application runs). A failure is logged and ends there,
+    /// so the returned task always completes.</summary>
+    public static Task Run(string name, Func<Task> work)
     {
-        try
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        async void Start()
         {
-            await GuardAsync(name, work);
+            try
+            {
+                await GuardAsync(name, work);
+            }
+            catch (Exception)
+            {
+                // Already logged by GuardAsync.
+            }
+            finally
+            {
+                done.SetResult();
+            }
         }
-        catch (Exception)
-        {
-            // Already logged by GuardAsync.
-        }
-    });
+        if (SynchronizationContext.Current is { } context) context.Post(_ => Start(), null);
+        else _ = Task.Run(Start);
+        return done.Task;
+    }
 }

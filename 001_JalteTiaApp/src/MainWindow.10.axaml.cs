@@ -25,6 +25,7 @@ using JalteTia.IO;
 using JalteTia.Rendering;
 using JalteTia.Rendering.Plotting;
 using JalteTia.Rendering.Settings;
+using JalteTia.Licensing;
 
 namespace JalteTia.App;
 
@@ -309,6 +310,11 @@ public partial class MainWindow
     /// Offers to delete imported .TXT files afterwards.</summary>
     public async Task ImportPointsAsync(IReadOnlyList<string>? files)
     {
+        // The licence gate of the other copy (MainWindow.41.cs) comes first.
+        if (!CheckLicense(LicenseArea.Professional, "Import points"))
+        {
+            return;
+        }
         EditorSession? editor = PointEditor;
         if (editor == null)
         {

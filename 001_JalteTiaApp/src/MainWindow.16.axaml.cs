@@ -29,40 +29,14 @@ public partial class MainWindow
     }
 
     private void OnLayerPalette(object? sender, RoutedEventArgs e) => Viewer.ContextMenu?.Open(Viewer);
-    private void OnVisibilityMenu(object? sender, RoutedEventArgs e) => OsnapMenu().Open(OsnapButton);
+    private void OnVisibilityMenu(object? sender, RoutedEventArgs e) => OsnapMenu?.Open(OsnapButton);
     private void OnOrthoMenu(object? sender, RoutedEventArgs e) => SavingMenu().Open(SavingButton);
 
     /// <summary>
     /// Both snap and save-depth menus are built once and cached. The Opening handlers then re-sync
     /// their checks from current state on every open.
     /// </summary>
-    private ContextMenu OsnapMenu() => _osnapMenu ??= BuildOsnapMenu();
-
-    private ContextMenu BuildOsnapMenu()
-    {
-        var menu = new ContextMenu { Name = "OsnapMenu" };
-        foreach (double value in _osnapValues)
-        {
-            // The caption shows four glyphs for the value, one for each index from 1 to 4.
-            string caption = string.Join(" ", Enumerable.Range(1, 4).Select(i => OsnapGlyph(value, i)));
-            var item = new MenuItem
-            {
-                Name = "Osnap_" + value.ToString(UiText.OsnapValueFormat, System.Globalization.CultureInfo.InvariantCulture).Replace('.', '_'),
-                Header = caption + UiText.OsnapHeaderSuffix,
-                ToggleType = MenuItemToggleType.CheckBox,
-                Tag = value
-            };
-            item.Click += (_, _) => ToggleOsnapMode(value);
-            menu.Items.Add(item);
-        }
-        menu.Items.Add(new Separator());
-        var settings = new MenuItem { Name = UiText.OsnapSettingsItemName, Header = UiText.OsnapSettingsItemHeader };
-        settings.Click += (_, _) => OpenOsnapSettings();
-        menu.Items.Add(settings);
-        menu.Opening += (_, _) => SyncOsnapChecks(menu);
-        OsnapButton.ContextMenu = menu;
-        return menu;
-    }
+    // OsnapMenu and BuildOsnapMenu: one copy, in MainWindow.7.cs (the OSNAP modes of OsnapCatalog, kept checked by RefreshOsnapMenu).
 
     private ContextMenu SavingMenu() => _savingMenu ??= BuildSavingMenu();
 

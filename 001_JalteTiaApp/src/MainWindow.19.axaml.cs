@@ -45,11 +45,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    private Task AutoSaveAsync()
-    {
-        l();
-        return Task.CompletedTask;
-    }
+    // AutoSaveAsync: one copy, in MainWindow.2.xaml.cs (writes the copy and records it on the tab).
 
     private void StopAutoSaveTimer(object? sender, EventArgs e)
     {

@@ -286,7 +286,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void StartNewDrawing() => NewDrawingAsync(cpk.iqh.Bpp());
     private void StartFromTemplate() => NewFromTemplateAsync(null, null);
-    private void OpenAccount() => AccountAsync();
+    // OpenAccount: one copy, in MainWindow.19.cs.
     private void StartOpen() => OpenDrawing((string?)null);
     private void StartBrowse() => OnBrowseClick(null, new RoutedEventArgs());
     private void ReopenStartPage() => ShowStartPage(true);

@@ -48,7 +48,7 @@ namespace JalteTia.App
             if (!fVW.IsCommandActive) Cv();
         }
 
-        private JalteTia.Core.Model.Document CurrentDocument() => fva;
+        // CurrentDocument: one copy, in MainWindow.20.axaml.cs.
 
         private void SubmitCommandText(string text) {
             // Text starting with this prefix is passed to aa first. Only when aa returns false is
@@ -113,7 +113,7 @@ namespace JalteTia.App
 
         private void OnSelectionCycle(object sender, SelectionCycleEventArgs e) => A(e);
 
-        private void OnLayoutChanged(object sender, EventArgs e) => cC();
+        // OnLayoutChanged: one copy, in MainWindow.20.axaml.cs.
 
         private void OnReportRequested(object sender, EventArgs e) => WriteLine(cpk.iqh.Byt());
 

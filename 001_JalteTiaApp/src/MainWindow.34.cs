@@ -193,7 +193,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task<bool> ConfirmRemoteSessionCloseAsync()
     {
         IReadOnlyList<string> autosaves = PendingAiAutosaves();
-        RemoteBridgeStatus? status = _remoteBridge?.Status;
+        RemoteBridgeStatus? status = fWF?.Status;
         // Without a connected bridge no warning is needed and closing goes on.
         if (status is null || status.State != RemoteBridgeState.Connected)
             return true;

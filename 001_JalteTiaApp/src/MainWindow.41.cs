@@ -177,46 +177,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    private async Task ImportPointsAsync(IReadOnlyList<string>? paths)
-    {
-        if (!A(LicenseArea.Professional, "Import points"))
-        {
-            return;
-        }
-        var dw = this.fva;
-        var editorSession = this.fvB;
-        if (dw == null || editorSession == null)
-        {
-            WriteLine("This command needs an open drawing and a session.");
-            return;
-        }
-        // Points are placed on a drawing sheet, so a drawing with no active layout is refused.
-        if (dw.ActiveLayout == null)
-        {
-            WriteLine("Point importing needs a drawing sheet open.");
-            return;
-        }
-
-        var window = new ImportPointsWindow(dw, PointProfiles) { PickFiles = CC };
-        if (paths != null && paths.Count > 0)
-        {
-            // Seeding waits for the Opened event so the dropped files are added once the dialog
-            // window exists.
-            window.Opened += (_, _) => window.SeedFiles(paths);
-        }
-
-        var pending = ImportPointsDialog != null
-            ? await ImportPointsDialog(window)
-            : await window.ShowDialog<PointImportPlan?>(this);
-        // Focus goes back to the drawing surface whether the dialog was confirmed or cancelled.
-        GBO.Focus();
-        if (pending == null)
-        {
-            return;
-        }
-
-        await A(dw, editorSession, pending);
-    }
+    // ImportPointsAsync(paths): one copy, in MainWindow.10.axaml.cs (with this copy's licence gate).
 
     private async Task<IReadOnlyList<PageSetup>> PickPageSetupSourceAsync(Document dw)
     {

@@ -91,18 +91,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    /// <summary>Stops and disposes the remote bridge. Idempotent.</summary>
-    private async Task StopRemoteBridgeAsync()
-    {
-        RemoteBridge? remoteBridge = _remoteBridge;
-        if (remoteBridge != null)
-        {
-            // Clearing the field before the await makes a second call a no-op even while the first
-            // disposal is still running.
-            _remoteBridge = null;
-            await remoteBridge.DisposeAsync();
-        }
-    }
+    // StopRemoteBridgeAsync: one copy, in MainWindow.38.axaml.cs (stops the bridge and refreshes its status).
 
     /// <summary>Validates the licence behind the splash window, or opens the account flow when no session exists.</summary>
     private async Task ValidateLicenseAsync()
@@ -188,7 +177,7 @@ public partial class MainWindow : Window, ICadHost
         await session.SignOutAsync();
         // After sign-out the licence state is set to not logged locally instead of being validated
         // again.
-        ApplyValidation(new LicenseValidationResult(LicenseValidationKind.NotLogged));
+        ApplyValidation(new LicenseValidationResult(LicenseValidationKind.NotLoggedIn));
         UpdateAccountHeader();
     }
 

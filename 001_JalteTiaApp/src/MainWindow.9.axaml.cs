@@ -310,6 +310,7 @@ public partial class MainWindow : Window, ICadHost
         fj.Register(SystemVariable.Integer("VIEWVAR13", "View variable 13", 0, 3, eW, aR));
         fj.Register(SystemVariable.Integer("VIEWVAR14", "View variable 14", 0, 3, ew, ar));
         fj.Register(SystemVariable.Integer("VIEWVAR15", "View variable 15", 0, 255, eX, aS));
+        RegisterCompassViewVariables(fj);
     }
 
     private void SetSelectionPreview(int value)

@@ -184,33 +184,7 @@ public partial class MainWindow : Window, ICadHost
                                           0, 1, () => GaW.SmoothWheelZoom, x => GaW.SmoothWheelZoom = x));
     }
 
-    /// <summary>Graphics Config dialog.</summary>
-    public async Task ShowGraphicsConfigAsync()
-    {
-        var state = GraphicsState();
-        // Only renderer, smoothing and wheel are captured here, because these are the values the
-        // dialog can apply live and that are rolled back on cancel.
-        var old = (state.Renderer, state.LineSmoothing, state.SmoothWheel);
-        var window = new Dialogs.GraphicsConfigWindow(
-            state, ApplyGraphics, () => GraphicsState());
-        await window.ShowDialog(this);
-        // When the dialog is closed without Applied, the captured renderer, smoothing and wheel
-        // values come back. The transition values come from the current state and so stay as they
-        // are now. LowLatency and Gpu come from the state taken before the dialog opened.
-        // ApplyGraphics then saves the settings again.
-        if (window.Applied != true)
-        {
-            var fresh = GraphicsState();
-            ApplyGraphics(new Dialogs.GraphicsConfigState(
-                old.Renderer, old.LineSmoothing, old.SmoothWheel,
-                fresh.VtEnable, fresh.VtDuration,
-                fresh.RendererActive, fresh.RendererDevice, fresh.RendererReason)
-            {
-                LowLatency = state.LowLatency,
-                Gpu = state.Gpu,
-            });
-        }
-    }
+    // ShowGraphicsConfigAsync: one copy, in MainWindow.49.cs (GraphicsConfigWindow takes the state and closes with the new one).
 
     /// <summary>Otevřené kontextové menu gripu, jinak null.</summary>
     internal Popup? GripMenu

@@ -558,7 +558,8 @@ public partial class MainWindow
         UpdateCompassScale();
     }
 
-    private void RegisterViewVariables(SystemVariables variables)
+    /// <summary>The view-compass variables; part of <see cref="RegisterViewVariables"/>.</summary>
+    private void RegisterCompassViewVariables(SystemVariables variables)
     {
         // Each variable is registered with its inclusive allowed range: 0–3, 0–3, 0–4, 0–100 and
         // 0–1. The last one is read-only.
