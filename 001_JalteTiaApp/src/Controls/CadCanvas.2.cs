@@ -9,6 +9,7 @@ using SkiaSharp;
 using JalteTia.App.Editing;
 using JalteTia.App.Services;
 using JalteTia.Core.Entities;
+using Point = Avalonia.Point;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor.Drafting;
@@ -25,8 +26,6 @@ public sealed partial class CadCanvas : Control
     /// <summary>参与对象追踪登记的 OSNAP 模式 / Snap modes that register hovers with the tracker.</summary>
     private const OsnapModes TrackingOsnapModes = (OsnapModes)0x3800;
 
-    [DllImport("user32.dll", EntryPoint = "SystemParametersInfoW")]
-    private static extern int SystemParametersInfo(uint action, uint param, out int value, uint winIni);
 
     private void UpdateCursor(Point screen)
     {

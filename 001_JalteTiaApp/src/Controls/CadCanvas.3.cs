@@ -15,6 +15,7 @@ using JalteTia.App.Editing;
 using JalteTia.App.Services;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Entities;
+using Point = Avalonia.Point;
 using JalteTia.Editor.Drafting;
 using JalteTia.Editor.Input;
 using JalteTia.Rendering;

@@ -12,6 +12,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using JalteTia.Core.Entities;
+using Point = Avalonia.Point;
 using JalteTia.Core.Geometry;
 using JalteTia.Editor.Input;
 using JalteTia.Rendering;
@@ -23,8 +24,6 @@ namespace JalteTia.App.Controls;
 /// </summary>
 public sealed partial class CadCanvas : Control
 {
-    [DllImport("user32.dll", EntryPoint = "SystemParametersInfoW")]
-    private static extern int SystemParametersInfo(uint action, uint param, out int value, uint winIni);
 
     static CadCanvas()
     {

@@ -28,8 +28,6 @@ namespace JalteTia.App.Controls;
 
 public sealed partial class CadCanvas : Control
 {
-    [DllImport("user32.dll", EntryPoint = "SystemParametersInfoW")]
-    private static extern int SystemParametersInfo(uint action, uint param, out int value, uint winIni);
 
     #region Frame statistics
     /// <summary>

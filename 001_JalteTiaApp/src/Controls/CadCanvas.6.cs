@@ -17,8 +17,6 @@ namespace JalteTia.App.Controls;
 
 public sealed partial class CadCanvas : Control
 {
-    [DllImport("user32.dll", EntryPoint = "SystemParametersInfoW")]
-    private static extern int SystemParametersInfo(uint action, uint param, out int value, uint winIni);
 
     /// <summary>
     /// The dynamic-input mode for a point request (typed fields as X/Y, distance/angle or rectangle

@@ -19,6 +19,7 @@ using JalteTia.Editor;
 using JalteTia.Core.Dimension;
 using JalteTia.Core.Document;
 using JalteTia.Core.Entities;
+using Point = Avalonia.Point;
 using JalteTia.Core.Layers;
 using JalteTia.IO.Dxf;
 using JalteTia.IO.Pdf;

@@ -10,6 +10,7 @@ using JalteTia.App.Services;
 using JalteTia.Rendering;
 using JalteTia.Rendering.Live;
 using JalteTia.Core.Entities;
+using Point = Avalonia.Point;
 using JalteTia.Core.Geometry;
 using JalteTia.Editor.Drafting;
 using JalteTia.Editor.Input;

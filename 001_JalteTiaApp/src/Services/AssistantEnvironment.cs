@@ -21,7 +21,7 @@ internal sealed class AssistantEnvironment
     public required string WorkFolder { get; init; }
     public required string InstancesFolder { get; init; }
 
-    /// <summary>Path of <c>JalteTia.McpBridge.exe</c>.</summary>
+    /// <summary>Path of <c>JalteTia.McpBridge.exe</c> (without .exe off Windows).</summary>
     public required string BridgePath { get; init; }
 
     /// <summary>Ensures the server is up (and in which instance the drawing is).</summary>
@@ -33,7 +33,7 @@ internal sealed class AssistantEnvironment
     public bool AllowTerminal { get; init; } = true;
 
     /// <summary>End-to-end test of the editor-reached MCP server; null where it is unavailable.</summary>
-    public Func<int, CancellationToken, Task<string>>? ConnectionTest { get; init; }
+    public Func<CancellationToken, Task<string?>>? ConnectionTest { get; init; }
 
     public static AssistantEnvironment Current
     {
@@ -47,7 +47,8 @@ internal sealed class AssistantEnvironment
     {
         // The bridge is looked for next to the application's own files, whatever the current
         // working directory is.
-        var bridge = Path.Combine(AppContext.BaseDirectory, "JalteTia.McpBridge.exe");
+        // The bridge is JalteTia.McpBridge.exe on Windows and JalteTia.McpBridge elsewhere.
+        var bridge = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "JalteTia.McpBridge.exe" : "JalteTia.McpBridge");
         var instancesFolder = InstanceInfo.DefaultFolder();
         return new AssistantEnvironment
         {
@@ -64,8 +65,8 @@ internal sealed class AssistantEnvironment
             // The whole chain: the local command (PowerShell, Windows), the server
             // on the editor (any OS) and a read query through it.
             ConnectionTest = OperatingSystem.IsWindows()
-                ? (timeout, cancellation) =>
-                    BridgeProbe.TestAsync(bridge, timeout, instancesFolder, cancellation)
+                ? cancellation =>
+                    BridgeProbe.TestAsync(bridge, Environment.ProcessId, instancesFolder, cancellation)
                 : null,
         };
     }

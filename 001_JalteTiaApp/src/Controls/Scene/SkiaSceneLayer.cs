@@ -8,6 +8,7 @@ using Avalonia.Skia;
 using SkiaSharp;
 using JalteTia.App.Services;
 using JalteTia.Core.Entities;
+using Point = Avalonia.Point;
 using JalteTia.Rendering;
 
 namespace JalteTia.App.Controls.Scene;
