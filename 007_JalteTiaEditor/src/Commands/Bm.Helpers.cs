@@ -31,8 +31,8 @@ internal static class HatchCommandSupport
 	/// <summary>The human-readable label of a hatch style.</summary>
 	public static string StyleLabel(JalteTia.Core.Hatching.HatchStyle style) => style switch
 	{
-		JalteTia.Core.Hatching.HatchStyle.NestEven => aho.aqe.bI(),
-		JalteTia.Core.Hatching.HatchStyle.NestOuterOnly => aho.aqe.bh(),
+		JalteTia.Core.Hatching.HatchStyle.Normal => aho.aqe.bI(),
+		JalteTia.Core.Hatching.HatchStyle.Outer => aho.aqe.bh(),
 		_ => aho.aqe.bH()
 	};
 
@@ -56,7 +56,7 @@ internal static class HatchCommandSupport
 		// TryParse fills a ref argument, so the local is initialised first.
 		CadTransparency transparency = default;
 		if (d.HatchTransparency != aho.aqe.ao() &&
-			CadTransparency.TryParse(d.HatchTransparency, ref transparency))
+			CadTransparency.TryParse(d.HatchTransparency, out transparency))
 			created.Transparency = transparency;
 		created.BackgroundColor = JalteTia.Editor.Commands.HatchEditing.BackgroundOf(d.HatchBackground);
 	}
@@ -107,7 +107,7 @@ internal static class HatchCommandSupport
 				return match == aho.aqe.Bo() ? aho.aqe.Bo()
 					: match == aho.aqe.BR() ? aho.aqe.BR() : aho.aqe.ao();
 			if (PropertyEdits.TryParseColor(text, out var color))
-				return color.Method == ColorMethod.Rgb ? color.Rgb.ToString()
+				return color.Method == ColorMethod.TrueColor ? color.Rgb.ToString()
 					: color.Index.ToString(
 						System.Globalization.CultureInfo.InvariantCulture);
 			session.WriteLine(aho.aqe.tb());
@@ -158,7 +158,7 @@ internal static class HatchCommandSupport
 	/// <summary>Fills the hatch dialog from a pattern definition and the
 	/// session defaults.</summary>
 	public static HatchDialogState CreateDialogState(
-		EditorSession session, BM pattern, JalteTia.Core.Hatching.HatchStyle style,
+		EditorSession session, HatchPatternSettings pattern, JalteTia.Core.Hatching.HatchStyle style,
 		bool associative, bool islandDetection, bool separate, bool isEdit, int areaCount)
 	{
 		HatchDialogKind kind = pattern.Gradient is not null ? HatchDialogKind.Gradient
@@ -212,8 +212,8 @@ internal static class HatchCommandSupport
 
 	/// <summary>Builds the pattern definition the hatch dialog describes, the
 	/// angle normalised to one turn.</summary>
-	public static BM ApplyDialogState(
-		HatchDialogState state, BM pattern, CommandDefaults defaults)
+	public static HatchPatternSettings ApplyDialogState(
+		HatchDialogState state, HatchPatternSettings pattern, CommandDefaults defaults)
 	{
 		double angle = state.AngleDegrees * Math.PI / 180;
 		// The angle is brought into [0, 2π) with floor, so negative input wraps upward. For
@@ -234,7 +234,7 @@ internal static class HatchCommandSupport
 			HatchDialogKind.Solid => pattern with
 			{
 				Name = aho.aqe.iZ(),
-				Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+				Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 				Solid = true,
 				Gradient = null
 			},
@@ -254,7 +254,7 @@ internal static class HatchCommandSupport
 			_ => pattern with
 			{
 				Name = state.PatternName.ToUpperInvariant(),
-				Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+				Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 				Solid = false,
 				Scale = state.Scale,
 				Angle = angle,
@@ -269,8 +269,8 @@ internal static class HatchCommandSupport
 	/// user-defined and gradient patterns, followed by scale and angle for a
 	/// library pattern.
 	/// </summary>
-	public static async Task<BM?> PromptPatternAsync(
-		EditorSession session, BM pattern)
+	public static async Task<HatchPatternSettings?> PromptPatternAsync(
+		EditorSession session, HatchPatternSettings pattern)
 	{
 		var library = session.HatchPatterns;
 		while (true)
@@ -305,7 +305,7 @@ internal static class HatchCommandSupport
 				{
 					Name = aho.aqe.Jv(),
 					Solid = true,
-					Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+					Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 					Gradient = null
 				};
 			}
@@ -323,7 +323,7 @@ internal static class HatchCommandSupport
 				{
 					Name = aho.aqe.iZ(),
 					Solid = true,
-					Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+					Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 					Gradient = null
 				};
 			}
@@ -345,7 +345,7 @@ internal static class HatchCommandSupport
 			return pattern with
 			{
 				Name = name.ToUpperInvariant(),
-				Type = JalteTia.Core.Hatching.HatchPatternType.Pattern,
+				Type = JalteTia.Core.Hatching.HatchPatternType.Predefined,
 				Solid = false,
 				Scale = scaleResult.IsOk ? scaleResult.Value : pattern.Scale,
 				Angle = angle.Value,
@@ -388,8 +388,8 @@ internal static class HatchCommandSupport
 	/// The user-defined pattern: angle, then spacing, then whether the lines
 	/// are doubled; each previous value stays the default.
 	/// </summary>
-	private static async Task<BM?> PromptUserDefinedAsync(
-		EditorSession session, BM definition)
+	private static async Task<HatchPatternSettings?> PromptUserDefinedAsync(
+		EditorSession session, HatchPatternSettings definition)
 	{
 		double? angle = await PromptAngleAsync(session,
 			aho.aqe.tq(), definition.Angle);
@@ -426,8 +426,8 @@ internal static class HatchCommandSupport
 	/// The gradient: its name (with a listing keyword), angle and whether it is
 	/// centred; the result also becomes the session's default gradient.
 	/// </summary>
-	private static async Task<BM?> PromptGradientAsync(
-		EditorSession session, BM definition)
+	private static async Task<HatchPatternSettings?> PromptGradientAsync(
+		EditorSession session, HatchPatternSettings definition)
 	{
 		var gradient = definition.Gradient ?? session.Defaults.HatchGradient;
 		while (true)
@@ -508,15 +508,15 @@ internal static class HatchCommandSupport
 		{
 			Message = aho.aqe.tO() + StyleLabel(current) + aho.aqe.pi(),
 			Keywords = StyleKeywords,
-			Default = current == JalteTia.Core.Hatching.HatchStyle.NestEven ? aho.aqe.bI()
-				: current == JalteTia.Core.Hatching.HatchStyle.NestOuterOnly ? aho.aqe.to()
+			Default = current == JalteTia.Core.Hatching.HatchStyle.Normal ? aho.aqe.bI()
+				: current == JalteTia.Core.Hatching.HatchStyle.Outer ? aho.aqe.to()
 				: aho.aqe.tP()
 		});
 		if (r.IsCancel) return null;
 		// Any keyword other than the two named ones gives Ignore.
 		return r.Keyword == aho.aqe.to()
-			? JalteTia.Core.Hatching.HatchStyle.NestOuterOnly
-			: r.Keyword == aho.aqe.bI() ? JalteTia.Core.Hatching.HatchStyle.NestEven
+			? JalteTia.Core.Hatching.HatchStyle.Outer
+			: r.Keyword == aho.aqe.bI() ? JalteTia.Core.Hatching.HatchStyle.Normal
 			: JalteTia.Core.Hatching.HatchStyle.Ignore;
 	}
 
@@ -727,9 +727,9 @@ internal static class HatchCommandSupport
 		foreach (var region in regions)
 		{
 			var polyline = new JalteTia.Core.Entities.Polyline(
-				layer, JalteTia.Core.Entities.PolylineKind.Light)
+				layer, JalteTia.Core.Entities.PolylineKind.Lightweight)
 			{
-				Kind = JalteTia.Core.Entities.PolylineKind.Light,
+				Kind = JalteTia.Core.Entities.PolylineKind.Lightweight,
 				IsClosed = true,
 				Elevation = region.Start.Z
 			};

@@ -277,7 +277,7 @@ public sealed class LineTypeCommand : EditorCommand
                 {
                     Message = Strings.LineType_ReloadPrompt() + lineType.Name + Strings.LineType_ReloadPromptTail(),
                     Keywords = YesNoKeywords,
-                    Default = Strings.Yes(),
+                    Default = Strings.Yes,
                 });
                 // Cancel at the reload question stops the rest of the list, but types already
                 // loaded in this loop stay in the transaction.
@@ -286,7 +286,7 @@ public sealed class LineTypeCommand : EditorCommand
                     return;
                 }
 
-                if (answer.IsKeyword(Strings.No()))
+                if (answer.IsKeyword(Strings.No))
                 {
                     continue;
                 }
@@ -490,7 +490,7 @@ public sealed class LineTypeCommand : EditorCommand
                 // definition is shown. The default answer is No, which goes back to the name
                 // prompt rather than writing.
                 var existing = JalteTia.Core.LineTypes.LinFileWriter.FindDefinition(
-                    JalteTia.Core.SupportFileText.Read(path), name);
+                    System.IO.File.ReadAllText(path), name);
                 if (existing is not null)
                 {
                     s.WriteLine(Strings.Quote() + name + Strings.LineType_CreateNameExistsTail());
@@ -503,14 +503,14 @@ public sealed class LineTypeCommand : EditorCommand
                     {
                         Message = Strings.LineType_CreateOverwritePrompt(),
                         Keywords = YesNoKeywords,
-                        Default = Strings.No(),
+                        Default = Strings.No,
                     });
                     if (action.IsCancel)
                     {
                         return;
                     }
 
-                    if (action.IsKeyword(Strings.No()))
+                    if (action.IsKeyword(Strings.No))
                     {
                         continue;
                     }
