@@ -83,7 +83,7 @@ public sealed class WebMapBrowser : IDisposable
     /// <summary>One map layer — satellite photography or the road map.</summary>
     public const string KindAerial = "satelite", KindRoad = "mapa";
 
-    public static string KindName(MapKind kind) => kind == MapKind.Street ? KindRoad : KindAerial;
+    public static string KindName(MapKind kind) => kind == MapKind.Road ? KindRoad : KindAerial;
 
     /// <summary>
     /// Read from the assembly on first use and shared afterwards; a missing resource throws there
@@ -279,7 +279,7 @@ public sealed class WebMapBrowser : IDisposable
         if (zoom is < 0 or > 22 || x < 0 || y < 0 || x >= 1 << zoom || y >= 1 << zoom) return false;
 
         // Only the two layer names the page uses map to a kind; any other name is not a tile.
-        var kind = parts[1] switch { KindAerial => MapKind.Aerial, KindRoad => MapKind.Street, _ => (MapKind?)null };
+        var kind = parts[1] switch { KindAerial => MapKind.Aerial, KindRoad => MapKind.Road, _ => (MapKind?)null };
         if (kind is null) return false;
         key = new TileKey(kind.Value, zoom, x, y);
         return true;

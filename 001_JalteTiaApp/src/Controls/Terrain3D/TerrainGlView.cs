@@ -147,13 +147,13 @@ public sealed class TerrainGlView : OpenGlControlBase, ICustomHitTest
     {
         get
         {
-            TerrainHeightfield? field = _field;
+            TerrainHeightfield? @field = _field;
             // With no field, a fixed 1000 stands in so projection still has a range.
-            if (field is null) return 1000;
+            if (@field is null) return 1000;
             // A generous depth bound for projection: ground radius plus the full scaled relief
             // plus the target's offset from the origin, so a target panned away still keeps the
             // scene inside the range.
-            return field.Radius + (field.MaxZ - field.MinZ) * Look.Exaggeration + Camera.Target.Length;
+            return @field.Radius + (@field.MaxZ - @field.MinZ) * Look.Exaggeration + Camera.Target.Length;
         }
     }
 
@@ -164,16 +164,16 @@ public sealed class TerrainGlView : OpenGlControlBase, ICustomHitTest
     {
         get
         {
-            TerrainHeightfield? field = _field;
-            if (field is null) return new TerrainCamera();
+            TerrainHeightfield? @field = _field;
+            if (@field is null) return new TerrainCamera();
             (double w, double h) = ViewSize;
-            double span = field.MaxZ - field.MinZ;
+            double span = @field.MaxZ - @field.MinZ;
             double scale = span * Look.Exaggeration;
             var seed = new TerrainCamera { Azimuth = 35, Elevation = 35 };
             // The camera fits a sphere centred halfway up the exaggerated relief, with a radius
             // combining the ground radius and half the scaled height; for example, ground radius
             // 300 and scaled height 80 give √(300² + 40²) ≈ 302.7.
-            return seed.Fit(new Vec3(0, 0, scale / 2), Math.Sqrt(field.Radius * field.Radius + scale * scale / 4), w / h);
+            return seed.Fit(new Vec3(0, 0, scale / 2), Math.Sqrt(@field.Radius * @field.Radius + scale * scale / 4), w / h);
         }
     }
 
@@ -338,10 +338,10 @@ public sealed class TerrainGlView : OpenGlControlBase, ICustomHitTest
     {
         get
         {
-            TerrainHeightfield? field = _field;
-            if (field is null) return 1000;
-            double scaledZ = (field.MaxZ - field.MinZ) * Look.Exaggeration;
-            return Math.Sqrt(field.Radius * field.Radius + scaledZ * scaledZ / 4);
+            TerrainHeightfield? @field = _field;
+            if (@field is null) return 1000;
+            double scaledZ = (@field.MaxZ - @field.MinZ) * Look.Exaggeration;
+            return Math.Sqrt(@field.Radius * @field.Radius + scaledZ * scaledZ / 4);
         }
     }
 

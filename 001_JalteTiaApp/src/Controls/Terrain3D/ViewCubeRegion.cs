@@ -6,5 +6,5 @@ namespace JalteTia.App.Controls.Terrain3D;
 /// Record equality compares Outline by reference, not by its points.
 /// </summary>
 public sealed record ViewCubeRegion(ViewCubePart Part,
-    (int Row, int Col, int Band) From, Point[] Outline,
+    (int East, int North, int Up) From, Point[] Outline,
     bool Face = false, int Turn = 0);

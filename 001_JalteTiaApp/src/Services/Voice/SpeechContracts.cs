@@ -23,3 +23,6 @@ public interface ISpeechTranscriber : IDisposable
 
     Task<string> TranscribeAsync(float[] samples, CancellationToken cancellationToken);
 }
+
+/// <summary>The microphone could not be opened or started; the message is shown to the user.</summary>
+public sealed class MicrophoneException(string message, Exception? inner = null) : Exception(message, inner);
