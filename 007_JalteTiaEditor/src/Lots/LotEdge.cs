@@ -24,8 +24,8 @@ public readonly record struct LotEdge(Vector3d Start, Vector3d End, double Bulge
     /// <summary>Bearing of the chord, radians clockwise from north.</summary>
     public double ChordAzimuth => LotGeometry.Azimuth(End - Start);
 
-    /// <summary>Radius of the arc; infinite for a straight side.</summary>
-    public double Radius => IsArc ? Chord / (2 * Math.Abs(Math.Sin(Sweep / 2))) : double.PositiveInfinity;
+    /// <summary>Radius of the arc; 0 for a straight side.</summary>
+    public double Radius => IsArc ? Chord / (2 * Math.Abs(Math.Sin(Sweep / 2))) : 0;
 
     /// <summary>Centre of the arc (the chord midpoint for a straight side).</summary>
     public Vector3d Center

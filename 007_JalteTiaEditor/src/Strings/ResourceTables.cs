@@ -6,8 +6,8 @@ namespace JalteTia.Editor
 {
     internal static class ApplicationIdentity
     {
-        public const string GeoTable = nameof(GeoTable);
-        public const string Outsider = nameof(Outsider);
+        public const string GeoTable = "UMB_" + nameof(GeoTable);
+        public const string Outsider = "UMB_" + nameof(Outsider);
     }
 
     internal static class TextStyles
@@ -48,7 +48,7 @@ namespace JalteTia.Editor
     {
         public static class App
         {
-            public const string AppNameQuadra = nameof(AppNameQuadra);
+            public const string AppNameQuadra = "UMB_" + nameof(AppNameQuadra);
             public const string QuadraRecordHeightMm = nameof(QuadraRecordHeightMm);
             public const string QuadraRecordLots = nameof(QuadraRecordLots);
             public const string QuadraRecordName = nameof(QuadraRecordName);
@@ -77,8 +77,8 @@ namespace JalteTia.Editor
 
     internal static class LotsArrangement
     {
-        public const string LotsAppDataKey = nameof(LotsAppDataKey);
-        public const string LotsAppDataLabelKey = nameof(LotsAppDataLabelKey);
+        public const string LotsAppDataKey = "UMB_LOTE";
+        public const string LotsAppDataLabelKey = "UMB_" + nameof(LotsAppDataLabelKey);
         public const string LotsAppDataVersion = nameof(LotsAppDataVersion);
     }
 
@@ -651,9 +651,9 @@ namespace JalteTia.Editor
         public static string ByLayerLineType() => nameof(ByLayerLineType);
         public static string DrawnLotLayer() => nameof(DrawnLotLayer);
         public static string GuideLineLayer() => nameof(GuideLineLayer);
-        public static string LabelRecordKey() => nameof(LabelRecordKey);
+        public static string LabelRecordKey() => "UMB_" + nameof(LotsArrangement.LotsAppDataLabelKey);
         public static string LeaderKind() => nameof(LeaderKind);
-        public static string LotRecordKey() => nameof(LotRecordKey);
+        public static string LotRecordKey() => "UMB_LOTE";
         public static string MarkerKind() => nameof(MarkerKind);
         public static string NumberKind() => nameof(NumberKind);
         public static string OccupantKind() => nameof(OccupantKind);
