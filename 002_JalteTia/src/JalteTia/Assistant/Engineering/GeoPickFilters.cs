@@ -8,7 +8,6 @@ using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Geo.Points;
-using JalteTia.Geo.Polylines;
 using JalteTia.Editor.Input;
 
 /// <summary>Pick filters over parcel sides, stretches, survey points, parcels and cut lines.</summary>
@@ -56,7 +55,7 @@ public static class GeoPickFilters
                     To = state.Vertices[(f.Index + 1) % count].Position,
                 }));
 
-            return new ListReadOnlyView<PickHit>(ordered);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<PickHit>(ordered);
         },
     };
 
@@ -105,7 +104,7 @@ public static class GeoPickFilters
                     Tag = f.Index,
                 }));
 
-            return new ListReadOnlyView<PickHit>(ordered);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<PickHit>(ordered);
         },
     };
 
@@ -200,7 +199,7 @@ public static class GeoPickFilters
                         Outline = i.Outline,
                     }));
 
-                return new ListReadOnlyView<PickHit>(hits);
+                return new System.Collections.ObjectModel.ReadOnlyCollection<PickHit>(hits);
             },
         };
     }
@@ -246,7 +245,7 @@ public static class GeoPickFilters
             ordered.AddRange(all.OrderBy(static x => x.Distance)
                 .Select(static x => x.Hit));
 
-            return new ListReadOnlyView<PickHit>(ordered);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<PickHit>(ordered);
         },
     };
 }
