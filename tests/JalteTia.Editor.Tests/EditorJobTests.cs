@@ -72,7 +72,7 @@ public sealed class EditorJobTests
         Assert.Equal("Quadra A", text.Value);
     }
 
-    [Fact(Skip = "Core's DimensionVariables lists DIMALTTZ twice, so any dimension regeneration throws (reported to Core)")]
+    [Fact(Skip = "Core's DimensionVariables lists a name twice (DIMLTYPE), so any dimension regeneration throws (Core's to mend)")]
     public async Task Dimension_DimLinearMeasuresTheTwoTypedPoints()
     {
         var (d, s, ui) = NewSession();
@@ -131,7 +131,7 @@ public sealed class EditorJobTests
         Assert.Contains(DateTime.Now.Year.ToString(System.Globalization.CultureInfo.InvariantCulture), ui.Transcript);
     }
 
-    [Fact(Skip = "Core's DimensionVariables lists DIMALTTZ twice, so reading DIMDEC for the distance throws (reported to Core)")]
+    [Fact(Skip = "Core's DimensionVariables lists a name twice (DIMLTYPE), so reading DIMDEC for the distance throws (Core's to mend)")]
     public async Task Inquiry_DistReportsTheDistanceBetweenTwoTypedPoints()
     {
         var (d, s, ui) = NewSession();
@@ -149,6 +149,16 @@ public sealed class EditorJobTests
         var block = d.Blocks["Marco"];
         Assert.NotNull(block);
         Assert.Single(block!.Entities);
+    }
+
+    [Fact]
+    public async Task Attributes_AttdefAddsADefinitionWithTheTypedTagAndDefault()
+    {
+        var (d, s, ui) = NewSession();
+        await Run<AttdefCommand>(s, ui, "", "LOTE", "Numero do lote", "12", "0,0", "2.5", "");
+        var definition = Assert.IsType<AttributeDefinition>(Assert.Single(Entities(d)));
+        Assert.Equal("LOTE", definition.Tag);
+        Assert.Equal("12", definition.DefaultValue);
     }
 
     [Fact]
