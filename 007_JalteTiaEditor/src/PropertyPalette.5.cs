@@ -28,7 +28,7 @@ public static partial class PropertyPalette
         /// <summary>
         /// The first entry pairs an empty name with its display label.
         /// </summary>
-        private static readonly (string Name, string DisplayName)[] ArrowheadChoices =
+        internal static readonly (string Name, string DisplayName)[] ArrowheadChoices =
         [
             (string.Empty, aho.aqe.Oy()),
             (aho.aqe.OZ(), aho.aqe.Oz()),

@@ -17,6 +17,9 @@ internal static class LotNomenclature
     public static Task<bool> TryEditNumberLabelAsync(EditorSession session, Transaction transaction, Text text, string value) =>
         Task.FromResult(Rename(session.Document, transaction, text, value));
 
+    /// <summary>The lot-number row a number label adds to the properties palette of a session.</summary>
+    public static IEnumerable<EditableProperty> Properties(EditorSession session, Text text) => Properties(session.Document, text);
+
     /// <summary>The lot-number row a number label adds to the properties palette.</summary>
     public static IEnumerable<EditableProperty> Properties(Document document, Text text)
     {
