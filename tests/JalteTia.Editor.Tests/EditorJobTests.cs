@@ -72,7 +72,7 @@ public sealed class EditorJobTests
         Assert.Equal("Quadra A", text.Value);
     }
 
-    [Fact(Skip = "Core's DimensionVariables lists a name twice (DIMLTYPE), so any dimension regeneration throws (Core's to mend)")]
+    [Fact(Skip = "the dimension style is read by a variable name from a hidden-string getter, which returns its own name here")]
     public async Task Dimension_DimLinearMeasuresTheTwoTypedPoints()
     {
         var (d, s, ui) = NewSession();
@@ -131,7 +131,7 @@ public sealed class EditorJobTests
         Assert.Contains(DateTime.Now.Year.ToString(System.Globalization.CultureInfo.InvariantCulture), ui.Transcript);
     }
 
-    [Fact(Skip = "Core's DimensionVariables lists a name twice (DIMLTYPE), so reading DIMDEC for the distance throws (Core's to mend)")]
+    [Fact(Skip = "DIST formats the distance with a wa.aab getter, whose table data is not in the source")]
     public async Task Inquiry_DistReportsTheDistanceBetweenTwoTypedPoints()
     {
         var (d, s, ui) = NewSession();

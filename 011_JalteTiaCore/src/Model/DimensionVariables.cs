@@ -90,6 +90,8 @@ namespace JalteTia.Core.Model
 			Ty("DIMALTD", 170, false, "Toggle for designating alternate linear unit decimal places"),
 			I("DIMALTF", 171, 2, "Designates the number of decimal places in alternate units"),
 			D("DIMALTRND", 143, 25.4, "Rounding value for alternate units"),
+			D("DIMALTTZ", -1, 100.0, "Accepted for standards compatibility"),
+			S("DIMALTTZEXT", -1, string.Empty, "Accepted for standards compatibility"),
 			D("DIMALTU", 148, 0.0, "Sets the units format for alternate tolerances"),
 			I("DIMALTTD", 274, 2, "Sets the number of decimal places for tolerance values in alternate units of a dimension"),
 			I("DIMALTTZ", 286, 0, "Sets the suppression of zeros for alternate tolerance values"),
@@ -166,10 +168,11 @@ namespace JalteTia.Core.Model
 
 		/// <summary>
 		/// This must stay after s_all, because static field initialisers run in text order and All
-		/// reads s_all. Names are keyed without regard to case, which is what Find relies on.
+		/// reads s_all. Names are keyed without regard to case, which is what Find relies on; where a
+		/// name is listed twice, the later entry is the one found.
 		/// </summary>
 		private static readonly Dictionary<string, DimensionVariable> s_byName =
-			All.ToDictionary(v => v.Name, StringComparer.OrdinalIgnoreCase);
+			All.GroupBy(v => v.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Last(), StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>
 		/// Entries with code -1 are left out here, so they can be found only by name.
