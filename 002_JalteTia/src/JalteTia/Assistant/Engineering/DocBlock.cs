@@ -109,9 +109,28 @@ public enum DocKind
     /// (o destinatário em cada uma, a referência e o remetente).</summary>
     UrbanLetters,
     /// <summary>
-    /// UrbanNotice is the last member; adding a kind here keeps the earlier numeric values stable.
+    /// UrbanNotice was the last member of the first set; the kinds below were added after it, so the
+    /// earlier numeric values stay stable.
     /// </summary>
-    UrbanNotice
+    UrbanNotice,
+
+    // Kinds the layouts and the REURB package name that the first set lacked.
+    ReurbDrawing,
+    ReurbExhibits,
+    ReurbMergeDissect,
+    ReurbRegularize,
+    ReurbTables,
+    Pdf,
+    ArFichaTecnica,
+    ArParecer,
+    ArPersonalizado,
+    ArComplementar,
+    ArDecisorioFaseI,
+    ArBancaLitigio,
+    ArMinuta,
+    ArPrefacio,
+    ArEpiloRodape,
+    ArMemorialUnificado
 }
 
 /// <summary>
