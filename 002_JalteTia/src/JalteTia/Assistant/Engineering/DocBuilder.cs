@@ -1560,8 +1560,7 @@ public static class DocBuilder
             var edited = doc with { };
             var paragraphs = new List<DocParagraph>();
             paragraphs.AddRange(doc.Paragraphs.Select(ApplyEdit));
-            edited.Paragraphs = paragraphs;
-            return edited;
+            return edited with { Paragraphs = paragraphs };
         }
 
         private DocParagraph ApplyEdit(DocParagraph paragraph)

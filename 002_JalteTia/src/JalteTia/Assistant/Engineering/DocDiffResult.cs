@@ -31,11 +31,11 @@ public sealed record DocDiffResult(
     /// </summary>
     public string Summary(int max = 6)
     {
-        var changed = Tokens.Where(t => t.Kind != DiffKind.Unchanged).Take(max)
+        var changed = Tokens.Where(t => t.Kind != DiffKind.Equal).Take(max)
             .Select(t => (t.Kind == DiffKind.Removed ? "−«" : "+«") + Clip(t.Text, 60) + "»").ToList();
         // Overflow counts every changed token beyond the first max; for 9 changed tokens and max 6
         // the line ends with " … +3".
-        int overflow = Tokens.Count(t => t.Kind != DiffKind.Unchanged) - changed.Count;
+        int overflow = Tokens.Count(t => t.Kind != DiffKind.Equal) - changed.Count;
         // Only unchanged tokens (or none) leave changed empty, giving a fixed placeholder instead
         // of an empty string.
         if (changed.Count == 0)

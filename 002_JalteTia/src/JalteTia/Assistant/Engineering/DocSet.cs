@@ -6,6 +6,9 @@ namespace JalteTia.Assistant.Engineering;
 /// </summary>
 public sealed record GeoDoc(string Id, DocKind Kind, string Title, string FileName, IReadOnlyList<DocParagraph> Paragraphs)
 {
+    /// <summary>The paragraphs; a copy made with <c>with</c> may be given its own list.</summary>
+    public IReadOnlyList<DocParagraph> Paragraphs { get; set; } = Paragraphs;
+
     /// <summary>Model fields (<c>{campo}</c>) and their values.</summary>
     public IReadOnlyDictionary<string, DocField> Fields { get; init; } = new Dictionary<string, DocField>(StringComparer.Ordinal);
 
@@ -19,7 +22,7 @@ public sealed record GeoDoc(string Id, DocKind Kind, string Title, string FileNa
 }
 
 /// <summary>A problem found while building the documents: the text, what it points at, and the document (null: the whole set).</summary>
-public sealed record DocWarning(string Text, string Target, string? DocumentId);
+public sealed record DocWarning(string Text, string Target = "", string? DocumentId = null);
 
 /// <summary>The documents built for a drawing and the warnings found while building them.</summary>
 public sealed record DocSet(IReadOnlyList<GeoDoc> Documents, IReadOnlyList<DocWarning> Warnings)

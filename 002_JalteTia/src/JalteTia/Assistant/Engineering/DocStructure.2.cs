@@ -134,7 +134,7 @@ public static class DocStructure
         // is dropped from the output and only reported.
         if (placed.Count < mine.Count)
             warn($"{mine.Count - placed.Count}{StringTable.GetString5903()}");
-        return doc with { Paragraphs = paras, Removed = hidden };
+        return doc with { Paragraphs = paras, Removed = [.. hidden] };
 
         string Anchor(DocInsert i)
         {

@@ -13,7 +13,7 @@ public static class DocTemplates
     public static IReadOnlyDictionary<string, string> User { get; set; } = new Dictionary<string, string>(StringComparer.Ordinal);
 
     /// <summary>Всі затверджені ключі.</summary>
-    public static IReadOnlyCollection<string> Keys => DocFactory.Texts.Keys;
+    public static IReadOnlyCollection<string> Keys => [.. DocFactory.Texts.Keys];
 
     /// <summary>Чи є ключ затвердженим.</summary>
     public static bool Exists(string key) => DocFactory.Texts.ContainsKey(key);

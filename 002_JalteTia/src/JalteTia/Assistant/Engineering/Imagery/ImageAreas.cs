@@ -213,7 +213,7 @@ public static class ImageAreas
         {
             // The pole tolerance is the larger of a tenth of the text height and 1% of the
             // polygon's side length. For 10000 units² and a height of 2, that is max(0.2, 1) = 1.
-            Vector3d at = GeometryOps.Pole(biggest, Math.Max(textHeight / 10, Math.Sqrt(biggest.Area) / 100)).Center;
+            Vector3d at = GeometryOps.Pole(biggest, Math.Max(textHeight / 10, Math.Sqrt(biggest.Area) / 100)).Pole;
             var text = new MText(layer, $"{name.ToUpper(Culture)} {FormatHa(ha)}", at, textHeight) { Attachment = MTextAttachment.MiddleCenter };
             text.SetAppData(RecordName, app);
             tr.Add(text, d.ModelSpace);

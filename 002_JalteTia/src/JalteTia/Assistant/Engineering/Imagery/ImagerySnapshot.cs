@@ -131,7 +131,7 @@ public static class ImagerySnapshot
         {
             // Only X is used, so any Y inside the grid does; ToPixel turns north up into screen
             // rows down.
-            float px = (float)g.ToPixel(new Vector3d(x, g.MaxY, 0)).X;
+            float px = (float)g.ToPixel(new Vector3d(x, g.MaxY, 0)).Col;
             canvas.DrawLine(px, 0, px, g.Height, dark);
             // The wide dark stroke goes first so the thin light one sits in its middle.
             canvas.DrawLine(px, 0, px, g.Height, light);
@@ -141,7 +141,7 @@ public static class ImagerySnapshot
         }
         for (double y = Math.Ceiling(g.MinY / step) * step; y < g.MaxY; y += step)
         {
-            float py = (float)g.ToPixel(new Vector3d(g.MinX, y, 0)).Y;
+            float py = (float)g.ToPixel(new Vector3d(g.MinX, y, 0)).Row;
             canvas.DrawLine(0, py, g.Width, py, dark);
             canvas.DrawLine(0, py, g.Width, py, light);
             // Northings are labelled at both sides, just above the line; the right-hand one is

@@ -22,7 +22,7 @@ public sealed record TraceShape(IReadOnlyList<Vector3d> Points, double Width = 0
     /// <summary>An open line is a corridor of its <see cref="Width"/>; a closed one, and a point, is area.</summary>
     public NetTopologySuite.Geometries.Geometry ToGeometry() =>
         Width > 0 || Points.Count < 3
-            ? (Points.Count == 1 ? GeometryOps.Point(Points[0]) : GeometryOps.Line(Points)).Buffer(
+            ? (Points.Count == 1 ? (NetTopologySuite.Geometries.Geometry)GeometryOps.Point(Points[0]) : GeometryOps.Line(Points)).Buffer(
                 Math.Max(Width, 1e-6) / 2, new BufferParameters { EndCapStyle = Points.Count == 1 ? EndCapStyle.Round : EndCapStyle.Flat })
             : GeometryOps.Valid(GeometryOps.Polygon(Points));
 }

@@ -59,7 +59,8 @@ public static class TerrainContours
         var lines = Generate(s, def, model);
         // Returning early here means no layers are created when there are no contours.
         if (lines.Count == 0) return lines;
-        var major = GetOrCreateLayer(doc, tr, MajorLayer, 32, weight: 35), minor = GetOrCreateLayer(doc, tr, MinorLayer, 42, weight: 13);
+        var major = GetOrCreateLayer(doc, tr, MajorLayer, 32, weight: 35);
+        var minor = GetOrCreateLayer(doc, tr, MinorLayer, 42, weight: 13);
         foreach (var l in lines)
         {
             var p = new Polyline(l.Major ? major : minor) { IsClosed = l.Closed, Elevation = l.Level };
