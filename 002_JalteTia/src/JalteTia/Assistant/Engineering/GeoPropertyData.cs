@@ -659,7 +659,7 @@ public static class GeoPropertyData
                 if (entry.Key.EndsWith(SigefModel.SuffixSex, StringComparison.Ordinal))
                 {
                     var gender = PersonIdentity.ParseGender(text);
-                    return gender != Gender.None ? (PersonIdentity.GenderText(gender), null) : (null, $"{entry.Label}: use {string.Join(", ", PersonIdentity.GenderChoices)}.");
+                    return gender != Gender.Unknown ? (PersonIdentity.GenderText(gender), null) : (null, $"{entry.Label}: use {string.Join(", ", PersonIdentity.GenderChoices)}.");
                 }
 
                 return (text, null);
