@@ -46,7 +46,7 @@ public partial class MainWindow : Window, ICadHost
     {
         fwe = false;
         fVX = bl() ?? new SkiaTextEngine(fVw.ToFontOptions());
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();                 // generated from MainWindow.axaml: loads it and fills the x:Name fields
         Icon = Controls.BrandIcon.WindowIcon;
         UmbrellaWindow.Placements = fVw.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
         BP();
