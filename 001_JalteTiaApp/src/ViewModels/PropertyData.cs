@@ -5,7 +5,6 @@ using JalteTia.Assistant;
 using JalteTia.Core.Colors;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
-using JalteTia.Geo.Entities;
 
 namespace JalteTia.App.ViewModels;
 
