@@ -442,6 +442,15 @@ public sealed partial class CadCanvas : Control
 
     public void RefreshPreview()
     {
+        // With the cursor over the canvas the point is recomputed from it, so new typed
+        // dynamic-input values apply right away.
+        if (fkA != null && fKW is { } screen)
+        {
+            fkf = null;
+            UpdateCursor(screen);
+            InvalidateOverlay();
+            return;
+        }
         if (fkA == null || fka is not Vector3d cursor)
             return;
         fkf = null;

@@ -165,7 +165,7 @@ public sealed partial class CadCanvas : Control
             // Capturing the pointer keeps move and release events coming to this control even when
             // the cursor leaves it mid-drag.
             pointer.Capture(this);
-            fLx?.Invoke(index, ScreenToWorld(screen), DivisionDragPhase.Start);
+            fLx?.Invoke(index, ScreenToWorld(screen), DivisionDragPhase.Press);
             return true;
         }
         fLX?.Invoke(index);
@@ -208,7 +208,7 @@ public sealed partial class CadCanvas : Control
         // Bad indexes and empty paths are ignored silently. A single-point path still produces a
         // Start, one Move and an End, all at that point.
         if (fLw is null || index < 0 || index >= fLw.Handles.Count || path.Count == 0) return;
-        fLx?.Invoke(index, path[0], DivisionDragPhase.Start);
+        fLx?.Invoke(index, path[0], DivisionDragPhase.Press);
         // Every point, including the first and the last, also gets a Move, so the Start and End
         // points are each reported twice.
         foreach (var p in path) fLx?.Invoke(index, p, DivisionDragPhase.Move);

@@ -117,14 +117,6 @@ public sealed partial class CadCanvas : Control
         return new Vector3d(origin.X + cos * distance, origin.Y + sin * distance, origin.Z);
     }
 
-    private void RefreshPreview()
-    {
-        // Recompute the preview for the new typed values right away.
-        if (this.fKW is { } cursor)
-            this.A(cursor);
-        this.InvalidateOverlay();
-    }
-
     /// <summary>
     /// Text typed into the focused dynamic-input field; text that is not numeric clears the field.
     /// </summary>

@@ -35,17 +35,3 @@ public sealed partial class CadCanvas : Control {
         }
     }
 }
-public sealed record DivisionPreviewParcel(
-    IReadOnlyList<IReadOnlyList<Vector3d>> Pieces,
-    int Aci,
-    string Label,
-    Vector3d LabelAt);
-public sealed record DivisionPreviewHandle(
-    Vector3d Point,
-    bool Fixed,
-    string Tip,
-    AdjustRole? Role = null,
-    bool Locked = false);
-public sealed record DivisionPreviewZone(
-    IReadOnlyList<Vector3d> Shape,
-    IReadOnlyList<Vector3d> Clearance);

@@ -23,3 +23,6 @@ namespace JalteTia.IO.Pdf { }
 namespace JalteTia.UI.Components.Controls { }
 namespace JalteTia.UI.Theme { }
 namespace Cryptography.Anatomy { }
+namespace JalteTia.Core.Commands { }
+namespace JalteTia.Core.Layers { }
+namespace JalteTia.Core.Edit { }
