@@ -459,7 +459,7 @@ public static class PlanDwg
             {
                 foreach (var chain in PathClipping.ClipPathToShapes(polyline.Points, polyline.Closed, clips))
                 {
-                    var poly = new Polyline(layer, PolylineKind.M2dPolyline)
+                    var poly = new Polyline(layer, PolylineKind.Polyline2D)
                     {
                         IsClosed = chain.Closed,
                         Color = Cor(polyline.Color),

@@ -32,7 +32,7 @@ public sealed record ReurbGenerateResult(
         {
             null or 0 => "sem cruzamento",
             1 => "1 cruzamento",
-            var n => $"{ReurbText.Number(n)} cruzamentos"
+            int n => $"{ReurbText.Number(n)} cruzamentos"
         };
         // Starts with a space when non-empty so it appends directly after the area sentence; zero
         // voids add nothing.

@@ -42,7 +42,7 @@ public static class ReurbAxes {
             LotEdge edge = LotEdge.From(from, to, pl.Vertices[i].Bulge); // bulge 0 = reta
             pts.Add(from);
             if (edge.IsArc) // dois vértices e uma curvatura: a geometria inteira, em pontos
-                for (int s = edge.Steps(), k = 1; k < s; k++)
+                for (int s = edge.Steps(0.01), k = 1; k < s; k++)
                     pts.Add(edge.PointAt((double)k / s));
         }
         // Each segment adds only its start point, so the final end point is added here; for a
@@ -70,7 +70,7 @@ public static class ReurbAxes {
         List<ReurbAxis> list = Registered(d);
         // Compared by reference, so an entity already read with its data is never listed twice,
         // even if it also sits on an axis layer.
-        HashSet<Entity> registered = list.Select(a => a.Entity).ToHashSet(ReferenceEqualityComparer.Instance);
+        HashSet<Entity> registered = list.Select(a => a.Entity).ToHashSet<Entity>(ReferenceEqualityComparer.Instance);
         List<LotStreet> digitized = LotStreets.Collect(d);
         foreach (Entity e in d.ModelSpace.Entities)
             if (!registered.Contains(e) && CanBeAxis(e) && e.Layer.IsOn && !e.Layer.IsFrozen
@@ -121,7 +121,7 @@ public static class ReurbAxes {
     public static Polyline Add(Document d, Transaction tr, IReadOnlyList<Vector3d> points, ReurbAxisData data)
     {
         Layer layer = ReurbStore.EnsureLayer(d, tr, StringTable.GetString10177(), AxisColor);
-        Polyline pl = new(layer, PolylineKind.Open2D) { Color = CadColor.ByLayer };
+        Polyline pl = new(layer, PolylineKind.Lightweight) { Color = CadColor.ByLayer };
         foreach (Vector3d p in points)
             pl.Vertices.Add(new PolylineVertex(A(p)));
         pl.SetAppData(StringTable.GetString10175(), ReurbJson.Write(data));

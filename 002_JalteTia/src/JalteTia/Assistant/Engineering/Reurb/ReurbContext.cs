@@ -418,7 +418,7 @@ public sealed class ReurbContext
             var outline = Outline(lot);
             if (outline is null) continue;
             var handle = lot.Polyline.Handle;
-            var shape = GeometryOps.Polygon(outline.Densify(Tolerance), null);
+            Geometry shape = GeometryOps.Polygon(outline.Densify(Tolerance), null);
             if (!shape.IsValid)
             {
                 issues.Add(new ReurbIssue(Strings.GetString10099(), lot.Title + Strings.GetString10100(), handle, outline.Centroid, true, -1, default, default));

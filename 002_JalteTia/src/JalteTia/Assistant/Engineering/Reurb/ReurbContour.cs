@@ -83,7 +83,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
                 Registration = registration.Trim(),
                 Office = office.Trim(),
                 Source = ReurbConfrontantSuggest.RemainingSource,
-                Notice = new ReurbNotice { Status = ReurbNotice.Awaited },
+                Notice = new ReurbNotice { Status = ReurbNotice.Pending },
             };
 
         /// <summary>
@@ -341,7 +341,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
                 // An existing notice is kept; only a missing one is set to awaited, and the object
                 // passed in is changed directly.
                 if (confrontant != null && confrontant.Notice == null)
-                    confrontant.Notice = new ReurbNotice { Status = ReurbNotice.Awaited };
+                    confrontant.Notice = new ReurbNotice { Status = ReurbNotice.Pending };
                 return confrontant;
             }
         }

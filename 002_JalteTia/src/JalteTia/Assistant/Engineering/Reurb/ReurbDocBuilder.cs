@@ -19,7 +19,7 @@ public static partial class ReurbDocBuilder
         // clock.
         var today = options.Today ?? state0.Options.Date ?? System.DateTime.Today;
         // Without a nucleus, no documents are built and a single warning is returned.
-        if (!HasNucleus(d)) return new DocSet([], [new DocWarning(Localization.StringTable.GetString10341())]);
+        if (ReurbStore.Nucleus(d) is null) return new DocSet([], [new DocWarning(Localization.StringTable.GetString10341())]);
         var ctx = ReurbContext.Of(d);
         var nucleus = ctx.Nucleus ?? new ReurbNucleus();
         var brand = DocBrand.Of(d);

@@ -106,7 +106,7 @@ public static class ReurbFrontPick
     /// </summary>
     public static IReadOnlyList<Entity> Entities(Layer layer, LotEdge edge, string via, double width, double textHeight)
     {
-        var hot = new Polyline(layer, PolylineKind.Lwpolyline) { Color = HighlightColor, ConstantWidth = width };
+        var hot = new Polyline(layer, PolylineKind.Lightweight) { Color = HighlightColor, ConstantWidth = width };
         hot.Vertices.Add(new PolylineVertex(edge.Start, edge.Bulge));
         hot.Vertices.Add(new PolylineVertex(edge.End, 0));
         // The label goes on the outward side of the edge, toward the sidewalk. It is offset by
@@ -153,7 +153,7 @@ public static class ReurbFrontPick
         {
             // Mede o SEGMENTO da aresta, nao so o ponto medio.
             var e = edges[i];
-            int steps = e.Steps();
+            int steps = e.Steps(0.01);
             var prev = e.PointAt(0);
             // Arcs are walked in the sub-segments given by Steps(), so a bulged edge is measured
             // along its curve and not along its chord.
@@ -183,7 +183,7 @@ public static class ReurbFrontPick
         for (int i = 0; i < edges.Count; i++)
         {
             var e = edges[i];
-            int steps = e.Steps();
+            int steps = e.Steps(0.01);
             var pts = Enumerable.Range(0, steps + 1).Select(k => e.PointAt(k / (double)steps)).ToList();
             for (int s = 0; s + 1 < pts.Count; s++)
             {

@@ -35,11 +35,11 @@ public sealed record ReurbImport(
 	/// <summary>One-line summary for the chat reply and the audit trail —
 	/// unchanged rows are dropped from every count but <c>idênticos</c>.</summary>
 	public string Summary
-		=> $"{ReurbText.Count(Count(ReurbImportKind.New), "tabela nova", "tabelas novas", limit: false)}, "
-		 + $"{ReurbText.Count(Count(ReurbImportKind.Changed), "tabela com dados a atualizar", "tabelas com dados a atualizar", limit: false)}, "
-		 + $"{ReurbText.Count(Count(ReurbImportKind.Same), "tabela idêntica", "tabelas idênticas", limit: false)}, "
-		 + $"{ReurbText.Count(Count(ReurbImportKind.Conflict), "conflito que precisa de decisão", "conflitos que precisam de decisão", limit: false)}"
-		 + (Untouched > 0 ? $" · {ReurbText.Count(Untouched, "item sem tabela de planta", "itens sem tabela de planta", limit: false)}" : string.Empty)
+		=> $"{ReurbText.Plain(Count(ReurbImportKind.New), "tabela nova", "tabelas novas")}, "
+		 + $"{ReurbText.Plain(Count(ReurbImportKind.Changed), "tabela com dados a atualizar", "tabelas com dados a atualizar")}, "
+		 + $"{ReurbText.Plain(Count(ReurbImportKind.Same), "tabela idêntica", "tabelas idênticas")}, "
+		 + $"{ReurbText.Plain(Count(ReurbImportKind.Conflict), "conflito que precisa de decisão", "conflitos que precisam de decisão")}"
+		 + (Untouched > 0 ? $" · {ReurbText.Plain(Untouched, "item sem tabela de planta", "itens sem tabela de planta")}" : string.Empty)
 		 + ".";
 
 	/// <summary>Portuguese label for a kind, as shown in the UI and the audit.</summary>

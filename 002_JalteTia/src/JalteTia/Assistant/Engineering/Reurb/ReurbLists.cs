@@ -55,6 +55,9 @@ public static class ReurbLists
     ];
 
     public const string AreaStreet = "via";
+
+    /// <summary>Name prefix of a found street that has no name (followed by its number).</summary>
+    public const string DefaultPrefix = "Rua ";
     public static IReadOnlyList<ReurbOption> StreetDrawings { get; } =
     [
         new ReurbOption("poligonos", "Área com tolerância"),

@@ -19,5 +19,5 @@ public sealed class ReurbMemorialData
     /// Defaults to an empty list, so Parts is never null when left unset, and each part has the
     /// same shape as its parent, so parts can nest.
     /// </summary>
-    public IReadOnlyList<ReurbMemorialData> Parts { get; init; } = [];
+    public IReadOnlyList<ReurbMemorialData> Parts { get; set; } = [];
 }

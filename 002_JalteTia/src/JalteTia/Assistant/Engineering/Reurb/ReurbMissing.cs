@@ -103,11 +103,11 @@ public static class ReurbMissing
     /// <summary>A camada dos sinais existe e está acesa?</summary>
     public static bool Visible(Document d) => d.Layers[Layer] is { IsOn: true };
 
-    public static IEnumerable<Entity> Marks(Document d) => d.ModelSpace.Entities.Where(e => e.GetAppData(ReurbStore.Key) is not null);
+    public static IEnumerable<Entity> Marks(Document d) => d.ModelSpace.Entities.Where(e => e.GetAppData(Record) is not null);
 
     public static ReurbMissingMark? MarkOf(Entity e)
     {
-        var data = e.GetAppData(ReurbStore.Key);
+        var data = e.GetAppData(Record);
         if (data is null) return null;
         try
         {
@@ -144,7 +144,7 @@ public static class ReurbMissing
         layer = new(Layer) { Color = CadColor.FromIndex(LayerColor), IsPlottable = false };
         d.Layers.Add(layer);
         // Undoing the transaction removes a layer created here, and redo adds it back.
-        tr.Record(() => d.Layers.Remove(layer), () => d.Layers.Add(layer), registerSelf: false);
+        tr.Record(() => d.Layers.Remove(layer), () => d.Layers.Add(layer));
         return layer;
     }
 
@@ -169,7 +169,7 @@ public static class ReurbMissing
         on &= count > 0;
         // The state change is recorded only when it actually changes, so undo restores the
         // previous on/off state.
-        if (layer.IsOn != on) { tr.Record(() => layer.IsOn = !on, () => layer.IsOn = on, registerSelf: false); layer.IsOn = on; }
+        if (layer.IsOn != on) { tr.Record(() => layer.IsOn = !on, () => layer.IsOn = on); layer.IsOn = on; }
         tr.Commit();
         return (on, count);
     }
@@ -198,7 +198,7 @@ public static class ReurbMissing
         TextStyle? style = d.TextStyles[ReurbStore.TextStyle];
         // O que o selo não pode tocar: os textos visíveis do desenho que não são sinais.
         var index = new BoxIndex(Math.Max(1e-6, 8.0 * paper));
-        foreach (var text in d.ModelSpace.Entities.OfType<Text>().Where(t => t.Layer.IsOn && !t.Layer.IsFrozen && t.GetAppData(ReurbStore.Key) is null))
+        foreach (var text in d.ModelSpace.Entities.OfType<Text>().Where(t => t.Layer.IsOn && !t.Layer.IsFrozen && t.GetAppData(Record) is null))
         {
             // Text width is estimated at 0.62 of the height per character, and never less than the
             // height. For example, "ABCD" at height 2 gives 4 × 2 × 0.62 = 4.96.
@@ -222,10 +222,10 @@ public static class ReurbMissing
             // Straight sides shift inward by half the stroke so the bar stays inside the outline.
             // Arcs are not shifted.
             Vector3d inward = side.Edge.IsArc ? Vector3d.Zero : -LotSides.Inward(side.Edge) * (stroke / 2); // cabe na espessura, não pisa em cima do polígono
-            Polyline bar = new(layer, PolylineKind.Polyline2d) { ConstantWidth = stroke };
+            Polyline bar = new(layer, PolylineKind.Polyline2D) { ConstantWidth = stroke };
             bar.Vertices.Add(new(side.Edge.Start + inward, side.Edge.Bulge, 0, 0));
             bar.Vertices.Add(new(side.Edge.End + inward, 0, 0, 0));
-            bar.SetAppData(ReurbStore.Key, Data(side, KindStretch));
+            bar.SetAppData(Record, Data(side, KindStretch));
             tr.Add(bar);
             var paperR = 1.8 * paper;
             // A perimeter seal grows with its text. For "P12" with paper 1, 3 × 0.62 × 1.8 / 2 +
@@ -236,12 +236,12 @@ public static class ReurbMissing
                 // The placed seal goes into the index, so later seals avoid it.
                 index.Add(new(corner, Vector3d.UnitX, r, r));
                 var dot = new Circle(layer, corner, r);
-                dot.SetAppData(ReurbStore.Key, Data(side, KindSeal));
+                dot.SetAppData(Record, Data(side, KindSeal));
                 tr.Add(dot);
                 var text = new Text(layer, side.Seal, corner, paperR) { HorizontalAlignment = TextHorizontalAlignment.Center, VerticalAlignment = TextVerticalAlignment.Middle, AlignmentPoint = corner };
                 if (style is not null) text.Style = style;
                 text.UpdateInsertPointFromAlignment(measurer ?? ApproximateTextMeasurer.Instance);
-                text.SetAppData(ReurbStore.Key, Data(side, KindText));
+                text.SetAppData(Record, Data(side, KindText));
                 tr.Add(text);
             }
         }
@@ -307,7 +307,7 @@ public static class ReurbMissing
         if (layer is not { IsOn: true } || Volatile.Read(ref refreshing) != 0) return;
         // Only polylines that are not marks count as edits. The bars drawn by Refresh also carry
         // app data, so adding them does not look like a user change.
-        var touched = tr.TouchedEntities.Concat(tr.AddedEntities).OfType<Polyline>().Any(p => p.GetAppData(ReurbStore.Key) is null);
+        var touched = tr.TouchedEntities.Concat(tr.AddedEntities).OfType<Polyline>().Any(p => p.GetAppData(Record) is null);
         var marks = Marks(d).ToList();
         // With nothing touched, the work stops only if marks already exist. An on layer with no
         // marks is always checked against the table.
@@ -326,7 +326,7 @@ public static class ReurbMissing
         if (shown.Count == 0)
         {
             // Undo turns the layer back on, matching the direct switch-off that follows.
-            tr.Record(() => layer.IsOn = true, () => layer.IsOn = false, registerSelf: false);
+            tr.Record(() => layer.IsOn = true, () => layer.IsOn = false);
             layer.IsOn = false;
             s.Ui.WriteLine(AllDone);
         }
@@ -335,7 +335,7 @@ public static class ReurbMissing
     /// <summary>A chave gravada num traço de sinal; outros tipos de sinal não têm.</summary>
     private static string? ReadEdgeKey(Entity e)
     {
-        if (JsonNode.Parse(e.GetAppData(ReurbStore.Key)!) is not JsonObject json || json[nameof(ReurbMissingMark.Kind)]?.GetValue<string>() != KindStretch) return null;
+        if (JsonNode.Parse(e.GetAppData(Record)!) is not JsonObject json || json[nameof(ReurbMissingMark.Kind)]?.GetValue<string>() != KindStretch) return null;
         return json[nameof(Value)]?.GetValue<string>();
     }
 }

@@ -74,9 +74,9 @@ public sealed class ReurbQuadraChoice
     private readonly List<ReurbQuadraInfo> _added = new List<ReurbQuadraInfo>();
 
     public FormNewOption NewOption => new(Hub.NewOptionKeyword, Hub.NewOptionEllipsis,
-        Hub.NewNameTitle, NextName: () => ReurbQuadras.NextName(Names),
-        Validate: n => ReurbQuadras.NewNameProblem(All, n),
-        New: n => { string name = ReurbQuadras.Format(Names, n); _added.Add(new ReurbQuadraInfo(name, 0, Array.Empty<string>())); return Option(name); })
+        Hub.NewNameTitle, Suggest: () => ReurbQuadras.NextName(Names),
+        Problem: n => ReurbQuadras.NewNameProblem(All, n),
+        Create: n => { string name = ReurbQuadras.Format(Names, n); _added.Add(new ReurbQuadraInfo(name, 0, Array.Empty<string>())); return Option(name); })
     { Existing = n => ReurbQuadras.Find(All, n) };
 
     /// <summary>Campo de quadra no formulário, com as quadras do desenho nas opções

@@ -31,5 +31,10 @@ public enum ReurbSideStatus
     /// <summary>
     /// The front detection proposed it; the user's confirmation settles it.
     /// </summary>
-    Suggested
+    Suggested,
+
+    /// <summary>
+    /// The side is covered only in part &mdash; a stretch of it meets no neighbour.
+    /// </summary>
+    Gap
 }

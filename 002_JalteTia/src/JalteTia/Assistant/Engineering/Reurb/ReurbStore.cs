@@ -11,7 +11,7 @@ namespace JalteTia.Assistant.Engineering.Reurb;
 /// <summary>
 /// One place that knows the regularization records on the drawing; the rest reads and writes through here.
 /// </summary>
-public static class ReurbStore
+public static partial class ReurbStore
 {
     public const string NucleusRecord = "UMB_REURB_NUCLEO";
     public const string LotRecord = "UMB_REURB_LOTE";

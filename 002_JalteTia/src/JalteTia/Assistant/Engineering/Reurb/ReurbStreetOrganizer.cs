@@ -573,7 +573,7 @@ public static class ReurbStreetOrganizer
         ReurbOps.RefreshLabels(d, tr, measurer, [.. streets.SelectMany(g => g).Select(a => a.Polyline.Handle)], null, false);
         tr.Commit();
 
-        var header = names.Count == 1 ? ReurbText.Done : ReurbText.Number(names.Count) + ReurbText.StreetsDone;
+        var header = names.Count == 1 ? ReurbText.StreetDone : ReurbText.Number(names.Count) + ReurbText.StreetsDone;
         return ReurbText.MigrateIntro + header + global::Localization.StringTable.GetString167() + string.Join(", ", names) + ReurbText.End;
     }
 

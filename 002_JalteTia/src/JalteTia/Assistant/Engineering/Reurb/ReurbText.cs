@@ -7,7 +7,7 @@ namespace JalteTia.Assistant.Engineering.Reurb;
 /// empty states belong here: each surface keeps its own context lines (what was opened,
 /// what was selected) but not its own wording of the counters or the "define first"
 /// steps, so the same number is written one way everywhere.</summary>
-public static class ReurbText
+public static partial class ReurbText
 {
     public const string NeedNucleus = "Defina o núcleo antes, em Dados do núcleo.";
     public const string NeedLots = "Nenhum lote cadastrado ainda: use Cadastrar lote.";
