@@ -24,7 +24,7 @@ public static class LoteamentoConfrontantFill
 
         // Lots whose outline cannot be built are dropped. From here on, indexes refer to this
         // filtered list, so the same index lines up in allRecords.
-        var outlines = labeled.Select(x => (o: LotOutline.FromPolyline(x.p, 0.01)?.Clockwise(), x.lot.Number, x.p, x.lot))
+        var outlines = labeled.Select(x => (o: LotOutline.FromPolyline(x.Lot, 0.01)?.Clockwise(), x.Record.Number, p: x.Lot, lot: x.Record))
             .Where(x => x.o is not null).ToList();
         int changed = 0;
         // A transaction passed in by the caller is neither committed nor disposed here.

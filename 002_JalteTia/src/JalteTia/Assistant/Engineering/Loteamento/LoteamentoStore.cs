@@ -1,4 +1,5 @@
 using Localization;
+using Schemas;
 using Subdivision2;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Model;
@@ -23,7 +24,7 @@ public static class LoteamentoStore
         return glebas.MaxBy(p => LotOutline.FromPolyline(p, 0.01)?.Area ?? 0);
     }
 
-    public static string? GlebaHandle(Document d) => Gleba(d)?.Handle.Value;
+    public static string? GlebaHandle(Document d) => Gleba(d)?.Handle.ToInvariantString();
     public static bool HasParams(Document d) => BlockSubdivisionTool.ReadLotParameters(d) is not null;
     /// <summary>
     /// Lots and blocks are counted as polylines on their layers, labelled or not.

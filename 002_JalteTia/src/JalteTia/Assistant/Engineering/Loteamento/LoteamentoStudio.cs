@@ -158,7 +158,7 @@ public sealed class LoteamentoStudio
     {
         OptionState c = Now_;
         c.Measured = c.Original;
-        c.Public = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(c.Original.Seed?.Movable.Select(m => new Parcel(m.Kind, m.Ring)).ToList() ?? []);
+        c.Public = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(c.Original.Seed?.Movable.Select(m => new Parcel(m.Patio, m.Polygon)).ToList() ?? []);
         c.Shops = new HashSet<int>();
         c.Side = Sides[0].Key;
         c.Rules = Defaults;
@@ -256,7 +256,7 @@ public sealed class LoteamentoStudio
 
         c.Measured = measured;
         // O que o miolo deixou solto (a sobra da divisa) continua solto: do contrário "Refazer" perde o traçado à mão e o fundo volta colado na borda.
-        c.Public = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(measured.Seed?.Movable.Select(m => new Parcel(m.Kind, m.Ring)).ToList() ?? []);
+        c.Public = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(measured.Seed?.Movable.Select(m => new Parcel(m.Patio, m.Polygon)).ToList() ?? []);
         // The key is taken after Public is replaced, so NeedsMeasure turns false for exactly this
         // measured state.
         c.MeasuredKey = KeyOf(c);
@@ -316,7 +316,7 @@ public sealed class LoteamentoStudio
         List<IReadOnlyList<Vector3d>> rings = measured?.ShopRings ?? Shops(Now_.Measured);
         IReadOnlyList<IReadOnlyList<Vector3d>> bad = measured is null ? NoRings : measured.BadRings;
         IReadOnlyList<IReadOnlyList<Vector3d>> dragged = DragRing is not null
-            ? new SingleSequence<IReadOnlyList<Vector3d>>(Rings(DragRing))
+            ? new IReadOnlyList<Vector3d>[] { Rings(DragRing) }
             : Array.Empty<IReadOnlyList<Vector3d>>();
         return (shape, new LoteamentoPreviewMarks(rings, bad, dragged) { Ghost = Ghost });
     }
@@ -420,7 +420,7 @@ public sealed class LoteamentoStudio
     private bool Fixed(Vector3d at)
     {
         LotLayout? seed = Seed;
-        return seed is not null && seed.Fixed.Any(f => f.Ring.Contains(GeometryOps.Point(at)));
+        return seed is not null && seed.Fixed.Any(f => f.Polygon.Contains(GeometryOps.Point(at)));
     }
 
     public FormPictureGrab Grab(Vector3d at, double tolerance) =>
@@ -561,7 +561,7 @@ public sealed class LoteamentoStudio
     private static Polygon? Solve(LotLayout seed, IReadOnlyList<Parcel> usos, int block)
     {
         Geometry piece = seed.Blocks[block];
-        foreach (Polygon other in usos.Select(m => m.Ring).Concat(seed.Fixed.Select(f => f.Ring)).Where(p => p.EnvelopeInternal.Intersects(piece.EnvelopeInternal)))
+        foreach (Polygon other in usos.Select(m => m.Ring).Concat(seed.Fixed.Select(f => f.Polygon)).Where(p => p.EnvelopeInternal.Intersects(piece.EnvelopeInternal)))
             piece = GeometryOps.Overlay(piece, other, SpatialFunction.Difference);
         PlanarRegion? region = GeometryOps.Regions(piece).Where(r => r.Holes.Count == 0).MaxBy(r => r.Area);
         // Leftovers of 1 m² or less are treated as nothing left.
@@ -643,7 +643,7 @@ public sealed class LoteamentoStudio
     private PlanSnapshot Measure(string key, LoteamentoOption seeded, LoteamentoLotRules m, IReadOnlySet<int> work, IReadOnlyList<Parcel> movable, LotLayout seed)
     {
         PlanningParameters limit = seed.Params;
-        List<Polygon> usos = [.. movable.Select(p => p.Ring), .. seed.Fixed.Select(f => f.Ring)];
+        List<Polygon> usos = [.. movable.Select(p => p.Ring), .. seed.Fixed.Select(f => f.Polygon)];
 
         var quadras = new List<IReadOnlyList<Vector3d>>();
         var pieces = new List<IReadOnlyList<Vector3d>>();
@@ -682,7 +682,7 @@ public sealed class LoteamentoStudio
 
         // The floor avoids dividing by zero for a degenerate parcel.
         var whole2 = Math.Max(1e-9, seed.Gleba.Area);
-        List<Parcel> kept = seeded.Seed?.Movable.Select(p => new Parcel(p.Kind, p.Ring)).ToList() ?? [];
+        List<Parcel> kept = seeded.Seed?.Movable.Select(p => new Parcel(p.Patio, p.Polygon)).ToList() ?? [];
         // Green starts from the measured percentage and moves with the change in "miolo" area.
         // Example: on a 10,000 m² parcel, adding 200 m² of miolo raises green by 2 points.
         // Institutional does the same with "praça".
@@ -691,7 +691,7 @@ public sealed class LoteamentoStudio
 
         List<(string Kind, IReadOnlyList<Vector3d> Ring)> straps =
         [
-            .. seed.Fixed.Select(f => (f.Kind, (IReadOnlyList<Vector3d>)Rings(f.Ring))),
+            .. seed.Fixed.Select(f => (f.Patio, (IReadOnlyList<Vector3d>)Rings(f.Polygon))),
             .. movable.Select(p => (p.Kind, (IReadOnlyList<Vector3d>)Rings(p.Ring))),
         ];
         LoteamentoOptionShape shape = seeded.Shape with { Quadras = quadras, Lots = pieces, Zones = straps };
@@ -771,7 +771,7 @@ public sealed class LoteamentoStudio
         public LoteamentoLotRules Rules { get; set; } = rules;
         public LoteamentoLayoutRules Layout { get; set; } = layout;
         public string Side { get; set; } = Sides[0].Key;
-        public IReadOnlyList<Parcel> Public { get; set; } = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(option.Seed?.Movable.Select(x => new Parcel(x.Kind, x.Ring)).ToList() ?? []);
+        public IReadOnlyList<Parcel> Public { get; set; } = new System.Collections.ObjectModel.ReadOnlyCollection<Parcel>(option.Seed?.Movable.Select(x => new Parcel(x.Patio, x.Polygon)).ToList() ?? []);
         public IReadOnlySet<int> Shops { get; set; } = new HashSet<int>();
         public bool AreasEdited { get; set; }
         public string MeasuredKey { get; set; } = string.Empty;

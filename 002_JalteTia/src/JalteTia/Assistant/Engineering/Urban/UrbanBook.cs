@@ -33,7 +33,7 @@ public static class UrbanBook
         // The outline is cleaned with a 0.05 tolerance before labelling, and a blank lot number
         // falls back to the fixed "no lot number" text.
         LotLabelRequest request = new(outline.Cleaned(0.05), source,
-            number.Length > 0 ? number : StringTable.PenaSemNumeroDeLote(), Name: null, FrontHint: frontHint);
+            number.Length > 0 ? number : StringTable.PenaSemNumeroDeLote(), Quadra: null, FrontHint: frontHint);
         // One request goes in, so the first result is the only one read.
         LotLabelResult produced = LotLabeling.Label(d, tr, measurer, [request],
             ReurbOps.LotSettings(d, heights), ReurbStore.Streets(d))[0];
@@ -53,7 +53,7 @@ public static class UrbanBook
     {
         Polyline? polyline = item.Outline;
         if (polyline is null || item.Data.Parts.Count > 0) return;
-        LotOutline? outline = LotOutline.FromPolyline(polyline, reconcile: 0.01);
+        LotOutline? outline = LotOutline.FromPolyline(polyline, closeTolerance: 0.01);
         if (outline is null || outline.Count == 0) return;
 
         Register(d, tr, measurer, heights, item, outline, polyline,
@@ -79,7 +79,7 @@ public static class UrbanBook
     public static List<ReurbSide> Sides(Document d, UrbanItem item)
     {
         Polyline? polyline = item.Outline;
-        LotOutline? outline = polyline is not null ? LotOutline.FromPolyline(polyline, reconcile: 0.01) : null;
+        LotOutline? outline = polyline is not null ? LotOutline.FromPolyline(polyline, closeTolerance: 0.01) : null;
         if (outline is null)
             return new List<ReurbSide>();
 
@@ -188,7 +188,7 @@ public static class UrbanBook
     public static int Complete(Document d, UrbanItem item)
     {
         Polyline? polyline = item.Outline;
-        LotOutline? outline = polyline is not null ? LotOutline.FromPolyline(polyline, reconcile: 0.01) : null;
+        LotOutline? outline = polyline is not null ? LotOutline.FromPolyline(polyline, closeTolerance: 0.01) : null;
         if (polyline is null || outline is null)
             return 0;
 
@@ -227,7 +227,7 @@ public static class UrbanBook
 
     private static bool Touches(Polyline polyline, Vector3d point, double reach)
     {
-        LotOutline? outline = LotOutline.FromPolyline(polyline, reconcile: 0.01);
+        LotOutline? outline = LotOutline.FromPolyline(polyline, closeTolerance: 0.01);
         if (outline is null)
             return false;
         // The boundary is treated as closed, so the last densified point is joined back to the
@@ -247,7 +247,7 @@ public static class UrbanBook
     public static ReurbMemorialData? Memorial(Document d, UrbanItem item)
     {
         Polyline? polyline = item.Outline;
-        LotOutline? outline = polyline is not null ? LotOutline.FromPolyline(polyline, reconcile: 0.01) : null;
+        LotOutline? outline = polyline is not null ? LotOutline.FromPolyline(polyline, closeTolerance: 0.01) : null;
         if (outline is null)
             return null;
 

@@ -100,7 +100,7 @@ public sealed class UrbanDataCommand : EditorCommand
             s.Ui.WriteLine(Language.TemplateArgs("urbanoDados.saved", record.Title, UrbanServices.Label(record.Service)));
             // Any action other than Next ends the loop after saving; Next commits a new record and
             // the next pass edits it.
-            if (values.Action != UrbanForms.ActionNext) break;
+            if (values.Action != UrbanForms.ActionNew) break;
             using (var t = s.StartTransaction(LocalName))
             {
                 item = UrbanStore.Create(s.Document, t);    // the next
@@ -128,12 +128,12 @@ public sealed class UrbanDataCommand : EditorCommand
                 { Kw.Subdivision => Kw.Subdivision,
                 Kw.Subsidence => Kw.Subsidence,
                 _ => Kw.Reurbanization };
-        var res = await s.GetStringAsync("Nome do endereço (Nome [Nome 2] — ENTER mantém " + data.Title + ")", allowEmpty: true);
+        var res = await s.GetStringAsync("Nome do endereço (Nome [Nome 2] — ENTER mantém " + data.Title + ")", allowSpaces: true);
         if (res.IsCancel) return;
         // An empty or all-blank answer keeps the current name.
         if (res.Status != PromptStatus.None && res.Text.Trim().Length > 0)
             data.Name = res.Text.Trim();
-        var hours = await s.GetStringAsync(Language.T("urbanoDados.municipality"), allowEmpty: true);
+        var hours = await s.GetStringAsync(Language.T("urbanoDados.municipality"), allowSpaces: true);
         if (hours.IsCancel) return;
         // Unlike the name prompt, only the trimmed text is checked here, not the prompt status.
         if (hours.Text.Trim().Length > 0)
@@ -147,7 +147,7 @@ public sealed class UrbanDataCommand : EditorCommand
             row.Data.Municipality = data.Municipality;
             // Only service, name and municipality are written back; every other field of the
             // stored row is left as it was.
-            UrbanStore.Write(t, row.Entity, row.Data, stamp: true);
+            UrbanStore.Write(t, row.Entity, row.Data);
             t.Commit();
             s.Ui.WriteLine(string.Format(Language.T("urbanoDados.saved2"), data.Title, UrbanServices.Label(data.Service)));
         }

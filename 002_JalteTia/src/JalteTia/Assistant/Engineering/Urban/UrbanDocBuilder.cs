@@ -212,14 +212,14 @@ public static class UrbanDocBuilder
             Limit = index < 0 || index >= memorial.Courses.Count
                 ? Array.Empty<(int, int)>()
                 : new[] { (0, index) },
+            Name = title,
+            AreaText = ReurbMemorial.Meters(memorial.Area) + UrbanLang.Square,
+            PerimeterM = memorial.Perimeter,
+            Extra = extra,
+            VertexLegend = UrbanLang.Vertices,
+            LimitVertexLegend = UrbanLang.Limit.Leg,
+            LimitLegend = UrbanLang.Limit.Title,
         };
-        data.Name = title;
-        data.AreaText = ReurbMemorial.Meters(memorial.Area) + UrbanLang.Square;
-        data.PerimeterM = memorial.Perimeter;
-        data.Extra = extra;
-        data.VertexLegend = UrbanLang.Vertices;
-        data.LimitVertexLegend = UrbanLang.Limit.Leg;
-        data.LimitLegend = UrbanLang.Limit.Title;
         return data;
     }
 

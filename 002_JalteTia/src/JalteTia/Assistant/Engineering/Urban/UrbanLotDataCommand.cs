@@ -85,7 +85,7 @@ public sealed class UrbanLotDataCommand : EditorCommand
         {
         PromptResult n = await s.GetStringAsync(
             StringTable.GetString15876(),
-            allowEmpty: false);
+            allowSpaces: false);
         if (n.IsCancel)
         {
             return;
@@ -98,7 +98,7 @@ public sealed class UrbanLotDataCommand : EditorCommand
 
         PromptResult st = await s.GetStringAsync(
             StringTable.GetString15877(),
-            allowEmpty: true);
+            allowSpaces: true);
         if (st.IsCancel)
         {
             return;

@@ -10,6 +10,10 @@ namespace JalteTia.Assistant.Engineering.Urban;
 /// </summary>
 public sealed class UrbanProperty
 {
+    // Consent keys no table holds: each is a constant of its own name (nothing is decoded).
+    public const string ModeTerceiroInteressado = nameof(ModeTerceiroInteressado);
+    public const string ModeAviso = nameof(ModeAviso);
+    public const string ConsentNotify = nameof(ConsentNotify);
     [JsonPropertyName("id")]
     public string Id { get; set; } = System.Guid.NewGuid().ToString("N");
     [JsonPropertyName("servico")]

@@ -67,7 +67,7 @@ public sealed class UrbanScene
     public IReadOnlyList<UrbanPartShape> Parts { get; init; } = Array.Empty<UrbanPartShape>();
 
     /// <summary>True quando o terreno está loteado em frações.</summary>
-    public bool IsSplit => Property.Service == UrbanService.SplitApplyDecree && Parts.Count > 0;
+    public bool IsSplit => Property.Service == UrbanServices.Desmembramento && Parts.Count > 0;
 
     /// <summary>Mapa de situação salvo para o imóvel, quando houver. <see cref="UrbanSituationMap.Load"/>.</summary>
     public UrbanSituationImage? SituationImage { get; init; }

@@ -14,6 +14,8 @@ public static class UrbanServices
     public const string Usucapiao = "usucapiao";
     public const string Retificacao = "retificacao";
     public const string Desmembramento = "desmembramento";
+    /// <summary>The default service of a new record: the REURB adjudication, the fallback the data command also takes.</summary>
+    public const string Regularization = UrbanDocs.ServiceAdjudicacaoReurb;
 
     /// <summary>
     /// The REURB adjudication key lives in UrbanDocs, so Known accepts it along with these;
@@ -47,6 +49,8 @@ public static class UrbanConsent
     public const string OnPlan = "planta";
     public const string Letters = "cartas";
     public const string Both = "ambas";
+    /// <summary>The default mode of a new record, the one a blank value reads as.</summary>
+    public const string HandlePerPolygon = OnPlan;
 
     public static IReadOnlyList<ReurbOption> All => all;
     private static readonly IReadOnlyList<ReurbOption> all = new[]

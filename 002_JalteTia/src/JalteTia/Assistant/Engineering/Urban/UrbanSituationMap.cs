@@ -59,7 +59,7 @@ public static class UrbanSituationMap
             var g = frame.ToGrid(v);
             return frame.System.ToLatLong(g.Item1, g.Item2);
         }).ToList();
-        return GeoSituationMap.Plan(context, 1.45, segurança, mapType, blocks: true);
+        return GeoSituationMap.Plan(context, 1.45, segurança, mapType, labels: true);
     }
 
     private const double segurança = 2.1;

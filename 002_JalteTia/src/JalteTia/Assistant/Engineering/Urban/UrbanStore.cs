@@ -88,7 +88,7 @@ public static class UrbanStore
     }
 
     /// <summary>Stamps the urban JSON onto an entity. <paramref name="keepPeople"/> skips resealing the people.</summary>
-    public static void Write(Transaction tr, Entity entity, UrbanProperty data, bool keepPeople)
+    public static void Write(Transaction tr, Entity entity, UrbanProperty data, bool keepPeople = false)
     {
         // While locked, Open has emptied the people fields; sealing them then would replace the
         // stored cipher with nothing.
