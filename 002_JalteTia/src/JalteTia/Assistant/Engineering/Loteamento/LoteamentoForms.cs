@@ -726,15 +726,15 @@ public static class LoteamentoForms
                 var changed = false;
                 switch (gesture.Phase)
                 {
-                    case FormPictureGesturePhase.Begin: studio.Drag(from.World, end.World, from.Tolerance); break;
-                    case FormPictureGesturePhase.End: changed = studio.Drop(from.World, end.World, from.Tolerance); break;
+                    case FormPictureGesturePhase.Move: studio.Drag(from.World, end.World, from.Tolerance); break;
+                    case FormPictureGesturePhase.Drop: changed = studio.Drop(from.World, end.World, from.Tolerance); break;
                     case FormPictureGesturePhase.Click: changed = studio.Click(end.World, end.Tolerance); break;
-                    // Any phase other than Begin, End or Click cancels a drag in progress, so an
+                    // Any phase other than Move, Drop or Click cancels a drag in progress, so an
                     // interrupted gesture leaves no half-moved element behind.
                     default: studio.CancelDrag(); break;
                 }
                 // Warming is awaited only when a drop or click actually changed the layout, so the
-                // returned line reflects the re-warmed state. Begin and cancel phases do no
+                // returned line reflects the re-warmed state. Move and cancel phases do no
                 // warming.
                 if (changed) await Task.Run(studio.Warm).ConfigureAwait(true);
                 return Line();

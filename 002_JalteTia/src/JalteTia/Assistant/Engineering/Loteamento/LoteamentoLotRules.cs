@@ -22,4 +22,14 @@ public sealed record LoteamentoLotRules(string Mode, double Front, bool Align, d
             o?["comercioAlinhado"] is not JsonValue v || !v.TryGetValue<bool>(out var b) || b,
             ShopFront: 15);
     }
+
+    /// <summary>Item de resumo quando as regras de lote estão violadas: uma testada que não é positiva.</summary>
+    public string? Problem()
+    {
+        if (Front <= 0)
+            return "testada do lote inválida";
+        if (ShopFront <= 0)
+            return "testada do comércio inválida";
+        return null;
+    }
 }

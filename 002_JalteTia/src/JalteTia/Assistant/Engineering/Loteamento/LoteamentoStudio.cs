@@ -424,7 +424,7 @@ public sealed class LoteamentoStudio
     }
 
     public FormPictureGrab Grab(Vector3d at, double tolerance) =>
-        Lot(at, tolerance) is not null ? FormPictureGrab.Lot : Block(at, tolerance) >= 0 ? FormPictureGrab.Block : FormPictureGrab.Nothing;
+        Lot(at, tolerance) is not null ? FormPictureGrab.Drag : Block(at, tolerance) >= 0 ? FormPictureGrab.Click : FormPictureGrab.None;
 
     private (Parcel Lot, List<Parcel> Public, Polygon? Ring, bool Bad)? Pick(Vector3d from, Vector3d to, double tolerance)
     {
