@@ -193,6 +193,8 @@ public sealed record LotRecord
 
     /// <summary>Record of a lot</summary>
     public static LotRecord Of(Entity e) => Parse(e.GetAppData(LotsArrangement.LotsAppDataKey));
+    /// <summary>The app-data key a lot record is stored under.</summary>
+    public const string AppName = LotsArrangement.LotsAppDataKey;
 
     /// <summary>Extended data of a label: ties the text inside (lot or segment) to the lot entity</summary>
     public static string LabelJson(ulong owner, string kind, int side = -1, string segment = null)
