@@ -7,6 +7,7 @@ public sealed partial class PageSetupWindow
     // The names the other dialogs lay out their forms with: a labelled row, a section heading and
     // the hidden hint line that shows a validation reason.
     internal static Grid Row(string label, params Control[] fields) => LabeledRow(label, fields);
+    internal static Grid Labelled(string label, params Control[] fields) => LabeledRow(label, fields);
     internal static TextBlock Heading(string text) => CreateHeader(text);
     internal static TextBlock Section(string text) => CreateHeader(text);
     internal static TextBlock SectionHeader(string text) => CreateHeader(text);

@@ -29,7 +29,7 @@ public sealed class PointsPanel : DockPanel
     private static readonly string[] TypeLabels = ["P", "M", "V"];
     private static readonly SigefVertexType[] TypeOrder =
     [
-        SigefVertexType.LocalPoint, SigefVertexType.ControlPoint, SigefVertexType.TemporaryPoint,
+        SigefVertexType.Point, SigefVertexType.Monument, SigefVertexType.Virtual,
     ];
 
     private static readonly System.Globalization.CultureInfo Pt = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
@@ -221,9 +221,9 @@ public sealed class PointsPanel : DockPanel
     {
         var typeFilter = typeBox.SelectedIndex switch
         {
-            1 => (SigefVertexType?)SigefVertexType.ControlPoint,
-            2 => SigefVertexType.LocalPoint,
-            3 => SigefVertexType.TemporaryPoint,
+            1 => (SigefVertexType?)SigefVertexType.Point,
+            2 => SigefVertexType.Monument,
+            3 => SigefVertexType.Virtual,
             _ => null,
         };
         var idFilter = filterBox.Text?.Trim() ?? string.Empty;
