@@ -17,7 +17,10 @@ public enum DocBlock
     Place,
     Signatures,
     Image,
-    Break
+    Break,
+
+    /// <summary>A list item paragraph (editable like text).</summary>
+    List
 }
 
 /// <summary>Drawing kinds for designed pages (signatures, seals, boxes).</summary>

@@ -23,7 +23,7 @@ public sealed record DocParagraph
     /// <summary>The generated text of the paragraph.</summary>
     public string Generated { get; init; } = string.Empty;
     /// <summary>Generated, hand-edited, or hand-inserted.</summary>
-    public DocOrigin Origin { get; init; } = DocOrigin.Generated;
+    public DocOrigin Origin { get; init; } = DocOrigin.Model;
     /// <summary>The paragraph's source was changed by a recompute.</summary>
     public bool Stale { get; init; }
     /// <summary>When the hand edit was made.</summary>
@@ -49,7 +49,7 @@ public sealed record DocParagraph
     /// heading, table or picture block becomes editable only once inserted.</summary>
     public bool Editable => Block is DocBlock.Text or DocBlock.List or DocBlock.Note || (Inserted && Block is DocBlock.Heading or DocBlock.Table or DocBlock.Image);
     /// <summary>Does this paragraph carry hand data?</summary>
-    public bool Edited => Origin != DocOrigin.Generated;
+    public bool Edited => Origin != DocOrigin.Model;
 }
 
 /// <summary>One field of a running line (header/footer).</summary>
