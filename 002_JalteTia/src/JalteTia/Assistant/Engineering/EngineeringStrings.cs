@@ -1494,47 +1494,7 @@ internal static class ReurbStrings
     public const string OrganizarRuasDescricao = nameof(OrganizarRuasDescricao);
 }
 
-internal static class Language
-{
-    public static string T(params object?[] args) => nameof(T);
-    public static string TemplateArgs(params object?[] args) => nameof(TemplateArgs);
-}
-
-internal static class Hub
-{
-    public const string NewNameTitle = nameof(NewNameTitle);
-    public const string NewOptionEllipsis = nameof(NewOptionEllipsis);
-    public const string NewOptionKeyword = nameof(NewOptionKeyword);
-    public const string QuadraLabel = nameof(QuadraLabel);
-    public const string QuadraTip = nameof(QuadraTip);
-    public const string SettingsEllipsis = nameof(SettingsEllipsis);
-}
-
-internal static class MapType
-{
-    public const string Hybrid = nameof(Hybrid);
-    public const string HybridLabel = nameof(HybridLabel);
-    public const string Roadmap = nameof(Roadmap);
-    public const string RoadmapLabel = nameof(RoadmapLabel);
-    public const string Satellite = nameof(Satellite);
-    public const string SatelliteLabel = nameof(SatelliteLabel);
-    public const string Terrain = nameof(Terrain);
-    public const string TerrainLabel = nameof(TerrainLabel);
-}
-
 internal static class GeoSpec
 {
     public const string SignatureArea = nameof(SignatureArea);
-}
-
-internal static class ReurbAttributeKeys
-{
-    public const string Area = nameof(Area);
-    public const string LotNumber = nameof(LotNumber);
-    public const string Modality = nameof(Modality);
-    public const string NucleusName = nameof(NucleusName);
-    public const string Quadra = nameof(Quadra);
-    public const string Registration = nameof(Registration);
-    public const string Status = nameof(Status);
-    public const string Use = nameof(Use);
 }
