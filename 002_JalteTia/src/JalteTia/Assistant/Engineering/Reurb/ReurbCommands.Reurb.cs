@@ -58,7 +58,7 @@ public sealed class ReurbAxisCommand : EditorCommand
 
             if (empty && result.IsKeyword(Token.Reurb.Axis.Keyword))
             {
-                Entity? picked = (await ObjectSelector.PickOneAsync(session, _pick, Token.Reurb.Axis.PromptPick, allowFilters: false))?.Entity;
+                Entity? picked = (await ObjectSelector.PickOneAsync(session, _pick, Token.Reurb.Axis.PromptPick))?.Entity;
                 // An empty pick or a line that cannot be an axis just returns to the start prompt.
                 if (picked == null || !ReurbAxes.CanBeAxis(picked)) continue;
                 // An existing axis keeps its stored attributes; a plain line gets the next name

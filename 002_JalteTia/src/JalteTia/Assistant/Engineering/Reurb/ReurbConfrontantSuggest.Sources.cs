@@ -7,4 +7,8 @@ public static partial class ReurbConfrontantSuggest
     public const string WaterSource = "water";
     public const string BoundarySource = "boundary";
     public const string ExternalSource = "external";
+    public const string RemainingSource = "remaining";
+
+    /// <summary>The name of the remaining-area confrontant (<see cref="ReurbContext.Remaining"/>).</summary>
+    public const string Remaining = ReurbContext.Remaining;
 }

@@ -42,7 +42,7 @@ public sealed class ReurbContext
     private List<(Vector3d From, Vector3d To, string Name, bool Axis)>? streetSegments;
     private List<(Vector3d From, Vector3d To, ulong Owner)>? blockerSegments;
     private List<ReurbAxis>? axes;
-    private List<(Vector3d, Vector3d)>? curbs;
+    private List<(Vector3d A, Vector3d B)>? curbs;
 
     public Document Document { get; }
 
@@ -834,13 +834,13 @@ public sealed class ReurbContext
 
     public IReadOnlyList<ReurbAxis> Axes => axes ??= ReurbAxes.All(Document);
 
-    public IReadOnlyList<(Vector3d, Vector3d)> Curbs
+    public IReadOnlyList<(Vector3d A, Vector3d B)> Curbs
     {
         get
         {
             if (curbs is null)
             {
-                curbs = new List<(Vector3d, Vector3d)>();
+                curbs = new List<(Vector3d A, Vector3d B)>();
                 foreach (var curb in ReurbAxes.Curbs(Document))
                     for (int k = 0; k + 1 < curb.Count; k++)
                         curbs.Add((curb[k], curb[k + 1]));

@@ -78,7 +78,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
         public static ReurbConfrontant Remaining(string registration, string office = "")
             => new()
             {
-                Kind = LotConfrontant.Registration,
+                Kind = ReurbConfrontant.KindRemaining,
                 Name = ReurbConfrontantSuggest.Remaining,
                 Registration = registration.Trim(),
                 Office = office.Trim(),
@@ -134,7 +134,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
             if (a.Count == 0) return 0;
             var entry = Ensure(n, confrontant);
             ReurbConfrontantBook.LinkPerimeter(n, a,
-                new ReurbSideLink { Mode = ReurbSideLink.Plain, Id = entry.Id });
+                new ReurbSideLink { Mode = ReurbCopy.Mode.Confrontante, Id = entry.Id });
             return a.Count;
         }
 

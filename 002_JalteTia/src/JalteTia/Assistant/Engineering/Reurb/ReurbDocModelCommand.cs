@@ -72,7 +72,7 @@ public sealed class ReurbDocModelCommand : EditorCommand {
             mode = pick.IsKeyword(StringTable.GetString16846()) ? StringTable.GetString1249() : pick.IsKeyword(StringTable.GetString16847()) ? StringTable.GetString1239() : pick.IsKeyword(StringTable.GetString16848()) ? StringTable.GetString1788() : StringTable.GetString1790();
             if (mode != StringTable.GetString1788()) {
                 // Removing needs no file, so the path is only asked for in the other modes.
-                var ask = await s.GetStringAsync(StringTable.GetString16849() + path + StringTable.GetString15741(), allowEmpty: true);
+                var ask = await s.GetStringAsync(StringTable.GetString16849() + path + StringTable.GetString15741(), allowSpaces: true);
                 if (ask.IsCancel) {
                     return;
                 }

@@ -437,9 +437,9 @@ public static class ReurbFieldSheet
             // Added is used only when nothing was stored and the sheet brings someone. Everything
             // else is Changed.
             var state = unchanged && coversData
-                ? ReurbImportKind.Unchanged
+                ? ReurbImportKind.Same
                 : current.Count == 0 && occupantsRows.Count > 0
-                    ? ReurbImportKind.Added
+                    ? ReurbImportKind.New
                     : ReurbImportKind.Changed;
 
             // A lot left with no occupant still gets an item, with a fixed text in place of the

@@ -42,7 +42,7 @@ public sealed class ReurbGenerateStreetsCommand : EditorCommand
 
         try
         {
-            plan = await s.Ui.RunWorkAsync(StringTable.SearchingStreets(), abortable: true,
+            plan = await s.Ui.RunWorkAsync(StringTable.SearchingStreets(), cancellable: true,
             item => ReurbStreetGenerator.Compute(input, item, item.Token));
 
             if (plan.Found.Count > 0 && ReurbForms.Available(s))
@@ -70,7 +70,7 @@ public sealed class ReurbGenerateStreetsCommand : EditorCommand
                         var found = plan.Found;
                         var scale = input.MetersPerUnit;
 
-                        var names = await s.Ui.RunWorkAsync(StringTable.ConsultingIbge(), abortable: true,
+                        var names = await s.Ui.RunWorkAsync(StringTable.ConsultingIbge(), cancellable: true,
                         item => ReurbIbgeNames.Find(document, found, scale, item.Token));
 
                         s.Ui.WriteLine(StringTable.IbgeFixedUp() + names.Summary);
@@ -96,7 +96,7 @@ public sealed class ReurbGenerateStreetsCommand : EditorCommand
                         .. kept.Select(d => new ReurbStreetGenerator.AxisInput(ReurbStreets.Key(d.Data.Name), d.Data, d.Points))
                     ];
 
-                    var replanned = await s.Ui.RunWorkAsync(StringTable.PlanningStreets(), abortable: true,
+                    var replanned = await s.Ui.RunWorkAsync(StringTable.PlanningStreets(), cancellable: true,
                     item => ReurbStreetGenerator.Compute(scan, item, item.Token));
 
                     // The replanned result keeps the user's subset as the found streets instead of

@@ -7,4 +7,4 @@ namespace JalteTia.Assistant.Engineering.Reurb;
 /// <param name="Side">For side issues: outline index and side; -1 when it does not apply.</param>
 /// <param name="From">Segment start (world).</param>
 /// <param name="To">Segment end (world).</param>
-public sealed record ReurbIssue(string Kind, string Text, ulong Handle, Vector3d At, bool Error, int Side = -1, Vector3d From = default, Vector3d To = default);
+public sealed record ReurbIssue(string Kind, string Text, ulong Handle, Vector3d At, bool Error = false, int Side = -1, Vector3d From = default, Vector3d To = default);

@@ -65,7 +65,7 @@ public sealed class ReurbLabelStyleCommand : EditorCommand
             Keywords = Kinds,
         });
         // Any status other than OK, as well as a cancel, leaves the document untouched.
-        if (r.IsCancel || r.Status != PromptStatus.OK) return;
+        if (r.IsCancel || r.Status != PromptStatus.Ok) return;
 
         // One kind a turn - pick again for another.
         var kind = r.Keyword switch

@@ -101,7 +101,7 @@ public sealed class ReurbLotDataCommand : EditorCommand
 
             // Cancelling the top-level choice writes nothing; later prompts return on any status
             // other than OK.
-            if (mainResult.IsCancel || mainResult.Status != PromptStatus.OK) return;
+            if (mainResult.IsCancel || mainResult.Status != PromptStatus.Ok) return;
 
             string keyword = mainResult.Keyword;
 
@@ -115,7 +115,7 @@ public sealed class ReurbLotDataCommand : EditorCommand
 
                 PromptResult useResult = await session.GetKeywordAsync(usePrompt);
 
-                if (useResult.Status != PromptStatus.OK) return;
+                if (useResult.Status != PromptStatus.Ok) return;
 
                 string use = useResult.Keyword;
 
@@ -137,7 +137,7 @@ public sealed class ReurbLotDataCommand : EditorCommand
 
                 PromptResult modalityResult = await session.GetKeywordAsync(modalityPrompt);
 
-                if (modalityResult.Status != PromptStatus.OK) return;
+                if (modalityResult.Status != PromptStatus.Ok) return;
 
                 data.Modality = modalityResult.IsKeyword(StringTable.GetString8598()) ? StringTable.GetString8598() : StringTable.GetString2636();
             }

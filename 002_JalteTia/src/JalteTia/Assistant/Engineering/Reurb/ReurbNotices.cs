@@ -68,7 +68,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
             {
                 // Only links to outline edges count, and the dictionary key must parse as an
                 // integer edge index. Other keys are skipped without notice.
-                if (link.Mode != ReurbPerimeterMode.OutlineEdge || link.Id.Length == 0) continue;
+                if (link.Mode != ReurbCopy.Mode.Confrontante || link.Id.Length == 0) continue;
                 if (!int.TryParse(key, out var cut)) continue;
 
                 var confrontant = ReurbConfrontantBook.Find(nu, link.Id);

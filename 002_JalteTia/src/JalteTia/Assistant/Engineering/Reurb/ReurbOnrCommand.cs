@@ -70,7 +70,7 @@ public sealed class ReurbOnrCommand : EditorCommand
         else
         {
             var asked = await s.GetStringAsync(
-                FormFields.ExportDefault + folder + FormFields.Quoted, allowEmpty: true);
+                FormFields.ExportDefault + folder + FormFields.Quoted, allowSpaces: true);
             if (asked.IsCancel)
             {
                 return;

@@ -80,7 +80,7 @@ public static class ReurbOps
     }
 
     /// <summary>Labels one lot again with its front on the side nearest <paramref name="point"/>; side data follows its physical side.</summary>
-    public static LotLabelResult SetFront(Document d, Transaction tr, ITextMeasurer measurer, ReurbLot lot, Vector3d point,
+    public static LotLabelResult SetFront(Document d, Transaction tr, ITextMeasurer measurer, ReurbLot lot, Vector3d? point,
         (Vector3d Start, Vector3d End)? frontLine = null, string? quadra = null, string? number = null, ReurbLotData? data = null)
     {
         var outline = LotOutline.FromPolyline(lot.Polyline, 0.01)?.Clockwise()

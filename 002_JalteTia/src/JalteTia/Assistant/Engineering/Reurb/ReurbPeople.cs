@@ -35,6 +35,9 @@ public sealed class ReurbOccupant : ReurbPerson
     public string Income { get; set; } = string.Empty;
     public ReurbPerson? Spouse { get; set; }
 
+    /// <summary>Deep copy by JSON round trip, like <see cref="ReurbLotData.Clone"/>, so the spouse is not shared.</summary>
+    public ReurbOccupant Clone() => ReurbJson.Parse<ReurbOccupant>(ReurbJson.Write(this))!;
+
     /// <summary>Married or in a stable union (<see cref="ReurbLists.MaritalStatus"/>), so a spouse is asked for.</summary>
     public bool HasPartner =>
         MaritalStatus.Trim().StartsWith("casado", StringComparison.OrdinalIgnoreCase)

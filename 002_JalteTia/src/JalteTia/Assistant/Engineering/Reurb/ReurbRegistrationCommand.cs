@@ -149,21 +149,21 @@ public sealed class ReurbRegistrationCommand : EditorCommand
             }
         }
 
-        var reg = await session.GetStringAsync(StringTable.DHh(), allowEmpty: true);
+        var reg = await session.GetStringAsync(StringTable.DHh(), allowSpaces: true);
         // An empty registration number at the prompt ends the command, as a cancel does; the other
         // fields may be left empty.
         if (reg.IsCancel || reg.Text.Trim().Length == 0) return false;
         data.Registration = reg.Text.Trim();
 
-        var office = await session.GetStringAsync(StringTable.DHI(), allowEmpty: true);
+        var office = await session.GetStringAsync(StringTable.DHI(), allowSpaces: true);
         if (office.IsCancel) return false;
         data.Office = office.Text.Trim();
 
-        var cns = await session.GetStringAsync(StringTable.DHi(), allowEmpty: true);
+        var cns = await session.GetStringAsync(StringTable.DHi(), allowSpaces: true);
         if (cns.IsCancel) return false;
         data.Cns = cns.Text.Trim();
 
-        var owner = await session.GetStringAsync(StringTable.DHJ(), allowEmpty: true);
+        var owner = await session.GetStringAsync(StringTable.DHJ(), allowSpaces: true);
         if (owner.IsCancel) return false;
         data.Owner = owner.Text.Trim();
         // The prompt path always sets the default source; the form path leaves it to what the form
@@ -186,7 +186,7 @@ public sealed class ReurbRegistrationCommand : EditorCommand
                 StringTable.DHj(), StringTable.DHK(), [StringTable.DHk()]);
         else
         {
-            var f = await session.GetStringAsync(StringTable.DHL(), allowEmpty: true);
+            var f = await session.GetStringAsync(StringTable.DHL(), allowSpaces: true);
             // Surrounding quotes are stripped so a pasted quoted path still resolves; an empty or
             // cancelled entry yields null, which aborts the import.
             path = f.IsOk ? f.Text.Trim().Trim('"') is { Length: > 0 } p ? p : null : null;

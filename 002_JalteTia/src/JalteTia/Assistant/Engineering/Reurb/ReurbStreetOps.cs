@@ -114,7 +114,7 @@ public static class ReurbStreetOps
 
         if (ReurbStreetGenerator.HasGenerated(d))
         {
-            var search = noStreetLayer ? ReurbStreetGenerator.Search.Natural : ReurbStreetGenerator.Search.None;
+            var search = noStreetLayer ? ReurbStreetGenerator.Search.Missing : ReurbStreetGenerator.Search.None;
             ReurbStreetGenerator.Plan? plan = ReurbStreetGenerator.Snapshot(d, out _, search) is { } input
                 ? ReurbStreetGenerator.Compute(input) : null;
             // A street drawn as vectors but without axes depends on a natural search; if the plan

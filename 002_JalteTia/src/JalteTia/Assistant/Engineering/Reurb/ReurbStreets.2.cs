@@ -419,7 +419,7 @@ public static class ReurbStreets
 
         foreach (var suggestion in Suggestions(c))
         {
-            result.Add(new(Epx.ResolveText10994(), suggestion.Text, suggestion.First, suggestion.At));
+            result.Add(new(Epx.ResolveText10994(), suggestion.Text, suggestion.A, suggestion.At));
         }
 
         var street = c.Areas.Where(a => a.IsStreet && c.Outline(a) is not null).ToList();

@@ -58,7 +58,7 @@ public static class ReurbTables
         {
             string t = text;
             // Long dynamic text is shortened to the column width so it does not invade the neighbor column.
-            while (t.Length > 3 && measurer.MeasureWidth(t, style, size) > width - 1.2 * k) t = t[..^2] + "…";
+            while (t.Length > 3 && measurer.MeasureWidth(t, style, size, style.WidthFactor) > width - 1.2 * k) t = t[..^2] + "…";
             Vector3d at = new(center ? x + width / 2 : x + 0.8 * k, yTop - cellH / 2, 0);
             pieces.Add(new Text(layer, t, at, size)
             {
