@@ -36,7 +36,7 @@ public sealed class ReurbOccupant : ReurbPerson
     public ReurbPerson? Spouse { get; set; }
 
     /// <summary>Deep copy by JSON round trip, like <see cref="ReurbLotData.Clone"/>, so the spouse is not shared.</summary>
-    public ReurbOccupant Clone() => ReurbJson.Parse<ReurbOccupant>(ReurbJson.Write(this))!;
+    public ReurbOccupant Clone() => System.Text.Json.JsonSerializer.Deserialize<ReurbOccupant>(System.Text.Json.JsonSerializer.Serialize(this))!;
 
     /// <summary>Married or in a stable union (<see cref="ReurbLists.MaritalStatus"/>), so a spouse is asked for.</summary>
     public bool HasPartner =>
