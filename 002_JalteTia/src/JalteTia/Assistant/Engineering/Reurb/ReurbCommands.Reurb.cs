@@ -63,7 +63,7 @@ public sealed class ReurbAxisCommand : EditorCommand
                 if (picked == null || !ReurbAxes.CanBeAxis(picked)) continue;
                 // An existing axis keeps its stored attributes; a plain line gets the next name
                 // and is marked provisional.
-                ReurbAxisData existing = ReurbJson.Parse<ReurbAxisData>(picked.GetAppData(ReurbAppData.Axis)) ?? new ReurbAxisData { Name = ReurbAxes.NextName(document), Provisional = true };
+                ReurbAxisData existing = ReurbJson.Parse<ReurbAxisData>(picked.GetAppData(ReurbStore.AxisRecord)) ?? new ReurbAxisData { Name = ReurbAxes.NextName(document), Provisional = true };
                 using Transaction tx = session.StartTransaction(Token.Reurb.Axis.LocalName);
                 ReurbAxes.Write(document, tx, picked, existing);
                 ReurbStreetGenerator.Refresh(tx, session);

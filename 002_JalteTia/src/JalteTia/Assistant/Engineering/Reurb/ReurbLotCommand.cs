@@ -307,7 +307,7 @@ public sealed class ReurbLotCommand : EditorCommand
             var origin = front.Origin;
             // Only new boundaries accept the automatic front silently. A polyline that is already
             // a lot always asks, so its stored front is not replaced without confirmation.
-            if (front.Decision == ReurbFrontDecision.Auto && existing is null)
+            if (front.Decision == ReurbFrontDecision.Automatic && existing is null)
             {
                 s.Ui.WriteLine(front.Message + " — front found automatically.");
             }
@@ -440,7 +440,7 @@ public sealed class ReurbLotCommand : EditorCommand
                 var origin = front.Origin;
                 // Here a selected polyline that is already a lot may take the automatic front
                 // without a prompt, unlike a single pick.
-                if (front.Decision == ReurbFrontDecision.Auto)
+                if (front.Decision == ReurbFrontDecision.Automatic)
                 {
                     s.Ui.WriteLine(front.Message);
                 }
