@@ -281,7 +281,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
                     item.Confrontant.Registration.Trim().Length > 0 ? item.Confrontant.Registration.Trim() : "—",
                     ReurbNotice.Statuses.FirstOrDefault(o => o.Key == item.Notice.Status)?.Label ?? item.Notice.Status,
                     item.Notice.Date.Trim().Length > 0 ? item.Notice.Date.Trim() : "—",
-                    item.Notice.Date.Trim().Length == 0 && item.Notice.Status == ReurbNoticeStatus.ByNotice
+                    item.Notice.Date.Trim().Length == 0 && item.Notice.Status == ReurbNotice.Pending
                         ? "—"
                         : ReurbNotice.Forms.FirstOrDefault(o => o.Key == item.Notice.Form)?.Label ?? "—",
                 });
