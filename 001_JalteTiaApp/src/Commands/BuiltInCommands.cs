@@ -55,7 +55,7 @@ public static class BuiltInCommands
         registry.Register(new GeographicLocationCommand());
         registry.Register(new GeoRemoveCommand());
         registry.Register(new GeoMapCommand());
-        registry.Register(new EditorCommandAdapter(new GeoReorientMarkerCommand()));
+        registry.Register(new EditorCommandAdapter(new GeoReorientMarkerCommand(), []));
         registry.Register(new PanCommand());
         registry.Register(new ListCommand());
         registry.Register(new DbListCommand());
@@ -72,8 +72,8 @@ public static class BuiltInCommands
         registry.Register(new ImportPointsCommand());
         // The same command type is registered twice, once for plain inserts and once for
         // annotation inserts.
-        registry.Register(new OrthoInsertCommand(annotation: false));
-        registry.Register(new OrthoInsertCommand(annotation: true));
+        registry.Register(new OrthoInsertCommand(commandLine: false));
+        registry.Register(new OrthoInsertCommand(commandLine: true));
         registry.Register(new ExternalReferencesCommand());
         registry.Register(new SurfacesPaletteCommand());
         registry.Register(new ReurbPaletteCommand());

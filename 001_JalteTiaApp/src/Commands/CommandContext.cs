@@ -32,7 +32,7 @@ public sealed class CommandContext
     /// <summary>
     /// Completes with null when no text is produced, so callers check for null or blank.
     /// </summary>
-    public Task<string?> GetStringAsync(string prompt) => _processor.AwaitAnyInputAsync(prompt);
+    public Task<string?> GetStringAsync(string prompt) => _processor.RecordAsync(prompt);
 
     public void WriteLine(string text) => _host.WriteLine(text);
 }

@@ -112,7 +112,7 @@ public sealed class SigefTableCommand : CadCommand
     {
         // The table is shown before the zone prompt, so it is already visible when the host asks
         // for the zone. The returned task belongs to the zone prompt only.
-        context.Host.ShowSigefTable(show: true);
+        context.Host.ShowSigefTable(visible: true);
         return context.Host.AskSigefZoneAsync();
     }
 }
@@ -124,7 +124,7 @@ public sealed class DocumentsCommand : CadCommand
 
     public override Task ExecuteAsync(CommandContext context)
     {
-        context.Host.ShowDocuments(show: true);
+        context.Host.ShowDocuments(visible: true);
         return Task.CompletedTask;
     }
 }

@@ -22,8 +22,8 @@ public sealed class GeoMapCommand : CadCommand
 		// label.
 		var current = context.Host.GeoMapMode switch
 		{
-			MapKind.Satellite => cpk.iqh.BXS(),
-			MapKind.Overlay => cpk.iqh.BXs(),
+			MapKind.Aerial => cpk.iqh.BXS(),
+			MapKind.Hybrid => cpk.iqh.BXs(),
 			_ => cpk.iqh.BXr()
 		};
 
@@ -45,15 +45,15 @@ public sealed class GeoMapCommand : CadCommand
 
 			var host = context.Host;
 			var mapKind = (keyword == cpk.iqh.cGg()
-				              ? MapKind.Satellite
+				              ? MapKind.Aerial
 				              : keyword == cpk.iqh.cOl()
-					              ? MapKind.Overlay
+					              ? MapKind.Hybrid
 					              : keyword == cpk.iqh.cOM()
 						              ? MapKind.None
 						              : keyword == cpk.iqh.cOm()
-							              ? MapKind.Street
+							              ? MapKind.Road
 							              : context.Host.GeoMapMode == MapKind.None
-								              ? MapKind.Street
+								              ? MapKind.Road
 								              : context.Host.GeoMapMode);
 			host.SetGeoMapMode(mapKind);
 			break;

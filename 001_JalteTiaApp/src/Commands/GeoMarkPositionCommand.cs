@@ -37,7 +37,7 @@ public sealed class GeoMarkPositionCommand(bool byLatLong, Func<int> latLongForm
     {
         // Nothing is asked until the georeference is checked, so a drawing without one never
         // prompts the user.
-        var drawing = GeoMessages.DrawingGeoreferenceOrWarn(s);
+        var drawing = GeoMessages.Resolve(s);
         if (drawing == null)
         {
             return;

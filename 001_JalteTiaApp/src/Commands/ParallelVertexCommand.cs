@@ -16,26 +16,26 @@ namespace JalteTia.App.Commands;
 /// </summary>
 public sealed class ParallelVertexCommand : CadCommand
 {
-    private static readonly KeywordList ParaleloKeywords = KeywordList.Parse(Text.cbs(), Text.cbT());
+    private static readonly KeywordList ParaleloKeywords = KeywordList.Parse(iqh.cbs(), iqh.cbT());
 
-    private static readonly KeywordList ParaleloOpcoes = KeywordList.Parse(Text.cbt(), Text.cbU());
+    private static readonly KeywordList ParaleloOpcoes = KeywordList.Parse(iqh.cbt(), iqh.cbU());
 
-    public override string Name => Text.cbS();
+    public override string Name => iqh.cbS();
 
-    public override string Description => Text.BnB();
+    public override string Description => iqh.BnB();
 
     public override async Task ExecuteAsync(CommandContext context)
     {
         var editor = context.Host.Editor;
         if (editor is null)
         {
-            context.WriteLine(Text.UJ());
+            context.WriteLine(iqh.UJ());
             return;
         }
 
         Document document = editor.Document;
         var piece = await ObjectSelector.PickOneAsync(editor,
-                PickFilters.Of<Polyline>(Text.con(), null, null, Text.cGX()), Text.coO(), false);
+                PickFilters.Of<Polyline>(iqh.con(), null, null, iqh.cGX()), iqh.coO(), false);
         if (piece?.Item1 is not Polyline poly)
         {
             return;
@@ -48,9 +48,9 @@ public sealed class ParallelVertexCommand : CadCommand
         // First the side keyword, then one offset distance per chosen side.
         var sideResult = await editor.GetKeywordAsync(new KeywordPrompt
         {
-            Message = Text.coo(),
+            Message = iqh.coo(),
             Keywords = ParaleloKeywords,
-            Default = Text.coP()
+            Default = iqh.coP()
         });
         if (sideResult.IsCancel)
         {
@@ -63,22 +63,22 @@ public sealed class ParallelVertexCommand : CadCommand
         double? dRight = null;
         double? dLeft = null;
         foreach ((string tag, string sideName) in new[]
-                     { (Text.bVK(), Text.bTm()), (Text.aMb(), Text.cop()) })
+                     { (iqh.bVK(), iqh.bTm()), (iqh.aMb(), iqh.cop()) })
         {
             // A side is skipped only when a specific other side was chosen; the default keyword or
             // a null keyword asks for both distances, right first, then left.
-            if (sideResult.Keyword != Text.coP() && sideResult.Keyword is not null && sideResult.Keyword != tag)
+            if (sideResult.Keyword != iqh.coP() && sideResult.Keyword is not null && sideResult.Keyword != tag)
             {
                 continue;
             }
 
             var distancePrompt = new DistancePrompt
             {
-                Message = Text.coQ() + sideName + Text.coq(),
+                Message = iqh.coQ() + sideName + iqh.coq(),
                 Default = 15.0 / sideFactor,
                 Preview = p => PreviewBorders(document, refs, poly.IsClosed,
-                    tag == Text.bVK() ? DistanceToPath(refs, p) * sideFactor : null,
-                    tag == Text.aMb() ? DistanceToPath(refs, p) * sideFactor : null)
+                    tag == iqh.bVK() ? DistanceToPath(refs, p) * sideFactor : null,
+                    tag == iqh.aMb() ? DistanceToPath(refs, p) * sideFactor : null)
             };
             var distance = await editor.GetDistanceAsync(distancePrompt);
             if (distance.IsCancel)
@@ -89,7 +89,7 @@ public sealed class ParallelVertexCommand : CadCommand
             // Distances are entered in drawing units and stored in meters. The default is 15
             // meters expressed in units, so after scaling back it is exactly 15 meters.
             double meters = (distance.IsOk ? distance.Value : 15.0 / sideFactor) * sideFactor;
-            if (tag == Text.bVK())
+            if (tag == iqh.bVK())
             {
                 dRight = meters;
             }
@@ -101,52 +101,52 @@ public sealed class ParallelVertexCommand : CadCommand
 
         var optionsResult = await editor.GetKeywordAsync(new KeywordPrompt
         {
-            Message = Text.coR(),
+            Message = iqh.coR(),
             Keywords = ParaleloOpcoes,
-            Default = Text.cor()
+            Default = iqh.cor()
         });
 
         // One option keyword turns off resolving axis end refs; null is then passed on to the
         // border computation.
-        List<VirtualRef>? endRefs = optionsResult.Keyword == Text.coS()
+        List<VirtualRef>? endRefs = optionsResult.Keyword == iqh.coS()
             ? null
             : VertexAxisEndRefs.Resolve(document, refs);
 
         var result = VirtualVertices.Parallel(document, refs, poly.IsClosed, dRight, dLeft,
-            endRefs, false, 4d, Text.Md(), Text.Md());
+            endRefs, false, 4d, iqh.Md(), iqh.Md());
         // The border computation is repeated with floating enabled only when a warning carries the
         // marker text and the user picks that option; otherwise the first result stands.
-        if (result.Warnings.Any(w => w.Contains(Text.col(), StringComparison.Ordinal)))
+        if (result.Warnings.Any(w => w.Contains(iqh.col(), StringComparison.Ordinal)))
         {
             var floatResult = await editor.GetKeywordAsync(new KeywordPrompt
             {
-                Message = Text.cos(),
+                Message = iqh.cos(),
                 Keywords = ParaleloOpcoes,
-                Default = Text.coS()
+                Default = iqh.coS()
             });
-            if (floatResult.Keyword == Text.cor())
+            if (floatResult.Keyword == iqh.cor())
             {
                 result = VirtualVertices.Parallel(document, refs, poly.IsClosed, dRight, dLeft,
-                    endRefs, true, 4d, Text.Md(), Text.Md());
+                    endRefs, true, 4d, iqh.Md(), iqh.Md());
             }
         }
 
         foreach (string warning in result.Warnings)
         {
-            context.WriteLine(Text.lS() + warning);
+            context.WriteLine(iqh.lS() + warning);
         }
 
         using Transaction tr = editor.StartTransaction(Name);
         var editResult = VirtualVertices.Apply(editor, tr, result,
-            poly.Handle.ToString(Text.co(), CultureInfo.InvariantCulture));
+            poly.Handle.ToString(iqh.co(), CultureInfo.InvariantCulture));
         VirtualVertexText.SyncVirtualCotasToText(context, editor, tr, editResult.Created, false);
         tr.Commit();
-        context.WriteLine(Text.coT() + editResult.Created.Count(c => c.Vertex.Method == Text.coM()) +
-                          Text.cot() + editResult.Created.Count(c => c.Vertex.Method == Text.com()) + Text.coU() +
-                          Text.cou() + Text.aG() +
-                          string.Join(Text.lQ(), result.Borders.Select(b =>
-                              $"{b.Side}{Text.fe()}{b.Cardinal}{Text.coN()}{b.DistanceM.ToString(Text.Re(), VirtualVertexText.NumberFormat)}{Text.RX()}")) +
-                          Text.coV());
+        context.WriteLine(iqh.coT() + editResult.Created.Count(c => c.Vertex.Method == iqh.coM()) +
+                          iqh.cot() + editResult.Created.Count(c => c.Vertex.Method == iqh.com()) + iqh.coU() +
+                          iqh.cou() + iqh.aG() +
+                          string.Join(iqh.lQ(), result.Borders.Select(b =>
+                              $"{b.Side}{iqh.fe()}{b.Cardinal}{iqh.coN()}{b.DistanceM.ToString(iqh.Re(), VirtualVertexText.NumberFormat)}{iqh.RX()}")) +
+                          iqh.coV());
         // Several created entries may share a name; each name is reported once.
         foreach (VirtualCreated c in editResult.Created.DistinctBy(c => c.Name))
         {
@@ -187,11 +187,11 @@ public sealed class ParallelVertexCommand : CadCommand
         try
         {
             ParallelResult result = VirtualVertices.Parallel(document, refs, closed, distanceRight, distanceLeft,
-                null, false, 4d, Text.Md(), Text.Md());
+                null, false, 4d, iqh.Md(), iqh.Md());
             var entities = new List<Entity>();
             foreach (IReadOnlyList<VirtualVertex> part in result.Borders.SelectMany(b => b.Pieces))
             {
-                var line = new Polyline(document.Layers[Text.K()] ?? document.DefaultLayer, PolylineKind.Open);
+                var line = new Polyline(document.Layers[iqh.K()] ?? document.DefaultLayer, PolylineKind.Open);
                 line.Vertices.AddRange(part.Select(v => new PolylineVertex(v.Position, 0d, 0d, 0d)));
                 entities.Add(line);
             }

@@ -104,6 +104,11 @@ internal static partial class LicenseTexts
         + ".";
     public static string PaymentText(string paymentLink) => "Encerrar sessão para continuar. " + paymentLink + ".";
     /// <summary>
+    /// The deadline sentence of the offline notice: until when the cached licence still holds.
+    /// </summary>
+    public static string Trial(DateTimeOffset until) =>
+        " O acesso offline vale até " + FormatInstant(until) + ".";
+    /// <summary>
     /// This uses the same formatting as FormatInstant, inlined, with no closing period.
     /// </summary>
     public static string ClockBlockedStatus(DateTimeOffset blocked) =>

@@ -33,8 +33,8 @@ internal sealed partial class LiveDrawing
     private readonly List<(SKPath Outline, Vector3d Origin, double At)> _ripples = [];
     private readonly List<(LiveShape Shape, double Until)> _settled = [];
     private readonly List<IDisposable> _disposeLater = [];
-    private LiveMode _mode = LiveMode.Full;
-    private LiveSettings _settings = LiveSettings.For(LiveMode.Full);
+    private LiveMode _mode = LiveMode.Normal;
+    private LiveSettings _settings = LiveSettings.For(LiveMode.Normal);
     private Job? _current;
     private Capture? _capture;
     private bool _working;
@@ -256,7 +256,7 @@ internal sealed partial class LiveDrawing
                 else
                 {
                     var items = created.Select(
-                        e => new LiveItem(0, LiveKind.Add, RuntimeHelpers.GetHashCode(e.Layer))).ToList();
+                        e => new LiveItem(0, LiveKind.Fade, RuntimeHelpers.GetHashCode(e.Layer))).ToList();
                     job.Plan = LiveTimeline.Plan(items, settings);
                     foreach (var step in job.Plan.Steps)
                     {
@@ -650,7 +650,7 @@ internal sealed partial class LiveDrawing
                 // Zero-length steps count as complete; progress is capped at 0.9999 so only
                 // settled shapes draw at exactly 1.
                 var progress = step.DurationMs <= 0 ? 1 : (job.Elapsed - step.StartMs) / step.DurationMs;
-                draws.Add(new LiveDraw(job.Shapes[i], Math.Min(job.Shapes[i].Kind == LiveKind.Stroke
+                draws.Add(new LiveDraw(job.Shapes[i], Math.Min(job.Shapes[i].Kind == LiveKind.Trace
                     ? Ease(progress) : progress, 0.9999)));
             }
         }
@@ -671,7 +671,7 @@ internal sealed partial class LiveDrawing
         _disposeLater.Clear();
         // A null frame clears the live layer; disposal runs in the callback so resources outlive
         // the frame that uses them.
-        _canvas.A(_hadFrame ? new LiveFrame(draws, glows, ShowTip) : null, () =>
+        _canvas.SetLiveFrame(_hadFrame ? new LiveFrame(draws, glows, ShowTip) : null, () =>
         {
             foreach (var disposable in toDispose) disposable.Dispose();
         });
@@ -700,7 +700,7 @@ internal sealed partial class LiveDrawing
     private void OnFrame()
     {
         _frameRequested = false;
-        D();
+        PushFrame();
     }
 
     /// <summary>라이브 큐의 작업 하나.</summary>

@@ -396,7 +396,7 @@ public sealed class SigefBrowser : IDisposable, ISigefPage
         // The same folder later holds Downloads and the sign-in mark.
         Directory.CreateDirectory(folder);
 
-        var options = new CoreWebView2EnvironmentOptions { Language = Localization.Culture };
+        var options = new CoreWebView2EnvironmentOptions { Language = System.Globalization.CultureInfo.CurrentUICulture.Name };
         var environment = await CoreWebView2Environment.CreateAsync(userDataFolder: folder, options: options).ConfigureAwait(true);
         var controller = await environment.CreateCoreWebView2ControllerAsync(parent).ConfigureAwait(true);
         // White is set as the background, so the area shows white instead of a transparent or
