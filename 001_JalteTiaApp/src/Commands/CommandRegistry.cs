@@ -13,7 +13,7 @@ public sealed class CommandRegistry
     public IReadOnlyList<CadCommand> All => _commands;
 
     /// <summary>Registers a command under its name and all its aliases;
-    /// a name or alias that is already taken throws.</summary>
+    /// a name or alias that is already taken by another command throws.</summary>
     public void Register(CadCommand command)
     {
         // The name is checked before anything is added, so a duplicate name leaves the registry
@@ -27,8 +27,8 @@ public sealed class CommandRegistry
         foreach (var alias in command.Aliases)
         {
             // TryAdd makes an alias clash throw. This also applies when the alias equals another
-            // command's name.
-            if (!_byName.TryAdd(alias, command))
+            // command's name; an alias that repeats the command's own name or alias is kept once.
+            if (!_byName.TryAdd(alias, command) && !ReferenceEquals(_byName[alias], command))
                 throw new InvalidOperationException(
                     "Alias '" + alias + "' already registered to '" + _byName[alias].Name + "'.");
         }

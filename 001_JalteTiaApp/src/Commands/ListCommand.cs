@@ -66,7 +66,7 @@ public sealed class DbListCommand : CadCommand
 {
     public override string Name => "DBLIST";
     public override string LocalName => "LIST";
-    public override IReadOnlyList<string> Aliases => ["LIST"];
+    public override IReadOnlyList<string> Aliases => [];
     public override string Description => "Lists the geometry of every object in the drawing (LIST with no selection).";
 
     public override async Task ExecuteAsync(CommandContext context)
