@@ -264,7 +264,7 @@ public sealed class DockGroup : Border
         _pressArgs = null;
         // The original press is passed on, so the manager sees the drag as starting at the press
         // point, not at the point where the threshold was crossed.
-        _manager.BeginDrag(Active.Id, this, press, start);
+        _manager.BeginGripDrag(Active.Id, this, press, start);
     }
 
     internal static MenuItem CreateMenuItem(string header, string name, Action onClick, bool enabled = true)

@@ -23,6 +23,32 @@ public sealed class FloatingPanelWindow : Controls.UmbrellaWindow
     PixelPoint? SizeStart;
     Size SizeBase;
 
+    /// <summary>The window of <paramref name="panel"/>: its title, the 200 floor on its width,
+    /// the roll-up timer and the pointer hooks of the palette modes.</summary>
+    public FloatingPanelWindow(DockablePanel panel)
+    {
+        Panel = panel;
+        Title = panel.Title;
+        MinWidth = DefaultMinWidth;
+        ShowInTaskbar = false;
+        CanResize = true;
+        // A short delay after the pointer leaves, so passing over the edge does not roll it up.
+        CollapseTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
+        CollapseTimer.Tick += (_, _) =>
+        {
+            CollapseTimer.Stop();
+            if (!IsPointerOver) Collapse();
+        };
+        PositionChanged += OnPositionChanged;
+        Closing += OnClosing;
+        Deactivated += OnDeactivated;
+        PointerExited += OnPointerExited;
+        PointerEntered += OnPointerEntered;
+        // Tunnelled, so a palette mode sees the pointer before the panel content does.
+        AddHandler(PointerMovedEvent, OnPanelPointerMoved, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        AddHandler(PointerPressedEvent, OnPanelPointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+    }
+
     /// <summary>The dockable this window hosts.</summary>
     public DockablePanel Panel { get; }
     internal bool ClosingByManager { get; set; }
