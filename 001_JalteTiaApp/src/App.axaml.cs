@@ -30,7 +30,8 @@ public partial class App : Application
             var args = desktop.Args ?? [];
             if (CrashNoticeOnly) ShowCrashNotice(desktop);
             else if (UseStartupScreen) _ = StartAsync(desktop, args);
-            else OpenMainWindow(desktop, args);
+            // The main window opens only through the startup screen's licence check.
+            else desktop.Shutdown();
         }
         base.OnFrameworkInitializationCompleted();
     }
