@@ -31,30 +31,30 @@ public sealed partial class CadCanvas : Control
     {
         // The marker and guide state are cleared up front, so every early return leaves no stale
         // snap, alignment or polar line from the previous move.
-        fkB = null;
-        var input = fkA;
+        _snap = null;
+        var input = _input;
         if (input == null)
         {
-            fka = null;
+            _cursorWorld = null;
             return;
         }
         var (x, y) = Viewport.ScreenToWorld(screen.X, screen.Y);
         var raw = new Vector3d(x, y, 0);
         var request = input.Request;
         var world = raw;
-        fkd = null;
-        fkE = null;
+        _rubberband = null;
+        _acquiredPath = null;
         UpdateHover(raw);
 
         // This is a pick-entity prompt without vertices. The raw cursor is used unsnapped, and
         // snap and vertex candidates are emptied so Tab has nothing to cycle.
         if (request != null && request.Kind == InputKind.Point && request.Pick != null && request.PickVertices == null)
         {
-            fkc = new List<int>();
-            fkD = 0;
-            fkb = Array.Empty<SnapResult>();
-            fkC = 0;
-            fka = world;
+            _vertexHits = new List<int>();
+            _vertexIndex = 0;
+            _snapCandidates = Array.Empty<SnapResult>();
+            _snapIndex = 0;
+            _cursorWorld = world;
             UpdatePreviews(world);
             UpdatePickHighlight();
             return;
@@ -63,24 +63,24 @@ public sealed partial class CadCanvas : Control
         if (request != null && request.Kind == InputKind.Point && request.PickVertices is { } vertices)
         {
             var prev = CurrentVertex;
-            fkc = VertexHits(vertices, raw,
-                Viewport.PixelsToWorld(Math.Max(fKm.PickBoxHalfSize, (float)Drafting.Aperture)));
+            _vertexHits = VertexHits(vertices, raw,
+                Viewport.PixelsToWorld(Math.Max(_overlay.PickBoxHalfSize, (float)Drafting.Aperture)));
             // This keeps the previously cycled vertex selected if it is still among the hits.
             // Otherwise it falls back to the nearest hit.
-            fkD = prev is int p0 ? Math.Max(0, fkc.IndexOf(p0)) : 0;
-            fkb = Array.Empty<SnapResult>();
-            fkC = 0;
-            if (fkc.Count > 0)
+            _vertexIndex = prev is int p0 ? Math.Max(0, _vertexHits.IndexOf(p0)) : 0;
+            _snapCandidates = Array.Empty<SnapResult>();
+            _snapIndex = 0;
+            if (_vertexHits.Count > 0)
             {
-                world = vertices[fkc[fkD]].Position;
-                fkB = new SnapResult(world, OsnapModes.Endpoint, null);
+                world = vertices[_vertexHits[_vertexIndex]].Position;
+                _snap = new SnapResult(world, OsnapModes.Endpoint, null);
             }
-            fka = world;
+            _cursorWorld = world;
             UpdatePreviews(world);
             return;
         }
-        fkc = new List<int>();
-        fkD = 0;
+        _vertexHits = new List<int>();
+        _vertexIndex = 0;
         if (request != null && request.Kind == InputKind.Point)
         {
             var modes = request.OsnapOverride ?? Drafting.ActiveOsnapModes;
@@ -90,54 +90,54 @@ public sealed partial class CadCanvas : Control
             // Only the tracking-relevant modes register hovers with the session tracker; with none
             // of those bits set, hovering never acquires a tracking point.
             if ((modes & TrackingOsnapModes) != 0)
-                input.Session.TrackHover(fkl, raw, modes, apertureWorld, now);
+                input.Session.TrackHover(_tracking, raw, modes, apertureWorld, now);
             // The candidate that was selected before the refresh is captured before the list is
             // rebuilt, so a Tab choice survives cursor motion while the same mode and point are
             // still offered.
-            var previous = fkC < fkb.Count
-                ? (SnapResult?)fkb[fkC]
+            var previous = _snapIndex < _snapCandidates.Count
+                ? (SnapResult?)_snapCandidates[_snapIndex]
                 : null;
 
-            fkb = modes == OsnapModes.None
+            _snapCandidates = modes == OsnapModes.None
                 ? Array.Empty<SnapResult>()
-                : input.Session.FindSnaps(raw, modes, request.BasePoint, apertureWorld, fkl);
+                : input.Session.FindSnaps(raw, modes, request.BasePoint, apertureWorld, _tracking);
             // When the old candidate is no longer present, IndexOf returns -1 and Math.Max clamps
             // it to the first candidate. With an empty list the index is 0, and it is only used
             // once Count > 0.
-            fkC = previous is SnapResult m
+            _snapIndex = previous is SnapResult m
                     ? Math.Max(0, IndexOf(m))
                     : 0;
 
-            if (fkb.Count > 0)
+            if (_snapCandidates.Count > 0)
             {
-                fkB = fkb[fkC];
-                world = fkB.Value.Point;
+                _snap = _snapCandidates[_snapIndex];
+                world = _snap.Value.Point;
             }
 
             // Tracking acquisition is skipped when the request forces its own snap modes. Only
             // modes the tracker accepts feed a hover point, and null clears it.
             if (Drafting.ObjectTrackingOn && request.OsnapOverride == null)
-                fkl.HoverPoint(fkB is SnapResult a && OsnapTracking.Acquirable(a.Mode) ? (Vector3d?)a.Point : null, now);
+                _tracking.HoverPoint(_snap is SnapResult a && OsnapTracking.Acquirable(a.Mode) ? (Vector3d?)a.Point : null, now);
             // 追踪点待定时, 停置窗口过后需再检 / Pending tracking points are re-checked after the dwell.
-            if (fkl.Pending || fkl.PointPending)
+            if (_tracking.Pending || _tracking.PointPending)
             {
                 // The timer is armed once per pending state. Restarting it on every move would
                 // keep pushing the re-check past the dwell. The extra 20 ms lets the dwell
                 // actually expire before the check.
-                if (!fkM.IsEnabled)
+                if (!_trackingTimer.IsEnabled)
                 {
-                    fkM.Interval = fkl.Dwell + TimeSpan.FromMilliseconds(20);
-                    fkM.Start();
+                    _trackingTimer.Interval = _tracking.Dwell + TimeSpan.FromMilliseconds(20);
+                    _trackingTimer.Start();
                 }
             }
 
             // The grid snap, alignment, ortho and polar aids only apply when no object snap won.
             // An object snap always takes precedence.
-            if (fkB == null)
+            if (_snap == null)
             {
                 var snapped = Drafting.ApplySnap(raw);
                 world = snapped;
-                var track = (Drafting.ObjectTrackingOn ? fkl.TrackPoints : Array.Empty<Vector3d>())
+                var track = (Drafting.ObjectTrackingOn ? _tracking.TrackPoints : Array.Empty<Vector3d>())
                     .Concat(request.TrackPoints).ToList();
                 if (track.Count > 0)
                 {
@@ -145,13 +145,13 @@ public sealed partial class CadCanvas : Control
                         Drafting.ObjectTrackingAngles(), apertureWorld);
                     if (alignment is (Vector3d aligned, _, _))
                     {
-                        fkd = alignment;
+                        _rubberband = alignment;
                         world = aligned;
                     }
                 }
                 // Ortho and polar need a base point and are skipped once an alignment has been
                 // found. Ortho takes precedence over polar.
-                if (fkd == null && request.BasePoint is Vector3d basePoint)
+                if (_rubberband == null && request.BasePoint is Vector3d basePoint)
                 {
                     if (OrthoNow)
                         world = DraftingAids.ApplyOrtho(basePoint, snapped);
@@ -162,7 +162,7 @@ public sealed partial class CadCanvas : Control
                         if (ray.HasValue)
                         {
                             world = Drafting.ApplyPolarSnap(basePoint, ray.Value.Item1);
-                            fkE = (basePoint, world);
+                            _acquiredPath = (basePoint, world);
                         }
                     }
                 }
@@ -173,37 +173,37 @@ public sealed partial class CadCanvas : Control
         }
         else
         {
-            fkb = Array.Empty<SnapResult>();
-            fkC = 0;
+            _snapCandidates = Array.Empty<SnapResult>();
+            _snapIndex = 0;
         }
-        fka = world;
+        _cursorWorld = world;
         UpdatePreviews(world);
     }
 
     private int IndexOf(SnapResult snap)
     {
-        for (var i = 0; i < fkb.Count; i++)
-            if (fkb[i].Mode == snap.Mode &&
-                fkb[i].Point.IsAlmostEqualTo(snap.Point, 1e-9)) return i;
+        for (var i = 0; i < _snapCandidates.Count; i++)
+            if (_snapCandidates[i].Mode == snap.Mode &&
+                _snapCandidates[i].Point.IsAlmostEqualTo(snap.Point, 1e-9)) return i;
         return -1;
     }
 
     /// <summary>OSNAP 候选 (Tab 循环); 光标无候选时为空. / OSNAP candidates (Tab cycles).</summary>
-    public IReadOnlyList<SnapResult> SnapCandidates => fkb;
+    public IReadOnlyList<SnapResult> SnapCandidates => _snapCandidates;
 
     /// <summary>当前生效的 OSNAP 捕捉 (标记 + 光标吸附依据). / Snap driving the marker.</summary>
-    public SnapResult? CurrentSnap => fkB;
+    public SnapResult? CurrentSnap => _snap;
 
     /// <summary>对象夹点提供方 / Per-entity grip points.</summary>
     public Func<Entity, IEnumerable<Vector3d>>? GripPoints
     {
-        get => fKM.GripPoints;
-        set => fKM.GripPoints = value;
+        get => _grips.GripPoints;
+        set => _grips.GripPoints = value;
     }
 
-    public int? CurrentVertex => fkD < fkc.Count ? fkc[fkD] : null;
+    public int? CurrentVertex => _vertexIndex < _vertexHits.Count ? _vertexHits[_vertexIndex] : null;
 
-    public int VertexHitCount => fkc.Count;
+    public int VertexHitCount => _vertexHits.Count;
 
     private static List<int> VertexHits(IReadOnlyList<PickVertex> vertices, Vector3d point, double halfSize)
     {
@@ -225,11 +225,11 @@ public sealed partial class CadCanvas : Control
 
     public bool TabAction()
     {
-        var tab = fkA?.Request.Tab;
+        var tab = _input?.Request.Tab;
         if (tab == null || !tab())
             return false;
-        fkf = null;
-        if (fka is Vector3d cursor)
+        _previewEntities = null;
+        if (_cursorWorld is Vector3d cursor)
             UpdatePreviews(cursor);
         InvalidateOverlay();
         return true;
@@ -241,26 +241,26 @@ public sealed partial class CadCanvas : Control
         // level needs at least two entries to cycle.
         if (CyclePick())
             return true;
-        var vertices = fkA?.Request.PickVertices;
-        if (vertices != null && fkc.Count > 1)
+        var vertices = _input?.Request.PickVertices;
+        if (vertices != null && _vertexHits.Count > 1)
         {
-            fkD = (fkD + 1) % fkc.Count;
-            var position = vertices[fkc[fkD]].Position;
-            fkB = new SnapResult(position, OsnapModes.Endpoint, null);
-            fka = position;
+            _vertexIndex = (_vertexIndex + 1) % _vertexHits.Count;
+            var position = vertices[_vertexHits[_vertexIndex]].Position;
+            _snap = new SnapResult(position, OsnapModes.Endpoint, null);
+            _cursorWorld = position;
             // The cached entity list is dropped so the preview is rebuilt even if the command
             // returns the same list instance.
-            fkf = null;
+            _previewEntities = null;
             UpdatePreviews(position);
             InvalidateOverlay();
             return true;
         }
-        if (fkA == null || fkb.Count < 2)
+        if (_input == null || _snapCandidates.Count < 2)
             return false;
-        fkC = (fkC + 1) % fkb.Count;
-        fkB = fkb[fkC];
-        fka = fkB.Value.Point;
-        UpdatePreviews(fkB.Value.Point);
+        _snapIndex = (_snapIndex + 1) % _snapCandidates.Count;
+        _snap = _snapCandidates[_snapIndex];
+        _cursorWorld = _snap.Value.Point;
+        UpdatePreviews(_snap.Value.Point);
         InvalidateOverlay();
         return true;
     }
@@ -269,8 +269,8 @@ public sealed partial class CadCanvas : Control
     {
         UpdateDottedPreview(cursor);
         UpdateRemovalPreview(cursor);
-        var preview = fkA?.Request.Preview;
-        if (preview == null || PreviewBuilder == null || fKv == null)
+        var preview = _input?.Request.Preview;
+        if (preview == null || PreviewBuilder == null || _displayList == null)
         {
             SetPreview(null, default);
             return;
@@ -282,15 +282,15 @@ public sealed partial class CadCanvas : Control
             // The list is reused only when the command returns the identical list instance, with
             // the same origin and a live path. This is a reference comparison, so a freshly built
             // but equal list still triggers a rebuild.
-            if (entities == fkf && entities.Count > 0 && origin == fkF && fke != null)
+            if (entities == _previewEntities && entities.Count > 0 && origin == _previewOrigin && _previewPath != null)
             {
                 PreviewReuseCount++;
                 return;
             }
-            SetPreview(entities.Count == 0 ? null : PreviewBuilder.Build(fKv.Document, entities, origin), origin);
+            SetPreview(entities.Count == 0 ? null : PreviewBuilder.Build(_displayList.Document, entities, origin), origin);
             // The cache is recorded after SetPreview, which the dotted and removal setters show
             // clearing their own cache, so the new list is not wiped.
-            fkf = entities;
+            _previewEntities = entities;
         }
         catch (Exception ex)
         {
@@ -301,8 +301,8 @@ public sealed partial class CadCanvas : Control
 
     private void UpdateDottedPreview(Vector3d cursor)
     {
-        var preview = fkA?.Request.DottedPreview;
-        if (preview == null || PreviewBuilder == null || fKv == null)
+        var preview = _input?.Request.DottedPreview;
+        if (preview == null || PreviewBuilder == null || _displayList == null)
         {
             SetDottedPreview(null);
             return;
@@ -311,10 +311,10 @@ public sealed partial class CadCanvas : Control
         {
             var entities = preview(cursor);
             var origin = PreviewOrigin();
-            if (entities == fkH && origin == fkg)
+            if (entities == _dragEntities && origin == _dragOrigin)
                 return;
-            SetDottedPreview(entities.Count == 0 ? null : PreviewBuilder.Build(fKv.Document, entities, origin), origin);
-            fkH = entities;
+            SetDottedPreview(entities.Count == 0 ? null : PreviewBuilder.Build(_displayList.Document, entities, origin), origin);
+            _dragEntities = entities;
         }
         catch (Exception ex)
         {
@@ -325,8 +325,8 @@ public sealed partial class CadCanvas : Control
 
     private void UpdateRemovalPreview(Vector3d cursor)
     {
-        var preview = fkA?.Request.RemovalPreview;
-        if (preview == null || PreviewBuilder == null || fKv == null)
+        var preview = _input?.Request.RemovalPreview;
+        if (preview == null || PreviewBuilder == null || _displayList == null)
         {
             SetRemovalPreview(null);
             return;
@@ -335,10 +335,10 @@ public sealed partial class CadCanvas : Control
         {
             var entities = preview(cursor);
             var origin = PreviewOrigin();
-            if (entities == fki && origin == fkI)
+            if (entities == _ghostEntities && origin == _ghostOrigin)
                 return;
-            SetRemovalPreview(entities.Count == 0 ? null : PreviewBuilder.Build(fKv.Document, entities, origin), origin);
-            fki = entities;
+            SetRemovalPreview(entities.Count == 0 ? null : PreviewBuilder.Build(_displayList.Document, entities, origin), origin);
+            _ghostEntities = entities;
         }
         catch (Exception ex)
         {
@@ -351,13 +351,13 @@ public sealed partial class CadCanvas : Control
     {
         // Any path replacement invalidates the cached entity list. The caller re-records it after
         // the set.
-        fki = null;
+        _ghostEntities = null;
         SKPath? old;
-        lock (fKL)
+        lock (_renderLock)
         {
-            old = fkh;
-            fkh = path;
-            fkI = origin;
+            old = _ghostPath;
+            _ghostPath = path;
+            _ghostOrigin = origin;
         }
         // The old path is disposed outside the lock so drawing code holding the lock never waits
         // on disposal. After the swap, no reader can reach the old path.
@@ -368,9 +368,9 @@ public sealed partial class CadCanvas : Control
     {
         get
         {
-            lock (fKL)
+            lock (_renderLock)
             {
-                var path = fkh;
+                var path = _ghostPath;
                 return path != null && !path.IsEmpty;
             }
         }
@@ -380,27 +380,27 @@ public sealed partial class CadCanvas : Control
     {
         get
         {
-            lock (fKL)
+            lock (_renderLock)
             {
-                if (fkh == null || fkh.IsEmpty)
+                if (_ghostPath == null || _ghostPath.IsEmpty)
                     return null;
-                var bounds = fkh.TightBounds;
+                var bounds = _ghostPath.TightBounds;
                 // The path is built relative to its origin, so the origin is added back to give
                 // world-space bounds.
-                return (bounds.Left + fkI.X, bounds.Top + fkI.Y, bounds.Right + fkI.X, bounds.Bottom + fkI.Y);
+                return (bounds.Left + _ghostOrigin.X, bounds.Top + _ghostOrigin.Y, bounds.Right + _ghostOrigin.X, bounds.Bottom + _ghostOrigin.Y);
             }
         }
     }
 
     private void SetDottedPreview(SKPath? path, Vector3d origin = default)
     {
-        fkH = null;
+        _dragEntities = null;
         SKPath? old;
-        lock (fKL)
+        lock (_renderLock)
         {
-            old = fkG;
-            fkG = path;
-            fkg = origin;
+            old = _dragPath;
+            _dragPath = path;
+            _dragOrigin = origin;
         }
         old?.Dispose();
     }
@@ -409,9 +409,9 @@ public sealed partial class CadCanvas : Control
     {
         get
         {
-            lock (fKL)
+            lock (_renderLock)
             {
-                var path = fkG;
+                var path = _dragPath;
                 return path != null && !path.IsEmpty;
             }
         }
@@ -421,46 +421,46 @@ public sealed partial class CadCanvas : Control
     {
         get
         {
-            lock (fKL)
+            lock (_renderLock)
             {
-                if (fkG == null || fkG.IsEmpty)
+                if (_dragPath == null || _dragPath.IsEmpty)
                     return null;
-                var bounds = fkG.TightBounds;
-                return (bounds.Left + fkg.X, bounds.Top + fkg.Y, bounds.Right + fkg.X, bounds.Bottom + fkg.Y);
+                var bounds = _dragPath.TightBounds;
+                return (bounds.Left + _dragOrigin.X, bounds.Top + _dragOrigin.Y, bounds.Right + _dragOrigin.X, bounds.Bottom + _dragOrigin.Y);
             }
         }
     }
 
     public int PreviewReuseCount
     {
-        get => fLP;
-        private set => fLP = value;
+        get => _previewReuseCount;
+        private set => _previewReuseCount = value;
     }
 
     internal IReadOnlyList<Entity> PreviewEntities(Vector3d cursor) =>
-        fkA?.Request.Preview?.Invoke(cursor) ?? Array.Empty<Entity>();
+        _input?.Request.Preview?.Invoke(cursor) ?? Array.Empty<Entity>();
 
     public void RefreshPreview()
     {
         // With the cursor over the canvas the point is recomputed from it, so new typed
         // dynamic-input values apply right away.
-        if (fkA != null && fKW is { } screen)
+        if (_input != null && _cursorCanvas is { } screen)
         {
-            fkf = null;
+            _previewEntities = null;
             UpdateCursor(screen);
             InvalidateOverlay();
             return;
         }
-        if (fkA == null || fka is not Vector3d cursor)
+        if (_input == null || _cursorWorld is not Vector3d cursor)
             return;
-        fkf = null;
+        _previewEntities = null;
         UpdatePreviews(cursor);
         InvalidateOverlay();
     }
 
     public void ShowTransientPreview(IReadOnlyList<Entity> entities)
     {
-        if (entities == null || entities.Count <= 0 || PreviewBuilder == null || fKv == null)
+        if (entities == null || entities.Count <= 0 || PreviewBuilder == null || _displayList == null)
         {
             SetPreview(null, default);
             InvalidateOverlay();
@@ -469,7 +469,7 @@ public sealed partial class CadCanvas : Control
         try
         {
             var origin = PreviewOrigin();
-            SetPreview(PreviewBuilder.Build(fKv.Document, entities, origin), origin);
+            SetPreview(PreviewBuilder.Build(_displayList.Document, entities, origin), origin);
         }
         catch (Exception ex)
         {
@@ -483,9 +483,9 @@ public sealed partial class CadCanvas : Control
     {
         get
         {
-            lock (fKL)
+            lock (_renderLock)
             {
-                var path = fke;
+                var path = _previewPath;
                 return path != null && !path.IsEmpty;
             }
         }
@@ -495,13 +495,13 @@ public sealed partial class CadCanvas : Control
     {
         // Only one ghost exists at a time; showing a new one disposes the previous one.
         ClearAssistantGhost();
-        if (PreviewBuilder == null || fKv == null)
+        if (PreviewBuilder == null || _displayList == null)
             return new GhostHandle(this, null);
         AssistantGhost ghost;
         try
         {
             var origin = PreviewOrigin();
-            var document = fKv.Document;
+            var document = _displayList.Document;
             ghost = new AssistantGhost(
                 PreviewBuilder.Build(document, [.. changes.Added, .. changes.Modified.Select(m => m.Item2)], origin),
                 PreviewBuilder.Build(document, changes.Erased, origin),
@@ -516,9 +516,9 @@ public sealed partial class CadCanvas : Control
             // later.
             return new GhostHandle(this, null);
         }
-        lock (fKL)
+        lock (_renderLock)
         {
-            fkJ = ghost;
+            _assistantGhost = ghost;
         }
         InvalidateOverlay();
         return new GhostHandle(this, ghost);
@@ -528,9 +528,9 @@ public sealed partial class CadCanvas : Control
     {
         get
         {
-            lock (fKL)
+            lock (_renderLock)
             {
-                var ghost = fkJ;
+                var ghost = _assistantGhost;
                 if (ghost == null)
                     return null;
                 var bounds = BoundingBox3d.Empty;
@@ -551,14 +551,14 @@ public sealed partial class CadCanvas : Control
     private void ClearAssistantGhost(AssistantGhost? ghost = null)
     {
         AssistantGhost? current;
-        lock (fKL)
+        lock (_renderLock)
         {
-            current = fkJ;
+            current = _assistantGhost;
             // A handle clears only its own ghost. A stale handle whose ghost was replaced leaves
             // the current one in place. Calling with no argument clears unconditionally.
             if (current == null || ghost != null && current != ghost)
                 return;
-            fkJ = null;
+            _assistantGhost = null;
         }
         // Disposal happens outside the lock, and only by the caller that detached the ghost, so a
         // ghost is never disposed twice.
@@ -568,7 +568,7 @@ public sealed partial class CadCanvas : Control
 
     public void ShowPreview(IReadOnlyList<Entity> entities)
     {
-        if (PreviewBuilder == null || fKv == null || entities.Count == 0)
+        if (PreviewBuilder == null || _displayList == null || entities.Count == 0)
         {
             SetPreview(null, default);
         }
@@ -577,7 +577,7 @@ public sealed partial class CadCanvas : Control
             try
             {
                 var origin = PreviewOrigin();
-                SetPreview(PreviewBuilder.Build(fKv.Document, entities, origin), origin);
+                SetPreview(PreviewBuilder.Build(_displayList.Document, entities, origin), origin);
             }
             catch (Exception ex)
             {

@@ -30,20 +30,21 @@ public sealed partial class CadCanvas : Control
     /// <summary>Snap mode → native marker.</summary>
     public static SnapMarker MarkerOf(OsnapModes mode) => mode switch
     {
-        OsnapModes.End => SnapMarker.End,
-        OsnapModes.Mid => SnapMarker.Mid,
+        OsnapModes.Endpoint => SnapMarker.Endpoint,
+        OsnapModes.Midpoint => SnapMarker.Midpoint,
         OsnapModes.Center => SnapMarker.Center,
         OsnapModes.Node => SnapMarker.Node,
-        OsnapModes.Quad => SnapMarker.Quad,
-        OsnapModes.Inter => SnapMarker.Inter,
-        OsnapModes.Insert => SnapMarker.Insert,
-        OsnapModes.Perp => SnapMarker.Perp,
+        OsnapModes.Quadrant => SnapMarker.Quadrant,
+        OsnapModes.Intersection => SnapMarker.Intersection,
+        OsnapModes.Insertion => SnapMarker.Insertion,
+        OsnapModes.Perpendicular => SnapMarker.Perpendicular,
         OsnapModes.Tangent => SnapMarker.Tangent,
-        OsnapModes.Near => SnapMarker.Near,
-        OsnapModes.Apparent => SnapMarker.App,
+        OsnapModes.Nearest => SnapMarker.Nearest,
+        OsnapModes.ApparentIntersection => SnapMarker.ApparentIntersection,
+        OsnapModes.Extension => SnapMarker.Extension,
         OsnapModes.Parallel => SnapMarker.Parallel,
         OsnapModes.GeometricCenter => SnapMarker.GeometricCenter,
-        _ => SnapMarker.None,
+        _ => (SnapMarker)(-1), // no marker
     };
 
     /// <summary>Status-line mode name (names from the catalogue).</summary>
@@ -60,14 +61,14 @@ public sealed partial class CadCanvas : Control
         // Grips are hit-tested only when shown, with a non-empty selection within GripObjectLimit.
         if (!Options.ShowGrips || _selection.Count == 0 || _selection.Count > Options.GripObjectLimit)
             return null;
-        return _gripHit.GripAt(Viewport, _selection, screen.X, screen.Y, _list);
+        return _grips.GripAt(Viewport, _selection, screen.X, screen.Y, _displayList);
     }
 
     /// <summary>The retained input overlay as plain records: marker/rubber/tracking/prompt.</summary>
     private InputOverlay? OverlayState()
     {
-        var st = _inputState;
-        if (st == null || _cursorScreen is not { } mouse) return null;
+        var st = _input;
+        if (st == null || _cursorCanvas is not { } mouse) return null;
         var req = st.Request;
 
         (SKPoint Point, SnapMarker Kind)? snapMarker = _snap is { } sn
@@ -95,7 +96,7 @@ public sealed partial class CadCanvas : Control
         {
             vectors.Add((ToScreen(sg), ToScreen(snapHit.Point), (TrackPath & PathMode.Tracking) == 0));
         }
-        else if (_tracking is { } tracking)
+        else if (_rubberband is { } tracking)
         {
             // A tracking line runs from its source point to the tracked point; a second source
             // adds a second line.
@@ -115,16 +116,16 @@ public sealed partial class CadCanvas : Control
 
         var cursor = req.Kind switch
         {
-            InputKind.Keyword => CursorStyle.Arrow,
-            InputKind.Selection => CursorStyle.Pickbox,
+            InputKind.Text => CursorStyle.Idle,
+            InputKind.Selection => CursorStyle.Object,
             _ => req.ObjectCursor || req.PickVertices != null || req.Pick != null
-                ? CursorStyle.Pickbox
-                : CursorStyle.Crosshair,
+                ? CursorStyle.Object
+                : CursorStyle.Point,
         };
 
         // Acquired markers come from both tracker point lists and the request's own track points.
-        var acquired = _tracker.Points
-            .Concat(_tracker.TrackPoints).Concat(req.TrackPoints)
+        var acquired = _tracking.Points
+            .Concat(_tracking.TrackPoints).Concat(req.TrackPoints)
             .Select(ToScreen).ToList();
         return new InputOverlay(cursor, snapMarker, rubber, numericRayGuide, PromptOf(st))
         {
@@ -148,9 +149,9 @@ public sealed partial class CadCanvas : Control
     {
         // The preview window is seeded only in model space and when the list reaches
         // WindowLeafThreshold leaves.
-        if (_scene is GpuSceneLayer gpu && Layout == null
-            && _list is { } listSnap && listSnap.LeafCount >= WindowLeafThreshold)
-            gpu.SeedPreviewWindow(listSnap, DisplayViewport());
+        if (_sceneLayer is GpuSceneLayer gpu && Layout == null
+            && _displayList is { } listSnap && listSnap.LeafCount >= WindowLeafThreshold)
+            gpu.ApplyNavigationState(listSnap, DisplayViewport());
     }
 
     /// <summary>
@@ -164,13 +165,13 @@ public sealed partial class CadCanvas : Control
     {
         // A swap within the same document and space is a visual commit and raises no loading
         // signal.
-        bool commitVisual = list is not null && _list is not null
-                            && _list.Document == list.Document && _list.Space == list.Space;
+        bool commitVisual = list is not null && _displayList is not null
+                            && _displayList.Document == list.Document && _displayList.Space == list.Space;
         if (!commitVisual) LoadingStarted?.Invoke();
-        lock (_displayLock)
+        lock (_renderLock)
         {
-            var old = _list;
-            _list = list;
+            var old = _displayList;
+            _displayList = list;
             var frame = Layout;
             if (frame is not null && list is not null)
             {
@@ -227,17 +228,17 @@ public sealed partial class CadCanvas : Control
     {
         LoadingStarted?.Invoke();
         DisplayList? old;
-        lock (_displayLock)
+        lock (_renderLock)
         {
-            old = _list;
-            _list = list;
+            old = _displayList;
+            _displayList = list;
             Layout = frame;
         }
         if (frame is null) PaneRect = null;
         // Changing space drops any running transition and the zoom history, since saved views
         // belong to the previous space.
         _zoomTransition = null;
-        _zoomHistory.Clear();
+        _viewHistory.Clear();
         ClearSelection();
         // The twist follows the active layout viewport, or ModelTwist in model space; it is set
         // before the view is restored or fitted.
@@ -255,7 +256,7 @@ public sealed partial class CadCanvas : Control
     /// <summary>Update a retained list of a layout under the display lock.</summary>
     public void UpdateLayoutList(DisplayList list, Action<DisplayList> update)
     {
-        lock (_displayLock) update(list);
+        lock (_renderLock) update(list);
         InvalidateScene();
     }
 
@@ -263,20 +264,20 @@ public sealed partial class CadCanvas : Control
     [SuppressMessage("Design", "CA1002", Justification = "Display-list swap callback is an object graph producer.")]
     public void ReplaceLayoutList(DisplayList? model, DisplayList? paper)
     {
-        lock (_displayLock)
+        lock (_renderLock)
         {
             var frame = Layout;
             if (frame is null) return;
             if (model is not null && !ReferenceEquals(frame.Model, model))
             {
                 // A retained layout list that is also the displayed list is not disposed here,
-                // since _list still refers to it.
-                if (!ReferenceEquals(frame.Model, _list)) frame.Model?.Dispose();
+                // since _displayList still refers to it.
+                if (!ReferenceEquals(frame.Model, _displayList)) frame.Model?.Dispose();
                 frame.Model = model;
             }
             if (paper is not null && !ReferenceEquals(frame.Paper, paper))
             {
-                if (!ReferenceEquals(frame.Paper, _list)) frame.Paper?.Dispose();
+                if (!ReferenceEquals(frame.Paper, _displayList)) frame.Paper?.Dispose();
                 frame.Paper = paper;
             }
         }
@@ -289,15 +290,15 @@ public sealed partial class CadCanvas : Control
     {
         LoadingStarted?.Invoke();
         DisplayList? old;
-        lock (_displayLock)
+        lock (_renderLock)
         {
-            old = _list;
-            _list = list;
+            old = _displayList;
+            _displayList = list;
             Layout = null;
             PaneRect = null;
         }
         _zoomTransition = null;
-        _zoomHistory.Clear();
+        _viewHistory.Clear();
         ClearSelection();
         // Back in model space: the model twist applies.
         Viewport.Twist = ModelTwist;
@@ -322,9 +323,9 @@ public sealed partial class CadCanvas : Control
     [SuppressMessage("Design", "CA1002", Justification = "Display-list mutation callback belongs to the edit-history boundary.")]
     public DisplayList? UpdateDisplayListLocked(Action<DisplayList> update)
     {
-        lock (_displayLock)
+        lock (_renderLock)
         {
-            var list = _list;
+            var list = _displayList;
             if (list is null) return null;
             Probe?.Mark(ProbeMark.UpdateStart);
             update(list);
@@ -359,8 +360,8 @@ public sealed partial class CadCanvas : Control
     /// <summary>Restore the previous view from the zoom history; false when the history is empty.</summary>
     public bool ZoomPrevious()
     {
-        if (_zoomHistory.Count == 0) return false;
-        var prev = _zoomHistory.Pop();
+        if (_viewHistory.Count == 0) return false;
+        var prev = _viewHistory.Pop();
         Animated(() => Viewport.Restore(prev));
         return true;
     }
@@ -457,8 +458,8 @@ public sealed partial class CadCanvas : Control
     private void FrameStep(TimeSpan now)
     {
         // The first frame, or one whose timestamp has not advanced, assumes a 60 Hz step.
-        double dt = _lastFrame is { } lf && now > lf ? (now - lf).TotalSeconds : 1.0 / 60.0;
-        _lastFrame = now;
+        double dt = _animLastFrame is { } lf && now > lf ? (now - lf).TotalSeconds : 1.0 / 60.0;
+        _animLastFrame = now;
         // A remainder below 0.002 (log units) is applied whole so the decay ends; otherwise the
         // fraction applied is 1 - exp(-dt/0.035), with dt capped at 0.1 s: at 60 Hz about 38 % of
         // the remainder per frame.
@@ -475,7 +476,7 @@ public sealed partial class CadCanvas : Control
             _zoomRemaining = 0;
             NotifyZoomLimit();
         }
-        if (_cursorScreen is { } cs)
+        if (_cursorCanvas is { } cs)
         {
             // The view moved under a still pointer, so the world cursor, hover and reported
             // coordinates are refreshed every frame.
@@ -506,16 +507,16 @@ public sealed partial class CadCanvas : Control
     /// <summary>Push current view (capped at 50; trimmed to the newest 25).</summary>
     public void PushView()
     {
-        _zoomHistory.Push(Viewport.Snapshot());
+        _viewHistory.Push(Viewport.Snapshot());
         // At 51 entries the stack is cut to the 25 newest, so trimming happens rarely rather than
         // on every push.
-        if (_zoomHistory.Count <= 50) return;
+        if (_viewHistory.Count <= 50) return;
         // Stack.ToArray lists the newest first; taking 25 and reversing pushes them back oldest
         // first, so the newest ends on top again.
-        var arr = _zoomHistory.ToArray();            // top-down
-        _zoomHistory.Clear();
+        var arr = _viewHistory.ToArray();            // top-down
+        _viewHistory.Clear();
         foreach (var s in arr.Take(25).Reverse())    // newest 25 back, newest on top
-            _zoomHistory.Push(s);
+            _viewHistory.Push(s);
     }
 
     /// <summary>Clear selection, redrawing when it was non-empty.</summary>
@@ -531,7 +532,7 @@ public sealed partial class CadCanvas : Control
     /// <summary>Select the given entities that belong to the current display list.</summary>
     public void SetSelection(IEnumerable<JalteTia.Core.Entities.Entity> entities)
     {
-        var live = _list;
+        var live = _displayList;
         var list = entities.Where(e => live is not null && live.Contains(e)).ToList();
         _selection.Clear();
         _selectionHandleSet.Clear();
@@ -555,8 +556,8 @@ public sealed partial class CadCanvas : Control
     private void SetHover(JalteTia.Core.Entities.Entity? entity)
     {
         // Setting the same entity again does nothing, so the overlay is recomposed only on change.
-        if (ReferenceEquals(entity, _overlayEntity)) return;
-        _overlayEntity = entity;
+        if (ReferenceEquals(entity, _hoverEntity)) return;
+        _hoverEntity = entity;
         ComposeOverlay(entity);
         InvalidateOverlay();
     }
@@ -564,7 +565,7 @@ public sealed partial class CadCanvas : Control
     /// <summary>Refresh the hover highlight for the pointer position.</summary>
     private void RefreshHover(Point screen)
     {
-        if (_inputState is not null)
+        if (_input is not null)
         {
             RefreshPickState();
             JalteTia.Core.Entities.Entity? hover = null;
@@ -582,7 +583,7 @@ public sealed partial class CadCanvas : Control
         // selection box.
         bool hoverAllowed = !commandActive
             && (_interaction & PointerMode.HoverSelection) != 0 && _selectionDrag is null;
-        if (hoverAllowed && _list is { } doc && !_suppressHover)
+        if (hoverAllowed && _displayList is { } doc && !_suppressHover)
         {
             HoverAt(doc, screen);
             return;

@@ -27,36 +27,36 @@ public sealed partial class CadCanvas : Control
 
     static CadCanvas()
     {
-        fLt = new List<WeakReference<ContextMenu>>();
-        flm = J();
+        s_openMenus = new List<WeakReference<ContextMenu>>();
+        _orthoOverrideDelayMs = ReadKeyboardDelayMs();
         // Stamps the time of every menu item click, so MenuJustClosed can swallow a left press
         // that arrives within 150 ms of it instead of letting it fall through to a pick.
-        MenuItem.ClickEvent.AddClassHandler<MenuItem>((_, _) => fLs = Stopwatch.GetTimestamp(), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        MenuItem.ClickEvent.AddClassHandler<MenuItem>((_, _) => s_menuClosedTicks = Stopwatch.GetTimestamp(), RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Open context menus are held only by weak reference, so a menu that is never closed does
         // not stay alive through this list.
-        MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => fLt.Add(new WeakReference<ContextMenu>(menu)), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => s_openMenus.Add(new WeakReference<ContextMenu>(menu)), RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Closing removes that menu together with any entries whose menu has already been
         // collected.
-        MenuBase.ClosedEvent.AddClassHandler<ContextMenu>((menu, _) => fLt.RemoveAll(r => !r.TryGetTarget(out var open) || open == menu), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        MenuBase.ClosedEvent.AddClassHandler<ContextMenu>((menu, _) => s_openMenus.RemoveAll(r => !r.TryGetTarget(out var open) || open == menu), RoutingStrategies.Direct | RoutingStrategies.Bubble);
     }
 
     /// <summary>Expands picked entities before they join the selection.</summary>
     public Func<List<Entity>, List<Entity>>? ExpandPick
     {
-        get => fLr;
-        set => fLr = value;
+        get => _selectionFilter;
+        set => _selectionFilter = value;
     }
 
     internal Action<string>? NextSceneFrame
     {
-        get => fLv;
-        set => fLv = value;
+        get => _nextSceneFrame;
+        set => _nextSceneFrame = value;
     }
 
     internal long SceneRenderStarted
     {
-        get => fLW;
-        set => fLW = value;
+        get => _sceneRenderStarted;
+        set => _sceneRenderStarted = value;
     }
 
     /// <summary>
@@ -67,16 +67,16 @@ public sealed partial class CadCanvas : Control
         // Lock-free subscribe: the combined delegate is stored only if the field still holds the
         // snapshot it was built from, otherwise it retries, so concurrent subscribers are not
         // lost.
-        add { EventHandler? snapshot, combined; do { snapshot = fLu; combined = (EventHandler?)Delegate.Combine(snapshot, value); } while (!ReferenceEquals(Interlocked.CompareExchange(ref fLu, combined, snapshot), snapshot)); }
-        remove { EventHandler? snapshot, combined; do { snapshot = fLu; combined = (EventHandler?)Delegate.Remove(snapshot, value); } while (!ReferenceEquals(Interlocked.CompareExchange(ref fLu, combined, snapshot), snapshot)); }
+        add { EventHandler? snapshot, combined; do { snapshot = _zoomInLimitReached; combined = (EventHandler?)Delegate.Combine(snapshot, value); } while (!ReferenceEquals(Interlocked.CompareExchange(ref _zoomInLimitReached, combined, snapshot), snapshot)); }
+        remove { EventHandler? snapshot, combined; do { snapshot = _zoomInLimitReached; combined = (EventHandler?)Delegate.Remove(snapshot, value); } while (!ReferenceEquals(Interlocked.CompareExchange(ref _zoomInLimitReached, combined, snapshot), snapshot)); }
     }
     private void RaiseZoomInLimitReached()
     {
         // A timestamp of 0 means the event has never been raised. Otherwise a repeat within 5 s is
         // dropped.
-        if (fLV != 0 && Stopwatch.GetElapsedTime(fLV).TotalSeconds < 5.0) return;
-        fLV = Stopwatch.GetTimestamp();
-        fLu?.Invoke(this, EventArgs.Empty);
+        if (_zoomLimitNotifiedTicks != 0 && Stopwatch.GetElapsedTime(_zoomLimitNotifiedTicks).TotalSeconds < 5.0) return;
+        _zoomLimitNotifiedTicks = Stopwatch.GetTimestamp();
+        _zoomInLimitReached?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Derives the zoom-in limit from the display list's tile size and, when asked, pulls the current zoom back inside it.</summary>
@@ -99,7 +99,7 @@ public sealed partial class CadCanvas : Control
         // Replacing a non-empty selection: the new entities are materialised before both sets are
         // cleared. If the result is empty, ApplySelection sees no change, so the notification and
         // repaint for the clear are raised here.
-        if (!extend && fKt.Count > 0) { var ordered = entities.ToList(); fKt.Clear(); fKU.Clear(); fkp = null; ApplySelection(ordered, false); if (ordered.Count == 0) { fLi?.Invoke(this, EventArgs.Empty); InvalidateScene(); } return; }
+        if (!extend && _selection.Count > 0) { var ordered = entities.ToList(); _selection.Clear(); _selectionSet.Clear(); _hotGrip = null; ApplySelection(ordered, false); if (ordered.Count == 0) { SelectionChanged?.Invoke(this, EventArgs.Empty); InvalidateScene(); } return; }
         // Reached when extending, or when there was no selection, so the entities are added.
         ApplySelection(entities, false);
     }
@@ -107,10 +107,10 @@ public sealed partial class CadCanvas : Control
     {
         var changed = false;
         foreach (var e in entities)
-            if (subtract) { if (fKU.Remove(e)) { fKt.Remove(e); changed = true; } }
-            else if (fKU.Add(e)) { fKt.Add(e); changed = true; }
+            if (subtract) { if (_selectionSet.Remove(e)) { _selection.Remove(e); changed = true; } }
+            else if (_selectionSet.Add(e)) { _selection.Add(e); changed = true; }
         // Listeners and the repaint fire only when the selection actually changed.
-        if (changed) { fkp = null; fLi?.Invoke(this, EventArgs.Empty); InvalidateScene(); }
+        if (changed) { _hotGrip = null; SelectionChanged?.Invoke(this, EventArgs.Empty); InvalidateScene(); }
     }
 
     protected override Size ArrangeOverride(Size finalSize)
@@ -124,13 +124,13 @@ public sealed partial class CadCanvas : Control
     /// <summary>Pan-mode toggle — left-drag pans while on.</summary>
     public bool PanMode
     {
-        get => fKx;
+        get => _panMode;
         set
         {
-            fKx = value;
-            if (!value) fKw = false;
-            // Outside pan mode the system cursor is hidden unless fko is set.
-            Cursor = new Cursor(value ? StandardCursorType.Hand : fko ? StandardCursorType.Arrow : StandardCursorType.None);
+            _panMode = value;
+            if (!value) _panning = false;
+            // Outside pan mode the system cursor is hidden unless _showSystemCursor is set.
+            Cursor = new Cursor(value ? StandardCursorType.Hand : _showSystemCursor ? StandardCursorType.Arrow : StandardCursorType.None);
             InvalidateOverlay();
         }
     }
@@ -146,31 +146,31 @@ public sealed partial class CadCanvas : Control
         SetShift(e.KeyModifiers.HasFlag(KeyModifiers.Shift));
         // When C claims the position, only the cursor is tracked. Panning, lasso and hover are
         // skipped for this move.
-        if (C(position))
+        if (TryDragDivisionHandle(position))
         {
-            fKW = position; InvalidateOverlay(); return;
+            _cursorCanvas = position; InvalidateOverlay(); return;
         }
-        if (fKw)
+        if (_panning)
         {
-            Viewport.Pan(position.X - fKX.X, position.Y - fKX.Y);
-            fKX = position;
+            Viewport.Pan(position.X - _panFrom.X, position.Y - _panFrom.Y);
+            _panFrom = position;
         }
         // A lasso starts only with PickAuto bit 4 and PickDrag set, the left button held, and the
         // cursor more than 4 px from the press point.
-        if (fKY is { } pickAnchor && !fKy && (PickAuto & 4) != 0 && PickDrag != 0 && e.GetCurrentPoint(this).Properties.IsLeftButtonPressed && Distance(pickAnchor, position) > 4.0)
+        if (_pressPoint is { } pickAnchor && !_lassoing && (PickAuto & 4) != 0 && PickDrag != 0 && e.GetCurrentPoint(this).Properties.IsLeftButtonPressed && Distance(pickAnchor, position) > 4.0)
         {
-            fKy = true; fkm.Clear(); fkm.Add(pickAnchor);
+            _lassoing = true; _lassoPoints.Clear(); _lassoPoints.Add(pickAnchor);
         }
         // Points closer than 3 px are dropped to keep the polygon small.
-        if (fKy && (fkm.Count == 0 || Distance(fkm[^1], position) >= 3.0)) fkm.Add(position); // freehand: capture along the mouse path
-        fKW = position;                          // remember where the cursor is
-        if (fkL) { InvalidateOverlay(); return; }                    // a refresh is already queued — don't pile up
+        if (_lassoing && (_lassoPoints.Count == 0 || Distance(_lassoPoints[^1], position) >= 3.0)) _lassoPoints.Add(position); // freehand: capture along the mouse path
+        _cursorCanvas = position;                          // remember where the cursor is
+        if (_moveQueued) { InvalidateOverlay(); return; }                    // a refresh is already queued — don't pile up
         // If at least 4 ms have passed since the last processing, the move is handled now.
         // Otherwise it is coalesced into the posted callback.
-        if (Stopwatch.GetElapsedTime(fkk).TotalMilliseconds >= 4.0) { ProcessMove(); return; }
-        fkL = true;
+        if (Stopwatch.GetElapsedTime(_lastMoveTicks).TotalMilliseconds >= 4.0) { ProcessMove(); return; }
+        _moveQueued = true;
         InvalidateOverlay();                                        // the overlay updates immediately
-        Dispatcher.UIThread.Post(p, DispatcherPriority.Input);     // heavy work runs once the burst has coalesced
+        Dispatcher.UIThread.Post(ProcessMove, DispatcherPriority.Input);     // heavy work runs once the burst has coalesced
     }
 
     /// <summary>
@@ -180,20 +180,20 @@ public sealed partial class CadCanvas : Control
     private void ProcessMove()
     {
         // The cursor left the canvas after the callback was queued.
-        if (fKW is not { } position) return;
-        fkk = Stopwatch.GetTimestamp();
-        A(position);
-        B(position);
-        K();
-        var hit = fkA != null || fKw ? null : a(position);  // skip during pan / point-entry
+        if (_cursorCanvas is not { } position) return;
+        _lastMoveTicks = Stopwatch.GetTimestamp();
+        UpdateCursor(position);
+        RefreshHover(position);
+        UpdateAreaPreview();
+        var hit = _input != null || _panning ? null : GripUnderPointer(position);  // skip during pan / point-entry
         // Hover listeners are told only when the hovered item changes.
-        if (!Equals(hit, fkP)) { fkP = hit; fLL?.Invoke(this, EventArgs.Empty); }
-        if (fka is { } w) fLI?.Invoke(this, new CursorWorldEventArgs(w.X, w.Y));
+        if (!Equals(hit, _hoverGrip)) { _hoverGrip = hit; HoverGripChanged?.Invoke(this, EventArgs.Empty); }
+        if (_cursorWorld is { } w) CursorWorldMoved?.Invoke(this, new CursorWorldEventArgs(w.X, w.Y));
         else
         {
             var snapped = SnappedCursor();
             var (wx, wy) = Viewport.ScreenToWorld(snapped is { } v ? v.X : position.X, snapped is { } z ? z.Y : position.Y);
-            fLI?.Invoke(this, new CursorWorldEventArgs(wx, wy));
+            CursorWorldMoved?.Invoke(this, new CursorWorldEventArgs(wx, wy));
         }
         InvalidateOverlay();
     }
@@ -204,7 +204,7 @@ public sealed partial class CadCanvas : Control
     /// </summary>
     private Point? SnappedCursor()
     {
-        if (fkA != null || fKW is not { } p) return null;
+        if (_input != null || _cursorCanvas is not { } p) return null;
         // The snapped readout applies only with legacy grid snap and snap mode on, polar snap off,
         // and not in pan mode.
         if (!(Drafting.SnapGridLegacy && Drafting.SnapMode && !Drafting.PolarSnap && !PanMode)) return null;
@@ -217,8 +217,8 @@ public sealed partial class CadCanvas : Control
     protected override void OnPointerExited(Avalonia.Input.PointerEventArgs e)
     {
         base.OnPointerExited(e);
-        fKW = null;
-        A((Entity?)null);                 // nothing under the cursor anymore
+        _cursorCanvas = null;
+        SetHover(null);                 // nothing under the cursor anymore
         InvalidateOverlay();
     }
 
@@ -228,9 +228,9 @@ public sealed partial class CadCanvas : Control
     {
         get
         {
-            fLt.RemoveAll(r => !r.TryGetTarget(out _)); // self-prune collected menus
+            s_openMenus.RemoveAll(r => !r.TryGetTarget(out _)); // self-prune collected menus
             var top = TopLevel.GetTopLevel(this);
-            return fLt.Exists(r => r.TryGetTarget(out var m) && OwnerTopLevel(m) == top);
+            return s_openMenus.Exists(r => r.TryGetTarget(out var m) && OwnerTopLevel(m) == top);
         }
     }
 
@@ -244,7 +244,7 @@ public sealed partial class CadCanvas : Control
     }
 
     /// <summary>True for 150 ms after a menu item was clicked.</summary>
-    internal static bool MenuJustClosed => fLs != 0 && Stopwatch.GetElapsedTime(fLs) < TimeSpan.FromMilliseconds(150);
+    internal static bool MenuJustClosed => s_menuClosedTicks != 0 && Stopwatch.GetElapsedTime(s_menuClosedTicks) < TimeSpan.FromMilliseconds(150);
 
     // --- Middle mouse: pan (drag) or zoom extents (double click); right button: shortcut menus; left button: picks and selection. ---
     protected override void OnPointerPressed(PointerPressedEventArgs e)
@@ -252,55 +252,55 @@ public sealed partial class CadCanvas : Control
         base.OnPointerPressed(e);
         var point = e.GetCurrentPoint(this);
         var p = point.Position;
-        a((Entity?)null);
+        RestartRolloverTimer(null);
         Focus();   // the wheel must zoom the canvas even if a TextBox had the keyboard
         if (point.Properties.IsMiddleButtonPressed)
         {
             // A middle double-click zooms to extents and ends any pan started by the first click.
-            if (e.ClickCount >= 2) { fKw = false; ZoomExtents(true); }
-            else { fKw = true; fKX = p; e.Pointer.Capture(this); }
+            if (e.ClickCount >= 2) { _panning = false; ZoomExtents(true); }
+            else { _panning = true; _panFrom = p; e.Pointer.Capture(this); }
             e.Handled = true; return;
         }
         if (point.Properties.IsLeftButtonPressed && (MenuOpen || MenuJustClosed)) { e.Handled = true; return; } // the menu dismisses; don't fall through to pick
-        if (PanMode && point.Properties.IsLeftButtonPressed) { fKw = true; fKX = p; e.Pointer.Capture(this); e.Handled = true; return; }
+        if (PanMode && point.Properties.IsLeftButtonPressed) { _panning = true; _panFrom = p; e.Pointer.Capture(this); e.Handled = true; return; }
         var commandActive = IsCommandActive?.Invoke() == true;
 
         if (point.Properties.IsRightButtonPressed)
         {
             // c gets the right press first, but only with no command running and no layout shown.
-            if (fkA == null && !commandActive && Layout is null && c(p)) { e.Handled = true; return; }
-            if (e.KeyModifiers.HasFlag(KeyModifiers.Shift)) { fLK?.Invoke(this, EventArgs.Empty); e.Handled = true; return; }
+            if (_input == null && !commandActive && Layout is null && TryDivisionHandleContext(p)) { e.Handled = true; return; }
+            if (e.KeyModifiers.HasFlag(KeyModifiers.Shift)) { TemporarySnapMenuRequested?.Invoke(this, EventArgs.Empty); e.Handled = true; return; }
             // With bit 16 clear, the menu choice below is made at press time.
             if ((ShortcutMenu & 16) != 0)   // timed mode: the menu only appears once the button is held past the duration
             {
-                fkQ = false;
+                _shortcutMenuTimerFired = false;
                 // Clamped, so a setting of 50 still waits 100 ms and one of 60000 waits 10 s.
-                fkq.Interval = TimeSpan.FromMilliseconds(Math.Clamp(ShortcutMenuDuration, 100, 10_000));
-                fkq.Start();
+                _shortcutMenuTimer.Interval = TimeSpan.FromMilliseconds(Math.Clamp(ShortcutMenuDuration, 100, 10_000));
+                _shortcutMenuTimer.Start();
             }
-            else if (commandActive) fLj?.Invoke(this, EventArgs.Empty);
-            else if ((ShortcutMenu & (fKt.Count > 0 ? 2 : 1)) != 0) { CancelSelectionBox(); fLd?.Invoke(this, p); }
-            else { CancelSelectionBox(); fky?.Invoke(this, EventArgs.Empty); }
+            else if (commandActive) EnterRequested?.Invoke(this, EventArgs.Empty);
+            else if ((ShortcutMenu & (_selection.Count > 0 ? 2 : 1)) != 0) { CancelSelectionBox(); ContextMenuRequested?.Invoke(this, p); }
+            else { CancelSelectionBox(); RepeatRequested?.Invoke(this, EventArgs.Empty); }
             e.Handled = true; return;
         }
         if (!point.Properties.IsLeftButtonPressed) return;
 
         // A takes the left press before any double-click, command or selection handling.
-        if (fkA == null && !commandActive && Layout is null && A(p, e.Pointer)) { e.Handled = true; return; }
+        if (_input == null && !commandActive && Layout is null && TryPressDivisionHandle(p, e.Pointer)) { e.Handled = true; return; }
 
-        if (e.ClickCount >= 2 && fkA == null && !commandActive && Layout is null && D(p)) { e.Handled = true; return; }
+        if (e.ClickCount >= 2 && _input == null && !commandActive && Layout is null && TryDivisionLineDoubleClick(p)) { e.Handled = true; return; }
 
-        if (fkA != null)
+        if (_input != null)
         {
-            if (fkA.Request.Kind != InputKind.None)
+            if (_input.Request.Kind != InputKind.None)
             {
-                A(p);                       // land the crosshair on the click
+                UpdateCursor(p);                       // land the crosshair on the click
                 var (wx, wy) = Viewport.ScreenToWorld(p.X, p.Y);
-                // For point requests, the snapped target fka wins over the raw cursor position.
-                var pick = fkA.Request.Kind == InputKind.Point && fka is { } pickTarget
+                // For point requests, the snapped target _cursorWorld wins over the raw cursor position.
+                var pick = _input.Request.Kind == InputKind.Point && _cursorWorld is { } pickTarget
                     ? pickTarget
                     : new Vector3d(wx, wy, 0);
-                fLJ?.Invoke(this, new PointPickedEventArgs(pick)
+                PointPicked?.Invoke(this, new PointPickedEventArgs(pick)
                 {
                     Shift = e.KeyModifiers.HasFlag(KeyModifiers.Shift),
                     Ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control),
@@ -316,29 +316,29 @@ public sealed partial class CadCanvas : Control
 
         if (e.ClickCount >= 2 && SpaceDoubleClick is { } spaceDoubleClick && DoubleClickTarget(p) is (null or PaperViewport) && spaceDoubleClick(p)) { CancelSelectionBox(); e.Handled = true; return; }  // host-defined empty-space double-click
         // Not while a click-click box is pending, so the second click completes the box instead.
-        if (e.ClickCount >= 2 && fKY is null && DoubleClickTarget(p) is { } target)
+        if (e.ClickCount >= 2 && _pressPoint is null && DoubleClickTarget(p) is { } target)
         {
             // The double-clicked entity replaces the whole selection before the double-click is
             // reported.
-            fKt.Clear(); fKU.Clear(); ApplySelection(new[] { target }, false); fLl?.Invoke(this, target); e.Handled = true; return;
+            _selection.Clear(); _selectionSet.Clear(); ApplySelection(new[] { target }, false); EntityDoubleClicked?.Invoke(this, target); e.Handled = true; return;
         }
-        if (a(p) is { } gripHit)
+        if (GripUnderPointer(p) is { } gripHit)
         {
-            fkp = gripHit;
+            _hotGrip = gripHit;
             // The grip tolerance is the grip size plus 2 px, converted to world units.
-            fLk?.Invoke(this, new GripClickedEventArgs(fKt.ToArray(), gripHit, Viewport.PixelsToWorld(Options.GripSize + 2)));
+            GripClicked?.Invoke(this, new GripClickedEventArgs(_selection.ToArray(), gripHit, Viewport.PixelsToWorld(Options.GripSize + 2)));
             InvalidateOverlay();
             e.Handled = true; return;
         }
 
         var extend = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
-        if (fKY is { } anchor)
+        if (_pressPoint is { } anchor)
         {
             // A second click near the anchor is tried as an entity pick first. A rejection or a
             // hit cancels the box.
-            if (Distance(anchor, p) <= fKk && fKv is { } boxList)
+            if (Distance(anchor, p) <= DragThreshold && _displayList is { } boxList)
             {
-                var accepted = A(boxList, p, extend, out var boxHit);
+                var accepted = PickForSelection(boxList, p, extend, out var boxHit);
                 if (!accepted || boxHit is not null)
                 {
                     CancelSelectionBox();
@@ -350,9 +350,9 @@ public sealed partial class CadCanvas : Control
             e.Handled = true; return;
         }
 
-        if (fKv is { } dl)
+        if (_displayList is { } dl)
         {
-            if (!A(dl, p, extend, out var picked)) { e.Handled = true; return; }
+            if (!PickForSelection(dl, p, extend, out var picked)) { e.Handled = true; return; }
             if (picked is not null)
             {
                 Select(new[] { picked }, extend);
@@ -361,8 +361,8 @@ public sealed partial class CadCanvas : Control
         }
         // With PickAuto bit 1 clear, a click on empty space does nothing.
         if ((PickAuto & 1) == 0) { e.Handled = true; return; }
-        fKY = p;         // no entity under the cursor: a selection box may start here
-        fKy = false;
+        _pressPoint = p;         // no entity under the cursor: a selection box may start here
+        _lassoing = false;
         e.Pointer.Capture(this);
         e.Handled = true;
         InvalidateOverlay();
@@ -373,41 +373,41 @@ public sealed partial class CadCanvas : Control
         base.OnPointerReleased(e);
         var p = e.GetPosition(this);
         // a gets the left release before pan and box handling.
-        if (e.InitialPressMouseButton == MouseButton.Left && a(p, e.Pointer)) { e.Handled = true; return; }
+        if (e.InitialPressMouseButton == MouseButton.Left && TryReleaseDivisionHandle(p, e.Pointer)) { e.Handled = true; return; }
         if (e.InitialPressMouseButton == MouseButton.Middle || (PanMode && e.InitialPressMouseButton == MouseButton.Left))
         {
-            fKw = false;
+            _panning = false;
             e.Pointer.Capture(null);
-            B(p);
+            RefreshHover(p);
             InvalidateOverlay();
             return;
         }
 
         // Released before the shortcut-menu timer fired: with a command active that is just Enter;
         // without one it raises the plain right-click.
-        if (e.InitialPressMouseButton == MouseButton.Right && fkq.IsEnabled)
+        if (e.InitialPressMouseButton == MouseButton.Right && _shortcutMenuTimer.IsEnabled)
         {
-            // The timer fired is shown by fkQ. If it did not fire, the press falls back to the
+            // The timer fired is shown by _shortcutMenuTimerFired. If it did not fire, the press falls back to the
             // untimed behaviour.
-            fkq.Stop();
-            if (!fkQ)
+            _shortcutMenuTimer.Stop();
+            if (!_shortcutMenuTimerFired)
             {
-                if (IsCommandActive?.Invoke() == true) fLj?.Invoke(this, EventArgs.Empty);
-                else fky?.Invoke(this, EventArgs.Empty);
+                if (IsCommandActive?.Invoke() == true) EnterRequested?.Invoke(this, EventArgs.Empty);
+                else RepeatRequested?.Invoke(this, EventArgs.Empty);
             }
             e.Handled = true; return;
         }
 
         if (e.InitialPressMouseButton != MouseButton.Left) return;
         // No pending box or lasso anchor, so there is nothing to finish.
-        if (fKY is not { } a) return;
+        if (_pressPoint is not { } a) return;
 
         var extend = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
         // A short release with PickDrag 1 cancels the box. With other values the anchor stays, and
         // the next click supplies the second corner.
-        if (fKy)
+        if (_lassoing)
         {
-            fkm.Add(p);
+            _lassoPoints.Add(p);
             FinishLasso(extend);
             e.Pointer.Capture(null);
         }
@@ -425,14 +425,14 @@ public sealed partial class CadCanvas : Control
 
     private void FinishLasso(bool extend)
     {
-        var points = fkm.ToList();
+        var points = _lassoPoints.ToList();
         // Lasso state is cleared even when fewer than 3 points make no polygon.
-        fKY = null;
-        fKy = false;
-        fkm.Clear();
-        if (fKv is { } dl && points.Count >= 3)
+        _pressPoint = null;
+        _lassoing = false;
+        _lassoPoints.Clear();
+        if (_displayList is { } dl && points.Count >= 3)
         {
-            var polygon = points.Select(point => E(point)).ToList();
+            var polygon = points.Select(point => ToWorld(point)).ToList();
             Select(HitTester.SelectPolygon(dl, polygon, IsCrossingLasso(points)), extend);
         }
         InvalidateOverlay();
@@ -445,22 +445,22 @@ public sealed partial class CadCanvas : Control
         var now = Stopwatch.GetTimestamp();
         // Each wheel burst pushes one view onto the history. With CombineZoomPan, events less than
         // 600 ms apart share it.
-        if (!CombineZoomPan || Stopwatch.GetElapsedTime(fKZ, now).TotalMilliseconds > 600.0) PushView();
-        fKZ = now;
-        fKT = null;
+        if (!CombineZoomPan || Stopwatch.GetElapsedTime(_lastWheelTicks, now).TotalMilliseconds > 600.0) PushView();
+        _lastWheelTicks = now;
+        _zoomTransition = null;
         if (SmoothWheelZoom && AnimationsEnabled && TopLevel.GetTopLevel(this) is { } top)
         {
             // Zoom is accumulated in log space for the animation frame to apply. A factor of 1.25
             // with a delta of 1 adds about 0.223.
-            fKR += e.Delta.Y * Math.Log(WheelZoomFactor);
-            fKr = position;
+            _zoomRemaining += e.Delta.Y * Math.Log(WheelZoomFactor);
+            _zoomAnchor = position;
             // Only one animation frame request is outstanding at a time. Later wheel events just
-            // add to fKR.
-            if (!fKs)
+            // add to _zoomRemaining.
+            if (!_zoomFrameArmed)
             {
-                fKs = true;
-                fKS = null;
-                top.RequestAnimationFrame(a);
+                _zoomFrameArmed = true;
+                _animLastFrame = null;
+                top.RequestAnimationFrame(FrameStep);
             }
             e.Handled = true;
             return;
@@ -470,20 +470,20 @@ public sealed partial class CadCanvas : Control
         Viewport.ZoomAt(position.X, position.Y, Math.Pow(WheelZoomFactor, e.Delta.Y));
         // Only zooming in at the limit raises the notice. Zooming out never does.
         if (Viewport.AtZoomInLimit && e.Delta.Y > 0) RaiseZoomInLimitReached();
-        A(position);
-        B(position);
+        UpdateCursor(position);
+        RefreshHover(position);
         var (wx, wy) = Viewport.ScreenToWorld(position.X, position.Y);
-        fLI?.Invoke(this, new CursorWorldEventArgs(wx, wy));
+        CursorWorldMoved?.Invoke(this, new CursorWorldEventArgs(wx, wy));
         e.Handled = true;
     }
 
     /// <summary>Selects by box; dragging leftwards selects crossing, rightwards by window.</summary>
     private void SelectBox(Point start, Point end, bool extend)
     {
-        fKY = null;
-        fKy = false;
+        _pressPoint = null;
+        _lassoing = false;
         // A drag of 1 px or less selects nothing, but the anchor is still cleared.
-        if (fKv is { } dl && Distance(start, end) > 1.0)
+        if (_displayList is { } dl && Distance(start, end) > 1.0)
         {
             var crossing = end.X < start.X;
             // In a twisted view the screen rectangle is not axis-aligned in world space, so its

@@ -40,7 +40,7 @@ public sealed partial class CadCanvas : Control
         // A report waits until a scene list exists. It is then cleared before it is invoked, so
         // each report receives exactly one frame's timing, and a report that sets a new one waits
         // for the next frame.
-        if (report is not null && fKv is not null)
+        if (report is not null && _displayList is not null)
         {
             NextSceneFrame = null;
             // A zero start timestamp means no scene render was timed, so that part of the text
@@ -51,30 +51,30 @@ public sealed partial class CadCanvas : Control
                 : string.Empty;
             // The mesh time is appended only when the scene layer is the GPU layer, since only
             // that layer exposes the last frame's mesh timing.
-            if (fKn is GpuSceneLayer gpu)
+            if (_sceneLayer is GpuSceneLayer gpu)
                 text += string.Create(CultureInfo.InvariantCulture,
                     $"{gpu.LastFrame.LastMeshTime.TotalMilliseconds}");
             report(text);
         }
-        fKz = stats;
+        _frameStats = stats;
         var now = Stopwatch.GetTimestamp();
-        fKV.Enqueue(now);
+        _frameTimes.Enqueue(now);
         // Drops timestamps older than one second, so the queue's count is the number of frames in
         // the last second. For example, at a steady 60 frames per second it holds about 60
         // entries.
-        while (fKV.Count > 0 && Stopwatch.GetElapsedTime(fKV.Peek(), now).TotalSeconds > 1)
-            fKV.Dequeue();
+        while (_frameTimes.Count > 0 && Stopwatch.GetElapsedTime(_frameTimes.Peek(), now).TotalSeconds > 1)
+            _frameTimes.Dequeue();
     }
 
     /// <summary>The renderer, frame rate, draw timing and scene-list figures as one line.</summary>
     private string FrameStatsText()
     {
-        var list = fKv;
+        var list = _displayList;
         var culture = CultureInfo.InvariantCulture;
         // Without a scene list the line is empty, even though frame statistics may already exist.
         if (list is null) return string.Empty;
         return string.Create(culture,
-            $"{ActiveRenderer}{fKV.Count}{fKz.DrawTime.TotalMilliseconds}{fKz.BatchesDrawn}{fKz.BatchesCulled}{list.Entities.Count}{list.LeafCount}{list.BuildTime.TotalMilliseconds}");
+            $"{ActiveRenderer}{_frameTimes.Count}{_frameStats.DrawTime.TotalMilliseconds}{_frameStats.BatchesDrawn}{_frameStats.BatchesCulled}{list.Entities.Count}{list.LeafCount}{list.BuildTime.TotalMilliseconds}");
     }
     #endregion
 
@@ -82,19 +82,19 @@ public sealed partial class CadCanvas : Control
     /// <summary>A press on a handle without an adjustment role.</summary>
     public event Action<int>? DivisionHandlePressed
     {
-        add => fLX += value;
-        remove => fLX -= value;
+        add => _divisionStarted += value;
+        remove => _divisionStarted -= value;
     }
 
     /// <summary>The division matrix preview shown over the scene; null when there is none.</summary>
-    public DivisionPreview? DivisionPreview => fLw;
+    public DivisionPreview? DivisionPreview => _divisionPreview;
 
     /// <summary>Replaces the division matrix preview and redraws the overlay.</summary>
     public void SetDivisionPreview(DivisionPreview? preview)
     {
-        lock (fKL)
+        lock (_renderLock)
         {
-            fLw = preview;
+            _divisionPreview = preview;
         }
         // As in SetLiveFrame, the preview is swapped under the state lock and the overlay is
         // invalidated outside it.
@@ -109,7 +109,7 @@ public sealed partial class CadCanvas : Control
     {
         // The preview is read once into a local, so a concurrent replacement under the state lock
         // cannot change it between the checks and the loop.
-        var preview = fLw;
+        var preview = _divisionPreview;
         if (preview is null || preview.Before || preview.Handles.Count == 0) return null;
         // The loop walks from the last handle to the first, so when handles overlap, the one drawn
         // last (on top) wins.
@@ -126,26 +126,26 @@ public sealed partial class CadCanvas : Control
     /// <summary>The start, moves and end of a handle drag, in world coordinates.</summary>
     public event Action<int, Vector3d, DivisionDragPhase>? DivisionHandleDragged
     {
-        add => fLx += value;
-        remove => fLx -= value;
+        add => _divisionDrag += value;
+        remove => _divisionDrag -= value;
     }
 
     /// <summary>A context-menu request (right-click) on a handle with an adjustment role.</summary>
     public event Action<int>? DivisionHandleContext
     {
-        add => fLY += value;
-        remove => fLY -= value;
+        add => _divisionContext += value;
+        remove => _divisionContext -= value;
     }
 
     /// <summary>A double-click on a preview line; the argument is the line's index.</summary>
     public event Action<int>? DivisionLineDoubleClicked
     {
-        add => fLy += value;
-        remove => fLy -= value;
+        add => _divisionLineDoubleClicked += value;
+        remove => _divisionLineDoubleClicked -= value;
     }
 
     /// <summary>True while a handle is being dragged.</summary>
-    public bool IsDraggingDivisionHandle => fLZ >= 0;
+    public bool IsDraggingDivisionHandle => _divisionIndex >= 0;
 
     /// <summary>
     /// A press on a handle: a handle with an adjustment role starts a drag and captures the
@@ -157,18 +157,18 @@ public sealed partial class CadCanvas : Control
         if (DivisionHandleAt(screen) is not { } index) return false;
         // The index comes from DivisionHandleAt, which returned non-null, so the preview was
         // non-null when it was read. The preview is read again here, though, not the same local.
-        if (fLw!.Handles[index].Role is not null)
+        if (_divisionPreview!.Handles[index].Role is not null)
         {
             // A non-negative index marks an active drag. Later moves and the release are routed to
             // this handle until the index returns to -1.
-            fLZ = index;
+            _divisionIndex = index;
             // Capturing the pointer keeps move and release events coming to this control even when
             // the cursor leaves it mid-drag.
             pointer.Capture(this);
-            fLx?.Invoke(index, ScreenToWorld(screen), DivisionDragPhase.Press);
+            _divisionDrag?.Invoke(index, ScreenToWorld(screen), DivisionDragPhase.Press);
             return true;
         }
-        fLX?.Invoke(index);
+        _divisionStarted?.Invoke(index);
         return true;
 
     }
@@ -182,20 +182,20 @@ public sealed partial class CadCanvas : Control
     {
         // Moves are forwarded only during a drag; otherwise false lets the caller handle the move
         // in its usual way.
-        if (fLZ < 0) return false;
-        fLx?.Invoke(fLZ, ScreenToWorld(screen), DivisionDragPhase.Move);
+        if (_divisionIndex < 0) return false;
+        _divisionDrag?.Invoke(_divisionIndex, ScreenToWorld(screen), DivisionDragPhase.Move);
         return true;
     }
 
     private bool TryReleaseDivisionHandle(global::Avalonia.Point screen, global::Avalonia.Input.IPointer pointer)
     {
-        if (fLZ < 0) return false;
-        var released = fLZ;
+        if (_divisionIndex < 0) return false;
+        var released = _divisionIndex;
         // The drag state is reset and the capture is released before the End event is raised. A
         // handler that checks IsDraggingDivisionHandle therefore already sees false.
-        fLZ = -1;
+        _divisionIndex = -1;
         pointer.Capture(null);
-        fLx?.Invoke(released, ScreenToWorld(screen), DivisionDragPhase.End);
+        _divisionDrag?.Invoke(released, ScreenToWorld(screen), DivisionDragPhase.End);
         return true;
     }
 
@@ -207,12 +207,12 @@ public sealed partial class CadCanvas : Control
     {
         // Bad indexes and empty paths are ignored silently. A single-point path still produces a
         // Start, one Move and an End, all at that point.
-        if (fLw is null || index < 0 || index >= fLw.Handles.Count || path.Count == 0) return;
-        fLx?.Invoke(index, path[0], DivisionDragPhase.Press);
+        if (_divisionPreview is null || index < 0 || index >= _divisionPreview.Handles.Count || path.Count == 0) return;
+        _divisionDrag?.Invoke(index, path[0], DivisionDragPhase.Press);
         // Every point, including the first and the last, also gets a Move, so the Start and End
         // points are each reported twice.
-        foreach (var p in path) fLx?.Invoke(index, p, DivisionDragPhase.Move);
-        fLx?.Invoke(index, path[^1], DivisionDragPhase.End);
+        foreach (var p in path) _divisionDrag?.Invoke(index, p, DivisionDragPhase.Move);
+        _divisionDrag?.Invoke(index, path[^1], DivisionDragPhase.End);
     }
     #endregion
 
@@ -225,9 +225,9 @@ public sealed partial class CadCanvas : Control
     {
         // Handles without a role are not consumed here, so a right-click on them falls through to
         // the caller's default handling.
-        if (DivisionHandleAt(screen) is not { } index || fLw!.Handles[index].Role is null)
+        if (DivisionHandleAt(screen) is not { } index || _divisionPreview!.Handles[index].Role is null)
             return false;
-        fLY?.Invoke(index);
+        _divisionContext?.Invoke(index);
         return true;
     }
     #endregion
@@ -239,7 +239,7 @@ public sealed partial class CadCanvas : Control
     /// </summary>
     private bool TryDivisionLineDoubleClick(global::Avalonia.Point screen)
     {
-        var preview = fLw;
+        var preview = _divisionPreview;
         if (preview is null || preview.Before) return false;
         // Lines take priority: the cuts are tested only when the preview has no lines at all. The
         // index raised is into whichever list was used.
@@ -264,7 +264,7 @@ public sealed partial class CadCanvas : Control
                 {
                     // The first hit wins in list order; there is no search for the nearest
                     // segment.
-                    fLy?.Invoke(s);
+                    _divisionLineDoubleClicked?.Invoke(s);
                     return true;
                 }
             }
@@ -287,7 +287,7 @@ public sealed partial class CadCanvas : Control
     /// </summary>
     private void RenderDivisionOverlay(SkiaSharp.SKCanvas canvas, Viewport viewport)
     {
-        var preview = fLw;
+        var preview = _divisionPreview;
         if (preview is null) return;
         var defaultColor = Options.IsDarkBackground ? SkiaSharp.SKColors.White : SkiaSharp.SKColors.Black;
         using var meshPaint = new SkPaint
@@ -514,32 +514,32 @@ public sealed partial class CadCanvas : Control
     /// <summary>Raised when the viewport's pose has changed since the last check.</summary>
     public event Action? ViewMovedByOthers
     {
-        add => flC += value;
-        remove => flC -= value;
+        add => _viewChanged += value;
+        remove => _viewChanged -= value;
     }
 
     /// <summary>Raised before the scene list is rebuilt.</summary>
     public event Action? DisplayListChanging
     {
-        add => flc += value;
-        remove => flc -= value;
+        add => _displayListChanging += value;
+        remove => _displayListChanging -= value;
     }
 
     /// <summary>Raised after the scene list is rebuilt.</summary>
     public event Action? DisplayListRebuilt
     {
-        add => flD += value;
-        remove => flD -= value;
+        add => _displayListRebuilt += value;
+        remove => _displayListRebuilt -= value;
     }
 
     private void NoticeViewMotion()
     {
         var snapshot = Viewport.Snapshot();
-        // No event is raised while flB is set, but the snapshot is still updated. Motion during
+        // No event is raised while _liveDragging is set, but the snapshot is still updated. Motion during
         // that time is therefore absorbed and not reported later.
-        var moved = !flB && snapshot != flb;
-        flb = snapshot;
-        if (moved) flC?.Invoke();
+        var moved = !_liveDragging && snapshot != _liveView;
+        _liveView = snapshot;
+        if (moved) _viewChanged?.Invoke();
     }
     #endregion
 
@@ -551,9 +551,9 @@ public sealed partial class CadCanvas : Control
     /// </remarks>
     internal void SetLiveFrame(LiveFrame frame, Action? onSet = null)
     {
-        lock (fKL)
+        lock (_renderLock)
         {
-            fla = frame;
+            _liveFrame = frame;
             onSet?.Invoke();
         }
         // The redraw is requested after the lock is released, so invalidation never runs while the
@@ -561,6 +561,6 @@ public sealed partial class CadCanvas : Control
         InvalidateOverlay();
     }
 
-    internal LiveFrame LiveFrame => fla;
+    internal LiveFrame LiveFrame => _liveFrame;
     #endregion
 }

@@ -49,7 +49,7 @@ public sealed partial class CadCanvas : Control
 
     // Dynamic tips for the pending request — shared by the on-canvas overlay and the command context.
     internal CursorTips? CurrentTips =>
-        this.fkA is not { } q ? null : this.BuildCursorTips(q);
+        this._input is not { } q ? null : this.BuildCursorTips(q);
     internal CursorStyle CurrentCursorStyle =>
         this.E()?.Style ?? CursorStyle.Default;
 
@@ -71,7 +71,7 @@ public sealed partial class CadCanvas : Control
     /// </summary>
     private Vector3d ApplyTypedValues(InputRequest request, Vector3d point, Vector3d cursor)
     {
-        CanvasInput? input = this.fkA;
+        CanvasInput? input = this._input;
         if (input == null || this.DynamicModeFor(request) is not { } mode)
             return point;
         AngleConvention angles = input.Session.Angles;
@@ -145,7 +145,7 @@ public sealed partial class CadCanvas : Control
     /// </summary>
     public bool TabDynamicField(string? text)
     {
-        CanvasInput? input = this.fkA;
+        CanvasInput? input = this._input;
         if (input == null || this.DynamicModeFor(input.Request) is not { } mode)
             return false;
         string str2 = text?.Trim() ?? string.Empty;
@@ -172,7 +172,7 @@ public sealed partial class CadCanvas : Control
     /// </summary>
     public string? DynamicSubmission(string text)
     {
-        CanvasInput? input = this.fkA;
+        CanvasInput? input = this._input;
         // Submission needs at least one committed field; with none, the caller handles Return as
         // ordinary command-line input.
         if (input == null || !this.DynamicModeFor(input.Request).HasValue
@@ -184,9 +184,9 @@ public sealed partial class CadCanvas : Control
         // The text is stored as pending before recomputing so the returned point reflects it even
         // though it was not committed with Tab.
         this.flq[this.flS] = str.Length > 0 ? str : null;
-        if (this.fKW is { } point)
+        if (this._cursorCanvas is { } point)
             this.A(point);
-        if (this.fka is not { } wp)
+        if (this._cursorWorld is not { } wp)
             return null;
 
         CultureInfo invariantCulture = CultureInfo.InvariantCulture;
@@ -210,7 +210,7 @@ public sealed partial class CadCanvas : Control
         {
             if (this.Drafting.DynPrompt != 0)
                 (prompt, promptHasOptions) = SplitPrompt(request.Prompt);
-            if (this.DynamicModeFor(request) is { } mode && this.fka is { } point && this.a(request))
+            if (this.DynamicModeFor(request) is { } mode && this._cursorWorld is { } point && this.a(request))
             {
                 Vector3d origin = mode.Origin;
                 var (originX, originY) = this.Viewport.WorldToScreen(origin.X, origin.Y);
@@ -283,7 +283,7 @@ public sealed partial class CadCanvas : Control
         float length = delta.Length;
         // Below the minimum screen length the direction cannot be normalised, so no guides or
         // field positions are produced.
-        if (length < fls)
+        if (length < TooltipPadding)
             return (null, null);
         var direction = new SKPoint(delta.X / length, delta.Y / length);
         var normal = new SKPoint(direction.Y, -direction.X);
@@ -322,7 +322,7 @@ public sealed partial class CadCanvas : Control
     /// <summary>Width and height dimensions of the rectangle between the base point and the cursor (screen space).</summary>
     private static (SKPoint?, SKPoint?) RectangleGuides(SKPoint origin, SKPoint point, List<SKPoint[]> guides, List<SKPoint> marks)
     {
-        if (MathF.Abs(point.X - origin.X) < fls && MathF.Abs(point.Y - origin.Y) < fls)
+        if (MathF.Abs(point.X - origin.X) < TooltipPadding && MathF.Abs(point.Y - origin.Y) < TooltipPadding)
             return (null, null);
         // Dimension lines are offset 50 pixels outward on the cursor's side of the base point, so
         // they stay outside the rectangle in every quadrant.
@@ -355,11 +355,11 @@ public sealed partial class CadCanvas : Control
     /// <summary>Length dimensions of the segments next to the grip being dragged.</summary>
     internal CursorTips? GripDimensionTips()
     {
-        if (this.fkA != null || this.fkP is not { } grip || this.Drafting.DynMode <= 0 || this.FormatLength is not { } format)
+        if (this._input != null || this._hoverGrip is not { } grip || this.Drafting.DynMode <= 0 || this.FormatLength is not { } format)
             return null;
         var segments = new List<(Vector3d, Vector3d)>();
         Vector3d center = Vector3d.Zero;
-        foreach (Entity entity in this.fKt.Where(e => e is Line or Polyline))
+        foreach (Entity entity in this._selection.Where(e => e is Line or Polyline))
         {
             if (this.GripSegments(entity, grip, segments) is { } found)
             {
@@ -388,15 +388,15 @@ public sealed partial class CadCanvas : Control
             SKPoint delta = endScreen - startScreen;
             // Segments too short on screen are skipped, so the tips can end up empty and return
             // null.
-            if (delta.Length < fls)
+            if (delta.Length < TooltipPadding)
                 continue;
             var normal = new SKPoint(delta.Y / delta.Length, -delta.X / delta.Length);
             var middle = new SKPoint((startScreen.X + endScreen.X) / 2f, (startScreen.Y + endScreen.Y) / 2f);
             // Place the dimension on the side away from the entity's centre.
             if (normal.X * (middle.X - (float)centerX) + normal.Y * (middle.Y - (float)centerY) < 0f)
                 normal = new SKPoint(-normal.X, -normal.Y);
-            SKPoint lineStart = startScreen + Scale(normal, flt);
-            SKPoint lineEnd = endScreen + Scale(normal, flt);
+            SKPoint lineStart = startScreen + Scale(normal, TooltipOffset);
+            SKPoint lineEnd = endScreen + Scale(normal, TooltipOffset);
             guides.Add(new[] { startScreen, startScreen + Scale(normal, 34f) });
             guides.Add(new[] { endScreen, endScreen + Scale(normal, 34f) });
             guides.Add(new[] { lineStart, lineEnd });
@@ -414,8 +414,8 @@ public sealed partial class CadCanvas : Control
     /// <summary>The cursor's world coordinates while no command is active.</summary>
     internal CursorTips? CursorCoordinateTips()
     {
-        if (this.fkA != null || this.Drafting.DynMode <= 0 || (this.Drafting.DynMode & 1) == 0 || this.Drafting.DynPiVis != 2
-            || this.fKW is not { } cursor || this.FormatLength is not { } format)
+        if (this._input != null || this.Drafting.DynMode <= 0 || (this.Drafting.DynMode & 1) == 0 || this.Drafting.DynPiVis != 2
+            || this._cursorCanvas is not { } cursor || this.FormatLength is not { } format)
             return null;
         var (x, y) = this.Viewport.ScreenToWorld(cursor.X, cursor.Y);
         return this.ApplyTooltipStyle(new CursorTips(null, new[]

@@ -206,7 +206,7 @@ public sealed partial class CadCanvas : Control
         {
             var host = _host;
             host.Probe?.Mark(ProbeMark.OverlayUi);
-            (Point First, Point Second)? box = !host._lassoCommitted && host._boxAnchor is { } boxAnchor && host._lastPointer is { } boxCurrent
+            (Point First, Point Second)? box = !host._lassoing && host._pressPoint is { } boxAnchor && host._lastPointer is { } boxCurrent
                 ? ((Point, Point)?)(boxAnchor, boxCurrent)
                 : null;
             // The corner pair from the input snapshot replaces the box built from the anchor and
@@ -218,15 +218,15 @@ public sealed partial class CadCanvas : Control
             }
             // The hover tint is only for cycling, where it says which
             // overlapping entity the cycle will hand the next click.
-            var tinted = host._selection.Count == 0 && host._cyclePick.Count > 0
-                ? host._cyclePick.ToArray()
+            var tinted = host._selection.Count == 0 && host._hoverCycleOrder.Count > 0
+                ? host._hoverCycleOrder.ToArray()
                 : Array.Empty<Entity>();
             // The lasso points are drawn only once the lasso is committed; before that the box
             // built from the anchor and pointer is used instead.
-            var lasso = host._lassoCommitted ? host._lasso.ToArray() : Array.Empty<Point>();
+            var lasso = host._lassoing ? host._lassoPoints.ToArray() : Array.Empty<Point>();
             // An entity that is already selected gets no hover highlight, so the selection look is
             // not overdrawn by the hover look.
-            Entity? hover = host._hovered is { } h && !host._selectionSet.Contains(h) ? h : null;
+            Entity? hover = host._hoverEntity is { } h && !host._selectionSet.Contains(h) ? h : null;
             // Every value is copied into the operation now, because the custom draw runs later,
             // possibly off the UI thread, and must not read live canvas fields.
             context.Custom(new OverlayOperation(
@@ -241,16 +241,16 @@ public sealed partial class CadCanvas : Control
                 Lasso = lasso,
                 Hover = hover,
                 Area = host.AreaPreview,
-                Rollover = host._hoverSit is { } sit && sit == host._hovered
+                Rollover = host._rolloverEntity is { } sit && sit == host._hoverEntity
                     ? RolloverText(sit, host._lastPointer is { } w ? host.ToWorld(w) : (Vector3d?)null)
                     : (ValueTuple<string, IReadOnlyList<(string, string)>>?)null,
                 CyclingBadge = host.CyclingBadgeVisible,
-                Tinted = host._cyclePick.Concat(host._selection).Where(SceneRenderer.IsTinted).ToArray(),
+                Tinted = host._hoverCycleOrder.Concat(host._selection).Where(SceneRenderer.IsTinted).ToArray(),
                 GripTips = host.ActiveGripShellTips() ?? host.TransformTips(),
                 HoverGrip = host._hoverGrip,
-                HotGrip = host._hoveredGripBase,
+                HotGrip = host._hotGrip,
                 ApertureBox = host.ApertureBox
-                    && input?.Style == CursorStyle.Pick
+                    && input?.Style == CursorStyle.Point
                         ? host.Drafting.Aperture
                         : 0,
             });
@@ -267,6 +267,13 @@ public sealed partial class CadCanvas : Control
         (Point First, Point Second)? box,
         InputOverlay? input) : ICustomDrawOperation
     {
+        // Render (CadCanvas.8.cs) reads the snapshot through these fields.
+        private readonly CadCanvas host = host;
+        private readonly Viewport view = view;
+        private readonly Entity[] tinted = tinted;
+        private readonly Point? pointer = pointer;
+        private readonly (Point First, Point Second)? box = box;
+        private readonly InputOverlay? input = input;
         public Rect Bounds { get; } = rect;
         public Point[] Lasso { get; init; } = Array.Empty<Point>();
         public Entity? Hover { get; init; }

@@ -10,25 +10,25 @@ namespace JalteTia.App.Controls;
 public sealed partial class CadCanvas : Control {
     private async Task ProbeGpuShareAsync() {
         // Set before any await so a second caller can see the probe is already under way.
-        gpuProbeStarted = true;
+        _gpuProbeStarted = true;
         // A control not yet attached to a composition visual has no compositor; that case counts
         // as no GPU share.
         Compositor? compositor = ElementComposition.GetElementVisual(this)?.Compositor;
         try {
-            gpuShareAvailable = compositor is not null &&
+            _gpuShareAvailable = compositor is not null &&
             await compositor.TryGetRenderInterfaceFeature(typeof(IOpenGlTextureSharingRenderInterfaceContextFeature)) is not null;
-            if (!gpuShareAvailable && gpuStatusMessage is null) {
-                gpuStatusMessage = "No UI-thread GPU share is available on this platform.";
+            if (!_gpuShareAvailable && _gpuUnavailableReason is null) {
+                _gpuUnavailableReason = "No UI-thread GPU share is available on this platform.";
             }
         } catch (Exception exception) {
-            gpuShareAvailable = false;
+            _gpuShareAvailable = false;
             // Keeps any earlier status message and records the exception text only when none was
             // set.
-            gpuStatusMessage ??= exception.Message;
+            _gpuUnavailableReason ??= exception.Message;
         }
         // Sharing alone is not enough: a Skia renderer preference also takes the software fallback
         // path.
-        if (gpuShareAvailable && rendererPreference is not Scene.RendererPreference.Skia) {
+        if (_gpuShareAvailable && _rendererPreference is not Scene.RendererPreference.Skia) {
             RequestRepaint();
         } else {
             SoftwareFallback?.Invoke(this, EventArgs.Empty);

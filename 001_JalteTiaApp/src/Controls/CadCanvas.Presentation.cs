@@ -119,10 +119,10 @@ public sealed partial class CadCanvas
 		var frame = _liveFrame;
 		if (frame == null || frame.IsEmpty)
 			return;
-		_liveDoc.Options = Options;
-		_liveDoc.Images = Images;
-		_liveOverlay.Draw(
-			canvas, cadView, _liveDoc!, frame, Options.SelectionGlowColor);
+		_flatScene.Options = Options;
+		_flatScene.Images = Images;
+		_live.Draw(
+			canvas, cadView, _flatScene!, frame, Options.SelectionGlowColor);
 	}
 
 	/// <summary>The filter the active request's picks use — null when nothing is on.
@@ -243,8 +243,8 @@ public sealed partial class CadCanvas
 		// it is recorded as an endpoint snap so the next click lands exactly on it.
 		if (_input != null && _input.Request.Pick != null && hit?.Point is { } point)
 		{
-			_osnapResult = new SnapResult(point, OsnapModes.Endpoint, null);
-			_mouseAt = point;
+			_snap = new SnapResult(point, OsnapModes.Endpoint, null);
+			_lastPointer = point;
 			_nearPaper = null;
 			PinMark(point);
 		}
@@ -391,7 +391,7 @@ public sealed partial class CadCanvas
 
 	/// <summary>Whether ortho is on right now — the standing mode, flipped
 	/// while a held Shift overrides it.</summary>
-	internal bool OrthoNow => Drafting.OrthoMode != _orthoEasedAt;
+	internal bool OrthoNow => Drafting.OrthoMode != _orthoShiftActive;
 
 	/// <summary>The hold wait before a held Shift overrides the ortho setting.</summary>
 	public static int OrthoOverrideDelayMs => _orthoOverrideDelayMs;
@@ -422,7 +422,7 @@ public sealed partial class CadCanvas
 	{
 		// Key repeat sends repeated downs; returning here keeps them from restarting the hold
 		// timer.
-		if (down == _shiftHeld)
+		if (down == _shiftDown)
 			return;
 		// The tick handler is hooked once, on first use, so it is never attached twice.
 		if (!_shiftTimerReady)
@@ -430,7 +430,7 @@ public sealed partial class CadCanvas
 			_shiftTimerReady = true;
 			_shiftTimer.Tick += ShiftTimerTick;
 		}
-		_shiftHeld = down;
+		_shiftDown = down;
 		// Each new press or release clears the typing mark, so an earlier chord cannot block the
 		// next hold.
 		_shiftUsedForTyping = false;
@@ -447,7 +447,7 @@ public sealed partial class CadCanvas
 	/// </summary>
 	public void ShiftUsedForTyping()
 	{
-		if (!_shiftHeld)
+		if (!_shiftDown)
 			return;
 		_shiftUsedForTyping = true;
 		_shiftTimer.Stop();
@@ -461,15 +461,15 @@ public sealed partial class CadCanvas
 		_shiftTimer.Stop();
 		// The timer may tick after a release or a chord; the override goes through only if Shift
 		// is still held and was not used for typing.
-		if (_shiftHeld && !_shiftUsedForTyping)
+		if (_shiftDown && !_shiftUsedForTyping)
 			SetOrthoEased(true);
 	}
 
 	private void SetOrthoEased(bool eased)
 	{
-		if (eased == _orthoEasedAt)
+		if (eased == _orthoShiftActive)
 			return;
-		_orthoEasedAt = eased;
+		_orthoShiftActive = eased;
 		// A line being drawn follows the new ortho state at once.
 		if (_input?.Request is { Kind: InputKind.Line, BasePoint: not null }
 			&& _lastPointer is { } at)
@@ -601,17 +601,17 @@ public sealed partial class CadCanvas
 		Entity? hover = _hoverHits.Count > 0 ? _hoverHits[0] : null;
 		// A cycled-to entity stays hovered while it is still under the cursor; otherwise cycling
 		// ends and the top hit is used.
-		if (_hoverCycled && _hovered is { } current && _hoverHits.Contains(current))
+		if (_hoverCycling && _hoverEntity is { } current && _hoverHits.Contains(current))
 			hover = current;
 		else
-			_hoverCycled = false;
+			_hoverCycling = false;
 		SetHover(hover);
 	}
 
 	private void ClearHoverHits()
 	{
 		_hoverHits = new List<Entity>();
-		_hoverCycled = false;
+		_hoverCycling = false;
 	}
 
 	/// <summary>Hovers the next entity under the cursor; false with fewer than two.</summary>
@@ -619,10 +619,10 @@ public sealed partial class CadCanvas
 	{
 		// Cycling starts from the hovered entity; if it is missing from the hits, IndexOf gives -1
 		// and the first hit is chosen.
-		if (_hoverHits.Count < 2 || _hovered == null)
+		if (_hoverHits.Count < 2 || _hoverEntity == null)
 			return false;
-		_hoverCycled = true;
-		SetHover(_hoverHits[(_hoverHits.IndexOf(_hovered) + 1) % _hoverHits.Count]);
+		_hoverCycling = true;
+		SetHover(_hoverHits[(_hoverHits.IndexOf(_hoverEntity) + 1) % _hoverHits.Count]);
 		return true;
 	}
 
@@ -636,7 +636,7 @@ public sealed partial class CadCanvas
 		Entity? first;
 		if (hits.Count == 0)
 			first = null;
-		else if (_hoverCycled && _hovered is { } current && hits.Contains(current))
+		else if (_hoverCycling && _hoverEntity is { } current && hits.Contains(current))
 			first = current;
 		else
 			first = hits[0];
@@ -656,7 +656,7 @@ public sealed partial class CadCanvas
 
 	public void ChooseFromCycle(Entity entity, bool shift)
 	{
-		_hoverCycled = false;
+		_hoverCycling = false;
 		SelectEntities([entity], shift);
 		SetHover(null);
 	}
@@ -693,7 +693,7 @@ public sealed partial class CadCanvas
 		_rolloverTimer.Stop();
 		// The conditions are checked again, since a request, command or drag may have started
 		// during the delay.
-		if (_hovered is { } entity && RolloverTips && _input == null && _dragStart == null
+		if (_hoverEntity is { } entity && RolloverTips && _input == null && _dragStart == null
 			&& !(IsCommandActive?.Invoke() ?? false))
 		{
 			_rolloverEntity = entity;
@@ -738,9 +738,9 @@ public sealed partial class CadCanvas
 
 	private void ResetTypedInput()
 	{
-		_typedText[0] = _typedText[1] = null;
-		_typedValues[0] = _typedValues[1] = null;
-		_typedHints[0] = _typedHints[1] = null;
-		_typedField = 0;
+		_dynInputTexts[0] = _dynInputTexts[1] = null;
+		_dynInputValues[0] = _dynInputValues[1] = null;
+		_dynInputLabels[0] = _dynInputLabels[1] = null;
+		_dynInputField = 0;
 	}
 }

@@ -290,7 +290,7 @@ public sealed partial class CadCanvas : Control
     internal void ExitRenderLock() => Monitor.Exit(_renderLock);
 
     internal void UploadDisplayList(DisplayList list)
-        => (_sceneLayer as GpuSceneLayer)?.Upload(list);
+        => (_sceneLayer as GpuSceneLayer)?.SyncEntities(list);
 
     /// <summary>
     /// Only a GPU scene layer with no Layout set does any preparation; every other case returns a
@@ -300,7 +300,7 @@ public sealed partial class CadCanvas : Control
     {
         if (_sceneLayer is GpuSceneLayer gpu && Layout is null)
         {
-            gpu.Prepare(list, DisplayViewport());
+            gpu.ApplyNavigationState(list, DisplayViewport());
             // When the GPU layer reports no preparation in flight, a completed task is returned so
             // the await never sees null.
             return gpu.Preparing ?? Task.CompletedTask;
@@ -556,7 +556,7 @@ public sealed partial class CadCanvas : Control
         set
         {
             _selectionPreview = value;
-            SetHoverEntity(null);
+            SetHover(null);
         }
     }
 
