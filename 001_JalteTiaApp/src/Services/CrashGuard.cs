@@ -373,7 +373,7 @@ public static class CrashGuard
     }
 
     /// <summary>
-    /// Relança o executável em execução.
+    /// Relança o executável em execução, só para o aviso da falha.
     /// </summary>
     private static void Relaunch()
     {
@@ -382,7 +382,7 @@ public static class CrashGuard
             // ProcessPath can be null, and then no relaunch is tried.
             var exe = Environment.ProcessPath;
             if (exe is not null)
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, "") { UseShellExecute = false })?.Dispose();
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, NoticeArgument) { UseShellExecute = false })?.Dispose();
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
         {
