@@ -8,7 +8,6 @@ using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Mcp;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
-using JalteTia.Core.Model.Queries;
 using JalteTia.Editor.Geometry;
 using JalteTia.Editor.Scripting;
 namespace Subdivision2;

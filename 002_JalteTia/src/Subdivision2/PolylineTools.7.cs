@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Localization;
 using NetTopologySuite.Geometries;
 using JalteTia.Assistant;
+using JalteTia.Assistant.Mcp;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
