@@ -151,7 +151,7 @@ internal static partial class CoordinateTransformTool
             foreach (var region in regions)
             foreach (var ring in new[] { region.Shell }.Concat(region.Holes))
             {
-                var line = new Polyline(context.Document.CurrentLayer, PolylineKind.Light) { IsClosed = true };
+                var line = new Polyline(context.Document.CurrentLayer, PolylineKind.Lightweight) { IsClosed = true };
                 if (template != null) JalteTia.Editor.Geometry.CurveFactory.CopyCommon(template, line);
                 line.Vertices.AddRange(ring.Select(point => new PolylineVertex(point)));
                 ToolCatalog3.ApplyEntityProperties(context, transaction, line);

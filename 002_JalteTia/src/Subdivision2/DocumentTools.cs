@@ -230,7 +230,7 @@ internal static class DocumentTools
                     ? args.Entities(c.Document, StringTable.GetString244(), c.Limits.MaxQueryResults)
                     : c.Document.CurrentSpace.Entities;
 
-                var entities = source;
+                IEnumerable<Entity> entities = source;
                 var layer = args.OptionalString("layer");
                 if (layer != null)
                     entities = entities.Where(e => string.Equals(e.Layer.Name, layer,

@@ -1476,3 +1476,25 @@ internal static class ReurbDocs
     public const string FieldMatricula = nameof(FieldMatricula);
     public const string FieldTecnico = nameof(FieldTecnico);
 }
+
+internal static class DocAssistStrings
+{
+    public const string FontPrimary = nameof(FontPrimary);
+}
+
+internal static class AreaStrings
+{
+    public const string Coordinates = nameof(Coordinates);
+    public const string SigefLayerName = nameof(SigefLayerName);
+}
+
+internal static class ReurbStrings
+{
+    public const string OrganizarRuas = nameof(OrganizarRuas);
+    public const string OrganizarRuasDescricao = nameof(OrganizarRuasDescricao);
+}
+
+internal static class GeoSpec
+{
+    public const string SignatureArea = nameof(SignatureArea);
+}
