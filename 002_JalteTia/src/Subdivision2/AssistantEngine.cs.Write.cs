@@ -368,7 +368,7 @@ internal static class ToolCatalog3
         }
 
         using var _ = EntityDefaultsSession(context).UseEntityDefaults();
-        var polyline = new Polyline(context.Document.CurrentLayer, PolylineKind.Light)
+        var polyline = new Polyline(context.Document.CurrentLayer, PolylineKind.Lightweight)
         {
             IsClosed = context.Args.Bool(StringTable.GetString262(), false),
             ConstantWidth = Math.Max(0, context.Args.Double(StringTable.GetString232(), 0)),
@@ -391,7 +391,7 @@ internal static class ToolCatalog3
             throw new ToolArgumentException(StringTable.GetString1438());
 
         using var _ = EntityDefaultsSession(context).UseEntityDefaults();
-        var rectangle = new Polyline(context.Document.CurrentLayer, PolylineKind.Light)
+        var rectangle = new Polyline(context.Document.CurrentLayer, PolylineKind.Lightweight)
         {
             IsClosed = true,
         };

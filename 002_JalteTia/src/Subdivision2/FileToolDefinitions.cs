@@ -337,7 +337,7 @@ internal static class FileToolDefinitions
             throw new ToolArgumentException(
                 $"{GetString103()}{path}{GetString1138()}{string.Join(GetString208(), context.Files.AllowedFolders)}{GetString1126()}");
         }
-        if (!File.Exists(path))
+        if (!System.IO.File.Exists(path))
         {
             throw new ToolArgumentException(string.Concat(GetString2944(), path, GetString199()));
         }
@@ -368,7 +368,7 @@ internal static class FileToolDefinitions
         }
         else if (extension == GetString2092() || extension == GetString2093() || extension == GetString2094())
         {
-            image = Downscale(File.ReadAllBytes(path), pixels);
+            image = Downscale(System.IO.File.ReadAllBytes(path), pixels);
             text = string.Concat(GetString103(), Path.GetFileName(path), GetString199());
         }
         else if (extension == GetString1772())

@@ -87,7 +87,7 @@ internal static class LotValidator
 
                     // Only linear and aligned dimensions are checked; other dimension types and
                     // other entity kinds pass through.
-                    case JalteTia.Core.Entities.Dimension d when d.Type is JalteTia.Core.Entities.DimensionType.Linear or JalteTia.Core.Entities.DimensionType.Aligned:
+                    case JalteTia.Core.Entities.Dimension d when d.Type is JalteTia.Core.Entities.DimensionType.Rotated or JalteTia.Core.Entities.DimensionType.Aligned:
                         RejectLotOnSegment(document, d.FirstPoint, d.SecondPoint);
                         break;
                 }
