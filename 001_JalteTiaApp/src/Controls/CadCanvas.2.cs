@@ -44,7 +44,7 @@ public sealed partial class CadCanvas : Control
         var world = raw;
         _rubberband = null;
         _acquiredPath = null;
-        UpdateHover(raw);
+        UpdatePickHits(raw);
 
         // This is a pick-entity prompt without vertices. The raw cursor is used unsnapped, and
         // snap and vertex candidates are emptied so Tab has nothing to cycle.

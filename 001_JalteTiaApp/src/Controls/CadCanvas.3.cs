@@ -72,7 +72,7 @@ public sealed partial class CadCanvas : Control
         var req = st.Request;
 
         (SKPoint Point, SnapMarker Kind)? snapMarker = _snap is { } sn
-            && ((Drafting.AutoSnap & Osnap.Osnap) != 0
+            && ((Drafting.AutoSnap & 1) != 0
                 || CurrentVertex != null || (CurrentPick?.Point != null && PickHighlight))
             ? (ToScreen(sn.Point), MarkerOf(sn.Mode))
             : null;
@@ -195,7 +195,7 @@ public sealed partial class CadCanvas : Control
         // cleared.
         if (keepSelection && list is not null)
         {
-            var kept = _selection.Where(e => list.Contains(e)).ToList();
+            var kept = _selection.Where(e => list.ByEntity.ContainsKey(e)).ToList();
             ApplySelection(kept, true);
         }
         else ClearSelection();
@@ -338,7 +338,7 @@ public sealed partial class CadCanvas : Control
     [SuppressMessage("Design", "CA1002", Justification = "Display-list query callback is an object graph consumer.")]
     public void AfterDisplayListUpdated(DisplayList list)
     {
-        var kept = _selection.Where(e => list.Contains(e)).ToList();
+        var kept = _selection.Where(e => list.ByEntity.ContainsKey(e)).ToList();
         ApplySelection(kept, true);
         InvalidateScene();
     }
@@ -387,7 +387,7 @@ public sealed partial class CadCanvas : Control
     public void ZoomScale(double factor)
     {
         PushView();
-        Animated(() => Viewport.ZoomBy(factor));
+        Animated(() => Viewport.ZoomAt(Viewport.Width / 2, Viewport.Height / 2, factor));
     }
 
     public bool IsTransitioning => _zoomTransition is not null;
@@ -474,13 +474,13 @@ public sealed partial class CadCanvas : Control
         if (Viewport.AtZoomInLimit && step > 0)  // pinned at max: stop chasing
         {
             _zoomRemaining = 0;
-            NotifyZoomLimit();
+            RaiseZoomInLimitReached();
         }
         if (_cursorCanvas is { } cs)
         {
             // The view moved under a still pointer, so the world cursor, hover and reported
             // coordinates are refreshed every frame.
-            CursorOnPlane(cs);
+            UpdateCursor(cs);
             RefreshHover(cs);
             double sx, sy;
             if (_cursorWorld is { } p) { sx = p.X; sy = p.Y; }
@@ -489,7 +489,7 @@ public sealed partial class CadCanvas : Control
                 var (wx, wy) = Viewport.ScreenToWorld(cs.X, cs.Y);
                 sx = wx; sy = wy;
             }
-            CursorWorldChanged?.Invoke(this, new CursorWorldEventArgs(sx, sy));
+            CursorWorldMoved?.Invoke(this, new CursorWorldEventArgs(sx, sy));
         }
         // Another frame is requested only while zoom remains and a TopLevel exists; otherwise the
         // remainder is dropped and the loop is disarmed.
@@ -533,7 +533,7 @@ public sealed partial class CadCanvas : Control
     public void SetSelection(IEnumerable<JalteTia.Core.Entities.Entity> entities)
     {
         var live = _displayList;
-        var list = entities.Where(e => live is not null && live.Contains(e)).ToList();
+        var list = entities.Where(e => live is not null && live.ByEntity.ContainsKey(e)).ToList();
         _selection.Clear();
         _selectionHandleSet.Clear();
         _selection.AddRange(list.Where(_selectionHandleSet.Add));
@@ -582,10 +582,10 @@ public sealed partial class CadCanvas : Control
         // Outside input, hover selection needs no active command, the hover mode flag and no open
         // selection box.
         bool hoverAllowed = !commandActive
-            && (_interaction & PointerMode.HoverSelection) != 0 && _selectionDrag is null;
+            && (_selectionPreview & PointerMode.HoverSelection) != 0 && _selectionDrag is null;
         if (hoverAllowed && _displayList is { } doc && !_suppressHover)
         {
-            HoverAt(doc, screen);
+            UpdateHoverHits(doc, screen);
             return;
         }
         RefreshPickState();

@@ -442,8 +442,8 @@ public sealed partial class CadCanvas : Control
                 {
                     int roleaci = role switch
                     {
-                        AdjustRole.MatchBase => 3,
-                        AdjustRole.MatchExit => AdjustExitAci,
+                        AdjustRole.Entry => 3,
+                        AdjustRole.Exit => AdjustExitAci,
                         _ => AdjustBreakAci
                     };
                     // Break handles are drawn smaller than match handles: a 5.5 versus 7 pixel

@@ -51,7 +51,7 @@ public sealed partial class CadCanvas : Control
     internal CursorTips? CurrentTips =>
         this._input is not { } q ? null : this.BuildCursorTips(q);
     internal CursorStyle CurrentCursorStyle =>
-        this.E()?.Style ?? CursorStyle.Default;
+        this.OverlayState()?.Style ?? CursorStyle.Idle;
 
     /// <summary>
     /// A typed but unparsed field falls back to the committed value; a polar angle field (index 1)
@@ -60,9 +60,9 @@ public sealed partial class CadCanvas : Control
     /// </summary>
     private double? TypedFieldValue(int field, CadCanvas.DynamicMode mode, AngleConvention angles)
     {
-        string? typed = this.flq[field];
+        string? typed = this._dynInputTexts[field];
         return (typed == null || !InputParser.TryParseNumber(typed, out double result)
-            ? this.flR[field] : mode.Polar && field == 1 ? angles.DirectionToWorld(result) : result);
+            ? this._dynInputValues[field] : mode.Polar && field == 1 ? angles.DirectionToWorld(result) : result);
     }
 
     /// <summary>
@@ -85,8 +85,8 @@ public sealed partial class CadCanvas : Control
             // Rectangle sizes use the absolute typed value and take their sign from the cursor's
             // side of the base point, so a width of 5 with the cursor to the left gives origin.X -
             // 5.
-            double x = first.HasValue ? origin.X + a(cursor.X - origin.X) * Math.Abs(first.Value) : point.X;
-            double y = second.HasValue ? origin.Y + a(cursor.Y - origin.Y) * Math.Abs(second.Value) : point.Y;
+            double x = first.HasValue ? origin.X + SideSign(cursor.X - origin.X) * Math.Abs(first.Value) : point.X;
+            double y = second.HasValue ? origin.Y + SideSign(cursor.Y - origin.Y) * Math.Abs(second.Value) : point.Y;
             return new Vector3d(x, y, point.Z);
         }
         if (!mode.Polar)
@@ -111,7 +111,7 @@ public sealed partial class CadCanvas : Control
         double distance = first
             ?? (second.HasValue
                 ? Math.Max(0.0, (cursor.X - origin.X) * cos + (cursor.Y - origin.Y) * sin)
-                : A(origin, point));
+                : ScreenDistance(origin, point));
         // The polar result takes the base point's Z, not the point's own Z as the other two modes
         // do.
         return new Vector3d(origin.X + cos * distance, origin.Y + sin * distance, origin.Z);
@@ -133,9 +133,9 @@ public sealed partial class CadCanvas : Control
                 or UnicodeCategory.CurrencySymbol or UnicodeCategory.OtherSymbol);
         string? str1 = numeric ? str : null;
         // Skipping an unchanged value avoids recomputing the preview on every keystroke echo.
-        if (this.flq[this.flS] == str1)
+        if (this._dynInputTexts[this._dynInputField] == str1)
             return;
-        this.flq[this.flS] = str1;
+        this._dynInputTexts[this._dynInputField] = str1;
         this.RefreshPreview();
     }
 
@@ -152,14 +152,14 @@ public sealed partial class CadCanvas : Control
         if (str2.Length > 0 && InputParser.TryParseNumber(str2, out double result))
         {
             // Keep the committed typed value; a polar angle field stores world-direction radians.
-            this.flR[this.flS] = mode.Polar && this.flS == 1 ? input.Session.Angles.DirectionToWorld(result) : result;
-            this.flr[this.flS] = str2;
+            this._dynInputValues[this._dynInputField] = mode.Polar && this._dynInputField == 1 ? input.Session.Angles.DirectionToWorld(result) : result;
+            this._dynInputLabels[this._dynInputField] = str2;
         }
         // Tab always clears the pending text, even if it was not a number, so the next field
         // starts empty; the committed value in flR is only replaced by a successful parse.
-        this.flq[this.flS] = null;
+        this._dynInputTexts[this._dynInputField] = null;
         // Focus alternates between the two fields: 0 goes to 1 and 1 back to 0.
-        this.flS = (this.flS + 1) % 2;
+        this._dynInputField = (this._dynInputField + 1) % 2;
         this.RefreshPreview();
         return true;
     }
@@ -176,16 +176,16 @@ public sealed partial class CadCanvas : Control
         // Submission needs at least one committed field; with none, the caller handles Return as
         // ordinary command-line input.
         if (input == null || !this.DynamicModeFor(input.Request).HasValue
-            || (!this.flR[0].HasValue && !this.flR[1].HasValue))
+            || (!this._dynInputValues[0].HasValue && !this._dynInputValues[1].HasValue))
             return null;
         string str = text.Trim();
         if (str.Length > 0 && !InputParser.TryParseNumber(str, out double _))
             return null;
         // The text is stored as pending before recomputing so the returned point reflects it even
         // though it was not committed with Tab.
-        this.flq[this.flS] = str.Length > 0 ? str : null;
+        this._dynInputTexts[this._dynInputField] = str.Length > 0 ? str : null;
         if (this._cursorCanvas is { } point)
-            this.A(point);
+            this.UpdateCursor(point);
         if (this._cursorWorld is not { } wp)
             return null;
 
@@ -210,7 +210,7 @@ public sealed partial class CadCanvas : Control
         {
             if (this.Drafting.DynPrompt != 0)
                 (prompt, promptHasOptions) = SplitPrompt(request.Prompt);
-            if (this.DynamicModeFor(request) is { } mode && this._cursorWorld is { } point && this.a(request))
+            if (this.DynamicModeFor(request) is { } mode && this._cursorWorld is { } point && this.DynamicFieldsShown(request))
             {
                 Vector3d origin = mode.Origin;
                 var (originX, originY) = this.Viewport.WorldToScreen(origin.X, origin.Y);
@@ -219,33 +219,33 @@ public sealed partial class CadCanvas : Control
                 var pointScreen = new SKPoint((float)pointX, (float)pointY);
                 // Once a rectangle field has a committed value the tips show signed offsets
                 // without guides, since the point no longer follows the cursor freely.
-                if (mode.Rectangle && (this.flR[0].HasValue || this.flR[1].HasValue))
+                if (mode.Rectangle && (this._dynInputValues[0].HasValue || this._dynInputValues[1].HasValue))
                 {
-                    fields.Add(this.A(0, session.Rtos(point.X - origin.X), null));
-                    fields.Add(this.A(1, session.Rtos(point.Y - origin.Y), null));
+                    fields.Add(this.DynamicField(0, session.Rtos(point.X - origin.X), null));
+                    fields.Add(this.DynamicField(1, session.Rtos(point.Y - origin.Y), null));
                 }
                 else if (mode.Rectangle)
                 {
                     var (widthAt, heightAt) = RectangleGuides(originScreen, pointScreen, guides, guideMarks);
-                    fields.Add(this.A(0, session.Rtos(Math.Abs(point.X - origin.X)), widthAt));
-                    fields.Add(this.A(1, session.Rtos(Math.Abs(point.Y - origin.Y)), heightAt));
+                    fields.Add(this.DynamicField(0, session.Rtos(Math.Abs(point.X - origin.X)), widthAt));
+                    fields.Add(this.DynamicField(1, session.Rtos(Math.Abs(point.Y - origin.Y)), heightAt));
                 }
                 else if (mode.Polar)
                 {
                     var (distanceAt, angleAt) = PolarGuides(originScreen, pointScreen, guides, guideMarks);
-                    fields.Add(this.A(0, session.Rtos(A(origin, point)), distanceAt));
+                    fields.Add(this.DynamicField(0, session.Rtos(ScreenDistance(origin, point)), distanceAt));
                     // The shown angle is unsigned, matching ApplyTypedValues, which reads typed
                     // angles as unsigned and takes the sign from the cursor.
-                    fields.Add(this.A(1, session.Angtos(Math.Abs(Math.Atan2(point.Y - origin.Y, point.X - origin.X))), angleAt));
+                    fields.Add(this.DynamicField(1, session.Angtos(Math.Abs(Math.Atan2(point.Y - origin.Y, point.X - origin.X))), angleAt));
                 }
                 else
                 {
-                    fields.Add(this.A(0, session.Rtos(point.X - origin.X), null));
-                    fields.Add(this.A(1, session.Rtos(point.Y - origin.Y), null));
+                    fields.Add(this.DynamicField(0, session.Rtos(point.X - origin.X), null));
+                    fields.Add(this.DynamicField(1, session.Rtos(point.Y - origin.Y), null));
                 }
             }
         }
-        CursorTips tips = this.ApplyTooltipStyle(new CursorTips(prompt, fields, this.a(input))
+        CursorTips tips = this.ApplyTooltipStyle(new CursorTips(prompt, fields, this.TrackingTip(input))
         {
             PromptHasOptions = promptHasOptions,
             Guides = guides,
@@ -348,8 +348,8 @@ public sealed partial class CadCanvas : Control
 
     public Func<double, string>? FormatLength
     {
-        get => this.flT;
-        set => this.flT = value;
+        get => this._formatDistance;
+        set => this._formatDistance = value;
     }
 
     /// <summary>Length dimensions of the segments next to the grip being dragged.</summary>
@@ -402,7 +402,7 @@ public sealed partial class CadCanvas : Control
             guides.Add(new[] { lineStart, lineEnd });
             marks.Add(lineStart);
             marks.Add(lineEnd);
-            fields.Add(new DynamicInputField(format(A(start, end)), false, false)
+            fields.Add(new DynamicInputField(format(ScreenDistance(start, end)), false, false)
             {
                 At = new SKPoint((lineStart.X + lineEnd.X) / 2f, (lineStart.Y + lineEnd.Y) / 2f),
             });
@@ -490,7 +490,7 @@ public sealed partial class CadCanvas : Control
 
     public int SnapTipDelayMs
     {
-        get => this.flU;
-        set => this.flU = value;
+        get => this._snapTipMs;
+        set => this._snapTipMs = value;
     }
 }

@@ -211,7 +211,7 @@ public sealed partial class CadCanvas : Control
                 : null;
             // The corner pair from the input snapshot replaces the box built from the anchor and
             // pointer, so a corner prompt wins over a drag box.
-            InputOverlay? input = host.InputSnapshot();
+            InputOverlay? input = host.OverlayState();
             if (input?.Corner is { } corner)
             {
                 box = corner;
@@ -269,11 +269,11 @@ public sealed partial class CadCanvas : Control
     {
         // Render (CadCanvas.8.cs) reads the snapshot through these fields.
         private readonly CadCanvas host = host;
-        private readonly Viewport view = view;
-        private readonly Entity[] tinted = tinted;
-        private readonly Point? pointer = pointer;
-        private readonly (Point First, Point Second)? box = box;
-        private readonly InputOverlay? input = input;
+        private readonly Viewport _view = view;
+        private readonly Entity[] _tinted = tinted;
+        private readonly Point? _pointer = pointer;
+        private readonly (Point First, Point Second)? _box = box;
+        private readonly InputOverlay? _inputOverlay = input;
         public Rect Bounds { get; } = rect;
         public Point[] Lasso { get; init; } = Array.Empty<Point>();
         public Entity? Hover { get; init; }

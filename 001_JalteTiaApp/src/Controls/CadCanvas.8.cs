@@ -36,7 +36,7 @@ public sealed partial class CadCanvas : Control
             host.Probe?.Mark(ProbeMark.OverlayStart);
             // When Begin refuses, the method returns before the try block, so End is never called
             // for that attempt; End runs only after a successful Begin.
-            if (!host.Begin()) return;
+            if (!host.TryEnterRenderLock()) return;
             try
             {
                 host.Probe?.Mark(ProbeMark.OverlayLocked);
@@ -47,160 +47,160 @@ public sealed partial class CadCanvas : Control
                 // below never leaks into later drawing on the leased canvas.
                 canvas.Save();
                 canvas.ClipRect(SKRect.Create((float)Bounds.Width, (float)Bounds.Height));
-                host.overlayRenderer.CrosshairColor = host.CrosshairColor ?? (host.Options.IsDarkBackground ? SKColors.White : SKColors.Black);
+                host._overlay.CrosshairColor = host.CrosshairColor ?? (host.Options.IsDarkBackground ? SKColors.White : SKColors.Black);
                 DraftingSettings drafting = host.Drafting;
                 LayoutFrame? layout = host.Layout;
                 if (layout != null)
                 {
                     // With an active viewport the frames are mapped through the paper viewport for
                     // the current control size; otherwise the model view is used.
-                    Viewport view = layout.Active != null ? layout.PaperViewport(Bounds.Width, Bounds.Height) : view;
+                    Viewport view = layout.Active != null ? layout.PaperViewport(Bounds.Width, Bounds.Height) : _view;
                     if (layout.ShowPrintableArea)
                     {
                         // An empty page setup falls back to the default page, so the printable
                         // area still has a frame to draw.
                         PageSetup page = layout.Layout.Page.IsEmpty ? PageSetup.Default() : layout.Layout.Page;
                         RgbColor printable = host.Options.PrintableAreaColor;
-                        host.overlayRenderer.DrawPrintableArea(canvas, LayoutFrame.ScreenRect(view, page.Printable),
+                        host._overlay.DrawPrintableArea(canvas, LayoutFrame.ScreenRect(view, page.Printable),
                             new SKColor(printable.R, printable.G, printable.B));
                     }
                     if (layout.Active is { } carried)
-                        host.overlayRenderer.DrawActiveViewport(canvas, LayoutFrame.ScreenRect(view, carried.Bounds), new SKColor(0x3C, 0x3C, 0x3C));
+                        host._overlay.DrawActiveViewport(canvas, LayoutFrame.ScreenRect(view, carried.Bounds), new SKColor(0x3C, 0x3C, 0x3C));
                 }
                 // The view twist is in radians and negated for the canvas; for example a twist of
                 // pi/2 gives -90 degrees.
-                float twistDegrees = (float)(-view.Twist * 180.0 / Math.PI);
-                if (host.sceneLayer is GpuSceneLayer)
+                float twistDegrees = (float)(-_view.Twist * 180.0 / Math.PI);
+                if (host._sceneLayer is GpuSceneLayer)
                     // Names of images that have not loaded yet.
-                    if (host.gpuView is { } missingView)
+                    if (host._displayList is { } missingView)
                     {
-                        host.sceneOverlayRenderer.Options = host.Options;
-                        host.sceneOverlayRenderer.DrawMissingImageNames(canvas, view, missingView);
+                        host._previewScene.Options = host.Options;
+                        host._previewScene.DrawMissingImageNames(canvas, _view, missingView);
                     }
-                if (Tinted.Length != 0 && host.gpuView is { } tintedView)
+                if (Tinted.Length != 0 && host._displayList is { } tintedView)
                 {
-                    host.sceneOverlayRenderer.Options = host.Options;
-                    host.sceneOverlayRenderer.DrawTint(canvas, view, tintedView, Tinted);
+                    host._previewScene.Options = host.Options;
+                    host._previewScene.DrawTint(canvas, _view, tintedView, Tinted);
                 }
-                if (Hover is { } hover && host.gpuView is { } hoverView)
+                if (Hover is { } hover && host._displayList is { } hoverView)
                 {
-                    host.sceneOverlayRenderer.Options = host.Options;
-                    host.sceneOverlayRenderer.DrawHighlight(canvas, view, hoverView, [hover]);
+                    host._previewScene.Options = host.Options;
+                    host._previewScene.DrawHighlight(canvas, _view, hoverView, [hover]);
                 }
                 // Window / Crossing pick area preview.
-                if (Area.Count > 0 && host.gpuView is { } areaView)
+                if (Area.Count > 0 && host._displayList is { } areaView)
                 {
-                    host.sceneOverlayRenderer.Options = host.Options;
-                    host.sceneOverlayRenderer.DrawAreaPreview(canvas, view, areaView, Area);
+                    host._previewScene.Options = host.Options;
+                    host._previewScene.DrawAreaPreview(canvas, _view, areaView, Area);
                     // While the classification is still pending, repaint once more.
-                    if (host.sceneOverlayRenderer.AreaPreviewPending)
+                    if (host._previewScene.AreaPreviewPending)
                         Avalonia.Threading.Dispatcher.UIThread.Post(host.InvalidateOverlay, Avalonia.Threading.DispatcherPriority.Render);
                 }
                 SectionMark("OverlayAfterGroundAndDynamic", ref step);
-                host.DrawTransientGeometry(canvas, view);
+                host.DrawLiveFrame(canvas, _view);
                 SectionMark("OverlayAfterTransient", ref step);
-                if (host.DynamicPoint is { } dyn)
+                if (host.GeoMarker is { } dyn)
                 {
                     // The marker is drawn in model space or inside an active viewport, and is
                     // skipped on bare paper space.
                     if (layout == null || layout.Active != null)
                     {
                         SKPoint at = W2sPoint(dyn.X, dyn.Y);
-                        host.overlayRenderer.DrawGeoMarker(canvas, at.X, at.Y);
+                        host._overlay.DrawGeoMarker(canvas, at.X, at.Y);
                     }
                 }
-                if (host.StartPoint is { } start)
+                if (host.StartMark is { } start)
                 {
                     SKPoint p = W2sPoint(start.X, start.Y);
-                    host.overlayRenderer.DrawStartMark(canvas, p.X, p.Y);
+                    host._overlay.DrawStartMark(canvas, p.X, p.Y);
                 }
                 // Bit 1 of the icon mode turns the icon on, and bit 2 allows it at the origin; on
                 // paper space with no active viewport the paper icon is drawn in the lower-left
                 // corner.
-                if ((host.ucsIconMode & 1) != 0 && layout != null && layout.Active == null)
-                    host.overlayRenderer.DrawPaperUcsIcon(canvas, 16, (float)Bounds.Height - 16, SKColors.Black);
-                else if ((host.ucsIconMode & 1) != 0)
+                if ((host._ucsIcon & 1) != 0 && layout != null && layout.Active == null)
+                    host._overlay.DrawPaperUcsIcon(canvas, 16, (float)Bounds.Height - 16, SKColors.Black);
+                else if ((host._ucsIcon & 1) != 0)
                 {
                     var o = W2sPoint(0, 0);
                     // An origin outside the frame puts the icon in the corner instead.
-                    bool inFrame = (host.ucsIconMode & 2) != 0 && o.X >= overlayInset && o.X <= Bounds.Width - 60 && o.Y >= 60 && o.Y <= Bounds.Height - 12;
+                    bool inFrame = (host._ucsIcon & 2) != 0 && o.X >= overlayInset && o.X <= Bounds.Width - 60 && o.Y >= 60 && o.Y <= Bounds.Height - 12;
                     // A twisted view moves the corner spot inward from 16 to 52 pixels, leaving
                     // room for the icon once it is rotated.
-                    float x = inFrame ? o.X : (view.IsTwisted ? 52 : 16);
-                    float y = inFrame ? o.Y : (view.IsTwisted ? (float)Bounds.Height - 52 : (float)Bounds.Height - 16);
+                    float x = inFrame ? o.X : (_view.IsTwisted ? 52 : 16);
+                    float y = inFrame ? o.Y : (_view.IsTwisted ? (float)Bounds.Height - 52 : (float)Bounds.Height - 16);
                     canvas.Save();
                     canvas.RotateDegrees(twistDegrees, x, y);
-                    host.overlayRenderer.DrawUcsIcon(canvas, x, y);
+                    host._overlay.DrawUcsIcon(canvas, x, y);
                     canvas.Restore();
                 }
-                if (host.preview is { } prev)
+                if (host._previewPath is { } prev)
                 {
                     canvas.Save();
-                    SKMatrix previewMatrix = SceneRenderer.ViewMatrix(view, host.transientTwist);
+                    SKMatrix previewMatrix = SceneRenderer.ViewMatrix(_view, host._previewOrigin);
                     canvas.Concat(ref previewMatrix);
                     // Outside layouts the preview uses alpha 220; inside a layout it uses
                     // overlayAlpha.
-                    host.overlayRenderer.DrawPreview(canvas, prev, host.overlayRenderer.CrosshairColor.WithAlpha((byte)(host.Layout == null ? 220 : overlayAlpha)));
+                    host._overlay.DrawPreview(canvas, prev, host._overlay.CrosshairColor.WithAlpha((byte)(host.Layout == null ? 220 : overlayAlpha)));
                     canvas.Restore();
                 }
-                if (host.bandPath is { } tail)
+                if (host._dragPath is { } tail)
                 {
-                    host.overlayRenderer.DrawDottedPreview(canvas, SceneRenderer.ViewMatrix(view, host.bandTwist), tail, host.overlayRenderer.CrosshairColor);
+                    host._overlay.DrawDottedPreview(canvas, SceneRenderer.ViewMatrix(_view, host._dragOrigin), tail, host._overlay.CrosshairColor);
                 }
-                if (host.removalPath is { } removal)
+                if (host._ghostPath is { } removal)
                 {
-                    host.overlayRenderer.DrawRemovalPreview(canvas, SceneRenderer.ViewMatrix(view, host.transientRemovalTwist), removal);
-                    if (pointer is { } marq) host.overlayRenderer.DrawRemovalBadge(canvas, (float)marq.X, (float)marq.Y);
+                    host._overlay.DrawRemovalPreview(canvas, SceneRenderer.ViewMatrix(_view, host._ghostOrigin), removal);
+                    if (_pointer is { } marq) host._overlay.DrawRemovalBadge(canvas, (float)marq.X, (float)marq.Y);
                 }
-                if (host.assistantGhost is { } ghost)
+                if (host._assistantGhost is { } ghost)
                 {
-                    host.overlayRenderer.DrawAssistantGhost(canvas, SceneRenderer.ViewMatrix(view, ghost.Origin), ghost.Added, ghost.Erased, ghost.Previous, ghost.Colors);
+                    host._overlay.DrawAssistantGhost(canvas, SceneRenderer.ViewMatrix(_view, ghost.Origin), ghost.Added, ghost.Erased, ghost.Previous, ghost.Colors);
                 }
-                host.DrawDynamicGeometry(canvas, view);
+                host.RenderDivisionOverlay(canvas, _view);
                 SectionMark("OverlayAfterDevelopment", ref step);
                 // The anchor gizmo is drawn only in model space.
-                if (layout == null) host.DrawAnchorGizmo(canvas, view);
+                if (layout == null) host.DrawPickUnder(canvas, _view);
                 SectionMark("OverlayAfterDynamic", ref step);
                 // Grips are skipped once the selection exceeds the grip object limit, which keeps
                 // large selections from drawing a grip set for every object.
-                if (tinted.Length != 0 && host.Options.ShowGrips && tinted.Length <= host.Options.GripObjectLimit)
+                if (_tinted.Length != 0 && host.Options.ShowGrips && _tinted.Length <= host.Options.GripObjectLimit)
                 {
-                    host.gripRenderer.DrawGrips(canvas, view, tinted, HoverGrip, HotGrip, host.gpuView);
+                    host._grips.DrawGrips(canvas, _view, _tinted, HoverGrip, HotGrip, host._displayList);
                 }
                 SectionMark("OverlayBeforeSelectionBox", ref step);
-                if (box is { } box)
+                if (_box is { } box)
                 {
                     // Dragging right to left (end X less than start X) gives a crossing box; any
                     // other drag gives a window box, including when the two X values are equal.
                     var mode = box.Item2.X < box.Item1.X ? SelectionBoxMode.Crossing : SelectionBoxMode.Window;
-                    host.overlayRenderer.DrawSelectionBox(canvas, new SKPoint((float)box.Item1.X, (float)box.Item1.Y), new SKPoint((float)box.Item2.X, (float)box.Item2.Y), mode);
+                    host._overlay.DrawSelectionBox(canvas, new SKPoint((float)box.Item1.X, (float)box.Item1.Y), new SKPoint((float)box.Item2.X, (float)box.Item2.Y), mode);
                 }
                 // A lasso needs at least two points before it has a shape to draw.
                 if (Lasso.Length > 1)
                 {
                     var mode = IsCrossingLasso(Lasso) ? SelectionBoxMode.Crossing : SelectionBoxMode.Window;
-                    host.overlayRenderer.DrawSelectionLasso(canvas, Lasso.Select(p => new SKPoint((float)p.X, (float)p.Y)).ToList(), mode);
+                    host._overlay.DrawSelectionLasso(canvas, Lasso.Select(p => new SKPoint((float)p.X, (float)p.Y)).ToList(), mode);
                 }
-                if (input?.Rubber is { } rb) host.overlayRenderer.DrawRubberBand(canvas, rb.Item1, rb.Item2);
+                if (_inputOverlay?.Rubber is { } rb) host._overlay.DrawRubberBand(canvas, rb.Item1, rb.Item2);
                 // --- Input acquisition ---
-                if (input is { } inp)
+                if (_inputOverlay is { } inp)
                 {
                     SKRect frame = SKRect.Create((float)Bounds.Width, (float)Bounds.Height);
                     foreach (var (vStart, vEnd, solid) in inp.Vectors)
-                        host.overlayRenderer.DrawTrackingVector(canvas, vStart, vEnd, frame, solid);
-                    foreach (SKPoint p in inp.Acquired) host.overlayRenderer.DrawAcquired(canvas, p.X, p.Y);
+                        host._overlay.DrawTrackingVector(canvas, vStart, vEnd, frame, solid);
+                    foreach (SKPoint p in inp.Acquired) host._overlay.DrawAcquired(canvas, p.X, p.Y);
                     // The tracked point is hidden while a snap is active, since the snap marker is
                     // drawn at that spot instead.
                     if (inp.Tracked is { } tp && inp.Snap == null)
-                        host.overlayRenderer.DrawTrackedPoint(canvas, tp.X, tp.Y);
+                        host._overlay.DrawTrackedPoint(canvas, tp.X, tp.Y);
                 }
-                if (input?.Snap is { } hit)
-                    host.overlayRenderer.DrawSnapMarker(canvas, hit.Item1.X, hit.Item1.Y, hit.Item2);
+                if (_inputOverlay?.Snap is { } hit)
+                    host._overlay.DrawSnapMarker(canvas, hit.Item1.X, hit.Item1.Y, hit.Item2);
                 // --- Cursor + aperture ---
-                if (pointer is { } c)
+                if (_pointer is { } c)
                 {
                     // Twisted screen: the cursor is rotated with the view.
-                    if (view.IsTwisted)
+                    if (_view.IsTwisted)
                     {
                         // Under twist the cursor lines are sized to the screen diagonal, so after
                         // rotation they still reach every edge of the frame.
@@ -209,36 +209,36 @@ public sealed partial class CadCanvas : Control
                         // Rotating about the pixel center, the floored position plus 0.5, keeps
                         // the crosshair on the same pixel as the unrotated cursor.
                         canvas.RotateDegrees(twistDegrees, MathF.Floor((float)c.X) + 0.5f, MathF.Floor((float)c.Y) + 0.5f);
-                        host.overlayRenderer.DrawCursor(canvas, (float)c.X, (float)c.Y, diag, diag, input?.Style ?? default(CursorStyle));
+                        host._overlay.DrawCursor(canvas, (float)c.X, (float)c.Y, diag, diag, _inputOverlay?.Style ?? default(CursorStyle));
                         canvas.Restore();
                     }
-                    else host.overlayRenderer.DrawCursor(canvas, (float)c.X, (float)c.Y, (float)Bounds.Width, (float)Bounds.Height, input?.Style ?? default(CursorStyle));
-                    if (ApertureBox > 0) host.overlayRenderer.DrawApertureBox(canvas, (float)c.X, (float)c.Y, ApertureBox);
+                    else host._overlay.DrawCursor(canvas, (float)c.X, (float)c.Y, (float)Bounds.Width, (float)Bounds.Height, _inputOverlay?.Style ?? default(CursorStyle));
+                    if (ApertureBox > 0) host._overlay.DrawApertureBox(canvas, (float)c.X, (float)c.Y, ApertureBox);
                     // Input tips first; else the grip tips; else the rollover.
-                    CursorTips? tips = input?.Tips;
+                    CursorTips? tips = _inputOverlay?.Tips;
                     // Only one tip is drawn per frame, taken in the order input tips, grip tips,
                     // rollover; an empty input tip set falls through to the next one.
                     if (tips is { IsEmpty: false })
-                        host.overlayRenderer.DrawCursorTips(canvas, (float)c.X, (float)c.Y, tips, SKRect.Create((float)Bounds.Width, (float)Bounds.Height));
+                        host._overlay.DrawCursorTips(canvas, (float)c.X, (float)c.Y, tips, SKRect.Create((float)Bounds.Width, (float)Bounds.Height));
                     else if (GripTips is { } grip)
-                        host.overlayRenderer.DrawCursorTips(canvas, (float)c.X, (float)c.Y, grip, SKRect.Create((float)Bounds.Width, (float)Bounds.Height));
+                        host._overlay.DrawCursorTips(canvas, (float)c.X, (float)c.Y, grip, SKRect.Create((float)Bounds.Width, (float)Bounds.Height));
                     else if (Rollover is { } roll)
-                        host.overlayRenderer.DrawRolloverTip(canvas, (float)c.X, (float)c.Y, roll.Item1, roll.Item2, SKRect.Create((float)Bounds.Width, (float)Bounds.Height));
-                    if (CyclingBadge) host.overlayRenderer.DrawCyclingBadge(canvas, (float)c.X, (float)c.Y);
+                        host._overlay.DrawRolloverTip(canvas, (float)c.X, (float)c.Y, roll.Item1, roll.Item2, SKRect.Create((float)Bounds.Width, (float)Bounds.Height));
+                    if (CyclingBadge) host._overlay.DrawCyclingBadge(canvas, (float)c.X, (float)c.Y);
                 }
                 if (host.ShowDebugOverlay)
                 {
                     using SKPaint paint = new() { Color = new SKColor(255, 255, 160), TextSize = overlayInset, IsAntialias = true };
                     using SKPaint bg = new() { Color = new SKColor(0, 0, 0, (byte)overlayAlpha) };
-                    string dbg = host.DebugText();
+                    string dbg = host.FrameStatsText();
                     // The background box is the measured text width plus overlayInset, which
                     // leaves a margin around the text.
                     canvas.DrawRect(4, 4, paint.MeasureText(dbg) + overlayInset, 20, bg);
                     canvas.DrawText(dbg, 10, 18, paint);
                 }
-                if (host.activeMapAttribution is { } credit)
+                if (host._mapAttribution is { } credit)
                 {
-                    SKRect band = host.overlayRenderer.DrawMapAttribution(canvas, (float)Bounds.Width, (float)Bounds.Height, credit, host.mapAttributionEnabled, host.mapAttributionRects);
+                    SKRect band = host._overlay.DrawMapAttribution(canvas, (float)Bounds.Width, (float)Bounds.Height, credit, host._mapOnDarkImagery, host._mapObstacles);
                     // The credit band is saved every frame, and reset to default when there is no
                     // credit, so its last known rectangle always matches what is shown.
                     host.MapAttributionRect = new Rect(band.Left, band.Top, band.Width, band.Height);
@@ -248,7 +248,7 @@ public sealed partial class CadCanvas : Control
             }
             finally
             {
-                host.End();
+                host.ExitRenderLock();
             }
             // The flush runs after End, which keeps GPU submission out of the Begin/End span; it
             // is skipped when the lease has no GPU context.
@@ -266,7 +266,7 @@ public sealed partial class CadCanvas : Control
             // area-preview figures.
             if (ms > 20.0)
             {
-                var area = host.sceneOverlayRenderer.LastAreaPreview;
+                var area = host._previewScene.LastAreaPreview;
                 AppLog.Info(string.Create(CultureInfo.InvariantCulture,
                     $"{s}>{ms:F1}>{area.Item1:F1}>{area.Item2:F1}>{area.Item3}>{area.Item5}>{area.Item4} "));
             }
@@ -276,7 +276,7 @@ public sealed partial class CadCanvas : Control
         }
         private SKPoint W2sPoint(double x, double y)
         {
-            var (sx, sy) = view.WorldToScreen(x, y);
+            var (sx, sy) = _view.WorldToScreen(x, y);
             return new SKPoint((float)sx, (float)sy);
         }
     }
@@ -287,6 +287,16 @@ public sealed partial class CadCanvas : Control
         private const int ChunkSize = 8192;
         private readonly Entity[][] _chunks;
         private readonly int _count;
+        /// <summary>True when the chunks hold exactly these entities in this order.</summary>
+        public bool Matches(List<Entity> entities)
+        {
+            if (entities.Count != _count) return false;
+            int i = 0;
+            foreach (var e in this)
+                if (!ReferenceEquals(e, entities[i++])) return false;
+            return true;
+        }
+
         public EntityChunks(List<Entity> entities)
         {
             _count = entities.Count;

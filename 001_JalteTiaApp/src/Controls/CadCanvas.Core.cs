@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using SkiaSharp;
 using JalteTia.App.Controls.Scene;
+using JalteTia.App.Editing;
 using JalteTia.App.Services;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
@@ -114,6 +115,155 @@ public sealed partial class CadCanvas
     /// <summary>The grid to draw under the scene, or null while the grid is off.</summary>
     internal GridSpec? GridSpec() => _gridDisplay ? _gridSpec : null;
 
+    /// <summary>SELECTIONPREVIEW bits: 1 while a command runs, 2 while none runs.</summary>
+    private static class PointerMode
+    {
+        public const int HoverSelection = 2;
+    }
+
+    /// <summary>VTENABLE bits: which view changes are animated.</summary>
+    private static class ViewTransitionMode
+    {
+        public const int ZoomCommand = 1;
+    }
+
+    /// <summary>The tip line of a point request: its prompt.</summary>
+    private static CursorTips? PromptOf(CanvasInput input)
+        => new(input.Request.Prompt, Array.Empty<DynamicInputField>(), string.Empty);
+
+    /// <summary>A new list may come from another drawing: image paths resolve afresh.</summary>
+    private void RebuildImages(DisplayList? list) => _images.ForgetPaths();
+
+    /// <summary>Prepares the list on the scene layer, then redraws.</summary>
+    private Task DisplaySceneAsync(DisplayList? list, bool commit)
+    {
+        _pendingPrepare = list is null ? Task.CompletedTask : PrepareDisplayListAsync(list);
+        InvalidateScene();
+        return _pendingPrepare;
+    }
+
+    private void ZoomToModelExtents()
+    {
+        if (_displayList is { } list && !list.Extents.IsEmpty)
+            Viewport.ZoomToBox(list.Extents);
+    }
+
+    private void ZoomView(double cx, double cy, double width, double height)
+        => Viewport.Fit(cx, cy, width, height, 0, 0, Viewport.Width, Viewport.Height);
+
+    private void ZoomScreenWindow(double cx, double cy, double width, double height)
+        => ZoomView(cx, cy, Math.Abs(width), Math.Abs(height));
+
+    /// <summary>Zoom animations interpolate the view height on a log scale.</summary>
+    private static double ScreenHeightScalar(double height) => Math.Log(Math.Max(height, 1e-300));
+
+    /// <summary>The hovered entity is drawn highlighted by the scene.</summary>
+    private void ComposeOverlay(Entity? entity)
+    {
+        _highlighted = entity is null ? Array.Empty<Entity>() : new[] { entity };
+        _highlightRevision++;
+    }
+
+    private void RefreshPickState()
+    {
+        if (_cursorWorld is { } world)
+            UpdatePickHits(world);
+    }
+
+    /// <summary>During an entity pick the entity the pick would take is highlighted.</summary>
+    private void UpdatePickHighlight()
+    {
+        if (_cursorCanvas is { } screen)
+            RefreshHover(screen);
+    }
+
+    /// <summary>The request sets no constraint of its own beyond snap, tracking, ortho and polar.</summary>
+    private static Vector3d ConstrainCursor(InputRequest request, Vector3d world, Vector3d raw) => world;
+
+    /// <summary>The entity a double-click at the point lands on: the first hover hit.</summary>
+    private Entity? DoubleClickTarget(Point screen)
+    {
+        if (_displayList is not { } list) return null;
+        UpdateHoverHits(list, screen);
+        return _hoverHits.Count > 0 ? _hoverHits[0] : null;
+    }
+
+    /// <summary>A closed screen path through the world points.</summary>
+    private SKPath CreateLoopPath(IReadOnlyList<Vector3d> points, bool close) => CreatePolylinePath(points, close);
+
+    /// <summary>A screen path through the world points, closed when asked.</summary>
+    private SKPath CreatePolylinePath(IReadOnlyList<Vector3d> points, bool close)
+    {
+        var path = new SKPath();
+        for (var i = 0; i < points.Count; i++)
+        {
+            var p = ToCanvas(points[i]);
+            if (i == 0) path.MoveTo(p);
+            else path.LineTo(p);
+        }
+        if (close && points.Count > 2) path.Close();
+        return path;
+    }
+
+    /// <summary>A dynamic-input field: pending typed text wins over the measured text.</summary>
+    private DynamicInputField DynamicField(int index, string text, SKPoint? at)
+        => new(_dynInputTexts[index] ?? text, index == _dynInputField, _dynInputValues[index].HasValue) { At = at };
+
+    /// <summary>DYNMODE bit 2: dimensional input fields are shown.</summary>
+    private bool DynamicFieldsShown(InputRequest request) => (Drafting.DynMode & 2) != 0;
+
+    /// <summary>The tracking line of the tips: the snap mode the cursor sits on.</summary>
+    private string TrackingTip(CanvasInput input) => _snap is { } snap ? ModeName(snap.Mode) : string.Empty;
+
+    /// <summary>Typed sizes take their sign from the cursor's side of the base point.</summary>
+    private static double SideSign(double delta) => delta < 0 ? -1d : 1d;
+
+    private const uint SPI_GETKEYBOARDDELAY = 0x0016;
+
+    private static SKPoint ScreenPoint(Vector3d world, Viewport viewport)
+    {
+        var (x, y) = viewport.WorldToScreen(world.X, world.Y);
+        return new SKPoint((float)x, (float)y);
+    }
+
+    /// <summary>A box or lasso is being dragged, so the entities it would take are previewed.</summary>
+    private bool AreaPreviewActive => _dragStart is not null || _lassoing;
+
+    private void ShiftTimerTick(object? sender, EventArgs e) => ShiftDelayElapsed();
+
+    private void RolloverTimerTick(object? sender, EventArgs e) => ShowRollover();
+
+    /// <summary>The marker stays on the picked point until the cursor moves on.</summary>
+    private void PinMark(Vector3d point) => InvalidateOverlay();
+
+    /// <summary>A point request with dynamic-input fields is pending.</summary>
+    private bool DynamicInputActive => _input is { } input && DynamicModeFor(input.Request) is not null;
+
+    /// <summary>While a hot grip is being dragged the tips follow its edit.</summary>
+    private CursorTips? ActiveGripShellTips() => _hotGrip is not null ? CurrentTips : null;
+
+    /// <summary>A request from a base point (move, copy, rotate...) shows its tips at the cursor.</summary>
+    private CursorTips? TransformTips() => _input is { Request.BasePoint: not null } ? CurrentTips : null;
+
+    /// <summary>Walks the large entities of the list in the background, counting the polylines
+    /// warmed; a newer generation stops an older run.</summary>
+    private Task PrewarmAsync(DisplayList list, List<Entity> big, int generation, TaskCompletionSource done)
+    {
+        try
+        {
+            foreach (var entity in big)
+            {
+                if (generation != _prewarmGeneration) break;
+                if (entity is Polyline) PrewarmedPolylines++;
+            }
+        }
+        finally
+        {
+            done.TrySetResult();
+        }
+        return Task.CompletedTask;
+    }
+
     public void InvalidateOverlay() => _overlayLayer.InvalidateVisual();
 
     private void OnViewportChanged(object? sender, EventArgs e)
@@ -176,17 +326,29 @@ public sealed partial class CadCanvas
 
     private void RequestRepaint() => InvalidateScene();
 
-    public Point ToScreen(Vector3d world)
-    {
-        var (x, y) = DisplayViewport().WorldToScreen(world.X, world.Y);
-        return new Point(x, y);
-    }
-
-    private SKPoint ToCanvas(Vector3d world)
+    private SKPoint ToScreen(Vector3d world)
     {
         var (x, y) = DisplayViewport().WorldToScreen(world.X, world.Y);
         return new SKPoint((float)x, (float)y);
     }
+
+    private SKPoint ToCanvas(Vector3d world) => ToScreen(world);
+
+    /// <summary>TRACKPATH bits: which tracking paths are hidden.</summary>
+    private static class PathMode
+    {
+        public const int Tracking = 1;
+        public const int AcquiredPaths = 2;
+    }
+
+    /// <summary>Lists with at least this many leaves get their GPU mesh seeded ahead of the frame.</summary>
+    private const int WindowLeafThreshold = 4096;
+
+    /// <summary>A new document or space starts loading into the canvas.</summary>
+    public event Action? LoadingStarted;
+
+    /// <summary>A new list of the same document and space replaced the shown one.</summary>
+    public event Action? VisualCommitted;
 
     /// <summary>Preview paths are built relative to the view centre to keep float precision.</summary>
     private Vector3d PreviewOrigin() => new(Viewport.CenterX, Viewport.CenterY, 0d);
@@ -245,6 +407,15 @@ public sealed partial class CadCanvas
 
     public event EventHandler? GridBecameTooDense;
 
+    /// <summary>Shows the frame statistics line in the overlay's top-left corner.</summary>
+    public bool ShowDebugOverlay { get; set; }
+
+    /// <summary>Overlay text size and margin, in pixels.</summary>
+    private const float overlayInset = 12f;
+
+    /// <summary>Alpha of the overlay's backgrounds and of previews drawn on paper space.</summary>
+    private const int overlayAlpha = 160;
+
     public event EventHandler<CursorWorldEventArgs>? CursorWorldMoved;
     public event EventHandler<PointPickedEventArgs>? PointPicked;
     public event EventHandler? TemporarySnapMenuRequested;
@@ -258,6 +429,27 @@ public sealed partial class CadCanvas
     private sealed class GripSource
     {
         public Func<Entity, IEnumerable<Vector3d>>? GripPoints { get; set; }
+
+        /// <summary>Draws the grips of the given entities: blue, the hovered one green, the hot one red.</summary>
+        public void DrawGrips(SKCanvas canvas, Viewport view, IEnumerable<Entity> entities, Vector3d? hover, Vector3d? hot, DisplayList? list)
+        {
+            const float half = 4f;
+            using var fill = new SKPaint { Style = SKPaintStyle.Fill, IsAntialias = false };
+            using var edge = new SKPaint { Style = SKPaintStyle.Stroke, Color = SKColors.White, StrokeWidth = 1f };
+            foreach (var entity in entities)
+            {
+                foreach (var p in GripPoints?.Invoke(entity) ?? entity.GetGripPoints())
+                {
+                    var (sx, sy) = view.WorldToScreen(p.X, p.Y);
+                    fill.Color = hot is { } h && h.Equals(p) ? SKColors.Red
+                        : hover is { } o && o.Equals(p) ? SKColors.LimeGreen
+                        : new SKColor(0, 120, 255);
+                    var r = new SKRect((float)sx - half, (float)sy - half, (float)sx + half, (float)sy + half);
+                    canvas.DrawRect(r, fill);
+                    canvas.DrawRect(r, edge);
+                }
+            }
+        }
 
         /// <summary>The grip of the given entities within the pick box of (x, y), if any.</summary>
         public Vector3d? GripAt(Viewport view, IEnumerable<Entity> entities, double x, double y, DisplayList? list)

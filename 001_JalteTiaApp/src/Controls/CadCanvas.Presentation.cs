@@ -205,7 +205,7 @@ public sealed partial class CadCanvas
 	{
 		// Posted at input priority rather than run inline, so a refresh the filter asks for from
 		// another thread or mid-find is rebuilt later on the UI thread.
-		Dispatcher.UIThread.Post(RefreshPickHits, DispatcherPriority.Input);
+		Dispatcher.UIThread.Post(RefreshPickState, DispatcherPriority.Input);
 	}
 
 	/// <summary>Drops every pick and any cycling over them.</summary>
@@ -244,7 +244,7 @@ public sealed partial class CadCanvas
 		if (_input != null && _input.Request.Pick != null && hit?.Point is { } point)
 		{
 			_snap = new SnapResult(point, OsnapModes.Endpoint, null);
-			_lastPointer = point;
+			_cursorWorld = point;
 			_nearPaper = null;
 			PinMark(point);
 		}
@@ -406,7 +406,7 @@ public sealed partial class CadCanvas
 			// The setting is an index from 0 to 3, giving 250, 500, 750 or 1000 ms; a failed call
 			// or an out-of-range value falls back to 500.
 			if (OperatingSystem.IsWindows()
-				&& SystemParametersInfoW(SPI_GETKEYBOARDDELAY, 0, out int level, 0) != 0
+				&& SystemParametersInfo(SPI_GETKEYBOARDDELAY, 0, out int level, 0) != 0
 				&& level is >= 0 and <= 3)
 				return (level + 1) * 250;
 		}
@@ -551,7 +551,7 @@ public sealed partial class CadCanvas
 							IsCrossingLasso(_lassoPoints), limit, found);
 					}
 				}
-				else if (ScreenDistance(start, cursor) > 1)
+				else if (Distance(start, cursor) > 1)
 				{
 					// A right-to-left drag selects crossing; left-to-right selects window.
 					bool crossing = cursor.X < start.X;
@@ -622,7 +622,7 @@ public sealed partial class CadCanvas
 		if (_hoverHits.Count < 2 || _hoverEntity == null)
 			return false;
 		_hoverCycling = true;
-		SetHover(_hoverHits[(_hoverHits.IndexOf(_hoverEntity) + 1) % _hoverHits.Count]);
+		SetHover(_hoverHits[(_hoverHits.ToList().IndexOf(_hoverEntity) + 1) % _hoverHits.Count]);
 		return true;
 	}
 
@@ -657,7 +657,7 @@ public sealed partial class CadCanvas
 	public void ChooseFromCycle(Entity entity, bool shift)
 	{
 		_hoverCycling = false;
-		SelectEntities([entity], shift);
+		Select([entity], shift);
 		SetHover(null);
 	}
 

@@ -70,7 +70,7 @@ public sealed partial class CadCanvas : Control
     private Point? _pressPoint;
     private bool _pressActive;
     private long _frameCounter;
-    private FrameStats? _frameStats;
+    private FrameStats _frameStats;
     private CanvasInput? _input;
     private Vector3d? _cursorWorld;
     private SnapResult? _snap;
@@ -168,7 +168,7 @@ public sealed partial class CadCanvas : Control
     private Action? _viewChanged;
     private Action? _selectionChanged;
     private Action? _gripsChanged;
-    private IReadOnlyList<JalteTia.Editor.Input.PickHit> _hoverHits = Array.Empty<PickHit>();
+    private IReadOnlyList<Entity> _hoverHits = Array.Empty<Entity>();
     private int _hoverIndex;
     private bool _hoverCycleInitialized;
     private Action? _selectionRevisionFlush;
