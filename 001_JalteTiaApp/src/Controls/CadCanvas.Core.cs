@@ -305,7 +305,9 @@ public sealed partial class CadCanvas
         else
         {
             _gpuAttempted = true;
-            layer = new GpuSceneLayer(this);
+            var gpu = new GpuSceneLayer(this);
+            gpu.Failed += OnGpuFailed;
+            layer = gpu;
         }
         if (old is not null)
         {
@@ -320,7 +322,21 @@ public sealed partial class CadCanvas
         VisualChildren.Add(_overlayLayer);
         _layerInitialized = true;
         InvalidateScene();
+        RendererChanged?.Invoke(this, EventArgs.Empty);
     }
+
+    /// <summary>A failed GPU layer hands the scene to the software layer; the preference stays.</summary>
+    private void OnGpuFailed(string reason)
+    {
+        _gpuUnavailableReason = reason;
+        if (_sceneLayer is not GpuSceneLayer) return;
+        var keep = _rendererPreference;
+        _rendererPreference = RendererPreference.Skia;
+        ApplyRendererPreference();
+        _rendererPreference = keep;
+    }
+
+    public event EventHandler? RendererChanged;
 
     public event EventHandler? SoftwareFallback;
 
