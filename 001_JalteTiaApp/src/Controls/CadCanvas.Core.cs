@@ -77,7 +77,7 @@ public sealed partial class CadCanvas
     private bool _lassoing;
     private readonly List<Point> _lassoPoints = new();
     /// <summary>Each wheel notch zooms by this factor.</summary>
-    private const double WheelZoomFactor = 1.25;
+    private double WheelZoomFactor => 1d + ZoomFactor / 240d;
     private bool _gpuShareAvailable;
 
     /// <summary>The view: centre, scale and twist of the model shown.</summary>
@@ -157,12 +157,26 @@ public sealed partial class CadCanvas
     /// <summary>Zoom animations interpolate the view height on a log scale.</summary>
     private static double ScreenHeightScalar(double height) => Math.Log(Math.Max(height, 1e-300));
 
-    /// <summary>The hovered entity is drawn highlighted by the scene.</summary>
-    private void ComposeOverlay(Entity? entity)
+    /// <summary>The hovered entity's rollover tip waits for the cursor to settle on it.</summary>
+    private void ComposeOverlay(Entity? entity) => RestartRolloverTimer(entity);
+
+    /// <summary>Entities drawn highlighted with the selection, e.g. the lot a panel row points at.</summary>
+    public void SetHighlight(IReadOnlyCollection<Entity> entities)
     {
-        _highlighted = entity is null ? Array.Empty<Entity>() : new[] { entity };
+        _highlighted = entities;
         _highlightRevision++;
+        InvalidateScene();
     }
+
+    public IReadOnlyList<Entity> Selection => _selection;
+
+    public OverlayRenderer Overlay => _overlay;
+
+    /// <summary>ZOOMFACTOR: the wheel zoom step, 3 to 100; 60 zooms by 1.25 a notch.</summary>
+    public int ZoomFactor { get; set; } = 60;
+
+    /// <summary>The LineTypeTextLimit setting, as the shell passes it on.</summary>
+    public int LineTypeTextLimit { get; set; } = 200000;
 
     private void RefreshPickState()
     {
@@ -403,7 +417,7 @@ public sealed partial class CadCanvas
     internal (Viewport View, Entity[] Entities) TransformSnapshot()
     {
         lock (_renderLock)
-            return (DisplayViewport().Clone(), _selection.ToArray());
+            return (DisplayViewport().Clone(), _selection.Concat(_highlighted).ToArray());
     }
 
     internal void PublishFrame(FrameStats stats) => RecordFrame(stats);
