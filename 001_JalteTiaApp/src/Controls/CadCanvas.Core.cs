@@ -170,6 +170,12 @@ public sealed partial class CadCanvas
 
     public IReadOnlyList<Entity> Selection => _selection;
 
+    /// <summary>Redraws the scene after the document changed under it.</summary>
+    public void Refresh() => InvalidateScene();
+
+    /// <summary>Passes a one-line hint to the status handler.</summary>
+    public void SetHint(string text) => _status?.Invoke(text);
+
     public OverlayRenderer Overlay => _overlay;
 
     /// <summary>ZOOMFACTOR: the wheel zoom step, 3 to 100; 60 zooms by 1.25 a notch.</summary>
