@@ -13,7 +13,7 @@ namespace JalteTia.Rendering;
 /// batches in band/order sequence, then point symbols. Layouts draw the paper sheet, the model
 /// through each viewport pane, then the paper-space entities.
 /// </summary>
-public sealed class SceneRenderer : IDisposable
+public sealed partial class SceneRenderer : IDisposable
 {
     private readonly SKPaint _paint = new() { IsAntialias = true };
     private readonly List<RasterTileDraw> _tiles = new();

@@ -1681,7 +1681,9 @@ namespace JalteTia.Editor.Input
 	public enum DynamicDimensions
 	{
 		Polar,
-		Rectangle
+		Rectangle,
+		None,
+		PolarAt
 	}
 	/// <summary>
 	/// Last is 0, so a default DraftingSettingsTab is Last rather than a specific tab.
@@ -1770,7 +1772,12 @@ namespace JalteTia.Editor.Input
 		Text,
 		Point,
 		Corner,
-		Selection
+		Selection,
+		None,
+		Points,
+		Length,
+		Line,
+		Entity
 	}
 	/// <summary>
 	/// Object is 0 and is the default value.
