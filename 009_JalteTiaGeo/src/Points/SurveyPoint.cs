@@ -34,6 +34,14 @@ public sealed record SurveyPoint
     public string Limit { get; set; } = string.Empty;
     public string Source { get; set; } = string.Empty;
     public int Line { get; set; }
+    /// <summary>The point group the point belongs to, empty when none.</summary>
+    public string Group { get; set; } = string.Empty;
+    /// <summary>When the point was brought into the drawing; null when not imported.</summary>
+    public DateTimeOffset? ImportedAt { get; set; }
+
+    /// <summary>A measured value as text with the given decimals (invariant culture); empty when not measured.</summary>
+    public static string Format(double? value, int decimals) =>
+        value?.ToString("F" + decimals, System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
     public IReadOnlyDictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>(StringComparer.Ordinal);
 
     /// <summary>The point code: the first word of the description.</summary>

@@ -27,4 +27,5 @@ public enum MTextBackground
 	None = 0,
 	WindowColor = 1,
 	Color = 2,
+	DrawingBackground = WindowColor,
 }

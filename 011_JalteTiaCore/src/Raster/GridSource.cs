@@ -8,6 +8,8 @@ public enum DemKind
 	Unknown,
 	Surface,
 	Terrain,
+	// Names the Engineering code uses: DTM is the bare-earth terrain, DSM the top surface.
+	Dtm = Terrain, DtmBareEarth = Terrain, Dsm = Surface, DsmElevation = Surface,
 }
 
 /// <summary>

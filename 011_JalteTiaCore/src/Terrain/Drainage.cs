@@ -54,4 +54,6 @@ public enum AccumulationClass
 	Ponding,
 	/// <summary>A receiving slope at the outlet or end of every branch: water that drained away, a basin.</summary>
 	Negligible,
+	// Names the Engineering code uses.
+	Pond = Ponding, Pool = Ponding, Level = Negligible, Trap = Natural,
 }

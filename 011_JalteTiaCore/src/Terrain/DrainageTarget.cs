@@ -15,7 +15,9 @@ public enum DrainageTargetKind
     Natural,
     Edge,
     Larger,
-    Point
+    Point,
+    // Names the Engineering code uses.
+    Ground = Natural, Border = Edge, Coast = Edge, Pond = Larger,
 }
 
 /// <summary>

@@ -8,4 +8,7 @@ public enum TerrainAnalysisKind
 	None,
 	Elevation,
 	Slope,
+	/// <summary>Slope classes of relief (Embrapa table).</summary>
+	Embrapa,
+	Off = None, Soil = Embrapa,
 }

@@ -23,6 +23,11 @@ public sealed record TerrainBreakline
     /// </summary>
     public const string Contour = "curva";
 
+    /// <summary>
+    /// Quebra de pontos soltos (não conta como linha de quebra).
+    /// </summary>
+    public const string PointsKind = "pontos";
+
     public string Name { get; init; } = string.Empty;
 
     /// <summary>

@@ -207,7 +207,7 @@ public static partial class GeoDivision
                 var name = parcel.Pieces.Count > 1
                     ? parcel.Name + ".PARTE" + (piece + 1) + Resources.StringTable.GetString922()
                     : parcel.Name;
-                var part = new Polyline(target, PolylineKind.Light) { IsClosed = true, Color = source.Color,
+                var part = new Polyline(target, PolylineKind.Lightweight) { IsClosed = true, Color = source.Color,
                     LineTypeName = source.LineTypeName, LineWeight = source.LineWeight, Elevation = source.Elevation };
                 part.Vertices.AddRange(parcel.Pieces[piece].Select(v => new PolylineVertex(v.X, v.Y)));
                 part.SetAppData("uc-assistant.plain-piece.v1", new JsonObject

@@ -143,7 +143,7 @@ public static class OrthoInsert
             // Reordering happens inside the same transaction as the add, so one undo removes the
             // card and restores the previous draw order together.
             tr.SetDrawOrder(JalteTia.Editor.Commands.DrawOrderEdit.Reorder(
-                space.DrawOrder(), [image], DrawOrderMove.SendToBottom));
+                space.DrawOrder(), [image], DrawOrderMove.Back));
             tr.Commit();
         }
         return new OrthoInsertResult(image, stored, Lines(a, copy, image), copy, a);

@@ -74,7 +74,7 @@ namespace JalteTia.Assistant.Engineering.SigefParcels
                         "SIGEF file -- a zip, csv or kml from the ribbon's SIGEF tab:", true);
                     // The path may arrive wrapped in quotes, so surrounding whitespace and then
                     // the quotes are removed. A cancelled prompt gives null and ends the command.
-                    var text = typed.Status == PromptStatus.OK
+                    var text = typed.Status == PromptStatus.Ok
                         ? typed.Text?.Trim().Trim('"')
                         : null;
                     if (string.IsNullOrWhiteSpace(text)) return;

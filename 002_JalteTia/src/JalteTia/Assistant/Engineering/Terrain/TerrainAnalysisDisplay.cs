@@ -232,7 +232,7 @@ public static class TerrainAnalysisDisplay
             Hatch swatch = new(layer) { IsSolid = true, PatternName = "SOLID", PatternType = HatchPatternType.Predefined, Color = Color(a.Colors.ElementAtOrDefault(r.Class)) };
             swatch.SetLoops([CurvePath.FromPoints([new Vector3d(x0, y, 0), new Vector3d(x0 + (th * 2), y, 0), new Vector3d(x0 + (th * 2), y - th, 0), new Vector3d(x0, y - th, 0)], true)]);
             block.Entities.Add(swatch);
-            Polyline edge = new(layer, PolylineKind.Light) { IsClosed = true };
+            Polyline edge = new(layer, PolylineKind.Lightweight) { IsClosed = true };
             edge.Vertices.AddRange([new PolylineVertex(new Vector3d(x0, y, 0)), new PolylineVertex(new Vector3d(x0 + (th * 2), y, 0)), new PolylineVertex(new Vector3d(x0 + (th * 2), y - th, 0)), new PolylineVertex(new Vector3d(x0, y - th, 0))]);
             block.Entities.Add(edge);
             block.Entities.Add(new MText(layer, ClassLabel(a, c), new Vector3d(x0 + (th * 3), y, 0), th) { Attachment = MTextAttachment.TopLeft, Style = style });

@@ -60,7 +60,7 @@ public static class TerrainDisplay
         /// <summary>The chain as a polyline on the given layer, at the elevations of its surface.</summary>
         public Polyline ToPolyline(Layer layer)
         {
-            Polyline polyline = new(layer, PolylineKind.Polyline2d) { IsClosed = Closed };
+            Polyline polyline = new(layer, PolylineKind.Polyline2D) { IsClosed = Closed };
             foreach (var (cx, cy) in Points)
             {
                 double z = Model.ElevationAt(cx, cy);
@@ -131,7 +131,7 @@ public static class TerrainDisplay
             var triangleLayer = TerrainContours.GetOrCreateLayer(doc, tr, StringTable.blF(), 8, -3);
             void renderTriangle(SurfacePoint a, SurfacePoint b, SurfacePoint c)
             {
-                var polyline = new Polyline(triangleLayer, PolylineKind.Polyline2d) { IsClosed = true };
+                var polyline = new Polyline(triangleLayer, PolylineKind.Polyline2D) { IsClosed = true };
                 polyline.Vertices.Add(new PolylineVertex(new Vector3d(a.X, a.Y, a.Z)));
                 polyline.Vertices.Add(new PolylineVertex(new Vector3d(b.X, b.Y, b.Z)));
                 polyline.Vertices.Add(new PolylineVertex(new Vector3d(c.X, c.Y, c.Z)));
