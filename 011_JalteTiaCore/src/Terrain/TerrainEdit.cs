@@ -12,6 +12,11 @@ public sealed record TerrainEdit
     /// Troca a diagonal da aresta voltada ao ponto.
     public const string SwapEdge = "trocar-aresta";
 
+    // Names the Engineering edit command uses for the same three operations.
+    public const string OpEnforce = DeletePoint;
+    public const string OpClear = DeleteTriangle;
+    public const string OpUnclear = SwapEdge;
+
     /// Operação: apagar-ponto, apagar-triangulo ou trocar-aresta.
     public required string Op { get; init; }
 

@@ -236,7 +236,7 @@ public static class PointGroups
             // Only entries matching the old name, ignoring case, are replaced. The others stay in
             // their order.
             var Groups = Source.Groups.Select(g => g.Equals(from, StringComparison.OrdinalIgnoreCase) ? to.Trim() : g).ToList();
-            Surface.Insert.SetAppData(TerrainSurfaces.DefinitionRecord, (Surface.Definition with { Points = Source with { Groups = [.. Groups] } }).ToJson());
+            Surface.Insert.SetAppData(TerrainSurfaces.RecordName, (Surface.Definition with { Points = Source with { Groups = [.. Groups] } }).ToJson());
         }
         return Changed;
     }

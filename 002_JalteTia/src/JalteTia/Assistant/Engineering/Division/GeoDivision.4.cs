@@ -206,7 +206,7 @@ public static partial class GeoDivision
         }
 
         string title = GeoGlebas.NewId();
-        double altura = TextMm * global::CadAssistantHandlers.BlockTools.GetDefaultInsertScale(doc) * PaperUnits.UnitsPerMm(doc);
+        double altura = TextMm * Subdivision2.BlockTools.GetDefaultInsertScale(doc) * PaperUnits.UnitsPerMm(doc);
         Layer texto = PointSurvey.EnsureLayer(doc, tr, StringTable.GetCachedString12573(), 4);
         foreach ((GeoState gleba, int indice) in glebas.Select((g, i) => (g, i)))
         {

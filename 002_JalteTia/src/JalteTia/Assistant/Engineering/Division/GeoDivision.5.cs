@@ -58,7 +58,7 @@ public static partial class GeoDivision
         tr0.Erase(new System.Collections.ObjectModel.ReadOnlyCollection<Entity>(stale));
 
         var layer = PointSurvey.EnsureLayer(d, tr, AreaLayerService.Name, 7);
-        var text = TextMm * CadAssistantHandlers.BlockTools.GetDefaultInsertScale(d) * PaperUnits.UnitsPerMm(d);
+        var text = TextMm * Subdivision2.BlockTools.GetDefaultInsertScale(d) * PaperUnits.UnitsPerMm(d);
         var box = BoundingBox3d.FromPoints(table.Root.Matrix.Vertices.Select(v => v.Point));
         // The table starts eight text heights to the right of the outline's bounding box, level
         // with its top edge.

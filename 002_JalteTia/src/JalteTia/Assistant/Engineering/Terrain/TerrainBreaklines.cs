@@ -147,7 +147,7 @@ public static TerrainBreakline? BreaklineOf(Entity e, string name, string? kind 
     var b = new TerrainBreakline
     {
         Name = name,
-        Kind = kind ?? (HasElevation(chain) ? BreaklineKinds.ByElevation : BreaklineKinds.HardLine),
+        Kind = kind ?? (HasElevation(chain) ? TerrainBreakline.Standard : TerrainBreakline.Proximity),
         Closed = closed,
         Handle = Hex(e),
         Vertices = [.. chain.SelectMany(p => new[] { p.X, p.Y, p.Z })],
@@ -174,15 +174,15 @@ public static TerrainBoundary? BoundaryOf(Entity e, string name, string kind)
 
 public static string KindLabel(TerrainBreakline b) => b.Kind switch
 {
-    BreaklineKinds.HardLine => "hard break",
-    BreaklineKinds.StructureLine => "structure",
+    TerrainBreakline.Proximity => "hard break",
+    TerrainBreakline.Contour => "structure",
     _ => "by its own elevation",
 };
 
 public static string KindLabel(TerrainBoundary b) => b.Kind switch
 {
-    BoundaryKinds.Exterior => BoundaryKinds.Exterior,
-    BoundaryKinds.Donut => BoundaryKinds.Donut,
+    TerrainBoundary.Outer => TerrainBoundary.Outer,
+    TerrainBoundary.Hide => TerrainBoundary.Hide,
     _ => "limit",
 };
 

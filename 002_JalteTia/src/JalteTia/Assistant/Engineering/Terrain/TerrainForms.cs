@@ -366,6 +366,9 @@ public static class TerrainForms
     }
 
     /// <summary>Abas do formulário da superfície (editar).</summary>
+    /// <summary>Command names of the surface options and surface edit commands.</summary>
+    public const string SurfaceOptionsName = "SURFACEOPTIONS", SurfaceEditName = "SURFACEEDIT";
+
     public const string TabInfo = "info";
     public const string TabDefinition = "definicao";
     public const string TabContours = "curvas";

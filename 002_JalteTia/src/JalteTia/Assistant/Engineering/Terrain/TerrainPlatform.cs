@@ -363,7 +363,7 @@ namespace JalteTia.Assistant.Engineering.Terrain
             // Block entities get handles here because they are added to the block rather than
             // through the transaction.
             foreach (Entity e in block.Entities) e.Handle = d.AllocateHandle();
-            CadAssistantHandlers.ToolCatalog3.AddNamedItem(tr, d.Blocks, block);
+            Subdivision2.ToolCatalog3.AddNamedItem(tr, d.Blocks, block);
 
             var sheet = new Insert(PointSurvey.EnsureLayer(d, tr, TextLayer, 7), block, Vector3d.Zero);
             Mark(sheet, key);

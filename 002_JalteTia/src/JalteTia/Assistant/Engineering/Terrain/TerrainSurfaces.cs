@@ -79,7 +79,7 @@ public static partial class TerrainSurfaces
 	/// A surface name nothing here has taken: <paramref name="wanted"/> if free, else a
 	/// numbered variant of it.
 	/// </summary>
-	public static string UniqueName(Document d, string wanted)
+	public static string UniqueName(Document d, string wanted = null)
 	{
 		var used = All(d).Select(s => s.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 		if (!string.IsNullOrWhiteSpace(wanted) && !used.Contains(wanted.Trim()))
@@ -126,7 +126,7 @@ public static partial class TerrainSurfaces
 		var groups = source.Groups.Select(g => g.Trim()).Where(g => g.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
 		// No groups, or the all-points group, lets every survey point block through; compact
 		// groups are read only when some group is named.
-		bool everyGroup = groups.Count == 0 || groups.Contains(PointGroups.AllPoints);
+		bool everyGroup = groups.Count == 0 || groups.Contains(PointGroups.AllName);
 		var points = new List<SurfacePoint>();
 		if (groups.Count > 0)
 		{
@@ -429,7 +429,7 @@ public static partial class TerrainSurfaces
 		// Each block gets a fresh GUID-based name, so a rebuild never overwrites the block the
 		// insert still shows until it is swapped in.
 		var block = new BlockDefinition(StringTable.SurfaceBlockPrefix() + Guid.NewGuid().ToString(StringTable.GuidFormat())[..12]) { Description = StringTable.SurfaceBlockDescription() + def.Name };
-		global::CadAssistantHandlers.ToolCatalog3.AddNamedItem(tr, d.Blocks, block);
+		Subdivision2.ToolCatalog3.AddNamedItem(tr, d.Blocks, block);
 		var insert = new Insert(layer, block, Vector3d.Zero);
 		insert.SetAppData(RecordName, def.ToJson());
 		SetEmbedded(insert, packed);
@@ -556,7 +556,7 @@ public static partial class TerrainSurfaces
 			e.Handle = d.AllocateHandle();
 		}
 		TerrainProfiles.SanitizeBlockText(plan.Block);
-		global::CadAssistantHandlers.ToolCatalog3.AddNamedItem(tr, d.Blocks, plan.Block);
+		Subdivision2.ToolCatalog3.AddNamedItem(tr, d.Blocks, plan.Block);
 		tr.Modify(insert, d.ModelSpace);
 		insert.Block = plan.Block;
 		insert.SetAppData(RecordName, plan.Definition.ToJson());
