@@ -20,6 +20,9 @@ public static class OrthoInsert
     public const string UndoName = "MAPIINSERT";
     public const string CopyFolderName = "Ortofotos reprojetadas";
 
+    /// <summary>App-data key under which an inserted image carries its acquisition (attribution).</summary>
+    public static string AppDataKey => StringTable.GetCachedString12295();
+
     /// <summary>Reads the image and plans its placement against the drawing's
     /// georeference. Nothing here touches the document.</summary>
     public static OrthoAnalysis Analyze(string path, JalteTia.Core.Model.Document doc)
@@ -125,7 +128,7 @@ public static class OrthoInsert
         else
         {
             inPath = info.Path; w = info.Width; h = info.Height;
-            ip = plan.InsertPoint; u = plan.U; v = plan.V;
+            ip = plan.InsertPoint; u = plan.PixelXAxis; v = plan.PixelYAxis;
         }
         // A current layer name that no longer resolves falls back to the default layer, so the
         // card is always placed on some layer.
@@ -134,7 +137,7 @@ public static class OrthoInsert
         var image = new RasterImage(layer, stored, ip, u, v, w, h);
         // Attribution is set before the transaction so the image is committed with it in a single
         // undo step.
-        image.SetAppData(StringTable.GetCachedString12295(), Attribution(a, copy).ToJsonString());
+        image.SetAppData(AppDataKey, Attribution(a, copy).ToJsonString());
 
         using (var tr = doc.StartTransaction(undoName))
         {
