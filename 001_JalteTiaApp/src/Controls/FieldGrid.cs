@@ -12,7 +12,7 @@ namespace JalteTia.App.Controls;
 /// per rad när columns ≥ 4. Breda fält och AddFull spänner över hela raden. Piktogrammet
 /// signalerar fältets typ; etikettkolumnerna delar bredd via SharedSizeGroup.
 /// </summary>
-public sealed class FieldGrid : Grid
+public sealed class FieldGrid : Grid, System.Collections.IEnumerable
 {
 	public const double RowHeight = 22;
 	public const double PictogramWidth = 20;
@@ -21,6 +21,9 @@ public sealed class FieldGrid : Grid
 	const string SharedGroup = "fieldGridLabel";
 	readonly int fPairs; readonly bool fPictograms;
 	int fRow = -1, fCol;
+
+	// Lets dialogs fill the grid with a collection initializer of Add pairs.
+	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => Children.GetEnumerator();
 
 	public FieldGrid(int columns = 2, bool pictograms = true, double labelMinWidth = 0)
 	{

@@ -573,7 +573,7 @@ public sealed class MapView : Control
         var atty = Math.Min( s.Y - (pequeno ? 0 : 10), att == null ? double.MaxValue : box.Y );
         this.AttributionRect = new Rect( s.X - mb, atty, bounds.Width - (s.X - mb), bounds.Height - atty );
         this.LogoRect = s;
-        this.LogoOnDark = withText && this.Kind != MapKind.Street;
+        this.LogoOnDark = withText && this.Kind != MapKind.Road;
         if(pequeno)
         {
             FormattedText txt = this.CreateText(
@@ -668,7 +668,7 @@ public sealed class MapView : Control
     Rect? selectionBox;
     Point? boxStart;
     bool dragged;
-    MapKind kind = MapKind.Street;
+    MapKind kind = MapKind.Road;
     int zoom = 19;
     (double Lat, double Lon) center = (0, 0);
     (double Lat, double Lon)? marker;

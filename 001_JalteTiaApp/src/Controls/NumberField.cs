@@ -17,7 +17,7 @@ using Cryptography.Anatomy;
 /// <see cref="TryCommit"/>, Enter, the spin buttons, the arrow keys or the mouse
 /// wheel. Text that is not a number is replaced by the committed value again.
 /// </summary>
-public sealed class NumberField : Border
+public sealed partial class NumberField : Border
 {
     // Culture used to display the value.
     private static readonly CultureInfo Culture = CultureInfo.GetCultureInfo(Uoi.bR());

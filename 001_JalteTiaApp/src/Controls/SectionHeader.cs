@@ -28,7 +28,7 @@ public sealed class SectionHeader : StackPanel
 		Name = "section." + key;
 		var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { fCaret } };
 		if (icon != null) head.Children.Add(new Icon { Kind = icon, VerticalAlignment = VerticalAlignment.Center });
-		head.Children.Add(new TextBlock { Text = title.ToUpper(CultureInfo.GetCultureInfo(Theme.Culture)), FontWeight = Avalonia.Media.FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center });
+		head.Children.Add(new TextBlock { Text = title.ToUpper(CultureInfo.CurrentUICulture), FontWeight = Avalonia.Media.FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center });
 		Avalonia.Controls.Controls controls;
 		var bar = fBar = new Border { Name = "secBar." + key, Classes = { "secBar", "secHead" }, Height = BarHeight, Padding = new Avalonia.Thickness(6, 0), Child = head, Cursor = new Cursor(StandardCursorType.Hand) };
 		// Only a left press toggles; it is marked handled so that one press is never processed

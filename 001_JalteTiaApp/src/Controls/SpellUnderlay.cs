@@ -25,7 +25,7 @@ public sealed class SpellUnderlay : Control
     public override void Render(DrawingContext context)
     {
         if (m_ranges.Count == 0) return;
-        IBrush b = TryFindResource("MtextSpellBrush", ActualThemeVariant, out object? r) && r is IBrush br
+        IBrush b = this.TryFindResource("MtextSpellBrush", ActualThemeVariant, out object? r) && r is IBrush br
             ? br : Brushes.Transparent;
         var pen = new Pen(b, 1);
         foreach (Rect r2 in m_ranges)

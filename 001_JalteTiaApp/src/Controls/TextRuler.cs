@@ -111,5 +111,5 @@ public sealed class TextRuler : Control
     /// of throwing.
     /// </summary>
     private IBrush Brush(string key) =>
-        TryFindResource(key, ActualThemeVariant, out object? r) && r is IBrush b ? b : Brushes.Transparent;
+        this.TryFindResource(key, ActualThemeVariant, out object? r) && r is IBrush b ? b : Brushes.Transparent;
 }

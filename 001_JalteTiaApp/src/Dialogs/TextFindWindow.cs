@@ -49,8 +49,8 @@ public sealed class TextFindWindow : UmbrellaWindow
             Spacing = 6,
             Children =
             {
-                PageSetupWindow.Pair("Find", FindText),
-                PageSetupWindow.Pair("Replace", ReplaceText),
+                PageSetupWindow.LabeledRow("Find", FindText),
+                PageSetupWindow.LabeledRow("Replace", ReplaceText),
                 MatchCase,
                 WholeWords,
                 Status,
