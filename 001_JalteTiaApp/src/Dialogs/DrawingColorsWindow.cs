@@ -34,7 +34,7 @@ public sealed class DrawingColorsWindow : UmbrellaWindow {
     public WindowColorScheme Scheme => _scheme;
     public string CurrentContext =>
         (_contextList.SelectedItem as ListBoxItem)?.Tag as string
-        ?? WindowColorScheme.ModelSpace;
+        ?? WindowColorScheme.Model2D;
     public WindowColorElement CurrentElement {
         get {
             var context = WindowColorScheme.FindContext(CurrentContext);
@@ -46,7 +46,7 @@ public sealed class DrawingColorsWindow : UmbrellaWindow {
                 : null;
         }
     }
-    public DrawingColorsWindow() : this(new WindowColorScheme(), WindowColorScheme.ModelSpace) { }
+    public DrawingColorsWindow() : this(new WindowColorScheme(), WindowColorScheme.Model2D) { }
     public DrawingColorsWindow(WindowColorScheme scheme,
                                string context = "model2d") {
         // The caller's scheme is cloned so edits here never reach it; OK hands out a second clone,
@@ -162,8 +162,8 @@ public sealed class DrawingColorsWindow : UmbrellaWindow {
         _elementList.SelectedIndex = 0;
         var key = context?.Key;
         // The XYZ tint checkbox is only usable in model space and the semantic layout context.
-        _tintXyz.IsEnabled = key == WindowColorScheme.ModelSpace
-            || key == WindowColorContext.SemanticLayout;
+        _tintXyz.IsEnabled = key == WindowColorScheme.Model2D
+            || key == WindowColorScheme.Layout;
         UpdatePreview();
     }
     private void LoadElement() {
@@ -198,11 +198,11 @@ public sealed class DrawingColorsWindow : UmbrellaWindow {
     private void UpdatePreview() {
         // The whole canvas is rebuilt on every change rather than updated in place.
         var canvas = new Canvas { Width = PreviewWidth, Height = PreviewHeight };
-        var background = Avalonia(WindowColorElement.ScreenBackground);
+        var background = Avalonia(WindowColorScheme.Background);
         Rect(canvas, 0, 0, PreviewWidth, PreviewHeight, background);
         // Sheet context only previews paper-coloured text on the background; the grid, grips and
         // other samples are skipped.
-        if (CurrentContext == WindowColorScheme.Sheet) {
+        if (CurrentContext == WindowColorScheme.CommandLine) {
             var paper = Avalonia(WindowColorScheme.Paper);
             Text(canvas, "サンプル文字 1", 12, 14, paper, 12);
             Text(canvas, "サンプル文字 2", 12, 34, paper, 12);
@@ -216,31 +216,31 @@ public sealed class DrawingColorsWindow : UmbrellaWindow {
                     0.587 * background.G +
                     0.114 * background.B < 128;
         var primaryStroke = dark ? Colors.White : Colors.Black;
-        if (Has(WindowColorElement.PaperOutline)) {
-            Rect(canvas, 46, 18, 300, 116, Has(WindowColorElement.Shadow) ? Avalonia(WindowColorElement.Shadow) : Colors.Black);
-            Rect(canvas, 40, 12, 300, 116, Avalonia(WindowColorElement.PaperOutline));
-            if (Has(WindowColorElement.Background))
-                Rect(canvas, 50, 22, 280, 96, null, Avalonia(WindowColorElement.Background), true);
+        if (Has(WindowColorScheme.Paper)) {
+            Rect(canvas, 46, 18, 300, 116, Has(WindowColorScheme.PaperShadow) ? Avalonia(WindowColorScheme.PaperShadow) : Colors.Black);
+            Rect(canvas, 40, 12, 300, 116, Avalonia(WindowColorScheme.Paper));
+            if (Has(WindowColorScheme.PrintableArea))
+                Rect(canvas, 50, 22, 280, 96, null, Avalonia(WindowColorScheme.PrintableArea), true);
             // Inside a paper outline the samples sit on the paper, so the stroke is forced to
             // black whatever the screen background is.
             primaryStroke = Colors.Black;
         }
-        if (Has(WindowColorElement.Grid)) {
+        if (Has(WindowColorScheme.GridMinor)) {
             // Vertical grid lines every 12 px from x=10. The line at x=70 is the Y axis (tint
             // component 1), and every fifth line (x=10, 70, 130…) is major; the axis test comes
             // first, so x=70 shows as axis, not major.
             for (double x = 10; x < PreviewWidth; x += 12)
                 Line(canvas, x, 0, x, PreviewHeight,
-                    Math.Abs(x - 70) < 1 ? Axis(WindowColorElement.GridAxis, 1) :
-                    (int)((x - 10) / 12) % 5 == 0 ? Avalonia(WindowColorElement.GridMajor) :
-                    Avalonia(WindowColorElement.Grid));
+                    Math.Abs(x - 70) < 1 ? Axis(WindowColorScheme.GridAxis, 1) :
+                    (int)((x - 10) / 12) % 5 == 0 ? Avalonia(WindowColorScheme.GridMajor) :
+                    Avalonia(WindowColorScheme.GridMinor));
             // Horizontal lines every 12 px from y=6. The line at y=114 is the X axis (tint
             // component 0); major lines fall at y=6, 66, 126.
             for (double y = 6; y < PreviewHeight; y += 12)
                 Line(canvas, 0, y, PreviewWidth, y,
-                    Math.Abs(y - 114) < 1 ? Axis(WindowColorElement.GridAxis, 0) :
-                    (int)((y - 6) / 12) % 5 == 0 ? Avalonia(WindowColorElement.GridMajor) :
-                    Avalonia(WindowColorElement.Grid));
+                    Math.Abs(y - 114) < 1 ? Axis(WindowColorScheme.GridAxis, 0) :
+                    (int)((y - 6) / 12) % 5 == 0 ? Avalonia(WindowColorScheme.GridMajor) :
+                    Avalonia(WindowColorScheme.GridMinor));
         }
         Rect(canvas, 110, 40, 120, 64, null, primaryStroke);
         var cursor = new Ellipse { Width = 50, Height = 50, Stroke = new SolidColorBrush(primaryStroke),
@@ -248,37 +248,37 @@ public sealed class DrawingColorsWindow : UmbrellaWindow {
         Canvas.SetLeft(cursor, 250);
         Canvas.SetTop(cursor, 47);
         canvas.Children.Add(cursor);
-        if (Has(WindowColorElement.GripBase)) {
-            Rect(canvas, 106, 36, 8, 8, Avalonia(WindowColorElement.GripBase));
-            Rect(canvas, 226, 36, 8, 8, Avalonia(WindowColorElement.GripEnd));
-            Rect(canvas, 106, 100, 8, 8, Avalonia(WindowColorElement.GripMid));
+        if (Has(WindowColorScheme.GripCold)) {
+            Rect(canvas, 106, 36, 8, 8, Avalonia(WindowColorScheme.GripCold));
+            Rect(canvas, 226, 36, 8, 8, Avalonia(WindowColorScheme.GripHot));
+            Rect(canvas, 106, 100, 8, 8, Avalonia(WindowColorScheme.GripHover));
             // The fourth corner reuses the base grip colour; only three grip colours are sampled.
-            Rect(canvas, 226, 100, 8, 8, Avalonia(WindowColorElement.GripBase));
+            Rect(canvas, 226, 100, 8, 8, Avalonia(WindowColorScheme.GripCold));
         }
-        if (Has(WindowColorElement.Osnap)) {
-            var layer = Avalonia(WindowColorElement.Osnap);
+        if (Has(WindowColorScheme.WindowSelection)) {
+            var layer = Avalonia(WindowColorScheme.WindowSelection);
             // The fill is the layer colour at alpha 64 and the border is lightened, so both sample
             // boxes stay visible on dark and light backgrounds.
             Rect(canvas, 380, 20, 90, 50, Color.FromArgb(64, layer.R, layer.G, layer.B), Adjust(layer));
-            var other = Avalonia(WindowColorElement.OsnapXref);
+            var other = Avalonia(WindowColorScheme.CrossingSelection);
             Rect(canvas, 480, 20, 90, 50, Color.FromArgb(64, other.R, other.G, other.B), Adjust(other), true);
         }
-        if (Has(WindowColorElement.InlineProperty)) {
-            var inlineColor = Avalonia(WindowColorElement.InlineProperty);
+        if (Has(WindowColorScheme.AutoSnap)) {
+            var inlineColor = Avalonia(WindowColorScheme.AutoSnap);
             Rect(canvas, 224, 98, 12, 12, null, inlineColor, false, 2);
-            Line(canvas, 236, 104, 420, 104, Has(WindowColorElement.CoordinateSegment) ?
-                Avalonia(WindowColorElement.CoordinateSegment) : inlineColor, true);
+            Line(canvas, 236, 104, 420, 104, Has(WindowColorScheme.AutoTrack) ?
+                Avalonia(WindowColorScheme.AutoTrack) : inlineColor, true);
         }
-        if (Has(WindowColorElement.Coordinate)) {
-            Rect(canvas, 430, 96, 120, 18, Avalonia(WindowColorElement.Coordinate), Avalonia(WindowColorElement.CoordinateBackground));
-            Text(canvas, "123,456", 436, 97, Avalonia(WindowColorElement.CoordinateText), 11);
+        if (Has(WindowColorScheme.TipBackground)) {
+            Rect(canvas, 430, 96, 120, 18, Avalonia(WindowColorScheme.TipBackground), Avalonia(WindowColorScheme.TipBorder));
+            Text(canvas, "123,456", 436, 97, Avalonia(WindowColorScheme.TipText), 11);
         }
-        if (Has(WindowColorElement.Crosshair)) {
-            var crosshair = _scheme.Get(CurrentContext, WindowColorElement.Crosshair);
+        if (Has(WindowColorScheme.Crosshair)) {
+            var crosshair = _scheme.Get(CurrentContext, WindowColorScheme.Crosshair);
             // ACI 7 follows the background contrast, so it uses the same black or white stroke as
             // the other samples.
             var cross = crosshair.IsAci && crosshair.Aci == 7 ? primaryStroke :
-                Avalonia(WindowColorElement.Crosshair);
+                Avalonia(WindowColorScheme.Crosshair);
             double x = 420, y = 104;
             // With tinting on, the horizontal arm uses the X tint and the vertical arm the Y tint,
             // matching the grid axes.
