@@ -598,7 +598,7 @@ internal static class LayoutCommands
         if (context.Args.Bool("frame", true))
         {
             Layer frameLayer = StockLayer(document, transaction, StringTable.GetString2724(), 7);
-            Polyline border = new Polyline(frameLayer, PolylineKind.Light) { IsClosed = true, LineWeight = new LineWeight(50) };
+            Polyline border = new Polyline(frameLayer, PolylineKind.Lightweight) { IsClosed = true, LineWeight = new LineWeight(50) };
             border.Vertices.AddRange([
                 new PolylineVertex(new Vector3d(sheet.MinX + 25, sheet.MinY + frame, 0), 0, 0, 0),
                 new PolylineVertex(new Vector3d(sheet.MaxX - frame, sheet.MinY + frame, 0), 0, 0, 0),

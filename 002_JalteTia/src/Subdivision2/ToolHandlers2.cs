@@ -92,7 +92,7 @@ namespace Subdivision2
                     int slot = index;
                     JalteTia.Core.Entities.PolylineVertex polylineVertex = polyline.Vertices[index];
                     // Z is forced to 0 because only 2D polylines reach this point.
-                    polylineVertex.Location = new JalteTia.Core.Geometry.Vector3d(point.X, point.Y, 0.0);
+                    polylineVertex = polylineVertex with { Location = new JalteTia.Core.Geometry.Vector3d(point.X, point.Y, 0.0) };
                     vertices[slot] = polylineVertex;
                 }
                 else if (operation == Localization.StringTable.rZ())
