@@ -26,3 +26,4 @@ namespace Cryptography.Anatomy { }
 namespace JalteTia.Core.Commands { }
 namespace JalteTia.Core.Layers { }
 namespace JalteTia.Core.Edit { }
+namespace PI.Localization { }

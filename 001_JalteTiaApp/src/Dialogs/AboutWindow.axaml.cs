@@ -35,7 +35,7 @@ public sealed class AboutWindow : UmbrellaWindow
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
         // F1 opens the manual page on limitations, not a page about this dialog.
-        HelpCommand = new AnyCommand(() => AppServices.OpenManual("Limitations.md"));
+        HelpSection = "Limitations.md";
 
         var produto = new TextBlock
         {
