@@ -106,7 +106,7 @@ public sealed class PersonSuggest
         {
             List<string> lines = new();
             lines.AddRange(Hits.Select(CadastroPeople.Describe));
-            return new ListToReadOnly<string>(lines);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<string>(lines);
         }
     }
 
