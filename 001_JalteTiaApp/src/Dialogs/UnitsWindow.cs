@@ -207,7 +207,7 @@ public sealed class UnitsWindow : UmbrellaWindow
     /// Any unselected combo (-1) is clamped to 0 before the result is normalized. The angle base
     /// goes back to radians, so 90 becomes π/2.
     /// </summary>
-    public DrawingUnitSettings Build() => new(
+    public DrawingUnitSettings Build() => new DrawingUnitSettings(
         Math.Max(_linearFmt.SelectedIndex, 0) + 1,
         Math.Max(_linearPrec.SelectedIndex, 0),
         Math.Max(_angularFmt.SelectedIndex, 0),

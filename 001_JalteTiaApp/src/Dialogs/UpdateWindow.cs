@@ -35,7 +35,7 @@ public sealed class UpdateWindow : UmbrellaWindow
         // Long release notes scroll inside a 220-pixel box instead of growing the height-sized
         // window.
         _notesHost = new ScrollViewer { MaxHeight = 220, Content = new Border { Padding = new Thickness(10, 8), CornerRadius = new CornerRadius(4), Child = _notesText } };
-        ((Border)_notesHost.Content!).Bind(Border.BackgroundProperty, GetResourceObservable("UmbrellaAltSurfaceBrush"));
+        ((Border)_notesHost.Content!).Bind(Border.BackgroundProperty, this.GetResourceObservable("UmbrellaAltSurfaceBrush"));
         // Without a check delegate the button stays visible but disabled, and OnCheckClick returns
         // early as a second guard.
         _checkButton.IsEnabled = check is not null;
