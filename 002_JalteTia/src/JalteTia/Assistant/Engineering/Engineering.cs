@@ -138,7 +138,7 @@ public sealed class DocxValue
     {
         // Wraps the text in exactly one block, so a text value always has a single paragraph; the
         // id rides on that block, not on the value.
-        return new DocxValue() { Blocks = new SingleSequence<DocxBlock>(new DocxBlock(text, id)) };
+        return new DocxValue() { Blocks = new[] { new DocxBlock(text, id) } };
     }
 
     private readonly byte[]? image;

@@ -37,7 +37,7 @@ public sealed class ReurbDocRequest
     /// <summary>Exporta também o DWG de cada planta de lote (além do PDF).</summary>
     public bool LotDwg { get; init; }
     /// <summary>Opções do conjunto de DWGs das plantas de lote.</summary>
-    public PlanDwgOptions Dwg { get; init; } = new(Colegio.Defaults());
+    public PlanDwgOptions Dwg { get; init; } = new();
     /// <summary>Inclui a tabela de ocupantes dentro do memorial quando não for exportado à parte.</summary>
     public bool OccupantInMemorial { get; init; } = true;
     /// <summary>
