@@ -86,6 +86,30 @@ public interface IEditorUi
     Task<HatchDialogResult?> ShowHatchDialogAsync(HatchDialogState state) =>
         Task.FromResult<HatchDialogResult?>(null);
 
+    bool HasLotStyleDialog => false;
+
+    Task<string?> ShowLotStyleDialogAsync(string styleJson, int lots) => Task.FromResult<string?>(null);
+
+    bool HasReurbConfrontantsDialog => false;
+
+    Task<bool> ShowReurbConfrontantsAsync(ulong? lotHandle, bool perimeter) => Task.FromResult(false);
+
+    bool HasUrbanConfrontantsDialog => false;
+
+    Task<bool> ShowUrbanConfrontantsAsync(string propertyId) => Task.FromResult(false);
+
+    bool HasReurbNoticesDialog => false;
+
+    Task<bool> ShowReurbNoticesAsync() => Task.FromResult(false);
+
+    bool HasReurbLabelStyleDialog => false;
+
+    Task<bool> ShowReurbLabelStyleAsync() => Task.FromResult(false);
+
+    bool HasReurbContourDialog => false;
+
+    Task<bool> ShowReurbContourAsync() => Task.FromResult(false);
+
     bool HasLineTypeDialog => false;
 
     Task<LineTypeDialogResult?> ShowLineTypeDialogAsync(

@@ -356,79 +356,79 @@ public static class CompanyProfile
         string name = key.Trim().ToLowerInvariant();
         if (name == Localization.StringTable.lT() || name == Localization.StringTable.aYX())
         {
-            return new SingleSequence<string>(Localization.StringTable.aAO());
+            return new[] { Localization.StringTable.aAO() };
         }
         if (name == Localization.StringTable.aYx() || name == Localization.StringTable.aVf())
         {
-            return new SingleSequence<string>(Localization.StringTable.ayF());
+            return new[] { Localization.StringTable.ayF() };
         }
         if (name == Localization.StringTable.qV())
         {
-            return new SingleSequence<string>(Localization.StringTable.ayf());
+            return new[] { Localization.StringTable.ayf() };
         }
         if (name == Localization.StringTable.aev())
         {
-            return new SingleSequence<string>(Localization.StringTable.ayG());
+            return new[] { Localization.StringTable.ayG() };
         }
         if (name == Localization.StringTable.kI())
         {
-            return new SingleSequence<string>(Localization.StringTable.ayg());
+            return new[] { Localization.StringTable.ayg() };
         }
         if (name == Localization.StringTable.aYZ())
         {
-            return new SingleSequence<string>(Localization.StringTable.ayH());
+            return new[] { Localization.StringTable.ayH() };
         }
         if (name == Localization.StringTable.aYY() || name == Localization.StringTable.ayA())
         {
-            return new SingleSequence<string>(Localization.StringTable.ayh());
+            return new[] { Localization.StringTable.ayh() };
         }
         if (name == Localization.StringTable.qv())
         {
-            return new SingleSequence<string>(Localization.StringTable.ayI());
+            return new[] { Localization.StringTable.ayI() };
         }
         if (name == Localization.StringTable.aYW())
         {
-            return new SingleSequence<string>(Localization.StringTable.ayi());
+            return new[] { Localization.StringTable.ayi() };
         }
         if (name == Localization.StringTable.aya() || name == Localization.StringTable.ayb())
         {
-            return new SingleSequence<string>(Localization.StringTable.qp());
+            return new[] { Localization.StringTable.qp() };
         }
         if (name == Localization.StringTable.ayC() || name == Localization.StringTable.ayc())
         {
-            return new SingleSequence<string>(Localization.StringTable.qR());
+            return new[] { Localization.StringTable.qR() };
         }
         if (name == Localization.StringTable.ayB())
         {
-            return new SingleSequence<string>(Localization.StringTable.axT());
+            return new[] { Localization.StringTable.axT() };
         }
         if (name == Localization.StringTable.aYz())
         {
-            return new SingleSequence<string>(Localization.StringTable.axU());
+            return new[] { Localization.StringTable.axU() };
         }
         if (name == Localization.StringTable.aYy() || name == Localization.StringTable.aIj() || name == Localization.StringTable.ayD())
         {
-            return new SingleSequence<string>(Localization.StringTable.aIK());
+            return new[] { Localization.StringTable.aIK() };
         }
         if (name == Localization.StringTable.ayE())
         {
-            return new SingleSequence<string>(Localization.StringTable.axv());
+            return new[] { Localization.StringTable.axv() };
         }
         if (name == Localization.StringTable.aye())
         {
-            return new SingleSequence<string>(Localization.StringTable.axw());
+            return new[] { Localization.StringTable.axw() };
         }
         if (name == Localization.StringTable.ayd())
         {
-            return new SingleSequence<string>(Localization.StringTable.axx());
+            return new[] { Localization.StringTable.axx() };
         }
         if (name == Localization.StringTable.aYl())
         {
-            return new SingleSequence<string>(Localization.StringTable.aYM());
+            return new[] { Localization.StringTable.aYM() };
         }
         if (name == Localization.StringTable.aIT())
         {
-            return new SingleSequence<string>(Localization.StringTable.aYk());
+            return new[] { Localization.StringTable.aYk() };
         }
         // This one key feeds every picture tag at once.
         if (name == Localization.StringTable.aYw())

@@ -263,7 +263,7 @@ public static partial class GeoSheet
                     List<GeoSheetTable> placed = [];
                     // The free space is the area minus the drawing rectangle, inflated so a gap
                     // stays around the drawing.
-                    List<Rect2d> free = SubtractRects(new SingleSequence<Rect2d>(left), new SingleSequence<Rect2d>(InflateRect(possible)));
+                    List<Rect2d> free = SubtractRects(new[] { left }, new[] { InflateRect(possible) });
                     foreach (IGrouping<string, PartPlacement> block in SplitTableParts(tables, maxRows).GroupBy(DelegateCache.Instance.GetSpecNeedId))
                     {
                         List<PartPlacement> items = block.ToList();
@@ -285,7 +285,7 @@ public static partial class GeoSheet
                             x += item.Width + GapMm;
                         }
                         // Removes the used rectangle, inflated, so the next block keeps its gap.
-                        free = SubtractRects(free, new SingleSequence<Rect2d>(InflateRect(rect)));
+                        free = SubtractRects(free, new[] { InflateRect(rect) });
                     }
                     if (placed.Count > 0)
                     {

@@ -445,8 +445,8 @@ public static partial class ReurbPlans
                         new StampField(StringTable.Cfp(),
                             ReurbMemorial.Meters(memorial.Perimeter), 1f),
                     }),
-                    new SingleSequence<StampField>(
-                        new StampField(StringTable.bHL(), memorial.System, 1f)),
+                    new[] { 
+                        new StampField(StringTable.bHL(), memorial.System, 1f) },
                     new System.Collections.ObjectModel.ReadOnlyCollection<StampField>(new[] {
                         new StampField(StringTable.CfQ(), StringTable.Cfq(), 2.45f),
                         new StampField(StringTable.GetString237(),
