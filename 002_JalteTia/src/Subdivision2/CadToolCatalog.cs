@@ -225,7 +225,7 @@ internal static class CadToolCatalog
                 if (clash is not null) throw new ToolArgumentException(clash);
                 // Renaming has already been applied, so only the undo and redo actions are
                 // recorded here. A name clash throws before anything is recorded.
-                t.Record(() => k.Document.RenameLayer(former, oldName), () => k.Document.RenameLayer(former, newName), isModification: true);
+                t.Record(() => k.Document.RenameLayer(former, oldName), () => k.Document.RenameLayer(former, newName), regenerate: true);
                 message = $"Renamed layer {oldName} to {newName}";
                 break;
             // Delete captures the layer itself; undo re-adds it.
@@ -236,7 +236,7 @@ internal static class CadToolCatalog
                 k.Document.DeleteLayer(doomed);
                 // Undo re-adds the same Layer instance, so entities and other references to it
                 // stay valid.
-                t.Record(() => k.Document.Layers.Add(doomed), () => k.Document.DeleteLayer(doomed), isModification: true);
+                t.Record(() => k.Document.Layers.Add(doomed), () => k.Document.DeleteLayer(doomed), regenerate: true);
                 message = $"Deleted layer {doomed.Name}";
                 break;
             case "merge":
@@ -268,7 +268,7 @@ internal static class CadToolCatalog
                     // from the deleted list.
                     if (k.Document.CannotDeleteLayer(L, null) == null && k.Document.DeleteLayer(L) == null)
                     {
-                        t.Record(() => k.Document.Layers.Add(L), () => k.Document.DeleteLayer(L), isModification: true);
+                        t.Record(() => k.Document.Layers.Add(L), () => k.Document.DeleteLayer(L), regenerate: true);
                         deleted.Add(L.Name);
                     }
                 }
@@ -291,7 +291,7 @@ internal static class CadToolCatalog
                     if (L.IsOn == on) continue;
                     bool was = L.IsOn;
                     L.IsOn = on;
-                    t.Record(() => L.IsOn = was, () => L.IsOn = on, isModification: true);
+                    t.Record(() => L.IsOn = was, () => L.IsOn = on, regenerate: true);
                     changed++;
                 }
                 // The current layer must stay visible, so it moves to the first kept layer. This
@@ -316,19 +316,19 @@ internal static class CadToolCatalog
                 foreach (Layer L in Layers(k))
                 {
                     var was = L.LineWeight; L.LineWeight = lw;
-                    t.Record(() => L.LineWeight = was, () => L.LineWeight = lw, isModification: true);
+                    t.Record(() => L.LineWeight = was, () => L.LineWeight = lw, regenerate: true);
                 }
                 message = $"Set line weight {weight.ToString("0.##", CultureInfo.InvariantCulture)}mm";
                 break;
             }
             case "set_plot":
             {
-                bool on = k.Args.Bool("value", defaultValue: true);
+                bool on = k.Args.Bool("value", fallback: true);
                 foreach (Layer L in Layers(k))
                 {
                     bool was = L.IsPlottable;
                     L.IsPlottable = on;
-                    t.Record(() => L.IsPlottable = was, () => L.IsPlottable = on, isModification: true);
+                    t.Record(() => L.IsPlottable = was, () => L.IsPlottable = on, regenerate: true);
                 }
                 message = on ? "The layer prints again" : "The layer no longer prints — visible on screen, excluded from prints";
                 break;
@@ -368,7 +368,7 @@ internal static class CadToolCatalog
         double newValue = Read(drawingSettings, setting);
         // Undo replays the writer with the old value. Because the old value was valid, Positive
         // and the clamps accept it again.
-        t.Record(() => write(old), () => write(newValue), isModification: true);
+        t.Record(() => write(old), () => write(newValue), regenerate: true);
         t.Commit();
         return Task.FromResult(ToolOutcome.Json(new JsonObject { ["message"] = $"{setting}={old.ToString(CultureInfo.InvariantCulture)}->{newValue.ToString(CultureInfo.InvariantCulture)}" }));
     }

@@ -132,7 +132,7 @@ internal static partial class PolylineTools {
             foreach (LineString remainder in from t in ExtractLineStrings(GeometryOps.Overlay(geometry, avoid, SpatialFunction.Difference))
                                              where t.Length >= 0.5
                                              select t) {
-                Polyline polyline = new Polyline(entity.Layer, PolylineKind.LightWeight) {
+                Polyline polyline = new Polyline(entity.Layer, PolylineKind.Lightweight) {
                     LineTypeName = entity.LineTypeName,
                     LineTypeScale = entity.LineTypeScale
                 };

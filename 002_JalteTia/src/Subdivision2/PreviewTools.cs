@@ -369,5 +369,9 @@ internal static partial class PreviewTools
     private sealed partial class PointHolder
     {
         public List<NetTopologySuite.Geometries.Point> Points = new();
+
+        // Pairs a polygon with the number of the points that fall inside it.
+        public (NetTopologySuite.Geometries.Polygon, int) A(NetTopologySuite.Geometries.Polygon polygon) =>
+            (polygon, Points.Count(polygon.Contains));
     }
 }

@@ -458,11 +458,11 @@ internal static class ToolHandlers
         DrawOrderMove move;
         if (order == StringTable.DrawOrderFront())
         {
-            move = DrawOrderMove.ToFront;
+            move = DrawOrderMove.Front;
         }
         else if (order == StringTable.DrawOrderBack())
         {
-            move = DrawOrderMove.ToBack;
+            move = DrawOrderMove.Back;
         }
         else if (order == StringTable.DrawOrderAbove())
         {
@@ -470,7 +470,7 @@ internal static class ToolHandlers
         }
         else if (order == StringTable.DrawOrderBelow())
         {
-            move = DrawOrderMove.Below;
+            move = DrawOrderMove.Under;
         }
         else
         {
@@ -482,7 +482,7 @@ internal static class ToolHandlers
             : null;
 
         // Above and Below need reference entities; Front and Back ignore them if given.
-        if ((move == DrawOrderMove.Above || move == DrawOrderMove.Below) && reference == null)
+        if ((move == DrawOrderMove.Above || move == DrawOrderMove.Under) && reference == null)
         {
             throw new ToolArgumentException(StringTable.DrawOrderNeedsReference());
         }
@@ -653,7 +653,7 @@ internal static class ToolHandlers
                 // The vertex is read, changed and written back, which matters when PolylineVertex
                 // is a value type.
                 PolylineVertex vertex = vertices[index];
-                vertex.Location = moved;
+                vertex = vertex with { Location = moved };
                 vertices[index] = vertex;
                 newLength = target;
             }
