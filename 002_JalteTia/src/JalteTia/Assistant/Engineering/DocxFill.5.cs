@@ -178,7 +178,7 @@ public static partial class DocxFill
                 if (m is W.Header)
                 {
                     // In a header the paragraph stays; only its content goes.
-                    foreach (OpenXmlElement item3 in item.Elements().Where(DelegateCache.ElementNotParagraphPropertiesFilter ?? (DelegateCache.ElementNotParagraphPropertiesFilter = DelegateCache.Instance.IsNotParagraphProperties)).ToList()) item3.Remove();
+                    foreach (OpenXmlElement item3 in item.Elements().Where(e => e is not ParagraphProperties).ToList()) item3.Remove();
                 }
                 else
                 {
@@ -216,7 +216,7 @@ public static partial class DocxFill
             // The translated clauses count only when the brand has a data-protection setting of
             // its own.
             if (!text.Contains(DocxFile.LgpdClause, StringComparison.Ordinal) && (!n || (!text.Contains(DocxFile.LgpdClauseFrench, StringComparison.Ordinal) && !text.Contains(DocxFile.LgpdClauseSpanish, StringComparison.Ordinal)))) continue;
-            RunProperties? runProperties = (RunProperties?)GetTextSegments(item).Select(DelegateCache.SpanRunPropertiesSelector ?? (DelegateCache.SpanRunPropertiesSelector = DelegateCache.Instance.RunPropertiesOfSpan)).FirstOrDefault(DelegateCache.RunPropertiesNotNullFilter ?? (DelegateCache.RunPropertiesNotNullFilter = DelegateCache.Instance.IsNotNullRunProperties))?.CloneNode(true);
+            RunProperties? runProperties = (RunProperties?)GetTextSegments(item).Select(x => x.run.RunProperties).FirstOrDefault(x => x != null)?.CloneNode(true);
             if (runProperties != null)
             {
                 runProperties.Bold = null;
@@ -243,7 +243,7 @@ public static partial class DocxFill
         SectionProperties? sectionProperties = m.Descendants<SectionProperties>().FirstOrDefault();
         // Nothing is done unless the first section asks for a distinct title page and has no
         // first-page footer of its own; an existing first footer is never replaced.
-        if (sectionProperties?.GetFirstChild<W.TitlePage>() == null || sectionProperties.Elements<FooterReference>().Any(DelegateCache.FirstFooterReferenceFilter ?? (DelegateCache.FirstFooterReferenceFilter = DelegateCache.Instance.IsFirstFooterReference))) return;
+        if (sectionProperties?.GetFirstChild<W.TitlePage>() == null || sectionProperties.Elements<FooterReference>().Any(r => r.Type?.Value == HeaderFooterValues.First)) return;
         cloner.CurrentFooter = cloner.HolderContent.Main.FooterParts.FirstOrDefault(cloner.HasLgpdFooter);
         if (cloner.CurrentFooter == null) return;
         SectionProperties? footerSection = m.Descendants<SectionProperties>().FirstOrDefault(cloner.HasLgpdFooterReference);

@@ -28,7 +28,7 @@ public static partial class DocxFill
         {
             TargetSectionProperties = l.Elements<SectionProperties>().LastOrDefault()
         };
-        var n = l.Elements<Paragraph>().LastOrDefault(DelegateCache.Instance.ParagraphHasSection);
+        var n = l.Elements<Paragraph>().LastOrDefault(p => p.ParagraphProperties?.GetFirstChild<SectionProperties>() != null);
         if (m.TargetSectionProperties is null
             || n?.ParagraphProperties?.GetFirstChild<SectionProperties>() is not { } o) return;
 
@@ -45,14 +45,14 @@ public static partial class DocxFill
         var r = n.ElementsAfter().TakeWhile(c => c != m.TargetSectionProperties).ToList();
         // Nothing is joined unless that tail holds a placeholder paragraph.
         if (!r
-            .SelectMany(DelegateCache.Instance.ElementParagraphs).Any(DelegateCache.Instance.ParagraphIsPlaceholder))
+            .SelectMany(e => e is Paragraph q ? Enumerable.Repeat(q, 1) : e.Descendants<Paragraph>()).Any(DelegateCache.Instance.ParagraphIsPlaceholder))
         {
             return;
         }
 
         ForceContinuousSection(m.TargetSectionProperties);
         var s = r
-            .SelectMany(DelegateCache.Instance.ParagraphsOfElement).ToList();
+            .SelectMany(e => e is Paragraph q ? Enumerable.Repeat(q, 1) : e.Descendants<Paragraph>()).ToList();
         // KeepNext goes on every paragraph but the last. This chains the block together without
         // tying it to whatever follows.
         foreach (var t in s.SkipLast(1))
@@ -66,9 +66,9 @@ public static partial class DocxFill
     {
         // Section properties apply to the content before them. The first one found at or after the
         // body-level ancestor therefore governs m.
-        var h = m.Ancestors().FirstOrDefault(DelegateCache.Instance.IsBodyChild) ?? m;
+        var h = m.Ancestors().FirstOrDefault(a => a.Parent is Body) ?? m;
         var g = h.Parent is Body
-            ? new[] { h }.Concat(h.ElementsAfter()).Select(DelegateCache.Instance.SectionPropertiesOf).FirstOrDefault(y => y is not null)
+            ? new[] { h }.Concat(h.ElementsAfter()).Select(e => e as SectionProperties ?? e.Descendants<SectionProperties>().FirstOrDefault()).FirstOrDefault(y => y is not null)
             : null;
         return GetUsableArea(l, g);
     }
@@ -145,7 +145,7 @@ public static partial class DocxFill
             // The clone would otherwise duplicate bookmarks and carry a section break along with
             // it.
             StripBookmarksAndSections(y);
-            var aa = y.Elements<Run>().Where(DelegateCache.Instance.RunHasText)
+            var aa = y.Elements<Run>().Where(r => r.Elements<Text>().Any())
                 .ToList();
             var ab = aa.FirstOrDefault()
                 ?.RunProperties;

@@ -12,6 +12,10 @@ public static partial class DocxFill
 {
     private sealed partial class FooterCloner
     {
+        public DocumentContext HolderContent = null!;
+        public FooterPart? CurrentFooter;
+        private Func<FooterReference, bool>? FooterReferenceFilter;
+
         internal bool HasLgpdFooter(FooterPart part)
         {
             Footer footer = part.Footer;

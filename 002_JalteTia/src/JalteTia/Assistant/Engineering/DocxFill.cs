@@ -209,16 +209,14 @@ public static partial class DocxFill
 
     private static List<Paragraph> FindParagraphs(OpenXmlElement e)
     {
-        return ((IEnumerable<Paragraph>)e.Descendants<Paragraph>()).Where<Paragraph>(DelegateCache.Instance.ParagraphOutsideTextBox).ToList<Paragraph>();
+        return ((IEnumerable<Paragraph>)e.Descendants<Paragraph>()).Where<Paragraph>(p => !p.Ancestors<TextBoxContent>().Any()).ToList<Paragraph>();
     }
 
     private static List<(Run run, Text text, int start)> GetTextSegments(Paragraph p)
     {
-        ParagraphRunFilter filter = new ParagraphRunFilter();
-        filter.OwningParagraph = p;
         List<(Run run, Text text, int start)> items = new List<(Run run, Text text, int start)>();
         int idx = 0;
-        foreach (Run r in ((IEnumerable<Run>)((OpenXmlElement)filter.OwningParagraph).Descendants<Run>()).Where<Run>(filter.IsInOwningParagraph))
+        foreach (Run r in p.Descendants<Run>().Where(r => ReferenceEquals(r.Ancestors<Paragraph>().FirstOrDefault(), p)))
         {
             foreach (Text t in ((OpenXmlElement)r).Elements<Text>())
             {
