@@ -11,6 +11,10 @@ namespace JalteTia.Assistant.Engineering;
 
 public static partial class DocxFill
 {
+    // The fitted table's font (as DocxFill.4's tables), its size in half-points (FitTableSize, 8.5 pt)
+    // and the prefix of the anchor bookmarks.
+    private const string Font = "Arial", Hp = "17", Mark = "anchor";
+
     private static Table BuildTable(DocumentContext d, IReadOnlyList<IReadOnlyList<string>> rows, string? id, float total, float indent)
     {
         // Widths are in points and are converted to dxa (twentieths of a point), with a floor of

@@ -105,15 +105,14 @@ public static partial class DocxFill
     /// keeping the marker run's properties.</summary>
     private static void ReplaceRunTokens(DocumentContext l, OpenXmlElement m)
     {
-        KnownKeyMatchFilter g = new KnownKeyMatchFilter();
-        g.KnownValues = l.Content.Running;
-        if (g.KnownValues.Count == 0) return;
+        var known = l.Content.Running;
+        if (known.Count == 0) return;
 
         foreach (W.Paragraph item in m.Descendants<W.Paragraph>().ToList())
         {
             // Matches are taken from the paragraph's whole text, so a marker split across several
             // runs is still found; only keys with a running value pass the filter.
-            List<Match> list = BracePlaceholderRegex().Matches(TextOf(item)).Cast<Match>().Where(g.KnownKeyFilter ?? (g.KnownKeyFilter = g.IsKnownMarker)).ToList();
+            List<Match> list = BracePlaceholderRegex().Matches(TextOf(item)).Cast<Match>().Where(x => known.ContainsKey(x.Groups[1].Value)).ToList();
             // Matches are handled from last to first so replacing one never shifts the character
             // offsets of those before it.
             foreach (Match item2 in list.Reverse<Match>())
@@ -122,7 +121,7 @@ public static partial class DocxFill
                 // returns the run standing in for it; the new runs go before it and it is then
                 // removed.
                 W.Run run = CreateReplacementRun(item, item2.Index, item2.Index + item2.Length, item2.Value);
-                foreach (W.Run newChild in MakeRuns(run.RunProperties, g.KnownValues[item2.Groups[1].Value]))
+                foreach (W.Run newChild in MakeRuns(run.RunProperties, known[item2.Groups[1].Value]))
                 {
                     run.InsertBeforeSelf(newChild);
                 }
@@ -135,8 +134,7 @@ public static partial class DocxFill
     {
         // The data-protection text comes from the served value when there is one, else from the brand.
         // Brand markers are then replaced; paragraphs left empty or ending in a colon are dropped.
-        BrandTokenReplacer g = new BrandTokenReplacer();
-        g.Brand = l.Content.Brand;
+        var brand = l.Content.Brand;
         // The text and id are resolved once per document context and reused for every part
         // processed afterwards.
         if (l.LgpdText == null)
@@ -144,11 +142,11 @@ public static partial class DocxFill
             DocxBlock? docxBlock = l.Content.Value(new DocxMarker(DocxFile.LgpdKind, true, false))?.Blocks?.FirstOrDefault();
             // Without a served block the brand's text is used with no id, so no bookmark is added
             // for it.
-            DocxBlock docxBlock2 = docxBlock ?? new DocxBlock(g.Brand.LgpdText, null);
+            DocxBlock docxBlock2 = docxBlock ?? new DocxBlock(brand.LgpdText, null);
             l.LgpdText = docxBlock2.Text;
             l.LgpdId = docxBlock2.Id;
         }
-        AddLgpdNotices(l, m, g.Brand.Lgpd != null);
+        AddLgpdNotices(l, m, brand.Lgpd != null);
         IEnumerable<W.Paragraph> first = FindParagraphs(m);
         IEnumerable<W.Paragraph> second = m.Descendants<W.TextBoxContent>().SelectMany<W.TextBoxContent, W.Paragraph>(FindParagraphs);
         List<W.Paragraph> source = first.Concat(second)
@@ -156,12 +154,12 @@ public static partial class DocxFill
         foreach (W.Paragraph item in source.ToList())
         {
             string text = TextOf(item);
-            List<Match> list = BracePlaceholderRegex().Matches(text).Cast<Match>().Where(g.MarkerFilter ?? (g.MarkerFilter = g.HasMarker)).ToList();
+            List<Match> list = BracePlaceholderRegex().Matches(text).Cast<Match>().Where(x => brand.Marker(x.Groups[1].Value) != null).ToList();
             if (list.Count == 0) continue;
             foreach (Match item2 in list.Reverse<Match>())
             {
                 W.Run run = CreateReplacementRun(item, item2.Index, item2.Index + item2.Length, item2.Value);
-                string replacement = g.Brand.Marker(item2.Groups[1].Value);
+                string replacement = brand.Marker(item2.Groups[1].Value)!;
                 foreach (W.Run newChild in MakeRuns(run.RunProperties, replacement))
                 {
                     run.InsertBeforeSelf(newChild);
@@ -190,7 +188,7 @@ public static partial class DocxFill
         // place, other elements get their content rewritten as escaped XML.
         foreach (OpenXmlElement item4 in m.Descendants().Where(DelegateCache.ElementNamespaceFilter ?? (DelegateCache.ElementNamespaceFilter = DelegateCache.Instance.IsNamedElementInNamespace)).ToList())
         {
-            string text2 = BracePlaceholderRegex().Replace(item4.InnerText, g.MarkerReplacer ?? (g.MarkerReplacer = new MatchEvaluator(g.ReplaceWithMarker)));
+            string text2 = BracePlaceholderRegex().Replace(item4.InnerText, x => brand.Marker(x.Groups[1].Value) ?? x.Value);
             if (!(text2 == item4.InnerText))
             {
                 OpenXmlElement? openXmlElement = item4;
