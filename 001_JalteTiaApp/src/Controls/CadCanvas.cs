@@ -70,7 +70,7 @@ public sealed partial class CadCanvas : Control
     private Point? _pressPoint;
     private bool _pressActive;
     private long _frameCounter;
-    private FrameStats? _frameStats;
+    private FrameStats _frameStats;
     private CanvasInput? _input;
     private Vector3d? _cursorWorld;
     private SnapResult? _snap;
@@ -168,7 +168,7 @@ public sealed partial class CadCanvas : Control
     private Action? _viewChanged;
     private Action? _selectionChanged;
     private Action? _gripsChanged;
-    private IReadOnlyList<JalteTia.Editor.Input.PickHit> _hoverHits = Array.Empty<PickHit>();
+    private IReadOnlyList<Entity> _hoverHits = Array.Empty<Entity>();
     private int _hoverIndex;
     private bool _hoverCycleInitialized;
     private Action? _selectionRevisionFlush;
@@ -290,7 +290,7 @@ public sealed partial class CadCanvas : Control
     internal void ExitRenderLock() => Monitor.Exit(_renderLock);
 
     internal void UploadDisplayList(DisplayList list)
-        => (_sceneLayer as GpuSceneLayer)?.Upload(list);
+        => (_sceneLayer as GpuSceneLayer)?.SyncEntities(list);
 
     /// <summary>
     /// Only a GPU scene layer with no Layout set does any preparation; every other case returns a
@@ -300,7 +300,7 @@ public sealed partial class CadCanvas : Control
     {
         if (_sceneLayer is GpuSceneLayer gpu && Layout is null)
         {
-            gpu.Prepare(list, DisplayViewport());
+            gpu.ApplyNavigationState(list, DisplayViewport());
             // When the GPU layer reports no preparation in flight, a completed task is returned so
             // the await never sees null.
             return gpu.Preparing ?? Task.CompletedTask;
@@ -556,7 +556,7 @@ public sealed partial class CadCanvas : Control
         set
         {
             _selectionPreview = value;
-            SetHoverEntity(null);
+            SetHover(null);
         }
     }
 
