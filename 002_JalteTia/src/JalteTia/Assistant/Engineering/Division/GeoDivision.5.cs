@@ -58,7 +58,7 @@ public static partial class GeoDivision
         tr0.Erase(new System.Collections.ObjectModel.ReadOnlyCollection<Entity>(stale));
 
         var layer = PointSurvey.EnsureLayer(d, tr, AreaLayerService.Name, 7);
-        var text = TextMm * CadAssistantHandlers.BlockTools.GetDefaultInsertScale(d) * PaperUnits.UnitsPerMm(d);
+        var text = TextMm * Subdivision2.BlockTools.GetDefaultInsertScale(d) * PaperUnits.UnitsPerMm(d);
         var box = BoundingBox3d.FromPoints(table.Root.Matrix.Vertices.Select(v => v.Point));
         // The table starts eight text heights to the right of the outline's bounding box, level
         // with its top edge.
@@ -207,7 +207,7 @@ public static partial class GeoDivision
                 var name = parcel.Pieces.Count > 1
                     ? parcel.Name + ".PARTE" + (piece + 1) + Resources.StringTable.GetString922()
                     : parcel.Name;
-                var part = new Polyline(target, PolylineKind.Light) { IsClosed = true, Color = source.Color,
+                var part = new Polyline(target, PolylineKind.Lightweight) { IsClosed = true, Color = source.Color,
                     LineTypeName = source.LineTypeName, LineWeight = source.LineWeight, Elevation = source.Elevation };
                 part.Vertices.AddRange(parcel.Pieces[piece].Select(v => new PolylineVertex(v.X, v.Y)));
                 part.SetAppData("uc-assistant.plain-piece.v1", new JsonObject
