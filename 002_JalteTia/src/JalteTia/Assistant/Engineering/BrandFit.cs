@@ -10,5 +10,8 @@ public enum BrandFit
     Center,
 
     /// <summary>Preenche o quadro cortando a que sobra.</summary>
-    Crop
+    Crop,
+
+    /// <summary>A imagem como foi enviada, sem ajuste.</summary>
+    Original
 }

@@ -51,7 +51,7 @@ public static class BrandSlots
         {
             // Each factory stamp model is laid out with a sample at font size 400 so that its
             // boxes can be measured; only the layout is used.
-            var (_, layout) = GeoStamp.SampleWithLayout(model, fontSize: 400);
+            var (_, layout) = GeoStamp.SampleWithLayout(model, frameWidth: 400);
             foreach (var image in layout.Boxes)
             {
                 // Boxes of any other field are not measured into a slot.
@@ -70,7 +70,7 @@ public static class BrandSlots
                 // A model without a strip is measured a second time with SampleStripWidth (15) as
                 // its strip width, and only the logo boxes of that layout are kept, so the logo
                 // slot also lists the measure it would take with a strip.
-                stampLogos.AddRange(GeoStamp.SampleWithLayout(model with { StripWidth = SampleStripWidth }, fontSize: 400).layout.Boxes
+                stampLogos.AddRange(GeoStamp.SampleWithLayout(model with { StripWidth = SampleStripWidth }, frameWidth: 400).Layout.Boxes
                     .Where(box => box.Cell.Field == GeoStamp.BrandField)
                     .Select(box => CreateMeasure(box, $"selo {model.Name} com {SampleStripWidth:0}% de faixa")));
             }

@@ -24,6 +24,8 @@ public sealed record BrandSlot(
     string Place,
     IReadOnlyList<BrandMeasure> Measures)
 {
+    /// <summary>The document header and footer slot tags (hidden strings: each returns its own name).</summary>
+    public const string CabecalhoTag = nameof(CabecalhoTag), RodapeTag = nameof(RodapeTag);
     /// <summary>Target print resolution for every brand raster (press quality).</summary>
     public const int Dpi = 300;
     /// <summary>Minimum effective resolution before an asset is flagged.</summary>

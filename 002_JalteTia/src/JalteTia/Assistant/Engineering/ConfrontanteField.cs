@@ -6,7 +6,7 @@ namespace JalteTia.Assistant.Engineering;
 /// <summary>
 /// Campo strutturato dei confinanti.
 /// </summary>
-public sealed record ConfrontanteField(
+public sealed partial record ConfrontanteField(
     string Key,            // chiave del campo
     string Label,          // nome canonico per l'Atto e la mappa
     ConfrontanteFieldType Type,

@@ -155,11 +155,11 @@ public static class ConfrontanteFields
         bool representative = flag is "sim" or "s" or "1" or "true";
         // When a representative is declared, the civil data belongs to nobody in this block and is
         // left null, even if it was filled in.
-        person.Civil = representative ? null : new DocCivil(
+        person = person with { Civil = representative ? null : new DocCivil(
             Get(side, ConfrontanteField.nationalityKey),
             Get(side, ConfrontanteField.maritalKey),
             Get(side, ConfrontanteField.occupationKey),
-            Get(side, ConfrontanteField.birthPlaceKey));
+            Get(side, ConfrontanteField.birthPlaceKey)) };
         return person;
     }
 

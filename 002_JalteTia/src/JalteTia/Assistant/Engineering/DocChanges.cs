@@ -1,3 +1,4 @@
+using Localization;
 using System.Text.Json.Nodes;
 
 namespace JalteTia.Assistant.Engineering;
@@ -103,7 +104,7 @@ public static class DocChanges
     public static string? DocumentOf(DocSuggestion s, DocSet set, DocState state)
     {
         // Uma operação já carrega o documento de destino.
-        if (s.Op is not null && (JsonNode.Parse(s.Op) as JsonObject)?[DocEditorModels.Json.Target]?[DocEditorModels.Json.Document]?.GetValue<string>() is { } destino)
+        if (s.Op is not null && (JsonNode.Parse(s.Op) as JsonObject)?[StringTable.GetString445()]?[StringTable.GetString1213()]?.GetValue<string>() is { } destino)
         {
             // An operation naming a target document wins over any paragraph lookup.
             return destino;
@@ -111,7 +112,7 @@ public static class DocChanges
 
         // The insert prefix is stripped so the identifier matches the stored insertion or the
         // existing paragraph; when neither matches, null is returned.
-        string id = s.ParagraphId.StartsWith(DocEditor.InsertPrefix, StringComparison.Ordinal) ? s.ParagraphId[DocEditor.InsertPrefix.Length..] : s.ParagraphId;
+        string id = s.ParagraphId.StartsWith(StringTable.GetString1654(), StringComparison.Ordinal) ? s.ParagraphId[StringTable.GetString1654().Length..] : s.ParagraphId;
         return state.Inserts.FirstOrDefault(i => i.Id == id)?.DocumentId ?? set.FindParagraph(id)?.Doc.Id;
     }
 }

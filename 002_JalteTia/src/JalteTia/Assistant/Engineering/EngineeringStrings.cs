@@ -943,7 +943,7 @@ internal static class PhysicalSide
 {
     internal static class PublicKinds
     {
-        public static string ToArray(params object?[] args) => nameof(ToArray);
+        public static string[] ToArray() => [nameof(PublicKinds)];
     }
     public const string bankKey = nameof(bankKey);
     public const string descriptionKey = nameof(descriptionKey);
