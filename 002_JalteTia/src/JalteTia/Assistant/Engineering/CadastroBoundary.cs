@@ -237,7 +237,7 @@ public static class CadastroBoundary
             if (ordered.Count < 2) continue;
 
             // Two vertices make an open segment; three or more close into a polygon.
-            var line = new Polyline(layer, PolylineKind.Light) { IsClosed = ordered.Count > 2 };
+            var line = new Polyline(layer, PolylineKind.Lightweight) { IsClosed = ordered.Count > 2 };
             foreach (CadVertex v in ordered)
             {
                 Vector3d g = inverse(v.Lat, v.Lon);
@@ -260,7 +260,7 @@ public static class CadastroBoundary
             Color = CadColor.FromIndex(30),
             IsPlottable = false
         };
-        CadAssistantHandlers.ToolCatalog3.AddNamedItem(tr, d.Layers, layer);
+        Subdivision2.ToolCatalog3.AddNamedItem(tr, d.Layers, layer);
         return layer;
     }
 
@@ -284,7 +284,7 @@ public static class CadastroBoundary
             // vertex list keeps every mismatch for the map.
             return matches.Count == 0 ? null : new GeoCheckItem(
                 "Nomes diferentes do banco do incra",
-                GeoCheckStatus.Warn,
+                GeoCheckStatus.Warning,
                 "Vertice(s) - ex.: "
                 + string.Join("; ", matches.Take(6).Select(m => $"{m.Name} deveria ser {m.Hit.Vertex.Code} (banco do incra: {m.Hit.PropertyName})"))
                 + (matches.Count > 6 ? $" (+{matches.Count - 6})" : string.Empty)

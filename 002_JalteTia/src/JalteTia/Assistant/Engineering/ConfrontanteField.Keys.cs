@@ -1,7 +1,8 @@
 namespace JalteTia.Assistant.Engineering;
 
-// The field keys and confrontante kinds of the roll in ConfrontanteFields. Hidden strings no table holds:
-// each returns its own name.
+// The field keys and confrontante kinds of the roll in ConfrontanteFields: the registry and CNS keys are
+// the columns ConfrontanteFields.Get names; the others are hidden strings no table holds and
+// return their own name.
 public sealed partial record ConfrontanteField
 {
     public const string KindPublica = nameof(KindPublica);
@@ -11,7 +12,7 @@ public sealed partial record ConfrontanteField
     public const string carKey = nameof(carKey);
     public const string cartorioKey = nameof(cartorioKey);
     public const string cnirKey = nameof(cnirKey);
-    public const string cnsKey = nameof(cnsKey);
+    public const string cnsKey = "cns";
     public const string cpfCnpjKey = nameof(cpfCnpjKey);
     public const string dataTituloKey = nameof(dataTituloKey);
     public const string fatherKey = nameof(fatherKey);
@@ -22,7 +23,7 @@ public sealed partial record ConfrontanteField
     public const string limitKey = nameof(limitKey);
     public const string locationKey = nameof(locationKey);
     public const string maritalKey = nameof(maritalKey);
-    public const string matriculaKey = nameof(matriculaKey);
+    public const string matriculaKey = "matricula";
     public const string motherKey = nameof(motherKey);
     public const string nationalityKey = nameof(nationalityKey);
     public const string nomeKey = nameof(nomeKey);

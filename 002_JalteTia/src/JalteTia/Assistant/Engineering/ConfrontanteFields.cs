@@ -111,6 +111,10 @@ public static class ConfrontanteFields
         new ConfrontanteField(PhysicalSide.possessorNoticeKey, "Notificação do possuidor no imóvel (CPC 246)", ConfrontanteFieldType.Text, [], [], true),
     ];
 
+    /// <summary>The keys the property database fills on a side (hidden strings: each returns its own
+    /// name) and the kind given to a side the database links with no kind yet.</summary>
+    public const string Num = nameof(Num), Municipality = nameof(Municipality), Area = nameof(Area), Neighbour = nameof(Neighbour), KindLbv = nameof(KindLbv);
+
     /// <summary>A nota sobre o posseiro, que não assina anuência.</summary>
     public const string PossessionNote = "Posseiro não é confrontante para anuência (Lei 6.015/73); só confrontante físico.";
 

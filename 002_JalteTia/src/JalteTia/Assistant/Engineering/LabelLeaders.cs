@@ -211,7 +211,7 @@ public static class LabelLeaders
   {
     var document = session.Document;
     var existing = document.ModelSpace.Entities.OfType<Line>()
-      .Where(l => GeoGlebaLayers.Is(l.Layer.Name, GeoGlebaLayers.Furos) && PointLabels.LeaderPoint(l) is not null)
+      .Where(l => GeoGlebaLayers.Is(l.Layer.Name, PointSurvey.LeaderLayer) && PointLabels.LeaderPoint(l) is not null)
       .ToLookup(l => PointLabels.LeaderPoint(l)!, StringComparer.OrdinalIgnoreCase);
     foreach (var insert in points)
     {
@@ -231,8 +231,8 @@ public static class LabelLeaders
       {
         // Fixed vertices get no clearance; other types keep a gap equal to the number label's text
         // height. This expects a NUMERO attribute that is Text.
-        var clear = p.VertexType == SigefVertexType.Fixed ? 0.0 : ((Text)insert.Attributes.First(a => a.Tag == "NUMERO")).Height;
-        tr.Add(PointLabels.A(PointSurvey.EnsureLayer(document, tr, GeoGlebaLayers.Furos, 7), p.Name, clear, keep, height), document.ModelSpace);
+        var clear = p.VertexType == SigefVertexType.Monument ? 0.0 : ((Text)insert.Attributes.First(a => a.Tag == "NUMERO")).Height;
+        tr.Add(PointLabels.A(PointSurvey.EnsureLayer(document, tr, PointSurvey.LeaderLayer, 7), p.Name, clear, keep, height), document.ModelSpace);
       }
     }
   }

@@ -85,7 +85,7 @@ public static class VertexRenumber
         var next = new Dictionary<SigefVertexType, int>();
         // per-type counter start: the explicit override wins over the preset. Continuation raises
         // the start past the highest existing number on the drawing for this credential and type
-        foreach (var t in new[] { SigefVertexType.Monument, SigefVertexType.Placed, SigefVertexType.Virtual })
+        foreach (var t in new[] { SigefVertexType.Monument, SigefVertexType.Point, SigefVertexType.Virtual })
         {
             int start = options.Start.TryGetValue(t, out int o) ? o : SigefCatalog.PresetStarts[t];
             if (options.ContinueFromMax)
@@ -107,7 +107,7 @@ public static class VertexRenumber
         {
             if (v.Insert is not Insert vx || v.Point is not SurveyPoint sp) continue;
             if (!seen.Add(vx)) continue;
-            if (sp.VertexType == SigefVertexType.Reference) { skipped.Add(sp.Name); used.Add(sp.Name); continue; }
+            if (sp.VertexType == SigefVertexType.Unknown) { skipped.Add(sp.Name); used.Add(sp.Name); continue; }
             string name;
             int n;
             do

@@ -394,13 +394,13 @@ public static class VirtualVertices
                         list.Add(new OffsetCandidate(
                             new VirtualVertex(
                                 chamferPoint(pair.Select((x) => x.Position).ToArray()),
-                                SigefVertexType.V,
+                                SigefVertexType.Virtual,
                                 "Paralela",
                                 axis[i].Height,
                                 n,
                                 o,
                                 axis[i].Height.HasValue ? Math.Round(axis[i].SigmaH, 3) : (double?)null,
-                                new SingleSequence<string>(axis[i].Name))
+                                new SingleItemList<string>(axis[i].Name))
                             {
                                 Note = "Paralela"
                             },
@@ -417,7 +417,7 @@ public static class VirtualVertices
             list.Add(new OffsetCandidate(
                 new VirtualVertex(
                     v2,
-                    SigefVertexType.V,
+                    SigefVertexType.Virtual,
                     "Paralela",
                     axis[i].Height,
                     n2,
@@ -500,7 +500,7 @@ public static class VirtualVertices
                     Intersect(list7[0].Position, list7[1].Position, r.Position, r2.Position, out double angle);
                     List<string> list8 = new();
                     list8.AddRange(list7.Select((x) => x.Name).Where((x) => x.Length > 0));
-                    list6.Add((item, new JalteTia.Assistant.Engineering.VirtualVertex(v2, SigefVertexType.V, "Interseção da paralela", MeanHeight(list7), n, o, MeanSigmaH(list7), new System.Collections.ObjectModel.ReadOnlyCollection<string>(list8))
+                    list6.Add((item, new JalteTia.Assistant.Engineering.VirtualVertex(v2, SigefVertexType.Virtual, "Interseção da paralela", MeanHeight(list7), n, o, MeanSigmaH(list7), new System.Collections.ObjectModel.ReadOnlyCollection<string>(list8))
                     {
                         Note = angle < NarrowAngleDeg
                             ? "Ângulo de " + angle.ToString("0.##", Invariant) + "° entre as retas: interseção mal condicionada."
@@ -601,7 +601,7 @@ public static class VirtualVertices
         (double p, double q) = Propagate(IntersectFourPoints, m, PaperUnits.MetersPerUnit(d));
         List<string> names = new();
         names.AddRange(m.Select((x) => x.Name).Where((x) => x.Length > 0));
-        VirtualVertex vertex = new VirtualVertex(o, SigefVertexType.V, "Interseção da paralela", MeanHeight(m), p, q, MeanSigmaH(m), new System.Collections.ObjectModel.ReadOnlyCollection<string>(names))
+        VirtualVertex vertex = new VirtualVertex(o, SigefVertexType.Virtual, "Interseção da paralela", MeanHeight(m), p, q, MeanSigmaH(m), new System.Collections.ObjectModel.ReadOnlyCollection<string>(names))
         {
             Note = n < NarrowAngleDeg
                 ? "Ângulo de " + n.ToString("0.##", Invariant) + "° entre as retas: interseção mal condicionada."
@@ -731,7 +731,7 @@ public static class VirtualVertices
             names.AddRange(new string[1] { start.Name }.Where((x) => x.Length > 0));
             // Projected vertices carry zero horizontal uncertainty and the start point as their
             // only reference. Place relies on that single reference.
-            return new VirtualVertex(point, SigefVertexType.V, "Projeção", start.Height, 0.0, 0.0, start.Height.HasValue ? 0.0 : (double?)null, new System.Collections.ObjectModel.ReadOnlyCollection<string>(names))
+            return new VirtualVertex(point, SigefVertexType.Virtual, "Projeção", start.Height, 0.0, 0.0, start.Height.HasValue ? 0.0 : (double?)null, new System.Collections.ObjectModel.ReadOnlyCollection<string>(names))
             {
                 Justification = justification.Trim()
             };
@@ -751,7 +751,7 @@ public static class VirtualVertices
         SigefVertexType type,
         double sigmaDistanceM = 0.0)
     {
-        if (type is not (SigefVertexType.M or SigefVertexType.P)) {
+        if (type is not (SigefVertexType.Monument or SigefVertexType.Point)) {
             throw new System.InvalidOperationException("O alinhamento só gera vértices do tipo M ou P.");
         }
         double metersPerUnit = PaperUnits.MetersPerUnit(d);
@@ -974,7 +974,7 @@ public static class VirtualVertices
                         : (secondIndex + 1) % count == firstIndex ? secondIndex
                         : (int?)null;
                 }
-                if (edge is int e && !used.Contains(e) && FitsAfter(e, new SingleSequence<Vector3d>(point))) {
+                if (edge is int e && !used.Contains(e) && FitsAfter(e, new SingleItemList<Vector3d>(point))) {
                     inserts.Add((e, 0.0, c, false));
                     used.Add(e);
                 }
