@@ -287,6 +287,15 @@ public static class DocxRender
             var jc = ppr?.Justification?.Val?.Value;
             foreach (var l in lines)
             {
+                // Neighbouring words of one look join into one piece, so a line draws (and reads) as its runs.
+                for (int i = l.Pieces.Count - 1; i > 0; i--)
+                {
+                    Piece a = l.Pieces[i - 1], b = l.Pieces[i];
+                    if (a.IsImage || b.IsImage || a.Font != b.Font || a.Size != b.Size || a.Bold != b.Bold || a.Italic != b.Italic || a.Color != b.Color || a.Id != b.Id) continue;
+                    a.Text += b.Text;
+                    a.W = b.X + b.W - a.X;
+                    l.Pieces.RemoveAt(i);
+                }
                 l.Ascent = l.Pieces.Select(q => q.IsImage ? q.H : q.Size * 0.9f).DefaultIfEmpty(markSize * 0.9f).Max();
                 l.Height = l.Pieces.Select(q => q.IsImage ? q.H + 2 : q.Size * 1.2f).DefaultIfEmpty(markSize * 1.2f).Max();
                 if (l.Pieces.Count == 0 || (jc != JustificationValues.Center && jc != JustificationValues.Right && jc != JustificationValues.End)) continue;
