@@ -179,7 +179,7 @@ public static class DrawingUnitsCheck
                 // Nomenclature is rescaled before labels are refreshed. The labels are rebuilt
                 // from the drawing as it stands after this step.
                 LotNomenclature.Rescale(doc, tx, s.TextMeasurer, ppm);
-                ReurbOps.RefreshLabels(doc, tx, s.TextMeasurer, null, s.AnnotationHeights, false);
+                ReurbOps.RefreshLabels(doc, tx, s.TextMeasurer, null, null, false);
                 ReurbTables.RescaleAreaTable(doc, tx, s.TextMeasurer, s.AnnotationHeights);
                 // Nothing written in the transaction reaches the document until Commit. An
                 // exception before it leaves the units changed but the annotations unscaled.

@@ -124,7 +124,7 @@ public static class ProjectScale
                 JalteTia.Assistant.Engineering.Terrain.TerrainAnnotation.Rescale(s, tr);
                 JalteTia.Core.Work.LongWork.Step("Rótulos e anotações");
                 LotNomenclature.Rescale(d, tr, s.TextMeasurer, denominator);
-                Reurb.ReurbOps.RefreshLabels(d, tr, s.TextMeasurer, null, s.AnnotationHeights);
+                Reurb.ReurbOps.RefreshLabels(d, tr, s.TextMeasurer, null, null);
                 Reurb.ReurbTables.RescaleAreaTable(d, tr, s.TextMeasurer, s.AnnotationHeights);
                 JalteTia.Core.Work.LongWork.Step("Figuras (escalas)");
                 Areas.AreaImport.RescaleLabels(s, tr);
