@@ -131,17 +131,20 @@ public static class DocxRender
             if (header?.Header is { } h)
             {
                 float hy = headerAt;
-                foreach (var l in h.Elements<Paragraph>().SelectMany(p => Lay(p, Left, Width, header))) { Emit(page, l, hy, false); hy += l.Height; }
+                foreach (var l in Flat(h).SelectMany(p => Lay(p, Left, Width, header))) { Emit(page, l, hy, false); hy += l.Height; }
                 y = Math.Max(y, hy);
             }
             if (footer?.Footer is { } f)
             {
-                var lines = f.Elements<Paragraph>().SelectMany(p => Lay(p, Left, Width, footer)).ToList();
+                var lines = Flat(f).SelectMany(p => Lay(p, Left, Width, footer)).ToList();
                 float fy = pageH - footerAt - lines.Sum(l => l.Height);
                 foreach (var l in lines) { Emit(page, l, fy, false); fy += l.Height; }
             }
             return page;
         }
+
+        // The paragraphs of a header or footer, those of its table cells stacked in reading order.
+        private static IEnumerable<Paragraph> Flat(OpenXmlElement root) => root.Descendants<Paragraph>().Where(p => !p.Ancestors<TextBoxContent>().Any());
 
         public void Break() => page = null;
 
