@@ -43,9 +43,10 @@ public static partial class DocxFill
         public static Func<OpenXmlElement, bool>? ElementNamespaceFilter;
         public static Func<Paragraph, bool>? PlainBodyParagraphFilter;
 
-        /// <summary>A WordprocessingML text or field-code element.</summary>
+        /// <summary>A WordprocessingML text element: a typed Text, or one the SDK left unknown (as
+        /// inside fallback content), whose content is then rewritten.</summary>
         internal bool IsNamedElementInNamespace(OpenXmlElement e) =>
-            e.NamespaceUri == WordprocessingNamespace && e.LocalName is "t" or "instrText";
+            e.NamespaceUri == WordprocessingNamespace && e.LocalName == "t";
 
         /// <summary>A paragraph outside tables and text boxes.</summary>
         internal bool IsPlainBodyParagraph(Paragraph p) =>
