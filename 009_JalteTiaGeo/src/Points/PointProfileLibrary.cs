@@ -3,7 +3,7 @@ namespace JalteTia.Geo.Points;
 /// <summary>
 /// The point-file profiles a host offers: the built-in templates first, then the user's own.
 /// </summary>
-public sealed class PointProfileLibrary
+public sealed partial class PointProfileLibrary
 {
     readonly List<PointProfile> _profiles = [.. PointProfile.Templates];
 

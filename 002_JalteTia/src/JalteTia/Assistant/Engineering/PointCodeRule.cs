@@ -12,9 +12,9 @@ public sealed record PointCodeRule
     /// Colour 7 is the default when no colour is given.
     /// </summary>
     public int Color { get; init; } = 7;
-    public string Symbol { get; init; } = "crossofstars";
+    public string Symbol { get; set; } = "crossofstars";
     /// <summary>
     /// Points are included in the surface unless the rule sets this to false.
     /// </summary>
-    public bool Surface { get; init; } = true;
+    public bool Surface { get; set; } = true;
 }
