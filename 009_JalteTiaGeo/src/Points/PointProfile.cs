@@ -7,7 +7,7 @@ namespace JalteTia.Geo.Points;
 /// each column, the coordinate system of the values and the code rules and precision limits used
 /// when checking the points.
 /// </summary>
-public sealed record PointProfile
+public sealed partial record PointProfile
 {
     public string Name { get; init; } = string.Empty;
     /// <summary>Characters that open a comment line.</summary>

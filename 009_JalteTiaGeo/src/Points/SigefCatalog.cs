@@ -9,7 +9,7 @@ namespace JalteTia.Geo.Points;
 /// limites e a convencao de PelriMex dos vertices (V vertice, M monumento,
 /// P ponto virtual).
 /// </summary>
-public static class SigefCatalog
+public static partial class SigefCatalog
 {
     public const string DefaultMethod = "PG6";
 

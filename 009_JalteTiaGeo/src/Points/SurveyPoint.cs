@@ -6,7 +6,7 @@ namespace JalteTia.Geo.Points;
 /// One recorded survey point as read from a point file: name, plan position (projected or
 /// geographic), heights, precisions and receiver data, with the file and line it came from.
 /// </summary>
-public sealed record SurveyPoint
+public sealed partial record SurveyPoint
 {
     public string Name { get; set; } = string.Empty;
     public SigefVertexType VertexType { get; set; }

@@ -101,7 +101,7 @@ public sealed class PointCodesCommand : EditorCommand
         s.WriteLine($"{Strings.cVh()}" +
             $"{string.Join(Strings.GetString208(), layers.Select(PointGroups.Label))}{Strings.GetString165()}");
 
-        PromptResult layer = await s.GetStringAsync(Strings.cVI(), allowEmpty: true);
+        PromptResult layer = await s.GetStringAsync(Strings.cVI(), allowSpaces: true);
         if (layer.IsCancel)
         {
             return;
@@ -201,12 +201,12 @@ public sealed class PointCodesCommand : EditorCommand
         }
         else
         {
-            PromptResult label = await s.GetStringAsync(Strings.cVS() + existing.Label + Strings.cVs(), allowEmpty: true);
+            PromptResult label = await s.GetStringAsync(Strings.cVS() + existing.Label + Strings.cVs(), allowSpaces: true);
             if (label.IsCancel)
             {
                 return;
             }
-            PromptResult layer = await s.GetStringAsync(Strings.cVT() + existing.Layer + Strings.cVs(), allowEmpty: true);
+            PromptResult layer = await s.GetStringAsync(Strings.cVT() + existing.Layer + Strings.cVs(), allowSpaces: true);
             if (layer.IsCancel)
             {
                 return;

@@ -40,7 +40,7 @@ public sealed class PointGroupCommand : EditorCommand
             return;
         if (res.IsKeyword(StringTable.cvb()))
         {
-            var orig = await s.GetStringAsync(StringTable.cvC(), emptyAllowed: true);
+            var orig = await s.GetStringAsync(StringTable.cvC(), allowSpaces: true);
             // The raw text goes to Find, and only the message trims it. Requiring IsAll false
             // means the all-points group can never be renamed.
             if (!orig.IsOk || PointGroups.Find(doc, orig.Text) is not { IsAll: false } grp)
@@ -50,7 +50,7 @@ public sealed class PointGroupCommand : EditorCommand
                 return;
             }
 
-            var name = await s.GetStringAsync(StringTable.cvD(), emptyAllowed: true);
+            var name = await s.GetStringAsync(StringTable.cvD(), allowSpaces: true);
             if (!name.IsOk || name.Text.Trim().Length == 0)
                 return;
             var n = name.Text.Trim();
@@ -71,7 +71,7 @@ public sealed class PointGroupCommand : EditorCommand
 
         if (res.IsKeyword(StringTable.cve()))
         {
-            var ddel = await s.GetStringAsync(StringTable.cvF(), emptyAllowed: true);
+            var ddel = await s.GetStringAsync(StringTable.cvF(), allowSpaces: true);
             if (!ddel.IsOk || PointGroups.Find(doc, ddel.Text) is not { IsAll: false } dg)
             {
                 if (ddel.IsOk)
@@ -95,7 +95,7 @@ public sealed class PointGroupCommand : EditorCommand
             return;
         }
 
-        var group = await s.GetStringAsync(StringTable.cvh(), emptyAllowed: true);
+        var group = await s.GetStringAsync(StringTable.cvh(), allowSpaces: true);
         if (!group.IsOk || group.Text.Trim().Length == 0)
             return;
         var name2 = group.Text.Trim();
@@ -138,11 +138,11 @@ public sealed class PointGroupCommand : EditorCommand
             // Only Insert entities can match survey point blocks, so any other selected objects
             // are dropped.
             var set = picked.OfType<JalteTia.Core.Entities.Insert>().ToHashSet();
-            targets = points.Where(x => set.Contains(x.Block)).Select(x => x.Block);
+            targets = points.Where(x => set.Contains(x.Insert)).Select(x => x.Insert);
         }
         else if (mode.IsKeyword(StringTable.cvL()))
         {
-            var ranges = await s.GetStringAsync(StringTable.cvl(), emptyAllowed: true);
+            var ranges = await s.GetStringAsync(StringTable.cvl(), allowSpaces: true);
             if (!ranges.IsOk)
                 return;
             var spec = PointGroups.ParseRanges(ranges.Text);
@@ -156,18 +156,18 @@ public sealed class PointGroupCommand : EditorCommand
             // with Low 10 and High 20 takes points 10 and 20.
             targets = points
                 .Where(x => PointGroups.NumberOf(x.Point.Name) is { } n && spec.Any(r => n >= r.Low && n <= r.High))
-                .Select(x => x.Block);
+                .Select(x => x.Insert);
         }
         else if (mode.IsKeyword(StringTable.cvm()))
         {
-            var layers = await s.GetStringAsync(StringTable.cvN(), emptyAllowed: true);
+            var layers = await s.GetStringAsync(StringTable.cvN(), allowSpaces: true);
             if (!layers.IsOk)
                 return;
             // Layer names may be split by commas or semicolons and match without regard to case.
             // Blank input yields no names and ends at the nothing-found message.
             var names = layers.Text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            targets = points.Where(x => names.Contains(x.Block.Layer.Name)).Select(x => x.Block);
+            targets = points.Where(x => names.Contains(x.Insert.Layer.Name)).Select(x => x.Insert);
         }
         else
         {
@@ -177,13 +177,13 @@ public sealed class PointGroupCommand : EditorCommand
                 .Where(c => c.Length > 0).Distinct().Order().ToList();
             if (codes.Count > 0)
                 s.WriteLine(StringTable.cvn() + string.Join(StringTable.GetString205(), codes));
-            var ans = await s.GetStringAsync(StringTable.cvO(), emptyAllowed: true);
+            var ans = await s.GetStringAsync(StringTable.cvO(), allowSpaces: true);
             if (!ans.IsOk)
                 return;
             // Spaces also separate codes here, and each typed code is upper-cased before matching.
             var wanted = ans.Text.Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(c => c.ToUpperInvariant()).ToHashSet();
-            targets = points.Where(x => wanted.Contains(TerrainSurfaces.CodeOf(x.Point.Description))).Select(x => x.Block);
+            targets = points.Where(x => wanted.Contains(TerrainSurfaces.CodeOf(x.Point.Description))).Select(x => x.Insert);
         }
 
         // Targets are lazy queries; materializing them here runs the filter once and lets an empty

@@ -186,7 +186,7 @@ public static class PointGroups
         var All = string.Equals(name.Trim(), AllName, StringComparison.OrdinalIgnoreCase); var Out = new List<Insert>();
         // A holder with a group record matches by that record's name; any other insert matches by
         // its point record's group. The "all points" name matches both kinds.
-        foreach (var Holder in d.ModelSpace.Entities.OfType<Insert>()) { var S = PointGroups.Summary(Holder); if (S is not null) { if (All || string.Equals(S.Value.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)) { Out.Add(Holder); } } else { var P = PointSurvey.ParseRecord(Holder.GetAppData(PointSurvey.PointRecord)); if (P is not null && (All || string.Equals(P.Group, name.Trim(), StringComparison.OrdinalIgnoreCase))) { Out.Add(Holder); } } }
+        foreach (var Holder in d.ModelSpace.Entities.OfType<Insert>()) { var S = PointGroups.Summary(Holder); if (S is not null) { if (All || string.Equals(S.Value.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)) { Out.Add(Holder); } } else { var P = PointSurvey.ParseRecord(Holder.GetAppData(PointSurvey.RecordName)); if (P is not null && (All || string.Equals(P.Group, name.Trim(), StringComparison.OrdinalIgnoreCase))) { Out.Add(Holder); } } }
         return Out;
     }
     /// <summary>Retargets a set of points to a group; an empty name takes them out of any group.</summary>
@@ -195,14 +195,14 @@ public static class PointGroups
         var Wanted = group.Trim(); var Retargeted = 0;
         foreach (var Insert in inserts)
         {
-            if (Insert.GetAppData(PointSurvey.PointRecord) is not { } Raw || JsonNode.Parse(Raw) is not JsonObject Groups) { continue; }
+            if (Insert.GetAppData(PointSurvey.RecordName) is not { } Raw || JsonNode.Parse(Raw) is not JsonObject Groups) { continue; }
             // Inserts already in the wanted group are skipped, so they are not modified and not
             // counted. The comparison is case-sensitive, so a case-only change still counts.
-            if (string.Equals((string?)Groups["group"] ?? string.Empty, Wanted, StringComparison.Ordinal)) { continue; }
+            if (string.Equals((string?)Groups[nameof(SurveyPoint.Group)] ?? string.Empty, Wanted, StringComparison.Ordinal)) { continue; }
             tr.Modify(Insert, null);
             // An empty name removes the "group" key rather than storing an empty string.
-            if (Wanted.Length > 0) { Groups["group"] = Wanted; } else { Groups.Remove("group"); }
-            Insert.SetAppData(PointSurvey.PointRecord, Groups.ToJsonString(AssistantJson.Options));
+            if (Wanted.Length > 0) { Groups[nameof(SurveyPoint.Group)] = Wanted; } else { Groups.Remove(nameof(SurveyPoint.Group)); }
+            Insert.SetAppData(PointSurvey.RecordName, Groups.ToJsonString(AssistantJson.Options));
             Retargeted++;
         }
         return Retargeted;

@@ -46,8 +46,8 @@ public sealed record PointImportResult(
     /// reads as 0 rather than throwing.
     /// </summary>
     public string Summary =>
-        $"Generated {Inserts.Count} points ({Types.GetValueOrDefault(SigefVertexType.Normal)} normals, " +
-        $"{Types.GetValueOrDefault(SigefVertexType.Vertex)} vertices, " +
-        $"{Types.GetValueOrDefault(SigefVertexType.MaterializedPoint)}{StringTable.BzO()}" +
-        $"{Types.GetValueOrDefault(SigefVertexType.None)}{StringTable.GetString165()}";
+        $"Generated {Inserts.Count} points ({Types.GetValueOrDefault(SigefVertexType.Point)} normals, " +
+        $"{Types.GetValueOrDefault(SigefVertexType.Virtual)} vertices, " +
+        $"{Types.GetValueOrDefault(SigefVertexType.Monument)}{StringTable.BzO()}" +
+        $"{Types.GetValueOrDefault(SigefVertexType.Unknown)}{StringTable.GetString165()}";
 }

@@ -70,7 +70,7 @@ namespace JalteTia.Assistant.Engineering
         /// <summary>The block of a SIGEF vertex type.</summary>
         public static string BlockName(SigefVertexType type) => type switch
         {
-            SigefVertexType.Reference => LandNames.VertexReference,
+            SigefVertexType.Point => LandNames.VertexReference,
             SigefVertexType.Monument => LandNames.VertexMonument,
             SigefVertexType.Virtual => LandNames.VertexVirtual,
             _ => LandNames.VertexOrdinary
@@ -79,7 +79,7 @@ namespace JalteTia.Assistant.Engineering
         /// <summary>The layer of a SIGEF vertex type.</summary>
         public static string LayerName(SigefVertexType type) => type switch
         {
-            SigefVertexType.Reference => LandNames.SigefReference,
+            SigefVertexType.Point => LandNames.SigefReference,
             SigefVertexType.Monument => LandNames.SigefMonument,
             SigefVertexType.Virtual => LandNames.SigefVirtual,
             _ => LandNames.SigefOrdinary
@@ -177,7 +177,7 @@ namespace JalteTia.Assistant.Engineering
         /// Marks whose name suggests no type are left out.</summary>
         public static List<PointEdit> SuggestedTypes(Document d) =>
             Points(d)
-                .Where(x => x.Point.VertexType == SigefVertexType.Unclassified)
+                .Where(x => x.Point.VertexType == SigefVertexType.Unknown)
                 .Select(x => (x.Insert, Type: SigefCatalog.SuggestType(x.Point.Name)))
                 .Where(x => x.Type is not null)
                 .Select(x => new PointEdit(x.Insert, Type: x.Type))
@@ -347,13 +347,13 @@ namespace JalteTia.Assistant.Engineering
                     if (attribute.Tag == SigefCatalog.ElevationTag && options.ShowElevation)
                         attribute.Modes &= ~AttributeModes.Invisible;
                 }
-                JsonObject record = imported_.ToJson();
+                JsonObject record = Json(imported_);
                 // An automatic EPSG is always recorded. A fixed EPSG is recorded only when the
                 // drawing has no geolocation, because otherwise the drawing's own system applies.
                 if (placement.AutoEpsg is int auto)
                     record[SigefCatalog.EpsgJsonKey] = auto;
                 else if (d.Settings.Geo == null
-                    && profile.System == PointSystemKind.Epsg
+                    && profile.System == PointSystemKind.Projected
                     && profile.Epsg is int fixedSystem)
                     record[SigefCatalog.SystemEpsgJsonKey] = fixedSystem;
                 insert.SetAppData(RecordName, record.ToJsonString(AssistantJson.Options));
@@ -371,7 +371,7 @@ namespace JalteTia.Assistant.Engineering
             // A traverse needs at least two points. It follows the import order.
             if (options.Traverse && traverseRoute.Count >= 2)
             {
-                traverse = new Polyline(d.Layers[TraverseLayer], PolylineKind.Light)
+                traverse = new Polyline(d.Layers[TraverseLayer], PolylineKind.Lightweight)
                 {
                     Elevation = traverseRoute[0].Z
                 };
@@ -387,7 +387,7 @@ namespace JalteTia.Assistant.Engineering
                 {
                     PointCode rule = profile.CodeRule(linked.Code);
                     Layer layer = EnsureLayer(d, tr, rule.Layer, rule.Color);
-                    var polyline = new Polyline(layer, PolylineKind.Light) { IsClosed = linked.Closed };
+                    var polyline = new Polyline(layer, PolylineKind.Lightweight) { IsClosed = linked.Closed };
                     foreach (int i in linked.Points)
                         polyline.Vertices.Add(new PolylineVertex(placement.Positions[i], 0, 0, 0));
                     // The member names are stored so that the line can be tied back to its marks
@@ -478,7 +478,7 @@ namespace JalteTia.Assistant.Engineering
                 tag => AttributeValue(tag, pt, p));
             foreach (AttributeReference attribute in insert.Attributes)
                 attribute.Layer = frozenParent;
-            insert.SetAppData(RecordName, pt.ToJson().ToJsonString(AssistantJson.Options));
+            insert.SetAppData(RecordName, Json(pt).ToJsonString(AssistantJson.Options));
             return (Insert)tr.Add(insert);
         }
 
@@ -523,7 +523,7 @@ namespace JalteTia.Assistant.Engineering
             double read, height;
             switch (type)
             {
-                case SigefVertexType.Reference:
+                case SigefVertexType.Point:
                     Add(new Circle(layerZero, Vector3d.Zero, 1.0));
                     break;
                 case SigefVertexType.Monument:
@@ -597,6 +597,9 @@ namespace JalteTia.Assistant.Engineering
             }
         }
 
+        /// <summary>A point's record as a JSON object, to which the mark's own keys are added.</summary>
+        private static JsonObject Json(SurveyPoint point) => JsonNode.Parse(point.ToJson())!.AsObject();
+
         /// <summary>The polyline's drawn length — edges plus the return edge of a
         /// closed line, in document units.</summary>
         public static double Length(Polyline pl)
@@ -634,7 +637,7 @@ namespace JalteTia.Assistant.Engineering
             int padding = 4, IReadOnlyCollection<string>? taken = null, string separator = "-")
         {
             List<PointVertexRow> typed =
-                [.. rows.Where(x => x.Insert != null && x.Point != null && x.Point.VertexType != SigefVertexType.Unclassified)];
+                [.. rows.Where(x => x.Insert != null && x.Point != null && x.Point.VertexType != SigefVertexType.Unknown)];
             List<(string Credential, SigefVertexType Type, int Number, int Width)> catalogued =
                 [.. typed.Select(x => SigefCatalog.ParseId(x.Point!.Name)).OfType<(string, SigefVertexType, int, int)>()];
             HashSet<(SigefVertexType Type, int Number)> usedPelrimex =
@@ -698,12 +701,12 @@ namespace JalteTia.Assistant.Engineering
                 string name = resolved is { Length: > 0 } ? resolved : point.Name;
                 // A renamed mark takes the type its new name classifies as, if any.
                 SigefVertexType shapeType = name != point.Name
-                    ? SigefCatalog.Classify(name) : SigefVertexType.Unclassified;
+                    ? SigefCatalog.Classify(name) : SigefVertexType.Unknown;
                 SurveyPoint refreshed = point with
                 {
                     Name = name,
                     FieldName = point.FieldName.Length > 0 || name == point.Name ? point.FieldName : point.Name,
-                    VertexType = edit.Type ?? (shapeType == SigefVertexType.Unclassified ? point.VertexType : shapeType),
+                    VertexType = edit.Type ?? (shapeType == SigefVertexType.Unknown ? point.VertexType : shapeType),
                     Method = method,
                     Limit = limit,
                     Confrontante = edit.Confrontante?.Trim() ?? point.Confrontante,
@@ -735,7 +738,7 @@ namespace JalteTia.Assistant.Engineering
                     };
                     attribute.Value = value;
                 }
-                JsonObject json = refreshed.ToJson();
+                JsonObject json = Json(refreshed);
                 // The automatic EPSG and the CRS are carried over from the old record, because
                 // ToJson does not write them.
                 if (record[SigefCatalog.EpsgJsonKey] is JsonNode auto) json[SigefCatalog.EpsgJsonKey] = (int)auto;
@@ -885,7 +888,7 @@ namespace JalteTia.Assistant.Engineering
             if (insert.GetAppData(RecordName) is not { } json
                 || JsonNode.Parse(json) is not JsonObject prior) return;
             tr.Modify(insert);
-            JsonObject record = updated.ToJson();
+            JsonObject record = Json(updated);
             if (prior[SigefCatalog.EpsgJsonKey] is JsonNode auto) record[SigefCatalog.EpsgJsonKey] = (int)auto;
             insert.SetAppData(RecordName, record.ToJsonString(AssistantJson.Options));
             foreach (AttributeReference attribute in insert.Attributes)
@@ -920,7 +923,7 @@ namespace JalteTia.Assistant.Engineering
                 || JsonNode.Parse(json) is not JsonObject prior) return;
             tr.Modify(insert);
             SurveyPoint updated = point with { Description = description.Trim() };
-            JsonObject record = updated.ToJson();
+            JsonObject record = Json(updated);
             if (prior[SigefCatalog.EpsgJsonKey] is JsonNode auto) record[SigefCatalog.EpsgJsonKey] = (int)auto;
             insert.SetAppData(RecordName, record.ToJsonString(AssistantJson.Options));
             foreach (AttributeReference attribute in insert.Attributes.Where(a => a.Tag == SigefCatalog.DescriptionTag))
@@ -949,7 +952,7 @@ namespace JalteTia.Assistant.Engineering
                 East = point.East is not null ? position.X * metersPerUnit : null,
                 North = point.North is not null ? position.Y * metersPerUnit : null
             };
-            JsonObject json = updated.ToJson();
+            JsonObject json = Json(updated);
             if (record[SigefCatalog.EpsgJsonKey] is JsonNode auto) json[SigefCatalog.EpsgJsonKey] = (int)auto;
             if (record[SigefCatalog.CrsJsonKey] is JsonNode kept) json[SigefCatalog.CrsJsonKey] = kept.DeepClone();
             insert.SetAppData(RecordName, json.ToJsonString(AssistantJson.Options));
@@ -986,7 +989,7 @@ namespace JalteTia.Assistant.Engineering
                 East = point.East is not null ? moveX * metersPerUnit : null,
                 North = point.North is not null ? moveY * metersPerUnit : null
             };
-            JsonObject json = moved.ToJson();
+            JsonObject json = Json(moved);
             // Here the fixed system key is also kept, unlike in the other rewrites in this class.
             foreach (string key in new[] { SigefCatalog.EpsgJsonKey, SigefCatalog.SystemEpsgJsonKey, SigefCatalog.CrsJsonKey })
                 if (record[key] is JsonNode kept) json[key] = kept.DeepClone();
@@ -1014,7 +1017,7 @@ namespace JalteTia.Assistant.Engineering
             // Setting the same value writes nothing and returns false.
             if (updated == point) return false;
             tr.Modify(insert);
-            JsonObject json = updated.ToJson();
+            JsonObject json = Json(updated);
             if (record[SigefCatalog.EpsgJsonKey] is JsonNode auto) json[SigefCatalog.EpsgJsonKey] = (int)auto;
             if (record[SigefCatalog.CrsJsonKey] is JsonNode kept) json[SigefCatalog.CrsJsonKey] = kept.DeepClone();
             insert.SetAppData(RecordName, json.ToJsonString(AssistantJson.Options));

@@ -295,7 +295,7 @@ public sealed partial class PointTable
 
         // Only blocks that carry a survey record in their app data can be edited; anything else is
         // refused before a transaction is opened.
-        SurveyPoint? record = PointSurvey.ParseRecord(ownerRow.GetAppData(PointSurvey.AppName));
+        SurveyPoint? record = PointSurvey.ParseRecord(ownerRow.GetAppData(PointSurvey.RecordName));
         if (record is null)
             return "Esse ponto não é um registro do Umbrella.";
         using Transaction t = s.StartTransaction("Pontos — planilha");
@@ -314,7 +314,7 @@ public sealed partial class PointTable
                 }
                 // The cached number is read back from the record, since Update may store a
                 // different name than the typed text.
-                this.number[row] = PointSurvey.ParseRecord(ownerRow.GetAppData(PointSurvey.AppName))?.Name ?? value;
+                this.number[row] = PointSurvey.ParseRecord(ownerRow.GetAppData(PointSurvey.RecordName))?.Name ?? value;
                 break;
             case PointTableColumn.East:
             case PointTableColumn.North:
