@@ -32,7 +32,7 @@ public static class GeoGlebas
     /// </summary>
     public static List<Polyline> Polylines(Document d) =>
         d.ModelSpace.Entities.OfType<Polyline>()
-            .Where(p => p.GetAppData(Blocks.AppData) is not null).ToList();
+            .Where(p => p.GetAppData(GeoPerimeter.RecordName) is not null).ToList();
 
     /// <summary>
     /// The gleba the <c>GEO</c> commands act on: the one the user last picked, or — when
@@ -191,7 +191,7 @@ public static class GeoGlebas
         return (All(d).Where(gleba => !gleba.Internal)
             .Select(gleba => JalteTia.Geo.Sigef.SigefBasic.CInt(gleba.Parcela))
             .DefaultIfEmpty(0).Max() + 1)
-            .ToString(SigefBasic.CAReaPointNumberFormat, CultureInfo.InvariantCulture);
+            .ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>

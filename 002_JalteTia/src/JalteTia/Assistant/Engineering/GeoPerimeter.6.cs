@@ -297,7 +297,7 @@ namespace JalteTia.Assistant.Engineering
             // The polyline must be opened for modification inside the transaction before its app
             // data is replaced.
             tx.Modify(state.Polyline, null);
-            state.Polyline.SetAppData("GeoPerimeter", SerializeSettings(state.Settings, sides));
+            state.Polyline.SetAppData(RecordName, SerializeSettings(state.Settings, sides));
             // A fresh state is built from the edited sides so that the side lines, point limits
             // and labels below are derived from the new data and not from the old sides.
             var updated = new GeoState(state.Polyline, state.Settings, state.Vertices, sides,

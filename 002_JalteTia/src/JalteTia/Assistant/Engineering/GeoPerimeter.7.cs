@@ -23,7 +23,7 @@ public static partial class GeoPerimeter
 		tr.Modify(state.Polyline);
 		// Rewrites the whole settings blob, keeping every other setting and the current sides, and
 		// replaces only the registration.
-		state.Polyline.SetAppData(GeoAppData.KeySettings, SerializeSettings(state.Settings with { Property = property }, state.Sides));
+		state.Polyline.SetAppData(RecordName, SerializeSettings(state.Settings with { Property = property }, state.Sides));
 	}
 
 	/// <summary>
@@ -32,7 +32,7 @@ public static partial class GeoPerimeter
 	public static void SetNumbering(EditorSession s, Transaction tr, GeoState state, string credential, int padding, string separator)
 	{
 		tr.Modify(state.Polyline);
-		state.Polyline.SetAppData(GeoAppData.KeySettings,
+		state.Polyline.SetAppData(RecordName,
 			SerializeSettings(state.Settings with { Credential = credential, Padding = padding, Separator = separator }, state.Sides));
 		// The state is read back from the polyline after the new settings are stored, so the side
 		// edits are applied with the updated numbering values.
@@ -69,7 +69,7 @@ public static partial class GeoPerimeter
 		{
 			["id"] = settings.Id.Length > 0 ? settings.Id : null,
 			["excluded"] = settings.Excluded ? true : null,
-			["start"] = settings.Start == PerimeterStart.Custom ? GeoJsonKeys.StartCustom : GeoJsonKeys.StartVertex,
+			["start"] = settings.Start == PerimeterStart.First ? "first" : "north",
 			["clockwise"] = settings.Clockwise,
 			["renumber"] = settings.Renumber,
 			[nameof(GeoSettings.Credential)] = settings.Credential,
@@ -83,7 +83,7 @@ public static partial class GeoPerimeter
 			["stampModel"] = settings.StampModel?.ToJson(),
 			["textSpecs"] = settings.TextSpecs is { Count: > 0 } specs ? new JsonArray(specs.Select(t => (JsonNode)t.ToJson()).ToArray()) : null,
 			["limitMarks"] = settings.LimitMarks,
-			[nameof(GeoSettings.Sides)] = new JsonArray(sides.Select(side => (JsonNode)side.ToJson()).ToArray()),
+			["sides"] = new JsonArray(sides.Select(side => (JsonNode)side.ToJson()).ToArray()),
 		};
 		return json.ToJsonString(AssistantJson.Options);
 	}

@@ -420,7 +420,7 @@ public static partial class GeoPerimeter
 
         // Side data is cut or padded with empty sides so there is exactly one side per vertex.
         // Side i runs from vertex i to vertex i+1.
-        var side = (o[GeoNames.Sides] as JsonArray ?? new JsonArray())
+        var side = (o["sides"] as JsonArray ?? new JsonArray())
                 .Select(n => GeoSide.FromJson(n)).Take(verts.Count).ToList();
 
         while (side.Count < verts.Count)
@@ -428,26 +428,25 @@ public static partial class GeoPerimeter
 
         var settings = new GeoSettings
         {
-            Start = (string?)o[GeoNames.StartOfTour] == GeoNames.RestartVertical
-                    ? PerimeterStart.Top : PerimeterStart.Left,
-            Clockwise = (bool?)o["Clockwise"] ?? true,
-            Renumber  = (bool?)o["Renumber"]  ?? true,
-            Credential = (string?)o["Credential"],
-            Padding   = (int?)o[GeoNames.ShortCode],
-            Separator = (string?)o[GeoNames.CodeSeparator],
-            Templates = ParseTemplates(o[GeoNames.TagPrompt]),
+            Start = (string?)o["start"] == "first" ? PerimeterStart.First : PerimeterStart.North,
+            Clockwise = (bool?)o["clockwise"] ?? true,
+            Renumber  = (bool?)o["renumber"]  ?? true,
+            Credential = (string?)o[nameof(GeoSettings.Credential)],
+            Padding   = (int?)o[nameof(GeoSettings.Padding)],
+            Separator = (string?)o[nameof(GeoSettings.Separator)],
+            Templates = ParseTemplates(o["templates"]),
 
-            Property = o["Property"] is JsonObject prop ? SigefProperty.FromJson(prop) : null,
-            Id         = (string?)o["IdGleba"] ?? "",
-            Excluded  = (bool?)o["Excluded"] ?? false,
-            CardStyle = (string?)o["CardStyle"],
-            CardStyles = o[GeoNames.TagCardPanel] is JsonArray cards
+            Property = o["property"] is JsonObject prop ? SigefProperty.FromJson(prop) : null,
+            Id         = (string?)o["id"] ?? "",
+            Excluded  = (bool?)o["excluded"] ?? false,
+            CardStyle = (string?)o["cardStyle"],
+            CardStyles = o["cardStyles"] is JsonArray cards
                          ? [.. cards.Select(GeoCardStyle.FromJson).OfType<GeoCardStyle>()] : null,
-            TableModel = GeoTableModel.FromJson(o["Table"]),
-            StampModel = GeoStampModel.FromJson(o["StampText"]),
-            TextSpecs  = o["Texts"] is JsonArray texts
+            TableModel = GeoTableModel.FromJson(o["tableModel"]),
+            StampModel = GeoStampModel.FromJson(o["stampModel"]),
+            TextSpecs  = o["textSpecs"] is JsonArray texts
                          ? [.. texts.Select(GeoTextSpec.FromJson).OfType<GeoTextSpec>()] : null,
-            LimitMarks = (bool?)o["LimitMarks"],
+            LimitMarks = (bool?)o["limitMarks"],
         };
 
         return new GeoState(

@@ -148,7 +148,7 @@ public static class GeoSgl
         // computation fail.
         var hs = holes?.Where(h => h.Vertices.Count >= 3)
                       .Select(h => Points(h, toGeo)).ToList();
-        var r = SglMath.Compute(Points(s, toGeo), hs, verbose: false);
+        var r = SglMath.Compute(Points(s, toGeo), hs);
         // If SGL dropped or merged sides, for example over duplicate vertices, the result no
         // longer matches the traced vertices one to one and null is returned.
         return r.Exterior.Sides.Count == s.Vertices.Count ? r : null;

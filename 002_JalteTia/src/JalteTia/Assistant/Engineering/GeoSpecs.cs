@@ -73,6 +73,31 @@ public sealed record GeoSide
         // here, or dropped from both, to keep equal sides hashing alike.
         return HashCode.Combine(this.Name, this.Matricula, this.Cns, this.Kind, this.Limit, this.Fields.Count);
     }
+
+    /// <summary>The side as stored in the perimeter's settings; empty values are left out.</summary>
+    public System.Text.Json.Nodes.JsonObject ToJson()
+    {
+        var json = new System.Text.Json.Nodes.JsonObject();
+        if (this.Name.Length > 0) json["name"] = this.Name;
+        if (this.Matricula.Length > 0) json["matricula"] = this.Matricula;
+        if (this.Cns.Length > 0) json["cns"] = this.Cns;
+        if (this.Kind.Length > 0) json["kind"] = this.Kind;
+        if (this.Limit.Length > 0) json["limit"] = this.Limit;
+        if (this.Fields.Count > 0) json["fields"] = new System.Text.Json.Nodes.JsonObject(this.Fields.Select(f => KeyValuePair.Create(f.Key, (System.Text.Json.Nodes.JsonNode?)f.Value)));
+        return json;
+    }
+
+    /// <summary>A side read back from <see cref="ToJson"/>; anything unreadable gives an empty side.</summary>
+    public static GeoSide FromJson(System.Text.Json.Nodes.JsonNode? node)
+    {
+        if (node is not System.Text.Json.Nodes.JsonObject o) return new GeoSide();
+        string Text(string key) => o[key] is System.Text.Json.Nodes.JsonValue v && v.TryGetValue(out string? s) ? s : string.Empty;
+        var fields = new SortedDictionary<string, string>(StringComparer.Ordinal);
+        if (o["fields"] is System.Text.Json.Nodes.JsonObject f)
+            foreach (var pair in f)
+                if (pair.Value is System.Text.Json.Nodes.JsonValue v && v.TryGetValue(out string? s)) fields[pair.Key] = s;
+        return new GeoSide { Name = Text("name"), Matricula = Text("matricula"), Cns = Text("cns"), Kind = Text("kind"), Limit = Text("limit"), Fields = fields };
+    }
 }
 
 /// <summary>
