@@ -22,14 +22,12 @@ public static partial class GeoPerimeter
         IReadOnlyCollection<string>? include = null,
         IReadOnlyCollection<string>? exclude = null)
     {
-        var filter = new PerimeterCandidateFilter();
-        filter.ExcludedNames = exclude;
-        filter.BoundaryNames = include;
-        filter.RingGroups = GeoGlebas.Polylines(d)
-            .Select(DelegateCache2.Instance.PolylineVertexList)
-            .ToList();
+        // The decompiler's closure classes are written out as plain locals and lambdas.
+        var filter = (ExcludedNames: exclude, BoundaryNames: include, RingGroups: GeoGlebas.Polylines(d)
+            .Select(p => p.Vertices.Select(v => Flat(v.Location)).ToList())
+            .ToList(), MinArea: 0.0, Points: new List<Vector3d>());
         var allPts = PointSurvey.Points(d)
-            .Where(filter.IsCandidateSurveyPoint)
+            .Where(x => !ContainsName(filter.ExcludedNames, x.Point.Name))
             .ToList();
 
         double unitPerU = PaperUnits.MetersPerUnit(d);
@@ -38,7 +36,8 @@ public static partial class GeoPerimeter
         // AllInsideRings and FinishProposal call below.
         filter.MinArea = 0.01 / unitPerU;
 
-        var pts = allPts.Where(filter.NotInAnyRing).ToList();
+        var pts = allPts.Where(x => !filter.RingGroups.Any(r => r.Count >= 3
+            && InsideOutline(x.Insert.InsertPoint.X, x.Insert.InsertPoint.Y, r, filter.MinArea))).ToList();
         // If fewer than three candidates lie outside the known rings, all candidates are used
         // again. The flag also turns off ring splitting and enables the active-parcel branch.
         bool fellBack = pts.Count < 3;
@@ -47,12 +46,12 @@ public static partial class GeoPerimeter
             pts = allPts;
         }
 
-        var existing = FindClosedRing(d, filter.RingGroups);
+        var existing = LocateOutline(d, filter.RingGroups);
         if (!existing.HasValue)
         {
             // This is only consulted when no closed ring was found. The first GEO ring that passes
             // NotInRing is labelled with its own name.
-            var geoRing = GeoRings.All(d).FirstOrDefault(filter.NotInRing);
+            var geoRing = GeoRings.All(d).FirstOrDefault(r => !filter.RingGroups.Any(g => SameRing(g, r.Positions, filter.MinArea)));
             if (geoRing is not null)
             {
                 existing = (geoRing.Positions.ToList(), StringTable.GetString6564() + geoRing.Label);
@@ -62,23 +61,21 @@ public static partial class GeoPerimeter
         if (existing.HasValue)
         {
             var ring = existing.Value;
-            var outer = new OuterBoundaryContext();
-            outer.Owner = filter;
-            outer.Ring = PointSurvey.Points(d)
-                .Where(filter.IsExcludedName)
-                .Select(DelegateCache2.Instance.HasMissingFields)
+            var excluded = PointSurvey.Points(d)
+                .Where(x => ContainsName(filter.ExcludedNames, x.Point.Name))
+                .Select(x => Flat(x.Insert.InsertPoint))
                 .ToList();
             // Ring vertices near excluded survey points are dropped. The result still needs at
             // least three vertices, or the call throws.
-            var kept = ring.Item1.Where(outer.IsFarFromRing).ToList();
+            var kept = ring.Item1.Where(v => !excluded.Any(e => PerimeterMath.Distance(e, v) <= filter.MinArea)).ToList();
             if (kept.Count < 3)
             {
                 throw new InvalidOperationException(StringTable.GetString6565());
             }
-            return FinishProposal(d, new GeoAutoProposal(
+            return IncludeInOutline(d, new GeoAutoProposal(
                 kept,
                 ring.Item2,
-                InsidePoints(pts, kept, filter.MinArea)), filter.BoundaryNames, filter.MinArea);
+                InsidePoints(pts, kept, filter.MinArea)), filter.BoundaryNames!, filter.MinArea);
         }
 
         // The non-short-circuit & evaluates both operands, but the result is the same as with &&.
@@ -88,10 +85,8 @@ public static partial class GeoPerimeter
             var active = GeoGlebas.Active(d);
             if (active is not null)
             {
-                var insertMatch = new InsertMatchCheck();
-                insertMatch.Owner = filter;
-                insertMatch.Ring = active.Vertices
-                    .Select(DelegateCache2.Instance.VertexPlanarLocation)
+                var activeRing = active.Vertices
+                    .Select(v => Flat(v.Location))
                     .ToList();
                 // With no include or exclude names, the active parcel is returned as is, with its
                 // inside points taken from all candidates. FinishProposal is not called on this
@@ -100,13 +95,14 @@ public static partial class GeoPerimeter
                     && (filter.ExcludedNames == null || filter.ExcludedNames.Count == 0))
                 {
                     return new GeoAutoProposal(
-                        insertMatch.Ring,
+                        activeRing,
                         $"{StringTable.GetString6566()}{filter.RingGroups.Count}{StringTable.GetString6567()}",
-                        InsidePoints(allPts, insertMatch.Ring, filter.MinArea));
+                        InsidePoints(allPts, activeRing, filter.MinArea));
                 }
                 // Both lists are narrowed together, so the three-point check and the edge
                 // selections below work on the same filtered set.
-                allPts = pts = allPts.Where(insertMatch.MatchesInsertOrName).ToList();
+                allPts = pts = allPts.Where(x => ContainsName(filter.BoundaryNames, x.Point.Name)
+                    || InsideOutline(x.Insert.InsertPoint.X, x.Insert.InsertPoint.Y, activeRing, filter.MinArea)).ToList();
             }
         }
 
@@ -119,51 +115,52 @@ public static partial class GeoPerimeter
                 $"{StringTable.GetString6568()}{pts.Count}{StringTable.GetString6569()}");
         }
 
-        var edgePts = allPts.Where(DelegateCache2.Instance.EdgeIndices).ToList();
-        var strictEdgePts = edgePts.Where(DelegateCache2.Instance.ToPolylineVertex).ToList();
-        var innerPts = allPts.Where(DelegateCache2.Instance.IsNotUnknownVertex).ToList();
-        filter.Points = pts.Select(DelegateCache2.Instance.SurveyInsertPoint).ToList();
+        // Edge points are the classified boundary vertices; the strict ones also carry a full
+        // georeferenced code. Every other point is inner.
+        var edgePts = allPts.Where(x => !x.Point.NotBoundary && x.Point.VertexType != SigefVertexType.Unknown).ToList();
+        var strictEdgePts = edgePts.Where(x => SigefCatalog.ParseCode(x.Point.Name) is not null).ToList();
+        var innerPts = allPts.Except(edgePts).ToList();
+        filter.Points = pts.Select(x => Flat(x.Insert.InsertPoint)).ToList();
         var hull = ConcaveHull.Compute(filter.Points);
-        double hullArea = PerimeterMath.Area([.. hull.Boundary.Select(filter.VertexAt)]);
+        double hullArea = PerimeterMath.Area([.. hull.Boundary.Select(i => filter.Points[i])]);
 
         // The strict selection is tried before the broader edge selection. Only lists with at
         // least three vertices are considered.
         foreach (var selection in new[] { strictEdgePts, edgePts }
-            .Where(DelegateCache2.Instance.HasThreeOrMoreVertices)
+            .Where(x => x.Count >= 3)
             .Distinct())
         {
-            var ringCheck = new IndexedRingCheck();
-            ringCheck.Owner = filter;
+            var ringCheck = (Rings: (List<List<Vector3d>>?)null, Index: -1);
             bool strict = ReferenceEquals(selection, strictEdgePts);
             string kind = strict ? StringTable.GetString6571() : StringTable.GetString6570();
             var others = edgePts.Except(selection).Concat(innerPts).ToList();
-            var polygon = selection.Select(DelegateCache2.Instance.SurveyPointPosition).ToList();
+            var polygon = selection.Select(x => Flat(x.Insert.InsertPoint)).ToList();
             if (!splitRings && PerimeterMath.SelfIntersections(polygon).Count == 0
-                && AllInsideRings(others, [polygon], filter.MinArea))
+                && AllWithinOutline(others, [polygon], filter.MinArea))
             {
                 // A strict selection is accepted directly. A looser one must cover the concave
                 // hull's area, allowing only a relative shortfall of 1e-9 for rounding.
                 if (strict || PerimeterMath.Area(polygon) >= hullArea * 0.999999999)
                 {
-                    return FinishProposal(d, new GeoAutoProposal(
+                    return IncludeInOutline(d, new GeoAutoProposal(
                         polygon,
                         StringTable.GetString6572() + kind + StringTable.GetString6573(),
-                        InsidePoints(allPts, polygon, filter.MinArea)), filter.BoundaryNames, filter.MinArea);
+                        InsidePoints(allPts, polygon, filter.MinArea)), filter.BoundaryNames!, filter.MinArea);
                 }
             }
 
             // Splitting starts at vertex 0 with an empty visited set. A null or single-ring result
             // falls through to the next selection.
-            ringCheck.Rings = SplitRings(polygon, 0, new HashSet<int>());
+            ringCheck.Rings = SeekBridges(polygon, 0, new HashSet<int>());
             if (ringCheck.Rings != null && ringCheck.Rings.Count > 1)
             {
-                if (ringCheck.Rings.All(filter.AreaExceedsMinimum)
-                    && AllInsideRings(others, ringCheck.Rings, filter.MinArea))
+                if (ringCheck.Rings.All(r => PerimeterMath.Area(r) > filter.MinArea)
+                    && AllWithinOutline(others, ringCheck.Rings, filter.MinArea))
                 {
                     // This index points to the ring that matches an existing shape, or is -1 if
                     // none matches.
-                    ringCheck.Index = ringCheck.Rings.FindIndex(filter.IsMatchingRing);
-                    int novelCount = ringCheck.Rings.Count(filter.IsNovelShape);
+                    ringCheck.Index = ringCheck.Rings.FindIndex(r => filter.RingGroups.Any(g => SameRing(g, r, filter.MinArea)));
+                    int novelCount = ringCheck.Rings.Count(r => !filter.RingGroups.Any(g => SameRing(g, r, filter.MinArea)));
                     // When splitting, a selection is skipped unless one ring matches and every
                     // vertex of that ring has a survey point nearby.
                     if (splitRings)
@@ -172,7 +169,7 @@ public static partial class GeoPerimeter
                         {
                             continue;
                         }
-                        if (!ringCheck.Rings[ringCheck.Index].All(filter.HasNearbyPoint))
+                        if (!ringCheck.Rings[ringCheck.Index].All(v => filter.Points.Any(p => PerimeterMath.Distance(p, v) <= filter.MinArea)))
                         {
                             continue;
                         }
@@ -183,40 +180,40 @@ public static partial class GeoPerimeter
                     string extra = novelCount > 1 ? StringTable.GetString6574() : string.Empty;
                     // The inside points are first limited to the chosen indexed ring, then
                     // rechecked against the chosen polygon.
-                    var inside = allPts.Where(ringCheck.IsInIndexedRing).ToList();
                     var chosen = ringCheck.Rings[ringCheck.Index];
-                    return FinishProposal(d, new GeoAutoProposal(
+                    var inside = allPts.Where(x => InsideOutline(x.Insert.InsertPoint.X, x.Insert.InsertPoint.Y, chosen, filter.MinArea)).ToList();
+                    return IncludeInOutline(d, new GeoAutoProposal(
                         chosen,
                         $"{StringTable.GetString6572()}{kind}{StringTable.GetString6575()}{ringCheck.Index + 1}{StringTable.GetString2037()}{ringCheck.Rings.Count}{StringTable.GetString6576()}{ringCheck.Rings.Count}{StringTable.GetString6577()}{extra}{StringTable.GetString922()}",
-                        InsidePoints(inside, chosen, filter.MinArea)), filter.BoundaryNames, filter.MinArea);
+                        InsidePoints(inside, chosen, filter.MinArea)), filter.BoundaryNames!, filter.MinArea);
                 }
             }
         }
 
         if (splitRings)
         {
-            var boundaryPts = pts.Where(DelegateCache2.Instance.IsBoundarySurveyVertex).ToList();
-            var markedBoundaryPts = boundaryPts.Where(DelegateCache2.Instance.HasBoundaryPoint).ToList();
-            var unknownPts = pts.Where(DelegateCache2.Instance.IsUnknownSurveyVertex).ToList();
+            var boundaryPts = pts.Where(x => !x.Point.NotBoundary).ToList();
+            var markedBoundaryPts = boundaryPts.Where(x => x.Point.VertexType != SigefVertexType.Unknown).ToList();
+            var unknownPts = pts.Where(x => x.Point.NotBoundary).ToList();
             // This is the same strict-then-broad order as above, but built from boundary survey
             // vertices once splitting failed to return.
             foreach (var selection in new[] { markedBoundaryPts, boundaryPts }
-                .Where(DelegateCache2.Instance.HasEnoughSurveyVertices)
+                .Where(x => x.Count >= 3)
                 .Distinct())
             {
                 bool strict = ReferenceEquals(selection, markedBoundaryPts);
                 string kind = strict ? StringTable.GetString6571() : StringTable.GetString6570();
                 var others = boundaryPts.Except(selection).Concat(unknownPts).ToList();
-                var polygon = selection.Select(DelegateCache2.Instance.SurveyVertexPosition).ToList();
+                var polygon = selection.Select(x => Flat(x.Insert.InsertPoint)).ToList();
                 if (PerimeterMath.SelfIntersections(polygon).Count == 0
-                    && AllInsideRings(others, [polygon], filter.MinArea))
+                    && AllWithinOutline(others, [polygon], filter.MinArea))
                 {
                     if (strict || PerimeterMath.Area(polygon) >= hullArea * 0.999999999)
                     {
-                        return FinishProposal(d, new GeoAutoProposal(
+                        return IncludeInOutline(d, new GeoAutoProposal(
                             polygon,
                             StringTable.GetString6572() + kind + StringTable.GetString6578(),
-                            InsidePoints(pts, polygon, filter.MinArea)), filter.BoundaryNames, filter.MinArea);
+                            InsidePoints(pts, polygon, filter.MinArea)), filter.BoundaryNames!, filter.MinArea);
                     }
                 }
             }
@@ -228,11 +225,11 @@ public static partial class GeoPerimeter
         // Hull vertices are ordered by index. If that order crosses itself, the hull's own contour
         // order is used instead.
         var ordered = hull.Boundary.Order().ToList();
-        var orderedPolygon = ordered.Select(filter.GetPoint).ToList();
+        var orderedPolygon = ordered.Select(i => filter.Points[i]).ToList();
         GeoAutoProposal proposal;
         if (PerimeterMath.SelfIntersections(orderedPolygon).Count != 0)
         {
-            var hullPolygon = hull.Boundary.Select(filter.GetPointCopy).ToList();
+            var hullPolygon = hull.Boundary.Select(i => filter.Points[i]).ToList();
             proposal = new GeoAutoProposal(
                 hullPolygon,
                 $"{StringTable.GetString6579()}{boundarySet.Count}{StringTable.GetString2037()}{pts.Count}{StringTable.GetString6580()}",
@@ -248,6 +245,12 @@ public static partial class GeoPerimeter
         // Inside points are computed after the polygon is chosen, since the proposal starts with
         // an empty list.
         proposal = proposal with { Inside = InsidePoints(pts, proposal.Positions, filter.MinArea) };
-        return FinishProposal(d, proposal, filter.BoundaryNames, filter.MinArea);
+        return IncludeInOutline(d, proposal, filter.BoundaryNames!, filter.MinArea);
     }
+
+    private static Vector3d Flat(Vector3d p) => new(p.X, p.Y, 0);
+
+    /// <summary>Whether two rings have the same vertices (in any order), each within <paramref name="tolerance"/>.</summary>
+    private static bool SameRing(IReadOnlyList<Vector3d> a, IReadOnlyList<Vector3d> b, double tolerance) =>
+        a.Count == b.Count && a.All(p => b.Any(q => PerimeterMath.Distance(p, q) <= tolerance));
 }

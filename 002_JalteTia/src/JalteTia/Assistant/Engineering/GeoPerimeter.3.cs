@@ -22,8 +22,8 @@ public static partial class GeoPerimeter
                                                                                List<List<Vector3d>> sections)
     {
         var polylines = document.ModelSpace.Entities.OfType<Polyline>()
-                                .Where(p => p.Closed && p.Vertices.Count >= 3)
-                                .Select(p => (Polyline: p, Area: PerimeterMath.Area(p.Vertices.Select(v => v.Position))))
+                                .Where(p => p.IsClosed && p.Vertices.Count >= 3)
+                                .Select(p => (Polyline: p, Area: PerimeterMath.Area(p.Vertices.Select(v => v.Location).ToList())))
                                 .OrderByDescending(x => x.Area)
                                 .ToList();
         // The list is sorted by descending area, so the first match is the largest polyline within
@@ -39,23 +39,21 @@ public static partial class GeoPerimeter
         if (best.Polyline == null || best.Area <= 0) return null;
         var crs = JsonNode.Parse(best.Polyline.GetAppData(StringTable.BLp()))?[StringTable.kh()]?.GetValue<string>()
                   ?? string.Empty;
-        return ([.. best.Polyline.Vertices.Select(v => v.Position)], StringTable.BLQ() + crs);
+        return ([.. best.Polyline.Vertices.Select(v => v.Location)], StringTable.BLQ() + crs);
     }
 
     /// <summary>Every document point inside the outline (tolerance included).</summary>
     private static List<GeoInsidePoint> InsidePoints(List<(Insert, SurveyPoint)> points,
                                                      IReadOnlyList<Vector3d> outline, double tolerance) =>
-        points.Where(p => InsideOutline(p.Item2.X, p.Item2.Y, outline, tolerance))
-              .Select(p => new GeoInsidePoint(p.Item2.ID, p.Item2.Code, p.Item2.Classifications,
-                                              p.Item2.NotBoundary,
-                                              new Vector3d(p.Item2.X, p.Item2.Y, p.Item2.Z)))
+        points.Where(p => InsideOutline(p.Item1.InsertPoint.X, p.Item1.InsertPoint.Y, outline, tolerance))
+              .Select(p => new GeoInsidePoint(p.Item2.Name, p.Item1.InsertPoint, !p.Item2.NotBoundary))
               .ToList();
 
     /// <summary>Whether every point of the analysis lies inside one of the rings (border and
     /// <paramref name="tolerance"/> included).</summary>
     private static bool AllWithinOutline(List<(Insert, SurveyPoint)> points,
                                          IReadOnlyList<IReadOnlyList<Vector3d>> sections, double tolerance) =>
-        points.All(p => sections.Any(ring => InsideOutline(p.Item2.X, p.Item2.Y, ring, tolerance)));
+        points.All(p => sections.Any(ring => InsideOutline(p.Item1.InsertPoint.X, p.Item1.InsertPoint.Y, ring, tolerance)));
 
     /// <summary>Moves the requested inside points into the proposal's outline, each one on its
     /// nearest side.</summary>
@@ -68,7 +66,7 @@ public static partial class GeoPerimeter
         foreach (var name in include)
         {
             // Names with no matching inside point are silently skipped.
-            int index = inside.FindIndex(p => IdentificationMatches(p.Id, name));
+            int index = inside.FindIndex(p => IdentificationMatches(p.Name, name));
             if (index >= 0)
             {
                 // Each insertion works on the already-updated ring, so later points can land on
@@ -94,15 +92,19 @@ public static partial class GeoPerimeter
         foreach (var (ins, p) in PointSurvey.Points(session.Document))
         {
             // The else-if means a point listed in both collections is only handled as an include.
-            if (include.Any(id => IdentificationMatches(p.ID, id)) && p.NotBoundary)
+            if (include.Any(id => IdentificationMatches(p.Name, id)) && p.NotBoundary)
                 edits.Add(new PointEdit(ins, NotBoundary: false));
-            else if (exclude.Any(id => IdentificationMatches(p.ID, id)) && !p.NotBoundary)
+            else if (exclude.Any(id => IdentificationMatches(p.Name, id)) && !p.NotBoundary)
                 edits.Add(new PointEdit(ins, NotBoundary: true));
         }
         // Only points whose flag actually changes are written; nothing is updated when all are
         // already in the requested state.
         if (edits.Count > 0) PointSurvey.Update(session, tr, edits, false);
     }
+
+    /// <summary>Whether <paramref name="name"/> designates the identification <paramref name="id"/>
+    /// (the same rule as <see cref="Match"/>).</summary>
+    private static bool IdentificationMatches(string id, string name) => Match([id], name) is not null;
 
     /// <summary>Inserts a point into the ring between the endpoints of its nearest side.</summary>
     public static List<Vector3d> InsertOnNearestSide(IReadOnlyList<Vector3d> outline, Vector3d p)
@@ -196,7 +198,7 @@ public static partial class GeoPerimeter
     public static List<Vector3d> PositionsOf(Document d, IReadOnlyList<string> names, List<string> missing)
     {
         var points = PointSurvey.Points(d).ToList();
-        var pelrimex = points.Select(p => p.Item2.ID).ToList();
+        var pelrimex = points.Select(p => p.Item2.Name).ToList();
         var result = new List<Vector3d>();
         foreach (var name in names)
         {

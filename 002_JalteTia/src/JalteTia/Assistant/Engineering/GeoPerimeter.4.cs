@@ -106,12 +106,13 @@ public static partial class GeoPerimeter
 
         // monta a geometria comum e escreve os pontos na ordem do perímetro
         if (existing is not null)
-            tr.Erase(doc.ModelSpace.Entities.Where(e => e.GetAppData(GeoGlebas.Link) is { } a && a.StartsWith(existing.Id, StringComparison.Ordinal)).ToList());
+            tr.Erase(doc.ModelSpace.Entities.Where(e => e == existing.Polyline
+                || GeoGlebas.Owns(existing, e.GetAppData(ConfrontanteRecordName)) || GeoGlebas.Owns(existing, e.GetAppData(LimitMarkRecordName))).ToList());
         // Tagged vertices of polylines whose state holds Kind 0 are collected so renumbering can
         // reuse their names and flag their inserts.
-        var retired = GeoGlebas.Polylines(doc).Where(e => e.GetAppData(GeoGlebas.State) is { } a && a.Contains("\"Kind\":0", StringComparison.Ordinal))
+        var retired = GeoGlebas.Polylines(doc).Where(e => e.GetAppData(RecordName) is { } a && a.Contains("\"Kind\":0", StringComparison.Ordinal))
                                .Select(p => Read(doc, p)).OfType<GeoState>()
-                               .SelectMany(g => g.Vertices).Where(g => g.Tag.Length > 0).ToList();
+                               .SelectMany(g => g.Vertices).Where(g => g.Point is not null).ToList();
         var layer = PointSurvey.EnsureLayer(doc, tr, StringTable.GetString6468(), 7);
         var polyline = new JalteTia.Core.Entities.Polyline(layer)
         {
@@ -121,10 +122,8 @@ public static partial class GeoPerimeter
         polyline.Vertices.AddRange(order.Select(i => new PolylineVertex(vertices[i].Plotted)));
 
         // credencial e número de dígitos mais comuns entre os pontos do desenho, quando não informados
-        var renumbered = points.Select(x => x.Item2 is { } p
-                                   ? (p.Credential, p.VertexType, p.Sequencia, p.Number)
-                                   : default((string, SigefVertexType, int, int)?))
-                               .OfType<(string Credential, SigefVertexType Type, int Sequencia, int Number)>().ToList();
+        var renumbered = points.Select(x => SigefCatalog.ParseId(x.Item2.Name))
+                               .OfType<(string Credential, SigefVertexType Type, int Number, int Sequencia)>().ToList();
         // The most frequent credential and padding among the drawing's points fill in only what
         // the settings leave null.
         settings = settings with
@@ -144,7 +143,7 @@ public static partial class GeoPerimeter
         if (settings.Renumber)
         {
             var insertSet = retired.Select(v => v.Insert).ToHashSet();
-            var rows      = ordered.Select((v, i) => new PointVertexRow(v.Plotted, v.Survey?.Name, v.Survey?.Desenho, v.Survey?.Observacao, insertSet.Contains(v.Node), v.Survey?.VertexType, v.Survey?.Sequencia, i)).ToList();
+            var rows      = ordered.Select((v, i) => new PointVertexRow(i, v.Plotted, v.Node, v.Survey)).ToList();
             // Padding falls back to four digits when neither settings nor points supply one.
             var edits     = PointSurvey.Renumber(rows, settings.Credential, settings.Padding ?? 4,
                                                  [.. retired.Select(v => v.Name)],
@@ -245,7 +244,7 @@ public static partial class GeoPerimeter
         {
             // The double modulo keeps the index non-negative when from - step is below zero.
             var i = forward ? (from + step) % n : ((from - step) % n + n) % n;
-            if (s.Vertices[i].Point?.VertexType == SigefVertexType.M) return i;
+            if (s.Vertices[i].Point?.VertexType == SigefVertexType.Monument) return i;
         }
         return null;
     }
@@ -318,13 +317,13 @@ public static partial class GeoPerimeter
 
         // Each owner name is grouped on its own so its stretches break only at its own gaps.
         return set.GroupBy(i => s.Sides[i].Name ?? "", StringComparer.OrdinalIgnoreCase)
-                  .SelectMany(g => Stretches(n, g).Select(stretch => new GeoConflict(g.Key, stretch.From, stretch.To, stretch.Length)))
-                  .OrderBy(c => c.From).ToList();
+                  .SelectMany(g => Stretches(n, g).Select(stretch => new GeoConflict(g.Key, stretch)))
+                  .OrderBy(c => c.Stretch.From).ToList();
     }
 
     /// <summary>Os conflitos em texto, um por trecho</summary>
     public static string ConflictText(GeoState s, IReadOnlyList<GeoConflict> conflicts) =>
-        JoinLimited(conflicts.Select(c => $"{c.Name}: {s.Vertices[c.From].Name} – {s.Vertices[c.To].Name}"));
+        JoinLimited(conflicts.Select(c => $"{c.Owner}: {s.Vertices[c.Stretch.From].Name} – {s.Vertices[c.Stretch.To].Name}"));
 
     #endregion
 }

@@ -100,8 +100,9 @@ public static partial class GeoPerimeter
 
         GeoConfrontanteGroup Confrontante(string name)
         {
-            return new GeoConfrontanteGroup(name, names[name], s.FieldOf(name, "mat"), s.FieldOf(name, "cns"),
-                s.FieldOf(name, "kind"));
+            var members = names[name];
+            return new GeoConfrontanteGroup(name, s.Sides[members[0]], s.ColorOf(name), Stretches(n, members),
+                members.Count, members.Sum(s.SideLength));
         }
     }
 
@@ -122,9 +123,10 @@ public static partial class GeoPerimeter
     public static List<int> ChangeVertices(GeoState s)
     {
         var n = s.Vertices.Count;
-        // A vertex only counts when it has an entry in Changes, is marked as a change, and has not
-        // yet been confirmed. Indices past Changes.Count are skipped.
-        return [.. Enumerable.Range(0, n).Where(i => i < s.Changes.Count && s.Changes[i].IsChange && !s.ChangeConfirmed(i))];
+        // A vertex counts when the sides on both of its hands have a confrontante and the two
+        // confrontantes differ.
+        return [.. Enumerable.Range(0, n).Where(i => !s.Sides[i].IsEmpty && !s.Sides[(i + n - 1) % n].IsEmpty
+            && !SameSide(s.Sides[i], s.Sides[(i + n - 1) % n]))];
     }
 
     /// <summary>Aplica o mesmo lado (confrontante e seus dados) a vários lados do roteiro, numa só
@@ -261,9 +263,9 @@ public static partial class GeoPerimeter
     /// <param name="d">O documento.</param>
     public static List<string> Names(Document d)
     {
-        var fromPolylines = GeoGlebas.Polylines(d).Select(x => new GeoState(x, d.Settings))
+        var fromPolylines = GeoGlebas.Polylines(d).Select(x => Read(d, x))
                             .OfType<GeoState>().SelectMany(x => x.Sides.Select(y => y.Name));
-        var fromMatriculas = PointSurvey.Points(d).Select(x => x.Point.Matricula);
+        var fromMatriculas = PointSurvey.Points(d).Select(x => x.Point.Confrontante);
         // Empty names are dropped. Duplicates are removed without regard to case, and the result
         // is sorted by the current culture.
         return fromPolylines.Concat(fromMatriculas).Where(x => x != "").Distinct(StringComparer.OrdinalIgnoreCase)
@@ -280,8 +282,8 @@ public static partial class GeoPerimeter
         // A blank name, or one already used on this roteiro, is returned unchanged. Only other
         // glebas are consulted.
         if (side.Name.Length == 0 || state.Sides.Any(x => x.Name == side.Name)) return side;
-        var known = GeoGlebas.Polylines(d).Where(x => x.Id != state.Polyline.Id)
-                             .Select(x => new GeoState(x, d.Settings)).OfType<GeoState>()
+        var known = GeoGlebas.Polylines(d).Where(x => x != state.Polyline)
+                             .Select(x => Read(d, x)).OfType<GeoState>()
                              .SelectMany(x => x.Sides).FirstOrDefault(x => x.Name == side.Name);
         if (known is null) return side;
         // The stored fields are copied in first, then every non-empty typed field overwrites its

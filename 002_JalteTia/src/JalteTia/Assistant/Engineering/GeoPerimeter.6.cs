@@ -45,7 +45,7 @@ namespace JalteTia.Assistant.Engineering
             // 2. Ordem e partida.
             var order = PerimeterMath.Order(points, state.Settings!.Start, state.Settings!.Clockwise);
             string ccw = state.Settings!.Clockwise ? "horário" : "anti-horário";
-            string pto = state.Settings!.Start == PerimeterStart.FirstPoint
+            string pto = state.Settings!.Start == PerimeterStart.First
                 ? "Primeiro Ponto" : "Partida";
             // The order is accepted only when the computed order is exactly 0..n-1. Otherwise the
             // warning highlights the vertex the computed order would start from, while saving
@@ -63,8 +63,8 @@ namespace JalteTia.Assistant.Engineering
                 ? new GeoCheckItem("Interseção", GeoCheckStatus.Error,
                     "o perímetro cruza a si mesmo em " +
                     JoinLimited(crossings.Select(c =>
-                        state.SideName(c.I) + "\u00d7" + state.SideName(c.J))),
-                    crossings.SelectMany(c => new[] { c.I, c.J }).ToList())
+                        state.SideName(c.Item1) + "\u00d7" + state.SideName(c.Item2))),
+                    crossings.SelectMany(c => new[] { c.Item1, c.Item2 }).ToList())
                 : new GeoCheckItem("Interseção", GeoCheckStatus.Ok,
                     "sem auto-interseção.", Array.Empty<int>()));
 
@@ -72,10 +72,10 @@ namespace JalteTia.Assistant.Engineering
             var tiny = PerimeterMath.CloseVertices(points, 2.0 / PaperUnits.MetersPerUnit(d));
             items.Add(tiny.Count > 0
                 ? new GeoCheckItem("Comprimento",
-                    tiny.Any(t => t.Length <= 0) ? GeoCheckStatus.Error : GeoCheckStatus.Warning,
+                    tiny.Any(t => t.Item3 <= 0) ? GeoCheckStatus.Error : GeoCheckStatus.Warning,
                     "lado curto em " +
-                    JoinLimited(tiny.Select(t => $"{state.SideName(t.I)}\u2192{state.SideName(t.J)} {t.Length:0.##} m")),
-                    tiny.SelectMany(t => new[] { t.I, t.J }).ToList())
+                    JoinLimited(tiny.Select(t => $"{state.SideName(t.Item1)}\u2192{state.SideName(t.Item2)} {t.Item3:0.##} m")),
+                    tiny.SelectMany(t => new[] { t.Item1, t.Item2 }).ToList())
                 : new GeoCheckItem("Comprimento", GeoCheckStatus.Ok,
                     "sem lado abaixo de 1 cm.", Array.Empty<int>()));
 
@@ -176,11 +176,11 @@ namespace JalteTia.Assistant.Engineering
 
             // 11. Confrontantes com dados faltando.
             var incompleteGroups = Groups(state)
-                .Select(group => (Group: group, Missing: Descritivo.MissingFields(group)))
+                .Select(group => (Group: group, Missing: Descritivo.Of(group.Data).Unanswered))
                 .Where(x => x.Missing.Count > 0).ToList();
             if (incompleteGroups.Count > 0)
             {
-                var groupSides = incompleteGroups.SelectMany(x => x.Group.Sides).ToList();
+                var groupSides = incompleteGroups.SelectMany(x => x.Group.Stretches.SelectMany(t => t.Sides(n))).ToList();
                 items.Add(new GeoCheckItem("Confrontação", GeoCheckStatus.Warning,
                     "dados faltando para: " +
                     JoinLimited(incompleteGroups.Select(x => x.Group.Name + " (" + string.Join(", ", x.Missing) + ")")),
@@ -202,11 +202,11 @@ namespace JalteTia.Assistant.Engineering
             // Groups and templates are recomputed here rather than reused from the field check,
             // because the description builder reports its own missing parts.
             var descriptions = Groups(state)
-                .Select(group => (Group: group, Text: Descritivo.Build(state, group, templates, customFields)))
+                .Select(group => (Group: group, Text: Descritivo.Of(group.Data, templates, customFields)))
                 .Where(x => x.Text.Missing.Count > 0).ToList();
             if (descriptions.Count > 0)
             {
-                var descriptionSides = descriptions.SelectMany(x => x.Group.Sides).ToList();
+                var descriptionSides = descriptions.SelectMany(x => x.Group.Stretches.SelectMany(t => t.Sides(n))).ToList();
                 items.Add(new GeoCheckItem("Descritivos", GeoCheckStatus.Warning,
                     "descritivo incompleto para: " + JoinLimited(descriptions.Select(x => x.Group.Name)),
                     descriptionSides));
@@ -214,13 +214,13 @@ namespace JalteTia.Assistant.Engineering
 
             // 14. Relatório Sigef.
             var report = SigefSheet.Read(d, state).Report;
-            var errors = report.Issues.Where(issue => issue.IsError).ToList();
+            var errors = report.Issues.Where(issue => issue.Severity == SigefSeverity.Error).ToList();
             // Issue indices outside 0..n-1, such as negative values, are dropped so that only real
             // vertices are highlighted. Errors still decide the item's status even when none of
             // them maps to a vertex.
             var errorVertices = errors
                 .Where(issue => issue.VertexIndex >= 0 && issue.VertexIndex < n)
-                .Select(issue => issue.VertexIndex)
+                .Select(issue => issue.VertexIndex!.Value)
                 .Distinct().ToList();
             // A clean report can still be a warning when it counts warnings; an unclean report
             // with no errors is also only a warning.
@@ -245,7 +245,7 @@ namespace JalteTia.Assistant.Engineering
                     ? new GeoCheckItem("Moldura", GeoCheckStatus.Ok,
                         "carimbo em todas as páginas.", Array.Empty<int>())
                     : new GeoCheckItem("Moldura", GeoCheckStatus.Warning,
-                        $"{missing.Count} página(s) sem o carimbo: {JoinLimited(missing.Select(m => m.Name))}",
+                        $"{missing.Count} página(s) sem o carimbo: {JoinLimited(missing.Select(m => m.Label))}",
                         Array.Empty<int>()));
                 var problems = GeoSheetBlocks.Problems(d);
                 items.Add(problems.Count == 0

@@ -46,6 +46,12 @@ public sealed record GeoSide
     /// </summary>
     public bool IsEmpty => this.Name.Length == 0;
 
+    /// <summary>
+    /// Gets a value indicating whether the side asks for the user's review: it names a
+    /// confrontante but no kind of limit was chosen for it.
+    /// </summary>
+    public bool NeedsReview => !this.IsEmpty && this.Kind.Length == 0;
+
     /// <inheritdoc/>
     public bool Equals(GeoSide? other)
     {
