@@ -16,7 +16,7 @@ namespace JalteTia.Editor.Sheets;
 // O atributo de logotipo em texto só fica visível quando não há imagem.
 
 /// <summary>Preenche o carimbo principal a partir do perfil e da imagem do logotipo.</summary>
-public static class ProjectStamp
+public static partial class ProjectStamp
 {
     public const string BlockPrefix = "UMB-CARIMBO";
 

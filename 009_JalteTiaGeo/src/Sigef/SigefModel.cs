@@ -11,7 +11,7 @@ namespace JalteTia.Geo.Sigef;
 /// tables and compatibility matrix. Everything is filled by Read during Load, so a model is
 /// complete or never returned.
 /// </summary>
-public sealed class SigefModel
+public sealed partial class SigefModel
 {
     public const string IdentificationA1 = "Identificação do Serviço de Georreferenciamento";
     public const string PerimeterA1 = "Tabela de Perímetro";

@@ -99,7 +99,7 @@ public static class GeoAnalyticTable
     }
 
     // Coluna sem formato (tabelas antigas) cai no da chave
-    public static string FormatOf(GeoTableColumn c, GeoTableKey key) => key.Kind is GeoTableValue.LatLong or GeoTableValue.Angle
+    public static string FormatOf(GeoTableColumn c, GeoTableKey key) => key.Kind is GeoTableValue.LatLong or GeoTableValue.Azimuth
         ? c.Format.Length > 0 ? c.Format : key.Format
         : string.Empty;
 
@@ -269,7 +269,7 @@ public static class GeoAnalyticTable
         if (transaction is null)
             document.Blocks.Add(block);
         else
-            CadAssistantHandlers.ToolCatalog3.AddNamedItem(transaction, document.Blocks, block);
+            Subdivision2.ToolCatalog3.AddNamedItem(transaction, document.Blocks, block);
         return new Look(block, dims.width, dims.Item2, dims.Item3);
     }
 
@@ -288,13 +288,13 @@ public static class GeoAnalyticTable
 
         // In shaded mode the header gets a stronger fill, with transparency reduced by 10 and
         // clamped at 0.
-        if (model.ZebraStyle == GeoTableZebra.Shades) p.AddHatchFill(dx, 0, right, y1, model.ZebraColor, Math.Max(0, model.ZebraTransparency - 10));
+        if (model.ZebraStyle == GeoTableZebra.Solid) p.AddHatchFill(dx, 0, right, y1, model.ZebraColor, Math.Max(0, model.ZebraTransparency - 10));
         for (int r = 0; r < part.Count; r++)
         {
             double y = y1 - r * l.RowH;
             // Only odd rows are striped. Separator lines are drawn only when zebra is off, and
             // never above the first row.
-            if (model.ZebraStyle == GeoTableZebra.Shades && r % 2 == 1) p.AddHatchFill(dx, y, right, y - l.RowH, model.ZebraColor, model.ZebraTransparency);
+            if (model.ZebraStyle == GeoTableZebra.Solid && r % 2 == 1) p.AddHatchFill(dx, y, right, y - l.RowH, model.ZebraColor, model.ZebraTransparency);
             // Tracejado com os textos da linha como ilhas
             else if (model.ZebraStyle == GeoTableZebra.Lines && r % 2 == 1) p.AddHatchWithIslands(dx, y, right, y - l.RowH, Math.Max(0.4, bodyText * 0.45), model.ZebraColor, [.. Dashed(p, content, l, part.First + r, dx, y - l.RowH / 2d - bodyText / 2d, bodyText)]);
             else if (!model.Zebra && r > 0) p.AddLine(dx, y, right, y);
@@ -405,7 +405,7 @@ public static class GeoAnalyticTable
         if (e is not Insert || e.GetAppData(RecordName) is not { } text) return null;
         try
         {
-            if (JsonNode.Parse(text) is not JsonObject o || (string?)o[GeoModeling.Gleba.KeyId] is not { Length: > 0 } id
+            if (JsonNode.Parse(text) is not JsonObject o || (string?)o[nameof(TableData.Id)] is not { Length: > 0 } id
                 || GeoTableModel.FromJson(o[nameof(TableData.Model)]) is not { } model) return null;
             return new TableData(id, (string?)o[nameof(TableData.Gleba)] ?? string.Empty, model,
                 o[nameof(TableData.Part)] as JsonValue is { } part && part.TryGetValue<int>(out var index) ? index : 0,
@@ -419,7 +419,7 @@ public static class GeoAnalyticTable
 
     public static void Write(Insert insert, TableData data)
     {
-        var o = new JsonObject { [GeoModeling.Gleba.KeyId] = data.Id, [nameof(TableData.Gleba)] = data.Gleba, [nameof(TableData.Model)] = data.Model.ToJson(),
+        var o = new JsonObject { [nameof(TableData.Id)] = data.Id, [nameof(TableData.Gleba)] = data.Gleba, [nameof(TableData.Model)] = data.Model.ToJson(),
             [nameof(TableData.Part)] = data.Part, [nameof(TableData.Signature)] = data.Signature };
         // Optional fields are written only when set, so older readers and the defaults in Read
         // stay consistent.
@@ -774,7 +774,7 @@ public static class GeoAnalyticTable
         var crs = CoordinateSystems.Find(31984);
         var vertices = new List<GeoVertex>();
         var sides = new List<GeoSide>();
-        var contour = new Polyline(layer, PolylineKind.Polyline) { IsClosed = true };
+        var contour = new Polyline(layer, PolylineKind.Lightweight) { IsClosed = true };
         var limits = new[] { GeoSgl.LimitNorth, GeoSgl.LimitSouth, GeoSgl.LimitOthers };
         for (int i = 0; i < n; i++)
         {
@@ -783,7 +783,7 @@ public static class GeoAnalyticTable
             double angle = Math.PI / 2 - 2 * Math.PI * i / n, p = 140 + 25 * Math.Sin(i * 1.7);
             var v = new Vector3d(334500 + p * Math.Cos(angle), 8961500 + p * Math.Sin(angle), 0);
             contour.Vertices.Add(new PolylineVertex(v));
-            var type = i % 3 == 0 ? SigefVertexType.V : SigefVertexType.P;
+            var type = i % 3 == 0 ? SigefVertexType.Virtual : SigefVertexType.Point;
             vertices.Add(new GeoVertex(i, v, null, new SurveyPoint
             {
                 Name = $"AAA-{SigefCatalog.Code(type)}-{i + 1:0000}", EllipsoidalHeight = 372.5 + i * 0.37,
@@ -795,7 +795,7 @@ public static class GeoAnalyticTable
             sides.Add(new GeoSide { Name = limits[q], Kind = q == 1 ? GeoSide.KindFrontage : GeoSide.KindNoncontiguous, Limit = q == 1 ? GeoSide.LimitConfronting : GeoSide.LimitOthers });
         }
         var state = new GeoState(contour, new GeoSettings(), vertices, sides, 1, p => crs.ToLatLong(p.X, p.Y));
-        return new GeoGleba(state, 1, Candidato.OutrosDados, false, null, Paridade.AnalíticaNaProtecção) { Official = state.Sgl };
+        return new GeoGleba(state, 1, "1", false, null!, "Gleba 1") { Official = state.Sgl };
     }
 
     private static string Hash(string s)
@@ -866,7 +866,7 @@ public static class GeoAnalyticTable
 
         public void AddFilledBox(double x1, double y1, double x2, double y2, double width)
         {
-            var box = new Polyline(layer, PolylineKind.Polyline) { IsClosed = true, ConstantWidth = width };
+            var box = new Polyline(layer, PolylineKind.Lightweight) { IsClosed = true, ConstantWidth = width };
             box.Vertices.AddRange([new PolylineVertex(new Vector3d(x1, y1, 0)), new PolylineVertex(new Vector3d(x2, y1, 0)),
                 new PolylineVertex(new Vector3d(x2, y2, 0)), new PolylineVertex(new Vector3d(x1, y2, 0))]);
             Add(box, CadColor.ByBlock);

@@ -49,6 +49,9 @@ public sealed record GeoGleba(
     public double Area => this.Official?.Area
         ?? (this.State.PlaneArea - this.Holes.Sum(h => h.PlaneArea));
 
+    /// <summary>Added to a figure computed in the plane because the official (SGL) one could not be.</summary>
+    public const string ClosureNotice = " (plano; sem cálculo SGL)";
+
     /// <summary>False when the user has excluded this area.</summary>
     public bool Included => !this.State.Settings.Excluded;
 }

@@ -25,7 +25,7 @@ public static partial class GeoPropertyFill
     public static List<Hatch> Fills(Document d)
     {
         return d.ModelSpace.Entities.OfType<Hatch>()
-            .Where(h => h.GetAppData(GeoSheetBlocks.AppName) is not null)
+            .Where(h => h.GetAppData(RecordName) is not null)
             .ToList();
     }
 
@@ -45,13 +45,13 @@ public static partial class GeoPropertyFill
         var pelrimex = tr.TouchedEntities.Concat(tr.AddedEntities).ToList();
         // Returns when nothing changed or every changed entity carries the sheet-block app data,
         // so edits to fills alone never start a refresh.
-        if (pelrimex.Count == 0 || pelrimex.All(e => e.GetAppData(GeoSheetBlocks.AppName) is not null))
+        if (pelrimex.Count == 0 || pelrimex.All(e => e.GetAppData(RecordName) is not null))
         {
             return;
         }
         // Only a change to a polyline tagged with GeoReport app data starts a refresh, and only if
         // the drawing already has sheet pages or fills.
-        if (pelrimex.Any(e => e is Polyline b && b.GetAppData(GeoReport.AppName) is not null))
+        if (pelrimex.Any(e => e is Polyline b && b.GetAppData(GeoPerimeter.RecordName) is not null))
         {
             if (GeoSheet.Pages(d).Count > 0 || Fills(d).Count > 0)
             {
@@ -64,11 +64,11 @@ public static partial class GeoPropertyFill
     {
         // Coordinates are rounded to two decimals, so moves under 0.005 leave the signature
         // unchanged.
-        var rings = string.Join(GeoSheetBlocks.P.ToString(),
+        var rings = string.Join(FillSeparator.ToString(),
             ring.Select(c => string.Create(CultureInfo.InvariantCulture, $"{c.X:F2},{c.Y:F2}")));
         // The hex handle prefix ties the hashed ring, colour and hatch to one boundary.
-        return p.Handle.ToString("X", CultureInfo.InvariantCulture) + GeoSheetBlocks.P
-            + GeoSheetBlocks.Fnv1aHash(rings + GeoSheetBlocks.P + color + GeoSheetBlocks.P + hatch.ToString(CultureInfo.InvariantCulture));
+        return p.Handle.ToString("X", CultureInfo.InvariantCulture) + FillSeparator
+            + GeoSheetBlocks.Fnv1aHash(rings + FillSeparator + color + FillSeparator + hatch.ToString(CultureInfo.InvariantCulture));
     }
 
     private static Layer AltLayer(Document d, Transaction tr)

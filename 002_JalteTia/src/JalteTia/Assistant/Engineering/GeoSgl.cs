@@ -13,6 +13,17 @@ namespace JalteTia.Assistant.Engineering;
 /// </summary>
 public static class GeoSgl
 {
+    /// <summary>Label of the figures computed in the plane of the UTM projection.</summary>
+    public const string UtmLabel = "UTM";
+
+    /// <summary>Positioning method of the sample vertices (GNSS, relative static).</summary>
+    public const string GnssLabel = SigefCatalog.DefaultMethod;
+
+    // The confrontantes of the sample gleba.
+    public const string LimitNorth = "Confrontante Norte";
+    public const string LimitSouth = "Confrontante Sul";
+    public const string LimitOthers = "Demais confrontantes";
+
     /// <summary>Label of the plane (UTM) area.</summary>
     public const string PlaneAreaLabel = "Área UTM (plana)";
 

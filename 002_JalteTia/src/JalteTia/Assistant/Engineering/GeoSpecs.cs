@@ -52,6 +52,13 @@ public sealed record GeoSide
     /// </summary>
     public bool NeedsReview => !this.IsEmpty && this.Kind.Length == 0;
 
+    // Kinds and limits the sample gleba uses: a street frontage and a neighbour that is not
+    // contiguous to it.
+    public const string KindFrontage = GeoAssistantStrings.KindArruamento;
+    public const string KindNoncontiguous = GeoAssistantStrings.KindConfrontante;
+    public const string LimitConfronting = "PNCT_POX4_1";
+    public const string LimitOthers = "9998";
+
     /// <inheritdoc/>
     public bool Equals(GeoSide? other)
     {

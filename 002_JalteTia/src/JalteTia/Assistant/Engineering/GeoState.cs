@@ -11,6 +11,12 @@ namespace JalteTia.Assistant.Engineering;
 /// </summary>
 public sealed class GeoState
 {
+    /// <summary>Added to the id and name of a card style given a background colour.</summary>
+    public const string WithBackgroundSuffix = " (fundo)";
+
+    /// <summary>The name of the culture the perimeter's numbers are written in.</summary>
+    public const string BrazilCulture = "pt-BR";
+
     private readonly Lazy<IReadOnlyList<string>> confrontantes;
 
     private readonly Lazy<SglResult> sgl;

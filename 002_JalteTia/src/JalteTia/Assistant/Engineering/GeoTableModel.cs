@@ -9,6 +9,45 @@ namespace JalteTia.Assistant.Engineering;
 /// </summary>
 public sealed record GeoTableModel
 {
+    // The keys of the analytic table's columns; those the key list offers are its own.
+    public const string VertexKey = Points.PointNumber;
+    public const string TypeKey = Points.VertexType;
+    public const string EastKey = Points.Easting;
+    public const string NorthKey = Points.Northing;
+    public const string LatitudeKey = Points.Latitude;
+    public const string LongitudeKey = Points.Longitude;
+    public const string HeightKey = Points.Elevation;
+    public const string SideAzimuthKey = Points.Azimuth;
+    public const string SideBearingKey = Points.BearingAngle;
+    public const string SideLengthKey = Points.Distance;
+    public const string SideNameKey = Points.Confrontation;
+    public const string PlaneSideAzimuthKey = "PlaneAzimuth";
+    public const string PlaneSideLengthKey = "PlaneDistance";
+    public const string LimitKey = "Limit";
+    public const string LimitNameKey = "LimitName";
+    public const string MethodKey = "Method";
+    public const string SigmaXKey = "SigmaX";
+    public const string SigmaYKey = "SigmaY";
+    public const string SigmaZKey = "SigmaZ";
+
+    /// <summary>The composite column that shows a side as its two vertices, "from" and "to".</summary>
+    public const string AzimuthDmsKey = "Side";
+    public const string AzimuthKey = "SideFrom";
+    public const string BearingKey = "SideTo";
+    public const string AzimuthMark = "De";
+    public const string BearingMark = "Para";
+
+    // The marks the title may carry.
+    public const string NameMark = "{gleba}";
+    public const string ParcelMark = "{parcela}";
+    public const string DenominationMark = "{denominacao}";
+
+    // The angle formats besides degrees-minutes-seconds ("dms"), and their signs.
+    public const string FormatDecimal = "decimal";
+    public const string FormatMinutes = "dm";
+    public const string Degrees = "°";
+    public const string Signature = "'";
+
     /// <summary>
     /// Non-blank; the value a table is identified by.
     /// </summary>
@@ -20,7 +59,7 @@ public sealed record GeoTableModel
     /// <summary>The columns, in display order.</summary>
     public IReadOnlyList<GeoTableColumn> Columns { get; init; } = [];
 
-    public string Title { get; init; } = GeoTableModels.TitleLEAP;
+    public string Title { get; init; } = GeoTableModels.DefaultTitle;
 
     public bool Groups { get; init; } = true;
 
@@ -183,7 +222,7 @@ public sealed record GeoTableModel
             Id = id,
             Name = (string?) o[GeoTableModelMsg.Name] is { Length: > 0 } name ? name : id,
             Columns = columns,
-            Title = (string?) o[GeoTableModelMsg.Title] ?? GeoTableModels.TitleLEAP,
+            Title = (string?) o[GeoTableModelMsg.Title] ?? GeoTableModels.DefaultTitle,
             Groups = ReadBool (o[GeoTableModelMsg.Groups], true),
             FooterSgl = ReadBool (o[GeoTableModelMsg.FooterSgl], true),
             FooterUtm = ReadBool (o[GeoTableModelMsg.FooterUtm], false),

@@ -16,6 +16,9 @@ namespace JalteTia.Assistant.Engineering;
 /// </summary>
 public static class GeoTextStyles
 {
+    /// <summary>Separate the parts of a style or table signature, and the items of one part.</summary>
+    public const string Sep = "|", Sec = ";";
+
     /// <summary>Nome do desfazer.</summary>
     public const string UndoName = "TEXTOSPLANTA";
 
