@@ -265,9 +265,9 @@ public static partial class GeoConfrontanteCard
         }
         using var ss = new ScriptRunner(d);
         var card = LookOf(ss.Session, null, side ?? SampleSide, style);
-        var layer = d.Layers[CommandNames.LayerName] ?? d.DefaultLayer;
+        var layer = d.Layers[LayerName] ?? d.DefaultLayer;
         // The insert is placed at minus the corner so the card's top-left lands on the origin.
-        var ins = CadAssistantHandlers.BlockTools.CreateBlockInsert(ss.Session, layer, card.Block, -card.Corner, 1, 0, a => card.Values.GetValueOrDefault(a, string.Empty));
+        var ins = Subdivision2.BlockTools.CreateBlockInsert(ss.Session, layer, card.Block, -card.Corner, 1, 0, a => card.Values.GetValueOrDefault(a, string.Empty));
         ins.Handle = d.AllocateHandle();
         d.ModelSpace.Entities.Add(ins);
         return d;
@@ -609,7 +609,7 @@ public static partial class GeoConfrontanteCard
                 placed.Add((new Vector3d(corner.X, corner.Y - look.Height * size, 0), new Vector3d(corner.X + look.Width * size, corner.Y, 0)));
                 var values = look.Values;
                 var free = data.Free;
-                var insert = CadAssistantHandlers.BlockTools.CreateBlockInsert(s, target, look.Block, position, size, 0,
+                var insert = Subdivision2.BlockTools.CreateBlockInsert(s, target, look.Block, position, size, 0,
                     tag => free is not null && free.TryGetValue(tag, out var v) ? v : values.GetValueOrDefault(tag, string.Empty));
                 if (previous is not null)
                 {
@@ -850,7 +850,7 @@ public static partial class GeoConfrontanteCard
         // An existing block with the same derived name is returned as is; its contents are assumed
         // to match because every input that shapes the geometry is part of the name.
         if (d.Blocks[name] is { } existing) return existing;
-        var layer = d.Layers[CommandNames.LayerName] ?? d.DefaultLayer;
+        var layer = d.Layers[LayerName] ?? d.DefaultLayer;
         var block = new BlockDefinition(name) { Description = StringTable.BKD() };
         var builder = new BlockBuilder(layer, block);
         var rows = Rows(layout, tags);
@@ -889,7 +889,7 @@ public static partial class GeoConfrontanteCard
         if (tr is null)
             d.Blocks.Add(block);
         else
-            CadAssistantHandlers.ToolCatalog3.AddNamedItem(tr, d.Blocks, block);
+            Subdivision2.ToolCatalog3.AddNamedItem(tr, d.Blocks, block);
         return block;
     }
 

@@ -26,8 +26,8 @@ public static class GeoGlebaLayers
         Localization.StringTable.BKL(),
         Localization.StringTable.BKl(),
         Localization.StringTable.BKM(),
-        PointSurvey.LayerName(SigefVertexType.Marco),
-        PointSurvey.LayerName(SigefVertexType.Ponto),
+        PointSurvey.LayerName(SigefVertexType.Monument),
+        PointSurvey.LayerName(SigefVertexType.Point),
         PointSurvey.LayerName(SigefVertexType.Virtual),
         PointSurvey.LayerName(SigefVertexType.Unknown)
     });

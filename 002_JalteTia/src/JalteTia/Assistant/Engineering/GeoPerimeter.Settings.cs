@@ -26,6 +26,10 @@ public static partial class GeoPerimeter
     public static void SetTextSpecs(Transaction tr, GeoState state, IReadOnlyList<GeoTextSpec>? specs) =>
         WriteSettings(tr, state, state.Settings with { TextSpecs = specs });
 
+    /// <summary>Stores the gleba's default card style in its settings.</summary>
+    public static void SetCardStyle(Transaction tr, GeoState state, string? cardStyle) =>
+        WriteSettings(tr, state, state.Settings with { CardStyle = cardStyle });
+
     /// <summary>Marks the gleba as excluded from (or included in) the property's documents.</summary>
     public static void SetExcluded(Transaction tr, GeoState state, bool excluded) =>
         WriteSettings(tr, state, state.Settings with { Excluded = excluded });

@@ -18,7 +18,7 @@ public static class GeoPickFilters
     public static PickFilter Sides(GeoState state) => new()
     {
         Name = GeoLang.ES("platform.filter.sides"),
-        Target = PickTarget.Curve,
+        Target = PickTarget.Segment,
         Rejected = GeoLang.ES("platform.filter.side"),
         Finder = (point, aperture) =>
         {
@@ -65,7 +65,7 @@ public static class GeoPickFilters
     public static PickFilter Stretches(GeoState state, GeoConfrontanteGroup group) => new()
     {
         Name = GeoLang.ES("platform.filter.sides"),
-        Target = PickTarget.Curve,
+        Target = PickTarget.Segment,
         Rejected = GeoLang.ES("platform.filter.line") + group.Name + GeoLang.ES("platform.filter.group"),
         Finder = (point, aperture) =>
         {
@@ -184,7 +184,7 @@ public static class GeoPickFilters
         return new PickFilter
         {
             Name = GeoLang.ES("platform.filter.parcels"),
-            Target = PickTarget.Area,
+            Target = PickTarget.Region,
             Rejected = GeoLang.ES("platform.filter.parcel"),
             Finder = (point, _) =>
             {
@@ -209,7 +209,7 @@ public static class GeoPickFilters
     public static PickFilter CutLines(Func<IReadOnlyList<IReadOnlyList<Vector3d>>> lines) => new()
     {
         Name = GeoLang.ES("platform.filter.cuts"),
-        Target = PickTarget.Curve,
+        Target = PickTarget.Segment,
         Rejected = GeoLang.ES("platform.filter.cut"),
         Finder = (point, aperture) =>
         {

@@ -184,7 +184,7 @@ public static class GeoSheetDetails
             // The outline is drawn on the main view's paper, so it follows that view's scale and
             // centre, not the detail's.
             var paper = Paper(main, det.Region);
-            var fronteira = new Polyline(frameLayer, PolylineKind.Polyline)
+            var fronteira = new Polyline(frameLayer, PolylineKind.Lightweight)
             {
                 IsClosed = true,
                 LineWeight = new LineWeight(35),

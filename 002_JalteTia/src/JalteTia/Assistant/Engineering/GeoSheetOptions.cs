@@ -16,7 +16,7 @@ public sealed record GeoSheetOptions(
     string? StampModel = null)
 {
     /// <summary>True when <see cref="Format"/> asks for the automatic page format.</summary>
-    public bool AutoFormat => string.Equals(Format, GeoPlanEngine.AutoFormat, StringComparison.OrdinalIgnoreCase);
+    public bool AutoFormat => string.Equals(Format, GeoSheet.Auto, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The per-gleba block options.</summary>
     public GeoBlockOptions? Blocks { get; init; }

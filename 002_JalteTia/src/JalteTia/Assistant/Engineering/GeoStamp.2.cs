@@ -48,27 +48,29 @@ public static partial class GeoStamp
         return roles.Chunk(SealColumns(width, roles.Count)).Select(k => k.Max(RoleSpan)).Sum(r => SealRowHeight + (r - 1) * CaptionGap);
     }
 
-    public static bool IsSignatureRow(GeoStampRow row) => row.Cells.Any(c => c.Role is "signature" or "signature-visible");
+    public static bool IsSignatureRow(GeoStampRow row) => row.Cells.Any(c => c.Field is "signature" or "signature-visible");
 
     public static bool HasSignatureAreas(GeoStampModel m) => m.Rows.Any(IsSignatureRow);
 
     public static int TrailingSignatureRows(IReadOnlyList<GeoStampRow> rows)
     {
         int k = 0;
-        while (k < rows.Count && rows[rows.Count - 1 - k].Cells.All(c => c.Role is "signature" or "signature-visible")) k++;
+        while (k < rows.Count && rows[rows.Count - 1 - k].Cells.All(c => c.Field is "signature" or "signature-visible")) k++;
         return k;
     }
 
     public static GeoStampModel WithSignatureAreas(GeoStampModel m, double width)
     {
         if (!HasSignatureAreas(m)) return m;
-        var fitter = new RowHeightFitter();
-        fitter.BaseHeight = width - m.Shadow;
-        fitter.HeightReduction = m.StripWidth + m.Accents.Where(a => a.IsLeft).Sum(a => a.Thickness);
+        double baseWidth = width - m.Shadow;
+        double reduction = m.StripWidth + m.Accents.Where(a => a.Side == GeoStampSide.Left).Sum(a => a.Thickness);
         // A 2 mm margin is added only when a strip or left accent takes width.
-        fitter.HeightReduction += fitter.HeightReduction > 0 ? 2 : 0;
-        fitter.SignatureStartIndex = m.Rows.Count - TrailingSignatureRows(m.Rows);
-        List<GeoStampRow> rows = m.Rows.Select(fitter.FitRowHeight).ToList();
+        reduction += reduction > 0 ? 2 : 0;
+        int signatureStart = m.Rows.Count - TrailingSignatureRows(m.Rows);
+        // The trailing signature rows take the height their seals need across the width left.
+        List<GeoStampRow> rows = m.Rows.Select((row, index) => index >= signatureStart && IsSignatureRow(row)
+            ? row with { Height = row.Cells.Max(c => SealsHeight(baseWidth - reduction, Signers(c))) }
+            : row).ToList();
         return m with { Rows = rows };
     }
 
@@ -80,18 +82,19 @@ public static partial class GeoStamp
         IReadOnlyList<GeoGleba> glebas = null)
     {
         // Only glebas with at least one SIGEF vertex take part when none are passed in.
-        glebas ??= GeoGlebas.All(d).Where(g => g.ToSigefVertices().Count > 0).ToList();
+        glebas ??= GeoGlebas.All(d).Where(g => SigefVertices(g).Count > 0).ToList();
         var state = GeoPerimeter.Read(d, null);
         var property = SigefSheet.PropertyOf(state);
-        var areas = glebas.Where(g => g.KnownArea).ToList();
-        // An empty gleba list never counts as a comparison.
-        bool comparison = glebas.Count > 0 && glebas.All(g => g.IsComparison);
+        var areas = glebas.Where(g => g.Area > 0).ToList();
+        // The figures are the official (SGL) ones only when every gleba has one; an empty gleba
+        // list never counts.
+        bool comparison = glebas.Count > 0 && glebas.All(g => g.Official is not null);
         return new(
             CompanyProfile.Effective(d),
             property,
-            [.. areas.Select(g => (g.Title, g.TotalArea, g.FreeArea))],
-            areas.Sum(g => g.TotalArea),
-            areas.Sum(g => g.FreeArea),
+            [.. areas.Select(g => (g.Name, g.Area / 10000, Perimeter(g)))],
+            areas.Sum(g => g.Area),
+            areas.Sum(Perimeter),
             comparison,
             Zone(d, glebas, property),
             d.FilePath is null ? string.Empty : Path.GetFileName(d.FilePath),
@@ -108,9 +111,9 @@ public static partial class GeoStamp
 
     public static string Zone(JalteTia.Core.Model.Document d, IReadOnlyList<GeoGleba> glebas, SigefProperty property)
     {
-        var vertices = glebas.SelectMany(g => g.ToSigefVertices()).OfType<(double Lat, double Lon)>().ToList();
+        var vertices = glebas.SelectMany(SigefVertices).ToList();
         if (vertices.Count == 0) return string.Empty;
-        var meridian = (SigefSheet.Zone(d).Number ?? property.Meridiano).Trim();
+        var meridian = (SigefSheet.Zone(d).Meridiano ?? property.Meridiano).Trim();
         double lon = vertices.Average(v => v.Lon);
         // A meridian m maps to a zone only when m + 183 is a multiple of 6; e.g. -45 gives 138 / 6
         // = zone 23. Any other or unparsable value falls back to the mean longitude, e.g. -47.5
@@ -120,6 +123,13 @@ public static partial class GeoStamp
             : (int)Math.Floor((lon + 180) / 6) + 1;
         return ZoneName(zone, vertices.Average(v => v.Lat));
     }
+
+    /// <summary>The gleba's vertices in latitude and longitude; those with no geographic position are left out.</summary>
+    private static List<(double Lat, double Lon)> SigefVertices(GeoGleba g) =>
+        [.. Enumerable.Range(0, g.State.Vertices.Count).Select(g.State.LatLong).OfType<(double Lat, double Lon)>()];
+
+    /// <summary>The gleba's perimeter in metres: the official one, else the plane one.</summary>
+    private static double Perimeter(GeoGleba g) => g.Official?.Perimeter ?? g.State.PlaneLength;
 
     public static string ZoneName(int zone, double latitude)
     {

@@ -27,7 +27,7 @@ public static partial class GeoStamp
             var field = Field(cell.Field);
             // Several cells can share a field; only the first cell with something missing reports
             // it, so each key appears once.
-            if (field is not null && missing.All(m => m.Key != field.Key))
+            if (field is not null && missing.All(m => m.Field != field.Key))
                 missing.Add(new(field.Key, field.Label, field.Source, content.Missing));
         }
         return missing;
@@ -82,7 +82,7 @@ public static partial class GeoStamp
         // The count of rows above the trailing signature rows; the summed weight of those trailing
         // rows becomes the inset, and the left strip and left accents start above it.
         var band = model.Rows.Count - TrailingSignatureRows(model.Rows);
-        var inset = model.Rows.Skip(band).Sum(r => r.Weight);
+        var inset = model.Rows.Skip(band).Sum(r => r.Height);
         foreach (var accent in model.Accents.Where(accent => accent.Side == GeoStampSide.Left))
         {
             lines.Add((new(strip, math + inset, strip + accent.Thickness, bottom), (short)accent.Color));
@@ -116,13 +116,13 @@ public static partial class GeoStamp
         }
         // Rows with zero weight, or with no cells shown in this context, are dropped before
         // heights are shared out, so they take no space.
-        var rows = model.Rows.Select(row => (Row: row, Cells: row.Cells.Where(cell => IsContextCell(cell, c)).ToList())).Where(p => p.Row.Weight > 0 && p.Cells.Count > 0).ToList();
-        var total = rows.Sum(p => p.Row.Weight);
+        var rows = model.Rows.Select(row => (Row: row, Cells: row.Cells.Where(cell => IsContextCell(cell, c)).ToList())).Where(p => p.Row.Height > 0 && p.Cells.Count > 0).ToList();
+        var total = rows.Sum(p => p.Row.Height);
         // Row weights are scaled to the height left after the top and bottom accents. For example,
         // 60 units of space and weights 1, 2, 3 give heights 10, 20 and 30. With no weighted rows,
         // scale stays 1.
         var scale = total > 0 ? (bottom - math) / total : 1d;
-        var heights = rows.Select(p => p.Row.Weight * scale).ToList();
+        var heights = rows.Select(p => p.Row.Height * scale).ToList();
         var reserved = new List<(double Left, double Right, double Bottom)>();
         var burst = 0;
         var ceiling = bottom;
@@ -304,5 +304,16 @@ public static partial class GeoStamp
             baseline -= height2 * 1.5;
         }
         return BuildBox(null);
+
+        // The decompiler's closures of this method, written out as local functions.
+        static string GridCaption(string s) => s.ToUpperInvariant();
+        // Boxes touching the outer frame keep the whole pad on that side; between two boxes each
+        // keeps half, so the gap between neighbours is one pad.
+        double GetHeightOffset(bool touchesFrame) => touchesFrame ? model.Gap / 2 : model.Gap / 4;
+        double MeasureTextWidth(string s, double height) => measurer.MeasureWidth(s, style!, height, widthFactor);
+        double MeasureTextSpan(string s, double height) => measurer.MeasureWidth(s, style!, height, widthFactor);
+        GeoStampText CreateTextItem(string s, double x, double y, double height) => new(s, x, y, height, MeasureTextWidth(s, height));
+        GeoStampBox BuildBox(JalteTia.Core.Geometry.Rect2d? image) =>
+            new(rect, cell, content, spans, ruled, image, manner, null, edge);
     }
 }

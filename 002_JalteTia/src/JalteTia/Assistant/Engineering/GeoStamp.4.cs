@@ -339,7 +339,7 @@ public static partial class GeoStamp
     /// placed entity carries the given mark.
     /// </summary>
     public static Insert Place(EditorSession s, Transaction tr, BlockDefinition owner, Layer layer, GeoStampLayout layout,
-        Vector3d lowerRight, double scale, TextStyle style, string markName, string mark)
+        Vector3d lowerRight, double scale, TextStyle style, string markName = "", string mark = "")
     {
         var session = s;
         var transaction = tr;
@@ -356,7 +356,8 @@ public static partial class GeoStamp
         var document = session.Document;
         var definition = BuildBlock(document, transaction, layout1, style1, session.TextMeasurer);
         var insert = new Insert(layer1, definition, lowerRight1) { Scale = new(scale1, scale1, scale1) };
-        insert.SetAppData(markName1, mark1);
+        // A stamp placed without a mark (a sample) carries no record.
+        if (markName1.Length > 0) insert.SetAppData(markName1, mark1);
         transaction.Add(insert, owner1);
 
         Layer? fill = null;
@@ -415,12 +416,15 @@ public static partial class GeoStamp
     static System.Collections.Generic.IEnumerable<Entity> BuildGuideEntities(Layer layer, Rect2d r, Func<double, double, Vector3d> projection, double scale, TextStyle style)
     {
         var origin = projection(r.MinX, r.MinY);
-        yield return new Polyline(layer, [(origin, false), (projection(r.MaxX, r.MinY), false),
-            (projection(r.MaxX, r.MaxY), false), (projection(r.MinX, r.MaxY), false)]) { Closed = true, Color = CadColor.FromIndex(1) };
-        yield return new Text(layer, StringTable.GuideHeading(), origin + new Vector3d(2 * scale, 2 * scale, 0), 2.5 * scale, style.WidthFactor > 0 ? style.WidthFactor : 1);
-        yield return new Text(layer, StringTable.GuideFirstCaption(), projection(r.MaxX - 2, r.MaxY - 3), 1.6 * scale, style.WidthFactor > 0 ? style.WidthFactor : 1);
-        yield return new Text(layer, StringTable.GuideSecondCaption(), projection(r.MaxX - 2, r.MaxY - 5), 1.6 * scale, style.WidthFactor > 0 ? style.WidthFactor : 1);
-        yield return new Entity(EntityKind.Line, layer) { StartVertex = projection(r.MinX, r.MaxY - 5), EndVertex = projection(r.MaxX, r.MaxY - 5), Color = CadColor.FromIndex(1) };
+        var outline = new Polyline(layer) { IsClosed = true, Color = CadColor.FromIndex(1) };
+        foreach (var corner in new[] { origin, projection(r.MaxX, r.MinY), projection(r.MaxX, r.MaxY), projection(r.MinX, r.MaxY) })
+            outline.Vertices.Add(new PolylineVertex(corner));
+        yield return outline;
+        double factor = style.WidthFactor > 0 ? style.WidthFactor : 1;
+        yield return new Text(layer, StringTable.GuideHeading(), origin + new Vector3d(2 * scale, 2 * scale, 0), 2.5 * scale) { WidthFactor = factor };
+        yield return new Text(layer, StringTable.GuideFirstCaption(), projection(r.MaxX - 2, r.MaxY - 3), 1.6 * scale) { WidthFactor = factor };
+        yield return new Text(layer, StringTable.GuideSecondCaption(), projection(r.MaxX - 2, r.MaxY - 5), 1.6 * scale) { WidthFactor = factor };
+        yield return new Line(layer, projection(r.MinX, r.MaxY - 5), projection(r.MaxX, r.MaxY - 5)) { Color = CadColor.FromIndex(1) };
     }
 
     /// <summary>Turns the signature guides' layer on or off, as an undoable step.</summary>

@@ -45,7 +45,7 @@ public static partial class GeoStamp
             return existing;
 
         context.EntityLayer = document.Layers["__CARIMBO"] ?? document.DefaultLayer;
-        context.TargetBlock = new BlockDefinition(blockName) { Description = "Bloco gerado do carimbo de engenharia", Units = UnitKind.Millimeters };
+        context.TargetBlock = new BlockDefinition(blockName) { Description = "Bloco gerado do carimbo de engenharia", Units = 4 /* millimetres */ };
         // The block's insertion point is its right edge. Every X coordinate is shifted left by the
         // full width, so a stamp 180 wide spans X = -180 to 0.
         context.XOffset = -layout.Width;
@@ -86,14 +86,14 @@ public static partial class GeoStamp
                 if (fill.Kind == GeoStampFillKind.Solid)
                 {
                     hatch.IsSolid = true;
-                    hatch.PatternName = HatchPatternDefinition.Solid;
+                    hatch.PatternName = SolidPattern;
                     hatch.PatternType = HatchPatternType.Predefined;
                     hatch.SetLoops([loop]);
                 }
                 else
                 {
                     hatch.IsSolid = false;
-                    hatch.PatternName = HatchPatternDefinition.ClarkeShading;
+                    hatch.PatternName = UserPattern;
                     hatch.PatternType = HatchPatternType.UserDefined;
                     hatch.PatternScale = fill.Spacing;
                     hatch.PatternAngle = fill.Angle * Math.PI / 180;
@@ -116,7 +116,7 @@ public static partial class GeoStamp
                     List<CurvePath> outlines = useOutlines ? box.Texts.SelectMany(context.SplitText).SelectMany(context.BuildTextOutlines).ToList() : [];
                     hasOutlines = outlines.Count > 0;
                     int transparency = box.Fill is { Kind: GeoStampFillKind.Solid } solidFill ? solidFill.Transparency : (emphasized ? 10 : 45);
-                    Hatch titleHatch = new Hatch(context.EntityLayer) { IsSolid = true, PatternName = HatchPatternDefinition.Solid, PatternType = HatchPatternType.Predefined, LineWeight = new LineWeight(0) };
+                    Hatch titleHatch = new Hatch(context.EntityLayer) { IsSolid = true, PatternName = SolidPattern, PatternType = HatchPatternType.Predefined, LineWeight = new LineWeight(0) };
                     // When there are no glyph outlines to cut out, the band is drawn at 75%
                     // transparency so that the text placed over it stays readable.
                     titleHatch.Transparency = CadTransparency.FromPercent(hasOutlines ? transparency : 75);
@@ -183,7 +183,7 @@ public static partial class GeoStamp
             }
             else
             {
-                Hatch barHatch = new Hatch(context.EntityLayer) { IsSolid = true, PatternName = HatchPatternDefinition.Solid, PatternType = HatchPatternType.Predefined, LineWeight = new LineWeight(0), Color = CadColor.FromIndex(barColor) };
+                Hatch barHatch = new Hatch(context.EntityLayer) { IsSolid = true, PatternName = SolidPattern, PatternType = HatchPatternType.Predefined, LineWeight = new LineWeight(0), Color = CadColor.FromIndex(barColor) };
                 barHatch.SetLoops([CurvePath.FromPoints(CornerOutline(bar, 0, context.XOffset, GeoStampCorners.All), true)]);
                 context.AddEntity(barHatch);
             }
@@ -193,7 +193,7 @@ public static partial class GeoStamp
         // gets one from the document.
         foreach (Entity entity in context.TargetBlock.Entities)
             entity.Handle = document.AllocateHandle();
-        global::CadAssistantHandlers.ToolCatalog3.AddNamedItem(transaction, document.Blocks, context.TargetBlock);
+        Subdivision2.ToolCatalog3.AddNamedItem(transaction, document.Blocks, context.TargetBlock);
         return context.TargetBlock;
     }
 

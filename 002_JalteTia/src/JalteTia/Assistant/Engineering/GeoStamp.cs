@@ -40,4 +40,12 @@ public sealed record GeoStampLayout(
     bool Outline = true,
     IReadOnlyList<(Rect2d Rect, short Color)>? Bars = null,
     double Shadow = 0,
-    bool RoundedOutline = false);
+    bool RoundedOutline = false)
+{
+    /// <summary>
+    /// A stamp point (millimetres from the lower left of the stamp) in the drawing, for a stamp
+    /// placed by its lower right corner at <paramref name="scale"/> drawing units per millimetre.
+    /// </summary>
+    public Vector3d ToWorld(Vector3d lowerRight, double scale, double x, double y) =>
+        new(lowerRight.X + (x - Width) * scale, lowerRight.Y + y * scale, lowerRight.Z);
+}

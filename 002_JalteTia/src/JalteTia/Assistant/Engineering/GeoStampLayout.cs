@@ -59,6 +59,6 @@ public sealed record GeoStampText(
     double Y,
     double Height,
     double Width,
-    TextHorizontalAlignment Align,
+    TextHorizontalAlignment Align = TextHorizontalAlignment.Left,
     double Tracking = 0,
     short Color = 0);

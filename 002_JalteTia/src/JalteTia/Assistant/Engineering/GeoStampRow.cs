@@ -36,12 +36,12 @@ public sealed record GeoStampRow(
     public string Spec => string.Join(" | ", Cells.Select(static cell =>
     {
         // A textbox takes its whole text back, its quotes doubled.
-        string field = cell.Field == GeoStamp.TextBox
+        string spec = cell.Field == GeoStamp.TextBox
             ? "\"" + (cell.Text ?? string.Empty).Replace("\"", "\"\"", StringComparison.Ordinal) + "\""
             : cell.Field;
         // The weight is written with at most two decimals, so 0.225 saves as "*0.23". Reparsing
         // gives 0.23, not the original value.
-        return field
+        return spec
              + (cell.Weight != 1 ? " *" + cell.Weight.ToString("0.##", CultureInfo.InvariantCulture) : string.Empty)
              + (cell.Span > 1 ? " ^" + cell.Span.ToString(CultureInfo.InvariantCulture) : string.Empty)
              + (cell.Style is { } style ? " :" + GeoStampBoxStyles.Key(style) : string.Empty)

@@ -6,7 +6,13 @@ namespace JalteTia.Assistant.Engineering;
 /// <param name="Caption">The field's heading.</param>
 /// <param name="Source">Where the value comes from.</param>
 /// <param name="Kind">What kind of value the field holds.</param>
-public sealed record GeoStampField(string Key, string Label, string Caption, GeoStampSource Source, GeoStampKind Kind = GeoStampKind.Value);
+public sealed record GeoStampField(string Key, string Label, string Caption, GeoStampSource Source, GeoStampKind Kind = GeoStampKind.Value)
+{
+    // The fields whose title bar is drawn emphasized.
+    public const string Fiscal = "FISCAL";
+    public const string Pagina = "PAGINA";
+    public const string Dataset = "DATASET";
+}
 
 /// <summary>
 /// Content for one stamp field. Missing lists what could not be filled in.

@@ -14,8 +14,8 @@ public sealed record GeoDataField(
     string Key,
     string Label,
     string Group,
-    string Quadro,
-    string Tag,
+    string? Quadro,
+    string? Tag = null,
     bool Profile = false,
     bool Optional = false,
     string Hint = "");

@@ -31,6 +31,13 @@ namespace JalteTia.Assistant.Engineering
         /// <summary>Entity-data key of every point mark.</summary>
         public const string RecordName = "UMB_GNSS";
 
+        /// <summary>The positioning method of a marco measured outside the gleba (a VVG).</summary>
+        public const string OutOfGleba = "VVG";
+        /// <summary>The metadata key that names a marco's VVG sub-type.</summary>
+        public const string VvgKey = "CHM-VVG";
+        /// <summary>How a mark with no SIGEF type is named in messages.</summary>
+        public const string NoClass = "sem tipo";
+
         /// <summary>Above this many points an import does not arrange the labels.</summary>
         public const int MaxArrangedOnImport = 10_000;
         public const string LineRecordName = "UMB_PONTO_LINHA";

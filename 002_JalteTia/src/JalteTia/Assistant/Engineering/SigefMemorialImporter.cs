@@ -208,7 +208,7 @@ public static partial class SigefMemorialImporter
 
         if (fresh.Count > 0)
         {
-            var method = new PointProfile { Name = StringTable.GetString8321(), System = PointSystemKind.Geodetic };
+            var method = new PointProfile { Name = StringTable.GetString8321(), System = PointSystemKind.Geographic };
             PointReading reading = PointSurvey.Check(doc, method, fresh, [], []);
 
             inserted = PointSurvey.Import(s, tr, reading, new PointImportOptions
@@ -258,7 +258,7 @@ public static partial class SigefMemorialImporter
 
             GeoState state = GeoPerimeter.Make(s, tr, ring, new GeoSettings
             {
-                Start     = PerimeterStart.LowestLabel,
+                Start     = PerimeterStart.First,
                 Clockwise = PerimeterMath.IsClockwise(ring),
                 Renumber  = false
             }).State;
@@ -472,7 +472,7 @@ public static partial class SigefMemorialImporter
                 continue;
             }
 
-            var perimeter = new Polyline(layer, PolylineKind.Normal) { IsClosed = true };
+            var perimeter = new Polyline(layer, PolylineKind.Lightweight) { IsClosed = true };
             List<Vector3d> ring = [.. parcel.Rows.Select(r => planimetric(r.Lat, r.Lon))];
 
             foreach (Vector3d v in ring)
@@ -584,7 +584,7 @@ public static partial class SigefMemorialImporter
     {
         SigefVertexType catalog = SigefCatalog.Classify(code);
 
-        if (catalog != SigefVertexType.Common)
+        if (catalog != SigefVertexType.Unknown)
         {
             return catalog;
         }
@@ -593,15 +593,15 @@ public static partial class SigefMemorialImporter
 
         if (parts.Length != 3 || parts[1].Length != 1)
         {
-            return SigefVertexType.Common;
+            return SigefVertexType.Unknown;
         }
 
         string letter = parts[1].ToUpperInvariant();
 
-        return letter == StringTable.GetString8332() ? SigefVertexType.Vertex
+        return letter == StringTable.GetString8332() ? SigefVertexType.Virtual
              : letter == StringTable.GetString2161() ? SigefVertexType.Monument
-             : letter == StringTable.GetString4452() ? SigefVertexType.Azimuth
-             : SigefVertexType.Common;
+             : letter == StringTable.GetString4452() ? SigefVertexType.Point
+             : SigefVertexType.Unknown;
     }
 
     public static string ImovelName(IReadOnlyList<string> names)

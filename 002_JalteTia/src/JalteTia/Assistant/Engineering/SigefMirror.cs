@@ -64,6 +64,14 @@ public sealed record SigefProperty
     }
 
     public static SigefProperty Empty { get; } = new();
+
+    // The certification situations the sheet's free wording is mapped onto.
+    public const string Certificado = "Certificado no SIGEF";
+    public const string Certificando = "Temporariamente não certificado";
+    public const string Publico = "Público";
+
+    /// <summary>What a geographic coordinate type contains.</summary>
+    public const string Geographic = "Geográfica";
 }
 
 // (tab, label, cell) -> the mirror key, and back to a property value.

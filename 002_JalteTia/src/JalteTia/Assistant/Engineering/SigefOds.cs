@@ -307,7 +307,7 @@ public static class SigefOds
             }
             var geo = GeoPerimeter.Make(session, tr, vertices, new GeoSettings
             {
-                Start = PerimeterStart.Northwest,
+                Start = PerimeterStart.North,
                 // As setas acompanham a ordem da ata; o georreferenciamento, a da gleba.
                 Clockwise = PerimeterMath.IsClockwise(vertices),
                 Renumber = false,
@@ -416,7 +416,7 @@ public static class SigefOds
         return new PointProfile
         {
             Name = "SigefExpressOds",
-            System = rejected ? PointSystemKind.Local : PointSystemKind.Utm,
+            System = rejected ? PointSystemKind.Local : PointSystemKind.Projected,
             Epsg = epsg,
         };
     }

@@ -148,7 +148,7 @@ public static partial class SigefSheet
     {
         state ??= GeoPerimeter.Read(d);
         var p = PropertyOf(state);
-        var obra = d.Settings.Project[JalteTia.Core.Sheets.ProjectFields.Work];
+        var obra = d.Settings.Project[WorkField];
 
         var si = new SigefWorkbook
         {
@@ -253,7 +253,7 @@ public static partial class SigefSheet
                 var message = vvg.Length <= 0
                     ? "O marco " + identification.Name + " é VVG, não um GEOD; sem a CHM-VVG."
                     : $"O marco {identification.Name} é o {vvg} — VVG, não um GEOD.";
-                errors.Add(new("vvg_fora_de_gleba", SigefSeverity.Error, SigefArea.Vertices, message,
+                errors.Add(new("vvg_fora_de_gleba", SigefSeverity.Error, SigefArea.Perimeter, message,
                     "leitura do PDF do arquivo de perímetro (Tabela 4.1.2). VVG é o sub-tipo de GEOD em que a posição é obtida "
                     + "fora da gleba ou se refere a outra área (Manual SIGEF 5.7.1) — Eixo, Acesso, Proteção, Servidão, Via; "
                     + "de cada uma há IP, PVX, VP, VPP, CP e RNP, e o 3DM que descreve o marco é desse nome.")
@@ -265,7 +265,7 @@ public static partial class SigefSheet
 
             // A vertex the cartography reads as a VVG marco, whatever its sheet says.
             if (identification.Metadata.ContainsKey(PointSurvey.VvgKey))
-                errors.Add(new("vvg_nao_arquivado", SigefSeverity.Error, SigefArea.Vertices,
+                errors.Add(new("vvg_nao_arquivado", SigefSeverity.Error, SigefArea.Perimeter,
                     $"O marco {identification.Name} é VVG, mas o 3DM o arquivou como GEOD — o PDF sairia com um col/IP.",
                     "o sub-tipo (CHM-VVG) define o marco do PDF (Tabela 4.1.2).")
                 {
@@ -283,7 +283,7 @@ public static partial class SigefSheet
                     ? PointSurvey.NoClass : SigefCatalog.Code(identification.VertexType);
 
                 var code = says;
-                errors.Add(new("marco_em_tipo_divergente", SigefSeverity.Error, SigefArea.Vertices,
+                errors.Add(new("marco_em_tipo_divergente", SigefSeverity.Error, SigefArea.Perimeter,
                     $"O marco {identification.Name} é {code}, mas a planilha o trata como {filed}.",
                     $"o nome do marco é a chave da arquivação (MG-05.07, 4.11); o tipo devia ser {code}.")
                 {
@@ -635,9 +635,9 @@ public static partial class SigefSheet
             else if (normalizedKey == DetentorKey)
             {
                 var project = d.Settings.Project.Clone();
-                if (project[JalteTia.Core.Sheets.ProjectFields.Work] != normalized)
+                if (project[WorkField] != normalized)
                 {
-                    project[JalteTia.Core.Sheets.ProjectFields.Work] = normalized;
+                    project[WorkField] = normalized;
                     ProjectStamp.Apply(d, tr, s.TextMeasurer, project);
                     changed++;
                 }

@@ -64,6 +64,6 @@ public sealed record SigefSnapshot(
         if (IssuesOf(tab).Any(i => i.Severity == SigefSeverity.Error)) return SigefSheet.Marker(SigefSeverity.Error);
         // Any remaining issue, even one of Info severity, makes the tab show the warning marker;
         // only a tab with no issues shows the Info marker.
-        return IssuesOf(tab).Any() ? SigefSheet.Marker(SigefSeverity.Warning) : SigefSheet.Marker(SigefSeverity.Info);
+        return IssuesOf(tab).Any() ? SigefSheet.Marker(SigefSeverity.Warning) : SigefSheet.Marker(null);
     }
 }
