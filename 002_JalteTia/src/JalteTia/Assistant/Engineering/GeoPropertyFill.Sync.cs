@@ -1,5 +1,6 @@
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
+using JalteTia.Core.Hatching;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor;

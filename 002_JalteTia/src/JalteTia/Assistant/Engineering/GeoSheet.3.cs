@@ -145,7 +145,7 @@ public static partial class GeoSheet
 
         foreach (var parte in plan.Tables.GroupBy(t => t.Gleba))
         {
-            var g = gleba.FirstOrDefault(c => c.Id == parte.Key);
+            var g = gleba.FirstOrDefault(c => c.State.Settings.Id == parte.Key);
 
             if (g is not null)
             {
@@ -249,7 +249,7 @@ public static partial class GeoSheet
             foreach (var detalle in detalles)
             {
                 var key = StringTable.BPN() + detalle.Key;
-                var puntos = detalle.SelectMany(p => p.Vertices.Select(v => v.Position)).ToList();
+                var puntos = detalle.SelectMany(p => p.Vertices.Select(v => v.Location)).ToList();
                 if (puntos.Count > 0
                     && saved[key] is JsonArray { Count: 2 } pos
                     && (double?)pos[0] is { } x && (double?)pos[1] is { } y)

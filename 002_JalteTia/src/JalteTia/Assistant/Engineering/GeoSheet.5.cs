@@ -156,7 +156,7 @@ public static partial class GeoSheet
         var edited = change(before) with { };
         // A chosen scale on the drawing overrides the scale the change produced, so option edits
         // never reset the user's scale.
-        edited.Scale = Chosen(d) is var (_, _, chosen) ? chosen : before.Scale;
+        edited = edited with { Scale = Chosen(d) is var (_, _, chosen) ? chosen : before.Scale };
         // Replan runs before the transaction starts; if it throws, no undo step is opened.
         var spec = Replan(s, edited);
         var tr = s.StartTransaction(undoName);
@@ -305,7 +305,7 @@ public static partial class GeoSheet
         GeoPropertyInfo.RemoveOrphanBlocks(d, tr);
         GeoPropertyFill.Sync(s, tr);
         // Names come from the list read before deletion.
-        return pages.Select(static p => p.Name).ToList();
+        return pages.Select(static p => p.Layout.Name).ToList();
     }
 
     /// <summary>The stamps in model space or any layout that carry no sheet tag, with the block

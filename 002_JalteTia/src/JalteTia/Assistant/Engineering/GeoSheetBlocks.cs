@@ -316,9 +316,9 @@ public static partial class GeoSheetBlocks
             .Where(p => p.Insert is not null && p.Point is not null).ToList();
         foreach ((SigefVertexType type, string key, string label) in new (SigefVertexType, string, string)[]
         {
-            (SigefVertexType.NoCorneredPost, StringTable.GetString7078(), StringTable.GetString7079()),
-            (SigefVertexType.WellInscribed, StringTable.GetString7177(), StringTable.GetString7178()),
-            (SigefVertexType.Corner, StringTable.GetString7179(), StringTable.GetString7180())
+            (SigefVertexType.Point, StringTable.GetString7078(), StringTable.GetString7079()),
+            (SigefVertexType.Monument, StringTable.GetString7177(), StringTable.GetString7178()),
+            (SigefVertexType.Virtual, StringTable.GetString7179(), StringTable.GetString7180())
         })
         {
             GeoVertex drawn = vertices.FirstOrDefault(p => p.Point.VertexType == type);

@@ -10,6 +10,12 @@ namespace JalteTia.Assistant.Engineering;
 // The decompiler's closure classes of the stamp block builder, written out as plain C#.
 public static partial class GeoStamp
 {
+    /// <summary>The entity-data key that marks what belongs to a sheet's stamp, and its value.</summary>
+    public const string Tag = "UMB_GEO_CARIMBO", StampTag = GeoSheet.StampMark;
+
+    /// <summary>The key of a sheet record's pinned stamp design.</summary>
+    public const string Key = "stampModel";
+
     /// <summary>The field of a cell that holds its own typed text.</summary>
     public const string TextBox = "TEXTO";
 

@@ -148,7 +148,7 @@ public static class GeoStampModels
         // so no empty boxes are drawn.
         var rows = m.Rows.Select(r => r with
         {
-            Cells = new([.. r.Cells.Where(c => !s_opOnly.Contains(c.Field))])
+            Cells = [.. r.Cells.Where(c => !s_opOnly.Contains(c.Field))]
         }).Where(r => r.Cells.Count > 0).ToList();
         // The new row follows the design's look: rounded if any row is rounded, else grid.
         var style = m.Rows.Any(r => r.Style == GeoStampBoxStyle.Rounded) ? GeoStampBoxStyle.Rounded : GeoStampBoxStyle.Grid;

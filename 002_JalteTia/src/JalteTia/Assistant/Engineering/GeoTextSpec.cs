@@ -1,3 +1,4 @@
+using JalteTia.Assistant.Mcp;
 using System.Text.Json.Nodes;
 
 namespace JalteTia.Assistant.Engineering;

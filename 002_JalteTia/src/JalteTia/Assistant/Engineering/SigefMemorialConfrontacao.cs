@@ -201,7 +201,7 @@ public static partial class SigefMemorialConfrontacao
         {
             return new SigefMemorialSide(
                 ConfrontanteFields.With(
-                    new GeoSide { Name = lines[0], Kind = GeoKinds.Registered },
+                    new GeoSide { Name = lines[0], Kind = GeoAssistantStrings.KindProprietario },
                     [KeyValuePair.Create(StringTable.GetString40(), string.Join("; ", lines.Skip(1)))]
                 ),
                 SigefMemorialSide.Name);
@@ -224,7 +224,7 @@ public static partial class SigefMemorialConfrontacao
     {
         var codigoRegistro = string.Empty;
         var transcricao = string.Empty;
-        var kind = GeoKinds.Registered;
+        var kind = GeoAssistantStrings.KindProprietario;
         var cs = new List<string>();
         foreach (var line in lines)
         {
@@ -245,7 +245,7 @@ public static partial class SigefMemorialConfrontacao
                 // field.
                 if (SigefMemorialReader.Fold(matricula.Value).StartsWith(StringTable.ResourceText8282(), StringComparison.Ordinal))
                 {
-                    kind = GeoKinds.Limitrophe;
+                    kind = GeoAssistantStrings.KindConfrontante;
                 }
                 // A later matching line overwrites the earlier number, so only the last one is
                 // kept. The same holds for a repeated CNS line.
@@ -267,9 +267,9 @@ public static partial class SigefMemorialConfrontacao
             fields.Add(KeyValuePair.Create(StringTable.GetString33(),
                 $"{codigoRegistro[..2]}.{codigoRegistro.Substring(2, 3)}.{codigoRegistro[5]}"));
         }
-        if (kind == GeoKinds.Limitrophe)
+        if (kind == GeoAssistantStrings.KindConfrontante)
         {
-            fields.Add(KeyValuePair.Create(GeoKinds.Limitrophe, transcricao));
+            fields.Add(KeyValuePair.Create(GeoAssistantStrings.KindConfrontante, transcricao));
         }
         else if (transcricao.Length > 0)
         {

@@ -36,7 +36,7 @@ public sealed record SigefMemorialImportResult(
             var preview = Preview;
             var lines = new List<string>
             {
-                Mode == SigefMemorialMode.NovoImovel
+                Mode == SigefMemorialMode.Project
                     ? $"Memorial importado com {preview.File.Parcels.Count} glebas, {Glebas} encaixadas e {preview.File.DistinctVertices} vértices ({NewPoints} novos), {Confrontantes} confrontantes renumerados e {Fields} campos do livro de confrontação"
                     : $"Memorial encaixado em {Glebas} de {preview.File.Parcels.Count} glebas retificadas",
                 preview.Check.Summary.TrimEnd('.'),
@@ -47,7 +47,7 @@ public sealed record SigefMemorialImportResult(
             lines.AddRange(preview.Masked.Select(d => d.TrimEnd('.')));
             // Pending items are reported only when a new property is created. In the other mode
             // they are left out of the summary, although the preview's Warnings still lists them.
-            if (Mode == SigefMemorialMode.NovoImovel)
+            if (Mode == SigefMemorialMode.Project)
                 lines.AddRange(preview.Pending.Select(d => d.TrimEnd('.')));
             // Preview notes come before this operation's notes, and errors come last.
             lines.AddRange(preview.Notes.Concat(Notes).Concat(Errors).Select(d => d.TrimEnd('.')));

@@ -67,7 +67,7 @@ public static class AreaLabels
 
     public static double Width(ITextMeasurer measurer, string text, double height)
     {
-        var width = measurer.MeasureWidth(text, style: null, height);
+        var width = measurer.MeasureWidth(text, style: null!, height, 1);
         // When the measurer reports no width, width is estimated from the character count, so
         // wrapping still works.
         return width > 0 ? width : text.Length * 0.9 * height; // ~0.9 em per character
