@@ -27,6 +27,16 @@ public static partial class GeoSheet
     private const string RecordInfo = "info";
     private const string RecordInfoColor = "infoColor";
     private const string RecordInfoModel = "infoModel";
+    /// <summary>Whether the sheet was made for the imported areas alone, with no gleba.</summary>
+    private const string RecordAreaOnly = "areaOnly";
+
+    /// <summary>Whether the drawing's sheet is one of areas alone (no gleba needed).</summary>
+    internal static bool AreaOnly(JalteTia.Core.Model.Document d) =>
+        Pages(d).FirstOrDefault() is { } page && (bool?)page.Record[RecordAreaOnly] == true;
+
+    /// <summary>Whether a polyline is a sheet's marker frame.</summary>
+    internal static bool IsFrame(JalteTia.Core.Entities.Polyline p) => p.GetAppData(RecordKey) is not null;
+
     /// <summary>The format, orientation and scale the sheet came out in.</summary>
     private const string RecordChoice = "choice";
 }

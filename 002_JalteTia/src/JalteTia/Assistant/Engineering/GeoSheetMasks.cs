@@ -16,6 +16,9 @@ namespace JalteTia.Assistant.Engineering;
 /// </summary>
 public static class GeoSheetMasks
 {
+    /// <summary>Whether a polyline is the frame that marks a sheet.</summary>
+    public static bool IsSheetFrame(Polyline p) => GeoSheet.IsFrame(p);
+
     /// <summary>Marca a hachura como máscara.</summary>
     public const string Mark = "{\"mascara\":true}";
     /// <summary>A camada das máscaras.</summary>
@@ -87,7 +90,7 @@ public static class GeoSheetMasks
     static bool NeedsMask(Entity e)
         => GeoAnalyticTable.Read(e) is not null
            || e is Insert && GeoSheetBlocks.Read(e) is { Part: null } placed && placed.Kind != 0
-           || e is Insert && GeoPropertyInfo.Read(e) is GeoInfoData carimbo && carimbo.Part == GeoInfoData.PartValue;
+           || e is Insert && GeoPropertyInfo.Read(e) is GeoInfoData carimbo && carimbo.Part == GeoPropertyInfo.PartBlock;
 
     /// <summary>As hachuras-máscara da prancha, na ordem em que o bloco as guarda.</summary>
     public static List<Hatch> Current(Document d)
@@ -270,7 +273,7 @@ public static class GeoSheetMasks
         var layer = d.Layers[GeoSheetMasks.LayerName];
         if (layer is not null) return layer;
         var nova = new Layer(GeoSheetMasks.LayerName) { Color = CadColor.FromIndex(7), IsPlottable = true };
-        global::CadAssistantHandlers.ToolCatalog3.AddNamedItem(tr, d.Layers, nova);
+        Subdivision2.ToolCatalog3.AddNamedItem(tr, d.Layers, nova);
         return nova;
     }
 }

@@ -75,6 +75,21 @@ public static class PointLabels
         { UnplacedNames = unplacedNames };
     }
 
+    /// <summary>Entity-data key of a label's leader: the name of the point it leads to.</summary>
+    public const string LeaderRecord = "UMB_PONTO_CHAMADA";
+
+    /// <summary>The point a leader entity leads to, or null when the entity is no leader.</summary>
+    public static string? LeaderPoint(Entity e) => e.GetAppData(LeaderRecord);
+
+    /// <summary>The radius of a mark's symbol in block units, by its SIGEF type.</summary>
+    public static double SymbolRadius(Insert mark) =>
+        PointSurvey.ParseRecord(mark.GetAppData(PointSurvey.RecordName))?.VertexType switch
+        {
+            JalteTia.Geo.Points.SigefVertexType.Monument => PointSurvey.MonumentRadius,
+            JalteTia.Geo.Points.SigefVertexType.Virtual => PointSurvey.VirtualRadius,
+            _ => 1.0,
+        };
+
     /// <summary>Upper right first, then the other corners, then the sides.</summary>
     private static readonly (double, double)[] Directions = [(1, 1), (1, -1), (-1, 1), (-1, -1), (1, 0), (-1, 0), (0, 1), (0, -1)];
 

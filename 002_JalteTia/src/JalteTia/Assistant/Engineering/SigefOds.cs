@@ -152,7 +152,7 @@ public static class SigefOds
                     .Select(x => x.Name).ToList();
                 if (notInSheet.Count > 0)
                     extra.Add(perim.SheetName + ": vértices do desenho fora da planilha — " +
-                              SigefImportResult.FormatPreview(notInSheet));
+                              SigefImportResult.Sample(notInSheet));
             }
 
             var glebaFields = new List<(string Name, string Value)>
@@ -270,12 +270,12 @@ public static class SigefOds
                 if (method != null) methods[(perim.SheetName, n + 1)] = method.Code;
             }
             if (badRows.Count > 0)
-                notes.Add($"“{perim.SheetName}”: sem as coordenadas — {SigefImportResult.FormatPreview(badRows)}.");
+                notes.Add($"“{perim.SheetName}”: sem as coordenadas — {SigefImportResult.Sample(badRows)}.");
             if (read.Count > 0)
             {
                 var check = PointSurvey.Check(doc, Profile(perim, rejectedLocal), read, [], []);
                 pointsImported += PointSurvey.Import(session, tr, check,
-                    new PointImportOptions { Duplicates = DuplicatePolicy.KeepExisting, Methods = methods }, null)
+                    new PointImportOptions { Duplicates = DuplicatePolicy.Skip, Methods = methods }, null)
                     .Inserts.Count;
                 if (!rejectedLocal) notes.Add(
                     $"“{perim.SheetName}”: pontos posicionados ({check.Placement.Note.TrimEnd('.')})");
