@@ -18,7 +18,7 @@ public sealed class ReurbEquipmentCommand : EditorCommand
         var doc = s.Document;
         var nucleus = ReurbStore.Nucleus(doc);
         if (nucleus == null) { s.Ui.WriteLine(ReurbText.NoNucleus); return; }
-        var poly = nucleus.Value.Boundary;
+        var poly = nucleus.Value.Polyline;
         // Edits go to a clone, so closing the form or cancelling leaves the stored nucleus
         // untouched until the save branch commits.
         var work = nucleus.Value.Nucleus.Clone();

@@ -104,7 +104,7 @@ public sealed class ReurbLotCommand : EditorCommand
                 draft.Quadra = form.Text(ReurbForms.Quadra);
                 // The form can return zero or a fractional value; the cast truncates and the floor
                 // keeps the number at least 1.
-                draft.Next = Math.Max(1, (int)form.Number(ReurbForms.Lot, 1));
+                draft.Next = Math.Max(1, (int)form.Number(ReurbForms.LotNumber, 1));
                 draft.Use = form.Text(ReurbForms.Use);
                 var modality = form.Text(ReurbForms.Modality);
                 // An empty modality, as when the choice is hidden, keeps the value already in the
@@ -172,7 +172,7 @@ public sealed class ReurbLotCommand : EditorCommand
                 quadraField.Field(ReurbForms.Quadra, "Quadra", ReurbQuadras.UsedText(quadraField.Info(quadraField.Current)), 220.0),
                 new FormField
                 {
-                    Key = ReurbForms.Lot,
+                    Key = ReurbForms.LotNumber,
                     Label = "Lote",
                     Kind = FormFieldKind.Number,
                     Value = FormField.Num(ReurbOps.NextInQuadra(doc, quadraField.Current)),
@@ -187,7 +187,7 @@ public sealed class ReurbLotCommand : EditorCommand
                     Label = "Land use",
                     Kind = FormFieldKind.Choice,
                     Value = use,
-                    Options = ReurbForms.FormWidthOrDefault(ReurbLists.Uses),
+                    Options = ReurbForms.Options(ReurbLists.Uses),
                     Tip = "RESIDENTIAL, COMMERCIAL, INSTITUTIONAL or MIXED.",
                 },
                 new FormField
@@ -196,7 +196,7 @@ public sealed class ReurbLotCommand : EditorCommand
                     Label = "Modality",
                     Kind = FormFieldKind.Choice,
                     Value = modality,
-                    Options = ReurbForms.FormWidthOrDefault(ReurbLists.LotModalities),
+                    Options = ReurbForms.Options(ReurbLists.LotModalities),
                     Tip = showModality ? "REURB-S (social, §3º new rules) or REURB-E." : "The picked polyline brings its own modality.",
                 },
             ],
@@ -204,21 +204,21 @@ public sealed class ReurbLotCommand : EditorCommand
             {
                 var q = v.Text(ReurbForms.Quadra);
                 var updates = new List<FormUpdate>();
-                var ln = Math.Max(1, (int)v.Number(ReurbForms.Lot, 1));
+                var ln = Math.Max(1, (int)v.Number(ReurbForms.LotNumber, 1));
                 if (changed == ReurbForms.Quadra)
                 {
                     // A quadra change overwrites any number typed earlier, since that number
                     // belonged to the previous quadra.
                     ln = ReurbOps.NextInQuadra(doc, q);
                     updates.Add(new FormUpdate(ReurbForms.Quadra) { Note = ReurbQuadras.UsedText(quadraField.Info(q)) });
-                    updates.Add(new FormUpdate(ReurbForms.Lot) { Value = FormField.Num(ln), Note = "" });
+                    updates.Add(new FormUpdate(ReurbForms.LotNumber) { Value = FormField.Num(ln), Note = "" });
                 }
-                else if (changed == ReurbForms.Lot)
+                else if (changed == ReurbForms.LotNumber)
                 {
                     // The clash note is shown only while the lot field is edited; changing the
                     // quadra resets the number to the next free one and clears the note.
                     var clash = ReurbLotCommand.ExistingLotMessage(doc, q, ln);
-                    updates.Add(new FormUpdate(ReurbForms.Lot) { Note = clash ?? "", Warning = clash is not null });
+                    updates.Add(new FormUpdate(ReurbForms.LotNumber) { Note = clash ?? "", Warning = clash is not null });
                 }
 
                 return updates;

@@ -49,7 +49,7 @@ public sealed class ReurbLotDwgCommand : EditorCommand
             GeneralPlan = false, AreaTable = false, Docx = false, Pdf = false, LotDwg = true,
         };
 
-        var job = ReurbDocuments.Prepare(doc, request);
+        var job = ReurbDocuments.Prepare(doc, request, null);
         ReurbDocResult result;
         try
         {

@@ -37,21 +37,21 @@ public static class ReurbSketch
             c, o, StringTable.VertexPrefix(), i => i < s.Count ? s[i].Neighbor : string.Empty);
         SketchRing ring = view.Item1;
         List<SketchSide> sides = view.Item2;
+        // O nome do núcleo vai como texto extra; omitido quando é só espaço.
+        string? corner = c.Nucleus?.Name.Trim();
         var doc = new DocSketchData
         {
             Rings = [ring],
             Sides = sides,
             Front = sides.Count > 0 ? 0 : -1,
             Around = [.. ReurbConfrontantPreview.ImmediateNeighbors(o, c).Select(n => A(c, n.Item1))],
+            Name = lot.Title,
+            Extra = corner is { Length: > 0 } ? corner : null,
+            AreaText = ReurbMemorial.Meters(c.LotArea(lot)) + StringTable.Square(),
+            PerimeterM = c.Meters(o.Perimeter),
+            OutlineLegend = StringTable.OutlineDashed(),
+            VertexLegend = StringTable.Vertices(),
         };
-        doc.Name = lot.Title;
-        // O nome do núcleo vai como texto extra; omitido quando é só espaço.
-        string? corner = c.Nucleus?.Name.Trim();
-        doc.Extra = corner is { Length: > 0 } ? corner : null;
-        doc.AreaText = ReurbMemorial.Meters(c.LotArea(lot)) + StringTable.Square();
-        doc.PerimeterM = c.Meters(o.Perimeter);
-        doc.OutlineLegend = StringTable.OutlineDashed();
-        doc.VertexLegend = StringTable.Vertices();
         return doc;
     }
 
@@ -106,13 +106,13 @@ public static class ReurbSketch
             Rings = [ring],
             Sides = sides,
             Around = [.. ReurbConfrontantPreview.ImmediateNeighbors(o, c).Select(n => A(c, n.Item1))],
+            Name = area.Title,
+            Extra = ReurbLists.Label(ReurbLists.AreaKinds, area.Data.Kind),
+            AreaText = ReurbMemorial.Meters(c.PublicArea(area)) + StringTable.Square(),
+            PerimeterM = c.Meters(o.Perimeter),
+            OutlineLegend = StringTable.OutlineContour(),
+            VertexLegend = StringTable.Vertices(),
         };
-        doc.Name = area.Title;
-        doc.Extra = ReurbLists.Label(ReurbLists.AreaKinds, area.Data.Kind);
-        doc.AreaText = ReurbMemorial.Meters(c.PublicArea(area)) + StringTable.Square();
-        doc.PerimeterM = c.Meters(o.Perimeter);
-        doc.OutlineLegend = StringTable.OutlineContour();
-        doc.VertexLegend = StringTable.Vertices();
         return doc;
     }
 

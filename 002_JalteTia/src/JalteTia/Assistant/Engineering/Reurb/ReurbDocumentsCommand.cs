@@ -1,0 +1,53 @@
+using JalteTia.Core.Model;
+using JalteTia.Editor;
+using JalteTia.Editor.Commands;
+using StringTable = global::Localization.StringTable;
+
+namespace JalteTia.Assistant.Engineering.Reurb;
+
+/// <summary>The nucleus' whole document package (<see cref="ReurbDocuments"/>): memorials, plans and
+/// tables of every lot, written to the nucleus's documents folder.</summary>
+public sealed class ReurbDocumentsCommand : EditorCommand
+{
+    public override string Name => StringTable.ReurbDocsCmd();
+    public override string LocalName => StringTable.ReurbDocsTitle();
+    public override string Description => StringTable.ReurbDocsHelp();
+
+    /// <summary>The files written by the last run.</summary>
+    public static IReadOnlyList<string> LastFiles { get; private set; } = [];
+
+    /// <summary>
+    /// The nucleus's documents folder: beside the drawing (in Documents when it was never saved),
+    /// named after the nucleus.
+    /// </summary>
+    public static string DefaultFolder(Document d)
+    {
+        var name = (ReurbStore.Nucleus(d)?.Nucleus.Name ?? string.Empty).Trim();
+        if (name.Length == 0) name = string.IsNullOrEmpty(d.FilePath) ? "REURB" : Path.GetFileNameWithoutExtension(d.FilePath);
+        var root = string.IsNullOrEmpty(d.FilePath)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "REURB")
+            : Path.GetDirectoryName(Path.GetFullPath(d.FilePath))!;
+        var safe = new string(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+        return Path.Combine(root, "REURB - " + safe);
+    }
+
+    public override async Task RunAsync(EditorSession s)
+    {
+        var doc = s.Document;
+        // Everything in the package belongs to a nucleus.
+        if (ReurbStore.Nucleus(doc) is not { } nucleus) { s.Ui.WriteLine(Strings.reurb_no_nucleus); return; }
+
+        var request = new ReurbDocRequest { Folder = DefaultFolder(doc), OccupantList = true, Crf = true };
+        var job = ReurbDocuments.Prepare(doc, request, ReurbOccupancy.All(doc, nucleus.Nucleus));
+        ReurbDocResult result;
+        try
+        {
+            result = await s.WorkAsync(StringTable.ReurbDocsWorking(), w => ReurbDocuments.Run(job, w), true);
+        }
+        catch (OperationCanceledException) { s.Ui.WriteLine(Strings.interrupted); return; }
+
+        foreach (var p in result.Problems) s.Ui.WriteLine(p);
+        LastFiles = result.Files;
+        foreach (var f in result.Files) s.Ui.WriteLine(Strings.reurb_wrote + f);
+    }
+}
