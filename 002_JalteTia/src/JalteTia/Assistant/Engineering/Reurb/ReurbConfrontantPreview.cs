@@ -1,3 +1,4 @@
+using Resources = global::Localization;
 using SkiaSharp;
 using JalteTia.Core.Colors;
 using JalteTia.Core.Geometry;

@@ -106,7 +106,7 @@ public static partial class ReurbPlans
         public bool Portrait => Page.Height > Page.Width;
     }
 
-    private sealed class PlanTransform
+    private sealed partial class PlanTransform
     {
         private readonly SKRect bounds;
         private readonly double centerX;

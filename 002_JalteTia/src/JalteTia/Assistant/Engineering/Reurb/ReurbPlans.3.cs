@@ -47,7 +47,7 @@ public static partial class ReurbPlans
     {
         var (minX, minY, maxX, maxY) = GetBounds(lotOutline.Densify(0.01));
         var vp = new PlanTransform(area, (minX + maxX) / 2, (minY + maxY) / 2, scale, ctx.MetersPerUnit);
-        PlanTrace.AddWindow(area, vp.CenterX, vp.CenterY, vp.Zoom, PlanStyle.Current.AreaPattern);
+        PlanTrace.AddWindow(area, vp.CenterX, vp.CenterY, vp.Zoom, KindMap);
         c.Save();
         c.ClipRect(area);
         foreach (var area_ in ctx.Areas)
@@ -73,7 +73,7 @@ public static partial class ReurbPlans
             var bounds = path.Bounds;
             using var adjFont = CreateTextPaint(6.5f, false, true);
             float w = adjFont.MeasureText(label);
-            var pole = vp.ToPage(outline.Pole().P);
+            var pole = vp.ToPage(outline.Pole().Point);
             var fit = SKRect.Intersect(bounds, area);
             // The label is kept only if it fits inside the visible part of the neighbour, with 6
             // units of slack in width and more than 12 units in height, and only if its pole lies
@@ -144,7 +144,7 @@ public static partial class ReurbPlans
             }
         }
 
-        var lc = vp.ToPage(lotOutline.Pole().P);
+        var lc = vp.ToPage(lotOutline.Pole().Point);
         SKRect proertyBounds;
         using (var boundsPath = BuildLotPath(lotOutline, vp)) proertyBounds = boundsPath.Bounds;
         float titleSize = 10f; bool titleBold = true;
@@ -198,7 +198,7 @@ public static partial class ReurbPlans
         // Unlike the lot sheet, this window uses a fitted zoom instead of a scale denominator.
         double k = Math.Min(area.Width / (maxRight - minLeft + 2 * localMargin), area.Height / (maxTop - minBottom + 2 * localVerticalMargin));
         var local = new PlanTransform(area, (minLeft + maxRight) / 2, (minBottom + maxTop) / 2, k);
-        PlanTrace.AddWindow(area, local.CenterX, local.CenterY, local.Zoom, PlanStyle.Current.InvasionClipOverlay);
+        PlanTrace.AddWindow(area, local.CenterX, local.CenterY, local.Zoom, KindLocator);
         c.Save(); c.ClipRect(area);
         foreach (var outline in ctx.Areas.Select(ctx.Outline).Where(o => o != null))
             using (var path = BuildLotPath(outline!, local)) StrokePath(c, path, SKColors.Gray, 0.4f, false);
@@ -232,7 +232,7 @@ public static partial class ReurbPlans
                 // and any other area at its outline's pole.
                 var outline = ctx.Outline(area_); if (outline == null || area_.IsCrossing) continue;
                 string text = ReurbContext.Facing(area_);
-                var pointWorld = area_.IsStreet ? ctx.StreetLabelSpot(area_).Pole : outline.Pole().P;
+                var pointWorld = area_.IsStreet ? ctx.StreetLabelSpot(area_).Item1 : outline.Pole().Point;
                 var p = local.ToPage(pointWorld);
                 float width = label2Font.MeasureText(text);
                 var candidate = new SKRect(p.X - width / 2 - 3, p.Y - 4, p.X + width / 2 + 3, p.Y + 3);
@@ -265,10 +265,10 @@ public static partial class ReurbPlans
         float[] widths = [0.12f, 0.22f, 0.22f, 0.19f, 0.25f];
         var rows = d.Courses.Select((course, i) => new[]
         {
-            d.LotTitle, course.Neighbor,
+            d.Title, course.Neighbor,
             course.IsArc
                 ? "r=" + ReurbMemorial.Meters(course.Radius) + "  d=" + ReurbMemorial.Meters(course.Development) + "  s=" + ReurbMemorial.Meters(course.Distance)
-                : ReurbMemorial.Meters(course.Distance) + " m" + (i > 0 ? "  " + course.Deflection : ""),
+                : ReurbMemorial.Meters(course.Distance) + " m" + (i > 0 ? "  " + Deflection(d.Courses, i) : ""),
             d.Vertices[i].Easting.ToString("F2").Replace('.', ',') + " E " + d.Vertices[i].Northing.ToString("F2").Replace('.', ',') + " N",
             ""
         }).ToList();

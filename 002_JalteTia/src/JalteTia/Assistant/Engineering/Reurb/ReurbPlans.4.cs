@@ -1,3 +1,4 @@
+using Resources = global::Localization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
