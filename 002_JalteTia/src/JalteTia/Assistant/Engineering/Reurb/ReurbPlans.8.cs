@@ -149,7 +149,7 @@ public static partial class ReurbPlans
         // lote vizinho – contorno fino
         foreach (UrbanNeighborShape neighbor in scene.Neighbors)
         {
-            using SKPath neighborPath = BuildSkPath(neighbor.Outline, map);
+            using SKPath neighborPath = BuildLotPath(neighbor.Outline, map);
             StrokePath(canvas, neighborPath, LineColor, Thin);
         }
         // Mirrored neighbour outlines are also cut where they run into a street.

@@ -151,7 +151,7 @@ public static partial class ReurbPlans {
     var nearLimit = 0.02d / scene.MetersPerUnit;
     foreach (var part in scene.Parts)
     foreach (var edge in part.Outline.Edges()) {
-      if (measured.Any(point => (point - edge.Mid).Length() < nearLimit)) continue;
+      if (measured.Any(point => (point - edge.Mid).Length < nearLimit)) continue;
       measured.Add(edge.Mid);
       DrawEdgeLabel(canvas, edge, part.Outline, transform,
         ReurbMemorial.Meters(edge.Length * scene.MetersPerUnit) + StringTable.kA(), forbidden);
@@ -188,7 +188,7 @@ public static partial class ReurbPlans {
       foreach (var distance in new float[] { 8f, 11f, 14.5f, FooterHeightMm }) {
         var baseX = mid.X + trueX * Mm(distance);
         var baseY = mid.Y + trueY * Mm(distance);
-        var labelAnchor = new Vector3d(transform.A(baseX), transform.a(baseY), 0d);
+        var labelAnchor = new Vector3d(transform.ToWorldX(baseX), transform.ToWorldY(baseY), 0d);
         // When a candidate anchor falls inside a street frontage, the search stops rather than
         // trying further distances, so the name is left out instead of being printed over the
         // street.

@@ -27,6 +27,12 @@ public static partial class ReurbPlans
             (float)(bounds.MidY - (p.Y - centerY) * zoomFactor));
 
         public SKPoint ToPage(Vector3d p) => A(p);
+
+        /// <summary>A page x back to the drawing's x.</summary>
+        public double ToWorldX(float x) => centerX + (x - bounds.MidX) / zoomFactor;
+
+        /// <summary>A page y back to the drawing's y.</summary>
+        public double ToWorldY(float y) => centerY - (y - bounds.MidY) / zoomFactor;
     }
 
     /// <summary>A text paint of <paramref name="size"/> points.</summary>
