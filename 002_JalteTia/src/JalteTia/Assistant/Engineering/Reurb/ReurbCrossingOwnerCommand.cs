@@ -71,7 +71,7 @@ public sealed class ReurbCrossingOwnerCommand : EditorCommand {
     }
 
     /// <summary>The keyboard path: the same choice, by keyword.</summary>
-    private static async Task<string?> AskByPromptAsync(EditorSession s, ReurbCrossingDecision decision) {
+    private static async Task<string?> AskByPromptAsync(EditorSession s, ReurbCrossing decision) {
         s.Ui.WriteLine($"{decision.Title}{StringTable.ReurbCrossingHeaderAfterTitle()}{ReurbStreetKinds.WithArticle(decision.OwnerName)}{StringTable.ReurbCrossingHeaderAfterOwner()}{decision.NameA}{StringTable.ReurbCrossingHeaderAfterNameA()}{decision.NameB}{StringTable.GetString165()}");
         var result = await s.GetKeywordAsync(new KeywordPrompt {
             Message = string.Concat(StringTable.ReurbCrossingOwnerPrompt(), OwnerKeywords.Display, StringTable.ReurbCrossingOwnerSuffix()),

@@ -43,7 +43,7 @@ public sealed class ReurbGenerateStreetsCommand : EditorCommand
         try
         {
             plan = await s.Ui.RunWorkAsync(StringTable.SearchingStreets(), cancellable: true,
-            item => ReurbStreetGenerator.Compute(input, item, item.Token));
+            item => ReurbStreetGenerator.Compute(input, new Progress<double>(item.Report), item.Token));
 
             if (plan.Found.Count > 0 && ReurbForms.Available(s))
             {
@@ -90,14 +90,15 @@ public sealed class ReurbGenerateStreetsCommand : EditorCommand
                     // user kept.
                     var scan = input with { Search = ReurbStreetGenerator.Search.None };
 
-                    scan.Axes =
+                    scan = scan with
+                    { Axes =
                     [
                         .. input.Axes,
                         .. kept.Select(d => new ReurbStreetGenerator.AxisInput(ReurbStreets.Key(d.Data.Name), d.Data, d.Points))
-                    ];
+                    ] };
 
                     var replanned = await s.Ui.RunWorkAsync(StringTable.PlanningStreets(), cancellable: true,
-                    item => ReurbStreetGenerator.Compute(scan, item, item.Token));
+                    item => ReurbStreetGenerator.Compute(scan, new Progress<double>(item.Report), item.Token));
 
                     // The replanned result keeps the user's subset as the found streets instead of
                     // whatever the replan would report.

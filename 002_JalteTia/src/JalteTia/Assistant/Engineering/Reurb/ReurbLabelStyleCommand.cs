@@ -61,7 +61,7 @@ public sealed class ReurbLabelStyleCommand : EditorCommand
         // every stored kind must be listed there.
         var r = await s.GetKeywordAsync(new KeywordPrompt
         {
-            Message = $"{StringTable.GetString16919()}{Kinds.Display}{StringTable.GetString15854()}{Editor.Lots.LotLabelStyle.Kinds.First(x => x.Kind == current.ToStyle().Kind).Label}{StringTable.GetString15741()}",
+            Message = $"{StringTable.GetString16919()}{Kinds.Display}{StringTable.GetString15854()}{Editor.Lots.LotLabelStyle.Kinds.First(x => x.Kind == current.ToStyle().Kind).Title}{StringTable.GetString15741()}",
             Keywords = Kinds,
         });
         // Any status other than OK, as well as a cancel, leaves the document untouched.
@@ -108,7 +108,7 @@ public sealed class ReurbLabelStyleCommand : EditorCommand
         int n2 = ReurbOps.ApplyLabelStyle(d, t, measurer, heights);
         t.Commit();
 
-        string name = Editor.Lots.LotLabelStyle.Kinds.First(x => x.Kind == style.ToStyle().Kind).Label;
+        string name = Editor.Lots.LotLabelStyle.Kinds.First(x => x.Kind == style.ToStyle().Kind).Title;
         // With zero relabelled lots the message leaves out the count; with 3 it adds the Done
         // wording for 3, singular or plural as the count needs.
         return n2 == 0
