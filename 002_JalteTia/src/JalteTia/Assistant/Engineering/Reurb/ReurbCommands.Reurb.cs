@@ -35,7 +35,7 @@ public sealed class ReurbAxisCommand : EditorCommand
             return;
 
         List<Vector3d> points = [];
-        Layer layer = document.Layers[Layers.Field] ?? document.DefaultLayer;
+        Layer layer = document.Layers[Localization.StringTable.GetString10177()] ?? document.DefaultLayer;
 
         while (true)
         {
@@ -91,7 +91,7 @@ public sealed class ReurbAxisCommand : EditorCommand
                 // Re-read the field layer after each finished axis, since the refresh may have
                 // created it; when it is still absent the previous layer is kept rather than
                 // reverting to the default.
-                layer = document.Layers[Layers.Field] ?? layer;
+                layer = document.Layers[Localization.StringTable.GetString10177()] ?? layer;
                 continue;
             }
 

@@ -43,7 +43,7 @@ public static class ReurbCommands
             LotLabeling.OccupantOf = (doc, source, record) => (record.Style is { Occupant: true } ? ReurbOps.OccupantName(doc, source) : null);
             PropertyEdits.Register(delegate (EditorSession s, Entity e)
             {
-                return LotNomenclature.Properties(s, e);
+                return e is Text text ? LotNomenclature.Properties(s, text) : [];
             });
         }
     }

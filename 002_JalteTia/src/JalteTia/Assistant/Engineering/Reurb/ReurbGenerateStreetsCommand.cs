@@ -94,7 +94,7 @@ public sealed class ReurbGenerateStreetsCommand : EditorCommand
                     { Axes =
                     [
                         .. input.Axes,
-                        .. kept.Select(d => new ReurbStreetGenerator.AxisInput(ReurbStreets.Key(d.Data.Name), d.Data, d.Points))
+                        .. kept.Select(d => new ReurbStreetGenerator.AxisInput(ReurbStreets.Key(d.Data.Name, 0), d.Data, d.Points))
                     ] };
 
                     var replanned = await s.Ui.RunWorkAsync(StringTable.PlanningStreets(), cancellable: true,

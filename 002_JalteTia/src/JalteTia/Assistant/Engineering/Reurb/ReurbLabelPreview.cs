@@ -35,13 +35,13 @@ public static class ReurbLabelPreview
         // Without a kind the style is used as it is; otherwise the style is switched to that kind.
         var itemStyle = kind is null ? style : style.WithKind(kind);
         // InsertionUnits 6 goes with metric measurement for the coordinates used in Blocks.
-        var document = new Document { Settings = { Measurement = MeasurementUnit.Metric, InsertionUnits = 6 } };
+        var document = new Document { Settings = { Measurement = (int)JalteTia.Core.Model.Measurement.Metric, InsertionUnits = 6 } };
         var defaults = JalteTia.Core.Text.AnnotationHeights.Default;
         var settings = new JalteTia.Editor.Lots.LotLabelSettings(
             SampleScale,
             JalteTia.Editor.Lots.LotLabeling.Options(itemStyle.NumberMm > 0 ? itemStyle.NumberMm : defaults.LotNumber,
                 itemStyle.AreaMm > 0 ? itemStyle.AreaMm : defaults.LotArea, itemStyle.SideMm > 0 ? itemStyle.SideMm : defaults.LotSides,
-                sides: false, sharedOnce: itemStyle.SharedOnce, metersEachSide: false, streetClass: StringTable.aAy(), style: itemStyle.ToStyle()), rural: true);
+                azimuth: false, sharedOnce: itemStyle.SharedOnce, showQuadra: false, numberFormat: StringTable.aAy(), style: itemStyle.ToStyle()), Auto: true);
         using var tx = document.StartTransaction(StringTable.GetString11088());
         // Each request gets the anchor with the same index, so Anchors must keep the same length
         // as Blocks. The label point is the midpoint of the block's first edge.
@@ -107,7 +107,7 @@ public static class ReurbLabelPreview
         {
             // Only an explicit ACI colour overrides the layer-based fallback; any other colour
             // method uses the fallback index.
-            int aci = entity.Color.Method == JalteTia.Core.Colors.ColorMethod.ByAci ? entity.Color.Index : fallback;
+            int aci = entity.Color.Method == JalteTia.Core.Colors.ColorMethod.Index ? entity.Color.Index : fallback;
             // ACI 7 and 8 map to the theme's ink and dim colours instead of the palette, so they
             // follow the light or dark theme.
             if (aci == 7) return theme.Ink;

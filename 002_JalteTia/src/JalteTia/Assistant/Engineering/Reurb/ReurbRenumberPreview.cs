@@ -43,8 +43,8 @@ public static class ReurbRenumberPreview
         using var fill = new SKPaint { Color = pal.Dim.WithAlpha((byte)(pal.Dark ? 24 : 28)), IsAntialias = true, Style = SKPaintStyle.Fill };
         using var fillChanged = new SKPaint { Color = pal.Ink.WithAlpha((byte)(pal.Dark ? 30 : 20)), IsAntialias = true, Style = SKPaintStyle.Fill };
         using var edge = new SKPaint { Color = pal.Dim.WithAlpha(210), IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 1f };
-        var face = DocLayout.Face(DocAssistStrings.FontPrimary);
-        var bold = DocLayout.Face(DocAssistStrings.FontPrimary, bold: true);
+        var face = DocLayout.Face(DocAssistStrings.FontPrimary, false, false);
+        var bold = DocLayout.Face(DocAssistStrings.FontPrimary, true, false);
         foreach (var item in plan.Items)
         {
             bool changed = !string.Equals(item.From, item.To, StringComparison.Ordinal);

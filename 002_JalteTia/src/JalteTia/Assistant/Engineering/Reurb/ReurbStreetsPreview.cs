@@ -82,10 +82,10 @@ public static class ReurbStreetsPreview
         var streets = plan.Vias.Values.Select(v => v.Item2.Name).Distinct().ToList();
         // Vias are keyed by street name. A via is hidden when any found street with the same key
         // is switched off.
-        var dimmed = plan.Found.Where(IsDimmed).Select(s => ReurbStreets.Key(s.Data.Name)).ToHashSet(StringComparer.Ordinal);
+        var dimmed = plan.Found.Where(IsDimmed).Select(s => ReurbStreets.Key(s.Data.Name, 0)).ToHashSet(StringComparer.Ordinal);
         // A via da rua em curso sai mais opaca e com o traço por volta.
         var cue = focus >= 0 && focus < plan.Found.Count && !off.Contains(focus)
-            ? ReurbStreets.Key(plan.Found[focus].Data.Name) : null;
+            ? ReurbStreets.Key(plan.Found[focus].Data.Name, 0) : null;
 
         // Vias das ruas desligadas ficam de fora.
         foreach (var (key, (geom, data)) in plan.Vias)
@@ -162,17 +162,17 @@ public static class ReurbStreetsPreview
         using var label = new SKPaint
         {
             Color = t.Ink, IsAntialias = true, TextSize = font,
-            Typeface = DocLayout.Face(Interface.Language, true)
+            Typeface = DocLayout.Face(DocAssistStrings.FontPrimary, true, false)
         };
         using var focusLabel = new SKPaint
         {
             Color = t.Paper, IsAntialias = true, TextSize = font + 1f,
-            Typeface = DocLayout.Face(Interface.Language, true)
+            Typeface = DocLayout.Face(DocAssistStrings.FontPrimary, true, false)
         };
         using var caption = new SKPaint
         {
             Color = t.Ink, IsAntialias = true, TextSize = 10.5f,
-            Typeface = DocLayout.Face(Interface.Language, false)
+            Typeface = DocLayout.Face(DocAssistStrings.FontPrimary, false, false)
         };
         using var badge = new SKPaint
         {
