@@ -555,6 +555,9 @@ public static class ReurbFieldSheet
         return applied;
     }
 
+    /// <summary>The part of the artifacts' file names from which the nucleus' name follows.</summary>
+    public static string ArtifactInfix => StringTable.bxc();
+
     /// <summary>Uma sugestão de ficheiro ao lado do DWG, ou nos Documentos do utilizador quando ainda não há.</summary>
     public static string DefaultPath(Document d, string extension)
     {
