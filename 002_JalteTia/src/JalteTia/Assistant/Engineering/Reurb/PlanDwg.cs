@@ -70,7 +70,7 @@ public static class PlanDwg
             }).ToList();
         }
         // With nothing to extract, an empty document still receives the layouts.
-        var doc = entities.Count > 0 ? DrawingExtractor.Extract(source, entities) : new Document();
+        var doc = entities.Count > 0 ? DrawingExtractor.Extract(source, entities, Vector3d.Zero) : new Document();
         doc.Settings.InsertionUnits = source.Settings.InsertionUnits;
         doc.Settings.Measurement = 1; // métrico
         doc.Settings.Geo = source.Settings.Geo; // georreferência do projeto fonte
