@@ -104,12 +104,12 @@ public static partial class ReurbPlans
     public static List<string> UrbanNotes(UrbanScene s)
     {
         List<string> notes = new() { UrbanBook.Note(s.Property.Service) };
-        List<UrbanSignatureLine> signs = UrbanSignatures.ToNotify(s.Property, s.Sides.Select(side => side.Side).ToList());
+        List<UrbanSignatureLine> signs = UrbanSignatures.ToNotify(s.Property, s.Sides.Select(side => new ReurbSide(side.Index, side.Side, s.Outline.Edge(side.Index), side.Neighbor, null, false, side.Street)).ToList());
         if (signs.Count > 0)
             notes.Add("As assinaturas confrontantes desta planta serão obtidas: " + string.Join("; ", signs.Select(sign =>
-                    (sign.Name.Length > 0 ? sign.Name : "confrontante") + ", " + sign.Side))
+                    (sign.Name.Length > 0 ? sign.Name : "confrontante") + ", " + sign.Stretch))
                 + Localization.StringTable.GetString163());
-        if (s.Property.Service == Reurb.S && UrbanDeed.Warns(UrbanDeed.Compare(s.Property, s.Memorial)))
+        if (s.Property.Service == Localization.StringTable.bGg() && UrbanDeed.Warns(UrbanDeed.Compare(s.Property, s.Memorial)))
             notes.Add(UrbanDeed.Warning(s.Property));
         // A blank datum system in the memorial is written as SAD69.
         notes.Add("Datum: " + (s.Memorial.System.Trim().Length > 0 ? s.Memorial.System.Trim() : "SAD69")

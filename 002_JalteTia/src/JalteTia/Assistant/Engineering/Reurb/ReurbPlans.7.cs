@@ -65,7 +65,7 @@ public static partial class ReurbPlans
     double mmPerMeter = s.MetersPerUnit * 1000d / scale * PointsPerMm;
     // The square root of the area is the side of a square of the same area. A 100 m² parcel gives
     // 10 m, which at scale 500 is 20 mm before PointsPerMm.
-    return (float)s.Parts.Min(shape => mmPerMeter * Math.Sqrt(UrbanBook.Area(shape.Polygon)));
+    return (float)s.Parts.Min(shape => mmPerMeter * Math.Sqrt(shape.Area));
   }
 
   // The signer line length and stamp scale the page can afford: the longest line that still fits,

@@ -298,7 +298,7 @@ public static partial class ReurbPlans
             extended.Add(edge.End + frontage.Normal * frontage.Width);
         }
         // Internal sides reserve 16 mm outward for their labels.
-        foreach (UrbanSideInfo side in scene.Sides.Where(s => s.IsInternal))
+        foreach (UrbanSideInfo side in scene.Sides.Where(s => !s.Street))
         {
             LotEdge edge = scene.Outline.Edge(side.Index);
             extended.Add(edge.Mid + OutwardNormal(scene.Outline, edge) * (Mm(16) / pointsPerUnit));
@@ -358,7 +358,7 @@ public static partial class ReurbPlans
     {
         // The arrow sits on the first street side, or on side 0 when there is no street. It
         // returns when that index is outside the outline.
-        int sideIndex = scene.Sides.FirstOrDefault(d => d.IsStreet)?.Index ?? 0;
+        int sideIndex = scene.Sides.FirstOrDefault(d => d.Street)?.Index ?? 0;
         if (sideIndex >= scene.Outline.Count)
             return;
         LotEdge edge = scene.Outline.Edge(sideIndex);

@@ -476,3 +476,9 @@ public static partial class ReurbPlans
             => DrawRegistrationHits(canvas, Context, Registration, PlanSet.Main, SheetNumber);
     }
 }
+
+public static partial class ReurbPlans
+{
+    /// <summary>A rectangle from its left, top, right and bottom.</summary>
+    private static SKRect Rect(float left, float top, float right, float bottom) => new(left, top, right, bottom);
+}
