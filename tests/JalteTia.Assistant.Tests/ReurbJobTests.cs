@@ -1,6 +1,7 @@
 using DocumentFormat.OpenXml.Packaging;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Engineering.Reurb;
+using JalteTia.Core;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
@@ -46,6 +47,12 @@ public sealed class ReurbJobTests
         using var stream = new MemoryStream(docx);
         using var word = WordprocessingDocument.Open(stream, false);
         Assert.NotNull(word.MainDocumentPart?.Document?.Body);
+
+        // The package entry itself stays behind the seal: it refuses before writing anything.
+        var folder = Path.Combine(Path.GetTempPath(), "reurb-" + Guid.NewGuid().ToString("N"));
+        var job = ReurbDocuments.Prepare(document, new ReurbDocRequest { Folder = folder }, null);
+        Assert.Throws<LicenseRequiredException>(() => ReurbDocuments.Run(job));
+        Assert.False(Directory.Exists(folder));
     }
 
     private static Polyline Square(Document document, double x, double y, double w, double h)

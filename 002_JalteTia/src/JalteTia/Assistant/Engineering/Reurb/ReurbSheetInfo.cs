@@ -42,7 +42,7 @@ public sealed class ReurbSheetInfo
                 }
                 // Resolved before the style, so the style is always built from the logo that
                 // actually goes on the sheets.
-                logo ??= BrandSlots.FactoryImage(BrandSlot.Logo);
+                logo ??= BrandSlots.FactoryImage(GeoStamp.BrandTag);
                 return new ReurbSheetInfo
                 {
                         Brand = brand,
