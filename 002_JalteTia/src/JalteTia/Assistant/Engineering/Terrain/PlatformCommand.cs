@@ -98,7 +98,7 @@ public sealed class PlatformCommand : EditorCommand
             return;
         }
 
-        var axis = await TerrainAxis.AskAsync(s);
+        var axis = await TerrainAxis.AskAsync(s, model);
         if (axis is null) return;
         // An existing platform keeps its id so the old pieces can be found and erased; a new one
         // gets the first 12 characters of a fresh Guid.

@@ -52,7 +52,7 @@ public sealed class RebuildSurfaceCommand : EditorCommand
         // The commit comes before the report, so the statistics describe the rebuilt surface.
         t.Commit();
 
-        if (TerrainPick.Model(s, surface, statistics: true) is { } model)
+        if (TerrainPick.Model(s, surface, echoWarnings: true) is { } model)
             TerrainPick.Report(s, surface, model);
     }
 }

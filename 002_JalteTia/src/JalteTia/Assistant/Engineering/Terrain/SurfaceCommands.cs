@@ -35,7 +35,7 @@ public sealed class SurfacePropertiesCommand : EditorCommand
 
         // Refresh is asked for here so the report shows current statistics. SURFLOW reads the
         // model without refreshing it.
-        var model = TerrainPick.Model(s, surface, refresh: true);
+        var model = TerrainPick.Model(s, surface, echoWarnings: true);
         if (model != null)
             TerrainPick.Report(s, surface, model);
         s.WriteLine(TerrainText.Props10);
@@ -166,7 +166,7 @@ public sealed class SurfaceLowPointsCommand : EditorCommand
         if (surface == null)
             return;
 
-        var model = TerrainPick.Model(s, surface, refresh: false);
+        var model = TerrainPick.Model(s, surface);
         if (model == null)
             return;
 

@@ -63,7 +63,7 @@ public sealed class SurfaceContourDataCommand : EditorCommand
         if (target == null && existing.Count > 0)
         {
             s.WriteLine("Ziel-Oberfläche (" + string.Join(", ", existing.Select(d => d.Name)) + ")");
-            var pick = await s.GetStringAsync("Ziel-Oberfläche eingeben oder Enter für neue:", allowEmpty: true);
+            var pick = await s.GetStringAsync("Ziel-Oberfläche eingeben oder Enter für neue:");
             if (pick.IsCancel) return;
             // Empty input means a new surface is created; a name that matches no TIN, ignoring
             // case and surrounding spaces, ends the command.
@@ -147,7 +147,7 @@ public sealed class SurfaceContourDataCommand : EditorCommand
 
         using var tx = s.StartTransaction("SIGMACON");
         var entity = await TerrainSurfaces.CreateAsync(s, tx, surfaceDefinition,
-            description: "Dreieckunregelmäßiges Netz · entstanden aus Höhenlinien");
+            title: "Dreieckunregelmäßiges Netz · entstanden aus Höhenlinien");
         var built = TerrainSurfaces.Model(document, entity);
         foreach (var w in built.Warnings) s.WriteLine(w);
         // If no model could be built the transaction is aborted, so no surface entity is left in

@@ -50,7 +50,7 @@ public sealed class SurfaceEditCommand : EditorCommand
         }
 
         // Only a triangulated model can be edited.
-        var host = TerrainPick.Model(s, surface, reconcile: false) as TinModel;
+        var host = TerrainPick.Model(s, surface) as TinModel;
         if (host == null)
         {
             return;

@@ -64,8 +64,7 @@ public sealed class SurfaceFromDemCommand : EditorCommand
         else
         {
             PromptResult nr = await s.GetStringAsync(
-                Strings.New_surface_name_0Enter_for_that + name + Strings.New_surface_name_suffix,
-                allowEmpty: true);
+                Strings.New_surface_name_0Enter_for_that + name + Strings.New_surface_name_suffix);
             if (nr.IsCancel) return;
             name = TerrainSurfaces.UniqueName(doc,
                 string.IsNullOrWhiteSpace(nr.Text) ? name : nr.Text);
@@ -86,7 +85,7 @@ public sealed class SurfaceFromDemCommand : EditorCommand
         {
             var sel = await ObjectSelector.PickOneAsync(s,
                 PickFilters.Of<Polyline>(Strings.Pick_a_datum_polyline,
-                    p => p.IsClosed, errorMessage: Strings.I_need_a_closed_polyline),
+                    p => p.IsClosed, rejected: Strings.I_need_a_closed_polyline),
                 Strings.Select_datum_polyline_0Enter_when_done);
             // Cancelling or picking nothing aborts the whole command rather than continuing
             // unclipped.

@@ -27,7 +27,7 @@ public sealed class SurfaceStatisticsCommand : EditorCommand
 
         // The model is requested with statistics, which the report needs for its range, slope and
         // aspect figures.
-        var model = TerrainPick.Model(s, surface, statistics: true);
+        var model = TerrainPick.Model(s, surface, echoWarnings: true);
         if (model is null)
             return;
 

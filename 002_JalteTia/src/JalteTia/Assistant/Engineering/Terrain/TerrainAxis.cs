@@ -249,7 +249,7 @@ public static class TerrainAxis
         var doc = s.Document;
         // Points are written with Z set to 0 on the terrain profile layer, and the new polyline is
         // added to model space inside the caller's transaction.
-        var layer = PointSurvey.EnsureLayer(doc, tr, DrawingStandards.LayerTerrainProfile, 1);
+        var layer = PointSurvey.EnsureLayer(doc, tr, TerrainProfiles.AxisLayer, 1);
         var pl = new Polyline(layer, PolylineKind.Polyline2D) { LineWeight = new LineWeight(30) };
         foreach (var p in choice.Points)
         {

@@ -22,8 +22,7 @@ public static class TerrainFileInput
     {
         if (s.UseDialogs && s.Ui.HasFileDialog) return await s.Ui.PickFileAsync(title, filter, patterns);
         PromptResult r = await s.GetStringAsync(
-            title + Strings.ruta_del_archivo__entre_comillas_si_tiene_espacios,
-            allowEmpty: true);
+            title + Strings.ruta_del_archivo__entre_comillas_si_tiene_espacios);
         if (!r.IsOk) return null;
         // Users may paste a path wrapped in quotes; trimming whitespace first lets the quotes come
         // off, and an input that is blank or only quotes counts as no file.

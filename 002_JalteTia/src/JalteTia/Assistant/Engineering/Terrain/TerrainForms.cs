@@ -151,7 +151,7 @@ public static class TerrainForms
             default:
                 // Any other choice means all points, stored as a single group entry; the current
                 // source is kept if it already means that.
-                return TerrainForms.SourceMode(def) == SourceAll ? def : new JalteTia.Core.Terrain.TerrainPointSource { Groups = new SingleSequence<string>(StringTable.ByR()), CadPoints = def.CadPoints };
+                return TerrainForms.SourceMode(def) == SourceAll ? def : new JalteTia.Core.Terrain.TerrainPointSource { Groups = [StringTable.ByR()], CadPoints = def.CadPoints };
         }
     }
 
@@ -253,26 +253,26 @@ public static class TerrainForms
     /// <summary>Novo formulário de superfície.</summary>
     public static JalteTia.Editor.Input.FormRequest Create(JalteTia.Core.Model.Document d, string suggestedName)
     {
-        JalteTia.Editor.Input.FormRequest r = new()
-        {
-            Name = "createSurface",
-            Title = "Nova superfície",
-            HelpCommand = StringTable.bkg(),
-            AcceptLabel = "Salvar"
-        };
         List<JalteTia.Editor.Input.FormField> fields =
         [
             new() { Key = "nome", Label = "Nome", Value = suggestedName, Section = "Superfície" },
             new() { Key = StringTable.ZE(), Label = "Descrição", Section = "Superfície" }
         ];
-        fields.AddRange(TerrainForms.SourceFields(d, new JalteTia.Core.Terrain.TerrainPointSource { Groups = new SingleSequence<string>(StringTable.ByR()) }, string.Empty, "Definição"));
+        fields.AddRange(TerrainForms.SourceFields(d, new JalteTia.Core.Terrain.TerrainPointSource { Groups = [StringTable.ByR()] }, string.Empty, "Definição"));
         fields.AddRange(TerrainForms.StyleFields(new(), new() { AutoContours = true }, string.Empty, false));
         fields.AddRange(TerrainForms.ReferenceFields(TerrainSheet.Suggest(d, new JalteTia.Core.Terrain.TerrainDefinition() { Name = suggestedName, Points = new JalteTia.Core.Terrain.TerrainPointSource() }, System.DateTime.Now), string.Empty, null));
-        r.Fields = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormField>(fields);
-        // The name must be non-empty and unused; then the source fields are checked.
-        r.Validate = v => v.Text("nome").Length == 0 ? "informe o nome"
-            : TerrainSurfaces.Find(d, v.Text("nome")) is not null ? $"\"{v.Text("nome")}\" já existe — escolha outro nome"
-            : TerrainForms.SourceValidation(v);
+        JalteTia.Editor.Input.FormRequest r = new()
+        {
+            Name = "createSurface",
+            Title = "Nova superfície",
+            HelpCommand = StringTable.bkg(),
+            AcceptLabel = "Salvar",
+            Fields = new System.Collections.ObjectModel.ReadOnlyCollection<JalteTia.Editor.Input.FormField>(fields),
+            // The name must be non-empty and unused; then the source fields are checked.
+            Validate = v => v.Text("nome").Length == 0 ? "informe o nome"
+                : TerrainSurfaces.Find(d, v.Text("nome")) is not null ? $"\"{v.Text("nome")}\" já existe — escolha outro nome"
+                : TerrainForms.SourceValidation(v)
+        };
         return r;
     }
 

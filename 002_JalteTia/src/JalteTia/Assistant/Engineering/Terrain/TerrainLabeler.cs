@@ -123,7 +123,7 @@ public static class TerrainLabeler
         var L = def.Labels;
         var t = TextHeight(s, def);
         if (!(t > 0)) return;
-        var style = doc.TextStyles[TextStyle.ArialId];
+        var style = doc.TextStyles[TerrainSurfaces.TextStyleName];
         // The grid cell is eight text heights, so a typical label box spans only a few cells.
         var placed = new SpatialGrid((t * 8) > 0 ? t * 8 : 1);   // evita rótulos uns sobre os outros
 

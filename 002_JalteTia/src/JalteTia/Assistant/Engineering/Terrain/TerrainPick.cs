@@ -70,7 +70,7 @@ public static class TerrainPick
         // Reached when the entered text or the picked object does not resolve to a readable
         // surface. The known names are listed before asking for a name.
         s.WriteLine(Localization.StringTable.cYq() + string.Join(Localization.StringTable.GetString205(), all.Select(d => d.Name)));
-        var nm = await s.GetStringAsync(Localization.StringTable.cYR(), allowEmpty: true);
+        var nm = await s.GetStringAsync(Localization.StringTable.cYR());
         if (!nm.IsOk) return null;
         var byName = TerrainSurfaces.Find(s.Document, nm.Text);
         // Null is still returned after the message, so callers must handle null from every exit.

@@ -313,6 +313,9 @@ public static partial class TerrainSheet
 
     static string Underscored(string text) => CoordinateSystems.Fold(text).Replace(' ', '_');
 
+    /// <summary>Whether the delivery is built with the surface stamp (the planialtimetric model <see cref="Make"/> lays).</summary>
+    static bool UsesSurface(GeoStampModel model) => string.Equals(model.Id, StringTable.BXC(), StringComparison.OrdinalIgnoreCase);
+
     /// <summary>The main-surface sheet on a title block: the drawing title swapped for the planialtimetric one.</summary>
     public static GeoStampContext Titled(GeoStampModel model, GeoStampContext c) => c.Surface is not null && UsesSurface(model) && c.Drawing.StartsWith(StringTable.BUF(), StringComparison.Ordinal)
         ? c with { Drawing = StringTable.bpr() + c.Drawing[StringTable.BUF().Length..] }

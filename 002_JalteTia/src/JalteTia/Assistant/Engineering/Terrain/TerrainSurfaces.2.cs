@@ -7,6 +7,9 @@ namespace JalteTia.Assistant.Engineering.Terrain;
 
 public static partial class TerrainSurfaces
 {
+	/// <summary>The text style the surface labels and tables look up (absent: the drawing's default).</summary>
+	public const string TextStyleName = "Arial";
+
 	/// <summary>
 	/// Opens the height raster of a grid surface: the file resolved next to the drawing, placed by
 	/// its georeference, cut to the stored boundary (x, y pairs, three points or more).

@@ -133,7 +133,7 @@ public sealed class TerrainViewCommand : EditorCommand
 
             if (choice.IsKeyword(TerrainViewCommandText_Q()))
             {
-                var typed = await s.GetStringAsync(TerrainViewCommandText_R(), allowEmpty: true).ConfigureAwait(false);
+                var typed = await s.GetStringAsync(TerrainViewCommandText_R()).ConfigureAwait(false);
                 if (!typed.IsOk)
                 {
                     return;

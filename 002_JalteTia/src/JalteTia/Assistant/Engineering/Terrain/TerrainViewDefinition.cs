@@ -72,4 +72,6 @@ public sealed record TerrainViewDefinition
     public const string Sections = "secoes";
     public const string Volumes = "volumes";
     public const string Stations = "estacas";
+    // Names the drawing code uses for the same values.
+    public const string ProfileKind = Profile, SectionKind = Sections, VolumeKind = Volumes, PositionKind = Stations;
 }
