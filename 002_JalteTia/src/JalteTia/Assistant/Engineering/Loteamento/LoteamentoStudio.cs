@@ -715,7 +715,7 @@ public sealed class LoteamentoStudio
 
         // The "minimo" mode applies only to non-shop blocks. Shops use the shop front, but never
         // less than FrontMin.
-        QuadraRules rules = new(seed.Params.FrontMin, seed.Params.AreaMin, seed.Params.Depth, !shop && limit.Mode == "minimo", seed.Params.CornerRadius)
+        QuadraRules rules = new(seed.Params.FrontMin, seed.Params.AreaMin, seed.Params.Depth, !shop && limit.Mode == "minimo", seed.Params.CornerRadius, true, null, Localization.StringTable.GetString946())
         {
             FixedFront = shop ? Math.Max(seed.Params.FrontMin, limit.ShopFront) : limit.Mode == "fixo" ? Math.Max(seed.Params.FrontMin, limit.Front) : 0,
             Align = !shop && limit.Align,

@@ -36,7 +36,7 @@ public static class UrbanBook
             number.Length > 0 ? number : StringTable.PenaSemNumeroDeLote(), Quadra: null, FrontHint: frontHint);
         // One request goes in, so the first result is the only one read.
         LotLabelResult produced = LotLabeling.Label(d, tr, measurer, [request],
-            ReurbOps.LotSettings(d, heights), ReurbStore.Streets(d))[0];
+            ReurbOps.LotSettings(d, heights, null), ReurbStore.Streets(d))[0];
 
         // The item is fetched again by id after labelling, falling back to the passed instance
         // when the store no longer has it, so the move uses the stored record.
