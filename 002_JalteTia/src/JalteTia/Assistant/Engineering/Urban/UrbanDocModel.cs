@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using JalteTia.Assistant.Engineering.Reurb;
+using Localization;
 
 namespace JalteTia.Assistant.Engineering.Urban;
 
@@ -10,11 +11,17 @@ namespace JalteTia.Assistant.Engineering.Urban;
 /// <see cref="DocModels"/>'; this supplies each service's own file name and factory copy.</summary>
 public static class UrbanDocModel
 {
+    // The file names and factory titles of the services other than REURB, after the REURB model's own.
+    const string FileNameBaseGeral = "USUCAPIAO - Documento.docx";
+    const string FileNameBaseCondominio = "DESMEMBRAMENTO - Documento.docx";
+    const string FactoryTemplateGeral = "MEMORIAL DESCRITIVO - USUCAPIAO";
+    const string FactoryTemplateCondominio = "MEMORIAL DESCRITIVO - DESMEMBRAMENTO";
+
     /// <summary>A service's file name, by the owning application's convention.</summary>
     public static string FileName(string service)
-        => service == UrbanServices.Usucapiao ? Reurb.ReurbDocModel.FileNameBaseGeral
-            : service == UrbanServices.Desmembramento ? Reurb.ReurbDocModel.FileNameBaseCondominio
-            : Reurb.ReurbDocModel.FileNameBase;
+        => service == UrbanServices.Usucapiao ? FileNameBaseGeral
+            : service == UrbanServices.Desmembramento ? FileNameBaseCondominio
+            : Reurb.ReurbDocModel.FileName;
 
     /// <summary>The model's bytes — factory copy when nothing is standing.</summary>
     public static byte[] Factory(string service)
@@ -25,9 +32,9 @@ public static class UrbanDocModel
     /// Built once on first use and then shared, so every later call for the same service hands back
     /// the same array instance.
     /// </summary>
-    private static readonly Lazy<byte[]> factoryReurb = new(() => Reurb.ReurbDocModel.BuildMemorialDocx(Reurb.ReurbDocModel.FactoryTemplate));
-    private static readonly Lazy<byte[]> factoryGeral = new(() => Reurb.ReurbDocModel.BuildMemorialDocx(Reurb.ReurbDocModel.FactoryTemplateGeral));
-    private static readonly Lazy<byte[]> factoryCondominio = new(() => Reurb.ReurbDocModel.BuildMemorialDocx(Reurb.ReurbDocModel.FactoryTemplateCondominio));
+    private static readonly Lazy<byte[]> factoryReurb = new(() => Reurb.ReurbDocModel.Factory());
+    private static readonly Lazy<byte[]> factoryGeral = new(() => Reurb.ReurbDocModel.BuildMemorialDocx(FactoryTemplateGeral));
+    private static readonly Lazy<byte[]> factoryCondominio = new(() => Reurb.ReurbDocModel.BuildMemorialDocx(FactoryTemplateCondominio));
 
     /// <summary>Where <paramref name="service"/>'s firm-wide model stands.</summary>
     public static string CompanyPath(string service) => Path.Combine(DocModels.UserFolder, FileName(service));
@@ -143,9 +150,9 @@ public static class UrbanExport
                 // The sheet date is formatted in Brazilian day/month/year without padding, e.g.
                 // 5/3/2025.
                 var date = DateTime.Today.ToString("d/M/yyyy", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
-                File.WriteAllBytes(stem + DocLayout.PdfExtension,
+                File.WriteAllBytes(stem + StringTable.PdfExtension(),
                     ReurbPlans.UrbanPdf(scene, ReurbSheetInfo.Of(drawing, date), showPersonal));
-                paths.Add(stem + DocLayout.PdfExtension);
+                paths.Add(stem + StringTable.PdfExtension());
                 continue;
             }
             if (doc.Kind == DocKind.UrbanPlan)
@@ -153,8 +160,8 @@ public static class UrbanExport
                 // No batch → no drawing to lay out.
                 using var pagesStream = new MemoryStream();
                 DocLayout.WritePdf(pagesStream, UrbanDocLayout.Pages(doc, drawing), doc.Title);
-                File.WriteAllBytes(stem + DocLayout.PdfExtension, pagesStream.ToArray());
-                paths.Add(stem + DocLayout.PdfExtension);
+                File.WriteAllBytes(stem + StringTable.PdfExtension(), pagesStream.ToArray());
+                paths.Add(stem + StringTable.PdfExtension());
                 continue;
             }
             // A document with no service field is composed against the REURB adjudication model.
@@ -162,10 +169,10 @@ public static class UrbanExport
             // The model is looked up per document, so documents of different services each take
             // their own project, firm or factory copy.
             var composed = ReurbDocModel.Compose(ReurbDocLayout.ToPiece(doc), drawing, UrbanDocModel.Bytes(service, drawing.DrawingPath));
-            File.WriteAllBytes(stem + DocLayout.DocxExtension, composed.Bytes);
-            File.WriteAllBytes(stem + DocLayout.PdfExtension, ReurbDocModel.Pdf(composed.Bytes, doc.Title, composed.Vectors));
-            paths.Add(stem + DocLayout.DocxExtension);
-            paths.Add(stem + DocLayout.PdfExtension);
+            File.WriteAllBytes(stem + StringTable.DocxExtension(), composed.Bytes);
+            File.WriteAllBytes(stem + StringTable.PdfExtension(), ReurbDocModel.Pdf(composed.Bytes, doc.Title, composed.Vectors));
+            paths.Add(stem + StringTable.DocxExtension());
+            paths.Add(stem + StringTable.PdfExtension());
         }
         return paths;
     }
