@@ -21,6 +21,9 @@ namespace JalteTia.Assistant.Engineering.Terrain;
 /// </summary>
 public static class TerrainBreaklines
 {
+/// <summary>The group that stands for all the points of the drawing (the all-points table).</summary>
+public const string GroupPoints = PointGroups.AllName;
+
 public static string Hex(Entity e)
     => e.Handle.ToString("X", CultureInfo.InvariantCulture);
 

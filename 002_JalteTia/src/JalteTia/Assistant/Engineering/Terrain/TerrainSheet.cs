@@ -189,6 +189,25 @@ public static partial class TerrainSheet
 
     static bool Visible(Entity e) => e.Layer.IsOn && !e.Layer.IsFrozen;
 
+    /// <summary>The legend lines the terrain adds to the delivery: the master and intermediate contours of the main surface
+    /// and its spot elevations, as their layers draw them. The terrain draws no block marks, so the blocks already listed
+    /// (<paramref name="listed"/>) gain nothing from it.</summary>
+    public static IEnumerable<GeoLegendEntry> LegendEntries(JalteTia.Core.Model.Document d, IReadOnlySet<BlockDefinition> listed)
+    {
+        if (Main(d) is not { } surface) yield break;
+        foreach (var (layerName, label, weight) in new[] { (TerrainContours.MajorLayer, "CURVA MESTRA", (short)35), (TerrainContours.MinorLayer, "CURVA INTERMEDIÁRIA", (short)18) })
+        {
+            // A contour kind the drawing has no layer for (never generated) is not listed.
+            if (d.Layers[layerName] is not { } layer) continue;
+            yield return new GeoLegendEntry(layerName, label, label, false, GeoLegendSymbol.Line)
+            { LineTypeName = layer.LineTypeName, Weight = weight, Paint = layer.Color };
+        }
+        // Spots are drawn as a pair of points (x, y) each, so two numbers make one spot.
+        if (surface.Definition.Labels.Spots.Count >= 2 && d.Layers[TerrainLabeler.SpotLayer] is { } spots)
+            yield return new GeoLegendEntry(TerrainLabeler.SpotLayer, "PONTO COTADO", "PONTO COTADO", false, GeoLegendSymbol.Mark)
+            { Paint = spots.Color };
+    }
+
     /// <summary>The main surface's report fields, or <c>null</c> when the document has no surface.</summary>
     public static TerrainSheetData? Data(JalteTia.Core.Model.Document d)
     {
