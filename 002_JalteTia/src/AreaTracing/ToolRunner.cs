@@ -12,6 +12,15 @@ internal static partial class ToolRunner
 
     internal static ToolDefinition? GetTool(string name) => Tools.GetValueOrDefault(name);
 
+    /// <summary>Every registered tool by name; a name two catalogs both register keeps the first,
+    /// as the engine does.</summary>
+    private static Dictionary<string, ToolDefinition> BuildTools()
+    {
+        var tools = new Dictionary<string, ToolDefinition>();
+        foreach (var tool in Subdivision2.ToolRegistry.GetTools()) tools.TryAdd(tool.Name, tool);
+        return tools;
+    }
+
     /// <summary>
     /// Runs the named tool with the given arguments; the call gets a five-minute limit.
     /// </summary>

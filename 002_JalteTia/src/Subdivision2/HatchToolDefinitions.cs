@@ -78,9 +78,9 @@ internal static class HatchToolDefinitions
         // enum, so Types and this switch must stay in the same order.
         HatchStyle? style = a.OptionalString(Strings.GetString266()) is { } type ? Array.IndexOf(Types, type.ToLowerInvariant()) switch
         {
-            0 => HatchStyle.Pattern,
-            1 => HatchStyle.Solid,
-            2 => HatchStyle.Gradient,
+            0 => HatchStyle.Normal,
+            1 => HatchStyle.Outer,
+            2 => HatchStyle.Ignore,
             _ => throw new ToolArgumentException(Strings.GetString2604()),
         } : null;
         HatchChange change = new()
@@ -143,7 +143,7 @@ internal static class HatchToolDefinitions
     {
         EditorSession session = Catalog(c);
         HatchPatternLibrary library = session.HatchPatterns;
-        bool metric = c.Document.Settings.Measurement == Measurement.Metric;
+        bool metric = (Measurement)c.Document.Settings.Measurement == Measurement.Metric;
         string? search = c.Args.OptionalString(Strings.GetString2607())?.Trim();
         JsonArray patterns = [];
         foreach (HatchPatternDefinition pattern in library.All.Where(p => string.IsNullOrEmpty(search)
@@ -216,7 +216,7 @@ internal static class HatchToolDefinitions
             source = [outline];
         }
 
-        HatchStyle style = change.Style ?? HatchStyle.Pattern;
+        HatchStyle style = change.Style ?? HatchStyle.Normal;
         HatchBoundaryResult? boundary = HatchBoundary.FromObjects(c.Document, source, style);
         // Fails when no closed loop could be found, for example when the picked objects do not
         // enclose a region.

@@ -36,7 +36,7 @@ internal static class OrthoInsertTool
             ]),
             ToolKind.Write,
             Execute,
-            summarize: args => "GEO " + Path.GetFileName(args.OptionalString("path") ?? string.Empty))
+            Describe: args => "GEO " + Path.GetFileName(args.OptionalString("path") ?? string.Empty))
         {
             // Analysis and reprojection of a large image can run long, so the call is allowed up
             // to twenty minutes.
@@ -80,7 +80,7 @@ internal static class OrthoInsertTool
         // places the source image as analysed.
         ReprojectedOrtho? lattice = plan.Plan.Direct
             ? null
-            : OrthoInsert.Reproject(plan, OrthoInsert.CopyPath(document, plan));
+            : OrthoInsert.Reproject(plan, OrthoInsert.CopyPath(document, plan), null, CancellationToken.None);
 
         // Insertion carries the context's undo name, so the placement is undone as one step.
         OrthoInsertResult placed = OrthoInsert.Insert(document, plan, lattice, context.UndoName);
