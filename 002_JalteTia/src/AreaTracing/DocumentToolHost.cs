@@ -185,7 +185,7 @@ internal sealed class DocumentToolHost
         // be stopped from outside.
         return new ToolContext(new EditorAssistantHost(_session, null), _scratch, new ToolArgs(o),
             new AssistantLimits { CallTimeout = TimeSpan.FromMinutes(5) },
-            System.DateTime.UtcNow.AddMinutes(5), CancellationToken.None);
+            System.DateTime.UtcNow.AddMinutes(5), string.Empty);
     }
 
     private async Task RunToolAsync(string tool, JsonObject a)

@@ -14,7 +14,11 @@ namespace Subdivision2;
 internal static class AreaLabelTools
 {
     /// <summary>A closed area: the entity it came from (null when none) and its ring.</summary>
-    internal sealed record AreaPolygon2(Entity? Entity, List<Vector3d> Polygon);
+    internal sealed record AreaPolygon2(Entity? Entity, List<Vector3d> Polygon)
+    {
+        /// <summary>The ring's area.</summary>
+        public double Area => PolygonMath.Area(Polygon);
+    }
 
     /// <summary>How an area is written: in m² or ha, with a number of decimals.</summary>
     internal sealed record AreaFormat(string Unit, int Decimals)

@@ -23,7 +23,7 @@ internal static partial class BlockSubdivisionTool
         [Localization.StringTable.aln()] = Localization.StringTable.aQE()
     };
 
-    private static readonly Dictionary<string, string> SecondLayerNames = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, string> LabelTexts = new(StringComparer.Ordinal)
     {
         [Localization.StringTable.aMF()] = Localization.StringTable.aQa(),
         [Localization.StringTable.aQB()] = Localization.StringTable.aQe(),
@@ -33,7 +33,7 @@ internal static partial class BlockSubdivisionTool
         [Localization.StringTable.aln()] = Localization.StringTable.aQg()
     };
 
-    private static readonly Dictionary<string, string> ThirdLayerNames = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, string> categoryLabels = new(StringComparer.Ordinal)
     {
         [Localization.StringTable.aMF()] = Localization.StringTable.aQa(),
         [Localization.StringTable.aQB()] = Localization.StringTable.aQH(),

@@ -146,7 +146,7 @@ internal static partial class BlockSubdivisionTool
 		internal bool IsLinearDimension(Dimension ln)
 		{
 			DimensionType type = ln.Type;
-			return type == DimensionType.Linear || type == DimensionType.Aligned;
+			return type == DimensionType.Rotated || type == DimensionType.Aligned;
 		}
 
 		internal bool CountGroup(IGrouping<(double, double), Dimension> g)

@@ -96,21 +96,21 @@ internal static partial class BlockSubdivisionTool
         [
             (StringTable.PresetTag(), parameters.Preset),
             (StringTable.MunicipalityTag(), parameters.Municipality),
-            (StringTable.FrontMinTag(), parameters.FrontMin.ToString(InvariantCulture)),
-            (StringTable.AreaMinTag(), parameters.AreaMin.ToString(InvariantCulture)),
-            (StringTable.DepthTag(), parameters.Depth.ToString(InvariantCulture)),
-            (StringTable.StreetWidthTag(), parameters.StreetWidth.ToString(InvariantCulture)),
-            (StringTable.BlockLengthTag(), parameters.BlockLength.ToString(InvariantCulture)),
-            (StringTable.CornerRadiusTag(), parameters.CornerRadius.ToString(InvariantCulture)),
-            (StringTable.PublicMinPctTag(), parameters.PublicMinPct.ToString(InvariantCulture)),
-            (StringTable.GreenMinPctTag(), parameters.GreenMinPct.ToString(InvariantCulture)),
-            (StringTable.InstitutionalMinPctTag(), parameters.InstitutionalMinPct.ToString(InvariantCulture)),
-            (StringTable.GreenAppMaxPctTag(), parameters.GreenAppMaxPct.ToString(InvariantCulture)),
+            (StringTable.FrontMinTag(), parameters.FrontMin.ToString(Invariant)),
+            (StringTable.AreaMinTag(), parameters.AreaMin.ToString(Invariant)),
+            (StringTable.DepthTag(), parameters.Depth.ToString(Invariant)),
+            (StringTable.StreetWidthTag(), parameters.StreetWidth.ToString(Invariant)),
+            (StringTable.BlockLengthTag(), parameters.BlockLength.ToString(Invariant)),
+            (StringTable.CornerRadiusTag(), parameters.CornerRadius.ToString(Invariant)),
+            (StringTable.PublicMinPctTag(), parameters.PublicMinPct.ToString(Invariant)),
+            (StringTable.GreenMinPctTag(), parameters.GreenMinPct.ToString(Invariant)),
+            (StringTable.InstitutionalMinPctTag(), parameters.InstitutionalMinPct.ToString(Invariant)),
+            (StringTable.GreenAppMaxPctTag(), parameters.GreenAppMaxPct.ToString(Invariant)),
             (StringTable.CornerStyleTag(), parameters.CornerStyle),
-            (StringTable.SidewalkTag(), parameters.Sidewalk.ToString(InvariantCulture)),
+            (StringTable.SidewalkTag(), parameters.Sidewalk.ToString(Invariant)),
         ];
         if (scale.HasValue)
-            attributes = [.. attributes, (StringTable.ScaleTag(), scale.Value.ToString(InvariantCulture))];
+            attributes = [.. attributes, (StringTable.ScaleTag(), scale.Value.ToString(Invariant))];
         if (heights is not null)
             attributes = [.. attributes, (StringTable.AnnotationHeightsTag(), heights.Serialize())];
 
@@ -160,7 +160,7 @@ internal static partial class BlockSubdivisionTool
         // The report formats the scale with its own format string, while the stored attribute uses
         // the plain invariant text.
         if (scale.HasValue)
-            result[StringTable.ScaleKey()] = StringTable.ScalePrefix() + scale.Value.ToString(StringTable.ScaleFormat(), InvariantCulture);
+            result[StringTable.ScaleKey()] = StringTable.ScalePrefix() + scale.Value.ToString(StringTable.ScaleFormat(), Invariant);
         if (heights is not null)
             result[StringTable.AnnotationHeightsKey()] = new JsonObject(
                 [.. heights.ToDictionary().Select(pair => new KeyValuePair<string, JsonNode?>(pair.Key, pair.Value))]);

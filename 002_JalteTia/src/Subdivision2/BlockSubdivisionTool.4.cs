@@ -100,8 +100,8 @@ internal static partial class BlockSubdivisionTool
                 // filled in with the 1-based street number, once in padded form and once plain.
                 var name = index < names.Count
                     ? names[index]
-                    : namePattern.Replace(StringTable.GetString4147(), (index + 1).ToString(StringTable.GetString4148(), InvariantCulture), StringComparison.Ordinal)
-                        .Replace(StringTable.GetString2313(), (index + 1).ToString(InvariantCulture), StringComparison.Ordinal);
+                    : namePattern.Replace(StringTable.GetString4147(), (index + 1).ToString(StringTable.GetString4148(), Invariant), StringComparison.Ordinal)
+                        .Replace(StringTable.GetString2313(), (index + 1).ToString(Invariant), StringComparison.Ordinal);
                 var item = new JsonObject
                 {
                     [StringTable.GetString1046()] = JsonExtensions.ToInvariantString(polyline.Handle),

@@ -38,7 +38,7 @@ internal static partial class BlockSubdivisionTool
                 issues.Add(new ReportIssue(
                     StringTable.GetString4294(),
                     new SingleItemList<Entity>(quadraLine),
-                    $"{StringTable.GetString4273()}{global::Schemas.JsonExtensions.ToInvariantString(quadraLine.Handle)}{StringTable.GetString1390()}{FormatAngle(length, 2)}{StringTable.GetString4295()}{FormatAngle(parameters.BlockLength, 2)}{StringTable.GetString2175()}",
+                    $"{StringTable.GetString4273()}{Schemas.JsonExtensions.ToInvariantString(quadraLine.Handle)}{StringTable.GetString1390()}{FormatAngle(length, 2)}{StringTable.GetString4295()}{FormatAngle(parameters.BlockLength, 2)}{StringTable.GetString2175()}",
                     StringTable.GetString4296(),
                     null));
             }
@@ -90,7 +90,7 @@ internal static partial class BlockSubdivisionTool
                                 // ends so values that round to the limit are not flagged.
                                 if (angle < 60 - 0.01 || angle > 120 + 0.01)
                                 {
-                                    angleIssue = $"{StringTable.GetString2775()}{global::Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString4297()}{FormatAngle(angle, 1)}{StringTable.GetString4298()}{DefaultAreaMin.ToString(StringTable.GetString17())}{StringTable.GetString4299()}{DefaultDepth.ToString(StringTable.GetString17())}{StringTable.GetString4300()}";
+                                    angleIssue = $"{StringTable.GetString2775()}{Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString4297()}{FormatAngle(angle, 1)}{StringTable.GetString4298()}{DefaultAreaMin.ToString(StringTable.GetString17())}{StringTable.GetString4299()}{DefaultDepth.ToString(StringTable.GetString17())}{StringTable.GetString4300()}";
                                     break;
                                 }
                             }
@@ -112,7 +112,7 @@ internal static partial class BlockSubdivisionTool
                 // a depth of 60.0 passes and 60.01 is flagged.
                 if (frontage > 1e-3 && depth > 6.0 * frontage + 1e-3)
                     issues.Add(new ReportIssue(StringTable.GetString3883(), new SingleItemList<Entity>(lotLine),
-                        $"{StringTable.GetString2775()}{global::Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString4302()}{FormatAngle(depth, 2)}{StringTable.GetString4303()}{FormatAngle(frontage, 2)}{StringTable.GetString4304()}{6.0.ToString(StringTable.GetString17())}{StringTable.GetString1126()}",
+                        $"{StringTable.GetString2775()}{Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString4302()}{FormatAngle(depth, 2)}{StringTable.GetString4303()}{FormatAngle(frontage, 2)}{StringTable.GetString4304()}{6.0.ToString(StringTable.GetString17())}{StringTable.GetString1126()}",
                         StringTable.GetString4305(), null));
 
                 int corners = 0;
@@ -129,7 +129,7 @@ internal static partial class BlockSubdivisionTool
                 // boundary nor a zone. Lots on those edges may follow irregular outlines.
                 if (corners > 5 && !TouchesBoundaryOrZone(lot.Polygon, glebaBoundary, projector.Context.Zones))
                     issues.Add(new ReportIssue(StringTable.GetString3883(), new SingleItemList<Entity>(lotLine),
-                        $"{StringTable.GetString2775()}{global::Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString1390()}{corners}{StringTable.GetString4306()}{5}{StringTable.GetString1126()}",
+                        $"{StringTable.GetString2775()}{Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString1390()}{corners}{StringTable.GetString4306()}{5}{StringTable.GetString1126()}",
                         StringTable.GetString4307(), null));
             }
         }
@@ -296,7 +296,7 @@ internal static partial class BlockSubdivisionTool
                     // polyline as duplicates.
                     duplicates.AddRange(matches.Skip(1).Select(DelegateCache.Instance.AddPolygonToPair));
                     issues.Add(new ReportIssue(StringTable.GetString3990(), new ReadOnlyListView<Entity>(duplicates),
-                        $"{StringTable.GetString4273()}{global::Schemas.JsonExtensions.ToInvariantString(quadraFilter.Polyline.Handle)}{StringTable.GetString4333()}{matches.Count}{StringTable.GetString4334()}",
+                        $"{StringTable.GetString4273()}{Schemas.JsonExtensions.ToInvariantString(quadraFilter.Polyline.Handle)}{StringTable.GetString4333()}{matches.Count}{StringTable.GetString4334()}",
                         StringTable.GetString4335(), null));
                 }
                 var label = matches[0];
@@ -405,7 +405,7 @@ internal static partial class BlockSubdivisionTool
             if (match.Tuple.Item1 == null)
             {
                 issues.Add(new ReportIssue(StringTable.GetString4358(), new SingleItemList<Entity>(zoneEntity),
-                    $"{categoryLabels[match.Lookup.Key]}{StringTable.GetString170()}{global::Schemas.JsonExtensions.ToInvariantString(zoneEntity.Handle)}{StringTable.GetString1043()}{match.Prefix}{StringTable.GetString4359()}",
+                    $"{categoryLabels[match.Lookup.Key]}{StringTable.GetString170()}{Schemas.JsonExtensions.ToInvariantString(zoneEntity.Handle)}{StringTable.GetString1043()}{match.Prefix}{StringTable.GetString4359()}",
                     StringTable.GetString4360(), null));
             }
             else
@@ -439,7 +439,7 @@ internal static partial class BlockSubdivisionTool
                 // after it are attached.
                 repeated.AddRange(group.Skip(1).Take(6));
                 issues.Add(new ReportIssue(StringTable.GetString4364(), new ReadOnlyListView<Entity>(repeated),
-                    $"{StringTable.GetString4365()}{FormatAngle(group.Key.Item1, 2)}{StringTable.GetString4366()}{group.Count()}{StringTable.GetString4367()}{global::Schemas.JsonExtensions.ToInvariantString(quadraLine.Handle)}{StringTable.GetString165()}",
+                    $"{StringTable.GetString4365()}{FormatAngle(group.Key.Item1, 2)}{StringTable.GetString4366()}{group.Count()}{StringTable.GetString4367()}{Schemas.JsonExtensions.ToInvariantString(quadraLine.Handle)}{StringTable.GetString165()}",
                     StringTable.GetString4368(), null));
             }
         }

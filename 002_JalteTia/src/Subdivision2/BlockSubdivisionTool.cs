@@ -260,7 +260,7 @@ internal static partial class BlockSubdivisionTool
     internal static double? ReadNumericAttribute(Document document)
     {
         // Missing, unparsable, zero or negative values all yield null.
-        if (!double.TryParse(ReadAttributeValue(document, StringTable.GetString2729()), NumberStyles.Float, InvariantCulture, out double value) || !(value > 0d))
+        if (!double.TryParse(ReadAttributeValue(document, StringTable.GetString2729()), NumberStyles.Float, Invariant, out double value) || !(value > 0d))
         {
             return null;
         }
@@ -298,19 +298,19 @@ internal static partial class BlockSubdivisionTool
         ToolArgs args = context.Args;
         // Overrides are written to a clone so the basis or block-derived parameters are never
         // mutated by a call.
-        PlanningParameters result = source.Clone();
-        result.FrontMin = args.OptionalDouble(StringTable.GetString3947()) ?? source.FrontMin;
-        result.AreaMin = args.OptionalDouble(StringTable.GetString3948()) ?? source.AreaMin;
-        result.Depth = args.OptionalDouble(StringTable.GetString2863()) ?? source.Depth;
-        result.StreetWidth = args.OptionalDouble(StringTable.GetString3949()) ?? source.StreetWidth;
-        result.BlockLength = args.OptionalDouble(StringTable.GetString3950()) ?? source.BlockLength;
-        result.CornerRadius = args.OptionalDouble(StringTable.GetString3951()) ?? source.CornerRadius;
-        result.PublicMinPct = args.OptionalDouble(StringTable.GetString3952()) ?? source.PublicMinPct;
-        result.GreenMinPct = args.OptionalDouble(StringTable.GetString3953()) ?? source.GreenMinPct;
-        result.InstitutionalMinPct = args.OptionalDouble(StringTable.GetString3954()) ?? source.InstitutionalMinPct;
+        PlanningParameters result = source with { };
+        result = result with { FrontMin = args.OptionalDouble(StringTable.GetString3947()) ?? source.FrontMin };
+        result = result with { AreaMin = args.OptionalDouble(StringTable.GetString3948()) ?? source.AreaMin };
+        result = result with { Depth = args.OptionalDouble(StringTable.GetString2863()) ?? source.Depth };
+        result = result with { StreetWidth = args.OptionalDouble(StringTable.GetString3949()) ?? source.StreetWidth };
+        result = result with { BlockLength = args.OptionalDouble(StringTable.GetString3950()) ?? source.BlockLength };
+        result = result with { CornerRadius = args.OptionalDouble(StringTable.GetString3951()) ?? source.CornerRadius };
+        result = result with { PublicMinPct = args.OptionalDouble(StringTable.GetString3952()) ?? source.PublicMinPct };
+        result = result with { GreenMinPct = args.OptionalDouble(StringTable.GetString3953()) ?? source.GreenMinPct };
+        result = result with { InstitutionalMinPct = args.OptionalDouble(StringTable.GetString3954()) ?? source.InstitutionalMinPct };
         // A negative maximum percentage is clamped to zero rather than rejected, unlike the other
         // numeric fields validated below.
-        result.GreenAppMaxPct = Math.Max(0d, args.OptionalDouble(StringTable.GetString3955()) ?? source.GreenAppMaxPct);
+        result = result with { GreenAppMaxPct = Math.Max(0d, args.OptionalDouble(StringTable.GetString3955()) ?? source.GreenAppMaxPct) };
         string cornerStyle = args.OptionalString(StringTable.GetString3956());
         // Only the two known corner style values are accepted; an absent argument keeps the source
         // style.
@@ -318,8 +318,8 @@ internal static partial class BlockSubdivisionTool
         {
             throw new ToolArgumentException(StringTable.GetString4070());
         }
-        result.CornerStyle = cornerStyle ?? source.CornerStyle;
-        result.Sidewalk = args.OptionalDouble(StringTable.GetString3957()) ?? source.Sidewalk;
+        result = result with { CornerStyle = cornerStyle ?? source.CornerStyle };
+        result = result with { Sidewalk = args.OptionalDouble(StringTable.GetString3957()) ?? source.Sidewalk };
         // A nonzero sidewalk must leave at least 3 units of carriageway after one sidewalk on each
         // side: a street width of 12 with sidewalk 4.6 gives 12 - 9.2 = 2.8 and is rejected, while
         // sidewalk 0 skips the width check entirely.

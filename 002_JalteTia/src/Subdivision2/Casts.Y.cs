@@ -120,8 +120,8 @@ internal static partial class PolylineTools {
         // Equals is overridden.
         HashSet<Entity> only = new HashSet<Entity>(created, ReferenceEqualityComparer.Instance);
         foreach (Entity entity in document.CurrentSpace.Entities.Where(delegate (Entity e) {
-            // An entity whose layer has no layer state is treated as visible.
-            LayerState layerState4 = ((IEnumerable<LayerState>)document.LayerStates).FirstOrDefault((LayerState l) => l.LayerName.Equals(e.Layer, StringComparison.OrdinalIgnoreCase));
+            // An entity with no layer is treated as visible.
+            Layer? layerState4 = e.Layer;
             return ((layerState4 == null) || layerState4.IsOn)
                 && (e is Polyline) && !only.Contains(e);
         }).ToList()) {
@@ -143,7 +143,7 @@ internal static partial class PolylineTools {
             // the avoided area disappears.
             transaction.Erase(entity);
         }
-        foreach (Entity label in document.CurrentSpace.Entities.Where((Entity e) => e.Layer.Equals(ToolStrings.LabelLayer(), StringComparison.OrdinalIgnoreCase)).ToList()) {
+        foreach (Entity label in document.CurrentSpace.Entities.Where((Entity e) => e.Layer.Name.Equals(ToolStrings.LabelLayer(), StringComparison.OrdinalIgnoreCase)).ToList()) {
             Vector3d? insertPoint;
             switch (label) {
             case JalteTia.Core.Entities.Text text:

@@ -307,7 +307,7 @@ internal static partial class CoordinateTransformTool
         (List<Vector3d> Corners, double Width, double Height, double Angle) rectangle;
         try
         {
-            rectangle = GeometryOps.MinimumRectangle(entities.SelectMany(ConvertCache.EntityToVertices ??= new(ExtractCurvePoints)));
+            rectangle = GeometryOps.MinimumRectangle(entities.SelectMany(ExtractCurvePoints));
         }
         catch (ArgumentException ex)
         {

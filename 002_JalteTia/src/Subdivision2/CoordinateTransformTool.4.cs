@@ -31,7 +31,7 @@ internal static partial class CoordinateTransformTool
         if (selected.Count < 2)
             throw new ToolArgumentException("render_area needs at least 2 closed polylines to union.");
         List<List<Vector3d>> circuits = selected.Select(ExtractPolygonVertices).ToList();
-        NetTopologySuite.Geometries.Geometry union = Engineering.GeometryOps.Union(circuits.Select(Engineering.GeometryOps.ToPolygon));
+        NetTopologySuite.Geometries.Geometry union = Engineering.GeometryOps.Union(circuits.Select(c => (NetTopologySuite.Geometries.Geometry)Engineering.GeometryOps.Polygon(c)));
         List<Engineering.PlanarRegion> regions = Engineering.GeometryOps.Regions(union);
         // Zero regions or several disjoint ones both stop here with a warning, before any
         // transaction is opened, so the document is left untouched.
@@ -53,7 +53,7 @@ internal static partial class CoordinateTransformTool
             Vector3d pt = GetEntityAnchor(entity, doc, measurer);
             // A label that lies inside overlapping inputs goes only to the first matching circuit,
             // so it is counted once.
-            int hit = circuits.FindIndex(c => Engineering.PlanarRegion.Of(c).Contains(pt));
+            int hit = circuits.FindIndex(c => PolygonMath.IsPointInPolygon(c, pt));
             if (hit >= 0)
                 enclosed[hit].Add(entity);
         }
@@ -110,7 +110,7 @@ internal static partial class CoordinateTransformTool
             // Hole outlines are drawn before Commit so they belong to the same undo step as the
             // merge.
             List<Polyline> holeCircuits = region.Holes.Count > 0
-                ? CreatePolylinesFromRegions(context, transaction, region.Holes.Select(hole => Engineering.PlanarRegion.Of(hole)), target)
+                ? CreatePolylinesFromRegions(context, transaction, region.Holes.Select(hole => new Engineering.PlanarRegion(hole, [])), target)
                 : [];
             transaction.Commit();
             JsonObject result = new()
@@ -122,7 +122,7 @@ internal static partial class CoordinateTransformTool
                 ["attributesDeleted"] = EntitiesToJson(folded),
                 ["attributesFolded"] = EntitiesToJson(absorbed),
             };
-            result["message"] = $"{selected.Count} polylines solved into one closed area boundary {global::Schemas.JsonExtensions.ToInvariantString(target.Handle)} " +
+            result["message"] = $"{selected.Count} polylines solved into one closed area boundary {Schemas.JsonExtensions.ToInvariantString(target.Handle)} " +
                 $"({FormatLength(shellArea)} m²).{(absorbed.Count > 0 ? $" Area, length, chainage and marker updated for {absorbed.Count} folded attribute(s)." : "")}";
             if (holeCircuits.Count > 0)
                 result["holePolylines"] = $"Drew {holeCircuits.Count} hole polyline(s): {string.Join(", ", holeCircuits.Select(h => global::Schemas.JsonExtensions.ToInvariantString(h.Handle)))}";

@@ -43,10 +43,10 @@ internal static partial class CoordinateTransformTool
                 throw new ToolArgumentException(StringTable.GetString1351() + layerName + StringTable.GetString1352());
             }
 
-            // Erased and frozen entities are left out, and only the current space is searched for
+            // Entities on a frozen layer are left out, and only the current space is searched for
             // entities on the named layer.
             entities = (from e in document.CurrentSpace.Entities
-                where e.Flags is not (EntityFlags.Erased or EntityFlags.Frozen)
+                where !e.Layer.IsFrozen
                 where ReferenceEquals(e.Layer, layer)
                 select e).ToList();
         }
@@ -107,7 +107,7 @@ internal static partial class CoordinateTransformTool
             // input order, because OrderBy is a stable sort.
             PlanarCurve curve = PlanarCurve.From(GetSingleEntity(context, StringTable.GetString2307())) ?? throw new ToolArgumentException(StringTable.GetString2308());
             ordered = (from t in items
-                orderby curve.ClosestParam(t.Position)
+                orderby curve.ParamOf(t.Position)
                 select t.Entity).ToList();
         }
         else

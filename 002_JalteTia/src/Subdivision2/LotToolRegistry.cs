@@ -205,17 +205,17 @@ internal static class LotToolRegistry
 
     static string Describe(LotIssueKind kind) => kind switch
     {
-        LotIssueKind.Intersection => StringTable.GetString2757(),
-        LotIssueKind.DuplicatesRule => StringTable.GetString2758(),
-        LotIssueKind.Overlap => StringTable.GetString2759(),
-        LotIssueKind.TwoEntityGap => StringTable.GetString2760(),
-        LotIssueKind.MultiEntityGap => StringTable.GetString2761(),
-        LotIssueKind.DanglingReference => StringTable.GetString2762(),
+        LotIssueKind.LooseDimension => StringTable.GetString2757(),
+        LotIssueKind.DuplicateSide => StringTable.GetString2758(),
+        LotIssueKind.LooseText => StringTable.GetString2759(),
+        LotIssueKind.QuadraOverLabel => StringTable.GetString2760(),
+        LotIssueKind.InvalidNumber => StringTable.GetString2761(),
+        LotIssueKind.StaleAnnotation => StringTable.GetString2762(),
         LotIssueKind.DuplicateNumber => StringTable.GetString2763(),
         LotIssueKind.MissingNumber => StringTable.GetString2764(),
         LotIssueKind.AreaMismatch => StringTable.GetString2765(),
-        LotIssueKind.AdjacencyMismatch => StringTable.GetString2766(),
-        LotIssueKind.QuadraMismatch => StringTable.GetString2767(),
+        LotIssueKind.OutOfOrder => StringTable.GetString2766(),
+        LotIssueKind.StaleQuadra => StringTable.GetString2767(),
         _ => StringTable.GetString2768(),
     };
 
@@ -277,7 +277,7 @@ internal static class LotToolRegistry
         description[StringTable.GetString181()] = StringTable.GetString2775() + spec + StringTable.GetString2776()
             + LotRecord.ClassName(labeled.Record.Class) + StringTable.GetString2777()
             + LotGeometry.SquareMeters(labeled.Record.Area) + StringTable.GetString205()
-            + labeled.Plan.Texts.Count(t => t.Kind == LotTextKind.Main) + StringTable.GetString2778()
+            + labeled.Plan.Texts.Count(t => t.Kind == LotTextKind.Number) + StringTable.GetString2778()
             + (labeled.Plan.Omitted.Count > 0
                 ? StringTable.GetString205() + labeled.Plan.Omitted.Count + StringTable.GetString2779()
                 : StringTable.GetString165());
@@ -451,7 +451,7 @@ internal static class LotToolRegistry
 
     internal static JsonObject SummarizeResults(IReadOnlyList<LotLabelResult> labeled)
     {
-        var rejected = labeled.Where(x => x.Record.Class == LotClass.Rejected).ToList();
+        var rejected = labeled.Where(x => x.Record.Class == LotClass.Critical).ToList();
         var omitted = labeled.Sum(x => x.Plan.Omitted.Count);
         var result = new JsonObject
         {
@@ -459,8 +459,8 @@ internal static class LotToolRegistry
                 : rejected.Count == 0
                     ? StringTable.GetString2804()
                     : rejected.Count + StringTable.GetString2803(),
-            [StringTable.GetString2806()] = labeled.Count(l => l.Record.Class == LotClass.Square),
-            [StringTable.GetString2807()] = labeled.Count(l => l.Record.Class == LotClass.NonSquare),
+            [StringTable.GetString2806()] = labeled.Count(l => l.Record.Class == LotClass.Regular),
+            [StringTable.GetString2807()] = labeled.Count(l => l.Record.Class == LotClass.Irregular),
             [StringTable.GetString2808()] = rejected.Count,
             [StringTable.GetString2809()] = omitted,
         };

@@ -34,9 +34,9 @@ internal static partial class PolylineTools
             // caller.
             return;
         }
-        // Keyed by id value, so it reflects the space after the check has run; ToDictionary throws
-        // if two entities share an id value.
-        var newEntities = doc.CurrentSpace.Entities.ToDictionary(e => e.Id.Value);
+        // Keyed by handle, so it reflects the space after the check has run; ToDictionary throws
+        // if two entities share a handle.
+        var newEntities = doc.CurrentSpace.Entities.ToDictionary(e => e.Handle);
         // Reference equality keeps two distinct polyline objects apart even if Entity overrides
         // Equals.
         var addedPelrimex = new HashSet<Entity>(ReferenceEqualityComparer.Instance);

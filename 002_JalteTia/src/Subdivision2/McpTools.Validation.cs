@@ -87,7 +87,7 @@ internal static partial class BlockSubdivisionTool
                         Vector3d axis = Subdivision.Perp(normal);
                         // Depth is the spread of the vertices along the axis perpendicular to the
                         // main direction, not the length of any edge.
-                        double eDepth = pts.Max(p => p.Dot(axis)) - pts.Min(p => p.Dot(axis));
+                        double eDepth = pts.Max(p => Vector3d.Dot(p, axis)) - pts.Min(p => Vector3d.Dot(p, axis));
                         // The tolerance is relative to the required depth. With a factor of 0.1
                         // and a depth of 30, anything from 27 to 33 passes.
                         if (Math.Abs(eDepth - vp.Depth) > SnapTolerance * vp.Depth)
@@ -120,15 +120,15 @@ internal static partial class BlockSubdivisionTool
             }
         }
 
-        Block? ko = doc.Blocks[StringTable.FloorBlockName()];
+        BlockDefinition? ko = doc.Blocks[StringTable.FloorBlockName()];
         if (ko != null)
         {
             JalteTia.Core.Text.ITextMeasurer tm = c.Session(new ScriptEditorUi()).TextMeasurer;
             // Text height scales with insert and paper scale. For example, 0.5 × 1 × 100 gives 50.
             double h = 0.5 * BlockTools.GetDefaultInsertScale(doc) * AnnotationExport.GetPaperScale(doc);
-            foreach (Insert ins in doc.CurrentSpace.Entities.OfType<Insert>().Where(i => i.Layer == LayerNames.Kondyg && i.Block == ko))
+            foreach (Insert ins in doc.CurrentSpace.Entities.OfType<Insert>().Where(i => i.Layer.Name == StringTable.FloorLayerName() && i.Block == ko))
             {
-                Point insP = GeometryOps.Point(ins.InsertPoint);
+                NetTopologySuite.Geometries.Point insP = GeometryOps.Point(ins.InsertPoint);
                 (Polyline? Build, List<Vector3d>? PA, Polygon? Poly) host = parcels.FirstOrDefault(p => p.poly.Covers(insP));
                 if (host.Build != null && !AttributesFitWithin(doc, tm, ins, host.PA!, h))
                 {
@@ -162,7 +162,7 @@ internal static partial class BlockSubdivisionTool
             AddLotJson(issue.Type, issue.Handles, issue.Message, issue.Hint);
             // The point goes onto the last finding, which holds only because AddLotJson appends
             // exactly one entry per call.
-            if (issue.Point is Vector3d point)
+            if (issue.Location is Vector3d point)
             {
                 ((JsonObject)findings[findings.Count - 1]!)[StringTable.PointKey()] = JsonExtensions.ToJsonArray(point);
             }

@@ -277,7 +277,7 @@ internal static partial class PolylineTools
     internal static List<Vector3d> GetEntityVertices(Entity entity)
         => PolygonMath.TessellateEntity(entity) ?? new List<Vector3d>();
 
-    internal static double ReadNumber2(JsonNode? node)
+    internal static double ReadNumber(JsonNode? node)
     {
         // Non-numeric, missing or non-value nodes all read as 0.
         if (node is not JsonValue value || !value.TryGetValue(out double number))

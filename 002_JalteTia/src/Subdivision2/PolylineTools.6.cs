@@ -155,7 +155,7 @@ namespace Subdivision2
             // The free-area percentage is clamped at zero when curb and preset measures together
             // exceed the site area; for example a site of 1000 with curbs 300 and presets 500
             // gives 20.
-            return new LoteamentoOption(toolName, title, arguments, shape, seedPolylines.Count, Enumerable.Count<Polyline>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "curbs")), 100.0 * seedArea / siteArea, ReadNumber2(report["minCorruptorRadius"]), ReadNumber2(report["maxCorruptorRadius"]), 100.0 * Math.Max(0.0, siteArea - curbArea - presetArea) / siteArea, seedPolylines.Count > 0 ? seedArea / seedPolylines.Count : 0.0, 0.0)
+            return new LoteamentoOption(toolName, title, arguments, shape, seedPolylines.Count, Enumerable.Count<Polyline>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "curbs")), 100.0 * seedArea / siteArea, ReadNumber(report["minCorruptorRadius"]), ReadNumber(report["maxCorruptorRadius"]), 100.0 * Math.Max(0.0, siteArea - curbArea - presetArea) / siteArea, seedPolylines.Count > 0 ? seedArea / seedPolylines.Count : 0.0, 0.0)
             {
                 CommercialLots = commercialLots,
                 LeftoverPct = 100.0 * Enumerable.Sum<(string, IReadOnlyList<Vector3d>)>(Enumerable.Where<(string, IReadOnlyList<Vector3d>)>(presetShapes, DelegateCache2.VertexLabelFilter ?? (DelegateCache2.VertexLabelFilter = new Func<(string, IReadOnlyList<Vector3d>), bool>(DelegateCache2.Instance.CreateRecord))), DelegateCache2.VertexLabelAreaSelector ?? (DelegateCache2.VertexLabelAreaSelector = new Func<(string, IReadOnlyList<Vector3d>), double>(DelegateCache2.Instance.GetLotHandleJson))) / siteArea,
