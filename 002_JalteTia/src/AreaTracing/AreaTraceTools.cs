@@ -193,7 +193,7 @@ internal static class AreaTraceTools
         {
             Kind = art,
             Threshold = all.OptionalDouble(StringTable.GetString14975()),
-            Samples = new ReadOnlyListWrapper<TraceSample>(samples),
+            Samples = new ReadOnlyListView<TraceSample>(samples),
             Clusters = all.Int(StringTable.GetString14977(), 0),
             MinPatchM2 = all.Double(StringTable.GetString14979(), 200),
             MaxHoleM2 = all.Double(StringTable.GetString14981(), 100),
@@ -216,7 +216,7 @@ internal static class AreaTraceTools
         }
         else
         {
-            (IImagerySource source, GeoToLatLong sourceGeo) = MapToolSupport.CreateImagerySource(ctx, MapKind.Google);
+            (IImagerySource source, GeoToLatLong sourceGeo) = MapToolSupport.CreateImagerySource(ctx, MapKind.Aerial);
             // The raster size is clamped to 400..4000 pixels. A request for 10000 renders at 4000,
             // and a request for 100 renders at 400.
             int size = Math.Clamp(all.Int(StringTable.GetString14175(), 2400), 400, 4000);

@@ -144,13 +144,13 @@ internal static class ReurbCommandHelpers
                     new FormField
                     {
                         // The form shows a shorter preview of 24 lines than the console does.
-                        Key = StringTable.Rc(), Label = StringTable.ResolveText10844(), Kind = FormFieldKind.Multiline,
+                        Key = StringTable.Rc(), Label = StringTable.ResolveText10844(), Kind = FormFieldKind.Info,
                         Value = imp.Summary,
                         Note = StringTable.DHu()
                     },
                     new FormField
                     {
-                        Key = StringTable.TZ(), Label = StringTable.DHV(), Kind = FormFieldKind.Multiline,
+                        Key = StringTable.TZ(), Label = StringTable.DHV(), Kind = FormFieldKind.Info,
                         Value = string.Join(StringTable.GetString194(), preview.Take(24))
                                     + (preview.Count > 24 ? $"{StringTable.DHv()}{preview.Count - 24}{StringTable.DHW()}" : string.Empty)
                     }

@@ -105,7 +105,7 @@ internal static partial class BlockSubdivisionTool
         var roadPolygon=PolylinesOnLayer(document,StringTable.RoadwayLayerName()).Select(static p=>(Geometry)Spatial.Polygon(ReadClosedVertices(p),null)!).FirstOrDefault(g=>SafeIntersects(g,polygon));
         var searchBounds=labelBounds.Copy();
         searchBounds.ExpandBy(maxDistance*2d);
-        var obstacles=document.CurrentSpace.Entities.Where(static e=>e is Line).Select(e=>BoundsToPolygon(e.GetBounds(document))).OfType<Geometry>().Where(g=>g.EnvelopeInternal.Intersects(searchBounds)).ToList();
+        var obstacles=document.CurrentSpace.Entities.Where(static e=>e is Line).Select(e=>BoundsToPolygon(document.ComputeExtents(new[]{e}))).OfType<Geometry>().Where(g=>g.EnvelopeInternal.Intersects(searchBounds)).ToList();
         var symbols=document.CurrentSpace.Entities.OfType<Insert>().SelectMany(static insert=>insert.Attributes).Select(a=>AreaLabelTools.MeasureEntityBounds(document,textMeasurer,a)).OfType<List<Vec3d>>().Select(static points=>(Geometry)Spatial.Polygon(points,null)!).ToList();
         var extremities=shell.Select((p,i)=>(p,shell[(i+1)%shell.Count])).OrderByDescending(static e=>(e.Item2-e.Item1).Length).Take(2).Select(static e=>WrapToHalfPi(Math.Atan2(e.Item2.Y-e.Item1.Y,e.Item2.X-e.Item1.X))).Append(0d).Distinct().ToList();
         var poleCoordinate=new Coordinate(polePoint.X,polePoint.Y);
@@ -150,7 +150,7 @@ internal static partial class BlockSubdivisionTool
         // turned to the rectangle angle, overlaps allowed.
         return new(){CreateNote(label,polePoint,developmentHeight,localAngle)};
 
-        MText CreateNote(string text,Vec3d point,double size,double angle)=>new(layer){TextString=text,TextStyle=style,InsertPoint=point,Height=size,Rotation=angle};
+        MText CreateNote(string text,Vec3d point,double size,double angle)=>new(layer,text,point,size){Style=style,Rotation=angle};
 
         bool Fits(MText text)
         {

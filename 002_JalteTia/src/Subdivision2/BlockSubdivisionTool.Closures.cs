@@ -226,7 +226,7 @@ internal static partial class BlockSubdivisionTool
                 Attachment = MTextAttachment.MiddleCenter,
                 Rotation = rotation,
                 Style = Style,
-                Background = MTextBackground.Fill,
+                Background = MTextBackground.DrawingBackground,
                 BackgroundScale = 1.3,
             };
         }

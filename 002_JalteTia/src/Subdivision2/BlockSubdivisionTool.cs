@@ -170,7 +170,7 @@ internal static partial class BlockSubdivisionTool
         return result;
     }
 
-    internal static List<(string, Entity, NTS.Geometry)> FindOverlappingLots(Document document, NTS.Geometry area)
+    internal static List<(string Label, Entity Entity, NTS.Geometry Geometry)> FindOverlappingLots(Document document, NTS.Geometry area)
     {
         List<(string, Entity, NTS.Geometry)> overlaps = new List<(string, Entity, NTS.Geometry)>();
         foreach ((string kind, string layerName) in LayerNames)

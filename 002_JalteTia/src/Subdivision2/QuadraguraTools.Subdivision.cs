@@ -50,14 +50,14 @@ internal static partial class BlockSubdivisionTool {
         // A fixed frontage is never narrower than the standard minimum. A requested width of 8
         // against a minimum of 10 gives 10, and a missing width gives the minimum. Any other rule
         // leaves it at 0.
-        rules.FixedFront =
+        rules = rules with { FixedFront =
                 args.OptionalString(StringTable.RuleArgument()) == StringTable.FixedFrontRule()
             ? Math.Max(
                 standards.FrontMin,
                 args.OptionalDouble(StringTable.FrontWidthArgument()) ?? standards.FrontMin
             )
-            : 0;
-        rules.Align = args.Bool(StringTable.GetString268(), false);
+            : 0 };
+        rules = rules with { Align = args.Bool(StringTable.GetString268(), false) };
 
         var subdivisions =
             new List<(
@@ -212,12 +212,12 @@ internal static partial class BlockSubdivisionTool {
                         );
                     double depthActual =
                         lot.Shell.Max(
-                            p => p.Dot(
+                            p => Vector3d.Dot(p, 
                                 metre
                             )
                         )
                         - lot.Shell.Min(
-                            p => p.Dot(
+                            p => Vector3d.Dot(p, 
                                 metre
                             )
                         );
@@ -514,20 +514,20 @@ internal static partial class BlockSubdivisionTool {
             // empty.
             bool includeAll =
                 inside.Any(line =>
-                    line.Vertices.Max(v => v.Dot(axis))
-                    - line.Vertices.Min(v => v.Dot(axis))
+                    line.Vertices.Max(v => Vector3d.Dot(v, axis))
+                    - line.Vertices.Min(v => Vector3d.Dot(v, axis))
                     > (upperBound - lowerBound) / 2.0);
             // Front lines run in increasing order along the main direction and back lines in
             // decreasing order. Concatenated, the sequence goes out along one side and returns
             // along the other.
             var front =
                 inside
-                    .Where(line => includeAll || PolygonCentroid(line.Vertices).Dot(axis) >= threshold)
-                    .OrderBy(line => PolygonCentroid(line.Vertices).Dot(normal));
+                    .Where(line => includeAll || Vector3d.Dot(PolygonCentroid(line.Vertices), axis) >= threshold)
+                    .OrderBy(line => Vector3d.Dot(PolygonCentroid(line.Vertices), normal));
             var back =
                 inside
-                    .Where(line => !includeAll && PolygonCentroid(line.Vertices).Dot(axis) < threshold)
-                    .OrderByDescending(line => PolygonCentroid(line.Vertices).Dot(normal));
+                    .Where(line => !includeAll && Vector3d.Dot(PolygonCentroid(line.Vertices), axis) < threshold)
+                    .OrderByDescending(line => Vector3d.Dot(PolygonCentroid(line.Vertices), normal));
             groups.Add(
                 (
                     entity,

@@ -160,7 +160,7 @@ internal static class TerrainToolRegistry
             // current definition before Update runs. A missing or non-positive interval keeps the
             // old value.
             var interval = style with { };
-            if (ctx.Args.OptionalDouble("interval") is { } interv && interv > 0) interval.Interval = interv;
+            if (ctx.Args.OptionalDouble("interval") is { } interv && interv > 0) interval = interval with { Interval = interv };
             style = interval;
 
             var session = ctx.Session(new ScriptEditorUi());
