@@ -44,7 +44,7 @@ public sealed class ZoomCommand : CadCommand
                 context.WriteLine("Zoom canceled.");
                 break;
             case "E" or "EXT" or "EXTENTS" or "ZOOM" or "A" or "ALL" or "T":
-                canvas.ZoomExtents(fit: true);
+                canvas.ZoomExtents();
                 break;
             case "P" or "PREVIOUS":
                 // ZoomPrevious reports false when there is no stored view, and only then is the

@@ -27,3 +27,4 @@ namespace JalteTia.Core.Commands { }
 namespace JalteTia.Core.Layers { }
 namespace JalteTia.Core.Edit { }
 namespace PI.Localization { }
+namespace JalteTia.Core.IO { }

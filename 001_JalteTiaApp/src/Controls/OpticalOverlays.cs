@@ -51,7 +51,7 @@ public static class ExternalReferences
             // The first image in the group that carries stamp data supplies the handle, and images
             // without it are skipped. When none has it, the row shows the generic message and no
             // source system.
-            var handle = group.Select(c => c.GetAppData(RasterImage.StampKey))
+            var handle = group.Select(c => c.GetAppData(RasterImage.OrthoDataName))
                 .FirstOrDefault(c => c is not null);
             string? system = null;
             if (handle is not null)

@@ -21,7 +21,7 @@ public sealed class PointFilePreview : DockPanel
 
     private static readonly PointField[] MainFields =
     [
-        PointField.Number, PointField.Northing, PointField.Easting, PointField.Elevation, PointField.Code, PointField.Skip
+        PointField.Name, PointField.North, PointField.East, PointField.Elevation, PointField.Description, PointField.Ignore
     ];
 
     public PointFilePreview()
@@ -56,12 +56,12 @@ public sealed class PointFilePreview : DockPanel
 
     public static string RoleLabel(PointField field) => field switch
     {
-        PointField.Number => "Nomer",
-        PointField.Northing => "oruy",
-        PointField.Easting => "Zye",
+        PointField.Name => "Nomer",
+        PointField.North => "oruy",
+        PointField.East => "Zye",
         PointField.Elevation => "Vbrn",
-        PointField.Code => "Codo",
-        PointField.Skip => "jrresiw bfd",
+        PointField.Description => "Codo",
+        PointField.Ignore => "jrresiw bfd",
         _ => PointFields.Label(field)
     };
 
@@ -76,7 +76,7 @@ public sealed class PointFilePreview : DockPanel
         // Width is the larger of the assigned roles and the widest data row; comment, gap and
         // hidden rows are left out, so a long comment line never adds columns. With 3 roles and a
         // 5-cell row this gives 5, and with no rows it falls back to the role count.
-        var columnCount = Math.Max(columns.Count, rows.Count == 0 ? 0 : rows.Where(static r => r.Kind is PreviewRowKind.Accepted or PreviewRowKind.DuplicateAccepted or PreviewRowKind.Rejected).Select(static r => r.Cells.Count).DefaultIfEmpty(0).Max());
+        var columnCount = Math.Max(columns.Count, rows.Count == 0 ? 0 : rows.Where(static r => r.Kind is PreviewRowKind.Data or PreviewRowKind.Discarded or PreviewRowKind.Invalid).Select(static r => r.Cells.Count).DefaultIfEmpty(0).Max());
 
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         for (var c = 0; c < columnCount; c++)
@@ -98,8 +98,8 @@ public sealed class PointFilePreview : DockPanel
             var column = c;
             // Columns past the assigned roles show as Skip, matching what BuildRoleMenu and
             // ChooseRole assume for them.
-            var role = c < columns.Count ? columns[c] : PointField.Skip;
-            var head = new Button { Name = "UM-PointPreview-Head-" + c.ToString(CultureInfo.InvariantCulture), Content = RoleLabel(role) + "  ▾", Padding = new Thickness(6, 1), Margin = new Thickness(1, 1), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, FontWeight = role == PointField.Skip ? FontWeight.Normal : FontWeight.SemiBold };
+            var role = c < columns.Count ? columns[c] : PointField.Ignore;
+            var head = new Button { Name = "UM-PointPreview-Head-" + c.ToString(CultureInfo.InvariantCulture), Content = RoleLabel(role) + "  ▾", Padding = new Thickness(6, 1), Margin = new Thickness(1, 1), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, FontWeight = role == PointField.Ignore ? FontWeight.Normal : FontWeight.SemiBold };
             ToolTip.SetTip(head, "Column " + (c + 1).ToString(CultureInfo.InvariantCulture) + ": " + PointFields.Label(role) + " — click for pick");
             // The menu is rebuilt on every click so its checked item reflects the Columns current
             // at that moment.
@@ -114,19 +114,19 @@ public sealed class PointFilePreview : DockPanel
 
         foreach (var info in rows)
         {
-            if (info.Kind == PreviewRowKind.Hidden)
+            if (info.Kind == PreviewRowKind.Blank)
                 continue;
-            // Hidden rows take no grid row, so the grid row index is the count of shown rows, with
+            // Blank rows take no grid row, so the grid row index is the count of shown rows, with
             // row 0 kept for the headers.
             shown++;
             grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            var rejected = info.Kind == PreviewRowKind.Rejected;
-            var muted = info.Kind is PreviewRowKind.DuplicateAccepted
+            var rejected = info.Kind == PreviewRowKind.Invalid;
+            var muted = info.Kind is PreviewRowKind.Discarded
                 || info.Kind is PreviewRowKind.Comment
-                || info.Kind is PreviewRowKind.Gap;
-            // Only Accepted rows count as points; duplicates, gaps and comments are shown but not
+                || info.Kind is PreviewRowKind.Header;
+            // Only Data rows count as points; discarded, header and comment rows are shown but not
             // counted.
-            valid += info.Kind == PreviewRowKind.Accepted ? 1 : 0;
+            valid += info.Kind == PreviewRowKind.Data ? 1 : 0;
             Place(Cell(info.Line.ToString(CultureInfo.InvariantCulture), rejected, true), shown, 0);
             if (info.Kind is PreviewRowKind.Comment)
             {
@@ -143,16 +143,16 @@ public sealed class PointFilePreview : DockPanel
                 for (var c = 0; c < System.Math.Min(columnCount, info.Cells.Count); c++)
                 {
                     var value = info.Cells[c];
-                    var skipped = c >= columns.Count || columns[c] == PointField.Skip;
+                    var skipped = c >= columns.Count || columns[c] == PointField.Ignore;
                     Place(Cell(value, rejected, muted || skipped), shown, c + 1);
                 }
             }
             var remark = info.Kind switch
             {
-                PreviewRowKind.Rejected => info.Error ?? "can not read",
-                PreviewRowKind.DuplicateAccepted => "Double of the accepted row - only the number is used",
+                PreviewRowKind.Invalid => info.Error ?? "can not read",
+                PreviewRowKind.Discarded => "Discarded line",
                 PreviewRowKind.Comment => "Comment line",
-                PreviewRowKind.Gap => "Gap in numbering of the accepted rows",
+                PreviewRowKind.Header => "Header line",
                 _ => string.Empty
             };
             if (remark.Length > 0)
@@ -201,7 +201,7 @@ public sealed class PointFilePreview : DockPanel
     {
         var menu = new ContextMenu { Name = "UM-PointPreview-Menu" };
         // A column beyond the assigned roles opens with Skip checked.
-        var role = column < Columns.Count ? Columns[column] : PointField.Skip;
+        var role = column < Columns.Count ? Columns[column] : PointField.Ignore;
         foreach (var field in MainFields)
             menu.Items.Add(BuildRoleItem(field, role, column));
         menu.Items.Add(new Separator());
@@ -217,7 +217,7 @@ public sealed class PointFilePreview : DockPanel
     {
         var item = new MenuItem
         {
-            Header = field == PointField.Skip ? "Skip" : PointFields.Label(field),
+            Header = field == PointField.Ignore ? "Skip" : PointFields.Label(field),
             ToggleType = MenuItemToggleType.Radio,
             IsChecked = field == role
         };
@@ -234,7 +234,7 @@ public sealed class PointFilePreview : DockPanel
         var columns = Columns.ToList();
         // Pads with Skip so a header beyond the current roles can take a role.
         while (columns.Count <= column)
-            columns.Add(PointField.Skip);
+            columns.Add(PointField.Ignore);
         var previous = columns[column];
         // Picking the role already held does nothing and raises no event.
         if (previous == role)
@@ -242,7 +242,7 @@ public sealed class PointFilePreview : DockPanel
         // A role other than Skip may sit on one column only, so the column that held it takes over
         // this column's previous role. Example: roles [Number, Northing], Number picked for column
         // 1, result [Northing, Number].
-        if (role != PointField.Skip)
+        if (role != PointField.Ignore)
         {
             var other = columns.IndexOf(role);
             if (other >= 0)
@@ -251,7 +251,7 @@ public sealed class PointFilePreview : DockPanel
         columns[column] = role;
         // Trailing Skips are trimmed, so listeners get the shortest list and may get an empty one
         // when every column is skipped.
-        while (columns.Count > 0 && columns[^1] == PointField.Skip)
+        while (columns.Count > 0 && columns[^1] == PointField.Ignore)
             columns.RemoveAt(columns.Count - 1);
         ColumnsChanged?.Invoke(columns);
     }

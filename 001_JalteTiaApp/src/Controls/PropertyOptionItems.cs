@@ -71,24 +71,24 @@ public static class PropertyOptionItems
             Name = "JalteTia.PropertyOption.Colour", 
             Width = 10, Height = 10, Margin = new Thickness(4, 0, 6, 0), BorderThickness = new Thickness(1),
             VerticalAlignment = VerticalAlignment.Center };
-        // Colour and DisplayName bind against the row's DataContext, the view model, so Refresh
+        // ColorBrush and Name bind against the row's DataContext, the view model, so Refresh
         // updates them.
-        dot[!Border.BackgroundProperty] = new Avalonia.Data.Binding(nameof(item.Colour));
+        dot[!Border.BackgroundProperty] = new Avalonia.Data.Binding(nameof(item.ColorBrush));
         dot.Bind(Border.BorderBrushProperty, dot.GetResourceObservable("JalteTia.Brush.TextMuted"));
         var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
-        text[!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(item.DisplayName))
+        text[!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(item.Name))
             { Mode = Avalonia.Data.BindingMode.OneWay };
         // The row's DataContext is inherited by the flag buttons; their click handler reads the
         // target from it.
         var row = new StackPanel { Orientation = Orientation.Horizontal, DataContext = item };
         row.Children.Add(flagButton("JalteTia.PropertyOption.Visibility", 
-                "VisibilityIcon",
+                nameof(LayerItemViewModel.OnIcon),
                 "Toggle Visibility", item => item.ToggleOn(), interactive));
         row.Children.Add(flagButton("JalteTia.PropertyOption.Frozen",
-                "FrozenIcon", 
+                nameof(LayerItemViewModel.FreezeIcon), 
                 "Toggle Freeze", item => item.ToggleFrozen(), interactive));
         row.Children.Add(flagButton("JalteTia.PropertyOption.Locked",
-                "LockedIcon", 
+                nameof(LayerItemViewModel.LockIcon), 
                 "Toggle Lock", item => item.ToggleLocked(), interactive));
         row.Children.Add(dot);
         row.Children.Add(text);

@@ -156,7 +156,7 @@ public static class PropertySamples
         // ByLayer, ByBlock, continuous types, names the document does not know and a missing
         // document all give an empty pattern. Only a known non-continuous type gives its dashes.
         IReadOnlyList<double> pattern =
-            (name == LineType.ByLayer || name == LineType.ByBlock) ? []
+            (name == LineType.ByLayerName || name == LineType.ByBlockName) ? []
             : document?.LineTypes[name] is { IsContinuous: false } type ? type.Pattern
             : [];
         return new PropertySampleInfo(PropertySampleKind.LineType) { Pattern = pattern };
