@@ -141,8 +141,8 @@ public sealed class PointMapPreview : Control
     public static double SymbolRadius(SigefVertexType type)
         => type switch
         {
-            SigefVertexType.WBadge => 4.8,
-            SigefVertexType.MonumentPot => 3.6,
+            SigefVertexType.Monument => 4.8,
+            SigefVertexType.Virtual => 3.6,
             _ => PointRadius,
         };
     private void fBuildLabels(double f, IBrush ink)          // units→px scale, theme ink
@@ -158,7 +158,7 @@ public sealed class PointMapPreview : Control
         // Beyond MaxLabels points, labels appear only from zoom 4 up, which keeps the layout and
         // text cost bounded on large sets.
         var showLabels = fItems.Count <= MaxLabels || fZoom >= 4;
-        fLabels = fItems.Select(c => !showLabels || (fMonumentsOnly && c.Type != SigefVertexType.WBadge)
+        fLabels = fItems.Select(c => !showLabels || (fMonumentsOnly && c.Type != SigefVertexType.Monument)
             ? null
             : fLabel(c.Name, FontSize, ink)).ToArray();
         // Outward leader labels, X/Y scaled to drawing units.
@@ -247,15 +247,15 @@ public sealed class PointMapPreview : Control
         var r = SymbolRadius(type);
         switch (type)
         {
-            case SigefVertexType.WBadge:
+            case SigefVertexType.Monument:
                 c.DrawEllipse(null, pen, p, r, r);
                 c.DrawLine(pen, p + new Vector(-r, 0), p + new Vector(r, 0));
                 c.DrawLine(pen, p + new Vector(0, -r), p + new Vector(0, r));
                 break;
-            case SigefVertexType.Neutral:
+            case SigefVertexType.Point:
                 c.DrawEllipse(null, pen, p, r, r);
                 break;
-            case SigefVertexType.MonumentPot:
+            case SigefVertexType.Virtual:
                 foreach (var (pt, next) in PointSurvey.DashedDiamond(r))
                 {   // world Y is up, screen Y is down
                     c.DrawLine(pen, p + new Vector(pt.X, -pt.Y), p + new Vector(next.X, -next.Y));
@@ -289,8 +289,8 @@ public sealed class PointMapPreview : Control
     }
     private IBrush fIndex(SigefVertexType type) => fToken(type switch
         {
-            SigefVertexType.Neutral or SigefVertexType.WBadge => "aia.drawing.point-class.wb",
-            SigefVertexType.MonumentPot => "aia.text.primary",
+            SigefVertexType.Point or SigefVertexType.Monument => "aia.drawing.point-class.wb",
+            SigefVertexType.Virtual => "aia.text.primary",
             _ => "aia.drawing.point-class.ordinary",
         })
         ?? Brushes.Gray;
