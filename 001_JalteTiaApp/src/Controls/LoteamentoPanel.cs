@@ -172,9 +172,9 @@ public sealed class LoteamentoPanel : DockPanel
         // Editing and generating are offered only once the document has at least one labeled lot.
         var hasLots = document is not null && LoteamentoStore.LabeledLots(document) > 0;
         configEdit.IsVisible = hasLots;
-        // With no document, or when `C.Cv.a` returns null, the summary falls back to
+        // With no document the summary falls back to
         // `LoteamentoStyle.Default`.
-        var config = document is null ? null : C.Cv.a(document);
+        var config = document is null ? null : LoteamentoActions.CurrentStyle(document);
         configSummary.Text = C.Loteamento.s000d + (config ?? LoteamentoStyle.Default).Summary();
         configGenerate.IsVisible = hasLots;
     }

@@ -146,7 +146,7 @@ public sealed class SurfacesPanel : DockPanel
     {
         var surface = node.Row.Surface;
         var definition = surface.Definition;
-        var model = definition.Kind == TerrainKind.Model;
+        var model = definition.Kind == TerrainKind.Tin;
         var rows = new List<(string, IReadOnlyList<string>, bool?)>();
         switch (node.Kind)
         {
@@ -492,7 +492,7 @@ public sealed class SurfacesPanel : DockPanel
         var item = ItemFor(model, name, $"{row.Name}{" ("}{row.Kind}{(definition.OutOfDate ? " · needs updating" : string.Empty)}{")"}", open: true);
         var place = ItemFor(new SurfaceNode(row, "dtm-style", null), Icon.Display, "The view, the style and the heights", open: true);
         item.Items.Add(place);
-        if (definition.Kind == TerrainKind.Model)
+        if (definition.Kind == TerrainKind.Tin)
         {
             var layers = PointGroupsOf(definition);
             var table = ItemFor(new SurfaceNode(row, "groups", null), Icon.Point, $"{"Which points it is made of ("}{layers.Count}{")"}", open: true);
@@ -518,7 +518,7 @@ public sealed class SurfacesPanel : DockPanel
             place.Items.Add(website);
         }
 
-        if (definition.Kind == TerrainKind.Model)
+        if (definition.Kind == TerrainKind.Tin)
         {
             var breaklines = definition.Breaklines.Where(b => b.Kind != "Deleted").ToList();
             var fold = ItemFor(new SurfaceNode(row, "breakline-folder", null), Icon.Breakline, $"{"Breaklines it is made of ("}{breaklines.Count}{")"}", open: true);
