@@ -43,3 +43,6 @@ public sealed record DivisionPreviewZone(
 
 /// <summary>The phase of a division-handle drag.</summary>
 public enum DivisionDragPhase { Press, Move, End }
+
+/// <summary>What a division handle moves: the direction's pivot, a fixed point of a part, or a cut's end.</summary>
+public enum DivisionHandleKind { Pivot, Fixed, End }
