@@ -14,8 +14,7 @@ namespace JalteTia.App.Commands;
 public sealed class AlignmentVertexCommand : CadCommand
 {
     private static readonly KeywordList Types = KeywordList.Parse(
-        "F,Cr,T I",
-        defaultKeyword: "T I");
+        "F,Cr,T I");
 
     public override string Name => "ALIGN";
     public override string Description =>
@@ -33,14 +32,14 @@ public sealed class AlignmentVertexCommand : CadCommand
         var document = session.Document;
 
         // 1. The reference station.
-        PromptResult locate = await VirtualVertexText.LocateAsync(session, Res.PromptAlignReference, null);
+        PromptResult locate = await VirtualVertexText.PromptIn(session, Res.PromptAlignReference, null);
         if (!locate.IsOk)
         {
             return;
         }
 
         // 2. The point to project.
-        PromptResult target = await VirtualVertexText.LocateAsync(session, Res.PromptAlignTarget, locate.Point);
+        PromptResult target = await VirtualVertexText.PromptIn(session, Res.PromptAlignTarget, locate.Point);
         if (!target.IsOk)
         {
             return;
@@ -70,8 +69,8 @@ public sealed class AlignmentVertexCommand : CadCommand
 
         var vertex = VirtualVertices.Alignment(
             document,
-            VirtualVertexText.LocateWithStations(context, session, locate.Point),
-            VirtualVertexText.LocateWithStations(context, session, target.Point),
+            VirtualVertexText.Locate(context, session, locate.Point),
+            VirtualVertexText.Locate(context, session, target.Point),
             distance.Value * metersPerUnit,
             type.Keyword == "Cr" ? SigefVertexType.Guillotine : SigefVertexType.Natural,
             0d);
@@ -81,8 +80,8 @@ public sealed class AlignmentVertexCommand : CadCommand
         IReadOnlyList<VirtualCreated> created = VirtualVertices.Create(session, transaction, [vertex]);
 
         context.WriteLine(Res.DxVerticesPending);
-        context.WriteLine(VirtualVertexText.Describe(created[0]));
-        VirtualVertexText.ReportPending(context, session, transaction, created, ensureVisibleDefaults: true);
+        context.WriteLine(VirtualVertexText.Summary(created[0]));
+        VirtualVertexText.Create(context, session, transaction, created, true);
 
         // Commit comes last, after the report has used the same transaction.
         transaction.Commit();

@@ -65,7 +65,7 @@ public sealed class IntersectionVertexCommand : CadCommand
 			List<VirtualRef>? second = secondLine is not null
 				? secondLine.Vertices.Select(b
 					=> VirtualVertices.At(document, b.Location)).ToList()
-				: IntersectionOperands.Resolve(document, references);
+				: VertexAxisEndRefs.Resolve(document, references);
 
 			if (second is null)
 			{
@@ -93,11 +93,11 @@ public sealed class IntersectionVertexCommand : CadCommand
 				string prompt = prompts[i];
 				// On the second and fourth prompts the previous point is passed as the base, so
 				// each line's second point is picked relative to its first.
-				var vertex = await VirtualVertexText.PickAsync(editor, prompt,
+				var vertex = await VirtualVertexText.PromptIn(editor, prompt,
 					references.Count % 2 == 1 ? references[^1].Position : null);
 				if (!vertex.IsOk) return;
 
-				references.Add(VirtualVertexText.PickExisting(context, editor,
+				references.Add(VirtualVertexText.Locate(context, editor,
 					vertex.Point!));
 			}
 
@@ -106,7 +106,7 @@ public sealed class IntersectionVertexCommand : CadCommand
 				document, references[0], references[1], references[2], references[3]);
 			// A crossing angle under 15 is flagged as shallow; the vertex is still created.
 			context.WriteLine(string.Concat(cpk.iqh.cPb(), angle.ToString(
-				cpk.iqh.aJa(), VirtualVertexText.Culture), cpk.iqh.bEL(),
+				cpk.iqh.aJa(), VirtualVertexText.Invariant), cpk.iqh.bEL(),
 				angle < 15 ? cpk.iqh.cPC() : cpk.iqh.eR()));
 			vertices = [crossing];
 		}
@@ -121,9 +121,9 @@ public sealed class IntersectionVertexCommand : CadCommand
 		var created = VirtualVertices.Create(editor, transaction, vertices);
 		context.WriteLine($"{cpk.iqh.cPD()}{created.Count}{cpk.iqh.BBX()}");
 		foreach (var item in created)
-			context.WriteLine(VirtualVertexText.Describe(item));
+			context.WriteLine(VirtualVertexText.Summary(item));
 		// The last argument is true only for the four-point method.
-		VirtualVertexText.SpawnConstraintReport(context, editor, transaction, created,
+		VirtualVertexText.Create(context, editor, transaction, created,
 			method.Keyword != cpk.iqh.cow());
 		transaction.Commit();
 	}

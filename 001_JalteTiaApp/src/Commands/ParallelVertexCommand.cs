@@ -43,7 +43,7 @@ public sealed class ParallelVertexCommand : CadCommand
 
         // Vertex refs are taken once so that the preview, the distance measure and the final
         // computation all work from the same positions.
-        var refs = poly.Vertices.Select(v => VirtualVertexText.RefAt(context, editor, v.Location)).ToList();
+        var refs = poly.Vertices.Select(v => VirtualVertexText.Locate(context, editor, v.Location)).ToList();
 
         // First the side keyword, then one offset distance per chosen side.
         var sideResult = await editor.GetKeywordAsync(new KeywordPrompt
@@ -139,18 +139,18 @@ public sealed class ParallelVertexCommand : CadCommand
         using Transaction tr = editor.StartTransaction(Name);
         var editResult = VirtualVertices.Apply(editor, tr, result,
             poly.Handle.ToString(iqh.co(), CultureInfo.InvariantCulture));
-        VirtualVertexText.SyncVirtualCotasToText(context, editor, tr, editResult.Created, false);
+        VirtualVertexText.Create(context, editor, tr, editResult.Created, false);
         tr.Commit();
         context.WriteLine(iqh.coT() + editResult.Created.Count(c => c.Vertex.Method == iqh.coM()) +
                           iqh.cot() + editResult.Created.Count(c => c.Vertex.Method == iqh.com()) + iqh.coU() +
                           iqh.cou() + iqh.aG() +
                           string.Join(iqh.lQ(), result.Borders.Select(b =>
-                              $"{b.Side}{iqh.fe()}{b.Cardinal}{iqh.coN()}{b.DistanceM.ToString(iqh.Re(), VirtualVertexText.NumberFormat)}{iqh.RX()}")) +
+                              $"{b.Side}{iqh.fe()}{b.Cardinal}{iqh.coN()}{b.DistanceM.ToString(iqh.Re(), VirtualVertexText.Invariant)}{iqh.RX()}")) +
                           iqh.coV());
         // Several created entries may share a name; each name is reported once.
         foreach (VirtualCreated c in editResult.Created.DistinctBy(c => c.Name))
         {
-            context.WriteLine(VirtualVertexText.MessageFor(c));
+            context.WriteLine(VirtualVertexText.Summary(c));
         }
     }
 
@@ -191,7 +191,7 @@ public sealed class ParallelVertexCommand : CadCommand
             var entities = new List<Entity>();
             foreach (IReadOnlyList<VirtualVertex> part in result.Borders.SelectMany(b => b.Pieces))
             {
-                var line = new Polyline(document.Layers[iqh.K()] ?? document.DefaultLayer, PolylineKind.Open);
+                var line = new Polyline(document.Layers[iqh.K()] ?? document.DefaultLayer, PolylineKind.Lightweight);
                 line.Vertices.AddRange(part.Select(v => new PolylineVertex(v.Position, 0d, 0d, 0d)));
                 entities.Add(line);
             }

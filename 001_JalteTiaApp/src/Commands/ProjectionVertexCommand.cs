@@ -37,12 +37,12 @@ public sealed class ProjectionVertexCommand : CadCommand
 		if (editor is null) { context.WriteLine(cpk.iqh.UJ()); return; }
 		Document document = editor.Document;
 
-		var start = await VirtualVertexText.PickAsync(editor, cpk.iqh.cPd(), null);
+		var start = await VirtualVertexText.PromptIn(editor, cpk.iqh.cPd(), null);
 		if (!start.IsOk) return;
-		VirtualRef origin = VirtualVertexText.PickExisting(context, editor, start.Point!);
+		VirtualRef origin = VirtualVertexText.Locate(context, editor, start.Point!);
 
 		context.WriteLine(cpk.iqh.cPE());
-		var ends = await editor.GetStringAsync(cpk.iqh.cPe(), allowEmpty: true);
+		var ends = await editor.GetStringAsync(cpk.iqh.cPe(), allowSpaces: true);
 		if (!ends.IsOk || ends.Text.Trim().Length == 0)
 		{
 			context.WriteLine(cpk.iqh.cPF());
@@ -56,7 +56,7 @@ public sealed class ProjectionVertexCommand : CadCommand
 		while (true)
 		{
 			var line = await editor.GetStringAsync(
-				$"{cpk.iqh.Cng()}{steps.Count + 1}{cpk.iqh.cPf()}", allowEmpty: true);
+				$"{cpk.iqh.Cng()}{steps.Count + 1}{cpk.iqh.cPf()}", allowSpaces: true);
 			if (!line.IsOk || line.Text.Trim().Length == 0)
 				break;
 
@@ -104,20 +104,20 @@ public sealed class ProjectionVertexCommand : CadCommand
 		{
 			// The precision ratio is perimeter over linear error, e.g. 1200 m over 0.05 m gives
 			// 24000; it is left out when the error is zero to avoid dividing by zero.
-			context.WriteLine($"{cpk.iqh.cPh()}{error.ToString(cpk.iqh.apE(), VirtualVertexText.Culture)}" +
-				cpk.iqh.RX() + (error > 0 ? $"{cpk.iqh.cPI()}{(projection.PerimeterM / error).ToString(cpk.iqh.Fq(), VirtualVertexText.Culture)}{cpk.iqh.lH()}" : string.Empty) +
-				$"{cpk.iqh.cPi()}{projection.AngularErrorSeconds?.ToString(cpk.iqh.aJa(), VirtualVertexText.Culture)}{cpk.iqh.atY()}");
+			context.WriteLine($"{cpk.iqh.cPh()}{error.ToString(cpk.iqh.apE(), VirtualVertexText.Invariant)}" +
+				cpk.iqh.RX() + (error > 0 ? $"{cpk.iqh.cPI()}{(projection.PerimeterM / error).ToString(cpk.iqh.Fq(), VirtualVertexText.Invariant)}{cpk.iqh.lH()}" : string.Empty) +
+				$"{cpk.iqh.cPi()}{projection.AngularErrorSeconds?.ToString(cpk.iqh.aJa(), VirtualVertexText.Invariant)}{cpk.iqh.atY()}");
 		}
 
 		using var transaction = editor.StartTransaction(Name);
 		var created = VirtualVertices.Create(editor, transaction, projection.Vertices);
 		context.WriteLine($"{cpk.iqh.cPJ()}{created.Count}{cpk.iqh.cPj()}");
 		foreach (var item in created)
-			context.WriteLine(VirtualVertexText.Describe(item));
+			context.WriteLine(VirtualVertexText.Summary(item));
 		// The constraint report runs only when the mode picked at the prompt is not the one passed
 		// as true to the projection.
 		if (keywords.Keyword != cpk.iqh.cor())
-			VirtualVertexText.SpawnConstraintReport(context, editor, transaction, created, true);
+			VirtualVertexText.Create(context, editor, transaction, created, true);
 		transaction.Commit();
 	}
 }
