@@ -72,7 +72,7 @@ public sealed class AlignmentVertexCommand : CadCommand
             VirtualVertexText.Locate(context, session, locate.Point),
             VirtualVertexText.Locate(context, session, target.Point),
             distance.Value * metersPerUnit,
-            type.Keyword == "Cr" ? SigefVertexType.Guillotine : SigefVertexType.Natural,
+            type.Keyword == "Cr" ? SigefVertexType.Monument : SigefVertexType.Point,
             0d);
 
         using var transaction = session.StartTransaction(Name);
