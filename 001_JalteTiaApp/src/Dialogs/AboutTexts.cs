@@ -8,6 +8,9 @@ namespace JalteTia.App.Services
         /// <summary>The About dialog's licence line: contract name, plan and the day the licence is valid until.</summary>
         public static string About(LicenseInfo license) =>
             LicenseLine(license) + " · Válida até " + license.ValidaAte.ToLocalTime().ToString("d", Culture);
+
+        /// <summary>A day (plan end, licence validity) in local time, short pt-BR date.</summary>
+        public static string FormatDate(DateTimeOffset day) => day.ToLocalTime().ToString("d", Culture);
     }
 }
 
@@ -18,6 +21,7 @@ namespace JalteTia.App.Controls
     {
         public const string TextSecondaryKey = "SecondaryTextBrush";
         public const string TextMutedKey = "UmbrellaTextMutedBrush";
+        public const string FontBodySizeKey = "Uc.FontSize";
     }
 
     /// <summary>Style classes App.axaml defines for the dialogs.</summary>

@@ -34,8 +34,7 @@ public sealed class AccountWindow : UmbrellaWindow
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
-        HelpCommand = new AnyCommand(() => AppServices.OpenManual(
-            "License.md"));
+        HelpSection = "License.md";
 
         // Fields prefer the signed-in account, then the licence, and fall back to "—" when both
         // are null or empty.
@@ -68,7 +67,7 @@ public sealed class AccountWindow : UmbrellaWindow
             "ValidadeValue",
             produtoLicenciado && license is not null
                 ? license.PlanoAte is { } ate
-                    ? LicenseTexts.FormatPlanDate(ate)
+                    ? LicenseTexts.FormatDate(ate)
                     : "Sem vencimento"
                 : "—");
         // Machine name comes from the licence first, then the session, and finally the local
@@ -81,9 +80,9 @@ public sealed class AccountWindow : UmbrellaWindow
         Linha("Baixas do dia", "BaixasValue",
             !produtoLicenciado || license is null
                 ? "—"
-                : AccountTexts.Swaps(status!.SwapsLeft ?? license.SwapsLeft));
+                : LicenseTexts.SwapsLeftText(status!.SwapsLeft ?? license.SwapsLeft));
         Linha("Licença válida até", "LicenseUntilValue",
-            AccountTexts.LicenseValidUntil(status) is { } validade
+            AccountTexts.VencimentoCache(status) is { } validade
                 ? LicenseTexts.FormatDate(validade)
                 : "—");
         // With no session the product counts as licensed outright; otherwise Offline is checked
@@ -115,7 +114,7 @@ public sealed class AccountWindow : UmbrellaWindow
             Width = 40,
             Height = 40,
             Photo = session?.Photo,
-            Initials = AccountTexts.Initials(nome == "—"
+            Initials = AccountTexts.Iniciais(nome == "—"
                 ? null : nome),
         };
         var cabecalho = new StackPanel

@@ -39,7 +39,7 @@ public sealed class DraftingSettingsWindow : UmbrellaWindow
     private readonly List<Action> _collectors = new List<Action>();
     // The page the last accepted dialog was left on. A dialog opened
     // without a page resumes there.
-    private static DraftingSettingsTab s_lastTab = DraftingSettingsTab.Dynamic;
+    private static DraftingSettingsTab s_lastTab = DraftingSettingsTab.ObjectSnap;
     /// <summary>
     /// Set while the polar page is built, which happens in the constructor before Accept can run.
     /// </summary>
@@ -52,7 +52,7 @@ public sealed class DraftingSettingsWindow : UmbrellaWindow
     /// object.
     /// </summary>
     public DraftingSettingsWindow()
-        : this(new DraftingSettings(), DraftingSettingsTab.Dynamic)
+        : this(new DraftingSettings(), DraftingSettingsTab.ObjectSnap)
     {
     }
 
@@ -98,13 +98,13 @@ public sealed class DraftingSettingsWindow : UmbrellaWindow
             Name = "draftingTab_dynamic",
             Content = BuildDynamicTab(),
         });
-        // A page of None resumes on the page remembered by the last accepted dialog.
-        var start = tab == DraftingSettingsTab.None ? s_lastTab : tab;
+        // A page of Last resumes on the page remembered by the last accepted dialog.
+        var start = tab == DraftingSettingsTab.Last ? s_lastTab : tab;
         _tabs.SelectedIndex = start switch
         {
-            DraftingSettingsTab.SnapGrid => 0,
-            DraftingSettingsTab.PointerInput => 1,
-            DraftingSettingsTab.Dimensions => 3,
+            DraftingSettingsTab.SnapAndGrid => 0,
+            DraftingSettingsTab.PolarTracking => 1,
+            DraftingSettingsTab.DynamicInput => 3,
             _ => 2,
         };
 
@@ -165,10 +165,10 @@ public sealed class DraftingSettingsWindow : UmbrellaWindow
         // s_lastTab.
         s_lastTab = _tabs.SelectedIndex switch
         {
-            0 => DraftingSettingsTab.SnapGrid,
-            1 => DraftingSettingsTab.PointerInput,
-            3 => DraftingSettingsTab.Dimensions,
-            _ => DraftingSettingsTab.Dynamic,
+            0 => DraftingSettingsTab.SnapAndGrid,
+            1 => DraftingSettingsTab.PolarTracking,
+            3 => DraftingSettingsTab.DynamicInput,
+            _ => DraftingSettingsTab.ObjectSnap,
         };
         // This must run after the polar angle and the collectors have written their values, or the
         // target would miss the typed numbers.
@@ -241,7 +241,7 @@ public sealed class DraftingSettingsWindow : UmbrellaWindow
                 Spacing = 6,
                 Children =
                 {
-                    Labeled(MainWindow.OsnapGlyphPath(entry),
+                    Labeled(MainWindow.CreateOsnapIcon(entry),
                         "draftingSettings_glyph_" + entry.Keyword),
                     check,
                 },
@@ -309,9 +309,9 @@ public sealed class DraftingSettingsWindow : UmbrellaWindow
             check.IsChecked = on;
         }
         // Each box change above already calls SetOsnapMode. The whole mask is then set in one step
-        // to Catalog or None.
+        // to Supported (every catalog mode) or None.
         _working.SelectedOsnapModes = on
-            ? OsnapModes.Catalog : OsnapModes.None;
+            ? OsnapModes.Supported : OsnapModes.None;
     }
 
     private static Control Col(Control c, int col)

@@ -56,6 +56,7 @@ public sealed partial class FormWindow : UmbrellaWindow
     private string? PendingAction;
     private bool CancelPending;
     private TextBlock? PictureHint;
+    private Button? PictureReset;
     /// <summary>The picture's screen size — what the system draws into and the picture answers in.</summary>
     public Size PictureSize { get; private set; }
     public FormPictureView PictureView { get; private set; } = FormPictureView.Fit;
@@ -163,7 +164,7 @@ public sealed partial class FormWindow : UmbrellaWindow
     /// <summary>A press in the drawing — a thing can be taken, then the image can, then nothing.</summary>
     public FormPictureGrab GrabAt(Point at) =>
         Request.PictureGrab is { } grab && Space() is { } screen
-            ? grab(Values, screen, at.X, at.Y) : FormPictureGrab.Nothing;
+            ? grab(Values, screen, at.X, at.Y) : FormPictureGrab.None;
 
     /// <summary>Asks the system about a drawn gesture: waits behind any edit already in flight,
     /// never drops a gesture, and keeps only the most recent move of a drag queued.</summary>
@@ -331,7 +332,7 @@ public sealed partial class FormWindow : UmbrellaWindow
             Dragged = false;
             DragStart = DragLast = e.GetPosition(picture);
             // The left button takes what the system says it takes; the middle button only looks around.
-            DragGrab = point.IsLeftButtonPressed ? GrabAt(DragStart) : FormPictureGrab.Nothing;
+            DragGrab = point.IsLeftButtonPressed ? GrabAt(DragStart) : FormPictureGrab.None;
             // Capturing the pointer keeps moves and the release coming here even when the pointer
             // leaves the picture.
             e.Pointer.Capture(host);
@@ -345,10 +346,10 @@ public sealed partial class FormWindow : UmbrellaWindow
             if (!Dragging)
             {
                 var grab = GrabAt(point);
-                var hit = grab != FormPictureGrab.Nothing
+                var hit = grab != FormPictureGrab.None
                     || Request.PictureHit is { } pictureHit && Space() is { } screen
                        && pictureHit(Values, screen, point.X, point.Y) is not null;
-                host.Cursor = grab == FormPictureGrab.Thing
+                host.Cursor = grab == FormPictureGrab.Drag
                     ? HandClosed ??= new Cursor(StandardCursorType.SizeAll)
                     : hit ? HandOpen ??= new Cursor(StandardCursorType.Hand) : null;
                 return;
@@ -358,7 +359,7 @@ public sealed partial class FormWindow : UmbrellaWindow
             if (!Dragged && Math.Abs(point.X - DragStart.X) + Math.Abs(point.Y - DragStart.Y) < 4) return;
             Dragged = true;
             host.Cursor = HandClosed ??= new Cursor(StandardCursorType.SizeAll);
-            if (DragGrab == FormPictureGrab.Thing)
+            if (DragGrab == FormPictureGrab.Drag)
                 _ = EditPictureAsync(new FormPictureGesture(DragStart.X, DragStart.Y, point.X, point.Y, FormPictureGesturePhase.Move));
             else
             {
@@ -374,13 +375,13 @@ public sealed partial class FormWindow : UmbrellaWindow
             // The grab is read before it is reset, since the cases below depend on it.
             var grab = DragGrab;
             Dragging = false;
-            DragGrab = FormPictureGrab.Nothing;
+            DragGrab = FormPictureGrab.None;
             // Releasing capture can raise PointerCaptureLost; Dragging is already false here, so
             // that handler sends no Cancel.
             e.Pointer.Capture(null);
             host.Cursor = null;
             var at = e.GetPosition(picture);
-            if (grab == FormPictureGrab.Thing && Dragged)
+            if (grab == FormPictureGrab.Drag && Dragged)
             {
                 _ = EditPictureAsync(new FormPictureGesture(DragStart.X, DragStart.Y, at.X, at.Y, FormPictureGesturePhase.Drop));
                 return;
@@ -389,7 +390,7 @@ public sealed partial class FormWindow : UmbrellaWindow
             // middle button only pans.
             if (!Dragged && e.InitialPressMouseButton == MouseButton.Left)
             {
-                if (grab != FormPictureGrab.Nothing)
+                if (grab != FormPictureGrab.None)
                     _ = EditPictureAsync(new FormPictureGesture(at.X, at.Y, at.X, at.Y, FormPictureGesturePhase.Click));
                 ClickPicture(at);
             }
@@ -397,11 +398,11 @@ public sealed partial class FormWindow : UmbrellaWindow
         host.PointerCaptureLost += (_, _) =>
         {
             // Capture can be lost without a release, for example when the window loses focus.
-            if (Dragging && DragGrab == FormPictureGrab.Thing && Dragged)
+            if (Dragging && DragGrab == FormPictureGrab.Drag && Dragged)
                 // An interrupted drag must end the gesture the system has begun.
                 _ = EditPictureAsync(new FormPictureGesture(DragStart.X, DragStart.Y, DragStart.X, DragStart.Y, FormPictureGesturePhase.Cancel));
             Dragging = false;
-            DragGrab = FormPictureGrab.Nothing;
+            DragGrab = FormPictureGrab.None;
         };
         Closed += (_, _) => { HandOpen?.Dispose(); HandClosed?.Dispose(); };
         // Without a hint the bordered picture is returned as it is; with one, the hint is docked
@@ -797,13 +798,13 @@ public sealed partial class FormWindow : UmbrellaWindow
                 var field = items[i];
                 // An unlabelled action directly after another joins that line; any other field
                 // ends the line (buttons = null below).
-                if (field.Kind == FormFieldKind.Action && field.Label.Length == 0 && buttons is not null)
+                if (field.Kind == FormFieldKind.Button && field.Label.Length == 0 && buttons is not null)
                 {
                     buttons.Children.Add(ActionButton(field));
                     continue;
                 }
                 buttons = null;
-                if (field.Kind == FormFieldKind.Action && field.Label.Length == 0)
+                if (field.Kind == FormFieldKind.Button && field.Label.Length == 0)
                 {
                     // Unlabelled buttons in a row share one line.
                     buttons = new StackPanel
@@ -822,12 +823,12 @@ public sealed partial class FormWindow : UmbrellaWindow
                 // A checkbox that follows never joins a row from here: checkboxes are gathered
                 // into their own block.
                 var sameRow = i + 1 < items.Count && items[i + 1].SameRow
-                    && items[i + 1].Kind != FormFieldKind.Bool;
-                if (field.Kind == FormFieldKind.Bool && !sameRow)
+                    && items[i + 1].Kind != FormFieldKind.Check;
+                if (field.Kind == FormFieldKind.Check && !sameRow)
                 {
                     // Consecutive checkboxes form one block.
                     var cluster = new List<FormField> { field };
-                    while (i + 1 < items.Count && items[i + 1].Kind == FormFieldKind.Bool) cluster.Add(items[++i]);
+                    while (i + 1 < items.Count && items[i + 1].Kind == FormFieldKind.Check) cluster.Add(items[++i]);
                     // If any box in the block shares a row, the block uses a three-column grid;
                     // otherwise each box gets its own full row.
                     if (cluster.Any(member => member.SameRow)) FullWidth(rows, cluster);
@@ -890,7 +891,7 @@ public sealed partial class FormWindow : UmbrellaWindow
             var field = fields[i];
             Control control = i == 0 ? first : LabeledControl(field).Control;
             // A checkbox shows its own label and needs no label column.
-            if (i > 0 && field.Kind != FormFieldKind.Bool && field.Label.Length > 0)
+            if (i > 0 && field.Kind != FormFieldKind.Check && field.Label.Length > 0)
             {
                 grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto)
                 {
@@ -912,9 +913,9 @@ public sealed partial class FormWindow : UmbrellaWindow
                 control.Margin = new Thickness(12, 0, 0, 0);
             }
             var fixedWidth = !double.IsNaN(control.Width)
-                             || field.Kind is FormFieldKind.Number or FormFieldKind.Bool or FormFieldKind.Action;
+                             || field.Kind is FormFieldKind.Number or FormFieldKind.Check or FormFieldKind.Button;
             // A caption after the first cell keeps its own width instead of stretching.
-            fixedWidth = fixedWidth || i > 0 && field.Kind == FormFieldKind.Caption;
+            fixedWidth = fixedWidth || i > 0 && field.Kind == FormFieldKind.Info;
             fitsWidth |= !fixedWidth;
             grid.ColumnDefinitions.Add(new ColumnDefinition(fixedWidth ? GridLength.Auto : new GridLength(1, GridUnitType.Star)));
             control.VerticalAlignment = VerticalAlignment.Center;
@@ -978,7 +979,7 @@ public sealed partial class FormWindow : UmbrellaWindow
         var name = nameof(JalteTia) + first.Key;
         var (control, inline) = LabeledControl(first);
         // An unlabelled caption spans the whole row as plain text.
-        if (first.Kind == FormFieldKind.Caption && first.Label.Length == 0)
+        if (first.Kind == FormFieldKind.Info && first.Label.Length == 0)
         {
             grid.AddFull(control);
             return;
@@ -991,7 +992,7 @@ public sealed partial class FormWindow : UmbrellaWindow
             stack.Children.AddRange(notes);
             column = stack;
         }
-        if (first.Kind == FormFieldKind.Bool)
+        if (first.Kind == FormFieldKind.Check)
         {
             column.VerticalAlignment = VerticalAlignment.Center;
             control.HorizontalAlignment = HorizontalAlignment.Left;
@@ -1014,7 +1015,7 @@ public sealed partial class FormWindow : UmbrellaWindow
             control.HorizontalAlignment = HorizontalAlignment.Stretch;
             return;
         }
-        var lone = column != control && first.Kind is FormFieldKind.Number or FormFieldKind.Choice or FormFieldKind.Action;
+        var lone = column != control && first.Kind is FormFieldKind.Number or FormFieldKind.Choice or FormFieldKind.Button;
         if (lone) control.HorizontalAlignment = HorizontalAlignment.Left;
     }
 
@@ -1160,7 +1161,7 @@ public sealed partial class FormWindow : UmbrellaWindow
                 control = combo;
                 break;
             }
-            case FormFieldKind.Bool:
+            case FormFieldKind.Check:
             {
                 var check = new CheckBox
                 {
@@ -1175,7 +1176,7 @@ public sealed partial class FormWindow : UmbrellaWindow
                 control = check;
                 break;
             }
-            case FormFieldKind.Multi:
+            case FormFieldKind.MultiChoice:
             {
                 // Matching ignores case; the getter returns the option keys as given, joined by
                 // '\n', in option order.
@@ -1205,7 +1206,7 @@ public sealed partial class FormWindow : UmbrellaWindow
                 inline = true;
                 break;
             }
-            case FormFieldKind.Caption:
+            case FormFieldKind.Info:
             {
                 // A caption has no getter, so it never shows up in Values.
                 var caption = new SelectableTextBlock { Name = name, Text = field.Value, TextWrapping = TextWrapping.Wrap };
@@ -1215,7 +1216,7 @@ public sealed partial class FormWindow : UmbrellaWindow
                 if (field.Label.Length != 0) { caption.Classes.Add("notes"); inline = true; }
                 break;
             }
-            case FormFieldKind.Action:
+            case FormFieldKind.Button:
                 control = ActionButton(field);
                 break;
             default:
@@ -1329,11 +1330,11 @@ public sealed partial class FormWindow : UmbrellaWindow
         Fields =
         [
             new FormField { Key = "name", Label = "Name", Value = "Beispiel", Tab = "allgemein" },
-            new FormField { Key = "hinweis", Label = "Hinweis", Kind = FormFieldKind.Caption, Value = "Ein Beispielformular.", Tab = "allgemein" },
-            new FormField { Key = "filter", Label = "Filter", Kind = FormFieldKind.Bool, Value = "0", Tab = "erweitert", Section = "Erweitert" },
+            new FormField { Key = "hinweis", Label = "Hinweis", Kind = FormFieldKind.Info, Value = "Ein Beispielformular.", Tab = "allgemein" },
+            new FormField { Key = "filter", Label = "Filter", Kind = FormFieldKind.Check, Value = "0", Tab = "erweitert", Section = "Erweitert" },
             new FormField { Key = "winkel", Label = "Winkel", Kind = FormFieldKind.Number, Value = "1", Unit = "°", Minimum = 0.01, Maximum = 1000, Tab = "erweitert", Section = "Erweitert", EnabledBy = "filter=1" },
             new FormField { Key = "art", Label = "Art", Kind = FormFieldKind.Choice, Value = "gitter", Options = [new FormOption("gitter", "Gitter"), new FormOption("biegung", "Biegung")], Tab = "erweitert", Section = "Erweitert" },
-            new FormField { Key = "aufgaben", Label = "Aufgaben", Kind = FormFieldKind.Multi, Value = "erste", Options = [new FormOption("erste", "Erste"), new FormOption("zweite", "Zweite")], Tab = "allgemein" }
+            new FormField { Key = "aufgaben", Label = "Aufgaben", Kind = FormFieldKind.MultiChoice, Value = "erste", Options = [new FormOption("erste", "Erste"), new FormOption("zweite", "Zweite")], Tab = "allgemein" }
         ]
     };
 

@@ -199,7 +199,7 @@ public sealed class GeoTextStylesEditor : Grid
         private readonly NumericUpDown width;
         private readonly CheckBox bold;
         private readonly CheckBox italic;
-        private readonly global::JalteTia.App.Controls.WindowColorBox color;
+        private readonly global::JalteTia.App.Dialogs.WindowColorBox color;
         private readonly TextBlock sample;
 
         public Line(global::JalteTia.App.Dialogs.GeoTextStylesEditor owner, GeoTextKind kind, int row)

@@ -148,7 +148,7 @@ public sealed class GeographicLocationWindow : UmbrellaWindow
         Vector3d design = current?.DesignPoint ?? value.DefaultDesignPoint;
         // NorthAngle is stored in radians and shown in degrees, so π/2 is shown as 90. The Global
         // kind is selected only when a georeference exists and is Global.
-        dxBox.Text = Inv(design.X); dyBox.Text = Inv(design.Y); rotationBox.Text = Inv((current?.NorthAngle ?? 0) * 180 / Math.PI); coordType.SelectedIndex = current is not null && current.Kind == GeoCoordinateKind.Global ? 1 : 0; designUnits.SelectedItem = GeoFormat.TimeZone(current?.TimeZone ?? -3000);
+        dxBox.Text = Inv(design.X); dyBox.Text = Inv(design.Y); rotationBox.Text = Inv((current?.NorthAngle ?? 0) * 180 / Math.PI); coordType.SelectedIndex = current is not null && current.Kind == GeoCoordinateKind.Geographic ? 1 : 0; designUnits.SelectedItem = GeoFormat.TimeZone(current?.TimeZone ?? -3000);
         var georeference = current is not null && stored is not null ? DrawingGeoreference.Create(current) : null;
         if (georeference is not null)
         {
@@ -177,7 +177,7 @@ public sealed class GeographicLocationWindow : UmbrellaWindow
         double lat = 0, lon = 0;
         // Text that already reads as coordinates is used directly, and the geocoder is never
         // called.
-        if (GeoFormat.TryParseLatLong(text, ref lat, ref lon))
+        if (GeoFormat.TryParseLatLong(text, out lat, out lon))
         {
             // Direct coordinates jump the view without going through the geocoder.
             results.IsVisible = false; MarkAt(lat, lon, true); return;
@@ -244,7 +244,7 @@ public sealed class GeographicLocationWindow : UmbrellaWindow
         // Both boxes must parse before the marker moves. If both are filled but either one fails,
         // the marker stays put and a hint is shown. Empty boxes are ignored silently.
         if (updating) return;
-        if (GeoFormat.TryParseAngle(latBox.Text, northSouth: true, out double lat) && GeoFormat.TryParseAngle(lonBox.Text, northSouth: false, out double lon))
+        if (GeoFormat.TryParseAngle(latBox.Text, latitude: true, out double lat) && GeoFormat.TryParseAngle(lonBox.Text, latitude: false, out double lon))
         { MarkAt(lat, lon, true); searchMessage.Text = string.Empty; }
         else if (!string.IsNullOrWhiteSpace(latBox.Text) && !string.IsNullOrWhiteSpace(lonBox.Text))
             searchMessage.Text = "Latitude/longitude could not be read; use degrees, minutes and seconds such as 49:15:6.6 S.";
@@ -312,7 +312,7 @@ public sealed class GeographicLocationWindow : UmbrellaWindow
         if (!TryInv(dxBox.Text, out double design) || !TryInv(dyBox.Text, out double design2) || !TryInv(rotationBox.Text, out double angle) || !TryInv(altBox.Text, out double z))
         { error = "Design point and rotation are numbers; altitude must be a number."; return null; }
         int prototypeUnits = Names[Math.Max(insertionUnits.SelectedIndex, 0)];
-        GeoCoordinateKind kind = coordType.SelectedIndex == 1 ? GeoCoordinateKind.Global : GeoCoordinateKind.Local;
+        GeoCoordinateKind kind = coordType.SelectedIndex == 1 ? GeoCoordinateKind.Geographic : GeoCoordinateKind.LocalGrid;
         // With no marker, the location comes from the design point, read as a projected coordinate
         // in the chosen system. Design values are in insertion units, so they are scaled to meters
         // first. A unit with no meter factor counts as 1 m.
@@ -326,7 +326,7 @@ public sealed class GeographicLocationWindow : UmbrellaWindow
             // and the kind is forced to Global.
             if (coordinateSystem.IsGeographic || !ProjectSystem.LooksProjected(design * meters, design2 * meters) || !double.IsFinite(latitude) || !double.IsFinite(longitude) || Math.Abs(latitude) > 84)
             { error = "Locate has no target georeference. Enter a projected coordinate and source insertion units, or provide different latitude/longitude."; return null; }
-            map.Marker = (latitude, longitude); kind = GeoCoordinateKind.Global;
+            map.Marker = (latitude, longitude); kind = GeoCoordinateKind.Geographic;
         }
         var (lat, lon) = map.Marker.Value;
         // -3000 is the same fallback time zone code that ApplyInput uses when nothing is stored.

@@ -21,7 +21,7 @@ public sealed class MatchPropWindow : Controls.UmbrellaWindow
     private const MatchProperties SupportedFlags =
         MatchProperties.Color | MatchProperties.Layer | MatchProperties.LineType | MatchProperties.LineTypeScale |
         MatchProperties.LineWeight | MatchProperties.Text | MatchProperties.Dimension | MatchProperties.Hatch |
-        MatchProperties.Multileader | MatchProperties.Table;
+        MatchProperties.MultiLeader | MatchProperties.Table;
 
     public static readonly (MatchProperties Flag, string Label)[] BasicItems =
     [
@@ -40,7 +40,7 @@ public sealed class MatchPropWindow : Controls.UmbrellaWindow
         (MatchProperties.Text, cpk.iqh.YO()),
         (MatchProperties.Dimension, cpk.iqh.vE()),
         (MatchProperties.Hatch, cpk.iqh.Bjo()),
-        (MatchProperties.Multileader, cpk.iqh.BJx()),
+        (MatchProperties.MultiLeader, cpk.iqh.BJx()),
         (MatchProperties.Table, cpk.iqh.bZT()),
         (MatchProperties.TableStyle, cpk.iqh.aiu()),
         (MatchProperties.TextStyle, cpk.iqh.Co()),

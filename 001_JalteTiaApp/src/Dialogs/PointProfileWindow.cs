@@ -117,7 +117,7 @@ public sealed class PointProfileWindow : UmbrellaWindow
                 new TextBlock
                 {
                     Classes = { "Hint" },
-                    Text = Texts.PointProfileHint + string.Join(", ", PointFields.All.Select(f => f.Symbol)) + Texts.Period,
+                    Text = Texts.PointProfileHint + string.Join(", ", PointFields.All.Select(f => f.Key)) + Texts.Period,
                     TextWrapping = TextWrapping.Wrap
                 },
                 PageSetupWindow.Section(Texts.PointSystemDefault),

@@ -39,7 +39,7 @@ public sealed partial class TooltipAppearanceWindow : DynamicInputDialog
         barSize.Text = size.ToString(CultureInfo.InvariantCulture);
         barTransparency.Text = transparency.ToString(CultureInfo.InvariantCulture) + "%";
 
-        float factor = JalteTia.App.Controls.CadCanvas.ScaleOf(size);
+        float factor = JalteTia.App.Controls.CadCanvas.TooltipSizeFactor(size);
         // Base font 12 and padding 5 by 3 are scaled by the same factor, so the sample keeps its
         // proportions.
         previewText.FontSize = 12 * factor;

@@ -30,7 +30,7 @@ public sealed class UpdateWindow : UmbrellaWindow
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
-        HelpCommand = new RelayCommand(HelpPage.Show);
+        HelpSection = "Updates.md";
         foreach (var text in new[] { _mode, _last, _note }) text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("UmbrellaTextBrush"));
         // Long release notes scroll inside a 220-pixel box instead of growing the height-sized
         // window.

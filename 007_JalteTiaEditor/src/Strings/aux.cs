@@ -1562,18 +1562,23 @@ namespace JalteTia.Editor.Commands
 		MultiLeader = 0x8000,
 		ShadowDisplay = 0x10000,
 		CenterObject = 0x20000,
+		TableStyle = 0x40000,
+		TextStyle = 0x80000,
+		Dimstyle = 0x100000,
+		MlRoundSpace = 0x200000,
+		VisualStyle = 0x400000,
 		/// <summary>
 		/// The value 0xff is exactly the eight single bits Color (1) through PlotStyle (0x80):
 		/// 1+2+4+8+0x10+0x20+0x40+0x80 = 0xff.
 		/// </summary>
 		Basic = 0xff,
 		/// <summary>
-		/// Special is every bit from 0x100 to 0x20000, so it has no bits in common with Basic.
+		/// Special is every bit from 0x100 to 0x400000, so it has no bits in common with Basic.
 		/// </summary>
-		Special = Dimension | Text | Hatch | Polyline | Viewport | Table | Material | MultiLeader | ShadowDisplay | CenterObject,
+		Special = Dimension | Text | Hatch | Polyline | Viewport | Table | Material | MultiLeader | ShadowDisplay | CenterObject | TableStyle | TextStyle | Dimstyle | MlRoundSpace | VisualStyle,
 		/// <summary>
-		/// All is the union of Basic and Special, which is 0x3ffff. A new single-bit property above
-		/// 0x20000 must also be added to Special for All to include it.
+		/// All is the union of Basic and Special, which is 0x7fffff. A new single-bit property above
+		/// 0x400000 must also be added to Special for All to include it.
 		/// </summary>
 		All = Basic | Special,
 		/// <summary>
