@@ -18,7 +18,7 @@ namespace JalteTia.App.Dialogs;
 /// The window drives a scan and asks the application for two things: zooming to
 /// an entity and making a replacement.
 /// </summary>
-public sealed class SpellCheckWindow : UmbrellaWindow
+public sealed partial class SpellCheckWindow : UmbrellaWindow
 {
     private readonly SpellChecker checker;
     private readonly Func<int, List<SpellingIssue>> scan;
