@@ -34,7 +34,7 @@ public sealed partial class ImageTraceWindow : UmbrellaWindow
     /// <summary>The trace kinds in the order of the list's rows.</summary>
     private static readonly TraceKind[] Lister =
     [
-        TraceKind.DarkLine, TraceKind.LightLine, TraceKind.DarkRegion, TraceKind.LightRegion,
+        TraceKind.Vegetation, TraceKind.Soil, TraceKind.Water, TraceKind.Color,
     ];
 
     private readonly TracePreview Prévisualiser;
