@@ -122,7 +122,7 @@ public sealed partial class ImageTraceWindow : UmbrellaWindow
     /// <summary>Adds a sample at the picked image point, inside or outside the area.</summary>
     internal void Échantillonner(double abscisse, double ordonnée, bool trait)
     {
-        Session.Échantillonner(abscisse, ordonnée, trait);
+        Session.AddSample(abscisse, ordonnée, trait);
         Demander();
     }
 
@@ -267,7 +267,7 @@ public sealed partial class ImageTraceWindow : UmbrellaWindow
 
     private void OnRecaptureClick(object? sender, RoutedEventArgs e)
     {
-        Session.Recapture();
+        Session.ClearSamples();
         Demander();
     }
 

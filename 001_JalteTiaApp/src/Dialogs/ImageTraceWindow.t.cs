@@ -26,7 +26,7 @@ public sealed partial class ImageTraceWindow
         Réssumé.Text = Projection;
         try
         {
-            TraceResult résultat = await Session.Projeter(sceau.Token);
+            TraceResult résultat = await Session.TraceAsync(sceau.Token);
             // A newer change has bumped Sequence; its own trace will write the summary, so this
             // result is dropped.
             if (source != Sequence) return;
