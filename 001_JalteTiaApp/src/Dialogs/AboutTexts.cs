@@ -24,6 +24,13 @@ namespace JalteTia.App.Controls
         public const string FontBodySizeKey = "Uc.FontSize";
     }
 
+    /// <summary>Theme brush keys (Styles/Tokens.axaml) of a framed preview box.</summary>
+    internal static class TkTokens
+    {
+        public const string StrokeDefault = "Uc.BorderBrush";
+        public const string SurfaceHigh = "Uc.FieldBrush";
+    }
+
     /// <summary>Style classes App.axaml defines for the dialogs.</summary>
     internal static class ClassNames
     {

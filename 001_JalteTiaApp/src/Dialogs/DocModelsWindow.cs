@@ -146,7 +146,7 @@ public sealed class DocModelsWindow : UmbrellaWindow
             },
         };
 
-        var footer = new DialogFooter("Abrir textos", "Fechar", okWidth: 88, hideCancel: false);
+        var footer = new DialogFooter("Abrir textos", "Fechar", buttonWidth: 88, showCancel: true);
         footer.Ok.Name = "DOCS-CLOSE";
         footer.Ok.Click += (_, _) => Close(true);
         var texts = new Button
@@ -263,7 +263,7 @@ public sealed class DocModelsWindow : UmbrellaWindow
     {
         // The native level cannot be edited, and the project level cannot be edited without a
         // project folder; both cases return silently.
-        if (level == DocModelLevel.Nativo || !AllowsLevel(level)) return;
+        if (level == DocModelLevel.Factory || !AllowsLevel(level)) return;
         // A level with no file of its own starts from a copy of the level in use, so editing an
         // empty level begins from the template that currently applies.
         var source = DocModels.Exists(level, _kind, _drawingPath) ? level : InUse;
@@ -314,7 +314,7 @@ public sealed class DocModelsWindow : UmbrellaWindow
     {
         // The same rule as editing: importing into the native level, or into the project level
         // with no project folder, is refused before anything is inspected.
-        if (level == DocModelLevel.Nativo || !AllowsLevel(level)) return false;
+        if (level == DocModelLevel.Factory || !AllowsLevel(level)) return false;
         var (inspect, bytes) = DocModels.Inspect(_kind, path);
         // An import has no edit path, so Poll ignores it and "Abrir no Word novamente" never shows
         // for it.
@@ -391,7 +391,7 @@ public sealed class DocModelsWindow : UmbrellaWindow
 
     /// <summary>O nivel do projeto so vale quando ha a pasta do projeto.</summary>
     private bool AllowsLevel(DocModelLevel level)
-        => level != DocModelLevel.Projeto || DocModels.ProjectFolder(_drawingPath) is not null;
+        => level != DocModelLevel.Project || DocModels.ProjectFolder(_drawingPath) is not null;
 
     private static Task DefaultOpenInWord(string path)
     {
@@ -516,7 +516,7 @@ public sealed class DocModelsWindow : UmbrellaWindow
             var buttons = new WrapPanel { Children = { _use } };
             // The native level gets only "Usar" and "Exportar"; the other buttons stay null, so
             // Reset uses null-conditional calls.
-            if (level != DocModelLevel.Nativo)
+            if (level != DocModelLevel.Factory)
             {
                 _edit = new Button { Name = "DOCS-EDIT-" + tag, Content = "Editar no Word" };
                 _edit.Click += async (_, _) => await owner.EditInWordAsync(level);
@@ -550,9 +550,9 @@ public sealed class DocModelsWindow : UmbrellaWindow
             var allowed = _owner.AllowsLevel(_level);
             // Priority order: the active level, then the native level, then a project level with
             // no folder, then whether the level has its own file.
-            _detail.Text = active ? "Escolhido" : _level == DocModelLevel.Nativo ? "Usa os assets próprios" : !allowed
+            _detail.Text = active ? "Escolhido" : _level == DocModelLevel.Factory ? "Usa os assets próprios" : !allowed
                     ? "Somente com a pasta do projeto"
-                : available ? _level == DocModelLevel.Alternativo ? "Arquivo próprio" : "Salvo na pasta do projeto" : "Cai no da lista principal";
+                : available ? _level == DocModelLevel.Company ? "Arquivo próprio" : "Salvo na pasta do projeto" : "Cai no da lista principal";
             // "Usar" stays disabled on the active level and on levels without a file, the same
             // rule UseLevel checks.
             _use.IsEnabled = available && !active;

@@ -155,17 +155,17 @@ public sealed class LotsPanelWindow : UmbrellaWindow
     public static List<LotPanelRow> Rows(Document document) =>
         LotLabeling.Labeled(document)
             .Select(t => new LotPanelRow(
-                t.Polyline,
-                t.Label.Quadra ?? string.Empty,
-                t.Label.Number,
-                t.Label.Area.ToString("0.##", PtPt),
-                t.Label.Perimeter.ToString("0.##", PtPt),
+                t.Lot,
+                t.Record.Quadra ?? string.Empty,
+                t.Record.Number,
+                t.Record.Area.ToString("0.##", PtPt),
+                t.Record.Perimeter.ToString("0.##", PtPt),
                 string.Join(" / ",
-                    t.Label.Sides.Where(s => !string.IsNullOrEmpty(s.Neighbor))
+                    t.Record.Sides.Where(s => !string.IsNullOrEmpty(s.Neighbor))
                         .Select(s => $"{s.Name} {s.Neighbor}")),
-                LotRecord.ClassName(t.Label.Class),
-                Critical: t.Label.Class == LotClass.B,
-                string.Join(" / ", t.Label.Reasons)))
+                LotRecord.ClassName(t.Record.Class),
+                Critical: t.Record.Class == LotClass.Critical,
+                string.Join(" / ", t.Record.Reasons)))
             .OrderBy(r => r.Quadra, StringComparer.OrdinalIgnoreCase)
             .ThenBy(r => int.TryParse(r.Number, System.Globalization.NumberStyles.None,
                 System.Globalization.CultureInfo.InvariantCulture, out int n) ? n : int.MaxValue)

@@ -75,9 +75,9 @@ public sealed class RenumberVerticesWindow : UmbrellaWindow
         // model's SepField, not the initial string.
         separatorCheck.IsChecked = initial.Separator.Length > 0;
         digitsBox.Value = initial.Digits;
-        boundaryStart.Value = Start(initial, SigefVertexType.Boundary);
-        inholeStart.Value = Start(initial, SigefVertexType.Inhole);
-        islandStart.Value = Start(initial, SigefVertexType.Island);
+        boundaryStart.Value = Start(initial, SigefVertexType.Monument);
+        inholeStart.Value = Start(initial, SigefVertexType.Point);
+        islandStart.Value = Start(initial, SigefVertexType.Virtual);
         continueCheck.IsChecked = initial.ContinueFromMax;
 
         // Handlers are attached after the initial values are set, so filling the controls does not
@@ -205,9 +205,9 @@ public sealed class RenumberVerticesWindow : UmbrellaWindow
         Digits = Digits,
         Start = new Dictionary<SigefVertexType, int>
         {
-            [SigefVertexType.Boundary] = (int)(boundaryStart.Value ?? SigefCatalog.PresetStarts[SigefVertexType.Boundary]),
-            [SigefVertexType.Inhole] = (int)(inholeStart.Value ?? SigefCatalog.PresetStarts[SigefVertexType.Inhole]),
-            [SigefVertexType.Island] = (int)(islandStart.Value ?? SigefCatalog.PresetStarts[SigefVertexType.Island]),
+            [SigefVertexType.Monument] = (int)(boundaryStart.Value ?? SigefCatalog.PresetStarts[SigefVertexType.Monument]),
+            [SigefVertexType.Point] = (int)(inholeStart.Value ?? SigefCatalog.PresetStarts[SigefVertexType.Point]),
+            [SigefVertexType.Virtual] = (int)(islandStart.Value ?? SigefCatalog.PresetStarts[SigefVertexType.Virtual]),
         },
         ContinueFromMax = ContinueFromMax,
         ActiveGlebaOnly = ActiveGlebaOnly,

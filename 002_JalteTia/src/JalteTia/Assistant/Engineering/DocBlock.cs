@@ -133,7 +133,12 @@ public enum DocKind
     ArMinuta,
     ArPrefacio,
     ArEpiloRodape,
-    ArMemorialUnificado
+    ArMemorialUnificado,
+
+    // The documents the models window (DocModelsWindow) lists.
+    Lda,
+    Ldpa,
+    Criterios
 }
 
 /// <summary>
