@@ -67,7 +67,7 @@ namespace JalteTia.App.Dialogs
                 AddCell(Cell(match.Hit.PropertyName), i + 1, 3, grid);
             }
 
-            var footer = new DialogFooter(cpk.iqh.nz(), cpk.iqh.qM(), 88, showOk: true);
+            var footer = new DialogFooter(cpk.iqh.nz(), cpk.iqh.qM(), 88, true);
             footer.Ok.Content = cpk.iqh.bFG();
             footer.Ok.Name = cpk.iqh.bFg();
             footer.Cancel.Name = cpk.iqh.bFH();

@@ -249,8 +249,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         // "apply". Both buttons go to Confirm.
         bool planner = purpose == Purpose.AutoFill;
         var modal = planner
-            ? new DialogFooter(UiText.UseOnDrawing, UiText.Cancel, primaryWidth: 116, addSpacer: true)
-            : new DialogFooter(UiText.Apply, UiText.Cancel, primaryWidth: 116, addSpacer: true);
+            ? new DialogFooter(UiText.UseOnDrawing, UiText.Cancel, 116, true)
+            : new DialogFooter(UiText.Apply, UiText.Cancel, 116, true);
         modal.Ok.Click += Confirm;
         modal.Cancel.Click += CancelClicked;
         var repor = new Button { Name = "ButtonRepor", Content = UiText.Restore };

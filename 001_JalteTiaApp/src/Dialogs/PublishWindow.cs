@@ -137,11 +137,11 @@ public sealed class PublishWindow : UmbrellaWindow
         var body = new Avalonia.Controls.StackPanel { Margin = new Avalonia.Thickness(16), Spacing = 6 };
         body.Children.Add(PageSetupWindow.a(Strings.PublishPlan));
         body.Children.Add(columns);
-        body.Children.Add(PageSetupWindow.A(Strings.PublishPageSetup, [_pageSetups]));
+        body.Children.Add(PageSetupWindow.Row(Strings.PublishPageSetup, [_pageSetups]));
         body.Children.Add(preview);
         body.Children.Add(PageSetupWindow.a(Strings.PublishSheetTip));
-        body.Children.Add(PageSetupWindow.A(string.Empty, [_multiPage]));
-        body.Children.Add(PageSetupWindow.A(Strings.PublishPath, [_output, browse]));
+        body.Children.Add(PageSetupWindow.Row(string.Empty, [_multiPage]));
+        body.Children.Add(PageSetupWindow.Row(Strings.PublishPath, [_output, browse]));
         body.Children.Add(_progress);
         body.Children.Add(_log);
         var footer = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8 };

@@ -121,7 +121,7 @@ public sealed class ReurbNoticesWindow : UmbrellaWindow
         body.Children.Add(rightPanel);
         Grid.SetColumn(rightPanel, 1);
 
-        Footer = new DialogFooter("Salvar acompanhamento", "Fechar", okWidth: 88, separator: true);
+        Footer = new DialogFooter("Salvar acompanhamento", "Fechar", 88, true);
         Footer.Ok.Name = TestPelrimex.ReurbNoticesSave; Footer.Cancel.Name = TestPelrimex.ReurbNoticesCancel;
         var report = new Button { Name = TestPelrimex.ReurbNoticesReport, Content = "Relatório" };
         ToolTip.SetTip(report, "Gerar o relatório consolidado (Excel) do acompanhamento de todos os confrontantes.");
