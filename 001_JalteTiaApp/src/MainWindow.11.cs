@@ -37,14 +37,14 @@ public partial class MainWindow
     {
         // Both the drawing's geo settings and a computed reference are needed. Either one alone is
         // not enough to place tiles.
-        if (_document?.Settings.Geo is not { } geo || _geoReference is not { } reference)
+        if (fva?.Settings.Geo is not { } geo || _geoReference is not { } reference)
         {
             whyNot = JalteTia.Assistant.Memory.Language.Noun("MAP_NO_GEOREFERENCE");
             return null;
         }
 
         // Images placed in the drawing need no network.
-        var onDisk = new JalteTia.Assistant.Engineering.Imagery.OrthoImagery(_document);
+        var onDisk = new JalteTia.Assistant.Engineering.Imagery.OrthoImagery(fva);
         // Online imagery is offered when either a tile source or a maps key exists. A preferred
         // kind of None falls back to satellite tiles.
         var online = _geoTileSource is null && GoogleMapsKey is null ? null
@@ -121,7 +121,7 @@ public partial class MainWindow
         palette.OpenManager = () => ShowLayerManager();
         palette.MakeObjectLayerCurrent = () => SetCurrentObjectLayer();
         palette.Report = WriteLine;
-        palette.ShowList = _options.ShowLayerList;
+        palette.ShowList = fYI.ShowLayerList;
         palette.ShowListChanged = StoreLayerListVisibility;
     }
 
@@ -198,9 +198,9 @@ public partial class MainWindow
     private void OnDocumentLayersChanged(object? sender, EventArgs e)
     {
         // Events from a drawing that is no longer the open one are ignored.
-        if (sender != _document)
+        if (sender != fva)
             return;
-        AttachLayerWatches(_document);
+        AttachLayerWatches(fva);
         LayerList.Reload();
         _layerManager?.Reload();
         RefreshJogCommands();
@@ -223,14 +223,14 @@ public partial class MainWindow
     /// </summary>
     private void SyncCurrentLayerSelection()
     {
-        if (_document is null)
+        if (fva is null)
             return;
         // A count mismatch is the cheap sign that the layer table changed without a LayersChanged
         // event reaching this window.
-        if (_document.Layers.Count != _watchedLayers.Count)
+        if (fva.Layers.Count != _watchedLayers.Count)
         {
             // A command added or removed a layer behind the panels' back.
-            OnDocumentLayersChanged(_document, EventArgs.Empty);
+            OnDocumentLayersChanged(fva, EventArgs.Empty);
             // The full reload already refreshes the list, the manager and the jog commands, so
             // nothing more is needed here.
             return;
@@ -270,10 +270,10 @@ public partial class MainWindow
     {
         // Every case-insensitive match is removed before any add. Showing a name twice therefore
         // still leaves a single entry, and hiding it removes all its spellings.
-        _options.MyProperties.RemoveAll(have =>
+        fYI.MyProperties.RemoveAll(have =>
             string.Equals(have, name, StringComparison.OrdinalIgnoreCase));
         if (shown)
-            _options.MyProperties.Add(name);
+            fYI.MyProperties.Add(name);
         // Store the list and redraw the panel.
         SaveSettingsDeferred();
         RefreshPropertiesPanel();
@@ -296,12 +296,12 @@ public partial class MainWindow
     /// <summary>Tracks layout/viewport switches made in the drawing.</summary>
     private void OnDocumentActiveChanged(object? sender, EventArgs e)
     {
-        if (sender != _document || _document is null)
+        if (sender != fva || fva is null)
             return;
         _layerManager?.RefreshItems();
         // When the drawing brought its own settings, the full rebuild replaces the layout and
         // viewport sync below.
-        if (ReloadDocumentSettings(_document))
+        if (ReloadDocumentSettings(fva))
         {
             // The drawing's own settings arrived with it: rebuild everything under them.
             RefreshAfterSettingsReload();
@@ -315,11 +315,11 @@ public partial class MainWindow
             return;
         // The layout is matched first, so the viewport check below compares against the frame of
         // the right layout.
-        if (_document.ActiveLayout != Canvas.Layout?.Layout)
-            ApplyActiveLayout(_document.ActiveLayout, raiseCommand: false, enterSavedViewport: false);
-        if (Canvas.Layout is { } lay && _document.ActiveViewport != lay.Active)
+        if (fva.ActiveLayout != Canvas.Layout?.Layout)
+            ApplyActiveLayout(fva.ActiveLayout, raiseCommand: false, enterSavedViewport: false);
+        if (Canvas.Layout is { } lay && fva.ActiveViewport != lay.Active)
         {
-            if (_document.ActiveViewport is { } vp)
+            if (fva.ActiveViewport is { } vp)
                 EnterViewport(vp, raiseCommand: false);
             else
                 LeavePaperSpace(raiseCommand: false);
@@ -335,7 +335,7 @@ public partial class MainWindow
     /// </summary>
     private void ApplyActiveLayout(Layout layout, bool raiseCommand, bool enterSavedViewport = true)
     {
-        var doc = _document;
+        var doc = fva;
         if (doc is null)
             return;
         var frame = Canvas.Layout;
@@ -358,7 +358,7 @@ public partial class MainWindow
 
         if (raiseCommand)
             // Anything mid-drag belongs to the layout it was started on.
-            _processor.Cancel();
+            fVW.Cancel();
         LeaveCurrentLayoutVisit(frame?.Layout, layout);
 
         // try/finally keeps the suppression counter balanced even if building the layout throws.
@@ -409,7 +409,7 @@ public partial class MainWindow
         rebuilt.Paper = DisplayListBuilder(false).Build(doc, layout.Block);
         // The viewport line-type lists are created once and shared by every layout. They render
         // under the canvas's lock.
-        rebuilt.LineTypeLists = _viewLineTypeLists ??= new JalteTia.Rendering.ViewportLineTypeLists(_textEngine, JalteTia.Assistant.Engineering.GeoPerimeter.ViewColor)
+        rebuilt.LineTypeLists = _viewLineTypeLists ??= new JalteTia.Rendering.ViewportLineTypeLists(fVX, JalteTia.Assistant.Engineering.GeoPerimeter.ViewColor)
         {
             SyncRoot = Canvas.RenderLock,
         };
@@ -442,7 +442,7 @@ public partial class MainWindow
     private bool EnterViewport(PaperViewport? viewport, bool raiseCommand)
     {
         var frame = Canvas.Layout;
-        if (frame is null || _document is null)
+        if (frame is null || fva is null)
         {
             WriteLine(Language.Noun("ERROR_NO_PAPER_SPACE_FOR_VIEWPORTS"));
             return false;
@@ -465,12 +465,12 @@ public partial class MainWindow
         if (frame.Active is null)
             frame.PaperView = Canvas.Viewport.Snapshot();
         if (raiseCommand)
-            _processor.Cancel();
+            fVW.Cancel();
         _suppressActiveSync++;
         try
         {
             frame.Active = viewport;
-            _document.SetActiveViewport(viewport);
+            fva.SetActiveViewport(viewport);
             // The display list is derived for this viewport from the paper viewport at the current
             // canvas size, then snapshotted before it is swapped in.
             var derived = LayoutFrame.Derive(LayoutViewport(frame), viewport).Snapshot();
@@ -491,7 +491,7 @@ public partial class MainWindow
 
     private bool LeavePaperSpace(bool raiseCommand)
     {
-        if (Canvas.Layout is not { } frame || _document is null)
+        if (Canvas.Layout is not { } frame || fva is null)
         {
             WriteLine(Language.Noun("ERROR_NO_PAPER_SPACE_FOR_VIEWPORTS"));
             return false;
@@ -502,12 +502,12 @@ public partial class MainWindow
             return false;
         }
         if (raiseCommand)
-            _processor.Cancel();
+            fVW.Cancel();
         _suppressActiveSync++;
         try
         {
             frame.Active = null;
-            _document.SetActiveViewport(null);
+            fva.SetActiveViewport(null);
             SwapDisplayLists(() => Canvas.DisplayList = frame.Paper);
         }
         finally { _suppressActiveSync--; }

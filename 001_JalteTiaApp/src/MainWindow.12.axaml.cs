@@ -36,7 +36,7 @@ public partial class MainWindow
                     new("Falta", mark.Kind == ReurbLabels.Front ? ReurbLabels.DataFront : ReurbLabels.Side),
                 });
         }
-        var document = _document;
+        var document = fva;
         if (document == null)
         {
             return null;
@@ -162,13 +162,13 @@ public partial class MainWindow
 
     internal void MigrateStreets()
     {
-        var document = _document;
+        var document = fva;
         // Read-only documents are not reorganized, since the migration writes to the document.
         if (document == null || document.ReadOnlyReason != null)
         {
             return;
         }
-        var measurer = _editor?.TextMeasurer;
+        var measurer = fvB?.TextMeasurer;
         if (measurer == null)
         {
             return;
@@ -200,7 +200,7 @@ public partial class MainWindow
 
     internal void ToggleMissing(bool? show = null)
     {
-        var document = _document;
+        var document = fva;
         if (document == null)
         {
             return;
@@ -211,7 +211,7 @@ public partial class MainWindow
             WriteLine("Nenhum núcleo definido.");
             return;
         }
-        WriteLine(ReurbMissingCommand.Toggle(document, show, _editor?.TextMeasurer));
+        WriteLine(ReurbMissingCommand.Toggle(document, show, fvB?.TextMeasurer));
         // The selection is cleared, since toggling may add or remove mark entities.
         CanvasView.SetSelection(Array.Empty<Entity>());
         ScheduleReurbRefresh();
@@ -219,7 +219,7 @@ public partial class MainWindow
 
     internal void MarkMissing(bool markers, ulong handle, int side, Vector3d from, Vector3d to)
     {
-        var document = _document;
+        var document = fva;
         if (document == null)
         {
             return;
@@ -228,7 +228,7 @@ public partial class MainWindow
         // something to find and blink.
         if (!ReurbMissing.Visible(document) || !ReurbMissing.Marks(document).Any())
         {
-            ReurbMissing.SetVisible(document, true, _editor?.TextMeasurer);
+            ReurbMissing.SetVisible(document, true, fvB?.TextMeasurer);
         }
         // The zoom runs before the lookup, so the view still moves to the side even when no marks
         // match.
@@ -242,7 +242,7 @@ public partial class MainWindow
         var shown = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(220) };
         shown.Tick += (_, _) =>
         {
-            var doc = _document;
+            var doc = fva;
             // Each tick advances picked, so after found.Count * 3 ticks (three passes over the
             // marks) the timer stops and every mark is highlighted again. For example, 2 marks
             // blink for 6 ticks, about 1.3 seconds at 220 ms each. The timer also stops if the
@@ -300,7 +300,7 @@ public partial class MainWindow
 
     internal void OnReurbAction(ReurbNode node, string action)
     {
-        var document = _document;
+        var document = fva;
         if (document == null)
         {
             return;
@@ -380,9 +380,9 @@ public partial class MainWindow
         }
         // Any running command is cancelled before the action is submitted, so the action is not
         // read as input to that command.
-        if (_processor.IsCommandActive)
+        if (fVW.IsCommandActive)
         {
-            _processor.Cancel();
+            fVW.Cancel();
         }
         if (entity != null)
         {
@@ -390,8 +390,8 @@ public partial class MainWindow
         }
         // Any action not handled above is sent to the command processor as a typed command, with
         // the node's entity preselected when one was found.
-        _processor.SubmitSequence(new[] { action });
-        CommandInput.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
+        fVW.SubmitSequence(new[] { action });
+        GBO.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
     }
 
     internal Func<RenumberQuadraWindow, Task<bool>>? RenumberQuadraDialogOverride { get; set; }
@@ -405,7 +405,7 @@ public partial class MainWindow
         }
         if (action == "reurb.frentes")
         {
-            var document = _document;
+            var document = fva;
             if (document != null)
             {
                 var visible = ReurbOps.SetFrontMarksVisible(document, null);

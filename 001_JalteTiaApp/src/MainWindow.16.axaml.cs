@@ -58,7 +58,7 @@ public partial class MainWindow
         menu.Opening += (_, _) =>
         {
             // Without a document the check falls on depth 0.
-            int level = _document?.Settings.SaveDepth ?? 0;
+            int level = fva?.Settings.SaveDepth ?? 0;
             foreach (var item in menu.Items.OfType<MenuItem>())
                 item.IsChecked = (int)item.Tag! == level;
         };
@@ -70,7 +70,7 @@ public partial class MainWindow
     {
         var menu = new ContextMenu { Name = UiText.UnitsMenuName };
         // Without a document 2 is shown as the current units, and every unit item is disabled.
-        int current = _document?.Settings.LinearUnits ?? 2;
+        int current = fva?.Settings.LinearUnits ?? 2;
         foreach (var (units, label) in _unitOptions)
         {
             var item = new MenuItem
@@ -79,7 +79,7 @@ public partial class MainWindow
                 Header = label,
                 ToggleType = MenuItemToggleType.CheckBox,
                 IsChecked = units == current,
-                IsEnabled = _document != null
+                IsEnabled = fva != null
             };
             item.Click += (_, _) => SetLinearUnits(units);
             menu.Items.Add(item);
@@ -138,7 +138,7 @@ public partial class MainWindow
 
     private void OnIsolateMenu(object? sender, RoutedEventArgs e)
     {
-        var document = _document;
+        var document = fva;
         if (document != null)
         {
             var hidden = document.IsolationHidden;
@@ -232,7 +232,7 @@ public partial class MainWindow
         }
         // Any running command is cancelled before the switch so it does not act on the document
         // being parked.
-        _commands.Cancel();
+        fVW.Cancel();
         ParkActiveDrawing();
         var list = tab.ParkedList;
         // The list is cleared from the tab before it goes back into the view. The view then owns
@@ -427,9 +427,9 @@ public partial class MainWindow
         menu.Open(DrawingsButton);
     }
 
-    public IReadOnlyList<string> RecentFiles => [.. (_settings.RecentFiles ?? new List<string>()).Take(RecentFilesLimit)];
+    public IReadOnlyList<string> RecentFiles => [.. (fVw.RecentFiles ?? new List<string>()).Take(RecentFilesLimit)];
 
-    private int RecentFilesLimit => Math.Clamp(_options.RecentFiles, 1, MaxRecentFiles);
+    private int RecentFilesLimit => Math.Clamp(fYI.RecentFiles, 1, MaxRecentFiles);
 
     private void AddRecentFile(string path)
     {
@@ -437,23 +437,23 @@ public partial class MainWindow
         // The path is made absolute and any case-insensitive duplicate is removed before it moves
         // to the front. The stored list is capped at MaxRecentFiles, while RecentFiles shows at
         // most the configured clamped limit.
-        var recent = (_settings.RecentFiles ?? new List<string>())
+        var recent = (fVw.RecentFiles ?? new List<string>())
             .Where(p => !string.Equals(p, full, StringComparison.OrdinalIgnoreCase))
             .Prepend(full)
             .Take(MaxRecentFiles)
             .ToList();
-        _settings.RecentFiles = recent;
+        fVw.RecentFiles = recent;
         // If settings failed to load, the list is updated only in memory. The settings file is not
         // written.
-        if (_settings.LoadError != null)
+        if (fVw.LoadError != null)
             return;
         try
         {
-            JalteTiaSettings.SaveSection(_settings.WritablePath, UiText.RecentFilesSection, recent);
+            JalteTiaSettings.SaveSection(fVw.WritablePath, UiText.RecentFilesSection, recent);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
-            AppLog.Warn(UiText.RecentFilesSaveFailed + _settings.WritablePath + UiText.LogSeparator + ex.Message);
+            AppLog.Warn(UiText.RecentFilesSaveFailed + fVw.WritablePath + UiText.LogSeparator + ex.Message);
         }
         Defer(RefreshStartPage);
     }
@@ -469,7 +469,7 @@ public partial class MainWindow
         TerrainSurfaces.EnsureReactor();
         _input.FormDialog = ShowFormAsync;
         CadView.SelectionChanged += OnSelectionChanged;
-        _commands.ActiveCommandChanged += OnActiveCommandChanged;
+        fVW.ActiveCommandChanged += OnActiveCommandChanged;
     }
 
     internal FormWindow? OpenForm { get; private set; }
@@ -515,7 +515,7 @@ public partial class MainWindow
 
     private void UpdateSurfaceContext()
     {
-        Ribbon.SetContextual(UiText.SurfaceContextTab, !_commands.IsCommandActive && SelectedSurfaces().Count > 0, true);
+        Ribbon.SetContextual(UiText.SurfaceContextTab, !fVW.IsCommandActive && SelectedSurfaces().Count > 0, true);
     }
 
     internal void ActOnSurface(TerrainSurface surface, IReadOnlyList<string> actions)
@@ -535,10 +535,10 @@ public partial class MainWindow
         }
         // An active command is cancelled and the surface is selected before the sequence is
         // submitted, so the sequence starts fresh with that surface as its selection.
-        if (_commands.IsCommandActive)
-            _commands.Cancel();
+        if (fVW.IsCommandActive)
+            fVW.Cancel();
         CadView.SetSelection([surface.Insert]);
-        _commands.SubmitSequence(actions);
+        fVW.SubmitSequence(actions);
         CommandLine.Focus();
     }
 

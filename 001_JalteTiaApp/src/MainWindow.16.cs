@@ -189,7 +189,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         // Thumbnails sit beside the writable profile file. Without a directory for it, they fall
         // back under the application base directory.
-        string baseDir = Path.GetDirectoryName(_profile.WritablePath) ?? AppContext.BaseDirectory;
+        string baseDir = Path.GetDirectoryName(fVw.WritablePath) ?? AppContext.BaseDirectory;
         // Upper-casing the full path before hashing makes paths that differ only in case or
         // relative form share one cache file. Only the first 16 hex characters of the SHA-1 are
         // kept, which is 64 bits, so a filename looks like "3FA2…".png.
@@ -256,7 +256,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         // No thumbnail is cached while the profile failed to load, because the cache directory
         // comes from that profile.
-        if (list is null || path == null || _profile.LoadError != null) return;
+        if (list is null || path == null || fVw.LoadError != null) return;
         try { RenderAndCacheThumbnail(list, ThumbnailPath(path)); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         { AppLog.Warn(L10n.Tr(Part106X.ex_Could) + path + L10n.Tr(Part106X.s__colon) + ex.Message); }
@@ -284,7 +284,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         // Store values win over the profile's copy. When layouts are not restored, the defaults
         // are used instead.
         var persisted = RestoreInterfaceLayout
-            ? JalteTia.App.Docking.InterfaceLayoutStore.LoadStatusBarHidden() ?? _profile.StatusBarHidden
+            ? JalteTia.App.Docking.InterfaceLayoutStore.LoadStatusBarHidden() ?? fVw.StatusBarHidden
             : null;
         var hidden = persisted ?? DefaultStatusBarHidden.ToList();
         foreach (var s in hidden)
@@ -376,7 +376,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         if (GAx is null) return;
         // With no document, units fall back to 2. The 3.5 is a sample distance, used only to show
         // the current unit format.
-        int units = _doc?.Settings.LinearUnits ?? 2;
+        int units = fva?.Settings.LinearUnits ?? 2;
         GAx.Text = UnitFormat.Distance(3.5, units, _unitPrecision, 0, false);
         GAv.Text = AnnotationScaleLabel;
         GAU.IsChecked = _projection == 1;
@@ -428,7 +428,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     // The document's annotation scale label; the fallback text when
     // there is no document or no scale.
     internal string AnnotationScaleLabel =>
-        _doc?.Settings.AnnotationScale ?? L10n.Tr(Part188X.s_Empty);
+        fva?.Settings.AnnotationScale ?? L10n.Tr(Part188X.s_Empty);
 
     // Set the project scale to the 1:N denominator and reconcile
     // every annotation to it. 0 and negatives are ignored.
@@ -436,7 +436,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         // Requires an open document and editor; without them, or for a non-positive denominator,
         // nothing changes or is reported.
-        if (_doc is not { } doc || _editor is not { } ed || denominator <= 0)
+        if (fva is not { } doc || fvB is not { } ed || denominator <= 0)
             return;
         ReportProjectScaleChange(ApplyProjectScale(doc, ed, denominator));
     }
@@ -488,7 +488,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         var m = new ContextMenu { Name = AutomationPelrimex.StatusNoteMenu };
 
-        int current = _doc?.Settings.Project.ScaleDenominator ?? 0;
+        int current = fva?.Settings.Project.ScaleDenominator ?? 0;
         // The current scale is appended so it still shows as checked even when it is neither
         // standard nor stored. Non-positive values, including 0 for no document, are filtered out.
         foreach (int n in ProjectScale.Standard.Concat(StoredCustomScales()).Append(current)
@@ -502,7 +502,7 @@ public partial class MainWindow : Window, Commands.ICadHost
                 Header = Part190T.ew + denominator.ToString(CultureInfo.InvariantCulture),
                 ToggleType = MenuItemToggleType.Radio,
                 IsChecked = denominator == current,
-                IsEnabled = _doc is not null,
+                IsEnabled = fva is not null,
             };
             one.Click += (_, _) => SetProjectScale(denominator);
             m.Items.Add(one);
@@ -568,8 +568,8 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         IReadOnlyList<Entity> sel = GaW.Selection;
         // Hiding also clears the remembered selection, so the next show repositions the pane.
-        if (_modeOrtho <= 0 || sel.Count == 0 || _commands.IsCommandActive
-            || _doc is null)
+        if (_modeOrtho <= 0 || sel.Count == 0 || fVW.IsCommandActive
+            || fva is null)
         {
             GBd.IsVisible = false;
             _quickEntities = null;
@@ -583,7 +583,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         // Once the user has closed or moved the pane for this selection, it is not reopened or
         // moved until the selection changes.
         if (sameSelection && _quickUserMoved) return;
-        var fields = PropertyPalette.QuickFields(_doc, entities, _editor)
+        var fields = PropertyPalette.QuickFields(fva, entities, fvB)
             .Select(f => new PropertyRow(f)).ToList();
         PropertyRow.Attach(fields, CreatePropertyCommitter(entities, false));
         // The flag keeps the programmatic ItemsSource and SelectedIndex changes from firing the

@@ -241,7 +241,7 @@ public partial class MainWindow : Window, ICadHost
         fYI.UpdateMode == cpk.iqh.BuF() ? ModoAtualizacao.Manual : ModoAtualizacao.Automatico;
 
     //  se o assistente ou o desenho ao vivo estao trabalhando
-    bool AssistantWorking => fVK?.IsBusy == true || fxh?.IsWorking == true;
+    bool AssistantWorking => _assistantChat?.IsBusy == true || fxh?.IsWorking == true;
 
     //  ativa as atualizacoes; fonte/pasta/instalacao so em teste
     internal void ActivateUpdates(IFonteAtualizacao? fonte = null, string? pasta = null, (string Versao, bool Admin)? installed = default)

@@ -82,7 +82,7 @@ public partial class MainWindow : Window, ICadHost
         // A width set here replaces any widened state, so the remembered width is dropped and a
         // later O() widens again rather than restoring.
         fVS = null;
-        JalteTia.App.Controls.AssistantPanel? panel = fVK;
+        JalteTia.App.Controls.AssistantPanel? panel = _assistantChat;
         if (panel is not null) panel.IsMaximized = false;
         Gan.Width = ClampAssistantWidth(width, WindowWidthForLayout);
         if (persist) A(c);
@@ -146,7 +146,7 @@ public partial class MainWindow : Window, ICadHost
             // never below 360.
             Gan.Width = Math.Max(360, WindowWidthForLayout - sideWidth - 120);
         }
-        JalteTia.App.Controls.AssistantPanel? panel = fVK;
+        JalteTia.App.Controls.AssistantPanel? panel = _assistantChat;
         if (panel is not null) panel.IsMaximized = IsAssistantMaximized;
     }
     /// <summary>Takes the panel out of the main window into its own resizable

@@ -91,7 +91,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task<string?> AutoSaveAsync()
     {
-        var document = _document;
+        var document = fva;
         if (document == null || _autoSaving)
         {
             return null;
@@ -108,7 +108,7 @@ public partial class MainWindow : Window, ICadHost
             // is written. The lambda reads the _document field, not the local captured above, so a
             // document switched while this awaits is the one consolidated.
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
-                () => _document.IntegrityGuardian.ConsolidateForSnapshot(),
+                () => fva.IntegrityGuardian.ConsolidateForSnapshot(),
                 Avalonia.Threading.DispatcherPriority.Background);
             Directory.CreateDirectory(AutoSaveFolder);
             var format = CadFileWriter.DefaultFormat(document);
@@ -116,7 +116,7 @@ public partial class MainWindow : Window, ICadHost
             LastAutoSavePath = path;
             // The tab is matched by document identity, so only the tab showing this document
             // records the autosave file.
-            var tab = _tabs.FirstOrDefault(candidate => ReferenceEquals(candidate.Document, document));
+            var tab = _drawings.FirstOrDefault(candidate => ReferenceEquals(candidate.Document, document));
             if (tab is not null)
             {
                 tab.AutoSaveFile = path;
@@ -169,7 +169,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task RelinkExternalReferenceAsync(ExternalReference reference)
     {
-        var document = _document;
+        var document = fva;
         if (document is null)
         {
             return;

@@ -248,7 +248,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The tab list is copied first because closing a drawing removes its tab; a refused close
         // ends the loop and leaves the rest open.
-        foreach (var t in _drawingTabs.ToList())
+        foreach (var t in _drawings.ToList())
             if (!await CloseDrawingAsync(t))
                 break;
     }

@@ -80,7 +80,7 @@ public partial class MainWindow : Window, ICadHost
         GaW.EnterRequested += delegate { fVW.Enter(); };
         GaW.GripClicked += (_, click) => fVW.PickPoint(click.World);
         GaW.GripPoints = B;
-        GaW.FormatLength = value => fVB.FormatLinear(value, fvA);
+        GaW.FormatLength = value => fvB.FormatLinear(value, fvA);
         GaW.EntityDoubleClicked += GD6;
         fVz.HatchDialog = ShowHatchDialogAsync;                     // BHATCH's inline dialog
         fVz.IsRibbonVisible = () => GBj.IsVisible;
@@ -366,7 +366,7 @@ public partial class MainWindow : Window, ICadHost
             using CancellationTokenSource cancellation = new CancellationTokenSource();
             // Bh runs on a worker thread so the UI stays responsive while the backdrop is built.
             var behind = await Task.Run(Bh);
-            await Preview.Shared.WarmAsync(ref fukS, ref fukT, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fVB.TextMeasurer), panes, fVZ, value.Settings, fVB.TextMeasurer);
+            await Preview.Shared.WarmAsync(ref fukS, ref fukT, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fvB.TextMeasurer), panes, fVZ, value.Settings, fvB.TextMeasurer);
         }
         catch (Exception exception)
         {

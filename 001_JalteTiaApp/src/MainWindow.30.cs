@@ -102,8 +102,8 @@ public partial class MainWindow
 
     private async Task RunGeoTableActionAsync(string action)
     {
-        JalteTia.Core.Model.Document? document = activeDocument;
-        EditorSession? session = editorSession;
+        JalteTia.Core.Model.Document? document = fva;
+        EditorSession? session = fvB;
         if (document == null
             || session == null)
         {

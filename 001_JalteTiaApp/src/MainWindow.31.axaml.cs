@@ -30,14 +30,14 @@ public partial class MainWindow : Window, ICadHost
         var path = files[0].TryGetLocalPath();
         // Inserting requires the command line to be in edit mode at the time the picker closes,
         // not when it opened.
-        if (path == null || !commandLine.IsEditing)
+        if (path == null || !fVW.IsEditing)
             return;
         try
         {
             var text = await File.ReadAllTextAsync(path);
             // Line endings are normalized to the multiline separator or joined for a single line,
             // matching the editor's mode.
-            commandLine.Insert(commandLine.IsMultiline
+            fVW.Insert(fVW.IsMultiline
                 ? text.ReplaceLineEndings(Strings.Text.MultilineLineEnding())
                 : text.ReplaceLineEndings(Strings.Text.SingleLineJoin()));
         }
@@ -74,7 +74,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task InsertOrthoAsync(string path, Func<string, Task<string>> ask)
     {
-        var document = activeDocument;
+        var document = fva;
         if (document == null)
         {
             WriteLine(Strings.Text.NoActiveDocument());
@@ -144,7 +144,7 @@ public partial class MainWindow : Window, ICadHost
                 return;
             // Unloads any cached image at the copy's path so the fresh reprojection is read, not a
             // stale one.
-            cadView.Images.Unload(reprojected.Path);
+            GaW.Images.Unload(reprojected.Path);
             if (document.FilePath == null)
                 WriteLine(Strings.Text.UnsavedDocumentCopyNote());
         }
@@ -154,7 +154,7 @@ public partial class MainWindow : Window, ICadHost
             WriteLine(line);
 
         var bounds = BoundingBox3d.FromPoints(result.Image.FullFrame());
-        var visible = cadView.Viewport.VisibleWorldBounds;
+        var visible = GaW.Viewport.VisibleWorldBounds;
         // Zooms when the image lies wholly outside the view, or when it is the only entity in
         // model space, so a first insert into an empty drawing always brings it into view.
         if (!visible.IntersectsXY(bounds) || document.ModelSpace.Entities.Count == 1)
@@ -162,7 +162,7 @@ public partial class MainWindow : Window, ICadHost
             // Pads by 5% of the larger side on every edge; a 2000 by 1000 image gets a margin of
             // 100 units.
             double margin = Math.Max(bounds.Max.X - bounds.Min.X, bounds.Max.Y - bounds.Min.Y) * 0.05;
-            cadView.ZoomWindow(bounds.Min.X - margin, bounds.Min.Y - margin, bounds.Max.X + margin, bounds.Max.Y + margin);
+            GaW.ZoomWindow(bounds.Min.X - margin, bounds.Min.Y - margin, bounds.Max.X + margin, bounds.Max.Y + margin);
         }
         imagesPanel?.Refresh();
     }

@@ -42,8 +42,8 @@ public partial class MainWindow
 {
     public async Task PointScaleCommandAsync(CommandContext context)
     {
-        if (_document is not { } document ||
-            _editorSession is not { } editorSession)
+        if (fva is not { } document ||
+            fvB is not { } editorSession)
         {
             WriteLine(UiText.Shared.NoActiveDrawing());
             return;
@@ -202,7 +202,7 @@ public partial class MainWindow
             return NotPreservedAnswer.SaveAnyway;
         }
         // With warnings turned off, the loss is still written to the log and the save goes ahead.
-        if (!_options.WarnNotPreserved)
+        if (!fYI.WarnNotPreserved)
         {
             WriteLine(CadFileWriter.NotPreserved(document).CountLostIn(format)
                 + UiText.Shared.NotPreservedLoggedSuffix());
@@ -213,7 +213,7 @@ public partial class MainWindow
         var answer = await ConfirmNotPreserved(notice);
         if (answer == NotPreservedAnswer.Cancel)
         {
-            // Only a cancel is reported here; the caller acts on SaveCopy and SaveAnyway.
+            // Only a cancel is reported here; the caller acts on SaveAsCopy and SaveAnyway.
             WriteLine(UiText.Shared.SaveCancelled());
         }
         return answer;
@@ -255,7 +255,7 @@ public partial class MainWindow
         });
         if (answer == UiText.Shared.SaveCopyChoice())
         {
-            return NotPreservedAnswer.SaveCopy;
+            return NotPreservedAnswer.SaveAsCopy;
         }
 
         // An unrecognised answer or a closed dialog falls back to Cancel, so data is never lost

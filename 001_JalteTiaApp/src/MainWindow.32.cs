@@ -85,8 +85,8 @@ public partial class MainWindow :Window,ICadHost
         GeoCardStyles.User = userStyles;
         try
         {
-            var dlg = new CardStyleWindow(GeoCardStyles.Available((GeoState?)null), styleId, DrawingDefault(_document),
-                    BlockChoices(_document), false, false, PickSpecial);
+            var dlg = new CardStyleWindow(GeoCardStyles.Available((GeoState?)null), styleId, DrawingDefault(fva),
+                    BlockChoices(fva), false, false, PickSpecial);
             var ok = CardStyleDialog == null ? await dlg.ShowDialog<bool>(owner) : await CardStyleDialog(dlg);
             if (!ok) return null;
             // Keeps the user styles the dialog still holds and then appends the new ones after

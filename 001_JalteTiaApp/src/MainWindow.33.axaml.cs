@@ -89,7 +89,7 @@ namespace JalteTia.App
                                         || f.EndsWith(cpk.iqh.aRp(), StringComparison.OrdinalIgnoreCase)).ToList();
                 // Text overlays need an existing terrain; all matching files are handed over
                 // together as one command.
-                if (txt.Count > 0) commandRunner.RunInternal(cpk.iqh.Jd(), () => OverlayTerrainFromTextCommand.UseFiles(txt));
+                if (txt.Count > 0) fVW.RunInternal(cpk.iqh.Jd(), () => OverlayTerrainFromTextCommand.UseFiles(txt));
             }
         }
 
@@ -133,7 +133,7 @@ namespace JalteTia.App
             }
             await browser.ShowDialog(this);
             // Returns keyboard focus to the drawing once the modal dialog closes.
-            viewport.Focus();
+            GaW.Focus();
         }
     }
 }

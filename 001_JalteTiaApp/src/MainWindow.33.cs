@@ -15,7 +15,7 @@ public partial class MainWindow : Window, ICadHost
     // page when it was the last one.
     public async Task<bool> CloseDrawingAsync(DrawingTab? tab = null)
     {
-        tab ??= _activeTab;
+        tab ??= _activeDrawing;
         if (tab is null)
             return false;
 
@@ -25,23 +25,23 @@ public partial class MainWindow : Window, ICadHost
         if (!await ConfirmDiscardChangesAsync())
             return false;
 
-        int index = _tabs.IndexOf(tab);
-        _tabs.Remove(tab);
+        int index = _drawings.IndexOf(tab);
+        _drawings.Remove(tab);
         ForgetTab(tab);
         ReleaseDocument(tab.Document);
         ShowLayout(null);
         // The display list handed back by the viewport is disposed here, since no tab keeps it any
         // more.
-        _viewport.SwapDisplayList(null, null)?.Dispose();
+        GaW.SwapDisplayList(null, null)?.Dispose();
         RefreshTabStrip();
         // Cleared after teardown so the restore below starts from no active tab.
-        _activeTab = null;
+        _activeDrawing = null;
 
-        if (_tabs.Count > 0)
+        if (_drawings.Count > 0)
         {
             // The tab that slid into the removed index takes over; when the last tab was closed,
             // the index is clamped to the new last one, e.g. closing index 3 of 4 selects index 2.
-            DrawingTab next = _tabs[Math.Min(index, _tabs.Count - 1)];
+            DrawingTab next = _drawings[Math.Min(index, _drawings.Count - 1)];
             RestoreTab(next, next.ParkedList, next.ParkedView);
             // The parked display list now belongs to the restored view, so the tab stops holding
             // it.
@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost
     // is saved first, since the close plan works from the file on disk.
     public async Task CloseProjectAsync()
     {
-        Document? project = _project;
+        Document? project = fva;
         if (project is null)
         {
             WriteLine(cpk.iqh.UJ());
@@ -106,7 +106,7 @@ public partial class MainWindow : Window, ICadHost
     // to it. Image tags are adopted into the profile or beside the project file.
     public async Task EditCompanyBrandAsync(Window? owner = null)
     {
-        Document? project = _project;
+        Document? project = fva;
         Dictionary<string, string> company = CompanyProfile.Tags.ToDictionary(tag => tag, CompanyProfile.ProfileValue, StringComparer.Ordinal);
         Dictionary<string, string>? projectBrand = null;
         if (project is not null)

@@ -32,7 +32,7 @@ public partial class MainWindow : Window, ICadHost
         window = new CadastroTechniciansWindow(
             new CadastroTechnicianActions
             {
-                Use = _activeDocument == null ? (Func<CadTechnician, Task<string>>?)null : UseCadastroTechnicianAsync,
+                Use = fva == null ? (Func<CadTechnician, Task<string>>?)null : UseCadastroTechnicianAsync,
                 Export = technicians => ExportCadastroTechniciansAsync(technicians, window!),
                 Import = () => ImportCadastroTechniciansAsync(window!),
                 Confirm = message => ConfirmCadastroAsync(window!, message),
@@ -48,12 +48,12 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         await window.ShowDialog(owner ?? this);
-        ((InputElement)_viewport).Focus();
+        ((InputElement)GaW).Focus();
     }
 
     private async Task WriteUrbanDwgAsync()
     {
-        var doc = _activeDocument;
+        var doc = fva;
         if (doc == null) return;
         var written = UrbanDwgCommand.Write(doc, true, WriteLine);
         // When nothing was written, no file is opened and no message is printed.

@@ -26,8 +26,8 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task StartReurbConfrontantLinkAsync(string registration)
     {
-        Document? document = _document;
-        if (document is null || _editor is null) return;
+        Document? document = fva;
+        if (document is null || fvB is null) return;
 
         (Polyline Polyline, ReurbNucleus Nucleus)? found = ReurbStore.Nucleus(document);
         if (!found.HasValue) return;
@@ -74,7 +74,7 @@ public partial class MainWindow : Window, ICadHost
         // gap count.
         int lotCount = gaps.Select(g => g.LotHandle).Distinct().Count();
 
-        FormValues? values = await _editor.Ui.ShowFormAsync(new FormRequest
+        FormValues? values = await fvB.Ui.ShowFormAsync(new FormRequest
         {
             Name = cpk.iqh.ceL(),
             Title = cpk.iqh.cel() + label,
@@ -221,7 +221,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Запрос на сохранение изменённого документа: да — сохранить, нет — отбросить, иначе отмена.</summary>
     private async Task<bool> ConfirmDiscardChangesAsync()
     {
-        Document? document = _document;
+        Document? document = fva;
         if (document is null || !document.IsModified) return true;
 
         switch (await ConfirmSaveChanges(DrawingName))
@@ -245,7 +245,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task<bool> ConfirmPlotPreviewAsync(IReadOnlyList<PlotPreviewPage> pages, string title, string deviceName)
     {
         // With preview disabled or no pages, export proceeds without showing anything.
-        if (!_preferences.PreviewBeforeExport || pages.Count == 0) return true;
+        if (!fYI.PreviewBeforeExport || pages.Count == 0) return true;
 
         return await ShowPlotPreviewAsync(pages, title, () => { }, deviceName);
     }

@@ -59,7 +59,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     private async Task<JalteTia.Assistant.Engineering.DocInsert?> PickDocImageAsync(
             JalteTia.Assistant.Engineering.DocInsert d)
     {
-        var doc = _activeDoc;
+        var doc = fva;
         if (doc is null) return null;
         // Does this doc already own a certificate image?
         var dlg = new JalteTia.App.Dialogs.DocImageWindow(d,

@@ -72,7 +72,7 @@ public partial class MainWindow : Window, ICadHost
 {
     private async Task DocumentTemplatesAsync()
     {
-        var document = activeDocument;
+        var document = fva;
         if (document is null) { WriteLine(cpk.iqh.UJ()); return; }
         var state = DocState.Read(document, cpk.iqh.UF());
         var dialog = new DocTemplatesWindow(state.Templates, DocTemplates.User);
@@ -108,7 +108,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task CircularModelsAsync(DocKind? preferredKind)
     {
-        var document = activeDocument;
+        var document = fva;
         // With no active document the dialog still opens on empty state, so import and export can
         // run; nothing is written back in that case.
         var state = document is null ? DocState.Empty : DocState.Read(document, cpk.iqh.UF());
@@ -138,12 +138,12 @@ public partial class MainWindow : Window, ICadHost
                 tx.Commit();
         }
         file_documents?.RefreshNow();
-        if (dialog.OpenTexts) file_proposalComposerAction.Submit(cpk.iqh.BOI());
+        if (dialog.OpenTexts) fVW.Submit(cpk.iqh.BOI());
     }
 
     private async Task GeoCardTextAsync(Insert insert)
     {
-        var session = editorSession;
+        var session = fvB;
         if (session is null) return;
         var texts = GeoConfrontanteCard.Texts(insert);
         var free = GeoConfrontanteCard.Read(insert)?.Free;
@@ -151,7 +151,7 @@ public partial class MainWindow : Window, ICadHost
         var ok = GeoCardTextDialog is { } question ? await question(dialog) : await dialog.ShowDialog<bool>(this);
         // Focus goes back to the canvas before the result is checked, so it returns even on
         // cancel.
-        drawingCanvas.Focus();
+        GaW.Focus();
         if (!ok) return;
         // Reset takes the place of applying the edited texts; nothing else is written.
         if (dialog.Reset) { ResetGeoCardTexts(insert); return; }
@@ -168,11 +168,11 @@ public partial class MainWindow : Window, ICadHost
         UpdateOptions(options => StoreCustomScales(options, dialog));
         if (dialog.Added is { } added)
         {
-            var document = activeDocument;
+            var document = fva;
             // Switching to the added scale is offered only when it differs from the current
             // project scale.
             if (document is not null && added != document.Settings.Project.ScaleDenominator)
-                file_proposalComposerAction.RunInternal(cpk.iqh.BQl(), () => UseScaleAsync(added));
+                fVW.RunInternal(cpk.iqh.BQl(), () => UseScaleAsync(added));
         }
     }
 
@@ -188,7 +188,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task<ProjectData?> EditProjectDataAsync()
     {
-        var document = activeDocument;
+        var document = fva;
         if (document is null) return null;
         var session = Editor;
         if (session is null) return null;

@@ -92,10 +92,10 @@ public partial class MainWindow : Window, ICadHost
             // The account list is saved only when it actually changes: adding an account already
             // listed, or removing one that is absent, writes nothing.
             bool changed = enabled
-                ? !_settings.GallebexBrowserAccounts.Contains(accountId)
-                : _settings.GallebexBrowserAccounts.Remove(accountId);
+                ? !fVw.GallebexBrowserAccounts.Contains(accountId)
+                : fVw.GallebexBrowserAccounts.Remove(accountId);
             if (enabled && changed)
-                _settings.GallebexBrowserAccounts.Add(accountId);
+                fVw.GallebexBrowserAccounts.Add(accountId);
             if (changed)
                 SaveSettings();
         }
@@ -150,7 +150,7 @@ public partial class MainWindow : Window, ICadHost
         if (opacity.HasValue)
         {
             int value = opacity.GetValueOrDefault();
-            if (value != _settings.GeoMapOpacity)
+            if (value != fVw.GeoMapOpacity)
                 UpdateOptions(section => section.GeoMapOpacity = value);
         }
 
@@ -197,7 +197,7 @@ public partial class MainWindow : Window, ICadHost
             error = cpk.iqh.cjF();
         }
 
-        return new BasemapStatus(GeoMapMode, _settings.GeoMapOpacity, counts.Item1, counts.Item2, counts.Item3, error);
+        return new BasemapStatus(GeoMapMode, fVw.GeoMapOpacity, counts.Item1, counts.Item2, counts.Item3, error);
     }
 
     /// <summary>
@@ -206,7 +206,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task ChangeProjectScale(int denominator)
     {
-        var project = _project;
+        var project = fva;
         if (project == null)
             return;
         var model = _activeModel;
@@ -256,7 +256,7 @@ public partial class MainWindow : Window, ICadHost
             ? await showDialog(dialog)
             : await dialog.ShowDialog<bool>(this);
         // Focus goes back to the command line whether or not the dialog was accepted.
-        CommandInput.Focus();
+        GBO.Focus();
         if (!accepted)
             return;
 

@@ -148,7 +148,7 @@ namespace JalteTia.App
                         // Read even when the dialog is cancelled. It only takes effect if the
                         // transaction below runs.
                         linkedProperty = hBA.LinkedProperty;
-                        commandInput.Focus();
+                        GBO.Focus();
                         if (hBB != null)
                         {
                             // If the name is unchanged (case-insensitive), the edit touched only

@@ -18,7 +18,7 @@ public partial class MainWindow : Window, ICadHost
         // The order of the guards is part of the behaviour: licence first, then an active document
         // and view, then no block being edited, then at least one parcel.
         if (!RequireLicense(LicenseArea.GeoGlebas, "Glebas (camadas georreferenciadas)")) return;
-        if (_document is not { } doc || _view is not { } view) { WriteLine("Nenhum documento ativo."); return; }
+        if (fva is not { } doc || _view is not { } view) { WriteLine("Nenhum documento ativo."); return; }
         if (doc.EditingBlock is not null) { WriteLine("Conclua a edição do bloco antes de processar glebas."); return; }
         var glebas = GeoGlebas.All(doc);
         if (glebas.Count == 0) { WriteLine("Importe os dados com `capa <coords> [meta]` (ETAPA 3 da capa) antes das glebas."); return; }
@@ -103,7 +103,7 @@ public partial class MainWindow : Window, ICadHost
                 // blocks and limit marks are taken from settings and from the document.
                 var defaults = sheet ?? new GeoSheetOptions(GeoSheetMessages.DefaultTitle)
                 {
-                    Blocks = new GeoBlockOptions().WithSituationDefaults(_settings.GeoSituation, GoogleMapsKey is not null),
+                    Blocks = new GeoBlockOptions().WithSituationDefaults(fVw.GeoSituation, GoogleMapsKey is not null),
                     LimitMarks = GeoPerimeter.LimitMarksOn(doc),
                 };
                 // Modelo vigente: o diálogo abre exatamente com ele.
@@ -121,7 +121,7 @@ public partial class MainWindow : Window, ICadHost
                 var accepted = GeoSheetDialog is { } opener ? await opener(dialog) : await dialog.ShowDialog<bool>(this);
                 // Focus goes back to the command line before the cancel check, so it is restored
                 // on cancel too.
-                _commandLine.Focus();
+                fVW.Focus();
                 // Cancelling, or accepting without a plan, ends the command with no changes made.
                 if (!accepted || dialog.Plan is not { } plan) return; // cancelado
 

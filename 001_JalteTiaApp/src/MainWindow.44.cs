@@ -80,7 +80,7 @@ public partial class MainWindow : Window, ICadHost
 private async Task FlipDivisionAsync()
 {
 var division = _division;
-if (division == null || _cadView == null)
+if (division == null || GaW == null)
 {
 return;
 }
@@ -112,13 +112,13 @@ var direction = division.Params[UiText.DivisionDirectionKey] as JsonObject
 // A missing or null flip flag reads as false, so the first click sets it to true.
 direction[UiText.DivisionFlipKey] = !((bool?)direction[UiText.DivisionFlipKey]).GetValueOrDefault();
 }
-_cadView.Refresh();
+GaW.Refresh();
 await ResolveDivisionAsync();
 }
 private async Task PickDivisionSidesAsync()
 {
 var division = _division;
-if (division == null || _cadView == null)
+if (division == null || GaW == null)
 {
 return;
 }
@@ -161,7 +161,7 @@ return;
 var baseSide = GeoDivision.Picked(state, picked);
 if (baseSide == null)
 {
-_cadView.SetHint(UiText.DivisionSideNotFound);
+GaW.SetHint(UiText.DivisionSideNotFound);
 RefreshDivisionPreview();
 return;
 }

@@ -105,17 +105,17 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task EditGeoPropertyDataAsync(string? focusKey)
     {
-        var doc = _doc;
+        var doc = fva;
         if (doc is null || _session is not { } session)
         {
             WriteLine(CommandStrings.NoDrawingOpen);
             return;
         }
-        var dialog = new GeoPropertyDataWindow(GeoPropertyData.Read(doc), _settings.GeoProfile, focusKey);
+        var dialog = new GeoPropertyDataWindow(GeoPropertyData.Read(doc), fVw.GeoProfile, focusKey);
         var accepted = GeoPropertyDataDialog is { } show
             ? await show(dialog)
             : await dialog.ShowDialog<bool>(this);
-        _commandLine.Focus();
+        fVW.Focus();
         if (!accepted) return;
         if (dialog.Changes.Count == 0)
         {

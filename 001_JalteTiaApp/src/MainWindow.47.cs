@@ -40,7 +40,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        Document document = _activeDocument;
+        Document document = fva;
         if (document == null)
         {
             WriteLine(cpk.iqh.UJ());
@@ -112,7 +112,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task<bool> SaveAsync(SaveMode mode)
     {
-        Document document = _activeDocument;
+        Document document = fva;
         if (document == null)
         {
             return false;

@@ -47,7 +47,7 @@ public partial class MainWindow : Window, ICadHost
         // A test hook, when set, replaces the modal window.
         GeoSide? typed = GeoConfrontanteDialog is { } geoConfrontanteDialog
             ? await geoConfrontanteDialog(form) : await form.ShowDialog<GeoSide?>(this);
-        canvasView.Focus();
+        GaW.Focus();
         if (typed is null || typed.IsEmpty)
         {
             WriteLine(cpk.iqh.cGF());

@@ -47,7 +47,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The document is captured once so the lambdas and checks below all refer to the same
         // drawing even if _document changes while a dialog is open.
-        var document = _document;
+        var document = fva;
         if (document == null)
             return null;
 
@@ -95,7 +95,7 @@ public partial class MainWindow : Window, ICadHost
         // drafting settings untouched.
         if (saved)
             ApplyDraftingSettings();
-        _commandInput.Focus();
+        GBO.Focus();
         // Returns true whether or not the settings were saved; callers cannot use the result to
         // tell a cancel from a save.
         return true;
@@ -103,7 +103,7 @@ public partial class MainWindow : Window, ICadHost
 
     public async Task ShowFindReplaceAsync()
     {
-        var document = _document;
+        var document = fva;
         if (document == null)
         {
             WriteLine("No drawing is open.");
@@ -120,7 +120,7 @@ public partial class MainWindow : Window, ICadHost
 
     public async Task ShowGeographicLocationAsync()
     {
-        var document = _document;
+        var document = fva;
         if (document == null)
         {
             WriteLine("No drawing is open.");
@@ -130,9 +130,9 @@ public partial class MainWindow : Window, ICadHost
         var input = new GeoLocationDialogInput(
             document.Settings.Geo,
             document.Settings.InsertionUnits,
-            _options.GeoLatLongFormat,
-            (IReadOnlyList<int>)_options.GeoFavorites,
-            new Vector3d(_cadView.Viewport.CenterX, _cadView.Viewport.CenterY, 0d));
+            fYI.GeoLatLongFormat,
+            (IReadOnlyList<int>)fYI.GeoFavorites,
+            new Vector3d(GaW.Viewport.CenterX, GaW.Viewport.CenterY, 0d));
         GeoLocationDialogResult result = await GeographicLocationDialog(input).ShowDialog<GeoLocationDialogResult>(this);
         // A null result means the dialog was cancelled, so neither options nor the drawing are
         // changed.
@@ -151,7 +151,7 @@ public partial class MainWindow : Window, ICadHost
         if (state != null)
         {
             ApplyGraphics(state);
-            WriteLine($"Graphics renderer: {_cadView.ActiveRenderer}.");
+            WriteLine($"Graphics renderer: {GaW.ActiveRenderer}.");
         }
     }
 
@@ -159,7 +159,7 @@ public partial class MainWindow : Window, ICadHost
     {
         return await new HatchDialogWindow(state)
         {
-            ShowPreview = _cadView.ShowTransientPreview,
+            ShowPreview = GaW.ShowTransientPreview,
             PatternSegments = GetHatchPatternSegments
         }.ShowDialog<HatchDialogResult>(this);
     }
@@ -167,12 +167,12 @@ public partial class MainWindow : Window, ICadHost
     public async Task ShowInputSearchOptionsAsync()
     {
         Action<JalteTiaSettings.OptionsSection> apply =
-            await InputSearchOptionsDialog(_options).ShowDialog<Action<JalteTiaSettings.OptionsSection>>(this);
+            await InputSearchOptionsDialog(fYI).ShowDialog<Action<JalteTiaSettings.OptionsSection>>(this);
         // The dialog returns the change as a delegate; null means cancel, and focus returns to the
         // command line either way.
         if (apply != null)
             UpdateOptions(apply);
-        _commandInput.Focus();
+        GBO.Focus();
     }
 
     public async Task<LineTypeDialogResult> ShowLineTypeManagerAsync(

@@ -107,9 +107,9 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Gives the model view the window colors' model-area background.</summary>
     private void ApplyModelViewBackgroundColor()
     {
-        if (ModelView is null || settings is null)
+        if (ModelView is null || fVw is null)
             return;
-        var background = WindowColorOr(settings.GetWindowColors(), BackgroundColorContext);
+        var background = WindowColorOr(fVw.GetWindowColors(), BackgroundColorContext);
         // The renderer sync and scene invalidation happen only on a real colour change. The sync
         // is skipped until a scene renderer exists.
         if (ModelView.Options.Background != background)
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         {
             var account = LicenseSession?.Account?.Id;
             // An account without an id never wants the connection.
-            return account is { Length: > 0 } && settings.GallebexBrowserAccounts.Contains(account);
+            return account is { Length: > 0 } && fVw.GallebexBrowserAccounts.Contains(account);
         }
     }
 
@@ -168,7 +168,7 @@ public partial class MainWindow : Window, ICadHost
         get
         {
             var account = LicenseSession?.Account?.Id;
-            return account is { Length: > 0 } && settings.GallebexBrowserAutoStart.Contains(account);
+            return account is { Length: > 0 } && fVw.GallebexBrowserAutoStart.Contains(account);
         }
     }
 
@@ -183,10 +183,10 @@ public partial class MainWindow : Window, ICadHost
         // only when Remove finds it. The list never gains a duplicate, and settings are saved only
         // on a real change.
         bool changed = value
-            ? !settings.GallebexBrowserAutoStart.Contains(account)
-            : settings.GallebexBrowserAutoStart.Remove(account);
+            ? !fVw.GallebexBrowserAutoStart.Contains(account)
+            : fVw.GallebexBrowserAutoStart.Remove(account);
         if (value && changed)
-            settings.GallebexBrowserAutoStart.Add(account);
+            fVw.GallebexBrowserAutoStart.Add(account);
         if (changed)
         {
             SaveSettings();
@@ -258,10 +258,10 @@ public partial class MainWindow : Window, ICadHost
                 gallebexBrowserAccountRecorded = true;
                 bool autoStart = GallebexBrowserAutoStart;
                 bool changed = autoStart
-                    ? !settings.GallebexBrowserAccounts.Contains(account)
-                    : settings.GallebexBrowserAccounts.Remove(account);
+                    ? !fVw.GallebexBrowserAccounts.Contains(account)
+                    : fVw.GallebexBrowserAccounts.Remove(account);
                 if (autoStart && changed)
-                    settings.GallebexBrowserAccounts.Add(account);
+                    fVw.GallebexBrowserAccounts.Add(account);
                 if (changed)
                     SaveSettings();
             }
@@ -399,16 +399,16 @@ public partial class MainWindow : Window, ICadHost
 
     private void BindCommandLine()
     {
-        CommandInput.TextChanged += OnInputTextChanged;
-        commandLine.ActiveCommandChanged += OnActiveCommandChanged;
+        GBO.TextChanged += OnInputTextChanged;
+        fVW.ActiveCommandChanged += OnActiveCommandChanged;
 
         // A transparent command captures the interrupted prompt and restores it
         // when it ends.
         var promptStack = new Stack<CanvasInput>();
         // A stack keeps nested transparent commands restoring in reverse order of interruption.
         // TryPop makes an end event with no matching start a no-op.
-        commandLine.TransparentStarted += (_, _) => promptStack.Push(CanvasInput.Capture());
-        commandLine.TransparentEnded += (_, _) =>
+        fVW.TransparentStarted += (_, _) => promptStack.Push(CanvasInput.Capture());
+        fVW.TransparentEnded += (_, _) =>
         {
             if (promptStack.TryPop(out var prompt))
                 prompt.Restore();
@@ -416,15 +416,15 @@ public partial class MainWindow : Window, ICadHost
 
         // Without display settings in the profile, this defaults to 85% opacity and 3 lines.
         // Stored values are clamped like the property setters.
-        commandLineOpacity = Math.Clamp(profile.Display?.CommandLineOpacity ?? 85, minimumCommandLineOpacity, 100);
-        cliPromptLines = Math.Clamp(profile.Display?.CliPromptLines ?? 3, 0, MaximumCliPromptLines);
+        commandLineOpacity = Math.Clamp(fVw.Display?.CommandLineOpacity ?? 85, minimumCommandLineOpacity, 100);
+        cliPromptLines = Math.Clamp(fVw.Display?.CliPromptLines ?? 3, 0, MaximumCliPromptLines);
         ViewportHost.SizeChanged += OnSizeChanged;
         ActualThemeVariantChanged += OnWindowThemeVariantChanged;
         InitializeRecentHistoryFade();
 
         // Default to the floating history overlay; restore the docked layout
         // only when the layout was explicitly saved as docked.
-        SetCommandLineDocked(profile.Display?.CommandLineDocked ?? false, persist: false);
+        SetCommandLineDocked(fVw.Display?.CommandLineDocked ?? false, persist: false);
         RefreshPrompt();
     }
 
@@ -457,12 +457,12 @@ public partial class MainWindow : Window, ICadHost
         {
             var swatch = new SolidColorBrush(foreground);
             TextElement.SetForeground(CommandLinePanel, swatch);
-            CommandInput.Foreground = swatch;
+            GBO.Foreground = swatch;
         }
         else
         {
             CommandLinePanel.ClearValue(TextElement.ForegroundProperty);
-            CommandInput.ClearValue(TemplatedControl.ForegroundProperty);
+            GBO.ClearValue(TemplatedControl.ForegroundProperty);
         }
         // The docked layout ignores opacity and stretches to its container. It returns before the
         // floating width and the alpha-blended fill are applied.
@@ -511,11 +511,11 @@ public partial class MainWindow : Window, ICadHost
             return;
         // Only the newest cliPromptLines entries are shown. For example, with 10 history lines and
         // 3 prompt lines, 7 are skipped. With fewer lines than that, nothing is skipped.
-        int skip = Math.Max(0, historyLines.Count - cliPromptLines);
-        DockedHistoryViewer.Text = string.Join(Environment.NewLine, historyLines.Skip(skip));
+        int skip = Math.Max(0, fVx.Count - cliPromptLines);
+        DockedHistoryViewer.Text = string.Join(Environment.NewLine, fVx.Skip(skip));
         // The fade needs at least two visible lines. A single line stays fully opaque, so the
         // prompt's newest line is never dimmed.
-        DockedHistoryViewer.OpacityMask = historyLines.Count - skip > 1
+        DockedHistoryViewer.OpacityMask = fVx.Count - skip > 1
             ? new LinearGradientBrush
             {
                 StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
@@ -594,7 +594,7 @@ public partial class MainWindow : Window, ICadHost
     public void ShowListing()
     {
         // While docked, the listing always opens in its own window.
-        if (IsCommandLineDocked || settings.ListingInTextWindow)
+        if (IsCommandLineDocked || fVw.ListingInTextWindow)
             ShowHistoryWindow();
         else
             SetHistoryExpanded(true);
@@ -611,7 +611,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         var window = new CommandHistoryWindow();
-        window.Refresh(historyLines);
+        window.Refresh(fVx);
         window.Closed += OnHistoryWindowClosed;
         HistoryWindow = window;
         window.Show(this);
@@ -619,7 +619,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshPrompt()
     {
-        var prompt = commandLine.Prompt;
+        var prompt = fVW.Prompt;
         PromptBox.Text = prompt;
         Indicators.Children.Clear();
 
@@ -627,7 +627,7 @@ public partial class MainWindow : Window, ICadHost
         // to show.
         bool waiting = prompt == Strings.NoActiveCommand_;
         Indicators.IsVisible = !waiting;
-        CommandInput.Watermark = waiting ? Strings.MODEL_ : null;
+        GBO.Watermark = waiting ? Strings.MODEL_ : null;
 
         if (waiting)
         {

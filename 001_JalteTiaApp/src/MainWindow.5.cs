@@ -82,13 +82,13 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     {
         if (_divisionPreview == null)
         {
-            var session = _editorSession;
+            var session = fvB;
             // _divisionHandles holds the handles of saved divisions. An index outside it falls
             // through to the preview branch, which also rejects it while no preview exists.
             if (session != null && index >= 0 && index < _divisionHandles.Count)
             {
                 var (record, order, _) = _divisionHandles[index];
-                _commandRunner.RunInternal(cpk.iqh.BBv(), async () =>
+                fVW.RunInternal(cpk.iqh.BBv(), async () =>
                 {
                     if (_divisionPanel != null)
                     {
@@ -107,12 +107,12 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         // Read the field once so the check and the lambda below use the same preview, even if the
         // field is cleared while the internal run is pending.
         var preview = _divisionPreview;
-        if (preview != null && _editorSession != null && index >= 0 && index < preview.Handles.Count)
+        if (preview != null && fvB != null && index >= 0 && index < preview.Handles.Count)
         {
             // Copy the area now. The async body runs later, when the preview handle list may
             // already be different.
             double area = preview.Handles[index].Item4;
-            _commandRunner.RunInternal(cpk.iqh.BBv(),
+            fVW.RunInternal(cpk.iqh.BBv(),
                 async () =>
                 {
                     if (_divisionPanel != null)
@@ -135,13 +135,13 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         var completion = new TaskCompletionSource<PromptResult?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Only one command may be active. A request made while one runs, or with no editor
         // session, completes at once with null instead of queueing.
-        if (_editorSession is not { } session || _commandRunner.IsCommandActive)
+        if (fvB is not { } session || fVW.IsCommandActive)
         {
             completion.SetResult(null);
             return completion.Task;
         }
 
-        _commandRunner.RunInternal(cpk.iqh.BBv(), () => CompletePromptAsync(session, message, filter, allowEmpty, completion));
+        fVW.RunInternal(cpk.iqh.BBv(), () => CompletePromptAsync(session, message, filter, allowEmpty, completion));
         CadCanvas.Focus();
         return completion.Task;
     }
@@ -153,13 +153,13 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private Task<Vector3d?> RequestPointAsync(string message)
     {
         var completion = new TaskCompletionSource<Vector3d?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (_editorSession is not { } session || _commandRunner.IsCommandActive)
+        if (fvB is not { } session || fVW.IsCommandActive)
         {
             completion.SetResult(null);
             return completion.Task;
         }
 
-        _commandRunner.RunInternal(cpk.iqh.BBv(), () => CompletePointAsync(session, message, completion));
+        fVW.RunInternal(cpk.iqh.BBv(), () => CompletePointAsync(session, message, completion));
         CadCanvas.Focus();
         return completion.Task;
     }
@@ -171,7 +171,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private Task<List<Vector3d>> RequestPointsAsync(string message)
     {
         var completion = new TaskCompletionSource<List<Vector3d>>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (_editorSession is not { } session || _commandRunner.IsCommandActive)
+        if (fvB is not { } session || fVW.IsCommandActive)
         {
             // The result is null even though the declared type is non-nullable. Callers must check
             // for null before using the list.
@@ -179,7 +179,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
             return completion.Task;
         }
 
-        _commandRunner.RunInternal(cpk.iqh.BBv(), () => CompletePointsAsync(session, message, completion));
+        fVW.RunInternal(cpk.iqh.BBv(), () => CompletePointsAsync(session, message, completion));
         CadCanvas.Focus();
         return completion.Task;
     }
@@ -191,14 +191,14 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private Task<string> RequestStringAsync(string message)
     {
         var completion = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (_editorSession is not { } session || _commandRunner.IsCommandActive)
+        if (fvB is not { } session || fVW.IsCommandActive)
         {
             // As with the point list, a refused request yields null, not an empty string.
             completion.SetResult(null!);
             return completion.Task;
         }
 
-        _commandRunner.RunInternal(cpk.iqh.BBv(), () => CompleteStringAsync(session, message, completion));
+        fVW.RunInternal(cpk.iqh.BBv(), () => CompleteStringAsync(session, message, completion));
         CadCanvas.Focus();
         return completion.Task;
     }
@@ -494,7 +494,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         }
         else if (_engineeringPanel is { } engineeringPanel)
         {
-            var document = _activeDocument;
+            var document = fva;
             if (document is not null
                 && (GeoPerimeter.Read(document, null) is not null
                     || ReurbDocBuilder.HasNucleus(document)))
@@ -516,8 +516,8 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     {
         // The preparatory command is submitted before the block command, and both are queued in
         // this order.
-        _commandRunner.Submit(cpk.iqh.ayf());
-        _commandRunner.Submit(command);
+        fVW.Submit(cpk.iqh.ayf());
+        fVW.Submit(command);
         PlaneCanvas.Focus();
     }
 

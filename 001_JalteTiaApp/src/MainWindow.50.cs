@@ -34,7 +34,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task OnNavigationCompassSettingsAsync()
     {
-        var o = _options;
+        var o = fYI;
         // NavCubeDisplay values of 2 or more count as shown, and orientation 1 maps to the boolean
         // flag; the dialog only sees these collapsed forms.
         var window = NavigationCompassSettingsDialog(new NavigationCompassSettings(
@@ -50,20 +50,20 @@ public partial class MainWindow : Window, ICadHost
     {
         var state = await OptionsDialog(CurrentOptions());
         if (state is not null) await ApplyOptionsAsync(state);
-        CommandInput.Focus();
+        GBO.Focus();
     }
 
     private async Task OnPageSetupManagerAsync(Layout? layout = null)
     {
         // Falls back to the layout shown in the drawing view when no layout is passed in.
         layout ??= DrawingView.Layout?.Layout;
-        var doc = _document;
+        var doc = fva;
         if (doc is null || layout is null) { WriteLine(Loc.NoActiveLayout); return; }
         var manager = PageSetupManager(doc, layout);
         await manager.ShowDialog(this);
         // The "show on new layout" checkbox is written back only when it differs from the stored
         // option, avoiding a needless options update.
-        if (manager.ShowOnNew != _options.LayoutPageSetupOnNew)
+        if (manager.ShowOnNew != fYI.LayoutPageSetupOnNew)
             UpdateOptions(o => o.LayoutPageSetupOnNew = manager.ShowOnNew);
     }
 
@@ -75,7 +75,7 @@ public partial class MainWindow : Window, ICadHost
         {
             preview.PlotAction = plotAction;
             if (exportPath is not null) preview.AskBeforeExport(exportPath);
-            var rgb = _options.GetWindowColors().Get(Loc.PlotPreviewColorContext, Loc.PlotPreviewColorElement).Rgb;
+            var rgb = fYI.GetWindowColors().Get(Loc.PlotPreviewColorContext, Loc.PlotPreviewColorElement).Rgb;
             preview.PreviewBackground = new SolidColorBrush(Color.FromRgb(rgb.R, rgb.G, rgb.B));
         }
         await window.ShowDialog(this);
@@ -91,16 +91,16 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task OnProjectDataAsync()
     {
-        if (_document is null) { WriteLine(Loc.OpenProjectFirst); return; }
+        if (fva is null) { WriteLine(Loc.OpenProjectFirst); return; }
         await ShowProjectDataAsync();
-        CommandInput.Focus();
+        GBO.Focus();
     }
 
     private async Task<bool> ShowProjectSetupAsync()
     {
-        var doc = _document;
+        var doc = fva;
         if (doc is null) { WriteLine(Loc.OpenProjectFirst); return false; }
-        var input = new ProjectSetupInput(doc.Settings.Geo, doc.Settings.InsertionUnits, AvailableCoordinateSystems(), _options.ProjectSystem);
+        var input = new ProjectSetupInput(doc.Settings.Geo, doc.Settings.InsertionUnits, AvailableCoordinateSystems(), fYI.ProjectSystem);
         var result = await ProjectSetupDialog(input).ShowDialog<ProjectSetupResult?>(this);
         // On cancel the result reports whether the document already has a geographic location, not
         // whether anything changed.
@@ -132,13 +132,13 @@ public partial class MainWindow : Window, ICadHost
         // The licence check runs before the document check, so an unlicensed user gets the licence
         // message even with no project open.
         if (!EnsureLicensed(LicenseArea.Publishing, Loc.PublishFeature)) return;
-        if (_document is null) { WriteLine(Loc.OpenProjectFirst); return; }
+        if (fva is null) { WriteLine(Loc.OpenProjectFirst); return; }
         await PublishDialog(PublishSheets(), PublishOutputFolder());
     }
 
     private async Task OnQuickSelectAsync()
     {
-        var doc = _document;
+        var doc = fva;
         if (doc is null) { WriteLine(Loc.OpenProjectFirst); return; }
         // Only selectable entities of the current space are offered; the result of Apply is drawn
         // from this list and the existing selection.
@@ -149,7 +149,7 @@ public partial class MainWindow : Window, ICadHost
         if (request is null) return;
         var result = QuickSelectWindow.Apply(request, entities, selected);
         // The new set is remembered as the previous selection so later commands can reuse it.
-        if (_editor is not null) _editor.PreviousSelection = result;
+        if (fvB is not null) fvB.PreviousSelection = result;
         DrawingView.SetSelection(result);
         WriteLine($"{result.Count} object(s) selected.");
     }

@@ -24,7 +24,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Shows the drawing units dialog for the active document and applies the chosen settings.</summary>
     private async Task ShowUnitsDialogAsync()
     {
-        Document? document = _activeDocument;
+        Document? document = fva;
         if (document == null)
         {
             WriteLine(RS.UExNoActiveDrawing);
@@ -37,13 +37,13 @@ public partial class MainWindow : Window, ICadHost
             document.SetUnits(settings, RS.UExUnitsUndo);
         }
         // Focus goes back to the canvas whether or not the units changed.
-        _canvas.Focus();
+        GaW.Focus();
     }
 
     /// <summary>Runs the URBAN DWG confrontants dialog and saves edits to the active URBAN PlanModel.</summary>
     private async Task<bool> EditUrbanConfrontantsAsync(string itemId)
     {
-        Document? document = _activeDocument;
+        Document? document = fva;
         if (document == null)
         {
             return false;
@@ -81,12 +81,12 @@ public partial class MainWindow : Window, ICadHost
     private async Task ReloadAssistantAsync()
     {
         ApplyAssistantEnvironment(AssistantEnvironment.Current);
-        AssistantPanel? assistantPanel = _assistantPanel;
+        AssistantPanel? assistantPanel = _assistantChat;
         if (assistantPanel != null)
         {
             // The field is cleared before awaiting disposal so nothing reaches a panel that is
             // being disposed, and a repeated call finds null and does nothing.
-            _assistantPanel = null;
+            _assistantChat = null;
             await assistantPanel.DisposeAsync();
         }
     }
@@ -163,7 +163,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // The list is copied because activating a tab or discarding changes may alter the tab
         // collection during the loop.
-        foreach (DrawingTab tab in _tabs.Where(tab => tab.Document != null).ToList())
+        foreach (DrawingTab tab in _drawings.Where(tab => tab.Document != null).ToList())
         {
             ActivateDrawing(tab);
             // Any drawing the user declines to discard aborts the whole sign-out, and the session
@@ -206,9 +206,9 @@ public partial class MainWindow : Window, ICadHost
         GeoStampModels.User = collected;
         try
         {
-            GeoStampWindow geoStampWindow = new GeoStampWindow(GeoStampModels.Available(), language, Prefillable(_activeDocument), GeoStampWindow.Purpose.Options)
+            GeoStampWindow geoStampWindow = new GeoStampWindow(GeoStampModels.Available(), language, Prefillable(fva), GeoStampWindow.Purpose.Options)
             {
-                LayoutPreview = LayoutPreviewFor(_activeDocument)
+                LayoutPreview = LayoutPreviewFor(fva)
             };
             GeoStampWindow win = geoStampWindow;
             ApplyFormTransition(win);

@@ -140,7 +140,7 @@ public partial class MainWindow
             : await window.ShowDialog<bool>(this);
 
         // Focus goes back to the command line whether the dialog was accepted or not.
-        _commandInput.Focus();
+        GBO.Focus();
 
         // An empty area is treated like a cancel so no empty entities get written.
         var result = accepted ? session.Result : null;
@@ -192,7 +192,7 @@ public partial class MainWindow
     {
         // The setting is saved before the reload, so the choice persists even when the dictionary
         // turns out to be missing.
-        _settings.Editing.SpellDictionary = dictionary;
+        fVw.Editing.SpellDictionary = dictionary;
         SaveSettings();
 
         SpellChecker checker = await Spelling.ReloadAsync();

@@ -116,7 +116,7 @@ namespace JalteTia.App
             {
                 Wizard.Submit(part);
             }
-            Input.Focus();
+            GBO.Focus();
         }
 
         private Button CreateHistoryButton(CommandSuggestion command)
@@ -231,7 +231,7 @@ namespace JalteTia.App
                     if (_autoSelected < 0)
                     {
                         SetInputText(_typedInput, true);
-                        Input.CaretIndex = _typedInput.Length;
+                        GBO.CaretIndex = _typedInput.Length;
                     }
                     else
                         PreviewSelectedSuggestion();
@@ -269,8 +269,8 @@ namespace JalteTia.App
             {
                 // The expected text is recorded only when the assignment really changes the text.
                 // An identical text stores null.
-                _expectedInputText = string.Equals(Input.Text ?? string.Empty, text, StringComparison.Ordinal) ? null : text;
-                Input.Text = text;
+                _expectedInputText = string.Equals(GBO.Text ?? string.Empty, text, StringComparison.Ordinal) ? null : text;
+                GBO.Text = text;
                 // A preview leaves _typedInput alone, so moving Up past the first row can restore
                 // what the user actually typed.
                 if (!preview)
@@ -324,7 +324,7 @@ namespace JalteTia.App
                     Header = "Выводить результаты в текстовое окно",
                     Name = "ListingInTextWindow",
                     ToggleType = MenuItemToggleType.CheckBox,
-                    IsChecked = _settings.ListingInTextWindow,
+                    IsChecked = fVw.ListingInTextWindow,
                 };
                 listing.Click += ListingInTextWindow_Click;
                 menu.Items.Add(listing);

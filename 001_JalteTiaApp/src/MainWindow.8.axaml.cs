@@ -44,13 +44,13 @@ public partial class MainWindow : Window, ICadHost
 
         // Only a sheet whose handle is still zero gets the dialog. Posting it lets the dialog open
         // after the current work on the UI thread has finished.
-        if (options.LayoutPageSetupOnNew && layout.Handle == 0)
+        if (fYI.LayoutPageSetupOnNew && layout.Handle == 0)
         {
             Dispatcher.UIThread.Post(() => OpenPageSetup(layout));
         }
         // No viewport is added while another transaction is open, for a sheet the assistant
         // session made, or for one that already holds a viewport.
-        if (!options.LayoutCreateViewport ||
+        if (!fYI.LayoutCreateViewport ||
             model.ActiveTransaction is not null ||
             AssistantEngine.Session.IsCreatedLayout(layout) ||
             layout.Block.Entities.Any(entity => entity is PaperViewport))
@@ -99,15 +99,15 @@ public partial class MainWindow : Window, ICadHost
         SyncZoomAll();
         // syncingFrame is set while the canvas is being restored from a viewport. It stops that
         // restore from being written straight back.
-        if (!syncingFrame && cad.Layout is null && document is { } model)
+        if (!syncingFrame && GaW.Layout is null && fva is { } model)
         {
             // Model space: whatever zoom or pan did to the home view is what opens next time.
-            Viewport home = cad.Viewport;
+            Viewport home = GaW.Viewport;
             model.Settings.GridSnap.ViewCenter = new Vector3d(home.CenterX, home.CenterY, 0);
             // Dividing by scale stores the height in world units rather than screen units.
             model.Settings.GridSnap.ViewHeight = home.Height / home.Scale;
         }
-        if (syncingFrame || cad.Layout is not { } layout || layout.Active is not { } active || document is not { } target)
+        if (syncingFrame || GaW.Layout is not { } layout || layout.Active is not { } active || fva is not { } target)
         {
             return;
         }
@@ -115,12 +115,12 @@ public partial class MainWindow : Window, ICadHost
         // model view alone.
         if (active.DisplayLocked)
         {
-            layout.PaperView = LayoutFrame.PaperFor(cad.Viewport, active);
+            layout.PaperView = LayoutFrame.PaperFor(GaW.Viewport, active);
         }
         else
         {
             (Vector3d, double) before = (active.ViewCenter, active.ViewHeight);
-            LayoutFrame.WriteBack(Viewport(layout), cad.Viewport, active);
+            LayoutFrame.WriteBack(Viewport(layout), GaW.Viewport, active);
             // The tolerance is relative to the view height, so rounding noise does not mark the
             // entity changed. At a height of 100 the threshold is 1e-7.
             if (Moved(before.Item1, active.ViewCenter, active.ViewHeight) ||
@@ -139,8 +139,8 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>The screen bounds of the viewport being viewed through; none outside one.</summary>
     private void SyncPaneRect()
     {
-        LayoutFrame? frame = cad.Layout;
-        cad.PaneRect = frame?.Active is { } active ? LayoutFrame.ScreenRect(Viewport(frame), active.Bounds) : null;
+        LayoutFrame? frame = GaW.Layout;
+        GaW.PaneRect = frame?.Active is { } active ? LayoutFrame.ScreenRect(Viewport(frame), active.Bounds) : null;
     }
 
     /// <summary>
@@ -150,14 +150,14 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private bool TryRouteToViewport(Point point)
     {
-        LayoutFrame? frame = cad.Layout;
+        LayoutFrame? frame = GaW.Layout;
         if (frame is null)
         {
             return false;
         }
         // While viewing through a viewport, the canvas holds the model view, so the paper overview
         // is what maps the screen point to sheet coordinates.
-        Viewport overview = frame.Active is null ? cad.Viewport : Viewport(frame);
+        Viewport overview = frame.Active is null ? GaW.Viewport : Viewport(frame);
         (double wx, double wy) = overview.ScreenToWorld(point.X, point.Y);
         // Topmost viewport under the point.
         PaperViewport? target = frame.Layout.Viewports.LastOrDefault(candidate => Inside(candidate.Bounds, wx, wy));
@@ -183,26 +183,26 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void OnDocumentChanging(DocumentChange change)
     {
-        LayoutFrame? frame = cad.Layout;
-        Document? model = document;
+        LayoutFrame? frame = GaW.Layout;
+        Document? model = fva;
         if (frame is null || model is null)
         {
             return;
         }
         // This takes the list opposite the one the canvas currently shows.
-        DisplayList drawn = ReferenceEquals(cad.DisplayList, frame.Model) ? frame.Paper : frame.Model;
+        DisplayList drawn = ReferenceEquals(GaW.DisplayList, frame.Model) ? frame.Paper : frame.Model;
         if (drawn is null)
         {
             return;
         }
         bool patched = true;
         // A single failed patch sets patched to false, which leads to a full rebuild below.
-        cad.UpdateLayoutList(drawn, list => patched = TryPatchLayoutList(list, change));
+        GaW.UpdateLayoutList(drawn, list => patched = TryPatchLayoutList(list, change));
         if (!patched)
         {
             DisplayList model3d = SceneBuilder(false).Build(model, drawn.Space);
             bool toModel = ReferenceEquals(drawn, frame.Model);
-            cad.ReplaceLayoutList(toModel ? model3d : null, toModel ? null : model3d);
+            GaW.ReplaceLayoutList(toModel ? model3d : null, toModel ? null : model3d);
         }
         PaperViewport? current = frame.Active;
         // After the change the active viewport may no longer be activatable, so it is left.
@@ -215,7 +215,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>A drawing tab is leaving the screen: keep the sheet it is parked on.</summary>
     private void ParkLayout(DrawingTab tab)
     {
-        tab.ParkedLayout = cad.Layout?.Layout;
+        tab.ParkedLayout = GaW.Layout?.Layout;
         if (tab.ParkedLayout is not null)
         {
             ShowLayout(null);
@@ -250,9 +250,9 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         layoutStrip.Children.Clear();
-        Layout? current = cad.Layout?.Layout;
+        Layout? current = GaW.Layout?.Layout;
         modelTab.IsChecked = current is null;
-        if (document is not { } model)
+        if (fva is not { } model)
         {
             return;
         }
@@ -274,7 +274,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        LayoutFrame? frame = cad.Layout;
+        LayoutFrame? frame = GaW.Layout;
         spaceButton.Content = frame is not null && frame.Active is null ? Resources.PaperTabName : Resources.ModelTabName;
         SyncViewportScaleButton();
         SyncLayoutKnob();
@@ -285,7 +285,7 @@ public partial class MainWindow : Window, ICadHost
 
     private PaperViewport? FindViewportScaleTarget()
     {
-        LayoutFrame? frame = cad.Layout;
+        LayoutFrame? frame = GaW.Layout;
         if (frame is null)
         {
             return null;
@@ -294,7 +294,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return active;
         }
-        return cad.Selection.Count == 1 && cad.Selection.First() is PaperViewport selected && !selected.IsPaperView
+        return GaW.Selection.Count == 1 && GaW.Selection.First() is PaperViewport selected && !selected.IsPaperView
             ? selected
             : null;
     }
@@ -313,7 +313,7 @@ public partial class MainWindow : Window, ICadHost
         }
         string name = ViewportScales.NameOf(viewport.Scale);
         string label = name == Resources.CustomScaleName ? FormatScale(viewport.Scale) : name;
-        Document? model = document;
+        Document? model = fva;
         string suffix = model is not null && GeoSheet.MainViewport(model) == viewport
             ? viewport.DisplayLocked ? Resources.LockedMainViewportSuffix : Resources.UnlockedMainViewportSuffix
             : string.Empty;
@@ -334,15 +334,15 @@ public partial class MainWindow : Window, ICadHost
     private void OnModelTabClick(object? sender, RoutedEventArgs e)
     {
         ShowLayout(null);
-        commandInput.Focus();
+        GBO.Focus();
     }
 
     private void OnSpaceButtonClick(object? sender, RoutedEventArgs e)
     {
-        LayoutFrame? frame = cad.Layout;
+        LayoutFrame? frame = GaW.Layout;
         if (frame is null)
         {
-            if (document?.OrderedLayouts.FirstOrDefault() is { } first)
+            if (fva?.OrderedLayouts.FirstOrDefault() is { } first)
             {
                 ShowLayout(first);
             }
@@ -355,7 +355,7 @@ public partial class MainWindow : Window, ICadHost
         {
             EnterPaperSpace();
         }
-        commandInput.Focus();
+        GBO.Focus();
     }
 
     private void OnLayoutMenuClick(object? sender, RoutedEventArgs e)
@@ -365,22 +365,22 @@ public partial class MainWindow : Window, ICadHost
         {
             Header = Resources.ModelMenuHeader,
             ToggleType = MenuItemToggleType.Radio,
-            IsChecked = cad.Layout is null
+            IsChecked = GaW.Layout is null
         };
         model.Click += OnModelMenuItemClick;
         menu.Items.Add(model);
-        foreach (Layout layout in document?.OrderedLayouts ?? Array.Empty<Layout>())
+        foreach (Layout layout in fva?.OrderedLayouts ?? Array.Empty<Layout>())
         {
             MenuItem item = new()
             {
                 Header = layout.Name,
                 ToggleType = MenuItemToggleType.Radio,
-                IsChecked = layout == cad.Layout?.Layout
+                IsChecked = layout == GaW.Layout?.Layout
             };
             item.Click += (_, _) => ShowLayout(layout);
             menu.Items.Add(item);
         }
-        if (!options.LayoutTabs)
+        if (!fYI.LayoutTabs)
         {
             menu.Items.Add(new Separator());
             MenuItem tabs = new() { Header = Resources.LayoutTabsMenuHeader };
@@ -393,7 +393,7 @@ public partial class MainWindow : Window, ICadHost
     private void OnNewLayoutClick(object? sender, RoutedEventArgs e)
     {
         NewLayout();
-        commandInput.Focus();
+        GBO.Focus();
     }
 
     private void OnViewportScaleClick(object? sender, RoutedEventArgs e)
@@ -444,7 +444,7 @@ public partial class MainWindow : Window, ICadHost
     public void SetViewportScale(PaperViewport viewport, double factor)
     {
         // A scale of zero or less is ignored.
-        if (document is not { } model || cad.Layout is not { } frame || factor <= 0)
+        if (fva is not { } model || GaW.Layout is not { } frame || factor <= 0)
         {
             return;
         }
@@ -473,14 +473,14 @@ public partial class MainWindow : Window, ICadHost
             syncingFrame = true;
             try
             {
-                cad.Viewport.Restore(view);
+                GaW.Viewport.Restore(view);
             }
             finally
             {
                 syncingFrame = false;
             }
         }
-        cad.InvalidateScene();
+        GaW.InvalidateScene();
         SyncViewportScaleButton();
     }
 
@@ -495,25 +495,25 @@ public partial class MainWindow : Window, ICadHost
             return [layout];
         }
         // Targets follow sheet order, not the order in which they were selected.
-        return (document?.OrderedLayouts.Where(layoutTabSelection.Contains) ?? Array.Empty<Layout>()).ToList();
+        return (fva?.OrderedLayouts.Where(layoutTabSelection.Contains) ?? Array.Empty<Layout>()).ToList();
     }
 
     private void OnLayoutsChanged(object? sender, EventArgs arguments)
     {
-        if (sender != document || document is not { } model)
+        if (sender != fva || fva is not { } model)
         {
             return;
         }
-        if (cad.Layout is { } frame && !model.Layouts.Contains(frame.Layout))
+        if (GaW.Layout is { } frame && !model.Layouts.Contains(frame.Layout))
         {
             // The shown sheet is gone, so the view drops back to model space before the tabs are
             // rebuilt.
             SwitchLayout(null, false, false);
         }
         RefreshLayoutTabs();
-        if (cad.Layout is not null)
+        if (GaW.Layout is not null)
         {
-            cad.InvalidateScene();
+            GaW.InvalidateScene();
         }
     }
 
@@ -542,7 +542,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public string? RenameLayout(Layout layout, string name)
     {
-        if (document is not { } model)
+        if (fva is not { } model)
         {
             return null;
         }
@@ -650,7 +650,7 @@ public partial class MainWindow : Window, ICadHost
     public void SelectAllLayoutTabs()
     {
         layoutTabSelection.Clear();
-        layoutTabSelection.AddRange(document?.OrderedLayouts ?? Array.Empty<Layout>());
+        layoutTabSelection.AddRange(fva?.OrderedLayouts ?? Array.Empty<Layout>());
         RefreshLayoutTabs();
     }
 

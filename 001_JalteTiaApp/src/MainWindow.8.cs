@@ -25,10 +25,10 @@ public partial class MainWindow
             // With no map kind or no georeference, the canvas, the plot underlay, the attribution,
             // the last plan and the visible set are all cleared. TrimGeoCache then sees no tile as
             // on screen.
-            if (canvas.Map is not null) canvas.Map = null;
-            var document = activeDocument;
+            if (GaW.Map is not null) GaW.Map = null;
+            var document = fva;
             if (document is not null) Rendering.Plotting.PlotMaps.Set(document, null);
-            canvas.MapAttribution = null;
+            GaW.MapAttribution = null;
             GeoMapLastPlan = null;
             geoVisible = [];
             return;
@@ -104,7 +104,7 @@ public partial class MainWindow
         foreach (var (key, tile, opacity) in fading)
             draws.Add(WarpTile(key, tile, opacity, geoRef));
 
-        var options = settingsOptions;
+        var options = fYI;
         var hash = new HashCode();
         hash.Add(geoRef);
         // The settings sit in the hash, so one that changes redraws what the tiles
@@ -118,10 +118,10 @@ public partial class MainWindow
 
         // When the reference, settings, images and alphas all hash the same as last time, the
         // existing underlay is kept and the canvas is not handed a new object.
-        if (canvas.Map is null || hash.ToHashCode() != geoUnderlayHash)
+        if (GaW.Map is null || hash.ToHashCode() != geoUnderlayHash)
         {
             geoUnderlayHash = hash.ToHashCode();
-            canvas.Map = new MapUnderlay
+            GaW.Map = new MapUnderlay
             {
                 Tiles = draws,
                 Brightness = options.GeoMapBrightness,
@@ -132,13 +132,13 @@ public partial class MainWindow
             };
         }
 
-        var plotted = activeDocument;
-        if (plotted is not null) Rendering.Plotting.PlotMaps.Set(plotted, canvas.Map);
+        var plotted = fva;
+        if (plotted is not null) Rendering.Plotting.PlotMaps.Set(plotted, GaW.Map);
 
-        canvas.MapOnDarkImagery = GeoMapMode != Geo.MapKind.Satellite;
+        GaW.MapOnDarkImagery = GeoMapMode != Geo.MapKind.Satellite;
         // An existing attribution is left in place. Otherwise it stays empty until a source or a
         // background lookup supplies one.
-        canvas.MapAttribution ??= string.Empty;
+        GaW.MapAttribution ??= string.Empty;
 
         if (lastPlan is not null) AlignLabels(GeoMapMode, lastPlan);
 
@@ -230,7 +230,7 @@ public partial class MainWindow
 
         if (selectedTileSource is { } source)
         {
-            canvas.MapAttribution = source.Attribution;
+            GaW.MapAttribution = source.Attribution;
             return;
         }
 
@@ -264,7 +264,7 @@ public partial class MainWindow
     internal Dialogs.GeoPanel? GeoPanelControl => geoPanel;
 
     private Dialogs.GeoPanel CreateGeoPanel() =>
-        new(() => activeDocument)
+        new(() => fva)
         {
             Run = GeoPanelRun,
             Zoom = FitView,
@@ -288,7 +288,7 @@ public partial class MainWindow
     /// </summary>
     private void ColorConfrontantes()
     {
-        if (activeDocument is not { } document || activeSession is not { } session) return;
+        if (fva is not { } document || fvB is not { } session) return;
         if (Assistant.Engineering.GeoPerimeter.Find(document) is null) return;
 
         using var tx = document.StartTransaction(Lang.Cad.UndoConfrontanteColors);
@@ -303,11 +303,11 @@ public partial class MainWindow
     /// </summary>
     public bool SetConfrontanteColors(bool? on = null)
     {
-        var value = on ?? !settingsOptions.GeoConfrontanteColors;
-        settingsOptions.GeoConfrontanteColors = value;
-        canvas.Options.ViewColors = value;
+        var value = on ?? !fYI.GeoConfrontanteColors;
+        fYI.GeoConfrontanteColors = value;
+        GaW.Options.ViewColors = value;
         Refresh();
-        canvas.InvalidateScene();
+        GaW.InvalidateScene();
         geoPanel?.Reload();
         layerPanel.Refresh();
         return value;
@@ -431,7 +431,7 @@ public partial class MainWindow
 
     public void GeoCheckDrawing()
     {
-        if (activeDocument is not { } document)
+        if (fva is not { } document)
         {
             WriteLine(Lang.Cad.NoActiveDrawing);
             return;
@@ -449,8 +449,8 @@ public partial class MainWindow
     /// </summary>
     private void ScheduleGeoPanelRefresh()
     {
-        var geoOpen = geoPanel is { IsDrawing: false } && (dockManager?.IsVisible(Lang.Cad.DockGeoTitle) ?? false);
-        var tableOpen = sigefTablePanel is { IsEditing: false } && (dockManager?.IsVisible(Lang.Cad.DockSigefTableTitle) ?? false);
+        var geoOpen = geoPanel is { IsDrawing: false } && (_dockManager?.IsVisible(Lang.Cad.DockGeoTitle) ?? false);
+        var tableOpen = sigefTablePanel is { IsEditing: false } && (_dockManager?.IsVisible(Lang.Cad.DockSigefTableTitle) ?? false);
         // The queued flag keeps a single pending refresh however often this is called. Nothing is
         // queued while both panels are hidden or being edited.
         if (geoPanelRefreshQueued || !geoOpen && !tableOpen) return;
@@ -464,9 +464,9 @@ public partial class MainWindow
         [NotNullWhen(true)] out EditorSession? session,
         bool showPanel = true)
     {
-        document = activeDocument;
-        session = activeSession;
-        if (activeDocument is null || activeSession is null)
+        document = fva;
+        session = fvB;
+        if (fva is null || fvB is null)
         {
             WriteLine(Lang.Cad.NoActiveDrawing);
             return false;
@@ -527,7 +527,7 @@ public partial class MainWindow
     {
         Assistant.Engineering.GeoGlebas.ActiveChanged += OnActiveGlebaChanged;
         Closed += OnGeoWindowClosed;
-        canvas.SelectionChanged += OnCanvasSelectionChanged;
+        GaW.SelectionChanged += OnCanvasSelectionChanged;
     }
 
     private static Polyline? FindBoundaryHighlight(Document document, Entity entity)
@@ -553,7 +553,7 @@ public partial class MainWindow
         // The margin is 15 % of the larger side, but never less than 5 drawing units. A 20-unit
         // extent gets 5 and a 200-unit extent gets 30.
         var margin = Math.Max(5.0, Math.Max(box.Max.X - box.Min.X, box.Max.Y - box.Min.Y) * 0.15);
-        canvas.ZoomWindow(box.Min.X - margin, box.Min.Y - margin, box.Max.X + margin, box.Max.Y + margin);
+        GaW.ZoomWindow(box.Min.X - margin, box.Min.Y - margin, box.Max.X + margin, box.Max.Y + margin);
     }
 
     private static double PointDistance(Vector3d left, Vector3d right) =>

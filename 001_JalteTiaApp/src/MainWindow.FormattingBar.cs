@@ -162,7 +162,7 @@ public partial class MainWindow
                 // and off.
                 request.Adjustments.Background = EditorHasBackground() ? MTextBackground.None : MTextBackground.Fill;
                 ApplyEditorAdjustments();
-                canvas.Refresh();
+                GaW.Refresh();
             }
         }
         else if (verb == "")
@@ -179,7 +179,7 @@ public partial class MainWindow
             }
             else if (arg == "")
             {
-                var path = activeDocument?.FilePath;
+                var path = fva?.FilePath;
                 // An unsaved drawing has no path, so the fallback text is inserted instead.
                 text = path != null ? Path.GetFileName(path) : "";
             }
@@ -194,17 +194,17 @@ public partial class MainWindow
             editor.SpellCheck = !editor.SpellCheck;
             // Written to settings and saved right away so the next editor session starts with the
             // same choice.
-            settings.Editing.SpellCheck = editor.SpellCheck;
+            fVw.Editing.SpellCheck = editor.SpellCheck;
             SaveSettings();
             // The canvas draws the editor overlay, so it must be redrawn for the toggle to show.
-            canvas.Refresh();
+            GaW.Refresh();
         }
         else if (verb == "")
         {
             editor.ShowRuler = !editor.ShowRuler;
-            settings.Editing.TextRuler = editor.ShowRuler;
+            fVw.Editing.TextRuler = editor.ShowRuler;
             SaveSettings();
-            canvas.Refresh();
+            GaW.Refresh();
         }
         else if (verb == "")
         {

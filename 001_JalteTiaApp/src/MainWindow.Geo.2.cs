@@ -103,7 +103,7 @@ public partial class MainWindow
         // Options not already sourced from settings are reset to the settings' situation defaults,
         // so the map always follows the current settings.
         if (options.SituationSource != Strings.SettingsSituationSource)
-            options = options.WithSituationDefaults(fSettings.GeoSituation, true) with { SituationSource = Strings.SettingsSituationSource };
+            options = options.WithSituationDefaults(fVw.GeoSituation, true) with { SituationSource = Strings.SettingsSituationSource };
 
         var (image, error) = await FetchSituationImageAsync(document, options);
         if (image == null)
@@ -132,7 +132,7 @@ public partial class MainWindow
     /// </summary>
     private async Task RebuildDisplayListAsync()
     {
-        var document = fNativeDocument;
+        var document = fva;
         if (document == null) return;
         // A request arriving while a build is in flight only sets the pending flag; the running
         // loop picks it up after its current pass, so at most one extra build is queued however
@@ -154,8 +154,8 @@ public partial class MainWindow
                 // Clearing the flag before capturing state means a request arriving during this
                 // pass triggers exactly one more pass.
                 fDisplayRebuildPending = false;
-                var space = fDisplay.DisplayList?.Space ?? document.ModelSpace;
-                var frame = fDisplay.Layout;
+                var space = GaW.DisplayList?.Space ?? document.ModelSpace;
+                var frame = GaW.Layout;
                 // The second list is the other space of the current layout: the layout block when
                 // viewing model space, otherwise model space; with no layout frame there is none.
                 var other = frame == null ? null : space == document.ModelSpace ? frame.Layout.Block : document.ModelSpace;
@@ -177,8 +177,8 @@ public partial class MainWindow
 
                 // The document, layout or space changed while building, so the results belong to a
                 // view no longer shown; dispose them and stop, dropping any pending request too.
-                if (document != fNativeDocument || frame != fDisplay.Layout ||
-                    space != (fDisplay.DisplayList?.Space ?? document.ModelSpace))
+                if (document != fva || frame != GaW.Layout ||
+                    space != (GaW.DisplayList?.Space ?? document.ModelSpace))
                 {
                     main?.Dispose();
                     second?.Dispose();
@@ -194,17 +194,17 @@ public partial class MainWindow
                     second = other == null ? null : Builder(false).Build(document, other);
                 }
 
-                fDisplay.SetDisplayList(main, true, null);
+                GaW.SetDisplayList(main, true, null);
                 if (second != null)
                 {
                     var isModel = other == document.ModelSpace;
                     // The second list goes into the model slot or the layout slot depending on
                     // which space it was built from.
-                    fDisplay.ReplaceLayoutList(isModel ? second : null, isModel ? null : second);
+                    GaW.ReplaceLayoutList(isModel ? second : null, isModel ? null : second);
                 }
                 RefreshView();
             }
-            while (fDisplayRebuildPending && document == fNativeDocument);
+            while (fDisplayRebuildPending && document == fva);
         }
         finally
         {
@@ -233,7 +233,7 @@ public partial class MainWindow
         var saved = RenumberVerticesDialog is { } renumberVertices
             ? await renumberVertices(dialog)
             : await dialog.ShowDialog<bool>(this);
-        fCommandLine.Focus();
+        GBO.Focus();
         if (!saved || dialog.Plan is not { } plan) return;
 
         using var transaction = document.StartTransaction(Strings.RenumberVertices);

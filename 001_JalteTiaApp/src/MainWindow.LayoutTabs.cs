@@ -32,8 +32,8 @@ public partial class MainWindow
     /// active document inside one transaction.</summary>
     private bool RunInDocument(Action<Document> action)
     {
-        _commandLine.Cancel();
-        var doc = _document;
+        fVW.Cancel();
+        var doc = fva;
         // A missing document and a refused transaction both come back as false, and the running
         // command is cancelled in either case.
         return doc != null && TryRun(doc, L.LayoutTab_Command, _ => action(doc));
@@ -127,7 +127,7 @@ public partial class MainWindow
     /// <summary>Right-click menu for a layout tab.</summary>
     private ContextMenu LayoutTabMenu(ToggleButton t, Layout lay)
     {
-        var active = _document;
+        var active = fva;
         Layout? layClip = _previousLayout;
         // Paste is offered only when the remembered layout still belongs to the active document
         // and is not the one currently shown. Otherwise it stays null and the menu item is
@@ -386,7 +386,7 @@ public partial class MainWindow
     }
 
     internal DisplayList BuildLiveDisplayList() =>
-        DisplayBuilder(false).Build(_document, DrawingView.DisplayList?.Space);
+        DisplayBuilder(false).Build(fva, DrawingView.DisplayList?.Space);
 
     internal bool FlushLive() => _liveDrawing?.Flush(true) ?? false;
 
@@ -506,7 +506,7 @@ public partial class MainWindow
             panel.Activate();
             return;
         }
-        _lotsPanel = new LotsPanelWindow(ActiveDoc, Zoom);
+        _lotsPanel = new LotsPanelWindow(fva, Zoom);
         _lotsPanel.Closed += (sender, _) =>
         {
             // Only the window still held here clears the field. A closing window that has already
@@ -517,14 +517,14 @@ public partial class MainWindow
         _lotsPanel.Show(this);
     }
 
-    private void HookActiveCommandChanged() => _commandLine.ActiveCommandChanged += OnActiveCommandChanged;
+    private void HookActiveCommandChanged() => fVW.ActiveCommandChanged += OnActiveCommandChanged;
 
     /// <summary>Regenerates the stale lot labels of the active document in one transaction
     /// and reports how many were updated.</summary>
     internal void UpdateLotLabels()
     {
-        Document? doc = _document;
-        var session = _editorSession;
+        Document? doc = fva;
+        var session = fvB;
         // Returning early when nothing is stale avoids opening an empty transaction and writing a
         // journal entry.
         if (doc == null || session == null || !LotLabeling.HasStale(doc)) return;

@@ -66,13 +66,13 @@ public partial class MainWindow : Window, ICadHost
     {
         // A pick needs a visible drawing, so the start page or a missing viewport returns a failed
         // result instead of waiting for input that cannot come.
-        if (_startPage.IsVisible || _viewportPanel is not { } viewport)
+        if (StartPage.IsVisible || _viewportPanel is not { } viewport)
             return new UserPickResult(false, Array.Empty<Vector3d>(), Array.Empty<Entity>(),
                 "Application not available.");
 
         // Refuse while a command is running, because RunInternal would otherwise start the pick on
         // top of that command's input.
-        if (_router.IsCommandActive)
+        if (fVW.IsCommandActive)
         {
             return new UserPickResult(false, Array.Empty<Vector3d>(), Array.Empty<Entity>(),
                 "Another command is running. Cancel it first.");
@@ -83,7 +83,7 @@ public partial class MainWindow : Window, ICadHost
         var tcs = new TaskCompletionSource<UserPickResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         var title = "[MCP] " + request.Message.Trim().TrimEnd(':') + cpk.iqh.BCw();
-        _router.RunInternal(
+        fVW.RunInternal(
             cpk.iqh.ByB(),
             async () =>
             {

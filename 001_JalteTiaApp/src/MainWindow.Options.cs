@@ -85,13 +85,13 @@ public partial class MainWindow
     {
         // SequenceEqual compares in order, so reordering a search list counts as a change. A
         // change in any of these three lists marks the fonts section for saving.
-        var fonts = !_fontDoc.Fonts.ShxSearchPaths.SequenceEqual(s.ShxPaths)
-            || !_fontDoc.Fonts.TrueTypeSearchPaths.SequenceEqual(s.TrueTypePaths)
-            || !_preferenceOptions.SupportPaths.SequenceEqual(s.SupportPaths);
+        var fonts = !fVw.Fonts.ShxSearchPaths.SequenceEqual(s.ShxPaths)
+            || !fVw.Fonts.TrueTypeSearchPaths.SequenceEqual(s.TrueTypePaths)
+            || !fYI.SupportPaths.SequenceEqual(s.SupportPaths);
 
-        var editing = _fontDoc.Editing;
-        var patternsChanged = !_fontDoc.ResolvedHatchPatternFiles().SequenceEqual(s.PatternFiles);
-        var linesChanged = !_fontDoc.ResolvedLineTypeFiles().SequenceEqual(s.LineTypeFiles);
+        var editing = fVw.Editing;
+        var patternsChanged = !fVw.ResolvedHatchPatternFiles().SequenceEqual(s.PatternFiles);
+        var linesChanged = !fVw.ResolvedLineTypeFiles().SequenceEqual(s.LineTypeFiles);
         var defaultAutoSave = Path.Combine(Path.GetTempPath(), "JalteTia-AutoSave");
         // A blank folder, or one naming the default temp folder, is stored as null. The saved
         // setting then keeps following the temp path instead of pinning one machine's path.
@@ -102,8 +102,8 @@ public partial class MainWindow
         var autoSaveChanged = patternsChanged || linesChanged || autoSave != editing.AutoSaveFolder
             || s.AutoSaveMinutes != editing.AutoSaveMinutes;
 
-        _fontDoc.Fonts.ShxSearchPaths = s.ShxPaths.ToList();
-        _fontDoc.Fonts.TrueTypeSearchPaths = s.TrueTypePaths.ToList();
+        fVw.Fonts.ShxSearchPaths = s.ShxPaths.ToList();
+        fVw.Fonts.TrueTypeSearchPaths = s.TrueTypePaths.ToList();
         if (patternsChanged)
         {
             editing.HatchPatternFiles = s.PatternFiles.ToList();
@@ -123,7 +123,7 @@ public partial class MainWindow
 
         // When the settings file failed to load, the new values still take effect in memory, but
         // nothing is written to that file.
-        if (_fontDoc.LoadError != null)
+        if (fVw.LoadError != null)
         {
             return;
         }
@@ -133,18 +133,18 @@ public partial class MainWindow
         {
             if (fonts)
             {
-                JalteTiaSettings.SaveSection(_fontDoc.WritablePath, "fonts", _fontDoc.Fonts);
+                JalteTiaSettings.SaveSection(fVw.WritablePath, "fonts", fVw.Fonts);
                 WriteLine("Options applied and saved.");
             }
             if (autoSaveChanged)
             {
-                JalteTiaSettings.SaveSection(_fontDoc.WritablePath, "editing", editing);
+                JalteTiaSettings.SaveSection(fVw.WritablePath, "editing", editing);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
-            AppLog.Error("Could not write " + _fontDoc.WritablePath, ex);
-            WriteLine("Could not write " + _fontDoc.WritablePath + ": " + ex.Message);
+            AppLog.Error("Could not write " + fVw.WritablePath, ex);
+            WriteLine("Could not write " + fVw.WritablePath + ": " + ex.Message);
         }
     }
 
@@ -159,7 +159,7 @@ public partial class MainWindow
     public Func<DrawingUnitSettings, Window>? UnitsDialog { get; set; }
 
     /// <summary>The options section the options host edits in memory</summary>
-    internal JalteTiaSettings.OptionsSection PreferenceOptions => _preferenceOptions;
+    internal JalteTiaSettings.OptionsSection PreferenceOptions => fYI;
 
     /// <summary>Builder for the input search options dialog</summary>
     internal Func<JalteTiaSettings.OptionsSection, Window>? InputSearchOptionsDialog { get; set; }
@@ -293,8 +293,8 @@ public partial class MainWindow
         {
             EditorSession.SlowReactor = ReportSlowReaction;
         }
-        _viewport.WorkInline = IsWorkInline;
-        _commands.Blocked = BlockedWorkTitle;
+        GaW.WorkInline = IsWorkInline;
+        fVW.Blocked = BlockedWorkTitle;
     }
 
     void OnWorkStarted(WorkItem item)
@@ -408,7 +408,7 @@ public partial class MainWindow
         UpdateWorkBar();
         // The timer stops only after 1.5 s with no work and no active command, so short pauses
         // between items don't stop and restart it.
-        if (!busy && Stopwatch.GetElapsedTime(_lastBusy, now) > TimeSpan.FromSeconds(1.5) && !_commands.IsCommandActive)
+        if (!busy && Stopwatch.GetElapsedTime(_lastBusy, now) > TimeSpan.FromSeconds(1.5) && !fVW.IsCommandActive)
         {
             _workTimer?.Stop();
         }

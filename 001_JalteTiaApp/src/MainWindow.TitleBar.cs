@@ -192,11 +192,11 @@ public partial class MainWindow
             return;
         }
 
-        titleText.Text = activeDrawing == null
+        titleText.Text = _activeDrawing == null
             ? string.Empty
-            : string.Concat(DrawingName, activeDocument?.IsModified ?? false ? "" : string.Empty);
-        titleTabButton.IsEnabled = activeDrawing != null && !startPage.IsVisible;
-        titleCloseButton.IsEnabled = activeDrawing != null;
+            : string.Concat(DrawingName, fva?.IsModified ?? false ? "" : string.Empty);
+        titleTabButton.IsEnabled = _activeDrawing != null && !StartPage.IsVisible;
+        titleCloseButton.IsEnabled = _activeDrawing != null;
         UpdateTitleTabs();
     }
 

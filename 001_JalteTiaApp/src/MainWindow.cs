@@ -106,7 +106,7 @@ public partial class MainWindow : Window, ICadHost
         }
         Activate();
         ViewControl.Focus();
-        _editor.Submit("_AREAS");
+        fvB.Submit("_AREAS");
     }
 
     /// <summary>Abre a janela de áreas com o polígono recebido em edição e informa a sua área.</summary>
@@ -141,7 +141,7 @@ public partial class MainWindow : Window, ICadHost
         AreaImportPending.Set(request);
         Activate();
         ViewControl.Focus();
-        _editor.Submit("AREA_IMPORT");
+        fvB.Submit("AREA_IMPORT");
         return Task.CompletedTask;
     }
 
@@ -392,19 +392,19 @@ public partial class MainWindow : Window, ICadHost
     internal string UndoAllAssistantChanges()
     {
         if (ActiveDocument is null) return "Nenhum desenho ativo.";
-        if (_editor.IsCommandActive) return "Conclua ou cancele o comando atual antes de desfazer.";
+        if (fvB.IsCommandActive) return "Conclua ou cancele o comando atual antes de desfazer.";
         var message = AssistantEngine.UndoAll(ActiveDocument);
         WriteLine(message);
         return message;
     }
 
-    private string AssistantDrawingKey => AssistantHistory.DrawingKey(_activeTab?.Document.FilePath, DrawingName);
+    private string AssistantDrawingKey => AssistantHistory.DrawingKey(_activeDrawing?.Document.FilePath, DrawingName);
 
     internal string? UndoLastAssistantRequest()
     {
         // Returns null with no message when there is no drawing, a command is active, or there is
         // nothing to undo.
-        if (ActiveDocument is null || _editor.IsCommandActive) return null;
+        if (ActiveDocument is null || fvB.IsCommandActive) return null;
         var message = AssistantEngine.UndoLastRequest(ActiveDocument);
         if (message is null) return null;
         WriteLine("Assistente: " + message);
@@ -482,7 +482,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // A document may have no tab, and then the name falls back to its file name or
         // "JalteTia".
-        var tab = _docTabs.FirstOrDefault(t => ReferenceEquals(t.Document, document));
+        var tab = _drawings.FirstOrDefault(t => ReferenceEquals(t.Document, document));
         var name = Path.GetFileNameWithoutExtension(document.FilePath ?? tab?.Name ?? "JalteTia");
         // Unsaved drawings are hashed on their tab name behind a NUL prefix; file paths cannot
         // contain NUL, so this basis never equals a saved file's path.
@@ -505,7 +505,7 @@ public partial class MainWindow : Window, ICadHost
         var paths = new List<string>();
         // Loops over a copy of the tab list, so tab changes during the saves do not break the
         // loop.
-        foreach (var tab in _docTabs.ToList())
+        foreach (var tab in _drawings.ToList())
         {
             var document = tab.Document;
             if (!IsAiGeneratedDocument(document)) continue;

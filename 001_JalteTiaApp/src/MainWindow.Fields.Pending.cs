@@ -1,0 +1,27 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Threading;
+using JalteTia.App.Commands;
+using JalteTia.App.Controls;
+using JalteTia.App.Dialogs;
+using JalteTia.App.Editing;
+using JalteTia.App.Services;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Layers;
+using JalteTia.Core.Model;
+using JalteTia.Editor;
+using JalteTia.Editor.Drafting;
+using JalteTia.Rendering.Settings;
+using JalteTia.Rendering.Text;
+
+namespace JalteTia.App;
+
+/// <summary>The rest of MainWindow.Fields.cs: the fields whose types land with the panels and dialogs still left out.</summary>
+public partial class MainWindow
+{
+    JalteTia.App.Controls.BlocksPanel _blocksPanel;
+    Func<JalteTia.App.Dialogs.DocImageWindow, System.Threading.Tasks.Task<JalteTia.Assistant.Engineering.DocInsert>>? fwI;
+    Func<PublishList, JalteTia.App.Dialogs.PublishDialogContext, System.Threading.Tasks.Task>? fyC;
+    Func<SigefMemorialWindow, System.Threading.Tasks.Task<string>>? fyy;
+}
