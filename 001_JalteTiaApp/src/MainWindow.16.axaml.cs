@@ -106,8 +106,8 @@ public partial class MainWindow
             // The visibility of the menu, ribbon and tool sets is saved with the dock layout
             // before anything is hidden. Turning clean screen off restores exactly that state
             // rather than forcing everything visible.
-            _cleanScreenState = new CleanScreenState(MainMenu.IsVisible, Ribbon.IsVisible, ToolSets.IsVisible, Docking.Layout);
-            MainMenu.IsVisible = false;
+            _cleanScreenState = new CleanScreenState(GAc.IsVisible, Ribbon.IsVisible, ToolSets.IsVisible, Docking.Layout);
+            GAc.IsVisible = false;
             Ribbon.IsVisible = false;
             ToolSets.IsVisible = false;
             // ToList snapshots the matching panels first, so hiding them does not change the
@@ -124,7 +124,7 @@ public partial class MainWindow
             if (state != null)
             {
                 _cleanScreenState = null;
-                MainMenu.IsVisible = state.Menu;
+                GAc.IsVisible = state.Menu;
                 Ribbon.IsVisible = state.Ribbon;
                 ToolSets.IsVisible = state.ToolSets;
                 Docking.Apply(state.Layout);
@@ -213,7 +213,7 @@ public partial class MainWindow
         }
         RefreshWorkspace();
         Defer(AfterDrawingOpened);
-        CadView.PrepareSceneMesh();
+        GaW.PrepareSceneMesh();
     }
 
     private DrawingTab? FindDrawing(string path)
@@ -262,8 +262,8 @@ public partial class MainWindow
     private void ShowDrawing(DrawingTab tab, DisplayList? list, (double, double, double)? view)
     {
         _activeDrawing = tab;
-        CadView.ModelTwist = tab.Document.Settings.GridSnap.ViewTwist;
-        CadView.SwapDisplayList(list, view);
+        GaW.ModelTwist = tab.Document.Settings.GridSnap.ViewTwist;
+        GaW.SwapDisplayList(list, view);
         BindDocument(tab.Document);
         UpdateTitle(tab);
         ShowStartPage(false);
@@ -280,10 +280,10 @@ public partial class MainWindow
         // Tab state and the viewport snapshot are captured before the display list is swapped out
         // and the document unbound. This keeps them from reflecting an empty view.
         CaptureTabState(tab);
-        tab.ParkedView = CadView.Viewport.Snapshot();
+        tab.ParkedView = GaW.Viewport.Snapshot();
         // Swapping in null hands the live display list to the tab. It stays owned there until
         // ActivateDrawing takes it back or DisposeParkedLists releases it.
-        tab.ParkedList = CadView.SwapDisplayList(null, null);
+        tab.ParkedList = GaW.SwapDisplayList(null, null);
         UnbindDocument();
         _activeDrawing = null;
     }
@@ -468,7 +468,7 @@ public partial class MainWindow
     {
         TerrainSurfaces.EnsureReactor();
         _input.FormDialog = ShowFormAsync;
-        CadView.SelectionChanged += OnSelectionChanged;
+        GaW.SelectionChanged += OnSelectionChanged;
         fVW.ActiveCommandChanged += OnActiveCommandChanged;
     }
 
@@ -505,7 +505,7 @@ public partial class MainWindow
 
     internal List<Insert> SelectedSurfaces()
     {
-        var selection = CadView.Selection;
+        var selection = GaW.Selection;
         // The result is non-empty only when every selected entity is a surface. A mixed selection
         // yields an empty list, which also hides the surface context tab.
         if (selection.Count <= 0 || !selection.All(TerrainSurfaces.IsSurface))
@@ -525,7 +525,7 @@ public partial class MainWindow
         string action = actions[0];
         if (action == UiText.SurfaceSelectAction)
         {
-            CadView.SetSelection([surface.Insert]);
+            GaW.SetSelection([surface.Insert]);
             return;
         }
         if (action == UiText.SurfaceEditAction)
@@ -537,7 +537,7 @@ public partial class MainWindow
         // submitted, so the sequence starts fresh with that surface as its selection.
         if (fVW.IsCommandActive)
             fVW.Cancel();
-        CadView.SetSelection([surface.Insert]);
+        GaW.SetSelection([surface.Insert]);
         fVW.SubmitSequence(actions);
         CommandLine.Focus();
     }

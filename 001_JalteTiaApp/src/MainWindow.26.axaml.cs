@@ -55,7 +55,7 @@ public partial class MainWindow : Window, ICadHost
             ? await GeoStampDialog(win)
             : await win.ShowDialog<bool>(this)))
         {
-            CadView.Focus();
+            GaW.Focus();
             if (win.GoCommand == Strings.Str2101)
                 await PropertyDataAsync(win.GoField);
             else if (!string.IsNullOrEmpty(win.GoCommand))
@@ -63,7 +63,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
 
-        CadView.Focus();
+        GaW.Focus();
 
         ApplyStampOverride(win);
 
@@ -115,7 +115,7 @@ public partial class MainWindow : Window, ICadHost
             ? await AnalyticTableDialog(win)
             : await win.ShowDialog<bool>(this);
         // Focus returns to the drawing whether or not the dialog was accepted.
-        CadView.Focus();
+        GaW.Focus();
         if (!accepted)
             return null;
 

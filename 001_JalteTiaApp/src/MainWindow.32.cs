@@ -65,7 +65,7 @@ public partial class MainWindow :Window,ICadHost
         var dlg = new CardStyleWindow(GeoCardStyles.Available(state), styleId, DrawingDefault(doc), BlockChoices(doc),
                 true, active.Count > 0, PickSpecial);
         var ok = CardStyleDialog == null ? await dlg.ShowDialog<bool>(this) : await CardStyleDialog(dlg);
-        PromptBox.Focus();
+        GBO.Focus();
         if (!ok) return;
         RememberCardStyles(dlg, null);
         var selected = dlg.Selected;

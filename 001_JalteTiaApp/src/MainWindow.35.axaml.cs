@@ -29,7 +29,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     private async Task DivisionMoveDoorAsync()
     {
         var handle = _activeDivision;
-        if (handle is null || Viewport is null) return;
+        if (handle is null || GaW is null) return;
         var state = handle.Matrix.State;
         var clicked = await PickAnEntityAsync("PROMPT_SELECT_DIV_OPENING",
             JalteTia.Assistant.Engineering.GeoPickFilters.Sides(state), false);
@@ -52,7 +52,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         // The old inside flag belongs to the previous side and is dropped so it is not applied to
         // the new one.
         divObj.Remove("doorsInside");
-        Viewport.Refresh();
+        GaW.Refresh();
         await MarkGeometryDirtyAsync();
     }
 

@@ -446,8 +446,8 @@ public partial class MainWindow : Window, ICadHost
         HistoryBorder.IsVisible = (retainedLines > 0 && RecentHistoryVisible) || expandedHistory;
         // Heights are measured in input-row units plus 4. For example, with a 12-point font, this
         // gives 64 normally and 244 when expanded.
-        HistoryScroller.Height = (expandedHistory ? 20 : 5) * rowUnit + 4;
-        HistoryScroller.IsVisible = docked || expandedHistory;
+        GBJ.Height = (expandedHistory ? 20 : 5) * rowUnit + 4;
+        GBJ.IsVisible = docked || expandedHistory;
         // The floating layout shows DockedHistoryViewer, and the docked or expanded layouts show
         // the scroller instead.
         DockedHistoryViewer.IsVisible = !docked && !expandedHistory;
@@ -620,7 +620,7 @@ public partial class MainWindow : Window, ICadHost
     private void RefreshPrompt()
     {
         var prompt = fVW.Prompt;
-        PromptBox.Text = prompt;
+        GBO.Text = prompt;
         Indicators.Children.Clear();
 
         // The options pane hides during a prompt-less wait — there are no options

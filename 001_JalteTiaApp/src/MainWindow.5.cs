@@ -518,7 +518,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         // this order.
         fVW.Submit(cpk.iqh.ayf());
         fVW.Submit(command);
-        PlaneCanvas.Focus();
+        GaW.Focus();
     }
 
     /// <summary>Mostra ou oculta o painel Blocos.</summary>

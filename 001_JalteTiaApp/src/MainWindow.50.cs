@@ -56,7 +56,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task OnPageSetupManagerAsync(Layout? layout = null)
     {
         // Falls back to the layout shown in the drawing view when no layout is passed in.
-        layout ??= DrawingView.Layout?.Layout;
+        layout ??= GaW.Layout?.Layout;
         var doc = fva;
         if (doc is null || layout is null) { WriteLine(Loc.NoActiveLayout); return; }
         var manager = PageSetupManager(doc, layout);
@@ -143,14 +143,14 @@ public partial class MainWindow : Window, ICadHost
         // Only selectable entities of the current space are offered; the result of Apply is drawn
         // from this list and the existing selection.
         var entities = doc.CurrentSpace.Entities.Where(EditorSession.IsSelectable).ToList();
-        var selected = DrawingView.Selection.ToList();
+        var selected = GaW.Selection.ToList();
         var layers = doc.Layers.Select(l => l.Name).Order(StringComparer.CurrentCultureIgnoreCase).ToList();
         var request = await new QuickSelectWindow(entities, selected, layers).ShowDialog<QuickSelectRequest?>(this);
         if (request is null) return;
         var result = QuickSelectWindow.Apply(request, entities, selected);
         // The new set is remembered as the previous selection so later commands can reuse it.
         if (fvB is not null) fvB.PreviousSelection = result;
-        DrawingView.SetSelection(result);
+        GaW.SetSelection(result);
         WriteLine($"{result.Count} object(s) selected.");
     }
 }

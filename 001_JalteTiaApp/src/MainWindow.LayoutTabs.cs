@@ -79,12 +79,12 @@ public partial class MainWindow
             LayoutTabStrip.IsVisible = s.LayoutTabs;
             LayoutBarRight.IsVisible = s.LayoutTabs;
         }
-        var lay = DrawingView.Layout;
+        var lay = GaW.Layout;
         if (lay != null)
         {
             ApplyLayoutDecorationVisibility(lay);
             // The scene is invalidated so that changed frame decorations are redrawn at once.
-            DrawingView.InvalidateScene();
+            GaW.InvalidateScene();
         }
     }
 
@@ -133,7 +133,7 @@ public partial class MainWindow
         // and is not the one currently shown. Otherwise it stays null and the menu item is
         // disabled.
         Layout? pasteLay = layClip != null && active?.Layouts.Contains(layClip) == true
-                           && layClip != DrawingView.Layout?.Layout
+                           && layClip != GaW.Layout?.Layout
             ? layClip : null;
         // Delete is disabled while this tab is part of a selection of two or more layouts. With
         // one selected tab, or an unselected one, it stays enabled.
@@ -363,7 +363,7 @@ public partial class MainWindow
         // The timer closure captures this instance, so it is created and started only once, when
         // Live is first read.
         LiveDrawing? drawing = null;
-        drawing = new LiveDrawing(DrawingView, LiveBuilder, OnLiveRendered, LiveTime, PostLive)
+        drawing = new LiveDrawing(GaW, LiveBuilder, OnLiveRendered, LiveTime, PostLive)
         {
             Mode = CurrentLiveMode,
         };
@@ -382,11 +382,11 @@ public partial class MainWindow
     private void LiveNoticeDismiss_Click(object? sender, RoutedEventArgs e)
     {
         _liveDrawing?.Dismiss();
-        DrawingView.Focus();
+        GaW.Focus();
     }
 
     internal DisplayList BuildLiveDisplayList() =>
-        DisplayBuilder(false).Build(fva, DrawingView.DisplayList?.Space);
+        DisplayBuilder(false).Build(fva, GaW.DisplayList?.Space);
 
     internal bool FlushLive() => _liveDrawing?.Flush(true) ?? false;
 
@@ -545,14 +545,14 @@ public partial class MainWindow
     {
         // The insertion order matters. The compass goes right after the drawing view and the
         // navigation bar after the compass, so both are stacked above the view.
-        ViewHost.Children.Insert(ViewHost.Children.IndexOf(DrawingView) + 1, _compass);
-        ViewHost.Children.Insert(ViewHost.Children.IndexOf(_compass) + 1, NavigationBar);
+        ViewportHost.Children.Insert(ViewportHost.Children.IndexOf(GaW) + 1, _compass);
+        ViewportHost.Children.Insert(ViewportHost.Children.IndexOf(_compass) + 1, NavigationBar);
         _compass.TwistRequested += OnCompassTwist;
         _compass.HomeRequested += GoHome;
         _compass.FaceClicked += OnCompassFaceClicked;
         _compass.CoordinateMenuRequested += ShowCoordinateMenu;
         _compass.ContextMenu = CompassContextMenu();
-        DrawingView.SizeChanged += OnViewSizeChanged;
+        GaW.SizeChanged += OnViewSizeChanged;
         // The scale is applied once here for the initial size. Later size changes go through
         // OnViewSizeChanged.
         UpdateCompassScale();

@@ -123,7 +123,7 @@ public partial class MainWindow : Window, ICadHost
 
                 // The blocking presence is shown only when this is the only live command; nested
                 // runs show just the wait status.
-                if (_router.LiveActiveCount <= 1)
+                if (fVW.LiveActiveCount <= 1)
                 {
                     McpBridgePresenceUi.BeginInteractiveWaitOnDispatcher(this, request.Message);
                     using var presence = McpBridgePresenceUi.BeginBlockingMcpWaitPresenceOnDispatcher();

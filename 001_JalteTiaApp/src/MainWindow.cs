@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         Activate();
-        ViewControl.Focus();
+        GaW.Focus();
         fvB.Submit("_AREAS");
     }
 
@@ -140,7 +140,7 @@ public partial class MainWindow : Window, ICadHost
         // AreaImportPending when it runs.
         AreaImportPending.Set(request);
         Activate();
-        ViewControl.Focus();
+        GaW.Focus();
         fvB.Submit("AREA_IMPORT");
         return Task.CompletedTask;
     }
@@ -417,7 +417,7 @@ public partial class MainWindow : Window, ICadHost
     /// (<paramref name="modificationBounds"/>) ou, sem ela, a tela atual.</summary>
     internal byte[]? RenderActiveDocumentPng(int width, int height, BoundingBox3d? modificationBounds)
     {
-        var shared = ViewControl.DisplayList;
+        var shared = GaW.DisplayList;
         if (shared is null) return null;
 
         var viewport = new Viewport();
@@ -427,7 +427,7 @@ public partial class MainWindow : Window, ICadHost
             viewport.ZoomToBox(box, 0.05);                        // o recorte da modificação
         else
         {
-            var current = ViewControl.Viewport;
+            var current = GaW.Viewport;
             // Screen Y grows downward, so the bottom-left and top-right corners are mapped, and
             // min/max makes the box valid in either orientation.
             var (x0, y0) = current.ScreenToWorld(0, current.Height);
@@ -443,7 +443,7 @@ public partial class MainWindow : Window, ICadHost
         // Synchronous loading makes raster images appear in this single render instead of arriving
         // after the snapshot.
         using var images = new RasterImageCache { Synchronous = true };
-        using var renderer = new SceneRenderer { Options = ViewControl.Options, Images = images, Map = ViewControl.Map };
+        using var renderer = new SceneRenderer { Options = GaW.Options, Images = images, Map = GaW.Map };
         // The surface has the requested pixel size; the PNG has the same width and height.
         using var surface = SKSurface.Create(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul));
 

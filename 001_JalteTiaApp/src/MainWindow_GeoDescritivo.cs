@@ -109,7 +109,7 @@ namespace JalteTia.App
             var dlg = new DescritivoTemplatesWindow(state.Settings.Templates, state.Sides, Descritivo.CustomFields(state.Sides));
             var confirmado = DescritivoTemplatesDialog is not null ? await DescritivoTemplatesDialog(dlg) : await dlg.ShowDialog<bool>(this);
             // Focus returns to the viewport whether or not the dialog was confirmed.
-            Viewport.Focus();
+            GaW.Focus();
             if (!confirmado) { return; }
             var templates = dlg.Result!;
             // An unchanged result opens no transaction, so no empty undo step is recorded.
