@@ -117,7 +117,7 @@ public partial class MainWindow
 
     private void InitializeLayerPalette()
     {
-        var palette = LayerList;
+        var palette = Gar;
         palette.OpenManager = () => ShowLayerManager();
         palette.MakeObjectLayerCurrent = () => SetCurrentObjectLayer();
         palette.Report = WriteLine;
@@ -156,7 +156,7 @@ public partial class MainWindow
         doc.CurrentLayerChanged += OnCurrentLayerChanged;
         // Watch every layer's colour and name, wherever it is edited, and repaint.
         AttachLayerWatches(doc);
-        LayerList.Attach(doc, Canvas.Options.IsDarkBackground);
+        Gar.Attach(doc, Canvas.Options.IsDarkBackground);
         _layerManager?.Reload();
         RefreshJogCommands();
     }
@@ -201,7 +201,7 @@ public partial class MainWindow
         if (sender != fva)
             return;
         AttachLayerWatches(fva);
-        LayerList.Reload();
+        Gar.Reload();
         _layerManager?.Reload();
         RefreshJogCommands();
         RefreshPropertiesPanel();
@@ -235,7 +235,7 @@ public partial class MainWindow
             // nothing more is needed here.
             return;
         }
-        LayerList.RefreshItems();
+        Gar.RefreshItems();
         _layerManager?.RefreshItems();
         RefreshJogCommands();
     }

@@ -213,7 +213,7 @@ public partial class MainWindow
         }
         WriteLine(ReurbMissingCommand.Toggle(document, show, fvB?.TextMeasurer));
         // The selection is cleared, since toggling may add or remove mark entities.
-        CanvasView.SetSelection(Array.Empty<Entity>());
+        GaW.SetSelection(Array.Empty<Entity>());
         ScheduleReurbRefresh();
     }
 
@@ -250,16 +250,16 @@ public partial class MainWindow
             if (doc == null || ++picked >= found.Count * 3)
             {
                 shown.Stop();
-                CanvasView.SetHighlight(found);
+                GaW.SetHighlight(found);
                 return;
             }
             // Only one mark is highlighted per tick, cycling through the list by picked modulo the
             // count.
-            CanvasView.SetHighlight(new[] { found[picked % found.Count] });
+            GaW.SetHighlight(new[] { found[picked % found.Count] });
         };
         // All marks are highlighted at once before the first tick, so they are visible for the 220
         // ms before blinking starts.
-        CanvasView.SetHighlight(found);
+        GaW.SetHighlight(found);
         shown.Start();
     }
 
@@ -313,7 +313,7 @@ public partial class MainWindow
         {
             if (entity != null)
             {
-                CanvasView.SetSelection(new[] { entity });
+                GaW.SetSelection(new[] { entity });
             }
             // This runs even when no entity was found, passing a null handle.
             FindLine(entity?.Handle);
@@ -366,14 +366,14 @@ public partial class MainWindow
                 // A block with no lots does nothing.
                 if (lots.Count > 0)
                 {
-                    CanvasView.SetSelection(lots);
+                    GaW.SetSelection(lots);
                     ZoomToEntities(lots.ToArray());
                     return;
                 }
             }
             else if (entity != null)
             {
-                CanvasView.SetSelection(new[] { entity });
+                GaW.SetSelection(new[] { entity });
                 ZoomToEntities(new[] { entity });
             }
             return;
@@ -386,7 +386,7 @@ public partial class MainWindow
         }
         if (entity != null)
         {
-            CanvasView.SetSelection(new[] { entity });
+            GaW.SetSelection(new[] { entity });
         }
         // Any action not handled above is sent to the command processor as a typed command, with
         // the node's entity preselected when one was found.

@@ -316,10 +316,10 @@ public partial class MainWindow : Window, ICadHost
         SpellChecker checker = await Spelling.LoadAsync();
         // The load may finish after editing ended; the checker is then dropped rather than
         // attached to an idle editor.
-        if (_textEditor.IsEditing)
+        if (GaZ.IsEditing)
         {
-            _textEditor.Spelling = checker;
-            _textEditor.RefreshSpelling();
+            GaZ.Spelling = checker;
+            GaZ.RefreshSpelling();
         }
     }
 }

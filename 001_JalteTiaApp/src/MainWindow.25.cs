@@ -48,7 +48,7 @@ namespace JalteTia.App
             {
                 PlotSheet sheet = frame is not null
                     ? new PlotSheet(project, layout, page, frame.Model, frame.Paper, options)
-                    : new PlotSheet(project, null, page, ModelView.DisplayList, null, options);
+                    : new PlotSheet(project, null, page, GaW.DisplayList, null, options);
                 return PlotRenderer.Place(sheet);
             }
             // Display and Extents are turned into an explicit window from the measured rectangle.

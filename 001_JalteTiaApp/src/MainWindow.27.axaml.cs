@@ -83,7 +83,7 @@ namespace JalteTia.App
             Document document = ActiveDocument;
             if (document == null) { WriteLine("Open a drawing first."); return; }
 
-            var layout = ActiveEditor.Layout?.Layout;
+            var layout = GaW.Layout?.Layout;
             // The settings are cloned so forcing the PDF device changes only this plot, not the
             // stored plot settings of the layout.
             var settings = PlotSettingsFor(document, layout).Clone();
@@ -113,7 +113,7 @@ namespace JalteTia.App
             if (document == null) { WriteLine("Open a drawing first."); return; }
 
             // An empty selection passes null, which asks for every survey point rather than none.
-            List<Insert> selected = ActiveEditor.Selection.OfType<Insert>().ToList();
+            List<Insert> selected = GaW.Selection.OfType<Insert>().ToList();
             PointProfile profile = PointProfiles.Default;
             List<SurveyPoint> points = PointSurvey.ForExport(document, profile, selected.Count > 0 ? selected : null);
             if (points.Count == 0) { WriteLine("No points to export."); return; }

@@ -68,10 +68,10 @@ public partial class MainWindow : Window, ICadHost
         await new UserDictionaryWindow(checker, ReloadSpellingAsync).ShowDialog(this);
         // Spelling is refreshed only while text is being edited, since dictionary changes affect
         // the live editor's underlines.
-        if (_textEditor.IsEditing)
+        if (GaZ.IsEditing)
         {
-            _textEditor.RefreshSpelling();
-            _textEditor.ContentBox.Focus();
+            GaZ.RefreshSpelling();
+            GaZ.ContentBox.Focus();
         }
     }
 

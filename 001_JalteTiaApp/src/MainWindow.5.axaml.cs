@@ -107,17 +107,17 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Gives the model view the window colors' model-area background.</summary>
     private void ApplyModelViewBackgroundColor()
     {
-        if (ModelView is null || fVw is null)
+        if (GaW is null || fVw is null)
             return;
         var background = WindowColorOr(fVw.GetWindowColors(), BackgroundColorContext);
         // The renderer sync and scene invalidation happen only on a real colour change. The sync
         // is skipped until a scene renderer exists.
-        if (ModelView.Options.Background != background)
+        if (GaW.Options.Background != background)
         {
-            ModelView.Options.Background = background;
+            GaW.Options.Background = background;
             if (sceneRenderer is not null)
                 SyncSceneRenderer();
-            ModelView.InvalidateScene();
+            GaW.InvalidateScene();
         }
     }
 
@@ -632,7 +632,7 @@ public partial class MainWindow : Window, ICadHost
         if (waiting)
         {
             // With no active command, a hot grip is cleared.
-            ModelView.ClearHotGrip();
+            GaW.ClearHotGrip();
             RefreshToolbarState();
             NoteWaitingForCommand();
             return;

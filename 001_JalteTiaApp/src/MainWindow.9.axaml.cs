@@ -25,21 +25,21 @@ public partial class MainWindow : Window, ICadHost
     private void ApplyNavCubeOptions()
     {
         var fj = fYI;
-        var fr = fxO;
+        var fr = _compass;
         // Both the size and the location are clamped before use, so an out-of-range stored value
         // still maps to a valid size and one of the four corners.
         var fs = Math.Clamp(fj.NavCubeSize, 0, 4);
         fr.Scale = CompassScale(fs, GaW.Bounds.Width, GaW.Bounds.Height);
         // The stored opacity is a percentage from 0 to 100. For example, 40 becomes 0.4.
-        fxO.InactiveOpacity = Math.Clamp(fj.NavCubeOpacity, 0, 100) / 100.0;
-        fxO.ShowCompass = fj.NavCubeCompass;
-        fxO.SnapOnDrag = fj.NavCubeSnapDrag;
+        _compass.InactiveOpacity = Math.Clamp(fj.NavCubeOpacity, 0, 100) / 100.0;
+        _compass.ShowCompass = fj.NavCubeCompass;
+        _compass.SnapOnDrag = fj.NavCubeSnapDrag;
         // Location codes: 0 top-right, 1 top-left, 2 bottom-left, 3 bottom-right. Codes 0 and 3
         // align right, and codes 0 and 1 align top.
         var fk = Math.Clamp(fj.NavCubeLocation, 0, 3);
-        fxO.HorizontalAlignment = (fk == 0 || fk == 3) ? HorizontalAlignment.Right : HorizontalAlignment.Left;
-        fxO.VerticalAlignment = (fk <= 1) ? VerticalAlignment.Top : VerticalAlignment.Bottom;
-        fxO.Margin = fk switch
+        _compass.HorizontalAlignment = (fk == 0 || fk == 3) ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+        _compass.VerticalAlignment = (fk <= 1) ? VerticalAlignment.Top : VerticalAlignment.Bottom;
+        _compass.Margin = fk switch
         {
             1 => new Thickness(8, fXX, 0, 0),    // Top-Left
             2 => new Thickness(8, 0, 0, fwT),    // Bottom-Left
@@ -52,13 +52,13 @@ public partial class MainWindow : Window, ICadHost
 
     private void UpdateNavCubeVisibility()
     {
-        var fk = fxO;
+        var fk = _compass;
         // The cube is shown only when the display option is 2 or more, a document is open, and the
         // view is not a layout with no active viewport.
         fk.IsVisible = fYI.NavCubeDisplay >= 2 && fva != null
             && !(GaW.Layout is { Active: null });
         // The cube's twist is synced to the canvas each time visibility is recomputed.
-        fxO.Twist = GaW.Viewport.Twist;
+        _compass.Twist = GaW.Viewport.Twist;
         NavigationBar.IsVisible = fYI.NavBar && fva != null;
     }
 
@@ -139,7 +139,7 @@ public partial class MainWindow : Window, ICadHost
             GaW.ModelTwist = fk;
             GaW.Viewport.SetTwist(fk);
         }
-        fxO.Twist = fk;
+        _compass.Twist = fk;
         // The zoom extents runs only after the twist is applied, so it fits the rotated view.
         // GoHome passes final false so that a restored Home pose is not overwritten by a refit.
         if (final && fYI.NavCubeZoomExtents) GaW.ZoomExtents(animated: true);
@@ -182,7 +182,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // The north angle is negated so the view turns back by the same amount and the cube's
             // north ends up facing up.
-            SetViewTwist(-fxO.NorthAngle, final: false);
+            SetViewTwist(-_compass.NorthAngle, final: false);
             GaW.ZoomExtents(animated: true);
         }
     }

@@ -23,14 +23,14 @@ public partial class MainWindow
     {
         // With no editor options both combos are still built, the font list is empty and nothing
         // is selected.
-        var fonts = inPlaceEditor.Options?.Fonts ?? System.Array.Empty<EditorFont>();
+        var fonts = GaZ.Options?.Fonts ?? System.Array.Empty<EditorFont>();
         var styleFontCombo = new ComboBox
         {
             Name = "StyleFontCombo",
             Classes = { "FormatCombo" },
             Width = formatComboWidth,
             ItemsSource = fonts,
-            SelectedItem = inPlaceEditor.Options?.StyleFont,
+            SelectedItem = GaZ.Options?.StyleFont,
             IsEnabled = EditingMText is not null,
             ItemTemplate = FontItems.Template,
             // Font files run a screenful; the user can scroll if they want all of them.
@@ -65,12 +65,12 @@ public partial class MainWindow
     // editor open, editor commands are swallowed and everything else is left to the caller.
     internal bool HandleTextEditorCommand(string command)
     {
-        if (!inPlaceEditor.IsEditing)
+        if (!GaZ.IsEditing)
         {
             return command.StartsWith("", StringComparison.Ordinal);
         }
 
-        var editor = inPlaceEditor;
+        var editor = GaZ;
         var parts = command.Split(':');
         // A command without a verb segment is not handled here and is left to the caller.
         if (parts.Length < 2)
@@ -262,8 +262,8 @@ public partial class MainWindow
             return open;
         }
 
-        var window = new TextFindWindow(inPlaceEditor);
-        var selected = inPlaceEditor.ContentBox.SelectedText;
+        var window = new TextFindWindow(GaZ);
+        var selected = GaZ.ContentBox.SelectedText;
         // Only a non-empty, single-line selection seeds the search; a selection spanning lines is
         // ignored.
         if (!string.IsNullOrEmpty(selected) && !selected.Contains('\n', StringComparison.Ordinal))
