@@ -45,7 +45,7 @@ public partial class MainWindow : Window, ICadHost
     public MainWindow(string[] args)
     {
         fwe = false;
-        fVX = bl() ?? new SkiaTextEngine(fVw.ToFontOptions());
+        fVX = TakePreparedTextEngine() ?? new SkiaTextEngine(fVw.ToFontOptions());
         InitializeComponent();                 // generated from MainWindow.axaml: loads it and fills the x:Name fields
         Icon = Controls.BrandIcon.WindowIcon;
         UmbrellaWindow.Placements = fVw.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
@@ -63,7 +63,7 @@ public partial class MainWindow : Window, ICadHost
         fVz = new AppEditorUi(fVW, GaW, WriteLine) { TextScreen = ShowListing };
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
-        BL();                                 // options
+        LoadPreferences();                    // options
         bB();                                 // search
         aH();                                 // documents
         aQ();                                 // isometric
@@ -71,7 +71,7 @@ public partial class MainWindow : Window, ICadHost
         bG();                                 // store
         Be();                                 // tips
         Cx();                                 // profiles
-        bq();                                 // recent files
+        RefreshRecentFiles();                 // recent files
         GaW.Drafting = fVZ;
         GaW.PreviewBuilder = new PreviewBuilder(fVX);
         GaW.IsCommandActive = () => fVW.CurrentCommand is not null;
@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ICadHost
         br();       // sheets
         ab();       // visibility
         Br();       // terrain
-        bC();       // docking
+        SetupDocking(); // docking
         cB();       // block editor
         by();       // network
         E();       // hub
