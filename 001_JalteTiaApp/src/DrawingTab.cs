@@ -34,6 +34,9 @@ public sealed class DrawingTab
         ? Path.GetFileName(p)
         : $"Desenho {Math.Max(Number, 1)}";
 
+    /// <summary>Whether the tab's document has unsaved changes.</summary>
+    public bool IsModified => Document.IsModified;
+
     /// <summary>The parked display list of a background tab, taken when it stopped being active.
     /// <see langword="null"/> = not yet snapshotted.</summary>
     internal DisplayList? ParkedList { get; set; }

@@ -33,7 +33,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // An untitled drawing has no path, so the tab's name stands in; with no tab found it falls
         // back to a fixed name, so two orphaned untitled documents would share a backup.
-        string tabName = Path.GetFileNameWithoutExtension(fZR.FirstOrDefault(t => t.Document == document)?.Name ?? "Drawing1");   // backs up under the tab's own name
+        string tabName = Path.GetFileNameWithoutExtension(_drawings.FirstOrDefault(t => t.Document == document)?.Name ?? "Drawing1");   // backs up under the tab's own name
         string baseName = document.FilePath != null ? Path.GetFileNameWithoutExtension(document.FilePath) : tabName;
 
         // Upper-cased so the same file reached with different letter case hashes the same,
@@ -267,10 +267,10 @@ public partial class MainWindow : Window, ICadHost
         // An empty path takes the first open document, or the active one when no tab holds a
         // document.
         if (path.Length == 0)
-            return fZR.Select(t => t.Document).FirstOrDefault(d => d != null) ?? fva;
+            return _drawings.Select(t => t.Document).FirstOrDefault(d => d != null) ?? fva;
 
         // Open drawings win over disk so unsaved edits are what gets published.
-        JalteTia.Core.Model.Document? open = fZR.Select(t => t.Document).FirstOrDefault(d => d != null && d.FilePath != null && string.Equals(d.FilePath, path, StringComparison.OrdinalIgnoreCase));
+        JalteTia.Core.Model.Document? open = _drawings.Select(t => t.Document).FirstOrDefault(d => d != null && d.FilePath != null && string.Equals(d.FilePath, path, StringComparison.OrdinalIgnoreCase));
         if (open != null)
             return open;
         // Without a cache, drawings that aren't open are not read at all.

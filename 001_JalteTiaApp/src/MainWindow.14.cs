@@ -171,7 +171,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         string? path = document.FilePath;
         // The lock and the file registration stay while any open tab still shows the same path.
         // Only the last tab to close releases them.
-        if (path is null || !JalteTia.IO.CadSaveFormat.IsProjectPath(path) || (fZR.Any(tab => tab.Document.FilePath == path)))
+        if (path is null || !JalteTia.IO.CadSaveFormat.IsProjectPath(path) || (_drawings.Any(tab => tab.Document.FilePath == path)))
         {
             return;
         }
@@ -240,7 +240,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
             // parked on its tab.
             JalteTia.Rendering.DisplayList? displayList = ReferenceEquals(document, fva)
                 ? GaW.DisplayList
-                : fZR.FirstOrDefault(tab => tab.Document == document)?.ParkedList;
+                : _drawings.FirstOrDefault(tab => tab.Document == document)?.ParkedList;
             // The render is skipped when the list shows a space other than model space, such as a
             // layout.
             if (displayList is not null && ReferenceEquals(displayList.Space, document.ModelSpace))

@@ -153,7 +153,7 @@ public partial class MainWindow : Window, ICadHost {
   private IReadOnlyList<RecoveryFile> SaveRecoveryFiles(string time) {
     List<RecoveryFile> saved = new();
     // ToList snapshots the matching tabs before any file is written.
-    foreach (DrawingTab tab in fZR.Where(NeedsRecoveryCopy).ToList()) {
+    foreach (DrawingTab tab in _drawings.Where(NeedsRecoveryCopy).ToList()) {
       // Each tab is saved on its own so one failed copy does not stop the rest; failures are only
       // logged and left out of the result.
       try {

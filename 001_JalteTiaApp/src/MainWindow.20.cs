@@ -358,7 +358,7 @@ public partial class MainWindow : Window, ICadHost
         // The static event is unhooked before the per-tab release, so no model-change notification
         // reaches this window while its documents' models are being freed.
         DocModels.PackagedModelChanged -= OnPackagedModelChanged;
-        foreach (var tab in fZR)
+        foreach (var tab in _drawings)
             ReleaseDocumentModels(tab.Document);
     }
 
@@ -370,7 +370,7 @@ public partial class MainWindow : Window, ICadHost
         // flushed before the open tabs are.
         fYY.Stop();
         FlushPending();
-        foreach (var tab in fZR)
+        foreach (var tab in _drawings)
             FlushTab(tab);
     }
 

@@ -383,9 +383,9 @@ public partial class MainWindow : Window, ICadHost
 
     private bool ShouldShowPanel(string panelName)
     {
-        // Shows the panel when GBo is visible or the panel is currently hidden. Otherwise, it
+        // Shows the panel when StartPage is visible or the panel is currently hidden. Otherwise, it
         // toggles the panel off.
-        return GBo.IsVisible || !Docking.IsVisible(panelName);
+        return StartPage.IsVisible || !Docking.IsVisible(panelName);
     }
 
     /// <summary>

@@ -54,7 +54,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RunCommand(string command)
     {
-        if (fZr == null)
+        if (_activeDrawing == null)
         {
             // Only four commands may run with no drawing tab open; every other command stops here
             // with a message to the command line.

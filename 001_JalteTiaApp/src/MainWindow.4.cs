@@ -227,20 +227,20 @@ public partial class MainWindow : Window, ICadHost
         windowMenu.Items.Add(A("清空列表", cpk.iqh.azZ(), null, null));
         windowMenu.Items.Add(new Separator());
         windowMenu.Items.Add(A("收件箱", EN, null, cpk.iqh.BAA()));
-        for (int i = 0; i < fZR.Count; i++)
+        for (int i = 0; i < _drawings.Count; i++)
         {
             // The tab is copied to a local inside the loop so each click handler keeps its own
             // tab.
-            var tab = fZR[i];
+            var tab = _drawings[i];
 
             var fm = new MenuItem();
             // Numbering is 1-based. The first tab, at i = 0, is shown with 1 between the two fixed
             // strings and its name.
             fm.Header = $"{cpk.iqh.Hq()}{i + 1}{cpk.iqh.BM()}{tab.Name}";
             fm.ToggleType = MenuItemToggleType.Radio;
-            // A tab is checked only when it is the current one and GBo is hidden. While GBo shows,
+            // A tab is checked only when it is the current one and StartPage is hidden. While StartPage shows,
             // no tab entry is checked.
-            fm.IsChecked = tab == fZr && !GBo.IsVisible;
+            fm.IsChecked = tab == _activeDrawing && !StartPage.IsVisible;
             fm.Click += (_, _) => EO(tab);
             windowMenu.Items.Add(fm);
         }
@@ -397,9 +397,9 @@ public partial class MainWindow : Window, ICadHost
 
     private void ToggleToolKitPanel()
     {
-        // While GBo is visible, this can only open GaM, and only when cp() returns true. It never
+        // While StartPage is visible, this can only open GaM, and only when cp() returns true. It never
         // closes GaM in that state.
-        if (GBo.IsVisible)
+        if (StartPage.IsVisible)
         {
             if (cp())
             {

@@ -204,7 +204,7 @@ public partial class MainWindow : Window, ICadHost
             return Strings.Old_Bro1;
         // A restricted result takes precedence over the session's last result. The connection is
         // blocked unless whichever applies is released.
-        var result = restrictedResult ?? LicenseSession?.Last;
+        var result = _licenseStatus ?? LicenseSession?.Last;
         if (result is null || !result.IsReleased)
             return Strings.Old_BroR;
         return null;

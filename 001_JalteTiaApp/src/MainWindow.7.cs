@@ -495,7 +495,7 @@ public partial class MainWindow : Window, ICadHost
         set => fwr = value;
     }
 
-    private string DrawingName => fZr?.Name ?? Res.UIPicker.aCl;
+    private string DrawingName => _activeDrawing?.Name ?? Res.UIPicker.aCl;
 
     /// <summary>
     /// Sets all three dialog hooks so callers can rely on them being non-null afterwards.
@@ -564,7 +564,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal void CloseWithoutPrompt()
     {
-        foreach (DrawingTab tab in fZR)
+        foreach (DrawingTab tab in _drawings)
         {
             B(tab);
         }
@@ -580,7 +580,7 @@ public partial class MainWindow : Window, ICadHost
         bool remoteConnected = fWF?.Status is { State: RemoteBridgeState.Connected };
         // Closing goes ahead at once when the prompt has been bypassed, or when no tab is modified
         // and no remote bridge is connected.
-        if (fwQ || !fZR.Any(static tab => tab.IsModified) && !remoteConnected)
+        if (fwQ || !_drawings.Any(static tab => tab.IsModified) && !remoteConnected)
         {
             at();
             return;

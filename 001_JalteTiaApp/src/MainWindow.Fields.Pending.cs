@@ -24,4 +24,5 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.DocImageWindow, System.Threading.Tasks.Task<JalteTia.Assistant.Engineering.DocInsert>>? fwI;
     Func<PublishList, JalteTia.App.Dialogs.PublishDialogContext, System.Threading.Tasks.Task>? fyC;
     Func<SigefMemorialWindow, System.Threading.Tasks.Task<string>>? fyy;
+    JalteTia.Assistant.Mcp.Remote.RemoteBridge? gallebexBrowserBridge;
 }

@@ -68,7 +68,7 @@ public partial class MainWindow
     long _lastTick;
     JalteTia.App.Dialogs.ImageTraceWindow? _lastTraceWindow;
     JalteTia.App.Dialogs.LayerManagerWindow _layerManager;
-    JalteTia.Licensing.ValidationResult _licenseStatus;
+    JalteTia.Licensing.ValidationResult? _licenseStatus;
     JalteTia.App.Services.LiveDrawing _liveDrawing;
     DispatcherTimer? _liveTimer;
     bool _loteRefreshQueued;
@@ -331,7 +331,6 @@ public partial class MainWindow
     Control fzu;
     TextBlock fzv;
     bool gallebexBrowserAccountRecorded;
-    JalteTia.Assistant.Mcp.Remote.RemoteBridge? gallebexBrowserBridge;
     JalteTia.App.Dialogs.GallebexBrowserWindow gallebexBrowserWindow;
     int geoEpoch;
     double geoFadeFrameMilliseconds;

@@ -47,7 +47,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 return false;
             }
-            var last = fxF ?? session!.Last;
+            var last = _licenseStatus ?? session!.Last;
             return last is not { Kind: ValidationKind.Missing };
         }
     }
@@ -56,7 +56,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The account's name wins when it is non-empty; otherwise the licence name is used, and an
         // empty string when neither exists, so callers never get null.
-        var last = fxF ?? LicenseSession?.Last;
+        var last = _licenseStatus ?? LicenseSession?.Last;
         var info = last?.License;
         var name = LicenseSession?.Account?.Nome;
         return name is { Length: > 0 } ? name : info?.Nome ?? string.Empty;
@@ -68,7 +68,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // Only signed-in accounts get a warning; null means nothing to show, and the wording
             // depends on AccountClock so tests can fix the time.
-            return IsSignedIn ? AccountTexts.A((fxF ?? LicenseSession?.Last), AccountClock()) : null;
+            return IsSignedIn ? AccountTexts.A((_licenseStatus ?? LicenseSession?.Last), AccountClock()) : null;
         }
     }
 
@@ -163,7 +163,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Name, email and what the licensa covers.</summary>
     private Control BuildAccountCard()
     {
-        var last = fxF ?? LicenseSession?.Last;
+        var last = _licenseStatus ?? LicenseSession?.Last;
         var name = AccountDisplayName();
         var contactEmail = LicenseSession?.Account?.Email;
         // The account's contact email is preferred, and the licence email is the fallback; the

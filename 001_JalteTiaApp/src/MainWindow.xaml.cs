@@ -68,7 +68,7 @@ public partial class MainWindow : Window, ICadHost
         // The most recent validation held by this window takes precedence, with the session's own
         // last result used when there is none. When both are null, or the session itself is null,
         // the window receives null.
-        var account = new AccountWindow(LicenseSession, _lastValidation ?? LicenseSession?.Last, LicenseEnvironment);
+        var account = new AccountWindow(LicenseSession, _licenseStatus ?? LicenseSession?.Last, LicenseEnvironment);
         await account.ShowDialog(this);
         // Sign-out runs after the dialog has closed, so it never executes while the account window
         // is still open on top of this one.
