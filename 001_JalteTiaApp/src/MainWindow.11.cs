@@ -402,7 +402,7 @@ public partial class MainWindow
         // Leaving model space: keep its view for the way back.
         if (frame is null)
             _modelViewBeforeLayout = Canvas.Viewport.Snapshot();
-        PrepareIncomingLayout(doc, layout, outgoingFrame);
+        SeedLayout(doc, layout, outgoingFrame);
 
         // This layout's page, over the model lists it shares with the outgoing one.
         var rebuilt = new LayoutFrame(layout) { Model = outgoingFrame };

@@ -72,9 +72,9 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     private void InitializeProjectHooks()
     {
         ConfirmProjectLocked = ResolveProjectLock;
-        ConfirmOpenBackup = ResolveOpenBackup;
+        ConfirmOpenBackup = ConfirmBackupAsync;
         ConfirmSuggestDalrodor = ResolveSuggestDalrodor;
-        ExportPathPicker = PickExportPath;
+        ExportPathPicker = PickSaveFileAsync;
         ExtractFolderPicker = PickExtractFolder;
         InstallHook<System.Func<JalteTia.Core.Model.Document, JalteTia.IO.Project.DalrodorSaveOptions>>(cpk.iqh.BIB(), BuildDalrodorSaveOptions, () => JalteTia.App.Services.FileDialogAccess.SaveAccess, hook => JalteTia.App.Services.FileDialogAccess.SaveAccess = hook, null);
         JalteTia.Assistant.Engineering.DocModels.PackagedModelChanged += OnModelPackaged;
@@ -544,7 +544,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(ConfirmNotPreserved), nameof(AutoSaveFolder))]
     private void InitializeAutoSave()
     {
-        ConfirmNotPreserved = ConfirmNotPreservedAsync;
+        ConfirmNotPreserved = AskNotPreservedAsync;
         // The configured interval is held to the range 0 to 600 minutes. A negative setting
         // becomes 0, which disables autosave.
         fYZ = System.Math.Clamp(fVw.Editing.AutoSaveMinutes, 0, 600);

@@ -29,8 +29,8 @@ public partial class MainWindow : Window, ICadHost
         fzQ.Content = BuildWorkspaceSwitchContent();
         GAd.IsAvailable = CommandAvailable;
         GAd.Run = Execute;
-        GAd.GetVariant = LastVariant;
-        GAd.SetVariant = SetLastVariant;
+        GAd.GetVariant = GetRibbonVariant;
+        GAd.SetVariant = SetRibbonVariant;
         GAd.SetTabs(CX());
         GAd.SetState(ParseRibbonState(fYI.RibbonState));
         GAd.StateChanged += OnRibbonStateChanged;

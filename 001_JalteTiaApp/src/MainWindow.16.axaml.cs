@@ -481,8 +481,8 @@ public partial class MainWindow
         return new SurfacesPanel(CurrentDocument)
         {
             Run = SubmitCommand,
-            Act = OnSurfaceRowAction,
-            RunSequence = SubmitSequence
+            Act = OnSurfaceRowStation,
+            RunSequence = RunCommandSequence
         };
     }
 

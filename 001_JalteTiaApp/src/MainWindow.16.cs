@@ -176,7 +176,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         // is built knowing the file is gone.
         container.Classes.Set("is-missing", !exists);
 
-        container.ContextMenu = BuildFileCardContextMenu(path, pinned, exists);
+        container.ContextMenu = CreateRecentFileMenu(path, pinned, exists);
         ToolTip.SetTip(container, path);
         container.PointerPressed += (_, e) => OnFileCardPointerPressed(container, path, e);
         return container;

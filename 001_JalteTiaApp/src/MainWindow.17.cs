@@ -175,9 +175,9 @@ namespace JalteTia.App
                 // takes.
                 RgbColor color = Rgb(layer.Color);
                 var parts = new List<string>(2);
-                if (lines.Count > 0) parts.Add(Count(lines.Count, AppStrings.cpk.Bqm(), AppStrings.cpk.FE(), culture));
-                if (points.Count > 0) parts.Add(Count(points.Count, AppStrings.cpk.BqM(), AppStrings.cpk.aq(), culture));
-                string label = parts.Count == 0 ? Count(points.Count, AppStrings.cpk.BqM(), AppStrings.cpk.aq(), culture) : string.Join(AppStrings.cpk.Bj(), parts);
+                if (lines.Count > 0) parts.Add(FormatCount(lines.Count, AppStrings.cpk.Bqm(), AppStrings.cpk.FE(), culture));
+                if (points.Count > 0) parts.Add(FormatCount(points.Count, AppStrings.cpk.BqM(), AppStrings.cpk.aq(), culture));
+                string label = parts.Count == 0 ? FormatCount(points.Count, AppStrings.cpk.BqM(), AppStrings.cpk.aq(), culture) : string.Join(AppStrings.cpk.Bj(), parts);
 
                 // Drawing-layer groups pass false where the perimeter layers pass true in both
                 // flag positions, which keeps the two kinds distinguishable in the scene.

@@ -75,14 +75,14 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void RunCommandText(string command) => ExecuteCommand(command);
 
-    private void ReloadReference(ExternalReference reference) => LoadExternalReference(reference, true, true);
+    private void ReloadReference(ExternalReference reference) => SetReferenceLoaded(reference, true, true);
 
     /// <summary>
     /// Passes true for the second argument only when the reference's status is empty, so a refresh
     /// reloads a reference already in a normal state and leaves one with any set status as it is.
     /// Reload, by contrast, always passes true for both arguments.
     /// </summary>
-    private void RefreshReference(ExternalReference reference) => LoadExternalReference(reference, reference.Status == "", false);
+    private void RefreshReference(ExternalReference reference) => SetReferenceLoaded(reference, reference.Status == "", false);
 
     private void DetachReference(ExternalReference reference) => UnloadExternalReference(reference);
 

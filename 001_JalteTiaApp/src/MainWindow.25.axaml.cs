@@ -307,7 +307,7 @@ public partial class MainWindow : Window, ICadHost
         // No cancellation token is passed, so the refresh runs to completion before the
         // description is built.
         await setup.RefreshAsync(default);
-        return DescribeSetup(setup);
+        return DescribeAssistantSetup(setup);
     }
 
     /// <summary>Loads the spell checker and hands it to the text editor if a text is still being edited.</summary>

@@ -276,11 +276,11 @@ namespace JalteTia.App
         private static Action<JalteTiaSettings.OptionsSection> SetSelectionArea(int value) => options => options.SelectionArea = value == 1;
         private static Action<JalteTiaSettings.OptionsSection> SetSelectionAreaOpacity(int value) => options => options.SelectionAreaOpacity = value;
         /// <summary>
-        /// Colors are not stored in their own fields. They go through SetColorOption under a fixed
+        /// Colors are not stored in their own fields. They go through SetPaletteColor under a fixed
         /// key.
         /// </summary>
-        private static Action<JalteTiaSettings.OptionsSection> SetPrimaryColor(int value) => options => SetColorOption(options, UiText.PrimaryColorKey, value);
-        private static Action<JalteTiaSettings.OptionsSection> SetSecondaryColor(int value) => options => SetColorOption(options, UiText.SecondaryColorKey, value);
+        private static Action<JalteTiaSettings.OptionsSection> SetPrimaryColor(int value) => options => SetPaletteColor(options, UiText.PrimaryColorKey, value);
+        private static Action<JalteTiaSettings.OptionsSection> SetSecondaryColor(int value) => options => SetPaletteColor(options, UiText.SecondaryColorKey, value);
         private static Action<JalteTiaSettings.OptionsSection> SetGripColor(int value) => options => options.GripColor = value;
         private static Action<JalteTiaSettings.OptionsSection> SetGripHover(int value) => options => options.GripHover = value;
     }

@@ -187,7 +187,7 @@ public partial class MainWindow : Window, ICadHost
         }
 
         // With no crash, no stale session and nothing else to recover, no dialog opens.
-        var items = BuildRecoveryItems(lastCrash, stale.Count > 0, running.Count > 0);
+        var items = RecoveryItems(lastCrash, stale.Count > 0, running.Count > 0);
         if (items.Count == 0)
             return;
 
@@ -204,7 +204,7 @@ public partial class MainWindow : Window, ICadHost
         {
             OpenItem = OpenRecoveryItemAsync,
             SaveItemAs = SaveRecoveryItemAsAsync,
-            DiscardItem = DiscardRecoveryItem,
+            DiscardItem = DeleteRecoveryFile,
         };
         // The open dialog is kept so other code can reach it until its Closed handler runs.
         RecoveryDialog = dialog;

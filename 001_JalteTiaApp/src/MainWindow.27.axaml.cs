@@ -86,7 +86,7 @@ namespace JalteTia.App
             var layout = GaW.Layout?.Layout;
             // The settings are cloned so forcing the PDF device changes only this plot, not the
             // stored plot settings of the layout.
-            var settings = PlotSettingsFor(document, layout).Clone();
+            var settings = EffectivePageSetup(document, layout).Clone();
             settings.Device = "PDF";
 
             // Without a layout the title falls back to "Model", e.g. "Model (monochrome)".

@@ -85,7 +85,7 @@ public partial class MainWindow : Window, ICadHost
         fVz.HatchDialog = ShowHatchDialogAsync;                     // BHATCH's inline dialog
         fVz.IsRibbonVisible = () => GBj.IsVisible;
         fVz.MatchPropDialog = ShowMatchPropDialogAsync;             // auto-opens the MATCHPROP dialog
-        fVz.AttributeDialog = ShowAttributeDialogAsync;             // ATTDIA: INSERT prompts in a dialog
+        fVz.AttributeDialog = EditAttributes;             // ATTDIA: INSERT prompts in a dialog
         fVz.LineTypeDialog = ShowLineTypeDialogAsync;               // CELTYPE/LINETYPE with no name
         fVz.TextEditor = EditTextInPlaceAsync;                      // MTEXT: edit on the canvas, no popup
         cW();                               // checkerboard backdrop

@@ -118,7 +118,7 @@ namespace JalteTia.App
             browser = new CadastroBrowserWindow(new CadastroBrowserActions
             {
                 OpenReference = property => OpenCadastroReferenceAsync(property, browser),
-                OpenProject = OpenCadastroProjectAsync,
+                OpenProject = OpenPropertyProjectAsync,
                 Boundary = property => OpenCadastroBoundaryAsync(property, browser),
                 Technicians = () => ListCadastroTechniciansAsync(browser),
                 Confirm = message => ConfirmCadastroAsync(message, browser)

@@ -123,7 +123,7 @@ public partial class MainWindow : Window, ICadHost
         while (true)
         {
             var pick = await ObjectSelector.PickOneAsync(session,
-                PickFilters.Of<Insert>(cpk.iqh.cid(), IsCardBlockInsert, DescribeCardBlock, cpk.iqh.ciE()),
+                PickFilters.Of<Insert>(cpk.iqh.cid(), IsCardBlockInsert, DescribeTable, cpk.iqh.ciE()),
                 cpk.iqh.cie(), false);
             if (!pick.HasValue) return null;
             if (pick.Value.Item1 is Insert picked && IsCardBlockEntity(picked))

@@ -55,7 +55,7 @@ public partial class MainWindow : Window, ICadHost
                 // Scales the longer side down to at most 1280 pixels without enlarging; 2560x1440
                 // gives scale 0.5 and a 1280x720 capture. Each side is at least 64.
                 double scale = Math.Min(1.0, 1280.0 / Math.Max(1, Math.Max(w, h)));
-                byte[]? png = CaptureViewportPng(Math.Max(64, (int)(w * scale)), Math.Max(64, (int)(h * scale)), default);
+                byte[]? png = RenderActiveDocumentPng(Math.Max(64, (int)(w * scale)), Math.Max(64, (int)(h * scale)), default);
                 return png is null
                     ? new MentionContext(text.cJp(), null)
                     : new MentionContext(text.cJP(), png);

@@ -88,7 +88,7 @@ public partial class MainWindow
         }
         if (window.LinkItem is { } linkItem)
         {
-            await LinkCheckAsync(linkItem); return;
+            await ApplyGeoPrecheckItemAsync(linkItem); return;
         }
         if (window.LinkRequested is { } linkScale)
         {

@@ -71,7 +71,7 @@ public partial class MainWindow : Window, ICadHost
             if (outputPath is null) return;
         }
         var batch = new PlotBatch(CreatePlotRenderer(false));
-        batch.Add(doc, layout, page, PlotBatch.Options(page, PlotStylesFor(page), request.Transparency,
+        batch.Add(doc, layout, page, PlotBatch.Options(page, LoadPlotStyleTable(page), request.Transparency,
             PlotWindowExtents(), request.Review ? ReviewLayerNames : null));
         WriteLine(page.IsFileDevice
             ? CommandStrings.PlottingTo + outputPath + CommandStrings.PlottingToEnd
@@ -165,7 +165,7 @@ public partial class MainWindow : Window, ICadHost
             // sheets added to the batch.
             if (ResolvePublishSheet(entry, docs, progress) is not { } sheet) continue;
             var (doc, layout, page) = sheet;
-            batch.Add(doc, layout, page, PlotBatch.Options(page, PlotStylesFor(page), false, null, null));
+            batch.Add(doc, layout, page, PlotBatch.Options(page, LoadPlotStyleTable(page), false, null, null));
             names.Add(entry.SheetName);
         }
         // The batch is disposed here because it is never handed to PublishBatch when no sheet was

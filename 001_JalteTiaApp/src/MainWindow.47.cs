@@ -48,7 +48,7 @@ public partial class MainWindow : Window, ICadHost
         }
         Layout layout = _layoutTabs.Layout?.Layout;
         // Works on a clone so cancelling the dialog leaves the stored page setup untouched.
-        PageSetup page = GetPageSetup(document, layout).Clone();
+        PageSetup page = EffectivePageSetup(document, layout).Clone();
         string layoutName = layout?.Name ?? cpk.iqh.Cr();
         Vector3d secondCorner = default;
         // Each window pick reopens the dialog with the picked area, so the loop ends only when the
@@ -148,7 +148,7 @@ public partial class MainWindow : Window, ICadHost
         // earlier step may have switched to Save As.
         if (mode == SaveMode.Quick && path != null)
         {
-            NotPreservedAnswer answer = await ConfirmNotPreservedAsync(document, format);
+            NotPreservedAnswer answer = await CheckNotPreservedAsync(document, format);
             if (answer == NotPreservedAnswer.SaveAsCopy)
             {
                 mode = SaveMode.SaveAs;
@@ -197,7 +197,7 @@ public partial class MainWindow : Window, ICadHost
             mode = SaveMode.Quick;
             if (originalPath != null && SamePath(path, originalPath))
             {
-                NotPreservedAnswer answer = await ConfirmNotPreservedAsync(document, format);
+                NotPreservedAnswer answer = await CheckNotPreservedAsync(document, format);
                 if (answer == NotPreservedAnswer.SaveAsCopy)
                 {
                     mode = SaveMode.SaveAs;

@@ -399,7 +399,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void BindCommandLine()
     {
-        GBO.TextChanged += OnInputTextChanged;
+        GBO.TextChanged += OnCommandTextChanged;
         fVW.ActiveCommandChanged += OnActiveCommandChanged;
 
         // A transparent command captures the interrupted prompt and restores it

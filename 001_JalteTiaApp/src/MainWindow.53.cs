@@ -126,7 +126,7 @@ public partial class MainWindow : Window, ICadHost
             if (validationResult != null)
             {
                 AppLog.Info(RS.UExLicenseValidated);
-                ApplyValidation(validationResult);
+                ApplyLicenseResult(validationResult);
                 UpdateLicenseState(true);
             }
             UpdateAccountHeader();
@@ -177,7 +177,7 @@ public partial class MainWindow : Window, ICadHost
         await session.SignOutAsync();
         // After sign-out the licence state is set to not logged locally instead of being validated
         // again.
-        ApplyValidation(new LicenseValidationResult(LicenseValidationKind.NotLoggedIn));
+        ApplyLicenseResult(new LicenseValidationResult(LicenseValidationKind.NotLoggedIn));
         UpdateAccountHeader();
     }
 

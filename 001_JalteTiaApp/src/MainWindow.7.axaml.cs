@@ -479,7 +479,7 @@ namespace JalteTia.App
             {
                 // Side i runs from vertex i to vertex i + 1, with the index wrapped, so the last
                 // side closes the contour back to vertex 0.
-                var distance = DistanceToSegment(point, state.Vertices[i].Position, state.Vertices[(i + 1) % count].Position);
+                var distance = PointSegmentDistance(point, state.Vertices[i].Position, state.Vertices[(i + 1) % count].Position);
                 if (distance <= best)
                 {
                     best = distance;

@@ -144,9 +144,9 @@ public partial class MainWindow : Window, ICadHost
         fvb.HatchQuickPreview = d.HatchQuickPreview;
         // The quick preview timeout is kept between 1 and 300. A stored 0 becomes 1.
         fvb.HatchQuickPreviewTimeout = Math.Clamp(d.HatchQuickPreviewTimeout, 1, 300);
-        fZk = QuickModeValue(d.QpMode, 2, -1);
-        fZL = QuickModeValue(d.AnnoAutoScale, 4, -4);
-        fZl = QuickModeValue(d.AnnoMonitor, 2, -2);
+        fZk = ClampOrDefault(d.QpMode, 2, -1);
+        fZL = ClampOrDefault(d.AnnoAutoScale, 4, -4);
+        fZl = ClampOrDefault(d.AnnoMonitor, 2, -2);
     }
 
     /// <summary>Převede textový režim z nastavení na volbu rendereru; neznámý → automaticky.</summary>

@@ -62,7 +62,7 @@ public partial class MainWindow
         new PageSetupManagerWindow(doc, layout, Settings.LayoutPageSetupOnNew,
             body => TryRun(doc, L.PageSetup_Command, body))
         {
-            Context = PageSetupContext(doc, layout, false),
+            Context = CreatePlotDialogContext(doc, layout, false),
         };
 
     /// <summary>Applies the layout tab bar option and the layout decoration options to
@@ -547,7 +547,7 @@ public partial class MainWindow
         // navigation bar after the compass, so both are stacked above the view.
         ViewportHost.Children.Insert(ViewportHost.Children.IndexOf(GaW) + 1, _compass);
         ViewportHost.Children.Insert(ViewportHost.Children.IndexOf(_compass) + 1, NavigationBar);
-        _compass.TwistRequested += OnCompassTwist;
+        _compass.TwistRequested += ApplyViewTwist;
         _compass.HomeRequested += GoHome;
         _compass.FaceClicked += OnCompassFaceClicked;
         _compass.CoordinateMenuRequested += ShowCoordinateMenu;
