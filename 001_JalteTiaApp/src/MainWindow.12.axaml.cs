@@ -426,7 +426,7 @@ public partial class MainWindow
         }
         if (action == "reurb.documentos")
         {
-            var panel = _documentsPanel;
+            var panel = fwg;
             if (panel != null)
             {
                 // This opens the documents panel in its non-urban mode.

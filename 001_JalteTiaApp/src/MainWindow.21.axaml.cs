@@ -173,7 +173,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private bool IsTileUnused(KeyValuePair<TileKey, GeoTile> entry)
     {
-        return entry.Value.LastUsed != fXF;
+        return entry.Value.LastUsed != geoEpoch;
     }
 
     private Document? GetGeoDocument()

@@ -25,4 +25,8 @@ public partial class MainWindow
     Func<PublishList, JalteTia.App.Dialogs.PublishDialogContext, System.Threading.Tasks.Task>? fyC;
     Func<SigefMemorialWindow, System.Threading.Tasks.Task<string>>? fyy;
     JalteTia.Assistant.Mcp.Remote.RemoteBridge? gallebexBrowserBridge;
+    JalteTia.App.Dialogs.PointsPanel? fYD;
+    LoteamentoPanel? _loteamentoPanel;
+    ReurbPanel? _reurbPanel;
+    SurfacesPanel? _surfacesPanel;
 }

@@ -342,6 +342,7 @@ public partial class MainWindow
     JalteTia.Geo.Projections.DrawingGeoreference? geoShown;
     string geoStatusPending;
     bool geoStatusShown;
+    Dictionary<JalteTia.Geo.TileKey, GeoTile> geoTiles = [];
     HashSet<JalteTia.Geo.TileKey> geoTilesFetching = [];
     HashSet<JalteTia.Geo.TileKey> geoTilesSkipped = [];
     int geoUnderlayHash;

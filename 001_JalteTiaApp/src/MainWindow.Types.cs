@@ -1,0 +1,19 @@
+using JalteTia.Core.Geometry;
+using SkiaSharp;
+
+namespace JalteTia.App;
+
+/// <summary>What a point of the window is over, for the drawn title bar: the client area, the caption
+/// (drag), the maximize button, or one of the resize borders and corners.</summary>
+public enum TitleBarHit { Nowhere, Client, Caption, MaxButton, Left, Right, Top, Bottom, TopLeft, TopRight, BottomLeft, BottomRight }
+
+/// <summary>A cached map tile: its image, when it arrived (the fade-in counts from then), the mesh that
+/// places it under the current georeference, and the map epoch it was last drawn in.</summary>
+internal sealed class GeoTile(SKImage image, long loaded)
+{
+    public SKImage Image { get; } = image;
+    public long Loaded { get; } = loaded;
+    /// <summary>Built lazily per georeference; <see langword="null"/> after the reference changes.</summary>
+    public Vector3d[]? Mesh { get; set; }
+    public int LastUsed { get; set; }
+}
