@@ -232,7 +232,7 @@ public partial class MainWindow : Window, ICadHost
     private void ForgetSigefTableSizing()
     {
         // Hiding the table resets the flag, so the next showing sizes it again.
-        if (fwd is not null && !fwd.IsVisible(cpk.iqh.ar())) fZd = false;
+        if (_dockManager is not null && !_dockManager.IsVisible(cpk.iqh.ar())) fZd = false;
     }
 
     private bool SigefTableDockedBottom => Docking.Layout[cpk.iqh.ar()] is { State: DockState.Docked, Side: DockSide.Bottom };

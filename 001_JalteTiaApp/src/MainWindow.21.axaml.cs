@@ -251,13 +251,13 @@ public partial class MainWindow : Window, ICadHost
         GeoPanel? geoPanel = fXl;
         // Each panel is reloaded only when it exists, is visible and is not mid-draw or mid-edit,
         // so an edit in progress is not discarded.
-        if (geoPanel != null && !geoPanel.IsDrawing && (fwd?.IsVisible(cpk.iqh.aR()) ?? false))
+        if (geoPanel != null && !geoPanel.IsDrawing && (_dockManager?.IsVisible(cpk.iqh.aR()) ?? false))
         {
             fXl.Reload();
         }
 
         SigefTablePanel? sigefTablePanel = fZc;
-        if (sigefTablePanel != null && !sigefTablePanel.IsEditing && (fwd?.IsVisible(cpk.iqh.ar()) ?? false))
+        if (sigefTablePanel != null && !sigefTablePanel.IsEditing && (_dockManager?.IsVisible(cpk.iqh.ar()) ?? false))
         {
             fZc.Reload();
         }

@@ -375,7 +375,7 @@ public partial class MainWindow
     {
         if (fwg is not { } panel)
             return;
-        if (fwd != null && fwd.IsVisible(cpk.iqh.aS()))
+        if (_dockManager != null && _dockManager.IsVisible(cpk.iqh.aS()))
         {
             panel.Refresh();
             return;

@@ -377,4 +377,10 @@ public partial class MainWindow
     Control titleTabButton;
     TextBlock titleText;
     Button viewportScaleButton;
+    List<ActiveWork> _activeWork = [];
+    Dictionary<string, Action> fyB = [];
+    Dictionary<string, double> fYi = [];
+    Dictionary<string, ComboBox> fyo = [];
+    Func<int>? _assistantClientCount;
+    Window? _assistantWindow;
 }
