@@ -20,28 +20,28 @@ public partial class MainWindow
                 var list = new List<OpenDrawingInfo>();
                 // Numbers are one-based tab positions, the same numbering that TabAt accepts for
                 // Switch and Close.
-                list.AddRange(gPa.drawingTabs.Select(
+                list.AddRange(_window._drawings.Select(
                     (tab, index) =>
                         new OpenDrawingInfo(index + 1, tab.Name,
                             tab.Document.FilePath, tab.Document.IsModified,
-                            tab == gPa.activeTab &&
-                                ! gPa.viewportHost.IsVisible)));
+                            tab == _window._activeDrawing &&
+                                ! _window.viewportHost.IsVisible)));
                 return list.AsReadOnly();
             }
         }
 
         // The format a save of the active drawing would use: the drawing's own
         // default, or the chosen one for a drawing that has never been saved.
-        public (string Kind, int Version) CurrentFormat
+        public (string Family, int Version) CurrentFormat
         {
             get
             {
                 // Throws rather than returning a default when no drawing is active.
-                var active = gPa.activeDocument
+                var active = _window.fva
                           ?? throw new InvalidOperationException(MainWindow.NoActiveDrawingMessage);
 
                 var format = active.FilePath is null
-                        ? gPa.ChooseSaveFormat(active)
+                        ? _window.SaveFormatFor(active)
                         : CadFileWriter.DefaultFormat(active);
                 // The project check comes first, so a project format reports the project kind
                 // whatever its underlying kind is.
@@ -56,7 +56,7 @@ public partial class MainWindow
         {
             // Rejects overlapping calls while another file command is running, before any state is
             // touched.
-            if (gPa.fileCommandBusy) throw new InvalidOperationException(MainWindow.FileCommandBusyMessage);
+            if (_window.fileCommandBusy) throw new InvalidOperationException(MainWindow.FileCommandBusyMessage);
         }
 
         public async Task<string> NewDrawingAsync(string templatePath)
@@ -64,17 +64,17 @@ public partial class MainWindow
             RequireUiGesture();
             // Success is detected by the active tab changing, so the tab active before the call is
             // kept for comparison.
-            var previous = gPa.activeTab;
-            using var scope = gPa.BeginQuietScope();
+            var previous = _window._activeDrawing;
+            using var scope = _window.BeginQuietScope();
             if (templatePath is null)
             {
-                await gPa.NewDrawingAsync();
+                await _window.NewDrawingAsync();
             }
             else
             {
-                await gPa.NewFromTemplateAsync(templatePath, null);
+                await _window.NewFromTemplateAsync(templatePath, null);
             }
-            var created = gPa.activeTab;
+            var created = _window._activeDrawing;
             if (created is null || created == previous)
             {
                 // The quiet scope's captured error is preferred; the generic message covers a
@@ -87,11 +87,11 @@ public partial class MainWindow
         public async Task<string> OpenAsync(string path)
         {
             RequireUiGesture();
-            using var scope = gPa.BeginQuietScope();
-            await gPa.OpenFileAsync(path);
+            using var scope = _window.BeginQuietScope();
+            await _window.OpenFileAsync(path);
             // A null result after opening means the file did not end up in a tab; the scope's
             // error explains why when one was captured.
-            var tab = gPa.FindTab(path);
+            var tab = _window.FindDrawing(path);
             if (tab is null)
             {
                 throw new InvalidOperationException(scope.Error
@@ -116,11 +116,11 @@ public partial class MainWindow
         public async Task<string> ExportAsync(string kind, string path)
         {
             RequireUiGesture();
-            var document = gPa.activeDocument
+            var document = _window.fva
                         ?? throw new InvalidOperationException(MainWindow.NoDrawingToExportMessage);
             try
             {
-                return await gPa.ExportDocumentAsync(document, kind, path);
+                return await _window.ExportDocumentAsync(path, kind, document);
             }
             catch (Exception ex) when (ex is CadSaveException or CadImportException or IOException or UnauthorizedAccessException)
             {
@@ -131,7 +131,7 @@ public partial class MainWindow
         // Warnings to show before saving the active drawing to the given path and format.
         public string SaveWarning(string path, string kind, int version)
         {
-            var document = gPa.activeDocument;
+            var document = _window.fva;
             if (document is null)
             {
                 return null;
@@ -147,7 +147,7 @@ public partial class MainWindow
             {
                 var notices = new List<string>();
                 var notPreserved = MainWindow.NotPreservedNotice(document, format);
-                if (notPreserved != null && gPa.settings.WarnNotPreserved)
+                if (notPreserved != null && _window.fYI.WarnNotPreserved)
                 {
                     notices.Add(notPreserved);
                 }
@@ -170,16 +170,16 @@ public partial class MainWindow
         public async Task<string> SaveAsync(string path, string kind, int version)
         {
             RequireUiGesture();
-            var document = gPa.activeDocument
+            var document = _window.fva
                         ?? throw new InvalidOperationException(MainWindow.NoDrawingToSaveMessage);
             var format = ResolveFormat(kind, version);
-            var error = await gPa.SaveDocumentAsync(document, path, format);
+            var error = await _window.SaveDocumentAsync(document, path, format);
             if (error != null)
             {
                 throw new InvalidOperationException(error);
             }
             // The path is recorded only after a save that reported no error.
-            gPa.NoteSavedPath(path);
+            _window.AddRecentFile(path);
             return $"{MainWindow.SavedPrefix}{path}{MainWindow.SavedAsText}{format.ShortName}{MainWindow.SavedSuffix}";
         }
 
@@ -191,12 +191,12 @@ public partial class MainWindow
             var name = tab.Name;
             // The save prompt is swapped for one that always answers No, and the original is
             // restored in finally even if closing throws.
-            var confirm = gPa.ConfirmSaveChanges;
-            gPa.ConfirmSaveChanges = static _ => Task.FromResult(SaveChangesAnswer.No);
+            var confirm = _window.ConfirmSaveChanges;
+            _window.ConfirmSaveChanges = static _ => Task.FromResult(SaveChangesAnswer.No);
             try
             {
                 // A false result means the close did not happen, which is reported as an error.
-                if (!await gPa.CloseDrawingAsync(tab))
+                if (!await _window.CloseDrawingAsync(tab))
                 {
                     throw new InvalidOperationException(MainWindow.CloseFailedPrefix + name + MainWindow.CloseFailedSuffix);
                 }
@@ -204,14 +204,14 @@ public partial class MainWindow
             }
             finally
             {
-                gPa.ConfirmSaveChanges = confirm;
+                _window.ConfirmSaveChanges = confirm;
             }
         }
 
         public string Switch(int index)
         {
             var tab = TabAt(index);
-            gPa.ActivateDrawing(tab);
+            _window.ActivateDrawing(tab);
             return tab.Name;
         }
 
@@ -220,11 +220,11 @@ public partial class MainWindow
         {
             // Rejects zero, negatives and numbers past the last tab before converting to a
             // zero-based position.
-            if (index < 1 || index > gPa.drawingTabs.Count)
+            if (index < 1 || index > _window._drawings.Count)
             {
                 throw new InvalidOperationException($"{MainWindow.NoDrawingNumberPrefix}{index}{MainWindow.MessageEnd}");
             }
-            return gPa.drawingTabs[index - 1];
+            return _window._drawings[index - 1];
         }
     }
 }

@@ -39,11 +39,11 @@ namespace JalteTia.App
             /// callers must handle null.
             /// </summary>
             public Document Document =>
-                !_window.InspectorView.IsVisible ? _window._document : null;
+                !_window.InspectorView.IsVisible ? _window.fva : null;
 
             public string DocumentName => _window.DrawingName;
 
-            public bool IsCommandActive => _window._editor.IsCommandActive;
+            public bool IsCommandActive => _window.fvB.IsCommandActive;
 
             public Assistant.Mcp.AssistantMode Mode => _window.CurrentAssistantMode;
 
@@ -58,10 +58,10 @@ namespace JalteTia.App
             }
 
             public Editor.EditorSession CreateSession(Editor.Input.IEditorUi ui) =>
-                new Editor.EditorSession(_window._document, ui, FreshView)
+                new Editor.EditorSession(_window.fva, ui, FreshView)
                 {
-                    TextMeasurer = _window._textMeasurer,
-                    Defaults = _window._drawingDefaults,
+                    TextMeasurer = _window.fVX,
+                    Defaults = _window.fvb,
                     HatchPatterns = _window.HatchPatterns,
                     LineTypes = _window.LineTypes,
                     Spelling = _window.Spelling
@@ -153,7 +153,7 @@ namespace JalteTia.App
             public Assistant.Mcp.IAssistantFiles Files => _window.AssistantFileAccess;
 
             public Core.Text.AnnotationHeights AnnotationHeights =>
-                Core.Text.AnnotationHeights.From(_window._settings.AnnotationHeights);
+                Core.Text.AnnotationHeights.From(_window.fYI.AnnotationHeights);
 
             public Assistant.Mcp.IAssistantDialogs Dialogs => _dialogs;
 
@@ -165,7 +165,7 @@ namespace JalteTia.App
 
             public string AttachmentsFolder => _window._documentSession?.AttachmentsFolder;
 
-            public bool SigefOriginalColors => _window._settings.GeoSigefOriginalColors;
+            public bool SigefOriginalColors => _window.fYI.GeoSigefOriginalColors;
 
             public Geo.GoogleMapsClient MapsClient
             {
@@ -177,9 +177,9 @@ namespace JalteTia.App
                 }
             }
 
-            public string SituationDefaults => _window._settings.GeoSituation;
+            public string SituationDefaults => _window.fYI.GeoSituation;
 
-            public IReadOnlyDictionary<string, string> ProfileDefaults => _window._settings.GeoProfile;
+            public IReadOnlyDictionary<string, string> ProfileDefaults => _window.fYI.GeoProfile;
 
             public void RememberProfile(IReadOnlyDictionary<string, string> values) =>
                 _window.RememberProfile(values);
@@ -187,7 +187,7 @@ namespace JalteTia.App
             public void ForgetProfile(IReadOnlyCollection<string> tags) =>
                 _window.ForgetProfile(tags);
 
-            public void RefreshDocuments() => _window._documentsPanel?.Refresh();
+            public void RefreshDocuments() => _window.fwg?.Refresh();
 
             public void SaveDocumentTemplates(IReadOnlyDictionary<string, string> texts) =>
                 _window.SaveDocumentTemplates(texts);
@@ -313,11 +313,11 @@ namespace JalteTia.App
                 get
                 {
                     var folders = new System.Collections.Generic.List<string>();
-                    if (_window._settings.AssistantDrawingFolder)
+                    if (_window.fYI.AssistantDrawingFolder)
                     {
                         // The open drawing's own folder — ONLY for a drawing
                         // that HAS been saved.
-                        var drawingPath = _window._document?.FilePath;
+                        var drawingPath = _window.fva?.FilePath;
                         // An unsaved drawing has no file path, and a bare file name gives an empty
                         // directory; both add nothing.
                         var drawingFolder = drawingPath == null ? null : System.IO.Path.GetDirectoryName(drawingPath);
@@ -326,7 +326,7 @@ namespace JalteTia.App
                     }
                     // A null list falls back to the single default folder. An empty list is not
                     // null, so it yields no configured folders at all.
-                    foreach (var folder in _window._settings.AssistantFolders
+                    foreach (var folder in _window.fYI.AssistantFolders
                                  ?? new List<string> { MainWindow.DefaultAssistantFolder })
                     {
                         // Environment variables are expanded after trimming, so an entry such as

@@ -25,9 +25,9 @@ public partial class MainWindow
         {
             // Only the current scope unwinds; if a nested scope was begun after this one and is
             // still open, disposing this one leaves it in place.
-            if (window.quietScope == this)
+            if (window.fvM == this)
             {
-                window.quietScope = outer;
+                window.fvM = outer;
             }
         }
     }

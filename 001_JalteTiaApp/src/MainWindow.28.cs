@@ -605,7 +605,7 @@ public partial class MainWindow : Window, ICadHost
             // The vertex is moved before the panel refresh and the follow-up step, so both of them
             // see the new position.
             Split.A(VertexIndex, result.Point);
-            Owner.fWw?.Refresh();
+            Owner._divisionPanel?.Refresh();
             await Owner.BC();
         }
 

@@ -92,10 +92,10 @@ public partial class MainWindow : Window, ICadHost
             // The account list is saved only when it actually changes: adding an account already
             // listed, or removing one that is absent, writes nothing.
             bool changed = enabled
-                ? !fVw.GallebexBrowserAccounts.Contains(accountId)
-                : fVw.GallebexBrowserAccounts.Remove(accountId);
+                ? !fYI.GallebexBrowserAccounts.Contains(accountId)
+                : fYI.GallebexBrowserAccounts.Remove(accountId);
             if (enabled && changed)
-                fVw.GallebexBrowserAccounts.Add(accountId);
+                fYI.GallebexBrowserAccounts.Add(accountId);
             if (changed)
                 SaveSettings();
         }
@@ -150,7 +150,7 @@ public partial class MainWindow : Window, ICadHost
         if (opacity.HasValue)
         {
             int value = opacity.GetValueOrDefault();
-            if (value != fVw.GeoMapOpacity)
+            if (value != fYI.GeoMapOpacity)
                 UpdateOptions(section => section.GeoMapOpacity = value);
         }
 
@@ -197,7 +197,7 @@ public partial class MainWindow : Window, ICadHost
             error = cpk.iqh.cjF();
         }
 
-        return new BasemapStatus(GeoMapMode, fVw.GeoMapOpacity, counts.Item1, counts.Item2, counts.Item3, error);
+        return new BasemapStatus(GeoMapMode, fYI.GeoMapOpacity, counts.Item1, counts.Item2, counts.Item3, error);
     }
 
     /// <summary>

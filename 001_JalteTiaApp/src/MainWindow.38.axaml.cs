@@ -27,7 +27,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task StartDivisionAsync(DivisionTool tool)
     {
         Document? document = fva;
-        if (document == null || fWw == null)
+        if (document == null || _divisionPanel == null)
             return;
         f(true);
         GeoGleba? eY = fwC?.Leaf;
@@ -52,11 +52,11 @@ public partial class MainWindow : Window, ICadHost
         }
         if (eV == null && fA == null)
         {
-            fWw.SetHint(DivisionCatDialogText.Ui.bM());
+            _divisionPanel.SetHint(DivisionCatDialogText.Ui.bM());
             Vector3d? picked = await a(DivisionCatDialogText.Ui.Prompt(), GeoPickFilters.Parcels(document), false);
             if (!picked.HasValue)
             {
-                fWw.SetHint(DivisionCatDialogText.Ui.NothingPicked());
+                _divisionPanel.SetHint(DivisionCatDialogText.Ui.NothingPicked());
                 return;
             }
             Vector3d point = picked.Value;
@@ -66,7 +66,7 @@ public partial class MainWindow : Window, ICadHost
             fA = eV == null ? GeoDivision.PlainAt(document, point) : null;
             if (eV == null && fA == null)
             {
-                fWw.SetHint(DivisionCatDialogText.Ui.a());
+                _divisionPanel.SetHint(DivisionCatDialogText.Ui.a());
                 return;
             }
         }
@@ -77,7 +77,7 @@ public partial class MainWindow : Window, ICadHost
             eV = GeoDivision.PlainGleba(document, fA, DivisionCatDialogText.Ui.N6());
             if (eV == null)
             {
-                fWw.SetHint(DivisionCatDialogText.Ui.aO());
+                _divisionPanel.SetHint(DivisionCatDialogText.Ui.aO());
                 return;
             }
         }
@@ -113,9 +113,9 @@ public partial class MainWindow : Window, ICadHost
         {
             PlainSource = fA
         };
-        fWw.Load(tool, eV, config, false, fA != null);
-        fWw.ShowingBefore = false;
-        fWw.SetHint(tool switch
+        _divisionPanel.Load(tool, eV, config, false, fA != null);
+        _divisionPanel.ShowingBefore = false;
+        _divisionPanel.SetHint(tool switch
         {
             DivisionTool.Points => DivisionCatDialogText.Ui.PointsHint(),
             DivisionTool.Parts => DivisionCatDialogText.Ui.PartsHint(),

@@ -109,7 +109,7 @@ public partial class MainWindow : Window, ICadHost
     {
         if (GaW is null || fVw is null)
             return;
-        var background = WindowColorOr(fVw.GetWindowColors(), BackgroundColorContext);
+        var background = WindowColorOr(fYI.GetWindowColors(), BackgroundColorContext);
         // The renderer sync and scene invalidation happen only on a real colour change. The sync
         // is skipped until a scene renderer exists.
         if (GaW.Options.Background != background)
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         {
             var account = LicenseSession?.Account?.Id;
             // An account without an id never wants the connection.
-            return account is { Length: > 0 } && fVw.GallebexBrowserAccounts.Contains(account);
+            return account is { Length: > 0 } && fYI.GallebexBrowserAccounts.Contains(account);
         }
     }
 
@@ -168,7 +168,7 @@ public partial class MainWindow : Window, ICadHost
         get
         {
             var account = LicenseSession?.Account?.Id;
-            return account is { Length: > 0 } && fVw.GallebexBrowserAutoStart.Contains(account);
+            return account is { Length: > 0 } && fYI.GallebexBrowserAutoStart.Contains(account);
         }
     }
 
@@ -183,10 +183,10 @@ public partial class MainWindow : Window, ICadHost
         // only when Remove finds it. The list never gains a duplicate, and settings are saved only
         // on a real change.
         bool changed = value
-            ? !fVw.GallebexBrowserAutoStart.Contains(account)
-            : fVw.GallebexBrowserAutoStart.Remove(account);
+            ? !fYI.GallebexBrowserAutoStart.Contains(account)
+            : fYI.GallebexBrowserAutoStart.Remove(account);
         if (value && changed)
-            fVw.GallebexBrowserAutoStart.Add(account);
+            fYI.GallebexBrowserAutoStart.Add(account);
         if (changed)
         {
             SaveSettings();
@@ -258,10 +258,10 @@ public partial class MainWindow : Window, ICadHost
                 gallebexBrowserAccountRecorded = true;
                 bool autoStart = GallebexBrowserAutoStart;
                 bool changed = autoStart
-                    ? !fVw.GallebexBrowserAccounts.Contains(account)
-                    : fVw.GallebexBrowserAccounts.Remove(account);
+                    ? !fYI.GallebexBrowserAccounts.Contains(account)
+                    : fYI.GallebexBrowserAccounts.Remove(account);
                 if (autoStart && changed)
-                    fVw.GallebexBrowserAccounts.Add(account);
+                    fYI.GallebexBrowserAccounts.Add(account);
                 if (changed)
                     SaveSettings();
             }
@@ -594,7 +594,7 @@ public partial class MainWindow : Window, ICadHost
     public void ShowListing()
     {
         // While docked, the listing always opens in its own window.
-        if (IsCommandLineDocked || fVw.ListingInTextWindow)
+        if (IsCommandLineDocked || fYI.ListingInTextWindow)
             ShowHistoryWindow();
         else
             SetHistoryExpanded(true);

@@ -52,7 +52,7 @@ public partial class MainWindow
                     GeoGlebas.SetActive(document, selected.Polyline);
                     GaW.SetHighlight([selected.Polyline]);
                 }
-                fWw?.SetHint(matrix.Leaf == null
+                _divisionPanel?.SetHint(matrix.Leaf == null
                     ? "Matriz auxiliar — faixas e recortes poderão ser apagados;"
                       + " o pertencente à divisão fica preso."
                     : record is { Locked: false }
@@ -258,7 +258,7 @@ public partial class MainWindow
         catch (InvalidOperationException ex)
         {
             WriteLine("Ajuste de vértice: " + ex.Message);
-            fWw?.SetHint("Ajuste inválido: " + ex.Message);
+            _divisionPanel?.SetHint("Ajuste inválido: " + ex.Message);
             az();
             return false;
         }
@@ -296,7 +296,7 @@ public partial class MainWindow
             return;
         }
 
-        fWw?.ShowResult(session.Status, session.Plan, session.Selected, session.Busy);
+        _divisionPanel?.ShowResult(session.Status, session.Plan, session.Selected, session.Busy);
     }
 
     /// <summary>
@@ -304,7 +304,7 @@ public partial class MainWindow
     /// </summary>
     private void ToggleDivisionBefore()
     {
-        if (fWX is { } session && fWw is { } panel)
+        if (fWX is { } session && _divisionPanel is { } panel)
         {
             panel.ShowingBefore = !session.Before;
         }
@@ -334,8 +334,8 @@ public partial class MainWindow
                 this.A(document, null); // drop do transiente
                 if (!fWX.AdjustOnly && !clear)
                 {
-                    fWw?.ShowAdjust(false, false);
-                    fWw?.SetHint("Informe os dados da divisão.");
+                    _divisionPanel?.ShowAdjust(false, false);
+                    _divisionPanel?.SetHint("Informe os dados da divisão.");
                     WriteLine("_Cancel_Block: APP: Divisão em...");
                     RefreshDivisionView();
                     return true;
@@ -345,11 +345,11 @@ public partial class MainWindow
 
         fWX.C();
         fWX = null;
-        fWw?.Close();
+        _divisionPanel?.Close();
         if (!clear)
         {
-            fWw?.ShowResult("Esperando ponto de divisão (desenho).", null);
-            fWw?.SetHint("Divisão em...");
+            _divisionPanel?.ShowResult("Esperando ponto de divisão (desenho).", null);
+            _divisionPanel?.SetHint("Divisão em...");
             WriteLine("_Cancel_Block: APP: Divisão em...");
         }
 
@@ -429,12 +429,12 @@ public partial class MainWindow
             // InvalidOperationException is thrown, the session stays open so the data can be
             // corrected and applied again.
             fWX = null;
-            fWw?.Close();
+            _divisionPanel?.Close();
             fwC = null;
-            fWw?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "
+            _divisionPanel?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "
                             + $"{applied.NewVertices.Count} vértices novos.", null);
             // Pending targets are reported, but they don't undo the applied division.
-            fWw?.SetHint(notes.Count > 0
+            _divisionPanel?.SetHint(notes.Count > 0
                 ? "Previsão não atendida: " + string.Join(", ", notes.Select(n => $"{n.Parcel} ({n.Residues})")) + "."
                 : "Divisão feita.");
             WriteLine("Divisão em...: " + string.Join(", ", applied.Parcels.Select(p => p.Name))
@@ -491,11 +491,11 @@ public partial class MainWindow
             // the adjustment can still be corrected.
             this.A(document, null); // o transiente da editagem
             fWX = null;
-            fWw?.Close();
+            _divisionPanel?.Close();
             fwC = null;
-            fWw?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "
+            _divisionPanel?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "
                             + $"{applied.NewVertices.Count} vértices novos.", null);
-            fWw?.SetHint(notes.Count > 0
+            _divisionPanel?.SetHint(notes.Count > 0
                 ? "Previsão não atendida: " + string.Join(", ", notes.Select(n => $"{n.Parcela} ({n.Motivo})"))
                   + "; corrija pelos literais."
                 : "Divisão feita.");
@@ -509,7 +509,7 @@ public partial class MainWindow
         catch (InvalidOperationException ex)
         {
             WriteLine("Divisão em...: " + ex.Message + " (ajuste da réplica).");
-            fWw?.SetHint("Ajuste inválido: " + ex.Message);
+            _divisionPanel?.SetHint("Ajuste inválido: " + ex.Message);
             return false;
         }
     }

@@ -118,7 +118,7 @@ public partial class MainWindow : Window, ICadHost
         GaW.ZoomWindow(extents.Min.X - margin, extents.Min.Y - margin, extents.Max.X + margin, extents.Max.Y + margin);
     }
 
-    internal DivisionPanel DivisionPanelControl => this.fWw;
+    internal DivisionPanel DivisionPanelControl => this._divisionPanel;
 
     internal DivisionSession DivisionState => this.fWX;
 
@@ -179,7 +179,7 @@ public partial class MainWindow : Window, ICadHost
         // just written to the drawing.
         this.fWz = null;
         WriteLine(shown ? cpk.iqh.Bay() : cpk.iqh.BaY());
-        this.fWw?.SetMatrixShown(GeoDivision.MatrixShown(document));
+        this._divisionPanel?.SetMatrixShown(GeoDivision.MatrixShown(document));
     }
 
     private void HoldMatrixLayer(bool visible)
@@ -201,7 +201,7 @@ public partial class MainWindow : Window, ICadHost
             matri.IsOn = was;
             this.fWz = null;
         }
-        this.fWw?.SetMatrixShown(matri.IsOn);
+        this._divisionPanel?.SetMatrixShown(matri.IsOn);
     }
 
     // Grava o ajuste sem reagir ao proprio aviso.
@@ -224,7 +224,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Skips the notice raised by our own Set, notices for other documents, and the case where
         // no panel exists yet.
-        if (this.fwa > 0 || fj != this.fva || this.fWw is null)
+        if (this.fwa > 0 || fj != this.fva || this._divisionPanel is null)
         {
             return;
         }
@@ -236,8 +236,8 @@ public partial class MainWindow : Window, ICadHost
             if (this.fWX?.Adjust is not null)
             {
                 this.fWX = null;
-                this.fWw.Close();
-                this.fWw.SetHint(cpk.iqh.Rc());
+                this._divisionPanel.Close();
+                this._divisionPanel.SetHint(cpk.iqh.Rc());
             }
             this.RefreshDivisionTree();
             this.Bc();
@@ -256,11 +256,11 @@ public partial class MainWindow : Window, ICadHost
                 PlainSource = open.PlainSource
             };
             this.Docking.SetVisible(cpk.iqh.aT(), true);
-            this.fWw.Load(ToolFor(open.Setup.Params),
+            this._divisionPanel.Load(ToolFor(open.Setup.Params),
                 open.Setup.Matrix, this.fWX.Params, open.Redo is not null,
                 open.PlainSource is not null);
-            this.fWw.ShowAdjust(true, open.FixedPoints.Count > 0);
-            this.fWw.SetHint(cpk.iqh.Baz());
+            this._divisionPanel.ShowAdjust(true, open.FixedPoints.Count > 0);
+            this._divisionPanel.SetHint(cpk.iqh.Baz());
         }
         this.Bc();
     }
@@ -282,7 +282,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal bool StartAdjust()
     {
-        if (this.fWX is not { } session || this.fva is not { } document || this.fWw is null)
+        if (this.fWX is not { } session || this.fva is not { } document || this._divisionPanel is null)
         {
             return false;
         }
@@ -302,7 +302,7 @@ public partial class MainWindow : Window, ICadHost
             ?? GeoDivision.Adjuster(session.Setup, solution, out reason);
         if (adjuster is null)
         {
-            this.fWw.SetHint(cpk.iqh.BBb() + reason + cpk.iqh.BBC());
+            this._divisionPanel.SetHint(cpk.iqh.BBb() + reason + cpk.iqh.BBC());
             return false;
         }
         var adjust = new DivisionAdjustment(document, session.Setup, adjuster, session.Redo)
@@ -313,8 +313,8 @@ public partial class MainWindow : Window, ICadHost
         // Quiet write, because this method already updates the panel; the change notice would
         // otherwise rebuild the session.
         this.SetAdjustmentQuietly(document, adjust);
-        this.fWw.ShowAdjust(true, adjust.FixedPoints.Count > 0);
-        this.fWw.SetHint(cpk.iqh.BBc());
+        this._divisionPanel.ShowAdjust(true, adjust.FixedPoints.Count > 0);
+        this._divisionPanel.SetHint(cpk.iqh.BBc());
         this.WriteLine(cpk.iqh.BBD());
         this.Bc();
         return true;
@@ -322,14 +322,14 @@ public partial class MainWindow : Window, ICadHost
 
     internal bool OpenAdjust(DivisionRecord record)
     {
-        if (this.fva is not { } document || this.fWw is null)
+        if (this.fva is not { } document || this._divisionPanel is null)
         {
             return false;
         }
         var adjust = GeoDivision.Adjust(document, record, out var reason);
         if (adjust is null)
         {
-            this.fWw.SetHint(cpk.iqh.BBd() + reason + cpk.iqh.BBE());
+            this._divisionPanel.SetHint(cpk.iqh.BBd() + reason + cpk.iqh.BBE());
             this.WriteLine(cpk.iqh.BBe() + reason);
             return false;
         }
@@ -342,9 +342,9 @@ public partial class MainWindow : Window, ICadHost
             AdjustOnly = true
         };
         this.SetAdjustmentQuietly(document, adjust);
-        this.fWw.Load(ToolFor(adjust.Setup.Params), adjust.Setup.Matrix, this.fWX.Params, true, false);
-        this.fWw.ShowAdjust(true, adjust.FixedPoints.Count > 0);
-        this.fWw.SetHint(cpk.iqh.BBF() + record.MatrixName + cpk.iqh.BBf());
+        this._divisionPanel.Load(ToolFor(adjust.Setup.Params), adjust.Setup.Matrix, this.fWX.Params, true, false);
+        this._divisionPanel.ShowAdjust(true, adjust.FixedPoints.Count > 0);
+        this._divisionPanel.SetHint(cpk.iqh.BBF() + record.MatrixName + cpk.iqh.BBf());
         this.Bc();
         return true;
     }
@@ -388,7 +388,7 @@ public partial class MainWindow : Window, ICadHost
             // A locked handle cannot be dragged; the press is refused with a hint.
             if (session.Dragging is { Locked: true })
             {
-                this.fWw?.SetHint(cpk.iqh.BBG());
+                this._divisionPanel?.SetHint(cpk.iqh.BBG());
                 session.Dragging = null;
             }
             return;
@@ -452,7 +452,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void ShowAdjustAreas(DivisionSession session)
     {
-        if (session.Adjust is not { } adjust || this.fWw is not { } panel)
+        if (session.Adjust is not { } adjust || this._divisionPanel is not { } panel)
         {
             return;
         }
@@ -473,12 +473,12 @@ public partial class MainWindow : Window, ICadHost
         // Only Through handles are breaks that can be removed; other roles just get a hint.
         if (held.Role != AdjustRole.Through)
         {
-            this.fWw?.SetHint(cpk.iqh.BBg());
+            this._divisionPanel?.SetHint(cpk.iqh.BBg());
             return;
         }
         if (!adjust.Adjuster.RemoveBreak(held.Line, held.Index))
         {
-            this.fWw?.SetHint(cpk.iqh.BBH() + adjust.Adjuster.Fail);
+            this._divisionPanel?.SetHint(cpk.iqh.BBH() + adjust.Adjuster.Fail);
         }
         this.Bc();
     }
@@ -493,7 +493,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal void SetBaseSide(BaseSide side)
     {
-        if (this.fWX is not { } session || this.fWw is null)
+        if (this.fWX is not { } session || this._divisionPanel is null)
         {
             return;
         }
@@ -507,8 +507,8 @@ public partial class MainWindow : Window, ICadHost
             };
         }
         GeoDivision.SetBase(view, side);
-        this.fWw.Refresh();
-        this.fWw.SetHint(cpk.iqh.ro() + side.Label + cpk.iqh.BBh());
+        this._divisionPanel.Refresh();
+        this._divisionPanel.SetHint(cpk.iqh.ro() + side.Label + cpk.iqh.BBh());
     }
 
     public Task DivideAsync()
@@ -528,7 +528,7 @@ public partial class MainWindow : Window, ICadHost
         this.Docking.SetVisible(cpk.iqh.aT(), true);
         this.fwC = null;
         this.RefreshDivisionTree();
-        this.fWw.SetHint(cpk.iqh.BBi());
+        this._divisionPanel.SetHint(cpk.iqh.BBi());
         this.WriteLine(cpk.iqh.BBJ());
         return Task.CompletedTask;
     }
@@ -555,7 +555,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshDivisionTree()
     {
-        if (this.fva is not { } document || this.fWw is null)
+        if (this.fva is not { } document || this._divisionPanel is null)
         {
             return;
         }
@@ -563,14 +563,14 @@ public partial class MainWindow : Window, ICadHost
         var first = GeoDivision.All(document).FirstOrDefault();
         ParcelTable? presumida = first is null ? null
             : GeoDivision.Root(document, first);
-        this.fWw.ShowTree(tree, presumida, this.fwC);
+        this._divisionPanel.ShowTree(tree, presumida, this.fwC);
         // With no session open, the matrix layer goes back to its held state and the preview shows
         // the stored divisions.
         if (this.fWX is null)
         {
             this.HoldMatrixLayer(false);
         }
-        this.fWw.SetMatrixShown(presumida is null
+        this._divisionPanel.SetMatrixShown(presumida is null
             ? null : GeoDivision.MatrixShown(document));
         if (this.fWX is null)
         {
@@ -581,7 +581,7 @@ public partial class MainWindow : Window, ICadHost
     // Memoria virtual: reabre a divisao sobre a matriz, sem as linhas.
     private void OpenVirtualMatrix(DivisionRecord record)
     {
-        if (this.fva is not { } document || this.fWw is null
+        if (this.fva is not { } document || this._divisionPanel is null
             || GeoDivision.VirtualMatrix(document, record) is not { } matrix)
         {
             return;
@@ -597,7 +597,7 @@ public partial class MainWindow : Window, ICadHost
                 ? DivisionTool.Area
                 : DivisionTool.Points;
         this.fWX = new DivisionSession(document, matrix, fj, record);
-        this.fWw.Load(tool, matrix, fj, true, false);
-        this.fWw.SetHint(cpk.iqh.BBk());
+        this._divisionPanel.Load(tool, matrix, fj, true, false);
+        this._divisionPanel.SetHint(cpk.iqh.BBk());
     }
 }

@@ -383,4 +383,27 @@ public partial class MainWindow
     Dictionary<string, ComboBox> fyo = [];
     Func<int>? _assistantClientCount;
     Window? _assistantWindow;
+    Func<Task<string>> fWZ;
+    bool fWz;
+    JalteTia.IO.Project.DalrodorLockInfo fYU;
+    TextBlock fvO;
+    Func<IReadOnlyList<BlockEditItem>, string, Window> fvP;
+    Action<BusyWindow>? fvQ;
+    Func<bool, string> fvT;
+    Func<JalteTia.Assistant.Engineering.CadastroPlan, IReadOnlySet<int>> fvU;
+    Func<CadastroBrowserWindow, Task> fvV;
+    Func<IReadOnlyList<JalteTia.Assistant.Engineering.VertexRename>, bool> fvW;
+    Func<string, string?> fvX;
+    Border fvn;
+    string fvo;
+    TimeSpan fvp;
+    List<string> fvq = [];
+    bool fvr;
+    Func<MessageRequest, Task<string>> fvs;
+    Func<string, string> fvt;
+    Func<CadastroBoundaryWindow, Task<bool>> fvu;
+    Func<CadastroTechniciansWindow, Task> fvv;
+    Func<string?> fvw;
+    int fwa;
+    (int handle, JalteTia.Core.Geometry.Vector3d point) fwb;
 }
