@@ -106,9 +106,9 @@ public partial class MainWindow
             // The visibility of the menu, ribbon and tool sets is saved with the dock layout
             // before anything is hidden. Turning clean screen off restores exactly that state
             // rather than forcing everything visible.
-            _cleanScreenState = new CleanScreenState(GAc.IsVisible, Ribbon.IsVisible, ToolSets.IsVisible, Docking.Layout);
+            _cleanScreenState = new CleanScreenState(GAc.IsVisible, GAd.IsVisible, ToolSets.IsVisible, Docking.Layout);
             GAc.IsVisible = false;
-            Ribbon.IsVisible = false;
+            GAd.IsVisible = false;
             ToolSets.IsVisible = false;
             // ToList snapshots the matching panels first, so hiding them does not change the
             // collection being enumerated.
@@ -125,7 +125,7 @@ public partial class MainWindow
             {
                 _cleanScreenState = null;
                 GAc.IsVisible = state.Menu;
-                Ribbon.IsVisible = state.Ribbon;
+                GAd.IsVisible = state.Ribbon;
                 ToolSets.IsVisible = state.ToolSets;
                 Docking.Apply(state.Layout);
                 WriteLine(UiText.CleanScreenOff);
@@ -515,7 +515,7 @@ public partial class MainWindow
 
     private void UpdateSurfaceContext()
     {
-        Ribbon.SetContextual(UiText.SurfaceContextTab, !fVW.IsCommandActive && SelectedSurfaces().Count > 0, true);
+        GAd.SetContextual(UiText.SurfaceContextTab, !fVW.IsCommandActive && SelectedSurfaces().Count > 0, true);
     }
 
     internal void ActOnSurface(TerrainSurface surface, IReadOnlyList<string> actions)

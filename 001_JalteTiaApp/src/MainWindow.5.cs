@@ -95,7 +95,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
                         _divisionHandleEdit = await _divisionPanel.StartHandleEdit(record);
                     }
                 });
-                CadCanvas.Focus();
+                GaW.Focus();
                 return;
             }
         }
@@ -120,7 +120,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
                         _divisionHandleEdit = await _divisionPanel.StartHandleEdit(area, qIndex: index);
                     }
                 });
-            CadCanvas.Focus();
+            GaW.Focus();
         }
     }
 
@@ -142,7 +142,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         }
 
         fVW.RunInternal(cpk.iqh.BBv(), () => CompletePromptAsync(session, message, filter, allowEmpty, completion));
-        CadCanvas.Focus();
+        GaW.Focus();
         return completion.Task;
     }
 
@@ -160,7 +160,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         }
 
         fVW.RunInternal(cpk.iqh.BBv(), () => CompletePointAsync(session, message, completion));
-        CadCanvas.Focus();
+        GaW.Focus();
         return completion.Task;
     }
 
@@ -180,7 +180,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         }
 
         fVW.RunInternal(cpk.iqh.BBv(), () => CompletePointsAsync(session, message, completion));
-        CadCanvas.Focus();
+        GaW.Focus();
         return completion.Task;
     }
 
@@ -199,7 +199,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         }
 
         fVW.RunInternal(cpk.iqh.BBv(), () => CompleteStringAsync(session, message, completion));
-        CadCanvas.Focus();
+        GaW.Focus();
         return completion.Task;
     }
 
@@ -295,12 +295,12 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         {
             GuideOuterArea = () => _documentTabs.PagePlaneScreenRect(),
         };
-        CadCanvas.PointerEntered += OnCanvasPointerEntered;
+        GaW.PointerEntered += OnCanvasPointerEntered;
 
         _surveyPanel = CreateSurveyPanel();
         _geoPanel = CreateGeoPanel();
         _guidesPanel = CreateGuidesPanel();
-        _blocksPanel = new BlocksPanel(() => _editorSession?.CurrentDoc)
+        _blocksPanel = new BlocksPanel(() => fvB?.CurrentDoc)
                     { Insert = InsertBlock };
         _engineeringPanel = CreateEngineeringPanel();
         _divisionPanel = CreateDivisionPanel();

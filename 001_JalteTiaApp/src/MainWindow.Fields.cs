@@ -163,7 +163,7 @@ public partial class MainWindow
     List<string> fWp = [];
     List<string> fWq = [];
     string fWr;
-    byte fWs;
+    static byte fWs;
     bool fWx;
     bool fXD;
     bool fXM;
@@ -224,7 +224,7 @@ public partial class MainWindow
     int fZk;
     int fZl;
     Avalonia.Point fZo;
-    byte fZq;
+    static byte fZq;
     IReadOnlyList<string>? fZw;
     JalteTia.Core.Entities.Entity fZz;
     double formatComboWidth;

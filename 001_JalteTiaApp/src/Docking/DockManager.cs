@@ -26,6 +26,9 @@ namespace JalteTia.App.Docking;
 /// </summary>
 public sealed class DockManager
 {
+    /// <summary>The layers panel's id, as the main window registers it.</summary>
+    public static string Layers => cpk.iqh.aQ();
+
     private const double MinSizeLength = 140;
     private const double DefaultSideLength = 300;
 
