@@ -272,9 +272,9 @@ public partial class MainWindow : Window, ICadHost
         // A bottom resize is saved only while the table is docked there, visible and not
         // maximized, so a maximized height never overwrites the stored one.
         if (side == DockSide.Bottom && fZD is null && SigefTableDockedBottom && Docking.IsVisible(cpk.iqh.ar()))
-        { fYI.SigefTableHeight = size; SaveSettings(); }
+        { fYI.SigefTableHeight = size; SaveOptions(); }
         if (side == DockSide.Right && DocumentsDockedRight && Docking.IsVisible(cpk.iqh.aS()))
-        { fYI.DocumentsWidth = size; SaveSettings(); }
+        { fYI.DocumentsWidth = size; SaveOptions(); }
     }
 
     public Func<SigefZoneWindow, Task<string>>? SigefZoneQuestion { get => fZE; set => fZE = value; }

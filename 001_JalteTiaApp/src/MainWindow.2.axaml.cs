@@ -306,7 +306,7 @@ namespace JalteTia.App
             var hiddenMessages = fYI.HiddenMessages
                 ?? new Dictionary<string, JalteTia.Rendering.Settings.JalteTiaSettings.HiddenMessage>();
             return JalteTia.App.Dialogs.UmbrellaMessage.ShowAsync(
-                this, message, hiddenMessages, SaveSettings);
+                this, message, hiddenMessages, SaveOptions);
         }
 
         private void CommandLine_KeyDown(object? sender, KeyEventArgs e)

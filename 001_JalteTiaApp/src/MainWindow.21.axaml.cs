@@ -441,7 +441,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetShowLayerList(bool value)
     {
         fYI.ShowLayerList = value;
-        Cf();
+        SaveOptions();
     }
 
     private Document? GetLayerDocument()

@@ -69,7 +69,7 @@ namespace JalteTia.App
 
         private void SetRibbonVariant(string key, string variant) {
             fYI.RibbonVariants[key] = variant;
-            Cf();
+            SaveOptions();
         }
 
         private void OnRibbonStateChanged(object sender, EventArgs e) {
@@ -78,7 +78,7 @@ namespace JalteTia.App
             // "Minimized" is saved as "minimized". The indexing assumes ToString() never returns
             // an empty string.
             fYI.RibbonState = char.ToLowerInvariant(state[0]) + state.Substring(1);
-            Cf();
+            SaveOptions();
         }
 
         private void OnActiveCommandChanged(object sender, EventArgs e) {

@@ -440,13 +440,13 @@ public partial class MainWindow : Window, ICadHost
         internal void SaveColumnWidths()
         {
             Owner.fYI.SigefColumns = Panel.ColumnWidths();
-            Owner.Cf();
+            Owner.SaveOptions();
         }
 
         internal void SaveHiddenColumns()
         {
             Owner.fYI.SigefHiddenColumns = Panel.HiddenColumns().ToList();
-            Owner.Cf();
+            Owner.SaveOptions();
         }
 
         internal void SelectEntity(Entity entity)

@@ -144,7 +144,7 @@ public partial class MainWindow : Window, ICadHost
         {
             GeoTextStyles.User = GeoTextStyles.Complete(specs);
             fYI.GeoTextStyles = GeoTextStyles.ToSettings(specs);
-            Cf();
+            SaveOptions();
         }
         // Without lots there is nothing in the drawing to update, so the method stops after saving
         // preferences.

@@ -97,7 +97,7 @@ public partial class MainWindow : Window, ICadHost
             if (enabled && changed)
                 fYI.GallebexBrowserAccounts.Add(accountId);
             if (changed)
-                SaveSettings();
+                SaveOptions();
         }
 
         // On any other platform even an enable request ends up stopping the bridge.

@@ -144,7 +144,7 @@ public partial class MainWindow : Window, ICadHost
         GeoTableModels.UserDefault = geoTableWindow.Selected.Id;
         // Choosing the built-in table stores null, so the setting holds only non-built-in pelrimex.
         fYI.GeoTableModel = geoTableWindow.Selected.Id == MainWindowText.Ui.BuiltInTableId() ? null : geoTableWindow.Selected.Id;
-        Cf();
+        SaveOptions();
         WriteLine(CommandBarText.Ui.eI6() + geoTableWindow.Selected.Name + CommandBarText.Ui.eR());
     }
 

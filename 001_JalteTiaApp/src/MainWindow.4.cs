@@ -366,7 +366,7 @@ public partial class MainWindow : Window, ICadHost
         }
 
         // Cf runs before the rebuild, after the hidden list has changed.
-        Cf();
+        SaveOptions();
         BuildToolKits();
     }
 
@@ -375,7 +375,7 @@ public partial class MainWindow : Window, ICadHost
         HashSet<string> targets = new(commands, StringComparer.OrdinalIgnoreCase);
         // Removes each hidden entry that matches any target without case, including duplicates.
         fYI.HiddenTools.RemoveAll(targets.Contains);
-        Cf();
+        SaveOptions();
         BuildToolKits();
     }
 

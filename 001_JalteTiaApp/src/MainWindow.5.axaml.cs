@@ -189,7 +189,7 @@ public partial class MainWindow : Window, ICadHost
             fYI.GallebexBrowserAutoStart.Add(account);
         if (changed)
         {
-            SaveSettings();
+            SaveOptions();
             AppLog.Info(Strings.Old_Bro + (value ? Strings.Old_Enabled : Strings.NO) + Strings.Old_ForP);
         }
     }
@@ -263,7 +263,7 @@ public partial class MainWindow : Window, ICadHost
                 if (autoStart && changed)
                     fYI.GallebexBrowserAccounts.Add(account);
                 if (changed)
-                    SaveSettings();
+                    SaveOptions();
             }
         }
         // A start needs every condition at once. A stop happens only when the connection is

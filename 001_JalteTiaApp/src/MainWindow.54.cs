@@ -193,7 +193,7 @@ public partial class MainWindow
         // The setting is saved before the reload, so the choice persists even when the dictionary
         // turns out to be missing.
         fVw.Editing.SpellDictionary = dictionary;
-        SaveSettings();
+        SaveOptions();
 
         SpellChecker checker = await Spelling.ReloadAsync();
         if (!checker.HasDictionary)

@@ -173,7 +173,7 @@ public partial class MainWindow : Window, ICadHost
             // The flag is cleared before saving, so a call made while SaveSettings is running does
             // not save a second time.
             fWo = false;
-            SaveSettings();
+            SaveOptions();
         }
     }
 

@@ -281,7 +281,7 @@ public partial class MainWindow
         fYI.GeoDocumentTemplates = JalteTia.Assistant.Engineering.DocTemplates.ToSettings(templates);
         JalteTia.Assistant.Engineering.DocTemplates.User =
             JalteTia.Assistant.Engineering.DocTemplates.FromSettings(fYI.GeoDocumentTemplates);
-        Cf();
+        SaveOptions();
         fwg?.Refresh();
     }
 

@@ -195,7 +195,7 @@ public partial class MainWindow
             // Written to settings and saved right away so the next editor session starts with the
             // same choice.
             fVw.Editing.SpellCheck = editor.SpellCheck;
-            SaveSettings();
+            SaveOptions();
             // The canvas draws the editor overlay, so it must be redrawn for the toggle to show.
             GaW.Refresh();
         }
@@ -203,7 +203,7 @@ public partial class MainWindow
         {
             editor.ShowRuler = !editor.ShowRuler;
             fVw.Editing.TextRuler = editor.ShowRuler;
-            SaveSettings();
+            SaveOptions();
             GaW.Refresh();
         }
         else if (verb == "")

@@ -63,7 +63,7 @@ public partial class MainWindow : Window, ICadHost
             fYI.GeoProfile = value is null
                 ? null
                 : new System.Collections.Generic.Dictionary<string, string>(value, System.StringComparer.Ordinal);
-            Cf();
+            SaveOptions();
         }
     }
 
@@ -94,7 +94,7 @@ public partial class MainWindow : Window, ICadHost
         if (modified)
         {
             fYI.GeoProfile = next;
-            Cf();
+            SaveOptions();
         }
     }
 
@@ -116,7 +116,7 @@ public partial class MainWindow : Window, ICadHost
             next.Remove(key);
         }
         fYI.GeoProfile = next;
-        Cf();
+        SaveOptions();
     }
 
     // Answers GEOSHEET's questions in place of the message dialog when set.
@@ -373,7 +373,7 @@ public partial class MainWindow : Window, ICadHost
         System.Collections.Generic.List<GeoStampModel> saved = SplitStampModels(GeoStampModels.User, window);
         GeoStampModels.User = saved;
         fYI.GeoStampModels = GeoStampModels.ToSettings(saved);
-        Cf();
+        SaveOptions();
     }
 
     // The placed sheet-block entries of a context menu, when any placed block applies.

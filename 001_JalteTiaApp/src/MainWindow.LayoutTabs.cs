@@ -140,32 +140,32 @@ public partial class MainWindow
         bool multiSelected = _selectedLayouts.Contains(lay) && _selectedLayouts.Count > 1;
         var menu = new ContextMenu();
 
-        menu.Items.Add(Mi(L.LayoutTab_Setup, () => _ = ShowPageSetupAsync(lay)));
-        menu.Items.Add(Mi(L.LayoutTab_Rename, () => BeginRenameTab(t, lay)));
-        menu.Items.Add(Mi(L.LayoutTab_Plot, () => _ = ShowPlotAsync(lay)));
-        menu.Items.Add(Mi(L.LayoutTab_Delete, () => DeleteLayout(lay), !multiSelected));
-        menu.Items.Add(Mi(L.LayoutTab_Activate, () =>
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Setup, () => _ = ShowPageSetupAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Rename, () => BeginRenameTab(t, lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Plot, () => _ = ShowPlotAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Delete, () => DeleteLayout(lay), !multiSelected));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Activate, () =>
         {
             ActivateLayout(lay);
             _ = ShowPageSetupOnCreateAsync(lay);
         }));
-        menu.Items.Add(Mi(L.LayoutTab_SelectAll, SelectAllLayoutTabs));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_SelectAll, SelectAllLayoutTabs));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Mi(L.LayoutTab_Paste, () => PasteLayout(pasteLay), pasteLay != null));
-        menu.Items.Add(Mi(L.LayoutTab_Copy, () => CopyLayout(lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Paste, () => PasteLayout(pasteLay), pasteLay != null));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Copy, () => CopyLayout(lay)));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Mi(L.LayoutTab_WipeOut, () => WipeOutLayout(lay)));
-        var niItem = Mi(L.Geo_Tab_Ni_Name, () => _ = GeoNiAsync(lay));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_WipeOut, () => WipeOutLayout(lay)));
+        var niItem = CreateMenuItem(L.Geo_Tab_Ni_Name, () => _ = GeoNiAsync(lay));
         niItem.Name = L.Geo_Tab_Ni_Menu_Name;
         niItem.IsVisible = GeoSheet.IsSheet(lay);
         menu.Items.Add(niItem);
         // The menu is built once per tab, so whether the tab counts as a sheet is checked again on
         // every opening instead of relying on the state at build time.
         menu.Opening += (_, e) => niItem.IsVisible = GeoSheet.IsSheet(lay);
-        menu.Items.Add(Mi(L.FileTab_Export_Pdf,        () => _ = ExportLayoutPdfAsync(lay)));
-        menu.Items.Add(Mi(L.FileTab_Export_Dxf,        () => _ = ExportLayoutDxfAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.FileTab_Export_Pdf,        () => _ = ExportLayoutPdfAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.FileTab_Export_Dxf,        () => _ = ExportLayoutDxfAsync(lay)));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Mi(L.LayoutTab_Export_Jpeg, () => _ = ExportLayoutJpegAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Export_Jpeg, () => _ = ExportLayoutJpegAsync(lay)));
         return menu;
     }
 

@@ -329,7 +329,7 @@ public partial class MainWindow : Window, ICadHost
         // The merged list replaces the user models and is also written into the settings before Cf
         // runs.
         fYI.GeoTableModels = GeoTableModels.ToSettings(all);
-        Cf();
+        SaveOptions();
     }
 
     /// <summary>Adds the context-menu actions for a selected analytic table family.</summary>

@@ -336,7 +336,7 @@ public partial class MainWindow : Window, ICadHost
         if (ServerSettings.AssistantPanel != show)
         {
             ServerSettings.AssistantPanel = show;
-            SaveSettings();
+            SaveOptions();
         }
     }
 
@@ -362,7 +362,7 @@ public partial class MainWindow : Window, ICadHost
         panel.ModeChanged += mode =>
         {
             ServerSettings.AssistantMode = AssistantModeKey(mode);
-            SaveSettings();
+            SaveOptions();
         };
         panel.RequestStarted += request => OnAssistantRequestStarted(request);
         panel.RequestFinished += () => OnAssistantRequestFinished();
