@@ -417,7 +417,7 @@ public partial class MainWindow : Window, ICadHost
             Place = PlacementFor(document, layout),
             Thumbnail = (setup, monochrome) => PlotThumbnail(document, layout, setup, monochrome),
             ApplyToLayout = plot ? setup => ApplyPageSetup(document, layout, setup) : null,
-            Last = fxW,
+            Last = _lastPlotRequest,
         };
     }
 

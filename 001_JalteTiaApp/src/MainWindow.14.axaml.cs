@@ -204,7 +204,7 @@ public partial class MainWindow : Window, ICadHost
             WriteLine(cpk.iqh.lS() + note);
         string? saved = CadastroService.SaveMemorial(import.Memorial, path);
         if (saved is not null) WriteLine(saved);
-        fXl?.Reload();
+        _geoPanel?.Reload();
     }
 
     public Task ImportSigefMemorialAsync() => ImportSigefMemorialAsync(null);

@@ -148,7 +148,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         // read-only reason that is already set is kept.
         if (origin == "new")
         {
-            JalteTia.IO.Project.DalrodorLockInfo? lockInfo = this.fYU;
+            JalteTia.IO.Project.DalrodorLockInfo? lockInfo = this._projectLockHolder;
             if (lockInfo is not null && document.ReadOnlyReason is null)
             {
                 document.ReadOnlyReason = cpk.iqh.BID() + lockInfo.Describe() + cpk.iqh.eR();

@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost {
       WriteLine(line);
     }
     if (result.Item1 > 0) {
-      fXl?.Reload();
+      _geoPanel?.Reload();
       fYD?.Reload();
     }
     return result;

@@ -248,12 +248,12 @@ public partial class MainWindow : Window, ICadHost
         // The pending flag is cleared before the reload, so a request raised during the reload
         // schedules another one.
         fXM = false;
-        GeoPanel? geoPanel = fXl;
+        GeoPanel? geoPanel = _geoPanel;
         // Each panel is reloaded only when it exists, is visible and is not mid-draw or mid-edit,
         // so an edit in progress is not discarded.
         if (geoPanel != null && !geoPanel.IsDrawing && (_dockManager?.IsVisible(cpk.iqh.aR()) ?? false))
         {
-            fXl.Reload();
+            _geoPanel.Reload();
         }
 
         SigefTablePanel? sigefTablePanel = fZc;
@@ -276,7 +276,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void ReloadGlebaPanels()
     {
-        fXl?.Reload();
+        _geoPanel?.Reload();
         var panel = fZc;
         // The Sigef table is skipped while it is being edited. The geo panel always reloads.
         if (panel != null && !panel.IsEditing)

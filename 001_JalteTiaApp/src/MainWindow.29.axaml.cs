@@ -32,7 +32,7 @@ public partial class MainWindow : Window, ICadHost
         catch (InvalidOperationException ex)
         {
             WriteLine(ex.Message);
-            geoPanel?.Reload();
+            _geoPanel?.Reload();
             return;
         }
 
@@ -45,8 +45,8 @@ public partial class MainWindow : Window, ICadHost
                 // of 2 turns 10 drawing units² into 40 m².
                 var propSummary = $"O envelope contem {proposal.How} / Vertices {proposal.Positions.Count} Area: {GeoPerimeter.FormatArea(PerimeterMath.Area(proposal.Positions) * areaScale * areaScale)}m\n"
                     + (proposal.Inside.Count > 0 ? "\nDentro de Protecao Ambiental Incluso:\n" + proposal.InsideText + "\n" : string.Empty);
-                geoPanel?.ShowProposal(propSummary);
-                geoPanel?.ShowDrawing(proposal.Positions, areaScale);
+                _geoPanel?.ShowProposal(propSummary);
+                _geoPanel?.ShowDrawing(proposal.Positions, areaScale);
                 // The summary goes to the command line only while the proposal is not yet
                 // accepted, so each pass of the remarking loop does not repeat it.
                 if (!appliedPerimeter)
@@ -111,8 +111,8 @@ public partial class MainWindow : Window, ICadHost
         {
             // Runs on every exit, including cancel and apply, so the panel never keeps showing a
             // proposal that is no longer active.
-            geoPanel?.ShowProposal(null);
-            geoPanel?.Reload();
+            _geoPanel?.ShowProposal(null);
+            _geoPanel?.Reload();
         }
     }
 

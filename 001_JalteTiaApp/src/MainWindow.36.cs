@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         WriteLine(message);
         // A follow-up action returned by the change is run before the text-styles view reloads.
         if (follow is not null) { await B(document, session, follow); }
-        fXl?.Reload();
+        _geoPanel?.Reload();
     }
 
     // ── Cadastro ────────────────────────────────────────────

@@ -188,7 +188,7 @@ namespace JalteTia.App
             LinkProperty(gTm, hBC, linkedProperty);
             hBC.Commit();
             WriteLine(whande);
-            geoPanel?.Reload();
+            _geoPanel?.Reload();
         }
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace JalteTia.App
                 });
                 if (ghk.IsCancel)
                 {
-                    geoPanel?.Reload();
+                    _geoPanel?.Reload();
                     break;
                 }
                 // Both branches apply only to the first prompt. Once corners exist, None means
@@ -249,7 +249,7 @@ namespace JalteTia.App
                     else
                     {
                         WriteLine("CANCEL");
-                        geoPanel?.Reload();
+                        _geoPanel?.Reload();
                     }
                     break;
                 }
@@ -260,7 +260,7 @@ namespace JalteTia.App
                     {
                         draft.RemoveAt(draft.Count - 1);
                     }
-                    geoPanel?.ShowDrawing(draft, glasses);
+                    _geoPanel?.ShowDrawing(draft, glasses);
                     continue;
                 }
                 if (ghk.Status == PromptStatus.None || ghk.IsKeyword("Done"))
@@ -294,7 +294,7 @@ namespace JalteTia.App
                     continue;
                 }
                 draft.Add(oop3poit);
-                geoPanel?.ShowDrawing(draft, glasses);
+                _geoPanel?.ShowDrawing(draft, glasses);
             }
         }
     }

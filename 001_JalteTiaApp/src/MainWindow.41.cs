@@ -145,7 +145,7 @@ public partial class MainWindow : Window, ICadHost
             GaW.ZoomExtents(false);
         }
         ShowSigefTable(true);
-        fXl?.Reload();
+        _geoPanel?.Reload();
         fYD?.Reload();
     }
 

@@ -45,7 +45,7 @@ public partial class MainWindow : Window, ICadHost
 
         WriteLine(text);
         ck();
-        fXl?.Reload();
+        _geoPanel?.Reload();
         return text;
     }
 

@@ -240,7 +240,7 @@ public partial class MainWindow
             if (changed > 0)
                 transaction.Commit();
         }
-        fXl?.Reload();
+        _geoPanel?.Reload();
         fwg?.RefreshNow();
     }
 
@@ -305,7 +305,7 @@ public partial class MainWindow
     private void MarkProjectClosed(JalteTia.Core.Model.Document document, DocOrigin origin)
     {
         ProjectClose.MarkClosed(document, "ubcad", origin, System.DateTime.Now);
-        fXl?.Reload();
+        _geoPanel?.Reload();
     }
 
     /// <summary>Mostra ou esconde a aba Documentos.</summary>

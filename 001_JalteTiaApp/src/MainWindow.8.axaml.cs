@@ -462,7 +462,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 EnterPaperSpace();
             }
-            geoPanel?.Reload();
+            _geoPanel?.Reload();
             RefreshPropertiesPanel();
         }
         else if (viewport == frame.Active)

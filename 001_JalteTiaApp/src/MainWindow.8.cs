@@ -261,7 +261,7 @@ public partial class MainWindow
             geoTiles.Remove(key);
     }
 
-    internal Dialogs.GeoPanel? GeoPanelControl => geoPanel;
+    internal Dialogs.GeoPanel? GeoPanelControl => _geoPanel;
 
     private Dialogs.GeoPanel CreateGeoPanel() =>
         new(() => fva)
@@ -308,7 +308,7 @@ public partial class MainWindow
         GaW.Options.ViewColors = value;
         Refresh();
         GaW.InvalidateScene();
-        geoPanel?.Reload();
+        _geoPanel?.Reload();
         layerPanel.Refresh();
         return value;
     }
@@ -344,8 +344,8 @@ public partial class MainWindow
         // while the panel is drawing. The rough extent is added to the extent list once.
         if (proposal is null)
         {
-            geoPanel?.Reload();
-            var rough = geoPanel?.IsDrawing == true
+            _geoPanel?.Reload();
+            var rough = _geoPanel?.IsDrawing == true
                 ? Assistant.Engineering.GeoPerimeter.Rough(session.SnapPoints(session.CurrentLayout))
                 : null;
             if (rough is null)
@@ -354,13 +354,13 @@ public partial class MainWindow
                 return;
             }
 
-            geoPanel?.LoadLimits(null);
-            geoPanel?.LoadProposal(Assistant.Engineering.GeoProposalMap.Build(rough));
+            _geoPanel?.LoadLimits(null);
+            _geoPanel?.LoadProposal(Assistant.Engineering.GeoProposalMap.Build(rough));
             if (!KeExtentMode.Items.Contains(Assistant.Engineering.GeoPerimeter.ExtentRough))
                 KeExtentMode.Items.Add(Assistant.Engineering.GeoPerimeter.ExtentRough);
             await KeChooseExtentAsync(Assistant.Engineering.GeoPerimeter.ExtentRough);
-            geoPanel?.Reload();
-            WriteLine(geoPanel?.IsDrawing == true ? Lang.Cad.GeoRoughAuto : Lang.Cad.GeoPlanHull);
+            _geoPanel?.Reload();
+            WriteLine(_geoPanel?.IsDrawing == true ? Lang.Cad.GeoRoughAuto : Lang.Cad.GeoPlanHull);
             return;
         }
 
@@ -387,10 +387,10 @@ public partial class MainWindow
 
         WriteMarkers();
 
-        geoPanel?.LoadLimits(proposal.AlignmentLimits, proposal.AlignmentLimitDiagnostic);
-        geoPanel?.LoadProposal(Assistant.Engineering.GeoProposalMap.Build(proposal));
-        geoPanel?.Reload();
-        WriteLine($"{(geoPanel?.IsDrawing == true
+        _geoPanel?.LoadLimits(proposal.AlignmentLimits, proposal.AlignmentLimitDiagnostic);
+        _geoPanel?.LoadProposal(Assistant.Engineering.GeoProposalMap.Build(proposal));
+        _geoPanel?.Reload();
+        WriteLine($"{(_geoPanel?.IsDrawing == true
                ? Lang.Cad.GeoInsidesAuto
                : Lang.Cad.GeoInsidesFound)} {string.Join(", ", proposal.Inside.Select(point => point.Name))}.");
     }
@@ -439,7 +439,7 @@ public partial class MainWindow
 
         ShowGeoPanel(true);
         var check = Assistant.Engineering.GeoPerimeter.Check(document);
-        geoPanel?.ShowCheck(check);
+        _geoPanel?.ShowCheck(check);
         foreach (var item in check.Items)
             WriteLine(item.Symbol + Lang.Cad.ListSeparator + item.Text);
     }
@@ -449,7 +449,7 @@ public partial class MainWindow
     /// </summary>
     private void ScheduleGeoPanelRefresh()
     {
-        var geoOpen = geoPanel is { IsDrawing: false } && (_dockManager?.IsVisible(Lang.Cad.DockGeoTitle) ?? false);
+        var geoOpen = _geoPanel is { IsDrawing: false } && (_dockManager?.IsVisible(Lang.Cad.DockGeoTitle) ?? false);
         var tableOpen = sigefTablePanel is { IsEditing: false } && (_dockManager?.IsVisible(Lang.Cad.DockSigefTableTitle) ?? false);
         // The queued flag keeps a single pending refresh however often this is called. Nothing is
         // queued while both panels are hidden or being edited.
@@ -496,13 +496,13 @@ public partial class MainWindow
             // disposed without a commit and the summary is skipped.
             using var tx = document.StartTransaction(Lang.Cad.UndoGeoPerimeter);
             Assistant.Engineering.GeoPerimeter.MarkBoundary(session, tx, include ?? Array.Empty<string>(), exclude ?? Array.Empty<string>());
-            result = Assistant.Engineering.GeoPerimeter.Make(session, tx, positions, geoPanel?.Settings);
+            result = Assistant.Engineering.GeoPerimeter.Make(session, tx, positions, _geoPanel?.Settings);
             tx.Commit();
         }
         catch (InvalidOperationException e)
         {
             WriteLine(e.Message);
-            geoPanel?.Reload();
+            _geoPanel?.Reload();
             return;
         }
 
@@ -518,7 +518,7 @@ public partial class MainWindow
         WriteLine(summary + renamed + (result.Notes.Count > 0
             ? Lang.Cad.ListSeparator + string.Join(Lang.Cad.ListSeparator, result.Notes)
             : string.Empty));
-        geoPanel?.Reload();
+        _geoPanel?.Reload();
         glebasPanel?.Reload();
         sigefTablePanel?.Reload();
     }

@@ -173,7 +173,6 @@ public partial class MainWindow
     (JalteTia.Core.Entities.Polyline Host, int Vertex) fXU;
     double fXW;
     int fXX;
-    JalteTia.App.Dialogs.GeoPanel fXl;
     Func<JalteTia.App.Dialogs.GeoImageGeorefWindow, System.Threading.Tasks.Task<bool>> fXq;
     Func<string, System.Threading.Tasks.Task<string>> fXr;
     bool fXs;
@@ -277,7 +276,6 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.OptionsState, System.Threading.Tasks.Task<JalteTia.App.Dialogs.OptionsState>>? fxS;
     Func<System.Threading.Tasks.Task<string?>>? fxU;
     static string? fxV;
-    JalteTia.App.Dialogs.PlotRequest fxW;
     Func<string, JalteTia.Core.Model.PageSetup, JalteTia.App.Dialogs.PlotDialogContext, System.Threading.Tasks.Task<JalteTia.App.Dialogs.PlotRequest?>>? fxX;
     Func<JalteTia.Core.Plotting.PlotStyleTable, string, System.Threading.Tasks.Task<string?>>? fxY;
     IReadOnlyList<string>? fxZ;
@@ -336,7 +334,6 @@ public partial class MainWindow
     double geoFadeFrameMilliseconds;
     string geoLabelKey;
     int geoLabelProbe;
-    Dialogs.GeoPanel? geoPanel;
     bool geoPanelRefreshQueued;
     JalteTia.Geo.Projections.DrawingGeoreference geoRef;
     JalteTia.Geo.Projections.DrawingGeoreference? geoShown;
@@ -361,8 +358,8 @@ public partial class MainWindow
     DispatcherTimer? recentHistoryTimer;
     double resizeCornerSize;
     Control restoreIcon;
-    string sectionDialogs;
-    string sectionOptions;
+    string sectionDialogs = nameof(JalteTiaSettings.Dialogs);
+    string sectionOptions = nameof(JalteTiaSettings.Options);
     Button spaceButton;
     int suggestionIndex;
     IReadOnlyList<CommandSuggestion> suggestions;
@@ -385,7 +382,6 @@ public partial class MainWindow
     Window? _assistantWindow;
     Func<Task<string>> fWZ;
     bool fWz;
-    JalteTia.IO.Project.DalrodorLockInfo fYU;
     TextBlock fvO;
     Func<IReadOnlyList<BlockEditItem>, string, Window> fvP;
     Action<BusyWindow>? fvQ;

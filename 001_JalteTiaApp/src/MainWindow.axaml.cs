@@ -280,7 +280,7 @@ public partial class MainWindow : Window, ICadHost
         GeoGlebas.SetActive(document, gleba.Polyline);
         GaW.SetSelection([gleba.Polyline]);
         A(new Entity[] { gleba.Polyline });
-        fXl?.Reload();
+        _geoPanel?.Reload();
         WriteLine("Gleba " + gleba.Name + " ativa.");
     }
 
