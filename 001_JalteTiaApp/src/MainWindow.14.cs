@@ -72,9 +72,9 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     private void InitializeProjectHooks()
     {
         ConfirmProjectLocked = ResolveProjectLock;
-        ConfirmOpenBackup = ResolveOpenBackup;
+        ConfirmOpenBackup = ConfirmBackupAsync;
         ConfirmSuggestDalrodor = ResolveSuggestDalrodor;
-        ExportPathPicker = PickExportPath;
+        ExportPathPicker = PickSaveFileAsync;
         ExtractFolderPicker = PickExtractFolder;
         InstallHook<System.Func<JalteTia.Core.Model.Document, JalteTia.IO.Project.DalrodorSaveOptions>>(cpk.iqh.BIB(), BuildDalrodorSaveOptions, () => JalteTia.App.Services.FileDialogAccess.SaveAccess, hook => JalteTia.App.Services.FileDialogAccess.SaveAccess = hook, null);
         JalteTia.Assistant.Engineering.DocModels.PackagedModelChanged += OnModelPackaged;
@@ -148,7 +148,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         // read-only reason that is already set is kept.
         if (origin == "new")
         {
-            JalteTia.IO.Project.DalrodorLockInfo? lockInfo = this.fYU;
+            JalteTia.IO.Project.DalrodorLockInfo? lockInfo = this._projectLockHolder;
             if (lockInfo is not null && document.ReadOnlyReason is null)
             {
                 document.ReadOnlyReason = cpk.iqh.BID() + lockInfo.Describe() + cpk.iqh.eR();
@@ -171,7 +171,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         string? path = document.FilePath;
         // The lock and the file registration stay while any open tab still shows the same path.
         // Only the last tab to close releases them.
-        if (path is null || !JalteTia.IO.CadSaveFormat.IsProjectPath(path) || (fZR.Any(tab => tab.Document.FilePath == path)))
+        if (path is null || !JalteTia.IO.CadSaveFormat.IsProjectPath(path) || (_drawings.Any(tab => tab.Document.FilePath == path)))
         {
             return;
         }
@@ -240,7 +240,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
             // parked on its tab.
             JalteTia.Rendering.DisplayList? displayList = ReferenceEquals(document, fva)
                 ? GaW.DisplayList
-                : fZR.FirstOrDefault(tab => tab.Document == document)?.ParkedList;
+                : _drawings.FirstOrDefault(tab => tab.Document == document)?.ParkedList;
             // The render is skipped when the list shows a space other than model space, such as a
             // layout.
             if (displayList is not null && ReferenceEquals(displayList.Space, document.ModelSpace))
@@ -544,7 +544,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(ConfirmNotPreserved), nameof(AutoSaveFolder))]
     private void InitializeAutoSave()
     {
-        ConfirmNotPreserved = ConfirmNotPreservedAsync;
+        ConfirmNotPreserved = AskNotPreservedAsync;
         // The configured interval is held to the range 0 to 600 minutes. A negative setting
         // becomes 0, which disables autosave.
         fYZ = System.Math.Clamp(fVw.Editing.AutoSaveMinutes, 0, 600);

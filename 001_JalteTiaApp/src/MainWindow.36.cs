@@ -144,7 +144,7 @@ public partial class MainWindow : Window, ICadHost
         {
             GeoTextStyles.User = GeoTextStyles.Complete(specs);
             fYI.GeoTextStyles = GeoTextStyles.ToSettings(specs);
-            Cf();
+            SaveOptions();
         }
         // Without lots there is nothing in the drawing to update, so the method stops after saving
         // preferences.
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         WriteLine(message);
         // A follow-up action returned by the change is run before the text-styles view reloads.
         if (follow is not null) { await B(document, session, follow); }
-        fXl?.Reload();
+        _geoPanel?.Reload();
     }
 
     // ── Cadastro ────────────────────────────────────────────
