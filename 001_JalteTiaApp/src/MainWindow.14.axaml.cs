@@ -204,7 +204,7 @@ public partial class MainWindow : Window, ICadHost
             WriteLine(cpk.iqh.lS() + note);
         string? saved = CadastroService.SaveMemorial(import.Memorial, path);
         if (saved is not null) WriteLine(saved);
-        fXl?.Reload();
+        _geoPanel?.Reload();
     }
 
     public Task ImportSigefMemorialAsync() => ImportSigefMemorialAsync(null);
@@ -232,7 +232,7 @@ public partial class MainWindow : Window, ICadHost
     private void ForgetSigefTableSizing()
     {
         // Hiding the table resets the flag, so the next showing sizes it again.
-        if (fwd is not null && !fwd.IsVisible(cpk.iqh.ar())) fZd = false;
+        if (_dockManager is not null && !_dockManager.IsVisible(cpk.iqh.ar())) fZd = false;
     }
 
     private bool SigefTableDockedBottom => Docking.Layout[cpk.iqh.ar()] is { State: DockState.Docked, Side: DockSide.Bottom };
@@ -272,9 +272,9 @@ public partial class MainWindow : Window, ICadHost
         // A bottom resize is saved only while the table is docked there, visible and not
         // maximized, so a maximized height never overwrites the stored one.
         if (side == DockSide.Bottom && fZD is null && SigefTableDockedBottom && Docking.IsVisible(cpk.iqh.ar()))
-        { fYI.SigefTableHeight = size; SaveSettings(); }
+        { fYI.SigefTableHeight = size; SaveOptions(); }
         if (side == DockSide.Right && DocumentsDockedRight && Docking.IsVisible(cpk.iqh.aS()))
-        { fYI.DocumentsWidth = size; SaveSettings(); }
+        { fYI.DocumentsWidth = size; SaveOptions(); }
     }
 
     public Func<SigefZoneWindow, Task<string>>? SigefZoneQuestion { get => fZE; set => fZE = value; }

@@ -71,7 +71,7 @@ public partial class MainWindow : Window, ICadHost
             if (outputPath is null) return;
         }
         var batch = new PlotBatch(CreatePlotRenderer(false));
-        batch.Add(doc, layout, page, PlotBatch.Options(page, PlotStylesFor(page), request.Transparency,
+        batch.Add(doc, layout, page, PlotBatch.Options(page, LoadPlotStyleTable(page), request.Transparency,
             PlotWindowExtents(), request.Review ? ReviewLayerNames : null));
         WriteLine(page.IsFileDevice
             ? CommandStrings.PlottingTo + outputPath + CommandStrings.PlottingToEnd
@@ -105,17 +105,17 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task EditGeoPropertyDataAsync(string? focusKey)
     {
-        var doc = _doc;
+        var doc = fva;
         if (doc is null || _session is not { } session)
         {
             WriteLine(CommandStrings.NoDrawingOpen);
             return;
         }
-        var dialog = new GeoPropertyDataWindow(GeoPropertyData.Read(doc), _settings.GeoProfile, focusKey);
+        var dialog = new GeoPropertyDataWindow(GeoPropertyData.Read(doc), fYI.GeoProfile, focusKey);
         var accepted = GeoPropertyDataDialog is { } show
             ? await show(dialog)
             : await dialog.ShowDialog<bool>(this);
-        _commandLine.Focus();
+        fVW.Focus();
         if (!accepted) return;
         if (dialog.Changes.Count == 0)
         {
@@ -165,7 +165,7 @@ public partial class MainWindow : Window, ICadHost
             // sheets added to the batch.
             if (ResolvePublishSheet(entry, docs, progress) is not { } sheet) continue;
             var (doc, layout, page) = sheet;
-            batch.Add(doc, layout, page, PlotBatch.Options(page, PlotStylesFor(page), false, null, null));
+            batch.Add(doc, layout, page, PlotBatch.Options(page, LoadPlotStyleTable(page), false, null, null));
             names.Add(entry.SheetName);
         }
         // The batch is disposed here because it is never handed to PublishBatch when no sheet was

@@ -107,17 +107,17 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Gives the model view the window colors' model-area background.</summary>
     private void ApplyModelViewBackgroundColor()
     {
-        if (ModelView is null || settings is null)
+        if (GaW is null || fVw is null)
             return;
-        var background = WindowColorOr(settings.GetWindowColors(), BackgroundColorContext);
+        var background = WindowColorOr(fYI.GetWindowColors(), BackgroundColorContext);
         // The renderer sync and scene invalidation happen only on a real colour change. The sync
         // is skipped until a scene renderer exists.
-        if (ModelView.Options.Background != background)
+        if (GaW.Options.Background != background)
         {
-            ModelView.Options.Background = background;
+            GaW.Options.Background = background;
             if (sceneRenderer is not null)
                 SyncSceneRenderer();
-            ModelView.InvalidateScene();
+            GaW.InvalidateScene();
         }
     }
 
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         {
             var account = LicenseSession?.Account?.Id;
             // An account without an id never wants the connection.
-            return account is { Length: > 0 } && settings.GallebexBrowserAccounts.Contains(account);
+            return account is { Length: > 0 } && fYI.GallebexBrowserAccounts.Contains(account);
         }
     }
 
@@ -168,7 +168,7 @@ public partial class MainWindow : Window, ICadHost
         get
         {
             var account = LicenseSession?.Account?.Id;
-            return account is { Length: > 0 } && settings.GallebexBrowserAutoStart.Contains(account);
+            return account is { Length: > 0 } && fYI.GallebexBrowserAutoStart.Contains(account);
         }
     }
 
@@ -183,13 +183,13 @@ public partial class MainWindow : Window, ICadHost
         // only when Remove finds it. The list never gains a duplicate, and settings are saved only
         // on a real change.
         bool changed = value
-            ? !settings.GallebexBrowserAutoStart.Contains(account)
-            : settings.GallebexBrowserAutoStart.Remove(account);
+            ? !fYI.GallebexBrowserAutoStart.Contains(account)
+            : fYI.GallebexBrowserAutoStart.Remove(account);
         if (value && changed)
-            settings.GallebexBrowserAutoStart.Add(account);
+            fYI.GallebexBrowserAutoStart.Add(account);
         if (changed)
         {
-            SaveSettings();
+            SaveOptions();
             AppLog.Info(Strings.Old_Bro + (value ? Strings.Old_Enabled : Strings.NO) + Strings.Old_ForP);
         }
     }
@@ -204,7 +204,7 @@ public partial class MainWindow : Window, ICadHost
             return Strings.Old_Bro1;
         // A restricted result takes precedence over the session's last result. The connection is
         // blocked unless whichever applies is released.
-        var result = restrictedResult ?? LicenseSession?.Last;
+        var result = _licenseStatus ?? LicenseSession?.Last;
         if (result is null || !result.IsReleased)
             return Strings.Old_BroR;
         return null;
@@ -258,12 +258,12 @@ public partial class MainWindow : Window, ICadHost
                 gallebexBrowserAccountRecorded = true;
                 bool autoStart = GallebexBrowserAutoStart;
                 bool changed = autoStart
-                    ? !settings.GallebexBrowserAccounts.Contains(account)
-                    : settings.GallebexBrowserAccounts.Remove(account);
+                    ? !fYI.GallebexBrowserAccounts.Contains(account)
+                    : fYI.GallebexBrowserAccounts.Remove(account);
                 if (autoStart && changed)
-                    settings.GallebexBrowserAccounts.Add(account);
+                    fYI.GallebexBrowserAccounts.Add(account);
                 if (changed)
-                    SaveSettings();
+                    SaveOptions();
             }
         }
         // A start needs every condition at once. A stop happens only when the connection is
@@ -399,16 +399,16 @@ public partial class MainWindow : Window, ICadHost
 
     private void BindCommandLine()
     {
-        CommandInput.TextChanged += OnInputTextChanged;
-        commandLine.ActiveCommandChanged += OnActiveCommandChanged;
+        GBO.TextChanged += OnCommandTextChanged;
+        fVW.ActiveCommandChanged += OnActiveCommandChanged;
 
         // A transparent command captures the interrupted prompt and restores it
         // when it ends.
         var promptStack = new Stack<CanvasInput>();
         // A stack keeps nested transparent commands restoring in reverse order of interruption.
         // TryPop makes an end event with no matching start a no-op.
-        commandLine.TransparentStarted += (_, _) => promptStack.Push(CanvasInput.Capture());
-        commandLine.TransparentEnded += (_, _) =>
+        fVW.TransparentStarted += (_, _) => promptStack.Push(CanvasInput.Capture());
+        fVW.TransparentEnded += (_, _) =>
         {
             if (promptStack.TryPop(out var prompt))
                 prompt.Restore();
@@ -416,15 +416,15 @@ public partial class MainWindow : Window, ICadHost
 
         // Without display settings in the profile, this defaults to 85% opacity and 3 lines.
         // Stored values are clamped like the property setters.
-        commandLineOpacity = Math.Clamp(profile.Display?.CommandLineOpacity ?? 85, minimumCommandLineOpacity, 100);
-        cliPromptLines = Math.Clamp(profile.Display?.CliPromptLines ?? 3, 0, MaximumCliPromptLines);
+        commandLineOpacity = Math.Clamp(fVw.Display?.CommandLineOpacity ?? 85, minimumCommandLineOpacity, 100);
+        cliPromptLines = Math.Clamp(fVw.Display?.CliPromptLines ?? 3, 0, MaximumCliPromptLines);
         ViewportHost.SizeChanged += OnSizeChanged;
         ActualThemeVariantChanged += OnWindowThemeVariantChanged;
         InitializeRecentHistoryFade();
 
         // Default to the floating history overlay; restore the docked layout
         // only when the layout was explicitly saved as docked.
-        SetCommandLineDocked(profile.Display?.CommandLineDocked ?? false, persist: false);
+        SetCommandLineDocked(fVw.Display?.CommandLineDocked ?? false, persist: false);
         RefreshPrompt();
     }
 
@@ -446,8 +446,8 @@ public partial class MainWindow : Window, ICadHost
         HistoryBorder.IsVisible = (retainedLines > 0 && RecentHistoryVisible) || expandedHistory;
         // Heights are measured in input-row units plus 4. For example, with a 12-point font, this
         // gives 64 normally and 244 when expanded.
-        HistoryScroller.Height = (expandedHistory ? 20 : 5) * rowUnit + 4;
-        HistoryScroller.IsVisible = docked || expandedHistory;
+        GBJ.Height = (expandedHistory ? 20 : 5) * rowUnit + 4;
+        GBJ.IsVisible = docked || expandedHistory;
         // The floating layout shows DockedHistoryViewer, and the docked or expanded layouts show
         // the scroller instead.
         DockedHistoryViewer.IsVisible = !docked && !expandedHistory;
@@ -457,12 +457,12 @@ public partial class MainWindow : Window, ICadHost
         {
             var swatch = new SolidColorBrush(foreground);
             TextElement.SetForeground(CommandLinePanel, swatch);
-            CommandInput.Foreground = swatch;
+            GBO.Foreground = swatch;
         }
         else
         {
             CommandLinePanel.ClearValue(TextElement.ForegroundProperty);
-            CommandInput.ClearValue(TemplatedControl.ForegroundProperty);
+            GBO.ClearValue(TemplatedControl.ForegroundProperty);
         }
         // The docked layout ignores opacity and stretches to its container. It returns before the
         // floating width and the alpha-blended fill are applied.
@@ -511,11 +511,11 @@ public partial class MainWindow : Window, ICadHost
             return;
         // Only the newest cliPromptLines entries are shown. For example, with 10 history lines and
         // 3 prompt lines, 7 are skipped. With fewer lines than that, nothing is skipped.
-        int skip = Math.Max(0, historyLines.Count - cliPromptLines);
-        DockedHistoryViewer.Text = string.Join(Environment.NewLine, historyLines.Skip(skip));
+        int skip = Math.Max(0, fVx.Count - cliPromptLines);
+        DockedHistoryViewer.Text = string.Join(Environment.NewLine, fVx.Skip(skip));
         // The fade needs at least two visible lines. A single line stays fully opaque, so the
         // prompt's newest line is never dimmed.
-        DockedHistoryViewer.OpacityMask = historyLines.Count - skip > 1
+        DockedHistoryViewer.OpacityMask = fVx.Count - skip > 1
             ? new LinearGradientBrush
             {
                 StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
@@ -594,7 +594,7 @@ public partial class MainWindow : Window, ICadHost
     public void ShowListing()
     {
         // While docked, the listing always opens in its own window.
-        if (IsCommandLineDocked || settings.ListingInTextWindow)
+        if (IsCommandLineDocked || fYI.ListingInTextWindow)
             ShowHistoryWindow();
         else
             SetHistoryExpanded(true);
@@ -611,7 +611,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         var window = new CommandHistoryWindow();
-        window.Refresh(historyLines);
+        window.Refresh(fVx);
         window.Closed += OnHistoryWindowClosed;
         HistoryWindow = window;
         window.Show(this);
@@ -619,20 +619,20 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshPrompt()
     {
-        var prompt = commandLine.Prompt;
-        PromptBox.Text = prompt;
+        var prompt = fVW.Prompt;
+        GBO.Text = prompt;
         Indicators.Children.Clear();
 
         // The options pane hides during a prompt-less wait — there are no options
         // to show.
         bool waiting = prompt == Strings.NoActiveCommand_;
         Indicators.IsVisible = !waiting;
-        CommandInput.Watermark = waiting ? Strings.MODEL_ : null;
+        GBO.Watermark = waiting ? Strings.MODEL_ : null;
 
         if (waiting)
         {
             // With no active command, a hot grip is cleared.
-            ModelView.ClearHotGrip();
+            GaW.ClearHotGrip();
             RefreshToolbarState();
             NoteWaitingForCommand();
             return;

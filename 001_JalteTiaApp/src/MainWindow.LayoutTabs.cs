@@ -32,8 +32,8 @@ public partial class MainWindow
     /// active document inside one transaction.</summary>
     private bool RunInDocument(Action<Document> action)
     {
-        _commandLine.Cancel();
-        var doc = _document;
+        fVW.Cancel();
+        var doc = fva;
         // A missing document and a refused transaction both come back as false, and the running
         // command is cancelled in either case.
         return doc != null && TryRun(doc, L.LayoutTab_Command, _ => action(doc));
@@ -62,7 +62,7 @@ public partial class MainWindow
         new PageSetupManagerWindow(doc, layout, Settings.LayoutPageSetupOnNew,
             body => TryRun(doc, L.PageSetup_Command, body))
         {
-            Context = PageSetupContext(doc, layout, false),
+            Context = CreatePlotDialogContext(doc, layout, false),
         };
 
     /// <summary>Applies the layout tab bar option and the layout decoration options to
@@ -79,12 +79,12 @@ public partial class MainWindow
             LayoutTabStrip.IsVisible = s.LayoutTabs;
             LayoutBarRight.IsVisible = s.LayoutTabs;
         }
-        var lay = DrawingView.Layout;
+        var lay = GaW.Layout;
         if (lay != null)
         {
             ApplyLayoutDecorationVisibility(lay);
             // The scene is invalidated so that changed frame decorations are redrawn at once.
-            DrawingView.InvalidateScene();
+            GaW.InvalidateScene();
         }
     }
 
@@ -127,45 +127,45 @@ public partial class MainWindow
     /// <summary>Right-click menu for a layout tab.</summary>
     private ContextMenu LayoutTabMenu(ToggleButton t, Layout lay)
     {
-        var active = _document;
+        var active = fva;
         Layout? layClip = _previousLayout;
         // Paste is offered only when the remembered layout still belongs to the active document
         // and is not the one currently shown. Otherwise it stays null and the menu item is
         // disabled.
         Layout? pasteLay = layClip != null && active?.Layouts.Contains(layClip) == true
-                           && layClip != DrawingView.Layout?.Layout
+                           && layClip != GaW.Layout?.Layout
             ? layClip : null;
         // Delete is disabled while this tab is part of a selection of two or more layouts. With
         // one selected tab, or an unselected one, it stays enabled.
         bool multiSelected = _selectedLayouts.Contains(lay) && _selectedLayouts.Count > 1;
         var menu = new ContextMenu();
 
-        menu.Items.Add(Mi(L.LayoutTab_Setup, () => _ = ShowPageSetupAsync(lay)));
-        menu.Items.Add(Mi(L.LayoutTab_Rename, () => BeginRenameTab(t, lay)));
-        menu.Items.Add(Mi(L.LayoutTab_Plot, () => _ = ShowPlotAsync(lay)));
-        menu.Items.Add(Mi(L.LayoutTab_Delete, () => DeleteLayout(lay), !multiSelected));
-        menu.Items.Add(Mi(L.LayoutTab_Activate, () =>
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Setup, () => _ = ShowPageSetupAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Rename, () => BeginRenameTab(t, lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Plot, () => _ = ShowPlotAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Delete, () => DeleteLayout(lay), !multiSelected));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Activate, () =>
         {
             ActivateLayout(lay);
             _ = ShowPageSetupOnCreateAsync(lay);
         }));
-        menu.Items.Add(Mi(L.LayoutTab_SelectAll, SelectAllLayoutTabs));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_SelectAll, SelectAllLayoutTabs));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Mi(L.LayoutTab_Paste, () => PasteLayout(pasteLay), pasteLay != null));
-        menu.Items.Add(Mi(L.LayoutTab_Copy, () => CopyLayout(lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Paste, () => PasteLayout(pasteLay), pasteLay != null));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Copy, () => CopyLayout(lay)));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Mi(L.LayoutTab_WipeOut, () => WipeOutLayout(lay)));
-        var niItem = Mi(L.Geo_Tab_Ni_Name, () => _ = GeoNiAsync(lay));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_WipeOut, () => WipeOutLayout(lay)));
+        var niItem = CreateMenuItem(L.Geo_Tab_Ni_Name, () => _ = GeoNiAsync(lay));
         niItem.Name = L.Geo_Tab_Ni_Menu_Name;
         niItem.IsVisible = GeoSheet.IsSheet(lay);
         menu.Items.Add(niItem);
         // The menu is built once per tab, so whether the tab counts as a sheet is checked again on
         // every opening instead of relying on the state at build time.
         menu.Opening += (_, e) => niItem.IsVisible = GeoSheet.IsSheet(lay);
-        menu.Items.Add(Mi(L.FileTab_Export_Pdf,        () => _ = ExportLayoutPdfAsync(lay)));
-        menu.Items.Add(Mi(L.FileTab_Export_Dxf,        () => _ = ExportLayoutDxfAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.FileTab_Export_Pdf,        () => _ = ExportLayoutPdfAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.FileTab_Export_Dxf,        () => _ = ExportLayoutDxfAsync(lay)));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Mi(L.LayoutTab_Export_Jpeg, () => _ = ExportLayoutJpegAsync(lay)));
+        menu.Items.Add(CreateMenuItem(L.LayoutTab_Export_Jpeg, () => _ = ExportLayoutJpegAsync(lay)));
         return menu;
     }
 
@@ -363,7 +363,7 @@ public partial class MainWindow
         // The timer closure captures this instance, so it is created and started only once, when
         // Live is first read.
         LiveDrawing? drawing = null;
-        drawing = new LiveDrawing(DrawingView, LiveBuilder, OnLiveRendered, LiveTime, PostLive)
+        drawing = new LiveDrawing(GaW, LiveBuilder, OnLiveRendered, LiveTime, PostLive)
         {
             Mode = CurrentLiveMode,
         };
@@ -382,11 +382,11 @@ public partial class MainWindow
     private void LiveNoticeDismiss_Click(object? sender, RoutedEventArgs e)
     {
         _liveDrawing?.Dismiss();
-        DrawingView.Focus();
+        GaW.Focus();
     }
 
     internal DisplayList BuildLiveDisplayList() =>
-        DisplayBuilder(false).Build(_document, DrawingView.DisplayList?.Space);
+        DisplayBuilder(false).Build(fva, GaW.DisplayList?.Space);
 
     internal bool FlushLive() => _liveDrawing?.Flush(true) ?? false;
 
@@ -506,7 +506,7 @@ public partial class MainWindow
             panel.Activate();
             return;
         }
-        _lotsPanel = new LotsPanelWindow(ActiveDoc, Zoom);
+        _lotsPanel = new LotsPanelWindow(fva, Zoom);
         _lotsPanel.Closed += (sender, _) =>
         {
             // Only the window still held here clears the field. A closing window that has already
@@ -517,14 +517,14 @@ public partial class MainWindow
         _lotsPanel.Show(this);
     }
 
-    private void HookActiveCommandChanged() => _commandLine.ActiveCommandChanged += OnActiveCommandChanged;
+    private void HookActiveCommandChanged() => fVW.ActiveCommandChanged += OnActiveCommandChanged;
 
     /// <summary>Regenerates the stale lot labels of the active document in one transaction
     /// and reports how many were updated.</summary>
     internal void UpdateLotLabels()
     {
-        Document? doc = _document;
-        var session = _editorSession;
+        Document? doc = fva;
+        var session = fvB;
         // Returning early when nothing is stale avoids opening an empty transaction and writing a
         // journal entry.
         if (doc == null || session == null || !LotLabeling.HasStale(doc)) return;
@@ -545,14 +545,14 @@ public partial class MainWindow
     {
         // The insertion order matters. The compass goes right after the drawing view and the
         // navigation bar after the compass, so both are stacked above the view.
-        ViewHost.Children.Insert(ViewHost.Children.IndexOf(DrawingView) + 1, _compass);
-        ViewHost.Children.Insert(ViewHost.Children.IndexOf(_compass) + 1, NavigationBar);
-        _compass.TwistRequested += OnCompassTwist;
+        ViewportHost.Children.Insert(ViewportHost.Children.IndexOf(GaW) + 1, _compass);
+        ViewportHost.Children.Insert(ViewportHost.Children.IndexOf(_compass) + 1, NavigationBar);
+        _compass.TwistRequested += ApplyViewTwist;
         _compass.HomeRequested += GoHome;
         _compass.FaceClicked += OnCompassFaceClicked;
         _compass.CoordinateMenuRequested += ShowCoordinateMenu;
         _compass.ContextMenu = CompassContextMenu();
-        DrawingView.SizeChanged += OnViewSizeChanged;
+        GaW.SizeChanged += OnViewSizeChanged;
         // The scale is applied once here for the initial size. Later size changes go through
         // OnViewSizeChanged.
         UpdateCompassScale();
