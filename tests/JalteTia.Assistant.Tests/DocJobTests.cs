@@ -44,7 +44,7 @@ public sealed class DocJobTests
         using (var back = WordprocessingDocument.Open(new MemoryStream(result.Bytes), false))
         {
             var body = back.MainDocumentPart!.Document!.Body!;
-            Assert.Equal(["MEMORIAL DESCRITIVO", "Proprietário: Maria da Silva."], body.Elements<Paragraph>().Select(DocxFill.TextOf));
+            Assert.Equal(new[] { "MEMORIAL DESCRITIVO", "Proprietário: Maria da Silva." }, body.Elements<Paragraph>().Select(DocxFill.TextOf));
             Assert.NotNull(body.Descendants<Run>().First(r => r.InnerText == "MEMORIAL DESCRITIVO").RunProperties?.Bold);
             Assert.Equal("Memorial", back.PackageProperties.Title);
         }
