@@ -115,6 +115,14 @@ public static class ConfrontanteFields
     /// name) and the kind given to a side the database links with no kind yet.</summary>
     public const string Num = nameof(Num), Municipality = nameof(Municipality), Area = nameof(Area), Neighbour = nameof(Neighbour), KindLbv = nameof(KindLbv);
 
+    /// <summary>The card tokens that stand for the whole confrontante (its name, the street line and the
+    /// qualification of <see cref="Subject"/>), the street code and the layer style (hidden strings: each
+    /// returns its own name); the keys with their own columns; the owner and street rows a card leads with.</summary>
+    public const string SubjectKey = nameof(SubjectKey), SubjectStreet = nameof(SubjectStreet), Cadastro = nameof(Cadastro),
+        CodLogr = nameof(CodLogr), LayerStyle = nameof(LayerStyle);
+    public const string MatriculaKey = ConfrontanteField.matriculaKey, StKey = ConfrontanteField.cnsKey;
+    public const string Name = ConfrontanteField.nomeKey, Owner = ConfrontanteField.nomeKey, Street = PhysicalSide.descriptionKey;
+
     /// <summary>A nota sobre o posseiro, que não assina anuência.</summary>
     public const string PossessionNote = "Posseiro não é confrontante para anuência (Lei 6.015/73); só confrontante físico.";
 

@@ -4,7 +4,7 @@ namespace JalteTia.Assistant.Engineering;
 
 // Os templates do descritivo, um por CATEGORIA de confrontação (as chaves de GeoPerimeter.Kinds),
 // e o separador que une as alternativas preenchidas. Imutável: With devolve uma cópia.
-public sealed class DescritivoTemplates
+public sealed record DescritivoTemplates
 {
     private readonly Dictionary<string, string> byCategory;
 
@@ -25,7 +25,7 @@ public sealed class DescritivoTemplates
     // Os templates em uso quando a planta não guarda os seus.
     public static DescritivoTemplates Current { get; set; } = Default;
 
-    public string Separator { get; }
+    public string Separator { get; init; }
 
     public static bool IsCategory(string category) =>
         GeoPerimeter.Kinds.Any(k => string.Equals(k.Key, category, StringComparison.OrdinalIgnoreCase));

@@ -15,6 +15,9 @@ public static class DocLayout
     /// <summary>Millimetres to PDF points.</summary>
     public const float PointsPerMm = 2.8346457f;
 
+    /// <summary>The serif family of the map labels; <see cref="Face"/> falls back to the default when it is missing.</summary>
+    public const string Quattrocento = "Quattrocento";
+
     public static float Mm(float mm)
     {
         return mm * PointsPerMm;

@@ -28,6 +28,9 @@ public static class PersonIdentity
     /// <summary>Texto feminino da ficha.</summary>
     public const string Female = "Feminino";
 
+    /// <summary>The start of a registry type made for a minor (a hidden string: it returns its own name).</summary>
+    public const string MinorPrefix = nameof(MinorPrefix);
+
     /// <summary>Opções do campo de identificação da ficha.</summary>
     public static readonly string[] IdentityChoices = [StringTable.CinLabel(), StringTable.OldRgLabel()];
 

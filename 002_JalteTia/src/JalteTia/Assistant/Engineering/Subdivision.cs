@@ -332,6 +332,9 @@ public static class Subdivision
         return result;
     }
 
+    /// <summary>The corner arcs of a polyline's bulged vertices.</summary>
+    public static List<CornerArc> Corners(Polyline polyline) => Arcs(polyline.Vertices);
+
     /// <summary>The centre, radius, start angle and sweep of each bulged vertex of a <see cref="Fillet"/> output.</summary>
     public static List<CornerArc> Arcs(IReadOnlyList<PolylineVertex> vertices)
     {
