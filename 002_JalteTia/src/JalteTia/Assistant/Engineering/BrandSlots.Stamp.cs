@@ -1,6 +1,7 @@
 namespace JalteTia.Assistant.Engineering;
 
-// The brand slot tags of the stamp and the stamp fields whose boxes the slots measure. The tags are
+// The brand slot tags of the stamp (StampTag stands with the stamp blocks) and the stamp fields whose
+// boxes the slots measure. The tags are
 // hidden strings no table holds: each returns its own name; the fields are the keys of the stamp
 // catalogue's picture fields.
 public static partial class GeoStamp
@@ -9,7 +10,6 @@ public static partial class GeoStamp
     public const string VerifiedTag = nameof(VerifiedTag);
     public const string SealTag = nameof(SealTag);
     public const string BrandTag = nameof(BrandTag);
-    public const string StampTag = nameof(StampTag);
 
     /// <summary>The designer's own mark.</summary>
     public const string MarkField = "Engineering.Drawing.Logo";
