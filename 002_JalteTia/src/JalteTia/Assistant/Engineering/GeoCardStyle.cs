@@ -111,7 +111,7 @@ public sealed record GeoCardStyle
         {
             Id = id,
             Name = (string?)o["name"] is { Length: > 0 } name ? name : id,
-            Layout = Enum.TryParse<GeoCardLayout>((string?)o["layout"], ignoreCase: true, out var layout) ? layout : GeoCardLayout.Tag,
+            Layout = Enum.TryParse<GeoCardLayout>((string?)o["layout"], ignoreCase: true, out var layout) ? layout : GeoCardLayout.Tarja,
             Fields = o["fields"] is JsonArray fa
                 ? [.. fa.OfType<JsonObject>()
                     .Where(f => (string?)f["k"] is { Length: > 0 })

@@ -132,8 +132,7 @@ public static class GeoPickFilters
         // Survey points are flattened to z = 0 so that picking compares plan positions only.
         List<PickVertex> all = PointSurvey.Points(doc)
             .Select(static x => new PickVertex(
-                new Vector3d(x.Item1.InsertPoint.X, x.Item1.InsertPoint.Y, 0),
-                x.Item2.Name))
+                new Vector3d(x.Item1.InsertPoint.X, x.Item1.InsertPoint.Y, 0)) { Name = x.Item2.Name })
             .ToList();
         // The label looks the point up by its index in the same list passed to the filter, so both
         // must stay in the same order.

@@ -237,7 +237,7 @@ public static class GeoSituationMap
         Geo.GoogleMapsClient client, CancellationToken ct = default, double? aspect = null)
     {
         var map = Request(d, o, aspect) ?? throw new InvalidOperationException(
-            Application.Strings.Geo.SituationNeedsFrame);
+            Localization.StringTable.SituationNeedsFrame());
         var projection = GeoSheetBlocks.Frame(d)!.System;
         var work = d.FilePath is { } path && Path.GetDirectoryName(path) is { Length: > 0 } folder
             ? Path.Combine(folder, Path.GetFileNameWithoutExtension(path) + ".files")
@@ -257,7 +257,7 @@ public static class GeoSituationMap
 
     /// <summary>One line for a failed export, from the exception's message without its final period.</summary>
     public static string Failed(string reason) =>
-        Application.Strings.Geo.SituationExportFailed(reason.TrimEnd('.'));
+        Localization.StringTable.SituationExportFailed(reason.TrimEnd('.'));
 
     /// <summary>
     /// Downloads the situation image a satellite situation block still lacks and answers
@@ -275,7 +275,7 @@ public static class GeoSituationMap
             && File.Exists(GeoSheetBlocks.ResolveImage(d, options.SituationImage)))
             return (plan, null);
         if (client is null)
-            return (plan, Application.Strings.Geo.SituationOffline);
+            return (plan, Localization.StringTable.SituationOffline());
         var sheet = plan.Blocks.FirstOrDefault(b => b.Kind == GeoBlockKind.Situacao);
         // Box size is divided by the sheet factor so the aspect uses the same units as the placed
         // block.

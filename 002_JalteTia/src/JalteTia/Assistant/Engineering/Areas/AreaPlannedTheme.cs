@@ -10,4 +10,4 @@ namespace JalteTia.Assistant.Engineering.Areas;
 public sealed record AreaPlannedTheme(
     AreaThemeFeature Feature,
     AreaTheme Theme,
-    IReadOnlyList<(IReadOnlyList<Vector3d>, IReadOnlyList<IReadOnlyList<Vector3d>>)> Parts);
+    IReadOnlyList<(IReadOnlyList<Vector3d> Outer, IReadOnlyList<IReadOnlyList<Vector3d>> Holes)> Parts);
