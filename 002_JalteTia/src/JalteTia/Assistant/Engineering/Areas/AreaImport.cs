@@ -213,7 +213,7 @@ public static class AreaImport
         {
             // Themes are planned only for areas of the Arl class, and only when the parcel
             // analysis produced a projection. Without a projection no themes are drawn.
-            HashSet<string> byKey = fs.Where(static f => f.LayerId == AreaCatalog.Arl).Select(static f => f.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> byKey = fs.Where(static f => f.LayerId == AreaCatalog.Sigef).Select(static f => f.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (AreaThemeFeature feat in themes ?? [])
             {
                 // Themes for a key not in this import, or with an unknown theme id, are dropped.
@@ -315,7 +315,7 @@ public static class AreaImport
                         ConfrontanteLayer = allId ? SigefParcelMapper.CaCarLayer : layer.DrawingLayer,
                         CodeCaption = Caption(layer),
                         CodeField = layer.Id switch
-                        { AreaCatalog.Car => SigefParcelMapper.CarAreaCodeField, AreaCatalog.Arl => SigefParcelMapper.ArlCodeField, _ => string.Empty },
+                        { AreaCatalog.Car => SigefParcelMapper.CarAreaCodeField, AreaCatalog.Sigef => SigefParcelMapper.ArlCodeField, _ => string.Empty },
                     });
                     notes.AddRange(result.Notes);
 
@@ -449,7 +449,7 @@ public static class AreaImport
     public static string ShortCode(string layerId, string code) => layerId switch
     {
         AreaCatalog.Car when code.Length > 8 => code[..8],
-        AreaCatalog.Arl when code.Length > 12 => "…" + code[^8..],
+        AreaCatalog.Sigef when code.Length > 12 => "…" + code[^8..],
         _ => code,
     };
 

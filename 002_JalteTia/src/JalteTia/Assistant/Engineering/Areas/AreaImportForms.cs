@@ -87,7 +87,7 @@ public static class AreaImportForms
         fields.Add(new FormField
         {
             Key = "mode", Label = "Gravar como", Kind = FormFieldKind.Choice, Section = "Gravar como",
-            Options = Modes, Value = Modes[0].Value, Width = 420,
+            Options = Modes, Value = Modes[0].Key, Width = 420,
             Tip = "Medir distâncias e azimutes não depende desse campo.",
         });
         // The perimeter question appears only when the plan has one; without it Options reads no
@@ -163,7 +163,7 @@ public static class AreaImportForms
     public static AreaImportOptions Options(AreaImportPlan plan, FormValues v) => new()
     {
         Mode = v.Text("mode") switch { "Imovel" => AreaImportMode.Imovel, "Confrontante" => AreaImportMode.Confrontante, _ => AreaImportMode.Reference },
-        Perimeter = v.Text("perimeter") == "Ignorar" ? SigefParcels.SigefPerimeterAction.Skip : SigefParcels.SigefPerimeterAction.Create,
+        Perimeter = v.Text("perimeter") == "Ignorar" ? SigefParcels.SigefPerimeterAction.Keep : SigefParcels.SigefPerimeterAction.Complete,
         Skip = plan.Areas.Where((a, i) => a.Existing
                 && v.Text("r" + i.ToString(CultureInfo.InvariantCulture)) == "Atualizar")
             .Select(a => a.Feature.Key).ToHashSet(System.StringComparer.Ordinal),

@@ -26,11 +26,11 @@ public static class SigefParcelForms
     /// second uses d = 18..22, giving 31972..31976. Each option's value is the number as invariant
     /// text.
     /// </summary>
-    private static readonly IReadOnlyList<FormOption> ZoneOptions = new FormOption[]
-    {
+    private static readonly IReadOnlyList<FormOption> ZoneOptions =
+    [
         .. Enumerable.Range(18, 8).Select(static d => new FormOption((31960 + d).ToString(Invariant), $"{StringTable.CachedString16539()}{d}{StringTable.CachedString16540()}{31960 + d}{StringTable.GetString922()}")),
         .. Enumerable.Range(18, 5).Select(static d => new FormOption((31954 + d).ToString(Invariant), $"{StringTable.CachedString16539()}{d}{StringTable.CachedString16541()}{31954 + d}{StringTable.GetString922()}"))
-    };
+    ];
 
     public static IReadOnlyList<FormOption> Zones => ZoneOptions;
 

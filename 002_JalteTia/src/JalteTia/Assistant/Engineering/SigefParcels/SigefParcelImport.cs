@@ -7,7 +7,7 @@ namespace JalteTia.Assistant.Engineering;
 /// <summary>
 /// SIGEF parcels brought into the drawing: the record each imported polygon carries and the
 /// words and numbers the import reports with. (The analysis and the drawing of an import,
-/// <c>Analyze</c> and <c>Apply</c>, are not here yet.)
+/// <c>Analyze</c> and <c>Apply</c>, are in SigefParcelImport.Plan.cs.)
 /// </summary>
 public static partial class SigefParcelImport
 {

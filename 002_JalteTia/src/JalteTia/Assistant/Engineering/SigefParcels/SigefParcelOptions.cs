@@ -19,10 +19,10 @@ public sealed record SigefParcelOptions
     /// These three names default to the sheet's own input layer and code column, so a sheet that
     /// sets none of them still lines up.
     /// </summary>
-    public string ConfrontanteLayer { get; init; } = IncraConfrontanteSheet.InputLayer;
-    public string CodeCaption { get; init; } = IncraConfrontanteSheet.Dictionary.Code.Name;
+    public string ConfrontanteLayer { get; init; } = SigefParcelMapper.ConfrontanteLayer;
+    public string CodeCaption { get; init; } = SigefParcelMapper.CodeCaption;
     /// <summary>
-    /// The code field is taken from the memory reinforcement mode, whatever Mode holds.
+    /// The record field the parcel's code is written under, whatever Mode holds.
     /// </summary>
-    public string CodeField { get; init; } = SigefParcelMode.ReforcoDaMemoria.CodeField();
+    public string CodeField { get; init; } = SigefParcelMapper.CodeField;
 }

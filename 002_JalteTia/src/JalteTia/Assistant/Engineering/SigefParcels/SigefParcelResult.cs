@@ -21,7 +21,7 @@ public sealed record SigefParcelResult(
  get
  {
  List<string> summary=new();
- if(Mode==SigefParcelMode.Importer)
+ if(Mode==SigefParcelMode.Imovel)
  {
  summary.Add(SigefParcelImport.Count(Parcels,"parcel","parcels")+Localization.StringTable.bRu());
  if(Markers>0)summary.Add(SigefParcelImport.Count(Markers,"vertex mark","vertex marks"));

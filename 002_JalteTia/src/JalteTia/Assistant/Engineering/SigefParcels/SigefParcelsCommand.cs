@@ -49,8 +49,8 @@ namespace JalteTia.Assistant.Engineering.SigefParcels
             if (loaded is { } pending)
             {
                 files = pending.Files;
-                selected = pending.Selected;
-                live = pending.Interactive;
+                selected = pending.Checked;
+                live = pending.FromPage;
             }
             else
             {
@@ -136,10 +136,10 @@ namespace JalteTia.Assistant.Engineering.SigefParcels
             }
             else if (from)
             {
-                // A live handover with no perimeter drawn opens the form in renewing mode. All
-                // other cases open it in importing mode.
+                // A live handover with no perimeter drawn opens the form with the parcel as the
+                // imóvel itself. All other cases open it with the parcels as confrontantes.
                 var form = await s.Ui.ShowFormAsync(SigefParcelForms.Parcels(plan, selected,
-                    live && !plan.HasPerimeter ? SigefParcelMode.Renewing : SigefParcelMode.Importing));
+                    live && !plan.HasPerimeter ? SigefParcelMode.Imovel : SigefParcelMode.Confrontante));
                 if (form is null)
                 {
                     s.Ui.WriteLine("SIGEF cancelled");
@@ -183,7 +183,7 @@ namespace JalteTia.Assistant.Engineering.SigefParcels
                     if (decided.IsCancel)
                         return;
                     perimeter = decided.IsKeyword("Delimited parcels")
-                        ? SigefPerimeterAction.ParcelsOnly
+                        ? SigefPerimeterAction.Keep
                         : SigefPerimeterAction.Complete;
                 }
                 // A null Selected means every parcel in the plan is imported. This is also how
@@ -191,8 +191,8 @@ namespace JalteTia.Assistant.Engineering.SigefParcels
                 options = new SigefParcelOptions
                 {
                     Mode = answer.IsKeyword("Ignore existing")
-                        ? SigefParcelMode.Renewing
-                        : SigefParcelMode.Importing,
+                        ? SigefParcelMode.Imovel
+                        : SigefParcelMode.Confrontante,
                     Perimeter = perimeter,
                     Selected = selected
                 };

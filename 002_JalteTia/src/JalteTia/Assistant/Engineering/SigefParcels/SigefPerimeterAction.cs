@@ -11,5 +11,10 @@ public enum SigefPerimeterAction
     /// <summary>
     /// Discards the existing perimeter and replaces it with the imported one wholesale.
     /// </summary>
-    Replace
+    Replace,
+
+    /// <summary>
+    /// Leaves the existing perimeter as it is: only the parcels are drawn.
+    /// </summary>
+    Keep
 }
