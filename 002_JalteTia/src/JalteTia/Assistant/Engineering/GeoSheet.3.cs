@@ -139,7 +139,7 @@ public static partial class GeoSheet
     {
         var doc = s.Document;
         var blocks = layouts.Select(l => l.Block).Concat(pages.Select(p => p.Layout.Block)).ToHashSet();
-        var tablas = GeoAnalyticTable.Tables(doc).Where(t => blocks.Contains(t.Block)).ToList();
+        var tablas = GeoAnalyticTable.Tables(doc).Where(t => blocks.Contains(t.Owner)).ToList();
         var gleba = GeoGlebas.All(doc);
         var nuevos = new HashSet<Insert>();
 
@@ -165,8 +165,8 @@ public static partial class GeoSheet
                     // Sheet numbers are 1-based, while the layout list is 0-based.
                     var block = layouts[pagina.Key - 1].Block;
                     var row = pagina.OrderBy(t => t.Part).ToList();
-                    var prev = intenta.Where(t => t.Block == block).ToList();
-                    var (placed, _) = GeoAnalyticTable.Place(s, tr, id, g, model, true, block,
+                    var prev = intenta.Where(t => t.Owner == block).ToList();
+                    var (placed, _) = GeoAnalyticTable.InsertTables(s, tr, id, g, model, true, block,
                         row[0].Insert, 0d, prev, true,
                         [.. row.Select(t => t.Part)], custom);
 
@@ -199,7 +199,7 @@ public static partial class GeoSheet
         }
 
         // Las tablas de las hojas que no se colocaron en esta pasada se borran.
-        foreach (var sobra in tablas.Where(t => !nuevos.Contains(t.Insert)).GroupBy(t => t.Block))
+        foreach (var sobra in tablas.Where(t => !nuevos.Contains(t.Insert)).GroupBy(t => t.Owner))
             tr.Erase(sobra.Select(t => (Entity)t.Insert), sobra.Key);
     }
 
@@ -215,7 +215,7 @@ public static partial class GeoSheet
             // Pages without a saved positions object contribute nothing.
             if (pagina.Record[StringTable.BPm()] is not JsonObject saved) continue;
 
-            foreach (var tabla in tablas.Where(t => t.Block == pagina.Layout.Block))
+            foreach (var tabla in tablas.Where(t => t.Owner == pagina.Layout.Block))
             {
                 var key = tabla.Data.Id + StringTable.acl() + tabla.Data.Part;
                 if (saved[key] is JsonArray { Count: 2 } pos
@@ -229,7 +229,7 @@ public static partial class GeoSheet
                 }
             }
 
-            foreach (var bloque in GeoSheetBlocks.Placed(doc).Where(b => b.Block == pagina.Layout.Block))
+            foreach (var bloque in GeoSheetBlocks.Placed(doc).Where(b => b.Page.Layout.Block == pagina.Layout.Block))
             {
                 var key = StringTable.QB() + GeoSheetBlocks.Key(bloque.Data.Kind);
                 if (saved[key] is JsonArray { Count: 2 } pos

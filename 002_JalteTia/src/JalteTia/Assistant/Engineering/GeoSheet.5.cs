@@ -28,7 +28,7 @@ public static partial class GeoSheet
         var current = options.CurrentText
             ? GeoPropertyData.OneLine(document.Settings.Project[StringTable.Bmt()]) : string.Empty;
         var width = GeoTextStyles.WidthOf(style);
-        Func<string, double, double> measure = (text, height) => width(text, false) * height;
+        Func<string, double, double> measure = (text, height) => session.TextMeasurer.MeasureWidth(text, style, height, width);
         // The body height comes from the fit, not a constant, so long registration texts shrink
         // until they fit the module or fail the fit.
         var fit = GeoSituationText.Fit(matricula, current, module, measure);
@@ -39,19 +39,19 @@ public static partial class GeoSheet
         var textWidth = module.Width - 2 * margin;
         var left = module.MinX + margin;
         var y = module.MaxY - margin;
-        session.Add(new MText(layer, StringTable.BPV(),
-            new(left, y, 0), 3) { Style = style, Attachment = MTextAttachment.TopLeft, RectangleWidth = textWidth });
+        transaction.Add(new MText(layer, StringTable.BPV(),
+            new(left, y, 0), 3) { Style = style, Attachment = MTextAttachment.TopLeft, RectangleWidth = textWidth }, layout);
         y -= gap;
-        session.Add(new MText(layer, StringTable.BPv(),
-            new(left, y, 0), 2) { Style = style, Attachment = MTextAttachment.TopLeft, RectangleWidth = textWidth });
+        transaction.Add(new MText(layer, StringTable.BPv(),
+            new(left, y, 0), 2) { Style = style, Attachment = MTextAttachment.TopLeft, RectangleWidth = textWidth }, layout);
         // Steps past the wrapped heading: each wrapped line of height 2 at 1.6666666666666667 line
         // spacing, plus 2 of padding. Three wrapped lines move y down by 3 * 2 *
         // 1.6666666666666667 + 2 = 12.
         y -= GeoSituationText.Wrap(StringTable.BPW(), textWidth, 2, measure).Count * 2 * 1.6666666666666667 + 2;
         var label = StringTable.BPw() + ReplaceLegacyMarkers(matricula)
             + (current.Length > 0 ? StringTable.BPX() + ReplaceLegacyMarkers(current) : string.Empty);
-        session.Add(new MText(layer, label,
-            new(left, y, 0), fit.Height) { Style = style, Attachment = MTextAttachment.TopLeft, RectangleWidth = textWidth });
+        transaction.Add(new MText(layer, label,
+            new(left, y, 0), fit.Height) { Style = style, Attachment = MTextAttachment.TopLeft, RectangleWidth = textWidth }, layout);
     }
 
     static void DrawSheetFrame(Document document, Transaction transaction, BlockDefinition layout,
@@ -83,7 +83,7 @@ public static partial class GeoSheet
 
     /// <summary>The sheet page that holds the given stamp.</summary>
     public static GeoSheetPage? PageOf(Document d, Insert stamp) =>
-        Pages(d).FirstOrDefault(p => ReferenceEquals(p.Layout.Block, stamp.Owner));
+        Pages(d).FirstOrDefault(p => p.Layout.Block.Entities.Contains(stamp));
 
     /// <summary>The stamp model recorded on the drawing's first sheet (null on a drawing without
     /// sheets).</summary>
@@ -124,9 +124,9 @@ public static partial class GeoSheet
                 continue;
             // Everything except solid-fill hatches (those with no pattern) is erased and then
             // redrawn; solid hatches stay on the sheet.
-            var others = block.Entities.Where(entity => entity is not Hatch or { Pattern: not null }).ToList();
+            var others = block.Entities.Where(entity => entity is not Hatch { IsSolid: true }).ToList();
             if (others.Count > 0) tr.Erase(others, block);
-            var corners = frame.Vertices.Select(vertex => vertex.Position).ToList();
+            var corners = frame.Vertices.Select(vertex => vertex.Location).ToList();
             var module = new Rect2d(corners.Min(p => p.X), corners.Min(p => p.Y),
                 corners.Max(p => p.X), corners.Max(p => p.Y));
             // A missing or non-object stamp entry gives the default variant (empty) and index 0.
@@ -249,8 +249,8 @@ public static partial class GeoSheet
         var live = Pages(d).Select(page => page.Layout.Block).ToHashSet();
         // Table counts are taken before the rebuild, from live sheets only, so the report can show
         // old -> new per gleba.
-        var tableHosts = GeoAnalyticTable.Tables(d).Where(p => live.Contains(p.Block))
-            .GroupBy(p => p.Gleba).ToDictionary(g => g.Key, g => g.Count());
+        var tableHosts = GeoAnalyticTable.Tables(d).Where(p => live.Contains(p.Owner))
+            .GroupBy(p => p.Data.Gleba).ToDictionary(g => g.Key, g => g.Count());
         var result = BuildSheets(s, tr, true).Result;
         var tables = result.Plan.Tables.GroupBy(t => t.Gleba)
             .Select(g => $"{g.Key} ({tableHosts.GetValueOrDefault(g.Key)} -> {g.Count()})").ToList();
@@ -280,8 +280,8 @@ public static partial class GeoSheet
         var positions = CollectManualPositions(d, Pages(d));
         var spec = Plan(s, settings);
         // Manual positions on sheet numbers past the new last sheet are lost; their names come
-        // back as notes. With FirstNumber 1 and 3 sheets, sheets 4 and up are listed.
-        var notes = positions.Where(pair => pair.Key.Item1 >= spec.FirstNumber + spec.Sheets.Count)
+        // back as notes. With 3 sheets, sheets 4 and up are listed.
+        var notes = positions.Where(pair => pair.Key.Item1 > spec.Sheets)
             .Select(pair => pair.Key.Item2).ToList();
         return (Build(s, tr, spec, rearrange), notes, orphans.Count);
     }

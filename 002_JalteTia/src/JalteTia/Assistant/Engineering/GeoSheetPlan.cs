@@ -24,6 +24,9 @@ public sealed record GeoSheetPlan(
     IReadOnlyList<GeoSheetTable> Tables,
     IReadOnlyList<string> Warnings)
 {
+    /// <summary>O formato que as opções de um plano recém-dimensionado nomeiam, até o chamador pôr as suas.</summary>
+    public const string DefaultAuxiliaryRole = GeoSheet.Auto;
+
     /// <summary>Carimbo da folha real agora dimensionado pelo modelo vigente.</summary>
     public GeoStampModel StampModel { get; init; } = GeoStampModels.Factory[0];
 
