@@ -27,3 +27,12 @@ namespace JalteTia.Assistant.Engineering.Areas
         public const string RasterImportTitle = nameof(RasterImportTitle);
     }
 }
+
+namespace JalteTia.Assistant.Engineering
+{
+    // The hidden-string table the sheet density cache reads and no file holds: each is its own name.
+    internal static class MrD
+    {
+        public static string SA2 => nameof(SA2);
+    }
+}

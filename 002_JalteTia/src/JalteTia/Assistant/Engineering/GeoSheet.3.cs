@@ -120,11 +120,11 @@ public static partial class GeoSheet
             // than a billionth, relative, are considered.
             if (tr.Before(vp) is not PaperViewport before || Math.Abs(before.Scale - vp.Scale) <= vp.Scale * 1e-9) continue;
             // Viewports on layouts that are not sheet pages are left alone.
-            if (!Pages(doc).Any(p => p.Layout == vp.Layout)) continue;
+            if (!Pages(doc).Any(p => p.Layout.Block.Entities.Contains(vp))) continue;
 
             // Rounds to a whole denominator. A result of 0 is rejected below.
             var m = (int)Math.Round(MmPerM * PaperUnits.MetersPerUnit(doc) / vp.Scale);
-            if (m > 0 && m != Chosen(doc)?.Scale) ApplyScale(s, tr, m, custom: true);
+            if (m > 0 && m != Chosen(doc)?.Scale) ApplyScale(s, tr, m);
             // Only the first qualifying viewport is handled, even when its scale already equals
             // the chosen one.
             return;

@@ -127,10 +127,9 @@ public static partial class GeoSheet
         // texts of its inserts are the image file names that stay.
         var introduced = block.Entities.Where(HasEntityAppData).ToList();
         HashSet<string> expected = introduced.OfType<Insert>().Select(GetInsertHandleText).ToHashSet();
-        // Only images owned by this document whose file name matches no placed insert are erased
-        // along with the rest.
+        // Only images whose file name matches no placed insert are erased along with the rest.
         introduced.AddRange(block.Entities.OfType<RasterImage>()
-            .Where(r => r.ImageDef.Document == block.Document && !expected.Contains(r.ImageDef.FileName)));
+            .Where(r => !expected.Contains(Path.GetFileName(r.FilePath))));
         if (introduced.Count > 0) tx.Erase(introduced, block);
     }
 
@@ -159,7 +158,7 @@ public static partial class GeoSheet
     /// <summary>Nome do layout da planta n: a primeira tem o nome base, as seguintes acrescentam o número; um nome já usado dá lugar a uma cópia.</summary>
     private static string NextLayoutName(Document d, int n)
     {
-        string name = n == 1 ? GeoSheetPlan.First : $"{GeoSheetPlan.First}_{n}";
+        string name = n == 1 ? LayoutName : $"{LayoutName}_{n}";
         return d.FindLayout(name) is not null ? LayoutEdits.CopyName(d, name) : name;
     }
 

@@ -238,7 +238,7 @@ public static partial class GeoSheet
     {
         // The frame is centred in the space between the top of sheet 1's tables and the area top.
         // With no such tables it is centred in the whole area.
-        double below = plan.Tables.Where(t => t.Sheet == 1).Select(t => t.Bounds.MaxY).DefaultIfEmpty(area.MinY).Max();
+        double below = plan.Tables.Where(t => t.Sheet == 1).Select(t => t.Box.MaxY).DefaultIfEmpty(area.MinY).Max();
         var    rect  = new Rect2d(area.MinX, below, area.MaxX, area.MaxY);
         double cx    = (rect.MinX + rect.MaxX) / 2.0;
         double cy    = (rect.MinY + rect.MaxY) / 2.0;

@@ -196,10 +196,12 @@ public static class GeoSheetDensities
         var res = new GeoSheetDensity(scale, gapMm, between,
             labels.Count(l => l.Labeled), unplaced,
             leaders, leaderBoxes.Count, overlapCount,
-            extent, Math.Round(cost, 3));
-        // Niewysiane wierzchołki: nazwa i położenie.
-        res.UnplacedVertices = new System.Collections.ObjectModel.ReadOnlyCollection<(string, Vector3d)>(unplacedList.Select(i =>
-            (labels[i].Name, labels[i].Center)).ToList());
+            extent, Math.Round(cost, 3))
+        {
+            // Niewysiane wierzchołki: nazwa i położenie.
+            UnplacedVertices = new System.Collections.ObjectModel.ReadOnlyCollection<(string, Vector3d)>(unplacedList.Select(i =>
+                (labels[i].Name, labels[i].Center)).ToList())
+        };
         return res;
     }
 }

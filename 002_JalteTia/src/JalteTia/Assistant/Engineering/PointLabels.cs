@@ -26,7 +26,7 @@ public sealed record LabelArrangeOptions
 /// Places the visible name label of every survey mark beside its symbol, at the first of eight
 /// positions round it that overlaps no symbol and no label already placed.
 /// </summary>
-public static class PointLabels
+public static partial class PointLabels
 {
     /// <summary>Text height of a mark's label in plot millimetres, when labels are resized.</summary>
     public const double LabelMm = 2.0;
