@@ -467,23 +467,23 @@ public static partial class GeoSheetBlocks
             .ToList();
         foreach ((DitchState state, string key, string label) in new (DitchState, string, string)[]
         {
-            (DitchState.Ephemeral, StringTable.GetString15658(), StringTable.GetString15659()),
-            (DitchState.Intermittent, StringTable.GetString15660(), StringTable.GetString15661()),
-            (DitchState.Permanent, StringTable.GetString15662(), StringTable.GetString15663())
+            (DitchState.Rising, StringTable.GetString15658(), StringTable.GetString15659()),
+            (DitchState.Slow, StringTable.GetString15660(), StringTable.GetString15661()),
+            (DitchState.Flows, StringTable.GetString15662(), StringTable.GetString15663())
         })
         {
             if (!drawnDrainages.Any(p => TerrainDrainage.StateOf(p.Color) == state)) continue;
             yield return new GeoLegendEntry(key, label, label, false, GeoLegendSymbol.Line)
             {
                 LineTypeName = StringTable.GetString6537(),
-                Weight = state == DitchState.Permanent ? (short)50 : (short)25,
+                Weight = state == DitchState.Flows ? (short)50 : (short)25,
                 Paint = TerrainDrainage.StateColor(state)
             };
         }
         Entity unstated = drawnDrainages.FirstOrDefault(p => !TerrainDrainage.StateOf(p.Color).HasValue);
         // Drainage with no state is shown under the ephemeral key, but only when no ephemeral
         // drainage was found. The two never share a key.
-        if (unstated is not null && !drawnDrainages.Any(p => TerrainDrainage.StateOf(p.Color) == DitchState.Ephemeral))
+        if (unstated is not null && !drawnDrainages.Any(p => TerrainDrainage.StateOf(p.Color) == DitchState.Rising))
             yield return new GeoLegendEntry(StringTable.GetString15658(), StringTable.GetString15664(), StringTable.GetString15664(), false, GeoLegendSymbol.Line)
             {
                 LineTypeName = StringTable.GetString6537(),
@@ -537,6 +537,9 @@ public static partial class GeoSheetBlocks
     }
 
     public static string HatchLabel(string layer) => Category(layer)?.Item2 ?? layer.ToUpper(PtBr);
+
+    /// <summary>Whether what is drawn on the layer has a legend category.</summary>
+    static bool IsLegendLayer(string layer) => Category(layer) is not null;
 
     /// <summary>
     /// Labels also match when both contain the same marker word, even if they differ otherwise.

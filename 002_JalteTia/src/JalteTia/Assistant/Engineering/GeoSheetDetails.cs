@@ -122,9 +122,9 @@ public static class GeoSheetDetails
             var pinned = manual != null && manual.TryGetValue(spec.Letter, out var joc)
                 ? new Rect2d(joc.X, joc.Y, joc.X + largura, joc.Y + altura) : (Rect2d?)null;
             // Free sheet room is the frame minus the grown obstacles; only first-sheet tables and
-            // non-plan blocks count, and each detail placed already blocks the next, so the order
+            // blocks other than the grid over the plan count, and each detail placed already blocks the next, so the order
             // of specs sets who gets the room.
-            var aim = pinned ?? GeoSheet.FindFreeArea(GeoSheet.SubtractRects([plan.Frame], [Grow(plan.Scheme?.Column ?? plan.Stamp), Grow(plan.Drawing), ..plan.Tables.Where(t => t.Sheet == 1).Select(t => Grow(t.Box)), ..plan.Blocks.Where(b => b.Sheet == 1 && b.Kind != GeoBlockKind.Plan).Select(b => Grow(b.Box)), ..details.Select(d => Grow(d.Box))]), largura, altura);
+            var aim = pinned ?? GeoSheet.FindFreeArea(GeoSheet.SubtractRects([plan.Frame], [Grow(plan.Scheme?.Column ?? plan.Stamp), Grow(plan.Drawing), ..plan.Tables.Where(t => t.Sheet == 1).Select(t => Grow(t.Box)), ..plan.Blocks.Where(b => b.Sheet == 1 && b.Kind != GeoBlockKind.Malha).Select(b => Grow(b.Box)), ..details.Select(d => Grow(d.Box))]), largura, altura);
             // A spec without room is reported by letter and takes no space from those after it.
             if (aim is not {} box) { excluded.Add(spec.Letter); continue; }
             // The viewport sits inside the frame, below the title strip at the top.
@@ -154,8 +154,7 @@ public static class GeoSheetDetails
         double metersPerUnit = PaperUnits.MetersPerUnit(doc);
         var details = EnsureDetailLayer(doc, tr);
         if (!main.FrozenLayers.Contains(details)) main.FrozenLayers.Add(details);    // the main view hides the detail layer
-        var label = GeoSheetBlocks.CreateTextSetup(s, doc, tr).Clone();
-        label.Layer = frameLayer;
+        var label = GeoSheetBlocks.CreateTextSetup(s, doc, tr) with { Layer = frameLayer };
         string metadeLeadro = GeoPerimeter.ResolveLineTypeName(s, tr, StringTable.GetString3781());
         foreach (var det in plan.Details)
         {
