@@ -1,0 +1,31 @@
+using JalteTia.Assistant.Engineering.Areas;
+using JalteTia.Geo.Areas;
+
+namespace JalteTia.Assistant.Tests;
+
+public class GeoJobTests
+{
+    // A square 0.001° on each side (about 99 × 111 m) near 27° S.
+    private static AreaPolygon Square(double lon, double lat) =>
+        new([new(lon, lat), new(lon + 0.001, lat), new(lon + 0.001, lat + 0.001), new(lon, lat + 0.001)], []);
+
+    private static AreaFeature Feature(string code, AreaPolygon p) => new()
+    {
+        LayerId = AreaCatalog.Car, Code = code, Fields = [], Polygons = [p], Bounds = GeoBox.Of(p.Outer),
+    };
+
+    [Fact]
+    public void Area_overlap_measures_the_share_of_the_polygon_each_area_covers()
+    {
+        var drawn = new AreaDrawingPolygon("Selecionado", [Square(-49, -27)]);
+
+        var items = AreaOverlap.Compute(drawn, [Feature("metade", Square(-48.9995, -27)), Feature("longe", Square(-48.99, -27))]);
+
+        // Only the area over the east half overlaps; the one 1 km away is left out.
+        var item = Assert.Single(items);
+        Assert.Equal("metade", item.Feature.Code);
+        Assert.Equal(0.5, item.PolygonShare, 2);
+        Assert.Equal(drawn.AreaHa / 2, item.OverlapHa, 2);
+        Assert.False(item.Sliver);
+    }
+}
