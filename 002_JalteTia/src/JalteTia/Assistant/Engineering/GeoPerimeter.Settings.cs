@@ -30,6 +30,14 @@ public static partial class GeoPerimeter
     public static void SetCardStyle(Transaction tr, GeoState state, string? cardStyle) =>
         WriteSettings(tr, state, state.Settings with { CardStyle = cardStyle });
 
+    /// <summary>Stores the gleba's default card style and its own card styles in its settings.</summary>
+    public static void SetCardStyles(Transaction tr, GeoState state, string? cardStyle, IReadOnlyList<GeoCardStyle>? styles) =>
+        WriteSettings(tr, state, state.Settings with { CardStyle = cardStyle, CardStyles = styles });
+
+    /// <summary>Stores the gleba's description templates in its settings.</summary>
+    public static void SetTemplates(Transaction tr, GeoState state, DescritivoTemplates? templates) =>
+        WriteSettings(tr, state, state.Settings with { Templates = templates });
+
     /// <summary>Marks the gleba as excluded from (or included in) the property's documents.</summary>
     public static void SetExcluded(Transaction tr, GeoState state, bool excluded) =>
         WriteSettings(tr, state, state.Settings with { Excluded = excluded });

@@ -125,7 +125,7 @@ public static class AreaOverlap
     /// O conjunto inteiro do desenho, a polilinha escolhida (também em bloco) ou a soma delas — uma
     /// parcela, ou mais, em uma área. Sem nada escolhido, o polígono do <see cref="GeoPerimeter"/>.
     /// </summary>
-    private static AreaDrawingPolygon? DrawingPolygon(Document d, IReadOnlyList<Entity>? chosen, out string? why, int? epsg)
+    public static AreaDrawingPolygon? FromDocument(Document d, IReadOnlyList<Entity>? chosen, out string? why, int? epsg)
     {
         why = null;
         if (ToGeo(d, epsg) is not {} geo)
