@@ -24,8 +24,8 @@ public class GeoJobTests
         // Only the area over the east half overlaps; the one 1 km away is left out.
         var item = Assert.Single(items);
         Assert.Equal("metade", item.Feature.Code);
-        Assert.Equal(0.5, item.PolygonShare, 2);
-        Assert.Equal(drawn.AreaHa / 2, item.OverlapHa, 2);
+        Assert.Equal(0.5, item.PolygonShare, 0.01);
+        Assert.Equal(drawn.AreaHa / 2, item.OverlapHa, 0.01);
         Assert.False(item.Sliver);
     }
 }

@@ -40,6 +40,8 @@ internal static class GeoSheetRenderer
     {
         var entities = new List<Entity>();
         Rect2d v = view.Viewport;
+        // A drawing with no grid system has no coordinates to mark.
+        if (drawing.Frame is null) return Snapshot(entities, v.Width, v.Height, "malha");
         Vector3d Paper(Vector3d model) => new((v.MinX + v.MaxX) / 2 + (model.X - view.ModelCenter.X) * view.PaperPerUnit,
             (v.MinY + v.MaxY) / 2 + (model.Y - view.ModelCenter.Y) * view.PaperPerUnit, 0);
         Vector3d Model(double x, double y) => new(view.ModelCenter.X + (x - (v.MinX + v.MaxX) / 2) / view.PaperPerUnit,
@@ -75,8 +77,9 @@ internal static class GeoSheetRenderer
             new PolylineVertex(new Vector3d(cx, top - 14, 0)), new PolylineVertex(new Vector3d(cx - 4, top - 18, 0))]);
         entities.Add(arrow);
         entities.Add(Label(text, "N", new Vector3d(cx - h / 3, top - 2, 0), h * 1.5));
-        GeoNorthData n = drawing.North;
-        string[] lines =
+        GeoNorthData? n = drawing.North;
+        // With no grid system there are no figures, only the arrow.
+        string[] lines = n is null ? [] :
         [
             n.Vertex,
             "Lat " + n.Lat.ToString("0.000000", Pt) + "°  Lon " + n.Lon.ToString("0.000000", Pt) + "°",
