@@ -111,6 +111,10 @@ public static class ConfrontanteFields
         new ConfrontanteField(PhysicalSide.possessorNoticeKey, "Notificação do possuidor no imóvel (CPC 246)", ConfrontanteFieldType.Text, [], [], true),
     ];
 
+    /// <summary>The keys the property database fills on a side (hidden strings: each returns its own
+    /// name) and the kind given to a side the database links with no kind yet.</summary>
+    public const string Num = nameof(Num), Municipality = nameof(Municipality), Area = nameof(Area), Neighbour = nameof(Neighbour), KindLbv = nameof(KindLbv);
+
     /// <summary>A nota sobre o posseiro, que não assina anuência.</summary>
     public const string PossessionNote = "Posseiro não é confrontante para anuência (Lei 6.015/73); só confrontante físico.";
 
@@ -155,11 +159,11 @@ public static class ConfrontanteFields
         bool representative = flag is "sim" or "s" or "1" or "true";
         // When a representative is declared, the civil data belongs to nobody in this block and is
         // left null, even if it was filled in.
-        person.Civil = representative ? null : new DocCivil(
+        person = person with { Civil = representative ? null : new DocCivil(
             Get(side, ConfrontanteField.nationalityKey),
             Get(side, ConfrontanteField.maritalKey),
             Get(side, ConfrontanteField.occupationKey),
-            Get(side, ConfrontanteField.birthPlaceKey));
+            Get(side, ConfrontanteField.birthPlaceKey)) };
         return person;
     }
 
