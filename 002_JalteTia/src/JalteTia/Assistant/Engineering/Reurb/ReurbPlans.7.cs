@@ -155,11 +155,12 @@ public static partial class ReurbPlans
     var layout = UrbanLayoutOf(s, showPersonal);
     int total = layout.SheetCount;
     // The plan is always sheet index 0, and the PNG export falls back to it by default.
-    var sheets = new List<(SKSize, Action<SKCanvas>)> { (layout.Page, c => DrawUrban(c, s, layout, info, showPersonal)) };
+    // The plan is sheet 1 of the total; a split cadastre is sheet 2, the intended plan.
+    var page = new SheetContext { Scene = s, Layout = layout, SheetInfo = info, ShowLabels = showPersonal, PageIndex = total };
+    var sheets = new List<(SKSize, Action<SKCanvas>)> { (layout.Page, page.DrawFirst) };
     if (layout.SplitApart)
     {
-      sheets.Add((layout.Page, c => UrbanBook.DrawOutline(c, s, Rect(0, 0, (float)UrbanBook.SheetWidth, (float)UrbanBook.SheetHeight),
-        "Cadastro", 0.5f)));
+      sheets.Add((layout.Page, page.DrawSecond));
     }
     var parts = PaginateSheets(s, layout, showPersonal);
     for (int i = 0; i < parts.Count; i++)
