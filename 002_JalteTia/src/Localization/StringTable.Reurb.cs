@@ -56,4 +56,6 @@ internal partial class StringTable
     public static string ReurbDocsTitle() => nameof(ReurbDocsTitle);
     public static string ReurbDocsHelp() => nameof(ReurbDocsHelp);
     public static string ReurbDocsWorking() => nameof(ReurbDocsWorking);
+    public static string ReurbLotNotLabelled() => nameof(ReurbLotNotLabelled);
+    public static string ReurbLotNotRelabelled() => nameof(ReurbLotNotRelabelled);
 }
