@@ -10,6 +10,7 @@ using JalteTia.Core.Model.Editing;
 using JalteTia.Core.Text;
 using JalteTia.Assistant.Engineering.Reurb;
 using JalteTia.Editor.Lots;
+using SkiaSharp;
 
 namespace JalteTia.Assistant.Engineering.Urban;
 
@@ -390,5 +391,66 @@ public static class UrbanBook
             _ when kind == StringTable.KindWithoutRegistration() => person + StringTable.PenaQueNoMEDEUMARegistro(),
             _ => person + (matricula.Length > 0 ? StringTable.PenaRegistradaSobrEMATRICULAm() + matricula : string.Empty)
         };
+    }
+
+    /// <summary>The page of the split cadastre sheet (A3 landscape, the lot sheet), in points.</summary>
+    public static double SheetWidth => ReurbPlans.LotPage.Width;
+
+    /// <summary>See <see cref="SheetWidth"/>.</summary>
+    public static double SheetHeight => ReurbPlans.LotPage.Height;
+
+    /// <summary>
+    /// The split cadastre sheet: under a title band, the property's outline fitted to <paramref name="area"/>,
+    /// its parts (the fractions of the split) outlined and named with their areas, and the neighbours seen
+    /// around it in grey. Outlines are drawn <paramref name="lineMm"/> wide, the property's twice as wide.
+    /// </summary>
+    public static void DrawOutline(SKCanvas c, UrbanScene s, SKRect area, string title, float lineMm)
+    {
+        float mm = ReurbPlans.Mm(1);
+        using (var white = new SKPaint { Style = SKPaintStyle.Fill, Color = SKColors.White })
+            c.DrawRect(area, white);
+        using var pen = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, Color = SKColors.Black, StrokeWidth = lineMm * mm };
+        c.DrawRect(area, pen);
+        using var typeface = SKTypeface.FromFamilyName("Arial") ?? SKTypeface.Default;
+        using var ink = new SKPaint { IsAntialias = true, Color = SKColors.Black, Typeface = typeface, TextSize = 5 * mm, TextAlign = SKTextAlign.Center };
+        var band = new SKRect(area.Left + 5 * mm, area.Top + 5 * mm, area.Right - 5 * mm, area.Top + 13 * mm);
+        c.DrawRect(band, pen);
+        c.DrawText(title, band.MidX, band.MidY + 1.8f * mm, ink);
+
+        var plot = new SKRect(area.Left + 10 * mm, band.Bottom + 5 * mm, area.Right - 10 * mm, area.Bottom - 10 * mm);
+        var own = s.Outline.Vertices.Concat(s.Parts.SelectMany(p => p.Outline.Vertices)).ToList();
+        if (own.Count < 3 || plot.Width <= 0 || plot.Height <= 0) return;
+        double minX = own.Min(v => v.X), maxX = own.Max(v => v.X), minY = own.Min(v => v.Y), maxY = own.Max(v => v.Y);
+        // The property fills nine tenths of the plot, centred; y grows upward in the drawing and downward on the page.
+        double k = 0.9 * Math.Min(plot.Width / Math.Max(maxX - minX, 1e-9), plot.Height / Math.Max(maxY - minY, 1e-9));
+        double cx = (minX + maxX) / 2, cy = (minY + maxY) / 2;
+        SKPoint At(Vector3d v) => new((float)(plot.MidX + (v.X - cx) * k), (float)(plot.MidY - (v.Y - cy) * k));
+        SKPath PathOf(LotOutline o)
+        {
+            var path = new SKPath();
+            path.AddPoly([.. o.Vertices.Select(At)], true);
+            return path;
+        }
+
+        c.Save();
+        c.ClipRect(plot);
+        using (var grey = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, Color = SKColors.Gray, StrokeWidth = lineMm * mm })
+            foreach (var neighbour in s.Neighbors)
+            {
+                using var path = PathOf(neighbour.Outline);
+                c.DrawPath(path, grey);
+            }
+        using var small = new SKPaint { IsAntialias = true, Color = SKColors.Black, Typeface = typeface, TextSize = 3 * mm, TextAlign = SKTextAlign.Center };
+        foreach (var part in s.Parts)
+        {
+            using (var path = PathOf(part.Outline)) c.DrawPath(path, pen);
+            var mid = At(new Vector3d(part.Outline.Vertices.Average(v => v.X), part.Outline.Vertices.Average(v => v.Y), 0));
+            c.DrawText(part.Name, mid.X, mid.Y, small);
+            c.DrawText(part.Area.ToString("N2", CultureInfo.GetCultureInfo("pt-BR")) + " m²", mid.X, mid.Y + 4 * mm, small);
+        }
+        using (var bold = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, Color = SKColors.Black, StrokeWidth = 2 * lineMm * mm })
+        using (var path = PathOf(s.Outline))
+            c.DrawPath(path, bold);
+        c.Restore();
     }
 }
