@@ -89,8 +89,8 @@ public sealed class DivisionAdjustment
             Document,
             request,
             Setup.Matrix,
-            knownPoints: null,
-            disabledPoints: null);
+            known: null,
+            ignore: null);
         DivisionPlan plan = GeoDivision.Plan(setup);
         // Every failure throws before ApplyPlain, so nothing is written into the transaction on
         // error.
@@ -172,6 +172,6 @@ public sealed class DivisionAdjustment
                 .Where(d => d.Level == DivisionIssueLevel.Error).Select(d => d.Text)));
         // Fresh runs never report pending items; the empty list keeps the tuple shape shared with
         // the replay path.
-        return (GeoDivision.Apply(session, tr, setup, solution, null, known, replacePending: true), Array.Empty<(string, string)>());
+        return (GeoDivision.Apply(session, tr, setup, solution, null, known, locked: true), Array.Empty<(string, string)>());
     }
 }
