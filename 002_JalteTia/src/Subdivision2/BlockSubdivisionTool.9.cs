@@ -220,7 +220,7 @@ internal static partial class BlockSubdivisionTool
             .ToList();
         var lotInserts = projector.Document.CurrentSpace.Entities.OfType<Insert>().Where(DelegateCache.Instance.IsLotBlockInsert).ToList();
         var outlines = lotInserts.SelectMany(projector.MeasureAttributes)
-            .Concat(labels.Where(DelegateCache.Instance.GetPolygonArea).Select(DelegateCache.Instance.CountPolylines))
+            .Concat(labels.Where(DelegateCache.Instance.IsUnmaskedLabel).Select(DelegateCache.Instance.CountPolylines))
             .Where(DelegateCache.Instance.AsReadOnlyRing)
             .Select(DelegateCache.Instance.BuildLineGeometry)
             .ToList();

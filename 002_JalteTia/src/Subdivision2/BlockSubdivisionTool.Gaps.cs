@@ -38,6 +38,6 @@ internal static partial class BlockSubdivisionTool
         internal Geometry BuildLineGeometry((Polyline, Polygon) quadra) => quadra.Item2;
 
         /// <summary>A label whose text box can cover a dimension: not an MText with a background mask.</summary>
-        internal bool GetPolygonArea((Entity ln, string lbl, List<Vector3d> pts) t) => t.ln is not MText mText || mText.Background == default;
+        internal bool IsUnmaskedLabel((Entity ln, string lbl, List<Vector3d> pts) t) => t.ln is not MText mText || mText.Background == default;
     }
 }
