@@ -55,7 +55,7 @@ public partial class MainWindow : Window, ICadHost
             ? await GeoStampDialog(win)
             : await win.ShowDialog<bool>(this)))
         {
-            CadView.Focus();
+            GaW.Focus();
             if (win.GoCommand == Strings.Str2101)
                 await PropertyDataAsync(win.GoField);
             else if (!string.IsNullOrEmpty(win.GoCommand))
@@ -63,7 +63,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
 
-        CadView.Focus();
+        GaW.Focus();
 
         ApplyStampOverride(win);
 
@@ -115,7 +115,7 @@ public partial class MainWindow : Window, ICadHost
             ? await AnalyticTableDialog(win)
             : await win.ShowDialog<bool>(this);
         // Focus returns to the drawing whether or not the dialog was accepted.
-        CadView.Focus();
+        GaW.Focus();
         if (!accepted)
             return null;
 
@@ -187,7 +187,7 @@ public partial class MainWindow : Window, ICadHost
         }
 
         // With no crash, no stale session and nothing else to recover, no dialog opens.
-        var items = BuildRecoveryItems(lastCrash, stale.Count > 0, running.Count > 0);
+        var items = RecoveryItems(lastCrash, stale.Count > 0, running.Count > 0);
         if (items.Count == 0)
             return;
 
@@ -204,7 +204,7 @@ public partial class MainWindow : Window, ICadHost
         {
             OpenItem = OpenRecoveryItemAsync,
             SaveItemAs = SaveRecoveryItemAsAsync,
-            DiscardItem = DiscardRecoveryItem,
+            DiscardItem = DeleteRecoveryFile,
         };
         // The open dialog is kept so other code can reach it until its Closed handler runs.
         RecoveryDialog = dialog;
@@ -248,7 +248,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The tab list is copied first because closing a drawing removes its tab; a refused close
         // ends the loop and leaves the rest open.
-        foreach (var t in _drawingTabs.ToList())
+        foreach (var t in _drawings.ToList())
             if (!await CloseDrawingAsync(t))
                 break;
     }

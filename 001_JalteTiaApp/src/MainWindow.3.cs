@@ -45,7 +45,7 @@ public partial class MainWindow : Window, ICadHost
     public MainWindow(string[] args)
     {
         fwe = false;
-        fVX = bl() ?? new SkiaTextEngine(fVw.ToFontOptions());
+        fVX = TakePreparedTextEngine() ?? new SkiaTextEngine(fVw.ToFontOptions());
         InitializeComponent();                 // generated from MainWindow.axaml: loads it and fills the x:Name fields
         Icon = Controls.BrandIcon.WindowIcon;
         UmbrellaWindow.Placements = fVw.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
@@ -63,7 +63,7 @@ public partial class MainWindow : Window, ICadHost
         fVz = new AppEditorUi(fVW, GaW, WriteLine) { TextScreen = ShowListing };
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
-        BL();                                 // options
+        LoadPreferences();                    // options
         bB();                                 // search
         aH();                                 // documents
         aQ();                                 // isometric
@@ -71,7 +71,7 @@ public partial class MainWindow : Window, ICadHost
         bG();                                 // store
         Be();                                 // tips
         Cx();                                 // profiles
-        bq();                                 // recent files
+        RefreshRecentFiles();                 // recent files
         GaW.Drafting = fVZ;
         GaW.PreviewBuilder = new PreviewBuilder(fVX);
         GaW.IsCommandActive = () => fVW.CurrentCommand is not null;
@@ -80,12 +80,12 @@ public partial class MainWindow : Window, ICadHost
         GaW.EnterRequested += delegate { fVW.Enter(); };
         GaW.GripClicked += (_, click) => fVW.PickPoint(click.World);
         GaW.GripPoints = B;
-        GaW.FormatLength = value => fVB.FormatLinear(value, fvA);
+        GaW.FormatLength = value => fvB.FormatLinear(value, fvA);
         GaW.EntityDoubleClicked += GD6;
         fVz.HatchDialog = ShowHatchDialogAsync;                     // BHATCH's inline dialog
         fVz.IsRibbonVisible = () => GBj.IsVisible;
         fVz.MatchPropDialog = ShowMatchPropDialogAsync;             // auto-opens the MATCHPROP dialog
-        fVz.AttributeDialog = ShowAttributeDialogAsync;             // ATTDIA: INSERT prompts in a dialog
+        fVz.AttributeDialog = EditAttributes;             // ATTDIA: INSERT prompts in a dialog
         fVz.LineTypeDialog = ShowLineTypeDialogAsync;               // CELTYPE/LINETYPE with no name
         fVz.TextEditor = EditTextInPlaceAsync;                      // MTEXT: edit on the canvas, no popup
         cW();                               // checkerboard backdrop
@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ICadHost
         br();       // sheets
         ab();       // visibility
         Br();       // terrain
-        bC();       // docking
+        SetupDocking(); // docking
         cB();       // block editor
         by();       // network
         E();       // hub
@@ -366,7 +366,7 @@ public partial class MainWindow : Window, ICadHost
             using CancellationTokenSource cancellation = new CancellationTokenSource();
             // Bh runs on a worker thread so the UI stays responsive while the backdrop is built.
             var behind = await Task.Run(Bh);
-            await Preview.Shared.WarmAsync(ref fukS, ref fukT, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fVB.TextMeasurer), panes, fVZ, value.Settings, fVB.TextMeasurer);
+            await Preview.Shared.WarmAsync(ref fukS, ref fukT, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fvB.TextMeasurer), panes, fVZ, value.Settings, fvB.TextMeasurer);
         }
         catch (Exception exception)
         {
@@ -383,9 +383,9 @@ public partial class MainWindow : Window, ICadHost
 
     private bool ShouldShowPanel(string panelName)
     {
-        // Shows the panel when GBo is visible or the panel is currently hidden. Otherwise, it
+        // Shows the panel when StartPage is visible or the panel is currently hidden. Otherwise, it
         // toggles the panel off.
-        return GBo.IsVisible || !Docking.IsVisible(panelName);
+        return StartPage.IsVisible || !Docking.IsVisible(panelName);
     }
 
     /// <summary>

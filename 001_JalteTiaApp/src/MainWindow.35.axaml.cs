@@ -29,7 +29,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     private async Task DivisionMoveDoorAsync()
     {
         var handle = _activeDivision;
-        if (handle is null || Viewport is null) return;
+        if (handle is null || GaW is null) return;
         var state = handle.Matrix.State;
         var clicked = await PickAnEntityAsync("PROMPT_SELECT_DIV_OPENING",
             JalteTia.Assistant.Engineering.GeoPickFilters.Sides(state), false);
@@ -52,14 +52,14 @@ public partial class MainWindow : Window, Commands.ICadHost
         // The old inside flag belongs to the previous side and is dropped so it is not applied to
         // the new one.
         divObj.Remove("doorsInside");
-        Viewport.Refresh();
+        GaW.Refresh();
         await MarkGeometryDirtyAsync();
     }
 
     private async Task<JalteTia.Assistant.Engineering.DocInsert?> PickDocImageAsync(
             JalteTia.Assistant.Engineering.DocInsert d)
     {
-        var doc = _activeDoc;
+        var doc = fva;
         if (doc is null) return null;
         // Does this doc already own a certificate image?
         var dlg = new JalteTia.App.Dialogs.DocImageWindow(d,

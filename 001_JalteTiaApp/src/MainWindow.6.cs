@@ -240,7 +240,7 @@ public partial class MainWindow
             if (changed > 0)
                 transaction.Commit();
         }
-        fXl?.Reload();
+        _geoPanel?.Reload();
         fwg?.RefreshNow();
     }
 
@@ -281,7 +281,7 @@ public partial class MainWindow
         fYI.GeoDocumentTemplates = JalteTia.Assistant.Engineering.DocTemplates.ToSettings(templates);
         JalteTia.Assistant.Engineering.DocTemplates.User =
             JalteTia.Assistant.Engineering.DocTemplates.FromSettings(fYI.GeoDocumentTemplates);
-        Cf();
+        SaveOptions();
         fwg?.Refresh();
     }
 
@@ -305,7 +305,7 @@ public partial class MainWindow
     private void MarkProjectClosed(JalteTia.Core.Model.Document document, DocOrigin origin)
     {
         ProjectClose.MarkClosed(document, "ubcad", origin, System.DateTime.Now);
-        fXl?.Reload();
+        _geoPanel?.Reload();
     }
 
     /// <summary>Mostra ou esconde a aba Documentos.</summary>
@@ -375,7 +375,7 @@ public partial class MainWindow
     {
         if (fwg is not { } panel)
             return;
-        if (fwd != null && fwd.IsVisible(cpk.iqh.aS()))
+        if (_dockManager != null && _dockManager.IsVisible(cpk.iqh.aS()))
         {
             panel.Refresh();
             return;

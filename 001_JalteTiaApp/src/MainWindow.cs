@@ -105,8 +105,8 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         Activate();
-        ViewControl.Focus();
-        _editor.Submit("_AREAS");
+        GaW.Focus();
+        fvB.Submit("_AREAS");
     }
 
     /// <summary>Abre a janela de áreas com o polígono recebido em edição e informa a sua área.</summary>
@@ -140,8 +140,8 @@ public partial class MainWindow : Window, ICadHost
         // AreaImportPending when it runs.
         AreaImportPending.Set(request);
         Activate();
-        ViewControl.Focus();
-        _editor.Submit("AREA_IMPORT");
+        GaW.Focus();
+        fvB.Submit("AREA_IMPORT");
         return Task.CompletedTask;
     }
 
@@ -336,7 +336,7 @@ public partial class MainWindow : Window, ICadHost
         if (ServerSettings.AssistantPanel != show)
         {
             ServerSettings.AssistantPanel = show;
-            SaveSettings();
+            SaveOptions();
         }
     }
 
@@ -362,7 +362,7 @@ public partial class MainWindow : Window, ICadHost
         panel.ModeChanged += mode =>
         {
             ServerSettings.AssistantMode = AssistantModeKey(mode);
-            SaveSettings();
+            SaveOptions();
         };
         panel.RequestStarted += request => OnAssistantRequestStarted(request);
         panel.RequestFinished += () => OnAssistantRequestFinished();
@@ -392,19 +392,19 @@ public partial class MainWindow : Window, ICadHost
     internal string UndoAllAssistantChanges()
     {
         if (ActiveDocument is null) return "Nenhum desenho ativo.";
-        if (_editor.IsCommandActive) return "Conclua ou cancele o comando atual antes de desfazer.";
+        if (fvB.IsCommandActive) return "Conclua ou cancele o comando atual antes de desfazer.";
         var message = AssistantEngine.UndoAll(ActiveDocument);
         WriteLine(message);
         return message;
     }
 
-    private string AssistantDrawingKey => AssistantHistory.DrawingKey(_activeTab?.Document.FilePath, DrawingName);
+    private string AssistantDrawingKey => AssistantHistory.DrawingKey(_activeDrawing?.Document.FilePath, DrawingName);
 
     internal string? UndoLastAssistantRequest()
     {
         // Returns null with no message when there is no drawing, a command is active, or there is
         // nothing to undo.
-        if (ActiveDocument is null || _editor.IsCommandActive) return null;
+        if (ActiveDocument is null || fvB.IsCommandActive) return null;
         var message = AssistantEngine.UndoLastRequest(ActiveDocument);
         if (message is null) return null;
         WriteLine("Assistente: " + message);
@@ -417,7 +417,7 @@ public partial class MainWindow : Window, ICadHost
     /// (<paramref name="modificationBounds"/>) ou, sem ela, a tela atual.</summary>
     internal byte[]? RenderActiveDocumentPng(int width, int height, BoundingBox3d? modificationBounds)
     {
-        var shared = ViewControl.DisplayList;
+        var shared = GaW.DisplayList;
         if (shared is null) return null;
 
         var viewport = new Viewport();
@@ -427,7 +427,7 @@ public partial class MainWindow : Window, ICadHost
             viewport.ZoomToBox(box, 0.05);                        // o recorte da modificação
         else
         {
-            var current = ViewControl.Viewport;
+            var current = GaW.Viewport;
             // Screen Y grows downward, so the bottom-left and top-right corners are mapped, and
             // min/max makes the box valid in either orientation.
             var (x0, y0) = current.ScreenToWorld(0, current.Height);
@@ -443,7 +443,7 @@ public partial class MainWindow : Window, ICadHost
         // Synchronous loading makes raster images appear in this single render instead of arriving
         // after the snapshot.
         using var images = new RasterImageCache { Synchronous = true };
-        using var renderer = new SceneRenderer { Options = ViewControl.Options, Images = images, Map = ViewControl.Map };
+        using var renderer = new SceneRenderer { Options = GaW.Options, Images = images, Map = GaW.Map };
         // The surface has the requested pixel size; the PNG has the same width and height.
         using var surface = SKSurface.Create(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul));
 
@@ -482,7 +482,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // A document may have no tab, and then the name falls back to its file name or
         // "JalteTia".
-        var tab = _docTabs.FirstOrDefault(t => ReferenceEquals(t.Document, document));
+        var tab = _drawings.FirstOrDefault(t => ReferenceEquals(t.Document, document));
         var name = Path.GetFileNameWithoutExtension(document.FilePath ?? tab?.Name ?? "JalteTia");
         // Unsaved drawings are hashed on their tab name behind a NUL prefix; file paths cannot
         // contain NUL, so this basis never equals a saved file's path.
@@ -505,7 +505,7 @@ public partial class MainWindow : Window, ICadHost
         var paths = new List<string>();
         // Loops over a copy of the tab list, so tab changes during the saves do not break the
         // loop.
-        foreach (var tab in _docTabs.ToList())
+        foreach (var tab in _drawings.ToList())
         {
             var document = tab.Document;
             if (!IsAiGeneratedDocument(document)) continue;
