@@ -59,7 +59,7 @@ double zonesArea = zones.Count > 0 ? GeometryOps.Union(zones.Select(static z => 
 // With no zones, the whole parcel is the free area and no overlay is computed.
 var freeArea = zones.Count > 0 ? GeometryOps.Overlay(parcel, GeometryOps.Union(zones.Select(static z => z.Geometry)), SpatialFunction.Difference) : parcel;
 var streets = Subdivision.StreetGrid(freeArea, axis, streetSettings.StreetWidth, streetSettings.Depth, 2 * streetSettings.Depth,
-streetSettings.BlockLength, streetSettings.Depth, collector: true, sidewalk: true);
+streetSettings.BlockLength, streetSettings.Depth, true, true);
 Polygon outline = parcel;
 var streetLines = new List<(LineString Centerline, double Width)>();
 streetLines.AddRange(streets.Select(s => (new LineString(s.Item1.Select(static v => new Coordinate(v.X, v.Y)).ToArray()), streetSettings.StreetWidth)));
@@ -117,7 +117,7 @@ var boundary = parcel.Boundary;
 // A candidate block must have a square-root area of at least Nb.Cek. Its length along the parcel
 // boundary must also exceed a quarter of its area. Candidates are then ordered by
 // MinimumRectangleRatio.
-var candidates = blocks.Where(block => Math.Sqrt(block.Area) >= Nb.Cek && GeometryOps.Length(GeometryOps.Intersection(block, boundary)) > .25 * block.Area)
+var candidates = blocks.Where(block => Math.Sqrt(block.Area) >= Nb.Cek && block.Intersection(boundary).Length > .25 * block.Area)
 .OrderBy(MinimumRectangleRatio).ToList();
 var suggestions = new JsonArray();
 double suggestedArea = 0;

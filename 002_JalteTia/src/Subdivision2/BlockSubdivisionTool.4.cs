@@ -120,7 +120,7 @@ internal static partial class BlockSubdivisionTool
                         .Select(line => line.Buffer(parameters.StreetWidth / 2))
                         .Append(lot.Boundary.Buffer(clearance))
                         .ToList();
-                    var labels = CadToolSet.PlaceCurveLabels(context,
+                    var labels = CadToolSet.PlaceLabelsAlongCurve(context,
                         transaction, session,
                         PlanarCurve.From(polyline),
                         name.Trim(),
@@ -129,7 +129,7 @@ internal static partial class BlockSubdivisionTool
                         StringTable.GetString2911(),
                         obstacles);
                     item[StringTable.GetString1234()] = name.Trim();
-                    // This assumes PlaceCurveLabels returns at least one label for a non-blank
+                    // This assumes PlaceLabelsAlongCurve returns at least one label for a non-blank
                     // name; the first label is reported as the main one.
                     item[StringTable.GetString435()] = JsonExtensions.ToInvariantString(labels[0].Handle);
                     if (labels.Count > 1)

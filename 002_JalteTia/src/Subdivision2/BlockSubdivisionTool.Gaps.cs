@@ -1,5 +1,6 @@
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
+using JalteTia.Editor.Geometry;
 using Localization;
 using Coordinate = NetTopologySuite.Geometries.Coordinate;
 using Geometry = NetTopologySuite.Geometries.Geometry;
@@ -16,6 +17,17 @@ internal static partial class BlockSubdivisionTool
         StringTable.GetString3950(), StringTable.GetString3951(), StringTable.GetString3952(), StringTable.GetString3953(),
         StringTable.GetString3954(), StringTable.GetString3955(), StringTable.GetString3956(), StringTable.GetString3957(),
     ];
+
+    /// <summary>A curve on the street-axis layer: what the street tools take as an axis.</summary>
+    private static bool IsOnTargetLayerCurve(Entity entity) =>
+        entity.Layer.Name.Equals(StringTable.AxisLayer(), StringComparison.OrdinalIgnoreCase) && PlanarCurve.From(entity) is not null;
+
+    /// <summary>A street axis that the checks name by its handle.</summary>
+    private static bool IsOnAuxLayerCurve(Entity entity) => IsOnTargetLayerCurve(entity);
+
+    /// <summary>An axis as its handle and its line.</summary>
+    private static (string Label, Geometry Geometry) ToHandleGeometryPair(Entity entity) =>
+        (Schemas.JsonExtensions.ToInvariantString(entity.Handle), CoordinateTransformTool.ToLineGeometry(entity));
 
     private sealed partial class DelegateCache
     {

@@ -66,7 +66,7 @@ internal static partial class CoordinateTransformTool
             shell.Reverse();
         // Corner arcs are gathered only from Polyline inputs, so other curve types give the shell
         // no rounded corners.
-        IReadOnlyList<Engineering.CornerArc> corners = [.. selected.OfType<Polyline>().SelectMany(Engineering.Subdivision.Corners)];
+        IReadOnlyList<Engineering.CornerArc> corners = [.. selected.OfType<Polyline>().SelectMany(p => Engineering.Subdivision.Arcs(p.Vertices))];
         List<PolylineVertex> decorated = Engineering.Subdivision.WithArcs(shell, corners);
         Polyline outline = new(selected[0].Layer) { IsClosed = true };
         outline.Vertices.AddRange(decorated);
