@@ -295,7 +295,7 @@ internal static partial class DivisionToolSet
             var plainSource = PlainGleba(ctx);
             var setup = plainSource == null
                 ? GeoDivision.Setup(document, ajuste)
-                : GeoDivision.Setup(document, GeoDivision.AsPlain(ajuste), plainSource.Value.Gleba);
+                : GeoDivision.Setup(document, GeoDivision.AsPlain(ajuste), plainSource.Value.Gleba, null, null);
             var plan = GeoDivision.Plan(setup);
             if (plan.Error.Length > 0) return ToolOutcome.Error(plan.Error);
             var solution = plan.Best;
@@ -308,7 +308,7 @@ internal static partial class DivisionToolSet
             if (setupResult == null)
                 return ToolOutcome.Error(StringTable.oz() + motivo + StringTable.PA());
 
-            da = new DivisionAdjustment(document, setup, setupResult)
+            da = new DivisionAdjustment(document, setup, setupResult, null)
             {
                 PlainSource = plainSource?.Polyline
             };

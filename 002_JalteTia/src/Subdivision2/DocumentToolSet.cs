@@ -642,9 +642,9 @@ internal static partial class DocumentToolSet
             ? StringOf(operation[StringTable.Ej()])
             : StringOf(operation[StringTable.pi()]));
 
-        // Paragraph, heading and table inserts need text. The text comes from the text field, or
+        // Paragraph, section and table inserts need text. The text comes from the text field, or
         // from the second field when the text field is empty, and is normalized before this check.
-        bool needsText = kind is DocInsertKind.Paragraph or DocInsertKind.Heading or DocInsertKind.Table;
+        bool needsText = kind is DocInsertKind.Paragraph or DocInsertKind.Section or DocInsertKind.Table;
         if (needsText && text.Length == 0)
             throw new ToolArgumentException(StringTable.pJ());
 

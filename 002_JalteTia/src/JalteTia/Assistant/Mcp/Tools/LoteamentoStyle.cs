@@ -20,6 +20,9 @@ public sealed record LoteamentoStyle(
 {
     public const string NoColor = "nenhuma";
 
+    /// <summary>O preset de um estilo personalizado.</summary>
+    public const string CustomPreset = "personalizado";
+
     public const string ByQuadra = "quadra";
     public const string BySize = "tamanho";
     public const string Single = "unica";
@@ -28,17 +31,17 @@ public sealed record LoteamentoStyle(
     public static IReadOnlyList<(string Value, string Label, string Description, LoteamentoStyle Style)> Presets { get; } =
     [
         ("areaPerimetro", "Área e perímetro", "formatada em m² / m, tipo planta de loteamento",
-            new LoteamentoStyle("areaPerimetro", "área + perímetro", Area: true, Perimeter: false, Sides: true, QuadraNames: true, LotLabelStyle.NoColor, 0)),
+            new LoteamentoStyle("areaPerimetro", "área + perímetro", Area: true, Perimeter: false, Sides: true, QuadraNames: true, NoColor, 0)),
         ("metragens", "Metragens (m² / m)", "área e frentes, com as unidades escritas nos valores",
-            new LoteamentoStyle("metragens", "metragens f/fm", Area: true, Perimeter: false, Sides: true, QuadraNames: true, LotLabelStyle.NoColor, 0)),
+            new LoteamentoStyle("metragens", "metragens f/fm", Area: true, Perimeter: false, Sides: true, QuadraNames: true, NoColor, 0)),
         ("area", "Só a área", "valor e unidade (m²), sem perímetro nem frentes",
             new LoteamentoStyle("area", "área", Area: true, Perimeter: false, Sides: false, QuadraNames: true, "ciano", 0)),
         ("numero", "Só o número do lote", "sem área nem perímetro",
             new LoteamentoStyle("numero", "área + perímetro", Area: true, Perimeter: false, Sides: false, QuadraNames: true, "laranja", 0)),
         ("detalhado", "Mega-etiqueta", "número, área (m²), perímetro e as metragens de cada frente",
-            new LoteamentoStyle("detalhado", "detalhado", Area: true, Perimeter: true, Sides: true, QuadraNames: true, LotLabelStyle.NoColor, 0)),
+            new LoteamentoStyle("detalhado", "detalhado", Area: true, Perimeter: true, Sides: true, QuadraNames: true, NoColor, 0)),
         ("tradicional", "Só o número (tradicional)", "sem área nem perímetro: referência para o cliente escolher a decoração",
-            new LoteamentoStyle("tradicional", LotLabelStyle.Area, Area: false, Perimeter: false, Sides: false, QuadraNames: false, "magenta", 51)),
+            new LoteamentoStyle("tradicional", LotLabelStyle.NumberOnly, Area: false, Perimeter: false, Sides: false, QuadraNames: false, "magenta", 51)),
     ];
 
     /// <summary>O default: o primeiro preset da lista.</summary>
@@ -47,7 +50,7 @@ public sealed record LoteamentoStyle(
     /// <summary>Cores que o assistente mostra no chat: (nome, descrição).</summary>
     public static IReadOnlyList<(string Name, string Description)> Colors { get; } =
     [
-        (LotLabelStyle.NoColor, "preto (padrão do projeto)"),
+        (NoColor, "preto (padrão do projeto)"),
         ("ciano", "azul claro, bem visível"),
         ("laranja", "alaranjado"),
         ("magenta", "rosa forte"),
@@ -62,7 +65,7 @@ public sealed record LoteamentoStyle(
     /// </summary>
     public static LoteamentoStyle Custom(ReurbLabelStyle look, bool quadraNames, string color, int colorIndex)
         => new LoteamentoStyle(
-            JalteTia.Assistant.Engineering.Reurb.ReurbStyle.Custom,
+            CustomPreset,
             look.ToStyle().Kind, look.Area, look.Perimeter, look.Sides,
             quadraNames, color, colorIndex)
         {
@@ -80,9 +83,9 @@ public sealed record LoteamentoStyle(
         if (Look is not null) return Look.Clone();
 
         var look = new ReurbLabelStyle().WithKind(Label);
-        // Area is dropped whenever the label kind is LotLabelStyle.Area. ToLabel and Summary apply
+        // Area is dropped whenever the label kind is LotLabelStyle.NumberOnly. ToLabel and Summary apply
         // the same rule, so change all three together.
-        look.Area = Area && Label != LotLabelStyle.Area;
+        look.Area = Area && Label != LotLabelStyle.NumberOnly;
         look.Perimeter = Perimeter;
         look.Sides = Sides;
         return look;
@@ -100,7 +103,7 @@ public sealed record LoteamentoStyle(
         {
             return LotLabelStyle.Of(Label) with
             {
-                Area = Area && Label != LotLabelStyle.Area,
+                Area = Area && Label != LotLabelStyle.NumberOnly,
                 Perimeter = Perimeter,
                 Sides = Sides,
             };
@@ -108,8 +111,8 @@ public sealed record LoteamentoStyle(
 
         var style = look.ToStyle();
         // The look's area flag gets the same rule: it is dropped when the look's kind is
-        // LotLabelStyle.Area.
-        return style with { Area = look.Area && look.Kind != LotLabelStyle.Area };
+        // LotLabelStyle.NumberOnly.
+        return style with { Area = look.Area && look.Kind != LotLabelStyle.NumberOnly };
     }
 
     // ------------------------------------------------------------------
@@ -151,13 +154,13 @@ public sealed record LoteamentoStyle(
         // missing colour index becomes 0.
         var def = Default;
         var style = new LoteamentoStyle(
-            Preset: (string?)root["preset"] ?? JalteTia.Assistant.Engineering.Reurb.ReurbStyle.Custom,
+            Preset: (string?)root["preset"] ?? CustomPreset,
             Label: (string?)root["label"] ?? def.Label,
             Area: (bool?)root["area"] ?? def.Area,
             Perimeter: (bool?)root["perimeter"] ?? def.Perimeter,
             Sides: (bool?)root["sides"] ?? def.Sides,
             QuadraNames: (bool?)root["quadraNames"] ?? def.QuadraNames,
-            Color: (string?)root["color"] ?? LotLabelStyle.NoColor,
+            Color: (string?)root["color"] ?? NoColor,
             ColorIndex: (int?)root["colorIndex"] ?? 0)
         {
             Look = root["look"] is JsonObject look
@@ -175,11 +178,11 @@ public sealed record LoteamentoStyle(
         var parts = new List<string>
         {
             Presets.FirstOrDefault(p => p.Value == Preset).Label ?? "personalizado",
-            LotLabelStyle.Kinds.FirstOrDefault(k => k.Kind == Label).Label ?? Label,
+            LotLabelStyle.Kinds.FirstOrDefault(k => k.Kind == Label).Title ?? Label,
         };
         // Mirrors the area rule in ToLook, so the summary never mentions an area that the label
         // would not show.
-        if (Area && Label != LotLabelStyle.Area) parts.Add("com área");
+        if (Area && Label != LotLabelStyle.NumberOnly) parts.Add("com área");
         if (Perimeter) parts.Add("com perímetro");
         parts.Add(Sides ? "com frentes" : "sem frentes");
         parts.Add(QuadraNames ? "com número da quadra" : "sem número da quadra");
