@@ -343,7 +343,7 @@ internal static class UrbanLotTools
         var hint = c.Args.OptionalPoint(StringTable.GetString2772());
         // When the front cannot be classified with certainty, the caller must supply a hint point;
         // a certain classification uses its own hint unless one is given.
-        if (auto.Decision != FrontDecision.Certain && hint == null)
+        if (auto.Decision != ReurbFrontDecision.Automatic && hint == null)
             throw new ToolArgumentException(StringTable.GetString4655() + auto.Message);
         var id = c.Args.OptionalString(StringTable.GetString1224());
         var inscription = id is { Length: > 0 }
