@@ -1,23 +1,22 @@
+using System.Globalization;
+
 namespace JalteTia.App.Controls;
 
-/// <summary>Uma linha do painel de referências externas: uma imagem (agrupada pelo caminho salvo) ou um bloco xref.</summary>
-public sealed record ExternalReference(
-    string Name,
-    string Kind,
-    string Status,
-    string SavedPath,
-    string? FoundAt,
-    long? Size,
-    DateTime? Date,
-    int Count,
-    bool IsImage,
-    string? System)
+// One row of the external-references panel (moved here from DocumentsPanel.10.cs, whose other
+// parts do not compile yet, so the panel and its listing build without it).
+public sealed record ExternalReference(string Name, string Kind, string Status, string SavedPath, string FoundAt, long? Size, DateTime? Date, int Count, bool IsImage, string System)
 {
-    /// <summary>Tamanho do arquivo em KB; vazio quando o arquivo não foi encontrado.</summary>
-    public string SizeText => Size is { } bytes ? $"{bytes / 1024.0:N0} KB" : string.Empty;
-
-    /// <summary>Data da última gravação do arquivo; vazia quando o arquivo não foi encontrado.</summary>
-    public string DateText => Date is { } date ? date.ToString("g") : string.Empty;
-
-    public override string ToString() => Name;
+    /// <summary>
+    /// Under 1048576 bytes the size is shown in KiB, otherwise in MiB; for example 2097152 bytes is
+    /// 2.0 MiB. A null size gives an empty string.
+    /// </summary>
+    public string SizeText => Size is not long val ? string.Empty : (val < 1048576 ? ((double)val / 1024.0).ToString(lR.dph, CultureInfo.GetCultureInfo(Il.gIZ)) + lR.dqh : ((double)val / 1048576.0).ToString(lR.dqr, CultureInfo.GetCultureInfo(Il.gIZ)) + lR.dri);
+    /// <summary>
+    /// A null date gives an empty string.
+    /// </summary>
+    public string DateText => Date is not DateTime value ? string.Empty : value.ToString(Il.gis, CultureInfo.GetCultureInfo(Il.gIZ));
+    public override string ToString()
+    {
+        return Name + " · " + Status + " · " + Kind + " · " + SizeText + " · " + SavedPath;
+    }
 }

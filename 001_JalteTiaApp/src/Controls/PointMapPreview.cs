@@ -165,7 +165,7 @@ public sealed class PointMapPreview : Control
         var seeds = fItems.Select((c, i) => new LabelSeed(c.Name,
             new(c.X * f, c.Y * f, 0), SymbolRadius(c.Type),
             fLabels[i]?.Width ?? 0, FontSize * 0.75, fLabels[i] is not null)).ToList();
-        fSpots = PointLabels.Layout(seeds);
+        fSpots = PointMapLabels.Layout(seeds);
         fLabelKey = key;
     }
 

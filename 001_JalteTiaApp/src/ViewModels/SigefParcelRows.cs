@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Engineering.SigefParcels;
 using JalteTia.Core.Entities;
 

@@ -5,7 +5,7 @@ namespace JalteTia.App.Tests;
 
 // The point map's labels rest on this: a hidden label gets no spot, and labels of crowded points
 // never overlap each other or a symbol; one pushed away from its symbol gets a leader back to it.
-public class PointLabelsTests
+public class PointMapLabelsTests
 {
     [Fact]
     public void Crowded_labels_do_not_overlap_and_hidden_ones_get_no_spot()
@@ -15,7 +15,7 @@ public class PointLabelsTests
             .Append(new LabelSeed("hidden", new Vector3d(100, 100, 0), 2, 30, 8, false))
             .ToList();
 
-        var spots = PointLabels.Layout(seeds);
+        var spots = PointMapLabels.Layout(seeds);
 
         Assert.Null(spots[^1]);
         var boxes = spots.Take(9).Select((s, i) => (X0: s!.Insertion.X, Y0: s.Insertion.Y, X1: s.Insertion.X + 30, Y1: s.Insertion.Y + 8)).ToList();

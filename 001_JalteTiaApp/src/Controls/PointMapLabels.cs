@@ -14,7 +14,7 @@ public sealed record LabelSpot(Vector3d Insertion, (Vector3d, Vector3d)? Leader)
 /// when none is free it moves outward, away from the points' centre, in steps of its height, and a
 /// leader joins it to the symbol.
 /// </summary>
-public static class PointLabels
+public static class PointMapLabels
 {
     private const double Gap = 2;
     private const int MaxSteps = 12;
