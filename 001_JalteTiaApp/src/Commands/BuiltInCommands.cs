@@ -8,7 +8,7 @@ using JalteTia.Editor.Commands;
 
 namespace JalteTia.App.Commands;
 
-public static class BuiltInCommands
+public static partial class BuiltInCommands
 {
     /// <summary>
     /// Builds the complete registry; the order of steps matters because later steps skip names
@@ -57,13 +57,11 @@ public static class BuiltInCommands
         registry.Register(new GeoMapCommand());
         registry.Register(new EditorCommandAdapter(new GeoReorientMarkerCommand(), []));
         registry.Register(new PanCommand());
-        registry.Register(new ListCommand());
-        registry.Register(new DbListCommand());
-        registry.Register(new ParallelVertexCommand());
-        registry.Register(new IntersectionVertexCommand());
-        registry.Register(new ProjectionVertexCommand());
-        registry.Register(new AlignmentVertexCommand());
-        registry.Register(new UpdateDivisionVerticesCommand());
+        // LIST/DBLIST and the survey-vertex commands rest on Assistant engineering code; each group is
+        // in its own file (BuiltInCommands.Listing.cs, .Vertices.cs, .Division.cs), built once that code is.
+        RegisterListingCommands(registry);
+        RegisterVertexCommands(registry);
+        RegisterDivisionCommands(registry);
         registry.Register(new FindCommand());
         registry.Register(new SpellCommand());
         registry.Register(new QuickSelectCommand());
@@ -130,16 +128,9 @@ public static class BuiltInCommands
         // Wrapped with no extra aliases, so only the name given here is added.
         registry.Register(new EditorCommandAdapter(new global::JalteTia.Editor.Commands.QSelectCommand(), System.Array.Empty<string>(), cpk.iqh.aTJ()));
 
-        // Engineering modules in the Assistant project register their own commands.
-        TerrainCommands.EnsureRegistered();
-
-        ReurbCommands.EnsureRegistered();
-
-        UrbanCommands.EnsureRegistered();
-
-        LoteamentoCommands.EnsureRegistered();
-
-        SigefParcelCommands.EnsureRegistered();
+        // Engineering modules in the Assistant project register their own commands
+        // (BuiltInCommands.Engineering.cs, built once those modules are).
+        RegisterEngineeringModules();
 
         // Editor commands live in the Editor assembly. Register each under its
         // *local* name (dropping the "A360" prefix) plus all of its aliases, so
@@ -165,4 +156,9 @@ public static class BuiltInCommands
 
         return registry;
     }
+
+    static partial void RegisterEngineeringModules();
+    static partial void RegisterListingCommands(CommandRegistry registry);
+    static partial void RegisterVertexCommands(CommandRegistry registry);
+    static partial void RegisterDivisionCommands(CommandRegistry registry);
 }

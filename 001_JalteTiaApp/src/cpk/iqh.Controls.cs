@@ -281,7 +281,9 @@ public static string aTJ() => nameof(aTJ);
 public static string aTT() => nameof(aTT);
 public static string aTf() => nameof(aTf);
 public static string aTg() => nameof(aTg);
-public static string aTh() => nameof(aTh);
+// aTH() differs from this one only in case, and command names are looked up ignoring case: the
+// table-qualified name keeps the two commands apart.
+public static string aTh() => nameof(iqh) + "." + nameof(aTh);
 public static string aTi() => nameof(aTi);
 public static string aTp() => nameof(aTp);
 public static string aaU() => nameof(aaU);
@@ -554,8 +556,12 @@ public static string cAt() => nameof(cAt);
 public static string cAu() => nameof(cAu);
 public static string cAv() => nameof(cAv);
 public static string cAw() => nameof(cAw);
-public static string cAx() => nameof(cAx);
-public static string cAy() => nameof(cAy);
+// cAX() differs from this one only in case, and command names are looked up ignoring case: the
+// table-qualified name keeps the two commands apart.
+public static string cAx() => nameof(iqh) + "." + nameof(cAx);
+// cAY() differs from this one only in case, and command names are looked up ignoring case: the
+// table-qualified name keeps the two commands apart.
+public static string cAy() => nameof(iqh) + "." + nameof(cAy);
 public static string cAz() => nameof(cAz);
 public static string cGX() => nameof(cGX);
 public static string cGg() => nameof(cGg);

@@ -1,0 +1,22 @@
+using JalteTia.App.Commands;
+
+namespace JalteTia.App.Tests;
+
+// The command line resolves typed names through this registry: it builds without a name clash
+// (names are compared ignoring case), the editor's commands come in under their names and aliases,
+// and an app command that took a name first keeps it.
+public class BuiltInCommandsTests
+{
+    [Fact]
+    public void Registry_builds_and_resolves_editor_commands_by_name_and_alias()
+    {
+        var registry = BuiltInCommands.CreateRegistry();
+
+        Assert.True(registry.TryResolve("_erase", out var erase));
+        Assert.True(registry.TryResolve("E", out var byAlias));
+        Assert.Same(erase, byAlias);
+        Assert.IsType<EditorCommandAdapter>(erase);
+        Assert.True(registry.TryResolve("ZOOM", out var zoom));
+        Assert.IsType<ZoomCommand>(zoom);
+    }
+}
