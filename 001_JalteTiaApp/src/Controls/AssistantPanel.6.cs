@@ -32,34 +32,6 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         return result;
     }
 
-    private async Task LoginAsync(bool force)
-    {
-        try
-        {
-            // A false result means login did not succeed. Only the status icon changes and no
-            // connection is attempted.
-            if (!await this.Setup.LoginAsync(s => this.SetDoing(s)))
-            {
-                Icon icon = (Icon)fiD.Child;
-                icon.Kind = UiTaskScheduler.sL();
-            }
-            else
-            {
-                H();
-                await this.Setup.ConnectAfterLogin(s => this.SetDoing(s), default(CancellationToken));
-            }
-        }
-        catch (Exception ex)
-        {
-            // A failure is shown as a status message instead of being rethrown from this async
-            // method.
-            this.SetDoing(UiTaskScheduler.HJ() + ex.Message);
-        }
-        // This clears the status in every outcome, including after an exception, so a failure
-        // message is cleared right away.
-        this.SetDoing(null);
-    }
-
     private Task ConnectAsync()
     {
         return this.Setup.ConnectAsync(new Action<string?>(this.F), default(CancellationToken));
