@@ -9,7 +9,6 @@ public static partial class GeoStamp
     public const string VerifiedTag = nameof(VerifiedTag);
     public const string SealTag = nameof(SealTag);
     public const string BrandTag = nameof(BrandTag);
-    public const string StampTag = nameof(StampTag);
 
     /// <summary>The designer's own mark.</summary>
     public const string MarkField = "Engineering.Drawing.Logo";
