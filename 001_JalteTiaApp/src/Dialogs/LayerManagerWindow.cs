@@ -221,7 +221,7 @@ public sealed class LayerManagerWindow : UmbrellaWindow
         else
         {
             // ByLayer and ByBlock are left out of the line type choices offered for a layer.
-            foreach (LineType type in document.LineTypes.Where(type => !type.Name.Equals(Document.ByLayer, StringComparison.OrdinalIgnoreCase) && !type.Name.Equals(Document.ByBlock, StringComparison.OrdinalIgnoreCase)))
+            foreach (LineType type in document.LineTypes.Where(type => !type.Name.Equals(LineType.ByLayerName, StringComparison.OrdinalIgnoreCase) && !type.Name.Equals(LineType.ByBlockName, StringComparison.OrdinalIgnoreCase)))
                 LineTypes.Add(type.Name);
             HashSet<Layer> used = document.LayersInUse();
             bool dark = Dark();
@@ -337,7 +337,7 @@ public sealed class LayerManagerWindow : UmbrellaWindow
         };
         Border cell = new()
         {
-            Child = new Icon { [!Icon.KindProperty] = new Binding("IsVisible"), [!OpacityProperty] = new Binding("CellOpacity") },
+            Child = new Icon { [!Controls.Icon.KindProperty] = new Binding("IsVisible"), [!OpacityProperty] = new Binding("CellOpacity") },
             Background = Brushes.Transparent,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
@@ -393,7 +393,7 @@ public sealed class LayerManagerWindow : UmbrellaWindow
             Name = name,
             Classes = { "toolButton", "miniTool" },
             HorizontalAlignment = HorizontalAlignment.Center,
-            Content = new Icon { [!Icon.KindProperty] = new Binding(iconKind) }
+            Content = new Icon { [!Controls.Icon.KindProperty] = new Binding(iconKind) }
         };
         ToolTip.SetTip(button, tip);
         // The summary is rebuilt after each toggle, because it reads the current layer and the
@@ -473,7 +473,7 @@ public sealed class LayerManagerWindow : UmbrellaWindow
 
     private static WindowColor CurrentColor(CadColor color)
     {
-        if (color.Method == ColorMethod.ByRgb) return WindowColor.FromRgb(color.Rgb.R, color.Rgb.G, color.Rgb.B);
+        if (color.Method == ColorMethod.TrueColor) return WindowColor.FromRgb(color.Rgb.R, color.Rgb.G, color.Rgb.B);
         // Any index outside 1..255, such as 0 or 256, is shown as index 7.
         int aci = color.Index is >= 1 and <= 255 ? color.Index : 7;
         return WindowColor.FromAci(aci);

@@ -635,7 +635,7 @@ namespace JalteTia.App.Dialogs
       // The result is handled after the finally block, so the window is already unlocked when the
       // list or banner changes.
       if (result.Ok)
-        SigefDownloads.Add(result.File, SigefDownloadSource.Importer);
+        SigefDownloads.Add(result.File, SigefDownloadSource.Browser);
       else
         ShowPageMessage(result.Problem);
       return result;
@@ -805,7 +805,7 @@ namespace JalteTia.App.Dialogs
         return;
       // After ConfigureAwait(false) this runs on a pool thread. The download list is added to
       // here, but the banner is posted to the UI thread.
-      SigefDownload download = SigefDownloads.Add(info, SigefDownloadSource.Watcher);
+      SigefDownload download = SigefDownloads.Add(info, SigefDownloadSource.DownloadsFolder);
       Dispatcher.UIThread.Post(() => ShowArrival(download, info));
     }
 
@@ -843,14 +843,16 @@ namespace JalteTia.App.Dialogs
       // rather than dropped.
       if (!download.Parcel)
       {
-        file = new SigefParcelFile();
-        file.FileName = Path.GetFileName(download.Path);
-        file.Path = download.Path;
-        file.Problem = cpk.iqh.Cqh();
+        file = new SigefParcelFile
+        {
+          FileName = Path.GetFileName(download.Path),
+          Path = download.Path,
+          Problem = cpk.iqh.Cqh()
+        };
       }
       else
         file = SigefParcelFiles.Read(download.Path);
-      SigefDownloads.Add(file, SigefDownloadSource.Importer);
+      SigefDownloads.Add(file, SigefDownloadSource.Browser);
     }
 
     private void Dispatch()

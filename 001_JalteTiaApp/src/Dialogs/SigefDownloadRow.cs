@@ -1,5 +1,6 @@
 using System.Linq;
 
+using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Engineering.SigefParcels;
 using JalteTia.Geo.Sigef;
 

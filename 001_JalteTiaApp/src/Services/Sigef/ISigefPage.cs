@@ -21,4 +21,7 @@ public interface ISigefPage
 
     /// <summary>Fetches a file in the page's session.</summary>
     Task<SigefFetched> FetchAsync(Uri url);
+
+    /// <summary>Raised when the address, loading or sign-in state changes (maybe off the UI thread).</summary>
+    event Action? StateChanged;
 }

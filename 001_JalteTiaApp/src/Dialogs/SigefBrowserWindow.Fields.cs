@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace JalteTia.App.Dialogs
+{
+  public sealed partial class SigefBrowserWindow
+  {
+    // The toolbar and file-list buttons the constructor creates: back, forward, reload, home, sign
+    // out, import the page, memorial, import a file, open in the system browser.
+    private readonly Button GYX, GYx, GYY, GYy, GYZ, GYz, GyE, Gye, GyF;
+  }
+}
