@@ -73,7 +73,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     {
         ConfirmProjectLocked = ResolveProjectLock;
         ConfirmOpenBackup = ConfirmBackupAsync;
-        ConfirmSuggestDalrodor = ResolveSuggestDalrodor;
+        ConfirmSuggestDalrodor = AskAboutFileAsync;
         ExportPathPicker = PickSaveFileAsync;
         ExtractFolderPicker = PickExtractFolder;
         InstallHook<System.Func<JalteTia.Core.Model.Document, JalteTia.IO.Project.DalrodorSaveOptions>>(cpk.iqh.BIB(), BuildDalrodorSaveOptions, () => JalteTia.App.Services.FileDialogAccess.SaveAccess, hook => JalteTia.App.Services.FileDialogAccess.SaveAccess = hook, null);

@@ -59,7 +59,7 @@ public partial class MainWindow
     private void RegisterUrban()
     {
         UrbanCommands.EnsureRegistered();
-        fVz.UrbanConfrontantsDialog = ConfirmConfrontantsAsync;
+        fVz.UrbanConfrontantsDialog = EditUrbanConfrontantsAsync;
     }
 
     private UrbanPanel NewUrbanPanel()
