@@ -139,10 +139,10 @@ internal sealed class DivisionSession(Document document, GeoGleba matrix, System
         var zones = new List<DivisionPreviewZone>();
         foreach (var zone in Setup?.Request.Zones ?? [])
         {
-            var polygon = Nts.Polygon(zone.Ring);
+            var polygon = GeometryOps.Polygon(zone.Ring);
             // A negative clearance is treated as 0. The buffer distance is converted from metres
             // to plane units.
-            var keepOut = Nts.Valid(polygon.Buffer(Math.Max(0, zone.ClearanceM) / Matrix.State.MetersPerUnit));
+            var keepOut = GeometryOps.Valid(polygon.Buffer(Math.Max(0, zone.ClearanceM) / Matrix.State.MetersPerUnit));
             zones.Add(new DivisionPreviewZone(zone.Ring,
                 (keepOut as Polygon)?.ExteriorRing.Coordinates.Select(coord => new Vector3d(coord.X, coord.Y, 0.0)).ToList() ?? zone.Ring));
         }
@@ -196,10 +196,10 @@ internal sealed class DivisionSession(Document document, GeoGleba matrix, System
     /// <summary>An interior point, mapped back to plane coordinates.</summary>
     private static Vector3d Pole(IReadOnlyList<Vector3d> ring)
     {
-        var polygon = Nts.Polygon(ring);
+        var polygon = GeometryOps.Polygon(ring);
         // The pole search tolerance is 1/50 of the square root of the area, but never below 0.1.
         // For example, an area of 10 000 gives 2.
-        return Nts.Pole(polygon, Math.Max(0.1, Math.Sqrt(Math.Abs(polygon.Area)) / 50.0)).Item1;
+        return GeometryOps.Pole(polygon, Math.Max(0.1, Math.Sqrt(Math.Abs(polygon.Area)) / 50.0)).Item1;
     }
 
     /// <summary>The message shown above the canvas, or empty when there is nothing settled
@@ -251,7 +251,7 @@ internal sealed class DivisionSession(Document document, GeoGleba matrix, System
             {
                 Parcels = shown.Parcels.Select((parcel, index) => new DivisionPreviewParcel(parcel.Pieces,
                     DivisionPanel.ParcelAci(index), parcel.Name + " · " + GeoDivision.FormatHa(parcel.AreaM2),
-                    Pole(parcel.Pieces.OrderByDescending(part => Math.Abs(Nts.SignedArea(part))).First()))).ToList(),
+                    Pole(parcel.Pieces.OrderByDescending(part => Math.Abs(GeometryOps.SignedArea(part))).First()))).ToList(),
                 Lines = edited.Lines.Select(line => line.Chain() as IReadOnlyList<Vector3d>).ToList(),
                 Handles = edited.Handles().Select(handle =>
                 {
@@ -275,7 +275,7 @@ internal sealed class DivisionSession(Document document, GeoGleba matrix, System
         }
         var parcels = shown.Parcels.Select((parcel, index) => new DivisionPreviewParcel(parcel.Pieces,
             DivisionPanel.ParcelAci(index), parcel.Name + " · " + GeoDivision.FormatHa(parcel.AreaM2),
-            Pole(parcel.Pieces.OrderByDescending(part => Math.Abs(Nts.SignedArea(part))).First()))).ToList();
+            Pole(parcel.Pieces.OrderByDescending(part => Math.Abs(GeometryOps.SignedArea(part))).First()))).ToList();
 
         var cuts = new List<DivisionPreviewHandle>();
         IReadOnlyList<IReadOnlyList<Vector3d>> fixedPoints = request?.Parcels.Select(parcel => parcel.FixedPoints).ToList()

@@ -463,7 +463,7 @@ public partial class MainWindow : Window, ICadHost
             list.AddRange(Enumerable.Select<GeoVertex, Vector3d>(gleba.State.Vertices, MainWindow.csb.gQD.B));
             // Covers is used instead of Contains so that a point lying exactly on the boundary
             // still counts as inside the parcel.
-            return Nts.Polygon(new cpy<Vector3d>(list), null).Covers(Nts.Point(Point));
+            return GeometryOps.Polygon(new cpy<Vector3d>(list), null).Covers(GeometryOps.Point(Point));
         }
     }
 
@@ -473,7 +473,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal bool Contains(IReadOnlyList<Vector3d> ring)
         {
-            return Nts.Polygon(ring, null).Covers(Nts.Point(Point));
+            return GeometryOps.Polygon(ring, null).Covers(GeometryOps.Point(Point));
         }
     }
 

@@ -271,6 +271,11 @@ internal static class LanguageService
     public static string T(string key) => key;
 }
 
+internal static class cpw
+{
+    public static string A(int id) => nameof(A) + id;
+}
+
 internal static class Words
 {
     public static string Str(int id) => nameof(Str) + id;
