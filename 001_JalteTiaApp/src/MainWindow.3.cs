@@ -61,6 +61,7 @@ public partial class MainWindow : Window, ICadHost
         fVW = new CommandProcessor(this);
         fVW.PromptChanged += FVW_PromptChanged;
         fVz = new AppEditorUi(fVW, GaW, WriteLine) { TextScreen = ShowListing };
+        var events = new WindowEventClosure { Host = this };   // the canvas and editor handlers (MainWindow.26.cs)
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
         LoadPreferences();                    // options
@@ -74,17 +75,17 @@ public partial class MainWindow : Window, ICadHost
         RefreshRecentFiles();                 // recent files
         GaW.Drafting = fVZ;
         GaW.PreviewBuilder = new PreviewBuilder(fVX);
-        GaW.IsCommandActive = () => fVW.CurrentCommand is not null;
+        GaW.IsCommandActive = events.IsCommandActive;
         GaW.ExpandPick = entities => fwH ? ExpandComponents(entities) : entities;   // the nested-select / rect-include toggle
-        GaW.PointPicked += GaW_PointPicked;
-        GaW.EnterRequested += delegate { fVW.Enter(); };
-        GaW.GripClicked += (_, click) => fVW.PickPoint(click.World);
+        GaW.PointPicked += events.OnPointPicked;
+        GaW.EnterRequested += events.OnSubmitEmpty;
+        GaW.GripClicked += events.OnGripClicked;
         GaW.GripPoints = B;
-        GaW.FormatLength = value => fvB.FormatLinear(value, fvA);
-        GaW.EntityDoubleClicked += GD6;
+        GaW.FormatLength = events.FormatDistance;
+        GaW.EntityDoubleClicked += events.OnEntityDoubleClicked;
         fVz.HatchDialog = ShowHatchDialogAsync;                     // BHATCH's inline dialog
-        fVz.IsRibbonVisible = () => GBj.IsVisible;
-        fVz.MatchPropDialog = ShowMatchPropDialogAsync;             // auto-opens the MATCHPROP dialog
+        fVz.IsRibbonVisible = events.IsPanelVisible;
+        fVz.MatchPropDialog = events.ShowMatchPropertiesAsync;      // auto-opens the MATCHPROP dialog
         fVz.AttributeDialog = EditAttributes;             // ATTDIA: INSERT prompts in a dialog
         fVz.LineTypeDialog = ShowLineTypeDialogAsync;               // CELTYPE/LINETYPE with no name
         fVz.TextEditor = EditTextInPlaceAsync;                      // MTEXT: edit on the canvas, no popup
@@ -98,7 +99,7 @@ public partial class MainWindow : Window, ICadHost
 
         this.A(AppEventBus.WindowHideRequested, (window, _) => window.Hide());
         this.A(AppEventBus.WindowShowRequested, (window, _) => window.Show());
-        GaW.CursorWorldMoved += GaX_CursorWorldMoved;
+        GaW.CursorWorldMoved += events.OnCursorWorld;
         GaW.ZoomInLimitReached += (_, _) => WriteLine(Strings.Get("Prompt.MinZoom"));
         GaW.SelectionChanged += (_, _) => this.PublishTopics(AppEventBus.SelectionChanged);
         bH();       // inspector
@@ -124,7 +125,7 @@ public partial class MainWindow : Window, ICadHost
         // attached before any file opens.
         var doc = new Document();
         LayoutEdits.AddInitial(doc, [LayoutNames.Model, LayoutNames.Layout1]);
-        A(doc, D().Build(doc));
+        A(doc, DisplayListBuilderFor().Build(doc));
         W();
         t();
         Opened += MainWindow_Opened;

@@ -17,3 +17,10 @@ internal sealed class GeoTile(SKImage image, long loaded)
     public Vector3d[]? Mesh { get; set; }
     public int LastUsed { get; set; }
 }
+
+/// <summary>The layouts a new drawing starts with: the model and the first paper layout.</summary>
+internal static class LayoutNames
+{
+    public const string Model = JalteTia.Core.Model.Layout.ModelName;
+    public const string Layout1 = nameof(Layout1);
+}
