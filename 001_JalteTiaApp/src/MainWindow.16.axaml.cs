@@ -85,8 +85,8 @@ public partial class MainWindow
             menu.Items.Add(item);
         }
         menu.Items.Add(new Separator());
-        menu.Items.Add(CommandMenuItem(UiText.UnitsCommandHeader, UiText.UnitsCommand, null, null));
-        menu.Items.Add(CommandMenuItem(UiText.UnitsDialogHeader, UiText.UnitsDialogCommand, null, null));
+        menu.Items.Add(MenuItem(UiText.UnitsCommandHeader, UiText.UnitsCommand, null, null));
+        menu.Items.Add(MenuItem(UiText.UnitsDialogHeader, UiText.UnitsDialogCommand, null, null));
         return menu;
     }
 
@@ -155,8 +155,8 @@ public partial class MainWindow
         // click that opens this menu.
         IsolateButton.IsChecked = false;
         var menu = new ContextMenu { Name = UiText.IsolateMenuName };
-        menu.Items.Add(CommandMenuItem(UiText.IsolateHeader, UiText.IsolateCommand, null, UiText.IsolateIcon));
-        menu.Items.Add(CommandMenuItem(UiText.HideHeader, UiText.HideCommand, null, UiText.HideIcon));
+        menu.Items.Add(MenuItem(UiText.IsolateHeader, UiText.IsolateCommand, null, UiText.IsolateIcon));
+        menu.Items.Add(MenuItem(UiText.HideHeader, UiText.HideCommand, null, UiText.HideIcon));
         menu.Open(IsolateButton);
     }
 
