@@ -147,7 +147,7 @@ public partial class MainWindow
             if (hidden != null && hidden.Count > 0)
             {
                 RunCommand(UiText.UnisolateCommand);
-                RefreshStatusBar();
+                RefreshStatusBarToggles();
                 return;
             }
         }
@@ -264,12 +264,12 @@ public partial class MainWindow
         _activeDrawing = tab;
         GaW.ModelTwist = tab.Document.Settings.GridSnap.ViewTwist;
         GaW.SwapDisplayList(list, view);
-        BindDocument(tab.Document);
-        UpdateTitle(tab);
+        AttachDocument(tab.Document);
+        UpdateTitle();
         ShowStartPage(false);
         RebuildDrawingTabs();
-        RefreshStatusBar();
-        RefreshPanels();
+        RefreshStatusBarToggles();
+        ReloadVisiblePanels();
     }
 
     private void ParkActiveDrawing()
@@ -284,7 +284,7 @@ public partial class MainWindow
         // Swapping in null hands the live display list to the tab. It stays owned there until
         // ActivateDrawing takes it back or DisposeParkedLists releases it.
         tab.ParkedList = GaW.SwapDisplayList(null, null);
-        UnbindDocument();
+        DetachDocument();
         _activeDrawing = null;
     }
 
@@ -300,7 +300,7 @@ public partial class MainWindow
     public void ShowStartPage(bool visible)
     {
         if (visible)
-            RefreshStartPage();
+            RefreshRecentFiles();
         // The start page is forced visible while no drawing is active, even when hiding is
         // requested. Otherwise the window would show an empty viewport.
         StartPage.IsVisible = visible || _activeDrawing == null;
@@ -455,7 +455,7 @@ public partial class MainWindow
         {
             AppLog.Warn(UiText.RecentFilesSaveFailed + fVw.WritablePath + UiText.LogSeparator + ex.Message);
         }
-        Defer(RefreshStartPage);
+        Defer(RefreshRecentFiles);
     }
 
     /// <summary>

@@ -61,9 +61,9 @@ public partial class MainWindow : Window, ICadHost
         if (fvB is { } session) session.SelectSimilarMode = value;
     }
 
-    private void OnPanelChanged(object? sender, EventArgs e) => RefreshPanels();
+    private void OnPanelChanged(object? sender, EventArgs e) => ReloadVisiblePanels();
 
-    private void OnPanelClosed(object? sender, EventArgs e) => RefreshPanels();
+    private void OnPanelClosed(object? sender, EventArgs e) => ReloadVisiblePanels();
 
     /// <summary>
     /// The reference, plot and point documents all resolve to the same active document field, fva.

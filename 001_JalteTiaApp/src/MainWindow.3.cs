@@ -125,7 +125,7 @@ public partial class MainWindow : Window, ICadHost
         // attached before any file opens.
         var doc = new Document();
         LayoutEdits.AddInitial(doc, [LayoutNames.Model, LayoutNames.Layout1]);
-        A(doc, DisplayListBuilderFor().Build(doc));
+        AddDrawing(doc, DisplayListBuilderFor().Build(doc));
         W();
         t();
         Opened += MainWindow_Opened;
