@@ -43,7 +43,7 @@ namespace JalteTia.App
 
             public string DocumentName => _window.DrawingName;
 
-            public bool IsCommandActive => _window.fvB.IsCommandActive;
+            public bool IsCommandActive => _window.fVW.IsCommandActive;
 
             public Assistant.Mcp.AssistantMode Mode => _window.CurrentAssistantMode;
 

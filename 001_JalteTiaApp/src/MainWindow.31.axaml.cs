@@ -30,14 +30,14 @@ public partial class MainWindow : Window, ICadHost
         var path = files[0].TryGetLocalPath();
         // Inserting requires the command line to be in edit mode at the time the picker closes,
         // not when it opened.
-        if (path == null || !fVW.IsEditing)
+        if (path == null || !GaZ.IsEditing)
             return;
         try
         {
             var text = await File.ReadAllTextAsync(path);
             // Line endings are normalized to the multiline separator or joined for a single line,
             // matching the editor's mode.
-            fVW.Insert(fVW.IsMultiline
+            GaZ.Insert(GaZ.IsMultiline
                 ? text.ReplaceLineEndings(Strings.Text.MultilineLineEnding())
                 : text.ReplaceLineEndings(Strings.Text.SingleLineJoin()));
         }

@@ -121,7 +121,7 @@ public partial class MainWindow : Window, ICadHost
                 var accepted = GeoSheetDialog is { } opener ? await opener(dialog) : await dialog.ShowDialog<bool>(this);
                 // Focus goes back to the command line before the cancel check, so it is restored
                 // on cancel too.
-                fVW.Focus();
+                GBO.Focus();
                 // Cancelling, or accepting without a plan, ends the command with no changes made.
                 if (!accepted || dialog.Plan is not { } plan) return; // cancelado
 

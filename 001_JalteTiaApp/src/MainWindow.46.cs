@@ -115,7 +115,7 @@ public partial class MainWindow : Window, ICadHost
         var accepted = GeoPropertyDataDialog is { } show
             ? await show(dialog)
             : await dialog.ShowDialog<bool>(this);
-        fVW.Focus();
+        GBO.Focus();
         if (!accepted) return;
         if (dialog.Changes.Count == 0)
         {

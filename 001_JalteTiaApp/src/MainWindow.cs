@@ -106,7 +106,7 @@ public partial class MainWindow : Window, ICadHost
         }
         Activate();
         GaW.Focus();
-        fvB.Submit("_AREAS");
+        fVW.Submit("_AREAS");
     }
 
     /// <summary>Abre a janela de áreas com o polígono recebido em edição e informa a sua área.</summary>
@@ -141,7 +141,7 @@ public partial class MainWindow : Window, ICadHost
         AreaImportPending.Set(request);
         Activate();
         GaW.Focus();
-        fvB.Submit("AREA_IMPORT");
+        fVW.Submit("AREA_IMPORT");
         return Task.CompletedTask;
     }
 
@@ -392,7 +392,7 @@ public partial class MainWindow : Window, ICadHost
     internal string UndoAllAssistantChanges()
     {
         if (ActiveDocument is null) return "Nenhum desenho ativo.";
-        if (fvB.IsCommandActive) return "Conclua ou cancele o comando atual antes de desfazer.";
+        if (fVW.IsCommandActive) return "Conclua ou cancele o comando atual antes de desfazer.";
         var message = AssistantEngine.UndoAll(ActiveDocument);
         WriteLine(message);
         return message;
@@ -404,7 +404,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Returns null with no message when there is no drawing, a command is active, or there is
         // nothing to undo.
-        if (ActiveDocument is null || fvB.IsCommandActive) return null;
+        if (ActiveDocument is null || fVW.IsCommandActive) return null;
         var message = AssistantEngine.UndoLastRequest(ActiveDocument);
         if (message is null) return null;
         WriteLine("Assistente: " + message);
