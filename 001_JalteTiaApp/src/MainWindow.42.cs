@@ -18,7 +18,7 @@ public partial class MainWindow
         // Both the document and its editor are required: the proposal window needs the editor for
         // prechecks and the build writes into the document.
         var document = ActiveDocument;
-        var editor = GaW;
+        var editor = fvB;
         if (document == null || editor == null) { WriteLine(cpk.Brda(181)); return; }
         // Sheet layouts cannot be proposed while a block is open for editing, so the command stops
         // here.
@@ -159,7 +159,7 @@ public partial class MainWindow
     public async Task SheetSetAsync()
     {
         var document = ActiveDocument;
-        var editor = GaW;
+        var editor = fvB;
         if (document is null || editor is null)
         {
             WriteLine(cpk.Brda(181));
