@@ -397,7 +397,7 @@ public partial class MainWindow
         if (active)
             border.Classes.Add(UiText.ActiveTabClass);
         ToolTip.SetTip(border, tab?.Document.FilePath ?? label);
-        border.PointerPressed += (_, e) => OnDrawingTabPressed(border, tab, e);
+        border.PointerPressed += new DrawingTabClosure { Host = this, Tab = tab, Header = border }.OnHeaderPointerPressed;
         return border;
     }
 
