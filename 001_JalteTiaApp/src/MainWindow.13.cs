@@ -203,11 +203,11 @@ public partial class MainWindow : Window, ICadHost
         // state instead: theme, docking, UCS icon, prompt lines and auto-save minutes.
         var estado = new OptionsState
         {
-            SupportPaths = new cpx<string>(opcoes.SupportPaths.ToArray()),
-            ShxPaths = new cpx<string>(pn.fVw.Fonts.ShxSearchPaths.ToArray()),
-            TrueTypePaths = new cpx<string>(pn.fVw.Fonts.TrueTypeSearchPaths.ToArray()),
-            PatternFiles = new cpx<string>([.. pn.fVw.ResolvedHatchPatternFiles()]),
-            LineTypeFiles = new cpx<string>([.. pn.fVw.ResolvedLineTypeFiles()]),
+            SupportPaths = [.. opcoes.SupportPaths],
+            ShxPaths = [.. pn.fVw.Fonts.ShxSearchPaths],
+            TrueTypePaths = [.. pn.fVw.Fonts.TrueTypeSearchPaths],
+            PatternFiles = [.. pn.fVw.ResolvedHatchPatternFiles()],
+            LineTypeFiles = [.. pn.fVw.ResolvedLineTypeFiles()],
             TemplateFile = opcoes.TemplateFile,
             AutoSaveFolder = pn.AutoSaveFolder,
             LogFolder = AppLog.Directory,
@@ -312,7 +312,7 @@ public partial class MainWindow : Window, ICadHost
         estado.AssistantConfirmSeconds = A(opcoes.AssistantConfirmSeconds);
         estado.AssistantAllowances = pn.AssistantEngine.Session.Allowances;
         // When no folders are stored, the list holds the single default assistant folder.
-        estado.AssistantFolders = new cpx<string>((opcoes.AssistantFolders ?? new List<string> { DefaultAssistantFolder }).ToArray());
+        estado.AssistantFolders = [.. (opcoes.AssistantFolders ?? new List<string> { DefaultAssistantFolder })];
         estado.AssistantDrawingFolder = opcoes.AssistantDrawingFolder;
         // Copies the hidden messages, or starts with an empty dictionary when none are stored.
         estado.HiddenMessages = opcoes.HiddenMessages is { } ocultas

@@ -273,7 +273,7 @@ public partial class MainWindow : Window, ICadHost
     internal void A(IReadOnlyList<Entity> entities)
     {
         fVu = entities;
-        GaW.SetHighlight(new cpx<Entity>(entities.ToArray()));
+        GaW.SetHighlight([.. entities]);
     }
     void q()
     {

@@ -276,7 +276,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal Task OpenParcelAsync(SigefParcelFile file)
         {
-            return Owner.A(new cpz<SigefParcelFile>(file), null, open: true);
+            return Owner.A([file], null, open: true);
         }
 
         internal Task ProcessAsync(string value)
@@ -451,7 +451,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal void SelectEntity(Entity entity)
         {
-            Owner.GaW.SetSelection(new cpz<Entity>(entity));
+            Owner.GaW.SetSelection([entity]);
             Owner.GaW.InvalidateVisual();
         }
     }

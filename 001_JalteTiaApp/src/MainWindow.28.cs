@@ -389,7 +389,7 @@ public partial class MainWindow : Window, ICadHost
             }
             List<IReadOnlyList<Vector3d>> list = new List<IReadOnlyList<Vector3d>>();
             list.AddRange(Enumerable.Select<AdjustLine, IReadOnlyList<Vector3d>>(adjustment.Adjuster.Lines, MainWindow.csb.gQD.a));
-            return new cpy<IReadOnlyList<Vector3d>>(list);
+            return [.. list];
         }
     }
 
@@ -463,7 +463,7 @@ public partial class MainWindow : Window, ICadHost
             list.AddRange(Enumerable.Select<GeoVertex, Vector3d>(gleba.State.Vertices, MainWindow.csb.gQD.B));
             // Covers is used instead of Contains so that a point lying exactly on the boundary
             // still counts as inside the parcel.
-            return GeometryOps.Polygon(new cpy<Vector3d>(list), null).Covers(GeometryOps.Point(Point));
+            return GeometryOps.Polygon([.. list], null).Covers(GeometryOps.Point(Point));
         }
     }
 
@@ -612,7 +612,7 @@ public partial class MainWindow : Window, ICadHost
         internal IReadOnlyList<Entity> LinePreview(Vector3d point)
         {
             // Preview lines go on the named layer if it exists, otherwise on the default layer.
-            return new cpz<JalteTia.Core.Entities.Entity>(new Line(Owner.fva.Layers[cpk.iqh.K()] ?? Owner.fva.DefaultLayer, Origin, point));
+            return [new Line(Owner.fva.Layers[cpk.iqh.K()] ?? Owner.fva.DefaultLayer, Origin, point)];
         }
     }
 
@@ -640,7 +640,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal IReadOnlyList<Entity> A(Vector3d point)
         {
-            return new cpz<JalteTia.Core.Entities.Entity>(new Line(HBW.Owner.fva.Layers[cpk.iqh.K()] ?? HBW.Owner.fva.DefaultLayer, HBu, point));
+            return [new Line(HBW.Owner.fva.Layers[cpk.iqh.K()] ?? HBW.Owner.fva.DefaultLayer, HBu, point)];
         }
 
         internal partial struct dht : System.Runtime.CompilerServices.IAsyncStateMachine

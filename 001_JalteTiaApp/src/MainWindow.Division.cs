@@ -458,7 +458,7 @@ public partial class MainWindow : Window, ICadHost
         }
         var adjuster = adjust.Adjuster;
         panel.ShowAdjustAreas(adjust.Names, adjuster.Areas,
-            new cpy<double?>(adjuster.Lines.Select(l => l.M2Ratio()?.Item1).ToList()),
+            [.. adjuster.Lines.Select(l => l.M2Ratio()?.Item1)],
             adjuster.Fail);
     }
 
