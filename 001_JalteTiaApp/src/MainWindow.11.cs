@@ -37,7 +37,7 @@ public partial class MainWindow
     {
         // Both the drawing's geo settings and a computed reference are needed. Either one alone is
         // not enough to place tiles.
-        if (fva?.Settings.Geo is not { } geo || _geoReference is not { } reference)
+        if (fva?.Settings.Geo is not { } geo || geoRef is not { } reference)
         {
             whyNot = JalteTia.Assistant.Memory.Language.Noun("MAP_NO_GEOREFERENCE");
             return null;

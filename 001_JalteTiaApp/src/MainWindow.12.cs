@@ -43,7 +43,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>Bereich der Verknüpfungen, wenn er im Dock sichtbar ist, sonst <c>null</c>.</summary>
-    internal ExternalReferencesPanel? ExternalReferencesPanel => Docking.IsVisible(cpk.iqh.at()) ? fxT : null;
+    internal ExternalReferencesPanel? ExternalReferencesPanel => Docking.IsVisible(cpk.iqh.at()) ? _reportPanel : null;
 
     /// <summary>Der Test legt hier eine Antwort für die Auswahl der Orthofoto-Datei unter.</summary>
     internal Func<Task<string?>>? PickOrthoFileOverride { get => fxU; set => fxU = value; }
@@ -77,7 +77,7 @@ public partial class MainWindow : Window, ICadHost
     public void ShowExternalReferences(bool show)
     {
         Docking.SetVisible(cpk.iqh.at(), show);
-        if (show) fxT?.Refresh();
+        if (show) _reportPanel?.Refresh();
     }
 
     /// <summary>Die ausgewählten Rasterbilder; leer, wenn die Auswahl auch andere Objekte enthält.</summary>

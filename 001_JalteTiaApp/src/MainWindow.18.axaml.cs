@@ -20,7 +20,7 @@ public partial class MainWindow
     /// even when one exists.
     /// </summary>
     internal UrbanPanel? UrbanPanel
-        => Docking.IsVisible(DockId.Urban) ? fzk : null;
+        => Docking.IsVisible(DockId.Urban) ? _urbanPanel : null;
 
     // Aplica o update pendente.
     private void ApplyPendingUpdate()
@@ -77,7 +77,7 @@ public partial class MainWindow
     {
         Docking.SetVisible(DockId.Urban, show);
         if (show)
-            fzk?.Refresh();
+            _urbanPanel?.Refresh();
     }
 
     private bool RibbonOnly(string op)

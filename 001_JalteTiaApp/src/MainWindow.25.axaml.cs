@@ -211,7 +211,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 WriteLine(Loc.Pick($"Meridiano central do Sigef definido: {value} (fuso geodésico).",
                     $"SIGEF central meridian set to {value} (geodetic zone)."));
-                _sigefPanel?.Reload();
+                fZc?.Reload();
             }
         }
     }

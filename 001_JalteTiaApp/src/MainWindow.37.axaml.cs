@@ -190,7 +190,7 @@ public partial class MainWindow : Window, ICadHost
         // otherwise the message depends on whether a geo reference is set.
         if (GeoMapMode == MapKind.None && mode != MapKind.None)
         {
-            error ??= _geoReference == null ? cpk.iqh.cje() : cpk.iqh.cjE();
+            error ??= geoRef == null ? cpk.iqh.cje() : cpk.iqh.cjE();
         }
         else if (mode != MapKind.None && counts.Item2 < counts.Item1 && error == null)
         {

@@ -96,7 +96,7 @@ public partial class MainWindow
 
         IImagerySource? source = ResolveImagerySource(MapKind.Satellite, out string? error);
         // Copied to a local so the null check and the later use see the same georeference.
-        var georeference = _georeference;
+        var georeference = geoRef;
         if (source is null || georeference is null)
         {
             WriteLine(UiText.TraceNoImagery() + (error ?? UiText.TraceNoImageryReason())

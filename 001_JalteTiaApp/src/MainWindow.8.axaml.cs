@@ -30,7 +30,7 @@ public partial class MainWindow : Window, ICadHost
         LayoutVisit carriedOver;
         // A sheet already recorded in layoutVisits has been seen before, so it is neither given a
         // page nor a viewport again.
-        if (layoutVisits.TryGetValue(layout, out carriedOver))
+        if (_layoutVisits.TryGetValue(layout, out carriedOver))
         {
             return;
         }

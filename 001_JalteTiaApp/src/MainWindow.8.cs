@@ -450,7 +450,7 @@ public partial class MainWindow
     private void ScheduleGeoPanelRefresh()
     {
         var geoOpen = _geoPanel is { IsDrawing: false } && (_dockManager?.IsVisible(Lang.Cad.DockGeoTitle) ?? false);
-        var tableOpen = sigefTablePanel is { IsEditing: false } && (_dockManager?.IsVisible(Lang.Cad.DockSigefTableTitle) ?? false);
+        var tableOpen = fZc is { IsEditing: false } && (_dockManager?.IsVisible(Lang.Cad.DockSigefTableTitle) ?? false);
         // The queued flag keeps a single pending refresh however often this is called. Nothing is
         // queued while both panels are hidden or being edited.
         if (geoPanelRefreshQueued || !geoOpen && !tableOpen) return;
@@ -520,7 +520,7 @@ public partial class MainWindow
             : string.Empty));
         _geoPanel?.Reload();
         glebasPanel?.Reload();
-        sigefTablePanel?.Reload();
+        fZc?.Reload();
     }
 
     private void HookGeoEvents()

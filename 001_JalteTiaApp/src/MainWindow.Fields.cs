@@ -402,4 +402,5 @@ public partial class MainWindow
     Func<string?> fvw;
     int fwa;
     (int handle, JalteTia.Core.Geometry.Vector3d point) fwb;
+    System.Runtime.CompilerServices.ConditionalWeakTable<Layout, LayoutVisit> _layoutVisits = new();
 }

@@ -68,7 +68,7 @@ public partial class MainWindow
     /// <summary>Runs the division session, reporting any failure other than a cancellation.</summary>
     private async Task RunDivisionAsync()
     {
-        if (fDivisionSession is not { } division) return;
+        if (fWX is not { } division) return;
         try
         {
             await division.RunAsync(OnDivisionApplied);

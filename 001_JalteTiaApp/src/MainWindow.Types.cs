@@ -24,3 +24,11 @@ internal static class LayoutNames
     public const string Model = JalteTia.Core.Model.Layout.ModelName;
     public const string Layout1 = nameof(Layout1);
 }
+
+/// <summary>What a layout was left at: the paper view, and whether a viewport was active (model space
+/// through it) — so coming back restores it instead of fitting the sheet again.</summary>
+internal sealed class LayoutVisit
+{
+    public (double X, double Y, double Scale)? PaperView { get; set; }
+    public bool InModelSpace { get; set; }
+}
