@@ -85,8 +85,8 @@ public partial class MainWindow
             menu.Items.Add(item);
         }
         menu.Items.Add(new Separator());
-        menu.Items.Add(CommandMenuItem(UiText.UnitsCommandHeader, UiText.UnitsCommand, null, null));
-        menu.Items.Add(CommandMenuItem(UiText.UnitsDialogHeader, UiText.UnitsDialogCommand, null, null));
+        menu.Items.Add(MenuItem(UiText.UnitsCommandHeader, UiText.UnitsCommand, null, null));
+        menu.Items.Add(MenuItem(UiText.UnitsDialogHeader, UiText.UnitsDialogCommand, null, null));
         return menu;
     }
 
@@ -147,7 +147,7 @@ public partial class MainWindow
             if (hidden != null && hidden.Count > 0)
             {
                 RunCommand(UiText.UnisolateCommand);
-                RefreshStatusBar();
+                RefreshStatusBarToggles();
                 return;
             }
         }
@@ -155,8 +155,8 @@ public partial class MainWindow
         // click that opens this menu.
         IsolateButton.IsChecked = false;
         var menu = new ContextMenu { Name = UiText.IsolateMenuName };
-        menu.Items.Add(CommandMenuItem(UiText.IsolateHeader, UiText.IsolateCommand, null, UiText.IsolateIcon));
-        menu.Items.Add(CommandMenuItem(UiText.HideHeader, UiText.HideCommand, null, UiText.HideIcon));
+        menu.Items.Add(MenuItem(UiText.IsolateHeader, UiText.IsolateCommand, null, UiText.IsolateIcon));
+        menu.Items.Add(MenuItem(UiText.HideHeader, UiText.HideCommand, null, UiText.HideIcon));
         menu.Open(IsolateButton);
     }
 
@@ -264,12 +264,12 @@ public partial class MainWindow
         _activeDrawing = tab;
         GaW.ModelTwist = tab.Document.Settings.GridSnap.ViewTwist;
         GaW.SwapDisplayList(list, view);
-        BindDocument(tab.Document);
-        UpdateTitle(tab);
+        AttachDocument(tab.Document);
+        UpdateTitle();
         ShowStartPage(false);
         RebuildDrawingTabs();
-        RefreshStatusBar();
-        RefreshPanels();
+        RefreshStatusBarToggles();
+        ReloadVisiblePanels();
     }
 
     private void ParkActiveDrawing()
@@ -284,7 +284,7 @@ public partial class MainWindow
         // Swapping in null hands the live display list to the tab. It stays owned there until
         // ActivateDrawing takes it back or DisposeParkedLists releases it.
         tab.ParkedList = GaW.SwapDisplayList(null, null);
-        UnbindDocument();
+        DetachDocument();
         _activeDrawing = null;
     }
 
@@ -300,7 +300,7 @@ public partial class MainWindow
     public void ShowStartPage(bool visible)
     {
         if (visible)
-            RefreshStartPage();
+            RefreshRecentFiles();
         // The start page is forced visible while no drawing is active, even when hiding is
         // requested. Otherwise the window would show an empty viewport.
         StartPage.IsVisible = visible || _activeDrawing == null;
@@ -397,7 +397,7 @@ public partial class MainWindow
         if (active)
             border.Classes.Add(UiText.ActiveTabClass);
         ToolTip.SetTip(border, tab?.Document.FilePath ?? label);
-        border.PointerPressed += (_, e) => OnDrawingTabPressed(border, tab, e);
+        border.PointerPressed += new DrawingTabClosure { Host = this, Tab = tab, Header = border }.OnHeaderPointerPressed;
         return border;
     }
 
@@ -455,7 +455,7 @@ public partial class MainWindow
         {
             AppLog.Warn(UiText.RecentFilesSaveFailed + fVw.WritablePath + UiText.LogSeparator + ex.Message);
         }
-        Defer(RefreshStartPage);
+        Defer(RefreshRecentFiles);
     }
 
     /// <summary>
