@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using JalteTia.Assistant.Mcp;
+using JalteTia.Assistant.Mcp.Tools;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Editor.Lots;
+using Localization;
+using NetTopologySuite.Geometries;
+using Schemas;
+using Geometry = NetTopologySuite.Geometries.Geometry;
+using Polygon = NetTopologySuite.Geometries.Polygon;
+using Polyline = JalteTia.Core.Entities.Polyline;
+
+namespace Subdivision2;
+
+internal static partial class PolylineTools
+{
+    /// <summary>Longest green strip, as a share of the plaza axis length.</summary>
+    private const double MaxSegmentRatio = 0.5;
+
+    /// <summary>Copies the listed keys that the source holds (deep clones); a null source gives an empty object.</summary>
+    private static JsonObject CopyKeys(JsonObject? source, IEnumerable<string> keys)
+    {
+        var copy = new JsonObject();
+        if (source is null)
+            return copy;
+        foreach (string key in keys)
+        {
+            if (source.TryGetPropertyValue(key, out JsonNode? value))
+                copy[key] = value?.DeepClone();
+        }
+        return copy;
+    }
+
+    /// <summary>Runs another tool by name on the same document with the given arguments and
+    /// returns its JSON result; a failed tool throws <see cref="ToolFailureException"/>.</summary>
+    private static async Task<JsonObject> ApplyStyleAsync(ToolContext context, Func<string, ToolDefinition> toolLookup, string toolName, JsonObject args)
+    {
+        ToolDefinition tool = toolLookup(toolName);
+        ToolOutcome outcome = await tool.Run(new ToolContext(context.Host, context.Document, new ToolArgs(args), context.Limits, context.Deadline, context.UndoName)).ConfigureAwait(true);
+        if (outcome.IsError)
+            throw new ToolFailureException(toolName, outcome.Text);
+        return JsonNode.Parse(outcome.Text) as JsonObject ?? new JsonObject();
+    }
+
+    /// <summary>A failed sub-tool ends the run as a warning: the work done so far stays.</summary>
+    private static ToolOutcome BuildWarningOutcome(ToolFailureException ex)
+        => ToolOutcome.Warning(ex.Message, ex.Tool + ": " + ex.Message);
+
+    /// <summary>The small lambdas the tool methods pass to LINQ.</summary>
+    private sealed class DelegateCache2
+    {
+        public static readonly DelegateCache2 Instance = new();
+
+        internal Geometry PolylineToGeometry(Polyline polyline) => PolylineToPolygon(polyline);
+
+        internal Polygon PolylineToPolygon(Polyline polyline) => BlockSubdivisionTool.BuildValidPolygon(BlockSubdivisionTool.ReadClosedVertices(polyline));
+
+        /// <summary>A parcel grown by 1 mm, so points on its edge count as inside.</summary>
+        internal Geometry BufferedPolyline(Polyline polyline) => PolylineToPolygon(polyline).Buffer(0.001);
+
+        internal Geometry BufferEntity(Entity entity) => BlockSubdivisionTool.BuildValidPolygon(BlockSubdivisionTool.ReadClosedVertices(entity)).Buffer(0.001);
+
+        internal PolylineVertex ToVertexOne(Vector3d point) => new(point);
+
+        internal Vector3d ToPlanarVector(Coordinate c) => new(c.X, c.Y, 0);
+
+        internal string GetDefaultName(ToolArgs args) => StringTable.alP();
+
+        internal int GetLotCount(LoteamentoOption option) => option.Lots;
+
+        internal bool IsOnLotLayer(Entity entity) => string.Equals(entity.Layer?.Name, StringTable.GetString14724(), StringComparison.OrdinalIgnoreCase);
+
+        internal bool IsOnLotLayerCheck(Entity entity) => IsOnLotLayer(entity);
+
+        internal bool IsNotOnLotLayer(Entity entity) => !IsOnLotLayer(entity);
+
+        /// <summary>The block (quadra) name of a labelled lot.</summary>
+        internal string CreateRecord((Polyline, LotRecord) lot) => lot.Item2.Quadra ?? string.Empty;
+
+        internal JsonNode GetLotHandleJson((Polyline, LotRecord) lot) => JsonExtensions.ToInvariantString(lot.Item1.Handle);
+
+        internal bool IsLongerThanEpsilon(LineString line) => line.Length > 1e-06;
+    }
+}
