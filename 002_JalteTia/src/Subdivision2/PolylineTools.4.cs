@@ -371,7 +371,7 @@ internal static partial class PolylineTools
             };
             double? colorIndex = args.OptionalDouble(StringTable.StringAt3942());
             // The index is clamped to 0 to 255 here. ChooseColor still maps 0 to 51.
-            style.ColorIndex = (int)Math.Clamp(colorIndex ?? baseStyle.ColorIndex, 0d, 255d);
+            style = style with { ColorIndex = (int)Math.Clamp(colorIndex ?? baseStyle.ColorIndex, 0d, 255d) };
 
             ReurbLabelStyle look = style.Look;
             if (look != null)

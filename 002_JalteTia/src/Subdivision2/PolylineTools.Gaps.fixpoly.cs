@@ -21,6 +21,10 @@ internal static partial class PolylineTools
     /// <summary>Longest green strip, as a share of the plaza axis length.</summary>
     private const double MaxSegmentRatio = 0.5;
 
+    /// <summary>Size of the option preview images, as the other tool screenshots.</summary>
+    private const int PlanWidth = 560;
+    private const int PlanHeight = 420;
+
     /// <summary>Copies the listed keys that the source holds (deep clones); a null source gives an empty object.</summary>
     private static JsonObject CopyKeys(JsonObject? source, IEnumerable<string> keys)
     {

@@ -60,7 +60,7 @@ internal static partial class PolylineTools
         Geometry open = lots.Count > 0 ? GeometryOps.Overlay(site, GeometryOps.Union(lots), SpatialFunction.Difference) : site;
         Vector3d referencePoint = new(open.Centroid.X, open.Centroid.Y, 0.0);
         // ToDictionary throws if two entities share a handle value.
-        Dictionary<ulong, Entity> entitiesByHandle = document.CurrentSpace.Entities.ToDictionary(entity => entity.Handle.Value);
+        Dictionary<ulong, Entity> entitiesByHandle = document.CurrentSpace.Entities.ToDictionary(entity => entity.Handle);
         JsonArray axes = plan[StringTable.AxesKey()] as JsonArray ?? new JsonArray();
         (JsonObject Entry, Entity Entity) current = (from entry in axes.OfType<JsonObject>()
                                                      where entry[StringTable.HandleKey()] is JsonNode node && entitiesByHandle.ContainsKey(ToolArgs.ParseHandle(node.ToString()))
@@ -173,7 +173,7 @@ internal static partial class PolylineTools
         foreach (LineString segment in segments)
         {
             Polyline polyline = new(axisLayer, PolylineKind.Lightweight);
-            polyline.Vertices.AddRange(segment.Coordinates.Select(c => new PolylineVertex(c.X, c.Y)));
+            polyline.Vertices.AddRange(segment.Coordinates.Select(c => new PolylineVertex(new Vector3d(c.X, c.Y, 0.0))));
             transaction.Add(polyline, null);
             CadToolSet.ApplyLineType(context, transaction, polyline, axisWidth, null);
             axisLines.Add(polyline);
@@ -189,14 +189,14 @@ internal static partial class PolylineTools
             Vector3d offset = new(-axis.Y, axis.X, 0.0);
             Polyline labelPath = new(axisLayer, PolylineKind.Lightweight);
             labelPath.Vertices.AddRange(longest.Coordinates.Select(coordinate =>
-                new PolylineVertex(coordinate.X + offset.X * lateralOffset, coordinate.Y + offset.Y * lateralOffset)));
+                new PolylineVertex(new Vector3d(coordinate.X + offset.X * lateralOffset, coordinate.Y + offset.Y * lateralOffset, 0.0))));
             // Streets are buffered by half the street width so the label avoids their whole
             // carriageway, not just their centrelines.
             List<Geometry> obstacles = [.. streets.Select(geometry => geometry.Buffer(settings.StreetWidth / 2.0))];
             if (reserved != null)
                 obstacles.Add(reserved);
 
-            CadToolSet.CreateTextAlongSegment(context, transaction, session, PlanarCurve.From(labelPath), label.Trim(), axisWidth, null, StringTable.AxisLabelLayer(), obstacles);
+            CadToolSet.CreateTextAlongSegment(context, transaction, session, PlanarCurve.From(labelPath), label.Trim(), axisWidth, true, null, StringTable.AxisLabelLayer());
         }
 
         transaction.Commit();
@@ -283,7 +283,7 @@ internal static partial class PolylineTools
             if (regions != null && regions.Count >= 1 && regions[0] is PlanarRegion first)
             {
                 Polyline replacement = new(original.Layer, PolylineKind.Lightweight) { IsClosed = true };
-                replacement.Vertices.AddRange(first.Shell.Select(vertex => new PolylineVertex(vertex.X, vertex.Y)));
+                replacement.Vertices.AddRange(first.Shell.Select(vertex => new PolylineVertex(new Vector3d(vertex.X, vertex.Y, 0.0))));
                 transaction.Add(replacement, null);
                 transaction.Erase(original, null);
             }
