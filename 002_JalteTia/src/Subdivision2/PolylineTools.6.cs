@@ -13,7 +13,7 @@ namespace Subdivision2
 {
     internal static partial class PolylineTools
     {
-        public static async Task<LoteamentoOption> BuildOptionAsync(ToolContext context, Func<string, JsonObject, Task<JsonObject>> definitionFactory,
+        public static async Task<LoteamentoOption> BuildOptionAsync(ToolContext context, Func<string, ToolDefinition> definitionFactory,
             string toolName, string title, JsonObject arguments)
         {
             PresetPolygonCollector collector = new PresetPolygonCollector();
@@ -123,7 +123,7 @@ namespace Subdivision2
             LotLayout layout = new LotLayout(collector.Site, sitePolygons, collector.ExcludedPolygons, presetPolygons, (IReadOnlyList<NetTopologySuite.Geometries.Geometry>)BlockSubdivisionTool.GetGeometries(collector.Document), lotParameters);
             List<Polyline> seedPolylines = Enumerable.ToList<Polyline>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "islandSeeds"));
             List<(string, IReadOnlyList<Vector3d>)> presetShapes = Enumerable.ToList(Enumerable.SelectMany<KeyValuePair<string, string>, (string, IReadOnlyList<Vector3d>)>(BlockSubdivisionTool.LayerNames, collector.VerticesForPreset));
-            List<IReadOnlyList<Vector3d>> namedVertices = Enumerable.ToList(Enumerable.Select<(string, NetTopologySuite.Geometries.Geometry), IReadOnlyList<Vector3d>>(BlockSubdivisionTool.GetNamedGeometries(collector.Document), DelegateCache2.GeometryVerticesSelector ?? (DelegateCache2.GeometryVerticesSelector = new Func<(string, NetTopologySuite.Geometries.Geometry), IReadOnlyList<Vector3d>>(DelegateCache2.Instance.CreateRecord))));
+            List<IReadOnlyList<Vector3d>> namedVertices = Enumerable.ToList(Enumerable.Select<(string, NetTopologySuite.Geometries.Geometry), IReadOnlyList<Vector3d>>(BlockSubdivisionTool.GetNamedGeometries(collector.Document), g => (IReadOnlyList<Vector3d>)g.Item2.Coordinates.Select(c => new Vector3d(c.X, c.Y, 0.0)).ToList()));
             JsonObject report = BlockSubdivisionTool.BuildReport(collector.Document, parcel);
             // Floor of 1E-09 keeps the percentage divisions below finite when the parcel polygon
             // has zero area; such a parcel yields very large percentages rather than a division by
@@ -131,17 +131,17 @@ namespace Subdivision2
             double siteArea = Math.Max(1E-09, ((NetTopologySuite.Geometries.Geometry)collector.Site).Area);
             // Summed with the same measure used for curbs; the result is reported as a percentage
             // of site area and as an average per seed, which is zero when there are no seeds.
-            double seedArea = Enumerable.Sum<Polyline>(seedPolylines, DelegateCache.PolylineLength ?? (DelegateCache.PolylineLength = new Func<Polyline, double>(BlockSubdivisionTool.GetEntityMeasure)));
-            double curbArea = Enumerable.Sum<Polyline>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "curbs"), DelegateCache.PolylineLength ?? (DelegateCache.PolylineLength = new Func<Polyline, double>(BlockSubdivisionTool.GetEntityMeasure)));
+            double seedArea = Enumerable.Sum<Polyline>(seedPolylines, BlockSubdivisionTool.GetEntityMeasure);
+            double curbArea = Enumerable.Sum<Polyline>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "curbs"), BlockSubdivisionTool.GetEntityMeasure);
             // Preset shapes are unioned before taking the area so overlapping shapes are not
             // counted twice.
-            double presetArea = presetShapes.Count > 0 ? GeometryOps.Union(Enumerable.Select<(string, IReadOnlyList<Vector3d>), NetTopologySuite.Geometries.Geometry>(presetShapes, DelegateCache2.VerticesGeometryFactory ?? (DelegateCache2.VerticesGeometryFactory = new Func<(string, IReadOnlyList<Vector3d>), NetTopologySuite.Geometries.Geometry>(DelegateCache2.Instance.BuildPolygon)))).Area : 0.0;
+            double presetArea = presetShapes.Count > 0 ? GeometryOps.Union(Enumerable.Select<(string, IReadOnlyList<Vector3d>), NetTopologySuite.Geometries.Geometry>(presetShapes, s => (NetTopologySuite.Geometries.Geometry)BlockSubdivisionTool.BuildValidPolygon(s.Item2))).Area : 0.0;
             List<Vector3d> outline = GetEntityVertices(parcel);
             List<IReadOnlyList<Vector3d>> curbLists = new List<IReadOnlyList<Vector3d>>();
-            curbLists.AddRange(Enumerable.Select<Polyline, IReadOnlyList<Vector3d>>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "curbs"), DelegateCache2.PolylineVerticesSelector ?? (DelegateCache2.PolylineVerticesSelector = new Func<Polyline, IReadOnlyList<Vector3d>>(DelegateCache2.Instance.GetPolylineVertices))));
+            curbLists.AddRange(Enumerable.Select<Polyline, IReadOnlyList<Vector3d>>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "curbs"), p => (IReadOnlyList<Vector3d>)BlockSubdivisionTool.ReadClosedVertices(p)));
             ReadOnlyListView<IReadOnlyList<Vector3d>> curbView = new ReadOnlyListView<IReadOnlyList<Vector3d>>(curbLists);
             List<IReadOnlyList<Vector3d>> seedLists = new List<IReadOnlyList<Vector3d>>();
-            seedLists.AddRange(Enumerable.Select<Polyline, IReadOnlyList<Vector3d>>(seedPolylines, DelegateCache2.PolylineVertexList ?? (DelegateCache2.PolylineVertexList = new Func<Polyline, IReadOnlyList<Vector3d>>(DelegateCache2.Instance.GetPolylinePoints))));
+            seedLists.AddRange(Enumerable.Select<Polyline, IReadOnlyList<Vector3d>>(seedPolylines, p => (IReadOnlyList<Vector3d>)BlockSubdivisionTool.ReadClosedVertices(p)));
             // The traced sidewalks replace whatever curb list the constructor set from curbView.
             LoteamentoOptionShape shape = new LoteamentoOptionShape(outline, namedVertices, curbView, new ReadOnlyListView<IReadOnlyList<Vector3d>>(seedLists), presetShapes, lotParameters.StreetWidth)
             {
@@ -150,15 +150,15 @@ namespace Subdivision2
             // Islands are read after the shape is built and assigned through the property rather
             // than the constructor.
             List<IReadOnlyList<Vector3d>> islandLists = new List<IReadOnlyList<Vector3d>>();
-            islandLists.AddRange(Enumerable.Select<Polyline, IReadOnlyList<Vector3d>>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "islandAreas"), DelegateCache2.PolylineVertexSource ?? (DelegateCache2.PolylineVertexSource = new Func<Polyline, IReadOnlyList<Vector3d>>(DelegateCache2.Instance.GetPolylineRing))));
-            shape.Islands = new ReadOnlyListView<IReadOnlyList<Vector3d>>(islandLists);
+            islandLists.AddRange(Enumerable.Select<Polyline, IReadOnlyList<Vector3d>>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "islandAreas"), p => (IReadOnlyList<Vector3d>)BlockSubdivisionTool.ReadClosedVertices(p)));
+            shape = shape with { Islands = new ReadOnlyListView<IReadOnlyList<Vector3d>>(islandLists) };
             // The free-area percentage is clamped at zero when curb and preset measures together
             // exceed the site area; for example a site of 1000 with curbs 300 and presets 500
             // gives 20.
             return new LoteamentoOption(toolName, title, arguments, shape, seedPolylines.Count, Enumerable.Count<Polyline>(BlockSubdivisionTool.PolylinesOnLayer(collector.Document, "curbs")), 100.0 * seedArea / siteArea, ReadNumber(report["minCorruptorRadius"]), ReadNumber(report["maxCorruptorRadius"]), 100.0 * Math.Max(0.0, siteArea - curbArea - presetArea) / siteArea, seedPolylines.Count > 0 ? seedArea / seedPolylines.Count : 0.0, 0.0)
             {
                 CommercialLots = commercialLots,
-                LeftoverPct = 100.0 * Enumerable.Sum<(string, IReadOnlyList<Vector3d>)>(Enumerable.Where<(string, IReadOnlyList<Vector3d>)>(presetShapes, DelegateCache2.VertexLabelFilter ?? (DelegateCache2.VertexLabelFilter = new Func<(string, IReadOnlyList<Vector3d>), bool>(DelegateCache2.Instance.CreateRecord))), DelegateCache2.VertexLabelAreaSelector ?? (DelegateCache2.VertexLabelAreaSelector = new Func<(string, IReadOnlyList<Vector3d>), double>(DelegateCache2.Instance.GetLotHandleJson))) / siteArea,
+                LeftoverPct = 100.0 * Enumerable.Sum<(string, IReadOnlyList<Vector3d>)>(Enumerable.Where<(string, IReadOnlyList<Vector3d>)>(presetShapes, s => s.Item2.Count >= 3), s => BlockSubdivisionTool.BuildValidPolygon(s.Item2).Area) / siteArea,
                 Seed = layout
             };
         }
