@@ -246,221 +246,54 @@ internal static partial class PolylineTools
 		}
 	}
 
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-	private struct LotCountBuilder : System.Runtime.CompilerServices.IAsyncStateMachine
+	/// <summary>
+	/// Labels lot outlines on one layer whose center falls inside the boundary and that are not
+	/// excluded. Outlines outside every region are labeled first with the chunk settings alone;
+	/// outlines touching a region are labeled next with frontage settings. The result counts
+	/// only the second group.
+	/// </summary>
+	private static async System.Threading.Tasks.Task<int> CountLotsAsync(JalteTia.Assistant.Mcp.ToolContext context, System.Func<string, JalteTia.Assistant.Mcp.ToolDefinition> toolLookup, NetTopologySuite.Geometries.Polygon boundary, System.Text.Json.Nodes.JsonObject argsJson, System.Text.Json.Nodes.JsonObject chunkJson, System.Collections.Generic.HashSet<JalteTia.Core.Entities.Entity> entities)
 	{
-		public int state;
-		public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<int> builder;
-		public NetTopologySuite.Geometries.Polygon boundary;
-		public System.Collections.Generic.HashSet<JalteTia.Core.Entities.Entity> entities;
-		public JalteTia.Assistant.Mcp.ToolContext context;
-		public System.Text.Json.Nodes.JsonObject argsJson;
-		public System.Text.Json.Nodes.JsonObject chunkJson;
-		public System.Func<string, JalteTia.Assistant.Mcp.ToolDefinition> toolLookup;
-
-		private System.Collections.Generic.List<JalteTia.Core.Entities.Polyline> selectedPolylines;
-
-		private int written;
-
-		private System.Collections.Generic.IEnumerator<JalteTia.Core.Entities.Polyline[]> chunkEnumerator;
-
-		private System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject>.ConfiguredTaskAwaiter chunkAwaiter;
-
-		/// <summary>
-		/// Labels lot outlines on one layer whose center falls inside the boundary and that are not
-		/// excluded. Outlines outside every region are labeled first with the chunk settings alone;
-		/// outlines touching a region are labeled next with frontage settings. The result counts
-		/// only the second group.
-		/// </summary>
-		void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
+		OutlineContainmentFilter filter = new OutlineContainmentFilter();
+		filter.Outline = boundary;
+		filter.ExcludedEntities = entities;
+		JalteTia.Core.Model.Document document = context.Document;
+		System.Collections.Generic.List<JalteTia.Core.Entities.Polyline> list = BlockSubdivisionTool.PolylinesOnLayer(document, Localization.StringTable.GetString1357()).Where(filter.CenterInOutline).Where(filter.IsNotExcluded).ToList();
+		// No candidate outlines means nothing is labeled and the result is zero.
+		if (list.Count == 0)
+			return 0;
+		// A missing or non-array regions value acts as an empty list, so every candidate falls
+		// into the unmarked group.
+		System.Text.Json.Nodes.JsonArray regions = argsJson?[Localization.StringTable.GetString12214()] as System.Text.Json.Nodes.JsonArray ?? new System.Text.Json.Nodes.JsonArray();
+		// Rings with fewer than three vertices are dropped before they are made into buffered
+		// polygons.
+		filter.Regions = regions.Select(ParseRing)
+			.Where(ring => ring.Count >= 3)
+			.Select(ring => (NetTopologySuite.Geometries.Geometry)BlockSubdivisionTool.BuildValidPolygon(ring).Buffer(0.001))
+			.ToList();
+		System.Collections.Generic.List<JalteTia.Core.Entities.Polyline> selectedPolylines = list.Where(filter.OverlapsRegion).ToList();
+		// Unmarked outlines are sent in chunks of MinFrontage items per style call.
+		foreach (JalteTia.Core.Entities.Polyline[] current in list.Except(selectedPolylines).Chunk(MinFrontage))
 		{
-			int num = state;
-			int result = 0;
-			try
-			{
-				bool done = false;
-				bool firstLoop = num == 0;
-				bool secondLoop = num == 1;
-				if (num != 0 && num != 1)
-				{
-					OutlineContainmentFilter filter = new OutlineContainmentFilter();
-					filter.Outline = boundary;
-					filter.ExcludedEntities = entities;
-					JalteTia.Core.Model.Document document = context.Document;
-					System.Collections.Generic.List<JalteTia.Core.Entities.Polyline> list = BlockSubdivisionTool.PolylinesOnLayer(document, Localization.StringTable.GetString1357()).Where(filter.CenterInOutline).Where(filter.IsNotExcluded).ToList();
-					// No candidate outlines means nothing is labeled and the result is zero.
-					if (list.Count == 0)
-					{
-						result = 0;
-						done = true;
-					}
-					else
-					{
-						System.Text.Json.Nodes.JsonArray regions = argsJson?[Localization.StringTable.GetString12214()] as System.Text.Json.Nodes.JsonArray;
-						// A missing or non-array regions value acts as an empty list, so every
-						// candidate falls into the unmarked group.
-						if (regions == null)
-						{
-							regions = new System.Text.Json.Nodes.JsonArray(default(System.Text.Json.Nodes.JsonNodeOptions?));
-						}
-						// Rings with fewer than three vertices are dropped before they are made
-						// into buffered polygons.
-						filter.Regions = ((System.Collections.Generic.IEnumerable<System.Text.Json.Nodes.JsonNode>)regions).Select(DelegateCache.VerticesOf ?? (DelegateCache.VerticesOf = new System.Func<System.Text.Json.Nodes.JsonNode, System.Collections.Generic.List<JalteTia.Core.Geometry.Vector3d>>(ParseRing)))
-							.Where(DelegateCache2.VertexListFilter ?? (DelegateCache2.VertexListFilter = new System.Func<System.Collections.Generic.List<JalteTia.Core.Geometry.Vector3d>, bool>(DelegateCache2.Instance.HasAtLeastThree)))
-							.Select(DelegateCache2.VertexListGeometryFactory ?? (DelegateCache2.VertexListGeometryFactory = new System.Func<System.Collections.Generic.List<JalteTia.Core.Geometry.Vector3d>, NetTopologySuite.Geometries.Geometry>(DelegateCache2.Instance.BufferedPolygon)))
-							.ToList();
-						selectedPolylines = list.Where(filter.OverlapsRegion).ToList();
-						System.Collections.Generic.List<JalteTia.Core.Entities.Polyline> list2 = list.Except(selectedPolylines).ToList();
-						if (list2.Count > 0)
-						{
-							// Unmarked outlines are sent in chunks of MinFrontage items per style
-							// call.
-							chunkEnumerator = list2.Chunk(MinFrontage).GetEnumerator();
-							firstLoop = true;
-						}
-					}
-				}
-				if (firstLoop)
-				{
-					try
-					{
-						bool resuming = num == 0;
-						// After a resume, the first pass completes the pending await instead of
-						// advancing the enumerator, so no chunk is skipped.
-						while (resuming || chunkEnumerator.MoveNext())
-						{
-							System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject>.ConfiguredTaskAwaiter awaiter;
-							if (!resuming)
-							{
-								JalteTia.Core.Entities.Polyline[] current = chunkEnumerator.Current;
-								System.Text.Json.Nodes.JsonObject jsonObject = CopyKeys(chunkJson, labelFieldNames);
-								jsonObject[Localization.StringTable.GetString244()] = new System.Text.Json.Nodes.JsonArray(current.Select(DelegateCache2.PolylineJsonNodeFactory ?? (DelegateCache2.PolylineJsonNodeFactory = new System.Func<JalteTia.Core.Entities.Polyline, System.Text.Json.Nodes.JsonNode>(DelegateCache2.Instance.GetHandleJson))).ToArray());
-								awaiter = ApplyStyleAsync(context, toolLookup, Localization.StringTable.GetString480(), jsonObject).ConfigureAwait(continueOnCapturedContext: true).GetAwaiter();
-								if (!awaiter.IsCompleted)
-								{
-									num = 0;
-									state = 0;
-									chunkAwaiter = awaiter;
-									builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
-									return;
-								}
-							}
-							else
-							{
-								awaiter = chunkAwaiter;
-								chunkAwaiter = default(System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject>.ConfiguredTaskAwaiter);
-								num = -1;
-								state = -1;
-								resuming = false;
-							}
-							awaiter.GetResult();
-						}
-					}
-					finally
-					{
-						// The enumerator is disposed only when the loop ends or throws, not when
-						// the method suspends mid-loop.
-						if (num < 0 && chunkEnumerator != null)
-						{
-							chunkEnumerator.Dispose();
-						}
-					}
-					chunkEnumerator = null;
-				}
-				if (!done && !secondLoop)
-				{
-					if (selectedPolylines.Count == 0)
-					{
-						result = 0;
-						done = true;
-					}
-					else
-					{
-						written = 0;
-						chunkEnumerator = selectedPolylines.Chunk(MinFrontage).GetEnumerator();
-						secondLoop = true;
-					}
-				}
-				if (secondLoop)
-				{
-					try
-					{
-						bool resuming = num == 1;
-						while (resuming || chunkEnumerator.MoveNext())
-						{
-							System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject>.ConfiguredTaskAwaiter awaiter2;
-							if (!resuming)
-							{
-								JalteTia.Core.Entities.Polyline[] current2 = chunkEnumerator.Current;
-								System.Text.Json.Nodes.JsonObject jsonObject2 = CopyKeys(chunkJson, labelFieldNames);
-								jsonObject2[Localization.StringTable.GetString2262()] = Localization.StringTable.GetString4172();
-								double num6 = ReadNumber(argsJson[Localization.StringTable.GetString2099()]);
-								// A missing, zero or negative frontage value falls back to 15.
-								jsonObject2[Localization.StringTable.GetString2099()] = num6 > 0.0 ? num6 : 15.0;
-								jsonObject2[Localization.StringTable.GetString244()] = new System.Text.Json.Nodes.JsonArray(current2.Select(DelegateCache2.PolylineJsonNodeSource ?? (DelegateCache2.PolylineJsonNodeSource = new System.Func<JalteTia.Core.Entities.Polyline, System.Text.Json.Nodes.JsonNode>(DelegateCache2.Instance.GetHandleJsonCopy))).ToArray());
-								awaiter2 = ApplyStyleAsync(context, toolLookup, Localization.StringTable.GetString480(), jsonObject2).ConfigureAwait(continueOnCapturedContext: true).GetAwaiter();
-								if (!awaiter2.IsCompleted)
-								{
-									num = 1;
-									state = 1;
-									chunkAwaiter = awaiter2;
-									builder.AwaitUnsafeOnCompleted(ref awaiter2, ref this);
-									return;
-								}
-							}
-							else
-							{
-								awaiter2 = chunkAwaiter;
-								chunkAwaiter = default(System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject>.ConfiguredTaskAwaiter);
-								num = -1;
-								state = -1;
-								resuming = false;
-							}
-							System.Text.Json.Nodes.JsonObject jsonObject = awaiter2.GetResult();
-							int num10;
-							// A response without a handle array counts as zero labeled outlines
-							// for that chunk.
-							if (!(jsonObject[Localization.StringTable.GetString244()] is System.Text.Json.Nodes.JsonArray jsonArray))
-							{
-								num10 = 0;
-							}
-							else
-							{
-								num10 = jsonArray.Count;
-							}
-							// The total is the sum of handle counts returned per chunk, e.g.
-							// chunks returning 5 and 3 handles give 8.
-							written = written + num10;
-						}
-					}
-					finally
-					{
-						if (num < 0 && chunkEnumerator != null)
-						{
-							chunkEnumerator.Dispose();
-						}
-					}
-					chunkEnumerator = null;
-					result = written;
-				}
-			}
-			catch (System.Exception exception)
-			{
-				state = -2;
-				selectedPolylines = null;
-				builder.SetException(exception);
-				return;
-			}
-			state = -2;
-			selectedPolylines = null;
-			builder.SetResult(result);
+			System.Text.Json.Nodes.JsonObject jsonObject = CopyKeys(chunkJson, labelFieldNames);
+			jsonObject[Localization.StringTable.GetString244()] = new System.Text.Json.Nodes.JsonArray(current.Select(p => (System.Text.Json.Nodes.JsonNode)Schemas.JsonExtensions.ToInvariantString(p.Handle)).ToArray());
+			await ApplyStyleAsync(context, toolLookup, Localization.StringTable.GetString480(), jsonObject).ConfigureAwait(true);
 		}
-
-		[System.Diagnostics.DebuggerHidden]
-		void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
+		int written = 0;
+		foreach (JalteTia.Core.Entities.Polyline[] current2 in selectedPolylines.Chunk(MinFrontage))
 		{
-			builder.SetStateMachine(stateMachine);
+			System.Text.Json.Nodes.JsonObject jsonObject2 = CopyKeys(chunkJson, labelFieldNames);
+			jsonObject2[Localization.StringTable.GetString2262()] = Localization.StringTable.GetString4172();
+			double num6 = ReadNumber(argsJson[Localization.StringTable.GetString2099()]);
+			// A missing, zero or negative frontage value falls back to 15.
+			jsonObject2[Localization.StringTable.GetString2099()] = num6 > 0.0 ? num6 : 15.0;
+			jsonObject2[Localization.StringTable.GetString244()] = new System.Text.Json.Nodes.JsonArray(current2.Select(p => (System.Text.Json.Nodes.JsonNode)Schemas.JsonExtensions.ToInvariantString(p.Handle)).ToArray());
+			System.Text.Json.Nodes.JsonObject jsonObject = await ApplyStyleAsync(context, toolLookup, Localization.StringTable.GetString480(), jsonObject2).ConfigureAwait(true);
+			// A response without a handle array counts as zero labeled outlines for that chunk;
+			// the total is the sum of handle counts returned per chunk, e.g. 5 and 3 give 8.
+			written += jsonObject[Localization.StringTable.GetString244()] is System.Text.Json.Nodes.JsonArray jsonArray ? jsonArray.Count : 0;
 		}
+		return written;
 	}
 
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]

@@ -21,6 +21,9 @@ internal static partial class PolylineTools
     /// <summary>Longest green strip, as a share of the plaza axis length.</summary>
     private const double MaxSegmentRatio = 0.5;
 
+    /// <summary>Most lot outlines sent to the label tool in one call.</summary>
+    private const int MinFrontage = 50;
+
     /// <summary>Size of the option preview images, as the other tool screenshots.</summary>
     private const int PlanWidth = 560;
     private const int PlanHeight = 420;
