@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using System.Linq;
+using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Mcp;
 using JalteTia.Assistant.Mcp.Tools;
 using JalteTia.Core.Entities;
@@ -91,5 +93,61 @@ internal static partial class PolylineTools
         internal JsonNode GetLotHandleJson((Polyline, LotRecord) lot) => JsonExtensions.ToInvariantString(lot.Item1.Handle);
 
         internal bool IsLongerThanEpsilon(LineString line) => line.Length > 1e-06;
+    
+        internal ulong GetEntityHandle(Entity entity) => entity.Handle;
+
+        /// <summary>Check entries of a kind a lot pass can mend by merging or cutting the lot.</summary>
+        internal bool HasKnownKey(JsonObject entry) => (string?)entry[StringTable.ln()] is "UNDERSIZE" or "BAD_FRONT" or "DEPTH" or "NO_ACCESS" or "NO_BUILD_AREA";
+
+        /// <summary>Kinds that a merge with a neighbour does not mend.</summary>
+        internal bool IsSpecialLabel(string kind) => kind is "NO_ACCESS" or "NO_BUILD_AREA";
+
+        internal (Polyline, Polygon) PairWithPolygon(Polyline polyline) => (polyline, PolylineToPolygon(polyline));
+
+        internal (Polyline, Polygon) PolylineWithArea(Polyline polyline) => (polyline, PolylineToPolygon(polyline));
+
+        /// <summary>A neighbour that shares some edge with the lot.</summary>
+        internal bool BuildPolygon((Polyline, double) neighbour) => neighbour.Item2 > 1e-06;
+
+        internal double CreateRecord((Polyline, double) neighbour) => neighbour.Item2;
+
+        internal bool HasArea(PlanarRegion region) => region.Area > 1e-06;
+
+        internal PolylineVertex WrapVector(Vector3d point) => new(point);
+    }
+
+    /// <summary>One pass of the lot check: the flagged lots, the parcels and what the pass used.</summary>
+    private sealed class GroupState
+    {
+        public List<Polyline> UsedPolylines;
+        public List<(Polyline, Polygon)> ParcelPolygons;
+        public HashSet<Entity> UsedEntities;
+
+        /// <summary>The parcel holding the lot's interior point; null when none does.</summary>
+        internal Polyline? FindContainingParcel(Polyline lot)
+        {
+            var point = PolylineToPolygon(lot).InteriorPoint;
+            return ParcelPolygons.FirstOrDefault(p => p.Item2.Buffer(0.001).Contains(point)).Item1;
+        }
+
+        /// <summary>Flagged neighbours rank first, so two flagged lots merge into one.</summary>
+        internal int SortRank((Polyline, double) neighbour) => UsedPolylines.Contains(neighbour.Item1) ? 1 : 0;
+
+        private static Polygon PolylineToPolygon(Polyline polyline) => BlockSubdivisionTool.BuildValidPolygon(BlockSubdivisionTool.ReadClosedVertices(polyline));
+    }
+
+    /// <summary>One parcel of a pass and the lots inside it.</summary>
+    private sealed class GroupScope
+    {
+        public GroupState ParcelLookup;
+        public Polygon ParcelPolygon;
+
+        internal bool ParcelContainsInterior((Polyline, Polygon) l) => ParcelPolygon.Buffer(0.001).Contains(l.Item2.InteriorPoint);
+    }
+
+    private sealed partial class CandidateScope
+    {
+        public GroupScope ContainmentTest;
+        public Polyline CandidateParcel;
     }
 }
