@@ -114,6 +114,16 @@ internal static partial class PolylineTools
         internal bool HasArea(PlanarRegion region) => region.Area > 1e-06;
 
         internal PolylineVertex WrapVector(Vector3d point) => new(point);
+
+        /// <summary>The lots of one block row of the dimensions result: block name, lot number,
+        /// area and frontage.</summary>
+        internal IEnumerable<(string, string, double, double)> ReadVertexRecords(JsonObject row)
+        {
+            string block = (string?)row[StringTable.nG()] ?? string.Empty;
+            foreach (JsonObject lot in (row[StringTable.aAz()] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                yield return (block, lot[StringTable.GetString46()]?.ToString() ?? string.Empty,
+                    ReadNumber(lot[StringTable.GetString32()]), ReadNumber(lot[StringTable.GetString2099()]));
+        }
     }
 
     /// <summary>One pass of the lot check: the flagged lots, the parcels and what the pass used.</summary>
