@@ -26,7 +26,7 @@ internal static partial class PolylineTools
         lotGroup.Streets = BlockSubdivisionTool.FindOverlappingLots(lotGroup.Document, lotGroup.Outline);
 
         var entityPolygons = BlockSubdivisionTool.PolylinesOnLayer(lotGroup.Document, StringTable.GetString1357())
-            .Select(DelegateCache2.Instance.PolylineAsEntityPolygon)
+            .Select(p => ((Entity)p, BlockSubdivisionTool.BuildValidPolygon(BlockSubdivisionTool.ReadClosedVertices(p))))
             .Where(lotGroup.ContainsInterior)
             .ToList();
 
@@ -41,9 +41,9 @@ internal static partial class PolylineTools
         // area of 20000, GreenMinPct 10, 500 existing and 800 secondary capped at 3% (600), the
         // shortfall is 2000 - 500 - 600 = 900.
         var maxX = minX * lotGroup.Rules.GreenMinPct / 100d
-            - lotGroup.Streets.Where(DelegateCache2.Instance.GetLotHandleJson).Sum(DelegateCache2.Instance.GetGeometryArea)
+            - lotGroup.Streets.Where(z => z.Item1 == StringTable.alN()).Sum(z => z.Item3.Area)
             - Math.Min(
-                lotGroup.Streets.Where(DelegateCache2.Instance.GetMeasureY).Sum(DelegateCache2.Instance.GetItemArea),
+                lotGroup.Streets.Where(z => z.Item1 == StringTable.aln()).Sum(z => z.Item3.Area),
                 minX * lotGroup.Rules.GreenAppMaxPct / 100d);
 
         if (maxX > 0.001 && key2 == StringTable.GetString3924())
@@ -53,7 +53,7 @@ internal static partial class PolylineTools
             {
                 var polygonIndex = new AxisProjector();
                 polygonIndex.Owner = lotGroup;
-                polygonIndex.Axis = Subdivision.MainDirection(candidates.MaxBy(DelegateCache2.Instance.CreateRecord).Item2);
+                polygonIndex.Axis = Subdivision.MainDirection(candidates.MaxBy(e => e.Item2.Area).Item2);
                 polygonIndex.Direction = Subdivision.Perp(polygonIndex.Axis);
                 polygonIndex.Origin = new Vector3d(lotGroup.Outline.Centroid.X, lotGroup.Outline.Centroid.Y, 0d);
                 polygonIndex.Reference = candidates.MinBy(polygonIndex.AbsDirectionalOffset);
@@ -116,7 +116,7 @@ internal static partial class PolylineTools
         // Institutional shortfall is the required percentage of the block area minus the
         // institutional area already present.
         var institutionalShortfall = minX * lotGroup.Rules.InstitutionalMinPct / 100d
-            - lotGroup.Streets.Where(DelegateCache2.Instance.GetPolygonRegionArea).Sum(DelegateCache2.Instance.GetLabeledArea);
+            - lotGroup.Streets.Where(z => z.Item1 == StringTable.alm()).Sum(z => z.Item3.Area);
 
         if (institutionalShortfall > 0.001 && entityPolygons.Count > 1)
         {
@@ -126,7 +126,7 @@ internal static partial class PolylineTools
             // The anchor is the first argument value that resolves to an existing entity. Without
             // one, the search centres on the outline centroid.
             var anchor = arguments
-                .Select(DelegateCache2.Instance.GetKeyValueAmount)
+                .Select(kv => ulong.TryParse(kv.Value?.ToString(), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out ulong handle) ? handle : 0UL)
                 .Select(lotGroup.FindEntityByHandle)
                 .OfType<Entity>()
                 .Select(CoordinateTransformTool.ToLineGeometry)
@@ -145,7 +145,7 @@ internal static partial class PolylineTools
             var best = pendingEntries
                 .Where(clipState.HasMinArea)
                 .OrderBy(clipState.DistanceToOtherSelector)
-                .ThenBy(DelegateCache2.Instance.GetLotHandleJson)
+                .ThenBy(e => e.Item1.Handle)
                 .FirstOrDefault();
 
             // A lot is split only when it exceeds 1.6 times the target. Smaller qualifying lots
@@ -204,7 +204,7 @@ internal static partial class PolylineTools
             {
                 var gridCell = new GridCell();
                 gridCell.Owner = clipState;
-                gridCell.Reference = pendingEntries.Take(4).MaxBy(DelegateCache2.Instance.GetGeometryArea);
+                gridCell.Reference = pendingEntries.Take(4).MaxBy(e => e.Item2.Area);
 
                 await lotGroup.ApplyToolAsync(gridCell.Reference.Item1, StringTable.GetString3925()).ConfigureAwait(true);
 
@@ -215,7 +215,7 @@ internal static partial class PolylineTools
                 var next = pendingEntries
                     .Where(gridCell.IsUnprocessedAndLarge)
                     .OrderBy(gridCell.StreetWidthsAway)
-                    .ThenByDescending(DelegateCache2.Instance.GetMeasureY)
+                    .ThenByDescending(e => e.Item2.Area)
                     .FirstOrDefault();
 
                 if (next.Item1 is not null)
@@ -229,18 +229,18 @@ internal static partial class PolylineTools
             }
         }
 
-        var altArea = lotGroup.Streets.Where(DelegateCache2.Instance.IsAltLabel).Sum(DelegateCache2.Instance.GetAltArea);
+        var altArea = lotGroup.Streets.Where(z => z.Item1 == StringTable.aln()).Sum(z => z.Item3.Area);
 
         // The green need is recomputed after the institutional step, less what the first green
         // pass already placed.
         var maxY = minX * lotGroup.Rules.GreenMinPct / 100d
-            - lotGroup.Streets.Where(DelegateCache2.Instance.IsPrimaryLabel).Sum(DelegateCache2.Instance.GetPrimaryArea)
+            - lotGroup.Streets.Where(z => z.Item1 == StringTable.alN()).Sum(z => z.Item3.Area)
             - Math.Min(altArea, minX * lotGroup.Rules.GreenAppMaxPct / 100d)
             - minY;
 
         var geometries = lotGroup.Streets
-            .Where(DelegateCache2.Instance.IsSecondaryLabel)
-            .Select(DelegateCache2.Instance.GetGeometry)
+            .Where(z => z.Item1 == StringTable.aln())
+            .Select(z => z.Item3)
             .ToList();
 
         // This mode places no green at all.
@@ -284,7 +284,7 @@ internal static partial class PolylineTools
                 overlapChecker.Candidates.AddRange(large.OrderBy(overlapChecker.TargetDistance).Take(firstCount));
 
                 // extraCount is the number of median-sized lots still needed after the seeds.
-                var extraCount = (int)Math.Ceiling((maxY - overlapChecker.Candidates.Sum(DelegateCache2.Instance.GetItemArea)) / medianArea);
+                var extraCount = (int)Math.Ceiling((maxY - overlapChecker.Candidates.Sum(e => e.Item2.Area)) / medianArea);
 
                 // Near each already placed institutional lot, the closest unclaimed large lot is
                 // added while extras remain.
@@ -417,7 +417,7 @@ internal static partial class PolylineTools
 
             var frontage = entityPolygons
                 .Where(areaCalculator.IsFrontageCandidate)
-                .OrderBy(DelegateCache2.Instance.GetPolygonRegionArea)
+                .OrderBy(e => e.Item2.Area)
                 .ToList();
 
             var chosen = new List<(Entity, Polygon)>();
@@ -435,7 +435,7 @@ internal static partial class PolylineTools
 
             // The largest chosen lots are then dropped wherever the total still covers the need
             // without them, which trims the overshoot.
-            foreach (var entry in chosen.OrderByDescending(DelegateCache2.Instance.GetLabeledArea).ToList())
+            foreach (var entry in chosen.OrderByDescending(e => e.Item2.Area).ToList())
             {
                 if (total - entry.Item2.Area >= maxY)
                 {
