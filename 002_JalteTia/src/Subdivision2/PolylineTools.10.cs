@@ -3,247 +3,110 @@ using System.Linq;
 namespace Subdivision2;
 internal static partial class PolylineTools
 {
-	private partial struct CachedToolRunStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+	/// <summary>
+	/// Runs the loteamento tool with its cache: an option id swaps in that option's arguments; a
+	/// trial run (with previews) goes to the timed runner; otherwise the run is keyed by its clean
+	/// argument JSON and the drawing state, so a trial result can be matched by the real run.
+	/// </summary>
+	private static async System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> RunCachedToolAsync(JalteTia.Assistant.Mcp.ToolContext context, System.Func<string, JalteTia.Assistant.Mcp.ToolDefinition> toolResolver)
 	{
-		void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
+		JalteTia.Core.Model.Document activeDocument = context.Document;
+		bool flag = context.Args.Bool(Localization.StringTable.GetString3814(), false);
+		System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
+		string text = context.Args.OptionalString(Localization.StringTable.GetString3817());
+		if (text != null && text.Length > 0)
 		{
-			int num = State;
-			JalteTia.Assistant.Mcp.ToolOutcome result = null;
+			string targetId = text.Trim().ToUpperInvariant();
+			// Looks up a stored option by the trimmed, upper-cased id and replaces the tool
+			// arguments with that option's arguments; an unknown id is an argument error that
+			// quotes the id as given.
+			AngleOption option = BuildLabelEntries(context).Find(o => o.Id == targetId) ?? throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.StringTable.GetString14781() + text + Localization.StringTable.GetString14782());
+			context = new JalteTia.Assistant.Mcp.ToolContext(context.Host, activeDocument, new JalteTia.Assistant.Mcp.ToolArgs(option.Args), context.Limits, context.Deadline, context.UndoName);
+		}
+		else if (flag && context.Args.Bool(Localization.StringTable.GetString1500(), true))
+		{
+			// The whole call goes to the timed runner, which skips caching, trial handling and
+			// the result fields added below.
+			return await RunTimedAsync(context, toolResolver, timer).ConfigureAwait(true);
+		}
+		string targetKey = ToCleanArgsJson(context.Args);
+		System.Text.Json.Nodes.JsonObject value;
+		if (flag)
+		{
+			// Only one trial may be open per document; a second trial request fails instead of
+			// nesting.
+			if (activeDocument.Trial != null)
+				throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.StringTable.GetString14726());
+			// Seed and count are read before BeginTrial so the cache key describes the drawing as
+			// it was before the trial changed anything.
+			ulong handle = activeDocument.HandleSeed;
+			int index = activeDocument.CurrentSpace.Entities.Count;
+			var trial = activeDocument.BeginTrial(context.UndoName);
 			try
 			{
-				System.Text.Json.Nodes.JsonObject value = null;
-				bool failed = false;
-				int step = num;
-				if (num != 0 && num != 1 && num != 2)
-				{
-					Run = new KeyMatcher();
-					ActiveDocument = Context.Document;
-					bool flag = Context.Args.Bool(Localization.StringTable.GetString3814(), false);
-					Timer = System.Diagnostics.Stopwatch.StartNew();
-					string text = Context.Args.OptionalString(Localization.StringTable.GetString3817());
-					step = -1;
-					if (text != null && text.Length > 0)
-					{
-						IdMatcher matcher = new IdMatcher();
-						matcher.TargetId = text.Trim().ToUpperInvariant();
-						// Looks up a stored option by the trimmed, upper-cased id and replaces the
-						// tool arguments with that option's arguments; an unknown id is an
-						// argument error that quotes the id as given.
-						AngleOption option = BuildLabelEntries(Context).Find(matcher.MatchesId) ?? throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.StringTable.GetString14781() + text + Localization.StringTable.GetString14782());
-						Context = new JalteTia.Assistant.Mcp.ToolContext(Context.Host, ActiveDocument, new JalteTia.Assistant.Mcp.ToolArgs(option.Args), Context.Limits, Context.Deadline, Context.UndoName);
-					}
-					else if (flag && Context.Args.Bool(Localization.StringTable.GetString1500(), defaultValue: true))
-					{
-						// Step 0 hands the whole call to the timed runner and skips caching, trial
-						// handling and the result fields added below.
-						step = 0;
-					}
-					if (step != 0)
-					{
-						Run.TargetKey = ToCleanArgsJson(Context.Args);
-						if (flag)
-						{
-							// Only one trial may be open per document; a second trial request
-							// fails instead of nesting.
-							if (ActiveDocument.Trial != null)
-							{
-								throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.StringTable.GetString14726());
-							}
-							// Seed and count are read before BeginTrial so the cache key describes
-							// the drawing as it was before the trial changed anything.
-							Handle = ActiveDocument.HandleSeed;
-							Index = ActiveDocument.CurrentSpace.Entities.Count;
-							Trial = ActiveDocument.BeginTrial(Context.UndoName);
-							step = 1;
-						}
-						else
-						{
-							// A cached trial result is reused only while the drawing is unchanged
-							// since the trial: same argument JSON, same handle seed and same
-							// entity count in the current space. Any edit in between moves the
-							// seed or the count and drops the match.
-							Info = cacheKeysByDocument.TryGetValue(ActiveDocument, out CacheKey cached) && cached.Key == Run.TargetKey && cached.Seed == ActiveDocument.HandleSeed && cached.Count == ActiveDocument.CurrentSpace.Entities.Count ? cached : null;
-							// Fallback to the per-document run set; a hit is copied into a single
-							// key and the set is removed, so one run set answers at most one real
-							// run.
-							if (Info is null && DocumentCache.TryGetValue(ActiveDocument, out CachedRunSet runSet) && runSet.Seed == ActiveDocument.HandleSeed && runSet.Count == ActiveDocument.CurrentSpace.Entities.Count)
-							{
-								CachedItem item = runSet.Items.Find(Run.MatchesKey);
-								if (item != null)
-								{
-									Info = new CacheKey(Run.TargetKey, runSet.Seed, runSet.Count, item.Summary);
-									DocumentCache.Remove(ActiveDocument);
-								}
-							}
-							Index = ActiveDocument.Undo.OpenGroupStepCount;
-							step = 2;
-						}
-					}
-				}
-				if (step == 0)
-				{
-					System.Runtime.CompilerServices.ConfiguredTaskAwaitable<JalteTia.Assistant.Mcp.ToolOutcome>.ConfiguredTaskAwaiter awaiter;
-					if (num != 0)
-					{
-						System.Runtime.CompilerServices.ConfiguredTaskAwaitable<JalteTia.Assistant.Mcp.ToolOutcome> configuredTaskAwaitable = RunTimedAsync(Context, ToolResolver, Timer).ConfigureAwait(continueOnCapturedContext: true);
-						awaiter = configuredTaskAwaitable.GetAwaiter();
-						if (!awaiter.IsCompleted)
-						{
-							num = 0;
-							State = 0;
-							PendingAwaiter = awaiter;
-							Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
-							return;
-						}
-					}
-					else
-					{
-						awaiter = PendingAwaiter;
-						PendingAwaiter = default(System.Runtime.CompilerServices.ConfiguredTaskAwaitable<JalteTia.Assistant.Mcp.ToolOutcome>.ConfiguredTaskAwaiter);
-						num = -1;
-						State = -1;
-					}
-					result = awaiter.GetResult();
-				}
-				else if (step == 1)
-				{
-					try
-					{
-						try
-						{
-							System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject>.ConfiguredTaskAwaiter awaiter;
-							if (num != 1)
-							{
-								System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject> configuredTaskAwaitable = BuildSubdivisionArgsAsync(Context, ToolResolver).ConfigureAwait(continueOnCapturedContext: true);
-								awaiter = configuredTaskAwaitable.GetAwaiter();
-								if (!awaiter.IsCompleted)
-								{
-									num = 1;
-									State = 1;
-									SettledAwaiter = awaiter;
-									Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
-									return;
-								}
-							}
-							else
-							{
-								awaiter = SettledAwaiter;
-								SettledAwaiter = default(System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject>.ConfiguredTaskAwaiter);
-								num = -1;
-								State = -1;
-							}
-							value = awaiter.GetResult();
-						}
-						catch (ToolFailureException ex)
-						{
-							result = BuildWarningOutcome(ex);
-							failed = true;
-						}
-					}
-					finally
-					{
-						// Finishes the trial only when the method is not suspended at an await
-						// (num is negative), so the trial is closed once, after the awaited work
-						// completes or throws, not on each suspension.
-						if (num < 0)
-						{
-							Trial.Finish();
-						}
-					}
-					if (!failed)
-					{
-						// Stores the handle seed and entity count captured before the trial began,
-						// so a later real run on the same unchanged drawing can match this entry.
-						cacheKeysByDocument.AddOrUpdate(ActiveDocument, new CacheKey(Run.TargetKey, Handle, Index, value));
-						value[Localization.StringTable.GetString14731()] = true;
-						value[Localization.StringTable.GetString181()] = Localization.StringTable.GetString14783() + (string)value[Localization.StringTable.GetString181()] + Localization.StringTable.GetString14784();
-						Trial = null;
-					}
-				}
-				else
-				{
-					try
-					{
-						System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject>.ConfiguredTaskAwaiter awaiter;
-						if (num != 2)
-						{
-							System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject> configuredTaskAwaitable = BuildSubdivisionArgsAsync(Context, ToolResolver).ConfigureAwait(continueOnCapturedContext: true);
-							awaiter = configuredTaskAwaitable.GetAwaiter();
-							if (!awaiter.IsCompleted)
-							{
-								num = 2;
-								State = 2;
-								SettledAwaiter = awaiter;
-								Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
-								return;
-							}
-						}
-						else
-						{
-							awaiter = SettledAwaiter;
-							SettledAwaiter = default(System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Text.Json.Nodes.JsonObject>.ConfiguredTaskAwaiter);
-							num = -1;
-							State = -1;
-						}
-						value = awaiter.GetResult();
-					}
-					catch (ToolFailureException ex)
-					{
-						// Rolls back only the undo steps this run added to the open group,
-						// counting down to the step count recorded before the run; the loop also
-						// stops if an undo step cannot be taken.
-						while (ActiveDocument.Undo.OpenGroupStepCount > Index && ActiveDocument.Undo.UndoLastInGroup())
-						{
-						}
-						result = BuildWarningOutcome(ex);
-						failed = true;
-					}
-					if (!failed)
-					{
-						if (Info != null)
-						{
-							// Reports whether the real run's result matches the cached trial
-							// summary, then drops the cache entry so it is compared only once.
-							value[Localization.StringTable.GetString14785()] = MatchesStyleKeys(Info.Summary, value) ? Localization.StringTable.GetString14787() : Localization.StringTable.GetString14786();
-							cacheKeysByDocument.Remove(ActiveDocument);
-						}
-						Info = null;
-					}
-				}
-				if (step != 0 && !failed)
-				{
-					// Elapsed time is rounded to one decimal place, e.g. 2.347 s is reported as
-					// 2.3.
-					value[Localization.StringTable.GetString14739()] = System.Math.Round(Timer.Elapsed.TotalSeconds, 1);
-					result = JalteTia.Assistant.Mcp.ToolOutcome.Json(value) with
-					{
-						Summary = (string)value[Localization.StringTable.GetString181()]
-					};
-				}
+				value = await BuildSubdivisionArgsAsync(context, toolResolver).ConfigureAwait(true);
 			}
-			catch (System.Exception exception)
+			catch (ToolFailureException ex)
 			{
-				// State -2 marks the machine finished; references are cleared so the document and
-				// timer are not kept alive by the finished task.
-				State = -2;
-				Run = null;
-				ActiveDocument = null;
-				Timer = null;
-				Builder.SetException(exception);
-				return;
+				return BuildWarningOutcome(ex);
 			}
-			State = -2;
-			Run = null;
-			ActiveDocument = null;
-			Timer = null;
-			Builder.SetResult(result);
+			finally
+			{
+				// The trial is closed once, after the awaited work completes or throws.
+				trial.Finish();
+			}
+			// Stores the handle seed and entity count captured before the trial began, so a later
+			// real run on the same unchanged drawing can match this entry.
+			cacheKeysByDocument.AddOrUpdate(activeDocument, new CacheKey(targetKey, handle, index, value));
+			value[Localization.StringTable.GetString14731()] = true;
+			value[Localization.StringTable.GetString181()] = Localization.StringTable.GetString14783() + (string)value[Localization.StringTable.GetString181()] + Localization.StringTable.GetString14784();
 		}
-
-		[System.Diagnostics.DebuggerHidden]
-		void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
+		else
 		{
-			Builder.SetStateMachine(stateMachine);
+			// A cached trial result is reused only while the drawing is unchanged since the
+			// trial: same argument JSON, same handle seed and same entity count in the current
+			// space. Any edit in between moves the seed or the count and drops the match.
+			CacheKey info = cacheKeysByDocument.TryGetValue(activeDocument, out CacheKey cached) && cached.Key == targetKey && cached.Seed == activeDocument.HandleSeed && cached.Count == activeDocument.CurrentSpace.Entities.Count ? cached : null;
+			// Fallback to the per-document run set; a hit is copied into a single key and the set
+			// is removed, so one run set answers at most one real run.
+			if (info is null && DocumentCache.TryGetValue(activeDocument, out CachedRunSet runSet) && runSet.Seed == activeDocument.HandleSeed && runSet.Count == activeDocument.CurrentSpace.Entities.Count)
+			{
+				CachedItem item = runSet.Items.Find(i => i.Key == targetKey);
+				if (item != null)
+				{
+					info = new CacheKey(targetKey, runSet.Seed, runSet.Count, item.Summary);
+					DocumentCache.Remove(activeDocument);
+				}
+			}
+			int index = activeDocument.Undo.OpenGroupStepCount;
+			try
+			{
+				value = await BuildSubdivisionArgsAsync(context, toolResolver).ConfigureAwait(true);
+			}
+			catch (ToolFailureException ex)
+			{
+				// Rolls back only the undo steps this run added to the open group, counting down
+				// to the step count recorded before the run; the loop also stops if an undo step
+				// cannot be taken.
+				while (activeDocument.Undo.OpenGroupStepCount > index && activeDocument.Undo.UndoLastInGroup())
+				{
+				}
+				return BuildWarningOutcome(ex);
+			}
+			if (info != null)
+			{
+				// Reports whether the real run's result matches the cached trial summary, then
+				// drops the cache entry so it is compared only once.
+				value[Localization.StringTable.GetString14785()] = MatchesStyleKeys(info.Summary, value) ? Localization.StringTable.GetString14787() : Localization.StringTable.GetString14786();
+				cacheKeysByDocument.Remove(activeDocument);
+			}
 		}
+		// Elapsed time is rounded to one decimal place, e.g. 2.347 s is reported as 2.3.
+		value[Localization.StringTable.GetString14739()] = System.Math.Round(timer.Elapsed.TotalSeconds, 1);
+		return JalteTia.Assistant.Mcp.ToolOutcome.Json(value) with
+		{
+			Summary = (string)value[Localization.StringTable.GetString181()]
+		};
 	}
 
 	/// <summary>

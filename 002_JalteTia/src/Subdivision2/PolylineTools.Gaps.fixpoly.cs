@@ -55,6 +55,22 @@ internal static partial class PolylineTools
         return JsonNode.Parse(outcome.Text) as JsonObject ?? new JsonObject();
     }
 
+    /// <summary>The call's arguments as the cache key: the run-control flags (trial, option id,
+    /// previews) are left out so a trial and the real run it announces share one key.</summary>
+    private static string ToCleanArgsJson(ToolArgs args)
+    {
+        var clean = (JsonObject)args.Raw.DeepClone();
+        clean.Remove(StringTable.GetString3814());
+        clean.Remove(StringTable.GetString3817());
+        clean.Remove(StringTable.GetString1500());
+        return clean.ToJsonString();
+    }
+
+    /// <summary>Whether a real run came out as its cached trial did: same lot and block counts.</summary>
+    private static bool MatchesStyleKeys(JsonObject cached, JsonObject result)
+        => JsonNode.DeepEquals(cached[StringTable.aAz()], result[StringTable.aAz()])
+           && JsonNode.DeepEquals(cached[StringTable.aaA()], result[StringTable.aaA()]);
+
     /// <summary>A failed sub-tool ends the run as a warning: the work done so far stays.</summary>
     private static ToolOutcome BuildWarningOutcome(ToolFailureException ex)
         => ToolOutcome.Warning(ex.Message, ex.Tool + ": " + ex.Message);
