@@ -748,9 +748,9 @@ internal static partial class SheetPlanner
             {
                 table.Add(new[]
                 {
-                    ((string?)item[StringTable.GetString2608()] ?? string.Empty).ToUpperInvariant(),
+                    ((string?)item[StringTable.DescriptionKey()] ?? string.Empty).ToUpperInvariant(),
                     LotGeometry.Meters(((double?)item[StringTable.GetString32()]).GetValueOrDefault()),
-                    LotGeometry.Meters(((double?)item[StringTable.GetString3894()]).GetValueOrDefault()),
+                    LotGeometry.Meters(((double?)item[StringTable.PercentKey()]).GetValueOrDefault()),
                 });
             }
             table.Add(new[] { StringTable.GetString4223(), LotGeometry.Meters(total), StringTable.GetString4224() });

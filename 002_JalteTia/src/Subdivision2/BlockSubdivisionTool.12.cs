@@ -766,7 +766,7 @@ internal static partial class BlockSubdivisionTool
 		{
 			// Uses the label found in the document, or falls back to the quadra prefix plus the
 			// name for the index.
-			return FindLotLabel(document, g.Poly) ?? (StringTable.QuadraPrefix() + QuadraLabeling.Name(i));
+			return FindLotLabel(document, g.Poly) ?? (StringTable.QuadraPrefix() + QuadraName(i));
 		}
 
 		internal ((string, bool, LotRecord), Polyline, List<Vector3d>) BuildLabelText((Polyline Ln, List<Vector3d> Points) l, int i)

@@ -114,10 +114,10 @@ var summary = new JsonObject {
 };
 if (shortfall <= 0) return summary;
 var boundary = parcel.Boundary;
-// A candidate block must have a square-root area of at least Nb.Cek. Its length along the parcel
+// A candidate block must have a square-root area of at least MinimumGreenBlockSide. Its length along the parcel
 // boundary must also exceed a quarter of its area. Candidates are then ordered by
 // MinimumRectangleRatio.
-var candidates = blocks.Where(block => Math.Sqrt(block.Area) >= Nb.Cek && block.Intersection(boundary).Length > .25 * block.Area)
+var candidates = blocks.Where(block => Math.Sqrt(block.Area) >= MinimumGreenBlockSide && block.Intersection(boundary).Length > .25 * block.Area)
 .OrderBy(MinimumRectangleRatio).ToList();
 var suggestions = new JsonArray();
 double suggestedArea = 0;

@@ -55,7 +55,7 @@ internal static partial class BlockSubdivisionTool
             Polygon polygon = tuple.Item2;
             List<ValueTuple<Polyline, List<Vector3d>>> item2 = tuple.Item3;
             Vector3d item3 = tuple.Item4;
-            string text = JalteTia.Editor.Lots.QuadraLabeling.Name(i, isRemainderFirst, first);
+            string text = QuadraName(i, isRemainderFirst, first);
             global::System.Text.Json.Nodes.JsonArray jsonArray2 = new global::System.Text.Json.Nodes.JsonArray();
             Geometry allowed = BuildUsableArea(document, polygon, null);
             for (int j = 0; j < item2.Count; j++)
@@ -108,16 +108,16 @@ internal static partial class BlockSubdivisionTool
                 // Old lot labels are erased before new ones are placed, so a rerun does not stack
                 // duplicates. An entity is erased only if it is on the target layer and its
                 // polygon equals one of the quadra polygons.
-                transaction.Erase([.. document.CurrentSpace.Entities.Where((Entity entity) => entity.Layer == targetLayer && lotPolygons.Contains(entity.Polygon))]);
+                transaction.Erase([.. document.CurrentSpace.Entities.Where((Entity entity) => entity.Layer == targetLayer && lotPolygons.Contains(PolygonOf(entity)))]);
                 for (int k = 0; k < q.Count; k++)
                 {
                     List<Polyline> list3 = q[k].Item3.Select((s) => s.Item1).ToList();
-                    list2.Add(JalteTia.Editor.Lots.QuadraLabeling.Label(document, transaction, textMeasurer, list3, q[k].Item1 as Polyline, JalteTia.Editor.Lots.QuadraLabeling.Name(k, isRemainderFirst, first), num3, 3.8, false));
+                    list2.Add(JalteTia.Editor.Lots.QuadraLabeling.Label(document, transaction, textMeasurer, list3, q[k].Item1 as Polyline, QuadraName(k, isRemainderFirst, first), num3, 3.8, false));
                 }
                 List<LotLabelRequest> requests = labelRegions.Select((LabelInput region) =>
                 {
                     (Polyline polyline, List<Vector3d> vertices, double front, double streetFrontage, string quadra, int index) = region;
-                    return new LotLabelRequest(polyline, vertices, front, streetFrontage, quadra, index);
+                    return new LotLabelRequest(LotOutline.FromPolyline(polyline) ?? new LotOutline(vertices), polyline, index.ToString(System.Globalization.CultureInfo.InvariantCulture), quadra);
                 }).ToList();
                 jsonObject = LotToolRegistry.SummarizeResults(LotLabeling.Label(document, transaction, textMeasurer, requests, LotToolRegistry.BuildLabelSettings(context, num3), null));
                 transaction.Commit();

@@ -327,10 +327,10 @@ internal static partial class BlockSubdivisionTool
                             StringTable.GetString4336() + label.Item2 + StringTable.GetString4342(), StringTable.GetString4343(), null));
                     }
                     // The reference quad is the label box offset by the projector tolerance.
-                    // Outlines near its segment midpoints count as overlapping, and repeats are
+                    // Outlines whose points overlap it count as overlapping, and repeats are
                     // removed by Distinct.
                     frontage.ReferencePoints = OffsetQuad(label.Item3, projector.Tolerance);
-                    var overlapping = outlines.Where(frontage.IsNearSegmentMidpoint).Select(DelegateCache.Instance.GetPolygonArea).Distinct().ToList();
+                    var overlapping = outlines.Where(frontage.IsSameFrontage).Select(DelegateCache.Instance.GetPolygonArea).Distinct().ToList();
                     if (overlapping.Count > 0)
                     {
                         var shown = new List<Entity> { label.Item1 };
