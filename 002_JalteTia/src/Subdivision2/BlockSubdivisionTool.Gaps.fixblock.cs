@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 using JalteTia.Assistant.Engineering;
+using JalteTia.Assistant.Mcp;
+using JalteTia.Editor.Scripting;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Model;
 using JalteTia.Editor.Lots;
@@ -91,6 +93,61 @@ internal static partial class BlockSubdivisionTool
         if (parameters.InstitutionalMinPct > 0 && context.ToPercentOfTotal(institutional) + 1e-6 < parameters.InstitutionalMinPct)
             warnings.Add(StringTable.BreakdownInstitutionalShort() + FormatAngle(context.ToPercentOfTotal(institutional), 2) + StringTable.GetString916() + FormatAngle(parameters.InstitutionalMinPct, 2));
         return (lines, context.totalArea, warnings, share);
+    }
+
+    /// <summary>
+    /// The area table of a gleba: the breakdown lines as JSON rows and as a one-line summary; with a
+    /// point, the table is also drawn there (description, area, percentage).
+    /// </summary>
+    private static Task<ToolOutcome> RunLotReportAsync(ToolContext context)
+    {
+        Document document = context.Document;
+        Polygon site = BuildValidPolygon(ReadClosedVertices(ResolveSingleEntity(context, StringTable.GetString1031())));
+        var breakdown = CalculateBreakdown(document, site, ApplyLotArguments(context, null));
+        var report = new ReportContext2 { totalArea = breakdown.Total, lotPolygon = site, document = document };
+        var result = new JsonObject
+        {
+            [StringTable.GetString418()] = new JsonArray([.. breakdown.Lines.Select(report.BuildJsonRow)]),
+            [StringTable.GetString1996()] = FormatAngle(breakdown.Total, 2),
+            [StringTable.BreakdownValueKey()] = FormatAngle(breakdown.Share, 2),
+            [StringTable.GetString181()] = string.Join(StringTable.GetString208(), breakdown.Lines.Select(report.FormatSummaryText))
+        };
+        if (breakdown.Warnings.Count > 0)
+            result[StringTable.GetString200()] = new JsonArray([.. breakdown.Warnings.Select(static w => (JsonNode)w)]);
+        if (context.Args.OptionalPoint(StringTable.GetString226()) is { } origin)
+        {
+            var session = context.Session(new ScriptEditorUi());
+            using var defaults = session.UseEntityDefaults();
+            double height = context.Args.OptionalDouble(StringTable.GetString285()) ?? ResolveTextSize(context, StringTable.GetString472(), null);
+            using var transaction = document.StartTransaction(context.UndoName);
+            Layer layer = context.Args.OptionalString(StringTable.GetString238()) is { } layerName
+                ? ToolCatalog3.ResolveLayer(context, transaction, layerName) : document.CurrentLayer;
+            var created = DrawTable(session, transaction, layer, DrawingToolSet.EnsureTextStyle(context, transaction), origin, height,
+                StringTable.QuadroTitle(), [.. breakdown.Lines.Select(report.BuildStringRow)], [16, 7, 5]);
+            transaction.Commit();
+            result[StringTable.GetString244()] = new JsonArray([.. created.Select(static e => (JsonNode)Schemas.JsonExtensions.ToInvariantString(e.Handle))]);
+        }
+        return Task.FromResult(ToolOutcome.Json(result));
+    }
+
+    /// <summary>The name of the quadra label that stands inside (or within 0.05 of) the polygon, or null.</summary>
+    private static string? FindLotLabel(Document document, Polygon polygon)
+    {
+        var filter = new NearbyLabelFilter { lotPolygon = polygon };
+        return QuadraLabeling.Labeled(document)
+            .Where(static x => x.Entity is Text)
+            .Select(static x => (Label: x.Quadra.Name, Ln: x.Entity, Geom: (Geometry)GeometryOps.Point(((Text)x.Entity).InsertPoint)))
+            .FirstOrDefault(filter.IsWithinLabelDistance).Label;
+    }
+
+    /// <summary>
+    /// A lot's number, whether it carries a lot record, and the record itself (null when the lot
+    /// has no label yet; the number is then empty).
+    /// </summary>
+    private static (string, bool, LotRecord) ResolveLot(Document document, Polyline lot, List<Vector3d> vertices)
+    {
+        LotRecord? record = LotRecord.Of(lot);
+        return (record?.Number ?? string.Empty, record is not null, record!);
     }
 
     /// <summary>
