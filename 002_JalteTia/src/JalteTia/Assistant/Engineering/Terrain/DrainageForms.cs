@@ -35,7 +35,7 @@ public static class DrainageForms
     static AccumulationClass? ParseClass(string d) =>
         d == StringTable.biO() ? AccumulationClass.Level
         : d == StringTable.bio() ? AccumulationClass.Pond
-        : d == StringTable.biP() ? AccumulationClass.WaterCourse : null;
+        : d == StringTable.biP() ? AccumulationClass.Natural : null;
 
     /// <summary>Every listed zone with its **class** and whether it is **drained**; the suggested
     /// class is written beside each zone.</summary>

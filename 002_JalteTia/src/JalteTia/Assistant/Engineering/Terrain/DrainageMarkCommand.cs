@@ -63,7 +63,7 @@ public sealed class DrainageMarkCommand : JalteTia.Editor.Commands.EditorCommand
             var v when v == global::Localization.StringTable.CachedString16318()
                 => found.With(item.Id, AccumulationClass.Trap, default(bool?)),
             var v when v == global::Localization.StringTable.CachedString16319()
-                => found.With(item.Id, AccumulationClass.Paved, false),
+                => found.With(item.Id, AccumulationClass.Level, false),
             var v when v == global::Localization.StringTable.CachedString16320()
                 => found.With(item.Id, AccumulationClass.Trap, true),
             var v when v == global::Localization.StringTable.CachedString16321()
@@ -82,7 +82,7 @@ public sealed class DrainageMarkCommand : JalteTia.Editor.Commands.EditorCommand
         // this surface, compared ignoring case. Otherwise only the saved settings change.
         if (s.Document.ModelSpace.Entities.OfType<JalteTia.Core.Entities.Insert>().Any(
                 insert => string.Equals(
-                    insert.GetAppData(global::Localization.StringTable.DrainageStudySurfaceKey()),
+                    insert.GetAppData(TerrainDrainage.StudyRecord),
                     surface.Name,
                     System.StringComparison.OrdinalIgnoreCase)))
         {

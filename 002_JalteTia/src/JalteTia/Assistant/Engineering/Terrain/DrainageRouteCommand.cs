@@ -18,8 +18,11 @@ namespace JalteTia.Assistant.Engineering.Terrain;
 /// </summary>
 public sealed class DrainageRouteCommand : EditorCommand
 {
+    /// <summary>The command's title, in its prompt, its work and its undo.</summary>
+    const string Title = "Drainage route";
+
     public override string Name => nameof(DrainageRoute);
-    public override string LocalName => JalteTia.Core.Terrain.DrainageRoute.Name;
+    public override string LocalName => Title;
     public override IReadOnlyList<string> Aliases =>
         new[] { nameof(DrainageRoute).ToUpperInvariant(), nameof(DrainageRoute), nameof(DrainageRoute).ToLowerInvariant() };
     public override string Description => "Drainage ditch and outlet routes for a surface";
@@ -46,7 +49,7 @@ public sealed class DrainageRouteCommand : EditorCommand
             : $"Culverts: {string.Join(", ", culverts.Select(g => $"{g.Id}  {TerrainWaterDrawing.Volume(g.Volume)} m³"))}.");
         var choice = await s.GetKeywordAsync(new KeywordPrompt
         {
-            Message = JalteTia.Core.Terrain.DrainageRoute.Name,
+            Message = Title,
             Keywords = KeywordList.Parse("Draw/Single/Network/Pick/Surface/Settings/Profile/Exit", "D/S/N/Pick/Fg/Profile/Exit"),
             Default = "Exit"
         });
@@ -133,7 +136,7 @@ public sealed class DrainageRouteCommand : EditorCommand
                 start = culvert.BottomZ - ditch.MinDepth;
             }
         }
-        var done = await s.WorkAsync(JalteTia.Core.Terrain.DrainageRoute.Name, w =>
+        var done = await s.WorkAsync(Title, w =>
             JalteTia.Core.Terrain.DrainageRouter.Evaluate(model, points, ditch, start), true);
         // Fewer than two evaluated points is no route at all; the warnings are the only output
         // then and nothing is written to the drawing.
@@ -152,7 +155,7 @@ public sealed class DrainageRouteCommand : EditorCommand
                 AccumulationId = culvert.Id
             };
 
-        using var tr = s.StartTransaction(DrainageRoute.Name);
+        using var tr = s.StartTransaction(Title);
         var line = TerrainDrainage.AddDrawnRoute(s, tr, surface.Name, done, culvert, ditch, start);
         tr.Commit();
 
@@ -176,7 +179,7 @@ public sealed class DrainageRouteCommand : EditorCommand
         // Blocked layers are resolved into geometry before the background work starts, so the
         // router does not read the document.
         var blocked = TerrainDrainage.Blocked(s.Document, blockedLayers);
-        var done = await s.WorkAsync(JalteTia.Core.Terrain.DrainageRoute.Name, w =>
+        var done = await s.WorkAsync(Title, w =>
             JalteTia.Core.Terrain.DrainageNetworkBuilder.Build(study, ditch, model,
                 blocked: blocked, onlyPelrimex: onlyPelrimex, token: w.Token, target: target), true);
 
@@ -216,12 +219,12 @@ public sealed class DrainageRouteCommand : EditorCommand
     }
 
     /// <summary>
-    /// Any status other than Ok or Backflow reads as stopping on the way.
+    /// Any status other than Ok or Fail (backflow) reads as stopping on the way.
     /// </summary>
     public static string FlowText(DrainageFlowStatus flow) => flow switch
     {
         DrainageFlowStatus.Ok => "flows",
-        DrainageFlowStatus.Backflow => "BACKFLOWS — re-run with a deeper ditch",
+        DrainageFlowStatus.Fail => "BACKFLOWS — re-run with a deeper ditch",
         _ => "stops on the way",
     };
 
@@ -241,14 +244,14 @@ public sealed class DrainageRouteCommand : EditorCommand
         });
         if (choice.IsCancel) return null;
 
-        if (choice.IsKeyword("Lost")) return new DrainageTarget { Kind = DrainageTargetKind.LostDrainage };
-        if (choice.IsKeyword("Outlet")) return new DrainageTarget { Kind = DrainageTargetKind.MainOutlet };
+        if (choice.IsKeyword("Lost")) return new DrainageTarget { Kind = DrainageTargetKind.Ground };
+        if (choice.IsKeyword("Outlet")) return new DrainageTarget { Kind = DrainageTargetKind.Border };
         if (choice.IsKeyword("Volume"))
         {
             // Only larger, non-noise accumulations other than the current one are offered, and at
             // most twenty are listed.
             var all = study.All.Where(g => g.Id != sticky.Id && g.Volume > sticky.Volume
-                                                             && g.Class != AccumulationClass.Noise)
+                                                             && g.Class != AccumulationClass.Negligible)
                 .Select(g => g.Id).ToList();
             s.WriteLine(all.Count == 0
                 ? "No other accumulation to drain into."
@@ -265,7 +268,7 @@ public sealed class DrainageRouteCommand : EditorCommand
             // An empty answer that is not a cancel gives a target with id zero.
             return id.IsCancel ? null : new DrainageTarget
             {
-                Kind = DrainageTargetKind.VolumeDrainsIntoAccumulation,
+                Kind = DrainageTargetKind.Pond,
                 AccumulationId = id.IsOk ? (int)id.Value : 0
             };
         }
@@ -309,7 +312,7 @@ public sealed class DrainageRouteCommand : EditorCommand
         // The route handle is written in invariant lowercase hex so the alignment reference does
         // not depend on culture; the vertical scale is exaggerated tenfold so shallow ditch depths
         // show.
-        TerrainProfiles.Create(s, tr, new TerrainViewDefinition { Kind = TerrainViewKinds.CrossSection, Alignment = route.Handle.ToString("x", System.Globalization.CultureInfo.InvariantCulture), Surfaces = new[] { surface.Name, TerrainDrainage.AfterName(surface.Name) }, OriginX = at.Point.X, OriginY = at.Point.Y, Exaggeration = 10 });
+        TerrainProfiles.Create(s, tr, new TerrainViewDefinition { Kind = TerrainViewDefinition.SectionKind, Alignment = route.Handle.ToString("x", System.Globalization.CultureInfo.InvariantCulture), Surfaces = new[] { surface.Name, TerrainDrainage.AfterName(surface.Name) }, OriginX = at.Point.X, OriginY = at.Point.Y, Exaggeration = 10 });
         tr.Commit();
         s.WriteLine($"The profile at the point, the ground it sits in and its drainage — {surface.Name} the ground, " +
                     TerrainDrainage.AfterName(surface.Name) + " after the ditch.");

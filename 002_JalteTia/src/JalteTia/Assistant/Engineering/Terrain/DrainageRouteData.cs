@@ -54,6 +54,18 @@ namespace JalteTia.Assistant.Engineering.Terrain
 
         public int Accumulation { get; init; }
 
+        /// <summary>Area (m²) of the accumulation the route drains; 0 when it drains none.</summary>
+        public double Area { get; init; }
+
+        /// <summary>Volume (m³) the drained accumulation holds.</summary>
+        public double Volume { get; init; }
+
+        /// <summary>True when the route empties into another accumulation marked to be drained.</summary>
+        public bool Diverts { get; init; }
+
+        /// <summary>Id of the accumulation whose culvert the route starts at; 0 for none.</summary>
+        public int Culvert { get; init; }
+
         /// <summary>Flat <c>[x0,y0,x1,y1,…]</c> horizontal plan.</summary>
         public double[] Plan { get; init; }
 

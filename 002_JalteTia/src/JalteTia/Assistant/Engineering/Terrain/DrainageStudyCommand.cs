@@ -101,8 +101,8 @@ public sealed class DrainageStudyCommand : EditorCommand
     public static void Report(EditorSession s, DrainageStudy study)
     {
         var shown = study.Shown.ToList();
-        var catchments = shown.Count(d => d.Class == AccumulationClass.NaturalDepression);
-        var streams = shown.Count(d => d.Class == AccumulationClass.Stream);
+        var catchments = shown.Count(d => d.Class == AccumulationClass.Pond);
+        var streams = shown.Count(d => d.Class == AccumulationClass.Natural);
         s.WriteLine($"{StringTable.bMu()}{study.Grid.Columns}{StringTable.Lx()}{study.Grid.Rows}{StringTable.bMV()}{TerrainDrainage.FormatNumber(study.Grid.Cell, 2)}{StringTable.bCU()}{shown.Count}{StringTable.bMv()}{catchments}{StringTable.bMW()}{streams}{StringTable.bMw()}{study.All.Count - shown.Count}{StringTable.bMX()}");
         foreach (var d in shown.Take(60))
         {
