@@ -106,7 +106,7 @@ internal static class AreaTraceTools
                 [StringTable.GetString1234()] = x.Name,
                 [StringTable.GetString405()] = x.Layer,
                 [StringTable.GetString1109()] = Math.Round(x.Hectares, 4),
-                [StringTable.GetString1588()] = x.Sgl ? StringTable.GetString1589() : StringTable.GetString1590(),
+                [StringTable.GetString1588()] = x.IsSingle ? StringTable.GetString1589() : StringTable.GetString1590(),
                 [StringTable.GetString2188()] = x.Entities.Count,
             })]);
             return ToolOutcome.Json(new JsonObject
@@ -114,7 +114,7 @@ internal static class AreaTraceTools
                 [StringTable.GetString2254()] = items,
                 [StringTable.GetString181()] = areas.Count == 0
                     ? StringTable.GetString14997()
-                    : string.Join(StringTable.GetString208(), areas.Select(static x => x.Name + StringTable.GetString167() + ImageAreas.FormatHa(x.Hectares) + (x.Sgl ? StringTable.GetString7526() : string.Empty))),
+                    : string.Join(StringTable.GetString208(), areas.Select(static x => x.Name + StringTable.GetString167() + ImageAreas.FormatHa(x.Hectares) + (x.IsSingle ? StringTable.GetString7526() : string.Empty))),
             });
         }
 

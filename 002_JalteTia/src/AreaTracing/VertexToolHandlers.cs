@@ -330,7 +330,7 @@ internal static class VertexToolHandlers
                 {
                     // Any type other than boundary_vertex, including a missing one, becomes a
                     // common vertex.
-                    var type = string.Equals(args.OptionalString("type"), "boundary_vertex", StringComparison.OrdinalIgnoreCase) ? SigefVertexType.BoundaryVertex : SigefVertexType.CommonVertex;
+                    var type = string.Equals(args.OptionalString("type"), "boundary_vertex", StringComparison.OrdinalIgnoreCase) ? SigefVertexType.Monument : SigefVertexType.Point;
                     var reference = Ref(document, args.Raw["reference"], "reference");
                     var target = Ref(document, args.Raw["point_to_align"], "point_to_align");
                     var distance = GeoDivision.Number(args.Raw["distance"]) ?? throw new ToolArgumentException("distance obrigatorio para o alinhamento.");

@@ -283,8 +283,8 @@ internal static class AreaTools
         {
             Mode      = mode,
             Perimeter = ctx.Args.OptionalString(L.StringTable.GetString39())?.Trim().ToLowerInvariant() == L.StringTable.aDr()
-                      ? SigefPerimeterAction.Pending
-                      : SigefPerimeterAction.Approved,
+                      ? SigefPerimeterAction.Keep
+                      : SigefPerimeterAction.Complete,
             Skip      = replace
                       ? new HashSet<string>(StringComparer.Ordinal)
                       : analysis.Areas.Where(a => a.Existing).Select(a => a.Feature.Key).ToHashSet(StringComparer.Ordinal),

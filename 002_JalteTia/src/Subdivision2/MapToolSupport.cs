@@ -66,7 +66,7 @@ internal static class MapToolSupport
             return MapKind.Hybrid;
         if (mode == StringTable.ZO())
             return MapKind.Terrain;
-        return MapKind.Satellite;
+        return MapKind.Aerial;
     }
 
     /// <summary>Shows, hides or changes the basemap.</summary>

@@ -29,7 +29,7 @@ internal static partial class ReurbToolHandlers
             outline = outline0;
             // A nucleus outline, or an outline already carrying lot or registration app data, is
             // refused here; changes go through reurb_lot_update instead.
-            if (ReferenceEquals(ReurbStore.Nucleus(doc)?.Item1, polyline) || polyline.GetAppData(ReurbStore.Key) != null || polyline.GetAppData(ReurbStore.RegKey) != null)
+            if (ReferenceEquals(ReurbStore.Nucleus(doc)?.Item1, polyline) || polyline.GetAppData(ReurbStore.LotRecord) != null || polyline.GetAppData(ReurbStore.RegistrationRecord) != null)
                 throw new ToolArgumentException("O contorno já é um elemento de urbanização. Use reurb_lot_update para alterar os dados.");
         }
         else if (args.OptionalPoint("point") is { } point)
@@ -51,7 +51,7 @@ internal static partial class ReurbToolHandlers
         // quadra key matches the target quadra, otherwise the next free number in that quadra.
         // Moving a lot to another quadra therefore renumbers it.
         var number = args.OptionalString("number")?.Trim() is var n0 and { Length: > 0 } ? n0
-            : lot != null && ReurbStore.LotKey(lot.Quadra) == ReurbStore.LotKey(quadra) ? lot.Number
+            : lot != null && ReurbQuadras.Key(lot.Quadra) == ReurbQuadras.Key(quadra) ? lot.Number
             : ReurbOps.NumberText(doc, quadra, ReurbOps.NextInQuadra(doc, quadra));
         // The lot's own handle is passed so re-registering an outline does not clash with itself;
         // a picked enclosure with no source polyline passes 0.
@@ -76,7 +76,7 @@ internal static partial class ReurbToolHandlers
             var source = lot?.Data ?? new ReurbLotData();
             var data = source.Clone();
             data.FrontOrigin = origin;
-            made = ReurbOps.RegisterLot(doc, tx, session.TextMeasurer, ReurbOps.LotSettings(doc, BlockSubdivisionTool.ResolveAnnotationHeights(ctx)), outline, polyline, quadra, number, hintValue, null, data).Lot;
+            made = ReurbOps.RegisterLot(doc, tx, session.TextMeasurer, ReurbOps.LotSettings(doc, BlockSubdivisionTool.ResolveAnnotationHeights(ctx), null), outline, polyline, quadra, number, hintValue, null, data).Lot;
             // Lot data from "data" is written a second time after RegisterLot, because RegisterLot
             // is given a clone of the existing lot's data rather than the parsed arguments;
             // without this second write the caller's fields would be lost.
@@ -126,7 +126,7 @@ internal static partial class ReurbToolHandlers
         ReurbLot? target = args.Has("handle") || args.Has("point") || args.Has("number") ? ResolveTargetLot(ctx) : null;
         var quadra = args.OptionalString("quadra")?.Trim();
         var list = target == null
-            ? context.Ordered().Where(l => string.IsNullOrEmpty(quadra) || ReurbStore.LotKey(l.Quadra) == ReurbStore.LotKey(ReurbQuadras.Resolve(ctx.Document, quadra))).ToList()
+            ? context.Ordered().Where(l => string.IsNullOrEmpty(quadra) || ReurbQuadras.Key(l.Quadra) == ReurbQuadras.Key(ReurbQuadras.Resolve(ctx.Document, quadra))).ToList()
             : new List<ReurbLot> { target };
         // max_lots defaults to 60 and is clamped to the range 1..500. count still reports the full
         // number found, so with 700 lots and max 500, count is 700 while lots holds 500.
@@ -162,11 +162,11 @@ internal static partial class ReurbToolHandlers
             {
                 // Side indices are reported 1-based.
                 ["index"] = s.Index + 1,
-                ["front"] = s.IsFront,
-                ["length_m"] = Math.Round(s.Length, 3),
-                ["bearing"] = s.Bearing.Text,
-                ["from"] = s.From == null ? null : ToolResults.Point(s.From),
-                ["to"] = s.To == null ? null : ToolResults.Point(s.To),
+                ["front"] = s.Street,
+                ["length_m"] = Math.Round(s.Edge.Length, 3),
+                ["bearing"] = JalteTia.Assistant.Engineering.GeoPerimeter.Bearing(s.Edge.Start, s.Edge.End),
+                ["from"] = Schemas.JsonExtensions.ToJsonArray(s.Edge.Start),
+                ["to"] = Schemas.JsonExtensions.ToJsonArray(s.Edge.End),
             }).ToArray());
         return node;
     }
@@ -202,27 +202,27 @@ internal static partial class ReurbToolHandlers
             // MarkRegistration works from the outline alone and the existing entity is left
             // untouched.
             if (ReferenceEquals(nucleus?.Item1, target)
-                || target.GetAppData(ReurbStore.RegKey) != null
-                || target.GetAppData(ReurbStore.Key) != null
+                || target.GetAppData(ReurbStore.RegistrationRecord) != null
+                || target.GetAppData(ReurbStore.LotRecord) != null
                 || LotRecord.Of(target) != null
-                || target.GetAppData(ReurbStore.HitKey) != null) target = null;
+                || target.GetAppData(ReurbStore.RegistrationRecord) != null) target = null;
         }
         // Once target is cleared, old is always null, so omitted fields fall back to defaults
         // rather than to previous values.
-        var old = target == null ? null : ReurbJson.Parse<ReurbRegistrationData>(target.GetAppData(ReurbStore.HitKey));
+        var old = target == null ? null : ReurbJson.Parse<ReurbRegistrationData>(target.GetAppData(ReurbStore.RegistrationRecord));
         var raw = ctx.Args.Raw["data"] as JsonObject ?? new JsonObject();
         // Unknown keys in "data" are rejected rather than ignored, so a misspelled field cannot be
         // lost without notice.
-        var clash = raw.Select(p => p.Key).FirstOrDefault(k => !ToolJson.RegistrationKeys.Contains(k));
+        var clash = raw.Select(p => p.Key).FirstOrDefault(k => !new[] { "registration", "office", "cns", "owner", "source" }.Contains(k));
         if (clash != null) throw new ToolArgumentException("Campo desconhecido" + " \"" + clash + "\" " + "em data. Use os nomes catalogados da matrícula.");
         var patch = new ToolArgs(raw);
         var registration = patch.OptionalString("registration")?.Trim() ?? old?.Registration ?? string.Empty;
         if (registration.Length == 0) throw new ToolArgumentException("Informe a matrícula (\"registration\").");
         // If no source is given, the first catalogued source is the default; any value outside the
         // catalogue is rejected.
-        var source = patch.OptionalString("source")?.Trim() ?? old?.Source ?? ReurbLists.RegistrationSources[0].Value;
-        if (ReurbLists.RegistrationSources.All(s => s.Value != source))
-            throw new ToolArgumentException("source inválida. Valores aceitos:" + " " + string.Join(", ", ReurbLists.RegistrationSources.Select(s => s.Value)) + ".");
+        var source = patch.OptionalString("source")?.Trim() ?? old?.Source ?? ReurbLists.RegistrationSources[0].Key;
+        if (ReurbLists.RegistrationSources.All(s => s.Key != source))
+            throw new ToolArgumentException("source inválida. Valores aceitos:" + " " + string.Join(", ", ReurbLists.RegistrationSources.Select(s => s.Key)) + ".");
         var data = new ReurbRegistrationData
         {
             Registration = registration,
@@ -246,7 +246,7 @@ internal static partial class ReurbToolHandlers
         var mark = context.Registrations.First(m => m.Polyline == written);
         // hit may be null when the mark overlaps no lot; hit_m2 then reports 0 and the message
         // leaves out the second area.
-        var hit = context.RegistrationHits().FirstOrDefault(h => h.Mark.Polyline == written);
+        var hit = context.RegistrationHits().FirstOrDefault(h => h.Registration.Polyline == written);
         return Task.FromResult(ToolOutcome.Json(new JsonObject
         {
             ["handle"] = FormatHandle(written.Handle),

@@ -907,7 +907,7 @@ internal static class PerimeterCommands
             // Every category is rendered against an empty side to find unknown placeholders.
             // Templates that use any are refused before anything is saved.
             List<string> unknown = DescritivoTemplates.Categories
-                .SelectMany(p => Descritivo.Render(templates.For(p.Item1), new GeoSide(), string.Empty, customFields).Unknown)
+                .SelectMany(p => Descritivo.Render(templates.For(p.Item1), new GeoSide(), string.Empty, customFields).Missing)
                 .Distinct()
                 .ToList();
             if (unknown.Count > 0)

@@ -495,6 +495,11 @@ internal static partial class PointSurveyTools
         return Task.FromResult(ToolOutcome.Json(result));
     }
 
+    /// <summary>Whether an untyped point is a plain numbered one (its name only digits), which
+    /// renumbering can turn into a SIGEF code.</summary>
+    static bool IsCountablePoint(SurveyPoint point) =>
+        point.Name.Trim() is { Length: > 0 } name && name.All(char.IsAsciiDigit);
+
     /// <summary>A point as read from a file: line, name, SIGEF code, coordinates, description.</summary>
     static JsonObject Point(SurveyPoint point)
     {
@@ -652,7 +657,7 @@ internal static partial class PointSurveyTools
 
         if (word == StringTable.GetString3051())
         {
-            return DuplicatePolicy.Keep;
+            return DuplicatePolicy.Skip;
         }
 
         throw new ToolArgumentException(StringTable.GetString3052() + word + StringTable.GetString3053());
@@ -770,7 +775,7 @@ internal static partial class PointSurveyTools
             [StringTable.GetString3027()] = profile.Name,
             [StringTable.GetString3069()] = result.Inserts.Count,
             [StringTable.GetString3070()] = new JsonObject(
-                new[] { SigefVertexType.Monument, SigefVertexType.Point, SigefVertexType.Virtual, SigefVertexType.None }
+                new[] { SigefVertexType.Monument, SigefVertexType.Point, SigefVertexType.Virtual, SigefVertexType.Unknown }
                     .Select(type => new KeyValuePair<string, JsonNode?>(SigefCatalog.Code(type), result.Types.GetValueOrDefault(type)))),
             [StringTable.GetString3071()] = result.Skipped,
             [StringTable.GetString3072()] = result.Replaced,
@@ -798,7 +803,7 @@ internal static partial class PointSurveyTools
             .Select(insert => SurveyPoint.Parse(insert.GetAppData(StringTable.GetString6651())))
             .OfType<SurveyPoint>()
             .ToList();
-        var untyped = placed.Where(p => p.VertexType == SigefVertexType.None).ToList();
+        var untyped = placed.Where(p => p.VertexType == SigefVertexType.Unknown).ToList();
         report[StringTable.GetString3079()] = new JsonObject
         {
             [StringTable.GetString3080()] = placed.Count - untyped.Count,
@@ -983,7 +988,7 @@ internal static partial class PointSurveyTools
             var type = (string?)obj[StringTable.GetString991()] is { } word ? SigefCatalog.ParseType(word) : (SigefVertexType?)null;
             // Setting a point to no type is refused; a record that leaves the type out keeps the
             // current one.
-            if (type == SigefVertexType.None)
+            if (type == SigefVertexType.Unknown)
             {
                 throw new ToolArgumentException(StringTable.GetString3098() + handle + StringTable.GetString3099());
             }

@@ -50,7 +50,7 @@ internal static partial class ReurbToolHandlers
         // First, not FirstOrDefault: a polyline carrying crossing data is expected to appear in
         // the street map, so a miss throws instead of returning a vague answer.
         var mapped = ReurbStreets.Map(ReurbContext.Of(document)).Crossings
-            .First(x => x.Handle == island.Handle);
+            .First(x => x.Polyline.Handle == island.Handle);
         var owner = args.OptionalString("owner")?.Trim() ?? string.Empty;
         string? set = null;
         // An empty owner or "nenhum" (compared after folding) leaves set null, which clears the
@@ -163,7 +163,7 @@ internal static partial class ReurbToolHandlers
 
         // Length is in drawing units; it is scaled to meters for the message, e.g. 120 units at
         // 0.5 m per unit reports 60 m.
-        var meters = ReurbAxes.All(document).First(a => a.Handle == axisEntity.Handle).Length
+        var meters = ReurbAxes.All(document).First(a => a.Entity.Handle == axisEntity.Handle).Length
                      * PaperUnits.MetersPerUnit(document);
         var generated = ReurbStreetGenerator.HasGenerated(document)
             ? "O núcleo foi repartido de novo, para que a via entrasse no desenho."
@@ -303,7 +303,7 @@ internal static partial class ReurbToolHandlers
         return Task.FromResult(ToolOutcome.Json(new JsonObject
         {
             ["message"] = $"Tabela de lados e tabela de medidas com {rows.Count} linhas, num lugar livre do papel.",
-            ["lots"] = new JsonArray(rows.Select(AreaRowToJson).ToArray()),
+            ["lots"] = new JsonArray(rows.Select(DelegateCache.Default.AreaRowDetailToJson).ToArray()),
         }));
     }
 

@@ -37,7 +37,7 @@ internal static partial class ReurbToolHandlers
 
         internal JsonNode SuggestionToJson(ReurbStreetSuggestion m) => new JsonObject
         {
-            [StringTable.GetString244()] = new JsonArray(FormatHandle(m.First), FormatHandle(m.Second)),
+            [StringTable.GetString244()] = new JsonArray(FormatHandle(m.A), FormatHandle(m.B)),
             [StringTable.GetString435()] = m.Text
         };
 
@@ -103,7 +103,7 @@ internal static partial class ReurbToolHandlers
         internal JsonNode CpfRepeatToJson(ReurbCpfRepeat m) => new JsonObject
         {
             [StringTable.GetString1214()] = ReurbPrivacy.MaskCpf(m.Cpf),
-            [StringTable.GetString2755()] = new JsonArray([.. m.Titles.Select(ToJsonNodeFunc ??= Default.TitleToNode)])
+            [StringTable.GetString2755()] = new JsonArray([.. m.Titles.Select(TitleToNode)])
         };
 
         internal JsonNode TitleToNode(string m) => m;
@@ -157,7 +157,7 @@ internal static partial class ReurbToolHandlers
 
         internal JsonNode EquipmentToJson(ReurbEquipment m) => new JsonObject
         {
-            [StringTable.GetString1224()] = m.Id,
+            [StringTable.GetString1224()] = m.Title,
             [StringTable.GetString1223()] = m.Kind,
             [StringTable.GetString1234()] = m.Name,
             [StringTable.GetString2608()] = m.Description,
@@ -203,7 +203,7 @@ internal static partial class ReurbToolHandlers
         /// </summary>
         internal JsonArray LotSidesToJson(ReurbLot m) =>
             new JsonArray([.. ReurbConfrontantBook.SidesOf(Context, m, null).Take(SideLimit)
-                .Select(DelegateCache.SideToJsonPrimary ??= DelegateCache.Default.SideToJsonFull)]);
+                .Select(DelegateCache.Default.SideToJsonFull)]);
 
         internal bool InQuadra(ReurbLot m) => ReurbQuadras.Same(m.Quadra, Quadra);
 

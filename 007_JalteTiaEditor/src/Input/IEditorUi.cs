@@ -42,6 +42,12 @@ public interface IEditorUi
     /// <summary>The view's twist angle, in radians.</summary>
     double ViewTwist => 0;
 
+    /// <summary>The drawing area the view shows; null without a view.</summary>
+    (double MinX, double MinY, double MaxX, double MaxY)? ViewBounds => null;
+
+    /// <summary>Zooms the view to a window of the drawing.</summary>
+    void ZoomTo(double minX, double minY, double maxX, double maxY) { }
+
     /// <summary>Whether commands preview their result under the cursor.</summary>
     bool CommandPreview => false;
 
