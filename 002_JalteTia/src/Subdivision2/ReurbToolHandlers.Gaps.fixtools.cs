@@ -73,4 +73,34 @@ internal static partial class ReurbToolHandlers
             }
         }
     }
+
+    /// <summary>A street the generator found: its name, length, widths and whether it is still provisional.</summary>
+    private static JsonNode StreetToJson(ReurbStreetFinder.Street street) => new JsonObject
+    {
+        ["name"] = street.Data.Name,
+        ["length_m"] = Math.Round(street.Length, 1),
+        ["min_width_m"] = Math.Round(street.MinWidth, 2),
+        ["max_width_m"] = Math.Round(street.MaxWidth, 2),
+        ["mean_width_m"] = Math.Round(street.MeanWidth, 2),
+        ["dead_end"] = street.DeadEnd,
+        ["provisional"] = street.Data.Provisional,
+        ["measures"] = street.Measures(),
+    };
+
+    /// <summary>Whether a found street still carries a provisional name.</summary>
+    private static bool IsStreetProvisional(ReurbStreetFinder.Street street) => street.Data.Provisional;
+
+    /// <summary>Which drawing entities are plain drawing, with no REURB role.</summary>
+    private static class ReurbPrint
+    {
+        private static readonly string[] Records =
+        [
+            ReurbStore.NucleusRecord, ReurbStore.LotRecord, ReurbStore.AreaRecord, ReurbStore.RegistrationRecord,
+            ReurbStore.BuildingRecord, ReurbStore.LabelRecord, ReurbStore.CrossingRecord, ReurbStore.AxisRecord,
+            ReurbStore.FrontRecord,
+        ];
+
+        /// <summary>An entity that carries none of the REURB records.</summary>
+        public static bool Neutral(Entity e) => Records.All(r => e.GetAppData(r) == null);
+    }
 }

@@ -287,6 +287,9 @@ internal static partial class ReurbToolHandlers
     }
 
     /// <summary>The tool definitions of the lot editing tool.</summary>
+    public static IEnumerable<ToolDefinition> GetToolDefinitions() => new ToolDefinitionEnumerator(-2);
+
+    /// <summary>The tool definitions of the lot editing tool.</summary>
     private sealed class ToolDefinitionEnumerator : IEnumerable<ToolDefinition>
     {
         /// <summary>
