@@ -8,6 +8,9 @@ namespace JalteTia.Geo.Projections;
 public sealed class TransverseMercator
 {
     private readonly double e, k0, falseEasting, falseNorthing, lon0, a;
+
+    /// <summary>The scale factor on the central meridian.</summary>
+    public double Scale => k0;
     private readonly double[] alpha, beta, delta;
 
     public TransverseMercator(Ellipsoid ellipsoid, double centralMeridian, double scale, double falseEasting, double falseNorthing)
