@@ -53,7 +53,7 @@ internal static partial class PolylineTools
 		return await ListLayoutsAsync(context, toolFactory, BlockSubdivisionTool.BuildValidPolygon(BlockSubdivisionTool.ReadClosedVertices(polyline)), JsonExtensions.ToInvariantString(polyline.Handle), BlockSubdivisionTool.ApplyLotArguments(context, BlockSubdivisionTool.ReadLotParameters(context.Document))).ConfigureAwait(true);
 	}
 
-	private static async Task<LoteamentoOption> RefineOptionAsync(ToolContext context, Func<string, ToolDefinition> toolFactory, LoteamentoOption option, JsonObject arguments)
+	internal static async Task<LoteamentoOption> RefineOptionAsync(ToolContext context, Func<string, ToolDefinition> toolFactory, LoteamentoOption option, JsonObject arguments)
 	{
 		Document document = context.Document;
 		// Only one trial may be open per document, so a nested refine is refused as an argument

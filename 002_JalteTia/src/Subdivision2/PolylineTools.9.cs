@@ -224,7 +224,7 @@ namespace Subdivision2
             return result;
         }
 
-        private static async Task<JsonArray> ListLotToolsAsync(ToolContext context, Func<string, ToolDefinition> toolFactory)
+        internal static async Task<JsonArray> ListLotToolsAsync(ToolContext context, Func<string, ToolDefinition> toolFactory)
         {
             Document document = context.Document;
             // Both the lot parameters and the site boundary polyline are required; without either

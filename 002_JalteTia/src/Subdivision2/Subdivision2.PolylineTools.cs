@@ -23,7 +23,7 @@ namespace Subdivision2
         /// Runs every subdivision preset inside a trial of the document and
         /// returns the distinct options, each scored against the largest lot count.
         /// </summary>
-        private static async Task<List<LoteamentoOption>> GenerateOptionsAsync(
+        internal static async Task<List<LoteamentoOption>> GenerateOptionsAsync(
             ToolContext context,
             Func<string, ToolDefinition> makeDefinition,
             JsonObject arguments,
