@@ -48,6 +48,25 @@ public sealed record PointLabelStyle(string Name, bool Number, bool Elevation,
             && CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark).ToArray());
     }
 
+    /// <summary>
+    /// Shows the point's number, elevation and description as the style says, the elevation with
+    /// the style's decimals; the other items are left as they are.
+    /// </summary>
+    public void Apply(Insert point)
+    {
+        foreach (AttributeReference attribute in point.Attributes)
+        {
+            if (attribute.Tag == JalteTia.Geo.Points.SigefCatalog.IdTag) SetVisible(attribute, Number);
+            else if (attribute.Tag == JalteTia.Geo.Points.SigefCatalog.DescriptionTag) SetVisible(attribute, Description);
+            else if (attribute.Tag == JalteTia.Geo.Points.SigefCatalog.ElevationTag)
+            {
+                SetVisible(attribute, Elevation);
+                if (double.TryParse(attribute.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double z))
+                    attribute.Value = z.ToString("F" + Decimals.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+            }
+        }
+    }
+
     /// <summary>Switch one attribute's <see cref="AttributeModes.Invisible"/> flag.</summary>
     private static void SetVisible(AttributeReference attribute, bool visible)
     {
