@@ -17,3 +17,18 @@ internal sealed class GeoTile(SKImage image, long loaded)
     public Vector3d[]? Mesh { get; set; }
     public int LastUsed { get; set; }
 }
+
+/// <summary>The layouts a new drawing starts with: the model and the first paper layout.</summary>
+internal static class LayoutNames
+{
+    public const string Model = JalteTia.Core.Model.Layout.ModelName;
+    public const string Layout1 = nameof(Layout1);
+}
+
+/// <summary>What a layout was left at: the paper view, and whether a viewport was active (model space
+/// through it) — so coming back restores it instead of fitting the sheet again.</summary>
+internal sealed class LayoutVisit
+{
+    public (double X, double Y, double Scale)? PaperView { get; set; }
+    public bool InModelSpace { get; set; }
+}
