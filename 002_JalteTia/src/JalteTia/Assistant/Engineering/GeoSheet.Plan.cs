@@ -30,7 +30,7 @@ public static partial class GeoSheet
             double margin = Math.Max(box.Width, box.Height) * SurroundingsFactor;
             drawing = new Rect2d(box.MinX - margin, box.MinY - margin, box.MaxX + margin, box.MaxY + margin);
         }
-        else throw new InvalidOperationException(NoSheet);
+        else throw new InvalidOperationException("O documento não tem glebas.");
 
         double metersPerUnit = PaperUnits.MetersPerUnit(d);
         List<TableSpec> tables = [];
