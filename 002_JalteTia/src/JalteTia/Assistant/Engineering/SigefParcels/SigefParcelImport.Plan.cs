@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using NetTopologySuite.Operation.Overlay;
-using JalteTia.Assistant.Engineering.SigefParcels;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
@@ -10,7 +9,7 @@ using JalteTia.Editor;
 using JalteTia.Geo.Projections;
 using JalteTia.Geo.Sigef;
 
-namespace JalteTia.Assistant.Engineering;
+namespace JalteTia.Assistant.Engineering.SigefParcels;
 
 // The analysis and the drawing of an import: where the parcels of the files go (Analyze) and the
 // outlines drawn for the ones chosen (Apply).

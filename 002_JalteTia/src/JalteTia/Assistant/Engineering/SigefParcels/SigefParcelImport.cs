@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 using JalteTia.Core.Entities;
 
-namespace JalteTia.Assistant.Engineering;
+namespace JalteTia.Assistant.Engineering.SigefParcels;
 
 /// <summary>
 /// SIGEF parcels brought into the drawing: the record each imported polygon carries and the
