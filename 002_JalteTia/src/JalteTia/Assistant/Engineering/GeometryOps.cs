@@ -35,6 +35,9 @@ public static class GeometryOps
 
     public static Point Point(Vector3d p) => Factory.CreatePoint(new Coordinate(p.X, p.Y));
 
+    /// <summary>A coordinate as a plane point (z = 0).</summary>
+    public static Vector3d V(Coordinate c) => new(c.X, c.Y, 0);
+
     /// <summary>Repair invalid input.</summary>
     public static Geometry Valid(Geometry g) => g.IsValid ? g : NetTopologySuite.Geometries.Utilities.GeometryFixer.Fix(g);
 
