@@ -253,18 +253,19 @@ internal static partial class ReurbToolHandlers
         // Without a stored nucleus the defaults of a new ReurbNucleus give the allowed range.
         var nucleus = context.Nucleus ?? new ReurbNucleus();
         var walks = ReurbSidewalks.Measure(context);
-        var issues = walks.Where(w => !w.InRange).ToList();
+        var filter = new SidewalkFilter { OwnerNucleus = nucleus };
+        var issues = walks.Where(w => filter.IsBelowMinimum(w) || filter.IsAboveMaximum(w)).ToList();
         // One sidewalk can be both too short and too long, so tooShort plus tooLong may exceed
         // issues.Count.
-        var tooShort = issues.Count(w => w.MinWidth < nucleus.MinSidewalk);
-        var tooLong = issues.Count(w => w.MaxWidth > nucleus.MaxSidewalk);
+        var tooShort = issues.Count(filter.IsBelowMinimum);
+        var tooLong = issues.Count(filter.IsAboveMaximum);
         string message;
         if (issues.Count > 0)
         {
             message =
                 ReurbText.Lots(issues.Count) + " fora do recuo: " +
-                $"de {LotGeometry.Meters(issues.Min(w => w.MinWidth))} " +
-                $"a {LotGeometry.Meters(issues.Max(w => w.MaxWidth))}. " +
+                $"de {LotGeometry.Meters(issues.Min(w => w.Width ?? 0))} " +
+                $"a {LotGeometry.Meters(issues.Max(w => w.Width ?? 0))}. " +
                 $"{ReurbText.Count(tooShort, "curta demais", "curtas demais", true)} (abaixo de " +
                 $"{LotGeometry.Meters(nucleus.MinSidewalk)}) e " +
                 $"{ReurbText.Count(tooLong, "longa demais", "longas demais", true)} (acima de " +
@@ -282,8 +283,8 @@ internal static partial class ReurbToolHandlers
             ["message"] = message,
             ["min_distance"] = nucleus.MinSidewalk,
             ["max_distance"] = nucleus.MaxSidewalk,
-            ["sidewalks"] = new JsonArray(walks.OrderBy(w => w.MinWidth).Take(Math.Clamp(sample, 1, 500))
-                .Select(w => (JsonNode?)w.Json()).ToArray()),
+            ["sidewalks"] = new JsonArray(walks.OrderBy(w => w.Width).Take(Math.Clamp(sample, 1, 500))
+                .Select(w => (JsonNode?)filter.SidewalkToJson(w)).ToArray()),
         };
     }
 
