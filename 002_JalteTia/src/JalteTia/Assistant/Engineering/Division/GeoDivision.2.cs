@@ -27,7 +27,7 @@ public static partial class GeoDivision
         GeoState aj = ah.State;
         List<string> ak = [];
         double metersPerUnit = aj.MetersPerUnit;
-        List<Vector3d> am = aj.Vertices.Select(DelegateCache.VertexPositionAltFn ?? (DelegateCache.VertexPositionAltFn = DelegateCache.Instance.VertexPosition)).ToList();
+        List<Vector3d> am = aj.Vertices.Select(v => v.Position).ToList();
         GeoToLatLong? geoToLatLong = aj.ToGeo;
         // Planar areas apply only when the scale flag is true and the second flag is not also
         // true; missing flags count as false.
@@ -81,8 +81,7 @@ public static partial class GeoDivision
         };
         List<string> list = [];
         list.AddRange(Enumerable.Select(Enumerable.Range(0, aj.Vertices.Count), aj.SideName));
-        value.SideNames = new System.Collections.ObjectModel.ReadOnlyCollection<string>(list);
-        DivisionRequest divisionRequest = value;
+        DivisionRequest divisionRequest = value with { SideNames = new System.Collections.ObjectModel.ReadOnlyCollection<string>(list) };
         // The request keeps a deep copy of the input, so later edits to the caller's object do not
         // reach the setup.
         JsonObject jsonObject = (ai.DeepClone() as JsonObject)!;
@@ -137,10 +136,10 @@ public static partial class GeoDivision
     /// </summary>
     public static List<string> DefaultNames(Document d, GeoGleba matrix, int count, ISet<string>? ignore = null)
     {
-        ExclusionFilter filter = new ExclusionFilter();
-        filter.Target = matrix;
-        filter.ExcludedPelrimex = ignore;
-        HashSet<int> hashSet = Enumerable.Select(Enumerable.Where(Enumerable.Select(Enumerable.Concat(Enumerable.Select(Enumerable.Where(GeoGlebas.All(d), filter.IsIncluded), DelegateCache.GlebaNameFn ?? (DelegateCache.GlebaNameFn = DelegateCache.Instance.GlebaName)), Enumerable.Select(Enumerable.Where(All(d), filter.IsIncluded), DelegateCache.MatrixNameFn ?? (DelegateCache.MatrixNameFn = DelegateCache.Instance.MatrixNameOf))), DelegateCache.MatchPatternFn ?? (DelegateCache.MatchPatternFn = DelegateCache.Instance.MatchIdPattern)), DelegateCache.MatchSuccessFn ?? (DelegateCache.MatchSuccessFn = DelegateCache.Instance.IsSuccess)), DelegateCache.ParseGroupFn ?? (DelegateCache.ParseGroupFn = DelegateCache.Instance.ParseGroupOne)).ToHashSet();
+        var filter = (Target: matrix, ExcludedPelrimex: ignore);
+        // Names already in use: every other gleba and every stored division matrix, less the
+        // names in the ignore set.
+        HashSet<int> hashSet = Enumerable.Select(Enumerable.Where(Enumerable.Select(Enumerable.Concat(Enumerable.Select(Enumerable.Where(GeoGlebas.All(d), g => g != matrix && !(ignore?.Contains(g.Name) ?? false)), g => g.Name), Enumerable.Select(Enumerable.Where(All(d), r => !(ignore?.Contains(r.MatrixName) ?? false)), r => r.MatrixName)), n => Regex.Match(n, StringTable.GetCachedString12531(), RegexOptions.IgnoreCase)), m => m.Success), m => int.Parse(m.Groups[1].Value, formatCulture)).ToHashSet();
         Match match = Regex.Match(filter.Target.Name, StringTable.GetCachedString12531(), RegexOptions.IgnoreCase);
         List<string> list = [];
         int num = 1;
@@ -166,13 +165,11 @@ public static partial class GeoDivision
     }
     private static List<ParcelSpec> BuildParcels(Document ag, GeoState ah, JsonObject ai, List<string> aj)
     {
-        ParcelNamer namer = new ParcelNamer();
-        namer.Names = aj;
         List<ParcelSpec> list = [];
         List<Vector3d> am = ai["fixedPoints"] is JsonArray jsonArray ? ReadPoints(ag, jsonArray) : [];
         if (ai["parcels"] is JsonArray { Count: > 0 } jsonArray2)
         {
-            foreach (var (jsonNode, num) in Enumerable.Select(jsonArray2, DelegateCache.PairNodeIndexFn ?? (DelegateCache.PairNodeIndexFn = DelegateCache.Instance.PairNodeWithIndex)))
+            foreach (var (jsonNode, num) in Enumerable.Select(jsonArray2, (n, i) => (n, i)))
             {
                 JsonObject jsonObject = jsonNode as JsonObject ?? throw new InvalidOperationException($"parcels[{num}] deve ser objeto");
                 // An unnamed parcel past the end of the default list reuses the last default name
@@ -182,11 +179,11 @@ public static partial class GeoDivision
                 {
                     // Top-level fixed points go only to the first parcel, and only when it has no
                     // list of its own. Later parcels without points get an empty list.
-                    FixedPoints = (jsonObject["fixedPoints"] is JsonArray jsonArray3) ? ReadPoints(ag, jsonArray3) : (num == 0 ? am : [])
+                    FixedPoints = (jsonObject["fixedPoints"] is JsonArray jsonArray3) ? ReadPoints(ag, jsonArray3) : (num == 0 ? am : []),
+                    // FixedSide is rounded and clamped to 0 or 1; any other number is pulled to the
+                    // nearer end.
+                    FixedSide = ReadRoundedInt(jsonObject[StringTable.FixedSideKey()]) is int value ? Math.Clamp(value, 0, 1) : null
                 };
-                // FixedSide is rounded and clamped to 0 or 1; any other number is pulled to the
-                // nearer end.
-                item2.FixedSide = ReadRoundedInt(jsonObject[StringTable.FixedSideKey()]) is int value ? Math.Clamp(value, 0, 1) : null;
                 ParcelSpec parcelSpec = item2;
                 // A parcel with no area, percent or rest flag but with fixed points is cut by its
                 // points.
@@ -216,7 +213,7 @@ public static partial class GeoDivision
             }
             // Equal parts are named from the default list, and only the first part receives the
             // top-level fixed points.
-            List<ParcelSpec> list2 = Enumerable.ToList(Enumerable.Select(AreaDivider.EqualParts(ap, StringTable.EqualPartsPrefix(), 1), namer.RenameParcel));
+            List<ParcelSpec> list2 = Enumerable.ToList(Enumerable.Select(AreaDivider.EqualParts(ap, StringTable.EqualPartsPrefix(), 1), (spec, i) => spec with { Name = aj[Math.Min(i, aj.Count - 1)] }));
             list2[0] = list2[0] with { FixedPoints = am };
             return list2;
         }
@@ -280,15 +277,13 @@ public static partial class GeoDivision
     }
     private static List<Vector3d> ReadPoints(Document ag, JsonArray ah)
     {
-        JsonPointReader reader = new JsonPointReader();
-        reader.Document = ag;
-        return Enumerable.ToList(Enumerable.Select(ah, reader.ReadPoint));
+        return Enumerable.ToList(Enumerable.Select(ah, n => Point(ag, n!)));
     }
     private static Vector3d ResolvePointName(Document ag, string ah)
     {
         var list = Enumerable.ToList(PointSurvey.Points(ag));
         List<string> list2 = [];
-        list2.AddRange(Enumerable.Select(list, DelegateCache.SurveyPointNameFn ?? (DelegateCache.SurveyPointNameFn = DelegateCache.Instance.BuildKeyValueJson)));
+        list2.AddRange(Enumerable.Select(list, p => p.Item2.Name));
         int? num = GeoPerimeter.Match(new System.Collections.ObjectModel.ReadOnlyCollection<string>(list2), ah);
         if (num is not int num2)
         {
@@ -307,16 +302,13 @@ public static partial class GeoDivision
     }
     public static int Side(GeoState state, JsonNode? node)
     {
-        SideNameFilter filter = new SideNameFilter();
-        filter.State = state;
         int count = state.Vertices.Count;
-        filter.VertexCount = count;
+        var filter = (State: state, VertexCount: count, SideName: string.Empty);
         // A pair of coordinate pairs picks the side with the lowest cost against that segment.
         // Missing or unparsable coordinates count as 0.
         if (node is JsonArray { Count: 2 } jsonArray && jsonArray[0] is JsonArray && jsonArray[1] is JsonArray)
         {
-            SideCostCalculator calculator = new SideCostCalculator();
-            calculator.SideFilter = filter;
+            var calculator = (EdgeStart: default(Vector3d), EdgeEnd: default(Vector3d), PlaneNormal: default(Vector3d), AxisOrigin: default(Vector3d));
             double? num = Number(jsonArray[0]![0]);
             double valueOrDefault = num ?? 0.0;
             num = Number(jsonArray[0]![1]);
@@ -327,7 +319,7 @@ public static partial class GeoDivision
             calculator.EdgeEnd = new Vector3d(valueOrDefault2, num ?? 0.0, 0.0);
             calculator.PlaneNormal = (calculator.EdgeEnd - calculator.EdgeStart).Normalize();
             calculator.AxisOrigin = (calculator.EdgeStart + calculator.EdgeEnd) * 0.5;
-            return Enumerable.First(Enumerable.OrderBy(Enumerable.Range(0, count), calculator.SideCost));
+            return Enumerable.First(Enumerable.OrderBy(Enumerable.Range(0, count), i => SideCost(state, i, calculator.PlaneNormal, calculator.AxisOrigin)));
         }
         double? num2 = Number(node);
         // A JSON number is a 1-based side index. A numeric string is not handled here; it is taken
@@ -386,7 +378,7 @@ public static partial class GeoDivision
         {
             return num7;
         }
-        List<int> list = Enumerable.ToList(Enumerable.Where(Enumerable.Range(0, count), filter.HasMatchingSide));
+        List<int> list = Enumerable.ToList(Enumerable.Where(Enumerable.Range(0, count), i => !state.Sides[i].IsEmpty && state.Sides[i].Name.Contains(filter.SideName, StringComparison.OrdinalIgnoreCase)));
         if (list.Count <= 0)
         {
             throw new InvalidOperationException(StringTable.GetCachedString12551() + filter.SideName + StringTable.GetCachedString12552());

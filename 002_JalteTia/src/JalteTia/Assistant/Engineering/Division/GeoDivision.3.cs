@@ -16,7 +16,7 @@ public static partial class GeoDivision
         // Searches parcels and stored division records together; records whose state is not a
         // GeoState are skipped.
         var states = GeoGlebas.All(doc).Select(g => g.State)
-            .Concat(All(doc).Select(r => GetRecordState(doc, r)).OfType<GeoState>());
+            .Concat(All(doc).Select(r => VirtualMatrix(doc, r)?.State).OfType<GeoState>());
 
         (Vector3d, Vector3d)? best = null;
         // Starts at zero and compares strictly, so zero-length sides never win and ties keep the
@@ -165,7 +165,7 @@ public static partial class GeoDivision
             : AreaDivider.Plan(setup.Request, ct);
 
     public static List<DivisionRecord> All(Document d) =>
-        [.. d.ModelSpace.Entities.OfType<Polyline>().Select(p => DivisionRecord.FromPolyline(p)).OfType<DivisionRecord>()];
+        [.. d.ModelSpace.Entities.OfType<Polyline>().Select(p => p.GetAppData(RecordName) is string raw && JsonNode.Parse(raw) is JsonObject o ? new DivisionRecord(p, o) : null).OfType<DivisionRecord>()];
 
     public static DivisionRecord? Find(Document d, string key)
     {
@@ -175,15 +175,15 @@ public static partial class GeoDivision
             return records.LastOrDefault();
 
         var k = key.Trim();
-        var found = records.FirstOrDefault(r => r.Label == k)
-                    ?? records.FirstOrDefault(r => r.Handle.ToString() == k);
+        var found = records.FirstOrDefault(r => r.Id == k)
+                    ?? records.FirstOrDefault(r => r.Matrix.Handle.ToString() == k);
         if (found is null)
         {
             // As a last resort the key is taken as a parcel and the newest record in the same
             // quadra is returned.
             if (GeoGlebas.Pick(d, k) is not { } g)
                 return null;
-            found = records.LastOrDefault(r => r.Data.Quadra == g.Quadra);
+            found = records.LastOrDefault(r => r.MatrixName == g.Name);
         }
 
         return found;

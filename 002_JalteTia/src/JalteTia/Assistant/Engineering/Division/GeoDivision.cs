@@ -119,7 +119,7 @@ public static partial class GeoDivision
         var targets = solution.Parcels.Select(p => (double?)p.AreaM2).ToList();
         return CutAdjuster.FromParcels(matrix, pieces, targets, request.Measure,
             request.MetersPerUnit, out fail,
-            request.Parcels.SelectMany(p => p.Vertices).ToList(), ProtectedRings(request), request.ToleranceM2);
+            request.Parcels.SelectMany(p => p.FixedPoints).ToList(), ProtectedRings(request), request.ToleranceM2);
     }
 
     /// <summary>Reabre o desenho da matriz e recompõe setup e ajustador de um desmembramento.</summary>
@@ -169,7 +169,7 @@ public static partial class GeoDivision
             // solved area as its target.
             cuts = CutAdjuster.FromParcels(request.Boundary, pieces, [],
                 request.Measure, request.MetersPerUnit, out fail,
-                request.Parcels.SelectMany(p => p.Vertices).ToList(), ProtectedRings(request), request.ToleranceM2);
+                request.Parcels.SelectMany(p => p.FixedPoints).ToList(), ProtectedRings(request), request.ToleranceM2);
             if (cuts == null) return null;
         }
         return new DivisionAdjustment(d, setup, cuts, record);
@@ -263,12 +263,12 @@ public static partial class GeoDivision
         // The parcel name is matched ignoring case against either identifier; only when no gleba
         // matches does it fall back to a saved division matrix of that name.
         var gleba = GeoGlebas.All(d).FirstOrDefault(g =>
-            g.Sgl.Equals(name, StringComparison.OrdinalIgnoreCase) || g.Parcel.Equals(name, StringComparison.OrdinalIgnoreCase));
+            g.Name.Equals(name, StringComparison.OrdinalIgnoreCase) || g.Parcela.Equals(name, StringComparison.OrdinalIgnoreCase));
         if (gleba == null)
         {
             var reference = All(d).FirstOrDefault(r =>
-                r.Matrix.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-            return reference == null ? [] : reference.Matrix.Vertices.Select(v => v.Position).ToList();
+                r.MatrixName.Equals(name, StringComparison.OrdinalIgnoreCase));
+            return reference == null ? [] : reference.Matrix.Vertices.Select(v => v.Location).ToList();
         }
         return gleba.State.Vertices.Select(v => v.Position).ToList();
     }
@@ -298,9 +298,9 @@ public static partial class GeoDivision
     static DivisionSetup BuildSetup(Document d, JsonObject p, Polyline matrix)
     {
         var all = GeoGlebas.All(d);
-        var gleba = matrix != null ? all.FirstOrDefault(g => g.State.HasRing(matrix.ObjectId))
+        var gleba = matrix != null ? all.FirstOrDefault(g => g.Polyline.Handle == matrix.Handle)
             : ((string)p[Keys.Gleba] is { Length: > 0 } name ? GeoGlebas.Pick(d, name)
-            : all.FirstOrDefault(g => g.State.Sgl) ?? all.FirstOrDefault(g => !g.Internal));
+            : all.FirstOrDefault(g => g.State.Sgl != null) ?? all.FirstOrDefault(g => !g.Internal));
         if (gleba == null) throw new InvalidOperationException(all.Count == 0 ? "Nenhum perímetro ativo no desenho." : "Gleba '" + (string)p[Keys.Gleba] + "' não encontrada.");
         return BuildSetup(d, gleba, p, null);
     }
@@ -365,7 +365,7 @@ public static partial class GeoDivision
             // "|" and this node's point names in ordinal order, compared ignoring case. For
             // example, with points B and A it matches "id|A|B".
             foreach (var child in records.Where(c => (string)c.Json[Keys.MatrixLabel] is string label
-                && string.Equals(label, node.Matrix?.ObjectId.ToString() + "|" + string.Join("|", mine.Order()),
+                && string.Equals(label, node.Matrix?.Handle.ToString() + "|" + string.Join("|", mine.Order()),
                     StringComparison.OrdinalIgnoreCase)))
                 CollectParcels(child, depth + 1);
         }
