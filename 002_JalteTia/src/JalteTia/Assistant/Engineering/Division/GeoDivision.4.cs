@@ -60,20 +60,20 @@ public static partial class GeoDivision
         HashSet<string> usados = PointSurvey.Names(doc);
         List<int> existentes = [.. PointSurvey.Points(doc)
             .Select(p => SigefCatalog.ParseId(p.Item2.Name))
-            .Where(id => id is { } v && v.Item1 == credencial && v.Item2 == SigefVertexType.V)
+            .Where(id => id is { } v && v.Item1 == credencial && v.Item2 == SigefVertexType.Virtual)
             .Select(id => id!.Value.Item3)];
         // Numbering continues after the highest existing V sequence for this credential; existing
         // 7 and 12 give 13. With none, the configured start for V is used, then the catalogue
         // preset.
         int proximoSequencial = existentes.Count > 0
             ? existentes.Max() + 1
-            : numeracao.Start.TryGetValue(SigefVertexType.V, out int inicioPresetV) ? inicioPresetV
-            : SigefCatalog.PresetStarts[SigefVertexType.V];
+            : numeracao.Start.TryGetValue(SigefVertexType.Virtual, out int inicioPresetV) ? inicioPresetV
+            : SigefCatalog.PresetStarts[SigefVertexType.Virtual];
 
         // The worst precision among the original vertices is used for the new ones, and zero when
         // none has a value.
-        double precisaoHorizontal = perimeter.Vertices.Select(v => v.HorizontalPrecision).OfType<double>().DefaultIfEmpty(0).Max();
-        double precisaoVertical = perimeter.Vertices.Select(v => v.SigmaZ).OfType<double>().DefaultIfEmpty(0).Max();
+        double precisaoHorizontal = perimeter.Vertices.Select(v => v.Point?.HorizontalPrecision).OfType<double>().DefaultIfEmpty(0).Max();
+        double precisaoVertical = perimeter.Vertices.Select(v => v.Point?.SigmaZ).OfType<double>().DefaultIfEmpty(0).Max();
         HeightInterpolator alturas = new(perimeter);
         GeoToLatLong? paraGeo = perimeter.ToGeo;
         List<string> vertices = [];
@@ -98,7 +98,7 @@ public static partial class GeoDivision
                 // position can still claim its reused name.
                 do
                 {
-                    nome = SigefCatalog.ComposeId(credencial, SigefVertexType.V, proximoSequencial++, numeracao.Digits, numeracao.Separator);
+                    nome = SigefCatalog.ComposeId(credencial, SigefVertexType.Virtual, proximoSequencial++, numeracao.Digits, numeracao.Separator);
                 } while (usados.Contains(nome) || reuse is not null && reuse.ContainsKey(nome));
             }
             // Recorded at once so later positions in this loop cannot take the same name.
@@ -112,7 +112,7 @@ public static partial class GeoDivision
             SurveyPoint ponto = new()
             {
                 Name = nome,
-                VertexType = SigefVertexType.V,
+                VertexType = SigefVertexType.Virtual,
                 Method = info.Method,
                 East = posicao.X * mpu,
                 North = posicao.Y * mpu,
@@ -198,7 +198,7 @@ public static partial class GeoDivision
         JsonArray pontosGleba = [];
         // External neighbouring glebas get the new vertices inserted into their outlines; their
         // changed sequences are kept for the record.
-        foreach (GeoGleba geoGleba in outras.Where(g => g.IsExternal))
+        foreach (GeoGleba geoGleba in outras.Where(g => !g.Internal))
         {
             JsonObject? sequencia = ApplySplitToPolyline(s, tr, geoGleba.State, setup.Matrix.Name,
                 glebas, [.. pecas.Select(p => p.Nome)], solution.NewVertices, merge);

@@ -59,7 +59,7 @@ public static partial class GeoDivision
 
         var layer = PointSurvey.EnsureLayer(d, tr, AreaLayerService.Name, 7);
         var text = TextMm * Subdivision2.BlockTools.GetDefaultInsertScale(d) * PaperUnits.UnitsPerMm(d);
-        var box = BoundingBox3d.FromPoints(table.Root.Matrix.Vertices.Select(v => v.Point));
+        var box = BoundingBox3d.FromPoints(table.Root.Matrix.Vertices.Select(v => v.Location));
         // The table starts eight text heights to the right of the outline's bounding box, level
         // with its top edge.
         var left = box.Max.X + text * 8d;
@@ -106,7 +106,7 @@ public static partial class GeoDivision
         }
         StoreAndAdd(new MText(layer, "TABELA DAS DIVISÕES NOMINAIS", new Vector3d(left + tableWidth / 2d, top + rowHeight / 2d, 0), text * 1.2)
         {
-            Attachment = MTextAttachment.MtaBottomCenter
+            Attachment = MTextAttachment.BottomCenter
         });
         for (var r = 0; r < rows; r++)
         {
@@ -132,7 +132,7 @@ public static partial class GeoDivision
                 var value = matrix[r][c];
                 if (value.Length > 0)
                     StoreAndAdd(new MText(layer, value, new Vector3d(x + columns[c] * text / 2d, top - r * rowHeight - rowHeight / 2d, 0), text)
-                    { Attachment = MTextAttachment.MtaMiddleCenter });
+                    { Attachment = MTextAttachment.MiddleCenter });
                 x += columns[c] * text;
             }
         }
@@ -181,7 +181,7 @@ public static partial class GeoDivision
     /// </summary>
     public static Polyline? PlainAt(Document d, Vector3d at) => d.ModelSpace.Entities.OfType<Polyline>()
         .Where(p => IsPlainCandidate(d, p))
-        .Where(p => p.Vertices.Any(v => (new Vector3d(v.Point.X, v.Point.Y, 0) - new Vector3d(at.X, at.Y, 0)).Length <= 0.01))
+        .Where(p => p.Vertices.Any(v => (new Vector3d(v.Location.X, v.Location.Y, 0) - new Vector3d(at.X, at.Y, 0)).Length <= 0.01))
         .OrderBy(p => p.OverallArea).FirstOrDefault();
 
     public static JsonObject AsPlain(JsonObject p) { p["plain"] = true; return p; }
@@ -261,8 +261,8 @@ public static partial class GeoDivision
 
     private static MText AddSummaryLabel(Document d, Transaction tr, Polyline source, List<(string Name, double Meters, double Ha)> rows, string uuid)
     {
-        var xs = source.Vertices.Select(v => v.Point.X).ToList();
-        var ys = source.Vertices.Select(v => v.Point.Y).ToList();
+        var xs = source.Vertices.Select(v => v.Location.X).ToList();
+        var ys = source.Vertices.Select(v => v.Location.Y).ToList();
         var extent = Math.Max(xs.Max() - xs.Min(), ys.Max() - ys.Min());
         // The label height is 1/120 of the larger extent and never below 1e-6, so a degenerate
         // outline still gets a positive height. Example: an extent of 240 gives a height of 2.
@@ -273,7 +273,7 @@ public static partial class GeoDivision
         lines.Add("TOTAL CORTADO = " + total.ToString("F2", numericCulture) + " m² (" + FormatHaNumber(total) + ")");
         var layer = PointSurvey.EnsureLayer(d, tr, AreaLayerService.Name, 7);
         var label = new MText(layer, string.Join("\n", lines),
-            new Vector3d(xs.Max() + extent * 0.05, ys.Max(), 0), height) { Attachment = MTextAttachment.MtaTopLeft };
+            new Vector3d(xs.Max() + extent * 0.05, ys.Max(), 0), height) { Attachment = MTextAttachment.TopLeft };
         label.SetAppData("uc-assistant.mtext.v1", new JsonObject
         {
             ["uuid"] = uuid,

@@ -74,7 +74,7 @@ public static partial class GeoDivision
             result.Add(new ParcelNode(rec.MatrixName,
                        (JsonObject)rec.Params.DeepClone(), rec.Locked, [.. rec.Parcels.Select(
                        pc => (pc, plots.FirstOrDefault(g => g.Name == pc)?.State.Vertices
-                                      .Select(v => v.World).ToList() ?? new List<Vector3d>()))],
+                                      .Select(v => v.Position).ToList() ?? new List<Vector3d>()))],
                        CollectParcelNodes(doc, rec)));
         }
         return result;
@@ -148,7 +148,7 @@ public static partial class GeoDivision
         // split, so the full division solver is used instead.
         if (pieces.Count < 2 || pieces.Any(p => p.Points.Count < 3)) return null;
         var boundary = new List<Vector3d>();
-        boundary.AddRange(gleba.State.Vertices.Select(v => v.World));
+        boundary.AddRange(gleba.State.Vertices.Select(v => v.Position));
         var source = GeometryOps.Valid(GeometryOps.Polygon(boundary, null));
         // The tolerance is 1 mm expressed in drawing units. For example, at 0.001 metres per unit
         // it is 1 unit, and at 1 metre per unit it is 0.001 units.
@@ -242,8 +242,8 @@ public static partial class GeoDivision
             // Sides are matched to the old name exactly and case-sensitively. Only plots that
             // actually reference the old name get an Assign call.
             List<(int, GeoSide)> sides = Enumerable.Range(0, plot.State.Vertices.Count)
-                .Where(i => string.Equals(plot.State.Sides[i].Neighbor, old, StringComparison.Ordinal))
-                .Select(i => (i, plot.State.Sides[i] with { Neighbor = name }))
+                .Where(i => string.Equals(plot.State.Sides[i].Name, old, StringComparison.Ordinal))
+                .Select(i => (i, plot.State.Sides[i] with { Name = name }))
                 .ToList();
             if (sides.Count > 0)
                 GeoPerimeter.Assign(s, tr, plot.State, sides);
