@@ -29,7 +29,7 @@ public static partial class GeoDivision
         if (!solution.Valid)
             throw new InvalidOperationException(StringTable.GetCachedString12568()
                                                 + string.Join(StringTable.GetString170(),
-                                                    solution.Issues.Where(i => i.IsError).Select(i => i.Message)));
+                                                    solution.Issues.Where(i => i.Level == DivisionIssueLevel.Error).Select(i => i.Text)));
 
         List<string> warnings = [];
         double mpu = perimeter.MetersPerUnit;
@@ -81,7 +81,7 @@ public static partial class GeoDivision
 
         // Candidate new vertices are cut and piece points that do not coincide with an original
         // vertex. Distinct removes only exact duplicates, not points within the tolerance.
-        List<Vector3d> positions = [.. solution.Cuts.SelectMany(c => c.Positions)
+        List<Vector3d> positions = [.. solution.Cuts.SelectMany(c => c.Points)
                                         .Concat(solution.Parcels.SelectMany(p => p.Pieces.SelectMany(x => x)))
                                         .Where(p => !verticesOriginais.Exists(v => v.DistanceTo(p) <= merge))
                                         .Distinct()];

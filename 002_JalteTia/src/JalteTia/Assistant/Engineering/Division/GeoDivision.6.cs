@@ -47,7 +47,7 @@ public static partial class GeoDivision
             ?? throw new InvalidOperationException("网格切分无候选方案");
         if (!solution.Valid)
             throw new InvalidOperationException(string.Join("；",
-                solution.Issues.Where(i => i.Level == IssueLevel.Error).Select(i => i.Message)));
+                solution.Issues.Where(i => i.Level == DivisionIssueLevel.Error).Select(i => i.Text)));
 
         DivisionApplied applied = Apply(s, tr, setup, solution, parentId, known, parentLocked);
 
@@ -69,7 +69,7 @@ public static partial class GeoDivision
         var result = new List<ParcelNode>();
         foreach (string code in record.Parcels)
         {
-            DivisionRecord? rec = all.FirstOrDefault(r => r.ParcelCode == code);
+            DivisionRecord? rec = all.FirstOrDefault(r => r.MatrixName == code);
             if (rec == null) continue;
             result.Add(new ParcelNode(rec.MatrixName,
                        (JsonObject)rec.Params.DeepClone(), rec.Locked, [.. rec.Parcels.Select(
@@ -122,7 +122,7 @@ public static partial class GeoDivision
                 {
                     pending.Add((c.Parcel, plan.Error.Length > 0 ? plan.Error
                         : string.Join("；", plan.Solutions.FirstOrDefault()?.Issues
-                            .Where(i => i.Level == IssueLevel.Error).Select(i => i.Message) ?? ["无有效切分"])));
+                            .Where(i => i.Level == DivisionIssueLevel.Error).Select(i => i.Text) ?? ["无有效切分"])));
                     continue;
                 }
             }
@@ -290,7 +290,7 @@ public static partial class GeoDivision
         void Add(DivisionRecord r, int depth)
         {
             // The display name falls back from the matching plot's name, to Label, to the method.
-            var name = byI.FirstOrDefault(g => g.Name == r.ParcelCode)?.Name ?? Label(r) ?? r.Method;
+            var name = byI.FirstOrDefault(g => g.Name == r.MatrixName)?.Name ?? Label(r) ?? r.Method;
             roots.Add(new DivisionNode(r.Id, name, r.Method, depth,
                 r.Parcels.Count(p => byI.Any(g => g.Name == p)), r.Locked,
                 all.Where(x => x.Parent == r.Id).Select(x => x.Id).ToList()));
