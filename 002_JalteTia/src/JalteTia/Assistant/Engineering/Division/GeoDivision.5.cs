@@ -49,9 +49,9 @@ public static partial class GeoDivision
         var tr0 = tr;
         var stale = new List<Entity>();
         stale.AddRange(d.ModelSpace.Entities.Where(e =>
-            (e is MText t && AppData(t, "uc-assistant.division.table.v1") is { } tx
+            (e is MText t && t.GetAppData("uc-assistant.division.table.v1") is { } tx
                 && (string?)System.Text.Json.Nodes.JsonNode.Parse(tx)?["uuid"] == rootId)
-            || AppData(e, "uc-assistant.plain-division.v1") is { } pl
+            || e.GetAppData("uc-assistant.plain-division.v1") is { } pl
                 && (string?)System.Text.Json.Nodes.JsonNode.Parse(pl)?["uuid"] == rootId));
         // Any earlier table or plain-division drawing tagged with this root's uuid is erased
         // first, so redrawing replaces it instead of stacking copies.
@@ -295,7 +295,7 @@ public static partial class GeoDivision
         r.Source.SetAppData("uc-assistant.division.v1", null);
         // Falls back to the default layer when no matrix layer was saved or that layer no longer
         // exists.
-        r.Source.Layer = d.Layers[(string?)r.Json["matrixLayer"] ?? LayerService.DefaultLayer] ?? d.Layers[LayerService.DefaultLayer];
+        r.Source.Layer = d.Layers[(string?)r.Json["matrixLayer"] ?? Layer.StandardLayerName] ?? d.Layers[Layer.StandardLayerName];
         return r.Source;
     }
 }
