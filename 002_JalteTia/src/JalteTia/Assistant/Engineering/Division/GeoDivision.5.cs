@@ -160,7 +160,7 @@ public static partial class GeoDivision
            && p.GetAppData("uc-assistant.geo-perimeter.v1") is null
            && p.GetAppData("uc-assistant.plain-division.v1") is null
            && p.GetAppData("uc-assistant.division.v1") is null
-           && !string.Equals(p.Layer.Name, MatrixRestoreService.Layer, StringComparison.OrdinalIgnoreCase);
+           && !string.Equals(p.Layer.Name, Localization.StringTable.GetMatrixLayerName(), StringComparison.OrdinalIgnoreCase);
 
     public static GeoGleba? PlainGleba(Document d, Polyline source, string? name = null)
     {
@@ -235,7 +235,7 @@ public static partial class GeoDivision
         // The original layer name is saved before the outline is moved to the matrix layer, so
         // RestorePlain can put it back.
         var matrixLayer = source.Layer.Name;
-        source.Layer = PointSurvey.EnsureLayer(d, tr, MatrixRestoreService.Layer, 8);
+        source.Layer = PointSurvey.EnsureLayer(d, tr, Localization.StringTable.GetMatrixLayerName(), 8);
         ShowMatrix(tr, d, false);
         var json = new JsonObject
         {
