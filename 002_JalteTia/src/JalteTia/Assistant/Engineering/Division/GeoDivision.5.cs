@@ -187,7 +187,7 @@ public static partial class GeoDivision
     public static JsonObject AsPlain(JsonObject p) { p["plain"] = true; return p; }
 
     public static List<PlainDivision> AllPlain(Document d)
-        => d.ModelSpace.Entities.OfType<Polyline>().Select(PlainDivision.FromEntity).OfType<PlainDivision>().ToList();
+        => d.ModelSpace.Entities.OfType<Polyline>().Select(p => p.GetAppData("uc-assistant.plain-division.v1") is { } j && JsonNode.Parse(j) is JsonObject o ? new PlainDivision(p, o) : null).OfType<PlainDivision>().ToList();
 
     public static PlainApplied ApplyPlain(EditorSession s, Transaction tr, DivisionSetup setup,
         DivisionSolution solution, Polyline source, string? layerName = null)
@@ -209,7 +209,7 @@ public static partial class GeoDivision
                     : parcel.Name;
                 var part = new Polyline(target, PolylineKind.Lightweight) { IsClosed = true, Color = source.Color,
                     LineTypeName = source.LineTypeName, LineWeight = source.LineWeight, Elevation = source.Elevation };
-                part.Vertices.AddRange(parcel.Pieces[piece].Select(v => new PolylineVertex(v.X, v.Y)));
+                part.Vertices.AddRange(parcel.Pieces[piece].Select(v => new PolylineVertex(new Vector3d(v.X, v.Y, 0))));
                 part.SetAppData("uc-assistant.plain-piece.v1", new JsonObject
                 {
                     ["uuid"] = uuid,
