@@ -182,7 +182,7 @@ public static partial class GeoDivision
     public static Polyline? PlainAt(Document d, Vector3d at) => d.ModelSpace.Entities.OfType<Polyline>()
         .Where(p => IsPlainCandidate(d, p))
         .Where(p => p.Vertices.Any(v => (new Vector3d(v.Location.X, v.Location.Y, 0) - new Vector3d(at.X, at.Y, 0)).Length <= 0.01))
-        .OrderBy(p => p.OverallArea).FirstOrDefault();
+        .OrderBy(p => Math.Abs(GeometryOps.SignedArea(p.Vertices.Select(v => v.Location).ToList()))).FirstOrDefault();
 
     public static JsonObject AsPlain(JsonObject p) { p["plain"] = true; return p; }
 
