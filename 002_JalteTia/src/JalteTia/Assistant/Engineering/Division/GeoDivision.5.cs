@@ -49,9 +49,9 @@ public static partial class GeoDivision
         var tr0 = tr;
         var stale = new List<Entity>();
         stale.AddRange(d.ModelSpace.Entities.Where(e =>
-            (e is MText t && AppData(t, "uc-assistant.division.table.v1") is { } tx
+            (e is MText t && t.GetAppData("uc-assistant.division.table.v1") is { } tx
                 && (string?)System.Text.Json.Nodes.JsonNode.Parse(tx)?["uuid"] == rootId)
-            || AppData(e, "uc-assistant.plain-division.v1") is { } pl
+            || e.GetAppData("uc-assistant.plain-division.v1") is { } pl
                 && (string?)System.Text.Json.Nodes.JsonNode.Parse(pl)?["uuid"] == rootId));
         // Any earlier table or plain-division drawing tagged with this root's uuid is erased
         // first, so redrawing replaces it instead of stacking copies.
@@ -59,7 +59,7 @@ public static partial class GeoDivision
 
         var layer = PointSurvey.EnsureLayer(d, tr, AreaLayerService.Name, 7);
         var text = TextMm * Subdivision2.BlockTools.GetDefaultInsertScale(d) * PaperUnits.UnitsPerMm(d);
-        var box = BoundingBox3d.FromPoints(table.Root.Matrix.Vertices.Select(v => v.Point));
+        var box = BoundingBox3d.FromPoints(table.Root.Matrix.Vertices.Select(v => v.Location));
         // The table starts eight text heights to the right of the outline's bounding box, level
         // with its top edge.
         var left = box.Max.X + text * 8d;
@@ -106,7 +106,7 @@ public static partial class GeoDivision
         }
         StoreAndAdd(new MText(layer, "TABELA DAS DIVISÕES NOMINAIS", new Vector3d(left + tableWidth / 2d, top + rowHeight / 2d, 0), text * 1.2)
         {
-            Attachment = MTextAttachment.MtaBottomCenter
+            Attachment = MTextAttachment.BottomCenter
         });
         for (var r = 0; r < rows; r++)
         {
@@ -132,7 +132,7 @@ public static partial class GeoDivision
                 var value = matrix[r][c];
                 if (value.Length > 0)
                     StoreAndAdd(new MText(layer, value, new Vector3d(x + columns[c] * text / 2d, top - r * rowHeight - rowHeight / 2d, 0), text)
-                    { Attachment = MTextAttachment.MtaMiddleCenter });
+                    { Attachment = MTextAttachment.MiddleCenter });
                 x += columns[c] * text;
             }
         }
@@ -160,7 +160,7 @@ public static partial class GeoDivision
            && p.GetAppData("uc-assistant.geo-perimeter.v1") is null
            && p.GetAppData("uc-assistant.plain-division.v1") is null
            && p.GetAppData("uc-assistant.division.v1") is null
-           && !string.Equals(p.Layer.Name, MatrixRestoreService.Layer, StringComparison.OrdinalIgnoreCase);
+           && !string.Equals(p.Layer.Name, Localization.StringTable.GetMatrixLayerName(), StringComparison.OrdinalIgnoreCase);
 
     public static GeoGleba? PlainGleba(Document d, Polyline source, string? name = null)
     {
@@ -181,13 +181,13 @@ public static partial class GeoDivision
     /// </summary>
     public static Polyline? PlainAt(Document d, Vector3d at) => d.ModelSpace.Entities.OfType<Polyline>()
         .Where(p => IsPlainCandidate(d, p))
-        .Where(p => p.Vertices.Any(v => (new Vector3d(v.Point.X, v.Point.Y, 0) - new Vector3d(at.X, at.Y, 0)).Length <= 0.01))
-        .OrderBy(p => p.OverallArea).FirstOrDefault();
+        .Where(p => p.Vertices.Any(v => (new Vector3d(v.Location.X, v.Location.Y, 0) - new Vector3d(at.X, at.Y, 0)).Length <= 0.01))
+        .OrderBy(p => Math.Abs(GeometryOps.SignedArea(p.Vertices.Select(v => v.Location).ToList()))).FirstOrDefault();
 
     public static JsonObject AsPlain(JsonObject p) { p["plain"] = true; return p; }
 
     public static List<PlainDivision> AllPlain(Document d)
-        => d.ModelSpace.Entities.OfType<Polyline>().Select(PlainDivision.FromEntity).OfType<PlainDivision>().ToList();
+        => d.ModelSpace.Entities.OfType<Polyline>().Select(p => p.GetAppData("uc-assistant.plain-division.v1") is { } j && JsonNode.Parse(j) is JsonObject o ? new PlainDivision(p, o) : null).OfType<PlainDivision>().ToList();
 
     public static PlainApplied ApplyPlain(EditorSession s, Transaction tr, DivisionSetup setup,
         DivisionSolution solution, Polyline source, string? layerName = null)
@@ -209,7 +209,7 @@ public static partial class GeoDivision
                     : parcel.Name;
                 var part = new Polyline(target, PolylineKind.Lightweight) { IsClosed = true, Color = source.Color,
                     LineTypeName = source.LineTypeName, LineWeight = source.LineWeight, Elevation = source.Elevation };
-                part.Vertices.AddRange(parcel.Pieces[piece].Select(v => new PolylineVertex(v.X, v.Y)));
+                part.Vertices.AddRange(parcel.Pieces[piece].Select(v => new PolylineVertex(new Vector3d(v.X, v.Y, 0))));
                 part.SetAppData("uc-assistant.plain-piece.v1", new JsonObject
                 {
                     ["uuid"] = uuid,
@@ -235,7 +235,7 @@ public static partial class GeoDivision
         // The original layer name is saved before the outline is moved to the matrix layer, so
         // RestorePlain can put it back.
         var matrixLayer = source.Layer.Name;
-        source.Layer = PointSurvey.EnsureLayer(d, tr, MatrixRestoreService.Layer, 8);
+        source.Layer = PointSurvey.EnsureLayer(d, tr, Localization.StringTable.GetMatrixLayerName(), 8);
         ShowMatrix(tr, d, false);
         var json = new JsonObject
         {
@@ -261,8 +261,8 @@ public static partial class GeoDivision
 
     private static MText AddSummaryLabel(Document d, Transaction tr, Polyline source, List<(string Name, double Meters, double Ha)> rows, string uuid)
     {
-        var xs = source.Vertices.Select(v => v.Point.X).ToList();
-        var ys = source.Vertices.Select(v => v.Point.Y).ToList();
+        var xs = source.Vertices.Select(v => v.Location.X).ToList();
+        var ys = source.Vertices.Select(v => v.Location.Y).ToList();
         var extent = Math.Max(xs.Max() - xs.Min(), ys.Max() - ys.Min());
         // The label height is 1/120 of the larger extent and never below 1e-6, so a degenerate
         // outline still gets a positive height. Example: an extent of 240 gives a height of 2.
@@ -273,7 +273,7 @@ public static partial class GeoDivision
         lines.Add("TOTAL CORTADO = " + total.ToString("F2", numericCulture) + " m² (" + FormatHaNumber(total) + ")");
         var layer = PointSurvey.EnsureLayer(d, tr, AreaLayerService.Name, 7);
         var label = new MText(layer, string.Join("\n", lines),
-            new Vector3d(xs.Max() + extent * 0.05, ys.Max(), 0), height) { Attachment = MTextAttachment.MtaTopLeft };
+            new Vector3d(xs.Max() + extent * 0.05, ys.Max(), 0), height) { Attachment = MTextAttachment.TopLeft };
         label.SetAppData("uc-assistant.mtext.v1", new JsonObject
         {
             ["uuid"] = uuid,
@@ -295,7 +295,7 @@ public static partial class GeoDivision
         r.Source.SetAppData("uc-assistant.division.v1", null);
         // Falls back to the default layer when no matrix layer was saved or that layer no longer
         // exists.
-        r.Source.Layer = d.Layers[(string?)r.Json["matrixLayer"] ?? LayerService.DefaultLayer] ?? d.Layers[LayerService.DefaultLayer];
+        r.Source.Layer = d.Layers[(string?)r.Json["matrixLayer"] ?? Layer.StandardLayerName] ?? d.Layers[Layer.StandardLayerName];
         return r.Source;
     }
 }

@@ -47,7 +47,7 @@ public static partial class GeoDivision
             ?? throw new InvalidOperationException("网格切分无候选方案");
         if (!solution.Valid)
             throw new InvalidOperationException(string.Join("；",
-                solution.Issues.Where(i => i.Level == IssueLevel.Error).Select(i => i.Message)));
+                solution.Issues.Where(i => i.Level == DivisionIssueLevel.Error).Select(i => i.Text)));
 
         DivisionApplied applied = Apply(s, tr, setup, solution, parentId, known, parentLocked);
 
@@ -69,12 +69,12 @@ public static partial class GeoDivision
         var result = new List<ParcelNode>();
         foreach (string code in record.Parcels)
         {
-            DivisionRecord? rec = all.FirstOrDefault(r => r.ParcelCode == code);
+            DivisionRecord? rec = all.FirstOrDefault(r => r.MatrixName == code);
             if (rec == null) continue;
             result.Add(new ParcelNode(rec.MatrixName,
                        (JsonObject)rec.Params.DeepClone(), rec.Locked, [.. rec.Parcels.Select(
                        pc => (pc, plots.FirstOrDefault(g => g.Name == pc)?.State.Vertices
-                                      .Select(v => v.World).ToList() ?? new List<Vector3d>()))],
+                                      .Select(v => v.Position).ToList() ?? new List<Vector3d>()))],
                        CollectParcelNodes(doc, rec)));
         }
         return result;
@@ -122,7 +122,7 @@ public static partial class GeoDivision
                 {
                     pending.Add((c.Parcel, plan.Error.Length > 0 ? plan.Error
                         : string.Join("；", plan.Solutions.FirstOrDefault()?.Issues
-                            .Where(i => i.Level == IssueLevel.Error).Select(i => i.Message) ?? ["无有效切分"])));
+                            .Where(i => i.Level == DivisionIssueLevel.Error).Select(i => i.Text) ?? ["无有效切分"])));
                     continue;
                 }
             }
@@ -148,7 +148,7 @@ public static partial class GeoDivision
         // split, so the full division solver is used instead.
         if (pieces.Count < 2 || pieces.Any(p => p.Points.Count < 3)) return null;
         var boundary = new List<Vector3d>();
-        boundary.AddRange(gleba.State.Vertices.Select(v => v.World));
+        boundary.AddRange(gleba.State.Vertices.Select(v => v.Position));
         var source = GeometryOps.Valid(GeometryOps.Polygon(boundary, null));
         // The tolerance is 1 mm expressed in drawing units. For example, at 0.001 metres per unit
         // it is 1 unit, and at 1 metre per unit it is 0.001 units.
@@ -242,8 +242,8 @@ public static partial class GeoDivision
             // Sides are matched to the old name exactly and case-sensitively. Only plots that
             // actually reference the old name get an Assign call.
             List<(int, GeoSide)> sides = Enumerable.Range(0, plot.State.Vertices.Count)
-                .Where(i => string.Equals(plot.State.Sides[i].Neighbor, old, StringComparison.Ordinal))
-                .Select(i => (i, plot.State.Sides[i] with { Neighbor = name }))
+                .Where(i => string.Equals(plot.State.Sides[i].Name, old, StringComparison.Ordinal))
+                .Select(i => (i, plot.State.Sides[i] with { Name = name }))
                 .ToList();
             if (sides.Count > 0)
                 GeoPerimeter.Assign(s, tr, plot.State, sides);
@@ -290,7 +290,7 @@ public static partial class GeoDivision
         void Add(DivisionRecord r, int depth)
         {
             // The display name falls back from the matching plot's name, to Label, to the method.
-            var name = byI.FirstOrDefault(g => g.Name == r.ParcelCode)?.Name ?? Label(r) ?? r.Method;
+            var name = byI.FirstOrDefault(g => g.Name == r.MatrixName)?.Name ?? Label(r) ?? r.Method;
             roots.Add(new DivisionNode(r.Id, name, r.Method, depth,
                 r.Parcels.Count(p => byI.Any(g => g.Name == p)), r.Locked,
                 all.Where(x => x.Parent == r.Id).Select(x => x.Id).ToList()));
