@@ -24,16 +24,16 @@ public static partial class GeoDivision
         var parameters = root.Params;
         var fiscal = (string?)(parameters["FISCAL"] as JsonObject)?["signature"] ?? string.Empty;
         var area = ReadAreaHectares(parameters["AREA"]);
+        var fmp = ReadAreaHectares(parameters[Localization.StringTable.GetCachedString12526()]) ?? 0d;
         var rows = new List<ParcelRow>();
         void AddRows(DivisionRecord node, int level)
         {
             if (level > 0)
-                rows.Add(new ParcelRow(node.Name, node.MatrixAreaM2, node.PercentageOfMatrix,
-                    level, node.Access.Select(node.Matrix.PositionOf).ToArray()));
+                rows.Add(Row(node.MatrixName, node.MatrixAreaM2, node.Matrix, root.MatrixAreaM2, fmp));
             // Leaves are visited before divisions at every level, so within a parent the table
             // lists leaf parcels first.
-            foreach (var child in node.Leaves) AddRows(child, level + 1);
-            foreach (var child in node.Divisions) AddRows(child, level + 1);
+            foreach (var child in Leaves(node, settings, tolerance)) rows.Add(Row(child.Name, child.Area, child.Polyline, root.MatrixAreaM2, fmp));
+            foreach (var child in settings.Where(x => x.Parent == node.Id)) AddRows(child, level + 1);
         }
         // The root enters at level 0 and adds no row of its own. Its leaves and divisions start at
         // level 1, and each nesting step adds one.
@@ -77,8 +77,8 @@ public static partial class GeoDivision
         var data = new List<string[]>();
         data.AddRange(table.Rows.Select(r => new[]
         {
-            r.Name, MetersNumber(r.AreaM2), FormatHaNumber(r.AreaM2), (r.PercentageOfMatrix * 100d).ToString("F2", numericCulture) + " %",
-            r.MatrixPosition.Length > 0 ? string.Join(", ", r.MatrixPosition) : r.MetersPerUnit == 1d ? "DEMARCADA" : string.Empty, r.Level.ToString()
+            r.Name, MetersNumber(r.AreaM2), FormatHaNumber(r.AreaM2), r.Percent.ToString("F2", numericCulture) + " %",
+            r.FrontageM > 0d ? MetersNumber(r.FrontageM) : string.Empty, LevelOf(d, r.Name).ToString()
         }));
         data.Add(new[]
         {
