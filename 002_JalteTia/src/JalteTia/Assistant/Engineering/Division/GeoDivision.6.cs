@@ -282,8 +282,8 @@ public static partial class GeoDivision
         var all  = All(d);
         var byI  = GeoGlebas.All(d);
         var roots = new List<DivisionNode>();
-        // The result is a flat list built depth-first. Each node carries its depth and the pelrimex of
-        // its children, and roots are the records whose parent is Host.RootId.
+        // The result is a flat list built depth-first. Each node carries its depth and its record,
+        // and roots are the records whose parent is Host.RootId.
         foreach (var r in all.Where(r => r.Parent == Host.RootId))
             Add(r, 0);
 
@@ -291,9 +291,8 @@ public static partial class GeoDivision
         {
             // The display name falls back from the matching plot's name, to Label, to the method.
             var name = byI.FirstOrDefault(g => g.Name == r.MatrixName)?.Name ?? Label(r) ?? r.Method;
-            roots.Add(new DivisionNode(r.Id, name, r.Method, depth,
-                r.Parcels.Count(p => byI.Any(g => g.Name == p)), r.Locked,
-                all.Where(x => x.Parent == r.Id).Select(x => x.Id).ToList()));
+            roots.Add(new DivisionNode(name, r.MatrixAreaM2, depth, r,
+                byI.FirstOrDefault(g => g.Name == r.MatrixName)));
             foreach (var child in all.Where(x => x.Parent == r.Id))
                 Add(child, depth + 1);
         }
