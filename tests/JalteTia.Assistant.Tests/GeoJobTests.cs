@@ -29,3 +29,16 @@ public class GeoJobTests
         Assert.False(item.Sliver);
     }
 }
+
+public class GeoSheetJobTests
+{
+    [Fact(Skip = "the built-in stamp designs (GeoStampModels.Factory) do not load: their rows are written as CAPTION=/NAME= pairs that GeoStampRow.ParseSpec does not read, and several rows come from hidden-string getters that return their own names")]
+    public void Sheet_plan_puts_the_area_on_an_abnt_format()
+    {
+        var session = new JalteTia.Editor.EditorSession(new JalteTia.Core.Model.Document(), new JalteTia.Editor.Scripting.ScriptEditorUi(), () => null!);
+
+        var plan = JalteTia.Assistant.Engineering.GeoSheet.Plan(session, new JalteTia.Assistant.Engineering.GeoSheetOptions { Area = new JalteTia.Core.Geometry.Rect2d(0, 0, 100, 80) });
+
+        Assert.False(plan.Overflow);
+    }
+}
