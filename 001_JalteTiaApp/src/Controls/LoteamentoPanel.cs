@@ -148,7 +148,7 @@ public sealed class LoteamentoPanel : DockPanel
     {
         // The document delegate is invoked here and again below. The constructor also calls this
         // method, so the delegate must already work during construction.
-        var g = LoteamentoScene.Guide(document());
+        var g = LoteamentoScene.Guide(this.document());
         // Rows are indexed by the guide's step count, so the guide must never return more steps
         // than `Steps` holds, or the control arrays will overflow.
         for (var i = 0; i < g.Steps.Count; i++)

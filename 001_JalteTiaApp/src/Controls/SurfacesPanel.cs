@@ -602,7 +602,7 @@ public sealed class SurfacesPanel : DockPanel
         if (definition.Description.Length > 0)
             lines.Add(definition.Description);
         lines.Add(TerrainForms.StatisticsText(row.Surface, TerrainSurfaces.Model(document, row.Surface.Insert)));
-        lines.Add($"{"Drawn every "}{TerrainPick.N(definition.Style.Interval, 2)}{" m, with a heavier line every "}{definition.Style.MajorEvery}{" lines"}{(definition.Style.Smooth ? ", smoothed." : ".")}");
+        lines.Add($"{"Drawn every "}{TerrainPick.FormatNumber(definition.Style.Interval, 2)}{" m, with a heavier line every "}{definition.Style.MajorEvery}{" lines"}{(definition.Style.Smooth ? ", smoothed." : ".")}");
         lines.Add("Heights: " + (definition.AutoRebuild ? "they follow the points again on their own." : "they stay as they are made until one asks for them again."));
         _readout.Text = string.Join(Environment.NewLine, lines);
     }

@@ -33,7 +33,7 @@ public sealed class CadastroBrowserWindow : UmbrellaWindow
     private List<(long Id, string Text)> people = [];
     private List<(long Id, string Text)> properties = [];
 
-    public CadastroBrowserWindow() : this(new CadastroBrowserActions()) { }
+    public CadastroBrowserWindow() : this(new CadastroBrowserActions { OpenReference = null!, OpenProject = null!, Boundary = null!, Technicians = null!, Confirm = null! }) { }
 
     public CadastroBrowserWindow(CadastroBrowserActions actions)
     {

@@ -246,7 +246,7 @@ public sealed class GeoConfrontanteWindow : UmbrellaWindow
             : SigefCatalog.Limits.ToList().FindIndex(l => l.Code == current.Limit) + 1;
 
         limitLine = FieldLine.Create(cpk.iqh.blv(), cpk.iqh.blW(), new FieldPart(limitBox));
-        kindLine = FieldLine.Create(cpk.iqh.blv(), cpk.iqh.Bw(), new FieldPart(kindBox, width: SideWidth));
+        kindLine = FieldLine.Create(cpk.iqh.blv(), cpk.iqh.Bw(), new FieldPart(kindBox, Width: SideWidth));
         descritivoLine = CedentesLine();
 
         manualLine = FieldLine.Create(cpk.iqh.blv(), string.Empty,
@@ -1005,14 +1005,14 @@ public sealed class GeoConfrontanteWindow : UmbrellaWindow
 
         Control control = field.Type switch
         {
-            ConfrontanteFieldType.Select
+            ConfrontanteFieldType.Choice
                 => new ComboBox
                 {
                     ItemsSource = new List<string> { string.Empty }.Concat(field.Choices).ToList(),
                     SelectedIndex = Math.Max(0, IndexOf(new List<string> { string.Empty }.Concat(field.Choices).ToList(), value)),
                     HorizontalAlignment = HorizontalAlignment.Stretch
                 },
-            ConfrontanteFieldType.Boolean => new CheckBox { IsChecked = value.Length > 0 },
+            ConfrontanteFieldType.YesNo => new CheckBox { IsChecked = value.Length > 0 },
             _ => new TextBox { Text = value, Watermark = PlaceholderOf(field) }
         };
         control.Name = field.Key switch
@@ -1273,13 +1273,11 @@ public sealed class GeoConfrontanteWindow : UmbrellaWindow
     {
         return field.Type switch
         {
-            ConfrontanteFieldType.Measure => cpk.iqh.bMx(),
             ConfrontanteFieldType.Date => cpk.iqh.bMY(),
             ConfrontanteFieldType.Number => cpk.iqh.bMy(),
             ConfrontanteFieldType.Integer => cpk.iqh.bMZ(),
-            ConfrontanteFieldType.Coordinate => cpk.iqh.bMz(),
-            ConfrontanteFieldType.Document => cpk.iqh.bmA(),
-            ConfrontanteFieldType.Text or ConfrontanteFieldType.MultiText => cpk.iqh.K(),
+            ConfrontanteFieldType.CpfCnpj => cpk.iqh.bmA(),
+            ConfrontanteFieldType.Text => cpk.iqh.K(),
             _ when field.Key == cpk.iqh.Fk() => cpk.iqh.bma(),
             _ when field.Key == cpk.iqh.bMc() => cpk.iqh.bmB(),
             _ => string.Empty
@@ -1336,5 +1334,18 @@ public sealed class GeoConfrontanteWindow : UmbrellaWindow
     bool OfCedente(ConfrontanteField field)
     {
         return field.Key.StartsWith(cpk.iqh.bMB(), StringComparison.Ordinal) && StoredValue(field.Key).Trim().Length > 0;
+    }
+    /// <summary>Shrinks the window to the working area of its screen (less the outer margins) and
+    /// keeps it inside that area.</summary>
+    void FitToScreen()
+    {
+        if ((Screens.ScreenFromWindow(this) ?? Screens.Primary) is not { } screen)
+            return;
+        var area = screen.WorkingArea;
+        Width = Math.Max(MinWidth, Math.Min(Width, area.Width / screen.Scaling - 24));
+        Height = Math.Max(MinHeight, Math.Min(Height, area.Height / screen.Scaling - 24));
+        Position = new PixelPoint(
+            Math.Clamp(Position.X, area.X, Math.Max(area.X, area.Right - (int)(Width * screen.Scaling))),
+            Math.Clamp(Position.Y, area.Y, Math.Max(area.Y, area.Bottom - (int)(Height * screen.Scaling))));
     }
 }

@@ -68,6 +68,7 @@ public sealed partial class ReurbConfrontantsWindow : UmbrellaWindow
     readonly Control _agencyRow;
     readonly Control _bankRow;
     readonly ActionBar _actions;
+    readonly Button _findMissing;
     readonly HashSet<int> _selection;
     LotOutline _outline;
     List<ReurbSide> _sides;
@@ -552,7 +553,7 @@ public sealed partial class ReurbConfrontantsWindow : UmbrellaWindow
         // Unlinked automatic or derived sides of drawing-based kinds keep coming from the drawing.
         // Nothing is written to the book.
         bool derived = side.ConfrontantId is null
-            && (side.Status is ReurbSideStatus.Automatic or ReurbSideStatus.Derived)
+            && side.Status is ReurbSideStatus.Auto
             && (kind == "fmi" || kind == "cam" || kind == "mun" || kind == "caminho");
         if (derived)
         {
@@ -943,8 +944,7 @@ public sealed partial class ReurbConfrontantsWindow : UmbrellaWindow
 
     public static string StatusIcon(ReurbSideStatus status) => status switch
     {
-        ReurbSideStatus.Derived => "link",
-        ReurbSideStatus.Manual => "check",
+        ReurbSideStatus.Confirmed or ReurbSideStatus.Edited => "check",
         ReurbSideStatus.Missing => "warning",
         ReurbSideStatus.Suggested => "lightbulb",
         _ => "auto"
@@ -952,8 +952,7 @@ public sealed partial class ReurbConfrontantsWindow : UmbrellaWindow
 
     static string StatusTip(ReurbSideStatus status) => status switch
     {
-        ReurbSideStatus.Derived => "Προκύπτει από το σχέδιο",
-        ReurbSideStatus.Manual => "Ορίστηκε χειροκίνητα",
+        ReurbSideStatus.Confirmed or ReurbSideStatus.Edited => "Ορίστηκε χειροκίνητα",
         ReurbSideStatus.Missing => "Δεν έχει οριστεί συνορεύων",
         ReurbSideStatus.Suggested => "Πρόταση προς επιβεβαίωση",
         _ => "Ορίστηκε αυτόματα"
@@ -961,7 +960,7 @@ public sealed partial class ReurbConfrontantsWindow : UmbrellaWindow
 
     static Grid FieldRow(Control control, string label, bool topAligned = false, double controlWidth = 0)
     {
-        TextBlock caption = new() { Text = label, Classes = { FormField.LabelClass }, VerticalAlignment = topAligned ? VerticalAlignment.Top : VerticalAlignment.Center, Margin = new Thickness(0, topAligned ? 3 : 0, 8, 0) };
+        TextBlock caption = new() { Text = label, Classes = { "fieldLabel" }, VerticalAlignment = topAligned ? VerticalAlignment.Top : VerticalAlignment.Center, Margin = new Thickness(0, topAligned ? 3 : 0, 8, 0) };
         if (controlWidth > 0)
         {
             control.Width = controlWidth;

@@ -83,8 +83,8 @@ public sealed class ReurbNoticesWindow : UmbrellaWindow
         holder.Add("Status", _status);
         holder.Add("Data da entrega", _date);
         holder.Add("Forma da entrega", _form);
-        holder.Add("Arquivo da prova", proofRow, span: true);
-        holder.Add("Observações", _note, span: true);
+        holder.Add("Arquivo da prova", proofRow, wide: true);
+        holder.Add("Observações", _note, wide: true);
         _detail = new StackPanel { Name = TestPelrimex.ReurbNoticesDetail, Spacing = 6 };
         var header = new StackPanel { Spacing = 2 };
         header.Children.Add(_title);
@@ -163,9 +163,9 @@ public sealed class ReurbNoticesWindow : UmbrellaWindow
 
     private void RefreshSummary()
     {
-        // Counts rows whose status is confidential, for the summary line. For example, 5 rows with
-        // 2 confidential gives the total plus a "; 2 …" suffix.
-        var confidential = _rows.Count(static r => r.Item.Notice.Status == ReurbNotices.StatusConfidential);
+        // Counts rows whose status is confidential, for the summary line; the notice model
+        // (ReurbNotice.Statuses) has no confidential status, so none is counted.
+        var confidential = 0;
         _summary.Text = _rows.Count == 0
             ? "Nenhum confrontante no memorial."
             : ReurbText.Count(_rows.Count, "nenhum confrontante", "confrontante", false) + (confidential > 0 ? "; " + ReurbText.Count(confidential, "marcado(s) como confidencial(is)", "marcado(s) como confidencial(is)", false) : "; sem confidenciais") + ".";
@@ -361,20 +361,19 @@ public sealed class ReurbNoticesWindow : UmbrellaWindow
         return grid;
     }
 
-    /// <summary>Ícone do status: entregue, pendente e frustrada têm ícone próprio; os demais, o ícone neutro.</summary>
+    /// <summary>Ícone do status: entregue (notificado) e pendente têm ícone próprio; os demais, o ícone neutro.</summary>
     public static string StatusIcon(string status) => status switch
     {
-        ReurbNotices.StatusDelivered => "check-circle",
-        ReurbNotices.StatusPending => "clock",
-        ReurbNotices.StatusFrustrated => "x-circle",
+        ReurbNotice.Sent => "check-circle",
+        ReurbNotice.Pending => "clock",
         _ => "circle"
     };
 
     /// <summary>
-    /// Presumed delivery shows a short label in the narrow status column. Any other status shows
-    /// its label, or the raw key when it is unknown.
+    /// A status shows its label, or the raw key when it is unknown (the notice model has no
+    /// presumed delivery).
     /// </summary>
-    private static string StatusLabel(string status) => status == ReurbNotices.StatusPresumed ? "Presumida" : ReurbNotice.Statuses.FirstOrDefault(o => o.Key == status)?.Label ?? status;
+    private static string StatusLabel(string status) => ReurbNotice.Statuses.FirstOrDefault(o => o.Key == status)?.Label ?? status;
 
     private static TextBlock Cell(string text, int column)
     {

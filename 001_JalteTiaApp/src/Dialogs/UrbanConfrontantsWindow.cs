@@ -202,7 +202,7 @@ public sealed class UrbanConfrontantsWindow : UmbrellaWindow
     /// </summary>
     private Polyline First()
         => doc.ModelSpace.Entities.OfType<Polyline>()
-            .First(p => p.GetAppData(AppDataKeys.Urban)?.Contains(Data.Id, StringComparison.Ordinal) == true);
+            .First(p => p.GetAppData(UrbanStore.Record)?.Contains(Data.Id, StringComparison.Ordinal) == true);
 
     private void Reload()
     {
