@@ -111,10 +111,10 @@ internal sealed class DivisionSession(Document document, GeoGleba matrix, System
         foreach (var handle in adjuster.Handles())
         {
             AdjustHandles.Add(handle);
-            // EndStart and EndEnd handles are labelled by line, and the rest as vertices. Both
+            // Entry and exit handles are labelled by line, and the rest as vertices. Both
             // numbers are shown 1-based.
-            var label = handle.Role == AdjustRole.EndStart ? "Inicio · d" + (handle.Line + 1)
-                : handle.Role == AdjustRole.EndEnd ? "Fin · d" + (handle.Line + 1)
+            var label = handle.Role == AdjustRole.Entry ? "Inicio · d" + (handle.Line + 1)
+                : handle.Role == AdjustRole.Exit ? "Fin · d" + (handle.Line + 1)
                 : "Vértice · p" + (handle.Index + 1) + " · d" + (handle.Line + 1);
             handles.Add(new DivisionPreviewHandle(handle.Point, handle.Locked,
                 handle.Locked ? label + " · clic para quitar la traba" : label + " · clic para trabar", handle.Role, handle.Locked));
@@ -155,9 +155,9 @@ internal sealed class DivisionSession(Document document, GeoGleba matrix, System
     {
         var ring = Matrix.State.Vertices.Select(vertex => vertex.Position).ToList();
         var basis = Setup?.Request.Direction;
-        // Only the parallel, perpendicular and star directions name a boundary side. The side
+        // Only the parallel and perpendicular directions name a boundary side. The side
         // wraps to vertex 0 after the last vertex.
-        if (basis is { Side: >= 0 } && basis.Kind is CutDirectionKind.Parallel or CutDirectionKind.Perpendicular or CutDirectionKind.Star
+        if (basis is { Side: >= 0 } && basis.Kind is CutDirectionKind.ParallelToSide or CutDirectionKind.PerpendicularToSide
             && basis.Side < ring.Count)
             return (ring[basis.Side], ring[(basis.Side + 1) % ring.Count]);
         // Otherwise the direction's stored base must be exactly two [x, y] pairs. Anything else
@@ -257,7 +257,7 @@ internal sealed class DivisionSession(Document document, GeoGleba matrix, System
                 {
                     AdjustHandles.Add(handle);
                     return new DivisionPreviewHandle(handle.Point, handle.Locked,
-                        handle.Role == AdjustRole.Pivot ? Localization.Strings.DivisionClickUnlockPivot : Localization.Strings.DivisionClickLockPivot,
+                        handle.Locked ? Localization.Strings.DivisionClickUnlockPivot : Localization.Strings.DivisionClickLockPivot,
                         handle.Role, handle.Locked);
                 }).ToList(),
                 Zones = zones, Matrix = matrix, BaseSide = baseSide, BaseSides = [.. PickedSides],

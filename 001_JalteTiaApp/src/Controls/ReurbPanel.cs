@@ -50,6 +50,8 @@ public sealed partial class ReurbPanel : DockPanel
     private readonly Border[] stepBadges;
     private readonly string[] stepBadgeValues;
     private readonly Action?[] stepActions;
+    private readonly Button nextButton;
+    private readonly Button[] stepButtons;
     private List<ReurbSummaryRow> summaryRows;
     private string nextCommand;
     private bool restoring;
@@ -87,7 +89,7 @@ public sealed partial class ReurbPanel : DockPanel
             TextWrapping = TextWrapping.Wrap,
         };
 
-        this.fqA = new Button
+        this.nextButton = new Button
         {
             Name = cpk.iqh.amp(),
             Content = cpk.iqh.Sj(),
@@ -106,7 +108,7 @@ public sealed partial class ReurbPanel : DockPanel
         this.stepIcons = new Icon[StepTitles.Length];
         this.stepBadgeTexts = new TextBlock[StepTitles.Length];
         this.stepBadges = new Border[StepTitles.Length];
-        this.fqc = new Button[StepTitles.Length];
+        this.stepButtons = new Button[StepTitles.Length];
         this.stepBadgeValues = new string[StepTitles.Length];
         this.stepActions = new Action?[StepTitles.Length];
         this.summaryRows = [];
@@ -114,7 +116,7 @@ public sealed partial class ReurbPanel : DockPanel
         this.document = document;
         this.Name = cpk.iqh.amR();
 
-        this.fqA.Click += this.OnNextClick;
+        this.nextButton.Click += this.OnNextClick;
 
         StackPanel lTools = new StackPanel()
         {
@@ -196,7 +198,7 @@ public sealed partial class ReurbPanel : DockPanel
                 {
                     lStepTitle,
                     this.nextText,
-                    this.fqA,
+                    this.nextButton,
                 },
             },
         };
@@ -283,7 +285,7 @@ public sealed partial class ReurbPanel : DockPanel
             Grid.SetColumn(lStepLabel, 3);
             Grid.SetColumn(this.stepBadges[step], 4);
 
-            this.fqc[step] = new Button
+            this.stepButtons[step] = new Button
             {
                 Name = cpk.iqh.aNc() + (step + 1),
                 Classes = { cpk.iqh.rb() },
@@ -295,9 +297,9 @@ public sealed partial class ReurbPanel : DockPanel
             };
             // The action is read at click time, so SetStep can replace it after each refresh
             // without rewiring the handler.
-            this.fqc[step].Click += (_, _) => this.stepActions[step]?.Invoke();
+            this.stepButtons[step].Click += (_, _) => this.stepActions[step]?.Invoke();
 
-            lStepChecklist.Children.Add(this.fqc[step]);
+            lStepChecklist.Children.Add(this.stepButtons[step]);
         }
 
         StackPanel lFourStack = new StackPanel
@@ -932,8 +934,8 @@ public sealed partial class ReurbPanel : DockPanel
                 this.SetStep(lIndex, false, null, null, null, false);
             this.nextText.Text = cpk.iqh.UJ();
             this.nextCommand = string.Empty;
-            this.fqA.Content = cpk.iqh.Sj();
-            this.fqA.IsEnabled = false;
+            this.nextButton.Content = cpk.iqh.Sj();
+            this.nextButton.IsEnabled = false;
 
             return;
         }
@@ -993,20 +995,20 @@ public sealed partial class ReurbPanel : DockPanel
         {
             this.nextText.Text = cpk.iqh.aOn();
             this.nextCommand = cpk.iqh.amq();
-            this.fqA.Content = cpk.iqh.ams();
+            this.nextButton.Content = cpk.iqh.ams();
         }
         else if (!lLots && (!context.Areas.Any(static i => i.IsStreet) || issues.Any(static i => i.Kind == cpk.iqh.CZR())))
         {
             int lPendingCount = issues.Count(static i => i.Kind == cpk.iqh.CZR());
             this.nextText.Text = cpk.iqh.aOO() + (lPendingCount > 0 ? ReurbText.Count(lPendingCount, cpk.iqh.aOo(), cpk.iqh.aOP(), false) + cpk.iqh.nA() : string.Empty) + cpk.iqh.aOp();
             this.nextCommand = cpk.iqh.aNX();
-            this.fqA.Content = cpk.iqh.aNw();
+            this.nextButton.Content = cpk.iqh.aNw();
         }
         else if (lAreas && lLots)
         {
             this.nextText.Text = cpk.iqh.aOQ();
             this.nextCommand = cpk.iqh.aOq();
-            this.fqA.Content = cpk.iqh.aOR();
+            this.nextButton.Content = cpk.iqh.aOR();
         }
         else
         {
@@ -1015,7 +1017,7 @@ public sealed partial class ReurbPanel : DockPanel
             {
                 this.nextText.Text = cpk.iqh.aOr() + ReurbText.Count(lEmpty, cpk.iqh.aOS(), cpk.iqh.aOs(), false) + cpk.iqh.aOT();
                 this.nextCommand = cpk.iqh.aNW();
-                this.fqA.Content = cpk.iqh.aNv();
+                this.nextButton.Content = cpk.iqh.aNv();
             }
             else
             {
@@ -1024,13 +1026,13 @@ public sealed partial class ReurbPanel : DockPanel
                 {
                     this.nextText.Text = cpk.iqh.aOt() + ReurbText.Count(lNearby, cpk.iqh.aOU(), cpk.iqh.aOu(), true) + cpk.iqh.aOV();
                     this.nextCommand = cpk.iqh.aNV();
-                    this.fqA.Content = cpk.iqh.aOv();
+                    this.nextButton.Content = cpk.iqh.aOv();
                 }
                 else if (lLots)
                 {
                     this.nextText.Text = cpk.iqh.aOW();
                     this.nextCommand = cpk.iqh.aOq();
-                    this.fqA.Content = cpk.iqh.aOR();
+                    this.nextButton.Content = cpk.iqh.aOR();
                 }
                 else
                 {
@@ -1039,19 +1041,19 @@ public sealed partial class ReurbPanel : DockPanel
                     {
                         this.nextText.Text = cpk.iqh.aOw() + ReurbText.Count(lUntreated, cpk.iqh.aOX(), cpk.iqh.aOx(), false) + cpk.iqh.eR();
                         this.nextCommand = cpk.iqh.aNi();
-                        this.fqA.Content = cpk.iqh.aOY();
+                        this.nextButton.Content = cpk.iqh.aOY();
                     }
                     else if (lAxis > 0)
                     {
                         this.nextText.Text = cpk.iqh.aOy() + ReurbText.Count(lAxis, cpk.iqh.aOZ(), cpk.iqh.aOz(), false) + cpk.iqh.eR();
                         this.nextCommand = cpk.iqh.aNh();
-                        this.fqA.Content = cpk.iqh.UU();
+                        this.nextButton.Content = cpk.iqh.UU();
                     }
                     else if (lOccupants > 0)
                     {
                         this.nextText.Text = cpk.iqh.aoA() + ReurbText.Count(lOccupants, cpk.iqh.aOl(), cpk.iqh.aOM(), false) + cpk.iqh.eR();
                         this.nextCommand = cpk.iqh.aNR();
-                        this.fqA.Content = cpk.iqh.anX();
+                        this.nextButton.Content = cpk.iqh.anX();
                     }
                     else if (lErrors > 0 || issues.Count > 0)
                     {
@@ -1059,20 +1061,20 @@ public sealed partial class ReurbPanel : DockPanel
                             ? cpk.iqh.Um() + ReurbText.Count(lErrors, cpk.iqh.lY(), cpk.iqh.aoc(), false) + cpk.iqh.aoD()
                             : cpk.iqh.aoa() + ReurbText.Count(issues.Count, cpk.iqh.aoB(), cpk.iqh.aob(), false) + cpk.iqh.aoC();
                         this.nextCommand = cpk.iqh.amu();
-                        this.fqA.Content = cpk.iqh.sk();
+                        this.nextButton.Content = cpk.iqh.sk();
                     }
                     else
                     {
                         this.nextText.Text = cpk.iqh.aod();
                         this.nextCommand = cpk.iqh.aoE();
-                        this.fqA.Content = cpk.iqh.uW();
+                        this.nextButton.Content = cpk.iqh.uW();
                     }
                 }
             }
         }
 
         // The button is enabled only when a command was set.
-        this.fqA.IsEnabled = this.nextCommand.Length > 0;
+        this.nextButton.IsEnabled = this.nextCommand.Length > 0;
     }
 
     private void SetStep(int step, bool done, string? badge, Action? act, string? tip = null, bool warn = false)
@@ -1083,7 +1085,7 @@ public sealed partial class ReurbPanel : DockPanel
         this.stepBadgeTexts[step].Classes.Set(cpk.iqh.uc(), warn);
         this.stepBadges[step].IsVisible = badge is not null && badge.Length > 0;
         this.stepActions[step] = act;
-        ToolTip.SetTip(this.fqc[step], tip);
+        ToolTip.SetTip(this.stepButtons[step], tip);
     }
 
     private void SelectKind(string layer)

@@ -37,6 +37,9 @@ public sealed partial class DivisionPanel : DockPanel
     /// </summary>
     private static readonly string[] DirectionKinds = [DivisionText.Free, DivisionText.Fixed, DivisionText.Angle];
 
+    private readonly Button _areaToolButton;
+    private readonly Button _pointsToolButton;
+    private readonly Button _partsToolButton;
     private readonly TextBlock _hintText;
     private readonly TextBlock _targetText;
     private readonly StackPanel _toolFields;
@@ -61,6 +64,15 @@ public sealed partial class DivisionPanel : DockPanel
     private readonly TextBlock _tableText;
     private readonly StackPanel _adjustPanel;
     private readonly StackPanel _adjustAreasPanel;
+    private readonly CheckBox _bothSidesCheck;
+    private readonly Button _acceptButton;
+    private readonly ToggleButton _addBreakToggle;
+    private readonly Button _adjustAcceptButton;
+    private readonly CheckBox _hideLabelsCheck;
+    private readonly CheckBox _lockFixedCheck;
+    private readonly CheckBox _matrixCheck;
+    private readonly Button _cancelButton;
+    private readonly ToggleButton _beforeToggle;
     private readonly ComboBox _baseSideCombo;
     private IReadOnlyList<BaseSide> _baseSides;
     private bool _adjusting;
@@ -283,6 +295,20 @@ public sealed partial class DivisionPanel : DockPanel
     public Func<Task>? PickEdges { get; set; }
 
     public bool Adjusting => _adjusting;
+
+    /// <summary>
+    /// Enters or leaves adjust mode: the adjust panel shows only in it, and the lock check only
+    /// when the division has fixed points.
+    /// </summary>
+    public void ShowAdjust(bool adjusting, bool hasFixedPoints)
+    {
+        _adjusting = adjusting;
+        _adjustPanel.IsVisible = adjusting;
+        _lockFixedCheck.IsVisible = adjusting && hasFixedPoints;
+        _addBreakToggle.IsChecked = false;
+        if (!adjusting)
+            _adjustAreasPanel.Children.Clear();
+    }
     public bool HideLabels => _hideLabelsCheck.IsChecked ?? false;
 
     /// <summary>
