@@ -81,6 +81,157 @@ public sealed partial class ReurbConfrontantsWindow : UmbrellaWindow
     Point _panStart;
     Bitmap? _previewBitmap;
 
+    /// <summary>
+    /// Opens on a lot (or on the nucleus perimeter when <paramref name="perimeter"/> is set) with the
+    /// working nucleus, lot data and outline the caller carries between passes; the sides in
+    /// <paramref name="selected"/> start selected.
+    /// </summary>
+    public ReurbConfrontantsWindow(Document document, ReurbNucleus nucleus, ReurbLot? lot, bool perimeter, LotOutline? outline, ReurbLotData? lotData, IReadOnlyList<int>? selected, string title)
+    {
+        _document = document;
+        _nucleus = nucleus;
+        _lot = lot!;
+        _isPerimeter = perimeter;
+        _lotData = lotData ?? lot?.Data.Clone() ?? new ReurbLotData();
+        // No source names the profile; the urban wording is used.
+        _profile = string.Empty;
+        Outline = outline;
+        _outline = outline!;
+        _sides = [];
+        _selection = [.. selected ?? []];
+        _rows = [];
+        _view = perimeter ? ReurbPreviewView.FitNorthUp : ReurbPreviewView.Fit;
+
+        Name = "ReurbConfrontantsDialog";
+        Title = title;
+        MinWidth = MinimumWidth; MinHeight = MinimumHeight;
+        Width = MinimumWidth; Height = 600;
+        CanResize = true; ShowInTaskbar = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+        _sideList = new ListBox
+        {
+            Name = "SideList", ItemsSource = _rows, SelectionMode = SelectionMode.Multiple,
+            ItemTemplate = new FuncDataTemplate<SideRow>((row, _) => RowView(row), false),
+            Height = VisibleRows * 26
+        };
+        _sideList.SelectionChanged += SideList_SelectionChanged;
+        _previewPane = new PreviewPane("ConfrontantsPreview", 520, 420) { BorderThickness = new Thickness(1) };
+        _previewPane.Overlay.PointerPressed += Preview_PointerPressed;
+        _previewPane.Overlay.PointerMoved += Preview_PointerMoved;
+        _previewPane.Overlay.PointerReleased += Preview_PointerReleased;
+        _previewPane.Overlay.PointerWheelChanged += Preview_PointerWheel;
+        _previewPane.Overlay.PointerExited += Preview_PointerExited;
+        _previewPane.PropertyChanged += Preview_PropertyChanged;
+        _legend = new WrapPanel { Name = "Legend" };
+        _summary = new TextBlock { Name = "Summary", TextWrapping = TextWrapping.Wrap, Classes = { "muted" } };
+
+        _kind = new ComboBox { Name = "Kind", ItemsSource = KindOptions().Select(option => option.Label).ToList(), SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
+        _kind.SelectionChanged += Kind_SelectionChanged;
+        _name = new TextBox { Name = "ConfrontantName" };
+        _name.TextChanged += Name_TextChanged;
+        _name.LostFocus += Field_LostFocus;
+        _registration = Box("Registration");
+        _office = new AutoCompleteBox { Name = "Office", ItemsSource = ReurbForms.UsedOffices(document), FilterMode = AutoCompleteFilterMode.ContainsOrdinal };
+        _office.TextChanged += Details_TextChanged;
+        _office.LostFocus += Field_LostFocus;
+        _cns = Box("Cns");
+        _propertyCode = Box("PropertyCode");
+        _address = Box("Address");
+        _ownerDocument = Box("OwnerDocument");
+        _ownerContact = Box("OwnerContact");
+        _agency = Box("Agency");
+        _waterName = Box("WaterName");
+        _bank = Box("Bank");
+        _phrase = new TextBox { Name = "Phrase", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 48 };
+        _phrase.TextChanged += Phrase_TextChanged;
+        _phrase.LostFocus += Field_LostFocus;
+        _memorial = new TextBlock { Name = "Memorial", TextWrapping = TextWrapping.Wrap };
+        _suggestionText = new TextBlock { Name = "SuggestionText", TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+        Button useSuggestion = new() { Name = "UseSuggestion", Content = "Χρήση", Margin = new Thickness(8, 0, 0, 0) };
+        useSuggestion.Click += Suggestion_Click;
+        _suggestionPanel = new Grid { Name = "SuggestionPanel", ColumnDefinitions = new ColumnDefinitions("*,Auto"), IsVisible = false };
+        _suggestionPanel.Children.Add(_suggestionText);
+        _suggestionPanel.Children.Add(useSuggestion);
+        Grid.SetColumn(useSuggestion, 1);
+
+        _entityPanel = new Grid { Name = "EntityPanel", RowDefinitions = new RowDefinitions("Auto,Auto") };
+        Control nameRow = FieldRow(_name, "Όνομα");
+        Grid.SetRow(nameRow, 1);
+        _entityPanel.Children.Add(new TextBlock { Classes = { "caption", "muted" } });
+        _entityPanel.Children.Add(nameRow);
+        _identityPanel = new TextBlock { Name = "IdentityHeader", Text = "Στοιχεία ιδιοκτήτη", Classes = { "caption", "muted" } };
+        _registrationRow = FieldRow(_registration, "Μητρώο");
+        _officeRow = FieldRow(_office, "Υποθηκοφυλακείο");
+        _cnsRow = FieldRow(_cns, "CNS");
+        _propertyCodeRow = FieldRow(_propertyCode, "Κωδικός ακινήτου");
+        _ownerDocumentRow = FieldRow(_ownerDocument, "Έγγραφο");
+        _ownerContactRow = FieldRow(_ownerContact, "Επικοινωνία");
+        _waterRow = FieldRow(_waterName, "Ύδατα");
+        _agencyRow = FieldRow(_agency, "Υπηρεσία");
+        _bankRow = FieldRow(_bank, "Τράπεζα");
+
+        _actions = new ActionBar { Name = "Actions", Orientation = Orientation.Horizontal, Spacing = 2 };
+        _actions.Children.Add(ActionButton("NewConfrontant", "plus", "Νέος", "Νέος", "Νέος συνορεύων για τις επιλεγμένες πλευρές", NewConfrontant));
+        _actions.Children.Add(ActionButton("ExistingConfrontant", "list", "Υπάρχων…", "Υπάρχ.", "Σύνδεση με καταχωρισμένο συνορεύοντα", ChooseExisting));
+        _actions.Children.Add(ActionButton("NewContour", "draw-polygon", "Περίγραμμα…", "Περιγρ.", "Νέο περίγραμμα για τις πλευρές", () => _ = NewContourAsync()));
+        _findMissing = ActionButton("FindMissing", "search", "Εύρεση άγνωστων", "Άγνωστες", "Επιλογή των πλευρών χωρίς συνορεύοντα", SelectMissing);
+        _actions.Children.Add(_findMissing);
+        Button fit = ActionButton("FitPreview", "expand", "Προσαρμογή", "Προσαρμ.", "Όλο το σχήμα στην προεπισκόπηση", FitPreview);
+        _actions.Children.Add(fit);
+        Button more = new() { Name = "More", Content = "…", Classes = { "actionBar" }, Padding = new Thickness(6, 3) };
+        more.Click += (_, _) => MoreMenu().Open(more);
+        _actions.Children.Add(more);
+
+        Footer = new DialogFooter("OK", "Άκυρο");
+        Footer.Ok.Click += Ok_Click;
+        Footer.Cancel.Click += Cancel_Click;
+        Button next = new() { Name = "Next", Content = "Επόμενο (F3)" };
+        next.Click += Next_Click;
+        Footer.Actions.Children.Add(next);
+
+        StackPanel editor = new()
+        {
+            Name = "Editor", Spacing = 4, Margin = new Thickness(10, 0, 10, 0),
+            Children =
+            {
+                FieldRow(_kind, "Είδος"), _entityPanel, _registrationRow, _officeRow, _cnsRow, _propertyCodeRow,
+                FieldRow(_address, "Διεύθυνση"), _identityPanel, _ownerDocumentRow, _ownerContactRow, _waterRow, _agencyRow,
+                _bankRow, FieldRow(_phrase, "Φράση", true), _memorial, _suggestionPanel
+            }
+        };
+        StackPanel left = new() { Spacing = 6, Margin = new Thickness(10), Children = { _actions, ListHeader(), _sideList, _summary, new ScrollViewer { Content = editor, MaxHeight = 320 } } };
+        DockPanel right = new() { Margin = new Thickness(0, 10, 10, 10) };
+        DockPanel.SetDock(_legend, Dock.Bottom);
+        right.Children.Add(_legend);
+        right.Children.Add(_previewPane);
+        Grid body = new() { ColumnDefinitions = new ColumnDefinitions("440,*") };
+        body.Children.Add(left);
+        body.Children.Add(right);
+        Grid.SetColumn(right, 1);
+        DockPanel root = new();
+        DockPanel.SetDock(Footer, Dock.Bottom);
+        root.Children.Add(Footer);
+        root.Children.Add(body);
+        Content = root;
+
+        KeyDown += Window_KeyDown;
+        Opened += Window_Opened;
+        ActualThemeVariantChanged += Theme_Changed;
+
+        Rebuild();
+        LoadEditor();
+        UpdateFindMissing();
+
+        TextBox Box(string name)
+        {
+            TextBox box = new() { Name = name };
+            box.TextChanged += Details_TextChanged;
+            box.LostFocus += Field_LostFocus;
+            return box;
+        }
+    }
+
     public bool WantsNext { get; private set; }
 
     public void GoNext()
