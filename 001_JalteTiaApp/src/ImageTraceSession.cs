@@ -76,7 +76,7 @@ internal sealed class ImageTraceSession
         {
             TraceKind.Vegetation => cpw.A(8309),
             TraceKind.Water => cpw.A(8317),
-            TraceKind.BareSoil => cpw.A(8325),
+            TraceKind.Soil => cpw.A(8325),
             _ => cpw.A(8339),
         };
 

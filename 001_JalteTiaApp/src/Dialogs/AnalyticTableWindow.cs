@@ -704,11 +704,11 @@ public sealed class AnalyticTableWindow : UmbrellaWindow
         (string Value, string Label)[] formats;
         switch (model.Kind)
         {
-            case GeoTableValue.Length:
+            case GeoTableValue.Azimuth:
                 formats = LengthFormats;
                 break;
 
-            case GeoTableValue.Area:
+            case GeoTableValue.LatLong:
                 formats = AreaFormats;
                 break;
 

@@ -25,6 +25,9 @@ namespace JalteTia.App.Dialogs
         /// </summary>
         public IReadOnlyList<BoundaryMatch> Accepted { get; private set; } = Array.Empty<BoundaryMatch>();
 
+        /// <summary>Each row's candidate with its checkbox, in row order.</summary>
+        private readonly List<(BoundaryMatch, CheckBox)> Gif = new();
+
         /// <summary>
         /// With no candidates and no warning, the table shows only its header row.
         /// </summary>

@@ -28,11 +28,11 @@ public sealed class CardStyleWindow : UmbrellaWindow
 
     private static readonly (GeoCardLayout Layout, string Label)[] Layouts =
     [
-        (GeoCardLayout.Padrao, "Padrão"),
-        (GeoCardLayout.PadraoDiagonal, "Padrão (diagonal)"),
-        (GeoCardLayout.Varias, "Várias linhas"),
-        (GeoCardLayout.Diagonal, "Várias linhas (diagonal)"),
-        (GeoCardLayout.Bloqueado, "Bloqueado"),
+        (GeoCardLayout.Tarja, "Tarja"),
+        (GeoCardLayout.TarjaSolida, "Tarja sólida"),
+        (GeoCardLayout.Simples, "Simples"),
+        (GeoCardLayout.Compacto, "Compacto"),
+        (GeoCardLayout.Tabela, "Tabela"),
         (GeoCardLayout.Bloco, "Bloco"),
     ];
 
@@ -309,7 +309,7 @@ public sealed class CardStyleWindow : UmbrellaWindow
         {
             Id = $"personalizado-{i}",
             Name = $"Personalizado {i}",
-            Layout = Selected.Layout == GeoCardLayout.Bloco ? GeoCardLayout.Padrao : Selected.Layout,
+            Layout = Selected.Layout == GeoCardLayout.Bloco ? GeoCardLayout.Tarja : Selected.Layout,
         };
         Add(copy);
     }

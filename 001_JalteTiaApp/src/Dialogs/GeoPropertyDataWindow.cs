@@ -172,7 +172,7 @@ public sealed class GeoPropertyDataWindow : UmbrellaWindow
                 Margin = new Thickness(0.0, 6.0, 0.0, 0.0)
             };
             // Shared size scope per tab lets the date column align across lines of the same tab.
-            Grid.SetIsSharedSizeScope(stack, isSharedSizeScope: true);
+            Grid.SetIsSharedSizeScope(stack, true);
             _panels[key] = stack;
         }
         _tabs = new DialogTabs("GeoDataTabs", "geodata.tab.selected", Tabs.Select(t => (t.Key, t.Header, (Control)_panels[t.Key])));

@@ -22,7 +22,7 @@ public static class GeoSheetThumbnail
         var s = Math.Min(maxWidth / w, maxHeight / h);
         var canvas = new Canvas { Width = w * s, Height = h * s };
 
-        var rect = (Rect2d r, string b, string? fill = null, bool dash = false) =>
+        Rectangle rect(Rect2d r, string b, string? fill = null, bool dash = false)
         {
             // Each side is at least one pixel so thin or zero-size boxes still show at small
             // scales.
@@ -37,7 +37,7 @@ public static class GeoSheetThumbnail
             Canvas.SetTop(rc, (h - r.MaxY) * s);
             canvas.Children.Add(rc);
             return rc;
-        };
+        }
 
         rect(plan.Frame, ThemeKeys.IconStroke);
 
@@ -92,8 +92,9 @@ public static class GeoSheetThumbnail
         foreach (var tb in plan.Tables.Where(tb => tb.Sheet == n))
             rect(tb.Box, ThemeKeys.IconStroke, ThemeKeys.TableFill);
 
+        // GeoBlockKind has no "none" kind, so every block of the sheet is drawn.
         // 位置走 Positions 登记簿的实测 (sheet,key) 包络，无记录退回名义位置
-        foreach (var b in plan.Blocks.Where(b => b.Sheet == n && b.Kind != GeoSheetBlockKind.None))
+        foreach (var b in plan.Blocks.Where(b => b.Sheet == n))
         {
             var key = "block:" + GeoSheetBlocks.Key(b.Kind);
             Rect2d box;

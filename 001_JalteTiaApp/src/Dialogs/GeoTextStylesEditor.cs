@@ -151,7 +151,7 @@ public sealed class GeoTextStylesEditor : Grid
                     // Index and RGB are the only methods mapped; any other method, or no colour,
                     // yields null.
                     return WinColor.FromAci((int)color.Index);
-                case ColorMethod.Rgb:
+                case ColorMethod.TrueColor:
                     CadColor rgb = color;
                     return WinColor.FromRgb(rgb.Rgb.R, rgb.Rgb.G, rgb.Rgb.B);
             }
@@ -180,12 +180,12 @@ public sealed class GeoTextStylesEditor : Grid
 
     private static string SampleText(GeoTextKind kind) => kind switch
     {
-        GeoTextKind.Dimension => cpk.iqh.vh(),
-        GeoTextKind.Leader => cpk.iqh.vI(),
-        GeoTextKind.Note => cpk.iqh.vi(),
-        GeoTextKind.Label => cpk.iqh.vJ(),
-        GeoTextKind.LayerNaming => cpk.iqh.vj(),
-        GeoTextKind.HeightText => cpk.iqh.Fo(),
+        GeoTextKind.Vertice => cpk.iqh.vh(),
+        GeoTextKind.ConfrontanteTitulo => cpk.iqh.vI(),
+        GeoTextKind.Confrontante => cpk.iqh.vi(),
+        GeoTextKind.Imovel => cpk.iqh.vJ(),
+        GeoTextKind.Quadro => cpk.iqh.vj(),
+        GeoTextKind.Carimbo => cpk.iqh.Fo(),
         _ => cpk.iqh.vK(),
     };
 
@@ -218,7 +218,7 @@ public sealed class GeoTextStylesEditor : Grid
             fontBox.MaxDropDownHeight = 420;
             font = fontBox;
             // Only the height-text line offers the extra entry that stands for an empty font.
-            if (kind == GeoTextKind.HeightText)
+            if (kind == GeoTextKind.Carimbo)
             {
                 Font.Items.Add(cpk.iqh.bTu());
             }
@@ -311,7 +311,7 @@ public sealed class GeoTextStylesEditor : Grid
             // An empty font on the height-text line shows as its extra first entry. Spec maps that
             // entry back to an empty string, so loading and reading round-trip. On other lines, an
             // empty font shows the first fallback family instead.
-            string family = spec.Font.Length == 0 && Kind == GeoTextKind.HeightText ? cpk.iqh.bTu() : (spec.Font.Length == 0 ? cpk.iqh.vk() : spec.Font);
+            string family = spec.Font.Length == 0 && Kind == GeoTextKind.Carimbo ? cpk.iqh.bTu() : (spec.Font.Length == 0 ? cpk.iqh.vk() : spec.Font);
             // A font not in the list is added first, otherwise the selection would not take.
             if (!Font.Items.Contains(family))
             {

@@ -21,7 +21,6 @@ using System.IO;
 using System.Xml;
 using JalteTia.App.Controls;
 using JalteTia.Assistant.Engineering;
-using JalteTia.I18n;
 
 namespace JalteTia.App.Dialogs;
 
@@ -63,11 +62,11 @@ public sealed class ImageCropWindow : UmbrellaWindow
      // The explicit start crop wins over the one stored with the picture, and the centred Contain
      // is used only when neither exists. Every crop, including this first one, passes through
      // Normalized before the dialog holds it.
-     Crop = (start ?? stored?.Saved ?? new BrandCrop (CropMode.Contain, .5, .5, 1, 0, CropBackground.Transparent)).Normalized();
+     Crop = (start ?? stored?.Saved ?? new BrandCrop (CropMode.Fit, .5, .5, 1, 0, CropBackground.Transparent)).Normalized();
      Original = Load (Source);
      Name = "ImageCropWindow";
      Title = Strings.ImageCrop_Title + slot.Label;
-     HelpCommand = Commands.HelpDialogs;
+     HelpCommand = Strings.HelpDialogs;
      SizeToContent = SizeToContent.WidthAndHeight;
      CanResize = false;
      ShowInTaskbar = false;
@@ -88,7 +87,7 @@ public sealed class ImageCropWindow : UmbrellaWindow
      Warning_.Bind (TextBlock.ForegroundProperty, Warning_.GetResourceObservable ("ZeroWarnPanel"));
 
      (RadioButton, CropMode)[] modes =
-      [ (Fit, CropMode.Contain), (Cover, CropMode.Cover), (Stretch, CropMode.Stretch)];
+      [ (Fit, CropMode.Fit), (Cover, CropMode.Fill), (Stretch, CropMode.Stretch)];
      foreach ((RadioButton b, CropMode m) in modes)
       b.IsCheckedChanged += (_, _) => { if (!Rigging && b.IsChecked == true) SetMode (m); };
      ToolTip.SetTip (Fit, Strings.ImageCrop_Fit_Tip); ToolTip.SetTip (Cover, Strings.ImageCrop_Cover_Tip); ToolTip.SetTip (Stretch, Strings.ImageCrop_Stretch_Tip);
@@ -141,7 +140,7 @@ public sealed class ImageCropWindow : UmbrellaWindow
    { get => Stretch.IsEnabled;
      // Withdrawing permission while Stretch is the current mode falls back to Contain, so the crop
      // never keeps a mode its button can no longer select.
-     set { AllowSquash.IsChecked = value; Stretch.IsEnabled = value; if (Crop.Mode == CropMode.Stretch && !value) SetMode (CropMode.Contain); } }
+     set { AllowSquash.IsChecked = value; Stretch.IsEnabled = value; if (Crop.Mode == CropMode.Stretch && !value) SetMode (CropMode.Fit); } }
 
   // The settings, each through the same path a control would take: normalize,
   // refresh the readouts, re-render the preview.
@@ -191,8 +190,8 @@ public sealed class ImageCropWindow : UmbrellaWindow
 
   private void Refresh ()
    { Rigging = true;
-     Fit.IsChecked = Crop.Mode == CropMode.Contain;
-     Cover.IsChecked = Crop.Mode == CropMode.Cover;
+     Fit.IsChecked = Crop.Mode == CropMode.Fit;
+     Cover.IsChecked = Crop.Mode == CropMode.Fill;
      // A crop that arrives already in Stretch mode, from the constructor or SetMode, turns the
      // permission on, because otherwise its radio button would be checked but disabled.
      if (Crop.Mode == CropMode.Stretch) { AllowSquash.IsChecked = true; Stretch.IsEnabled = true; }
@@ -209,7 +208,7 @@ public sealed class ImageCropWindow : UmbrellaWindow
    { int width = Original.Width, height = Original.Height;
      int deviceW = width, deviceH = height;
      // The readout uses the source's full pixel size and passes 300 as the reference resolution.
-     Note.Text = Strings.ImageCrop_Dpi (deviceW, deviceH, Crop.Dpi (deviceW, deviceH, Slot), Slot.WidthPx, Slot.HeightPx, 300);
+     Note.Text = string.Format (Strings.ImageCrop_Dpi, deviceW, deviceH, Crop.Dpi (deviceW, deviceH, Slot), Slot.WidthPx, Slot.HeightPx, 300);
      Warning_.Text = Crop.DpiWarning (deviceW, deviceH, Slot) ?? string.Empty;
      Warning_.IsVisible = Warning_.Text.Length > 0;
      // The raster is rendered at device pixels rather than logical ones. A 440-wide frame at 1.5

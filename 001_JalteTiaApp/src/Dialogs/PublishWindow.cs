@@ -135,11 +135,11 @@ public sealed class PublishWindow : UmbrellaWindow
         preview.Children.Add(info);
 
         var body = new Avalonia.Controls.StackPanel { Margin = new Avalonia.Thickness(16), Spacing = 6 };
-        body.Children.Add(PageSetupWindow.a(Strings.PublishPlan));
+        body.Children.Add(PageSetupWindow.Heading(Strings.PublishPlan));
         body.Children.Add(columns);
         body.Children.Add(PageSetupWindow.Row(Strings.PublishPageSetup, [_pageSetups]));
         body.Children.Add(preview);
-        body.Children.Add(PageSetupWindow.a(Strings.PublishSheetTip));
+        body.Children.Add(PageSetupWindow.Note(Strings.PublishSheetTip));
         body.Children.Add(PageSetupWindow.Row(string.Empty, [_multiPage]));
         body.Children.Add(PageSetupWindow.Row(Strings.PublishPath, [_output, browse]));
         body.Children.Add(_progress);

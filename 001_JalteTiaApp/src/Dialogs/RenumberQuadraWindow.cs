@@ -39,7 +39,7 @@ public sealed partial class RenumberQuadraWindow : UmbrellaWindow
     private bool _building = true;
     /// <summary>Planeamento corrente; nulo quando a escolha nao admite renumeracao.</summary>
     private ReurbRenumberPlan? _plan;
-    public RenumberQuadraWindow() : this("Q1", static (start, reverse) => new ReurbRenumberPlan("Q1", 1, false, false, Array.Empty<ReurbRenumberItem>()), 1)
+    public RenumberQuadraWindow() : this(Array.Empty<ReurbQuadraInfo>(), "Q1", static (quadra, start, reverse) => new ReurbRenumberPlan(quadra, start, reverse, false, Array.Empty<ReurbRenumberItem>()), 1)
     {
     }
     public RenumberQuadraWindow(IReadOnlyList<ReurbQuadraInfo> quadras, string quadra, Func<string, int, bool, ReurbRenumberPlan> planner, int start = 1)

@@ -117,13 +117,13 @@ public static class AiReference
         return info is null ? "—"
             : info.Door switch
             {
-                CommandDoor.Mcp => string.Join(", ", info.Detail.Split(", ", StringSplitOptions.None).Select(x => $"`{x}`")),
-                CommandDoor.Console => "Consola",
-                CommandDoor.Indirect => "≈ " + EscapeCell(info.Detail),
+                CommandDoor.Tool => string.Join(", ", info.Detail.Split(", ", StringSplitOptions.None).Select(x => $"`{x}`")),
+                CommandDoor.RunCommands => "Consola",
+                CommandDoor.Blocked => "≈ " + EscapeCell(info.Detail),
                 _ => "—",
             };
     }
-    static string KindLabel(ToolKind kind) => kind switch { ToolKind.Genera => "Genera", ToolKind.Muta => "Muta", ToolKind.Crea => "Crea", ToolKind.Prepara => "Prepara", _ => "Trata" };
+    static string KindLabel(ToolKind kind) => kind switch { ToolKind.View => "Genera", ToolKind.Edit => "Muta", ToolKind.Write => "Crea", ToolKind.Files => "Prepara", _ => "Trata" };
 
     /// <summary>
     /// Splitting on a null separator splits on any whitespace, so runs of spaces, tabs and newlines
