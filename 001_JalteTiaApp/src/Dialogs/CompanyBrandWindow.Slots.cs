@@ -89,8 +89,8 @@ public sealed partial class CompanyBrandWindow
             choose.Click += PickClicked;
             change.Click += ClearClicked;
             var fit = Action("BrandFit_" + tag, "Enquadrar inteira", BrandFit.Fit, "Mostra a imagem inteira, mesmo que sobre espaço desta caixa");
-            var fill = Action("BrandFill_" + tag, "Preencher", BrandFit.Fill, "Preenche esta caixa mesmo cortando parte da imagem");
-            var crest = Action("BrandCrest_" + tag, "Brasão completo", BrandFit.Crest, "Mostra o brasão inteiro dentro desta caixa");
+            var fill = Action("BrandFill_" + tag, "Preencher", BrandFit.Crop, "Preenche esta caixa mesmo cortando parte da imagem");
+            var crest = Action("BrandCrest_" + tag, "Brasão completo", BrandFit.Center, "Mostra o brasão inteiro dentro desta caixa");
             Recommendations = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, IsVisible = false, Children = { fit, fill, crest } };
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(6, 0, 0, 0), Children = { choose, Crop, change } };
             DockPanel.SetDock(buttons, Dock.Right);

@@ -27,9 +27,9 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
     /// </summary>
     private static readonly (string Wire, string Label)[] ColorOptions =
     {
-        (PlanStyle.BrandColor, "Colorido (usa a cor da sua empresa)"),
-        (PlanStyle.Black, "Cinza mais suave"),
-        (PlanStyle.BlackAndWhite, "Preto — recomendado para quem imprime"),
+        (PlanStyle.ColorLogo, "Colorido (usa a cor da sua empresa)"),
+        (PlanStyle.ColorGray, "Cinza mais suave"),
+        (PlanStyle.ColorOfModel, "Preto — recomendado para quem imprime"),
         ("custom", "Outra cor")
     };
 
@@ -64,7 +64,7 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
     /// This is the image source for UseSameImage. It only moves when SetImage receives a non-empty
     /// path.
     /// </summary>
-    private string lastSlot = BrandSlots.BrandLogo;
+    private string lastSlot = CompanyProfile.StampLogo;
     private Func<BrandSlot, Task<string?>>? pickImage;
     private Func<BrandSlot, string, Task<string?>>? cropImage;
     private Action<string> openExternal;
@@ -109,16 +109,16 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
         var docGrid = new FieldGrid(4);
         var docFields = new (string Tag, string Label, bool Full)[]
         {
-            (BrandSlots.ProjectName, "Nome do documento", true),
-            (BrandSlots.CompanyName, "PCF – Escala da copa V2", false),
-            (BrandSlots.V2Subtitle, "PCF – Subtítulo da copa V2", false),
-            (BrandSlots.V2Legend, "PCF – Legenda da arqueação", true),
-            (BrandSlots.V2Address, "PCF – Endereço da arqueação", false),
-            (BrandSlots.V2MapScale, "PCF – Escala do tipo do mapa", false),
-            (BrandSlots.V2MemorialTitle, "PCF – Título do memorial no mapa", false),
-            (BrandSlots.V2DefaultMemorial, "PCF – Memorial principal ao abrir", false),
-            (BrandSlots.Identification, "CAT - Identificação do documento", true),
-            (BrandSlots.ProjectLocation, "CAT - Planta de localização", false)
+            (CompanyProfile.LegalName, "Nome do documento", true),
+            (CompanyProfile.Name, "PCF – Escala da copa V2", false),
+            (CompanyProfile.Cnpj, "PCF – Subtítulo da copa V2", false),
+            (CompanyProfile.Address, "PCF – Legenda da arqueação", true),
+            (CompanyProfile.City, "PCF – Endereço da arqueação", false),
+            (CompanyProfile.Phone, "PCF – Escala do tipo do mapa", false),
+            (CompanyProfile.Email, "PCF – Título do memorial no mapa", false),
+            (CompanyProfile.Site, "PCF – Memorial principal ao abrir", false),
+            (CompanyProfile.Registration, "CAT - Identificação do documento", true),
+            (CompanyProfile.Responsible, "CAT - Planta de localização", false)
         };
         // Every text box is registered by tag. Snapshot, Reload and Text/SetText all go through
         // this map, so a field added here is saved and restored automatically.
@@ -126,7 +126,7 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
         {
             var box = new TextBox { Name = "BrandDoc_" + f.Tag, HorizontalAlignment = HorizontalAlignment.Stretch };
             texts[f.Tag] = box;
-            docGrid.Add(f.Label, box, full: f.Full);
+            docGrid.Add(f.Label, box, wide: f.Full);
         }
         var notes = new TextBox
         {
@@ -136,8 +136,8 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
             Height = 66,
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
-        texts[BrandSlots.Notes] = notes;
-        docGrid.Add("Observações", notes, full: true);
+        texts[CompanyProfile.Lgpd] = notes;
+        docGrid.Add("Observações", notes, wide: true);
         var clear = new Button { Name = "BrandClearPlanAll", Content = "Limpar a planta do mapa da arqueação" };
         // This only empties the Notes box. The stored value becomes an empty string, which Changes
         // reports as clearing a saved value.
@@ -309,8 +309,8 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
     /// <summary>Modelo e cor de partida — o que conta como "não mexeu".</summary>
     private (string Model, string Color) PlanInitial =>
         showingProject
-            ? (PlanStyle.NormalizeModel(profileEdits.GetValueOrDefault(BrandSlots.PlanModel)), PlanStyle.NormalizeColor(profileEdits.GetValueOrDefault(BrandSlots.PlanColor)))
-            : (PlanStyle.Model, PlanStyle.BrandColor);
+            ? (PlanStyle.NormalizeModel(profileEdits.GetValueOrDefault(CompanyProfile.PlanStamp)), PlanStyle.NormalizeColor(profileEdits.GetValueOrDefault(CompanyProfile.PlanColor)))
+            : (PlanStyle.Default.Model, PlanStyle.ColorLogo);
 
     /// <summary>
     /// The custom box is enabled or disabled even during loading, so its state always matches the
@@ -331,10 +331,10 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
         {
             // The logo goes through Resolve, so the preview shows an inherited or parent logo when
             // this slot has no file of its own.
-            var logo = rows.TryGetValue(BrandSlots.BrandLogo, out var row) ? Resolve(BrandSlots.BrandLogo, row.Path).File : string.Empty;
+            var logo = rows.TryGetValue(CompanyProfile.StampLogo, out var row) ? Resolve(CompanyProfile.StampLogo, row.Path).File : string.Empty;
             // A blank or empty typed name falls back to the same text shown as the watermark. If
             // that is also empty, a generic office name is used below.
-            var company = texts.TryGetValue(BrandSlots.CompanyName, out var nameBox) && nameBox.Text is { Length: > 0 } typed ? typed.Trim() : FallbackText(BrandSlots.CompanyName);
+            var company = texts.TryGetValue(CompanyProfile.Name, out var nameBox) && nameBox.Text is { Length: > 0 } typed ? typed.Trim() : FallbackText(CompanyProfile.Name);
             var brand = DocBrand.Factory with
             {
                 Name = company.Length == 0 ? "Escritório de agrimensura" : company,
@@ -354,7 +354,7 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
             // returns the normalized text.
             planNote.Text = custom && PlanStyle.ParseColor(customColorBox.Text) == null
                 ? "Esta cor não é uma cor válida. Use 6 dígitos, por exemplo #0F22F1."
-                : info.Style.Accent != null || PlanColor != PlanStyle.BlackAndWhite ? "O texto permanece cinza escuro. No A4, o visto do Umbrella fica logo abaixo, nessa mesma faixa." : "O visto do Umbrella fica logo abaixo da logo, ainda nessa faixa do papel A4.";
+                : info.Style.Accent != null || PlanColor != PlanStyle.ColorOfModel ? "O texto permanece cinza escuro. No A4, o visto do Umbrella fica logo abaixo, nessa mesma faixa." : "O visto do Umbrella fica logo abaixo da logo, ainda nessa faixa do papel A4.";
         }
         catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException or System.IO.InvalidDataException or ArgumentException or System.Xml.XmlException or NotSupportedException)
         {
@@ -470,14 +470,14 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
 
         // CompanyCard has no declared parent here but still inherits from BrandLogo.
         // RefreshDependents mirrors the same rule.
-        var parent = CompanyProfile.Parent(t) ?? (t == BrandSlots.CompanyCard ? BrandSlots.BrandLogo : null);
+        var parent = CompanyProfile.Parent(t) ?? (t == CompanyProfile.DocLogo ? CompanyProfile.StampLogo : null);
         if (parent != null && rows.TryGetValue(parent, out var from))
         {
             // The resolution recurses up the parent chain, so a grandparent's image can show in a
             // slot.
             var path = Resolve(parent, from.Path).File;
             if (path.Length > 0)
-                return (path, parent == BrandSlots.BrandLogo ? "Usando a sua logo" : "Aplicado da logo");
+                return (path, parent == CompanyProfile.StampLogo ? "Usando a sua logo" : "Aplicado da logo");
         }
 
         // An empty file means nothing is resolved. The note depends on whether a built-in default
@@ -490,11 +490,11 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
         // Rows that inherit from t are rechecked so their thumbnail and watermark follow the
         // change. Rows that inherit from those rows are not reached from here.
         foreach (var entry in rows)
-            if (CompanyProfile.Parent(entry.Key) == t || (t == BrandSlots.BrandLogo && entry.Key == BrandSlots.CompanyCard))
+            if (CompanyProfile.Parent(entry.Key) == t || (t == CompanyProfile.StampLogo && entry.Key == CompanyProfile.DocLogo))
                 entry.Value.Recheck();
         // Only the general logo appears in the stamp preview. The check on loading avoids a render
         // per row during Reload.
-        if (t == BrandSlots.BrandLogo && !loading)
+        if (t == CompanyProfile.StampLogo && !loading)
             RenderPreview();
     }
 
@@ -559,10 +559,10 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
         var (model, color) = PlanInitial;
         // A value equal to the starting point is stored as empty, so leaving the model alone is
         // not reported as a change.
-        target[BrandSlots.PlanModel] = PlanModel == model ? string.Empty : PlanModel;
+        target[CompanyProfile.PlanStamp] = PlanModel == model ? string.Empty : PlanModel;
         // An empty normalized colour is stored as "-" so it differs from empty, which here means
         // "unchanged from the starting colour".
-        target[BrandSlots.PlanColor] = PlanColor == color ? string.Empty : PlanColor.Length == 0 ? "-" : PlanColor;
+        target[CompanyProfile.PlanColor] = PlanColor == color ? string.Empty : PlanColor.Length == 0 ? "-" : PlanColor;
     }
 
     private void Reload()
@@ -583,8 +583,8 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
 
         var (model, color) = PlanInitial;
         // An empty stored model or colour falls back to the scope's starting value.
-        PlanModel = map.GetValueOrDefault(BrandSlots.PlanModel) is { Length: > 0 } m ? m : model;
-        PlanColor = map.GetValueOrDefault(BrandSlots.PlanColor) is { Length: > 0 } c ? c : color;
+        PlanModel = map.GetValueOrDefault(CompanyProfile.PlanStamp) is { Length: > 0 } m ? m : model;
+        PlanColor = map.GetValueOrDefault(CompanyProfile.PlanColor) is { Length: > 0 } c ? c : color;
         customColorBox.IsEnabled = ColorOptions[Math.Max(0, planColorBox.SelectedIndex)].Wire == "custom";
         RenderPreview();
 
@@ -607,10 +607,10 @@ public sealed partial class CompanyBrandWindow : UmbrellaWindow
 
         return t switch
         {
-            var _ when t == BrandSlots.CompanyName || t == BrandSlots.ProjectName => "Escritório de agrimensura",
-            var _ when t == BrandSlots.V2Subtitle => "O nome que aparece no carimbo e no papel timbrado",
-            var _ when t == BrandSlots.V2DefaultMemorial => "A fonte escolhida no visto do papel timbrado",
-            var _ when t == BrandSlots.Notes => "A mesma logomarca do JalteTia",
+            var _ when t == CompanyProfile.Name || t == CompanyProfile.LegalName => "Escritório de agrimensura",
+            var _ when t == CompanyProfile.Cnpj => "O nome que aparece no carimbo e no papel timbrado",
+            var _ when t == CompanyProfile.Site => "A fonte escolhida no visto do papel timbrado",
+            var _ when t == CompanyProfile.Lgpd => "A mesma logomarca do JalteTia",
             _ => string.Empty
         };
     }
