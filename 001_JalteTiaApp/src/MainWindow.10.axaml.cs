@@ -13,7 +13,6 @@ using JalteTia.App.Commands;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.App.Docking;
-using JalteTia.Assistant.Copilot;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;

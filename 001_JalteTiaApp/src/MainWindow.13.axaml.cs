@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using JalteTia.App.Commands;
 using JalteTia.App.Controls;
 using JalteTia.App.Events;
-using JalteTia.App.Properties;
 using JalteTia.Core;
 
 namespace JalteTia.App;

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Threading;
 using JalteTia.App.Commands;
-using JalteTia.App.Commands.Commands;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.App.Theming;

@@ -12,19 +12,14 @@ using JalteTia.App.Controls;
 using JalteTia.App.Services;
 using JalteTia.App.Services.Voice;
 using JalteTia.Assistant.Mcp;
-using JalteTia.Assistant.Screenshot;
 using JalteTia.Core;
-using JalteTia.Core.ColorBooks;
 using JalteTia.Core.Entities;
-using JalteTia.Core.Enums;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;
 using JalteTia.Geo;
-using JalteTia.IO.Dwg;
 using JalteTia.Rendering;
 using JalteTia.Rendering.Settings;
-using JalteTia.Rendering.Skia;
 
 namespace JalteTia.App;
 

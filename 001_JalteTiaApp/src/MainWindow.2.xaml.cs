@@ -13,7 +13,6 @@ using JalteTia.App.Dialogs;
 using JalteTia.App.Services;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Core.Model;
-using JalteTia.Core.Properties;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;
 using JalteTia.Editor.Spelling;

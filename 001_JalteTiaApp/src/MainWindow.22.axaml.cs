@@ -11,23 +11,13 @@ using Key = Avalonia.Input.Key;
 using KeyModifiers = Avalonia.Input.KeyModifiers;
 
 using JalteTia.App.Commands;
-using JalteTia.App.Themes;
 using JalteTia.App.Controls;
-using JalteTia.App.Controls.DashBoardControl;
-using JalteTia.App.TabPages.HomePage;
-using JalteTia.App.Navigation;
-using JalteTia.App.Terminal;
-using JalteTia.App.Text;
 using JalteTia.App.Dialogs;
-using JalteTia.App.DrawingTabs;
 using JalteTia.Core;
 using JalteTia.Core.IO;
-using JalteTia.Geo.Geometry;
 using JalteTia.Assistant;
-using JalteTia.Assistant.Tools;
 using R3d = JalteTia.Rendering;
 
-using FileMgr = JalteTia.Core.IO.DrawingFileManager;
 
 namespace JalteTia.App;
 

@@ -15,26 +15,11 @@ using JalteTia.App.Commands;
 using JalteTia.Core.Entities;
 using JalteTia.Editor.Input;
 using System.Threading.Tasks;
-using JalteTia.Geo.ZTerrain;
-using JalteTia.Geo.GpxExport;
-using JalteTia.IO.Kmz;
-using JalteTia.IO.PdfOverlay;
-using JalteTia.IO.KmlImport;
-using JalteTia.IO.Map;
-using JalteTia.IO.Dwg;
-using JalteTia.IO.Gpx;
-using JalteTia.IO.Svg;
-using JalteTia.IO.Tabular;
-using JalteTia.IO.Images;
 using JalteTia.IO.Pdf;
-using JalteTia.Commands;
 using JalteTia.Assistant.Engineering;
 using JalteTia.App.Dialogs;
-using JalteTia.Menu;
-using JalteTia.App.Themes;
 using JalteTia.Geo;
 using JalteTia.Licensing;
-using JalteTia.App.Updates;
 
 namespace JalteTia.App;
 

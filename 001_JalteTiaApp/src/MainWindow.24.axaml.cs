@@ -15,7 +15,6 @@ using JalteTia.App.Commands;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.App.Services;
-using JalteTia.App.Styling;
 using JalteTia.App.ViewModels;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Engineering.SigefParcels;
@@ -28,7 +27,6 @@ using JalteTia.Editor;
 using JalteTia.Editor.Input;
 using JalteTia.Geo.Sigef;
 using JalteTia.Rendering.Settings;
-using JalteTia.Rendering.Targets;
 
 namespace JalteTia.App;
 

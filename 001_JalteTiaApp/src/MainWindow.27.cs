@@ -7,7 +7,6 @@ using JalteTia.Assistant;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Rendering;
-using JalteTia.IO.Dwg;
 using JalteTia.IO.Dxf;
 using JalteTia.Core.Geometry;
 using JalteTia.Assistant.Engineering;

@@ -17,16 +17,12 @@ using JalteTia.Editor.Commands;
 using JalteTia.Editor.Input;
 using JalteTia.Fonts;
 using JalteTia.IO;
-using JalteTia.McpBridge;
 using JalteTia.Rendering;
 using JalteTia.Rendering.Settings;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Engineering.Reurb;
-using JalteTia.Assistant.Engineering.Survey;
-using JalteTia.Assistant.Engineering.Trail;
 using JalteTia.Assistant.Engineering.Terrain;
 using JalteTia.Geo.Cadastro;
-using JalteTia.Geo.Geoportal;
 using System.Diagnostics;
 
 namespace JalteTia.App;

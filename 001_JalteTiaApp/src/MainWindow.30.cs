@@ -9,16 +9,11 @@ using JalteTia.App.Commands;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using JalteTia.Assistant.Ollama;
 
 using System.Linq;
 using System.Threading.Tasks;
 using JalteTia.App.Dialogs;
-using JalteTia.App.Rendering;
-using JalteTia.Assistant.Accuracy;
-using JalteTia.Assistant.Compliance;
 using JalteTia.Editor;
-using JalteTia.Geo.Datum;
 
 namespace JalteTia.App;
 

@@ -10,16 +10,13 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using JalteTia.Assistant.Engineering;
-using JalteTia.Assistant.Tools;
 using JalteTia.App.Commands;
 using JalteTia.App.Dialogs;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
-using JalteTia.Editor.Processing;
 using JalteTia.Editor.Sheets;
-using JalteTia.Editor.Snapping;
 using JalteTia.IO;
 
 namespace JalteTia.App;

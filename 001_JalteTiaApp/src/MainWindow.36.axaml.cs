@@ -22,7 +22,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using JalteTia.Core.Geometry;
 
-using text = AppStrings.Table;
+using text = JalteTia.App.AppStrings.Table;
 
 namespace JalteTia.App;
 

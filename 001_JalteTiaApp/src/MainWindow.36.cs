@@ -23,27 +23,16 @@ using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.Assistant;
 using JalteTia.Assistant.Engineering;
-using JalteTia.Assistant.Memory;
-using JalteTia.Assistant.Skills;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
-using JalteTia.Editor.Snap;
-using JalteTia.Fonts.Data;
-using JalteTia.Geo.Analysis;
 using JalteTia.Geo.Cadastro;
-using JalteTia.Geo.Data;
-using JalteTia.Geo.Geometry;
-using JalteTia.Geo.Networks;
-using JalteTia.IO.Import;
 using JalteTia.Rendering;
 using JalteTia.Rendering.Gpu;
 using MText = JalteTia.Core.Entities.MText;
 using Point = Avalonia.Point;
-using TextAlignment = JalteTia.Core.Model.TextAlignment;
-using GpuSurface = JalteTia.App.Controls.CadSurfaceView;
 
 namespace JalteTia.App;
 

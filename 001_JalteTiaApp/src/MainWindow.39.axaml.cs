@@ -8,19 +8,10 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
-using CommandSystem = JalteTia.App.Commands.CommandSystem;
-using JalteTia.App.Commands.BuiltIn;
 using JalteTia.App.Controls;
 using JalteTia.Rendering;
-using JalteTia.Rendering.Skia;
 using JalteTia.Core.Document;
-using JalteTia.Core.Geometry.Primitives;
 using JalteTia.App.Services;
-using JalteTia.App.Ai;
-using JalteTia.Ai.Providers;
-using CoreLineEntity = JalteTia.Core.Geometry.Entities.LineEntity;
-using CorePolylineEntity = JalteTia.Core.Geometry.Entities.PolylineEntity;
-using CoreCircleEntity = JalteTia.Core.Geometry.Entities.CircleEntity;
 
 namespace JalteTia.App;
 

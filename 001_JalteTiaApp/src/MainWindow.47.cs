@@ -15,15 +15,11 @@ using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
-using JalteTia.Editor.Tools;
 using JalteTia.Fonts;
 using JalteTia.Rendering;
-using JalteTia.Rendering.Drawables;
 using JalteTia.Rendering.Gpu;
 using JalteTia.IO;
-using JalteTia.IO.Dwg;
 using JalteTia.Licensing;
-using JalteTia.Assistant.Catalog;
 using JalteTia.Assistant.Engineering;
 
 namespace JalteTia.App;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using C;
 using NetTopologySuite.Geometries;
 using JalteTia.App.Dialogs;
 using JalteTia.Assistant.Engineering;

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using JalteTia.App.Commands;
 using JalteTia.App.Dialogs;
-using JalteTia.App.Panels;
 using JalteTia.App.Services;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Core.Model;

@@ -9,7 +9,6 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using JalteTia.App.Commands;
 using JalteTia.App.Dialogs;
-using JalteTia.App.Windows;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Core.Colors;
 using JalteTia.Core.Geometry;

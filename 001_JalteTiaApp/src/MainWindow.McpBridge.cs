@@ -8,18 +8,12 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using JalteTia.App.Commands;
 using JalteTia.Assistant.Mcp;
-using JalteTia.Core.Database;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Editor.Commands;
-using JalteTia.Editor.Rendering;
 using JalteTia.IO;
 using JalteTia.IO.Dxf;
-using JalteTia.Licensing.Sync;
-using JalteTia.McpBridge;
 using JalteTia.Rendering;
-using JalteTia.Rendering.Sheet;
-using JalteTia.Rendering.Sheet.Export.Sheet;
 
 namespace JalteTia.App;
 

@@ -9,7 +9,6 @@ using JalteTia.App.Commands;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.App.Services;
-using JalteTia.App.Storage;
 using JalteTia.Assistant.GallebexCode;
 using JalteTia.Assistant.Engineering.Areas;
 using JalteTia.Assistant.Mcp;

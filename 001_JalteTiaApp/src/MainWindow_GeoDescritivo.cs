@@ -11,7 +11,6 @@ using JalteTia.Core.Colors;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
-using JalteTia.Core.Tables;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
 using JalteTia.Editor.Sheets;
