@@ -12,9 +12,6 @@ using JalteTia.Assistant.GallebexCode;
 using JalteTia.Assistant.Mcp;
 using JalteTia.Assistant.Menus;
 using JalteTia.Core;
-using static JalteTia.App.Controls.AttachmentButton;
-using static JalteTia.App.Controls.ConversationHistoryView;
-using static JalteTia.App.Controls.MarkdownResponseCard;
 
 namespace JalteTia.App.Controls;
 

@@ -11,6 +11,7 @@ using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using JalteTia.Assistant.GallebexCode;
 using JalteTia.App.Services;
+using JalteTia.App.ViewModels;
 using JalteTia.Assistant.Mcp;
 
 namespace JalteTia.App.Controls;

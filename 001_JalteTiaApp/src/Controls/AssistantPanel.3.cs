@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using JalteTia.App.Services;
+using JalteTia.App.ViewModels;
 using JalteTia.Assistant.GallebexCode;
 using Avalonia;
 using Avalonia.Controls;

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
 using DrawingPoint = System.Drawing.Point;
+using JalteTia.App.Services;
 using JalteTia.Assistant;
 using JalteTia.Assistant.GallebexCode;
 using JalteTia.Assistant.Mcp;

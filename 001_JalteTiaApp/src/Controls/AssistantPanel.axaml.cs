@@ -23,8 +23,6 @@ using JalteTia.Editor;
 using JalteTia.Rendering;
 using JalteTia.UI.Components.Controls;
 using JalteTia.UI.Theme;
-using static JalteTia.Core.Directives.DirectiveCategory;
-using static JalteTia.Core.Directives.DirectiveFlags;
 
 namespace JalteTia.App.Controls;
 

@@ -71,8 +71,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     private readonly StackPanel optionsPanel;
     private readonly TextBlock optionsHint;
 
-    private JalteTia.App.Services.AssistantHistory history;
-    private JalteTia.App.Services.ChatConversation conversation;
+    private JalteTia.App.ViewModels.AssistantHistory history;
+    private JalteTia.App.ViewModels.ChatConversation conversation;
 
     private Control lastMessageControl;
 
