@@ -80,7 +80,7 @@ namespace JalteTia.App.Controls
 
         private void OnDenyClicked()
         {
-            Decide(ApprovalDecision.Deny);
+            Decide(ApprovalDecision.Reject);
         }
 
         private void OnApproveClicked()
@@ -90,7 +90,7 @@ namespace JalteTia.App.Controls
 
         private void OnApproveAlwaysClicked()
         {
-            Decide(ApprovalDecision.ApproveAlways);
+            Decide(ApprovalDecision.ApproveAll);
         }
 
         private void OnTranscriptSizeChanged(object sender, SizeChangedEventArgs e)
@@ -107,7 +107,7 @@ namespace JalteTia.App.Controls
         {
             // Only Border rows registered in the answer map resolve to an answer. Every other row
             // gives null.
-            if (row is not Border border || !fJz.TryGetValue(border, out var answer))
+            if (row is not Border border || !answerByBorder.TryGetValue(border, out var answer))
                 return null;
             return answer;
         }
@@ -116,8 +116,8 @@ namespace JalteTia.App.Controls
         {
             // This scrolls only while the view is following the end, so a user who has scrolled up
             // to read earlier output is not pulled back down.
-            if (fiw)
-                fiv.ScrollToEnd();
+            if (followOutput)
+                messagesScroll.ScrollToEnd();
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace JalteTia.App.Controls
         {
             NewConversation();
             // After the conversation is reset, this scrolls the given control into view.
-            ScrollIntoView(fJf);
+            ScrollIntoView(chatView);
         }
 
         private void OnChatTabClicked(object sender, RoutedEventArgs e)
@@ -181,7 +181,7 @@ namespace JalteTia.App.Controls
         {
             // Clicking the history tab while it is already showing goes back to chat, so the
             // button works as a toggle.
-            ShowTab(fjJ == AssistantTab.History ? AssistantTab.Chat : AssistantTab.History);
+            ShowTab(activeTab == AssistantTab.History ? AssistantTab.Chat : AssistantTab.History);
         }
 
         private void OnOptionsClicked(object sender, RoutedEventArgs e)
@@ -201,20 +201,20 @@ namespace JalteTia.App.Controls
 
         private void OnAttached(object sender, VisualTreeAttachmentEventArgs e)
         {
-            fjR = TopLevel.GetTopLevel(this);
+            topLevel = TopLevel.GetTopLevel(this);
             // Key handlers tunnel from the top level and also take handled events. The panel sees
             // key presses before, and regardless of, whatever control has focus.
-            fjR?.AddHandler(InputElement.KeyDownEvent, OnGlobalKeyDown, RoutingStrategies.Tunnel, true);
-            fjR?.AddHandler(InputElement.KeyUpEvent, OnGlobalKeyUp, RoutingStrategies.Tunnel, true);
+            topLevel?.AddHandler(InputElement.KeyDownEvent, OnGlobalKeyDown, RoutingStrategies.Tunnel, true);
+            topLevel?.AddHandler(InputElement.KeyUpEvent, OnGlobalKeyUp, RoutingStrategies.Tunnel, true);
         }
 
         private void OnDetached(object sender, VisualTreeAttachmentEventArgs e)
         {
             // The handlers are removed from the same top level they were added to, before the
             // reference is cleared. Reattaching then cannot register them twice.
-            fjR?.RemoveHandler(InputElement.KeyDownEvent, OnGlobalKeyDown);
-            fjR?.RemoveHandler(InputElement.KeyUpEvent, OnGlobalKeyUp);
-            fjR = null;
+            topLevel?.RemoveHandler(InputElement.KeyDownEvent, OnGlobalKeyDown);
+            topLevel?.RemoveHandler(InputElement.KeyUpEvent, OnGlobalKeyUp);
+            topLevel = null;
             // Detaching cancels the pending operation so that it does not go on after the panel
             // has left the visual tree.
             fjn?.Cancel();

@@ -46,7 +46,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             if (!chatView.IsVisible && !settingsView.IsVisible) ShowView(chatView);
             if (settingsView.IsVisible) ShowView(chatView);
             using CancellationTokenRegistration registration =
-                cancellationToken.Register(() => pending.TrySetResult(ApprovalDecision.Deny));
+                cancellationToken.Register(() => pending.TrySetResult(ApprovalDecision.Reject));
             // Cancellation resolves the request as Deny rather than throwing, so callers always
             // get a decision. The registration is disposed when the method returns, so a later
             // cancel does nothing.

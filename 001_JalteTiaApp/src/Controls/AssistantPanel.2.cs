@@ -39,10 +39,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     }
 
     // The chat store — lazily, under the work folder.
-    private AssistantHistory History => fIP ??= new AssistantHistory(
-        Path.Combine(fio.WorkFolder, "chat"));
+    private AssistantHistory History => history ??= new AssistantHistory(
+        Path.Combine(environment.WorkFolder, "chat"));
 
-    internal ChatConversation? CurrentConversation => fIp;
+    internal ChatConversation? CurrentConversation => conversation;
     internal AssistantHistory ConversationHistory => History;
     public Func<string>? UndoLastRequest { get => fiA; set => fiA = value; }
 
@@ -58,7 +58,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         if (key == fIQ) return;
         fIQ = key;
         // Switch the open chat to the most recent conversation of the new drawing, else a blank one.
-        if (fIp == null || IsBusy || fJf.IsVisible != true) return;
+        if (conversation == null || IsBusy || chatView.IsVisible != true) return;
         var latest = History.List(key).FirstOrDefault();
         if (latest != null) _ = OpenConversationAsync(latest.Id);
         else _ = StartNewConversationAsync();
@@ -113,7 +113,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 new TextBlock { Text = updIso + " · " + openN + (openN == 1 ? " message" : " messages"), Classes = { "small", "dim" } },
             } } };
         // Marks the row of the conversation now open so it can be styled apart.
-        openBtn.Classes.Set("open", c.Id == fIp?.Id);
+        openBtn.Classes.Set("open", c.Id == conversation?.Id);
         ToolTip.SetTip(openBtn, "Open (continue) this conversation");
         openBtn.Click += async (_, _) => await OpenConversationAsync(c.Id);
         var rename = new Button { Name = "ChatHistoryRename" + idx, Classes = { "wlink", "wnav", "dim" }, Content = " 🏷 ", VerticalAlignment = VerticalAlignment.Center };
@@ -132,7 +132,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         A(() => History.RenameChat(id, title.Trim()));
         // The open conversation's title is updated in memory too, so a later save does not write
         // the old title back.
-        if (fIp?.Id == id) fIp.Title = title.Trim();
+        if (conversation?.Id == id) conversation.Title = title.Trim();
     }
 
     public void DeleteConversation(string id)
@@ -140,7 +140,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         A(() => History.DeleteChat(id));
         // Deleting the open conversation leaves the chat on a fresh blank one instead of one that
         // no longer exists.
-        if (fIp?.Id == id) _ = StartNewConversationAsync();
+        if (conversation?.Id == id) _ = StartNewConversationAsync();
     }
 
     /// <summary>A bubble's image/file attachments: one row of thumbnails (composer cards when pending).</summary>
@@ -244,13 +244,13 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // The open actions block is reset at the start, after each question and at the end, so
         // consecutive actions group under one block and never merge across a question.
-        fJl = null;
+        currentActions = null;
         foreach (var item in items)
         {
             switch (item.Kind)
             {
                 case "question":
-                    fJl = null;
+                    currentActions = null;
                     Q();
                     A(item.Text, (IReadOnlyList<AssistantAttachment>?)null, true);
                     break;
@@ -258,8 +258,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                     var answer = new Answer(this);
                     answer.A(item.Text);
                     answer.A();
-                    fJz[answer.View] = answer;
-                    fJZ.Add(answer);
+                    answerByBorder[answer.View] = answer;
+                    answers.Add(answer);
                     B(answer.View);
                     break;
                 case "action":
@@ -268,17 +268,17 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                     var level = item.Text.StartsWith('✗') ? ToolLevel.Error
                         : item.Text.StartsWith('⚠') ? ToolLevel.Warning
                         : ToolLevel.Info;
-                    if (fJl == null)
+                    if (currentActions == null)
                     {
                         // Blocks are numbered from the count already in the timeline, so with two
                         // blocks shown the next one is numbered 3.
-                        fJl = new ActionsBlock(fjA.Count + 1);
-                        fjA[fJl.View] = fJl;
-                        B(fJl.View);
+                        currentActions = new ActionsBlock(actionsByExpander.Count + 1);
+                        actionsByExpander[currentActions.View] = currentActions;
+                        B(currentActions.View);
                     }
                     // The first two characters are taken as the level mark and its following space
                     // and cut off; a text of two characters or fewer is shown whole.
-                    fJl.A(new AssistantActivity(string.Empty, item.Text.Length > 2 ? item.Text.Substring(2) : item.Text, level, null));
+                    currentActions.A(new AssistantActivity(string.Empty, item.Text.Length > 2 ? item.Text.Substring(2) : item.Text, level, null));
                     break;
                 default:
                     A(item.Text, false, (string?)null);
@@ -286,19 +286,19 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             }
         }
         Q();
-        fJl = null;
+        currentActions = null;
     }
 
     private void ClearTimeline()
     {
         // All lookups from views to answers and blocks are cleared along with the children, so
         // none keep references to views that are gone.
-        fiV.Children.Clear();
-        fJz.Clear();
-        fJZ.Clear();
-        fjA.Clear();
-        fJL = null;
-        fJl = null;
+        messagesPanel.Children.Clear();
+        answerByBorder.Clear();
+        answers.Clear();
+        actionsByExpander.Clear();
+        currentAnswer = null;
+        currentActions = null;
         fIx = null;
         fIY = null;
         fij = null;
@@ -310,14 +310,14 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // Nothing is recorded while fIS is set, which keeps a replay from writing its own items
         // back into the store; empty text is never stored.
         if (fIS || text.Length == 0) return;
-        if (fIp == null)
+        if (conversation == null)
         {
             // Answers, actions or notes that arrive before any question are dropped, so a
             // conversation always begins with a question and takes its title from it.
             if (kind != "question") return;
-            fIp = new ChatConversation { Id = ConversationId, Drawing = fIQ, Title = ChatConversation.TitleFrom(text) };
+            conversation = new ChatConversation { Id = ConversationId, Drawing = fIQ, Title = ChatConversation.TitleFrom(text) };
         }
-        fIp.Items.Add(new ChatItem(kind, text));
+        conversation.Items.Add(new ChatItem(kind, text));
         // Every item is saved as it is added, so the stored conversation never lags behind the
         // timeline by more than the current item.
         SaveConversation();
@@ -325,7 +325,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private void SaveConversation()
     {
-        var conversation = fIp;
+        var conversation = conversation;
         // The field is read into a local first, so the deferred save works on that conversation
         // even if the field changes before it runs.
         if (conversation != null) A(() => History.Save(conversation));

@@ -44,20 +44,20 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// <summary>Resets the per-turn state and starts the progress timer for a new request.</summary>
     private void BeginTurn(string request)
     {
-        fIR = request;
-        fIs.Restart();
-        fIT.Clear();
-        fIt = 0;
-        fIU = 0;
-        fIu.Clear();
-        fIV.Clear();
-        fIv = null;
-        fIW = true;
+        turnPrompt = request;
+        turnStopwatch.Restart();
+        turnToolNames.Clear();
+        turnToolCount = 0;
+        turnEditCount = 0;
+        turnNotes.Clear();
+        replyBuffer.Clear();
+        turnUsage = null;
+        turnRunning = true;
         // A previous turn's suggestion chips are removed so they never stack under the new
         // request.
         if (fIY != null)
         {
-            fiV.Children.Remove(fIY);
+            messagesPanel.Children.Remove(fIY);
             fIY = null;
         }
         if (fIx != null)
@@ -66,8 +66,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         }
         // The timer is created once and reused across turns; it ticks once a second at background
         // priority so the elapsed time refreshes without competing with input.
-        fIX ??= new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, new EventHandler(A));
-        fIX.Start();
+        elapsedTimer ??= new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, new EventHandler(A));
+        elapsedTimer.Start();
     }
 
     /// <summary>Counts one tool call of the running turn and records its name(s).</summary>
@@ -75,8 +75,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // The counter grows once per call, while the name list can grow by several when a call
         // carries inner tool names.
-        fIt++;
-        fIT.AddRange(ExpandToolNames(name, argumentsJson));
+        turnToolCount++;
+        turnToolNames.AddRange(ExpandToolNames(name, argumentsJson));
     }
 
     /// <summary>
@@ -123,19 +123,19 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // finished.
         q();
         Q();
-        fIX?.Stop();
+        elapsedTimer?.Stop();
         // The flag makes settling idempotent: a second call after the first only stops the timer
         // and never adds a second footer or raises the event twice.
-        if (!fIW)
+        if (!turnRunning)
         {
             return;
         }
-        fIW = false;
-        fIs.Stop();
-        ChatConversation conversation = fIp;
+        turnRunning = false;
+        turnStopwatch.Stop();
+        ChatConversation conversation = conversation;
         if (conversation != null)
         {
-            string sessionId = fJM?.SessionId;
+            string sessionId = session?.SessionId;
             // The conversation is updated only when the session id actually changed, which avoids
             // redundant saves.
             if (sessionId != null && conversation.SessionId != sessionId)
@@ -144,11 +144,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 f();
             }
         }
-        fJl?.A();
+        currentActions?.A();
         // The report and the chip logic below both treat a positive completed count as "something
         // was done".
-        fin = fIU > 0;
-        string summary = FormatTurnSummary(completed, fIs.Elapsed, fIU, fIv?.Total);
+        fin = turnEditCount > 0;
+        string summary = FormatTurnSummary(completed, turnStopwatch.Elapsed, turnEditCount, turnUsage?.Total);
 
         var footer = new DockPanel
         {
@@ -200,18 +200,18 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
         // The lists are copied, so later turns clearing the live collections do not alter a report
         // already delivered.
-        fia?.Invoke(new AssistantTurnReport(
-            fIR ?? string.Empty,
+        turnReported?.Invoke(new AssistantTurnReport(
+            turnPrompt ?? string.Empty,
             completed,
-            fIs.Elapsed,
-            fIU,
-            [.. fIu],
-            [.. fIT],
-            fIV.ToString().Trim(),
-            fIv,
+            turnStopwatch.Elapsed,
+            turnEditCount,
+            [.. turnNotes],
+            [.. turnToolNames],
+            replyBuffer.ToString().Trim(),
+            turnUsage,
             EffectiveModel));
 
-        IReadOnlyList<string> nextSteps = SuggestNextSteps(fIT, fIU > 0);
+        IReadOnlyList<string> nextSteps = SuggestNextSteps(turnToolNames, turnEditCount > 0);
         if (nextSteps.Count > 0)
         {
             var chips = new WrapPanel
@@ -236,8 +236,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 {
                     // A chip fills the composer and focuses it rather than sending, so the user
                     // can edit before submitting.
-                    fJE.Text = step;
-                    fJE.Focus();
+                    promptBox.Text = step;
+                    promptBox.Focus();
                 };
                 chips.Children.Add(chip);
             }
@@ -250,8 +250,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// <summary>Raised once per settled assistant turn.</summary>
     public event Action<AssistantTurnReport> TurnCompleted
     {
-        add => fia += value;
-        remove => fia -= value;
+        add => turnReported += value;
+        remove => turnReported -= value;
     }
 
     /// <summary>The one-line footer text: outcome, duration, tool-call count and, when known, tokens.</summary>
@@ -360,7 +360,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // The shortcut fires only with no modifiers, an empty composer, an earlier request on hand
         // and no turn running, so normal caret movement in typed text is untouched.
-        if (ae.Key == Key.Up && ae.KeyModifiers == KeyModifiers.None && string.IsNullOrEmpty(fJE.Text) && fIR != null && !IsBusy)
+        if (ae.Key == Key.Up && ae.KeyModifiers == KeyModifiers.None && string.IsNullOrEmpty(promptBox.Text) && turnPrompt != null && !IsBusy)
         {
             ae.Handled = true;
             EditLastRequest();
@@ -371,27 +371,27 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // A tunnel handler sees the key before the text box, which would otherwise consume Up for
         // caret movement.
-        fJE.AddHandler(InputElement.KeyDownEvent, new EventHandler<KeyEventArgs>(OnComposerUpKey), RoutingStrategies.Tunnel, false);
+        promptBox.AddHandler(InputElement.KeyDownEvent, new EventHandler<KeyEventArgs>(OnComposerUpKey), RoutingStrategies.Tunnel, false);
     }
 
     /// <summary>Refreshes the progress line: the status text, prefixed by the call count and followed by the elapsed time while a turn runs.</summary>
     internal void RefreshDoingLine()
     {
-        if (fIw == null)
+        if (turnStatus == null)
         {
             fiU.IsVisible = false;
             return;
         }
-        string line = fIw;
+        string line = turnStatus;
         // The call count prefix appears only while a turn runs and after at least one call.
-        if (fIW && fIt > 0)
+        if (turnRunning && turnToolCount > 0)
         {
-            line = $"{cpk.iqh.abo()}{fIt}{cpk.iqh.ah()}{line}";
+            line = $"{cpk.iqh.abo()}{turnToolCount}{cpk.iqh.ah()}{line}";
         }
         // Truncated here rather than rounded, so the live line can lag the footer's rounded total
         // by up to a second.
-        int seconds = (int)fIs.Elapsed.TotalSeconds;
-        if (fIW && seconds >= 1)
+        int seconds = (int)turnStopwatch.Elapsed.TotalSeconds;
+        if (turnRunning && seconds >= 1)
         {
             line += seconds >= 60
                 ? $"{cpk.iqh.ah()}{seconds / 60}{cpk.iqh.aBU()}{seconds % 60}{cpk.iqh.Hr()}"
@@ -407,15 +407,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// <summary>Optional caller-wired resolver that turns a mention into context for the prompt.</summary>
     public Func<ChatMention, Task<MentionContext>> ResolveMention
     {
-        get => fiK;
-        set => fiK = value;
+        get => resolveMention;
+        set => resolveMention = value;
     }
 
     /// <summary>Optional caller-wired source of names offered for a mention kind.</summary>
     public Func<MentionKind, IReadOnlyList<string>> MentionNames
     {
-        get => fik;
-        set => fik = value;
+        get => mentionCandidates;
+        set => mentionCandidates = value;
     }
 
     public bool IsPlanningRequest
@@ -443,7 +443,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     }
 
     /// <summary>The texts of the requests waiting to be sent.</summary>
-    public IReadOnlyList<string> QueuedRequests => [.. fiG.Select(request => request.Text)];
+    public IReadOnlyList<string> QueuedRequests => [.. queuedRequests.Select(request => request.Text)];
 
     /// <summary>The open editor panel's completions; empty while no panel is shown.</summary>
     public IReadOnlyList<string> Completions
@@ -455,7 +455,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             {
                 return [];
             }
-            return [.. fiH.Select(item => item.Text)];
+            return [.. completionItems.Select(item => item.Text)];
         }
     }
 
@@ -510,11 +510,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             },
         });
 
-        fJE.TextChanged += A;
-        fJE.PropertyChanged += A;
+        promptBox.TextChanged += A;
+        promptBox.PropertyChanged += A;
         // Registered on the tunnel route so composer keys are handled before the text box acts on
         // them.
-        fJE.AddHandler(InputElement.KeyDownEvent, new EventHandler<KeyEventArgs>(a), RoutingStrategies.Tunnel, false);
-        fJE.LostFocus += c;
+        promptBox.AddHandler(InputElement.KeyDownEvent, new EventHandler<KeyEventArgs>(a), RoutingStrategies.Tunnel, false);
+        promptBox.LostFocus += c;
     }
 }

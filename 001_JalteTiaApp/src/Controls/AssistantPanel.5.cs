@@ -21,23 +21,23 @@ namespace JalteTia.App.Controls;
 /// </summary>
 public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 {
-    public AssistantSetup Setup => fJo;
+    public AssistantSetup Setup => setup;
 
     /// <summary>
     /// The headless Gallebex Code session, or null while there is none.
     /// </summary>
-    public HeadlessSession? Session => fJM;
+    public HeadlessSession? Session => session;
 
     public event EventHandler? CloseRequested
     {
-        add => fJP += value;
-        remove => fJP -= value;
+        add => closeRequested += value;
+        remove => closeRequested -= value;
     }
 
     public event Action<AssistantMode>? ModeChanged
     {
-        add => fJp += value;
-        remove => fJp -= value;
+        add => modeChanged += value;
+        remove => modeChanged -= value;
     }
 
     /// <summary>
@@ -45,8 +45,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// </summary>
     public Func<string>? UndoAll
     {
-        get => fJQ;
-        set => fJQ = value;
+        get => workingDirectory;
+        set => workingDirectory = value;
     }
 
     /// <summary>
@@ -54,8 +54,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// </summary>
     public string? Model
     {
-        get => fJq;
-        set => fJq = value;
+        get => selectedModel;
+        set => selectedModel = value;
     }
 
     /// <summary>
@@ -63,8 +63,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// </summary>
     public bool PreferTerminal
     {
-        get => fJR;
-        set => fJR = value;
+        get => terminalMode;
+        set => terminalMode = value;
     }
 
     /// <summary>
@@ -86,7 +86,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             fJr = next;
             // Sets the inherited font size on the transcript panel, so every message that does not
             // set its own size picks up the new one.
-            TextElement.SetFontSize(fiV, next);
+            TextElement.SetFontSize(messagesPanel, next);
 
             // Reads the derived long-message size and collapsed height once, after the new size is
             // stored, so each bubble gets values based on the new size.
@@ -94,7 +94,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             double collapsed = CollapsedHeight;
             // File lists and diffs are tagged "Files" or "Diff" and keep their own sizing. Every
             // other bordered bubble is resized.
-            foreach (Border bubble in fiV.Children.OfType<Border>().Where(b => !(b.Tag is "Files" or "Diff")))
+            foreach (Border bubble in messagesPanel.Children.OfType<Border>().Where(b => !(b.Tag is "Files" or "Diff")))
             {
                 // A bubble may wrap its stack in another panel (but not a StackPanel) whose first
                 // child is the StackPanel. In that case the inner stack is used; otherwise the
@@ -165,9 +165,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         }
     }
 
-    public bool IsChatVisible => fJf.IsVisible;
+    public bool IsChatVisible => chatView.IsVisible;
 
-    public bool IsTerminalVisible => fJj.IsVisible;
+    public bool IsTerminalVisible => terminalHost.IsVisible;
 
     /// <summary>
     /// Which surface is showing over the panel - the chat or the terminal.
@@ -176,13 +176,13 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // Clamped to 0 because SelectedIndex is -1 while nothing is selected, and that maps to the
         // first mode.
-        get => (AssistantMode)Math.Max(0, fiQ.SelectedIndex);
+        get => (AssistantMode)Math.Max(0, modeSelector.SelectedIndex);
         set
         {
             // The flag is raised around the change so that the selection handler can tell a change
             // set through code from a user's pick. ChooseMode does not set it.
             fJO = true;
-            fiQ.SelectedIndex = (int)value;
+            modeSelector.SelectedIndex = (int)value;
             fJO = false;
         }
     }
@@ -193,17 +193,17 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// finally a result card. Null while nothing is pending.
     /// </summary>
     internal (string Title, object Waiting)? PendingCard =>
-        fjC is not null ? (AssistantStrings.PlanCardTitle, fjC)
-        : fJk is not null ? (fiX.Classes.Contains("DeleteConfirm") ? AssistantStrings.ConfirmDeleteTitle : AssistantStrings.ConfirmMoveTitle, fJk)
+        pendingPlan is not null ? (AssistantStrings.PlanCardTitle, pendingPlan)
+        : pendingApproval is not null ? (questionBorder.Classes.Contains("DeleteConfirm") ? AssistantStrings.ConfirmDeleteTitle : AssistantStrings.ConfirmMoveTitle, pendingApproval)
         : fIK is not null ? (AssistantStrings.QuestionCardTitle, fIK)
-        : fjf is not null ? (AssistantStrings.TableReviewTitle, fjf)
+        : pendingTableReview is not null ? (AssistantStrings.TableReviewTitle, pendingTableReview)
         : fIL is not null ? (AssistantStrings.AssistantBusy, fIL)
         : fjF is not null ? (AssistantStrings.ResultCardTitle, fjF)
         : null;
 
     public void ChooseMode(AssistantMode mode)
     {
-        fiQ.SelectedIndex = (int)mode;
+        modeSelector.SelectedIndex = (int)mode;
     }
 
     /// <summary>
@@ -212,10 +212,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// </summary>
     public void SetStatus(string text, bool problem = false)
     {
-        fJK.Text = text;
+        terminalStatus.Text = text;
         // The text is always stored, but the line shows only for a problem. The tooltip still
         // carries ordinary messages when a status light exists.
-        fJK.IsVisible = problem;
+        terminalStatus.IsVisible = problem;
         if (fJH is not null)
             ToolTip.SetTip(fJH, text);
     }
@@ -223,7 +223,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// <summary>
     /// The last thing <see cref="SetStatus"/> was asked to say.
     /// </summary>
-    public string StatusText => fJK.Text;
+    public string StatusText => terminalStatus.Text;
 
     /// <summary>
     /// The items of the panel's menu, in the order they were created.
@@ -256,14 +256,14 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     private void ShowSurface(Control surface)
     {
         fiu.IsVisible = surface == fiu;
-        fJf.IsVisible = surface == fJf;
-        fJj.IsVisible = surface == fJj;
+        chatView.IsVisible = surface == chatView;
+        terminalHost.IsVisible = surface == terminalHost;
         // The chat's input controls and actions follow the chat's visibility once they exist.
         // Before they are built, only the three surfaces are switched.
         if (chatControls is not null && chatActions is not null)
         {
-            chatControls.IsVisible = fJf.IsVisible;
-            chatActions.IsVisible = fJf.IsVisible;
+            chatControls.IsVisible = chatView.IsVisible;
+            chatActions.IsVisible = chatView.IsVisible;
         }
     }
 
@@ -280,12 +280,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
         var column = new StackPanel { Margin = new Thickness(10, 8), Spacing = 10 };
         column.Children.Add(intro);
-        column.Children.Add(fiq);
-        column.Children.Add(fiR);
-        column.Children.Add(fis);
-        column.Children.Add(fir);
-        column.Children.Add(fit);
-        column.Children.Add(fiS);
+        column.Children.Add(setupPanel);
+        column.Children.Add(setupTitle);
+        column.Children.Add(setupProgress);
+        column.Children.Add(setupSteps);
+        column.Children.Add(setupDetails);
+        column.Children.Add(setupInput);
 
         scroller.Content = column;
         return scroller;
@@ -298,7 +298,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // current.
         bool failed = Setup.Stage is SetupStage.InstallFailed or SetupStage.Failed;
 
-        fiq.Children.Clear();
+        setupPanel.Children.Clear();
         // Three steps are numbered from 1. Steps below the current one show as done, and steps
         // above it are muted.
         for (int i = 1; i <= 3; i++)
@@ -331,7 +331,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             if (step < i)
                 label.Classes.Add(AssistantStrings.MutedClass);
 
-            fiq.Children.Add(new StackPanel
+            setupPanel.Children.Add(new StackPanel
             {
                 Name = $"{AssistantStrings.StepNamePrefix}{i}",
                 Orientation = Orientation.Horizontal,
@@ -340,17 +340,17 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             });
         }
 
-        fiR.Text = Setup.Message;
-        fiR.Classes.Set(AssistantStrings.ErrorClass, failed);
-        fis.IsVisible = Setup.IsBusy;
-        fis.IsIndeterminate = Setup.IsBusy;
-        fiT.Text = Setup.Details;
+        setupTitle.Text = Setup.Message;
+        setupTitle.Classes.Set(AssistantStrings.ErrorClass, failed);
+        setupProgress.IsVisible = Setup.IsBusy;
+        setupProgress.IsIndeterminate = Setup.IsBusy;
+        setupLog.Text = Setup.Details;
         // Details are offered only when present and once work has stopped, and the expander always
         // starts closed after each render.
-        fit.IsVisible = Setup.Details != null && !Setup.IsBusy;
-        fit.IsExpanded = false;
+        setupDetails.IsVisible = Setup.Details != null && !Setup.IsBusy;
+        setupDetails.IsExpanded = false;
 
-        fir.Children.Clear();
+        setupSteps.Children.Clear();
         switch (Setup.Stage)
         {
             case SetupStage.NotInstalled:
@@ -361,11 +361,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 AddSignInActions();
                 break;
             case SetupStage.SigningIn:
-                fir.Children.Add(SetupButton(AssistantStrings.SigningInActionName, AssistantStrings.SigningInActionText, false, CancelSignIn));
+                setupSteps.Children.Add(SetupButton(AssistantStrings.SigningInActionName, AssistantStrings.SigningInActionText, false, CancelSignIn));
                 break;
             case SetupStage.NotConnected:
-                fir.Children.Add(SetupButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Connect));
-                fir.Children.Add(SetupHint(AssistantStrings.ConnectHint));
+                setupSteps.Children.Add(SetupButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Connect));
+                setupSteps.Children.Add(SetupHint(AssistantStrings.ConnectHint));
                 break;
             case SetupStage.Failed:
                 // A general failure repeats the actions of the step it happened on. Past sign-in,
@@ -375,12 +375,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 else if (step == 2)
                     AddSignInActions();
                 else
-                    fir.Children.Add(SetupButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Retry));
+                    setupSteps.Children.Add(SetupButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Retry));
                 break;
             case SetupStage.Ready:
                 // Setup is ready: the setup view is left as it is, and the preferred surface is
                 // shown only if neither the chat nor the terminal is already up.
-                if (!fJf.IsVisible && !fJj.IsVisible)
+                if (!chatView.IsVisible && !terminalHost.IsVisible)
                     ShowPreferredSurface();
                 // Returns early so that no "check again" button is added and the visible surface
                 // is not replaced by the setup view.
@@ -390,26 +390,26 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         bool working = Setup.Stage is SetupStage.Checking or SetupStage.Installing or SetupStage.SigningIn or SetupStage.Connecting;
         // While a step is running, no "check again" button is offered.
         if (!working)
-            fir.Children.Add(SetupButton(AssistantStrings.CheckAgainName, AssistantStrings.CheckAgainText, false, CheckAgain));
+            setupSteps.Children.Add(SetupButton(AssistantStrings.CheckAgainName, AssistantStrings.CheckAgainText, false, CheckAgain));
 
         // Any stage other than ready takes the panel back to the setup view, even if a chat or
         // terminal was showing.
-        if (fJf.IsVisible || fJj.IsVisible)
+        if (chatView.IsVisible || terminalHost.IsVisible)
             ShowSurface(fiu);
     }
 
     private void AddInstallActions()
     {
-        fir.Children.Add(SetupButton(AssistantStrings.InstallButtonName, AssistantStrings.InstallButtonText, true, Install));
-        fir.Children.Add(SetupButton(AssistantStrings.InstallManuallyName, AssistantStrings.InstallManuallyText, false, InstallManually));
-        fir.Children.Add(SetupHint(AssistantStrings.InstallHint));
+        setupSteps.Children.Add(SetupButton(AssistantStrings.InstallButtonName, AssistantStrings.InstallButtonText, true, Install));
+        setupSteps.Children.Add(SetupButton(AssistantStrings.InstallManuallyName, AssistantStrings.InstallManuallyText, false, InstallManually));
+        setupSteps.Children.Add(SetupHint(AssistantStrings.InstallHint));
     }
 
     private void AddSignInActions()
     {
-        fir.Children.Add(SetupButton(AssistantStrings.SignInButtonName, AssistantStrings.SignInButtonText, true, SignIn));
-        fir.Children.Add(SetupButton(AssistantStrings.SignInManuallyName, AssistantStrings.SignInManuallyText, false, SignInManually));
-        fir.Children.Add(SetupHint(AssistantStrings.SignInHint));
+        setupSteps.Children.Add(SetupButton(AssistantStrings.SignInButtonName, AssistantStrings.SignInButtonText, true, SignIn));
+        setupSteps.Children.Add(SetupButton(AssistantStrings.SignInManuallyName, AssistantStrings.SignInManuallyText, false, SignInManually));
+        setupSteps.Children.Add(SetupHint(AssistantStrings.SignInHint));
     }
 
     private static TextBlock SetupHint(string text)

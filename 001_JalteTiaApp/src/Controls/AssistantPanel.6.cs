@@ -39,17 +39,17 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private void ShowChat()
     {
-        fiS.IsVisible = false;
+        setupInput.IsVisible = false;
         // When a terminal is preferred, allowed and S() reports success, the chat view is not
         // shown at all.
-        if (this.PreferTerminal && this.fio.AllowTerminal && this.S())
+        if (this.PreferTerminal && this.environment.AllowTerminal && this.S())
         {
             return;
         }
-        a(this.fJf);
+        a(this.chatView);
         // The greeting and example prompts are added only while the message list is empty, so
         // returning to chat does not duplicate them.
-        if (this.fiV.Children.Count == 0)
+        if (this.messagesPanel.Children.Count == 0)
         {
             string text = UiTaskScheduler.aDX();
             string? authDescription = this.Setup.AuthDescription;
@@ -59,7 +59,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 UiTaskScheduler.aDY());
             AddExamples();
         }
-        this.fJE.Focus();
+        this.promptBox.Focus();
     }
 
     private void AddExamples()
@@ -116,8 +116,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 // Clicking an example sends it right away and clears any draft left in the input
                 // box.
                 this.Setup.SendMessage(text);
-                this.fJE.Text = string.Empty;
-                this.fJE.Focus();
+                this.promptBox.Text = string.Empty;
+                this.promptBox.Focus();
             };
             stackPanel.Children.Add(button2);
         }
@@ -126,12 +126,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private void SetDoing(string? text)
     {
-        this.fIw = text;
+        this.turnStatus = text;
         g();
     }
 
     /// <summary>What Gallebex is doing right now, or null while the indicator is hidden.</summary>
-    public string? DoingText => this.fiU.IsVisible ? this.fIw : null;
+    public string? DoingText => this.fiU.IsVisible ? this.turnStatus : null;
 
     /// <summary>
     /// Keeps the last maxLength characters. For example, Tail("abcdef", 4) gives "cdef". Text no
@@ -153,8 +153,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         fJg.Click += d;
         // First throws if no tab of that kind exists, so the tab list must already hold a Term tab
         // and a Chat tab before this runs.
-        this.fJG = this.fjH.First((TabEntry t) => t.Kind == TabKind.Term).Button;
-        Button chatTabButton = this.fjH.First((TabEntry t) => t.Kind == TabKind.Chat).Button;
+        this.fJG = this.tabs.First((TabEntry t) => t.Kind == TabKind.Term).Button;
+        Button chatTabButton = this.tabs.First((TabEntry t) => t.Kind == TabKind.Chat).Button;
         DockPanel dockPanel = new DockPanel();
         dockPanel.Children.Add(chatTabButton);
         dockPanel.Children.Add(this.fjK);
@@ -168,7 +168,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             Child = content,
             IsVisible = false
         };
-        this.fiX.Child = this.BuildRequestArea();
+        this.questionBorder.Child = this.BuildRequestArea();
         Border border = this.fjk;
         this.fJB.Click += this.E;
         this.fJe.Click += this.e;
@@ -177,7 +177,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         this.H();
         // The key handler is registered for the tunnel phase, so it sees keys before the text box
         // handles them itself.
-        this.fJE.AddHandler(KeyDownEvent, this.B, RoutingStrategies.Tunnel, handledEventsToo: false);
+        this.promptBox.AddHandler(KeyDownEvent, this.B, RoutingStrategies.Tunnel, handledEventsToo: false);
         var leftButton = A(UiTaskScheduler.adD(),
             UiTaskScheduler.@add(), UiTaskScheduler.adE());
         leftButton.Click += f;
@@ -213,7 +213,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 Spacing = 2d,
                 Children =
                 {
-                    this.fJE,
+                    this.promptBox,
                     dockPanel2
                 }
             }
@@ -265,7 +265,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             ClipToBounds = true,
             Children =
             {
-                this.fiv,
+                this.messagesScroll,
                 this.fiW,
                 E(),
                 V(),
@@ -276,11 +276,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // string given to the grid above.
         Grid.SetRow(border, 0);
         Grid.SetRow(content5, 1);
-        Grid.SetRow(fiX, 2);
+        Grid.SetRow(questionBorder, 2);
         Grid.SetRow(content3, 3);
         content4.Children.Add(border);
         content4.Children.Add(content5);
-        content4.Children.Add(fiX);
+        content4.Children.Add(questionBorder);
         content4.Children.Add(content3);
         // Height changes of the whole grid and of the footer both change the space left for the
         // request area. Width-only changes are ignored by UpdateOnHeightChange.
@@ -291,7 +291,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private void UpdateRequestAreaMaxHeight()
     {
-        double available = fJf.Bounds.Height;
+        double available = chatView.Bounds.Height;
         // Before the first layout pass the panel has no height, so a cap computed then would be
         // negative or zero and hide the area.
         if (available <= 0d)
@@ -300,11 +300,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // zero height.
         double headerHeight = ((fJD?.Bounds.Height) ?? 0d);
         double footerHeight = ((fJd?.Bounds.Height) ?? 0d);
-        double margins = (fiX.Margin.Top + fiX.Margin.Bottom);
+        double margins = (questionBorder.Margin.Top + questionBorder.Margin.Bottom);
         // The extra 2 is added on top of padding and border so the floor does not cut off the last
         // pixel row of the blocks.
-        double chrome = (fiX.Padding.Top + fiX.Padding.Bottom
-                       + fiX.BorderThickness.Top + fiX.BorderThickness.Bottom + 2d);
+        double chrome = (questionBorder.Padding.Top + questionBorder.Padding.Bottom
+                       + questionBorder.BorderThickness.Top + questionBorder.BorderThickness.Bottom + 2d);
         double reserved = headerHeight + footerHeight + margins;
         double blocksHeight = chrome + ((fJw?.Bounds.Height) ?? 0d)
                            + ((fJX?.Bounds.Height) ?? 0d);
@@ -317,7 +317,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         double maxHeight = System.Math.Min(available - reserved - MinMessagesHeight, available * 0.6);
         // The floor wins over the cap, so on a short panel the requirement and button blocks stay
         // fully visible even if the message area shrinks below MinMessagesHeight.
-        fiX.MaxHeight = System.Math.Max(minHeight, maxHeight);
+        questionBorder.MaxHeight = System.Math.Max(minHeight, maxHeight);
     }
 
     private Control BuildRequestArea()

@@ -49,9 +49,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public int ApprovalThumbnailCount => fJb.Children.Count;
 
-    public bool IsApprovalPending => fJk != null;
+    public bool IsApprovalPending => pendingApproval != null;
 
-    public void Decide(ApprovalDecision decision) => fJk?.TrySetResult(decision);
+    public void Decide(ApprovalDecision decision) => pendingApproval?.TrySetResult(decision);
 
     private Control CreateTerminalView()
     {
@@ -78,7 +78,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         view.Children.Add(header);
         var frame = new Border
         {
-            Child = fJJ
+            Child = terminalView
         };
         frame.Classes.Add(cpk.iqh.aEf());
         view.Children.Add(frame);
@@ -93,12 +93,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             return false;
         try
         {
-            fiP.Prepare();
-            var process = ConPtyProcess.Start(path, fiP.TerminalArguments(), fiP.Folder, fJJ.Screen.Columns, fJJ.Screen.Rows);
-            fJm = process;
+            workspace.Prepare();
+            var process = ConPtyProcess.Start(path, workspace.TerminalArguments(), workspace.Folder, terminalView.Screen.Columns, terminalView.Screen.Rows);
+            terminalProcess = process;
             process.Output += f;
-            fJJ.Input = process.Write;
-            fJJ.GridResized += ResizeTerminal;
+            terminalView.Input = process.Write;
+            terminalView.GridResized += ResizeTerminal;
             // Exit is observed on the default scheduler, not the UI thread; the handler receives
             // the exact process started here, so it can tell it apart from a later restart.
             process.Exited.ContinueWith(exited => TerminalExited(process, exited), TaskScheduler.Default);
@@ -108,53 +108,53 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             A(cpk.iqh.aEG() + ex.Message, true, null);
             return false;
         }
-        a(fJj);
-        fJJ.Focus();
+        a(terminalHost);
+        terminalView.Focus();
         return true;
     }
 
     private void ResizeTerminal(int columns, int rows)
     {
         if (OperatingSystem.IsWindows())
-            fJm?.Resize(columns, rows);
+            terminalProcess?.Resize(columns, rows);
     }
 
     private void StopTerminal()
     {
         // The process is taken from the field and the field cleared before disposal, so a second
         // call, or a resize arriving during shutdown, finds nothing to act on.
-        var process = fJm;
+        var process = terminalProcess;
         if (process == null || !OperatingSystem.IsWindows())
             return;
-        fJm = null;
+        terminalProcess = null;
         // Detaching input and the resize handler before disposing keeps keystrokes and grid
         // changes from reaching a disposed process.
-        fJJ.Input = null;
-        fJJ.GridResized -= ResizeTerminal;
+        terminalView.Input = null;
+        terminalView.GridResized -= ResizeTerminal;
         process.Dispose();
     }
 
-    public bool IsPlanPending => fjC != null;
+    public bool IsPlanPending => pendingPlan != null;
 
     public void ApprovePlan()
     {
         // When the plan carries alternatives, approving means choosing one: the recommended id if
         // set, else the first alternative, so approval always names a concrete choice.
-        if (fjc is { Alternatives.Count: > 0 } plan)
+        if (currentPlan is { Alternatives.Count: > 0 } plan)
         {
             ChoosePlan(plan.Recommended ?? plan.Alternatives[0].Id);
             return;
         }
-        fjC?.TrySetResult(new PlanDecision(PlanChoice.Approve, null, null));
+        pendingPlan?.TrySetResult(new PlanDecision(PlanChoice.Approve, null, null));
     }
 
-    public void CancelPlan() => fjC?.TrySetResult(new PlanDecision(PlanChoice.Cancel, null, null));
+    public void CancelPlan() => pendingPlan?.TrySetResult(new PlanDecision(PlanChoice.Cancel, null, null));
 
-    public void ChoosePlan(string alternative) => fjC?.TrySetResult(new PlanDecision(PlanChoice.Approve, null, alternative));
+    public void ChoosePlan(string alternative) => pendingPlan?.TrySetResult(new PlanDecision(PlanChoice.Approve, null, alternative));
 
     public void AdjustPlan(string text)
     {
-        var pending = fjC;
+        var pending = pendingPlan;
         // Blank adjustments are ignored, so an adjust decision always carries non-empty trimmed
         // text.
         if (pending != null && !string.IsNullOrWhiteSpace(text))
@@ -178,20 +178,20 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public Func<object>? CaptureRestorePoint
     {
-        get => fjD;
-        set => fjD = value;
+        get => captureSnapshot;
+        set => captureSnapshot = value;
     }
 
     public Func<object, RestoreCheck?>? CheckRestorePoint
     {
-        get => fjd;
-        set => fjd = value;
+        get => checkRestore;
+        set => checkRestore = value;
     }
 
     public Func<object, bool, string>? RestoreToPoint
     {
-        get => fjE;
-        set => fjE = value;
+        get => restoreSnapshot;
+        set => restoreSnapshot = value;
     }
 
     private Button? CreateRestoreButton()
@@ -202,7 +202,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             return null;
         // The counter only grows, giving each restore button a unique name suffix for the panel's
         // lifetime.
-        var index = ++fje;
+        var index = ++checkpointCount;
         var content = new StackPanel
         {
             Orientation = Avalonia.Layout.Orientation.Horizontal,
@@ -237,7 +237,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// list count; the order follows the logical tree.
     /// </summary>
     internal IReadOnlyList<object> RestorePoints
-        => [.. fiV.GetLogicalDescendants().OfType<Button>().Where(b => b.Tag != null).Select(b => b.Tag!)];
+        => [.. messagesPanel.GetLogicalDescendants().OfType<Button>().Where(b => b.Tag != null).Select(b => b.Tag!)];
 
     public bool IsRestoreConfirmPending => fjF != null;
 
@@ -319,25 +319,25 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         var card = fjF;
         if (card != null)
         {
-            fiV.Children.Remove(card);
+            messagesPanel.Children.Remove(card);
             fjF = null;
         }
     }
 
-    public bool IsTableReviewPending => fjf != null;
+    public bool IsTableReviewPending => pendingTableReview != null;
 
     public void ConfirmTable()
     {
-        var read = fjG;
+        var read = readTableReview;
         // Confirmation completes the review with whatever the reader returns at this moment, so
         // edits made through EditTableCell are included.
         if (read != null)
-            fjf?.TrySetResult(read());
+            pendingTableReview?.TrySetResult(read());
     }
 
     public bool EditTableCell(int row, int column, string value)
     {
-        var cells = fjg;
+        var cells = tableCells;
         // Out-of-range or negative indices, or no table under review, return false instead of
         // throwing.
         if (cells == null || row < 0 || column < 0 || row >= cells.GetLength(0) || column >= cells.GetLength(1))
@@ -347,10 +347,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     }
 
     public IReadOnlyList<IReadOnlyList<string>> TableCells
-        => fjG?.Invoke().Rows ?? Array.Empty<IReadOnlyList<string>>();
+        => readTableReview?.Invoke().Rows ?? Array.Empty<IReadOnlyList<string>>();
 
     public void CancelTable(string? comment = null)
-        => fjf?.TrySetResult(new TableReviewResult(false, Array.Empty<IReadOnlyList<string>>(), comment));
+        => pendingTableReview?.TrySetResult(new TableReviewResult(false, Array.Empty<IReadOnlyList<string>>(), comment));
 
     public Action? OpenOptions
     {
@@ -358,7 +358,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         set => fjj = value;
     }
 
-    public AssistantTab CurrentTab => fjJ;
+    public AssistantTab CurrentTab => activeTab;
 
     public bool HasHistoryNews => fjh.IsVisible;
 
@@ -373,7 +373,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         chat.Classes.Add(cpk.iqh.qE());
         ToolTip.SetTip(chat, cpk.iqh.aEE());
         chat.Click += g;
-        fjH.Add(new TabEntry(AssistantTab.Chat, chat, new TextBlock()));
+        tabs.Add(new TabEntry(AssistantTab.Chat, chat, new TextBlock()));
 
         var glyph = new Panel();
         glyph.Children.Add(new Icon
@@ -392,14 +392,14 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         fjh.Margin = new Thickness(0, -2, -3, 0);
         ToolTip.SetTip(history, cpk.iqh.aES());
         history.Click += H;
-        fjH.Add(new TabEntry(AssistantTab.History, history, new TextBlock()));
+        tabs.Add(new TabEntry(AssistantTab.History, history, new TextBlock()));
         SelectTab(AssistantTab.Chat);
     }
 
     private void SelectTab(AssistantTab tab)
     {
-        fjJ = tab;
-        foreach (var entry in fjH)
+        activeTab = tab;
+        foreach (var entry in tabs)
             entry.Button.Classes.Set(cpk.iqh.aEs(), entry.Tab == tab);
         fjK.Text = fjL[tab];
         // This element is optional and only shown away from the chat tab.
@@ -424,7 +424,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             A(list);
         }
         SelectTab(tab);
-        fiv.IsVisible = tab == AssistantTab.Chat;
+        messagesScroll.IsVisible = tab == AssistantTab.Chat;
         if (tab != AssistantTab.Chat)
             fiW.IsVisible = false;
         if (fIz != null)
@@ -438,7 +438,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     private void ShowHistoryNews()
     {
         // News is flagged only when the user is not already looking at the history tab.
-        if (fjJ != AssistantTab.History)
+        if (activeTab != AssistantTab.History)
             fjh.IsVisible = true;
     }
 

@@ -477,7 +477,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         return kind switch
         {
             JalteTia.Assistant.Mcp.UserPickKind.Point => cpk.iqh.aaU(),
-            JalteTia.Assistant.Mcp.UserPickKind.Objects => result.Entities.Count == 1 ? cpk.iqh.aaV() : $"{result.Entities.Count}{cpk.iqh.aau()}",
+            JalteTia.Assistant.Mcp.UserPickKind.Entity => result.Entities.Count == 1 ? cpk.iqh.aaV() : $"{result.Entities.Count}{cpk.iqh.aau()}",
             JalteTia.Assistant.Mcp.UserPickKind.Window => result.Entities.Count == 1 ? cpk.iqh.aaw() : $"{cpk.iqh.aav()}{result.Entities.Count}{cpk.iqh.aaW()}",
             _ => $"{cpk.iqh.aaX()}{result.Points.Count}{cpk.iqh.Uy()}",
         };
