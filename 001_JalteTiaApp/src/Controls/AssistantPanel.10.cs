@@ -132,7 +132,7 @@ namespace JalteTia.App.Controls
                 case Border border:
                     // An answer row gives its markdown as plain text. A user row prefers the text
                     // stored in its Tag and falls back to the text of its bubble.
-                    if (border.Name == "AnswerRow" && AnswerOf(border) is { } answer)
+                    if (border.Name == "AnswerRow" && AnswerFor(border) is { } answer)
                         return [MarkdownView.PlainText(answer.Text)];
                     if (border.Name == "UserRow" && border.Tag is string sent)
                         return ["You: " + sent];
@@ -147,7 +147,7 @@ namespace JalteTia.App.Controls
                     return [string.Empty];
                 case SelectableTextBlock block:
                     return [block.Text ?? string.Empty];
-                case Expander expander when ActionsOf(expander) is { } actions:
+                case Expander expander when ActionsFor(expander) is { } actions:
                     return actions.Lines;
                 default:
                     return [string.Empty];
@@ -277,8 +277,8 @@ namespace JalteTia.App.Controls
             /// </summary>
             public static string KindPrefix(ToolLevel kind) => kind switch
             {
-                ToolLevel.Danger => "! DANGER  ",
-                ToolLevel.Cautious => "* CAUTION ",
+                ToolLevel.Error => "! DANGER  ",
+                ToolLevel.Warning => "* CAUTION ",
                 _ => "> REVIEW  ",
             };
 
@@ -328,16 +328,16 @@ namespace JalteTia.App.Controls
                 var prefix = KindPrefix(activity.Level);
                 var cls = activity.Level switch
                 {
-                    ToolLevel.Danger => Theme.DangerText,
-                    ToolLevel.Cautious => Theme.CautiousText,
+                    ToolLevel.Error => Theme.DangerText,
+                    ToolLevel.Warning => Theme.CautiousText,
                     _ => Theme.AssistantText,
                 };
                 // Danger activities raise the review count and cautious ones raise the caution
                 // count. Every other level counts as done.
                 switch (activity.Level)
                 {
-                    case ToolLevel.Danger: _open++; break;
-                    case ToolLevel.Cautious: _fail++; break;
+                    case ToolLevel.Error: _open++; break;
+                    case ToolLevel.Warning: _fail++; break;
                     default: _done++; break;
                 }
 

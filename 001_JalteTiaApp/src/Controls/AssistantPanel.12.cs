@@ -28,7 +28,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             // Continuations run asynchronously so that a UI handler completing this request does
             // not run the waiting caller inline.
             var pending = new TaskCompletionSource<ApprovalDecision>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pending = pending;
+            pendingApproval = pending;
             ShowApprovalRequest(request);
             TrialChanges? preview = request.Preview is { IsEmpty: false } changes ? changes : null;
             approvalPreviewText.Text = preview is null ? string.Empty : DescribeChanges(preview);
@@ -55,7 +55,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         finally
         {
             // The ghost preview is disposed on leaving the try block, before this cleanup runs.
-            _pending = null;
+            pendingApproval = null;
             approvalCard.IsVisible = false;
             _approvalGate.Release();
         }

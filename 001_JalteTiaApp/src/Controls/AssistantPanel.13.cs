@@ -36,13 +36,13 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // Any run still awaiting approval is released with a rejection, so it cannot stay blocked
         // on a panel that is being disposed.
-        _approvalTcs?.TrySetResult(ApprovalDecision.Reject);
+        pendingApproval?.TrySetResult(ApprovalDecision.Reject);
         // The login is cancelled here, but its token source is disposed only after the session is
         // shut down below.
         _loginCts?.Cancel();
         StopActiveRun();
         // The field is copied once, so the null check and the dispose act on the same instance.
-        var hs = _headless;
+        var hs = session;
         if (hs is not null) await hs.DisposeAsync();
         _loginCts?.Dispose();
         _byok.Dispose();
@@ -83,7 +83,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         if (loaded is null)
             return;
 
-        var session = _headless;
+        var session = session;
         if (session is not null)
         {
             if (loaded.SessionId is { } id)
@@ -103,7 +103,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         BoundSectionKeys.Clear();
         ResetComposer();
         ConversationId = loaded.Id;
-        _conversation = loaded;
+        conversation = loaded;
         SetConversationModel(loaded.Model, false);
 
         // While saved items are replayed, saving is suppressed so that loading a conversation does
@@ -111,7 +111,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         _suppressSave = true;
         try
         {
-            Render(loaded.Items);
+            RenderItems(loaded.Items);
             RenderStatus(
                 string.Concat(AssistantStrings.ResumedPrefix.Pick(), loaded.Title, AssistantStrings.ResumedSuffix.Pick()),
                 false,

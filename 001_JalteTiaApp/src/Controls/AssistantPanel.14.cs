@@ -28,15 +28,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // Ein veralteter Entscheid muss zu einer Abbruch-Nachricht werden, nicht
         // still verhungern.
-        _planPending?.TrySetResult(new PlanDecision(PlanChoice.Cancel, null, null));
+        pendingPlan?.TrySetResult(new PlanDecision(PlanChoice.Cancel, null, null));
         // Continuations run asynchronously, so a button click that completes this source does not
         // run the awaiting code inline inside the UI event handler.
         var decision = new TaskCompletionSource<PlanDecision>(
             TaskCreationOptions.RunContinuationsAsynchronously);
         // Stored so that the next call, or the finally below, can tell whether this card is still
         // the current one.
-        _planPending = decision;
-        _lastPlanProposal = proposal;
+        pendingPlan = decision;
+        currentPlan = proposal;
 
         // Die Karte ist ein echtes Element im Transcript-Stack.
         if (!_assistantDock.IsVisible) OpenPanel(_assistantDock);
@@ -256,12 +256,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             // Bleibt der Plan offen (Engine gestorben, Send abgebrochen), leert ein
             // finally die Leitung für die nächste Anfrage.
-            if (ReferenceEquals(_planPending, decision))
+            if (ReferenceEquals(pendingPlan, decision))
             {
                 // Cleared only if no newer card has replaced this one, so a superseded call leaves
                 // the newer pending plan untouched.
-                _planPending = null;
-                _lastPlanProposal = null;
+                pendingPlan = null;
+                currentPlan = null;
             }
             // Busy is set again in case the card's display changed the status while the request is
             // still running.

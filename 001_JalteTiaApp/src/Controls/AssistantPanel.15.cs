@@ -22,12 +22,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         CancellationToken cancellationToken = default)
     {
         // Only one review card can own the panel's single wait state.
-        _tableReview?.TrySetResult(new TableReviewResult(false, Array.Empty<IReadOnlyList<string>>(), "已被新的表格走读取代"));
+        pendingTableReview?.TrySetResult(new TableReviewResult(false, Array.Empty<IReadOnlyList<string>>(), "已被新的表格走读取代"));
         // Continuations run asynchronously, so a button click or a newer review that calls
         // TrySetResult does not run this method's post-await code inline inside its own handler.
         var completion = new TaskCompletionSource<TableReviewResult>(
             TaskCreationOptions.RunContinuationsAsynchronously);
-        _tableReview = completion;
+        pendingTableReview = completion;
         if (!_panelHost.IsVisible)
         {
             show(_panelHost);
@@ -118,8 +118,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
         // Reads the live text boxes when invoked, so it picks up edits made up to that moment and
         // not the initial values.
-        _reviewCollect = () => new TableReviewResult(true, CollectRows());
-        _reviewTable = cells;
+        readTableReview = () => new TableReviewResult(true, CollectRows());
+        tableCells = cells;
         var prompt = new TextBox
         {
             Name = "reviewPrompt",
@@ -223,13 +223,13 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             }
             prompt.IsReadOnly = true;
             // Clear the shared state only if it still belongs to this review. A newer call has
-            // already replaced _tableReview with its own completion and resolved this one, so
+            // already replaced pendingTableReview with its own completion and resolved this one, so
             // clearing unconditionally would break the newer card's collect and table hooks.
-            if (ReferenceEquals(_tableReview, completion))
+            if (ReferenceEquals(pendingTableReview, completion))
             {
-                _tableReview = null;
-                _reviewCollect = null;
-                _reviewTable = null;
+                pendingTableReview = null;
+                readTableReview = null;
+                tableCells = null;
             }
         }
     }

@@ -129,7 +129,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public void RenameConversation(string id, string title)
     {
-        A(() => History.RenameChat(id, title.Trim()));
+        Guarded(() => History.RenameChat(id, title.Trim()));
         // The open conversation's title is updated in memory too, so a later save does not write
         // the old title back.
         if (conversation?.Id == id) conversation.Title = title.Trim();
@@ -137,7 +137,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public void DeleteConversation(string id)
     {
-        A(() => History.DeleteChat(id));
+        Guarded(() => History.DeleteChat(id));
         // Deleting the open conversation leaves the chat on a fresh blank one instead of one that
         // no longer exists.
         if (conversation?.Id == id) _ = StartNewConversationAsync();
@@ -252,36 +252,36 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 case "question":
                     currentActions = null;
                     Q();
-                    A(item.Text, (IReadOnlyList<AssistantAttachment>?)null, true);
+                    AppendMessage(item.Text, (IReadOnlyList<AssistantAttachment>?)null, true);
                     break;
                 case "answer":
                     var answer = new Answer(this);
-                    answer.A(item.Text);
-                    answer.A();
+                    answer.Append(item.Text);
+                    answer.Finish();
                     answerByBorder[answer.View] = answer;
                     answers.Add(answer);
-                    B(answer.View);
+                    AppendMessage(answer.View);
                     break;
                 case "action":
                     // The level comes only from the first character; any other first character is
                     // shown as Info.
                     var level = item.Text.StartsWith('✗') ? ToolLevel.Error
                         : item.Text.StartsWith('⚠') ? ToolLevel.Warning
-                        : ToolLevel.Info;
+                        : ToolLevel.Normal;
                     if (currentActions == null)
                     {
                         // Blocks are numbered from the count already in the timeline, so with two
                         // blocks shown the next one is numbered 3.
                         currentActions = new ActionsBlock(actionsByExpander.Count + 1);
                         actionsByExpander[currentActions.View] = currentActions;
-                        B(currentActions.View);
+                        AppendMessage(currentActions.View);
                     }
                     // The first two characters are taken as the level mark and its following space
                     // and cut off; a text of two characters or fewer is shown whole.
-                    currentActions.A(new AssistantActivity(string.Empty, item.Text.Length > 2 ? item.Text.Substring(2) : item.Text, level, null));
+                    currentActions.Update(new AssistantActivity(string.Empty, item.Text.Length > 2 ? item.Text.Substring(2) : item.Text, level, null));
                     break;
                 default:
-                    A(item.Text, false, (string?)null);
+                    AppendNote(item.Text, false, (string?)null);
                     break;
             }
         }
@@ -328,6 +328,6 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         var conversation = conversation;
         // The field is read into a local first, so the deferred save works on that conversation
         // even if the field changes before it runs.
-        if (conversation != null) A(() => History.Save(conversation));
+        if (conversation != null) Guarded(() => History.Save(conversation));
     }
 }

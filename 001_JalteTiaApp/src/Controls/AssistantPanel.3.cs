@@ -144,7 +144,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 f();
             }
         }
-        currentActions?.A();
+        currentActions?.ResolveAll();
         // The report and the chip logic below both treat a positive completed count as "something
         // was done".
         fin = turnEditCount > 0;
@@ -192,10 +192,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.Wrap,
         });
-        B(footer);
+        AppendMessage(footer);
         // The copy button is kept so the next turn can hide it when it starts.
         fIx = copyButton;
-        A(cpk.iqh.aBS(), summary);
+        RecordItem(cpk.iqh.aBS(), summary);
         u();
 
         // The lists are copied, so later turns clearing the live collections do not alter a report
@@ -241,7 +241,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 };
                 chips.Children.Add(chip);
             }
-            B(chips);
+            AppendMessage(chips);
             // Kept so the next turn can remove these chips.
             fIY = chips;
         }

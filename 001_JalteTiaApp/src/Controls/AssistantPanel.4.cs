@@ -32,7 +32,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // Both locks start with one free slot, so at most one caller holds each at a time. The
         // send lock and the setup lock are separate, so the two kinds of work do not share a lock.
-        _sendLock = new SemaphoreSlim(1, 1);
+        sendLock = new SemaphoreSlim(1, 1);
         // Starts as an empty array rather than null, so readers can enumerate it before anything
         // has been picked.
         _pickedPaths = Array.Empty<string>();
@@ -46,10 +46,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         _scriptEditor = CreateScriptEditor();
         _scriptModel = "";
         _scriptEffort = "";
-        _turnStopwatch = new Stopwatch();
-        _turnTools = new List<string>();
+        turnStopwatch = new Stopwatch();
+        turnToolNames = new List<string>();
         _turnFiles = new List<string>();
-        _streamBuffer = new StringBuilder();
+        replyBuffer = new StringBuilder();
         _scriptSources = new StackPanel
         {
             Name = "",
@@ -150,9 +150,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         };
 
         // Pending requests wait in this list in the order they were added.
-        _queue = new List<QueuedRequest>();
-        _attachments = new List<AssistantAttachment>();
-        _completions = Array.Empty<CompletionItem>();
+        queuedRequests = new List<QueuedRequest>();
+        pendingAttachments = new List<AssistantAttachment>();
+        completionItems = Array.Empty<CompletionItem>();
         _setupLock = new SemaphoreSlim(1, 1);
         _permissionBox = new ComboBox
         {
@@ -220,7 +220,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             TextTrimming = TextTrimming.CharacterEllipsis
         };
 
-        _messages = new StackPanel
+        messagesPanel = new StackPanel
         {
             Name = "",
             Spacing = 2,
@@ -235,16 +235,16 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         };
         // The message log starts pinned to the newest message. OnMessagesScrollChanged and
         // JumpToLatest are wired to the scroller and the jump button further down.
-        _autoScroll = true;
+        followOutput = true;
 
-        _questionBox = new Border
+        questionBorder = new Border
         {
             Name = "",
             Classes = { "aside", },
             IsVisible = false,
         };
 
-        _questionTitle = new TextBlock
+        questionTitle = new TextBlock
         {
             Name = "",
             FontWeight = FontWeight.SemiBold,
@@ -345,11 +345,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         };
 
         _historyItems = new List<MenuItem>();
-        _terminal = new AssistantTerminalView
+        terminalView = new AssistantTerminalView
         {
         };
 
-        _statusText = new TextBlock
+        statusText = new TextBlock
         {
             Name = "",
             Classes = { "dim", "tiny" },
@@ -359,16 +359,16 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // Applied to the message stack further down through TextElement.SetFontSize, so child text
         // elements without their own size inherit 12.5.
         _messageFontSize = 12.5;
-        _answers = new List<Answer>();
+        answers = new List<Answer>();
         // These maps look up the model by the exact control instance. Reference equality keeps the
         // lookup by identity even if a control type overrides Equals.
-        _answersByBorder = new Dictionary<Border, Answer>(ReferenceEqualityComparer.Instance);
-        _actionsByExpander = new Dictionary<Expander, ActionsBlock>(ReferenceEqualityComparer.Instance);
-        _tabs = new List<TabEntry>();
+        answerByBorder = new Dictionary<Border, Answer>(ReferenceEqualityComparer.Instance);
+        actionsByExpander = new Dictionary<Expander, ActionsBlock>(ReferenceEqualityComparer.Instance);
+        tabs = new List<TabEntry>();
 
         // The negative left margin of -4 pulls the dot left so it overlaps whatever sits before
         // it.
-        _activityDot = new Ellipse
+        activityDot = new Ellipse
         {
             Name = "",
             Classes = { "dot" },
@@ -425,11 +425,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         _lastReply = string.Empty;
 
         Name = "";
-        _environment = environment;
+        environment = environment;
         // The workspace binds the work folder, the bridge path and the given port. Setup below
         // receives this same instance, so both work on one workspace.
-        _workspace = new AssistantWorkspace(environment.WorkFolder, environment.BridgePath, bridgePort);
-        _setup = new AssistantSetup(environment.Runner, environment.Locator, environment.VerifySignature, _workspace);
+        workspace = new AssistantWorkspace(environment.WorkFolder, environment.BridgePath, bridgePort);
+        setup = new AssistantSetup(environment.Runner, environment.Locator, environment.VerifySignature, workspace);
         var connectionTest = environment.ConnectionTest;
         // A connection test is optional. When the environment has none, the setup keeps whatever
         // ConnectionTest it already holds.
@@ -448,15 +448,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         ToolTip.SetTip(_permissionBox, "");
 
         // BuildAgentView runs before the scroller below is created, so it must not touch
-        // _messagesScroller.
+        // messagesScroll.
         _agentView = BuildAgentView();
-        _messagesScroller = new ScrollViewer
+        messagesScroll = new ScrollViewer
         {
             Name = "",
-            Content = _messages,
+            Content = messagesPanel,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
         };
-        _messagesScroller.ScrollChanged += OnMessagesScrollChanged;
+        messagesScroll.ScrollChanged += OnMessagesScrollChanged;
 
         _jumpToLatestButton.Content = new StackPanel
         {
@@ -474,7 +474,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         };
         _jumpToLatestButton.Click += (_, _) => JumpToLatest();
         // Set on the container so every message added later inherits the size.
-        TextElement.SetFontSize(_messages, _messageFontSize);
+        TextElement.SetFontSize(messagesPanel, _messageFontSize);
 
         // The script view and the setup view are built here, before the header. The header buttons
         // below use _folderButton and _modeButton, which these builders (or BuildAgentView) must
@@ -522,14 +522,14 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             Child = headerBar
         };
 
-        _statusText.IsVisible = false;
+        statusText.IsVisible = false;
         var footer = new StackPanel
         {
             Margin = new Thickness(8, 2, 8, 4),
             Spacing = 2,
             Children =
             {
-                _statusText,
+                statusText,
                 new TextBlock
                 {
                     Name = "",

@@ -100,25 +100,25 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     }
 
     /// <summary>Whether the transcript keeps scrolling to the newest message.</summary>
-    public bool IsFollowingConversation => this.isFollowingConversation;
+    public bool IsFollowingConversation => this.followOutput;
 
     private void OnScrollChanged(object? sender, ScrollChangedEventArgs e)
     {
         // The 24-pixel slack counts the view as being at the end when it is close to the bottom,
         // so a small gap or a rounding difference does not stop following.
-        bool atEnd = this.transcriptScroll.Offset.Y >= this.transcriptScroll.Extent.Height - this.transcriptScroll.Viewport.Height - 24;
+        bool atEnd = this.messagesScroll.Offset.Y >= this.messagesScroll.Extent.Height - this.messagesScroll.Viewport.Height - 24;
         // Only a change in offset is a scroll by the user, so only that decides whether following
         // continues. When just the extent or the viewport changed, new content or a resize moved
         // the end, and following snaps back to it.
         if (e.OffsetDelta.Y != 0)
         {
-            this.isFollowingConversation = atEnd;
+            this.followOutput = atEnd;
         }
-        else if ((e.ExtentDelta.Y != 0 || e.ViewportDelta.Y != 0) && this.isFollowingConversation && !atEnd)
+        else if ((e.ExtentDelta.Y != 0 || e.ViewportDelta.Y != 0) && this.followOutput && !atEnd)
         {
-            this.transcriptScroll.ScrollToEnd();
+            this.messagesScroll.ScrollToEnd();
         }
-        if (this.isFollowingConversation)
+        if (this.followOutput)
         {
             this.jumpToNewest.IsVisible = false;
         }
@@ -127,9 +127,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// <summary>Scrolls to the newest message and resumes following the conversation.</summary>
     private void JumpToNewest()
     {
-        this.isFollowingConversation = true;
+        this.followOutput = true;
         this.jumpToNewest.IsVisible = false;
-        this.transcriptScroll.ScrollToEnd();
+        this.messagesScroll.ScrollToEnd();
     }
 
     private static Button IconButton(string name, string kind, string tooltip)
@@ -156,21 +156,21 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // The key is marked handled before sending so that the Enter does not also insert a
         // newline in the input.
         e.Handled = true;
-        _ = this.SendAsync(this.assistantInput.Text ?? string.Empty);
+        _ = this.SendAsync(this.promptBox.Text ?? string.Empty);
     }
 
     /// <summary>Sends <paramref name="text"/> as the user's message.</summary>
     public Task SendAsync(string text) => this.SendAsync(text, null);
 
-    public Task SendInputAsync() => this.SendAsync(this.assistantInput.Text ?? string.Empty);
+    public Task SendInputAsync() => this.SendAsync(this.promptBox.Text ?? string.Empty);
 
     /// <summary>
     /// Places <paramref name="text"/> in the input without sending it.
     /// </summary>
     public void PasteInput(string text)
     {
-        this.assistantInput.Text = text;
-        this.assistantInput.CaretIndex = text.Length;
+        this.promptBox.Text = text;
+        this.promptBox.CaretIndex = text.Length;
     }
 
     /// <summary>Stops the running response.</summary>
@@ -222,15 +222,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             case TextDelta delta:
                 // The first text delta after a closed block opens a new answer. It is registered
-                // in answersByView before it is shown so that eviction and copy lookups can find
+                // in answerByBorder before it is shown so that eviction and copy lookups can find
                 // it.
-                if (this.answerBlock is null)
+                if (this.currentAnswer is null)
                 {
-                    this.answerBlock = new Answer(this);
-                    this.answersByView[this.answerBlock.View] = this.answerBlock;
-                    this.AppendMessage(this.answerBlock.View);
+                    this.currentAnswer = new Answer(this);
+                    this.answerByBorder[this.currentAnswer.View] = this.currentAnswer;
+                    this.AppendMessage(this.currentAnswer.View);
                 }
-                this.answerBlock.Append(delta.Text);
+                this.currentAnswer.Append(delta.Text);
                 this.SetStatus(Strings.Get(LocalizationManager.CodingKeys.Assistant_Writing));
                 this.ScrollToEnd();
                 return;
@@ -283,16 +283,16 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // A tool action ends the streaming answer, so text that arrives afterwards opens a new
         // answer block below the actions instead of extending the earlier one.
         this.CloseBlocks();
-        if (this.actionsBlock is null)
+        if (this.currentActions is null)
         {
             // A new actions group is numbered from the count of live groups. Because eviction
-            // removes groups from actionsByView, the number can repeat after the transcript has
+            // removes groups from actionsByExpander, the number can repeat after the transcript has
             // been trimmed.
-            this.actionsBlock = new ActionsBlock(this.actionsByView.Count + 1);
-            this.actionsByView[this.actionsBlock.View] = this.actionsBlock;
-            this.AppendMessage(this.actionsBlock.View);
+            this.currentActions = new ActionsBlock(this.actionsByExpander.Count + 1);
+            this.actionsByExpander[this.currentActions.View] = this.currentActions;
+            this.AppendMessage(this.currentActions.View);
         }
-        this.actionsBlock.Add(activity);
+        this.currentActions.Update(activity);
         if (this.turnRecording)
         {
             this.turnActionCount++;
@@ -309,42 +309,42 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // Answers that already have a Copy button came from an earlier turn and are skipped. The
         // list is cleared so the next turn starts empty.
-        List<Answer> answers = [.. this.answersInOrder.Where(a => !a.HasCopyButton)];
-        this.answersInOrder.Clear();
+        List<Answer> answers = [.. this.answers.Where(a => !a.CanCopy)];
+        this.answers.Clear();
         if (answers.Count > 0)
         {
             Answer last = answers[^1];
             // One Copy button, placed on the turn's last answer, copies every answer of the turn
             // joined by a blank line. If a turn has answers A and B, Copy on B yields "A", an
             // empty line, then "B".
-            last.AddCopy(() => string.Join(Environment.NewLine + Environment.NewLine, answers.Select(a => a.CopyText)));
+            last.EnableCopy(() => string.Join(Environment.NewLine + Environment.NewLine, answers.Select(a => a.CopyText)));
         }
     }
 
     /// <summary>Finishes the streaming answer, if any, and records it for the turn.</summary>
     private void CloseBlocks()
     {
-        Answer? answer = this.answerBlock;
+        Answer? answer = this.currentAnswer;
         if (answer is not null)
         {
             answer.Finish();
-            this.answersInOrder.Add(answer);
+            this.answers.Add(answer);
             this.LogTurn(Strings.Get(LocalizationManager.CodingKeys.Assistant_Answer), answer.Text);
             if (this.turnRecording)
             {
                 this.turnAnswer.AppendLine(answer.Text).AppendLine();
             }
         }
-        this.answerBlock = null;
+        this.currentAnswer = null;
     }
 
     /// <summary>The newest answer's text, for the panel's Copy action.</summary>
-    internal string? LastAnswerCopyText => Enumerable.Reverse(this.transcriptPanel.Children)
-        .Select(this.AnswerOf)
+    internal string? LastAnswerCopyText => Enumerable.Reverse(this.messagesPanel.Children)
+        .Select(this.AnswerFor)
         .FirstOrDefault(answer => answer is not null)?.CopyText;
 
     /// <summary>The answer being streamed, if any.</summary>
-    internal StreamingMarkdown? StreamingAnswer => this.answerBlock?.Markdown;
+    internal StreamingMarkdown? StreamingAnswer => this.currentAnswer?.Markdown;
 
     private void AppendMessage(string text, IReadOnlyList<AssistantAttachment>? attachments = null,
         bool normalSpacing = true)
@@ -452,33 +452,33 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// <summary>Lays a message out and scrolls to the newest one when following.</summary>
     private void AppendMessage(Control block)
     {
-        this.transcriptPanel.Children.Add(block);
+        this.messagesPanel.Children.Add(block);
         // Drops the oldest messages once the transcript exceeds MaxTranscript, so a long
         // conversation keeps a bounded number of controls. Each evicted view is also removed from
         // its lookup map, or the map would keep the detached control and its block alive.
-        while (this.transcriptPanel.Children.Count > MaxTranscript)
+        while (this.messagesPanel.Children.Count > MaxTranscript)
         {
-            switch (this.transcriptPanel.Children[0])
+            switch (this.messagesPanel.Children[0])
             {
                 // Answers are mapped by Border and action groups by Expander, so the view's type
                 // picks the map to clean. Question rows are Borders as well, but removing a key
                 // that is absent does nothing.
-                case Border evicted: this.answersByView.Remove(evicted); break;
-                case Expander evicted: this.actionsByView.Remove(evicted); break;
+                case Border evicted: this.answerByBorder.Remove(evicted); break;
+                case Expander evicted: this.actionsByExpander.Remove(evicted); break;
             }
-            this.transcriptPanel.Children.RemoveAt(0);
+            this.messagesPanel.Children.RemoveAt(0);
         }
         this.ScrollToEnd();
     }
 
     private void ScrollToEnd()
     {
-        if (this.isFollowingConversation)
+        if (this.followOutput)
         {
             // The scroll is posted at Background priority so it runs after layout has measured the
             // new message. Run at once, it would scroll to the old extent.
             Dispatcher.UIThread.Post(
-                () => this.transcriptScroll.ScrollToEnd(),
+                () => this.messagesScroll.ScrollToEnd(),
                 DispatcherPriority.Background);
         }
         else
@@ -493,14 +493,14 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         get
         {
             List<string> lines = [];
-            lines.AddRange(this.transcriptPanel.Children.SelectMany(TranscriptLines));
+            lines.AddRange(this.messagesPanel.Children.SelectMany(TranscriptLines));
             return new ReadOnlyCollection<string>(lines);
         }
     }
 
-    private Answer? AnswerFor(Border border) => this.answersByView.GetValueOrDefault(border);
+    private Answer? AnswerFor(Border border) => this.answerByBorder.GetValueOrDefault(border);
 
-    private ActionsBlock? ActionsFor(Expander expander) => this.actionsByView.GetValueOrDefault(expander);
+    private ActionsBlock? ActionsFor(Expander expander) => this.actionsByExpander.GetValueOrDefault(expander);
 
     /// <summary>Shows a preview of the given changes until the returned handle is disposed.</summary>
     public Func<TrialChanges, IDisposable>? ShowGhost { get; set; }

@@ -105,7 +105,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or Win32Exception)
         {
-            A(cpk.iqh.aEG() + ex.Message, true, null);
+            AppendNote(cpk.iqh.aEG() + ex.Message, true, null);
             return false;
         }
         a(terminalHost);
@@ -248,7 +248,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         HideRestoreConfirm();
         if (IsBusy)
         {
-            A(cpk.iqh.aEi(), false, cpk.iqh.aEJ());
+            AppendNote(cpk.iqh.aEi(), false, cpk.iqh.aEJ());
             return;
         }
         var check = CheckRestorePoint?.Invoke(point);
@@ -256,7 +256,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // restore delegate is set a fixed message is shown instead.
         if (check == null)
         {
-            A(RestoreToPoint?.Invoke(point, false) ?? cpk.iqh.aEj(), false, cpk.iqh.aEJ());
+            AppendNote(RestoreToPoint?.Invoke(point, false) ?? cpk.iqh.aEj(), false, cpk.iqh.aEJ());
             return;
         }
         // When the user made no steps since the point, nothing of theirs is lost and no
@@ -265,7 +265,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             // RestoreToPoint is not null here because CheckRestorePoint returned a result, and
             // restore buttons are only created when RestoreToPoint is set.
-            A(RestoreToPoint!.Invoke(point, false), false, cpk.iqh.aEJ());
+            AppendNote(RestoreToPoint!.Invoke(point, false), false, cpk.iqh.aEJ());
             return;
         }
         // Counts other than 1 get the number plus a plural suffix; exactly 1 uses a singular
@@ -301,7 +301,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         card.Classes.Add(cpk.iqh.aDb());
         fjF = card;
         p();
-        B(fjF);
+        AppendMessage(fjF);
     }
 
     public void ConfirmRestore(bool yes)

@@ -35,12 +35,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     private async Task SendCoreAsync(string text, IReadOnlyList<AssistantAttachment>? newAttachments)
     {
         text = text.Trim();
-        if (text.Length > 0 && _activeTab != AssistantTab.Chat)
+        if (text.Length > 0 && activeTab != AssistantTab.Chat)
             ShowTab(AssistantTab.Chat);
 
         // A pending AI-asked question: the user's input (typed or a
         // clicked quick answer) goes back as the answer.
-        if (_pendingQuestion is not null && text.Length > 0)
+        if (pendingQuestion is not null && text.Length > 0)
         {
             InputBox.Text = string.Empty;
             AddUserBubble(text, [], false);
@@ -146,23 +146,23 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         _handoffContext = null;
         // The session is made on first send, and a resume queued earlier is applied before any
         // prompt goes out.
-        if (_session is null)
+        if (session is null)
         {
-            _session = new HeadlessSession(_package.Runner, gallebex, _permissionModeSource);
-            _session.Event += OnSessionEvent;
+            session = new HeadlessSession(_package.Runner, gallebex, _permissionModeSource);
+            session.Event += OnSessionEvent;
             if (_pendingResume is { } pendingSession)
             {
                 _pendingResume = null;
-                await _session.ResumeAsync(pendingSession);
+                await session.ResumeAsync(pendingSession);
             }
         }
-        _session.Model = EffectiveModel;
+        session.Model = EffectiveModel;
         SetBusy(true);
         SubmittedPrompt?.Invoke(text);
 
         try
         {
-            await _session.SendAsync(prompt);
+            await session.SendAsync(prompt);
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException
@@ -209,9 +209,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // Starting a new pick cancels the one before it, so at most one pick is waiting on the
         // drawing at a time.
-        _pickCancel?.Cancel();
+        pickCancellation?.Cancel();
         using var cancelOwner = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        _pickCancel = cancelOwner;
+        pickCancellation = cancelOwner;
         if (!OverlayRegion.IsVisible)
             EnsureShown(OverlayRegion);
         var instruction = request.Kind switch
@@ -268,8 +268,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             // Cleared only when it is still this pick's source; a newer pick may already have
             // replaced the field.
-            if (ReferenceEquals(_pickCancel, cancelOwner))
-                _pickCancel = null;
+            if (ReferenceEquals(pickCancellation, cancelOwner))
+                pickCancellation = null;
             if (IsBusy)
                 SetStatus(AssistantStrings.Working);
         }
@@ -280,8 +280,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // Continuations run asynchronously, so the code that completes the answer does not go on
         // to run this method's remainder inside its own call.
         var waiter = new TaskCompletionSource<UserAnswer>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _pendingQuestion = waiter;
-        _answerOptions = question.Options;
+        pendingQuestion = waiter;
+        pendingOptions = question.Options;
         if (!OverlayRegion.IsVisible)
             EnsureShown(OverlayRegion);
 
@@ -356,10 +356,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             answerInput.IsReadOnly = true;
             // Clears the pending state only when it still belongs to this question, so a newer
             // question asked meanwhile keeps its own.
-            if (ReferenceEquals(_pendingQuestion, waiter))
+            if (ReferenceEquals(pendingQuestion, waiter))
             {
-                _pendingQuestion = null;
-                _answerOptions = [];
+                pendingQuestion = null;
+                pendingOptions = [];
             }
             // Called again while busy to put the working status back in place of the question
             // prompt.
@@ -372,8 +372,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // A queued resume is dropped so the next send does not reopen the old conversation.
         _pendingResume = null;
-        if (_session is not null)
-            await _session.NewConversationAsync();
+        if (session is not null)
+            await session.NewConversationAsync();
 
         CloseCommandMenu();
         _attemptHistory = null;

@@ -558,7 +558,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Drag-over only offers a copy when the data carries files; anything else shows the
         // no-drop cursor.
-        target.AddHandler(DragDrop.DropEvent, A, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        target.AddHandler(DragDrop.DropEvent, OnDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Tunnel routing lets the prompt box see keys before the text box handles them itself.
         promptBox.AddHandler(InputElement.KeyDownEvent, c, RoutingStrategies.Tunnel);
     }
@@ -579,7 +579,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 or InvalidDataException
                 or System.Xml.XmlException)
             {
-                A(cpk.iqh.aax() + ex.Message, true, null);
+                AppendNote(cpk.iqh.aax() + ex.Message, true, null);
             }
         }
 
@@ -599,7 +599,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             or IOException
             or UnauthorizedAccessException)
         {
-            A(cpk.iqh.aaY() + ex.Message, true, null);
+            AppendNote(cpk.iqh.aaY() + ex.Message, true, null);
         }
 
         RefreshAttachmentStrip();
@@ -616,7 +616,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            A(cpk.iqh.aay() + ex.Message, true, null);
+            AppendNote(cpk.iqh.aay() + ex.Message, true, null);
         }
 
         RefreshAttachmentStrip();
@@ -651,7 +651,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         attachmentStrip.Children.Clear();
         if (pendingAttachments.Count > 0)
         {
-            attachmentStrip.Children.Add(A(pendingAttachments, true));
+            attachmentStrip.Children.Add(BuildAttachmentRow(pendingAttachments, true));
         }
 
         attachmentStrip.IsVisible = pendingAttachments.Count > 0;
