@@ -40,12 +40,12 @@ namespace JalteTia.App.Controls
 
         private void OnInstallNativeClicked()
         {
-            InstallAssistant(InstallMethod.Native);
+            InstallWhenNeededAsync(InstallMethod.Native);
         }
 
         private void OnInstallNpmClicked()
         {
-            InstallAssistant(InstallMethod.Npm);
+            InstallWhenNeededAsync(InstallMethod.Npm);
         }
 
         private void OnCheckSetup()

@@ -129,7 +129,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public void RenameConversation(string id, string title)
     {
-        Guarded(() => History.RenameChat(id, title.Trim()));
+        Guarded(() => History.Rename(id, title.Trim()));
         // The open conversation's title is updated in memory too, so a later save does not write
         // the old title back.
         if (conversation?.Id == id) conversation.Title = title.Trim();
@@ -137,7 +137,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public void DeleteConversation(string id)
     {
-        Guarded(() => History.DeleteChat(id));
+        Guarded(() => History.Delete(id));
         // Deleting the open conversation leaves the chat on a fresh blank one instead of one that
         // no longer exists.
         if (conversation?.Id == id) _ = StartNewConversationAsync();
