@@ -50,7 +50,7 @@ public sealed partial class DocumentsPanel : DockPanel
     /// <summary>Applies an edit box's full text as the selected paragraph; an
     /// unchanged text leaves the document as it is.</summary>
     public void ApplyEdit(string text,
-        DocOrigin origin = DocOrigin.Generator)
+        DocOrigin origin = DocOrigin.Model)
     {
         // Only an editable paragraph in the current set takes an edit; a stale selection or a
         // locked paragraph is ignored.

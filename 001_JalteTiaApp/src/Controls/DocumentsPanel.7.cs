@@ -124,7 +124,7 @@ public sealed partial class DocumentsPanel : DockPanel
             }
             else
             {
-                var origin = paragraph.Origin == DocOrigin.External ? cpk.iqh.aIW() : cpk.iqh.aIv();
+                var origin = paragraph.Origin == DocOrigin.Ai ? cpk.iqh.aIW() : cpk.iqh.aIv();
                 var editedAt = paragraph.EditedAt is DateTime at
                     ? cpk.iqh.Mv() + at.ToString(cpk.iqh.Mr())
                     : string.Empty;

@@ -105,11 +105,13 @@ public sealed class DescritivoTemplatesEditor : StackPanel
     {
         // Each read builds a new object from the text boxes, with templates trimmed and a null
         // separator read as a single space, so changing the result never touches the editor.
-        get => new()
+        get
         {
-            Templates = fields.ToDictionary(kv => kv.Key, kv => (kv.Value.Text ?? string.Empty).Trim(), StringComparer.Ordinal),
-            Separator = fSeparator.Text ?? " ",
-        };
+            var templates = DescritivoTemplates.Default with { Separator = fSeparator.Text ?? " " };
+            foreach (var (key, box) in fields)
+                templates = templates.With(key, (box.Text ?? string.Empty).Trim());
+            return templates;
+        }
         set
         {
             // Setting box.Text raises TextProperty changes, and each would rebuild every preview
@@ -134,7 +136,7 @@ public sealed class DescritivoTemplatesEditor : StackPanel
     {
         // Errors are not caught here; OnExport reports only IOException, and any other exception
         // propagates.
-        File.WriteAllText(path, Templates.Export());
+        File.WriteAllText(path, Templates.ToJson().ToJsonString());
         Show(UiText.DText13 + Path.GetFileName(path) + UiText.DText3);
     }
 
@@ -142,7 +144,7 @@ public sealed class DescritivoTemplatesEditor : StackPanel
     {
         // Fields change only after the whole file has been read and parsed, so a failed import
         // leaves the current values in place.
-        Templates = DescritivoTemplates.Import(File.ReadAllText(path));
+        Templates = DescritivoTemplates.FromJson(System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path)));
         Show(UiText.DText14 + Path.GetFileName(path) + UiText.DText3);
     }
 
@@ -238,7 +240,7 @@ public sealed class DescritivoTemplatesEditor : StackPanel
             {
                 Import(local);
             }
-            catch (Exception ex) when (ex is FormatException or IOException)
+            catch (Exception ex) when (ex is FormatException or IOException or System.Text.Json.JsonException)
             {
                 Show(ex.Message);
             }
