@@ -136,7 +136,7 @@ public sealed partial class DocumentsPanel : DockPanel
         DateTime now = DateTime.Now;
         // The picked insert is stamped with the user origin before updating, and one timestamp is
         // taken so the whole update shares it.
-        ApplyState(state => DocStructure.Update(state, picked with { Origin = DocOrigin.User }, DocOrigin.User, now));
+        MutateState(state => DocStructure.Update(state, picked with { Origin = DocOrigin.User }, DocOrigin.User, now));
     }
 
     private async Task<string?> InsertAsync(DocInsertKind kind, string anchor, bool after)
@@ -171,11 +171,11 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Changes raised while the panel itself is filling the combo, or before the urban section
         // is ready, are ignored so they are not taken for user choices.
-        if (_updatingUrbanUi || !_urbanReady)
+        if (_suppress || !_urbanReady)
         {
             return;
         }
-        JalteTia.Core.Model.Document? document = _documentProvider();
+        JalteTia.Core.Model.Document? document = _doc();
         if (document == null)
         {
             return;
@@ -189,9 +189,9 @@ public sealed partial class DocumentsPanel : DockPanel
         {
             return;
         }
-        // Falls back to UrbanSituationMap.CZh when the selection matches no known key, comparing
+        // Falls back to UrbanSituationMap.Drawing when the selection matches no known key, comparing
         // keys case-insensitively, so the stored value is always one of the listed keys.
-        string key = UrbanSituationMap.All.FirstOrDefault(option => string.Equals(option.Key, selected, StringComparison.OrdinalIgnoreCase))?.Key ?? UrbanSituationMap.CZh;
+        string key = UrbanSituationMap.All.FirstOrDefault(option => string.Equals(option.Key, selected, StringComparison.OrdinalIgnoreCase))?.Key ?? UrbanSituationMap.Drawing;
         // Comparing against the normalized stored value keeps a re-selection of the current map
         // from writing a transaction or starting a fetch.
         if (key == UrbanSituationMap.Normalize(urbanItem.Data.SituationMap))
@@ -229,7 +229,7 @@ public sealed partial class DocumentsPanel : DockPanel
         }
         // Both refreshes also run when no fetch callback is set, so the UI is rebuilt from the
         // stored state either way.
-        RefreshUrbanSection();
+        SyncPlanControls();
         RefreshLive();
     }
 }

@@ -16,9 +16,9 @@ namespace JalteTia.App.Controls;
 
 public sealed partial class DocumentsPanel : DockPanel
 {
-    public bool IsLoading => fNK.IsVisible;
+    public bool IsLoading => _overlay.IsVisible;
     public bool IsBusy => fNS == fNr;
-    public TimeSpan LastBuild { get => fnD; private set => fnD = value; }
+    public TimeSpan LastBuild { get => _exportCooldown; private set => _exportCooldown = value; }
 
     /// <summary>O diagrama segue o lote selecionado no desenho: outro lote reconstrói os documentos;
     /// o mesmo lote só alterna para a aba do lote.</summary>
@@ -26,10 +26,10 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // The panel follows lots only in the Reurb model without the urban override; the mode is
         // re-evaluated once in case the drawing changed since the last check.
-        if (!fNV)
+        if (!_isReurb)
         {
             UpdateMode();
-            if (!fNV)
+            if (!_isReurb)
             {
                 return;
             }
@@ -38,10 +38,10 @@ public sealed partial class DocumentsPanel : DockPanel
         // Same lot already built and present in the set: only switch to its tab instead of
         // rebuilding. A null handle never takes this path, so clearing the selection always
         // rebuilds.
-        if (fNZ == handle && handle.HasValue && Set.Documents.Any(d => d.ParcelHandle == handle))
+        if (_followedLot == handle && handle.HasValue && Set.Documents.Any(d => d.ParcelHandle == handle))
         {
             // Stay on a plan tab the user already chose; otherwise jump to the lot's plan tab.
-            if (fNH is not (DocKind.LotPlan or DocKind.ReurbPlan))
+            if (_curKind is not (DocKind.LotPlan or DocKind.ReurbPlan))
             {
                 ShowTab(DocKind.LotPlan, cpk.iqh.aHF() + handle);
             }
@@ -49,10 +49,10 @@ public sealed partial class DocumentsPanel : DockPanel
             return;
         }
 
-        fNZ = handle;
-        if (fNH is not (DocKind.LotPlan or DocKind.ReurbPlan))
+        _followedLot = handle;
+        if (_curKind is not (DocKind.LotPlan or DocKind.ReurbPlan))
         {
-            fNH = DocKind.LotPlan;
+            _curKind = DocKind.LotPlan;
         }
 
         RefreshLive();
@@ -60,7 +60,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void UpdateMode()
     {
-        var doc = fmJ(); 
+        var doc = _doc(); 
         var reurbModel = doc is not null && ReurbDocBuilder.HasNucleus(doc); 
         // The urban model wins when the drawing has urban data and either it is preferred or there
         // is no Reurb nucleus; the Reurb model applies only when urban does not.
@@ -69,19 +69,19 @@ public sealed partial class DocumentsPanel : DockPanel
         var urbanService = urbanModel ? UrbanStore.Active(doc!)?.Data.Service ?? string.Empty : string.Empty; 
         // Nothing that defines the tab set changed and tabs already exist, so only the plan
         // controls are resynced and the current tab and state are kept.
-        if (carModel == fNV && urbanModel == fNv && urbanService == fNW && fmj.Count > 0)
+        if (carModel == _isReurb && urbanModel == _isUrban && urbanService == _mode && fmj.Count > 0)
         {
             SyncPlanControls();
             return;
         }
 
-        fNV = carModel;
-        fNv = urbanModel;
-        fNW = urbanService;
+        _isReurb = carModel;
+        _isUrban = urbanModel;
+        _mode = urbanService;
         BuildTabs(force: true);
         // A rebuilt tab set may not contain the previous kind, so selection resets to the first
         // tab.
-        fNH = TabTitles[0].Item1;
+        _curKind = TabTitles[0].Item1;
         fNh = null;
         fnA.Content = urbanModel || reurbModel ? cpk.iqh.aHf() : cpk.iqh.agf(); 
         ToolTip.SetTip(fnA, urbanModel ? cpk.iqh.aHg() : reurbModel ? cpk.iqh.aHG() : cpk.iqh.agY()); 
@@ -102,13 +102,13 @@ public sealed partial class DocumentsPanel : DockPanel
         }
 
         fmj.Clear();
-        fmK.Children.Clear();
+        _tabBar.Children.Clear();
         foreach (var (kind, title) in TabTitles)
         {
             // A separator goes between buttons, never before the first one.
-            if (fmK.Children.Count > 0)
+            if (_tabBar.Children.Count > 0)
             {
-                fmK.Children.Add(new Avalonia.Controls.Shapes.Path { Classes = { cpk.iqh.Zk() } });
+                _tabBar.Children.Add(new Avalonia.Controls.Shapes.Path { Classes = { cpk.iqh.Zk() } });
             }
 
             var button = new ToggleButton { Name = cpk.iqh.aHH() + kind, Classes = { cpk.iqh.Zm() }, Content = title };
@@ -116,31 +116,31 @@ public sealed partial class DocumentsPanel : DockPanel
             {
                 // Switching tabs while a build is still running sets a flag instead of starting a
                 // second build on top of it.
-                if (fNH != kind && IsLoading)
+                if (_curKind != kind && IsLoading)
                 {
                     fNu = true;
                 }
 
-                fNH = kind;
+                _curKind = kind;
                 RefreshFooter();
                 RefreshLive();
             };
             fmj[kind] = button;
-            fmK.Children.Add(button);
+            _tabBar.Children.Add(button);
         }
     }
 
     /// <summary>Atualiza a visibilidade e as dicas dos botões do rodapé conforme o modo e a aba atual.</summary>
     private void RefreshFooter()
     {
-        var editor = fNV || fNv;
+        var editor = _isReurb || _isUrban;
         fna.IsVisible = editor;
         fnb.IsVisible = IsButtonRelevant(fnb);
         fnB.IsVisible = IsButtonRelevant(fnB);
         if (editor)
         {
             var docTitle = TabTitles.FirstOrDefault(A).Item2 ?? cpk.iqh.aHh(); 
-            ToolTip.SetTip(fna, fNH is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap or DocKind.Montagem ? cpk.iqh.aHJ() + docTitle : cpk.iqh.aHI() + docTitle + (fNH == DocKind.LotPlan ? cpk.iqh.aHi() : string.Empty));
+            ToolTip.SetTip(fna, _curKind is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap or DocKind.Montagem ? cpk.iqh.aHJ() + docTitle : cpk.iqh.aHI() + docTitle + (_curKind == DocKind.LotPlan ? cpk.iqh.aHi() : string.Empty));
         }
 
         ArrangeFooter();
@@ -150,19 +150,19 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         get
         {
-            if (!fNV)
+            if (!_isReurb)
             {
                 return null;
             }
 
             var name = Current?.Id ?? string.Empty;
-            return fNH switch
+            return _curKind switch
             {
-                DocKind.LotPlan => new ReurbSingle(fNH, HandleAfter(cpk.iqh.aHF()) is > 0 and var i ? i : fNZ ?? 0, 0, -1),
-                DocKind.ReurbPlan => new ReurbSingle(fNH, HandleAfter(cpk.iqh.aHj()) is > 0 and var p ? p : fNZ ?? 0, 0, -1),
-                DocKind.ReurbFichasCoordenadas => new ReurbSingle(fNH, 0, HandleAfter(cpk.iqh.aHK()), -1),
-                DocKind.ReurbAttachments => new ReurbSingle(fNH, 0, 0, name.StartsWith(cpk.iqh.aHk(), StringComparison.Ordinal) && int.TryParse(name[cpk.iqh.aHk().Length..], out var ax) ? ax : -1),
-                _ => new ReurbSingle(fNH, 0, 0, -1)
+                DocKind.LotPlan => new ReurbSingle(_curKind, HandleAfter(cpk.iqh.aHF()) is > 0 and var i ? i : _followedLot ?? 0, 0, -1),
+                DocKind.ReurbPlan => new ReurbSingle(_curKind, HandleAfter(cpk.iqh.aHj()) is > 0 and var p ? p : _followedLot ?? 0, 0, -1),
+                DocKind.ReurbFichasCoordenadas => new ReurbSingle(_curKind, 0, HandleAfter(cpk.iqh.aHK()), -1),
+                DocKind.ReurbAttachments => new ReurbSingle(_curKind, 0, 0, name.StartsWith(cpk.iqh.aHk(), StringComparison.Ordinal) && int.TryParse(name[cpk.iqh.aHk().Length..], out var ax) ? ax : -1),
+                _ => new ReurbSingle(_curKind, 0, 0, -1)
             };
 
             ulong HandleAfter(string prefix)
@@ -172,32 +172,32 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private DocSet BuildSet(Document doc)
     {
-        if (fNv)
+        if (_isUrban)
         {
-            return UrbanDocBuilder.Build(doc, fNz, null);
+            return UrbanDocBuilder.Build(doc, _showPersonal, null);
         }
 
-        if (fNV)
+        if (_isReurb)
         {
             // The Reurb builder is told whether a plan-type tab is active so it can build plan
             // output for that tab.
-            var planTab = fNH is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap;
-            return ReurbDocBuilder.Build(doc, new ReurbDocBuilder.Options(fNZ, null, fNz, null, planTab, fNH), null);
+            var planTab = _curKind is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap;
+            return ReurbDocBuilder.Build(doc, new ReurbDocBuilder.Options(_followedLot, null, _showPersonal, null, planTab, _curKind), null);
         }
 
         return DocBuilder.Build(doc, null, null);
     }
 
     /// <summary>Registro de estado do relatório.</summary>
-    private string StateRecord => fNv ? cpk.iqh.aHl() : fNV ? cpk.iqh.aHL() : cpk.iqh.UF();
+    private string StateRecord => _isUrban ? cpk.iqh.aHl() : _isReurb ? cpk.iqh.aHL() : cpk.iqh.UF();
     /// <summary>
-    /// Evaluated as (fNV and the first kind) or either of the other two kinds, since pattern "or"
+    /// Evaluated as (_isReurb and the first kind) or either of the other two kinds, since pattern "or"
     /// binds inside the "is" while "&amp;&amp;" covers only its left part.
     /// </summary>
-    private bool ReurbPlanTab => fNV && fNH is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap;
+    private bool ReurbPlanTab => _isReurb && _curKind is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap;
 
     private string? PlanFormatOf(Document doc)
-        => fNv
+        => _isUrban
             ? UrbanStore.Active(doc)?.Data.PlanFormat
             : ReurbStore.Nucleus(doc) is { } nucleus
                 ? nucleus.Item2.PlanFormat
@@ -205,78 +205,78 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void SyncPlanControls()
     {
-        if (fNy is not null)
+        if (_engineeringHeader is not null)
         {
-            fNy.IsVisible = fNv || ReurbPlanTab;
+            _engineeringHeader.IsVisible = _isUrban || ReurbPlanTab;
         }
-        fNw.IsVisible = fNv; 
-        fNx.IsVisible = fNv;
-        fNY.IsVisible = fNv;
-        switch (fmJ())
+        _consentCombo.IsVisible = _isUrban; 
+        _situationMapCombo.IsVisible = _isUrban;
+        _engineeringOptionCheck.IsVisible = _isUrban;
+        switch (_doc())
         {
-            case { } doc2 when fNv || ReurbPlanTab:
+            case { } doc2 when _isUrban || ReurbPlanTab:
                 // While set, the change handlers return early, so writing the combos from the
                 // model does not write back into the drawing; the finally clause clears it even if
                 // an assignment throws.
-                fnd = true;
+                _suppress = true;
                 try
                 {
                     var item = cpk.iqh.aHM() + PlanFormats.Label(PlanFormatOf(doc2)); 
                     // Assigning only on change avoids extra selection events.
-                    if (!Equals(fNX.SelectedItem, item))
+                    if (!Equals(_planFormatCombo.SelectedItem, item))
                     {
-                        fNX.SelectedItem = item;
+                        _planFormatCombo.SelectedItem = item;
                     }
                 }
                 finally
                 {
-                    fnd = false;
+                    _suppress = false;
                 }
                 break;
         }
 
-        if (!fNv || fmJ() is not { } doc || UrbanStore.Active(doc) is not { } item2)
+        if (!_isUrban || _doc() is not { } doc || UrbanStore.Active(doc) is not { } item2)
         {
             return;
         }
 
-        fnd = true;
+        _suppress = true;
         try
         {
             var lbl = cpk.iqh.aHm() + UrbanSituationMap.Label(item2.Data.SituationMap); 
-            if (!Equals(fNx.SelectedItem, lbl))
+            if (!Equals(_situationMapCombo.SelectedItem, lbl))
             {
-                fNx.SelectedItem = lbl;
+                _situationMapCombo.SelectedItem = lbl;
             }
 
             var label = UrbanConsent.Label(item2.Data.ConsentMode);
-            if (!Equals(fNw.SelectedItem, label))
+            if (!Equals(_consentCombo.SelectedItem, label))
             {
-                fNw.SelectedItem = label;
+                _consentCombo.SelectedItem = label;
             }
 
-            if (fNY.IsChecked != item2.Data.SignMemorial)
+            if (_engineeringOptionCheck.IsChecked != item2.Data.SignMemorial)
             {
-                fNY.IsChecked = item2.Data.SignMemorial;
+                _engineeringOptionCheck.IsChecked = item2.Data.SignMemorial;
             }
         }
         finally
         {
-            fnd = false;
+            _suppress = false;
         }
     }
 
     private void OnUrbanOptionsChanged()
     {
-        if (fnd || !fNv || fmJ() is not { } doc || UrbanStore.Active(doc) is not { } item)
+        if (_suppress || !_isUrban || _doc() is not { } doc || UrbanStore.Active(doc) is not { } item)
         {
             return;
         }
 
-        var consent = fNw.SelectedItem as string;
+        var consent = _consentCombo.SelectedItem as string;
         // An unknown or empty selection keeps the stored consent mode.
         var changed = UrbanConsent.All.FirstOrDefault(o => o.Label == consent)?.Key ?? item.Data.ConsentMode;
-        var flag = fNY.IsChecked ?? false;
+        var flag = _engineeringOptionCheck.IsChecked ?? false;
         // No transaction is opened when nothing actually changed, so the drawing gets no empty
         // undo step.
         if (changed == item.Data.ConsentMode && flag == item.Data.SignMemorial)
@@ -296,7 +296,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void OnPlanFormatChanged()
     {
-        if (fnd || fmJ() is not { } doc || fNX.SelectedItem is not string item)
+        if (_suppress || _doc() is not { } doc || _planFormatCombo.SelectedItem is not string item)
         {
             return;
         }
@@ -304,7 +304,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // The displayed item carries a prefix that is stripped before mapping the label back to a
         // format key.
         var oldKey = PlanFormats.KeyOf(item.Replace(cpk.iqh.aHM(), string.Empty, StringComparison.Ordinal));
-        if (fNv)
+        if (_isUrban)
         {
             if (UrbanStore.Active(doc) is not { } item2 || PlanFormats.Normalize(item2.Data.PlanFormat) == oldKey)
             {
@@ -356,7 +356,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void Preload()
     {
-        if (!fNs && fmJ() is not null)
+        if (!fNs && _doc() is not null)
         {
             UpdateMode();
             A(false, true);
@@ -368,7 +368,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void FitPage()
     {
-        fNJ = ZoomFit.Page;
+        _zoomFit = ZoomFit.Page;
         a(false);
     }
 
@@ -444,9 +444,9 @@ public sealed partial class DocumentsPanel : DockPanel
     /// </summary>
     private bool IsButtonRelevant(Button button) => button != fnB
         ? button != fnC
-            ? button != fnb || (fNV && fNH == DocKind.DisposalAreas)
-            : (fNV && fNH == DocKind.ReurbPlan) || (fNv && fNH == DocKind.Montagem)
-        : fNV || fNv;
+            ? button != fnb || (_isReurb && _curKind == DocKind.DisposalAreas)
+            : (_isReurb && _curKind == DocKind.ReurbPlan) || (_isUrban && _curKind == DocKind.Montagem)
+        : _isReurb || _isUrban;
 
     /// <summary>Botões do rodapé que não couberam e, por isso, passaram para o popup.</summary>
     public IReadOnlyList<string> OverflowButtons
@@ -485,7 +485,7 @@ public sealed partial class DocumentsPanel : DockPanel
             var docs = set.Documents.Where(d => d.Kind == kind).ToList();
             // Only the active tab uses the predicate to pick among documents of its kind, falling
             // back to the first one; other kinds always take their first document.
-            var doc = kind != fNH
+            var doc = kind != _curKind
                 ? docs.FirstOrDefault()
                 : docs.FirstOrDefault(a) ?? docs.FirstOrDefault();
             if (doc is not null)
@@ -502,13 +502,13 @@ public sealed partial class DocumentsPanel : DockPanel
         // Shows a one-based position, so document index 0 of 5 reads as 1 of 5, while the bar
         // value stays zero-based.
         fNk.Text = $"{cpk.iqh.aHW()}{KindLabel(doc.Kind)}{cpk.iqh.fe()}{index + 1}{cpk.iqh.ak()}{count}{cpk.iqh.lH()}";
-        fNL.Maximum = count;
-        fNL.Value = index;
-        fNK.IsVisible = true;
+        _progress.Maximum = count;
+        _progress.Value = index;
+        _overlay.IsVisible = true;
     }
 
     private void HideProgress()
     {
-        fNK.IsVisible = false;
+        _overlay.IsVisible = false;
     }
 }

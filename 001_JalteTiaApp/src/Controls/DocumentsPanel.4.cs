@@ -24,7 +24,7 @@ public sealed partial class DocumentsPanel : DockPanel
     private void QuickEdit(bool scrollToParagraph, bool keepSelection)
     {
         fNF.Stop();
-        var doc = fmJ();
+        var doc = _doc();
         if (doc is null) { RefreshNow(); return; }
         CancelPending();
         // The generation number is bumped before the background work starts, so an older
@@ -50,107 +50,107 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public Action<DocWarning>? GoTo
     {
-        get => fnE;
-        set => fnE = value;
+        get => _onDocNotify;
+        set => _onDocNotify = value;
     }
 
     public Func<System.Threading.Tasks.Task>? CloseProject
     {
-        get => fne;
-        set => fne = value;
+        get => _onSign;
+        set => _onSign = value;
     }
 
     public Func<System.Threading.Tasks.Task>? EditTemplates
     {
-        get => fnF;
-        set => fnF = value;
+        get => _onSignForBuilding;
+        set => _onSignForBuilding = value;
     }
 
     public Func<System.Threading.Tasks.Task>? EditUrbanTemplates
     {
-        get => fnf;
-        set => fnf = value;
+        get => _onInsertImage;
+        set => _onInsertImage = value;
     }
 
     public Func<System.Threading.Tasks.Task>? EditCompany
     {
-        get => fnG;
-        set => fnG = value;
+        get => _onInsertStampSeal;
+        set => _onInsertStampSeal = value;
     }
 
     public Action? RestoreCompany
     {
-        get => fng;
-        set => fng = value;
+        get => _onCloudChanged;
+        set => _onCloudChanged = value;
     }
 
     public Func<DocKind, System.Threading.Tasks.Task>? EditDocxModels
     {
-        get => fnH;
-        set => fnH = value;
+        get => _onPublishVersion;
+        set => _onPublishVersion = value;
     }
 
     public Func<System.Threading.Tasks.Task>? GenerateReurbFiles
     {
-        get => fnh;
-        set => fnh = value;
+        get => _onSyncFacts;
+        set => _onSyncFacts = value;
     }
 
     public Func<System.Threading.Tasks.Task>? GenerateReurbCurrent
     {
-        get => fnI;
-        set => fnI = value;
+        get => _onOpenFactRegistry;
+        set => _onOpenFactRegistry = value;
     }
 
     public Func<System.Threading.Tasks.Task>? GenerateUrbanFiles
     {
-        get => fni;
-        set => fni = value;
+        get => _onOpenInReader;
+        set => _onOpenInReader = value;
     }
 
     public Func<System.Threading.Tasks.Task>? GenerateUrbanCurrent
     {
-        get => fnJ;
-        set => fnJ = value;
+        get => _onDownloadAcTemplate;
+        set => _onDownloadAcTemplate = value;
     }
 
     public Func<string, System.Threading.Tasks.Task>? FetchUrbanSituation
     {
-        get => fnj;
-        set => fnj = value;
+        get => _onImportAcTemplate;
+        set => _onImportAcTemplate = value;
     }
 
     public Func<System.Threading.Tasks.Task>? SaveDwgCurrent
     {
-        get => fnK;
-        set => fnK = value;
+        get => _onBrowseAcTemplate;
+        set => _onBrowseAcTemplate = value;
     }
 
     public Action? InsertAreaTable
     {
-        get => fnk;
-        set => fnk = value;
+        get => _onChanged;
+        set => _onChanged = value;
     }
 
     public DocSet Set
     {
-        get => fnL;
-        private set => fnL = value;
+        get => _docSet;
+        private set => _docSet = value;
     }
 
-    public DocKind Tab => fNH;
+    public DocKind Tab => _curKind;
 
-    public GeoDoc? Current => Set.Find(fNh ?? string.Empty) ?? DocumentsOf(fNH).FirstOrDefault();
+    public GeoDoc? Current => Set.Find(fNh ?? string.Empty) ?? DocumentsOf(_curKind).FirstOrDefault();
 
     public IReadOnlyList<DocPage> Pages
     {
-        get => fnl;
-        private set => fnl = value;
+        get => _activePages;
+        private set => _activePages = value;
     }
 
     public string? SelectedParagraph => fNI;
 
-    public double Zoom => fNi;
+    public double Zoom => _zoom;
 
     public IReadOnlyCollection<string> Highlighted => fNg;
 
@@ -165,7 +165,7 @@ public sealed partial class DocumentsPanel : DockPanel
         fNF.Stop();
         fNr++;
         CancelPending();
-        var doc = fmJ();
+        var doc = _doc();
         // With no open project the panel shows the empty set and factory branding rather than
         // stale content.
         Complete(doc is null ? DocSet.Empty : BuildSet(doc),
@@ -176,11 +176,11 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void Complete(DocSet docSet, DocBrand brand, Dictionary<string, IReadOnlyList<DocPage>> pages)
     {
-        var doc = fmJ();
+        var doc = _doc();
         Set = docSet;
-        fNp = brand;
-        fNP = pages;
-        fNR = null;
+        _brand = brand;
+        _pageCache = pages;
+        _renderedPages = null;
         fNs = true;
         // Paragraphs sharing an id across documents keep the first text only, so the dictionary
         // can be built without duplicate keys.
@@ -219,7 +219,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void ShowTab(DocKind kind, string? documentId = null)
     {
-        fNH = kind;
+        _curKind = kind;
         // Without an explicit id the first document of the kind is shown, or none if the kind has
         // no documents.
         fNh = documentId ?? DocumentsOf(kind).FirstOrDefault()?.Id;
@@ -241,25 +241,25 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void FitWidth()
     {
-        fNJ = ZoomFit.Width;
+        _zoomFit = ZoomFit.Width;
         Rebuild(false);
     }
 
     private double? FitZoom()
     {
-        double width = fmM.Bounds.Width - 2 * fml.Margin.Left - 18;
+        double width = _previewScroll.Bounds.Width - 2 * _pagesHost.Margin.Left - 18;
         // Returns null when no fit mode is set or the view has no width yet, so the callers keep
         // the current zoom.
-        if (fNJ == ZoomFit.None || width <= 0) return null;
+        if (_zoomFit == ZoomFit.None || width <= 0) return null;
         // Without pages yet, the A4 size in points is assumed; the 2 points added to the widest
         // page keep its border inside the view.
         float pageWidth = Pages.Count > 0 ? Pages.Max(p => p.Width) + 2f : 597.27563f;
         // Page sizes are in points and the view in pixels, so 96/72 converts between them; a 595
         // point page in a 794 pixel wide view gives a zoom of about 1.
         double zoom = width / (pageWidth * 96f / 72f);
-        if (fNJ == ZoomFit.Page)
+        if (_zoomFit == ZoomFit.Page)
         {
-            double height = fmM.Bounds.Height - 2 * fml.Margin.Top;
+            double height = _previewScroll.Bounds.Height - 2 * _pagesHost.Margin.Top;
             float pageHeight = Pages.Count > 0 ? Pages.Max(p => p.Height) + 2f : 843.8898f;
             // Fit to page takes the smaller of the width and height zooms so the whole page shows;
             // a zero or negative height leaves the width zoom as it is.
@@ -270,34 +270,34 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void SetZoom(double zoom)
     {
-        fNJ = ZoomFit.None;
+        _zoomFit = ZoomFit.None;
         ApplyZoom(zoom);
     }
 
     public int ZoomRebuilds
     {
-        get => fnM;
-        private set => fnM = value;
+        get => _activePagesHash;
+        private set => _activePagesHash = value;
     }
 
     public void SettleResize()
     {
         fNq.Stop();
-        fml.RenderTransform = null;
+        _pagesHost.RenderTransform = null;
         if (FitZoom() is double zoom && NeedsRebuild(zoom))
             Rebuild(false);
     }
 
     private void PreviewResize()
     {
-        if (FitZoom() is not double zoom || fNQ.Count == 0) return;
+        if (FitZoom() is not double zoom || _pageViews.Count == 0) return;
         // The preview scale is relative to the zoom the pages were last built at, so the scale
         // transform only bridges the gap until the resize settles.
-        double scale = Math.Clamp(zoom, fnm, 3) / fNi;
-        fml.RenderTransformOrigin = new RelativePoint(0.5, 0, RelativeUnit.Relative);
+        double scale = Math.Clamp(zoom, _minZ, _maxZ) / _zoom;
+        _pagesHost.RenderTransformOrigin = new RelativePoint(0.5, 0, RelativeUnit.Relative);
         // Below the rebuild threshold no transform is applied, as the built pages are close enough
         // to the new size.
-        fml.RenderTransform = NeedsRebuild(zoom) ? new ScaleTransform(scale, scale) : null;
+        _pagesHost.RenderTransform = NeedsRebuild(zoom) ? new ScaleTransform(scale, scale) : null;
     }
 
     /// <summary>
@@ -305,24 +305,24 @@ public sealed partial class DocumentsPanel : DockPanel
     /// e.g. 1.2 against 1.0 is a change of 0.2.
     /// </summary>
     private bool NeedsRebuild(double zoom)
-        => Math.Abs(Math.Clamp(zoom, fnm, 3) / fNi - 1) >= fnn;
+        => Math.Abs(Math.Clamp(zoom, _minZ, _maxZ) / _zoom - 1) >= _dragThreshold;
 
     private void SetZoomValue(double zoom)
     {
-        double previous = fNi;
-        fNi = Math.Clamp(zoom, fnm, 3);
-        fmm.Text = (fNi * 100).ToString(cpk.iqh.K()) + cpk.iqh.Pl();
+        double previous = _zoom;
+        _zoom = Math.Clamp(zoom, _minZ, _maxZ);
+        fmm.Text = (_zoom * 100).ToString(cpk.iqh.K()) + cpk.iqh.Pl();
         // A change smaller than 1e-9 counts as none, so the rebuild counter and the saved scroll
         // offset stay untouched.
-        if (Math.Abs(fNi - previous) < 1e-9) return;
+        if (Math.Abs(_zoom - previous) < 1e-9) return;
         ZoomRebuilds++;
-        double ratio = fNi / previous;
-        double top = fml.Margin.Top;
-        var offset = fmM.Offset;
+        double ratio = _zoom / previous;
+        double top = _pagesHost.Margin.Top;
+        var offset = _previewScroll.Offset;
         // The scroll offset is scaled with the zoom so the same part of the page stays in view;
         // the top margin is left out of the scaling and Y never goes below zero. At the origin
         // nothing is saved.
-        fnO = offset.Y > 0 || offset.X > 0
+        _dragFrom = offset.Y > 0 || offset.X > 0
             ? new Vector(offset.X * ratio, Math.Max(0, (offset.Y - top) * ratio + top))
             : (Vector?)null;
     }
@@ -378,7 +378,7 @@ public sealed partial class DocumentsPanel : DockPanel
         if (hit.Item1.Id != Current?.Id)
         {
             fNh = hit.Item1.Id;
-            fNH = hit.Item1.Kind;
+            _curKind = hit.Item1.Kind;
             RefreshTabs();
             RefreshDocumentList();
         }
@@ -426,13 +426,13 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public IReadOnlyList<DocVersion> Versions
     {
-        get => fno;
-        private set => fno = value;
+        get => _versions;
+        private set => _versions = value;
     }
 
     private void LoadVersions(DocParagraph paragraph)
     {
-        var doc = fmJ();
+        var doc = _doc();
         Versions = doc is null
             ? Array.Empty<DocVersion>()
             : DocState.Read(doc, StateRecord).VersionsOf(paragraph.Id);
@@ -449,8 +449,8 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public DocDiffResult? VersionDiff
     {
-        get => fnP;
-        private set => fnP = value;
+        get => _diff;
+        private set => _diff = value;
     }
 
     private void RenderVersionDiff()

@@ -29,8 +29,8 @@ public sealed partial class DocumentsPanel : DockPanel
     /// same transaction.</summary>
     public Action<Transaction, IReadOnlyList<(string ParagraphId, string Data)>>? ApplyData
     {
-        get => fnp;
-        init => fnp = value;
+        get => _onEditorReview;
+        init => _onEditorReview = value;
     }
 
     /// <summary>Whether the compare colors are shown over the document.</summary>
@@ -43,8 +43,8 @@ public sealed partial class DocumentsPanel : DockPanel
     /// <summary>The host's export of the change board.</summary>
     public Func<Task>? ExportChanges
     {
-        get => fnQ;
-        set => fnQ = value;
+        get => _onReviewBack;
+        set => _onReviewBack = value;
     }
 
     /// <summary>Applies an edit box's full text as the selected paragraph; an
@@ -81,7 +81,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // one the call does nothing.
         if (fNI is not { } paragraphId ||
             Set.FindParagraph(paragraphId) is not { } found ||
-            fmJ() is not { } document ||
+            _doc() is not { } document ||
             !DocState.Read(document, StateRecord).Edits.TryGetValue(paragraphId,
                 out var mine)) return;
 
@@ -92,7 +92,7 @@ public sealed partial class DocumentsPanel : DockPanel
     /// <see cref="ApplyData"/> in the same commit.</param>
     public void ResolveSuggestions(string paragraphId, bool accept)
     {
-        var document = fmJ();
+        var document = _doc();
         // With no suggestion on the given paragraph there is nothing to resolve, and no
         // transaction is opened.
         if (document is null ||
@@ -127,7 +127,7 @@ public sealed partial class DocumentsPanel : DockPanel
     /// is no document.</summary>
     private IReadOnlyList<DocSuggestion> GetSuggestions()
     {
-        var document = fmJ();
+        var document = _doc();
         return document is null
             ? Array.Empty<DocSuggestion>()
             : DocState.Read(document, StateRecord).Suggestions;
@@ -137,7 +137,7 @@ public sealed partial class DocumentsPanel : DockPanel
     /// it changes something; the panel refreshes either way.</summary>
     private void MutateState(Func<DocState, DocState> mutate)
     {
-        var document = fmJ();
+        var document = _doc();
         if (document is null) return;
 
         using (var transaction = document.StartTransaction(CommitTitle))
@@ -156,7 +156,7 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         foreach (var (kind, button) in fmj)
         {
-            button.IsChecked = kind == fNH;
+            button.IsChecked = kind == _curKind;
             var documents = Documents(kind).Count();
             var baseTitle = TabTitles.First(t => t.Item1 == kind).Item2;
             // The count is added only for the kinds with several documents, and only when there is
@@ -175,9 +175,9 @@ public sealed partial class DocumentsPanel : DockPanel
         try
         {
             var current = Current;
-            if (current is not null && current.Kind == fNH) fNh = current.Id;
+            if (current is not null && current.Kind == _curKind) fNh = current.Id;
 
-            if (fNV && fNH is DocKind.Memorial or DocKind.Names && fmJ() is { } lotDocument)
+            if (_isReurb && _curKind is DocKind.Memorial or DocKind.Names && _doc() is { } lotDocument)
             {
                 // The lot pick, in lot order; with no lot selected yet the
                 // first one is taken.
@@ -185,21 +185,21 @@ public sealed partial class DocumentsPanel : DockPanel
                     .Select(l => new LotChoice(l)).ToList();
                 fmk.ItemsSource = choices;
                 fmk.SelectedIndex = choices.FindIndex(
-                    c => c.Handle == fNZ);
+                    c => c.Handle == _followedLot);
                 // A remembered lot that is not among the choices, or none at all, falls back to
                 // the first lot so the picker never stands empty while lots exist.
                 if (fmk.SelectedIndex < 0 && choices.Count > 0)
                 {
-                    fNZ = choices[0].Handle;
+                    _followedLot = choices[0].Handle;
                     fmk.SelectedIndex = 0;
                 }
                 fmk.IsVisible = choices.Count > 0;
                 fmL.IsVisible = false;
             }
-            else if (fNV && fNH is DocKind.Boundaries or DocKind.Confrontations)
+            else if (_isReurb && _curKind is DocKind.Boundaries or DocKind.Confrontations)
             {
                 // These kinds pick among their own documents.
-                var documents = Documents(fNH).ToList();
+                var documents = Documents(_curKind).ToList();
                 fmL.ItemsSource = documents.Select(d => d.Label).ToList();
                 fmL.SelectedIndex = documents.FindIndex(d => d.Id == fNh);
                 fmL.IsVisible = documents.Count > 0;
@@ -214,11 +214,11 @@ public sealed partial class DocumentsPanel : DockPanel
                 fmk.SelectedIndex = surface.FindIndex(d => d.Id == fNh);
                 // The code picker shows only when the surface kind has more than one document to
                 // choose among.
-                fmk.IsVisible = fNH == DocKind.Surface && surface.Count > 1;
+                fmk.IsVisible = _curKind == DocKind.Surface && surface.Count > 1;
                 var lots = Documents(DocKind.LotStatement).ToList();
                 fmL.ItemsSource = lots.Select(d => d.Label).ToList();
                 fmL.SelectedIndex = lots.FindIndex(d => d.Id == fNh);
-                fmL.IsVisible = fNH == DocKind.LotStatement && lots.Count > 0;
+                fmL.IsVisible = _curKind == DocKind.LotStatement && lots.Count > 0;
             }
 
             ApplyKindHighlight();
@@ -273,7 +273,7 @@ public sealed partial class DocumentsPanel : DockPanel
     /// and the list under the current filter.</summary>
     private void RefreshChanges()
     {
-        var document = fmJ();
+        var document = _doc();
         fmZ = document is not null
             ? DocChanges.Of(Set, DocState.Read(document, StateRecord), null)
             : Array.Empty<DocChange>();

@@ -24,22 +24,22 @@ public sealed partial class DocumentsPanel : DockPanel
         var src = Current?.Id;
         // Unplaced warnings sort first. OrderBy is stable, so the order of the others is kept.
         var warnings = Set.Warnings.OrderBy(w => w.Kind == DocWarningKind.Unplaced ? 0 : 1).ToList();
-        fmO.Header = warnings.Count == 0 ? Str.iqh.ahO() : warnings.Count == 1 ? Str.iqh.ub() : $"{warnings.Count}{Str.iqh.uB()}";
+        fmO.Header = warnings.Count == 0 ? cpk.iqh.ahO() : warnings.Count == 1 ? cpk.iqh.ub() : $"{warnings.Count}{cpk.iqh.uB()}";
 
         for (var i = 0; i < warnings.Count; i++)
         {
             var w = warnings[i]; // captured per-iteration for the handler below
             var btn = new Button
             {
-                Name = $"{Str.iqh.aho()}{i}",
-                Classes = { Str.iqh.rb() },
+                Name = $"{cpk.iqh.aho()}{i}",
+                Classes = { cpk.iqh.rb() },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Left,
-                Content = new TextBlock { Text = $"{Str.iqh.zO()}{w.Text}", TextWrapping = TextWrapping.Wrap },
+                Content = new TextBlock { Text = $"{cpk.iqh.zO()}{w.Text}", TextWrapping = TextWrapping.Wrap },
                 IsEnabled = w.Target.Length > 0,
             };
-            if (btn.Content is TextBlock inner) inner.Bind(TextBlock.ForegroundProperty, inner.GetResourceObservable(Str.iqh.RG()));
-            ToolTip.SetTip(btn, w.Target.Length > 0 ? Str.iqh.ahP() : w.Text);
+            if (btn.Content is TextBlock inner) inner.Bind(TextBlock.ForegroundProperty, inner.GetResourceObservable(cpk.iqh.RG()));
+            ToolTip.SetTip(btn, w.Target.Length > 0 ? cpk.iqh.ahP() : w.Text);
             btn.Click += (_, _) => fmN.Focus();
             fmo.Children.Add(btn);
         }
@@ -60,12 +60,12 @@ public sealed partial class DocumentsPanel : DockPanel
             // With no document, the page list, the view cache and the find count are all emptied,
             // so no leftover page from the last document stays on screen.
             Pages = Array.Empty<DocPage>();
-            fNQ.Clear(); fNR = null;
-            fml.Children.Clear();
-            fml.Children.Add(new TextBlock
+            _pageViews.Clear(); _renderedPages = null;
+            _pagesHost.Children.Clear();
+            _pagesHost.Children.Add(new TextBlock
             {
-                Name = Str.iqh.ahp(),
-                Text = Set.Warnings.FirstOrDefault()?.Text ?? Str.iqh.ahQ(),
+                Name = cpk.iqh.ahp(),
+                Text = Set.Warnings.FirstOrDefault()?.Text ?? cpk.iqh.ahQ(),
                 TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 360,
             });
@@ -82,10 +82,10 @@ public sealed partial class DocumentsPanel : DockPanel
         // A fit from before the window had its size still holds the old viewport, so it is redone now.
         if (e() is { } fit && this.A(fit)) a(fit);
         fNq.Stop();
-        fml.RenderTransform = null;
+        _pagesHost.RenderTransform = null;
         // New pages from a fresh layout make every cached view stale, so the cache and the stack
-        // are dropped together. This keeps fNQ and fml.Children in step by index.
-        if (!ReferenceEquals(Pages, fNR)) { fNQ.Clear(); fml.Children.Clear(); fNR = Pages; }
+        // are dropped together. This keeps _pageViews and _pagesHost.Children in step by index.
+        if (!ReferenceEquals(Pages, _renderedPages)) { _pageViews.Clear(); _pagesHost.Children.Clear(); _renderedPages = Pages; }
 
         var find = (fmN.Text ?? string.Empty).Trim();
         var edited = new HashSet<string>(doc.Paragraphs.Where(p => p.Edited).Select(p => p.Id), StringComparer.Ordinal);
@@ -93,12 +93,12 @@ public sealed partial class DocumentsPanel : DockPanel
         var suggest = new HashSet<string>(G().Select(x => x.Target), StringComparer.Ordinal);
         var marks = new DocMarks
         {
-            Edited = this.A(Str.iqh.ahq(), 0xFF),
-            Stale = this.A(Str.iqh.ahR(), 0xFF),
-            Suggested = this.A(Str.iqh.ahq(), 0x3C),
-            Highlight = this.A(Str.iqh.ahR(), 0x6E),
-            Selected = this.A(Str.iqh.ahr(), 0x2D),
-            Found = this.A(Str.iqh.ahR(), 0x96),
+            Edited = this.A(cpk.iqh.ahq(), 0xFF),
+            Stale = this.A(cpk.iqh.ahR(), 0xFF),
+            Suggested = this.A(cpk.iqh.ahq(), 0x3C),
+            Highlight = this.A(cpk.iqh.ahR(), 0x6E),
+            Selected = this.A(cpk.iqh.ahr(), 0x2D),
+            Found = this.A(cpk.iqh.ahR(), 0x96),
             EditedPelrimex = edited, StalePelrimex = stale, SuggestedPelrimex = suggest,
             HighlightPelrimex = fNg,
             SelectedId = fNI,
@@ -115,26 +115,26 @@ public sealed partial class DocumentsPanel : DockPanel
             Border frame;
             // The view is reused only while the laid-out page is the very same object. A fresh
             // layout gives new page objects, so every view is rebuilt.
-            if (ix < fNQ.Count && ReferenceEquals(fNQ[ix].View.Page, page))
+            if (ix < _pageViews.Count && ReferenceEquals(_pageViews[ix].View.Page, page))
             {
-                (var view, frame) = fNQ[ix];
+                (var view, frame) = _pageViews[ix];
                 view.Update(marks, mine);
-                view.SetZoom(fNi);
+                view.SetZoom(_zoom);
             }
             else
             {
-                var v = new DocPageView(page, marks, mine) { Name = $"{Str.iqh.ahS()}{page.Number}", Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
-                v.SetZoom(fNi);
+                var v = new DocPageView(page, marks, mine) { Name = $"{cpk.iqh.ahS()}{page.Number}", Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
+                v.SetZoom(_zoom);
                 v.PointerPressed += (_, e) => this.A(v, e);
                 // The slot already has a frame, so only its child is swapped and the frame keeps
                 // its place in the stack.
-                if (ix < fNQ.Count) { frame = fNQ[ix].Frame; frame.Child = v; fNQ[ix] = (v, frame); }
+                if (ix < _pageViews.Count) { frame = _pageViews[ix].Frame; frame.Child = v; _pageViews[ix] = (v, frame); }
                 else
                 {
                     frame = new Border { Child = v, BorderThickness = new Thickness(1) };
-                    frame.Bind(Border.BorderBrushProperty, frame.GetResourceObservable(Str.iqh.rD()));
-                    fNQ.Add((v, frame));
-                    fml.Children.Add(frame);
+                    frame.Bind(Border.BorderBrushProperty, frame.GetResourceObservable(cpk.iqh.rD()));
+                    _pageViews.Add((v, frame));
+                    _pagesHost.Children.Add(frame);
                 }
             }
 
@@ -145,19 +145,19 @@ public sealed partial class DocumentsPanel : DockPanel
                 if (matches > 0 && first is null) first = frame;
             }
         }
-        fmn.Text = marks.Find is null ? string.Empty : hits == 1 ? Str.iqh.ahT() : $"{hits}{Str.iqh.ahs()}";
+        fmn.Text = marks.Find is null ? string.Empty : hits == 1 ? cpk.iqh.ahT() : $"{hits}{cpk.iqh.ahs()}";
 
         // Laying out pulls the scroll back over the whole stack as it is rebuilt.
         // Where the reader had scrolled is what they were reading, so it is put back before the
         // render is flushed; otherwise the view strobes through the top of the page once per layout.
-        if (fnO is { } keep)
+        if (_dragFrom is { } keep)
         {
             // The saved offset is cleared first so it is put back once, not on every later render.
-            fnO = null;
+            _dragFrom = null;
             // The layout is forced now so the extent is already the new stack's height when the
             // offset is set. Otherwise the offset would be clamped to the old extent.
-            fmM.UpdateLayout();
-            fmM.Offset = keep;
+            _previewScroll.UpdateLayout();
+            _previewScroll.Offset = keep;
         }
 
         // This is posted at background priority so the frame is scrolled to only after the new
@@ -170,9 +170,9 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // The cache is keyed only by the document id, so a cached layout stays in use until the
         // entry is removed.
-        if (fNP.TryGetValue(s.Id, out var hit)) return hit;
-        var p = DocLayout.Pages(s, fNp, null, A(Set, fmJ()));
-        fNP[s.Id] = p;
+        if (_pageCache.TryGetValue(s.Id, out var hit)) return hit;
+        var p = DocLayout.Pages(s, _brand, null, A(Set, _doc()));
+        _pageCache[s.Id] = p;
         return p;
     }
 
@@ -198,64 +198,64 @@ public sealed partial class DocumentsPanel : DockPanel
     private void j()
     {
         // Page tools.
-        fmP.Bind(Border.BorderBrushProperty, fmP.GetResourceObservable(Str.iqh.rD()));
-        var toPrint = A(Str.iqh.aht(), Str.iqh.ahU(), Str.iqh.ahu());
+        fmP.Bind(Border.BorderBrushProperty, fmP.GetResourceObservable(cpk.iqh.rD()));
+        var toPrint = A(cpk.iqh.aht(), cpk.iqh.ahU(), cpk.iqh.ahu());
         toPrint.Click += j;
-        var flip = A(Str.iqh.ahV(), Str.iqh.ahv(), Str.iqh.ahW());
+        var flip = A(cpk.iqh.ahV(), cpk.iqh.ahv(), cpk.iqh.ahW());
         flip.Click += K;
-        var reset = A(Str.iqh.ahw(), Str.iqh.ahX(), Str.iqh.ahx());
+        var reset = A(cpk.iqh.ahw(), cpk.iqh.ahX(), cpk.iqh.ahx());
         reset.Click += k;
         fmq.Child = new StackPanel { Spacing = 4, Children =
         {
-            new TextBlock { Text = Str.iqh.ahY(), FontWeight = FontWeight.SemiBold },
+            new TextBlock { Text = cpk.iqh.ahY(), FontWeight = FontWeight.SemiBold },
             new WrapPanel { Children = { toPrint, flip, reset } },
             fmR,
         }};
-        fmq.Bind(Border.BorderBrushProperty, fmq.GetResourceObservable(Str.iqh.RG()));
+        fmq.Bind(Border.BorderBrushProperty, fmq.GetResourceObservable(cpk.iqh.RG()));
 
-        var check = A(Str.iqh.ahy(), Str.iqh.tq(), Str.iqh.ahZ());
+        var check = A(cpk.iqh.ahy(), cpk.iqh.tq(), cpk.iqh.ahZ());
         check.Click += L;
-        var correct = A(Str.iqh.ahz(), Str.iqh.aIA(), Str.iqh.aIa());
+        var correct = A(cpk.iqh.ahz(), cpk.iqh.aIA(), cpk.iqh.aIa());
         correct.Click += l;
         fmr.Child = new StackPanel { Spacing = 4, Children =
         {
             fmS,
             new WrapPanel { Children = { check, correct } },
         }};
-        fmr.Bind(Border.BorderBrushProperty, fmr.GetResourceObservable(Str.iqh.rd()));
+        fmr.Bind(Border.BorderBrushProperty, fmr.GetResourceObservable(cpk.iqh.rd()));
 
         // On-screen keyboard: none of these are easy to reach on a standard layout.
-        var a1 = A(Str.iqh.aIB(), Str.iqh.Fv(), Str.iqh.aIb()); a1.FontWeight = FontWeight.Bold; a1.Click += M;
-        var a2 = A(Str.iqh.aIC(), Str.iqh.aIc(), Str.iqh.aID()); a2.FontStyle = FontStyle.Italic; a2.Click += m;
-        var aa = new Button { Name = Str.iqh.aId(), Content = Str.iqh.adI(), Classes = { Str.iqh.qd() } };
-        ToolTip.SetTip(aa, Str.iqh.aIE());
+        var a1 = A(cpk.iqh.aIB(), cpk.iqh.Fv(), cpk.iqh.aIb()); a1.FontWeight = FontWeight.Bold; a1.Click += M;
+        var a2 = A(cpk.iqh.aIC(), cpk.iqh.aIc(), cpk.iqh.aID()); a2.FontStyle = FontStyle.Italic; a2.Click += m;
+        var aa = new Button { Name = cpk.iqh.aId(), Content = cpk.iqh.adI(), Classes = { cpk.iqh.qd() } };
+        ToolTip.SetTip(aa, cpk.iqh.aIE());
         aa.Click += N;
         fmt.Click += n;
-        ToolTip.SetTip(fmt, Str.iqh.aIe());
-        var a5 = A(Str.iqh.aIF(), Str.iqh.@or(), Str.iqh.aIf());
+        ToolTip.SetTip(fmt, cpk.iqh.aIe());
+        var a5 = A(cpk.iqh.aIF(), cpk.iqh.@or(), cpk.iqh.aIf());
         a5.Click += O;
         fmU.Click += o;
         fms.KeyDown += A;
         foreach (var control in new Control[] { a1, a2, aa, fmt })
             fmT.Children.Add(control);
 
-        var a7 = A(Str.iqh.aIG(), Str.iqh.aIg(), Str.iqh.aIH()); a7.Click += P;
+        var a7 = A(cpk.iqh.aIG(), cpk.iqh.aIg(), cpk.iqh.aIH()); a7.Click += P;
         fmX.SelectionChanged += d;
         fmx.SelectionChanged += E;
         fmy.Child = new StackPanel { Spacing = 4, Children =
         {
-            new TextBlock { Text = Str.iqh.aIh(), FontWeight = FontWeight.SemiBold },
+            new TextBlock { Text = cpk.iqh.aIh(), FontWeight = FontWeight.SemiBold },
             new WrapPanel { Children =
             {
-                new TextBlock { Text = Str.iqh.aII(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) },
+                new TextBlock { Text = cpk.iqh.aII(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) },
                 fmX,
-                new TextBlock { Text = Str.iqh.aIi(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 4, 0) },
+                new TextBlock { Text = cpk.iqh.aIi(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 4, 0) },
                 fmx,
                 a7,
             }},
             fmY,
         }};
-        fmy.Bind(Border.BorderBrushProperty, fmy.GetResourceObservable(Str.iqh.rD()));
+        fmy.Bind(Border.BorderBrushProperty, fmy.GetResourceObservable(cpk.iqh.rD()));
 
         fmP.Child = new StackPanel { Spacing = 4, Children =
         {

@@ -116,7 +116,7 @@ public sealed partial class DocumentsPanel : DockPanel
                 var layer = string.Empty;
                 // The template layer is added only when the paragraph has a template key and a
                 // document is open; otherwise the label goes without it.
-                if (paragraph.TemplateKey is { } templateKey && this.fmJ() is { } document)
+                if (paragraph.TemplateKey is { } templateKey && this._doc() is { } document)
                 {
                     layer = cpk.iqh.fe() + DocTemplates.LayerOf(templateKey, DocState.Read(document, this.StateRecord).Templates) + cpk.iqh.lH();
                 }
@@ -229,17 +229,17 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         get
         {
-            return this.fnq;
+            return this._onInsertFigure;
         }
         set
         {
-            this.fnq = value;
+            this._onInsertFigure = value;
         }
     }
 
     public string? InsertBlock(DocInsertKind kind, string? at = null, bool before = false, DocInsert? template = null)
     {
-        if (this.fmJ() is not { } document || this.Current is not { } current)
+        if (this._doc() is not { } document || this.Current is not { } current)
         {
             return null;
         }
@@ -307,7 +307,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public bool MoveBlock(string id, int step)
     {
-        if (this.fmJ() is not { } document || Set.FindParagraph(id) is not { } found)
+        if (this._doc() is not { } document || Set.FindParagraph(id) is not { } found)
         {
             return false;
         }
@@ -325,7 +325,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public bool RemoveUnit(string id)
     {
-        if (this.fmJ() == null)
+        if (this._doc() == null)
         {
             return false;
         }

@@ -55,8 +55,8 @@ public sealed partial class DocumentsPanel : DockPanel
         fNg = new();
         a(false);
     }
-    private void OnZoomOutClick(object? s, RoutedEventArgs t) => SetZoom(fNi / 1.2);
-    private void OnZoomInClick(object? s, RoutedEventArgs t) => SetZoom(fNi * 1.2);
+    private void OnZoomOutClick(object? s, RoutedEventArgs t) => SetZoom(_zoom / 1.2);
+    private void OnZoomInClick(object? s, RoutedEventArgs t) => SetZoom(_zoom * 1.2);
     private void OnFitWidthClick(object? s, RoutedEventArgs t) => FitWidth();
     private void OnFitPageClick(object? s, RoutedEventArgs t) => FitPage();
     private void OnResizeTimerTick(object? s, EventArgs t) => SettleResize();
@@ -64,7 +64,7 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Resizing only matters while a fit mode is active; a zero width comes from a collapsed or
         // not-yet-laid-out preview and would drive the fit calculation to a zero scale.
-        if (t.NewSize.Width > 0 && fNJ != ZoomFit.None)
+        if (t.NewSize.Width > 0 && _zoomFit != ZoomFit.None)
         {
             F();
             // Stop then Start restarts the timer, so a burst of size changes yields one
@@ -78,7 +78,7 @@ public sealed partial class DocumentsPanel : DockPanel
     private void OnModeSelectionChanged(object? s, SelectionChangedEventArgs t) => D();
     private void OnScopeSelectionChanged(object? s, SelectionChangedEventArgs t) => c();
     private void OnReloadClick(object? s, RoutedEventArgs t) => C();
-    private void OnTogglePersonalClick(object? s, RoutedEventArgs t) => ShowPersonal = !this.fNz;
+    private void OnTogglePersonalClick(object? s, RoutedEventArgs t) => ShowPersonal = !this._showPersonal;
     private void OnInsertAreaTableClick(object? s, RoutedEventArgs t) => InsertAreaTable?.Invoke();
     private void OnFilterTextChanged(object? s, TextChangedEventArgs t) => a(true);
     private void OnToolbarSizeChanged(object? s, SizeChangedEventArgs t)
@@ -100,9 +100,9 @@ public sealed partial class DocumentsPanel : DockPanel
         if (fNj) return;
         if (fmk.SelectedIndex < 0) return;
 
-        // With fNV set and a Best or Rights document open, picking a lot moves the open document
+        // With _isReurb set and a Best or Rights document open, picking a lot moves the open document
         // to that lot instead of switching documents.
-        if (fNV && fNH is DocKind.Best or DocKind.Rights)
+        if (_isReurb && _curKind is DocKind.Best or DocKind.Rights)
         {
             if (fmk.SelectedItem is LotChoice choice)
                 FollowLot(choice.Handle);
@@ -110,10 +110,10 @@ public sealed partial class DocumentsPanel : DockPanel
         }
 
         // The index is read against the list of the kind the lot box was filled from: the current
-        // kind when it is Sketch or Crossing, otherwise Best when fNV is set, or Memorial when it
+        // kind when it is Sketch or Crossing, otherwise Best when _isReurb is set, or Memorial when it
         // is not.
-        DocKind docKind = fNV
-            ? (fNH is DocKind.Sketch or DocKind.Crossing ? fNH : DocKind.Best)
+        DocKind docKind = _isReurb
+            ? (_curKind is DocKind.Sketch or DocKind.Crossing ? _curKind : DocKind.Best)
             : DocKind.Memorial;
         // An index past the end of that list yields a null id rather than an exception.
         fNh = a(docKind).ElementAtOrDefault(fmk.SelectedIndex)?.Id;
@@ -125,10 +125,10 @@ public sealed partial class DocumentsPanel : DockPanel
         if (fNj) return;
         if (fmL.SelectedIndex < 0) return;
 
-        // Same mapping as the lot box, but the fallbacks are Crossing when fNV is set and Census
+        // Same mapping as the lot box, but the fallbacks are Crossing when _isReurb is set and Census
         // when it is not.
-        DocKind docKind = fNV
-            ? (fNH is DocKind.Sketch or DocKind.Crossing ? fNH : DocKind.Crossing)
+        DocKind docKind = _isReurb
+            ? (_curKind is DocKind.Sketch or DocKind.Crossing ? _curKind : DocKind.Crossing)
             : DocKind.Census;
         fNh = a(docKind).ElementAtOrDefault(fmL.SelectedIndex)?.Id;
         Select(null);
@@ -144,7 +144,7 @@ public sealed partial class DocumentsPanel : DockPanel
         if (fNT)
             a(false);
     }
-    private bool IsCurrentKind((DocKind Kind, string Loc) t) => t.Kind == fNH;
+    private bool IsCurrentKind((DocKind Kind, string Loc) t) => t.Kind == _curKind;
     private static ulong ParseHandle(string prefix, string id)
     {
         // Ordinal comparison keeps the prefix match independent of the current culture. Any id
@@ -173,7 +173,7 @@ public sealed partial class DocumentsPanel : DockPanel
     /// hex digits in the form this expects.
     /// </summary>
     internal static IBrush HexBrush(string s) => new SolidColorBrush(Color.Parse(cpk.iqh.WJ() + s));
-    private bool IsFollowedLot(LotChoice s) => s.Handle == fNZ;
+    private bool IsFollowedLot(LotChoice s) => s.Handle == _followedLot;
     private bool IsSelectedLotDoc(GeoDoc s) => s.Id == fNh;
     private bool IsSelectedSketchDoc(GeoDoc s) => s.Id == fNh;
     private bool IsSelectedListDoc(GeoDoc s) => s.Id == fNh;
@@ -182,10 +182,10 @@ public sealed partial class DocumentsPanel : DockPanel
     private void OnHistorySelectionChanged(object? s, SelectionChangedEventArgs t) => i();
     private void OnClearPageCacheClick(object? s, RoutedEventArgs t)
     {
-        // Clearing the cache together with fNR makes the rebuild render every page again instead
+        // Clearing the cache together with _renderedPages makes the rebuild render every page again instead
         // of reusing stored ones.
-        fNP.Clear();
-        fNR = null;
+        _pageCache.Clear();
+        _renderedPages = null;
         a(false);
     }
     private void OnChangeSelectionChanged(object? s, SelectionChangedEventArgs t)
@@ -238,7 +238,7 @@ public sealed partial class DocumentsPanel : DockPanel
     private void OnInsertTargetSelectionChanged(object? s, SelectionChangedEventArgs t) => f();
     private void LoadOptions()
     {
-        Document? document = fmJ();
+        Document? document = _doc();
         // Without a document, default options are shown, so the controls never stay at stale
         // values.
         DocOptions result = (document != null) ? DocState.Read(document, cpk.iqh.UF()).Options : new DocOptions();
@@ -257,7 +257,7 @@ public sealed partial class DocumentsPanel : DockPanel
         fNc.IsChecked = result.SketchMemorial;
         fND.IsChecked = result.SketchCarta;
         fNd.Children.Clear();
-        Document? current = fmJ();
+        Document? current = _doc();
         List<string> list = ((current != null) ? DocBuilder.PublicNames(current) : new List<string>());
         foreach (string item in list)
         {
@@ -290,7 +290,7 @@ public sealed partial class DocumentsPanel : DockPanel
     private void OnOptionsAttached(object? s, VisualTreeAttachmentEventArgs t) => LoadOptions();
     private void ShowBrand()
     {
-        Document? document = fmJ();
+        Document? document = _doc();
         DocBrand brand = (document != null) ? DocBrand.Of(document) : DocBrand.Factory;
         // A factory brand shows one fixed text; otherwise name, CNPJ and site are joined, with an
         // ending that depends on FactoryLogo.

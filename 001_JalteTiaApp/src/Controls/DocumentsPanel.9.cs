@@ -21,25 +21,25 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void RefreshModelLabel()
     {
-        var document = fmJ();
+        var document = _doc();
         // With no open drawing, the factory brand's drawing path is used, so the label still shows
         // a level.
         var brand = document != null ? DocBrand.Of(document) : DocBrand.Factory;
-        // fNv is checked before fNV, so the first branch wins when both are set.
-        if (fNv)
+        // _isUrban is checked before _isReurb, so the first branch wins when both are set.
+        if (_isUrban)
         {
-            var urbanLevel = UrbanDocModel.InUse(fNW, brand.DrawingPath);
+            var urbanLevel = UrbanDocModel.InUse(_mode, brand.DrawingPath);
             fNe.Text = CommandsCadStrings.UrbanModelLabel() + DocModels.LevelLabel(urbanLevel).ToLowerInvariant();
             return;
         }
-        if (fNV)
+        if (_isReurb)
         {
             var reurbLevel = ReurbDocModel.InUse(brand.DrawingPath);
             fNe.Text = CommandsCadStrings.ReurbModelLabel() + DocModels.LevelLabel(reurbLevel).ToLowerInvariant();
             return;
         }
         // When neither flag is set, the label lists the tab titles instead of a level.
-        fNe.Text = string.Join(CommandsCadStrings.LetZ(), TabTitles.Select(s => s.Title));
+        fNe.Text = string.Join(CommandsCadStrings.LetZ(), TabTitles.Select(s => s.t));
     }
 
     internal static Control LabeledRow(string s, Control t)
@@ -47,7 +47,7 @@ public sealed partial class DocumentsPanel : DockPanel
         DockPanel u = new DockPanel();
         // The control is added first and docked right, so the last child, the text, fills the
         // remaining width and wraps in it.
-        u.Children.Add(A(t, Dock.Right));
+        u.Children.Add(Docked(t, Dock.Right));
         u.Children.Add(new TextBlock
         {
             Text = s,
@@ -64,11 +64,11 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private async void OnGenerateFiles()
     {
-        if (fNv)
+        if (_isUrban)
         {
             if (GenerateUrbanFiles != null) await GenerateUrbanFiles();
         }
-        else if (fNV)
+        else if (_isReurb)
         {
             if (GenerateReurbFiles != null) await GenerateReurbFiles();
         }
@@ -82,20 +82,20 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private async void OnGenerateCurrent()
     {
-        if (fNv)
+        if (_isUrban)
         {
             if (GenerateUrbanCurrent != null) await GenerateUrbanCurrent();
         }
         else
         {
-            // This branch also runs when fNV is false, not only when it is set.
+            // This branch also runs when _isReurb is false, not only when it is set.
             if (GenerateReurbCurrent != null) await GenerateReurbCurrent();
         }
     }
 
     private async void OnEditTemplates()
     {
-        if (fNv)
+        if (_isUrban)
         {
             if (EditUrbanTemplates != null) await EditUrbanTemplates();
         }
@@ -116,13 +116,13 @@ public sealed partial class DocumentsPanel : DockPanel
         {
             await EditCompany();
             // N runs only after the edit finishes, and only if a handler is set.
-            N();
+            ShowBrand();
         }
     }
 
     private async void OnEditModelsAndRefresh()
     {
-        if (fNv)
+        if (_isUrban)
         {
             if (EditUrbanTemplates != null)
             {
@@ -132,7 +132,7 @@ public sealed partial class DocumentsPanel : DockPanel
         }
         else if (EditDocxModels != null)
         {
-            await EditDocxModels(fNH);
+            await EditDocxModels(_curKind);
             RefreshModelLabel();
         }
     }
