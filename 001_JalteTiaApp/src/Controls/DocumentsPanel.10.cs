@@ -171,7 +171,7 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Changes raised while the panel itself is filling the combo, or before the urban section
         // is ready, are ignored so they are not taken for user choices.
-        if (_suppress || !_urbanReady)
+        if (_busy || !_urbanReady)
         {
             return;
         }
@@ -185,7 +185,7 @@ public sealed partial class DocumentsPanel : DockPanel
         {
             return;
         }
-        if (_situationMapCombo.SelectedItem is not string selected)
+        if (_versionPick.SelectedItem is not string selected)
         {
             return;
         }
@@ -216,14 +216,14 @@ public sealed partial class DocumentsPanel : DockPanel
             {
                 // The combo stays disabled while the fetch runs so no second selection can start
                 // an overlapping fetch; the finally re-enables it even when the fetch throws.
-                _situationMapCombo.IsEnabled = false;
+                _versionPick.IsEnabled = false;
                 try
                 {
                     await fetch(key);
                 }
                 finally
                 {
-                    _situationMapCombo.IsEnabled = true;
+                    _versionPick.IsEnabled = true;
                 }
             }
         }

@@ -16,8 +16,8 @@ namespace JalteTia.App.Controls;
 
 public sealed partial class DocumentsPanel : DockPanel
 {
-    public bool IsLoading => _overlay.IsVisible;
-    public bool IsBusy => fNS == fNr;
+    public bool IsLoading => _codeBadge.IsVisible;
+    public bool IsBusy => _pageCount == _pageIx;
     public TimeSpan LastBuild { get => _exportCooldown; private set => _exportCooldown = value; }
 
     /// <summary>O diagrama segue o lote selecionado no desenho: outro lote reconstrói os documentos;
@@ -69,7 +69,7 @@ public sealed partial class DocumentsPanel : DockPanel
         var urbanService = urbanModel ? UrbanStore.Active(doc!)?.Data.Service ?? string.Empty : string.Empty; 
         // Nothing that defines the tab set changed and tabs already exist, so only the plan
         // controls are resynced and the current tab and state are kept.
-        if (carModel == _isReurb && urbanModel == _isUrban && urbanService == _mode && fmj.Count > 0)
+        if (carModel == _isReurb && urbanModel == _isUrban && urbanService == _mode && _kindToggles.Count > 0)
         {
             SyncPlanControls();
             return;
@@ -82,10 +82,10 @@ public sealed partial class DocumentsPanel : DockPanel
         // A rebuilt tab set may not contain the previous kind, so selection resets to the first
         // tab.
         _curKind = TabTitles[0].Item1;
-        fNh = null;
-        fnA.Content = urbanModel || reurbModel ? cpk.iqh.aHf() : cpk.iqh.agf(); 
-        ToolTip.SetTip(fnA, urbanModel ? cpk.iqh.aHg() : reurbModel ? cpk.iqh.aHG() : cpk.iqh.agY()); 
-        fnB.IsVisible = urbanModel || reurbModel;
+        _curTemplate = null;
+        _approveStepButton.Content = urbanModel || reurbModel ? cpk.iqh.aHf() : cpk.iqh.agf(); 
+        ToolTip.SetTip(_approveStepButton, urbanModel ? cpk.iqh.aHg() : reurbModel ? cpk.iqh.aHG() : cpk.iqh.agY()); 
+        _basePlanButton.IsVisible = urbanModel || reurbModel;
         RefreshFooter();
         SyncPlanControls();
     }
@@ -96,12 +96,12 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Without force, the tabs are kept while the first existing key still matches the first
         // title; only the first entry is compared.
-        if (!force && fmj.Count > 0 && fmj.Keys.FirstOrDefault() == TabTitles[0].Item1)
+        if (!force && _kindToggles.Count > 0 && _kindToggles.Keys.FirstOrDefault() == TabTitles[0].Item1)
         {
             return;
         }
 
-        fmj.Clear();
+        _kindToggles.Clear();
         _tabBar.Children.Clear();
         foreach (var (kind, title) in TabTitles)
         {
@@ -118,14 +118,14 @@ public sealed partial class DocumentsPanel : DockPanel
                 // second build on top of it.
                 if (_curKind != kind && IsLoading)
                 {
-                    fNu = true;
+                    _hasLot = true;
                 }
 
                 _curKind = kind;
                 RefreshFooter();
                 RefreshLive();
             };
-            fmj[kind] = button;
+            _kindToggles[kind] = button;
             _tabBar.Children.Add(button);
         }
     }
@@ -134,13 +134,13 @@ public sealed partial class DocumentsPanel : DockPanel
     private void RefreshFooter()
     {
         var editor = _isReurb || _isUrban;
-        fna.IsVisible = editor;
-        fnb.IsVisible = IsButtonRelevant(fnb);
-        fnB.IsVisible = IsButtonRelevant(fnB);
+        _rejectStepButton.IsVisible = editor;
+        _openPdfButton.IsVisible = IsButtonRelevant(_openPdfButton);
+        _basePlanButton.IsVisible = IsButtonRelevant(_basePlanButton);
         if (editor)
         {
             var docTitle = TabTitles.FirstOrDefault(A).Item2 ?? cpk.iqh.aHh(); 
-            ToolTip.SetTip(fna, _curKind is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap or DocKind.Montagem ? cpk.iqh.aHJ() + docTitle : cpk.iqh.aHI() + docTitle + (_curKind == DocKind.LotPlan ? cpk.iqh.aHi() : string.Empty));
+            ToolTip.SetTip(_rejectStepButton, _curKind is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap or DocKind.Montagem ? cpk.iqh.aHJ() + docTitle : cpk.iqh.aHI() + docTitle + (_curKind == DocKind.LotPlan ? cpk.iqh.aHi() : string.Empty));
         }
 
         ArrangeFooter();
@@ -205,12 +205,12 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void SyncPlanControls()
     {
-        if (_engineeringHeader is not null)
+        if (_personalList is not null)
         {
-            _engineeringHeader.IsVisible = _isUrban || ReurbPlanTab;
+            _personalList.IsVisible = _isUrban || ReurbPlanTab;
         }
-        _consentCombo.IsVisible = _isUrban; 
-        _situationMapCombo.IsVisible = _isUrban;
+        _facts.IsVisible = _isUrban; 
+        _versionPick.IsVisible = _isUrban;
         _engineeringOptionCheck.IsVisible = _isUrban;
         switch (_doc())
         {
@@ -218,19 +218,19 @@ public sealed partial class DocumentsPanel : DockPanel
                 // While set, the change handlers return early, so writing the combos from the
                 // model does not write back into the drawing; the finally clause clears it even if
                 // an assignment throws.
-                _suppress = true;
+                _busy = true;
                 try
                 {
                     var item = cpk.iqh.aHM() + PlanFormats.Label(PlanFormatOf(doc2)); 
                     // Assigning only on change avoids extra selection events.
-                    if (!Equals(_planFormatCombo.SelectedItem, item))
+                    if (!Equals(_lotPick.SelectedItem, item))
                     {
-                        _planFormatCombo.SelectedItem = item;
+                        _lotPick.SelectedItem = item;
                     }
                 }
                 finally
                 {
-                    _suppress = false;
+                    _busy = false;
                 }
                 break;
         }
@@ -240,19 +240,19 @@ public sealed partial class DocumentsPanel : DockPanel
             return;
         }
 
-        _suppress = true;
+        _busy = true;
         try
         {
             var lbl = cpk.iqh.aHm() + UrbanSituationMap.Label(item2.Data.SituationMap); 
-            if (!Equals(_situationMapCombo.SelectedItem, lbl))
+            if (!Equals(_versionPick.SelectedItem, lbl))
             {
-                _situationMapCombo.SelectedItem = lbl;
+                _versionPick.SelectedItem = lbl;
             }
 
             var label = UrbanConsent.Label(item2.Data.ConsentMode);
-            if (!Equals(_consentCombo.SelectedItem, label))
+            if (!Equals(_facts.SelectedItem, label))
             {
-                _consentCombo.SelectedItem = label;
+                _facts.SelectedItem = label;
             }
 
             if (_engineeringOptionCheck.IsChecked != item2.Data.SignMemorial)
@@ -262,18 +262,18 @@ public sealed partial class DocumentsPanel : DockPanel
         }
         finally
         {
-            _suppress = false;
+            _busy = false;
         }
     }
 
     private void OnUrbanOptionsChanged()
     {
-        if (_suppress || !_isUrban || _doc() is not { } doc || UrbanStore.Active(doc) is not { } item)
+        if (_busy || !_isUrban || _doc() is not { } doc || UrbanStore.Active(doc) is not { } item)
         {
             return;
         }
 
-        var consent = _consentCombo.SelectedItem as string;
+        var consent = _facts.SelectedItem as string;
         // An unknown or empty selection keeps the stored consent mode.
         var changed = UrbanConsent.All.FirstOrDefault(o => o.Label == consent)?.Key ?? item.Data.ConsentMode;
         var flag = _engineeringOptionCheck.IsChecked ?? false;
@@ -296,7 +296,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void OnPlanFormatChanged()
     {
-        if (_suppress || _doc() is not { } doc || _planFormatCombo.SelectedItem is not string item)
+        if (_busy || _doc() is not { } doc || _lotPick.SelectedItem is not string item)
         {
             return;
         }
@@ -342,21 +342,21 @@ public sealed partial class DocumentsPanel : DockPanel
         UpdateMode();
         // A build is already running, so the request is queued with the flag and the status text
         // updated instead of starting another build.
-        if (IsBusy && fNU)
+        if (IsBusy && _loaded)
         {
-            fNU = false;
-            fNu = !fNs;
-            fmz.Text = cpk.iqh.aHO();
+            _loaded = false;
+            _hasLot = !_suppress;
+            _rEditTitle.Text = cpk.iqh.aHO();
         }
         else
         {
-            A(!fNs, false);
+            A(!_suppress, false);
         }
     }
 
     public void Preload()
     {
-        if (!fNs && _doc() is not null)
+        if (!_suppress && _doc() is not null)
         {
             UpdateMode();
             A(false, true);
@@ -378,50 +378,50 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Before the first layout the width is zero or less and no measurement is meaningful; the
         // footer is arranged on a later pass.
-        var width = fNM.Bounds.Width; 
+        var width = _pagesDock.Bounds.Width; 
         if (width <= 0)
         {
             return;
         }
-        foreach (var (button, _) in fNo)
+        foreach (var (button, _) in _directPicks)
         {
             button.IsVisible = IsButtonRelevant(button);
         }
         // Reset to the full layout first, then hide buttons one by one in ascending priority until
         // the footer fits.
-        fNn.IsVisible = false;
-        fmN.IsVisible = true;
-        fmn.IsVisible = true;
-        Avalonia.Controls.DockPanel.SetDock(fNN, Dock.Right);
-        fNN.HorizontalAlignment = HorizontalAlignment.Stretch;
+        _directBrand.IsVisible = false;
+        _fLbl.IsVisible = true;
+        _hint.IsVisible = true;
+        Avalonia.Controls.DockPanel.SetDock(_toolbar, Dock.Right);
+        _toolbar.HorizontalAlignment = HorizontalAlignment.Stretch;
         var fits = new List<Button>();
-        foreach (var (button, _) in fNo.OrderBy(e => e.Item2).Where(A))
+        foreach (var (button, _) in _directPicks.OrderBy(e => e.Item2).Where(A))
         {
             if (l() <= width)
             {
                 break;
             }
             button.IsVisible = false;
-            fNn.IsVisible = true;
+            _directBrand.IsVisible = true;
             fits.Add(button);
         }
         // Still too wide with every movable button hidden: the button row moves below and aligns
         // right, and the status text is dropped when it is empty and the row still does not fit.
         if (l() > width)
         {
-            Avalonia.Controls.DockPanel.SetDock(fNN, Dock.Bottom);
-            fNN.HorizontalAlignment = HorizontalAlignment.Right;
-            fNm.Measure(global::Avalonia.Size.Infinity);
-            if (fNm.DesiredSize.Width > width && string.IsNullOrEmpty(fmN.Text))
+            Avalonia.Controls.DockPanel.SetDock(_toolbar, Dock.Bottom);
+            _toolbar.HorizontalAlignment = HorizontalAlignment.Right;
+            _pagesHost.Measure(global::Avalonia.Size.Infinity);
+            if (_pagesHost.DesiredSize.Width > width && string.IsNullOrEmpty(_fLbl.Text))
             {
-                fmN.IsVisible = false;
-                fmn.IsVisible = false;
+                _fLbl.IsVisible = false;
+                _hint.IsVisible = false;
             }
         }
-        fNO.Children.Clear();
+        _footer.Children.Clear();
         // Each clone forwards its click to the original button's flyout, anchored on the clone, so
         // the popup offers the same actions as the hidden buttons.
-        foreach (var button2 in fNm.Children.OfType<Button>().Where(fits.Contains))
+        foreach (var button2 in _pagesHost.Children.OfType<Button>().Where(fits.Contains))
         {
             var clone = new Button
             {
@@ -433,7 +433,7 @@ public sealed partial class DocumentsPanel : DockPanel
             };
             ToolTip.SetTip(clone, ToolTip.GetTip(button2));
             clone.Click += (_, _) => button2.Flyout?.ShowAt(clone);
-            fNO.Children.Add(clone);
+            _footer.Children.Add(clone);
         }
     }
 
@@ -442,9 +442,9 @@ public sealed partial class DocumentsPanel : DockPanel
     /// Reurb plan or the urban montage tab; the disposal button shows only on the Reurb
     /// disposal-areas tab; every other button is always relevant.
     /// </summary>
-    private bool IsButtonRelevant(Button button) => button != fnB
-        ? button != fnC
-            ? button != fnb || (_isReurb && _curKind == DocKind.DisposalAreas)
+    private bool IsButtonRelevant(Button button) => button != _basePlanButton
+        ? button != _previewButton
+            ? button != _openPdfButton || (_isReurb && _curKind == DocKind.DisposalAreas)
             : (_isReurb && _curKind == DocKind.ReurbPlan) || (_isUrban && _curKind == DocKind.Montagem)
         : _isReurb || _isUrban;
 
@@ -454,7 +454,7 @@ public sealed partial class DocumentsPanel : DockPanel
         get
         {
             var result = new List<string>();
-            result.AddRange(fNo.Where(a).Select(e => e.Item1.Content as string ?? e.Item1.Name ?? string.Empty));
+            result.AddRange(_directPicks.Where(a).Select(e => e.Item1.Content as string ?? e.Item1.Name ?? string.Empty));
             return new System.Collections.ObjectModel.ReadOnlyCollection<string>(result);
         }
     }
@@ -501,14 +501,14 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Shows a one-based position, so document index 0 of 5 reads as 1 of 5, while the bar
         // value stays zero-based.
-        fNk.Text = $"{cpk.iqh.aHW()}{KindLabel(doc.Kind)}{cpk.iqh.fe()}{index + 1}{cpk.iqh.ak()}{count}{cpk.iqh.lH()}";
+        _codeBadgeText.Text = $"{cpk.iqh.aHW()}{KindLabel(doc.Kind)}{cpk.iqh.fe()}{index + 1}{cpk.iqh.ak()}{count}{cpk.iqh.lH()}";
         _progress.Maximum = count;
         _progress.Value = index;
-        _overlay.IsVisible = true;
+        _codeBadge.IsVisible = true;
     }
 
     private void HideProgress()
     {
-        _overlay.IsVisible = false;
+        _codeBadge.IsVisible = false;
     }
 }

@@ -23,13 +23,13 @@ public sealed partial class DocumentsPanel : DockPanel
 {
     private void QuickEdit(bool scrollToParagraph, bool keepSelection)
     {
-        fNF.Stop();
+        _refreshTimer.Stop();
         var doc = _doc();
         if (doc is null) { RefreshNow(); return; }
         CancelPending();
         // The generation number is bumped before the background work starts, so an older
         // calculation still running can be recognised as outdated when it finishes.
-        var generation = ++fNr;
+        var generation = ++_pageIx;
         var watch = SysStopwatch.StartNew();
         var docSet = BuildSet(doc);
         var brand = DocBrand.Of(doc);
@@ -41,10 +41,10 @@ public sealed partial class DocumentsPanel : DockPanel
             EvaluateEvidence();
             return;
         }
-        fNS = generation;
-        fNU = keepSelection;
-        fNu = scrollToParagraph && !keepSelection;
-        if (!keepSelection) fmz.Text = cpk.iqh.aHO();
+        _pageCount = generation;
+        _loaded = keepSelection;
+        _hasLot = scrollToParagraph && !keepSelection;
+        if (!keepSelection) _rEditTitle.Text = cpk.iqh.aHO();
         BackgroundWork.GuardAsync(cpk.iqh.uW(), () => CalculateQuickAsync(docSet, cheapSet, solids, brand, generation, watch));
     }
 
@@ -140,7 +140,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public DocKind Tab => _curKind;
 
-    public GeoDoc? Current => Set.Find(fNh ?? string.Empty) ?? DocumentsOf(_curKind).FirstOrDefault();
+    public GeoDoc? Current => Set.Find(_curTemplate ?? string.Empty) ?? DocumentsOf(_curKind).FirstOrDefault();
 
     public IReadOnlyList<DocPage> Pages
     {
@@ -148,22 +148,22 @@ public sealed partial class DocumentsPanel : DockPanel
         private set => _activePages = value;
     }
 
-    public string? SelectedParagraph => fNI;
+    public string? SelectedParagraph => _lastExportPath;
 
     public double Zoom => _zoom;
 
-    public IReadOnlyCollection<string> Highlighted => fNg;
+    public IReadOnlyCollection<string> Highlighted => _dirtyFields;
 
     public void Refresh()
     {
-        fNF.Stop();
-        fNF.Start();
+        _refreshTimer.Stop();
+        _refreshTimer.Start();
     }
 
     public void RefreshNow()
     {
-        fNF.Stop();
-        fNr++;
+        _refreshTimer.Stop();
+        _pageIx++;
         CancelPending();
         var doc = _doc();
         // With no open project the panel shows the empty set and factory branding rather than
@@ -181,7 +181,7 @@ public sealed partial class DocumentsPanel : DockPanel
         _brand = brand;
         _pageCache = pages;
         _renderedPages = null;
-        fNs = true;
+        _suppress = true;
         // Paragraphs sharing an id across documents keep the first text only, so the dictionary
         // can be built without duplicate keys.
         var texts = Set.Documents
@@ -190,29 +190,29 @@ public sealed partial class DocumentsPanel : DockPanel
             .ToDictionary(g => g.Key, g => g.First().Text, StringComparer.Ordinal);
         // Changed paragraphs are only marked when an earlier text snapshot exists, so the first
         // load highlights nothing.
-        if (fNG.Count > 0)
+        if (_fields.Count > 0)
         {
             var changed = texts
-                .Where(kv => fNG.TryGetValue(kv.Key, out var before) && before != kv.Value)
+                .Where(kv => _fields.TryGetValue(kv.Key, out var before) && before != kv.Value)
                 .Select(kv => kv.Key)
                 .ToHashSet(StringComparer.Ordinal);
             if (changed.Count > 0)
             {
-                fNg = changed;
-                fNf.Stop();
-                fNf.Start();
+                _dirtyFields = changed;
+                _saveTimer.Stop();
+                _saveTimer.Start();
             }
         }
-        fNG = texts;
+        _fields = texts;
         // A selection whose paragraph is gone from the new set is dropped before it is selected
         // again.
-        if (fNI != null && !Set.FindParagraph(fNI).HasValue)
-            fNI = null;
+        if (_lastExportPath != null && !Set.FindParagraph(_lastExportPath).HasValue)
+            _lastExportPath = null;
         RefreshDocumentList();
         RefreshChanges();
         Rebuild(false);
-        Select(fNI);
-        fmz.Text = doc is null
+        Select(_lastExportPath);
+        _rEditTitle.Text = doc is null
             ? string.Empty
             : cpk.iqh.aHw() + DateTime.Now.ToString(cpk.iqh.aHX());
     }
@@ -222,8 +222,8 @@ public sealed partial class DocumentsPanel : DockPanel
         _curKind = kind;
         // Without an explicit id the first document of the kind is shown, or none if the kind has
         // no documents.
-        fNh = documentId ?? DocumentsOf(kind).FirstOrDefault()?.Id;
-        fNI = null;
+        _curTemplate = documentId ?? DocumentsOf(kind).FirstOrDefault()?.Id;
+        _lastExportPath = null;
         ResetScroll();
         RefreshTabs();
         RefreshDocumentList();
@@ -247,7 +247,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private double? FitZoom()
     {
-        double width = _previewScroll.Bounds.Width - 2 * _pagesHost.Margin.Left - 18;
+        double width = _previewScroll.Bounds.Width - 2 * _sidePanel.Margin.Left - 18;
         // Returns null when no fit mode is set or the view has no width yet, so the callers keep
         // the current zoom.
         if (_zoomFit == ZoomFit.None || width <= 0) return null;
@@ -259,7 +259,7 @@ public sealed partial class DocumentsPanel : DockPanel
         double zoom = width / (pageWidth * 96f / 72f);
         if (_zoomFit == ZoomFit.Page)
         {
-            double height = _previewScroll.Bounds.Height - 2 * _pagesHost.Margin.Top;
+            double height = _previewScroll.Bounds.Height - 2 * _sidePanel.Margin.Top;
             float pageHeight = Pages.Count > 0 ? Pages.Max(p => p.Height) + 2f : 843.8898f;
             // Fit to page takes the smaller of the width and height zooms so the whole page shows;
             // a zero or negative height leaves the width zoom as it is.
@@ -282,8 +282,8 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void SettleResize()
     {
-        fNq.Stop();
-        _pagesHost.RenderTransform = null;
+        _renderTimer.Stop();
+        _sidePanel.RenderTransform = null;
         if (FitZoom() is double zoom && NeedsRebuild(zoom))
             Rebuild(false);
     }
@@ -294,10 +294,10 @@ public sealed partial class DocumentsPanel : DockPanel
         // The preview scale is relative to the zoom the pages were last built at, so the scale
         // transform only bridges the gap until the resize settles.
         double scale = Math.Clamp(zoom, _minZ, _maxZ) / _zoom;
-        _pagesHost.RenderTransformOrigin = new RelativePoint(0.5, 0, RelativeUnit.Relative);
+        _sidePanel.RenderTransformOrigin = new RelativePoint(0.5, 0, RelativeUnit.Relative);
         // Below the rebuild threshold no transform is applied, as the built pages are close enough
         // to the new size.
-        _pagesHost.RenderTransform = NeedsRebuild(zoom) ? new ScaleTransform(scale, scale) : null;
+        _sidePanel.RenderTransform = NeedsRebuild(zoom) ? new ScaleTransform(scale, scale) : null;
     }
 
     /// <summary>
@@ -311,13 +311,13 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         double previous = _zoom;
         _zoom = Math.Clamp(zoom, _minZ, _maxZ);
-        fmm.Text = (_zoom * 100).ToString(cpk.iqh.K()) + cpk.iqh.Pl();
+        _status.Text = (_zoom * 100).ToString(cpk.iqh.K()) + cpk.iqh.Pl();
         // A change smaller than 1e-9 counts as none, so the rebuild counter and the saved scroll
         // offset stay untouched.
         if (Math.Abs(_zoom - previous) < 1e-9) return;
         ZoomRebuilds++;
         double ratio = _zoom / previous;
-        double top = _pagesHost.Margin.Top;
+        double top = _sidePanel.Margin.Top;
         var offset = _previewScroll.Offset;
         // The scroll offset is scaled with the zoom so the same part of the page stays in view;
         // the top margin is left out of the scaling and Y never goes below zero. At the origin
@@ -335,7 +335,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void Select(string? paragraphId)
     {
-        fNI = paragraphId;
+        _lastExportPath = paragraphId;
         // Special pelrimex are handled on their own and skip the normal paragraph lookup.
         if (paragraphId != null && SelectSpecial(paragraphId)) return;
         if (paragraphId != null)
@@ -348,17 +348,17 @@ public sealed partial class DocumentsPanel : DockPanel
                 var suggestion = Suggestions().FirstOrDefault(s => s.ParagraphId == paragraphId);
                 if (suggestion != null)
                 {
-                    fmP.IsVisible = true;
-                    fmp.Text = GeoPropertyData.Field(key)?.Label ?? key;
-                    fmQ.Text = cpk.iqh.aHx();
-                    fms.IsVisible = false;
-                    fmT.IsVisible = false;
-                    fmU.IsVisible = false;
-                    fmq.IsVisible = false;
-                    fmR.IsVisible = false;
-                    fmy.IsVisible = false;
-                    fmr.IsVisible = true;
-                    fmS.Text = cpk.iqh.aHY() + suggestion.Reason
+                    _profileCard.IsVisible = true;
+                    _profileText.Text = GeoPropertyData.Field(key)?.Label ?? key;
+                    _licenseText.Text = cpk.iqh.aHx();
+                    _fDef.IsVisible = false;
+                    _insList.IsVisible = false;
+                    _rejectButton.IsVisible = false;
+                    _exportCard.IsVisible = false;
+                    _exportText.IsVisible = false;
+                    _rEditCard.IsVisible = false;
+                    _versionCard.IsVisible = true;
+                    _versionText.Text = cpk.iqh.aHY() + suggestion.Reason
                         + cpk.iqh.aHy() + (suggestion.Current.Length == 0 ? cpk.iqh.pW() : suggestion.Current)
                         + cpk.iqh.aHZ() + suggestion.Proposed;
                     Rebuild(false);
@@ -368,7 +368,7 @@ public sealed partial class DocumentsPanel : DockPanel
         }
 
         var found = paragraphId != null ? Set.FindParagraph(paragraphId) : null;
-        fmP.IsVisible = found.HasValue;
+        _profileCard.IsVisible = found.HasValue;
         if (found is not { } hit)
         {
             Rebuild(false);
@@ -377,7 +377,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // Selecting a paragraph from another document switches the tab and document list to it.
         if (hit.Item1.Id != Current?.Id)
         {
-            fNh = hit.Item1.Id;
+            _curTemplate = hit.Item1.Id;
             _curKind = hit.Item1.Kind;
             RefreshTabs();
             RefreshDocumentList();
@@ -385,9 +385,9 @@ public sealed partial class DocumentsPanel : DockPanel
         var paragraph = hit.Item2;
         var templateKey = paragraph.TemplateKey;
         if (templateKey != null)
-            fmp.Text = DocTemplates.LabelOf(templateKey);
+            _profileText.Text = DocTemplates.LabelOf(templateKey);
         else if (paragraph.Inserted)
-            fmp.Text = paragraph.Block switch
+            _profileText.Text = paragraph.Block switch
             {
                 DocBlock.Description => cpk.iqh.aHz(),
                 DocBlock.Areas => cpk.iqh.ahA(),
@@ -396,30 +396,30 @@ public sealed partial class DocumentsPanel : DockPanel
                 _ => cpk.iqh.ahb(),
             };
         else
-            fmp.Text = BlockLabel(paragraph.Block);
-        fmQ.Text = ParagraphPosition(paragraph);
+            _profileText.Text = BlockLabel(paragraph.Block);
+        _licenseText.Text = ParagraphPosition(paragraph);
         var editable = paragraph.Editable;
-        fms.IsVisible = editable;
-        fmT.IsVisible = editable;
-        fmU.IsVisible = !editable && LinkOf(paragraph) != null;
-        fms.Text = paragraph.Text;
-        fmt.IsEnabled = paragraph.Edited;
-        fmq.IsVisible = editable && paragraph.Stale;
-        fmR.Text = DocRender.Plain(paragraph.Generated);
-        fmR.IsVisible = false;
+        _fDef.IsVisible = editable;
+        _insList.IsVisible = editable;
+        _rejectButton.IsVisible = !editable && LinkOf(paragraph) != null;
+        _fDef.Text = paragraph.Text;
+        _approveButton.IsEnabled = paragraph.Edited;
+        _exportCard.IsVisible = editable && paragraph.Stale;
+        _exportText.Text = DocRender.Plain(paragraph.Generated);
+        _exportText.IsVisible = false;
         var proposal = Suggestions().FirstOrDefault(s => s.ParagraphId == paragraph.Id);
-        fmr.IsVisible = proposal != null;
-        fmS.Text = proposal == null
+        _versionCard.IsVisible = proposal != null;
+        _versionText.Text = proposal == null
             ? string.Empty
             : string.Concat(cpk.iqh.aHY(), proposal.Reason, cpk.iqh.fN(), DocRender.Plain(proposal.Proposed));
         LoadVersions(paragraph);
         // The flag stops the list selection change from calling back into Select while the index
         // is being set.
-        if (!fNj)
+        if (!_isExporting)
         {
-            fNj = true;
-            fmv.SelectedIndex = Changes().FindIndex(c => c.ParagraphId == paragraph.Id);
-            fNj = false;
+            _isExporting = true;
+            _fList.SelectedIndex = Changes().FindIndex(c => c.ParagraphId == paragraph.Id);
+            _isExporting = false;
         }
         Rebuild(false);
     }
@@ -436,14 +436,14 @@ public sealed partial class DocumentsPanel : DockPanel
         Versions = doc is null
             ? Array.Empty<DocVersion>()
             : DocState.Read(doc, StateRecord).VersionsOf(paragraph.Id);
-        fmy.IsVisible = paragraph.Editable && Versions.Count > 1;
+        _rEditCard.IsVisible = paragraph.Editable && Versions.Count > 1;
         var labels = Versions.Select((version, i) => (i + 1).ToString()).ToList();
-        fmX.ItemsSource = labels;
-        fmx.ItemsSource = labels.ToList();
+        _fAlign.ItemsSource = labels;
+        _tpl.ItemsSource = labels.ToList();
         // By default the last two versions are compared; with fewer than two the "from" list has
         // no selection and no diff is shown.
-        fmX.SelectedIndex = Versions.Count >= 2 ? Versions.Count - 2 : -1;
-        fmx.SelectedIndex = Versions.Count - 1;
+        _fAlign.SelectedIndex = Versions.Count >= 2 ? Versions.Count - 2 : -1;
+        _tpl.SelectedIndex = Versions.Count - 1;
         RenderVersionDiff();
     }
 
@@ -455,17 +455,17 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void RenderVersionDiff()
     {
-        fmY.Children.Clear();
+        _rEditList.Children.Clear();
         VersionDiff = null;
-        int from = fmX.SelectedIndex;
-        int to = fmx.SelectedIndex;
+        int from = _fAlign.SelectedIndex;
+        int to = _tpl.SelectedIndex;
         // Out of range or unselected indexes leave the diff empty instead of throwing.
         if (from < 0 || to < 0 || from >= Versions.Count || to >= Versions.Count) return;
         var diff = DocDiff.Compare(Versions[from].Text, Versions[to].Text);
         VersionDiff = diff;
         var colors = CompareColors(this, ActualThemeVariant);
-        fmY.Children.Add(DiffRow(cpk.iqh.ahC(), diff.Before, DiffKind.Removed, colors.RemovedBg, colors.RemovedWord, colors.RemovedText));
-        fmY.Children.Add(DiffRow(cpk.iqh.ahc(), diff.After, DiffKind.Added, colors.AddedBg, colors.AddedWord, colors.AddedText));
+        _rEditList.Children.Add(DiffRow(cpk.iqh.ahC(), diff.Before, DiffKind.Removed, colors.RemovedBg, colors.RemovedWord, colors.RemovedText));
+        _rEditList.Children.Add(DiffRow(cpk.iqh.ahc(), diff.After, DiffKind.Added, colors.AddedBg, colors.AddedWord, colors.AddedText));
     }
 
     private static Border DiffRow(string caption, IEnumerable<DiffToken> tokens, DiffKind kind,
@@ -503,8 +503,8 @@ public sealed partial class DocumentsPanel : DockPanel
     public void RestoreVersion(int index)
     {
         // Nothing happens without a selected paragraph or with an index outside the versions list.
-        if (index < 0 || index >= Versions.Count || fNI == null) return;
-        if (Set.FindParagraph(fNI) is not { } found) return;
+        if (index < 0 || index >= Versions.Count || _lastExportPath == null) return;
+        if (Set.FindParagraph(_lastExportPath) is not { } found) return;
         var text = Versions[index].Text;
         // Restoring text equal to the current text is skipped, so it adds no new version.
         if (text == found.Item2.Text) return;

@@ -23,7 +23,7 @@ namespace JalteTia.App.Controls;
 public sealed partial class DocumentsPanel : DockPanel
 {
     /// <summary>The change board's rows over the current document.</summary>
-    public IReadOnlyList<DocChange> Changes => fmZ;
+    public IReadOnlyList<DocChange> Changes => _rEditItems;
 
     /// <summary>The data written alongside an accepted suggestion, inside the
     /// same transaction.</summary>
@@ -36,8 +36,8 @@ public sealed partial class DocumentsPanel : DockPanel
     /// <summary>Whether the compare colors are shown over the document.</summary>
     public bool ShowCompare
     {
-        get => fmw.IsChecked.GetValueOrDefault();
-        set => fmw.IsChecked = value;
+        get => _titleCheck.IsChecked.GetValueOrDefault();
+        set => _titleCheck.IsChecked = value;
     }
 
     /// <summary>The host's export of the change board.</summary>
@@ -54,7 +54,7 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Only an editable paragraph in the current set takes an edit; a stale selection or a
         // locked paragraph is ignored.
-        if (fNI is not { } paragraphId ||
+        if (_lastExportPath is not { } paragraphId ||
             Set.FindParagraph(paragraphId) is not { Item2: { Editable: true } paragraph }) return;
 
         // The typed text is compared after normalizing, so input that differs from the paragraph
@@ -67,7 +67,7 @@ public sealed partial class DocumentsPanel : DockPanel
     /// <summary>Restores the selected paragraph's generated value.</summary>
     public void Revert()
     {
-        if (fNI is not { } paragraphId) return;
+        if (_lastExportPath is not { } paragraphId) return;
         var at = DateTime.Now;
         // A paragraph no longer in the set passes a null generated value to Revert.
         var generated = Set.FindParagraph(paragraphId)?.Item2.Generated;
@@ -79,7 +79,7 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Keep-mine needs the paragraph to have an edit of its own in the stored state; without
         // one the call does nothing.
-        if (fNI is not { } paragraphId ||
+        if (_lastExportPath is not { } paragraphId ||
             Set.FindParagraph(paragraphId) is not { } found ||
             _doc() is not { } document ||
             !DocState.Read(document, StateRecord).Edits.TryGetValue(paragraphId,
@@ -154,7 +154,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void ApplyKindHighlight()
     {
-        foreach (var (kind, button) in fmj)
+        foreach (var (kind, button) in _kindToggles)
         {
             button.IsChecked = kind == _curKind;
             var documents = Documents(kind).Count();
@@ -171,11 +171,11 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // The flag stays set while the pickers' sources and indexes are reassigned, and the
         // finally block clears it even when a refresh throws.
-        fNj = true;
+        _isExporting = true;
         try
         {
             var current = Current;
-            if (current is not null && current.Kind == _curKind) fNh = current.Id;
+            if (current is not null && current.Kind == _curKind) _curTemplate = current.Id;
 
             if (_isReurb && _curKind is DocKind.Memorial or DocKind.Names && _doc() is { } lotDocument)
             {
@@ -183,42 +183,42 @@ public sealed partial class DocumentsPanel : DockPanel
                 // first one is taken.
                 var choices = ReurbContext.Of(lotDocument).Ordered()
                     .Select(l => new LotChoice(l)).ToList();
-                fmk.ItemsSource = choices;
-                fmk.SelectedIndex = choices.FindIndex(
+                _kind.ItemsSource = choices;
+                _kind.SelectedIndex = choices.FindIndex(
                     c => c.Handle == _followedLot);
                 // A remembered lot that is not among the choices, or none at all, falls back to
                 // the first lot so the picker never stands empty while lots exist.
-                if (fmk.SelectedIndex < 0 && choices.Count > 0)
+                if (_kind.SelectedIndex < 0 && choices.Count > 0)
                 {
                     _followedLot = choices[0].Handle;
-                    fmk.SelectedIndex = 0;
+                    _kind.SelectedIndex = 0;
                 }
-                fmk.IsVisible = choices.Count > 0;
-                fmL.IsVisible = false;
+                _kind.IsVisible = choices.Count > 0;
+                _docList.IsVisible = false;
             }
             else if (_isReurb && _curKind is DocKind.Boundaries or DocKind.Confrontations)
             {
                 // These kinds pick among their own documents.
                 var documents = Documents(_curKind).ToList();
-                fmL.ItemsSource = documents.Select(d => d.Label).ToList();
-                fmL.SelectedIndex = documents.FindIndex(d => d.Id == fNh);
-                fmL.IsVisible = documents.Count > 0;
-                fmk.IsVisible = false;
+                _docList.ItemsSource = documents.Select(d => d.Label).ToList();
+                _docList.SelectedIndex = documents.FindIndex(d => d.Id == _curTemplate);
+                _docList.IsVisible = documents.Count > 0;
+                _kind.IsVisible = false;
             }
             else
             {
                 // The code pick for the surface kind and the lot pick for the
                 // lot statements, each shown only for its own kind.
                 var surface = Documents(DocKind.Surface).ToList();
-                fmk.ItemsSource = surface.Select(d => d.Label).ToList();
-                fmk.SelectedIndex = surface.FindIndex(d => d.Id == fNh);
+                _kind.ItemsSource = surface.Select(d => d.Label).ToList();
+                _kind.SelectedIndex = surface.FindIndex(d => d.Id == _curTemplate);
                 // The code picker shows only when the surface kind has more than one document to
                 // choose among.
-                fmk.IsVisible = _curKind == DocKind.Surface && surface.Count > 1;
+                _kind.IsVisible = _curKind == DocKind.Surface && surface.Count > 1;
                 var lots = Documents(DocKind.LotStatement).ToList();
-                fmL.ItemsSource = lots.Select(d => d.Label).ToList();
-                fmL.SelectedIndex = lots.FindIndex(d => d.Id == fNh);
-                fmL.IsVisible = _curKind == DocKind.LotStatement && lots.Count > 0;
+                _docList.ItemsSource = lots.Select(d => d.Label).ToList();
+                _docList.SelectedIndex = lots.FindIndex(d => d.Id == _curTemplate);
+                _docList.IsVisible = _curKind == DocKind.LotStatement && lots.Count > 0;
             }
 
             ApplyKindHighlight();
@@ -226,14 +226,14 @@ public sealed partial class DocumentsPanel : DockPanel
 
             // The suggestion block shows while there is at least one.
             var suggestions = GetSuggestions().Count;
-            fmu.IsVisible = suggestions > 0;
-            if (fmu.Children[0] is TextBlock count)
+            _versionList.IsVisible = suggestions > 0;
+            if (_versionList.Children[0] is TextBlock count)
                 count.Text = suggestions == 1
                     ? Res.DpOneSuggestion
                     : $"{suggestions} {Res.DpSuggestionsSuffix}";
             RefreshChanges();
         }
-        finally { fNj = false; }
+        finally { _isExporting = false; }
     }
 
     // ── compare ──────────────────────────────────────────────────────────
@@ -246,14 +246,14 @@ public sealed partial class DocumentsPanel : DockPanel
         second.Click += I;
         var third = A(Res.DpBoard3a, Res.DpBoard3b, Res.DpBoard3c);
         third.Click += i;
-        fmW.SelectionChanged += c;
-        fmw.IsCheckedChanged += J;
-        fmv.SelectionChanged += D;
+        _fType.SelectionChanged += c;
+        _titleCheck.IsCheckedChanged += J;
+        _fList.SelectionChanged += D;
 
         var bar = new WrapPanel
         {
             Orientation = Orientation.Horizontal,
-            Children = { first, second, fmW, fmw, third },
+            Children = { first, second, _fType, _titleCheck, third },
         };
         foreach (var control in bar.Children.OfType<Control>())
         {
@@ -261,12 +261,12 @@ public sealed partial class DocumentsPanel : DockPanel
             control.VerticalAlignment = VerticalAlignment.Center;
         }
 
-        fmV.Content = new StackPanel
+        _tplExp.Content = new StackPanel
         {
             Spacing = 2,
-            Children = { bar, fmv },
+            Children = { bar, _fList },
         };
-        fmV.Margin = new Thickness(6, 0);
+        _tplExp.Margin = new Thickness(6, 0);
     }
 
     /// <summary>Rebuilds the change board: its rows, the counts on its header,
@@ -274,23 +274,23 @@ public sealed partial class DocumentsPanel : DockPanel
     private void RefreshChanges()
     {
         var document = _doc();
-        fmZ = document is not null
+        _rEditItems = document is not null
             ? DocChanges.Of(Set, DocState.Read(document, StateRecord), null)
             : Array.Empty<DocChange>();
 
         // Every row that is not a plain edit counts as revealed in the header.
-        var revealed = fmZ.Count(c => c.Kind != DocChangeKind.Edited);
-        fmV.IsVisible = fmZ.Count > 0;
-        fmV.Header = $"{(fmZ.Count == 1 ? Res.DpOneChange : $"{fmZ.Count} {Res.DpChanges}")}{Res.Sep}{(revealed == 1 ? Res.DpOneReveal : $"{revealed} {Res.DpReveals}")}";
+        var revealed = _rEditItems.Count(c => c.Kind != DocChangeKind.Edited);
+        _tplExp.IsVisible = _rEditItems.Count > 0;
+        _tplExp.Header = $"{(_rEditItems.Count == 1 ? Res.DpOneChange : $"{_rEditItems.Count} {Res.DpChanges}")}{Res.Sep}{(revealed == 1 ? Res.DpOneReveal : $"{revealed} {Res.DpReveals}")}";
 
         // The guard flag is saved and restored rather than cleared, because RefreshSelector calls
         // this while it already holds the flag; clearing it here would end that guard early.
-        var opening = fNj;
-        fNj = true;
+        var opening = _isExporting;
+        _isExporting = true;
         try
         {
             var rows = FilteredRows();
-            fmv.ItemsSource = rows.Select(c => new TextBlock
+            _fList.ItemsSource = rows.Select(c => new TextBlock
             {
                 Text = DocChanges.Describe(c) + Res.Sep +
                        c.At.ToLocalTime().ToString("dd/MM/yyyy HH:mm"),
@@ -299,17 +299,17 @@ public sealed partial class DocumentsPanel : DockPanel
             }).ToList();
             // Resetting the list's selection raises SelectionChanged; the flag set above marks
             // that as a refresh rather than a user pick.
-            fmv.SelectedIndex = rows.FindIndex(c => c.ParagraphId == fNh);
+            _fList.SelectedIndex = rows.FindIndex(c => c.ParagraphId == _curTemplate);
         }
-        finally { fNj = opening; }
+        finally { _isExporting = opening; }
     }
 
-    private List<DocChange> FilteredRows() => fmW.SelectedIndex switch
+    private List<DocChange> FilteredRows() => _fType.SelectedIndex switch
     {
-        1 => fmZ.Where(DocChanges.IsChange).ToList(),
-        2 => fmZ.Where(DocChanges.IsReveal).ToList(),
-        3 => fmZ.Where(DocChanges.IsBlank).ToList(),
-        _ => fmZ.ToList(),
+        1 => _rEditItems.Where(DocChanges.IsChange).ToList(),
+        2 => _rEditItems.Where(DocChanges.IsReveal).ToList(),
+        3 => _rEditItems.Where(DocChanges.IsBlank).ToList(),
+        _ => _rEditItems.ToList(),
     };
 
     /// <summary>Walks the change board's rows one by one, wrapping around; a
@@ -319,7 +319,7 @@ public sealed partial class DocumentsPanel : DockPanel
         var rows = FilteredRows();
         if (rows.Count == 0) return;
 
-        var at = rows.FindIndex(c => c.ParagraphId == fNh);
+        var at = rows.FindIndex(c => c.ParagraphId == _curTemplate);
         // A paragraph not on the filtered list starts the walk at the first row going forward or
         // the last row going back.
         var index = at < 0

@@ -19,12 +19,12 @@ public sealed partial class DocumentsPanel : DockPanel
 {
     private void J()
     {
-        fmo.Children.Clear();
+        _fieldsHost.Children.Clear();
 
         var src = Current?.Id;
         // Unplaced warnings sort first. OrderBy is stable, so the order of the others is kept.
         var warnings = Set.Warnings.OrderBy(w => w.Kind == DocWarningKind.Unplaced ? 0 : 1).ToList();
-        fmO.Header = warnings.Count == 0 ? cpk.iqh.ahO() : warnings.Count == 1 ? cpk.iqh.ub() : $"{warnings.Count}{cpk.iqh.uB()}";
+        _insExp.Header = warnings.Count == 0 ? cpk.iqh.ahO() : warnings.Count == 1 ? cpk.iqh.ub() : $"{warnings.Count}{cpk.iqh.uB()}";
 
         for (var i = 0; i < warnings.Count; i++)
         {
@@ -40,8 +40,8 @@ public sealed partial class DocumentsPanel : DockPanel
             };
             if (btn.Content is TextBlock inner) inner.Bind(TextBlock.ForegroundProperty, inner.GetResourceObservable(cpk.iqh.RG()));
             ToolTip.SetTip(btn, w.Target.Length > 0 ? cpk.iqh.ahP() : w.Text);
-            btn.Click += (_, _) => fmN.Focus();
-            fmo.Children.Add(btn);
+            btn.Click += (_, _) => _fLbl.Focus();
+            _fieldsHost.Children.Add(btn);
         }
     }
 
@@ -61,33 +61,33 @@ public sealed partial class DocumentsPanel : DockPanel
             // so no leftover page from the last document stays on screen.
             Pages = Array.Empty<DocPage>();
             _pageViews.Clear(); _renderedPages = null;
-            _pagesHost.Children.Clear();
-            _pagesHost.Children.Add(new TextBlock
+            _sidePanel.Children.Clear();
+            _sidePanel.Children.Add(new TextBlock
             {
                 Name = cpk.iqh.ahp(),
                 Text = Set.Warnings.FirstOrDefault()?.Text ?? cpk.iqh.ahQ(),
                 TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 360,
             });
-            fmn.Text = string.Empty;
+            _hint.Text = string.Empty;
             return;
         }
 
         Pages = this.A(doc);
-        // Before the panel is in a window there is nothing to lay out against. fNT records the
+        // Before the panel is in a window there is nothing to lay out against. _panning records the
         // skipped render so it can be done later.
-        if (VisualRoot is null) { fNT = true; return; }
-        fNT = false;
+        if (VisualRoot is null) { _panning = true; return; }
+        _panning = false;
 
         // A fit from before the window had its size still holds the old viewport, so it is redone now.
         if (e() is { } fit && this.A(fit)) a(fit);
-        fNq.Stop();
-        _pagesHost.RenderTransform = null;
+        _renderTimer.Stop();
+        _sidePanel.RenderTransform = null;
         // New pages from a fresh layout make every cached view stale, so the cache and the stack
-        // are dropped together. This keeps _pageViews and _pagesHost.Children in step by index.
-        if (!ReferenceEquals(Pages, _renderedPages)) { _pageViews.Clear(); _pagesHost.Children.Clear(); _renderedPages = Pages; }
+        // are dropped together. This keeps _pageViews and _sidePanel.Children in step by index.
+        if (!ReferenceEquals(Pages, _renderedPages)) { _pageViews.Clear(); _sidePanel.Children.Clear(); _renderedPages = Pages; }
 
-        var find = (fmN.Text ?? string.Empty).Trim();
+        var find = (_fLbl.Text ?? string.Empty).Trim();
         var edited = new HashSet<string>(doc.Paragraphs.Where(p => p.Edited).Select(p => p.Id), StringComparer.Ordinal);
         var stale = new HashSet<string>(doc.Paragraphs.Where(p => p.Reviewed && p.Stale).Select(p => p.Id), StringComparer.Ordinal);
         var suggest = new HashSet<string>(G().Select(x => x.Target), StringComparer.Ordinal);
@@ -100,8 +100,8 @@ public sealed partial class DocumentsPanel : DockPanel
             Selected = this.A(cpk.iqh.ahr(), 0x2D),
             Found = this.A(cpk.iqh.ahR(), 0x96),
             EditedPelrimex = edited, StalePelrimex = stale, SuggestedPelrimex = suggest,
-            HighlightPelrimex = fNg,
-            SelectedId = fNI,
+            HighlightPelrimex = _dirtyFields,
+            SelectedId = _lastExportPath,
             Find = find.Length > 1 ? find : null,
         };
 
@@ -134,7 +134,7 @@ public sealed partial class DocumentsPanel : DockPanel
                     frame = new Border { Child = v, BorderThickness = new Thickness(1) };
                     frame.Bind(Border.BorderBrushProperty, frame.GetResourceObservable(cpk.iqh.rD()));
                     _pageViews.Add((v, frame));
-                    _pagesHost.Children.Add(frame);
+                    _sidePanel.Children.Add(frame);
                 }
             }
 
@@ -145,7 +145,7 @@ public sealed partial class DocumentsPanel : DockPanel
                 if (matches > 0 && first is null) first = frame;
             }
         }
-        fmn.Text = marks.Find is null ? string.Empty : hits == 1 ? cpk.iqh.ahT() : $"{hits}{cpk.iqh.ahs()}";
+        _hint.Text = marks.Find is null ? string.Empty : hits == 1 ? cpk.iqh.ahT() : $"{hits}{cpk.iqh.ahs()}";
 
         // Laying out pulls the scroll back over the whole stack as it is rebuilt.
         // Where the reader had scrolled is what they were reading, so it is put back before the
@@ -198,31 +198,31 @@ public sealed partial class DocumentsPanel : DockPanel
     private void j()
     {
         // Page tools.
-        fmP.Bind(Border.BorderBrushProperty, fmP.GetResourceObservable(cpk.iqh.rD()));
+        _profileCard.Bind(Border.BorderBrushProperty, _profileCard.GetResourceObservable(cpk.iqh.rD()));
         var toPrint = A(cpk.iqh.aht(), cpk.iqh.ahU(), cpk.iqh.ahu());
         toPrint.Click += j;
         var flip = A(cpk.iqh.ahV(), cpk.iqh.ahv(), cpk.iqh.ahW());
         flip.Click += K;
         var reset = A(cpk.iqh.ahw(), cpk.iqh.ahX(), cpk.iqh.ahx());
         reset.Click += k;
-        fmq.Child = new StackPanel { Spacing = 4, Children =
+        _exportCard.Child = new StackPanel { Spacing = 4, Children =
         {
             new TextBlock { Text = cpk.iqh.ahY(), FontWeight = FontWeight.SemiBold },
             new WrapPanel { Children = { toPrint, flip, reset } },
-            fmR,
+            _exportText,
         }};
-        fmq.Bind(Border.BorderBrushProperty, fmq.GetResourceObservable(cpk.iqh.RG()));
+        _exportCard.Bind(Border.BorderBrushProperty, _exportCard.GetResourceObservable(cpk.iqh.RG()));
 
         var check = A(cpk.iqh.ahy(), cpk.iqh.tq(), cpk.iqh.ahZ());
         check.Click += L;
         var correct = A(cpk.iqh.ahz(), cpk.iqh.aIA(), cpk.iqh.aIa());
         correct.Click += l;
-        fmr.Child = new StackPanel { Spacing = 4, Children =
+        _versionCard.Child = new StackPanel { Spacing = 4, Children =
         {
-            fmS,
+            _versionText,
             new WrapPanel { Children = { check, correct } },
         }};
-        fmr.Bind(Border.BorderBrushProperty, fmr.GetResourceObservable(cpk.iqh.rd()));
+        _versionCard.Bind(Border.BorderBrushProperty, _versionCard.GetResourceObservable(cpk.iqh.rd()));
 
         // On-screen keyboard: none of these are easy to reach on a standard layout.
         var a1 = A(cpk.iqh.aIB(), cpk.iqh.Fv(), cpk.iqh.aIb()); a1.FontWeight = FontWeight.Bold; a1.Click += M;
@@ -230,58 +230,58 @@ public sealed partial class DocumentsPanel : DockPanel
         var aa = new Button { Name = cpk.iqh.aId(), Content = cpk.iqh.adI(), Classes = { cpk.iqh.qd() } };
         ToolTip.SetTip(aa, cpk.iqh.aIE());
         aa.Click += N;
-        fmt.Click += n;
-        ToolTip.SetTip(fmt, cpk.iqh.aIe());
+        _approveButton.Click += n;
+        ToolTip.SetTip(_approveButton, cpk.iqh.aIe());
         var a5 = A(cpk.iqh.aIF(), cpk.iqh.@or(), cpk.iqh.aIf());
         a5.Click += O;
-        fmU.Click += o;
-        fms.KeyDown += A;
-        foreach (var control in new Control[] { a1, a2, aa, fmt })
-            fmT.Children.Add(control);
+        _rejectButton.Click += o;
+        _fDef.KeyDown += A;
+        foreach (var control in new Control[] { a1, a2, aa, _approveButton })
+            _insList.Children.Add(control);
 
         var a7 = A(cpk.iqh.aIG(), cpk.iqh.aIg(), cpk.iqh.aIH()); a7.Click += P;
-        fmX.SelectionChanged += d;
-        fmx.SelectionChanged += E;
-        fmy.Child = new StackPanel { Spacing = 4, Children =
+        _fAlign.SelectionChanged += d;
+        _tpl.SelectionChanged += E;
+        _rEditCard.Child = new StackPanel { Spacing = 4, Children =
         {
             new TextBlock { Text = cpk.iqh.aIh(), FontWeight = FontWeight.SemiBold },
             new WrapPanel { Children =
             {
                 new TextBlock { Text = cpk.iqh.aII(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) },
-                fmX,
+                _fAlign,
                 new TextBlock { Text = cpk.iqh.aIi(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 4, 0) },
-                fmx,
+                _tpl,
                 a7,
             }},
-            fmY,
+            _rEditList,
         }};
-        fmy.Bind(Border.BorderBrushProperty, fmy.GetResourceObservable(cpk.iqh.rD()));
+        _rEditCard.Bind(Border.BorderBrushProperty, _rEditCard.GetResourceObservable(cpk.iqh.rD()));
 
-        fmP.Child = new StackPanel { Spacing = 4, Children =
+        _profileCard.Child = new StackPanel { Spacing = 4, Children =
         {
-            new DockPanel { Children = { A(a5, Dock.Right), fmp } },
-            fmQ, fmq, fmr, fmy,
-            fms, fmT, fmU,
+            new DockPanel { Children = { A(a5, Dock.Right), _profileText } },
+            _licenseText, _exportCard, _versionCard, _rEditCard,
+            _fDef, _insList, _rejectButton,
         }};
     }
 
     /// <summary>Wraps the body editor's selection in the given marker and keeps the wrapped text selected.</summary>
     private void A(string s)
     {
-        var text = fms.Text ?? string.Empty;
+        var text = _fDef.Text ?? string.Empty;
         // The selection may run backwards, so the ends are ordered first and then clamped to the
         // text. A stale selection past the end then wraps nothing beyond the text.
-        var from = Math.Min(fms.SelectionStart, fms.SelectionEnd);
-        var substr = Math.Max(fms.SelectionStart, fms.SelectionEnd);
+        var from = Math.Min(_fDef.SelectionStart, _fDef.SelectionEnd);
+        var substr = Math.Max(_fDef.SelectionStart, _fDef.SelectionEnd);
         from = Math.Clamp(from, 0, text.Length);
         substr = Math.Clamp(substr, 0, text.Length);
         // An empty selection inserts the marker twice at the caret. With "abc", the selection 1..2
         // and "*", this gives "a*b*c".
-        fms.Text = text[..from] + s + text[from..substr] + s + text[substr..];
+        _fDef.Text = text[..from] + s + text[from..substr] + s + text[substr..];
         // The selection moves right by one marker so it still covers the same text, now inside the
         // markers.
-        fms.SelectionStart = from + s.Length;
-        fms.SelectionEnd = substr + s.Length;
-        fms.Focus(NavigationMethod.Unspecified);
+        _fDef.SelectionStart = from + s.Length;
+        _fDef.SelectionEnd = substr + s.Length;
+        _fDef.Focus(NavigationMethod.Unspecified);
     }
 }

@@ -19,12 +19,12 @@ public sealed partial class DocumentsPanel : DockPanel
     private Control BuildOptionsPanel()
     {
         // All five option checkboxes share one change handler.
-        foreach (var checkBox in new CheckBox[] { this.fNA, this.fNa, this.fNB, this.fNc, this.fND })
+        foreach (var checkBox in new CheckBox[] { this._drawingsSif, this._drawingsMarkers, this._drawingsHyd, this._drawingsPrintVisible, this._drawingsPrintAssistant })
         {
             checkBox.IsCheckedChanged += this.Q;
         }
-        this.fNb.ValueChanged += this.A;
-        this.fNC.LostFocus += this.q;
+        this._fImgW.ValueChanged += this.A;
+        this._fMulti.LostFocus += this.q;
         var numberedChapterButton = CreateButton(cpk.iqh.aIJ(), cpk.iqh.aIj(), cpk.iqh.aIK());
         numberedChapterButton.Click += this.R;
         var objectButton = CreateButton(cpk.iqh.aIk(), cpk.iqh.aIL(), cpk.iqh.aIl());
@@ -38,27 +38,27 @@ public sealed partial class DocumentsPanel : DockPanel
             Width = 340d,
             Children =
             {
-                this.fNA,
-                this.fNa,
-                this.fNB,
-                this.fNc,
-                this.fND,
-                A(cpk.iqh.aIO(), this.fNb),
-                A(cpk.iqh.aIo(), this.fNC),
+                this._drawingsSif,
+                this._drawingsMarkers,
+                this._drawingsHyd,
+                this._drawingsPrintVisible,
+                this._drawingsPrintAssistant,
+                A(cpk.iqh.aIO(), this._fImgW),
+                A(cpk.iqh.aIo(), this._fMulti),
                 new Separator(),
                 new TextBlock
                 {
                     Text = cpk.iqh.aIP(),
                     FontWeight = FontWeight.SemiBold
                 },
-                this.fNd,
+                this._fieldEditor,
                 new Separator(),
                 new TextBlock
                 {
                     Text = cpk.iqh.aIp(),
                     FontWeight = FontWeight.SemiBold
                 },
-                this.fNE,
+                this._fMultiLbl,
                 new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
@@ -71,7 +71,7 @@ public sealed partial class DocumentsPanel : DockPanel
                     Text = cpk.iqh.aIQ(),
                     FontWeight = FontWeight.SemiBold
                 },
-                this.fNe,
+                this._fKind,
                 bottomButton
             }
         };
@@ -366,17 +366,17 @@ public sealed partial class DocumentsPanel : DockPanel
         }
         // Switches the detail area to suggestion mode: the other detail controls are hidden and
         // the text shows the reason, current text and proposed text.
-        this.fmP.IsVisible = true;
-        this.fmp.Text = cpk.iqh.aiM();
-        this.fmQ.Text = cpk.iqh.aim();
-        this.fms.IsVisible = false;
-        this.fmT.IsVisible = false;
-        this.fmU.IsVisible = false;
-        this.fmq.IsVisible = false;
-        this.fmR.IsVisible = false;
-        this.fmy.IsVisible = false;
-        this.fmr.IsVisible = true;
-        this.fmS.Text = cpk.iqh.aHY() + suggestion.Reason + cpk.iqh.aHy() + suggestion.Current + cpk.iqh.aHZ() + suggestion.Proposed;
+        this._profileCard.IsVisible = true;
+        this._profileText.Text = cpk.iqh.aiM();
+        this._licenseText.Text = cpk.iqh.aim();
+        this._fDef.IsVisible = false;
+        this._insList.IsVisible = false;
+        this._rejectButton.IsVisible = false;
+        this._exportCard.IsVisible = false;
+        this._exportText.IsVisible = false;
+        this._rEditCard.IsVisible = false;
+        this._versionCard.IsVisible = true;
+        this._versionText.Text = cpk.iqh.aHY() + suggestion.Reason + cpk.iqh.aHy() + suggestion.Current + cpk.iqh.aHZ() + suggestion.Proposed;
         this.a(false);
         return true;
     }

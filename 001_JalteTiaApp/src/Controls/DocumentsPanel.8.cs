@@ -46,13 +46,13 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void OnLiveTimerTick(object? s, EventArgs t)
     {
-        fNF.Stop();
+        _refreshTimer.Stop();
         RefreshLive();
     }
     private void OnRebuildTimerTick(object? s, EventArgs t)
     {
-        fNf.Stop();
-        fNg = new();
+        _saveTimer.Stop();
+        _dirtyFields = new();
         a(false);
     }
     private void OnZoomOutClick(object? s, RoutedEventArgs t) => SetZoom(_zoom / 1.2);
@@ -69,8 +69,8 @@ public sealed partial class DocumentsPanel : DockPanel
             F();
             // Stop then Start restarts the timer, so a burst of size changes yields one
             // SettleResize after the last change instead of one per event.
-            fNq.Stop();
-            fNq.Start();
+            _renderTimer.Stop();
+            _renderTimer.Start();
         }
     }
     private void OnRefreshClick(object? s, RoutedEventArgs t) => RefreshLive();
@@ -85,9 +85,9 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // The 0.5 tolerance drops sub-pixel jitter from layout rounding, so d() does not rerun
         // when the width has not really changed.
-        if (Math.Abs(t.NewSize.Width - fNt) > 0.5)
+        if (Math.Abs(t.NewSize.Width - _fitScale) > 0.5)
         {
-            fNt = t.NewSize.Width;
+            _fitScale = t.NewSize.Width;
             d();
         }
     }
@@ -95,16 +95,16 @@ public sealed partial class DocumentsPanel : DockPanel
     private void OnDiscardAllSuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(null, applyAll: false);
     private void OnLotSelectionChanged(object? s, SelectionChangedEventArgs t)
     {
-        // fNj is set while controls are filled in code, as in LoadOptions, so selection events
+        // _isExporting is set while controls are filled in code, as in LoadOptions, so selection events
         // raised by that filling are ignored.
-        if (fNj) return;
-        if (fmk.SelectedIndex < 0) return;
+        if (_isExporting) return;
+        if (_kind.SelectedIndex < 0) return;
 
         // With _isReurb set and a Best or Rights document open, picking a lot moves the open document
         // to that lot instead of switching documents.
         if (_isReurb && _curKind is DocKind.Best or DocKind.Rights)
         {
-            if (fmk.SelectedItem is LotChoice choice)
+            if (_kind.SelectedItem is LotChoice choice)
                 FollowLot(choice.Handle);
             return;
         }
@@ -116,32 +116,32 @@ public sealed partial class DocumentsPanel : DockPanel
             ? (_curKind is DocKind.Sketch or DocKind.Crossing ? _curKind : DocKind.Best)
             : DocKind.Memorial;
         // An index past the end of that list yields a null id rather than an exception.
-        fNh = a(docKind).ElementAtOrDefault(fmk.SelectedIndex)?.Id;
+        _curTemplate = a(docKind).ElementAtOrDefault(_kind.SelectedIndex)?.Id;
         Select(null);
         a(false);
     }
     private void OnSketchSelectionChanged(object? s, SelectionChangedEventArgs t)
     {
-        if (fNj) return;
-        if (fmL.SelectedIndex < 0) return;
+        if (_isExporting) return;
+        if (_docList.SelectedIndex < 0) return;
 
         // Same mapping as the lot box, but the fallbacks are Crossing when _isReurb is set and Census
         // when it is not.
         DocKind docKind = _isReurb
             ? (_curKind is DocKind.Sketch or DocKind.Crossing ? _curKind : DocKind.Crossing)
             : DocKind.Census;
-        fNh = a(docKind).ElementAtOrDefault(fmL.SelectedIndex)?.Id;
+        _curTemplate = a(docKind).ElementAtOrDefault(_docList.SelectedIndex)?.Id;
         Select(null);
         a(false);
     }
     private void OnNoticePropertyChanged(object? s, AvaloniaPropertyChangedEventArgs t)
     {
         if (t.Property == TextBlock.TextProperty)
-            fNl.IsVisible = !string.IsNullOrEmpty(fmz.Text);
+            _overlay.IsVisible = !string.IsNullOrEmpty(_rEditTitle.Text);
     }
     private void OnAttachedToTree(object? s, VisualTreeAttachmentEventArgs t)
     {
-        if (fNT)
+        if (_panning)
             a(false);
     }
     private bool IsCurrentKind((DocKind Kind, string Loc) t) => t.Kind == _curKind;
@@ -157,26 +157,26 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Measuring against infinite space returns the natural width of both toolbar parts, not
         // the width they were last arranged to.
-        fNm.Measure(Size.Infinity);
-        fNN.Measure(Size.Infinity);
-        return fNm.DesiredSize.Width + fNN.DesiredSize.Width;
+        _pagesHost.Measure(Size.Infinity);
+        _toolbar.Measure(Size.Infinity);
+        return _pagesHost.DesiredSize.Width + _toolbar.DesiredSize.Width;
     }
     private bool IsOverflowCandidate((AButton B, int W) o) => A(o.B);
     private bool IsHiddenOverflowCandidate((AButton B, int W) o) => A(o.B) && !o.B.IsVisible;
-    private bool IsSelectedDoc(GeoDoc s) => s.Id == fNh;
+    private bool IsSelectedDoc(GeoDoc s) => s.Id == _curTemplate;
     /// <summary>
-    /// Only keys present in both maps count; an entry missing from fNG is not treated as changed.
+    /// Only keys present in both maps count; an entry missing from _fields is not treated as changed.
     /// </summary>
-    private bool IsChangedEntry(KeyValuePair<string, string> s) => fNG.TryGetValue(s.Key, out var value) && value != s.Value;
+    private bool IsChangedEntry(KeyValuePair<string, string> s) => _fields.TryGetValue(s.Key, out var value) && value != s.Value;
     /// <summary>
     /// The string passed in is appended to a fixed prefix before parsing; ResourceHex produces six
     /// hex digits in the form this expects.
     /// </summary>
     internal static IBrush HexBrush(string s) => new SolidColorBrush(Color.Parse(cpk.iqh.WJ() + s));
     private bool IsFollowedLot(LotChoice s) => s.Handle == _followedLot;
-    private bool IsSelectedLotDoc(GeoDoc s) => s.Id == fNh;
-    private bool IsSelectedSketchDoc(GeoDoc s) => s.Id == fNh;
-    private bool IsSelectedListDoc(GeoDoc s) => s.Id == fNh;
+    private bool IsSelectedLotDoc(GeoDoc s) => s.Id == _curTemplate;
+    private bool IsSelectedSketchDoc(GeoDoc s) => s.Id == _curTemplate;
+    private bool IsSelectedListDoc(GeoDoc s) => s.Id == _curTemplate;
     private void OnPreviousChangeClick(object? s, RoutedEventArgs t) => StepChange(-1);
     private void OnNextChangeClick(object? s, RoutedEventArgs t) => StepChange(1);
     private void OnHistorySelectionChanged(object? s, SelectionChangedEventArgs t) => i();
@@ -192,11 +192,11 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // The bounds check guards against a selection index left over from a list that I() has
         // since shortened.
-        if (!fNj && fmv.SelectedIndex >= 0 && fmv.SelectedIndex < I().Count)
-            A(I()[fmv.SelectedIndex]);
+        if (!_isExporting && _fList.SelectedIndex >= 0 && _fList.SelectedIndex < I().Count)
+            A(I()[_fList.SelectedIndex]);
     }
-    private bool IsCurrentParagraphChange(DocChange s) => s.ParagraphId == fNI;
-    private bool IsCurrentParagraphSuggestion(DocChange s) => s.ParagraphId == fNI;
+    private bool IsCurrentParagraphChange(DocChange s) => s.ParagraphId == _lastExportPath;
+    private bool IsCurrentParagraphSuggestion(DocChange s) => s.ParagraphId == _lastExportPath;
     private static string ResourceHex(string s, IResourceHost host, ThemeVariant? theme)
     {
         // A missing resource, or one that is not a Color (a brush, for example), falls back to
@@ -206,20 +206,20 @@ public sealed partial class DocumentsPanel : DockPanel
         // The alpha channel is dropped; for example R=18, G=52, B=86 gives "123456".
         return $"{color2.R:X2}{color2.G:X2}{color2.B:X2}";
     }
-    private void OnToggleDetailsClick(object? s, RoutedEventArgs t) => ((Visual)fmR).IsVisible = !((Visual)fmR).IsVisible;
+    private void OnToggleDetailsClick(object? s, RoutedEventArgs t) => ((Visual)_exportText).IsVisible = !((Visual)_exportText).IsVisible;
     private void OnKeepMineClick(object? s, RoutedEventArgs t) => KeepMine();
     private void OnRevertClick(object? s, RoutedEventArgs t) => Revert();
-    private void OnApplySuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(fNI, applyAll: true);
-    private void OnDiscardSuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(fNI, applyAll: false);
+    private void OnApplySuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(_lastExportPath, applyAll: true);
+    private void OnDiscardSuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(_lastExportPath, applyAll: false);
     private void OnInsertFieldClick(object? s, RoutedEventArgs t) => A(cpk.iqh.fn());
     private void OnInsertMarkerClick(object? s, RoutedEventArgs t) => A(cpk.iqh.aiW());
-    private void OnApplyEditClick(object? s, RoutedEventArgs t) => ApplyEdit(fms.Text ?? string.Empty, DocOrigin.User);
+    private void OnApplyEditClick(object? s, RoutedEventArgs t) => ApplyEdit(_fDef.Text ?? string.Empty, DocOrigin.User);
     private void OnCancelEditClick(object? s, RoutedEventArgs t) => Revert();
     private void OnCloseEditorClick(object? s, RoutedEventArgs t) => Select(null);
     private void OnGoToParagraphClick(object? s, RoutedEventArgs t)
     {
-        if (fNI is not null)
-            if (Set.FindParagraph(fNI) is { } found)
+        if (_lastExportPath is not null)
+            if (Set.FindParagraph(_lastExportPath) is { } found)
                 if (B(found.Item2) is { } id)
                     GoTo?.Invoke(new DocWarning(string.Empty, id, found.Item1.Id));
     }
@@ -230,10 +230,10 @@ public sealed partial class DocumentsPanel : DockPanel
         if (t.Key == Key.Return && t.KeyModifiers.HasFlag(KeyModifiers.Control))
         {
             t.Handled = true;
-            ApplyEdit(fms.Text ?? string.Empty, DocOrigin.User);
+            ApplyEdit(_fDef.Text ?? string.Empty, DocOrigin.User);
         }
     }
-    private void OnRestoreVersionClick(object? s, RoutedEventArgs t) => RestoreVersion(fmx.SelectedIndex);
+    private void OnRestoreVersionClick(object? s, RoutedEventArgs t) => RestoreVersion(_tpl.SelectedIndex);
     private void OnInsertKindSelectionChanged(object? s, SelectionChangedEventArgs t) => f();
     private void OnInsertTargetSelectionChanged(object? s, SelectionChangedEventArgs t) => f();
     private void LoadOptions()
@@ -244,19 +244,19 @@ public sealed partial class DocumentsPanel : DockPanel
         DocOptions result = (document != null) ? DocState.Read(document, cpk.iqh.UF()).Options : new DocOptions();
         // This guards the whole fill, so the change handlers below do not call m() and write back
         // the values being loaded.
-        fNj = true;
-        fNA.IsChecked = result.WholeProperty;
-        fNa.IsChecked = result.VertexTable;
-        fNB.IsChecked = result.OwnerSignsMemorial;
-        fNb.Value = (decimal)result.ReservoirLevel;
-        ATextBox obj = fNC;
+        _isExporting = true;
+        _drawingsSif.IsChecked = result.WholeProperty;
+        _drawingsMarkers.IsChecked = result.VertexTable;
+        _drawingsHyd.IsChecked = result.OwnerSignsMemorial;
+        _fImgW.Value = (decimal)result.ReservoirLevel;
+        ATextBox obj = _fMulti;
         System.DateTime? date = result.Date;
         // The date is formatted with a fixed culture, so its text does not depend on the user's
         // regional settings.
         obj.Text = ((date.HasValue) ? ((System.DateTime)date).ToString(cpk.iqh.fg(), System.Globalization.CultureInfo.GetCultureInfo(cpk.iqh.bR())) : null) ?? string.Empty;
-        fNc.IsChecked = result.SketchMemorial;
-        fND.IsChecked = result.SketchCarta;
-        fNd.Children.Clear();
+        _drawingsPrintVisible.IsChecked = result.SketchMemorial;
+        _drawingsPrintAssistant.IsChecked = result.SketchCarta;
+        _fieldEditor.Children.Clear();
         Document? current = _doc();
         List<string> list = ((current != null) ? DocBuilder.PublicNames(current) : new List<string>());
         foreach (string item in list)
@@ -269,13 +269,13 @@ public sealed partial class DocumentsPanel : DockPanel
             ((Avalonia.Controls.Control)checkBox).Tag = item;
             CheckBox checkBox2 = checkBox;
             checkBox2.IsCheckedChanged += OnOutputToggled;
-            fNd.Children.Add(checkBox2);
+            _fieldEditor.Children.Add(checkBox2);
         }
         // Shows a placeholder line when the document has no public names.
         if (list.Count == 0)
-            fNd.Children.Add(new TextBlock { Text = cpk.iqh.aiw(), Opacity = 0.7 });
+            _fieldEditor.Children.Add(new TextBlock { Text = cpk.iqh.aiw(), Opacity = 0.7 });
         ShowBrand();
-        fNj = false;
+        _isExporting = false;
     }
     private void OnOutputToggled(object? s, RoutedEventArgs t) => m();
     private void OnOptionClick(object? s, RoutedEventArgs t) => m();
@@ -294,7 +294,7 @@ public sealed partial class DocumentsPanel : DockPanel
         DocBrand brand = (document != null) ? DocBrand.Of(document) : DocBrand.Factory;
         // A factory brand shows one fixed text; otherwise name, CNPJ and site are joined, with an
         // ending that depends on FactoryLogo.
-        fNE.Text = (!brand.IsFactory ? (brand.Name + cpk.iqh.aiX() + brand.Cnpj + cpk.iqh.ah() + brand.Site + (brand.FactoryLogo ? cpk.iqh.aiY() : cpk.iqh.aix())) : cpk.iqh.aiy());
+        _fMultiLbl.Text = (!brand.IsFactory ? (brand.Name + cpk.iqh.aiX() + brand.Cnpj + cpk.iqh.ah() + brand.Site + (brand.FactoryLogo ? cpk.iqh.aiY() : cpk.iqh.aix())) : cpk.iqh.aiy());
         n();
     }
 }

@@ -29,17 +29,17 @@ public sealed partial class DocumentsPanel : DockPanel
         if (_isUrban)
         {
             var urbanLevel = UrbanDocModel.InUse(_mode, brand.DrawingPath);
-            fNe.Text = CommandsCadStrings.UrbanModelLabel() + DocModels.LevelLabel(urbanLevel).ToLowerInvariant();
+            _fKind.Text = CommandsCadStrings.UrbanModelLabel() + DocModels.LevelLabel(urbanLevel).ToLowerInvariant();
             return;
         }
         if (_isReurb)
         {
             var reurbLevel = ReurbDocModel.InUse(brand.DrawingPath);
-            fNe.Text = CommandsCadStrings.ReurbModelLabel() + DocModels.LevelLabel(reurbLevel).ToLowerInvariant();
+            _fKind.Text = CommandsCadStrings.ReurbModelLabel() + DocModels.LevelLabel(reurbLevel).ToLowerInvariant();
             return;
         }
         // When neither flag is set, the label lists the tab titles instead of a level.
-        fNe.Text = string.Join(CommandsCadStrings.LetZ(), TabTitles.Select(s => s.t));
+        _fKind.Text = string.Join(CommandsCadStrings.LetZ(), TabTitles.Select(s => s.t));
     }
 
     internal static Control LabeledRow(string s, Control t)

@@ -205,7 +205,7 @@ public sealed partial class DocumentsPanel : DockPanel
             _showPersonal = value;
             // The toggle button's label follows the new state, so it changes each time the
             // personal view is switched on or off.
-            fnB.Content = value ? cpk.iqh.afx() : cpk.iqh.afX();
+            _basePlanButton.Content = value ? cpk.iqh.afx() : cpk.iqh.afX();
             // Changing the personal view alters what the panel shows, so the live content is
             // rebuilt right away.
             RefreshLive();
