@@ -23,13 +23,13 @@ public sealed partial class DocumentsPanel : DockPanel
 {
     private void QuickEdit(bool scrollToParagraph, bool keepSelection)
     {
-        fNF.Stop();
-        var doc = fmJ();
+        _refreshTimer.Stop();
+        var doc = _doc();
         if (doc is null) { RefreshNow(); return; }
         CancelPending();
         // The generation number is bumped before the background work starts, so an older
         // calculation still running can be recognised as outdated when it finishes.
-        var generation = ++fNr;
+        var generation = ++_pageIx;
         var watch = SysStopwatch.StartNew();
         var docSet = BuildSet(doc);
         var brand = DocBrand.Of(doc);
@@ -41,131 +41,131 @@ public sealed partial class DocumentsPanel : DockPanel
             EvaluateEvidence();
             return;
         }
-        fNS = generation;
-        fNU = keepSelection;
-        fNu = scrollToParagraph && !keepSelection;
-        if (!keepSelection) fmz.Text = cpk.iqh.aHO();
+        _pageCount = generation;
+        _loaded = keepSelection;
+        _hasLot = scrollToParagraph && !keepSelection;
+        if (!keepSelection) _rEditTitle.Text = cpk.iqh.aHO();
         BackgroundWork.GuardAsync(cpk.iqh.uW(), () => CalculateQuickAsync(docSet, cheapSet, solids, brand, generation, watch));
     }
 
     public Action<DocWarning>? GoTo
     {
-        get => fnE;
-        set => fnE = value;
+        get => _onDocNotify;
+        set => _onDocNotify = value;
     }
 
     public Func<System.Threading.Tasks.Task>? CloseProject
     {
-        get => fne;
-        set => fne = value;
+        get => _onSign;
+        set => _onSign = value;
     }
 
     public Func<System.Threading.Tasks.Task>? EditTemplates
     {
-        get => fnF;
-        set => fnF = value;
+        get => _onSignForBuilding;
+        set => _onSignForBuilding = value;
     }
 
     public Func<System.Threading.Tasks.Task>? EditUrbanTemplates
     {
-        get => fnf;
-        set => fnf = value;
+        get => _onInsertImage;
+        set => _onInsertImage = value;
     }
 
     public Func<System.Threading.Tasks.Task>? EditCompany
     {
-        get => fnG;
-        set => fnG = value;
+        get => _onInsertStampSeal;
+        set => _onInsertStampSeal = value;
     }
 
     public Action? RestoreCompany
     {
-        get => fng;
-        set => fng = value;
+        get => _onCloudChanged;
+        set => _onCloudChanged = value;
     }
 
     public Func<DocKind, System.Threading.Tasks.Task>? EditDocxModels
     {
-        get => fnH;
-        set => fnH = value;
+        get => _onPublishVersion;
+        set => _onPublishVersion = value;
     }
 
     public Func<System.Threading.Tasks.Task>? GenerateReurbFiles
     {
-        get => fnh;
-        set => fnh = value;
+        get => _onSyncFacts;
+        set => _onSyncFacts = value;
     }
 
     public Func<System.Threading.Tasks.Task>? GenerateReurbCurrent
     {
-        get => fnI;
-        set => fnI = value;
+        get => _onOpenFactRegistry;
+        set => _onOpenFactRegistry = value;
     }
 
     public Func<System.Threading.Tasks.Task>? GenerateUrbanFiles
     {
-        get => fni;
-        set => fni = value;
+        get => _onOpenInReader;
+        set => _onOpenInReader = value;
     }
 
     public Func<System.Threading.Tasks.Task>? GenerateUrbanCurrent
     {
-        get => fnJ;
-        set => fnJ = value;
+        get => _onDownloadAcTemplate;
+        set => _onDownloadAcTemplate = value;
     }
 
     public Func<string, System.Threading.Tasks.Task>? FetchUrbanSituation
     {
-        get => fnj;
-        set => fnj = value;
+        get => _onImportAcTemplate;
+        set => _onImportAcTemplate = value;
     }
 
     public Func<System.Threading.Tasks.Task>? SaveDwgCurrent
     {
-        get => fnK;
-        set => fnK = value;
+        get => _onBrowseAcTemplate;
+        set => _onBrowseAcTemplate = value;
     }
 
     public Action? InsertAreaTable
     {
-        get => fnk;
-        set => fnk = value;
+        get => _onChanged;
+        set => _onChanged = value;
     }
 
     public DocSet Set
     {
-        get => fnL;
-        private set => fnL = value;
+        get => _docSet;
+        private set => _docSet = value;
     }
 
-    public DocKind Tab => fNH;
+    public DocKind Tab => _curKind;
 
-    public GeoDoc? Current => Set.Find(fNh ?? string.Empty) ?? DocumentsOf(fNH).FirstOrDefault();
+    public GeoDoc? Current => Set.Find(_curTemplate ?? string.Empty) ?? DocumentsOf(_curKind).FirstOrDefault();
 
     public IReadOnlyList<DocPage> Pages
     {
-        get => fnl;
-        private set => fnl = value;
+        get => _activePages;
+        private set => _activePages = value;
     }
 
-    public string? SelectedParagraph => fNI;
+    public string? SelectedParagraph => _lastExportPath;
 
-    public double Zoom => fNi;
+    public double Zoom => _zoom;
 
-    public IReadOnlyCollection<string> Highlighted => fNg;
+    public IReadOnlyCollection<string> Highlighted => _dirtyFields;
 
     public void Refresh()
     {
-        fNF.Stop();
-        fNF.Start();
+        _refreshTimer.Stop();
+        _refreshTimer.Start();
     }
 
     public void RefreshNow()
     {
-        fNF.Stop();
-        fNr++;
+        _refreshTimer.Stop();
+        _pageIx++;
         CancelPending();
-        var doc = fmJ();
+        var doc = _doc();
         // With no open project the panel shows the empty set and factory branding rather than
         // stale content.
         Complete(doc is null ? DocSet.Empty : BuildSet(doc),
@@ -176,12 +176,12 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void Complete(DocSet docSet, DocBrand brand, Dictionary<string, IReadOnlyList<DocPage>> pages)
     {
-        var doc = fmJ();
+        var doc = _doc();
         Set = docSet;
-        fNp = brand;
-        fNP = pages;
-        fNR = null;
-        fNs = true;
+        _brand = brand;
+        _pageCache = pages;
+        _renderedPages = null;
+        _suppress = true;
         // Paragraphs sharing an id across documents keep the first text only, so the dictionary
         // can be built without duplicate keys.
         var texts = Set.Documents
@@ -190,40 +190,40 @@ public sealed partial class DocumentsPanel : DockPanel
             .ToDictionary(g => g.Key, g => g.First().Text, StringComparer.Ordinal);
         // Changed paragraphs are only marked when an earlier text snapshot exists, so the first
         // load highlights nothing.
-        if (fNG.Count > 0)
+        if (_fields.Count > 0)
         {
             var changed = texts
-                .Where(kv => fNG.TryGetValue(kv.Key, out var before) && before != kv.Value)
+                .Where(kv => _fields.TryGetValue(kv.Key, out var before) && before != kv.Value)
                 .Select(kv => kv.Key)
                 .ToHashSet(StringComparer.Ordinal);
             if (changed.Count > 0)
             {
-                fNg = changed;
-                fNf.Stop();
-                fNf.Start();
+                _dirtyFields = changed;
+                _saveTimer.Stop();
+                _saveTimer.Start();
             }
         }
-        fNG = texts;
+        _fields = texts;
         // A selection whose paragraph is gone from the new set is dropped before it is selected
         // again.
-        if (fNI != null && !Set.FindParagraph(fNI).HasValue)
-            fNI = null;
+        if (_lastExportPath != null && !Set.FindParagraph(_lastExportPath).HasValue)
+            _lastExportPath = null;
         RefreshDocumentList();
         RefreshChanges();
         Rebuild(false);
-        Select(fNI);
-        fmz.Text = doc is null
+        Select(_lastExportPath);
+        _rEditTitle.Text = doc is null
             ? string.Empty
             : cpk.iqh.aHw() + DateTime.Now.ToString(cpk.iqh.aHX());
     }
 
     public void ShowTab(DocKind kind, string? documentId = null)
     {
-        fNH = kind;
+        _curKind = kind;
         // Without an explicit id the first document of the kind is shown, or none if the kind has
         // no documents.
-        fNh = documentId ?? DocumentsOf(kind).FirstOrDefault()?.Id;
-        fNI = null;
+        _curTemplate = documentId ?? DocumentsOf(kind).FirstOrDefault()?.Id;
+        _lastExportPath = null;
         ResetScroll();
         RefreshTabs();
         RefreshDocumentList();
@@ -241,25 +241,25 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void FitWidth()
     {
-        fNJ = ZoomFit.Width;
+        _zoomFit = ZoomFit.Width;
         Rebuild(false);
     }
 
     private double? FitZoom()
     {
-        double width = fmM.Bounds.Width - 2 * fml.Margin.Left - 18;
+        double width = _previewScroll.Bounds.Width - 2 * _sidePanel.Margin.Left - 18;
         // Returns null when no fit mode is set or the view has no width yet, so the callers keep
         // the current zoom.
-        if (fNJ == ZoomFit.None || width <= 0) return null;
+        if (_zoomFit == ZoomFit.None || width <= 0) return null;
         // Without pages yet, the A4 size in points is assumed; the 2 points added to the widest
         // page keep its border inside the view.
         float pageWidth = Pages.Count > 0 ? Pages.Max(p => p.Width) + 2f : 597.27563f;
         // Page sizes are in points and the view in pixels, so 96/72 converts between them; a 595
         // point page in a 794 pixel wide view gives a zoom of about 1.
         double zoom = width / (pageWidth * 96f / 72f);
-        if (fNJ == ZoomFit.Page)
+        if (_zoomFit == ZoomFit.Page)
         {
-            double height = fmM.Bounds.Height - 2 * fml.Margin.Top;
+            double height = _previewScroll.Bounds.Height - 2 * _sidePanel.Margin.Top;
             float pageHeight = Pages.Count > 0 ? Pages.Max(p => p.Height) + 2f : 843.8898f;
             // Fit to page takes the smaller of the width and height zooms so the whole page shows;
             // a zero or negative height leaves the width zoom as it is.
@@ -270,34 +270,34 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void SetZoom(double zoom)
     {
-        fNJ = ZoomFit.None;
+        _zoomFit = ZoomFit.None;
         ApplyZoom(zoom);
     }
 
     public int ZoomRebuilds
     {
-        get => fnM;
-        private set => fnM = value;
+        get => _activePagesHash;
+        private set => _activePagesHash = value;
     }
 
     public void SettleResize()
     {
-        fNq.Stop();
-        fml.RenderTransform = null;
+        _renderTimer.Stop();
+        _sidePanel.RenderTransform = null;
         if (FitZoom() is double zoom && NeedsRebuild(zoom))
             Rebuild(false);
     }
 
     private void PreviewResize()
     {
-        if (FitZoom() is not double zoom || fNQ.Count == 0) return;
+        if (FitZoom() is not double zoom || _pageViews.Count == 0) return;
         // The preview scale is relative to the zoom the pages were last built at, so the scale
         // transform only bridges the gap until the resize settles.
-        double scale = Math.Clamp(zoom, fnm, 3) / fNi;
-        fml.RenderTransformOrigin = new RelativePoint(0.5, 0, RelativeUnit.Relative);
+        double scale = Math.Clamp(zoom, _minZ, _maxZ) / _zoom;
+        _sidePanel.RenderTransformOrigin = new RelativePoint(0.5, 0, RelativeUnit.Relative);
         // Below the rebuild threshold no transform is applied, as the built pages are close enough
         // to the new size.
-        fml.RenderTransform = NeedsRebuild(zoom) ? new ScaleTransform(scale, scale) : null;
+        _sidePanel.RenderTransform = NeedsRebuild(zoom) ? new ScaleTransform(scale, scale) : null;
     }
 
     /// <summary>
@@ -305,24 +305,24 @@ public sealed partial class DocumentsPanel : DockPanel
     /// e.g. 1.2 against 1.0 is a change of 0.2.
     /// </summary>
     private bool NeedsRebuild(double zoom)
-        => Math.Abs(Math.Clamp(zoom, fnm, 3) / fNi - 1) >= fnn;
+        => Math.Abs(Math.Clamp(zoom, _minZ, _maxZ) / _zoom - 1) >= _dragThreshold;
 
     private void SetZoomValue(double zoom)
     {
-        double previous = fNi;
-        fNi = Math.Clamp(zoom, fnm, 3);
-        fmm.Text = (fNi * 100).ToString(cpk.iqh.K()) + cpk.iqh.Pl();
+        double previous = _zoom;
+        _zoom = Math.Clamp(zoom, _minZ, _maxZ);
+        _status.Text = (_zoom * 100).ToString(cpk.iqh.K()) + cpk.iqh.Pl();
         // A change smaller than 1e-9 counts as none, so the rebuild counter and the saved scroll
         // offset stay untouched.
-        if (Math.Abs(fNi - previous) < 1e-9) return;
+        if (Math.Abs(_zoom - previous) < 1e-9) return;
         ZoomRebuilds++;
-        double ratio = fNi / previous;
-        double top = fml.Margin.Top;
-        var offset = fmM.Offset;
+        double ratio = _zoom / previous;
+        double top = _sidePanel.Margin.Top;
+        var offset = _previewScroll.Offset;
         // The scroll offset is scaled with the zoom so the same part of the page stays in view;
         // the top margin is left out of the scaling and Y never goes below zero. At the origin
         // nothing is saved.
-        fnO = offset.Y > 0 || offset.X > 0
+        _dragFrom = offset.Y > 0 || offset.X > 0
             ? new Vector(offset.X * ratio, Math.Max(0, (offset.Y - top) * ratio + top))
             : (Vector?)null;
     }
@@ -335,7 +335,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public void Select(string? paragraphId)
     {
-        fNI = paragraphId;
+        _lastExportPath = paragraphId;
         // Special pelrimex are handled on their own and skip the normal paragraph lookup.
         if (paragraphId != null && SelectSpecial(paragraphId)) return;
         if (paragraphId != null)
@@ -348,17 +348,17 @@ public sealed partial class DocumentsPanel : DockPanel
                 var suggestion = Suggestions().FirstOrDefault(s => s.ParagraphId == paragraphId);
                 if (suggestion != null)
                 {
-                    fmP.IsVisible = true;
-                    fmp.Text = GeoPropertyData.Field(key)?.Label ?? key;
-                    fmQ.Text = cpk.iqh.aHx();
-                    fms.IsVisible = false;
-                    fmT.IsVisible = false;
-                    fmU.IsVisible = false;
-                    fmq.IsVisible = false;
-                    fmR.IsVisible = false;
-                    fmy.IsVisible = false;
-                    fmr.IsVisible = true;
-                    fmS.Text = cpk.iqh.aHY() + suggestion.Reason
+                    _profileCard.IsVisible = true;
+                    _profileText.Text = GeoPropertyData.Field(key)?.Label ?? key;
+                    _licenseText.Text = cpk.iqh.aHx();
+                    _fDef.IsVisible = false;
+                    _insList.IsVisible = false;
+                    _rejectButton.IsVisible = false;
+                    _exportCard.IsVisible = false;
+                    _exportText.IsVisible = false;
+                    _rEditCard.IsVisible = false;
+                    _versionCard.IsVisible = true;
+                    _versionText.Text = cpk.iqh.aHY() + suggestion.Reason
                         + cpk.iqh.aHy() + (suggestion.Current.Length == 0 ? cpk.iqh.pW() : suggestion.Current)
                         + cpk.iqh.aHZ() + suggestion.Proposed;
                     Rebuild(false);
@@ -368,7 +368,7 @@ public sealed partial class DocumentsPanel : DockPanel
         }
 
         var found = paragraphId != null ? Set.FindParagraph(paragraphId) : null;
-        fmP.IsVisible = found.HasValue;
+        _profileCard.IsVisible = found.HasValue;
         if (found is not { } hit)
         {
             Rebuild(false);
@@ -377,17 +377,17 @@ public sealed partial class DocumentsPanel : DockPanel
         // Selecting a paragraph from another document switches the tab and document list to it.
         if (hit.Item1.Id != Current?.Id)
         {
-            fNh = hit.Item1.Id;
-            fNH = hit.Item1.Kind;
+            _curTemplate = hit.Item1.Id;
+            _curKind = hit.Item1.Kind;
             RefreshTabs();
             RefreshDocumentList();
         }
         var paragraph = hit.Item2;
         var templateKey = paragraph.TemplateKey;
         if (templateKey != null)
-            fmp.Text = DocTemplates.LabelOf(templateKey);
+            _profileText.Text = DocTemplates.LabelOf(templateKey);
         else if (paragraph.Inserted)
-            fmp.Text = paragraph.Block switch
+            _profileText.Text = paragraph.Block switch
             {
                 DocBlock.Description => cpk.iqh.aHz(),
                 DocBlock.Areas => cpk.iqh.ahA(),
@@ -396,76 +396,76 @@ public sealed partial class DocumentsPanel : DockPanel
                 _ => cpk.iqh.ahb(),
             };
         else
-            fmp.Text = BlockLabel(paragraph.Block);
-        fmQ.Text = ParagraphPosition(paragraph);
+            _profileText.Text = BlockLabel(paragraph.Block);
+        _licenseText.Text = ParagraphPosition(paragraph);
         var editable = paragraph.Editable;
-        fms.IsVisible = editable;
-        fmT.IsVisible = editable;
-        fmU.IsVisible = !editable && LinkOf(paragraph) != null;
-        fms.Text = paragraph.Text;
-        fmt.IsEnabled = paragraph.Edited;
-        fmq.IsVisible = editable && paragraph.Stale;
-        fmR.Text = DocRender.Plain(paragraph.Generated);
-        fmR.IsVisible = false;
+        _fDef.IsVisible = editable;
+        _insList.IsVisible = editable;
+        _rejectButton.IsVisible = !editable && LinkOf(paragraph) != null;
+        _fDef.Text = paragraph.Text;
+        _approveButton.IsEnabled = paragraph.Edited;
+        _exportCard.IsVisible = editable && paragraph.Stale;
+        _exportText.Text = DocRender.Plain(paragraph.Generated);
+        _exportText.IsVisible = false;
         var proposal = Suggestions().FirstOrDefault(s => s.ParagraphId == paragraph.Id);
-        fmr.IsVisible = proposal != null;
-        fmS.Text = proposal == null
+        _versionCard.IsVisible = proposal != null;
+        _versionText.Text = proposal == null
             ? string.Empty
             : string.Concat(cpk.iqh.aHY(), proposal.Reason, cpk.iqh.fN(), DocRender.Plain(proposal.Proposed));
         LoadVersions(paragraph);
         // The flag stops the list selection change from calling back into Select while the index
         // is being set.
-        if (!fNj)
+        if (!_isExporting)
         {
-            fNj = true;
-            fmv.SelectedIndex = Changes().FindIndex(c => c.ParagraphId == paragraph.Id);
-            fNj = false;
+            _isExporting = true;
+            _fList.SelectedIndex = Changes().FindIndex(c => c.ParagraphId == paragraph.Id);
+            _isExporting = false;
         }
         Rebuild(false);
     }
 
     public IReadOnlyList<DocVersion> Versions
     {
-        get => fno;
-        private set => fno = value;
+        get => _versions;
+        private set => _versions = value;
     }
 
     private void LoadVersions(DocParagraph paragraph)
     {
-        var doc = fmJ();
+        var doc = _doc();
         Versions = doc is null
             ? Array.Empty<DocVersion>()
             : DocState.Read(doc, StateRecord).VersionsOf(paragraph.Id);
-        fmy.IsVisible = paragraph.Editable && Versions.Count > 1;
+        _rEditCard.IsVisible = paragraph.Editable && Versions.Count > 1;
         var labels = Versions.Select((version, i) => (i + 1).ToString()).ToList();
-        fmX.ItemsSource = labels;
-        fmx.ItemsSource = labels.ToList();
+        _fAlign.ItemsSource = labels;
+        _tpl.ItemsSource = labels.ToList();
         // By default the last two versions are compared; with fewer than two the "from" list has
         // no selection and no diff is shown.
-        fmX.SelectedIndex = Versions.Count >= 2 ? Versions.Count - 2 : -1;
-        fmx.SelectedIndex = Versions.Count - 1;
+        _fAlign.SelectedIndex = Versions.Count >= 2 ? Versions.Count - 2 : -1;
+        _tpl.SelectedIndex = Versions.Count - 1;
         RenderVersionDiff();
     }
 
     public DocDiffResult? VersionDiff
     {
-        get => fnP;
-        private set => fnP = value;
+        get => _diff;
+        private set => _diff = value;
     }
 
     private void RenderVersionDiff()
     {
-        fmY.Children.Clear();
+        _rEditList.Children.Clear();
         VersionDiff = null;
-        int from = fmX.SelectedIndex;
-        int to = fmx.SelectedIndex;
+        int from = _fAlign.SelectedIndex;
+        int to = _tpl.SelectedIndex;
         // Out of range or unselected indexes leave the diff empty instead of throwing.
         if (from < 0 || to < 0 || from >= Versions.Count || to >= Versions.Count) return;
         var diff = DocDiff.Compare(Versions[from].Text, Versions[to].Text);
         VersionDiff = diff;
         var colors = CompareColors(this, ActualThemeVariant);
-        fmY.Children.Add(DiffRow(cpk.iqh.ahC(), diff.Before, DiffKind.Removed, colors.RemovedBg, colors.RemovedWord, colors.RemovedText));
-        fmY.Children.Add(DiffRow(cpk.iqh.ahc(), diff.After, DiffKind.Added, colors.AddedBg, colors.AddedWord, colors.AddedText));
+        _rEditList.Children.Add(DiffRow(cpk.iqh.ahC(), diff.Before, DiffKind.Removed, colors.RemovedBg, colors.RemovedWord, colors.RemovedText));
+        _rEditList.Children.Add(DiffRow(cpk.iqh.ahc(), diff.After, DiffKind.Added, colors.AddedBg, colors.AddedWord, colors.AddedText));
     }
 
     private static Border DiffRow(string caption, IEnumerable<DiffToken> tokens, DiffKind kind,
@@ -503,8 +503,8 @@ public sealed partial class DocumentsPanel : DockPanel
     public void RestoreVersion(int index)
     {
         // Nothing happens without a selected paragraph or with an index outside the versions list.
-        if (index < 0 || index >= Versions.Count || fNI == null) return;
-        if (Set.FindParagraph(fNI) is not { } found) return;
+        if (index < 0 || index >= Versions.Count || _lastExportPath == null) return;
+        if (Set.FindParagraph(_lastExportPath) is not { } found) return;
         var text = Versions[index].Text;
         // Restoring text equal to the current text is skipped, so it adds no new version.
         if (text == found.Item2.Text) return;
