@@ -33,7 +33,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         _listsByKey = new Dictionary<string, List<string>>();
         _helpList = new TreeView { Name = "helpList", Height = HelpListHeight };
         _configChecksOut = new TextBox { Name = "configChecksOut", Width = 400 };
-        _theme = Combo("theme", AppThemes.All.Select(t => t.DisplayName).ToArray());
+        _theme = Combo("theme", AppThemes.All.Select(t => t.Label).ToArray());
         _density = Combo("density", [cpk.iqh.bzK(), cpk.iqh.bzk(), cpk.iqh.bzL()]);
         _scaling = Combo(cpk.iqh.bzl(), ScalingPercents.Select(p => p.ToString()).ToArray());
         _paperColors = new ColorField("paperColors", DrawingColorsWindow.DefaultModel);
@@ -438,8 +438,8 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         var defaultsButton = new Button { Name = cpk.iqh.Bvo(), Content = cpk.iqh.arc(), MinWidth = 76 };
         // OK, Cancel, Apply and Defaults each have their own handler, so closing, applying and
         // resetting can behave differently.
-        ok.Click += OnOkClick;
-        cancel.Click += OnCancelClick;
+        ok.Click += Save_Click;
+        cancel.Click += CancelButton_Click;
         applyButton.Click += OnApplyClick;
         defaultsButton.Click += OnDefaultsClick;
         // Defaults is added before Apply, so it appears first in the footer's action area.

@@ -14,11 +14,11 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 {
     public OptionsState? Result
     {
-        get => GtY;
-        private set => GtY = value;
+        get => _result;
+        private set => _result = value;
     }
 
-    public OptionsState State => GSm;
+    public OptionsState State => _state;
 
     private void ScaleResourcesToDialog()
     {
@@ -74,7 +74,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             if (child is SectionMark mark)
             {
                 current = new StackPanel { Spacing = 4 };
-                root.Children.Add(new SectionHeader(GsArcIcons.Settings, mark.Key, mark.Title, null, current, border: true) { Margin = new Thickness(0, 6, 0, 0) });
+                root.Children.Add(new SectionHeader(GsArcIcons.Settings, mark.Key, mark.Title, null, current, expanded: true) { Margin = new Thickness(0, 6, 0, 0) });
             }
             else if (current != null)
             {
@@ -99,16 +99,16 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             // A detail grid is resized and not searched further, so detail grids nested inside
             // another detail grid are left as they are.
             case Grid grid when grid.Classes.Contains("detail"):
-                grid.ColumnDefinitions[0].Width = new GridLength(GtZ);
+                grid.ColumnDefinitions[0].Width = new GridLength(RowWideLabelWidth);
                 // Flattens one level: a panel child contributes its own children plus itself, so
                 // fields wrapped into a row by Detail are reached too.
                 foreach (Control field in grid.Children.OfType<Control>().SelectMany(detail => detail is Panel panel ? panel.Children.OfType<Control>().Append(detail) : new[] { detail }))
                 {
                     // Only fields still at the default compact width are widened; the narrower
                     // width given when a field shares a row, or any explicit width, is kept.
-                    if ((field is ComboBox or ColorField) && field.Width == GUa)
+                    if ((field is ComboBox or ColorField) && field.Width == RowFieldWidth)
                     {
-                        field.Width = Gtz;
+                        field.Width = RowWideFieldWidth;
                     }
                 }
 
@@ -209,7 +209,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             {
                 // The swatch only changes the combo's selection; the combo stays the single source
                 // of the theme choice, and the border update comes through SelectionChanged.
-                GSP.SelectedIndex = themeIndex;
+                _theme.SelectedIndex = themeIndex;
             };
             panel.Children.Add(swatch);
         }
@@ -224,12 +224,12 @@ public sealed partial class OptionsWindow : UmbrellaWindow
                     // Only the tile matching the selected index gets the accent border. This
                     // relies on panel order matching AppThemes.All order, which holds because
                     // every child added above is a button in that order.
-                    tile.BorderBrush = index == GSP.SelectedIndex ? accent : null;
+                    tile.BorderBrush = index == _theme.SelectedIndex ? accent : null;
                 }
             }
         }
 
-        GSP.SelectionChanged += (_, _) => Sync();
+        _theme.SelectionChanged += (_, _) => Sync();
         // Called once here so the current selection is marked before any change happens.
         Sync();
         return panel;
@@ -237,17 +237,17 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
     private static Grid Detail(string label, params Control[] fields)
     {
-        Grid grid = new() { ColumnDefinitions = new ColumnDefinitions(FormattableString.Invariant($"{GUA:0},*")), MinHeight = 22, Classes = { "detail" } };
+        Grid grid = new() { ColumnDefinitions = new ColumnDefinitions(FormattableString.Invariant($"{RowLabelWidth:0},*")), MinHeight = 22, Classes = { "detail" } };
         var text = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0) };
         // Compact fields take the full field width while alone and a narrower one once another field joins the row.
         foreach (Control field in fields)
         {
             // Combos with an explicit width or a wider minimum keep their own size; color fields
             // are always made compact.
-            if (field is ColorField || (field is ComboBox && double.IsNaN(field.Width) && field.MinWidth <= GUa))
+            if (field is ColorField || (field is ComboBox && double.IsNaN(field.Width) && field.MinWidth <= RowFieldWidth))
             {
                 field.MinWidth = 0;
-                field.Width = fields.Length == 1 ? GUa : 120;
+                field.Width = fields.Length == 1 ? RowFieldWidth : 120;
             }
         }
 
@@ -314,7 +314,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             description.Classes.Add("note");
         }
 
-        Grid layout = new() { ColumnDefinitions = new ColumnDefinitions($"{GsArcIcons.OptionLabelWidth:0},*"), MinHeight = 22 };
+        Grid layout = new() { ColumnDefinitions = new ColumnDefinitions($"{RowLabelWidth:0},*"), MinHeight = 22 };
         description.Margin = new Thickness(10, 0, 0, 0);
         Grid.SetColumn(description, 1);
         layout.Children.Add(field);
@@ -333,13 +333,13 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         Button uncheck = new() { Name = "SetOptionsNavigationUncheck", Content = GsArcIcons.Cancel };
         Button load = new() { Name = "SetOptionsNavigationLoadFile", Content = GsArcIcons.Synonym };
 
-        expand.Click += OptionsWindow_NavigationTreeExpand;
-        collapse.Click += OptionsWindow_NavigationTreeCollapse;
-        check.Click += OptionsWindow_NavigationTreeCheck;
-        uncheck.Click += OptionsWindow_NavigationTreeUncheck;
-        load.Click += OptionsWindow_NavigationTreeLoadFile;
-        GSO.SelectionChanged += OptionsWindow_Tree;
-        GSo.PropertyChanged += OptionsWindow_OnChangeAboutHyperlink;
+        expand.Click += AddPathButton_Click;
+        collapse.Click += RemoveButton_Click;
+        check.Click += MoveUpButton_Click;
+        uncheck.Click += MoveDownButton_Click;
+        load.Click += BrowsePathButton_Click;
+        _helpList.SelectionChanged += OptionsTree_SelectionChanged;
+        _configChecksOut.PropertyChanged += PathText_PropertyChanged;
 
         StackPanel actions = new()
         {
@@ -355,16 +355,16 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
         // A fixed height keeps the tree from stretching with its content inside the scrolling tab,
         // since scroll viewers measure with unbounded height.
-        GSO.Height = 370;
+        _helpList.Height = 370;
         Grid commands = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         actions.Margin = new Thickness(18, 0, 0, 0);
         Grid.SetColumn(actions, 1);
-        commands.Children.Add(GSO);
+        commands.Children.Add(_helpList);
         commands.Children.Add(actions);
 
         return SectionPages(
             new TextBlock { Text = GsArcIcons.SelectShortcutKeysThatYouWouldLikeToSee }, commands,
-            Detail(GsArcIcons.FindBookmarks, GSo),
+            Detail(GsArcIcons.FindBookmarks, _configChecksOut),
             Note(GsArcIcons.NavigationGroupsNote));
     }
 }

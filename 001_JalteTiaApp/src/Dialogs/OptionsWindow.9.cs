@@ -12,10 +12,10 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     /// <summary>Collects the edited options and hands them to the host's apply callback.</summary>
     private async Task ApplyAsync()
     {
-        var state = CollectState();
+        var state = TryBuildState();
         // Both checks must pass before anything is stored, so a rejected edit leaves _state and
         // the host untouched.
-        if (state is null || !ValidateState())
+        if (state is null || !ValidateFileAssociations())
             return;
 
         // _state is updated before the host callback runs, so it already holds the new options
@@ -33,7 +33,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         if (SelectedPathNode is not { } node || _host.PickPath is not { } pickPath)
             return;
 
-        var row = PathRows.First(r => r.Item1 == node.Item1);
+        var row = PathEditors.First(r => r.Item1 == node.Item1);
         var picked = await pickPath(row.Item2, row.Item4);
         if (picked is null)
             return;
@@ -42,8 +42,8 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         // was selected, so the pick is added as a new path.
         if (node.Item2 >= 0)
         {
-            _paths[node.Item1][node.Item2] = picked;
-            RefreshPathTree(node);
+            _listsByKey[node.Item1][node.Item2] = picked;
+            RebuildPathTree(node);
         }
         else
         {
@@ -66,11 +66,11 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         try
         {
             store.Export(name, path);
-            _profileStatus.Text = $"{cpk.iqh.cmK()}{name}{cpk.iqh.cmk()}{path}{cpk.iqh.eR()}";
+            _bblStatus.Text = $"{cpk.iqh.cmK()}{name}{cpk.iqh.cmk()}{path}{cpk.iqh.eR()}";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            _profileStatus.Text = string.Concat(cpk.iqh.cmL(), ex.Message);
+            _bblStatus.Text = string.Concat(cpk.iqh.cmL(), ex.Message);
         }
     }
 
@@ -88,14 +88,14 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         {
             // Import returns the stored name, which is selected after the list is refreshed.
             var name = store.Import(path);
-            RefreshProfiles();
+            LoadProfiles();
             SelectProfile(name);
-            _profileStatus.Text = string.Concat(cpk.iqh.cmK(), name, cpk.iqh.cml());
+            _bblStatus.Text = string.Concat(cpk.iqh.cmK(), name, cpk.iqh.cml());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException
                                        or InvalidOperationException)
         {
-            _profileStatus.Text = string.Concat(cpk.iqh.bCx(), ex.Message);
+            _bblStatus.Text = string.Concat(cpk.iqh.bCx(), ex.Message);
         }
     }
 
@@ -139,23 +139,23 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         if (error is null && _host.Current is { } current)
         {
             _state = current();
-            LoadState(_state);
+            LoadFromState(_state);
         }
         else
         {
-            RefreshProfiles();
+            LoadProfiles();
         }
 
-        _profileStatus.Text = error ?? string.Concat(cpk.iqh.cmK(), name, cpk.iqh.cmm());
+        _bblStatus.Text = error ?? string.Concat(cpk.iqh.cmK(), name, cpk.iqh.cmm());
     }
 
     private async Task EditColorsAsync()
     {
         // Without a host-supplied colours dialog, the built-in one is used.
         var dialog = _host.ColorsDialog ?? ShowDefaultColorsDialog;
-        var scheme = await dialog(CurrentColors());
+        var scheme = await dialog(BuildColorScheme());
         if (scheme is not null)
-            ApplyColors(scheme);
+            ApplyColorScheme(scheme);
     }
 
     private async Task TestMapsKeyAsync()

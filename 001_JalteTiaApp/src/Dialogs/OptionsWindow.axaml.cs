@@ -16,10 +16,10 @@ namespace JalteTia.App.Dialogs;
 
 public sealed partial class OptionsWindow : UmbrellaWindow
 {
-    private static readonly string[] Themes = AppThemes.All.Select(t => t.Key).ToArray();
+    private static readonly string[] Themes = AppThemes.All.Select(t => t.Value).ToArray();
     private static readonly string[] ProjectionValues =
         [cpk.iqh.gK(), cpk.iqh.oU(), cpk.iqh.BgR()];
-    private static readonly int[] Zooms = [ 100, 125, 150, 175, 200 ];
+    private static readonly int[] ScalingPercents = [ 100, 125, 150, 175, 200 ];
     private static readonly string[] Units =
         [cpk.iqh.Cgt(), cpk.iqh.BYe(), cpk.iqh.vM(), cpk.iqh.CgU(), cpk.iqh.HS()];
     private static readonly double[] Citations = [ 9, 10, 11, 12, 13, 14, 16, 18 ];
@@ -84,7 +84,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             // Each tag holds the key and the entry's position at build time, and -1 marks a
             // category node. Any change to a list must therefore rebuild the tree so the tags stay
             // in line with the list.
-            List<TreeViewItem> children = GSN[key]
+            List<TreeViewItem> children = _listsByKey[key]
                 .Select((path, index) => new TreeViewItem
                 {
                     Header = string.IsNullOrEmpty(path) ? cpk.iqh.CgS() : path,
@@ -107,8 +107,8 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             }
         }
 
-        GSO.ItemsSource = categories;
-        GSO.SelectedItem = selected;
+        _helpList.ItemsSource = categories;
+        _helpList.SelectedItem = selected;
         SynchronizeSelection();
     }
 
@@ -117,27 +117,27 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         (string, int)? node = SelectedPathNode;
         // While this flag is set, CommitEditor returns at once. Loading the text here would
         // otherwise raise PropertyChanged and write it back as if the user had typed it.
-        GSn = true;
-        GSo.Text = node is { Item2: >= 0 } entry ? GSN[entry.Item1][entry.Item2] : string.Empty;
-        GSo.IsEnabled = node is { Item2: >= 0 };
-        GSn = false;
+        suppressSelection = true;
+        _configChecksOut.Text = node is { Item2: >= 0 } entry ? _listsByKey[entry.Item1][entry.Item2] : string.Empty;
+        _configChecksOut.IsEnabled = node is { Item2: >= 0 };
+        suppressSelection = false;
     }
 
     private void CommitEditor()
     {
-        if (GSn || SelectedPathNode is not { Item2: >= 0 } node)
+        if (suppressSelection || SelectedPathNode is not { Item2: >= 0 } node)
         {
             return;
         }
 
         // A null Text is stored as an empty string. Empty entries are shown with the placeholder
         // header.
-        GSN[node.Item1][node.Item2] = GSo.Text ?? string.Empty;
-        if (GSO.SelectedItem is TreeViewItem item)
+        _listsByKey[node.Item1][node.Item2] = _configChecksOut.Text ?? string.Empty;
+        if (_helpList.SelectedItem is TreeViewItem item)
         {
             // Only this node's header is updated in place. A rebuild here would reload the editor
             // on every text change.
-            item.Header = string.IsNullOrEmpty(GSo.Text) ? cpk.iqh.CgS() : GSo.Text;
+            item.Header = string.IsNullOrEmpty(_configChecksOut.Text) ? cpk.iqh.CgS() : _configChecksOut.Text;
         }
     }
 
@@ -148,7 +148,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             return;
         }
 
-        List<string> paths = GSN[node.Item1];
+        List<string> paths = _listsByKey[node.Item1];
         // Categories marked Single hold at most one entry. A second add is dropped with no
         // message.
         if (PathEditors.First(editor => editor.Key == node.Item1).Single && paths.Count > 0)
@@ -170,10 +170,10 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             return;
         }
 
-        GSN[node.Item1].RemoveAt(node.Item2);
+        _listsByKey[node.Item1].RemoveAt(node.Item2);
         // Math.Min keeps the selection at the same position, or on the new last entry. Removing
         // the only entry gives Count - 1 = -1, which selects the category.
-        RebuildPathTree((node.Item1, Math.Min(node.Item2, GSN[node.Item1].Count - 1)));
+        RebuildPathTree((node.Item1, Math.Min(node.Item2, _listsByKey[node.Item1].Count - 1)));
     }
 
     private void MoveSelected(int offset)
@@ -183,7 +183,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             return;
         }
 
-        List<string> paths = GSN[node.Item1];
+        List<string> paths = _listsByKey[node.Item1];
         int target = node.Item2 + offset;
         if (target < 0 || target >= paths.Count)
         {
@@ -196,49 +196,49 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
     private IEnumerable<(string Theme, string Key, ColorField Field)> ColorSchemeFields() =>
     [
-        (cpk.iqh.awP(), cpk.iqh.BAl(), GSq),
-        (cpk.iqh.awp(), cpk.iqh.BHb(), GSR),
-        (cpk.iqh.awP(), cpk.iqh.Bgv(), GSr),
-        (cpk.iqh.awP(), cpk.iqh.BgU(), GTy),
+        (cpk.iqh.awP(), cpk.iqh.BAl(), _paperColors),
+        (cpk.iqh.awp(), cpk.iqh.BHb(), _drawingColors),
+        (cpk.iqh.awP(), cpk.iqh.Bgv(), _plotWhite),
+        (cpk.iqh.awP(), cpk.iqh.BgU(), _autoSnapColor),
     ];
 
     private WindowColorScheme BuildColorScheme()
     {
         // Starting from a clone keeps the scheme entries that these fields don't edit. A field
         // that fails to parse sets null for its key.
-        WindowColorScheme scheme = GtV.Clone();
+        WindowColorScheme scheme = _canvasColors.Clone();
         foreach ((string theme, string key, ColorField field) in ColorSchemeFields())
         {
             WindowColor? color = WindowColor.TryParse(field.Value, out WindowColor parsed) ? parsed : null;
             scheme.Set(theme, key, color);
         }
 
-        scheme.TintXyz = ((ToggleButton)(object)Gsw).IsChecked.GetValueOrDefault();
+        scheme.TintXyz = ((ToggleButton)(object)_tintXyz).IsChecked.GetValueOrDefault();
         return scheme;
     }
 
     private void ApplyColorScheme(WindowColorScheme scheme)
     {
-        GtV = scheme.Clone();
+        _canvasColors = scheme.Clone();
         foreach ((string theme, string key, ColorField field) in ColorSchemeFields())
         {
             WindowColor? color = scheme.GetOverride(theme, key);
             field.SetValue(color?.ToString());
         }
 
-        ((ToggleButton)(object)Gsw).IsChecked = scheme.TintXyz;
+        ((ToggleButton)(object)_tintXyz).IsChecked = scheme.TintXyz;
         // The swatches show the resolved colour from Get, while the fields above show only
         // overrides. An empty field still shows its effective colour here.
-        GtQ.Color = scheme.Get(cpk.iqh.awP(), cpk.iqh.BgZ());
-        Gtq.Color = scheme.Get(cpk.iqh.awP(), cpk.iqh.Bgz());
-        GtS.Color = scheme.Get(cpk.iqh.awP(), cpk.iqh.Bgu());
+        _selectionWindowColor.Color = scheme.Get(cpk.iqh.awP(), cpk.iqh.BgZ());
+        _selectionCrossingColor.Color = scheme.Get(cpk.iqh.awP(), cpk.iqh.Bgz());
+        _previewColor.Color = scheme.Get(cpk.iqh.awP(), cpk.iqh.Bgu());
     }
 
     private Dictionary<string, string> ColorSchemeExtraEntries()
     {
         // The result holds the scheme entries not covered by the editable fields, matched through
         // KeyOf.
-        Dictionary<string, string> entries = GtV.ToDictionary();
+        Dictionary<string, string> entries = _canvasColors.ToDictionary();
         foreach ((string theme, string key, _) in ColorSchemeFields())
         {
             entries.Remove(WindowColorScheme.KeyOf(theme, key));
@@ -247,32 +247,32 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         return entries;
     }
 
-    private string? SelectedProfile => Gtv.SelectedItem is string item
+    private string? SelectedProfile => _bblList.SelectedItem is string item
         ? item.Replace(cpk.iqh.Cgs(), string.Empty, StringComparison.Ordinal)
         : null;
 
     private void LoadProfiles()
     {
-        ProfileStore? store = GSM.Profiles;
+        ProfileStore? store = _host.Profiles;
         // With no store, the list holds a single fallback name.
         string current = store?.Current ?? cpk.iqh.Cm();
-        GtX.Text = current;
+        _headerStatus.Text = current;
         IReadOnlyList<string> names = store?.Names ?? [ current ];
-        Gtv.ItemsSource = names.Select(n => n == current ? n + Languages.ActiveProfileLabelSuffix : n).ToList();
+        _bblList.ItemsSource = names.Select(n => n == current ? n + Languages.ActiveProfileLabelSuffix : n).ToList();
         // FindIndex gives -1 when the current name is not in the list, which leaves nothing
         // selected.
-        Gtv.SelectedIndex = names.ToList().FindIndex(n => n == current);
+        _bblList.SelectedIndex = names.ToList().FindIndex(n => n == current);
     }
 
     private void SelectProfile(string profile)
     {
-        List<string> items = Gtv.ItemsSource?.Cast<string>().ToList() ?? [];
-        Gtv.SelectedIndex = items.FindIndex(item => item == profile);
+        List<string> items = _bblList.ItemsSource?.Cast<string>().ToList() ?? [];
+        _bblList.SelectedIndex = items.FindIndex(item => item == profile);
     }
 
     private Task ProfileActionAsync(Func<ProfileStore, string?> action, string okMessage)
     {
-        ProfileStore? store = GSM.Profiles;
+        ProfileStore? store = _host.Profiles;
         if (store is null)
         {
             // With no profile store, the action is skipped and no status message is shown.
@@ -282,7 +282,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         try
         {
             string? message = action(store);
-            string? name = GtW.Text?.Trim();
+            string? name = _bblFilter.Text?.Trim();
             LoadProfiles();
             // A null message means the action succeeded. Only then is the typed name reselected,
             // and only then is okMessage shown.
@@ -291,11 +291,11 @@ public sealed partial class OptionsWindow : UmbrellaWindow
                 SelectProfile(name);
             }
 
-            Gtw.Text = message ?? okMessage;
+            _bblStatus.Text = message ?? okMessage;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
-            Gtw.Text = "Profile action failed: " + ex.Message;
+            _bblStatus.Text = "Profile action failed: " + ex.Message;
         }
 
         return Task.CompletedTask;
@@ -320,7 +320,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
     private void HelpButton_Click(object? sender, RoutedEventArgs e)
     {
-        GSM.Help?.Invoke();
+        _host.Help?.Invoke();
     }
 
     private void AddPathButton_Click(object? sender, RoutedEventArgs e)
@@ -356,19 +356,14 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         }
     }
 
-    private void McpEnableCheckbox_CheckedChanged(object? sender, RoutedEventArgs e)
-    {
-        McpPortPanel.IsEnabled = McpEnableCheckbox.IsChecked == true;
-    }
-
     private void AssocDefaultButton_Click(object? sender, RoutedEventArgs e)
     {
-        Gsl.Text = GSM.FileAssociation?.Invoke(cpk.iqh.BIN());
+        _themeNote.Text = _host.FileAssociation?.Invoke(cpk.iqh.BIN());
     }
 
     private void AssocWorkbenchButton_Click(object? sender, RoutedEventArgs e)
     {
-        Gsl.Text = GSM.FileAssociation?.Invoke(cpk.iqh.BIn());
+        _themeNote.Text = _host.FileAssociation?.Invoke(cpk.iqh.BIn());
     }
 
     /// <summary>
@@ -390,11 +385,6 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         IsEnabled = false,
     };
 
-    private void UOfficeModeratorCompanyBox_TextChanged(object? sender, TextChangedEventArgs e)
-    {
-        GsX.Text = BuildCompanyUserPattern(Gsw.Text);
-    }
-
     private Button OfficeDbButton(string name, string label, string status, string tip)
     {
         // Database actions are enabled only when a database service is present.
@@ -402,12 +392,12 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         {
             Name = name,
             Content = label,
-            IsEnabled = GSM.Database is not null,
+            IsEnabled = _host.Database is not null,
             Margin = new Avalonia.Thickness(0, 0, 6, 4),
         };
         ToolTip.SetTip(button, tip);
         // Each button's handler captures its own status value.
-        button.Click += (_, _) => OfficeDbButtonClick(status);
+        button.Click += (_, _) => _ = RunDatabaseActionAsync(status);
         return button;
     }
 }

@@ -30,8 +30,8 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     /// Everything the window reads and applies goes through this host; it is fixed at construction
     /// and never replaced.
     /// </summary>
-    private readonly OptionsHost host;
-    private OptionsState state;
+    private readonly OptionsHost _host;
+    private OptionsState _state;
     /// <summary>
     /// Copy of the settings as they were when the dialog opened, kept apart from the state being
     /// edited so the two can be compared or the edits dropped.
@@ -42,142 +42,142 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     /// Category names compare without regard to case, so keys that differ only in case count as the
     /// same entry.
     /// </summary>
-    private readonly Dictionary<string, List<string>> categoryEntries
+    private readonly Dictionary<string, List<string>> _listsByKey
         = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// While set, selection changes raised by rebuilding the category tree must be ignored,
     /// otherwise a rebuild would be handled as a user choice.
     /// </summary>
     private bool suppressSelection; // guard for selection change during rebuild
-    private readonly TreeView categoryTree;
-    private readonly TextBox searchBox;
-    private readonly ComboBox combo1;
-    private readonly ComboBox combo2;
-    private readonly ComboBox combo3;
-    private readonly ColorField colorField1;
-    private readonly ColorField colorField2;
-    private readonly ColorField colorField3;
-    private readonly ComboBox combo4;
-    private readonly ComboBox combo5;
-    private readonly TextBox textBox1;
-    private readonly TextBox textBox2;
-    private readonly TextBox textBox3;
-    private readonly Slider slider1;
-    private readonly TextBox textBox4;
+    private readonly TreeView _helpList;
+    private readonly TextBox _configChecksOut;
+    private readonly ComboBox _theme;
+    private readonly ComboBox _density;
+    private readonly ComboBox _scaling;
+    private readonly ColorField _paperColors;
+    private readonly ColorField _drawingColors;
+    private readonly ColorField _plotWhite;
+    private readonly ComboBox _sampling;
+    private readonly ComboBox _renderScale;
+    private readonly TextBox _dprOverrideValue;
+    private readonly TextBox _fpsCap;
+    private readonly TextBox _resumeAfterIdle;
+    private readonly Slider _qualitySlider;
+    private readonly TextBox _qualityValue;
     private readonly Border preview1;
-    private readonly TextBox textBox5;
-    private readonly TextBox textBox6;
-    private readonly ComboBox combo6;
-    private readonly TextBox textBox7;
-    private readonly TextBox textBox8;
-    private readonly TextBlock textBlock1;
-    private readonly TextBlock textBlock2;
+    private readonly TextBox _geoTextPanelWidth;
+    private readonly TextBox _geoTextDecimals;
+    private readonly ComboBox _productMode;
+    private readonly TextBox _rulerSize;
+    private readonly TextBox _statusBarDecimals;
+    private readonly TextBlock _themeNote;
+    private readonly TextBlock _helpPreview;
     /// <summary>
     /// Keys compare without regard to case; the field starts as an empty map, never null, so it can
     /// be read before any messages are loaded.
     /// </summary>
-    private IReadOnlyDictionary<string, JalteTiaSettings.HiddenMessage> hiddenMessages = new Dictionary<string, JalteTiaSettings.HiddenMessage>(StringComparer.OrdinalIgnoreCase);
-    private readonly TextBox textBox9;
-    private readonly TextBlock textBlock3;
-    private readonly TextBlock textBlock4;
-    private readonly TextBox textBox10;
-    private readonly TextBox textBox11;
-    private readonly TextBox textBox12;
-    private readonly TextBox textBox13;
+    private IReadOnlyDictionary<string, JalteTiaSettings.HiddenMessage> _hiddenMessages = new Dictionary<string, JalteTiaSettings.HiddenMessage>(StringComparer.OrdinalIgnoreCase);
+    private readonly TextBox _pdfScaleBrief;
+    private readonly TextBlock _pdfScaleStatus;
+    private readonly TextBlock _pdfScaleRating;
+    private readonly TextBox _pdfScaleTolerance;
+    private readonly TextBox _pdfScaleMinimum;
+    private readonly TextBox _pdfScaleMaximum;
+    private readonly TextBox _pdfScaleStep;
 
     // Typed text styles model
-    private readonly Dictionary<string, ComboBox> textStyleFontCombos; // key -> font combo
-    private readonly DescritivoTemplatesEditor descritivoTemplatesEditor;
-    private readonly TextBox textBox14;
-    private readonly TextBlock textBlock5;
-    private readonly TextBox textBox15;
-    private readonly TextBox textBox16;
-    private readonly TextBox textBox17;
-    private readonly GeoTextStylesEditor geoTextStylesEditor;
-    private readonly TextBox textBox18;
-    private readonly TextBox textBox19;
-    private readonly ComboBox combo7;
-    private readonly TextBox textBox20;
-    private readonly TextBlock textBlock6;
-    private readonly TextBox textBox21;
-    private readonly ComboBox combo8;
-    private readonly ComboBox combo9;
-    private readonly NumericUpDown numeric1;
-    private readonly WindowColorBox windowColor1;
-    private readonly NumericUpDown numeric2;
-    private readonly WindowColorBox windowColor2;
-    private readonly NumericUpDown numeric3;
-    private readonly WindowColorBox windowColor3;
-    private readonly NumericUpDown numeric4;
-    private readonly TextBlock cardStylesStatus;
+    private readonly Dictionary<string, ComboBox> _limitGroupCombos; // key -> font combo
+    private readonly DescritivoTemplatesEditor _descriptiveTemplates;
+    private readonly TextBox _descriptiveNameColumnWidth;
+    private readonly TextBlock _descriptiveNameColumnWidthNote;
+    private readonly TextBox _descriptiveSpacing;
+    private readonly TextBox _descriptiveIndent;
+    private readonly TextBox _descriptiveGap;
+    private readonly GeoTextStylesEditor _textStyles;
+    private readonly TextBox _geoTextTextSize;
+    private readonly TextBox _geoTextDatumY;
+    private readonly ComboBox _geoTextAutoFormat;
+    private readonly TextBox _geoTextAreaDecimals;
+    private readonly TextBlock _geoTextAreaDecimalsNote;
+    private readonly TextBox _geoTextCourseDecimalsMode;
+    private readonly ComboBox _geoTextDescriptionMode;
+    private readonly ComboBox _areaUnits;
+    private readonly NumericUpDown _geoTextSizeFactor;
+    private readonly WindowColorBox _geoTextColorBox;
+    private readonly NumericUpDown _geoTextLineSpacing;
+    private readonly WindowColorBox _geoTextColorBoxColor;
+    private readonly NumericUpDown _geoTextLineStartAngle;
+    private readonly WindowColorBox _geoTextEndAreaColor;
+    private readonly NumericUpDown _geoTextColorBoxLineEndAngle;
+    private readonly TextBlock _cardStylesSummary;
     /// <summary>
     /// The card-style, table and title-block sources each keep a file path, a loaded list and a
     /// status text; the path starts as an empty string and the list as empty, so neither is null
     /// before loading.
     /// </summary>
-    private string cardStylesFile = string.Empty;
-    private IReadOnlyList<GeoCardStyle> cardStyles = new List<GeoCardStyle>();
-    private readonly TextBlock tablesStatus;
-    private string tablesFile = string.Empty;
-    private IReadOnlyList<GeoTableModel> tables = new List<GeoTableModel>();
-    private readonly TextBlock stampsStatus;
-    private string stampsFile = string.Empty;
-    private IReadOnlyList<GeoStampModel> stamps = new List<GeoStampModel>();
-    private readonly ComboBox combo10;
-    private readonly ComboBox combo11;
-    private readonly TextBox textBox22;
-    private readonly ComboBox combo12;
-    private readonly ComboBox combo13;
-    private readonly ComboBox combo14;
+    private string _cardStylesJson = string.Empty;
+    private IReadOnlyList<GeoCardStyle> _cardStyles = new List<GeoCardStyle>();
+    private readonly TextBlock _tableModelsSummary;
+    private string _tableModelsJson = string.Empty;
+    private IReadOnlyList<GeoTableModel> _tableModels = new List<GeoTableModel>();
+    private readonly TextBlock _stampModelsSummary;
+    private string _stampModelsJson = string.Empty;
+    private IReadOnlyList<GeoStampModel> _stampModels = new List<GeoStampModel>();
+    private readonly ComboBox _geoTextAreaBasis;
+    private readonly ComboBox _geoTextCourseBasis;
+    private readonly TextBox _geoTextLeaderLength;
+    private readonly ComboBox _geoTextPrecision;
+    private readonly ComboBox _geoTextAnglePrecision;
+    private readonly ComboBox _geoTextLabelStyle;
 
     /// <summary>
     /// Maps a text style key to the box that holds its text height in pixels, alongside the font
     /// combo map above.
     /// </summary>
-    private readonly Dictionary<string, TextBox> textPixelHeightBoxes; // key -> text pixel height textbox
+    private readonly Dictionary<string, TextBox> _heightRows; // key -> text pixel height textbox
 
-    private readonly ColorField colorField4;
-    private readonly Slider slider2;
+    private readonly ColorField _autoSnapColor;
+    private readonly Slider _autoSnapSizeSlider;
     private readonly Border preview2;
-    private readonly ComboBox combo15;
-    private readonly Slider slider3;
+    private readonly ComboBox _autoSnapMode;
+    private readonly Slider _apertureSlider;
     private readonly Border preview3;
-    private readonly TextBox textBox23;
-    private readonly TextBox textBox24;
-    private readonly TextBox textBox25;
-    private readonly Slider slider4;
+    private readonly TextBox _gridSpacingX;
+    private readonly TextBox _gridSpacingY;
+    private readonly TextBox _gridMajorLines;
+    private readonly Slider _gripSizeSlider;
     private readonly Border preview4;
-    private readonly ComboBox combo16;
-    private readonly Slider slider5;
+    private readonly ComboBox _selectionMode;
+    private readonly Slider _pickboxSlider;
     private readonly Border preview5;
-    private readonly AciColorBox aciColor1;
-    private readonly AciColorBox aciColor2;
-    private readonly AciColorBox aciColor3;
-    private readonly TextBox textBox26;
-    private readonly TextBox textBox27;
-    private readonly ComboBox combo17;
-    private readonly TextBox textBox28;
+    private readonly AciColorBox _gripColor;
+    private readonly AciColorBox _hoverGripColor;
+    private readonly AciColorBox _selectedGripColor;
+    private readonly TextBox _crosshairSize;
+    private readonly TextBox _cursorSize;
+    private readonly ComboBox _cursorStyle;
+    private readonly TextBox _autosaveMinutes;
 
     /// <summary>
     /// These two integers are the only non-control fields besides the colour scheme that change
     /// after construction.
     /// </summary>
-    private int intValue1;
+    private int _historyLimit;
     private int intValue2;
-    private readonly WindowColorBox windowColor4;
-    private readonly WindowColorBox windowColor5;
-    private readonly TextBox textBox29;
-    private readonly WindowColorBox windowColor6;
-    private readonly WindowColorBox windowColor7;
+    private readonly WindowColorBox _selectionWindowColor;
+    private readonly WindowColorBox _selectionCrossingColor;
+    private readonly TextBox _selectionOpacity;
+    private readonly WindowColorBox _highlightColor;
+    private readonly WindowColorBox _previewColor;
     /// <summary>
-    /// The window colour scheme starts as WhiteWindow until settings are loaded.
+    /// The window colour scheme starts as the default scheme until settings are loaded.
     /// </summary>
-    private WindowColorScheme windowColorScheme = WindowColorScheme.WhiteWindow;
-    private readonly ListBox itemList;
-    private readonly TextBox textBox30;
-    private readonly TextBlock textBlock7;
-    private readonly TextBlock textBlock8;
-    private readonly TextBlock textBlock9;
+    private WindowColorScheme _canvasColors = new();
+    private readonly ListBox _bblList;
+    private readonly TextBox _bblFilter;
+    private readonly TextBlock _bblStatus;
+    private readonly TextBlock _headerStatus;
+    private readonly TextBlock _productModeNote;
 
     // ---- Row constants ------------------------------------------------------
     private const string RowClassName = "optionsRow";
@@ -191,17 +191,17 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     private const double RowWideFieldWidth = 200;
 
     // ---- Ambiente state -----------------------------------------------------
-    private readonly ComboBox environmentCombo1;
-    private readonly ComboBox environmentCombo2;
-    private readonly ComboBox environmentCombo3;
-    private readonly ComboBox environmentCombo4;
-    private readonly ComboBox environmentCombo5;
-    private readonly TextBox environmentText1;
-    private readonly TextBox environmentText2;
-    private readonly TextBox environmentText3;
-    private readonly ComboBox environmentCombo6;
-    private readonly TextBox environmentText4;
-    private readonly TextBlock environmentStatus;
+    private readonly ComboBox _exportPageSize;
+    private readonly ComboBox _exportOrientation;
+    private readonly ComboBox _exportColorMode;
+    private readonly ComboBox _exportLineweightMode;
+    private readonly ComboBox _exportUnits;
+    private readonly TextBox _exportPrefix;
+    private readonly TextBox _exportMarginX;
+    private readonly TextBox _exportMarginY;
+    private readonly ComboBox _exportQuality;
+    private readonly TextBox _autoPdfNoteText;
+    private readonly TextBlock _autoPdfNote;
     /// <summary>
     /// The parameterless constructor starts from default settings and passes null for the host.
     /// </summary>
