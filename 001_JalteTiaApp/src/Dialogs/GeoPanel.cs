@@ -68,6 +68,13 @@ namespace JalteTia.App.Dialogs
         readonly TextBox credentialBox;
         readonly NumericUpDown paddingBox;
         readonly ComboBox glebaCombo;
+        // Declared by no part under a plain name: the next-step button, the step buttons, the
+        // "change vertices" button, the renumber box and the document buttons.
+        readonly Button fDc;
+        readonly Button[] fDH;
+        readonly Button fDM;
+        readonly CheckBox fDP;
+        readonly List<Button> fDr;
         List<GeoGleba> glebas = new();
         List<(string, string)> summary = new();
         GeoCheck? check;
@@ -594,24 +601,24 @@ namespace JalteTia.App.Dialogs
             {
                 GeoSettings settings = new()
                 {
-                    Start = startCombo.SelectedIndex == 1 ? PerimeterStart.Sw : PerimeterStart.Nw,
+                    Start = startCombo.SelectedIndex == 1 ? PerimeterStart.First : PerimeterStart.North,
                     Clockwise = directionCombo.SelectedIndex != 1,
                     Renumber = fDP.IsChecked ?? false
                 };
                 string text = (credentialBox.Text ?? string.Empty).Trim();
                 // Blank or whitespace-only input is stored as null rather than as an empty
                 // credential.
-                settings.Credential = text.Length > 0 ? text : null;
+                settings = settings with { Credential = text.Length > 0 ? text : null };
                 decimal? value = paddingBox.Value;
                 // The box only allows whole values from 1 to 8, so the cast loses nothing. An
                 // empty box stays null, meaning the value is unset.
-                settings.Padding = value.HasValue ? (int)value.GetValueOrDefault() : null;
+                settings = settings with { Padding = value.HasValue ? (int)value.GetValueOrDefault() : null };
                 return settings;
             }
 
             set
             {
-                startCombo.SelectedIndex = value.Start == PerimeterStart.Sw ? 1 : 0;
+                startCombo.SelectedIndex = value.Start == PerimeterStart.First ? 1 : 0;
                 directionCombo.SelectedIndex = value.Clockwise ? 0 : 1;
                 fDP.IsChecked = value.Renumber;
                 credentialBox.Text = value.Credential ?? string.Empty;
@@ -941,7 +948,7 @@ namespace JalteTia.App.Dialogs
             foreach (GeoCheckItem item in CheckItems.OrderBy(static i => i.Status switch
             {
                 GeoCheckStatus.Error => 0,
-                GeoCheckStatus.Warn => 1,
+                GeoCheckStatus.Warning => 1,
                 _ => 2
             }))
             {
@@ -1436,7 +1443,7 @@ namespace JalteTia.App.Dialogs
                 Kind = item.Status switch
                 {
                     GeoCheckStatus.Ok => cpk.iqh.uC(),
-                    GeoCheckStatus.Warn => cpk.iqh.tv(),
+                    GeoCheckStatus.Warning => cpk.iqh.tv(),
                     _ => cpk.iqh.uV()
                 },
                 Width = 16,

@@ -51,6 +51,16 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
     private readonly TextBlock _contents;
     private readonly Dictionary<(int Sheet, string Key), Vector3d> _positions = new();
     private GeoSheetThumb? _thumb;
+    // Declared by no part under a plain name: the tables, fold-mark, grid-reference, limit-mark,
+    // info and palette toggles, the block toggles by kind, and the Ok button.
+    private readonly CheckBox GOK;
+    private readonly CheckBox GOk;
+    private readonly CheckBox GOL;
+    private readonly CheckBox GOl;
+    private readonly CheckBox GOm;
+    private readonly CheckBox GOM;
+    private readonly Dictionary<GeoBlockKind, CheckBox> GOn;
+    private readonly Button GOq;
     /// <summary>
     /// This starts as true so that the SelectionChanged and IsCheckedChanged events raised while
     /// the controls are filled in the constructor do not run RefreshPlan before any proposal is
@@ -77,7 +87,7 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
     {
         List<GeoBlockModel> blockModels = [];
         blockModels.AddRange(GeoSheetBlocks.Models.Where(model =>
-            model.Kind == GeoBlockKind.NorthArrow));
+            model.Kind == GeoBlockKind.Norte));
         _northModels = blockModels;
         _proposalList = new ListBox
         {
@@ -631,7 +641,7 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
         _positions[key] = new Vector3d(x, y, 0);
         // A new dictionary is handed to the options so that later moves do not change options that
         // were already read. When no options exist yet they stay null.
-        Options = Options is null ? null : Options.Value with
+        Options = Options is null ? null : Options with
         {
             Positions = new Dictionary<(int, string), Vector3d>(_positions)
         };

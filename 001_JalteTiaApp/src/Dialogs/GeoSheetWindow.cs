@@ -70,6 +70,16 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
 
     private bool loading;
 
+    // Declared by no part under a plain name: the block toggles by kind, the fold-mark, grid
+    // reference, signature-guide, limit-mark and info toggles, and the Ok button.
+    private readonly Dictionary<GeoBlockKind, CheckBox> GoM;
+    private readonly CheckBox Gom;
+    private readonly CheckBox GoN;
+    private readonly CheckBox Gon;
+    private readonly CheckBox GoO;
+    private readonly CheckBox GoP;
+    private readonly Button GoL;
+
 
     /// <summary>Reference-grid toggle tooltip.</summary>
     public const string GridTip =
@@ -262,10 +272,10 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
         this.infoSection = new SectionHeader(AppStrings.Oj, AppStrings.Format, AppStrings.Fo, AppStrings.Ck, infoGrid) { HelpTopic = AppStrings.Fo };
         StackPanel sections = new StackPanel {
             Children = {
-                new SectionHeader(AppStrings.Oj, AppStrings.Model, AppStrings.Fk, AppStrings.AH, sheetGrid, fixedSection: true) { HelpTopic = AppStrings.Bv },
-                new SectionHeader(AppStrings.Oj, AppStrings.Extra, AppStrings.Fc, AppStrings.Ay, toggles, fixedSection: true) { HelpTopic = AppStrings.Bv },
+                new SectionHeader(AppStrings.Oj, AppStrings.Model, AppStrings.Fk, AppStrings.AH, sheetGrid, expanded: true) { HelpTopic = AppStrings.Bv },
+                new SectionHeader(AppStrings.Oj, AppStrings.Extra, AppStrings.Fc, AppStrings.Ay, toggles, expanded: true) { HelpTopic = AppStrings.Bv },
                 this.infoSection,
-                new SectionHeader(AppStrings.Oj, AppStrings.Tipo, AppStrings.Fe, AppStrings.BbR, resultPanel, fixedSection: true) { HelpTopic = AppStrings.Bv }
+                new SectionHeader(AppStrings.Oj, AppStrings.Tipo, AppStrings.Fe, AppStrings.BbR, resultPanel, expanded: true) { HelpTopic = AppStrings.Bv }
             }
         };
 

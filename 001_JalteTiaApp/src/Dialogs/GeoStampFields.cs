@@ -94,12 +94,12 @@ public static class GeoStampFields
 		// still lacks something is sent to _DADOSPROJETO.
 		return row.Source switch
 		{
-			GeoStampSource.Project => ProjectCommand,
-			GeoStampSource.View => SheetCommand,
-			GeoStampSource.File => SaveCommand,
-			GeoStampSource.Catalogue => PropertyCommand,
-			GeoStampSource.Model => ModelCommand,
-			GeoStampSource.Data when row.Missing.Count > 0 => ProjectCommand,
+			GeoStampSource.Projeto => ProjectCommand,
+			GeoStampSource.Planta => SheetCommand,
+			GeoStampSource.Arquivo => SaveCommand,
+			GeoStampSource.Sgl => PropertyCommand,
+			GeoStampSource.Modelo => ModelCommand,
+			GeoStampSource.Imovel when row.Missing.Count > 0 => ProjectCommand,
 			_ => null,
 		};
 	}
@@ -112,10 +112,10 @@ public static class GeoStampFields
 		=> DataOf(row) is not null ? "GEOROAD_GEOSTAMP_DATA"
 			: row.Source switch
 			{
-				GeoStampSource.Model => "Carimbo do desenho",
-				GeoStampSource.Project or GeoStampSource.Data => "GEOROAD_GEOSTAMP_CATALOGO",
-				GeoStampSource.View => "Dado informado",
-				GeoStampSource.Catalogue => "Calculado",
+				GeoStampSource.Modelo => "Carimbo do desenho",
+				GeoStampSource.Projeto or GeoStampSource.Imovel => "GEOROAD_GEOSTAMP_CATALOGO",
+				GeoStampSource.Planta => "Dado informado",
+				GeoStampSource.Sgl => "Calculado",
 				_ => "Ausente",
 			};
 }

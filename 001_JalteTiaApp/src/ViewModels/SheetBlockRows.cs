@@ -49,7 +49,7 @@ public static class SheetBlockRows
         }
 
         var placed = GeoSheetBlocks.Read(e);
-        return placed is { Kind: not GeoBlockKind.None }
+        return placed is not null
             ? BlockRows(s, placed.Kind)
             : new List<PropertyRow>();
     }
@@ -71,7 +71,7 @@ public static class SheetBlockRows
         var chosen = GeoSheet.Chosen(doc);
         if (chosen is not null && GeoSheet.ChosenSheet(doc) is { } chosenSheet)
         {
-            rows.Add(new(Dictionary.Dimensions, chosenSheet.Sheet.Describe(chosenSheet.Landscape), false, null));
+            rows.Add(new(Dictionary.Dimensions, chosenSheet.Format.Describe(chosenSheet.Landscape), false, null));
             rows.Add(new(Dictionary.Denominator, Dictionary.Scale + ProjectScale.Format(chosen.Value.Scale), false, null));
         }
 
@@ -117,8 +117,8 @@ public static class SheetBlockRows
         var models = GeoSheetBlocks.Models.Where(m => m.Kind == kind).ToList();
         var current = kind switch
         {
-            GeoBlockKind.North => options.NorthModel,
-            GeoBlockKind.Legend => options.LegendModel,
+            GeoBlockKind.Norte => options.NorthModel,
+            GeoBlockKind.Convencoes => options.LegendModel,
             _ => options.SituationModel
         };
         var rows = new List<PropertyRow>
@@ -137,13 +137,13 @@ public static class SheetBlockRows
                     ? null
                     : kind switch
                     {
-                        GeoBlockKind.North => options with { NorthModel = model.Id },
-                        GeoBlockKind.Legend => options with { LegendModel = model.Id },
+                        GeoBlockKind.Norte => options with { NorthModel = model.Id },
+                        GeoBlockKind.Convencoes => options with { LegendModel = model.Id },
                         _ => options with { SituationModel = model.Id }
                     };
             }, Dictionary.Models + string.Join(Dictionary.AvailableSeparator, models.Select(m => m.Name)) + Dictionary.AvailableValues)));
 
-        if (kind == GeoBlockKind.North)
+        if (kind == GeoBlockKind.Norte)
         {
             // Typing either prompt word, in any case, clears the reference vertex. This change
             // never returns null, so its empty hint is never shown.
@@ -156,7 +156,7 @@ public static class SheetBlockRows
                                               : v
                     }, string.Empty)));
         }
-        else if (kind == GeoBlockKind.Situation)
+        else if (kind == GeoBlockKind.Situacao)
         {
             // The zoom is shown in pt-BR form, so 1.5 appears as "1,5"; Number turns the comma
             // back into a point, so the shown text can be typed back unchanged. Values outside 0.1

@@ -106,7 +106,7 @@ public static class SheetElementRows
         return value.ToLowerInvariant() switch
         {
             "none" or "$0$none" => GeoTableZebra.None,
-            "off" or "$1$off" => GeoTableZebra.Off,
+            "off" or "$1$off" => GeoTableZebra.Lines,
             "solid" => GeoTableZebra.Solid,
             _ => null,
         };
