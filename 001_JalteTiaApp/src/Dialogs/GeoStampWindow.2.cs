@@ -178,7 +178,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     public bool SetRow(int index, double height, string spec, GeoStampBoxStyle? style = null)
     {
         List<GeoStampCell> cells;
-        try { cells = GeoStampRow.ParseSpec(spec); }
+        try { cells = GeoStampRow.ParseSpec(spec).ToList(); }
         catch (FormatException ex)
         {
             Report($"{Strings.bre()}{index + 1}{Strings.aG()}{ex.Message}");
@@ -245,8 +245,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     {
         Change(model => model with
         {
-            Rows = model.Rows.Concat([new GeoStampRow(null, RowHeight,
-                [new GeoStampCell(Field: null, Size: 18, Text: Strings.brG())])]).ToList()
+            Rows = model.Rows.Concat([new GeoStampRow(RowHeight,
+                [new GeoStampCell(Strings.gA(), Text: Strings.brG())])]).ToList()
         }, Scope.Preview);
         // The row is appended before this line runs, so the last index is the new row. No cell is
         // selected in it yet.
@@ -429,12 +429,11 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         => Change(row, r => r with { Height = height }, Scope.List);
 
     public void SetRowFill(int row, GeoStampFill fill)
-        => Change(row, r => r with { Background = R(fill.Background),
-            Fill = fill.Equals(GeoStampFill.Default) ? null : fill }, Scope.List);
+        => Change(row, r => r with { Fill = fill.Kind == GeoStampFillKind.None ? null : fill }, Scope.List);
 
     /// <summary>Sets which sides a row's frame is drawn on, with each side's stroke.</summary>
     public void SetRowWires(int row, IEnumerable<GeoStampSide> sides, double thickness, int color)
-        => Change(row, r => r with { Wires = GeoStampWires.Write([.. sides], thickness, color) },
+        => Change(row, r => r with { Accents = sides.Select(side => new GeoStampAccent(side, thickness, color)).ToList() },
             Scope.List);
 
     public void SetRowCorners(int row, GeoStampCorners corners)

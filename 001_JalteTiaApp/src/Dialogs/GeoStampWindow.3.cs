@@ -24,15 +24,15 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     {
         GoY.Items.Clear();
         GoY.Items.Add(Header(cpk.iqh.brh()));
-        // Templates not matched by GeoSheetSchemes.Is are listed under the first header and the
+        // Templates not matched by GeoSheetSchemes.IsLateral are listed under the first header and the
         // rest under the second, so every template appears exactly once.
-        foreach (GeoStampModel model in GoW.Where(i => !JalteTia.Assistant.Engineering.GeoSheetSchemes.Is(i)))
+        foreach (GeoStampModel model in GoW.Where(i => !JalteTia.Assistant.Engineering.GeoSheetSchemes.IsLateral(i)))
         {
             GoY.Items.Add(Item(model));
         }
 
         GoY.Items.Add(Header(cpk.iqh.brI()));
-        foreach (GeoStampModel model in GoW.Where(i => JalteTia.Assistant.Engineering.GeoSheetSchemes.Is(i)))
+        foreach (GeoStampModel model in GoW.Where(i => JalteTia.Assistant.Engineering.GeoSheetSchemes.IsLateral(i)))
         {
             GoY.Items.Add(Item(model));
         }
@@ -100,7 +100,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
                 }
 
                 // Only the sheet part of GPR changes; the second part is kept.
-                GPR = (AbntSheet.Parse(sheet), GPR.Item2);
+                GPR = (AbntSheet.Named(sheet)!, GPR.Item2);
                 RefreshPreview(Selected);
             };
             GPm[sheet] = toggle;
@@ -154,12 +154,12 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void WireGeneralFields()
     {
-        GoZ.TextChanged += A;
+        GoZ.TextChanged += NameChanged;
         Goz.ItemsSource = new[] { cpk.iqh.brn(), cpk.iqh.brO(), cpk.iqh.bro() };
-        Goz.SelectionChanged += a;
-        GPA.ValueChanged += A;
-        GPB.ValueChanged += a;
-        GPb.SelectionChanged += B;
+        Goz.SelectionChanged += LayoutChanged;
+        GPA.ValueChanged += WidthChanged;
+        GPB.ValueChanged += BlockSizeChanged;
+        GPb.SelectionChanged += CompactChanged;
     }
 
     private Control BuildStyleFields()
@@ -182,20 +182,20 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void WireStyleFields()
     {
-        GPc.LostFocus += e;
+        GPc.LostFocus += FontChanged;
         GPD.ItemsSource = GoV.Select(GeoStampOutlines.Label).ToList();
-        GPD.SelectionChanged += b;
-        GPd.ValueChanged += B;
-        GPE.ValueChanged += b;
-        GPe.ValueChanged += C;
-        GPF.ValueChanged += c;
-        GPf.ValueChanged += D;
-        GPG.ValueChanged += d;
-        GPg.IsCheckedChanged += F;
-        GPH.Changed += a;
-        GPh.ValueChanged += E;
-        GPI.SelectColor = A;
-        GPI.ColorChanged += B;
+        GPD.SelectionChanged += OutlineChanged;
+        GPd.ValueChanged += NumberChanged;
+        GPE.ValueChanged += NumberChanged;
+        GPe.ValueChanged += NumberChanged;
+        GPF.ValueChanged += NumberChanged;
+        GPf.ValueChanged += NumberChanged;
+        GPG.ValueChanged += NumberChanged;
+        GPg.IsCheckedChanged += CaptionUpperChanged;
+        GPH.Changed += WeightChanged;
+        GPh.ValueChanged += NumberChanged;
+        GPI.SelectColor = c => PickColorAsync(c, true);
+        GPI.ColorChanged += WeightChanged;
     }
 
     private void ApplyAccents()
@@ -208,7 +208,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         }
 
         int color = GPI.Index;
-        List<GeoStampSide> sides = GPH.Selected.Select(name => c(name)).ToList();
+        List<GeoStampSide> sides = GPH.Selected.Select(name => ParseSide(name)).ToList();
         // All selected sides get the same thickness and colour, and the accent list is replaced as
         // a whole rather than merged.
         Apply(model => model with { Accents = sides.Select(side => new GeoStampAccent(side, GPh.Value, color)).ToList() }, Scope.Preview);
@@ -221,12 +221,12 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         GPj.VerticalAlignment = VerticalAlignment.Stretch;
         Button addButton = new() { Name = cpk.iqh.brz(), Content = cpk.iqh.bSA() };
         Button removeButton = new() { Name = cpk.iqh.bSa(), Content = cpk.iqh.aii() };
-        upButton.Click += f;
-        downButton.Click += G;
+        upButton.Click += MoveRowUp;
+        downButton.Click += MoveRowDown;
         Button copyButton = new() { Name = cpk.iqh.bSB(), Content = cpk.iqh.bSb() };
-        addButton.Click += g;
-        copyButton.Click += H;
-        removeButton.Click += h;
+        addButton.Click += AddRowInvoked;
+        copyButton.Click += AddSignatureRowInvoked;
+        removeButton.Click += DeleteRowInvoked;
         ToolTip.SetTip(GPj, cpk.iqh.bSC());
         ToolTip.SetTip(copyButton, cpk.iqh.bSc());
 
@@ -296,8 +296,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         // so it can still point past the end and row handlers must check bounds, as ApplyRow does.
         GPS = Math.Clamp(GPS, 0, Math.Max(0, model.Rows.Count - 1));
         GPr = false;
-        f();
-        g();
+        Refresh();
+        RebuildImages();
         RefreshPreview(model);
     }
 
@@ -329,10 +329,10 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
                 LoadSelected();
                 break;
             case Scope.Rows:
-                f();
+                Refresh();
                 break;
             case Scope.List:
-                G();
+                RebuildRows();
                 break;
         }
     }
@@ -378,12 +378,12 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         // so it is not rebuilt on every edit.
         if (!BrandSlots.UsedBy(model).SequenceEqual(ImageTags))
         {
-            g();
+            RebuildImages();
         }
 
-        b(model);
-        H();
-        A(default(double?));
+        UpdateOccupancy(model);
+        RebuildFields();
+        RedrawOverlay(default(double?));
     }
 
     private void AddModel(GeoStampModel model)

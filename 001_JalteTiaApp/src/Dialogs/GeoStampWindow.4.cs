@@ -84,7 +84,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         RebuildRows();
         // With no current row, the editor area is emptied.
         GPJ.Content = (CurrentRow is { } row ? BuildRowEditor(GPS, row) : null);
-        UpdatePreview(null);
+        RedrawOverlay(null);
     }
 
     private void RebuildRows()
@@ -188,12 +188,12 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     private Control BuildSignatureEditor(int i, GeoStampRow row)
     {
         var panel = new StackPanel { Spacing = 6 };
-        var signature = row.Cells.First(GeoStamp.IsSignature);
+        var signature = row.Cells.First(IsSignatureCell);
         var signers = new NumberField(
-            "Nº de assinaturas", 2, 6, 1, 0, "") { Value = GeoStamp.Signers(signature) };
+            "Nº de assinaturas", 2, 6, 1, 0, "", 90) { Value = GeoStamp.Signers(signature) };
         // The field reports a double, so it is rounded to a whole signer count.
         signers.ValueChanged += (_, e) => SetSigners(i, (int)Math.Round(e));
-        var signHeight = new NumberField("Altura do espaço", 2, 200, 0.5, 2, GeoSheetSchemes.MmUnit)
+        var signHeight = new NumberField("Altura do espaço", 2, 200, 0.5, 2, MmUnit, 90)
         {
             Value = SignatureHeight(i),
             IsEnabled = false
@@ -212,7 +212,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         var capacity = new FieldGrid(4);
         capacity.Add("Assinaturas", signers, null,
             "Um campo único: aumentar separa mais uma área e mudar a quantidade reparte tudo de novo.");
-        capacity.Add("Altura da área", signHeight, GeoSheetSchemes.MmUnit,
+        capacity.Add("Altura da área", signHeight, MmUnit,
             "Soma das áreas de assinatura, recalculada a cada nova.");
         panel.Children.Add(new StackPanel
         {
@@ -233,7 +233,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         // change.
         if (row >= 0 && row < Selected.Rows.Count && GeoStamp.IsSignatureRow(Selected.Rows[row]))
         {
-            Map(row, r => GeoStamp.WithSigners(r, n), Scope.List);
+            Map(row, r => r with { Cells = r.Cells.Select(c => IsSignatureCell(c) ? c with { Span = n } : c).ToList() }, Scope.List);
         }
     }
 
@@ -241,7 +241,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     {
         // Appends a signature row with 4 signers, selects it, and clears the cell selection,
         // because the old cell index belonged to the previous row.
-        Map(m => m with { Rows = m.Rows.Append(GeoStamp.Signature(4)).ToList() }, Scope.Preview);
+        Map(m => m with { Rows = m.Rows.Append(new GeoStampRow(GeoStamp.SealRowHeight, [new GeoStampCell(SignatureTokens[0], Span: 4)])).ToList() }, Scope.Preview);
         GPS = Selected.Rows.Count - 1;
         GPs = -1;
         Refresh();
@@ -251,13 +251,13 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     {
         if (GeoStamp.IsSignatureRow(row)) return BuildSignatureEditor(i, row);
         var panel = new StackPanel { Spacing = 6 };
-        var height = new NumberField("Altura do quadro", 2, 200, 0.5, 2, GeoSheetSchemes.MmUnit)
+        var height = new NumberField("Altura do quadro", 2, 200, 0.5, 2, MmUnit, 90)
             { Value = row.Height };
         height.ValueChanged += (_, e) =>
         {
-            // The typed height is snapped to the nearest multiple of GeoStampModel.GridUnit. A
+            // The typed height is snapped to the nearest multiple of GridUnit. A
             // value exactly halfway between two multiples goes to the larger one.
-            Map(i, r => r with { Height = Math.Round(e / (double)GeoStampModel.GridUnit, MidpointRounding.AwayFromZero) * (double)GeoStampModel.GridUnit },
+            Map(i, r => r with { Height = Math.Round(e / GridUnit, MidpointRounding.AwayFromZero) * GridUnit },
                 Scope.List);
         };
         var sty = new ComboBox { Name = "geoStampRowStyle", Classes = { "ctl" }, Width = 170,
@@ -274,7 +274,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             }
         };
         var box = new FieldGrid(4);
-        box.Add("Altura", height, GeoSheetSchemes.MmUnit, "Altura do quadro.");
+        box.Add("Altura", height, MmUnit, "Altura do quadro.");
         box.Add("Estilo", sty);
         panel.Children.Add(box);
         panel.Children.Add(BuildRowFillEditor(i, row));
@@ -292,20 +292,18 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
                 Text = row.Details, Watermark = "→" };
             // The spec is committed on focus loss and again on Enter. The details field commits
             // only on focus loss.
-            spec.LostFocus += (_, _) => Map(i, r => r with { Spec = spec.Text ?? "" },
-                Scope.List);
+            spec.LostFocus += (_, _) => SetRow(i, row.Height, spec.Text ?? "");
             spec.KeyDown += (_, e) =>
             {
                 if (e.Key == Key.Enter)
                 {
-                    Map(i, r => r with { Spec = spec.Text ?? "" }, Scope.List);
+                    SetRow(i, row.Height, spec.Text ?? "");
                 }
             };
-            extra.LostFocus += (_, _) => Map(i, r => r with { Details = extra.Text ?? "" },
-                Scope.List);
+            extra.LostFocus += (_, _) => SetRowDetails(i, extra.Text ?? "");
             var texts = new FieldGrid(2);
-            texts.Add("Texto", spec, null, narrow: true);
-            texts.Add("Aux.", extra, null, narrow: true);
+            texts.Add("Texto", spec, null);
+            texts.Add("Aux.", extra, null);
             panel.Children.Add(texts);
         }
         return panel;

@@ -26,20 +26,28 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         var k = new FieldGrid(4);
         var l = new PictogramChoice(cpk.iqh.bsf(), false, new[] { (cpk.iqh.UW(), cpk.iqh.bsG(), cpk.iqh.bsg()), (cpk.iqh.FD(), cpk.iqh.bsH(), cpk.iqh.BdU()), (cpk.iqh.Fe(), cpk.iqh.bsh(), cpk.iqh.Bjo()), (cpk.iqh.bCP(), cpk.iqh.bCI(), cpk.iqh.bsI()) });
         // A row with no fill selects the default fill kind.
-        l.SetSelected([A(j.Fill?.Kind ?? default(GeoStampFillKind))]);
-        l.Changed += A;
+        l.SetSelected([FillKindName(j.Fill?.Kind ?? default(GeoStampFillKind))]);
+        l.Changed += (_, _) =>
+        {
+            var kind = Enum.GetValues<GeoStampFillKind>().FirstOrDefault(x => FillKindName(x) == l.Selected.FirstOrDefault());
+            ApplyRow(i, r => r with { Fill = kind == GeoStampFillKind.None ? null : (r.Fill ?? new GeoStampFill(kind)) with { Kind = kind } }, Scope.Rows);
+        };
 
-        var m = A(cpk.iqh.bsi(), false);
-        m.Color = A(j.Fill);
+        var m = ColorBox(cpk.iqh.bsi(), false);
+        m.Color = ColorOf(j.Fill);
         m.IsEnabled = j.Fill != null;
-        m.SelectColor = b => A(i, b);
-        m.ColorChanged += a;
+        m.SelectColor = b => PickColorAsync(b, false);
+        m.ColorChanged += (_, _) => ApplyRow(i, r => r.Fill is null ? r : r with { Fill = r.Fill with { Color = m.Index } }, Scope.List);
 
         // 80 is the transparency shown when the row has no fill; the slider allows 0 to 90 in
         // steps of 5.
         var n = new TextBlock { Name = cpk.iqh.bsJ(), Text = $"{j.Fill?.Transparency ?? 80}{cpk.iqh.Pl()}", Width = 34, VerticalAlignment = VerticalAlignment.Center };
         var o = new Slider { Name = cpk.iqh.bsj(), Minimum = 0, Maximum = 90, TickFrequency = 5, IsSnapToTickEnabled = true, Width = 120, Value = j.Fill?.Transparency ?? 80, IsEnabled = j.Fill != null, MinHeight = 0, Height = 20 };
-        o.ValueChanged += A;
+        o.ValueChanged += (_, _) =>
+        {
+            n.Text = $"{(int)o.Value}{cpk.iqh.Pl()}";
+            ApplyRow(i, r => r.Fill is null ? r : r with { Fill = r.Fill with { Transparency = (int)o.Value } }, Scope.List);
+        };
 
         k.Add(cpk.iqh.bsK(), l, cpk.iqh.bsH());
         k.Add(cpk.iqh.CK(), m, cpk.iqh.bCi(), cpk.iqh.bsk());
@@ -51,27 +59,35 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         if (p != null && p.Kind == GeoStampFillKind.Hatch)
         {
             var q = new NumberField(cpk.iqh.bsL(), -180, 180, 15, 0, cpk.iqh.bsl(), 90) { Value = p.Angle };
-            q.ValueChanged += A;
+            q.ValueChanged += (_, e) => ApplyRow(i, r => r.Fill is null ? r : r with { Fill = r.Fill with { Angle = e } }, Scope.List);
             var r = new NumberField(cpk.iqh.bsM(), 0.3, 20, 0.1, 2, cpk.iqh.bbN(), 90) { Value = p.Spacing };
-            r.ValueChanged += a;
+            r.ValueChanged += (_, e) => ApplyRow(i, row => row.Fill is null ? row : row with { Fill = row.Fill with { Spacing = e } }, Scope.List);
             k.Add(cpk.iqh.Di(), q, cpk.iqh.bsm(), cpk.iqh.bsN());
             k.Add(cpk.iqh.dV(), r, cpk.iqh.bPb(), cpk.iqh.bsn());
         }
 
-        var t = C(cpk.iqh.bsO());
+        var t = SidePicker(cpk.iqh.bsO());
         t.SetSelected((j.Accents ?? Array.Empty<GeoStampAccent>()).Select(AccentKey));
         // The accent thickness and colour come from the first accent only, defaulting to 0.25 and
         // ACI colour 8 when there are none.
         var s = new NumberField(cpk.iqh.bso(), 0.05, 10, 0.05, 2, cpk.iqh.bbN(), 90) { Value = j.Accents?.FirstOrDefault()?.Thickness ?? 0.25 };
-        var u = A(cpk.iqh.bsP(), true);
+        var u = ColorBox(cpk.iqh.bsP(), true);
         u.Color = WindowColor.FromAci(j.Accents?.FirstOrDefault()?.Color ?? 8);
-        u.SelectColor = c => A(this, c);
-        t.Changed += B;
-        s.ValueChanged += B;
-        u.ColorChanged += b;
+        u.SelectColor = c => PickColorAsync(c, true);
+        // Every side picked gets the same thickness and colour, as the model-wide accents do.
+        void Accents() => ApplyRow(i, r => r with { Accents = t.Selected.Select(ParseSide).Select(side => new GeoStampAccent(side, s.Value, u.Index)).ToList() }, Scope.List);
+        t.Changed += (_, _) => Accents();
+        s.ValueChanged += (_, _) => Accents();
+        u.ColorChanged += (_, _) => Accents();
         var v = new PictogramChoice(cpk.iqh.bsp(), true, new[] { (cpk.iqh.bsQ(), cpk.iqh.bsq(), cpk.iqh.bsR()), (cpk.iqh.bsr(), cpk.iqh.bsS(), cpk.iqh.bss()), (cpk.iqh.bsT(), cpk.iqh.bst(), cpk.iqh.bsU()), (cpk.iqh.bsu(), cpk.iqh.bsV(), cpk.iqh.bsv()) });
-        v.SetSelected(A(j.Corners));
-        v.Changed += C;
+        v.SetSelected(CornerLabels(j.Corners));
+        v.Changed += (_, _) =>
+        {
+            var corners = GeoStampCorners.None;
+            foreach (var corner in new[] { GeoStampCorners.TopLeft, GeoStampCorners.TopRight, GeoStampCorners.BottomLeft, GeoStampCorners.BottomRight })
+                if (CornerLabels(corner).Any(v.Selected.Contains)) corners |= corner;
+            SetRowCorners(i, corners);
+        };
 
         k.Add(cpk.iqh.bsW(), t, cpk.iqh.bsw(), cpk.iqh.bsX());
         k.Add(cpk.iqh.Cn(), s, cpk.iqh.bCg(), cpk.iqh.bsx());
@@ -111,8 +127,11 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             o.Bind(Border.BorderBrushProperty, o.GetResourceObservable(cpk.iqh.rD()));
             var p = new Button { Name = cpk.iqh.bsZ() + k, Content = cpk.iqh.bsz(), IsEnabled = Mode == Purpose.Change };
             var q = new Button { Name = cpk.iqh.bTA() + k, Content = cpk.iqh.aii(), IsEnabled = Mode == Purpose.Pick && m != null };
-            p.Click += A;
-            q.Click += a;
+            p.Click += async (_, _) =>
+            {
+                if (PickImage is { } pick && await pick(k) is { } path) SetImage(k, path);
+            };
+            q.Click += (_, _) => SetImage(k, string.Empty);
             var r = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { o, p } };
             var s = CropImage;
             // The crop button appears only when a crop image exists, the tag has its own image and
@@ -120,7 +139,10 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             if (s != null && m != null && Mode == Purpose.Pick)
             {
                 var t = new Button { Name = cpk.iqh.bTa() + k, Content = BrandCrop.Stored(m) is null ? cpk.iqh.bTb() : cpk.iqh.bTB() };
-                t.Click += B;
+                t.Click += async (_, _) =>
+                {
+                    if (await s(BrandSlots.Of(k), m) is { } path) SetImage(k, path);
+                };
                 r.Children.Add(t);
             }
             r.Children.Add(q);
@@ -142,7 +164,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         ImageChanges[tag] = path;
         RebuildImages();
         if (SelectedId != null)
-            a(Selected);
+            RefreshPreview(Selected);
     }
 
     /// <summary>
@@ -198,7 +220,13 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             // field has a command.
             var q = new Button { Name = cpk.iqh.bTg() + k.Field, Content = cpk.iqh.bTH(), Width = 76, Height = 20, MinHeight = 0, Padding = new Thickness(4, 0), IsVisible = Mode == Purpose.Pick && p != null, HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center };
             ToolTip.SetTip(q, GeoStampFields.SourceName(k));
-            q.Click += A;
+            // The dialog closes with the field's command and key for the host to run.
+            q.Click += (_, _) =>
+            {
+                GoCommand = p;
+                GoField = k.Field;
+                Close(true);
+            };
             o.Children.Add(q);
             GPK.AddRow(k.Field, k.Label, m, o);
         }
@@ -211,13 +239,13 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// <summary>
     /// Where boxes overlap, the one with the smallest area wins, so the innermost cell is picked.
     /// </summary>
-    private GeoStampPreviewBox BoxAt(Point i) => CurrentPreview?.Boxes.Where(j => j.Rect.Contains(i)).OrderBy(j => j.Rect.Width * j.Rect.Height).FirstOrDefault();
+    private GeoStampPreviewBox BoxAt(Point i) => CurrentPreview?.Boxes.Where(j => j.Area.Contains(i)).OrderBy(j => j.Area.Width * j.Area.Height).FirstOrDefault();
 
     /// <summary>
-    /// Yields one entry per row that has text boxes, skipping rows of the excluded kind; Top is the
+    /// Yields one entry per row that has text boxes, skipping signature rows (their height is derived); Top is the
     /// highest box top, Bottom the lowest box bottom and Y the lowest box top in that row.
     /// </summary>
-    private IEnumerable<(int Row, double Top, double Bottom, double Y)> TextRows() => (CurrentPreview?.Boxes ?? Array.Empty<GeoStampPreviewBox>()).Where(i => i.Content.Kind == GeoStampContentKind.Text && Selected.Rows[i.Row].Kind != cpk.iqh.ed()).GroupBy(i => i.Row).Select(i => (i.Key, i.Min(j => j.Rect.Y), i.Max(j => j.Rect.Bottom), i.Max(j => j.Rect.Y)));
+    private IEnumerable<(int Row, double Top, double Bottom, double Y)> TextRows() => (CurrentPreview?.Boxes ?? Array.Empty<GeoStampPreviewBox>()).Where(i => i.Content.Image == null && !GeoStamp.IsSignatureRow(Selected.Rows[i.Row])).GroupBy(i => i.Row).Select(i => (i.Key, i.Min(j => j.Area.Y), i.Max(j => j.Area.Bottom), i.Max(j => j.Area.Y)));
 
     private void OnOverlayPointerPressed(object sender, PointerPressedEventArgs i)
     {
@@ -226,9 +254,9 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         // height; Math.Max keeps the divisor at least 1 so a zero-height image cannot divide by
         // zero.
         var d = 4d / Math.Max(1, Goy.ImageRect.Height);
-        // Only rows whose Units match the given value can be resized by dragging; a click within
+        // Only text rows (see TextRows) can be resized by dragging; a click within
         // the margin above a row's top or below its bottom grabs that row.
-        var k = TextRows().FirstOrDefault(m => Selected.Rows[m.Row].Units == cpk.iqh.Ud() && m.Top - d <= c.Y && c.Y <= m.Bottom + d);
+        var k = TextRows().FirstOrDefault(m => m.Top - d <= c.Y && c.Y <= m.Bottom + d);
         // The tuple defaults to all zeros when no row matches, so a Top of zero or less is read as
         // no hit and the click falls through to cell picking.
         if (k.Top > 0)

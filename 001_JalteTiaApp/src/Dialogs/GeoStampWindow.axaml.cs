@@ -19,7 +19,7 @@ namespace JalteTia.App.Dialogs;
 public sealed partial class GeoStampWindow : UmbrellaWindow
 {
     private static readonly CultureInfo Inv = CultureInfo.GetCultureInfo(cpk.iqh.bR());
-    private static readonly string[] SignatureTokens = { GeoStamp.Gez, GeoStamp.Perito, GeoStamp.Proyecto };
+    private static readonly string[] SignatureTokens = { "signature", "signature-visible" };
 
     private static readonly GeoStampBoxStyle[] StyleOrder = Enum.GetValues<GeoStampBoxStyle>();
     private static readonly GeoStampOutline[] OutlineOrder = Enum.GetValues<GeoStampOutline>();
@@ -143,14 +143,14 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     private static string SideKey(GeoStampSide side) => side switch
     {
         GeoStampSide.Top => cpk.iqh.bTL(),
-        GeoStampSide.Right => cpk.iqh.bTm(),
+        GeoStampSide.Bottom => cpk.iqh.bTm(),
         _ => cpk.iqh.bTK(),
     };
 
     private static GeoStampSide ParseSide(string key)
     {
         if (key == cpk.iqh.bTL()) return GeoStampSide.Top;
-        if (key == cpk.iqh.bTm()) return GeoStampSide.Right;
+        if (key == cpk.iqh.bTm()) return GeoStampSide.Bottom;
         // Any unknown key falls back to Left, which matches SideKey's default.
         return GeoStampSide.Left;
     }
@@ -159,7 +159,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     {
         GeoStampFillKind.Solid => cpk.iqh.FD(),
         GeoStampFillKind.Hatch => cpk.iqh.Fe(),
-        GeoStampFillKind.Pattern => cpk.iqh.bCP(),
+        GeoStampFillKind.Zebra => cpk.iqh.bCP(),
         _ => cpk.iqh.UW(),
     };
 
@@ -198,11 +198,11 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
         var source = field.Source switch
         {
-            GeoStampSource.Manual => cpk.iqh.Vv(),
-            GeoStampSource.Document => cpk.iqh.VW(),
-            GeoStampSource.Element => cpk.iqh.bTo(),
-            GeoStampSource.Project => cpk.iqh.bTP(),
-            GeoStampSource.Signature => cpk.iqh.bTp(),
+            GeoStampSource.Modelo => cpk.iqh.Vv(),
+            GeoStampSource.Arquivo => cpk.iqh.VW(),
+            GeoStampSource.Planta => cpk.iqh.bTo(),
+            GeoStampSource.Projeto => cpk.iqh.bTP(),
+            GeoStampSource.Imovel => cpk.iqh.bTp(),
             _ => cpk.iqh.bTQ(),
         };
         return (field.Label, source);
@@ -267,7 +267,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// <summary>
     /// Setting a block width clears Width. Negative input is clamped to 0 before rounding.
     /// </summary>
-    private void BlockSizeChanged(object? sender, double value) => Change(m => m with { Width = 0, BlockWidth = value < 0 ? 0 : CurrencyInput.RoundTrip(value) }, Scope.Preview);
+    private void BlockSizeChanged(object? sender, double value) => Change(m => m with { Width = 0, StripWidth = value < 0 ? 0 : Math.Round(value, 2) }, Scope.Preview);
 
     //Index 0 is the custom entry; the others follow the compact candidates.
     private void CompactChanged(object? s, Avalonia.Controls.SelectionChangedEventArgs e)

@@ -126,7 +126,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     /// <summary>A fresh window, showing the available models.</summary>
     public GeoStampWindow()
-        : this(GeoStampModels.Available(null), GeoStampModels.Factory[0].Id, DefaultPreview ?? (model => BlankPreview(model)), Purpose.Options)
+        : this(GeoStampModels.Available(null), GeoStampModels.Factory[0].Id, DefaultPreview ?? BlankPreview, Purpose.Options)
     {
         // The static layout preview is read when the window is built, so setting
         // DefaultLayoutPreview afterwards does not reach windows that already exist.
@@ -188,10 +188,10 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         _gridFactor = gridFactor;
         CheckBox gridRound = new CheckBox { Name = "CheckGridRound", Content = UiText.GeoStampGridRound };
         _gridRound = gridRound;
-        _gridIcon = PictogramSet(UiText.GeoStampGridTypeLabel);
+        _gridIcon = SidePicker(UiText.GeoStampGridTypeLabel);
         NumberField guidesWeight = new NumberField(UiText.GeoStampGuidesWeightLabel, 0.05, 10, 0.05, 2, UiText.TitleBlockNumberValidation, 90);
         _textWeight = guidesWeight;
-        WindowColorBox lineColor = WindowColorPicker(UiText.GeoStampLineColorLabel, allowClear: true);
+        WindowColorBox lineColor = ColorBox(UiText.GeoStampLineColorLabel, true);
         _color = lineColor;
         StackPanel colorControls = new StackPanel { Name = "PanelColorControls" };
         _colorPanel = colorControls;
@@ -235,15 +235,16 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
         // Choices are filled and fields wired before SelectionChanged is hooked up, so filling the
         // lists does not raise StyleSelected.
-        FillChoices();
-        WireFields();
-        _list.SelectionChanged += StyleSelected;
-        _create.Click += Create;
-        _deleteButton.Click += DeleteStyle;
-        _colorToggle.IsCheckedChanged += ToggleColorEditor;
-        _previewPane.Overlay.PointerPressed += StartColumnDrag;
-        _previewPane.Overlay.PointerMoved += UpdateColumnDrag;
-        _previewPane.Overlay.PointerReleased += EndColumnDrag;
+        WireGeneralFields();
+        WireStyleFields();
+        _list.SelectionChanged += StampSelectionChanged;
+        _create.Click += NewInvoked;
+        _deleteButton.Click += DeleteInvoked;
+        // The text view changes the row editor's form, so the row editor is rebuilt.
+        _colorToggle.IsCheckedChanged += (_, _) => Refresh();
+        _previewPane.Overlay.PointerPressed += OnOverlayPointerPressed;
+        _previewPane.Overlay.PointerMoved += OverlayPointerMoved;
+        _previewPane.Overlay.PointerReleased += OverlayPointerReleased;
 
         // The AutoFill flow labels the primary button "use on drawing"; the Options flow labels it
         // "apply". Both buttons go to Confirm.
@@ -251,26 +252,26 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         var modal = planner
             ? new DialogFooter(UiText.UseOnDrawing, UiText.Cancel, 116, true)
             : new DialogFooter(UiText.Apply, UiText.Cancel, 116, true);
-        modal.Ok.Click += Confirm;
-        modal.Cancel.Click += CancelClicked;
+        modal.Ok.Click += AcceptInvoked;
+        modal.Cancel.Click += CancelInvoked;
         var repor = new Button { Name = "ButtonRepor", Content = UiText.Restore };
-        repor.Click += ReportModelIssue;
+        repor.Click += (_, _) => RestoreFactory();
         var export = new Button { Name = "ButtonExport", Content = UiText.Export };
-        export.Click += ExportStyle;
+        export.Click += ExportAsync;
         var import = new Button { Name = "ButtonImport", Content = UiText.Import };
         ToolTip.SetTip(import, UiText.ReportBugHint);
-        import.Click += ImportStyle;
+        import.Click += LoadStyleAsync;
         modal.Actions.Children.Add(_create);
         modal.Actions.Children.Add(repor);
         modal.Actions.Children.Add(export);
         modal.Actions.Children.Add(import);
         import.IsVisible = false;
-        Opened += (_, _) => ShowImportWhenAvailable(import);
+        Opened += (_, _) => import.IsVisible = PickImport != null;
 
         StackPanel sections = new StackPanel();
-        sections.Children.Add(Section("Layout", UiText.GeoStampLayoutSection, UiText.GeoStampLayoutIcon, UiText.GeoStampLayoutHelp, LayoutSection()));
-        sections.Children.Add(Section("Lines", UiText.GeoStampLinesSection, UiText.GeoStampLinesIcon, UiText.GeoStampLinesHelp, LinesSection()));
-        sections.Children.Add(Section("Text", UiText.GeoStampTextSection, UiText.GeoStampTextIcon, UiText.GeoStampTextHelp, TextSection()));
+        sections.Children.Add(Section("Layout", UiText.GeoStampLayoutSection, UiText.GeoStampLayoutIcon, UiText.GeoStampLayoutHelp, BuildGeneralFields()));
+        sections.Children.Add(Section("Lines", UiText.GeoStampLinesSection, UiText.GeoStampLinesIcon, UiText.GeoStampLinesHelp, BuildStyleFields()));
+        sections.Children.Add(Section("Text", UiText.GeoStampTextSection, UiText.GeoStampTextIcon, UiText.GeoStampTextHelp, BuildRowsEditor()));
         sections.Children.Add(Section("Values", UiText.GeoStampValuesSection, UiText.GeoStampValuesIcon, UiText.GeoStampValuesHelp, _valuesPanel));
         StackPanel attributePanel = new StackPanel();
         attributePanel.Children.Add(_attributes);
@@ -285,12 +286,12 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         column.Children.Add(_occupancy);
         column.Children.Add(_scroll);
 
-        ColumnDefinitions columns = new ColumnDefinitions(GeoDialogs.Fill(UiText.SettingsPanelWidth));
+        ColumnDefinitions columns = new ColumnDefinitions("Auto,*,Auto");
         Grid layout = new Grid { ColumnDefinitions = columns };
-        layout.Children.Add(ModelList());
+        layout.Children.Add(ScriptView());
         Grid.SetColumn(column, 1);
         layout.Children.Add(column);
-        Control previewColumn = PreviewColumn();
+        Control previewColumn = BuildPreviewColumn();
         Grid.SetColumn(previewColumn, 2);
         layout.Children.Add(previewColumn);
 
@@ -303,10 +304,11 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         Content = content;
         // Applies the initial model last, once Content is set and the controls are in the tree; a
         // null id is passed through unchanged.
-        ApplyModel(current);
+        RefreshList(current ?? _models[0].Id);
         // The create button's availability is updated on Opened, after the window is shown, not
         // while it is being constructed.
-        Opened += UpdateCreateButtonAvailability;
+        Opened += (_, _) => ShowSection();
+        Loaded += OnLoaded;
     }
 
     public Purpose Mode => _purpose;
@@ -322,7 +324,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             foreach (var (name, glyph) in _glyphs)
                 glyph.IsChecked = name == value.Item1.Name;
             if (SelectedId != null)
-                UpdatePreview(Selected);
+                RefreshPreview(Selected);
         }
     }
 
