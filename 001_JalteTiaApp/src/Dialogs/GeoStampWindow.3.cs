@@ -286,7 +286,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         GPf.Value = model.Shadow;
         GPG.Value = model.CaptionSpacing;
         GPg.IsChecked = model.CaptionUpper;
-        GPH.SetSelected(model.Accents.Select(accent => accent.Side.ToString()));
+        GPH.SetSelected(model.Accents.Select(AccentKey));
         // With no accents the thickness editor falls back to 0.5 and the colour to ACI 250; every
         // accent is later rewritten with one shared thickness and colour, so only the first is
         // read.
