@@ -489,7 +489,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 
     /// <summary>Send one object to the page as JSON.</summary>
     /// <param name="message">The object.</param>
-    private void Post(object message) => GIp?.A(JsonSerializer.Serialize(message));
+    private void Post(object message) => GIp?.Post(JsonSerializer.Serialize(message));
 
     /// <summary>Tell the web map the base map kind, forgetting the hosting's extent.</summary>
     private void AnnounceKind()

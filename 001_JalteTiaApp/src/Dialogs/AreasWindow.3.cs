@@ -215,7 +215,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
             // a new group.
             if (prev.Item3 is null || prev.Item1 != items.Count || prev.Item2 != code)
             {
-                ch.A(SceneJson(key, fill, items, prev.Item3));
+                ch.Post(SceneJson(key, fill, items, prev.Item3));
                 GIq[key] = (items.Count, code, new HashSet<string>(items.Select(i => i.Key)));
             }
         }
@@ -224,7 +224,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
         // copied first because GIq is changed inside the loop.
         foreach (var w in GIq.Keys.Where(k => !already.Contains(k)).ToList())
         {
-            ch.A(JsonSerializer.Serialize(new { type = "scene", key = w, keys = Array.Empty<string>() }));
+            ch.Post(JsonSerializer.Serialize(new { type = "scene", key = w, keys = Array.Empty<string>() }));
             GIq.Remove(w);
         }
 

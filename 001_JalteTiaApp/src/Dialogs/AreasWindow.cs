@@ -72,7 +72,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	private bool _firstProbe = true;
 	private readonly Dictionary<string, CheckBox> _layerChecks = new(StringComparer.Ordinal);
 	private readonly Dictionary<string, TextBlock> _themeCountLabels = new(StringComparer.Ordinal);
-	private readonly TextBox _searchBox = new() { Name = "caixa-de-texto-da-pesquisa-consultar-areas", Watermark = JalteTia.Strings.AreasSearchWatermark, MinWidth = 0, VerticalAlignment = VerticalAlignment.Center };
+	private readonly TextBox _searchBox = new() { Name = "caixa-de-texto-da-pesquisa-consultar-areas", Watermark = Strings.AreasSearchWatermark, MinWidth = 0, VerticalAlignment = VerticalAlignment.Center };
 	private readonly Button _searchButton = new()
 	{
 		Name = "botao-de-pesquisa-consultar-areas",
@@ -93,16 +93,16 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	private readonly StackPanel _results = new() { Name = "resultados-consultar-areas", Spacing = 2 };
 	private readonly Panel _mapHost = new() { Name = "lado-direito-de-possuiiidade-do-mapa" };
 	private readonly StackPanel _datasets = new() { Name = "visitantes-consultar-areas", Spacing = 1 };
-	private readonly TextBlock _datasetsTitle = new() { Name = "titulo-de-visitantes-consultar-areas", Text = JalteTia.Strings.DatasetsTitle, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+	private readonly TextBlock _datasetsTitle = new() { Name = "titulo-de-visitantes-consultar-areas", Text = Strings.DatasetsTitle, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
 	private readonly Button _clearDatasets = new()
 	{
 		Name = "desmarca-visitantes-consultar-areas",
-		Content = JalteTia.Strings.ClearAll,
+		Content = Strings.ClearAll,
 		Classes = { "conectar" },
 		Padding = new Thickness(6, 1),
 		IsVisible = false
 	};
-	private readonly TextBlock _selectionHint = new() { Name = "area-da-selecao-consultar-areas", Text = JalteTia.Strings.IdentifyHint, TextWrapping = TextWrapping.Wrap, Classes = { "Muted" } };
+	private readonly TextBlock _selectionHint = new() { Name = "area-da-selecao-consultar-areas", Text = Strings.IdentifyHint, TextWrapping = TextWrapping.Wrap, Classes = { "Muted" } };
 	private readonly TextBlock _address = new() { Name = "endereco-consultar-areas", TextWrapping = TextWrapping.Wrap, FontWeight = FontWeight.SemiBold, FontSize = 14 };
 	private readonly Grid _addressRow = new() { Name = "linha-do-endereco-consultar-areas", ColumnDefinitions = new ColumnDefinitions("Auto,*") };
 	private readonly StackPanel _dataPanel = new() { Name = "painel-dos-dados-consultar-areas", Spacing = 4, IsVisible = false };
@@ -112,7 +112,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	private readonly TextBlock _areaCode = new() { Name = "codigo-da-area-consultar-areas", TextWrapping = TextWrapping.Wrap };
 	private readonly StackPanel _areaInfo = new() { Name = "infos-da-area-consultar-areas", Spacing = 1 };
 	private readonly TextBlock _fullText = new() { Name = "inteiro-teor-das-areas", TextWrapping = TextWrapping.Wrap, Classes = { "Muted" } };
-	private readonly Button _copyData = new() { Name = "copiar-os-dados-das-areas", Content = JalteTia.Strings.CopyAreaData, Classes = { "conectar" }, Padding = new Thickness(6, 1) };
+	private readonly Button _copyData = new() { Name = "copiar-os-dados-das-areas", Content = Strings.CopyAreaData, Classes = { "conectar" }, Padding = new Thickness(6, 1) };
 	private readonly TextBlock _status = new() { Name = "status-da-pesquisa-consultar-areas", VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
 	private readonly TextBlock _searchSummary = new() { Name = "resumo-da-pesquisa-consultar-areas", VerticalAlignment = VerticalAlignment.Center, Classes = { "Muted" } };
 	private readonly ContentControl _mapPresenter = new() { Name = "você", HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
@@ -146,7 +146,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	/// reused only while both match.
 	/// </summary>
 	private readonly Dictionary<string, (int Epoch, int Densify, HashSet<string> Rings)> _ringCache = new(StringComparer.Ordinal);
-	private string _addressText = JalteTia.Strings.AddressNone, _pointAddress = JalteTia.Strings.AddressNone, _addressKey = string.Empty;
+	private string _addressText = Strings.AddressNone, _pointAddress = Strings.AddressNone, _addressKey = string.Empty;
 	private (MapKind Kind, int Scale, int X, int Y)? _lastTile;
 	/// <summary>
 	/// Marker shapes are cached per color and diameter, so each pair is built once.

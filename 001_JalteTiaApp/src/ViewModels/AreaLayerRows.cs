@@ -24,6 +24,9 @@ public static class AreaLayerRows
 {
     public const string ThemeHeader = "Tema do CAR";
 
+    /// <summary>The record's key that names its role (<see cref="AreaImport.ContourRole"/>, <see cref="AreaImport.ThemeRole"/>...), as <see cref="AreaImport"/> writes it.</summary>
+    const string KindKey = "recordKind";
+
     /// <summary>O título do bloco de um tema importado, seguido do nome da camada.</summary>
     public static string HeaderFor(string layer) => nh.NhThemeHeaderPrefix + layer;
 
@@ -33,13 +36,13 @@ public static class AreaLayerRows
         // A missing record, or a kind other than single polygon or polygon group, gives an empty
         // list, so ordinary polygons get no block.
         var record = AreaImport.RecordOf(e);
-        var kind = (string?)record?[AreaImport.KindKey];
-        if (record is null || (kind != AreaImport.PolygonKind && kind != AreaImport.PolygonGroupKind))
+        var kind = (string?)record?[KindKey];
+        if (record is null || (kind != AreaImport.ContourRole && kind != AreaImport.ThemeRole))
             return Array.Empty<PropertyRow>();
         var rows = new List<PropertyRow>();
         // A group gets its own header and a fixed set of rows, then returns before the per-polygon
         // rows below.
-        if (kind == AreaImport.PolygonGroupKind)
+        if (kind == AreaImport.ThemeRole)
         {
             rows.Add(PropertyRow.Header(nh.NhThRlHeader));
             Row(nh.NhAreaLabelName, Str(nh.NhNome, record));
