@@ -35,7 +35,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
     private void UpdateThemeCounts()
     {
         var sel = SelectedCars;
-        GIf.IsVisible = sel.Count > 0 || GhM.Contains("car");
+        _dataPanel.IsVisible = sel.Count > 0 || _enabledLayers.Contains("car");
 
         // With more than ten areas selected every theme cell is blanked and the footer explains
         // why, so totals are only shown for a bounded selection.
@@ -43,22 +43,22 @@ public sealed partial class AreasWindow : UmbrellaWindow
         var limited = sel.Count > 10;
         foreach (var theme in AreaCatalog.Themes.Themes)
         {
-            if (!Ghz.TryGetValue(theme.Id, out var cell))
+            if (!_themeCountLabels.TryGetValue(theme.Id, out var cell))
                 continue;
 
             string? error = null;
             // A theme cell stays empty unless its theme is switched on, there is a target area,
             // and the selection is within the limit.
-            if (!Ghq.Contains(theme.Id) || measured == null || limited)
+            if (!_enabledThemes.Contains(theme.Id) || measured == null || limited)
             {
                 cell.Text = "";
             }
-            else if (!GhR.TryGetValue(measured.Code, out var themed)
+            else if (!_themeResults.TryGetValue(measured.Code, out var themed)
                 || !themed.Requested.Contains(theme.Id))
             {
                 // The hourglass marks a code whose theme load is still pending; a code neither
                 // loaded nor pending shows nothing.
-                cell.Text = Ghr.Contains(measured.Code) ? "🛛" : "";
+                cell.Text = _loadedThemes.Contains(measured.Code) ? "🛛" : "";
             }
             else if (themed.Errors.TryGetValue(theme.Id, out var failure))
             {
@@ -75,10 +75,10 @@ public sealed partial class AreasWindow : UmbrellaWindow
                 // theme with no matches shows a dash instead.
                 cell.Text = count == 0
                     ? "—"
-                    : ha.ToString("N2", GhI) + " ha" + (sourceHa > 0
-                        ? " · " + (ha / sourceHa * 100).ToString("N1", GhI) + "%"
+                    : ha.ToString("N2", Culture) + " ha" + (sourceHa > 0
+                        ? " · " + (ha / sourceHa * 100).ToString("N1", Culture) + "%"
                         : "");
-                error = count == 0 ? "No spatial match" : A(count, "match", cpk.iqh.bEE()) + " inside the area";
+                error = count == 0 ? "No spatial match" : CountText(count, "match", cpk.iqh.bEE()) + " inside the area";
             }
 
             // The tooltip is cleared (null) for blank and pending cells, so stale error text never
@@ -86,12 +86,12 @@ public sealed partial class AreasWindow : UmbrellaWindow
             ToolTip.SetTip(cell, error);
         }
 
-        GIG.Text = limited
+        _dataSources.Text = limited
             ? "Only area code can load characteristics when more than 10 areas are selected."
             : measured != null
                 ? sel.Count > 1
-                    ? $"All {AreaImport.ShortCode("car", measured.Code)} · {sel.Count.ToString(GhI)}"
-                    : Ghq.Count == 0 ? "— enter one area to show its columns" : "— select one area"
+                    ? $"All {AreaImport.ShortCode("car", measured.Code)} · {sel.Count.ToString(Culture)}"
+                    : _enabledThemes.Count == 0 ? "— enter one area to show its columns" : "— select one area"
                 : "none in this view";
     }
 
@@ -116,13 +116,13 @@ public sealed partial class AreasWindow : UmbrellaWindow
         // layer is listed once.
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var found = new List<AreaFeature>();
-        // Layers are walked in Ghh order and only switched-on ones count; within a layer the
+        // Layers are walked in LayerOrder order and only switched-on ones count; within a layer the
         // smallest bounds come first, so nested parcels beat the tracts around them.
-        foreach (var layer in Ghh)
-            if (GhM.Contains(layer))
-                foreach (var f in Features(layer).Concat(Ghn.Where(s => s.LayerId == layer))
+        foreach (var layer in LayerOrder)
+            if (_enabledLayers.Contains(layer))
+                foreach (var f in Features(layer).Concat(_selected.Where(s => s.LayerId == layer))
                              .Where(f => f.Bounds.Contains(at))
-                             .OrderBy(f => f.Bounds.Area))
+                             .OrderBy(f => f.Bounds.Width * f.Bounds.Height))
                     if (seen.Add(f.Key)) found.Add(f);
 
         return found;
@@ -134,7 +134,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
     private Task ClickAt(Point p, KeyModifiers modifiers)
     {
         var (lat, lon) = Map.ScreenToLatLon(p);
-        return A(new LonLat(lon, lat), modifiers, null);
+        return SelectAt(new LonLat(lon, lat), modifiers, p);
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
         menu.Closed += (_, _) => chosen.TrySetResult(null!);
         // With a point and a hosting control the menu opens just beside the cursor; otherwise it
         // falls back to the map's default placement.
-        if (at is { } point && GIk.Content is Control host)
+        if (at is { } point && _mapPresenter.Content is Control host)
         {
             menu.Placement = PlacementMode.AnchorAndGravity;
             menu.PlacementRect = new Rect(point.X, point.Y, 1, 1);
@@ -197,21 +197,21 @@ public sealed partial class AreasWindow : UmbrellaWindow
     internal void SelectWithin(GeoBox box)
     {
         var added = 0;
-        foreach (var layer in Ghh.Where(GhM.Contains))
+        foreach (var layer in LayerOrder.Where(_enabledLayers.Contains))
             foreach (var f in Features(layer).Where(f => box.Intersects(f.Bounds)))
             {
                 // Features already kept are skipped by key, so dragging the same box twice adds
                 // nothing and leaves the focus where it was.
-                if (!Ghn.Any(s => s.Key == f.Key))
+                if (!_selected.Any(s => s.Key == f.Key))
                 {
-                    Ghn.Add(f);
+                    _selected.Add(f);
                     added++;
                 }
             }
 
         // Focus moves only when something new was added, to the last feature appended.
         if (added > 0)
-            GhP = Ghn[^1];
+            _searchFeature = _selected[^1];
 
         SelectionChanged();
     }
@@ -231,12 +231,12 @@ public sealed partial class AreasWindow : UmbrellaWindow
         // Without add the selection is replaced; the feature then always becomes the focus, even
         // if it was already kept.
         if (!add)
-            Ghn.Clear();
+            _selected.Clear();
 
-        if (!Ghn.Any(s => s.Key == f.Key))
-            Ghn.Add(f);
+        if (!_selected.Any(s => s.Key == f.Key))
+            _selected.Add(f);
 
-        GhP = f;
+        _searchFeature = f;
         SelectionChanged();
     }
 
@@ -244,10 +244,10 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <param name="f">The feature.</param>
     public void Unselect(AreaFeature f)
     {
-        Ghn.RemoveAll(s => s.Key == f.Key);
+        _selected.RemoveAll(s => s.Key == f.Key);
         // The focus is dropped with the feature so it never points at something no longer kept.
-        if (GhP?.Key == f.Key)
-            GhP = null;
+        if (_searchFeature?.Key == f.Key)
+            _searchFeature = null;
 
         SelectionChanged();
     }
@@ -256,10 +256,10 @@ public sealed partial class AreasWindow : UmbrellaWindow
     public void ClearSelection()
     {
         // An empty selection returns early so no refresh runs for a no-op.
-        if (Ghn.Count == 0)
+        if (_selected.Count == 0)
             return;
 
-        Ghn.Clear();
+        _selected.Clear();
         SelectionChanged();
     }
 
@@ -297,12 +297,12 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <param name="at">The point; null once the cursor left.</param>
     internal void HoverAt(LonLat? at)
     {
-        GIK.Text = at is { } p ? CursorText(p.Lat, p.Lon) : "";
+        _searchSummary.Text = at is { } p ? CursorText(p.Lat, p.Lon) : "";
         var hovered = at is { } q ? FeaturesAt(q).FirstOrDefault() : null;
         // Refreshes run only when the topmost feature changes, not on every pixel of movement.
-        if (hovered?.Key != Gho?.Key)
+        if (hovered?.Key != _dataFeature?.Key)
         {
-            Gho = hovered;
+            _dataFeature = hovered;
             H();
             m();
         }
@@ -313,7 +313,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <param name="lon">The longitude.</param>
     public static string CursorText(double lat, double lon)
     {
-        var text = lat.ToString(cpk.iqh.bEK(), GhI) + cpk.iqh.bEk() + lon.ToString(cpk.iqh.bEK(), GhI) + cpk.iqh.bEL();
+        var text = lat.ToString(cpk.iqh.bEK(), Culture) + cpk.iqh.bEk() + lon.ToString(cpk.iqh.bEK(), Culture) + cpk.iqh.bEL();
         var zone = PointCoordinates.Zone(lon);
         // UTM is appended only when a SIRGAS system exists for the zone and hemisphere; elsewhere
         // the text is plain latitude and longitude.
@@ -321,8 +321,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
         {
             var (east, north) = system.FromLatLong(lat, lon);
             text += cpk.iqh.bEl() + zone.ToString(CultureInfo.InvariantCulture) + (lat < 0 ? cpk.iqh.FU() : cpk.iqh.Fv())
-                + cpk.iqh.BM() + east.ToString(cpk.iqh.Fq(), GhI)
-                + cpk.iqh.bEM() + north.ToString(cpk.iqh.Fq(), GhI) + cpk.iqh.bEm();
+                + cpk.iqh.BM() + east.ToString(cpk.iqh.Fq(), Culture)
+                + cpk.iqh.bEM() + north.ToString(cpk.iqh.Fq(), Culture) + cpk.iqh.bEm();
         }
 
         return text;
@@ -332,12 +332,12 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <param name="title">The title; empty hides it.</param>
     private void SetSearchTitle(string title)
     {
-        Ghp = title;
-        GIB.Text = title;
-        GIB.IsVisible = title.Length > 0;
-        ToolTip.SetTip(GIB, title.Length > 0 ? title : null);
+        _searchMessage = title;
+        _resultsHint.Text = title;
+        _resultsHint.IsVisible = title.Length > 0;
+        ToolTip.SetTip(_resultsHint, title.Length > 0 ? title : null);
         if (UsesWebMap)
-            Post(new cpl<string, string>(cpk.iqh.BaI(), title));
+            Post(new { type = cpk.iqh.BaI(), text = title });
     }
 
     /// <summary>The kept features, the chosen themes and how to load them.</summary>
@@ -345,14 +345,14 @@ public sealed partial class AreasWindow : UmbrellaWindow
     {
         get
         {
-            var request = new AreaImportRequest([.. Ghn]);
+            var request = new AreaImportRequest([.. _selected]);
             // Themes are requested only when areas of the "car" kind are selected; otherwise an
             // empty list is sent.
             if (SelectedCars.Count > 0)
-                request.Themes = [.. AreaCatalog.Themes.Themes.Where(a).Select(t => t.Id)];
+                request = request with { Themes = [.. AreaCatalog.Themes.Themes.Where(a).Select(t => t.Id)] };
             else
-                request.Themes = Array.Empty<string>();
-            request.LoadThemes = A;
+                request = request with { Themes = Array.Empty<string>() };
+            request = request with { LoadThemes = _client.ThemesAsync };
             return request;
         }
     }
@@ -360,7 +360,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <summary>Import the kept features into the drawing.</summary>
     public Task ImportAsync()
     {
-        if (Ghn.Count != 0 && Ghi.Import is { } import)
+        if (_selected.Count != 0 && _actions.Import is { } import)
             return import(ImportRequest);
 
         return Task.CompletedTask;
@@ -371,11 +371,11 @@ public sealed partial class AreasWindow : UmbrellaWindow
     {
         get
         {
-            var focus = GhP;
+            var focus = _searchFeature;
             // The focus is used only if it is a SIGEF tract still in the selection; otherwise the
             // first kept tract is used, or null when there is none.
-            if (focus == null || focus.LayerId != cpk.iqh.xg() || !Ghn.Any(f => f.Key == focus.Key))
-                return Ghn.FirstOrDefault(f => f.LayerId == cpk.iqh.xg());
+            if (focus == null || focus.LayerId != cpk.iqh.xg() || !_selected.Any(f => f.Key == focus.Key))
+                return _selected.FirstOrDefault(f => f.LayerId == cpk.iqh.xg());
 
             return focus;
         }
@@ -392,15 +392,15 @@ public sealed partial class AreasWindow : UmbrellaWindow
     {
         var target = SigefTarget;
         if (target != null)
-            Ghi.OpenSigef?.Invoke(SigefPage(SigefSite.Current.Home, target.Code));
+            _actions.OpenSigef?.Invoke(SigefPage(SigefSite.Current.Home, target.Code));
     }
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
-        // Escape clears the selection only while it is non-empty and the GIA control does not hold
+        // Escape clears the selection only while it is non-empty and the _searchBox control does not hold
         // focus, leaving Escape to that control otherwise.
-        if (e.Key == Key.Escape && Ghn.Count > 0 && FocusManager?.GetFocusedElement() != GIA)
+        if (e.Key == Key.Escape && _selected.Count > 0 && FocusManager?.GetFocusedElement() != _searchBox)
         {
             ClearSelection();
             e.Handled = true;
@@ -412,19 +412,19 @@ public sealed partial class AreasWindow : UmbrellaWindow
     internal static void RaiseClick(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Whether the web map shows instead of the bare view.</summary>
-    public bool UsesWebMap => GIp != null;
+    public bool UsesWebMap => _mapChannel != null;
 
     /// <summary>
-    /// With the web map, the view state comes from the last position it reported in GIQ rather than
+    /// With the web map, the view state comes from the last position it reported in _frame rather than
     /// from the bare map control.
     /// </summary>
-    private (double, double) ViewCenter => UsesWebMap ? (GIQ.Item1, GIQ.Item2) : Map.Center;
+    private (double, double) ViewCenter => UsesWebMap ? (_frame.Item1, _frame.Item2) : Map.Center;
 
-    public int ViewZoom => UsesWebMap ? (int)Math.Round(GIQ.Item3) : Map.Zoom;
+    public int ViewZoom => UsesWebMap ? (int)Math.Round(_frame.Item3) : Map.Zoom;
 
-    private double ViewZoomExact => UsesWebMap ? GIQ.Item3 : Map.Zoom;
+    private double ViewZoomExact => UsesWebMap ? _frame.Item3 : Map.Zoom;
 
-    private Size ViewSize => UsesWebMap ? new Size(GIQ.Item4, GIQ.Item5) : Map.Bounds.Size;
+    private Size ViewSize => UsesWebMap ? new Size(_frame.Item4, _frame.Item5) : Map.Bounds.Size;
 
     /// <summary>Center the view, optionally at a zoom; the web map re-checks once it rests.</summary>
     /// <param name="lat">The latitude.</param>
@@ -443,11 +443,11 @@ public sealed partial class AreasWindow : UmbrellaWindow
 
         // The cached position is updated at once so later reads see the new center before the page
         // answers; width and height are kept.
-        GIQ = (lat, lon, zoom ?? GIQ.Item3, GIQ.Item4, GIQ.Item5);
-        Post(new cpm<string, double, double, int?, bool>(cpk.iqh.bEn(), lat, lon, zoom, true));
+        _frame = (lat, lon, zoom ?? _frame.Item3, _frame.Item4, _frame.Item5);
+        Post(new { type = cpk.iqh.bEn(), lat, lon, zoom, animate = true });
         // Restarting the timer postpones the re-check until the page has stopped moving.
-        GhL.Stop();
-        GhL.Start();
+        _refreshTimer.Stop();
+        _refreshTimer.Start();
     }
 
     /// <summary>
@@ -462,7 +462,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
             return;
 
         WebHost = null;
-        GIk.Content = GIC;
+        _mapPresenter.Content = _mapHost;
         Dispatcher.UIThread.Post(d, DispatcherPriority.Background);
     }
 
@@ -470,9 +470,9 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <param name="browser">The browser.</param>
     private void AttachBrowser(WebMapBrowser browser)
     {
-        browser.Tiles = A;
-        browser.TileAnswered += A;
-        browser.Message += A;
+        browser.Tiles = LoadTileAsync;
+        browser.TileAnswered += ShowTileStatus;
+        browser.Message += OnMapMessage;
         AdoptWebMap(new BrowserChannel(browser));
     }
 
@@ -480,16 +480,16 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <param name="channel">The driven page.</param>
     internal void AdoptWebMap(IAreasMapChannel? channel)
     {
-        GIp = channel;
+        _mapChannel = channel;
         // Tiles loaded for an earlier page are dropped so the new channel starts from a clean
         // cache.
-        GIq.Clear();
-        GIR = GIr = "";
+        _ringCache.Clear();
+        _addressText = _pointAddress = "";
     }
 
     /// <summary>Send one object to the page as JSON.</summary>
     /// <param name="message">The object.</param>
-    private void Post(object message) => GIp?.Post(JsonSerializer.Serialize(message));
+    private void Post(object message) => _mapChannel?.Post(JsonSerializer.Serialize(message));
 
     /// <summary>Tell the web map the base map kind, forgetting the hosting's extent.</summary>
     private void AnnounceKind()
@@ -498,7 +498,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
             return;
 
         // The remembered extent is forgotten because it belonged to the previous base map kind.
-        GIs = null;
-        Post(new cpn<string, string>(cpk.iqh.aZ(), WebMapBrowser.KindName(Map.Kind)));
+        _lastTile = null;
+        Post(new { type = cpk.iqh.aZ(), kind = WebMapBrowser.KindName(Map.Kind) });
     }
 }

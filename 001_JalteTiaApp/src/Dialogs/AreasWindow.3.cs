@@ -33,19 +33,19 @@ public sealed partial class AreasWindow : UmbrellaWindow
         if (!UsesWebMap || !p.TryGetProperty("type", out var p1) || p1.ValueKind != JsonValueKind.String) return;
         switch (p1.GetString())
         {
-            // GhQ is set only after init is sent, and GIq is cleared, so the following scene push
+            // _searching is set only after init is sent, and _ringCache is cleared, so the following scene push
             // resends every group in full to the fresh page.
             case "load": // the map is up: seed it, then flush any queued search
                 {
                     // Width and height are held at 50 or more; a missing value keeps the previous
                     // size.
-                    GIQ.Item4 = Math.Max(Num("w", GIQ.Item4), 50.0);
-                    GIQ.Item5 = Math.Max(Num("h", GIQ.Item5), 50.0);
+                    _frame.Item4 = Math.Max(Num("w", _frame.Item4), 50.0);
+                    _frame.Item5 = Math.Max(Num("h", _frame.Item5), 50.0);
                     var (centerLat, centerLon, centerZoom) = E();
-                    GIQ.Item1 = centerLat;
-                    GIQ.Item2 = centerLon;
-                    GIQ.Item3 = centerZoom;
-                    this.A(new
+                    _frame.Item1 = centerLat;
+                    _frame.Item2 = centerLon;
+                    _frame.Item3 = centerZoom;
+                    Post(new
                     {
                         type = "init",
                         kind = WebMapBrowser.KindName(Map.Kind),
@@ -55,14 +55,14 @@ public sealed partial class AreasWindow : UmbrellaWindow
                         lon = centerLon,
                         zoom = centerZoom,
                         outlines = OutlineArrays(),
-                        tiles = Ghk is null ? null : new { z = 105, px = 22 }
+                        tiles = _tiles is null ? null : new { z = 105, px = 22 }
                     });
-                    if (Ghk is null && Map.TileSource == null)
+                    if (_tiles is null && Map.TileSource == null)
                         ShowMapNote("map unavailable");
-                    if (Ghp.Length > 0 || (GIA.Text ?? string.Empty).Length > 0)
-                        this.A(new { type = "search", text = GIA.Text ?? string.Empty, message = Ghp });
-                    GhQ = true;
-                    GIq.Clear();
+                    if (_searchMessage.Length > 0 || (_searchBox.Text ?? string.Empty).Length > 0)
+                        Post(new { type = "search", text = _searchBox.Text ?? string.Empty, message = _searchMessage });
+                    _searching = true;
+                    _ringCache.Clear();
                     f();
                     break;
                 }
@@ -71,9 +71,9 @@ public sealed partial class AreasWindow : UmbrellaWindow
                 {
                     // Each field falls back to its previous value when absent. The debounce timer
                     // restarts on every change, so its work runs only after the view settles.
-                    GIQ = (Num("cLat", GIQ.Item1), Num("cLon", GIQ.Item2), Num("scale", GIQ.Item3), Math.Max(Num("w", GIQ.Item4), 50.0), Math.Max(Num("h", GIQ.Item5), 50.0));
-                    GhL.Stop();
-                    GhL.Start();
+                    _frame = (Num("cLat", _frame.Item1), Num("cLon", _frame.Item2), Num("scale", _frame.Item3), Math.Max(Num("w", _frame.Item4), 50.0), Math.Max(Num("h", _frame.Item5), 50.0));
+                    _refreshTimer.Stop();
+                    _refreshTimer.Start();
                     // Moves the map makes itself skip tile fetching.
                     if (Flag("auto")) break;
                     EnsureTileCoverage();
@@ -81,7 +81,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
                 }
 
             case "heart":
-                this.A(Point());
+                HoverAt(Point());
                 break;
 
             case "pick":
@@ -95,19 +95,19 @@ public sealed partial class AreasWindow : UmbrellaWindow
                 }
 
             case "edge":
-                this.a();
+                a();
                 break;
 
             case "box":
                 // Missing edges default to 0.
-                this.a(new GeoBox(Num("w", 0.0), Num("stroke", 0.0), Num("south", 0.0), Num("east", 0.0)));
+                SelectWithin(new GeoBox(Num("w", 0.0), Num("stroke", 0.0), Num("south", 0.0), Num("east", 0.0)));
                 break;
 
             case "search":
                 {
                     var text = p.TryGetProperty("text", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() ?? string.Empty : string.Empty;
-                    GIA.Text = text;
-                    BackgroundWork.GuardAsync("maptiles", () => AcceptSearch(text));
+                    _searchBox.Text = text;
+                    BackgroundWork.GuardAsync("maptiles", () => Search(text));
                     break;
                 }
 
@@ -122,37 +122,37 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// Rings with fewer than 4 points are left out, since a closed ring needs at least three
     /// corners plus the repeated first point.
     /// </summary>
-    double[][] OutlineArrays()
+    double[][][] OutlineArrays()
         => OutlineRings.Where(r => r.Count >= 4).Select(r => r.Select(v => new[] { v.Lon, v.Lat }).ToArray()).ToArray();
 
     void RefreshOutlines()
     {
-        if (UsesWebMap) this.A(new { type = "outlines", outlines = OutlineArrays() });
+        if (UsesWebMap) Post(new { type = "outlines", outlines = OutlineArrays() });
         else Map.InvalidateVisual();
     }
 
     string ThemeHex(string p, Color q)
     {
-        var w = (a(p, q) as ISolidColorBrush)?.Color ?? q;
+        var w = (FindBrush(p, q) as ISolidColorBrush)?.Color ?? q;
         return FormattableString.Invariant($"#{w.R:X2}{w.G:X2}{w.B:X2}");
     }
 
     /// <summary>Surface a failed tile load in the page.</summary>
-    void ShowTileStatus(bool p) => ShowMapNote(p ? string.Empty : "map unavailable - " + (Ghk?.LastError ?? "no tile source configured"));
+    void ShowTileStatus(bool p) => ShowMapNote(p ? string.Empty : "map unavailable - " + (_tiles?.LastError ?? "no tile source configured"));
 
     void ShowMapNote(string p)
     {
         // Repeating the current note sends nothing, so the page is not flooded during retries.
-        if (p == GIS) return;
-        GIS = p;
-        this.A(new { type = "note", text = p });
+        if (p == _addressKey) return;
+        _addressKey = p;
+        Post(new { type = "note", text = p });
     }
 
-    public string MapMessage => GIS;
+    public string MapMessage => _addressKey;
 
     void EnsureTileCoverage()
     {
-        var tiles = Ghk;
+        var tiles = _tiles;
         if (tiles is null) return;
 
         var kind = Map.Kind;
@@ -162,8 +162,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
         // The key covers map kind, zoom and the north-west corner rounded to a 256-pixel tile;
         // panning within one tile starts no new download.
         var tileKey = (kind, zoom, (int)Math.Round(px / 256), (int)Math.Round(py / 256));
-        if (GIs == tileKey) return; // pan inside the same tile block
-        GIs = tileKey;
+        if (_lastTile == tileKey) return; // pan inside the same tile block
+        _lastTile = tileKey;
 
         BackgroundWork.Run("maptiles", () => tiles.EnsureCoverageAsync(box, zoom, kind));
     }
@@ -176,7 +176,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
         if (p.Name.Length is > 0 and <= 28) return p.Name;
 
         if (p.LayerId != "census") return p.ShortCode;
-        return (p.ServiceAreaHa ?? p.ComputedAreaHa).ToString("0.0", GhI) + " ha";
+        return (p.ServiceAreaHa ?? p.ComputedAreaHa).ToString("0.0", Culture) + " ha";
     }
 
     void Redraw()
@@ -189,20 +189,20 @@ public sealed partial class AreasWindow : UmbrellaWindow
     {
         if (!UsesWebMap) { Map.InvalidateVisual(); return; }
         // The heart is sent only when its key changes; a null key clears it on the page.
-        if (GIr != Gho?.Key)
+        if (_pointAddress != _dataFeature?.Key)
         {
-            GIr = Gho?.Key;
-            this.A(new { type = "heart", key = Gho?.Key });
+            _pointAddress = _dataFeature?.Key;
+            Post(new { type = "heart", key = _dataFeature?.Key });
         }
     }
 
     /// <summary>
-    /// Does nothing until the map has loaded (GhQ) and a channel exists. Each scene group is resent
+    /// Does nothing until the map has loaded (_searching) and a channel exists. Each scene group is resent
     /// only when its item count or key-order hash changes, so an unchanged group costs no traffic.
     /// </summary>
     void PushScene()
     {
-        if (GIp is not { } ch || !GhQ) return;
+        if (_mapChannel is not { } ch || !_searching) return;
         var already = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (key, fill, items) in l())
         {
@@ -210,31 +210,31 @@ public sealed partial class AreasWindow : UmbrellaWindow
             var sig = new HashCode();
             foreach (var i in items) sig.Add(i.Key, StringComparer.Ordinal);
             var code = sig.ToHashCode();
-            GIq.TryGetValue(key, out var prev);
+            _ringCache.TryGetValue(key, out var prev);
             // A missing entry comes back as default with a null set, which forces a full send for
             // a new group.
             if (prev.Item3 is null || prev.Item1 != items.Count || prev.Item2 != code)
             {
                 ch.Post(SceneJson(key, fill, items, prev.Item3));
-                GIq[key] = (items.Count, code, new HashSet<string>(items.Select(i => i.Key)));
+                _ringCache[key] = (items.Count, code, new HashSet<string>(items.Select(i => i.Key)));
             }
         }
 
         // Groups that no longer appear get an empty scene so the page drops them; the list is
-        // copied first because GIq is changed inside the loop.
-        foreach (var w in GIq.Keys.Where(k => !already.Contains(k)).ToList())
+        // copied first because _ringCache is changed inside the loop.
+        foreach (var w in _ringCache.Keys.Where(k => !already.Contains(k)).ToList())
         {
             ch.Post(JsonSerializer.Serialize(new { type = "scene", key = w, keys = Array.Empty<string>() }));
-            GIq.Remove(w);
+            _ringCache.Remove(w);
         }
 
         // Markers are compared as one newline-joined string, so only a change in keys or their
         // order triggers a resend.
-        var markers = string.Join('\n', Ghn.Select(feature => feature.Key));
-        if (markers != GIR)
+        var markers = string.Join('\n', _selected.Select(feature => feature.Key));
+        if (markers != _addressText)
         {
-            GIR = markers;
-            this.A(new { type = "markers", items = Ghn.Select(feature => feature.Key).ToArray() });
+            _addressText = markers;
+            Post(new { type = "markers", items = _selected.Select(feature => feature.Key).ToArray() });
         }
 
         SyncHeart();

@@ -36,11 +36,11 @@ public sealed partial class AreasWindow : UmbrellaWindow
         // Cached geometries are keyed by (key, zoom). The cache is dropped once it exceeds 4000
         // entries, or once it exceeds 1500 and holds any entry from another zoom. Without this it
         // keeps growing across zoom changes.
-        if (GIT.Count > 4000 || GIT.Keys.Any(key => key.Item2 != zoom) && GIT.Count > 1500)
+        if (_markerCache.Count > 4000 || _markerCache.Keys.Any(key => key.Item2 != zoom) && _markerCache.Count > 1500)
         {
-            GIT.Clear();
+            _markerCache.Clear();
         }
-        HashSet<string> selectedKeys = Ghn.Select(feature => feature.Key).ToHashSet(StringComparer.Ordinal);
+        HashSet<string> selectedKeys = _selected.Select(feature => feature.Key).ToHashSet(StringComparer.Ordinal);
         List<(string Key, int Tab, List<SceneItem> Items)> groups = l().ToList();
         List<Rect> placedLabels;
         // Everything inside this block draws in world pixel coordinates at the current zoom. The
@@ -54,7 +54,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
                 foreach (SceneItem item in group.Items.Where(i => BoxesIntersect(i.Bounds, view)))
                 {
                     Color color = Color.Parse(item.Color);
-                    bool isPivot = Gho?.Key == item.Key;
+                    bool isPivot = _dataFeature?.Key == item.Key;
                     // The pivot item gets 0.25 extra fill opacity, capped at 1.0. Its stroke is
                     // also fully opaque and 1.5 wider.
                     SolidColorBrush fill = new SolidColorBrush(color, Math.Min(1.0, item.Fill + (isPivot ? 0.25 : 0.0)));
@@ -66,7 +66,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
             foreach (SceneItem item in groups.SelectMany(g => g.Items).Where(i => selectedKeys.Contains(i.Key) && BoxesIntersect(i.Bounds, view)))
             {
                 StreamGeometry geometry = GetGeometry(item, zoom);
-                context.DrawGeometry(new SolidColorBrush(Color.Parse(item.Color), Math.Min(1.0, item.Fill + 0.12 + (Gho?.Key == item.Key ? 0.25 : 0.0))), selectionHalo, geometry);
+                context.DrawGeometry(new SolidColorBrush(Color.Parse(item.Color), Math.Min(1.0, item.Fill + 0.12 + (_dataFeature?.Key == item.Key ? 0.25 : 0.0))), selectionHalo, geometry);
                 context.DrawGeometry(null, selectionPen, geometry);
             }
             IBrush outlineBrush = FindBrush("CadBlue", Color.FromRgb(28, 127, 214));
@@ -149,8 +149,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <summary>Число подписей, нарисованных на последнем кадре <see cref="DrawScene"/>.</summary>
     public int LabelsDrawn
     {
-        get => GIt;
-        private set => GIt = value;
+        get => _overlayEpoch;
+        private set => _overlayEpoch = value;
     }
 
     private static Point ToPoint(LonLat point, int zoom)
@@ -165,7 +165,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
         int zoom)
     {
         StreamGeometry? cached;
-        if (GIT.TryGetValue((item.Key, zoom), out cached))
+        if (_markerCache.TryGetValue((item.Key, zoom), out cached))
         {
             return cached;
         }
@@ -190,7 +190,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
         }
         // The entry is stored under the same (key, zoom) pair that the clear rule in DrawScene
         // inspects.
-        GIT[(item.Key, zoom)] = geometry;
+        _markerCache[(item.Key, zoom)] = geometry;
         return geometry;
     }
 
@@ -209,8 +209,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
         double meters = (new double[3] { 5.0 * magnitude, 2.0 * magnitude, magnitude }).First(length => length <= maxMeters);
         double barWidth = meters / metersPerPixel;
         string text = meters >= 1000.0
-            ? (meters / 1000.0).ToString("0.#", GhI) + " км"
-            : meters.ToString("0", GhI) + " м";
+            ? (meters / 1000.0).ToString("0.#", Culture) + " км"
+            : meters.ToString("0", Culture) + " м";
         double x = 12.0;
         double y = bounds.Height - 20.0;
         FormattedText label = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.Normal), 11.0, Brushes.Black);
@@ -227,8 +227,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <summary>Подпись масштабной линейки последнего кадра.</summary>
     public string ScaleText
     {
-        get => GIU;
-        private set => GIU = value;
+        get => _overlayKey;
+        private set => _overlayKey = value;
     }
 
     private static void DrawNorthArrow(
@@ -279,45 +279,45 @@ public sealed partial class AreasWindow : UmbrellaWindow
 
     /// <summary>Зона проекта, рисуемая в окне карты.</summary>
     public AreaDrawingPolygon? Polygon
-        => GIu;
+        => _polygon;
 
     /// <summary>Перекрытия последней вычисленной зоны (<see cref="AreaOverlap.Compute"/>).</summary>
     public IReadOnlyList<AreaOverlapItem> Overlaps
-        => GIW;
+        => _overlaps;
 
     /// <summary>Фоновая загрузка слоёв для зоны проекта.</summary>
     public Task? PolygonPending
     {
-        get => GIY;
-        private set => GIY = value;
+        get => _overlapTask;
+        private set => _overlapTask = value;
     }
 
     /// <summary>Текст сводки зоны проекта.</summary>
     public string PolygonSummary
-        => GIh.Text ?? string.Empty;
+        => _areaCode.Text ?? string.Empty;
 
     /// <summary>Пояснение к сводке зоны проекта.</summary>
     public string PolygonNote
-        => GIi.Text ?? string.Empty;
+        => _fullText.Text ?? string.Empty;
 
     /// <summary>Кольца рисуемого контура зоны.</summary>
     internal IEnumerable<IReadOnlyList<LonLat>> OutlineRings
-        => GIu?.Rings ?? (GIy ? GhK.Outline : []);
+        => _polygon?.Rings ?? (_overlapEnabled ? _start.Outline : []);
 
     /// <summary>Задаёт зону проекта; <paramref name="fit"/> ставит карту на зону.</summary>
     public void SetPolygon(AreaDrawingPolygon? polygon, bool fit = true)
     {
-        GIu = polygon;
-        GIy = false;
-        GIV.Clear();
-        k();
+        _polygon = polygon;
+        _overlapEnabled = false;
+        _overlapResults.Clear();
+        RefreshOutlines();
         if (polygon is not null)
         {
-            if (!GIL.IsVisible)
+            if (!_sideDivider.IsVisible)
             {
                 SetSideVisible(value: true);
             }
-            if (fit && GhQ)
+            if (fit && _searching)
             {
                 FitPolygon();
             }
@@ -330,7 +330,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <summary>Ставит карту на охват зоны с запасом.</summary>
     public void FitPolygon()
     {
-        AreaDrawingPolygon? polygon = GIu;
+        AreaDrawingPolygon? polygon = _polygon;
         if (polygon != null)
         {
             FitTo(PolygonFitBox(polygon), 17);
@@ -359,18 +359,18 @@ public sealed partial class AreasWindow : UmbrellaWindow
     {
         // The previous load is cancelled so its results cannot arrive for a zone that has since
         // been replaced.
-        GIX?.Cancel();
-        GIX = null;
-        // The new set is empty at this point. So the loop removes every entry from GIV.
-        HashSet<string> loaded = GIv = new HashSet<string>(StringComparer.Ordinal);
-        foreach (string key in GIV.Keys.Where(key => !loaded.Contains(key)).ToList())
+        _overlapCts?.Cancel();
+        _overlapCts = null;
+        // The new set is empty at this point. So the loop removes every entry from _overlapResults.
+        HashSet<string> loaded = _overlapLayers = new HashSet<string>(StringComparer.Ordinal);
+        foreach (string key in _overlapResults.Keys.Where(key => !loaded.Contains(key)).ToList())
         {
-            GIV.Remove(key);
+            _overlapResults.Remove(key);
         }
-        AreaDrawingPolygon? polygon = GIu;
+        AreaDrawingPolygon? polygon = _polygon;
         if (polygon == null)
         {
-            GIx = false;
+            _overlapBusy = false;
             ComputeOverlaps();
             return;
         }
@@ -378,8 +378,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
         int zoom = FitZoom(box);
         // When the fit zoom is below every layer's MinZoom, nothing is loaded and overlaps are
         // taken from the other source in ComputeOverlaps.
-        GIx = zoom < AreaCatalog.Layers.Min(layer => layer.MinZoom);
-        List<AreaLayer> layers = (GIx ? new List<AreaLayer>() : AreaCatalog.Layers.Where(layer => zoom >= layer.MinZoom).ToList());
+        _overlapBusy = zoom < AreaCatalog.Layers.Min(layer => layer.MinZoom);
+        List<AreaLayer> layers = (_overlapBusy ? new List<AreaLayer>() : AreaCatalog.Layers.Where(layer => zoom >= layer.MinZoom).ToList());
         foreach (AreaLayer layer in layers)
         {
             loaded.Add(layer.Id);
@@ -392,7 +392,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
             return;
         }
         // Each load has its own token source. The next StartPolygonLoad cancels it.
-        CancellationTokenSource cancellation = (GIX = new CancellationTokenSource());
+        CancellationTokenSource cancellation = (_overlapCts = new CancellationTokenSource());
         CancellationToken token = cancellation.Token;
         PolygonPending = BackgroundWork.GuardAsync(cpk.iqh.aUJ(), () => LoadPolygonLayersAsync(polygon, box, zoom, layers, token));
     }
@@ -400,33 +400,33 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// <summary>Вычисляет перекрытия зоны по загруженным объектам слоёв; без зоны список пуст.</summary>
     private void ComputeOverlaps()
     {
-        AreaDrawingPolygon? polygon = GIu;
+        AreaDrawingPolygon? polygon = _polygon;
         if (polygon == null)
         {
             // With no zone, the overlap list and the covered hectares are both reset.
-            GIW = Array.Empty<AreaOverlapItem>();
-            GIw = 0.0;
+            _overlaps = Array.Empty<AreaOverlapItem>();
+            _overlapArea = 0.0;
             return;
         }
-        IEnumerable<AreaFeature> features = GIx
+        IEnumerable<AreaFeature> features = _overlapBusy
             ? AreaCatalog.Layers.Where(B).SelectMany(b)
-            : GIV.Where(A).SelectMany(entry => entry.Value.Features);
-        GIW = AreaOverlap.Compute(polygon, features);
-        GIw = AreaOverlap.CoveredHa(polygon, GIW);
+            : _overlapResults.Where(A).SelectMany(entry => entry.Value.Features);
+        _overlaps = AreaOverlap.Compute(polygon, features);
+        _overlapArea = AreaOverlap.CoveredHa(polygon, _overlaps);
     }
 
     /// <summary>Выбирает все перекрытия зоны.</summary>
     public void SelectOverlaps()
     {
-        if (GIW.Count == 0)
+        if (_overlaps.Count == 0)
         {
             return;
         }
         // The selection is replaced, not extended, and the first overlap becomes the pivot.
-        Ghn.Clear();
-        Ghn.AddRange(GIW.Select(overlap => overlap.Feature));
-        GhP = Ghn[0];
-        i();
+        _selected.Clear();
+        _selected.AddRange(_overlaps.Select(overlap => overlap.Feature));
+        _searchFeature = _selected[0];
+        SelectionChanged();
     }
 
     /// <summary>Счётчик со словом-единицей в нужном числе.</summary>
@@ -437,7 +437,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
     {
         // Only a count of exactly 1 takes the singular word. Every other count, including 0, takes
         // the plural.
-        return count.ToString("N0", GhI) + cpk.iqh.BM() + ((count == 1) ? one : many);
+        return count.ToString("N0", Culture) + cpk.iqh.BM() + ((count == 1) ? one : many);
     }
 
     /// <summary>Имя объекта в списке перекрытий: имя слоя, краткий код и имя объекта.</summary>

@@ -12,30 +12,30 @@ public sealed partial class AreasWindow : UmbrellaWindow
         var query = text.Trim();
         if (query.Length == 0) return;
 
-        SetStatus("يبحث");
+        SetSearchTitle("يبحث");
 
         IReadOnlyList<AreaFeature> found;
-        try { found = await Service.SearchAsync(query, Shown); }
-        catch (AreaServiceException error) { SetStatus(error.Message); return; }
+        try { found = await _client.SearchAsync(query, _enabledLayers); }
+        catch (AreaServiceException error) { SetSearchTitle(error.Message); return; }
 
         if (found.Count == 0)
         {
-            var hints = AreaSearch.LayerFor(query) is { } layer && !Shown.Contains(layer)
+            var hints = AreaSearch.LayerFor(query) is { } layer && !_enabledLayers.Contains(layer)
                 ? $" يُذكر بين {AreaCatalog.Get(layer).The}، يمكنك إظهاره من «المعالَم»."
                 : string.Empty;
-            SetStatus($"لم يجد شيئاً بذلك الاسم{hints}");
+            SetSearchTitle($"لم يجد شيئاً بذلك الاسم{hints}");
             return;
         }
-        SetStatus(found.Count == 1 ? "وجد واحداً" : $"{found.Count.ToString(Culture)} نتيجة");
+        SetSearchTitle(found.Count == 1 ? "وجد واحداً" : $"{found.Count.ToString(Culture)} نتيجة");
 
-        Results.Clear();
+        _selected.Clear();
         // Only the first 20 results are listed, but the view below is fitted to every result
         // found.
-        Results.AddRange(found.Take(20));
-        Picked = Results[0];
+        _selected.AddRange(found.Take(20));
+        _searchFeature = _selected[0];
         // The merged box of all results is passed with 18 to FitTo; Aggregate needs at least one
         // element, which the empty check above ensures.
-        FitTo(found.Select(where => where.Box).Aggregate((a, b) => a.Merge(b)), 18);
-        RefreshSelection();
+        FitTo(found.Select(where => where.Bounds).Aggregate((a, b) => a.Union(b)), 18);
+        SelectionChanged();
     }
 }

@@ -165,6 +165,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	private bool _overlapBusy;
 	private Task _overlapTask = Task.CompletedTask;
 	private bool _overlapEnabled = true;
+#if AREAS_PROBE // left out: nothing calls it, and the probe it makes (AreasWindowStart.Probe, AreasWindowActions.Probe, GeometryEnvelope, Page) exists in no part
 	private void ScheduleProbe()
 	{
 		// Each call takes a new epoch; a delayed probe runs only if no later ScheduleProbe or
@@ -200,6 +201,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	{
 		_probeEpoch++;
 	}
+#endif
 	/// <summary>
 	/// The parameterless form builds its own client, runs with no tile service and no start state,
 	/// and always uses the native map.
@@ -215,9 +217,9 @@ public sealed partial class AreasWindow : UmbrellaWindow
 		_client = client ?? new AreaClient(); _start = start; _tiles = tiles;
 		// The map kind comes from saved memory: only the stored road value picks the road map, and
 		// anything else, including no stored value, falls back to satellite.
-		_map = new MapView { Name = cpk.iqh.bDC(), Service = tiles, BoxSelection = true, DoubleClickZoom = true, MarkOnRightClick = false, Kind = SectionMemory.Value(cpk.iqh.bDc(), AreaLayer.RoadKind) == AreaLayer.RoadKind ? MapKind.Road : MapKind.Satellite, Overlay = A };
+		_map = new MapView { Name = cpk.iqh.bDC(), Service = tiles, BoxSelection = true, DoubleClickZoom = true, MarkOnRightClick = false, Kind = SectionMemory.Value(cpk.iqh.bDc(), WebMapBrowser.KindRoad) == WebMapBrowser.KindRoad ? MapKind.Road : MapKind.Aerial, Overlay = DrawScene };
 		_refreshTimer = new DispatcherTimer { Interval = Debounce }; _refreshTimer.Tick += A;
-		Map.ViewChanged += P; Map.Clicked += a; Map.BoxSelected += A; Map.Hovered += A;
+		Map.ViewChanged += P; Map.Clicked += a; Map.BoxSelected += SelectRect; Map.Hovered += HoverAtScreen;
 		// Saved layer pelrimex are a comma list; blanks are dropped, entries trimmed, and pelrimex no longer
 		// in the catalog are ignored, so stale memory cannot enable an unknown layer. The set
 		// keeps the catalog's own id.
@@ -239,7 +241,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 		{
 			// Handlers are attached before the host is placed in the tree, so a ready or failed
 			// signal raised on attach is not missed.
-			WebMapHost h = new(); h.Ready += A; h.Failed += c; WebHost = h; _mapPresenter.Content = h;
+			WebMapHost h = new(); h.Ready += AttachBrowser; h.Failed += c; WebHost = h; _mapPresenter.Content = h;
 		}
 		else _mapPresenter.Content = _mapHost;
 		Opened += a; Map.PropertyChanged += A;

@@ -9,4 +9,7 @@ internal static partial class Strings
     public static string IdentifyHint => nameof(IdentifyHint);
     public static string CopyAreaData => nameof(CopyAreaData);
     public static string AddressNone => nameof(AddressNone);
+    public static string AreasOverlapOne => nameof(AreasOverlapOne);
+    public static string AreasOverlapMany => nameof(AreasOverlapMany);
+    public static string AreasZoneTooLarge => nameof(AreasZoneTooLarge);
 }
