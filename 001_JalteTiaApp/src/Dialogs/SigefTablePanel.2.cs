@@ -23,7 +23,7 @@ public sealed partial class SigefTablePanel : DockPanel
     public void Reload()
     {
         fhh = null;
-        var document = fgX();
+        var document = documentProvider();
         if (document is null) return;
         var polygon = Snapshot?.State?.Polyline;
         Snapshot = SigefSheet.Read(document, null);
@@ -35,7 +35,7 @@ public sealed partial class SigefTablePanel : DockPanel
         try
         {
             FillFields(Snapshot);
-            FillRows(Snapshot);
+            Rebuild(Snapshot);
         }
         finally { fHk = false; }
         // Each tab's mark turns the danger colour on any error, the warn colour on warnings only,
@@ -43,8 +43,8 @@ public sealed partial class SigefTablePanel : DockPanel
         foreach (var (key, label) in SigefSheet.Tabs)
         {
             var issues = Snapshot.IssuesOf(key).ToList();
-            var errors = issues.Count(i => i.IsError);
-            var (dot, count) = fgy[key];
+            var errors = issues.Count(i => i.Severity == SigefSeverity.Error);
+            var (dot, count) = tabLabels[key];
             dot.Text = Snapshot.Mark(key);
             // Binding to a resource observable rather than setting a brush keeps the colour
             // following theme changes.
@@ -52,7 +52,7 @@ public sealed partial class SigefTablePanel : DockPanel
                 errors > 0 ? Tokens.Danger : issues.Count > 0 ? Tokens.Warn : Tokens.Dim));
             // The count stays blank at zero, so only tabs with issues show a number.
             count.Text = issues.Count > 0 ? issues.Count.ToString(fgw) : string.Empty;
-            ToolTip.SetTip(_tabButtons[key], issues.Count == 0
+            ToolTip.SetTip(tabButtons[key], issues.Count == 0
                 ? label
                 : $"{errors} error(s), {issues.Count - errors} warning(s)");
         }
@@ -61,7 +61,7 @@ public sealed partial class SigefTablePanel : DockPanel
         _summary.Bind(TemplatedControl.ForegroundProperty, _summary.GetResourceObservable(
             report.ErrorCount > 0 ? Tokens.Danger : report.WarningCount > 0 ? Tokens.Warn : Tokens.Dim));
         _issueList.IsEnabled = report.Issues.Count > 0;
-        fHb.Text = report.Issues.Count == 0 ? "Sem problemas em nenhuma das quatro seções." : string.Empty;
+        statusBar.Text = report.Issues.Count == 0 ? "Sem problemas em nenhuma das quatro seções." : string.Empty;
         // Keeps the remembered issue index inside the new list; with no issues it becomes -1. For
         // example, index 5 against 3 issues becomes 2.
         fHK = Math.Min(fHK, report.Issues.Count - 1);
@@ -87,29 +87,29 @@ public sealed partial class SigefTablePanel : DockPanel
         // Municípios is left out here; InputFor gives that key its tag control instead of a text
         // box or list.
         foreach (var field in SigefSheet.PropertyFields.Where(f => f.Key != "Municipios"))
-            AddField(fHf, fgW.Contains(field.Key) ? 1 : 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
-        AddField(fHG, 0, Label("ConfrontanteNome", "Nome do confrontante"), InputFor("ConfrontanteNome", null));
+            AddField(idMemGrid, fgW.Contains(field.Key) ? 1 : 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
+        AddField(paGrid, 0, Label("ConfrontanteNome", "Nome do confrontante"), InputFor("ConfrontanteNome", null));
         foreach (var field in SigefSheet.PropertyFields.Where(f => f.Key.StartsWith("Confrontante", StringComparison.OrdinalIgnoreCase)))
-            AddField(fHG, 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
+            AddField(paGrid, 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
         var pull = new Button { Name = "BoundaryPullButton", Content = "Puxar confrontantes do mapa…" };
         pull.Classes.Add("flat");
         pull.Margin = new Thickness(0, 2);
         pull.Click += OnPullNeighbours;
-        AddField(fHG, 1, null, pull);
-        AddSpan(fHG, new TextBlock { Name = "BoundaryHint", Classes = { "Caption" }, TextWrapping = TextWrapping.Wrap, MaxWidth = 720,
+        AddField(paGrid, 1, null, pull);
+        AddSpan(paGrid, new TextBlock { Name = "BoundaryHint", Classes = { "Caption" }, TextWrapping = TextWrapping.Wrap, MaxWidth = 720,
             HorizontalAlignment = HorizontalAlignment.Left, Text = ConfrontantePullBuilder.HintLine });
         foreach (var field in SigefSheet.PropertyFields.Where(f => f.Key.StartsWith("Desenho", StringComparison.OrdinalIgnoreCase)))
-            AddField(fHg, fgW.Contains(field.Key) ? 1 : 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
-        fHH.Children.Add(fHJ);
-        fHH.Children.Add(fHg);
-        fHH.Children.Add(fHh);
+            AddField(reportGrid, fgW.Contains(field.Key) ? 1 : 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
+        summaryPanel.Children.Add(fHJ);
+        summaryPanel.Children.Add(reportGrid);
+        summaryPanel.Children.Add(fHh);
     }
 
     private void AddField(Grid target, int lane, Control? label, Control input)
     {
         // Each grid keeps two row counters, one per lane, so left and right columns fill
         // independently; lane 1 places its label in column 3 and its input in column 4.
-        if (!fHF.TryGetValue(target, out var rows)) rows = fHF[target] = new int[2];
+        if (!pairRows.TryGetValue(target, out var rows)) rows = pairRows[target] = new int[2];
         var row = rows[lane]++;
         while (target.RowDefinitions.Count <= row) target.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         if (label is not null)
@@ -130,7 +130,7 @@ public sealed partial class SigefTablePanel : DockPanel
         // A spanning row starts below the lower of the two lanes and moves both counters past it,
         // so later fields in either lane never overlap the span. With counters 3 and 1, the span
         // takes row 3 and both become 4.
-        var shares = fHF.TryGetValue(target, out var arr) ? arr : fHF[target] = [0, 0];
+        var shares = pairRows.TryGetValue(target, out var arr) ? arr : pairRows[target] = [0, 0];
         var row = Math.Max(shares[0], shares[1]);
         shares[0] = shares[1] = row + 1;
         target.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -155,15 +155,15 @@ public sealed partial class SigefTablePanel : DockPanel
         };
         label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable(Tokens.TextSub));
         ToolTip.SetTip(label, "✕ remove");
-        fHd[key] = label;
-        fHE[key] = new StackPanel
+        requiredMarks[key] = label;
+        fieldLabels[key] = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 12, 0),
             Children = { new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center }, label },
         };
-        return fHE[key];
+        return fieldLabels[key];
     }
 
     /// <summary>
@@ -209,15 +209,15 @@ public sealed partial class SigefTablePanel : DockPanel
         else
         {
             // An empty option is shown as a clear entry, since an empty item cannot be seen in the
-            // list; fHe keeps the list before normalising.
+            // list; fieldOptions keeps the list before normalising.
             var items = options.Select(i => i.Length > 0 ? i : "— limpar —").ToList();
-            fHe[key] = items;
+            fieldOptions[key] = items;
             var shown = items.Select(Normalise).ToList();
             var combo = new ComboBox { Name = "SigefInput_" + key, ItemsSource = shown, Width = Width(shown), Margin = new Thickness(0, 2) };
             combo.SelectionChanged += OnValueChanged;
             control = combo;
         }
-        fHD[key] = control;
+        fieldEditors[key] = control;
         return control;
     }
 
@@ -226,14 +226,14 @@ public sealed partial class SigefTablePanel : DockPanel
     /// </summary>
     private Border BuildMunicipios()
     {
-        fHp.Background = Brushes.Transparent;
-        fHp.SelectionChanged += OnMunicipioPicked;
-        fHp.KeyDown += OnMunicipioAdd;
-        fHP.Children.Add(fHp);
+        municipioBox.Background = Brushes.Transparent;
+        municipioBox.SelectionChanged += OnMunicipioPicked;
+        municipioBox.KeyDown += OnMunicipioAdd;
+        chipPanel.Children.Add(municipioBox);
         var border = new Border
         {
             Name = "MunicipiosBox",
-            Child = fHP,
+            Child = chipPanel,
             Width = ComboWidth("Municipios"),
             MinHeight = 30,
             BorderThickness = new Thickness(1),
@@ -256,7 +256,7 @@ public sealed partial class SigefTablePanel : DockPanel
     {
         // Only the Border tags are removed; the entry box in the same panel stays, and the new
         // tags are inserted ahead of it.
-        foreach (var b in fHP.Children.OfType<Border>().ToList()) fHP.Children.Remove(b);
+        foreach (var b in chipPanel.Children.OfType<Border>().ToList()) chipPanel.Children.Remove(b);
 
         var names = Split(value);
         for (var i = 0; i < names.Count; i++)
@@ -295,7 +295,7 @@ public sealed partial class SigefTablePanel : DockPanel
                 },
             };
             tag.Bind(Border.BackgroundProperty, tag.GetResourceObservable(Tokens.TransparentWhite));
-            fHP.Children.Insert(i, tag);
+            chipPanel.Children.Insert(i, tag);
         }
     }
 
@@ -307,8 +307,8 @@ public sealed partial class SigefTablePanel : DockPanel
         var current = Split(Snapshot?.Property.Municipios ?? string.Empty);
         // Clear the typed text and close the dropdown so the text never lingers; defer any further box change so it
         // never reenters a commit in flight.
-        fHp.Text = string.Empty;
-        fHp.IsDropDownOpen = false;
+        municipioBox.Text = string.Empty;
+        municipioBox.IsDropDownOpen = false;
         Dispatcher.UIThread.Post(ClearMunicipioText);
         // The box is cleared even when nothing is added, so a rejected blank or duplicate entry
         // does not stay in the box.
@@ -338,7 +338,7 @@ public sealed partial class SigefTablePanel : DockPanel
             var names = new List<string>();
             // Tag holds the name set in RenderTags, so the list follows what is drawn, not the
             // snapshot.
-            foreach (var tag in fHP.Children.OfType<Border>()) names.Add((string)tag.Tag!);
+            foreach (var tag in chipPanel.Children.OfType<Border>()) names.Add((string)tag.Tag!);
             return new SigefList<string>(names);
         }
     }

@@ -19,18 +19,14 @@ namespace JalteTia.App.Dialogs;
 
 public sealed partial class SigefTablePanel : DockPanel
 {
-  private void A(SigefSnapshot j)
+  private void FillFields(SigefSnapshot j)
   {
     SigefProperty k = j.Property;
     SigefPerimeter? l = j.Perimeter;
-    foreach (KeyValuePair<string, Control> n in fHD)
+    foreach (var (key, p) in fieldEditors)
     {
-      SigefTablePanel.eyi o = new();
-      Control p;
-      (o.gAh, p) = (n.Key, n.Value);
-      SigefTablePanel.eyj t = new();
       string q;
-      string r = o.gAh;
+      string r = key;
       if (r == cpk.iqh.ZN())
       {q = j.Detentor;}
       else if (r == cpk.iqh.zb())
@@ -41,34 +37,34 @@ public sealed partial class SigefTablePanel : DockPanel
       {q = l?.Hemisferio ?? k.Hemisferio;}
       else if (r == cpk.iqh.Zw())
       {q = k.Gleba.Length > 0 ? k.Gleba : k.Denominacao;}
-      else {q = SigefSheet.Field(o.gAh).Get(k);}
-      t.gAI = q;
+      else {q = SigefSheet.Field(key)?.Get(k) ?? string.Empty;}
+      string value = q;
       // Conditional-field visibility.
-      bool u = SigefSheet.Applicable(o.gAh, k);
+      bool u = SigefSheet.Applicable(key, k);
       p.IsVisible = u;
-      if (fHE.TryGetValue(o.gAh, out Control? v))
+      if (fieldLabels.TryGetValue(key, out Control? v))
       {
         v.IsVisible = u;
       }
 
       // Filled fields carry their issues on the input's border; empty ones on the badge,
       // which shows when the field is required or flagged.
-      bool y = string.IsNullOrWhiteSpace(t.gAI);
+      bool y = string.IsNullOrWhiteSpace(value);
       if (p is ComboBox w)
       {
-        if (o.gAh == cpk.iqh.FO())
+        if (key == cpk.iqh.FO())
         {
-          IReadOnlyList<string>? z = SigefSheet.OptionsFor(
-            SigefSheet.Field(o.gAh), SigefModel.Default, k);
+          IReadOnlyList<string>? z = SigefSheet.Field(key) is { } field
+            ? SigefSheet.OptionsFor(field, SigefModel.Default, k) : null;
           if (z != null)
           {
-            List<string> aa = z.Select(SigefTablePanel.ewn.Gyu ?? (SigefTablePanel.ewn.Gyu = SigefTablePanel.ewn.GyP.b)).ToList();
+            List<string> aa = z.Select(i => i.Length > 0 ? i : "— limpar —").ToList();
             // ItemsSource is replaced only when the option list really changed. Reassigning it on
             // every refresh would rebuild the items and reset the selection.
-            if (!aa.SequenceEqual(fHe[o.gAh]))
+            if (!aa.SequenceEqual(fieldOptions[key]))
             {
-              fHe[o.gAh] = aa;
-              w.ItemsSource = aa.Select<string, string>(a).ToList();
+              fieldOptions[key] = aa;
+              w.ItemsSource = aa.Select(Normalise).ToList();
             }
           }
         }
@@ -76,26 +72,26 @@ public sealed partial class SigefTablePanel : DockPanel
         // The selection is looked up in the cached list, not in the displayed items. If the
         // current value is not in that list, FindIndex gives -1 and the combo box shows nothing
         // selected.
-        IReadOnlyList<string> ab = fHe[o.gAh];
-        w.SelectedIndex = ab.ToList().FindIndex(t.A);
+        IReadOnlyList<string> ab = fieldOptions[key];
+        w.SelectedIndex = ab.ToList().FindIndex(s => s == value);
       }
       else if (p is TextBox ae)
       {
-        ae.Text = t.gAI;
+        ae.Text = value;
         // Tag keeps the value as loaded, the same way the text box factory sets it.
-        ae.Tag = t.gAI;
+        ae.Tag = value;
       }
-      else if (o.gAh == cpk.iqh.VR()) {this.C(t.gAI);}
+      else if (key == cpk.iqh.VR()) {RenderTags(value);}
 
-      List<SigefIssue> ac = j.Report.Issues.Where(o.A).ToList();
+      List<SigefIssue> ac = j.Report.Issues.Where(i => SigefSheet.FieldKeyOf(i) == key).ToList();
       // A filled field shows its issues on the input's border. An empty field gets an empty list
       // here, so its border resets and its issues go to the badge below.
       A(p, y ? [] : ac);
-      if (fHd.TryGetValue(o.gAh, out Control? ad))
+      if (requiredMarks.TryGetValue(key, out Control? ad))
       {
         // The badge stays visible for required fields even when they have no issues. For optional
         // fields it shows only when the field is empty and has issues.
-        ad.IsVisible = SigefSheet.IsRequired(o.gAh, k) || (y && ac.Count > 0);
+        ad.IsVisible = SigefSheet.IsRequired(key, k) || (y && ac.Count > 0);
         a(ad, y ? ac : []);
       }
     }
@@ -109,23 +105,20 @@ public sealed partial class SigefTablePanel : DockPanel
   /// <summary>The perimeter picker + per-perimeter table below the attributes.</summary>
   private void a(SigefSnapshot j)
   {
-    SigefTablePanel.eyk h = new();
-    h.gAJ = j;
-    h.gAj = this;
     // If the snapshot has no glebas, the picker falls back to computing them from the document.
     // That only happens when an active state exists; otherwise the list is empty.
     IReadOnlyList<GeoGleba> glebas = j.Glebas.Count > 0
       ? j.Glebas
-      : fgX() is { } l && j.State is not null ? GeoGlebas.All(l) : new List<GeoGleba>();
-    fHj = glebas;
-    h.gAi = fHj.Count;
-    fHi.ItemsSource = fHj.Select(h.A).ToList();
+      : documentProvider() is { } l && j.State is not null ? GeoGlebas.All(l) : new List<GeoGleba>();
+    glebas = glebas;
+    int count = glebas.Count;
+    glebaPicker.ItemsSource = glebas.Select(g => g.Name).ToList();
     // With no active state, -1 leaves the picker without a selection.
-    fHi.SelectedIndex = j.State is null
+    glebaPicker.SelectedIndex = j.State is null
       ? -1
-      : fHj.ToList().FindIndex(h.a);
+      : glebas.ToList().FindIndex(g => ReferenceEquals(g.Polyline, j.State.Polyline));
     // The picker and its companion control are shown only when there is at least one gleba.
-    fHI.IsVisible = (fHi.IsVisible = h.gAi > 0);
+    glebaLabel.IsVisible = (glebaPicker.IsVisible = count > 0);
     fHJ.Children.Clear();
     fHJ.RowDefinitions.Clear();
     // The table uses only the snapshot's own glebas. When the picker is filled by the fallback,
@@ -142,13 +135,12 @@ public sealed partial class SigefTablePanel : DockPanel
     {
       // Columns 5 to 7 hold numbers, so their headers are right-aligned to match the cells.
       TextBlock p;
-      (p = new(){Text=m[n],FontWeight=FontWeight.SemiBold,Margin=new(4,0,4,4)}).TextAlignment=n is 5 or 6 or 7?TextAlignment.Right:TextAlignment.Left;h.A(p,0,n);
+      (p = new(){Text=m[n],FontWeight=FontWeight.SemiBold,Margin=new(4,0,4,4)}).TextAlignment=n is 5 or 6 or 7?TextAlignment.Right:TextAlignment.Left;AddGlebaCell(p,0,n);
     }
 
     foreach (GeoGleba t in j.Glebas)
     {
-      SigefTablePanel.eyl u = new();
-      u.gAM = h;
+      GeoGleba gleba = t;
       int v = fHJ.RowDefinitions.Count;
       fHJ.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
       // The active row is found by comparing references between the row's polyline and the active
@@ -161,45 +153,42 @@ public sealed partial class SigefTablePanel : DockPanel
         x.Bind(Border.BackgroundProperty, x.GetResourceObservable(cpk.iqh.rT()));
       }
       ToolTip.SetTip(x, cpk.iqh.zJ());
-      u.gAK=t.Number;
-      bd.PointerPressed+=u.A;
+      bd.PointerPressed+=(_, _) => ClickGleba(gleba.Number);
       // This border spans the whole row and is added before the row's cells. That puts it beneath
       // them, so a click anywhere on the row reaches it.
       Grid.SetColumnSpan(x,m.Length);
-      u.gAM.A(x,v,0);
-      u.gAk=t;
-      SigefTablePanel.eyl bg = u;
-      bg.gAL = new()
+      AddGlebaCell(x,v,0);
+      CheckBox included = new()
       {
         Name = $"{cpk.iqh.zj()}{t.Number}",
         IsChecked = t.Included,
         Margin = new(8, 0, 0, 0)
       };
-      ToolTip.SetTip(u.gAL, cpk.iqh.zK());
-      u.gAL.IsCheckedChanged+=u.A;u.gAM.A(u.gAL,v,0);
-      u.gAM.A(this.A($"{cpk.iqh.zk()}{t.Number}",t.Name,u.A),v,1);
-      u.gAl=t.Container;
-      GeoGleba? y=u.gAl is null ? null : u.gAM.gAJ.Glebas.FirstOrDefault(u.A);
+      ToolTip.SetTip(included, cpk.iqh.zK());
+      included.IsCheckedChanged+=(_, _) => CommitGleba(gleba, SigefSheet.IncludedKey, included.IsChecked == true ? "sim" : "nao");AddGlebaCell(included,v,0);
+      AddGlebaCell(this.A($"{cpk.iqh.zk()}{t.Number}",t.Name,text => CommitGleba(gleba, "gleba", text)),v,1);
+      Polyline? container=t.Container;
+      GeoGleba? y=container is null ? null : j.Glebas.FirstOrDefault(g => ReferenceEquals(g.Polyline, container));
       TextBlock z=A(y?.Name ?? cpk.iqh.Gk(),false);
       z.Name=$"{cpk.iqh.zL()}{t.Number}";
-      u.gAM.A(z,v,2);
+      AddGlebaCell(z,v,2);
       // Internal glebas show the parcel as read-only text; other glebas get an editable box.
-      if(t.Internal) {u.gAM.A(A(t.Parcela,false),v,3);}
-      else {u.gAM.A(this.A($"{cpk.iqh.zl()}{t.Number}",t.Parcela,u.a),v,3);}
-      u.gAM.A(A(t.Lado,false),v,4);
+      if(t.Internal) {AddGlebaCell(A(t.Parcela,false),v,3);}
+      else {AddGlebaCell(this.A($"{cpk.iqh.zl()}{t.Number}",t.Parcela,text => CommitGleba(gleba, "par", text)),v,3);}
+      AddGlebaCell(A(t.Lado,false),v,4);
       // The area is divided by 10000 and rounded to four places, so 12345.6 becomes 1.2346. The
       // tooltip below shows the plane area divided the same way but not rounded.
       double ak=Math.Round(t.Area/10000d,4);
       TextBlock aa=A(ak.ToString(cpk.iqh.bH(),fgw),true);
       ak=t.State.PlaneArea/10000d;
       ToolTip.SetTip(aa,$"{cpk.iqh.Ut()}{cpk.iqh.aG()}{ak.ToString(cpk.iqh.bH(),fgw)}{cpk.iqh.zM()}{(t.Holes.Count > 0? cpk.iqh.zm() : string.Empty)}");
-      u.gAM.A(aa,v,5);
-      u.gAM.A(A(t.State.Length.ToString(cpk.iqh.Re(),fgw),true),v,6);
-      u.gAM.A(A(t.State.Vertices.Count.ToString(fgw),true),v,7);
-      string ab=u.gAM.gAJ.SheetOf(t);
+      AddGlebaCell(aa,v,5);
+      AddGlebaCell(A(t.State.Length.ToString(cpk.iqh.Re(),fgw),true),v,6);
+      AddGlebaCell(A(t.State.Vertices.Count.ToString(fgw),true),v,7);
+      string ab=j.SheetOf(t);
       // A gleba with no sheet name has no sheet issues.
-      List<SigefIssue> ac=ab.Length == 0? [] : [..u.gAM.gAJ.IssuesOfSheet(ab)];
-      int ad=ac.Count(SigefTablePanel.ewn.GyV ?? (SigefTablePanel.ewn.GyV = SigefTablePanel.ewn.GyP.a));
+      List<SigefIssue> ac=ab.Length == 0? [] : [..j.IssuesOfSheet(ab)];
+      int ad=ac.Count(i => i.Severity == SigefSeverity.Error);
       Button bw = new()
       {
         Name=$"{cpk.iqh.zN()}{t.Number}",
@@ -209,30 +198,26 @@ public sealed partial class SigefTablePanel : DockPanel
       bw.Classes.Add(cpk.iqh.rb());
       Button ae = bw;
       ToolTip.SetTip(ae,w?cpk.iqh.zq():cpk.iqh.zQ());
-      ae.Click+=u.a;
-      u.gAM.A(ae,v,8);
+      ae.Click+=(_, _) => { SelectGleba(gleba.Number); SelectTab(SigefSheet.Polygons); };
+      AddGlebaCell(ae,v,8);
     }
   }
 
   private TextBox A(string j, string k, Action<string> l)
   {
-    SigefTablePanel.eym m = new();
-    m.gAm = l;
-    m.gAn = this;
-    SigefTablePanel.eym n = m;
-    n.gAN = new TextBox{Name=j,Text=k,Tag=k,Margin=new(2),VerticalAlignment=VerticalAlignment.Center};
-    m.gAN.KeyDown+=m.A;
-    m.gAN.LostFocus+=m.A;
-    return m.gAN;
+    TextBox box = new TextBox{Name=j,Text=k,Tag=k,Margin=new(2),VerticalAlignment=VerticalAlignment.Center};
+    // The text commits on Enter or on leaving the box, and only when it differs from the value loaded.
+    void Commit() { if ((box.Text ?? string.Empty) != (box.Tag as string ?? string.Empty)) l(box.Text ?? string.Empty); }
+    box.KeyDown+=(_, e) => { if (e.Key == Key.Enter) { Commit(); e.Handled = true; } };
+    box.LostFocus+=(_, _) => Commit();
+    return box;
   }
 
   /// <summary>Makes a gleba the active area; the table re-reads.</summary>
   public void SelectGleba(int number)
   {
-    SigefTablePanel.eyn j = new();
-    j.gAO = number;
-    Document? k = fgX();
-    if (k is not null && fHj.FirstOrDefault(j.A) is { } l)
+    Document? k = documentProvider();
+    if (k is not null && glebas.FirstOrDefault(g => g.Number == number) is { } l)
     {
       GeoGlebas.SetActive(k,l.Polyline);
       Reload();
@@ -242,11 +227,9 @@ public sealed partial class SigefTablePanel : DockPanel
   /// <summary>Selects the gleba in the drawing and makes it the active area.</summary>
   public void ClickGleba(int number)
   {
-    SigefTablePanel.eyo j = new();
-    j.gAo = number;
-    if (fHj.FirstOrDefault(j.A) is { } k)
+    if (glebas.FirstOrDefault(g => g.Number == number) is { } k)
     {
-      this.SelectInDrawing?.Invoke(k.Polyline);SelectGleba(j.gAo);
+      this.SelectInDrawing?.Invoke(k.Polyline);SelectGleba(number);
     }
   }
 
@@ -254,7 +237,7 @@ public sealed partial class SigefTablePanel : DockPanel
   public bool CommitGleba(GeoGleba g, string key, string value)
   {
     // Both commit paths return false while fHk is set.
-    if (fHk || this.fgX() is not {} j){return false;}
+    if (fHk || documentProvider() is not {} j){return false;}
     // The gleba must be made active before committing, because CommitField writes to the active
     // area.
     GeoGlebas.SetActive(j,g.Polyline);
@@ -277,7 +260,7 @@ public sealed partial class SigefTablePanel : DockPanel
       j.ClearValue(TemplatedControl.BorderBrushProperty);
       return;
     }
-    ToolTip.SetTip(j,string.Join(cpk.iqh.Cg(),k.Select<SigefIssue, string>(A)));j.Bind(TemplatedControl.BorderBrushProperty,j.GetResourceObservable(k.Any(SigefTablePanel.ewn.Gyv ?? (SigefTablePanel.ewn.Gyv = SigefTablePanel.ewn.GyP.B))? cpk.iqh.rf() : cpk.iqh.RG()));
+    ToolTip.SetTip(j,string.Join(cpk.iqh.Cg(),k.Select<SigefIssue, string>(A)));j.Bind(TemplatedControl.BorderBrushProperty,j.GetResourceObservable(k.Any(i => i.Severity == SigefSeverity.Error)? cpk.iqh.rf() : cpk.iqh.RG()));
   }
 
   private static void a(Control j, IReadOnlyList<SigefIssue> k)
@@ -294,22 +277,19 @@ public sealed partial class SigefTablePanel : DockPanel
       && ToolTip.GetTip(j) is not null;
   }
 
-  private static string A(SigefIssue j) => $"{(j.Severity == SigefSeverity.Blocking? cpk.iqh.zS() : cpk.iqh.zr())}{cpk.iqh.BM()}{j.Message}{cpk.iqh.BM()}{j.Fix}";
+  private static string A(SigefIssue j) => $"{(j.Severity == SigefSeverity.Error? cpk.iqh.zS() : cpk.iqh.zr())}{cpk.iqh.BM()}{j.Message}{cpk.iqh.BM()}{j.Fix}";
 
   /// <summary>Commits one Document field (a hand-entered SIGEF key).
   /// True when at least one change was applied.</summary>
   public bool CommitField(string key, string value)
   {
-    SigefTablePanel.ewo j = new();
-    j.GZj = key;
-    j.GZK = value;
-    if (this.fHk == true){return false;}
+    if (fHk == true){return false;}
     // Returns true only when the edit reports at least one applied change. Returns false when
     // there is no Edit handler.
-    return this.A(j.A).Item1 > 0;
+    return RunEdit((session, tr) => SigefSheet.SetFields(session, tr, [(key, value)])).Item1 > 0;
   }
 
-  private (int Count, List<string> Errors) A(Func<EditorSession, Transaction, (int, List<string>)> body)
+  private (int Count, List<string> Errors) RunEdit(Func<EditorSession, Transaction, (int, List<string>)> body)
   {
     if (Edit is null){return (0, []);}
     (int item1, List<string> list) = Edit(body);
@@ -317,7 +297,7 @@ public sealed partial class SigefTablePanel : DockPanel
     // only when errors came back; otherwise it keeps its previous message.
     LastErrors=list;
     Reload();
-    if (list.Count > 0){fHb.Text=string.Join(cpk.iqh.BM(),list);}
+    if (list.Count > 0){statusBar.Text=string.Join(cpk.iqh.BM(),list);}
     return (item1,list);
   }
 }

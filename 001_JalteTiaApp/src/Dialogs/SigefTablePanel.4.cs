@@ -16,6 +16,7 @@ using JalteTia.Editor;
 using JalteTia.Geo.Sigef;
 using JalteTia.IO;
 using JalteTia.Rendering;
+using JalteTia.App.Services.Sigef;
 
 namespace JalteTia.App.Dialogs;
 
@@ -29,7 +30,7 @@ public sealed partial class SigefTablePanel : DockPanel
         // Coordinate cells are removed from the batch while the lock is on; if anything else is
         // left, the rest still applies and the notice is shown after the commit.
         if (!CoordinatesUnlocked && cells.RemoveAll(c =>
-                c.column is SigefColumn.X or SigefColumn.Y) > 0)
+                c.column is SigefColumn.E or SigefColumn.N) > 0)
         {
             avisos.Add("coordenadas bloqueadas");
         }
@@ -43,7 +44,7 @@ public sealed partial class SigefTablePanel : DockPanel
             return 0;
         }
 
-        A(Snapshot, cells);
+        DropUnwritable(Snapshot, cells);
         // A(Snapshot, cells) may remove further cells, so the count is checked again before
         // validation and the transaction.
         if (cells.Count == 0) return 0;
@@ -51,19 +52,10 @@ public sealed partial class SigefTablePanel : DockPanel
         // every cell in it.
         var erro = ValidarEdicoes(Snapshot, cells);
         if (erro != null) { Mensagem(erro); return 0; }
-        var id = A(
+        // The cells are written into the drawing's own entities inside the edit's transaction.
+        var id = RunEdit(
             (JalteTia.Editor.EditorSession session, JalteTia.Core.Model.Editing.Transaction tr) =>
-                JalteTia.Assistant.Engineering.LevantamentoStore.Edit(
-                    session.Document, bloco =>
-                    {
-                        // The survey is recovered from the stored block and reapplied inside the
-                        // same transaction, so the document edit and the derived geometry are
-                        // committed together.
-                        var re = JalteTia.Assistant.Engineering.LevantamentoStore.Recover(
-                            bloco, session.Project.ProjectDir);
-                        var falhas = LevantamentoPipeline.Reaplicar(re.Levantamento, session.Document, tr);
-                        return (ChangedPelrimex: (IReadOnlyList<ulong>)falhas, Extra: (object?)null);
-                    }));
+                SigefSheet.SetCells(session, tr, cells));
         // Notices from the filter are shown together with the messages returned by the edit,
         // joined by " · "; with no notices, the messages from the edit are not shown here.
         if (avisos.Count > 0)
@@ -83,15 +75,15 @@ public sealed partial class SigefTablePanel : DockPanel
     {
         // Only Confrontacao cells carry point names; a batch without them skips the name check
         // entirely.
-        var nomes = cells.Where(c => c.column == SigefColumn.Confrontacao).ToList();
+        var nomes = cells.Where(c => c.column == SigefColumn.Confrontante).ToList();
         if (nomes.Count == 0) return null;
         var linhas = nomes.Select(c => c.row).ToHashSet();
-        var doc = fgX();
+        var doc = documentProvider();
         // Points on rows being renamed are excluded from the taken set, so a point can keep its
         // own name or two rows can swap names in one batch.
         var ocupados = doc == null
             ? new HashSet<string>()
-            : PointSurvey.Points(doc).Where(p => !linhas.Contains(p.Item1.Id))
+            : PointSurvey.Points(doc).Where(p => !snap.Rows.Any(r => linhas.Contains(r.Index) && ReferenceEquals(r.Vertex.Insert, p.Item1)))
                 .Select(p => p.Item2.Name)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Comparison ignores case in both sets, so "M-1" and "m-1" count as a duplicate, whether
@@ -111,21 +103,19 @@ public sealed partial class SigefTablePanel : DockPanel
     {
         // Replaces rather than appends, so only the latest message is kept.
         LastErrors = [texto];
-        fHb.Text = texto;
+        statusBar.Text = texto;
     }
 
     /// <summary>
     /// Borda do realce de célula: fina, só a moldura — os traços da coluna
     /// (borda direita, agrupamento) precisam seguir visíveis por baixo.
     /// </summary>
-    private static Border Moldura() => new()
+    private static Border Moldura()
     {
-        Name = "cell-focus",
-        BorderThickness = new Thickness(1),
-        IsHitTestVisible = false,
-        [!Border.BorderBrushProperty] =
-            Res.Observe(App.Brushes.FocusRing)
-    };
+        var moldura = new Border { Name = "cell-focus", BorderThickness = new Thickness(1), IsHitTestVisible = false };
+        moldura.Bind(Border.BorderBrushProperty, moldura.GetResourceObservable(Tokens.FocusRing));
+        return moldura;
+    }
 
     public event Action? ColumnWidthsChanged
     {
@@ -145,7 +135,7 @@ public sealed partial class SigefTablePanel : DockPanel
         set => fhc.IsChecked = value;
     }
 
-    public IReadOnlyCollection<int> SelectedRows => fhG;
+    public IReadOnlyCollection<int> SelectedRows => selectedRows;
     public (int row, SigefColumn column)? FocusedCell => fhH;
     public bool OnlyProblems
     {
@@ -153,10 +143,10 @@ public sealed partial class SigefTablePanel : DockPanel
         set => fHB.IsChecked = value;
     }
 
-    public Border? Cell(int row, SigefColumn column) => fhE.GetValueOrDefault((row, column));
+    public Border? Cell(int row, SigefColumn column) => cellBorders.GetValueOrDefault((row, column));
 
     public TextBlock? CellBlock(int row, SigefColumn column)
-        => fhe.GetValueOrDefault((row, column));
+        => cellTexts.GetValueOrDefault((row, column));
 
     public string? CellText(int row, SigefColumn column) => CellBlock(row, column)?.Text;
 
@@ -164,14 +154,14 @@ public sealed partial class SigefTablePanel : DockPanel
         => Cell(row, column)?.Tag as SigefSeverity?;
 
     public bool IsRowVisible(int row)
-        => fhF.TryGetValue(row, out var pair) && pair.Body.IsVisible;
+        => rowMarks.TryGetValue(row, out var pair) && pair.Item2.IsVisible;
 
     /// <summary>
     /// Keys are enum names so saved widths survive column reordering; the i-th column definition of
-    /// fHZ is assumed to line up with Columns[i].
+    /// headerRowGrid is assumed to line up with Columns[i].
     /// </summary>
     public Dictionary<string, double> ColumnWidths()
-        => Columns.Select((c, i) => (Name: Enum.GetName(c.Column)!, Width: fHZ.ColumnDefinitions[i].Width.Value))
+        => Columns.Select((c, i) => (Name: Enum.GetName(c.Column)!, Width: headerRowGrid.ColumnDefinitions[i].Width.Value))
             .ToDictionary(t => t.Name, t => t.Width);
 
     /// <summary>
@@ -198,11 +188,11 @@ public sealed partial class SigefTablePanel : DockPanel
         {
             MouseApply();
             // O valor informado antes do desbloqueio é validado e aplicado agora.
-            if (CoordinatesUnlocked && fHS is SigefColumn column)
+            if (CoordinatesUnlocked && fHS is SigefColumn column && fhH is { } cell)
             {
-                Commit(column == SigefColumn.X ? fHT : fHU, false, column);
+                BeginEdit(cell.Row, column);
             }
-            Restaurar();
+            UpdateRowSelection();
         };
         var adicionarLote = new Button { Name = "add-point", Content = "+ ponto", Classes = { "flat" } };
         ToolTip.SetTip(adicionarLote, "Adiciona um ponto às linhas selecionadas.");
@@ -220,7 +210,7 @@ public sealed partial class SigefTablePanel : DockPanel
             foreach (var atributo in SigefWorkspace.CampoCOD)
             {
                 var item = new MenuItem { Header = atributo };
-                item.Click += (_, _) => AplicarLote(SigefColumn.Confrontacao, atributo);
+                item.Click += (_, _) => AplicarLote(SigefColumn.Confrontante, atributo);
                 spAtributos.Items.Add(item);
             }
         };
@@ -237,23 +227,23 @@ public sealed partial class SigefTablePanel : DockPanel
             Orientation = Orientation.Horizontal,
             Spacing = 6,
             Margin = new Thickness(6, 2),
-            Children = { fhc, adicionarLote, lote, fhD, separadorAtributos }
+            Children = { fhc, adicionarLote, lote, filterNotice, separadorAtributos }
         };
-        H();
-        fhA.Content = fHZ;
-        fha.Content = fHY;
-        fhB.Content = fHy;
+        BuildHeader();
+        headerScroller.Content = headerRowGrid;
+        sideScroller.Content = leftColumn;
+        bodyScroller.Content = rightColumn;
 
         // The body drives both frozen panes: the header follows horizontal scroll, the id column
         // follows vertical scroll.
-        fhB.ScrollChanged += (_, _) =>
+        bodyScroller.ScrollChanged += (_, _) =>
         {
-            fhA.Offset = fhA.Offset.WithX(fhB.Offset.X);
-            fha.Offset = fha.Offset.WithY(fhB.Offset.Y);
+            headerScroller.Offset = headerScroller.Offset.WithX(bodyScroller.Offset.X);
+            sideScroller.Offset = sideScroller.Offset.WithY(bodyScroller.Offset.Y);
         };
         // Only the vertical link goes back from the id column; the header is not linked back to
         // the body.
-        fha.ScrollChanged += (_, _) => fhB.Offset = fhB.Offset.WithY(fha.Offset.Y);
+        sideScroller.ScrollChanged += (_, _) => bodyScroller.Offset = bodyScroller.Offset.WithY(sideScroller.Offset.Y);
 
         var grade = new Grid
         {
@@ -261,23 +251,23 @@ public sealed partial class SigefTablePanel : DockPanel
             RowDefinitions = new RowDefinitions("Auto,*")
         };
         grade.Children.Add(fHz); Grid.SetRow(fHz, 0); Grid.SetColumn(fHz, 0);
-        grade.Children.Add(fhA); Grid.SetRow(fhA, 0); Grid.SetColumn(fhA, 1);
-        grade.Children.Add(fha); Grid.SetRow(fha, 1); Grid.SetColumn(fha, 0);
-        grade.Children.Add(fhB); Grid.SetRow(fhB, 1); Grid.SetColumn(fhB, 1);
-        fhb.Child = grade;
-        fhb.KeyDown += OnTableKey;
-        fhb.ContextMenu = i();
+        grade.Children.Add(headerScroller); Grid.SetRow(headerScroller, 0); Grid.SetColumn(headerScroller, 1);
+        grade.Children.Add(sideScroller); Grid.SetRow(sideScroller, 1); Grid.SetColumn(sideScroller, 0);
+        grade.Children.Add(bodyScroller); Grid.SetRow(bodyScroller, 1); Grid.SetColumn(bodyScroller, 1);
+        copyTarget.Child = grade;
+        copyTarget.KeyDown += OnTableKey;
+        copyTarget.ContextMenu = CreateContextMenu();
 
         // With DockPanel, the last child fills the remaining space, so the table must be added
         // after the toolbar, the bar under it and the tabs.
         var tabela = new DockPanel();
         DockPanel.SetDock(barra, Dock.Top);
-        DockPanel.SetDock(fhd, Dock.Top);
+        DockPanel.SetDock(hintText, Dock.Top);
         DockPanel.SetDock(fhk, Dock.Bottom);
         tabela.Children.Add(barra);
-        tabela.Children.Add(fhd);
+        tabela.Children.Add(hintText);
         tabela.Children.Add(fhk);
-        tabela.Children.Add(fhb);
+        tabela.Children.Add(copyTarget);
         return tabela;
     }
 
@@ -335,17 +325,17 @@ public sealed partial class SigefTablePanel : DockPanel
             ToolTip.SetTip(aba, dica + detalhe);
             // The number is copied into a local so each click handler activates its own parcel.
             var numero = gleba.Number;
-            aba.Click += (_, _) => Ativar(numero);
+            aba.Click += (_, _) => SelectGleba(numero);
             fhk.Children.Add(aba);
         }
     }
 
     private void Limpar()
     {
-        fhG.Clear(); fhg = -1; fhH = null; fHS = null; fhB.Offset = default;
-        A(false);
+        selectedRows.Clear(); anchorRow = -1; fhH = null; fHS = null; bodyScroller.Offset = default;
+        UpdateRowSelection();
     }
 
     /// <summary>Offset vertical do miolo e da coluna fixa de pelrimex.</summary>
-    public (double Body, double Header) VerticalScroll => (fhB.Offset.Y, fha.Offset.Y);
+    public (double Body, double Header) VerticalScroll => (bodyScroller.Offset.Y, sideScroller.Offset.Y);
 }

@@ -32,22 +32,22 @@ public sealed partial class SigefTablePanel : DockPanel
       {
         // The 0.01 tolerance skips writes for sub-pixel differences, which would otherwise raise
         // further scroll events with no visible change.
-        if (Math.Abs(fha.Offset.Y - fhB.Offset.Y) > 0.01)
+        if (Math.Abs(sideScroller.Offset.Y - bodyScroller.Offset.Y) > 0.01)
         {
-          fhB.Offset = new Vector(fhB.Offset.X, fha.Offset.Y);
+          bodyScroller.Offset = new Vector(bodyScroller.Offset.X, sideScroller.Offset.Y);
         }
       }
-      if (Math.Abs(fhA.Offset.X - fhB.Offset.X) > 0.01)
+      if (Math.Abs(headerScroller.Offset.X - bodyScroller.Offset.X) > 0.01)
       {
         // The header view follows only the horizontal offset; its vertical offset is always kept
         // at 0.
-        fhA.Offset = new Vector(fhB.Offset.X, 0);
+        headerScroller.Offset = new Vector(bodyScroller.Offset.X, 0);
       }
-      if (Math.Abs(fha.Offset.Y - fhB.Offset.Y) > 0.01)
+      if (Math.Abs(sideScroller.Offset.Y - bodyScroller.Offset.Y) > 0.01)
       {
         // The key view follows only the vertical offset, so the first column stays fixed while
         // rows scroll sideways.
-        fha.Offset = new Vector(0, fhB.Offset.Y);
+        sideScroller.Offset = new Vector(0, bodyScroller.Offset.Y);
       }
     }
     finally
@@ -68,11 +68,11 @@ public sealed partial class SigefTablePanel : DockPanel
   {
     // Rows that are missing or hidden have no on-screen position, so there is nothing to scroll
     // to.
-    if (!fhF.TryGetValue(row, out var cells) || !cells.Item2.IsVisible)
+    if (!rowMarks.TryGetValue(row, out var cells) || !cells.Item2.IsVisible)
     {
       return;
     }
-    Size viewport = fhB.Viewport;
+    Size viewport = bodyScroller.Viewport;
     if (viewport.Height <= 0 || viewport.Width <= 0)
     {
       // Before the first layout pass the viewport is zero. The scroll is retried once after
@@ -85,11 +85,11 @@ public sealed partial class SigefTablePanel : DockPanel
     }
     // The row's top is counted from visible rows only, since hidden rows take no height. For
     // example, three visible rows above it at RowHeight 24 give 72.
-    double rowTop = fhF.Count(e => e.Key < row && e.Value.Item2.IsVisible) * RowHeight;
+    double rowTop = rowMarks.Count(e => e.Key < row && e.Value.Item2.IsVisible) * RowHeight;
     // When a horizontal scrollbar is present it covers the bottom of the viewport, so that height
     // is kept free when bringing a row up from below.
-    double scrollbarAllowance = fhB.Extent.Width > viewport.Width + 0.5 ? fhL : 0;
-    double offsetY = fhB.Offset.Y;
+    double scrollbarAllowance = bodyScroller.Extent.Width > viewport.Width + 0.5 ? fhL : 0;
+    double offsetY = bodyScroller.Offset.Y;
     if (rowTop < offsetY)
     {
       offsetY = rowTop;
@@ -98,7 +98,7 @@ public sealed partial class SigefTablePanel : DockPanel
     {
       offsetY = rowTop + RowHeight - viewport.Height + scrollbarAllowance;
     }
-    double offsetX = fhB.Offset.X;
+    double offsetX = bodyScroller.Offset.X;
     int index = Columns.ToList().FindIndex(c => c.Item1 == column);
     // Index 0 is the key column, which lives in the fixed key grid, so only the vertical offset
     // applies to it.
@@ -119,7 +119,7 @@ public sealed partial class SigefTablePanel : DockPanel
       }
     }
     // Clamped at 0 because the row or column arithmetic can produce a negative offset.
-    fhB.Offset = new Vector(Math.Max(0, offsetX), Math.Max(0, offsetY));
+    bodyScroller.Offset = new Vector(Math.Max(0, offsetX), Math.Max(0, offsetY));
     // Passing false means the rows view is the source here, so the header and key views follow it.
     SyncScroll(false);
   }
@@ -128,14 +128,14 @@ public sealed partial class SigefTablePanel : DockPanel
   private ColumnDefinitions KeyColumnDefinitions()
   {
     ColumnDefinitions definitions = new ColumnDefinitions();
-    definitions.Add(new ColumnDefinition(fHx[0], GridUnitType.Pixel));
+    definitions.Add(new ColumnDefinition(columnWidths[0], GridUnitType.Pixel));
     definitions.Add(new ColumnDefinition(4, GridUnitType.Pixel));
     return definitions;
   }
 
   private bool IsHiddenAt(int index)
   {
-    return fhK.Contains(Columns[index].Item1);
+    return hiddenColumns.Contains(Columns[index].Item1);
   }
 
   /// <summary>The width a column takes on screen: its own, or none while hidden.</summary>
@@ -143,7 +143,7 @@ public sealed partial class SigefTablePanel : DockPanel
   {
     if (!IsHiddenAt(index))
     {
-      return fHx[index];
+      return columnWidths[index];
     }
     return 0;
   }
@@ -152,7 +152,7 @@ public sealed partial class SigefTablePanel : DockPanel
   private ColumnDefinitions MainColumnDefinitions()
   {
     ColumnDefinitions definitions = new ColumnDefinitions();
-    foreach (ColumnDefinition definition in Enumerable.Range(1, Columns.Count - 1).SelectMany(B))
+    foreach (ColumnDefinition definition in Enumerable.Range(1, Columns.Count - 1).SelectMany(ColumnPair))
     {
       definitions.Add(definition);
     }
@@ -163,7 +163,7 @@ public sealed partial class SigefTablePanel : DockPanel
   private void BuildHeader()
   {
     fHz.Children.Clear();
-    fHZ.Children.Clear();
+    headerRowGrid.Children.Clear();
 
     fHz.ColumnDefinitions = KeyColumnDefinitions();
     // Two header rows of RowHeight: the group band on top and the column titles below.
@@ -176,8 +176,8 @@ public sealed partial class SigefTablePanel : DockPanel
     fHz.Children.Add(keyCell);
     AddResizeThumb(fHz, 0, 1);
 
-    fHZ.ColumnDefinitions = MainColumnDefinitions();
-    fHZ.RowDefinitions = new RowDefinitions($"{RowHeight}{cpk.iqh.vH()}{RowHeight}");
+    headerRowGrid.ColumnDefinitions = MainColumnDefinitions();
+    headerRowGrid.RowDefinitions = new RowDefinitions($"{RowHeight}{cpk.iqh.vH()}{RowHeight}");
     int column = 1;
     foreach (var (title, span) in Groups.Skip(1))
     {
@@ -186,7 +186,7 @@ public sealed partial class SigefTablePanel : DockPanel
       // therefore begins at grid column 2*(c-1) and spans 2*span.
       Grid.SetColumn(groupCell, 2 * (column - 1));
       Grid.SetColumnSpan(groupCell, 2 * span);
-      fHZ.Children.Add(groupCell);
+      headerRowGrid.Children.Add(groupCell);
       column += span;
     }
 
@@ -197,9 +197,9 @@ public sealed partial class SigefTablePanel : DockPanel
       Grid.SetColumn(titleCell, 2 * (index - 1));
       Grid.SetColumnSpan(titleCell, 2);
       titleCell.IsVisible = !IsHiddenAt(index);
-      fHZ.Children.Add(titleCell);
+      headerRowGrid.Children.Add(titleCell);
       // Each thumb sits in its column's gutter, so hiding the column also hides its thumb.
-      AddResizeThumb(fHZ, index, 2 * (index - 1) + 1).IsVisible = !IsHiddenAt(index);
+      AddResizeThumb(headerRowGrid, index, 2 * (index - 1) + 1).IsVisible = !IsHiddenAt(index);
     }
   }
 
@@ -236,7 +236,7 @@ public sealed partial class SigefTablePanel : DockPanel
     };
     // The width is clamped in SetColumnWidth, so dragging past the limits simply stops the column
     // from changing.
-    thumb.DragDelta += (_, e) => SetColumnWidth(Columns[index].Item1, fHx[index] + e.Vector.X);
+    thumb.DragDelta += (_, e) => SetColumnWidth(Columns[index].Item1, columnWidths[index] + e.Vector.X);
     // The change callback fires once when the drag ends, not on every delta.
     thumb.DragCompleted += (_, _) => fhJ?.Invoke();
     thumb.AddHandler(InputElement.PointerPressedEvent, (object? _, PointerPressedEventArgs e) =>
@@ -264,7 +264,7 @@ public sealed partial class SigefTablePanel : DockPanel
     // The header text is measured in SemiBold to match HeaderCell, plus room for its 6-pixel side
     // margins.
     double width = MeasureText(Columns[index].Item2, FontWeight.SemiBold) + 12;
-    foreach (var ((_, cellColumn), cell) in fhe)
+    foreach (var ((_, cellColumn), cell) in cellTexts)
     {
       if (cellColumn == column && !string.IsNullOrEmpty(cell.Text))
       {
@@ -283,7 +283,7 @@ public sealed partial class SigefTablePanel : DockPanel
   }
 
   /// <summary>True while the column is not hidden.</summary>
-  public bool IsColumnVisible(SigefColumn column) => !fhK.Contains(column);
+  public bool IsColumnVisible(SigefColumn column) => !hiddenColumns.Contains(column);
 
   /// <summary>Shows or hides a single column.</summary>
   public void SetColumnVisible(SigefColumn column, bool visible)
@@ -318,7 +318,7 @@ public sealed partial class SigefTablePanel : DockPanel
   public IReadOnlyList<string> HiddenColumns()
   {
     List<string> names = new List<string>();
-    names.AddRange(Columns.Where(c => fhK.Contains(c.Item1)).Select(c => c.Item1.ToString()));
+    names.AddRange(Columns.Where(c => hiddenColumns.Contains(c.Item1)).Select(c => c.Item1.ToString()));
     return names;
   }
 
@@ -327,7 +327,7 @@ public sealed partial class SigefTablePanel : DockPanel
   {
     List<SigefColumn> columns = (names ?? Array.Empty<string>()).Select(n => Enum.TryParse<SigefColumn>(n, out var c) ? (SigefColumn?)c : null).OfType<SigefColumn>().ToList();
     // Cleared first so the loaded set replaces the hidden columns instead of adding to them.
-    fhK.Clear();
+    hiddenColumns.Clear();
     SetVisible(columns, false, false);
   }
 
@@ -337,9 +337,9 @@ public sealed partial class SigefTablePanel : DockPanel
     // The key column is never hidden; requests for it are dropped.
     foreach (var column in columns.Where(c => c != Columns[0].Item1))
     {
-      changed |= visible ? fhK.Remove(column) : fhK.Add(column);
+      changed |= visible ? hiddenColumns.Remove(column) : hiddenColumns.Add(column);
     }
-    // A no-change request returns early only when notifying. Loading always rebuilds, because fhK
+    // A no-change request returns early only when notifying. Loading always rebuilds, because hiddenColumns
     // was already cleared beforehand.
     if (!changed && notify)
     {
@@ -347,7 +347,7 @@ public sealed partial class SigefTablePanel : DockPanel
     }
     BuildHeader();
     SigefSnapshot snapshot = Snapshot;
-    if (snapshot != null) { b(snapshot); }
+    if (snapshot != null) { Rebuild(snapshot); }
     if (notify)
     {
       fhj?.Invoke();
@@ -391,11 +391,11 @@ public sealed partial class SigefTablePanel : DockPanel
     // The clamp runs before the equality test, so a request outside 28–800 that lands on the
     // current limit changes nothing.
     width = Math.Clamp(width, 28, 800);
-    if (index < 0 || Math.Abs(fHx[index] - width) < 0.01)
+    if (index < 0 || Math.Abs(columnWidths[index] - width) < 0.01)
     {
       return;
     }
-    fHx[index] = width;
+    columnWidths[index] = width;
     // The stored width is kept even for a hidden column; the grid gets 0, so unhiding restores the
     // previous width.
     GridLength length = new GridLength(ColumnWidth(index));
@@ -405,9 +405,9 @@ public sealed partial class SigefTablePanel : DockPanel
     }
     else
     {
-      fHZ.ColumnDefinitions[2 * (index - 1)].Width = length;
+      headerRowGrid.ColumnDefinitions[2 * (index - 1)].Width = length;
     }
-    foreach (var (keyCell, rowCell) in fhF.Values)
+    foreach (var (keyCell, rowCell) in rowMarks.Values)
     {
       Grid grid = (Grid)(index == 0 ? keyCell : rowCell).Child!;
       // Every row grid mirrors the header layout, so the same column index is used in the key or

@@ -19,38 +19,38 @@ public sealed partial class SigefTablePanel : DockPanel
     {
         // Cells, text blocks and row borders are recreated on every rebuild, so all lookup maps
         // are emptied along with the panels.
-        fHy.Children.Clear();
-        fHY.Children.Clear();
-        fhE.Clear();
-        fhe.Clear();
-        fhF.Clear();
+        rightColumn.Children.Clear();
+        leftColumn.Children.Clear();
+        cellBorders.Clear();
+        cellTexts.Clear();
+        rowMarks.Clear();
         fhf.Clear();
 
         // seleções de linhas (e a célula ativa) que sumiram com alguma operação
-        fhG.RemoveWhere(i => i >= snap.Rows.Count);
+        selectedRows.RemoveWhere(i => i >= snap.Rows.Count);
         // The active cell is dropped when its row no longer exists. Column changes are not checked
         // here.
         if (fhH is { } a && a.Item1 >= snap.Rows.Count) fhH = null;
 
-        fhd.IsVisible = snap.State is null;
-        fhd.Text = Phrases.ImportForData;
+        hintText.IsVisible = snap.State is null;
+        hintText.Text = Phrases.ImportForData;
 
         // índice de pendências: uma busca por linha, antes da varredura
-        var byRow = snap.IssuesOf("*").Where(i => i.RowIndex >= 0).ToLookup(i => i.RowIndex);
+        var byRow = snap.Report.Issues.Where(i => i.VertexIndex >= 0).ToLookup(i => i.VertexIndex!.Value);
         foreach (var row in snap.Rows)
         {
             var rowIssues = byRow[row.Index].ToList();
             // fhf holds the rows that have any issue, and the issue filter reads it.
             if (rowIssues.Count > 0) fhf.Add(row.Index);
 
-            var left = new Grid { ColumnDefinitions = G(), Height = RowHeight };
-            var right = new Grid { ColumnDefinitions = g(), Height = RowHeight };
+            var left = new Grid { ColumnDefinitions = KeyColumnDefinitions(), Height = RowHeight };
+            var right = new Grid { ColumnDefinitions = MainColumnDefinitions(), Height = RowHeight };
             // Column 0 goes into the left grid and the rest into the right grid. Each cell spans
             // two grid columns, so column k sits at 2*(k-1) there.
             for (int k = 0; k < Columns.Count; k++)
             {
                 var cell = Cell(row, k, rowIssues);
-                cell.IsVisible = !A(k);
+                cell.IsVisible = !IsHiddenAt(k);
                 Grid.SetColumnSpan(cell, 2);
                 if (k == 0) left.Children.Add(cell);
                 else
@@ -77,16 +77,16 @@ public sealed partial class SigefTablePanel : DockPanel
 
             var l = new Border { Name = $"sigef-left-{row.Index}", Child = left, Tag = row };
             var r = new Border { Name = $"sigef-right-{row.Index}", Child = right, Tag = row };
-            fhF[row.Index] = (l, r);
-            fHY.Children.Add(l);
-            fHy.Children.Add(r);
+            rowMarks[row.Index] = (l, r);
+            leftColumn.Children.Add(l);
+            rightColumn.Children.Add(r);
         }
 
-        fHy.Children.Add(new Border { Height = fhL, IsHitTestVisible = false }); // folga da barra de rolagem
-        fHY.Children.Add(new Border { Height = 38, IsHitTestVisible = false });
+        rightColumn.Children.Add(new Border { Height = fhL, IsHitTestVisible = false }); // folga da barra de rolagem
+        leftColumn.Children.Add(new Border { Height = 38, IsHitTestVisible = false });
         UpdateRowSelection();
         UpdateIssueFilter();
-        this.B(snap);
+        MontarAbas(snap);
     }
 
     /// <summary>Célula da grade: texto, borda pelo recurso do tema, marcador de pendência
@@ -94,34 +94,34 @@ public sealed partial class SigefTablePanel : DockPanel
     private Border Cell(SigefRow row, int column, List<SigefIssue> issues)
     {
         var key = Columns[column].Item1;
-        var txt = new TextBlock { Text = Display(row, key), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(column == 0 ? 9 : 5, 0, 5, 0), TextAlignment = fHW.Contains(key) ? TextAlignment.Right : TextAlignment.Left, FontStyle = key == SigefColumn.Limit && row.LimitAutomatic || key == SigefColumn.Description && !row.DescritivoManual ? FontStyle.Italic : FontStyle.Normal };
+        var txt = new TextBlock { Text = Display(row, key), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(column == 0 ? 9 : 5, 0, 5, 0), TextAlignment = fHW.Contains(key) ? TextAlignment.Right : TextAlignment.Left, FontStyle = key == SigefColumn.Limite && row.LimitAutomatic || key == SigefColumn.Descritivo && !row.DescritivoManual ? FontStyle.Italic : FontStyle.Normal };
         var markCanvas = new Panel();
         markCanvas.Children.Add(txt);
 
         // borda à direita e inferior pintada pelo recurso do tema
         var b = new Border { Name = $"sigef-cell-{row.Index}-{key}", Child = markCanvas, Background = Brushes.Transparent, BorderThickness = new Thickness(0, 0, 1, 1) };
-        b.Bind(Border.BorderBrushProperty, b.GetResourceObservable(N()));
+        b.Bind(Border.BorderBrushProperty, b.GetResourceObservable(Tokens.InputBorder));
 
-        var marked = issues.Where(i => i.Column == key).ToList();
+        var marked = issues.Where(i => SigefSheet.ColumnsOf(i, row).Contains(key)).ToList();
         if (marked.Count > 0)
         {
             // If any issue in the cell is critical, the marker shows critical. Otherwise it shows
             // a warning.
-            var severity = marked.Any(i => i.Severity == SigefSeverity.Critical) ? SigefSeverity.Critical : SigefSeverity.Warning;
+            var severity = marked.Any(i => i.Severity == SigefSeverity.Error) ? SigefSeverity.Error : SigefSeverity.Warning;
             var mark = new Avalonia.Controls.Shapes.Path { Name = Phrases.ErrorMark, Data = Avalonia.Media.StreamGeometry.Parse("M9,0 L18,9 L9,18 L0,9 Z"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
-            mark.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, mark.GetResourceObservable(severity == SigefSeverity.Critical ? M() : o()));
+            mark.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, mark.GetResourceObservable(severity == SigefSeverity.Error ? Tokens.Danger : Tokens.Warn));
             markCanvas.Children.Add(mark);
             // The severity is stored on the border's Tag.
             b.Tag = severity;
             ToolTip.SetTip(b, string.Join(Phrases.LineSeparator, marked.Select(i => i.Message)));
         }
-        else if (key == SigefColumn.Limit && row.LimitAutomatic && row.Cells.Limit.Length > 0)
+        else if (key == SigefColumn.Limite && row.LimitAutomatic && row.Cells.Limit.Length > 0)
         {
             ToolTip.SetTip(b, Phrases.AutoLimitHint);
         }
 
         // código do ponto: itálico quando há um tipo sugerido
-        if (key == SigefColumn.Code && SuggestedType(row) is { } suggested)
+        if (key == SigefColumn.Tipo && SuggestedType(row) is { } suggested)
         {
             txt.Text = SigefCatalog.Code(suggested) + " FX";
             txt.FontStyle = FontStyle.Italic;
@@ -132,22 +132,22 @@ public sealed partial class SigefTablePanel : DockPanel
         // These are copied into locals so the click handler keeps this cell's row and column.
         int rowIndex = row.Index; var clickedColumn = key;
         b.PointerPressed += (_, e) => CellPressed(rowIndex, clickedColumn, e);
-        fhE[(row.Index, key)] = b;
-        fhe[(row.Index, key)] = txt;
+        cellBorders[(row.Index, key)] = b;
+        cellTexts[(row.Index, key)] = txt;
         return b;
     }
 
     /// <summary>Pinta o fundo das linhas (seleção e faixas alternadas) e põe o realce na célula ativa.</summary>
     private void UpdateRowSelection()
     {
-        foreach (var (index, (left, right)) in fhF)
+        foreach (var (index, (left, right)) in rowMarks)
         {
             foreach (var b in new[] { left, right })
             {
                 // Selection takes priority over striping. Odd-index rows get the alternate band.
-                if (fhG.Contains(index)) b.Bind(Border.BackgroundProperty, b.GetResourceObservable(J()));   // linha selecionada
-                else if (index % 2 == 1) b.Bind(Border.BackgroundProperty, b.GetResourceObservable(q()));  // faixa alternada
-                else b.Bind(Border.BackgroundProperty, b.GetResourceObservable(i()));
+                if (selectedRows.Contains(index)) b.Bind(Border.BackgroundProperty, b.GetResourceObservable(Tokens.Selection));   // linha selecionada
+                else if (index % 2 == 1) b.Bind(Border.BackgroundProperty, b.GetResourceObservable(Tokens.Band));  // faixa alternada
+                else b.Bind(Border.BackgroundProperty, b.GetResourceObservable(Tokens.RowBackground));
             }
         }
 
@@ -159,8 +159,8 @@ public sealed partial class SigefTablePanel : DockPanel
         (fHR.Parent as Panel)?.Children.Remove(fHR);
         if (active != null)
         {
-            fhC = e();
-            fHR = this.B();
+            fhC = CreateFillHandle();
+            fHR = Moldura();
             active.Children.Add(fhC);
             active.Children.Add(fHR);
         }
@@ -170,7 +170,7 @@ public sealed partial class SigefTablePanel : DockPanel
     private void UpdateIssueFilter()
     {
         bool onlyIssues = fHB.IsChecked.GetValueOrDefault();
-        foreach (var (index, (left, right)) in fhF)
+        foreach (var (index, (left, right)) in rowMarks)
         {
             // With the filter off, every row is shown. With it on, only rows in fhf are shown.
             left.IsVisible = right.IsVisible = !onlyIssues || fhf.Contains(index);
@@ -180,11 +180,11 @@ public sealed partial class SigefTablePanel : DockPanel
     /// <summary>Seleciona as linhas indicadas que forem aceitas.</summary>
     public void SelectRows(IEnumerable<int> rows)
     {
-        fhG.Clear();
-        foreach (int i in rows.Where(b)) fhG.Add(i);
+        selectedRows.Clear();
+        foreach (int i in rows.Where(rowMarks.ContainsKey)) selectedRows.Add(i);
         // The anchor is the lowest selected row, or -1 when nothing was accepted. At -1,
         // Shift-click falls back to a plain click.
-        fhg = fhG.Count > 0 ? fhG.Min : -1;
+        anchorRow = selectedRows.Count > 0 ? selectedRows.Min : -1;
         UpdateRowSelection();
     }
 
@@ -203,40 +203,40 @@ public sealed partial class SigefTablePanel : DockPanel
         {
             // A right click keeps the current selection when the row is already in it, so a
             // context action can apply to every selected row.
-            if (!fhG.Contains(row)) SelectRows([row]);
+            if (!selectedRows.Contains(row)) SelectRows([row]);
             SetCell(row, column);
             return;
         }
 
-        fhb.Focus();
+        copyTarget.Focus();
         var mod = e.KeyModifiers;
         // The column anchor is kept during a Shift click and reset by any other click, or when it
         // has not been set yet.
         if (!mod.HasFlag(KeyModifiers.Shift) || fHS is null) fHS = column;
 
-        if (mod.HasFlag(KeyModifiers.Shift) && fhg >= 0)
+        if (mod.HasFlag(KeyModifiers.Shift) && anchorRow >= 0)
         {
-            // SelectRows resets fhg to the lowest selected row, so the Shift anchor is saved here
+            // SelectRows resets anchorRow to the lowest selected row, so the Shift anchor is saved here
             // and restored afterwards. With anchor 5 and a click on row 2, rows 2 to 5 are
             // selected and the anchor stays at 5, not 2.
-            int anchor = fhg;
+            int anchor = anchorRow;
             // Rows hidden by the issue filter are left out of a Shift range.
             SelectRows(Enumerable.Range(Math.Min(anchor, row), Math.Abs(row - anchor) + 1).Where(IsRowVisible));
-            fhg = anchor;
+            anchorRow = anchor;
         }
         else if (mod.HasFlag(KeyModifiers.Control))
         {
             // Ctrl toggles the row: it is removed if present and added otherwise. The clicked row
             // then becomes the anchor.
-            if (!fhG.Remove(row)) fhG.Add(row);
-            fhg = row;
+            if (!selectedRows.Remove(row)) selectedRows.Add(row);
+            anchorRow = row;
         }
         else
         {
             // A plain click on an already selected row in a column listed in fHw keeps the
             // selection, so a multi-row selection survives starting an edit.
-            if (!fhG.Contains(row) || !fHw.Contains(column)) SelectRows([row]);
-            fhg = row;
+            if (!selectedRows.Contains(row) || !fHw.Contains(column)) SelectRows([row]);
+            anchorRow = row;
         }
 
         SetCell(row, column);
@@ -256,7 +256,7 @@ public sealed partial class SigefTablePanel : DockPanel
     {
         // Only keys whose source is the grid itself or one of its descendants are handled, so text
         // boxes elsewhere keep their keys.
-        bool inGrid = e.Source is Visual v && (v == fhb || fhb.IsVisualAncestorOf(v));
+        bool inGrid = e.Source is Visual v && (v == copyTarget || copyTarget.IsVisualAncestorOf(v));
         return inGrid && (e.Key is Key.Enter or Key.Escape or Key.Left or Key.Up or Key.Right or Key.Down or Key.F2 ||
                (e.Key is Key.A or Key.C or Key.D or Key.V && e.KeyModifiers.HasFlag(KeyModifiers.Control)));
     }

@@ -26,7 +26,7 @@ public sealed partial class SigefTablePanel : DockPanel
     public void OnTableKey(object? sender, KeyEventArgs e)
     {
         if (fhh is not null || Snapshot is not { Rows.Count: > 0 } snapshot) return;
-        var (row, column) = fhH ?? (fhG.Count > 0 ? fhG.Min : 0, SigefColumn.Name);
+        var (row, column) = fhH ?? (selectedRows.Count > 0 ? selectedRows.Min : 0, SigefColumn.Vertice);
         var columnIndex = Columns.ToList().FindIndex(item => item.Item1 == column);
         switch (e.Key)
         {
@@ -47,36 +47,36 @@ public sealed partial class SigefTablePanel : DockPanel
                 var target = row + direction;
                 while (target >= 0 && target < snapshot.Rows.Count && !IsRowVisible(target)) target += direction;
                 if (target < 0 || target >= snapshot.Rows.Count) break;
-                if (e.KeyModifiers.HasFlag(KeyModifiers.Shift) && fhg >= 0)
+                if (e.KeyModifiers.HasFlag(KeyModifiers.Shift) && anchorRow >= 0)
                 {
                     // SelectRows is expected to move the anchor, so it is saved first and put back
                     // afterwards. This keeps repeated Shift presses growing from the same start
                     // row.
-                    var anchor = fhg;
+                    var anchor = anchorRow;
                     // The range covers both ends, from the anchor to the target. With anchor 5 and
                     // target 2 it is rows 2 to 5, with hidden rows left out.
                     SelectRows(Enumerable.Range(Math.Min(anchor, target), Math.Abs(target - anchor) + 1).Where(IsRowVisible));
-                    fhg = anchor;
+                    anchorRow = anchor;
                 }
                 else SelectRows(new[] { target });
-                SetCurrentCell(target, column);
+                SetCell(target, column);
                 ShowCell(target, column);
                 break;
             case Key.Left:
             case Key.Right:
                 var delta = e.Key == Key.Left ? -1 : 1;
                 var nextColumn = columnIndex + delta;
-                while (nextColumn > 0 && nextColumn < Columns.Count && IsColumnHidden(nextColumn)) nextColumn += delta;
+                while (nextColumn > 0 && nextColumn < Columns.Count && IsHiddenAt(nextColumn)) nextColumn += delta;
                 // Moving past either edge keeps the current column rather than wrapping around.
                 nextColumn = nextColumn >= Columns.Count || nextColumn < 0 ? columnIndex : nextColumn;
                 // O ponto da seleção fica na coluna pedida; o Shift expande a área mantendo o ponto de partida.
                 if (!e.KeyModifiers.HasFlag(KeyModifiers.Shift) || fHS is null)
                     fHS = e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? column : Columns[nextColumn].Item1;
-                SetCurrentCell(row, Columns[nextColumn].Item1);
+                SetCell(row, Columns[nextColumn].Item1);
                 ShowCell(row, Columns[nextColumn].Item1);
                 break;
             case Key.A when e.KeyModifiers.HasFlag(KeyModifiers.Control):
-                SelectRows(snapshot.Rows.Select(r => r.RowNumber).Where(IsRowVisible));
+                SelectRows(snapshot.Rows.Select(r => r.Index).Where(IsRowVisible));
                 break;
             case Key.C when e.KeyModifiers.HasFlag(KeyModifiers.Control):
                 // Copying runs without being awaited so the key handler returns at once.
@@ -107,14 +107,14 @@ public sealed partial class SigefTablePanel : DockPanel
     {
         // A suggestion is made only for points whose type is still None. Points whose type is
         // already set are never overridden.
-        if (row.Vertex.Point is not { VertexType: SigefVertexType.None } point) return null;
+        if (row.Vertex.Point is not { VertexType: SigefVertexType.Unknown } point) return null;
         return SigefCatalog.SuggestType(point.Name);
     }
 
     /// <summary>Aceita de uma vez todos os vértices com tipo preditivo confiável. Retorna quantos foram alterados.</summary>
     public int AcceptSuggestedTypes()
     {
-        if (fgX() is not { } document) return 0;
+        if (documentProvider() is not { } document) return 0;
         return RunEdit((session, transaction) => ApplySuggestedTypes(session, transaction, document)).Item1;
     }
 
@@ -122,8 +122,8 @@ public sealed partial class SigefTablePanel : DockPanel
     public void SelectConfrontante(int row)
     {
         if (Snapshot?.Rows.ElementAtOrDefault(row) is not { Side: { IsEmpty: false } } source) return;
-        SelectRows(Snapshot.Rows.Where(r => r.Side == source.Side).Select(r => r.RowNumber));
-        SetCurrentCell(row, SigefColumn.Limit);
+        SelectRows(Snapshot.Rows.Where(r => r.Side == source.Side).Select(r => r.Index));
+        SetCell(row, SigefColumn.Limite);
     }
 
     /// <summary>Aplica o limite da linha a todos os segmentos do mesmo confrontante.</summary>
@@ -135,9 +135,9 @@ public sealed partial class SigefTablePanel : DockPanel
         var rule = source.LimitAutomatic ? string.Empty : source.Cells.Limit;
         // The row list is built before the edit runs, so the set of segments is the one present
         // when the command started.
-        var rows = Snapshot.Rows.Where(r => r.Side == source.Side).Select(r => r.RowNumber).ToList();
+        var rows = Snapshot.Rows.Where(r => r.Side == source.Side).Select(r => r.Index).ToList();
         return RunEdit((session, transaction) =>
-            ApplyCells(session, transaction, rows.Select(affected => (affected, SigefColumn.Limit, rule)).ToList())).Item1;
+            SigefSheet.SetCells(session, transaction, rows.Select(affected => (affected, SigefColumn.Limite, rule)).ToList())).Item1;
     }
 
     private void ShowColumnSelectFeedback(int row, SigefColumn column)
@@ -163,8 +163,8 @@ public sealed partial class SigefTablePanel : DockPanel
     }
 
     private List<int> EditTargetRows(int row, SigefColumn column) =>
-        fhG.Count > 1 && fhG.Contains(row) && column is not (SigefColumn.Name or SigefColumn.Northing or SigefColumn.Easting)
-            ? fhG.ToList() : new List<int> { row };
+        selectedRows.Count > 1 && selectedRows.Contains(row) && column is not (SigefColumn.Vertice or SigefColumn.N or SigefColumn.E)
+            ? selectedRows.ToList() : new List<int> { row };
 
     /// <summary>Entra em edição da célula: texto, lista de opções ou confrontantes sugeridos.</summary>
     public Control? BeginEdit(int row, SigefColumn column)
@@ -174,9 +174,9 @@ public sealed partial class SigefTablePanel : DockPanel
         // The current cell moves even when editing is refused below, so the locked cell stays
         // focused.
         fhH = (row, column);
-        if ((column is SigefColumn.Northing or SigefColumn.Easting) && !CoordinatesUnlocked)
+        if ((column is SigefColumn.N or SigefColumn.E) && !CoordinatesUnlocked)
         {
-            fHb.Text = "Coordenadas bloqueadas para evitar alterações acidentais.";
+            statusBar.Text = "Coordenadas bloqueadas para evitar alterações acidentais.";
             return null;
         }
         ShowCell(row, column);
@@ -184,19 +184,19 @@ public sealed partial class SigefTablePanel : DockPanel
         fhh = (row, column);
         var original = source.Value(column);
         Control editor;
-        if (column is SigefColumn.Type or SigefColumn.Method or SigefColumn.Limit)
+        if (column is SigefColumn.Tipo or SigefColumn.Metodo or SigefColumn.Limite)
         {
             IReadOnlyList<string> options = column switch
             {
-                SigefColumn.Type => new[] { "TYPE_OPTION_1", "TYPE_OPTION_2", "TYPE_OPTION_3" },
-                SigefColumn.Method => SigefCatalog.Methods.Select(item => item.Name).ToList(),
+                SigefColumn.Tipo => new[] { "TYPE_OPTION_1", "TYPE_OPTION_2", "TYPE_OPTION_3" },
+                SigefColumn.Metodo => SigefCatalog.Methods.Select(item => item.Code).ToList(),
                 _ => fHX
             };
             var combo = new ComboBox
             {
                 Name = "SigefInlineEditText",
                 ItemsSource = options,
-                SelectedItem = column == SigefColumn.Limit && source.LimitAutomatic ? "Automática" : original,
+                SelectedItem = column == SigefColumn.Limite && source.LimitAutomatic ? "Automática" : original,
                 Classes = { "SigefEditInput" }
             };
             combo.SelectionChanged += (_, _) => EndEdit(combo.SelectedItem as string);
@@ -207,7 +207,7 @@ public sealed partial class SigefTablePanel : DockPanel
             editor = combo;
         }
         // As confrontações já revelam quais nomes o caderno usa; digitar basta para sugerir um deles.
-        else if (column == SigefColumn.Side)
+        else if (column == SigefColumn.Confrontante)
         {
             var autoComplete = new AutoCompleteBox
             {
@@ -269,12 +269,12 @@ public sealed partial class SigefTablePanel : DockPanel
             if (targets.Count > 0)
             {
                 CommitCells(targets, column, value);
-                fhb.Focus();
+                copyTarget.Focus();
                 return;
             }
         }
         Reload();
-        fhb.Focus();
+        copyTarget.Focus();
     }
 
     public bool CommitCell(int row, SigefColumn column, string? value) => CommitCells([row], column, value);
@@ -283,14 +283,14 @@ public sealed partial class SigefTablePanel : DockPanel
     {
         // The lock is checked here as well as in BeginEdit, because paste and direct callers skip
         // BeginEdit.
-        if ((column is SigefColumn.Northing or SigefColumn.Easting) && !CoordinatesUnlocked)
+        if ((column is SigefColumn.N or SigefColumn.E) && !CoordinatesUnlocked)
         {
             LastErrors = ["Coordenadas bloqueadas para evitar alterações acidentais."];
-            fHb.Text = LastErrors[0];
+            statusBar.Text = LastErrors[0];
             return false;
         }
         return RunEdit((session, transaction) =>
-            ApplyCells(session, transaction, rows.Select(row => (row, column, value ?? string.Empty)).ToList())).Item1 > 0;
+            SigefSheet.SetCells(session, transaction, rows.Select(row => (row, column, value ?? string.Empty)).ToList())).Item1 > 0;
     }
 
     /// <summary>Copia o valor da célula para as linhas abaixo dela. Retorna quantas foram alteradas.</summary>
@@ -301,7 +301,7 @@ public sealed partial class SigefTablePanel : DockPanel
         if (Snapshot is not { } snapshot || !SigefSheet.FillableColumns.Contains(column) || row >= snapshot.Rows.Count - 1)
         {
             LastErrors = [SigefSheet.FillableColumns.Contains(column) ? "Copiar para baixo precisa de uma linha abaixo." : "Esta coluna não admite copiar para baixo."];
-            fHb.Text = LastErrors[0];
+            statusBar.Text = LastErrors[0];
             return 0;
         }
         var value = CellText(snapshot.Rows[row], column);
@@ -309,8 +309,8 @@ public sealed partial class SigefTablePanel : DockPanel
         // rows 4 to 9.
         var changes = Enumerable.Range(row + 1, snapshot.Rows.Count - row - 1).Select(target => (target, column, value)).ToList();
         // The change list may shrink here. When it comes back empty, no edit is run.
-        PrepareFillChanges(snapshot, changes);
+        DropUnwritable(snapshot, changes);
         if (changes.Count == 0) return 0;
-        return RunEdit((session, transaction) => ApplyCells(session, transaction, changes)).Item1;
+        return RunEdit((session, transaction) => SigefSheet.SetCells(session, transaction, changes)).Item1;
     }
 }

@@ -29,7 +29,7 @@ public sealed partial class SigefTablePanel
         var issue = snap.Report.Issues[fHK];
         if (!snap.OfActive(issue))                                                // envolve outra gleba: traz ela
         {
-            var gleba = snap.Glebas.FirstOrDefault(g => g.Family == issue.Family);
+            var gleba = snap.Glebas.FirstOrDefault(g => snap.SheetOf(g) == issue.Sheet);
             if (gleba is not null)
             {
                 // SelectGleba resets the problem cursor, so the index is kept and put back to
@@ -43,16 +43,16 @@ public sealed partial class SigefTablePanel
         }
         var tab = SigefSheet.TabOf(issue);
         SelectTab(tab);
-        fHb.Text = $"{fHK + 1}/{snap.Report.Issues.Count}  {A(issue)}";
+        statusBar.Text = $"{fHK + 1}/{snap.Report.Issues.Count}  {A(issue)}";
 
-        if (tab == SigefTab.Rows && issue.VertexIndex is int i
+        if (tab == SigefSheet.TabVertices && issue.VertexIndex is int i
                                  && snap.Rows.ElementAtOrDefault(i) is { } rowOk)
         {
             var col = SigefSheet.ColumnsOf(issue, rowOk).FirstOrDefault();
             SelectRows(new[] { i });
-            A(i, col);
+            SetCell(i, col);
             ShowCell(i, col);
-            a(i, col);
+            ShowColumnSelectFeedback(i, col);
             Zoom?.Invoke(new[] { rowOk.Vertex.Position });
         }
         else if (SigefSheet.FieldKeyOf(issue) is { } key && FieldEditor(key) is { } ctl)
@@ -86,9 +86,9 @@ public sealed partial class SigefTablePanel
         };
         handle.Bind(Border.BackgroundProperty, handle.GetResourceObservable("AccentBrush"));
         ToolTip.SetTip(handle, "Preenche o intervalo em série: repete, cresce ou completa conforme o que está escrito");
-        handle.PointerPressed  += F;
-        handle.PointerMoved    += E;
-        handle.PointerReleased += D;
+        handle.PointerPressed  += OnFillHandlePressed;
+        handle.PointerMoved    += OnFillHandleMoved;
+        handle.PointerReleased += OnFillHandleReleased;
         handle.PointerCaptureLost += (_, _) => fHT = false;
         return handle;
     }
@@ -98,7 +98,7 @@ public sealed partial class SigefTablePanel
     {
         // Without an explicit anchor the block collapses to the focused column.
         fHS = blockFrom ?? column;
-        A(row, column);
+        SetCell(row, column);
     }
 
     void ResetFillHandle()
@@ -113,7 +113,7 @@ public sealed partial class SigefTablePanel
     }
     int RowAt(double y)
     {
-        var rows = fhF.Where(kv => kv.Value.Row.IsVisible).OrderBy(kv => kv.Key).ToList();
+        var rows = rowMarks.Where(kv => kv.Value.Item2.IsVisible).OrderBy(kv => kv.Key).ToList();
         if (rows.Count == 0) return -1;
         foreach (var (index, (_, cell)) in rows)
         {
@@ -149,7 +149,7 @@ public sealed partial class SigefTablePanel
     {
         // Only indices inside the current rows are tested; a row index beyond them is kept in the
         // batch.
-        cells.RemoveAll(cell => snap.Rows.Count > cell.Row && !SigefSheet.AcceptsWrite(SigefSheet.Specs[cell.Column], snap.Rows[cell.Row], snap));
+        cells.RemoveAll(cell => snap.Rows.Count > cell.Row && !AcceptsWrite(cell.Column, snap.Rows[cell.Row]));
     }
     /// <summary>Intervalo e coluna atuais (seleção, depois célula ativa); null sem célula ativa.</summary>
     (int Row1, int Row2, SigefColumn Column)? CurrentRange()
@@ -157,9 +157,9 @@ public sealed partial class SigefTablePanel
         if (fhH is not { } active) return null;
         // A multi-row selection counts only if the active cell is inside it; otherwise the range
         // is just the active cell.
-        if (fhG.Count > 1 && fhG.Contains(active.Row))
+        if (selectedRows.Count > 1 && selectedRows.Contains(active.Row))
         {                             // o intervalo, se contínuo entre linhas visíveis (filtro pode pular)
-            var visible = fhG.Where(IsRowVisible).ToList();
+            var visible = selectedRows.Where(IsRowVisible).ToList();
             // With a filter on, the selected visible rows must be all the visible rows between the
             // first and last, or the fill would jump over rows that are shown but not selected;
             // e.g. selection {2,5} with 3 and 4 visible falls back to the active row.
@@ -180,7 +180,7 @@ public sealed partial class SigefTablePanel
             || CurrentRange() is not (var row1, var row2, var column)
             || toRow >= row1 && toRow <= row2)
             return null;
-        if (column is SigefColumn.CoordX or SigefColumn.CoordY && !CoordinatesUnlocked)
+        if (column is SigefColumn.E or SigefColumn.N && !CoordinatesUnlocked)
         {
             error = "Coordenadas estão travadas — ative o cadeado " + Chip.Lock + " da barra (Ctrl+L) para editar";
             return null;
@@ -197,13 +197,13 @@ public sealed partial class SigefTablePanel
         var values = sources.Select(r => CellText(snap.Rows[r], column)).ToList();
         // The vertex column is a series by default even from a single value; other columns need
         // two or more values and must not be in fHq. Shift flips this default.
-        var seriesByDefault = column == SigefColumn.Vertex || !fHq.Contains(column) && values.Count > 1;
+        var seriesByDefault = column == SigefColumn.Vertice || !fHq.Contains(column) && values.Count > 1;
         // Columns in fHQ are always copied, whatever Shift says, and a series is used only when
         // the values actually form one.
         var series = !fHQ.Contains(column) && seriesByDefault != invert && FillSeries.HasSeries(values);
         var cells = targets.Zip(FillSeries.Extend(values, targets.Count, series)).ToList();
         // The whole batch is checked before anything is written; any error cancels the plan.
-        error = A(snap, [.. cells.Select(cell => (cell.First, column, cell.Second))]);
+        error = ValidarEdicoes(snap, [.. cells.Select(cell => (cell.First, column, cell.Second))]);
         return error != null ? null : new(column, cells, series);
     }
     /// <summary>Sombreia as células que o preenchimento até <c>toRow</c> escreveria e devolve o texto de status.</summary>
@@ -250,20 +250,20 @@ public sealed partial class SigefTablePanel
         var plan = PlanFill(toRow, invert, out var error);
         if (plan is null)
         {
-            if (error != null) c(error);
+            if (error != null) Mensagem(error);
             return 0;
         }
-        return A(plan.Cells.Select(cell => (cell.Item1, plan.Column, cell.Item2)).ToList());
+        return AplicarEdicoes(plan.Cells.Select(cell => (cell.Item1, plan.Column, cell.Item2)).ToList());
     }
     /// <summary>Preenche da seleção até a última linha visível.</summary>
     public int FillToEnd(bool invert = false)
     {
         // With no visible row the maximum is -1, which the check below always turns into the "no
         // rows below" message.
-        var last = fhF.Where(kv => kv.Value.Row.IsVisible).Select(kv => kv.Key).DefaultIfEmpty(-1).Max();
+        var last = rowMarks.Where(kv => kv.Value.Item2.IsVisible).Select(kv => kv.Key).DefaultIfEmpty(-1).Max();
         if (CurrentRange() is not (_, var row2, _) || last <= row2)
         {
-            c("Não há linhas abaixo da seleção para preencher");
+            Mensagem("Não há linhas abaixo da seleção para preencher");
             return 0;
         }
         return FillTo(last, invert);
@@ -273,20 +273,20 @@ public sealed partial class SigefTablePanel
     {
         var snap = Snapshot;
         if (snap is not { Rows.Count: > 0 } || fhH is not { } active) return 0;
-        List<int> rows = fhG.Count > 1 && fhG.Contains(active.Row) ? fhG.Where(IsRowVisible).ToList() : [active.Row];
+        List<int> rows = selectedRows.Count > 1 && selectedRows.Contains(active.Row) ? selectedRows.Where(IsRowVisible).ToList() : [active.Row];
         // With a single row the source is the nearest visible row above it; for row 0 there is
         // none and -1 stops the copy.
         var source = rows.Count > 1 ? rows[0] : VisibleRows(0, active.Row - 1).DefaultIfEmpty(-1).Last();
         if (source < 0)
         {
-            c("Não há linha acima para copiar");
+            Mensagem("Não há linha acima para copiar");
             return 0;
         }
         var text = CellText(snap.Rows[source], active.Column);
         // A single row is itself the target; with several, the first is the source and only the
         // rest are written.
         var targets = rows.Count <= 1 ? rows : rows.Skip(1);
-        return A(targets.Select(row => (row, active.Column, text)).ToList());
+        return AplicarEdicoes(targets.Select(row => (row, active.Column, text)).ToList());
     }
     /// <summary>Colunas do bloco: da coluna-âncora à coluna da célula ativa, na ordem das <c>Columns</c>.</summary>
     List<SigefColumn> BlockColumns()
@@ -302,7 +302,7 @@ public sealed partial class SigefTablePanel
     List<int> BlockRows()
     {
         return fhH is { } active
-            ? (fhG.Count > 1 && fhG.Contains(active.Row) ? fhG.Where(IsRowVisible).ToList() : new(1) { active.Row })
+            ? (selectedRows.Count > 1 && selectedRows.Contains(active.Row) ? selectedRows.Where(IsRowVisible).ToList() : new(1) { active.Row })
             : new();
     }
     /// <summary>Copia o bloco da seleção ou da célula como texto (colunas por TAB), guarda-o e o devolve.</summary>
@@ -348,6 +348,6 @@ public sealed partial class SigefTablePanel
                     updates.Add((rows2[k], Columns[start + j].Column, rowParts[j]));
             }
         }
-        return A(updates);
+        return AplicarEdicoes(updates);
     }
 }

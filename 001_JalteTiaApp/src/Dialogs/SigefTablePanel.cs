@@ -29,7 +29,7 @@ namespace JalteTia.App.Dialogs;
 /// </summary>
 public sealed partial class SigefTablePanel : DockPanel
 {
-    public static readonly (SigefColumn, string, double)[] Columns = SigefSheet.TableColumns;
+    public static readonly IReadOnlyList<(SigefColumn Column, string Title, double Width)> Columns = TableColumns;
 
     readonly Func<Document?> documentProvider;
     readonly ContentControl tabBody = new() { Name = "SigefTabBodyH" };
@@ -94,7 +94,7 @@ public sealed partial class SigefTablePanel : DockPanel
         ColumnDefinitions = new ColumnDefinitions("Auto,*"),
         Margin = new Thickness(0, 0, 0, 10),
     };
-    GeoGleba[] glebas = [];
+    IReadOnlyList<GeoGleba> glebas = [];
     /// <summary>
     /// -1 means no row is pending.
     /// </summary>
@@ -281,7 +281,7 @@ public sealed partial class SigefTablePanel : DockPanel
         {
             // A separator goes in front of every toggle except the first, so with N tabs there are
             // N-1 separators and none at either end.
-            if (tabBar.Children.Count > 0) tabBar.Children.Add(new Path { Classes = { "sigef-tab-separator" } });
+            if (tabBar.Children.Count > 0) tabBar.Children.Add(new Avalonia.Controls.Shapes.Path { Classes = { "sigef-tab-separator" } });
             var label = new TextBlock { Name = "SigefTab.Label." + key, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(5, 0, 0, 0) };
             var count = new TextBlock { Name = "SigefTab.Count." + key, Classes = { AppStrings.MutedClass }, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(3, 0, 0, 0) };
             var btn = new ToggleButton
@@ -367,7 +367,7 @@ public sealed partial class SigefTablePanel : DockPanel
         // Throws KeyNotFoundException for a key that is not in SigefSheet.Tabs; the First call
         // below would fail the same way.
         var (label, count) = tabLabels[key];
-        var name = SigefSheet.Tabs.First(t => t.Key == key).Header;
+        var name = SigefSheet.Tabs.First(t => t.Id == key).Label;
         // Empty or null parts are dropped so no double spaces appear; for example, a header
         // "Imóvel" with label "A" and an empty count gives "Imóvel A".
         return string.Join(" ", new[] { name, label.Text, count.Text }.Where(s => !string.IsNullOrEmpty(s)));
