@@ -413,6 +413,9 @@ internal sealed class DivisionSession(Document document, GeoGleba matrix, System
     /// <summary>Abandons the running replan.</summary>
     public void Cancel() => _work?.Cancel();
 
+    /// <summary>The main window's name for <see cref="Cancel"/>.</summary>
+    public void C() => Cancel();
+
     /// <summary>
     /// Re-divides on the worker thread. A run that was already in flight is cancelled, and
     /// its late result is dropped by the generation check. When the request asks for
