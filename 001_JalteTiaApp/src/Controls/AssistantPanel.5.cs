@@ -74,16 +74,16 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// </summary>
     public double ChatFontSize
     {
-        get => fJr;
+        get => chatFontSize;
         set
         {
             // Rounds to the nearest half point before clamping, so 13.3 becomes 13.5 and 13.2
             // becomes 13.0. A value that rounds to the current size changes nothing and raises no
             // event.
             double next = Math.Clamp(Math.Round(value * 2) / 2, MinChatFontSize, MaxChatFontSize);
-            if (next == fJr) return;
+            if (next == chatFontSize) return;
 
-            fJr = next;
+            chatFontSize = next;
             // Sets the inherited font size on the transcript panel, so every message that does not
             // set its own size picks up the new one.
             TextElement.SetFontSize(messagesPanel, next);
@@ -116,14 +116,14 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
             // Raised only after the size and every bubble are updated, so a listener that saves
             // the size sees the panel already in its new state.
-            fJT?.Invoke(next);
+            chatFontSizeChanged?.Invoke(next);
         }
     }
 
     public event Action<double>? ChatFontSizeChanged
     {
-        add => fJT += value;
-        remove => fJT -= value;
+        add => chatFontSizeChanged += value;
+        remove => chatFontSizeChanged -= value;
     }
 
     public event Action? UndockRequested
@@ -157,10 +157,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public bool IsMaximized
     {
-        get => fJv;
+        get => maximized;
         set
         {
-            fJv = value;
+            maximized = value;
             maximizeItem.Header = value ? AssistantStrings.RestoreItem : AssistantStrings.MaximizeMenuItem;
         }
     }
