@@ -195,7 +195,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     internal (string Title, object Waiting)? PendingCard =>
         pendingPlan is not null ? (AssistantStrings.PlanCardTitle, pendingPlan)
         : pendingApproval is not null ? (questionBorder.Classes.Contains("DeleteConfirm") ? AssistantStrings.ConfirmDeleteTitle : AssistantStrings.ConfirmMoveTitle, pendingApproval)
-        : fIK is not null ? (AssistantStrings.QuestionCardTitle, fIK)
+        : pendingQuestion is not null ? (AssistantStrings.QuestionCardTitle, pendingQuestion)
         : pendingTableReview is not null ? (AssistantStrings.TableReviewTitle, pendingTableReview)
         : fIL is not null ? (AssistantStrings.AssistantBusy, fIL)
         : fjF is not null ? (AssistantStrings.ResultCardTitle, fjF)
