@@ -136,7 +136,7 @@ public sealed partial class DocumentsPanel : DockPanel
         DateTime now = DateTime.Now;
         // The picked insert is stamped with the user origin before updating, and one timestamp is
         // taken so the whole update shares it.
-        ApplyState(state => DocStructure.Update(state, picked with { Origin = DocOrigin.User }, DocOrigin.User, now));
+        MutateState(state => DocStructure.Update(state, picked with { Origin = DocOrigin.User }, DocOrigin.User, now));
     }
 
     private async Task<string?> InsertAsync(DocInsertKind kind, string anchor, bool after)
@@ -171,11 +171,11 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Changes raised while the panel itself is filling the combo, or before the urban section
         // is ready, are ignored so they are not taken for user choices.
-        if (_updatingUrbanUi || !_urbanReady)
+        if (_busy || !_urbanReady)
         {
             return;
         }
-        JalteTia.Core.Model.Document? document = _documentProvider();
+        JalteTia.Core.Model.Document? document = _doc();
         if (document == null)
         {
             return;
@@ -185,13 +185,13 @@ public sealed partial class DocumentsPanel : DockPanel
         {
             return;
         }
-        if (_situationMapCombo.SelectedItem is not string selected)
+        if (_versionPick.SelectedItem is not string selected)
         {
             return;
         }
-        // Falls back to UrbanSituationMap.CZh when the selection matches no known key, comparing
+        // Falls back to UrbanSituationMap.Drawing when the selection matches no known key, comparing
         // keys case-insensitively, so the stored value is always one of the listed keys.
-        string key = UrbanSituationMap.All.FirstOrDefault(option => string.Equals(option.Key, selected, StringComparison.OrdinalIgnoreCase))?.Key ?? UrbanSituationMap.CZh;
+        string key = UrbanSituationMap.All.FirstOrDefault(option => string.Equals(option.Key, selected, StringComparison.OrdinalIgnoreCase))?.Key ?? UrbanSituationMap.Drawing;
         // Comparing against the normalized stored value keeps a re-selection of the current map
         // from writing a transaction or starting a fetch.
         if (key == UrbanSituationMap.Normalize(urbanItem.Data.SituationMap))
@@ -216,20 +216,20 @@ public sealed partial class DocumentsPanel : DockPanel
             {
                 // The combo stays disabled while the fetch runs so no second selection can start
                 // an overlapping fetch; the finally re-enables it even when the fetch throws.
-                _situationMapCombo.IsEnabled = false;
+                _versionPick.IsEnabled = false;
                 try
                 {
                     await fetch(key);
                 }
                 finally
                 {
-                    _situationMapCombo.IsEnabled = true;
+                    _versionPick.IsEnabled = true;
                 }
             }
         }
         // Both refreshes also run when no fetch callback is set, so the UI is rebuilt from the
         // stored state either way.
-        RefreshUrbanSection();
+        SyncPlanControls();
         RefreshLive();
     }
 }
