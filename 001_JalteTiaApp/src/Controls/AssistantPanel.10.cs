@@ -25,12 +25,12 @@ namespace JalteTia.App.Controls
     {
         private void OnStateChanged()
         {
-            UpdateState();
+            RefreshState();
         }
 
         private void OnConnectionChanged()
         {
-            UpdateState();
+            RefreshState();
         }
 
         private void OnRefreshRequested()
@@ -40,12 +40,12 @@ namespace JalteTia.App.Controls
 
         private void OnInstallNativeClicked()
         {
-            InstallWhenNeededAsync(InstallMethod.Native);
+            InstallWhenNeededAsync(InstallMethod.WinGet);
         }
 
         private void OnInstallNpmClicked()
         {
-            InstallWhenNeededAsync(InstallMethod.Npm);
+            InstallWhenNeededAsync(InstallMethod.PowerShell);
         }
 
         private void OnCheckSetup()
@@ -70,12 +70,12 @@ namespace JalteTia.App.Controls
 
         private void OnInputSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            UpdateComposerHeight();
+            UpdateRequestAreaMaxHeight();
         }
 
         private void OnPanelSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            UpdateComposerHeight();
+            UpdateRequestAreaMaxHeight();
         }
 
         private void OnDenyClicked()
@@ -95,12 +95,12 @@ namespace JalteTia.App.Controls
 
         private void OnTranscriptSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            OnViewportResized(e);
+            UpdateOnHeightChange(e);
         }
 
         private void OnScrollerSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            OnViewportResized(e);
+            UpdateOnHeightChange(e);
         }
 
         private Answer AnswerFor(Control row)
@@ -133,7 +133,7 @@ namespace JalteTia.App.Controls
                     // An answer row gives its markdown as plain text. A user row prefers the text
                     // stored in its Tag and falls back to the text of its bubble.
                     if (border.Name == "AnswerRow" && AnswerFor(border) is { } answer)
-                        return [MarkdownView.PlainText(answer.Text)];
+                        return [answer.Text];
                     if (border.Name == "UserRow" && border.Tag is string sent)
                         return ["You: " + sent];
                     if (border.Child is SelectableTextBlock bubble)
@@ -204,20 +204,20 @@ namespace JalteTia.App.Controls
             topLevel = TopLevel.GetTopLevel(this);
             // Key handlers tunnel from the top level and also take handled events. The panel sees
             // key presses before, and regardless of, whatever control has focus.
-            topLevel?.AddHandler(InputElement.KeyDownEvent, OnGlobalKeyDown, RoutingStrategies.Tunnel, true);
-            topLevel?.AddHandler(InputElement.KeyUpEvent, OnGlobalKeyUp, RoutingStrategies.Tunnel, true);
+            topLevel?.AddHandler(InputElement.KeyDownEvent, OnInputKey, RoutingStrategies.Tunnel, true);
+            topLevel?.AddHandler(InputElement.KeyUpEvent, OnInputKeyUp, RoutingStrategies.Tunnel, true);
         }
 
         private void OnDetached(object sender, VisualTreeAttachmentEventArgs e)
         {
             // The handlers are removed from the same top level they were added to, before the
             // reference is cleared. Reattaching then cannot register them twice.
-            topLevel?.RemoveHandler(InputElement.KeyDownEvent, OnGlobalKeyDown);
-            topLevel?.RemoveHandler(InputElement.KeyUpEvent, OnGlobalKeyUp);
+            topLevel?.RemoveHandler(InputElement.KeyDownEvent, OnInputKey);
+            topLevel?.RemoveHandler(InputElement.KeyUpEvent, OnInputKeyUp);
             topLevel = null;
             // Detaching cancels the pending operation so that it does not go on after the panel
             // has left the visual tree.
-            fjn?.Cancel();
+            attachCancellation?.Cancel();
         }
 
         private sealed record QueuedRequest(string Text, IReadOnlyList<AssistantAttachment> Attachments);
@@ -241,19 +241,19 @@ namespace JalteTia.App.Controls
                 _log = new StackPanel { Spacing = 1 };
                 _summary = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
                 _details = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
-                _details.Classes.Add(Theme.StageDetail);
-                _details.Classes.Add(Theme.Muted);
+                _details.Classes.Add(Controls.Theme.StageDetail);
+                _details.Classes.Add(Controls.Theme.Muted);
                 _detailsExpander = new Expander { Header = "Details", HorizontalAlignment = HorizontalAlignment.Stretch };
-                _detailsExpander.Classes.Add(Theme.Muted);
-                _detailsExpander.Classes.Add(Theme.StageDetailToggle);
+                _detailsExpander.Classes.Add(Controls.Theme.Muted);
+                _detailsExpander.Classes.Add(Controls.Theme.StageDetailToggle);
                 _detailsExpander.Content = _details;
                 // The block number goes into the control names so that each block's expanders get
                 // distinct names.
                 _detailsExpander.Name = $"RevActionDetails{number}";
 
                 var exp = new Expander { Name = $"RevActionsList{number}" };
-                exp.Classes.Add(Theme.ActionsBlock);
-                exp.Classes.Add(Theme.StageDetailToggle);
+                exp.Classes.Add(Controls.Theme.ActionsBlock);
+                exp.Classes.Add(Controls.Theme.StageDetailToggle);
                 exp.Header = _summary;
                 // The block starts collapsed and opens itself only when a caution arrives.
                 exp.IsExpanded = false;
@@ -285,7 +285,7 @@ namespace JalteTia.App.Controls
             public void Add(string id, string text)
             {
                 var item = new SelectableTextBlock { Name = "RevActionItem", Text = "OPEN    " + text };
-                item.Classes.Add(Theme.AssistantText);
+                item.Classes.Add(Controls.Theme.AssistantText);
                 item.Classes.Add("RevActionOpen");
                 _log.Children.Add(item);
                 _pending.Add((id, item));
@@ -328,9 +328,9 @@ namespace JalteTia.App.Controls
                 var prefix = KindPrefix(activity.Level);
                 var cls = activity.Level switch
                 {
-                    ToolLevel.Error => Theme.DangerText,
-                    ToolLevel.Warning => Theme.CautiousText,
-                    _ => Theme.AssistantText,
+                    ToolLevel.Error => Controls.Theme.DangerText,
+                    ToolLevel.Warning => Controls.Theme.CautiousText,
+                    _ => Controls.Theme.AssistantText,
                 };
                 // Danger activities raise the review count and cautious ones raise the caution
                 // count. Every other level counts as done.
@@ -342,7 +342,7 @@ namespace JalteTia.App.Controls
                 }
 
                 var item = new SelectableTextBlock { Name = "RevActionDone", Text = prefix + activity.Text };
-                item.Classes.Add(Theme.AssistantText);
+                item.Classes.Add(Controls.Theme.AssistantText);
                 item.Classes.Add(cls);
                 if (insertAt >= 0)
                     _log.Children.Insert(insertAt, item);
@@ -379,7 +379,7 @@ namespace JalteTia.App.Controls
                 _summary.Text = string.Join(" | ", parts);
                 // The summary's caution style is set on every refresh, so it turns off again if
                 // the caution count is zero.
-                _summary.Classes.Set(Theme.CautiousText, _fail > 0);
+                _summary.Classes.Set(Controls.Theme.CautiousText, _fail > 0);
             }
 
             /// <summary>

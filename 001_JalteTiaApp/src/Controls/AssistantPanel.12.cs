@@ -29,9 +29,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             // not run the waiting caller inline.
             var pending = new TaskCompletionSource<ApprovalDecision>(TaskCreationOptions.RunContinuationsAsynchronously);
             pendingApproval = pending;
-            ShowApprovalRequest(request);
+            ShowApproval(request);
             TrialChanges? preview = request.Preview is { IsEmpty: false } changes ? changes : null;
-            approvalPreviewText.Text = preview is null ? string.Empty : DescribeChanges(preview);
+            approvalPreviewText.Text = preview is null ? string.Empty : Summarize(preview);
             approvalPreviewText.IsVisible = preview is not null;
             zoomGhostButton.IsVisible = preview is not null && ZoomToGhost is not null;
             using IDisposable? ghost = preview is null ? null : ShowGhost?.Invoke(preview);
@@ -39,10 +39,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             ShowApprovalThumbnails(request.Thumbnails);
             cautionText.Text = string.Concat(cpk.iqh.zO(), request.Caution);
             cautionText.IsVisible = request.Caution is not null;
-            approvalCard.Classes.Set(cpk.iqh.aDb(), request.Caution is not null);
+            questionBorder.Classes.Set(cpk.iqh.aDb(), request.Caution is not null);
             if (approvalHint is not null) approvalHint.IsVisible = request.Caution is null;
             RefreshApprovalActions();
-            approvalCard.IsVisible = true;
+            questionBorder.IsVisible = true;
             if (!chatView.IsVisible && !settingsView.IsVisible) ShowView(chatView);
             if (settingsView.IsVisible) ShowView(chatView);
             using CancellationTokenRegistration registration =
@@ -56,7 +56,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             // The ghost preview is disposed on leaving the try block, before this cleanup runs.
             pendingApproval = null;
-            approvalCard.IsVisible = false;
+            questionBorder.IsVisible = false;
             _approvalGate.Release();
         }
     }

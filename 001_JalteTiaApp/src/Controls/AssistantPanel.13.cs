@@ -28,7 +28,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // If cancellation fires while waiting, WaitAsync throws before the gate is taken. The try
         // starts only after the wait, so Release never runs for a gate that was not acquired.
         await _questionGate.WaitAsync(ct);
-        try { return await AskOnceAsync(question, ct); }
+        try { return await ShowQuestionAsync(question, ct); }
         finally { _questionGate.Release(); }
     }
 
@@ -39,20 +39,20 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         pendingApproval?.TrySetResult(ApprovalDecision.Reject);
         // The login is cancelled here, but its token source is disposed only after the session is
         // shut down below.
-        _loginCts?.Cancel();
+        loginCancellation?.Cancel();
         StopActiveRun();
         // The field is copied once, so the null check and the dispose act on the same instance.
         var hs = session;
         if (hs is not null) await hs.DisposeAsync();
-        _loginCts?.Dispose();
-        _byok.Dispose();
+        loginCancellation?.Dispose();
+        _byok?.Dispose();
         _questionGate.Dispose();
     }
 
     private async Task InstallWhenNeededAsync(InstallMethod method)
     {
-        SetupOutput.Text = string.Empty;
-        SetupOutput.IsVisible = true;
+        setupLog.Text = string.Empty;
+        setupLog.IsVisible = true;
         await Setup.InstallAsync(method, AppendSetupOutput);
     }
 
@@ -60,11 +60,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // The previous token source is replaced, so a prior login can no longer be cancelled
         // through this field.
-        _loginCts?.Dispose();
-        _loginCts = new CancellationTokenSource();
+        loginCancellation?.Dispose();
+        loginCancellation = new CancellationTokenSource();
         try
         {
-            await Setup.LoginAsync(loginOption, _loginCts.Token);
+            await Setup.LoginAsync(loginOption, loginCancellation.Token);
         }
         catch (OperationCanceledException)
         {
@@ -83,7 +83,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         if (loaded is null)
             return;
 
-        var session = session;
+        var session = this.session;
         if (session is not null)
         {
             if (loaded.SessionId is { } id)
@@ -98,8 +98,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         }
 
         ShowHistory(false);
-        AssignToActiveTab();
-        Clear();
+        ShowTab(AssistantTab.Chat);
+        ClearTimeline();
         BoundSectionKeys.Clear();
         ResetComposer();
         ConversationId = loaded.Id;
@@ -108,18 +108,18 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
         // While saved items are replayed, saving is suppressed so that loading a conversation does
         // not write it back. The finally block re-enables saving even if rendering throws.
-        _suppressSave = true;
+        suppressSave = true;
         try
         {
             RenderItems(loaded.Items);
-            RenderStatus(
-                string.Concat(AssistantStrings.ResumedPrefix.Pick(), loaded.Title, AssistantStrings.ResumedSuffix.Pick()),
+            AppendNote(
+                string.Concat(AssistantStrings.ResumedPrefix, loaded.Title, AssistantStrings.ResumedSuffix),
                 false,
-                AssistantStrings.ResumedKind.Pick());
+                AssistantStrings.ResumedKind);
         }
         finally
         {
-            _suppressSave = false;
+            suppressSave = false;
         }
 
         // The usage shown comes from the most recent Usage item. When there is none, the value is
@@ -129,7 +129,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         if (UsageButton is not null)
             UsageButton.IsVisible = _sessionUsage != null;
         ApplyEngine(_engine);
-        Scrolled();
+        ScrollToEnd();
     }
 
     private async Task PickAttachmentsAsync()
@@ -146,11 +146,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
             var options = new FilePickerOpenOptions
             {
-                Title = AssistantStrings.Label.Pick(),
+                Title = AssistantStrings.Label,
                 AllowMultiple = true,
                 FileTypeFilter =
                 [
-                    new FilePickerFileType(AssistantStrings.Supported.Pick())
+                    new FilePickerFileType(AssistantStrings.Supported)
                     {
                         // Each extension gets a leading "*", so ".png" becomes the pattern
                         // "*.png".

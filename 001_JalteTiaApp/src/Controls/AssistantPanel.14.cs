@@ -39,7 +39,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         currentPlan = proposal;
 
         // Die Karte ist ein echtes Element im Transcript-Stack.
-        if (!_assistantDock.IsVisible) OpenPanel(_assistantDock);
+        if (!chatView.IsVisible) ShowView(chatView);
         var planGrid = new Grid
         {
             Name = StPlanSeam.CxT(),
@@ -149,7 +149,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                     });
                 // Picking an alternative approves the plan with that alternative's id; the
                 // recommended one gets the emphasised button.
-                var pick = PlanButton(StPlanSeam.Cxw() + altId, StPlanSeam.CxX() + altId,
+                var pick = CreateActionButton(StPlanSeam.Cxw() + altId, StPlanSeam.CxX() + altId,
                     isRecommended, () => decision.TrySetResult(
                         new PlanDecision(PlanChoice.Approve, altId, null)));
                 bodyPanel.Children.Add(pick);
@@ -158,11 +158,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             }
         }
 
-        var approveExtra = PlanButton(StPlanSeam.Cxx(), StPlanSeam.CxY(), true,
+        var approveExtra = CreateActionButton(StPlanSeam.Cxx(), StPlanSeam.CxY(), true,
             ApprovePlan);
-        var changeBtn = PlanButton(StPlanSeam.Cxy(), StPlanSeam.tS(), false,
+        var changeBtn = CreateActionButton(StPlanSeam.Cxy(), StPlanSeam.tS(), false,
             () => ShowPlanRefineBox(refineBox, buttons));
-        var cancelBtn = PlanButton(StPlanSeam.CxZ(), StPlanSeam.qM(), false,
+        var cancelBtn = CreateActionButton(StPlanSeam.CxZ(), StPlanSeam.qM(), false,
             CancelPlan);
         // The general approve button appears only when there are no alternatives, so with
         // alternatives approval always names one of them.
@@ -217,7 +217,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // most one.
         RemovePlanCard();
         SyncEmpty();
-        AddBlock(panel);
+        AppendMessage(panel);
         SetStatus(StPlanSeam.CYc());
 
         // Cancelling ct fails the wait with OperationCanceledException; the registration is
@@ -288,7 +288,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                     // Die Pille meldet, was der Agent sehen kann — im Projekt gespart
                     // UND aus diesem Gespräch.
                     var saved = FeedImages.Concat(VisionImages)
-                        .FirstOrDefault(i => i.FileName == mention.Name);
+                        .FirstOrDefault(i => i.Name == mention.Name);
                     // An attachment mention that matches no saved or vision image by file name
                     // gets a null context.
                     ctx = saved is null ? null
@@ -350,7 +350,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // The undo result, when present, is added to the transcript before the text is sent again.
         var undone = UndoLastRequest?.Invoke();
         if (undone is not null)
-            Add(undone, false, null);
+            AppendNote(undone, false, null);
         await SendAsync(text);
     }
 }

@@ -28,9 +28,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         var completion = new TaskCompletionSource<TableReviewResult>(
             TaskCreationOptions.RunContinuationsAsynchronously);
         pendingTableReview = completion;
-        if (!_panelHost.IsVisible)
+        if (!chatView.IsVisible)
         {
-            show(_panelHost);
+            ShowView(chatView);
         }
 
         var columnCount = request.Columns.Count;
@@ -80,7 +80,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 var cell = new TextBox
                 {
                     Name = $"reviewCell{r}_{c}",
-                    Text = request.Rows[r][c]
+                    Text = request.Rows[r][c],
+                    Tag = request.Rows[r][c]
                 };
                 cell.Classes.Add("review-field");
                 cell.MinWidth = 64;
@@ -165,8 +166,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             }
         };
 
-        actions.Children.Add(ActionButton("Ctrl+Enter 重新整理", "↻", primary: true, () => AcceptRevision()));
-        actions.Children.Add(ActionButton("按此流水表生成", "✓", primary: false, () =>
+        actions.Children.Add(CreateActionButton("Ctrl+Enter 重新整理", "↻", accent: true, () => completion.TrySetResult(new TableReviewResult(true, CollectRows(), prompt.Text ?? string.Empty))));
+        actions.Children.Add(CreateActionButton("按此流水表生成", "✓", accent: false, () =>
         {
             // Confirming needs either a written instruction or at least one edited cell. Otherwise
             // the click is ignored and the review stays open.
@@ -179,9 +180,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             completion.TrySetResult(new TableReviewResult(true, CollectRows(), prompt.Text ?? string.Empty));
         }));
 
-        endPendingTurn();
-        hideEmptyState();
-        AddMessage(card);
+        CloseBlocks();
+        HideEmptyState();
+        AppendMessage(card);
 
         // The registration is disposed when the method leaves. A cancellation that fires after the
         // review has finished does nothing, and TrySetCanceled would lose to an earlier result
@@ -238,29 +239,29 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // The input is cleared before dispatch, so even an unknown or malformed command does not
         // stay in the box.
-        _input.Text = string.Empty;
+        promptBox.Text = string.Empty;
         switch (command)
         {
             case "clear":
                 ShowHistory(false);
                 await StartNewConversationAsync();
-                echo("已开始新对话。", false, "状态");
+                AppendNote("已开始新对话。", false, "状态");
                 return null;
             case "undo":
                 // When there is no handler, or it returns null, the generic message is shown
                 // instead.
-                echo(UndoLastRequest?.Invoke() ?? "已撤销 AI 生成的图。", false, "状态");
+                AppendNote(UndoLastRequest?.Invoke() ?? "已撤销 AI 生成的图。", false, "状态");
                 return null;
             case "plan":
                 // An empty argument only prints usage. Otherwise the argument is returned to the
                 // caller to be sent as a planning request, with the planning flag already set.
-                if (argument.Length == 0) { echo("用法：/plan 先做什么", false, "状态"); return null; }
+                if (argument.Length == 0) { AppendNote("用法：/plan 先做什么", false, "状态"); return null; }
                 IsPlanningRequest = true;
                 return argument;
             case "model":
                 if (argument.Length == 0)
                 {
-                    echo($"当前模型引擎是 {engineDisplayName(ConversationModel)}。用法：/model codex|gallebex", false, "状态");
+                    AppendNote($"当前模型引擎是 {EngineDisplayName(ConversationModel)}。用法：/model codex|gallebex", false, "状态");
                     return null;
                 }
                 // null means the default engine, and "unknown" is a sentinel. Only the listed
@@ -272,19 +273,19 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                     "gallebex" => "gallebex",
                     _ => "unknown"
                 };
-                if (modelChoice == "unknown") { echo($"unknown model engine: {argument}", true, "状态"); return null; }
+                if (modelChoice == "unknown") { AppendNote($"unknown model engine: {argument}", true, "状态"); return null; }
                 // The choice is persisted with the conversation. No confirmation is echoed here.
                 SetConversationModel(modelChoice, persistConversation: true);
                 return null;
             case "help":
-                echo(HelpText, false, "状态");
+                AppendNote(HelpText, false, "状态");
                 return null;
             case "stop":
-                stopActiveRun();
-                echo("已停止。", false, "状态");
+                StopActiveRun();
+                AppendNote("已停止。", false, "状态");
                 return null;
             default:
-                echo($"未知命令 /{command}（输入 /help）", true, "状态");
+                AppendNote($"未知命令 /{command}（输入 /help）", true, "状态");
                 return null;
         }
     }

@@ -44,19 +44,19 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     internal ChatConversation? CurrentConversation => conversation;
     internal AssistantHistory ConversationHistory => History;
-    public Func<string>? UndoLastRequest { get => fiA; set => fiA = value; }
+    public Func<string>? UndoLastRequest { get => undoLastRequest; set => undoLastRequest = value; }
 
     /// <summary>Whether the chat history is currently shown.</summary>
-    public bool IsHistoryVisible => fIz?.IsVisible == true;
+    public bool IsHistoryVisible => historyPane?.IsVisible == true;
 
     /// <summary>The current drawing key + label, set by the main window on tab switching.</summary>
     public void SetDrawing(string key, string label)
     {
-        fIq = label;
+        drawingLabel = label;
         // The label is stored before this check, so a rename of the same drawing refreshes the
         // heading text without reopening anything.
-        if (key == fIQ) return;
-        fIQ = key;
+        if (key == drawingKey) return;
+        drawingKey = key;
         // Switch the open chat to the most recent conversation of the new drawing, else a blank one.
         if (conversation == null || IsBusy || chatView.IsVisible != true) return;
         var latest = History.List(key).FirstOrDefault();
@@ -70,15 +70,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         var close = new Button { Name = "ChatHistoryClose", Classes = { "wnav" }, Content = " ✕ " };
         close.Click += (_, _) => ShowTab(AssistantTab.Chat);
         DockPanel.SetDock(close, Dock.Right);
-        fIZ.VerticalAlignment = VerticalAlignment.Center;
-        fIZ.TextWrapping = TextWrapping.Wrap;
-        var header = new DockPanel { Children = { close, fIZ } };
+        historyHeader.VerticalAlignment = VerticalAlignment.Center;
+        historyHeader.TextWrapping = TextWrapping.Wrap;
+        var header = new DockPanel { Children = { close, historyHeader } };
         var pane = new DockPanel { Name = "ChatHistoryPane", IsVisible = false, Margin = new Avalonia.Thickness(6) };
         var footer = new StackPanel { Spacing = 4, Children = { header } };
         DockPanel.SetDock(footer, Dock.Top);
         pane.Children.Add(footer);
-        pane.Children.Add(new ScrollViewer { Content = fIy, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Margin = new Avalonia.Thickness(0, 6, 0, 0) });
-        fIz = pane;
+        pane.Children.Add(new ScrollViewer { Content = historyList, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Margin = new Avalonia.Thickness(0, 6, 0, 0) });
+        historyPane = pane;
         return pane;
     }
 
@@ -87,14 +87,14 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private void RefreshHistoryList()
     {
-        fIy.Children.Clear();
-        var items = History.List(fIQ);
-        fIZ.Text = items.Count == 0
-            ? "● No conversations about “" + fIq + "” yet"
-            : "● Conversations about “" + fIq + "” (" + items.Count + ")";
+        historyList.Children.Clear();
+        var items = History.List(drawingKey);
+        historyHeader.Text = items.Count == 0
+            ? "● No conversations about “" + drawingLabel + "” yet"
+            : "● Conversations about “" + drawingLabel + "” (" + items.Count + ")";
         // Rows are numbered from 1, giving the control names ChatHistoryOpen1, ChatHistoryRename1
         // and so on.
-        for (int ii = 0; ii < items.Count; ii++) fIy.Children.Add(BuildHistoryRow(items[ii], ii + 1));
+        for (int ii = 0; ii < items.Count; ii++) historyList.Children.Add(BuildHistoryRow(items[ii], ii + 1));
     }
 
     private Control BuildHistoryRow(ChatConversation c, int idx)
@@ -156,8 +156,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             Button? remove = null;
             if (pending)
             {
-                remove = A($"ChatAttachmentRemove{idx}", "ActionChatAttachmentRemove", "✕");
-                remove.Click += (_, _) => M(idx);
+                remove = IconButton($"ChatAttachmentRemove{idx}", "ActionChatAttachmentRemove", "✕");
+                remove.Click += (_, _) => RemoveAttachment(pendingAttachments[idx]);
             }
 
             Control item;
@@ -251,7 +251,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             {
                 case "question":
                     currentActions = null;
-                    Q();
+                    RemoveThinkingIndicator();
                     AppendMessage(item.Text, (IReadOnlyList<AssistantAttachment>?)null, true);
                     break;
                 case "answer":
@@ -285,7 +285,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                     break;
             }
         }
-        Q();
+        RemoveThinkingIndicator();
         currentActions = null;
     }
 
@@ -299,23 +299,23 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         actionsByExpander.Clear();
         currentAnswer = null;
         currentActions = null;
-        fIx = null;
-        fIY = null;
-        fij = null;
+        lastCopyButton = null;
+        suggestionChips = null;
+        pendingPlanCard = null;
     }
 
     // Records a chat item into the current conversation; a first question starts a new one.
     private void RecordItem(string kind, string text)
     {
-        // Nothing is recorded while fIS is set, which keeps a replay from writing its own items
+        // Nothing is recorded while suppressSave is set, which keeps a replay from writing its own items
         // back into the store; empty text is never stored.
-        if (fIS || text.Length == 0) return;
+        if (suppressSave || text.Length == 0) return;
         if (conversation == null)
         {
             // Answers, actions or notes that arrive before any question are dropped, so a
             // conversation always begins with a question and takes its title from it.
             if (kind != "question") return;
-            conversation = new ChatConversation { Id = ConversationId, Drawing = fIQ, Title = ChatConversation.TitleFrom(text) };
+            conversation = new ChatConversation { Id = ConversationId, Drawing = drawingKey, Title = ChatConversation.TitleFrom(text) };
         }
         conversation.Items.Add(new ChatItem(kind, text));
         // Every item is saved as it is added, so the stored conversation never lags behind the
@@ -325,7 +325,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private void SaveConversation()
     {
-        var conversation = conversation;
+        var conversation = this.conversation;
         // The field is read into a local first, so the deferred save works on that conversation
         // even if the field changes before it runs.
         if (conversation != null) Guarded(() => History.Save(conversation));

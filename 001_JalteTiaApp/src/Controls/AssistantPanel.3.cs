@@ -55,18 +55,18 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         turnRunning = true;
         // A previous turn's suggestion chips are removed so they never stack under the new
         // request.
-        if (fIY != null)
+        if (suggestionChips != null)
         {
-            messagesPanel.Children.Remove(fIY);
-            fIY = null;
+            messagesPanel.Children.Remove(suggestionChips);
+            suggestionChips = null;
         }
-        if (fIx != null)
+        if (lastCopyButton != null)
         {
-            fIx.IsVisible = false;
+            lastCopyButton.IsVisible = false;
         }
         // The timer is created once and reused across turns; it ticks once a second at background
         // priority so the elapsed time refreshes without competing with input.
-        elapsedTimer ??= new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, new EventHandler(A));
+        elapsedTimer ??= new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => RefreshDoingLine());
         elapsedTimer.Start();
     }
 
@@ -121,8 +121,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // These run before the settled-check, so they happen even when the turn was already
         // finished.
-        q();
-        Q();
+        SetDoing(null);
+        RemoveThinkingIndicator();
         elapsedTimer?.Stop();
         // The flag makes settling idempotent: a second call after the first only stops the timer
         // and never adds a second footer or raises the event twice.
@@ -132,7 +132,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         }
         turnRunning = false;
         turnStopwatch.Stop();
-        ChatConversation conversation = conversation;
+        ChatConversation conversation = this.conversation;
         if (conversation != null)
         {
             string sessionId = session?.SessionId;
@@ -141,13 +141,13 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             if (sessionId != null && conversation.SessionId != sessionId)
             {
                 conversation.SessionId = sessionId;
-                f();
+                SaveConversation();
             }
         }
         currentActions?.ResolveAll();
         // The report and the chip logic below both treat a positive completed count as "something
         // was done".
-        fin = turnEditCount > 0;
+        turnChanged = turnEditCount > 0;
         string summary = FormatTurnSummary(completed, turnStopwatch.Elapsed, turnEditCount, turnUsage?.Total);
 
         var footer = new DockPanel
@@ -171,11 +171,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             },
         };
         ToolTip.SetTip(copyButton, cpk.iqh.aBR());
-        copyButton.Click += new EventHandler<RoutedEventArgs>(a);
+        copyButton.Click += (_, _) => CopyTurnReply();
         var actions = new StackPanel { Orientation = Orientation.Horizontal };
         actions.Children.Add(copyButton);
         // An optional extra action goes before the copy button, so copy always stays rightmost.
-        Button extra = T();
+        Button extra = UndoTurnButton();
         if (extra != null)
         {
             actions.Children.Insert(0, extra);
@@ -194,9 +194,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         });
         AppendMessage(footer);
         // The copy button is kept so the next turn can hide it when it starts.
-        fIx = copyButton;
+        lastCopyButton = copyButton;
         RecordItem(cpk.iqh.aBS(), summary);
-        u();
+        ScrollToEndIfFollowing();
 
         // The lists are copied, so later turns clearing the live collections do not alter a report
         // already delivered.
@@ -243,7 +243,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             }
             AppendMessage(chips);
             // Kept so the next turn can remove these chips.
-            fIY = chips;
+            suggestionChips = chips;
         }
     }
 
@@ -379,7 +379,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         if (turnStatus == null)
         {
-            fiU.IsVisible = false;
+            doingLine.IsVisible = false;
             return;
         }
         string line = turnStatus;
@@ -397,12 +397,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 ? $"{cpk.iqh.ah()}{seconds / 60}{cpk.iqh.aBU()}{seconds % 60}{cpk.iqh.Hr()}"
                 : $"{cpk.iqh.ah()}{seconds}{cpk.iqh.Hr()}";
         }
-        fiU.Text = line;
-        fiU.IsVisible = true;
+        doingLine.Text = line;
+        doingLine.IsVisible = true;
     }
 
     /// <summary>The progress line's text, or null while it is hidden.</summary>
-    public string DoingLine => fiU.IsVisible ? fiU.Text : null;
+    public string DoingLine => doingLine.IsVisible ? doingLine.Text : null;
 
     /// <summary>Optional caller-wired resolver that turns a mention into context for the prompt.</summary>
     public Func<ChatMention, Task<MentionContext>> ResolveMention
@@ -420,26 +420,26 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public bool IsPlanningRequest
     {
-        get => fiL;
-        private set => fiL = value;
+        get => planningRequest;
+        private set => planningRequest = value;
     }
 
     public bool PlanMode
     {
-        get => fiC.IsChecked.GetValueOrDefault();
-        set => fiC.IsChecked = value;
+        get => planToggle.IsChecked.GetValueOrDefault();
+        set => planToggle.IsChecked = value;
     }
 
     public string ConversationModel
     {
-        get => fil;
-        private set => fil = value;
+        get => conversationModel;
+        private set => conversationModel = value;
     }
 
     public int ContextTokens
     {
-        get => fiM;
-        private set => fiM = value;
+        get => contextTokens;
+        private set => contextTokens = value;
     }
 
     /// <summary>The texts of the requests waiting to be sent.</summary>
@@ -451,23 +451,23 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         get
         {
             // A hidden panel reports no completions even if stale items remain in its list.
-            if (!fie.IsVisible)
+            if (!completionBorder.IsVisible)
             {
                 return [];
             }
-            return [.. completionItems.Select(item => item.Text)];
+            return [.. completionItems.Select(item => item.Label)];
         }
     }
 
-    public bool IsBusy => fim;
+    public bool IsBusy => busy;
 
     /// <summary>Wires the mode pickers, builds the editor panel chrome and hooks the composer's events.</summary>
     private void WireComposer()
     {
-        ToolTip.SetTip(fib, cpk.iqh.abP());
-        fib.SelectionChanged += A;
-        ToolTip.SetTip(fiC, cpk.iqh.abp());
-        fiC.IsCheckedChanged += B;
+        ToolTip.SetTip(modelSelector, cpk.iqh.abP());
+        modelSelector.SelectionChanged += OnModelSelected;
+        ToolTip.SetTip(planToggle, cpk.iqh.abp());
+        planToggle.IsCheckedChanged += OnPlanModeChanged;
 
         var doneButton = new Button
         {
@@ -477,8 +477,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 4, 0, 0),
         };
-        doneButton.Click += b;
-        fiD.Child = new StackPanel
+        doneButton.Click += (_, _) => hintBorder.IsVisible = false;
+        hintBorder.Child = new StackPanel
         {
             Children =
             {
@@ -491,13 +491,13 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 doneButton,
             },
         };
-        fie.Child = fiE;
+        completionBorder.Child = completionList;
 
-        Button closeButton = A(cpk.iqh.abR(), cpk.iqh.oR(), cpk.iqh.abr());
-        closeButton.Click += C;
+        Button closeButton = IconButton(cpk.iqh.abR(), cpk.iqh.oR(), cpk.iqh.abr());
+        closeButton.Click += (_, _) => CloseCommandMenu();
         DockPanel.SetDock(closeButton, Dock.Right);
-        fiF.Children.Add(closeButton);
-        fiF.Children.Add(new StackPanel
+        editorHeader.Children.Add(closeButton);
+        editorHeader.Children.Add(new StackPanel
         {
             Children =
             {
@@ -506,15 +506,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                     Text = cpk.iqh.abS(),
                     Classes = { cpk.iqh.Pc(), cpk.iqh.pO() },
                 },
-                fif,
+                editorBody,
             },
         });
 
-        promptBox.TextChanged += A;
-        promptBox.PropertyChanged += A;
+        promptBox.TextChanged += OnInputTextChanged;
+        promptBox.PropertyChanged += OnInputPropertyChanged;
         // Registered on the tunnel route so composer keys are handled before the text box acts on
         // them.
-        promptBox.AddHandler(InputElement.KeyDownEvent, new EventHandler<KeyEventArgs>(a), RoutingStrategies.Tunnel, false);
-        promptBox.LostFocus += c;
+        promptBox.AddHandler(InputElement.KeyDownEvent, new EventHandler<KeyEventArgs>(OnInputKey), RoutingStrategies.Tunnel, false);
+        promptBox.LostFocus += (_, _) => CloseCommandMenu();
     }
 }

@@ -227,7 +227,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             Margin = new Thickness(6)
         };
 
-        _jumpToLatestButton = new Button
+        jumpToNewest = new Button
         {
             Name = "",
             Classes = { "", "small" },
@@ -358,7 +358,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
         // Applied to the message stack further down through TextElement.SetFontSize, so child text
         // elements without their own size inherit 12.5.
-        _messageFontSize = 12.5;
+        chatFontSize = 12.5;
         answers = new List<Answer>();
         // These maps look up the model by the exact control instance. Reference equality keeps the
         // lookup by identity even if a control type overrides Equals.
@@ -377,7 +377,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             Margin = new Thickness(-4, 6, 0, 0)
         };
 
-        _sessionTitle = new TextBlock
+        sessionTitle = new TextBlock
         {
             Name = "",
             FontWeight = FontWeight.SemiBold,
@@ -420,12 +420,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         };
 
         // Parsed once here so the field is never null when first used.
-        _voiceShortcut = VoiceShortcut.Parse("");
+        voiceShortcut = VoiceShortcut.Parse("");
         _lastPrompt = string.Empty;
         _lastReply = string.Empty;
 
         Name = "";
-        environment = environment;
+        this.environment = environment;
         // The workspace binds the work folder, the bridge path and the given port. Setup below
         // receives this same instance, so both work on one workspace.
         workspace = new AssistantWorkspace(environment.WorkFolder, environment.BridgePath, bridgePort);
@@ -458,7 +458,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         };
         messagesScroll.ScrollChanged += OnMessagesScrollChanged;
 
-        _jumpToLatestButton.Content = new StackPanel
+        jumpToNewest.Content = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 4,
@@ -472,15 +472,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 }
             }
         };
-        _jumpToLatestButton.Click += (_, _) => JumpToLatest();
+        jumpToNewest.Click += (_, _) => JumpToLatest();
         // Set on the container so every message added later inherits the size.
-        TextElement.SetFontSize(messagesPanel, _messageFontSize);
+        TextElement.SetFontSize(messagesPanel, chatFontSize);
 
         // The script view and the setup view are built here, before the header. The header buttons
         // below use _folderButton and _modeButton, which these builders (or BuildAgentView) must
         // have assigned first.
         _scriptView = BuildScriptView();
-        _setupView = BuildSetupView();
+        setupView = BuildSetupView();
 
         var sessionButton = CreateHeaderButton("", "", "");
         sessionButton.Click += (_, _) => OnSessionButtonClick();
@@ -552,7 +552,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         root.Children.Add(new Panel
         {
             ClipToBounds = true,
-            Children = { _agentView, _scriptView, _setupView }
+            Children = { _agentView, _scriptView, setupView }
         });
 
         Content = root;

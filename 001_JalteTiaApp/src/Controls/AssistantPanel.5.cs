@@ -128,28 +128,28 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public event Action? UndockRequested
     {
-        add => fJt += value;
-        remove => fJt -= value;
+        add => undockRequested += value;
+        remove => undockRequested -= value;
     }
 
     public event Action? GallebexBrowserRequested
     {
-        add => fJU += value;
-        remove => fJU -= value;
+        add => gallebexBrowserRequested += value;
+        remove => gallebexBrowserRequested -= value;
     }
 
     public event Action? MaximizeRequested
     {
-        add => fJu += value;
-        remove => fJu -= value;
+        add => maximizeRequested += value;
+        remove => maximizeRequested -= value;
     }
 
     public bool IsFloating
     {
-        get => fJV;
+        get => floating;
         set
         {
-            fJV = value;
+            floating = value;
             undockItem.Header = value ? AssistantStrings.DockBackItem : AssistantStrings.UndockMenuItem;
             maximizeItem.IsVisible = !value;
         }
@@ -181,9 +181,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             // The flag is raised around the change so that the selection handler can tell a change
             // set through code from a user's pick. ChooseMode does not set it.
-            fJO = true;
+            suppressModeEvents = true;
             modeSelector.SelectedIndex = (int)value;
-            fJO = false;
+            suppressModeEvents = false;
         }
     }
 
@@ -197,8 +197,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         : pendingApproval is not null ? (questionBorder.Classes.Contains("DeleteConfirm") ? AssistantStrings.ConfirmDeleteTitle : AssistantStrings.ConfirmMoveTitle, pendingApproval)
         : pendingQuestion is not null ? (AssistantStrings.QuestionCardTitle, pendingQuestion)
         : pendingTableReview is not null ? (AssistantStrings.TableReviewTitle, pendingTableReview)
-        : fIL is not null ? (AssistantStrings.AssistantBusy, fIL)
-        : fjF is not null ? (AssistantStrings.ResultCardTitle, fjF)
+        : turnCancellation is not null ? (AssistantStrings.AssistantBusy, turnCancellation)
+        : restoreCard is not null ? (AssistantStrings.ResultCardTitle, restoreCard)
         : null;
 
     public void ChooseMode(AssistantMode mode)
@@ -216,8 +216,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // The text is always stored, but the line shows only for a problem. The tooltip still
         // carries ordinary messages when a status light exists.
         terminalStatus.IsVisible = problem;
-        if (fJH is not null)
-            ToolTip.SetTip(fJH, text);
+        if (statusIcon is not null)
+            ToolTip.SetTip(statusIcon, text);
     }
 
     /// <summary>
@@ -255,7 +255,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private void ShowSurface(Control surface)
     {
-        fiu.IsVisible = surface == fiu;
+        setupView.IsVisible = surface == setupView;
         chatView.IsVisible = surface == chatView;
         terminalHost.IsVisible = surface == terminalHost;
         // The chat's input controls and actions follow the chat's visibility once they exist.
@@ -324,9 +324,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
             var label = new TextBlock
             {
-                Text = fJW[i - 1],
+                Text = stepNames[i - 1],
                 VerticalAlignment = VerticalAlignment.Center,
-                FontWeight = step == i ? FontWeight.SemiBold : (FontWeight)fiO,
+                FontWeight = step == i ? FontWeight.SemiBold : (FontWeight)normalWeight,
             };
             if (step < i)
                 label.Classes.Add(AssistantStrings.MutedClass);
@@ -361,10 +361,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 AddSignInActions();
                 break;
             case SetupStage.SigningIn:
-                setupSteps.Children.Add(SetupButton(AssistantStrings.SigningInActionName, AssistantStrings.SigningInActionText, false, CancelSignIn));
+                setupSteps.Children.Add(CreateListButton(AssistantStrings.SigningInActionName, AssistantStrings.SigningInActionText, false, CancelSignIn));
                 break;
             case SetupStage.NotConnected:
-                setupSteps.Children.Add(SetupButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Connect));
+                setupSteps.Children.Add(CreateListButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Connect));
                 setupSteps.Children.Add(SetupHint(AssistantStrings.ConnectHint));
                 break;
             case SetupStage.Failed:
@@ -375,7 +375,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 else if (step == 2)
                     AddSignInActions();
                 else
-                    setupSteps.Children.Add(SetupButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Retry));
+                    setupSteps.Children.Add(CreateListButton(AssistantStrings.ConnectButtonName, AssistantStrings.ConnectButtonText, true, Retry));
                 break;
             case SetupStage.Ready:
                 // Setup is ready: the setup view is left as it is, and the preferred surface is
@@ -390,25 +390,25 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         bool working = Setup.Stage is SetupStage.Checking or SetupStage.Installing or SetupStage.SigningIn or SetupStage.Connecting;
         // While a step is running, no "check again" button is offered.
         if (!working)
-            setupSteps.Children.Add(SetupButton(AssistantStrings.CheckAgainName, AssistantStrings.CheckAgainText, false, CheckAgain));
+            setupSteps.Children.Add(CreateListButton(AssistantStrings.CheckAgainName, AssistantStrings.CheckAgainText, false, CheckAgain));
 
         // Any stage other than ready takes the panel back to the setup view, even if a chat or
         // terminal was showing.
         if (chatView.IsVisible || terminalHost.IsVisible)
-            ShowSurface(fiu);
+            ShowSurface(setupView);
     }
 
     private void AddInstallActions()
     {
-        setupSteps.Children.Add(SetupButton(AssistantStrings.InstallButtonName, AssistantStrings.InstallButtonText, true, Install));
-        setupSteps.Children.Add(SetupButton(AssistantStrings.InstallManuallyName, AssistantStrings.InstallManuallyText, false, InstallManually));
+        setupSteps.Children.Add(CreateListButton(AssistantStrings.InstallButtonName, AssistantStrings.InstallButtonText, true, Install));
+        setupSteps.Children.Add(CreateListButton(AssistantStrings.InstallManuallyName, AssistantStrings.InstallManuallyText, false, InstallManually));
         setupSteps.Children.Add(SetupHint(AssistantStrings.InstallHint));
     }
 
     private void AddSignInActions()
     {
-        setupSteps.Children.Add(SetupButton(AssistantStrings.SignInButtonName, AssistantStrings.SignInButtonText, true, SignIn));
-        setupSteps.Children.Add(SetupButton(AssistantStrings.SignInManuallyName, AssistantStrings.SignInManuallyText, false, SignInManually));
+        setupSteps.Children.Add(CreateListButton(AssistantStrings.SignInButtonName, AssistantStrings.SignInButtonText, true, SignIn));
+        setupSteps.Children.Add(CreateListButton(AssistantStrings.SignInManuallyName, AssistantStrings.SignInManuallyText, false, SignInManually));
         setupSteps.Children.Add(SetupHint(AssistantStrings.SignInHint));
     }
 

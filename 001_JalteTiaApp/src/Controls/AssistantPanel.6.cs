@@ -34,7 +34,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private Task ConnectAsync()
     {
-        return this.Setup.ConnectAsync(new Action<string?>(this.F), default(CancellationToken));
+        return this.Setup.ConnectAsync(new Action<string?>(this.AppendSetupOutput), default(CancellationToken));
     }
 
     private void ShowChat()
@@ -42,11 +42,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         setupInput.IsVisible = false;
         // When a terminal is preferred, allowed and S() reports success, the chat view is not
         // shown at all.
-        if (this.PreferTerminal && this.environment.AllowTerminal && this.S())
+        if (this.PreferTerminal && this.environment.AllowTerminal && this.StartTerminal())
         {
             return;
         }
-        a(this.chatView);
+        ShowSurface(this.chatView);
         // The greeting and example prompts are added only while the message list is empty, so
         // returning to chat does not duplicate them.
         if (this.messagesPanel.Children.Count == 0)
@@ -55,7 +55,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             string? authDescription = this.Setup.AuthDescription;
             // The auth description is appended only when it is known. A null description leaves
             // the greeting on its own.
-            A(text + ((authDescription != null) ? (UiTaskScheduler.aDx() + authDescription + UiTaskScheduler.eR()) : string.Empty), false,
+            AppendNote(text + ((authDescription != null) ? (UiTaskScheduler.aDx() + authDescription + UiTaskScheduler.eR()) : string.Empty), false,
                 UiTaskScheduler.aDY());
             AddExamples();
         }
@@ -115,23 +115,23 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             {
                 // Clicking an example sends it right away and clears any draft left in the input
                 // box.
-                this.Setup.SendMessage(text);
+                _ = this.SendAsync(text);
                 this.promptBox.Text = string.Empty;
                 this.promptBox.Focus();
             };
             stackPanel.Children.Add(button2);
         }
-        B(stackPanel);
+        AppendMessage(stackPanel);
     }
 
     private void SetDoing(string? text)
     {
         this.turnStatus = text;
-        g();
+        RefreshDoingLine();
     }
 
     /// <summary>What Gallebex is doing right now, or null while the indicator is hidden.</summary>
-    public string? DoingText => this.fiU.IsVisible ? this.turnStatus : null;
+    public string? DoingText => this.doingLine.IsVisible ? this.turnStatus : null;
 
     /// <summary>
     /// Keeps the last maxLength characters. For example, Tail("abcdef", 4) gives "cdef". Text no
@@ -146,22 +146,22 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private Control BuildLayout()
     {
-        U();
-        fJg = A(UiTaskScheduler.adB(),
+        CreateTabButtons();
+        newChatButton = IconButton(UiTaskScheduler.adB(),
             UiTaskScheduler.adb(),
             UiTaskScheduler.hL());
-        fJg.Click += d;
+        newChatButton.Click += OnNewConversationClicked;
         // First throws if no tab of that kind exists, so the tab list must already hold a Term tab
         // and a Chat tab before this runs.
-        this.fJG = this.tabs.First((TabEntry t) => t.Kind == TabKind.Term).Button;
-        Button chatTabButton = this.tabs.First((TabEntry t) => t.Kind == TabKind.Chat).Button;
+        this.terminalTabButton = this.tabs.First((TabEntry t) => t.Tab == AssistantTab.History).Button;
+        Button chatTabButton = this.tabs.First((TabEntry t) => t.Tab == AssistantTab.Chat).Button;
         DockPanel dockPanel = new DockPanel();
         dockPanel.Children.Add(chatTabButton);
-        dockPanel.Children.Add(this.fjK);
+        dockPanel.Children.Add(this.tabTitle);
         DockPanel content = dockPanel;
         // The chat tab is docked left, and the other last-added child fills the remaining width.
         DockPanel.SetDock(chatTabButton, Dock.Left);
-        this.fjk = new Border()
+        this.tabHeader = new Border()
         {
             Name = UiTaskScheduler.adC(),
             Classes = { UiTaskScheduler.adc() },
@@ -169,37 +169,37 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             IsVisible = false
         };
         this.questionBorder.Child = this.BuildRequestArea();
-        Border border = this.fjk;
-        this.fJB.Click += this.E;
-        this.fJe.Click += this.e;
-        this.fJF.Click += this.F;
-        this.G();
-        this.H();
+        Border border = this.tabHeader;
+        this.zoomGhostButton.Click += this.OnZoomToGhostClicked;
+        this.sendButton.Click += this.OnSendClicked;
+        this.attachButton.Click += (_, _) => _ = PickAttachmentsAsync();
+        this.WireComposer();
+        this.WireEditLastShortcut();
         // The key handler is registered for the tunnel phase, so it sees keys before the text box
         // handles them itself.
-        this.promptBox.AddHandler(KeyDownEvent, this.B, RoutingStrategies.Tunnel, handledEventsToo: false);
-        var leftButton = A(UiTaskScheduler.adD(),
+        this.promptBox.AddHandler(KeyDownEvent, this.OnInputKeyDown, RoutingStrategies.Tunnel, handledEventsToo: false);
+        var leftButton = IconButton(UiTaskScheduler.adD(),
             UiTaskScheduler.@add(), UiTaskScheduler.adE());
-        leftButton.Click += f;
+        leftButton.Click += OnOptionsClicked;
         var leftGroup = new StackPanel()
         {
             Orientation = Orientation.Horizontal,
             Spacing = 2d,
-            Children = { leftButton, fjl }
+            Children = { leftButton, modelHint }
         };
         DockPanel.SetDock(leftGroup, Dock.Left);
-        this.fic.Margin = new Avalonia.Thickness(6d, 0d);
+        this.chipPanel.Margin = new Avalonia.Thickness(6d, 0d);
         var stackPanel = new StackPanel()
         {
             Orientation = Orientation.Horizontal,
             Spacing = 6d
         };
-        stackPanel.Children.Add(fJF);
-        stackPanel.Children.Add(fJe);
+        stackPanel.Children.Add(attachButton);
+        stackPanel.Children.Add(sendButton);
         DockPanel.SetDock(stackPanel, Dock.Right);
         var dockPanel2 = new DockPanel()
         {
-            Children = { leftGroup, stackPanel, this.fic }
+            Children = { leftGroup, stackPanel, this.chipPanel }
         };
         Border inputBorder = new Border()
         {
@@ -236,23 +236,23 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             Margin = new Avalonia.Thickness(6d, 2d, 6d, 4d),
             Spacing = 4d
         };
-        stackPanel2.Children.Add(this.fiD);
-        stackPanel2.Children.Add(this.fiU);
-        stackPanel2.Children.Add(this.fid);
-        stackPanel2.Children.Add(this.fjN);
-        stackPanel2.Children.Add(this.fie);
-        stackPanel2.Children.Add(this.fiF);
-        stackPanel2.Children.Add(this.fIM);
-        stackPanel2.Children.Add(this.fiC);
+        stackPanel2.Children.Add(this.hintBorder);
+        stackPanel2.Children.Add(this.doingLine);
+        stackPanel2.Children.Add(this.queuePanel);
+        stackPanel2.Children.Add(this.attachmentStrip);
+        stackPanel2.Children.Add(this.completionBorder);
+        stackPanel2.Children.Add(this.editorHeader);
+        stackPanel2.Children.Add(this.suggestionBorder);
+        stackPanel2.Children.Add(this.planToggle);
         stackPanel2.Children.Add(inputBorder);
         stackPanel2.Children.Add(textBlock);
         StackPanel content3 = stackPanel2;
-        A(content3);
-        W();
+        EnableDrop(content3);
+        BuildVoice();
         // These references feed the header and footer heights into UpdateRequestAreaMaxHeight, so
         // they are set before the size handlers can fire.
-        this.fJD = border;
-        this.fJd = content3;
+        this.requestHeader = border;
+        this.requestFooter = content3;
         Grid content4 = new Grid()
         {
             Name =
@@ -266,10 +266,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             Children =
             {
                 this.messagesScroll,
-                this.fiW,
-                E(),
-                V(),
-                v()
+                this.jumpToNewest,
+                Conversation(),
+                BuildHistoryPane(),
+                CreateKnowledgeView()
             }
         };
         // Row order is header, messages, request area, footer. It must match the row definitions
@@ -284,8 +284,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         content4.Children.Add(content3);
         // Height changes of the whole grid and of the footer both change the space left for the
         // request area. Width-only changes are ignored by UpdateOnHeightChange.
-        content4.SizeChanged += A;
-        content3.SizeChanged += a;
+        content4.SizeChanged += OnPanelSizeChanged;
+        content3.SizeChanged += OnInputSizeChanged;
         return content4;
     }
 
@@ -298,16 +298,16 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             return;
         // The header and footer may not be built yet when this runs, so a missing one counts as
         // zero height.
-        double headerHeight = ((fJD?.Bounds.Height) ?? 0d);
-        double footerHeight = ((fJd?.Bounds.Height) ?? 0d);
+        double headerHeight = ((requestHeader?.Bounds.Height) ?? 0d);
+        double footerHeight = ((requestFooter?.Bounds.Height) ?? 0d);
         double margins = (questionBorder.Margin.Top + questionBorder.Margin.Bottom);
         // The extra 2 is added on top of padding and border so the floor does not cut off the last
         // pixel row of the blocks.
         double chrome = (questionBorder.Padding.Top + questionBorder.Padding.Bottom
                        + questionBorder.BorderThickness.Top + questionBorder.BorderThickness.Bottom + 2d);
         double reserved = headerHeight + footerHeight + margins;
-        double blocksHeight = chrome + ((fJw?.Bounds.Height) ?? 0d)
-                           + ((fJX?.Bounds.Height) ?? 0d);
+        double blocksHeight = chrome + ((approvalTopBlock?.Bounds.Height) ?? 0d)
+                           + ((approvalBottomBlock?.Bounds.Height) ?? 0d);
         // The floor is the fixed requirement and button blocks plus 28 so at least a sliver of the
         // scrolling content shows between them.
         double minHeight = blocksHeight + 28d;
@@ -322,54 +322,54 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private Control BuildRequestArea()
     {
-        Button button = CreateActionButton(UiTaskScheduler.adh(), UiTaskScheduler.adI(), true, new Action(this.ac));
-        Button cancelButton = CreateActionButton(UiTaskScheduler.adi(), UiTaskScheduler.adJ(), false, new Action(this.aD));
-        this.fJc = CreateActionButton(UiTaskScheduler.adj(), UiTaskScheduler.adK(), false, new Action(this.ad));
-        this.fJc.Classes.Add(UiTaskScheduler.rb());
-        ToolTip.SetTip(fJc, UiTaskScheduler.adk());
+        Button button = CreateActionButton(UiTaskScheduler.adh(), UiTaskScheduler.adI(), true, new Action(this.OnApproveClicked));
+        Button cancelButton = CreateActionButton(UiTaskScheduler.adi(), UiTaskScheduler.adJ(), false, new Action(this.OnDenyClicked));
+        this.approveAlwaysButton = CreateActionButton(UiTaskScheduler.adj(), UiTaskScheduler.adK(), false, new Action(this.OnApproveAlwaysClicked));
+        this.approveAlwaysButton.Classes.Add(UiTaskScheduler.rb());
+        ToolTip.SetTip(approveAlwaysButton, UiTaskScheduler.adk());
         DockPanel dockPanel = new DockPanel();
         // The dock is set before the child is added so it sits on the right, leaving the rest of
         // the row to the next child.
-        DockPanel.SetDock(this.fiY, Dock.Right);
-        this.fiY.VerticalAlignment = VerticalAlignment.Top;
-        this.fiY.Margin = new Avalonia.Thickness(6d, 1d, 0d, 0d);
-        dockPanel.Children.Add(this.fiY);
-        dockPanel.Children.Add(this.fix);
+        DockPanel.SetDock(this.approvalHeading, Dock.Right);
+        this.approvalHeading.VerticalAlignment = VerticalAlignment.Top;
+        this.approvalHeading.Margin = new Avalonia.Thickness(6d, 1d, 0d, 0d);
+        dockPanel.Children.Add(this.approvalHeading);
+        dockPanel.Children.Add(this.approvalTitle);
         StackPanel stackPanel = new StackPanel()
         {
             Spacing = 2d
         };
         stackPanel.Children.Add(dockPanel);
-        stackPanel.Children.Add(this.fJC);
+        stackPanel.Children.Add(this.approvalHint);
         StackPanel requirementBlock = stackPanel;
         DockPanel dockPanel2 = new DockPanel();
-        dockPanel2.Children.Add(this.fJB);
-        dockPanel2.Children.Add(this.fJa);
+        dockPanel2.Children.Add(this.zoomGhostButton);
+        dockPanel2.Children.Add(this.approvalPreviewText);
         DockPanel actionRow2 = dockPanel2;
-        DockPanel.SetDock(fJB, Dock.Right);
-        this.fJB.Margin = new Avalonia.Thickness(6d, 0d, 0d, 0d);
-        this.fJB.VerticalAlignment = VerticalAlignment.Top;
+        DockPanel.SetDock(zoomGhostButton, Dock.Right);
+        this.zoomGhostButton.Margin = new Avalonia.Thickness(6d, 0d, 0d, 0d);
+        this.zoomGhostButton.VerticalAlignment = VerticalAlignment.Top;
         WrapPanel content = new WrapPanel()
         {
             Name = UiTaskScheduler.adL(),
             Margin = new Avalonia.Thickness(0d, 4d, 0d, 0d),
-            Children = { button, cancelButton, fJc }
+            Children = { button, cancelButton, approveAlwaysButton }
         };
         StackPanel content2 = new StackPanel()
         {
             Spacing = 2d,
-            Children = { fJb, actionRow2, content }
+            Children = { approvalThumbnails, actionRow2, content }
         };
         StackPanel buttonBlock = content2;
-        fiy.Margin = new Avalonia.Thickness(6d, 4d);
-        ScrollViewer content3 = this.fJA;
+        approvalSummary.Margin = new Avalonia.Thickness(6d, 4d);
+        ScrollViewer content3 = this.approvalScroll;
         StackPanel content4 = new StackPanel()
         {
             Children =
             {
-                this.fiy,
-                this.fiZ,
-                this.fiz
+                this.approvalSummary,
+                this.approvalStepsPanel,
+                this.approvalBody
             }
         };
         content3.Content = content4;
@@ -379,14 +379,14 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             {
                 UiTaskScheduler.adl()
             },
-            Child = this.fJA
+            Child = this.approvalScroll
         };
-        this.fJw = requirementBlock;
-        this.fJX = buttonBlock;
+        this.approvalTopBlock = requirementBlock;
+        this.approvalBottomBlock = buttonBlock;
         // The floor depends on these two blocks, so the cap is recomputed whenever their height
         // changes (for example, when a requirement text wraps to more lines).
-        requirementBlock.SizeChanged += B;
-        buttonBlock.SizeChanged += b;
+        requirementBlock.SizeChanged += OnTranscriptSizeChanged;
+        buttonBlock.SizeChanged += OnScrollerSizeChanged;
         DockPanel content5 = new DockPanel();
         // The docks are set before the children are added. The scroll border is added last so it
         // fills whatever height the top and bottom blocks leave.

@@ -149,7 +149,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // Enter sends the message. Shift+Enter and Alt+Enter fall through so the input handles
         // them itself, and nothing is sent while the empty state is showing.
         if (e.Key != Avalonia.Input.Key.Enter || e.KeyModifiers.HasFlag(KeyModifiers.Shift)
-            || e.KeyModifiers.HasFlag(KeyModifiers.Alt) || this.emptyState.IsVisible)
+            || e.KeyModifiers.HasFlag(KeyModifiers.Alt) || this.emptyText.IsVisible)
         {
             return;
         }
@@ -160,7 +160,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     }
 
     /// <summary>Sends <paramref name="text"/> as the user's message.</summary>
-    public Task SendAsync(string text) => this.SendAsync(text, null);
+    public Task SendAsync(string text) => this.SendCoreAsync(text, null);
 
     public Task SendInputAsync() => this.SendAsync(this.promptBox.Text ?? string.Empty);
 
@@ -206,7 +206,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     private void SetWorking(bool working)
     {
         this.sendButton.Content = working ? new Icon { Kind = Icon.Stop } : new Icon { Kind = Icon.Arrow };
-        this.sendButton.WithToolTip(working ? Strings.Get(LocalizationManager.CodingKeys.Common_Stop) : null);
+        ToolTip.SetTip(this.sendButton, working ? Strings.Get(LocalizationManager.CodingKeys.Common_Stop) : null);
         this.cancelTurnButton.IsVisible = working;
         if (this.thinkingIndicator is not null)
         {
@@ -296,9 +296,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         if (this.turnRecording)
         {
             this.turnActionCount++;
-            this.turnActivities.Add(ActionsBlock.Glyph(activity.Level) + activity.Text);
+            this.turnActivities.Add(ActionsBlock.KindPrefix(activity.Level) + activity.Text);
         }
-        this.LogTurn(Strings.Get(LocalizationManager.CodingKeys.Assistant_AppliedChange), ActionsBlock.Glyph(activity.Level) + activity.Text);
+        this.LogTurn(Strings.Get(LocalizationManager.CodingKeys.Assistant_AppliedChange), ActionsBlock.KindPrefix(activity.Level) + activity.Text);
         this.ScrollToEnd();
     }
 
@@ -369,7 +369,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 Spacing = 4,
                 Children =
                 {
-                    this.AttachmentRow(attachments, false),
+                    this.BuildAttachmentRow(attachments, false),
                     content
                 }
             };
@@ -516,15 +516,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         List<string> parts = [];
         if (changes.Added.Count > 0)
         {
-            parts.Add(AssistantPanel.Plural(changes.Added.Count, Strings.Get(LocalizationManager.CodingKeys.Materials_Added), Strings.Get(LocalizationManager.CodingKeys.Materials_Added)) + Strings.Get(LocalizationManager.CodingKeys.Assistant_ThisAnswer));
+            parts.Add(AssistantPanel.CountLabel(changes.Added.Count, Strings.Get(LocalizationManager.CodingKeys.Materials_Added), Strings.Get(LocalizationManager.CodingKeys.Materials_Added)) + Strings.Get(LocalizationManager.CodingKeys.Assistant_ThisAnswer));
         }
         if (changes.Modified.Count > 0)
         {
-            parts.Add(AssistantPanel.Plural(changes.Modified.Count, Strings.Get(LocalizationManager.CodingKeys.Shapes_Modified), Strings.Get(LocalizationManager.CodingKeys.Shapes_Modified)) + Strings.Get(LocalizationManager.CodingKeys.Assistant_ThisAnswer));
+            parts.Add(AssistantPanel.CountLabel(changes.Modified.Count, Strings.Get(LocalizationManager.CodingKeys.Shapes_Modified), Strings.Get(LocalizationManager.CodingKeys.Shapes_Modified)) + Strings.Get(LocalizationManager.CodingKeys.Assistant_ThisAnswer));
         }
         if (changes.Erased.Count > 0)
         {
-            parts.Add(AssistantPanel.Plural(changes.Erased.Count, Strings.Get(LocalizationManager.CodingKeys.Preview_Removed), Strings.Get(LocalizationManager.CodingKeys.Preview_Removed)) + Strings.Get(LocalizationManager.CodingKeys.Preview_ThisAnswer));
+            parts.Add(AssistantPanel.CountLabel(changes.Erased.Count, Strings.Get(LocalizationManager.CodingKeys.Preview_Removed), Strings.Get(LocalizationManager.CodingKeys.Preview_Removed)) + Strings.Get(LocalizationManager.CodingKeys.Preview_ThisAnswer));
         }
         // Each part is a count with its label, for example "2 added". The result starts with a
         // separator so it can be appended directly after other text.

@@ -21,7 +21,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 {
     private void ShowApprovalThumbnails(IReadOnlyList<byte[]> thumbnails)
     {
-        fJb.Children.Clear();
+        approvalThumbnails.Children.Clear();
         // A null list is treated as empty, which clears and hides the strip.
         foreach (var png in thumbnails ?? Array.Empty<byte[]>())
         {
@@ -41,13 +41,13 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             // Colours are bound to resources rather than read once, so they follow theme changes.
             frame.Bind(Border.BackgroundProperty, frame.GetResourceObservable(cpk.iqh.VI()));
             frame.Bind(Border.BorderBrushProperty, frame.GetResourceObservable(cpk.iqh.rD()));
-            fJb.Children.Add(frame);
+            approvalThumbnails.Children.Add(frame);
         }
         // The strip is hidden when there are no thumbnails.
-        fJb.IsVisible = fJb.Children.Count > 0;
+        approvalThumbnails.IsVisible = approvalThumbnails.Children.Count > 0;
     }
 
-    public int ApprovalThumbnailCount => fJb.Children.Count;
+    public int ApprovalThumbnailCount => approvalThumbnails.Children.Count;
 
     public bool IsApprovalPending => pendingApproval != null;
 
@@ -61,8 +61,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             Content = cpk.iqh.aEE()
         };
         back.Classes.Add(cpk.iqh.rb());
-        back.Click += G;
-        var hint = C(cpk.iqh.aEe());
+        back.Click += (_, _) => ShowSurface(chatView);
+        var hint = SetupHint(cpk.iqh.aEe());
         var header = new StackPanel
         {
             Margin = new Thickness(6, 2),
@@ -96,7 +96,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             workspace.Prepare();
             var process = ConPtyProcess.Start(path, workspace.TerminalArguments(), workspace.Folder, terminalView.Screen.Columns, terminalView.Screen.Rows);
             terminalProcess = process;
-            process.Output += f;
+            process.Output += OnTerminalOutput;
             terminalView.Input = process.Write;
             terminalView.GridResized += ResizeTerminal;
             // Exit is observed on the default scheduler, not the UI thread; the handler receives
@@ -108,7 +108,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             AppendNote(cpk.iqh.aEG() + ex.Message, true, null);
             return false;
         }
-        a(terminalHost);
+        ShowSurface(terminalHost);
         terminalView.Focus();
         return true;
     }
@@ -239,7 +239,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     internal IReadOnlyList<object> RestorePoints
         => [.. messagesPanel.GetLogicalDescendants().OfType<Button>().Where(b => b.Tag != null).Select(b => b.Tag!)];
 
-    public bool IsRestoreConfirmPending => fjF != null;
+    public bool IsRestoreConfirmPending => restoreCard != null;
 
     public void RequestRestore(object point)
     {
@@ -275,8 +275,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         var question = cpk.iqh.aEM() + userSteps
             + (check.AssistantSteps > 0 ? cpk.iqh.aEm() + assistantSteps : string.Empty)
             + cpk.iqh.aEN();
-        var yes = a(cpk.iqh.aEn(), cpk.iqh.aEO(), true, () => RestoreConfirmed(point));
-        var no = a(cpk.iqh.aEo(), cpk.iqh.qM(), false, HideRestoreConfirm);
+        var yes = CreateActionButton(cpk.iqh.aEn(), cpk.iqh.aEO(), true, () => RestoreConfirmed(point));
+        var no = CreateActionButton(cpk.iqh.aEo(), cpk.iqh.qM(), false, HideRestoreConfirm);
         var buttons = new WrapPanel();
         buttons.Children.Add(yes);
         buttons.Children.Add(no);
@@ -299,28 +299,28 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         };
         card.Classes.Add(cpk.iqh.aCQ());
         card.Classes.Add(cpk.iqh.aDb());
-        fjF = card;
-        p();
-        AppendMessage(fjF);
+        restoreCard = card;
+        CloseBlocks();
+        AppendMessage(restoreCard);
     }
 
     public void ConfirmRestore(bool yes)
     {
-        if (fjF == null)
+        if (restoreCard == null)
             return;
         // Picks the first button whose confirm flag matches; throws if the card holds no such
         // button. Raising Click reuses the same handlers the user would trigger.
-        var button = fjF.GetLogicalDescendants().OfType<Button>().First(b => IsConfirmButton(b) == yes);
+        var button = restoreCard.GetLogicalDescendants().OfType<Button>().First(b => IsConfirmButton(b) == yes);
         button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
     }
 
     private void HideRestoreConfirm()
     {
-        var card = fjF;
+        var card = restoreCard;
         if (card != null)
         {
             messagesPanel.Children.Remove(card);
-            fjF = null;
+            restoreCard = null;
         }
     }
 
@@ -354,13 +354,13 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     public Action? OpenOptions
     {
-        get => fjj;
-        set => fjj = value;
+        get => openSettings;
+        set => openSettings = value;
     }
 
     public AssistantTab CurrentTab => activeTab;
 
-    public bool HasHistoryNews => fjh.IsVisible;
+    public bool HasHistoryNews => historyNewsDot.IsVisible;
 
     private void CreateTabButtons()
     {
@@ -372,7 +372,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         chat.Classes.Add(cpk.iqh.rb());
         chat.Classes.Add(cpk.iqh.qE());
         ToolTip.SetTip(chat, cpk.iqh.aEE());
-        chat.Click += g;
+        chat.Click += (_, _) => ShowTab(AssistantTab.Chat);
         tabs.Add(new TabEntry(AssistantTab.Chat, chat, new TextBlock()));
 
         var glyph = new Panel();
@@ -380,7 +380,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             Kind = cpk.iqh.aEr()
         });
-        glyph.Children.Add(fjh);
+        glyph.Children.Add(historyNewsDot);
         var history = new Button
         {
             Name = cpk.iqh.aER(),
@@ -388,10 +388,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         };
         history.Classes.Add(cpk.iqh.PC());
         history.Classes.Add(cpk.iqh.Pc());
-        fjh.HorizontalAlignment = HorizontalAlignment.Right;
-        fjh.Margin = new Thickness(0, -2, -3, 0);
+        historyNewsDot.HorizontalAlignment = HorizontalAlignment.Right;
+        historyNewsDot.Margin = new Thickness(0, -2, -3, 0);
         ToolTip.SetTip(history, cpk.iqh.aES());
-        history.Click += H;
+        history.Click += (_, _) => ShowTab(AssistantTab.History);
         tabs.Add(new TabEntry(AssistantTab.History, history, new TextBlock()));
         SelectTab(AssistantTab.Chat);
     }
@@ -401,10 +401,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         activeTab = tab;
         foreach (var entry in tabs)
             entry.Button.Classes.Set(cpk.iqh.aEs(), entry.Tab == tab);
-        fjK.Text = fjL[tab];
+        tabTitle.Text = tabTitles[tab];
         // This element is optional and only shown away from the chat tab.
-        if (fjk != null)
-            fjk.IsVisible = tab != AssistantTab.Chat;
+        if (tabHeader != null)
+            tabHeader.IsVisible = tab != AssistantTab.Chat;
     }
 
     public void ShowTab(AssistantTab tab)
@@ -412,34 +412,34 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         if (tab == AssistantTab.History)
         {
             // Opening history clears its news marker.
-            e();
-            fjh.IsVisible = false;
+            RefreshHistoryList();
+            historyNewsDot.IsVisible = false;
         }
         // The knowledge list is filled lazily, the first time the tab is shown while it is still
         // empty.
         if (tab == AssistantTab.Knowledge
-            && fjI is ScrollViewer { Content: StackPanel list }
+            && knowledgeView is ScrollViewer { Content: StackPanel list }
             && list.Children.Count == 0)
         {
-            A(list);
+            FillKnowledge(list);
         }
         SelectTab(tab);
         messagesScroll.IsVisible = tab == AssistantTab.Chat;
         if (tab != AssistantTab.Chat)
-            fiW.IsVisible = false;
-        if (fIz != null)
-            fIz.IsVisible = tab == AssistantTab.History;
-        if (fjI != null)
-            fjI.IsVisible = tab == AssistantTab.Knowledge;
-        if (fji != null)
-            fji.IsVisible = tab == AssistantTab.Settings;
+            jumpToNewest.IsVisible = false;
+        if (historyPane != null)
+            historyPane.IsVisible = tab == AssistantTab.History;
+        if (knowledgeView != null)
+            knowledgeView.IsVisible = tab == AssistantTab.Knowledge;
+        if (settingsView != null)
+            settingsView.IsVisible = tab == AssistantTab.Settings;
     }
 
     private void ShowHistoryNews()
     {
         // News is flagged only when the user is not already looking at the history tab.
         if (activeTab != AssistantTab.History)
-            fjh.IsVisible = true;
+            historyNewsDot.IsVisible = true;
     }
 
     private Control CreateKnowledgeView()
@@ -457,7 +457,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = list
         };
-        fjI = view;
+        knowledgeView = view;
         return view;
     }
 }

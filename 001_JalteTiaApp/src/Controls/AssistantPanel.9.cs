@@ -117,7 +117,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             Text = string.Empty, TextWrapping = TextWrapping.Wrap, Classes = { "dim", "xs" },
         };
-        model.HorizontalAlignment = HorizontalAlignment.Stretch;
+        modelSelector.HorizontalAlignment = HorizontalAlignment.Stretch;
         var fill = new ScrollViewer
         {
             Name = string.Empty,
@@ -133,7 +133,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                     sessionsHint,
                     new Separator { Margin = new Thickness(0, 4) },
                     modelHeading,
-                    model,
+                    modelSelector,
                     modelHint,
                     new Separator { Margin = new Thickness(0, 4) },
                     action,
@@ -141,7 +141,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             },
         };
         // The scroll viewer is kept in a field so other code can show it later; it starts hidden.
-        conversation = fill;
+        settingsView = fill;
         return fill;
     }
 
@@ -232,7 +232,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         RefreshVoiceTips();
         micButton.Click += OnMicClick;
 
-        var download = Button("DownloadSpeech", "Cancel", "Stop downloading speech recognition");
+        var download = IconButton("DownloadSpeech", "Cancel", "Stop downloading speech recognition");
         download.Click += OnCancelDownload;
         DockPanel.SetDock(download, Dock.Right);
         DockPanel.SetDock(voiceMeter, Dock.Left);
@@ -275,10 +275,10 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             // The partial text is mirrored into the box as it arrives; the final
             // transcript is thrown away, so put back what was already typed.
-            input.Text = dictationBefore + dictationAfter;
+            promptBox.Text = dictationBefore + dictationAfter;
             // The caret goes back to where dictation started, which is the end of the text that
             // preceded it.
-            input.CaretIndex = dictationBefore.Length;
+            promptBox.CaretIndex = dictationBefore.Length;
         }
         dictating = false;
         enterDictation = false;
@@ -369,15 +369,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             // Hold back the text that was already in the box, so the transcript reads
             // where the cursor started rather than arriving at the end.
-            var draft = input.Text ?? string.Empty;
+            var draft = promptBox.Text ?? string.Empty;
             // CaretIndex can lag behind a Text that was just replaced, so it is clamped to keep
             // both slices inside the draft. With "abcdef" and the caret at 3, the draft splits
             // into "abc" and "def".
-            var cut = Math.Clamp(input.CaretIndex, 0, draft.Length);
+            var cut = Math.Clamp(promptBox.CaretIndex, 0, draft.Length);
             dictationBefore = draft[..cut];
             dictationAfter = draft[cut..];
             dictating = true;
-            input.Focus();
+            promptBox.Focus();
         }
         else if (d.State == DictationState.Idle)
         {
@@ -460,9 +460,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         var joined = recognised.Length == 0 ? string.Empty
             : (before.Length > 0 && !char.IsWhiteSpace(before[^1]) ? " " : string.Empty) + recognised
               + (after.Length > 0 && !char.IsWhiteSpace(after[0]) ? " " : string.Empty);
-        input.Text = before + joined + after;
+        promptBox.Text = before + joined + after;
         // Park the cursor where the take ended, so a typed remark carries straight on.
-        input.CaretIndex = before.Length + joined.Length;
+        promptBox.CaretIndex = before.Length + joined.Length;
     }
 
     private void OnTranscribed(string sentence)
@@ -480,8 +480,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // before sending so it applies to this one transcript only.
         var send = VoiceAutoSend || enterDictation;
         enterDictation = false;
-        if (send) SendAsync(input.Text ?? string.Empty);
-        else input.Focus();
+        if (send) SendAsync(promptBox.Text ?? string.Empty);
+        else promptBox.Focus();
     }
 
     private void OnDrop(object? sender, DragEventArgs e)
@@ -505,20 +505,20 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // SelectedIndex is -1 while nothing is selected. suppressModelEvents keeps programmatic
         // changes from being written back as a user choice.
-        if (!suppressModelEvents && model.SelectedIndex >= 0)
-            SetConversationModel(ModelPelrimex[model.SelectedIndex], false);
+        if (!suppressModelEvents && modelSelector.SelectedIndex >= 0)
+            SetConversationModel(ModelPelrimex[modelSelector.SelectedIndex], false);
     }
 
     private void OnPlanModeChanged(object? sender, RoutedEventArgs e)
     {
         planBadge.IsVisible = PlanMode;
-        input.Watermark = PlanMode ? string.Empty : string.Empty;
+        promptBox.Watermark = PlanMode ? string.Empty : string.Empty;
     }
 
     private void OnDiscardDraft(object? sender, RoutedEventArgs e)
     {
         welcomeEmpty.IsVisible = false;
-        input.Text = string.Empty;
+        promptBox.Text = string.Empty;
     }
 
     private void OnInputTextChanged(object? sender, TextChangedEventArgs e) => RefreshDraft();
@@ -539,11 +539,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     {
         // The chat tab is not activated while the welcome area shows an InlineSnapshotCard, or
         // while the draft already has focus.
-        if (!input.IsFocused && !welcome.Children.OfType<Control>().Any(c => c is InlineSnapshotCard))
+        if (!promptBox.IsFocused && !welcome.Children.OfType<Control>().Any(c => c is InlineSnapshotCard))
             ActivateChatTab();
     }
 
     private void OnEditLastClick(object? sender, RoutedEventArgs e) => EditLastRequest();
 
-    private void CancelRequest() => _cts?.Cancel();
+    private void CancelRequest() => turnCancellation?.Cancel();
 }

@@ -42,8 +42,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // clicked quick answer) goes back as the answer.
         if (pendingQuestion is not null && text.Length > 0)
         {
-            InputBox.Text = string.Empty;
-            AddUserBubble(text, [], false);
+            promptBox.Text = string.Empty;
+            AppendMessage(text, [], false);
             AnswerQuestion(text);
             return;
         }
@@ -52,7 +52,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // to the plan, in place of a normal request.
         if (_pendingPlanAdjust is not null && text.Length > 0)
         {
-            InputBox.Text = string.Empty;
+            promptBox.Text = string.Empty;
             AdjustPlan(text);
             return;
         }
@@ -67,7 +67,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             // Import is the one command that still runs while busy; every other command is queued
             // as its raw text and expanded when it is sent later.
-            if (IsBusy && command != BuiltInCommands.Import.Name)
+            if (IsBusy && command != "import")
             {
                 // Busy: queue the raw `/cmd` text.
                 Send(text, []);
@@ -76,22 +76,22 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             IsPlanningRequest = false;
             // A null result means the command was handled locally, so no prompt goes to the
             // session.
-            text = await ExecuteCommandAsync(command, args);
+            text = await HandleCommandAsync(command, args);
             if (text is null)
                 return;
             planRequest = true; // commands always run as a plan draft
         }
 
-        if (IsBusy && (text.Length > 0 || _stagedAttachments.Count > 0))
+        if (IsBusy && (text.Length > 0 || pendingAttachments.Count > 0))
         {
             // A busy send with attachments but no text still gets a generated prompt, so the
             // queued entry is never empty.
-            Send(text.Length > 0 ? text : AttachmentOnlyPrompt(_stagedAttachments.Count), [.. _stagedAttachments]);
+            Send(text.Length > 0 ? text : AttachmentOnlyPrompt(pendingAttachments.Count), [.. pendingAttachments]);
             return;
         }
         // Nothing to send, still busy after queueing, or no assistant executable configured: the
         // call ends silently with the staged attachments left in place.
-        if (text.Length == 0 && _stagedAttachments.Count == 0 && (newAttachments is null || newAttachments.Count == 0)
+        if (text.Length == 0 && pendingAttachments.Count == 0 && (newAttachments is null || newAttachments.Count == 0)
             || IsBusy
             || Setup.GallebexPath is not { } gallebex)
             return;
@@ -106,11 +106,11 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             // Fresh attachments come before the staged ones, so a count of 1 fresh and 2 staged
             // gives a list of 3 in that order.
-            all = [.. fresh, .. _stagedAttachments];
+            all = [.. fresh, .. pendingAttachments];
         }
         else
         {
-            all = [.. _stagedAttachments];
+            all = [.. pendingAttachments];
         }
         if (text.Length == 0)
             text = AttachmentOnlyPrompt(all.Count);
@@ -120,7 +120,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         var undoFirst = UndoOfferBar.IsVisible && UndoFirstToggle.IsVisible &&
                         UndoFirstToggle.IsChecked is true;
         UndoOfferBar.IsVisible = false;
-        InputBox.Text = string.Empty;
+        promptBox.Text = string.Empty;
         ShowHistory(false);
         ClearRequestOverlays();
         ClearAttachments();
@@ -128,28 +128,28 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // The undo runs before the new prompt is built and sent, so the assistant starts from the
         // drawing as it was before the last request.
         if (undoFirst && UndoLastRequest?.Invoke() is { } undoneText)
-            AddSystemNote(undoneText);
+            AppendNote(undoneText);
 
         var (promptContext, referenced) = await ExpandFolderPromptAsync(text);
         all.AddRange(referenced);
         // Folder-referenced files are recorded with the session attachments as well, so they stay
         // with the conversation after the bubble is drawn.
         _sessionAttachments.AddRange(all);
-        AddUserBubble(text, all, true);
+        AppendMessage(text, all, true);
         AutoNameChatFromPrompt(text);
 
         IsPlanningRequest = planRequest;
         // The plan preamble is added only to the outgoing prompt; the bubble and SubmittedPrompt
         // get the typed text without it.
-        var prompt = (planRequest ? BuiltInCommands.Plan.Preamble : string.Empty) +
+        var prompt = (planRequest ? PlanPrefix : string.Empty) +
             text + promptContext + AssistantAttachments.PromptSuffix(all);
         _handoffContext = null;
         // The session is made on first send, and a resume queued earlier is applied before any
         // prompt goes out.
         if (session is null)
         {
-            session = new HeadlessSession(_package.Runner, gallebex, _permissionModeSource);
-            session.Event += OnSessionEvent;
+            session = new HeadlessSession(environment.Runner, gallebex, workspace);
+            session.Event += OnSessionChat;
             if (_pendingResume is { } pendingSession)
             {
                 _pendingResume = null;
@@ -171,7 +171,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             _expectEditAutosave = false;
             SetBusy(false);
             SessionStopped?.Invoke();
-            AddSystemNote(PlainErrors.FromGallebex(exception.Message), isError: true);
+            AppendNote(PlainErrors.FromGallebex(exception.Message), isError: true);
             AssistantEdits(false);
         }
     }
@@ -212,18 +212,18 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         pickCancellation?.Cancel();
         using var cancelOwner = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         pickCancellation = cancelOwner;
-        if (!OverlayRegion.IsVisible)
-            EnsureShown(OverlayRegion);
+        if (!questionBorder.IsVisible)
+            ShowView(questionBorder);
         var instruction = request.Kind switch
         {
             UserPickKind.Point => "Pick a point in the drawing...",
             UserPickKind.Entity => "Pick an object in the drawing...",
-            UserPickKind.Area => "Pick an area in the drawing...",
+            UserPickKind.Polygon => "Pick an area in the drawing...",
             _ => "Pick in the drawing..."
         };
 
         var rows = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
-        rows.Children.Add(Chip("Pick point", "Cancel", false, CancelPick));
+        rows.Children.Add(CreateListButton("Pick point", "Cancel", false, CancelPick));
 
         var hint = new TextBlock { Text = instruction + " Click or press Enter to cancel.", TextWrapping = TextWrapping.Wrap };
         hint.Classes.Add(AssistantTypography.TextBlockCaption);
@@ -255,7 +255,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             {
                 Name = "PickResult",
                 Text = result.Done
-                    ? "Picked " + FormatPickSummary(request.Kind, result)
+                    ? "Picked " + DescribePick(request.Kind, result)
                     : result.Problem ?? "Pick ended",
                 TextWrapping = TextWrapping.Wrap
             };
@@ -282,8 +282,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         var waiter = new TaskCompletionSource<UserAnswer>(TaskCreationOptions.RunContinuationsAsynchronously);
         pendingQuestion = waiter;
         pendingOptions = question.Options;
-        if (!OverlayRegion.IsVisible)
-            EnsureShown(OverlayRegion);
+        if (!questionBorder.IsVisible)
+            ShowView(questionBorder);
 
         var row = new WrapPanel { Name = "QuestionOptions", Margin = new Thickness(0, 4, 0, 0) };
         for (var i = 0; i < question.Options.Count; i++)
@@ -291,7 +291,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             // Copied per pass, so each chip's click handler keeps its own index rather than the
             // final loop value.
             var optionIndex = i;
-            var chip = Chip($"QuestionOption{i}", question.Options[i], false, () => CompleteQuestionOption(optionIndex));
+            var chip = CreateListButton($"QuestionOption{i}", question.Options[i], false, () => ChooseOption(optionIndex));
             chip.MinWidth = 0;
             chip.Classes.Add("QuestionChip");
             row.Children.Add(chip);
@@ -315,8 +315,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             Margin = new Thickness(0, 4, 0, 0)
         };
         if (question.AllowText)
-            controls.Children.Add(Chip("QuestionSend", "Send", true, CompleteQuestionAccepted));
-        controls.Children.Add(Chip("QuestionCancel", "Cancel", false, CancelQuestion));
+            controls.Children.Add(CreateListButton("QuestionSend", "Send", true, CompleteQuestionAccepted));
+        controls.Children.Add(CreateListButton("QuestionCancel", "Cancel", false, CancelQuestion));
 
         var panel = new Border { Name = "QuestionPanel" };
         panel.Classes.Add("RequestCard");
@@ -335,19 +335,19 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         HideEditsCard();
         ShowOverlayCard(panel);
         SetStatus("Question - answer in chat or Esc");
-        _bigView.Content = "Send";
+        sendButton.Content = "Send";
         // A cancellation from the caller ends the wait through the waiter, which surfaces here as
         // an OperationCanceledException.
         using var registration = ct.Register(() => waiter.TrySetCanceled(ct));
         try
         {
             var answer = await waiter.Task;
-            AddSystemNote(answer.Answered ? "Your answer: " + answer.Text : "The question ended without an answer.");
+            AppendNote(answer.Answered ? "Your answer: " + answer.Text : "The question ended without an answer.");
             return answer;
         }
         catch (OperationCanceledException)
         {
-            AddSystemNote("Question cancelled.");
+            AppendNote("Question cancelled.");
             // Rethrown after the note, so the caller still sees the cancellation.
             throw;
         }
@@ -379,7 +379,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         _attemptHistory = null;
         _lastUndoneText = null;
         _sessionAttachments.Clear();
-        RenderedHistory();
+        RefreshHistoryList();
         SetConversationModel(null, false);
         RefreshEngineHint();
         UpdateEffort();

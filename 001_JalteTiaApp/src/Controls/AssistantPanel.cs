@@ -413,7 +413,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private async Task<UserAnswer> ShowQuestionAsync(UserQuestion question, CancellationToken cancellationToken)
     {
-        await b();
+        await EnsureLoadedAsync();
 
         // Continuations run asynchronously so that completing the answer from a click handler does
         // not run the helper's follow-up work inline on the UI thread.
@@ -560,7 +560,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // no-drop cursor.
         target.AddHandler(DragDrop.DropEvent, OnDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Tunnel routing lets the prompt box see keys before the text box handles them itself.
-        promptBox.AddHandler(InputElement.KeyDownEvent, c, RoutingStrategies.Tunnel);
+        promptBox.AddHandler(InputElement.KeyDownEvent, OnInputKeyDown, RoutingStrategies.Tunnel);
     }
 
     public void AttachFiles(IEnumerable<string> paths)
