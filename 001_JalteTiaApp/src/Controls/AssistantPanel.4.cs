@@ -457,6 +457,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
         };
         messagesScroll.ScrollChanged += OnMessagesScrollChanged;
+        // The agent view left the chat's remaining space for the scroller; it fills it here.
+        ((DockPanel)chatView).Children.Add(messagesScroll);
 
         jumpToNewest.Content = new StackPanel
         {

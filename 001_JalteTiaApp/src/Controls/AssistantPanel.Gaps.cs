@@ -355,19 +355,29 @@ public sealed partial class AssistantPanel
         ShowPreferredSurface();
     }
 
-    /// <summary>The chat surface: the transcript above the composer.</summary>
+    /// <summary>
+    /// The agent view: the chat surface (request card and composer at the bottom; the constructor
+    /// adds the transcript scroller once it exists) and the terminal surface, one shown at a time.
+    /// </summary>
     private Control BuildAgentView()
     {
-        var composer = new DockPanel();
         DockPanel.SetDock(sendButton, Dock.Right);
         sendButton.Click += OnSendClicked;
-        composer.Children.Add(sendButton);
-        composer.Children.Add(promptBox ?? new TextBox());
-        var view = new DockPanel();
+        var input = new DockPanel { Children = { sendButton, promptBox } };
+        var composer = new StackPanel
+        {
+            Margin = new Thickness(6, 2, 6, 4),
+            Spacing = 4,
+            Children = { doingLine, attachmentStrip, input },
+        };
+        var chat = (DockPanel)chatView;
         DockPanel.SetDock(composer, Dock.Bottom);
-        view.Children.Add(composer);
-        view.Children.Add(messagesPanel);
-        return view;
+        DockPanel.SetDock(questionBorder, Dock.Bottom);
+        chat.Children.Add(composer);
+        chat.Children.Add(questionBorder);
+        ((Panel)terminalHost).Children.Add(CreateTerminalView());
+        terminalHost.IsVisible = false;
+        return new Panel { Children = { chatView, terminalHost } };
     }
 
     private Control BuildScriptView()

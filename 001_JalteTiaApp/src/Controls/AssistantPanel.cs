@@ -38,38 +38,38 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     private readonly SemaphoreSlim sessionLock = new(1, 1);
     private readonly SemaphoreSlim sendLock;
 
-    private readonly ComboBox modeSelector;
+    private readonly ComboBox modeSelector = new();
 
-    private readonly StackPanel setupPanel;
+    private readonly StackPanel setupPanel = new();
 
-    private readonly TextBlock setupTitle;
+    private readonly TextBlock setupTitle = new();
 
-    private readonly StackPanel setupSteps;
+    private readonly StackPanel setupSteps = new();
 
-    private readonly TextBox setupInput;
+    private readonly TextBox setupInput = new();
 
-    private readonly ProgressBar setupProgress;
+    private readonly ProgressBar setupProgress = new();
 
-    private readonly SelectableTextBlock setupLog;
+    private readonly SelectableTextBlock setupLog = new();
 
-    private readonly Expander setupDetails;
+    private readonly Expander setupDetails = new();
 
-    private readonly TextBlock pickText;
+    private readonly TextBlock pickText = new();
 
     public const string Disclaimer = "A IA pode errar. Confira o resultado no desenho.";
 
-    private readonly Control disclaimerView;
+    private readonly Control disclaimerView = new TextBlock { Text = Disclaimer, TextWrapping = TextWrapping.Wrap };
 
     private readonly StackPanel messagesPanel;
     private readonly ScrollViewer messagesScroll;
     private bool followOutput;
     private readonly Border questionBorder;
-    private readonly TextBlock questionText;
-    private readonly TextBlock questionDetail;
+    private readonly TextBlock questionText = new();
+    private readonly TextBlock questionDetail = new();
 
     private readonly TextBlock questionTitle;
-    private readonly StackPanel optionsPanel;
-    private readonly TextBlock optionsHint;
+    private readonly StackPanel optionsPanel = new();
+    private readonly TextBlock optionsHint = new();
 
     private JalteTia.App.ViewModels.AssistantHistory history;
     private JalteTia.App.ViewModels.ChatConversation conversation;
@@ -102,7 +102,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private Control thinkingIndicator;
 
-    private readonly StackPanel statusPanel;
+    private readonly StackPanel statusPanel = new();
 
     private readonly TextBlock statusText;
 
@@ -114,7 +114,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private readonly List<AssistantAttachment> pendingAttachments = new();
 
-    private readonly WrapPanel attachmentStrip;
+    private readonly WrapPanel attachmentStrip = new();
 
     private AssistantAttachments attachments;
 
@@ -169,47 +169,47 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         + "propose_plan com as etapas, as quantidades estimadas e os "
         + "parâmetros, e espere a aprovação.\n\n";
 
-    private readonly ComboBox modelSelector;
+    private readonly ComboBox modelSelector = new();
 
-    private readonly TextBlock modelHint;
+    private readonly TextBlock modelHint = new();
 
-    private readonly Border inputBorder;
+    private readonly Border inputBorder = new();
 
-    private readonly StackPanel queuePanel;
+    private readonly StackPanel queuePanel = new();
 
-    private readonly StackPanel suggestionPanel;
+    private readonly StackPanel suggestionPanel = new();
 
-    private readonly Border suggestionBorder;
+    private readonly Border suggestionBorder = new();
 
-    private readonly DockPanel inputDock;
+    private readonly DockPanel inputDock = new();
 
     private readonly List<QueuedRequest> queuedRequests;
 
-    private readonly List<AssistantAttachment> queuedAttachments;
+    private readonly List<AssistantAttachment> queuedAttachments = new();
 
-    private readonly ScrollViewer terminalScroll;
+    private readonly ScrollViewer terminalScroll = new();
 
-    private readonly TextBlock terminalHeader;
+    private readonly TextBlock terminalHeader = new();
 
-    private readonly WrapPanel chipPanel;
+    private readonly WrapPanel chipPanel = new();
 
-    private readonly TextBlock emptyText;
+    private readonly TextBlock emptyText = new();
 
     private Control setupView;
 
     private Control loginView;
 
-    private readonly TextBox promptBox;
+    private readonly TextBox promptBox = new();
 
-    private readonly Control chatView;
+    private readonly Control chatView = new DockPanel();
 
     private Icon sendIcon;
 
     private readonly AssistantTerminalView terminalView;
 
-    private readonly Control terminalHost;
+    private readonly Control terminalHost = new Panel();
 
-    private readonly TextBlock terminalStatus;
+    private readonly TextBlock terminalStatus = new();
 
     private TaskCompletionSource<ApprovalDecision> pendingApproval;
 
@@ -317,15 +317,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private Action tabsChanged;
 
-    private readonly TextBlock usageText;
+    private readonly TextBlock usageText = new();
 
     private Border usageBorder;
 
-    private readonly ProgressBar usageBar;
+    private readonly ProgressBar usageBar = new();
 
-    private readonly TextBlock contextText;
+    private readonly TextBlock contextText = new();
 
-    private readonly DockPanel footerDock;
+    private readonly DockPanel footerDock = new();
 
     private JalteTia.App.Services.Voice.Dictation dictation;
 
