@@ -99,7 +99,7 @@ public partial class MainWindow : Window, ICadHost
         catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or NotSupportedException) { WriteLine(cpk.iqh.BpB() + ex.Message); }
     }
 
-    private static string SheetTitle(global::c.ci sheet, string name)
+    private static string SheetTitle(global::AreaTracing.SheetInfo sheet, string name)
     {
         string label;
         if (sheet.Kind == cpk.iqh.Bpb())

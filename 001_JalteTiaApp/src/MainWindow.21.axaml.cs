@@ -707,7 +707,7 @@ public partial class MainWindow : Window, ICadHost
         return new OptionsWindow(state, CreateOptionsHost()).ShowDialog<OptionsState>(this);
     }
 
-    private void OnContextRequested(object sender, Point position)
+    private void OnContextRequested(object sender, Avalonia.Point position)
     {
         bV();
     }

@@ -225,22 +225,22 @@ public partial class MainWindow : Window, ICadHost
 
         public MainWindow Owner;
 
-        internal ValueTuple<c.ci, Layout> Pair(c.ci sheet)
+        internal ValueTuple<global::AreaTracing.SheetInfo, Layout> Pair(global::AreaTracing.SheetInfo sheet)
         {
-            return new ValueTuple<c.ci, Layout>(sheet, Drawing.FindLayout(sheet.Layout));
+            return new ValueTuple<global::AreaTracing.SheetInfo, Layout>(sheet, Drawing.FindLayout(sheet.Layout));
         }
     }
 
     private sealed class SheetThumbnailFactory
     {
-        public c.cJ Settings;
+        public global::AreaTracing.SheetPlan Settings;
 
         public SheetLayoutLookup Lookup;
 
         /// <summary>
         /// A sheet whose layout was not found still gets a thumbnail entry, but with a null image.
         /// </summary>
-        internal SheetThumbnail Create(ValueTuple<c.ci, Layout> x)
+        internal SheetThumbnail Create(ValueTuple<global::AreaTracing.SheetInfo, Layout> x)
         {
             string layout = x.Item1.Layout;
             string sheetText = MainWindow.A(x.Item1, Settings.Paper);
@@ -253,7 +253,7 @@ public partial class MainWindow : Window, ICadHost
     {
         public string FilePath;
 
-        internal PublishEntry Create(c.ci sheet)
+        internal PublishEntry Create(global::AreaTracing.SheetInfo sheet)
         {
             return new PublishEntry(FilePath, sheet.Layout, cpk.iqh.Md());
         }

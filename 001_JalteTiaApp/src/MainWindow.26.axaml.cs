@@ -240,7 +240,7 @@ public partial class MainWindow : Window, ICadHost
 
     // Closes every open drawing in turn, each after its own confirmation;
     // stops at the first one that stays open.
-    private async Task CloseAllDrawingsAsync()
+    public async Task CloseAllDrawingsAsync()
     {
         // The tab list is copied first because closing a drawing removes its tab; a refused close
         // ends the loop and leaves the rest open.

@@ -33,18 +33,18 @@ public partial class MainWindow : Window, ICadHost
     private sealed class IsoPlaneButtonClosure
     {
         public int IsoPlane;
-        public dcb Owner;
+        public MainWindow Owner;
         public Action? CachedApply;
         internal void OnClick(object? sender, RoutedEventArgs e)
         {
             // The delegate is created on the first click and reused on every later one.
-            Owner.gYk.a(CachedApply ??= Apply);
+            Owner.a(CachedApply ??= Apply);
         }
 
         internal void Apply()
         {
-            Owner.gYk.fVZ.IsoPlane = IsoPlane;
-            Owner.gYk.fVZ.IsometricSnap = true;
+            Owner.fVZ.IsoPlane = IsoPlane;
+            Owner.fVZ.IsometricSnap = true;
         }
     }
     private sealed class OptionButtonClosure

@@ -628,30 +628,23 @@ public partial class MainWindow : Window, ICadHost
 
         public Func<Vector3d, IReadOnlyList<Entity>> HBw;
 
-        internal System.Threading.Tasks.Task A()
+        /// <summary>Asks for the vertex's new point (rubber line from its old one) and moves the
+        /// division vertex there.</summary>
+        internal async System.Threading.Tasks.Task A()
         {
-            MainWindow.dhs.dht StateMachine = default(MainWindow.dhs.dht);
-            StateMachine.htN = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-            StateMachine.htn = this;
-            StateMachine.htm = -1;
-            StateMachine.htN.Start(ref StateMachine);
-            return StateMachine.htN.Task;
+            PromptResult result = await HBW.PromptSession.GetPointAsync(new PointPrompt
+            {
+                Message = cpk.iqh.cpC(),
+                BasePoint = HBu,
+                Preview = HBw ??= A
+            });
+            if (!result.IsOk) return;
+            if (HBW.Owner.MoveDivisionVertex(HBV, HBv, result.Point)) HBW.Owner._divisionPanel?.Refresh();
         }
 
         internal IReadOnlyList<Entity> A(Vector3d point)
         {
             return [new Line(HBW.Owner.fva.Layers[cpk.iqh.K()] ?? HBW.Owner.fva.DefaultLayer, HBu, point)];
-        }
-
-        internal partial struct dht : System.Runtime.CompilerServices.IAsyncStateMachine
-        {
-            public int htm;
-
-            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder htN;
-
-            public MainWindow.dhs htn;
-
-            private System.Runtime.CompilerServices.TaskAwaiter<PromptResult> htO;
         }
     }
 }

@@ -36,7 +36,7 @@ namespace JalteTia.App;
 
 public partial class MainWindow : Window, ICadHost
 {
-    private async Task DocumentTemplatesAsync()
+    public async Task DocumentTemplatesAsync()
     {
         var document = fva;
         if (document is null) { WriteLine(cpk.iqh.UJ()); return; }

@@ -30,7 +30,7 @@ public partial class MainWindow : Window, ICadHost
     /// Runs the plot command: shows the plot dialog, lets the user pick a window area as often as
     /// asked, then optionally stores the page setup and plots.
     /// </summary>
-    private async Task RunPlotAsync(EditorSession session)
+    public async Task RunPlotAsync(EditorSession session)
     {
         if (!EnsureLicensed(LicenseArea.Plotting, cpk.iqh.BmC()))
         {
@@ -106,7 +106,7 @@ public partial class MainWindow : Window, ICadHost
     /// Saves the active document; returns true only when the file was written and the save
     /// completed.
     /// </summary>
-    private async Task<bool> SaveAsync(SaveMode mode)
+    public async Task<bool> SaveAsync(SaveMode mode)
     {
         Document document = fva;
         if (document == null)

@@ -36,7 +36,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    public void ApplyGraphics(Dialogs.GraphicsConfigState state)
+    public void ApplyGraphics(GraphicsConfigState state)
     {
         GaW.RendererPreference = state.Renderer;
         // GPU rain stays on for every renderer choice except Skia, including Auto.
@@ -60,8 +60,8 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>Aktuální stav grafických voleb pro dialog.</summary>
-    public Dialogs.GraphicsConfigState GraphicsState()
-        => new Dialogs.GraphicsConfigState(
+    public GraphicsConfigState GraphicsState()
+        => new GraphicsConfigState(
             GaW.RendererPreference, GaW.LineSmoothing, GaW.SmoothWheelZoom,
             GaW.ViewTransitions, GaW.ViewTransitionMs,
             GaW.ActiveRenderer, GaW.RendererDevice, GaW.GpuUnavailableReason)

@@ -1,4 +1,6 @@
 using JalteTia.Core.Model;
+using JalteTia.Geo;
+using JalteTia.Assistant.Engineering;
 
 namespace JalteTia.App;
 
@@ -25,4 +27,54 @@ public partial class MainWindow
     public Task OpenCadastroBrowserAsync() => ShowCadastroBrowserAsync();
     public Task AskSigefZoneAsync() => ResolveSigefZoneAsync();
     public Task GenerateSigefOdsAsync() => ExportSigefOdsAsync();
+    public Task AnalyticTableAsync(string option) => RunGeoTableActionAsync(option);
+    public Task BoundaryVerticesAsync(long? propertyId = null) => CadastroBoundaryAsync(propertyId);
+    public Task GeoTextStylesAsync(string? changes = null) => A(this, changes);
+    public Task GeoTemplatesAsync() => DescritivoTemplatesAsync();
+    public Task ImportSigefOdsAsync() => HandleSigefImport();
+    public Task ArrangeLabelsAsync() => PointScaleCommandAsync(null!);
+
+    /// <summary>The overlap check runs in the areas window (its overlap layer).</summary>
+    public Task ConsultOverlapAsync()
+    {
+        ShowAreasWindow();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Review shows the plot preview only; otherwise the active layout is plotted to PDF
+    /// (with no path the preview asks first).</summary>
+    public Task ExportPdfAsync(string? path = null, bool review = false)
+        => review ? ShowPlotPreviewAsync() : QuickPlotAsync(false, path!);
+
+    /// <summary>Arranges the geo sheets of the active drawing.</summary>
+    public Task MakeSheetAsync()
+    {
+        if (fva is not { } document || fvB is not { } session)
+        {
+            WriteLine(Lang.Cad.NoActiveDrawing);
+            return Task.CompletedTask;
+        }
+        return RunGeoSheetsAsync(document, session, false);
+    }
+
+    /// <summary>Opens the confrontante form for all sides of the active perimeter.</summary>
+    public async Task GeoConfrontanteAsync()
+    {
+        if (!CheckGeoPerimeter(out var document, out var session)) return;
+        if (GeoPerimeter.Read(document) is not { } geo) return;
+        await GeoConfrontante(document, session, geo, Enumerable.Range(0, geo.Vertices.Count).ToList(), true);
+    }
+
+    /// <summary>The active drawing's map kind, stored in its settings.</summary>
+    public MapKind GeoMapMode => fva is { } document ? (MapKind)document.Settings.GeoMapMode : MapKind.None;
+
+    public void SetGeoMapMode(MapKind kind)
+    {
+        if (fva is not { } document) return;
+        document.Settings.GeoMapMode = (int)kind;
+        _failedGeoTiles.Clear();
+        _geoMapLoaded = false;
+        _geoMapError = null;
+        UpdateGeoMap();
+    }
 }

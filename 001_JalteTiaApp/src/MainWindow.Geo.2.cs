@@ -217,7 +217,7 @@ public partial class MainWindow
     /// Renumbers the plotted prefixed vertices into a contiguous sequence and keeps persisted rename
     /// maps aligned. This is a deliberate command because it changes sheet labels and pins together.
     /// </summary>
-    private async Task RenumberVerticesAsync()
+    public async Task RenumberVerticesAsync()
     {
         if (!TryGetEditor(out var document, out var session, requireNoSelection: true)) return;
         if (GeoPerimeter.Read(document) is not { } state)
