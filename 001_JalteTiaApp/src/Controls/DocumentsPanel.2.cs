@@ -90,7 +90,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
         _fields = new Dictionary<string, string>();
         _dirtyFields = new HashSet<string>();
-        _curKind = 1;
+        _curKind = (DocKind)1;
         // Zoom starts in fit-to-width mode. ApplyZoom(1d) at the end of the constructor applies
         // the initial factor once the content exists.
         _zoomFit = ZoomFit.Width;
@@ -201,13 +201,13 @@ public sealed partial class DocumentsPanel : DockPanel
         _renderTimer.Tick += OnResizeTimerTick;
         _previewScroll.SizeChanged += OnPreviewSizeChanged;
         var answer = ToolButton("Resposta", "Resposta à revisão", "DocAnswer");
-        answer.Click += OnAnswerClick;
+        answer.Click += (_, _) => OnExportChanges();
         var export = ToolButton("Exportar versão...", "Exportar a versão", "DocExport");
-        export.Flyout = new Avalonia.Controls.Flyout { Content = BuildExportFlyoutContent() };
+        export.Flyout = new Avalonia.Controls.Flyout { Content = BuildOptionsPanel() };
         var regenerate = ToolButton("Regenerar", "Gerar novamente", "DocRegenerate");
-        regenerate.Click += OnRegenerateClick;
+        regenerate.Click += (_, _) => RefreshNow();
         var setBase = ToolButton("Definir base", "Definir a base do documento", "DocSetBase");
-        setBase.Click += OnSetBaseClick;
+        setBase.Click += (_, _) => OnEditModelsAndRefresh();
         ToolTip.SetTip(_approveStepButton, "Aprovar o passo");
 
         // Each combo lists only labels. A selection index therefore maps back to the same position
@@ -220,7 +220,7 @@ public sealed partial class DocumentsPanel : DockPanel
         _versionPick.SelectionChanged += OnSituationMapChanged;
         ToolTip.SetTip(_versionPick, "Mapa de situação");
         _engineeringOptionCheck.IsCheckedChanged += (_, _) => OnUrbanOptionsChanged();
-        _approveStepButton.Click += OnApproveStepClick;
+        _approveStepButton.Click += (_, _) => OnGenerateFiles();
         ToolTip.SetTip(_basePlanButton, "Abrir a planta-base");
         _basePlanButton.Click += OnTogglePersonalClick;
         _openPdfButton.IsVisible = false;
@@ -229,11 +229,11 @@ public sealed partial class DocumentsPanel : DockPanel
         var proposal = ToolButton("Proposto", "Versão proposta", "DocProposal");
         proposal.Flyout = BuildProposalFlyout();
         ToolTip.SetTip(_previewButton, "Prévia da versão");
-        _previewButton.Click += OnPreviewClick;
+        _previewButton.Click += (_, _) => OnSaveDwgCurrent();
 
         // Separators split the toolbar into paging, page jump and version actions. This order is
         // also the visual order from left to right.
-        foreach (var control in new Control[] { previousPage, _status, nextPage, direct, review, Separator(), _fLbl, _hint, Separator(), proposal, answer, export, regenerate, setBase, _basePlanButton, _openPdfButton, _previewButton })
+        foreach (var control in new Control[] { previousPage, _status, nextPage, direct, review, Gap(), _fLbl, _hint, Gap(), proposal, answer, export, regenerate, setBase, _basePlanButton, _openPdfButton, _previewButton })
         {
             _pagesHost.Children.Add(control);
         }
@@ -247,7 +247,7 @@ public sealed partial class DocumentsPanel : DockPanel
         _directBrand.Flyout = new Avalonia.Controls.Flyout { Content = _footer, Placement = PlacementMode.BottomEdgeAlignedRight };
         _directBrand.IsVisible = false;
         _toolbar.Children.Add(_directBrand);
-        _rejectStepButton.Click += OnRejectStepClick;
+        _rejectStepButton.Click += (_, _) => OnGenerateCurrent();
         _toolbar.Children.Add(_rejectStepButton);
         _toolbar.Children.Add(_approveStepButton);
         // The pill is added to _pagesDock before _pagesHost. Docked right and laid out first,
@@ -260,9 +260,9 @@ public sealed partial class DocumentsPanel : DockPanel
         _pagesDock.SizeChanged += OnToolbarSizeChanged;
 
         var lineAccept = ToolButton("Versão", "Levar a linha à versão", "DocLineAccept");
-        lineAccept.Click += OnLineAcceptClick;
+        lineAccept.Click += OnApplyAllSuggestionsClick;
         var lineReject = ToolButton("Base", "Manter a linha da base", "DocLineReject");
-        lineReject.Click += OnLineRejectClick;
+        lineReject.Click += OnDiscardAllSuggestionsClick;
         _versionList.Children.Add(new TextBlock { Name = "DocLineLabel", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
         _versionList.Children.Add(lineAccept);
         _versionList.Children.Add(lineReject);
@@ -289,7 +289,10 @@ public sealed partial class DocumentsPanel : DockPanel
         Children.Add(_insExp);
         // Refreshed only after _fieldsHost is placed inside the expander's scroll viewer, which
         // caps it at 110 px.
-        RefreshScopecheck();
+        J();
+        // The change board and the paragraph tools are built once here; nothing else builds them.
+        BuildChangeBoard();
+        j();
 
         SetDock(_profileCard, Dock.Bottom);
         Children.Add(_profileCard);
@@ -333,7 +336,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // Work that needs the visual tree is deferred to attachment. The toolbar refresh and the
         // initial zoom run last, once every control they touch has been created.
         AttachedToVisualTree += OnAttachedToTree;
-        RefreshToolbar();
+        RefreshFooter();
         ApplyZoom(1d);
     }
 }

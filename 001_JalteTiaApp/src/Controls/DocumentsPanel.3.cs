@@ -41,18 +41,18 @@ public sealed partial class DocumentsPanel : DockPanel
         if (_followedLot == handle && handle.HasValue && Set.Documents.Any(d => d.ParcelHandle == handle))
         {
             // Stay on a plan tab the user already chose; otherwise jump to the lot's plan tab.
-            if (_curKind is not (DocKind.LotPlan or DocKind.ReurbPlan))
+            if (_curKind is not (DocKind.ReurbLotPlan or DocKind.ReurbPlan))
             {
-                ShowTab(DocKind.LotPlan, cpk.iqh.aHF() + handle);
+                ShowTab(DocKind.ReurbLotPlan, cpk.iqh.aHF() + handle);
             }
 
             return;
         }
 
         _followedLot = handle;
-        if (_curKind is not (DocKind.LotPlan or DocKind.ReurbPlan))
+        if (_curKind is not (DocKind.ReurbLotPlan or DocKind.ReurbPlan))
         {
-            _curKind = DocKind.LotPlan;
+            _curKind = DocKind.ReurbLotPlan;
         }
 
         RefreshLive();
@@ -139,8 +139,8 @@ public sealed partial class DocumentsPanel : DockPanel
         _basePlanButton.IsVisible = IsButtonRelevant(_basePlanButton);
         if (editor)
         {
-            var docTitle = TabTitles.FirstOrDefault(A).Item2 ?? cpk.iqh.aHh(); 
-            ToolTip.SetTip(_rejectStepButton, _curKind is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap or DocKind.Montagem ? cpk.iqh.aHJ() + docTitle : cpk.iqh.aHI() + docTitle + (_curKind == DocKind.LotPlan ? cpk.iqh.aHi() : string.Empty));
+            var docTitle = TabTitles.FirstOrDefault(IsCurrentKind).Item2 ?? cpk.iqh.aHh(); 
+            ToolTip.SetTip(_rejectStepButton, _curKind is DocKind.ReurbPlan or DocKind.UrbanLayoutPlan or DocKind.SituationMap or DocKind.Montagem ? cpk.iqh.aHJ() + docTitle : cpk.iqh.aHI() + docTitle + (_curKind == DocKind.ReurbLotPlan ? cpk.iqh.aHi() : string.Empty));
         }
 
         ArrangeFooter();
@@ -158,7 +158,7 @@ public sealed partial class DocumentsPanel : DockPanel
             var name = Current?.Id ?? string.Empty;
             return _curKind switch
             {
-                DocKind.LotPlan => new ReurbSingle(_curKind, HandleAfter(cpk.iqh.aHF()) is > 0 and var i ? i : _followedLot ?? 0, 0, -1),
+                DocKind.ReurbLotPlan => new ReurbSingle(_curKind, HandleAfter(cpk.iqh.aHF()) is > 0 and var i ? i : _followedLot ?? 0, 0, -1),
                 DocKind.ReurbPlan => new ReurbSingle(_curKind, HandleAfter(cpk.iqh.aHj()) is > 0 and var p ? p : _followedLot ?? 0, 0, -1),
                 DocKind.ReurbFichasCoordenadas => new ReurbSingle(_curKind, 0, HandleAfter(cpk.iqh.aHK()), -1),
                 DocKind.ReurbAttachments => new ReurbSingle(_curKind, 0, 0, name.StartsWith(cpk.iqh.aHk(), StringComparison.Ordinal) && int.TryParse(name[cpk.iqh.aHk().Length..], out var ax) ? ax : -1),
@@ -205,6 +205,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void SyncPlanControls()
     {
+        _urbanReady = _isUrban;
         if (_personalList is not null)
         {
             _personalList.IsVisible = _isUrban || ReurbPlanTab;
@@ -350,7 +351,7 @@ public sealed partial class DocumentsPanel : DockPanel
         }
         else
         {
-            A(!_suppress, false);
+            QuickEdit(!_suppress, false);
         }
     }
 
@@ -359,12 +360,12 @@ public sealed partial class DocumentsPanel : DockPanel
         if (!_suppress && _doc() is not null)
         {
             UpdateMode();
-            A(false, true);
+            QuickEdit(false, true);
         }
     }
 
     /// <summary>Atualiza os documentos ao vivo depois de uma edição.</summary>
-    public void RefreshLive() => A(false, false);
+    public void RefreshLive() => QuickEdit(false, false);
 
     public void FitPage()
     {
@@ -395,9 +396,9 @@ public sealed partial class DocumentsPanel : DockPanel
         Avalonia.Controls.DockPanel.SetDock(_toolbar, Dock.Right);
         _toolbar.HorizontalAlignment = HorizontalAlignment.Stretch;
         var fits = new List<Button>();
-        foreach (var (button, _) in _directPicks.OrderBy(e => e.Item2).Where(A))
+        foreach (var (button, _) in _directPicks.OrderBy(e => e.Item2).Where(IsOverflowCandidate))
         {
-            if (l() <= width)
+            if (MeasureToolbarWidth() <= width)
             {
                 break;
             }
@@ -407,7 +408,7 @@ public sealed partial class DocumentsPanel : DockPanel
         }
         // Still too wide with every movable button hidden: the button row moves below and aligns
         // right, and the status text is dropped when it is empty and the row still does not fit.
-        if (l() > width)
+        if (MeasureToolbarWidth() > width)
         {
             Avalonia.Controls.DockPanel.SetDock(_toolbar, Dock.Bottom);
             _toolbar.HorizontalAlignment = HorizontalAlignment.Right;
@@ -454,7 +455,7 @@ public sealed partial class DocumentsPanel : DockPanel
         get
         {
             var result = new List<string>();
-            result.AddRange(_directPicks.Where(a).Select(e => e.Item1.Content as string ?? e.Item1.Name ?? string.Empty));
+            result.AddRange(_directPicks.Where(IsHiddenOverflowCandidate).Select(e => e.Item1.Content as string ?? e.Item1.Name ?? string.Empty));
             return new System.Collections.ObjectModel.ReadOnlyCollection<string>(result);
         }
     }
@@ -464,7 +465,7 @@ public sealed partial class DocumentsPanel : DockPanel
         DocKind.Site => cpk.iqh.aHP(),
         DocKind.Summary => cpk.iqh.aHp(),
         DocKind.Subdivision => cpk.iqh.aHQ(),
-        DocKind.LotPlan => cpk.iqh.aHq(),
+        DocKind.ReurbLotPlan => cpk.iqh.aHq(),
         DocKind.ReurbPlan => cpk.iqh.aHR(),
         DocKind.Area => cpk.iqh.aHr(),
         DocKind.ReurbFichasCoordenadas => cpk.iqh.aHS(),
@@ -487,7 +488,7 @@ public sealed partial class DocumentsPanel : DockPanel
             // back to the first one; other kinds always take their first document.
             var doc = kind != _curKind
                 ? docs.FirstOrDefault()
-                : docs.FirstOrDefault(a) ?? docs.FirstOrDefault();
+                : docs.FirstOrDefault(IsSelectedDoc) ?? docs.FirstOrDefault();
             if (doc is not null)
             {
                 result.Add(doc);

@@ -38,7 +38,7 @@ public sealed partial class DocumentsPanel : DockPanel
         if (solids.Count == 0)
         {
             Complete(docSet, brand, new Dictionary<string, IReadOnlyList<DocPage>>(StringComparer.Ordinal));
-            EvaluateEvidence();
+            J();
             return;
         }
         _pageCount = generation;
@@ -140,7 +140,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     public DocKind Tab => _curKind;
 
-    public GeoDoc? Current => Set.Find(_curTemplate ?? string.Empty) ?? DocumentsOf(_curKind).FirstOrDefault();
+    public GeoDoc? Current => Set.Find(_curTemplate ?? string.Empty) ?? Documents(_curKind).FirstOrDefault();
 
     public IReadOnlyList<DocPage> Pages
     {
@@ -171,7 +171,7 @@ public sealed partial class DocumentsPanel : DockPanel
         Complete(doc is null ? DocSet.Empty : BuildSet(doc),
             doc is null ? DocBrand.Factory : DocBrand.Of(doc),
             new Dictionary<string, IReadOnlyList<DocPage>>(StringComparer.Ordinal));
-        EvaluateEvidence();
+        J();
     }
 
     private void Complete(DocSet docSet, DocBrand brand, Dictionary<string, IReadOnlyList<DocPage>> pages)
@@ -208,7 +208,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // again.
         if (_lastExportPath != null && !Set.FindParagraph(_lastExportPath).HasValue)
             _lastExportPath = null;
-        RefreshDocumentList();
+        RefreshSelector();
         RefreshChanges();
         Rebuild(false);
         Select(_lastExportPath);
@@ -222,11 +222,11 @@ public sealed partial class DocumentsPanel : DockPanel
         _curKind = kind;
         // Without an explicit id the first document of the kind is shown, or none if the kind has
         // no documents.
-        _curTemplate = documentId ?? DocumentsOf(kind).FirstOrDefault()?.Id;
+        _curTemplate = documentId ?? Documents(kind).FirstOrDefault()?.Id;
         _lastExportPath = null;
         ResetScroll();
-        RefreshTabs();
-        RefreshDocumentList();
+        ApplyKindHighlight();
+        RefreshSelector();
         Select(null);
         Rebuild(false);
     }
@@ -337,7 +337,7 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         _lastExportPath = paragraphId;
         // Special pelrimex are handled on their own and skip the normal paragraph lookup.
-        if (paragraphId != null && SelectSpecial(paragraphId)) return;
+        if (paragraphId != null && ShowSuggestion(paragraphId)) return;
         if (paragraphId != null)
         {
             var key = DocEditing.DataKey(paragraphId);
@@ -345,7 +345,7 @@ public sealed partial class DocumentsPanel : DockPanel
             {
                 // A data field with a pending suggestion shows only the suggestion, with the
                 // editor, versions and link controls hidden.
-                var suggestion = Suggestions().FirstOrDefault(s => s.ParagraphId == paragraphId);
+                var suggestion = GetSuggestions().FirstOrDefault(s => s.ParagraphId == paragraphId);
                 if (suggestion != null)
                 {
                     _profileCard.IsVisible = true;
@@ -379,8 +379,8 @@ public sealed partial class DocumentsPanel : DockPanel
         {
             _curTemplate = hit.Item1.Id;
             _curKind = hit.Item1.Kind;
-            RefreshTabs();
-            RefreshDocumentList();
+            ApplyKindHighlight();
+            RefreshSelector();
         }
         var paragraph = hit.Item2;
         var templateKey = paragraph.TemplateKey;
@@ -397,17 +397,17 @@ public sealed partial class DocumentsPanel : DockPanel
             };
         else
             _profileText.Text = BlockLabel(paragraph.Block);
-        _licenseText.Text = ParagraphPosition(paragraph);
+        _licenseText.Text = DescribeParagraph(paragraph);
         var editable = paragraph.Editable;
         _fDef.IsVisible = editable;
         _insList.IsVisible = editable;
-        _rejectButton.IsVisible = !editable && LinkOf(paragraph) != null;
+        _rejectButton.IsVisible = !editable && SourceTarget(paragraph) != null;
         _fDef.Text = paragraph.Text;
         _approveButton.IsEnabled = paragraph.Edited;
         _exportCard.IsVisible = editable && paragraph.Stale;
         _exportText.Text = DocRender.Plain(paragraph.Generated);
         _exportText.IsVisible = false;
-        var proposal = Suggestions().FirstOrDefault(s => s.ParagraphId == paragraph.Id);
+        var proposal = GetSuggestions().FirstOrDefault(s => s.ParagraphId == paragraph.Id);
         _versionCard.IsVisible = proposal != null;
         _versionText.Text = proposal == null
             ? string.Empty
@@ -418,7 +418,7 @@ public sealed partial class DocumentsPanel : DockPanel
         if (!_isExporting)
         {
             _isExporting = true;
-            _fList.SelectedIndex = Changes().FindIndex(c => c.ParagraphId == paragraph.Id);
+            _fList.SelectedIndex = FilteredRows().FindIndex(c => c.ParagraphId == paragraph.Id);
             _isExporting = false;
         }
         Rebuild(false);
@@ -509,6 +509,6 @@ public sealed partial class DocumentsPanel : DockPanel
         // Restoring text equal to the current text is skipped, so it adds no new version.
         if (text == found.Item2.Text) return;
         var now = DateTime.Now;
-        UpdateState(state => state.Restore(found.Item2.Id, text, now, index));
+        MutateState(state => DocEditing.Edit(state, found.Item2, text, DocOrigin.User, now));
     }
 }

@@ -17,6 +17,7 @@ using JalteTia.Assistant.Engineering.Compose;
 using JalteTia.Assistant.Engineering.Reurb;
 using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
+using JalteTia.App.Commands;
 
 namespace JalteTia.App.Controls;
 
@@ -61,7 +62,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // only in what Normalize removes makes no edit and no commit.
         if (DocEditing.Normalize(text) == paragraph.Text) return;
         var at = DateTime.Now;
-        MutateState(state => DocEditing.Edit(state, paragraph, text, at, origin));
+        MutateState(state => DocEditing.Edit(state, paragraph, text, origin, at));
     }
 
     /// <summary>Restores the selected paragraph's generated value.</summary>
@@ -71,7 +72,7 @@ public sealed partial class DocumentsPanel : DockPanel
         var at = DateTime.Now;
         // A paragraph no longer in the set passes a null generated value to Revert.
         var generated = Set.FindParagraph(paragraphId)?.Item2.Generated;
-        MutateState(state => DocEditing.Revert(state, paragraphId, generated, at));
+        MutateState(state => DocEditing.Revert(state, paragraphId, DocOrigin.User, at, generated));
     }
 
     /// <summary>Keeps the selected paragraph's own edit.</summary>
@@ -85,7 +86,7 @@ public sealed partial class DocumentsPanel : DockPanel
             !DocState.Read(document, StateRecord).Edits.TryGetValue(paragraphId,
                 out var mine)) return;
 
-        MutateState(state => DocEditing.KeepMine(state, found, paragraphId, mine));
+        MutateState(state => state.WithEdit(paragraphId, mine with { Base = found.Item2.Generated }));
     }
 
     /// <param name="accept">Accept also writes the suggestion's data through
@@ -97,7 +98,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // transaction is opened.
         if (document is null ||
             !DocState.Read(document, StateRecord).Suggestions.Any(
-                s => s.Paragraph == paragraphId)) return;
+                s => s.ParagraphId == paragraphId)) return;
 
         var at = DateTime.Now;
         var pelrimex = paragraphId is null ? null : new[] { paragraphId };
@@ -182,7 +183,7 @@ public sealed partial class DocumentsPanel : DockPanel
                 // The lot pick, in lot order; with no lot selected yet the
                 // first one is taken.
                 var choices = ReurbContext.Of(lotDocument).Ordered()
-                    .Select(l => new LotChoice(l)).ToList();
+                    .Select(l => new LotChoice(l.Polyline.Handle, l.Title)).ToList();
                 _kind.ItemsSource = choices;
                 _kind.SelectedIndex = choices.FindIndex(
                     c => c.Handle == _followedLot);
@@ -222,7 +223,7 @@ public sealed partial class DocumentsPanel : DockPanel
             }
 
             ApplyKindHighlight();
-            B();
+            RefreshFooter();
 
             // The suggestion block shows while there is at least one.
             var suggestions = GetSuggestions().Count;
@@ -240,15 +241,15 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private void BuildChangeBoard()
     {
-        var first = A(Res.DpBoard1a, Res.DpBoard1b, Res.DpBoard1c);
-        first.Click += h;
-        var second = A(Res.DpBoard2a, Res.DpBoard2b, Res.DpBoard2c);
-        second.Click += I;
-        var third = A(Res.DpBoard3a, Res.DpBoard3b, Res.DpBoard3c);
-        third.Click += i;
-        _fType.SelectionChanged += c;
-        _titleCheck.IsCheckedChanged += J;
-        _fList.SelectionChanged += D;
+        var first = CreateButton(Res.DpBoard1a, Res.DpBoard1b, Res.DpBoard1c);
+        first.Click += OnPreviousChangeClick;
+        var second = CreateButton(Res.DpBoard2a, Res.DpBoard2b, Res.DpBoard2c);
+        second.Click += OnNextChangeClick;
+        var third = CreateButton(Res.DpBoard3a, Res.DpBoard3b, Res.DpBoard3c);
+        third.Click += (_, _) => OnExportChanges();
+        _fType.SelectionChanged += (_, _) => RefreshChanges();
+        _titleCheck.IsCheckedChanged += OnClearPageCacheClick;
+        _fList.SelectionChanged += OnChangeSelectionChanged;
 
         var bar = new WrapPanel
         {
@@ -279,7 +280,7 @@ public sealed partial class DocumentsPanel : DockPanel
             : Array.Empty<DocChange>();
 
         // Every row that is not a plain edit counts as revealed in the header.
-        var revealed = _rEditItems.Count(c => c.Kind != DocChangeKind.Edited);
+        var revealed = _rEditItems.Count(DocChanges.IsReveal);
         _tplExp.IsVisible = _rEditItems.Count > 0;
         _tplExp.Header = $"{(_rEditItems.Count == 1 ? Res.DpOneChange : $"{_rEditItems.Count} {Res.DpChanges}")}{Res.Sep}{(revealed == 1 ? Res.DpOneReveal : $"{revealed} {Res.DpReveals}")}";
 
@@ -338,7 +339,7 @@ public sealed partial class DocumentsPanel : DockPanel
         Dispatcher.UIThread.Post(() =>
         {
             ShowCompareChange(change);
-            _GV.ResolveSpot(change.ParagraphId)?.Blink();
+            ResolveSpot(change.ParagraphId)?.BringIntoView();
         }, DispatcherPriority.Background);
     }
 

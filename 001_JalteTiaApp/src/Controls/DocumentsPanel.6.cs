@@ -23,7 +23,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
         var src = Current?.Id;
         // Unplaced warnings sort first. OrderBy is stable, so the order of the others is kept.
-        var warnings = Set.Warnings.OrderBy(w => w.Kind == DocWarningKind.Unplaced ? 0 : 1).ToList();
+        var warnings = Set.Warnings.OrderBy(w => w.Target.Length == 0 ? 0 : 1).ToList();
         _insExp.Header = warnings.Count == 0 ? cpk.iqh.ahO() : warnings.Count == 1 ? cpk.iqh.ub() : $"{warnings.Count}{cpk.iqh.uB()}";
 
         for (var i = 0; i < warnings.Count; i++)
@@ -80,7 +80,7 @@ public sealed partial class DocumentsPanel : DockPanel
         _panning = false;
 
         // A fit from before the window had its size still holds the old viewport, so it is redone now.
-        if (e() is { } fit && this.A(fit)) a(fit);
+        if (FitZoom() is { } fit && NeedsRebuild(fit)) SetZoomValue(fit);
         _renderTimer.Stop();
         _sidePanel.RenderTransform = null;
         // New pages from a fresh layout make every cached view stale, so the cache and the stack
@@ -90,7 +90,7 @@ public sealed partial class DocumentsPanel : DockPanel
         var find = (_fLbl.Text ?? string.Empty).Trim();
         var edited = new HashSet<string>(doc.Paragraphs.Where(p => p.Edited).Select(p => p.Id), StringComparer.Ordinal);
         var stale = new HashSet<string>(doc.Paragraphs.Where(p => p.Reviewed && p.Stale).Select(p => p.Id), StringComparer.Ordinal);
-        var suggest = new HashSet<string>(G().Select(x => x.Target), StringComparer.Ordinal);
+        var suggest = new HashSet<string>(GetSuggestions().Select(x => x.ParagraphId), StringComparer.Ordinal);
         var marks = new DocMarks
         {
             Edited = this.A(cpk.iqh.ahq(), 0xFF),
@@ -125,7 +125,7 @@ public sealed partial class DocumentsPanel : DockPanel
             {
                 var v = new DocPageView(page, marks, mine) { Name = $"{cpk.iqh.ahS()}{page.Number}", Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
                 v.SetZoom(_zoom);
-                v.PointerPressed += (_, e) => this.A(v, e);
+                v.PointerPressed += (_, e) => OnPageClick(v, e);
                 // The slot already has a frame, so only its child is swapped and the frame keeps
                 // its place in the stack.
                 if (ix < _pageViews.Count) { frame = _pageViews[ix].Frame; frame.Child = v; _pageViews[ix] = (v, frame); }
@@ -140,7 +140,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
             if (marks.Find is { } query)
             {
-                var matches = page.Items.Count(d => this.A(d, query));
+                var matches = page.Items.Count(d => MatchesFind(d, query));
                 hits += matches;
                 if (matches > 0 && first is null) first = frame;
             }
@@ -171,7 +171,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // The cache is keyed only by the document id, so a cached layout stays in use until the
         // entry is removed.
         if (_pageCache.TryGetValue(s.Id, out var hit)) return hit;
-        var p = DocLayout.Pages(s, _brand, null, A(Set, _doc()));
+        var p = DocLayout.Pages(s, _brand, null, CompareSet(Set, _doc()));
         _pageCache[s.Id] = p;
         return p;
     }
@@ -186,7 +186,7 @@ public sealed partial class DocumentsPanel : DockPanel
         h.Append(ActualThemeVariant).Append('|').Append(t.Find).Append('|');
         // Hits can repeat an id; Distinct keeps the key the same however many times the item
         // appears.
-        foreach (var id in s.Hits.Select(d => d.Id).Distinct(StringComparer.Ordinal))
+        foreach (var id in s.Hits.Select(d => d.Paragraph).Distinct(StringComparer.Ordinal))
         {
             var b = (t.HighlightPelrimex.Contains(id) ? 1 : 0) | (t.SuggestedPelrimex.Contains(id) ? 2 : 0)
                   | (id == t.SelectedId ? 4 : 0) | (t.EditedPelrimex.Contains(id) ? 8 : 0) | (t.StalePelrimex.Contains(id) ? 16 : 0);
@@ -199,12 +199,12 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // Page tools.
         _profileCard.Bind(Border.BorderBrushProperty, _profileCard.GetResourceObservable(cpk.iqh.rD()));
-        var toPrint = A(cpk.iqh.aht(), cpk.iqh.ahU(), cpk.iqh.ahu());
-        toPrint.Click += j;
-        var flip = A(cpk.iqh.ahV(), cpk.iqh.ahv(), cpk.iqh.ahW());
-        flip.Click += K;
-        var reset = A(cpk.iqh.ahw(), cpk.iqh.ahX(), cpk.iqh.ahx());
-        reset.Click += k;
+        var toPrint = CreateButton(cpk.iqh.aht(), cpk.iqh.ahU(), cpk.iqh.ahu());
+        toPrint.Click += OnToggleDetailsClick;
+        var flip = CreateButton(cpk.iqh.ahV(), cpk.iqh.ahv(), cpk.iqh.ahW());
+        flip.Click += OnKeepMineClick;
+        var reset = CreateButton(cpk.iqh.ahw(), cpk.iqh.ahX(), cpk.iqh.ahx());
+        reset.Click += OnRevertClick;
         _exportCard.Child = new StackPanel { Spacing = 4, Children =
         {
             new TextBlock { Text = cpk.iqh.ahY(), FontWeight = FontWeight.SemiBold },
@@ -213,10 +213,10 @@ public sealed partial class DocumentsPanel : DockPanel
         }};
         _exportCard.Bind(Border.BorderBrushProperty, _exportCard.GetResourceObservable(cpk.iqh.RG()));
 
-        var check = A(cpk.iqh.ahy(), cpk.iqh.tq(), cpk.iqh.ahZ());
-        check.Click += L;
-        var correct = A(cpk.iqh.ahz(), cpk.iqh.aIA(), cpk.iqh.aIa());
-        correct.Click += l;
+        var check = CreateButton(cpk.iqh.ahy(), cpk.iqh.tq(), cpk.iqh.ahZ());
+        check.Click += OnApplySuggestionsClick;
+        var correct = CreateButton(cpk.iqh.ahz(), cpk.iqh.aIA(), cpk.iqh.aIa());
+        correct.Click += OnDiscardSuggestionsClick;
         _versionCard.Child = new StackPanel { Spacing = 4, Children =
         {
             _versionText,
@@ -225,23 +225,23 @@ public sealed partial class DocumentsPanel : DockPanel
         _versionCard.Bind(Border.BorderBrushProperty, _versionCard.GetResourceObservable(cpk.iqh.rd()));
 
         // On-screen keyboard: none of these are easy to reach on a standard layout.
-        var a1 = A(cpk.iqh.aIB(), cpk.iqh.Fv(), cpk.iqh.aIb()); a1.FontWeight = FontWeight.Bold; a1.Click += M;
-        var a2 = A(cpk.iqh.aIC(), cpk.iqh.aIc(), cpk.iqh.aID()); a2.FontStyle = FontStyle.Italic; a2.Click += m;
+        var a1 = CreateButton(cpk.iqh.aIB(), cpk.iqh.Fv(), cpk.iqh.aIb()); a1.FontWeight = FontWeight.Bold; a1.Click += OnInsertFieldClick;
+        var a2 = CreateButton(cpk.iqh.aIC(), cpk.iqh.aIc(), cpk.iqh.aID()); a2.FontStyle = FontStyle.Italic; a2.Click += OnInsertMarkerClick;
         var aa = new Button { Name = cpk.iqh.aId(), Content = cpk.iqh.adI(), Classes = { cpk.iqh.qd() } };
         ToolTip.SetTip(aa, cpk.iqh.aIE());
-        aa.Click += N;
-        _approveButton.Click += n;
+        aa.Click += OnCancelEditClick;
+        _approveButton.Click += OnApplyEditClick;
         ToolTip.SetTip(_approveButton, cpk.iqh.aIe());
-        var a5 = A(cpk.iqh.aIF(), cpk.iqh.@or(), cpk.iqh.aIf());
-        a5.Click += O;
-        _rejectButton.Click += o;
-        _fDef.KeyDown += A;
+        var a5 = CreateButton(cpk.iqh.aIF(), cpk.iqh.@or(), cpk.iqh.aIf());
+        a5.Click += OnCloseEditorClick;
+        _rejectButton.Click += OnGoToParagraphClick;
+        _fDef.KeyDown += OnEditorKeyDown;
         foreach (var control in new Control[] { a1, a2, aa, _approveButton })
             _insList.Children.Add(control);
 
-        var a7 = A(cpk.iqh.aIG(), cpk.iqh.aIg(), cpk.iqh.aIH()); a7.Click += P;
-        _fAlign.SelectionChanged += d;
-        _tpl.SelectionChanged += E;
+        var a7 = CreateButton(cpk.iqh.aIG(), cpk.iqh.aIg(), cpk.iqh.aIH()); a7.Click += OnRestoreVersionClick;
+        _fAlign.SelectionChanged += (_, _) => RenderVersionDiff();
+        _tpl.SelectionChanged += (_, _) => RenderVersionDiff();
         _rEditCard.Child = new StackPanel { Spacing = 4, Children =
         {
             new TextBlock { Text = cpk.iqh.aIh(), FontWeight = FontWeight.SemiBold },
@@ -259,14 +259,14 @@ public sealed partial class DocumentsPanel : DockPanel
 
         _profileCard.Child = new StackPanel { Spacing = 4, Children =
         {
-            new DockPanel { Children = { A(a5, Dock.Right), _profileText } },
+            new DockPanel { Children = { Docked(a5, Dock.Right), _profileText } },
             _licenseText, _exportCard, _versionCard, _rEditCard,
             _fDef, _insList, _rejectButton,
         }};
     }
 
     /// <summary>Wraps the body editor's selection in the given marker and keeps the wrapped text selected.</summary>
-    private void A(string s)
+    private void WrapSelection(string s)
     {
         var text = _fDef.Text ?? string.Empty;
         // The selection may run backwards, so the ends are ordered first and then clamped to the

@@ -21,16 +21,16 @@ public sealed partial class DocumentsPanel : DockPanel
         // All five option checkboxes share one change handler.
         foreach (var checkBox in new CheckBox[] { this._drawingsSif, this._drawingsMarkers, this._drawingsHyd, this._drawingsPrintVisible, this._drawingsPrintAssistant })
         {
-            checkBox.IsCheckedChanged += this.Q;
+            checkBox.IsCheckedChanged += this.OnOptionClick;
         }
-        this._fImgW.ValueChanged += this.A;
-        this._fMulti.LostFocus += this.q;
+        this._fImgW.ValueChanged += this.OnReservoirLevelChanged;
+        this._fMulti.LostFocus += this.OnDateCommitted;
         var numberedChapterButton = CreateButton(cpk.iqh.aIJ(), cpk.iqh.aIj(), cpk.iqh.aIK());
-        numberedChapterButton.Click += this.R;
+        numberedChapterButton.Click += (_, _) => OnEditCompanyAndRefresh();
         var objectButton = CreateButton(cpk.iqh.aIk(), cpk.iqh.aIL(), cpk.iqh.aIl());
-        objectButton.Click += this.r;
+        objectButton.Click += this.OnRestoreCompanyClick;
         var bottomButton = CreateButton(cpk.iqh.aIM(), cpk.iqh.aIm(), cpk.iqh.aIN());
-        bottomButton.Click += this.S;
+        bottomButton.Click += (_, _) => OnEditModelsAndRefresh();
         var panel = new StackPanel
         {
             Name = cpk.iqh.aIn(),
@@ -43,8 +43,8 @@ public sealed partial class DocumentsPanel : DockPanel
                 this._drawingsHyd,
                 this._drawingsPrintVisible,
                 this._drawingsPrintAssistant,
-                A(cpk.iqh.aIO(), this._fImgW),
-                A(cpk.iqh.aIo(), this._fMulti),
+                LabeledRow(cpk.iqh.aIO(), this._fImgW),
+                LabeledRow(cpk.iqh.aIo(), this._fMulti),
                 new Separator(),
                 new TextBlock
                 {
@@ -76,7 +76,7 @@ public sealed partial class DocumentsPanel : DockPanel
             }
         };
         // Work that needs the panel on screen is done when it is attached, not while it is built.
-        panel.AttachedToVisualTree += this.a;
+        panel.AttachedToVisualTree += this.OnOptionsAttached;
         return panel;
     }
 
@@ -256,14 +256,8 @@ public sealed partial class DocumentsPanel : DockPanel
             Origin = DocOrigin.User
         };
         var now = DateTime.Now;
-        // The new insert and its audit entry are appended in one state update, and Generation is
-        // bumped with them.
-        this.A(state => state with
-        {
-            Inserts = state.Inserts.Concat([insert]).ToArray(),
-            Audit = state.Audit.Concat([new DocAuditEntry(now, cpk.iqh.aIw(), id, 0, cpk.iqh.aiK(), 0)]).ToArray(),
-            Generation = state.Generation + 1
-        });
+        // The new insert goes in through the structure, in one state update.
+        this.MutateState(state => DocStructure.Insert(state, insert, now));
         // Figure inserts are selected through a suffixed id, not the bare insert id.
         this.Select(kind == DocInsertKind.Figure ? id + cpk.iqh.aij() : id);
         return id;
@@ -319,7 +313,7 @@ public sealed partial class DocumentsPanel : DockPanel
         {
             return false;
         }
-        this.A(_ => next);
+        this.MutateState(_ => next);
         return true;
     }
 
@@ -336,7 +330,7 @@ public sealed partial class DocumentsPanel : DockPanel
             return false;
         }
         var now = DateTime.Now;
-        this.A(state => DocStructure.Remove(state, id, DocOrigin.User, now));
+        this.MutateState(state => DocStructure.Remove(state, id, DocOrigin.User, now));
         // Selection is cleared because the removed unit may have been the selected one.
         this.Select(null);
         return true;
@@ -352,7 +346,7 @@ public sealed partial class DocumentsPanel : DockPanel
             return;
         }
         var now = DateTime.Now;
-        this.A(state => DocStructure.RestoreRemoved(state, current, DocOrigin.User, now));
+        this.MutateState(state => current.Removed.Aggregate(state, (s, id) => DocStructure.Restore(s, id, DocOrigin.User, now)));
     }
 
     private bool ShowSuggestion(string id)
@@ -360,7 +354,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // Only pelrimex with the suggestion prefix are matched; the id must equal that prefix plus a
         // candidate's Id.
         if (!id.StartsWith(cpk.iqh.ail(), StringComparison.Ordinal)
-            || this.G().FirstOrDefault(candidate => cpk.iqh.ail() + candidate.Id == id) is not { } suggestion)
+            || this.GetSuggestions().FirstOrDefault(candidate => cpk.iqh.ail() + candidate.Id == id) is not { } suggestion)
         {
             return false;
         }

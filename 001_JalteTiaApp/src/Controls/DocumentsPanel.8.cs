@@ -66,7 +66,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // not-yet-laid-out preview and would drive the fit calculation to a zero scale.
         if (t.NewSize.Width > 0 && _zoomFit != ZoomFit.None)
         {
-            F();
+            PreviewResize();
             // Stop then Start restarts the timer, so a burst of size changes yields one
             // SettleResize after the last change instead of one per event.
             _renderTimer.Stop();
@@ -74,10 +74,10 @@ public sealed partial class DocumentsPanel : DockPanel
         }
     }
     private void OnRefreshClick(object? s, RoutedEventArgs t) => RefreshLive();
-    private void OnKindSelectionChanged(object? s, SelectionChangedEventArgs t) => C();
-    private void OnModeSelectionChanged(object? s, SelectionChangedEventArgs t) => D();
-    private void OnScopeSelectionChanged(object? s, SelectionChangedEventArgs t) => c();
-    private void OnReloadClick(object? s, RoutedEventArgs t) => C();
+    private void OnKindSelectionChanged(object? s, SelectionChangedEventArgs t) => RefreshSelector();
+    private void OnModeSelectionChanged(object? s, SelectionChangedEventArgs t) => RefreshChanges();
+    private void OnScopeSelectionChanged(object? s, SelectionChangedEventArgs t) => RefreshChanges();
+    private void OnReloadClick(object? s, RoutedEventArgs t) => RefreshSelector();
     private void OnTogglePersonalClick(object? s, RoutedEventArgs t) => ShowPersonal = !this._showPersonal;
     private void OnInsertAreaTableClick(object? s, RoutedEventArgs t) => InsertAreaTable?.Invoke();
     private void OnFilterTextChanged(object? s, TextChangedEventArgs t) => a(true);
@@ -88,11 +88,11 @@ public sealed partial class DocumentsPanel : DockPanel
         if (Math.Abs(t.NewSize.Width - _fitScale) > 0.5)
         {
             _fitScale = t.NewSize.Width;
-            d();
+            ArrangeFooter();
         }
     }
-    private void OnApplyAllSuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(null, applyAll: true);
-    private void OnDiscardAllSuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(null, applyAll: false);
+    private void OnApplyAllSuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(null, accept: true);
+    private void OnDiscardAllSuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(null, accept: false);
     private void OnLotSelectionChanged(object? s, SelectionChangedEventArgs t)
     {
         // _isExporting is set while controls are filled in code, as in LoadOptions, so selection events
@@ -116,7 +116,7 @@ public sealed partial class DocumentsPanel : DockPanel
             ? (_curKind is DocKind.Sketch or DocKind.Crossing ? _curKind : DocKind.Best)
             : DocKind.Memorial;
         // An index past the end of that list yields a null id rather than an exception.
-        _curTemplate = a(docKind).ElementAtOrDefault(_kind.SelectedIndex)?.Id;
+        _curTemplate = Documents(docKind).ElementAtOrDefault(_kind.SelectedIndex)?.Id;
         Select(null);
         a(false);
     }
@@ -130,7 +130,7 @@ public sealed partial class DocumentsPanel : DockPanel
         DocKind docKind = _isReurb
             ? (_curKind is DocKind.Sketch or DocKind.Crossing ? _curKind : DocKind.Crossing)
             : DocKind.Census;
-        _curTemplate = a(docKind).ElementAtOrDefault(_docList.SelectedIndex)?.Id;
+        _curTemplate = Documents(docKind).ElementAtOrDefault(_docList.SelectedIndex)?.Id;
         Select(null);
         a(false);
     }
@@ -161,8 +161,8 @@ public sealed partial class DocumentsPanel : DockPanel
         _toolbar.Measure(Size.Infinity);
         return _pagesHost.DesiredSize.Width + _toolbar.DesiredSize.Width;
     }
-    private bool IsOverflowCandidate((AButton B, int W) o) => A(o.B);
-    private bool IsHiddenOverflowCandidate((AButton B, int W) o) => A(o.B) && !o.B.IsVisible;
+    private bool IsOverflowCandidate((AButton B, int W) o) => IsButtonRelevant(o.B);
+    private bool IsHiddenOverflowCandidate((AButton B, int W) o) => IsButtonRelevant(o.B) && !o.B.IsVisible;
     private bool IsSelectedDoc(GeoDoc s) => s.Id == _curTemplate;
     /// <summary>
     /// Only keys present in both maps count; an entry missing from _fields is not treated as changed.
@@ -179,7 +179,7 @@ public sealed partial class DocumentsPanel : DockPanel
     private bool IsSelectedListDoc(GeoDoc s) => s.Id == _curTemplate;
     private void OnPreviousChangeClick(object? s, RoutedEventArgs t) => StepChange(-1);
     private void OnNextChangeClick(object? s, RoutedEventArgs t) => StepChange(1);
-    private void OnHistorySelectionChanged(object? s, SelectionChangedEventArgs t) => i();
+    private void OnHistorySelectionChanged(object? s, SelectionChangedEventArgs t) => RenderVersionDiff();
     private void OnClearPageCacheClick(object? s, RoutedEventArgs t)
     {
         // Clearing the cache together with _renderedPages makes the rebuild render every page again instead
@@ -192,8 +192,8 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         // The bounds check guards against a selection index left over from a list that I() has
         // since shortened.
-        if (!_isExporting && _fList.SelectedIndex >= 0 && _fList.SelectedIndex < I().Count)
-            A(I()[_fList.SelectedIndex]);
+        if (!_isExporting && _fList.SelectedIndex >= 0 && _fList.SelectedIndex < FilteredRows().Count)
+            ShowChange(FilteredRows()[_fList.SelectedIndex]);
     }
     private bool IsCurrentParagraphChange(DocChange s) => s.ParagraphId == _lastExportPath;
     private bool IsCurrentParagraphSuggestion(DocChange s) => s.ParagraphId == _lastExportPath;
@@ -209,10 +209,10 @@ public sealed partial class DocumentsPanel : DockPanel
     private void OnToggleDetailsClick(object? s, RoutedEventArgs t) => ((Visual)_exportText).IsVisible = !((Visual)_exportText).IsVisible;
     private void OnKeepMineClick(object? s, RoutedEventArgs t) => KeepMine();
     private void OnRevertClick(object? s, RoutedEventArgs t) => Revert();
-    private void OnApplySuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(_lastExportPath, applyAll: true);
-    private void OnDiscardSuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(_lastExportPath, applyAll: false);
-    private void OnInsertFieldClick(object? s, RoutedEventArgs t) => A(cpk.iqh.fn());
-    private void OnInsertMarkerClick(object? s, RoutedEventArgs t) => A(cpk.iqh.aiW());
+    private void OnApplySuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(_lastExportPath, accept: true);
+    private void OnDiscardSuggestionsClick(object? s, RoutedEventArgs t) => ResolveSuggestions(_lastExportPath, accept: false);
+    private void OnInsertFieldClick(object? s, RoutedEventArgs t) => WrapSelection(cpk.iqh.fn());
+    private void OnInsertMarkerClick(object? s, RoutedEventArgs t) => WrapSelection(cpk.iqh.aiW());
     private void OnApplyEditClick(object? s, RoutedEventArgs t) => ApplyEdit(_fDef.Text ?? string.Empty, DocOrigin.User);
     private void OnCancelEditClick(object? s, RoutedEventArgs t) => Revert();
     private void OnCloseEditorClick(object? s, RoutedEventArgs t) => Select(null);
@@ -220,7 +220,7 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         if (_lastExportPath is not null)
             if (Set.FindParagraph(_lastExportPath) is { } found)
-                if (B(found.Item2) is { } id)
+                if (SourceTarget(found.Item2) is { } id)
                     GoTo?.Invoke(new DocWarning(string.Empty, id, found.Item1.Id));
     }
     private void OnEditorKeyDown(object? s, KeyEventArgs t)
@@ -234,8 +234,8 @@ public sealed partial class DocumentsPanel : DockPanel
         }
     }
     private void OnRestoreVersionClick(object? s, RoutedEventArgs t) => RestoreVersion(_tpl.SelectedIndex);
-    private void OnInsertKindSelectionChanged(object? s, SelectionChangedEventArgs t) => f();
-    private void OnInsertTargetSelectionChanged(object? s, SelectionChangedEventArgs t) => f();
+    private void OnInsertKindSelectionChanged(object? s, SelectionChangedEventArgs t) => a(false);
+    private void OnInsertTargetSelectionChanged(object? s, SelectionChangedEventArgs t) => a(false);
     private void LoadOptions()
     {
         Document? document = _doc();
@@ -277,10 +277,10 @@ public sealed partial class DocumentsPanel : DockPanel
         ShowBrand();
         _isExporting = false;
     }
-    private void OnOutputToggled(object? s, RoutedEventArgs t) => m();
-    private void OnOptionClick(object? s, RoutedEventArgs t) => m();
-    private void OnReservoirLevelChanged(object? s, NumericUpDownValueChangedEventArgs t) => m();
-    private void OnDateCommitted(object? s, RoutedEventArgs t) => m();
+    private void OnOutputToggled(object? s, RoutedEventArgs t) => SaveOptions();
+    private void OnOptionClick(object? s, RoutedEventArgs t) => SaveOptions();
+    private void OnReservoirLevelChanged(object? s, NumericUpDownValueChangedEventArgs t) => SaveOptions();
+    private void OnDateCommitted(object? s, RoutedEventArgs t) => SaveOptions();
     private void OnRestoreCompanyClick(object? s, RoutedEventArgs t)
     {
         RestoreCompany?.Invoke();
@@ -295,6 +295,6 @@ public sealed partial class DocumentsPanel : DockPanel
         // A factory brand shows one fixed text; otherwise name, CNPJ and site are joined, with an
         // ending that depends on FactoryLogo.
         _fMultiLbl.Text = (!brand.IsFactory ? (brand.Name + cpk.iqh.aiX() + brand.Cnpj + cpk.iqh.ah() + brand.Site + (brand.FactoryLogo ? cpk.iqh.aiY() : cpk.iqh.aix())) : cpk.iqh.aiy());
-        n();
+        RefreshModelLabel();
     }
 }

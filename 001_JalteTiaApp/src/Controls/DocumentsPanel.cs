@@ -178,7 +178,7 @@ public sealed partial class DocumentsPanel : DockPanel
     /// Urban mode takes precedence over regularization mode: when both flags are set, the urban tab
     /// list is used and _isReurb is ignored.
     /// </summary>
-    private (JalteTia.Assistant.Engineering.DocKind k, string t)[] TabTitles => _isUrban ? UrbanTabTitles() : (_isReurb ? fmi : fmI);
+    private (JalteTia.Assistant.Engineering.DocKind k, string t)[] TabTitles => _isUrban ? UrbanTabTitles() : (_isReurb ? ExtraKinds : BaseKinds);
 
     public bool IsReurbMode => _isReurb;
 

@@ -20,7 +20,10 @@ public enum DocBlock
     Break,
 
     /// <summary>A list item paragraph (editable like text).</summary>
-    List
+    List,
+
+    // blocks the documents panel names
+    Description, Areas, Identification, LatexChapter, CurriculumPosition, NumberedObject, None, Chapter, Section
 }
 
 /// <summary>Drawing kinds for designed pages (signatures, seals, boxes).</summary>
@@ -56,7 +59,10 @@ public enum DocInsertKind
     Break,
 
     /// <summary>A property matricula block — nodes, centeredness and coordinates.</summary>
-    Matricula
+    Matricula,
+
+    // kinds the documents panel names
+    Pagina, Figure, LatexChapter, NumberedChapter, NumberedObject, Lot, Stake, Census, Cotas, Attachment, Logo
 }
 
 /// <summary>The document's document.</summary>
@@ -138,7 +144,10 @@ public enum DocKind
     // The documents the models window (DocModelsWindow) lists.
     Lda,
     Ldpa,
-    Criterios
+    Criterios,
+
+    // kinds the documents panel names
+    ReurbPlan, UrbanLayoutPlan, SituationMap, Crossing, Sketch, LotStatement, Best, Surface, Rights, ReurbFichasCoordenadas, ReurbAttachments, Montagem, Ic, EoAo, DisposalAreas, Decision, Confrontations, Census, Boundaries, Affidavit, UrbanDrainage, SurfaceVolume, Summary, Subdivision, SketchIcar, SketchCover, Site, Report, Oslc, OpenAreas, Names, Move, Lot, Deed, Clcaa, Area
 }
 
 /// <summary>

@@ -99,6 +99,18 @@ public static class DocChanges
         return changes;
     }
 
+    /// <summary>A settled edit that changes the text (neither a pending proposal nor an emptied passage).</summary>
+    public static bool IsChange(DocChange c) => !IsReveal(c) && !IsBlank(c);
+
+    /// <summary>A pending proposal, still to be revealed to the user.</summary>
+    public static bool IsReveal(DocChange c) => c.Pending;
+
+    /// <summary>A change that leaves the passage empty.</summary>
+    public static bool IsBlank(DocChange c) => string.IsNullOrWhiteSpace(c.After);
+
+    /// <summary>The row text of a change: its header.</summary>
+    public static string Describe(DocChange c) => c.Header;
+
     // Em qual documento vive a proposta: de onde o parágrafo veio; se nasceu, o
     // documento do que criou.
     public static string? DocumentOf(DocSuggestion s, DocSet set, DocState state)

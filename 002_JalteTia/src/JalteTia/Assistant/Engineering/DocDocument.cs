@@ -44,6 +44,8 @@ public sealed record DocParagraph
     public bool Inserted { get; init; }
     /// <summary>Image blocks only: embedded picture.</summary>
     public DocPicture? Picture { get; init; }
+    /// <summary>The paragraph was reviewed by the user (its staleness is then worth marking).</summary>
+    public bool Reviewed { get; init; }
 
     /// <summary>May the shell put a caret in this paragraph? Text-like blocks are always editable; a
     /// heading, table or picture block becomes editable only once inserted.</summary>

@@ -19,6 +19,12 @@ public sealed record GeoDoc(string Id, DocKind Kind, string Title, string FileNa
 
     /// <summary>Sub-folder the document is written to, inside the output folder; empty: the folder itself.</summary>
     public string Folder { get; init; } = string.Empty;
+
+    /// <summary>The label the documents panel lists the document under: its title.</summary>
+    public string Label => Title;
+
+    /// <summary>Handle of the lot (parcel) the document was built for; null when none.</summary>
+    public ulong? ParcelHandle { get; init; }
 }
 
 /// <summary>A problem found while building the documents: the text, what it points at, and the document (null: the whole set).</summary>
