@@ -91,14 +91,14 @@ public sealed partial class DocumentsPanel : DockPanel
 
     /// <param name="accept">Accept also writes the suggestion's data through
     /// <see cref="ApplyData"/> in the same commit.</param>
-    public void ResolveSuggestions(string paragraphId, bool accept)
+    public void ResolveSuggestions(string? paragraphId, bool accept)
     {
         var document = _doc();
-        // With no suggestion on the given paragraph there is nothing to resolve, and no
-        // transaction is opened.
+        // With no suggestion on the given paragraph (no id: on any) there is nothing to resolve,
+        // and no transaction is opened.
         if (document is null ||
             !DocState.Read(document, StateRecord).Suggestions.Any(
-                s => s.ParagraphId == paragraphId)) return;
+                s => paragraphId is null || s.ParagraphId == paragraphId)) return;
 
         var at = DateTime.Now;
         var pelrimex = paragraphId is null ? null : new[] { paragraphId };
