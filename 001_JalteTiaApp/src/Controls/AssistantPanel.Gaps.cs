@@ -121,6 +121,7 @@ public sealed partial class AssistantPanel
     private readonly ToggleButton UndoFirstToggle = new() { IsVisible = false };
     private readonly Button? UsageButton = new() { IsVisible = false };
     private readonly HashSet<string> BoundSectionKeys = new();
+    private readonly StackPanel OverlayRegion = new() { Spacing = 4, IsVisible = false };
     private readonly List<MenuItem> flyoutItems = new();
     private readonly MenuItem undockItem = new();
     private readonly MenuItem maximizeItem = new();
@@ -330,6 +331,7 @@ public sealed partial class AssistantPanel
 
     private void JumpToLatest() => JumpToNewest();
 
+    // The workspace takes no permission mode, so the pick has nothing to pass on yet.
     private void OnPermissionModeChanged()
     {
     }
@@ -368,8 +370,9 @@ public sealed partial class AssistantPanel
         {
             Margin = new Thickness(6, 2, 6, 4),
             Spacing = 4,
-            Children = { doingLine, attachmentStrip, input },
+            Children = { doingLine, OverlayRegion, attachmentStrip, input },
         };
+        questionBorder.Child = BuildRequestArea();
         var chat = (DockPanel)chatView;
         DockPanel.SetDock(composer, Dock.Bottom);
         DockPanel.SetDock(questionBorder, Dock.Bottom);
@@ -431,6 +434,7 @@ public sealed partial class AssistantPanel
 
     private void RefreshEngineHint() => ToolTip.SetTip(modelSelector, EffectiveModel);
 
+    // The effort pick belongs to the script view; the chat session takes none.
     private void UpdateEffort()
     {
     }
@@ -446,8 +450,8 @@ public sealed partial class AssistantPanel
 
     private void ClearRequestOverlays()
     {
-        questionBorder.IsVisible = false;
-        HideRestoreConfirm();
+        OverlayRegion.Children.Clear();
+        OverlayRegion.IsVisible = false;
     }
 
     private void HideEditsCard() => previewCleared?.Invoke();
@@ -522,10 +526,11 @@ public sealed partial class AssistantPanel
 
     private void CompleteQuestionAccepted() => AnswerQuestion(promptBox.Text ?? string.Empty);
 
+    /// <summary>Puts a pick or question card in the overlay region above the composer.</summary>
     private void ShowOverlayCard(Control card)
     {
-        questionBorder.Child = card;
-        ShowView(questionBorder);
+        OverlayRegion.Children.Add(card);
+        ShowView(OverlayRegion);
     }
 
     private void RefreshApprovalActions() => approveAlwaysButton.IsVisible = pendingApproval is not null;
@@ -586,6 +591,7 @@ public sealed partial class AssistantPanel
 
     private string ActivityStatus(ToolUse use) => use.Name;
 
+    // The panel knows of no read-only drawing state to hold a tool use against, so nothing is flagged.
     private void FlagReadOnlyError(ToolUse use)
     {
     }

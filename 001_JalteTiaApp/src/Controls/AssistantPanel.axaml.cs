@@ -212,8 +212,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         pickCancellation?.Cancel();
         using var cancelOwner = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         pickCancellation = cancelOwner;
-        if (!questionBorder.IsVisible)
-            ShowView(questionBorder);
+        if (!OverlayRegion.IsVisible)
+            ShowView(OverlayRegion);
         var instruction = request.Kind switch
         {
             UserPickKind.Point => "Pick a point in the drawing...",
@@ -282,8 +282,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         var waiter = new TaskCompletionSource<UserAnswer>(TaskCreationOptions.RunContinuationsAsynchronously);
         pendingQuestion = waiter;
         pendingOptions = question.Options;
-        if (!questionBorder.IsVisible)
-            ShowView(questionBorder);
+        if (!OverlayRegion.IsVisible)
+            ShowView(OverlayRegion);
 
         var row = new WrapPanel { Name = "QuestionOptions", Margin = new Thickness(0, 4, 0, 0) };
         for (var i = 0; i < question.Options.Count; i++)
