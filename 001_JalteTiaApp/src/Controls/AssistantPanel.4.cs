@@ -420,7 +420,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         };
 
         // Parsed once here so the field is never null when first used.
-        voiceShortcut = VoiceShortcut.Parse("");
+        voiceShortcut = VoiceShortcut.Parse("") ?? VoiceShortcut.Parse("Ctrl+Space")!;
         _lastPrompt = string.Empty;
         _lastReply = string.Empty;
 

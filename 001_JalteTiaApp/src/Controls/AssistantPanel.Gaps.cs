@@ -365,12 +365,13 @@ public sealed partial class AssistantPanel
     {
         DockPanel.SetDock(sendButton, Dock.Right);
         sendButton.Click += OnSendClicked;
-        var input = new DockPanel { Children = { sendButton, promptBox } };
+        DockPanel.SetDock(micButton, Dock.Right);
+        var input = new DockPanel { Children = { sendButton, micButton, promptBox } };
         var composer = new StackPanel
         {
             Margin = new Thickness(6, 2, 6, 4),
             Spacing = 4,
-            Children = { doingLine, OverlayRegion, attachmentStrip, input },
+            Children = { doingLine, completionBorder, OverlayRegion, attachmentStrip, voiceBar, input },
         };
         questionBorder.Child = BuildRequestArea();
         var chat = (DockPanel)chatView;
@@ -378,6 +379,12 @@ public sealed partial class AssistantPanel
         DockPanel.SetDock(questionBorder, Dock.Bottom);
         chat.Children.Add(composer);
         chat.Children.Add(questionBorder);
+        // The composer's keys, completions, plan toggle, drop target and voice are wired as the
+        // chat layout of the other parts wires them.
+        WireComposer();
+        WireEditLastShortcut();
+        EnableDrop(chatView);
+        BuildVoice();
         ((Panel)terminalHost).Children.Add(CreateTerminalView());
         terminalHost.IsVisible = false;
         return new Panel { Children = { chatView, terminalHost } };
