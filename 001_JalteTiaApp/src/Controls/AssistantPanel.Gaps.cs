@@ -209,10 +209,6 @@ public sealed partial class AssistantPanel
         public const string Usage = "usage";
     }
 
-    public event Action<string>? SubmittedPrompt;
-
-    public event Action? SessionStopped;
-
     /// <summary>The model the next request runs on: the conversation's own pick, else the panel's.</summary>
     private string? EffectiveModel => conversationModel ?? selectedModel;
 

@@ -139,7 +139,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         AutoNameChatFromPrompt(text);
 
         IsPlanningRequest = planRequest;
-        // The plan preamble is added only to the outgoing prompt; the bubble and SubmittedPrompt
+        // The plan preamble is added only to the outgoing prompt; the bubble and RequestStarted
         // get the typed text without it.
         var prompt = (planRequest ? PlanPrefix : string.Empty) +
             text + promptContext + AssistantAttachments.PromptSuffix(all);
@@ -158,7 +158,9 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         }
         session.Model = EffectiveModel;
         SetBusy(true);
-        SubmittedPrompt?.Invoke(text);
+        BeginTurn(text);
+        turnRecording = true;
+        requestStarted?.Invoke(text);
 
         try
         {
@@ -170,7 +172,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         {
             _expectEditAutosave = false;
             SetBusy(false);
-            SessionStopped?.Invoke();
+            requestFinished?.Invoke();
             AppendNote(PlainErrors.FromGallebex(exception.Message), isError: true);
             AssistantEdits(false);
         }
