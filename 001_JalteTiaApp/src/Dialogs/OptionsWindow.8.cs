@@ -18,7 +18,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     private async void GRU(object sender, RoutedEventArgs e)
     {
         // The delegate is copied to a local first, so it is null-checked and called as one value.
-        var companyBrand = GSM.CompanyBrand;
+        var companyBrand = _host.CompanyBrand;
         if (companyBrand != null)
             await companyBrand();
     }
@@ -30,36 +30,36 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
     private async void GQm()
     {
-        var tableModels = GSM.TableModels;
+        var tableModels = _host.TableModels;
         if (tableModels != null)
         {
             // The current pair is passed in so the picker opens with it; null means the user
             // cancelled and nothing changes.
-            var result = await tableModels(GTP, GTp, this);
+            var result = await tableModels(_tableModelsJson, _tableModels, this);
             if (result.HasValue)
             {
-                GTP = result.Value.Item1;
-                GTp = result.Value.Item2;
+                _tableModelsJson = result.Value.Item1;
+                _tableModels = result.Value.Item2;
                 // The refresh runs only after both fields are set, so it never shows a
                 // half-updated pair.
-                F();
+                RefreshTableModels();
             }
         }
     }
 
     private async void GQn()
     {
-        var stampModels = GSM.StampModels;
+        var stampModels = _host.StampModels;
         if (stampModels != null)
         {
-            var result = await stampModels(GTR, GTr, this);
+            var result = await stampModels(_stampModelsJson, _stampModels, this);
             if (result.HasValue)
             {
-                GTR = result.Value.Item1;
-                GTr = result.Value.Item2;
+                _stampModelsJson = result.Value.Item1;
+                _stampModels = result.Value.Item2;
                 // The refresh runs only after both fields are set, so it never shows a
                 // half-updated pair.
-                f();
+                RefreshStampModels();
             }
         }
     }
@@ -95,25 +95,25 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         /// <summary>
         /// The cached delegate is created on first use and reused afterwards.
         /// </summary>
-        internal ComboBox a(string key) => OptionsWindow.A("pick-" + key, Gsu.Select(hFX ?? (hFX = hFU.B)).ToArray());
+        internal ComboBox a(string key) => OptionsWindow.Combo("pick-" + key, LimitLineTypeOptions.Select(hFX ?? (hFX = hFU.B)).ToArray());
         internal string B((string Key, string Label) item) => item.Label;
         internal string A((int Key, string Label) item) => item.Label;
         internal string a((int Key, string Label) item) => item.Label;
         internal string b((string Key, string Label) item) => item.Key;
-        internal TextBox C((string Key, string Label) item) => OptionsWindow.A("edit-" + item.Key, 70d);
+        internal TextBox C((string Key, string Label) item) => OptionsWindow.Input("edit-" + item.Key, 70d);
         /// <summary>
         /// A WrapPanel is flattened into its children; any other control is yielded on its own.
         /// </summary>
-        internal IEnumerable<Control> A(Control control) => control is WrapPanel wrap ? wrap.Children.OfType<Control>() : new cpz<Control>(control);
+        internal IEnumerable<Control> A(Control control) => control is WrapPanel wrap ? wrap.Children.OfType<Control>() : new[] { control };
         internal bool B(string value) => !string.IsNullOrWhiteSpace(value);
         internal bool b(string value) => !string.IsNullOrWhiteSpace(value);
         internal string C(string value) => value.Trim();
         internal string A(KeyValuePair<string, ComboBox> pair) => pair.Key;
         /// <summary>
-        /// A selection of -1 reads as the first entry of Gsu, so a combo box with nothing picked
+        /// A selection of -1 reads as the first entry of LimitLineTypeOptions, so a combo box with nothing picked
         /// never fails the lookup.
         /// </summary>
-        internal string a(KeyValuePair<string, ComboBox> pair) => Gsu[Math.Max(0, pair.Value.SelectedIndex)].Item1;
+        internal string a(KeyValuePair<string, ComboBox> pair) => LimitLineTypeOptions[Math.Max(0, pair.Value.SelectedIndex)].Item1;
         internal string c((string Key, string Label) item) => item.Key;
     }
 
@@ -132,7 +132,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
                 Button button = (Button)hfd.Children[i];
                 // Index 0 is also highlighted when nothing is selected, since SelectedIndex of -1
                 // is clamped to 0.
-                bool flag = i == Math.Max(0, hfD.GSP.SelectedIndex);
+                bool flag = i == Math.Max(0, hfD._theme.SelectedIndex);
                 button.Classes.Set("ownerSelected", flag);
                 if (flag)
                 {
@@ -165,7 +165,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         {
             // This only sets the index; the highlight is refreshed by the SelectionChanged handler
             // on the same combo box.
-            hfe.hfD.GSP.SelectedIndex = hfE;
+            hfe.hfD._theme.SelectedIndex = hfE;
         }
     }
 
@@ -175,9 +175,13 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
         public TextBlock hfG;
 
+        public Button hff;
+
+        public Button hfg;
+
         internal async void A(object sender, RoutedEventArgs e)
         {
-            var graphicsConfig = hfF.GSM.GraphicsConfig;
+            var graphicsConfig = hfF._host.GraphicsConfig;
             if (graphicsConfig != null)
             {
                 await graphicsConfig();
@@ -186,25 +190,25 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
         internal async void a(object sender, RoutedEventArgs e)
         {
-            HiddenMessagesWindow window = new HiddenMessagesWindow(hfF.Gsp);
+            HiddenMessagesWindow window = new HiddenMessagesWindow(hfF._hiddenMessages);
             await window.ShowDialog(hfF);
             // A cancelled dialog leaves the existing list untouched.
             if (window.Accepted)
             {
-                hfF.Gsp = window.Result;
+                hfF._hiddenMessages = window.Result;
                 // This stays enabled only while at least one hidden message remains.
-                hfF.Gso.IsEnabled = hfF.Gsp.Count > 0;
+                hfF._browseHelp.IsEnabled = hfF._hiddenMessages.Count > 0;
             }
         }
 
         internal void B(object sender, RoutedEventArgs e)
         {
-            hfF.GSM.RestoreInterfaceLayout?.Invoke();
+            hfF._host.RestoreInterfaceLayout?.Invoke();
         }
 
         internal async void b(object sender, RoutedEventArgs e)
         {
-            var sessionClear = hfF.GSM.SigefSessionClear;
+            var sessionClear = hfF._host.SigefSessionClear;
             if (sessionClear != null)
             {
                 // The button is disabled while the call runs so it cannot be clicked twice; an
@@ -217,14 +221,14 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
         internal async void C(object sender, RoutedEventArgs e)
         {
-            var checkUpdates = hfF.GSM.CheckUpdates;
+            var checkUpdates = hfF._host.CheckUpdates;
             if (checkUpdates != null)
             {
                 hfg.IsEnabled = false;
                 // The status text shows a checking message until the call returns and its result
                 // replaces it.
-                hfF.GsO.Text = LocalizationService.GetString("options.checking");
-                hfF.GsO.Text = await checkUpdates();
+                hfF._helpPreview.Text = LocalizationService.GetString("options.checking");
+                hfF._helpPreview.Text = await checkUpdates();
                 hfg.IsEnabled = true;
             }
         }
@@ -238,7 +242,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
         internal async void A(object sender, RoutedEventArgs e)
         {
-            await hfh.d(hfH);
+            await hfh.RunDatabaseActionAsync(hfH);
         }
     }
 
@@ -254,7 +258,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         {
             // Each colour change is stored at once under the "licenses" group, keyed by the item
             // this handler was made for.
-            hfI.GtV.Set("licenses", hfi, hfJ.Color);
+            hfI._canvasColors.Set("licenses", hfi, hfJ.Color);
         }
     }
 

@@ -36,6 +36,10 @@ public sealed partial class OptionsWindow
         (0, "0"), (1, "0.0"), (2, "0.00"), (3, "0.000"), (4, "0.0000"),
     ];
 
+    // The line types a limit group can take, each a key and a label (the line type's own name).
+    private static readonly IReadOnlyList<(string Key, string Label)> LimitLineTypeOptions =
+        GeoPerimeter.DefaultLimitLineTypes.Values.Distinct(StringComparer.OrdinalIgnoreCase).Select(type => (type, type)).ToArray();
+
     // A numeric entry box: an Input with the text right-aligned, at least minWidth wide.
     private static TextBox Spin(string name, double width, double minWidth = 0)
     {
@@ -345,8 +349,9 @@ public sealed partial class OptionsWindow
 
         foreach ((string group, ComboBox combo) in _limitGroupCombos)
         {
-            combo.ItemsSource = GeoPerimeter.DefaultLimitLineTypes.Values.Distinct().ToArray();
-            combo.SelectedItem = state.GeoLimitLineTypes.TryGetValue(group, out string? type) ? type : null;
+            combo.ItemsSource = LimitLineTypeOptions.Select(option => option.Label).ToArray();
+            combo.SelectedIndex = state.GeoLimitLineTypes.TryGetValue(group, out string? type)
+                ? LimitLineTypeOptions.ToList().FindIndex(option => option.Key == type) : -1;
         }
 
         _cardStylesJson = state.GeoCardStyle;
@@ -356,8 +361,8 @@ public sealed partial class OptionsWindow
         _stampModelsJson = state.GeoStampModel;
         _stampModels = state.GeoStampModels;
         _cardStylesSummary.Text = _cardStylesJson;
-        _tableModelsSummary.Text = _tableModelsJson;
-        _stampModelsSummary.Text = _stampModelsJson;
+        RefreshTableModels();
+        RefreshStampModels();
         _hiddenMessages = state.HiddenMessages;
         suppressSelection = false;
         RebuildPathTree(null);
@@ -398,9 +403,9 @@ public sealed partial class OptionsWindow
         Dictionary<string, string> limitTypes = new(_state.GeoLimitLineTypes, StringComparer.OrdinalIgnoreCase);
         foreach ((string group, ComboBox combo) in _limitGroupCombos)
         {
-            if (combo.SelectedItem is string type)
+            if (combo.SelectedIndex >= 0)
             {
-                limitTypes[group] = type;
+                limitTypes[group] = LimitLineTypeOptions[combo.SelectedIndex].Key;
             }
         }
 
@@ -474,6 +479,10 @@ public sealed partial class OptionsWindow
     private void OnApplyClick(object? sender, RoutedEventArgs e) => _ = ApplyAsync();
 
     private void OnDefaultsClick(object? sender, RoutedEventArgs e) => LoadFromState(new OptionsState());
+
+    private void RefreshTableModels() => _tableModelsSummary.Text = _tableModelsJson;
+
+    private void RefreshStampModels() => _stampModelsSummary.Text = _stampModelsJson;
 
     /// <summary>After an apply, the header shows that the current values are the applied ones.</summary>
     private void FinishApply() => _headerStatus.Text = _host.Profiles?.Current ?? string.Empty;
