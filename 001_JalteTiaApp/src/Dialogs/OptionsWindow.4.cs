@@ -20,23 +20,23 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             Name = cpk.iqh.CcI(),
             Content = cpk.iqh.Cci()
         };
-        applyLanguage.Click += e;
-        Gsc.IsCheckedChanged += F;
-        ToolTip.SetTip(GSU, cpk.iqh.CcJ());
-        ToolTip.SetTip(GSy, cpk.iqh.Ccj());
-        ToolTip.SetTip(Gtu, cpk.iqh.CcK());
-        ToolTip.SetTip(GSX, cpk.iqh.Cck());
-        ToolTip.SetTip(Gsa, cpk.iqh.CcL());
-        Button openPage = B(cpk.iqh.Ccl());
+        applyLanguage.Click += OnApplyClick;
+        _showGeoTextTab.IsCheckedChanged += ShowGeoTextTab_CheckedChanged;
+        ToolTip.SetTip(_fpsCap, cpk.iqh.CcJ());
+        ToolTip.SetTip(_rippleOnMove, cpk.iqh.Ccj());
+        ToolTip.SetTip(_showCommandLine, cpk.iqh.CcK());
+        ToolTip.SetTip(_confirmAudit, cpk.iqh.Cck());
+        ToolTip.SetTip(_geoTextAutoHeading, cpk.iqh.CcL());
+        Button openPage = Utility(cpk.iqh.Ccl());
         ToolTip.SetTip(openPage, cpk.iqh.CcM());
-        GSV.Width = GUa;
-        GSv.VerticalAlignment = VerticalAlignment.Center;
+        _qualitySlider.Width = RowFieldWidth;
+        _qualityValue.VerticalAlignment = VerticalAlignment.Center;
         // Minimum widths are cleared before the fixed widths are set, so 122 and 72 are not raised
         // by a larger default minimum.
-        GSS.MinWidth = GSs.MinWidth = 0;
-        GSS.Width = 122;
-        GSs.Width = 72;
-        ToolTip.SetTip(GSt, cpk.iqh.Ccm());
+        _sampling.MinWidth = _renderScale.MinWidth = 0;
+        _sampling.Width = 122;
+        _renderScale.Width = 72;
+        ToolTip.SetTip(_dprOverrideValue, cpk.iqh.Ccm());
 
         StackPanel languageButtons = new StackPanel
         {
@@ -49,37 +49,37 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
         Control[] left = new Control[]
         {
-            a(cpk.iqh.CcN(), new Control[]
+            Group(cpk.iqh.CcN(), new Control[]
             {
-                A(cpk.iqh.Ccn(), new Control[] { GSP }),
-                a(),
-                Gsa,
-                A(cpk.iqh.CcO(), false),
-                A(cpk.iqh.Cco(), true),
-                GSy,
-                a(A(GSZ, cpk.iqh.CcP(), true)),
-                a(A(cpk.iqh.Ccp(), false)),
-                a(GSz),
-                a(a(A(GsA, cpk.iqh.CcQ(), true))),
-                Gtn,
-                A(cpk.iqh.Ccq(), true),
+                Detail(cpk.iqh.Ccn(), new Control[] { _theme }),
+                ThemeSwatches(),
+                _geoTextAutoHeading,
+                Option(cpk.iqh.CcO(), false),
+                Option(cpk.iqh.Cco(), true),
+                _rippleOnMove,
+                Nested(Aligned(_geoTextPanelWidth, cpk.iqh.CcP(), true)),
+                Nested(Option(cpk.iqh.Ccp(), false)),
+                Nested(_geoTextAutoExtract),
+                Nested(Nested(Aligned(_geoTextDecimals, cpk.iqh.CcQ(), true))),
+                _showCrosshair,
+                Option(cpk.iqh.Ccq(), true),
                 languageButtons
             }),
-            a(cpk.iqh.CcR(), new Control[] { Gsb, GsC, Gsc, a(GsD), Gse, GsF }),
-            a(cpk.iqh.Ccr(), new Control[]
+            Group(cpk.iqh.CcR(), new Control[] { _showLinesCurvesTab, _showDescriptivePointsTab, _showGeoTextTab, Nested(_showTextTab), _showCalculationsTab, _showToolsTab }),
+            Group(cpk.iqh.Ccr(), new Control[]
             {
-                A(cpk.iqh.CcS(), new Control[] { GSp }),
-                A(cpk.iqh.Ccs(), new Control[] { GSQ }),
-                A(cpk.iqh.CcT(), new Control[] { GSq }),
-                A(cpk.iqh.Cct(), new Control[] { GSR }),
-                A(cpk.iqh.CcU(), new Control[] { GSS, GSs }),
-                GST,
-                A(cpk.iqh.Ccu(), new Control[] { GSt }),
-                GSY,
-                GsB,
-                GSx,
-                Gsf,
-                a(GsG)
+                Detail(cpk.iqh.CcS(), new Control[] { _density }),
+                Detail(cpk.iqh.Ccs(), new Control[] { _scaling }),
+                Detail(cpk.iqh.CcT(), new Control[] { _paperColors }),
+                Detail(cpk.iqh.Cct(), new Control[] { _drawingColors }),
+                Detail(cpk.iqh.CcU(), new Control[] { _sampling, _renderScale }),
+                _dprOverride,
+                Detail(cpk.iqh.Ccu(), new Control[] { _dprOverrideValue }),
+                _autoRipple,
+                _showPerformanceTab,
+                _confirmScrolling,
+                _showAboutTab,
+                Nested(_showPromptsTab)
             })
         };
 
@@ -88,9 +88,9 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             Orientation = Orientation.Horizontal,
             Spacing = 16
         };
-        sliderRow.Children.Add(GSv);
-        sliderRow.Children.Add(GSV);
-        sliderRow.Children.Add(GSW);
+        sliderRow.Children.Add(_qualityValue);
+        sliderRow.Children.Add(_qualitySlider);
+        sliderRow.Children.Add(preview1);
 
         // The cursor-size preview slider is disabled and fixed at 50 on a 0 to 90 scale, so it
         // only illustrates the setting and the user cannot move it.
@@ -99,13 +99,13 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             Orientation = Orientation.Horizontal,
             Spacing = 16
         };
-        cursorSizeRow.Children.Add(b(cpk.iqh.apc()));
+        cursorSizeRow.Children.Add(DisabledValue(cpk.iqh.apc()));
         cursorSizeRow.Children.Add(new Slider
         {
             Minimum = 0,
             Maximum = 90,
             Value = 50,
-            Width = Gtz,
+            Width = RowWideFieldWidth,
             IsEnabled = false
         });
 
@@ -115,53 +115,53 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             Orientation = Orientation.Horizontal,
             Spacing = 16
         };
-        markerSizeRow.Children.Add(b(cpk.iqh.CDe()));
+        markerSizeRow.Children.Add(DisabledValue(cpk.iqh.CDe()));
         markerSizeRow.Children.Add(new Slider
         {
             Minimum = 0,
             Maximum = 90,
             Value = 70,
-            Width = Gtz,
+            Width = RowWideFieldWidth,
             IsEnabled = false
         });
 
         Control[] right = new Control[]
         {
-            a(cpk.iqh.CcV(), new Control[]
+            Group(cpk.iqh.CcV(), new Control[]
             {
-                A(GSU, cpk.iqh.Ccv(), true),
-                A(b(cpk.iqh.CcW()), cpk.iqh.Ccw(), false),
-                A(b(cpk.iqh.CcX()), cpk.iqh.Ccx(), false),
-                A(b(cpk.iqh.Bxa()), cpk.iqh.CcY(), false),
-                A(GSu, cpk.iqh.Ccy(), true)
+                Aligned(_fpsCap, cpk.iqh.Ccv(), true),
+                Aligned(DisabledValue(cpk.iqh.CcW()), cpk.iqh.Ccw(), false),
+                Aligned(DisabledValue(cpk.iqh.CcX()), cpk.iqh.Ccx(), false),
+                Aligned(DisabledValue(cpk.iqh.Bxa()), cpk.iqh.CcY(), false),
+                Aligned(_resumeAfterIdle, cpk.iqh.Ccy(), true)
             }),
-            a(cpk.iqh.CcZ(), new Control[]
+            Group(cpk.iqh.CcZ(), new Control[]
             {
-                A(cpk.iqh.Ccz(), false),
-                A(cpk.iqh.CDA(), true),
-                A(cpk.iqh.CDa(), true),
-                A(cpk.iqh.CDB(), false),
-                A(cpk.iqh.CDb(), false),
-                Gtu
+                Option(cpk.iqh.Ccz(), false),
+                Option(cpk.iqh.CDA(), true),
+                Option(cpk.iqh.CDa(), true),
+                Option(cpk.iqh.CDB(), false),
+                Option(cpk.iqh.CDb(), false),
+                _showCommandLine
             }),
-            a(cpk.iqh.CDC(), new Control[]
+            Group(cpk.iqh.CDC(), new Control[]
             {
                 sliderRow,
-                A(cpk.iqh.CDc(), new Control[] { GSr }),
-                GSw,
-                GSX
+                Detail(cpk.iqh.CDc(), new Control[] { _plotWhite }),
+                _deferWhileDragging,
+                _confirmAudit
             }),
-            a(cpk.iqh.CDD(), new Control[]
+            Group(cpk.iqh.CDD(), new Control[]
             {
-                C(cpk.iqh.CDd()),
+                Caption(cpk.iqh.CDd()),
                 cursorSizeRow,
-                C(cpk.iqh.CDE()),
+                Caption(cpk.iqh.CDE()),
                 markerSizeRow
             })
         };
 
-        // A(left, right) lays the two arrays out as the page's two columns.
-        return A(left, right);
+        // Paired(left, right) lays the two arrays out as the page's two columns.
+        return Paired(left, right);
     }
 
     /// <summary>
@@ -181,15 +181,15 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             Content = cpk.iqh.CDg()
         };
         // Both association buttons depend on the same optional delegate, so they are enabled or
-        // disabled together and can never be clickable when GSM.FileAssociation is null.
-        associate.IsEnabled = removeAssociation.IsEnabled = GSM.FileAssociation != null;
-        associate.Click += f;
-        removeAssociation.Click += G;
+        // disabled together and can never be clickable when _host.FileAssociation is null.
+        associate.IsEnabled = removeAssociation.IsEnabled = _host.FileAssociation != null;
+        associate.Click += AssocDefaultButton_Click;
+        removeAssociation.Click += AssocWorkbenchButton_Click;
         // With no association delegate the status text is left empty rather than null, so the text
         // box always has a string.
-        Gsl.Text = GSM.FileAssociation?.Invoke(cpk.iqh.Fl()) ?? string.Empty;
-        ToolTip.SetTip(Gsg, cpk.iqh.CDH());
-        Gsg.HorizontalAlignment = HorizontalAlignment.Stretch;
+        _themeNote.Text = _host.FileAssociation?.Invoke(cpk.iqh.Fl()) ?? string.Empty;
+        ToolTip.SetTip(_productMode, cpk.iqh.CDH());
+        _productMode.HorizontalAlignment = HorizontalAlignment.Stretch;
 
         StackPanel associationButtons = new StackPanel
         {
@@ -201,67 +201,67 @@ public sealed partial class OptionsWindow : UmbrellaWindow
 
         Control[] left = new Control[]
         {
-            a(cpk.iqh.CDh(), new Control[]
+            Group(cpk.iqh.CDh(), new Control[]
             {
-                C(cpk.iqh.CDI()),
-                Gsg,
-                A(cpk.iqh.CDi(), true),
-                A(cpk.iqh.CDJ(), true),
-                B(cpk.iqh.CDj()),
-                A(b(cpk.iqh.apc()), cpk.iqh.CDK(), false)
+                Caption(cpk.iqh.CDI()),
+                _productMode,
+                Option(cpk.iqh.CDi(), true),
+                Option(cpk.iqh.CDJ(), true),
+                Utility(cpk.iqh.CDj()),
+                Aligned(DisabledValue(cpk.iqh.apc()), cpk.iqh.CDK(), false)
             }),
-            a(cpk.iqh.CDk(), new Control[]
+            Group(cpk.iqh.CDk(), new Control[]
             {
-                GsH,
-                a(A(Gsh, cpk.iqh.CDL(), true)),
-                GsI,
-                A(cpk.iqh.CDl(), false),
-                A(cpk.iqh.CDM(), false),
-                A(b(cpk.iqh.CDm()), cpk.iqh.CDN(), false),
-                B(cpk.iqh.CDn()),
-                A(cpk.iqh.CDO(), true),
-                GsJ
+                _canvasRulers,
+                Nested(Aligned(_rulerSize, cpk.iqh.CDL(), true)),
+                _statusBarPosition,
+                Option(cpk.iqh.CDl(), false),
+                Option(cpk.iqh.CDM(), false),
+                Aligned(DisabledValue(cpk.iqh.CDm()), cpk.iqh.CDN(), false),
+                Utility(cpk.iqh.CDn()),
+                Option(cpk.iqh.CDO(), true),
+                _statusBarScaleSheet
             }),
-            a(cpk.iqh.BQa(), new Control[]
+            Group(cpk.iqh.BQa(), new Control[]
             {
-                a(cpk.iqh.CDo()),
-                Gsj,
-                GsK,
-                Gsk,
-                GsL,
+                Note(cpk.iqh.CDo()),
+                _canvasBackground,
+                _themeCanvas,
+                _themeScroll,
+                _themeLineweight,
                 associationButtons,
-                Gsl
+                _themeNote
             })
         };
 
         Control[] right = new Control[]
         {
-            a(cpk.iqh.CDP(), new Control[]
+            Group(cpk.iqh.CDP(), new Control[]
             {
-                A(b(cpk.iqh.CDp()), cpk.iqh.CDQ(), false),
-                A(cpk.iqh.CDq(), false)
+                Aligned(DisabledValue(cpk.iqh.CDp()), cpk.iqh.CDQ(), false),
+                Option(cpk.iqh.CDq(), false)
             }),
-            a(cpk.iqh.CDR(), new Control[]
+            Group(cpk.iqh.CDR(), new Control[]
             {
-                A(Gsi, cpk.iqh.CDr(), true)
+                Aligned(_statusBarDecimals, cpk.iqh.CDr(), true)
             }),
-            a(cpk.iqh.CDS(), new Control[]
+            Group(cpk.iqh.CDS(), new Control[]
             {
-                C(cpk.iqh.CDs()),
+                Caption(cpk.iqh.CDs()),
                 c(cpk.iqh.CDT()),
-                A(cpk.iqh.CDt(), true)
+                Option(cpk.iqh.CDt(), true)
             }),
-            a(cpk.iqh.CDU(), new Control[]
+            Group(cpk.iqh.CDU(), new Control[]
             {
-                C(cpk.iqh.CDu()),
+                Caption(cpk.iqh.CDu()),
                 c(cpk.iqh.CDV()),
-                C(cpk.iqh.CDv()),
+                Caption(cpk.iqh.CDv()),
                 c(cpk.iqh.CDW()),
-                A(cpk.iqh.CDw(), true)
+                Option(cpk.iqh.CDw(), true)
             })
         };
 
-        return A(left, right);
+        return Paired(left, right);
     }
 
     /// <summary>
@@ -285,7 +285,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     /// </summary>
     private Control c()
     {
-        ComboBox model = A(cpk.iqh.CDX(), new string[] { cpk.iqh.Cq() });
+        ComboBox model = Combo(cpk.iqh.CDX(), new string[] { cpk.iqh.Cq() });
         // Selecting index 0 makes the single item appear while the box is disabled.
         model.SelectedIndex = 0;
         model.IsEnabled = false;
@@ -304,45 +304,45 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             Spacing = 8
         };
         pathRow.Children.Add(path);
-        pathRow.Children.Add(B(cpk.iqh.anc()));
+        pathRow.Children.Add(Utility(cpk.iqh.anc()));
 
         StackPanel choiceRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 24
         };
-        choiceRow.Children.Add(A(cpk.iqh.Cdc(), false));
-        choiceRow.Children.Add(A(cpk.iqh.CdD(), true));
+        choiceRow.Children.Add(Option(cpk.iqh.Cdc(), false));
+        choiceRow.Children.Add(Option(cpk.iqh.CdD(), true));
 
         Control[] left = new Control[]
         {
-            a(cpk.iqh.CDY(), new Control[]
+            Group(cpk.iqh.CDY(), new Control[]
             {
-                A(cpk.iqh.CDy(), cpk.iqh.CDZ(), true),
-                a(model),
-                A(cpk.iqh.CDz(), cpk.iqh.CDZ(), false),
-                B(cpk.iqh.CdA())
+                BuildCoverageRadio(cpk.iqh.CDy(), cpk.iqh.CDZ(), true),
+                Nested(model),
+                BuildCoverageRadio(cpk.iqh.CDz(), cpk.iqh.CDZ(), false),
+                Utility(cpk.iqh.CdA())
             }),
-            a(cpk.iqh.Cda(), new Control[]
+            Group(cpk.iqh.Cda(), new Control[]
             {
-                C(cpk.iqh.CdB()),
+                Caption(cpk.iqh.CdB()),
                 pathRow
             }),
-            a(cpk.iqh.Cdb(), new Control[]
+            Group(cpk.iqh.Cdb(), new Control[]
             {
-                C(cpk.iqh.CdC()),
-                a(choiceRow)
+                Caption(cpk.iqh.CdC()),
+                Nested(choiceRow)
             }),
-            a(cpk.iqh.Cdd(), new Control[]
+            Group(cpk.iqh.Cdd(), new Control[]
             {
-                A(cpk.iqh.CdE(), true),
-                a(A(cpk.iqh.Cde(), cpk.iqh.CdF(), true)),
-                a(A(cpk.iqh.Cdf(), cpk.iqh.CdF(), false))
+                Option(cpk.iqh.CdE(), true),
+                Nested(BuildCoverageRadio(cpk.iqh.Cde(), cpk.iqh.CdF(), true)),
+                Nested(BuildCoverageRadio(cpk.iqh.Cdf(), cpk.iqh.CdF(), false))
             }),
-            a(cpk.iqh.CdG(), new Control[]
+            Group(cpk.iqh.CdG(), new Control[]
             {
-                A(cpk.iqh.CdG(), false),
-                B(cpk.iqh.Cdg())
+                Option(cpk.iqh.CdG(), false),
+                Utility(cpk.iqh.Cdg())
             })
         };
 
@@ -351,30 +351,30 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             Orientation = Orientation.Horizontal,
             Spacing = 24
         };
-        optionRow.Children.Add(A(cpk.iqh.CdN(), cpk.iqh.Cdn(), true));
-        optionRow.Children.Add(A(cpk.iqh.CdO(), cpk.iqh.Cdn(), false));
+        optionRow.Children.Add(BuildCoverageRadio(cpk.iqh.CdN(), cpk.iqh.Cdn(), true));
+        optionRow.Children.Add(BuildCoverageRadio(cpk.iqh.CdO(), cpk.iqh.Cdn(), false));
 
         Control[] right = new Control[]
         {
-            a(cpk.iqh.CdH(), new Control[]
+            Group(cpk.iqh.CdH(), new Control[]
             {
-                C(cpk.iqh.Cdh()),
-                a(A(cpk.iqh.CdI(), cpk.iqh.Cdi(), true)),
-                a(A(cpk.iqh.CdJ(), cpk.iqh.Cdi(), false)),
-                C(cpk.iqh.Cdj()),
+                Caption(cpk.iqh.Cdh()),
+                Nested(BuildCoverageRadio(cpk.iqh.CdI(), cpk.iqh.Cdi(), true)),
+                Nested(BuildCoverageRadio(cpk.iqh.CdJ(), cpk.iqh.Cdi(), false)),
+                Caption(cpk.iqh.Cdj()),
                 c(cpk.iqh.CdK()),
-                C(cpk.iqh.Cdk()),
+                Caption(cpk.iqh.Cdk()),
                 c(cpk.iqh.CdL()),
-                A(cpk.iqh.Cdl(), false),
-                A(cpk.iqh.CdM(), false)
+                Option(cpk.iqh.Cdl(), false),
+                Option(cpk.iqh.CdM(), false)
             }),
-            a(cpk.iqh.Cdm(), new Control[] { optionRow }),
-            B(cpk.iqh.Cdo()),
-            B(cpk.iqh.CdP()),
-            a(cpk.iqh.Cdp(), new Control[] { Gsd, GsE })
+            Group(cpk.iqh.Cdm(), new Control[] { optionRow }),
+            Utility(cpk.iqh.Cdo()),
+            Utility(cpk.iqh.CdP()),
+            Group(cpk.iqh.Cdp(), new Control[] { _showCompareTextTab, _showJournalTab })
         };
 
-        return A(left, right);
+        return Paired(left, right);
     }
 
     /// <summary>
@@ -395,17 +395,17 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             Content = cpk.iqh.BMm()
         };
         diagnostics.Click += state.A;
-        Gso.Click += state.a;
+        _browseHelp.Click += state.a;
         // Restore stays disabled when no restore delegate is supplied; the click handler is still
         // attached, so the enabled state is what keeps it from firing.
-        GsP.IsEnabled = GSM.RestoreInterfaceLayout != null;
-        GsP.Click += state.B;
+        _openConfig.IsEnabled = _host.RestoreInterfaceLayout != null;
+        _openConfig.Click += state.B;
 
         // Falls back to a fixed text when no session delegate is set or the delegate returns null.
         TextBlock sessionStatus = new TextBlock
         {
             Name = cpk.iqh.Cdq(),
-            Text = GSM.SigefSession?.Invoke() ?? cpk.iqh.OT(),
+            Text = _host.SigefSession?.Invoke() ?? cpk.iqh.OT(),
             TextWrapping = TextWrapping.Wrap
         };
         sessionStatus.Classes.Add(cpk.iqh.pO());
@@ -418,99 +418,99 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         {
             Name = cpk.iqh.CdR(),
             Content = cpk.iqh.aBK(),
-            IsEnabled = GSM.SigefSessionClear != null
+            IsEnabled = _host.SigefSessionClear != null
         };
         ToolTip.SetTip(state.hff, cpk.iqh.Cdr());
         state.hff.Click += state.b;
 
-        ToolTip.SetTip(Gso, cpk.iqh.CdS());
-        ToolTip.SetTip(GsP, cpk.iqh.Cds());
-        ToolTip.SetTip(Gsm, cpk.iqh.CdT());
+        ToolTip.SetTip(_browseHelp, cpk.iqh.CdS());
+        ToolTip.SetTip(_openConfig, cpk.iqh.Cds());
+        ToolTip.SetTip(_showSplitMarkers, cpk.iqh.CdT());
         // The status is read once while the page is built; with no delegate or a null result a
         // fixed text is shown.
-        GsO.Text = GSM.UpdateStatus?.Invoke() ?? cpk.iqh.Cdt();
+        _helpPreview.Text = _host.UpdateStatus?.Invoke() ?? cpk.iqh.Cdt();
 
         // Kept on the state object so the update-check handler can reach this button; enabled only
-        // when GSM.CheckUpdates exists.
+        // when _host.CheckUpdates exists.
         state.hfg = new Button
         {
             Name = cpk.iqh.CdU(),
             Content = cpk.iqh.Cdu(),
-            IsEnabled = GSM.CheckUpdates != null
+            IsEnabled = _host.CheckUpdates != null
         };
         ToolTip.SetTip(state.hfg, cpk.iqh.CdV());
         state.hfg.Click += state.C;
-        ToolTip.SetTip(GsN, cpk.iqh.Cdv());
-        ToolTip.SetTip(Gsn, cpk.iqh.CdW());
+        ToolTip.SetTip(_extRefStyle, cpk.iqh.Cdv());
+        ToolTip.SetTip(_extRefStyleAbbrev, cpk.iqh.CdW());
 
         TextBlock graphicsSummary = new TextBlock
         {
             Name = cpk.iqh.CdX(),
-            Text = GSM.GraphicsSummary ?? cpk.iqh.Cdx(),
+            Text = _host.GraphicsSummary ?? cpk.iqh.Cdx(),
             TextWrapping = TextWrapping.Wrap
         };
         graphicsSummary.Classes.Add(cpk.iqh.pO());
 
         Control[] left = new Control[]
         {
-            a(cpk.iqh.Cdw(), new Control[]
+            Group(cpk.iqh.Cdw(), new Control[]
             {
                 diagnostics,
                 graphicsSummary,
-                A(cpk.iqh.CdY(), false)
+                Option(cpk.iqh.CdY(), false)
             }),
-            a(cpk.iqh.Cdy(), new Control[]
+            Group(cpk.iqh.Cdy(), new Control[]
             {
                 c(cpk.iqh.CdZ()),
-                C(cpk.iqh.Cdz()),
-                a(a(cpk.iqh.CEA(), cpk.iqh.CEa(), false)),
-                a(a(cpk.iqh.CEB(), cpk.iqh.CEa(), true))
+                Caption(cpk.iqh.Cdz()),
+                Nested(BuildReturnsRadio(cpk.iqh.CEA(), cpk.iqh.CEa(), false)),
+                Nested(BuildReturnsRadio(cpk.iqh.CEB(), cpk.iqh.CEa(), true))
             }),
-            a(cpk.iqh.CEb(), new Control[]
+            Group(cpk.iqh.CEb(), new Control[]
             {
-                a(a(cpk.iqh.CEC(), cpk.iqh.CEc(), false)),
-                a(a(cpk.iqh.CED(), cpk.iqh.CEc(), false)),
-                a(a(cpk.iqh.CEd(), cpk.iqh.CEc(), true)),
-                a(cpk.iqh.CEE())
+                Nested(BuildReturnsRadio(cpk.iqh.CEC(), cpk.iqh.CEc(), false)),
+                Nested(BuildReturnsRadio(cpk.iqh.CED(), cpk.iqh.CEc(), false)),
+                Nested(BuildReturnsRadio(cpk.iqh.CEd(), cpk.iqh.CEc(), true)),
+                Note(cpk.iqh.CEE())
             }),
-            a(cpk.iqh.CEe(), new Control[]
+            Group(cpk.iqh.CEe(), new Control[]
             {
-                H(),
-                Gsq,
-                Gsr,
-                A(cpk.iqh.CEF(), new Control[] { GsS, Gss }),
-                A(cpk.iqh.CEf(), new Control[] { GsT, Gst }),
-                GsU
+                PdfScaleKeyRow(),
+                _pdfScaleStatus,
+                _pdfScaleRating,
+                Detail(cpk.iqh.CEF(), new Control[] { _pdfScaleTolerance, _pdfScaleMinimum }),
+                Detail(cpk.iqh.CEf(), new Control[] { _pdfScaleMaximum, _pdfScaleStep }),
+                _autoPdfDraftEnhanced
             })
         };
 
         Control[] right = new Control[]
         {
-            a(cpk.iqh.CEG(), new Control[] { GsN, Gsn, GsO, state.hfg }),
-            a(cpk.iqh.CEg(), new Control[]
+            Group(cpk.iqh.CEG(), new Control[] { _extRefStyle, _extRefStyleAbbrev, _helpPreview, state.hfg }),
+            Group(cpk.iqh.CEg(), new Control[]
             {
-                Gso,
-                A(cpk.iqh.CEH(), false),
-                A(cpk.iqh.CEh(), false),
-                A(cpk.iqh.CEI(), true),
-                A(cpk.iqh.CEi(), false)
+                _browseHelp,
+                Option(cpk.iqh.CEH(), false),
+                Option(cpk.iqh.CEh(), false),
+                Option(cpk.iqh.CEI(), true),
+                Option(cpk.iqh.CEi(), false)
             }),
-            a(cpk.iqh.CEJ(), new Control[] { B(cpk.iqh.CEj()) }),
-            a(cpk.iqh.CEK(), new Control[] { B(cpk.iqh.CEk()) }),
-            a(cpk.iqh.CEL(), new Control[]
+            Group(cpk.iqh.CEJ(), new Control[] { Utility(cpk.iqh.CEj()) }),
+            Group(cpk.iqh.CEK(), new Control[] { Utility(cpk.iqh.CEk()) }),
+            Group(cpk.iqh.CEL(), new Control[]
             {
-                A(cpk.iqh.CEl(), true),
-                A(cpk.iqh.CEM(), false)
+                Option(cpk.iqh.CEl(), true),
+                Option(cpk.iqh.CEM(), false)
             }),
-            a(cpk.iqh.CEm(), new Control[] { GsM, Gsm }),
-            a(cpk.iqh.CEN(), new Control[] { GsP }),
-            a(cpk.iqh.CEn(), new Control[]
+            Group(cpk.iqh.CEm(), new Control[] { _markSplitSources, _showSplitMarkers }),
+            Group(cpk.iqh.CEN(), new Control[] { _openConfig }),
+            Group(cpk.iqh.CEn(), new Control[]
             {
-                A(cpk.iqh.CEO(), new Control[] { state.hfG, state.hff }),
-                a(cpk.iqh.CEo())
+                Detail(cpk.iqh.CEO(), new Control[] { state.hfG, state.hff }),
+                Note(cpk.iqh.CEo())
             })
         };
 
-        return A(left, right);
+        return Paired(left, right);
     }
 }

@@ -480,6 +480,18 @@ public sealed partial class OptionsWindow
 
     private void OnDefaultsClick(object? sender, RoutedEventArgs e) => LoadFromState(new OptionsState());
 
+    // The PDF scale key box with its check button, in one row.
+    private Control PdfScaleKeyRow() => new StackPanel
+    {
+        Orientation = Orientation.Horizontal,
+        Spacing = 8,
+        Children = { _pdfScaleBrief, _pdfScaleCheck },
+    };
+
+    // The text tab option under the geo text tab option is usable only while that one is checked.
+    private void ShowGeoTextTab_CheckedChanged(object? sender, RoutedEventArgs e) =>
+        _showTextTab.IsEnabled = _showGeoTextTab.IsChecked == true;
+
     private void RefreshTableModels() => _tableModelsSummary.Text = _tableModelsJson;
 
     private void RefreshStampModels() => _stampModelsSummary.Text = _stampModelsJson;
