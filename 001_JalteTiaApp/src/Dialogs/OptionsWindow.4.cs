@@ -148,7 +148,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             {
                 sliderRow,
                 Detail(cpk.iqh.CDc(), new Control[] { _plotWhite }),
-                _deferWhileDragging,
+                _tintXyz,
                 _confirmAudit
             }),
             Group(cpk.iqh.CDD(), new Control[]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -491,6 +492,63 @@ public sealed partial class OptionsWindow
     // The text tab option under the geo text tab option is usable only while that one is checked.
     private void ShowGeoTextTab_CheckedChanged(object? sender, RoutedEventArgs e) =>
         _showTextTab.IsEnabled = _showGeoTextTab.IsChecked == true;
+
+    // A profile management button: its name, its text and what a click does.
+    private static Button ProfileButton(string name, string content, EventHandler<RoutedEventArgs> click)
+    {
+        Button button = new() { Name = name, Content = content, HorizontalAlignment = HorizontalAlignment.Stretch };
+        button.Click += click;
+        return button;
+    }
+
+    // The name typed in the profile box, or null when it is blank.
+    private string? TypedProfile => string.IsNullOrWhiteSpace(_bblFilter.Text) ? null : _bblFilter.Text.Trim();
+
+    private void ProfileSetCurrent_Click(object? sender, RoutedEventArgs e) => _ = MakeProfileCurrentAsync();
+
+    private void ProfileCreate_Click(object? sender, RoutedEventArgs e) =>
+        _ = ProfileActionAsync(store => TypedProfile is { } name ? store.Create(name) : string.Empty, TypedProfile ?? string.Empty);
+
+    private void ProfileRename_Click(object? sender, RoutedEventArgs e) =>
+        _ = ProfileActionAsync(store => SelectedProfile is { } old && TypedProfile is { } name ? store.Rename(old, name) : string.Empty, TypedProfile ?? string.Empty);
+
+    private void ProfileDelete_Click(object? sender, RoutedEventArgs e) =>
+        _ = ProfileActionAsync(store => SelectedProfile is { } name ? store.Delete(name) : string.Empty, SelectedProfile ?? string.Empty);
+
+    private void ProfileCopy_Click(object? sender, RoutedEventArgs e) =>
+        _ = ProfileActionAsync(store => SelectedProfile is { } source && TypedProfile is { } name ? store.Copy(source, name) : string.Empty, TypedProfile ?? string.Empty);
+
+    private void ProfileExport_Click(object? sender, RoutedEventArgs e) => _ = ExportProfileAsync();
+
+    private void ProfileImport_Click(object? sender, RoutedEventArgs e) => _ = ImportProfileAsync();
+
+    // The size slider and its value box follow each other, and either redraws the previews.
+    private void PreviewSlider_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty)
+        {
+            _qualityValue.Text = Number(Math.Round(_qualitySlider.Value));
+            BackupReset();
+        }
+    }
+
+    private void PreviewValue_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == TextBox.TextProperty && TryNumber(_qualityValue, out double value))
+        {
+            _qualitySlider.Value = value;
+        }
+    }
+
+    private void PreviewSize_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty)
+        {
+            BackupReset();
+        }
+    }
+
+    private void Preview_Changed(object? sender, EventArgs e) => BackupReset();
 
     private void RefreshTableModels() => _tableModelsSummary.Text = _tableModelsJson;
 
