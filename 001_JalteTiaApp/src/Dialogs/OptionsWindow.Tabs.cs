@@ -317,7 +317,7 @@ public sealed partial class OptionsWindow
 
         _theme.SelectedIndex = IndexOr0(Array.IndexOf(Themes, state.Theme));
         _scaling.SelectedIndex = IndexOr0(Array.IndexOf(ScalingPercents, state.UiScale));
-        ApplyColorScheme(WindowColorScheme.FromDictionary(state.WindowColors));
+        ApplyColorScheme(WindowColorScheme.FromDictionary(state.WindowColors, state.ColoredAxes));
         _autoSnapColor.SetValue(state.AutoSnapColor);
         _autosaveEnabled.IsChecked = state.AutoSaveMinutes > 0;
         _autosaveMinutes.Text = Number(state.AutoSaveMinutes > 0 ? state.AutoSaveMinutes : 10);
@@ -424,6 +424,7 @@ public sealed partial class OptionsWindow
             Theme = _theme.SelectedIndex >= 0 ? Themes[_theme.SelectedIndex] : _state.Theme,
             UiScale = _scaling.SelectedIndex >= 0 ? ScalingPercents[_scaling.SelectedIndex] : _state.UiScale,
             WindowColors = BuildColorScheme().ToDictionary(),
+            ColoredAxes = _tintXyz.IsChecked == true,
             AutoSnapColor = _autoSnapColor.Value!,
             AutoSaveMinutes = _autosaveEnabled.IsChecked == true ? Int(_autosaveMinutes) : 0,
             ScrollBars = _showScrollBars.IsChecked == true,
