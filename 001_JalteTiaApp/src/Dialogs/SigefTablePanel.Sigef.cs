@@ -75,8 +75,23 @@ public sealed partial class SigefTablePanel
         Child = new TextBlock(),
     };
 
-    /// <summary>The report sheet: the summary line and the issue stepper.</summary>
-    Control BuildReportTab() => new ScrollViewer { Content = new StackPanel { Spacing = 4, Children = { _summary, _issueList } } };
+    /// <summary>The vertices sheet: the report's summary line, the issue stepper and the
+    /// only-problems filter above the rows table.</summary>
+    Control BuildReportTab()
+    {
+        _issueList.Click += (_, _) => NextProblem();
+        fHB.IsCheckedChanged += (_, _) =>
+        {
+            filterNotice.IsVisible = OnlyProblems;
+            UpdateIssueFilter();
+        };
+        var report = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { _summary, _issueList, fHB } };
+        var body = new DockPanel();
+        DockPanel.SetDock(report, Dock.Top);
+        body.Children.Add(report);
+        body.Children.Add(MontarTabela());
+        return body;
+    }
 
     /// <summary>Fills each sheet toggle's mark and issue count from the snapshot.</summary>
     void RefreshTabCounts()

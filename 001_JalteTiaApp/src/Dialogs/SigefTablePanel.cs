@@ -313,6 +313,8 @@ public sealed partial class SigefTablePanel : DockPanel
         tabBodies[TabPa] = new ScrollViewer { Content = paGrid };
         tabBodies[TabSummary] = new ScrollViewer { Content = summaryPanel };
         tabBodies[TabReport] = BuildReportTab();
+        // The property, boundary and project forms are built once; Reload only fills them.
+        RebuildFields();
         // Added last because a DockPanel gives its final child the remaining space; adding another
         // child after this one would make that child the fill and squeeze the sheet body into a
         // docked slot.
