@@ -792,7 +792,7 @@ public sealed partial class ImportPointsWindow : UmbrellaWindow
         var checkedReading = PointSurvey.Check(Document, profile, rows, reading.Errors, reading.Encodings);
         var options = new PointImportOptions
         {
-            Duplicates = DuplicatesBox.SelectedIndex switch { 1 => DuplicatePolicy.Replace, 2 => DuplicatePolicy.Duplicate, _ => DuplicatePolicy.Skip },
+            Duplicates = DuplicatesBox.SelectedIndex switch { 1 => DuplicatePolicy.Replace, 2 => DuplicatePolicy.Rename, _ => DuplicatePolicy.Skip },
             SymbolScale = AutoScale ? null : SymbolScale,
             Method = MethodCode, ShowElevation = ShowElevation, Traverse = Traverse,
             Excluded = excluded, Methods = methods, Group = (GroupBox.Text ?? string.Empty).Trim(), Layer = (LayerBox.Text ?? string.Empty).Trim(),
