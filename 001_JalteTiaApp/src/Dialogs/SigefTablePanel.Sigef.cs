@@ -115,7 +115,8 @@ public sealed partial class SigefTablePanel
     void OnGlebaSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         var index = glebaPicker.SelectedIndex;
-        if (index >= 0 && index < glebas.Count && !ReferenceEquals(glebas[index].Polyline, Snapshot?.State?.Polyline))
+        // A selection made while the picker is filled from the snapshot is not the user's.
+        if (!fHk && index >= 0 && index < glebas.Count && !ReferenceEquals(glebas[index].Polyline, Snapshot?.State?.Polyline))
             SelectGleba(glebas[index].Number);
     }
 
