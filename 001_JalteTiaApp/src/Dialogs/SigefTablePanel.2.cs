@@ -84,9 +84,9 @@ public sealed partial class SigefTablePanel : DockPanel
     /// </summary>
     private void RebuildFields()
     {
-        // Municípios is left out here; InputFor gives that key its tag control instead of a text
-        // box or list.
-        foreach (var field in SigefSheet.PropertyFields.Where(f => f.Key != "Municipios"))
+        // Municípios comes through here too; InputFor gives that key (the sheet's "municipios")
+        // its tag control instead of a text box or list.
+        foreach (var field in SigefSheet.PropertyFields)
             AddField(idMemGrid, fgW.Contains(field.Key) ? 1 : 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
         AddField(paGrid, 0, Label("ConfrontanteNome", "Nome do confrontante"), InputFor("ConfrontanteNome", null));
         foreach (var field in SigefSheet.PropertyFields.Where(f => f.Key.StartsWith("Confrontante", StringComparison.OrdinalIgnoreCase)))
@@ -178,7 +178,7 @@ public sealed partial class SigefTablePanel : DockPanel
     private static double ComboWidth(string? key) => key switch
     {
         "ConfrontanteNome" or "CREA" => 300,
-        "Municipios" => 320,
+        "municipios" => 320,
         "Estado" => 240,
         "Matricula" or "NumeroEndereco" => 150,
         "NumeroDesenho" => 120,
@@ -194,7 +194,7 @@ public sealed partial class SigefTablePanel : DockPanel
     private Control InputFor(string key, IReadOnlyList<string>? options)
     {
         Control control;
-        if (key == "Municipios")
+        if (key == "municipios")
         {
             control = BuildMunicipios();
         }
@@ -234,7 +234,7 @@ public sealed partial class SigefTablePanel : DockPanel
         {
             Name = "MunicipiosBox",
             Child = chipPanel,
-            Width = ComboWidth("Municipios"),
+            Width = ComboWidth("municipios"),
             MinHeight = 30,
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(3),

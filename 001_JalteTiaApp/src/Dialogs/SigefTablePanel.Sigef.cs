@@ -136,7 +136,7 @@ public sealed partial class SigefTablePanel
     static readonly CultureInfo fgw = CultureInfo.InvariantCulture;
 
     /// <summary>The property fields placed in the right-hand lane of their grid.</summary>
-    static readonly HashSet<string> fgW = new(StringComparer.Ordinal) { "CpfCnpj", "Situacao", "Sncr", "Matricula", "Parcela", "Hemisferio" };
+    static readonly HashSet<string> fgW = new(StringComparer.Ordinal) { "nome_imovel", "natureza_area", "cns", "matricula", "cpf_cnpj", "par", "tipo_coordenada", "hemisferio" };
 
     /// <summary>Raised while the fields and rows are filled from a snapshot, so their handlers skip committing.</summary>
     bool fHk;
