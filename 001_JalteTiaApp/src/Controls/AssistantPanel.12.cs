@@ -28,7 +28,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             // Continuations run asynchronously so that a UI handler completing this request does
             // not run the waiting caller inline.
             var pending = new TaskCompletionSource<ApprovalDecision>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pending = pending;
+            pendingApproval = pending;
             ShowApprovalRequest(request);
             TrialChanges? preview = request.Preview is { IsEmpty: false } changes ? changes : null;
             approvalPreviewText.Text = preview is null ? string.Empty : DescribeChanges(preview);
@@ -46,7 +46,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             if (!chatView.IsVisible && !settingsView.IsVisible) ShowView(chatView);
             if (settingsView.IsVisible) ShowView(chatView);
             using CancellationTokenRegistration registration =
-                cancellationToken.Register(() => pending.TrySetResult(ApprovalDecision.Deny));
+                cancellationToken.Register(() => pending.TrySetResult(ApprovalDecision.Reject));
             // Cancellation resolves the request as Deny rather than throwing, so callers always
             // get a decision. The registration is disposed when the method returns, so a later
             // cancel does nothing.
@@ -55,7 +55,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         finally
         {
             // The ghost preview is disposed on leaving the try block, before this cleanup runs.
-            _pending = null;
+            pendingApproval = null;
             approvalCard.IsVisible = false;
             _approvalGate.Release();
         }

@@ -72,7 +72,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	private bool _firstProbe = true;
 	private readonly Dictionary<string, CheckBox> _layerChecks = new(StringComparer.Ordinal);
 	private readonly Dictionary<string, TextBlock> _themeCountLabels = new(StringComparer.Ordinal);
-	private readonly TextBox _searchBox = new() { Name = "caixa-de-texto-da-pesquisa-consultar-areas", Watermark = JalteTia.Strings.AreasSearchWatermark, MinWidth = 0, VerticalAlignment = VerticalAlignment.Center };
+	private readonly TextBox _searchBox = new() { Name = "caixa-de-texto-da-pesquisa-consultar-areas", Watermark = Strings.AreasSearchWatermark, MinWidth = 0, VerticalAlignment = VerticalAlignment.Center };
 	private readonly Button _searchButton = new()
 	{
 		Name = "botao-de-pesquisa-consultar-areas",
@@ -93,16 +93,16 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	private readonly StackPanel _results = new() { Name = "resultados-consultar-areas", Spacing = 2 };
 	private readonly Panel _mapHost = new() { Name = "lado-direito-de-possuiiidade-do-mapa" };
 	private readonly StackPanel _datasets = new() { Name = "visitantes-consultar-areas", Spacing = 1 };
-	private readonly TextBlock _datasetsTitle = new() { Name = "titulo-de-visitantes-consultar-areas", Text = JalteTia.Strings.DatasetsTitle, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+	private readonly TextBlock _datasetsTitle = new() { Name = "titulo-de-visitantes-consultar-areas", Text = Strings.DatasetsTitle, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
 	private readonly Button _clearDatasets = new()
 	{
 		Name = "desmarca-visitantes-consultar-areas",
-		Content = JalteTia.Strings.ClearAll,
+		Content = Strings.ClearAll,
 		Classes = { "conectar" },
 		Padding = new Thickness(6, 1),
 		IsVisible = false
 	};
-	private readonly TextBlock _selectionHint = new() { Name = "area-da-selecao-consultar-areas", Text = JalteTia.Strings.IdentifyHint, TextWrapping = TextWrapping.Wrap, Classes = { "Muted" } };
+	private readonly TextBlock _selectionHint = new() { Name = "area-da-selecao-consultar-areas", Text = Strings.IdentifyHint, TextWrapping = TextWrapping.Wrap, Classes = { "Muted" } };
 	private readonly TextBlock _address = new() { Name = "endereco-consultar-areas", TextWrapping = TextWrapping.Wrap, FontWeight = FontWeight.SemiBold, FontSize = 14 };
 	private readonly Grid _addressRow = new() { Name = "linha-do-endereco-consultar-areas", ColumnDefinitions = new ColumnDefinitions("Auto,*") };
 	private readonly StackPanel _dataPanel = new() { Name = "painel-dos-dados-consultar-areas", Spacing = 4, IsVisible = false };
@@ -112,7 +112,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	private readonly TextBlock _areaCode = new() { Name = "codigo-da-area-consultar-areas", TextWrapping = TextWrapping.Wrap };
 	private readonly StackPanel _areaInfo = new() { Name = "infos-da-area-consultar-areas", Spacing = 1 };
 	private readonly TextBlock _fullText = new() { Name = "inteiro-teor-das-areas", TextWrapping = TextWrapping.Wrap, Classes = { "Muted" } };
-	private readonly Button _copyData = new() { Name = "copiar-os-dados-das-areas", Content = JalteTia.Strings.CopyAreaData, Classes = { "conectar" }, Padding = new Thickness(6, 1) };
+	private readonly Button _copyData = new() { Name = "copiar-os-dados-das-areas", Content = Strings.CopyAreaData, Classes = { "conectar" }, Padding = new Thickness(6, 1) };
 	private readonly TextBlock _status = new() { Name = "status-da-pesquisa-consultar-areas", VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
 	private readonly TextBlock _searchSummary = new() { Name = "resumo-da-pesquisa-consultar-areas", VerticalAlignment = VerticalAlignment.Center, Classes = { "Muted" } };
 	private readonly ContentControl _mapPresenter = new() { Name = "você", HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
@@ -146,7 +146,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	/// reused only while both match.
 	/// </summary>
 	private readonly Dictionary<string, (int Epoch, int Densify, HashSet<string> Rings)> _ringCache = new(StringComparer.Ordinal);
-	private string _addressText = JalteTia.Strings.AddressNone, _pointAddress = JalteTia.Strings.AddressNone, _addressKey = string.Empty;
+	private string _addressText = Strings.AddressNone, _pointAddress = Strings.AddressNone, _addressKey = string.Empty;
 	private (MapKind Kind, int Scale, int X, int Y)? _lastTile;
 	/// <summary>
 	/// Marker shapes are cached per color and diameter, so each pair is built once.
@@ -165,6 +165,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	private bool _overlapBusy;
 	private Task _overlapTask = Task.CompletedTask;
 	private bool _overlapEnabled = true;
+#if AREAS_PROBE // left out: nothing calls it, and the probe it makes (AreasWindowStart.Probe, AreasWindowActions.Probe, GeometryEnvelope, Page) exists in no part
 	private void ScheduleProbe()
 	{
 		// Each call takes a new epoch; a delayed probe runs only if no later ScheduleProbe or
@@ -200,6 +201,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	{
 		_probeEpoch++;
 	}
+#endif
 	/// <summary>
 	/// The parameterless form builds its own client, runs with no tile service and no start state,
 	/// and always uses the native map.
@@ -215,9 +217,9 @@ public sealed partial class AreasWindow : UmbrellaWindow
 		_client = client ?? new AreaClient(); _start = start; _tiles = tiles;
 		// The map kind comes from saved memory: only the stored road value picks the road map, and
 		// anything else, including no stored value, falls back to satellite.
-		_map = new MapView { Name = cpk.iqh.bDC(), Service = tiles, BoxSelection = true, DoubleClickZoom = true, MarkOnRightClick = false, Kind = SectionMemory.Value(cpk.iqh.bDc(), AreaLayer.RoadKind) == AreaLayer.RoadKind ? MapKind.Road : MapKind.Satellite, Overlay = A };
+		_map = new MapView { Name = cpk.iqh.bDC(), Service = tiles, BoxSelection = true, DoubleClickZoom = true, MarkOnRightClick = false, Kind = SectionMemory.Value(cpk.iqh.bDc(), WebMapBrowser.KindRoad) == WebMapBrowser.KindRoad ? MapKind.Road : MapKind.Aerial, Overlay = DrawScene };
 		_refreshTimer = new DispatcherTimer { Interval = Debounce }; _refreshTimer.Tick += A;
-		Map.ViewChanged += P; Map.Clicked += a; Map.BoxSelected += A; Map.Hovered += A;
+		Map.ViewChanged += P; Map.Clicked += a; Map.BoxSelected += SelectRect; Map.Hovered += HoverAtScreen;
 		// Saved layer pelrimex are a comma list; blanks are dropped, entries trimmed, and pelrimex no longer
 		// in the catalog are ignored, so stale memory cannot enable an unknown layer. The set
 		// keeps the catalog's own id.
@@ -239,7 +241,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 		{
 			// Handlers are attached before the host is placed in the tree, so a ready or failed
 			// signal raised on attach is not missed.
-			WebMapHost h = new(); h.Ready += A; h.Failed += c; WebHost = h; _mapPresenter.Content = h;
+			WebMapHost h = new(); h.Ready += AttachBrowser; h.Failed += c; WebHost = h; _mapPresenter.Content = h;
 		}
 		else _mapPresenter.Content = _mapHost;
 		Opened += a; Map.PropertyChanged += A;
