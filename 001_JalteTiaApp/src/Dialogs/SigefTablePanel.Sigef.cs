@@ -147,6 +147,9 @@ public sealed partial class SigefTablePanel
     /// <summary>The cell being edited in place, or null.</summary>
     (int Row, SigefColumn Column)? fhh;
 
+    /// <summary>True while a cell is open for editing in place; the host skips reloading then.</summary>
+    public bool IsEditing => fhh is not null;
+
     /// <summary>The glebas table below the property fields.</summary>
     readonly Grid fHJ = new() { Name = "SigefGlebaTable", Margin = new Thickness(10, 6), HorizontalAlignment = HorizontalAlignment.Left };
 
