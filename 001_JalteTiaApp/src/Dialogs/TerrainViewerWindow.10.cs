@@ -77,13 +77,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         if (_isClosed)
             return;
-        var study = _study;
+        var study = study;
         if (study is null)
             return;
         var drainage = Drainage;
         if (drainage is null)
             return;
-        var scene = _waterScene;
+        var scene = waterScene;
         if (scene is null)
             return;
 
@@ -91,7 +91,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         await ApplyEditAsync(drainage, (session, tx) => ApplyDecisions(session, tx, drainage, decisions), UiText.DecisionUndo());
         RefreshScene(scene);
         // The study is read again after the edit, because applying decisions can replace it.
-        var item = _study?.Find(id);
+        var item = study?.Find(id);
         if (item is not null)
         {
             _dropList.Select(id);
@@ -118,7 +118,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         var drainage = Drainage;
         if (drainage is null || _project is null)
             return;
-        var scene = _waterScene;
+        var scene = waterScene;
         if (scene is null)
             return;
 
@@ -133,17 +133,17 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private async Task<WaterScene> EnsureWaterSceneAsync()
     {
-        if (_waterScene != null)
-            return _waterScene;
+        if (waterScene != null)
+            return waterScene;
         // Concurrent callers share one load task, so the scene is loaded only once.
-        if (_waterSceneTask == null)
-            _waterSceneTask = LoadWaterSceneAsync();
-        return await _waterSceneTask;
+        if (waterTask == null)
+            waterTask = LoadWaterSceneAsync();
+        return await waterTask;
     }
 
     private async Task GenerateRoutesAsync()
     {
-        var study = _study;
+        var study = study;
         if (study is null)
             return;
         var drainage = Drainage;
@@ -152,7 +152,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         var project = _project;
         if (project is null)
             return;
-        var scene = _waterScene;
+        var scene = waterScene;
         if (scene is null)
             return;
 
@@ -164,7 +164,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             await DecideAsync(selected.Id, AccumulationClass.Pond, true);
             // Deciding replaces the study, so the newer one is used if it exists, and the local
             // copy is kept otherwise.
-            study = _study ?? study;
+            study = study ?? study;
         }
 
         // Any earlier generation is cancelled before a new token source takes its place, so only

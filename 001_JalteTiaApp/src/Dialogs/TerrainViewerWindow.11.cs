@@ -27,9 +27,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         try
         {
             WaterScene water = await WaterScene.CreateAsync(_terrain, default);
-            water.Speed = RainSpeeds[Math.Max(0, SpeedBox.SelectedIndex)].Item2;
+            water.Speed = RainSpeeds[Math.Max(0, rainPresetCombo.SelectedIndex)].Item2;
             water.Changed += OnWaterChanged;
-            _water = water;
+            waterScene = water;
             Canvas.SetWater(water.Layer);
             ToDrawingButton.IsEnabled = WaterToDrawing != null;
             // Video recording is offered only on Windows.
@@ -51,15 +51,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private async Task CompareAsync(List<DitchShape> ditches, string key)
     {
         // Starting a comparison cancels any earlier one still running.
-        _compareCts?.Cancel();
-        CancellationTokenSource cts = _compareCts = new CancellationTokenSource();
+        compareCancel?.Cancel();
+        CancellationTokenSource cts = compareCancel = new CancellationTokenSource();
         var surface = _drainageSurface;
         if (surface == null)
         {
             return;
         }
 
-        DrainageContext? drainage = _drainage;
+        DrainageContext? drainage = drainage;
         if (drainage == null)
         {
             return;
@@ -87,7 +87,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                     cts.Token);
                 // A newer comparison may have replaced this one, or the ditches may have changed
                 // while it ran; stale results are dropped instead of overwriting newer numbers.
-                if (_compareCts != cts || key != _ditchKey)
+                if (compareCancel != cts || key != _ditchKey)
                 {
                     return;
                 }
@@ -106,7 +106,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             // Only the comparison that still owns the token clears the progress display, so a
             // superseded run cannot hide the progress of its replacement.
-            if (_compareCts == cts)
+            if (compareCancel == cts)
             {
                 ShowProgress(null, null);
             }
@@ -124,7 +124,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         bool sideBySide = false,
         Action<double>? progress = null)
     {
-        WaterScene? water = _water;
+        WaterScene? water = waterScene;
         if (water == null)
         {
             return 0;
@@ -278,7 +278,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 // The water animation clock follows the frame index rather than wall time, running
                 // at 1/1.4 of real speed for a 30 fps video.
                 Canvas.WaterClockOverride = i / 30d / 1.4;
-                _recording = true;
+                recording = true;
                 if (SpinBox.IsChecked == true)
                 {
                     SpinStep(1 / 30d);
@@ -302,7 +302,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         finally
         {
             // Recording state and the clock override are reset even after cancellation or failure.
-            _recording = false;
+            recording = false;
             Canvas.WaterClockOverride = null;
             RainResultButton.IsEnabled = rainSnap.Rain != null;
             RefreshView();

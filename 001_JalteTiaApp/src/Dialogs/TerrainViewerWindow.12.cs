@@ -27,7 +27,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             return;
         // A negative SelectedIndex (nothing chosen) falls back to the first size.
         var (_, width, height) = PngSizes[Math.Max(0, _pngSizeBox.SelectedIndex)];
-        var png = await _view.CaptureAsync(width, height);
+        var png = await view.CaptureAsync(width, height);
         // Overlays, then legend, then attribution are layered in this order onto the captured
         // image.
         await File.WriteAllBytesAsync(path, AddAttribution(AddLegend(AddOverlays(png)), _attributionText.Text));
@@ -77,7 +77,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
     private async Task SendWaterToDrawingAsync() {
         // Field and event are read into locals once so the null check and the call below use the
         // same instances across the await.
-        var water = _water;
+        var water = waterScene;
         var send = WaterToDrawing;
         if (water == null || send == null)
             return;
@@ -123,9 +123,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
                 _gpuRainActive = false;
                 ClearRain();
             }
-            _glView.IsVisible = _glBorder.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = false;
-            _view.Clip = null;
-            Grid.SetColumnSpan(_view, 1);
+            view.IsVisible = _glBorder.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = false;
+            view.Clip = null;
+            Grid.SetColumnSpan(view, 1);
             UpdateViewLayout();
             UpdateLegend();
             UpdateStudyControls();
@@ -135,9 +135,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         }
         // The GPU view needs water data and a drainage study; if water cannot be built the toggle
         // stays checked but nothing else is shown.
-        if (_water == null && await EnsureWaterAsync() == null)
+        if (waterScene == null && await EnsureWaterAsync() == null)
             return;
-        if (_studyResult == null || _studyToggle.IsChecked != true)
+        if (_studyResult == null || studyToggle.IsChecked != true)
             await SetStudyAsync(true);
         // Waits for any scene rebuild started by the study toggle before the field is handed to
         // the GPU view.
@@ -148,11 +148,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             ClearRain();
         }
         // Reference check avoids reloading the same field into the GL view.
-        if (!ReferenceEquals(_glView.Field, _field))
-            _glView.SetField(_field);
-        _glView.AnimateViews = _view.AnimateViews;
-        _glView.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = true;
-        _glView.SetCamera(_view.Camera, false);
+        if (!ReferenceEquals(view.Field, field))
+            view.SetField(field);
+        view.AnimateViews = view.AnimateViews;
+        view.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = true;
+        view.SetCamera(view.Camera, false);
         UpdateViewLayout();
         UpdateLegend();
         UpdateStudyControls();
@@ -162,11 +162,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
     }
 
     private async Task SetStudyAsync(bool on) {
-        _studyToggle.IsChecked = on;
+        studyToggle.IsChecked = on;
         if (!on) {
-            _studyPanel.IsVisible = false;
+            studyPanel.IsVisible = false;
             _studyStill = null;
-            _water?.ShowStill(null);
+            waterScene?.ShowStill(null);
             _studyExportButton.IsEnabled = _studyDrawButton.IsEnabled = _gpuViewToggle.IsEnabled = false;
             UpdateStudyControls();
             // The rebuild task is kept so a later GPU switch can await it.
@@ -182,7 +182,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         if (water == null)
             return;
         ShowDrainage(water);
-        _studyPanel.IsVisible = true;
+        studyPanel.IsVisible = true;
         _studyDrawButton.IsEnabled = true;
         _studyExportButton.IsEnabled = true;
         RefreshOverlays();

@@ -18,7 +18,7 @@ using JalteTia.Assistant;
 using JalteTia.Assistant.Engineering.Terrain;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Terrain;
-using JalteTia.Core.Terrain.DrainageComparison;
+using static JalteTia.Core.Terrain.DrainageComparison;
 
 namespace JalteTia.App.Dialogs;
 
@@ -26,24 +26,24 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 {
     void showBusy(string? text, double? progress = null)
     {
-        gBF.IsVisible = gBf.IsVisible = text != null;
-        gBF.IsIndeterminate = !progress.HasValue;
-        gBF.Value = progress.GetValueOrDefault();
-        gBf.Text = text ?? string.Empty;
+        studyProgress.IsVisible = studyStatus.IsVisible = text != null;
+        studyProgress.IsIndeterminate = !progress.HasValue;
+        studyProgress.Value = progress.GetValueOrDefault();
+        studyStatus.Text = text ?? string.Empty;
     }
 
-    public bool Recalculating => gBF.IsVisible;
+    public bool Recalculating => studyProgress.IsVisible;
 
     void showWater()
     {
         // Nothing is drawn until a held water result exists.
-        if (gCK is not { } held)
+        if (waterScene is not { } held)
             return;
-        // gbj decides which water each view gets: when set, the main view gets the held layer and
-        // the second view gets gbE's layer; otherwise the main view prefers RainScene and the
+        // afterDirty decides which water each view gets: when set, the main view gets the held layer and
+        // the second view gets afterWater's layer; otherwise the main view prefers RainScene and the
         // second view is cleared.
-        gal.SetWater((gbj ? held : RainScene ?? held).Layer);
-        gbB.SetWater(gbj ? gbE?.Layer : null);
+        view.SetWater((afterDirty ? held : RainScene ?? held).Layer);
+        afterView.SetWater(afterDirty ? afterWater?.Layer : null);
     }
 
     void paintTable(IReadOnlyList<AccumulationItem> rows)
@@ -52,7 +52,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         // IsChecked on the new controls does not fire decide and start a decision; it is cleared
         // again only after the last row is added.
         gbg = true;
-        ((AvaloniaList<Control>)gBA.Children).Clear();
+        ((AvaloniaList<Control>)studyPanel.Children).Clear();
         // Only the first MarkedOnView pools get a row; the rest are not listed.
         foreach (AccumulationItem x in System.Linq.Enumerable.Take(rows, MarkedOnView))
         {
@@ -74,7 +74,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
             };
             TextBlock line = new()
             {
-                Text = string.Create(gaL, $"{x.Id}  {TerrainWaterDrawing.Volume(x.Volume)}"),
+                Text = string.Create(ViewCulture, $"{x.Id}  {TerrainWaterDrawing.Volume(x.Volume)}"),
                 VerticalAlignment = VerticalAlignment.Center,
                 FontSize = 11,
                 Width = 92,
@@ -94,7 +94,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
             cut.SelectionChanged += decide;
             drain.IsCheckedChanged += decide;
-            ((AvaloniaList<Control>)gBA.Children).Add(new StackPanel
+            ((AvaloniaList<Control>)studyPanel.Children).Add(new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 4,
@@ -107,21 +107,21 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
     void showDetail(AccumulationItem x)
     {
-        gBa.Text = DrainagePick.Line(x).Trim();
-        gam.Text = string.Create(gaL,
+        studySummary.Text = DrainagePick.Line(x).Trim();
+        pickLabel.Text = string.Create(ViewCulture,
             $"{UiStrings.DetailAccumulation}{x.Id}{UiStrings.DetailClass}{DrainageStudy.ClassName(x.Class)}" +
             $"{UiStrings.DetailVolume}{TerrainWaterDrawing.Volume(x.Volume)}" +
-            $"{UiStrings.DetailDepth}{x.Depth.ToString(UiStrings.FineFormat, gaL)}{UiStrings.DetailEnd}");
+            $"{UiStrings.DetailDepth}{x.Depth.ToString(UiStrings.FineFormat, ViewCulture)}{UiStrings.DetailEnd}");
     }
 
     void showRoutes(IReadOnlyList<DrainageNetworkRoute> routes)
     {
         // The routes are stored before the other steps run, because the list, the summary and the
-        // status line all read gbF; the selected route is cleared because it may not be among the
+        // status line all read networkRoutes; the selected route is cleared because it may not be among the
         // new routes.
-        gbF = routes;
-        gBu = null;
-        gbp.Reset();
+        networkRoutes = routes;
+        selectedRoutes = null;
+        panelClock.Reset();
         drawOverlay(routes);
         refreshSummary();
         listRoutes();
@@ -174,8 +174,8 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
     void listRoutes()
     {
-        gBg.Children.Clear();
-        foreach (DrainageNetworkRoute route in gbF)
+        routePanel.Children.Clear();
+        foreach (DrainageNetworkRoute route in networkRoutes)
         {
             var number = route.Number;
             Button button = new()
@@ -199,7 +199,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
                 $"{(route.Flow == DrainageFlowStatus.Drains ? UiStrings.RouteTipDrains : UiStrings.RouteTipBlocked)}" +
                 $"{UiStrings.RouteTipEnd}");
             button.Click += (_, _) => selectRoute(number);
-            gBg.Children.Add(button);
+            routePanel.Children.Add(button);
         }
     }
 
@@ -216,9 +216,9 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
     }
 
     /// <summary>
-    /// The exact excavation figure is shown only while gBP equals gbJ; otherwise it is null.
+    /// The exact excavation figure is shown only while ditchText equals afterKey; otherwise it is null.
     /// </summary>
-    public double? ExactExcavation => gBP == gbJ ? gBo : null;
+    public double? ExactExcavation => ditchText == afterKey ? pendingLevel : null;
 
     public string NumbersText
     {
@@ -228,10 +228,10 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
     public void ShowNumbersOf(bool chosenRoute)
     {
-        gBj.SelectedIndex = chosenRoute ? 1 : 0;
+        routeCombo.SelectedIndex = chosenRoute ? 1 : 0;
     }
 
-    public bool LegendOpen => gBi.IsVisible;
+    public bool LegendOpen => comparisonHost.IsVisible;
 
     public void ShowLegend(bool open)
     {
@@ -254,7 +254,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
     void setLegendOpen(bool open)
     {
-        gBi.IsVisible = open;
+        comparisonHost.IsVisible = open;
         legendButton.Content = (open ? UiStrings.LegendOpenMarker : UiStrings.LegendClosedMarker) + UiStrings.LegendLabel;
     }
 
@@ -263,41 +263,41 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         string[] summaryRows = { UiStrings.SummaryRowFirst, UiStrings.SummaryRowSecond, UiStrings.SummaryRowThird };
         for (int r = 0; r < summaryRows.Length; r++)
         {
-            gBK.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            cell(gBK, r, 0, summaryRows[r], false, false);
+            beforeGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            cell(beforeGrid, r, 0, summaryRows[r], false, false);
             // Only the middle column of each summary row gets a name, so it can be found by name.
-            gBM[r, 0] = cell(gBK, r, 1, string.Empty, true, false);
-            gBM[r, 0].Name = UiStrings.SummaryCellNamePrefix + r;
-            gBM[r, 1] = cell(gBK, r, 2, string.Empty, true, true);
+            beforeCells[r, 0] = cell(beforeGrid, r, 1, string.Empty, true, false);
+            beforeCells[r, 0].Name = UiStrings.SummaryCellNamePrefix + r;
+            beforeCells[r, 1] = cell(beforeGrid, r, 2, string.Empty, true, true);
         }
 
-        gBL.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        afterGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         string[] headers = { UiStrings.NumbersHeaderFirst, UiStrings.NumbersHeaderSecond, UiStrings.NumbersHeaderThird };
         for (int c = 0; c < headers.Length; c++)
-            cell(gBL, 0, c + 1, headers[c], true, true);
+            cell(afterGrid, 0, c + 1, headers[c], true, true);
 
         string[] numberRows = { UiStrings.NumbersRowFirst, UiStrings.NumbersRowSecond, UiStrings.NumbersRowThird };
         for (int r = 0; r < numberRows.Length; r++)
         {
-            gBL.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            cell(gBL, r + 1, 0, numberRows[r], false, false);
+            afterGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            cell(afterGrid, r + 1, 0, numberRows[r], false, false);
             // The column offset of one leaves room for the row label, and the header row shifts
             // every data row down by one.
             for (int c = 0; c < 3; c++)
             {
-                gBm[r, c] = cell(gBL, r + 1, c + 1, string.Empty, true, false);
-                gBm[r, c].Name = $"{UiStrings.NumbersCellNamePrefix}{r}{c}";
+                afterCells[r, c] = cell(afterGrid, r + 1, c + 1, string.Empty, true, false);
+                afterCells[r, c].Name = $"{UiStrings.NumbersCellNamePrefix}{r}{c}";
             }
         }
 
-        ToolTip.SetTip(gBj, UiStrings.NumbersChoiceTooltip);
-        ToolTip.SetTip(gBL, UiStrings.NumbersTableTooltip);
-        gBj.SelectionChanged += onNumbersChoice;
-        gBJ.Children.Add(gBj);
-        gBJ.Children.Add(gBK);
-        gBJ.Children.Add(gBk);
-        gBJ.Children.Add(gBL);
-        gBJ.Children.Add(gBl);
+        ToolTip.SetTip(routeCombo, UiStrings.NumbersChoiceTooltip);
+        ToolTip.SetTip(afterGrid, UiStrings.NumbersTableTooltip);
+        routeCombo.SelectionChanged += onNumbersChoice;
+        comparisonPanel.Children.Add(routeCombo);
+        comparisonPanel.Children.Add(beforeGrid);
+        comparisonPanel.Children.Add(beforeLabel);
+        comparisonPanel.Children.Add(afterGrid);
+        comparisonPanel.Children.Add(afterLabel);
     }
 
     public static string TableVolume(double m3)
@@ -305,12 +305,12 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         // Below 99999.5 m³ the coarse format is used directly, so 99999.4 stays in cubic metres;
         // the half-unit bound keeps rounding from ever printing a six-digit cubic-metre figure.
         if (m3 < 99999.5)
-            return m3.ToString(UiStrings.CoarseFormat, gaL) + UiStrings.CubicMetres;
+            return m3.ToString(UiStrings.CoarseFormat, ViewCulture) + UiStrings.CubicMetres;
         // Thousands are used up to 999500 m³, so 999499 shows as thousands; from 999500 up the
         // value moves to millions rather than printing a four-digit thousands figure.
         if (m3 < 999500)
-            return (m3 / 1000).ToString(UiStrings.CoarseFormat, gaL) + UiStrings.ThousandCubicMetres;
-        return (m3 / 1e6).ToString(UiStrings.FineFormat, gaL) + UiStrings.MillionCubicMetres;
+            return (m3 / 1000).ToString(UiStrings.CoarseFormat, ViewCulture) + UiStrings.ThousandCubicMetres;
+        return (m3 / 1e6).ToString(UiStrings.FineFormat, ViewCulture) + UiStrings.MillionCubicMetres;
     }
 
     public static string TableArea(double m2)
@@ -318,34 +318,34 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         // Below 9999.5 m² the value stays in square metres; from there it switches to hectares, so
         // 9999.5 m² shows as about 1 hectare.
         if (m2 < 9999.5)
-            return m2.ToString(UiStrings.CoarseFormat, gaL) + UiStrings.SquareMetres;
+            return m2.ToString(UiStrings.CoarseFormat, ViewCulture) + UiStrings.SquareMetres;
         // Hectares keep the fine format below 999950 m², which is about 100 hectares; at and above
         // that bound the coarse format drops the decimals.
         if (m2 < 999950)
-            return (m2 / 10000).ToString(UiStrings.FineFormat, gaL) + UiStrings.Hectares;
-        return (m2 / 10000).ToString(UiStrings.CoarseFormat, gaL) + UiStrings.Hectares;
+            return (m2 / 10000).ToString(UiStrings.FineFormat, ViewCulture) + UiStrings.Hectares;
+        return (m2 / 10000).ToString(UiStrings.CoarseFormat, ViewCulture) + UiStrings.Hectares;
     }
 
     void showNote(string text)
     {
         // A plain note hides the flow-state marker, which only showSituation shows again.
-        gBH.IsVisible = false;
-        gBw.Text = text;
+        statusDot.IsVisible = false;
+        routeLabel.Text = text;
         gBh.IsVisible = text.Length > 0;
     }
 
     void showSituation(string? extra = null)
     {
-        gBw.Text = situationHeadline() + (string.IsNullOrEmpty(extra) ? string.Empty : UiStrings.Separator + extra);
-        gBh.IsVisible = gBw.Text.Length > 0;
-        gBH.IsVisible = gbF.Count > 0;
+        routeLabel.Text = situationHeadline() + (string.IsNullOrEmpty(extra) ? string.Empty : UiStrings.Separator + extra);
+        gBh.IsVisible = routeLabel.Text.Length > 0;
+        statusDot.IsVisible = networkRoutes.Count > 0;
         // The marker takes the colour of the worst state among all routes, as ordered by the enum
         // values; with no routes it falls back to the draining colour, though it is hidden then.
-        DrainageFlowStatus worst = gbF.Count == 0 ? DrainageFlowStatus.Drains : gbF.Max(r => r.Flow);
-        gBH.Fill = new SolidColorBrush(flowColor(worst), 1);
+        DrainageFlowStatus worst = networkRoutes.Count == 0 ? DrainageFlowStatus.Drains : networkRoutes.Max(r => r.Flow);
+        statusDot.Fill = new SolidColorBrush(flowColor(worst), 1);
     }
 
-    public string SituationText => gBw.Text ?? string.Empty;
+    public string SituationText => routeLabel.Text ?? string.Empty;
 
-    public int BeforeRainReused => gbn.Hits;
+    public int BeforeRainReused => beforeRain.Hits;
 }

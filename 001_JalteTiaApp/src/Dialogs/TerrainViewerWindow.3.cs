@@ -16,63 +16,63 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     /// volume, area and arrival time.</summary>
     private void RefreshAccumulation()
     {
-        if (gbF.Count == 0 || gaz.IsChecked != true)
+        if (networkRoutes.Count == 0 || studyToggle.IsChecked != true)
         {
-            gBJ.IsVisible = false;
+            comparisonPanel.IsVisible = false;
             NumbersText = string.Empty;
             return;
         }
-        gBJ.IsVisible = true;
+        comparisonPanel.IsVisible = true;
         // Comparison results are used only when the shown state is the compared one and nothing is
         // moving; otherwise the tables fall back to the current rain settings.
-        var compareMode = gBP == gbJ && gBu == null;
+        var compareMode = ditchText == afterKey && selectedRoutes == null;
         var comparison = compareMode ? Comparison : null;
-        var selected = gbF.FirstOrDefault(r => r.Number == gba.SelectedRoute);
-        var whole = gBj.SelectedIndex != 1;
+        var selected = networkRoutes.FirstOrDefault(r => r.Number == drainageOverlay.SelectedRoute);
+        var whole = routeCombo.SelectedIndex != 1;
         // The per-route view with no route selected hides the figures and shows only a hint, so
         // the sums below never run on an empty list.
         if (!whole && selected == null)
         {
-            gBK.IsVisible = gBk.IsVisible = gBL.IsVisible = false;
-            gBl.IsVisible = true;
-            gBl.Text = cpk.iqh.CuK();
+            beforeGrid.IsVisible = beforeLabel.IsVisible = afterGrid.IsVisible = false;
+            afterLabel.IsVisible = true;
+            afterLabel.Text = cpk.iqh.CuK();
             NumbersText = cpk.iqh.Cuk();
             return;
         }
 
-        IReadOnlyList<DrainageNetworkRoute> routes = whole ? gbF : [selected];
+        IReadOnlyList<DrainageNetworkRoute> routes = whole ? networkRoutes : [selected];
         var subject = whole ? cpk.iqh.CsR() : selected.Name;
         // The stored override replaces the summed storage only for the whole network in compare
         // mode; a single route always shows its own sum.
-        double? overridden = whole && compareMode ? gBo : null;
+        double? overridden = whole && compareMode ? pendingLevel : null;
         var overrideNote = overridden.HasValue ? string.Empty : whole ? cpk.iqh.Cul() : cpk.iqh.CuL();
-        gBK.IsVisible = true;
-        gBM[0, 0].Text = routes.Sum(r => r.Incoming).ToString(cpk.iqh.aJa(), gaL) + cpk.iqh.RX();
+        beforeGrid.IsVisible = true;
+        beforeCells[0, 0].Text = routes.Sum(r => r.Incoming).ToString(cpk.iqh.aJa(), ViewCulture) + cpk.iqh.RX();
         // Outgoing takes the maximum rather than the sum, since routes in a chain carry the same
         // water onward and adding them would count it more than once.
-        gBM[1, 0].Text = routes.Max(r => r.Outgoing).ToString(cpk.iqh.Re(), gaL) + cpk.iqh.RX();
-        gBM[2, 0].Text = (overridden ?? routes.Sum(r => r.Storage)).ToString(cpk.iqh.aJa(), gaL) + cpk.iqh.Cuj();
-        gBM[2, 1].Text = overrideNote;
-        ToolTip.SetTip(gBM[2, 0], overridden.HasValue ? cpk.iqh.CuN() : whole ? cpk.iqh.Cum() : cpk.iqh.CuM());
-        var header = subject + cpk.iqh.Cun() + gBM[0, 0].Text + cpk.iqh.CuO() + gBM[1, 0].Text
-                     + cpk.iqh.Cuo() + gBM[2, 0].Text + cpk.iqh.BM()
+        beforeCells[1, 0].Text = routes.Max(r => r.Outgoing).ToString(cpk.iqh.Re(), ViewCulture) + cpk.iqh.RX();
+        beforeCells[2, 0].Text = (overridden ?? routes.Sum(r => r.Storage)).ToString(cpk.iqh.aJa(), ViewCulture) + cpk.iqh.Cuj();
+        beforeCells[2, 1].Text = overrideNote;
+        ToolTip.SetTip(beforeCells[2, 0], overridden.HasValue ? cpk.iqh.CuN() : whole ? cpk.iqh.Cum() : cpk.iqh.CuM());
+        var header = subject + cpk.iqh.Cun() + beforeCells[0, 0].Text + cpk.iqh.CuO() + beforeCells[1, 0].Text
+                     + cpk.iqh.Cuo() + beforeCells[2, 0].Text + cpk.iqh.BM()
                      + (overridden.HasValue ? cpk.iqh.CuQ() : whole ? cpk.iqh.Cup() : cpk.iqh.CuP());
 
         // Route number 0 is skipped and duplicates are dropped, so a route is never counted twice
         // when matching comparison items.
         var numbers = routes.Select(r => r.Number).Where(n => n != 0).Distinct().ToList();
         var rain = comparison?.Settings ?? RainSettings;
-        gBk.IsVisible = gBL.IsVisible = numbers.Count > 0;
-        gBl.IsVisible = numbers.Count == 0;
+        beforeLabel.IsVisible = afterGrid.IsVisible = numbers.Count > 0;
+        afterLabel.IsVisible = numbers.Count == 0;
         if (numbers.Count == 0)
         {
-            gBl.Text = whole ? cpk.iqh.CuR() : cpk.iqh.Cuq();
-            NumbersText = header + Environment.NewLine + gBl.Text;
+            afterLabel.Text = whole ? cpk.iqh.CuR() : cpk.iqh.Cuq();
+            NumbersText = header + Environment.NewLine + afterLabel.Text;
             return;
         }
 
-        gBk.Text = cpk.iqh.Cur() + rain.RainMm.ToString(cpk.iqh.Fq(), gaL) + cpk.iqh.CuS()
-                   + (rain.DurationSeconds / 60d).ToString(cpk.iqh.Fq(), gaL) + cpk.iqh.Cus();
+        beforeLabel.Text = cpk.iqh.Cur() + rain.RainMm.ToString(cpk.iqh.Fq(), ViewCulture) + cpk.iqh.CuS()
+                   + (rain.DurationSeconds / 60d).ToString(cpk.iqh.Fq(), ViewCulture) + cpk.iqh.Cus();
         var items = comparison != null
             ? comparison.Items.Where(i => numbers.Contains(i.RouteNumber)).ToList()
             : null;
@@ -80,16 +80,16 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // summing a partial set that would understate the totals.
         if (comparison == null || items == null || items.Count < numbers.Count)
         {
-            foreach (var cell in gBm)
+            foreach (var cell in afterCells)
                 cell.Text = cpk.iqh.Fw();
-            NumbersText = header + Environment.NewLine + gBk.Text + cpk.iqh.CuT();
+            NumbersText = header + Environment.NewLine + beforeLabel.Text + cpk.iqh.CuT();
             return;
         }
 
         // Arrival times that never came fall back to how long the simulation ran past the end of
         // the rain, so an unreached route shows that span rather than a blank.
         var unreached = comparison.Simulated - comparison.Settings.DurationSeconds;
-        string Time(double? seconds) => TimeSpan.FromSeconds(seconds ?? unreached).ToString(@"h\:mm\:ss", gaL);
+        string Time(double? seconds) => TimeSpan.FromSeconds(seconds ?? unreached).ToString(@"h\:mm\:ss", ViewCulture);
 
         var volumeBefore = items.Sum(i => i.Volume);
         var volumeAfter = items.Sum(i => i.PlannedVolume);
@@ -97,17 +97,17 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         var areaAfter = items.Sum(i => i.PlannedArea);
         var timeBefore = A(items.Select(i => i.ArrivalSeconds));
         var timeAfter = A(items.Select(i => i.PlannedArrivalSeconds));
-        gBm[0, 0].Text = TableVolume(volumeBefore);
-        gBm[0, 1].Text = TableVolume(volumeAfter);
-        gBm[0, 2].Text = A(volumeAfter - volumeBefore, TableVolume);
-        gBm[1, 0].Text = TableArea(areaBefore);
-        gBm[1, 1].Text = TableArea(areaAfter);
-        gBm[1, 2].Text = A(areaAfter - areaBefore, TableArea);
-        gBm[2, 0].Text = Time(timeBefore);
-        gBm[2, 1].Text = Time(timeAfter);
+        afterCells[0, 0].Text = TableVolume(volumeBefore);
+        afterCells[0, 1].Text = TableVolume(volumeAfter);
+        afterCells[0, 2].Text = A(volumeAfter - volumeBefore, TableVolume);
+        afterCells[1, 0].Text = TableArea(areaBefore);
+        afterCells[1, 1].Text = TableArea(areaAfter);
+        afterCells[1, 2].Text = A(areaAfter - areaBefore, TableArea);
+        afterCells[2, 0].Text = Time(timeBefore);
+        afterCells[2, 1].Text = Time(timeAfter);
         // Differences under 30 seconds count as unchanged; a real change is shown as at least one
         // minute, so a 40 second gain reads as 0:01:00.
-        gBm[2, 2].Text = timeBefore.HasValue && timeAfter.HasValue
+        afterCells[2, 2].Text = timeBefore.HasValue && timeAfter.HasValue
             ? Math.Abs(timeAfter.Value - timeBefore.Value) < 30d
                 ? cpk.iqh.Cut()
                 : (timeAfter.Value < timeBefore.Value ? cpk.iqh.agn() : cpk.iqh.lV())
@@ -115,35 +115,35 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             : timeAfter.HasValue ? cpk.iqh.CuU()
             : timeBefore.HasValue ? cpk.iqh.Cuu()
             : cpk.iqh.Gk();
-        ToolTip.SetTip(gBm[2, 2],
+        ToolTip.SetTip(afterCells[2, 2],
             !timeBefore.HasValue && timeAfter.HasValue ? cpk.iqh.CuV()
             : timeBefore.HasValue && !timeAfter.HasValue ? cpk.iqh.Cuv()
             : null);
-        ToolTip.SetTip(gBm[2, 0], timeBefore.HasValue
+        ToolTip.SetTip(afterCells[2, 0], timeBefore.HasValue
             ? null
-            : cpk.iqh.CuW() + (unreached / 3600d).ToString(cpk.iqh.BQT(), gaL) + cpk.iqh.Cuw());
-        ToolTip.SetTip(gBm[2, 1], timeAfter.HasValue
+            : cpk.iqh.CuW() + (unreached / 3600d).ToString(cpk.iqh.BQT(), ViewCulture) + cpk.iqh.Cuw());
+        ToolTip.SetTip(afterCells[2, 1], timeAfter.HasValue
             ? null
-            : cpk.iqh.CuW() + (unreached / 3600d).ToString(cpk.iqh.BQT(), gaL) + cpk.iqh.Cuw());
+            : cpk.iqh.CuW() + (unreached / 3600d).ToString(cpk.iqh.BQT(), ViewCulture) + cpk.iqh.Cuw());
 
         NumbersText = string.Concat(
-            header, Environment.NewLine, gBk.Text, cpk.iqh.CuX(),
-            $"{cpk.iqh.Cux()}{gBm[0, 0].Text}{cpk.iqh.RV()}{gBm[0, 1].Text}{cpk.iqh.fe()}{gBm[0, 2].Text}{cpk.iqh.mk()}",
-            $"{cpk.iqh.CuY()}{gBm[1, 0].Text}{cpk.iqh.RV()}{gBm[1, 1].Text}{cpk.iqh.fe()}{gBm[1, 2].Text}{cpk.iqh.mk()}",
-            $"{cpk.iqh.Cuy()}{gBm[2, 0].Text}{cpk.iqh.RV()}{gBm[2, 1].Text}{cpk.iqh.fe()}{gBm[2, 2].Text}{cpk.iqh.Mu()}");
+            header, Environment.NewLine, beforeLabel.Text, cpk.iqh.CuX(),
+            $"{cpk.iqh.Cux()}{afterCells[0, 0].Text}{cpk.iqh.RV()}{afterCells[0, 1].Text}{cpk.iqh.fe()}{afterCells[0, 2].Text}{cpk.iqh.mk()}",
+            $"{cpk.iqh.CuY()}{afterCells[1, 0].Text}{cpk.iqh.RV()}{afterCells[1, 1].Text}{cpk.iqh.fe()}{afterCells[1, 2].Text}{cpk.iqh.mk()}",
+            $"{cpk.iqh.Cuy()}{afterCells[2, 0].Text}{cpk.iqh.RV()}{afterCells[2, 1].Text}{cpk.iqh.fe()}{afterCells[2, 2].Text}{cpk.iqh.Mu()}");
     }
 
     private DitchOptions DitchSpec()
     {
         // With the second option chosen, the selected route's own plan wins; with no route found,
         // the shared settings are used.
-        if (gBp.SelectedIndex == 1)
+        if (ditchShapeCombo.SelectedIndex == 1)
         {
-            var route = gbF.FirstOrDefault(r => r.Number == gba.SelectedRoute);
+            var route = networkRoutes.FirstOrDefault(r => r.Number == drainageOverlay.SelectedRoute);
             if (route != null)
                 return route.Plan.Options;
         }
-        return gbd?.Settings.Ditch;
+        return drainageContext?.Settings.Ditch;
     }
 
     /// <summary>Loads the ditch editor with the current design spec.</summary>
@@ -152,66 +152,66 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         var spec = DitchSpec() ?? new DitchOptions();
         // The flag stays raised while the editor controls are set from the spec, and is lowered
         // only after the last one.
-        gBs = true;
+        editingRoute = true;
         var trench = spec.Kind == DitchKind.Trench;
-        gBQ.SelectedIndex = trench ? 1 : 0;
-        gBq.Value = trench ? spec.TrenchWidth : spec.BaseWidth;
-        gBR.Value = spec.SideSlope;
+        ditchSideCombo.SelectedIndex = trench ? 1 : 0;
+        ditchWidthField.Value = trench ? spec.TrenchWidth : spec.BaseWidth;
+        ditchDepthField.Value = spec.SideSlope;
         // The side slope is disabled for trenches; a trench uses its own width instead of the base
         // width.
-        gBR.IsEnabled = !trench;
+        ditchDepthField.IsEnabled = !trench;
         // The minimum slope is stored as a fraction and edited as a percentage, so 0.005 shows as
         // 0.5.
-        gBr.Value = spec.MinSlope * 100d;
-        gBS.Value = spec.MaxDepth;
-        gBs = false;
+        ditchSlopeField.Value = spec.MinSlope * 100d;
+        ditchOffsetField.Value = spec.MaxDepth;
+        editingRoute = false;
     }
 
     /// <summary>Selects the route on the ditch tab and flies the camera to
     /// its problem station.</summary>
     public void GoToRoute(int number)
     {
-        var route = gbF.FirstOrDefault(r => r.Number == number);
+        var route = networkRoutes.FirstOrDefault(r => r.Number == number);
         var samples = route?.Route?.Samples;
         // Routes with fewer than two samples have no line to place the camera on, so nothing is
         // selected either.
         if (samples == null || samples.Count < 2)
             return;
-        gba.SelectRoute(number);
+        drainageOverlay.SelectRoute(number);
         RefreshDitchTab();
         var sample = DrainageRouter.SampleAt(route.Route.Samples, route.ProblemStation);
         // The target is moved to the view's centred frame, and its height is scaled by the same
         // exaggeration factor as the terrain.
-        var target = new Vec3(sample.X - gaX.CenterX, sample.Y - gaX.CenterY, (sample.Ground - gaX.BaseZ) * gap.Value);
+        var target = new Vec3(sample.X - field.CenterX, sample.Y - field.CenterY, (sample.Ground - field.BaseZ) * exaggerationSlider.Value);
         // The camera only ever moves closer. The distance is 1.5 times the route length but at
         // least 40, so a 100 long route gives 150 unless the camera is already nearer.
-        var distance = Math.Min(gal.Camera.Distance, Math.Max(route.Route.Length * 1.5, 40d));
-        gal.SetCamera(gal.Camera with { Target = target, Distance = distance }, true);
-        gam.Text = $"{route.Name}{cpk.iqh.RV()}{route.JoinsText}{cpk.iqh.aG()}{DrainageRouteCommand.FlowText(route.Flow).ToLower(gaL)}{cpk.iqh.nA()}{route.FlowReason}";
+        var distance = Math.Min(view.Camera.Distance, Math.Max(route.Route.Length * 1.5, 40d));
+        view.SetCamera(view.Camera with { Target = target, Distance = distance }, true);
+        pickLabel.Text = $"{route.Name}{cpk.iqh.RV()}{route.JoinsText}{cpk.iqh.aG()}{DrainageRouteCommand.FlowText(route.Flow).ToLower(ViewCulture)}{cpk.iqh.nA()}{route.FlowReason}";
     }
 
     private TerrainGlView DitchView
     {
         get
         {
-            if (!gbj)
-                return gal;
-            return gbB;
+            if (!afterDirty)
+                return view;
+            return afterView;
         }
     }
 
     /// <summary>Refills the ditch meshes of both 3D views.</summary>
     private void RefreshDitches()
     {
-        var mesh = A(gbF.Where(a), 1200);
+        var mesh = A(networkRoutes.Where(a), 1200);
         // Only the active view gets the mesh; the other is cleared so the ditches are never drawn
         // in both.
-        gal.SetDitches(gbj ? null : mesh);
-        gbB.SetDitches(gbj ? mesh : null);
-        if (gBu == null)
+        view.SetDitches(afterDirty ? null : mesh);
+        afterView.SetDitches(afterDirty ? mesh : null);
+        if (selectedRoutes == null)
         {
-            gal.SetMovingDitches(null);
-            gbB.SetMovingDitches(null);
+            view.SetMovingDitches(null);
+            afterView.SetMovingDitches(null);
         }
         Q();
     }
@@ -227,28 +227,28 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         while (grown)
         {
             grown = false;
-            foreach (var route in gbF)
+            foreach (var route in networkRoutes)
             {
                 if (route.Joins != 0 && connected.Contains(route.Joins) && connected.Add(route.Number))
                     grown = true;
             }
         }
 
-        var joins = gbF.FirstOrDefault(r => r.Number == number)?.Joins ?? 0;
+        var joins = networkRoutes.FirstOrDefault(r => r.Number == number)?.Joins ?? 0;
         // A failed Add ends the walk, so a loop of joins cannot spin forever.
         while (joins != 0 && connected.Add(joins))
-            joins = gbF.FirstOrDefault(r => r.Number == joins)?.Joins ?? 0;
+            joins = networkRoutes.FirstOrDefault(r => r.Number == joins)?.Joins ?? 0;
         return connected;
     }
 
     private void RefreshDitchTab()
     {
-        var editable = gbF.Any(B);
+        var editable = networkRoutes.Any(B);
         gBE.IsEnabled = gBe.IsEnabled = editable && Drainage != null;
         gBD.IsEnabled = gBd.IsEnabled = Drainage?.Undo != null;
-        foreach (var button in gBg.Children.OfType<Button>())
+        foreach (var button in routePanel.Children.OfType<Button>())
         {
-            button.FontWeight = button.Tag is int number && number == gba.SelectedRoute
+            button.FontWeight = button.Tag is int number && number == drainageOverlay.SelectedRoute
                 ? FontWeight.Bold
                 : FontWeight.Normal;
         }

@@ -22,7 +22,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         private set => gbO = value;
     }
 
-    public IReadOnlyList<DrainageNetworkRoute> Network => gbF;
+    public IReadOnlyList<DrainageNetworkRoute> Network => networkRoutes;
 
     public double PreviewMs
     {
@@ -38,10 +38,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     static string RouteSummary(DrainageRoute route, bool withWarnings = true)
     {
-        string figures = string.Create(gaL, $"{route.Length}{route.MinBottomSlope * 100d}{route.MaxDepth}{route.Excavation}");
+        string figures = string.Create(ViewCulture, $"{route.Length}{route.MinBottomSlope * 100d}{route.MaxDepth}{route.Excavation}");
         string drained = route.DrainedVolume > 0d ? TerrainWaterDrawing.Volume(route.DrainedVolume) : string.Empty;
         // Rises are reported only for routes that do not flow on the ground.
-        string flow = !route.FlowsOnGround ? string.Create(gaL, $"{route.Rises.Count}") : "";
+        string flow = !route.FlowsOnGround ? string.Create(ViewCulture, $"{route.Rises.Count}") : "";
         return figures + drained + flow + (withWarnings && route.Warnings.Count > 0 ? string.Join("", route.Warnings) : string.Empty);
     }
 
@@ -60,15 +60,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     string NetworkSummary()
     {
-        if (gbF.Count == 0)
+        if (networkRoutes.Count == 0)
         {
             return string.Empty;
         }
 
-        int flowing = gbF.Count(r => r.Flow == DrainageFlowStatus.Flows);
-        int blocked = gbF.Count(r => r.Flow == DrainageFlowStatus.Blocked);
+        int flowing = networkRoutes.Count(r => r.Flow == DrainageFlowStatus.Flows);
+        int blocked = networkRoutes.Count(r => r.Flow == DrainageFlowStatus.Blocked);
         // Any status other than flowing or blocked counts as stranded.
-        int stranded = gbF.Count(r => r.Flow is not (DrainageFlowStatus.Flows or DrainageFlowStatus.Blocked));
+        int stranded = networkRoutes.Count(r => r.Flow is not (DrainageFlowStatus.Flows or DrainageFlowStatus.Blocked));
         string detail;
         if (blocked + stranded != 0)
         {
@@ -81,17 +81,17 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
         else
         {
-            detail = gbF.Count == 1 ? "" : "";
+            detail = networkRoutes.Count == 1 ? "" : "";
         }
 
-        return $"{gbF.Count}{(gbF.Count == 1 ? "" : "")}{flowing}{(flowing == 1 ? "" : "")}{detail}";
+        return $"{networkRoutes.Count}{(networkRoutes.Count == 1 ? "" : "")}{flowing}{(flowing == 1 ? "" : "")}{detail}";
     }
 
     public void BeginSketch()
     {
-        gba.IsVisible = true;
-        gba.BeginSketch();
-        gba.Focus();
+        drainageOverlay.IsVisible = true;
+        drainageOverlay.BeginSketch();
+        drainageOverlay.Focus();
         ShowStatus("");
     }
 
@@ -99,19 +99,19 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         // A route needs at least two points. Fewer points, or no drainage context, leaves the
         // previous result untouched.
-        if (gba.Sketch.Count < 2 || gbd is not DrainageContext context)
+        if (drainageOverlay.Sketch.Count < 2 || drainageContext is not DrainageContext context)
         {
             return;
         }
 
-        gbe = EvaluateRoute(gba.Sketch, context.Settings.Ditch);
-        ShowStatus(RouteSummary(gbe, true));
+        liveRoute = EvaluateRoute(drainageOverlay.Sketch, context.Settings.Ditch);
+        ShowStatus(RouteSummary(liveRoute, true));
     }
 
     DrainageRoute EvaluateRoute(IReadOnlyList<(double, double)> points, DitchOptions ditch)
     {
         double? startBottom = null;
-        if (gbD is DrainageStudy study)
+        if (study is DrainageStudy study)
         {
             int id = study.ItemAt(points[0].Item1, points[0].Item2);
             if (id > 0 && study.Find(id) is AccumulationItem item)
@@ -119,7 +119,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 // The ditch starts the minimum depth below the basin bottom. For example, a bottom
                 // of 102.0 with a 0.5 minimum depth gives 101.5.
                 startBottom = item.BottomZ - ditch.MinDepth;
-                DrainageRoute route = DrainageRouter.Evaluate(gaw, points, ditch, startBottom, null);
+                DrainageRoute route = DrainageRouter.Evaluate(surface, points, ditch, startBottom, null);
                 return route with
                 {
                     DrainedVolume = DrainageRouter.DrainedVolume(study, item, route.Bottoms.Count > 0 ? route.Bottoms[0] : startBottom.Value),
@@ -130,7 +130,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
         // When there is no study, or the first point hits no basin, the route is evaluated without
         // a fixed start depth and with no drained volume.
-        return DrainageRouter.Evaluate(gaw, points, ditch, startBottom, null);
+        return DrainageRouter.Evaluate(surface, points, ditch, startBottom, null);
     }
 
     static DrainagePlanRoute? PlanWithEdit(DrainageContext context, RouteEdit edit)
@@ -158,19 +158,19 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     /// </summary>
     void QueuePreview(RouteEdit edit)
     {
-        gBt = edit;
-        if (gBU)
+        routeEdit = edit;
+        if (routesDirty)
         {
             return;
         }
 
-        gBU = true;
+        routesDirty = true;
         Dispatcher.UIThread.Post(FlushPreview, DispatcherPriority.Render);
     }
 
     public void PreviewEdit(RouteEdit edit)
     {
-        if (gbd is not DrainageContext context || PlanWithEdit(context, edit) is not DrainagePlanRoute plan)
+        if (drainageContext is not DrainageContext context || PlanWithEdit(context, edit) is not DrainagePlanRoute plan)
         {
             return;
         }
@@ -178,32 +178,32 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         Stopwatch watch = Stopwatch.StartNew();
         // The first preview of a drag fixes the affected route set and starts the live edit. Later
         // previews reuse that set until it is cleared.
-        if (gBu is null)
+        if (selectedRoutes is null)
         {
-            gBu = AffectedRoutes(edit.Number);
-            CancellationTokenSource? running = gBN;
+            selectedRoutes = AffectedRoutes(edit.Number);
+            CancellationTokenSource? running = compareCancel;
             // A running job is cancelled only if it has not been cancelled already and the two
             // counters differ. The flag records that this preview caused the cancel.
-            if (running is not null && !running.IsCancellationRequested && gBP != gbJ)
+            if (running is not null && !running.IsCancellationRequested && ditchText != afterKey)
             {
                 running.Cancel();
-                gBO = true;
+                ditchesDirty = true;
             }
 
             BeginLiveEdit();
         }
 
         IReadOnlyList<DrainageNetworkRoute> routes = SolveNetwork(context, new Dictionary<int, DrainagePlanRoute> { [edit.Number] = plan });
-        gbF = routes;
+        networkRoutes = routes;
         ShowNetwork(routes);
-        DitchView.SetMovingDitches(DitchMeshes(routes.Where(r => gBu.Contains(r.Number)), PreviewIntervals));
+        DitchView.SetMovingDitches(DitchMeshes(routes.Where(r => selectedRoutes.Contains(r.Number)), PreviewIntervals));
         // The readouts refresh at most about every 100 ms, or when the timer is not running yet.
         // Meshes and the network update on every call.
-        bool refresh = !gbp.IsRunning || gbp.ElapsedMilliseconds >= 100L;
+        bool refresh = !panelClock.IsRunning || panelClock.ElapsedMilliseconds >= 100L;
         if (refresh)
         {
             RefreshPreviewReadouts();
-            gbp.Restart();
+            panelClock.Restart();
         }
 
         PreviewMs = watch.Elapsed.TotalMilliseconds;
@@ -214,9 +214,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return;
         }
 
-        gbe = edited.Route;
+        liveRoute = edited.Route;
         double totalExcavation = routes.Sum(r => r.Route.Excavation);
-        gba.DragText = string.Create(gaL, $"{edited.Number}{edited.Route.Length}{edited.Route.MaxDepth}{edited.Route.Excavation}{totalExcavation}")
+        drainageOverlay.DragText = string.Create(ViewCulture, $"{edited.Number}{edited.Route.Length}{edited.Route.MaxDepth}{edited.Route.Excavation}{totalExcavation}")
             + (edited.Route.Climbs ? "" : edited.Flow == DrainageFlowStatus.Flows ? "" : "");
         // The drag text follows every preview, but the status line follows the same throttle as
         // the readouts.
@@ -230,26 +230,26 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     public void BeginRetarget()
     {
-        if (gbF.All(CannotRetarget))
+        if (networkRoutes.All(CannotRetarget))
         {
-            gam.Text = "";
+            pickLabel.Text = "";
             return;
         }
 
-        gba.BeginPickTarget();
-        gba.Focus();
-        gam.Text = string.Create(gaL, $"{gba.SelectedRoute}");
+        drainageOverlay.BeginPickTarget();
+        drainageOverlay.Focus();
+        pickLabel.Text = string.Create(ViewCulture, $"{drainageOverlay.SelectedRoute}");
     }
 
     public void DrawingChanged()
     {
-        if (gBv || gBV || liveToggle.IsChecked != true || gCK is null || Drainage is null)
+        if (compareBusy || studyBusy || liveToggle.IsChecked != true || waterScene is null || Drainage is null)
         {
             return;
         }
 
         // The flag keeps repeated drawing changes to a single pending reload.
-        gBv = true;
+        compareBusy = true;
         Dispatcher.UIThread.Post(ReloadFromDrawing, DispatcherPriority.Background);
     }
 
@@ -277,7 +277,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     void ApplyCompareLayout()
     {
-        if (gal.Parent is not Grid grid)
+        if (view.Parent is not Grid grid)
         {
             return;
         }
@@ -287,15 +287,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // The layout sets the compare view's column, visibility and clip from scratch on every
         // call. Because of that it can run repeatedly.
         grid.ColumnDefinitions = sideBySide ? new ColumnDefinitions("") : new ColumnDefinitions("");
-        Grid.SetColumn(gbB, sideBySide ? 1 : 0);
-        gbb.IsVisible = curtain;
-        gbB.Clip = null;
+        Grid.SetColumn(afterView, sideBySide ? 1 : 0);
+        afterBorder.IsVisible = curtain;
+        afterView.Clip = null;
         if (curtain)
         {
             SetCurtain(gbG);
         }
 
-        gbc.Margin = new Thickness(0d, 44d, 10d, 0d);
+        beforeTitle.Margin = new Thickness(0d, 44d, 10d, 0d);
     }
 
     public void SetCurtain(double fraction)
@@ -304,17 +304,17 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         gbG = Math.Clamp(fraction, 0d, 1d);
         // Before layout has run, the compare view has zero width, so the window width is used
         // instead.
-        double width = gbB.Bounds.Width > 0d ? gbB.Bounds.Width : Bounds.Width;
+        double width = afterView.Bounds.Width > 0d ? afterView.Bounds.Width : Bounds.Width;
         double split = width * gbG;
         // The clip height is at least 1, so the geometry is never empty before layout.
-        gbB.Clip = new RectangleGeometry(new Rect(split, 0d, Math.Max(width - split, 0d), Math.Max(gbB.Bounds.Height, 1d)));
+        afterView.Clip = new RectangleGeometry(new Rect(split, 0d, Math.Max(width - split, 0d), Math.Max(afterView.Bounds.Height, 1d)));
         // The divider is offset 3 units left of the split.
-        gbb.Margin = new Thickness(split - 3d, 0d, 0d, 0d);
+        afterBorder.Margin = new Thickness(split - 3d, 0d, 0d, 0d);
     }
 
     void SyncCompareWater()
     {
-        if (!gbj || gbE is not WaterScene compare || gCK is not WaterScene main)
+        if (!afterDirty || afterWater is not WaterScene compare || waterScene is not WaterScene main)
         {
             return;
         }

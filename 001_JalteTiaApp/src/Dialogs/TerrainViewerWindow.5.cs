@@ -59,15 +59,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         zoomInButton.Click += (_, _) => { Zoom = Math.Min(4, Zoom * 1.25); RaiseChanged(); };
         ToggleButton exaggerationToggle = A(D.CVS(), D.CVs(), D.CVT());
         exaggerationToggle.IsChecked = true;
-        exaggerationToggle.IsCheckedChanged += (_, _) => { Exaggeration = gap.Value; };
+        exaggerationToggle.IsCheckedChanged += (_, _) => { Exaggeration = exaggerationSlider.Value; };
         gbV.IsChecked = gaR.IsChecked == true;
         // The two toggles mirror each other. Assigning a value that is already set raises no
         // change, so the mirroring settles after one step.
         gbV.IsCheckedChanged += (_, _) => gaR.IsChecked = gbV.IsChecked;
         gaR.IsCheckedChanged += (_, _) => gbV.IsChecked = gaR.IsChecked;
-        gbv.IsChecked = gar.IsChecked == true;
-        gbv.IsCheckedChanged += (_, _) => gar.IsChecked = gbv.IsChecked;
-        gar.IsCheckedChanged += (_, _) => gbv.IsChecked = gar.IsChecked;
+        gbv.IsChecked = inertiaToggle.IsChecked == true;
+        gbv.IsCheckedChanged += (_, _) => inertiaToggle.IsChecked = gbv.IsChecked;
+        inertiaToggle.IsCheckedChanged += (_, _) => gbv.IsChecked = inertiaToggle.IsChecked;
         Button fitButton = a(D.CVt(), D.azV(), D.CVU());
         fitButton.Click += (_, _) => Fit();
         StackPanel panel = new StackPanel
@@ -118,18 +118,18 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     // === SCENE =========================================================
     public string ActiveTool
     {
-        get => gby;
-        private set => gby = value;
+        get => exportFolder;
+        private set => exportFolder = value;
     }
 
     public string MeasureResult
     {
-        get => gbZ;
-        private set => gbZ = value;
+        get => lastExport;
+        private set => lastExport = value;
     }
 
-    public JalteTia.App.Controls.Terrain3D.ProfileChart ProfileChart => gbr;
-    public JalteTia.App.Controls.Terrain3D.SceneOverlay Scene => gbR;
+    public JalteTia.App.Controls.Terrain3D.ProfileChart ProfileChart => profileChart;
+    public JalteTia.App.Controls.Terrain3D.SceneOverlay Scene => sceneOverlay;
 
 
     private static Control A(Slider slider, JalteTia.App.Controls.NumberField field)
@@ -148,16 +148,16 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     }
     public IReadOnlyList<JalteTia.App.Controls.Terrain3D.SceneLayer> SceneLayers
     {
-        get => gbW;
+        get => layers;
         set
         {
-            gbW = value;
-            gbs.Clear();
+            layers = value;
+            hiddenLayers.Clear();
             foreach (JalteTia.App.Controls.Terrain3D.SceneLayer layer in value.Where(x => x.On))
             {
-                gbs.Add(layer.Key);
+                hiddenLayers.Add(layer.Key);
             }
-            gbS.Children.Clear();
+            layerPanel.Children.Clear();
             foreach (JalteTia.App.Controls.Terrain3D.SceneLayer sceneLayer in value)
             {
                 CheckBox box = new CheckBox
@@ -171,28 +171,28 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 {
                     ShowLayer((string)box.Tag!, box.IsChecked == true);
                 };
-                gbS.Children.Add(box);
+                layerPanel.Children.Add(box);
             }
-            if (gbx is not null)
+            if (layerHeader is not null)
             {
-                // The layer panel is hidden when there are no layers. The check on gbx covers the
+                // The layer panel is hidden when there are no layers. The check on layerHeader covers the
                 // case where it has not been created yet.
-                gbx.IsVisible = value.Count > 0;
+                layerHeader.IsVisible = value.Count > 0;
             }
             N();
         }
     }
 
-    public IReadOnlyCollection<string> LayersOn => gbs;
+    public IReadOnlyCollection<string> LayersOn => hiddenLayers;
 
     public void ShowLayer(string key, bool on)
     {
         // The checkboxes and N run only when the set really changes. Setting a checkbox below
         // calls back into this method, but Add or Remove then returns false, which ends the round
         // trip.
-        if (on ? gbs.Add(key) : gbs.Remove(key))
+        if (on ? hiddenLayers.Add(key) : hiddenLayers.Remove(key))
         {
-            foreach (CheckBox box in gbS.Children.OfType<CheckBox>().Where(x => (string?)x.Tag == key))
+            foreach (CheckBox box in layerPanel.Children.OfType<CheckBox>().Where(x => (string?)x.Tag == key))
             {
                 box.IsChecked = on;
             }
@@ -204,11 +204,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     // === RENDER + DRAW =======================================================
     private double M()
     {
-        Point center = new Point(gal.Bounds.Width / 2, gal.Bounds.Height / 2);
+        Point center = new Point(view.Bounds.Width / 2, view.Bounds.Height / 2);
         // This estimates ground distance per screen pixel by picking the terrain at the centre and
         // 40 px to the right. It returns 0 if the view is too small or either pick misses the
         // ground.
-        if (gal.Bounds.Width < 4 || gal.PickTerrain(center) is not { } first || gal.PickTerrain(center + new Point(40, 0)) is not { } second)
+        if (view.Bounds.Width < 4 || view.PickTerrain(center) is not { } first || view.PickTerrain(center + new Point(40, 0)) is not { } second)
         {
             return 0;
         }
@@ -217,20 +217,20 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     }
     private void m()
     {
-        gbR.Exaggeration = gap.Value;
-        gbR.SetView(gal.Camera.Azimuth, M());
+        sceneOverlay.Exaggeration = exaggerationSlider.Value;
+        sceneOverlay.SetView(view.Camera.Azimuth, M());
     }
     private void N()
     {
         // Only layers that pass A are drawn. Labels and geometry are rebuilt from scratch on every
         // call.
-        List<JalteTia.App.Controls.Terrain3D.SceneLayer> layers = gbW.Where(x => A(x)).ToList();
-        gbR.Labels = [.. layers.SelectMany(x => x.Labels)];
+        List<JalteTia.App.Controls.Terrain3D.SceneLayer> layers = layers.Where(x => A(x)).ToList();
+        sceneOverlay.Labels = [.. layers.SelectMany(x => x.Labels)];
         List<float> vertices = new List<float>();
         List<uint> indices = new List<uint>();
         // Line width follows the larger of scene radius and cell size. For example, radius 10000
         // gives 11 and cell 50 gives 6, so the width is 11 and the lift is 6.6.
-        float width = (float)Math.Max(gaX.Radius * 0.0011, gaX.Cell * 0.12);
+        float width = (float)Math.Max(field.Radius * 0.0011, field.Cell * 0.12);
         float lift = width * 0.6f;
         foreach (JalteTia.App.Controls.Terrain3D.SceneLayer layer in layers)
         {
@@ -252,21 +252,21 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
         SceneTriangles = indices.Count / 3;
         // With no triangles the overlay is cleared rather than given empty buffers.
-        gal.SetOverlay(indices.Count == 0 ? null : new TerrainOverlay3D { Frames = [vertices.ToArray()], Indices = indices.ToArray() });
+        view.SetOverlay(indices.Count == 0 ? null : new TerrainOverlay3D { Frames = [vertices.ToArray()], Indices = indices.ToArray() });
         m();
     }
     public int SceneTriangles
     {
-        get => gbY;
-        private set => gbY = value;
+        get => videoFrame;
+        private set => videoFrame = value;
     }
     private void A(double east, double north, double elevation, (float R, float G, float B) color, float alpha, List<float> into)
     {
         // Positions are stored relative to the scene centre and base height, so float precision is
         // spent on small offsets rather than on large world coordinates.
-        into.Add((float)(east - gaX.CenterX));
-        into.Add((float)(north - gaX.CenterY));
-        into.Add((float)(elevation - gaX.BaseZ));
+        into.Add((float)(east - field.CenterX));
+        into.Add((float)(north - field.CenterY));
+        into.Add((float)(elevation - field.BaseZ));
         into.Add(color.R);
         into.Add(color.G);
         into.Add(color.B);
@@ -286,7 +286,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // Samples per segment are about one per terrain cell, but never more than 48 and never
         // fewer than 1. For example, length 100 with cell 5 gives max(5, 2.08) = 5, so 20 steps.
         // Length 1000 with cell 5 gives a divisor of 20.83, so 48 steps.
-        int steps = (int)Math.Clamp(Math.Ceiling(length / Math.Max(gaX.Cell, length / 48.0)), 1.0, 48.0);
+        int steps = (int)Math.Clamp(Math.Ceiling(length / Math.Max(field.Cell, length / 48.0)), 1.0, 48.0);
         double sideEast = -dy / length * width;
         double sideNorth = dx / length * width;
         int previous = -1;
@@ -294,10 +294,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             double east = start.East + dx * i / steps;
             double north = start.North + dy * i / steps;
-            double elevation = gaw.ElevationAt(east, north);
+            double elevation = surface.ElevationAt(east, north);
             if (double.IsNaN(elevation))
             {
-                // Where there is no elevation, the strip is broken so that no quad bridges the gap
+                // Where there is no elevation, the strip is broken so that no quad bridges the exaggerationSlider
                 // to the next valid sample.
                 previous = -1;
                 continue;
@@ -328,7 +328,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void A((double East, double North) point, (float R, float G, float B) color, float size, float lift, List<float> vertices, List<uint> indices)
     {
-        double elevation = gaw.ElevationAt(point.East, point.North);
+        double elevation = surface.ElevationAt(point.East, point.North);
         if (!double.IsNaN(elevation))
         {
             uint first = (uint)(vertices.Count / 7);
@@ -354,7 +354,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return;
         }
         ActiveTool = tool;
-        gbT.Clear();
+        measurePoints.Clear();
         gbt.IsChecked = tool == D.CVW();
         gbU.IsChecked = tool == D.CVw();
         // Measure points are dropped whenever the measure tool is not active. The profile line is
@@ -362,17 +362,17 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // the tool is switched off.
         if (tool != D.CVW())
         {
-            gbR.MeasurePoints = [];
+            sceneOverlay.MeasurePoints = [];
         }
         if (tool == D.CVw())
         {
-            gbR.ProfileLine = [];
-            gbr.IsVisible = false;
+            sceneOverlay.ProfileLine = [];
+            profileChart.IsVisible = false;
         }
-        gam.Text = tool == D.CVW() ? D.CVX() : tool == D.CVw() ? D.CVx() : gay.Length > 0 ? gay : D.CtY();
+        pickLabel.Text = tool == D.CVW() ? D.CVX() : tool == D.CVw() ? D.CVx() : pickText.Length > 0 ? pickText : D.CtY();
     }
 
-    private bool a(TerrainHit hit)
+    private bool HandleToolPick(TerrainHit? hit)
     {
         if (ActiveTool.Length == 0)
         {
@@ -382,7 +382,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // reports the miss.
         if (hit is null)
         {
-            gam.Text = D.CVY();
+            pickLabel.Text = D.CVY();
             return true;
         }
         (double, double, double) point = (hit.East, hit.North, hit.Elevation);
@@ -390,37 +390,37 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             // A third click starts a new pair, so a measurement is always between the last two
             // points.
-            if (gbT.Count >= 2)
+            if (measurePoints.Count >= 2)
             {
-                gbT.Clear();
+                measurePoints.Clear();
             }
-            gbT.Add(point);
-            gbR.MeasurePoints = gbT.ToArray();
-            if (gbT.Count == 2)
+            measurePoints.Add(point);
+            sceneOverlay.MeasurePoints = measurePoints.ToArray();
+            if (measurePoints.Count == 2)
             {
-                MeasureResult = SceneOverlay.MeasureText(gbT[0], gbT[1]);
-                gam.Text = D.CVy() + MeasureResult + D.CVZ();
+                MeasureResult = SceneOverlay.MeasureText(measurePoints[0], measurePoints[1]);
+                pickLabel.Text = D.CVy() + MeasureResult + D.CVZ();
             }
             else
             {
-                gam.Text = D.CVz();
+                pickLabel.Text = D.CVz();
             }
             return true;
         }
-        if (gbT.Count > 0)
+        if (measurePoints.Count > 0)
         {
-            var (lastEast, lastNorth, _) = gbT[^1];
+            var (lastEast, lastNorth, _) = measurePoints[^1];
             // A click within 5% of a cell of the last point, measured as east plus north
             // difference, finishes the profile instead of adding a near-duplicate point.
-            if (Math.Abs(lastEast - point.Item1) + Math.Abs(lastNorth - point.Item2) < gaX.Cell * 0.05)
+            if (Math.Abs(lastEast - point.Item1) + Math.Abs(lastNorth - point.Item2) < field.Cell * 0.05)
             {
                 FinishProfile();
                 return true;
             }
         }
-        gbT.Add(point);
-        gbR.ProfileLine = gbT.ToArray();
-        gam.Text = $"{D.CvA()}{gbT.Count}{D.Cva()}";
+        measurePoints.Add(point);
+        sceneOverlay.ProfileLine = measurePoints.ToArray();
+        pickLabel.Text = $"{D.CvA()}{measurePoints.Count}{D.Cva()}";
         return true;
     }
 
@@ -428,25 +428,25 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         // A profile needs at least two points. With fewer, the points are kept so the user can
         // keep clicking.
-        if (gbT.Count < 2)
+        if (measurePoints.Count < 2)
         {
-            gam.Text = D.CvB();
+            pickLabel.Text = D.CvB();
             return;
         }
-        ISurfaceModel surface = gaw;
+        ISurfaceModel surface = surface;
         List<(double, double)> path = new List<(double, double)>();
-        path.AddRange(gbT.Select(x => (x.Item1, x.Item2)));
+        path.AddRange(measurePoints.Select(x => (x.Item1, x.Item2)));
         IReadOnlyList<JalteTia.Core.Terrain.ProfileSample> samples = surface.Profile([.. path]);
-        JalteTia.App.Controls.Terrain3D.ProfileChart chart = gbr;
+        JalteTia.App.Controls.Terrain3D.ProfileChart chart = profileChart;
         List<(double, double)> points = new List<(double, double)>();
         points.AddRange(samples.Select(x => (x.Chainage, x.Elevation)));
         chart.Samples = [.. points];
-        gbr.IsVisible = true;
-        gam.Text = gbr.Summary;
-        gbR.ProfileLine = gbT.ToArray();
+        profileChart.IsVisible = true;
+        pickLabel.Text = profileChart.Summary;
+        sceneOverlay.ProfileLine = measurePoints.ToArray();
         // Collected points are cleared so the next click starts a new profile. The drawn line and
         // the chart stay.
-        gbT.Clear();
+        measurePoints.Clear();
     }
 
     public void SetSpin(bool on)
@@ -454,25 +454,25 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         gbu.IsChecked = on;
         if (!on)
         {
-            gbw?.Stop();
+            spinTimer?.Stop();
             return;
         }
         // The reference time is reset on every start, so time spent stopped is not counted.
-        gbX = DateTime.UtcNow;
+        lastTick = DateTime.UtcNow;
         // The timer is created once and reused across start and stop. 16 ms is roughly one tick
         // per frame at render priority.
-        gbw ??= new(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, b);
-        gbw.Start();
+        spinTimer ??= new(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, b);
+        spinTimer.Start();
     }
 
     public void SpinStep(double seconds)
     {
         // The view turns 8 degrees per second. The elapsed time is clamped to 0.25 s, so a stalled
         // frame jumps at most 2 degrees. The modulo keeps the azimuth below 360.
-        gal.SetCamera(gal.Camera with { Azimuth = (gal.Camera.Azimuth + 8 * Math.Clamp(seconds, 0, 0.25)) % 360 }, false);
+        view.SetCamera(view.Camera with { Azimuth = (view.Camera.Azimuth + 8 * Math.Clamp(seconds, 0, 0.25)) % 360 }, false);
     }
 
-    private bool A(Avalonia.Input.Key key)
+    private bool HandleToolKey(Avalonia.Input.Key key)
     {
         switch (key)
         {

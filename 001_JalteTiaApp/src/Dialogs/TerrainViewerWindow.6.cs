@@ -25,7 +25,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         // Nothing to stamp when there are no scene labels and the pit markers are hidden or empty,
         // so the capture buffer is left untouched.
-        if (gbR.Labels.Count == 0) { if (!gCi.IsVisible || gCi.Pits.Count <= 0) { return; } }
+        if (sceneOverlay.Labels.Count == 0) { if (!waterMarkers.IsVisible || waterMarkers.Pits.Count <= 0) { return; } }
         // The buffer is pinned so Skia can draw straight into the caller's bytes; the surface must
         // not outlive this fixed block. Row stride is width * 4 because Rgba8888 uses four bytes
         // per pixel.
@@ -41,7 +41,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         // Same early exit as the raw-buffer path; the input PNG is returned as is, without a
         // decode and re-encode.
-        if (gbR.Labels.Count == 0) { if (!gCi.IsVisible || gCi.Pits.Count <= 0) { return x; } }
+        if (sceneOverlay.Labels.Count == 0) { if (!waterMarkers.IsVisible || waterMarkers.Pits.Count <= 0) { return x; } }
         using SkiaSharp.SKBitmap y = SkiaSharp.SKBitmap.Decode(x);
         using SkiaSharp.SKCanvas z = new(y);
         A(z, y.Width, y.Height);
@@ -60,14 +60,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         using SkiaSharp.SKPaint ad = new() { Color = new SkiaSharp.SKColor(20, 24, 30, 205), IsAntialias = true };
         using SkiaSharp.SKPaint ae = new() { Color = SkiaSharp.SKColors.White, IsAntialias = true };
         using SkiaSharp.SKPaint af = new() { Color = new SkiaSharp.SKColor(255, 214, 64), IsAntialias = true, IsStroke = true, StrokeWidth = System.Math.Max(1.5f, z / 600f) };
-        if (gCi.IsVisible)
+        if (waterMarkers.IsVisible)
         {
             using SkiaSharp.SKPaint ag = new() { Color = new SkiaSharp.SKColor(64, 196, 255), IsAntialias = true, IsStroke = true, StrokeWidth = System.Math.Max(2f, z / 420f) };
-            foreach (Depression ah in gCi.Pits)
+            foreach (Depression ah in waterMarkers.Pits)
             {
                 // Pits that project outside the image, or that do not project at all, are skipped
                 // rather than clipped at the edge.
-                if (gbR.WorldToPixel(ah.X, ah.Y, ah.BottomZ) is SkiaSharp.SKPoint aj && aj.X >= 0 && aj.Y >= 0 && aj.X <= y && aj.Y <= z)
+                if (ProjectWorld(ah.X, ah.Y, ah.BottomZ, y, z) is SkiaSharp.SKPoint aj && aj.X >= 0 && aj.Y >= 0 && aj.X <= y && aj.Y <= z)
                 {
                     x.DrawCircle(aj, System.Math.Max(7f, z / 150f), ag);
                 }
@@ -76,22 +76,22 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         List<SkiaSharp.SKRect> ak = new();
         // Strong labels are placed first so that, when labels overlap, the overlap test drops the
         // weaker ones.
-        foreach (SceneLabel al in gbR.Labels.OrderByDescending(l => l.Strong))
+        foreach (SceneLabel al in sceneOverlay.Labels.OrderByDescending(l => l.Strong))
         {
             // Labels are anchored on the terrain surface; a NaN elevation means the point lies off
             // the surface, so the label is skipped.
-            double am = gaw.ElevationAt(al.X, al.Y);
+            double am = surface.ElevationAt(al.X, al.Y);
             if (double.IsNaN(am))
             {
                 continue;
             }
-            if (gbR.WorldToPixel(al.X, al.Y, am) is not SkiaSharp.SKPoint an || an.X < 0 || an.Y < 0 || an.X > y || an.Y > z)
+            if (ProjectWorld(al.X, al.Y, am, y, z) is not SkiaSharp.SKPoint an || an.X < 0 || an.Y < 0 || an.X > y || an.Y > z)
             {
                 continue;
             }
             float ao = ac.MeasureText(al.Text);
             // The box sits above the anchor, from 1.9 to 0.5 text heights above it, with 6 px of
-            // padding each side; the gap below it holds the leader line drawn to the anchor.
+            // padding each side; the exaggerationSlider below it holds the leader line drawn to the anchor.
             SkiaSharp.SKRect ap = new(an.X - ao / 2 - 6, an.Y - aa * 1.9f, an.X + ao / 2 + 6, an.Y - aa * 0.5f);
             // Only boxes already drawn are checked, so placement is first come, first served in
             // strength order.
@@ -113,68 +113,68 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     }
 
     /// <summary>The standing-water scene.</summary>
-    public WaterScene Water => gCK;
+    public WaterScene Water => waterScene;
 
     /// <summary>The scene whose rain the toolbar drives.</summary>
-    private WaterScene RainScene => gbE is { } w && !gbj && (gaz.IsChecked ?? false) ? w : gCK;
+    private WaterScene RainScene => afterWater is { } w && !afterDirty && (studyToggle.IsChecked ?? false) ? w : waterScene;
 
     /// <summary>The scene whose rainfall the toolbar drives.</summary>
     public WaterScene RainWater => RainScene;
 
     /// <summary>The chosen pit / outlet marker circles.</summary>
-    public WaterMarkers Markers => gCi;
+    public WaterMarkers Markers => waterMarkers;
 
     /// <summary>The caption's own text.</summary>
-    public string WaterCaption => gCJ.IsVisible ? gCj.Text ?? string.Empty : string.Empty;
+    public string WaterCaption => waterBorder.IsVisible ? waterStatus.Text ?? string.Empty : string.Empty;
 
     /// <summary>Draws the standing-water analysis onto the drawing.</summary>
     public Func<WaterAnalysis, float[], string, Task> WaterToDrawing
     {
-        get => gCm;
-        set => gCm = value;
+        get => waterCancel;
+        set => waterCancel = value;
     }
 
     /// <summary>Pushes the typed rain numbers and the playback speed into the toolbar.</summary>
     public void SetRainNumbers(double rainMm, double minutes, double infiltrationMmPerHour, double speed)
     {
-        gCd.Value = rainMm;
-        gCE.Value = minutes;
-        gCe.Value = infiltrationMmPerHour;
+        rainDepthField.Value = rainMm;
+        rainDurationField.Value = minutes;
+        infiltrationField.Value = infiltrationMmPerHour;
         // Picks the speed preset nearest on a log2 scale, so double and half count as equally far.
         // The divisor is floored at 1e-9 so a zero or negative speed cannot divide by zero.
-        gCG.SelectedIndex = System.Array.IndexOf(RainSpeeds, RainSpeeds.MinBy(s => System.Math.Abs(System.Math.Log2(s.Item2 / System.Math.Max(speed, 1e-9)))));
+        rainPresetCombo.SelectedIndex = System.Array.IndexOf(RainSpeeds, RainSpeeds.MinBy(s => System.Math.Abs(System.Math.Log2(s.Item2 / System.Math.Max(speed, 1e-9)))));
     }
 
     private Control n()
     {
-        SurfaceStatistics x = gaw.Statistics;
-        gCa.Minimum = x.MinZ;
-        gCa.Maximum = x.MaxZ;
+        SurfaceStatistics x = surface.Statistics;
+        waterLevelSlider.Minimum = x.MinZ;
+        waterLevelSlider.Maximum = x.MaxZ;
         // The slider starts a quarter of the way up from the lowest to the highest terrain
         // elevation, e.g. 100 to 140 gives 110.
-        gCa.Value = x.MinZ + (x.MaxZ - x.MinZ) * 0.25;
+        waterLevelSlider.Value = x.MinZ + (x.MaxZ - x.MinZ) * 0.25;
         // The numeric box mirrors the slider rounded to two decimals and stays read-only.
-        gCB.Value = System.Math.Round(gCa.Value, 2);
-        gCB.IsEnabled = false;
-        gCd.Value = 50d;
-        gCE.Value = 60d;
-        gCe.Value = 0d;
-        gCJ.Child = gCj;
-        gCJ.Bind(Border.BackgroundProperty, gCJ.GetResourceObservable(""));
-        gCi.Project = B;
-        gCi.Origin = (gaX.CenterX, gaX.CenterY, gaX.BaseZ);
-        gCi.Chosen += A;
-        gCA.IsCheckedChanged += i;
-        gCa.ValueChanged += b;
-        gCB.ValueChanged += c;
+        waterLevelField.Value = System.Math.Round(waterLevelSlider.Value, 2);
+        waterLevelField.IsEnabled = false;
+        rainDepthField.Value = 50d;
+        rainDurationField.Value = 60d;
+        infiltrationField.Value = 0d;
+        waterBorder.Child = waterStatus;
+        waterBorder.Bind(Border.BackgroundProperty, waterBorder.GetResourceObservable(""));
+        waterMarkers.Project = B;
+        waterMarkers.Origin = (field.CenterX, field.CenterY, field.BaseZ);
+        waterMarkers.Chosen += A;
+        waterLevelToggle.IsCheckedChanged += i;
+        waterLevelSlider.ValueChanged += b;
+        waterLevelField.ValueChanged += c;
         gCC.IsCheckedChanged += J;
         gCD.IsCheckedChanged += j;
         gCF.Click += K;
         gCf.Click += k;
-        gCG.SelectionChanged += c;
+        rainPresetCombo.SelectionChanged += c;
         gCh.Click += L;
         gCI.Click += l;
-        ToolTip.SetTip(gCA, "");
+        ToolTip.SetTip(waterLevelToggle, "");
         ToolTip.SetTip(gCC, "");
         ToolTip.SetTip(gCD, "");
         ToolTip.SetTip(gCF, "");
@@ -182,19 +182,19 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         ToolTip.SetTip(gCh, "");
         ToolTip.SetTip(gCI, "");
         FieldGrid y = new(2, false, 0d);
-        y.AddFull(gCA);
-        y.Add("", gCB, null, "", false);
-        y.AddFull(gCa);
+        y.AddFull(waterLevelToggle);
+        y.Add("", waterLevelField, null, "", false);
+        y.AddFull(waterLevelSlider);
         y.AddFull(gCb);
         y.AddFull(gCC);
-        y.AddFull(gCc);
+        y.AddFull(waterLabel);
         y.AddFull(gCD);
-        y.Add("", gCd, null, "", false);
-        y.Add("", gCE, null, "", false);
-        y.Add("", gCe, null, "", false);
-        y.Add("", gCG, null, "", false);
+        y.Add("", rainDepthField, null, "", false);
+        y.Add("", rainDurationField, null, "", false);
+        y.Add("", infiltrationField, null, "", false);
+        y.Add("", rainPresetCombo, null, "", false);
         y.AddFull(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6d, Children = { gCF, gCf } });
-        y.AddFull(gCg);
+        y.AddFull(rainProgress);
         y.AddFull(gCH);
         y.AddFull(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6d, Children = { gCh, gCI } });
         return y;
@@ -204,48 +204,48 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         // Coalesces repeated requests into one background-priority callback; the flag stays set
         // until that callback runs.
-        if (!gCL)
+        if (!waterDirty)
         {
-            gCL = true;
+            waterDirty = true;
             Dispatcher.UIThread.Post(w, DispatcherPriority.Background);
         }
     }
 
     private void P()
     {
-        if (!gCA.IsChecked.GetValueOrDefault())
+        if (!waterLevelToggle.IsChecked.GetValueOrDefault())
         {
             gCb.Text = string.Empty;
             return;
         }
-        if (gCK is not { } x)
+        if (waterScene is not { } x)
         {
             gCb.Text = "";
             return;
         }
-        (double y, double z) = x.Grid.Flooded(gCa.Value);
+        (double y, double z) = x.Grid.Flooded(waterLevelSlider.Value);
         // The readout uses the same area and volume formatting as the drawn water analysis.
-        gCb.Text = string.Create(gaL, $"{TerrainWaterDrawing.Area(y)}{TerrainWaterDrawing.Volume(z)}");
+        gCb.Text = string.Create(ViewCulture, $"{TerrainWaterDrawing.Area(y)}{TerrainWaterDrawing.Volume(z)}");
     }
 
     /// <summary>Flooded area and volume at the water-surface slider's level,
     /// while the flood toggle is on.</summary>
-    public (double Area, double Volume)? LevelNumbers => gCA.IsChecked.GetValueOrDefault()
-        && gCK is { } w ? w.Grid.Flooded(gCa.Value) : null;
+    public (double Area, double Volume)? LevelNumbers => waterLevelToggle.IsChecked.GetValueOrDefault()
+        && waterScene is { } w ? w.Grid.Flooded(waterLevelSlider.Value) : null;
 
     /// <summary>The rain toolbar's values as rainfall settings.</summary>
-    public RainSettings RainSettings => new() { RainMm = gCd.Value, DurationSeconds = gCE.Value * 60d, InfiltrationMmPerHour = gCe.Value };
+    public RainSettings RainSettings => new() { RainMm = rainDepthField.Value, DurationSeconds = rainDurationField.Value * 60d, InfiltrationMmPerHour = infiltrationField.Value };
 
     /// <summary>Stops the rainfall simulation in both scenes and resets the
     /// rain toolbar.</summary>
     public void ClearRain()
     {
-        gCK?.ClearRain();
-        gbE?.ClearRain();
+        waterScene?.ClearRain();
+        afterWater?.ClearRain();
         gCf.IsEnabled = false;
         // The toolbar is refreshed after both scenes are cleared, so the button text, inputs and
         // caption all reflect the empty state.
-        A();
+        ApplyLook();
         p();
     }
 
@@ -265,10 +265,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         gCF.Content = A("", x?.Running == true ? "" : y is not null ? "" : "");
         // The rain inputs can only be edited while no simulation exists; once rain has started
         // they are locked until the rain is cleared.
-        bool z = gCd.IsEnabled = gCE.IsEnabled = gCe.IsEnabled = y is null;
+        bool z = rainDepthField.IsEnabled = rainDurationField.IsEnabled = infiltrationField.IsEnabled = y is null;
         if (y is null)
         {
-            gCg.Value = 0;
+            rainProgress.Value = 0;
             gCH.Text = string.Empty;
         }
         else
@@ -277,28 +277,28 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             // Progress runs to twice the rain duration, so the bar is half full when the rain
             // stops and the rest covers the runoff. A zero duration is floored to one second to
             // avoid division by zero.
-            gCg.Value = System.Math.Clamp(y.Time / System.Math.Max(y.Settings.DurationSeconds * 2, 1), 0, 1);
-            gCH.Text = string.Create(gaL, $"t {A(y.Time)} · {(y.Raining ? "" : "")}\nVolume added {TerrainWaterDrawing.Volume(aa.Rain)} · stored {TerrainWaterDrawing.Volume(aa.Stored)} · left the area {TerrainWaterDrawing.Volume(aa.Outflow)}{(aa.Infiltrated > 0 ? string.Create(gaL, $" · soaked in {TerrainWaterDrawing.Volume(aa.Infiltrated)}") : string.Empty)} · deepest {y.DeepestNow}");
+            rainProgress.Value = System.Math.Clamp(y.Time / System.Math.Max(y.Settings.DurationSeconds * 2, 1), 0, 1);
+            gCH.Text = string.Create(ViewCulture, $"t {A(y.Time)} · {(y.Raining ? "" : "")}\nVolume added {TerrainWaterDrawing.Volume(aa.Rain)} · stored {TerrainWaterDrawing.Volume(aa.Stored)} · left the area {TerrainWaterDrawing.Volume(aa.Outflow)}{(aa.Infiltrated > 0 ? string.Create(ViewCulture, $" · soaked in {TerrainWaterDrawing.Volume(aa.Infiltrated)}") : string.Empty)} · deepest {y.DeepestNow}");
         }
         // The caption is rebuilt after the toolbar readout so it shows the same simulation time.
         q();
-        gal.Redraw();
-        if (gbB.IsVisible)
+        view.Redraw();
+        if (afterView.IsVisible)
         {
-            gbB.Redraw();
+            afterView.Redraw();
         }
     }
 
     private void Q()
     {
         // Ditch water goes to whichever view currently shows the ditches.
-        TerrainGlView x = gbj ? gbB : gal;
+        TerrainGlView x = afterDirty ? afterView : view;
         if (x.Ditches is not { } y)
         {
             return;
         }
         float[] z = System.Array.Empty<float>();
-        if (gbE is { Rain: not null } aa)
+        if (afterWater is { Rain: not null } aa)
         {
             // Depth is the water surface minus the raw ground, floored at zero so dry cells never
             // give negative depth.
@@ -318,20 +318,20 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         List<string> x = new();
         if (RainScene?.Rain is { } y)
         {
-            x.Add(string.Create(gaL, $"Rainfall: {y.Settings.RainMm:0.#} mm over {y.Settings.DurationSeconds / 60d:0.#} min{(y.Settings.InfiltrationMmPerHour > 0 ? string.Create(gaL, $" · infiltrating {y.Settings.InfiltrationMmPerHour} mm/h") : string.Empty)} · t {A(y.Time)}"));
+            x.Add(string.Create(ViewCulture, $"Rainfall: {y.Settings.RainMm:0.#} mm over {y.Settings.DurationSeconds / 60d:0.#} min{(y.Settings.InfiltrationMmPerHour > 0 ? string.Create(ViewCulture, $" · infiltrating {y.Settings.InfiltrationMmPerHour} mm/h") : string.Empty)} · t {A(y.Time)}"));
         }
-        if (gCA.IsChecked.GetValueOrDefault())
+        if (waterLevelToggle.IsChecked.GetValueOrDefault())
         {
-            string aa = string.Create(gaL, $"Water surface: {gCa.Value}");
-            string XSigned = LevelNumbers is { } xl ? string.Create(gaL, $"  -  {TerrainWaterDrawing.Area(xl.Area)} m², {TerrainWaterDrawing.Volume(xl.Volume)}") : string.Empty;
+            string aa = string.Create(ViewCulture, $"Water surface: {waterLevelSlider.Value}");
+            string XSigned = LevelNumbers is { } xl ? string.Create(ViewCulture, $"  -  {TerrainWaterDrawing.Area(xl.Area)} m², {TerrainWaterDrawing.Volume(xl.Volume)}") : string.Empty;
             x.Add(aa + XSigned);
         }
-        // Operator precedence makes this (toggle on and gbD set) or gBX checked.
-        if (gaz.IsChecked.GetValueOrDefault() && gbD is not null || gBX.IsChecked.GetValueOrDefault())
+        // Operator precedence makes this (toggle on and study set) or gBX checked.
+        if (studyToggle.IsChecked.GetValueOrDefault() && study is not null || gBX.IsChecked.GetValueOrDefault())
         {
             x.Add("");
         }
-        else if (x.Count > 0 || gCD.IsChecked.GetValueOrDefault() && gCK is not null || gCC.IsChecked.GetValueOrDefault() && gCK is not null)
+        else if (x.Count > 0 || gCD.IsChecked.GetValueOrDefault() && waterScene is not null || gCC.IsChecked.GetValueOrDefault() && waterScene is not null)
         {
             x.Add("");
         }
@@ -345,8 +345,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         IReadOnlyList<string> x = WaterCaptionLines();
         // The overlay is hidden entirely when there are no lines, rather than shown as an empty
         // box.
-        gCJ.IsVisible = x.Count > 0;
-        gCj.Text = string.Join(Environment.NewLine, x);
-        gBG.IsVisible = !x.Contains("");
+        waterBorder.IsVisible = x.Count > 0;
+        waterStatus.Text = string.Join(Environment.NewLine, x);
+        routeStatus.IsVisible = !x.Contains("");
     }
 }

@@ -114,56 +114,56 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void SyncViewCube()
     {
-        gaM.Azimuth = gal.Camera.Azimuth;
-        gaM.Elevation = gal.Camera.Elevation;
+        cube.Azimuth = view.Camera.Azimuth;
+        cube.Elevation = view.Camera.Elevation;
     }
 
-    private void GoToPoint(double e, double n) => gal.GoTo(e, n);
+    private void GoToPoint(double e, double n) => view.GoTo(e, n);
 
-    private void GoHome() => gal.Home();
+    private void GoHome() => view.Home();
 
     private void SetAzimuth(double azimuth)
     {
-        gal.SetCamera(gal.Camera with { Azimuth = azimuth }, false);
+        view.SetCamera(view.Camera with { Azimuth = azimuth }, false);
     }
 
-    private void OnOptionClick(object? sender, RoutedEventArgs e) => A();
+    private void OnOptionClick(object? sender, RoutedEventArgs e) => ApplyLook();
 
-    private void OnOptionValue(object? sender, double value) => A();
+    private void OnOptionValue(object? sender, double value) => ApplyLook();
 
-    private void OnRangeChanged(object? sender, RangeBaseValueChangedEventArgs e) => A();
+    private void OnRangeChanged(object? sender, RangeBaseValueChangedEventArgs e) => ApplyLook();
 
-    private void OnSecondRangeChanged(object? sender, RangeBaseValueChangedEventArgs e) => A();
+    private void OnSecondRangeChanged(object? sender, RangeBaseValueChangedEventArgs e) => ApplyLook();
 
-    private void OnThirdRangeChanged(object? sender, RangeBaseValueChangedEventArgs e) => A();
+    private void OnThirdRangeChanged(object? sender, RangeBaseValueChangedEventArgs e) => ApplyLook();
 
-    private void OnOtherOptionClick(object? sender, RoutedEventArgs e) => A();
+    private void OnOtherOptionClick(object? sender, RoutedEventArgs e) => ApplyLook();
 
-    private void OnInertiaClick(object? sender, RoutedEventArgs e) => gal.Inertia = gar.IsChecked ?? false;
+    private void OnInertiaClick(object? sender, RoutedEventArgs e) => view.Inertia = inertiaToggle.IsChecked ?? false;
 
     /// <summary>Cross-thread paint request → the marker strip.</summary>
-    private void RepaintMarkers() => gCi.InvalidateVisual();
+    private void RepaintMarkers() => waterMarkers.InvalidateVisual();
 
     private void OnWindowClosed(object? sender, EventArgs e)
     {
         // Pending work is cancelled before the scene objects are disposed, so nothing running in
         // the background is left holding disposed resources.
-        gBN?.Cancel();
-        gBc?.Cancel();
-        gCK?.Dispose();
-        gbE?.Dispose();
+        compareCancel?.Cancel();
+        studyCancel?.Cancel();
+        waterScene?.Dispose();
+        afterWater?.Dispose();
     }
 
     private void OnShowDrainageHeader(object? sender, EventArgs e)
-        => gax.IsVisible = Drainage != null;
+        => header.IsVisible = Drainage != null;
 
-    private void OnFocusView(object? sender, EventArgs e) => gal.Focus();
+    private void OnFocusView(object? sender, EventArgs e) => view.Focus();
 
-    private (double X, double Y)? ProjectPoint(Vec3 p) => gal.Project(p);
+    private (double X, double Y)? ProjectPoint(Vec3 p) => view.Project(p);
 
     private (double E, double N, double Elev)? PickGround(Point p)
     {
-        var hit = gal.PickTerrain(p);
+        var hit = view.PickTerrain(p);
         return hit == null ? null : (hit.East, hit.North, hit.Elevation);
     }
 
@@ -173,23 +173,23 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // Enabled when any item, or the one just selected, is route-assigned, and only while the
         // accumulation list exists.
         gBB.IsEnabled =
-            gbD != null && (gbD.All.Any(i => i.Class == AccumulationClass.ROUTE_ASSIGNED) ||
+            study != null && (study.All.Any(i => i.Class == AccumulationClass.ROUTE_ASSIGNED) ||
             item.Class == AccumulationClass.ROUTE_ASSIGNED);
     }
 
     private void FinishRouteEdit()
     {
-        gBt = null;
-        if (gbd is { } context)
+        routeEdit = null;
+        if (drainageContext is { } context)
         {
             A(A(context, (IReadOnlyDictionary<int, DrainagePlanRoute>?)null));
             a((string?)null);
         }
         // New numbers are produced only when the edit was flagged, a scene exists, the current key
         // is non-empty and differs from the one last used.
-        if (gBO && gbE != null && gbJ.Length > 0 && gBP != gbJ)
-            NumbersReady = A(gbJ, gBn);
-        gBO = false;
+        if (ditchesDirty && afterWater != null && afterKey.Length > 0 && ditchText != afterKey)
+            NumbersReady = A(afterKey, ditches);
+        ditchesDirty = false;
     }
 
     private void OnIndexChanged(int index) => H();
@@ -199,20 +199,20 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private void OnOverlayHover(OverlayRoute route, DitchSection? section)
     {
         if (section.HasValue)
-            gam.Text = gba.HoverText;
+            pickLabel.Text = drainageOverlay.HoverText;
     }
 
     /// <summary>The 3D drove → the second view follows. The flag guards
     /// the echo path.</summary>
     private void OnMainCameraChanged()
     {
-        gba.ViewChanged();
+        drainageOverlay.ViewChanged();
         // The flag is set only around the push into the second view; if that view raises its own
         // camera-changed event, OnSecondCameraChanged sees the flag and returns instead of pushing
         // the camera back.
-        if (gbf || !gbB.IsVisible) return;
+        if (gbf || !afterView.IsVisible) return;
         gbf = true;
-        gbB.SetCamera(gal.Camera, false);
+        afterView.SetCamera(view.Camera, false);
         gbf = false;
     }
 
@@ -223,19 +223,19 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // between the two views.
         if (gbf) return;
         gbf = true;
-        gal.SetCamera(gbB.Camera, false);
+        view.SetCamera(afterView.Camera, false);
         gbf = false;
     }
 
     private void OnCurtainPressed(object? s, PointerPressedEventArgs e)
-        => e.Pointer.Capture(gbb);
+        => e.Pointer.Capture(afterBorder);
 
     private void OnCurtainMoved(object? s, PointerEventArgs e)
     {
         // Only moves made while the curtain handle holds the pointer capture, set on press, drag
         // the curtain.
-        if (!ReferenceEquals(e.Pointer.Captured, gbb)) return;
-        if (gbb.Parent is not Control host) return;
+        if (!ReferenceEquals(e.Pointer.Captured, afterBorder)) return;
+        if (afterBorder.Parent is not Control host) return;
         // A host of zero width would make the ratio divide by zero, so the move is ignored.
         if (host.Bounds.Width <= 0) return;
         // The curtain takes the pointer position as a fraction of the host width; it may fall
@@ -243,7 +243,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         SetCurtain(e.GetPosition(host).X / host.Bounds.Width);
     }
 
-    private void OnCancelClick(object? s, RoutedEventArgs e) => gBc?.Cancel();
+    private void OnCancelClick(object? s, RoutedEventArgs e) => studyCancel?.Cancel();
 
     private void OnSketchClick(object? s, RoutedEventArgs e) => BeginSketch();
 
@@ -256,8 +256,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void OnSectionToggleClick(object? s, RoutedEventArgs e)
     {
-        A(!gBi.IsVisible);
-        SectionMemory.Set(strings.iqh.CtS(), strings.iqh.Cuc(), gBi.IsVisible);
+        A(!comparisonHost.IsVisible);
+        SectionMemory.Set(strings.iqh.CtS(), strings.iqh.Cuc(), comparisonHost.IsVisible);
     }
 
     /// <summary>A table cell builder: numeric cells stay on one line and
@@ -300,37 +300,37 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         => Math.Abs(value) < 0.5 ? text(0)
             : (value < 0 ? strings.iqh.agn() : strings.iqh.lV()) + text(Math.Abs(value));
 
-    private bool IsSelectedRoute(DrainageNetworkRoute x) => x.Number == gba.SelectedRoute;
+    private bool IsSelectedRoute(DrainageNetworkRoute x) => x.Number == drainageOverlay.SelectedRoute;
 
-    private bool IsUnplannedRoute(DrainageNetworkRoute x) => gBu == null || !gBu.Contains(x.Number);
+    private bool IsUnplannedRoute(DrainageNetworkRoute x) => selectedRoutes == null || !selectedRoutes.Contains(x.Number);
 
-    private bool IsSelectedRouteBold(DrainageNetworkRoute x) => x.Number == gba.SelectedRoute;
+    private bool IsSelectedRouteBold(DrainageNetworkRoute x) => x.Number == drainageOverlay.SelectedRoute;
 
     private void FlushRouteEdit()
     {
-        gBU = false;
+        routesDirty = false;
         // The pending line is previewed only during a drag, and it is cleared first so each
         // pending edit is previewed once.
-        if (gBt is { } line && gba.Dragging)
+        if (routeEdit is { } line && drainageOverlay.Dragging)
         {
-            gBt = null;
+            routeEdit = null;
             PreviewEdit(line);
         }
     }
 
-    private bool IsOtherRoute(DrainageNetworkRoute x) => x.Number != gba.SelectedRoute;
+    private bool IsOtherRoute(DrainageNetworkRoute x) => x.Number != drainageOverlay.SelectedRoute;
 
     private void OnLevelSettled()
     {
-        gBv = false;
+        compareBusy = false;
         // The scene is refreshed only when no drag is in progress, the option is checked, and both
         // the scene and the drainage link exist.
-        if (!gBV && !gba.Dragging && (gaz.IsChecked ?? false)
-            && gCK is { } scene && Drainage is { } link)
+        if (!studyBusy && !drainageOverlay.Dragging && (studyToggle.IsChecked ?? false)
+            && waterScene is { } scene && Drainage is { } link)
         {
             // A rebuild happens only when the value read from the link differs from the one
             // stored, so an unchanged level costs nothing.
-            if (A(link.Read()) != gBW)
+            if (A(link.Read()) != studyNote)
             {
                 A(scene);
                 a((string?)null);
@@ -339,19 +339,19 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     }
 
     private void ShowLevel(double value)
-        => gam.Text = strings.iqh.CvX() + value.ToString(strings.iqh.bSg(), ViewCulture);
+        => pickLabel.Text = strings.iqh.CvX() + value.ToString(strings.iqh.bSg(), ViewCulture);
 
-    private (double X, double Y)? ProjectMarker(Vec3 p) => gal.Project(p);
+    private (double X, double Y)? ProjectMarker(Vec3 p) => view.Project(p);
 
-    private bool IsLayerShown(SceneLayer layer) => gbs.Contains(layer.Key);
+    private bool IsLayerShown(SceneLayer layer) => hiddenLayers.Contains(layer.Key);
 
     private void OnSpinTick(object? sender, EventArgs e)
     {
         DateTime now = DateTime.UtcNow;
         // The timestamp is updated even while paused, so resuming does not turn the paused time
         // into one large spin step.
-        if (!gbz)
-            SpinStep((now - gbX).TotalSeconds);
-        gbX = now;
+        if (!recording)
+            SpinStep((now - lastTick).TotalSeconds);
+        lastTick = now;
     }
 }

@@ -22,9 +22,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private async void Retarget(double x, double y, int side) => await RetargetAsync(x, y, side);
 
-    private async void Undo(object? s, RoutedEventArgs e) => await UndoAsync(false);
+    private async void Undo(object? s, RoutedEventArgs e) => await UndoDitchesAsync(false);
 
-    private async void DoubleUndo(object? s, RoutedEventArgs e) => await UndoAsync(true);
+    private async void DoubleUndo(object? s, RoutedEventArgs e) => await UndoDitchesAsync(true);
 
     private async void Rebuild(object? sender, RoutedEventArgs e) => await RebuildAsync();
 

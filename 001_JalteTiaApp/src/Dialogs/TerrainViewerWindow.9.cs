@@ -32,13 +32,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void OnFitClick(object? sender, RoutedEventArgs e)
     {
-        _view.Fit();
+        view.Fit();
     }
 
     private void OnPerspectiveClick(object? sender, RoutedEventArgs e)
     {
-        _view.SetPerspective(_perspectiveToggle.IsChecked == true);
-        ToolTip.SetTip(_perspectiveToggle, _perspectiveToggle.IsChecked == true
+        view.SetPerspective(perspectiveToggle.IsChecked == true);
+        ToolTip.SetTip(perspectiveToggle, perspectiveToggle.IsChecked == true
             ? Loc.Get.TerrainViewerPerspective : Loc.Get.TerrainViewerOrthographic);
     }
 

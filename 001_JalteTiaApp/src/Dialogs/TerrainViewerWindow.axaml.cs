@@ -13,9 +13,9 @@ namespace JalteTia.App.Dialogs;
 
 public sealed partial class TerrainViewerWindow : UmbrellaWindow
 {
-    private SKPoint? ProjectWorld(double x, double y, double z, ref hyq view)
+    private SKPoint? ProjectWorld(double x, double y, double z, int width, int height)
     {
-        (double, double)? screen = gal.ProjectTo(new Vec3(x - gaX.CenterX, y - gaX.CenterY, (z - gaX.BaseZ) * gap.Value), view.hmR, view.hmr);
+        (double, double)? screen = view.ProjectTo(new Vec3(x - field.CenterX, y - field.CenterY, (z - field.BaseZ) * exaggerationSlider.Value), width, height);
         // Null when the point cannot be projected; callers skip it.
         if (!screen.HasValue)
         {
@@ -27,46 +27,46 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private (double, double)? Project(Vec3 point)
     {
-        return gal.Project(point);
+        return view.Project(point);
     }
 
     private void ShowDepression(Depression depression)
     {
-        gCc.Text = string.Create(gaL,
-            $"{cpk.iqh.Cvx()}{depression.Id}{cpk.iqh.aG()}{TerrainWaterDrawing.Describe(depression)}{cpk.iqh.CvY()}{depression.BottomZ.ToString(cpk.iqh.Re(), gaL)}{cpk.iqh.fe()}{depression.Depth.ToString(cpk.iqh.Re(), gaL)}{cpk.iqh.Cvy()}{TerrainWaterDrawing.Area(depression.Area)}{cpk.iqh.eR()}");
+        waterLabel.Text = string.Create(ViewCulture,
+            $"{cpk.iqh.Cvx()}{depression.Id}{cpk.iqh.aG()}{TerrainWaterDrawing.Describe(depression)}{cpk.iqh.CvY()}{depression.BottomZ.ToString(cpk.iqh.Re(), ViewCulture)}{cpk.iqh.fe()}{depression.Depth.ToString(cpk.iqh.Re(), ViewCulture)}{cpk.iqh.Cvy()}{TerrainWaterDrawing.Area(depression.Area)}{cpk.iqh.eR()}");
         // The same text goes into both display fields.
-        gam.Text = gCc.Text;
+        pickLabel.Text = waterLabel.Text;
     }
 
     private void OnLevelSliderChanged(object? sender, RangeBaseValueChangedEventArgs e)
     {
-        if (gCl)
+        if (levelSyncing)
         {
             return;
         }
         // Guard flag set around the cross-update so the field's change handler returns early
         // instead of writing the slider back, which would loop between the two controls.
-        gCl = true;
+        levelSyncing = true;
         // The field shows the slider level rounded to two decimals.
-        gCB.Value = Math.Round(gCa.Value, 2);
-        gCl = false;
-        A();
+        waterLevelField.Value = Math.Round(waterLevelSlider.Value, 2);
+        levelSyncing = false;
+        ApplyLook();
         P();
         q();
     }
 
     private void OnLevelFieldChanged(object? sender, double value)
     {
-        if (gCl)
+        if (levelSyncing)
         {
             return;
         }
-        gCl = true;
+        levelSyncing = true;
         // Typed values outside the slider's range are clamped before assignment, so the slider
         // never holds a level it cannot show.
-        gCa.Value = Math.Clamp(value, gCa.Minimum, gCa.Maximum);
-        gCl = false;
-        A();
+        waterLevelSlider.Value = Math.Clamp(value, waterLevelSlider.Minimum, waterLevelSlider.Maximum);
+        levelSyncing = false;
+        ApplyLook();
         P();
         q();
     }
@@ -79,14 +79,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private void OnRainSpeedChanged(object? sender, SelectionChangedEventArgs e)
     {
         // A selected index of -1 (no selection) falls back to the first speed entry.
-        double speed = RainSpeeds[Math.Max(0, gCG.SelectedIndex)].Speed;
-        WaterScene? rain = gCK;
+        double speed = RainSpeeds[Math.Max(0, rainPresetCombo.SelectedIndex)].Item2;
+        WaterScene? rain = waterScene;
         // Either scene may be null; each one present gets the same speed.
         if (rain != null)
         {
             rain.Speed = speed;
         }
-        WaterScene? other = gbE;
+        WaterScene? other = afterWater;
         if (other != null)
         {
             other.Speed = speed;
@@ -95,12 +95,12 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void ResetAndRefresh()
     {
-        gCL = false;
+        waterDirty = false;
         p();
     }
 
     private void ShowReading(double value)
     {
-        gam.Text = string.Create(gaL, $"{cpk.iqh.CvX()}{value.ToString(cpk.iqh.bSg(), gaL)}");
+        pickLabel.Text = string.Create(ViewCulture, $"{cpk.iqh.CvX()}{value.ToString(cpk.iqh.bSg(), ViewCulture)}");
     }
 }

@@ -201,15 +201,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // computed study exist, so it stays off until ShowStudy has run.
         bool showStudy = studyToggle.IsChecked == true && waterScene != null && study != null;
         TerrainLook look = view.Look with { Exaggeration = exaggerationSlider.Value, SunAzimuth = sunAzimuthSlider.Value, SunAltitude = sunAltitudeSlider.Value };
-        look.ContourInterval = contoursToggle.IsChecked == true ? contourIntervalField.Value : 0d;
-        look.ContourMajorEvery = MajorEvery;
-        look.SkyAndFog = skyToggle.IsChecked == true;
-        look.WaterLevel = waterLevelToggle.IsChecked == true ? waterLevelSlider.Value : null;
+        look = look with { ContourInterval = contoursToggle.IsChecked == true ? contourIntervalField.Value : 0d };
+        look = look with { ContourMajorEvery = MajorEvery };
+        look = look with { SkyAndFog = skyToggle.IsChecked == true };
+        look = look with { WaterLevel = waterLevelToggle.IsChecked == true ? waterLevelSlider.Value : null };
         // Still rain water is also shown while the study is on, because ShowStudy puts the study
         // depths into the rain layer through ShowStudyWater.
-        look.ShowRainWater = RainScene?.Rain != null || showStudy;
-        look.ShowWaterPaths = waterPathsToggle.IsChecked == true && waterScene != null;
-        look.ShowStudy = showStudy;
+        look = look with { ShowRainWater = RainScene?.Rain != null || showStudy };
+        look = look with { ShowWaterPaths = waterPathsToggle.IsChecked == true && waterScene != null };
+        look = look with { ShowStudy = showStudy };
         view.SetLook(look);
         view.WaterAnimating = (waterPathsToggle.IsChecked == true && waterScene != null) || (RainScene?.Running ?? false);
         if (afterView.IsVisible)
@@ -237,7 +237,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // undo source.
         if (e.KeyModifiers == KeyModifiers.Control && (e.Key == Key.Z || e.Key == Key.Y) && Drainage?.Undo != null)
         {
-            UndoAsync(e.Key == Key.Y);
+            UndoDitchesAsync(e.Key == Key.Y);
             e.Handled = true;
             return;
         }
@@ -309,15 +309,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         else
         {
             SlopeInfo? slope = surface.SlopeAt(hit.East, hit.North);
-            string position = cpk.iqh.CtZ() + hit.North.ToString(cpk.iqh.apE(), gaL)
-                + cpk.iqh.Ctz() + hit.East.ToString(cpk.iqh.apE(), gaL)
-                + cpk.iqh.CUA() + hit.Elevation.ToString(cpk.iqh.apE(), gaL);
+            string position = cpk.iqh.CtZ() + hit.North.ToString(cpk.iqh.apE(), ViewCulture)
+                + cpk.iqh.Ctz() + hit.East.ToString(cpk.iqh.apE(), ViewCulture)
+                + cpk.iqh.CUA() + hit.Elevation.ToString(cpk.iqh.apE(), ViewCulture);
             string slopeText = string.Empty;
             // A null slope leaves only the position text.
             if (slope is { } s)
             {
-                slopeText = cpk.iqh.CUa() + s.Percent.ToString(cpk.iqh.aJa(), gaL)
-                    + cpk.iqh.CUB() + s.Degrees.ToString(cpk.iqh.aJa(), gaL)
+                slopeText = cpk.iqh.CUa() + s.Percent.ToString(cpk.iqh.aJa(), ViewCulture)
+                    + cpk.iqh.CUB() + s.Degrees.ToString(cpk.iqh.aJa(), ViewCulture)
                     + cpk.iqh.CUb()
                     + (s.Slope > 1e-9 ? cpk.iqh.CUC() + TerrainPick.Direction(s.DownhillDirection) : string.Empty);
             }
@@ -329,11 +329,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     void UpdateStats()
     {
         TerrainFrameStats stats = view.Stats;
-        statsLabel.Text = stats.Triangles.ToString(cpk.iqh.Fq(), gaL)
+        statsLabel.Text = stats.Triangles.ToString(cpk.iqh.Fq(), ViewCulture)
             + cpk.iqh.CUc()
             + (stats.Pending > 0 ? cpk.iqh.CUD() : string.Empty)
             + cpk.iqh.CUd()
-            + view.LastFrameMs.ToString(cpk.iqh.BK(), gaL)
+            + view.LastFrameMs.ToString(cpk.iqh.BK(), ViewCulture)
             + cpk.iqh.ai();
         ToolTip.SetTip(statsLabel, view.Device);
     }
@@ -403,7 +403,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         byte[] classes = new byte[grid.Z.Length];
         var classOf = new Dictionary<int, byte>();
         foreach (AccumulationItem item in shown)
-            classOf[item.Id] = item.Class == AccumulationClass.Containment ? (byte)1 : item.Drain ? (byte)3 : (byte)2;
+            classOf[item.Id] = item.Class == AccumulationClass.Ponding ? (byte)1 : item.Drain ? (byte)3 : (byte)2;
         int[] depressionOf = water.Analysis.DepressionOf;
         for (int i = 0; i < depths.Length; i++)
         {
@@ -424,18 +424,18 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         if (afterWater != null) ShowStudyWater(afterWater);
         // Only the first MarkedOnView items (40) get markers on the view, while the list below
         // shows all of them.
-        drainageOverlay.Items = new cpy<AccumulationItem>(shown.Where((item, index) => index < MarkedOnView).ToList());
+        drainageOverlay.Items = new EquatableList<AccumulationItem>(shown.Where((item, index) => index < MarkedOnView).ToList());
         ShowNotes(BuildNotes(drainageContext, null));
         AfterReady = RenderAfterAsync();
         // Comparing before and after needs at least one route, so the switch stays disabled until
         // a route exists.
         compareToggle.IsEnabled = drainageContext.Routes.Count > 0;
-        ShowItems(shown);
-        int containment = shown.Count(item => item.Class == AccumulationClass.Containment);
-        studySummary.Text = shown.Count.ToString(gaL)
-            + cpk.iqh.CUR() + containment.ToString(gaL)
-            + cpk.iqh.CUr() + (shown.Count - containment).ToString(gaL)
-            + cpk.iqh.CUS() + (study.All.Count - shown.Count).ToString(gaL)
+        paintTable(shown);
+        int containment = shown.Count(item => item.Class == AccumulationClass.Ponding);
+        studySummary.Text = shown.Count.ToString(ViewCulture)
+            + cpk.iqh.CUR() + containment.ToString(ViewCulture)
+            + cpk.iqh.CUr() + (shown.Count - containment).ToString(ViewCulture)
+            + cpk.iqh.CUS() + (study.All.Count - shown.Count).ToString(ViewCulture)
             + cpk.iqh.CUs();
     }
 
