@@ -77,7 +77,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         if (_isClosed)
             return;
-        var study = study;
+        var study = this.study;
         if (study is null)
             return;
         var drainage = Drainage;
@@ -143,7 +143,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private async Task GenerateRoutesAsync()
     {
-        var study = study;
+        var study = this.study;
         if (study is null)
             return;
         var drainage = Drainage;
@@ -164,7 +164,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             await DecideAsync(selected.Id, AccumulationClass.Pond, true);
             // Deciding replaces the study, so the newer one is used if it exists, and the local
             // copy is kept otherwise.
-            study = study ?? study;
+            study = this.study ?? study;
         }
 
         // Any earlier generation is cancelled before a new token source takes its place, so only
@@ -172,7 +172,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         _generateCts?.Cancel();
         _generateCts = new CancellationTokenSource();
         var token = _generateCts.Token;
-        _generateButton.IsEnabled = false;
+        generateButton.IsEnabled = false;
         _cancelButton.IsVisible = _cancelButton.IsEnabled = true;
         _statusText.Text = UiText.GeneratingStatus();
         ShowNotice(UiText.GeneratingNotice());
@@ -200,7 +200,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             // The buttons are restored and the token source is cleared on every exit, including
             // cancellation and faults.
             _cancelButton.IsVisible = _cancelButton.IsEnabled = false;
-            _generateButton.IsEnabled = true;
+            generateButton.IsEnabled = true;
             _generateCts = null;
         }
 

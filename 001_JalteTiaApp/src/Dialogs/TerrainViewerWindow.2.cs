@@ -51,7 +51,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         // The flag is raised while the rows are rebuilt, so that setting SelectedIndex and
         // IsChecked on the new controls does not fire decide and start a decision; it is cleared
         // again only after the last row is added.
-        gbg = true;
+        networkShown = true;
         ((AvaloniaList<Control>)studyPanel.Children).Clear();
         // Only the first MarkedOnView pools get a row; the rest are not listed.
         foreach (AccumulationItem x in System.Linq.Enumerable.Take(rows, MarkedOnView))
@@ -69,7 +69,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
                 Name = UiStrings.TerrainVolumeDrainageSelectorNamePrefix + x.Id,
                 Content = SoftText(DrainText, DrainageDeterminedTooltip),
                 IsChecked = x.Drain,
-                IsEnabled = x.Class == AccumulationClass.Transfer,
+                IsEnabled = x.Class == AccumulationClass.Ponding,
                 FontSize = 11,
             };
             TextBlock line = new()
@@ -88,7 +88,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
             {
                 // Both the class selector and the drainage box share this handler, and each change
                 // sends the current pair for this pool to DecideAsync.
-                if (!gbg)
+                if (!networkShown)
                     await DecideAsync(id, (AccumulationClass)cut.SelectedIndex, drain.IsChecked == true);
             }
 
@@ -102,7 +102,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
             });
         }
 
-        gbg = false;
+        networkShown = false;
     }
 
     void showDetail(AccumulationItem x)
@@ -134,9 +134,9 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
     /// </summary>
     static Color flowColor(DrainageFlowStatus flow) => DrainageOverlay.StateColor(flow switch
     {
-        DrainageFlowStatus.Ponds => DitchState.Ponding,
-        DrainageFlowStatus.Drains => DitchState.Clear,
-        _ => DitchState.Flooded,
+        DrainageFlowStatus.Attention => DitchState.Slow,
+        DrainageFlowStatus.Ok => DitchState.Flows,
+        _ => DitchState.Rising,
     });
 
     static Control dot(Color color) => new Ellipse
@@ -164,11 +164,11 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
             Name = UiStrings.LegendName,
             Spacing = 2,
         };
-        panel.Children.Add(withDot(DrainageOverlay.StateColor(DitchState.Clear), UiStrings.LegendClear));
-        panel.Children.Add(withDot(DrainageOverlay.StateColor(DitchState.Ponding), UiStrings.LegendPonding));
-        panel.Children.Add(withDot(DrainageOverlay.StateColor(DitchState.Flooded), UiStrings.LegendFlooded));
-        panel.Children.Add(withDot(DrainageOverlay.PondColor, UiStrings.LegendPond));
-        panel.Children.Add(withDot(gbl, UiStrings.LegendMarked));
+        panel.Children.Add(ColorNote(DrainageOverlay.StateColor(DitchState.Flows), UiStrings.LegendClear));
+        panel.Children.Add(ColorNote(DrainageOverlay.StateColor(DitchState.Slow), UiStrings.LegendPonding));
+        panel.Children.Add(ColorNote(DrainageOverlay.StateColor(DitchState.Rising), UiStrings.LegendFlooded));
+        panel.Children.Add(ColorNote(DrainageOverlay.PondColor, UiStrings.LegendPond));
+        panel.Children.Add(ColorNote(NaturalColor, UiStrings.LegendMarked));
         return panel;
     }
 
@@ -196,7 +196,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
             ToolTip.SetTip(button,
                 $"{DrainageRouteCommand.FlowText(route.Flow)}  {route.FlowReason}{UiStrings.Separator}" +
                 $"{describeRoute(route.Route, false)}{UiStrings.RouteTipMiddle}" +
-                $"{(route.Flow == DrainageFlowStatus.Drains ? UiStrings.RouteTipDrains : UiStrings.RouteTipBlocked)}" +
+                $"{(route.Flow == DrainageFlowStatus.Ok ? UiStrings.RouteTipDrains : UiStrings.RouteTipBlocked)}" +
                 $"{UiStrings.RouteTipEnd}");
             button.Click += (_, _) => selectRoute(number);
             routePanel.Children.Add(button);
@@ -205,14 +205,14 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
     public double ComparisonBudget
     {
-        get => gbM;
-        set => gbM = value;
+        get => liveSeconds;
+        set => liveSeconds = value;
     }
 
     public Task NumbersReady
     {
-        get => gbm;
-        private set => gbm = value;
+        get => liveTask;
+        private set => liveTask = value;
     }
 
     /// <summary>
@@ -222,8 +222,8 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
     public string NumbersText
     {
-        get => gbN;
-        private set => gbN = value;
+        get => liveKey;
+        private set => liveKey = value;
     }
 
     public void ShowNumbersOf(bool chosenRoute)
@@ -264,28 +264,28 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         for (int r = 0; r < summaryRows.Length; r++)
         {
             beforeGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            cell(beforeGrid, r, 0, summaryRows[r], false, false);
+            AddCell(beforeGrid, r, 0, summaryRows[r], false, false);
             // Only the middle column of each summary row gets a name, so it can be found by name.
-            beforeCells[r, 0] = cell(beforeGrid, r, 1, string.Empty, true, false);
+            beforeCells[r, 0] = AddCell(beforeGrid, r, 1, string.Empty, true, false);
             beforeCells[r, 0].Name = UiStrings.SummaryCellNamePrefix + r;
-            beforeCells[r, 1] = cell(beforeGrid, r, 2, string.Empty, true, true);
+            beforeCells[r, 1] = AddCell(beforeGrid, r, 2, string.Empty, true, true);
         }
 
         afterGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         string[] headers = { UiStrings.NumbersHeaderFirst, UiStrings.NumbersHeaderSecond, UiStrings.NumbersHeaderThird };
         for (int c = 0; c < headers.Length; c++)
-            cell(afterGrid, 0, c + 1, headers[c], true, true);
+            AddCell(afterGrid, 0, c + 1, headers[c], true, true);
 
         string[] numberRows = { UiStrings.NumbersRowFirst, UiStrings.NumbersRowSecond, UiStrings.NumbersRowThird };
         for (int r = 0; r < numberRows.Length; r++)
         {
             afterGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            cell(afterGrid, r + 1, 0, numberRows[r], false, false);
+            AddCell(afterGrid, r + 1, 0, numberRows[r], false, false);
             // The column offset of one leaves room for the row label, and the header row shifts
             // every data row down by one.
             for (int c = 0; c < 3; c++)
             {
-                afterCells[r, c] = cell(afterGrid, r + 1, c + 1, string.Empty, true, false);
+                afterCells[r, c] = AddCell(afterGrid, r + 1, c + 1, string.Empty, true, false);
                 afterCells[r, c].Name = $"{UiStrings.NumbersCellNamePrefix}{r}{c}";
             }
         }
@@ -331,17 +331,17 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         // A plain note hides the flow-state marker, which only showSituation shows again.
         statusDot.IsVisible = false;
         routeLabel.Text = text;
-        gBh.IsVisible = text.Length > 0;
+        routeBar.IsVisible = text.Length > 0;
     }
 
     void showSituation(string? extra = null)
     {
         routeLabel.Text = situationHeadline() + (string.IsNullOrEmpty(extra) ? string.Empty : UiStrings.Separator + extra);
-        gBh.IsVisible = routeLabel.Text.Length > 0;
+        routeBar.IsVisible = routeLabel.Text.Length > 0;
         statusDot.IsVisible = networkRoutes.Count > 0;
         // The marker takes the colour of the worst state among all routes, as ordered by the enum
         // values; with no routes it falls back to the draining colour, though it is hidden then.
-        DrainageFlowStatus worst = networkRoutes.Count == 0 ? DrainageFlowStatus.Drains : networkRoutes.Max(r => r.Flow);
+        DrainageFlowStatus worst = networkRoutes.Count == 0 ? DrainageFlowStatus.Ok : networkRoutes.Max(r => r.Flow);
         statusDot.Fill = new SolidColorBrush(flowColor(worst), 1);
     }
 

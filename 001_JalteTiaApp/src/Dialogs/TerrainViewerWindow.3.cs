@@ -203,7 +203,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     /// <summary>Refills the ditch meshes of both 3D views.</summary>
     private void RefreshDitches()
     {
-        var mesh = A(networkRoutes.Where(a), 1200);
+        var mesh = A(networkRoutes.Where(IsUnplannedRoute), 1200);
         // Only the active view gets the mesh; the other is cleared so the ditches are never drawn
         // in both.
         view.SetDitches(afterDirty ? null : mesh);
@@ -243,9 +243,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void RefreshDitchTab()
     {
-        var editable = networkRoutes.Any(B);
-        gBE.IsEnabled = gBe.IsEnabled = editable && Drainage != null;
-        gBD.IsEnabled = gBd.IsEnabled = Drainage?.Undo != null;
+        var editable = networkRoutes.Any(IsSelectedRoute);
+        retargetButton.IsEnabled = sketchButton.IsEnabled = editable && Drainage != null;
+        undoButton.IsEnabled = undoAllButton.IsEnabled = Drainage?.Undo != null;
         foreach (var button in routePanel.Children.OfType<Button>())
         {
             button.FontWeight = button.Tag is int number && number == drainageOverlay.SelectedRoute

@@ -18,22 +18,22 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 {
     public DrainageNetwork LastNetwork
     {
-        get => gbO;
-        private set => gbO = value;
+        get => network;
+        private set => network = value;
     }
 
     public IReadOnlyList<DrainageNetworkRoute> Network => networkRoutes;
 
     public double PreviewMs
     {
-        get => gbo;
-        private set => gbo = value;
+        get => lastExaggeration;
+        private set => lastExaggeration = value;
     }
 
     public int Previews
     {
-        get => gbP;
-        private set => gbP = value;
+        get => liveVersion;
+        private set => liveVersion = value;
     }
 
     static string RouteSummary(DrainageRoute route, bool withWarnings = true)
@@ -49,9 +49,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         switch (status)
         {
-            case DrainageFlowStatus.Blocked:
+            case DrainageFlowStatus.Fail:
                 return "";
-            case DrainageFlowStatus.Flows:
+            case DrainageFlowStatus.Ok:
                 return "";
         }
 
@@ -65,10 +65,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return string.Empty;
         }
 
-        int flowing = networkRoutes.Count(r => r.Flow == DrainageFlowStatus.Flows);
-        int blocked = networkRoutes.Count(r => r.Flow == DrainageFlowStatus.Blocked);
+        int flowing = networkRoutes.Count(r => r.Flow == DrainageFlowStatus.Ok);
+        int blocked = networkRoutes.Count(r => r.Flow == DrainageFlowStatus.Fail);
         // Any status other than flowing or blocked counts as stranded.
-        int stranded = networkRoutes.Count(r => r.Flow is not (DrainageFlowStatus.Flows or DrainageFlowStatus.Blocked));
+        int stranded = networkRoutes.Count(r => r.Flow is not (DrainageFlowStatus.Ok or DrainageFlowStatus.Fail));
         string detail;
         if (blocked + stranded != 0)
         {
@@ -111,7 +111,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     DrainageRoute EvaluateRoute(IReadOnlyList<(double, double)> points, DitchOptions ditch)
     {
         double? startBottom = null;
-        if (study is DrainageStudy study)
+        if (this.study is DrainageStudy study)
         {
             int id = study.ItemAt(points[0].Item1, points[0].Item2);
             if (id > 0 && study.Find(id) is AccumulationItem item)
@@ -217,14 +217,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         liveRoute = edited.Route;
         double totalExcavation = routes.Sum(r => r.Route.Excavation);
         drainageOverlay.DragText = string.Create(ViewCulture, $"{edited.Number}{edited.Route.Length}{edited.Route.MaxDepth}{edited.Route.Excavation}{totalExcavation}")
-            + (edited.Route.Climbs ? "" : edited.Flow == DrainageFlowStatus.Flows ? "" : "");
+            + (edited.Route.Climbs ? "" : edited.Flow == DrainageFlowStatus.Ok ? "" : "");
         // The drag text follows every preview, but the status line follows the same throttle as
         // the readouts.
         if (refresh)
         {
             ShowStatus($"{FlowLabel(edited.Flow)}{edited.Name}{edited.JoinsText}"
                 + RouteSummary(edited.Route, false)
-                + (edited.Flow == DrainageFlowStatus.Flows ? string.Empty : edited.FlowReason));
+                + (edited.Flow == DrainageFlowStatus.Ok ? string.Empty : edited.FlowReason));
         }
     }
 
@@ -282,8 +282,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return;
         }
 
-        bool sideBySide = compareToggle.IsChecked == true && gBx.SelectedIndex == 0;
-        bool curtain = compareToggle.IsChecked == true && gBx.SelectedIndex == 1;
+        bool sideBySide = compareToggle.IsChecked == true && scenarioCombo.SelectedIndex == 0;
+        bool curtain = compareToggle.IsChecked == true && scenarioCombo.SelectedIndex == 1;
         // The layout sets the compare view's column, visibility and clip from scratch on every
         // call. Because of that it can run repeatedly.
         grid.ColumnDefinitions = sideBySide ? new ColumnDefinitions("") : new ColumnDefinitions("");
@@ -292,7 +292,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         afterView.Clip = null;
         if (curtain)
         {
-            SetCurtain(gbG);
+            SetCurtain(networkSeconds);
         }
 
         beforeTitle.Margin = new Thickness(0d, 44d, 10d, 0d);
@@ -301,11 +301,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     public void SetCurtain(double fraction)
     {
         // The fraction is clamped to 0..1, so the split never leaves the view.
-        gbG = Math.Clamp(fraction, 0d, 1d);
+        networkSeconds = Math.Clamp(fraction, 0d, 1d);
         // Before layout has run, the compare view has zero width, so the window width is used
         // instead.
         double width = afterView.Bounds.Width > 0d ? afterView.Bounds.Width : Bounds.Width;
-        double split = width * gbG;
+        double split = width * networkSeconds;
         // The clip height is at least 1, so the geometry is never empty before layout.
         afterView.Clip = new RectangleGeometry(new Rect(split, 0d, Math.Max(width - split, 0d), Math.Max(afterView.Bounds.Height, 1d)));
         // The divider is offset 3 units left of the split.
@@ -364,7 +364,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 // The backing box is sized from the font rather than the measured text, so long
                 // labels can overflow it.
                 canvas.DrawRoundRect(new SKRect(left - 6, 10f, left + font.Size * 4.2f, 14f + font.Size * 1.3f), 4f, 4f, backing);
-                canvas.DrawText(gbQ[i], left, 10f + font.Size, font, text);
+                canvas.DrawText(ExtraLabels[i], left, 10f + font.Size, font, text);
             }
         }
     }

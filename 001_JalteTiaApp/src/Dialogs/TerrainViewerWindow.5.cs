@@ -22,15 +22,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         Button resetButton = a(D.CVO(), D.aok(), D.CVo());
         resetButton.Click += (_, _) => Reset();
-        gaS.Classes.Add(D.PC());
-        gaS.Padding = new Thickness(5);
-        gaS.MinWidth = 0;
-        gaS.Content = new Icon { Kind = D.CVP() };
-        ToolTip.SetTip(gaS, D.CVp());
-        gaS.IsCheckedChanged += (_, _) => SetView(-25, 62);
-        gbt.IsCheckedChanged += (_, _) =>
+        topViewToggle.Classes.Add(D.PC());
+        topViewToggle.Padding = new Thickness(5);
+        topViewToggle.MinWidth = 0;
+        topViewToggle.Content = new Icon { Kind = D.CVP() };
+        ToolTip.SetTip(topViewToggle, D.CVp());
+        topViewToggle.IsCheckedChanged += (_, _) => SetView(-25, 62);
+        measureToggle.IsCheckedChanged += (_, _) =>
         {
-            if (gbt.IsChecked == true)
+            if (measureToggle.IsChecked == true)
             {
                 SetTool(D.CVW());
             }
@@ -39,9 +39,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 SetTool(string.Empty);
             }
         };
-        gbU.IsCheckedChanged += (_, _) =>
+        profileToggle.IsCheckedChanged += (_, _) =>
         {
-            if (gbU.IsChecked == true)
+            if (profileToggle.IsChecked == true)
             {
                 SetTool(D.CVw());
             }
@@ -50,7 +50,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 SetTool(string.Empty);
             }
         };
-        gbu.IsCheckedChanged += (_, _) => SetSpin(gbu.IsChecked == true);
+        spinToggle.IsCheckedChanged += (_, _) => SetSpin(spinToggle.IsChecked == true);
         Button zoomOutButton = a(D.CVQ(), D.Ctl(), D.CVq());
         // Zoom out is floored at 0.35 and zoom in is capped at 4, each step being a factor of
         // 1.25.
@@ -60,14 +60,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         ToggleButton exaggerationToggle = A(D.CVS(), D.CVs(), D.CVT());
         exaggerationToggle.IsChecked = true;
         exaggerationToggle.IsCheckedChanged += (_, _) => { Exaggeration = exaggerationSlider.Value; };
-        gbV.IsChecked = gaR.IsChecked == true;
+        perspectiveToolToggle.IsChecked = perspectiveToggle.IsChecked == true;
         // The two toggles mirror each other. Assigning a value that is already set raises no
         // change, so the mirroring settles after one step.
-        gbV.IsCheckedChanged += (_, _) => gaR.IsChecked = gbV.IsChecked;
-        gaR.IsCheckedChanged += (_, _) => gbV.IsChecked = gaR.IsChecked;
-        gbv.IsChecked = inertiaToggle.IsChecked == true;
-        gbv.IsCheckedChanged += (_, _) => inertiaToggle.IsChecked = gbv.IsChecked;
-        inertiaToggle.IsCheckedChanged += (_, _) => gbv.IsChecked = inertiaToggle.IsChecked;
+        perspectiveToolToggle.IsCheckedChanged += (_, _) => perspectiveToggle.IsChecked = perspectiveToolToggle.IsChecked;
+        perspectiveToggle.IsCheckedChanged += (_, _) => perspectiveToolToggle.IsChecked = perspectiveToggle.IsChecked;
+        inertiaToolToggle.IsChecked = inertiaToggle.IsChecked == true;
+        inertiaToolToggle.IsCheckedChanged += (_, _) => inertiaToggle.IsChecked = inertiaToolToggle.IsChecked;
+        inertiaToggle.IsCheckedChanged += (_, _) => inertiaToolToggle.IsChecked = inertiaToggle.IsChecked;
         Button fitButton = a(D.CVt(), D.azV(), D.CVU());
         fitButton.Click += (_, _) => Fit();
         StackPanel panel = new StackPanel
@@ -77,7 +77,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             Spacing = 2,
             Children =
             {
-                resetButton, gaS, gbt, gbU, gbu, zoomOutButton, zoomInButton, exaggerationToggle, gbV, gbv, fitButton,
+                resetButton, topViewToggle, measureToggle, profileToggle, spinToggle, zoomOutButton, zoomInButton, exaggerationToggle, perspectiveToolToggle, inertiaToolToggle, fitButton,
             }
         };
         Border border = new Border
@@ -224,7 +224,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         // Only layers that pass A are drawn. Labels and geometry are rebuilt from scratch on every
         // call.
-        List<JalteTia.App.Controls.Terrain3D.SceneLayer> layers = layers.Where(x => A(x)).ToList();
+        List<JalteTia.App.Controls.Terrain3D.SceneLayer> layers = this.layers.Where(x => IsLayerShown(x)).ToList();
         sceneOverlay.Labels = [.. layers.SelectMany(x => x.Labels)];
         List<float> vertices = new List<float>();
         List<uint> indices = new List<uint>();
@@ -355,8 +355,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
         ActiveTool = tool;
         measurePoints.Clear();
-        gbt.IsChecked = tool == D.CVW();
-        gbU.IsChecked = tool == D.CVw();
+        measureToggle.IsChecked = tool == D.CVW();
+        profileToggle.IsChecked = tool == D.CVw();
         // Measure points are dropped whenever the measure tool is not active. The profile line is
         // cleared only when the profile tool is entered, so a finished profile stays visible after
         // the tool is switched off.
@@ -433,13 +433,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             pickLabel.Text = D.CvB();
             return;
         }
-        ISurfaceModel surface = surface;
+        ISurfaceModel surface = this.surface;
         List<(double, double)> path = new List<(double, double)>();
         path.AddRange(measurePoints.Select(x => (x.Item1, x.Item2)));
         IReadOnlyList<JalteTia.Core.Terrain.ProfileSample> samples = surface.Profile([.. path]);
         JalteTia.App.Controls.Terrain3D.ProfileChart chart = profileChart;
         List<(double, double)> points = new List<(double, double)>();
-        points.AddRange(samples.Select(x => (x.Chainage, x.Elevation)));
+        points.AddRange(samples.Select(x => (x.Station, x.Z)));
         chart.Samples = [.. points];
         profileChart.IsVisible = true;
         pickLabel.Text = profileChart.Summary;
@@ -451,7 +451,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     public void SetSpin(bool on)
     {
-        gbu.IsChecked = on;
+        spinToggle.IsChecked = on;
         if (!on)
         {
             spinTimer?.Stop();
@@ -483,7 +483,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 SetTool(ActiveTool == D.CVw() ? string.Empty : D.CVw());
                 return true;
             case Avalonia.Input.Key.G:
-                SetSpin(gbu.IsChecked != true);
+                SetSpin(spinToggle.IsChecked != true);
                 return true;
             // Enter finishes a profile only while the profile tool is active. Otherwise the key is
             // left for other handlers.

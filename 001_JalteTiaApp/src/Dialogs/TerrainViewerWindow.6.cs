@@ -130,8 +130,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     /// <summary>Draws the standing-water analysis onto the drawing.</summary>
     public Func<WaterAnalysis, float[], string, Task> WaterToDrawing
     {
-        get => waterCancel;
-        set => waterCancel = value;
+        get => waterExport;
+        set => waterExport = value;
     }
 
     /// <summary>Pushes the typed rain numbers and the playback speed into the toolbar.</summary>
@@ -161,41 +161,41 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         infiltrationField.Value = 0d;
         waterBorder.Child = waterStatus;
         waterBorder.Bind(Border.BackgroundProperty, waterBorder.GetResourceObservable(""));
-        waterMarkers.Project = B;
+        waterMarkers.Project = ProjectMarker;
         waterMarkers.Origin = (field.CenterX, field.CenterY, field.BaseZ);
-        waterMarkers.Chosen += A;
-        waterLevelToggle.IsCheckedChanged += i;
-        waterLevelSlider.ValueChanged += b;
-        waterLevelField.ValueChanged += c;
-        gCC.IsCheckedChanged += J;
-        gCD.IsCheckedChanged += j;
-        gCF.Click += K;
-        gCf.Click += k;
-        rainPresetCombo.SelectionChanged += c;
+        waterMarkers.Chosen += ShowDepression;
+        waterLevelToggle.IsCheckedChanged += WaterLevelToggled;
+        waterLevelSlider.ValueChanged += OnLevelSliderChanged;
+        waterLevelField.ValueChanged += OnLevelFieldChanged;
+        pitsCheck.IsCheckedChanged += PitsToggled;
+        waterPathsToggle.IsCheckedChanged += WaterFlowToggled;
+        rainButton.Click += RainToggled;
+        clearRainButton.Click += OnClearRainClick;
+        rainPresetCombo.SelectionChanged += OnRainSpeedChanged;
         gCh.Click += L;
         gCI.Click += l;
         ToolTip.SetTip(waterLevelToggle, "");
-        ToolTip.SetTip(gCC, "");
-        ToolTip.SetTip(gCD, "");
-        ToolTip.SetTip(gCF, "");
-        ToolTip.SetTip(gCf, "");
+        ToolTip.SetTip(pitsCheck, "");
+        ToolTip.SetTip(waterPathsToggle, "");
+        ToolTip.SetTip(rainButton, "");
+        ToolTip.SetTip(clearRainButton, "");
         ToolTip.SetTip(gCh, "");
         ToolTip.SetTip(gCI, "");
         FieldGrid y = new(2, false, 0d);
         y.AddFull(waterLevelToggle);
         y.Add("", waterLevelField, null, "", false);
         y.AddFull(waterLevelSlider);
-        y.AddFull(gCb);
-        y.AddFull(gCC);
         y.AddFull(waterLabel);
-        y.AddFull(gCD);
+        y.AddFull(pitsCheck);
+        y.AddFull(waterLabel);
+        y.AddFull(waterPathsToggle);
         y.Add("", rainDepthField, null, "", false);
         y.Add("", rainDurationField, null, "", false);
         y.Add("", infiltrationField, null, "", false);
         y.Add("", rainPresetCombo, null, "", false);
-        y.AddFull(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6d, Children = { gCF, gCf } });
+        y.AddFull(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6d, Children = { rainButton, clearRainButton } });
         y.AddFull(rainProgress);
-        y.AddFull(gCH);
+        y.AddFull(rainStatus);
         y.AddFull(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6d, Children = { gCh, gCI } });
         return y;
     }
@@ -207,7 +207,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         if (!waterDirty)
         {
             waterDirty = true;
-            Dispatcher.UIThread.Post(w, DispatcherPriority.Background);
+            Dispatcher.UIThread.Post(ResetAndRefresh, DispatcherPriority.Background);
         }
     }
 
@@ -215,17 +215,17 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         if (!waterLevelToggle.IsChecked.GetValueOrDefault())
         {
-            gCb.Text = string.Empty;
+            waterLabel.Text = string.Empty;
             return;
         }
         if (waterScene is not { } x)
         {
-            gCb.Text = "";
+            waterLabel.Text = "";
             return;
         }
         (double y, double z) = x.Grid.Flooded(waterLevelSlider.Value);
         // The readout uses the same area and volume formatting as the drawn water analysis.
-        gCb.Text = string.Create(ViewCulture, $"{TerrainWaterDrawing.Area(y)}{TerrainWaterDrawing.Volume(z)}");
+        waterLabel.Text = string.Create(ViewCulture, $"{TerrainWaterDrawing.Area(y)}{TerrainWaterDrawing.Volume(z)}");
     }
 
     /// <summary>Flooded area and volume at the water-surface slider's level,
@@ -242,7 +242,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         waterScene?.ClearRain();
         afterWater?.ClearRain();
-        gCf.IsEnabled = false;
+        clearRainButton.IsEnabled = false;
         // The toolbar is refreshed after both scenes are cleared, so the button text, inputs and
         // caption all reflect the empty state.
         ApplyLook();
@@ -262,14 +262,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         WaterScene x = RainScene;
         RainSimulation y = x?.Rain;
         Q();
-        gCF.Content = A("", x?.Running == true ? "" : y is not null ? "" : "");
+        rainButton.Content = IconLabel("", x?.Running == true ? "" : y is not null ? "" : "");
         // The rain inputs can only be edited while no simulation exists; once rain has started
         // they are locked until the rain is cleared.
         bool z = rainDepthField.IsEnabled = rainDurationField.IsEnabled = infiltrationField.IsEnabled = y is null;
         if (y is null)
         {
             rainProgress.Value = 0;
-            gCH.Text = string.Empty;
+            rainStatus.Text = string.Empty;
         }
         else
         {
@@ -278,7 +278,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             // stops and the rest covers the runoff. A zero duration is floored to one second to
             // avoid division by zero.
             rainProgress.Value = System.Math.Clamp(y.Time / System.Math.Max(y.Settings.DurationSeconds * 2, 1), 0, 1);
-            gCH.Text = string.Create(ViewCulture, $"t {A(y.Time)} · {(y.Raining ? "" : "")}\nVolume added {TerrainWaterDrawing.Volume(aa.Rain)} · stored {TerrainWaterDrawing.Volume(aa.Stored)} · left the area {TerrainWaterDrawing.Volume(aa.Outflow)}{(aa.Infiltrated > 0 ? string.Create(ViewCulture, $" · soaked in {TerrainWaterDrawing.Volume(aa.Infiltrated)}") : string.Empty)} · deepest {y.DeepestNow}");
+            rainStatus.Text = string.Create(ViewCulture, $"t {A(y.Time)} · {(y.Raining ? "" : "")}\nVolume added {TerrainWaterDrawing.Volume(aa.Rain)} · stored {TerrainWaterDrawing.Volume(aa.Stored)} · left the area {TerrainWaterDrawing.Volume(aa.Outflow)}{(aa.Infiltrated > 0 ? string.Create(ViewCulture, $" · soaked in {TerrainWaterDrawing.Volume(aa.Infiltrated)}") : string.Empty)} · deepest {y.DeepestNow}");
         }
         // The caption is rebuilt after the toolbar readout so it shows the same simulation time.
         q();
@@ -302,7 +302,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             // Depth is the water surface minus the raw ground, floored at zero so dry cells never
             // give negative depth.
-            z = y.BuildWater((px, py) => (float)System.Math.Max(aa.Grid.SurfaceAt(px, py) - aa.RawDepth.SampleRaw(px, py), 0));
+            z = y.BuildWater((px, py) => aa.Grid.CellAt(px, py) is int c and >= 0 ? System.Math.Max(aa.RawDepth[c], 0f) : 0f);
         }
         // An empty array is only pushed when water is already showing, which clears it without
         // resetting views that have nothing to clear.
@@ -331,7 +331,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             x.Add("");
         }
-        else if (x.Count > 0 || gCD.IsChecked.GetValueOrDefault() && waterScene is not null || gCC.IsChecked.GetValueOrDefault() && waterScene is not null)
+        else if (x.Count > 0 || waterPathsToggle.IsChecked.GetValueOrDefault() && waterScene is not null || pitsCheck.IsChecked.GetValueOrDefault() && waterScene is not null)
         {
             x.Add("");
         }

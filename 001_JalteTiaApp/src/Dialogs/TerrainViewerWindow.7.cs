@@ -21,7 +21,7 @@ namespace JalteTia.App.Dialogs;
 /// <summary>The 3D terrain viewer window.</summary>
 public sealed partial class TerrainViewerWindow : UmbrellaWindow
 {
-    private static readonly CultureInfo ViewCulture = CultureInfo.GetCultureInfo(strings.iqh.bR());
+    private static readonly CultureInfo ViewCulture = CultureInfo.GetCultureInfo(cpk.iqh.bR());
 
     /// <summary>Draws the caption lines in a rounded box at the bottom left.</summary>
     public static void StampCaption(SkiaSharp.SKCanvas canvas, int width, int height, IReadOnlyList<string> lines)
@@ -85,10 +85,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     // PNG export sizes.
     public static readonly (string Label, int W, int H)[] PngSizes =
     {
-        (strings.iqh.Cvs(), 0, 0),
-        (strings.iqh.CvT(), 1920, 1080),
-        (strings.iqh.Cvt(), 3840, 2160),
-        (strings.iqh.CvU(), 7680, 4320),
+        (cpk.iqh.Cvs(), 0, 0),
+        (cpk.iqh.CvT(), 1920, 1080),
+        (cpk.iqh.Cvt(), 3840, 2160),
+        (cpk.iqh.CvU(), 7680, 4320),
     };
 
     private static readonly Color NaturalColor = Color.FromRgb(
@@ -97,12 +97,12 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         TerrainDrainage.NaturalRgb.Item3);
 
     private static readonly string[] ExtraLabels = {
-        strings.iqh.CuF(), strings.iqh.BuW() };
+        cpk.iqh.CuF(), cpk.iqh.BuW() };
 
     public static readonly (string Label, double Secs)[] RainSpeeds =
     {
-        (strings.iqh.Cvu(), 1), (strings.iqh.CvV(), 10), (strings.iqh.Cvv(), 60),
-        (strings.iqh.CvW(), 600), (strings.iqh.Cvw(), 3600),
+        (cpk.iqh.Cvu(), 1), (cpk.iqh.CvV(), 10), (cpk.iqh.Cvv(), 60),
+        (cpk.iqh.CvW(), 600), (cpk.iqh.Cvw(), 3600),
     };
 
     private void QueueRefresh()
@@ -169,10 +169,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void OnAccumulationSelected(AccumulationItem item)
     {
-        A(item);
+        showDetail(item);
         // Enabled when any item, or the one just selected, is route-assigned, and only while the
         // accumulation list exists.
-        gBB.IsEnabled =
+        generateButton.IsEnabled =
             study != null && (study.All.Any(i => i.Class == AccumulationClass.ROUTE_ASSIGNED) ||
             item.Class == AccumulationClass.ROUTE_ASSIGNED);
     }
@@ -182,13 +182,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         routeEdit = null;
         if (drainageContext is { } context)
         {
-            A(A(context, (IReadOnlyDictionary<int, DrainagePlanRoute>?)null));
-            a((string?)null);
+            showNote(BuildNotes(context, (IReadOnlyDictionary<int, DrainagePlanRoute>?)null));
+            showSituation((string?)null);
         }
         // New numbers are produced only when the edit was flagged, a scene exists, the current key
         // is non-empty and differs from the one last used.
         if (ditchesDirty && afterWater != null && afterKey.Length > 0 && ditchText != afterKey)
-            NumbersReady = A(afterKey, ditches);
+            NumbersReady = CompareAsync(ditches, afterKey);
         ditchesDirty = false;
     }
 
@@ -210,10 +210,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // The flag is set only around the push into the second view; if that view raises its own
         // camera-changed event, OnSecondCameraChanged sees the flag and returns instead of pushing
         // the camera back.
-        if (gbf || !afterView.IsVisible) return;
-        gbf = true;
+        if (networkDirty || !afterView.IsVisible) return;
+        networkDirty = true;
         afterView.SetCamera(view.Camera, false);
-        gbf = false;
+        networkDirty = false;
     }
 
     /// <summary>The second view drove → the 3D follows.</summary>
@@ -221,10 +221,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         // Returns while the main view is pushing its camera here, so a change never bounces
         // between the two views.
-        if (gbf) return;
-        gbf = true;
+        if (networkDirty) return;
+        networkDirty = true;
         view.SetCamera(afterView.Camera, false);
-        gbf = false;
+        networkDirty = false;
     }
 
     private void OnCurtainPressed(object? s, PointerPressedEventArgs e)
@@ -252,12 +252,12 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private void OnLayerSelectionChanged(object? s, SelectionChangedEventArgs e) => G();
 
     internal static Control ColorNote(Color color, string text)
-        => A(color, (Control)new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 11 });
+        => withDot(color, (Control)new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 11 });
 
     private void OnSectionToggleClick(object? s, RoutedEventArgs e)
     {
-        A(!comparisonHost.IsVisible);
-        SectionMemory.Set(strings.iqh.CtS(), strings.iqh.Cuc(), comparisonHost.IsVisible);
+        setLegendOpen(!comparisonHost.IsVisible);
+        SectionMemory.Set(cpk.iqh.CtS(), cpk.iqh.Cuc(), comparisonHost.IsVisible);
     }
 
     /// <summary>A table cell builder: numeric cells stay on one line and
@@ -274,7 +274,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(col == 0 ? 0 : 6, 1, 0, 1),
         };
-        if (tapped) tb.Classes.Add(strings.iqh.Qq());
+        if (tapped) tb.Classes.Add(cpk.iqh.Qq());
         // Text cells are limited to two lines, with an ellipsis and the full text as a tooltip;
         // numeric cells keep one right-aligned line.
         if (!wrap)
@@ -298,7 +298,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     /// <summary>Signed cell reading: 0 reads as zero without a sign.</summary>
     internal static string Signed(double value, Func<double, string> text)
         => Math.Abs(value) < 0.5 ? text(0)
-            : (value < 0 ? strings.iqh.agn() : strings.iqh.lV()) + text(Math.Abs(value));
+            : (value < 0 ? cpk.iqh.agn() : cpk.iqh.lV()) + text(Math.Abs(value));
 
     private bool IsSelectedRoute(DrainageNetworkRoute x) => x.Number == drainageOverlay.SelectedRoute;
 
@@ -330,16 +330,16 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             // A rebuild happens only when the value read from the link differs from the one
             // stored, so an unchanged level costs nothing.
-            if (A(link.Read()) != studyNote)
+            if (Fingerprint(link.Read()) != studyNote)
             {
-                A(scene);
-                a((string?)null);
+                ShowStudy(scene);
+                showSituation((string?)null);
             }
         }
     }
 
     private void ShowLevel(double value)
-        => pickLabel.Text = strings.iqh.CvX() + value.ToString(strings.iqh.bSg(), ViewCulture);
+        => pickLabel.Text = cpk.iqh.CvX() + value.ToString(cpk.iqh.bSg(), ViewCulture);
 
     private (double X, double Y)? ProjectMarker(Vec3 p) => view.Project(p);
 

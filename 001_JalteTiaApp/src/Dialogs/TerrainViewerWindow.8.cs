@@ -33,14 +33,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     /// <summary>Switch the water level on or off; its slider and field follow the check box.</summary>
     private async void WaterLevelToggled(object? sender, RoutedEventArgs e)
     {
-        waterLevelSlider.IsEnabled = waterLevelField.IsEnabled = waterCheck.IsChecked == true;
+        waterLevelSlider.IsEnabled = waterLevelField.IsEnabled = waterLevelToggle.IsChecked == true;
         RefreshWaterLayer();
         RefreshStatus();
-        if (waterCheck.IsChecked == true)
+        if (waterLevelToggle.IsChecked == true)
         {
             // The layer and status are refreshed before the await, so the box and its controls
             // react at once while the water is still being computed.
-            await EnsureWaterAsync();
+            await EnsureWaterSceneAsync();
         }
         PersistSettings();
     }
@@ -52,7 +52,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         bool show = pitsCheck.IsChecked == true;
         if (show)
         {
-            scene = await EnsureWaterAsync();
+            scene = await EnsureWaterSceneAsync();
             // When no water scene can be produced, the pit list and summary are left as they were
             // and the markers stay hidden.
             show = scene != null;
@@ -64,24 +64,24 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             IReadOnlyList<Depression> pits = TerrainWaterDrawing.Significant(scene!.Analysis, MarkedOnView);
             waterMarkers.Pits = pits;
             pitsSummary.Text = pits.Count != 0
-                ? string.Create(FormatCulture, $"{pits.Count}{UiText.PitCountSuffix()}{TerrainWaterDrawing.Volume(pits[0].Volume)}{UiText.PitVolumeSuffix()}")
+                ? string.Create(ViewCulture, $"{pits.Count}{UiText.PitCountSuffix()}{TerrainWaterDrawing.Volume(pits[0].Volume)}{UiText.PitVolumeSuffix()}")
                 : UiText.NoPits();
         }
         // Checks the shared water field rather than the local scene, so the markers also stay
         // hidden when the pits box is off or no water result exists.
-        waterMarkers.IsVisible = pitsCheck.IsChecked == true && water != null;
+        waterMarkers.IsVisible = pitsCheck.IsChecked == true && waterScene != null;
         RefreshStatus();
     }
 
     private async void WaterFlowToggled(object? sender, RoutedEventArgs e)
     {
-        if (waterFlowCheck.IsChecked == true)
+        if (waterPathsToggle.IsChecked == true)
         {
-            await EnsureWaterAsync();
+            await EnsureWaterSceneAsync();
         }
         RefreshWaterLayer();
         RefreshStatus();
     }
 
-    private async void RainToggled(object? sender, RoutedEventArgs e) => await ToggleRainAsync();
+    private async void RainToggled(object? sender, RoutedEventArgs e) => await ButchaRainAsync();
 }

@@ -50,7 +50,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void OnToolTabChanged(object? sender, RoutedEventArgs e) => SetTool(_flowTab.IsChecked == true ? ToolFlow : _overviewTab.IsChecked == true ? ToolOverview : string.Empty);
 
-    private void OnSpinClick(object? sender, RoutedEventArgs e) => SetSpin(_spinToggle.IsChecked == true);
+    private void OnSpinClick(object? sender, RoutedEventArgs e) => SetSpin(spinToggle.IsChecked == true);
 
     private async void OnExportClick(object? sender, RoutedEventArgs e)
     {

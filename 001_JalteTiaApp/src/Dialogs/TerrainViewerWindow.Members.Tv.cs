@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using JalteTia.App.Controls;
 
@@ -16,4 +17,20 @@ public sealed partial class TerrainViewerWindow
     readonly ToggleButton inertiaToggle = new();
     readonly NumberField waterLevelField;
     bool levelSyncing;
+    readonly ToggleButton pitsCheck = new();
+    readonly Button rainButton = new();
+    readonly Button clearRainButton = new();
+    readonly TextBlock pitsSummary = new();
+    readonly ToggleButton topViewToggle = new();
+    readonly ToggleButton measureToggle = new();
+    readonly ToggleButton profileToggle = new();
+    readonly ToggleButton spinToggle = new();
+    readonly ToggleButton perspectiveToolToggle = new();
+    readonly ToggleButton inertiaToolToggle = new();
+    readonly Button generateButton = new();
+    readonly Button retargetButton = new();
+    readonly Button sketchButton = new();
+    readonly Button undoButton = new();
+    readonly Button undoAllButton = new();
+    readonly Border routeBar = new();
 }

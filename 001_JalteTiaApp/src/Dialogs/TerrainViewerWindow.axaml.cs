@@ -32,10 +32,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void ShowDepression(Depression depression)
     {
-        waterLabel.Text = string.Create(ViewCulture,
+        pitsSummary.Text = string.Create(ViewCulture,
             $"{cpk.iqh.Cvx()}{depression.Id}{cpk.iqh.aG()}{TerrainWaterDrawing.Describe(depression)}{cpk.iqh.CvY()}{depression.BottomZ.ToString(cpk.iqh.Re(), ViewCulture)}{cpk.iqh.fe()}{depression.Depth.ToString(cpk.iqh.Re(), ViewCulture)}{cpk.iqh.Cvy()}{TerrainWaterDrawing.Area(depression.Area)}{cpk.iqh.eR()}");
         // The same text goes into both display fields.
-        pickLabel.Text = waterLabel.Text;
+        pickLabel.Text = pitsSummary.Text;
     }
 
     private void OnLevelSliderChanged(object? sender, RangeBaseValueChangedEventArgs e)

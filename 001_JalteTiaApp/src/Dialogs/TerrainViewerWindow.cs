@@ -394,7 +394,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     void ShowStudy(WaterScene water)
     {
         drainageContext = Drainage.Read();
-        studyNote = DescribeStudy(drainageContext);
+        studyNote = Fingerprint(drainageContext);
         study = DrainageStudy.Compute(water.Analysis, drainageContext.Settings.Study, drainageContext.Hydrography, drainageContext.Settings.Decisions);
         TerrainDrainage.Remember(surface, study);
         List<AccumulationItem> shown = study.Shown.ToList();
@@ -425,7 +425,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // Only the first MarkedOnView items (40) get markers on the view, while the list below
         // shows all of them.
         drainageOverlay.Items = new EquatableList<AccumulationItem>(shown.Where((item, index) => index < MarkedOnView).ToList());
-        ShowNotes(BuildNotes(drainageContext, null));
+        showNote(BuildNotes(drainageContext, null));
         AfterReady = RenderAfterAsync();
         // Comparing before and after needs at least one route, so the switch stays disabled until
         // a route exists.

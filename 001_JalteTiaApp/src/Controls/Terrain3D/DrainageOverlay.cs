@@ -46,4 +46,40 @@ public sealed class DrainageOverlay : Control
         get => items;
         set { items = value; InvalidateVisual(); }
     }
+
+    readonly List<(double X, double Y)> sketch = new();
+    bool sketching;
+    bool pickingTarget;
+
+    /// <summary>The plan points of the route being sketched.</summary>
+    public IReadOnlyList<(double X, double Y)> Sketch => sketch;
+
+    /// <summary>Whether a route point is being dragged.</summary>
+    public bool Dragging { get; private set; }
+
+    /// <summary>The text shown beside a dragged route point.</summary>
+    public string DragText { get; set; } = string.Empty;
+
+    /// <summary>The text about the route section under the pointer.</summary>
+    public string HoverText { get; private set; } = string.Empty;
+
+    /// <summary>Starts a new route sketch, dropping the points of any earlier one.</summary>
+    public void BeginSketch()
+    {
+        sketch.Clear();
+        sketching = true;
+        pickingTarget = false;
+        InvalidateVisual();
+    }
+
+    /// <summary>Waits for a click that picks a new target for the selected route.</summary>
+    public void BeginPickTarget()
+    {
+        sketching = false;
+        pickingTarget = true;
+        InvalidateVisual();
+    }
+
+    /// <summary>The camera moved: the marks are placed again.</summary>
+    public void ViewChanged() => InvalidateVisual();
 }
