@@ -219,7 +219,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         _selectedRoute = network.Routes[0].Route;
         RefreshScene(scene);
         ShowWarnings(string.Join(UiText.WarningSeparator(), network.Warnings));
-        _statusText.Text = string.Create(InvariantFormat,
+        _statusText.Text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{UiText.RoutesPrefix()}{network.Routes.Count}{UiText.OutletsInfix()}{network.Outlets.Count}{UiText.RoutesSuffix()}");
     }
 }

@@ -26,15 +26,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         StatusText.Text = "…";
         try
         {
-            WaterScene water = await WaterScene.CreateAsync(_terrain, default);
+            WaterScene water = await WaterScene.CreateAsync(surface, default);
             water.Speed = RainSpeeds[Math.Max(0, rainPresetCombo.SelectedIndex)].Item2;
             water.Changed += OnWaterChanged;
             waterScene = water;
-            Canvas.SetWater(water.Layer);
+            view.SetWater(water.Layer);
             ToDrawingButton.IsEnabled = WaterToDrawing != null;
             // Video recording is offered only on Windows.
             VideoButton.IsEnabled = OperatingSystem.IsWindows();
-            StatusText.Text = string.Create(Invariant,
+            StatusText.Text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{water.Grid.Columns} × {water.Grid.Rows} · {water.Grid.Cell} · {water.Analysis.Depressions.Count}");
             RefreshView();
             return water;
@@ -59,7 +59,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return;
         }
 
-        DrainageContext? drainage = drainage;
+        DrainageContext? drainage = drainageContext;
         if (drainage == null)
         {
             return;
@@ -142,8 +142,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             // Without a requested size the canvas size is used, at least 320×240, in device
             // pixels; side by side doubles the width.
-            w = (int)(Math.Max(Canvas.Bounds.Width, 320) * RenderScaling * (sideBySide ? 2 : 1));
-            h = (int)(Math.Max(Canvas.Bounds.Height, 240) * RenderScaling);
+            w = (int)(Math.Max(view.Bounds.Width, 320) * RenderScaling * (sideBySide ? 2 : 1));
+            h = (int)(Math.Max(view.Bounds.Height, 240) * RenderScaling);
         }
 
         // The longer side is scaled down to fit within 3840×2160 and never scaled up; e.g.
@@ -192,7 +192,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                         compare.Advance(step);
                     }, token);
                     RenderNow();
-                    await Frame(() => Canvas.CaptureRawAsync(w, h), string.Empty);
+                    await Frame(() => view.CaptureRawAsync(w, h), string.Empty);
                     progress?.Invoke((i + 1) / (double)frames);
                 }
             }
@@ -205,7 +205,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                     token.ThrowIfCancellationRequested();
                     bool first = i < frames;
                     WaterScene scene = first ? water : compare;
-                    var view = first ? Canvas : CompareCanvas;
+                    var view = first ? this.view : afterView;
                     await Task.Run(() => scene.Advance(step), token);
                     RenderNow();
                     await Frame(() => view.CaptureRawAsync(w, h), first ? string.Empty : string.Empty);
@@ -231,7 +231,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         int maxHeight = 0,
         Action<double>? progress = null)
     {
-        WaterScene? scene = await EnsureWaterAsync();
+        WaterScene? scene = await EnsureWaterSceneAsync();
         if (scene == null)
         {
             return 0;
@@ -248,8 +248,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         if (w <= 0 || h <= 0)
         {
             double s = RenderScaling;
-            w = (int)(Canvas.Bounds.Width * s);
-            h = (int)(Canvas.Bounds.Height * s);
+            w = (int)(view.Bounds.Width * s);
+            h = (int)(view.Bounds.Height * s);
         }
 
         double cap = Math.Min(1.0, Math.Min(3840.0 / w, 2160.0 / h));
@@ -277,14 +277,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 RenderNow();
                 // The water animation clock follows the frame index rather than wall time, running
                 // at 1/1.4 of real speed for a 30 fps video.
-                Canvas.WaterClockOverride = i / 30d / 1.4;
+                view.WaterClockOverride = i / 30d / 1.4;
                 recording = true;
                 if (SpinBox.IsChecked == true)
                 {
                     SpinStep(1 / 30d);
                 }
 
-                (byte[] bgra, int fw, int fh) = await Canvas.CaptureRawAsync(w, h);
+                (byte[] bgra, int fw, int fh) = await view.CaptureRawAsync(w, h);
                 StampFrame(bgra, fw, fh);
                 var lines = WaterCaptionLines();
                 await Task.Run(() => writer.Write(bgra, fw, fh, lines), token);
@@ -303,7 +303,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             // Recording state and the clock override are reset even after cancellation or failure.
             recording = false;
-            Canvas.WaterClockOverride = null;
+            view.WaterClockOverride = null;
             RainResultButton.IsEnabled = rainSnap.Rain != null;
             RefreshView();
         }

@@ -41,7 +41,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             _videoCts.Cancel();
             return;
         }
-        if (!OperatingSystem.IsWindows() || await EnsureWaterAsync() == null)
+        if (!OperatingSystem.IsWindows() || await EnsureWaterSceneAsync() == null)
             return;
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions {
             Title = Strings.ExportVideoTitle(),
@@ -59,7 +59,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         _recordButton.Content = IconLabel(Strings.RecordIcon(), Strings.StopRecordingLabel());
         try {
             var frames = await RecordVideoAsync(path, width, height, _videoCts.Token, OnVideoProgress);
-            _status.Text = string.Concat(Strings.VideoSavedPrefix(), path, Strings.VideoFramesSeparator(), frames.ToString(Invariant), Strings.VideoFramesSuffix());
+            _status.Text = string.Concat(Strings.VideoSavedPrefix(), path, Strings.VideoFramesSeparator(), frames.ToString(System.Globalization.CultureInfo.InvariantCulture), Strings.VideoFramesSuffix());
         } catch (OperationCanceledException) {
             _status.Text = Strings.VideoCancelled();
         } catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException) {
@@ -92,9 +92,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             depths = (float[])rain.MaxDepth.Clone();
             label = string.Concat(
                 Strings.RainLabelPrefix(),
-                rain.Settings.RainMm.ToString(Strings.RainNumberFormat(), Invariant),
+                rain.Settings.RainMm.ToString(Strings.RainNumberFormat(), System.Globalization.CultureInfo.InvariantCulture),
                 Strings.RainLabelDuration(),
-                (rain.Settings.DurationSeconds / 60d).ToString(Strings.RainNumberFormat(), Invariant),
+                (rain.Settings.DurationSeconds / 60d).ToString(Strings.RainNumberFormat(), System.Globalization.CultureInfo.InvariantCulture),
                 Strings.RainLabelTime(),
                 FormatDuration(rain.Time),
                 Strings.RainLabelSuffix());
@@ -106,7 +106,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             depths = new float[water.Grid.Z.Length];
             for (var i = 0; i < depths.Length; i++)
                 depths[i] = water.Grid.IsValid(i) ? (float)Math.Max(level - water.Grid.Z[i], 0d) : 0f;
-            label = string.Concat(Strings.FillLabelPrefix(), level.ToString(Strings.FillLevelFormat(), Invariant), Strings.FillLabelSuffix());
+            label = string.Concat(Strings.FillLabelPrefix(), level.ToString(Strings.FillLevelFormat(), System.Globalization.CultureInfo.InvariantCulture), Strings.FillLabelSuffix());
         }
         await send(water.Analysis, depths, label);
         _status.Text = string.Concat(Strings.WaterSentPrefix(), depths == null ? string.Empty : Strings.WaterSentDepths(), Strings.WaterSentSuffix());
@@ -135,7 +135,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         }
         // The GPU view needs water data and a drainage study; if water cannot be built the toggle
         // stays checked but nothing else is shown.
-        if (waterScene == null && await EnsureWaterAsync() == null)
+        if (waterScene == null && await EnsureWaterSceneAsync() == null)
             return;
         if (_studyResult == null || studyToggle.IsChecked != true)
             await SetStudyAsync(true);
@@ -158,7 +158,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         UpdateStudyControls();
         RefreshOverlays();
         UpdateInfoPanel();
-        _status.Text = string.Concat(Strings.GpuViewPrefix(), _gpuSources.Count.ToString(Invariant), Strings.GpuViewSuffix());
+        _status.Text = string.Concat(Strings.GpuViewPrefix(), _gpuSources.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), Strings.GpuViewSuffix());
     }
 
     private async Task SetStudyAsync(bool on) {
@@ -178,7 +178,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         // Without drainage data the study stays checked but its panel stays hidden.
         if (Drainage == null)
             return;
-        var water = await EnsureWaterAsync();
+        var water = await EnsureWaterSceneAsync();
         if (water == null)
             return;
         ShowDrainage(water);
@@ -204,7 +204,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         // all are plain values.
         if (!(fillLevel.HasValue | showFlow | showPonding))
             return;
-        await EnsureWaterAsync();
+        await EnsureWaterSceneAsync();
         RefreshOverlays();
         ApplyWaterLevels();
         UpdateInfoPanel();

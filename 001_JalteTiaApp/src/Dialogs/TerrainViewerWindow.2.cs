@@ -51,7 +51,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         // The flag is raised while the rows are rebuilt, so that setting SelectedIndex and
         // IsChecked on the new controls does not fire decide and start a decision; it is cleared
         // again only after the last row is added.
-        networkShown = true;
+        fillingTable = true;
         ((AvaloniaList<Control>)studyPanel.Children).Clear();
         // Only the first MarkedOnView pools get a row; the rest are not listed.
         foreach (AccumulationItem x in System.Linq.Enumerable.Take(rows, MarkedOnView))
@@ -88,7 +88,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
             {
                 // Both the class selector and the drainage box share this handler, and each change
                 // sends the current pair for this pool to DecideAsync.
-                if (!networkShown)
+                if (!fillingTable)
                     await DecideAsync(id, (AccumulationClass)cut.SelectedIndex, drain.IsChecked == true);
             }
 
@@ -102,7 +102,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
             });
         }
 
-        networkShown = false;
+        fillingTable = false;
     }
 
     void showDetail(AccumulationItem x)
@@ -205,25 +205,25 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
     public double ComparisonBudget
     {
-        get => liveSeconds;
-        set => liveSeconds = value;
+        get => comparisonBudget;
+        set => comparisonBudget = value;
     }
 
     public Task NumbersReady
     {
-        get => liveTask;
-        private set => liveTask = value;
+        get => numbersReady;
+        private set => numbersReady = value;
     }
 
     /// <summary>
     /// The exact excavation figure is shown only while ditchText equals afterKey; otherwise it is null.
     /// </summary>
-    public double? ExactExcavation => ditchText == afterKey ? pendingLevel : null;
+    public double? ExactExcavation => ditchText == afterKey ? exactExcavation : null;
 
     public string NumbersText
     {
-        get => liveKey;
-        private set => liveKey = value;
+        get => numbersText;
+        private set => numbersText = value;
     }
 
     public void ShowNumbersOf(bool chosenRoute)
@@ -231,7 +231,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         routeCombo.SelectedIndex = chosenRoute ? 1 : 0;
     }
 
-    public bool LegendOpen => comparisonHost.IsVisible;
+    public bool LegendOpen => legendHost.IsVisible;
 
     public void ShowLegend(bool open)
     {
@@ -254,7 +254,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
     void setLegendOpen(bool open)
     {
-        comparisonHost.IsVisible = open;
+        legendHost.IsVisible = open;
         legendButton.Content = (open ? UiStrings.LegendOpenMarker : UiStrings.LegendClosedMarker) + UiStrings.LegendLabel;
     }
 

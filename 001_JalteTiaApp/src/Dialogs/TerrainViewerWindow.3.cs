@@ -44,7 +44,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         var subject = whole ? cpk.iqh.CsR() : selected.Name;
         // The stored override replaces the summed storage only for the whole network in compare
         // mode; a single route always shows its own sum.
-        double? overridden = whole && compareMode ? pendingLevel : null;
+        double? overridden = whole && compareMode ? exactExcavation : null;
         var overrideNote = overridden.HasValue ? string.Empty : whole ? cpk.iqh.Cul() : cpk.iqh.CuL();
         beforeGrid.IsVisible = true;
         beforeCells[0, 0].Text = routes.Sum(r => r.Incoming).ToString(cpk.iqh.aJa(), ViewCulture) + cpk.iqh.RX();

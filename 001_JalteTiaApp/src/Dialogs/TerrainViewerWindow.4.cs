@@ -26,14 +26,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     public double PreviewMs
     {
-        get => lastExaggeration;
-        private set => lastExaggeration = value;
+        get => previewMs;
+        private set => previewMs = value;
     }
 
     public int Previews
     {
-        get => liveVersion;
-        private set => liveVersion = value;
+        get => previews;
+        private set => previews = value;
     }
 
     static string RouteSummary(DrainageRoute route, bool withWarnings = true)
@@ -282,17 +282,17 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return;
         }
 
-        bool sideBySide = compareToggle.IsChecked == true && scenarioCombo.SelectedIndex == 0;
-        bool curtain = compareToggle.IsChecked == true && scenarioCombo.SelectedIndex == 1;
+        bool sideBySide = compareToggle.IsChecked == true && compareLayoutCombo.SelectedIndex == 0;
+        bool curtain = compareToggle.IsChecked == true && compareLayoutCombo.SelectedIndex == 1;
         // The layout sets the compare view's column, visibility and clip from scratch on every
         // call. Because of that it can run repeatedly.
         grid.ColumnDefinitions = sideBySide ? new ColumnDefinitions("") : new ColumnDefinitions("");
         Grid.SetColumn(afterView, sideBySide ? 1 : 0);
-        afterBorder.IsVisible = curtain;
+        curtainHandle.IsVisible = curtain;
         afterView.Clip = null;
         if (curtain)
         {
-            SetCurtain(networkSeconds);
+            SetCurtain(curtainFraction);
         }
 
         beforeTitle.Margin = new Thickness(0d, 44d, 10d, 0d);
@@ -301,15 +301,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     public void SetCurtain(double fraction)
     {
         // The fraction is clamped to 0..1, so the split never leaves the view.
-        networkSeconds = Math.Clamp(fraction, 0d, 1d);
+        curtainFraction = Math.Clamp(fraction, 0d, 1d);
         // Before layout has run, the compare view has zero width, so the window width is used
         // instead.
         double width = afterView.Bounds.Width > 0d ? afterView.Bounds.Width : Bounds.Width;
-        double split = width * networkSeconds;
+        double split = width * curtainFraction;
         // The clip height is at least 1, so the geometry is never empty before layout.
         afterView.Clip = new RectangleGeometry(new Rect(split, 0d, Math.Max(width - split, 0d), Math.Max(afterView.Bounds.Height, 1d)));
         // The divider is offset 3 units left of the split.
-        afterBorder.Margin = new Thickness(split - 3d, 0d, 0d, 0d);
+        curtainHandle.Margin = new Thickness(split - 3d, 0d, 0d, 0d);
     }
 
     void SyncCompareWater()

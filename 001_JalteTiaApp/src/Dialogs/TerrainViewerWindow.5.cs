@@ -118,14 +118,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     // === SCENE =========================================================
     public string ActiveTool
     {
-        get => exportFolder;
-        private set => exportFolder = value;
+        get => activeTool;
+        private set => activeTool = value;
     }
 
     public string MeasureResult
     {
-        get => lastExport;
-        private set => lastExport = value;
+        get => measureResult;
+        private set => measureResult = value;
     }
 
     public JalteTia.App.Controls.Terrain3D.ProfileChart ProfileChart => profileChart;
@@ -152,10 +152,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         set
         {
             layers = value;
-            hiddenLayers.Clear();
+            layersOn.Clear();
             foreach (JalteTia.App.Controls.Terrain3D.SceneLayer layer in value.Where(x => x.On))
             {
-                hiddenLayers.Add(layer.Key);
+                layersOn.Add(layer.Key);
             }
             layerPanel.Children.Clear();
             foreach (JalteTia.App.Controls.Terrain3D.SceneLayer sceneLayer in value)
@@ -183,14 +183,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
     }
 
-    public IReadOnlyCollection<string> LayersOn => hiddenLayers;
+    public IReadOnlyCollection<string> LayersOn => layersOn;
 
     public void ShowLayer(string key, bool on)
     {
         // The checkboxes and N run only when the set really changes. Setting a checkbox below
         // calls back into this method, but Add or Remove then returns false, which ends the round
         // trip.
-        if (on ? hiddenLayers.Add(key) : hiddenLayers.Remove(key))
+        if (on ? layersOn.Add(key) : layersOn.Remove(key))
         {
             foreach (CheckBox box in layerPanel.Children.OfType<CheckBox>().Where(x => (string?)x.Tag == key))
             {
@@ -257,8 +257,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     }
     public int SceneTriangles
     {
-        get => videoFrame;
-        private set => videoFrame = value;
+        get => sceneTriangles;
+        private set => sceneTriangles = value;
     }
     private void A(double east, double north, double elevation, (float R, float G, float B) color, float alpha, List<float> into)
     {
@@ -461,7 +461,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         lastTick = DateTime.UtcNow;
         // The timer is created once and reused across start and stop. 16 ms is roughly one tick
         // per frame at render priority.
-        spinTimer ??= new(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, b);
+        spinTimer ??= new(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, OnSpinTick);
         spinTimer.Start();
     }
 

@@ -210,10 +210,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // The flag is set only around the push into the second view; if that view raises its own
         // camera-changed event, OnSecondCameraChanged sees the flag and returns instead of pushing
         // the camera back.
-        if (networkDirty || !afterView.IsVisible) return;
-        networkDirty = true;
+        if (cameraSyncing || !afterView.IsVisible) return;
+        cameraSyncing = true;
         afterView.SetCamera(view.Camera, false);
-        networkDirty = false;
+        cameraSyncing = false;
     }
 
     /// <summary>The second view drove → the 3D follows.</summary>
@@ -221,21 +221,21 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         // Returns while the main view is pushing its camera here, so a change never bounces
         // between the two views.
-        if (networkDirty) return;
-        networkDirty = true;
+        if (cameraSyncing) return;
+        cameraSyncing = true;
         view.SetCamera(afterView.Camera, false);
-        networkDirty = false;
+        cameraSyncing = false;
     }
 
     private void OnCurtainPressed(object? s, PointerPressedEventArgs e)
-        => e.Pointer.Capture(afterBorder);
+        => e.Pointer.Capture(curtainHandle);
 
     private void OnCurtainMoved(object? s, PointerEventArgs e)
     {
         // Only moves made while the curtain handle holds the pointer capture, set on press, drag
         // the curtain.
-        if (!ReferenceEquals(e.Pointer.Captured, afterBorder)) return;
-        if (afterBorder.Parent is not Control host) return;
+        if (!ReferenceEquals(e.Pointer.Captured, curtainHandle)) return;
+        if (curtainHandle.Parent is not Control host) return;
         // A host of zero width would make the ratio divide by zero, so the move is ignored.
         if (host.Bounds.Width <= 0) return;
         // The curtain takes the pointer position as a fraction of the host width; it may fall
@@ -256,8 +256,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void OnSectionToggleClick(object? s, RoutedEventArgs e)
     {
-        setLegendOpen(!comparisonHost.IsVisible);
-        SectionMemory.Set(cpk.iqh.CtS(), cpk.iqh.Cuc(), comparisonHost.IsVisible);
+        setLegendOpen(!legendHost.IsVisible);
+        SectionMemory.Set(cpk.iqh.CtS(), cpk.iqh.Cuc(), legendHost.IsVisible);
     }
 
     /// <summary>A table cell builder: numeric cells stay on one line and
@@ -343,7 +343,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private (double X, double Y)? ProjectMarker(Vec3 p) => view.Project(p);
 
-    private bool IsLayerShown(SceneLayer layer) => hiddenLayers.Contains(layer.Key);
+    private bool IsLayerShown(SceneLayer layer) => layersOn.Contains(layer.Key);
 
     private void OnSpinTick(object? sender, EventArgs e)
     {

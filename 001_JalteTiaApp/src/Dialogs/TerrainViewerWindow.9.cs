@@ -39,7 +39,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         view.SetPerspective(perspectiveToggle.IsChecked == true);
         ToolTip.SetTip(perspectiveToggle, perspectiveToggle.IsChecked == true
-            ? Loc.Get.TerrainViewerPerspective : Loc.Get.TerrainViewerOrthographic);
+            ? Loc.Get("TerrainViewerPerspective") : Loc.Get("TerrainViewerOrthographic"));
     }
 
     /// <summary>

@@ -16,7 +16,6 @@ public sealed partial class TerrainViewerWindow
     readonly ToggleButton compareToggle = new();
     readonly ToggleButton inertiaToggle = new();
     readonly NumberField waterLevelField;
-    bool levelSyncing;
     readonly ToggleButton pitsCheck = new();
     readonly Button rainButton = new();
     readonly Button clearRainButton = new();

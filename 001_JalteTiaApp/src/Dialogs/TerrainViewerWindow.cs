@@ -58,7 +58,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     readonly StackPanel routePanel;
     readonly Ellipse statusDot;
     readonly Grid comparisonGrid;
-    readonly Control comparisonHost;
+    readonly Control legendHost;
     readonly StackPanel comparisonPanel;
     readonly ComboBox routeCombo;
     readonly Grid beforeGrid;
@@ -70,7 +70,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     CancellationTokenSource compareCancel;
     List<DitchShape> ditches;
     bool ditchesDirty;
-    double? pendingLevel;
+    double? exactExcavation;
     string ditchText;
     readonly ComboBox ditchShapeCombo;
     readonly ComboBox ditchSideCombo;
@@ -87,12 +87,12 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     bool compareBusy;
     string studyNote;
     readonly TextBlock routeLabel;
-    readonly ComboBox scenarioCombo;
+    readonly ComboBox compareLayoutCombo;
     readonly TextBlock scenarioLabel;
     readonly ComboBox returnPeriodCombo;
     readonly DrainageOverlay drainageOverlay;
     readonly TerrainGlView afterView;
-    readonly Border afterBorder;
+    readonly Border curtainHandle;
     readonly TextBlock afterTitle;
     readonly TextBlock beforeTitle;
     DrainageStudy? study;
@@ -100,9 +100,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     WaterScene? afterWater;
     DrainageRoute liveRoute;
     IReadOnlyList<DrainageNetworkRoute> networkRoutes;
-    bool networkDirty;
-    double networkSeconds;
-    bool networkShown;
+    bool cameraSyncing;
+    double curtainFraction;
+    bool fillingTable;
 
     public const int MarkedOnView = 40;
 
@@ -118,16 +118,16 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     public const double LiveBudget = 4e+08;
 
-    double liveSeconds;
-    Task liveTask;
-    string liveKey;
+    double comparisonBudget;
+    Task numbersReady;
+    string numbersText;
     readonly DrainageComparison.BeforeRain beforeRain;
     DrainageNetwork network;
 
     public const int PreviewIntervals = 320;
 
-    double lastExaggeration;
-    int liveVersion;
+    double previewMs;
+    int previews;
 
     public const int PanelRefreshMs = 100;
 
@@ -140,7 +140,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     readonly SceneOverlay sceneOverlay;
     readonly ProfileChart profileChart;
     readonly StackPanel layerPanel;
-    readonly HashSet<string> hiddenLayers;
+    readonly HashSet<string> layersOn;
     readonly List<(double, double, double)> measurePoints;
     IReadOnlyList<SceneLayer> layers;
     DispatcherTimer spinTimer;
@@ -149,9 +149,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     public const string MouseHelp = "Botão esquerdo: girar em volta do ponto clicado.\nBotão do meio: arrastar a vista.\nRoda: aproximar e afastar no cursor.\nClique: Norte, Este, Cota e declividade do ponto.\nSetas: girar; + e −: aproximar e afastar.\nF enquadra, I volta ao início, P perspectiva ou ortogonal.\nT de cima, N, S, L e O as vistas dos lados.\nM medir, R perfil, G giro automático.\nF11 tela cheia; Esc sai da ferramenta ou da tela cheia.";
 
-    int videoFrame;
-    string exportFolder;
-    string lastExport;
+    int sceneTriangles;
+    string activeTool;
+    string measureResult;
     bool recording;
 
     public const int VideoSeconds = 20;
@@ -173,7 +173,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     WaterScene? waterScene;
     Task<WaterScene> waterTask;
     bool waterDirty;
-    bool rainRunning;
+    bool levelSyncing;
     CancellationTokenSource waterCancel;
     Func<WaterAnalysis, float[], string, Task> waterExport;
 
