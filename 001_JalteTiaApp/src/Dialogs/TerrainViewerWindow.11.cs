@@ -87,13 +87,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                     cts.Token);
                 // A newer comparison may have replaced this one, or the ditches may have changed
                 // while it ran; stale results are dropped instead of overwriting newer numbers.
-                if (compareCancel != cts || key != _ditchKey)
+                if (compareCancel != cts || key != afterKey)
                 {
                     return;
                 }
 
                 _cutVolume = volume.Cut;
-                _numbersKey = key;
+                ditchText = key;
                 Comparison = comparison;
                 NumbersSeconds = watch.Elapsed.TotalSeconds;
             }
@@ -130,7 +130,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return 0;
         }
 
-        WaterScene? compare = _compareWater;
+        WaterScene? compare = afterWater;
         if (compare == null)
         {
             return 0;

@@ -170,7 +170,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             _studyExportButton.IsEnabled = _studyDrawButton.IsEnabled = _gpuViewToggle.IsEnabled = false;
             UpdateStudyControls();
             // The rebuild task is kept so a later GPU switch can await it.
-            AfterReady = RebuildSceneAsync();
+            AfterReady = RebuildDitchWaterAsync();
             RefreshOverlays();
             UpdateInfoPanel();
             return;

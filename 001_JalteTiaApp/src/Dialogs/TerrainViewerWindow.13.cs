@@ -30,15 +30,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         else scene.StartRain(RainSettings);
 
         clearRainButton.IsEnabled = scene.Rain != null;
-        ComRainStatus();
-        ComSnap();
-        ComWaterUi();
+        p();
+        q();
+        ApplyLook();
     }
 
     /// <summary>켜진 물길로 물 장면을 새로 짓는다. 물길이 그대로면 다시 짓지 않는다.</summary>
     private async Task RebuildDitchWaterAsync()
     {
-        WaterScene? baseScene = baseWater;
+        WaterScene? baseScene = waterScene;
         if (baseScene == null) return;
 
         List<DrainageNetworkRoute> routes = ditchCheck.IsChecked.GetValueOrDefault()
@@ -65,20 +65,20 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
         // A matching key is enough when no ditches are on; otherwise the scene must already exist,
         // so a build dropped by a newer key is redone.
-        if (key == ditchKey && (ditchWater != null || key.Length == 0))
+        if (key == afterKey && (afterWater != null || key.Length == 0))
         {
             // Same ditches but numbers still owed from an earlier pass: compute them here instead
             // of rebuilding the scene.
-            if (numbersPending && key.Length > 0 && numbersKey != ditchKey)
+            if (ditchesDirty && key.Length > 0 && ditchText != afterKey)
             {
-                numbersPending = false;
-                NumbersReady = CompareAsync(ditchShapes, key);
+                ditchesDirty = false;
+                NumbersReady = CompareAsync(ditches, key);
             }
             return;
         }
 
         // Set before the await so a later call with other ditches makes this build stale.
-        ditchKey = key;
+        afterKey = key;
         // Rain state is read before the scene swap so it can be restarted on the new scene
         // afterwards.
         bool hadRain = RainScene?.Rain != null;
@@ -87,40 +87,40 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         float[]? drop = null;
 
         List<DitchShape> shapes = routes.Select(ToDitchShape).ToList();
-        ditchShapes = shapes;
-        numbersPending = false;
+        ditches = shapes;
+        ditchesDirty = false;
         // Numbers for the old ditches are cancelled so they cannot land after the new scene.
-        numbersCts?.Cancel();
-        ComNumbers();
+        compareCancel?.Cancel();
+        RefreshAccumulation();
 
         Stopwatch watch = Stopwatch.StartNew();
         if (key.Length > 0)
         {
-            ComStatus(hadRain ? "물길을 넣고 비를 다시 뿌리는 중…" : "물길을 넣는 중…", null);
+            showBusy(hadRain ? "물길을 넣고 비를 다시 뿌리는 중…" : "물길을 넣는 중…", null);
             (scene, drop) = await Task.Run(() => BuildDitchWater(baseScene, shapes));
             // Another rebuild started or the window closed during the build; this scene is never
             // attached, so it is disposed here.
-            if (key != ditchKey || !IsVisible)
+            if (key != afterKey || !IsVisible)
             {
                 scene.Dispose();
                 return;
             }
         }
 
-        WaterScene? old = ditchWater;
+        WaterScene? old = afterWater;
         // Rain on the base scene is cleared before the old ditch scene goes, then both restart
         // together below.
-        if (hadRain) baseWater.ClearRain();
+        if (hadRain) waterScene.ClearRain();
         old?.Dispose();
-        ditchWater = scene;
+        afterWater = scene;
         if (scene != null)
         {
             scene.Drop = drop;
             scene.Speed = baseScene.Speed;
             scene.Changed += OnDitchWaterChanged;
-            if (terrainView != null) AttachToView(scene);
+            if (view != null) AttachToView(scene);
         }
-        ComScene();
+        showWater();
 
         if (hadRain)
         {
@@ -140,17 +140,17 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
 
         clearRainButton.IsEnabled = RainScene?.Rain != null;
-        ComStatus(null, null);
-        ComSnap();
-        ComWaterUi();
+        showBusy(null, null);
+        q();
+        ApplyLook();
         AfterSeconds = watch.Elapsed.TotalSeconds;
 
         if (scene == null)
         {
-            ditchDelta = null;
-            numbersKey = string.Empty;
+            exactExcavation = null;
+            ditchText = string.Empty;
             Comparison = null;
-            ComNumbers();
+            RefreshAccumulation();
         }
         else
         {
@@ -163,7 +163,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         Func<bool, Task>? undo = Drainage?.Undo;
         if (undo == null) return;
-        WaterScene? scene = baseWater;
+        WaterScene? scene = waterScene;
         if (scene == null) return;
 
         // Raised for the whole undo, even if it throws, so edits echoed back meanwhile can be told

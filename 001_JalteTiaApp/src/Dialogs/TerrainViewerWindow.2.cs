@@ -39,11 +39,11 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         // Nothing is drawn until a held water result exists.
         if (waterScene is not { } held)
             return;
-        // afterDirty decides which water each view gets: when set, the main view gets the held layer and
+        // comparingViews decides which water each view gets: when set, the main view gets the held layer and
         // the second view gets afterWater's layer; otherwise the main view prefers RainScene and the
         // second view is cleared.
-        view.SetWater((afterDirty ? held : RainScene ?? held).Layer);
-        afterView.SetWater(afterDirty ? afterWater?.Layer : null);
+        view.SetWater((comparingViews ? held : RainScene ?? held).Layer);
+        afterView.SetWater(comparingViews ? afterWater?.Layer : null);
     }
 
     void paintTable(IReadOnlyList<AccumulationItem> rows)
@@ -59,7 +59,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
             ComboBox cut = new()
             {
                 Name = UiStrings.TerrainVolumeCutSelectorNamePrefix + x.Id,
-                ItemsSource = new[] { ClayText(), TransferText(), FillText() },
+                ItemsSource = new[] { DrainageStudy.ClassName(AccumulationClass.Natural), DrainageStudy.ClassName(AccumulationClass.Ponding), DrainageStudy.ClassName(AccumulationClass.Negligible) },
                 SelectedIndex = (int)x.Class,
                 MinWidth = 110,
                 FontSize = 11,
@@ -123,9 +123,9 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         selectedRoutes = null;
         panelClock.Reset();
         drawOverlay(routes);
-        refreshSummary();
+        RefreshDitchTab();
         listRoutes();
-        refreshNumbers();
+        RefreshAccumulation();
         showSituation(null);
     }
 
@@ -195,10 +195,10 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
             };
             ToolTip.SetTip(button,
                 $"{DrainageRouteCommand.FlowText(route.Flow)}  {route.FlowReason}{UiStrings.Separator}" +
-                $"{describeRoute(route.Route, false)}{UiStrings.RouteTipMiddle}" +
+                $"{RouteSummary(route.Route, false)}{UiStrings.RouteTipMiddle}" +
                 $"{(route.Flow == DrainageFlowStatus.Ok ? UiStrings.RouteTipDrains : UiStrings.RouteTipBlocked)}" +
                 $"{UiStrings.RouteTipEnd}");
-            button.Click += (_, _) => selectRoute(number);
+            button.Click += (_, _) => GoToRoute(number);
             routePanel.Children.Add(button);
         }
     }
@@ -249,7 +249,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
         if (firstOpen)
             SectionMemory.Set(UiStrings.TerrainViewerSection, UiStrings.LegendSection, false);
         ToolTip.SetTip(legendButton, UiStrings.LegendToggleTooltip);
-        legendButton.Click += toggleLegend;
+        legendButton.Click += OnSectionToggleClick;
     }
 
     void setLegendOpen(bool open)
@@ -292,7 +292,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
         ToolTip.SetTip(routeCombo, UiStrings.NumbersChoiceTooltip);
         ToolTip.SetTip(afterGrid, UiStrings.NumbersTableTooltip);
-        routeCombo.SelectionChanged += onNumbersChoice;
+        routeCombo.SelectionChanged += OnRouteSelectionChanged;
         comparisonPanel.Children.Add(routeCombo);
         comparisonPanel.Children.Add(beforeGrid);
         comparisonPanel.Children.Add(beforeLabel);
@@ -336,7 +336,7 @@ public sealed partial class TerrainViewerWindow : JalteTia.App.Controls.Umbrella
 
     void showSituation(string? extra = null)
     {
-        routeLabel.Text = situationHeadline() + (string.IsNullOrEmpty(extra) ? string.Empty : UiStrings.Separator + extra);
+        routeLabel.Text = NetworkSummary() + (string.IsNullOrEmpty(extra) ? string.Empty : UiStrings.Separator + extra);
         routeBar.IsVisible = routeLabel.Text.Length > 0;
         statusDot.IsVisible = networkRoutes.Count > 0;
         // The marker takes the colour of the worst state among all routes, as ordered by the enum

@@ -194,7 +194,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         get
         {
-            if (!afterDirty)
+            if (!comparingViews)
                 return view;
             return afterView;
         }
@@ -206,8 +206,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         var mesh = A(networkRoutes.Where(IsUnplannedRoute), 1200);
         // Only the active view gets the mesh; the other is cleared so the ditches are never drawn
         // in both.
-        view.SetDitches(afterDirty ? null : mesh);
-        afterView.SetDitches(afterDirty ? mesh : null);
+        view.SetDitches(comparingViews ? null : mesh);
+        afterView.SetDitches(comparingViews ? mesh : null);
         if (selectedRoutes == null)
         {
             view.SetMovingDitches(null);

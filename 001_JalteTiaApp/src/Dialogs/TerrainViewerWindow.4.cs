@@ -92,7 +92,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         drainageOverlay.IsVisible = true;
         drainageOverlay.BeginSketch();
         drainageOverlay.Focus();
-        ShowStatus("");
+        showNote("");
     }
 
     void EvaluateSketch()
@@ -105,7 +105,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
 
         liveRoute = EvaluateRoute(drainageOverlay.Sketch, context.Settings.Ditch);
-        ShowStatus(RouteSummary(liveRoute, true));
+        showNote(RouteSummary(liveRoute, true));
     }
 
     DrainageRoute EvaluateRoute(IReadOnlyList<(double, double)> points, DitchOptions ditch)
@@ -165,7 +165,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
 
         routesDirty = true;
-        Dispatcher.UIThread.Post(FlushPreview, DispatcherPriority.Render);
+        Dispatcher.UIThread.Post(FlushRouteEdit, DispatcherPriority.Render);
     }
 
     public void PreviewEdit(RouteEdit edit)
@@ -180,7 +180,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // previews reuse that set until it is cleared.
         if (selectedRoutes is null)
         {
-            selectedRoutes = AffectedRoutes(edit.Number);
+            selectedRoutes = ConnectedRoutes(edit.Number);
             CancellationTokenSource? running = compareCancel;
             // A running job is cancelled only if it has not been cancelled already and the two
             // counters differ. The flag records that this preview caused the cancel.
@@ -222,7 +222,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // the readouts.
         if (refresh)
         {
-            ShowStatus($"{FlowLabel(edited.Flow)}{edited.Name}{edited.JoinsText}"
+            showNote($"{FlowLabel(edited.Flow)}{edited.Name}{edited.JoinsText}"
                 + RouteSummary(edited.Route, false)
                 + (edited.Flow == DrainageFlowStatus.Ok ? string.Empty : edited.FlowReason));
         }
@@ -250,7 +250,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
         // The flag keeps repeated drawing changes to a single pending reload.
         compareBusy = true;
-        Dispatcher.UIThread.Post(ReloadFromDrawing, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(OnLevelSettled, DispatcherPriority.Background);
     }
 
     /// <summary>
@@ -314,7 +314,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     void SyncCompareWater()
     {
-        if (!afterDirty || afterWater is not WaterScene compare || waterScene is not WaterScene main)
+        if (!comparingViews || afterWater is not WaterScene compare || waterScene is not WaterScene main)
         {
             return;
         }

@@ -21,13 +21,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private Control L()
     {
         Button resetButton = a(D.CVO(), D.aok(), D.CVo());
-        resetButton.Click += (_, _) => Reset();
+        resetButton.Click += (_, _) => view.Home();
         topViewToggle.Classes.Add(D.PC());
         topViewToggle.Padding = new Thickness(5);
         topViewToggle.MinWidth = 0;
         topViewToggle.Content = new Icon { Kind = D.CVP() };
         ToolTip.SetTip(topViewToggle, D.CVp());
-        topViewToggle.IsCheckedChanged += (_, _) => SetView(-25, 62);
+        topViewToggle.IsCheckedChanged += (_, _) => view.GoTo(-25, 62);
         measureToggle.IsCheckedChanged += (_, _) =>
         {
             if (measureToggle.IsChecked == true)
@@ -52,14 +52,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         };
         spinToggle.IsCheckedChanged += (_, _) => SetSpin(spinToggle.IsChecked == true);
         Button zoomOutButton = a(D.CVQ(), D.Ctl(), D.CVq());
-        // Zoom out is floored at 0.35 and zoom in is capped at 4, each step being a factor of
-        // 1.25.
-        zoomOutButton.Click += (_, _) => { Zoom = Math.Max(0.35, ZoomKeeping(1 / 1.25)); RaiseChanged(); };
+        // Each zoom step is a factor of 1.25 about the view's target.
+        zoomOutButton.Click += (_, _) => view.Navigate(Avalonia.Input.Key.Subtract);
         Button zoomInButton = a(D.CVR(), D.CtG(), D.CVr());
-        zoomInButton.Click += (_, _) => { Zoom = Math.Min(4, Zoom * 1.25); RaiseChanged(); };
+        zoomInButton.Click += (_, _) => view.Navigate(Avalonia.Input.Key.Add);
         ToggleButton exaggerationToggle = A(D.CVS(), D.CVs(), D.CVT());
         exaggerationToggle.IsChecked = true;
-        exaggerationToggle.IsCheckedChanged += (_, _) => { Exaggeration = exaggerationSlider.Value; };
+        exaggerationToggle.IsCheckedChanged += (_, _) => ApplyLook();
         perspectiveToolToggle.IsChecked = perspectiveToggle.IsChecked == true;
         // The two toggles mirror each other. Assigning a value that is already set raises no
         // change, so the mirroring settles after one step.
@@ -69,7 +68,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         inertiaToolToggle.IsCheckedChanged += (_, _) => inertiaToggle.IsChecked = inertiaToolToggle.IsChecked;
         inertiaToggle.IsCheckedChanged += (_, _) => inertiaToolToggle.IsChecked = inertiaToggle.IsChecked;
         Button fitButton = a(D.CVt(), D.azV(), D.CVU());
-        fitButton.Click += (_, _) => Fit();
+        fitButton.Click += (_, _) => view.Fit();
         StackPanel panel = new StackPanel
         {
             Name = D.CVu(),

@@ -116,7 +116,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     public WaterScene Water => waterScene;
 
     /// <summary>The scene whose rain the toolbar drives.</summary>
-    private WaterScene RainScene => afterWater is { } w && !afterDirty && (studyToggle.IsChecked ?? false) ? w : waterScene;
+    private WaterScene RainScene => afterWater is { } w && !comparingViews && (studyToggle.IsChecked ?? false) ? w : waterScene;
 
     /// <summary>The scene whose rainfall the toolbar drives.</summary>
     public WaterScene RainWater => RainScene;
@@ -292,7 +292,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private void Q()
     {
         // Ditch water goes to whichever view currently shows the ditches.
-        TerrainGlView x = afterDirty ? afterView : view;
+        TerrainGlView x = comparingViews ? afterView : view;
         if (x.Ditches is not { } y)
         {
             return;

@@ -106,7 +106,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     };
 
     private void QueueRefresh()
-        => Dispatcher.UIThread.Post(a, DispatcherPriority.Background);
+        => Dispatcher.UIThread.Post(ApplyLook, DispatcherPriority.Background);
 
     /// <summary>A cross-thread window mutation on the UI thread.</summary>
     private void UiOp(string op)
@@ -173,8 +173,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // Enabled when any item, or the one just selected, is route-assigned, and only while the
         // accumulation list exists.
         generateButton.IsEnabled =
-            study != null && (study.All.Any(i => i.Class == AccumulationClass.ROUTE_ASSIGNED) ||
-            item.Class == AccumulationClass.ROUTE_ASSIGNED);
+            study != null && (study.All.Any(i => i.Drain) ||
+            item.Drain);
     }
 
     private void FinishRouteEdit()
@@ -192,7 +192,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         ditchesDirty = false;
     }
 
-    private void OnIndexChanged(int index) => H();
+    private void OnIndexChanged(int index) => RefreshAccumulation();
 
     private void OnRetargetClick(object? sender, RoutedEventArgs e) => BeginRetarget();
 
@@ -247,9 +247,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void OnSketchClick(object? s, RoutedEventArgs e) => BeginSketch();
 
-    private void OnViewSelectionChanged(object? s, SelectionChangedEventArgs e) => i();
+    private void OnViewSelectionChanged(object? s, SelectionChangedEventArgs e) => ApplyLook();
 
-    private void OnLayerSelectionChanged(object? s, SelectionChangedEventArgs e) => G();
+    private void OnLayerSelectionChanged(object? s, SelectionChangedEventArgs e) => N();
 
     internal static Control ColorNote(Color color, string text)
         => withDot(color, (Control)new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 11 });
@@ -289,7 +289,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         return tb;
     }
 
-    private void OnRouteSelectionChanged(object? s, SelectionChangedEventArgs e) => F();
+    private void OnRouteSelectionChanged(object? s, SelectionChangedEventArgs e) => RefreshAccumulation();
 
     /// <summary>Max over the values; null when any value is missing.</summary>
     internal static double? MaxOrNull(IEnumerable<double?> values)

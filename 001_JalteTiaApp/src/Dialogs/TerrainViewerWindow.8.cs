@@ -14,11 +14,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     /// Async void handlers, because the event signatures require void; every handler below just
     /// awaits the shared task.
     /// </summary>
-    private async void ApplyDitchClick(object? sender, RoutedEventArgs e) => await ApplyDitchAsync();
+    private async void ApplyDitchClick(object? sender, RoutedEventArgs e) => await RebuildDitchWaterAsync();
 
-    private async void DitchSettingChanged(object? sender, RoutedEventArgs e) => await ApplyDitchAsync();
+    private async void DitchSettingChanged(object? sender, RoutedEventArgs e) => await RebuildDitchWaterAsync();
 
-    private async void RouteEdited(RouteEdit edit) => await EditRouteAsync(edit);
+    private async void RouteEdited(RouteEdit edit) => await ApplyRouteEditAsync(edit);
 
     private async void Retarget(double x, double y, int side) => await RetargetAsync(x, y, side);
 
@@ -34,8 +34,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private async void WaterLevelToggled(object? sender, RoutedEventArgs e)
     {
         waterLevelSlider.IsEnabled = waterLevelField.IsEnabled = waterLevelToggle.IsChecked == true;
-        RefreshWaterLayer();
-        RefreshStatus();
+        showWater();
+        q();
         if (waterLevelToggle.IsChecked == true)
         {
             // The layer and status are refreshed before the await, so the box and its controls
@@ -70,7 +70,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // Checks the shared water field rather than the local scene, so the markers also stay
         // hidden when the pits box is off or no water result exists.
         waterMarkers.IsVisible = pitsCheck.IsChecked == true && waterScene != null;
-        RefreshStatus();
+        q();
     }
 
     private async void WaterFlowToggled(object? sender, RoutedEventArgs e)
@@ -79,8 +79,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             await EnsureWaterSceneAsync();
         }
-        RefreshWaterLayer();
-        RefreshStatus();
+        showWater();
+        q();
     }
 
     private async void RainToggled(object? sender, RoutedEventArgs e) => await ButchaRainAsync();

@@ -1,6 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using JalteTia.App.Controls;
+using JalteTia.App.Controls.Terrain3D;
+using JalteTia.Core.Terrain;
 
 namespace JalteTia.App.Dialogs;
 
@@ -32,4 +34,26 @@ public sealed partial class TerrainViewerWindow
     readonly Button undoButton = new();
     readonly Button undoAllButton = new();
     readonly Border routeBar = new();
+    readonly Button legendButton = new();
+    readonly ToggleButton liveToggle = new();
+    readonly ToggleButton ditchCheck = new();
+    readonly TextBlock ditchNote = new();
+    bool rainOnDitches;
+    bool undoing;
+
+    /// <summary>The label of the drain check box and its tip (text getters that return their names).</summary>
+    static string DrainText => nameof(DrainText);
+    static string DrainageDeterminedTooltip => nameof(DrainageDeterminedTooltip);
+
+    /// <summary>A muted label with its tip.</summary>
+    static Control SoftText(string text, string tip)
+    {
+        TextBlock label = new() { Text = text, Opacity = 0.75, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        ToolTip.SetTip(label, tip);
+        return label;
+    }
+
+    /// <summary>Hands the computed routes to the drainage overlay, which draws them over the view.</summary>
+    void drawOverlay(IReadOnlyList<DrainageNetworkRoute> routes)
+        => drainageOverlay.Routes = routes.Select(r => new OverlayRoute(r.Number, r.Route.Points)).ToList();
 }

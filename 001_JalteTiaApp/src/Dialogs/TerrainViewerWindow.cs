@@ -111,7 +111,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     float[] studyDepths;
     byte[] studyClasses;
     string afterKey;
-    bool afterDirty;
+    bool comparingViews;
     Task afterReady;
     double afterSeconds;
     double numbersSeconds;
@@ -426,7 +426,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // shows all of them.
         drainageOverlay.Items = new EquatableList<AccumulationItem>(shown.Where((item, index) => index < MarkedOnView).ToList());
         showNote(BuildNotes(drainageContext, null));
-        AfterReady = RenderAfterAsync();
+        AfterReady = RebuildDitchWaterAsync();
         // Comparing before and after needs at least one route, so the switch stays disabled until
         // a route exists.
         compareToggle.IsEnabled = drainageContext.Routes.Count > 0;

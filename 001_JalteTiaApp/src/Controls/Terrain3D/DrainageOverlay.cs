@@ -39,6 +39,15 @@ public sealed class DrainageOverlay : Control
         InvalidateVisual();
     }
 
+    IReadOnlyList<OverlayRoute> routes = Array.Empty<OverlayRoute>();
+
+    /// <summary>The routes drawn; replacing them redraws.</summary>
+    public IReadOnlyList<OverlayRoute> Routes
+    {
+        get => routes;
+        set { routes = value; InvalidateVisual(); }
+    }
+
     IReadOnlyList<AccumulationItem> items = Array.Empty<AccumulationItem>();
 
     public IReadOnlyList<AccumulationItem> Items
