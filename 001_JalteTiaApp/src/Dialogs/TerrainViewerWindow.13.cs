@@ -86,7 +86,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         WaterScene? scene = null;
         float[]? drop = null;
 
-        List<DitchShape> shapes = routes.Select(ToDitchShape).ToList();
+        List<DitchShape> shapes = routes.Select(r => DitchShape.From(r.Route)).ToList();
         ditches = shapes;
         ditchesDirty = false;
         // Numbers for the old ditches are cancelled so they cannot land after the new scene.

@@ -56,4 +56,30 @@ public sealed partial class TerrainViewerWindow
     /// <summary>Hands the computed routes to the drainage overlay, which draws them over the view.</summary>
     void drawOverlay(IReadOnlyList<DrainageNetworkRoute> routes)
         => drainageOverlay.Routes = routes.Select(r => new OverlayRoute(r.Number, r.Route.Points)).ToList();
+
+    /// <summary>The ditch meshes of the routes, written relative to the field's centre and base
+    /// as the view draws them, with at most the given number of intervals per route.</summary>
+    DitchMesh DitchMeshes(IEnumerable<DrainageNetworkRoute> routes, int intervals)
+        => DitchMesh.Build([.. routes.Select(r => new DitchMeshRoute { Route = r.Route, State = r.Route.StateAt })],
+            surface.ElevationAt, (field.CenterX, field.CenterY, field.BaseZ), intervals);
+
+    /// <summary>The water scene over the base grid with the ditches burnt in, and how far each
+    /// cell was lowered (the depth the scene takes off before it shows its water).</summary>
+    static (WaterScene Scene, float[] Drop) BuildDitchWater(WaterScene baseScene, IReadOnlyList<DitchShape> shapes)
+    {
+        WaterGrid grid = baseScene.Grid;
+        var carver = new DitchCarver(shapes);
+        float[] z = new float[grid.Z.Length];
+        float[] drop = new float[grid.Z.Length];
+        for (int i = 0; i < z.Length; i++)
+        {
+            z[i] = grid.Z[i];
+            // Cells off the surface stay NaN and are not lowered.
+            if (!grid.IsValid(i)) continue;
+            (double x, double y) = grid.Center(i);
+            z[i] = (float)Math.Min(grid.Z[i], carver.DitchZ(x, y));
+            drop[i] = grid.Z[i] - z[i];
+        }
+        return (WaterScene.From(new WaterGrid(grid.Columns, grid.Rows, grid.Cell, grid.MinX, grid.MinY, z)), drop);
+    }
 }
