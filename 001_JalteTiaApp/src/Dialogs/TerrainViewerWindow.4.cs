@@ -195,14 +195,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
         IReadOnlyList<DrainageNetworkRoute> routes = SolveNetwork(context, new Dictionary<int, DrainagePlanRoute> { [edit.Number] = plan });
         networkRoutes = routes;
-        ShowNetwork(routes);
+        drawOverlay(routes);
         DitchView.SetMovingDitches(DitchMeshes(routes.Where(r => selectedRoutes.Contains(r.Number)), PreviewIntervals));
         // The readouts refresh at most about every 100 ms, or when the timer is not running yet.
         // Meshes and the network update on every call.
         bool refresh = !panelClock.IsRunning || panelClock.ElapsedMilliseconds >= 100L;
         if (refresh)
         {
-            RefreshPreviewReadouts();
+            RefreshDitchTab();
             panelClock.Restart();
         }
 

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using JalteTia.App.Controls;
 using JalteTia.App.Controls.Terrain3D;
+using JalteTia.Assistant.Engineering.Terrain;
 using JalteTia.Core.Terrain;
 
 namespace JalteTia.App.Dialogs;
@@ -82,4 +83,10 @@ public sealed partial class TerrainViewerWindow
         }
         return (WaterScene.From(new WaterGrid(grid.Columns, grid.Rows, grid.Cell, grid.MinX, grid.MinY, z)), drop);
     }
+
+    /// <summary>The drawing's routes evaluated as one network, with the edited plans in place of
+    /// their stored ones (a later plan with the same number replaces the earlier).</summary>
+    IReadOnlyList<DrainageNetworkRoute> SolveNetwork(DrainageContext context, IReadOnlyDictionary<int, DrainagePlanRoute> edits)
+        => DrainageNetworkEvaluator.Evaluate(surface,
+            [.. context.Routes.Select(TerrainDrainage.PlanOf), .. edits.Values], study, evaluationCache);
 }
