@@ -26,15 +26,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         StatusText.Text = "…";
         try
         {
-            WaterScene water = await WaterScene.CreateAsync(_terrain, default);
-            water.Speed = RainSpeeds[Math.Max(0, SpeedBox.SelectedIndex)].Item2;
+            WaterScene water = await WaterScene.CreateAsync(surface, default);
+            water.Speed = RainSpeeds[Math.Max(0, rainPresetCombo.SelectedIndex)].Item2;
             water.Changed += OnWaterChanged;
-            _water = water;
-            Canvas.SetWater(water.Layer);
+            waterScene = water;
+            view.SetWater(water.Layer);
             ToDrawingButton.IsEnabled = WaterToDrawing != null;
             // Video recording is offered only on Windows.
             VideoButton.IsEnabled = OperatingSystem.IsWindows();
-            StatusText.Text = string.Create(Invariant,
+            StatusText.Text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{water.Grid.Columns} × {water.Grid.Rows} · {water.Grid.Cell} · {water.Analysis.Depressions.Count}");
             RefreshView();
             return water;
@@ -51,15 +51,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private async Task CompareAsync(List<DitchShape> ditches, string key)
     {
         // Starting a comparison cancels any earlier one still running.
-        _compareCts?.Cancel();
-        CancellationTokenSource cts = _compareCts = new CancellationTokenSource();
+        compareCancel?.Cancel();
+        CancellationTokenSource cts = compareCancel = new CancellationTokenSource();
         var surface = _drainageSurface;
         if (surface == null)
         {
             return;
         }
 
-        DrainageContext? drainage = _drainage;
+        DrainageContext? drainage = drainageContext;
         if (drainage == null)
         {
             return;
@@ -87,13 +87,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                     cts.Token);
                 // A newer comparison may have replaced this one, or the ditches may have changed
                 // while it ran; stale results are dropped instead of overwriting newer numbers.
-                if (_compareCts != cts || key != _ditchKey)
+                if (compareCancel != cts || key != afterKey)
                 {
                     return;
                 }
 
                 _cutVolume = volume.Cut;
-                _numbersKey = key;
+                ditchText = key;
                 Comparison = comparison;
                 NumbersSeconds = watch.Elapsed.TotalSeconds;
             }
@@ -106,7 +106,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             // Only the comparison that still owns the token clears the progress display, so a
             // superseded run cannot hide the progress of its replacement.
-            if (_compareCts == cts)
+            if (compareCancel == cts)
             {
                 ShowProgress(null, null);
             }
@@ -124,13 +124,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         bool sideBySide = false,
         Action<double>? progress = null)
     {
-        WaterScene? water = _water;
+        WaterScene? water = waterScene;
         if (water == null)
         {
             return 0;
         }
 
-        WaterScene? compare = _compareWater;
+        WaterScene? compare = afterWater;
         if (compare == null)
         {
             return 0;
@@ -142,8 +142,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             // Without a requested size the canvas size is used, at least 320×240, in device
             // pixels; side by side doubles the width.
-            w = (int)(Math.Max(Canvas.Bounds.Width, 320) * RenderScaling * (sideBySide ? 2 : 1));
-            h = (int)(Math.Max(Canvas.Bounds.Height, 240) * RenderScaling);
+            w = (int)(Math.Max(view.Bounds.Width, 320) * RenderScaling * (sideBySide ? 2 : 1));
+            h = (int)(Math.Max(view.Bounds.Height, 240) * RenderScaling);
         }
 
         // The longer side is scaled down to fit within 3840×2160 and never scaled up; e.g.
@@ -192,7 +192,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                         compare.Advance(step);
                     }, token);
                     RenderNow();
-                    await Frame(() => Canvas.CaptureRawAsync(w, h), string.Empty);
+                    await Frame(() => view.CaptureRawAsync(w, h), string.Empty);
                     progress?.Invoke((i + 1) / (double)frames);
                 }
             }
@@ -205,7 +205,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                     token.ThrowIfCancellationRequested();
                     bool first = i < frames;
                     WaterScene scene = first ? water : compare;
-                    var view = first ? Canvas : CompareCanvas;
+                    var view = first ? this.view : afterView;
                     await Task.Run(() => scene.Advance(step), token);
                     RenderNow();
                     await Frame(() => view.CaptureRawAsync(w, h), first ? string.Empty : string.Empty);
@@ -231,7 +231,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         int maxHeight = 0,
         Action<double>? progress = null)
     {
-        WaterScene? scene = await EnsureWaterAsync();
+        WaterScene? scene = await EnsureWaterSceneAsync();
         if (scene == null)
         {
             return 0;
@@ -248,8 +248,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         if (w <= 0 || h <= 0)
         {
             double s = RenderScaling;
-            w = (int)(Canvas.Bounds.Width * s);
-            h = (int)(Canvas.Bounds.Height * s);
+            w = (int)(view.Bounds.Width * s);
+            h = (int)(view.Bounds.Height * s);
         }
 
         double cap = Math.Min(1.0, Math.Min(3840.0 / w, 2160.0 / h));
@@ -277,14 +277,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 RenderNow();
                 // The water animation clock follows the frame index rather than wall time, running
                 // at 1/1.4 of real speed for a 30 fps video.
-                Canvas.WaterClockOverride = i / 30d / 1.4;
-                _recording = true;
+                view.WaterClockOverride = i / 30d / 1.4;
+                recording = true;
                 if (SpinBox.IsChecked == true)
                 {
                     SpinStep(1 / 30d);
                 }
 
-                (byte[] bgra, int fw, int fh) = await Canvas.CaptureRawAsync(w, h);
+                (byte[] bgra, int fw, int fh) = await view.CaptureRawAsync(w, h);
                 StampFrame(bgra, fw, fh);
                 var lines = WaterCaptionLines();
                 await Task.Run(() => writer.Write(bgra, fw, fh, lines), token);
@@ -302,8 +302,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         finally
         {
             // Recording state and the clock override are reset even after cancellation or failure.
-            _recording = false;
-            Canvas.WaterClockOverride = null;
+            recording = false;
+            view.WaterClockOverride = null;
             RainResultButton.IsEnabled = rainSnap.Rain != null;
             RefreshView();
         }
