@@ -266,7 +266,7 @@ public partial class MainWindow : Window, ICadHost
         };
         // Group names are matched case-insensitively, with one entry for every limit group.
         estado.GeoLimitLineTypes = GeoPerimeter.LimitGroups.ToDictionary(grupo => grupo, grupo => LimitLineType(opcoes, grupo), StringComparer.OrdinalIgnoreCase);
-        estado.GeoDescritivoTemplates = DescritivoTemplates.FromSettings(opcoes.GeoDescritivoTemplates);
+        estado.GeoDescritivoTemplates = DescritivoTemplates.FromJson(opcoes.GeoDescritivoTemplates);
         // A missing credential becomes an empty string, so the dialog never receives null.
         estado.GeoCredential = opcoes.GeoCredential ?? string.Empty;
         estado.GeoVertexSeparator = opcoes.GeoVertexSeparator;

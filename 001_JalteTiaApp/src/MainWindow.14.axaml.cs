@@ -290,7 +290,7 @@ public partial class MainWindow : Window, ICadHost
         GeoState? state = s.State;
         // Without a municipality zone, the hemisphere is guessed from the mean northing in metres:
         // above 5,000,000 counts as south. With no vertices it stays unknown.
-        bool? south = state?.Vertices is { Count: > 0 } vertices ? vertices.Average(v => v.Y) * state.MetersPerUnit > 5000000 : null;
+        bool? south = state?.Vertices is { Count: > 0 } vertices ? vertices.Average(v => v.Position.Y) * state.MetersPerUnit > 5000000 : null;
         return new SigefZoneWindow(null, south, null);
     }
 }

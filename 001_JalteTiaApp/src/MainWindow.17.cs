@@ -40,17 +40,17 @@ namespace JalteTia.App
             // A boundary needs at least three vertices and at least one vertex with both X and Y
             // not NaN; otherwise no perimeter layers are added and boundary stays null, so no
             // entity is excluded as the boundary below.
-            if (geo is not null && geo.Vertices is not null && geo.Vertices.Count >= 3 && geo.Vertices.Any(static (v) => !double.IsNaN(v.X) && !double.IsNaN(v.Y)))
+            if (geo is not null && geo.Vertices is not null && geo.Vertices.Count >= 3 && geo.Vertices.Any(static (v) => !double.IsNaN(v.Position.X) && !double.IsNaN(v.Position.Y)))
             {
                 boundary = geo.Polyline;
                 // The same point list feeds the outline, the vertex markers, the side label
                 // positions and the centroid of the summary label, so all four layers line up.
-                var geoPoints = geo.Vertices.Select(static v => (v.X, v.Y)).ToList();
+                var geoPoints = geo.Vertices.Select(static v => (v.Position.X, v.Position.Y)).ToList();
                 list.Add(new SceneLayer(AppStrings.cpk.Bqf(), AppStrings.cpk.BqG(), true,
                     (1f, 0.84f, 0.25f), [new SceneLine(geoPoints, true)], [], [], true));
 
                 var vertLabels = new List<SceneLabel>();
-                vertLabels.AddRange(geo.Vertices.Select(static v => new SceneLabel(v.X, v.Y, v.Label, true)));
+                vertLabels.AddRange(geo.Vertices.Select(static v => new SceneLabel(v.Position.X, v.Position.Y, v.Name, true)));
                 list.Add(new SceneLayer(AppStrings.cpk.Bqg(), AppStrings.cpk.BqH(), true,
                     (1f, 1f, 1f), [], geoPoints, vertLabels, true));
 

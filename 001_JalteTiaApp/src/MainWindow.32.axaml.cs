@@ -38,7 +38,7 @@ public partial class MainWindow : Window, ICadHost
         // The dialog preview is always drawn from the first gleba, whatever the user later picks.
         Func<GeoTableModel, Avalonia.Media.Imaging.Bitmap?> preview = PreviewFor(glebas[0]);
 
-        var setbackGlebas = glebas.ConvertAll(g => g.Handle.ToString());
+        var setbackGlebas = glebas.ConvertAll(g => g.Polyline.Handle.ToString());
         var dialog = new AnalyticTableWindow(models, defaultModelId, preview,
             AnalyticTableWindow.Purpose.Insert,
             setbackGlebas: new System.Collections.ObjectModel.ReadOnlyCollection<string>(setbackGlebas));

@@ -19,27 +19,27 @@ public partial class MainWindow
         // prechecks and the build writes into the document.
         var document = ActiveDocument;
         var editor = fvB;
-        if (document == null || editor == null) { WriteLine(cpk.Brda(181)); return; }
+        if (document == null || editor == null) { WriteLine(AppStrings.cpk.Brda(181)); return; }
         // Sheet layouts cannot be proposed while a block is open for editing, so the command stops
         // here.
         if (document.EditingBlock != null)
         {
-            WriteLine(cpk.Brda(8));
+            WriteLine(AppStrings.cpk.Brda(8));
             return;
         }
         var glebas = GeoGlebas.All(document);
-        if (glebas.Count == 0) { WriteLine(cpk.Bi(395)); return; }
+        if (glebas.Count == 0) { WriteLine(AppStrings.cpk.Bi(395)); return; }
         var settings = GeoPerimeter.Read(document)?.Settings.StampModel;
         // With no saved sheet options, defaults are built; the situation block is enabled only
         // when a Google Maps key is set.
         var options = GeoSheet.Current(document);
         if (options == null)
         {
-            options = new GeoSheetOptions(cpk.Brda(183), null, 0, 0d, 0d, null, null);
+            options = new GeoSheetOptions(AppStrings.cpk.Brda(183), null, 0, 0d, 0d, null, null);
             options.Blocks = new GeoBlockOptions().WithSituationDefaults(NonModalDialogs.GeoSituation, GoogleMapsKey != null);
             options.LimitMarks = GeoPerimeter.LimitMarksOn(document);
         }
-        var busy = BusyEx(cpk.Brda(500), true);
+        var busy = BusyEx(AppStrings.cpk.Brda(500), true);
         IReadOnlyList<GeoSheetProposal> proposals;
         try
         {
@@ -51,7 +51,7 @@ public partial class MainWindow
         }
         catch (OperationCanceledException)
         {
-            WriteLine(cpk.Brda(96));
+            WriteLine(AppStrings.cpk.Brda(96));
             return;
         }
         catch (Exception error) when (error is InvalidOperationException or ArgumentException)
@@ -69,7 +69,7 @@ public partial class MainWindow
             proposals,
             sheetOptions => GeoSheet.Plan(document, sheetOptions),
             GeoSheet.Scales,
-            glebas.Select(gleba => (IReadOnlyList<Core.Geometry.Vector3d>)gleba.Polygon.Vertices).ToList(),
+            glebas.Select(gleba => (IReadOnlyList<Core.Geometry.Vector3d>)gleba.State.Vertices.Select(v => v.Position).ToList()).ToList(),
             StampModels(document, settings),
             GeoTableModels.Available(GeoPerimeter.Read(document)));
         window.EditTexts = EditSheetTexts;
@@ -83,7 +83,7 @@ public partial class MainWindow
         // replaces this run's.
         if (window.ManualRequested)
         {
-            await GeoSheetAsync(cpk.Brda(497));
+            await GeoSheetAsync(AppStrings.cpk.Brda(497));
             return;
         }
         if (window.LinkItem is { } linkItem)
@@ -111,13 +111,13 @@ public partial class MainWindow
         (plan, var mapNote) = await GeoSituationMap.PrepareAsync(document, plan, GoogleMapsKey != null ? GoogleMapsClientFactory(GoogleMapsKey) : null);
         var notes = new List<string>();
         GeoSheetResult result;
-        var busy1 = BusyEx(cpk.Brda(500), false);
+        var busy1 = BusyEx(AppStrings.cpk.Brda(500), false);
         try
         {
             // Notes collected while building are reported after the layout summary.
             result = await RunBusyAsync(
                 busy1,
-                new WorkProgress(cpk.Brda(503), 0, 0),
+                new WorkProgress(AppStrings.cpk.Brda(503), 0, 0),
                 BackgroundToken(),
                 () => GeoSheet.Build(document, glebas[0], options1, plan, notes, useCadastral));
         }
@@ -138,9 +138,9 @@ public partial class MainWindow
             ShowLayout(created);
         }
         var modeName = window.Selected?.Title ?? string.Empty;
-        WriteLine(cpk.Brda(271) + modeName + cpk.Brda(314) + plan.Summary + cpk.Brda(180) + string.Join(cpk.Brda(36), result.Layouts) + cpk.Brda(633) +
-              (plan.Notes.Count > 0 ? cpk.Brda(633) + string.Join(cpk.Brda(633), plan.Notes) : string.Empty) +
-              (plan.Warnings.Count > 0 ? cpk.Brda(633) + string.Join(cpk.Brda(633), plan.Warnings) : string.Empty));
+        WriteLine(AppStrings.cpk.Brda(271) + modeName + AppStrings.cpk.Brda(314) + plan.Summary + AppStrings.cpk.Brda(180) + string.Join(AppStrings.cpk.Brda(36), result.Layouts) + AppStrings.cpk.Brda(633) +
+              (plan.Notes.Count > 0 ? AppStrings.cpk.Brda(633) + string.Join(AppStrings.cpk.Brda(633), plan.Notes) : string.Empty) +
+              (plan.Warnings.Count > 0 ? AppStrings.cpk.Brda(633) + string.Join(AppStrings.cpk.Brda(633), plan.Warnings) : string.Empty));
         if (notes.Count > 0)
         {
             WriteLine(ClosureNotesMessage(notes));
@@ -162,13 +162,13 @@ public partial class MainWindow
         var editor = fvB;
         if (document is null || editor is null)
         {
-            WriteLine(cpk.Brda(181));
+            WriteLine(AppStrings.cpk.Brda(181));
             return;
         }
         var lots = LotLabeling.Labeled(document).Count();
         if (lots == 0)
         {
-            WriteLine(cpk.Brda(466));
+            WriteLine(AppStrings.cpk.Brda(466));
             return;
         }
         SheetSetChoice? choice;
@@ -186,7 +186,7 @@ public partial class MainWindow
             // run.
             _sheetSetRequest = choice;
             ShowLayout(null);
-            var work = await editor.BusyAsync(cpk.Brda(472));
+            var work = await editor.BusyAsync(AppStrings.cpk.Brda(472));
             var preview = SheetSetPreviews(document, editor, choice);
             // The busy state ends before the preview dialog opens; a null preview ends the command
             // with no message.
@@ -198,7 +198,7 @@ public partial class MainWindow
             var created = await SheetSetPreviewDialog(sheets.Item1, sheets.Item2).ShowDialog<SheetSetPreviewChoice>(this);
             if (created == SheetSetPreviewChoice.Cancel)
             {
-                WriteLine(cpk.Brda(76));
+                WriteLine(AppStrings.cpk.Brda(76));
                 CommandLine.Focus();
                 return;
             }
@@ -210,13 +210,13 @@ public partial class MainWindow
         SheetSetResult result;
         try
         {
-            using (await editor.BusyAsync(cpk.Brda(471)))
+            using (await editor.BusyAsync(AppStrings.cpk.Brda(471)))
             {
                 using (editor.UseEntityDefaults())
                 {
                     // The sheets are created in a single transaction under the editor's entity
                     // defaults; an exception before the commit leaves it uncommitted.
-                    using var transaction = document.StartTransaction(cpk.Brda(1));
+                    using var transaction = document.StartTransaction(AppStrings.cpk.Brda(1));
                     result = SheetSetBuilder.Create(editor, transaction, new SheetSetRequest(choice.Paper, choice.GeneralScale, choice.DetailScale, null, false));
                     transaction.Commit();
                 }
@@ -227,7 +227,7 @@ public partial class MainWindow
             WriteLine(error.Message);
             return;
         }
-        WriteLine(result.Sheets.Count + cpk.Brda(9) + result.Paper + cpk.Brda(49) + result.GeneralScale + cpk.Brda(265) + result.DetailScale + cpk.Brda(77) + result.LotsInDetail + cpk.Brda(53) + result.LotsTotal + cpk.Brda(98) + result.MinTextMm.ToString(cpk.Brda(317)) + cpk.Brda(93));
+        WriteLine(result.Sheets.Count + AppStrings.cpk.Brda(9) + result.Paper + AppStrings.cpk.Brda(49) + result.GeneralScale + AppStrings.cpk.Brda(265) + result.DetailScale + AppStrings.cpk.Brda(77) + result.LotsInDetail + AppStrings.cpk.Brda(53) + result.LotsTotal + AppStrings.cpk.Brda(98) + result.MinTextMm.ToString(AppStrings.cpk.Brda(317)) + AppStrings.cpk.Brda(93));
         foreach (var warning in result.Warnings) WriteLine(warning);
         // Only the first sheet's layout is shown, which assumes at least one sheet was created.
         var created5 = document.FindLayout(result.Sheets[0].Layout);

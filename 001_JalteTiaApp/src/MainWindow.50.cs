@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ICadHost
         }
         var location = result.Location;
         if (location is null) return doc.Settings.Geo is not null;
-        UpdateOptions(o => o.ProjectSystem = result.ProjectSystem);
+        UpdateOptions(o => o.ProjectSystem = result.System);
         // Insertion units are changed and reported only when they differ, so an unchanged value
         // prints no message.
         if (doc.Settings.InsertionUnits != result.Units)

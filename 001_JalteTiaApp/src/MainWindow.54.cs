@@ -86,7 +86,7 @@ public partial class MainWindow
         // Prefer the active parcel, but only when it is one of the listed parcels; otherwise fall
         // back to the first closed one, since an open perimeter cannot bound an area.
         GeoGleba? gleba = glebas.FirstOrDefault(g => ReferenceEquals(g, active))
-                          ?? glebas.FirstOrDefault(g => g.IsClosed);
+                          ?? glebas.FirstOrDefault(g => g.Polyline.IsClosed);
         if (gleba is null)
         {
             WriteLine(UiText.TraceNoGleba());

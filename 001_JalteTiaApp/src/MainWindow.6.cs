@@ -393,7 +393,7 @@ public partial class MainWindow
         // than an exception.
         if (!int.TryParse(index, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int value))
             return null;
-        return JalteTia.Assistant.Engineering.GeoGlebas.All(document).FirstOrDefault(g => g.Index == value);
+        return JalteTia.Assistant.Engineering.GeoGlebas.All(document).FirstOrDefault(g => g.Number == value);
     }
 
     /// <summary>O GeoState da gleba e o índice do vértice pedido.</summary>

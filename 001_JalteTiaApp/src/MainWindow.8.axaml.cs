@@ -85,7 +85,7 @@ public partial class MainWindow : Window, ICadHost
             created.ViewHeight = Math.Max(dy, dx * printable.Height / printable.Width) * 1.02;
             created.ModelCenter = new Vector3d((modelBounds.Min.X + modelBounds.Max.X) / 2, (modelBounds.Min.Y + modelBounds.Max.Y) / 2, 0);
         }
-        using Transaction t = model.StartTransaction(Resources.LayoutCreateCommand);
+        using Transaction t = model.StartTransaction(LayoutResources.LayoutCreateCommand);
         t.Add(created, layout.Block);
         t.Commit();
     }
@@ -260,11 +260,11 @@ public partial class MainWindow : Window, ICadHost
         layoutTabSelection.RemoveAll(layout => !model.Layouts.Contains(layout));
         foreach (Layout layout in model.OrderedLayouts)
         {
-            ToggleButton tab = new() { Classes = { Resources.LayoutTabClass }, Content = layout.Name, IsChecked = layout == current, Tag = layout };
+            ToggleButton tab = new() { Classes = { LayoutResources.LayoutTabClass }, Content = layout.Name, IsChecked = layout == current, Tag = layout };
             tab.Click += (_, _) => ShowLayout(layout);
             WireLayoutTab(tab, layout);
             layoutStrip.Children.Add(tab);
-            layoutStrip.Children.Add(new Avalonia.Controls.Shapes.Path { Classes = { Resources.LayoutTabMarkerClass } });
+            layoutStrip.Children.Add(new Avalonia.Controls.Shapes.Path { Classes = { LayoutResources.LayoutTabMarkerClass } });
         }
     }
 
@@ -275,7 +275,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         LayoutFrame? frame = GaW.Layout;
-        spaceButton.Content = frame is not null && frame.Active is null ? Resources.PaperTabName : Resources.ModelTabName;
+        spaceButton.Content = frame is not null && frame.Active is null ? LayoutResources.PaperTabName : LayoutResources.ModelTabName;
         SyncViewportScaleButton();
         SyncLayoutKnob();
     }
@@ -312,10 +312,10 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         string name = ViewportScales.NameOf(viewport.Scale);
-        string label = name == Resources.CustomScaleName ? FormatScale(viewport.Scale) : name;
+        string label = name == LayoutResources.CustomScaleName ? FormatScale(viewport.Scale) : name;
         Document? model = fva;
         string suffix = model is not null && GeoSheet.MainViewport(model) == viewport
-            ? viewport.DisplayLocked ? Resources.LockedMainViewportSuffix : Resources.UnlockedMainViewportSuffix
+            ? viewport.DisplayLocked ? LayoutResources.LockedMainViewportSuffix : LayoutResources.UnlockedMainViewportSuffix
             : string.Empty;
         viewportScaleButton.Content = string.Concat(label, suffix);
     }
@@ -326,9 +326,9 @@ public partial class MainWindow : Window, ICadHost
         // followed by 50.
         if (!(scale >= 1))
         {
-            return Resources.ScaleRatioPrefix + (1 / scale).ToString(Resources.ScaleNumberFormat, CultureInfo.InvariantCulture);
+            return LayoutResources.ScaleRatioPrefix + (1 / scale).ToString(LayoutResources.ScaleNumberFormat, CultureInfo.InvariantCulture);
         }
-        return scale.ToString(Resources.ScaleNumberFormat, CultureInfo.InvariantCulture) + Resources.ScaleRatioSuffix;
+        return scale.ToString(LayoutResources.ScaleNumberFormat, CultureInfo.InvariantCulture) + LayoutResources.ScaleRatioSuffix;
     }
 
     private void OnModelTabClick(object? sender, RoutedEventArgs e)
@@ -363,7 +363,7 @@ public partial class MainWindow : Window, ICadHost
         ContextMenu menu = new();
         MenuItem model = new()
         {
-            Header = Resources.ModelMenuHeader,
+            Header = LayoutResources.ModelMenuHeader,
             ToggleType = MenuItemToggleType.Radio,
             IsChecked = GaW.Layout is null
         };
@@ -383,7 +383,7 @@ public partial class MainWindow : Window, ICadHost
         if (!fYI.LayoutTabs)
         {
             menu.Items.Add(new Separator());
-            MenuItem tabs = new() { Header = Resources.LayoutTabsMenuHeader };
+            MenuItem tabs = new() { Header = LayoutResources.LayoutTabsMenuHeader };
             tabs.Click += OnLayoutTabsMenuItemClick;
             menu.Items.Add(tabs);
         }
@@ -409,7 +409,7 @@ public partial class MainWindow : Window, ICadHost
         IOrderedEnumerable<(string, double)> scales = ViewportScales.Standard
             .Concat(CustomScaleDenominators()
                 .Select(denominator => (FormatScale(1d / denominator), 1d / denominator))
-                .Where(scale => ViewportScales.NameOf(scale.Item2) == Resources.CustomScaleName))
+                .Where(scale => ViewportScales.NameOf(scale.Item2) == LayoutResources.CustomScaleName))
             .OrderBy(scale => scale.Item2 > 1)
             .ThenBy(scale => scale.Item2);
         bool matched = false;
@@ -431,7 +431,7 @@ public partial class MainWindow : Window, ICadHost
         menu.Items.Add(new Separator());
         MenuItem custom = new()
         {
-            Header = Resources.CustomScaleMenuHeader,
+            Header = LayoutResources.CustomScaleMenuHeader,
             ToggleType = MenuItemToggleType.Radio,
             IsChecked = !matched
         };
@@ -448,7 +448,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        using (Transaction t = model.StartTransaction(Resources.ViewportScaleCommand))
+        using (Transaction t = model.StartTransaction(LayoutResources.ViewportScaleCommand))
         {
             t.Modify(viewport, frame.Layout.Block);
             viewport.Scale = factor;
@@ -523,12 +523,12 @@ public partial class MainWindow : Window, ICadHost
         Layout? result = null;
         ChangeLayouts(target =>
         {
-            string newName = Resources.NewLayoutName;
+            string newName = LayoutResources.NewLayoutName;
             // Names are compared case-insensitively. Numbering starts at 2, giving the base name,
             // then the base name with 2, then with 3, and so on.
             for (int number = 2; target.Layouts.Any(layout => layout.Name.Equals(newName, StringComparison.OrdinalIgnoreCase)); number++)
             {
-                newName = $"{Resources.NewLayoutName}{number}";
+                newName = $"{LayoutResources.NewLayoutName}{number}";
             }
             result = new Layout { Name = newName };
             target.InsertLayout(result);

@@ -96,7 +96,7 @@ public partial class MainWindow : Window, ICadHost
         var name = AccountDisplayName();
         var warning = AccountWarning;
         fzV.Photo = LicenseSession?.Photo;
-        fzV.Initials = AccountTexts.a(name);
+        fzV.Initials = AccountTexts.Iniciais(name);
         fzV.Warning = warning is not null;
         fzv.Text = AccountTexts.A(name);
         // The tooltip appends the warning only when there is one.
@@ -190,7 +190,7 @@ public partial class MainWindow : Window, ICadHost
             Width = 40,
             Height = 40,
             Photo = LicenseSession?.Photo,
-            Initials = AccountTexts.a(name),
+            Initials = AccountTexts.Iniciais(name),
             VerticalAlignment = VerticalAlignment.Top
         };
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(0, 4, 8, 4), MaxWidth = 340 };

@@ -143,7 +143,7 @@ namespace JalteTia.App
             var quadro = GeoSheetBlocks.Frame(document);
             var metrosPorUnidade = PaperUnits.MetersPerUnit(document);
             var conhecidos = glebas
-                .SelectMany(g => g.Vertices)
+                .SelectMany(g => g.State.Vertices)
                 .Where(v => !string.IsNullOrEmpty(v.Name))
                 .DistinctBy(v => v.Name)
                 .Select(v => new GeoKnownPoint(v.Name, v.Position, quadro, metrosPorUnidade))

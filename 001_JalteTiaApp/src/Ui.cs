@@ -4,7 +4,7 @@ namespace JalteTia.App;
 /// The interface texts the scene layers ask for by key. The texts are not in the source: a key
 /// answers with itself, as the hidden tables' getters answer with their own names.
 /// </summary>
-internal static class Ui
+internal static partial class Ui
 {
     public static string Tr(string key) => key;
 

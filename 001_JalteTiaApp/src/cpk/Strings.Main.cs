@@ -27,7 +27,6 @@ internal static partial class Strings
     public static string Constant_ShapesBackground => nameof(Constant_ShapesBackground);
     public static string Constant_ToolbarBlock => nameof(Constant_ToolbarBlock);
     public static string Constant_Wator => nameof(Constant_Wator);
-    public static string Current => nameof(Current);
     public static string CustomizeRibbon => nameof(CustomizeRibbon);
     public static string CyclingOff => nameof(CyclingOff);
     public static string CyclingOn => nameof(CyclingOn);
@@ -159,7 +158,6 @@ internal static partial class Strings
     public static string Str2118 => nameof(Str2118);
     public static string Str2119 => nameof(Str2119);
     public static string Str97 => nameof(Str97);
-    public static string Text => nameof(Text);
     public static string TextEdit_DiscardQuestion => nameof(TextEdit_DiscardQuestion);
     public static string TextEdit_DiscardTitle => nameof(TextEdit_DiscardTitle);
     public static string TextEdit_HeightNotANumber => nameof(TextEdit_HeightNotANumber);

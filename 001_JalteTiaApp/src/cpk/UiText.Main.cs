@@ -61,7 +61,6 @@ internal static partial class UiText
     public static string SaveDepthLabel1 => nameof(SaveDepthLabel1);
     public static string SaveDepthLabel2 => nameof(SaveDepthLabel2);
     public static string SecondaryColorKey => nameof(SecondaryColorKey);
-    public static string Shared => nameof(Shared);
     public static string SpellMissingPrefix() => nameof(SpellMissingPrefix);
     public static string SpellMissingSuffix() => nameof(SpellMissingSuffix);
     public static string StartPageLabel => nameof(StartPageLabel);

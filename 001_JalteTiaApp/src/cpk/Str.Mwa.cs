@@ -1,0 +1,68 @@
+namespace JalteTia.App;
+
+// Strings the main window reads that no table holds: each returns its own name; no text is decoded here.
+internal static partial class Str
+{
+    public const string BdM = nameof(BdM);
+    public const string BdN = nameof(BdN);
+    public const string Bdl = nameof(Bdl);
+    public const string Bdp = nameof(Bdp);
+    public const string Bdq = nameof(Bdq);
+    public const string Bdr = nameof(Bdr);
+    public const string be00d29f38c6e419 = nameof(be00d29f38c6e419);
+    public const string g0674aed345e410ee = nameof(g0674aed345e410ee);
+    public const string g09cd1aa519818085 = nameof(g09cd1aa519818085);
+    public const string g0e479f6d0a62fdbb = nameof(g0e479f6d0a62fdbb);
+    public const string g119b0fea574c87cd = nameof(g119b0fea574c87cd);
+    public const string g12911f45978dd355 = nameof(g12911f45978dd355);
+    public const string g1a32b61f9d605b90 = nameof(g1a32b61f9d605b90);
+    public const string g1d80b536d2539ea1 = nameof(g1d80b536d2539ea1);
+    public const string g226fee11978928e4 = nameof(g226fee11978928e4);
+    public const string g2291449e918202a0 = nameof(g2291449e918202a0);
+    public const string g3063f92fd6f1eb78 = nameof(g3063f92fd6f1eb78);
+    public const string g3670961bda4d62f8 = nameof(g3670961bda4d62f8);
+    public const string g3f3135a539380aae = nameof(g3f3135a539380aae);
+    public const string g42a958350508bf28 = nameof(g42a958350508bf28);
+    public const string g4cf29bb4386b2416 = nameof(g4cf29bb4386b2416);
+    public const string g5585ec963a743da4 = nameof(g5585ec963a743da4);
+    public const string g5a1f66b107dc4ae2 = nameof(g5a1f66b107dc4ae2);
+    public const string g5cbabfb9f19870ff = nameof(g5cbabfb9f19870ff);
+    public const string g5e48c257c22db190 = nameof(g5e48c257c22db190);
+    public const string g603409b54da863fc = nameof(g603409b54da863fc);
+    public const string g62e7f6913978a032 = nameof(g62e7f6913978a032);
+    public const string g7652f7218fb188af = nameof(g7652f7218fb188af);
+    public const string g7eb01627ed1c016b = nameof(g7eb01627ed1c016b);
+    public const string g87f8ab0f3ca80c7c = nameof(g87f8ab0f3ca80c7c);
+    public const string g91a29fa8585f2f12 = nameof(g91a29fa8585f2f12);
+    public const string g924abe5c6ebe95c5 = nameof(g924abe5c6ebe95c5);
+    public const string g97e6d1ae74fdeb42 = nameof(g97e6d1ae74fdeb42);
+    public const string g98ab0a726f3a7a91 = nameof(g98ab0a726f3a7a91);
+    public const string ga19c7931b37e13aa = nameof(ga19c7931b37e13aa);
+    public const string ga8c71900fe7a6182 = nameof(ga8c71900fe7a6182);
+    public const string gae3d5eccbe25222c = nameof(gae3d5eccbe25222c);
+    public const string gaec5cfbe5450f52d = nameof(gaec5cfbe5450f52d);
+    public const string gb7b317944cf20307 = nameof(gb7b317944cf20307);
+    public const string gb88e4c20ef183b97 = nameof(gb88e4c20ef183b97);
+    public const string gba6899c8dcbb310b = nameof(gba6899c8dcbb310b);
+    public const string gbd025e28b7165834 = nameof(gbd025e28b7165834);
+    public const string gbe93f28c94e35fa4 = nameof(gbe93f28c94e35fa4);
+    public const string gc3216dc42d54d09c = nameof(gc3216dc42d54d09c);
+    public const string gc66ecfcd541b269d = nameof(gc66ecfcd541b269d);
+    public const string gc9906035065548c1 = nameof(gc9906035065548c1);
+    public const string gcf7e656c187a9a90 = nameof(gcf7e656c187a9a90);
+    public const string gd2e80ec3268b166c = nameof(gd2e80ec3268b166c);
+    public const string gd82fd28ceb143c99 = nameof(gd82fd28ceb143c99);
+    public const string gd9ba8f18463a52d8 = nameof(gd9ba8f18463a52d8);
+    public const string ge01aff350e5824da = nameof(ge01aff350e5824da);
+    public const string ge06a6bc96fbaffc3 = nameof(ge06a6bc96fbaffc3);
+    public const string ge30e3c215a599a1d = nameof(ge30e3c215a599a1d);
+    public const string gf097250ea2d012aa = nameof(gf097250ea2d012aa);
+    public const string gf0dd06a29b52f318 = nameof(gf0dd06a29b52f318);
+    public const string gfac78c1a843177d0 = nameof(gfac78c1a843177d0);
+    public const string gfb9faf61d10e4e15 = nameof(gfb9faf61d10e4e15);
+    public const string h1ff6d0cec4545d1 = nameof(h1ff6d0cec4545d1);
+    public const string h4bace3eb0fefd29d = nameof(h4bace3eb0fefd29d);
+    public const string h57f8037acac5ce9 = nameof(h57f8037acac5ce9);
+    public const string h93e903c2b067fdcf = nameof(h93e903c2b067fdcf);
+    public const string h99942e444f352c90 = nameof(h99942e444f352c90);
+}
