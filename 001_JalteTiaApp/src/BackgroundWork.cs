@@ -5,6 +5,9 @@ namespace JalteTia.App;
 /// <summary>Supervised background work: a failure is written to the log under the work's name.</summary>
 public static class BackgroundWork
 {
+    /// <summary>Raised with the work's name and the exception when supervised work fails.</summary>
+    public static event Action<string, Exception>? Failed;
+
     /// <summary>Runs <paramref name="work"/>, logging a failure under <paramref name="name"/> and
     /// passing it on to whoever awaits; a cancellation is not a failure.</summary>
     public static async Task GuardAsync(string name, Func<Task> work)
@@ -16,6 +19,7 @@ public static class BackgroundWork
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             AppLog.Error("tarefa em segundo plano falhou: " + name, ex);
+            Failed?.Invoke(name, ex);
             throw;
         }
     }

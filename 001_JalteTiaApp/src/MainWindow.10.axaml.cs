@@ -442,7 +442,7 @@ public partial class MainWindow
 
         Document document = editor.Document;
         PointsCommands.CapturedSet model = document.CapturedPoints();
-        string? path = await ExportPointsPath!(System.IO.Path.ChangeExtension(document.FileName, ".csv"));
+        string? path = await ExportPointsPath!(System.IO.Path.ChangeExtension(document.FilePath, ".csv"));
         // The path is asked for before the cloud is checked, so an empty point set ends silently
         // after the dialog.
         if (path == null || model.Cloud is not { Count: > 0 } cloud)
@@ -459,7 +459,7 @@ public partial class MainWindow
         }
 
         if (System.IO.Path.GetExtension(path).Equals(".pnt", System.StringComparison.OrdinalIgnoreCase)
-                && new TrueScaleTransform(cloud.ScaleFactor, editor.Document.InsertionBase).TryCheck(500, 500) is null)
+                && new TrueScaleTransform(cloud.ScaleFactor, editor.Document.Settings.InsertionBase).TryCheck(500, 500) is null)
         {
             WriteLine(Loc.S("points.export_twisted"));
             return;
@@ -470,7 +470,7 @@ public partial class MainWindow
             codec.Save(path,
                 new PointSurveyData(cloud.Points, path, editor.Document.ActiveLeceUser(),
                     Path_native.SafeTitle(editor.Document.Title), IsTrusted: true, cloud.Title),
-                editor.Document.InsertionBase,
+                editor.Document.Settings.InsertionBase,
                 editor.Document.BasePointName,
                 editor.Document.PointRecords);
             WriteLine(Loc.S("points.exported", cloud.Points.Count, path));

@@ -25,7 +25,7 @@ public partial class MainWindow : Window, ICadHost
         HatchPatternDefinition? def = HatchPatterns.Find(p);
         // Solid and unknown patterns cache an empty segment list, so later lookups of them skip
         // the pattern search.
-        fXY[p] = list = def is null || p == HatchPatternLibrary.SolidName
+        fXY[p] = list = def is null || p == JalteTia.Core.Drawing.PnpInfo.PatternSolid
             ? new()
             : HatchSwatch.Segments(def);
         return list;
@@ -48,7 +48,7 @@ public partial class MainWindow : Window, ICadHost
         string pattern = selHatch is not null ? HatchEditing.PatternOf(selHatch) : HatchEditing.PatternOf(fvb);
         // OrderBy on a bool puts false first, so the solid pattern leads the gallery; the sort is
         // stable, so the other names keep their order.
-        List<string> names = HatchEditing.GalleryNames(HatchPatterns).OrderBy(n => n != HatchPatternLibrary.SolidName).ToList();
+        List<string> names = HatchEditing.GalleryNames(HatchPatterns).OrderBy(n => n != JalteTia.Core.Drawing.PnpInfo.PatternSolid).ToList();
         WrapPanel panel = new() { Name = Str.g1a32b61f9d605b90, Width = 304, Orientation = Orientation.Horizontal };
         foreach (string n in names)
             panel.Children.Add(GalleryButton(n, pattern, editHatch, Str.BdN, null));

@@ -154,7 +154,7 @@ public partial class MainWindow : Window, ICadHost
         list.Sheets.AddRange(document.OrderedLayouts.Select(layout => new JalteTia.App.Services.PublishEntry
         {
             Drawing = drawing,
-            Layout = layout.IsModelSpace ? Rry.APG : layout.Name,
+            Layout = layout.Name == JalteTia.Core.Model.Layout.ModelName ? Rry.APG : layout.Name,
             SheetName = layout.Name
         }));
         string? path = document.FilePath;
@@ -395,7 +395,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Run a missing-measure marker's command in the background.</summary>
     internal void RunMissingMark(bool perimeter, ulong handle, int side)
     {
-        JalteTia.App.Services.BackgroundWork.GuardAsync(Rry.Bib, async () =>
+        BackgroundWork.GuardAsync(Rry.Bib, async () =>
         {
             // Only a perimeter marker with a nonzero side follows into the panel; the same flag is
             // passed on to the command.

@@ -32,7 +32,7 @@ public partial class MainWindow
         // not enough to place tiles.
         if (fva?.Settings.Geo is not { } geo || geoRef is not { } reference)
         {
-            whyNot = JalteTia.Assistant.Memory.Language.Noun("MAP_NO_GEOREFERENCE");
+            whyNot = Language.Noun("MAP_NO_GEOREFERENCE");
             return null;
         }
 
@@ -42,10 +42,10 @@ public partial class MainWindow
         // kind of None falls back to satellite tiles.
         var online = _geoTileSource is null && GoogleMapsKey is null ? null
             : new JalteTia.Assistant.Engineering.Imagery.TileImagery(
-                GeoTileSource, preferred is MapKind.None ? MapKind.Satellite : preferred);
+                GeoTileSource, preferred is MapKind.None ? MapKind.Aerial : preferred);
 
         // Images in the drawing, with the map behind them where they run out.
-        if (onDisk.Images.Count > 0 && preferred is MapKind.None or MapKind.Satellite)
+        if (onDisk.Images.Count > 0 && preferred is MapKind.None or MapKind.Aerial)
         {
             whyNot = null;
             // The online layer may be null here. The placed images are then returned with nothing
@@ -55,7 +55,7 @@ public partial class MainWindow
 
         if (online is null)
         {
-            whyNot = JalteTia.Assistant.Memory.Language.Noun("MAP_NO_IMAGERY");
+            whyNot = Language.Noun("MAP_NO_IMAGERY");
             return null;
         }
         whyNot = null;

@@ -262,105 +262,105 @@ public partial class MainWindow : Window, ICadHost
             GeoMapFade = opcoes.GeoMapFade,
             GeoMapOpacity = opcoes.GeoMapOpacity,
             GeoMapMonochrome = opcoes.GeoMapMonochrome,
-            GeoConfrontanteColors = opcoes.GeoConfrontanteColors
+            GeoConfrontanteColors = opcoes.GeoConfrontanteColors,
+            // Group names are matched case-insensitively, with one entry for every limit group.
+            GeoLimitLineTypes = GeoPerimeter.LimitGroups.ToDictionary(grupo => grupo, grupo => LimitLineType(opcoes, grupo), StringComparer.OrdinalIgnoreCase),
+            GeoDescritivoTemplates = DescritivoTemplates.FromJson(opcoes.GeoDescritivoTemplates),
+            // A missing credential becomes an empty string, so the dialog never receives null.
+            GeoCredential = opcoes.GeoCredential ?? string.Empty,
+            GeoVertexSeparator = opcoes.GeoVertexSeparator,
+            GeoVertexDigits = opcoes.GeoVertexDigits,
+            GeoSigefOriginalColors = opcoes.GeoSigefOriginalColors,
+            GeoSituation = opcoes.GeoSituation,
+            // Missing style and model names become empty strings.
+            GeoCardStyle = opcoes.GeoCardStyle ?? "",
+            GeoCardStyles = GeoCardStyles.FromSettings(opcoes.GeoCardStyles),
+            GeoTableModel = opcoes.GeoTableModel ?? "",
+            GeoTableModels = GeoTableModels.FromSettings(opcoes.GeoTableModels),
+            GeoSheetScales = A(opcoes),
+            GeoSheetFormat = GeoSheet.NormalizeDefaultFormat(opcoes.GeoSheetFormat),
+            // Unset grid, mark and auto-save flags default to true.
+            GeoSheetGrid = opcoes.GeoSheetGrid ?? true,
+            GeoLimitMarks = opcoes.GeoLimitMarks ?? true,
+            CadastroAutoSave = opcoes.CadastroAutoSave ?? true,
+            CadastroTolerance = b(opcoes),
+            GeoLimitMarkMm = B(opcoes),
+            GeoSheetMinGap = a(opcoes),
+            GeoStampModel = opcoes.GeoStampModel ?? "",
+            GeoStampModels = GeoStampModels.FromSettings(opcoes.GeoStampModels),
+            // The leader distance is kept between 0 and UiGapLogMs.
+            GeoLeaderDistanceMm = Math.Clamp(opcoes.GeoLeaderDistanceMm, 0d, UiGapLogMs),
+            // The card width is clamped to 40–300 mm. For example, 500 becomes 300 and 10 becomes 40.
+            GeoCardMaxWidthMm = Math.Clamp(opcoes.GeoCardMaxWidthMm, 40d, 300d),
+            // Complete fills in any text styles that are absent from the stored settings.
+            GeoTextStyles = GeoTextStyles.Complete(GeoTextStyles.FromSettings(opcoes.GeoTextStyles)),
+            AnnotationHeights = AnnotationHeights.From(opcoes.AnnotationHeights),
+            AssistantEnabled = opcoes.AssistantEnabled,
+            AssistantMode = opcoes.AssistantMode,
+            AssistantModel = opcoes.AssistantModel,
+            AssistantTerminal = opcoes.AssistantTerminal,
+            AssistantAutoZoom = opcoes.AssistantAutoZoom,
+            AssistantLive = opcoes.AssistantLive,
+            AssistantVoiceModel = opcoes.AssistantVoiceModel,
+            AssistantVoiceAutoSend = opcoes.AssistantVoiceAutoSend,
+            AssistantVoiceAutoStop = opcoes.AssistantVoiceAutoStop,
+            AssistantVoicePushToTalk = opcoes.AssistantVoicePushToTalk,
+            AssistantVoiceShortcut = opcoes.AssistantVoiceShortcut,
+            AssistantMaxEntities = opcoes.AssistantMaxEntities,
+            AssistantTimeoutSeconds = opcoes.AssistantTimeoutSeconds,
+            AssistantConfirmSeconds = A(opcoes.AssistantConfirmSeconds),
+            AssistantAllowances = pn.AssistantEngine.Session.Allowances,
+            // When no folders are stored, the list holds the single default assistant folder.
+            AssistantFolders = [.. (opcoes.AssistantFolders ?? new List<string> { DefaultAssistantFolder })],
+            AssistantDrawingFolder = opcoes.AssistantDrawingFolder,
+            // Copies the hidden messages, or starts with an empty dictionary when none are stored.
+            HiddenMessages = opcoes.HiddenMessages is { } ocultas
+                ? new Dictionary<string, JalteTiaSettings.HiddenMessage>(ocultas)
+                : new Dictionary<string, JalteTiaSettings.HiddenMessage>(),
+            ShortcutMenu = opcoes.ShortcutMenu,
+            ShortcutMenuDuration = opcoes.ShortcutMenuDuration,
+            InsUnitsSource = opcoes.InsUnitsSource,
+            InsUnitsTarget = opcoes.InsUnitsTarget,
+            OsnapCoord = opcoes.OsnapCoord,
+            CombineZoomPan = opcoes.CombineZoomPan,
+            AutoSnap = pn.fVZ.AutoSnap,
+            AutoSnapSize = opcoes.AutoSnapSize,
+            ApBox = opcoes.ApBox,
+            Aperture = pn.fVZ.Aperture,
+            TrackPath = opcoes.TrackPath,
+            DarkDraftingTips = opcoes.DarkDraftingTips,
+            ClassicDraftingTips = opcoes.ClassicDraftingTips,
+            GridUnit = pn.fVZ.GridUnit,
+            SnapUnit = pn.fVZ.SnapUnit,
+            GridMajor = pn.fVZ.GridMajor,
+            PickBox = opcoes.PickBox,
+            SelectionPreview = pn.GaW.SelectionPreview,
+            PickFirst = opcoes.PickFirst,
+            CommandPreview = opcoes.CommandPreview,
+            PickAdd = opcoes.PickAdd,
+            PickAuto = opcoes.PickAuto,
+            PickDrag = opcoes.PickDrag,
+            Grips = opcoes.Grips,
+            GripSize = opcoes.GripSize,
+            GripColor = opcoes.GripColor,
+            GripHover = opcoes.GripHover,
+            GripHot = opcoes.GripHot,
+            GripObjLimit = opcoes.GripObjLimit,
+            SelectionPreviewLimit = opcoes.SelectionPreviewLimit,
+            SelectionCycling = opcoes.SelectionCycling,
+            RolloverTips = opcoes.RolloverTips,
+            LayLockFadeCtl = opcoes.LayLockFadeCtl,
+            SelectionArea = opcoes.SelectionArea,
+            SelectionAreaOpacity = opcoes.SelectionAreaOpacity,
+            SelectionPreviewColor = opcoes.SelectionPreviewColor,
+            UmbrellaHoverGlow = opcoes.UmbrellaHoverGlow,
+            UmbrellaAreaPreview = opcoes.UmbrellaAreaPreview,
+            UnfilteredImages = opcoes.UnfilteredImages,
+            UmbrellaGrid = opcoes.UmbrellaGrid,
+            UmbrellaSnapTip = opcoes.UmbrellaSnapTip,
+            // Copies the colour map with case-insensitive keys. A null map gives an empty one.
+            WindowColors = new Dictionary<string, string>(opcoes.WindowColors ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase),
         };
-        // Group names are matched case-insensitively, with one entry for every limit group.
-        estado.GeoLimitLineTypes = GeoPerimeter.LimitGroups.ToDictionary(grupo => grupo, grupo => LimitLineType(opcoes, grupo), StringComparer.OrdinalIgnoreCase);
-        estado.GeoDescritivoTemplates = DescritivoTemplates.FromJson(opcoes.GeoDescritivoTemplates);
-        // A missing credential becomes an empty string, so the dialog never receives null.
-        estado.GeoCredential = opcoes.GeoCredential ?? string.Empty;
-        estado.GeoVertexSeparator = opcoes.GeoVertexSeparator;
-        estado.GeoVertexDigits = opcoes.GeoVertexDigits;
-        estado.GeoSigefOriginalColors = opcoes.GeoSigefOriginalColors;
-        estado.GeoSituation = opcoes.GeoSituation;
-        // Missing style and model names become empty strings.
-        estado.GeoCardStyle = opcoes.GeoCardStyle ?? "";
-        estado.GeoCardStyles = GeoCardStyles.FromSettings(opcoes.GeoCardStyles);
-        estado.GeoTableModel = opcoes.GeoTableModel ?? "";
-        estado.GeoTableModels = GeoTableModels.FromSettings(opcoes.GeoTableModels);
-        estado.GeoSheetScales = A(opcoes);
-        estado.GeoSheetFormat = GeoSheet.NormalizeDefaultFormat(opcoes.GeoSheetFormat);
-        // Unset grid, mark and auto-save flags default to true.
-        estado.GeoSheetGrid = opcoes.GeoSheetGrid ?? true;
-        estado.GeoLimitMarks = opcoes.GeoLimitMarks ?? true;
-        estado.CadastroAutoSave = opcoes.CadastroAutoSave ?? true;
-        estado.CadastroTolerance = b(opcoes);
-        estado.GeoLimitMarkMm = B(opcoes);
-        estado.GeoSheetMinGap = a(opcoes);
-        estado.GeoStampModel = opcoes.GeoStampModel ?? "";
-        estado.GeoStampModels = GeoStampModels.FromSettings(opcoes.GeoStampModels);
-        // The leader distance is kept between 0 and UiGapLogMs.
-        estado.GeoLeaderDistanceMm = Math.Clamp(opcoes.GeoLeaderDistanceMm, 0d, UiGapLogMs);
-        // The card width is clamped to 40–300 mm. For example, 500 becomes 300 and 10 becomes 40.
-        estado.GeoCardMaxWidthMm = Math.Clamp(opcoes.GeoCardMaxWidthMm, 40d, 300d);
-        // Complete fills in any text styles that are absent from the stored settings.
-        estado.GeoTextStyles = GeoTextStyles.Complete(GeoTextStyles.FromSettings(opcoes.GeoTextStyles));
-        estado.AnnotationHeights = AnnotationHeights.From(opcoes.AnnotationHeights);
-        estado.AssistantEnabled = opcoes.AssistantEnabled;
-        estado.AssistantMode = opcoes.AssistantMode;
-        estado.AssistantModel = opcoes.AssistantModel;
-        estado.AssistantTerminal = opcoes.AssistantTerminal;
-        estado.AssistantAutoZoom = opcoes.AssistantAutoZoom;
-        estado.AssistantLive = opcoes.AssistantLive;
-        estado.AssistantVoiceModel = opcoes.AssistantVoiceModel;
-        estado.AssistantVoiceAutoSend = opcoes.AssistantVoiceAutoSend;
-        estado.AssistantVoiceAutoStop = opcoes.AssistantVoiceAutoStop;
-        estado.AssistantVoicePushToTalk = opcoes.AssistantVoicePushToTalk;
-        estado.AssistantVoiceShortcut = opcoes.AssistantVoiceShortcut;
-        estado.AssistantMaxEntities = opcoes.AssistantMaxEntities;
-        estado.AssistantTimeoutSeconds = opcoes.AssistantTimeoutSeconds;
-        estado.AssistantConfirmSeconds = A(opcoes.AssistantConfirmSeconds);
-        estado.AssistantAllowances = pn.AssistantEngine.Session.Allowances;
-        // When no folders are stored, the list holds the single default assistant folder.
-        estado.AssistantFolders = [.. (opcoes.AssistantFolders ?? new List<string> { DefaultAssistantFolder })];
-        estado.AssistantDrawingFolder = opcoes.AssistantDrawingFolder;
-        // Copies the hidden messages, or starts with an empty dictionary when none are stored.
-        estado.HiddenMessages = opcoes.HiddenMessages is { } ocultas
-            ? new Dictionary<string, JalteTiaSettings.HiddenMessage>(ocultas)
-            : new Dictionary<string, JalteTiaSettings.HiddenMessage>();
-        estado.ShortcutMenu = opcoes.ShortcutMenu;
-        estado.ShortcutMenuDuration = opcoes.ShortcutMenuDuration;
-        estado.InsUnitsSource = opcoes.InsUnitsSource;
-        estado.InsUnitsTarget = opcoes.InsUnitsTarget;
-        estado.OsnapCoord = opcoes.OsnapCoord;
-        estado.CombineZoomPan = opcoes.CombineZoomPan;
-        estado.AutoSnap = pn.fVZ.AutoSnap;
-        estado.AutoSnapSize = opcoes.AutoSnapSize;
-        estado.ApBox = opcoes.ApBox;
-        estado.Aperture = pn.fVZ.Aperture;
-        estado.TrackPath = opcoes.TrackPath;
-        estado.DarkDraftingTips = opcoes.DarkDraftingTips;
-        estado.ClassicDraftingTips = opcoes.ClassicDraftingTips;
-        estado.GridUnit = pn.fVZ.GridUnit;
-        estado.SnapUnit = pn.fVZ.SnapUnit;
-        estado.GridMajor = pn.fVZ.GridMajor;
-        estado.PickBox = opcoes.PickBox;
-        estado.SelectionPreview = pn.GaW.SelectionPreview;
-        estado.PickFirst = opcoes.PickFirst;
-        estado.CommandPreview = opcoes.CommandPreview;
-        estado.PickAdd = opcoes.PickAdd;
-        estado.PickAuto = opcoes.PickAuto;
-        estado.PickDrag = opcoes.PickDrag;
-        estado.Grips = opcoes.Grips;
-        estado.GripSize = opcoes.GripSize;
-        estado.GripColor = opcoes.GripColor;
-        estado.GripHover = opcoes.GripHover;
-        estado.GripHot = opcoes.GripHot;
-        estado.GripObjLimit = opcoes.GripObjLimit;
-        estado.SelectionPreviewLimit = opcoes.SelectionPreviewLimit;
-        estado.SelectionCycling = opcoes.SelectionCycling;
-        estado.RolloverTips = opcoes.RolloverTips;
-        estado.LayLockFadeCtl = opcoes.LayLockFadeCtl;
-        estado.SelectionArea = opcoes.SelectionArea;
-        estado.SelectionAreaOpacity = opcoes.SelectionAreaOpacity;
-        estado.SelectionPreviewColor = opcoes.SelectionPreviewColor;
-        estado.UmbrellaHoverGlow = opcoes.UmbrellaHoverGlow;
-        estado.UmbrellaAreaPreview = opcoes.UmbrellaAreaPreview;
-        estado.UnfilteredImages = opcoes.UnfilteredImages;
-        estado.UmbrellaGrid = opcoes.UmbrellaGrid;
-        estado.UmbrellaSnapTip = opcoes.UmbrellaSnapTip;
-        // Copies the colour map with case-insensitive keys. A null map gives an empty one.
-        estado.WindowColors = new Dictionary<string, string>(opcoes.WindowColors ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
         return estado;
     }
 }

@@ -279,7 +279,7 @@ public partial class MainWindow
             // Only the first path is reported and its folder opened; all outputs are assumed to
             // share that folder.
             WriteLine(Locs.Str("UrbanExported") + Path.GetFileName(paths[0]));
-            if (geo.Kind == DocKind.Plan)
+            if (geo.Kind == DocKind.UrbanPlan)
                 foreach (var n in UrbanDocBuilder.PlanNotes(doc, true))
                     WriteLine(n);
             // Reached only after a non-empty export; failures here are caught and reported like

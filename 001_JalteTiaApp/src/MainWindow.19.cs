@@ -159,7 +159,7 @@ public partial class MainWindow : Window, ICadHost
     private static readonly (MapKind Kind, string Label)[] MapKindLabels = new[]
     {
         (MapKind.Street, cpk.iqh.BXR()),
-        (MapKind.Satellite, cpk.iqh.BXr()),
+        (MapKind.Aerial, cpk.iqh.BXr()),
         (MapKind.Hybrid, cpk.iqh.BXS()),
         (MapKind.Terrain, cpk.iqh.BXs()),
         (MapKind.Topographic, cpk.iqh.Bqo())

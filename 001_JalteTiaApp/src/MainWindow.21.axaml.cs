@@ -196,7 +196,7 @@ public partial class MainWindow : Window, ICadHost
             SurveyVertexPick item2 = tuple.Item2;
             // The action takes its layer name from a layer lookup that the null-forgiving operator
             // assumes always succeeds.
-            action.LayerName = item.Layer(cpk.iqh.pk())!.Name;
+            action.LayerName = item.Layers[cpk.iqh.pk()]!.Name;
             // The command, the tracking point and the cleared override share one undo group, so a
             // single undo reverses all three.
             item.StartUndoGroup();

@@ -228,7 +228,7 @@ namespace JalteTia.App
             // reader sees any of them. A failing read stops the whole call.
             List<(string, byte[])> contents = new List<(string, byte[])>();
             contents.AddRange(files.Select(ReadPointFileBytes));
-            return PointSurvey.Read(document, profile, new ReadOnlyItems<(string, byte[])>(contents));
+            return PointSurvey.Read(document, profile, contents);
         }
 
         private static PointImportResult ImportPointReading(EditorSession session, Transaction transaction,

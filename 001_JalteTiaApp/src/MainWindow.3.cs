@@ -278,7 +278,7 @@ public partial class MainWindow : Window, ICadHost
                             // The file is read on a worker thread. In recover mode that result is
                             // still needed for its warnings and blocks, but the document itself
                             // comes from Document.Load.
-                            DocumentReadResult readResult = await Task.Run(() => DrawingFiles.ReadResult(filePath));
+                            JalteTia.IO.ImportResult readResult = await Task.Run(() => DrawingFiles.ReadResult(filePath));
                             Document document = (recover ? Document.Load(filePath) : readResult.Document);
                             ReferenceUnderlays underlays = ReferenceUnderlays.Of(document);
                             // The outcome dialog is skipped only when there are no translation

@@ -240,7 +240,7 @@ public partial class MainWindow : Window, ICadHost
             if (importResult.Inserts.Count > 0)
             {
                 bounds = BoundingBox3d.FromPoints((from insert in importResult.Inserts
-                        select insert.Location).ToArray());
+                        select insert.InsertPoint).ToArray());
             }
         }
         if (plan.GenerateSurface)
@@ -248,7 +248,7 @@ public partial class MainWindow : Window, ICadHost
             TerrainDefinition definition = new TerrainDefinition
             {
                 Name = TerrainSurfaces.UniqueName(document, options.Group),
-                Kind = TerrainKind.Triangulated,
+                Kind = TerrainKind.Tin,
                 Points = new TerrainPointSource
                 {
                     Groups = [options.Group]

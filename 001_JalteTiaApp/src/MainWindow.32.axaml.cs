@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using JalteTia.App.Commands;
 using JalteTia.App.Dialogs;
 using JalteTia.App.Services;

@@ -69,10 +69,10 @@ public partial class MainWindow : Window, ICadHost
         // which the form check rejects when blank.
         options.Add(new FormOption(cpk.iqh.ccP(), cpk.iqh.cek()));
 
-        double totalLength = gaps.Sum(g => g.Length);
+        double totalLength = gaps.Sum(g => g.Meters);
         // A lot with several open sides is counted once, so the lot count can be lower than the
         // gap count.
-        int lotCount = gaps.Select(g => g.LotHandle).Distinct().Count();
+        int lotCount = gaps.Select(g => g.Lot.Polyline.Handle).Distinct().Count();
 
         FormValues? values = await fvB.Ui.ShowFormAsync(new FormRequest
         {
@@ -140,7 +140,7 @@ public partial class MainWindow : Window, ICadHost
             ReurbOps.SetNucleus(document, tr, nucleus.Polyline, updated);
             // Gaps are grouped by lot so that each lot's data is cloned, linked for all its sides
             // and written once, not once per gap.
-            foreach (IGrouping<ulong, ReurbQuadraGap> group in gaps.GroupBy(g => g.LotHandle))
+            foreach (IGrouping<ulong, ReurbQuadraGap> group in gaps.GroupBy(g => g.Lot.Polyline.Handle))
             {
                 // All gaps in a group share the lot handle, so the first gap's lot stands for the
                 // whole group.
@@ -148,7 +148,7 @@ public partial class MainWindow : Window, ICadHost
                 ReurbLotData data = lot.Data.Clone();
                 ReurbConfrontantBook.LinkLot(
                     data,
-                    group.Select(g => g.SideIndex),
+                    group.Select(g => g.Side),
                     new ReurbSideLink { Mode = cpk.iqh.gt(), Id = linked.Id });
                 ReurbStore.Write(tr, lot.Polyline, data);
             }

@@ -39,7 +39,7 @@ public partial class MainWindow : Window, ICadHost
         Polyline? fA = eV == null && GaW.Selection is { Count: 1 } selection && selection[0] is Polyline gd && GeoDivision.IsPlainCandidate(document, gd) ? gd : null;
         if (eV == null && fA == null)
         {
-            List<GeoGleba> list = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.Closed).ToList();
+            List<GeoGleba> list = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.IsClosed).ToList();
             // Take(2) is enough to tell zero, one or many candidates apart without scanning the
             // whole model space.
             List<Entity> list2 = document.ModelSpace.Entities.Where((Entity e) => GeoDivision.IsPlainCandidate(document, e)).Take(2).ToList();
@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost
             Vector3d point = picked.Value;
             // Closed parcels take precedence over a plain polyline at the same point; PlainAt is
             // tried only when no parcel contains the point.
-            eV = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.Closed).FirstOrDefault((GeoGleba b) => GeoGlebaRecords.Locate(point.XY, b.Polyline));
+            eV = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.IsClosed).FirstOrDefault((GeoGleba b) => GeoGlebaRecords.Locate(point.XY, b.Polyline));
             fA = eV == null ? GeoDivision.PlainAt(document, point) : null;
             if (eV == null && fA == null)
             {

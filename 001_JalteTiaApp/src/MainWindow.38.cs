@@ -187,7 +187,7 @@ namespace JalteTia.App
             // unit, magnifyingGlass = 1000/1000*1.5/1 = 1.5, giving preview circles of radius
             // 0.18.
             double glasses = PaperUnits.MetersPerUnit(val);
-            List<Vector3d> pts = Enumerable.ToList<Vector3d>(Enumerable.Select<(Insert, SurveyPoint), Vector3d>(PointSurvey.Points(val), ((Insert Pt, SurveyPoint Pp) hlLM8) => hlLM8.Pp.Position));
+            List<Vector3d> pts = Enumerable.ToList<Vector3d>(Enumerable.Select<(Insert, SurveyPoint), Vector3d>(PointSurvey.Points(val), ((Insert Pt, SurveyPoint Pp) hlLM8) => hlLM8.Pt.InsertPoint));
             double magnifyingGlass = PointSurvey.ProjectScale(val) / 1000.0 * 1.5 / glasses;
             List<Vector3d> draft = new List<Vector3d>();
             PickFilter snap = GeoPickFilters.SurveyVertices(val);
@@ -221,7 +221,7 @@ namespace JalteTia.App
                     {
                         // Arc segments are flattened to their vertices, and the message notes the
                         // approximation.
-                        CreateGeoMap(val, session, polyline.Vertices.Select((PolylineVertex v) => v.Point).ToList(), "Map from the polyline." + (polyline.Vertices.Any((PolylineVertex v) => !v.IsStraight) ? " (straight approximation)" : string.Empty), null, null);
+                        CreateGeoMap(val, session, polyline.Vertices.Select((PolylineVertex v) => v.Location).ToList(), "Map from the polyline." + (polyline.Vertices.Any((PolylineVertex v) => v.Bulge != 0) ? " (straight approximation)" : string.Empty), null, null);
                     }
                     else
                     {

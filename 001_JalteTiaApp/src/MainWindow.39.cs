@@ -112,7 +112,7 @@ public partial class MainWindow : Window, ICadHost
                 var polygons = glebas.Select(gleba => gleba.Footprint.Points).ToList();
                 var dialog = new GeoSheetWindow(defaults, options => GeoSheet.Plan(doc, options),
                     GeoSheet.Scales,
-                    new WindowCollection<string>(glebas.Select(gleba => gleba.Name).ToList()),
+                    glebas.Select(gleba => gleba.Name).ToList(),
                     polygons, provided: sheet is not null,
                     stampModels: WithCustomModels(doc, stampModel));
                 if (mode == GeoSheetCommands.Info) dialog.ShowInfo();

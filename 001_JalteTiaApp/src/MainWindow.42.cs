@@ -35,9 +35,11 @@ public partial class MainWindow
         var options = GeoSheet.Current(document);
         if (options == null)
         {
-            options = new GeoSheetOptions(AppStrings.cpk.Brda(183), null, 0, 0d, 0d, null, null);
-            options.Blocks = new GeoBlockOptions().WithSituationDefaults(NonModalDialogs.GeoSituation, GoogleMapsKey != null);
-            options.LimitMarks = GeoPerimeter.LimitMarksOn(document);
+            options = new GeoSheetOptions(AppStrings.cpk.Brda(183), null, 0, 0d, 0d, null, null)
+            {
+                Blocks = new GeoBlockOptions().WithSituationDefaults(NonModalDialogs.GeoSituation, GoogleMapsKey != null),
+                LimitMarks = GeoPerimeter.LimitMarksOn(document),
+            };
         }
         var busy = BusyEx(AppStrings.cpk.Brda(500), true);
         IReadOnlyList<GeoSheetProposal> proposals;

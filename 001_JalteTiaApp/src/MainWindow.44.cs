@@ -21,13 +21,13 @@ public partial class MainWindow : Window, ICadHost
 {
     private async Task<UserPickResult> PickInSessionAsync(UserPickKind kind, EditorSession session, string prompt)
     {
-        if (kind == UserPickKind.Corner)
+        if (kind == UserPickKind.Point)
         {
             PromptResult point = await session.GetPointAsync(new PointPrompt { Message = prompt });
             return point.IsOk ? new UserPickResult(true, new[] { point.Point }, Array.Empty<Entity>(), null)
                            : NoPick;
         }
-        if (kind == UserPickKind.Objects)
+        if (kind == UserPickKind.Entity)
         {
             SelectionOutcome outcome = await ObjectSelector.SelectAsync(session, new SelectionOptions
             {

@@ -146,7 +146,7 @@ public partial class MainWindow : Window, ICadHost
 
     /// <summary>The bridge's status — a never-dialed bridge reads as disconnected.</summary>
     internal RemoteBridgeStatus GallebexBrowserStatus
-        => gallebexBrowserBridge?.Status ?? new RemoteBridgeStatus(RemoteBridgeState.Disconnected, Strings.Old_DiscNot);
+        => gallebexBrowserBridge?.Status ?? new RemoteBridgeStatus(RemoteBridgeState.Off, Strings.Old_DiscNot);
 
     /// <summary>Whether the current account wants the browser connection held open.</summary>
     internal bool GallebexBrowserWanted
@@ -283,7 +283,7 @@ public partial class MainWindow : Window, ICadHost
         // A wrong-instance state stays visible only while the account wants the connection.
         // Otherwise, the indicator shows only while the bridge is running.
         bool shown = gallebexBrowserBridge is { IsRunning: true }
-            || status.State == RemoteBridgeState.WrongInstance && GallebexBrowserWanted;
+            || status.State == RemoteBridgeState.Refused && GallebexBrowserWanted;
         Indicator.IsVisible = shown;
         CliAutomationIndicator.IsVisible = current is not null;
         IndicatorText.Text = current is not null
@@ -291,7 +291,7 @@ public partial class MainWindow : Window, ICadHost
             : status.State switch
             {
                 RemoteBridgeState.Connecting => Strings.Old_KonMakind,
-                RemoteBridgeState.WrongInstance => Strings.Old_MakInd,
+                RemoteBridgeState.Refused => Strings.Old_MakInd,
                 _ => Strings.Old_Qu,
             };
         ToolTip.SetTip(Indicator, current is not null ? Strings.Old_Tex3 + current.Title + Strings.Old_Ibentonken : status.Text);
@@ -299,7 +299,7 @@ public partial class MainWindow : Window, ICadHost
         var key = current is not null ? "TkForegroundBrush"
             : status.State switch
             {
-                RemoteBridgeState.Connected or RemoteBridgeState.WrongInstance => "TkWidgetActiveForegroundBrush",
+                RemoteBridgeState.Connected or RemoteBridgeState.Refused => "TkWidgetActiveForegroundBrush",
                 _ => null,
             };
         // The lookup uses the actual theme variant, so the brush matches the current light or dark

@@ -300,7 +300,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         _surveyPanel = CreateSurveyPanel();
         _geoPanel = CreateGeoPanel();
         _guidesPanel = CreateGuidesPanel();
-        _blocksPanel = new BlocksPanel(() => fvB?.CurrentDoc)
+        _blocksPanel = new BlocksPanel(() => fvB?.Document)
                     { Insert = InsertBlock };
         _engineeringPanel = CreateEngineeringPanel();
         _divisionPanel = CreateDivisionPanel();

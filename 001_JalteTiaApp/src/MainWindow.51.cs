@@ -227,8 +227,7 @@ public partial class MainWindow : Window, ICadHost
                     var frontLot = ReurbStore.LotOf(polyline);
                     if (frontLot == null)
                     {
-                        frontLot = lot with { };
-                        frontLot.Data = lotData;
+                        frontLot = lot with { Data = lotData };
                     }
                     ReurbOps.SetFront(doc, tx, fvB.TextMeasurer, frontLot, null, frontSide.GetValueOrDefault(), null, null, null);
                 }

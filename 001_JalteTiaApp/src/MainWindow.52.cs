@@ -146,7 +146,7 @@ public partial class MainWindow
         }
         Func<BoundingBox3d, Task<DrapeImage>> func = new Func<BoundingBox3d, Task<DrapeImage>>(scope.A);
         Func<BoundingBox3d, Task<DrapeImage>> func2 = null;
-        scope.gYw = this.A(MapKind.Imagery, out string fileName);
+        scope.gYw = this.A(MapKind.Aerial, out string fileName);
         // The imagery drape provider is passed only when both the imagery map and fwY are present;
         // otherwise the viewer gets null for it.
         if (scope.gYw != null)

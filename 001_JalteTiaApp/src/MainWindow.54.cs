@@ -93,7 +93,7 @@ public partial class MainWindow
             return;
         }
 
-        IImagerySource? source = ResolveImagerySource(MapKind.Satellite, out string? error);
+        IImagerySource? source = ResolveImagerySource(MapKind.Aerial, out string? error);
         // Copied to a local so the null check and the later use see the same georeference.
         var georeference = geoRef;
         if (source is null || georeference is null)

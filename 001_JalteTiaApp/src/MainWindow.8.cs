@@ -135,7 +135,7 @@ public partial class MainWindow
         var plotted = fva;
         if (plotted is not null) Rendering.Plotting.PlotMaps.Set(plotted, GaW.Map);
 
-        GaW.MapOnDarkImagery = GeoMapMode != Geo.MapKind.Satellite;
+        GaW.MapOnDarkImagery = GeoMapMode != Geo.MapKind.Aerial;
         // An existing attribution is left in place. Otherwise it stays empty until a source or a
         // background lookup supplies one.
         GaW.MapAttribution ??= string.Empty;

@@ -183,13 +183,15 @@ public partial class MainWindow
                         h.Location.X, h.Location.Y, h.Dependent, h.InvertedOnly)));
         }
 
-        preview.Handles = handles;
-        preview.Lines = fwc is { } adj
-            ? adj.Adjuster.Lines
-                .Select(l => (IReadOnlyList<Vector3d>)new[] { l.A, l.B }).ToArray()
-            : Array.Empty<IReadOnlyList<Vector3d>>();
-        preview.Matrix = record.Matrix.Vertices.Select(v => v.Location).ToList();
-        return preview;
+        return preview with
+        {
+            Handles = handles,
+            Lines = fwc is { } adj
+                ? adj.Adjuster.Lines
+                    .Select(l => (IReadOnlyList<Vector3d>)new[] { l.A, l.B }).ToArray()
+                : Array.Empty<IReadOnlyList<Vector3d>>(),
+            Matrix = record.Matrix.Vertices.Select(v => v.Location).ToList(),
+        };
     }
 
     /// <summary>

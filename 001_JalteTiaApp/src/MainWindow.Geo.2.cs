@@ -116,7 +116,7 @@ public partial class MainWindow
         try
         {
             GeoPerimeter.EnsureReactor();
-            GeoSheetBlocks.Apply(session, options.WithEnabled(GeoBlockKind.Situation, true) with { SituationImage = image },
+            GeoSheetBlocks.Apply(session, options.WithEnabled(GeoBlockKind.Situacao, true) with { SituationImage = image },
                 Strings.SituationMap, null, 0, null);
             WriteLine(Strings.SituationMapPlaced + GeoSheetBlocks.MapTypeLabel(options.SituationMapType) + Strings.MessageSuffix);
         }

@@ -199,31 +199,31 @@ public partial class MainWindow
             // the update check: status text for the Updates page, and a manual check
             UpdateStatus = JalteTia.App.Services.UpdateCheck.StatusText,
             CheckUpdates = async () => await JalteTia.App.Services.UpdateCheck.CheckAsync(force: true),
-        };
-        // The device name is appended only when the renderer name doesn't already contain it, so
-        // it never appears twice.
-        host.GraphicsSummary = string.Create(CultureInfo.InvariantCulture, $"Using \"{RenderView.ActiveRenderer}"
-            + (RenderView.RendererDevice is { Length: > 0 } device
-                && !RenderView.ActiveRenderer.Contains(device, StringComparison.OrdinalIgnoreCase)
-                ? $" ({device})" : string.Empty)
-            + $"\" on Graphics3D. Compositional visual rendering is {JalteTia.App.Services.PresentationSetup.ChosenAdapter ?? "off"}.");
-        host.FileAssociation = JalteTia.App.Services.DrawingFileType.CommandLine;
+            // The device name is appended only when the renderer name doesn't already contain it, so
+            // it never appears twice.
+            GraphicsSummary = string.Create(CultureInfo.InvariantCulture, $"Using \"{RenderView.ActiveRenderer}"
+                + (RenderView.RendererDevice is { Length: > 0 } device
+                    && !RenderView.ActiveRenderer.Contains(device, StringComparison.OrdinalIgnoreCase)
+                    ? $" ({device})" : string.Empty)
+                + $"\" on Graphics3D. Compositional visual rendering is {JalteTia.App.Services.PresentationSetup.ChosenAdapter ?? "off"}."),
+            FileAssociation = JalteTia.App.Services.DrawingFileType.CommandLine,
 
-        host.Help = ShowHelp;
-        host.AssistantStatus = AssistantStatusAsync;
-        host.AssistantReconnect = ReconnectAssistantAsync;
-        host.AssistantDisconnect = DisconnectAssistantAsync;
-        host.MapsKeyTail = GoogleMapsKeyTail;
-        host.UmbrellaMapsKeyAvailable = UmbrellaMapKey.CanGetAsync;
-        host.SaveMapsKey = SetGoogleMapsKey;
-        host.TestMapsKey = TestGoogleMapsKeyAsync;
-        host.PickPath = PickPathAsync;
-        host.PickExportPath = PickExportPathAsync;
-        host.PickImportPath = PickImportPathAsync;
-        host.Database = async (name, parent) => await GeographicCatalogue.PickAsync(name, parent);
-        host.CardStyles = async (name, loaded, parent) => await CadastroDefs.PickCardStyleAsync(name, loaded, parent);
-        host.TableModels = async (name, loaded, parent) => await PetroDefs.PickTableModelAsync(name, loaded, parent);
-        host.StampModels = async (name, loaded, parent) => await StampsDefs.PickStampModelAsync(name, loaded, parent);
+            Help = ShowHelp,
+            AssistantStatus = AssistantStatusAsync,
+            AssistantReconnect = ReconnectAssistantAsync,
+            AssistantDisconnect = DisconnectAssistantAsync,
+            MapsKeyTail = GoogleMapsKeyTail,
+            UmbrellaMapsKeyAvailable = UmbrellaMapKey.CanGetAsync,
+            SaveMapsKey = SetGoogleMapsKey,
+            TestMapsKey = TestGoogleMapsKeyAsync,
+            PickPath = PickPathAsync,
+            PickExportPath = PickExportPathAsync,
+            PickImportPath = PickImportPathAsync,
+            Database = async (name, parent) => await GeographicCatalogue.PickAsync(name, parent),
+            CardStyles = async (name, loaded, parent) => await CadastroDefs.PickCardStyleAsync(name, loaded, parent),
+            TableModels = async (name, loaded, parent) => await PetroDefs.PickTableModelAsync(name, loaded, parent),
+            StampModels = async (name, loaded, parent) => await StampsDefs.PickStampModelAsync(name, loaded, parent),
+        };
         return host;
     }
 

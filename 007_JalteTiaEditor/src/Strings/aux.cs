@@ -1699,7 +1699,10 @@ namespace JalteTia.Editor.Input
 		ObjectSnap,
 		PolarTracking,
 		DynamicInput,
-		SnapAndGrid
+		SnapAndGrid,
+		Coordinates,
+		Options,
+		Selection
 	}
 	/// <summary>
 	/// Text is 0, so an unset FormFieldKind reads as Text.
