@@ -220,7 +220,7 @@ public partial class MainWindow : Window, ICadHost
 
         grid.Children.Add(Cell(Lbl(Str.g5e48c257c22db190, Str.h1ff6d0cec4545d1), 1, 3));
         (Control bar, TextBox box) = LabeledTrip(Str.gae3d5eccbe25222c, Str.h1ff6d0cec4545d1, 0, 359, angDeg, angDeg.ToString(Str.g0674aed345e410ee, CultureInfo.InvariantCulture),
-            editHatch, v => new HatchChange { Angle = v * Math.PI / 180.0 },
+            editHatch, v => new HatchChange { AngleDegrees = v },
             HatchEditing.AngleChange);
         grid.Children.Add(Cell(bar, 1, 4));
         grid.Children.Add(Cell(box, 1, 5));

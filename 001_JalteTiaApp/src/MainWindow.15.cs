@@ -199,7 +199,7 @@ public partial class MainWindow : Window, ICadHost
                     options.Insert(Math.Max(0, options.Count - (key == Prop.Color ? 1 : 0)), row.Value);
                 combo.ItemsSource = options;
                 combo.SelectedItem = varies ? null : row.Value;
-                combo.IsEnabled = row.IsEditable;
+                combo.IsEnabled = !row.IsReadOnly;
             }
         }
         finally { fyn = false; }

@@ -111,7 +111,7 @@ namespace JalteTia.App
 
         internal static void DropLayerPopup(ComboBox combo, PropertyRow row)
         {
-            if (!row.HasOptions || combo.IsDropDownOpen)
+            if (row.Options is not { Count: > 0 } || combo.IsDropDownOpen)
                 return;
             combo.ItemTemplate = row.OptionTemplate;
             // Preselects the current value only when it is one of the options; otherwise nothing

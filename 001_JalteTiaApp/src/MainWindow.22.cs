@@ -104,11 +104,11 @@ namespace JalteTia.App
             {
                 // When a live capture is running, the zoom is handed to it; the canvas zooms
                 // directly only when the capture declines it.
-                if (!_window.Live.WhileLiveAsync(area.Min.X, area.Min.Y, area.Max.X, area.Max.Y))
+                if (!_window.Live.Propose(area.Min.X, area.Min.Y, area.Max.X, area.Max.Y))
                 { _window.Canvas.ZoomWindow(area.Min.X, area.Min.Y, area.Max.X, area.Max.Y); }
             }
 
-            public Assistant.Mcp.ILiveCapture BeginLiveCapture() => _window.Live.Begin();
+            public Assistant.Mcp.ILiveCapture BeginLiveCapture() => _window.Live.BeginCapture();
 
             public void Highlight(IReadOnlyList<Core.Entities.Entity> entities)
             {

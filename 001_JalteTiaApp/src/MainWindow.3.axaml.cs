@@ -114,17 +114,17 @@ public partial class MainWindow : Window, ICadHost
 
     private void G(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Commands.MText);
+        D(Command.MText);
     }
 
     private void g(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Commands.Leader);
+        D(Command.Leader);
     }
 
     private void H(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Commands.TrimCommand);
+        D(Command.TrimCommand);
     }
 
     private void h(object? sender, RoutedEventArgs eventArgs)
@@ -144,12 +144,12 @@ public partial class MainWindow : Window, ICadHost
 
     private void J(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Commands.Plot);
+        D(Command.Plot);
     }
 
     private void j(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Commands.BlockEdit);
+        D(Command.BlockEdit);
     }
 
     private void K(object? sender, RoutedEventArgs eventArgs)
@@ -169,7 +169,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void l(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Commands.Layers);
+        D(Command.Layers);
     }
 
     private void M(object? sender, RoutedEventArgs eventArgs)

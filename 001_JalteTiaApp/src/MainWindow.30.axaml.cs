@@ -19,6 +19,7 @@ using JalteTia.Editor;
 using JalteTia.Geo.Cadastro;
 using JalteTia.Geo.Points;
 using JalteTia.Rendering;
+using JalteTia.Core.Model.Editing;
 
 namespace JalteTia.App;
 

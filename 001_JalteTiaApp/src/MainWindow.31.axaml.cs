@@ -97,7 +97,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
 
-        Imagery.OrthoAnalysis analysis;
+        Assistant.Engineering.Imagery.OrthoAnalysis analysis;
         try
         {
             analysis = Ortho.Analyze(path, document);

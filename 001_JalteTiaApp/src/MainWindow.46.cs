@@ -27,7 +27,7 @@ public partial class MainWindow : Window, ICadHost
         var picked = GeoAnalyticTable.Tables(doc);
         // The pending table is used only if it is still among the tables in the document;
         // otherwise fall through to selection and picking.
-        if (pending is not null && picked.Any(p => p.Ins == pending))
+        if (pending is not null && picked.Any(p => p.Insert == pending))
             return pending;      // "Select in drawing" picked it: one table, no click needed
         var inSel = _session.Selection.Where(e => e is Insert ins && GeoAnalyticTable.IsGeoTable(ins))
             .Cast<Insert>().ToList();

@@ -30,7 +30,7 @@ public partial class MainWindow : Window, ICadHost
             cpk.iqh.Mv(),
             GeoPerimeter.StretchCount(stretches.Count),
             cpk.iqh.aG(),
-            string.Join(cpk.iqh.Bj(), stretches.Take(4).Select(stretch => GeoPerimeter.Describe(geo, stretch))),
+            string.Join(cpk.iqh.Bj(), stretches.Take(4).Select(stretch => GeoPerimeter.StretchText(geo, stretch))),
             stretches.Count > 4 ? $"{cpk.iqh.cJX()}{stretches.Count - 4}" : string.Empty);
         var shared = chosen.Select(geo.Side).Distinct().ToList();
         // A shared value prefills the form only when every chosen side has the same one; mixed

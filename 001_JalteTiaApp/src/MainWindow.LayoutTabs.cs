@@ -388,7 +388,7 @@ public partial class MainWindow
     internal DisplayList BuildLiveDisplayList() =>
         DisplayBuilder(false).Build(fva, GaW.DisplayList?.Space);
 
-    internal bool FlushLive() => _liveDrawing?.Flush(true) ?? false;
+    internal bool FlushLive() => _liveDrawing?.FlushAll(true) ?? false;
 
     /// <summary>The docked subdivision panel while its dock is visible.</summary>
     internal LoteamentoPanel? LoteamentoPanel =>

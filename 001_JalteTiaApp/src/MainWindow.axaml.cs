@@ -349,7 +349,7 @@ public partial class MainWindow : Window, ICadHost
         var family = GeoAnalyticTable.Read(table)!.Id;
         // When more than one table of this family is placed, the gleba action saves them all to
         // DXF; otherwise it copies instead.
-        var family2Placed = GeoAnalyticTable.Tables(document).Count(t => GeoAnalyticTable.Read(t.Table)?.Id == family) > 1;
+        var family2Placed = GeoAnalyticTable.Tables(document).Count(t => GeoAnalyticTable.Read(t.Insert)?.Id == family) > 1;
         items.Add(MenuAction("DoTableEdit", "Editar tabela", () => _ = AnalyticTableAsync("edit"), Icons.Edit));
         items.Add(MenuAction("DoTableSelect", "Selecionar tabela (trabalho da gleba)", () => ActivateGleba(table), Icons.Gleba));
         items.Add(MenuAction("DoCopyView", "Copiar polida (pronta para imprimir)", () => A(table, "visão", true), Icons.Print));

@@ -29,6 +29,9 @@ public sealed class DockManager
     /// <summary>The layers panel's id, as the main window registers it.</summary>
     public static string Layers => cpk.iqh.aQ();
 
+    /// <summary>The points panel's id, as the main window registers it.</summary>
+    public static string PointsPanelId => nameof(PointsPanelId);
+
     private const double MinSizeLength = 140;
     private const double DefaultSideLength = 300;
 

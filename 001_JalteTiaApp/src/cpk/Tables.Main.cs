@@ -36,7 +36,7 @@ internal static class CommandStrings
     public static string UntitledDrawing => nameof(UntitledDrawing);
 }
 
-internal static class Rry
+internal static partial class Rry
 {
     public static string ag => nameof(ag);
     public static string APG => nameof(APG);
@@ -207,7 +207,7 @@ internal static class AppVariableNames
     public static string Projection => nameof(Projection);
 }
 
-internal static class Command
+internal static partial class Command
 {
     public const string Adjust_ShowAdjusted = nameof(Adjust_ShowAdjusted);
     public const string Assistant = nameof(Assistant);

@@ -417,6 +417,12 @@ public static class GeoAnalyticTable
         catch (JsonException) { return null; }
     }
 
+    /// <summary>Whether <paramref name="insert"/> is a placed table (carries a readable table record).</summary>
+    public static bool IsGeoTable(Insert insert) => Read(insert) is not null;
+
+    /// <summary>The placed table <paramref name="insert"/> is, found among the drawing's tables.</summary>
+    public static Placed PlacedIn(Document d, Insert insert) => Tables(d).First(p => ReferenceEquals(p.Insert, insert));
+
     public static void Write(Insert insert, TableData data)
     {
         var o = new JsonObject { [nameof(TableData.Id)] = data.Id, [nameof(TableData.Gleba)] = data.Gleba, [nameof(TableData.Model)] = data.Model.ToJson(),
