@@ -90,10 +90,10 @@ public partial class MainWindow : Window, ICadHost
         ((IPromptStatus)Editor).SetPromptOverride(Strings.Exec_PromptWaitingForInput);
         try
         {
-            MessageBoxResult answer = await Dialogs.DismissableMessageBox.ShowYesNoCancel(this,
+            Dialogs.MessageBoxResult answer = await Dialogs.DismissableMessageBox.ShowYesNoCancel(this,
                 Strings.TextEdit_DiscardTitle, Strings.TextEdit_DiscardQuestion);
             // Cancel and any other answer map to null, which keeps the edit open.
-            return answer == MessageBoxResult.Yes ? true : answer == MessageBoxResult.No ? false : null;
+            return answer == Dialogs.MessageBoxResult.Yes ? true : answer == Dialogs.MessageBoxResult.No ? false : null;
         }
         finally
         {

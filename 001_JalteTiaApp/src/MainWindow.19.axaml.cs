@@ -64,7 +64,7 @@ public partial class MainWindow : Window, ICadHost
         return kind switch
         {
             MentionKind.Layer => [.. document.Layers.Select(layer => layer.Name).Order(StringComparer.OrdinalIgnoreCase)],
-            MentionKind.Block => [.. document.Blocks.Where(block => block.Visible).Select(block => block.Name).Order(StringComparer.OrdinalIgnoreCase)],
+            MentionKind.Block => [.. document.Blocks.Where(block => !block.IsAnonymous && !block.IsLayout).Select(block => block.Name).Order(StringComparer.OrdinalIgnoreCase)],
             _ => [],
         };
     }

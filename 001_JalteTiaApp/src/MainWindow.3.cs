@@ -283,16 +283,16 @@ public partial class MainWindow : Window, ICadHost
                             ReferenceUnderlays underlays = ReferenceUnderlays.Of(document);
                             // The outcome dialog is skipped only when there are no translation
                             // warnings and no reference underlays.
-                            if (readResult.Warnings.Count == 0 && underlays.Count == 0)
+                            if (readResult.Report.Warnings.Count == 0 && underlays.Count == 0)
                             {
                                 A(document, null);
                             }
                             else
                             {
-                                UnresolvedReferences unresolved = ReferenceResolver.FindUnresolved(underlays.Build().Add(readResult.Blocks).Add(document.Blocks));
+                                UnresolvedReferences unresolved = ReferenceResolver.FindUnresolved(underlays.Build().Add(readResult.Document.Blocks).Add(document.Blocks));
                                 // The block count given to the dialog adds the document's blocks
                                 // to the blocks returned by the read.
-                                JalteTia.App.Dialogs.FileLoadOutcome outcome = await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(filePath), document.Settings.Units, readResult.Warnings, document.Blocks.Blocks.Count + readResult.Blocks.Blocks.Count, underlays.Layers.Count(), new string[2] { Strings.Get("Prompt.ChooseReference"), Strings.Get("Prompt.IgnoreCo") }, document.Settings.XClip.Enabled, underlays.Layers.Count() > 0, unresolved.RevitCheckable, ReferenceResolver.HasKnownAlias(unresolved.Requested))).ShowAsync(this);
+                                JalteTia.App.Dialogs.FileLoadOutcome outcome = await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(filePath), document.Settings.Units, readResult.Report.Warnings, document.Blocks.Blocks.Count + readResult.Document.Blocks.Blocks.Count, underlays.Layers.Count(), new string[2] { Strings.Get("Prompt.ChooseReference"), Strings.Get("Prompt.IgnoreCo") }, document.Settings.XClip.Enabled, underlays.Layers.Count() > 0, unresolved.RevitCheckable, ReferenceResolver.HasKnownAlias(unresolved.Requested))).ShowAsync(this);
                                 // When the dialog is cancelled, the loaded document is dropped and
                                 // the current one stays active.
                                 if (outcome.Kind != JalteTia.App.Dialogs.FileLoadKind.Cancel)

@@ -117,7 +117,7 @@ public partial class MainWindow
             {
                 // First throws InvalidOperationException when no parcel has the leaf's handle. The
                 // catch below reports that case instead of letting it escape.
-                GeoDivision.Rename(editor, txn, GeoGlebas.All(document).First(p => p.Polyline.Handle == leaf.Handle), name);
+                GeoDivision.Rename(editor, txn, GeoGlebas.All(document).First(p => p.Polyline.Handle == leaf.Polyline.Handle), name);
                 txn.Commit();
             }
         }

@@ -86,7 +86,7 @@ public partial class MainWindow : Window, ICadHost
             ]);
         // Invalid projected points are dropped; if none remain, the window opens with no start
         // box.
-        var points = polygons.SelectMany(r => r).Where(p => p.IsValid).ToList();
+        var points = polygons.SelectMany(r => r).Where(p => double.IsFinite(p.Lon) && double.IsFinite(p.Lat)).ToList();
         if (points.Count == 0) return AreasWindowStart.None;
         var box = GeoBox.Of(points);
         // The margin is 15% of the longer side, at least 0.003°. Example: a box 0.1° by 0.04°

@@ -1,0 +1,7 @@
+namespace JalteTia.App;
+
+// Names the main window reads that no table holds: each returns its own name (a keyed lookup returns its key); no text is decoded here.
+internal static partial class Forms
+{
+    public const string CardType = nameof(CardType);
+}
