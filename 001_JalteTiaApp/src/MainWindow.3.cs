@@ -269,7 +269,7 @@ public partial class MainWindow : Window, ICadHost
                     if (!recover && Path.GetExtension(filePath).Equals(DrawingSnapshot.Extension, StringComparison.OrdinalIgnoreCase))
                     {
                         PaintSnapshot(DrawingSnapshot.Read(filePath), filePath);
-                        fva.ContentChanged();
+                        fva.MarkGeometryChanged();
                     }
                     else
                     {
@@ -279,7 +279,7 @@ public partial class MainWindow : Window, ICadHost
                             // still needed for its warnings and blocks, but the document itself
                             // comes from Document.Load.
                             JalteTia.IO.ImportResult readResult = await Task.Run(() => DrawingFiles.ReadResult(filePath));
-                            Document document = (recover ? Document.Load(filePath) : readResult.Document);
+                            Document document = (recover ? JalteTia.IO.CadFileRecovery.Recover(filePath).Import.Document : readResult.Document);
                             ReferenceUnderlays underlays = ReferenceUnderlays.Of(document);
                             // The outcome dialog is skipped only when there are no translation
                             // warnings and no reference underlays.
@@ -358,7 +358,7 @@ public partial class MainWindow : Window, ICadHost
         try
         {
             fvB.Hide();
-            fva.ContentChanged();
+            fva.MarkGeometryChanged();
             Center();
             // The choice between building a fresh snapshot and reusing an existing one depends on
             // CacheLog.IncludeImageSizes.

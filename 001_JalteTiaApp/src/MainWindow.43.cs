@@ -66,7 +66,7 @@ public partial class MainWindow : ICadHost
             var stopwatch = Stopwatch.StartNew();
             AppLog.Info(cpk.iqh.cIf() + Path.GetFileName(path) + cpk.iqh.Mu());
             double readTime = 0, convertTime = 0, buildTime = 0, sceneTime = 0;
-            PipelineDiag? diagnostics = null;
+            JalteTia.IO.RecoveryResult? diagnostics = null;
             using var work = LongWork.Begin((asReference ? cpk.iqh.cIg() : cpk.iqh.cIG()) + cpk.iqh.BM() + Path.GetFileName(path), false);
             // The pipeline runs off the UI thread and reports back through ref locals: the four
             // stage times and the diagnostics are only read after the await completes.
