@@ -30,6 +30,7 @@ using Avalonia.Threading;
 using Rect = Avalonia.Rect;
 using Tooltip = Avalonia.Controls.ToolTip;
 using FileDialogFilter = Avalonia.Platform.Storage.FilePickerFileType;
+using Path = System.IO.Path;
 
 namespace JalteTia.App
 {

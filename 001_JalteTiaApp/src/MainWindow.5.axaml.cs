@@ -92,7 +92,7 @@ public partial class MainWindow : Window, ICadHost
         if (this.TryFindResource(AppThemes.TkSurfaceKey, ActualThemeVariant, out var resource)
             && resource is Color tk)
             return new RgbColor(tk.R, tk.G, tk.B);
-        return RenderOptions.DefaultModelBackground;
+        return JalteTia.Rendering.RenderOptions.DefaultModelBackground;
     }
 
     /// <summary>A window-color override, falling back to the theme's window background

@@ -24,6 +24,7 @@ using JalteTia.Editor;
 using JalteTia.Editor.Drafting;
 using JalteTia.Editor.Input;
 using JalteTia.IO;
+using Res = JalteTia.App.Commands.Res;
 
  namespace JalteTia.App;
 

@@ -314,7 +314,7 @@ public partial class MainWindow : Window, ICadHost
     internal byte[] RenderDocument(Document document, int width, int height, bool white = true)
     {
         using var list = D(false).Build(document, null);
-        return A(list, width, height, white ? new RenderOptions { Background = new RgbColor(255, 255, 255), Plotting = true, PlotTransparency = true } : null, null, 0.06);
+        return A(list, width, height, white ? new JalteTia.Rendering.RenderOptions { Background = new RgbColor(255, 255, 255), Plotting = true, PlotTransparency = true } : null, null, 0.06);
     }
 
     private void SaveEditedModels(AnalyticTableWindow window)
