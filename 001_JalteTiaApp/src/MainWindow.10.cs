@@ -25,7 +25,7 @@ public partial class MainWindow : Window, ICadHost
         HatchPatternDefinition? def = HatchPatterns.Find(p);
         // Solid and unknown patterns cache an empty segment list, so later lookups of them skip
         // the pattern search.
-        fXY[p] = list = def is null || p == HatchPatternLibrary.SolidName
+        fXY[p] = list = def is null || p == JalteTia.Core.Drawing.PnpInfo.PatternSolid
             ? new()
             : HatchSwatch.Segments(def);
         return list;
@@ -48,7 +48,7 @@ public partial class MainWindow : Window, ICadHost
         string pattern = selHatch is not null ? HatchEditing.PatternOf(selHatch) : HatchEditing.PatternOf(fvb);
         // OrderBy on a bool puts false first, so the solid pattern leads the gallery; the sort is
         // stable, so the other names keep their order.
-        List<string> names = HatchEditing.GalleryNames(HatchPatterns).OrderBy(n => n != HatchPatternLibrary.SolidName).ToList();
+        List<string> names = HatchEditing.GalleryNames(HatchPatterns).OrderBy(n => n != JalteTia.Core.Drawing.PnpInfo.PatternSolid).ToList();
         WrapPanel panel = new() { Name = Str.g1a32b61f9d605b90, Width = 304, Orientation = Orientation.Horizontal };
         foreach (string n in names)
             panel.Children.Add(GalleryButton(n, pattern, editHatch, Str.BdN, null));
@@ -220,7 +220,7 @@ public partial class MainWindow : Window, ICadHost
 
         grid.Children.Add(Cell(Lbl(Str.g5e48c257c22db190, Str.h1ff6d0cec4545d1), 1, 3));
         (Control bar, TextBox box) = LabeledTrip(Str.gae3d5eccbe25222c, Str.h1ff6d0cec4545d1, 0, 359, angDeg, angDeg.ToString(Str.g0674aed345e410ee, CultureInfo.InvariantCulture),
-            editHatch, v => new HatchChange { Angle = v * Math.PI / 180.0 },
+            editHatch, v => new HatchChange { AngleDegrees = v },
             HatchEditing.AngleChange);
         grid.Children.Add(Cell(bar, 1, 4));
         grid.Children.Add(Cell(box, 1, 5));

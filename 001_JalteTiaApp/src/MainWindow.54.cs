@@ -86,14 +86,14 @@ public partial class MainWindow
         // Prefer the active parcel, but only when it is one of the listed parcels; otherwise fall
         // back to the first closed one, since an open perimeter cannot bound an area.
         GeoGleba? gleba = glebas.FirstOrDefault(g => ReferenceEquals(g, active))
-                          ?? glebas.FirstOrDefault(g => g.IsClosed);
+                          ?? glebas.FirstOrDefault(g => g.Polyline.IsClosed);
         if (gleba is null)
         {
             WriteLine(UiText.TraceNoGleba());
             return;
         }
 
-        IImagerySource? source = ResolveImagerySource(MapKind.Satellite, out string? error);
+        IImagerySource? source = ResolveImagerySource(MapKind.Aerial, out string? error);
         // Copied to a local so the null check and the later use see the same georeference.
         var georeference = geoRef;
         if (source is null || georeference is null)

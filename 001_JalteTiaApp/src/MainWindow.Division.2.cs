@@ -117,7 +117,7 @@ public partial class MainWindow
             {
                 // First throws InvalidOperationException when no parcel has the leaf's handle. The
                 // catch below reports that case instead of letting it escape.
-                GeoDivision.Rename(editor, txn, GeoGlebas.All(document).First(p => p.Handle == leaf.Handle), name);
+                GeoDivision.Rename(editor, txn, GeoGlebas.All(document).First(p => p.Polyline.Handle == leaf.Polyline.Handle), name);
                 txn.Commit();
             }
         }
@@ -183,13 +183,15 @@ public partial class MainWindow
                         h.Location.X, h.Location.Y, h.Dependent, h.InvertedOnly)));
         }
 
-        preview.Handles = handles;
-        preview.Lines = fwc is { } adj
-            ? adj.Adjuster.Lines
-                .Select(l => (IReadOnlyList<Vector3d>)new[] { l.A, l.B }).ToArray()
-            : Array.Empty<IReadOnlyList<Vector3d>>();
-        preview.Matrix = record.Matrix.Vertices.Select(v => v.Location).ToList();
-        return preview;
+        return preview with
+        {
+            Handles = handles,
+            Lines = fwc is { } adj
+                ? adj.Adjuster.Lines
+                    .Select(l => (IReadOnlyList<Vector3d>)new[] { l.A, l.B }).ToArray()
+                : Array.Empty<IReadOnlyList<Vector3d>>(),
+            Matrix = record.Matrix.Vertices.Select(v => v.Location).ToList(),
+        };
     }
 
     /// <summary>

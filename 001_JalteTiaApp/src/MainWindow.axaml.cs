@@ -96,7 +96,7 @@ public partial class MainWindow : Window, ICadHost
         var name = AccountDisplayName();
         var warning = AccountWarning;
         fzV.Photo = LicenseSession?.Photo;
-        fzV.Initials = AccountTexts.a(name);
+        fzV.Initials = AccountTexts.Iniciais(name);
         fzV.Warning = warning is not null;
         fzv.Text = AccountTexts.A(name);
         // The tooltip appends the warning only when there is one.
@@ -190,7 +190,7 @@ public partial class MainWindow : Window, ICadHost
             Width = 40,
             Height = 40,
             Photo = LicenseSession?.Photo,
-            Initials = AccountTexts.a(name),
+            Initials = AccountTexts.Iniciais(name),
             VerticalAlignment = VerticalAlignment.Top
         };
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(0, 4, 8, 4), MaxWidth = 340 };
@@ -314,7 +314,7 @@ public partial class MainWindow : Window, ICadHost
     internal byte[] RenderDocument(Document document, int width, int height, bool white = true)
     {
         using var list = D(false).Build(document, null);
-        return A(list, width, height, white ? new RenderOptions { Background = new RgbColor(255, 255, 255), Plotting = true, PlotTransparency = true } : null, null, 0.06);
+        return A(list, width, height, white ? new JalteTia.Rendering.RenderOptions { Background = new RgbColor(255, 255, 255), Plotting = true, PlotTransparency = true } : null, null, 0.06);
     }
 
     private void SaveEditedModels(AnalyticTableWindow window)
@@ -349,7 +349,7 @@ public partial class MainWindow : Window, ICadHost
         var family = GeoAnalyticTable.Read(table)!.Id;
         // When more than one table of this family is placed, the gleba action saves them all to
         // DXF; otherwise it copies instead.
-        var family2Placed = GeoAnalyticTable.Tables(document).Count(t => GeoAnalyticTable.Read(t.Table)?.Id == family) > 1;
+        var family2Placed = GeoAnalyticTable.Tables(document).Count(t => GeoAnalyticTable.Read(t.Insert)?.Id == family) > 1;
         items.Add(MenuAction("DoTableEdit", "Editar tabela", () => _ = AnalyticTableAsync("edit"), Icons.Edit));
         items.Add(MenuAction("DoTableSelect", "Selecionar tabela (trabalho da gleba)", () => ActivateGleba(table), Icons.Gleba));
         items.Add(MenuAction("DoCopyView", "Copiar polida (pronta para imprimir)", () => A(table, "visão", true), Icons.Print));
