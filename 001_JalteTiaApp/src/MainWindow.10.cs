@@ -172,7 +172,7 @@ public partial class MainWindow : Window, ICadHost
             int i = cbGrad.SelectedIndex;
             // Indexes 1 and 2 set the one- and two-colour gradient flags; any other index clears
             // both.
-            Apply(new HatchChange { GradientOneColor = i == 1, GradientTwoColor = i == 2 });
+            Apply(new HatchChange { GradientOneColor = i == 1, GradientTwoColor = i == 2 }, editHatch);
         };
         grid.Children.Add(Cell(Lbl(Str.g5a1f66b107dc4ae2, Str.gc3216dc42d54d09c), 0, 0));
         grid.Children.Add(Cell(cbGrad, 0, 1));
@@ -182,7 +182,7 @@ public partial class MainWindow : Window, ICadHost
         ToolTip.SetTip(cbCg1, sg is null ? Str.g603409b54da863fc : Str.g7eb01627ed1c016b);
         // With no gradient this is sent as gradient colour 1, and as colour 2 once a gradient is
         // active.
-        cbCg1.SelectionChanged += (_, _) => Apply(ColorChange(HatchEditing.ColorText((CadColor)cbCg1.SelectedValue!), isGradient1: sg is null));
+        cbCg1.SelectionChanged += (_, _) => Apply(ColorChange(HatchEditing.ColorText((CadColor)cbCg1.SelectedValue!), isGradient1: sg is null), editHatch);
         grid.Children.Add(Cell(Lbl(Str.g42a958350508bf28, sg is null ? Str.g603409b54da863fc : Str.g7eb01627ed1c016b), 1, 0));
         grid.Children.Add(Cell(cbCg1, 1, 1));
 
@@ -191,7 +191,7 @@ public partial class MainWindow : Window, ICadHost
         {
             cbCg2 = Palette(Str.g5cbabfb9f19870ff, HatchEditing.ColorText(sg.Color2), false);
             ToolTip.SetTip(cbCg2, Str.g0e479f6d0a62fdbb);
-            cbCg2.SelectionChanged += (_, _) => Apply(ColorChange(HatchEditing.ColorText((CadColor)cbCg2.SelectedValue!), isGradient1: false));
+            cbCg2.SelectionChanged += (_, _) => Apply(ColorChange(HatchEditing.ColorText((CadColor)cbCg2.SelectedValue!), isGradient1: false), editHatch);
         }
         else
         {
@@ -200,7 +200,7 @@ public partial class MainWindow : Window, ICadHost
             // keeps its layout.
             cbCg2.IsEnabled = fam == 2 || fam == 3;   // a colour fill behind the pattern lines
             ToolTip.SetTip(cbCg2, Str.ge06a6bc96fbaffc3);
-            cbCg2.SelectionChanged += (_, _) => Apply(ColorChange((string)cbCg2.SelectedValue!, isGradient1: false));
+            cbCg2.SelectionChanged += (_, _) => Apply(ColorChange((string)cbCg2.SelectedValue!, isGradient1: false), editHatch);
         }
         grid.Children.Add(Cell(Lbl(Str.ge30e3c215a599a1d, sg is null ? Str.g3670961bda4d62f8 : Str.g0e479f6d0a62fdbb), 2, 0));
         grid.Children.Add(Cell(cbCg2, 2, 1));

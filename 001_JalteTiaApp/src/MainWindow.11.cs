@@ -399,7 +399,7 @@ public partial class MainWindow
 
         // This layout's page, over the model lists it shares with the outgoing one.
         var rebuilt = new LayoutFrame(layout) { Model = outgoingFrame };
-        rebuilt.Paper = DisplayListBuilder(false).Build(doc, layout.Block);
+        rebuilt.Paper = DisplayListBuilderFor(false).Build(doc, layout.Block);
         // The viewport line-type lists are created once and shared by every layout. They render
         // under the canvas's lock.
         rebuilt.LineTypeLists = _viewLineTypeLists ??= new JalteTia.Rendering.ViewportLineTypeLists(fVX, JalteTia.Assistant.Engineering.GeoPerimeter.ViewColor)

@@ -194,7 +194,7 @@ namespace JalteTia.App
         RibbonTabDef BuildHomeTab() => new RibbonTabDef(AppStrings.cpk.BqO(), AppStrings.cpk.Bqo(),
             [
                 Panel(AppStrings.cpk.Bep(), [
-                    DropDown(AppStrings.cpk.BqP(), AppStrings.cpk.Bqp(), [
+                    Split(AppStrings.cpk.BqP(), AppStrings.cpk.Bqp(), [
                         Tool(AppStrings.cpk.BqQ(), AppStrings.cpk.Jd(), AppStrings.cpk.Bqq(), AppStrings.cpk.BqR()),
                         Tool(AppStrings.cpk.Bqr(), AppStrings.cpk.BqS(), AppStrings.cpk.Bqs(), AppStrings.cpk.BqT()),
                         Tool(AppStrings.cpk.BqQ(), AppStrings.cpk.Bqt(), AppStrings.cpk.BqU(), AppStrings.cpk.Bqu()),
@@ -208,11 +208,11 @@ namespace JalteTia.App
                         Tool(AppStrings.cpk.BlL(), AppStrings.cpk.BqZ(), AppStrings.cpk.Bqz(), AppStrings.cpk.BRA()),
                         Tool(AppStrings.cpk.Blo(), AppStrings.cpk.BlP(), AppStrings.cpk.BRa(), AppStrings.cpk.BRB())], null) with { KeepLabels = true },
                 Panel(AppStrings.cpk.BRb(), [
-                        DropDown(AppStrings.cpk.BRC(), AppStrings.cpk.LC(), [
+                        Split(AppStrings.cpk.BRC(), AppStrings.cpk.LC(), [
                             Tool(AppStrings.cpk.BRc(), AppStrings.cpk.BRD(), AppStrings.cpk.LC(), AppStrings.cpk.BRd()),
                             Tool(AppStrings.cpk.BRc(), AppStrings.cpk.BRE(), AppStrings.cpk.BRe(), AppStrings.cpk.BRF()),
                             Tool(AppStrings.cpk.BRf(), AppStrings.cpk.BRG(), AppStrings.cpk.BRg(), AppStrings.cpk.BRH())]),
-                        DropDown(AppStrings.cpk.BRh(), AppStrings.cpk.BRI(), [
+                        Split(AppStrings.cpk.BRh(), AppStrings.cpk.BRI(), [
                             Tool(AppStrings.cpk.BRi(), AppStrings.cpk.BRJ(), AppStrings.cpk.Ld(), AppStrings.cpk.BRj()),
                             Tool(AppStrings.cpk.BRi(), AppStrings.cpk.BRK(), AppStrings.cpk.BRk(), AppStrings.cpk.BRL())])
                     ], [], null) with { KeepLabels = true },
@@ -221,7 +221,7 @@ namespace JalteTia.App
                         AppStrings.cpk.BRM(), AppStrings.cpk.aQk(), AppStrings.cpk.LI(), AppStrings.cpk.BRm())],
                     [
                         RibbonDtmPoints(),
-                        DropDown(AppStrings.cpk.BRN(), AppStrings.cpk.BRn(), [
+                        Split(AppStrings.cpk.BRN(), AppStrings.cpk.BRn(), [
                             Tool(AppStrings.cpk.BRO(), AppStrings.cpk.BRo(), AppStrings.cpk.BRP(), AppStrings.cpk.BRp()),
                             Tool(AppStrings.cpk.BRQ(), AppStrings.cpk.aQk(), AppStrings.cpk.BRq(), AppStrings.cpk.BRR()),
                             Tool(AppStrings.cpk.BRr(), AppStrings.cpk.BRS(), AppStrings.cpk.LL(), AppStrings.cpk.BRs())])
@@ -230,35 +230,35 @@ namespace JalteTia.App
                 Panel(AppStrings.cpk.BRT(),[
                         Tool(AppStrings.cpk.BRt(), AppStrings.cpk.BRU(), AppStrings.cpk.LO(), AppStrings.cpk.BRu())], [], null) with { KeepLabels = true },
                 Panel(AppStrings.cpk.aMT(), [], [
-                    DropDown(AppStrings.cpk.BRV(), AppStrings.cpk.YD(), [
+                    Split(AppStrings.cpk.BRV(), AppStrings.cpk.YD(), [
                         Tool(AppStrings.cpk.BRv(), AppStrings.cpk.aqF(), AppStrings.cpk.kE(), AppStrings.cpk.BRW()),
                         Tool(AppStrings.cpk.BRw(), AppStrings.cpk.aqG(), AppStrings.cpk.kf(), AppStrings.cpk.BRX()),
                         Tool(AppStrings.cpk.BRx(), AppStrings.cpk.BRY(), AppStrings.cpk.BRy(), AppStrings.cpk.BRZ()),
                         Tool(AppStrings.cpk.BRx(), AppStrings.cpk.BRz(), AppStrings.cpk.BrA(), AppStrings.cpk.Bra()),
                         Tool(AppStrings.cpk.BrB(), AppStrings.cpk.aQO(), AppStrings.cpk.Brb(), AppStrings.cpk.BrC()),
                         Tool(AppStrings.cpk.Brc(), AppStrings.cpk.aqL(), AppStrings.cpk.kK(), AppStrings.cpk.BrD())]),
-                    DropDown(AppStrings.cpk.Brd(), AppStrings.cpk.BrE(), [
+                    Split(AppStrings.cpk.Brd(), AppStrings.cpk.BrE(), [
                         Tool(AppStrings.cpk.Bre(), AppStrings.cpk.apt(), AppStrings.cpk.ov(), AppStrings.cpk.BrF()),
                         Tool(AppStrings.cpk.Brf(), AppStrings.cpk.BqF(), AppStrings.cpk.BrG(), AppStrings.cpk.Brg()),
                         Tool(AppStrings.cpk.BrH(), AppStrings.cpk.Brh(), AppStrings.cpk.kr(), AppStrings.cpk.BrI()),
                         Tool(AppStrings.cpk.Bri(), AppStrings.cpk.BrJ(), AppStrings.cpk.Brj(), AppStrings.cpk.BrK()),
                         Tool(AppStrings.cpk.Bri(), AppStrings.cpk.Brk(), AppStrings.cpk.BrL(), AppStrings.cpk.Brl()),
                         Tool(AppStrings.cpk.Bri(), AppStrings.cpk.BrM(), AppStrings.cpk.Brm(), AppStrings.cpk.BrN())]),
-                    DropDown(AppStrings.cpk.Brn(), AppStrings.cpk.BrO(), [
+                    Split(AppStrings.cpk.Brn(), AppStrings.cpk.BrO(), [
                         Tool(AppStrings.cpk.BlL(),AppStrings.cpk.Bll(),AppStrings.cpk.Bro(),AppStrings.cpk.BrP()),
                         Tool(AppStrings.cpk.BlQ(),AppStrings.cpk.Blq(),AppStrings.cpk.Brp(),AppStrings.cpk.BrQ())])], null) with { KeepLabels= true}], false);
         /// <summary>
         /// This is factored out so that BuildHomeTab can place this dropdown in its panel as a
         /// single item.
         /// </summary>
-        static RibbonItem RibbonDrawingTool() => DropDown(AppStrings.cpk.Brq(), AppStrings.cpk.kl(), [
+        static RibbonItem RibbonDrawingTool() => Split(AppStrings.cpk.Brq(), AppStrings.cpk.kl(), [
             Tool(AppStrings.cpk.BrR(), AppStrings.cpk.Brr(), AppStrings.cpk.BrS(), AppStrings.cpk.Brs()),
             Tool(AppStrings.cpk.BrR(), AppStrings.cpk.BrT(), AppStrings.cpk.Brt(), AppStrings.cpk.BrU()),
                 Tool(AppStrings.cpk.BrR(), AppStrings.cpk.Bru(), AppStrings.cpk.BrV(), AppStrings.cpk.Brv()),
                     Tool(AppStrings.cpk.BrR(), AppStrings.cpk.BrW(), AppStrings.cpk.Brw(), AppStrings.cpk.BrX()),
                     Tool(AppStrings.cpk.BrR(), AppStrings.cpk.Brx(), AppStrings.cpk.BrY(), AppStrings.cpk.Bry()),
                     Tool(AppStrings.cpk.BrZ(), AppStrings.cpk.aQC(), AppStrings.cpk.Brz(), AppStrings.cpk.BSA())]);
-        static RibbonItem RibbonDtmPoints() => DropDown(AppStrings.cpk.BSa(), AppStrings.cpk.BSB(), [
+        static RibbonItem RibbonDtmPoints() => Split(AppStrings.cpk.BSa(), AppStrings.cpk.BSB(), [
                 Tool(AppStrings.cpk.BSb(), AppStrings.cpk.BSC(), AppStrings.cpk.BSc(), AppStrings.cpk.BSD()),
                 Tool(AppStrings.cpk.BlQ(), AppStrings.cpk.BSd(), AppStrings.cpk.BSE(), AppStrings.cpk.BSe()),
                 Tool(AppStrings.cpk.BSF(), AppStrings.cpk.BSf(), AppStrings.cpk.BSG(), AppStrings.cpk.BSg())]);

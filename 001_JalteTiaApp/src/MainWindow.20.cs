@@ -73,7 +73,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>
     /// Command text goes through the same entry point as typed commands.
     /// </summary>
-    private void RunCommandText(string command) => ExecuteCommand(command);
+    private void RunCommandText(string command) => RunCommand(command);
 
     private void ReloadReference(ExternalReference reference) => SetReferenceLoaded(reference, true, true);
 
@@ -98,10 +98,10 @@ public partial class MainWindow : Window, ICadHost
     private void SavePlotStyleTable(PlotStyleTable table, string name) => PlotStyles.Save(table, name);
 
     /// <summary>
-    /// An empty command string is handed to ExecuteCommand, which decides what the default action
+    /// An empty command string is handed to RunCommand, which decides what the default action
     /// is.
     /// </summary>
-    private void RunDefaultCommand() => ExecuteCommand("");
+    private void RunDefaultCommand() => RunCommand("");
 
     private Document GetPlotDocument() => fva;
 

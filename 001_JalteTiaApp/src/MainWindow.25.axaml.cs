@@ -65,7 +65,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task<string> ProceedOnSharedLockAsync(string path, DalrodorLockInfo info)
     {
         const string proceed = "proceed", cancel = "cancel";
-        string answer = await AskAsync(new MessageRequest
+        string answer = await ShowMessage(new MessageRequest
         {
             Title = Loc.Pick("Desenho em uso", "Drawing in use"),
             Heading = Loc.Pick(
@@ -98,7 +98,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task<SaveChangesAnswer> AskSaveChangesAsync(string name)
     {
-        string answer = await AskAsync(new MessageRequest
+        string answer = await ShowMessage(new MessageRequest
         {
             Title = Loc.Pick("Alterações não gravadas", "Unsaved changes"),
             Heading = Loc.Pick($"Salvar as alterações em {name}?", $"Save the changes to {name}?"),
@@ -181,7 +181,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task<bool> AskAboutFileAsync(string path)
     {
-        string answer = await AskAsync(new MessageRequest
+        string answer = await ShowMessage(new MessageRequest
         {
             Title = Loc.Pick("Confirmar", "Confirm"),
             Heading = Loc.Pick("Continuar?", "Continue?"),
@@ -210,7 +210,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return await question();
         }
-        string answer = await AskAsync(new MessageRequest
+        string answer = await ShowMessage(new MessageRequest
         {
             Title = Loc.Pick("Texto em edição", "Text being edited"),
             Heading = Loc.Pick("Salvar as alterações no texto?", "Save the changes to the text?"),
@@ -236,7 +236,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task<VersionChangeAnswer> AskVersionChangeAsync(string message)
     {
-        string answer = await AskAsync(new MessageRequest
+        string answer = await ShowMessage(new MessageRequest
         {
             Title = Loc.Pick("Versão do arquivo", "File version"),
             Heading = Loc.Pick("A versão do arquivo vai mudar.", "The file version will change."),

@@ -55,7 +55,7 @@ public partial class MainWindow : Window, ICadHost
             if (win.GoCommand == Strings.Str2101)
                 await PropertyDataAsync(win.GoField);
             else if (!string.IsNullOrEmpty(win.GoCommand))
-                ExecuteCommand(win.GoCommand);
+                RunCommand(win.GoCommand);
             return;
         }
 

@@ -159,7 +159,7 @@ public partial class MainWindow
             return false;
         }
 
-        var answer = await AskAsync(new MessageRequest
+        var answer = await ShowMessage(new MessageRequest
         {
             Title = UiText.Shared.StampsTitle(),
             Heading = UiText.Shared.StampsHeading(),

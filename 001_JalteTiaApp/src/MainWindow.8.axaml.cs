@@ -521,7 +521,7 @@ public partial class MainWindow : Window, ICadHost
     public Layout? NewLayout()
     {
         Layout? result = null;
-        ChangeLayouts(target =>
+        RunInDocument(target =>
         {
             string newName = Resources.NewLayoutName;
             // Names are compared case-insensitively. Numbering starts at 2, giving the base name,
@@ -554,7 +554,7 @@ public partial class MainWindow : Window, ICadHost
         }
         string oldName = layout.Name;
         // The rename is reported only when the change went through and the name actually differs.
-        if (ChangeLayouts(_ => layout.Name = name) && oldName != layout.Name)
+        if (RunInDocument(_ => layout.Name = name) && oldName != layout.Name)
         {
             WriteLine($"LAYOUT \"{oldName}\" -> \"{layout.Name}\"");
         }
@@ -566,7 +566,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>One undoable removal of every named sheet.</summary>
     public void DeleteLayouts(IReadOnlyList<Layout> layouts)
     {
-        if (ChangeLayouts(target =>
+        if (RunInDocument(target =>
         {
             foreach (Layout layout in layouts)
             {
@@ -588,7 +588,7 @@ public partial class MainWindow : Window, ICadHost
     public IReadOnlyList<Layout> MoveOrCopyLayouts(IReadOnlyList<Layout> layouts, Layout before, bool copy)
     {
         List<Layout> placed = [];
-        ChangeLayouts(target =>
+        RunInDocument(target =>
         {
             // The list is emptied so it holds only what the latest run of the callback placed.
             placed.Clear();
@@ -634,7 +634,7 @@ public partial class MainWindow : Window, ICadHost
         // Without any found sheet, no transaction is started.
         if (wanted.Count > 0)
         {
-            ChangeLayouts(target =>
+            RunInDocument(target =>
             {
                 // The list is emptied so it holds only the sheets from the latest run.
                 imported.Clear();

@@ -390,17 +390,17 @@ public partial class MainWindow : Window, ICadHost
             Name = "CanvasClipboard", Header = "canvas.clipboard",
             Icon = new JalteTia.App.Controls.Icon { Kind = "asset.canvas-clipboard" },
             Items = {
-                ContextMenuItem(MenuItem("menu.clip.cut", "modifyobject.cut.16", "clip.cut",
+                WithEnabled(MenuItem("menu.clip.cut", "modifyobject.cut.16", "clip.cut",
                     "canvas.clip.cut.tooltip"), fHasSelection),
-                ContextMenuItem(MenuItem("menu.clip.copy", "modifyobject.copyselection.16", "clip.copy",
+                WithEnabled(MenuItem("menu.clip.copy", "modifyobject.copyselection.16", "clip.copy",
                     "canvas.clip.copy.tooltip"), fHasSelection),
-                ContextMenuItem(MenuItem("menu.clip.copybase", "modifyobject.copydisplaydxf.16", "clip.copyBase",
+                WithEnabled(MenuItem("menu.clip.copybase", "modifyobject.copydisplaydxf.16", "clip.copyBase",
                     "canvas.clip.copy.tooltip"), fHasSelection),
-                ContextMenuItem(MenuItem("menu.clip.paste", "modifyobject.paste.16", "clip.paste",
+                WithEnabled(MenuItem("menu.clip.paste", "modifyobject.paste.16", "clip.paste",
                     "asset.canvas-clipboard"), fHasClip),
-                ContextMenuItem(MenuItem("canvas.clip.pasteOriginal", "modifyobject.pasteoriginal.16", "clip.pasteOriginal",
+                WithEnabled(MenuItem("canvas.clip.pasteOriginal", "modifyobject.pasteoriginal.16", "clip.pasteOriginal",
                     "canvas.clip.pasteOriginal.tooltip"), fHasClip),
-                ContextMenuItem(MenuItem("canvas.clip.pasteToBlock",
+                WithEnabled(MenuItem("canvas.clip.pasteToBlock",
                     "canvas.clip.pasteToBlock.tooltip", null, "asset.canvas-clipboard"), fHasClip && fva != null && !JalteTia.Editor.Commands.CadClipboard.CameFrom(fva)),
             }
         };
@@ -414,9 +414,9 @@ public partial class MainWindow : Window, ICadHost
             Icon = new JalteTia.App.Controls.Icon { Kind = "asset.canvas-isolate" },
             Items =
             {
-                ContextMenuItem(MenuItem("canvas.isolate.objects", "isolate.objects", null, "asset.canvas-isolate"), fHasSelection),
-                ContextMenuItem(MenuItem("canvas.isolate.others", "isolate.others", null, "asset.canvas-isolate-others"), fHasSelection),
-                ContextMenuItem(MenuItem("canvas.isolate.restore", "isolate.restore", null, "asset.canvas-unisolate"),
+                WithEnabled(MenuItem("canvas.isolate.objects", "isolate.objects", null, "asset.canvas-isolate"), fHasSelection),
+                WithEnabled(MenuItem("canvas.isolate.others", "isolate.others", null, "asset.canvas-isolate-others"), fHasSelection),
+                WithEnabled(MenuItem("canvas.isolate.restore", "isolate.restore", null, "asset.canvas-unisolate"),
                     (fva?.IsolationHidden?.Count ?? 0) > 0),
             },
         };

@@ -127,7 +127,7 @@ public partial class MainWindow
     static Func<JalteTia.App.Services.Voice.IAudioSource> fVP;
     static string fVQ;
     Avalonia.Controls.Window fVR;
-    double fVS;
+    double? fVS;
     double fVT;
     CommandProcessor fVW;
     SkiaTextEngine fVX;

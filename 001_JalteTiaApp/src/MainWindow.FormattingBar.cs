@@ -141,7 +141,7 @@ public partial class MainWindow
             if (request is not null)
             {
                 request.Adjustments.Attachment = (MTextAttachment)int.Parse(arg, CultureInfo.InvariantCulture);
-                ApplyEditorAdjustments();
+                RefreshPreview();
             }
         }
         else if (verb == "")
@@ -150,7 +150,7 @@ public partial class MainWindow
             if (request is not null)
             {
                 request.Adjustments.LineSpacingFactor = double.Parse(arg, CultureInfo.InvariantCulture);
-                ApplyEditorAdjustments();
+                RefreshPreview();
             }
         }
         else if (verb == "")
@@ -161,7 +161,7 @@ public partial class MainWindow
                 // Toggles against the current state, so repeating the command switches the fill on
                 // and off.
                 request.Adjustments.Background = EditorHasBackground() ? MTextBackground.None : MTextBackground.Fill;
-                ApplyEditorAdjustments();
+                RefreshPreview();
                 GaW.Refresh();
             }
         }

@@ -164,8 +164,8 @@ public partial class MainWindow
                 DisplayList? second = null;
                 try
                 {
-                    (main, second) = await Task.Run(() => (Builder(false).Build(document, space),
-                        other == null ? null : Builder(false).Build(document, other)));
+                    (main, second) = await Task.Run(() => (DisplayListBuilderFor(false).Build(document, space),
+                        other == null ? null : DisplayListBuilderFor(false).Build(document, other)));
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -190,8 +190,8 @@ public partial class MainWindow
                 {
                     main?.Dispose();
                     second?.Dispose();
-                    main = Builder(false).Build(document, space);
-                    second = other == null ? null : Builder(false).Build(document, other);
+                    main = DisplayListBuilderFor(false).Build(document, space);
+                    second = other == null ? null : DisplayListBuilderFor(false).Build(document, other);
                 }
 
                 GaW.SetDisplayList(main, true, null);

@@ -1,0 +1,140 @@
+using Avalonia.Controls;
+using Avalonia.Layout;
+using JalteTia.App.Controls;
+using JalteTia.App.Dialogs;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Hatching;
+using JalteTia.Core.Model;
+using JalteTia.Editor.Commands;
+
+namespace JalteTia.App;
+
+/// <summary>MainWindow members its parts call and no part declares (names A–L), written from their callers.</summary>
+public partial class MainWindow
+{
+    // --- joins: the same thing under the name other parts use ---
+    private static void CloseBusy(BusyWindow busy) => A(busy);
+    private static void CloseBusyWindow(BusyWindow busy) => A(busy);
+    private TextBox CommandLine => GBO;
+
+    /// <summary>No shared cancellation of its own: the busy window's Cancel button is what stops the work.</summary>
+    private static CancellationToken BusyCancellation() => CancellationToken.None;
+    private static CancellationToken CurrentCancellationToken() => BusyCancellation();
+
+    // --- hatch panel (MainWindow.10.cs) ---
+
+    /// <summary>The hatch the panel edits: the first selected hatch when editing, else none (the defaults are shown).</summary>
+    private Hatch? HatchOf(bool editHatch) => editHatch ? GaW.Selection.OfType<Hatch>().FirstOrDefault() : null;
+
+    /// <summary>Applies a change to the selected hatches when editing, else remembers it as the HATCH default.</summary>
+    private void Apply(HatchChange change, bool editHatch)
+    {
+        string? refusal;
+        if (editHatch)
+        {
+            refusal = HatchEditing.Edit(fvB, GaW.Selection.OfType<Hatch>().ToList(), change, "HATCHEDIT");
+        }
+        else
+        {
+            refusal = HatchEditing.Validate(fvB, change, creating: true);
+            if (refusal is null) HatchEditing.Remember(fvb, change);
+        }
+        if (refusal is not null) WriteLine(refusal);
+    }
+
+    /// <summary>Places a control in the properties grid at (row, column).</summary>
+    private static Control Cell(Control control, int row, int column)
+    {
+        Grid.SetRow(control, row);
+        Grid.SetColumn(control, column);
+        return control;
+    }
+
+    /// <summary>A caption with its tip.</summary>
+    private static TextBlock Lbl(string text, string tip)
+    {
+        var label = new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center };
+        ToolTip.SetTip(label, tip);
+        return label;
+    }
+
+    /// <summary>Redraws the canvas.</summary>
+    private void Invalidate() => GaW.InvalidateScene();
+
+    // --- ribbon ---
+
+    /// <summary>A text-editor ribbon item that only works on multiline text: disabled while no MText is being edited.</summary>
+    private RibbonItem EditingItem(RibbonItem item) => item with { Enabled = () => EditingMText != null };
+
+    /// <summary>The hatch drawing panels' items are usable while a drawing is open.</summary>
+    private bool DrawingPanelEnabled() => fva != null;
+
+    /// <summary>The ribbon icon of a command: the first catalog item that runs it, or null.</summary>
+    private string? IconFor(string command)
+    {
+        string primary = Primary(command);
+        return RibbonCatalog.SelectMany(tab => tab.Panels)
+            .SelectMany(panel => panel.Large.Concat(panel.Small).Concat(panel.Overflow))
+            .SelectMany(item => item.Variants.Prepend(item))
+            .FirstOrDefault(item => string.Equals(Primary(item.Command), primary, StringComparison.OrdinalIgnoreCase))?.Icon;
+    }
+
+    // --- command line suggestions ---
+
+    /// <summary>A group of choice buttons under the command line; a click submits the choice as the command input.</summary>
+    private Control CreateChoiceGroup(string name, string header, string icon, IReadOnlyList<string> choices, Func<string, string> label)
+    {
+        var group = new WrapPanel { Orientation = Orientation.Horizontal };
+        if (name.Length > 0) group.Name = name;
+        if (header.Length > 0)
+            group.Children.Add(new TextBlock { Text = header, VerticalAlignment = VerticalAlignment.Center, Margin = new Avalonia.Thickness(0, 0, 6, 0) });
+        foreach (string choice in choices)
+        {
+            var button = new Button { Content = label(choice), Margin = new Avalonia.Thickness(0, 0, 4, 4) };
+            if (icon.Length > 0) button.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { new Icon { Kind = icon }, new TextBlock { Text = label(choice) } } };
+            string input = choice;
+            button.Click += (_, _) => SubmitAutoCompleteCommand(input);
+            group.Children.Add(button);
+        }
+        return group;
+    }
+
+    /// <summary>Answers the card style dialog in place of showing it, when set.</summary>
+    public Func<CardStyleWindow, Task<bool>>? CardStyleDialog { get; set; }
+
+    /// <summary>The assistant panel is widened over the window (its width before is remembered).</summary>
+    private bool IsAssistantMaximized => fVS is not null;
+
+    /// <summary>Colour index of the geo preview outlines (3 = green, apart from the red point markers).</summary>
+    private const int GeoOutlineColorIndex = 3;
+
+    /// <summary>An insert of a confrontante card block.</summary>
+    private static bool IsCardBlockInsert(Insert insert)
+        => insert.Block?.Name?.StartsWith(JalteTia.Assistant.Engineering.GeoConfrontanteCard.BlockPrefix, StringComparison.OrdinalIgnoreCase) == true;
+
+    private static bool IsCardBlockEntity(Entity entity) => entity is Insert insert && IsCardBlockInsert(insert);
+
+    /// <summary>Refuses an export onto the drawing's own file.</summary>
+    private static void CheckExportTarget(Document document, string target)
+    {
+        if (document.FilePath is { } own
+            && string.Equals(Path.GetFullPath(own), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("The export target is the open drawing itself: pick another file.");
+    }
+
+    /// <summary>Exports the open drawing in <paramref name="format"/> to a file the user picks, and reports the outcome.</summary>
+    private async Task ExportAsync(string format)
+    {
+        if (fva is not { } document) return;
+        string? path = await PickSaveExportFileAsync(document.FilePath is { } own ? Path.GetFileNameWithoutExtension(own) : null);
+        if (path is null) return;
+        try
+        {
+            WriteLine(await ExportDocumentAsync(path, format, document));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            WriteLine(ex.Message);
+        }
+    }
+}
