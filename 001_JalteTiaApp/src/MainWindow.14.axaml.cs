@@ -122,7 +122,7 @@ public partial class MainWindow : Window, ICadHost
     private void SigefBrowser(bool show)
     {
         // The license check runs only when opening; closing must work even without the license.
-        if (show && !AllowLicense(LicenseArea.NonLiteralDrawing, "O navegador SIGEF abre uma janela não literal: acompanha o portal no paralelo e pode puxar parcelas nele.")) return;
+        if (show && !CheckLicense(LicenseArea.NonLiteralDrawing, "O navegador SIGEF abre uma janela não literal: acompanha o portal no paralelo e pode puxar parcelas nele.")) return;
         if (!show)
         {
             fyU?.Close();

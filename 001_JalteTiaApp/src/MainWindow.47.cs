@@ -32,7 +32,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public async Task RunPlotAsync(EditorSession session)
     {
-        if (!EnsureLicensed(LicenseArea.Plotting, cpk.iqh.BmC()))
+        if (!CheckLicense(LicenseArea.Plotting, cpk.iqh.BmC()))
         {
             return;
         }

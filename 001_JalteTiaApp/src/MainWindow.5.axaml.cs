@@ -35,8 +35,8 @@ public partial class MainWindow : Window, ICadHost
     private void OnGripColorClick(object? sender, RoutedEventArgs e)
     {
         var menu = new ContextMenu();
-        menu.Items.Add(ColorMenuItem(Strings.Old_Not_Selected, () => SetGripColor(ColorIndex.ByBlock)));
-        menu.Items.Add(ColorMenuItem(Strings.Old_Selected, () => SetGripColor(ColorIndex.BySelection)));
+        menu.Items.Add(MenuItem(Strings.Old_Not_Selected, () => SetGripColor(ColorIndex.ByBlock)));
+        menu.Items.Add(MenuItem(Strings.Old_Selected, () => SetGripColor(ColorIndex.BySelection)));
         menu.Items.Add(new Separator());
         menu.Items.Add(new MenuItem { Header = Strings.Old_HotGrip, IsEnabled = false });
         menu.Open(GripColorButton);

@@ -122,7 +122,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The licence check runs before the document check, so an unlicensed user gets the licence
         // message even with no project open.
-        if (!EnsureLicensed(LicenseArea.Publishing, Loc.PublishFeature)) return;
+        if (!CheckLicense(LicenseArea.Publishing, Loc.PublishFeature)) return;
         if (fva is null) { WriteLine(Loc.OpenProjectFirst); return; }
         await PublishDialog(PublishSheets(), PublishOutputFolder());
     }

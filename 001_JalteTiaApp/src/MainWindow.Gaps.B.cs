@@ -137,4 +137,57 @@ public partial class MainWindow
             WriteLine(ex.Message);
         }
     }
+
+    // --- maps ---
+
+    /// <summary>The Google Maps key in use: the user's own key (no built-in key ships), or null.</summary>
+    internal string? GoogleMapsKey => UserMapsKey;
+
+    /// <summary>Makes the maps client for a key; replaceable so tests run without the network.</summary>
+    public Func<string, JalteTia.Geo.GoogleMapsClient> GoogleMapsClientFactory { get; set; }
+        = key => new JalteTia.Geo.GoogleMapsClient(SharedHttpClient, key);
+
+    // --- licence, focus, scheduling ---
+
+    /// <summary>The licence gate for a feature named after its area.</summary>
+    private bool Gate(JalteTia.Licensing.LicenseArea area) => CheckLicense(area, area.ToString());
+
+    /// <summary>Selects the entities and zooms to them.</summary>
+    private void FocusEntities(Entity[] entities)
+    {
+        GaW.SetSelection(entities);
+        ZoomToEntities(entities);
+    }
+
+    /// <summary>Runs the action later on the UI thread, once pending layout and input are done.</summary>
+    private static void Defer(Action action)
+        => Avalonia.Threading.Dispatcher.UIThread.Post(action, Avalonia.Threading.DispatcherPriority.Background);
+
+    /// <summary>The open document's geometry revision: a background display-list build compares it before and after.</summary>
+    private int fDisplayListVersion => fva?.Revision ?? 0;
+
+    /// <summary>Answers the geo text styles dialog in place of showing it, when set.</summary>
+    public Func<GeoTextStylesWindow, Task<bool>>? GeoTextStylesDialog { get; set; }
+
+    /// <summary>A confrontante card (an insert of a card block).</summary>
+    private static bool IsGeoCard(Entity entity) => IsCardBlockEntity(entity);
+
+    private static BusyWindow BusyEx(string text, bool cancellable) => a(text, cancellable);
+
+    /// <summary>Width (px) the assistant panel always leaves to the drawing beside it.</summary>
+    private const double AssistantKeepDrawing = 120;
+
+    /// <summary>A ribbon panel whose large items show with small icons.</summary>
+    private static RibbonPanelDef CompactPanel(string title, RibbonItem[] primary, RibbonItem[] secondary, RibbonItem[]? overflow)
+        => Panel(title, primary, secondary, overflow!) with { SmallIconsOnly = true };
+
+    /// <summary>Makes a layout tab's layout the active one.</summary>
+    private void ActivateLayout(Layout layout, bool raiseTab = true) => ApplyActiveLayout(layout, raiseCommand: raiseTab);
+
+    JalteTia.Assistant.Engineering.Imagery.ITileSource? fGoogleTileSource;
+
+    /// <summary>Where the geo map's tiles come from: the set source, else Google's tiles through the user's key.</summary>
+    private JalteTia.Assistant.Engineering.Imagery.ITileSource GeoTileSource
+        => _geoTileSource ?? (fGoogleTileSource ??= new JalteTia.Assistant.Engineering.Imagery.GoogleTileSource(
+            new JalteTia.Geo.MapTileService(CreateGoogleMapsClient)));
 }
