@@ -28,7 +28,7 @@ public partial class MainWindow : Window, ICadHost
             Content = new Icon { Kind = cpk.iqh.aLe(), Width = 10, Height = 10 },
             [ToolTip.TipProperty] = aco ? cpk.iqh.BUU() : cpk.iqh.BUt(),
         };
-        botao.Click += (_, _) => this.Exec(aco ? "u" : cpk.iqh.aXs());
+        botao.Click += (_, _) => this.RunCommand(aco ? "u" : cpk.iqh.aXs());
         return botao;
     }
 
@@ -49,7 +49,7 @@ public partial class MainWindow : Window, ICadHost
                 Name = prefixo + i, Header = nomes[i],
                 [ToolTip.TipProperty] = (aco ? cpk.iqh.BUx() : cpk.iqh.BUw()) + ate + cpk.iqh.BUX(),
             };
-            item.Click += (_, _) => this.Exec((aco ? "redo " : cpk.iqh.BVg()) + ate);
+            item.Click += (_, _) => this.RunCommand((aco ? "redo " : cpk.iqh.BVg()) + ate);
             menu.Items.Add(item);
         }
         if (menu.Items.Count == 0)
@@ -176,7 +176,7 @@ public partial class MainWindow : Window, ICadHost
         switch (resultado.Kind)
         {
             case SearchResultKind.Command:
-                this.Exec(cpk.iqh.Hq() + resultado.Key);
+                this.RunCommand(cpk.iqh.Hq() + resultado.Key);
                 break;
             case SearchResultKind.Variable:
                 //  variavel de sistema: envia o nome a linha de comando

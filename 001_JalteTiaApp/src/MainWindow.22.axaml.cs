@@ -27,7 +27,7 @@ public partial class MainWindow : ICadHost
 	{
 		if (this._closeConfirmed)
 			return;
-		bool gu = await this.ConfirmCloseAsync();
+		bool gu = await this.ConfirmCloseAllDrawingsAsync();
 		// Declining leaves the window open and the flag unset, so the next request asks again.
 		if (!gu)
 			return;

@@ -112,7 +112,7 @@ namespace JalteTia.App
 
             public void Highlight(IReadOnlyList<Core.Entities.Entity> entities)
             {
-                _window.HighlightEntities(entities);
+                _window.GaW.SetHighlight(entities);
             }
 
             /// <summary>
@@ -123,7 +123,7 @@ namespace JalteTia.App
             {
                 var document = _window.Document;
                 if (document == null) { return null; }
-                using var list = _window.GetDrawingView(false).Build(document);
+                using var list = _window.DisplayListBuilderFor(false).Build(document);
                 var viewport = new Rendering.Viewport();
                 viewport.SetSize(width, height);
                 // The 0.05 margin pads the box before fitting, so entities on the edge of the area
@@ -146,7 +146,7 @@ namespace JalteTia.App
 
             public byte[] RenderBlockPng(Document document, BlockDefinition block, int width, int height)
             {
-                using var list = _window.GetDrawingView(false).Build(document, block);
+                using var list = _window.DisplayListBuilderFor(false).Build(document, block);
                 return RenderPreview(list, width, height, null, null, 0.06);
             }
 

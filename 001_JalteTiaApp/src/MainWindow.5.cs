@@ -36,7 +36,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
             // preview and handle edit as they were.
             var applied = apply();
             // The preview must be cleared before Close. Otherwise CanHideDivisionPanel still sees
-            // a pending division, refuses to hide and schedules CloseDivisionEdit.
+            // a pending division, refuses to hide and schedules CloseDivision.
             _divisionPreview = null;
             _divisionPanel?.Close();
             _divisionHandleEdit = null;
@@ -65,12 +65,12 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         {
             return true;
         }
-        // Set the flag before posting so the hide that CloseDivisionEdit triggers is let through,
+        // Set the flag before posting so the hide that CloseDivision triggers is let through,
         // and repeated hide attempts do not queue more closes.
         _divisionCloseRequested = true;
         // Posted rather than called, so the close runs after the dock manager has finished
         // handling the refused hide.
-        Dispatcher.UIThread.Post(CloseDivisionEdit);
+        Dispatcher.UIThread.Post(CloseDivision);
         return false;
     }
 

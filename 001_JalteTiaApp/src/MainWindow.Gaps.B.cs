@@ -190,4 +190,36 @@ public partial class MainWindow
     private JalteTia.Assistant.Engineering.Imagery.ITileSource GeoTileSource
         => _geoTileSource ?? (fGoogleTileSource ??= new JalteTia.Assistant.Engineering.Imagery.GoogleTileSource(
             new JalteTia.Geo.MapTileService(CreateGoogleMapsClient)));
+
+    /// <summary>A file command (export, open, save) is running: the assistant's file calls wait their turn.</summary>
+    private bool fileCommandBusy => _isBusy;
+
+    /// <summary>Offers recovery of crashed or left-over sessions; by default a session is alive while its process runs.</summary>
+    internal Task CheckRecoveryAsync(Func<SessionInfo, bool>? isAlive) => ShowRecoveryDialogAsync(isAlive ?? SessionProcessAlive);
+
+    private static bool SessionProcessAlive(SessionInfo session)
+    {
+        try
+        {
+            using var process = System.Diagnostics.Process.GetProcessById(session.ProcessId);
+            return !process.HasExited;
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+        {
+            return false; // no process with that id any more
+        }
+    }
+
+    /// <summary>The options dialog's Apply, as the task its host and callers await.</summary>
+    private Task ApplyOptionsAsync(OptionsState state)
+    {
+        ApplyOptions(state);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Answers the card text dialog in place of showing it, when set.</summary>
+    public Func<GeoCardTextWindow, Task<bool>>? GeoCardTextDialog { get; set; }
+
+    private static double Dist(JalteTia.Core.Geometry.Vector3d a, JalteTia.Core.Geometry.Vector3d b) => JalteTia.Core.Geometry.Vector3d.Distance(a, b);
+    internal static double Distance(JalteTia.Core.Geometry.Vector3d a, JalteTia.Core.Geometry.Vector3d b) => JalteTia.Core.Geometry.Vector3d.Distance(a, b);
 }

@@ -34,6 +34,12 @@ namespace JalteTia.App
             if (perimetro is null) { return; }
             var n = perimetro.Vertices.Count;
             var vertices = polyline.GetVerticesWcs().ToList();
+            // The perimeter vertex lying on a point of the polyline (within the pick tolerance), or null.
+            int? Dentro(JalteTia.Core.Geometry.Vector3d p)
+            {
+                var i = Enumerable.Range(0, n).FirstOrDefault(k => JalteTia.Core.Geometry.Vector3d.Distance(perimetro.Vertices[k].Position, p) <= editor.Ui.PickTolerance, -1);
+                return i < 0 ? null : i;
+            }
             var iA = Dentro(vertices[0]);
             var iB = Dentro(vertices[^1]);
             // Both ends must fall on perimeter vertices, and on different ones, or the stretch has
