@@ -119,7 +119,7 @@ public partial class MainWindow : Window, ICadHost
             WriteLine(cpk.iqh.cFM());
             return false;
         }
-        CadSaveFormat format = (document.FilePath == null) ? GetNewDocumentFormat(document) : CadFileWriter.DefaultFormat(document);
+        CadSaveFormat format = (document.FilePath == null) ? SaveFormatFor(document) : CadFileWriter.DefaultFormat(document);
         // A Save As of a document carrying project data is forced to the Dalrodor format so that data
         // is kept.
         if (mode == SaveMode.SaveAs && !format.IsProject && Project.DalrodorPackage.HasProjectData(document))

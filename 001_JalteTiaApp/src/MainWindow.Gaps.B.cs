@@ -222,4 +222,37 @@ public partial class MainWindow
 
     private static double Dist(JalteTia.Core.Geometry.Vector3d a, JalteTia.Core.Geometry.Vector3d b) => JalteTia.Core.Geometry.Vector3d.Distance(a, b);
     internal static double Distance(JalteTia.Core.Geometry.Vector3d a, JalteTia.Core.Geometry.Vector3d b) => JalteTia.Core.Geometry.Vector3d.Distance(a, b);
+
+    private static bool IsBusyWindowShown(BusyWindow busy) => busy.IsVisible;
+
+    /// <summary>The drawing area's background is dark (the layer dialog matches its swatches to it).</summary>
+    private bool IsCanvasDark() => GaW.Options.IsDarkBackground;
+
+    private bool IsPaletteVisible(string id) => Docking.IsVisible(id);
+
+    /// <summary>Toggled state of a docked panel: shown when hidden, hidden when shown.</summary>
+    private bool GetToggledVisibility(string id) => !Docking.IsVisible(id);
+
+    /// <summary>Hides the assistant panel, docked or in its own window; the restore tab shows only when asked.</summary>
+    private void HideAssistantPanel(bool showRestoreTab)
+    {
+        AssistantHost.IsVisible = false;
+        _assistantWindow?.Hide();
+        AssistantRestoreTab.IsVisible = showRestoreTab;
+    }
+
+    /// <summary>The drawing file's extension, lower case with its dot (".dwg").</summary>
+    private static string GetCadExtension(string path) => Path.GetExtension(path).ToLowerInvariant();
+
+    /// <summary>The start page card's thumbnail when no picture of the drawing can be had: its file type on a plain tile.</summary>
+    private static Control BuildThumbnailPlaceholder(string path) => new Border
+    {
+        Classes = { "thumb-placeholder" },
+        Child = new TextBlock
+        {
+            Text = Path.GetExtension(path).TrimStart('.').ToUpperInvariant(),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+        },
+    };
 }
