@@ -255,4 +255,19 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center,
         },
     };
+
+    // --- geo map ---
+
+    /// <summary>The tile plan of the first viewport at the last map refresh (its attribution and extent), or null.</summary>
+    internal JalteTia.Geo.GeoMapPlan? GeoMapLastPlan { get; private set; }
+
+    /// <summary>How long a newly loaded tile takes to fade in (the options' setting, in milliseconds).</summary>
+    private TimeSpan GeoMapFade => TimeSpan.FromMilliseconds(fYI.GeoMapFade);
+
+    /// <summary>How often a wait for the map's tiles looks again.</summary>
+    private static readonly TimeSpan GeoMapPollInterval = TimeSpan.FromMilliseconds(100);
+
+    /// <summary>The tiles on screen: how many, how many have loaded, how many failed for good.</summary>
+    private (int Total, int Loaded, int Failed) GeoMapTileCounts()
+        => (geoVisible.Count, geoVisible.Count(geoTiles.ContainsKey), geoVisible.Count(geoTilesSkipped.Contains));
 }
