@@ -270,4 +270,25 @@ public partial class MainWindow
     /// <summary>The tiles on screen: how many, how many have loaded, how many failed for good.</summary>
     private (int Total, int Loaded, int Failed) GeoMapTileCounts()
         => (geoVisible.Count, geoVisible.Count(geoTiles.ContainsKey), geoVisible.Count(geoTilesSkipped.Contains));
+
+    // --- start page file cards, command line suggestions ---
+
+    private const string FileCardDateFormat = "dd/MM/yyyy HH:mm";
+    private const string FileCardDateCulture = "pt-BR";
+    /// <summary>Shown instead of the saved date when the file is not there.</summary>
+    private const string FileCardNoDate = "—";
+    private const string FileCardDateClass = "file-card-date";
+    private const string FileCardDateSecondaryClass = "secondary";
+
+    /// <summary>Space (px) between a suggestion's label and its description.</summary>
+    private const double AutoCompleteDescriptionGap = 16;
+
+    /// <summary>A change touching at least this many model space roots is redisplayed in the background.</summary>
+    private const int HeavyDisplayRoots = 5000;
+
+    /// <summary>Blocks the block editor offers: named blocks of the drawing itself (no layouts, anonymous blocks or xrefs).</summary>
+    private static bool IsEditableBlock(BlockDefinition block) => !block.IsLayout && !block.IsAnonymous && !block.IsXref;
+
+    /// <summary>A vertex name worth listing (not blank).</summary>
+    private static bool IsUsableName(string? name) => !string.IsNullOrWhiteSpace(name);
 }
