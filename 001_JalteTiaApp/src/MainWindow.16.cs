@@ -49,7 +49,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         {
             Name = AutomationPelrimex.FileCardPin,
             Classes = { "secondary", "small" },
-            Content = new JalteTia.App.Controls.Icon { Kind = IconKind.Pin },
+            Content = new JalteTia.App.Controls.Icon { Kind = JalteTia.App.Controls.IconKind.Pin },
             Focusable = false,
             VerticalAlignment = VerticalAlignment.Top,
         };

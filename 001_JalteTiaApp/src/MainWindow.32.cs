@@ -48,7 +48,7 @@ public partial class MainWindow :Window,ICadHost
     }
     private async Task GeoStyleDialog(Document doc, EditorSession ed)
     {
-        var active = GeoAssistant.Selection.Where(IsGeoCard).Cast<Insert>().ToList();
+        var active = GaW.Selection.Where(IsGeoCard).Cast<Insert>().ToList();
         // A card just created takes priority over the selection unless it is already in it, so the
         // dialog applies to that card alone.
         if (_newCard is Insert nc && IsGeoCard(nc) && !active.Contains(nc))

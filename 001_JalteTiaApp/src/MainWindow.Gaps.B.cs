@@ -291,4 +291,19 @@ public partial class MainWindow
 
     /// <summary>A vertex name worth listing (not blank).</summary>
     private static bool IsUsableName(string? name) => !string.IsNullOrWhiteSpace(name);
+
+    /// <summary>The geo panel's buttons run their command as typed on the command line.</summary>
+    private void GeoPanelRun(string command) => RunCommand(command);
+
+    /// <summary>The geo panel's answer to the running command's prompt goes in as typed input.</summary>
+    private void GeoPanelAnswer(string answer) => fVW.Submit(answer);
+
+    /// <summary>Puts a suggestion's words in the command line to be edited before Enter, caret at the end.</summary>
+    private void InsertHistoryWords(CommandSuggestion suggestion)
+    {
+        ClearAutoComplete();
+        SetInputText(suggestion.Input);
+        GBO.CaretIndex = suggestion.Input.Length;
+        GBO.Focus();
+    }
 }
