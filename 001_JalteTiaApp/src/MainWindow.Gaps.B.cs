@@ -306,4 +306,34 @@ public partial class MainWindow
         GBO.CaretIndex = suggestion.Input.Length;
         GBO.Focus();
     }
+
+    /// <summary>Enter in the text ribbon's height box sets the height of the text being edited (a positive number, "." decimals).</summary>
+    private void HeightBoxKeyDown(TextBox box, Avalonia.Input.KeyEventArgs e)
+    {
+        if (e.Key != Avalonia.Input.Key.Enter) return;
+        e.Handled = true;
+        if (GaZ.Request is not { } request) return;
+        if (double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double height) && height > 0)
+        {
+            request.Adjustments.Height = height;
+            RefreshPreview();
+        }
+    }
+
+    /// <summary>The command line menu's "listing in a text window" check item: flips the saved option.</summary>
+    private void ListingInTextWindow_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        => UpdateOptions(options => options.ListingInTextWindow = !options.ListingInTextWindow);
+
+    /// <summary>The text being edited has a background fill: the edit's own choice, else the MText's.</summary>
+    private bool EditorHasBackground()
+        => (GaZ.Request?.Adjustments.Background ?? EditingMText?.Background ?? MTextBackground.None) != MTextBackground.None;
+
+    /// <summary>The views the geo map is planned for: the canvas's own view.</summary>
+    private IEnumerable<JalteTia.Rendering.Viewport> EffectiveViewports()
+    {
+        yield return GaW.Viewport;
+    }
+
+    /// <summary>Puts text on the system clipboard.</summary>
+    private void ClipboardPut(string text) => _ = Clipboard?.SetTextAsync(text);
 }
