@@ -336,4 +336,18 @@ public partial class MainWindow
 
     /// <summary>Puts text on the system clipboard.</summary>
     private void ClipboardPut(string text) => _ = Clipboard?.SetTextAsync(text);
+
+    /// <summary>The save picker's one choice for exports (the export extension).</summary>
+    private static Avalonia.Platform.Storage.FilePickerFileType ExportFileFilter
+        => new(FCL.MainWindow_Text_Save_export_title) { Patterns = ["*." + FCL.MainWindow_Text_Export_default_extension.TrimStart('.')] };
+
+    /// <summary>The open picker's filter for binary (.bin) files.</summary>
+    private static Avalonia.Platform.Storage.FilePickerFileType BinFileFilter
+        => new(FCL.MainWindow_Text_Open_Bin) { Patterns = ["*.bin"] };
+
+    /// <summary>A block file's block name: its file name without the extension.</summary>
+    private static string BlockNameFromPath(string path) => Path.GetFileNameWithoutExtension(path);
+
+    /// <summary>An import of at least this many entities switches the view to the cheaper level of detail.</summary>
+    private const int AutoSimplifyImportedThreshold = 100_000;
 }

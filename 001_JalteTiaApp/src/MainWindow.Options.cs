@@ -173,7 +173,7 @@ public partial class MainWindow
         }
         // Linear precision from the drawing is held to 0 through 8 decimal places.
         PrecisionSensitive = Math.Clamp(Server.Settings.LinearUnitPrecision, 0, 8);
-        ApplyTitle();
+        UpdateTitle();
         RefreshTablesPane();
     }
 
