@@ -307,7 +307,7 @@ public partial class MainWindow : Window, ICadHost
     private void OnHistoryLineUse(object? sender, RoutedEventArgs e)
     {
         var text = GBO.Text ?? string.Empty;
-        CloseHistory();
+        SetHistoryExpanded(false);
         SetCommandText(string.Empty, false);
         fzs.Text = text;
         fzs.Focus(NavigationMethod.Unspecified, KeyModifiers.None);

@@ -350,4 +350,28 @@ public partial class MainWindow
 
     /// <summary>An import of at least this many entities switches the view to the cheaper level of detail.</summary>
     private const int AutoSimplifyImportedThreshold = 100_000;
+
+    /// <summary>Asks Sim / Isolar / Cancelar about a change of confrontante; the answer is the choice's id ("Sim", "Isolar"), anything else cancels.</summary>
+    private async Task<string> AskYesNoIsolateAsync(string message)
+    {
+        string? answer = await ShowMessage(new MessageRequest
+        {
+            Title = "Perímetro",
+            Heading = message,
+            Icon = MessageIcon.Warning,
+            Choices =
+            [
+                new MessageChoice("Sim", "_Sim", IsDefault: true),
+                new MessageChoice("Isolar", "_Isolar"),
+                new MessageChoice("cancel", "_Cancelar", IsCancel: true),
+            ],
+        });
+        return answer ?? "cancel";
+    }
+
+    /// <summary>No dynamic-input suggestion is selected any more (the typed text was submitted or cleared).</summary>
+    private void ClearDynamicSelection() => fWJ = -1;
+
+    /// <summary>Scrolls the expanded command history to its latest line.</summary>
+    private void CenterViewerOnLatest() => GBJ.ScrollToEnd();
 }
