@@ -447,7 +447,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     internal void TextEditHeight(string text)
     {
-        double? parsed = EvalLength(text ?? string.Empty);
+        double? parsed = ParseNumber(text ?? string.Empty);
         // An unparsable, zero or negative height, or no active request, all produce the same
         // message and leave the text unchanged.
         if (parsed is not double height || height <= 0 || GaZ.Request is not TextEditRequest request)

@@ -309,7 +309,7 @@ public partial class MainWindow
         Refresh();
         GaW.InvalidateScene();
         _geoPanel?.Reload();
-        layerPanel.Refresh();
+        Gar.Reload();
         return value;
     }
 

@@ -307,17 +307,12 @@ public partial class MainWindow
         GBO.Focus();
     }
 
-    /// <summary>Enter in the text ribbon's height box sets the height of the text being edited (a positive number, "." decimals).</summary>
+    /// <summary>Enter in the text ribbon's height box applies the typed height to the text being edited.</summary>
     private void HeightBoxKeyDown(TextBox box, Avalonia.Input.KeyEventArgs e)
     {
         if (e.Key != Avalonia.Input.Key.Enter) return;
         e.Handled = true;
-        if (GaZ.Request is not { } request) return;
-        if (double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double height) && height > 0)
-        {
-            request.Adjustments.Height = height;
-            RefreshPreview();
-        }
+        TextEditHeight(box.Text ?? string.Empty);
     }
 
     /// <summary>The command line menu's "listing in a text window" check item: flips the saved option.</summary>
@@ -374,4 +369,11 @@ public partial class MainWindow
 
     /// <summary>Scrolls the expanded command history to its latest line.</summary>
     private void CenterViewerOnLatest() => GBJ.ScrollToEnd();
+
+    /// <summary>The open drawing tab holding the file at <paramref name="path"/>, or null.</summary>
+    private DrawingTab? FindOpenTab(string path)
+        => _drawings.FirstOrDefault(tab => tab.Document.FilePath is { } open && SamePath(open, path));
+
+    /// <summary>The sheet warnings as one report, a line each.</summary>
+    private static string FormatWarnings(IReadOnlyCollection<string> warnings) => string.Join(Environment.NewLine, warnings);
 }
