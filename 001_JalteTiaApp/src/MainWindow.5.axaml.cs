@@ -98,7 +98,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>A window-color override, falling back to the theme's window background
     /// where none is recorded.</summary>
     internal RgbColor WindowColorOr(WindowColorScheme scheme, string context)
-        => scheme.GetOverride(context, ColorRole.Background) is { } color
+        => scheme.GetOverride(context, WindowColorRole.Background) is { } color
             ? color.Rgb
             : EffectiveWindowBackground();
 

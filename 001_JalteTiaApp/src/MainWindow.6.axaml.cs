@@ -483,7 +483,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 Kind = suggestion.Command is null
                     ? ""
-                    : CommandIconKind(suggestion.Command) ?? "",
+                    : IconFor(suggestion.Command) ?? "",
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 6, 0),
             };

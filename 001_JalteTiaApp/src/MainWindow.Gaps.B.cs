@@ -376,4 +376,18 @@ public partial class MainWindow
 
     /// <summary>The sheet warnings as one report, a line each.</summary>
     private static string FormatWarnings(IReadOnlyCollection<string> warnings) => string.Join(Environment.NewLine, warnings);
+
+    /// <summary>Runs the merged REURB panel refresh that <see cref="ScheduleReurbRefresh"/> posted.</summary>
+    private void FlushReurbRefresh()
+    {
+        _reurbRefreshPending = false;
+        ReurbPanel?.Refresh();
+    }
+
+    /// <summary>Enter in a layout tab's rename box: renames the layout (a refused name is reported) and puts the tab back.</summary>
+    private void CommitRename(TextBox editor, Layout layout)
+    {
+        RenameLayout(layout, editor.Text?.Trim() ?? string.Empty);
+        RebuildLayoutTabs();
+    }
 }
