@@ -235,7 +235,7 @@ public partial class MainWindow : Window, ICadHost
         if (_dockManager is not null && !_dockManager.IsVisible(cpk.iqh.ar())) fZd = false;
     }
 
-    private bool SigefTableDockedBottom => Docking.Layout[cpk.iqh.ar()] is { State: DockState.Docked, Side: DockSide.Bottom };
+    private bool SigefTableDockedBottom => Docking.Layout[cpk.iqh.ar()] is { State: PanelState.Docked, Side: DockSide.Bottom };
 
     private double CenterColumnHeight
     {

@@ -390,4 +390,7 @@ public partial class MainWindow
         RenameLayout(layout, editor.Text?.Trim() ?? string.Empty);
         RebuildLayoutTabs();
     }
+
+    /// <summary>The tab menu's Copy: remembers the layout the menu's Paste then copies.</summary>
+    private void CopyLayout(Layout layout) => _previousLayout = layout;
 }

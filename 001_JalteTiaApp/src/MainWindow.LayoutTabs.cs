@@ -386,7 +386,7 @@ public partial class MainWindow
     }
 
     internal DisplayList BuildLiveDisplayList() =>
-        DisplayBuilder(false).Build(fva, GaW.DisplayList?.Space);
+        DisplayListBuilderFor(false).Build(fva, GaW.DisplayList?.Space);
 
     internal bool FlushLive() => _liveDrawing?.Flush(true) ?? false;
 

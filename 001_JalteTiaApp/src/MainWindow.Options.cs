@@ -213,7 +213,7 @@ public partial class MainWindow
         host.AssistantStatus = AssistantStatusAsync;
         host.AssistantReconnect = ReconnectAssistantAsync;
         host.AssistantDisconnect = DisconnectAssistantAsync;
-        host.MapsKeyTail = GoogleMapsKeyTail;
+        host.MapsKeyTail = GetUserMapsKeyTail;
         host.UmbrellaMapsKeyAvailable = UmbrellaMapKey.CanGetAsync;
         host.SaveMapsKey = SetGoogleMapsKey;
         host.TestMapsKey = TestGoogleMapsKeyAsync;
