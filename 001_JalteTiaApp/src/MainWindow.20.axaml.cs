@@ -406,7 +406,7 @@ public partial class MainWindow : Window, ICadHost
     private void OnAutosaveTimerTick(object? sender, EventArgs e)
     {
         fWY.Stop();
-        AutosaveTick();
+        CheckAutoSave();
     }
 
     private Document? CurrentDocument() => fva;
