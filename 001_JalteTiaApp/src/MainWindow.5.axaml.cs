@@ -35,8 +35,8 @@ public partial class MainWindow : Window, ICadHost
     private void OnGripColorClick(object? sender, RoutedEventArgs e)
     {
         var menu = new ContextMenu();
-        menu.Items.Add(ColorMenuItem(Strings.Old_Not_Selected, () => SetGripColor(ColorIndex.ByBlock)));
-        menu.Items.Add(ColorMenuItem(Strings.Old_Selected, () => SetGripColor(ColorIndex.BySelection)));
+        menu.Items.Add(MenuItem(Strings.Old_Not_Selected, () => SetGripColor(ColorIndex.ByBlock)));
+        menu.Items.Add(MenuItem(Strings.Old_Selected, () => SetGripColor(ColorIndex.BySelection)));
         menu.Items.Add(new Separator());
         menu.Items.Add(new MenuItem { Header = Strings.Old_HotGrip, IsEnabled = false });
         menu.Open(GripColorButton);
@@ -98,7 +98,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>A window-color override, falling back to the theme's window background
     /// where none is recorded.</summary>
     internal RgbColor WindowColorOr(WindowColorScheme scheme, string context)
-        => scheme.GetOverride(context, ColorRole.Background) is { } color
+        => scheme.GetOverride(context, WindowColorRole.Background) is { } color
             ? color.Rgb
             : EffectiveWindowBackground();
 

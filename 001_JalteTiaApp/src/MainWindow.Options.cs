@@ -173,7 +173,7 @@ public partial class MainWindow
         }
         // Linear precision from the drawing is held to 0 through 8 decimal places.
         PrecisionSensitive = Math.Clamp(Server.Settings.LinearUnitPrecision, 0, 8);
-        ApplyTitle();
+        UpdateTitle();
         RefreshTablesPane();
     }
 
@@ -212,7 +212,7 @@ public partial class MainWindow
             AssistantStatus = AssistantStatusAsync,
             AssistantReconnect = ReconnectAssistantAsync,
             AssistantDisconnect = DisconnectAssistantAsync,
-            MapsKeyTail = GoogleMapsKeyTail,
+            MapsKeyTail = GetUserMapsKeyTail,
             UmbrellaMapsKeyAvailable = UmbrellaMapKey.CanGetAsync,
             SaveMapsKey = SetGoogleMapsKey,
             TestMapsKey = TestGoogleMapsKeyAsync,
