@@ -77,7 +77,7 @@ namespace JalteTia.App
         /// <summary>Plots the active layout. Without an output path the user first sees a preview and must confirm it.</summary>
         private async Task QuickPlotAsync(bool monochrome, string outputPath)
         {
-            if (!RequireLicense(LicenseArea.Plotting, "Plotting"))
+            if (!CheckLicense(LicenseArea.Plotting, "Plotting"))
                 return;
 
             Document document = ActiveDocument;
@@ -106,7 +106,7 @@ namespace JalteTia.App
         /// <summary>Exports the selected point blocks, or every survey point of the drawing, with the default point profile.</summary>
         private async Task ExportSurveyPointsAsync()
         {
-            if (!RequireLicense(LicenseArea.DataIo, "Point export"))
+            if (!CheckLicense(LicenseArea.DataIo, "Point export"))
                 return;
 
             Document document = ActiveDocument;

@@ -175,7 +175,7 @@ namespace JalteTia.App
         /// </summary>
         public async Task GeoAdd()
         {
-            if (!RequireLicense(LicenseArea.Geo, "Set a project scale before placing points."))
+            if (!CheckLicense(LicenseArea.Geo, "Set a project scale before placing points."))
             {
                 return;
             }

@@ -17,7 +17,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The order of the guards is part of the behaviour: licence first, then an active document
         // and view, then no block being edited, then at least one parcel.
-        if (!RequireLicense(LicenseArea.GeoGlebas, "Glebas (camadas georreferenciadas)")) return;
+        if (!CheckLicense(LicenseArea.GeoGlebas, "Glebas (camadas georreferenciadas)")) return;
         if (fva is not { } doc || _view is not { } view) { WriteLine("Nenhum documento ativo."); return; }
         if (doc.EditingBlock is not null) { WriteLine("Conclua a edição do bloco antes de processar glebas."); return; }
         var glebas = GeoGlebas.All(doc);

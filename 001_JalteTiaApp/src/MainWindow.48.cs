@@ -216,7 +216,7 @@ public partial class MainWindow : Window, ICadHost
         // The user list is replaced by a new array and written to settings before linking, so the
         // new model stays saved even when SetModel then reports an error.
         GeoTableModels.User = [.. GeoTableModels.User, created];
-        Settings.GeoTableModels = GeoTableModels.ToSettings(GeoTableModels.User);
+        fYI.GeoTableModels = GeoTableModels.ToSettings(GeoTableModels.User);
         WriteSettings();
         string? linkError = GeoAnalyticTable.SetModel(session, created, [entry], reloadMcp: false, undo: cpk.iqh.JX());
         if (linkError is not null) { return linkError; }

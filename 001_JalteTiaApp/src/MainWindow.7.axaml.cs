@@ -419,7 +419,7 @@ namespace JalteTia.App
         {
             // The singular form is used only for exactly 1. Zero and other counts use the plural.
             // Length shows at most two decimals.
-            return $"{count} {(count == 1 ? "участок" : "участков")}, {length.ToString("0.##", NumberCulture)} мм";
+            return $"{count} {(count == 1 ? "участок" : "участков")}, {length.ToString("0.##", FormatCulture)} мм";
         }
 
         private static List<Entity> BuildStretchPolylines(Document document, GeoState state, IReadOnlyList<int> sides, CadColor color, LineWeight lineWeight)

@@ -69,7 +69,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Border BuildNavigationBar()
     {
-        var fj = NavIconButton("nav.back", "FT", "nav.back.hint", eN);
+        var fj = CreateOverlayButton("nav.back", "FT", "nav.back.hint", eN);
         fj.Padding = new Thickness(3);
         ((JalteTia.App.Controls.Icon)fj.Content!).Width = ((JalteTia.App.Controls.Icon)fj.Content!).Height = 10;
         // The bar starts hidden. UpdateNavCubeVisibility shows it once the option is on and a
@@ -86,10 +86,10 @@ public partial class MainWindow : Window, ICadHost
         var fp = fo;
         var fq = new StackPanel { Spacing = 2 };
         fq.Children.Add(fj);
-        fq.Children.Add(NavIconButton("nav.forward", "FV", "nav.forward.hint", en));
-        fq.Children.Add(NavIconButton("nav.pan", "FP", "nav.pan.hint", eO));
-        fq.Children.Add(NavIconButton("nav.zoom", "FQ", "nav.zoom.hint", eo));
-        fq.Children.Add(NavIconButton("nav.extents", "FR", "nav.extents.hint", eP));
+        fq.Children.Add(CreateOverlayButton("nav.forward", "FV", "nav.forward.hint", en));
+        fq.Children.Add(CreateOverlayButton("nav.pan", "FP", "nav.pan.hint", eO));
+        fq.Children.Add(CreateOverlayButton("nav.zoom", "FQ", "nav.zoom.hint", eo));
+        fq.Children.Add(CreateOverlayButton("nav.extents", "FR", "nav.extents.hint", eP));
         fp.Child = fq;
         return fo;
     }

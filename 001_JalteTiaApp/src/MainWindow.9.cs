@@ -470,10 +470,10 @@ public partial class MainWindow : Window, ICadHost
                 GBO.Focus();
                 return true;
             case "LINE":
-                SubmitOption("_select");
+                SubmitInput("_select");
                 return true;
             case "POLYGON":
-                SubmitOption("_remove");
+                SubmitInput("_remove");
                 return true;
             case "HATCH":
                 StartHatchCommand("_'_recreate");
@@ -499,15 +499,15 @@ public partial class MainWindow : Window, ICadHost
                 // When editing, this starts a boundary edit. During creation it sends the "_match"
                 // option instead.
                 if (idle) HatchBoundaries();
-                else SubmitOption("_match");
+                else SubmitInput("_match");
                 return true;
             case "PROPERTIES":
                 if (idle) StartHatchCommand("_'_add");
-                else SubmitOption("_settings");
+                else SubmitInput("_settings");
                 return true;
             case "DIM":
                 if (idle) StartHatchCommand("_'_remove");
-                else SubmitOption("_origin");
+                else SubmitInput("_origin");
                 return true;
         }
         // Pattern buttons are matched only after the fixed actions. The name after the prefix is
@@ -517,7 +517,7 @@ public partial class MainWindow : Window, ICadHost
             string pattern = action.Substring("PATTERN_".Length);
             if (idle) StartHatchCommand(pattern == "SOLID" ? "_'_solid"
                 : "_'_pattern " + pattern + " ");
-            else SubmitOption("_pattern " + pattern);
+            else SubmitInput("_pattern " + pattern);
             return true;
         }
         // Returning false lets other handlers deal with actions that are not for the hatch tab.

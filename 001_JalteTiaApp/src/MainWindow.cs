@@ -159,7 +159,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Há um servidor MCP em execução.</summary>
     internal bool IsAssistantServerRunning => _assistantServer is not null;
 
-    internal AssistantMode CurrentAssistantMode => ServerSettings.AssistantMode switch
+    internal AssistantMode CurrentAssistantMode => fYI.AssistantMode switch
     {
         Settings.AssistantModeSama => AssistantMode.Sama,
         Settings.AssistantModeCustom => AssistantMode.Custom,
@@ -179,7 +179,7 @@ public partial class MainWindow : Window, ICadHost
         Closed += OnClosed;
         LoadAssistantSettings();
         WireAssistantShortcuts();
-        if (ServerSettings.AssistantPanel) RestoreAssistantPanel();
+        if (fYI.AssistantPanel) RestoreAssistantPanel();
         RefreshAssistantStatus();
         UpdateMcpAnnotations();
     }
@@ -194,23 +194,23 @@ public partial class MainWindow : Window, ICadHost
         // Uses a with-copy so the other limits keep their current values.
         AssistantEngine.Limits = AssistantEngine.Limits with
         {
-            MaxEntitiesPerCall = ServerSettings.AssistantMaxEntities,
-            CallTimeout = TimeSpan.FromSeconds(ServerSettings.AssistantTimeoutSeconds),
+            MaxEntitiesPerCall = fYI.AssistantMaxEntities,
+            CallTimeout = TimeSpan.FromSeconds(fYI.AssistantTimeoutSeconds),
         };
-        AssistantEngine.ConfirmTimeout = TimeSpan.FromSeconds(ConfirmTimeoutChoice(ServerSettings.AssistantConfirmSeconds));
+        AssistantEngine.ConfirmTimeout = TimeSpan.FromSeconds(ConfirmTimeoutChoice(fYI.AssistantConfirmSeconds));
         ApplyAssistantProvider();
         if (_assistantChat is { } chat)
         {
             chat.Mode = CurrentAssistantMode;
-            chat.Model = ServerSettings.AssistantModel;
-            chat.PreferTerminal = ServerSettings.AssistantTerminal;
-            chat.AutoZoomPreview = ServerSettings.AssistantAutoZoom;
+            chat.Model = fYI.AssistantModel;
+            chat.PreferTerminal = fYI.AssistantTerminal;
+            chat.AutoZoomPreview = fYI.AssistantAutoZoom;
             ApplyPreviewStyle(chat);
         }
         var env = AssistantEnvironment.Current;
         // The server is started only on Windows, matching the platform attribute on
         // StartAssistantServer; in every other case any running server is stopped.
-        if (ServerSettings.AssistantEnabled && env.StartServer && OperatingSystem.IsWindows()) StartAssistantServer();
+        if (fYI.AssistantEnabled && env.StartServer && OperatingSystem.IsWindows()) StartAssistantServer();
         else StopAssistantServer(env);
         RefreshAssistantStatus();
     }
@@ -282,7 +282,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshAssistantStatus()
     {
-        var status = !ServerSettings.AssistantEnabled
+        var status = !fYI.AssistantEnabled
             ? "Assistente desativado"
             : _assistantServer is null
                 ? "Servidor MCP parado"
@@ -293,7 +293,7 @@ public partial class MainWindow : Window, ICadHost
                     var count => $"{count} clientes no servidor MCP (PID {Environment.ProcessId})",
                 };
         // The second argument is true when the assistant is disabled or the server is stopped.
-        _assistantChat?.SetStatus(status, !ServerSettings.AssistantEnabled || _assistantServer is null);
+        _assistantChat?.SetStatus(status, !fYI.AssistantEnabled || _assistantServer is null);
         ToolTip.SetTip(AssistantToggle, "Assistente — " + status);
     }
 
@@ -313,7 +313,7 @@ public partial class MainWindow : Window, ICadHost
         if (show)
         {
             var panel = EnsureAssistantPanel();
-            if (ServerSettings.AssistantFloating)
+            if (fYI.AssistantFloating)
             {
                 ShowAssistantWindow();
                 // In floating mode, the window is created but hidden again while the restore tab
@@ -332,9 +332,9 @@ public partial class MainWindow : Window, ICadHost
         }
         AssistantToggle.IsChecked = show;
         // Settings are saved only when the visibility flag actually changes.
-        if (ServerSettings.AssistantPanel != show)
+        if (fYI.AssistantPanel != show)
         {
-            ServerSettings.AssistantPanel = show;
+            fYI.AssistantPanel = show;
             SaveOptions();
         }
     }
@@ -342,9 +342,9 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Cores da pré-visualização do assistente (substituir, criar, adicionar), lidas das
     /// Configurações.</summary>
     private AssistantGhostColors GetAssistantGhostColors() => new(
-        ThemeColor(Settings.KeyAssistantGhostColorReplace),
-        ThemeColor(Settings.KeyAssistantGhostColorCreate),
-        ThemeColor(Settings.KeyAssistantGhostColorAdd));
+        ResolveThemeColor(Settings.KeyAssistantGhostColorReplace),
+        ResolveThemeColor(Settings.KeyAssistantGhostColorCreate),
+        ResolveThemeColor(Settings.KeyAssistantGhostColorAdd));
 
     private AssistantPanel EnsureAssistantPanel()
     {
@@ -353,14 +353,14 @@ public partial class MainWindow : Window, ICadHost
         var panel = new AssistantPanel(AssistantEnvironment.Current, Environment.ProcessId)
         {
             Mode = CurrentAssistantMode,
-            Model = ServerSettings.AssistantModel,
-            PreferTerminal = ServerSettings.AssistantTerminal,
-            AutoZoomPreview = ServerSettings.AssistantAutoZoom,
+            Model = fYI.AssistantModel,
+            PreferTerminal = fYI.AssistantTerminal,
+            AutoZoomPreview = fYI.AssistantAutoZoom,
         };
         panel.CloseRequested += (_, _) => ShowAssistantPanel(false);
         panel.ModeChanged += mode =>
         {
-            ServerSettings.AssistantMode = AssistantModeKey(mode);
+            fYI.AssistantMode = AssistantModeKey(mode);
             SaveOptions();
         };
         panel.RequestStarted += request => OnAssistantRequestStarted(request);
