@@ -24,7 +24,7 @@ public partial class MainWindow
 {
     private void OnCommandManager(object? sender, RoutedEventArgs e)
     {
-        RefreshToggles();
+        UpdateStatusToggles();
         RunCommand("commandmanager");
     }
 
@@ -98,7 +98,7 @@ public partial class MainWindow
         // that toggled itself shows the true state again.
         if (on == IsCleanScreen)
         {
-            RefreshToggles();
+            UpdateStatusToggles();
             return;
         }
         if (on)
@@ -131,7 +131,7 @@ public partial class MainWindow
                 WriteLine(UiText.CleanScreenOff);
             }
         }
-        RefreshToggles();
+        UpdateStatusToggles();
     }
 
     private void OnCleanScreen(object? sender, RoutedEventArgs e) => SetCleanScreen(!IsCleanScreen);

@@ -338,14 +338,14 @@ public partial class MainWindow : Window, ICadHost
     {
         if (fWX is not { } session) return;
         session.HideLabels = hidden;
-        RefreshDivision();
+        RefreshDivisionView();
     }
 
     private void LockDivisionVertices(bool locked)
     {
         if (fWX?.Adjust is not { } adjust) return;
         adjust.Adjuster.LockAll(locked, adjust.FixedPoints);
-        RefreshDivision();
+        RefreshDivisionView();
     }
 
     private void LeaveDivisionEdit() => SetDivisionEdit(false);
@@ -379,14 +379,14 @@ public partial class MainWindow : Window, ICadHost
         if (fWX is not { } session || session.Before == before) return;
         session.Before = before;
         ShowDivisionBeforeAfter(before);
-        RefreshDivision();
+        RefreshDivisionView();
     }
 
     private void SelectDivisionCriterion(int index)
     {
         if (fWX is not { } session) return;
         session.Selected = index;
-        RefreshDivision();
+        RefreshDivisionView();
     }
 
     /// <summary>

@@ -163,7 +163,7 @@ namespace JalteTia.App
 
             public Geo.Points.PointProfileLibrary PointProfiles => _window.PointProfiles;
 
-            public string AttachmentsFolder => _window._documentSession?.AttachmentsFolder;
+            public string AttachmentsFolder => _window._assistantChat?.AttachmentsFolder;
 
             public bool SigefOriginalColors => _window.fYI.GeoSigefOriginalColors;
 
@@ -223,7 +223,7 @@ namespace JalteTia.App
                     Services.AttentionSignal.StartIfUnfocused(_window);
                     // This assumes a document session exists, unlike Report, which tolerates a
                     // missing one.
-                    return _window._documentSession.AskApprovalAsync(request, cancellationToken);
+                    return _window._assistantChat.AskApprovalAsync(request, cancellationToken);
                 });
             }
 
@@ -233,7 +233,7 @@ namespace JalteTia.App
                 // caller has moved on.
                 Dispatcher.UIThread.Post(() =>
                 {
-                    _window._documentSession?.AddActivity(activity);
+                    _window._assistantChat?.AddActivity(activity);
                     _window._drawingInfoView?.Refresh();
                     // Only work-level activity from a tool that edits or modifies the drawing is
                     // echoed to the command line; unknown tool names are skipped.
@@ -264,14 +264,14 @@ namespace JalteTia.App
             public System.Threading.Tasks.Task<Assistant.Mcp.TableReviewResult> ReviewTableAsync(
                 Assistant.Mcp.TableReviewRequest request, System.Threading.CancellationToken cancellationToken) =>
                 Dispatcher.UIThread.InvokeAsync(() =>
-                { _window.ThrottleOff(); return _window._documentSession.ReviewTableAsync(request, cancellationToken); });
+                { _window.ThrottleOff(); return _window._assistantChat.ReviewTableAsync(request, cancellationToken); });
 
             public System.Threading.Tasks.Task<Assistant.Mcp.UserAnswer> AskUserAsync(
                 Assistant.Mcp.UserQuestion question, System.Threading.CancellationToken cancellationToken) =>
                 Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     _window.ThrottleOff();
-                    return await _window._documentSession.AskUserAsync(question, cancellationToken);
+                    return await _window._assistantChat.AskUserAsync(question, cancellationToken);
                 });
 
             public System.Threading.Tasks.Task<Assistant.Mcp.UserPickResult> PickAsync(
@@ -283,14 +283,14 @@ namespace JalteTia.App
                     _window.ThrottleOff();
                     // The pick is shown through the session, but the actual picking in the drawing
                     // is delegated back to the window with the session's token.
-                    return _window._documentSession.ShowPickAsync(
+                    return _window._assistantChat.ShowPickAsync(
                         request, token => _window.AskForPick(request, token), cancellationToken);
                 });
 
             public System.Threading.Tasks.Task<Assistant.Mcp.PlanDecision> ProposePlanAsync(
                 Assistant.Mcp.PlanProposal plan, System.Threading.CancellationToken cancellationToken) =>
                 Dispatcher.UIThread.InvokeAsync(() =>
-                { _window.ThrottleOff(); return _window._documentSession.ProposePlanAsync(plan, cancellationToken); });
+                { _window.ThrottleOff(); return _window._assistantChat.ProposePlanAsync(plan, cancellationToken); });
         }
 
         /// <summary>

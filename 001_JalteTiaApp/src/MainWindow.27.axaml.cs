@@ -155,7 +155,7 @@ namespace JalteTia.App
                     {
                         // The extension is forced before the target check, so the check sees the
                         // exact file that will be written, e.g. "plan" becomes "plan.dwg".
-                        target = WithExtension(target, ".dwg");
+                        target = EnsureExtension(target, ".dwg");
                         CheckExportTarget(document, target);
                         CadFileWriter.SaveCopy(document, target, CadSaveFormat.Dwg2013);
                         // Referenced files are copied only after the copy itself is saved, next to
@@ -169,7 +169,7 @@ namespace JalteTia.App
                     }
                     case "dxf-r12":
                     {
-                        target = WithExtension(target, ".dxf");
+                        target = EnsureExtension(target, ".dxf");
                         CheckExportTarget(document, target);
                         SaveReport report = CadFileWriter.SaveCopy(document, target, CadSaveFormat.DxfR12);
                         // Warnings go to the log as well as into the returned status, one per
@@ -181,7 +181,7 @@ namespace JalteTia.App
                     }
                     case "dalrodor-clean":
                     {
-                        target = WithExtension(target, ".dalrodor");
+                        target = EnsureExtension(target, ".dalrodor");
                         CheckExportTarget(document, target);
                         int removed = DalrodorPackage.ExportWithoutPersonalData(document, target);
                         return $"Saved a shareable copy to {target}: {removed} personal item(s) removed. "

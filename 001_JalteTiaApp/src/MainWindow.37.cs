@@ -16,7 +16,7 @@ public partial class MainWindow : Window, ICadHost
 {
     private async Task RunRegGeoAsync()
     {
-        if (!TryGetPerimeter(out var doc, out var session, false)) return;
+        if (!CheckGeoPerimeter(out var doc, out var session, false)) return;
         // Without a readable perimeter there are no vertices or sides to pick, so the command
         // stops here.
         var perimeter = GeoPerimeter.Read(doc, null);

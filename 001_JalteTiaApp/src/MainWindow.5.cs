@@ -315,7 +315,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         // The division panel is the only one with a Hiding guard, so it can refuse to close while
         // a division is pending.
         _dockManager.Register(new DockablePanel(cpk.iqh.aT(), cpk.iqh.Bbi(), _divisionPanel) { Hiding = CanHideDivisionPanel });
-        _reportPanel = CreateReportPanel();
+        _reportPanel = CreateExternalReferencesPanel();
         _dockManager.Register(new DockablePanel(cpk.iqh.at(), cpk.iqh.BbJ(), _reportPanel) { Shown = OnReportPanelShown });
         _memorialPanel = CreateMemorialPanel();
         _dockManager.Register(new DockablePanel(cpk.iqh.aU(), cpk.iqh.Bbj(), _memorialPanel) { Shown = OnMemorialPanelShown });

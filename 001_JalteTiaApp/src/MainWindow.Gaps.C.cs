@@ -1,8 +1,11 @@
+using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Input;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Model;
+using JalteTia.Editor;
 
 namespace JalteTia.App;
 
@@ -41,4 +44,62 @@ public partial class MainWindow
         };
         return item;
     }
+
+    private Task<string?> ShowMessageAsync(MessageRequest request) => ShowMessage(request);
+    private Task<string?> ShowMessageAsync(Window owner, MessageRequest request) => ShowMessage(request);
+
+    // --- sizes and limits named by their callers ---
+    private const int QpGap = 16;
+    private const int QpFixedHeight = 48;
+    private const int MaxRecentFiles = 50;
+    private const int MaxCachedTiles = 512;
+    private const double MaxGeoGapCm = 20;
+    private const int MaximumCliPromptLines = 10;
+    private const int MinHistoryHeight = 50;
+    private const double UiGapLogMs = 250;
+    private const int MentionMaxChars = 4000;
+    private const int ThumbnailWidth = 256;
+    private const int ThumbnailHeight = 192;
+    private const int TextDisplayCost = 200;
+
+    /// <summary>The references panel (its own dock panel, made in the dock set-up).</summary>
+    private ExternalReferencesPanel? _reportPanel;
+
+    /// <summary>Nothing in the window draws at a reduced rate, so there is nothing to lift before a question.</summary>
+    internal void ThrottleOff() { }
+
+    /// <summary>Writes a drawing setting of the open document when it changes, marking the document modified.</summary>
+    private void SetOption<T>(Func<DrawingSettings, T> get, Action<DrawingSettings, T> set, T value)
+    {
+        if (fva is null || EqualityComparer<T>.Default.Equals(get(fva.Settings), value)) return;
+        set(fva.Settings, value);
+        fva.MarkModified();
+    }
+
+    /// <summary>Runs a hatch command (or a hatch option typed as a command) from the hatch panel.</summary>
+    private void StartHatchCommand(string command)
+    {
+        RunCommand(command);
+        GBO.Focus();
+    }
+
+    /// <summary>The open document and its editor session; says so on the command line when there is none.</summary>
+    private bool TryGetActiveSession(
+        [NotNullWhen(true)] out Document? document,
+        [NotNullWhen(true)] out EditorSession? session,
+        bool report = true)
+    {
+        document = fva;
+        session = fvB;
+        if (document is not null && session is not null) return true;
+        if (report) WriteLine(Lang.Cad.NoActiveDrawing);
+        return false;
+    }
+
+    private bool TryGetSession([NotNullWhen(true)] out Document? document, [NotNullWhen(true)] out EditorSession? session, bool report = true)
+        => TryGetActiveSession(out document, out session, report);
+    private bool TryGetEditableDocument([NotNullWhen(true)] out Document? document, [NotNullWhen(true)] out EditorSession? session, bool report = true)
+        => TryGetActiveSession(out document, out session, report);
+    private bool TryDocument([NotNullWhen(true)] out Document? document, [NotNullWhen(true)] out EditorSession? session, bool mutates = true)
+        => TryGetActiveSession(out document, out session, true);
 }
