@@ -268,7 +268,7 @@ public partial class MainWindow
         if (shown)
             fYI.MyProperties.Add(name);
         // Store the list and redraw the panel.
-        SaveSettingsDeferred();
+        SaveOptions();
         RefreshPropertiesPanel();
     }
 

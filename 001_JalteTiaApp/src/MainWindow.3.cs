@@ -61,7 +61,7 @@ public partial class MainWindow : Window, ICadHost
         fVW = new CommandProcessor(this);
         fVW.PromptChanged += FVW_PromptChanged;
         fVz = new AppEditorUi(fVW, GaW, WriteLine) { TextScreen = ShowListing };
-        var events = new WindowEventClosure { Host = this };   // the canvas and editor handlers (MainWindow.26.cs)
+        var events = new WindowEventClosure { Host = this, PendingPaths = args };   // the canvas and editor handlers (MainWindow.26.cs)
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
         LoadPreferences();                    // options
@@ -128,8 +128,8 @@ public partial class MainWindow : Window, ICadHost
         AddDrawing(doc, DisplayListBuilderFor().Build(doc));
         W();
         t();
-        Opened += MainWindow_Opened;
-        Closed += MainWindow_Closed;
+        Opened += events.OnOpened;
+        Closed += events.OnClosed;
     }
 
     private void LogSettingsLoad()

@@ -173,7 +173,7 @@ public partial class MainWindow : Window, ICadHost
             ((InputElement)Viewport).IsHitTestVisible = wasHit;
             // The busy state clears only when the last nested progress job ends, so overlapping
             // jobs keep it set.
-            if (--_progressOpens == 0) Ocupado(busy: false);
+            if (--_progressOpens == 0) SetBusyCursor(false);
         }
     }
 
@@ -255,7 +255,7 @@ public partial class MainWindow : Window, ICadHost
             Viewport.InvalidateScene();
             Viewport.InvalidateOverlay();
             ((InputElement)Viewport).IsHitTestVisible = wasHit;
-            if (--_progressOpens == 0) Ocupado(busy: false);
+            if (--_progressOpens == 0) SetBusyCursor(false);
             if (ReferenceEquals(document, Document)) AfterDisplayListSync();
         }
     }

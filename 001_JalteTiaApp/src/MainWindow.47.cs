@@ -213,7 +213,7 @@ public partial class MainWindow : Window, ICadHost
         string error = await WriteDocumentAsync(document, path, format);
         if (error != null)
         {
-            await ShowErrorAsync(cpk.iqh.cJw(), error);
+            await showError(cpk.iqh.cJw(), error);
             return false;
         }
         await CompleteSaveAsync(document, path, format);

@@ -217,7 +217,7 @@ public partial class MainWindow : Window, ICadHost
         // new model stays saved even when SetModel then reports an error.
         GeoTableModels.User = [.. GeoTableModels.User, created];
         fYI.GeoTableModels = GeoTableModels.ToSettings(GeoTableModels.User);
-        WriteSettings();
+        SaveOptions();
         string? linkError = GeoAnalyticTable.SetModel(session, created, [entry], reloadMcp: false, undo: cpk.iqh.JX());
         if (linkError is not null) { return linkError; }
         WriteLine(string.Concat(cpk.iqh.CYv(), created.Name, cpk.iqh.cjC()));

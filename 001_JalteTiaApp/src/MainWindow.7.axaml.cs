@@ -302,7 +302,7 @@ namespace JalteTia.App
             UpdateHistoryPanel();
             // Passing save: false changes the layout without writing settings.
             if (save)
-                SaveAppSettings();
+                SaveOptions();
         }
 
         // ========== Меню «Ещё» командной строки ==============================

@@ -102,4 +102,29 @@ public partial class MainWindow
         => TryGetActiveSession(out document, out session, report);
     private bool TryDocument([NotNullWhen(true)] out Document? document, [NotNullWhen(true)] out EditorSession? session, bool mutates = true)
         => TryGetActiveSession(out document, out session, true);
+
+    private Task<string?> ShowDialogAsync(Window owner, MessageRequest request) => ShowMessage(request);
+
+    /// <summary>An information box: the title and the message as its heading.</summary>
+    private Task<string?> ShowInfo(string title, string message) => ShowMessage(new MessageRequest
+    {
+        Title = title,
+        Heading = message,
+        Icon = MessageIcon.Info,
+    });
+
+    // --- dock panels shown: each reloads what it lists ---
+    private void OnGeoPanelShown() => _geoPanel?.Reload();
+    private void OnBlocksPanelShown() => _blocksPanel?.Reload();
+    private void OnReportPanelShown() => _reportPanel?.Refresh();
+
+    /// <summary>The urban panel, once made.</summary>
+    private UrbanPanel? _urbanPanel;
+
+    /// <summary>A watched layer's state changed (name, on/off, lock): the layer lists show it again.</summary>
+    private void OnWatchedLayerChanged(object? sender, EventArgs e)
+    {
+        Gar.Reload();
+        _layerManager?.Reload();
+    }
 }

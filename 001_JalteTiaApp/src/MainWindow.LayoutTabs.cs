@@ -26,7 +26,7 @@ namespace JalteTia.App;
 public partial class MainWindow
 {
     /// <summary>Shows or hides the layout tab bar through the persisted options.</summary>
-    public void SetLayoutTabsVisible(bool visible) => UpdateSettings(o => o.LayoutTabs = visible);
+    public void SetLayoutTabsVisible(bool visible) => UpdateOptions(o => o.LayoutTabs = visible);
 
     /// <summary>Cancels the running command and applies <paramref name="action"/> to the
     /// active document inside one transaction.</summary>
