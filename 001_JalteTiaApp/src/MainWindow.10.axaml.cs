@@ -314,7 +314,7 @@ public partial class MainWindow
         {
             return;
         }
-        EditorSession? editor = PointEditor;
+        EditorSession? editor = GetPointEditor();
         if (editor == null)
         {
             return;
@@ -434,7 +434,7 @@ public partial class MainWindow
     /// <summary>Export the Model's current point set through a chosen codec.</summary>
     public async Task ExportPointsAsync()
     {
-        EditorSession? editor = PointEditor;
+        EditorSession? editor = GetPointEditor();
         if (editor == null)
         {
             return;

@@ -92,7 +92,7 @@ public partial class MainWindow : Window, ICadHost
                 imageFrame?.TrySet(fva?.Settings.ImageFrame == true ? "1" : "0");
                 break;
             }
-            case Command.OPTIONS:   OpenOptionsAsync(); break;
+            case Command.OPTIONS:   OnOptionsAsync(); break;
             default:
                 // Prefixed tags go to their handler; when a handler declines, the next prefix is
                 // tried, and anything left falls to the general handler.

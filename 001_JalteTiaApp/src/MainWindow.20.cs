@@ -123,7 +123,7 @@ public partial class MainWindow : Window, ICadHost
     private void OnPointCodesWindowClosed(object? sender, EventArgs e)
     {
         // Same pattern for the point-code table's static Changed event.
-        PointCodeTable.Changed -= OnPointCodesChanged;
+        PointCodeTable.Changed -= OnPointCodeTableChanged;
     }
 
     private Document GetPointDocument() => fva;
@@ -318,8 +318,8 @@ public partial class MainWindow : Window, ICadHost
         // Unhooks the static long-work events first, so a closed window is no longer reachable
         // from them and gets no late Started or Finished calls while the timer and overlay are
         // being torn down.
-        LongWork.Started -= OnLongWorkStarted;
-        LongWork.Finished -= OnLongWorkFinished;
+        LongWork.Started -= OnWorkStarted;
+        LongWork.Finished -= OnWorkFinished;
         // Both are null-conditional because the timer and the overlay may never have been created,
         // for example when the overlay was skipped off Windows.
         fYn?.Stop();

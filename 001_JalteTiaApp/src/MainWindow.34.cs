@@ -161,7 +161,7 @@ public partial class MainWindow : Window, ICadHost
             + cpk.iqh.cep()
             + linked.Display()
             + cpk.iqh.eR());
-        RefreshDocumentViews();
+        RefreshDocumentsPanel();
     }
 
     #endregion

@@ -112,7 +112,7 @@ public partial class MainWindow : Window, ICadHost
             AppLog.Info(cpk.iqh.cjD());
         }
 
-        RefreshGallebexBrowserState();
+        RefreshGallebexBrowserIndicator();
     }
 
     /// <summary>

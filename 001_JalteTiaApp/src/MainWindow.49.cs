@@ -108,7 +108,7 @@ public partial class MainWindow : Window, ICadHost
             (text, options) => FindText(document, text, options),
             (matches, find, replace, options) => ReplaceText(document, matches, find, replace, options),
             entities => SelectEntities(entities),
-            entity => ZoomToEntity(entity));
+            entity => ZoomToEntities(entity));
         await window.ShowDialog(this);
     }
 

@@ -406,13 +406,13 @@ public partial class MainWindow : Window, ICadHost
         {
             if (!string.Equals(GBO.Text, typed, StringComparison.Ordinal))
             {
-                SetCommandInputText(typed, true);
+                SetInputText(typed, true);
                 GBO.CaretIndex = typed.Length;
             }
             return;
         }
         // The appended part is left selected, so typing the next character overwrites it.
-        SetCommandInputText(typed + input.Substring(typed.Length), true);
+        SetInputText(typed + input.Substring(typed.Length), true);
         GBO.CaretIndex = input.Length;
         GBO.SelectionStart = typed.Length;
         GBO.SelectionEnd = input.Length;
@@ -502,7 +502,7 @@ public partial class MainWindow : Window, ICadHost
             row.Child = content;
             row.Classes.Set("selected", i == fWJ);
             var input = suggestion.Input;
-            row.PointerPressed += (_, _) => SetCommandInputText(input, false);
+            row.PointerPressed += (_, _) => SetInputText(input, false);
             GBD.Children.Add(row);
         }
         GBc.IsVisible = GBD.Children.Count > 0;

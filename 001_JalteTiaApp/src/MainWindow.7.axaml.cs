@@ -299,7 +299,7 @@ namespace JalteTia.App
             CommandLineBar.Classes.Set("docked", docked);
             CommandLineBar.Classes.Set("floating", !docked);
             UpdateCommandLineLayout();
-            UpdateHistoryPanel();
+            UpdateHistoryLines();
             // Passing save: false changes the layout without writing settings.
             if (save)
                 SaveOptions();
@@ -309,7 +309,7 @@ namespace JalteTia.App
         private void OpenAutoCompleteMore(object? sender, RoutedEventArgs eventArgs)
         {
             var menu = new ContextMenu { Name = "ContextMenu" };
-            menu.Items.Add(MenuCommand(IsCommandLineDocked ? "Отстыковать командную строку" : "Закрепить командную строку", ToggleCommandLineDocked, null, "Pin"));
+            menu.Items.Add(MenuCommand(IsCommandLineDocked ? "Отстыковать командную строку" : "Закрепить командную строку", ToggleCommandLineDocking, null, "Pin"));
             menu.Items.Add(MenuCommand(_autoCompleteMode ? "Скрыть панель" : "Показать панель", ToggleAutoCompleteMode, null, "History"));
             // Only in the docked state does the history window take Ctrl+F8, since there is no
             // inline history to expand.

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.Assistant.Engineering;
@@ -92,7 +93,7 @@ public partial class MainWindow
         document = fva;
         session = fvB;
         if (document is not null && session is not null) return true;
-        if (report) WriteLine(Lang.Cad.NoActiveDrawing);
+        if (report) WriteLine(JalteTia.Editor.Lang.Cad.NoActiveDrawing);
         return false;
     }
 
@@ -126,5 +127,30 @@ public partial class MainWindow
     {
         Gar.Reload();
         _layerManager?.Reload();
+    }
+
+    private void OnTextFindWindowClosed(object? sender, EventArgs e) => textFindWindow = null!;
+    private void OnGallebexBrowserWindowClosed(object? sender, EventArgs e) => gallebexBrowserWindow = null!;
+
+    /// <summary>The layout menu's "show layout tabs" entry: turns the tabs back on.</summary>
+    private void OnLayoutTabsMenuItemClick(object? sender, RoutedEventArgs e) => SetLayoutTabsVisible(true);
+
+    // --- the window's own mode variables (FANGLE, the note mode, the ortho mode): stored and shown on the status bar ---
+    private void SetFangle(int value)
+    {
+        _fangle = value;
+        RefreshStatusBarToggles();
+    }
+
+    private void SetOsmode(int value)
+    {
+        _osmode = value;
+        RefreshStatusBarToggles();
+    }
+
+    private void SetModeOrtho(int value)
+    {
+        _modeOrtho = value;
+        RefreshStatusBarToggles();
     }
 }
