@@ -419,7 +419,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     private void RegisterProjectSetupCommand()
     {
-        Commands.Register(new MainWindow.ProjectSetupCommand(RunProjectSetupAsync));
+        Commands.Register(new MainWindow.ProjectSetupCommand(ShowProjectSetupAsync));
     }
 
     private void ProjectButton_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)

@@ -218,7 +218,7 @@ namespace JalteTia.App
                     {
                         // A remote request opens the assistant panel first, so the question is
                         // visible even if the panel was closed.
-                        _window.OpenAssistantPanel();
+                        _window.ShowAssistantPanel(true);
                     }
                     Services.AttentionSignal.StartIfUnfocused(_window);
                     // This assumes a document session exists, unlike Report, which tolerates a

@@ -93,7 +93,7 @@ public partial class MainWindow
         document = fva;
         session = fvB;
         if (document is not null && session is not null) return true;
-        if (report) WriteLine(JalteTia.Editor.Lang.Cad.NoActiveDrawing);
+        if (report) WriteLine(Lang.Cad.NoActiveDrawing);
         return false;
     }
 
@@ -152,5 +152,33 @@ public partial class MainWindow
     {
         _modeOrtho = value;
         RefreshStatusBarToggles();
+    }
+
+    /// <summary>Makes a settings profile current and reloads the preferences from it; the error text, or null.</summary>
+    private Task<string?> SetCurrentProfileAsync(string name)
+    {
+        var error = Profiles.SetCurrent(name);
+        if (error is null) LoadPreferences();
+        return Task.FromResult(error);
+    }
+
+    /// <summary>The options window's help, as the host set it.</summary>
+    private void ShowHelp() => OptionsHelp?.Invoke();
+
+    private void OnShowStartPage(object? sender, RoutedEventArgs e) => ShowStartPage(true);
+
+    /// <summary>Selects the given entities on the canvas.</summary>
+    private void SelectEntities(IReadOnlyList<JalteTia.Core.Entities.Entity> entities)
+    {
+        GaW.SetSelection(entities);
+        GaW.InvalidateVisual();
+    }
+
+    /// <summary>TRANSPARENCYDISPLAY: the drawing setting, its status-bar toggle and the canvas follow.</summary>
+    private void SetTransparencyDisplay(bool on)
+    {
+        SetOption(s => s.TransparencyDisplay, (s, v) => s.TransparencyDisplay = v, on);
+        UpdateStatusToggles();
+        GaW.InvalidateVisual();
     }
 }

@@ -216,7 +216,7 @@ public partial class MainWindow
         host.MapsKeyTail = GoogleMapsKeyTail;
         host.UmbrellaMapsKeyAvailable = UmbrellaMapKey.CanGetAsync;
         host.SaveMapsKey = SetGoogleMapsKey;
-        host.TestMapsKey = TestGoogleMapsKeyAsync;
+        host.TestMapsKey = TestMapsKeyAsync;
         host.PickPath = PickPathAsync;
         host.PickExportPath = PickExportPathAsync;
         host.PickImportPath = PickImportPathAsync;
