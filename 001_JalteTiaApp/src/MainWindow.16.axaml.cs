@@ -162,8 +162,8 @@ public partial class MainWindow
 
     private void OnIsometricSnap(object? sender, RoutedEventArgs e)
     {
-        _snapSettings.IsometricSnap = !_snapSettings.IsometricSnap;
-        WriteLine(_snapSettings.IsometricSnap ? UiText.IsoSnapOn : UiText.IsoSnapOff);
+        fVZ.IsometricSnap = !fVZ.IsometricSnap;
+        WriteLine(fVZ.IsometricSnap ? UiText.IsoSnapOn : UiText.IsoSnapOff);
         RefreshSnapReadout();
     }
 

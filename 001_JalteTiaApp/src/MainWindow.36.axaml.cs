@@ -73,7 +73,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task InstallUpdateAsync()
     {
-        var updater = _updater;
+        var updater = fzg;
         if (updater is null || !_pendingUpdate.HasValue)
             return;
 

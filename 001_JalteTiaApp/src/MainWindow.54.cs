@@ -150,7 +150,7 @@ public partial class MainWindow
         }
 
         var (layer, color, _) = ImageAreas.Defaults(session.Options.Kind);
-        double textHeight = AnnotationHeights.From(_projectSettings.AnnotationHeights).PublicArea
+        double textHeight = AnnotationHeights.From(fYI.AnnotationHeights).PublicArea
                             * DrawingScale.Factor(doc) * PaperUnits.UnitsPerMm(doc);
         double hectares = 0d;
         bool clipped = false;

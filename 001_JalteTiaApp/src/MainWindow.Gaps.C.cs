@@ -1,9 +1,11 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
+using JalteTia.App.Services;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
@@ -181,4 +183,38 @@ public partial class MainWindow
         UpdateStatusToggles();
         GaW.InvalidateVisual();
     }
+
+    // --- fields no part declares ---
+    /// <summary>Documents opened while export was allowed: they may be saved without asking the gate again.</summary>
+    private readonly ConditionalWeakTable<Document, Document> _licensedDocs = new();
+    /// <summary>Documents whose SIGEF zone has been asked already this session.</summary>
+    private readonly ConditionalWeakTable<Document, object> _sigefZoneAsked = new();
+    /// <summary>Heavy document changes waiting for their display drain, in order.</summary>
+    private readonly Queue<JalteTia.Core.Model.Editing.DocumentChange> _heavyChanges = new();
+    /// <summary>The assistant engine, made on first use.</summary>
+    private JalteTia.Assistant.Mcp.AssistantEngine? _assistant;
+
+    // --- the assistant's autosave of the drawings it made ---
+    private void OnAiAutosaveTick(object? sender, EventArgs e) => CollectAiAutosavePaths();
+
+    /// <summary>Deletes an assistant autosave file; a failure is only logged.</summary>
+    private static void TryDeleteAiAutosaveFiles(string path)
+    {
+        try
+        {
+            if (File.Exists(path)) File.Delete(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            AppLog.Warn("AI autosave: " + path + ": " + ex.Message);
+        }
+    }
+
+    /// <summary>The assistant autosaves still on disk in the session folder, with their drawing names.</summary>
+    private static IEnumerable<(string Path, string Label)> PendingAiAutosavePaths() =>
+        AiAutosaveFolder is { } folder && Directory.Exists(folder)
+            ? Directory.GetFiles(folder).Select(path => (path, Path.GetFileNameWithoutExtension(path)))
+            : [];
+
+    private IReadOnlyList<string> PendingAiAutosaves() => [.. PendingAiAutosavePaths().Select(p => p.Path)];
 }
