@@ -70,8 +70,8 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         ExportPathPicker = PickSaveFileAsync;
         ExtractFolderPicker = PickExtractFolder;
         InstallHook<System.Func<JalteTia.Core.Model.Document, JalteTia.IO.Project.DalrodorSaveOptions>>(cpk.iqh.BIB(), BuildDalrodorSaveOptions, () => JalteTia.App.Services.FileDialogAccess.SaveAccess, hook => JalteTia.App.Services.FileDialogAccess.SaveAccess = hook, null);
-        JalteTia.Assistant.Engineering.DocModels.PackagedModelChanged += OnModelPackaged;
-        Closed += OnClosedCleanup;
+        JalteTia.Assistant.Engineering.DocModels.PackagedModelChanged += OnPackagedModelChanged;
+        Closed += OnClosedReleaseModels;
     }
 
     internal JalteTia.IO.CadSaveFormat SaveFormatFor(JalteTia.Core.Model.Document document)

@@ -99,7 +99,7 @@ public partial class MainWindow : Window, ICadHost {
     CrashGuard.ShowDialog = ShowCrashDialog;
     fZf = BackgroundWorkFailed;
     BackgroundWork.Failed += fZf;
-    Closed += OnClosedReleaseCrashGuard;
+    Closed += DetachCrashGuard;
   }
 
   /// <summary>The crash dialog currently on screen, or <c>null</c>.</summary>

@@ -3,10 +3,12 @@ using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.App.Services;
 using JalteTia.Assistant.Engineering;
+using JalteTia.Assistant.Mcp;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
 
@@ -217,4 +219,18 @@ public partial class MainWindow
             : [];
 
     private IReadOnlyList<string> PendingAiAutosaves() => [.. PendingAiAutosavePaths().Select(p => p.Path)];
+
+    /// <summary>The pick result of a pick that was cancelled or found nothing.</summary>
+    private static readonly UserPickResult NoPick = new(false, Array.Empty<JalteTia.Core.Geometry.Vector3d>(), Array.Empty<JalteTia.Core.Entities.Entity>(), null);
+
+    /// <summary>A project model of some drawing changed: the documents panel lists it again.</summary>
+    private void OnPackagedModelChanged(string drawingPath) => Dispatcher.UIThread.Post(RefreshDocumentsPanel);
+
+    /// <summary>The window closed: the autosave timer stops.</summary>
+    private void OnSessionClosed(object? sender, EventArgs e)
+    {
+        if (fYY is null) return;
+        fYY.Stop();
+        fYY.Tick -= OnAutoSaveTick;
+    }
 }

@@ -286,8 +286,8 @@ public partial class MainWindow
         }
         LongWork.Started += OnWorkStarted;
         LongWork.Finished += OnWorkFinished;
-        Closed += OnWorkWindowClosed;
-        Opened += OnWorkWindowOpened;
+        Closed += OnClosedStopWorkTracking;
+        Opened += OnOpenedCreateBusyOverlay;
         // An existing slow-reaction handler is kept rather than replaced.
         if (EditorSession.SlowReactor == null)
         {
