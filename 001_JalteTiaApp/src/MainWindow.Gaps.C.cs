@@ -233,4 +233,39 @@ public partial class MainWindow
         fYY.Stop();
         fYY.Tick -= OnAutoSaveTick;
     }
+
+    // --- the geo panels follow the canvas ---
+    /// <summary>The queued refresh of the geo panels (see ScheduleGeoPanelRefresh).</summary>
+    private void RefreshGeoPanels()
+    {
+        geoPanelRefreshQueued = false;
+        _geoPanel?.Reload();
+        fZc?.Reload();
+    }
+
+    private void OnCanvasSelectionChanged(object? sender, EventArgs e) => ScheduleGeoPanelRefresh();
+
+    /// <summary>Unhooks what HookGeoEvents hooked.</summary>
+    private void OnGeoWindowClosed(object? sender, EventArgs e)
+    {
+        JalteTia.Assistant.Engineering.GeoGlebas.ActiveChanged -= OnActiveGlebaChanged;
+        GaW.SelectionChanged -= OnCanvasSelectionChanged;
+    }
+
+    // --- grip menu and renderer (HookGripEvents, the display set-up) ---
+    private void OnHoverGripChanged(object? sender, EventArgs e) => UpdateGripHover();
+
+    /// <summary>The delayed close of the grip menu is due.</summary>
+    private void OnGripMenuTimerTick(object? sender, EventArgs e)
+    {
+        fXu?.Stop();
+        CloseGripMenu();
+    }
+
+    /// <summary>The status bar shows which renderer draws.</summary>
+    private void OnRendererChanged(object? sender, EventArgs e) => RefreshStatusBarToggles();
+
+    // --- the floating command history's fade (InitializeRecentHistoryFade) ---
+    private void OnCommandLinePointerEntered(object? sender, PointerEventArgs e) => ShowRecentHistory();
+    private void OnRecentHistoryTimerTick(object? sender, EventArgs e) => HideRecentHistoryAfterHold();
 }
