@@ -351,7 +351,7 @@ public partial class MainWindow : Window, ICadHost
         return "" + (CurrentWork?.Title ?? "") + "";
     }
 
-    private void OnWorkTimerTick(object? sender, EventArgs e) => RefreshWorkStatus();
+    private void OnWorkTimerTick(object? sender, EventArgs e) => MeasureUiGap();
 
     private void OnClosedReleaseModels(object? sender, EventArgs e)
     {

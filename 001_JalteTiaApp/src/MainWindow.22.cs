@@ -190,7 +190,7 @@ namespace JalteTia.App
             public void RefreshDocuments() => _window.fwg?.Refresh();
 
             public void SaveDocumentTemplates(IReadOnlyDictionary<string, string> texts) =>
-                _window.SaveDocumentTemplates(texts);
+                _window.SetDocumentTemplates(texts);
 
             public bool SetPanelVisible(string panel, bool visible)
             {

@@ -268,4 +268,34 @@ public partial class MainWindow
     // --- the floating command history's fade (InitializeRecentHistoryFade) ---
     private void OnCommandLinePointerEntered(object? sender, PointerEventArgs e) => ShowRecentHistory();
     private void OnRecentHistoryTimerTick(object? sender, EventArgs e) => HideRecentHistoryAfterHold();
+
+    /// <summary>A work item finished (posted from OnWorkFinished): it joins the work log and the bar follows.</summary>
+    private void RecordFinishedWork(JalteTia.Core.Work.WorkItem item, WorkRecord record)
+    {
+        WorkLog.Add(record);
+        UpdateWorkBar();
+    }
+
+    /// <summary>The status-bar text.</summary>
+    private void UpdateStatus(string text) => StatusText.Text = text;
+
+    /// <summary>The assistant remembers profile values for the geo documents: they join the stored profile defaults.</summary>
+    private void RememberProfile(IReadOnlyDictionary<string, string> values) => UpdateOptions(options =>
+    {
+        foreach (var (key, value) in values) options.GeoProfile[key] = value;
+    });
+
+    /// <summary>The queued refresh of the surfaces panel (see ScheduleSurfacesRefresh).</summary>
+    private void RefreshSurfacesDeferred()
+    {
+        _surfacesRefreshPending = false;
+        SurfacesPanel?.Refresh();
+    }
+
+    /// <summary>The layer palette and manager list the document's layers again.</summary>
+    private void RefreshLayerControls()
+    {
+        Gar.Reload();
+        _layerManager?.Reload();
+    }
 }
