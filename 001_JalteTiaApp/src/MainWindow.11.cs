@@ -111,11 +111,11 @@ public partial class MainWindow
     private void InitializeLayerPalette()
     {
         var palette = Gar;
-        palette.OpenManager = () => ShowLayerManager();
+        palette.OpenManager = () => ShowLayerPanel(true);
         palette.MakeObjectLayerCurrent = () => SetCurrentObjectLayer();
         palette.Report = WriteLine;
         palette.ShowList = fYI.ShowLayerList;
-        palette.ShowListChanged = StoreLayerListVisibility;
+        palette.ShowListChanged = SetShowLayerList;
     }
 
     /// <summary>

@@ -223,7 +223,7 @@ public partial class MainWindow : Window, ICadHost
             && content.Children[1] is TextBlock caption)
             caption.Text = WorkspaceName(Workspace);
         fYI.Workspace = Workspace;
-        if (save) { Save(); WriteLine(Strings.WorkspaceSet + WorkspaceName(Workspace) + "."); }
+        if (save) { SaveOptions(); WriteLine(Strings.WorkspaceSet + WorkspaceName(Workspace) + "."); }
     }
 
     // The workspace menu: Ribbon / Traditional as a radio pair, then a disabled

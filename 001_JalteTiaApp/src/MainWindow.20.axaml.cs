@@ -308,7 +308,7 @@ public partial class MainWindow : Window, ICadHost
     {
         var text = GBO.Text ?? string.Empty;
         CloseHistory();
-        SetCommandText(string.Empty, false);
+        SetInputText(string.Empty, false);
         fzs.Text = text;
         fzs.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
     }

@@ -298,4 +298,11 @@ public partial class MainWindow
         Gar.Reload();
         _layerManager?.Reload();
     }
+
+    /// <summary>Pins a start-page file, or unpins it when pinned.</summary>
+    private void TogglePin(string path) => SetPinned(path, !IsPinned(path));
+
+    // --- point files as the readers take them ---
+    private static (string Name, string Path) ReadPointFileText(string path) => (Path.GetFileName(path), path);
+    private static (string, byte[]) ReadPointFileBytes(string path) => (Path.GetFileName(path), File.ReadAllBytes(path));
 }
