@@ -305,4 +305,14 @@ public partial class MainWindow
     // --- point files as the readers take them ---
     private static (string Name, string Path) ReadPointFileText(string path) => (Path.GetFileName(path), path);
     private static (string, byte[]) ReadPointFileBytes(string path) => (Path.GetFileName(path), File.ReadAllBytes(path));
+
+    /// <summary>Crash recovery keeps a copy of every drawing with unsaved changes.</summary>
+    private static bool NeedsRecoveryCopy(DrawingTab tab) => tab.IsModified;
+
+    /// <summary>The editor took long to react to an input: logged.</summary>
+    private static void ReportSlowReaction(string what, TimeSpan took) =>
+        AppLog.Warn(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"slow reaction: {what} took {took.TotalMilliseconds:0} ms"));
+
+    /// <summary>The floating recent history is showing (it has not faded after its hold).</summary>
+    private bool RecentHistoryVisible => !RecentHistoryFaded;
 }
