@@ -298,7 +298,7 @@ namespace JalteTia.App
                 target.Children.Add(CommandLineBar);
             CommandLineBar.Classes.Set("docked", docked);
             CommandLineBar.Classes.Set("floating", !docked);
-            UpdateCommandLineLayout();
+            ApplyCommandLineAppearance();
             UpdateHistoryLines();
             // Passing save: false changes the layout without writing settings.
             if (save)

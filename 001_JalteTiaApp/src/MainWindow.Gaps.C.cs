@@ -315,4 +315,13 @@ public partial class MainWindow
 
     /// <summary>The floating recent history is showing (it has not faded after its hold).</summary>
     private bool RecentHistoryVisible => !RecentHistoryFaded;
+
+    /// <summary>Zooms the canvas to the points, padded like ZoomToEntities.</summary>
+    private void ZoomToPoints(IEnumerable<JalteTia.Core.Geometry.Vector3d> points)
+    {
+        var extents = JalteTia.Core.Geometry.BoundingBox3d.FromPoints(points);
+        if (extents.IsEmpty) return;
+        var margin = Math.Max(Math.Max(extents.Max.X - extents.Min.X, extents.Max.Y - extents.Min.Y) * 0.1, 0.001);
+        GaW.ZoomWindow(extents.Min.X - margin, extents.Min.Y - margin, extents.Max.X + margin, extents.Max.Y + margin);
+    }
 }

@@ -58,7 +58,7 @@ public partial class MainWindow : Window, ICadHost
         // Sign-out runs after the dialog has closed, so it never executes while the account window
         // is still open on top of this one.
         if (account.SignOutRequested)
-            await SignOutAsync();
+            await SignOutWithConfirmationAsync();
     }
 #pragma warning restore AVLN3001
 }
