@@ -467,7 +467,7 @@ public partial class MainWindow
     private void WireSurfaces()
     {
         TerrainSurfaces.EnsureReactor();
-        _input.FormDialog = ShowFormAsync;
+        fVz.FormDialog = ShowFormAsync;
         GaW.SelectionChanged += OnSelectionChanged;
         fVW.ActiveCommandChanged += OnActiveCommandChanged;
     }
@@ -480,7 +480,7 @@ public partial class MainWindow
     {
         return new SurfacesPanel(CurrentDocument)
         {
-            Run = SubmitCommand,
+            Run = SubmitCommandText,
             Act = OnSurfaceRowStation,
             RunSequence = RunCommandSequence
         };
