@@ -188,7 +188,7 @@ public partial class MainWindow : Window, ICadHost
             : ExternalReferences.Relative(document, chosen);
         RelinkReference(document, reference, path);
         WriteLine($"{Strings.ReferenceRelinked}{reference.Name}{Strings.ReferenceRelinkedTo}{path}{Strings.SentenceEnd}");
-        _referencesView?.Refresh();
+        _reportPanel?.Refresh();
     }
 
     private async Task<string?> ChooseExportTargetAsync(bool singleFile, string suggestedPath)

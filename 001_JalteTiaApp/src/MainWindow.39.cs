@@ -48,7 +48,7 @@ public partial class MainWindow : Window, ICadHost
                     EnterPaperSpace();
                 Renderer.InvalidateScene();
                 RefreshPropertiesIfInspecting();
-                _layers?.Reload();
+                Gar.Reload();
                 break;
 
             case GeoSheetCommands.Dissolve:
@@ -158,7 +158,7 @@ public partial class MainWindow : Window, ICadHost
                 if (warnings.Count > 0) WriteLine(FormatWarnings(warnings));
                 if (result.LeadersRemoved > 0) WriteLine(LabelLeaders.CleanedText(result.LeadersRemoved));
                 if (mapNote is not null) WriteLine(mapNote);
-                _layers?.Reload();
+                Gar.Reload();
                 break;
         }
     }

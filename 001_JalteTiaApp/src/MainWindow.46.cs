@@ -149,7 +149,7 @@ public partial class MainWindow : Window, ICadHost
                 ? CommandStrings.GeoDataMissingPrefix + GeoPropertyData.MissingText(missing) + CommandStrings.GeoDataMissingSuffix
                 : CommandStrings.GeoDataComplete));
         RefreshAfterGeoEdit();
-        _geoManager?.Reload();
+        _geoPanel?.Reload();
     }
 
     private async Task<IReadOnlyList<string>> PublishAsync(PublishList list, IProgress<string>? progress)
