@@ -225,7 +225,7 @@ public partial class MainWindow : Window, ICadHost
     // closes, hence the short wait.
     private async Task<string> ClearSigefProfileAsync()
     {
-        if (_sigefBrowser is { } browser)
+        if (fyU is { } browser)
         {
             browser.Close();
             // A fixed 300 ms wait gives the closed browser time to release its profile files

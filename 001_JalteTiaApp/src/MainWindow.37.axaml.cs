@@ -179,7 +179,7 @@ public partial class MainWindow : Window, ICadHost
             // Done when every tile has either loaded or failed, or when an error is set and
             // nothing is still pending; with zero tiles counted the first test never passes, so
             // only the error or the deadline ends the wait.
-            if (total > 0 && loaded + failed >= total || _geoMapError != null && _pendingGeoTiles.Count == 0)
+            if (total > 0 && loaded + failed >= total || _geoMapError != null && geoTilesFetching.Count == 0)
                 break;
             await Task.Delay(GeoMapPollInterval);
         }

@@ -324,4 +324,9 @@ public partial class MainWindow
         var margin = Math.Max(Math.Max(extents.Max.X - extents.Min.X, extents.Max.Y - extents.Min.Y) * 0.1, 0.001);
         GaW.ZoomWindow(extents.Min.X - margin, extents.Min.Y - margin, extents.Max.X + margin, extents.Max.Y + margin);
     }
+
+    /// <summary>A geo card just created, which the style dialog takes before the selection (used once).</summary>
+    private JalteTia.Core.Entities.Insert? _newCard;
+    /// <summary>A card block picked ahead, which the next card pick takes (used once).</summary>
+    private JalteTia.Core.Entities.Insert? _pendingCardInsert;
 }
