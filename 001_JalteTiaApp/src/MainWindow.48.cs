@@ -216,8 +216,8 @@ public partial class MainWindow : Window, ICadHost
         // The user list is replaced by a new array and written to settings before linking, so the
         // new model stays saved even when SetModel then reports an error.
         GeoTableModels.User = [.. GeoTableModels.User, created];
-        Settings.GeoTableModels = GeoTableModels.ToSettings(GeoTableModels.User);
-        WriteSettings();
+        fYI.GeoTableModels = GeoTableModels.ToSettings(GeoTableModels.User);
+        SaveOptions();
         string? linkError = GeoAnalyticTable.SetModel(session, created, [entry], reloadMcp: false, undo: cpk.iqh.JX());
         if (linkError is not null) { return linkError; }
         WriteLine(string.Concat(cpk.iqh.CYv(), created.Name, cpk.iqh.cjC()));

@@ -298,18 +298,18 @@ namespace JalteTia.App
                 target.Children.Add(CommandLineBar);
             CommandLineBar.Classes.Set("docked", docked);
             CommandLineBar.Classes.Set("floating", !docked);
-            UpdateCommandLineLayout();
-            UpdateHistoryPanel();
+            ApplyCommandLineAppearance();
+            UpdateHistoryLines();
             // Passing save: false changes the layout without writing settings.
             if (save)
-                SaveAppSettings();
+                SaveOptions();
         }
 
         // ========== Меню «Ещё» командной строки ==============================
         private void OpenAutoCompleteMore(object? sender, RoutedEventArgs eventArgs)
         {
             var menu = new ContextMenu { Name = "ContextMenu" };
-            menu.Items.Add(MenuCommand(IsCommandLineDocked ? "Отстыковать командную строку" : "Закрепить командную строку", ToggleCommandLineDocked, null, "Pin"));
+            menu.Items.Add(MenuCommand(IsCommandLineDocked ? "Отстыковать командную строку" : "Закрепить командную строку", ToggleCommandLineDocking, null, "Pin"));
             menu.Items.Add(MenuCommand(_autoCompleteMode ? "Скрыть панель" : "Показать панель", ToggleAutoCompleteMode, null, "History"));
             // Only in the docked state does the history window take Ctrl+F8, since there is no
             // inline history to expand.
@@ -419,7 +419,7 @@ namespace JalteTia.App
         {
             // The singular form is used only for exactly 1. Zero and other counts use the plural.
             // Length shows at most two decimals.
-            return $"{count} {(count == 1 ? "участок" : "участков")}, {length.ToString("0.##", NumberCulture)} мм";
+            return $"{count} {(count == 1 ? "участок" : "участков")}, {length.ToString("0.##", FormatCulture)} мм";
         }
 
         private static List<Entity> BuildStretchPolylines(Document document, GeoState state, IReadOnlyList<int> sides, CadColor color, LineWeight lineWeight)
