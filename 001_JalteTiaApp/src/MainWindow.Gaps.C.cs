@@ -329,4 +329,17 @@ public partial class MainWindow
     private JalteTia.Core.Entities.Insert? _newCard;
     /// <summary>A card block picked ahead, which the next card pick takes (used once).</summary>
     private JalteTia.Core.Entities.Insert? _pendingCardInsert;
+
+    // --- the assistant panel's hooks (EnsureAssistantPanel) ---
+    /// <summary>Shows the assistant's proposed changes on the canvas in the ghost colours.</summary>
+    private IDisposable ShowAssistantGhost(JalteTia.Core.Model.Editing.TrialChanges changes) => GaW.ShowAssistantGhost(changes, GetAssistantGhostColors());
+
+    /// <summary>Zooms to the ghost the assistant shows, if any.</summary>
+    private void ZoomToAssistantGhost()
+    {
+        if (GaW.AssistantGhostBounds is { } bounds) ZoomToPoints([bounds.Min, bounds.Max]);
+    }
+
+    /// <summary>The panel's options link opens the options window.</summary>
+    private void OpenAssistantOptions() => _ = OnOptionsAsync();
 }
