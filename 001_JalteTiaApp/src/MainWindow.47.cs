@@ -210,7 +210,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return false;
         }
-        string error = await WriteDocumentAsync(document, path, format);
+        string error = await SaveDocumentAsync(document, path, format);
         if (error != null)
         {
             await showError(cpk.iqh.cJw(), error);

@@ -342,4 +342,13 @@ public partial class MainWindow
 
     /// <summary>The panel's options link opens the options window.</summary>
     private void OpenAssistantOptions() => _ = OnOptionsAsync();
+
+    /// <summary>A tile source set in place of Google's (see GeoTileSource); none by default.</summary>
+    private JalteTia.Assistant.Engineering.Imagery.ITileSource? _geoTileSource;
+
+    /// <summary>The view compass follows its size setting and the view's size.</summary>
+    private void UpdateCompassScale() =>
+        _compass.Scale = CompassScale(Math.Clamp(fYI.NavCubeSize, 0, 4), GaW.Bounds.Width, GaW.Bounds.Height);
+
+    private void OnViewSizeChanged(object? sender, SizeChangedEventArgs e) => UpdateCompassScale();
 }
