@@ -742,7 +742,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal Task ApplyScaleAsync()
         {
-            return Owner.SetProjectScaleAsync(Scale);
+            return Owner.ChangeProjectScale(Scale);
         }
     }
 
@@ -763,7 +763,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal Task ApplyAsync()
         {
-            return Owner.SetProjectScaleAsync(Scale);
+            return Owner.ChangeProjectScale(Scale);
         }
     }
 

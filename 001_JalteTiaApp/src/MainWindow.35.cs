@@ -138,7 +138,7 @@ public partial class MainWindow : Window, ICadHost
             // Switching to the added scale is offered only when it differs from the current
             // project scale.
             if (document is not null && added != document.Settings.Project.ScaleDenominator)
-                fVW.RunInternal(cpk.iqh.BQl(), () => UseScaleAsync(added));
+                fVW.RunInternal(cpk.iqh.BQl(), () => ChangeProjectScale(added));
         }
     }
 

@@ -59,7 +59,7 @@ public partial class MainWindow : Window, ICadHost
     public async Task ShowUserDictionaryAsync()
     {
         SpellChecker checker = await Spelling.LoadAsync();
-        await new UserDictionaryWindow(checker, ReloadSpellingAsync).ShowDialog(this);
+        await new UserDictionaryWindow(checker, LoadSpellingAsync).ShowDialog(this);
         // Spelling is refreshed only while text is being edited, since dictionary changes affect
         // the live editor's underlines.
         if (GaZ.IsEditing)
