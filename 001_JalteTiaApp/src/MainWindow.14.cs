@@ -240,7 +240,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
             {
                 try
                 {
-                    thumbnail = RenderThumbnail(displayList, ThumbnailWidth, ThumbnailHeight, null, null, 0.06);
+                    thumbnail = RenderThumbnailBytes(displayList, ThumbnailWidth, ThumbnailHeight, null, null, 0.06);
                 }
                 catch (System.Exception ex) when (ex is System.InvalidOperationException or System.ArgumentException)
                 {

@@ -147,7 +147,7 @@ namespace JalteTia.App
             public byte[] RenderBlockPng(Document document, BlockDefinition block, int width, int height)
             {
                 using var list = _window.DisplayListBuilderFor(false).Build(document, block);
-                return RenderPreview(list, width, height, null, null, 0.06);
+                return RenderThumbnailBytes(list, width, height, null, null, 0.06) ?? [];
             }
 
             public Assistant.Mcp.IAssistantFiles Files => _window.AssistantFileAccess;
