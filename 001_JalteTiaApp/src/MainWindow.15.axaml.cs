@@ -124,7 +124,7 @@ public partial class MainWindow : Window, ICadHost {
     if (service == "Assistant") {
       // The assistant's services write into its data folder; point them somewhere writable.
       ApplyAssistantEnvironment(AssistantEnvironment.Current);
-      RefreshAssistantMenu();
+      RefreshAssistantStatus();
     } else if (service == "Map") {
       // The map is a convenience next to the feature that matters; turn it off rather than log each try.
       if (GeoMapMode != MapKind.None) {
