@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
@@ -359,4 +360,23 @@ public partial class MainWindow
     /// <summary>The custom scales dialog's list becomes the stored custom scales.</summary>
     private static void StoreCustomScales(JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options, CustomScalesWindow dialog) =>
         options.CustomScales = dialog.Scales.ToList();
+
+    // --- the options window's profile export/import paths ---
+    /// <summary>Asks where to write an exported settings profile (a JSON file named after it); null when cancelled.</summary>
+    private async Task<string?> PickExportPathAsync(string name)
+    {
+        var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        {
+            SuggestedFileName = name,
+            DefaultExtension = "json",
+        });
+        return file?.TryGetLocalPath();
+    }
+
+    /// <summary>Asks for a settings profile file to import; null when cancelled.</summary>
+    private async Task<string?> PickImportPathAsync()
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions { AllowMultiple = false });
+        return files.Count > 0 ? files[0].TryGetLocalPath() : null;
+    }
 }
