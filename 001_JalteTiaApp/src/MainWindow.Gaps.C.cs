@@ -379,4 +379,8 @@ public partial class MainWindow
         var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions { AllowMultiple = false });
         return files.Count > 0 ? files[0].TryGetLocalPath() : null;
     }
+
+    /// <summary>The SIGEF browser session's state, for the options page.</summary>
+    private static string SigefSessionStatus() =>
+        JalteTia.App.Services.Sigef.SigefBrowserProfile.Status(JalteTia.App.Services.Sigef.SigefSite.Current.ProfileFolder);
 }

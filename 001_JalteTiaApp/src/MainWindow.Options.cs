@@ -194,7 +194,7 @@ public partial class MainWindow
 
             // the SIGEF session's state for the options page
             SigefSession = SigefSessionStatus,
-            SigefSessionClear = SigefSessionClearAsync,
+            SigefSessionClear = ClearSigefProfileAsync,
 
             // the update check: status text for the Updates page, and a manual check
             UpdateStatus = JalteTia.App.Services.UpdateCheck.StatusText,
