@@ -189,7 +189,7 @@ public partial class MainWindow
             Profiles = Profiles,
             SetCurrentProfile = SetCurrentProfileAsync,
             GraphicsConfig = ShowGraphicsConfigAsync,
-            CompanyBrand = ShowCompanyGraphicsAsync,
+            CompanyBrand = () => EditCompanyBrandAsync(),
             RestoreInterfaceLayout = RestoreDefaultInterfaceLayout,
 
             // the SIGEF session's state for the options page
