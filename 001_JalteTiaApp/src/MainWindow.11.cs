@@ -111,11 +111,11 @@ public partial class MainWindow
     private void InitializeLayerPalette()
     {
         var palette = Gar;
-        palette.OpenManager = () => ShowLayerManager();
+        palette.OpenManager = () => ShowLayerPanel(true);
         palette.MakeObjectLayerCurrent = () => SetCurrentObjectLayer();
         palette.Report = WriteLine;
         palette.ShowList = fYI.ShowLayerList;
-        palette.ShowListChanged = StoreLayerListVisibility;
+        palette.ShowListChanged = SetShowLayerList;
     }
 
     /// <summary>
@@ -268,7 +268,7 @@ public partial class MainWindow
         if (shown)
             fYI.MyProperties.Add(name);
         // Store the list and redraw the panel.
-        SaveSettingsDeferred();
+        SaveOptions();
         RefreshPropertiesPanel();
     }
 
@@ -399,7 +399,7 @@ public partial class MainWindow
 
         // This layout's page, over the model lists it shares with the outgoing one.
         var rebuilt = new LayoutFrame(layout) { Model = outgoingFrame };
-        rebuilt.Paper = DisplayListBuilder(false).Build(doc, layout.Block);
+        rebuilt.Paper = DisplayListBuilderFor(false).Build(doc, layout.Block);
         // The viewport line-type lists are created once and shared by every layout. They render
         // under the canvas's lock.
         rebuilt.LineTypeLists = _viewLineTypeLists ??= new JalteTia.Rendering.ViewportLineTypeLists(fVX, JalteTia.Assistant.Engineering.GeoPerimeter.ViewColor)

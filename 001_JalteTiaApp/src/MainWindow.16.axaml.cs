@@ -24,7 +24,7 @@ public partial class MainWindow
 {
     private void OnCommandManager(object? sender, RoutedEventArgs e)
     {
-        RefreshToggles();
+        UpdateStatusToggles();
         RunCommand("commandmanager");
     }
 
@@ -98,7 +98,7 @@ public partial class MainWindow
         // that toggled itself shows the true state again.
         if (on == IsCleanScreen)
         {
-            RefreshToggles();
+            UpdateStatusToggles();
             return;
         }
         if (on)
@@ -131,7 +131,7 @@ public partial class MainWindow
                 WriteLine(UiText.CleanScreenOff);
             }
         }
-        RefreshToggles();
+        UpdateStatusToggles();
     }
 
     private void OnCleanScreen(object? sender, RoutedEventArgs e) => SetCleanScreen(!IsCleanScreen);
@@ -162,8 +162,8 @@ public partial class MainWindow
 
     private void OnIsometricSnap(object? sender, RoutedEventArgs e)
     {
-        _snapSettings.IsometricSnap = !_snapSettings.IsometricSnap;
-        WriteLine(_snapSettings.IsometricSnap ? UiText.IsoSnapOn : UiText.IsoSnapOff);
+        fVZ.IsometricSnap = !fVZ.IsometricSnap;
+        WriteLine(fVZ.IsometricSnap ? UiText.IsoSnapOn : UiText.IsoSnapOff);
         RefreshSnapReadout();
     }
 
@@ -467,7 +467,7 @@ public partial class MainWindow
     private void WireSurfaces()
     {
         TerrainSurfaces.EnsureReactor();
-        _input.FormDialog = ShowFormAsync;
+        fVz.FormDialog = ShowFormAsync;
         GaW.SelectionChanged += OnSelectionChanged;
         fVW.ActiveCommandChanged += OnActiveCommandChanged;
     }
@@ -480,7 +480,7 @@ public partial class MainWindow
     {
         return new SurfacesPanel(CurrentDocument)
         {
-            Run = SubmitCommand,
+            Run = SubmitCommandText,
             Act = OnSurfaceRowStation,
             RunSequence = RunCommandSequence
         };

@@ -112,7 +112,7 @@ namespace JalteTia.App
 
             public void Highlight(IReadOnlyList<Core.Entities.Entity> entities)
             {
-                _window.HighlightEntities(entities);
+                _window.GaW.SetHighlight(entities);
             }
 
             /// <summary>
@@ -123,7 +123,7 @@ namespace JalteTia.App
             {
                 var document = _window.Document;
                 if (document == null) { return null; }
-                using var list = _window.GetDrawingView(false).Build(document);
+                using var list = _window.DisplayListBuilderFor(false).Build(document);
                 var viewport = new Rendering.Viewport();
                 viewport.SetSize(width, height);
                 // The 0.05 margin pads the box before fitting, so entities on the edge of the area
@@ -146,7 +146,7 @@ namespace JalteTia.App
 
             public byte[] RenderBlockPng(Document document, BlockDefinition block, int width, int height)
             {
-                using var list = _window.GetDrawingView(false).Build(document, block);
+                using var list = _window.DisplayListBuilderFor(false).Build(document, block);
                 return RenderPreview(list, width, height, null, null, 0.06);
             }
 
@@ -163,7 +163,7 @@ namespace JalteTia.App
 
             public Geo.Points.PointProfileLibrary PointProfiles => _window.PointProfiles;
 
-            public string AttachmentsFolder => _window._documentSession?.AttachmentsFolder;
+            public string AttachmentsFolder => _window._assistantChat?.AttachmentsFolder;
 
             public bool SigefOriginalColors => _window.fYI.GeoSigefOriginalColors;
 
@@ -190,7 +190,7 @@ namespace JalteTia.App
             public void RefreshDocuments() => _window.fwg?.Refresh();
 
             public void SaveDocumentTemplates(IReadOnlyDictionary<string, string> texts) =>
-                _window.SaveDocumentTemplates(texts);
+                _window.SetDocumentTemplates(texts);
 
             public bool SetPanelVisible(string panel, bool visible)
             {
@@ -218,12 +218,12 @@ namespace JalteTia.App
                     {
                         // A remote request opens the assistant panel first, so the question is
                         // visible even if the panel was closed.
-                        _window.OpenAssistantPanel();
+                        _window.ShowAssistantPanel(true);
                     }
                     Services.AttentionSignal.StartIfUnfocused(_window);
                     // This assumes a document session exists, unlike Report, which tolerates a
                     // missing one.
-                    return _window._documentSession.AskApprovalAsync(request, cancellationToken);
+                    return _window._assistantChat.AskApprovalAsync(request, cancellationToken);
                 });
             }
 
@@ -233,7 +233,7 @@ namespace JalteTia.App
                 // caller has moved on.
                 Dispatcher.UIThread.Post(() =>
                 {
-                    _window._documentSession?.AddActivity(activity);
+                    _window._assistantChat?.AddActivity(activity);
                     _window._drawingInfoView?.Refresh();
                     // Only work-level activity from a tool that edits or modifies the drawing is
                     // echoed to the command line; unknown tool names are skipped.
@@ -264,14 +264,14 @@ namespace JalteTia.App
             public System.Threading.Tasks.Task<Assistant.Mcp.TableReviewResult> ReviewTableAsync(
                 Assistant.Mcp.TableReviewRequest request, System.Threading.CancellationToken cancellationToken) =>
                 Dispatcher.UIThread.InvokeAsync(() =>
-                { _window.ThrottleOff(); return _window._documentSession.ReviewTableAsync(request, cancellationToken); });
+                { _window.ThrottleOff(); return _window._assistantChat.ReviewTableAsync(request, cancellationToken); });
 
             public System.Threading.Tasks.Task<Assistant.Mcp.UserAnswer> AskUserAsync(
                 Assistant.Mcp.UserQuestion question, System.Threading.CancellationToken cancellationToken) =>
                 Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     _window.ThrottleOff();
-                    return await _window._documentSession.AskUserAsync(question, cancellationToken);
+                    return await _window._assistantChat.AskUserAsync(question, cancellationToken);
                 });
 
             public System.Threading.Tasks.Task<Assistant.Mcp.UserPickResult> PickAsync(
@@ -283,14 +283,14 @@ namespace JalteTia.App
                     _window.ThrottleOff();
                     // The pick is shown through the session, but the actual picking in the drawing
                     // is delegated back to the window with the session's token.
-                    return _window._documentSession.ShowPickAsync(
+                    return _window._assistantChat.ShowPickAsync(
                         request, token => _window.AskForPick(request, token), cancellationToken);
                 });
 
             public System.Threading.Tasks.Task<Assistant.Mcp.PlanDecision> ProposePlanAsync(
                 Assistant.Mcp.PlanProposal plan, System.Threading.CancellationToken cancellationToken) =>
                 Dispatcher.UIThread.InvokeAsync(() =>
-                { _window.ThrottleOff(); return _window._documentSession.ProposePlanAsync(plan, cancellationToken); });
+                { _window.ThrottleOff(); return _window._assistantChat.ProposePlanAsync(plan, cancellationToken); });
         }
 
         /// <summary>

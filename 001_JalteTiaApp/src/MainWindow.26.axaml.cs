@@ -55,7 +55,7 @@ public partial class MainWindow : Window, ICadHost
             if (win.GoCommand == Strings.Str2101)
                 await PropertyDataAsync(win.GoField);
             else if (!string.IsNullOrEmpty(win.GoCommand))
-                ExecuteCommand(win.GoCommand);
+                RunCommand(win.GoCommand);
             return;
         }
 
@@ -225,7 +225,7 @@ public partial class MainWindow : Window, ICadHost
     // closes, hence the short wait.
     private async Task<string> ClearSigefProfileAsync()
     {
-        if (_sigefBrowser is { } browser)
+        if (fyU is { } browser)
         {
             browser.Close();
             // A fixed 300 ms wait gives the closed browser time to release its profile files

@@ -108,7 +108,7 @@ public partial class MainWindow
         RefreshViews();
         // The points view is reloaded because arranging labels changes the survey point data it
         // shows.
-        _pointsView?.Reload();
+        fYH?.Reload();
     }
 
     private async Task<bool> ConfirmVertexRenameAsync(IReadOnlyList<VertexRename> renames, string code)
@@ -159,7 +159,7 @@ public partial class MainWindow
             return false;
         }
 
-        var answer = await AskAsync(new MessageRequest
+        var answer = await ShowMessage(new MessageRequest
         {
             Title = UiText.Shared.StampsTitle(),
             Heading = UiText.Shared.StampsHeading(),

@@ -17,7 +17,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The order of the guards is part of the behaviour: licence first, then an active document
         // and view, then no block being edited, then at least one parcel.
-        if (!RequireLicense(LicenseArea.GeoGlebas, "Glebas (camadas georreferenciadas)")) return;
+        if (!CheckLicense(LicenseArea.GeoGlebas, "Glebas (camadas georreferenciadas)")) return;
         if (fva is not { } doc || _view is not { } view) { WriteLine("Nenhum documento ativo."); return; }
         if (doc.EditingBlock is not null) { WriteLine("Conclua a edição do bloco antes de processar glebas."); return; }
         var glebas = GeoGlebas.All(doc);
@@ -48,7 +48,7 @@ public partial class MainWindow : Window, ICadHost
                     EnterPaperSpace();
                 Renderer.InvalidateScene();
                 RefreshPropertiesIfInspecting();
-                _layers?.Reload();
+                Gar.Reload();
                 break;
 
             case GeoSheetCommands.Dissolve:
@@ -158,7 +158,7 @@ public partial class MainWindow : Window, ICadHost
                 if (warnings.Count > 0) WriteLine(FormatWarnings(warnings));
                 if (result.LeadersRemoved > 0) WriteLine(LabelLeaders.CleanedText(result.LeadersRemoved));
                 if (mapNote is not null) WriteLine(mapNote);
-                _layers?.Reload();
+                Gar.Reload();
                 break;
         }
     }

@@ -71,7 +71,7 @@ public partial class MainWindow : Window, ICadHost
 
     public async Task<bool> ShowDraftingSettingsAsync(DraftingSettingsTab tab)
     {
-        var window = new DraftingSettingsWindow(_draftingSettings, tab);
+        var window = new DraftingSettingsWindow(fVZ, tab);
         // The flag is cleared in finally so a dialog that throws does not leave the window
         // believing a modal is still open.
         _isModalDialogOpen = true;
@@ -108,7 +108,7 @@ public partial class MainWindow : Window, ICadHost
             (text, options) => FindText(document, text, options),
             (matches, find, replace, options) => ReplaceText(document, matches, find, replace, options),
             entities => SelectEntities(entities),
-            entity => ZoomToEntity(entity));
+            entity => ZoomToEntities(entity));
         await window.ShowDialog(this);
     }
 

@@ -173,7 +173,7 @@ public partial class MainWindow
         }
         // Linear precision from the drawing is held to 0 through 8 decimal places.
         PrecisionSensitive = Math.Clamp(Server.Settings.LinearUnitPrecision, 0, 8);
-        ApplyTitle();
+        UpdateTitle();
         RefreshTablesPane();
     }
 
@@ -212,10 +212,10 @@ public partial class MainWindow
             AssistantStatus = AssistantStatusAsync,
             AssistantReconnect = ReconnectAssistantAsync,
             AssistantDisconnect = DisconnectAssistantAsync,
-            MapsKeyTail = GoogleMapsKeyTail,
+            MapsKeyTail = GetUserMapsKeyTail,
             UmbrellaMapsKeyAvailable = UmbrellaMapKey.CanGetAsync,
             SaveMapsKey = SetGoogleMapsKey,
-            TestMapsKey = TestGoogleMapsKeyAsync,
+            TestMapsKey = TestMapsKeyAsync,
             PickPath = PickPathAsync,
             PickExportPath = PickExportPathAsync,
             PickImportPath = PickImportPathAsync,
@@ -286,8 +286,8 @@ public partial class MainWindow
         }
         LongWork.Started += OnWorkStarted;
         LongWork.Finished += OnWorkFinished;
-        Closed += OnWorkWindowClosed;
-        Opened += OnWorkWindowOpened;
+        Closed += OnClosedStopWorkTracking;
+        Opened += OnOpenedCreateBusyOverlay;
         // An existing slow-reaction handler is kept rather than replaced.
         if (EditorSession.SlowReactor == null)
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -23,6 +24,8 @@ public sealed partial class OptionsWindow
     private const double HelpListHeight = 370;
     private const double BblListHeight = 370;
 
+    // The choices of the sampling, render scale, product mode and precision combos: no part holds
+    // these lists, so they are written here in their plainest form.
     private static readonly string[] SamplingOptions = ["1×", "2×", "4×", "8×"];
     private static readonly double[] RenderScaleOptions = [0.5, 0.75, 1.0, 1.5, 2.0];
     private static readonly (string Value, string Label)[] ProductModes =
@@ -35,6 +38,10 @@ public sealed partial class OptionsWindow
     [
         (0, "0"), (1, "0.0"), (2, "0.00"), (3, "0.000"), (4, "0.0000"),
     ];
+
+    // The line types a limit group can take, each a key and a label (the line type's own name).
+    private static readonly IReadOnlyList<(string Key, string Label)> LimitLineTypeOptions =
+        GeoPerimeter.DefaultLimitLineTypes.Values.Distinct(StringComparer.OrdinalIgnoreCase).Select(type => (type, type)).ToArray();
 
     // A numeric entry box: an Input with the text right-aligned, at least minWidth wide.
     private static TextBox Spin(string name, double width, double minWidth = 0)
@@ -312,7 +319,7 @@ public sealed partial class OptionsWindow
 
         _theme.SelectedIndex = IndexOr0(Array.IndexOf(Themes, state.Theme));
         _scaling.SelectedIndex = IndexOr0(Array.IndexOf(ScalingPercents, state.UiScale));
-        ApplyColorScheme(WindowColorScheme.FromDictionary(state.WindowColors));
+        ApplyColorScheme(WindowColorScheme.FromDictionary(state.WindowColors, state.ColoredAxes));
         _autoSnapColor.SetValue(state.AutoSnapColor);
         _autosaveEnabled.IsChecked = state.AutoSaveMinutes > 0;
         _autosaveMinutes.Text = Number(state.AutoSaveMinutes > 0 ? state.AutoSaveMinutes : 10);
@@ -345,8 +352,9 @@ public sealed partial class OptionsWindow
 
         foreach ((string group, ComboBox combo) in _limitGroupCombos)
         {
-            combo.ItemsSource = GeoPerimeter.DefaultLimitLineTypes.Values.Distinct().ToArray();
-            combo.SelectedItem = state.GeoLimitLineTypes.TryGetValue(group, out string? type) ? type : null;
+            combo.ItemsSource = LimitLineTypeOptions.Select(option => option.Label).ToArray();
+            combo.SelectedIndex = state.GeoLimitLineTypes.TryGetValue(group, out string? type)
+                ? LimitLineTypeOptions.ToList().FindIndex(option => option.Key == type) : -1;
         }
 
         _cardStylesJson = state.GeoCardStyle;
@@ -356,8 +364,8 @@ public sealed partial class OptionsWindow
         _stampModelsJson = state.GeoStampModel;
         _stampModels = state.GeoStampModels;
         _cardStylesSummary.Text = _cardStylesJson;
-        _tableModelsSummary.Text = _tableModelsJson;
-        _stampModelsSummary.Text = _stampModelsJson;
+        RefreshTableModels();
+        RefreshStampModels();
         _hiddenMessages = state.HiddenMessages;
         suppressSelection = false;
         RebuildPathTree(null);
@@ -398,9 +406,9 @@ public sealed partial class OptionsWindow
         Dictionary<string, string> limitTypes = new(_state.GeoLimitLineTypes, StringComparer.OrdinalIgnoreCase);
         foreach ((string group, ComboBox combo) in _limitGroupCombos)
         {
-            if (combo.SelectedItem is string type)
+            if (combo.SelectedIndex >= 0)
             {
-                limitTypes[group] = type;
+                limitTypes[group] = LimitLineTypeOptions[combo.SelectedIndex].Key;
             }
         }
 
@@ -418,6 +426,7 @@ public sealed partial class OptionsWindow
             Theme = _theme.SelectedIndex >= 0 ? Themes[_theme.SelectedIndex] : _state.Theme,
             UiScale = _scaling.SelectedIndex >= 0 ? ScalingPercents[_scaling.SelectedIndex] : _state.UiScale,
             WindowColors = BuildColorScheme().ToDictionary(),
+            ColoredAxes = _tintXyz.IsChecked == true,
             AutoSnapColor = _autoSnapColor.Value!,
             AutoSaveMinutes = _autosaveEnabled.IsChecked == true ? Int(_autosaveMinutes) : 0,
             ScrollBars = _showScrollBars.IsChecked == true,
@@ -474,6 +483,79 @@ public sealed partial class OptionsWindow
     private void OnApplyClick(object? sender, RoutedEventArgs e) => _ = ApplyAsync();
 
     private void OnDefaultsClick(object? sender, RoutedEventArgs e) => LoadFromState(new OptionsState());
+
+    // The PDF scale key box with its check button, in one row.
+    private Control PdfScaleKeyRow() => new StackPanel
+    {
+        Orientation = Orientation.Horizontal,
+        Spacing = 8,
+        Children = { _pdfScaleBrief, _pdfScaleCheck },
+    };
+
+    // The text tab option under the geo text tab option is usable only while that one is checked.
+    private void ShowGeoTextTab_CheckedChanged(object? sender, RoutedEventArgs e) =>
+        _showTextTab.IsEnabled = _showGeoTextTab.IsChecked == true;
+
+    // A profile management button: its name, its text and what a click does.
+    private static Button ProfileButton(string name, string content, EventHandler<RoutedEventArgs> click)
+    {
+        Button button = new() { Name = name, Content = content, HorizontalAlignment = HorizontalAlignment.Stretch };
+        button.Click += click;
+        return button;
+    }
+
+    // The name typed in the profile box, or null when it is blank.
+    private string? TypedProfile => string.IsNullOrWhiteSpace(_bblFilter.Text) ? null : _bblFilter.Text.Trim();
+
+    private void ProfileSetCurrent_Click(object? sender, RoutedEventArgs e) => _ = MakeProfileCurrentAsync();
+
+    private void ProfileCreate_Click(object? sender, RoutedEventArgs e) =>
+        _ = ProfileActionAsync(store => TypedProfile is { } name ? store.Create(name) : string.Empty, TypedProfile ?? string.Empty);
+
+    private void ProfileRename_Click(object? sender, RoutedEventArgs e) =>
+        _ = ProfileActionAsync(store => SelectedProfile is { } old && TypedProfile is { } name ? store.Rename(old, name) : string.Empty, TypedProfile ?? string.Empty);
+
+    private void ProfileDelete_Click(object? sender, RoutedEventArgs e) =>
+        _ = ProfileActionAsync(store => SelectedProfile is { } name ? store.Delete(name) : string.Empty, SelectedProfile ?? string.Empty);
+
+    private void ProfileCopy_Click(object? sender, RoutedEventArgs e) =>
+        _ = ProfileActionAsync(store => SelectedProfile is { } source && TypedProfile is { } name ? store.Copy(source, name) : string.Empty, TypedProfile ?? string.Empty);
+
+    private void ProfileExport_Click(object? sender, RoutedEventArgs e) => _ = ExportProfileAsync();
+
+    private void ProfileImport_Click(object? sender, RoutedEventArgs e) => _ = ImportProfileAsync();
+
+    // The size slider and its value box follow each other, and either redraws the previews.
+    private void PreviewSlider_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty)
+        {
+            _qualityValue.Text = Number(Math.Round(_qualitySlider.Value));
+            BackupReset();
+        }
+    }
+
+    private void PreviewValue_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == TextBox.TextProperty && TryNumber(_qualityValue, out double value))
+        {
+            _qualitySlider.Value = value;
+        }
+    }
+
+    private void PreviewSize_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty)
+        {
+            BackupReset();
+        }
+    }
+
+    private void Preview_Changed(object? sender, EventArgs e) => BackupReset();
+
+    private void RefreshTableModels() => _tableModelsSummary.Text = _tableModelsJson;
+
+    private void RefreshStampModels() => _stampModelsSummary.Text = _stampModelsJson;
 
     /// <summary>After an apply, the header shows that the current values are the applied ones.</summary>
     private void FinishApply() => _headerStatus.Text = _host.Profiles?.Current ?? string.Empty;

@@ -75,8 +75,23 @@ public sealed partial class SigefTablePanel
         Child = new TextBlock(),
     };
 
-    /// <summary>The report sheet: the summary line and the issue stepper.</summary>
-    Control BuildReportTab() => new ScrollViewer { Content = new StackPanel { Spacing = 4, Children = { _summary, _issueList } } };
+    /// <summary>The vertices sheet: the report's summary line, the issue stepper and the
+    /// only-problems filter above the rows table.</summary>
+    Control BuildReportTab()
+    {
+        _issueList.Click += (_, _) => NextProblem();
+        fHB.IsCheckedChanged += (_, _) =>
+        {
+            filterNotice.IsVisible = OnlyProblems;
+            UpdateIssueFilter();
+        };
+        var report = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { _summary, _issueList, fHB } };
+        var body = new DockPanel();
+        DockPanel.SetDock(report, Dock.Top);
+        body.Children.Add(report);
+        body.Children.Add(MontarTabela());
+        return body;
+    }
 
     /// <summary>Fills each sheet toggle's mark and issue count from the snapshot.</summary>
     void RefreshTabCounts()
@@ -100,7 +115,8 @@ public sealed partial class SigefTablePanel
     void OnGlebaSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         var index = glebaPicker.SelectedIndex;
-        if (index >= 0 && index < glebas.Count && !ReferenceEquals(glebas[index].Polyline, Snapshot?.State?.Polyline))
+        // A selection made while the picker is filled from the snapshot is not the user's.
+        if (!fHk && index >= 0 && index < glebas.Count && !ReferenceEquals(glebas[index].Polyline, Snapshot?.State?.Polyline))
             SelectGleba(glebas[index].Number);
     }
 
@@ -120,7 +136,7 @@ public sealed partial class SigefTablePanel
     static readonly CultureInfo fgw = CultureInfo.InvariantCulture;
 
     /// <summary>The property fields placed in the right-hand lane of their grid.</summary>
-    static readonly HashSet<string> fgW = new(StringComparer.Ordinal) { "CpfCnpj", "Situacao", "Sncr", "Matricula", "Parcela", "Hemisferio" };
+    static readonly HashSet<string> fgW = new(StringComparer.Ordinal) { "nome_imovel", "natureza_area", "cns", "matricula", "cpf_cnpj", "par", "tipo_coordenada", "hemisferio" };
 
     /// <summary>Raised while the fields and rows are filled from a snapshot, so their handlers skip committing.</summary>
     bool fHk;
@@ -130,6 +146,9 @@ public sealed partial class SigefTablePanel
 
     /// <summary>The cell being edited in place, or null.</summary>
     (int Row, SigefColumn Column)? fhh;
+
+    /// <summary>True while a cell is open for editing in place; the host skips reloading then.</summary>
+    public bool IsEditing => fhh is not null;
 
     /// <summary>The glebas table below the property fields.</summary>
     readonly Grid fHJ = new() { Name = "SigefGlebaTable", Margin = new Thickness(10, 6), HorizontalAlignment = HorizontalAlignment.Left };

@@ -27,7 +27,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             return;
         // A negative SelectedIndex (nothing chosen) falls back to the first size.
         var (_, width, height) = PngSizes[Math.Max(0, _pngSizeBox.SelectedIndex)];
-        var png = await _view.CaptureAsync(width, height);
+        var png = await view.CaptureAsync(width, height);
         // Overlays, then legend, then attribution are layered in this order onto the captured
         // image.
         await File.WriteAllBytesAsync(path, AddAttribution(AddLegend(AddOverlays(png)), _attributionText.Text));
@@ -41,7 +41,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             _videoCts.Cancel();
             return;
         }
-        if (!OperatingSystem.IsWindows() || await EnsureWaterAsync() == null)
+        if (!OperatingSystem.IsWindows() || await EnsureWaterSceneAsync() == null)
             return;
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions {
             Title = Strings.ExportVideoTitle(),
@@ -59,7 +59,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         _recordButton.Content = IconLabel(Strings.RecordIcon(), Strings.StopRecordingLabel());
         try {
             var frames = await RecordVideoAsync(path, width, height, _videoCts.Token, OnVideoProgress);
-            _status.Text = string.Concat(Strings.VideoSavedPrefix(), path, Strings.VideoFramesSeparator(), frames.ToString(Invariant), Strings.VideoFramesSuffix());
+            _status.Text = string.Concat(Strings.VideoSavedPrefix(), path, Strings.VideoFramesSeparator(), frames.ToString(System.Globalization.CultureInfo.InvariantCulture), Strings.VideoFramesSuffix());
         } catch (OperationCanceledException) {
             _status.Text = Strings.VideoCancelled();
         } catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException) {
@@ -77,7 +77,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
     private async Task SendWaterToDrawingAsync() {
         // Field and event are read into locals once so the null check and the call below use the
         // same instances across the await.
-        var water = _water;
+        var water = waterScene;
         var send = WaterToDrawing;
         if (water == null || send == null)
             return;
@@ -92,9 +92,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             depths = (float[])rain.MaxDepth.Clone();
             label = string.Concat(
                 Strings.RainLabelPrefix(),
-                rain.Settings.RainMm.ToString(Strings.RainNumberFormat(), Invariant),
+                rain.Settings.RainMm.ToString(Strings.RainNumberFormat(), System.Globalization.CultureInfo.InvariantCulture),
                 Strings.RainLabelDuration(),
-                (rain.Settings.DurationSeconds / 60d).ToString(Strings.RainNumberFormat(), Invariant),
+                (rain.Settings.DurationSeconds / 60d).ToString(Strings.RainNumberFormat(), System.Globalization.CultureInfo.InvariantCulture),
                 Strings.RainLabelTime(),
                 FormatDuration(rain.Time),
                 Strings.RainLabelSuffix());
@@ -106,7 +106,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             depths = new float[water.Grid.Z.Length];
             for (var i = 0; i < depths.Length; i++)
                 depths[i] = water.Grid.IsValid(i) ? (float)Math.Max(level - water.Grid.Z[i], 0d) : 0f;
-            label = string.Concat(Strings.FillLabelPrefix(), level.ToString(Strings.FillLevelFormat(), Invariant), Strings.FillLabelSuffix());
+            label = string.Concat(Strings.FillLabelPrefix(), level.ToString(Strings.FillLevelFormat(), System.Globalization.CultureInfo.InvariantCulture), Strings.FillLabelSuffix());
         }
         await send(water.Analysis, depths, label);
         _status.Text = string.Concat(Strings.WaterSentPrefix(), depths == null ? string.Empty : Strings.WaterSentDepths(), Strings.WaterSentSuffix());
@@ -123,9 +123,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
                 _gpuRainActive = false;
                 ClearRain();
             }
-            _glView.IsVisible = _glBorder.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = false;
-            _view.Clip = null;
-            Grid.SetColumnSpan(_view, 1);
+            view.IsVisible = _glBorder.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = false;
+            view.Clip = null;
+            Grid.SetColumnSpan(view, 1);
             UpdateViewLayout();
             UpdateLegend();
             UpdateStudyControls();
@@ -135,9 +135,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         }
         // The GPU view needs water data and a drainage study; if water cannot be built the toggle
         // stays checked but nothing else is shown.
-        if (_water == null && await EnsureWaterAsync() == null)
+        if (waterScene == null && await EnsureWaterSceneAsync() == null)
             return;
-        if (_studyResult == null || _studyToggle.IsChecked != true)
+        if (_studyResult == null || studyToggle.IsChecked != true)
             await SetStudyAsync(true);
         // Waits for any scene rebuild started by the study toggle before the field is handed to
         // the GPU view.
@@ -148,29 +148,29 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             ClearRain();
         }
         // Reference check avoids reloading the same field into the GL view.
-        if (!ReferenceEquals(_glView.Field, _field))
-            _glView.SetField(_field);
-        _glView.AnimateViews = _view.AnimateViews;
-        _glView.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = true;
-        _glView.SetCamera(_view.Camera, false);
+        if (!ReferenceEquals(view.Field, field))
+            view.SetField(field);
+        view.AnimateViews = view.AnimateViews;
+        view.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = true;
+        view.SetCamera(view.Camera, false);
         UpdateViewLayout();
         UpdateLegend();
         UpdateStudyControls();
         RefreshOverlays();
         UpdateInfoPanel();
-        _status.Text = string.Concat(Strings.GpuViewPrefix(), _gpuSources.Count.ToString(Invariant), Strings.GpuViewSuffix());
+        _status.Text = string.Concat(Strings.GpuViewPrefix(), _gpuSources.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), Strings.GpuViewSuffix());
     }
 
     private async Task SetStudyAsync(bool on) {
-        _studyToggle.IsChecked = on;
+        studyToggle.IsChecked = on;
         if (!on) {
-            _studyPanel.IsVisible = false;
+            studyPanel.IsVisible = false;
             _studyStill = null;
-            _water?.ShowStill(null);
+            waterScene?.ShowStill(null);
             _studyExportButton.IsEnabled = _studyDrawButton.IsEnabled = _gpuViewToggle.IsEnabled = false;
             UpdateStudyControls();
             // The rebuild task is kept so a later GPU switch can await it.
-            AfterReady = RebuildSceneAsync();
+            AfterReady = RebuildDitchWaterAsync();
             RefreshOverlays();
             UpdateInfoPanel();
             return;
@@ -178,11 +178,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         // Without drainage data the study stays checked but its panel stays hidden.
         if (Drainage == null)
             return;
-        var water = await EnsureWaterAsync();
+        var water = await EnsureWaterSceneAsync();
         if (water == null)
             return;
         ShowDrainage(water);
-        _studyPanel.IsVisible = true;
+        studyPanel.IsVisible = true;
         _studyDrawButton.IsEnabled = true;
         _studyExportButton.IsEnabled = true;
         RefreshOverlays();
@@ -204,7 +204,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         // all are plain values.
         if (!(fillLevel.HasValue | showFlow | showPonding))
             return;
-        await EnsureWaterAsync();
+        await EnsureWaterSceneAsync();
         RefreshOverlays();
         ApplyWaterLevels();
         UpdateInfoPanel();

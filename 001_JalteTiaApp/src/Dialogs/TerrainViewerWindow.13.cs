@@ -20,7 +20,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     /// <summary>비를 뿌리거나, 내리는 비를 멈추거나, 멈춘 비를 다시 이어 간다.</summary>
     private async Task ButchaRainAsync()
     {
-        if (await EnsureWaterAsync() == null) return;
+        if (await EnsureWaterSceneAsync() == null) return;
         WaterScene? scene = RainScene;
         if (scene == null) return;
 
@@ -29,16 +29,16 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         else if (scene.Rain != null) scene.Resume();
         else scene.StartRain(RainSettings);
 
-        rainGo.IsEnabled = scene.Rain != null;
-        ComRainStatus();
-        ComSnap();
-        ComWaterUi();
+        clearRainButton.IsEnabled = scene.Rain != null;
+        p();
+        q();
+        ApplyLook();
     }
 
     /// <summary>켜진 물길로 물 장면을 새로 짓는다. 물길이 그대로면 다시 짓지 않는다.</summary>
     private async Task RebuildDitchWaterAsync()
     {
-        WaterScene? baseScene = baseWater;
+        WaterScene? baseScene = waterScene;
         if (baseScene == null) return;
 
         List<DrainageNetworkRoute> routes = ditchCheck.IsChecked.GetValueOrDefault()
@@ -65,20 +65,20 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
         // A matching key is enough when no ditches are on; otherwise the scene must already exist,
         // so a build dropped by a newer key is redone.
-        if (key == ditchKey && (ditchWater != null || key.Length == 0))
+        if (key == afterKey && (afterWater != null || key.Length == 0))
         {
             // Same ditches but numbers still owed from an earlier pass: compute them here instead
             // of rebuilding the scene.
-            if (numbersPending && key.Length > 0 && numbersKey != ditchKey)
+            if (ditchesDirty && key.Length > 0 && ditchText != afterKey)
             {
-                numbersPending = false;
-                NumbersReady = ComputeNumbers(key, ditchShapes);
+                ditchesDirty = false;
+                NumbersReady = CompareAsync(ditches, key);
             }
             return;
         }
 
         // Set before the await so a later call with other ditches makes this build stale.
-        ditchKey = key;
+        afterKey = key;
         // Rain state is read before the scene swap so it can be restarted on the new scene
         // afterwards.
         bool hadRain = RainScene?.Rain != null;
@@ -86,41 +86,41 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         WaterScene? scene = null;
         float[]? drop = null;
 
-        List<DitchShape> shapes = routes.Select(ToDitchShape).ToList();
-        ditchShapes = shapes;
-        numbersPending = false;
+        List<DitchShape> shapes = routes.Select(r => DitchShape.From(r.Route)).ToList();
+        ditches = shapes;
+        ditchesDirty = false;
         // Numbers for the old ditches are cancelled so they cannot land after the new scene.
-        numbersCts?.Cancel();
-        ComNumbers();
+        compareCancel?.Cancel();
+        RefreshAccumulation();
 
         Stopwatch watch = Stopwatch.StartNew();
         if (key.Length > 0)
         {
-            ComStatus(hadRain ? "물길을 넣고 비를 다시 뿌리는 중…" : "물길을 넣는 중…", null);
+            showBusy(hadRain ? "물길을 넣고 비를 다시 뿌리는 중…" : "물길을 넣는 중…", null);
             (scene, drop) = await Task.Run(() => BuildDitchWater(baseScene, shapes));
             // Another rebuild started or the window closed during the build; this scene is never
             // attached, so it is disposed here.
-            if (key != ditchKey || !IsVisible)
+            if (key != afterKey || !IsVisible)
             {
                 scene.Dispose();
                 return;
             }
         }
 
-        WaterScene? old = ditchWater;
+        WaterScene? old = afterWater;
         // Rain on the base scene is cleared before the old ditch scene goes, then both restart
         // together below.
-        if (hadRain) baseWater.ClearRain();
+        if (hadRain) waterScene.ClearRain();
         old?.Dispose();
-        ditchWater = scene;
+        afterWater = scene;
         if (scene != null)
         {
             scene.Drop = drop;
             scene.Speed = baseScene.Speed;
             scene.Changed += OnDitchWaterChanged;
-            if (terrainView != null) AttachToView(scene);
+            if (view != null) AttachToView(scene);
         }
-        ComScene();
+        showWater();
 
         if (hadRain)
         {
@@ -139,22 +139,22 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             }
         }
 
-        rainGo.IsEnabled = RainScene?.Rain != null;
-        ComStatus(null, null);
-        ComSnap();
-        ComWaterUi();
+        clearRainButton.IsEnabled = RainScene?.Rain != null;
+        showBusy(null, null);
+        q();
+        ApplyLook();
         AfterSeconds = watch.Elapsed.TotalSeconds;
 
         if (scene == null)
         {
-            ditchDelta = null;
-            numbersKey = string.Empty;
+            exactExcavation = null;
+            ditchText = string.Empty;
             Comparison = null;
-            ComNumbers();
+            RefreshAccumulation();
         }
         else
         {
-            NumbersReady = ComputeNumbers(key, shapes);
+            NumbersReady = CompareAsync(shapes, key);
         }
     }
 
@@ -163,7 +163,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         Func<bool, Task>? undo = Drainage?.Undo;
         if (undo == null) return;
-        WaterScene? scene = baseWater;
+        WaterScene? scene = waterScene;
         if (scene == null) return;
 
         // Raised for the whole undo, even if it throws, so edits echoed back meanwhile can be told
@@ -190,33 +190,3 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     #endregion
 }
-
-#region 흐름을 잠가 지어낸 것을 만든다
-
-/// <summary>지형 화면이 물길을 다시 짤 때 도면에서 읽는 값.</summary>
-/// <param name="Settings">배수 설정.</param>
-/// <param name="Hydrography">좌표의 수계 값을 돌려준다.</param>
-/// <param name="Blocked">좌표가 막힌 곳인지 알려 준다.</param>
-/// <param name="Routes">도면에 있는 물길.</param>
-public sealed record DrainageContext(
-    TerrainDrainageSettings Settings,
-    Func<double, double, string> Hydrography,
-    Func<double, double, bool> Blocked,
-    IReadOnlyList<DrainageRouteEntity> Routes);
-
-/// <summary>지형 화면과 도면 편집기를 잇는 통로.</summary>
-public sealed class DrainageLink
-{
-    /// <summary>대상 지형 면.</summary>
-    public required string Surface { get; init; }
-
-    /// <summary>지금 도면의 배수 값을 읽는다.</summary>
-    public required Func<DrainageContext> Read { get; init; }
-
-    /// <summary>물길을 붙이거나 고치는 한 번의 바꿈.</summary>
-    public required Func<string, Action<EditorSession, Core.Model.Editing.Transaction>, Task> Edit { get; init; }
-
-    /// <summary>물길 편집을 되돌린다. 없으면 되돌리기를 쓰지 않는다.</summary>
-    public Func<bool, Task>? Undo { get; init; }
-}
-#endregion

@@ -32,14 +32,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void OnFitClick(object? sender, RoutedEventArgs e)
     {
-        _view.Fit();
+        view.Fit();
     }
 
     private void OnPerspectiveClick(object? sender, RoutedEventArgs e)
     {
-        _view.SetPerspective(_perspectiveToggle.IsChecked == true);
-        ToolTip.SetTip(_perspectiveToggle, _perspectiveToggle.IsChecked == true
-            ? Loc.Get.TerrainViewerPerspective : Loc.Get.TerrainViewerOrthographic);
+        view.SetPerspective(perspectiveToggle.IsChecked == true);
+        ToolTip.SetTip(perspectiveToggle, perspectiveToggle.IsChecked == true
+            ? Loc.Get("TerrainViewerPerspective") : Loc.Get("TerrainViewerOrthographic"));
     }
 
     /// <summary>
@@ -50,7 +50,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void OnToolTabChanged(object? sender, RoutedEventArgs e) => SetTool(_flowTab.IsChecked == true ? ToolFlow : _overviewTab.IsChecked == true ? ToolOverview : string.Empty);
 
-    private void OnSpinClick(object? sender, RoutedEventArgs e) => SetSpin(_spinToggle.IsChecked == true);
+    private void OnSpinClick(object? sender, RoutedEventArgs e) => SetSpin(spinToggle.IsChecked == true);
 
     private async void OnExportClick(object? sender, RoutedEventArgs e)
     {

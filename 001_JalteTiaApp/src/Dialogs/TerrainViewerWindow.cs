@@ -58,7 +58,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     readonly StackPanel routePanel;
     readonly Ellipse statusDot;
     readonly Grid comparisonGrid;
-    readonly Control comparisonHost;
+    readonly Control legendHost;
     readonly StackPanel comparisonPanel;
     readonly ComboBox routeCombo;
     readonly Grid beforeGrid;
@@ -70,7 +70,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     CancellationTokenSource compareCancel;
     List<DitchShape> ditches;
     bool ditchesDirty;
-    double? pendingLevel;
+    double? exactExcavation;
     string ditchText;
     readonly ComboBox ditchShapeCombo;
     readonly ComboBox ditchSideCombo;
@@ -87,12 +87,12 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     bool compareBusy;
     string studyNote;
     readonly TextBlock routeLabel;
-    readonly ComboBox scenarioCombo;
+    readonly ComboBox compareLayoutCombo;
     readonly TextBlock scenarioLabel;
     readonly ComboBox returnPeriodCombo;
     readonly DrainageOverlay drainageOverlay;
     readonly TerrainGlView afterView;
-    readonly Border afterBorder;
+    readonly Border curtainHandle;
     readonly TextBlock afterTitle;
     readonly TextBlock beforeTitle;
     DrainageStudy? study;
@@ -100,9 +100,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     WaterScene? afterWater;
     DrainageRoute liveRoute;
     IReadOnlyList<DrainageNetworkRoute> networkRoutes;
-    bool networkDirty;
-    double networkSeconds;
-    bool networkShown;
+    bool cameraSyncing;
+    double curtainFraction;
+    bool fillingTable;
 
     public const int MarkedOnView = 40;
 
@@ -111,23 +111,23 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     float[] studyDepths;
     byte[] studyClasses;
     string afterKey;
-    bool afterDirty;
+    bool comparingViews;
     Task afterReady;
     double afterSeconds;
     double numbersSeconds;
 
     public const double LiveBudget = 4e+08;
 
-    double liveSeconds;
-    Task liveTask;
-    string liveKey;
+    double comparisonBudget;
+    Task numbersReady;
+    string numbersText;
     readonly DrainageComparison.BeforeRain beforeRain;
     DrainageNetwork network;
 
     public const int PreviewIntervals = 320;
 
-    double lastExaggeration;
-    int liveVersion;
+    double previewMs;
+    int previews;
 
     public const int PanelRefreshMs = 100;
 
@@ -140,7 +140,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     readonly SceneOverlay sceneOverlay;
     readonly ProfileChart profileChart;
     readonly StackPanel layerPanel;
-    readonly HashSet<string> hiddenLayers;
+    readonly HashSet<string> layersOn;
     readonly List<(double, double, double)> measurePoints;
     IReadOnlyList<SceneLayer> layers;
     DispatcherTimer spinTimer;
@@ -149,9 +149,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     public const string MouseHelp = "Botão esquerdo: girar em volta do ponto clicado.\nBotão do meio: arrastar a vista.\nRoda: aproximar e afastar no cursor.\nClique: Norte, Este, Cota e declividade do ponto.\nSetas: girar; + e −: aproximar e afastar.\nF enquadra, I volta ao início, P perspectiva ou ortogonal.\nT de cima, N, S, L e O as vistas dos lados.\nM medir, R perfil, G giro automático.\nF11 tela cheia; Esc sai da ferramenta ou da tela cheia.";
 
-    int videoFrame;
-    string exportFolder;
-    string lastExport;
+    int sceneTriangles;
+    string activeTool;
+    string measureResult;
     bool recording;
 
     public const int VideoSeconds = 20;
@@ -173,7 +173,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     WaterScene? waterScene;
     Task<WaterScene> waterTask;
     bool waterDirty;
-    bool rainRunning;
+    bool levelSyncing;
     CancellationTokenSource waterCancel;
     Func<WaterAnalysis, float[], string, Task> waterExport;
 
@@ -201,15 +201,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // computed study exist, so it stays off until ShowStudy has run.
         bool showStudy = studyToggle.IsChecked == true && waterScene != null && study != null;
         TerrainLook look = view.Look with { Exaggeration = exaggerationSlider.Value, SunAzimuth = sunAzimuthSlider.Value, SunAltitude = sunAltitudeSlider.Value };
-        look.ContourInterval = contoursToggle.IsChecked == true ? contourIntervalField.Value : 0d;
-        look.ContourMajorEvery = MajorEvery;
-        look.SkyAndFog = skyToggle.IsChecked == true;
-        look.WaterLevel = waterLevelToggle.IsChecked == true ? waterLevelSlider.Value : null;
+        look = look with { ContourInterval = contoursToggle.IsChecked == true ? contourIntervalField.Value : 0d };
+        look = look with { ContourMajorEvery = MajorEvery };
+        look = look with { SkyAndFog = skyToggle.IsChecked == true };
+        look = look with { WaterLevel = waterLevelToggle.IsChecked == true ? waterLevelSlider.Value : null };
         // Still rain water is also shown while the study is on, because ShowStudy puts the study
         // depths into the rain layer through ShowStudyWater.
-        look.ShowRainWater = RainScene?.Rain != null || showStudy;
-        look.ShowWaterPaths = waterPathsToggle.IsChecked == true && waterScene != null;
-        look.ShowStudy = showStudy;
+        look = look with { ShowRainWater = RainScene?.Rain != null || showStudy };
+        look = look with { ShowWaterPaths = waterPathsToggle.IsChecked == true && waterScene != null };
+        look = look with { ShowStudy = showStudy };
         view.SetLook(look);
         view.WaterAnimating = (waterPathsToggle.IsChecked == true && waterScene != null) || (RainScene?.Running ?? false);
         if (afterView.IsVisible)
@@ -237,7 +237,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // undo source.
         if (e.KeyModifiers == KeyModifiers.Control && (e.Key == Key.Z || e.Key == Key.Y) && Drainage?.Undo != null)
         {
-            UndoAsync(e.Key == Key.Y);
+            UndoDitchesAsync(e.Key == Key.Y);
             e.Handled = true;
             return;
         }
@@ -309,15 +309,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         else
         {
             SlopeInfo? slope = surface.SlopeAt(hit.East, hit.North);
-            string position = cpk.iqh.CtZ() + hit.North.ToString(cpk.iqh.apE(), gaL)
-                + cpk.iqh.Ctz() + hit.East.ToString(cpk.iqh.apE(), gaL)
-                + cpk.iqh.CUA() + hit.Elevation.ToString(cpk.iqh.apE(), gaL);
+            string position = cpk.iqh.CtZ() + hit.North.ToString(cpk.iqh.apE(), ViewCulture)
+                + cpk.iqh.Ctz() + hit.East.ToString(cpk.iqh.apE(), ViewCulture)
+                + cpk.iqh.CUA() + hit.Elevation.ToString(cpk.iqh.apE(), ViewCulture);
             string slopeText = string.Empty;
             // A null slope leaves only the position text.
             if (slope is { } s)
             {
-                slopeText = cpk.iqh.CUa() + s.Percent.ToString(cpk.iqh.aJa(), gaL)
-                    + cpk.iqh.CUB() + s.Degrees.ToString(cpk.iqh.aJa(), gaL)
+                slopeText = cpk.iqh.CUa() + s.Percent.ToString(cpk.iqh.aJa(), ViewCulture)
+                    + cpk.iqh.CUB() + s.Degrees.ToString(cpk.iqh.aJa(), ViewCulture)
                     + cpk.iqh.CUb()
                     + (s.Slope > 1e-9 ? cpk.iqh.CUC() + TerrainPick.Direction(s.DownhillDirection) : string.Empty);
             }
@@ -329,11 +329,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     void UpdateStats()
     {
         TerrainFrameStats stats = view.Stats;
-        statsLabel.Text = stats.Triangles.ToString(cpk.iqh.Fq(), gaL)
+        statsLabel.Text = stats.Triangles.ToString(cpk.iqh.Fq(), ViewCulture)
             + cpk.iqh.CUc()
             + (stats.Pending > 0 ? cpk.iqh.CUD() : string.Empty)
             + cpk.iqh.CUd()
-            + view.LastFrameMs.ToString(cpk.iqh.BK(), gaL)
+            + view.LastFrameMs.ToString(cpk.iqh.BK(), ViewCulture)
             + cpk.iqh.ai();
         ToolTip.SetTip(statsLabel, view.Device);
     }
@@ -394,7 +394,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     void ShowStudy(WaterScene water)
     {
         drainageContext = Drainage.Read();
-        studyNote = DescribeStudy(drainageContext);
+        studyNote = Fingerprint(drainageContext);
         study = DrainageStudy.Compute(water.Analysis, drainageContext.Settings.Study, drainageContext.Hydrography, drainageContext.Settings.Decisions);
         TerrainDrainage.Remember(surface, study);
         List<AccumulationItem> shown = study.Shown.ToList();
@@ -403,7 +403,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         byte[] classes = new byte[grid.Z.Length];
         var classOf = new Dictionary<int, byte>();
         foreach (AccumulationItem item in shown)
-            classOf[item.Id] = item.Class == AccumulationClass.Containment ? (byte)1 : item.Drain ? (byte)3 : (byte)2;
+            classOf[item.Id] = item.Class == AccumulationClass.Ponding ? (byte)1 : item.Drain ? (byte)3 : (byte)2;
         int[] depressionOf = water.Analysis.DepressionOf;
         for (int i = 0; i < depths.Length; i++)
         {
@@ -424,18 +424,18 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         if (afterWater != null) ShowStudyWater(afterWater);
         // Only the first MarkedOnView items (40) get markers on the view, while the list below
         // shows all of them.
-        drainageOverlay.Items = new cpy<AccumulationItem>(shown.Where((item, index) => index < MarkedOnView).ToList());
-        ShowNotes(BuildNotes(drainageContext, null));
-        AfterReady = RenderAfterAsync();
+        drainageOverlay.Items = new EquatableList<AccumulationItem>(shown.Where((item, index) => index < MarkedOnView).ToList());
+        showNote(BuildNotes(drainageContext, null));
+        AfterReady = RebuildDitchWaterAsync();
         // Comparing before and after needs at least one route, so the switch stays disabled until
         // a route exists.
         compareToggle.IsEnabled = drainageContext.Routes.Count > 0;
-        ShowItems(shown);
-        int containment = shown.Count(item => item.Class == AccumulationClass.Containment);
-        studySummary.Text = shown.Count.ToString(gaL)
-            + cpk.iqh.CUR() + containment.ToString(gaL)
-            + cpk.iqh.CUr() + (shown.Count - containment).ToString(gaL)
-            + cpk.iqh.CUS() + (study.All.Count - shown.Count).ToString(gaL)
+        paintTable(shown);
+        int containment = shown.Count(item => item.Class == AccumulationClass.Ponding);
+        studySummary.Text = shown.Count.ToString(ViewCulture)
+            + cpk.iqh.CUR() + containment.ToString(ViewCulture)
+            + cpk.iqh.CUr() + (shown.Count - containment).ToString(ViewCulture)
+            + cpk.iqh.CUS() + (study.All.Count - shown.Count).ToString(ViewCulture)
             + cpk.iqh.CUs();
     }
 
