@@ -136,7 +136,8 @@ public sealed partial class ImportPointsWindow : UmbrellaWindow
         var detectButton = new Button { Name = DetectButtonName, Content = DetectButtonText };
         detectButton.Click += (_, _) => Detect();
         var duplicateButton = new Button { Name = DuplicateButtonName, Content = "Duplicar…" };
-        duplicateButton.Click += (_, _) => Edit(Library.Duplicate(Current.Name));
+        // Only a profile the library holds can be duplicated; a detected one is kept with Save as.
+        duplicateButton.Click += (_, _) => { if (Library.Find(Current.Name) is not null) Edit(Library.Duplicate(Current.Name)); };
         EditButton.Click += async (_, _) => await SaveProfile(Current);
         var newButton = new Button { Name = NewButtonName, Content = NewProfileText };
         // A new profile starts from the first template under a free name, as a user profile.

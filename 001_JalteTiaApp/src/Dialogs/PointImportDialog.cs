@@ -15,6 +15,22 @@ public sealed class PointImportRow
 {
     public JalteTia.Geo.Points.SurveyPoint Point { get; }
 
+    /// <summary>
+    /// A row for a read point, included. A point read in geographic coordinates (no North/East)
+    /// shows its latitude and longitude in full, as Build reads them back.
+    /// </summary>
+    public PointImportRow(JalteTia.Geo.Points.SurveyPoint point)
+    {
+        Point = point;
+        Include = true;
+        Id = point.Name;
+        Type = point.VertexType;
+        North = point.North is null ? point.Latitude?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty : S(point.North);
+        East = point.East is null ? point.Longitude?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty : S(point.East);
+        Elevation = S(point.Elevation);
+        Method = point.Method;
+    }
+
     public bool Include { get; set; }
 
     public string Id { get; set; }

@@ -8,7 +8,7 @@ public enum PreviewRowKind { Data, Header, Comment, Blank, Discarded, Error, Inv
 /// values.
 /// </summary>
 public enum CheckSeverity { Warning, Error }
-public enum CheckKind { InvalidLine, Duplicate, OutOfZone, Absurd, Outlier, Precision, Solution, HorizontalMisfit = Outlier }
+public enum CheckKind { InvalidLine, Duplicate, OutOfZone, Absurd, Outlier, Precision, Solution, BadNumber, DuplicateName, UntypedCode, Stray, Numbering, Detected, HorizontalMisfit = Outlier }
 
 /// <summary>
 /// Rename is zero, so a default duplicate policy keeps both points under different names.
