@@ -205,7 +205,7 @@ public partial class MainWindow : Window, ICadHost
             fvb.HatchColor = cpk.iqh.eR();
             return null!;
         }
-        if (!PropertyEdits.TryParseColor(number, ref colour)) return cpk.iqh.Byh();
+        if (!PropertyEdits.TryParseColor(number, out colour)) return cpk.iqh.Byh();
 
         // The colour is stored as text: one of two special words for by-layer and by-block, the
         // RGB text for a true colour, or else the index as invariant-culture digits.

@@ -128,7 +128,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task CustomScalesAsync()
     {
-        var dialog = new CustomScalesWindow(CustomScaleDenominators());
+        var dialog = new CustomScalesWindow(StoredCustomScales());
         var ok = CustomScalesDialog is { } question ? await question(dialog) : await dialog.ShowDialog<bool>(this);
         if (!ok) return;
         UpdateOptions(options => StoreCustomScales(options, dialog));

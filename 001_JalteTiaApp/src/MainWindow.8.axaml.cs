@@ -46,7 +46,7 @@ public partial class MainWindow : Window, ICadHost
         // after the current work on the UI thread has finished.
         if (fYI.LayoutPageSetupOnNew && layout.Handle == 0)
         {
-            Dispatcher.UIThread.Post(() => OpenPageSetup(layout));
+            Dispatcher.UIThread.Post(() => _ = ShowPageSetupAsync(layout));
         }
         // No viewport is added while another transaction is open, for a sheet the assistant
         // session made, or for one that already holds a viewport.
@@ -120,7 +120,7 @@ public partial class MainWindow : Window, ICadHost
         else
         {
             (Vector3d, double) before = (active.ViewCenter, active.ViewHeight);
-            LayoutFrame.WriteBack(Viewport(layout), GaW.Viewport, active);
+            LayoutFrame.WriteBack(LayoutViewport(layout), GaW.Viewport, active);
             // The tolerance is relative to the view height, so rounding noise does not mark the
             // entity changed. At a height of 100 the threshold is 1e-7.
             if (Moved(before.Item1, active.ViewCenter, active.ViewHeight) ||
@@ -140,7 +140,7 @@ public partial class MainWindow : Window, ICadHost
     private void SyncPaneRect()
     {
         LayoutFrame? frame = GaW.Layout;
-        GaW.PaneRect = frame?.Active is { } active ? LayoutFrame.ScreenRect(Viewport(frame), active.Bounds) : null;
+        GaW.PaneRect = frame?.Active is { } active ? LayoutFrame.ScreenRect(LayoutViewport(frame), active.Bounds) : null;
     }
 
     /// <summary>
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // While viewing through a viewport, the canvas holds the model view, so the paper overview
         // is what maps the screen point to sheet coordinates.
-        Viewport overview = frame.Active is null ? GaW.Viewport : Viewport(frame);
+        Viewport overview = frame.Active is null ? GaW.Viewport : LayoutViewport(frame);
         (double wx, double wy) = overview.ScreenToWorld(point.X, point.Y);
         // Topmost viewport under the point.
         PaperViewport? target = frame.Layout.Viewports.LastOrDefault(candidate => Inside(candidate.Bounds, wx, wy));
@@ -197,10 +197,10 @@ public partial class MainWindow : Window, ICadHost
         }
         bool patched = true;
         // A single failed patch sets patched to false, which leads to a full rebuild below.
-        GaW.UpdateLayoutList(drawn, list => patched = TryPatchLayoutList(list, change));
+        GaW.UpdateLayoutList(drawn, list => patched = DisplayListBuilderFor().Update(list, change));
         if (!patched)
         {
-            DisplayList model3d = SceneBuilder(false).Build(model, drawn.Space);
+            DisplayList model3d = DisplayListBuilderFor(false).Build(model, drawn.Space);
             bool toModel = ReferenceEquals(drawn, frame.Model);
             GaW.ReplaceLayoutList(toModel ? model3d : null, toModel ? null : model3d);
         }
@@ -208,7 +208,7 @@ public partial class MainWindow : Window, ICadHost
         // After the change the active viewport may no longer be activatable, so it is left.
         if (current is not null && !frame.Layout.CanActivate(current))
         {
-            LeaveViewport(false);
+            LeavePaperSpace(false);
         }
     }
 
@@ -367,7 +367,7 @@ public partial class MainWindow : Window, ICadHost
             ToggleType = MenuItemToggleType.Radio,
             IsChecked = GaW.Layout is null
         };
-        model.Click += OnModelMenuItemClick;
+        model.Click += OnModelTabClick;
         menu.Items.Add(model);
         foreach (Layout layout in fva?.OrderedLayouts ?? Array.Empty<Layout>())
         {
@@ -387,7 +387,7 @@ public partial class MainWindow : Window, ICadHost
             tabs.Click += OnLayoutTabsMenuItemClick;
             menu.Items.Add(tabs);
         }
-        menu.Open(layoutMenuButton);
+        menu.Open(sender as Control);
     }
 
     private void OnNewLayoutClick(object? sender, RoutedEventArgs e)
@@ -407,7 +407,7 @@ public partial class MainWindow : Window, ICadHost
         // Custom denominators that already carry a standard name are dropped. Reductions (factor
         // at most 1) come first in ascending order, then enlargements.
         IOrderedEnumerable<(string, double)> scales = ViewportScales.Standard
-            .Concat(CustomScaleDenominators()
+            .Concat(StoredCustomScales()
                 .Select(denominator => (FormatScale(1d / denominator), 1d / denominator))
                 .Where(scale => ViewportScales.NameOf(scale.Item2) == LayoutResources.CustomScaleName))
             .OrderBy(scale => scale.Item2 > 1)
@@ -467,7 +467,7 @@ public partial class MainWindow : Window, ICadHost
         }
         else if (viewport == frame.Active)
         {
-            (double, double, double) view = LayoutFrame.Derive(Viewport(frame), viewport).Snapshot();
+            (double, double, double) view = LayoutFrame.Derive(LayoutViewport(frame), viewport).Snapshot();
             // This guards against SyncFrameFromCanvas writing the restored view back into the
             // viewport.
             syncingFrame = true;
@@ -508,7 +508,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // The shown sheet is gone, so the view drops back to model space before the tabs are
             // rebuilt.
-            SwitchLayout(null, false, false);
+            ApplyActiveLayout(null!, false, false);
         }
         RefreshLayoutTabs();
         if (GaW.Layout is not null)
@@ -530,8 +530,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 newName = $"{LayoutResources.NewLayoutName}{number}";
             }
-            result = new Layout { Name = newName };
-            target.InsertLayout(result);
+            result = LayoutEdits.Create(target.ActiveTransaction!, target, newName);
         });
         return result;
     }
@@ -570,7 +569,7 @@ public partial class MainWindow : Window, ICadHost
         {
             foreach (Layout layout in layouts)
             {
-                target.RemoveLayout(layout);
+                LayoutEdits.Delete(target.ActiveTransaction!, target, layout);
             }
         }))
         {
@@ -597,20 +596,21 @@ public partial class MainWindow : Window, ICadHost
                 foreach (Layout layout in layouts)
                 {
                     // Name the clone before inserting it.
-                    Layout clone = Layout.Load(layout.Save());
+                    string cloneName;
                     int n = 1;
                     // Because of the pre-increment, the first candidate name ends in "(2)".
-                    do { clone.Name = $"{layout.Name} ({++n})"; }
-                    while (target.Layouts.Any(existing => existing.Name.Equals(clone.Name, StringComparison.OrdinalIgnoreCase)));
+                    do { cloneName = $"{layout.Name} ({++n})"; }
+                    while (target.Layouts.Any(existing => existing.Name.Equals(cloneName, StringComparison.OrdinalIgnoreCase)));
+                    Layout clone = LayoutEdits.Create(target.ActiveTransaction!, target, cloneName, layout);
                     // When the anchor is missing or null, the clone goes right after its source.
-                    int index = before is null ? -1 : target.Layouts.IndexOf(before);
-                    target.InsertLayout(clone, index >= 0 ? index : target.Layouts.IndexOf(layout) + 1);
+                    int index = before is null ? -1 : target.OrderedLayouts.ToList().IndexOf(before);
+                    LayoutEdits.Move(target.ActiveTransaction!, target, clone, index >= 0 ? index : target.OrderedLayouts.ToList().IndexOf(layout) + 1);
                     placed.Add(clone);
                 }
             }
             else
             {
-                foreach (Layout layout in layouts)               { target.MoveLayoutBefore(layout, before);   placed.Add(layout); }
+                foreach (Layout layout in layouts)               { LayoutEdits.Move(target.ActiveTransaction!, target, layout, target.OrderedLayouts.Where(l => l != layout).ToList().IndexOf(before));   placed.Add(layout); }
             }
         });
         if (copy)
@@ -640,7 +640,7 @@ public partial class MainWindow : Window, ICadHost
                 imported.Clear();
                 foreach (Layout layout in wanted)
                 {
-                    imported.Add(target.ImportLayout(source, layout));
+                    imported.Add(LayoutEdits.Create(target.ActiveTransaction!, target, LayoutEdits.ValidateName(target, layout.Name) is null ? layout.Name : LayoutEdits.CopyName(target, layout.Name), layout));
                 }
             });
         }

@@ -440,10 +440,10 @@ public partial class MainWindow
         var item = active.Item;
         WorkText.Text = item.IsCancellationRequested ? "Cancelling " + item.Title + "…" : item.Text + "…";
         var fraction = item.Fraction;
-        WorkProgress.IsIndeterminate = double.IsNaN(fraction);
+        WorkProgressBar.IsIndeterminate = double.IsNaN(fraction);
         if (!double.IsNaN(fraction))
         {
-            WorkProgress.Value = fraction;
+            WorkProgressBar.Value = fraction;
         }
         WorkPercent.Text = double.IsNaN(fraction)
             ? string.Empty
