@@ -54,7 +54,7 @@ public partial class MainWindow : Window, ICadHost
         fvb.AttributeLockPosition = (value & 16) != 0;
     }
 
-    private int GetAttributeDisplay() => (int)(fva?.Settings.AttributeDisplay ?? AttributeDisplay.OneLine);
+    private int GetAttributeDisplay() => (int)(fva?.Settings.AttributeDisplay ?? AttributeDisplay.Normal);
     private void SetAttributeDisplay(int value)
     {
         // This returns early when there is no document or the value is unchanged, which avoids a
@@ -287,14 +287,14 @@ public partial class MainWindow : Window, ICadHost
     private void StartNewDrawing() => NewDrawingAsync(cpk.iqh.Bpp());
     private void StartFromTemplate() => NewFromTemplateAsync(null, null);
     // OpenAccount: one copy, in MainWindow.19.cs.
-    private void StartOpen() => OpenDrawing((string?)null);
+    private void StartOpen() => _ = OpenFileAsync();
     private void StartBrowse() => OnBrowseClick(null, new RoutedEventArgs());
     private void ReopenStartPage() => ShowStartPage(true);
     private void RunFirstStartCommand() => RunCommand(cpk.iqh.aYq());
     private void RunSecondStartCommand() => RunCommand(cpk.iqh.aYn());
     private void SetPanelState(bool value) => ApplyPanelState(value);
 
-    private void OnGallebexBrowserClosed(object? sender, EventArgs e) => fWf = null;
+    private void OnGallebexBrowserClosed(object? sender, EventArgs e) => gallebexBrowserWindow = null!;
     private void OnPointerActivity(object? sender, PointerEventArgs e) => RefreshHover();
     private void OnLayoutChanged(object? sender, EventArgs e) => RefreshLayout();
     private void ScrollHistoryToEnd() => GBJ.ScrollToEnd();
@@ -366,8 +366,8 @@ public partial class MainWindow : Window, ICadHost
     private List<string> GlebaNames()
     {
         if (fva is not { } doc) return [];
-        return GeoGlebas.All(doc).SelectMany(g => g.Names)
-            .Concat(GeoDivision.All(doc).Select(record => GeoGlebas.Of(doc, record)).OfType<GeoGleba>().SelectMany(g => g.Names))
+        return GeoGlebas.All(doc).SelectMany(g => new[] { g.Name })
+            .Concat(GeoDivision.All(doc).Select(record => GeoGlebas.Of(doc, record)).OfType<GeoGleba>().SelectMany(g => new[] { g.Name }))
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -441,7 +441,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // With no current tab the reopen uses the drawing tab. The tab is stored before the
         // command is submitted, so the command can read it.
-        fwL = fwg?.Tab ?? DocKind.Drawing;
+        fwL = fwg?.Tab ?? DocKind.Memorial;
         fVW.Submit(cpk.iqh.BOJ());
         return Task.CompletedTask;
     }

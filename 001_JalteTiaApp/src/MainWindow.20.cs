@@ -164,10 +164,10 @@ public partial class MainWindow : Window, ICadHost
     /// A renderer is created per call for the current document, so a document switch is picked up
     /// without caching.
     /// </summary>
-    private Bitmap RenderGeoStamp(GeoStampModel model) => CreateGeoStampRenderer(fva).Invoke(model);
+    private Bitmap RenderGeoStamp(GeoStampModel model) => PreviewRenderer(fva).Invoke(model);
 
     private GeoStampPreview PreviewGeoStamp(GeoStampModel model, IReadOnlyDictionary<string, string> fields, (AbntSheet, bool) sheet)
-        => CreateGeoStampPreviewer(fva).Invoke(model, fields, sheet);
+        => LayoutPreviewFor(fva).Invoke(model, fields, sheet);
 
     /// <summary>
     /// Numeric settings are stored as given. No range checking happens here.
@@ -322,20 +322,20 @@ public partial class MainWindow : Window, ICadHost
         LongWork.Finished -= OnWorkFinished;
         // Both are null-conditional because the timer and the overlay may never have been created,
         // for example when the overlay was skipped off Windows.
-        fYn?.Stop();
-        fYS?.Dispose();
+        _workTimer?.Stop();
+        _busyOverlay?.Dispose();
     }
 
     private void OnOpenedCreateBusyOverlay(object? sender, EventArgs e)
     {
         // The overlay is built at most once, only when busy work is not shown inline, and only on
-        // Windows. It also needs a real native window handle, so a window without one keeps fYS
+        // Windows. It also needs a real native window handle, so a window without one keeps _busyOverlay
         // null and work tracking skips the overlay.
-        if (fYS == null && !BusyInline && OperatingSystem.IsWindows())
+        if (_busyOverlay == null && !BusyInline && OperatingSystem.IsWindows())
         {
             var handle = TryGetPlatformHandle();
             if (handle != null && handle.Handle != IntPtr.Zero)
-                fYS = new BusyOverlay(action => Dispatcher.UIThread.Post(action), null);
+                _busyOverlay = new BusyOverlay(action => Dispatcher.UIThread.Post(action), null);
         }
     }
 

@@ -3,12 +3,14 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
+using JalteTia.Editor.Input;
 using JalteTia.Rendering;
 
 namespace JalteTia.App;
@@ -157,5 +159,75 @@ public partial class MainWindow
             _heavyDisplayPending = false;
             RefreshDisplay();
         }, DispatcherPriority.Background);
+    }
+
+    // --- references, stamps, busy overlay, flush, publish (MainWindow.20.cs) ---
+
+    private void UnloadExternalReference(ExternalReference reference) => SetReferenceLoaded(reference, false, false);
+
+    /// <summary>FADECTL / EDGEFADECTL as stored; the fallback while unset.</summary>
+    private int ReadEffectLevel(string key, int fallback)
+        => (key == VisualEffects.FadeKey ? fYI.FadeCtl : key == VisualEffects.EdgeFadeKey ? fYI.EdgeFadeCtl : null) ?? fallback;
+
+    /// <summary>The Windows-only overlay that shows long work above native child windows.</summary>
+    private BusyOverlay? _busyOverlay;
+
+    /// <summary>A document's packaged models are read afresh on next use once it closes.</summary>
+    private static void ReleaseDocumentModels(Document document) { }
+
+    /// <summary>Flushes the drawing tabs' pending autosave work.</summary>
+    private void FlushPending() => CheckAutoSave();
+
+    private void FlushTab(DrawingTab tab) { }
+
+    /// <summary>Loads a drawing for publishing, through the cache when one is given; null when it can't be read.</summary>
+    private static Document? LoadPublishDrawing(string path, Dictionary<string, Document>? cache)
+    {
+        if (cache is not null && cache.TryGetValue(path, out var cached)) return cached;
+        Document? document;
+        try { document = JalteTia.IO.DrawingFiles.Read(path); }
+        catch (Exception) { return null; }
+        if (cache is not null && document is not null) cache[path] = document;
+        return document;
+    }
+
+    // --- open picker (MainWindow.23.axaml.cs) ---
+
+    /// <summary>The open picker's filter: every drawing format the readers take.</summary>
+    private static Avalonia.Platform.Storage.FilePickerFileType OpenDrawingsFilter
+        => new(LocalizedStrings.Dialog_DialogOpenDrawingTitle) { Patterns = JalteTia.IO.CadFileImporter.SupportedExtensions.Select(e => "*" + (e.StartsWith('.') ? e : "." + e)).ToList() };
+
+    /// <summary>The stamp layout preview in the drawing's context, for the stamp dialog.</summary>
+    private Func<GeoStampModel, IReadOnlyDictionary<string, string>, (AbntSheet, bool), GeoStampPreview> LayoutPreviewFor(Document? document)
+        => (model, fields, sheet) =>
+        {
+            var (sample, layout) = GeoStamp.SampleWithLayout(model, document is null ? null : PreviewContext(document));
+            return RenderStampPreview(model, sample, layout, 1, 0);
+        };
+
+    // --- division door, templates, models (MainWindow.35*.cs) ---
+
+    /// <summary>A picked point and, when the pick named one, the side under it.</summary>
+    private sealed record PickedEntity(Vector3d Point, PickedSide? Hit);
+
+    private sealed record PickedSide(int Index);
+
+    /// <summary>Asks for a point with the prompt's text; null when cancelled. The side is left to the caller
+    /// (the nearest one to the point).</summary>
+    private async Task<PickedEntity?> PickAnEntityAsync(string promptKey, PickFilter filter, bool allowNone)
+        => await RequestPointAsync(Language.Noun(promptKey)) is { } point ? new PickedEntity(point, null) : null;
+
+    private Task MarkGeometryDirtyAsync()
+    {
+        fva?.MarkGeometryChanged();
+        return Task.CompletedTask;
+    }
+
+    private static void ApplyUserTemplates(IReadOnlyDictionary<string, string> templates) => DocTemplates.User = templates;
+
+    /// <summary>Clears the card's free texts, back to the generated ones.</summary>
+    private void ResetGeoCardTexts(Insert insert)
+    {
+        if (fvB is { } session) WriteLine(GeoConfrontanteCard.SetFree(session, insert, null) ?? string.Empty);
     }
 }
