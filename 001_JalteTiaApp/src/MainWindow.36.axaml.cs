@@ -51,7 +51,7 @@ public partial class MainWindow : Window, ICadHost
             }
             case MentionKind.View:
             {
-                int w = (int)Viewport.Viewport.Width, h = (int)Viewport.Viewport.Height;
+                int w = (int)GaW.Viewport.Width, h = (int)GaW.Viewport.Height;
                 // Scales the longer side down to at most 1280 pixels without enlarging; 2560x1440
                 // gives scale 0.5 and a 1280x720 capture. Each side is at least 64.
                 double scale = Math.Min(1.0, 1280.0 / Math.Max(1, Math.Max(w, h)));
@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost
             }
             case MentionKind.Selection:
                 // An empty selection is answered without a round trip.
-                if (Viewport.Selection.Count == 0)
+                if (GaW.Selection.Count == 0)
                     return new MentionContext(text.cJk(), null);
                 var selection = await InvokeOpenAsync(text.cJL());
                 return new MentionContext(selection, null);
@@ -74,7 +74,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task InstallUpdateAsync()
     {
         var updater = fzg;
-        if (updater is null || !_pendingUpdate.HasValue)
+        if (updater is null || !fzH.HasValue)
             return;
 
         // A null Pronto means the update is not yet downloaded; the flag is cleared in finally so
@@ -160,8 +160,8 @@ public partial class MainWindow : Window, ICadHost
         _progressOpens++;
         // Previous values are restored rather than forced to true, so a nested call leaves the
         // outer call's state intact.
-        bool wasHit = ((InputElement)Viewport).IsHitTestVisible, wasSkip = _skipToolCursor;
-        ((InputElement)Viewport).IsHitTestVisible = false;
+        bool wasHit = ((InputElement)GaW).IsHitTestVisible, wasSkip = _skipToolCursor;
+        ((InputElement)GaW).IsHitTestVisible = false;
         _skipToolCursor = true;
         try
         {
@@ -170,7 +170,7 @@ public partial class MainWindow : Window, ICadHost
         finally
         {
             _skipToolCursor = wasSkip;
-            ((InputElement)Viewport).IsHitTestVisible = wasHit;
+            ((InputElement)GaW).IsHitTestVisible = wasHit;
             // The busy state clears only when the last nested progress job ends, so overlapping
             // jobs keep it set.
             if (--_progressOpens == 0) SetBusyCursor(false);
@@ -181,13 +181,13 @@ public partial class MainWindow : Window, ICadHost
     {
         var document = Document;
         _progressOpens++;
-        bool wasHit = ((InputElement)Viewport).IsHitTestVisible;
-        ((InputElement)Viewport).IsHitTestVisible = false;
+        bool wasHit = ((InputElement)GaW).IsHitTestVisible;
+        ((InputElement)GaW).IsHitTestVisible = false;
         using var item = LongWork.Begin(text.cJu(), false);
         bool deferred = false;
         try
         {
-            Viewport.HeavyUpdate = true;
+            GaW.HeavyUpdate = true;
             while (_displayListQueue.TryDequeue(out var request))
             {
                 // The open document can change while a build awaits; stale requests are dropped
@@ -203,7 +203,7 @@ public partial class MainWindow : Window, ICadHost
                     continue;
                 // Model-space requests of 20000 or more entities with no layout are not built
                 // piecewise; they mark the queue for one full rebuild below.
-                if (request.ModelSpaceEntities.Count >= 20000 && Viewport.Layout is null)
+                if (request.ModelSpaceEntities.Count >= 20000 && GaW.Layout is null)
                 {
                     deferred = true;
                     continue;
@@ -217,7 +217,7 @@ public partial class MainWindow : Window, ICadHost
                     // cleared is discarded and forces the full rebuild instead.
                     if (list is not null & current)
                     {
-                        Viewport.AfterDisplayListUpdated(list);
+                        GaW.AfterDisplayListUpdated(list);
                         CompleteDisplayRequest(request);
                     }
                     else deferred = list is not null;
@@ -235,14 +235,14 @@ public partial class MainWindow : Window, ICadHost
             while (deferred && ReferenceEquals(document, Document) && document is not null)
             {
                 _displayListQueue.Clear();
-                var space = Viewport.DisplayList?.Space;
+                var space = GaW.DisplayList?.Space;
                 var list = await Task.Run(() => RebuildDisplayList(document, space));
                 deferred = _displayListQueue.Count > 0;
                 if (deferred || !ReferenceEquals(document, Document)) continue;
-                await Viewport.SyncAsync(list);
+                await GaW.SyncAsync(list);
                 deferred = _displayListQueue.Count > 0;
                 if (!deferred && ReferenceEquals(document, Document))
-                    Viewport.SetDisplayList(list, true,
+                    GaW.SetDisplayList(list, true,
                         static displayList => FrozenState.RefreshChrome(displayList));
             }
         }
@@ -251,10 +251,10 @@ public partial class MainWindow : Window, ICadHost
             // Runs on every exit path, including the early return on a document change, so the
             // viewport is always unblocked and redrawn.
             _displayListUpdating = false;
-            Viewport.HeavyUpdate = false;
-            Viewport.InvalidateScene();
-            Viewport.InvalidateOverlay();
-            ((InputElement)Viewport).IsHitTestVisible = wasHit;
+            GaW.HeavyUpdate = false;
+            GaW.InvalidateScene();
+            GaW.InvalidateOverlay();
+            ((InputElement)GaW).IsHitTestVisible = wasHit;
             if (--_progressOpens == 0) SetBusyCursor(false);
             if (ReferenceEquals(document, Document)) AfterDisplayListSync();
         }

@@ -9,6 +9,7 @@ using JalteTia.Assistant.Engineering;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
+using JalteTia.Core.Model.Editing;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
 using JalteTia.Rendering;
@@ -229,5 +230,74 @@ public partial class MainWindow
     private void ResetGeoCardTexts(Insert insert)
     {
         if (fvB is { } session) WriteLine(GeoConfrontanteCard.SetFree(session, insert, null) ?? string.Empty);
+    }
+
+    // --- mentions, update, display-list queue (MainWindow.36.axaml.cs) ---
+
+    /// <summary>The assistant's answer to a context question; none while no assistant answers here.</summary>
+    private Task<string?> InvokeOpenAsync(string question) => Task.FromResult<string?>(null);
+
+    /// <summary>The first line of a listing that names <paramref name="name"/>; null when none does.</summary>
+    private static string? Mention(string? listing, string name)
+        => listing?.Split('\n').FirstOrDefault(line => line.Contains(name, StringComparison.OrdinalIgnoreCase));
+
+    private void RefreshUpdateStatus() => UpdateTitle();
+
+    /// <summary>Asks before the restart that installs the downloaded update.</summary>
+    private async Task<bool> ConfirmUpdateRestartAsync()
+        => await ShowDialogAsync(this, new MessageRequest
+        {
+            Title = Title ?? string.Empty,
+            Heading = Title ?? string.Empty,
+            Text = Title ?? string.Empty,
+            Icon = MessageIcon.Question,
+            Choices = [MessageChoice.Ok, MessageChoice.Cancel],
+        }) == MessageChoice.Ok.Id;
+
+    private Task<string?> SelectFileAsync(string title, Window owner) => PickPathAsync(title, null);
+
+    /// <summary>The document changes waiting to be played into the display list.</summary>
+    private readonly ConcurrentQueue<DocumentChange> _displayListQueue = new();
+
+    /// <summary>Plays one change into the shown display list; <paramref name="current"/> comes back false
+    /// when it could not be patched in place.</summary>
+    private DisplayList? BuildDisplayList(Document document, DocumentChange change, ref bool current)
+    {
+        if (GaW.DisplayList is not { } list) return null;
+        current = DisplayListBuilderFor().Update(list, change);
+        return list;
+    }
+
+    private static void CompleteDisplayRequest(DocumentChange change) { }
+
+    private DisplayList RebuildDisplayList(Document document, BlockDefinition? space)
+        => DisplayListBuilderFor().Build(document, space ?? document.ModelSpace);
+
+    private void AfterDisplayListSync() => GaW.InvalidateScene();
+
+    // --- the options window's pickers (MainWindow.Options.cs) ---
+
+    /// <summary>No built-in (umbrella) maps key is handed out by this build.</summary>
+    private static bool UmbrellaMapKeyAvailable() => false;
+
+    /// <summary>Picks a geographic database file; null when cancelled.</summary>
+    private Task<string?> PickCatalogueAsync(string name, Window parent) => PickPathAsync(name, null);
+
+    private async Task<(string Current, IReadOnlyList<GeoCardStyle> Styles)?> PickCardStyleAsync(string name, IReadOnlyList<GeoCardStyle> loaded, Window parent)
+    {
+        var dialog = new CardStyleWindow(loaded, name, style => PreviewRenderer(fva)(GeoStampModels.Available().First()), [], true, false, null);
+        return await dialog.ShowDialog<bool>(parent) ? (dialog.Selected.Id, dialog.CardStyles) : null;
+    }
+
+    private async Task<(string Current, IReadOnlyList<GeoTableModel> Tables)?> PickTableModelAsync(string name, IReadOnlyList<GeoTableModel> loaded, Window parent)
+    {
+        var dialog = new AnalyticTableWindow(loaded, name, _ => null, AnalyticTableWindow.Purpose.Options);
+        return await dialog.ShowDialog<bool>(parent) ? (dialog.Selected.Id, dialog.Models) : null;
+    }
+
+    private async Task<(string Current, IReadOnlyList<GeoStampModel> Stamps)?> PickStampModelAsync(string name, IReadOnlyList<GeoStampModel> loaded, Window parent)
+    {
+        var dialog = new GeoStampWindow(loaded, name, PreviewRenderer(fva), GeoStampWindow.Purpose.Options);
+        return await dialog.ShowDialog<bool>(parent) ? (dialog.Selected.Id, dialog.Models) : null;
     }
 }

@@ -201,9 +201,9 @@ public partial class MainWindow
             CheckUpdates = async () => await JalteTia.App.Services.UpdateCheck.CheckAsync(force: true),
             // The device name is appended only when the renderer name doesn't already contain it, so
             // it never appears twice.
-            GraphicsSummary = string.Create(CultureInfo.InvariantCulture, $"Using \"{RenderView.ActiveRenderer}"
-                + (RenderView.RendererDevice is { Length: > 0 } device
-                    && !RenderView.ActiveRenderer.Contains(device, StringComparison.OrdinalIgnoreCase)
+            GraphicsSummary = string.Concat($"Using \"{GaW.ActiveRenderer}"
+                + (GaW.RendererDevice is { Length: > 0 } device
+                    && !GaW.ActiveRenderer.Contains(device, StringComparison.OrdinalIgnoreCase)
                     ? $" ({device})" : string.Empty)
                 + $"\" on Graphics3D. Compositional visual rendering is {JalteTia.App.Services.PresentationSetup.ChosenAdapter ?? "off"}."),
             FileAssociation = JalteTia.App.Services.DrawingFileType.CommandLine,
@@ -213,16 +213,16 @@ public partial class MainWindow
             AssistantReconnect = ReconnectAssistantAsync,
             AssistantDisconnect = DisconnectAssistantAsync,
             MapsKeyTail = GetUserMapsKeyTail,
-            UmbrellaMapsKeyAvailable = UmbrellaMapKey.CanGetAsync,
+            UmbrellaMapsKeyAvailable = UmbrellaMapKeyAvailable,
             SaveMapsKey = SetGoogleMapsKey,
             TestMapsKey = TestMapsKeyAsync,
             PickPath = PickPathAsync,
             PickExportPath = PickExportPathAsync,
             PickImportPath = PickImportPathAsync,
-            Database = async (name, parent) => await GeographicCatalogue.PickAsync(name, parent),
-            CardStyles = async (name, loaded, parent) => await CadastroDefs.PickCardStyleAsync(name, loaded, parent),
-            TableModels = async (name, loaded, parent) => await PetroDefs.PickTableModelAsync(name, loaded, parent),
-            StampModels = async (name, loaded, parent) => await StampsDefs.PickStampModelAsync(name, loaded, parent),
+            Database = async (name, parent) => await PickCatalogueAsync(name, parent),
+            CardStyles = async (name, loaded, parent) => await PickCardStyleAsync(name, loaded, parent),
+            TableModels = async (name, loaded, parent) => await PickTableModelAsync(name, loaded, parent),
+            StampModels = async (name, loaded, parent) => await PickStampModelAsync(name, loaded, parent),
         };
         return host;
     }
