@@ -239,7 +239,7 @@ public partial class MainWindow : Window, ICadHost
 
     private byte[] A(Document document, BlockDefinition block)
     {
-        using (DisplayList displayList = this.D(false).Build(document, block))
+        using (DisplayList displayList = this.DisplayListBuilderFor(false).Build(document, block))
         {
             // Preview thumbnail is 300 by 220; the display list is disposed once the image bytes
             // are produced.
@@ -260,10 +260,10 @@ public partial class MainWindow : Window, ICadHost
             // keep the user's pan and zoom inside the block.
             if (!object.ReferenceEquals(shown, editing))
             {
-                this.fvN.GetOrCreateValue(document).View = this.GaW.Viewport.Snapshot();
+                this._blockEditReturnViews.GetOrCreateValue(document).View = this.GaW.Viewport.Snapshot();
                 // SetSpace hands back the display list it replaced; it is disposed here because
                 // nothing else holds it.
-                this.GaW.SetSpace(this.D(false).Build(document, editing), null, null)?.Dispose();
+                this.GaW.SetSpace(this.DisplayListBuilderFor(false).Build(document, editing), null, null)?.Dispose();
             }
 
             this.ac();
@@ -276,7 +276,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // The saved view is used when one was stored for this document, otherwise null lets
             // the canvas pick its own view.
-            this.GaW.SetSpace(this.D(false).Build(document, document.ModelSpace), null, this.fvN.TryGetValue(document, out var returnView)
+            this.GaW.SetSpace(this.DisplayListBuilderFor(false).Build(document, document.ModelSpace), null, this._blockEditReturnViews.TryGetValue(document, out var returnView)
             ? returnView.View
             : null)
             ?.Dispose();
@@ -365,7 +365,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>Every busy spinner ever opened, oldest first.</summary>
-    public List<BusyRecord> BusyLog => this.fvS;
+    public List<BusyRecord> BusyLog => this._busyLog;
 
     internal static BusyWindow a(string text, bool cancellable = true)
     {

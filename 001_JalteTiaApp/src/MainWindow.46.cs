@@ -70,7 +70,7 @@ public partial class MainWindow : Window, ICadHost
                 PlotFiles.SafeName(jobName) + (pdf ? CommandStrings.PlotPdfExtension : CommandStrings.PlotImageExtension), pdf);
             if (outputPath is null) return;
         }
-        var batch = new PlotBatch(CreatePlotRenderer(false));
+        var batch = new PlotBatch(DisplayListBuilderFor(false));
         batch.Add(doc, layout, page, PlotBatch.Options(page, LoadPlotStyleTable(page), request.Transparency,
             PlotWindowExtents(), request.Review ? ReviewLayerNames : null));
         WriteLine(page.IsFileDevice
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         // Documents are cached by path ignoring case, so sheets from one file share a single
         // opened document.
         var docs = new Dictionary<string, Document>(StringComparer.OrdinalIgnoreCase);
-        var batch = new PlotBatch(CreatePlotRenderer(false));
+        var batch = new PlotBatch(DisplayListBuilderFor(false));
         var names = new List<string>();
         foreach (var entry in list.Sheets)
         {

@@ -129,7 +129,7 @@ public partial class MainWindow : Window, ICadHost
                 ApplyLicenseResult(validationResult);
                 UpdateLicenseState(true);
             }
-            UpdateAccountHeader();
+            RefreshAccountButton();
         }
         finally
         {
@@ -178,7 +178,7 @@ public partial class MainWindow : Window, ICadHost
         // After sign-out the licence state is set to not logged locally instead of being validated
         // again.
         ApplyLicenseResult(new LicenseValidationResult(LicenseValidationKind.NotLoggedIn));
-        UpdateAccountHeader();
+        RefreshAccountButton();
     }
 
     /// <summary>Writes the geo stamp for the document when it has a stamp model.</summary>
@@ -206,7 +206,7 @@ public partial class MainWindow : Window, ICadHost
         GeoStampModels.User = collected;
         try
         {
-            GeoStampWindow geoStampWindow = new GeoStampWindow(GeoStampModels.Available(), language, Prefillable(fva), GeoStampWindow.Purpose.Options)
+            GeoStampWindow geoStampWindow = new GeoStampWindow(GeoStampModels.Available(), language, PreviewRenderer(fva), GeoStampWindow.Purpose.Options)
             {
                 LayoutPreview = LayoutPreviewFor(fva)
             };

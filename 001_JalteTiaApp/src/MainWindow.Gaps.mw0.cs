@@ -300,4 +300,31 @@ public partial class MainWindow
         var dialog = new GeoStampWindow(loaded, name, PreviewRenderer(fva), GeoStampWindow.Purpose.Options);
         return await dialog.ShowDialog<bool>(parent) ? (dialog.Selected.Id, dialog.Models) : null;
     }
+
+    // --- busy log and block-edit views (MainWindow.3.axaml.cs) ---
+
+    private readonly List<BusyRecord> _busyLog = [];
+
+    /// <summary>The model view each document had before a block was opened for editing, to come back to.</summary>
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, BlockEditReturn> _blockEditReturnViews = new();
+
+    private sealed class BlockEditReturn
+    {
+        public (double X, double Y, double Height)? View { get; set; }
+    }
+
+    // --- licence and stamp models (MainWindow.53.cs) ---
+
+    private void UpdateLicenseState(bool validated) => UpdateTitle();
+
+    /// <summary>Dialogs open with the platform's own transition.</summary>
+    private static void ApplyFormTransition(Window window) { }
+
+    /// <summary>The user's stamp models as the dialog left them: those that are not factory models.</summary>
+    private static IReadOnlyList<GeoStampModel> CollectStampModels(IReadOnlyList<GeoStampModel> collected, GeoStampWindow window)
+        => window.Models.Where(model => !GeoStampModels.Factory.Any(factory => factory.Id == model.Id)).ToList();
+
+    // --- plots (MainWindow.46.cs) ---
+
+    private static bool NeedsTransparency(Insert table) => false;
 }
