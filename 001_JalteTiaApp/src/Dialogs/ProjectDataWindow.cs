@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Platform.Storage;
 using JalteTia.App.Controls;
 using JalteTia.Geo.Points;
 using JalteTia.Core.Model;
@@ -33,7 +34,7 @@ public sealed class ProjectDataWindow : UmbrellaWindow {
         // the Initial clone in Build.
         var sigef = ProjectData.Fields.Where(f => !ProjectData.CompanyOnlyTags.Contains(f.Tag)).ToList();
         foreach ((string titulo, string desc, bool abre, (string tag, string label, bool largo)[] cs) in Grupos) {
-            var g = new FieldGrid(columns: 4, labelFirst: false, labelWidth: FieldWidth) { RowSpacing = 4 };
+            var g = new FieldGrid(columns: 4, pictograms: false, labelMinWidth: FieldWidth) { RowSpacing = 4 };
             foreach ((string tag, string label, bool largo) in cs) {
                 // A tag listed in Grupos but absent from the filtered field list is skipped, so
                 // the group table may name tags that this dialog does not edit.
@@ -45,18 +46,18 @@ public sealed class ProjectDataWindow : UmbrellaWindow {
                 // would keep the later one.
                 coveredTags.Add(tag);
             }
-            stack.Children.Add(new SectionHeader(Name!, titulo, desc, icon: null, child: g, startExpanded: abre));
+            stack.Children.Add(new SectionHeader(Name!, titulo, desc, icon: null, body: g, expanded: abre));
         }
 
         // Every editable field is shown once: fields not named in any group go into an
         // always-expanded "other fields" section, which is omitted when empty.
         var resto = sigef.Where(f => !coveredTags.Contains(f.Tag)).ToList();
         if (resto.Count > 0) {
-            var g = new FieldGrid(columns: 4, labelFirst: false, labelWidth: FieldWidth) { RowSpacing = 4 };
+            var g = new FieldGrid(columns: 4, pictograms: false, labelMinWidth: FieldWidth) { RowSpacing = 4 };
             foreach (var f in resto)
                 g.Add(f.Label, MakeInput(f, initial), null, null, ProjectData.ImageTags.Contains(f.Tag));
             stack.Children.Add(new SectionHeader(Name!,
-                Loc.Get("HDR_OtherFields"), Loc.Get("HDR_OtherFieldsDesc"), icon: null, child: g, startExpanded: true));
+                Loc.Get("HDR_OtherFields"), Loc.Get("HDR_OtherFieldsDesc"), icon: null, body: g, expanded: true));
         }
 
         var note = new TextBlock {
@@ -66,7 +67,7 @@ public sealed class ProjectDataWindow : UmbrellaWindow {
             Margin = new Avalonia.Thickness(10, 8, 10, 6)
         };
 
-        var footer = new DialogFooter(Loc.Get("CMN_Ok"), Loc.Get("CMN_Cancel"), minWidth: 88, applySignature: true);
+        var footer = new DialogFooter(Loc.Get("CMN_Ok"), Loc.Get("CMN_Cancel"), buttonWidth: 88, showCancel: true);
         var ok = footer.Ok; var cancel = footer.Cancel;
         _checkErr = new TextBlock {
             Name = "DgErr",
