@@ -228,7 +228,7 @@ public partial class MainWindow
         if (key == geoLabelKey) return;
         geoLabelKey = key;
 
-        if (selectedTileSource is { } source)
+        if (_geoTileSource is { } source)
         {
             GaW.MapAttribution = source.Attribution;
             return;
@@ -274,7 +274,7 @@ public partial class MainWindow
         };
 
     public void ShowGeoPanel(bool? visible = null) =>
-        Docking.SetVisible(Lang.Cad.DockGeoTitle, visible ?? NextDockVisibility(Lang.Cad.DockGeoTitle));
+        Docking.SetVisible(Lang.Cad.DockGeoTitle, visible ?? ShouldShowPanel(Lang.Cad.DockGeoTitle));
 
     /// <summary>True when both limit sets agree on every limit group.</summary>
     private static bool SameLimits(
@@ -306,7 +306,7 @@ public partial class MainWindow
         var value = on ?? !fYI.GeoConfrontanteColors;
         fYI.GeoConfrontanteColors = value;
         GaW.Options.ViewColors = value;
-        Refresh();
+        GaW.Refresh();
         GaW.InvalidateScene();
         _geoPanel?.Reload();
         Gar.Reload();
@@ -331,7 +331,7 @@ public partial class MainWindow
         {
             proposal = await Assistant.Engineering.GeoPerimeter.AutoProposeAsync(
                 document,
-                Documents.Settings,
+                document.Settings,
                 ReportGeoProgress);
         }
         catch (Assistant.Engineering.OfflineProviderException)
@@ -532,15 +532,15 @@ public partial class MainWindow
 
     private static Polyline? FindBoundaryHighlight(Document document, Entity entity)
     {
-        if (entity is Polyline polyline && polyline.GetAppData(GeoPlateAppDataKey) is not null)
+        if (entity is Polyline polyline && polyline.GetAppData(Assistant.Engineering.GeoPerimeter.RecordName) is not null)
             return polyline;
 
         // Older drawings carry the link under the legacy key, which is read when the current key
         // is absent.
-        var link = entity.GetAppData(GeoLinkAppDataKey) ?? entity.GetAppData(GeoLegacyLinkAppDataKey);
+        var link = entity.GetAppData(Assistant.Engineering.GeoPerimeter.ConfrontanteRecordName) ?? entity.GetAppData(GeoLegacyLinkAppDataKey);
         if (link is not null)
             return Assistant.Engineering.GeoGlebas.Polylines(document)
-                .FirstOrDefault(candidate => Equals(candidate.GetAppData(GeoPlateAppDataKey), link));
+                .FirstOrDefault(candidate => Equals(candidate.GetAppData(Assistant.Engineering.GeoPerimeter.RecordName), link));
 
         return null;
     }

@@ -327,4 +327,45 @@ public partial class MainWindow
     // --- plots (MainWindow.46.cs) ---
 
     private static bool NeedsTransparency(Insert table) => false;
+
+    // --- geo map and geo panel (MainWindow.8.cs) ---
+
+    /// <summary>Redraws the geo map once the UI thread is free.</summary>
+    private void QueueGeoMapUpdate() => Dispatcher.UIThread.Post(UpdateGeoMap, DispatcherPriority.Background);
+
+    private JalteTia.Geo.MapTileService? _tiles;
+
+    /// <summary>The map tile service over the user's maps key (sessions, tiles and attribution).</summary>
+    private JalteTia.Geo.MapTileService Tiles => _tiles ??= new JalteTia.Geo.MapTileService(CreateGoogleMapsClient);
+
+    /// <summary>Looks up the attribution of a planned map and shows it while the lookup is still wanted.</summary>
+    private async Task RequestAsync(JalteTia.Geo.MapKind kind, JalteTia.Geo.GeoMapPlan plan, JalteTia.Geo.MapTileService tiles, Func<bool> wanted)
+    {
+        string attribution = await tiles.GetAttributionAsync(kind, plan.Zoom, plan.North, plan.South, plan.East, plan.West);
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (wanted()) GaW.MapAttribution = attribution;
+        });
+    }
+
+    private void GeoPanelEdit(GeoPanelAction action) => _ = GeoAction(action);
+
+    private void OpenGeoData(string? focus) => _ = EditGeoPropertyDataAsync(focus);
+
+    /// <summary>The link key older drawings carry on entities tied to a boundary.</summary>
+    private const string GeoLegacyLinkAppDataKey = "UMB_GEO_SAR";
+
+    /// <summary>A separate glebas panel, when one is docked (the geo panel and the SIGEF table are the others).</summary>
+    private GeoPanel? glebasPanel;
+
+    private void ReportGeoProgress(string text) => WriteLine(text);
+
+    // --- descritivo (MainWindow_GeoDescritivo.cs) ---
+
+    /// <summary>Replaces the descritivo templates dialog (tests answer it without showing a window).</summary>
+    internal Func<DescritivoTemplatesWindow, Task<bool>>? DescritivoTemplatesDialog { get; set; }
+
+    /// <summary>The app-data record a confrontante line carries, and the side name inside it.</summary>
+    private const string Assoc = GeoPerimeter.ConfrontanteRecordName;
+    private const string Side = "name";
 }

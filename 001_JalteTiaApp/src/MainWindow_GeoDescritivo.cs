@@ -49,14 +49,14 @@ namespace JalteTia.App
             // the start vertex iA gives the name.
             var nomeMarcado = System.Text.Json.Nodes.JsonNode.Parse(polyline.GetAppData(Assoc))?[Side]?.GetValue<string>() ?? perimetro.Sides[iA.Value].Name;
             var lado = perimetro.Sides[iA.Value];
-            var direto = GeoPerimeter.Path(n, iA.Value, iB.Value, clockwise: true); // edges iA→iB
+            var direto = GeoPerimeter.Path(n, iA.Value, iB.Value, forward: true); // edges iA→iB
             // Compare the click with both ends of the picked segment: a click nearer the end
             // vertex, or exactly halfway, keeps the start vertex iA as the fixed entry; otherwise
             // iB becomes the entry.
             var daEntrada = Dist(clicado, vertices[^1]) <= Dist(clicado, vertices[0]);
             int novaEntrada = daEntrada ? iA.Value : iB.Value;
             var trecho = new[] { new Circle(document.CurrentLayer, perimetro.Vertices[novaEntrada].Position, editor.Ui.PickTolerance * 2) { Color = CadColor.FromIndex(2) } };
-            var prompt = new PointPrompt { Message = $"Clique o 1ponto de ENTRADA do perimetro — mais perto de {(daEntrada ? "" : "a inicia42")} {nomeMarcado} 【Objeto】.", ObjectCursor = true, PickVertices = perimetro.Vertices.Select(v => new Editor.Input.PickVertex(v.Name, v.Position)).ToList(), FindVertex = perimetro.Find, Preview = _ => trecho, DottedPreview = p => null, Status = () => $".sentido — saindo pela borda {nomeMarcado}: 2{(perimetro.ComprimentoCaminho(novaEntrada, daEntrada ? iB.Value : iA.Value)?.ToString()) ?? "trajeto"} ({novaEntrada + 1}…{(daEntrada ? iB.Value : iA.Value) + 1})." };
+            var prompt = new PointPrompt { Message = $"Clique o 1ponto de ENTRADA do perimetro — mais perto de {(daEntrada ? "" : "a inicia42")} {nomeMarcado} 【Objeto】.", ObjectCursor = true, PickVertices = perimetro.Vertices.Select(v => new Editor.Input.PickVertex(v.Position)).ToList(), FindVertex = perimetro.Find, Preview = _ => trecho, DottedPreview = p => null, Status = () => $".sentido — saindo pela borda {nomeMarcado}: 2{(perimetro.ComprimentoCaminho(novaEntrada, daEntrada ? iB.Value : iA.Value)?.ToString()) ?? "trajeto"} ({novaEntrada + 1}…{(daEntrada ? iB.Value : iA.Value) + 1})." };
             var result = await editor.GetPointAsync(prompt);
             if (!result.IsOk) { return; }
             // A pick outside a vertex falls back to the nearest vertex within the larger of the
@@ -64,7 +64,7 @@ namespace JalteTia.App
             var pick = result.Pick >= 0 ? result.Pick : NearestVertex(perimetro, result.Point, Math.Max(editor.Ui.PickTolerance, editor.Ui.ApertureTolerance)) ?? -1;
             // Choosing the entry itself as the exit would give an empty path.
             if (pick < 0 || pick == novaEntrada) { WriteLine("Perimetro: indique o vertice de saida do perimetro."); return; }
-            var caminho = GeoPerimeter.Path(n, novaEntrada, pick, clockwise: true);
+            var caminho = GeoPerimeter.Path(n, novaEntrada, pick, forward: true);
             // Edges on the new clockwise path but not on the original iA→iB path are the ones to
             // associate; the reverse difference gives edges that lose their side.
             var novoTrecho = caminho.Except(direto).ToList();
@@ -79,7 +79,7 @@ namespace JalteTia.App
                 if (resp == "Isolar")
                 {
                     // Mantém vigentes os vértices já confrontantes do trecho novo.
-                    var intrusos = conflitos.SelectMany(c => c.Kept).ToHashSet();
+                    var intrusos = conflitos.SelectMany(c => c.Stretch.Sides(n)).ToHashSet();
                     novoTrecho = novoTrecho.Where(i => !intrusos.Contains(i)).ToList();
                 }
                 else if (resp != "Sim")
@@ -97,9 +97,9 @@ namespace JalteTia.App
             }
             // Selection is cleared only after the commit, so a cancelled choice leaves it as it
             // was.
-            Glebas.ClearSelection();
+            GaW.ClearSelection();
             WriteLine($".perimetro: borda {nomeMarcado} associada entre {perimetro.Vertices[daEntrada ? iA.Value : pick].Name} e {perimetro.Vertices[daEntrada ? pick : iB.Value].Name}.");
-            _descritivoGeoPainel?.Reload();
+            _geoPanel?.Reload();
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace JalteTia.App
                 GeoPerimeter.SetTemplates(tx, state, templates);
                 tx.Commit();
             }
-            _descritivoGeoPainel?.Reload();
+            _geoPanel?.Reload();
             // State is read again after the commit so the count of empty paragraphs uses the new
             // templates.
             state = GeoPerimeter.Read(document);
@@ -152,7 +152,7 @@ namespace JalteTia.App
                 .SelectMany(g => g.State.Vertices)
                 .Where(v => !string.IsNullOrEmpty(v.Name))
                 .DistinctBy(v => v.Name)
-                .Select(v => new GeoKnownPoint(v.Name, v.Position, quadro, metrosPorUnidade))
+                .Select(v => new GeoKnownPoint(v.Name, v.Position.X, v.Position.Y))
                 .ToList();
             Avalonia.Media.Imaging.Bitmap? bitmap = null;
             // A bitmap that fails to load leaves null; the dialog still opens with the pixel size

@@ -277,4 +277,8 @@ public static class Descritivo
         ("area", Resources.StringTable.GetString5150()),
         (Resources.StringTable.GetString5023(), Resources.StringTable.GetString5151()),
     };
+
+    /// <summary>The description paragraphs a confrontante group gives under the state's templates (none when its text is empty).</summary>
+    public static List<string> Paragraphs(GeoState state, GeoConfrontanteGroup group) =>
+        [.. new[] { Of(group.Data, TemplatesOf(state)).Text }.Where(text => text.Length > 0)];
 }

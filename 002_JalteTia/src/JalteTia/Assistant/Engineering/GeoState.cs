@@ -146,4 +146,9 @@ public sealed class GeoState
     /// </summary>
     public string SideName(int Side) => Vertices[Side].Name + "-"
         + Vertices[(Side + 1) % Vertices.Count].Name;
+
+    /// <summary>The length along the perimeter from vertex <paramref name="from"/> forward to vertex
+    /// <paramref name="to"/>; null without two vertices.</summary>
+    public double? ComprimentoCaminho(int from, int to) => Vertices.Count < 2 ? null
+        : GeoPerimeter.Path(Vertices.Count, from, to, true).Sum(i => Vector3d.Distance(Vertices[i].Position, Vertices[(i + 1) % Vertices.Count].Position));
 }
