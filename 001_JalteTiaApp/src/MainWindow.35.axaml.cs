@@ -72,7 +72,7 @@ public partial class MainWindow : Window, Commands.ICadHost
             {
                 // Adoption may overwrite a certificate already in the project folder.
                 return r with { Path = ProjectStamp.AdoptCertificate(
-                    r.Path, doc.FilePath, overwrite: true) };
+                    r.Path, doc.FilePath, copy: true) };
             }
             catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
             {

@@ -51,7 +51,7 @@ public partial class MainWindow : Window, ICadHost
         AnalyticTableWindow dialog = new AnalyticTableWindow(
             new[] { table.Model },
             table.Model.Id,
-            A(gleba),
+            ModelPreview(gleba!),
             AnalyticTableWindow.Purpose.Insert,
             new[] { gleba?.Name ?? table.Gleba });
         // A host-supplied dialog delegate takes precedence over showing the window modally over
@@ -69,7 +69,7 @@ public partial class MainWindow : Window, ICadHost
             case AnalyticTableWindow.ElementChoice.SaveAsModel:
                 // Saving as a model is delegated whole, so its result is returned without a
                 // message here.
-                return await A(session, insert, selected);
+                return await LinkTable(session, insert, selected);
             case AnalyticTableWindow.ElementChoice.ApplyToAll:
                 string? applyError = GeoAnalyticTable.ApplyToPlan(session, insert, selected, cpk.iqh.JX());
                 if (applyError is not null) { return applyError; }
@@ -145,7 +145,7 @@ public partial class MainWindow : Window, ICadHost
         (string message, string? follow) = GeoTextStyles.Change(session, specs, cpk.iqh.jD());
         WriteLine(message);
         // A follow-up action returned by the change is run before the text-styles view reloads.
-        if (follow is not null) { await B(document, session, follow); }
+        if (follow is not null) { await OfferLargerSheetAsync(document, session, follow); }
         _geoPanel?.Reload();
     }
 
@@ -154,12 +154,12 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Exporta o cadastro para os arquivos escolhidos; cancelada a escolha, só o descreve.</summary>
     private async Task<string> A(Window owner)
     {
-        string? target = await B(cpk.iqh.axK(), owner);
+        string? target = await PickCadastroFileAsync(cpk.iqh.axK(), owner);
         // Cancelling either file choice leaves the registry untouched and returns its description
         // instead.
         if (target is null) { return CadastroService.Describe(); }
 
-        string? separate = await A(true, owner);
+        string? separate = await PickCadastroFileAsync(cpk.iqh.cfi(), owner);
         if (separate is null) { return CadastroService.Describe(); }
 
         CadastroTransfer.ExportFile(CadastroService.Db, target, separate);

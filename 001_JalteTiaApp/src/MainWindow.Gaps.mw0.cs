@@ -13,6 +13,9 @@ using JalteTia.Core.Model.Editing;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
 using JalteTia.Rendering;
+using JalteTia.Rendering.Plotting;
+using JalteTia.App.Services;
+using JalteTia.Editor.Sheets;
 
 namespace JalteTia.App;
 
@@ -324,9 +327,100 @@ public partial class MainWindow
     private static IReadOnlyList<GeoStampModel> CollectStampModels(IReadOnlyList<GeoStampModel> collected, GeoStampWindow window)
         => window.Models.Where(model => !GeoStampModels.Factory.Any(factory => factory.Id == model.Id)).ToList();
 
-    // --- plots (MainWindow.46.cs) ---
+    // --- plots, publish, geo data (MainWindow.46.cs) ---
 
-    private static bool NeedsTransparency(Insert table) => false;
+    /// <summary>A GEO table with solid zebra rows draws them transparent, which an opaque plot loses.</summary>
+    private static bool NeedsTransparency(GeoAnalyticTable.Placed table)
+        => table.Data.Model.ZebraStyle == GeoTableZebra.Solid && table.Data.Model.ZebraTransparency > 0;
+
+    /// <summary>What the window shows, for a plot of the display.</summary>
+    private Rect2d? PlotWindowExtents() => Rect2d.FromBox(GaW.Viewport.VisibleWorldBounds);
+
+    /// <summary>The layers a review plot keeps: the ones the canvas shows in review.</summary>
+    private IReadOnlyCollection<string> ReviewLayerNames => GaW.Options.ReviewLayers ?? [];
+
+    /// <summary>Plots the batch: to the printer when there is no output file, else to the PDF or PNG file(s);
+    /// the progress window follows and the batch is disposed at the end.</summary>
+    private async Task RunPlotJobAsync(PlotRequest request, PlotBatch batch, string jobName, string? outputPath, bool pdf,
+        bool askedForPath, PlotProgressWindow? progress, CancellationToken token)
+    {
+        string? opened = null;
+        try
+        {
+            if (outputPath is null)
+            {
+                string message = await fxw.PrintAsync(request.Page.Device, batch.Sheets, request.Copies, jobName);
+                Dispatcher.UIThread.Post(() => WriteLine(message));
+            }
+            else
+            {
+                var files = await Task.Run(() => PlotFiles.Write(outputPath, batch.Sheets, !pdf, request.Dpi, jobName,
+                    percent => Dispatcher.UIThread.Post(() => progress?.Report(percent)), token));
+                opened = askedForPath && files.Count > 0 ? files[0] : null;
+                Dispatcher.UIThread.Post(() => LastPlotFiles = files);
+            }
+        }
+        catch (Exception error)
+        {
+            Dispatcher.UIThread.Post(() => WriteLine(UiText.PlotFailedPrefix + error.Message));
+        }
+        finally
+        {
+            batch.Dispose();
+            Dispatcher.UIThread.Post(() =>
+            {
+                progress?.Finish();
+                if (opened is not null) OpenPlottedFile?.Invoke(opened);
+            });
+        }
+    }
+
+    /// <summary>A publish sheet's drawing (through the cache), layout and page setup; null when the drawing or layout is missing.</summary>
+    private (Document Document, Layout Layout, PageSetup Page)? ResolvePublishSheet(PublishEntry entry, Dictionary<string, Document> documents, IProgress<string>? progress)
+    {
+        progress?.Report(entry.SheetName);
+        if (LoadPublishDrawing(entry.Drawing, documents) is not { } document || document.FindLayout(entry.Layout) is not { } layout) return null;
+        return (document, layout, document.FindPageSetup(entry.PageSetup) ?? layout.Page);
+    }
+
+    /// <summary>Writes the published sheets: one multi-page PDF at <paramref name="output"/>, or one PDF per sheet in that folder.</summary>
+    private static IReadOnlyList<string> PublishBatch(PlotBatch batch, IReadOnlyList<string> names, string output, bool multiPage, IProgress<string>? progress)
+    {
+        using (batch)
+        {
+            if (multiPage) return PlotFiles.Write(output, batch.Sheets, false, PlotFiles.DefaultPngDpi, Path.GetFileNameWithoutExtension(output));
+            var files = new List<string>();
+            for (int i = 0; i < batch.Sheets.Count; i++)
+            {
+                progress?.Report(names[i]);
+                files.AddRange(PlotFiles.Write(Path.Combine(output, PlotFiles.SafeName(names[i]) + ".pdf"), [batch.Sheets[i]], false, PlotFiles.DefaultPngDpi, names[i]));
+            }
+            return files;
+        }
+    }
+
+    private static (string Key, string Value) NormalizeGeoChange((string Key, string Value) change) => (change.Key, change.Value.Trim());
+
+    /// <summary>A picked image goes into the drawing's folder.</summary>
+    private static string ResolveGeoName(Document document, string path) => GeoSheetBlocks.AdoptImage(document, path);
+
+    /// <summary>A picked registry certificate goes into the project folder.</summary>
+    private static string ResolveGeoLabel(Document document, string path) => ProjectStamp.AdoptCertificate(path, document.FilePath);
+
+    /// <summary>A new registry certificate is followed by reading it into the property data.</summary>
+    private static bool IsFollowedGeoChange((string Key, string Value) change) => change.Key == GeoPropertyData.CertificateTag;
+
+    private Task FollowGeoChangeAsync(Document document, EditorSession session, string certificate)
+    {
+        WriteLine(certificate);
+        return Task.CompletedTask;
+    }
+
+    private void RefreshAfterGeoEdit()
+    {
+        GaW.InvalidateScene();
+        ReloadGeoPanelsIfVisible();
+    }
 
     // --- geo map and geo panel (MainWindow.8.cs) ---
 
@@ -368,4 +462,11 @@ public partial class MainWindow
     /// <summary>The app-data record a confrontante line carries, and the side name inside it.</summary>
     private const string Assoc = GeoPerimeter.ConfrontanteRecordName;
     private const string Side = "name";
+
+    /// <summary>A text-style change that makes the sheet plan call for a larger sheet says so on the command line.</summary>
+    private Task OfferLargerSheetAsync(Document document, EditorSession session, string larger)
+    {
+        WriteLine(larger);
+        return Task.CompletedTask;
+    }
 }

@@ -50,11 +50,11 @@ public partial class MainWindow
             ReurbOps.SetNucleus(document, transaction, boundary, contourWindow.Nucleus);
             transaction.Commit();
         }
-        this.Cv();
+        this.RefreshReurbPanel();
         // A follow-up call is made only when new sides were chosen; an empty choice ends here.
         if (contourWindow.WantsNew && contourWindow.ChosenSides.Count > 0)
         {
-            await this.A(null, true, null, contourWindow.ChosenSides);
+            await this.EditConfrontantsAsync(null, true, null, contourWindow.ChosenSides);
         }
         return true;
     }
@@ -98,7 +98,7 @@ public partial class MainWindow
         {
             this.WriteLine(ReurbLabelStyleCommand.Apply(document, this.fvB.TextMeasurer, this.fvB.AnnotationHeights, style));
         }
-        this.Cv();
+        this.RefreshReurbPanel();
         return true;
     }
 
@@ -134,7 +134,7 @@ public partial class MainWindow
             transaction.Commit();
             // Cv runs before the transaction is disposed, unlike the contour path, which calls it
             // afterwards.
-            this.Cv();
+            this.RefreshReurbPanel();
             return true;
         }
     }
