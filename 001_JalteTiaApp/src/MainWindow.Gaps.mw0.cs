@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
@@ -468,5 +469,28 @@ public partial class MainWindow
     {
         WriteLine(larger);
         return Task.CompletedTask;
+    }
+
+    // --- document models (MainWindow.35.cs) ---
+
+    /// <summary>The picker patterns for a model kind's file.</summary>
+    private static IReadOnlyList<string> Filters(DocKind kind) => ["*" + Path.GetExtension(DocModels.FileName(kind))];
+
+    /// <summary>Asks for a file to open, or (<paramref name="open"/> false) where to save one, limited to <paramref name="patterns"/>; null when cancelled.</summary>
+    private async Task<string?> PickFileAsync(bool open, string? suggested, string? extension, IReadOnlyList<string> patterns)
+    {
+        var type = new Avalonia.Platform.Storage.FilePickerFileType(string.Join(", ", patterns)) { Patterns = [.. patterns] };
+        if (open)
+        {
+            var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions { AllowMultiple = false, FileTypeFilter = [type] });
+            return files.FirstOrDefault()?.TryGetLocalPath();
+        }
+        var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        {
+            SuggestedFileName = suggested,
+            DefaultExtension = extension,
+            FileTypeChoices = [type],
+        });
+        return file?.TryGetLocalPath();
     }
 }
