@@ -39,12 +39,12 @@ public partial class MainWindow : Window, ICadHost
         // the type checks, so those entities never reach the generic handling.
         if (entity.GetAppData(BarcodeRecord.XdataKey) == BarcodeRecord.Applied)
         {
-            G(Strings.Ribbon_BarcodeTitle);
+            WriteLine(Strings.Ribbon_BarcodeTitle);
             return;
         }
         if (TerrainSurfaces.IsSurface(entity))
         {
-            G(Strings.Status_TerrainSurfaceUse);
+            WriteLine(Strings.Status_TerrainSurfaceUse);
             return;
         }
         // A missing-mark entity clears the selection before its perimeter is handled, so the edit
@@ -53,16 +53,16 @@ public partial class MainWindow : Window, ICadHost
         if (mark != null)
         {
             GaW.SetSelection(Array.Empty<Entity>());
-            A(mark.Perimeter, mark.Handle, mark.Side);
+            RunMissingMark(mark.Perimeter, mark.Handle, mark.Side);
             return;
         }
         if (entity is Polyline polyline)
         {
             // Polylines without the record fall through to the properties panel.
-            if (polyline.GetAppData(ReurbRecord.XdataKey) != null)
+            if (polyline.GetAppData(ReurbStore.LotRecord) != null)
             {
                 // The message depends on whether the document already has a nucleus.
-                G(ReurbStore.Nucleus(fva).HasValue ? Strings.Status_ReurbGleba : Strings.Status_ReurbMissing);
+                WriteLine(ReurbStore.Nucleus(fva).HasValue ? Strings.Status_ReurbGleba : Strings.Status_ReurbMissing);
                 return;
             }
         }
@@ -78,14 +78,14 @@ public partial class MainWindow : Window, ICadHost
         }
         else if (entity is Insert insert)
         {
-            if (a((Entity)insert))
+            if (IsGeoCard((Entity)insert))
             {
-                a(insert, Strings.Entity_Trail_EditFilterBlock);
+                EditGeoCard(insert, Strings.Entity_Trail_EditFilterBlock);
                 return;
             }
-            if (A((Entity)insert))
+            if (GeoAnalyticTable.IsGeoTable(insert))
             {
-                A(insert, Strings.Entity_Trail_EditEndBlock);
+                SelectTable(insert, Strings.Entity_Trail_EditEndBlock);
                 return;
             }
             // Inserts with no attributes, or an attribute collection that is not a list, fall
@@ -159,12 +159,12 @@ public partial class MainWindow : Window, ICadHost
 
     private void k(object? sender, RoutedEventArgs eventArgs)
     {
-        this.b(!this.GaW.Options.ShowLineWeights);
+        this.SetLineWeightDisplay(!this.GaW.Options.ShowLineWeights);
     }
 
     private void L(object? sender, RoutedEventArgs eventArgs)
     {
-        this.c(!this.GaW.ShowDebugOverlay);
+        this.SetDebugOverlay(!this.GaW.ShowDebugOverlay);
     }
 
     private void l(object? sender, RoutedEventArgs eventArgs)
@@ -205,7 +205,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Wires the in-place block editor into this window: the dialog and the banner.</summary>
     private void ab()
     {
-        this.fVz.BlockEditDialog = this.d;
+        this.fVz.BlockEditDialog = this.PickBlockToEditAsync;
         // The banner goes right after the canvas in the panel's children so it is layered above
         // the canvas.
         this.Gav.Children.Insert(this.Gav.Children.IndexOf(this.GaW) + 1, this.BlockEditorBar);
@@ -221,10 +221,10 @@ public partial class MainWindow : Window, ICadHost
         };
         var closeButton = new Button { Name = Strings.Constant_Close, Content = Strings.Block_Close, Focusable = false };
         ToolTip.SetTip(closeButton, Strings.Block_Close);
-        closeButton.Click += aO;
+        closeButton.Click += OnBlockEditorCloseClick;
         var saveButton = new Button { Name = Strings.Constant_Discharder, Content = Strings.Constant_Wator, Focusable = false, Margin = new Thickness(4, 0, 0, 0) };
         ToolTip.SetTip(saveButton, Strings.Form_Recapitalize);
-        saveButton.Click += ao;
+        saveButton.Click += OnBlockEditorSaveClick;
         return new Border
         {
             Name = Strings.Constant_ShapesBackground,
@@ -243,7 +243,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // Preview thumbnail is 300 by 220; the display list is disposed once the image bytes
             // are produced.
-            return A(displayList, 300, 220, null, null, 0.06);
+            return RenderThumbnail(displayList, 300, 220, 0.06);
         }
     }
 
@@ -325,10 +325,10 @@ public partial class MainWindow : Window, ICadHost
         {
             this.fvo = this.DrawingColorContext;
             WindowColorScheme colors = this.fYI.GetWindowColors();
-            this.A(colors);
+            this.ApplyWindowColors(colors);
             // Paper space borrows the model-space background, while block and model contexts use
             // their own.
-            this.GaW.Options.Background = this.A(colors, this.BackgroundColorContext);
+            this.GaW.Options.Background = this.WindowColorOr(colors, this.BackgroundColorContext);
             this.GaW.InvalidateScene();
         }
     }

@@ -13,6 +13,7 @@ using JalteTia.Core.Model;
 using JalteTia.Core.Model.Editing;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
+using JalteTia.Editor.Commands;
 using JalteTia.Rendering;
 using JalteTia.Rendering.Plotting;
 using JalteTia.App.Services;
@@ -492,5 +493,66 @@ public partial class MainWindow
             FileTypeChoices = [type],
         });
         return file?.TryGetLocalPath();
+    }
+
+    // --- double-click, view toggles, block editor (MainWindow.3.axaml.cs) ---
+
+    /// <summary>A double-clicked geo card opens its texts.</summary>
+    private void EditGeoCard(Insert card, string trail) => _ = GeoCardTextAsync(card);
+
+    private void SetLineWeightDisplay(bool on)
+    {
+        GaW.Options.ShowLineWeights = on;
+        GaW.InvalidateScene();
+    }
+
+    private void SetDebugOverlay(bool on)
+    {
+        GaW.ShowDebugOverlay = on;
+        GaE.IsChecked = on;
+    }
+
+    /// <summary>The BEDIT dialog: the drawing's editable blocks with their previews; the chosen name, or null when cancelled.</summary>
+    private async Task<string?> PickBlockToEditAsync(string suggested)
+    {
+        if (fva is not { } document) return null;
+        var items = document.Blocks.Where(IsEditableBlock)
+            .Select(block => new BlockEditItem(block.Name, block.Description, () => A(document, block)))
+            .ToList();
+        Window window = BlockEditDialog is { } build ? build(items, suggested) : new BlockEditWindow(items, suggested);
+        return await window.ShowDialog<string?>(this);
+    }
+
+    private void OnBlockEditorCloseClick(object? sender, RoutedEventArgs e)
+    {
+        if (fva is { } document && BlockEditor.StateOf(document) is { } state) BlockEditor.Close(state);
+        GaW.InvalidateScene();
+    }
+
+    private void OnBlockEditorSaveClick(object? sender, RoutedEventArgs e)
+    {
+        if (fva is { } document && fvB is { } session && BlockEditor.StateOf(document) is { } state)
+            WriteLine(BlockEditor.Save(session, state) ?? string.Empty);
+    }
+
+    /// <summary>A PNG of the display list's extents at the given size, with a margin of <paramref name="margin"/> of the view.</summary>
+    private byte[] RenderThumbnail(DisplayList list, int width, int height, double margin)
+    {
+        var viewport = new Viewport();
+        viewport.SetSize(width, height);
+        viewport.ZoomToBox(list.Extents, margin);
+        using var surface = SkiaSharp.SKSurface.Create(new SkiaSharp.SKImageInfo(width, height));
+        using var renderer = new SceneRenderer { Options = GaW.Options };
+        renderer.Render(surface.Canvas, viewport, list);
+        using var image = surface.Snapshot();
+        using var data = image.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+        return data.ToArray();
+    }
+
+    /// <summary>The record a barcode block carries once its code is applied (no part writes one yet).</summary>
+    private static class BarcodeRecord
+    {
+        public const string XdataKey = nameof(BarcodeRecord);
+        public const string Applied = nameof(Applied);
     }
 }
