@@ -49,15 +49,15 @@ public partial class MainWindow : Window, ICadHost
         InitializeComponent();                 // generated from MainWindow.axaml: loads it and fills the x:Name fields
         Icon = Controls.BrandIcon.WindowIcon;
         UmbrellaWindow.Placements = fVw.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
-        BP();
-        Ck();
-        CN();
-        L();
+        WireTitleBar();
+        InitializeCrashGuard();
+        InitializeCrashRecovery();
+        WireDefaultDialogs();
 
         // The registry and system variables are created before CommandProcessor, which receives
         // this window as its host.
         fvf = BuiltInCommands.CreateRegistry();
-        fvF = T();                    // system variables: defaults + user registrations
+        fvF = CreateSystemVariables();                    // system variables: defaults + user registrations
         fVW = new CommandProcessor(this);
         fVW.PromptChanged += FVW_PromptChanged;
         fVz = new AppEditorUi(fVW, GaW, WriteLine) { TextScreen = ShowListing };
@@ -65,13 +65,13 @@ public partial class MainWindow : Window, ICadHost
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
         LoadPreferences();                    // options
-        bB();                                 // search
-        aH();                                 // documents
-        aQ();                                 // isometric
-        bU();                                 // weaver
-        bG();                                 // store
-        Be();                                 // tips
-        Cx();                                 // profiles
+        InitializeProjectHooks();                                 // search
+        InitializeAutoSave();                                 // documents
+        InstallDefaultPublishDialog();                                 // isometric
+        WirePlotDialogs();                                 // weaver
+        WireEditorUi();                                 // store
+        WireEditor();                                 // tips
+        LoadStatusBarVisibility();                                 // profiles
         RefreshRecentFiles();                 // recent files
         GaW.Drafting = fVZ;
         GaW.PreviewBuilder = new PreviewBuilder(fVX);
@@ -80,7 +80,7 @@ public partial class MainWindow : Window, ICadHost
         GaW.PointPicked += events.OnPointPicked;
         GaW.EnterRequested += events.OnSubmitEmpty;
         GaW.GripClicked += events.OnGripClicked;
-        GaW.GripPoints = B;
+        GaW.GripPoints = GripPointsOf;
         GaW.FormatLength = events.FormatDistance;
         GaW.EntityDoubleClicked += events.OnEntityDoubleClicked;
         fVz.HatchDialog = ShowHatchDialogAsync;                     // BHATCH's inline dialog
@@ -89,28 +89,28 @@ public partial class MainWindow : Window, ICadHost
         fVz.AttributeDialog = EditAttributes;             // ATTDIA: INSERT prompts in a dialog
         fVz.LineTypeDialog = ShowLineTypeDialogAsync;               // CELTYPE/LINETYPE with no name
         fVz.TextEditor = EditTextInPlaceAsync;                      // MTEXT: edit on the canvas, no popup
-        cW();                               // checkerboard backdrop
-        bv();                               // map basemaps (compass + Home)
-        Ch();                               // coordinates
-        cq();                               // contents frames
-        CR();                               // villages list
-        DN();                               // sheets list
-        bo();                               // cloud settings
+        InitializeLayerPalette();                               // checkerboard backdrop
+        WireCompass();                               // map basemaps (compass + Home)
+        InitializeInteraction();                               // coordinates
+        WireSelectionCycling();                               // contents frames
+        RegisterLoteamentoCommands();                               // villages list
+        RegisterProjectSetupCommand();                               // sheets list
+        RegisterUrban();                               // cloud settings
 
         this.A(AppEventBus.WindowHideRequested, (window, _) => window.Hide());
         this.A(AppEventBus.WindowShowRequested, (window, _) => window.Show());
         GaW.CursorWorldMoved += events.OnCursorWorld;
         GaW.ZoomInLimitReached += (_, _) => WriteLine(Strings.Get("Prompt.MinZoom"));
         GaW.SelectionChanged += (_, _) => this.PublishTopics(AppEventBus.SelectionChanged);
-        bH();       // inspector
-        br();       // sheets
+        BindCommandLine();       // inspector
+        WireSurveyEdits();       // sheets
         ab();       // visibility
-        Br();       // terrain
+        WireSurfaces();       // terrain
         SetupDocking(); // docking
-        cB();       // block editor
-        by();       // network
-        E();       // hub
-        ch();       // licence
+        BuildMainMenu();       // block editor
+        WireReurb();       // network
+        WireDrawingAssistant();       // hub
+        WireRibbon();       // licence
         GaE.IsChecked = GaW.ShowDebugOverlay;
         AddHandler(KeyDownEvent, KeyDown_Tips, RoutingStrategies.Tunnel);
         AddHandler(KeyDownEvent, (_, _) => HideToolTip(), RoutingStrategies.Tunnel, true);
@@ -126,8 +126,8 @@ public partial class MainWindow : Window, ICadHost
         var doc = new Document();
         LayoutEdits.AddInitial(doc, [LayoutNames.Model, LayoutNames.Layout1]);
         AddDrawing(doc, DisplayListBuilderFor().Build(doc));
-        W();
-        t();
+        WireWorkProgress();
+        HookActiveCommandChanged();
         Opened += events.OnOpened;
         Closed += events.OnClosed;
     }
@@ -165,12 +165,12 @@ public partial class MainWindow : Window, ICadHost
             fVx.RemoveRange(0, fVx.Count - 500);                    // keep the rolling history bounded
 
         GBj.Text = string.Join(Environment.NewLine, fVx);          // the scrollback block above the line
-        aR();                                                       // ribbon close readout (visible while collapsed)
-        aS();                                                       // popped-out history window, if open
+        UpdateHistoryLines();                                       // ribbon close readout (visible while collapsed)
+        ShowRecentHistory();                                        // popped-out history window, if open
         HistoryWindow?.Refresh(fVx);
         // Scrolling is posted at Background priority so it runs after the text change above has
         // been laid out.
-        Dispatcher.UIThread.Post(Dt, DispatcherPriority.Background);  // while command input is live, keep the line box below the scrollback
+        Dispatcher.UIThread.Post(ScrollCommandHistoryToEnd, DispatcherPriority.Background);  // while command input is live, keep the line box below the scrollback
     }
 
     /// <summary>

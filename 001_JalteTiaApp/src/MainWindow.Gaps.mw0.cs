@@ -4,6 +4,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using JalteTia.App.Commands;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.Assistant.Engineering;
@@ -554,5 +555,81 @@ public partial class MainWindow
     {
         public const string XdataKey = nameof(BarcodeRecord);
         public const string Applied = nameof(Applied);
+    }
+
+    // --- the constructor's wiring (MainWindow.3.cs) ---
+
+    /// <summary>The system variables: the option, status-bar and view variables the window registers.</summary>
+    private SystemVariables CreateSystemVariables()
+    {
+        var variables = new SystemVariables();
+        RegisterOptionVariables(variables);
+        RegisterStatusBarVariables(variables);
+        RegisterViewVariables(variables);
+        Register(variables);
+        return variables;
+    }
+
+    private void FVW_PromptChanged(object? sender, EventArgs e) => RefreshPrompt();
+
+    /// <summary>Remembers where the canvas was pressed (before the canvas handles the press).</summary>
+    private void GaW_PointerPressed(object? sender, PointerPressedEventArgs e) => _lastClickPos = e.GetPosition(GaW);
+
+    /// <summary>Nested select: a pick of a grouped entity takes the whole (selectable) group.</summary>
+    private List<Entity> ExpandComponents(List<Entity> entities)
+    {
+        if (fva is not { } document) return entities;
+        var picked = entities.ToHashSet();
+        var expanded = new List<Entity>(entities);
+        foreach (var group in document.Groups.Where(g => g.IsSelectable && g.Entities.Any(picked.Contains)))
+            expanded.AddRange(group.Entities.Where(entity => !picked.Contains(entity)));
+        return expanded;
+    }
+
+    private static IEnumerable<Vector3d> GripPointsOf(Entity entity) => entity.GetGripPoints();
+
+    /// <summary>CELTYPE / LINETYPE with no name: the linetype manager.</summary>
+    private Task<LineTypeDialogResult?> ShowLineTypeDialogAsync(LineTypeDialogState state, Func<string, IReadOnlyList<LineTypeDialogItem>> readFile)
+        => new LineTypeManagerWindow(state, readFile).ShowDialog<LineTypeDialogResult?>(this);
+
+    /// <summary>Runs a drop's handling on the UI thread, after the drop event returns when deferred.</summary>
+    private static class Weaver
+    {
+        public static void Run(MainWindow window, Action<MainWindow> action, bool deferred = false)
+        {
+            if (deferred) Dispatcher.UIThread.Post(() => action(window));
+            else action(window);
+        }
+    }
+
+    /// <summary>Dropped drawing files open, one after the other.</summary>
+    private async void HandleHotspot(MainWindow window, DragEventArgs e)
+    {
+        var files = e.Data.GetFiles()?.Select(file => file.TryGetLocalPath()).OfType<string>().ToList() ?? [];
+        foreach (var path in files.Where(path => JalteTia.IO.CadFileImporter.SupportedExtensions.Any(ext => path.EndsWith(ext, StringComparison.OrdinalIgnoreCase))))
+            await window.OpenFileAsync(path);
+    }
+
+    /// <summary>Any key hides the canvas's tooltips; Tab among them keeps them (cycling hover).</summary>
+    private void KeyDown_Tips(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Tab) HideToolTip();
+    }
+
+    private void KeyUp_Tips(object? sender, KeyEventArgs e) { }
+
+    private void HideToolTip()
+    {
+        if (FocusManager?.GetFocusedElement() is Control focused) ToolTip.SetIsOpen(focused, false);
+    }
+
+    /// <summary>Typing while the canvas has focus goes to the command line.</summary>
+    private void OnWindowTextInput(object? sender, TextInputEventArgs e)
+    {
+        if (e.Handled || string.IsNullOrEmpty(e.Text) || GBO.IsFocused || GaZ.IsEditing || FocusManager?.GetFocusedElement() is TextBox) return;
+        GBO.Focus();
+        GBO.Text += e.Text;
+        GBO.CaretIndex = GBO.Text.Length;
+        e.Handled = true;
     }
 }
