@@ -220,7 +220,7 @@ public partial class MainWindow : Window, ICadHost
         fwe = true;
         // The body runs only when BeginBusy hands back a token. Without one, nothing opens and fwe
         // stays set.
-        if (BeginBusy(Strings.Get("Busy.OpeningFile"), Strings.Get("Busy.OpeningFileFile", Path.GetFileName(path ?? Strings.Get("Busy.Untitled")))) is BusyToken token)
+        if (BeginBusy(Strings.Get("Busy.OpeningFile"), string.Format(Strings.Get("Busy.OpeningFileFile"), Path.GetFileName(path ?? Strings.Get("Busy.Untitled")))) is BusyToken token)
         {
             try
             {
@@ -233,8 +233,8 @@ public partial class MainWindow : Window, ICadHost
                 {
                     string? requestedPath = path;
                     FileDialogFilters filters = FileDialogFilters.Cad;
-                    string[] extensions = FileTypeCatalog.SupportedExtensions(false);
-                    List<FilePickerFileType> list = filters.a(extensions);
+                    string[] extensions = JalteTia.IO.CadFileImporter.SupportedExtensions.ToArray();
+                    List<FilePickerFileType> list = filters.For(extensions);
                     // An explicit path skips the picker. A null result means the picker was
                     // cancelled, and the finally block still runs.
                     string? selectedFilePath = requestedPath ?? await this.PickFileAsync(list, Strings.Get("Picker.OpenCad"));
@@ -242,11 +242,11 @@ public partial class MainWindow : Window, ICadHost
                     {
                         return;
                     }
-                    if (string.Equals(Path.GetExtension(selectedFilePath), AppPackager.PackageExtension, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Path.GetExtension(selectedFilePath), JalteTia.IO.CadSaveFormat.ProjectExtension, StringComparison.OrdinalIgnoreCase))
                     {
                         // A package resolves to a path here. A null result ends the open without
                         // loading anything.
-                        path = Fo(selectedFilePath);
+                        path = ExtractPackagedDrawing(selectedFilePath);
                         if (path is null)
                             return;
                         continue;
@@ -285,14 +285,14 @@ public partial class MainWindow : Window, ICadHost
                             // warnings and no reference underlays.
                             if (readResult.Report.Warnings.Count == 0 && underlays.Count == 0)
                             {
-                                A(document, null);
+                                OpenLoaded(document);
                             }
                             else
                             {
                                 UnresolvedReferences unresolved = ReferenceResolver.FindUnresolved(underlays.Build().Add(readResult.Document.Blocks).Add(document.Blocks));
                                 // The block count given to the dialog adds the document's blocks
                                 // to the blocks returned by the read.
-                                JalteTia.App.Dialogs.FileLoadOutcome outcome = await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(filePath), document.Settings.Units, readResult.Report.Warnings, document.Blocks.Blocks.Count + readResult.Document.Blocks.Blocks.Count, underlays.Layers.Count(), new string[2] { Strings.Get("Prompt.ChooseReference"), Strings.Get("Prompt.IgnoreCo") }, document.Settings.XClip.Enabled, underlays.Layers.Count() > 0, unresolved.RevitCheckable, ReferenceResolver.HasKnownAlias(unresolved.Requested))).ShowAsync(this);
+                                JalteTia.App.Dialogs.FileLoadOutcome outcome = await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(filePath), document.Settings.InsertionUnits, readResult.Report.Warnings, document.Blocks.Count + readResult.Document.Blocks.Count, underlays.Layers.Count(), new string[2] { Strings.Get("Prompt.ChooseReference"), Strings.Get("Prompt.IgnoreCo") }, document.Settings.XClip.Enabled, underlays.Layers.Count() > 0, unresolved.RevitCheckable, ReferenceResolver.HasKnownAlias(unresolved.Requested))).ShowAsync(this);
                                 // When the dialog is cancelled, the loaded document is dropped and
                                 // the current one stays active.
                                 if (outcome.Kind != JalteTia.App.Dialogs.FileLoadKind.Cancel)
@@ -302,21 +302,21 @@ public partial class MainWindow : Window, ICadHost
                                     {
                                         await OfferConsolidationAsync(document);
                                     }
-                                    A(document, null);
+                                    OpenLoaded(document);
                                 }
                             }
                         }
                         catch (Exception ex)
                         {
                             string failedPath = filePath;
-                            await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(failedPath), null, Array.Empty<JalteTia.Core.Model.FileTranslationWarning>(), 0, 0, new string[1] { Strings.Get("Prompt.TryAnother") }, false, false, Array.Empty<string>())
+                            await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(failedPath), null, Array.Empty<string>(), 0, 0, new string[1] { Strings.Get("Prompt.TryAnother") }, false, false, Array.Empty<string>())
                             {
                                 Failed = true,
                                 FailureMessage = ex.Message
                             }).ShowAsync(this);
                             // After a read failure, a blank document is attached, preserving
                             // history, so the window never shows a half-loaded drawing.
-                            A(new Document(), preserveHistory: true);
+                            OpenLoaded(new Document());
                         }
                     }
                     // These steps run after both the snapshot path and the load path. They run
@@ -536,7 +536,7 @@ public partial class MainWindow : Window, ICadHost
         EditorSession session = fvB;
         // TryAdd records each document once, so geo areals are closed at most once per document.
         // Nothing happens without a session.
-        if (session == null || !fvh.TryAdd(doc, new object()))
+        if (session == null || !_geoArealsClosed.TryAdd(doc, new object()))
         {
             return;
         }
@@ -545,7 +545,7 @@ public partial class MainWindow : Window, ICadHost
             int closed = GeoPerimeter.CloseAll(session);
             if (closed > 0)
             {
-                WriteLine(Strings.Get("Prompt.ClosedCadGeoAreals", closed));
+                WriteLine(string.Format(Strings.Get("Prompt.ClosedCadGeoAreals"), closed));
             }
         }
         catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException)

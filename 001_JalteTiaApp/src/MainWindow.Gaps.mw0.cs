@@ -632,4 +632,110 @@ public partial class MainWindow
         GBO.CaretIndex = GBO.Text.Length;
         e.Handled = true;
     }
+
+    // --- opening a drawing (MainWindow.3.cs) ---
+
+    /// <summary>The documents whose open geo areals were already closed.</summary>
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, object> _geoArealsClosed = new();
+
+    /// <summary>A busy window held while a file opens.</summary>
+    private sealed record BusyToken(BusyWindow Window);
+
+    private BusyToken? BeginBusy(string title, string text) => new(ShowBusy(text, false));
+
+    private void EndBusy(BusyToken token) => CloseBusy(token.Window);
+
+    /// <summary>What the open had before it started: the drawing then active.</summary>
+    private sealed record FileWebSnapshot(Document? Active);
+
+    private FileWebSnapshot WriteWebSnapshot() => new(fva);
+
+    /// <summary>Once another drawing is active, the documents panel follows it.</summary>
+    private void FileWebRestore(FileWebSnapshot snapshot)
+    {
+        if (!ReferenceEquals(snapshot.Active, fva)) RefreshDocumentsPanel();
+    }
+
+    /// <summary>Waits for a save in progress to finish.</summary>
+    private async Task FlushOpenSavesAsync()
+    {
+        while (_saveInProgress) await Task.Delay(50);
+    }
+
+    /// <summary>The open picker's file types: the drawings the readers take, then any file.</summary>
+    private sealed class FileDialogFilters(string name)
+    {
+        public static FileDialogFilters Cad { get; } = new("CAD");
+
+        public List<FilePickerFileType> For(string[] extensions)
+            => [new FilePickerFileType(name) { Patterns = [.. extensions.Select(e => "*" + (e.StartsWith('.') ? e : "." + e))] }, FilePickerFileTypes.All];
+    }
+
+    /// <summary>Asks for a file to open among <paramref name="types"/>; null when cancelled.</summary>
+    private async Task<string?> PickFileAsync(List<FilePickerFileType> types, string title)
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = title, AllowMultiple = false, FileTypeFilter = types });
+        return files.FirstOrDefault()?.TryGetLocalPath();
+    }
+
+    /// <summary>A project package's drawing, written to a temporary folder; null when the package can't be read.</summary>
+    private static string? ExtractPackagedDrawing(string packagePath)
+    {
+        try
+        {
+            string folder = Directory.CreateTempSubdirectory("jalte-package").FullName;
+            string drawing = Path.Combine(folder, Path.GetFileNameWithoutExtension(packagePath) + ".dwg");
+            JalteTia.IO.Project.DalrodorPackage.ExtractDrawing(packagePath, drawing);
+            return drawing;
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            AppLog.Error(e.Message, e);
+            return null;
+        }
+    }
+
+    /// <summary>A drawing snapshot file: a whole drawing saved for quick viewing.</summary>
+    private static class DrawingSnapshot
+    {
+        public const string Extension = ".snapshot";
+
+        public static Document Read(string path) => JalteTia.IO.DrawingFiles.Read(path);
+    }
+
+    /// <summary>Shows a snapshot as the open drawing.</summary>
+    private void PaintSnapshot(Document snapshot, string path) => OpenLoaded(snapshot);
+
+    /// <summary>Opens a read drawing in its own tab (dropping an untouched blank one).</summary>
+    private void OpenLoaded(Document document) => OpenDrawing(document, DisplayListBuilderFor().Build(document));
+
+    /// <summary>Once references were attached from other files, says how many the drawing now holds.</summary>
+    private Task OfferConsolidationAsync(Document document)
+    {
+        WriteLine($"XREF: {document.Blocks.Count(block => block.IsXref)}");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The terrain surfaces follow the newly active drawing.</summary>
+    private void PushCivilDocument() => ScheduleSurfacesRefresh();
+
+    /// <summary>The assistant is told which drawing file is now active.</summary>
+    private void PushActiveDrawingFile() => _assistantPublishedDrawing = fva?.FilePath ?? string.Empty;
+
+    /// <summary>The geo map follows the newly active drawing.</summary>
+    private void ActiveMapFile()
+    {
+        _failedGeoTiles.Clear();
+        UpdateGeoMap();
+    }
+
+    /// <summary>A drawing opens showing all of it.</summary>
+    private static void FitInitialView(MainWindow window) => window.ZoomToExtents();
+
+    /// <summary>The drawing that opened goes to the recent files.</summary>
+    private void AddOpenDrawing(string? path)
+    {
+        if (fva?.FilePath is { } opened && (path is null || string.Equals(Path.GetFullPath(path), Path.GetFullPath(opened), StringComparison.OrdinalIgnoreCase)))
+            AddRecentFile(opened);
+    }
 }

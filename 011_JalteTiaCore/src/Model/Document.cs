@@ -704,4 +704,7 @@ public sealed class Document
         });
         return sink.Extents;
     }
+
+    /// <summary>The drawing's reference underlay clipping (its settings').</summary>
+    public XClipSettings XClip => Settings.XClip;
 }

@@ -224,5 +224,8 @@ namespace JalteTia.Core.Model
 
         /// <summary>Geomap display mode.</summary>
         public int GeoMapMode { get; set; }
+
+        /// <summary>Reference underlay clipping.</summary>
+        public XClipSettings XClip { get; } = new();
     }
 }
