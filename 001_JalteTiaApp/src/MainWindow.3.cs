@@ -399,13 +399,13 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        I(fva);
-        fva.Changed -= A;
-        fva.SpaceChanged -= d;
-        fva.LayoutsChanged -= E;
-        fva.ModifiedChanged -= B;
-        fva.GeoLocationChanged -= b;
-        fva.UnitsChanged -= e;
+        DetachDocumentEvents(fva);
+        fva.Changed -= OnDocumentChanged;
+        fva.SpaceChanged -= OnDocumentSpaceChanged;
+        fva.LayoutsChanged -= OnLayoutsChanged;
+        fva.ModifiedChanged -= OnDocumentModifiedChanged;
+        fva.GeoLocationChanged -= OnDocumentGeoLocationChanged;
+        fva.UnitsChanged -= OnDocumentUnitsChanged;
         EditorSession session = fvB;
         if (session != null)
         {
@@ -417,7 +417,7 @@ public partial class MainWindow : Window, ICadHost
         fva = null;
         fvB = null;
         fYy = null;
-        Dp();
+        UpdateTitle();
     }
 
     /// <summary>
@@ -428,7 +428,7 @@ public partial class MainWindow : Window, ICadHost
     {
         fva = doc;
         fYy = null;
-        e(doc);
+        LoadDocumentGridSnap(doc);
         // Zero or a negative value leaves the document's own undo depth unchanged.
         if (fVw.Editing.UndoLevels > 0)
         {
@@ -438,10 +438,10 @@ public partial class MainWindow : Window, ICadHost
         TerrainSurfaces.EnsureReactor();
         // The writer is set only once, so a writer that was assigned earlier is never replaced.
         if (PlanDwgFiles.Writer is null)
-            PlanDwgFiles.Writer = A;
+            PlanDwgFiles.Writer = SaveDwg;
         // The preview callback reads fvB when it is called, not when it is created. This means it
         // always sees the session assigned here.
-        fvB = new EditorSession(doc, fVz, () => fvB.PreviewList(), fVZ)
+        fvB = new EditorSession(doc, fVz, () => GaW.DisplayList!, fVZ)
         {
             TextMeasurer = fVX,
             Defaults = fvb,
@@ -455,30 +455,30 @@ public partial class MainWindow : Window, ICadHost
             AnnotationHeights = AnnotationHeights.From(fYI.AnnotationHeights)
         };
         fVz.Session = fvB;
-        Cv();               // settings changes now regen the open editor
-        bp();               // font picker tracks the open document
+        ApplyModelViewBackgroundColor(); // settings changes now regen the open editor
+        RefreshLayerViews();            // font picker tracks the open document
         Dispatcher.UIThread.Post(RefreshColorMenus);
-        doc.Changed += A;
-        doc.SpaceChanged += d;
-        doc.LayoutsChanged += E;
-        doc.ModifiedChanged += B;
-        doc.GeoLocationChanged += b;
-        doc.UnitsChanged += e;
-        BS();           // sync menu, ruler and messages
+        doc.Changed += OnDocumentChanged;
+        doc.SpaceChanged += OnDocumentSpaceChanged;
+        doc.LayoutsChanged += OnLayoutsChanged;
+        doc.ModifiedChanged += OnDocumentModifiedChanged;
+        doc.GeoLocationChanged += OnDocumentGeoLocationChanged;
+        doc.UnitsChanged += OnDocumentUnitsChanged;
+        UpdateNotPreservedBadge(); // sync menu, ruler and messages
         // The precision is held to 0–8 digits. For example, a stored value of 12 is used as 8, and
         // -1 is used as 0.
         fvA = Math.Clamp(doc.Settings.LinearUnitPrecision, 0, 8);
-        h(doc);
-        Bp();
-        v();
-        CO();
-        Bg();
-        Dp();
+        AttachDocumentEvents(doc);
+        UpdateGeoSystemButton();
+        RefreshUrbanTab();
+        UpdateReurbContextualTab();
+        UpdateSurfaceContext();
+        UpdateTitle();
         // Subscribed through RunOrDefer, so during a deferred batch the layer hook is added only
         // when the batch is flushed.
-        RunOrDefer(() => doc.LayerTable.LayerChanged += delegate
+        RunOrDefer(() => doc.LayersChanged += delegate
         {
-            ERF();
+            RefreshLayerControls();
         });
     }
 
@@ -494,7 +494,7 @@ public partial class MainWindow : Window, ICadHost
         }
         if (fvH == null)
         {
-            fvH = new DispatcherTimer(TimeSpan.FromSeconds(2.0), DispatcherPriority.Background, I);
+            fvH = new DispatcherTimer(TimeSpan.FromSeconds(2.0), DispatcherPriority.Background, (_, _) => FlushDeferredActions());
         }
         fvH.Stop();
         fvH.Start();

@@ -163,8 +163,8 @@ public partial class MainWindow
     {
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
+            while (_heavyChanges.TryDequeue(out var change)) ApplyDisplayChange(change);
             _heavyDisplayPending = false;
-            RefreshDisplay();
         }, DispatcherPriority.Background);
     }
 
@@ -575,16 +575,9 @@ public partial class MainWindow
     /// <summary>Remembers where the canvas was pressed (before the canvas handles the press).</summary>
     private void GaW_PointerPressed(object? sender, PointerPressedEventArgs e) => _lastClickPos = e.GetPosition(GaW);
 
-    /// <summary>Nested select: a pick of a grouped entity takes the whole (selectable) group.</summary>
+    /// <summary>Nested select: the picked entities expanded as the pick style says (groups and the like).</summary>
     private List<Entity> ExpandComponents(List<Entity> entities)
-    {
-        if (fva is not { } document) return entities;
-        var picked = entities.ToHashSet();
-        var expanded = new List<Entity>(entities);
-        foreach (var group in document.Groups.Where(g => g.IsSelectable && g.Entities.Any(picked.Contains)))
-            expanded.AddRange(group.Entities.Where(entity => !picked.Contains(entity)));
-        return expanded;
-    }
+        => fva is { } document ? PickStyle.Expand(document, entities, fvb.PickStyle) : entities;
 
     private static IEnumerable<Vector3d> GripPointsOf(Entity entity) => entity.GetGripPoints();
 
@@ -738,4 +731,50 @@ public partial class MainWindow
         if (fva?.FilePath is { } opened && (path is null || string.Equals(Path.GetFullPath(path), Path.GetFullPath(opened), StringComparison.OrdinalIgnoreCase)))
             AddRecentFile(opened);
     }
+
+    // --- the document's events (MainWindow.3.cs) ---
+
+    /// <summary>A change of the active drawing goes into its display lists: the layout's, and the canvas's in place
+    /// (a heavy one is queued; one that can't be patched rebuilds the list).</summary>
+    private void OnDocumentChanged(object? sender, DocumentChange change)
+    {
+        if (!ReferenceEquals(sender, fva)) return;
+        OnDocumentChanging(change);
+        if (QueueHeavyDisplay(change)) return;
+        ApplyDisplayChange(change);
+    }
+
+    private void ApplyDisplayChange(DocumentChange change)
+    {
+        bool patched = true;
+        GaW.UpdateDisplayList(list => patched = DisplayListBuilderFor().Update(list, change));
+        if (!patched && fva is { } document && GaW.DisplayList is { } shown)
+            GaW.SetDisplayList(DisplayListBuilderFor().Build(document, shown.Space), true);
+    }
+
+    /// <summary>Opening or closing a block for editing switches the canvas's space.</summary>
+    private void OnDocumentSpaceChanged(object? sender, EventArgs e)
+    {
+        if (ReferenceEquals(sender, fva) && fva is { } document) c(document);
+    }
+
+    /// <summary>A new geolocation gives a new georeference for the map.</summary>
+    private void OnDocumentGeoLocationChanged(object? sender, EventArgs e)
+    {
+        if (!ReferenceEquals(sender, fva) || fva is not { } document) return;
+        geoRef = document.Settings.Geo is { } location ? JalteTia.Geo.Projections.DrawingGeoreference.Create(location)! : null!;
+        UpdateGeoSystemButton();
+        UpdateGeoMap();
+    }
+
+    /// <summary>The drawing's linear precision follows its units.</summary>
+    private void OnDocumentUnitsChanged(object? sender, EventArgs e)
+    {
+        if (!ReferenceEquals(sender, fva) || fva is not { } document) return;
+        fvA = Math.Clamp(document.Settings.LinearUnitPrecision, 0, 8);
+        GaW.InvalidateOverlay();
+    }
+
+    /// <summary>The colour choices follow the active drawing's layers.</summary>
+    private void RefreshColorMenus() => RefreshLayerControls();
 }
