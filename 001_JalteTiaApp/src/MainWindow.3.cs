@@ -97,8 +97,8 @@ public partial class MainWindow : Window, ICadHost
         RegisterProjectSetupCommand();                               // sheets list
         RegisterUrban();                               // cloud settings
 
-        this.A(AppEventBus.WindowHideRequested, (window, _) => window.Hide());
-        this.A(AppEventBus.WindowShowRequested, (window, _) => window.Show());
+        this.SubscribeTopic(AppEventBus.WindowHideRequested, (window, _) => window.Hide());
+        this.SubscribeTopic(AppEventBus.WindowShowRequested, (window, _) => window.Show());
         GaW.CursorWorldMoved += events.OnCursorWorld;
         GaW.ZoomInLimitReached += (_, _) => WriteLine(Strings.Get("Prompt.MinZoom"));
         GaW.SelectionChanged += (_, _) => this.PublishTopics(AppEventBus.SelectionChanged);
@@ -362,12 +362,12 @@ public partial class MainWindow : Window, ICadHost
             Center();
             // The choice between building a fresh snapshot and reusing an existing one depends on
             // CacheLog.IncludeImageSizes.
-            DisplayList value = CacheLog.IncludeImageSizes ? fva.Snapshot(fvB.TextMeasurer) : fva.EnsureSnapshot(fvB.TextMeasurer);
-            ConcurrentDictionary<string, PaneRender> panes = GBN.Panes;
+            DisplayList value = CacheLog.IncludeImageSizes ? DisplayListBuilderFor(true).Build(fva, GaW.DisplayList?.Space ?? fva.ModelSpace) : DisplayListBuilderFor().Build(fva, GaW.DisplayList?.Space ?? fva.ModelSpace);
+            ConcurrentDictionary<string, PaneRender> panes = _paneRenders;
             using CancellationTokenSource cancellation = new CancellationTokenSource();
             // Bh runs on a worker thread so the UI stays responsive while the backdrop is built.
-            var behind = await Task.Run(Bh);
-            await Preview.Shared.WarmAsync(ref fukS, ref fukT, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fvB.TextMeasurer), panes, fVZ, value.Settings, fvB.TextMeasurer);
+            var behind = await Task.Run(MapBehindCanvas);
+            await Preview.Shared.WarmAsync(ref _warmList, ref _warmGeneration, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fvB.TextMeasurer), panes, fVZ, value.Settings, fvB.TextMeasurer);
         }
         catch (Exception exception)
         {

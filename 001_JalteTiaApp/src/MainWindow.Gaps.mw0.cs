@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using JalteTia.Editor.Drafting;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -777,4 +778,71 @@ public partial class MainWindow
 
     /// <summary>The colour choices follow the active drawing's layers.</summary>
     private void RefreshColorMenus() => RefreshLayerControls();
+
+    // --- REGEN (MainWindow.3.cs) ---
+
+    /// <summary>Whether REGEN builds with the embedded images measured afresh (the collected build) or reuses them.</summary>
+    private static class CacheLog
+    {
+        public static bool IncludeImageSizes { get; set; }
+    }
+
+    /// <summary>REGEN keeps the view where it is; the scene is redrawn around it.</summary>
+    private void Center() => GaW.InvalidateScene();
+
+    /// <summary>A layout viewport's last render, by viewport key.</summary>
+    private sealed record PaneRender(DisplayList List, Rect2d Bounds);
+
+    private readonly ConcurrentDictionary<string, PaneRender> _paneRenders = new();
+
+    /// <summary>The map drawn behind the drawing, as it stands.</summary>
+    private MapUnderlay? MapBehindCanvas() => GaW.Map;
+
+    /// <summary>Puts the rebuilt list on the canvas (keeping the selection), with the map behind it; the layout panes
+    /// rendered from the old list are dropped.</summary>
+    private DisplayList DisplayBehindCanvas(DisplayList list, MapUnderlay? behind, ConcurrentDictionary<string, PaneRender> panes,
+        DraftingSettings drafting, DrawingSettings settings, JalteTia.Core.Text.ITextMeasurer measurer)
+    {
+        panes.Clear();
+        GaW.SetDisplayList(list, true);
+        if (behind is not null) GaW.Map = behind;
+        return list;
+    }
+
+    /// <summary>The list REGEN last showed, and how many times it ran.</summary>
+    private DisplayList? _warmList;
+    private int _warmGeneration;
+
+    /// <summary>Keeps the list REGEN last showed until it is replaced (the older one is disposed), and counts the runs.</summary>
+    private sealed class Preview
+    {
+        public static Preview Shared { get; } = new();
+
+        public Task WarmAsync(ref DisplayList? shown, ref int generation, CancellationTokenSource cancellation, DisplayList list,
+            ConcurrentDictionary<string, PaneRender> panes, DraftingSettings drafting, DrawingSettings settings, JalteTia.Core.Text.ITextMeasurer measurer)
+        {
+            if (cancellation.IsCancellationRequested) return Task.CompletedTask;
+            shown = list;
+            generation++;
+            return Task.CompletedTask;
+        }
+    }
+
+    // --- the window's topics (MainWindow.3.cs) ---
+
+    private readonly Dictionary<string, List<Action<MainWindow, object?>>> _topicHandlers = new(StringComparer.Ordinal);
+
+    /// <summary>Runs <paramref name="handler"/> each time <paramref name="topic"/> is published to this window.</summary>
+    private void SubscribeTopic(string topic, Action<MainWindow, object?> handler)
+    {
+        if (!_topicHandlers.TryGetValue(topic, out var handlers)) _topicHandlers[topic] = handlers = [];
+        handlers.Add(handler);
+    }
+
+    /// <summary>Publishes <paramref name="topic"/> to this window's subscribers, in the order they subscribed.</summary>
+    internal void PublishTopics(string topic, object? payload = null)
+    {
+        if (_topicHandlers.TryGetValue(topic, out var handlers))
+            foreach (var handler in handlers.ToList()) handler(this, payload);
+    }
 }

@@ -93,4 +93,7 @@ public sealed class DisplayList : IDisposable
             Entities.Clear();
             ByEntity.Clear();
         }
+
+    /// <summary>The drawing settings the list was built under (its document's).</summary>
+    public DrawingSettings Settings => Document.Settings;
 }
