@@ -367,7 +367,7 @@ public partial class MainWindow : Window, ICadHost
     {
         if (fva is not { } doc) return [];
         return GeoGlebas.All(doc).SelectMany(g => new[] { g.Name })
-            .Concat(GeoDivision.All(doc).Select(record => GeoGlebas.Of(doc, record)).OfType<GeoGleba>().SelectMany(g => new[] { g.Name }))
+            .Concat(GeoDivision.All(doc).Select(record => GeoDivision.VirtualMatrix(doc, record)).OfType<GeoGleba>().SelectMany(g => new[] { g.Name }))
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();

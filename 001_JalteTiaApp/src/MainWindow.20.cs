@@ -286,7 +286,7 @@ public partial class MainWindow : Window, ICadHost
     private int GetSelectionAreaOpacity() => fYI.SelectionAreaOpacity; private void PutSelectionAreaOpacity(int value) => UpdateOptions(s => s.SelectionAreaOpacity = value);
 
     /// <summary>FADECTL as SET.</summary>
-    private int Get3dFadePercent() => ReadEffectLevel(VisualEffects.FormForKey(VisualEffects.FadeKey), fZA);
+    private int Get3dFadePercent() => ReadEffectLevel(VisualEffects.FormForKey(VisualEffects.FadeKey), DefaultFadePercent);
     /// <summary>FADECTL set.</summary>
     private void Put3dFadePercent(int value) => UpdateOptions(s => s.FadeCtl = value);
 

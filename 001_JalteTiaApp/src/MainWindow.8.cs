@@ -175,7 +175,7 @@ public partial class MainWindow
         {
             try
             {
-                var image = await Geo.Imagery.TileDownloader.GetAsync(source, key.Z, key.X, key.Y);
+                var image = await source.GetTileAsync(key) is { } bytes ? SKImage.FromEncodedData(bytes) : null;
                 Dispatcher.UIThread.Post(() => SetGeoTileResult(key, image, false, null));
             }
             catch (OperationCanceledException)
@@ -281,7 +281,7 @@ public partial class MainWindow
         IReadOnlyDictionary<string, string> a,
         IReadOnlyDictionary<string, string> b) =>
         Assistant.Engineering.GeoPerimeter.LimitGroups
-            .All(group => Assistant.Engineering.GeoLimitsClip.Get(a, group) == Assistant.Engineering.GeoLimitsClip.Get(b, group));
+            .All(group => a.GetValueOrDefault(group) == b.GetValueOrDefault(group));
 
     /// <summary>
     /// Redraws the confrontante lines of the active drawing's perimeter in one undoable step.
@@ -317,7 +317,7 @@ public partial class MainWindow
     {
         if (!CheckGeoPerimeter(out var document, out var session)) return;
 
-        await DrawGeoPerimeterAsync(document, session, session.Drag.Z, session.Drag.W);
+        await DrawGeoPerimeterAsync(document, session, session.Ui.PickTolerance, session.Ui.PickTolerance);
     }
 
     private async Task DrawGeoPerimeterAsync(
@@ -346,7 +346,7 @@ public partial class MainWindow
         {
             _geoPanel?.Reload();
             var rough = _geoPanel?.IsDrawing == true
-                ? Assistant.Engineering.GeoPerimeter.Rough(session.SnapPoints(session.CurrentLayout))
+                ? Assistant.Engineering.GeoPerimeter.Rough(document.ModelSpace.Entities.SelectMany(entity => entity.GetGripPoints()).ToList())
                 : null;
             if (rough is null)
             {
@@ -354,8 +354,8 @@ public partial class MainWindow
                 return;
             }
 
-            _geoPanel?.LoadLimits(null);
-            _geoPanel?.LoadProposal(Assistant.Engineering.GeoProposalMap.Build(rough));
+            _geoPanel?.ShowProposal(null);
+            _geoPanel?.ShowDrawing(rough.Positions, PaperUnits.MetersPerUnit(document));
             if (!KeExtentMode.Items.Contains(Assistant.Engineering.GeoPerimeter.ExtentRough))
                 KeExtentMode.Items.Add(Assistant.Engineering.GeoPerimeter.ExtentRough);
             await KeChooseExtentAsync(Assistant.Engineering.GeoPerimeter.ExtentRough);
@@ -382,13 +382,13 @@ public partial class MainWindow
             foreach (var marker in electionMarkers)
                 entities.Add(marker);
             entities.AddRange(plate);
-            session.BufferedWrite(entities);
+            AddToModelSpace(session, entities);
         }
 
         WriteMarkers();
 
-        _geoPanel?.LoadLimits(proposal.AlignmentLimits, proposal.AlignmentLimitDiagnostic);
-        _geoPanel?.LoadProposal(Assistant.Engineering.GeoProposalMap.Build(proposal));
+        _geoPanel?.ShowProposal(proposal.InsideText);
+        _geoPanel?.ShowDrawing(proposal.Positions, PaperUnits.MetersPerUnit(document));
         _geoPanel?.Reload();
         WriteLine($"{(_geoPanel?.IsDrawing == true
                ? Lang.Cad.GeoInsidesAuto

@@ -845,4 +845,69 @@ public partial class MainWindow
         if (_topicHandlers.TryGetValue(topic, out var handlers))
             foreach (var handler in handlers.ToList()) handler(this, payload);
     }
+
+    /// <summary>FADECTL while the option is unset (percent).</summary>
+    private const int DefaultFadePercent = 50;
+
+    /// <summary>Asks for a point limited by <paramref name="filter"/>; null when cancelled or empty.</summary>
+    private async Task<Vector3d?> PickPointAsync(string prompt, PickFilter filter, bool allowEmpty)
+        => await RequestPromptAsync(prompt, filter, allowEmpty) is { Status: PromptStatus.Ok } result ? result.Point : null;
+
+    /// <summary>A replaced display list is let go once the canvas shows the new one.</summary>
+    private static class FrozenState
+    {
+        public static void RefreshChrome(DisplayList old) => old.Dispose();
+    }
+
+    /// <summary>Redraws the drawing's geo stamps from their model, as one undo step, and says so.</summary>
+    private Task WriteGeoStampAsync(Document document, EditorSession session, string message)
+    {
+        using var transaction = document.StartTransaction(message);
+        if (GeoSheet.RefreshStamps(session, transaction) > 0)
+        {
+            transaction.Commit();
+            WriteLine(message);
+        }
+        return Task.CompletedTask;
+    }
+
+    // --- the perimeter proposal (MainWindow.8.cs) ---
+
+    /// <summary>Shows the chosen extent mode in the extent box.</summary>
+    private Task KeChooseExtentAsync(string extent)
+    {
+        KeExtentMode.SelectedItem = extent;
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The gleba plate takes the confrontante colours of the open transaction's redraw.</summary>
+    private static void SetGeoPlateSameColor(EditorSession session, Document document)
+    {
+        if (document.ActiveTransaction is { } transaction) GeoPerimeter.RedrawConfrontanteLines(session, transaction);
+    }
+
+    /// <summary>Adds the entities to model space as one undo step.</summary>
+    private static void AddToModelSpace(EditorSession session, IReadOnlyList<Entity> entities)
+    {
+        if (entities.Count == 0) return;
+        using var transaction = session.StartTransaction(nameof(AddToModelSpace));
+        foreach (var entity in entities) transaction.Add(entity, session.Document.ModelSpace);
+        transaction.Commit();
+    }
+
+    // --- the options host's update and file-association hooks (MainWindow.Options.cs) ---
+
+    /// <summary>The update service's state for the Updates page.</summary>
+    private string UpdateStatusText() => fzg is { } updates ? updates.Situacao : string.Empty;
+
+    /// <summary>Checks for an update now and answers with the service's state (or its error).</summary>
+    private async Task<string?> CheckUpdatesNowAsync()
+    {
+        if (fzg is not { } updates) return null;
+        await updates.VerificarAsync(true);
+        return updates.Erro.Length > 0 ? updates.Erro : updates.Situacao;
+    }
+
+    /// <summary>The command that opens a drawing in this program, for the file association.</summary>
+    private static string FileAssociationCommand(string path) => $"\"{Environment.ProcessPath}\" \"{path}\"";
 }

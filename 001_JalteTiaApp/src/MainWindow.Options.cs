@@ -197,8 +197,8 @@ public partial class MainWindow
             SigefSessionClear = ClearSigefProfileAsync,
 
             // the update check: status text for the Updates page, and a manual check
-            UpdateStatus = JalteTia.App.Services.UpdateCheck.StatusText,
-            CheckUpdates = async () => await JalteTia.App.Services.UpdateCheck.CheckAsync(force: true),
+            UpdateStatus = UpdateStatusText,
+            CheckUpdates = async () => await CheckUpdatesNowAsync(),
             // The device name is appended only when the renderer name doesn't already contain it, so
             // it never appears twice.
             GraphicsSummary = string.Concat($"Using \"{GaW.ActiveRenderer}"
@@ -206,7 +206,7 @@ public partial class MainWindow
                     && !GaW.ActiveRenderer.Contains(device, StringComparison.OrdinalIgnoreCase)
                     ? $" ({device})" : string.Empty)
                 + $"\" on Graphics3D. Compositional visual rendering is {JalteTia.App.Services.PresentationSetup.ChosenAdapter ?? "off"}."),
-            FileAssociation = JalteTia.App.Services.DrawingFileType.CommandLine,
+            FileAssociation = FileAssociationCommand,
 
             Help = ShowHelp,
             AssistantStatus = AssistantStatusAsync,

@@ -1,3 +1,5 @@
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
 using JalteTia.Editor;
 
 namespace JalteTia.Assistant.Engineering;
@@ -17,5 +19,27 @@ public static partial class GeoPerimeter
         }
         tr.Commit();
         return open.Count;
+    }
+
+    /// <summary>The extent choice for a rough outline (the hull of the drawing's points).</summary>
+    public const string ExtentRough = nameof(ExtentRough);
+
+    /// <summary>The automatic proposal, worked out off the UI thread; null when the drawing has too few usable points.</summary>
+    public static Task<GeoAutoProposal?> AutoProposeAsync(Document d, DrawingSettings settings, Action<string>? progress) =>
+        Task.Run<GeoAutoProposal?>(() =>
+        {
+            try { return AutoProposal(d); }
+            catch (InvalidOperationException error)
+            {
+                progress?.Invoke(error.Message);
+                return null;
+            }
+        });
+
+    /// <summary>A rough outline: the convex hull of the points; null with fewer than three hull points.</summary>
+    public static GeoAutoProposal? Rough(IReadOnlyList<Vector3d> points)
+    {
+        var hull = GeometryOps.ConvexHull(points);
+        return hull.Count < 3 ? null : new GeoAutoProposal(hull, ExtentRough, []);
     }
 }

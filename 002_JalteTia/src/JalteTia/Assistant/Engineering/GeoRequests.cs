@@ -29,6 +29,12 @@ public sealed record GeoAutoProposal(List<Vector3d> Positions, string How, IRead
     public string InsideText => Inside.Count == 0 ? string.Empty
         : (Inside.Count == 1 ? "1 interior point: " : $"{Inside.Count} interior points: ")
           + string.Join(", ", Inside.Take(20).Select(p => p.Name)) + (Inside.Count > 20 ? ", …" : string.Empty);
+
+    /// <summary>The inside points that look like boundary points: the boundary takes them.</summary>
+    public IReadOnlyCollection<string> AlignmentCodes => [.. Inside.Where(p => p.LooksLikeBoundary).Select(p => p.Name)];
+
+    /// <summary>The inside points that don't: they stay off the boundary.</summary>
+    public IReadOnlyCollection<string> ExcludedAlignmentCodes => [.. Inside.Where(p => !p.LooksLikeBoundary).Select(p => p.Name)];
 }
 
 /// <summary>A run of sides walked in order, modulo the vertex count.</summary>
