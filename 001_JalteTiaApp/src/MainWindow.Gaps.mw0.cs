@@ -180,12 +180,13 @@ public partial class MainWindow
     /// <summary>The Windows-only overlay that shows long work above native child windows.</summary>
     private BusyOverlay? _busyOverlay;
 
-    /// <summary>A document's packaged models are read afresh on next use once it closes.</summary>
+    /// <summary>The document models keep no state per document (they are read from their files on each use): nothing to release.</summary>
     private static void ReleaseDocumentModels(Document document) { }
 
     /// <summary>Flushes the drawing tabs' pending autosave work.</summary>
     private void FlushPending() => CheckAutoSave();
 
+    /// <summary>A parked tab holds no pending work of its own: the autosave writes the active drawing.</summary>
     private void FlushTab(DrawingTab tab) { }
 
     /// <summary>Loads a drawing for publishing, through the cache when one is given; null when it can't be read.</summary>
@@ -241,8 +242,9 @@ public partial class MainWindow
 
     // --- mentions, update, display-list queue (MainWindow.36.axaml.cs) ---
 
-    /// <summary>The assistant's answer to a context question; none while no assistant answers here.</summary>
-    private Task<string?> InvokeOpenAsync(string question) => Task.FromResult<string?>(null);
+    /// <summary>What the assistant's read-only tool <paramref name="tool"/> reports on the open drawing; null when it fails.</summary>
+    private async Task<string?> InvokeOpenAsync(string tool)
+        => await AssistantEngine.QueryAsync(tool, null) is { IsError: false } outcome ? outcome.Text : null;
 
     /// <summary>The first line of a listing that names <paramref name="name"/>; null when none does.</summary>
     private static string? Mention(string? listing, string name)
@@ -292,7 +294,7 @@ public partial class MainWindow
 
     private async Task<(string Current, IReadOnlyList<GeoCardStyle> Styles)?> PickCardStyleAsync(string name, IReadOnlyList<GeoCardStyle> loaded, Window parent)
     {
-        var dialog = new CardStyleWindow(loaded, name, style => PreviewRenderer(fva)(GeoStampModels.Available().First()), [], true, false, null);
+        var dialog = new CardStyleWindow(loaded, name, static _ => null!, [], true, false, null);
         return await dialog.ShowDialog<bool>(parent) ? (dialog.Selected.Id, dialog.CardStyles) : null;
     }
 
