@@ -82,8 +82,6 @@ public partial class MainWindow
 
     // --- publish / plot / busy (MainWindow.20.cs) ---
 
-    private int ReadEffectLevel(int? form, int fallback) => form ?? fallback;
-
     private Task ShowHelpAsync(Window? owner)
     {
         ShowHelp();
@@ -114,12 +112,6 @@ public partial class MainWindow
     }
 
     // --- options (MainWindow.Options.cs) ---
-
-    /// <summary>The hatch pattern library loaded from the pattern files; null reloads it on next use.</summary>
-    private object? _patternLibrary;
-
-    /// <summary>The linetypes loaded from the linetype files; null reloads them on next use.</summary>
-    private object? _runtimeLines;
 
     /// <summary>The drawing whose changes the window follows: the active one.</summary>
     private Document? Server => fva;

@@ -108,13 +108,13 @@ public partial class MainWindow
         {
             editing.HatchPatternFiles = s.PatternFiles.ToList();
             // Clearing the loaded library makes the next use reload it from the new file list.
-            _patternLibrary = null;
+            fvC = null;
         }
         if (linesChanged)
         {
             editing.LineTypeFiles = s.LineTypeFiles.ToList();
             // Clearing the loaded linetypes makes the next use reload them from the new file list.
-            _runtimeLines = null;
+            fvc = null;
         }
         editing.AutoSaveFolder = autoSave;
         editing.AutoSaveMinutes = s.AutoSaveMinutes;
