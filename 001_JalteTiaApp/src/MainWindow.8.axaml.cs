@@ -610,7 +610,7 @@ public partial class MainWindow : Window, ICadHost
             }
             else
             {
-                foreach (Layout layout in layouts)               { LayoutEdits.Move(target.ActiveTransaction!, target, layout, target.OrderedLayouts.Where(l => l != layout).ToList().IndexOf(before));   placed.Add(layout); }
+                foreach (Layout layout in layouts)               { LayoutEdits.Move(target.ActiveTransaction!, target, layout, before is null ? int.MaxValue : target.OrderedLayouts.Where(l => l != layout).ToList().IndexOf(before));   placed.Add(layout); }
             }
         });
         if (copy)
