@@ -25,7 +25,7 @@ public partial class MainWindow
                         new OpenDrawingInfo(index + 1, tab.Name,
                             tab.Document.FilePath, tab.Document.IsModified,
                             tab == _window._activeDrawing &&
-                                ! _window.viewportHost.IsVisible)));
+                                ! _window.ViewportHost.IsVisible)));
                 return list.AsReadOnly();
             }
         }

@@ -199,7 +199,7 @@ namespace JalteTia.App
 
         private void OnInputChanged(object sender, EventArgs e) => cs();
         private void OnInputCommitted(object sender, EventArgs e) { cs(); if (!fVW.IsCommandActive) cr(); }
-        private JalteTia.Core.Model.Document ActiveDocument() => fva;
+        private JalteTia.Core.Model.Document ActiveDocument => fva;
         private void SubmitText(string text) => D(text);
         private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => A(row.Surface, rest);
 

@@ -39,7 +39,7 @@ namespace JalteTia.App
             /// callers must handle null.
             /// </summary>
             public Document Document =>
-                !_window.InspectorView.IsVisible ? _window.fva : null;
+                !_window.StartPage.IsVisible ? _window.fva : null;
 
             public string DocumentName => _window.DrawingName;
 
@@ -53,7 +53,7 @@ namespace JalteTia.App
             {
                 // The live capture is stopped before the display list is read, so a session builds
                 // on the canvas as it stands rather than on a captured frame.
-                _window.Live.StopCapture(false);
+                _window.Live.FlushAll(false);
                 return _window.Canvas.DisplayList;
             }
 
@@ -85,16 +85,16 @@ namespace JalteTia.App
             {
                 // The same stop happens before every picture of the canvas, so no render shows a
                 // half-captured view.
-                _window.Live.StopCapture(false);
-                return _window.RenderPicture(width, height, area);
+                _window.Live.FlushAll(false);
+                return _window.RenderActiveDocumentPng(width, height, area);
             }
 
             public Assistant.Mcp.IAssistantImagery Imagery => _imagery;
 
             public byte[] RenderOverMap(int width, int height, BoundingBox3d area, Rendering.MapUnderlay map)
             {
-                _window.Live.StopCapture(false);
-                return _window.RenderPicture(width, height, area, map);
+                _window.Live.FlushAll(false);
+                return _window.TraceRender(width, height, area, map);
             }
 
             public (int Width, int Height) ViewSize =>
@@ -223,7 +223,7 @@ namespace JalteTia.App
                     Services.AttentionSignal.StartIfUnfocused(_window);
                     // This assumes a document session exists, unlike Report, which tolerates a
                     // missing one.
-                    return _window._assistantChat.AskApprovalAsync(request, cancellationToken);
+                    return _window._assistantChat.RequestApprovalAsync(request, cancellationToken);
                 });
             }
 
@@ -234,7 +234,7 @@ namespace JalteTia.App
                 Dispatcher.UIThread.Post(() =>
                 {
                     _window._assistantChat?.AddActivity(activity);
-                    _window._drawingInfoView?.Refresh();
+                    _window.fwg?.Refresh();
                     // Only work-level activity from a tool that edits or modifies the drawing is
                     // echoed to the command line; unknown tool names are skipped.
                     if (activity.Level == Assistant.Mcp.ToolLevel.Work
@@ -264,7 +264,7 @@ namespace JalteTia.App
             public System.Threading.Tasks.Task<Assistant.Mcp.TableReviewResult> ReviewTableAsync(
                 Assistant.Mcp.TableReviewRequest request, System.Threading.CancellationToken cancellationToken) =>
                 Dispatcher.UIThread.InvokeAsync(() =>
-                { _window.ThrottleOff(); return _window._assistantChat.ReviewTableAsync(request, cancellationToken); });
+                { _window.ThrottleOff(); return _window._assistantChat.RequestTableReviewAsync(request, cancellationToken); });
 
             public System.Threading.Tasks.Task<Assistant.Mcp.UserAnswer> AskUserAsync(
                 Assistant.Mcp.UserQuestion question, System.Threading.CancellationToken cancellationToken) =>
@@ -284,13 +284,13 @@ namespace JalteTia.App
                     // The pick is shown through the session, but the actual picking in the drawing
                     // is delegated back to the window with the session's token.
                     return _window._assistantChat.ShowPickAsync(
-                        request, token => _window.AskForPick(request, token), cancellationToken);
+                        request, token => _window.ExecuteMcpBridgeUserPickAsync(request, token), cancellationToken);
                 });
 
             public System.Threading.Tasks.Task<Assistant.Mcp.PlanDecision> ProposePlanAsync(
                 Assistant.Mcp.PlanProposal plan, System.Threading.CancellationToken cancellationToken) =>
                 Dispatcher.UIThread.InvokeAsync(() =>
-                { _window.ThrottleOff(); return _window._assistantChat.ProposePlanAsync(plan, cancellationToken); });
+                { _window.ThrottleOff(); return _window._assistantChat.ShowPlanSeamAsync(plan, cancellationToken); });
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ public partial class MainWindow
         {
             options = new GeoSheetOptions(AppStrings.cpk.Brda(183), null, 0, 0d, 0d, null, null)
             {
-                Blocks = new GeoBlockOptions().WithSituationDefaults(NonModalDialogs.GeoSituation, GoogleMapsKey != null),
+                Blocks = new GeoBlockOptions().WithSituationDefaults(fYI.GeoSituation, GoogleMapsKey != null),
                 LimitMarks = GeoPerimeter.LimitMarksOn(document),
             };
         }
@@ -49,7 +49,7 @@ public partial class MainWindow
             // polygon is passed to the window for display.
             proposals = await RunBusyAsync(
                 busy,
-                (progress, token) => GeoSheetProposals.Generate(document, glebas[0], options, progress: progress, cancellationToken: token));
+                (progress, token) => GeoSheetProposals.Build(editor, options, null, progress, token));
         }
         catch (OperationCanceledException)
         {
@@ -63,7 +63,7 @@ public partial class MainWindow
         }
         finally
         {
-            Done(busy);
+            CloseBusy(busy);
         }
 
         var window = new GeoSheetProposalsWindow(
@@ -94,7 +94,7 @@ public partial class MainWindow
         }
         if (window.LinkRequested is { } linkScale)
         {
-            LinkAllScales(linkScale); return;
+            SubmitText(linkScale); return;
         }
         // The build goes ahead only when the user approved and the window supplies both options
         // and a plan.
@@ -104,7 +104,7 @@ public partial class MainWindow
         }
 
         // A null cadastral choice means the user backed out, so nothing is built.
-        var cadastral = await GeoSheetCadastralAsync(document);
+        var cadastral = await AskExtraStampsAsync(document);
         if (cadastral is not { } useCadastral)
         {
             return;
@@ -120,7 +120,7 @@ public partial class MainWindow
             result = await RunBusyAsync(
                 busy1,
                 new WorkProgress(AppStrings.cpk.Brda(503), 0, 0),
-                BackgroundToken(),
+                BusyCancellation(),
                 () => GeoSheet.Build(document, glebas[0], options1, plan, notes, useCadastral));
         }
         catch (InvalidOperationException error)
@@ -130,7 +130,7 @@ public partial class MainWindow
         }
         finally
         {
-            Done(busy1);
+            CloseBusy(busy1);
         }
         // Only the first created layout is opened; this assumes the build returns at least one
         // layout.
@@ -145,7 +145,7 @@ public partial class MainWindow
               (plan.Warnings.Count > 0 ? AppStrings.cpk.Brda(633) + string.Join(AppStrings.cpk.Brda(633), plan.Warnings) : string.Empty));
         if (notes.Count > 0)
         {
-            WriteLine(ClosureNotesMessage(notes));
+            WriteLine(FormatWarnings(notes));
         }
         if (result.LeadersRemoved > 0)
         {
@@ -155,7 +155,7 @@ public partial class MainWindow
         {
             WriteLine(mapNote);
         }
-        NavigationModel?.Reload();
+        Gar.Reload();
     }
 
     public async Task SheetSetAsync()
@@ -178,7 +178,7 @@ public partial class MainWindow
         // cancelled; any other preview choice reopens the settings with the last request kept.
         while (true)
         {
-            choice = await SheetSetDialog(_sheetSetRequest, document.Settings.Project.Clone(), lots, ProjectForPicker).ShowDialog<SheetSetChoice>(this);
+            choice = await SheetSetDialog(_sheetSetRequest, document.Settings.Project.Clone(), lots, EditProjectDataAsync).ShowDialog<SheetSetChoice>(this);
             if (choice is null)
             {
                 CommandLine.Focus();
@@ -209,7 +209,7 @@ public partial class MainWindow
                 break;
             }
         }
-        SheetSetResult result;
+        global::AreaTracing.SheetPlan result;
         try
         {
             using (await editor.BusyAsync(AppStrings.cpk.Brda(471)))
@@ -219,7 +219,7 @@ public partial class MainWindow
                     // The sheets are created in a single transaction under the editor's entity
                     // defaults; an exception before the commit leaves it uncommitted.
                     using var transaction = document.StartTransaction(AppStrings.cpk.Brda(1));
-                    result = SheetSetBuilder.Create(editor, transaction, new SheetSetRequest(choice.Paper, choice.GeneralScale, choice.DetailScale, null, false));
+                    result = global::AreaTracing.SheetPlanner.GenerateSheetPlan(editor, transaction, new global::AreaTracing.SheetOptions(choice.Paper, choice.GeneralScale, choice.DetailScale, null, false));
                     transaction.Commit();
                 }
             }
@@ -236,7 +236,7 @@ public partial class MainWindow
         if (created5 is not null) ShowLayout(created5);
         if (choice.Publish)
         {
-            await PublishDialog(CalloutsWithNotes(document, result), PublishTarget());
+            await PublishDialog(CalloutsWithNotes(document, result), CreatePublishDialogContext());
         }
         CommandLine.Focus();
     }

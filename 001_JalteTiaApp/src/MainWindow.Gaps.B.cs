@@ -388,7 +388,7 @@ public partial class MainWindow
     private void CommitRename(TextBox editor, Layout layout)
     {
         RenameLayout(layout, editor.Text?.Trim() ?? string.Empty);
-        RebuildLayoutTabs();
+        RefreshLayoutTabs();
     }
 
     /// <summary>The tab menu's Copy: remembers the layout the menu's Paste then copies.</summary>

@@ -36,7 +36,7 @@ public partial class MainWindow
         var doc = fva;
         // A missing document and a refused transaction both come back as false, and the running
         // command is cancelled in either case.
-        return doc != null && TryRun(doc, L.LayoutTab_Command, _ => action(doc));
+        return doc != null && TryRun(doc, LayoutTabTexts.LayoutTab_Command, _ => action(doc));
     }
 
     /// <summary>Runs <paramref name="body"/> in a new transaction named <paramref name="name"/>;
@@ -60,7 +60,7 @@ public partial class MainWindow
     /// <summary>Creates the page setup manager for <paramref name="layout"/>.</summary>
     public PageSetupManagerWindow PageSetupManager(Document doc, Layout layout) =>
         new PageSetupManagerWindow(doc, layout, fYI.LayoutPageSetupOnNew,
-            body => TryRun(doc, L.PageSetup_Command, body))
+            body => TryRun(doc, LayoutTabTexts.PageSetup_Command, body))
         {
             Context = CreatePlotDialogContext(doc, layout, false),
         };
@@ -111,7 +111,7 @@ public partial class MainWindow
     private void WireLayoutTab(ToggleButton t, Layout lay)
     {
         if (_selectedLayouts.Contains(lay))
-            t.Classes.Add(L.LayoutTab_Selected_Class);
+            t.Classes.Add(LayoutTabTexts.LayoutTab_Selected_Class);
         t.ContextMenu = LayoutTabMenu(t, lay);
         t.DoubleTapped += (_, _) => BeginRenameTab(t, lay);
         // Right-click activates the layout too, so the menu acts on the highlighted tab.
@@ -140,32 +140,32 @@ public partial class MainWindow
         bool multiSelected = _selectedLayouts.Contains(lay) && _selectedLayouts.Count > 1;
         var menu = new ContextMenu();
 
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_Setup, () => _ = ShowPageSetupAsync(lay)));
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_Rename, () => BeginRenameTab(t, lay)));
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_Plot, () => _ = ShowPlotAsync(lay)));
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_Delete, () => DeleteLayout(lay), !multiSelected));
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_Activate, () =>
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_Setup, () => _ = ShowPageSetupAsync(lay)));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_Rename, () => BeginRenameTab(t, lay)));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_Plot, () => _ = ShowPlotAsync(lay)));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_Delete, () => DeleteLayout(lay), !multiSelected));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_Activate, () =>
         {
             ActivateLayout(lay);
             _ = ShowPageSetupOnCreateAsync(lay);
         }));
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_SelectAll, SelectAllLayoutTabs));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_SelectAll, SelectAllLayoutTabs));
         menu.Items.Add(new Separator());
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_Paste, () => PasteLayout(pasteLay), pasteLay != null));
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_Copy, () => CopyLayout(lay)));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_Paste, () => PasteLayout(pasteLay), pasteLay != null));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_Copy, () => CopyLayout(lay)));
         menu.Items.Add(new Separator());
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_WipeOut, () => WipeOutLayout(lay)));
-        var niItem = CreateMenuItem(L.Geo_Tab_Ni_Name, () => _ = GeoNiAsync(lay));
-        niItem.Name = L.Geo_Tab_Ni_Menu_Name;
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_WipeOut, () => WipeOutLayout(lay)));
+        var niItem = CreateMenuItem(LayoutTabTexts.Geo_Tab_Ni_Name, () => _ = GeoNiAsync(lay));
+        niItem.Name = LayoutTabTexts.Geo_Tab_Ni_Menu_Name;
         niItem.IsVisible = GeoSheet.IsSheet(lay);
         menu.Items.Add(niItem);
         // The menu is built once per tab, so whether the tab counts as a sheet is checked again on
         // every opening instead of relying on the state at build time.
         menu.Opening += (_, e) => niItem.IsVisible = GeoSheet.IsSheet(lay);
-        menu.Items.Add(CreateMenuItem(L.FileTab_Export_Pdf,        () => _ = ExportLayoutPdfAsync(lay)));
-        menu.Items.Add(CreateMenuItem(L.FileTab_Export_Dxf,        () => _ = ExportLayoutDxfAsync(lay)));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.FileTab_Export_Pdf,        () => _ = ExportLayoutPdfAsync(lay)));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.FileTab_Export_Dxf,        () => _ = ExportLayoutDxfAsync(lay)));
         menu.Items.Add(new Separator());
-        menu.Items.Add(CreateMenuItem(L.LayoutTab_Export_Jpeg, () => _ = ExportLayoutJpegAsync(lay)));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.LayoutTab_Export_Jpeg, () => _ = ExportLayoutJpegAsync(lay)));
         return menu;
     }
 
@@ -179,7 +179,7 @@ public partial class MainWindow
         // edit.
         if (index < 0) return;     // não é (mais) uma aba de layout
 
-        var editor = new TextBox { Name = L.LayoutTab_Edit_Name, Classes = { L.LayoutTabEditor_Class }, Text = layout.Name,
+        var editor = new TextBox { Name = LayoutTabTexts.LayoutTab_Edit_Name, Classes = { LayoutTabTexts.LayoutTabEditor_Class }, Text = layout.Name,
             MinWidth = 80 };
         // This flag is set only on Enter. It keeps the focus loss that follows a commit from being
         // treated as a cancel.
@@ -190,7 +190,7 @@ public partial class MainWindow
             else if (e.Key == Key.Escape) e.Handled = true;     // cancela no LostFocus
         };
         // Cancelado (Escape/perda de foco): a reconstrução refaz a aba.
-        editor.LostFocus += (_, _) => { if (!committed) RebuildLayoutTabs(); };
+        editor.LostFocus += (_, _) => { if (!committed) RefreshLayoutTabs(); };
         // The editor replaces the tab at the same index, so it keeps the tab's position in the
         // strip until a rebuild restores a button there.
         LayoutTabStrip.Children[index] = editor;
@@ -253,10 +253,10 @@ public partial class MainWindow
         LicenseStatusBanner!.IsVisible = !result.IsReleased;
         LicenseStatusText!.Text = result.Kind switch
         {
-            ValidationKind.GracePerpetual => L.Banner_GracePerpetual,
-            ValidationKind.GraceSubscription => L.Banner_GraceSubscription,
-            ValidationKind.AppExpired => L.Banner_TrialExpired,
-            _ => wasAllowed ? L.Banner_SessionBlocked : L.Banner_Status,
+            ValidationKind.GracePerpetual => LayoutTabTexts.Banner_GracePerpetual,
+            ValidationKind.GraceSubscription => LayoutTabTexts.Banner_GraceSubscription,
+            ValidationKind.AppExpired => LayoutTabTexts.Banner_TrialExpired,
+            _ => wasAllowed ? LayoutTabTexts.Banner_SessionBlocked : LayoutTabTexts.Banner_Status,
         };
         LicenseGate.Forget();
         // The badge appears only for a released session that was validated offline and has an
@@ -278,8 +278,8 @@ public partial class MainWindow
         {
             AppLog.Info("license session unblocked after revalidation");
         }
-        UpdateLicenseStatus();
-        ApplyChrome();
+        RefreshAccountButton();
+        UpdateTitleText();
     }
 
     private void JoinOpenedDoc(Document doc)
@@ -381,7 +381,7 @@ public partial class MainWindow
 
     private void LiveNoticeDismiss_Click(object? sender, RoutedEventArgs e)
     {
-        _liveDrawing?.Dismiss();
+        _liveDrawing?.FlushAll(true);
         GaW.Focus();
     }
 
@@ -392,7 +392,7 @@ public partial class MainWindow
 
     /// <summary>The docked subdivision panel while its dock is visible.</summary>
     internal LoteamentoPanel? LoteamentoPanel =>
-        Docking.IsVisible(L.Panel_Loteamento_Id) ? _loteamentoPanel : null;
+        Docking.IsVisible(LayoutTabTexts.Panel_Loteamento_Id) ? _loteamentoPanel : null;
 
     private void RegisterLoteamentoCommands() => LoteamentoCommands.EnsureRegistered();
 
@@ -403,7 +403,7 @@ public partial class MainWindow
 
     public void ShowLoteamento(bool show)
     {
-        Docking.SetVisible(L.Panel_Loteamento_Id, show);
+        Docking.SetVisible(LayoutTabTexts.Panel_Loteamento_Id, show);
         if (show)
         {
             _loteamentoPanel?.Refresh();
@@ -414,7 +414,7 @@ public partial class MainWindow
     {
         // Only one refresh may be pending at a time. Further requests before it runs are dropped,
         // and requests are ignored while the panel is hidden or not yet created.
-        if (_loteRefreshQueued || _loteamentoPanel is null || !Docking.IsVisible(L.Panel_Loteamento_Id))
+        if (_loteRefreshQueued || _loteamentoPanel is null || !Docking.IsVisible(LayoutTabTexts.Panel_Loteamento_Id))
         {
             return;
         }
@@ -430,12 +430,12 @@ public partial class MainWindow
 
     private bool TryLoteamentoCommand(string id)
     {
-        if (id == L.Command_ToggleLoteamento)
+        if (id == LayoutTabTexts.Command_ToggleLoteamento)
         {
-            ShowLoteamento(!Docking.IsVisible(L.Panel_Loteamento_Id));
+            ShowLoteamento(!Docking.IsVisible(LayoutTabTexts.Panel_Loteamento_Id));
             return true;
         }
-        if (id == L.Tab_Documents_Command)
+        if (id == LayoutTabTexts.Tab_Documents_Command)
         {
             ShowDocuments(true);
             return true;
@@ -445,44 +445,44 @@ public partial class MainWindow
 
     private RibbonTabDef LoteamentoRibbonTab()
     {
-        return new RibbonTabDef(L.Panel_Loteamento_Id, L.Tab_Loteamento_Header, new[]
+        return new RibbonTabDef(LayoutTabTexts.Panel_Loteamento_Id, LayoutTabTexts.Tab_Loteamento_Header, new[]
         {
-            Panel(L.Panel_LotFilter_Header,
-                new RibbonItem[] { Item(L.Icon_LotFilter, L.Cmd_LotFilter, L.Button_LotFilter_Label, L.Button_LotFilter_Tooltip) },
+            Panel(LayoutTabTexts.Panel_LotFilter_Header,
+                new RibbonItem[] { Item(LayoutTabTexts.Icon_LotFilter, LayoutTabTexts.Cmd_LotFilter, LayoutTabTexts.Button_LotFilter_Label, LayoutTabTexts.Button_LotFilter_Tooltip) },
                 Array.Empty<RibbonItem>(), null) with { KeepLabels = true },
-            Panel(L.Panel_LotEdit_Header,
+            Panel(LayoutTabTexts.Panel_LotEdit_Header,
                 new RibbonItem[]
                 {
-                    Item(L.Icon_LotRename, L.Cmd_LotRename, L.Button_LotRename_Label, L.Button_LotRename_Tooltip),
-                    Item(L.Icon_LotConfigure, L.Cmd_LotConfigure, L.Button_LotConfigure_Label, L.Button_LotConfigure_Tooltip)
+                    Item(LayoutTabTexts.Icon_LotRename, LayoutTabTexts.Cmd_LotRename, LayoutTabTexts.Button_LotRename_Label, LayoutTabTexts.Button_LotRename_Tooltip),
+                    Item(LayoutTabTexts.Icon_LotConfigure, LayoutTabTexts.Cmd_LotConfigure, LayoutTabTexts.Button_LotConfigure_Label, LayoutTabTexts.Button_LotConfigure_Tooltip)
                 },
                 Array.Empty<RibbonItem>(), null) with { KeepLabels = true },
-            Panel(L.Panel_LotCheck_Header,
-                new RibbonItem[] { Item(L.Icon_LotAverages, L.Cmd_LotAverages, L.Button_LotAverages_Label, L.Button_LotAverages_Tooltip) },
-                new RibbonItem[] { Item(L.Icon_LotCheckGeometry, L.Cmd_LotCheckGeometry, L.Button_LotCheckGeometry_Label, L.Button_LotCheckGeometry_Tooltip) },
+            Panel(LayoutTabTexts.Panel_LotCheck_Header,
+                new RibbonItem[] { Item(LayoutTabTexts.Icon_LotAverages, LayoutTabTexts.Cmd_LotAverages, LayoutTabTexts.Button_LotAverages_Label, LayoutTabTexts.Button_LotAverages_Tooltip) },
+                new RibbonItem[] { Item(LayoutTabTexts.Icon_LotCheckGeometry, LayoutTabTexts.Cmd_LotCheckGeometry, LayoutTabTexts.Button_LotCheckGeometry_Label, LayoutTabTexts.Button_LotCheckGeometry_Tooltip) },
                 null) with { KeepLabels = true },
-            Panel(L.Panel_LotPlan_Header,
-                new RibbonItem[] { Item(L.Icon_LotPlan, L.Cmd_LotPlan, L.Button_LotPlan_Label, L.Button_LotPlan_Tooltip) },
+            Panel(LayoutTabTexts.Panel_LotPlan_Header,
+                new RibbonItem[] { Item(LayoutTabTexts.Icon_LotPlan, LayoutTabTexts.Cmd_LotPlan, LayoutTabTexts.Button_LotPlan_Label, LayoutTabTexts.Button_LotPlan_Tooltip) },
                 new RibbonItem[]
                 {
-                    Item(L.Icon_LotExport, L.Cmd_LotExport, L.Button_LotExport_Label, L.Button_LotExport_Tooltip),
-                    Item(L.Icon_LotSummary, L.Cmd_LotSummary, L.Button_LotSummary_Label, L.Button_LotSummary_Tooltip)
+                    Item(LayoutTabTexts.Icon_LotExport, LayoutTabTexts.Cmd_LotExport, LayoutTabTexts.Button_LotExport_Label, LayoutTabTexts.Button_LotExport_Tooltip),
+                    Item(LayoutTabTexts.Icon_LotSummary, LayoutTabTexts.Cmd_LotSummary, LayoutTabTexts.Button_LotSummary_Label, LayoutTabTexts.Button_LotSummary_Tooltip)
                 },
                 null) with { KeepLabels = true },
-            Panel(L.Panel_LotData_Header,
-                new RibbonItem[] { Item(L.Icon_LotData, L.Cmd_LotData, L.Button_LotData_Label, L.Button_LotData_Tooltip) },
+            Panel(LayoutTabTexts.Panel_LotData_Header,
+                new RibbonItem[] { Item(LayoutTabTexts.Icon_LotData, LayoutTabTexts.Cmd_LotData, LayoutTabTexts.Button_LotData_Label, LayoutTabTexts.Button_LotData_Tooltip) },
                 Array.Empty<RibbonItem>(), null) with { KeepLabels = true },
-            Panel(L.Panel_Sheets_Header, Array.Empty<RibbonItem>(), new RibbonItem[]
+            Panel(LayoutTabTexts.Panel_Sheets_Header, Array.Empty<RibbonItem>(), new RibbonItem[]
             {
-                Flyout(L.SheetFlyout_Label, L.SheetFlyout_Tooltip, new RibbonItem[]
+                Flyout(LayoutTabTexts.SheetFlyout_Label, LayoutTabTexts.SheetFlyout_Tooltip, new RibbonItem[]
                 {
-                    Item(L.Icon_LotFilter, L.SheetFlyout_Item1_Command, L.SheetFlyout_Item1_Label, L.SheetFlyout_Item1_Tooltip),
-                    Item(L.Icon_LayoutNew, L.Cmd_LayoutNew, L.Button_LayoutNew_Label, L.Button_LayoutNew_Tooltip),
-                    Item(L.Icon_SheetFlyout_Item3, L.SheetFlyout_Item3_Command, L.SheetFlyout_Item3_Label, L.SheetFlyout_Item3_Tooltip),
-                    Item(L.Icon_LotRename, L.SheetFlyout_Item4_Command, L.SheetFlyout_Item4_Label, L.SheetFlyout_Item4_Tooltip),
-                    Item(L.Icon_SheetFlyout_Item5, L.SheetFlyout_Item5_Command, L.SheetFlyout_Item5_Label, L.SheetFlyout_Item5_Tooltip)
+                    Item(LayoutTabTexts.Icon_LotFilter, LayoutTabTexts.SheetFlyout_Item1_Command, LayoutTabTexts.SheetFlyout_Item1_Label, LayoutTabTexts.SheetFlyout_Item1_Tooltip),
+                    Item(LayoutTabTexts.Icon_LayoutNew, LayoutTabTexts.Cmd_LayoutNew, LayoutTabTexts.Button_LayoutNew_Label, LayoutTabTexts.Button_LayoutNew_Tooltip),
+                    Item(LayoutTabTexts.Icon_SheetFlyout_Item3, LayoutTabTexts.SheetFlyout_Item3_Command, LayoutTabTexts.SheetFlyout_Item3_Label, LayoutTabTexts.SheetFlyout_Item3_Tooltip),
+                    Item(LayoutTabTexts.Icon_LotRename, LayoutTabTexts.SheetFlyout_Item4_Command, LayoutTabTexts.SheetFlyout_Item4_Label, LayoutTabTexts.SheetFlyout_Item4_Tooltip),
+                    Item(LayoutTabTexts.Icon_SheetFlyout_Item5, LayoutTabTexts.SheetFlyout_Item5_Command, LayoutTabTexts.SheetFlyout_Item5_Label, LayoutTabTexts.SheetFlyout_Item5_Tooltip)
                 }),
-                Item(L.Icon_LoteamentoToggle, L.Command_ToggleLoteamento, L.Toggle_LoteamentoPanel_Label, L.Toggle_LoteamentoPanel_Tooltip)
+                Item(LayoutTabTexts.Icon_LoteamentoToggle, LayoutTabTexts.Command_ToggleLoteamento, LayoutTabTexts.Toggle_LoteamentoPanel_Label, LayoutTabTexts.Toggle_LoteamentoPanel_Tooltip)
             }, null) with { KeepLabels = true }
         }, false);
     }
@@ -506,7 +506,7 @@ public partial class MainWindow
             panel.Activate();
             return;
         }
-        _lotsPanel = new LotsPanelWindow(fva, Zoom);
+        _lotsPanel = new LotsPanelWindow(() => fva, entity => ZoomToEntities(entity));
         _lotsPanel.Closed += (sender, _) =>
         {
             // Only the window still held here clears the field. A closing window that has already
@@ -563,12 +563,12 @@ public partial class MainWindow
     {
         // Each variable is registered with its inclusive allowed range: 0–3, 0–3, 0–4, 0–100 and
         // 0–1. The last one is read-only.
-        variables.Register(SystemVariable.Integer(L.ViewVariable1_Name, L.ViewVariable1_Description, 0, 3, GetViewVariable1, SetViewVariable1));
-        variables.Register(SystemVariable.Integer(L.ViewVariable2_Name, L.ViewVariable2_Description, 0, 3, GetViewVariable2, SetViewVariable2));
-        variables.Register(SystemVariable.Integer(L.ViewVariable3_Name, L.ViewVariable3_Description, 0, 4, GetViewVariable3, SetViewVariable3));
-        variables.Register(SystemVariable.Integer(L.ViewVariable4_Name, L.ViewVariable4_Description, 0, 100, GetViewVariable4, SetViewVariable4));
-        variables.Register(SystemVariable.Integer(L.ViewVariable5_Name, L.ViewVariable5_Description, 0, 1, GetViewVariable5, SetViewVariable5));
-        variables.Register(SystemVariable.ReadOnly(L.ViewVariable6_Name, L.ViewVariable6_Description, GetViewVariable6));
+        variables.Register(SystemVariable.Integer(LayoutTabTexts.ViewVariable1_Name, LayoutTabTexts.ViewVariable1_Description, 0, 3, GetViewVariable1, SetViewVariable1));
+        variables.Register(SystemVariable.Integer(LayoutTabTexts.ViewVariable2_Name, LayoutTabTexts.ViewVariable2_Description, 0, 3, GetViewVariable2, SetViewVariable2));
+        variables.Register(SystemVariable.Integer(LayoutTabTexts.ViewVariable3_Name, LayoutTabTexts.ViewVariable3_Description, 0, 4, GetViewVariable3, SetViewVariable3));
+        variables.Register(SystemVariable.Integer(LayoutTabTexts.ViewVariable4_Name, LayoutTabTexts.ViewVariable4_Description, 0, 100, GetViewVariable4, SetViewVariable4));
+        variables.Register(SystemVariable.Integer(LayoutTabTexts.ViewVariable5_Name, LayoutTabTexts.ViewVariable5_Description, 0, 1, GetViewVariable5, SetViewVariable5));
+        variables.Register(SystemVariable.ReadOnly(LayoutTabTexts.ViewVariable6_Name, LayoutTabTexts.ViewVariable6_Description, GetViewVariable6));
     }
 
     /// <summary>Radians → degrees.</summary>

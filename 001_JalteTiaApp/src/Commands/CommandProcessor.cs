@@ -481,4 +481,7 @@ public sealed class CommandProcessor
         Prompt = prompt;
         PromptChanged?.Invoke(this, EventArgs.Empty);
     }
+
+    /// <summary>The commands running now: the active one and the transparent ones over it.</summary>
+    public int LiveActiveCount => IsCommandActive ? 1 + _transparentDepth : 0;
 }

@@ -23,7 +23,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// it, or until ct is cancelled; the returned decision comes from the card's buttons or the
     /// refine box.
     /// </summary>
-    private async Task<PlanDecision> ShowPlanSeamAsync(
+    internal async Task<PlanDecision> ShowPlanSeamAsync(
         PlanProposal proposal, CancellationToken ct)
     {
         // Ein veralteter Entscheid muss zu einer Abbruch-Nachricht werden, nicht

@@ -23,7 +23,14 @@ public sealed record UserAnswer(bool Answered, string Text, int? Option = null);
 /// <summary>A live point/entity pick the agent asks the user to make in the 3D view.</summary>
 /// <param name="Kind">What is being picked, by which the UI picks its handler and cursor hints.</param>
 /// <param name="Message">Short prompt the status strip shows while the pick runs.</param>
-public sealed record UserPickRequest(UserPickKind Kind, string Message);
+public sealed record UserPickRequest(UserPickKind Kind, string Message)
+{
+    /// <summary>The plane the picked points are put on, or null to keep their own Z.</summary>
+    public double? PlanarZ { get; init; }
+
+    /// <summary>How many points the pick takes.</summary>
+    public int Count { get; init; } = 1;
+}
 
 /// <summary>
 /// Done says whether the pick finished. Points and Entities carry what was picked, and Problem,

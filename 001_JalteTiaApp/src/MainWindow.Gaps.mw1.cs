@@ -1,0 +1,301 @@
+using System.Globalization;
+using Avalonia.Controls;
+using JalteTia.App.Controls;
+using JalteTia.App.Dialogs;
+using JalteTia.App.Services;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Model;
+using JalteTia.Editor;
+using JalteTia.Rendering;
+using SkiaSharp;
+
+namespace JalteTia.App;
+
+/// <summary>MainWindow members its parts call and no part declares (group mw1), written from their callers.</summary>
+public partial class MainWindow
+{
+    // --- layout tabs ---
+
+    /// <summary>The tab menu's Plot: plots with the layout shown.</summary>
+    private Task ShowPlotAsync(Layout layout)
+    {
+        ActivateLayout(layout);
+        return fvB is { } session ? RunPlotAsync(session) : Task.CompletedTask;
+    }
+
+    /// <summary>The tab menu's Paste: a copy of the remembered layout goes before the shown one.</summary>
+    private void PasteLayout(Layout? layout)
+    {
+        if (layout is null) return;
+        MoveOrCopyLayouts([layout], GaW.Layout?.Layout!, true);
+        RefreshLayoutTabs();
+    }
+
+    /// <summary>The tab menu's Wipe out: erases everything drawn on the layout's paper, its viewports kept.</summary>
+    private void WipeOutLayout(Layout layout)
+    {
+        if (fva is not { } document) return;
+        var entities = layout.Block.Entities.Where(entity => entity is not JalteTia.Core.Entities.PaperViewport).ToList();
+        if (entities.Count == 0) return;
+        using var transaction = document.StartTransaction(LayoutTabTexts.LayoutTab_WipeOut);
+        transaction.Erase(entities, layout.Block);
+        transaction.Commit();
+    }
+
+    /// <summary>The geo sheet tab's info: shows the layout and opens the sheet dialog on its information.</summary>
+    private Task GeoNiAsync(Layout layout)
+    {
+        ActivateLayout(layout);
+        return CmCapaGlebaAsync(GeoSheetCommands.Info);
+    }
+
+    private Task ExportLayoutPdfAsync(Layout layout)
+    {
+        ActivateLayout(layout);
+        return ExportPdfAsync();
+    }
+
+    private Task ExportLayoutDxfAsync(Layout layout)
+    {
+        ActivateLayout(layout);
+        return ExportAsync("dxf-r12");
+    }
+
+    /// <summary>The layout's plot picture, saved as a JPEG file the user names.</summary>
+    private async Task ExportLayoutJpegAsync(Layout layout)
+    {
+        if (fva is not { } document) return;
+        string? path = await PickSaveExportFileAsync(layout.Name + ".jpg");
+        if (path is null) return;
+        using var bitmap = SKBitmap.Decode(RenderPlotPng(document, layout, layout.Page, false));
+        using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
+        await File.WriteAllBytesAsync(path, data.ToArray());
+        WriteLine(path);
+    }
+
+    /// <summary>A ribbon drop-down: a split button over <paramref name="items"/> with its own label and tip.</summary>
+    private static new RibbonItem Flyout(string label, string tooltip, RibbonItem[] items) => Split(label, label, items) with { Description = tooltip };
+
+    // --- live drawing ---
+
+    private DisplayListBuilder LiveBuilder() => DisplayListBuilderFor(false);
+
+    private void OnLiveRendered() => GaW.InvalidateScene();
+
+    private static readonly System.Diagnostics.Stopwatch LiveStopwatch = System.Diagnostics.Stopwatch.StartNew();
+
+    /// <summary>The live clock in ms: the test's clock when set, else the window's.</summary>
+    private double LiveTime() => LiveClock?.Invoke() ?? LiveStopwatch.Elapsed.TotalMilliseconds;
+
+    /// <summary>Starts a live frame on the UI thread, unless the frames are driven by hand.</summary>
+    private void PostLive(Action frame)
+    {
+        if (!LiveManualFrames) Avalonia.Threading.Dispatcher.UIThread.Post(frame, Avalonia.Threading.DispatcherPriority.Render);
+    }
+
+    /// <summary>The live timer: ends a sequence whose idle time ran out.</summary>
+    private static void OnLiveTimerTick(LiveDrawing drawing)
+    {
+        if (drawing.IsWorking && drawing.Waiting == 0) drawing.FlushAll(true);
+    }
+
+    // --- compass ---
+
+    /// <summary>A click on the compass face zooms to the drawing's extents when the option asks it.</summary>
+    private void OnCompassFaceClicked()
+    {
+        if (fYI.NavCubeZoomExtents) ZoomToExtents();
+    }
+
+    private ContextMenu CompassContextMenu()
+    {
+        var menu = new ContextMenu();
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.ViewVariable1_Description, GoHome));
+        menu.Items.Add(CreateMenuItem(LayoutTabTexts.ViewVariable6_Description, OpenNavigationCompassSettings));
+        return menu;
+    }
+
+    private int GetViewVariable1() => fYI.NavCubeDisplay;
+    private void SetViewVariable1(int value) => UpdateOptions(o => o.NavCubeDisplay = value);
+    private int GetViewVariable2() => fYI.NavCubeLocation;
+    private void SetViewVariable2(int value) => UpdateOptions(o => o.NavCubeLocation = value);
+    private int GetViewVariable3() => fYI.NavCubeSize;
+    private void SetViewVariable3(int value) => UpdateOptions(o => o.NavCubeSize = value);
+    private int GetViewVariable4() => fYI.NavCubeOpacity;
+    private void SetViewVariable4(int value) => UpdateOptions(o => o.NavCubeOpacity = value);
+    private int GetViewVariable5() => fYI.NavCubeOrient;
+    private void SetViewVariable5(int value) => UpdateOptions(o => o.NavCubeOrient = value);
+    private string GetViewVariable6() => RadiansToDegrees(_compass.Twist).ToString("0.###", CultureInfo.InvariantCulture);
+
+    // --- geo sheet and sheet set ---
+
+    /// <summary>The proposals window's Edit texts: the text styles dialog over it; true when the styles changed.</summary>
+    private async Task<bool> EditSheetTexts(Window owner)
+    {
+        if (fva is not { } document) return false;
+        var before = GeoTextStyles.Of(document);
+        await A(owner, null);
+        return !GeoTextStyles.Of(document).SequenceEqual(before);
+    }
+
+    /// <summary>The sheet set tried out and rolled back: each sheet's picture and a summary, or null when it cannot be made.</summary>
+    private (IReadOnlyList<SheetThumbnail>, string)? SheetSetPreviews(Document document, EditorSession editor, SheetSetChoice choice)
+    {
+        try
+        {
+            using var transaction = document.StartTransaction(choice.Paper);
+            var plan = global::AreaTracing.SheetPlanner.GenerateSheetPlan(editor, transaction,
+                new global::AreaTracing.SheetOptions(choice.Paper, choice.GeneralScale, choice.DetailScale, null, false));
+            var sheets = plan.Sheets
+                .Select(sheet => (Sheet: sheet, Layout: document.FindLayout(sheet.Layout)))
+                .Select(pair => new SheetThumbnail(pair.Sheet.Layout, SheetTitle(pair.Sheet, plan.Paper),
+                    pair.Layout is { } layout ? RenderPlotPng(document, layout, layout.Page, false) : null!))
+                .ToList();
+            string summary = string.Join(Environment.NewLine,
+                new[] { $"{plan.Sheets.Count} × {plan.Paper} — 1:{plan.GeneralScale} / 1:{plan.DetailScale} — {plan.LotsInDetail}/{plan.LotsTotal}" }.Concat(plan.Warnings));
+            return (sheets, summary);
+        }
+        catch (JalteTia.Assistant.Mcp.ToolArgumentException error)
+        {
+            WriteLine(error.Message);
+            return null;
+        }
+    }
+
+    /// <summary>The publish list of the sheets just made, each under the drawing's file.</summary>
+    private static PublishList CalloutsWithNotes(Document document, global::AreaTracing.SheetPlan plan) => new()
+    {
+        Sheets = plan.Sheets.Select(sheet => new PublishEntry(document.FilePath ?? string.Empty, sheet.Layout, cpk.iqh.Md())).ToList(),
+    };
+
+    // --- drawings ---
+
+    /// <summary>A new, untitled drawing made from a template file; with no path the user picks the template.</summary>
+    public async Task NewFromTemplateAsync(string? templatePath, string? name)
+    {
+        templatePath ??= await PickPathAsync(Strings.Get("Picker.OpenCad"), "*.dwt;*.dwg;*.dxf");
+        if (templatePath is null) return;
+        Document fresh;
+        try
+        {
+            fresh = JalteTia.IO.DrawingFiles.Read(templatePath);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or NotSupportedException or UnauthorizedAccessException)
+        {
+            WriteLine(ex.Message);
+            return;
+        }
+        fresh.FilePath = null;
+        fresh.MarkSaved();
+        AddDrawing(fresh, DisplayListBuilderFor(false).Build(fresh, null));
+        WriteLine($"Created {(string.IsNullOrEmpty(name) ? Path.GetFileNameWithoutExtension(templatePath) : name)} drawing: {DrawingName}.");
+    }
+
+    // --- assistant ---
+
+    /// <summary>The assistant drops profile values: they leave the stored profile defaults.</summary>
+    private void ForgetProfile(IReadOnlyCollection<string> tags) => UpdateOptions(options =>
+    {
+        foreach (var tag in tags) options.GeoProfile.Remove(tag);
+    });
+
+    /// <summary>The assistant's basemap: the window's geo map mode, opacity and imagery.</summary>
+    private sealed class AssistantImagery(MainWindow window) : JalteTia.Assistant.Mcp.IAssistantImagery
+    {
+        public JalteTia.Geo.MapKind Mode => window.GeoMapMode;
+
+        public int Opacity => window.fYI.GeoMapOpacity;
+
+        public Task<JalteTia.Assistant.Mcp.BasemapStatus> SetAsync(JalteTia.Geo.MapKind kind, int? opacity, TimeSpan timeout) =>
+            window.SetBasemapAsync(kind, opacity, timeout);
+
+        public JalteTia.Assistant.Engineering.Imagery.IImagerySource Source(JalteTia.Geo.MapKind kind, out string reason)
+        {
+            var source = window.ImagerySource(kind, out string? whyNot);
+            reason = whyNot ?? string.Empty;
+            return source!;
+        }
+    }
+
+    /// <summary>The assistant's plotting: the window's printers, plot styles and open drawings.</summary>
+    private sealed class AssistantPlotter(MainWindow window) : JalteTia.Assistant.Mcp.IAssistantPlotter
+    {
+        public IReadOnlyList<string> Printers => window.PlotPrinters.Names;
+
+        public JalteTia.Rendering.Plotting.PlotStyleLibrary Styles => window.PlotStyles;
+
+        public DisplayListBuilder CreateBuilder() => window.DisplayListBuilderFor(false);
+
+        public IReadOnlyList<Document> OpenDocuments => [.. window.Drawings.Select(drawing => drawing.Document)];
+
+        public Task<string> PrintAsync(string printer, IReadOnlyList<JalteTia.Rendering.Plotting.PlotSheet> sheets, int copies, string title) =>
+            window.PlotPrinters.PrintAsync(printer, sheets, copies, title);
+    }
+
+    // --- MCP bridge pick ---
+
+    /// <summary>The MCP activity the bridge reports: how many picks wait on the user.</summary>
+    private readonly McpActivity _mcpActivity = new();
+
+    private sealed class McpActivity
+    {
+        public int WaitingOnUser { get; private set; }
+
+        public IDisposable BeginWaitingOnUser()
+        {
+            WaitingOnUser++;
+            return new Release(() => WaitingOnUser--);
+        }
+    }
+
+    private sealed class Release(Action action) : IDisposable
+    {
+        public void Dispose() => action();
+    }
+
+    /// <summary>Where the MCP bridge picks points: the drawing view, through the editor session.</summary>
+    private ViewportPicker? _viewportPanel => fvB is null ? null : new ViewportPicker(this);
+
+    private sealed class ViewportPicker(MainWindow window)
+    {
+        /// <summary>Asks for <paramref name="count"/> points (put on <paramref name="planarZ"/> when given); reports them or the cancel.</summary>
+        public async Task PickPointsAsync(double? planarZ, int count, Action<JalteTia.Assistant.Mcp.UserPickResult> picked, Action cancelled)
+        {
+            var points = new List<JalteTia.Core.Geometry.Vector3d>();
+            while (points.Count < Math.Max(1, count))
+            {
+                var result = await window.fvB.GetPointAsync(new JalteTia.Editor.PointPrompt { Message = window.StatusText.Text ?? string.Empty });
+                if (!result.IsOk) { cancelled(); return; }
+                var point = result.Point;
+                points.Add(planarZ is { } z ? new JalteTia.Core.Geometry.Vector3d(point.X, point.Y, z) : point);
+            }
+            picked(new JalteTia.Assistant.Mcp.UserPickResult(true, points, []));
+        }
+    }
+
+    /// <summary>Waits for an MCP pick with its title on the status bar; past the token's time the running pick is cancelled.</summary>
+    private async Task InstrumentPickAsync(Task pick, string title, string? message, CancellationTokenSource timeout)
+    {
+        UpdateStatus(message ?? title);
+        try
+        {
+            await pick.WaitAsync(timeout.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            fVW.Cancel();
+        }
+    }
+
+    /// <summary>The window's signs of an MCP pick waiting on the user: the status bar message.</summary>
+    private static class McpBridgePresenceUi
+    {
+        public static void BeginInteractiveWaitOnDispatcher(MainWindow window, string message) =>
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => window.UpdateStatus(message));
+
+        public static void ClearInteractiveWaitStatusOnDispatcher(MainWindow window) =>
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => window.UpdateStatus(string.Empty));
+
+        public static IDisposable BeginBlockingMcpWaitPresenceOnDispatcher() => new Release(() => { });
+    }
+}
