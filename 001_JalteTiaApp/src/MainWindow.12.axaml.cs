@@ -98,7 +98,7 @@ public partial class MainWindow
                 handle = stored;
             }
         }
-        else if (entity is Polyline marked && marked.GetAppData(ReurbCrossing.SegmentKey) != null)
+        else if (entity is Polyline marked && marked.GetAppData(ReurbStore.CrossingRecord) != null)
         {
             // A crossing polyline is its own area, so its handle is used directly.
             handle = marked.Handle;
@@ -106,7 +106,7 @@ public partial class MainWindow
         if (handle != 0)
         {
             var context = ReurbContext.Of(document);
-            var crossing = ReurbStreets.Map(context).Crossings.FirstOrDefault(candidate => candidate.Area.Handle == handle);
+            var crossing = ReurbStreets.Map(context).Crossings.FirstOrDefault(candidate => candidate.Polyline.Handle == handle);
             // When a handle is set but the map has no crossing with it, no tooltip is shown and
             // the street check is skipped.
             if (crossing == null)
@@ -122,9 +122,9 @@ public partial class MainWindow
             };
             return (crossing.Title, details);
         }
-        if (entity is Polyline street && street.GetAppData(ReurbStreets.SegmentKey) != null)
+        if (entity is Polyline street && street.GetAppData(ReurbStore.AreaRecord) != null)
         {
-            var area = ReurbStore.Areas(document).FirstOrDefault(candidate => candidate.Handle == street.Handle);
+            var area = ReurbStore.Areas(document).FirstOrDefault(candidate => candidate.Polyline.Handle == street.Handle);
             // Crossings are described by the branch above, so only plain street areas are handled
             // here.
             if (area != null && area.IsStreet && !area.IsCrossing)
@@ -316,7 +316,7 @@ public partial class MainWindow
                 GaW.SetSelection(new[] { entity });
             }
             // This runs even when no entity was found, passing a null handle.
-            FindLine(entity?.Handle);
+            fwg?.FollowLot(entity?.Handle);
             return;
         }
         if (action == "reurb:confrontantes")
@@ -360,7 +360,7 @@ public partial class MainWindow
             if (node.Kind == "quadra")
             {
                 var lots = ReurbStore.Lots(document)
-                    .Where(lot => lot.Data.Block == node.Block)
+                    .Where(lot => lot.Quadra == node.Text)
                     .Select(lot => lot.Entity)
                     .ToList();
                 // A block with no lots does nothing.

@@ -51,11 +51,11 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Verdrahtet die Dialoge des Editors und die Ereignisse der Zeichenfläche.</summary>
     private void WireEditorUi()
     {
-        fVz.FileDialog = A;
-        fVz.ImageAdjustDialog = A;
+        fVz.FileDialog = PickFileAsync;
+        fVz.ImageAdjustDialog = (current, image) => AdjustImageAsync(image, current)!;
         EcwSdk.Folder = fYI.EcwSdkFolder;
-        GaW.SelectionChanged += t;
-        fVW.ActiveCommandChanged += U;
+        GaW.SelectionChanged += (_, _) => UpdateImageContextualTab();
+        fVW.ActiveCommandChanged += (_, _) => UpdateImageContextualTab();
     }
 
     /// <summary>Der Test legt hier einen Dateidialog unter.</summary>
@@ -64,11 +64,11 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Erzeugt den Bereich der Verknüpfungen mit seinen Aktionen.</summary>
     private ExternalReferencesPanel CreateExternalReferencesPanel() => new(() => fva)
     {
-        Run = ax,
-        Reload = b,
-        Unload = C,
-        Detach = A,
-        Browse = c,
+        Run = RunCommandText,
+        Reload = ReloadReference,
+        Unload = reference => SetReferenceLoaded(reference, false, false),
+        Detach = DetachReference,
+        Browse = reference => _ = RelinkExternalReferenceAsync(reference),
         TogglePathType = ToggleReferencePathType,
     };
 
@@ -126,7 +126,7 @@ public partial class MainWindow : Window, ICadHost
     /// <param name="uri">Zu öffnende Adresse.</param>
     internal void OpenLink(string uri)
     {
-        ac(uri);
+        ShellOpen(uri);
     }
 
     /// <summary>Bietet die Bildregisterkarte nur an, wenn kein Befehl läuft und Bilder ausgewählt sind.</summary>
@@ -359,10 +359,10 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Verdrahtet die Plotdialoge.</summary>
     private void WirePlotDialogs()
     {
-        PlotDialog = A;
-        PlotFileDialog = E;
-        PlotStyleEditorDialog = A;
-        Co();
+        PlotDialog = ShowPageSetupDialog!;
+        PlotFileDialog = PickPlotFileAsync;
+        PlotStyleEditorDialog = ShowPlotStyleTableDialog!;
+        OpenPlottedFile = ShellOpen;
     }
 
     /// <summary>Wirksame Seiteneinrichtung eines Layouts oder des Modellbereichs.</summary>
@@ -411,9 +411,9 @@ public partial class MainWindow : Window, ICadHost
             Plot = plot,
             Model = layout is null,
             NamedSetups = [.. document.PageSetups],
-            AddSetup = plot ? setup => A(document, setup) : null,
-            ImportSetups = plot ? () => j(document) : null,
-            Preview = request => PreviewPlotAsync(document, layout, request),
+            AddSetup = plot ? setup => AddPageSetupAsync(document, setup) : null,
+            ImportSetups = plot ? () => PickPageSetupSourceAsync(document) : null,
+            Preview = request => PreviewPlotAsync(request, () => _ = PlotAsync(request, document, layout, null), document, layout),
             Place = PlacementFor(document, layout),
             Thumbnail = (setup, monochrome) => PlotThumbnail(document, layout, setup, monochrome),
             ApplyToLayout = plot ? setup => ApplyPageSetup(document, layout, setup) : null,
@@ -434,14 +434,14 @@ public partial class MainWindow : Window, ICadHost
         // The extents are shared by reference with every call of the returned function, so they
         // can be computed once and reused across page setups.
         Rect2d? extents = null;
-        return setup => ComputePlacement(document, layout, view, current, display, setup, ref extents);
+        return setup => PlacePlot(setup, document, layout!, display, current, view, ref extents);
     }
 
     /// <summary>Übernimmt die Seiteneinrichtungen eines anderen Dokuments in einem Bearbeitungsschritt.</summary>
     internal IReadOnlyList<PageSetup> ImportPageSetups(Document target, Document source)
     {
         List<PageSetup> imported = [];
-        A(target, cpk.iqh.BgO(), _ =>
+        TryRun(target, cpk.iqh.BgO(), _ =>
         {
             foreach (PageSetup setup in source.PageSetups)
             {
@@ -465,6 +465,6 @@ public partial class MainWindow : Window, ICadHost
             document.ModelPage = setup.Clone();
             return;
         }
-        A(document, cpk.iqh.Bgo(), _ => layout.Page = setup.Clone());
+        TryRun(document, cpk.iqh.Bgo(), _ => layout.Page = setup.Clone());
     }
 }

@@ -64,10 +64,10 @@ public partial class MainWindow : Window, ICadHost
             : null;
         tx.Commit();
         // The geo profile is reapplied after commit so it reads the committed project settings.
-        ApplyGeoProfile(GeoPropertyData.ProfileOf(document));
+        RememberProfile(GeoPropertyData.ProfileOf(document));
         WriteLine(cpk.iqh.BPx() + stamps + cpk.iqh.BPY());
         if (arranged is not null) WriteLine(arranged.Summary);
-        RefreshProjectState();
+        RefreshDocumentsPanel();
         if (data[cpk.iqh.BPy()].Length > 0)
         {
             string? logo = ProjectStamp.LogoPath(document);
@@ -136,9 +136,9 @@ public partial class MainWindow : Window, ICadHost
             new SigefBrowserActions
             {
                 TakeToDrawing = (parcels, sectors) => TakeParcelsToDrawing(parcels, sectors),
-                ImportPage = TakeResultToDrawing,
+                ImportPage = file => TakeParcelsToDrawing([file], null!),
                 ImportMemorial = p => ImportSigefMemorialAsync(p),
-                ImportFile = () => ImportSigefFileAsync()
+                ImportFile = () => HandleSigefImport()
             },
             SigefCreateBrowser);
         // The same handler runs when either the main window or the browser closes, so the page
@@ -154,8 +154,8 @@ public partial class MainWindow : Window, ICadHost
         fyU = window;
         // The bridge is wired after the window field is set, so bridge callers and the field refer
         // to the same window.
-        SigefPageBridge.State = () => window.PageState();
-        SigefPageBridge.Download = () => window.TryDownloadResults();
+        SigefPageBridge.State = () => window.PageState;
+        SigefPageBridge.Download = () => window.DownloadPageAsync();
         window.Show();
     }
 
@@ -213,7 +213,7 @@ public partial class MainWindow : Window, ICadHost
 
     public void ShowSigefTable(bool? visible = null)
     {
-        Docking.SetVisible(cpk.iqh.ar(), visible ?? NextVisibility(cpk.iqh.ar()));
+        Docking.SetVisible(cpk.iqh.ar(), visible ?? !Docking.IsVisible(cpk.iqh.ar()));
         if (Docking.IsVisible(cpk.iqh.ar())) fZc?.Reload();
     }
 
@@ -260,7 +260,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // Clearing the maximized height lets the resize handler store the new bottom size
             // again.
-            fZD = null;
+            _sigefTableMaximizedHeight = null;
             fZc?.SetMaximized(false);
             Docking.SetSideSize(DockSide.Bottom, fYI.SigefTableHeight ?? DefaultSigefTableHeight());
         }
@@ -271,7 +271,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // A bottom resize is saved only while the table is docked there, visible and not
         // maximized, so a maximized height never overwrites the stored one.
-        if (side == DockSide.Bottom && fZD is null && SigefTableDockedBottom && Docking.IsVisible(cpk.iqh.ar()))
+        if (side == DockSide.Bottom && _sigefTableMaximizedHeight is null && SigefTableDockedBottom && Docking.IsVisible(cpk.iqh.ar()))
         { fYI.SigefTableHeight = size; SaveOptions(); }
         if (side == DockSide.Right && DocumentsDockedRight && Docking.IsVisible(cpk.iqh.aS()))
         { fYI.DocumentsWidth = size; SaveOptions(); }

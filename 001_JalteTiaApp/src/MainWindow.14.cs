@@ -64,7 +64,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(ConfirmProjectLocked), nameof(ConfirmOpenBackup), nameof(ConfirmSuggestDalrodor), nameof(ExportPathPicker), nameof(ExtractFolderPicker))]
     private void InitializeProjectHooks()
     {
-        ConfirmProjectLocked = ResolveProjectLock;
+        ConfirmProjectLocked = ProceedOnSharedLockAsync!;
         ConfirmOpenBackup = ConfirmBackupAsync;
         ConfirmSuggestDalrodor = AskAboutFileAsync;
         ExportPathPicker = PickSaveFileAsync;
@@ -109,7 +109,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         if (fileKind is { } kind)
         {
             // Of several formats of one kind, the first one listed in All is taken.
-            JalteTia.IO.CadSaveFormat? format = JalteTia.IO.CadSaveFormat.All.FirstOrDefault(candidate => candidate.FileKind == kind);
+            JalteTia.IO.CadSaveFormat? format = JalteTia.IO.CadSaveFormat.All.FirstOrDefault(candidate => candidate.Kind == kind);
             if (format is null)
             {
                 // If All has no format of that kind, the 2013 format of the matching kind is used.
@@ -520,7 +520,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     private void StopTimersAndHooks()
     {
-        fWm?.Stop();
+        _aiAutosaveTimer?.Stop();
         fXu.Stop();
         fwB?.Stop();
         fWY?.Stop();

@@ -148,8 +148,8 @@ namespace JalteTia.App
 
                 // A path is kept whole if even one vertex lies on the farm, so lines crossing the
                 // edge are drawn in full, including the parts outside it.
-                bool inBoundary = path is not null && path.Any(p => Main.Region.OnFarm(p.X, p.Y));
-                if (!inBoundary && !(point is { } loc && Main.Region.OnFarm(loc.X, loc.Y))) continue;
+                bool inBoundary = path is not null && path.Any(p => OnFarm(boundary, p.X, p.Y));
+                if (!inBoundary && !(point is { } loc && OnFarm(boundary, loc.X, loc.Y))) continue;
 
                 int counted = pointTotals.GetValueOrDefault(name);
                 int added = path?.Count ?? 1;
@@ -195,108 +195,108 @@ namespace JalteTia.App
             [
                 Panel(AppStrings.cpk.Bep(), [
                     Split(AppStrings.cpk.BqP(), AppStrings.cpk.Bqp(), [
-                        Tool(AppStrings.cpk.BqQ(), AppStrings.cpk.Jd(), AppStrings.cpk.Bqq(), AppStrings.cpk.BqR()),
-                        Tool(AppStrings.cpk.Bqr(), AppStrings.cpk.BqS(), AppStrings.cpk.Bqs(), AppStrings.cpk.BqT()),
-                        Tool(AppStrings.cpk.BqQ(), AppStrings.cpk.Bqt(), AppStrings.cpk.BqU(), AppStrings.cpk.Bqu()),
-                        Tool(AppStrings.cpk.BqV(), AppStrings.cpk.aQT(), AppStrings.cpk.Bqv(), AppStrings.cpk.BqW()),
-                        Tool(AppStrings.cpk.Bqw(), AppStrings.cpk.BqX(), AppStrings.cpk.Bqx(), AppStrings.cpk.BqY())])],
+                        Item(AppStrings.cpk.BqQ(), AppStrings.cpk.Jd(), AppStrings.cpk.Bqq(), AppStrings.cpk.BqR()),
+                        Item(AppStrings.cpk.Bqr(), AppStrings.cpk.BqS(), AppStrings.cpk.Bqs(), AppStrings.cpk.BqT()),
+                        Item(AppStrings.cpk.BqQ(), AppStrings.cpk.Bqt(), AppStrings.cpk.BqU(), AppStrings.cpk.Bqu()),
+                        Item(AppStrings.cpk.BqV(), AppStrings.cpk.aQT(), AppStrings.cpk.Bqv(), AppStrings.cpk.BqW()),
+                        Item(AppStrings.cpk.Bqw(), AppStrings.cpk.BqX(), AppStrings.cpk.Bqx(), AppStrings.cpk.BqY())])],
                     [], null) with { KeepLabels = true },
                 Panel(AppStrings.cpk.Bqy(), [
                         RibbonDrawingTool(),
                     ],
                     [
-                        Tool(AppStrings.cpk.BlL(), AppStrings.cpk.BqZ(), AppStrings.cpk.Bqz(), AppStrings.cpk.BRA()),
-                        Tool(AppStrings.cpk.Blo(), AppStrings.cpk.BlP(), AppStrings.cpk.BRa(), AppStrings.cpk.BRB())], null) with { KeepLabels = true },
+                        Item(AppStrings.cpk.BlL(), AppStrings.cpk.BqZ(), AppStrings.cpk.Bqz(), AppStrings.cpk.BRA()),
+                        Item(AppStrings.cpk.Blo(), AppStrings.cpk.BlP(), AppStrings.cpk.BRa(), AppStrings.cpk.BRB())], null) with { KeepLabels = true },
                 Panel(AppStrings.cpk.BRb(), [
                         Split(AppStrings.cpk.BRC(), AppStrings.cpk.LC(), [
-                            Tool(AppStrings.cpk.BRc(), AppStrings.cpk.BRD(), AppStrings.cpk.LC(), AppStrings.cpk.BRd()),
-                            Tool(AppStrings.cpk.BRc(), AppStrings.cpk.BRE(), AppStrings.cpk.BRe(), AppStrings.cpk.BRF()),
-                            Tool(AppStrings.cpk.BRf(), AppStrings.cpk.BRG(), AppStrings.cpk.BRg(), AppStrings.cpk.BRH())]),
+                            Item(AppStrings.cpk.BRc(), AppStrings.cpk.BRD(), AppStrings.cpk.LC(), AppStrings.cpk.BRd()),
+                            Item(AppStrings.cpk.BRc(), AppStrings.cpk.BRE(), AppStrings.cpk.BRe(), AppStrings.cpk.BRF()),
+                            Item(AppStrings.cpk.BRf(), AppStrings.cpk.BRG(), AppStrings.cpk.BRg(), AppStrings.cpk.BRH())]),
                         Split(AppStrings.cpk.BRh(), AppStrings.cpk.BRI(), [
-                            Tool(AppStrings.cpk.BRi(), AppStrings.cpk.BRJ(), AppStrings.cpk.Ld(), AppStrings.cpk.BRj()),
-                            Tool(AppStrings.cpk.BRi(), AppStrings.cpk.BRK(), AppStrings.cpk.BRk(), AppStrings.cpk.BRL())])
+                            Item(AppStrings.cpk.BRi(), AppStrings.cpk.BRJ(), AppStrings.cpk.Ld(), AppStrings.cpk.BRj()),
+                            Item(AppStrings.cpk.BRi(), AppStrings.cpk.BRK(), AppStrings.cpk.BRk(), AppStrings.cpk.BRL())])
                     ], [], null) with { KeepLabels = true },
                 Panel(AppStrings.cpk.BRl(), [
-                        Tool(
+                        Item(
                         AppStrings.cpk.BRM(), AppStrings.cpk.aQk(), AppStrings.cpk.LI(), AppStrings.cpk.BRm())],
                     [
                         RibbonDtmPoints(),
                         Split(AppStrings.cpk.BRN(), AppStrings.cpk.BRn(), [
-                            Tool(AppStrings.cpk.BRO(), AppStrings.cpk.BRo(), AppStrings.cpk.BRP(), AppStrings.cpk.BRp()),
-                            Tool(AppStrings.cpk.BRQ(), AppStrings.cpk.aQk(), AppStrings.cpk.BRq(), AppStrings.cpk.BRR()),
-                            Tool(AppStrings.cpk.BRr(), AppStrings.cpk.BRS(), AppStrings.cpk.LL(), AppStrings.cpk.BRs())])
+                            Item(AppStrings.cpk.BRO(), AppStrings.cpk.BRo(), AppStrings.cpk.BRP(), AppStrings.cpk.BRp()),
+                            Item(AppStrings.cpk.BRQ(), AppStrings.cpk.aQk(), AppStrings.cpk.BRq(), AppStrings.cpk.BRR()),
+                            Item(AppStrings.cpk.BRr(), AppStrings.cpk.BRS(), AppStrings.cpk.LL(), AppStrings.cpk.BRs())])
                     ], null
                     ) with { KeepLabels = true},
                 Panel(AppStrings.cpk.BRT(),[
-                        Tool(AppStrings.cpk.BRt(), AppStrings.cpk.BRU(), AppStrings.cpk.LO(), AppStrings.cpk.BRu())], [], null) with { KeepLabels = true },
+                        Item(AppStrings.cpk.BRt(), AppStrings.cpk.BRU(), AppStrings.cpk.LO(), AppStrings.cpk.BRu())], [], null) with { KeepLabels = true },
                 Panel(AppStrings.cpk.aMT(), [], [
                     Split(AppStrings.cpk.BRV(), AppStrings.cpk.YD(), [
-                        Tool(AppStrings.cpk.BRv(), AppStrings.cpk.aqF(), AppStrings.cpk.kE(), AppStrings.cpk.BRW()),
-                        Tool(AppStrings.cpk.BRw(), AppStrings.cpk.aqG(), AppStrings.cpk.kf(), AppStrings.cpk.BRX()),
-                        Tool(AppStrings.cpk.BRx(), AppStrings.cpk.BRY(), AppStrings.cpk.BRy(), AppStrings.cpk.BRZ()),
-                        Tool(AppStrings.cpk.BRx(), AppStrings.cpk.BRz(), AppStrings.cpk.BrA(), AppStrings.cpk.Bra()),
-                        Tool(AppStrings.cpk.BrB(), AppStrings.cpk.aQO(), AppStrings.cpk.Brb(), AppStrings.cpk.BrC()),
-                        Tool(AppStrings.cpk.Brc(), AppStrings.cpk.aqL(), AppStrings.cpk.kK(), AppStrings.cpk.BrD())]),
+                        Item(AppStrings.cpk.BRv(), AppStrings.cpk.aqF(), AppStrings.cpk.kE(), AppStrings.cpk.BRW()),
+                        Item(AppStrings.cpk.BRw(), AppStrings.cpk.aqG(), AppStrings.cpk.kf(), AppStrings.cpk.BRX()),
+                        Item(AppStrings.cpk.BRx(), AppStrings.cpk.BRY(), AppStrings.cpk.BRy(), AppStrings.cpk.BRZ()),
+                        Item(AppStrings.cpk.BRx(), AppStrings.cpk.BRz(), AppStrings.cpk.BrA(), AppStrings.cpk.Bra()),
+                        Item(AppStrings.cpk.BrB(), AppStrings.cpk.aQO(), AppStrings.cpk.Brb(), AppStrings.cpk.BrC()),
+                        Item(AppStrings.cpk.Brc(), AppStrings.cpk.aqL(), AppStrings.cpk.kK(), AppStrings.cpk.BrD())]),
                     Split(AppStrings.cpk.Brd(), AppStrings.cpk.BrE(), [
-                        Tool(AppStrings.cpk.Bre(), AppStrings.cpk.apt(), AppStrings.cpk.ov(), AppStrings.cpk.BrF()),
-                        Tool(AppStrings.cpk.Brf(), AppStrings.cpk.BqF(), AppStrings.cpk.BrG(), AppStrings.cpk.Brg()),
-                        Tool(AppStrings.cpk.BrH(), AppStrings.cpk.Brh(), AppStrings.cpk.kr(), AppStrings.cpk.BrI()),
-                        Tool(AppStrings.cpk.Bri(), AppStrings.cpk.BrJ(), AppStrings.cpk.Brj(), AppStrings.cpk.BrK()),
-                        Tool(AppStrings.cpk.Bri(), AppStrings.cpk.Brk(), AppStrings.cpk.BrL(), AppStrings.cpk.Brl()),
-                        Tool(AppStrings.cpk.Bri(), AppStrings.cpk.BrM(), AppStrings.cpk.Brm(), AppStrings.cpk.BrN())]),
+                        Item(AppStrings.cpk.Bre(), AppStrings.cpk.apt(), AppStrings.cpk.ov(), AppStrings.cpk.BrF()),
+                        Item(AppStrings.cpk.Brf(), AppStrings.cpk.BqF(), AppStrings.cpk.BrG(), AppStrings.cpk.Brg()),
+                        Item(AppStrings.cpk.BrH(), AppStrings.cpk.Brh(), AppStrings.cpk.kr(), AppStrings.cpk.BrI()),
+                        Item(AppStrings.cpk.Bri(), AppStrings.cpk.BrJ(), AppStrings.cpk.Brj(), AppStrings.cpk.BrK()),
+                        Item(AppStrings.cpk.Bri(), AppStrings.cpk.Brk(), AppStrings.cpk.BrL(), AppStrings.cpk.Brl()),
+                        Item(AppStrings.cpk.Bri(), AppStrings.cpk.BrM(), AppStrings.cpk.Brm(), AppStrings.cpk.BrN())]),
                     Split(AppStrings.cpk.Brn(), AppStrings.cpk.BrO(), [
-                        Tool(AppStrings.cpk.BlL(),AppStrings.cpk.Bll(),AppStrings.cpk.Bro(),AppStrings.cpk.BrP()),
-                        Tool(AppStrings.cpk.BlQ(),AppStrings.cpk.Blq(),AppStrings.cpk.Brp(),AppStrings.cpk.BrQ())])], null) with { KeepLabels= true}], false);
+                        Item(AppStrings.cpk.BlL(),AppStrings.cpk.Bll(),AppStrings.cpk.Bro(),AppStrings.cpk.BrP()),
+                        Item(AppStrings.cpk.BlQ(),AppStrings.cpk.Blq(),AppStrings.cpk.Brp(),AppStrings.cpk.BrQ())])], null) with { KeepLabels= true}], false);
         /// <summary>
         /// This is factored out so that BuildHomeTab can place this dropdown in its panel as a
         /// single item.
         /// </summary>
         static RibbonItem RibbonDrawingTool() => Split(AppStrings.cpk.Brq(), AppStrings.cpk.kl(), [
-            Tool(AppStrings.cpk.BrR(), AppStrings.cpk.Brr(), AppStrings.cpk.BrS(), AppStrings.cpk.Brs()),
-            Tool(AppStrings.cpk.BrR(), AppStrings.cpk.BrT(), AppStrings.cpk.Brt(), AppStrings.cpk.BrU()),
-                Tool(AppStrings.cpk.BrR(), AppStrings.cpk.Bru(), AppStrings.cpk.BrV(), AppStrings.cpk.Brv()),
-                    Tool(AppStrings.cpk.BrR(), AppStrings.cpk.BrW(), AppStrings.cpk.Brw(), AppStrings.cpk.BrX()),
-                    Tool(AppStrings.cpk.BrR(), AppStrings.cpk.Brx(), AppStrings.cpk.BrY(), AppStrings.cpk.Bry()),
-                    Tool(AppStrings.cpk.BrZ(), AppStrings.cpk.aQC(), AppStrings.cpk.Brz(), AppStrings.cpk.BSA())]);
+            Item(AppStrings.cpk.BrR(), AppStrings.cpk.Brr(), AppStrings.cpk.BrS(), AppStrings.cpk.Brs()),
+            Item(AppStrings.cpk.BrR(), AppStrings.cpk.BrT(), AppStrings.cpk.Brt(), AppStrings.cpk.BrU()),
+                Item(AppStrings.cpk.BrR(), AppStrings.cpk.Bru(), AppStrings.cpk.BrV(), AppStrings.cpk.Brv()),
+                    Item(AppStrings.cpk.BrR(), AppStrings.cpk.BrW(), AppStrings.cpk.Brw(), AppStrings.cpk.BrX()),
+                    Item(AppStrings.cpk.BrR(), AppStrings.cpk.Brx(), AppStrings.cpk.BrY(), AppStrings.cpk.Bry()),
+                    Item(AppStrings.cpk.BrZ(), AppStrings.cpk.aQC(), AppStrings.cpk.Brz(), AppStrings.cpk.BSA())]);
         static RibbonItem RibbonDtmPoints() => Split(AppStrings.cpk.BSa(), AppStrings.cpk.BSB(), [
-                Tool(AppStrings.cpk.BSb(), AppStrings.cpk.BSC(), AppStrings.cpk.BSc(), AppStrings.cpk.BSD()),
-                Tool(AppStrings.cpk.BlQ(), AppStrings.cpk.BSd(), AppStrings.cpk.BSE(), AppStrings.cpk.BSe()),
-                Tool(AppStrings.cpk.BSF(), AppStrings.cpk.BSf(), AppStrings.cpk.BSG(), AppStrings.cpk.BSg())]);
+                Item(AppStrings.cpk.BSb(), AppStrings.cpk.BSC(), AppStrings.cpk.BSc(), AppStrings.cpk.BSD()),
+                Item(AppStrings.cpk.BlQ(), AppStrings.cpk.BSd(), AppStrings.cpk.BSE(), AppStrings.cpk.BSe()),
+                Item(AppStrings.cpk.BSF(), AppStrings.cpk.BSf(), AppStrings.cpk.BSG(), AppStrings.cpk.BSg())]);
         /// <summary>
         /// The trailing argument is true here and false for the Home tab.
         /// </summary>
         RibbonTabDef BuildFarmTab() => new RibbonTabDef(AppStrings.cpk.apw(), AppStrings.cpk.BSH(),
             [
                 Panel(AppStrings.cpk.BKE(), [
-                        Tool(AppStrings.cpk.Bre(), AppStrings.cpk.apt(), AppStrings.cpk.Kt(), AppStrings.cpk.BSh())],
+                        Item(AppStrings.cpk.Bre(), AppStrings.cpk.apt(), AppStrings.cpk.Kt(), AppStrings.cpk.BSh())],
                     [
-                    Tool(AppStrings.cpk.BSI(), AppStrings.cpk.aQD(), AppStrings.cpk.aqW(), AppStrings.cpk.BSi()),
-                    Tool(AppStrings.cpk.BSJ(), AppStrings.cpk.apV(), AppStrings.cpk.apu(), AppStrings.cpk.BSj()),
-                    Tool(AppStrings.cpk.BSK(), AppStrings.cpk.aQE(), AppStrings.cpk.BSk(), AppStrings.cpk.BSL())], null),
+                    Item(AppStrings.cpk.BSI(), AppStrings.cpk.aQD(), AppStrings.cpk.aqW(), AppStrings.cpk.BSi()),
+                    Item(AppStrings.cpk.BSJ(), AppStrings.cpk.apV(), AppStrings.cpk.apu(), AppStrings.cpk.BSj()),
+                    Item(AppStrings.cpk.BSK(), AppStrings.cpk.aQE(), AppStrings.cpk.BSk(), AppStrings.cpk.BSL())], null),
                 Panel(AppStrings.cpk.BkH(), [],
                     [
-                    Tool(AppStrings.cpk.BSl(), AppStrings.cpk.BSM(), AppStrings.cpk.BSm(), AppStrings.cpk.BSN()),
-                    Tool(AppStrings.cpk.BSn(), AppStrings.cpk.BSO(), AppStrings.cpk.BSo(), AppStrings.cpk.BSP()),
-                    Tool(AppStrings.cpk.BSp(), AppStrings.cpk.BSQ(), AppStrings.cpk.BSq(), AppStrings.cpk.BSR())], null),
+                    Item(AppStrings.cpk.BSl(), AppStrings.cpk.BSM(), AppStrings.cpk.BSm(), AppStrings.cpk.BSN()),
+                    Item(AppStrings.cpk.BSn(), AppStrings.cpk.BSO(), AppStrings.cpk.BSo(), AppStrings.cpk.BSP()),
+                    Item(AppStrings.cpk.BSp(), AppStrings.cpk.BSQ(), AppStrings.cpk.BSq(), AppStrings.cpk.BSR())], null),
                 Panel(AppStrings.cpk.BSr(), [
-                        Tool(AppStrings.cpk.BSS(), AppStrings.cpk.BSs(), AppStrings.cpk.kB(), AppStrings.cpk.BST())],
+                        Item(AppStrings.cpk.BSS(), AppStrings.cpk.BSs(), AppStrings.cpk.kB(), AppStrings.cpk.BST())],
                     [
-                    Tool(AppStrings.cpk.BSt(), AppStrings.cpk.BSU(), AppStrings.cpk.BSu(), AppStrings.cpk.BSV()),
-                    Tool(AppStrings.cpk.BSv(),  AppStrings.cpk.BSW(), AppStrings.cpk.kc(), AppStrings.cpk.BSw())], null),
+                    Item(AppStrings.cpk.BSt(), AppStrings.cpk.BSU(), AppStrings.cpk.BSu(), AppStrings.cpk.BSV()),
+                    Item(AppStrings.cpk.BSv(),  AppStrings.cpk.BSW(), AppStrings.cpk.kc(), AppStrings.cpk.BSw())], null),
                 Panel(AppStrings.cpk.Bmc(), [
-                        Tool(AppStrings.cpk.BRM(), AppStrings.cpk.aQk(), AppStrings.cpk.LI(), AppStrings.cpk.BSX())],
+                        Item(AppStrings.cpk.BRM(), AppStrings.cpk.aQk(), AppStrings.cpk.LI(), AppStrings.cpk.BSX())],
                     [
-                    Tool(AppStrings.cpk.BSx(), AppStrings.cpk.BSY(), AppStrings.cpk.BSy(), AppStrings.cpk.BSZ())], null),
+                    Item(AppStrings.cpk.BSx(), AppStrings.cpk.BSY(), AppStrings.cpk.BSy(), AppStrings.cpk.BSZ())], null),
                 Panel(AppStrings.cpk.Bbj(), [],
                     [
-                    Tool(AppStrings.cpk.aok(), AppStrings.cpk.apW(), AppStrings.cpk.aNJ(), AppStrings.cpk.BSz())], null),
+                    Item(AppStrings.cpk.aok(), AppStrings.cpk.apW(), AppStrings.cpk.aNJ(), AppStrings.cpk.BSz())], null),
             ], true);
 
         internal SpellService Spelling
         {
             // The spell service is created on first read. Assigning null makes the next read build
             // a fresh one.
-            get => fzA ??= new SpellService(CreateSpellChecker);
+            get => fzA ??= new SpellService(CreateSpelling);
             set => fzA = value;
         }
 

@@ -138,7 +138,7 @@ public partial class MainWindow : Window, ICadHost
         }
         foreach (var message in messages)
             WriteLine(message);
-        ApplyGeoProfile(GeoPropertyData.ProfileOf(doc));
+        RememberProfile(GeoPropertyData.ProfileOf(doc));
         // Takes the first followed change; a null or empty value skips the follow step.
         var changed = dialog.Changes.FirstOrDefault(IsFollowedGeoChange).Item2;
         if (changed is { Length: > 0 })

@@ -1,5 +1,6 @@
 using System.Globalization;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.App.Services;
@@ -298,4 +299,72 @@ public partial class MainWindow
 
         public static IDisposable BeginBlockingMcpWaitPresenceOnDispatcher() => new Release(() => { });
     }
+
+    // --- REURB ---
+
+    /// <summary>The REURB tree's confrontants: of the node's lot, or of the nucleus perimeter when the node has no entity.</summary>
+    private async Task ConfrontLotAsync(ulong handle, bool lot) =>
+        await EditConfrontantsAsync(handle == 0 ? null : handle, handle == 0 && !lot, null, []);
+
+    /// <summary>The REURB tree's trim of a missing side: its marks leave the drawing.</summary>
+    private void TrimMarks(bool markers, ulong handle, int side)
+    {
+        if (fva is not { } document) return;
+        var marks = JalteTia.Assistant.Engineering.Reurb.ReurbMissing.MarksOf(document, markers, handle, side);
+        if (marks.Count == 0) return;
+        using var transaction = document.StartTransaction("Confrontante (aparar)");
+        transaction.Erase(marks);
+        transaction.Commit();
+        ScheduleReurbRefresh();
+    }
+
+    // --- plotting ---
+
+    /// <summary>Where a plot is written: a PDF or PNG file the user names.</summary>
+    private async Task<string?> PickPlotFileAsync(string suggestedName, bool pdf)
+    {
+        var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        {
+            SuggestedFileName = suggestedName,
+            DefaultExtension = pdf ? "pdf" : "png",
+            FileTypeChoices = [pdf ? Avalonia.Platform.Storage.FilePickerFileTypes.Pdf : Avalonia.Platform.Storage.FilePickerFileTypes.ImagePng],
+        });
+        return file?.TryGetLocalPath();
+    }
+
+    /// <summary>The plot dialog's Add: a copy of the page setup joins the drawing's named setups in one edit step.</summary>
+    private Task<PageSetup> AddPageSetupAsync(Document document, PageSetup setup)
+    {
+        PageSetup copy = setup.Clone();
+        TryRun(document, cpk.iqh.BgO(), _ => document.PageSetups.Add(copy));
+        return Task.FromResult(copy);
+    }
+
+    /// <summary>The page setup's small picture in the plot dialog; monochrome leaves the sheet's own styles out.</summary>
+    private byte[]? PlotThumbnail(Document document, Layout? layout, PageSetup setup, bool monochrome) =>
+        RenderPlotPng(document, layout!, setup, false, 480, !monochrome, false, false);
+
+    // --- SIGEF ---
+
+    /// <summary>The SIGEF table's height while maximized at the bottom; null when it is not maximized.</summary>
+    private double? _sigefTableMaximizedHeight;
+
+    /// <summary>Imports a SIGEF memorial PDF into the open drawing; with no path the user picks it.</summary>
+    private async Task ImportSigefMemorialAsync(string? path)
+    {
+        if (fva is not { } document || fvB is not { } session)
+        {
+            WriteLine(Strings.Text.NoActiveDocument());
+            return;
+        }
+        path ??= SigefMemorialImportPath is { } ask ? await ask() : await PickPathAsync("SIGEF", "*.pdf");
+        if (path is null) return;
+        ImportSigefMemorialPdf(document, session, path);
+    }
+
+    // --- terrain scene ---
+
+    /// <summary>Whether a point lies on the farm: inside its boundary, or anywhere when there is none.</summary>
+    private static bool OnFarm(JalteTia.Core.Entities.Polyline? boundary, double x, double y) =>
+        boundary is null || JalteTia.Editor.Lots.LotGeometry.Contains(boundary.GetVerticesWcs().ToList(), new JalteTia.Core.Geometry.Vector3d(x, y, 0));
 }

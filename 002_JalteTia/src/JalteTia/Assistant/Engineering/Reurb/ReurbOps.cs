@@ -314,4 +314,29 @@ public static class ReurbOps
         pl.SetAppData(ReurbStore.BuildingRecord, "1");
         return pl;
     }
+
+    /// <summary>Gives each lot of <paramref name="plan"/> its new number; returns how many lots changed.</summary>
+    public static int ApplyRenumberQuadra(Document d, Transaction tr, ITextMeasurer measurer, ReurbRenumberPlan plan)
+    {
+        var lots = ReurbStore.Lots(d).ToDictionary(l => l.Polyline.Handle);
+        int count = 0;
+        foreach (var item in plan.Items.Where(i => !string.Equals(i.From, i.To, StringComparison.Ordinal)))
+        {
+            if (!lots.TryGetValue(item.Handle, out var lot)) continue;
+            Renumber(d, tr, measurer, lot, item.To);
+            count++;
+        }
+        return count;
+    }
+
+    /// <summary>Shows or hides (null: switches) the lots' front marks; returns whether they are visible.</summary>
+    public static bool SetFrontMarksVisible(Document d, bool? visible)
+    {
+        using var tr = d.StartTransaction("Frentes (visão)");
+        var layer = ReurbStore.EnsureFrontLayer(d, tr);
+        var on = visible ?? !layer.IsOn;
+        if (layer.IsOn != on) { tr.Record(() => layer.IsOn = !on, () => layer.IsOn = on); layer.IsOn = on; }
+        tr.Commit();
+        return on;
+    }
 }

@@ -19,4 +19,7 @@ public static class SigefPageBridge
 
     /// <summary>The window's state, or all-false while it is closed.</summary>
     public static SigefPageState Current => State?.Invoke() ?? new SigefPageState(false, false, string.Empty, false);
+
+    /// <summary>Clicks asked of the window that it has not made yet; null while none are queued.</summary>
+    public static List<string>? PendingClicks { get; set; }
 }
