@@ -82,7 +82,7 @@ public partial class MainWindow : Window, ICadHost
         fYI.QuickAccessHidden.RemoveAll(ident => string.Equals(ident, chave, StringComparison.OrdinalIgnoreCase));
         if (!visivel) fYI.QuickAccessHidden.Add(chave);
         // Layout is recomputed before painting so the bar reflects the new set of items.
-        UpdateLayout(); Paint();
+        UpdateLayout(); RebuildQuickAccessBar();
     }
 
     internal IReadOnlyList<SearchResult> SearchResults => fzE;
@@ -268,7 +268,7 @@ public partial class MainWindow : Window, ICadHost
         var cancelamento = new CancellationTokenSource();
         // Closing the window cancels the token and stops the background arming.
         Closed += (_, _) => cancelamento.Cancel();
-        BackgroundWork.Run("Update", () => fzg.ArmarAsync(cancelamento.Token));
+        BackgroundWork.Run("Update", () => fzg.RunAsync(cancelamento.Token));
         AtualizarBarra();
     }
 

@@ -37,12 +37,12 @@ public partial class MainWindow : Window, ICadHost
         var models = GeoTableModels.Available(standard);
         var defaultModelId = GeoTableModels.Resolve(standard).Id;
         // The dialog preview is always drawn from the first gleba, whatever the user later picks.
-        Func<GeoTableModel, Avalonia.Media.Imaging.Bitmap?> preview = PreviewFor(glebas[0]);
+        Func<GeoTableModel, Avalonia.Media.Imaging.Bitmap?> preview = ModelPreview(glebas[0]);
 
         var setbackGlebas = glebas.ConvertAll(g => g.Polyline.Handle.ToString());
         var dialog = new AnalyticTableWindow(models, defaultModelId, preview,
             AnalyticTableWindow.Purpose.Insert,
-            setbackGlebas: new System.Collections.ObjectModel.ReadOnlyCollection<string>(setbackGlebas));
+            glebas: new System.Collections.ObjectModel.ReadOnlyCollection<string>(setbackGlebas));
         PrepareDialog(dialog);
         // A test hook in AnalyticTableDialog replaces the modal window when set.
         var accepted = AnalyticTableDialog is not null
@@ -50,13 +50,13 @@ public partial class MainWindow : Window, ICadHost
             : await dialog.ShowDialog<bool>(this);
         // Focus returns to the viewport whether the dialog was accepted or cancelled, so later
         // point picks reach the drawing.
-        Viewport.Focus();
+        GaW.Focus();
         if (!accepted)
         {
             return;
         }
 
-        ApplyResolvedStampTemplate(dialog);
+        SaveEditedModels(dialog);
         var selected = dialog.Selected;
         // A dialog index outside the gleba list, or no index at all, falls back to every gleba
         // getting a table.
@@ -66,7 +66,7 @@ public partial class MainWindow : Window, ICadHost
         var space = doc.CurrentSpace;
 
         var handleScale = GeoAnalyticTable.ScaleFor(doc, space);
-        var stampPreview = StampPreviewFor(chosen, selected!);
+        var stampPreview = StackSamples(chosen, selected!);
         var handleSize = new Vector3d(handleScale, handleScale, handleScale);
         var point = await editor.GetPointAsync(new PointPrompt
         {
@@ -112,7 +112,7 @@ public partial class MainWindow : Window, ICadHost
             return null;
         }
 
-        var list = PublishList.Load(path);
+        var list = JalteTia.App.Services.PublishList.Load(path);
         // Only an unreadable list is reported; the null still goes back to the caller.
         if (list is null)
         {

@@ -62,8 +62,8 @@ public partial class MainWindow :Window,ICadHost
         if (state == null) { WriteLine(Cmd.GeoEditNone); return; }
 
         var styleId = GeoCardStyles.Resolve(state, active.Count > 0 ? GeoConfrontanteCard.Read(active[0]).Style : null).Id;
-        var dlg = new CardStyleWindow(GeoCardStyles.Available(state), styleId, DrawingDefault(doc), BlockChoices(doc),
-                true, active.Count > 0, PickSpecial);
+        var dlg = new CardStyleWindow(GeoCardStyles.Available(state), styleId, CardStylePreview(doc), BlockChoices(doc),
+                true, active.Count > 0, PickCardBlockFileAsync);
         var ok = CardStyleDialog == null ? await dlg.ShowDialog<bool>(this) : await CardStyleDialog(dlg);
         GBO.Focus();
         if (!ok) return;
@@ -85,8 +85,8 @@ public partial class MainWindow :Window,ICadHost
         GeoCardStyles.User = userStyles;
         try
         {
-            var dlg = new CardStyleWindow(GeoCardStyles.Available((GeoState?)null), styleId, DrawingDefault(fva),
-                    BlockChoices(fva), false, false, PickSpecial);
+            var dlg = new CardStyleWindow(GeoCardStyles.Available((GeoState?)null), styleId, CardStylePreview(fva),
+                    BlockChoices(fva), false, false, PickCardBlockFileAsync);
             var ok = CardStyleDialog == null ? await dlg.ShowDialog<bool>(owner) : await CardStyleDialog(dlg);
             if (!ok) return null;
             // Keeps the user styles the dialog still holds and then appends the new ones after

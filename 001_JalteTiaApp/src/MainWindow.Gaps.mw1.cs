@@ -367,4 +367,80 @@ public partial class MainWindow
     /// <summary>Whether a point lies on the farm: inside its boundary, or anywhere when there is none.</summary>
     private static bool OnFarm(JalteTia.Core.Entities.Polyline? boundary, double x, double y) =>
         boundary is null || JalteTia.Editor.Lots.LotGeometry.Contains(boundary.GetVerticesWcs().ToList(), new JalteTia.Core.Geometry.Vector3d(x, y, 0));
+
+    // --- analytic tables and confrontant cards ---
+
+    /// <summary>The table dialog's export and import: a JSON file the user names or picks.</summary>
+    private void PrepareDialog(AnalyticTableWindow dialog)
+    {
+        dialog.PickExport = async () => (await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            DefaultExtension = "json",
+            FileTypeChoices = [new FilePickerFileType("JSON") { Patterns = ["*.json"] }],
+        }))?.TryGetLocalPath();
+        dialog.PickImport = () => PickPathAsync("JSON", "*.json");
+    }
+
+    /// <summary>The tables to place, drawn at the cursor: each sample table's block at its offset.</summary>
+    private static IReadOnlyList<JalteTia.Core.Entities.Entity> InsertPreviewAt(JalteTia.Core.Geometry.Vector3d cursor,
+        List<(Layer, BlockDefinition, JalteTia.Core.Geometry.Vector3d)> samples, double scale, JalteTia.Core.Geometry.Vector3d size) =>
+        [.. samples.Select(sample => new JalteTia.Core.Entities.Insert(sample.Item1, sample.Item2, cursor + sample.Item3 * scale) { Scale = size })];
+
+    /// <summary>A card style's picture: its sample card rendered on white.</summary>
+    private Func<GeoCardStyle, Avalonia.Media.Imaging.Bitmap> CardStylePreview(Document? document) => style =>
+        new Avalonia.Media.Imaging.Bitmap(new MemoryStream(RenderDocument(GeoConfrontanteCard.Sample(style, document), 240, 120)));
+
+    /// <summary>The drawing's blocks that carry attributes, offered as card blocks.</summary>
+    private static IReadOnlyList<CardStyleWindow.BlockChoice> BlockChoices(Document? document) =>
+        document is null ? [] : [.. document.Blocks
+            .Select(block => (block.Name, Tags: block.Entities.OfType<JalteTia.Core.Entities.AttributeDefinition>().Select(d => d.Tag).Distinct(StringComparer.OrdinalIgnoreCase).ToList()))
+            .Where(block => block.Tags.Count > 0)
+            .Select(block => new CardStyleWindow.BlockChoice(block.Name, block.Tags))];
+
+    /// <summary>The card styles the dialog holds that are not factory ones become the user's styles; a given id becomes the user's default.</summary>
+    private void RememberCardStyles(CardStyleWindow dialog, string? defaultId)
+    {
+        GeoCardStyles.User = [.. dialog.CardStyles.Where(style => !GeoCardStyles.IsFactory(style))];
+        fYI.GeoCardStyles = GeoCardStyles.ToSettings(GeoCardStyles.User);
+        if (defaultId is not null)
+        {
+            GeoCardStyles.UserDefault = defaultId;
+            fYI.GeoCardStyle = defaultId;
+        }
+        SaveOptions();
+    }
+
+    /// <summary>Inside the style step: a style of the user's own travels with every gleba of the drawing.</summary>
+    private static void ApplyCardStyleDefaults(Document document, GeoCardStyle style, JalteTia.Core.Model.Editing.Transaction transaction)
+    {
+        if (GeoCardStyles.IsFactory(style)) return;
+        foreach (var gleba in GeoGlebas.All(document))
+        {
+            var settings = gleba.State.Settings;
+            var styles = (settings.CardStyles ?? []).Where(other => other.Id != style.Id).Append(style).ToList();
+            GeoPerimeter.SetCardStyles(transaction, gleba.State, settings.CardStyle, styles);
+        }
+    }
+
+    /// <summary>A user style the dialog still holds.</summary>
+    private static bool KeepsUserStyle(CardStyleWindow dialog, GeoCardStyle style) => dialog.CardStyles.Any(other => other.Id == style.Id);
+
+    /// <summary>A style the dialog holds that is neither a factory style nor one of the user's.</summary>
+    private static bool IsNewUserStyle(CardStyleWindow dialog, GeoCardStyle style) =>
+        !GeoCardStyles.IsFactory(style) && !GeoCardStyles.User.Any(other => other.Id == style.Id);
+
+    // --- updates ---
+
+    /// <summary>The update service changed: the required-update lock follows it, and so does the bar.</summary>
+    private void UpdateTrava() => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+    {
+        if (fzg is { } updates) Atualizacao(updates);
+        AtualizarBarra();
+    });
+
+    /// <summary>The status bar shows the update's text while the service asks for a notice.</summary>
+    private void AtualizarBarra()
+    {
+        if (fzg is { AvisoVisivel: true }) UpdateStatus(AtualizacaoTexto());
+    }
 }

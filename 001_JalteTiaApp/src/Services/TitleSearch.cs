@@ -208,4 +208,9 @@ public static class TitleSearch
         // next topic.
         body.Clear();
     }
+
+    /// <summary>Whether a manual topic's title names the command (a whole word, case-sensitive, as <see cref="ManualTopicFor"/> matches).</summary>
+    public static bool ManualTopicMatches(ManualTopic topic, string command) =>
+        topic.Title.Split(new[] { ' ', '(', ')', ',', '/', '-', '.' }, StringSplitOptions.RemoveEmptyEntries)
+            .Any(w => string.Equals(w, command, StringComparison.Ordinal));
 }
