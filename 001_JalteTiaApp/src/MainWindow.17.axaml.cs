@@ -57,7 +57,7 @@ public partial class MainWindow : Window, ICadHost
         return menu;
     }
 
-    void OpenQuickAccessMenu(object? sender, RoutedEventArgs e) => QuickAccessMenu().Open(fzp);
+    void OpenQuickAccessMenu(object? sender, RoutedEventArgs e) => QuickAccessMenu().Open(quickAccessCustomizeButton);
 
     internal ContextMenu QuickAccessMenu()
     {
@@ -65,7 +65,7 @@ public partial class MainWindow : Window, ICadHost
         menu.Items.Add(new MenuItem { Header = cpk.iqh.BUz(), IsEnabled = false });
         // Hidden keys compare case-insensitively. A checked row means the item is visible.
         var ocultos = new System.Collections.Generic.HashSet<string>(fYI.QuickAccessHidden, StringComparer.OrdinalIgnoreCase);
-        foreach (QuickAccessItem item in fzC)
+        foreach (QuickAccessItem item in QuickAccessItems)
         {
             string chave = item.Key;
             var linha = new MenuItem { Name = cpk.iqh.BuA() + item.Key, Header = item.Label, ToggleType = MenuItemToggleType.CheckBox, IsChecked = !ocultos.Contains(chave) };
@@ -241,7 +241,7 @@ public partial class MainWindow : Window, ICadHost
         fYI.UpdateMode == cpk.iqh.BuF() ? ModoAtualizacao.Manual : ModoAtualizacao.Automatico;
 
     //  se o assistente ou o desenho ao vivo estao trabalhando
-    bool AssistantWorking => _assistantChat?.IsBusy == true || fxh?.IsWorking == true;
+    bool AssistantWorking => _assistantChat?.IsBusy == true || _liveDrawing?.IsWorking == true;
 
     //  ativa as atualizacoes; fonte/pasta/instalacao so em teste
     internal void ActivateUpdates(IFonteAtualizacao? fonte = null, string? pasta = null, (string Versao, bool Admin)? installed = default)
@@ -278,7 +278,7 @@ public partial class MainWindow : Window, ICadHost
         string base_ = ConfiguracaoAtualizacao.Base, canal = ConfiguracaoAtualizacao.Canal;
         //  o Atualizador confere a instalacao por um Func
         return new Atualizador(Atualizador.ClientePadrao("JalteTia-Updater/" + LicenseTexts.Version),
-            base_, canal, LicenseTexts.Version, ChavesAtualizacao.Confiaveis, ConfiguracaoAtualizacao.PastaPadrao, InstallIntegrity.CheckSetup, AppLog.Error, ConfiguracaoAtualizacao.PermitirLocal);
+            base_, canal, LicenseTexts.Version, ChavesAtualizacao.Confiaveis, ConfiguracaoAtualizacao.PastaPadrao, InstallIntegrity.CheckSetup, message => AppLog.Error(message), ConfiguracaoAtualizacao.PermitirLocal);
     }
 
     //  a pasta desta instalacao e a origem do registro; null fora do Windows

@@ -83,7 +83,7 @@ public partial class MainWindow : Window, ICadHost
             // driven without showing a dialog.
             var answer = DivisionCloseAnswer is { } answerOverride
                 ? await answerOverride()
-                : await A(
+                : await ShowMessage(
                     new MessageRequest
                     {
                         Title = Lit.UnlabDrawingTitle,
@@ -100,13 +100,13 @@ public partial class MainWindow : Window, ICadHost
 
             // Choosing "label" runs Bd() first; if that returns false the division stays open,
             // just as on cancel.
-            if (answer == "label" && !Bd()) return;
+            if (answer == "label" && !ApplyDivision()) return;
 
             // Any other answer, including cancel or a closed message box, leaves the division
             // visible.
             if (answer is "label" or "style-only")
             {
-                f(false);
+                CancelDivision(false);
                 Docking.SetVisible("division", false);
             }
         }
@@ -120,8 +120,8 @@ public partial class MainWindow : Window, ICadHost
 
     private async void RefreshCanvas()
     {
-        await ap();
-        await g();
+        await RebuildDisplayListAsync();
+        await UpdateViewportAsync();
     }
 
     public async Task<ImageAdjustment> AdjustImageAsync(string image, ImageAdjustment current)

@@ -69,7 +69,7 @@ public partial class MainWindow
         var window = new GeoSheetProposalsWindow(
             GeoSheetProposals.PrecheckItems(editor, proposals.FirstOrDefault()?.Plan),
             proposals,
-            sheetOptions => GeoSheet.Plan(document, sheetOptions),
+            sheetOptions => GeoSheet.Plan(editor, sheetOptions),
             GeoSheet.Scales,
             glebas.Select(gleba => (IReadOnlyList<Core.Geometry.Vector3d>)gleba.State.Vertices.Select(v => v.Position).ToList()).ToList(),
             StampModels(document, settings),
@@ -121,7 +121,7 @@ public partial class MainWindow
                 busy1,
                 new WorkProgress(AppStrings.cpk.Brda(503), 0, 0),
                 BusyCancellation(),
-                () => GeoSheet.Build(document, glebas[0], options1, plan, notes, useCadastral));
+                () => BuildGeoSheet(editor, plan, notes, useCadastral));
         }
         catch (InvalidOperationException error)
         {

@@ -40,11 +40,10 @@ public partial class MainWindow : Window, ICadHost
     internal async Task RenumberQuadraAsync(string quadra)
     {
         // The dialog needs an open document; without one the command does nothing.
-        var planner = new dal();
-        planner.gXR = fva;
-        if (planner.gXR == null) return;
+        var document = fva;
+        if (document == null) return;
 
-        var dialog = new RenumberQuadraWindow(ReurbQuadras.List(planner.gXR), quadra, planner.A, 1);
+        var dialog = new RenumberQuadraWindow(ReurbQuadras.List(document), quadra, (name, start, reverse) => PlanRenumber(document, name, start, reverse), 1);
         var dialogOverride = RenumberQuadraDialogOverride;
         bool ok = dialogOverride != null
             ? await dialogOverride(dialog)
@@ -61,9 +60,9 @@ public partial class MainWindow : Window, ICadHost
 
         // All renumbering runs in one transaction, committed once. The console message then
         // reports the count, or a no-change text when count is 0.
-        using (var tx = planner.gXR.StartTransaction(cpk.iqh.cjj()))
+        using (var tx = document.StartTransaction(cpk.iqh.cjj()))
         {
-            int count = ReurbOps.ApplyRenumberQuadra(planner.gXR, tx, measurer, plan);
+            int count = ReurbOps.ApplyRenumberQuadra(document, tx, measurer, plan);
             tx.Commit();
             // An empty quadra name is replaced by a fixed label so the message never shows a
             // blank.
@@ -71,7 +70,7 @@ public partial class MainWindow : Window, ICadHost
             WriteLine(count != 0
                 ? $"{cpk.iqh.ceI()}{label}{cpk.iqh.aG()}{ReurbText.Done(count, cpk.iqh.cjk(), cpk.iqh.cjL())}{cpk.iqh.cjl()}{plan.Start}{cpk.iqh.eR()}"
                 : string.Concat(cpk.iqh.ceI(), label, cpk.iqh.cjM()));
-            Cv();
+            ScheduleReurbRefresh();
         }
     }
 
@@ -94,7 +93,7 @@ public partial class MainWindow : Window, ICadHost
             var gleba = LoteamentoStore.Gleba(doc);
             if (gleba == null) return false;
 
-            var info = global::C.CX.A(doc);
+            var info = JalteTia.Assistant.Engineering.CadastroProject.PropertyOf(doc, doc.FilePath ?? string.Empty);
             string name = doc.Settings.Project[cpk.iqh.CPL()].Trim();
             if (name.Length == 0) name = cpk.iqh.BbK();
             var created = new ReurbNucleus { Name = name, Municipality = info?.Municipality ?? string.Empty };
@@ -119,15 +118,13 @@ public partial class MainWindow : Window, ICadHost
         ReurbLot lot = null;
         if (!perimeter)
         {
-            var byHandle = new dag();
             if (lotHandle.HasValue)
             {
-                byHandle.gXO = lotHandle.GetValueOrDefault();
-                lot = ReurbStore.Lots(doc).FirstOrDefault(byHandle.A);
+                lot = ReurbStore.Lots(doc).FirstOrDefault(candidate => candidate.Polyline.Handle == lotHandle.GetValueOrDefault());
             }
             else
             {
-                lot = ReurbStore.Lots(doc).FirstOrDefault(A);
+                lot = ReurbStore.Lots(doc).FirstOrDefault(candidate => GaW.Selection.Contains(candidate.Polyline));
             }
             if (lot == null) return false;
         }
@@ -210,10 +207,9 @@ public partial class MainWindow : Window, ICadHost
                 {
                     // A replacement outline rewrites the lot polyline's vertices in place and
                     // forces it closed before the lot data is written to it.
-                    var vertices = new dai();
-                    vertices.gXP = outline;
+                    var vertices = outline;
                     polyline.Vertices.Clear();
-                    polyline.Vertices.AddRange(vertices.gXP.Vertices.Select(vertices.A));
+                    polyline.Vertices.AddRange(vertices.Vertices.Select((vertex, i) => new PolylineVertex(vertex, vertices.Bulges[i])));
                     polyline.IsClosed = true;
                     tx.Modify(polyline, (BlockDefinition)null);
                 }
@@ -229,25 +225,24 @@ public partial class MainWindow : Window, ICadHost
                     {
                         frontLot = lot with { Data = lotData };
                     }
-                    ReurbOps.SetFront(doc, tx, fvB.TextMeasurer, frontLot, null, frontSide.GetValueOrDefault(), null, null, null);
+                    ReurbOps.SetFront(doc, tx, fvB.TextMeasurer, frontLot, null, FrontLine(frontLot, frontSide.GetValueOrDefault()), null, null, null);
                 }
             }
             else
             {
-                var vertices = new daj();
+                var vertices = outline;
                 if (perimeter && outline != null)
                 {
-                    vertices.gXp = outline;
                     var boundary = nucleus.Value.Item1;
                     boundary.Vertices.Clear();
-                    boundary.Vertices.AddRange(vertices.gXp.Vertices.Select(vertices.A));
+                    boundary.Vertices.AddRange(vertices.Vertices.Select((vertex, i) => new PolylineVertex(vertex, vertices.Bulges[i])));
                     boundary.IsClosed = true;
                     tx.Modify(boundary, (BlockDefinition)null);
                 }
             }
 
             tx.Commit();
-            Cv();
+            ScheduleReurbRefresh();
             // After the commit, the tool can chain on to the next side still missing data,
             // starting from the lowest selected side, or -1 when none is selected.
             if (!dialog.WantsNext) return true;
@@ -264,7 +259,7 @@ public partial class MainWindow : Window, ICadHost
 
             WriteLine(string.Concat(cpk.iqh.cjq(), next.Where, cpk.iqh.eR()));
             if (ReurbMissing.Visible(doc))
-                A(new[] { next.Edge.Start, next.Edge.End });
+                ZoomToPoints(new[] { next.Edge.Start, next.Edge.End });
 
             // Recurses into the next lot or boundary side. The outer call returns true whatever
             // the chained edit returns, because this edit was already saved.

@@ -443,4 +443,49 @@ public partial class MainWindow
     {
         if (fzg is { AvisoVisivel: true }) UpdateStatus(AtualizacaoTexto());
     }
+
+    // --- geo sheet build ---
+
+    /// <summary>Runs <paramref name="work"/> under the busy window, starting from the given progress step.</summary>
+    private Task<T> RunBusyAsync<T>(BusyWindow busy, WorkProgress first, CancellationToken token, Func<T> work)
+    {
+        busy.Report(first);
+        return RunBusyAsync(busy, (_, _) => work());
+    }
+
+    /// <summary>Builds the sheet plan in one edit step; without the extra stamps they leave first, their notes kept.</summary>
+    private static GeoSheetResult BuildGeoSheet(EditorSession editor, GeoSheetPlan plan, List<string> notes, bool keepExtraStamps)
+    {
+        using var transaction = editor.StartTransaction(plan.Summary);
+        if (!keepExtraStamps) notes.AddRange(GeoSheet.RemoveExtraStamps(editor.Document, transaction));
+        var result = GeoSheet.Build(editor, transaction, plan, false);
+        transaction.Commit();
+        return result;
+    }
+
+    // --- REURB renumbering and fronts ---
+
+    /// <summary>The renumbering of a quadra's lots in reading order (reversed on request) from <paramref name="start"/>.</summary>
+    private static JalteTia.Assistant.Engineering.Reurb.ReurbRenumberPlan PlanRenumber(Document document, string quadra, int start, bool reverse)
+    {
+        var key = JalteTia.Assistant.Engineering.Reurb.ReurbQuadras.Key(quadra);
+        var lots = JalteTia.Assistant.Engineering.Reurb.ReurbStore.Lots(document)
+            .Where(lot => JalteTia.Assistant.Engineering.Reurb.ReurbQuadras.Key(lot.Quadra) == key)
+            .Select(lot => (Lot: lot, Outline: JalteTia.Editor.Lots.LotOutline.FromPolyline(lot.Polyline, 0.01)))
+            .Where(item => item.Outline is not null)
+            .ToList();
+        var ordered = JalteTia.Editor.Lots.LotLabeling.ReadingOrder(lots, item => item.Outline!);
+        if (reverse) ordered.Reverse();
+        var items = ordered.Select((item, i) => new JalteTia.Assistant.Engineering.Reurb.ReurbRenumberItem(item.Lot.Number,
+            (start + i).ToString(CultureInfo.InvariantCulture), item.Lot.Polyline.Handle, item.Outline!.Centroid, item.Outline!)).ToList();
+        return new JalteTia.Assistant.Engineering.Reurb.ReurbRenumberPlan(quadra, start, reverse, false, items);
+    }
+
+    /// <summary>The lot's side <paramref name="side"/> (in its clockwise outline) as the front line.</summary>
+    private static (JalteTia.Core.Geometry.Vector3d Start, JalteTia.Core.Geometry.Vector3d End)? FrontLine(JalteTia.Assistant.Engineering.Reurb.ReurbLot lot, int side)
+    {
+        if (JalteTia.Editor.Lots.LotOutline.FromPolyline(lot.Polyline, 0.01)?.Clockwise() is not { Count: > 0 } outline) return null;
+        var edge = outline.Edge(side % outline.Count);
+        return (edge.Start, edge.End);
+    }
 }
