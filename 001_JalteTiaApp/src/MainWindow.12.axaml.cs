@@ -59,7 +59,7 @@ public partial class MainWindow
                 entity = document.ModelSpace.Entities.OfType<Polyline>().FirstOrDefault(candidate => candidate.Handle == label.Value.Owner);
             }
         }
-        if (entity is not Polyline face || face.GetAppData(ReurbStore.Key) == null)
+        if (entity is not Polyline face || face.GetAppData(ReurbStore.LotRecord) == null)
         {
             return null;
         }
@@ -89,7 +89,7 @@ public partial class MainWindow
         // Zero means "not a crossing". A hatch whose stored text fails to parse also leaves it at
         // zero, so it falls through to the street check.
         ulong handle = 0;
-        if (entity is Hatch hatch && hatch.GetAppData(ReurbCrossing.Key) is { } raw)
+        if (entity is Hatch hatch && hatch.GetAppData(ReurbStore.CrossingHatchRecord) is { } raw)
         {
             // The hatch stores the crossing area's handle as plain decimal digits.
             // NumberStyles.None rejects signs, spaces and separators.
@@ -361,7 +361,7 @@ public partial class MainWindow
             {
                 var lots = ReurbStore.Lots(document)
                     .Where(lot => lot.Quadra == node.Text)
-                    .Select(lot => lot.Entity)
+                    .Select(lot => (Entity)lot.Polyline)
                     .ToList();
                 // A block with no lots does nothing.
                 if (lots.Count > 0)

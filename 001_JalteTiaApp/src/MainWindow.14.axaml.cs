@@ -169,7 +169,7 @@ public partial class MainWindow : Window, ICadHost
         SigefDownloads.SetPending(parcels, sectors, startDownloads);
         Activate();
         GaW.Focus();
-        fVW.Submit(JalteTia.App.Commands.Ribbon.GeoContextual.sigefAbrirCommand);
+        fVW.Submit("SIGEF");
         return Task.CompletedTask;
     }
 

@@ -40,11 +40,11 @@ public partial class MainWindow : Window, ICadHost
             {
                 // The pick result goes to gXr. A failure is also put into gXr and then rethrown,
                 // so both the awaiter of gXr and the caller of this method see the exception.
-                gXr.TrySetResult(await MainWindow.A(gXS, gXs.Kind, gXT));
+                Result.TrySetResult(await Owner.PickInSessionAsync(Request.Kind, Session, Request.Message));
             }
             catch (Exception ex)
             {
-                gXr.TrySetException(ex);
+                Result.TrySetException(ex);
                 throw;
             }
         }
@@ -75,7 +75,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal PropertyRowContext GetRowContext()
         {
-            return Owner.A(Owner.GaW.Selection, true);
+            return Owner.CreatePropertyRowContext(Owner.GaW.Selection, true);
         }
 
         internal void OnLayerChanged(object sender, SelectionChangedEventArgs e)
@@ -91,7 +91,7 @@ public partial class MainWindow : Window, ICadHost
                 // one, it becomes the current layer.
                 if (Owner.GaW.Selection.Count > 0)
                 {
-                    Owner.F(cpk.iqh.Ck(), layerName);
+                    Owner.ApplyPropertyPick(cpk.iqh.Ck(), layerName);
                 }
                 else if (layer != document.CurrentLayer)
                 {
@@ -100,7 +100,7 @@ public partial class MainWindow : Window, ICadHost
                     if (text != null)
                     {
                         Owner.WriteLine(text);
-                        Owner.Cy();
+                        Owner.RefreshLayerControls();
                     }
                 }
             }
@@ -122,7 +122,7 @@ public partial class MainWindow : Window, ICadHost
                 string value = Combo.SelectedItem as string;
                 if (value != null)
                 {
-                    Owner.F(PropertyName, value);
+                    Owner.ApplyPropertyPick(PropertyName, value);
                 }
             }
         }
@@ -142,13 +142,13 @@ public partial class MainWindow : Window, ICadHost
             // and afterwards the values from fyP are applied in both cases.
             if (Name == cpk.iqh.Cj())
             {
-                Owner.A(Row);
+                _ = Owner.PickPropertyColor(Row);
             }
             else
             {
-                Owner.A(Row, Name);
+                _ = Owner.ActivatePropertyRow(Row);
             }
-            Owner.A(Owner.fyP.Values);
+            Owner.ShowPropertyRows(Owner.fyP.Values);
         }
     }
 
@@ -203,7 +203,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal void OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            Cycle.Owner.A(Candidate, Cycle.Args.Shift);
+            Cycle.Owner.finishCycle(Candidate, Cycle.Args.Shift);
         }
     }
 
@@ -243,9 +243,9 @@ public partial class MainWindow : Window, ICadHost
         internal SheetThumbnail Create(ValueTuple<global::AreaTracing.SheetInfo, Layout> x)
         {
             string layout = x.Item1.Layout;
-            string sheetText = MainWindow.A(x.Item1, Settings.Paper);
+            string sheetText = MainWindow.SheetTitle(x.Item1, Settings.Paper);
             Layout item = x.Item2;
-            return new SheetThumbnail(layout, sheetText, (item != null) ? Lookup.Owner.A(Lookup.Drawing, item, MainWindow.A(Lookup.Drawing, item), false, fyS, false, false, false) : null);
+            return new SheetThumbnail(layout, sheetText, (item != null) ? Lookup.Owner.RenderPlotPng(Lookup.Drawing, item, item.Page, false) : null);
         }
     }
 
@@ -269,17 +269,17 @@ public partial class MainWindow : Window, ICadHost
 
         internal Task ImportFilesAsync(IReadOnlyList<SigefParcelFile> files, IReadOnlySet<string> keys)
         {
-            return Owner.A(files, keys, open: false);
+            return Owner.TakeParcelsToDrawing(files, keys);
         }
 
         internal Task OpenParcelAsync(SigefParcelFile file)
         {
-            return Owner.A([file], null, open: true);
+            return Owner.TakeParcelsToDrawing([file], null!);
         }
 
         internal Task ProcessAsync(string value)
         {
-            return Owner.ad(value);
+            return Owner.ImportSigefMemorialAsync(value);
         }
 
         internal Task SubmitCommandAsync()
@@ -396,14 +396,14 @@ public partial class MainWindow : Window, ICadHost
         internal SigefMemorialImportResult Apply()
         {
             using Transaction transaction = Drawing.StartTransaction(cpk.iqh.jz());
-            SigefMemorialImportResult sigefMemorialImportResult = SigefMemorialImporter.Import(Session, transaction, Preview, Mode, Source, updateExisting: false, createMissing: true, copyProperties: false);
+            SigefMemorialImportResult sigefMemorialImportResult = SigefMemorialImporter.Import(Session, transaction, Preview, Mode, Source, registerTechnician: false, save: true, replace: false);
             // The transaction is committed only when at least one gleba was imported. With zero
             // glebas nothing is committed, even when the importer touched other things.
             if (sigefMemorialImportResult.Glebas > 0)
             {
                 // Sheet stamps are refreshed only in Import mode, and inside the same transaction,
                 // so the refresh and the import undo together.
-                if (Mode == SigefMemorialMode.Import)
+                if (Mode == SigefMemorialMode.Project)
                 {
                     GeoSheet.RefreshStamps(Session, transaction);
                 }
@@ -464,7 +464,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal void Report()
         {
-            Owner.A(Context, Error);
+            Owner.OnBackgroundFailed(Context, Error);
         }
     }
 
@@ -508,7 +508,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal bool Matches(RecoveryItem item)
         {
-            return MainWindow.b(item.Path, TargetPath);
+            return MainWindow.SamePath(item.Path, TargetPath);
         }
     }
 
@@ -518,7 +518,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal bool Matches(string path)
         {
-            return MainWindow.b(path, TargetPath);
+            return MainWindow.SamePath(path, TargetPath);
         }
     }
 
@@ -528,7 +528,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal bool IsOther(string path)
         {
-            return !MainWindow.b(path, TargetPath);
+            return !MainWindow.SamePath(path, TargetPath);
         }
     }
 
@@ -561,10 +561,10 @@ public partial class MainWindow : Window, ICadHost
                 case "Name":
                     // "Name" sorts with a case-insensitive culture comparer. "Activity" sorts
                     // newest first. Any other value keeps the incoming order.
-                    result = paths.OrderBy(csb.gQD.m, StringComparer.Create(CultureInfo.GetCultureInfo(cpk.iqh.bR()), ignoreCase: true));
+                    result = paths.OrderBy(path => Path.GetFileName(path), StringComparer.Create(CultureInfo.GetCultureInfo(cpk.iqh.bR()), ignoreCase: true));
                     break;
                 case "Activity":
-                    result = paths.OrderByDescending(csb.gQD.N);
+                    result = paths.OrderByDescending(path => File.GetLastWriteTimeUtc(path));
                     break;
                 default:
                     result = paths;
@@ -585,12 +585,12 @@ public partial class MainWindow : Window, ICadHost
 
         internal bool IsOther(string path)
         {
-            return !MainWindow.b(path, TargetPath);
+            return !MainWindow.SamePath(path, TargetPath);
         }
 
         internal bool IsOtherFile(string path)
         {
-            return !MainWindow.b(path, TargetPath);
+            return !MainWindow.SamePath(path, TargetPath);
         }
     }
 
@@ -609,7 +609,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal void Locate()
         {
-            MainWindow.aG(FilePath);
+            MainWindow.RevealFile(FilePath);
         }
 
         internal void TogglePin()
@@ -708,8 +708,8 @@ public partial class MainWindow : Window, ICadHost
         {
             // Passes true when the item is currently in fZK. The check mark is then set to the
             // reverse of fZK's membership after the call.
-            Owner.SetStatusBarItemVisible(Item, Owner.fZK.Contains(Item));
-            gYc.IsChecked = !Owner.fZK.Contains(Item);
+            Owner.SetStatusBarItemVisible(Item, Owner._statusBarHidden.Contains(Item));
+            ((MenuItem)sender).IsChecked = !Owner._statusBarHidden.Contains(Item);
         }
     }
 
@@ -723,7 +723,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal ProjectScaleChange Apply()
         {
-            return MainWindow.A(Drawing, Session, Scale);
+            return MainWindow.ApplyProjectScale(Drawing, Session, Scale);
         }
     }
 
@@ -807,7 +807,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal void OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            Menu.Owner.a(applyAngle ?? (applyAngle = Apply));
+            Menu.Owner.ChangeDraftingSettings(applyAngle ?? (applyAngle = Apply));
         }
 
         /// <summary>

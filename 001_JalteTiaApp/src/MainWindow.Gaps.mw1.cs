@@ -488,4 +488,16 @@ public partial class MainWindow
         var edge = outline.Edge(side % outline.Count);
         return (edge.Start, edge.End);
     }
+
+    /// <summary>A user pick run in the editor session: the request, the session and where its result goes.</summary>
+    private sealed partial class dam
+    {
+        public MainWindow Owner = null!;
+
+        public JalteTia.Assistant.Mcp.UserPickRequest Request = null!;
+
+        public EditorSession Session = null!;
+
+        public TaskCompletionSource<JalteTia.Assistant.Mcp.UserPickResult> Result = new();
+    }
 }

@@ -396,7 +396,7 @@ public partial class MainWindow
 
     private void RegisterLoteamentoCommands() => LoteamentoCommands.EnsureRegistered();
 
-    private LoteamentoPanel CreateLoteamentoPanel() => new(Doc)
+    private LoteamentoPanel CreateLoteamentoPanel() => new(() => fva)
     {
         Run = RunCommand,
     };

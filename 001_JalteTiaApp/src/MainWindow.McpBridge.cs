@@ -93,7 +93,7 @@ public partial class MainWindow : Window, ICadHost
                         {
                             McpBridgePresenceUi.ClearInteractiveWaitStatusOnDispatcher(this);
                             var c = ColorPalette.Accent;
-                            ViewportDevAbCapture.TryExport(viewport, _renderHost, "pick_point",
+                            ViewportDevAbCapture.TryExport(viewport, GaW, "pick_point",
                                 request.Message, c);
                             tcs.TrySetResult(new UserPickResult(true, result.Points, result.Entities));
                         }
