@@ -94,10 +94,10 @@ public partial class MainWindow
         if (!LiveManualFrames) Avalonia.Threading.Dispatcher.UIThread.Post(frame, Avalonia.Threading.DispatcherPriority.Render);
     }
 
-    /// <summary>The live timer: ends a sequence whose idle time ran out.</summary>
-    private static void OnLiveTimerTick(LiveDrawing drawing)
+    /// <summary>The live timer: while the assistant is still answering, the live sequence does not go idle.</summary>
+    private void OnLiveTimerTick(LiveDrawing drawing)
     {
-        if (drawing.IsWorking && drawing.Waiting == 0) drawing.FlushAll(true);
+        if (drawing.IsWorking && _assistantChat?.IsBusy == true) drawing.ExtendIdle();
     }
 
     // --- compass ---
@@ -108,11 +108,12 @@ public partial class MainWindow
         if (fYI.NavCubeZoomExtents) ZoomToExtents();
     }
 
+    /// <summary>The compass menu: Home and the compass settings.</summary>
     private ContextMenu CompassContextMenu()
     {
-        var menu = new ContextMenu();
-        menu.Items.Add(CreateMenuItem(LayoutTabTexts.ViewVariable1_Description, GoHome));
-        menu.Items.Add(CreateMenuItem(LayoutTabTexts.ViewVariable6_Description, OpenNavigationCompassSettings));
+        var menu = new ContextMenu { Name = "CompassMenu" };
+        menu.Items.Add(CreateMenuItem("compass.home", GoHome));
+        menu.Items.Add(CreateMenuItem("compass.settings", OpenNavigationCompassSettings));
         return menu;
     }
 
