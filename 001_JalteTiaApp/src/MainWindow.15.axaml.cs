@@ -219,7 +219,7 @@ public partial class MainWindow : Window, ICadHost {
       }
     }
     if (!anotherRunning) {
-      foreach ((string path, string name) in UntitledRecoveries()) {
+      foreach ((string path, string name) in AiSessionModels()) {
         AddRecoveryItem(items, path, name, false);
       }
     }
@@ -444,15 +444,15 @@ public partial class MainWindow : Window, ICadHost {
     ContextMenu menu = new ContextMenu {
       Name = "RecentFileContextMenu",
     };
-    MenuItem reveal = CreateMenuItem("Reveal in File Explorer", () => RevealFile(path), null, "explore");
+    MenuItem reveal = MenuCommand("Reveal in File Explorer", () => RevealFile(path), null, "explore");
     reveal.IsEnabled = isAccessible;
     menu.Items.Add(reveal);
-    MenuItem remove = CreateMenuItem("Remove from List", () => RemoveRecentFile(path), null, "explore");
+    MenuItem remove = MenuCommand("Remove from List", () => RemoveRecentFile(path), null, "explore");
     remove.IsEnabled = isAccessible;
     menu.Items.Add(remove);
     menu.Items.Add(new Separator());
-    menu.Items.Add(CreateMenuItem(isPinned ? "Unpin" : "Pin to Top", () => SetPinned(path, !isPinned), null, "star"));
-    menu.Items.Add(CreateMenuItem("Copy File Path", () => ClipboardPut(path), null, "copy"));
+    menu.Items.Add(MenuCommand(isPinned ? "Unpin" : "Pin to Top", () => SetPinned(path, !isPinned), null, "star"));
+    menu.Items.Add(MenuCommand("Copy File Path", () => ClipboardPut(path), null, "copy"));
     return menu;
   }
 

@@ -65,24 +65,24 @@ public partial class MainWindow : Window, ICadHost
             case Command.Layers:        ShowLayersPalette(); break;
             case Command.Theme_Toggle:  aK(); break;
             case Command.Tools_More:    al(); break;
-            case Command.Theme_Light:   SetTheme(Theme.Light); break;
-            case Command.Theme_Dark:    SetTheme(Theme.Dark); break;
+            case Command.Theme_Light:   SetTheme(Services.AppThemes.Light); break;
+            case Command.Theme_Dark:    SetTheme(Services.AppThemes.Dark); break;
             case Command.Options_LineWeight: b(!GaW.Options.ShowLineWeights); break;
             case Command.Workspace_Menu: BuildWorkspaceMenu().Open(GAd); break;
             case Command.Assistant:     ShowAssistantPanel(true); break;
             case Command.Import_Points:       ImportPointsAsync(); break;
 
-            case Command.ATTACH: BeginImageAction("ATTACH", h => AttachAsync(h)); break;
+            case Command.ATTACH: ApplyToSelectedImages("ATTACH", h => AttachAsync(h)); break;
             case Command.Attach_KeepScale: {
                 // If any image lacks the flag, all are turned on; only when every image has it are
                 // all turned off. With no images, All is true, so the flag is turned off.
-                bool turnOn = !bw().All(img => img.KeepScaleOnView);
-                BeginImageAction("ATTACH", image => image.KeepScaleOnView = turnOn);
+                bool turnOn = !SelectedRasterImages().All(img => img.KeepScaleOnView);
+                ApplyToSelectedImages("ATTACH", image => image.KeepScaleOnView = turnOn);
                 break;
             }
             case Command.Adjust_ShowAdjusted: {
-                bool turnOn = !bw().All(img => img.ShowAdjusted);
-                BeginImageAction("ADJUST", image => image.ShowAdjusted = turnOn);
+                bool turnOn = !SelectedRasterImages().All(img => img.ShowAdjusted);
+                ApplyToSelectedImages("ADJUST", image => image.ShowAdjusted = turnOn);
                 break;
             }
             case Command.ImageFrame: {
@@ -196,7 +196,7 @@ public partial class MainWindow : Window, ICadHost
                 bool varies = row.Value == Strings.Varies;
                 // "Varies" is never added as an option; it shows as no pick.
                 if (!varies && !options.Contains(row.Value))     // the value as entered
-                    options.Insert(Math.Max(0, options.Count - (key == Prop.Color ? 1 : 0)), row.Value);
+                    options.Insert(Math.Max(0, options.Count - (key == Property.Color ? 1 : 0)), row.Value);
                 combo.ItemsSource = options;
                 combo.SelectedItem = varies ? null : row.Value;
                 combo.IsEnabled = !row.IsReadOnly;

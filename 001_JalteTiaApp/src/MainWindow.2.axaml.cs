@@ -28,7 +28,7 @@ namespace JalteTia.App
 
         internal async Task ActivatePropertyRow(PropertyRow row)
         {
-            IReadOnlyList<Entity> entities = fva is { } d ? PropertyRow.SelectedEntities(d) : [];
+            IReadOnlyList<Entity> entities = fva is { } d ? GaW.Selection : [];
             string heading = entities.Count == 0
                 ? "No selection"
                 : entities.Count == 1 ? entities[0].GetType().Name : $"{entities.Count} objects";
@@ -106,7 +106,7 @@ namespace JalteTia.App
             if (fvj)
                 return;
             fvJ = Gau.SelectedItem as string;
-            showProperties();
+            RefreshPropertiesPanel();
         }
 
         internal static void DropLayerPopup(ComboBox combo, PropertyRow row)
@@ -180,7 +180,7 @@ namespace JalteTia.App
                 string? error = row.Apply(text);
                 if (error is not null)
                     WriteLine(row.Name + cpk.iqh.aG() + error);
-                showProperties();
+                RefreshPropertiesPanel();
             }
             finally
             {
@@ -331,7 +331,7 @@ namespace JalteTia.App
             if (ctrl && (e.Key == Key.N || e.Key == Key.S) && !fVW.IsCommandActive)
             {
                 e.Handled = true;
-                runTyped(e.Key == Key.N
+                RunCommand(e.Key == Key.N
                     ? cpk.iqh.awa()
                     : e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? cpk.iqh.VV() : cpk.iqh.awA());
                 return;
@@ -340,7 +340,7 @@ namespace JalteTia.App
             if (ctrl && e.Key == Key.P && !fVW.IsCommandActive)
             {
                 e.Handled = true;
-                runTyped(cpk.iqh.awB());
+                RunCommand(cpk.iqh.awB());
                 return;
             }
 
@@ -406,7 +406,7 @@ namespace JalteTia.App
                 if (activeBox is null || (activeBox == GBO && string.IsNullOrEmpty(activeBox.Text)))
                 {
                     e.Handled = true;
-                    runTyped(e.Key == Key.Z ? cpk.iqh.awc() : cpk.iqh.awC());
+                    RunCommand(e.Key == Key.Z ? cpk.iqh.awc() : cpk.iqh.awC());
                     return;
                 }
             }
@@ -418,7 +418,7 @@ namespace JalteTia.App
                 {
                     e.Handled = true;
                     bool shift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
-                    runTyped(e.Key switch
+                    RunCommand(e.Key switch
                     {
                         Key.C => shift ? cpk.iqh.awd() : cpk.iqh.awD(),
                         Key.X => cpk.iqh.awE(),
@@ -436,7 +436,7 @@ namespace JalteTia.App
                 return;
             }
 
-            if (commandShortcut(e))
+            if (HandleDraftingKey(e))
                 return;
 
             switch (e.Key)
@@ -444,7 +444,7 @@ namespace JalteTia.App
                 case Key.F1:
                     e.Handled = true;
                     string? tipCommand = CommandTip.Current?.Command;
-                    showHelp(tipCommand is { Length: > 0 } ? tipCommand : fVW.ActiveCommand);
+                    OpenCommandHelp(tipCommand is { Length: > 0 } ? tipCommand : fVW.ActiveCommand);
                     break;
                 case Key.F2:
                     e.Handled = true;
@@ -484,7 +484,7 @@ namespace JalteTia.App
 
                     // Arrow-key history is offered first, but never while a different text box has
                     // focus.
-                    if (!otherBox && arrowHistory(e))
+                    if (!otherBox && HandleAutoCompleteKey(e))
                         return;
 
                     switch (e.Key)
@@ -548,7 +548,7 @@ namespace JalteTia.App
             if (fVW.IsCommandActive || GaW.Selection.Count == 0)
                 return false;
 
-            runTyped(cpk.iqh.aQl());
+            RunCommand(cpk.iqh.aQl());
             return true;
         }
 
@@ -583,8 +583,8 @@ namespace JalteTia.App
                 return false;
 
             var options = SplitPrompt(fVW.Prompt)
-                .Where(part => part.command && part.text.Length > 0)
-                .Select(part => part.text)
+                .Where(part => part.Highlighted && part.Text.Length > 0)
+                .Select(part => part.Text)
                 .ToList();
             if (options.Count == 0)
                 return false;

@@ -85,7 +85,7 @@ public partial class MainWindow : Window, ICadHost
         }
 
         WriteLine($"{created} ponto(s) acrescentados ao limite cadastral fechado.{(fields.Count > 0 ? Environment.NewLine + "  " + string.Join(Environment.NewLine + "  ", fields) : string.Empty)}");
-        _layoutsView?.Reload();
+        fYD?.Reload();
     }
 
     private async Task<string?> AutoSaveAsync()
@@ -163,7 +163,7 @@ public partial class MainWindow : Window, ICadHost
             return null;
         }
 
-        return await LoadSpellCheckerAsync(path);
+        return await SetSpellDictionaryAsync(path);
     }
 
     private async Task RelinkExternalReferenceAsync(ExternalReference reference)
@@ -186,7 +186,7 @@ public partial class MainWindow : Window, ICadHost
         var path = Path.IsPathFullyQualified(reference.SavedPath)
             ? Path.GetFullPath(chosen)
             : ExternalReferences.Relative(document, chosen);
-        RelinkReference(document, reference, path);
+        RewriteImagePaths(document, reference, path);
         WriteLine($"{Strings.ReferenceRelinked}{reference.Name}{Strings.ReferenceRelinkedTo}{path}{Strings.SentenceEnd}");
         _reportPanel?.Refresh();
     }

@@ -141,7 +141,7 @@ namespace JalteTia.App
 
         private void OnRecoveryDialogClosed(object sender, EventArgs e) => RecoveryDialog = null;
 
-        private static void AddRecoveryItem(string path, string label, bool flag, List<RecoveryItem> items) {
+        private static void AddRecoveryItem(List<RecoveryItem> items, string path, string label, bool flag) {
             // Paths are compared case-insensitively, so the same file found under two spellings is
             // listed once. A path that no longer exists is skipped.
             if (File.Exists(path) && !items.Any(x => string.Equals(x.Path, path, StringComparison.OrdinalIgnoreCase))) {
@@ -199,7 +199,7 @@ namespace JalteTia.App
 
         private void OnInputChanged(object sender, EventArgs e) => cs();
         private void OnInputCommitted(object sender, EventArgs e) { cs(); if (!fVW.IsCommandActive) cr(); }
-        private JalteTia.Core.Model.Document ActiveDocument() => fva;
+        private JalteTia.Core.Model.Document ActiveDocument => fva;
         private void SubmitText(string text) => D(text);
         private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => A(row.Surface, rest);
 

@@ -39,6 +39,12 @@ public partial class MainWindow : Window, ICadHost
 
         public int Anchor { get; }
 
+        /// <summary>A step that ends at <paramref name="vertex"/> after taking <paramref name="sides"/>.</summary>
+        public ConfrontanteStep(int vertex, IReadOnlyList<int> sides) : this(vertex, -1) => Sides = sides;
+
+        /// <summary>The perimeter sides the step takes; none for a starting vertex.</summary>
+        public IReadOnlyList<int> Sides { get; } = [];
+
     }
 
 }

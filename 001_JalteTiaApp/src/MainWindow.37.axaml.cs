@@ -48,13 +48,13 @@ public partial class MainWindow : Window, ICadHost
         }
 
         // An assigned SelectPropertyColor replaces the built-in picker dialog.
-        Func<WindowColor, Task<WindowColor?>> picker = SelectPropertyColor ?? ShowColorPicker;
+        Func<WindowColor, Task<WindowColor?>> picker = SelectPropertyColor ?? PickWindowColorAsync;
         var chosen = await picker(initial);
         if (chosen is { } color)
         {
             // ACI colours are written in their own text form, RGB as three components with a
             // separator; invariant culture keeps the digits independent of locale.
-            ApplyPropertyValue(row, color.IsAci
+            ApplyRow(row, color.IsAci
                 ? color.ToString()
                 : string.Create(CultureInfo.InvariantCulture,
                     $"{color.Rgb.R}{cpk.iqh.vH()}{color.Rgb.G}{cpk.iqh.vH()}{color.Rgb.B}"));
@@ -75,11 +75,11 @@ public partial class MainWindow : Window, ICadHost
         if (enabled)
         {
             // A reported problem stops only enabling; disabling always goes ahead.
-            var problem = GallebexBrowserProblem();
+            var problem = GallebexBrowserBlock();
             if (problem != null)
             {
                 WriteLine(problem);
-                _gallebexBrowserIndicator?.SetState(false, GallebexBrowserStatus, problem);
+                gallebexBrowserWindow?.SetState(false, GallebexBrowserStatus, problem);
                 return;
             }
         }
@@ -103,12 +103,12 @@ public partial class MainWindow : Window, ICadHost
         // On any other platform even an enable request ends up stopping the bridge.
         if (enabled && OperatingSystem.IsWindows())
         {
-            await StartGallebexBrowserAsync();
+            await StartRemoteBridgeAsync();
             AppLog.Info(cpk.iqh.cjc());
         }
         else
         {
-            await StopGallebexBrowserAsync();
+            await StopRemoteBridgeAsync();
             AppLog.Info(cpk.iqh.cjD());
         }
 
@@ -166,7 +166,7 @@ public partial class MainWindow : Window, ICadHost
             _failedGeoTiles.Clear();
             _geoMapLoaded = false;
             _geoMapError = null;
-            RefreshGeoMap();
+            UpdateGeoMap();
         }
 
         var deadline = DateTime.UtcNow + timeout;
@@ -174,7 +174,7 @@ public partial class MainWindow : Window, ICadHost
         // wait, and a zero or negative timeout skips it as well.
         while (GeoMapMode != MapKind.None && DateTime.UtcNow < deadline)
         {
-            RefreshGeoMap();
+            UpdateGeoMap();
             var (total, loaded, failed) = GeoMapTileCounts();
             // Done when every tile has either loaded or failed, or when an error is set and
             // nothing is still pending; with zero tiles counted the first test never passes, so
@@ -209,7 +209,7 @@ public partial class MainWindow : Window, ICadHost
         var project = fva;
         if (project == null)
             return;
-        var model = _activeModel;
+        var model = fvB;
         // A zero or negative denominator would not give a 1:n scale, so nothing is done.
         if (model == null || denominator <= 0)
             return;
@@ -217,11 +217,11 @@ public partial class MainWindow : Window, ICadHost
         var busy = ShowBusyWindow(cpk.iqh.cjf(), false);
         try
         {
-            var change = await RunBusy(busy,
+            var change = await RunBusyAsync(busy,
                 new WorkProgress($"{cpk.iqh.cjG()}{denominator}", 0, 0),
                 BusyCancellation(),
                 () => ComputeProjectScaleChange(project, model, denominator));
-            ApplyProjectScaleChange(change);
+            ReportProjectScaleChange(change);
         }
         finally
         {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using JalteTia.App.Commands;
 using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Colors;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Editor;
@@ -20,7 +21,7 @@ public partial class MainWindow : Window, ICadHost
         // Without a readable perimeter there are no vertices or sides to pick, so the command
         // stops here.
         var perimeter = GeoPerimeter.Read(doc, null);
-        if (perimeter == null) { WriteLine(Strings.RegGeoNeedsPerimeter); _win?.Reload(); return; }
+        if (perimeter == null) { WriteLine(Strings.RegGeoNeedsPerimeter); _geoPanel?.Reload(); return; }
 
         var vertexCount = perimeter.Vertices.Count;
         var pickVertices = perimeter.Vertices.Select(v => new PickVertex(v.Position, v.Bulge)).ToList();
@@ -59,7 +60,7 @@ public partial class MainWindow : Window, ICadHost
                 Tab = NextSide,
             };
             var pick = await session.GetPointAsync(prompt);
-            if (pick.IsCancel) { WriteLine(Strings.RegGeoStepCancel); _win?.Reload(); return; }
+            if (pick.IsCancel) { WriteLine(Strings.RegGeoStepCancel); _geoPanel?.Reload(); return; }
 
             // Enter with no point ends collecting and applies every side gathered so far; with
             // none, the command stops without changes.
@@ -67,7 +68,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 n++;
                 var sides = CollectSides();
-                if (sides.Count == 0) { WriteLine(Strings.RegGeoNothingPicked); _win?.Reload(); return; }
+                if (sides.Count == 0) { WriteLine(Strings.RegGeoNothingPicked); _geoPanel?.Reload(); return; }
                 await ApplyConfrontantesAsync(doc, session, perimeter, sides, open);
                 return;
             }
@@ -194,7 +195,7 @@ public partial class MainWindow : Window, ICadHost
                 edges.Add(new ConfrontanteStep(pickIndex, GeoPerimeter.Path(vertexCount, at, pickIndex, IsClockwise())));
                 continue;
             }
-            if (SideAt(perimeter, pick.Point, tolerance) is int index)
+            if (NearestSide(perimeter, pick.Point, tolerance) is int index)
             {
                 // Clicking a side records that single side and makes its far end the current
                 // vertex, so later vertex picks continue from there.
@@ -206,6 +207,67 @@ public partial class MainWindow : Window, ICadHost
                 continue;
             }
             WriteLine(Strings.RegGeoMiss);
+        }
+
+        // The vertex the chain ends at: the last step's end vertex, or -1 with no step (or after the rest).
+        int CurrentVertex() => edges.Count > 0 ? edges[^1].Vertex : -1;
+
+        // The walking sense: the one set by a flip, walk or side click, else the perimeter's forward winding.
+        bool IsClockwise() => autoSense ?? forwardClockwise;
+
+        // Every side the steps took, once each, in the order taken.
+        List<int> CollectSides() => edges.SelectMany(step => step.Sides).Distinct().ToList();
+
+        void ResetPreview()
+        {
+            marked.Clear();
+            selected = -1;
+            lastPath = Array.Empty<Entity>();
+            reviewPath = Array.Empty<Entity>();
+        }
+
+        void MarkVertex(int index)
+        {
+            marked.Add(index);
+            selected = index;
+        }
+
+        double Tolerance() => GaW.Viewport.PixelsToWorld(GaW.PickHalfSize);
+
+        // The path from the current vertex to the vertex under the cursor, in the given sense.
+        List<int> PathTo(Vector3d point, bool clockwise) =>
+            CurrentVertex() is var at and >= 0 && NearestVertex(perimeter, point, Tolerance()) is int to && to != at
+                ? GeoPerimeter.Path(vertexCount, at, to, clockwise)
+                : [];
+
+        // The sides taken so far and the path the next pick would add.
+        IReadOnlyList<Entity> PreviewAt(Vector3d point) =>
+            lastPath = [.. BuildStretchPolylines(doc, perimeter, [.. CollectSides(), .. PathTo(point, IsClockwise())], CadColor.ByLayer, LineWeight.ByLayer)];
+
+        // The same path walked the other way, drawn dotted.
+        IReadOnlyList<Entity> DottedPreviewAt(Vector3d point) =>
+            reviewPath = [.. BuildStretchPolylines(doc, perimeter, PathTo(point, !IsClockwise()), CadColor.ByLayer, LineWeight.ByLayer)];
+
+        string? StatusLine() => CollectSides() is { Count: > 0 } sides ? $"{sides.Count}/{vertexCount}" : null;
+
+        // Tab flips the walking sense once a chain has started.
+        bool NextSide()
+        {
+            if (CurrentVertex() < 0) return false;
+            autoSense = !IsClockwise();
+            return true;
+        }
+
+        // The sides with both ends in the box from the corner point to the dragged point, in walking order.
+        List<int> SidesBetween(GeoState state, Vector3d corner, Vector3d other, bool reverse)
+        {
+            var box = BoundingBox3d.FromPoints([corner, other]);
+            bool Inside(Vector3d p) => p.X >= box.Min.X && p.X <= box.Max.X && p.Y >= box.Min.Y && p.Y <= box.Max.Y;
+            var run = Enumerable.Range(0, vertexCount)
+                .Where(i => Inside(state.Vertices[i].Position) && Inside(state.Vertices[(i + 1) % vertexCount].Position))
+                .ToList();
+            if (reverse) run.Reverse();
+            return run;
         }
     }
 }

@@ -95,7 +95,7 @@ public partial class MainWindow : Window, JalteTia.App.Commands.ICadHost
         editor.Bind(Avalonia.Controls.Primitives.TemplatedControl.PaddingProperty, new Binding("ValuePadding"));
         // Key presses and focus loss are both handled so an edit can be finished either by key or
         // by leaving the box.
-        editor.KeyDown += OnPropertyEditorKeyDown;
+        editor.KeyDown += CmbInPlace_KeyDown;
         editor.LostFocus += OnPropertyEditorLostFocus;
         grid.Children.Add(editor);
 
@@ -117,7 +117,7 @@ public partial class MainWindow : Window, JalteTia.App.Commands.ICadHost
         Grid.SetColumn(pickButton, 2);
         pickButton.Classes.Add("property-pick");
         pickButton.Bind(Visual.IsVisibleProperty, new Binding("HasOptions"));
-        pickButton.Click += OnPropertyPickClick;
+        pickButton.Click += CmbInPlace_DropDownClick;
         ToolTip.SetTip(pickButton, "Pick");
         pickButton.Content = new Icon
         {

@@ -18,7 +18,7 @@ public partial class MainWindow : Window, ICadHost
         // The order of the guards is part of the behaviour: licence first, then an active document
         // and view, then no block being edited, then at least one parcel.
         if (!CheckLicense(LicenseArea.GeoGlebas, "Glebas (camadas georreferenciadas)")) return;
-        if (fva is not { } doc || _view is not { } view) { WriteLine("Nenhum documento ativo."); return; }
+        if (fva is not { } doc || fvB is not { } view) { WriteLine("Nenhum documento ativo."); return; }
         if (doc.EditingBlock is not null) { WriteLine("Conclua a edição do bloco antes de processar glebas."); return; }
         var glebas = GeoGlebas.All(doc);
         if (glebas.Count == 0) { WriteLine("Importe os dados com `capa <coords> [meta]` (ETAPA 3 da capa) antes das glebas."); return; }
@@ -43,11 +43,11 @@ public partial class MainWindow : Window, ICadHost
                 });
                 // If the active viewport is no longer among the current layout's entities, the
                 // command switches to paper space before redrawing.
-                var cur = Renderer.Layout;
+                var cur = GaW.Layout;
                 if (cur?.Active is { } v && !cur.Layout.Block.Entities.Contains(v))
                     EnterPaperSpace();
-                Renderer.InvalidateScene();
-                RefreshPropertiesIfInspecting();
+                GaW.InvalidateScene();
+                RefreshPropertiesPanel();
                 Gar.Reload();
                 break;
 
@@ -109,11 +109,11 @@ public partial class MainWindow : Window, ICadHost
                 // Modelo vigente: o diálogo abre exatamente com ele.
                 defaults = defaults with { StampModel = defaults.StampModel ?? GeoSheet.StampModelOf(doc)?.Id ?? stampModel?.Id ?? GeoStampModels.UserDefault };
 
-                var polygons = glebas.Select(gleba => gleba.Footprint.Points).ToList();
+                var polygons = glebas.Select(gleba => gleba.Polyline.GetVerticesWcs().ToList()).ToList();
                 var dialog = new GeoSheetWindow(defaults, options => GeoSheet.Plan(doc, options),
                     GeoSheet.Scales,
                     glebas.Select(gleba => gleba.Name).ToList(),
-                    polygons, provided: sheet is not null,
+                    polygons, edit: sheet is not null,
                     stampModels: WithCustomModels(doc, stampModel));
                 if (mode == GeoSheetCommands.Info) dialog.ShowInfo();
                 // A dialog opener, when one is set, replaces the modal dialog, so the dialog can
@@ -141,7 +141,7 @@ public partial class MainWindow : Window, ICadHost
                 {
                     // The warnings list is filled during the build and printed only after the busy
                     // indicator has closed.
-                    result = await RunWithProgressAsync(busy, new WorkProgress(GeoSheetMessages.GeneratingStep, 0, 0), BusyCancellation(),
+                    result = await RunBusyAsync(busy, new WorkProgress(GeoSheetMessages.GeneratingStep, 0, 0), BusyCancellation(),
                         () => BuildSheet(doc, view, plan, option, warnings));
                 }
                 catch (InvalidOperationException e) { WriteLine(e.Message); return; }

@@ -192,12 +192,12 @@ public partial class MainWindow : Window, ICadHost
             // A null pick means the user ended picking, which ends the command without an error.
             if (await PickPointAsync() is not { } hit)
             {
-                CommandLine.Success(FCL.MainWindow_Text_No_insert);
+                WriteLine(FCL.MainWindow_Text_No_insert);
                 return null;
             }
             if (hit.PickedEntity is Core.Entities.Insert insert)
                 return insert;
-            CommandLine.Warning(FCL.MainWindow_Text_That_object_is_not_an_insert);
+            WriteLine(FCL.MainWindow_Text_That_object_is_not_an_insert);
         }
     }
 }

@@ -267,9 +267,9 @@ public partial class MainWindow : Window, ICadHost
         // A start needs every condition at once. A stop happens only when the connection is
         // running and has become unproductive.
         if (!running && productive && GallebexBrowserWanted && OperatingSystem.IsWindows())
-            BackgroundWork.Run(Strings.Old_ConToClauBrowser, StartGallebexBrowserAsync);
+            BackgroundWork.Run(Strings.Old_ConToClauBrowser, StartRemoteBridgeAsync);
         else if (running && !productive)
-            BackgroundWork.Run(Strings.Old_ConToClauBrowser, StopGallebexBrowserAsync);
+            BackgroundWork.Run(Strings.Old_ConToClauBrowser, StopRemoteBridgeAsync);
     }
 
     /// <summary>Pushes the bridge status onto the command line's indicator and

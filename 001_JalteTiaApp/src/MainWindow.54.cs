@@ -44,7 +44,7 @@ public partial class MainWindow
         {
             // The reactor has to exist before the busy task builds the report from it.
             GeoPerimeter.EnsureReactor();
-            string report = await RunBusyAsync(busy, new WorkProgress(UiText.PerimeterProgress(), 0, 0), BusyToken(),
+            string report = await RunBusyAsync(busy, new WorkProgress(UiText.PerimeterProgress(), 0, 0), BusyCancellation(),
                 () => BuildPerimeterReport(session));
             WriteLine(report);
         }
@@ -93,7 +93,7 @@ public partial class MainWindow
             return;
         }
 
-        IImagerySource? source = ResolveImagerySource(MapKind.Aerial, out string? error);
+        IImagerySource? source = ImagerySource(MapKind.Aerial, out string? error);
         // Copied to a local so the null check and the later use see the same georeference.
         var georeference = geoRef;
         if (source is null || georeference is null)
@@ -151,7 +151,7 @@ public partial class MainWindow
 
         var (layer, color, _) = ImageAreas.Defaults(session.Options.Kind);
         double textHeight = AnnotationHeights.From(fYI.AnnotationHeights).PublicArea
-                            * DrawingScale.Factor(doc) * PaperUnits.UnitsPerMm(doc);
+                            * ProjectScale.Current(doc) * PaperUnits.UnitsPerMm(doc);
         double hectares = 0d;
         bool clipped = false;
         int parts = result.Parts;
@@ -173,7 +173,7 @@ public partial class MainWindow
     internal async Task ShowUpdatesAsync(bool autoCheck)
     {
         // Without a checker the dialog gets no check callback.
-        var window = new UpdateWindow(CurrentVersion(),
+        var window = new UpdateWindow(PendingUpdateInfo(),
             _updateChecker is null ? null : () => _updateChecker!.CheckAsync());
 
         if (autoCheck && _updateChecker is { } checker)
@@ -182,7 +182,7 @@ public partial class MainWindow
         await window.ShowDialog(this);
 
         if (window.ActionRequested)
-            await ApplyUpdateAsync();
+            await InstallUpdateAsync();
     }
 
     /// <summary>Switches the spelling dictionary, saves the setting and reloads the checker; warns

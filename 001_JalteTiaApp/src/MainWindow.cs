@@ -181,7 +181,7 @@ public partial class MainWindow : Window, ICadHost
         WireAssistantShortcuts();
         if (fYI.AssistantPanel) RestoreAssistantPanel();
         RefreshAssistantStatus();
-        UpdateMcpAnnotations();
+        PublishAssistantInstance();
     }
 
     /// <summary>Prazo de confirmação aceito (60, 180 ou 600 s); qualquer outro valor vira 180 s.</summary>
@@ -233,7 +233,7 @@ public partial class MainWindow : Window, ICadHost
         _assistantServer = server;
         // The count is read through this delegate so RefreshAssistantStatus can show zero once the
         // server is stopped and the delegate is cleared.
-        _assistantClientCount = () => server.ClientCount;
+        _assistantClientCount = () => server.ConnectedClients;
         _assistantServerStartedUtc = DateTime.UtcNow;
         // Resetting the published name forces PublishAssistantInstance to write the record now.
         _assistantPublishedDrawing = null;
@@ -315,7 +315,7 @@ public partial class MainWindow : Window, ICadHost
             var panel = EnsureAssistantPanel();
             if (fYI.AssistantFloating)
             {
-                ShowAssistantWindow();
+                P();
                 // In floating mode, the window is created but hidden again while the restore tab
                 // stands in for it.
                 if (AssistantRestoreTab.IsVisible) _assistantWindow?.Hide();
@@ -373,8 +373,8 @@ public partial class MainWindow : Window, ICadHost
         panel.SetDrawing(AssistantDrawingKey, DrawingName);
         panel.ShowGhost = changes => ShowAssistantGhost(changes);
         panel.ZoomToGhost = () => ZoomToAssistantGhost();
-        WireAssistantPanel(panel);
-        ApplyAssistantPanelLayout(panel);
+        A(panel);
+        B(panel);
         _assistantChat = panel;
         AssistantHost.Child = panel;
         RefreshAssistantStatus();
@@ -397,7 +397,7 @@ public partial class MainWindow : Window, ICadHost
         return message;
     }
 
-    private string AssistantDrawingKey => AssistantHistory.DrawingKey(_activeDrawing?.Document.FilePath, DrawingName);
+    private string AssistantDrawingKey => ViewModels.AssistantHistory.DrawingKey(_activeDrawing?.Document.FilePath, DrawingName);
 
     internal string? UndoLastAssistantRequest()
     {

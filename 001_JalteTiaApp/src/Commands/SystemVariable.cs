@@ -68,4 +68,9 @@ public sealed class SystemVariable
                 return "Expected a number.";
             set(n); return null;
         });
+
+    public const string ImageFrame = "IMAGEFRAME";
+    public const string PaletteRefreshOnOpen = "PALETTEREFRESHONOPEN";
+    public const string RibbonState = "RIBBONSTATE";
+    public const string RibbonState_Help = "Ribbon display: Full, PanelButtons, PanelTitles or Tabs.";
 }

@@ -730,4 +730,7 @@ public sealed class Ribbon : Border
         if (!FitHolds(Bounds.Width))
             Refit();
     }
+
+    /// <summary>The command a ribbon tag runs: its first word, without the arguments a tag may carry.</summary>
+    public static string Resolve(string tag) => tag.Split(' ')[0];
 }

@@ -26,4 +26,8 @@ public sealed record GeoPanelAction(
     string Name,
     GeoStretch? Stretch = null,
     string? Target = null,
-    string? Focus = null);
+    string? Focus = null)
+{
+    /// <summary>The layer the action's entities go on, when it names one.</summary>
+    public string? LayerName { get; set; }
+}

@@ -81,4 +81,13 @@ public sealed class UpdateWindow : UmbrellaWindow
         Refresh(await _check());
         _checkButton.IsEnabled = true;
     }
+
+    /// <summary>Runs the given check at once and shows its result.</summary>
+    public async void StartCheck(UpdateChecker checker)
+    {
+        _checkButton.IsEnabled = false;
+        _status.Text = "Checking...";
+        Refresh(await checker.CheckAsync());
+        _checkButton.IsEnabled = true;
+    }
 }

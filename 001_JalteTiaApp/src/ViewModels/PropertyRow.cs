@@ -64,4 +64,13 @@ public sealed class PropertyRow : INotifyPropertyChanged
     public IReadOnlyList<string>? Options { get; init; }
 
     public bool IsReadOnly => Apply is null;
+
+    /// <summary>How this row's options are drawn in a drop-down list.</summary>
+    public Avalonia.Controls.Templates.IDataTemplate OptionTemplate =>
+        JalteTia.App.Controls.PropertyOptionItems.Template(PropertySamples.KindOf(Name), () => new PropertyRowContext(null, null));
+
+    /// <summary>The layer every entity is on; the current layer with none, null when they differ.</summary>
+    public static JalteTia.Core.Model.Layer? CommonLayer(IReadOnlyList<JalteTia.Core.Entities.Entity> entities, JalteTia.Core.Model.Document? document) =>
+        entities.Count == 0 ? document?.CurrentLayer
+        : entities.All(e => ReferenceEquals(e.Layer, entities[0].Layer)) ? entities[0].Layer : null;
 }

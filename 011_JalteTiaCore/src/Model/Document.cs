@@ -704,4 +704,13 @@ public sealed class Document
         });
         return sink.Extents;
     }
+
+    /// <summary>Opens an undo group: the steps until <see cref="FlushUndoGroup"/> undo as one.</summary>
+    public void StartUndoGroup() => Undo.BeginGroup();
+
+    /// <summary>Closes the undo group <see cref="StartUndoGroup"/> opened.</summary>
+    public void FlushUndoGroup() => Undo.EndGroup();
+
+    /// <summary>The layer of the given name, if the drawing has one.</summary>
+    public bool TryGet(string name, out Layer? layer) => (layer = Layers[name]) is not null;
 }

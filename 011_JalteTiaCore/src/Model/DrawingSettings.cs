@@ -224,5 +224,11 @@ namespace JalteTia.Core.Model
 
         /// <summary>Geomap display mode.</summary>
         public int GeoMapMode { get; set; }
+
+        /// <summary>The observation points tracked in the drawing, in the order they were set.</summary>
+        public List<Vector3d> OPTracking { get; } = [];
+
+        /// <summary>An observation point that replaces the tracked ones while set.</summary>
+        public Vector3d? OPOverride { get; set; }
     }
 }

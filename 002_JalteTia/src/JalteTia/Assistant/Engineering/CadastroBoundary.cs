@@ -33,6 +33,9 @@ public sealed record BoundaryMatch(int Vertex, string Name, CadVertexHit Hit)
 
     /// <summary>Como o banco manda escrever: o numero, com a posicao quando muda a coordenada.</summary>
     public string After => Hit.Vertex.Code + (SamePlace ? string.Empty : "*");
+
+    /// <summary>The only landmark found for its vertex; Find clears it when several compete.</summary>
+    public bool Unambiguous { get; init; } = true;
 }
 
 public static class CadastroBoundary

@@ -13,5 +13,8 @@ public enum GeoBlockKind
     Convencoes,
 
     /// <summary>Retrato do polígono sem base externa (linhas/área).</summary>
-    Situacao
+    Situacao,
+
+    /// <summary>Marco de vértice colocado como bloco.</summary>
+    Marker
 }

@@ -15,4 +15,7 @@ public sealed record GeoVertex(int Index, Vector3d Position, Insert? Insert, Sur
     /// Gets the effective vertex name.
     /// </summary>
     public string Name => this.Point?.Name ?? $"V{this.Index + 1}";
+
+    /// <summary>The bulge of the side that starts here; 0 for a straight side.</summary>
+    public double Bulge { get; init; }
 }

@@ -28,4 +28,8 @@ public sealed record GeoDataValue(
     string Value,
     bool FromSheet,
     bool Missing,
-    bool Applies);
+    bool Applies)
+{
+    /// <summary>What the value belongs to: its field's group.</summary>
+    public string Entity => Field.Group;
+}

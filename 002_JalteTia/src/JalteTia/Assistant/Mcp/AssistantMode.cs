@@ -12,5 +12,10 @@ public enum AssistantMode
     ApplyDirectly,
 
     /// <summary>Somente leitura — nenhuma escrita chega ao desenho.</summary>
-    ReadOnly
+    ReadOnly,
+
+    // The app's settings name the three modes Default, Sama and Custom, in the selector's order.
+    Default = AskApproval,
+    Sama = ApplyDirectly,
+    Custom = ReadOnly
 }
