@@ -164,6 +164,6 @@ public partial class MainWindow : Window, ICadHost
             double margin = Math.Max(bounds.Max.X - bounds.Min.X, bounds.Max.Y - bounds.Min.Y) * 0.05;
             GaW.ZoomWindow(bounds.Min.X - margin, bounds.Min.Y - margin, bounds.Max.X + margin, bounds.Max.Y + margin);
         }
-        imagesPanel?.Refresh();
+        _reportPanel?.Refresh();
     }
 }

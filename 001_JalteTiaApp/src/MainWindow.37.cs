@@ -242,11 +242,11 @@ public partial class MainWindow : Window, ICadHost
 
         // The sides taken so far and the path the next pick would add.
         IReadOnlyList<Entity> PreviewAt(Vector3d point) =>
-            lastPath = [.. BuildStretchPolylines(doc, perimeter, [.. CollectSides(), .. PathTo(point, IsClockwise())], CadColor.ByLayer, LineWeight.ByLayer)];
+            lastPath = [.. BuildStretchPolylines(doc, perimeter, [.. CollectSides(), .. PathTo(point, IsClockwise())], CadColor.ByLayer, JalteTia.Core.Model.LineWeight.ByLayer)];
 
         // The same path walked the other way, drawn dotted.
         IReadOnlyList<Entity> DottedPreviewAt(Vector3d point) =>
-            reviewPath = [.. BuildStretchPolylines(doc, perimeter, PathTo(point, !IsClockwise()), CadColor.ByLayer, LineWeight.ByLayer)];
+            reviewPath = [.. BuildStretchPolylines(doc, perimeter, PathTo(point, !IsClockwise()), CadColor.ByLayer, JalteTia.Core.Model.LineWeight.ByLayer)];
 
         string? StatusLine() => CollectSides() is { Count: > 0 } sides ? $"{sides.Count}/{vertexCount}" : null;
 

@@ -94,18 +94,6 @@ public partial class MainWindow
         return button;
     }
 
-    /// <summary>A new untitled drawing from a template file; with no path, the user picks the file.</summary>
-    internal async Task NewFromTemplateAsync(string? templatePath, string? name)
-    {
-        templatePath ??= await PickOpenFilePathAsync();
-        if (templatePath is null) return;
-        Document fresh = (await Task.Run(() => JalteTia.IO.DrawingFiles.ReadResult(templatePath))).Document;
-        // A new drawing: saving it asks for a name instead of overwriting the template.
-        fresh.FilePath = null;
-        AddDrawing(fresh, DisplayListBuilderFor().Build(fresh));
-        WriteLine($"Created drawing from {Path.GetFileName(templatePath)}: {DrawingName}.");
-    }
-
     // --- command line ---
 
     /// <summary>Escape while a quick leader is typed; there is none to cancel here.</summary>
@@ -235,4 +223,141 @@ public partial class MainWindow
     // --- files ---
 
     private static readonly FilePickerFileType TextFilter3 = new("Text") { Patterns = ["*.txt"] };
+
+    // --- geo: confrontantes, sheet blocks, sheet sub-commands ---
+
+    /// <summary>Names the confrontante of the collected sides, in one undo step; the geo panel shows the result.</summary>
+    private async Task ApplyConfrontantesAsync(Document doc, EditorSession session, GeoState perimeter, List<int> sides, bool open)
+    {
+        var answer = await session.GetStringAsync("Confrontante dos " + sides.Count + " lado(s)", true);
+        var name = answer.IsOk ? answer.Text.Trim() : string.Empty;
+        if (name.Length > 0)
+        {
+            using var transaction = doc.StartTransaction("Confrontantes");
+            var applied = GeoPerimeter.Assign(session, transaction, perimeter, sides.Select(i => (i, perimeter.Sides[i] with { Name = name })));
+            transaction.Commit();
+            WriteLine($"{applied} lado(s): {name}.");
+        }
+        _geoPanel?.Reload();
+        if (open) ShowGeoPanel(true);
+    }
+
+    private static GeoSheetBlocksWindow.LegendRow ToLegendRow(GeoLegendEntry entry) => new(entry.Key, entry.Label, entry.AutoLabel, entry.Hidden);
+
+    private static IEnumerable<GeoVertex> GlebaVertices(GeoGleba gleba) => gleba.State.Vertices;
+
+    private static string VertexName(GeoVertex vertex) => vertex.Name;
+
+    /// <summary>A sample of the block kind with the chosen model, drawn 300 by 220 for the dialog.</summary>
+    private Avalonia.Media.Imaging.Bitmap? RenderGeoBlockPreview(Document document, IReadOnlyList<GeoGleba> glebas, GeoBlockKind kind, GeoBlockOptions options)
+    {
+        var sample = GeoSheetBlocks.Sample(kind, options.ModelOf(kind), options);
+        using var list = DisplayListBuilderFor().Build(sample);
+        var viewport = new JalteTia.Rendering.Viewport();
+        viewport.SetSize(300, 220);
+        viewport.ZoomToBox(list.Extents, 0.06);
+        using var renderer = new JalteTia.Rendering.SceneRenderer { Options = GaW.Options };
+        using var surface = SkiaSharp.SKSurface.Create(new SkiaSharp.SKImageInfo(300, 220, SkiaSharp.SKColorType.Rgba8888, SkiaSharp.SKAlphaType.Premul));
+        renderer.Render(surface.Canvas, viewport, list, null, true);
+        using var image = surface.Snapshot();
+        using var png = image.Encode(SkiaSharp.SKEncodedImageFormat.Png, 90);
+        return new Avalonia.Media.Imaging.Bitmap(png.AsStream());
+    }
+
+    private static string AdoptGeoImage(Document document, string path) => GeoSheetBlocks.AdoptImage(document, path);
+
+    private Task<string?> PickGeoImage(Window owner) => PickFileAsync(Strings.ImageFileType, Strings.ImageFileType, JalteTia.Editor.Commands.ImageAttachCommand.Patterns);
+
+    /// <summary>Downloads the situation image again; null (with the reason written) when it cannot be had.</summary>
+    private async Task<string?> RefreshGoogleImage(Document document, IReadOnlyList<GeoGleba> glebas, GeoBlockOptions options)
+    {
+        if (GoogleMapsKey is not { } key)
+        {
+            WriteLine(GeoSituationMap.Failed("Google Maps"));
+            return null;
+        }
+        try
+        {
+            return await GeoSituationMap.DownloadAsync(document, options, GoogleMapsClientFactory(key));
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or System.Net.Http.HttpRequestException)
+        {
+            WriteLine(GeoSituationMap.Failed(ex.Message));
+            return null;
+        }
+    }
+
+    private Task<bool> GeoreferenceImage(Document document, Window owner, string path) =>
+        ConfigurarSituacaoAsync(document, path, GeoGlebas.All(document), this, owner);
+
+    /// <summary>The stamp is drawn again with the drawing's model.</summary>
+    private Task RebuildStampAsync(Document doc, EditorSession view)
+    {
+        WriteLine(GeoSheet.ChangeStamp(view, GeoSheet.StampModelOf(doc)?.Id ?? GeoStampModels.UserDefault, false).Plan.Summary);
+        return Task.CompletedTask;
+    }
+
+    private Task GenerateStampsAsync(Document doc, EditorSession view, IReadOnlyList<GeoGleba> glebas) => RebuildStampAsync(doc, view);
+
+    /// <summary>Replaces the stamps with the drawing's model, or with the user's default when resetting.</summary>
+    private Task ReplaceStampsAsync(Document doc, EditorSession view, bool reset)
+    {
+        var model = reset ? GeoStampModels.UserDefault : GeoSheet.StampModelOf(doc)?.Id ?? GeoStampModels.UserDefault;
+        WriteLine(GeoSheet.ChangeStamp(view, model, reset).Plan.Summary);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Rebuilds the sheet's texts from the drawing, in one undo step.</summary>
+    private Task RewriteSheetTextAsync(Document doc, EditorSession view, string? part)
+    {
+        using var transaction = doc.StartTransaction(GeoSheetCommands.Rewrite);
+        var (result, notes, _) = GeoSheet.Rebuild(view, transaction);
+        transaction.Commit();
+        WriteLine(string.Join(Environment.NewLine, notes.Prepend(result.Plan.Summary)));
+        return Task.CompletedTask;
+    }
+
+    private Task UpdateSheetViewAsync(EditorSession view)
+    {
+        WriteLine(GeoSheet.FitView(view) ?? string.Empty);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Rearranges the sheet's parts from the drawing, in one undo step.</summary>
+    private Task ReloadSheetAsync(EditorSession view)
+    {
+        using var transaction = view.Document.StartTransaction(GeoSheetCommands.Reload);
+        var message = GeoSheet.Rearrange(view, transaction);
+        transaction.Commit();
+        WriteLine(message);
+        Gar.Reload();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Editing the sheet is the sheet dialog over the current values (no sub-command).</summary>
+    private Task EditSheetAsync(Document doc, EditorSession view) => CmCapaGlebaAsync(string.Empty);
+
+    /// <summary>Removes the layers nothing is drawn on and nothing needs (the solitary layers), and says how many went.</summary>
+    private void Dissolve(string what)
+    {
+        if (fva is not { } doc) return;
+        var inUse = doc.LayersInUse();
+        var lone = doc.Layers.Where(layer => doc.CannotDeleteLayer(layer, inUse) is null).ToList();
+        var removed = lone.Count(layer => doc.DeleteLayer(layer) is null);
+        WriteLine($"{what}: {removed}.");
+        GaW.InvalidateScene();
+    }
+
+    /// <summary>Whether the sheet build rearranges the labels; null when the prompt is cancelled.</summary>
+    private async Task<bool?> PromptSheetOptionAsync(Document doc)
+    {
+        if (fvB is not { } session) return null;
+        var answer = await session.GetKeywordAsync(new KeywordPrompt
+        {
+            Message = "Rearranjar os rótulos na folha? [Sim/Nao]",
+            Keywords = KeywordList.Parse("Sim/Nao"),
+            Default = "Sim",
+        });
+        return answer.IsCancel ? null : answer.Keyword != "Nao";
+    }
 }
