@@ -63,11 +63,11 @@ public partial class MainWindow : Window, ICadHost
         {
             case Command.Properties:    ShowPropertiesPanel(); break;
             case Command.Layers:        ShowLayersPalette(); break;
-            case Command.Theme_Toggle:  aK(); break;
+            case Command.Theme_Toggle:  ToggleTheme(); break;
             case Command.Tools_More:    al(); break;
             case Command.Theme_Light:   SetTheme(Services.AppThemes.Light); break;
             case Command.Theme_Dark:    SetTheme(Services.AppThemes.Dark); break;
-            case Command.Options_LineWeight: b(!GaW.Options.ShowLineWeights); break;
+            case Command.Options_LineWeight: SetShowLineWeights(GaW.Options.ShowLineWeights ? 0 : 1); break;
             case Command.Workspace_Menu: BuildWorkspaceMenu().Open(GAd); break;
             case Command.Assistant:     ShowAssistantPanel(true); break;
             case Command.Import_Points:       ImportPointsAsync(); break;
@@ -102,7 +102,7 @@ public partial class MainWindow : Window, ICadHost
                 if (tag.StartsWith(Command.RibbonSetting, StringComparison.Ordinal) && aa(tag)) break;
                 if (tag.StartsWith(Command.RibbonLine_Weight, StringComparison.Ordinal) && aO(tag)) break;
                 if (tag.StartsWith(Command.RibbonColor, StringComparison.Ordinal) && S(tag)) break;
-                G(tag);
+                RunCommand(tag);
                 break;
         }
     }
@@ -117,11 +117,11 @@ public partial class MainWindow : Window, ICadHost
     // The layer combo: the current layer, or the selection's.
     Control BuildLayerCombo()
     {
-        var combo = new ComboBox { Name = Ui.Combo_Basic, Classes = { Strings.CompactCombo }, Width = 190, ItemTemplate = PropertyOptionItems.Template(PropertyListKind.Layer, FZ, 44) };
+        var combo = new ComboBox { Name = Ui.Combo_Basic, Classes = { Strings.CompactCombo }, Width = 190, ItemTemplate = PropertyOptionItems.Template(PropertyListKind.Layer, BuildPropertyContext, 44) };
         ToolTip.SetTip(combo, Ui.Tip_Layer);
         // Picks made while a refresh is under way are ignored, so only the user's own choices
         // reach the handler.
-        combo.SelectionChanged += (_, _) => { if (!fyn) ce(); };
+        combo.SelectionChanged += (_, _) => { if (!fyn) OnLayerComboPicked(); };
         fyN = combo;
         RefreshLayerCombo();
         return combo;
@@ -153,9 +153,9 @@ public partial class MainWindow : Window, ICadHost
     {
         var strip = new StackPanel { Name = Ui.Compact_Strip, Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         fyo.Clear();
-        foreach ((string key, string name, string tip) in fyO)
+        foreach ((string key, string name, string tip) in CompactPropertyCombos)
         {
-            var combo = new ComboBox { Name = name, Classes = { Strings.CompactCombo }, Width = 150, ItemTemplate = PropertyOptionItems.Template(PropertySamples.KindOf(key), FZ, 36) };
+            var combo = new ComboBox { Name = name, Classes = { Strings.CompactCombo }, Width = 150, ItemTemplate = PropertyOptionItems.Template(PropertySamples.KindOf(key), BuildPropertyContext, 36) };
             ToolTip.SetTip(combo, tip);
             combo.SelectionChanged += (_, _) => { if (!fyn && combo.SelectedItem is string value) ApplyPropertyPick(key, value); };
             fyo[key] = combo;
@@ -260,7 +260,7 @@ public partial class MainWindow : Window, ICadHost
 
     private SystemVariable RibbonStateVariable()
         => new(SystemVariable.RibbonState, SystemVariable.RibbonState_Help,
-               Fz, aZ);
+               GetRibbonStateText, SetRibbonStateText);
 
     // --- the workspace switch, in the status bar -----------------------------------
 
@@ -325,7 +325,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The value is copied first so the settings callback uses the value read here.
         int cycling = fYI.SelectionCycling;
-        A(settings => settings.SelectionCycling = cycling);
+        UpdateOptions(settings => settings.SelectionCycling = cycling);
         WriteLine(fYI.SelectionCycling > 0 ? Strings.CyclingOn : Strings.CyclingOff);
     }
 

@@ -68,9 +68,9 @@ public partial class MainWindow : Window, ICadHost
         GaO.PointerPressed += A;
         GaO.PointerMoved += A;
         GaO.PointerReleased += A;
-        GaO.PointerCaptureLost += A;
-        SizeChanged += A;
-        Closed += g;
+        GaO.PointerCaptureLost += OnAssistantSplitterCaptureLost;
+        SizeChanged += OnWindowSizeChanged;
+        Closed += OnRefreshPending;
     }
     internal void A(double width, bool persist = true)
     {
@@ -80,7 +80,7 @@ public partial class MainWindow : Window, ICadHost
         JalteTia.App.Controls.AssistantPanel? panel = _assistantChat;
         if (panel is not null) panel.IsMaximized = false;
         Gan.Width = ClampAssistantWidth(width, WindowWidthForLayout);
-        if (persist) A(c);
+        if (persist) UpdateOptions(StoreAssistantPanelWidth);
     }
     /// <summary>Splitter drag — the panel edge keeps pace with the pointer.</summary>
     void A(object? sender, PointerPressedEventArgs e)
@@ -151,17 +151,17 @@ public partial class MainWindow : Window, ICadHost
         if (fVR is null)
         {
             P();
-            A(options => options.Hm = true);
+            UpdateOptions(options => options.AssistantFloating = true);
         }
         else
         {
             B(true);
-            A(options => options.Hm = false);
+            UpdateOptions(options => options.AssistantFloating = false);
         }
     }
     void P()
     {
-        JalteTia.App.Controls.AssistantPanel panel = I();
+        JalteTia.App.Controls.AssistantPanel panel = EnsureAssistantPanel();
         // P() calls I() before this check, so the panel is obtained even when the window is
         // already out.
         if (fVR is not null)
@@ -199,7 +199,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 // This runs in try so the panel is docked back even if re-applying the width
                 // throws.
-                B(Gan.Width);
+                A(Gan.Width);
             }
             finally
             {
@@ -228,11 +228,11 @@ public partial class MainWindow : Window, ICadHost
     }
     void A(JalteTia.App.Controls.AssistantPanel panel)
     {
-        panel.ResolveMention = A;
-        panel.MentionNames = A;
-        panel.CaptureRestorePoint = Ds;
-        panel.CheckRestorePoint = A;
-        panel.RestoreToPoint = A;
+        panel.ResolveMention = ResolveMentionContextAsync;
+        panel.MentionNames = GetMentionCandidates;
+        panel.CaptureRestorePoint = CaptureRestorePoint;
+        panel.CheckRestorePoint = CheckRestorePoint;
+        panel.RestoreToPoint = RestoreToPoint;
         panel.Dictation = new Dictation(DictationMicrophone, DictationTranscriber, new SpeechModels(DictationFolder));
         a(panel);
     }
@@ -251,18 +251,18 @@ public partial class MainWindow : Window, ICadHost
     void B(JalteTia.App.Controls.AssistantPanel panel)
     {
         panel.ChatFontSize = fYI.AssistantFontSize;
-        panel.ChatFontSizeChanged += C;
+        panel.ChatFontSizeChanged += SaveAssistantFontSize;
         panel.UndockRequested += o;
         panel.MaximizeRequested += O;
-        panel.GallebexBrowserRequested += DT;
+        panel.GallebexBrowserRequested += OpenAssistantBrowser;
     }
     /// <summary>Entities the assistant has highlighted in the drawing.</summary>
     internal IReadOnlyList<JalteTia.Core.Entities.Entity> AssistantHighlight => fVu;
     internal CommandProcessor Processor => fVW;
     void Q()
     {
-        GaW.SelectionChanged += H;
-        fVW.ActiveCommandChanged += h;
+        GaW.SelectionChanged += OnCommandInterrupt;
+        fVW.ActiveCommandChanged += OnActiveCommandInterrupt;
     }
     /// <summary>Highlights the entities in the drawing.</summary>
     internal void A(IReadOnlyList<Entity> entities)
@@ -310,7 +310,7 @@ public partial class MainWindow : Window, ICadHost
             // apart.
             return null;
         }
-        System.Text.Json.Nodes.JsonObject? result = A(node, key);
+        System.Text.Json.Nodes.JsonObject? result = FindNamedObject(node, key);
         // A null node or a key that is not found gives null rather than an empty object.
         return result?.ToJsonString(JalteTia.Assistant.Mcp.AssistantJson.Options);
     }

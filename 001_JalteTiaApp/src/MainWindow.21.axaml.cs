@@ -102,7 +102,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetGeoLatLongFormat(int value)
     {
         // The change goes through A, which receives the options section to modify.
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.GeoLatLongFormat = value;
         });
@@ -293,7 +293,7 @@ public partial class MainWindow : Window, ICadHost
             Entity? selected = GaW.Selection.FirstOrDefault();
             // Only the first selected entity is checked. If A yields no polyline, the active gleba
             // stays unchanged.
-            Polyline? polyline = selected != null ? A(fva, selected) : null;
+            Polyline? polyline = selected as Polyline;
             if (polyline != null)
             {
                 GeoGlebas.SetActive(fva, polyline);
@@ -311,21 +311,21 @@ public partial class MainWindow : Window, ICadHost
     private MenuItem CreateCommandMenuItem(string name, string header, string? command, string? gesture)
     {
         // The command string is read when the item is clicked, not when it is built.
-        MenuItem menuItem = A(header, () => this.G(command!), null, gesture);
+        MenuItem menuItem = MenuCommand(header, () => this.RunCommand(command!), null, gesture);
         menuItem.Name = name;
         return menuItem;
     }
 
     private MenuItem CreateAlternateCommandMenuItem(string name, string header, string? command, string? gesture)
     {
-        MenuItem menuItem = A(header, () => this.G(command!), null, gesture);
+        MenuItem menuItem = MenuCommand(header, () => this.RunCommand(command!), null, gesture);
         menuItem.Name = name;
         return menuItem;
     }
 
     private void RunMenuCommand()
     {
-        this.G(cpk.iqh.Vt());
+        this.RunCommand(cpk.iqh.Vt());
     }
 
     private void OnRendererInitialized(object sender, EventArgs e)
@@ -431,7 +431,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RunLayerCommand()
     {
-        this.G(cpk.iqh.BAk());
+        this.RunCommand(cpk.iqh.BAk());
     }
 
     private void SetShowLayerList(bool value)
@@ -452,7 +452,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnLayerManagerClosed(object sender, EventArgs e)
     {
-        fxB = null;
+        _layerManager = null;
     }
 
     private void OnLayerPanelChanged(object sender, EventArgs e)
@@ -482,7 +482,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnShowLayoutTabsClick(object sender, RoutedEventArgs e)
     {
-        SetLayoutTabsVisible(value: true);
+        SetLayoutTabsVisible(visible: true);
     }
 
     internal static MenuItem CreateMenuItem(string header, Action action, bool isEnabled = true)
@@ -514,7 +514,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshLoteamentoPanel()
     {
-        fxk?.Refresh();
+        _loteamentoPanel?.Refresh();
     }
 
     private void OnLoteamentoRefreshDue()
@@ -522,7 +522,7 @@ public partial class MainWindow : Window, ICadHost
         // The flag is cleared before the refresh, so a change during the refresh can request a new
         // one.
         fxL = false;
-        fxk?.Refresh();
+        _loteamentoPanel?.Refresh();
     }
 
     private Document? GetLotsDocument()
@@ -537,7 +537,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnLotsPanelClosed(object sender, EventArgs e)
     {
-        fxM = null;
+        _lotsPanel = null;
     }
 
     /// <summary>
@@ -564,7 +564,7 @@ public partial class MainWindow : Window, ICadHost
         }
 
         // The lots panel reloads after every command ends, whether or not bR ran.
-        fxM?.Reload();
+        _lotsPanel?.Reload();
     }
 
     private void ApplyViewTwist(double angle, bool animate)
@@ -589,7 +589,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeDisplay(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeDisplay = value;
         });
@@ -602,7 +602,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeLocation(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeLocation = value;
         });
@@ -615,7 +615,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeSize(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeSize = value;
         });
@@ -628,7 +628,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeOpacity(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeOpacity = value;
         });
@@ -641,7 +641,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeOrient(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeOrient = value;
         });
@@ -649,7 +649,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string GetViewTwistText()
     {
-        return b(GaW.Viewport.Twist).ToString(cpk.iqh.rQ(), CultureInfo.InvariantCulture);
+        return (GaW.Viewport.Twist * 180 / Math.PI).ToString(cpk.iqh.rQ(), CultureInfo.InvariantCulture);
     }
 
     internal static Button CreateOverlayButton(string name, string iconKind, string toolTip, Action action)
@@ -668,7 +668,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void ToggleGrips()
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             // The grips flag is inverted from its current stored value, so two calls restore the
             // original setting.
@@ -678,22 +678,22 @@ public partial class MainWindow : Window, ICadHost
 
     private void RunQuickCommand1()
     {
-        this.G(cpk.iqh.BGN());
+        this.RunCommand(cpk.iqh.BGN());
     }
 
     private void RunQuickCommand2()
     {
-        this.G(cpk.iqh.aYq());
+        this.RunCommand(cpk.iqh.aYq());
     }
 
     private void RunQuickCommand3()
     {
-        this.G(cpk.iqh.aYP());
+        this.RunCommand(cpk.iqh.aYP());
     }
 
     private void RunQuickCommand4()
     {
-        this.G(cpk.iqh.aYr());
+        this.RunCommand(cpk.iqh.aYr());
     }
 
     
@@ -718,7 +718,7 @@ public partial class MainWindow : Window, ICadHost
         // With no previous command this does nothing.
         if (lastCommand != null)
         {
-            this.G(lastCommand);
+            this.RunCommand(lastCommand);
         }
     }
 

@@ -89,11 +89,11 @@ namespace JalteTia.App
 
         private void OnRibbonContextChanged(object sender, EventArgs e) => be();
 
-        private JalteTia.App.ViewModels.PropertyRowContext BuildPropertyContext() => A(GaW.Selection, false);
+        private JalteTia.App.ViewModels.PropertyRowContext BuildPropertyContext() => CreatePropertyRowContext(GaW.Selection, false);
 
-        private void OnPropertiesClick(object sender, RoutedEventArgs e) => G(cpk.iqh.axs());
+        private void OnPropertiesClick(object sender, RoutedEventArgs e) => RunCommand(cpk.iqh.axs());
 
-        private string WorkspaceKey() => aB(Workspace);
+        private string WorkspaceKey() => WorkspaceName(Workspace);
 
         private string SetWorkspaceFromInput(string input) {
             // Input is trimmed and upper-cased before matching, so the comparisons below are
@@ -111,7 +111,7 @@ namespace JalteTia.App
             return cpk.iqh.ByT();
         }
 
-        private void OnSelectionCycle(object sender, SelectionCycleEventArgs e) => A(e);
+        private void OnSelectionCycle(object sender, SelectionCycleEventArgs e) => CanvasCycleRequested(sender, e);
 
         // OnLayoutChanged: one copy, in MainWindow.20.axaml.cs.
 
@@ -120,9 +120,9 @@ namespace JalteTia.App
         private void OnBackgroundFailed(string context, Exception error) {
             // A(context, error) always runs on the UI thread. It runs inline when already there;
             // calls from worker threads are posted and run later.
-            if (Dispatcher.UIThread.CheckAccess()) { A(context, error); }
+            if (Dispatcher.UIThread.CheckAccess()) { BackgroundWorkFailed(context, error); }
             else {
-                Dispatcher.UIThread.Post(() => A(context, error));
+                Dispatcher.UIThread.Post(() => BackgroundWorkFailed(context, error));
             }
         }
 
@@ -168,18 +168,18 @@ namespace JalteTia.App
         /// Clamps the requested step through A(value, 4, -4) before storing it, then refreshes with
         /// ck() and bb(); the getter returns the stored value.
         /// </summary>
-        private void SetLineWeightStep(int value) { fZL = A(value, 4, -4); ck(); bb(); }
+        private void SetLineWeightStep(int value) { fZL = Math.Clamp(value, -4, 4); ck(); bb(); }
         private int GetFontSizeStep() => fZl;
         /// <summary>
         /// The font-size step goes through A(value, 2, -2) before ck() and bb() run.
         /// </summary>
-        private void SetFontSizeStep(int value) { fZl = A(value, 2, -2); ck(); bb(); }
+        private void SetFontSizeStep(int value) { fZl = Math.Clamp(value, -2, 2); ck(); bb(); }
         private int GetZoomStep() => fZk;
         /// <summary>
         /// The zoom step goes through A(value, 2, -1), so its bounds are not symmetric like the
         /// other steps. It also calls v(), which the line-weight and font-size setters do not.
         /// </summary>
-        private void SetZoomStep(int value) { fZk = A(value, 2, -1); ck(); bb(); v(); }
+        private void SetZoomStep(int value) { fZk = Math.Clamp(value, -1, 2); ck(); bb(); v(); }
         private string GetAnnotationScaleLabel() => AnnotationScaleLabel;
 
         private string TrySetAnnotationScale(string text) {
@@ -227,7 +227,7 @@ namespace JalteTia.App
         };
         private bool IsSpellCheckOn() => GaZ.SpellCheck;
         private bool IsRulerShown() => GaZ.ShowRuler;
-        private void OnFindWindowClosed(object sender, EventArgs e) => fza = null;
+        private void OnFindWindowClosed(object sender, EventArgs e) => textFindWindow = null;
         private void OnWindowStateChanged(WindowState state) => DF();
         private void OnMarginChanged(Thickness margin) => Df();
         private void OnCommandTextChanged(object sender, TextChangedEventArgs e) => Dh();

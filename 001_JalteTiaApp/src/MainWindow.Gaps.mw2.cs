@@ -360,4 +360,41 @@ public partial class MainWindow
         });
         return answer.IsCancel ? null : answer.Keyword != "Nao";
     }
+
+    // --- assistant panel (docked / floating) ---
+
+    /// <summary>The hatch pattern and line type libraries, read on first use.</summary>
+    private JalteTia.Core.Hatching.HatchPatternLibrary? fvC;
+    private JalteTia.Core.LineTypes.LineTypeLibrary? fvc;
+
+    private void SaveAssistantFontSize(double size) => UpdateOptions(options => options.AssistantFontSize = size);
+
+    // --- ribbon presses, compact property combos ---
+
+    private void ToggleTheme() => SetTheme(ThemeSetting == AppThemes.Dark ? AppThemes.Light : AppThemes.Dark);
+
+    /// <summary>The compact combos beside the layer combo: key of the property row, control name, tip.</summary>
+    private static readonly (string Key, string Name, string Tip)[] CompactPropertyCombos =
+    [
+        (Property.Color, "Combo_Color", Property.Color),
+        (Property.LineType, "Combo_LineType", Property.LineType),
+        (Property.LineWeight, "Combo_LineWeight", Property.LineWeight),
+    ];
+
+    /// <summary>A layer picked in the combo goes to the selection, or, with none, becomes the current layer.</summary>
+    private void OnLayerComboPicked()
+    {
+        if (fyN.SelectedItem is not string name || fva is not { } doc) return;
+        if (GaW.Selection.Count > 0) ApplyPropertyPick(Property.Layer, name);
+        else if (doc.Layers[name] is { } layer && doc.SetCurrentLayer(layer) is { } problem) WriteLine(problem);
+    }
+
+    private string GetRibbonStateText() => GAd.State.ToString();
+
+    private string? SetRibbonStateText(string value)
+    {
+        if (!Enum.TryParse(value, true, out RibbonState state)) return "Expected Full, PanelButtons, PanelTitles or Tabs.";
+        GAd.SetState(state);
+        return null;
+    }
 }

@@ -72,7 +72,7 @@ public partial class MainWindow : Window, ICadHost
         var doc = ActiveDocument;
         var projection = doc is null ? null : AreaOverlap.ToGeo(doc);
         if (projection is null) return AreasWindowStart.None;
-        var overlap = AreaOverlap.FromDocument(doc!, null, out _);
+        var overlap = AreaOverlap.FromDocument(doc!, null, out _, null);
         var polygons = new List<IReadOnlyList<LonLat>>();
         if (overlap is not null) polygons.AddRange(overlap.Rings);
         var ext = doc!.ComputeExtents();
