@@ -107,7 +107,4 @@ internal sealed class ImageTraceSession
         }
         return json;
     }
-
-    /// <summary>Where the traced imagery came from, for the area's note: source and attribution.</summary>
-    public string SourceNote() => string.Join(" · ", new[] { Raster.Source, Raster.Attribution }.Where(s => s.Length > 0));
 }

@@ -605,7 +605,7 @@ namespace JalteTia.App
                 item.Click += (_, _) =>
                 {
                     if (DynamicOptionsMenu is not null)
-                        DynamicOptionsMenu.IsOpen = false;
+                        DynamicOptionsMenu.Close();
                     fVW.Submit(option);
                     GBO.Focus();
                 };

@@ -281,7 +281,7 @@ public partial class MainWindow : Window, ICadHost
     JalteTia.Core.Hatching.HatchPatternLibrary HatchPatterns =>
         fvC ??= new(fVw.ResolvedHatchPatternFiles());
     JalteTia.Core.LineTypes.LineTypeLibrary LineTypes =>
-        fvc ??= new(fVw.ResolvedLineTypeFiles(), f);
+        fvc ??= new(fVw.ResolvedLineTypeFiles());
 
     static void A(string path)
     {

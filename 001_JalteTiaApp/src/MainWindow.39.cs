@@ -110,7 +110,7 @@ public partial class MainWindow : Window, ICadHost
                 defaults = defaults with { StampModel = defaults.StampModel ?? GeoSheet.StampModelOf(doc)?.Id ?? stampModel?.Id ?? GeoStampModels.UserDefault };
 
                 var polygons = glebas.Select(gleba => gleba.Polyline.GetVerticesWcs().ToList()).ToList();
-                var dialog = new GeoSheetWindow(defaults, options => GeoSheet.Plan(doc, options),
+                var dialog = new GeoSheetWindow(defaults, options => GeoSheet.Plan(view, options),
                     GeoSheet.Scales,
                     glebas.Select(gleba => gleba.Name).ToList(),
                     polygons, edit: sheet is not null,

@@ -40,7 +40,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task HandleSigefImport()
     {
-        if (!A(LicenseArea.Professional, "Import SIGEF / INCRA ODS"))
+        if (!CheckLicense(LicenseArea.Professional, "Import SIGEF / INCRA ODS"))
         {
             return;
         }
@@ -69,7 +69,7 @@ public partial class MainWindow : Window, ICadHost
             // Whether a GEO.PERIMETER already exists decides which choice is offered as the
             // default: Analyze when there is one to compare against, Preview otherwise.
             var existing = GeoPerimeter.Read(dw, null) != null;
-            var answer = await (SigefMemorialQuestion ?? new Func<MessageRequest, Task<string?>>(A))(new MessageRequest
+            var answer = await (SigefMemorialQuestion ?? new Func<MessageRequest, Task<string?>>(ShowMessageAsync))(new MessageRequest
             {
                 Title = "SIGEF memorial ODS",
                 Heading = "MEMORIAL ODS EXCHANGE FILE",
@@ -97,10 +97,10 @@ public partial class MainWindow : Window, ICadHost
         SigefImportResult result;
         try
         {
-            var bytes = await A<byte[]>(busy, (progress, cancellationToken) => File.ReadAllBytes(path));
+            var bytes = await RunBusyAsync<byte[]>(busy, (progress, cancellationToken) => File.ReadAllBytes(path));
             // Only files over 60000 bytes pass true for the progress flag, so small imports skip
             // that path.
-            result = await A<SigefImportResult>(busy, new WorkProgress("Importing SIGEF / INCRA geodetic data...", 0, 0), bytes.Length > 60000, () => SigefImport.Import(dw, bytes, editorSession, CadastroDb));
+            result = await RunBusyAsync<SigefImportResult>(busy, new WorkProgress("Importing SIGEF / INCRA geodetic data...", 0, 0), bytes.Length > 60000, () => SigefImport.Import(dw, bytes, editorSession, CadastroDb));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException)
         {
@@ -149,7 +149,7 @@ public partial class MainWindow : Window, ICadHost
     {
         try
         {
-            var filePath = await B("Import cadastral transfer", owner);
+            var filePath = await PickCadastroFileAsync("Import cadastral transfer", owner);
             string? key = null;
             if (filePath != null)
             {
@@ -186,6 +186,6 @@ public partial class MainWindow : Window, ICadHost
         // the same as a cancelled picker or an unreadable drawing.
         var path = files.FirstOrDefault()?.TryGetLocalPath();
         var source = path == null ? null : DrawingFiles.Read(path);
-        return source == null ? Array.Empty<PageSetup>() : A(dw, source);
+        return source == null ? Array.Empty<PageSetup>() : ImportPageSetups(dw, source);
     }
 }

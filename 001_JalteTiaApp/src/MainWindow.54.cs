@@ -161,7 +161,7 @@ public partial class MainWindow
         using (var transaction = doc.StartTransaction(UiText.TraceTransactionName()))
         {
             (_, _, hectares, clipped) = ImageAreas.Write(doc, transaction, result.Area, session.Name, layer, color,
-                session.Hatch, textHeight, GeoSgl.Converter(doc), metersPerUnit, session.SourceNote());
+                session.Hatch, textHeight, GeoSgl.Converter(doc), metersPerUnit, session.ToJson());
             transaction.Commit();
         }
 

@@ -25,7 +25,7 @@ public partial class MainWindow : Window, ICadHost
         var names = CadastroTechnicians.CredentialRenames(d, technician.Credential, null);
         // The rename prompt appears only when there are names to change; with none, proceed is
         // false and no dialog is shown.
-        bool proceed = names.Count > 0 && await A(names, technician.Credential);
+        bool proceed = names.Count > 0 && await ConfirmVertexRenameAsync(names, technician.Credential);
 
         GeoPerimeter.EnsureReactor();
         string text;
@@ -40,7 +40,7 @@ public partial class MainWindow : Window, ICadHost
             else if (names.Count > 0) text += cpk.iqh.cKR();
             if (result.Errors.Count + result.Notes.Count > 0) text += cpk.iqh.BM() + string.Join(cpk.iqh.BM(), result.Errors.Concat(result.Notes));
         }
-        a(GeoPropertyData.ProfileOf(d));
+        RememberProfile(GeoPropertyData.ProfileOf(d));
 
         WriteLine(text);
         ck();
@@ -58,7 +58,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task<string> WipeCadastroDatabaseAsync(Window owner)
     {
-        var choice = await A(owner, new MessageRequest
+        var choice = await ShowMessageAsync(owner, new MessageRequest
         {
             Title = cpk.iqh.cKr(), Heading = cpk.iqh.cKS(), Text = cpk.iqh.cKs(),
             Icon = MessageIcon.Warning,
@@ -79,7 +79,7 @@ public partial class MainWindow : Window, ICadHost
         string? originalPath = document.FilePath;
         // Counted before saving, and only when the target path differs from the document's current
         // path; a new or same-path save reports zero items lost.
-        int notPreserved = originalPath is not null && !b(filePath, originalPath)
+        int notPreserved = originalPath is not null && !SamePath(filePath, originalPath)
             ? CadFileWriter.NotPreserved(document).CountLostIn(format) : 0;
         fvD = true;
         GaI.Text = cpk.iqh.cKU() + Path.GetFileName(filePath) + cpk.iqh.anc();
@@ -87,7 +87,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // The document's path is updated before writing only for non-project formats going to
             // a new location, so a project save or a save to the same path keeps it as it is.
-            if (!format.IsProject && (originalPath is null || !b(filePath, originalPath)))
+            if (!format.IsProject && (originalPath is null || !SamePath(filePath, originalPath)))
                 C(document, filePath);
 
             var backup = fYI.CreateBackup;

@@ -219,7 +219,7 @@ public partial class MainWindow
     bool fZd;
     Func<JalteTia.App.Dialogs.RecoveryItem, System.Threading.Tasks.Task<string>> fZg;
     JalteTia.App.Dialogs.CrashDialog fZh;
-    System.Array fZi;
+    string[] fZi = ["nearbyAndRecentFiles", "Name", "Activity"];
     int fZk;
     int fZl;
     Avalonia.Point fZo;

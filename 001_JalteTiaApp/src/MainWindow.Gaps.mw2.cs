@@ -397,4 +397,29 @@ public partial class MainWindow
         GAd.SetState(state);
         return null;
     }
+
+    /// <summary>A projected point, (latitude, longitude), as the areas window takes it.</summary>
+    private static JalteTia.Geo.Areas.LonLat ToLonLat((double Lat, double Lon) point) => new(point.Lon, point.Lat);
+
+    /// <summary>Runs <paramref name="work"/> behind a busy window of its own, with the given heading.</summary>
+    private async Task<T> RunBusyAsync<T>(string heading, Func<IProgress<WorkProgress>, CancellationToken, T> work)
+    {
+        var busy = ShowBusy(heading, false);
+        try
+        {
+            return await RunBusyAsync(busy, work);
+        }
+        finally
+        {
+            CloseBusy(busy);
+        }
+    }
+
+    /// <summary>Runs <paramref name="work"/> behind the busy window; the start progress is shown only when <paramref name="report"/> is set.</summary>
+    private Task<T> RunBusyAsync<T>(BusyWindow busy, WorkProgress start, bool report, Func<T> work) =>
+        RunBusyAsync(busy, (progress, _) =>
+        {
+            if (report) progress.Report(start);
+            return work();
+        });
 }
