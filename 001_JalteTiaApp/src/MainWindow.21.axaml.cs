@@ -32,7 +32,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void OnWindowClosed(object sender, EventArgs e)
     {
-        W();
+        SaveDraftingSettings();
         Bm();
         Document? document = fva;
         // With no open document nothing is stored, so the previously stored grid and snap values
@@ -160,7 +160,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The flag is cleared first, so a redraw requested while BX runs is not lost.
         fXD = false;
-        BX();
+        UpdateGeoMap();
     }
 
     /// <summary>
@@ -183,12 +183,12 @@ public partial class MainWindow : Window, ICadHost
         // lifetime.
         fVW.RunInternal(cpk.iqh.JR(), async delegate
         {
-            (Document, SurveyVertexPick)? valueTuple = await ksz.kse(this, "Defina o vértice do Ponto de Observação");
+            (Document, SurveyVertexPick)? valueTuple = await PickSurveyVertexAsync("Defina o vértice do Ponto de Observação");
             // If the pick returns no value, the follow-up work is posted to the UI thread and
             // nothing in the drawing changes.
             if (!valueTuple.HasValue)
             {
-                Dispatcher.UIThread.Post(ksy.ksA);
+                Dispatcher.UIThread.Post(() => _geoPanel?.Reload());
                 return;
             }
             (Document, SurveyVertexPick) tuple = (valueTuple ?? valueTuple.Value);
@@ -206,7 +206,7 @@ public partial class MainWindow : Window, ICadHost
             // effect instead of any earlier override.
             item.Settings.OPOverride = null;
             item.FlushUndoGroup();
-            BZ();
+            ScheduleGeoPanelRefresh();
         });
     }
 
@@ -224,11 +224,11 @@ public partial class MainWindow : Window, ICadHost
             {
                 // If the pick returns nothing, an OperationCanceledException ends the command, so
                 // the undo group below is never opened.
-                var (_, vertexPick) = await ksz.kse(this, cpk.iqh.je() + name + cpk.iqh.jf()) ?? throw new OperationCanceledException();
+                var (_, vertexPick) = await PickSurveyVertexAsync(cpk.iqh.je() + name + cpk.iqh.jf()) ?? throw new OperationCanceledException();
                 fva.StartUndoGroup();
                 new GoToObservationPointCommand(fva, name, vertexPick.Point).Execute();
                 fva.FlushUndoGroup();
-                BZ();
+                ScheduleGeoPanelRefresh();
                 // Clearing fxm here means the next command-state change will not count this
                 // command as finished.
                 fxm = null;
@@ -336,8 +336,8 @@ public partial class MainWindow : Window, ICadHost
         // The reason text and its surrounding strings are added only when a GPU-unavailable reason
         // is present.
         AppLog.Info(prefix + renderer + ((reason != null) ? (cpk.iqh.Byn() + reason + cpk.iqh.lH()) : cpk.iqh.Md()));
-        t();
-        ck();
+        SyncStartPage();
+        RefreshStatusBarToggles();
     }
 
     private int GetLineSmoothing()
@@ -349,7 +349,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Only 1 turns smoothing on. bb then runs after every change.
         GaW.LineSmoothing = value == 1;
-        bb();
+        PersistDisplay();
     }
 
     private int GetViewTransitions()
@@ -360,7 +360,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetViewTransitions(int value)
     {
         GaW.ViewTransitions = value;
-        bb();
+        PersistDisplay();
     }
 
     private int GetViewTransitionMs()
@@ -371,7 +371,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetViewTransitionMs(int value)
     {
         GaW.ViewTransitionMs = value;
-        bb();
+        PersistDisplay();
     }
 
     private int GetThemeIndex()

@@ -45,7 +45,7 @@ namespace JalteTia.App
 
         private void OnCommandFinished(object sender, EventArgs e) {
             CS();
-            if (!fVW.IsCommandActive) Cv();
+            if (!fVW.IsCommandActive) ScheduleReurbRefresh();
         }
 
         // CurrentDocument: one copy, in MainWindow.20.axaml.cs.
@@ -160,26 +160,26 @@ namespace JalteTia.App
         private int GetPrecisionStep() => fZM;
         /// <summary>
         /// The precision step is stored without passing through A, unlike the line-weight,
-        /// font-size and zoom setters, and only ck() runs afterwards.
+        /// font-size and zoom setters, and only RefreshStatusBarToggles() runs afterwards.
         /// </summary>
-        private void SetPrecisionStep(int value) { fZM = value; ck(); }
+        private void SetPrecisionStep(int value) { fZM = value; RefreshStatusBarToggles(); }
         private int GetLineWeightStep() => fZL;
         /// <summary>
         /// Clamps the requested step through A(value, 4, -4) before storing it, then refreshes with
-        /// ck() and bb(); the getter returns the stored value.
+        /// RefreshStatusBarToggles() and PersistDisplay(); the getter returns the stored value.
         /// </summary>
-        private void SetLineWeightStep(int value) { fZL = Math.Clamp(value, -4, 4); ck(); bb(); }
+        private void SetLineWeightStep(int value) { fZL = Math.Clamp(value, -4, 4); RefreshStatusBarToggles(); PersistDisplay(); }
         private int GetFontSizeStep() => fZl;
         /// <summary>
-        /// The font-size step goes through A(value, 2, -2) before ck() and bb() run.
+        /// The font-size step goes through A(value, 2, -2) before RefreshStatusBarToggles() and PersistDisplay() run.
         /// </summary>
-        private void SetFontSizeStep(int value) { fZl = Math.Clamp(value, -2, 2); ck(); bb(); }
+        private void SetFontSizeStep(int value) { fZl = Math.Clamp(value, -2, 2); RefreshStatusBarToggles(); PersistDisplay(); }
         private int GetZoomStep() => fZk;
         /// <summary>
         /// The zoom step goes through A(value, 2, -1), so its bounds are not symmetric like the
         /// other steps. It also calls v(), which the line-weight and font-size setters do not.
         /// </summary>
-        private void SetZoomStep(int value) { fZk = Math.Clamp(value, -1, 2); ck(); bb(); v(); }
+        private void SetZoomStep(int value) { fZk = Math.Clamp(value, -1, 2); RefreshStatusBarToggles(); PersistDisplay(); v(); }
         private string GetAnnotationScaleLabel() => AnnotationScaleLabel;
 
         private string TrySetAnnotationScale(string text) {

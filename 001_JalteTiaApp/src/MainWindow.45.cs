@@ -73,8 +73,7 @@ public partial class MainWindow : Window, ICadHost
         var storageResult = await sp.SaveFilePickerWithResultAsync(saveOptions);
         // A cancelled dialog yields no result; a file with no local path (for example a non-file
         // storage item) is treated the same way.
-        if (storageResult is not { } result)
-            return null;
+        var result = storageResult;
 
         var path = result.File?.TryGetLocalPath();
         if (path is null)

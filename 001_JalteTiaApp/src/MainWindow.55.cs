@@ -43,7 +43,7 @@ public partial class MainWindow : Window, ICadHost
         RememberProfile(GeoPropertyData.ProfileOf(d));
 
         WriteLine(text);
-        ck();
+        RefreshStatusBarToggles();
         _geoPanel?.Reload();
         return text;
     }

@@ -422,4 +422,12 @@ public partial class MainWindow
             if (report) progress.Report(start);
             return work();
         });
+
+    /// <summary>A survey vertex picked on the active drawing; null when the pick is cancelled.</summary>
+    private async Task<(Document, SurveyVertexPick)?> PickSurveyVertexAsync(string message)
+    {
+        if (fva is not { } doc || fvB is not { } session) return null;
+        var pick = await session.GetPointAsync(new PointPrompt { Message = message, Pick = GeoPickFilters.SurveyVertices(doc) });
+        return pick.IsOk ? (doc, new SurveyVertexPick(pick.Point)) : null;
+    }
 }
