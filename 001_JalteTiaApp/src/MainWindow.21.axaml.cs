@@ -80,7 +80,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string? ConvertLatitudeText(string text)
     {
-        return c(text, true);
+        return SetGeoCoordinateText(text, true);
     }
 
     private string? GetGeoLongitudeText()
@@ -91,7 +91,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string? ConvertLongitudeText(string text)
     {
-        return c(text, false);
+        return SetGeoCoordinateText(text, false);
     }
 
     private int GetGeoLatLongFormat()

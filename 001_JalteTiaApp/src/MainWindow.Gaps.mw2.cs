@@ -165,13 +165,7 @@ public partial class MainWindow
 
     private void RefreshViews() => GaW.InvalidateScene();
 
-    /// <summary>Runs <paramref name="work"/> behind the busy window, starting from the given progress.</summary>
-    private Task<T> RunBusyAsync<T>(BusyWindow busy, WorkProgress start, CancellationToken token, Func<T> work) =>
-        RunBusyAsync(busy, (progress, _) =>
-        {
-            progress.Report(start);
-            return work();
-        });
+    // RunBusyAsync(busy, first progress, token, work): one copy, in MainWindow.Gaps.mw1.cs.
 
     // --- properties ---
 
@@ -398,9 +392,6 @@ public partial class MainWindow
         return null;
     }
 
-    /// <summary>A projected point, (latitude, longitude), as the areas window takes it.</summary>
-    private static JalteTia.Geo.Areas.LonLat ToLonLat((double Lat, double Lon) point) => new(point.Lon, point.Lat);
-
     /// <summary>Runs <paramref name="work"/> behind a busy window of its own, with the given heading.</summary>
     private async Task<T> RunBusyAsync<T>(string heading, Func<IProgress<WorkProgress>, CancellationToken, T> work)
     {
@@ -429,5 +420,17 @@ public partial class MainWindow
         if (fva is not { } doc || fvB is not { } session) return null;
         var pick = await session.GetPointAsync(new PointPrompt { Message = message, Pick = GeoPickFilters.SurveyVertices(doc) });
         return pick.IsOk ? (doc, new SurveyVertexPick(pick.Point)) : null;
+    }
+
+    /// <summary>Sets the drawing's latitude (or longitude) from typed degrees; the error text, or null when set.</summary>
+    private string? SetGeoCoordinateText(string text, bool latitude)
+    {
+        if (fva is not { } doc) return "Nenhum desenho ativo.";
+        if (!double.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var degrees)
+            || Math.Abs(degrees) > (latitude ? 90 : 180))
+            return latitude ? "Latitude de -90 a 90." : "Longitude de -180 a 180.";
+        var geo = doc.Settings.Geo ?? new GeoLocation();
+        doc.Settings.Geo = latitude ? geo with { Latitude = degrees } : geo with { Longitude = degrees };
+        return null;
     }
 }

@@ -81,8 +81,8 @@ public partial class MainWindow : Window, ICadHost
         if (polygons.Count == 0 && !ext.IsEmpty)
             polygons.Add(
             [
-                ToLonLat(projection(ext.Min)), ToLonLat(projection(new Vector3d(ext.Max.X, ext.Min.Y, 0))),
-                ToLonLat(projection(ext.Max)), ToLonLat(projection(new Vector3d(ext.Min.X, ext.Max.Y, 0))),
+                ToLonLat(ext.Min, projection.Invoke), ToLonLat(new Vector3d(ext.Max.X, ext.Min.Y, 0), projection.Invoke),
+                ToLonLat(ext.Max, projection.Invoke), ToLonLat(new Vector3d(ext.Min.X, ext.Max.Y, 0), projection.Invoke),
             ]);
         // Invalid projected points are dropped; if none remain, the window opens with no start
         // box.

@@ -713,4 +713,10 @@ public sealed class Document
 
     /// <summary>The layer of the given name, if the drawing has one.</summary>
     public bool TryGet(string name, out Layer? layer) => (layer = Layers[name]) is not null;
+
+    /// <summary>What keeps the drawing whole while a copy of it is taken: the document itself.</summary>
+    public Document IntegrityGuardian => this;
+
+    /// <summary>Builds every entity's geometry here, so a copy written on another thread finds it done.</summary>
+    public void ConsolidateForSnapshot() => ComputeExtents();
 }
