@@ -279,8 +279,8 @@ public partial class MainWindow : Window, ICadHost
     private void WireSelectionCycling()
     {
         GaW.SelectionCycleRequested += CanvasCycleRequested;
-        GaW.SelectionChanged += ab;
-        GaW.GridBecameTooDense += aC;
+        GaW.SelectionChanged += CancelCycleOnSelectionChange;
+        GaW.GridBecameTooDense += OnGridTooDense;
     }
 
     // Several candidates under the cursor: a list of them beside it; hovering one previews it,

@@ -28,12 +28,12 @@ public partial class MainWindow : Window, ICadHost
 {
     /// <summary>
     /// Order matters on close: the grid and snap state is stored only while a document is still
-    /// open and the fwn flag is clear, and Bl runs only when fwN is clear.
+    /// open and the fwn flag is clear, and the drafting settings are saved only when fwN is clear.
     /// </summary>
     private void OnWindowClosed(object sender, EventArgs e)
     {
-        SaveDraftingSettings();
-        Bm();
+        SaveDialogPlacements();
+        SaveDockLayout();
         Document? document = fva;
         // With no open document nothing is stored, so the previously stored grid and snap values
         // stay as they were.
@@ -44,7 +44,7 @@ public partial class MainWindow : Window, ICadHost
 
         if (!fwN)
         {
-            Bl();
+            SaveDraftingSettings();
         }
     }
 
@@ -392,12 +392,12 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnGripsChanged(object sender, EventArgs e)
     {
-        bd();
+        UpdateGripHover();
     }
 
     private void OnGripClicked(object sender, GripClickedEventArgs e)
     {
-        bd();
+        UpdateGripHover();
     }
 
     private void OnSelectionChanged(object sender, EventArgs e)
@@ -579,7 +579,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnNavigationSizeChanged(object sender, SizeChangedEventArgs e)
     {
-        bS();
+        UpdateNavCubeVisibility();
     }
 
     private int GetNavCubeDisplay()

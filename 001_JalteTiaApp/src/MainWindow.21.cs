@@ -228,8 +228,8 @@ namespace JalteTia.App
         private bool IsSpellCheckOn() => GaZ.SpellCheck;
         private bool IsRulerShown() => GaZ.ShowRuler;
         private void OnFindWindowClosed(object sender, EventArgs e) => textFindWindow = null;
-        private void OnWindowStateChanged(WindowState state) => DF();
-        private void OnMarginChanged(Thickness margin) => Df();
+        private void OnWindowStateChanged(WindowState state) => UpdateMaximizeButton();
+        private void OnMarginChanged(Thickness margin) => UpdateMaximizedPadding();
         private void OnCommandTextChanged(object sender, TextChangedEventArgs e) => Dh();
         private void OnCommandGotFocus(object sender, GotFocusEventArgs e) => Dh();
         private void OnAppearanceChanged(object sender, EventArgs e) => DE();

@@ -55,7 +55,7 @@ public partial class MainWindow : Window, ICadHost
         // the user cancelled.
         var path = SigefOdsImportPath != null
             ? await SigefOdsImportPath()
-            : await ce();
+            : await PickFileAsync("Import SIGEF / INCRA ODS", "SIGEF / INCRA ODS", ["*.ods"]);
         if (path == null)
         {
             return;

@@ -433,4 +433,8 @@ public partial class MainWindow
         doc.Settings.Geo = latitude ? geo with { Latitude = degrees } : geo with { Longitude = degrees };
         return null;
     }
+
+    /// <summary>The canvas left a grid out because it was too dense to draw; the status line says so.</summary>
+    private void OnGridTooDense(object? sender, EventArgs e) =>
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdateStatus("Grade densa demais para exibir nesta escala."));
 }
