@@ -121,28 +121,28 @@ public partial class MainWindow : Window, ICadHost
         {
             // Only 1 means visible. Any other value, such as 2, hides the marker.
             fva.Settings.GeoMarkerVisible = value == 1;
-            BS();
+            GaW.InvalidateScene();
         }
     }
 
     private void OnGeoMapUpdated(object sender, EventArgs e)
     {
-        BW();
+        GaW.InvalidateScene();
     }
 
     private void OnGeoOverlayChanged(object sender, EventArgs e)
     {
-        BU();
+        GaW.InvalidateVisual();
     }
 
     private void OnGeoOverlaySizeChanged(object sender, SizeChangedEventArgs e)
     {
-        BU();
+        GaW.InvalidateVisual();
     }
 
     private void OnGeoPanelClosed(object sender, EventArgs e)
     {
-        Bt();
+        SaveDockLayout();
     }
 
     private int GetGeoMapModeIndex()
@@ -387,7 +387,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnViewChanged(object sender, EventArgs e)
     {
-        bD();
+        SyncViewToggles();
     }
 
     private void OnGripsChanged(object sender, EventArgs e)
@@ -402,7 +402,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnSelectionChanged(object sender, EventArgs e)
     {
-        bc();
+        RefreshContextualTabs();
     }
 
     internal static Button CreateToolbarButton(string name, string iconKind, string toolTip, Action action)
@@ -457,12 +457,12 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnLayerPanelChanged(object sender, EventArgs e)
     {
-        bh();
+        RefreshLayerControls();
     }
 
     private void OnLayerPanelSizeChanged(object sender, SizeChangedEventArgs e)
     {
-        bI();
+        SaveDockLayout();
     }
 
     private void OnOverlayPointerMoved(object sender, PointerEventArgs e)
@@ -560,7 +560,7 @@ public partial class MainWindow : Window, ICadHost
         // bR runs only for a finished command whose name is not in fxl.
         if (finishedCommand != null && !fxl.Contains(finishedCommand))
         {
-            bR();
+            UpdateTitle();
         }
 
         // The lots panel reloads after every command ends, whether or not bR ran.

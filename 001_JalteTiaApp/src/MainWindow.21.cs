@@ -21,7 +21,7 @@ namespace JalteTia.App
     /// <summary>Main editor window: ribbon + command line + canvas.</summary>
     public partial class MainWindow : Window, ICadHost
     {
-        private Task PublishAsync(PublishList list) => A(A(list), cpk.iqh.Bmd(), null, null);
+        private Task PublishAsync(PublishList list) => PublishList(list);
 
         private Task<bool> ConfirmPublishAsync(PublishList list) => A(A(list), cpk.iqh.Bmd(), cpk.iqh.Bmd());
 
@@ -38,13 +38,13 @@ namespace JalteTia.App
 
         private void OnEditorIdle(object sender, EventArgs e) {
             // When Cs() returns true, the idle refresh is skipped entirely.
-            if (Cs()) return;
-            CS();
-            A((ulong?)null);
+            if (GaZ.IsEditing) return;
+            RefreshStatusBarToggles();
+            FollowSelectedLot(null);
         }
 
         private void OnCommandFinished(object sender, EventArgs e) {
-            CS();
+            RefreshStatusBarToggles();
             if (!fVW.IsCommandActive) ScheduleReurbRefresh();
         }
 
@@ -84,10 +84,10 @@ namespace JalteTia.App
         private void OnActiveCommandChanged(object sender, EventArgs e) {
             string command = fVW.ActiveCommand;
             GAd.SetContextual(cpk.iqh.Fe(), command == cpk.iqh.IH() || command == cpk.iqh.Byp() || command == cpk.iqh.IJ(), true);
-            be();
+            RefreshContextualTabs();
         }
 
-        private void OnRibbonContextChanged(object sender, EventArgs e) => be();
+        private void OnRibbonContextChanged(object sender, EventArgs e) => RefreshContextualTabs();
 
         private JalteTia.App.ViewModels.PropertyRowContext BuildPropertyContext() => CreatePropertyRowContext(GaW.Selection, false);
 
@@ -179,7 +179,7 @@ namespace JalteTia.App
         /// The zoom step goes through A(value, 2, -1), so its bounds are not symmetric like the
         /// other steps. It also calls v(), which the line-weight and font-size setters do not.
         /// </summary>
-        private void SetZoomStep(int value) { fZk = Math.Clamp(value, -1, 2); RefreshStatusBarToggles(); PersistDisplay(); v(); }
+        private void SetZoomStep(int value) { fZk = Math.Clamp(value, -1, 2); RefreshStatusBarToggles(); PersistDisplay(); GaW.InvalidateScene(); }
         private string GetAnnotationScaleLabel() => AnnotationScaleLabel;
 
         private string TrySetAnnotationScale(string text) {
@@ -193,15 +193,15 @@ namespace JalteTia.App
             return null;
         }
 
-        private void OnPresentClick(object sender, RoutedEventArgs e) => cl();
+        private void OnPresentClick(object sender, RoutedEventArgs e) => SetCleanScreen(!IsCleanScreen);
         private bool IsPanelVisible(DockablePanel panel) => Docking.IsVisible(panel.Id);
         private void OnStartPageClick(object sender, RoutedEventArgs e) => ShowStartPage(true);
 
-        private void OnInputChanged(object sender, EventArgs e) => cs();
-        private void OnInputCommitted(object sender, EventArgs e) { cs(); if (!fVW.IsCommandActive) cr(); }
+        private void OnInputChanged(object sender, EventArgs e) => RefreshDynamicUi();
+        private void OnInputCommitted(object sender, EventArgs e) { RefreshDynamicUi(); if (!fVW.IsCommandActive) RefreshStatusBarToggles(); }
         private JalteTia.Core.Model.Document ActiveDocument => fva;
         private void SubmitText(string text) => D(text);
-        private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => A(row.Surface, rest);
+        private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => ActOnSurface(row.Surface, rest);
 
         private void RunCommandSequence(IReadOnlyList<string> sequence) {
             // A running command is cancelled before the sequence is submitted, so the sequence
@@ -230,14 +230,14 @@ namespace JalteTia.App
         private void OnFindWindowClosed(object sender, EventArgs e) => textFindWindow = null;
         private void OnWindowStateChanged(WindowState state) => UpdateMaximizeButton();
         private void OnMarginChanged(Thickness margin) => UpdateMaximizedPadding();
-        private void OnCommandTextChanged(object sender, TextChangedEventArgs e) => Dh();
-        private void OnCommandGotFocus(object sender, GotFocusEventArgs e) => Dh();
-        private void OnAppearanceChanged(object sender, EventArgs e) => DE();
-        private void RefreshDisplay() => DL();
-        private void RefreshDisplayFromMenu() => DL();
+        private void OnCommandTextChanged(object sender, TextChangedEventArgs e) => UpdateDynamicCommandHints();
+        private void OnCommandGotFocus(object sender, GotFocusEventArgs e) => UpdateDynamicCommandHints();
+        private void OnAppearanceChanged(object sender, EventArgs e) => ApplyCommandLineAppearance();
+        private void RefreshDisplay() => GaW.InvalidateScene();
+        private void RefreshDisplayFromMenu() => GaW.InvalidateScene();
         private void CheckForUpdates() => UpdatesAsync(false);
         private void CheckForUpdatesFromMenu() => UpdatesAsync(false);
-        private void MarkPendingAndApply() { fzJ = true; DJ(); }
+        private void MarkPendingAndApply() { fzJ = true; ApplyPendingUpdate(); }
         private void CheckForUpdatesFromStatus() => UpdatesAsync(false);
 
         private void AddStatusButton(string text, string name, Action onClick, bool mini = false) {
@@ -253,7 +253,7 @@ namespace JalteTia.App
 
         private JalteTia.Core.Model.Document GetDocument() => fva;
 
-        private void SubmitUnlessHandled(string text) { if (!aO(text)) D(text); }
+        private void SubmitUnlessHandled(string text) { if (!HandleTextEditorCommand(text)) D(text); }
 
         private void SelectUrbanItem(string id) {
             // Selection is not changed while a command is active. Nothing happens when no document

@@ -52,7 +52,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Polls every 15 ms on the UI context until the flag clears; this never returns while the
         // flag stays set.
-        while (fYT)
+        while (fileCommandBusy)
             await Task.Delay(15);
     }
 
@@ -88,11 +88,11 @@ public partial class MainWindow : Window, ICadHost
             // The document's path is updated before writing only for non-project formats going to
             // a new location, so a project save or a save to the same path keeps it as it is.
             if (!format.IsProject && (originalPath is null || !SamePath(filePath, originalPath)))
-                C(document, filePath);
+                document.FilePath = filePath;
 
             var backup = fYI.CreateBackup;
-            SaveReport report = await A<SaveReport>(cpk.iqh.cKU() + Path.GetFileName(filePath), item => CadFileWriter.Save(document, filePath, format, backup, item), false);
-            A(originalPath, report.FilePath, format);
+            SaveReport report = await RunBusyAsync<SaveReport>(cpk.iqh.cKU() + Path.GetFileName(filePath), (_, _) => CadFileWriter.Save(document, filePath, format, backup));
+            AddRecentFile(report.FilePath);
             string text = $"{cpk.iqh.cKu()}{report.FilePath}{cpk.iqh.fe()}{format.Id}{cpk.iqh.Py()}{report.Created}{cpk.iqh.cKV()}{report.Modified}{cpk.iqh.cKv()}{report.Erased}{cpk.iqh.cKW()}{report.Elapsed.TotalSeconds.ToString(cpk.iqh.Cga())}{cpk.iqh.cKw()}" +
                        (report.Warnings.Count > 0 ? cpk.iqh.Cg() + string.Join('\n', report.Warnings) : string.Empty);
             AppLog.Info(text);
@@ -112,15 +112,15 @@ public partial class MainWindow : Window, ICadHost
                 WriteLine($"{cpk.iqh.cKy()}{notPreserved}{cpk.iqh.cKZ()}{Path.GetFileName(originalPath)}{cpk.iqh.cKz()}");
             }
             fYy = null;
-            Bp();
+            UpdateTitle();
 
-            CO();
+            UpdateNotPreservedBadge();
             // Report fresh extents only when the saved document's model space is the one on display.
             DisplayList? dy = GaW.DisplayList;
             // Extents go to the display only when its space is this document's model space, so
             // saving a document that isn't on screen leaves the view's extents untouched.
             if (dy is not null && ReferenceEquals(dy.Space, document.ModelSpace))
-                a(dy, report.FilePath);
+                CacheThumbnail(dy, report.FilePath);
             return null;
         }
         catch (CadSaveException cadSaveException)

@@ -437,4 +437,16 @@ public partial class MainWindow
     /// <summary>The canvas left a grid out because it was too dense to draw; the status line says so.</summary>
     private void OnGridTooDense(object? sender, EventArgs e) =>
         Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdateStatus("Grade densa demais para exibir nesta escala."));
+
+    /// <summary>The contextual ribbon tabs follow the selection and the command.</summary>
+    private void RefreshContextualTabs()
+    {
+        UpdateImageContextualTab();
+        UpdateHatchContextTab();
+        UpdateReurbContextualTab();
+        UpdateSurfaceContext();
+    }
+
+    /// <summary>Commands whose end leaves the title as it is (none are listed).</summary>
+    private static readonly HashSet<string> fxl = [];
 }
