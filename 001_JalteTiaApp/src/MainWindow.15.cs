@@ -96,12 +96,12 @@ public partial class MainWindow : Window, ICadHost
             default:
                 // Prefixed tags go to their handler; when a handler declines, the next prefix is
                 // tried, and anything left falls to the general handler.
-                if (tag.StartsWith(Command.RibbonWorkspace, StringComparison.Ordinal) && aK(tag)) break;
-                if (tag.StartsWith(Command.RibbonCommand, StringComparison.Ordinal) && p(tag)) break;
-                if (tag.StartsWith(Command.RibbonSystemVariable, StringComparison.Ordinal) && ai(tag)) break;
-                if (tag.StartsWith(Command.RibbonSetting, StringComparison.Ordinal) && aa(tag)) break;
-                if (tag.StartsWith(Command.RibbonLine_Weight, StringComparison.Ordinal) && aO(tag)) break;
-                if (tag.StartsWith(Command.RibbonColor, StringComparison.Ordinal) && S(tag)) break;
+                if (tag.StartsWith(Command.RibbonWorkspace, StringComparison.Ordinal) && RunRibbonWorkspace(tag)) break;
+                if (tag.StartsWith(Command.RibbonCommand, StringComparison.Ordinal) && RunRibbonCommand(tag)) break;
+                if (tag.StartsWith(Command.RibbonSystemVariable, StringComparison.Ordinal) && SetRibbonVariable(tag)) break;
+                if (tag.StartsWith(Command.RibbonSetting, StringComparison.Ordinal) && ApplyRibbonSetting(tag)) break;
+                if (tag.StartsWith(Command.RibbonLine_Weight, StringComparison.Ordinal) && SetRibbonLineWeight(tag)) break;
+                if (tag.StartsWith(Command.RibbonColor, StringComparison.Ordinal) && SetRibbonColor(tag)) break;
                 RunCommand(tag);
                 break;
         }

@@ -501,8 +501,8 @@ public partial class MainWindow : Window, ICadHost
 
     private void OpenLot(string name)
     {
-        // D is called only when S returns false for this name.
-        if (!S(name))
+        // D is called only when TryLoteamentoCommand returns false for this name.
+        if (!TryLoteamentoCommand(name))
         {
             D(name);
         }
@@ -709,7 +709,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnContextRequested(object sender, Avalonia.Point position)
     {
-        bV();
+        OpenCanvasMenu();
     }
 
     private void OnRepeatLastCommand(object sender, EventArgs e)

@@ -23,13 +23,13 @@ namespace JalteTia.App
     {
         private Task PublishAsync(PublishList list) => PublishList(list);
 
-        private Task<bool> ConfirmPublishAsync(PublishList list) => A(A(list), cpk.iqh.Bmd(), cpk.iqh.Bmd());
+        private Task<bool> ConfirmPublishAsync(PublishList list) => ConfirmPlotPreviewAsync(PreviewPages(list), cpk.iqh.Bmd(), cpk.iqh.Bmd());
 
-        private Task<bool> RunAsync(ulong? handle, bool flag) => A(handle, flag, null, null);
+        private Task<bool> RunAsync(ulong? handle, bool flag) => EditConfrontantsAsync(handle, flag, null, null!);
 
-        private Task<bool> RunAsync(ulong? handle, bool flag, int index) => A(handle, flag, index, null);
+        private Task<bool> RunAsync(ulong? handle, bool flag, int index) => EditConfrontantsAsync(handle, flag, index, null!);
 
-        private Task<bool> RunAllAsync() => A((IEnumerable<int>)null);
+        private Task<bool> RunAllAsync() => EditReurbContourAsync((IEnumerable<int>)null!);
 
         private (string, IReadOnlyList<(string, string)>)? DescribeRollover(JalteTia.Core.Entities.Entity entity, Vector3d? point) {
             if (fva is not { } doc) return null;

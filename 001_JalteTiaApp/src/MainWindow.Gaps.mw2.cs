@@ -449,4 +449,32 @@ public partial class MainWindow
 
     /// <summary>Commands whose end leaves the title as it is (none are listed).</summary>
     private static readonly HashSet<string> fxl = [];
+
+    // --- ribbon tags with a prefix: the rest of the tag is the value ---
+
+    private bool RunRibbonWorkspace(string tag)
+    {
+        ApplyWorkspace(tag[Command.RibbonWorkspace.Length..]);
+        return true;
+    }
+
+    private bool RunRibbonCommand(string tag)
+    {
+        RunCommand(tag[Command.RibbonCommand.Length..]);
+        return true;
+    }
+
+    /// <summary>"NAME=VALUE" sets a system variable; false when the variable is unknown or refuses the value.</summary>
+    private bool SetRibbonVariable(string tag)
+    {
+        var parts = tag[Command.RibbonSystemVariable.Length..].Split('=', 2);
+        return parts.Length == 2 && Variables.TryGet(parts[0], out SystemVariable? variable) && variable?.TrySet(parts[1]) is null;
+    }
+
+    /// <summary>A setting is a system variable given the same way.</summary>
+    private bool ApplyRibbonSetting(string tag) => SetRibbonVariable(Command.RibbonSystemVariable + tag[Command.RibbonSetting.Length..]);
+
+    private bool SetRibbonLineWeight(string tag) => SetCurrentLineWeight(tag[Command.RibbonLine_Weight.Length..]) is null;
+
+    private bool SetRibbonColor(string tag) => SetCurrentColor(tag[Command.RibbonColor.Length..]) is null;
 }
