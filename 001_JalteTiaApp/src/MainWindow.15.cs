@@ -63,26 +63,26 @@ public partial class MainWindow : Window, ICadHost
         {
             case Command.Properties:    ShowPropertiesPanel(); break;
             case Command.Layers:        ShowLayersPalette(); break;
-            case Command.Theme_Toggle:  aK(); break;
+            case Command.Theme_Toggle:  ToggleTheme(); break;
             case Command.Tools_More:    al(); break;
-            case Command.Theme_Light:   SetTheme(Theme.Light); break;
-            case Command.Theme_Dark:    SetTheme(Theme.Dark); break;
-            case Command.Options_LineWeight: b(!GaW.Options.ShowLineWeights); break;
+            case Command.Theme_Light:   SetTheme(Services.AppThemes.Light); break;
+            case Command.Theme_Dark:    SetTheme(Services.AppThemes.Dark); break;
+            case Command.Options_LineWeight: SetShowLineWeights(GaW.Options.ShowLineWeights ? 0 : 1); break;
             case Command.Workspace_Menu: BuildWorkspaceMenu().Open(GAd); break;
             case Command.Assistant:     ShowAssistantPanel(true); break;
             case Command.Import_Points:       ImportPointsAsync(); break;
 
-            case Command.ATTACH: BeginImageAction("ATTACH", h => AttachAsync(h)); break;
+            case Command.ATTACH: ApplyToSelectedImages("ATTACH", h => AttachAsync(h)); break;
             case Command.Attach_KeepScale: {
                 // If any image lacks the flag, all are turned on; only when every image has it are
                 // all turned off. With no images, All is true, so the flag is turned off.
-                bool turnOn = !bw().All(img => img.KeepScaleOnView);
-                BeginImageAction("ATTACH", image => image.KeepScaleOnView = turnOn);
+                bool turnOn = !SelectedRasterImages().All(img => img.KeepScaleOnView);
+                ApplyToSelectedImages("ATTACH", image => image.KeepScaleOnView = turnOn);
                 break;
             }
             case Command.Adjust_ShowAdjusted: {
-                bool turnOn = !bw().All(img => img.ShowAdjusted);
-                BeginImageAction("ADJUST", image => image.ShowAdjusted = turnOn);
+                bool turnOn = !SelectedRasterImages().All(img => img.ShowAdjusted);
+                ApplyToSelectedImages("ADJUST", image => image.ShowAdjusted = turnOn);
                 break;
             }
             case Command.ImageFrame: {
@@ -96,13 +96,13 @@ public partial class MainWindow : Window, ICadHost
             default:
                 // Prefixed tags go to their handler; when a handler declines, the next prefix is
                 // tried, and anything left falls to the general handler.
-                if (tag.StartsWith(Command.RibbonWorkspace, StringComparison.Ordinal) && aK(tag)) break;
-                if (tag.StartsWith(Command.RibbonCommand, StringComparison.Ordinal) && p(tag)) break;
-                if (tag.StartsWith(Command.RibbonSystemVariable, StringComparison.Ordinal) && ai(tag)) break;
-                if (tag.StartsWith(Command.RibbonSetting, StringComparison.Ordinal) && aa(tag)) break;
-                if (tag.StartsWith(Command.RibbonLine_Weight, StringComparison.Ordinal) && aO(tag)) break;
-                if (tag.StartsWith(Command.RibbonColor, StringComparison.Ordinal) && S(tag)) break;
-                G(tag);
+                if (tag.StartsWith(Command.RibbonWorkspace, StringComparison.Ordinal) && RunRibbonWorkspace(tag)) break;
+                if (tag.StartsWith(Command.RibbonCommand, StringComparison.Ordinal) && RunRibbonCommand(tag)) break;
+                if (tag.StartsWith(Command.RibbonSystemVariable, StringComparison.Ordinal) && SetRibbonVariable(tag)) break;
+                if (tag.StartsWith(Command.RibbonSetting, StringComparison.Ordinal) && ApplyRibbonSetting(tag)) break;
+                if (tag.StartsWith(Command.RibbonLine_Weight, StringComparison.Ordinal) && SetRibbonLineWeight(tag)) break;
+                if (tag.StartsWith(Command.RibbonColor, StringComparison.Ordinal) && SetRibbonColor(tag)) break;
+                RunCommand(tag);
                 break;
         }
     }
@@ -117,11 +117,11 @@ public partial class MainWindow : Window, ICadHost
     // The layer combo: the current layer, or the selection's.
     Control BuildLayerCombo()
     {
-        var combo = new ComboBox { Name = Ui.Combo_Basic, Classes = { Strings.CompactCombo }, Width = 190, ItemTemplate = PropertyOptionItems.Template(PropertyListKind.Layer, FZ, 44) };
+        var combo = new ComboBox { Name = Ui.Combo_Basic, Classes = { Strings.CompactCombo }, Width = 190, ItemTemplate = PropertyOptionItems.Template(PropertyListKind.Layer, BuildPropertyContext, 44) };
         ToolTip.SetTip(combo, Ui.Tip_Layer);
         // Picks made while a refresh is under way are ignored, so only the user's own choices
         // reach the handler.
-        combo.SelectionChanged += (_, _) => { if (!fyn) ce(); };
+        combo.SelectionChanged += (_, _) => { if (!fyn) OnLayerComboPicked(); };
         fyN = combo;
         RefreshLayerCombo();
         return combo;
@@ -153,9 +153,9 @@ public partial class MainWindow : Window, ICadHost
     {
         var strip = new StackPanel { Name = Ui.Compact_Strip, Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         fyo.Clear();
-        foreach ((string key, string name, string tip) in fyO)
+        foreach ((string key, string name, string tip) in CompactPropertyCombos)
         {
-            var combo = new ComboBox { Name = name, Classes = { Strings.CompactCombo }, Width = 150, ItemTemplate = PropertyOptionItems.Template(PropertySamples.KindOf(key), FZ, 36) };
+            var combo = new ComboBox { Name = name, Classes = { Strings.CompactCombo }, Width = 150, ItemTemplate = PropertyOptionItems.Template(PropertySamples.KindOf(key), BuildPropertyContext, 36) };
             ToolTip.SetTip(combo, tip);
             combo.SelectionChanged += (_, _) => { if (!fyn && combo.SelectedItem is string value) ApplyPropertyPick(key, value); };
             fyo[key] = combo;
@@ -196,7 +196,7 @@ public partial class MainWindow : Window, ICadHost
                 bool varies = row.Value == Strings.Varies;
                 // "Varies" is never added as an option; it shows as no pick.
                 if (!varies && !options.Contains(row.Value))     // the value as entered
-                    options.Insert(Math.Max(0, options.Count - (key == Prop.Color ? 1 : 0)), row.Value);
+                    options.Insert(Math.Max(0, options.Count - (key == Property.Color ? 1 : 0)), row.Value);
                 combo.ItemsSource = options;
                 combo.SelectedItem = varies ? null : row.Value;
                 combo.IsEnabled = !row.IsReadOnly;
@@ -260,7 +260,7 @@ public partial class MainWindow : Window, ICadHost
 
     private SystemVariable RibbonStateVariable()
         => new(SystemVariable.RibbonState, SystemVariable.RibbonState_Help,
-               Fz, aZ);
+               GetRibbonStateText, SetRibbonStateText);
 
     // --- the workspace switch, in the status bar -----------------------------------
 
@@ -279,8 +279,8 @@ public partial class MainWindow : Window, ICadHost
     private void WireSelectionCycling()
     {
         GaW.SelectionCycleRequested += CanvasCycleRequested;
-        GaW.SelectionChanged += ab;
-        GaW.GridBecameTooDense += aC;
+        GaW.SelectionChanged += CancelCycleOnSelectionChange;
+        GaW.GridBecameTooDense += OnGridTooDense;
     }
 
     // Several candidates under the cursor: a list of them beside it; hovering one previews it,
@@ -325,7 +325,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The value is copied first so the settings callback uses the value read here.
         int cycling = fYI.SelectionCycling;
-        A(settings => settings.SelectionCycling = cycling);
+        UpdateOptions(settings => settings.SelectionCycling = cycling);
         WriteLine(fYI.SelectionCycling > 0 ? Strings.CyclingOn : Strings.CyclingOff);
     }
 

@@ -28,12 +28,12 @@ public partial class MainWindow : Window, ICadHost
 {
     /// <summary>
     /// Order matters on close: the grid and snap state is stored only while a document is still
-    /// open and the fwn flag is clear, and Bl runs only when fwN is clear.
+    /// open and the fwn flag is clear, and the drafting settings are saved only when fwN is clear.
     /// </summary>
     private void OnWindowClosed(object sender, EventArgs e)
     {
-        W();
-        Bm();
+        SaveDialogPlacements();
+        SaveDockLayout();
         Document? document = fva;
         // With no open document nothing is stored, so the previously stored grid and snap values
         // stay as they were.
@@ -44,7 +44,7 @@ public partial class MainWindow : Window, ICadHost
 
         if (!fwN)
         {
-            Bl();
+            SaveDraftingSettings();
         }
     }
 
@@ -80,7 +80,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string? ConvertLatitudeText(string text)
     {
-        return c(text, true);
+        return SetGeoCoordinateText(text, true);
     }
 
     private string? GetGeoLongitudeText()
@@ -91,7 +91,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string? ConvertLongitudeText(string text)
     {
-        return c(text, false);
+        return SetGeoCoordinateText(text, false);
     }
 
     private int GetGeoLatLongFormat()
@@ -102,7 +102,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetGeoLatLongFormat(int value)
     {
         // The change goes through A, which receives the options section to modify.
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.GeoLatLongFormat = value;
         });
@@ -121,28 +121,28 @@ public partial class MainWindow : Window, ICadHost
         {
             // Only 1 means visible. Any other value, such as 2, hides the marker.
             fva.Settings.GeoMarkerVisible = value == 1;
-            BS();
+            GaW.InvalidateScene();
         }
     }
 
     private void OnGeoMapUpdated(object sender, EventArgs e)
     {
-        BW();
+        GaW.InvalidateScene();
     }
 
     private void OnGeoOverlayChanged(object sender, EventArgs e)
     {
-        BU();
+        GaW.InvalidateVisual();
     }
 
     private void OnGeoOverlaySizeChanged(object sender, SizeChangedEventArgs e)
     {
-        BU();
+        GaW.InvalidateVisual();
     }
 
     private void OnGeoPanelClosed(object sender, EventArgs e)
     {
-        Bt();
+        SaveDockLayout();
     }
 
     private int GetGeoMapModeIndex()
@@ -160,7 +160,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The flag is cleared first, so a redraw requested while BX runs is not lost.
         fXD = false;
-        BX();
+        UpdateGeoMap();
     }
 
     /// <summary>
@@ -183,12 +183,12 @@ public partial class MainWindow : Window, ICadHost
         // lifetime.
         fVW.RunInternal(cpk.iqh.JR(), async delegate
         {
-            (Document, SurveyVertexPick)? valueTuple = await ksz.kse(this, "Defina o vértice do Ponto de Observação");
+            (Document, SurveyVertexPick)? valueTuple = await PickSurveyVertexAsync("Defina o vértice do Ponto de Observação");
             // If the pick returns no value, the follow-up work is posted to the UI thread and
             // nothing in the drawing changes.
             if (!valueTuple.HasValue)
             {
-                Dispatcher.UIThread.Post(ksy.ksA);
+                Dispatcher.UIThread.Post(() => _geoPanel?.Reload());
                 return;
             }
             (Document, SurveyVertexPick) tuple = (valueTuple ?? valueTuple.Value);
@@ -206,7 +206,7 @@ public partial class MainWindow : Window, ICadHost
             // effect instead of any earlier override.
             item.Settings.OPOverride = null;
             item.FlushUndoGroup();
-            BZ();
+            ScheduleGeoPanelRefresh();
         });
     }
 
@@ -224,11 +224,11 @@ public partial class MainWindow : Window, ICadHost
             {
                 // If the pick returns nothing, an OperationCanceledException ends the command, so
                 // the undo group below is never opened.
-                var (_, vertexPick) = await ksz.kse(this, cpk.iqh.je() + name + cpk.iqh.jf()) ?? throw new OperationCanceledException();
+                var (_, vertexPick) = await PickSurveyVertexAsync(cpk.iqh.je() + name + cpk.iqh.jf()) ?? throw new OperationCanceledException();
                 fva.StartUndoGroup();
                 new GoToObservationPointCommand(fva, name, vertexPick.Point).Execute();
                 fva.FlushUndoGroup();
-                BZ();
+                ScheduleGeoPanelRefresh();
                 // Clearing fxm here means the next command-state change will not count this
                 // command as finished.
                 fxm = null;
@@ -293,7 +293,7 @@ public partial class MainWindow : Window, ICadHost
             Entity? selected = GaW.Selection.FirstOrDefault();
             // Only the first selected entity is checked. If A yields no polyline, the active gleba
             // stays unchanged.
-            Polyline? polyline = selected != null ? A(fva, selected) : null;
+            Polyline? polyline = selected as Polyline;
             if (polyline != null)
             {
                 GeoGlebas.SetActive(fva, polyline);
@@ -311,21 +311,21 @@ public partial class MainWindow : Window, ICadHost
     private MenuItem CreateCommandMenuItem(string name, string header, string? command, string? gesture)
     {
         // The command string is read when the item is clicked, not when it is built.
-        MenuItem menuItem = A(header, () => this.G(command!), null, gesture);
+        MenuItem menuItem = MenuCommand(header, () => this.RunCommand(command!), null, gesture);
         menuItem.Name = name;
         return menuItem;
     }
 
     private MenuItem CreateAlternateCommandMenuItem(string name, string header, string? command, string? gesture)
     {
-        MenuItem menuItem = A(header, () => this.G(command!), null, gesture);
+        MenuItem menuItem = MenuCommand(header, () => this.RunCommand(command!), null, gesture);
         menuItem.Name = name;
         return menuItem;
     }
 
     private void RunMenuCommand()
     {
-        this.G(cpk.iqh.Vt());
+        this.RunCommand(cpk.iqh.Vt());
     }
 
     private void OnRendererInitialized(object sender, EventArgs e)
@@ -336,8 +336,8 @@ public partial class MainWindow : Window, ICadHost
         // The reason text and its surrounding strings are added only when a GPU-unavailable reason
         // is present.
         AppLog.Info(prefix + renderer + ((reason != null) ? (cpk.iqh.Byn() + reason + cpk.iqh.lH()) : cpk.iqh.Md()));
-        t();
-        ck();
+        SyncStartPage();
+        RefreshStatusBarToggles();
     }
 
     private int GetLineSmoothing()
@@ -349,7 +349,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Only 1 turns smoothing on. bb then runs after every change.
         GaW.LineSmoothing = value == 1;
-        bb();
+        PersistDisplay();
     }
 
     private int GetViewTransitions()
@@ -360,7 +360,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetViewTransitions(int value)
     {
         GaW.ViewTransitions = value;
-        bb();
+        PersistDisplay();
     }
 
     private int GetViewTransitionMs()
@@ -371,7 +371,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetViewTransitionMs(int value)
     {
         GaW.ViewTransitionMs = value;
-        bb();
+        PersistDisplay();
     }
 
     private int GetThemeIndex()
@@ -387,22 +387,22 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnViewChanged(object sender, EventArgs e)
     {
-        bD();
+        SyncViewToggles();
     }
 
     private void OnGripsChanged(object sender, EventArgs e)
     {
-        bd();
+        UpdateGripHover();
     }
 
     private void OnGripClicked(object sender, GripClickedEventArgs e)
     {
-        bd();
+        UpdateGripHover();
     }
 
     private void OnSelectionChanged(object sender, EventArgs e)
     {
-        bc();
+        RefreshContextualTabs();
     }
 
     internal static Button CreateToolbarButton(string name, string iconKind, string toolTip, Action action)
@@ -431,7 +431,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RunLayerCommand()
     {
-        this.G(cpk.iqh.BAk());
+        this.RunCommand(cpk.iqh.BAk());
     }
 
     private void SetShowLayerList(bool value)
@@ -452,17 +452,17 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnLayerManagerClosed(object sender, EventArgs e)
     {
-        fxB = null;
+        _layerManager = null;
     }
 
     private void OnLayerPanelChanged(object sender, EventArgs e)
     {
-        bh();
+        RefreshLayerControls();
     }
 
     private void OnLayerPanelSizeChanged(object sender, SizeChangedEventArgs e)
     {
-        bI();
+        SaveDockLayout();
     }
 
     private void OnOverlayPointerMoved(object sender, PointerEventArgs e)
@@ -482,7 +482,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnShowLayoutTabsClick(object sender, RoutedEventArgs e)
     {
-        SetLayoutTabsVisible(value: true);
+        SetLayoutTabsVisible(visible: true);
     }
 
     internal static MenuItem CreateMenuItem(string header, Action action, bool isEnabled = true)
@@ -501,8 +501,8 @@ public partial class MainWindow : Window, ICadHost
 
     private void OpenLot(string name)
     {
-        // D is called only when S returns false for this name.
-        if (!S(name))
+        // D is called only when TryLoteamentoCommand returns false for this name.
+        if (!TryLoteamentoCommand(name))
         {
             D(name);
         }
@@ -514,7 +514,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshLoteamentoPanel()
     {
-        fxk?.Refresh();
+        _loteamentoPanel?.Refresh();
     }
 
     private void OnLoteamentoRefreshDue()
@@ -522,7 +522,7 @@ public partial class MainWindow : Window, ICadHost
         // The flag is cleared before the refresh, so a change during the refresh can request a new
         // one.
         fxL = false;
-        fxk?.Refresh();
+        _loteamentoPanel?.Refresh();
     }
 
     private Document? GetLotsDocument()
@@ -537,7 +537,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnLotsPanelClosed(object sender, EventArgs e)
     {
-        fxM = null;
+        _lotsPanel = null;
     }
 
     /// <summary>
@@ -560,11 +560,11 @@ public partial class MainWindow : Window, ICadHost
         // bR runs only for a finished command whose name is not in fxl.
         if (finishedCommand != null && !fxl.Contains(finishedCommand))
         {
-            bR();
+            UpdateTitle();
         }
 
         // The lots panel reloads after every command ends, whether or not bR ran.
-        fxM?.Reload();
+        _lotsPanel?.Reload();
     }
 
     private void ApplyViewTwist(double angle, bool animate)
@@ -579,7 +579,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnNavigationSizeChanged(object sender, SizeChangedEventArgs e)
     {
-        bS();
+        UpdateNavCubeVisibility();
     }
 
     private int GetNavCubeDisplay()
@@ -589,7 +589,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeDisplay(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeDisplay = value;
         });
@@ -602,7 +602,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeLocation(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeLocation = value;
         });
@@ -615,7 +615,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeSize(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeSize = value;
         });
@@ -628,7 +628,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeOpacity(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeOpacity = value;
         });
@@ -641,7 +641,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetNavCubeOrient(int value)
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             options.NavCubeOrient = value;
         });
@@ -649,7 +649,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string GetViewTwistText()
     {
-        return b(GaW.Viewport.Twist).ToString(cpk.iqh.rQ(), CultureInfo.InvariantCulture);
+        return (GaW.Viewport.Twist * 180 / Math.PI).ToString(cpk.iqh.rQ(), CultureInfo.InvariantCulture);
     }
 
     internal static Button CreateOverlayButton(string name, string iconKind, string toolTip, Action action)
@@ -668,7 +668,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void ToggleGrips()
     {
-        A(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
+        UpdateOptions(delegate (global::JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options)
         {
             // The grips flag is inverted from its current stored value, so two calls restore the
             // original setting.
@@ -678,22 +678,22 @@ public partial class MainWindow : Window, ICadHost
 
     private void RunQuickCommand1()
     {
-        this.G(cpk.iqh.BGN());
+        this.RunCommand(cpk.iqh.BGN());
     }
 
     private void RunQuickCommand2()
     {
-        this.G(cpk.iqh.aYq());
+        this.RunCommand(cpk.iqh.aYq());
     }
 
     private void RunQuickCommand3()
     {
-        this.G(cpk.iqh.aYP());
+        this.RunCommand(cpk.iqh.aYP());
     }
 
     private void RunQuickCommand4()
     {
-        this.G(cpk.iqh.aYr());
+        this.RunCommand(cpk.iqh.aYr());
     }
 
     
@@ -709,7 +709,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnContextRequested(object sender, Avalonia.Point position)
     {
-        bV();
+        OpenCanvasMenu();
     }
 
     private void OnRepeatLastCommand(object sender, EventArgs e)
@@ -718,7 +718,7 @@ public partial class MainWindow : Window, ICadHost
         // With no previous command this does nothing.
         if (lastCommand != null)
         {
-            this.G(lastCommand);
+            this.RunCommand(lastCommand);
         }
     }
 

@@ -227,5 +227,10 @@ namespace JalteTia.Core.Model
 
         /// <summary>Reference underlay clipping.</summary>
         public XClipSettings XClip { get; } = new();
+        /// <summary>The observation points tracked in the drawing, in the order they were set.</summary>
+        public List<Vector3d> OPTracking { get; } = [];
+
+        /// <summary>An observation point that replaces the tracked ones while set.</summary>
+        public Vector3d? OPOverride { get; set; }
     }
 }
