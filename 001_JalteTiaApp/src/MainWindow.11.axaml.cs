@@ -137,7 +137,7 @@ public partial class MainWindow : Window, ICadHost
     /// assigns its own implementation after construction.</summary>
     private void InstallDefaultPublishDialog()
     {
-        PublishDialog = A;
+        PublishDialog = ShowPublishDialog;
     }
 
     /// <summary>Snapshot the open document into a plot list — one sheet per layout.</summary>
@@ -170,14 +170,14 @@ public partial class MainWindow : Window, ICadHost
     {
         return new JalteTia.App.Dialogs.PublishDialogContext
         {
-            AddSheets = CQ,
-            SetupsOf = a,
-            Publish = PublishSheetsAsync,
-            SaveList = a,
-            LoadList = Cq,
-            BrowseOutput = A,
-            Preview = B,
-            ConfirmPreview = b,
+            AddSheets = BuildPublishEntriesAsync,
+            SetupsOf = GetPublishPageSetups,
+            Publish = PublishAsync,
+            SaveList = PublishList,
+            LoadList = ImportPublishListAsync,
+            BrowseOutput = ChooseExportTargetAsync,
+            Preview = PublishAsync,
+            ConfirmPreview = ConfirmPublishAsync,
             Sheet = PreviewSheet
         };
     }
@@ -288,7 +288,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>The visible REURB panel, or null.</summary>
-    internal ReurbPanel? ReurbPanel => this.Docking.IsVisible(Rry.aU) ? fyd : null;
+    internal ReurbPanel? ReurbPanel => this.Docking.IsVisible(Rry.aU) ? _reurbPanel : null;
 
     /// <summary>Wire the REURB seams: its input dialogs (confrontants, notices, contour,
     /// label style, lot style), the canvas rollover, and the selection and command
@@ -296,18 +296,18 @@ public partial class MainWindow : Window, ICadHost
     private void WireReurb()
     {
         JalteTia.Assistant.Engineering.Reurb.ReurbCommands.EnsureRegistered();
-        fVz.ReurbConfrontantsDialog = A;
-        fVz.ReurbConfrontantsAtDialog = A;
-        fVz.ReurbNoticesDialog = Cu;
-        fVz.ReurbContourDialog = FX;
-        fVz.ReurbLabelStyleDialog = CU;
-        fVz.LotStyleDialog = a;
-        CadCanvas.RolloverOverride = b;
+        fVz.ReurbConfrontantsDialog = RunAsync;
+        fVz.ReurbConfrontantsAtDialog = RunAsync;
+        fVz.ReurbNoticesDialog = EditReurbNoticesAsync;
+        fVz.ReurbContourDialog = RunAllAsync;
+        fVz.ReurbLabelStyleDialog = EditReurbLabelStyleAsync;
+        fVz.LotStyleDialog = EditLotLabelStyleAsync;
+        CadCanvas.RolloverOverride = TipOf;
         // Resolve the system fonts once now, not under the first hover.
         JalteTia.Rendering.Text.SystemFonts.Preload();
-        CadCanvas.RolloverAt = A;
-        GaW.SelectionChanged += Z;
-        fVW.ActiveCommandChanged += z;
+        CadCanvas.RolloverAt = DescribeRollover;
+        GaW.SelectionChanged += OnReurbSelectionChanged;
+        fVW.ActiveCommandChanged += OnReurbCommandChanged;
     }
 
     /// <summary>The REURB lots whose perimeter is in the current selection.</summary>

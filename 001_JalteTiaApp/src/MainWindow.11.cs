@@ -279,7 +279,7 @@ public partial class MainWindow
         Canvas.SizeChanged += (_, _) => ScheduleZoomRefresh();
         // Tunnel routing with handledEventsToo lets the window see pointer input even when a child
         // control handles it first.
-        Canvas.AddHandler(InputElement.PointerMovedEvent, OnCanvasPointerMoved, RoutingStrategies.Tunnel, handledEventsToo: true);
+        Canvas.AddHandler(InputElement.PointerMovedEvent, OnOverlayPointerMoved, RoutingStrategies.Tunnel, handledEventsToo: true);
         Canvas.AddHandler(InputElement.PointerPressedEvent, OnCanvasPointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
     }
 
@@ -352,7 +352,7 @@ public partial class MainWindow
         if (raiseCommand)
             // Anything mid-drag belongs to the layout it was started on.
             fVW.Cancel();
-        LeaveCurrentLayoutVisit(frame?.Layout, layout);
+        TryRestorePreferred(frame?.Layout, layout);
 
         // try/finally keeps the suppression counter balanced even if building the layout throws.
         _suppressActiveSync++;
@@ -381,7 +381,7 @@ public partial class MainWindow
         {
             // Back to model space: show the model lists and drop the sheet's.
             var paper = frame.Paper;
-            SwapDisplayLists(() => Canvas.DisplayList = frame.Model);
+            SwapDisplayLists(() => Canvas.SwapDisplayList(frame.Model!, _modelViewBeforeLayout)!);
             if (!ReferenceEquals(paper, frame.Model))
                 paper?.Dispose();
             doc.SetActiveLayout(null);
@@ -408,14 +408,14 @@ public partial class MainWindow
         };
 
         var incoming = rebuilt;
-        BindLayoutFrame(incoming);
+        ApplyLayoutDecorationVisibility(incoming);
         // Each layout keeps its own visit record: the paper view it was left at and whether a
         // viewport was active. A first visit starts fitted to the sheet.
         var visit = _layoutVisits.GetOrCreateValue(layout);
         incoming.PaperView = visit.PaperView ?? StartingPaperView(layout);
 
         doc.SetActiveLayout(layout);
-        SwapDisplayLists(() => Canvas.DisplayList = rebuilt.Paper);
+        SwapDisplayLists(() => ShowPaperList(rebuilt, rebuilt.Paper, incoming.PaperView));
         // The old paper list is disposed only when it is not the same list as the model list,
         // which lives on in the new frame.
         if (!ReferenceEquals(outgoingPaper, outgoingFrame))
@@ -467,7 +467,7 @@ public partial class MainWindow
             // The display list is derived for this viewport from the paper viewport at the current
             // canvas size, then snapshotted before it is swapped in.
             var derived = LayoutFrame.Derive(LayoutViewport(frame), viewport).Snapshot();
-            SwapDisplayLists(() => Canvas.DisplayList = derived);
+            SwapDisplayLists(() => ShowPaperList(frame, frame.Model!, derived));
         }
         finally { _suppressActiveSync--; }
         SetActiveToolFromViewport();
@@ -501,7 +501,7 @@ public partial class MainWindow
         {
             frame.Active = null;
             fva.SetActiveViewport(null);
-            SwapDisplayLists(() => Canvas.DisplayList = frame.Paper);
+            SwapDisplayLists(() => ShowPaperList(frame, frame.Paper!, frame.PaperView));
         }
         finally { _suppressActiveSync--; }
         // The pane rectangle belongs to the viewport just left. Paper space has none.

@@ -59,7 +59,7 @@ public partial class MainWindow
                     document.OrderedLayouts.Select(
                         layout => new JalteTia.App.Services.PublishEntry(
                             path,
-                            layout)));
+                            layout.Name)));
             }
         }
 

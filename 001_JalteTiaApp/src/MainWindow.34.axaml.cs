@@ -32,7 +32,7 @@ public partial class MainWindow : Window, ICadHost
         window = new CadastroTechniciansWindow(
             new CadastroTechnicianActions
             {
-                Use = fva == null ? (Func<CadTechnician, Task<string>>?)null : UseCadastroTechnicianAsync,
+                Use = fva == null ? (Func<CadTechnician, Task<string>>?)null : ApplyCadastroTechnicianAsync,
                 Export = technicians => ExportCadastroTechniciansAsync(technicians, window!),
                 Import = () => ImportCadastroTechniciansAsync(window!),
                 Confirm = message => ConfirmCadastroAsync(window!, message),
@@ -114,7 +114,7 @@ public partial class MainWindow : Window, ICadHost
 
         // A preselection is used only when exactly one card block is selected; zero or several
         // fall through to interactive picking.
-        var selected = _session.Selection.Where(IsCardBlockEntity).ToList();
+        var selected = GaW.Selection.Where(IsCardBlockEntity).ToList();
         if (selected != null && selected.Count == 1 && selected[0] is Insert selectedInsert)
             return selectedInsert;
 

@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost
             Vector3d point = picked.Value;
             // Closed parcels take precedence over a plain polyline at the same point; PlainAt is
             // tried only when no parcel contains the point.
-            eV = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.IsClosed).FirstOrDefault((GeoGleba b) => GeoGlebaRecords.Locate(point.XY, b.Polyline));
+            eV = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.IsClosed).FirstOrDefault((GeoGleba b) => GeoGlebaRecords.Locate(point, b.Polyline));
             fA = eV == null ? GeoDivision.PlainAt(document, point) : null;
             if (eV == null && fA == null)
             {

@@ -47,7 +47,7 @@ namespace JalteTia.App
                 GeoStretch val = a.Stretch!.Value;
                 List<int> list7 = new List<int>();
                 list7.AddRange(val.Sides(hAz));
-                await FillStretch(gTm, sTh, hAy, (IReadOnlyList<int>)list7, false);
+                await GeoConfrontante(gTm, sTh, hAy, (IReadOnlyList<int>)list7, false);
                 return;
             }
             // The indices of every side matching the action, in ascending order from 0 to the
@@ -162,7 +162,7 @@ namespace JalteTia.App
             {
                 GeoPerimeter.SetSides(sTh, hBC, hAy, (IEnumerable<int>)hBz, hBB);
             }
-            LinkProperty(gTm, hBC, linkedProperty);
+            A(gTm, hBC, linkedProperty);
             hBC.Commit();
             WriteLine(whande);
             _geoPanel?.Reload();

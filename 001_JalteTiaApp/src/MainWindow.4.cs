@@ -10,179 +10,179 @@ public partial class MainWindow : Window, ICadHost
 {
     private void BuildMainMenu()
     {
-        MenuItem fileMenu = A("文件", new object[]
+        MenuItem fileMenu = MenuItem("文件", new object[]
         {
-            A("新建", cpk.iqh.awa(), "Ctrl+N", cpk.iqh.aXu()),
-            A(cpk.iqh.axY(), cpk.iqh.aXX(), cpk.iqh.aXx(), cpk.iqh.aXY()),
-            A(cpk.iqh.axy(), cpk.iqh.aXZ(), null, cpk.iqh.aXY()),
-            A("打开", cpk.iqh.axC(), "Ctrl+O", cpk.iqh.oR()),
+            MenuItem("新建", cpk.iqh.awa(), "Ctrl+N", cpk.iqh.aXu()),
+            MenuItem(cpk.iqh.axY(), cpk.iqh.aXX(), cpk.iqh.aXx(), cpk.iqh.aXY()),
+            MenuItem(cpk.iqh.axy(), cpk.iqh.aXZ(), null, cpk.iqh.aXY()),
+            MenuItem("打开", cpk.iqh.axC(), "Ctrl+O", cpk.iqh.oR()),
             new Separator(),
-            A("保存", cpk.iqh.awA(), "Ctrl+S", cpk.iqh.aUC()),
-            A("另存为…", cpk.iqh.VV(), "Ctrl+Shift+S", cpk.iqh.axb()),
-            A("另存为副本…", cpk.iqh.aYB(), null, cpk.iqh.axK()),
-            A("导出为…", cpk.iqh.axM(), null, cpk.iqh.axm()),
-            A(cpk.iqh.aYC(), cpk.iqh.axn(), null, cpk.iqh.axK()),
-            A(cpk.iqh.aYc(), cpk.iqh.axo(), null, cpk.iqh.axm()),
-            A(cpk.iqh.aYD(), cpk.iqh.axp(), null, cpk.iqh.axm()),
+            MenuItem("保存", cpk.iqh.awA(), "Ctrl+S", cpk.iqh.aUC()),
+            MenuItem("另存为…", cpk.iqh.VV(), "Ctrl+Shift+S", cpk.iqh.axb()),
+            MenuItem("另存为副本…", cpk.iqh.aYB(), null, cpk.iqh.axK()),
+            MenuItem("导出为…", cpk.iqh.axM(), null, cpk.iqh.axm()),
+            MenuItem(cpk.iqh.aYC(), cpk.iqh.axn(), null, cpk.iqh.axK()),
+            MenuItem(cpk.iqh.aYc(), cpk.iqh.axo(), null, cpk.iqh.axm()),
+            MenuItem(cpk.iqh.aYD(), cpk.iqh.axp(), null, cpk.iqh.axm()),
             new Separator(),
-            A(cpk.iqh.aYd(), cpk.iqh.awB(), cpk.iqh.axE(), cpk.iqh.bz()),
-            A(cpk.iqh.aYE(), cpk.iqh.axF(), null, cpk.iqh.axf()),
-            A(cpk.iqh.aYe(), cpk.iqh.axg(), null, cpk.iqh.axH()),
+            MenuItem(cpk.iqh.aYd(), cpk.iqh.awB(), cpk.iqh.axE(), cpk.iqh.bz()),
+            MenuItem(cpk.iqh.aYE(), cpk.iqh.axF(), null, cpk.iqh.axf()),
+            MenuItem(cpk.iqh.aYe(), cpk.iqh.axg(), null, cpk.iqh.axH()),
             new Separator(),
-            A(cpk.iqh.aYF(), cpk.iqh.axV(), null, cpk.iqh.ats())
+            MenuItem(cpk.iqh.aYF(), cpk.iqh.axV(), null, cpk.iqh.ats())
         });
         // The recent entry is rebuilt every time the file menu opens, so the list is built from
         // the state at that moment.
         fileMenu.SubmenuOpened += (_, _) => AddRecentFiles(fileMenu);
 
-        MenuItem secondMenu = A(cpk.iqh.aYf(), new object[]
+        MenuItem secondMenu = MenuItem(cpk.iqh.aYf(), new object[]
         {
-            A(cpk.iqh.aYG(), cpk.iqh.awc(), cpk.iqh.aYg(), cpk.iqh.aEH()),
-            A(cpk.iqh.aYH(), cpk.iqh.awC(), cpk.iqh.aYh(), cpk.iqh.aBQ()),
+            MenuItem(cpk.iqh.aYG(), cpk.iqh.awc(), cpk.iqh.aYg(), cpk.iqh.aEH()),
+            MenuItem(cpk.iqh.aYH(), cpk.iqh.awC(), cpk.iqh.aYh(), cpk.iqh.aBQ()),
             new Separator(),
-            A(cpk.iqh.aYI(), cpk.iqh.aQl(), null, cpk.iqh.it()),
+            MenuItem(cpk.iqh.aYI(), cpk.iqh.aQl(), null, cpk.iqh.it()),
             new Separator(),
-            A(cpk.iqh.aYi(), cpk.iqh.aYJ(), null, cpk.iqh.aYj()),
-            A(cpk.iqh.aYK(), cpk.iqh.aYk(), null, cpk.iqh.aYL()),
+            MenuItem(cpk.iqh.aYi(), cpk.iqh.aYJ(), null, cpk.iqh.aYj()),
+            MenuItem(cpk.iqh.aYK(), cpk.iqh.aYk(), null, cpk.iqh.aYL()),
             new Separator(),
-            A(cpk.iqh.aYl(), cpk.iqh.aYM(), null, null)
+            MenuItem(cpk.iqh.aYl(), cpk.iqh.aYM(), null, null)
         });
 
-        MenuItem thirdMenu = A(cpk.iqh.aYm(), new object[]
+        MenuItem thirdMenu = MenuItem(cpk.iqh.aYm(), new object[]
         {
-            A(cpk.iqh.aYN(), cpk.iqh.aYn(), null, cpk.iqh.tO()),
-            A(cpk.iqh.aYO(), new object[]
+            MenuItem(cpk.iqh.aYN(), cpk.iqh.aYn(), null, cpk.iqh.tO()),
+            MenuItem(cpk.iqh.aYO(), new object[]
             {
-                A(cpk.iqh.aYo(), cpk.iqh.aYP(), null, cpk.iqh.aYp()),
-                A(cpk.iqh.aYQ(), cpk.iqh.aYq(), null, cpk.iqh.aok()),
-                A(cpk.iqh.aYR(), cpk.iqh.aYr(), null, cpk.iqh.aYS())
+                MenuItem(cpk.iqh.aYo(), cpk.iqh.aYP(), null, cpk.iqh.aYp()),
+                MenuItem(cpk.iqh.aYQ(), cpk.iqh.aYq(), null, cpk.iqh.aok()),
+                MenuItem(cpk.iqh.aYR(), cpk.iqh.aYr(), null, cpk.iqh.aYS())
             }),
-            A(cpk.iqh.aYs(), cpk.iqh.aYT(), null, cpk.iqh.aYt()),
+            MenuItem(cpk.iqh.aYs(), cpk.iqh.aYT(), null, cpk.iqh.aYt()),
             new Separator(),
-            A(cpk.iqh.aYU(), new object[]
+            MenuItem(cpk.iqh.aYU(), new object[]
             {
-                A(cpk.iqh.aYu(), cpk.iqh.aYV(), cpk.iqh.aYv(), cpk.iqh.fP()),
-                A(cpk.iqh.aYW(), cpk.iqh.aYw(), null, cpk.iqh.aYX()),
-                A(cpk.iqh.aYx(), ToggleToolKitPanel, null, cpk.iqh.aYY()),
-                A(cpk.iqh.aYy(), al, cpk.iqh.aYZ(), cpk.iqh.aff())
+                MenuItem(cpk.iqh.aYu(), cpk.iqh.aYV(), cpk.iqh.aYv(), cpk.iqh.fP()),
+                MenuItem(cpk.iqh.aYW(), cpk.iqh.aYw(), null, cpk.iqh.aYX()),
+                MenuItem(cpk.iqh.aYx(), ToggleToolKitPanel, null, cpk.iqh.aYY()),
+                MenuItem(cpk.iqh.aYy(), al, cpk.iqh.aYZ(), cpk.iqh.aff())
             }),
             new Separator(),
             new Separator(),
-            A(cpk.iqh.aye(), cpk.iqh.axR(), null, cpk.iqh.axr())
+            MenuItem(cpk.iqh.aye(), cpk.iqh.axR(), null, cpk.iqh.axr())
         });
 
-        MenuItem fourthMenu = A(cpk.iqh.aFB(), new object[]
+        MenuItem fourthMenu = MenuItem(cpk.iqh.aFB(), new object[]
         {
-            A(cpk.iqh.ayF(), cpk.iqh.ayf(), null, cpk.iqh.ayG()),
-            A(cpk.iqh.ayg(), cpk.iqh.ayH(), null, cpk.iqh.ayh()),
+            MenuItem(cpk.iqh.ayF(), cpk.iqh.ayf(), null, cpk.iqh.ayG()),
+            MenuItem(cpk.iqh.ayg(), cpk.iqh.ayH(), null, cpk.iqh.ayh()),
             new Separator(),
-            A(cpk.iqh.ayI(), cpk.iqh.ayi(), null, cpk.iqh.ayG())
+            MenuItem(cpk.iqh.ayI(), cpk.iqh.ayi(), null, cpk.iqh.ayG())
         });
 
-        MenuItem fifthMenu = A(cpk.iqh.ayJ(), new object[]
+        MenuItem fifthMenu = MenuItem(cpk.iqh.ayJ(), new object[]
         {
-            A(cpk.iqh.ayj(), cpk.iqh.aYw(), null, cpk.iqh.aYX()),
-            A(cpk.iqh.ayK(), cpk.iqh.ayk(), null, cpk.iqh.ayL()),
-            A(cpk.iqh.ayl(), cpk.iqh.ayM(), null, cpk.iqh.ajK()),
-            A(cpk.iqh.aym(), cpk.iqh.ayN(), null, cpk.iqh.ayn())
+            MenuItem(cpk.iqh.ayj(), cpk.iqh.aYw(), null, cpk.iqh.aYX()),
+            MenuItem(cpk.iqh.ayK(), cpk.iqh.ayk(), null, cpk.iqh.ayL()),
+            MenuItem(cpk.iqh.ayl(), cpk.iqh.ayM(), null, cpk.iqh.ajK()),
+            MenuItem(cpk.iqh.aym(), cpk.iqh.ayN(), null, cpk.iqh.ayn())
         });
 
-        MenuItem sixthMenu = A(cpk.iqh.ayO(), new object[]
+        MenuItem sixthMenu = MenuItem(cpk.iqh.ayO(), new object[]
         {
-            A(cpk.iqh.ayo(), cpk.iqh.ayP(), null, cpk.iqh.acw()),
+            MenuItem(cpk.iqh.ayo(), cpk.iqh.ayP(), null, cpk.iqh.acw()),
             new Separator(),
-            A(cpk.iqh.ayp(), cpk.iqh.ayQ(), null, cpk.iqh.ayq()),
-            A(cpk.iqh.ayR(), new object[]
+            MenuItem(cpk.iqh.ayp(), cpk.iqh.ayQ(), null, cpk.iqh.ayq()),
+            MenuItem(cpk.iqh.ayR(), new object[]
             {
-                A(cpk.iqh.ayR(), cpk.iqh.ayr(), null, null),
-                A(cpk.iqh.ayS(), cpk.iqh.ays(), null, null),
-                A(cpk.iqh.ayT(), cpk.iqh.ayt(), null, null)
+                MenuItem(cpk.iqh.ayR(), cpk.iqh.ayr(), null, null),
+                MenuItem(cpk.iqh.ayS(), cpk.iqh.ays(), null, null),
+                MenuItem(cpk.iqh.ayT(), cpk.iqh.ayt(), null, null)
             }),
             new Separator(),
-            A(cpk.iqh.ayU(), cpk.iqh.axs(), null, cpk.iqh.axT())
+            MenuItem(cpk.iqh.ayU(), cpk.iqh.axs(), null, cpk.iqh.axT())
         });
 
-        MenuItem seventhMenu = A(cpk.iqh.ayu(), new object[]
+        MenuItem seventhMenu = MenuItem(cpk.iqh.ayu(), new object[]
         {
-            A(cpk.iqh.ayV(), cpk.iqh.ayv(), null, cpk.iqh.hv()),
-            A(cpk.iqh.ayW(), cpk.iqh.ayw(), null, cpk.iqh.rU()),
-            A(cpk.iqh.ayX(), cpk.iqh.ayx(), null, cpk.iqh.Ib()),
-            A(cpk.iqh.ayY(), cpk.iqh.ayy(), null, cpk.iqh.Id()),
-            A(cpk.iqh.ayZ(), cpk.iqh.ayz(), null, cpk.iqh.aZA()),
+            MenuItem(cpk.iqh.ayV(), cpk.iqh.ayv(), null, cpk.iqh.hv()),
+            MenuItem(cpk.iqh.ayW(), cpk.iqh.ayw(), null, cpk.iqh.rU()),
+            MenuItem(cpk.iqh.ayX(), cpk.iqh.ayx(), null, cpk.iqh.Ib()),
+            MenuItem(cpk.iqh.ayY(), cpk.iqh.ayy(), null, cpk.iqh.Id()),
+            MenuItem(cpk.iqh.ayZ(), cpk.iqh.ayz(), null, cpk.iqh.aZA()),
             new Separator(),
-            A(cpk.iqh.aZa(), cpk.iqh.aZB(), null, cpk.iqh.Ii()),
-            A(cpk.iqh.aZb(), new object[]
+            MenuItem(cpk.iqh.aZa(), cpk.iqh.aZB(), null, cpk.iqh.Ii()),
+            MenuItem(cpk.iqh.aZb(), new object[]
             {
-                A(cpk.iqh.aZC(), cpk.iqh.aZc(), null, cpk.iqh.aZD()),
-                A(cpk.iqh.aZd(), cpk.iqh.aZE(), null, cpk.iqh.aZe())
+                MenuItem(cpk.iqh.aZC(), cpk.iqh.aZc(), null, cpk.iqh.aZD()),
+                MenuItem(cpk.iqh.aZd(), cpk.iqh.aZE(), null, cpk.iqh.aZe())
             }),
-            A(cpk.iqh.aZF(), new object[]
+            MenuItem(cpk.iqh.aZF(), new object[]
             {
-                A(cpk.iqh.aZf(), cpk.iqh.aZG(), null, cpk.iqh.aZg()),
-                A(cpk.iqh.aZH(), cpk.iqh.aZh(), null, cpk.iqh.ajK())
+                MenuItem(cpk.iqh.aZf(), cpk.iqh.aZG(), null, cpk.iqh.aZg()),
+                MenuItem(cpk.iqh.aZH(), cpk.iqh.aZh(), null, cpk.iqh.ajK())
             }),
-            A(cpk.iqh.aZI(), new object[]
+            MenuItem(cpk.iqh.aZI(), new object[]
             {
-                A(cpk.iqh.aZi(), cpk.iqh.aZJ(), null, cpk.iqh.ru()),
-                A(cpk.iqh.aZj(), cpk.iqh.aZK(), null, cpk.iqh.aZk()),
-                A(cpk.iqh.aZL(), cpk.iqh.aZl(), null, null)
+                MenuItem(cpk.iqh.aZi(), cpk.iqh.aZJ(), null, cpk.iqh.ru()),
+                MenuItem(cpk.iqh.aZj(), cpk.iqh.aZK(), null, cpk.iqh.aZk()),
+                MenuItem(cpk.iqh.aZL(), cpk.iqh.aZl(), null, null)
             })
         });
 
-        MenuItem eighthMenu = A(cpk.iqh.aZM(), new object[]
+        MenuItem eighthMenu = MenuItem(cpk.iqh.aZM(), new object[]
         {
-            A(cpk.iqh.aZm(), cpk.iqh.aZN(), null, cpk.iqh.ayn()),
-            A(cpk.iqh.aZn(), cpk.iqh.aZO(), null, cpk.iqh.aZo()),
-            A(cpk.iqh.aZP(), cpk.iqh.aZp(), null, cpk.iqh.aZQ()),
-            A(cpk.iqh.aZq(), cpk.iqh.aZR(), null, cpk.iqh.aZr()),
-            A(cpk.iqh.aZS(), cpk.iqh.aZs(), null, cpk.iqh.aZT()),
-            A(cpk.iqh.aZt(), cpk.iqh.aZU(), null, cpk.iqh.aZu()),
+            MenuItem(cpk.iqh.aZm(), cpk.iqh.aZN(), null, cpk.iqh.ayn()),
+            MenuItem(cpk.iqh.aZn(), cpk.iqh.aZO(), null, cpk.iqh.aZo()),
+            MenuItem(cpk.iqh.aZP(), cpk.iqh.aZp(), null, cpk.iqh.aZQ()),
+            MenuItem(cpk.iqh.aZq(), cpk.iqh.aZR(), null, cpk.iqh.aZr()),
+            MenuItem(cpk.iqh.aZS(), cpk.iqh.aZs(), null, cpk.iqh.aZT()),
+            MenuItem(cpk.iqh.aZt(), cpk.iqh.aZU(), null, cpk.iqh.aZu()),
             new Separator(),
-            A(cpk.iqh.aZV(), cpk.iqh.aZv(), null, cpk.iqh.aZW()),
-            A(cpk.iqh.aZw(), cpk.iqh.aZX(), null, cpk.iqh.aZx()),
+            MenuItem(cpk.iqh.aZV(), cpk.iqh.aZv(), null, cpk.iqh.aZW()),
+            MenuItem(cpk.iqh.aZw(), cpk.iqh.aZX(), null, cpk.iqh.aZx()),
             new Separator(),
-            A(cpk.iqh.aZY(), cpk.iqh.aZy(), null, cpk.iqh.aZZ()),
+            MenuItem(cpk.iqh.aZY(), cpk.iqh.aZy(), null, cpk.iqh.aZZ()),
             new Separator(),
-            A(cpk.iqh.aZz(), cpk.iqh.ayN(), null, null),
-            A(cpk.iqh.azA(), cpk.iqh.aza(), null, null),
-            A(cpk.iqh.azB(), cpk.iqh.azb(), null, null)
+            MenuItem(cpk.iqh.aZz(), cpk.iqh.ayN(), null, null),
+            MenuItem(cpk.iqh.azA(), cpk.iqh.aza(), null, null),
+            MenuItem(cpk.iqh.azB(), cpk.iqh.azb(), null, null)
         });
 
-        MenuItem ninthMenu = A(cpk.iqh.azC(), new object[]
+        MenuItem ninthMenu = MenuItem(cpk.iqh.azC(), new object[]
         {
-            A(cpk.iqh.azc(), cpk.iqh.azD(), null, cpk.iqh.azd()),
+            MenuItem(cpk.iqh.azc(), cpk.iqh.azD(), null, cpk.iqh.azd()),
             new Separator(),
-            A(cpk.iqh.aYI(), cpk.iqh.aQl(), null, cpk.iqh.it()),
-            A(cpk.iqh.azE(), cpk.iqh.aze(), null, cpk.iqh.IO()),
-            A(cpk.iqh.azF(), cpk.iqh.azf(), null, cpk.iqh.It()),
-            A(cpk.iqh.azG(), cpk.iqh.azg(), null, cpk.iqh.Iz()),
-            A(cpk.iqh.Pd(), cpk.iqh.azH(), null, cpk.iqh.IM()),
-            A(cpk.iqh.azh(), cpk.iqh.azI(), null, cpk.iqh.IQ()),
-            A(cpk.iqh.azi(), cpk.iqh.azJ(), null, cpk.iqh.HN()),
-            A(cpk.iqh.azj(), cpk.iqh.azK(), null, cpk.iqh.@if()),
-            A(cpk.iqh.azk(), cpk.iqh.azL(), null, cpk.iqh.Iv()),
-            A(cpk.iqh.azl(), cpk.iqh.azM(), null, cpk.iqh.Ix()),
-            A(cpk.iqh.azm(), cpk.iqh.azN(), null, cpk.iqh.ip()),
-            A(cpk.iqh.azn(), cpk.iqh.azO(), null, cpk.iqh.ir()),
-            A(cpk.iqh.azo(), cpk.iqh.azP(), null, cpk.iqh.id()),
-            A(cpk.iqh.azp(), cpk.iqh.azQ(), null, cpk.iqh.ib()),
-            A(cpk.iqh.azq(), cpk.iqh.azR(), null, cpk.iqh.@in()),
+            MenuItem(cpk.iqh.aYI(), cpk.iqh.aQl(), null, cpk.iqh.it()),
+            MenuItem(cpk.iqh.azE(), cpk.iqh.aze(), null, cpk.iqh.IO()),
+            MenuItem(cpk.iqh.azF(), cpk.iqh.azf(), null, cpk.iqh.It()),
+            MenuItem(cpk.iqh.azG(), cpk.iqh.azg(), null, cpk.iqh.Iz()),
+            MenuItem(cpk.iqh.Pd(), cpk.iqh.azH(), null, cpk.iqh.IM()),
+            MenuItem(cpk.iqh.azh(), cpk.iqh.azI(), null, cpk.iqh.IQ()),
+            MenuItem(cpk.iqh.azi(), cpk.iqh.azJ(), null, cpk.iqh.HN()),
+            MenuItem(cpk.iqh.azj(), cpk.iqh.azK(), null, cpk.iqh.@if()),
+            MenuItem(cpk.iqh.azk(), cpk.iqh.azL(), null, cpk.iqh.Iv()),
+            MenuItem(cpk.iqh.azl(), cpk.iqh.azM(), null, cpk.iqh.Ix()),
+            MenuItem(cpk.iqh.azm(), cpk.iqh.azN(), null, cpk.iqh.ip()),
+            MenuItem(cpk.iqh.azn(), cpk.iqh.azO(), null, cpk.iqh.ir()),
+            MenuItem(cpk.iqh.azo(), cpk.iqh.azP(), null, cpk.iqh.id()),
+            MenuItem(cpk.iqh.azp(), cpk.iqh.azQ(), null, cpk.iqh.ib()),
+            MenuItem(cpk.iqh.azq(), cpk.iqh.azR(), null, cpk.iqh.@in()),
             new Separator(),
-            A(cpk.iqh.azr(), new object[]
+            MenuItem(cpk.iqh.azr(), new object[]
             {
-                A(cpk.iqh.aZF(), cpk.iqh.awl(), null, cpk.iqh.ajK()),
-                A(cpk.iqh.azS(), cpk.iqh.awL(), null, cpk.iqh.Ii()),
-                A(cpk.iqh.azs(), cpk.iqh.awN(), null, cpk.iqh.aZe())
+                MenuItem(cpk.iqh.aZF(), cpk.iqh.awl(), null, cpk.iqh.ajK()),
+                MenuItem(cpk.iqh.azS(), cpk.iqh.awL(), null, cpk.iqh.Ii()),
+                MenuItem(cpk.iqh.azs(), cpk.iqh.awN(), null, cpk.iqh.aZe())
             })
         });
 
-        MenuItem windowMenu = A(cpk.iqh.aYo(), Array.Empty<object>());
+        MenuItem windowMenu = MenuItem(cpk.iqh.aYo(), Array.Empty<object>());
         windowMenu.SubmenuOpened += (_, _) => PopulateWindowMenu(windowMenu);
         // The menu is filled once here so it has items before it is first opened. The handler
         // above refills it on each opening, so the list follows tabs opened or closed since then.
         PopulateWindowMenu(windowMenu);
 
-        MenuItem extraMenu = A(cpk.iqh.azT(), CreateExtraMenuItems().ToArray());
+        MenuItem extraMenu = MenuItem(cpk.iqh.azT(), CreateExtraMenuItems().ToArray());
         // The order of this array is the order of the menus on the menu bar.
         GAc.ItemsSource = new MenuItem[] { fileMenu, secondMenu, thirdMenu, fourthMenu, fifthMenu, sixthMenu, seventhMenu, eighthMenu, ninthMenu, windowMenu, extraMenu };
     }
@@ -191,12 +191,12 @@ public partial class MainWindow : Window, ICadHost
     {
         return
         [
-            A("画布修改", cpk.iqh.azU(), "F10", cpk.iqh.azV()),
-            A("切换 3D 地图", EM, null, cpk.iqh.azV()),
+            MenuItem("画布修改", cpk.iqh.azU(), "F10", cpk.iqh.azV()),
+            MenuItem("切换 3D 地图", EM, null, cpk.iqh.azV()),
             new Separator(),
-            A("编辑宏区", Em, null, null),
-            A("关闭宏区", cpk.iqh.azX(), null, null),
-            A("最小化可展开区", cpk.iqh.azY(), null, null)
+            MenuItem("编辑宏区", Em, null, null),
+            MenuItem("关闭宏区", cpk.iqh.azX(), null, null),
+            MenuItem("最小化可展开区", cpk.iqh.azY(), null, null)
         ];
     }
 
@@ -223,10 +223,10 @@ public partial class MainWindow : Window, ICadHost
         // Clearing first makes each fill start from the fixed items, so repeated openings never
         // stack copies.
         windowMenu.Items.Clear();
-        windowMenu.Items.Add(A("打开", cpk.iqh.axC(), "Ctrl+O", cpk.iqh.oR()));
-        windowMenu.Items.Add(A("清空列表", cpk.iqh.azZ(), null, null));
+        windowMenu.Items.Add(MenuItem("打开", cpk.iqh.axC(), "Ctrl+O", cpk.iqh.oR()));
+        windowMenu.Items.Add(MenuItem("清空列表", cpk.iqh.azZ(), null, null));
         windowMenu.Items.Add(new Separator());
-        windowMenu.Items.Add(A("收件箱", EN, null, cpk.iqh.BAA()));
+        windowMenu.Items.Add(MenuItem("收件箱", EN, null, cpk.iqh.BAA()));
         for (int i = 0; i < _drawings.Count; i++)
         {
             // The tab is copied to a local inside the loop so each click handler keeps its own
@@ -270,7 +270,7 @@ public partial class MainWindow : Window, ICadHost
             first.Orientation = Orientation.Horizontal;
             foreach (var tool in editTools.Where(tool => !hiddenTools.Contains(tool.Command)))
             {
-                first.Children.Add(A(tool, "直接使用", true, false));
+                first.Children.Add(Button(tool, "直接使用", true, false));
             }
 
             // 3.3【第二组】
@@ -278,7 +278,7 @@ public partial class MainWindow : Window, ICadHost
             second.Classes.Add("statusbar");
             foreach (var tool in drawTools.Where(tool => !hiddenTools.Contains(tool.Command)))
             {
-                second.Children.Add(A(tool, "直接使用", false, true));
+                second.Children.Add(Button(tool, "直接使用", false, true));
             }
 
             // 3.4【显示】

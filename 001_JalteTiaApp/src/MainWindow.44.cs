@@ -113,7 +113,7 @@ var direction = division.Params[UiText.DivisionDirectionKey] as JsonObject
 direction[UiText.DivisionFlipKey] = !((bool?)direction[UiText.DivisionFlipKey]).GetValueOrDefault();
 }
 GaW.Refresh();
-await ResolveDivisionAsync();
+await RunDivisionAsync();
 }
 private async Task PickDivisionSidesAsync()
 {
@@ -130,7 +130,7 @@ var filter = GeoPickFilters.Sides(state);
 // The loop ends when the pick is cancelled or another division replaces this one.
 while (fWX == division)
 {
-PromptResult? result = await PickAsync(UiText.DivisionSidePrompt, filter, false);
+PromptResult? result = await RequestPromptAsync(UiText.DivisionSidePrompt, filter, false);
 if (!result.HasValue)
 {
 break;
@@ -150,27 +150,27 @@ division.PickedSides.Clear();
 // vertices at start and 10 now turns index 3 into line 5.
 division.PickedSides.AddRange(
    picked.Select(index => state.Line(state.Vertices.Count - vertexCount + index)));
-RefreshDivisionPreview();
+RefreshDivisionView();
 }
 division.PickedSides.Clear();
 if (fWX != division || picked.Count == 0)
 {
-RefreshDivisionPreview();
+RefreshDivisionView();
 return;
 }
 var baseSide = GeoDivision.Picked(state, picked);
 if (baseSide == null)
 {
 GaW.SetHint(UiText.DivisionSideNotFound);
-RefreshDivisionPreview();
+RefreshDivisionView();
 return;
 }
-ApplyBaseSide(baseSide);
-await ResolveDivisionAsync();
+SetBaseSide(baseSide);
+await RunDivisionAsync();
 }
 private async Task<Vector3d?> PickDivisionPointAsync(string prompt, PickFilter? filter = null, bool allowNone = false)
 {
-var r = await PickAsync(prompt, filter, allowNone);
+var r = await RequestPromptAsync(prompt, filter, allowNone);
 // A snapped hit point takes priority over the raw cursor point.
 return r?.Hit?.Point ?? r?.Point;
 }

@@ -29,7 +29,7 @@ public partial class MainWindow : Window, ICadHost
         // otherwise fall through to selection and picking.
         if (pending is not null && picked.Any(p => p.Insert == pending))
             return pending;      // "Select in drawing" picked it: one table, no click needed
-        var inSel = _session.Selection.Where(e => e is Insert ins && GeoAnalyticTable.IsGeoTable(ins))
+        var inSel = GaW.Selection.Where(e => e is Insert ins && GeoAnalyticTable.IsGeoTable(ins))
             .Cast<Insert>().ToList();
         // A selection counts only when every selected GEO insert resolves to the same table data
         // id, so several inserts of one table still need no click.

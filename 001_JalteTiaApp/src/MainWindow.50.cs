@@ -114,7 +114,7 @@ public partial class MainWindow : Window, ICadHost
             WriteLine(Loc.InsertionUnitsSet + DrawingUnits.Name(result.Units) + Loc.InsertionUnitsSetEnd);
         }
         ApplyGeoLocation(location, Loc.ProjectSetupSource);
-        RefreshGeoOverlay();
+        UpdateGeoMap();
         return true;
     }
 
@@ -124,7 +124,7 @@ public partial class MainWindow : Window, ICadHost
         // message even with no project open.
         if (!CheckLicense(LicenseArea.Publishing, Loc.PublishFeature)) return;
         if (fva is null) { WriteLine(Loc.OpenProjectFirst); return; }
-        await PublishDialog(PublishSheets(), PublishOutputFolder());
+        await PublishDialog(CreatePublishList(), CreatePublishDialogContext());
     }
 
     private async Task OnQuickSelectAsync()

@@ -169,7 +169,7 @@ public partial class MainWindow : Window, ICadHost
         if (fj == null) return;
         // The stored Home pose is used only in model space. In a layout, or with no stored pose
         // for this document, Home falls back to turning the cube north and zooming to extents.
-        if (fxo.TryGetValue(fj, out var fk)
+        if (_homeViews.TryGetValue(fj, out var fk)
             && fk.View is { } fl
             && GaW.Layout == null)
         {
@@ -201,7 +201,7 @@ public partial class MainWindow : Window, ICadHost
         var (fk, fl, fm) = GaW.Viewport.Snapshot();
         // The Home view is kept per document. GetOrCreateValue adds an entry the first time and
         // replaces its view on later calls.
-        fxo.GetOrCreateValue(fj).View =
+        _homeViews.GetOrCreateValue(fj).View =
             new HomeView(fk, fl, fm, GaW.Viewport.Twist);
     }
 

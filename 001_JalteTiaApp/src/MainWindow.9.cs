@@ -321,7 +321,7 @@ public partial class MainWindow : Window, ICadHost
         // The session is captured once. Without a session, the click does nothing.
         if (session is null) return;
         double tol = GaW.Viewport.PixelsToWorld(GaW.Options.GripSize + 2);
-        _ = fVW.RunInternal("_GRIPEDIT", () =>
+        fVW.RunInternal("_GRIPEDIT", () =>
         {
             // With no current command context, an empty array is passed instead of a single null
             // entry.
@@ -354,7 +354,7 @@ public partial class MainWindow : Window, ICadHost
                         with { Enabled = DrawingPanelEnabled },
                     Item("HATCH", "HATCH", "HATCH", "HATCH") with { Enabled = DrawingPanelEnabled },
                 },
-                Array.Empty<RibbonItem>()) { OverflowExtra = drawing ? null : GridIcon },
+                Array.Empty<RibbonItem>()) { OverflowExtra = drawing ? null : RetainBoundaryCheck },
             new RibbonPanelDef("Diagram", Array.Empty<RibbonItem>(), Array.Empty<RibbonItem>(), Array.Empty<RibbonItem>())
             {
                 Extra = BlockTrayExtra,
@@ -386,7 +386,7 @@ public partial class MainWindow : Window, ICadHost
                     Item("LINECOLOR", "COLOUR", "Line Color", "LineGroup"),
                     Item("LAYER", "LAYER", "Layer Properties…", "Layer"),
                 }, Array.Empty<RibbonItem>(), Array.Empty<RibbonItem>())
-            { OverflowExtra = BlocksPanelOverflow, Launcher = "PROPERTIES" },
+            { OverflowExtra = BuildCompactProperties, Launcher = "PROPERTIES" },
             drawing
                 ? CompactPanel("Close", new[] { Item("CLOSE", "CLOSE_EDIT", "Close editing", "CloseEdit") },
                     Array.Empty<RibbonItem>(), null)
@@ -532,7 +532,7 @@ public partial class MainWindow : Window, ICadHost
         var hatches = SolidHatches();
         // With no session or no solid hatches selected, no boundary edit starts.
         if (hatches is null || hatches.Count <= 0) return;
-        _ = fVW.RunInternal("Hatch Edit", () => HatchEditing.Boundaries(session, hatches));
+        fVW.RunInternal("Hatch Edit", () => HatchEditing.Boundaries(session, hatches));
         GBO.Focus();
     }
 }

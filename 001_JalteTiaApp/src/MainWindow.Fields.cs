@@ -318,7 +318,7 @@ public partial class MainWindow
     ContentControl fzQ;
     Popup fzT;
     Avalonia.Controls.Control fzU;
-    Control fzV;
+    AccountAvatar fzV;
     Control fzW;
     static double fzd;
     int fze;

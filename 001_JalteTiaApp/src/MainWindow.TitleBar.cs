@@ -23,7 +23,7 @@ public partial class MainWindow
     {
         this.GetObservable(IsActiveProperty).Subscribe(new ActionObserver<bool>(OnActiveChanged));
         this.GetObservable(WindowStateProperty).Subscribe(new ActionObserver<WindowState>(OnWindowStateChanged));
-        this.GetObservable(OffScreenMarginProperty).Subscribe(new ActionObserver<Thickness>(OnOffScreenMarginChanged));
+        this.GetObservable(OffScreenMarginProperty).Subscribe(new ActionObserver<Thickness>(OnMarginChanged));
         titleSearchBox.TextChanged += OnTitleSearchTextChanged;
         titleSearchBox.AddHandler<KeyEventArgs>(KeyDownEvent, OnTitleSearchKeyDown, RoutingStrategies.Tunnel);
         titleSearchBox.GotFocus += OnTitleSearchGotFocus;
@@ -127,7 +127,7 @@ public partial class MainWindow
         // Interactive controls inside the bar keep their clicks.
         for (var visual = this.InputHitTest(p) as Visual; visual != null && visual != titleBar; visual = visual.GetVisualParent())
         {
-            if (visual is Button or TextBox or ComboBox or MenuItem)
+            if (visual is Avalonia.Controls.Button or TextBox or ComboBox or Avalonia.Controls.MenuItem)
             {
                 return TitleBarHit.Client;
             }
@@ -283,9 +283,9 @@ public partial class MainWindow
         quickAccessPanel.Children.Clear();
         // Hidden keys are matched ignoring case.
         var hidden = new HashSet<string>(fYI.QuickAccessHidden, StringComparer.OrdinalIgnoreCase);
-        foreach (var item in quickAccessItems.Where(i => !hidden.Contains(i.Key)))
+        foreach (var item in QuickAccessItems.Where(i => !hidden.Contains(i.Key)))
         {
-            quickAccessPanel.Children.Add(ToolButton(new Tool(item.Icon, item.Command, item.Tip), "", false, false));
+            quickAccessPanel.Children.Add(Button(new Tool(item.Icon, item.Command, item.Tip), "", false, false));
             var key = item.Key;
             if (key == "" || key == "")
             {

@@ -35,4 +35,7 @@ public sealed class CommandContext
     public Task<string?> GetStringAsync(string prompt) => _processor.RecordAsync(prompt);
 
     public void WriteLine(string text) => _host.WriteLine(text);
+
+    /// <summary>The editor session the command works in.</summary>
+    public JalteTia.Editor.EditorSession? ExplicitSession => _host.Editor;
 }

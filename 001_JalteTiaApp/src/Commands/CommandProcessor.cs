@@ -481,4 +481,7 @@ public sealed class CommandProcessor
         Prompt = prompt;
         PromptChanged?.Invoke(this, EventArgs.Empty);
     }
+
+    /// <summary>A context for the command running now; null while no command runs.</summary>
+    public CommandContext? Current => IsCommandActive ? new CommandContext(_host, this) : null;
 }

@@ -24,6 +24,9 @@ public sealed class AccountAvatar : Border
 
     public string? Initials { get => _initials; set { _initials = value; Refresh(); } }
 
+    /// <summary>Whether the account has a warning; the avatar carries the "warning" class then.</summary>
+    public bool Warning { get => Classes.Contains("warning"); set => Classes.Set("warning", value); }
+
     private void Refresh()
     {
         Bitmap? bitmap = null;

@@ -330,4 +330,12 @@ public sealed class AppEditorUi(CommandProcessor processor, CadCanvas canvas, Ac
     /// </summary>
     public Task<bool> ShowReurbConfrontantsAtAsync(ulong? lotHandle, bool perimeter, int side) =>
         ReurbConfrontantsAtDialog?.Invoke(lotHandle, perimeter, side) ?? ShowReurbConfrontantsAsync(lotHandle, perimeter);
+
+    /// <summary>Runs a command line through the processor and waits until no command runs.</summary>
+    public async Task RunAppAsync(string commandLine)
+    {
+        processor.Submit(commandLine);
+        while (processor.IsCommandActive)
+            await Task.Delay(15);
+    }
 }

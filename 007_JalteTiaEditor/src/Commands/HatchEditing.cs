@@ -347,4 +347,28 @@ public static class HatchEditing
     /// Wraps an angle into one turn, as the model stores them.
     /// </summary>
     private static double Wrap(double a) => a - Math.Floor(a / (2 * Math.PI)) * 2 * Math.PI;
+
+    /// <summary>Whether the entity is a solid-filled hatch.</summary>
+    public static bool IsSolidFill(Entity e) => e is Hatch { IsSolid: true };
+
+    /// <summary>
+    /// Rebuilds each hatch's loops from its closed polyline boundary objects, in one transaction;
+    /// a hatch without such objects keeps its loops.
+    /// </summary>
+    public static Task Boundaries(EditorSession s, IReadOnlyList<Hatch> hatches)
+    {
+        using (Transaction t = s.StartTransaction("HATCHEDIT"))
+        {
+            foreach (Hatch h in hatches)
+            {
+                var loops = h.BoundaryObjects.OfType<Polyline>()
+                    .Select(p => CurvePath.FromPoints([.. p.Vertices.Select(v => v.Location)], true)).ToList();
+                if (loops.Count == 0) continue;
+                t.Modify(h);
+                h.SetLoops(loops);
+            }
+            t.Commit();
+        }
+        return Task.CompletedTask;
+    }
 }

@@ -146,4 +146,11 @@ public sealed class GeoState
     /// </summary>
     public string SideName(int Side) => Vertices[Side].Name + "-"
         + Vertices[(Side + 1) % Vertices.Count].Name;
+
+    /// <summary>The entities that mark vertex <paramref name="Vertex"/>: its point block, when it has one.</summary>
+    public IEnumerable<Entity> Vertex(int Vertex) => Vertices[Vertex].Insert is { } insert ? [insert] : [];
+
+    /// <summary>Side <paramref name="Side"/> as its two end points.</summary>
+    public (Vector3d First, Vector3d Second) Line(int Side) =>
+        (Vertices[Side].Position, Vertices[(Side + 1) % Vertices.Count].Position);
 }

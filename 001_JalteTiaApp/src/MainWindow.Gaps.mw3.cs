@@ -1,0 +1,408 @@
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using JalteTia.App.Dialogs;
+using JalteTia.App.ViewModels;
+using JalteTia.Assistant.Engineering;
+using JalteTia.Core.Entities;
+using JalteTia.Core.Geometry;
+using JalteTia.Core.Model;
+using JalteTia.Editor;
+using JalteTia.Editor.Input;
+using JalteTia.Geo.Cadastro;
+using JalteTia.Rendering;
+using JalteTia.Rendering.Settings;
+
+namespace JalteTia.App;
+
+/// <summary>Members the window's partial files call that no part declared (helper mw3's share).</summary>
+public partial class MainWindow
+{
+    // ---- layers, properties, layouts -------------------------------------------------------
+
+    /// <summary>The selected object's layer becomes the current layer.</summary>
+    private void SetCurrentObjectLayer()
+    {
+        if (fva is not { } document || GaW.Selection.Count == 0) return;
+        document.SetCurrentLayer(GaW.Selection[0].Layer);
+    }
+
+    /// <summary>The layer combo follows the layer table and the current layer.</summary>
+    private void RefreshJogCommands() => RefreshLayerCombo();
+
+    /// <summary>The properties table and the compact combos show the selection's rows again;
+    /// with "mine" checked only the user's own names are listed.</summary>
+    private void RefreshPropertiesPanel()
+    {
+        var mine = new HashSet<string>(fYI.MyProperties, StringComparer.OrdinalIgnoreCase);
+        var rows = (fva is { } document ? PropertyPalette.Fields(document, GaW.Selection, fvB) : [])
+            .Select(f => new PropertyRow(f.Name, f.Value, mine.Contains(f.Name),
+                f.Apply is { } apply ? text => apply(text) : null) { Options = f.Options })
+            .ToList();
+        PropertiesTable.ItemsSource = PropertiesShowMine.IsChecked == true ? rows.Where(r => r.IsMine).ToList() : rows;
+        ShowPropertyRows(rows);
+        RefreshLayerCombo();
+    }
+
+    /// <summary>A double-click on empty space: in a layout it enters the viewport's model space,
+    /// and inside a viewport it goes back to the sheet.</summary>
+    private bool RegenDoubleClickResets(Avalonia.Point point)
+    {
+        if (Canvas.Layout is not { } frame) return false;
+        return frame.Active is null ? EnterModelSpace() : EnterPaperSpace();
+    }
+
+    /// <summary>The viewport scale button follows the view once the zoom has settled.</summary>
+    private void ScheduleZoomRefresh() => Dispatcher.UIThread.Post(SyncViewportScaleButton, DispatcherPriority.Background);
+
+    /// <summary>The drawing's settings object stays the same for its whole life, so a switch never
+    /// brings settings of its own to reload.</summary>
+    private bool ReloadDocumentSettings(Document document) => false;
+
+    /// <summary>Everything that shows the drawing's settings is shown again.</summary>
+    private void RefreshAfterSettingsReload()
+    {
+        UpdateStatusToggles();
+        ApplyLayoutTabsVisibility();
+        RefreshLayoutTabs();
+        SyncTabState();
+    }
+
+    /// <summary>The controls bound to the drawing's settings snap back to them.</summary>
+    private void SettingsChanged() => UpdateStatusToggles();
+
+    /// <summary>The layout tab strip marks the layout now shown.</summary>
+    private void SetActiveToolFromLayout() => RefreshLayoutTabs();
+
+    /// <summary>The space button and viewport scale follow the viewport entered.</summary>
+    private void SetActiveToolFromViewport() => SyncTabState();
+
+    /// <summary>The space button names the space commands now work in.</summary>
+    private void AlignCommandToActiveLayout() => SyncTabState();
+
+    /// <summary>Moves the canvas to a paper layout's frame and list, restoring its view.</summary>
+    private DisplayList ShowPaperList(LayoutFrame frame, DisplayList list, (double X, double Y, double Height) view)
+    {
+        Canvas.SetSpace(list, frame, view);
+        return list;
+    }
+
+    // ---- title bar -------------------------------------------------------------------------
+
+    private void OnTitleSearchTextChanged(object? sender, TextChangedEventArgs e) => Suggest();
+
+    private void OnTitleSearchKeyDown(object? sender, KeyEventArgs e) => SearchKey(sender, e);
+
+    private void OnTitleSearchGotFocus(object? sender, GotFocusEventArgs e) => Suggest();
+
+    private void OnWindowOpened(object? sender, EventArgs e)
+    {
+        EnsureWin32TitleBar();
+        UpdateTitleBarLayout();
+    }
+
+    /// <summary>The quick-access bar is filled from its items.</summary>
+    private void SetUpTitleBarCommands() => RebuildQuickAccessBar();
+
+    private void UpdateTitleBarLayout()
+    {
+        UpdateMaximizeButton();
+        UpdateTitleTabs();
+    }
+
+    /// <summary>The title's drawing button lists the open drawings as its tip.</summary>
+    private void UpdateTitleTabs() =>
+        ToolTip.SetTip(titleTabButton, string.Join(Environment.NewLine, _drawings.Select(tab => tab.Name)));
+
+    /// <summary>The application menu: the quick-access commands.</summary>
+    private IEnumerable<object> BuildAppMenuItems() =>
+        QuickAccessItems.Select(item => (object)MenuItem(item.Label, item.Command, null, item.Icon));
+
+    Control appMenuButton;
+    Win32TitleBar? win32TitleBar;
+
+    /// <summary>Puts <paramref name="text"/> on the command line and gives it the focus.</summary>
+    private void RunCommandLine(string text)
+    {
+        GBO.Text = text;
+        GBO.Focus();
+    }
+
+    /// <summary>The drop-down beside undo or redo: it repeats the step.</summary>
+    private Control HistoryDropDown(bool redo)
+    {
+        var button = new Avalonia.Controls.Button { Content = "▾" };
+        button.Click += (_, _) => RunCommand(redo ? "REDO" : "UNDO");
+        return button;
+    }
+
+    // ---- ribbon extras ---------------------------------------------------------------------
+
+    /// <summary>The diagram panel has no extra control.</summary>
+    private Control? BlockTrayExtra() => null;
+
+    /// <summary>The blocks panel shows the blocks palette's choice as its extra.</summary>
+    private Control? BlocksSubpanelChoice() => null;
+
+    /// <summary>The blocks panel's overflow holds the layer combo.</summary>
+    private Control? PropertiesPanelOverflow() => BuildLayerCombo();
+
+    // ---- publish ---------------------------------------------------------------------------
+
+    /// <summary>A drawing picked for publishing, read once per path.</summary>
+    private static Document? LoadPublishDocument(string path, Dictionary<string, Document> cache)
+    {
+        if (cache.TryGetValue(path, out var document)) return document;
+        if (!File.Exists(path)) return null;
+        document = JalteTia.IO.DrawingFiles.Read(path);
+        cache[path] = document;
+        return document;
+    }
+
+    /// <summary>The block file a card style takes its block from.</summary>
+    private static Document? LoadBlockDocument(string path) =>
+        File.Exists(path) ? JalteTia.IO.DrawingFiles.Read(path) : null;
+
+    // ---- analytic tables -------------------------------------------------------------------
+
+    /// <summary>The undo name the table actions record under.</summary>
+    private static string JobDossierContext() => GeoAnalyticTable.UndoName;
+
+    /// <summary>Every analytic table of the drawing is rebuilt from its gleba.</summary>
+    private Task EnsureAnalyticTableAsync(Document document, EditorSession session)
+    {
+        int count;
+        using (var tr = session.StartTransaction(GeoAnalyticTable.UndoName))
+        {
+            count = GeoAnalyticTable.Regenerate(session, tr, true);
+            tr.Commit();
+        }
+        WriteLine("Tabelas analíticas atualizadas: " + count.ToString(CultureInfo.InvariantCulture) + ".");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Lists the drawing's analytic tables on the command line.</summary>
+    private Task ShowGeoTableOverviewAsync(Document document)
+    {
+        var tables = GeoAnalyticTable.Tables(document);
+        if (tables.Count == 0) WriteLine("Nenhuma tabela analítica no desenho.");
+        foreach (var placed in tables)
+            if (DescribeTable(placed.Insert) is { } text) WriteLine(text);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The analytic table to act on: the one selected, else one picked.</summary>
+    private async Task<Insert?> PickGeoTableTargetAsync(Document document, EditorSession session)
+    {
+        var selected = GaW.Selection.Where(IsAnalyticTable).Cast<Insert>().ToList();
+        if (selected.Count == 1) return selected[0];
+        var pick = await ObjectSelector.PickOneAsync(session,
+            PickFilters.Of<Insert>("Selecione a tabela analítica:", GeoAnalyticTable.IsGeoTable, DescribeTable, "Nenhuma tabela analítica no desenho."),
+            "Tabela analítica", false);
+        return pick?.Item1 as Insert;
+    }
+
+    /// <summary>The table chooser for one placed table; null when it is cancelled.</summary>
+    private async Task<GeoTableModel?> ChooseTableModelAsync(Insert target, AnalyticTableWindow.Purpose purpose)
+    {
+        var data = GeoAnalyticTable.Read(target)!;
+        var window = new AnalyticTableWindow(GeoTableModels.Available(null), data.Model.Id, _ => null, purpose);
+        bool confirmed = await (AnalyticTableDialog?.Invoke(window) ?? window.ShowDialog<bool>(this));
+        GBO.Focus();
+        return confirmed ? window.Selected : null;
+    }
+
+    /// <summary>A model chosen for every table of the target's plan.</summary>
+    private async Task<string?> EditGeoLevelsAsync(Document document, EditorSession session, Insert target)
+    {
+        if (await ChooseTableModelAsync(target, AnalyticTableWindow.Purpose.Change) is not { } model) return null;
+        return GeoAnalyticTable.SetModel(session, model, [.. GeoAnalyticTable.SamePlan(document, target).Select(p => p.Insert)], false);
+    }
+
+    /// <summary>A model chosen for the target table alone.</summary>
+    private async Task<string?> EditGeoTableAsync(Document document, EditorSession session, Insert target)
+    {
+        if (await ChooseTableModelAsync(target, AnalyticTableWindow.Purpose.Change) is not { } model) return null;
+        return GeoAnalyticTable.SetOwn(session, target, model);
+    }
+
+    /// <summary>The target table's model goes to the other tables of its plan.</summary>
+    private Task<string?> ApplyGeoTableAsync(EditorSession session, Insert target, GeoTableModel? model) =>
+        Task.FromResult(GeoAnalyticTable.ApplyToPlan(session, target, model));
+
+    // ---- cadastro technicians ---------------------------------------------------------------
+
+    /// <summary>Opens the Cadastro database now, so the technicians window finds it ready.</summary>
+    private static void EnsureCadastroLoaded() => _ = CadastroService.Db;
+
+    /// <summary>Writes the technicians to a JSON file the user picks.</summary>
+    private async Task<string> ExportCadastroTechniciansAsync(IReadOnlyList<CadTechnician> technicians, Window owner)
+    {
+        var file = await owner.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            SuggestedFileName = "tecnicos.json",
+            DefaultExtension = "json",
+            FileTypeChoices = [new FilePickerFileType("JSON") { Patterns = ["*.json"] }],
+        });
+        if (file?.TryGetLocalPath() is not { } path) return string.Empty;
+        var rows = technicians.Select(t => CadastroTechnicians.Values(t).ToDictionary(v => v.Key, v => v.Value)).ToList();
+        await File.WriteAllTextAsync(path, JsonSerializer.Serialize(rows));
+        return technicians.Count.ToString(CultureInfo.InvariantCulture) + " técnico(s) exportado(s) para " + path;
+    }
+
+    /// <summary>Reads technicians from a JSON file the user picks and merges them into the database.</summary>
+    private async Task<string> ImportCadastroTechniciansAsync(Window owner)
+    {
+        var files = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            AllowMultiple = false,
+            FileTypeFilter = [new FilePickerFileType("JSON") { Patterns = ["*.json"] }],
+        });
+        if (files.FirstOrDefault()?.TryGetLocalPath() is not { } path) return string.Empty;
+        var rows = JsonSerializer.Deserialize<List<Dictionary<string, string>>>(await File.ReadAllTextAsync(path)) ?? [];
+        int added = 0;
+        foreach (var row in rows)
+            if (CadastroService.Db.MergeTechnician(CadastroTechnicians.From(key => row.GetValueOrDefault(key, string.Empty))).IsNew)
+                added++;
+        return rows.Count.ToString(CultureInfo.InvariantCulture) + " técnico(s) lido(s), " + added.ToString(CultureInfo.InvariantCulture) + " novo(s).";
+    }
+
+    /// <summary>The signature image the user picks; empty when cancelled.</summary>
+    private static async Task<string> PickSignatureImageAsync(Window owner)
+    {
+        var files = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            AllowMultiple = false,
+            FileTypeFilter = [FilePickerFileTypes.ImageAll],
+        });
+        return files.FirstOrDefault()?.TryGetLocalPath() ?? string.Empty;
+    }
+
+    /// <summary>The signature image is taken as it is.</summary>
+    private static Task<string> CropSignatureImageAsync(Window owner, string path) => Task.FromResult(path);
+
+    // ---- geo perimeter ---------------------------------------------------------------------
+
+    /// <summary>"n sides (length m)", for the messages of the perimeter actions.</summary>
+    internal static string GeoArea(int sides, double length) =>
+        GeoPerimeter.SideCount(sides) + " (" + length.ToString("0.00", CultureInfo.InvariantCulture) + " m)";
+
+    /// <summary>The first corner's prompt options: build from the survey, or take a polyline.</summary>
+    internal static readonly KeywordList GeoFirstKeywords = KeywordList.Parse("Nothing/POLYLINE", "Nothing/POLYLINE");
+
+    /// <summary>The next corners' options: take back the last corner, or finish.</summary>
+    internal static readonly KeywordList GeoNextKeywords = KeywordList.Parse("UNDO/Done", "UNDO/Done");
+
+    /// <summary>Whether side <paramref name="side"/> carries the action's label.</summary>
+    private static bool SideMatches(GeoState state, int side, GeoPanelAction action) =>
+        string.Equals(state.Sides[side].Name, action.Name, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>A map corner lies on the drawing plane.</summary>
+    private static Vector3d Anchors(Vector3d point) => new(point.X, point.Y, 0);
+
+    /// <summary>Makes the map from the corners, reporting <paramref name="message"/> and the notes.</summary>
+    private void CreateGeoMap(Document document, EditorSession session, IReadOnlyList<Vector3d> corners, string message,
+        GeoSettings? settings, IReadOnlyList<string>? notes)
+    {
+        GeoMakeResult result;
+        using (var tr = session.StartTransaction("GEO"))
+        {
+            result = GeoPerimeter.Make(session, tr, corners, settings);
+            tr.Commit();
+        }
+        WriteLine(message);
+        foreach (var note in result.Notes.Concat(notes ?? []))
+            WriteLine(note);
+        _geoPanel?.Reload();
+    }
+
+    /// <summary>Makes the map from the survey points, in their order.</summary>
+    private Task GeoAddFromSurvey(Document document, EditorSession session, double metersPerUnit, double magnify)
+    {
+        var corners = PointSurvey.Points(document).Select(p => p.Insert.InsertPoint).ToList();
+        if (corners.Count < 3)
+            WriteLine("A map needs at least 3 points.");
+        else
+            CreateGeoMap(document, session, corners, "Map from the survey points.", null, null);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The precheck's target side opened in the confrontante editor.</summary>
+    private Task ResizeGeoVertex(string target, int last) =>
+        GeoAction(new GeoPanelAction(GeoPanelActionKind.Edit, target));
+
+    /// <summary>Whether <paramref name="point"/> lies inside the ring (even-odd rule, plan view).</summary>
+    internal static bool PieceContains(IReadOnlyList<Vector3d> ring, Vector3d point)
+    {
+        bool inside = false;
+        for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
+        {
+            if ((ring[i].Y > point.Y) != (ring[j].Y > point.Y)
+                && point.X < (ring[j].X - ring[i].X) * (point.Y - ring[i].Y) / (ring[j].Y - ring[i].Y) + ring[i].X)
+                inside = !inside;
+        }
+        return inside;
+    }
+
+    // ---- options and project ---------------------------------------------------------------
+
+    /// <summary>The compass dialog's answer written back in the options' own forms.</summary>
+    private static void ApplyNavigationCompassSettings(JalteTiaSettings.OptionsSection o, NavigationCompassSettings s)
+    {
+        o.NavCubeDisplay = s.Display ? 2 : 0;
+        o.NavCubeLocation = s.Location;
+        o.NavCubeSize = s.Size;
+        o.NavCubeOpacity = s.Opacity;
+        o.NavCubeCompass = s.Compass;
+        o.NavCubeSnapDrag = s.SnapDrag;
+        o.NavCubeZoomExtents = s.ZoomExtents;
+        o.NavCubeOrient = s.FollowUcs ? 1 : 0;
+    }
+
+    /// <summary>The drawing point the project setup reads as the located point: the view's centre.</summary>
+    private Vector3d AvailableCoordinateSystems() => new(GaW.Viewport.CenterX, GaW.Viewport.CenterY, 0);
+
+    // ---- REURB wiring ----------------------------------------------------------------------
+
+    /// <summary>A selected missing-measure marker runs; otherwise the REURB tab and panel follow the selection.</summary>
+    private void OnReurbSelectionChanged(object? sender, EventArgs e)
+    {
+        if (TryRunMissingMark()) return;
+        UpdateReurbContextualTab();
+        FollowSelectedLot();
+    }
+
+    private void OnReurbCommandChanged(object? sender, EventArgs e) => UpdateReurbContextualTab();
+
+    // ---- home view -------------------------------------------------------------------------
+
+    /// <summary>Each document's Home pose.</summary>
+    private readonly ConditionalWeakTable<Document, HomeSlot> _homeViews = new();
+
+    private sealed class HomeSlot
+    {
+        public HomeView? View { get; set; }
+    }
+}
+
+/// <summary>Finds which gleba a point falls in.</summary>
+internal static class GeoGlebaRecords
+{
+    /// <summary>Whether the point lies inside the closed polyline (its vertices, plan view).</summary>
+    public static bool Locate(Vector3d point, Polyline polyline) =>
+        MainWindow.PieceContains([.. polyline.Vertices.Select(v => v.Location)], point);
+}
+
+/// <summary>The vertex count of a side's name, whose vertex names are joined by '-'.</summary>
+internal static class GeoTargetText
+{
+    extension(string target)
+    {
+        public int VertexCount => target.Split('-').Length;
+    }
+}
