@@ -192,9 +192,9 @@ public partial class MainWindow : Window, ICadHost
         var resolved = ResolveSheet(entry, cache, null);
         if (resolved == null) return null;
         var (document, layout, setup) = resolved.Value;
-        JalteTia.Rendering.Plotting.PlotPlacement? placement = this.a(document, layout).Invoke(setup);
+        JalteTia.Rendering.Plotting.PlotPlacement? placement = this.PlacementFor(document, layout).Invoke(setup);
         if (placement == null) return null;
-        return (PaperPreviewInfo.From(placement, setup), this.A(document, layout, setup, false));
+        return (PaperPreviewInfo.From(placement, setup), this.RenderPlotPng(document, layout, setup, false));
     }
 
     /// <summary>The read-only page preview of a plot list, resolved against the same
@@ -213,7 +213,7 @@ public partial class MainWindow : Window, ICadHost
                 var (document, layout, setup) = resolved.GetValueOrDefault();
                 // Rendering is deferred into a closure so pages only render when the preview shows
                 // them.
-                pages.Add(new PlotPreviewPage(entry.SheetName, () => this.A(document, layout, setup, false)));
+                pages.Add(new PlotPreviewPage(entry.SheetName, () => this.RenderPlotPng(document, layout, setup, false)));
             }
         }
         return pages;
@@ -253,7 +253,7 @@ public partial class MainWindow : Window, ICadHost
             setup = pinned;
         }
         else
-            setup = A(document, layout);
+            setup = EffectivePageSetup(document, layout);
         // Returned as a clone so plotting or previewing can adjust the setup without changing the
         // document's own page setup.
         JalteTia.Core.Model.PageSetup copy = setup.Clone();

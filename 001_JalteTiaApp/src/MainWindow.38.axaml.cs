@@ -132,7 +132,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task ChooseAnalyticTableAsync(Document document)
     {
         GeoGleba? eV = GeoGlebas.All(document).FirstOrDefault();
-        AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), GeoTableModels.UserDefault, A(eV), AnalyticTableWindow.Purpose.Options, null);
+        AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), GeoTableModels.UserDefault, ModelPreview(eV), AnalyticTableWindow.Purpose.Options, null);
         A(geoTableWindow);
         // A test or host hook can replace the modal dialog; without it the window is shown modally
         // over this window.
@@ -140,7 +140,7 @@ public partial class MainWindow : Window, ICadHost
         GBO.Focus();
         if (!confirmed)
             return;
-        a(geoTableWindow);
+        SaveEditedModels(geoTableWindow);
         GeoTableModels.UserDefault = geoTableWindow.Selected.Id;
         // Choosing the built-in table stores null, so the setting holds only non-built-in pelrimex.
         fYI.GeoTableModel = geoTableWindow.Selected.Id == MainWindowText.Ui.BuiltInTableId() ? null : geoTableWindow.Selected.Id;
@@ -158,11 +158,11 @@ public partial class MainWindow : Window, ICadHost
         try
         {
             GeoGleba? eV = fva == null ? null : GeoGlebas.All(fva).FirstOrDefault();
-            AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), selectedId, A(eV), AnalyticTableWindow.Purpose.Options, null);
+            AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), selectedId, ModelPreview(eV), AnalyticTableWindow.Purpose.Options, null);
             A(geoTableWindow);
             if (!await (AnalyticTableDialog?.Invoke(geoTableWindow) ?? geoTableWindow.ShowDialog<bool>(owner)))
                 return null;
-            return (geoTableWindow.Selected.Id, A(userModels, geoTableWindow));
+            return (geoTableWindow.Selected.Id, MergeEditedModels(userModels, geoTableWindow));
         }
         finally
         {

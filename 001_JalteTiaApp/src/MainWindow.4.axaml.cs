@@ -97,8 +97,8 @@ public partial class MainWindow : Window, ICadHost
         var menu = new ContextMenu { Name = "appMenu" };
 
         menu.Items.Add(MenuItem(cpk.iqh.aXt(), cpk.iqh.awa(), cpk.iqh.aXU(), cpk.iqh.aXu()));
-        menu.Items.Add(MenuItem(cpk.iqh.aXV(), Ek, icon: cpk.iqh.aXu()));
-        menu.Items.Add(MenuItem(cpk.iqh.aXv(), EL, icon: cpk.iqh.aXW()));
+        menu.Items.Add(MenuItem(cpk.iqh.aXV(), StartFromTemplate, icon: cpk.iqh.aXu()));
+        menu.Items.Add(MenuItem(cpk.iqh.aXv(), StartBrowse, icon: cpk.iqh.aXW()));
         menu.Items.Add(MenuItem(cpk.iqh.aXw(), cpk.iqh.aXX(), cpk.iqh.aXx(), cpk.iqh.aXY()));
         menu.Items.Add(MenuItem(cpk.iqh.aXy(), cpk.iqh.aXZ(), icon: cpk.iqh.aXY()));
         menu.Items.Add(MenuItem(cpk.iqh.aXz(), cpk.iqh.awA(), cpk.iqh.axA(), cpk.iqh.aUC()));
@@ -131,14 +131,14 @@ public partial class MainWindow : Window, ICadHost
         menu.Items.Add(MenuItem(cpk.iqh.axq(), cpk.iqh.axR(), icon: cpk.iqh.axr()));
         menu.Items.Add(MenuItem(cpk.iqh.axS(), cpk.iqh.axs(), icon: cpk.iqh.axT()));
 
-        var actionItem = MenuItem(cpk.iqh.axt(), El, icon: cpk.iqh.atN());
+        var actionItem = MenuItem(cpk.iqh.axt(), ReopenStartPage, icon: cpk.iqh.atN());
         actionItem.Name = cpk.iqh.axU();
         menu.Items.Add(actionItem);
 
         menu.Items.Add(MenuItem(cpk.iqh.axu(), cpk.iqh.axV(), icon: cpk.iqh.ats()));
         // A new menu is built every time it opens, so the recent list and which entries are
         // enabled reflect the state at that moment.
-        menu.Open(fzn);
+        menu.Open(appMenuButton);
     }
 
     // The recently opened files, by file name with the full path as the tip;

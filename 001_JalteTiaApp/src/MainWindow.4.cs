@@ -64,7 +64,7 @@ public partial class MainWindow : Window, ICadHost
                 MenuItem(cpk.iqh.aYu(), cpk.iqh.aYV(), cpk.iqh.aYv(), cpk.iqh.fP()),
                 MenuItem(cpk.iqh.aYW(), cpk.iqh.aYw(), null, cpk.iqh.aYX()),
                 MenuItem(cpk.iqh.aYx(), ToggleToolKitPanel, null, cpk.iqh.aYY()),
-                MenuItem(cpk.iqh.aYy(), al, cpk.iqh.aYZ(), cpk.iqh.aff())
+                MenuItem(cpk.iqh.aYy(), ToggleCommandLine, cpk.iqh.aYZ(), cpk.iqh.aff())
             }),
             new Separator(),
             new Separator(),
@@ -192,9 +192,9 @@ public partial class MainWindow : Window, ICadHost
         return
         [
             MenuItem("画布修改", cpk.iqh.azU(), "F10", cpk.iqh.azV()),
-            MenuItem("切换 3D 地图", EM, null, cpk.iqh.azV()),
+            MenuItem("切换 3D 地图", ToggleGeoMap, null, cpk.iqh.azV()),
             new Separator(),
-            MenuItem("编辑宏区", Em, null, null),
+            MenuItem("编辑宏区", ToggleToolKitPanel, null, null),
             MenuItem("关闭宏区", cpk.iqh.azX(), null, null),
             MenuItem("最小化可展开区", cpk.iqh.azY(), null, null)
         ];
@@ -210,7 +210,7 @@ public partial class MainWindow : Window, ICadHost
             fileMenu.Items.Remove(existing);
         }
 
-        MenuItem recentMenu = ah();
+        MenuItem recentMenu = RecentMenu();
         recentMenu.Tag = cpk.iqh.aEr();
         // Inserts two places from the end of the file menu, so the last separator and the last
         // item stay below it. Math.Max keeps the index at zero when the menu has fewer than two
@@ -226,7 +226,7 @@ public partial class MainWindow : Window, ICadHost
         windowMenu.Items.Add(MenuItem("打开", cpk.iqh.axC(), "Ctrl+O", cpk.iqh.oR()));
         windowMenu.Items.Add(MenuItem("清空列表", cpk.iqh.azZ(), null, null));
         windowMenu.Items.Add(new Separator());
-        windowMenu.Items.Add(MenuItem("收件箱", EN, null, cpk.iqh.BAA()));
+        windowMenu.Items.Add(MenuItem("收件箱", ShowInbox, null, cpk.iqh.BAA()));
         for (int i = 0; i < _drawings.Count; i++)
         {
             // The tab is copied to a local inside the loop so each click handler keeps its own
@@ -241,7 +241,7 @@ public partial class MainWindow : Window, ICadHost
             // A tab is checked only when it is the current one and StartPage is hidden. While StartPage shows,
             // no tab entry is checked.
             fm.IsChecked = tab == _activeDrawing && !StartPage.IsVisible;
-            fm.Click += (_, _) => EO(tab);
+            fm.Click += (_, _) => ActivateDrawing(tab);
             windowMenu.Items.Add(fm);
         }
     }
@@ -258,10 +258,10 @@ public partial class MainWindow : Window, ICadHost
         fWD = string.Join('|', hiddenTools.Order(StringComparer.OrdinalIgnoreCase));
 
         // 3.【工具包】
-        foreach (var (name, editTools, drawTools) in fWb)
+        foreach (var (name, editTools, drawTools) in RibbonToolGroups)
         {
             // 3.1【堆栈面板】
-            StackPanel panel = new() { IsVisible = !fWc.GetValueOrDefault(name) };
+            StackPanel panel = new() { IsVisible = !_collapsedToolKits.GetValueOrDefault(name) };
             panel.Classes.Add("kit-panel");
 
             // 3.2【第一组】
@@ -300,7 +300,7 @@ public partial class MainWindow : Window, ICadHost
                     Children = { header, new TextBlock { Text = name } }
                 }
             };
-            label.Click += (_, _) => fbA(name);
+            label.Click += (_, _) => ToggleToolKit(name);
 
             Button settings = new()
             {
@@ -333,7 +333,7 @@ public partial class MainWindow : Window, ICadHost
         flyout.Items.Add(new MenuItem { Header = "按钮显示", IsEnabled = false });
         foreach (var tool in tools)
         {
-            string command = f(tool.Command);
+            string command = Primary(tool.Command);
             MenuItem item = new()
             {
                 Name = "ToolsToggle" + command,
@@ -350,7 +350,7 @@ public partial class MainWindow : Window, ICadHost
         flyout.Items.Add(new Separator());
         MenuItem restore = new() { Name = "ToolsRestyle" + kitName, Header = "恢复这一组" };
         // Restores every tool of this kit, both edit and draw, in one step.
-        restore.Click += (_, _) => RestoreTools([.. tools.Select(tool => f(tool.Command))]);
+        restore.Click += (_, _) => RestoreTools([.. tools.Select(tool => Primary(tool.Command))]);
         flyout.Items.Add(restore);
         return flyout;
     }
@@ -401,7 +401,7 @@ public partial class MainWindow : Window, ICadHost
         // closes GaM in that state.
         if (StartPage.IsVisible)
         {
-            if (cp())
+            if (LeaveStartPage())
             {
                 GaM.IsVisible = true;
             }

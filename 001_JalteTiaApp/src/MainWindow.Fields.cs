@@ -111,7 +111,7 @@ public partial class MainWindow
     Avalonia.Input.Cursor _waitCursor;
     int _waitCursorRequests;
     bool _waitingForAssistant;
-    List<Layer> _watchedLayers = [];
+    HashSet<Layer> _watchedLayers = [];
     object _workLock = new();
     DispatcherTimer? _workTimer;
     Control captionButtons;

@@ -141,6 +141,79 @@ public partial class MainWindow
         return button;
     }
 
+    // ---- account menu ----------------------------------------------------------------------
+
+    private void SignOut() => _ = SignOutWithConfirmationAsync();
+
+    private void OpenOptions() => _ = OnOptionsAsync();
+
+    /// <summary>One line of the account card: an icon and the text.</summary>
+    private static TextBlock AccountCardLine(string name, string text, string icon) => new()
+    {
+        Name = name,
+        TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
+        Inlines =
+        {
+            new Avalonia.Controls.Documents.InlineUIContainer(new Controls.Icon { Kind = icon, Width = 12, Height = 12 }),
+            new Avalonia.Controls.Documents.Run(" " + text),
+        },
+    };
+
+    // ---- analytic table menu ---------------------------------------------------------------
+
+    /// <summary>A model's sample table for the gleba, drawn to a bitmap; null without a gleba or a drawing.</summary>
+    private Avalonia.Media.Imaging.Bitmap? TablePreview(GeoTableModel model, GeoGleba? gleba)
+    {
+        if (gleba is null) return null;
+        byte[] png = RenderDocument(GeoAnalyticTable.Sample(model, gleba, 6), 320, 200);
+        return png.Length == 0 ? null : new Avalonia.Media.Imaging.Bitmap(new MemoryStream(png));
+    }
+
+    /// <summary>The user's models after the chooser: edited ones replaced or added, restored ones dropped.</summary>
+    private static IReadOnlyList<GeoTableModel> MergeEditedModels(IReadOnlyList<GeoTableModel> user, AnalyticTableWindow window)
+    {
+        var edited = window.Models.Where(m => window.Edited.Contains(m.Id)).ToDictionary(m => m.Id);
+        var merged = user.Where(m => !window.Restored.Contains(m.Id)).Select(m => edited.GetValueOrDefault(m.Id, m)).ToList();
+        merged.AddRange(edited.Values.Where(m => merged.All(x => x.Id != m.Id)));
+        return merged;
+    }
+
+    /// <summary>Copies the table, or with "toda"/"dxf-all" every table of its family, to the clipboard.</summary>
+    private void CopyTable(Insert table, string kind, bool view)
+    {
+        if (fva is not { } document) return;
+        string family = GeoAnalyticTable.Read(table)?.Id ?? string.Empty;
+        IReadOnlyList<Entity> tables = kind is "toda" or "dxf-all"
+            ? [.. GeoAnalyticTable.Tables(document).Select(p => p.Insert).Where(t => GeoAnalyticTable.Read(t)?.Id == family)]
+            : [table];
+        JalteTia.Editor.Commands.CadClipboard.Set(document, tables, JalteTia.Editor.Commands.CadClipboard.LowerLeft(document, tables));
+        WriteLine(tables.Count.ToString(CultureInfo.InvariantCulture) + " tabela(s) copiada(s).");
+    }
+
+    /// <summary>Lists each gleba's tables, for checking them sheet by sheet.</summary>
+    private void CheckGlebaMargins(Document document) => _ = ShowGeoTableOverviewAsync(document);
+
+    /// <summary>Whether the sheet page is the layout now open.</summary>
+    private bool IsOpenSheet(GeoSheetPage page) => ReferenceEquals(page.Layout, fva?.ActiveLayout);
+
+    // ---- menus and tool kits ---------------------------------------------------------------
+
+    /// <summary>The documents panel, where the inbox is.</summary>
+    private void ShowInbox() => ShowDocuments(true);
+
+    /// <summary>The terrain map under the drawing on or off.</summary>
+    private void ToggleGeoMap() => SetGeoMapMode(GeoMapMode == Geo.MapKind.Off ? Geo.MapKind.Terrain : Geo.MapKind.Off);
+
+    /// <summary>The tool kits folded by their title.</summary>
+    private readonly Dictionary<string, bool> _collapsedToolKits = [];
+
+    /// <summary>Folds or unfolds one tool kit.</summary>
+    private void ToggleToolKit(string name)
+    {
+        _collapsedToolKits[name] = !_collapsedToolKits.GetValueOrDefault(name);
+        BuildToolKits();
+    }
+
     // ---- ribbon extras ---------------------------------------------------------------------
 
     /// <summary>The diagram panel has no extra control.</summary>

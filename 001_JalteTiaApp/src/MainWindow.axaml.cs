@@ -68,7 +68,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // Only signed-in accounts get a warning; null means nothing to show, and the wording
             // depends on AccountClock so tests can fix the time.
-            return IsSignedIn ? AccountTexts.A((_licenseStatus ?? LicenseSession?.Last), AccountClock()) : null;
+            return IsSignedIn ? AccountTexts.AvisoStatus((_licenseStatus ?? LicenseSession?.Last), AccountClock()) : null;
         }
     }
 
@@ -98,7 +98,7 @@ public partial class MainWindow : Window, ICadHost
         fzV.Photo = LicenseSession?.Photo;
         fzV.Initials = AccountTexts.Iniciais(name);
         fzV.Warning = warning is not null;
-        fzv.Text = AccountTexts.A(name);
+        fzv.Text = AccountTexts.PrimeiroNome(name);
         // The tooltip appends the warning only when there is one.
         ToolTip.SetTip(fzU, warning is null ? "Entrar no JalteTia: " + name : "Entrar no JalteTia: " + name + " — " + warning);
     }
@@ -115,7 +115,7 @@ public partial class MainWindow : Window, ICadHost
         else
         {
             // Sign-in runs without being awaited so the click handler returns immediately.
-            _ = C();
+            _ = AccountAsync();
         }
     }
 
@@ -131,16 +131,16 @@ public partial class MainWindow : Window, ICadHost
             Focusable = false
         });
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuAction("DoCadSignOut", "Sair da conta", Dq, Icons.SignOut));
+        menu.Items.Add(MenuAction("DoCadSignOut", "Sair da conta", SignOut, Icons.SignOut));
         // The header says "stop" only when the browser helper is both wanted and running;
         // otherwise it offers to start it.
         var gallebexHeader = GallebexBrowserWanted && fWF is { IsRunning: true } ? "Parar Gallebex no Navegador" : "Iniciar Gallebex no Navegador";
-        menu.Items.Add(MenuAction("DoCadGallebex", gallebexHeader, DR, Icons.Gallebex));
+        menu.Items.Add(MenuAction("DoCadGallebex", gallebexHeader, OpenGallebexBrowser, Icons.Gallebex));
         menu.Items.Add(MenuAction("DoCadEditAccount", "Editar conta (em breve)", static () => { }));
         menu.Items.Add(MenuAction("DoCadCheck", "Checar licenca (em breve)", static () => { }));
         menu.Items.Add(MenuAction("DoCadArchive", "Arquivar licenca (em breve)", static () => { }));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuAction("DoCadSettings", "Abrir configuracoes", Dr, Icons.Settings));
+        menu.Items.Add(MenuAction("DoCadSettings", "Abrir configuracoes", OpenOptions, Icons.Settings));
         return menu;
     }
 
@@ -173,13 +173,13 @@ public partial class MainWindow : Window, ICadHost
         text.Children.Add(new TextBlock { Name = "DoCadAccountName", Text = name, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
         if (email.Length > 0)
         {
-            text.Children.Add(a("DoCadAccountEmail", email, Icons.Mail));
+            text.Children.Add(AccountCardLine("DoCadAccountEmail", email, Icons.Mail));
         }
-        text.Children.Add(a("DoCadAccountPlan", AccountTexts.A(last), Icons.Mail));
+        text.Children.Add(AccountCardLine("DoCadAccountPlan", AccountTexts.Plano(last), Icons.Mail));
         var warning = AccountWarning;
         if (warning is not null)
         {
-            var alert = a("DoCadAccountWarning", warning, Icons.Alert);
+            var alert = AccountCardLine("DoCadAccountWarning", warning, Icons.Alert);
             alert.TextWrapping = TextWrapping.Wrap;
             alert.Margin = new Thickness(0, 3, 0, 0);
             text.Children.Add(alert);
@@ -248,7 +248,7 @@ public partial class MainWindow : Window, ICadHost
     private void SelectTable(Insert table, string source)
     {
         fVf = table;
-        G("Tabela selecionada: " + source);
+        WriteLine("Tabela selecionada: " + source);
     }
 
     // Brings the table's gleba back as the active work, with the gleba list refreshed
@@ -309,12 +309,12 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>Renders each table model of the gleba to a bitmap.</summary>
-    internal Func<GeoTableModel, Bitmap?> ModelPreview(GeoGleba gleba) => model => A(model, gleba);
+    internal Func<GeoTableModel, Bitmap?> ModelPreview(GeoGleba gleba) => model => TablePreview(model, gleba);
 
     internal byte[] RenderDocument(Document document, int width, int height, bool white = true)
     {
-        using var list = D(false).Build(document, null);
-        return A(list, width, height, white ? new JalteTia.Rendering.RenderOptions { Background = new RgbColor(255, 255, 255), Plotting = true, PlotTransparency = true } : null, null, 0.06);
+        using var list = DisplayListBuilderFor(false).Build(document, null);
+        return RenderThumbnailBytes(list, width, height, white ? new JalteTia.Rendering.RenderOptions { Background = new RgbColor(255, 255, 255), Plotting = true, PlotTransparency = true } : null, null, 0.06);
     }
 
     private void SaveEditedModels(AnalyticTableWindow window)
@@ -324,7 +324,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        var all = A(GeoTableModels.User, window);
+        var all = MergeEditedModels(GeoTableModels.User, window);
         GeoTableModels.User = all;
         // The merged list replaces the user models and is also written into the settings before Cf
         // runs.
@@ -352,16 +352,16 @@ public partial class MainWindow : Window, ICadHost
         var family2Placed = GeoAnalyticTable.Tables(document).Count(t => GeoAnalyticTable.Read(t.Insert)?.Id == family) > 1;
         items.Add(MenuAction("DoTableEdit", "Editar tabela", () => _ = AnalyticTableAsync("edit"), Icons.Edit));
         items.Add(MenuAction("DoTableSelect", "Selecionar tabela (trabalho da gleba)", () => ActivateGleba(table), Icons.Gleba));
-        items.Add(MenuAction("DoCopyView", "Copiar polida (pronta para imprimir)", () => A(table, "visão", true), Icons.Print));
-        items.Add(MenuAction("DoCopyRender", "Copiar polida (tabela em si)", () => A(table, "render", false), Icons.Image));
-        items.Add(MenuAction("DoCopyDxf", "Copiar do DXF", () => A(table, "dxf", false), Icons.Dxf));
-        items.Add(MenuAction("DoSaveAsDxf", "Salvar em DXF", () => A(table, "dxf", false), Icons.Save));
-        items.Add(family2Placed ? MenuAction("DoSaveAllGleba", "Salvar todas da gleba em DXF", () => A(table, "dxf-all", false), Icons.Table) : MenuAction("DoCopyAllGleba", "Copiar todas da gleba", () => A(table, "toda", false), Icons.Table));
-        items.Add(MenuAction("DoCheckMargins", "Checar margens de cada gleba", () => A(document), Icons.Ruler));
+        items.Add(MenuAction("DoCopyView", "Copiar polida (pronta para imprimir)", () => CopyTable(table, "visão", true), Icons.Print));
+        items.Add(MenuAction("DoCopyRender", "Copiar polida (tabela em si)", () => CopyTable(table, "render", false), Icons.Image));
+        items.Add(MenuAction("DoCopyDxf", "Copiar do DXF", () => CopyTable(table, "dxf", false), Icons.Dxf));
+        items.Add(MenuAction("DoSaveAsDxf", "Salvar em DXF", () => CopyTable(table, "dxf", false), Icons.Save));
+        items.Add(family2Placed ? MenuAction("DoSaveAllGleba", "Salvar todas da gleba em DXF", () => CopyTable(table, "dxf-all", false), Icons.Table) : MenuAction("DoCopyAllGleba", "Copiar todas da gleba", () => CopyTable(table, "toda", false), Icons.Table));
+        items.Add(MenuAction("DoCheckMargins", "Checar margens de cada gleba", () => CheckGlebaMargins(document), Icons.Ruler));
         // The open-sheet copy is offered only when some sheet page passes A.
-        if (GeoSheet.Pages(document).Any(A))
+        if (GeoSheet.Pages(document).Any(IsOpenSheet))
         {
-            items.Add(MenuAction("DoCopyOpenSheet", "Copiar folha aberta (CAD limpo)", () => A(table, "folha", false), Icons.Gleba));
+            items.Add(MenuAction("DoCopyOpenSheet", "Copiar folha aberta (CAD limpo)", () => CopyTable(table, "folha", false), Icons.Gleba));
         }
         items.Add(new Separator());
     }
@@ -380,5 +380,5 @@ public partial class MainWindow : Window, ICadHost
         set => fVJ = value;
     }
 
-    public void ShowAreasWindow() => a(true);
+    public void ShowAreasWindow() => ToggleAreas(true);
 }
