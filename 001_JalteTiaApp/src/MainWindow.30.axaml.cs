@@ -70,12 +70,12 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task<string> ImportCadastroAsync(Window owner)
     {
-        var firstFile = await B(cpk.iqh.BLQ(), owner);
+        var firstFile = await PickCadastroFileAsync(cpk.iqh.BLQ(), owner);
         if (firstFile == null)
         {
             return CadastroService.Describe();
         }
-        var secondFile = await A(false, owner);
+        var secondFile = await AskCadastroPassword(owner, false);
         return secondFile == null ? CadastroService.Describe() : cpk.iqh.cgU() + CadastroTransfer.ImportFile(CadastroService.Db, firstFile, secondFile).Text;
     }
 
@@ -102,7 +102,7 @@ public partial class MainWindow : Window, ICadHost
             string importName = PointGroups.UniqueName(document, options.Group.Length > 0 ? options.Group : baseName);
             var deferredFiles = plan.DeferredFiles;
             var geo = document.Settings.Geo;
-            var loaded = await A("Batch point import", delegate(WorkItem workItem)
+            var loaded = await RunProgressAsync(title: "Batch point import", work: delegate(WorkItem workItem)
             {
                 var values = new List<SurfacePoint>();
                 var collection = new List<string>();
@@ -188,13 +188,13 @@ public partial class MainWindow : Window, ICadHost
             var files = plan.DeferredFiles;
             if (files != null)
             {
-                reading = await A("Load raw points", (workItem) => Ld(files, plan.Options, workItem), cancellable: false);
+                reading = await RunProgressAsync(title: "Load raw points", work: (workItem) => Ld(files, plan.Options, workItem), cancellable: false);
             }
             // Large readings go through a background work item; smaller ones are imported
             // directly.
             if (reading.Points.Count >= fYg)
             {
-                importResult = await A("Batch point import", (workItem) => Md(document, transaction, plan, workItem), cancellable: false);
+                importResult = await RunProgressAsync(title: "Batch point import", work: (workItem) => Md(document, transaction, plan, workItem), cancellable: false);
             }
             else
             {
@@ -290,7 +290,7 @@ public partial class MainWindow : Window, ICadHost
             PointProfiles.LastUsed = plan.Reading.Profile.Name;
         }
         ck();
-        await Cj();
+        await RebuildDisplayListAsync();
         if (plan.Zoom && bounds.HasValue)
         {
             BoundingBox3d valueOrDefault = bounds.GetValueOrDefault();

@@ -29,7 +29,7 @@ public partial class MainWindow : Window, ICadHost
         Document? document = fva;
         if (document == null || _divisionPanel == null)
             return;
-        f(true);
+        ShowDivisionPanel(true);
         GeoGleba? eY = fwC?.Leaf;
         // The active leaf is matched back to a parcel by its polyline, so a stale leaf whose
         // polyline is no longer in the document yields no parcel.
@@ -53,7 +53,7 @@ public partial class MainWindow : Window, ICadHost
         if (eV == null && fA == null)
         {
             _divisionPanel.SetHint(DivisionCatDialogText.Ui.bM());
-            Vector3d? picked = await a(DivisionCatDialogText.Ui.Prompt(), GeoPickFilters.Parcels(document), false);
+            Vector3d? picked = await PickDivisionPointAsync(DivisionCatDialogText.Ui.Prompt(), GeoPickFilters.Parcels(document), false);
             if (!picked.HasValue)
             {
                 _divisionPanel.SetHint(DivisionCatDialogText.Ui.NothingPicked());
@@ -125,7 +125,7 @@ public partial class MainWindow : Window, ICadHost
         // unchanged.
         if (fA == null)
             GeoGlebas.SetActive(document, eV.Polyline);
-        await BC();
+        await RunDivisionAsync();
     }
 
     /// <summary>Shows the analytic-table chooser for a document; a confirmed choice is applied, recorded as the user default and persisted.</summary>
@@ -176,7 +176,7 @@ public partial class MainWindow : Window, ICadHost
         // Each condition returns before any prompt: project formats, the suggestion turned off,
         // fvM set, or no project data. The set add runs last, so a document is only marked as
         // offered once it truly qualifies, and any later save of it is skipped.
-        if (format.IsProject || !fYI.SuggestDalrodor || fvM != null || !DalrodorPackage.HasProjectData(document) || !fYt.Add(document))
+        if (format.IsProject || !fYI.SuggestDalrodor || fvM != null || !DalrodorPackage.HasProjectData(document) || !_dalrodorSuggested.Add(document))
             return;
         string dalrodorPath = Path.ChangeExtension(path, MainWindowText.Ui.DalrodorExtension());
         if (!await ConfirmSuggestDalrodor.Invoke(dalrodorPath))
@@ -216,13 +216,13 @@ public partial class MainWindow : Window, ICadHost
                 GallebexBrowserConnector?.Invoke());
             // Bridge events may arrive off the UI thread, so status refresh is posted to the
             // dispatcher.
-            bridge.StatusChanged += status => Dispatcher.UIThread.Post(aO);
-            bridge.Calls.Changed += () => Dispatcher.UIThread.Post(aO);
+            bridge.StatusChanged += status => Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
+            bridge.Calls.Changed += () => Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
             bridge.Failed += e => AppLog.Error(MainWindowText.Ui.iNt(), e);
             fWF = bridge;
         }
         fWF.Start();
-        Dispatcher.UIThread.Post(aO);
+        Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
     }
 
     /// <summary>Stops the remote bridge, if there is one, and refreshes its status.</summary>
@@ -231,6 +231,6 @@ public partial class MainWindow : Window, ICadHost
         if (fWF != null)
             await fWF.StopAsync();
         // Status is refreshed even when no bridge exists.
-        Dispatcher.UIThread.Post(aO);
+        Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
     }
 }

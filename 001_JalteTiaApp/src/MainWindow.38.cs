@@ -108,7 +108,7 @@ namespace JalteTia.App
                         // the first matched side's data.
                         GeoConfrontanteWindow hBA = new GeoConfrontanteWindow(MainWindow.GeoArea(list.Count, Enumerable.Sum<int>((IEnumerable<int>)list, iKh2 => hAy.SideLength(iKh2))) + " — contíguos: " + GeoPerimeter.StretchCount(nLQ.Count), GeoPerimeter.Names(gTm), hAy.Sides[list[0]], Descritivo.TemplatesOf(hAy), Descritivo.CustomFields((IEnumerable<GeoSide>)hAy.Sides))
                         {
-                            CardStyle = GeoCardStyles.Resolve(hAy),
+                            CardStyle = GeoCardStyles.Resolve(hAy, null),
                             FocusField = a.Focus
                         };
                         // A test or host hook can replace the modal dialog. When it is null, the
@@ -200,7 +200,7 @@ namespace JalteTia.App
                     Keywords = (isFirst ? MainWindow.GeoFirstKeywords : MainWindow.GeoNextKeywords),
                     AllowNone = true,
                     Pick = snap,
-                    Preview = ((Vector3d lJB) => draft.Append(lJB).Select((Vector3d p) => (Entity)new Arc(p, 0.12 * magnifyingGlass, 0.0, 360.0)).ToList())
+                    Preview = ((Vector3d lJB) => draft.Append(lJB).Select((Vector3d p) => (Entity)new Arc(val.CurrentLayer, p, 0.12 * magnifyingGlass, 0.0, 360.0)).ToList())
                 });
                 if (ghk.IsCancel)
                 {

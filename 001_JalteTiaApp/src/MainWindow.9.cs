@@ -181,7 +181,7 @@ public partial class MainWindow : Window, ICadHost
         v.Register(SystemVariable.Integer("VTDURATION", "Doba prolínání pohledu (ms)", 0, 5000,
                                           () => GaW.ViewTransitionMs, x => GaW.ViewTransitionMs = x));
         v.Register(SystemVariable.Integer("SMOOTHWHEEL", "Plynulé kolečko (zoom prokvou „kuželkou by prachu registrům“)",
-                                          0, 1, () => GaW.SmoothWheelZoom, x => GaW.SmoothWheelZoom = x));
+                                          0, 1, () => GaW.SmoothWheelZoom ? 1 : 0, x => GaW.SmoothWheelZoom = x != 0));
     }
 
     // ShowGraphicsConfigAsync: one copy, in MainWindow.49.cs (GraphicsConfigWindow takes the state and closes with the new one).

@@ -170,7 +170,7 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.GeoPropertyDataWindow, System.Threading.Tasks.Task<bool>> fXR;
     bool fXS;
     string fXT;
-    (JalteTia.Core.Entities.Polyline Host, int Vertex) fXU;
+    (JalteTia.Core.Entities.Polyline Host, int Vertex)? fXU;
     double fXW;
     int fXX;
     Func<JalteTia.App.Dialogs.GeoImageGeorefWindow, System.Threading.Tasks.Task<bool>> fXq;

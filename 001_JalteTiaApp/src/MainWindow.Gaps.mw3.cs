@@ -196,6 +196,14 @@ public partial class MainWindow
     /// <summary>Whether the sheet page is the layout now open.</summary>
     private bool IsOpenSheet(GeoSheetPage page) => ReferenceEquals(page.Layout, fva?.ActiveLayout);
 
+    // ---- division and remote bridge ---------------------------------------------------------
+
+    /// <summary>Shows or hides the division panel.</summary>
+    private void ShowDivisionPanel(bool show) => Docking.SetVisible(cpk.iqh.aT(), show);
+
+    /// <summary>The documents already offered a Dalrodor copy in this session.</summary>
+    private readonly HashSet<Document> _dalrodorSuggested = [];
+
     // ---- menus and tool kits ---------------------------------------------------------------
 
     /// <summary>The documents panel, where the inbox is.</summary>
