@@ -29,33 +29,44 @@ public partial class MainWindow
     /// </summary>
     private async Task CheckSpellingAsync()
     {
-        MainWindow.ddb scope = new MainWindow.ddb();
-        scope.gyO = this;
-        scope.gyn = this.fva;
-        bool hasDoc = scope.gyn != null;
+        Document? document = this.fva;
+        bool hasDoc = document != null;
+        EditorSession? session = null;
         if (hasDoc)
         {
             // fvB is read only once fva is known to be non-null, so a null document never reaches
             // the second check.
-            scope.gyo = this.fvB;
+            session = this.fvB;
         }
-        if (!hasDoc || scope.gyo == null)
+        if (!hasDoc || session == null)
         {
             this.WriteLine(cpk.iqh.UJ());
             return;
         }
-        scope.gyN = await this.Spelling.LoadAsync();
+        SpellChecker checker = await this.Spelling.LoadAsync();
         // A missing dictionary only produces a message; the dialog still opens with whatever
         // LoadAsync returned.
-        if (!scope.gyN.HasDictionary)
+        if (!checker.HasDictionary)
         {
             this.WriteLine(cpk.iqh.CXI());
         }
-        SpellCheckWindow spellCheckWindow = new SpellCheckWindow(scope.gyN, 
-                                                                 new Func<int, List<SpellingIssue>>(scope.A), 
-                                                                 new Func<SpellingIssue, string, IReadOnlyList<SpellingIssue>, bool>(scope.A), 
-                                                                 new Action<Entity>(scope.A), 
-                                                                 new Action(scope.A));
+        // Scope 0 is the whole drawing (model space and every layout), 1 the current space, 2 the selection.
+        SpellCheckWindow spellCheckWindow = new SpellCheckWindow(checker,
+                                                                 scope => SpellingScan.Find(checker, scope switch
+                                                                 {
+                                                                     2 => this.GaW.Selection,
+                                                                     1 => document!.CurrentSpace.Entities,
+                                                                     _ => document!.ModelSpace.Entities.Concat(document.Layouts.SelectMany(layout => layout.Block.Entities)),
+                                                                 }),
+                                                                 (issue, word, pending) =>
+                                                                 {
+                                                                     using Transaction tr = session.StartTransaction("SPELL");
+                                                                     bool replaced = SpellingScan.Replace(tr, issue, word, session.TextMeasurer, pending);
+                                                                     if (replaced) tr.Commit();
+                                                                     return replaced;
+                                                                 },
+                                                                 entity => this.ZoomToEntities(entity),
+                                                                 () => _ = this.ShowUserDictionaryAsync());
         // When entities are selected, the dialog starts on scope option index 2 instead of its
         // default.
         if (this.GaW.Selection.Count > 0)

@@ -69,7 +69,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Border BuildNavigationBar()
     {
-        var fj = CreateOverlayButton("nav.back", "FT", "nav.back.hint", eN);
+        var fj = CreateOverlayButton("nav.back", "FT", "nav.back.hint", NavigateBack);
         fj.Padding = new Thickness(3);
         ((JalteTia.App.Controls.Icon)fj.Content!).Width = ((JalteTia.App.Controls.Icon)fj.Content!).Height = 10;
         // The bar starts hidden. UpdateNavCubeVisibility shows it once the option is on and a
@@ -86,10 +86,10 @@ public partial class MainWindow : Window, ICadHost
         var fp = fo;
         var fq = new StackPanel { Spacing = 2 };
         fq.Children.Add(fj);
-        fq.Children.Add(CreateOverlayButton("nav.forward", "FV", "nav.forward.hint", en));
-        fq.Children.Add(CreateOverlayButton("nav.pan", "FP", "nav.pan.hint", eO));
-        fq.Children.Add(CreateOverlayButton("nav.zoom", "FQ", "nav.zoom.hint", eo));
-        fq.Children.Add(CreateOverlayButton("nav.extents", "FR", "nav.extents.hint", eP));
+        fq.Children.Add(CreateOverlayButton("nav.forward", "FV", "nav.forward.hint", NavigateForward));
+        fq.Children.Add(CreateOverlayButton("nav.pan", "FP", "nav.pan.hint", RunPan));
+        fq.Children.Add(CreateOverlayButton("nav.zoom", "FQ", "nav.zoom.hint", RunZoom));
+        fq.Children.Add(CreateOverlayButton("nav.extents", "FR", "nav.extents.hint", ZoomToExtents));
         fp.Child = fq;
         return fo;
     }
@@ -122,7 +122,7 @@ public partial class MainWindow : Window, ICadHost
             fxc = true;
             try
             {
-                var fderived = LayoutFrame.Derive(a(fframe), factive);
+                var fderived = LayoutFrame.Derive(LayoutViewport(fframe), factive);
                 // The canvas twist is set before the derived snapshot is restored, so the restore
                 // works in the rotated frame.
                 GaW.Viewport.Twist = fk;
@@ -142,7 +142,7 @@ public partial class MainWindow : Window, ICadHost
         _compass.Twist = fk;
         // The zoom extents runs only after the twist is applied, so it fits the rotated view.
         // GoHome passes final false so that a restored Home pose is not overwritten by a refit.
-        if (final && fYI.NavCubeZoomExtents) GaW.ZoomExtents(animated: true);
+        if (final && fYI.NavCubeZoomExtents) GaW.ZoomExtents(animate: true);
         GaW.InvalidateOverlay();
     }
 
@@ -183,7 +183,7 @@ public partial class MainWindow : Window, ICadHost
             // The north angle is negated so the view turns back by the same amount and the cube's
             // north ends up facing up.
             SetViewTwist(-_compass.NorthAngle, final: false);
-            GaW.ZoomExtents(animated: true);
+            GaW.ZoomExtents(animate: true);
         }
     }
 
@@ -209,9 +209,9 @@ public partial class MainWindow : Window, ICadHost
     private Avalonia.Controls.ContextMenu BuildNavCubeMenu()
     {
         var fk = new Avalonia.Controls.MenuItem { Name = "CubeZoomIn", Header = "nav.zoomIn" };
-        fk.Click += aS;
+        fk.Click += OnCubeZoomIn;
         var fl = new Avalonia.Controls.MenuItem { Name = "CubeZoomOut", Header = "nav.zoomOut" };
-        fl.Click += @as;
+        fl.Click += OnCubeZoomOut;
 
         var fFovToggle = new Avalonia.Controls.MenuItem
         {
@@ -224,7 +224,7 @@ public partial class MainWindow : Window, ICadHost
         Avalonia.Controls.ToolTip.SetTip(fElevation, "nav.elevation.hint");
 
         var fn = new Avalonia.Controls.MenuItem { Name = "CubeAzimuth", Header = "nav.azimuth" };
-        fn.Click += aT;
+        fn.Click += OnCubeAzimuth;
         return new Avalonia.Controls.ContextMenu
         {
             Items =
@@ -292,24 +292,24 @@ public partial class MainWindow : Window, ICadHost
 
     private void RegisterViewVariables(SystemVariables fj)
     {
-        c(fj);
-        b(fj);
-        fj.Register(SystemVariable.Integer("VIEWVAR01", "View variable 1", 0, 1, eQ, aN));
-        fj.Register(SystemVariable.Integer("VIEWVAR02", "View variable 2", 0, 1, eq, an));
-        fj.Register(SystemVariable.PositiveReal("VIEWVAR03", "View variable 3", eR, L));
-        fj.Register(SystemVariable.PositiveReal("VIEWVAR04", "View variable 4", er, l));
+        Register(fj);
+        RegisterOptionVariables(fj);
+        fj.Register(SystemVariable.Integer("VIEWVAR01", "View variable 1", 0, 1, GetNavBar, PutNavBar));
+        fj.Register(SystemVariable.Integer("VIEWVAR02", "View variable 2", 0, 1, GetRolloverTips, PutRolloverTips));
+        fj.Register(SystemVariable.PositiveReal("VIEWVAR03", "View variable 3", GetGridUnit, SetGridUnit));
+        fj.Register(SystemVariable.PositiveReal("VIEWVAR04", "View variable 4", GetSnapUnit, SetSnapUnit));
         // Each registration gives the allowed range and then the getter and setter pair.
-        fj.Register(SystemVariable.Integer("VIEWVAR05", "View variable 5", 1, 100, eS, aO));
-        fj.Register(SystemVariable.Integer("VIEWVAR06", "View variable 6", 0, 15, es, ao));
-        fj.Register(SystemVariable.Integer("VIEWVAR07", "View variable 7", 0, 1, eT, aP));
-        fj.Register(SystemVariable.Real("VIEWVAR08", "View variable 8", et, M));
-        fj.Register(SystemVariable.Integer("VIEWVAR09", "View variable 9", 0, 1, eU, ap));
-        fj.Register(SystemVariable.Integer("VIEWVAR10", "View variable 10", 0, 2, eu, aQ));
-        fj.Register(SystemVariable.Real("VIEWVAR11", "View variable 11", eV, m));
-        fj.Register(SystemVariable.Integer("VIEWVAR12", "View variable 12", 0, 1, ev, aq));
-        fj.Register(SystemVariable.Integer("VIEWVAR13", "View variable 13", 0, 3, eW, aR));
-        fj.Register(SystemVariable.Integer("VIEWVAR14", "View variable 14", 0, 3, ew, ar));
-        fj.Register(SystemVariable.Integer("VIEWVAR15", "View variable 15", 0, 255, eX, aS));
+        fj.Register(SystemVariable.Integer("VIEWVAR05", "View variable 5", 1, 100, GetZoomFactor, SetZoomFactor));
+        fj.Register(SystemVariable.Integer("VIEWVAR06", "View variable 6", 0, 15, GetUcsIcon, PutUcsIcon));
+        fj.Register(SystemVariable.Integer("VIEWVAR07", "View variable 7", 0, 1, GetLineSmoothing, SetLineSmoothing));
+        fj.Register(SystemVariable.Real("VIEWVAR08", "View variable 8", GetPointDisplaySize, SetPointDisplaySize));
+        fj.Register(SystemVariable.Integer("VIEWVAR09", "View variable 9", 0, 1, GetShowLineWeights, SetShowLineWeights));
+        fj.Register(SystemVariable.Integer("VIEWVAR10", "View variable 10", 0, 2, GetImageFrame, SetImageFrame));
+        fj.Register(SystemVariable.Real("VIEWVAR11", "View variable 11", GetThickness, SetThickness));
+        fj.Register(SystemVariable.Integer("VIEWVAR12", "View variable 12", 0, 1, GetSelectionArea, PutSelectionArea));
+        fj.Register(SystemVariable.Integer("VIEWVAR13", "View variable 13", 0, 3, GetSelectionPreview, PutSelectionPreview));
+        fj.Register(SystemVariable.Integer("VIEWVAR14", "View variable 14", 0, 3, GetTrackPath, PutTrackPath));
+        fj.Register(SystemVariable.Integer("VIEWVAR15", "View variable 15", 0, 255, GetGripColor, PutGripColor));
         RegisterCompassViewVariables(fj);
     }
 
@@ -343,7 +343,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void Z(object sender, RoutedEventArgs e)
     {
-        G("text.font");
+        RunCommand("text.font");
     }
 
     /// <summary>
@@ -422,13 +422,13 @@ public partial class MainWindow : Window, ICadHost
         };
         fkitems.Add(fIsolate);
         fkitems.Add(new Avalonia.Controls.Separator());
-        this.B(fkitems);
-        this.a(fkitems);
-        this.D(fkitems);
-        this.A(fkitems);
-        this.c(fkitems);
-        this.b(fkitems);
-        this.C(fkitems);
+        this.AddTableMenuItems(fkitems);
+        this.AddPlacedBlockItems(fkitems);
+        this.AddDivisionItems(fkitems);
+        this.AddGeoPerimeterItems(fkitems);
+        this.AddReurbLotItems(fkitems);
+        this.AddTerrainItems(fkitems);
+        this.AddPointItems(fkitems);
         // Selection-only items are added only when something is selected, so the menu changes
         // shape with the selection.
         if (fHasSelection)
@@ -449,8 +449,8 @@ public partial class MainWindow : Window, ICadHost
             };
             fPut.Items.Add(MenuItem("canvas.addToElevationIntelligence", () => C(true), null, null));
             fPut.Items.Add(MenuItem("canvas.addToAssetManager", () => C(false), null, null));
-            fPut.Items.Add(MenuItem("canvas.put.item3", () => G("put.item3"), null, null));
-            fPut.Items.Add(MenuItem("canvas.put.item4", () => G("put.item4"), null, null));
+            fPut.Items.Add(MenuItem("canvas.put.item3", () => RunCommand("put.item3"), null, null));
+            fPut.Items.Add(MenuItem("canvas.put.item4", () => RunCommand("put.item4"), null, null));
             fkitems.Add(fPut);
             fkitems.Add(new Avalonia.Controls.Separator());
             var fDeselect = MenuItem("canvas.selection.deselect", GaW.ClearSelection, null, null);
@@ -472,9 +472,9 @@ public partial class MainWindow : Window, ICadHost
             Header = "canvas.navigate",
             Icon = new JalteTia.App.Controls.Icon { Kind = "FQ" },
         };
-        fNavigate.Items.Add(MenuItem("canvas.navigate.pan", () => eO(), null, "FP"));
-        fNavigate.Items.Add(MenuItem("canvas.navigate.zoom", () => eo(), null, "FQ"));
-        fNavigate.Items.Add(MenuItem("canvas.navigate.extents", () => eP(), null, "FR"));
+        fNavigate.Items.Add(MenuItem("canvas.navigate.pan", () => RunPan(), null, "FP"));
+        fNavigate.Items.Add(MenuItem("canvas.navigate.zoom", () => RunZoom(), null, "FQ"));
+        fNavigate.Items.Add(MenuItem("canvas.navigate.extents", () => ZoomToExtents(), null, "FR"));
         fkitems.Add(fNavigate);
         fkitems.Add(new Avalonia.Controls.Separator());
         fkitems.Add(MenuItem("canvas.textFont", "text.font", null, "asset.text-font"));

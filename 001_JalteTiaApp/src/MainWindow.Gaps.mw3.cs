@@ -204,6 +204,67 @@ public partial class MainWindow
     /// <summary>The documents already offered a Dalrodor copy in this session.</summary>
     private readonly HashSet<Document> _dalrodorSuggested = [];
 
+    // ---- navigation bar, cube and canvas menu --------------------------------------------
+
+    private void NavigateBack() => GaW.ZoomPrevious();
+
+    private void NavigateForward() => RunCommand("_ZOOM _NEXT");
+
+    private void RunPan() => RunCommand("_PAN");
+
+    private void RunZoom() => RunCommand("_ZOOM");
+
+    /// <summary>Zooms the view in or out about its centre.</summary>
+    private void ZoomViewCenter(double factor)
+    {
+        GaW.Viewport.ZoomAt(GaW.Viewport.Width / 2, GaW.Viewport.Height / 2, factor);
+        GaW.InvalidateScene();
+    }
+
+    private void OnCubeZoomIn(object? sender, RoutedEventArgs e) => ZoomViewCenter(1.25);
+
+    private void OnCubeZoomOut(object? sender, RoutedEventArgs e) => ZoomViewCenter(0.8);
+
+    /// <summary>Turns the view back to north up.</summary>
+    private void OnCubeAzimuth(object? sender, RoutedEventArgs e) => SetViewTwist(0);
+
+    /// <summary>The division items for the selected polyline.</summary>
+    private void AddDivisionItems(ItemCollection items)
+    {
+        if (fva is { } document && GaW.Selection is [Polyline polyline])
+            AddDivisionMenuItems(items, document, polyline);
+    }
+
+    /// <summary>The confrontante form, when the selection holds the drawing's perimeter.</summary>
+    private void AddGeoPerimeterItems(ItemCollection items)
+    {
+        if (fva is not { } document || GeoPerimeter.Read(document) is not { } geo || !GaW.Selection.Contains(geo.Polyline)) return;
+        items.Add(MenuAction("DoGeoConfrontante", "Confrontantes do perímetro", () => _ = GeoConfrontanteAsync(), Icons.Gleba));
+    }
+
+    /// <summary>The REURB panel at the selected lot.</summary>
+    private void AddReurbLotItems(ItemCollection items)
+    {
+        if (SelectedLots().Count == 0) return;
+        items.Add(MenuAction("DoReurbLot", "Mostrar lote no painel REURB", () => FollowSelectedLot(), Icons.Table));
+    }
+
+    /// <summary>The 3D view of the selected terrain surface.</summary>
+    private void AddTerrainItems(ItemCollection items)
+    {
+        if (fva is not { } document) return;
+        var surface = JalteTia.Assistant.Engineering.Terrain.TerrainSurfaces.All(document).FirstOrDefault(s => GaW.Selection.Contains(s.Insert));
+        if (surface is null) return;
+        items.Add(MenuAction("DoTerrain3D", "Ver superfície em 3D", () => _ = ShowTerrain3DAsync(surface.Name), Icons.Image));
+    }
+
+    /// <summary>The point table, when survey points are selected.</summary>
+    private void AddPointItems(ItemCollection items)
+    {
+        if (fva is not { } document || !PointSurvey.Points(document).Any(p => GaW.Selection.Contains(p.Insert))) return;
+        items.Add(MenuAction("DoPointTable", "Tabela de pontos", ShowPointTable, Icons.Table));
+    }
+
     // ---- menus and tool kits ---------------------------------------------------------------
 
     /// <summary>The documents panel, where the inbox is.</summary>
