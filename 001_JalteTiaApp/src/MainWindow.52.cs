@@ -92,24 +92,24 @@ public partial class MainWindow
     /// </summary>
     private async Task ShowTerrainViewerAsync(string surfaceName, bool compare)
     {
-        MainWindow.dcn scope = new MainWindow.dcn();
-        scope.gYW = this;
+        TerrainViewerClosure scope = new TerrainViewerClosure();
+        scope.Host = this;
         // Stops silently when the Terrain licence area check fails.
-        if (!this.A(LicenseArea.Terrain, cpk.iqh.cjT()))
+        if (!this.CheckLicense(LicenseArea.Terrain, cpk.iqh.cjT()))
         {
             return;
         }
-        scope.gYx = this.fva;
-        if (scope.gYx == null)
+        scope.Document = this.fva;
+        if (scope.Document == null)
         {
             return;
         }
-        TerrainSurface terrainSurface = (surfaceName == null) ? null : TerrainSurfaces.Find(scope.gYx, surfaceName);
+        TerrainSurface terrainSurface = (surfaceName == null) ? null : TerrainSurfaces.Find(scope.Document, surfaceName);
         // Fallback order: the first insert from cS that carries a terrain definition, then the
         // only surface that passes the filter. Two or more matches leave the surface null.
         if (terrainSurface == null)
         {
-            List<Insert> list = this.cS();
+            List<Insert> list = this.SelectedSurfaces();
             Insert insert = null;
             TerrainDefinition definition = null;
             if (list != null && list.Count >= 1)
@@ -120,7 +120,7 @@ public partial class MainWindow
             terrainSurface = (definition != null) ? new TerrainSurface(insert, definition) : null;
             if (terrainSurface == null)
             {
-                List<TerrainSurface> list2 = TerrainSurfaces.All(scope.gYx).Where(new Func<TerrainSurface, bool>(MainWindow.csb.gQD.A)).ToList();
+                List<TerrainSurface> list2 = TerrainSurfaces.All(scope.Document).Where(surface => surface.Definition.CarvedFrom is null).ToList();
                 terrainSurface = (list2 != null && list2.Count == 1) ? list2[0] : null;
             }
         }
@@ -130,7 +130,7 @@ public partial class MainWindow
         string text = terrainSurface2?.Definition.CarvedFrom;
         if (text != null)
         {
-            TerrainSurface terrainSurface3 = TerrainSurfaces.Find(scope.gYx, text);
+            TerrainSurface terrainSurface3 = TerrainSurfaces.Find(scope.Document, text);
             if (terrainSurface3 != null)
             {
                 terrainSurface2 = terrainSurface3;
@@ -138,7 +138,7 @@ public partial class MainWindow
         }
         // Compare mode is refused before the viewer opens when the chosen surface has no drainage
         // routes.
-        if (compare && terrainSurface2 != null && TerrainDrainage.Routes(scope.gYx, terrainSurface2.Name).Count == 0)
+        if (compare && terrainSurface2 != null && TerrainDrainage.Routes(scope.Document, terrainSurface2.Name).Count == 0)
         {
             this.WriteLine(cpk.iqh.cjt());
             return;
@@ -146,53 +146,53 @@ public partial class MainWindow
         if (terrainSurface2 == null)
         {
             // The message depends on whether the drawing has any terrain surface at all.
-            this.WriteLine(TerrainSurfaces.All(scope.gYx).Any() ? cpk.iqh.cju() : cpk.iqh.cjU());
+            this.WriteLine(TerrainSurfaces.All(scope.Document).Any() ? cpk.iqh.cju() : cpk.iqh.cjU());
             return;
         }
-        scope.gYy = TerrainSurfaces.Model(scope.gYx, terrainSurface2.Insert).Model;
-        if (scope.gYy == null)
+        scope.Surface = TerrainSurfaces.Model(scope.Document, terrainSurface2.Insert).Model;
+        if (scope.Surface == null)
         {
             this.WriteLine(cpk.iqh.cjV());
             return;
         }
-        Func<BoundingBox3d, Task<DrapeImage>> func = new Func<BoundingBox3d, Task<DrapeImage>>(scope.A);
+        Func<BoundingBox3d, Task<DrapeImage>> func = new Func<BoundingBox3d, Task<DrapeImage>>(scope.RenderMapDrapeAsync);
         Func<BoundingBox3d, Task<DrapeImage>> func2 = null;
-        scope.gYw = this.A(MapKind.Aerial, out string fileName);
-        // The imagery drape provider is passed only when both the imagery map and fwY are present;
+        scope.ImagerySource = this.ImagerySource(MapKind.Aerial, out string? fileName);
+        // The imagery drape provider is passed only when both the imagery map and georeference are present;
         // otherwise the viewer gets null for it.
-        if (scope.gYw != null)
+        if (scope.ImagerySource != null)
         {
-            scope.gYX = this.fwY;
-            if (scope.gYX != null)
+            scope.Georeference = this.geoRef;
+            if (scope.Georeference != null)
             {
-                func2 = new Func<BoundingBox3d, Task<DrapeImage>>(scope.a);
+                func2 = new Func<BoundingBox3d, Task<DrapeImage>>(scope.RenderImageryDrapeAsync);
             }
         }
-        scope.gYZ = new TerrainViewerWindow(terrainSurface2.Name, 
-                                            scope.gYy, 
+        scope.Viewer = new TerrainViewerWindow(terrainSurface2.Name, 
+                                            scope.Surface, 
                                             terrainSurface2.Insert, 
                                             func, 
-                                            func2) { WaterToDrawing = new Func<WaterAnalysis, float[], string, Task>(scope.A) };
-        scope.gYZ.SceneLayers = MainWindow.A(scope.gYx, scope.gYy);
-        scope.gYY = terrainSurface2.Name;
-        scope.gYZ.Drainage = new DrainageLink()
+                                            func2) { WaterToDrawing = new Func<WaterAnalysis, float[], string, Task>(scope.DrawWaterAsync) };
+        scope.Viewer.SceneLayers = MainWindow.BuildGroupScenes(scope.Document, scope.Surface);
+        scope.SurfaceName = terrainSurface2.Name;
+        scope.Viewer.Drainage = new DrainageLink()
         {
-            Surface = scope.gYY,
-            Read = new Func<DrainageContext>(scope.A),
-            Edit = new Func<string, Action<EditorSession, Transaction>, Task>(scope.A),
-            Undo = new Func<bool, Task>(scope.A)
+            Surface = scope.SurfaceName,
+            Read = new Func<DrainageContext>(scope.GetDrainageContext),
+            Edit = new Func<string, Action<EditorSession, Transaction>, Task>(scope.RunTransactionAsync),
+            Undo = new Func<bool, Task>(scope.SubmitAnswerAsync)
         };
         // The viewer is hooked to document changes and registered in fZv before Show, so events
         // raised while it opens are not missed. The Closed handlers are attached for its teardown.
-        scope.gYx.Changed += new EventHandler<DocumentChange>(scope.A);
-        scope.gYZ.Closed += new EventHandler(scope.A);
-        this.fZv.Add(scope.gYZ);
-        scope.gYZ.Closed += new EventHandler(scope.a);
-        scope.gYZ.Show();
+        scope.Document.Changed += new EventHandler<DocumentChange>(scope.OnDocumentChanged);
+        scope.Viewer.Closed += new EventHandler(scope.Unsubscribe);
+        this.fZv.Add(scope.Viewer);
+        scope.Viewer.Closed += new EventHandler(scope.ForgetViewer);
+        scope.Viewer.Show();
         // Compare mode is switched on only after the window is shown.
         if (compare)
         {
-            await scope.gYZ.SetCompareAsync(true);
+            await scope.Viewer.SetCompareAsync(true);
         }
     }
 }
