@@ -102,59 +102,10 @@ public partial class MainWindow : Window, ICadHost
             string importName = PointGroups.UniqueName(document, options.Group.Length > 0 ? options.Group : baseName);
             var deferredFiles = plan.DeferredFiles;
             var geo = document.Settings.Geo;
-            var loaded = await RunProgressAsync(title: "Batch point import", work: delegate(WorkItem workItem)
-            {
-                var values = new List<SurfacePoint>();
-                var collection = new List<string>();
-                // Missing files are only reported; the loop below still passes every listed path
-                // to the reader.
-                var missing = (deferredFiles ?? Array.Empty<string>()).Where((file) => !File.Exists(file)).ToList();
-                if (missing.Count > 0)
-                {
-                    collection.Add(cpk.iqh.gKI() + string.Join(cpk.iqh.BbB(), missing));
-                }
-                long num = 0L;
-                bool flag = false;
-                try
-                {
-                    foreach (var filePath in deferredFiles ?? Array.Empty<string>())
-                    {
-                        PointFileReader.StreamSurveyText(filePath, fp =>
-                        {
-                            values.Add(PointSurvey.ToSurfacePoint(fp, geo));
-                            // Progress is cumulative across files: num holds the byte length of
-                            // the files already read, so the reported position keeps rising from
-                            // one file to the next.
-                            long bytesDone = num + checked((long)fp.BytePosition);
-                            workItem.Report(checked((int)fp.Line), bytesDone);
-                        }, delegate(long done, long total)
-                        {
-                            // The total is added to num only on the first callback for each file;
-                            // the flag is reset after the file so the next file's total is counted
-                            // once as well.
-                            if (!flag)
-                            {
-                                num += total;
-                                flag = true;
-                            }
-                            workItem.Report(-1, num + done);
-                        }, workItem.Cancellation);
-                        // After a file finishes, num advances by its length on disk, and the next
-                        // file's positions are measured from there.
-                        num += new FileInfo(filePath).Length;
-                        flag = false;
-                    }
-                }
-                catch (ImportCancelledException)
-                {
-                    // The reader's own cancellation is rethrown as OperationCanceledException so
-                    // the cancellable work item handles it as an ordinary cancel.
-                    throw new System.OperationCanceledException(cpk.iqh.gKx());
-                }
-                collection.Add(cpk.iqh.gKy());
-                return (values, importName, (from point in values
-                        select new Vector3d(geo.SurveyToModel(point.X, point.Y), geo.SurveyFieldToModelElevation(point.Z))).ToList(), collection);
-            }, cancellable: true).ConfigureAwait(continueOnCapturedContext: true);
+            var loaded = await RunProgressAsync(title: "Batch point import", work: (WorkItem workItem) =>
+                // Missing files and unread lines come back as notes; the second item is the packed point text.
+                ReadSurfacePoints(deferredFiles, geo, profile, options, plan, invariant)
+            , cancellable: true).ConfigureAwait(continueOnCapturedContext: true);
             List<SurfacePoint> points = loaded.Item1;
             string groupName = loaded.Item2;
             List<Vector3d> positions = loaded.Item3;
@@ -188,13 +139,13 @@ public partial class MainWindow : Window, ICadHost
             var files = plan.DeferredFiles;
             if (files != null)
             {
-                reading = await RunProgressAsync(title: "Load raw points", work: (workItem) => Ld(files, plan.Options, workItem), cancellable: false);
+                reading = await RunProgressAsync(title: "Load raw points", work: (workItem) => ReadPointFiles(document, profile, files), cancellable: false);
             }
             // Large readings go through a background work item; smaller ones are imported
             // directly.
             if (reading.Points.Count >= fYg)
             {
-                importResult = await RunProgressAsync(title: "Batch point import", work: (workItem) => Md(document, transaction, plan, workItem), cancellable: false);
+                importResult = await RunProgressAsync(title: "Batch point import", work: (workItem) => ImportPointReading(session, transaction, reading, options), cancellable: false);
             }
             else
             {
@@ -289,7 +240,7 @@ public partial class MainWindow : Window, ICadHost
         {
             PointProfiles.LastUsed = plan.Reading.Profile.Name;
         }
-        ck();
+        RefreshStatusBarToggles();
         await RebuildDisplayListAsync();
         if (plan.Zoom && bounds.HasValue)
         {

@@ -317,14 +317,14 @@ public partial class MainWindow : Window, ICadHost
     {
         GaW.SelectionPreview = value;
         SyncViewToggles();
-        bb();
+        PersistDisplay();
     }
 
     private void SetUcsIcon(int value)
     {
         GaW.UcsIcon = value;
         SyncViewToggles();
-        bb();
+        PersistDisplay();
     }
 
     private void Y(object sender, RoutedEventArgs e)
@@ -447,8 +447,8 @@ public partial class MainWindow : Window, ICadHost
                 Name = "CanvasPut", Header = "canvas.put",
                 Icon = new JalteTia.App.Controls.Icon { Kind = "asset.put" },
             };
-            fPut.Items.Add(MenuItem("canvas.addToElevationIntelligence", () => C(true), null, null));
-            fPut.Items.Add(MenuItem("canvas.addToAssetManager", () => C(false), null, null));
+            fPut.Items.Add(MenuItem("canvas.addToElevationIntelligence", () => AddSelectionTo(true), null, null));
+            fPut.Items.Add(MenuItem("canvas.addToAssetManager", () => AddSelectionTo(false), null, null));
             fPut.Items.Add(MenuItem("canvas.put.item3", () => RunCommand("put.item3"), null, null));
             fPut.Items.Add(MenuItem("canvas.put.item4", () => RunCommand("put.item4"), null, null));
             fkitems.Add(fPut);

@@ -228,6 +228,9 @@ public partial class MainWindow
     /// <summary>Turns the view back to north up.</summary>
     private void OnCubeAzimuth(object? sender, RoutedEventArgs e) => SetViewTwist(0);
 
+    /// <summary>The selection goes to a new terrain surface (the elevation model) or to a new block (the asset library).</summary>
+    private void AddSelectionTo(bool surface) => RunCommand(surface ? "_CREATESURFACE" : "_BLOCK");
+
     /// <summary>The division items for the selected polyline.</summary>
     private void AddDivisionItems(ItemCollection items)
     {
