@@ -125,7 +125,7 @@ public partial class MainWindow : Window, ICadHost
         // unchanged.
         if (fA == null)
             GeoGlebas.SetActive(document, eV.Polyline);
-        await RunDivisionAsync();
+        await ResolveDivisionAsync();
     }
 
     /// <summary>Shows the analytic-table chooser for a document; a confirmed choice is applied, recorded as the user default and persisted.</summary>

@@ -113,7 +113,7 @@ var direction = division.Params[UiText.DivisionDirectionKey] as JsonObject
 direction[UiText.DivisionFlipKey] = !((bool?)direction[UiText.DivisionFlipKey]).GetValueOrDefault();
 }
 GaW.Refresh();
-await RunDivisionAsync();
+await ResolveDivisionAsync();
 }
 private async Task PickDivisionSidesAsync()
 {
@@ -166,7 +166,7 @@ RefreshDivisionView();
 return;
 }
 SetBaseSide(baseSide);
-await RunDivisionAsync();
+await ResolveDivisionAsync();
 }
 private async Task<Vector3d?> PickDivisionPointAsync(string prompt, PickFilter? filter = null, bool allowNone = false)
 {
