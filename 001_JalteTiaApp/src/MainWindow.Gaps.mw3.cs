@@ -211,7 +211,8 @@ public partial class MainWindow
 
     private void NavigateBack() => GaW.ZoomPrevious();
 
-    private void NavigateForward() => RunCommand("_ZOOM _NEXT");
+    /// <summary>The canvas keeps no forward history, so "forward" zooms into a window the user picks.</summary>
+    private void NavigateForward() => RunCommand("_ZOOM _WINDOW");
 
     private void RunPan() => RunCommand("_PAN");
 
