@@ -111,7 +111,7 @@ public partial class MainWindow
     Avalonia.Input.Cursor _waitCursor;
     int _waitCursorRequests;
     bool _waitingForAssistant;
-    List<Layer> _watchedLayers = [];
+    HashSet<Layer> _watchedLayers = [];
     object _workLock = new();
     DispatcherTimer? _workTimer;
     Control captionButtons;
@@ -170,7 +170,7 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.GeoPropertyDataWindow, System.Threading.Tasks.Task<bool>> fXR;
     bool fXS;
     string fXT;
-    (JalteTia.Core.Entities.Polyline Host, int Vertex) fXU;
+    (JalteTia.Core.Entities.Polyline Host, int Vertex)? fXU;
     double fXW;
     int fXX;
     Func<JalteTia.App.Dialogs.GeoImageGeorefWindow, System.Threading.Tasks.Task<bool>> fXq;
@@ -318,7 +318,7 @@ public partial class MainWindow
     ContentControl fzQ;
     Popup fzT;
     Avalonia.Controls.Control fzU;
-    Control fzV;
+    AccountAvatar fzV;
     Control fzW;
     static double fzd;
     int fze;

@@ -151,4 +151,10 @@ public sealed class GeoState
     /// <paramref name="to"/>; null without two vertices.</summary>
     public double? ComprimentoCaminho(int from, int to) => Vertices.Count < 2 ? null
         : GeoPerimeter.Path(Vertices.Count, from, to, true).Sum(i => Vector3d.Distance(Vertices[i].Position, Vertices[(i + 1) % Vertices.Count].Position));
+    /// <summary>The entities that mark vertex <paramref name="Vertex"/>: its point block, when it has one.</summary>
+    public IEnumerable<Entity> Vertex(int Vertex) => Vertices[Vertex].Insert is { } insert ? [insert] : [];
+
+    /// <summary>Side <paramref name="Side"/> as its two end points.</summary>
+    public (Vector3d First, Vector3d Second) Line(int Side) =>
+        (Vertices[Side].Position, Vertices[(Side + 1) % Vertices.Count].Position);
 }
