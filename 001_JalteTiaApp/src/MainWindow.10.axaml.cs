@@ -33,7 +33,7 @@ public partial class MainWindow
     /// <summary>Renders one page of the plot preview at the preview size.</summary>
     internal byte[] RenderPlotPng(Document document, Layout layout, PageSetup page, bool transparent = false)
     {
-        return RenderPlotPng(document, layout, page, transparent, fYB, true, false, false);
+        return RenderPlotPng(document, layout, page, transparent, PlotPreviewLongSide, true, false, false);
     }
 
     /// <summary>Shows the plot pages; the host returns the preview window.</summary>
@@ -45,7 +45,7 @@ public partial class MainWindow
 
     public Task ShowPlotPreviewAsync()
     {
-        return PreviewPlotAsync(null, eY);
+        return PreviewPlotAsync(null, () => D(Command.Plot));
     }
 
     /// <summary>Preview the active layout (or the given one) as a single page.</summary>
@@ -67,12 +67,12 @@ public partial class MainWindow
 
         // An explicit request's page wins. Otherwise the page is derived from the target document
         // and layout.
-        PageSetup page = request?.Page ?? A(target, layout);
+        PageSetup page = request?.Page ?? EffectivePageSetup(target, layout);
         string name = layout?.Name ?? cpk.iqh.Cr();
         bool transparent = request?.Transparency ?? false;
         IReadOnlyList<PlotPreviewPage> pages =
             [new PlotPreviewPage(name, () => RenderPlotPng(target, layout!, page, transparent))];
-        return A(pages, name, plot, null);
+        return ShowPlotPreviewAsync(pages, name, plot, null);
     }
 
     internal bool PreviewBeforeExport => fYI.PreviewBeforeExport;
@@ -82,7 +82,7 @@ public partial class MainWindow
     internal byte[] RenderPlotPng(Document document, Layout layout, PageSetup page, bool transparent = false,
         int longSidePixels = 1800, bool useSheetStyles = false, bool filtered = false, bool rebuild = false)
     {
-        using (PlotBatch batch = new PlotBatch(D(false)))
+        using (PlotBatch batch = new PlotBatch(DisplayListBuilderFor(false)))
         {
             LayoutFrame? frame = GaW.Layout;
             // The live display lists are reused only when rebuild is off and the document and
@@ -94,12 +94,12 @@ public partial class MainWindow
             // own style sheet is loaded only when plotting with styles is enabled and a sheet name
             // is set. Otherwise the plot has no style table.
             PlotStyleTable? styles = !useSheetStyles
-                ? A(effective)
+                ? LoadPlotStyleTable(effective)
                 : effective.PlotWithStyles && effective.StyleSheet.Length > 0 ? PlotStyles.Load(effective.StyleSheet) : null;
             // A live plot uses the on-screen window from bZ(). A rebuilt plot passes null, so it
             // is not clipped to the current view.
-            Rect2d? window = live ? bZ() : null;
-            PlotOptions options = PlotBatch.Options(effective, styles, transparent, window, filtered ? fYC : null);
+            Rect2d? window = live ? VisibleWorldExtents() : null;
+            PlotOptions options = PlotBatch.Options(effective, styles, transparent, window, filtered ? GaW.Options.ReviewLayers : null);
 
             PlotSheet sheet;
             if (!live)
@@ -154,7 +154,7 @@ public partial class MainWindow
     /// <summary>Create the palette's content wired to the open document and
     /// result console.</summary>
     private PointsPanel CreatePointsPanel() => new PointsPanel(
-        () => Document, () => Editor, D)
+        () => Document, () => Editor, FocusPointEntity)
     { Report = WriteLine };
 
     /// <summary>Offers the edited chain back to its profile's import script.
@@ -171,7 +171,7 @@ public partial class MainWindow
     {
         WirePointCodeTable();
         GeoPerimeter.SurveyEdited += OnSurveyEdited;
-        Closed += u;
+        Closed += (_, _) => GeoPerimeter.SurveyEdited -= OnSurveyEdited;
     }
 
     private void OnSurveyEdited(Transaction tx, EditorSession editor, int count)
@@ -267,7 +267,7 @@ public partial class MainWindow
         // both are saved together.
         PointCodeTable.Current = PointCodeTable.FromJson(((JsonNode?)fVw.Points)?[cpk.iqh.BgP()]);
         PointCodeTable.Changed += OnPointCodeTableChanged;
-        Closed += V;
+        Closed += (_, _) => PointCodeTable.Changed -= OnPointCodeTableChanged;
     }
 
     private void OnPointCodeTableChanged()
@@ -505,7 +505,7 @@ public partial class MainWindow
     public void ShowPointsPanel(bool? visible = null)
     {
         // Without an explicit value, visibility is set from B for the panel id.
-        Docking.SetVisible(DockManager.PointsPanelId, visible ?? B(DockManager.PointsPanelId));
+        Docking.SetVisible(DockManager.PointsPanelId, visible ?? !Docking.IsVisible(DockManager.PointsPanelId));
     }
 
     private async Task<IReadOnlyList<string>?> PickPointFilesAsync()
@@ -548,22 +548,22 @@ public partial class MainWindow
 
     /// <summary>The first save format the preferences accept, else DWG 2013.</summary>
     public CadSaveFormat DefaultSaveFormat =>
-        CadSaveFormat.All.FirstOrDefault(A) ?? CadSaveFormat.Dwg2013;
+        CadSaveFormat.All.FirstOrDefault(IsPreferredSaveFormat) ?? CadSaveFormat.Dwg2013;
 
     private void LoadPreferences()
     {
         fYI = fVw.Options ?? new JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection();
         SectionMemory.Load(fYI.DialogSections);
-        A<Action<Dictionary<string, bool>>>(cpk.iqh.BgQ(), A,
+        InstallHook<Action<Dictionary<string, bool>>>(cpk.iqh.BgQ(), StoreDialogSections,
             () => SectionMemory.Dirty,
             handler => SectionMemory.Dirty = handler,
             null);
         SectionMemory.LoadValues(fYI.DialogState);
-        A<Action<Dictionary<string, string>>>(cpk.iqh.Bgq(), A,
+        InstallHook<Action<Dictionary<string, string>>>(cpk.iqh.Bgq(), StoreDialogState,
             () => SectionMemory.ValueDirty,
             handler => SectionMemory.ValueDirty = handler,
             null);
-        CD();
+        ApplyPreferences();
     }
 
     /// <summary>Applies the tooltip switch and show delay to every tooltipped
@@ -596,7 +596,7 @@ public partial class MainWindow
     private void RefreshLayerViews()
     {
         Gar.Attach(fva, GaW.Options.IsDarkBackground);
-        fxB?.Reload();
+        _layerManager?.Reload();
     }
 
     private void ApplyUiScale()
@@ -609,7 +609,7 @@ public partial class MainWindow
         // The scale is clamped to 100–200 percent. Example: 150 gives a factor of 1.5, so a base
         // of 12 becomes 18.0.
         double factor = Math.Clamp(fYI.UiScale, 100, 200) / 100.0;
-        foreach (string key in fYh)
+        foreach (string key in SizeToken.All)
         {
             // The first pass removes the application override before reading, so the cached base
             // is the unscaled theme value. Keys with no double resource are skipped from then on.
@@ -653,7 +653,7 @@ public partial class MainWindow
             application.Resources[Forms.CardType] = new Avalonia.Media.FontFamily(fYI.CommandLineFont + Loc.S("theme.mono_suffix"));
         }
 
-        aq();
+        ApplyCommandLineAppearance();
     }
 
     /// <summary>Whether the OS app theme is dark; true off Windows or when the

@@ -114,7 +114,7 @@ namespace JalteTia.App
             _prevInputs.Add(parts[0]);
             foreach (var part in parts)
             {
-                Wizard.Submit(part);
+                fVW.Submit(part);
             }
             GBO.Focus();
         }
@@ -143,7 +143,7 @@ namespace JalteTia.App
                 Content = new Icon { Kind = "Menu" },
             };
             ToolTip.SetTip(button, "Открыть всплывающее меню");
-            button.Click += AutoCompleteMoreButton_Click;
+            button.Click += OpenAutoCompleteMore;
             return button;
         }
 
@@ -217,7 +217,7 @@ namespace JalteTia.App
         {
             // With no suggestions the key is left unhandled so the normal input handling receives
             // it.
-            if (_autoSuggestions.Count == 0)
+            if (_autoSuggestions.Length == 0)
                 return false;
             switch (eventArgs.Key)
             {
@@ -239,7 +239,7 @@ namespace JalteTia.App
                 case Key.Down:
                     eventArgs.Handled = true;
                     // Down stops at the last row and does not wrap.
-                    _autoSelected = Math.Min(_autoSelected + 1, _autoSuggestions.Count - 1);
+                    _autoSelected = Math.Min(_autoSelected + 1, _autoSuggestions.Length - 1);
                     RefreshAutoCompleteSelection();
                     PreviewSelectedSuggestion();
                     return true;
@@ -250,7 +250,7 @@ namespace JalteTia.App
         private string? GetSelectedSuggestionInput()
         {
             // -1 means no row is selected, and any index outside the list also yields null.
-            if (_autoSelected < 0 || _autoSelected >= _autoSuggestions.Count)
+            if (_autoSelected < 0 || _autoSelected >= _autoSuggestions.Length)
                 return null;
             var input = _autoSuggestions[_autoSelected].Input;
             // When the selected row already equals the normalised typed text, there is nothing to
@@ -351,8 +351,8 @@ namespace JalteTia.App
                 menu.Items.Add(heightMenu);
             }
             menu.Items.Add(new Separator());
-            menu.Items.Add(MenuCommand("Закрепление продукта…", OpenLicensePin, "Ctrl+Alt+L", null));
-            menu.Open(sender as Control ?? MoreButton);
+            menu.Items.Add(MenuCommand("Закрепление продукта…", OpenAccount, "Ctrl+Alt+L", null));
+            menu.Open(sender as Control ?? CommandLineBar);
         }
 
         private void CloseSuggestionList(object? sender, RoutedEventArgs eventArgs)

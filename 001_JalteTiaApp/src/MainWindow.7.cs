@@ -36,7 +36,7 @@ public partial class MainWindow : Window, ICadHost
     {
         int count = state.Vertices.Count;
         IReadOnlyList<Vector3d> edgePoints = [state.Vertices[edge].Position, state.Vertices[(edge + 1) % count].Position];
-        A(edgePoints);
+        FitView(edgePoints);
     }
 
     /// <summary>Object snap menu.</summary>
@@ -101,14 +101,14 @@ public partial class MainWindow : Window, ICadHost
         RefreshOsnapMenu();
         // The handler is attached after the settings are restored, so restoring them does not
         // raise Changed into it.
-        fVZ.Changed += l;
+        fVZ.Changed += OnDraftingSettingsChanged;
         GAR.ContextMenu = OsnapMenu;
         GAm.ContextMenu = BuildGridMenu();
         GAN.ContextMenu = BuildSnapMenu();
-        cm();
-        cN();
+        UpdateStatusToggles();
+        SyncViewToggles();
         TemporarySnapMenu = BuildTemporarySnapMenu();
-        GaW.TemporarySnapMenuRequested += M;
+        GaW.TemporarySnapMenuRequested += OnSnapMenuRequested;
         fVz.DraftingSettingsDialog = ShowDraftingSettingsAsync;
     }
 
@@ -256,7 +256,7 @@ public partial class MainWindow : Window, ICadHost
 
         menu.Items.Add(new Separator());
         MenuItem settings = new MenuItem { Name = "", Header = "" };
-        settings.Click += aQ;
+        settings.Click += (_, _) => _ = ShowDraftingSettingsAsync(DraftingSettingsTab.ObjectSnap);
         menu.Items.Add(settings);
         return menu;
     }
@@ -286,13 +286,13 @@ public partial class MainWindow : Window, ICadHost
         // The mode turns on only when none of its bits are set. A mode that is partly set is
         // turned off.
         bool on = (fVZ.SelectedOsnapModes & mode) == 0;
-        ChangeDraftingSettings(() => fVZ.SelectOsnapMode(mode, on));
+        ChangeDraftingSettings(() => fVZ.SetOsnapMode(mode, on));
     }
 
     private ContextMenu BuildGridMenu()
     {
         MenuItem settings = new MenuItem { Name = "", Header = "" };
-        settings.Click += aq;
+        settings.Click += (_, _) => _ = ShowDraftingSettingsAsync(DraftingSettingsTab.SnapAndGrid);
         ContextMenu menu = new ContextMenu { Name = "" };
         menu.Items.Add(settings);
         return menu;
@@ -361,7 +361,7 @@ public partial class MainWindow : Window, ICadHost
             // The menu is closed before the settings dialog opens so the two are not shown
             // together.
             menu.Close();
-            aQ(sender, e);
+            _ = ShowDraftingSettingsAsync(DraftingSettingsTab.ObjectSnap);
         };
         menu.Items.Add(settings);
         return menu;
@@ -418,7 +418,7 @@ public partial class MainWindow : Window, ICadHost
                     // command line is cleared.
                     if (GaW.TabDynamicField(GBO.Text))
                     {
-                        b(string.Empty, false);
+                        SetInputText(string.Empty, false);
                         e.Handled = true;
                         return true;
                     }
@@ -439,13 +439,13 @@ public partial class MainWindow : Window, ICadHost
                 if (e.KeyModifiers == KeyModifiers.Control)
                 {
                     e.Handled = true;
-                    cb();
+                    PutSelectionCycling(GetSelectionCycling() == 0 ? 2 : 0);
                     return true;
                 }
 
                 break;
             case Key.Escape:
-                if (cC())
+                if (DismissSelectionCycle())
                 {
                     e.Handled = true;
                     return true;
@@ -489,16 +489,16 @@ public partial class MainWindow : Window, ICadHost
     [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(SaveFilePicker), nameof(ConfirmSaveChanges), nameof(ConfirmVersionChange))]
     private void WireDefaultDialogs()
     {
-        SaveFilePicker = A;
-        ConfirmSaveChanges = O;
-        ConfirmVersionChange = n;
+        SaveFilePicker = PickSaveFormatAsync;
+        ConfirmSaveChanges = AskSaveChangesAsync;
+        ConfirmVersionChange = AskVersionChangeAsync;
     }
 
     /// <summary>Keeps the title on the open drawing's name.</summary>
     private void UpdateTitle()
     {
         Title = Res.UI.FormatString(Res.UI.aCG, DrawingName, (fva?.IsModified ?? false) ? Res.UI.aiW : string.Empty);
-        cQ();
+        UpdateTitleText();
     }
 
     private void OnDocumentModifiedChanged(object? sender, EventArgs e)
@@ -536,9 +536,9 @@ public partial class MainWindow : Window, ICadHost
     public Task NewDrawingAsync(string template)
     {
         Document fresh = DrawingTemplates.Create(template);
-        A(fresh, D(false).Build(fresh, null));
+        AddDrawing(fresh, DisplayListBuilderFor(false).Build(fresh, null));
         WriteLine($"Created {template} drawing: {DrawingName}.");
-        t();
+        SyncStartPage();
         return Task.CompletedTask;
     }
 
@@ -552,7 +552,7 @@ public partial class MainWindow : Window, ICadHost
     {
         foreach (DrawingTab tab in _drawings)
         {
-            B(tab);
+            ReleaseDrawing(tab);
         }
         // The flag is set before Close so OnClosing skips the unsaved-changes prompt.
         fwQ = true;
@@ -568,13 +568,13 @@ public partial class MainWindow : Window, ICadHost
         // and no remote bridge is connected.
         if (fwQ || !_drawings.Any(static tab => tab.IsModified) && !remoteConnected)
         {
-            at();
+            StopTimersAndHooks();
             return;
         }
 
         // Otherwise the close is cancelled, and the confirmation runs later on the UI thread,
         // outside this handler.
         e.Cancel = true;
-        Dispatcher.UIThread.Post(Ex);
+        Dispatcher.UIThread.Post(ConfirmAndClose);
     }
 }

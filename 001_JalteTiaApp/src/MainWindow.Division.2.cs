@@ -38,7 +38,7 @@ public partial class MainWindow
             record = leaf == null
                 ? null
                 : GeoDivision.All(document).LastOrDefault(r => r
-                    .ResultPaths.Contains(leaf.Path, StringComparer.Ordinal));
+                    .Parcels.Contains(leaf.State.Settings.Id, StringComparer.Ordinal));
         }
 
         switch (action)
@@ -58,16 +58,16 @@ public partial class MainWindow
                     : record is { Locked: false }
                         ? "Opção Travado: desmarque para apagar ou restaurar."
                         : "Preso: altere pelo Ajuste antes, ou apague o recorte");
-                az();
+                RefreshDivisionTree();
                 return;
             // The Edit, Adjust and Lock/Unlock/Delete cases need a record. With a null record they
             // match no case, and the action does nothing.
             case DivisionNodeAction.Edit when record != null:
-                this.a(record);
-                _ = BC();
+                OpenVirtualMatrix(record);
+                _ = ResolveDivisionAsync();
                 return;
             case DivisionNodeAction.Adjust when record != null:
-                this.A(record);
+                OpenAdjust(record);
                 return;
             case DivisionNodeAction.Lock or DivisionNodeAction.Unlock or DivisionNodeAction.Delete
                 when record != null:
@@ -94,8 +94,8 @@ public partial class MainWindow
                     txn.Commit();
                 }
 
-                Bg();
-                az();
+                ReloadGlebaPanels();
+                RefreshDivisionTree();
                 return;
         }
     }
@@ -129,7 +129,7 @@ public partial class MainWindow
         // This runs after success and after failure alike, so the tree never keeps pointing at a
         // node whose parcel was renamed or replaced.
         fwC = null; // selecionado pode ter sumido/mudado de identidade
-        az();
+        RefreshDivisionTree();
     }
 
     /// <summary>
@@ -153,22 +153,22 @@ public partial class MainWindow
         var record = matrix.Cut
                      ?? (matrix.Leaf == null
                          ? null
-                         : GeoDivision.All(document).LastOrDefault(r => r.ResultPaths
-                                                                            .Contains(matrix.Leaf.Path, StringComparer.Ordinal)));
+                         : GeoDivision.All(document).LastOrDefault(r => r.Parcels
+                                                                            .Contains(matrix.Leaf.State.Settings.Id, StringComparer.Ordinal)));
         if (record == null)
         {
             return null;
         }
 
         var parcels = GeoGlebas.All(document)
-            .Where(p => p.Division?.Matrix == record.MatrixName)
+            .Where(p => record.Parcels.Contains(p.State.Settings.Id))
             .ToList();
         var preview = new DivisionPreview
         {
             Parcels = parcels
                 .Select((p, i) => new DivisionPreviewParcel(
-                    $"{i + 1} - {p.Descriptive}",
-                    p.Polyline.Vertices.Select(v => v.Location).ToList()))
+                    [p.Polyline.Vertices.Select(v => v.Location).ToList()], DivisionPanel.ParcelAci(i),
+                    $"{i + 1} - {p.Name}", p.Polyline.Vertices.FirstOrDefault().Location))
                 .ToList(),
         };
         // The adjustment is computed even for a locked cut. Locking only hides the drag handles;
@@ -179,8 +179,7 @@ public partial class MainWindow
         {
             handles.AddRange(
                 adjustment.Adjuster.Handles()
-                    .Select(h => new DivisionPreviewHandle(
-                        h.Location.X, h.Location.Y, h.Dependent, h.InvertedOnly)));
+                    .Select(h => new DivisionPreviewHandle(h.Point, h.Locked, string.Empty, h.Role, h.Locked)));
         }
 
         return preview with
@@ -188,7 +187,7 @@ public partial class MainWindow
             Handles = handles,
             Lines = fwc is { } adj
                 ? adj.Adjuster.Lines
-                    .Select(l => (IReadOnlyList<Vector3d>)new[] { l.A, l.B }).ToArray()
+                    .Select(l => (IReadOnlyList<Vector3d>)new[] { l.Entry, l.Exit }).ToArray()
                 : Array.Empty<IReadOnlyList<Vector3d>>(),
             Matrix = record.Matrix.Vertices.Select(v => v.Location).ToList(),
         };
@@ -252,8 +251,8 @@ public partial class MainWindow
                                 + string.Join(", ", edited.Pending.Select(n => $"{n.Item1} ({n.Item2})"))
                               : string.Empty)
                           + ".");
-                Bg();
-                az();
+                ReloadGlebaPanels();
+                RefreshDivisionTree();
                 return true;
             }
         }
@@ -261,7 +260,7 @@ public partial class MainWindow
         {
             WriteLine("Ajuste de vértice: " + ex.Message);
             _divisionPanel?.SetHint("Ajuste inválido: " + ex.Message);
-            az();
+            RefreshDivisionTree();
             return false;
         }
     }
@@ -274,7 +273,7 @@ public partial class MainWindow
     {
         // The timer is created once and then reused. Stop followed by Start restarts the 200 ms
         // countdown, so a burst of changes leads to a single refit after the last one.
-        fWY ??= new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, L);
+        fWY ??= new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, OnDivisionRefitTick);
         fWY.Stop();
         fWY.Start();
     }
@@ -291,10 +290,10 @@ public partial class MainWindow
             return;
         }
 
-        GaW.SetDivisionPreview(session.B());
+        GaW.SetDivisionPreview(session.Preview());
         if (session.Adjust != null)
         {
-            this.A(session);
+            ShowAdjustAreas(session);
             return;
         }
 
@@ -350,12 +349,12 @@ public partial class MainWindow
         _divisionPanel?.Close();
         if (!clear)
         {
-            _divisionPanel?.ShowResult("Esperando ponto de divisão (desenho).", null);
+            _divisionPanel?.ShowResult("Esperando ponto de divisão (desenho).", null, 0, false);
             _divisionPanel?.SetHint("Divisão em...");
             WriteLine("_Cancel_Block: APP: Divisão em...");
         }
 
-        az();
+        RefreshDivisionTree();
         return true;
     }
 
@@ -381,7 +380,13 @@ public partial class MainWindow
             && session.Solution is { Valid: true, } plainStep
             && session.Setup is { } plainSetup)
         {
-            return this.A(() => GeoDivision.Apply(document, plainSetup, plainStep));
+            return TryApplyDivision(() =>
+            {
+                using var txn = document.StartTransaction("Criar divisão");
+                var made = GeoDivision.ApplyPlain(editor, txn, plainSetup, plainStep, plain);
+                txn.Commit();
+                return made;
+            });
         }
 
         // Nothing is applied while the preview is still computing or the solution is invalid, so a
@@ -434,7 +439,7 @@ public partial class MainWindow
             _divisionPanel?.Close();
             fwC = null;
             _divisionPanel?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "
-                            + $"{applied.NewVertices.Count} vértices novos.", null);
+                            + $"{applied.NewVertices.Count} vértices novos.", null, 0, false);
             // Pending targets are reported, but they don't undo the applied division.
             _divisionPanel?.SetHint(notes.Count > 0
                 ? "Previsão não atendida: " + string.Join(", ", notes.Select(n => $"{n.Parcel} ({n.Residues})")) + "."
@@ -446,8 +451,8 @@ public partial class MainWindow
                 WriteLine("Opções: " + note);
             }
 
-            Bg();
-            az();
+            ReloadGlebaPanels();
+            RefreshDivisionTree();
             return true;
         }
         catch (InvalidOperationException ex)
@@ -467,7 +472,13 @@ public partial class MainWindow
         // points.
         if (adjust.PlainSource is { } plain)
         {
-            return this.A(() => GeoDivision.Apply(document, plain, session.Params));
+            return TryApplyDivision(() =>
+            {
+                using var txn = document.StartTransaction("Criar divisão");
+                var made = adjust.FinishPlain(editor, txn);
+                txn.Commit();
+                return made;
+            });
         }
 
         try
@@ -496,7 +507,7 @@ public partial class MainWindow
             _divisionPanel?.Close();
             fwC = null;
             _divisionPanel?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "
-                            + $"{applied.NewVertices.Count} vértices novos.", null);
+                            + $"{applied.NewVertices.Count} vértices novos.", null, 0, false);
             _divisionPanel?.SetHint(notes.Count > 0
                 ? "Previsão não atendida: " + string.Join(", ", notes.Select(n => $"{n.Parcela} ({n.Motivo})"))
                   + "; corrija pelos literais."
@@ -504,8 +515,8 @@ public partial class MainWindow
             WriteLine("Divisão em...: "
                       + string.Join(", ", applied.Parcels.Select(p => p.Name))
                       + $"; vértices novos: {applied.NewVertices.Count}.");
-            Bg();
-            az();
+            ReloadGlebaPanels();
+            RefreshDivisionTree();
             return true;
         }
         catch (InvalidOperationException ex)

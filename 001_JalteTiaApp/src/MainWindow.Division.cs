@@ -132,29 +132,29 @@ public partial class MainWindow : Window, ICadHost
     {
         var panel = new DivisionPanel
         {
-            PickPoint = au,
-            PickPolygon = this.L,
-            PickEntity = l,
-            AcceptRequested = Eq,
-            AdjustRequested = ER,
-            AddBreakRequested = ay,
-            PickEdges = aZ,
-            HideLabelsChanged = this.P,
-            LockFixedChanged = p,
-            CancelRequested = Er,
-            ToolChosen = this.a,
-            PickSide = BA,
-            PickAreaSide = Ba,
-            NodeAction = this.A,
-            Renamed = this.A,
-            PointNames = ES,
-            AccessNames = Es,
-            BeforeChanged = this.Q,
+            PickPoint = PickSurveyPointAsync,
+            PickPolygon = prompt => PickPolylinePointsAsync(fvB, prompt),
+            PickEntity = PickDivisionEntityAsync,
+            AcceptRequested = () => ApplyDivision(),
+            AdjustRequested = () => StartAdjust(),
+            AddBreakRequested = AddDivisionBreakAsync,
+            PickEdges = PickDivisionEdgesAsync,
+            HideLabelsChanged = this.SetDivisionLabelsHidden,
+            LockFixedChanged = LockDivisionVertices,
+            CancelRequested = () => CancelDivision(),
+            ToolChosen = this.UseDivisionTool,
+            PickSide = PickDivisionSidesAsync,
+            PickAreaSide = PickDivisionSidesAsync,
+            NodeAction = this.OnDivisionNodeAction,
+            Renamed = this.RenameDivisionParcel,
+            PointNames = SurveyPointNames,
+            AccessNames = GlebaNames,
+            BeforeChanged = this.SetDivisionBefore,
             MatrixShownChanged = OnMatrixShownChanged,
-            SolutionChosen = this.ag
+            SolutionChosen = this.SelectDivisionCriterion
         };
-        panel.ParamsChanged += Bb;
-        GaW.DivisionHandlePressed += this.c;
+        panel.ParamsChanged += ScheduleDivisionRefit;
+        GaW.DivisionHandlePressed += this.BeginDivisionHandleEdit;
         GaW.DivisionHandleDragged += this.OnDivisionHandleDragged;
         GaW.DivisionHandleContext += this.OnDivisionHandleContext;
         GaW.DivisionLineDoubleClicked += this.OnDivisionLineDoubleClicked;
@@ -240,7 +240,7 @@ public partial class MainWindow : Window, ICadHost
                 this._divisionPanel.SetHint(cpk.iqh.Rc());
             }
             this.RefreshDivisionTree();
-            this.Bc();
+            this.RefreshDivisionView();
             return;
         }
         // Rebuilds the session only when a different adjustment is open; the same one just
@@ -262,7 +262,7 @@ public partial class MainWindow : Window, ICadHost
             this._divisionPanel.ShowAdjust(true, open.FixedPoints.Count > 0);
             this._divisionPanel.SetHint(cpk.iqh.Baz());
         }
-        this.Bc();
+        this.RefreshDivisionView();
     }
 
     private static DivisionTool ToolFor(JsonObject parameters)
@@ -316,7 +316,7 @@ public partial class MainWindow : Window, ICadHost
         this._divisionPanel.ShowAdjust(true, adjust.FixedPoints.Count > 0);
         this._divisionPanel.SetHint(cpk.iqh.BBc());
         this.WriteLine(cpk.iqh.BBD());
-        this.Bc();
+        this.RefreshDivisionView();
         return true;
     }
 
@@ -333,7 +333,7 @@ public partial class MainWindow : Window, ICadHost
             this.WriteLine(cpk.iqh.BBe() + reason);
             return false;
         }
-        this.f(true);
+        this.CancelDivision(true);
         this.Docking.SetVisible(cpk.iqh.aT(), true);
         this.fWX = new DivisionSession(document, adjust.Setup.Matrix,
             (JsonObject)adjust.Setup.Params.DeepClone(), record)
@@ -345,7 +345,7 @@ public partial class MainWindow : Window, ICadHost
         this._divisionPanel.Load(ToolFor(adjust.Setup.Params), adjust.Setup.Matrix, this.fWX.Params, true, false);
         this._divisionPanel.ShowAdjust(true, adjust.FixedPoints.Count > 0);
         this._divisionPanel.SetHint(cpk.iqh.BBF() + record.MatrixName + cpk.iqh.BBf());
-        this.Bc();
+        this.RefreshDivisionView();
         return true;
     }
 
@@ -360,7 +360,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 return;
             }
-            this.fWX!.A(true);
+            this.fWX!.Dry(true);
         }
         if (this.fWX is not { } session)
         {
@@ -377,7 +377,7 @@ public partial class MainWindow : Window, ICadHost
                 {
                     return;
                 }
-                session.A(true);
+                session.Dry(true);
                 if (loaded.Count != session.AdjustHandles.Count)
                 {
                     return;
@@ -404,7 +404,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // Recalculo lento: adia o movimento para o temporizador.
             this.fwb = (handle, point);
-            this.fwB ??= new DispatcherTimer(TimeSpan.FromMilliseconds(60d), DispatcherPriority.Input, k);
+            this.fwB ??= new DispatcherTimer(TimeSpan.FromMilliseconds(60d), DispatcherPriority.Input, OnDragTimerTick);
             this.fwB.Stop();
             this.fwB.Start();
             return;
@@ -431,7 +431,7 @@ public partial class MainWindow : Window, ICadHost
         var before = held;
         var ok = areas.Drag(held.Line, held.Role, held.Index, point,
             this.GaW.Viewport.PixelsToWorld(10d));
-        if (ok && before.Role == AdjustRole.Through)
+        if (ok && before.Role == AdjustRole.Break)
         {
             // Os indices das quebras mudam: segue a mais perto do ponto.
             var order = areas.Lines[held.Line].Breaks;
@@ -442,7 +442,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // The final preview is drawn only on release; Touch marks the adjustment changed only
         // then, not on every move.
-        this.GaW.SetDivisionPreview(end ? session.B() : session.A(true));
+        this.GaW.SetDivisionPreview(end ? session.Preview() : session.Dry(true));
         this.ShowAdjustAreas(session);
         if (end)
         {
@@ -458,7 +458,7 @@ public partial class MainWindow : Window, ICadHost
         }
         var adjuster = adjust.Adjuster;
         panel.ShowAdjustAreas(adjust.Names, adjuster.Areas,
-            [.. adjuster.Lines.Select(l => l.M2Ratio()?.Item1)],
+            [.. adjuster.Lines.Select(l => (double?)l.TargetM2)],
             adjuster.Fail);
     }
 
@@ -471,7 +471,7 @@ public partial class MainWindow : Window, ICadHost
         }
         var held = session.AdjustHandles[handle];
         // Only Through handles are breaks that can be removed; other roles just get a hint.
-        if (held.Role != AdjustRole.Through)
+        if (held.Role != AdjustRole.Break)
         {
             this._divisionPanel?.SetHint(cpk.iqh.BBg());
             return;
@@ -480,7 +480,7 @@ public partial class MainWindow : Window, ICadHost
         {
             this._divisionPanel?.SetHint(cpk.iqh.BBH() + adjust.Adjuster.Fail);
         }
-        this.Bc();
+        this.RefreshDivisionView();
     }
 
     private void OnDivisionLineDoubleClicked(int handle)
@@ -513,14 +513,14 @@ public partial class MainWindow : Window, ICadHost
 
     public Task DivideAsync()
     {
-        if (!this.A(out var document, out _, false))
+        if (!this.TryGetActiveSession(out var document, out _, false))
         {
             return Task.CompletedTask;
         }
         // Division needs either an existing gleba or at least one polyline in model space; a 3D
         // polyline counts only when ClosedSimple is true.
         if (GeoGlebas.All(document).Count == 0 && !document.ModelSpace.Entities.Any(
-            e => e is Polyline || e is Polyline3d p3d && p3d.ClosedSimple()))
+            e => e is Polyline || e is Polyline { Is3D: true, IsClosed: true }))
         {
             this.WriteLine(cpk.iqh.BBI());
             return Task.CompletedTask;
@@ -536,21 +536,21 @@ public partial class MainWindow : Window, ICadHost
     // Redivide a gleba selecionada pela ultima memoria que a tem.
     public Task RedoDivisionAsync()
     {
-        if (!this.A(out var document, out _, false))
+        if (!this.TryGetActiveSession(out var document, out _, false))
         {
             return Task.CompletedTask;
         }
-        var gleba = GeoGlebas.All(document).FirstOrDefault(g => g.IsSelected(document));
+        var gleba = GeoGlebas.All(document).FirstOrDefault(g => g.Polyline == GeoGlebas.Active(document));
         // Uses the last record for the selected gleba; with several records the newest in list
         // order wins.
-        if (gleba is null || GeoDivision.All(document).LastOrDefault(r => r.Gleba == gleba.Id) is not { } memory)
+        if (gleba is null || GeoDivision.All(document).LastOrDefault(r => r.MatrixId == gleba.State.Settings.Id) is not { } memory)
         {
             this.WriteLine(cpk.iqh.BBj());
             return Task.CompletedTask;
         }
         this.Docking.SetVisible(cpk.iqh.aT(), true);
         this.OpenVirtualMatrix(memory);
-        return this.BC();
+        return this.ResolveDivisionAsync();
     }
 
     private void RefreshDivisionTree()
@@ -574,7 +574,7 @@ public partial class MainWindow : Window, ICadHost
             ? null : GeoDivision.MatrixShown(document));
         if (this.fWX is null)
         {
-            this.GaW.SetDivisionPreview(this.BB());
+            this.GaW.SetDivisionPreview(this.BuildDivisionPreview());
         }
     }
 
@@ -586,7 +586,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        this.f(true);
+        this.CancelDivision(true);
         var fj = GeoDivision.WithoutLines(record.Params);
         // This flag is turned off in the copy without lines before the tool is chosen from the
         // same keys used by ToolFor.

@@ -381,7 +381,7 @@ public partial class MainWindow
     Func<int>? _assistantClientCount;
     Window? _assistantWindow;
     Func<Task<string>> fWZ;
-    bool fWz;
+    bool? fWz;
     TextBlock fvO;
     Func<IReadOnlyList<BlockEditItem>, string, Window> fvP;
     Action<BusyWindow>? fvQ;
@@ -401,6 +401,6 @@ public partial class MainWindow
     Func<CadastroTechniciansWindow, Task> fvv;
     Func<string?> fvw;
     int fwa;
-    (int handle, JalteTia.Core.Geometry.Vector3d point) fwb;
+    (int handle, JalteTia.Core.Geometry.Vector3d point)? fwb;
     System.Runtime.CompilerServices.ConditionalWeakTable<Layout, LayoutVisit> _layoutVisits = new();
 }

@@ -146,4 +146,7 @@ public sealed class GeoState
     /// </summary>
     public string SideName(int Side) => Vertices[Side].Name + "-"
         + Vertices[(Side + 1) % Vertices.Count].Name;
+
+    /// <summary>The parcel's name, as its property data holds it.</summary>
+    public string Name => Settings.Property?.Parcela ?? string.Empty;
 }
