@@ -28,7 +28,7 @@ public partial class MainWindow
         RunCommand("commandmanager");
     }
 
-    private void OnLayerPalette(object? sender, RoutedEventArgs e) => Viewer.ContextMenu?.Open(Viewer);
+    private void OnLayerPalette(object? sender, RoutedEventArgs e) => Gar.ContextMenu?.Open(Gar);
     private void OnVisibilityMenu(object? sender, RoutedEventArgs e) => OsnapMenu?.Open(OsnapButton);
     private void OnOrthoMenu(object? sender, RoutedEventArgs e) => SavingMenu().Open(SavingButton);
 
@@ -164,7 +164,7 @@ public partial class MainWindow
     {
         fVZ.IsometricSnap = !fVZ.IsometricSnap;
         WriteLine(fVZ.IsometricSnap ? UiText.IsoSnapOn : UiText.IsoSnapOff);
-        RefreshSnapReadout();
+        UpdateStatusToggles();
     }
 
     public IReadOnlyList<DrawingTab> Drawings => _drawings;
@@ -279,7 +279,7 @@ public partial class MainWindow
             return;
         // Tab state and the viewport snapshot are captured before the display list is swapped out
         // and the document unbound. This keeps them from reflecting an empty view.
-        CaptureTabState(tab);
+        ParkLayout(tab);
         tab.ParkedView = GaW.Viewport.Snapshot();
         // Swapping in null hands the live display list to the tab. It stays owned there until
         // ActivateDrawing takes it back or DisposeParkedLists releases it.
@@ -313,8 +313,8 @@ public partial class MainWindow
     private void SyncStartPage()
     {
         bool onStartPage = StartPage.IsVisible;
-        if (_overlay != null)
-            _overlay.Suppressed = onStartPage;
+        if (_dockManager != null)
+            _dockManager.Suppressed = onStartPage;
         foreach (var control in StartPageHidden)
             control.IsVisible = !onStartPage;
         var palette = _paletteWindow;

@@ -89,7 +89,7 @@ public partial class MainWindow : Window, ICadHost
         {
             proceed => proceed,
             cancel => cancel,
-            _ => MessageChoice.Cancel.Result
+            _ => MessageChoice.Cancel.Id
         };
     }
 
@@ -151,7 +151,7 @@ public partial class MainWindow : Window, ICadHost
             ? await SigefZoneQuestion(window) : await window.ShowDialog<string>(this) ?? "";
         // The answer is written only when Fuso accepts it for the sheet's state and a session is
         // open; otherwise the drawing is left as it was.
-        if (SigefSheet.Fuso(value, snapshot.State) is not null && _session is { } session)
+        if (SigefSheet.Fuso(value, snapshot.State) is not null && fvB is { } session)
         {
             int written;
             // Nothing is committed when no field was written, so the transaction is disposed
@@ -263,7 +263,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Refreshes the assistant setup and returns its description.</summary>
     private async Task<string> RefreshAssistantSetupAsync()
     {
-        AssistantSetup setup = GetAssistant().Setup;
+        AssistantSetup setup = EnsureAssistantPanel().Setup;
         // No cancellation token is passed, so the refresh runs to completion before the
         // description is built.
         await setup.RefreshAsync(default);

@@ -63,7 +63,7 @@ namespace JalteTia.App
                 {
                     // The batch only exists to build a sheet for measuring. It is disposed as soon
                     // as the extents are read, and nothing it rendered is kept.
-                    using (PlotBatch batch = new PlotBatch(PlotResources(false)))
+                    using (PlotBatch batch = new PlotBatch(DisplayListBuilderFor(false)))
                     {
                         extents = PlotRenderer.Extents(batch.Add(project, layout, page, options));
                     }

@@ -74,7 +74,7 @@ public partial class MainWindow : Window, ICadHost
             or UnauthorizedAccessException or System.Net.Http.HttpRequestException or TaskCanceledException)
         { refusal = ex is InvalidOperationException ? ex.Message : cpk.iqh.cfN() + ex.Message.TrimEnd('.') + cpk.iqh.cfn(); }
         WriteLine(refusal);
-        await a(cpk.iqh.cfO(), refusal);
+        await ShowInfo(cpk.iqh.cfO(), refusal);
     }
     private async Task InsertLayoutsFromFileAsync()
     {
@@ -122,7 +122,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task ExportSigefOdsAsync()
     {
         // Exits unless the Sigef license area check passes.
-        if (!A(LicenseArea.Sigef, cpk.iqh.cfr())) return;
+        if (!CheckLicense(LicenseArea.Sigef, cpk.iqh.cfr())) return;
         Document? document = fva;
         if (document is null)
         {
@@ -146,7 +146,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // SigefOdsQuestion and SigefOdsPath replace the dialogs when set. When they are null,
             // the built-in dialogs are used.
-            string choice = await (SigefOdsQuestion ?? new Func<JalteTia.App.Dialogs.MessageRequest, Task<string>>(A)).Invoke(new JalteTia.App.Dialogs.MessageRequest
+            string choice = await (SigefOdsQuestion ?? new Func<JalteTia.App.Dialogs.MessageRequest, Task<string>>(ShowMessage!)).Invoke(new JalteTia.App.Dialogs.MessageRequest
             {
                 Title = cpk.iqh.cfs(),
                 Heading = cpk.iqh.cfT() + report.Summary + cpk.iqh.eR(),
@@ -171,7 +171,7 @@ public partial class MainWindow : Window, ICadHost
         }
 
         string name = SigefOds.FileName(sheet, ods);
-        string? destination = await (SigefOdsPath is null ? aE(name) : SigefOdsPath(name));
+        string? destination = await (SigefOdsPath is null ? PickExportPathAsync(name) : SigefOdsPath(name));
         if (destination is null) return;
         string fileName = Path.GetFileName(destination);
         // An invalid file name can be replaced with the safe form in the same folder. Choosing
@@ -181,7 +181,7 @@ public partial class MainWindow : Window, ICadHost
             string safe = SigefFileName.Safe(fileName);
             string overwrite = cpk.iqh.BMy();
             string edit = cpk.iqh.cdJ();
-            string save = await (SigefOdsQuestion ?? new Func<JalteTia.App.Dialogs.MessageRequest, Task<string>>(A)).Invoke(new JalteTia.App.Dialogs.MessageRequest
+            string save = await (SigefOdsQuestion ?? new Func<JalteTia.App.Dialogs.MessageRequest, Task<string>>(ShowMessage!)).Invoke(new JalteTia.App.Dialogs.MessageRequest
             {
                 Title = cpk.iqh.cfs(),
                 Heading = cpk.iqh.cfv() + fileName + cpk.iqh.atY(),
@@ -208,8 +208,11 @@ public partial class MainWindow : Window, ICadHost
         var sigefColors = fYI.GeoSigefOriginalColors;
         try
         {
-            string? saved = await A(cpk.iqh.cfx(), (p, tok) => SigefOds.Export(destination,
-                SigefAlterationBook.Apply(sheet, sigefColors), this.afn(p), tok));
+            string? saved = await RunWithProgressAsync(cpk.iqh.cfx(), (p, tok) =>
+            {
+                File.WriteAllBytes(destination, SigefOds.Generate(sheet, sigefColors));
+                return destination;
+            });
             // A null result means the progress operation was cancelled, so no success message is
             // written.
             if (saved is null) return;

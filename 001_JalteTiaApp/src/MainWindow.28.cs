@@ -42,7 +42,7 @@ public partial class MainWindow : Window, ICadHost
             }
             // A nearest-vertex lookup runs only when no vertex is snapped. Both indices use -1 for
             // "none", so at most one of value and value2 is ever non-negative.
-            int value2 = value >= 0 ? -1 : (MainWindow.a(HaH, point, c()) ?? (-1));
+            int value2 = value >= 0 ? -1 : (MainWindow.NearestVertex(HaH, point, c()) ?? (-1));
             (int, int, int, bool?) key = (HaF, value, value2, HaC);
             // The toggle state is part of the key, so flipping it with Toggle forces a rebuild
             // even if the cursor has not moved.
@@ -54,8 +54,8 @@ public partial class MainWindow : Window, ICadHost
             // A snapped vertex yields its computed side list. A nearest vertex alone is
             // highlighted as a single index, and with neither the list is empty.
             Hag = (value >= 0) ? a(value) : ((value2 < 0) ? new List<int>() : new List<int> { value2 });
-            Haj.fXl?.ShowLive(cpk.iqh.cDt() + D());
-            return Hak = MainWindow.A(Hai, HaH, Hag, CadColor.FromIndex(fWs), LineWeight.ByLayer);
+            Haj._geoPanel?.ShowLive(cpk.iqh.cDt() + D());
+            return Hak = MainWindow.BuildStretchPolylines(Hai, HaH, Hag, CadColor.FromIndex(fWs), LineWeight.ByLayer);
         }
 
         /// <summary>
@@ -157,12 +157,12 @@ public partial class MainWindow : Window, ICadHost
                 return false;
             }
             // The near test delegate is created on first use and reused on later calls.
-            return System.Linq.Enumerable.Any(MainWindow.B((Entity)polyline), NearTest ?? (NearTest = IsNear));
+            return System.Linq.Enumerable.Any(MainWindow.GetSnapPoints((Entity)polyline), NearTest ?? (NearTest = IsNear));
         }
 
         internal bool IsNear(Vector3d candidate)
         {
-            return MainWindow.A(candidate, Point) <= Tolerance;
+            return Vector3d.Distance(candidate, Point) <= Tolerance;
         }
     }
 
@@ -238,7 +238,7 @@ public partial class MainWindow : Window, ICadHost
             if (num != LastVertex)
             {
                 LastVertex = num;
-                LivePreviewCache = MainWindow.A(Document, State, PathTo(num), CadColor.FromIndex(fWs), LineWeight.ByLayer);
+                LivePreviewCache = MainWindow.BuildStretchPolylines(Document, State, PathTo(num), CadColor.FromIndex(fWs), LineWeight.ByLayer);
             }
             return LivePreviewCache;
         }
@@ -253,7 +253,7 @@ public partial class MainWindow : Window, ICadHost
                 {
                     // Reports side count and total length along the path. For example, a path over
                     // sides of length 3 and 4 gives (2, 7).
-                    return MainWindow.A(list.Count, list.Sum(State.SideLength));
+                    return MainWindow.FormatStretchSummary(list.Count, list.Sum(State.SideLength));
                 }
             }
             return null;
@@ -281,7 +281,7 @@ public partial class MainWindow : Window, ICadHost
             // This is an exact-coincidence test with a 1e-6 tolerance, not a pick radius. It
             // assumes index is non-null, which holds because the caller passes only cast range
             // values.
-            return MainWindow.A(Owner.State.Vertices[index.Value].Position, Point) < 1E-06;
+            return Vector3d.Distance(Owner.State.Vertices[index.Value].Position, Point) < 1E-06;
         }
     }
 
@@ -388,7 +388,7 @@ public partial class MainWindow : Window, ICadHost
                 return Array.Empty<IReadOnlyList<Vector3d>>();
             }
             List<IReadOnlyList<Vector3d>> list = new List<IReadOnlyList<Vector3d>>();
-            list.AddRange(Enumerable.Select<AdjustLine, IReadOnlyList<Vector3d>>(adjustment.Adjuster.Lines, MainWindow.csb.gQD.a));
+            list.AddRange(Enumerable.Select<AdjustLine, IReadOnlyList<Vector3d>>(adjustment.Adjuster.Lines, line => line.Chain()));
             return [.. list];
         }
     }
@@ -460,7 +460,7 @@ public partial class MainWindow : Window, ICadHost
         internal bool Contains(GeoGleba gleba)
         {
             System.Collections.Generic.List<Vector3d> list = new System.Collections.Generic.List<Vector3d>();
-            list.AddRange(Enumerable.Select<GeoVertex, Vector3d>(gleba.State.Vertices, MainWindow.csb.gQD.B));
+            list.AddRange(Enumerable.Select<GeoVertex, Vector3d>(gleba.State.Vertices, vertex => vertex.Position));
             // Covers is used instead of Contains so that a point lying exactly on the boundary
             // still counts as inside the parcel.
             return GeometryOps.Polygon([.. list], null).Covers(GeometryOps.Point(Point));
@@ -566,7 +566,7 @@ public partial class MainWindow : Window, ICadHost
             Transaction.Commit();
             // The stored adjustment is cleared only after a successful commit. If FinishPlain
             // throws, the adjustment is kept.
-            Owner.A(Document, default(DivisionAdjustment));
+            Owner.SetAdjustmentQuietly(Document, null!);
             return result;
         }
     }
@@ -604,9 +604,9 @@ public partial class MainWindow : Window, ICadHost
             }
             // The vertex is moved before the panel refresh and the follow-up step, so both of them
             // see the new position.
-            Split.A(VertexIndex, result.Point);
+            Split.SetHandle(VertexIndex, result.Point);
             Owner._divisionPanel?.Refresh();
-            await Owner.BC();
+            await Owner.ResolveDivisionAsync();
         }
 
         internal IReadOnlyList<Entity> LinePreview(Vector3d point)

@@ -25,7 +25,7 @@ public partial class MainWindow
         if (fVR != null)
         {
             B(true);
-            A(options => options.DocumentsWidth = null);
+            UpdateOptions(options => options.DocumentsWidth = null);
         }
         if (Gan is var pane)
         {
@@ -103,7 +103,7 @@ public partial class MainWindow
                 if (current != null && current.Lot > 0)
                 {
                     var context = ReurbContext.Of(document);
-                    var lot = context.Lots.FirstOrDefault(p => p.Parcel == current.Lot);
+                    var lot = context.Lots.FirstOrDefault(p => p.Polyline.Handle == current.Lot);
                     var memorial = lot == null ? null : ReurbMemorial.Lot(context, lot);
                     // A lot without a memorial produces no file; written stays empty and no folder
                     // is opened.
@@ -141,14 +141,14 @@ public partial class MainWindow
     /// <summary>O painel de documentos, ligado aos comandos do editor.</summary>
     private JalteTia.App.Controls.DocumentsPanel CreateDocumentsPanel()
     {
-        return new JalteTia.App.Controls.DocumentsPanel(Et)
+        return new JalteTia.App.Controls.DocumentsPanel(() => Document)
         {
-            GoTo = A, CloseProject = EU, GenerateReurbFiles = Eu, GenerateReurbCurrent = Ct,
-            GenerateUrbanFiles = EV, GenerateUrbanCurrent = DQ,
-            SaveDwgCurrent = SaveDwgCurrentAsync, FetchUrbanSituation = m,
-            EditUrbanTemplates = Ev, InsertAreaTable = EW, EditTemplates = Ew,
-            EditCompany = EX, RestoreCompany = RestoreCompanyDefaults, EditDocxModels = A,
-            ExportChanges = BI, ApplyData = A, PickImage = A
+            GoTo = GoToWarning, CloseProject = CloseProjectAsync, GenerateReurbFiles = GenerateReurbFilesAsync, GenerateReurbCurrent = GenerateReurbSingleDocumentsAsync,
+            GenerateUrbanFiles = GenerateUrbanFilesAsync, GenerateUrbanCurrent = GenerateReurbSingleDocumentsAsync,
+            SaveDwgCurrent = SaveDwgCurrentAsync, FetchUrbanSituation = DownloadUrbanSituationMapAsync,
+            EditUrbanTemplates = GeoTemplatesAsync, InsertAreaTable = InsertReurbAreaTable, EditTemplates = DocumentTemplatesAsync,
+            EditCompany = CompanyBrandAsync, RestoreCompany = RestoreCompanyDefaults, EditDocxModels = kind => CircularModelsAsync(kind),
+            ExportChanges = ExportChangesReportAsync, ApplyData = ApplyDocumentData, PickImage = PickDocImageAsync!
         };
     }
 
@@ -169,7 +169,7 @@ public partial class MainWindow
     internal void RestoreCompanyDefaults()
     {
         var tags = (IReadOnlyCollection<string>)CompanyProfile.Tags;
-        A(tags);
+        ForgetProfile(tags);
         if (fva != null)
         {
             var values = new List<(string, string)>();
@@ -194,10 +194,10 @@ public partial class MainWindow
             // Tags with an empty value are collected separately from filled ones, so blank tags go
             // to one call and filled tags to another.
             blank.AddRange(values.Where(v => v.Value.Length == 0).Select(v => v.Tag));
-            A(new List<string>(blank).AsReadOnly());
+            ForgetProfile(new List<string>(blank).AsReadOnly());
             var filled = values.Where(v => v.Value.Length > 0)
                 .ToDictionary(v => v.Tag, v => v.Value, StringComparer.Ordinal);
-            a(filled);
+            RememberProfile(filled);
             RefreshCompanyStamps();
             return;
         }
@@ -222,7 +222,7 @@ public partial class MainWindow
     }
 
     /// <summary>O comando <c>EMPRESA CARIMBO</c>.</summary>
-    public Task CompanyBrandAsync() => d(null);
+    public Task CompanyBrandAsync() => EditCompanyBrandAsync(null);
 
     /// <summary>Atualiza os carimbos e os logotipos do projeto, o painel do mapa e o
     /// painel de documentos.</summary>
@@ -251,7 +251,7 @@ public partial class MainWindow
         set => fwk = value;
     }
 
-    public Task DocxModelsAsync() => A((DocKind?)null);
+    public Task DocxModelsAsync() => CircularModelsAsync((DocKind?)null);
 
     /// <summary>A primeira página do documento do tipo pedido, como imagem; null quando
     /// o projeto não tem esse documento ou ele não tem páginas.</summary>
@@ -313,7 +313,7 @@ public partial class MainWindow
     {
         // Without an explicit value the current visibility comes from B, and the width is adjusted
         // only when the aba ends up visible.
-        Docking.SetVisible(cpk.iqh.aS(), visible ?? B(cpk.iqh.aS()));
+        Docking.SetVisible(cpk.iqh.aS(), visible ?? !Docking.IsVisible(cpk.iqh.aS()));
         if (Docking.IsVisible(cpk.iqh.aS()))
             UpdateDocumentsWidth();
     }

@@ -3,6 +3,7 @@ using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
 using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Engineering.Division;
+using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
@@ -140,5 +141,152 @@ public partial class MainWindow
         }
         AutoCompleteSubmenu = menu;
         menu.Open(anchor);
+    }
+
+    /// <summary>The side-walk prompt's state (the rest of the class is in MainWindow.28.cs): the walk
+    /// starts at vertex <c>HaF</c> and runs clockwise unless <c>HaC</c> says otherwise.</summary>
+    private sealed partial class dgo
+    {
+        public MainWindow Haj = null!;
+        public Document Hai = null!;
+        public GeoState HaH = null!;
+        public Vector3d? HaD;
+        public bool Had;
+        public int HaF = -1;
+        public bool? HaC;
+        public (int, int, int, bool?) HaK = (-1, -1, -1, null);
+        public IReadOnlyList<Entity> Hak = [];
+        public List<int> Hag = [];
+
+        /// <summary>The first vertex snapped after the cursor moved starts the walk.</summary>
+        internal void A(int vertex)
+        {
+            if (HaF < 0) HaF = vertex;
+        }
+
+        /// <summary>The walk's start vertex, or -1.</summary>
+        internal int A() => HaF;
+
+        /// <summary>Whether the walk runs clockwise.</summary>
+        internal bool a() => HaC != false;
+
+        /// <summary>The sides from the start vertex to <paramref name="vertex"/>.</summary>
+        internal List<int> a(int vertex) => HaF < 0 || vertex == HaF
+            ? []
+            : GeoPerimeter.Path(HaH.Vertices.Count, HaF, vertex, a());
+
+        /// <summary>The pick tolerance: ten pixels in drawing units.</summary>
+        internal double c() => Haj.GaW.Viewport.PixelsToWorld(10d);
+
+        /// <summary>The readout of the sides walked so far.</summary>
+        internal string D() => FormatStretchSummary(Hag.Count, Hag.Sum(HaH.SideLength));
+    }
+
+    /// <summary>The documents panel's "REURB files": the nucleus's whole package.</summary>
+    private Task GenerateReurbFilesAsync()
+    {
+        fVW.Submit(new JalteTia.Assistant.Engineering.Reurb.ReurbDocumentsCommand().Name);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The documents panel's "urban files": the urban property's documents.</summary>
+    private Task GenerateUrbanFilesAsync()
+    {
+        fVW.Submit(new JalteTia.Assistant.Engineering.Urban.UrbanExportCommand().Name);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The documents panel's "area table".</summary>
+    private void InsertReurbAreaTable() => fVW.Submit(new JalteTia.Assistant.Engineering.Reurb.ReurbAreaTableCommand().Name);
+
+    /// <summary>The property data carried by accepted document suggestions, written in the panel's transaction.</summary>
+    private void ApplyDocumentData(JalteTia.Core.Model.Editing.Transaction transaction, IReadOnlyList<(string ParagraphId, string Data)> data)
+    {
+        if (fvB is not { } session) return;
+        var errors = GeoPropertyData.Write(session, transaction, data).Errors;
+        foreach (string error in errors) WriteLine(error);
+    }
+
+    /// <summary>Plots one page-setup request; <paramref name="finished"/> runs once the plot is written.</summary>
+    private async Task<bool> RunPlotAsync(PlotRequest request, Action? finished, Document project, Layout layout)
+    {
+        await PlotAsync(request, project, layout, null);
+        finished?.Invoke();
+        return true;
+    }
+
+    /// <summary>Tells the user a plot asked to notify has been written.</summary>
+    private void PlotFinished() => WriteLine(CommandStrings.PlottingToEnd);
+
+    private sealed partial class PlotBatchJob
+    {
+        /// <summary>Writes the batch's files off the UI thread, remembers them and opens the first when asked.</summary>
+        internal async Task RunAsync()
+        {
+            WriteNotice();
+            try
+            {
+                IReadOnlyList<string> files = await Task.Run(WriteFiles, Cancellation);
+                RememberFiles(files);
+                Finish(OpenAfter && files.Count > 0 ? files[0] : null);
+            }
+            catch (OperationCanceledException)
+            {
+                Finish(null);
+            }
+            catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException)
+            {
+                ReportError(error);
+                Finish(null);
+            }
+        }
+    }
+
+    /// <summary>The linear unit formats (LUNITS) the status bar's units menu offers.</summary>
+    private static readonly (int Units, string Label)[] _unitOptions =
+    [
+        (1, UiText.UnitsScientific), (2, UiText.UnitsDecimal), (3, UiText.UnitsEngineering),
+        (4, UiText.UnitsArchitectural), (5, UiText.UnitsFractional),
+    ];
+
+    /// <summary>The floating tool palette, when one is open (hidden on the start page).</summary>
+    private Window? _paletteWindow;
+
+    private void SetSaveDepth(int level) =>
+        SetDrawingSetting(settings => settings.SaveDepth, (settings, setting) => settings.SaveDepth = setting, level);
+
+    /// <summary>Clean screen hides every dock panel that is showing.</summary>
+    private bool HiddenInCleanScreen(JalteTia.App.Docking.DockablePanel panel) => Docking.IsVisible(panel.Id);
+
+    /// <summary>A document about to be shown takes its grid and snap into the drafting settings.</summary>
+    private void PrepareDocument(Document document) => LoadDocumentGridSnap(document);
+
+    /// <summary>A tab leaves for good: its autosave backup goes with it.</summary>
+    private void ReleaseDrawing(DrawingTab tab) => DeleteAutoSave(tab);
+
+    /// <summary>After a drawing is shown: the layer controls and status toggles follow it.</summary>
+    private void RefreshWorkspace()
+    {
+        RefreshLayerControls();
+        UpdateStatusToggles();
+    }
+
+    /// <summary>Once an opened drawing is on screen, the sheet it was saved on comes back.</summary>
+    private void AfterDrawingOpened()
+    {
+        if (_activeDrawing is { } tab)
+        {
+            RestoreLayout(tab);
+        }
+    }
+
+    /// <summary>The drawings button lists the open drawings; with none there is nothing to list.</summary>
+    private void UpdateDocumentMenus() => DrawingsButton.IsEnabled = _drawings.Count > 0;
+
+    /// <summary>Selects the entities and opens their properties.</summary>
+    private void EditEntities(IReadOnlyList<Entity> entities)
+    {
+        GaW.SetSelection(entities);
+        RunCommand("properties");
     }
 }

@@ -224,5 +224,11 @@ namespace JalteTia.Core.Model
 
         /// <summary>Geomap display mode.</summary>
         public int GeoMapMode { get; set; }
+
+        /// <summary>The grid size the status bar shows (GRIDSIZE).</summary>
+        public int GridSize { get; set; }
+
+        /// <summary>How much a save keeps (0, 1 or 2; the status bar's saving menu).</summary>
+        public int SaveDepth { get; set; }
     }
 }

@@ -50,4 +50,27 @@ public sealed class ReurbDocumentsCommand : EditorCommand
         LastFiles = result.Files;
         foreach (var f in result.Files) s.Ui.WriteLine(Strings.reurb_wrote + f);
     }
+
+    /// <summary>
+    /// One lot's documents (the panel's "current" button): the package limited to that lot. Null when
+    /// there is no nucleus, the run is interrupted or nothing was written; the flag says whether the
+    /// single file itself (rather than its folder) is to be opened.
+    /// </summary>
+    public static async Task<(ReurbDocResult Result, bool OpenFile)?> GenerateSingleAsync(EditorSession s, ReurbSingle single)
+    {
+        var doc = s.Document;
+        if (ReurbStore.Nucleus(doc) is not { } nucleus) { s.Ui.WriteLine(Strings.reurb_no_nucleus); return null; }
+        var request = new ReurbDocRequest { Folder = DefaultFolder(doc), Lots = [single.Lot], PerimeterMemorial = false, GeneralPlan = false };
+        var job = ReurbDocuments.Prepare(doc, request, ReurbOccupancy.All(doc, nucleus.Nucleus));
+        ReurbDocResult result;
+        try
+        {
+            result = await s.WorkAsync(StringTable.ReurbDocsWorking(), w => ReurbDocuments.Run(job, w), true);
+        }
+        catch (OperationCanceledException) { s.Ui.WriteLine(Strings.interrupted); return null; }
+
+        foreach (var p in result.Problems) s.Ui.WriteLine(p);
+        LastFiles = result.Files;
+        return result.Files.Count == 0 ? null : (result, result.Files.Count == 1);
+    }
 }
