@@ -55,7 +55,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         };
         pinButton.Classes.Set("is-pinned", pinned);
         ToolTip.SetTip(pinButton, pinned ? L10n.Tr(Part173X.s_Unpin) : L10n.Tr(Part173X.m_Pin));
-        pinButton.Click += (_, _) => { TogglePin(path); RebuildFileCards(); };
+        pinButton.Click += (_, _) => { TogglePin(path); RefreshRecentFiles(); };
 
         bool isProject = JalteTia.IO.CadSaveFormat.IsProjectPath(path);
 
@@ -271,7 +271,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         {
             // Names that no longer match a status-bar item are dropped, so stale persisted entries
             // cannot hide anything.
-            if (StatusBarItems.Any(i => i.Control == s))
+            if (StatusBarItems.Any(i => i.Item1 == s))
                 _statusBarHidden.Add(s);
         }
         ApplyStatusBarVisibility();
@@ -299,13 +299,13 @@ public partial class MainWindow : Window, Commands.ICadHost
     public void SetStatusBarItemVisible(string control, bool visible)
     {
         // Unknown names are ignored, so the persisted set only ever holds real item names.
-        if (!StatusBarItems.Any(i => i.Control == control)) return;
+        if (!StatusBarItems.Any(i => i.Item1 == control)) return;
         if (visible) _statusBarHidden.Remove(control); else _statusBarHidden.Add(control);
         ApplyStatusBarVisibility();
         // The set is saved in StatusBarItems order, not HashSet order, so the stored list is
         // stable between saves.
         JalteTia.App.Docking.InterfaceLayoutStore.SaveStatusBarHidden(
-            StatusBarItems.Select(i => i.Control)
+            StatusBarItems.Select(i => i.Item1)
                 .Where(_statusBarHidden.Contains).ToList());
     }
 
@@ -341,7 +341,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         }
 
         sm.Items.Add(new Separator());
-        sm.Items.Add(CreateMenuItem(L10n.Tr(Part179.StatusbarManageItems),
+        sm.Items.Add(MenuCommand(L10n.Tr(Part179.StatusbarManageItems),
             ShowStatusBarItemsDialog, null, AutomationPelrimex.StatusBarManageConfigureItems));
 
         return sm;
@@ -365,7 +365,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         GAu.IsChecked = _fangle > 0;
         GAw.IsChecked = _osmode > 0;
         GAY.IsChecked = _modeOrtho > 0;
-        GAZ.IsChecked = GaW.ActiveRenderer.StartsWith(RendererNames.Gpu, StringComparison.Ordinal);
+        GAZ.IsChecked = GaW.ActiveRenderer.StartsWith(UiText.VideoGpu, StringComparison.Ordinal);
         GAz.IsChecked = IsCleanScreen;
     }
 
@@ -558,7 +558,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         }
         // Comparing by element order means a reordered selection counts as new and moves the pane.
         bool sameSelection = _quickEntities is not null
-            && _quickEntities.Count == sel.Count
+            && _quickEntities.Length == sel.Count
             && _quickEntities.SequenceEqual(sel);
         // Once the user has closed or moved the pane for this selection, it is not reopened or
         // moved until the selection changes.

@@ -49,7 +49,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void StopAutoSaveTimer(object? sender, EventArgs e)
     {
-        fVo?.Stop();
+        fYY?.Stop();
     }
 
     private IReadOnlyList<string> GetMentionCandidates(MentionKind kind)
@@ -155,7 +155,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SaveAssistantPanelWidth(double width)
     {
-        this.A(options => options.AssistantPanelWidth = width);
+        this.UpdateOptions(options => options.AssistantPanelWidth = width);
     }
 
     private void OpenAssistantBrowser()
@@ -191,7 +191,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnStatusRefresh(object? sender, EventArgs e)
     {
-        this.s();
+        this.UpdateStatusToggles();
     }
 
     private int GetGridSize()
@@ -507,7 +507,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetShowLineWeights(int value)
     {
-        b(value == 1);
+        SetLineWeightDisplay(value == 1);
     }
 
     private int GetDebugOverlay()
@@ -519,7 +519,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetDebugOverlay(int value)
     {
-        c(value == 1);
+        SetDebugOverlayShown(value == 1);
     }
 
     private int GetCliPromptLines()
@@ -530,7 +530,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetCliPromptLines(int value)
     {
         CliPromptLines = value;
-        bb();
+        PersistDisplay();
     }
 
     private int GetZoomFactor()
@@ -541,7 +541,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetZoomFactor(int value)
     {
         GaW.ZoomFactor = value;
-        bb();
+        PersistDisplay();
     }
 
     private int GetPointDisplayMode()
@@ -625,7 +625,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetOsMode(int value)
     {
         fVZ.OsMode = value;
-        W();
+        SaveDraftingSettings();
     }
 
     private int GetOrthoMode()
@@ -645,7 +645,7 @@ public partial class MainWindow : Window, ICadHost
             fVZ.PolarOn = false;
         }
 
-        W();
+        SaveDraftingSettings();
     }
 
     private int GetAutoSnap()
@@ -656,7 +656,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetAutoSnap(int value)
     {
         fVZ.AutoSnap = value;
-        W();
+        SaveDraftingSettings();
     }
 
     private double GetPolarAngle()
@@ -714,7 +714,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetDynMode(int value)
     {
         fVZ.DynMode = value;
-        W();
+        SaveDraftingSettings();
     }
 
     private int GetDynPiCoords()

@@ -36,7 +36,7 @@ public partial class MainWindow : Window, ICadHost
     /// Factories are replaceable so voice input can run without a real microphone or Whisper model.
     /// </summary>
     private static Func<IAudioSource> CreateMicrophone = () => new MicrophoneCapture();
-    private static Func<string, ISpeechTranscriber> WhisperFactory = modelPath => new WhisperSpeechTranscriber(modelPath);
+    private static Func<string, ISpeechTranscriber> WhisperFactory = modelPath => new WhisperTranscriber(modelPath);
     private static string _whisperModelDownloadFolder = SpeechModels.DefaultFolder;
     /// <summary>
     /// Shared result returned when no point was picked: the flag is false and both arrays are
@@ -386,7 +386,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RunDeferred()
     {
-        this.c();
+        this.FlushDeferredActions();
     }
 
     /// <summary>

@@ -159,7 +159,7 @@ public partial class MainWindow : Window, ICadHost
             using (Transaction transaction = doc.StartTransaction(Loc.Pick("Definir o meridiano central do Sigef", "Set the SIGEF central meridian")))
             {
                 written = SigefSheet.SetFields(session, transaction,
-                    new[] { (SigefSheet.Central, value) }).Written;
+                    new[] { (SigefSheet.Central, value) }).Changed;
                 if (written > 0)
                 {
                     transaction.Commit();

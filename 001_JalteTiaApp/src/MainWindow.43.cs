@@ -76,7 +76,7 @@ public partial class MainWindow : ICadHost
             // Large imports switch to simplified display before the scene is built, so the first
             // frame is drawn with the cheaper level of detail.
             if (result.Report.TotalImported >= AutoSimplifyImportedThreshold) ApplySimplifyLod();
-            Scene.NextSceneFrame = status => work.Update(status);
+            GaW.NextSceneFrame = status => work.Update(status);
             LoadDisplayList(result.Document, displayList);
             // The long-work indicator is closed here, once the display list is loaded and the
             // scene has taken its frame callback, not at the end of the method. The using
@@ -90,7 +90,7 @@ public partial class MainWindow : ICadHost
                 cpk.iqh.cIj(), Invariant(sceneTime, cpk.iqh.K()),
                 cpk.iqh.auj()));
             // Titlebar = the file (fresh open/import).
-            UpdateApplicationTitle(path);
+            UpdateTitle();
             if (diagnostics != null)
             {
                 foreach (var m in diagnostics.Messages) WriteLine(m);
@@ -115,7 +115,7 @@ public partial class MainWindow : ICadHost
             {
                 // This totals the entities across every item that could not be preserved, not the
                 // number of items.
-                int lostEnts = report.NotPreserved.Items.Sum(i => i.EntityCount);
+                int lostEnts = report.NotPreserved.Items.Sum(i => i.Count);
                 WriteLine(cpk.iqh.cIn() + lostEnts + cpk.iqh.cIO() + cpk.iqh.cIo());
             }
         }

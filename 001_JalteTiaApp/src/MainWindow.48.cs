@@ -26,13 +26,13 @@ public partial class MainWindow : Window, ICadHost
         int count = geo.Vertices.Count;
         var stretches = GeoPerimeter.Stretches(count, chosen);
         string preview = string.Concat(
-            SelectionSummary(chosen.Count, chosen.Sum(geo.SideLength)),
+            FormatStretchSummary(chosen.Count, chosen.Sum(geo.SideLength)),
             cpk.iqh.Mv(),
             GeoPerimeter.StretchCount(stretches.Count),
             cpk.iqh.aG(),
             string.Join(cpk.iqh.Bj(), stretches.Take(4).Select(stretch => GeoPerimeter.StretchText(geo, stretch))),
             stretches.Count > 4 ? $"{cpk.iqh.cJX()}{stretches.Count - 4}" : string.Empty);
-        var shared = chosen.Select(geo.Side).Distinct().ToList();
+        var shared = chosen.Select(side => geo.Sides[side]).Distinct().ToList();
         // A shared value prefills the form only when every chosen side has the same one; mixed
         // sides start from an empty side.
         GeoSide known = shared.Count == 1 ? shared[0] : new GeoSide();
@@ -51,7 +51,7 @@ public partial class MainWindow : Window, ICadHost
         if (typed is null || typed.IsEmpty)
         {
             WriteLine(cpk.iqh.cGF());
-            propertiesPanel?.Reload();
+            _geoPanel?.Reload();
             return;
         }
         // WithKnown runs before the conflict check, so conflicts are judged against the name as
@@ -63,18 +63,24 @@ public partial class MainWindow : Window, ICadHost
         {
             string answer = string.Concat(GeoPerimeter.ConflictText(geo, conflicts), cpk.iqh.cgp());
             WriteLine(answer);
-            string decision = await Ask(answer);
+            string decision = await Ask(new MessageRequest
+            {
+                Title = cpk.iqh.JR(),
+                Heading = answer,
+                Icon = MessageIcon.Warning,
+                Choices = [new MessageChoice(cpk.iqh.Bau(), cpk.iqh.Bau(), IsDefault: true), new MessageChoice(cpk.iqh.Bav(), cpk.iqh.Bav()), MessageChoice.Cancel],
+            });
             if (decision == cpk.iqh.Bav())
             {
                 // Skipping removes every side named in any conflict, not just the first one, so
                 // the remaining targets hold only sides with no other owner.
-                var involved = conflicts.SelectMany(conflict => conflict.Conflicts).ToHashSet();
+                var involved = conflicts.SelectMany(conflict => conflict.Stretch.Sides(count)).ToHashSet();
                 targets = [.. targets.Where(vertex => !involved.Contains(vertex))];
             }
             else if (decision != cpk.iqh.Bau())
             {
                 WriteLine(cpk.iqh.cGF());
-                propertiesPanel?.Reload();
+                _geoPanel?.Reload();
                 return;
             }
             // Reached only after a conflict decision; when skipping leaves nothing to change, no
@@ -82,7 +88,7 @@ public partial class MainWindow : Window, ICadHost
             if (targets.Count == 0)
             {
                 WriteLine(cpk.iqh.cJx());
-                propertiesPanel?.Reload();
+                _geoPanel?.Reload();
                 return;
             }
         }
@@ -92,16 +98,16 @@ public partial class MainWindow : Window, ICadHost
         using (var tx = db.StartTransaction(cpk.iqh.JR()))
         {
             changed = GeoPerimeter.SetSides(session, tx, geo, targets, typed);
-            ApplyLinked(db, tx, form.LinkedProperty);
+            A(db, tx, form.LinkedProperty);
             tx.Commit();
         }
         WriteLine(string.Concat(
             cpk.iqh.BG(), typed.Name, cpk.iqh.chg(),
-            SelectionSummary(changed, targets.Sum(geo.SideLength)),
+            FormatStretchSummary(changed, targets.Sum(geo.SideLength)),
             cpk.iqh.Bj(),
             GeoPerimeter.StretchCount(GeoPerimeter.Stretches(count, targets).Count),
             cpk.iqh.eR()));
-        propertiesPanel?.Reload();
+        _geoPanel?.Reload();
     }
 
     /// <summary>
@@ -194,7 +200,7 @@ public partial class MainWindow : Window, ICadHost
                     cpk.iqh.cjB(),
                     current.Name,
                     cpk.iqh.cjb()),
-                allowEmpty: true);
+                allowSpaces: true);
             if (answer.IsCancel) { return null; }
             string typed = answer.Text.Trim();
             // An empty answer does not abort: the current model name plus a fixed suffix becomes
@@ -218,7 +224,7 @@ public partial class MainWindow : Window, ICadHost
         GeoTableModels.User = [.. GeoTableModels.User, created];
         fYI.GeoTableModels = GeoTableModels.ToSettings(GeoTableModels.User);
         SaveOptions();
-        string? linkError = GeoAnalyticTable.SetModel(session, created, [entry], reloadMcp: false, undo: cpk.iqh.JX());
+        string? linkError = GeoAnalyticTable.SetModel(session, created, [entry], drawingDefault: false, undoName: cpk.iqh.JX());
         if (linkError is not null) { return linkError; }
         WriteLine(string.Concat(cpk.iqh.CYv(), created.Name, cpk.iqh.cjC()));
         return null;

@@ -169,7 +169,7 @@ public partial class MainWindow
     internal void RestoreCompanyDefaults()
     {
         var tags = (IReadOnlyCollection<string>)CompanyProfile.Tags;
-        ForgetProfile(tags);
+        ClearGeoSettings(tags);
         if (fva != null)
         {
             var values = new List<(string, string)>();
@@ -194,7 +194,7 @@ public partial class MainWindow
             // Tags with an empty value are collected separately from filled ones, so blank tags go
             // to one call and filled tags to another.
             blank.AddRange(values.Where(v => v.Value.Length == 0).Select(v => v.Tag));
-            ForgetProfile(new List<string>(blank).AsReadOnly());
+            ClearGeoSettings(new List<string>(blank).AsReadOnly());
             var filled = values.Where(v => v.Value.Length > 0)
                 .ToDictionary(v => v.Tag, v => v.Value, StringComparer.Ordinal);
             RememberProfile(filled);

@@ -160,7 +160,7 @@ public partial class MainWindow
             {
                 // Toggles against the current state, so repeating the command switches the fill on
                 // and off.
-                request.Adjustments.Background = EditorHasBackground() ? MTextBackground.None : MTextBackground.Fill;
+                request.Adjustments.Background = EditorHasBackground() ? MTextBackground.None : MTextBackground.DrawingBackground;
                 RefreshPreview();
                 GaW.Refresh();
             }

@@ -9,6 +9,10 @@ using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
 using JalteTia.IO;
+using JalteTia.Rendering;
+using Avalonia.Platform.Storage;
+using JalteTia.App.ViewModels;
+using JalteTia.App.Services;
 
 namespace JalteTia.App;
 
@@ -289,4 +293,206 @@ public partial class MainWindow
         GaW.SetSelection(entities);
         RunCommand("properties");
     }
+
+    /// <summary>An open dialog that shows scale state and re-reads it.</summary>
+    private interface IScaleStateView
+    {
+        void Reload();
+    }
+
+    /// <summary>The external-references and sheet dialogs while open (they show the project scale).</summary>
+    private IScaleStateView? _xrefDialog;
+    private IScaleStateView? _fmSheetDialog;
+
+    /// <summary>A recent-file card without a cached thumbnail: the drawing is read and its thumbnail rendered.</summary>
+    private void RenderAndCachePngIfMissing(string path, string pngPath)
+    {
+        if (File.Exists(pngPath) || !File.Exists(path) || fVw.LoadError != null) return;
+        try
+        {
+            if (DrawingFiles.Read(path) is not { } document) return;
+            using var list = DisplayListBuilderFor(false).Build(document);
+            RenderAndCacheThumbnail(list, pngPath);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or CadImportException)
+        {
+            AppLog.Warn(path + ": " + ex.Message);
+        }
+    }
+
+    /// <summary>A left click on a recent-file card opens the file.</summary>
+    private void OnFileCardPointerPressed(Control card, string path, Avalonia.Input.PointerPressedEventArgs e)
+    {
+        if (e.GetCurrentPoint(card).Properties.IsLeftButtonPressed)
+        {
+            e.Handled = true;
+            _ = OpenFileAsync(path);
+        }
+    }
+
+    /// <summary>"Manage items": the status bar's item menu, opened over the status bar.</summary>
+    private void ShowStatusBarItemsDialog() => BuildStatusBarContextMenu().Open(StatusBar);
+
+    /// <summary>The status bar's "Custom..." scale: edits the stored custom scales.</summary>
+    private async void OnCustomScaleClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        var window = new CustomScalesWindow(StoredCustomScales());
+        bool accepted = CustomScalesDialog is { } dialog ? await dialog(window) : await window.ShowDialog<bool>(this);
+        if (accepted)
+        {
+            UpdateOptions(options => options.CustomScales = [.. window.Scales]);
+            RefreshStatusBarToggles();
+        }
+    }
+
+    /// <summary>Writes a quick-properties value to the entities in one transaction; the row gets the error text, or null.</summary>
+    private Func<PaletteField, Func<string, string?>> CreatePropertyCommitter(IReadOnlyList<Entity> entities, bool reselect) =>
+        field => text =>
+        {
+            if (fva is not { } document || field.Apply is null) return null;
+            string? error;
+            using (var transaction = document.StartTransaction(field.Name))
+            {
+                error = field.Apply(text);
+                if (string.IsNullOrEmpty(error)) transaction.Commit();
+            }
+            if (reselect) GaW.SetSelection(entities);
+            Invalidate();
+            return string.IsNullOrEmpty(error) ? null : error;
+        };
+
+    /// <summary>The quick-properties type list's choice: the pane shows the entities of that type.</summary>
+    private void ApplyQuickPropertiesListValue()
+    {
+        var types = PropertyPalette.TypeList(GaW.Selection);
+        int index = types.Select(t => t.DisplayName).ToList().IndexOf(_quickPropertiesListValue ?? string.Empty);
+        if (index < 0) return;
+        ShowQuickProperties(types[index].Members, [.. types.Select(t => t.DisplayName)], index);
+    }
+
+    /// <summary>LWDISPLAY: whether lines are drawn with their weights.</summary>
+    private void SetLineWeightDisplay(bool on)
+    {
+        GaW.Options.ShowLineWeights = on;
+        GaW.Refresh();
+    }
+
+    /// <summary>The canvas's frame-statistics overlay.</summary>
+    private void SetDebugOverlayShown(bool on)
+    {
+        GaW.ShowDebugOverlay = on;
+        GaW.InvalidateOverlay();
+    }
+
+    /// <summary>The formatting bar's text heights: the style's own first, then common heights.</summary>
+    private static readonly (string Label, double? Height)[] StyleHeightChoices =
+    [
+        ("Style", null), ("1", 1), ("1.5", 1.5), ("2", 2), ("2.5", 2.5), ("3", 3), ("3.5", 3.5), ("5", 5), ("7", 7), ("10", 10),
+    ];
+
+    /// <summary>The symbols the in-place editor's symbol command inserts, by index.</summary>
+    private static readonly (string Label, string Symbol)[] editorSymbols =
+    [
+        ("Degree", "\u00B0"), ("Plus/minus", "\u00B1"), ("Diameter", "\u2300"), ("Almost equal", "\u2248"),
+        ("Angle", "\u2220"), ("Delta", "\u0394"), ("Not equal", "\u2260"), ("Square", "\u00B2"), ("Cubed", "\u00B3"),
+        ("Non-breaking space", "\u00A0"),
+    ];
+
+    /// <summary>The formatting bar's font or height changed: the open editor takes both.</summary>
+    private void OnFormattingBarComboChanged(ComboBox fontCombo, ComboBox heightCombo)
+    {
+        if (!GaZ.IsEditing) return;
+        if (fontCombo.SelectedItem is EditorFont font) GaZ.Font(font);
+        if (heightCombo.SelectedIndex > 0 && StyleHeightChoices[heightCombo.SelectedIndex].Height is { } height) GaZ.TextHeight(height);
+        RefreshPreview();
+    }
+
+    /// <summary>The in-place editor's text in a dialog of its own; OK puts the edited text back.</summary>
+    private async Task ShowEditorDialogAsync()
+    {
+        if (!GaZ.IsEditing) return;
+        var box = new TextBox { Text = GaZ.ContentBox.Text, AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 240 };
+        var ok = new Button { Content = "OK", IsDefault = true, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        var dialog = new Window
+        {
+            Title = "MTEXT", Width = 480, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = new StackPanel { Margin = new Avalonia.Thickness(10), Spacing = 8, Children = { box, ok } },
+        };
+        ok.Click += (_, _) => dialog.Close(true);
+        if (await dialog.ShowDialog<bool>(this) && GaZ.IsEditing)
+        {
+            GaZ.ContentBox.Text = box.Text ?? string.Empty;
+            RefreshPreview();
+        }
+    }
+
+    /// <summary>Inserts a text file's contents at the in-place editor's caret.</summary>
+    private async Task ImportIntoEditorAsync()
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        {
+            AllowMultiple = false,
+            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Text") { Patterns = ["*.txt"] }],
+        });
+        if (files.Count == 0 || files[0].TryGetLocalPath() is not { } path || !GaZ.IsEditing) return;
+        GaZ.Insert(await File.ReadAllTextAsync(path));
+    }
+
+    /// <summary>The file to import: a project held by another session passes only when the user goes on.</summary>
+    private async Task<string?> ResolveImportSourceAsync(string path) =>
+        await EnsureProjectUnlockedAsync(path) is null ? null : path;
+
+    /// <summary>Reads the file (repairing it when it cannot be read as it is) and builds its display list;
+    /// runs off the UI thread and reports the stage times in seconds.</summary>
+    private (ImportResult Result, DisplayList List) RunImportPipeline(string path, ref RecoveryResult? diagnostics,
+        ref double readTime, ref double convertTime, ref double buildTime, ref double sceneTime)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        ImportResult result;
+        try
+        {
+            result = CadFileImporter.Import(path);
+        }
+        catch (CadImportException) when (CadFileRecovery.Recover(path) is { Import: not null } recovered)
+        {
+            diagnostics = recovered;
+            result = recovered.Import;
+        }
+        readTime = watch.Elapsed.TotalSeconds;
+        watch.Restart();
+        DisplayList list = DisplayListBuilderFor(false).Build(result.Document);
+        buildTime = watch.Elapsed.TotalSeconds;
+        return (result, list);
+    }
+
+    /// <summary>The imported document takes the file it came from.</summary>
+    private static void ApplyOpenedDocument(Document document, string sourcePath) => document.FilePath = sourcePath;
+
+    /// <summary>Shows the imported document with its built display list.</summary>
+    private void LoadDisplayList(Document document, DisplayList list) => OpenDrawing(document, list);
+
+    /// <summary>Very large imports are drawn without line weights, the cheaper display.</summary>
+    private void ApplySimplifyLod() => SetLineWeightDisplay(false);
+
+    /// <summary>Import warnings worth printing (blank ones are not).</summary>
+    private static bool ShowsImportWarning(string warning) => !string.IsNullOrWhiteSpace(warning);
+
+    /// <summary>A damaged project: offers its backup copy; the path to open, or null.</summary>
+    private async Task<string?> ShowRecoveryAsync(string path, string message)
+    {
+        string backup = JalteTia.IO.Project.DalrodorPackage.BackupPath(path);
+        if (!File.Exists(backup)) return null;
+        string? answer = await ShowMessage(new MessageRequest
+        {
+            Title = Path.GetFileName(path),
+            Heading = message,
+            Text = backup,
+            Icon = MessageIcon.Warning,
+            Choices = [new MessageChoice("open", "_OK", IsDefault: true), MessageChoice.Cancel],
+        });
+        return answer == "open" ? backup : null;
+    }
+
+    /// <summary>After an import (or its failure) the properties shown follow the current selection.</summary>
+    private void UpdateProperties() => RefreshPropertiesPanel();
 }

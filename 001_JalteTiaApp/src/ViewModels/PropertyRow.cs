@@ -58,10 +58,32 @@ public sealed class PropertyRow : INotifyPropertyChanged
     }
 
     /// <summary>Writes a new value; null when the row is read-only.</summary>
-    public Func<string, string?>? Apply { get; }
+    public Func<string, string?>? Apply { get; private set; }
 
     /// <summary>The values offered in a list, when the row has a fixed set.</summary>
     public IReadOnlyList<string>? Options { get; init; }
 
     public bool IsReadOnly => Apply is null;
+
+    /// <summary>A row for a palette field; an editable field gets its writer from <see cref="Attach"/>.</summary>
+    public PropertyRow(JalteTia.Editor.PaletteField field) : this(field.Name, field.Value)
+    {
+        Field = field;
+        Options = field.Options;
+    }
+
+    /// <summary>The palette field the row was built from, if any.</summary>
+    public JalteTia.Editor.PaletteField? Field { get; }
+
+    /// <summary>Gives the rows built from editable palette fields their writer.</summary>
+    public static void Attach(IEnumerable<PropertyRow> rows, Func<JalteTia.Editor.PaletteField, Func<string, string?>> commit)
+    {
+        foreach (var row in rows)
+        {
+            if (row.Field is { IsReadOnly: false } field)
+            {
+                row.Apply = commit(field);
+            }
+        }
+    }
 }

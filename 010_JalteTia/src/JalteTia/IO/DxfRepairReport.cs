@@ -17,4 +17,13 @@ public sealed class DxfRepairReport
 
     /// <summary>The file had entities but no TABLES section.</summary>
     public bool MissingTables { get; set; }
+
+    /// <summary>The repairs, one line each.</summary>
+    public IEnumerable<string> Details =>
+    [
+        .. DamagedLines > 0 ? [$"{DamagedLines} damaged line(s) skipped"] : Array.Empty<string>(),
+        .. Dropped.Select(d => $"{d.Value} {d.Key} dropped"),
+        .. Truncated ? ["file ended early; the missing ends were added"] : Array.Empty<string>(),
+        .. MissingTables ? ["no TABLES section"] : Array.Empty<string>(),
+    ];
 }
