@@ -209,10 +209,15 @@ public partial class MainWindow
         // Without a question handler, path stays null and the edit is treated as declined.
         string? path = SurveyEditQuestion == null
             ? null
-            : await SurveyEditQuestion(new MessageRequest(Loc.S("survey.edit_title"), question,
-                [MessageAnswer.Yes, MessageAnswer.No]));
+            : await SurveyEditQuestion(new MessageRequest
+            {
+                Title = Loc.S("survey.edit_title"),
+                Heading = question,
+                Icon = MessageIcon.Question,
+                Choices = [new MessageChoice("yes", Loc.S("common.yes"), IsDefault: true), new MessageChoice("no", Loc.S("common.no"), IsCancel: true)],
+            });
 
-        if (path == null)
+        if (path != "yes")
         {
             return; // declined: the edit stays in the drawing
         }
@@ -226,8 +231,12 @@ public partial class MainWindow
         if (string.IsNullOrWhiteSpace(account) || !string.Equals(document.ActiveLeceUser(), account,
                 System.StringComparison.OrdinalIgnoreCase))
         {
-            MessageRequest request = new(Loc.S("dlg.points.issues.title"), Loc.S("survey.edit_check_mismatch"),
-                [new MessageAnswer(Loc.S("survey.edit_close"), true)]);
+            MessageRequest request = new()
+            {
+                Title = Loc.S("dlg.points.issues.title"),
+                Heading = Loc.S("survey.edit_check_mismatch"),
+                Choices = [new MessageChoice("close", Loc.S("survey.edit_close"), IsDefault: true, IsCancel: true)],
+            };
             if (SurveyEditQuestion != null)
             {
                 await SurveyEditQuestion(request); // the app's styled alert

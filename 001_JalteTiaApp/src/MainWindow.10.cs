@@ -112,7 +112,7 @@ public partial class MainWindow : Window, ICadHost
             },
         };
         ToolTip.SetTip(b, Friendly(pattern));
-        b.Click += ((_, _) => { Apply(HatchEditing.PatternOf(pattern), editHatch); after?.Invoke(); });
+        b.Click += ((_, _) => { Apply(new HatchChange { Pattern = pattern }, editHatch); after?.Invoke(); });
         return b;
     }
 
@@ -172,7 +172,7 @@ public partial class MainWindow : Window, ICadHost
             int i = cbGrad.SelectedIndex;
             // Indexes 1 and 2 set the one- and two-colour gradient flags; any other index clears
             // both.
-            Apply(new HatchChange { GradientOneColor = i == 1, GradientTwoColor = i == 2 }, editHatch);
+            Apply(new HatchChange { Pattern = FamilyPattern(i, pattern) }, editHatch);
         };
         grid.Children.Add(Cell(Lbl(Str.g5a1f66b107dc4ae2, Str.gc3216dc42d54d09c), 0, 0));
         grid.Children.Add(Cell(cbGrad, 0, 1));
@@ -213,7 +213,7 @@ public partial class MainWindow : Window, ICadHost
         (Control stepBar, TextBox stepBox) = LabeledTrip(Str.gf097250ea2d012aa, Str.gb7b317944cf20307, 0, fwT, transparency,
             text: t1 == Str.g91a29fa8585f2f12 ? Str.gb7b317944cf20307 : t1,
             editHatch: editHatch,
-            make: v => new HatchChange { Transparency = v },
+            make: v => new HatchChange { Transparency = v.ToString(CultureInfo.InvariantCulture) },
             fromText: HatchEditing.TransparencyChange);
         grid.Children.Add(Cell(stepBar, 0, 4));
         grid.Children.Add(Cell(stepBox, 0, 5));
@@ -245,7 +245,7 @@ public partial class MainWindow : Window, ICadHost
     private static HatchChange ColorChange(string artifact, bool isGradient1)
     {
         CadColor c = default;
-        bool ok = PropertyEdits.TryParseColor(artifact, ref c);
+        bool ok = PropertyEdits.TryParseColor(artifact, out c);
         // An unreadable colour falls back to ACI 5 for gradient colour 1 and ACI 2 for colour 2,
         // so a change is always produced.
         if (!ok) c = CadColor.FromIndex(isGradient1 ? 5 : 2);

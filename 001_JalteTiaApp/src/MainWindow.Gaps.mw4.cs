@@ -8,6 +8,7 @@ using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
+using JalteTia.Editor.Commands;
 using JalteTia.IO;
 using JalteTia.Rendering;
 using Avalonia.Platform.Storage;
@@ -495,4 +496,70 @@ public partial class MainWindow
 
     /// <summary>After an import (or its failure) the properties shown follow the current selection.</summary>
     private void UpdateProperties() => RefreshPropertiesPanel();
+
+    /// <summary>The hatch gallery's swatch segments, by pattern name.</summary>
+    private readonly Dictionary<string, List<(Vector3d A, Vector3d B)>> fXY = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The hatch colour lists' standard entries (artifact, label): by layer, then ACI 1-7.</summary>
+    private static readonly (string, string)[] fXZ =
+    [
+        (Str.be00d29f38c6e419, "ByLayer"), ("1", "Red"), ("2", "Yellow"), ("3", "Green"), ("4", "Cyan"), ("5", "Blue"), ("6", "Magenta"), ("7", "White"),
+    ];
+
+    /// <summary>A number as the hatch panel's boxes show it.</summary>
+    private static string FmtNum(double value) => value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>The face a fill-family index (see FamilyOf) stands for; the current pattern when it already is one.</summary>
+    private static string FamilyPattern(int family, string current) => FamilyOf(current) == family
+        ? current
+        : family switch
+        {
+            0 => "SOLID",
+            1 => HatchEditing.GradientPrefix + JalteTia.Core.Hatching.HatchGradient.Names[0],
+            3 => "ANSI37",
+            _ => "ANSI32",
+        };
+
+    /// <summary>A button of the hatch gallery's library column.</summary>
+    private static Button LibraryButton(string name, string tip, string tag, Action action)
+    {
+        var button = new Button { Name = name, Content = tag, Tag = tag };
+        ToolTip.SetTip(button, tip);
+        button.Click += (_, _) => action();
+        return button;
+    }
+
+    /// <summary>Adds a .pat file to the hatch pattern files (read when the pattern library is next loaded).</summary>
+    private async void PickFile()
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            AllowMultiple = false,
+            FileTypeFilter = [new FilePickerFileType("PAT") { Patterns = ["*.pat"] }],
+        });
+        if (files.Count == 0 || files[0].TryGetLocalPath() is not { } path) return;
+        var list = fVw.Editing.HatchPatternFiles ??= [];
+        if (!list.Contains(path, StringComparer.OrdinalIgnoreCase)) list.Add(path);
+        SaveOptions();
+    }
+
+    /// <summary>Every pattern of the library, in a menu; a choice applies it.</summary>
+    private void BrowseCatalog() => PatternMenu(HatchEditing.GalleryNames(HatchPatterns));
+
+    /// <summary>The ANSI patterns, in a menu; a choice applies it.</summary>
+    private void BrowseAnsi() =>
+        PatternMenu(HatchEditing.GalleryNames(HatchPatterns).Where(n => n.StartsWith("ANSI", StringComparison.OrdinalIgnoreCase)));
+
+    private void PatternMenu(IEnumerable<string> names)
+    {
+        bool editHatch = HatchOf(true) is not null;
+        var menu = new ContextMenu();
+        foreach (string name in names)
+        {
+            var item = new MenuItem { Header = name };
+            item.Click += (_, _) => Apply(new HatchChange { Pattern = name }, editHatch);
+            menu.Items.Add(item);
+        }
+        menu.Open(this);
+    }
 }

@@ -347,4 +347,13 @@ public static class HatchEditing
     /// Wraps an angle into one turn, as the model stores them.
     /// </summary>
     private static double Wrap(double a) => a - Math.Floor(a / (2 * Math.PI)) * 2 * Math.PI;
+
+    /// <summary>A transparency typed as text, as a change.</summary>
+    public static HatchChange TransparencyChange(string text) => new() { Transparency = text.Trim() };
+
+    /// <summary>An angle typed in degrees (a comma reads as the decimal point), as a change; unreadable text changes nothing.</summary>
+    public static HatchChange AngleChange(string text) =>
+        double.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double degrees)
+            ? new HatchChange { AngleDegrees = degrees }
+            : new HatchChange();
 }

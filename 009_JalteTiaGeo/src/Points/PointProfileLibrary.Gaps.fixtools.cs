@@ -18,6 +18,7 @@ public sealed partial class PointProfileLibrary
         if (index >= 0 && _profiles[index].BuiltIn)
             throw new ArgumentException($"'{saved.Name}' é um perfil de fábrica; escolha outro nome.", nameof(profile));
         if (index >= 0) _profiles[index] = saved; else _profiles.Add(saved);
+        OnChanged();
         return saved;
     }
 }
