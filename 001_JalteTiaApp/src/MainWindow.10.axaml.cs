@@ -419,12 +419,15 @@ public partial class MainWindow
         {
             string names = string.Join(", ",
                 deletable.Select(System.IO.Path.GetFileName));
-            MessageRequest request = new(Loc.S("points.import_title"),
-                Loc.S("points.delete_ask", names), MessageRequest.Question,
-                new MessageAnswer(Loc.S("common.yes")), new MessageAnswer(Loc.S("common.no")));
+            MessageRequest request = new()
+            {
+                Title = Loc.S("points.import_title"),
+                Heading = Loc.S("points.delete_ask", names),
+                Icon = MessageIcon.Question,
+                Choices = [new MessageChoice("yes", Loc.S("common.yes"), IsDefault: true), new MessageChoice("no", Loc.S("common.no"), IsCancel: true)],
+            };
 
-            if (await CustomMessageDialog.ConfirmAsync(this, CustomMessageDialog.ImportNotice(
-                    Loc.S("app.name"), 740, MessageRequest.YesNo, false, null, request.Question)))
+            if (await ShowMessage(request) == "yes")
             {
                 foreach (string file in deletable)
                 {
@@ -504,7 +507,7 @@ public partial class MainWindow
             return;
         }
 
-        var window = new PointTableWindow(() => Document, () => Editor, d => Document.AddAndAdopt(d));
+        var window = new PointTableWindow(() => Document, () => Editor, FocusPointEntity);
         // Clearing the field on close lets the next call build a fresh window.
         window.Closed += (_, _) => fYH = null;
         fYH = window;
