@@ -381,7 +381,7 @@ public partial class MainWindow
     Func<int>? _assistantClientCount;
     Window? _assistantWindow;
     Func<Task<string>> fWZ;
-    bool fWz;
+    bool? fWz;
     TextBlock fvO;
     Func<IReadOnlyList<BlockEditItem>, string, Window> fvP;
     Action<BusyWindow>? fvQ;

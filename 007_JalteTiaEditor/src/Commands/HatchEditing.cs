@@ -371,4 +371,12 @@ public static class HatchEditing
         }
         return Task.CompletedTask;
     }
+    /// <summary>A transparency typed as text, as a change.</summary>
+    public static HatchChange TransparencyChange(string text) => new() { Transparency = text.Trim() };
+
+    /// <summary>An angle typed in degrees (a comma reads as the decimal point), as a change; unreadable text changes nothing.</summary>
+    public static HatchChange AngleChange(string text) =>
+        double.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double degrees)
+            ? new HatchChange { AngleDegrees = degrees }
+            : new HatchChange();
 }

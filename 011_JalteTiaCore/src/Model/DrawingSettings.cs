@@ -232,5 +232,10 @@ namespace JalteTia.Core.Model
 
         /// <summary>An observation point that replaces the tracked ones while set.</summary>
         public Vector3d? OPOverride { get; set; }
+        /// <summary>The grid size the status bar shows (GRIDSIZE).</summary>
+        public int GridSize { get; set; }
+
+        /// <summary>How much a save keeps (0, 1 or 2; the status bar's saving menu).</summary>
+        public int SaveDepth { get; set; }
     }
 }

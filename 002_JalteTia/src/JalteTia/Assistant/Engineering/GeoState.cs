@@ -157,4 +157,6 @@ public sealed class GeoState
     /// <summary>Side <paramref name="Side"/> as its two end points.</summary>
     public (Vector3d First, Vector3d Second) Line(int Side) =>
         (Vertices[Side].Position, Vertices[(Side + 1) % Vertices.Count].Position);
+    /// <summary>The parcel's name, as its property data holds it.</summary>
+    public string Name => Settings.Property?.Parcela ?? string.Empty;
 }
