@@ -116,7 +116,7 @@ public partial class MainWindow : Window, ICadHost
     /// This calls CX on every read and never caches the result. Callers that need a stable list
     /// should keep their own copy.
     /// </summary>
-    internal System.Collections.Generic.IReadOnlyList<RibbonTabDef> RibbonCatalog => CX();
+    internal System.Collections.Generic.IReadOnlyList<RibbonTabDef> RibbonCatalog => RibbonTabs();
 
     private static string ResolveText(string key)
     {

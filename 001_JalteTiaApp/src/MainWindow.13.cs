@@ -24,21 +24,21 @@ public partial class MainWindow : Window, ICadHost
 
         var janela = pn.GaW.Overlay;
         janela.ColoredAxes = borda.TintXyz;
-        janela.SnapMarkerColor = A(borda.Get(key, WindowColorRole.SnapMarkers));
-        janela.AutoTrackColor = A(borda.Get(key, WindowColorRole.AutoTrack));
+        janela.SnapMarkerColor = ToSkColor(borda.Get(key, WindowColorRole.SnapMarkers));
+        janela.AutoTrackColor = ToSkColor(borda.Get(key, WindowColorRole.AutoTrack));
 
         // Model and layout contexts always get a crosshair colour from the scheme. Other contexts
         // get one only when an explicit override exists and is not ACI 7. Otherwise the value is
         // null, and the canvas chooses its own colour.
         pn.GaW.CrosshairColor = (key == WindowColors.ContextModel || key == WindowColors.ContextLayout)
-            ? A(borda.Get(key, WindowColorRole.CrosshairCross))
+            ? ToSkColor(borda.Get(key, WindowColorRole.CrosshairCross))
             : borda.GetOverride(key, WindowColorRole.CrosshairCross) is {} cruz && cruz != WindowColor.FromAci(7)
-                ? A(cruz) : null;
+                ? ToSkColor(cruz) : null;
         // Each grid colour is null when the scheme has no override for this context, so the canvas
         // falls back to its own grid colours.
-        janela.GridMajorColor = borda.GetOverride(key, WindowColorRole.GridMajor) is {} gFort ? A(gFort) : null;
-        janela.GridMinorColor = borda.GetOverride(key, WindowColorRole.GridMinor) is {} gMeio ? A(gMeio) : null;
-        janela.GridAxisColor = borda.GetOverride(key, WindowColorRole.GridAxis) is {} gEixo ? A(gEixo) : null;
+        janela.GridMajorColor = borda.GetOverride(key, WindowColorRole.GridMajor) is {} gFort ? ToSkColor(gFort) : null;
+        janela.GridMinorColor = borda.GetOverride(key, WindowColorRole.GridMinor) is {} gMeio ? ToSkColor(gMeio) : null;
+        janela.GridAxisColor = borda.GetOverride(key, WindowColorRole.GridAxis) is {} gEixo ? ToSkColor(gEixo) : null;
         // Classic tips are the opposite of modern tips. The dark style is forced whenever modern
         // tips are on, so DarkDraftingTips only matters in classic mode.
         janela.ModernTips = !fYI.ClassicDraftingTips;
@@ -51,11 +51,11 @@ public partial class MainWindow : Window, ICadHost
         janela.TipAccentColor = escuro ? new SKColor(63, 169, 245) : new SKColor(0, 120, 215);
         janela.TipAccentTextColor = escuro ? new SKColor(14, 26, 36) : SKColors.White;
         janela.TipFieldColor = escuro ? new SKColor(fWs, 34, 41) : SKColors.White;
-        janela.WindowAreaColor = A(borda.Get(key, WindowColorRole.SelectWindowArea));
-        janela.CrossingAreaColor = A(borda.Get(key, WindowColorRole.SelectCrossingArea));
+        janela.WindowAreaColor = ToSkColor(borda.Get(key, WindowColorRole.SelectWindowArea));
+        janela.CrossingAreaColor = ToSkColor(borda.Get(key, WindowColorRole.SelectCrossingArea));
 
         var pano = pn.GaW.Options;
-        pano.GripColor = A(WindowColorRole.GripUnselected, fYI.GripColor, fZA, borda, key, escuro);
+        pano.GripColor = A(WindowColorRole.GripUnselected, fYI.GripColor, DefaultGripColor, borda, key, escuro);
         pano.GripHoverColor = A(WindowColorRole.GripHover, fYI.GripHover, 11, borda, key, escuro);
         pano.GripHotColor = A(WindowColorRole.GripSelected, fYI.GripHot, 12, borda, key, escuro);
         // The layout paper colours are always read from the model context, whatever context the
@@ -128,45 +128,45 @@ public partial class MainWindow : Window, ICadHost
     private void RegisterOptionVariables(SystemVariables variables)
     {
         {
-            variables.Register(SystemVariable.Integer("HIDEIND", "Mostra no título da janela se a layout foi alterada desde a abertura do desenho", 1, 100, Fa, @as));
-            variables.Register(SystemVariable.Integer("SNAPPIX", "Mostra os pixels do snap no cursor", 0, fZq, FB, aT));
-            variables.Register(SystemVariable.Integer("AUTOTRACKCOL", "Define a cor linha de dimensões automáticas e do Alinhamento Polar", 1, 255, Fb, at));
-            variables.Register(SystemVariable.Integer("SNAPPTDIST", "Mostra os ScreenTips do snap", 0, 1, FC, aU));
-            variables.Register(SystemVariable.Integer("HIDEPRECISION", "Habilita os Ícones que aparece nos cantos da Janela", 1, 255, Fc, au));
-            variables.Register(SystemVariable.Integer("BLENDMATTE", "Cor da UMBRELLA que aparece nas figuras transversais (raster) ao selecionar", 1, 255, FD, aV));
-            variables.Register(SystemVariable.Integer("HIDEDIST", "Habilita o Modo de Desenho no Modelo ou no Layout", 1, 255, Fd, av));
-            variables.Register(SystemVariable.Integer("HIDEDIFFERENTIAL", "Janela de Notificações, Janela de Notificação para Documento", 1, 32767, FE, aW));
-            variables.Register(SystemVariable.Integer("BLENDUSERDISTANCE", "Cor do perímetro da UMBRELLA que aparece ao selecionar - Adicionar/Subtrair", 0, 1, Fe, aw));
-            variables.Register(SystemVariable.Integer("BLENDGLOSSINESS", "Habilita o mini Menu que aparece ao selecionar um dos Itens", 0, 1, FF, aX));
-            variables.Register(SystemVariable.Integer("BLENDCONTRAST", "Opção para contraste de cores de UMBRELLA que é gerada pelas entidades", 0, 2, Ff, ax));
-            variables.Register(SystemVariable.Integer("MATTECOATING", "Opção Revestimento de Janela", 0, 7, FG, aY));
-            variables.Register(SystemVariable.Integer("BLENDTRANSPARENCY", "Opção Transparência de Janela", 0, 2, Fg, ay));
-            variables.Register(SystemVariable.Integer("MATTEPATTERN", "Cor do papel recebe na Janela (Ícones, Apresentação)", -90, 90, FH, aZ));
-            variables.Register(SystemVariable.Integer("BLENDOPACITY", "Cor do sombreamento do papel recebe na Janela do Layout", 0, 1000000, Fh, az));
-            variables.Register(SystemVariable.Integer("BLENDCOLORBLINDNESS", "Cor dos Limites imprimíveis em Janela do Layout Apresentação", -2, 2, FI, BA));
-            variables.Register(SystemVariable.Integer("BLENDEMISSION", "Cor de fundo de Janela da Página - Layout da Apresentação", 0, 1, Fi, Ba));
-            variables.Register(SystemVariable.Integer("MATTESHAPE", "Mostra a janela de pré-visualização do projeto Antes da impressão", 0, 1, FJ, BB));
-            variables.Register(SystemVariable.Integer("MATTEUSERIOR", "Controla se a Janela da Layout da Apresentação cria uma nova janela ou altera a Janela", 0, 1, Fj, Bb));
-            variables.Register(SystemVariable.Integer("MATTEITERATIONS", "Recupera do desenho e usa o tempo espera até a imagem ser salva", 0, 1, FK, BC));
-            variables.Register(SystemVariable.Integer("MATTESPREADRADIUS", "Estilo da Janela para recuperar o desenho de auto salvamento", 0, 1, Fk, Bc));
-            variables.Register(SystemVariable.Integer("FILLOFFSET", "Emite ao exportar - Habilitar/Desabilitar a Aviso de Corpo Externo", 0, 1, FL, BD));
-            variables.Register(SystemVariable.Integer("ANGULAROFFSET", "Emite ao exportar - Habilitar/Desabilitar a UMBRELLA como ", 0, 1, Fl, Bd));
-            variables.Register(SystemVariable.Integer("HATCHLOOPCHECK", "Menor Janela de Notificação para ser exibido < (2 a 20000)", 0, 31, FM, BE));
-            variables.Register(SystemVariable.Integer("FILEOFFSET", "Emite ao exportar - Habilitar/Desabilitar a lista de Referência da UMBRELLA", 100, 10000, Fm, Be));
-            variables.Register(SystemVariable.Integer("ORDERINDPOS", "Controla a utilização limitada da UMBRELLA no Visualizador", 1, 20, FN, BF));
-            variables.Register(SystemVariable.Integer("ORDEROFFSETPOS", "Emite ao exportar - Habilitar/Desabilitar a transferência de Plotagem", 0, 1, Fn, Bf));
-            variables.Register(SystemVariable.Integer("ACDVPLATFORM", "Emite ao exportar - Habilitar/Desabilitar o log no Diário", 0, 3, FO, BG));
-            variables.Register(SystemVariable.Integer("NAVBARCOLOR", "Emite ao exportar - Habilitar/Desabilitar as janelas Escala, Formato e Página", 0, 1, Fo, Bg));
-            variables.Register(SystemVariable.Integer("BLENDLIGHTNESS", "Tipo de atualização de Janelas", 0, 20, FP, BH));
-            variables.Register(SystemVariable.Integer("MATTECOMPLEXITY", "Habilita Permitir que as opções de atualização do GeoDigital", 0, 20, Fp, Bh));
-            variables.Register(SystemVariable.Integer("CAMOUFLAGEPCT", "Habilita Permitir que não exiba as opções de Atualizações", 0, 2, FQ, BI));
-            variables.Register(SystemVariable.Integer("RASTERWATERMARKSETTINGS", "Habilita Atualizar automaticamente", 1, 20000, Fq, Bi));
-            variables.Register(SystemVariable.Integer("CURVEFAULTGREENTONE", "Intervalo de atualização - Opção Automático", 0, 1, FR, BJ));
-            variables.Register(SystemVariable.Integer("CORRUPTIONSCORE", "Intervalo de atualização - Opção Personalizado", 0, 1, Fr, Bj));
-            variables.Register(SystemVariable.Integer("SCALEFIT", "Habilita o mapa usar quadro de entidades do GeoDigital", 0, 1, FS, BK));
-            variables.Register(SystemVariable.Integer("ROUTEHORIZON", "Mostra as configurações do usuário dentro do Umbrella", 0, 100, Fs, Bk));
-            variables.Register(SystemVariable.Integer("DIMFONT", "Habilita o desenho da parede invisível", 1, 255, FT, BL));
-            variables.Register(SystemVariable.Integer("INFILLSUBTRACT", "Cor do material recebe na Janela ", 1, 255, Ft, Bl));
+            variables.Register(SystemVariable.Integer("HIDEIND", "Mostra no título da janela se a layout foi alterada desde a abertura do desenho", 1, 100, GetCursorSize, PutCursorSize));
+            variables.Register(SystemVariable.Integer("SNAPPIX", "Mostra os pixels do snap no cursor", 0, fZq, GetPickBox, PutPickBox));
+            variables.Register(SystemVariable.Integer("AUTOTRACKCOL", "Define a cor linha de dimensões automáticas e do Alinhamento Polar", 1, 255, GetGripSize, PutGripSize));
+            variables.Register(SystemVariable.Integer("SNAPPTDIST", "Mostra os ScreenTips do snap", 0, 1, GetGripsOn, PutGripsOn));
+            variables.Register(SystemVariable.Integer("HIDEPRECISION", "Habilita os Ícones que aparece nos cantos da Janela", 1, 255, GetGripColor, PutGripColor));
+            variables.Register(SystemVariable.Integer("BLENDMATTE", "Cor da UMBRELLA que aparece nas figuras transversais (raster) ao selecionar", 1, 255, GetGripHover, PutGripHover));
+            variables.Register(SystemVariable.Integer("HIDEDIST", "Habilita o Modo de Desenho no Modelo ou no Layout", 1, 255, GetGripHot, PutGripHot));
+            variables.Register(SystemVariable.Integer("HIDEDIFFERENTIAL", "Janela de Notificações, Janela de Notificação para Documento", 1, 32767, GetGripObjLimit, PutGripObjLimit));
+            variables.Register(SystemVariable.Integer("BLENDUSERDISTANCE", "Cor do perímetro da UMBRELLA que aparece ao selecionar - Adicionar/Subtrair", 0, 1, GetPickFirst, PutPickFirst));
+            variables.Register(SystemVariable.Integer("BLENDGLOSSINESS", "Habilita o mini Menu que aparece ao selecionar um dos Itens", 0, 1, GetCommandPreview, PutCommandPreview));
+            variables.Register(SystemVariable.Integer("BLENDCONTRAST", "Opção para contraste de cores de UMBRELLA que é gerada pelas entidades", 0, 2, GetPickAdd, PutPickAdd));
+            variables.Register(SystemVariable.Integer("MATTECOATING", "Opção Revestimento de Janela", 0, 7, GetPickAuto, PutPickAuto));
+            variables.Register(SystemVariable.Integer("BLENDTRANSPARENCY", "Opção Transparência de Janela", 0, 2, GetPickDrag, PutPickDrag));
+            variables.Register(SystemVariable.Integer("MATTEPATTERN", "Cor do papel recebe na Janela (Ícones, Apresentação)", -90, 90, GetLayLockFadeCtl, PutLayLockFadeCtl));
+            variables.Register(SystemVariable.Integer("BLENDOPACITY", "Cor do sombreamento do papel recebe na Janela do Layout", 0, 1000000, GetSelectionPreviewLimit, PutSelectionPreviewLimit));
+            variables.Register(SystemVariable.Integer("BLENDCOLORBLINDNESS", "Cor dos Limites imprimíveis em Janela do Layout Apresentação", -2, 2, GetSelectionCycling, PutSelectionCycling));
+            variables.Register(SystemVariable.Integer("BLENDEMISSION", "Cor de fundo de Janela da Página - Layout da Apresentação", 0, 1, GetListingTextWindow, PutListingTextWindow));
+            variables.Register(SystemVariable.Integer("MATTESHAPE", "Mostra a janela de pré-visualização do projeto Antes da impressão", 0, 1, GetUmbrellaHoverGlow, PutUmbrellaHoverGlow));
+            variables.Register(SystemVariable.Integer("MATTEUSERIOR", "Controla se a Janela da Layout da Apresentação cria uma nova janela ou altera a Janela", 0, 1, GetUmbrellaAreaPreview, PutUmbrellaAreaPreview));
+            variables.Register(SystemVariable.Integer("MATTEITERATIONS", "Recupera do desenho e usa o tempo espera até a imagem ser salva", 0, 1, GetUnfilteredImages, PutUnfilteredImages));
+            variables.Register(SystemVariable.Integer("MATTESPREADRADIUS", "Estilo da Janela para recuperar o desenho de auto salvamento", 0, 1, GetUmbrellaGrid, PutUmbrellaGrid));
+            variables.Register(SystemVariable.Integer("FILLOFFSET", "Emite ao exportar - Habilitar/Desabilitar a Aviso de Corpo Externo", 0, 1, GetUmbrellaSnapTip, PutUmbrellaSnapTip));
+            variables.Register(SystemVariable.Integer("ANGULAROFFSET", "Emite ao exportar - Habilitar/Desabilitar a UMBRELLA como ", 0, 1, GetRolloverTips, PutRolloverTips));
+            variables.Register(SystemVariable.Integer("HATCHLOOPCHECK", "Menor Janela de Notificação para ser exibido < (2 a 20000)", 0, 31, GetShortcutMenu, PutShortcutMenu));
+            variables.Register(SystemVariable.Integer("FILEOFFSET", "Emite ao exportar - Habilitar/Desabilitar a lista de Referência da UMBRELLA", 100, 10000, GetShortcutMenuDuration, PutShortcutMenuDuration));
+            variables.Register(SystemVariable.Integer("ORDERINDPOS", "Controla a utilização limitada da UMBRELLA no Visualizador", 1, 20, GetAutoSnapSize, PutAutoSnapSize));
+            variables.Register(SystemVariable.Integer("ORDEROFFSETPOS", "Emite ao exportar - Habilitar/Desabilitar a transferência de Plotagem", 0, 1, GetApBox, PutApBox));
+            variables.Register(SystemVariable.Integer("ACDVPLATFORM", "Emite ao exportar - Habilitar/Desabilitar o log no Diário", 0, 3, GetTrackPath, PutTrackPath));
+            variables.Register(SystemVariable.Integer("NAVBARCOLOR", "Emite ao exportar - Habilitar/Desabilitar as janelas Escala, Formato e Página", 0, 1, GetCreateBackup, PutCreateBackup));
+            variables.Register(SystemVariable.Integer("BLENDLIGHTNESS", "Tipo de atualização de Janelas", 0, 20, GetInsUnitsSource, PutInsUnitsSource));
+            variables.Register(SystemVariable.Integer("MATTECOMPLEXITY", "Habilita Permitir que as opções de atualização do GeoDigital", 0, 20, GetInsUnitsTarget, PutInsUnitsTarget));
+            variables.Register(SystemVariable.Integer("CAMOUFLAGEPCT", "Habilita Permitir que não exiba as opções de Atualizações", 0, 2, GetOsnapCoord, PutOsnapCoord));
+            variables.Register(SystemVariable.Integer("RASTERWATERMARKSETTINGS", "Habilita Atualizar automaticamente", 1, 20000, GetViewRes, PutViewRes));
+            variables.Register(SystemVariable.Integer("CURVEFAULTGREENTONE", "Intervalo de atualização - Opção Automático", 0, 1, GetNavBar, PutNavBar));
+            variables.Register(SystemVariable.Integer("CORRUPTIONSCORE", "Intervalo de atualização - Opção Personalizado", 0, 1, GetLayoutTabs, PutLayoutTabs));
+            variables.Register(SystemVariable.Integer("SCALEFIT", "Habilita o mapa usar quadro de entidades do GeoDigital", 0, 1, GetSelectionArea, PutSelectionArea));
+            variables.Register(SystemVariable.Integer("ROUTEHORIZON", "Mostra as configurações do usuário dentro do Umbrella", 0, 100, GetSelectionAreaOpacity, PutSelectionAreaOpacity));
+            variables.Register(SystemVariable.Integer("DIMFONT", "Habilita o desenho da parede invisível", 1, 255, Get3dFadePercent, Put3dFadePercent));
+            variables.Register(SystemVariable.Integer("INFILLSUBTRACT", "Cor do material recebe na Janela ", 1, 255, Get3dEdgeFadePercent, Put3dEdgeFadePercent));
         }
     }
     /// <summary>
@@ -264,7 +264,7 @@ public partial class MainWindow : Window, ICadHost
             GeoMapMonochrome = opcoes.GeoMapMonochrome,
             GeoConfrontanteColors = opcoes.GeoConfrontanteColors,
             // Group names are matched case-insensitively, with one entry for every limit group.
-            GeoLimitLineTypes = GeoPerimeter.LimitGroups.ToDictionary(grupo => grupo, grupo => LimitLineType(opcoes, grupo), StringComparer.OrdinalIgnoreCase),
+            GeoLimitLineTypes = GeoPerimeter.LimitGroups.ToDictionary(grupo => grupo, grupo => GeoPerimeter.LineTypeOfLimit(grupo), StringComparer.OrdinalIgnoreCase),
             GeoDescritivoTemplates = DescritivoTemplates.FromJson(opcoes.GeoDescritivoTemplates),
             // A missing credential becomes an empty string, so the dialog never receives null.
             GeoCredential = opcoes.GeoCredential ?? string.Empty,
@@ -277,15 +277,15 @@ public partial class MainWindow : Window, ICadHost
             GeoCardStyles = GeoCardStyles.FromSettings(opcoes.GeoCardStyles),
             GeoTableModel = opcoes.GeoTableModel ?? "",
             GeoTableModels = GeoTableModels.FromSettings(opcoes.GeoTableModels),
-            GeoSheetScales = A(opcoes),
+            GeoSheetScales = GeoScales(opcoes),
             GeoSheetFormat = GeoSheet.NormalizeDefaultFormat(opcoes.GeoSheetFormat),
             // Unset grid, mark and auto-save flags default to true.
             GeoSheetGrid = opcoes.GeoSheetGrid ?? true,
             GeoLimitMarks = opcoes.GeoLimitMarks ?? true,
             CadastroAutoSave = opcoes.CadastroAutoSave ?? true,
-            CadastroTolerance = b(opcoes),
-            GeoLimitMarkMm = B(opcoes),
-            GeoSheetMinGap = a(opcoes),
+            CadastroTolerance = GeoTolerance(opcoes),
+            GeoLimitMarkMm = GeoLimitMark(opcoes),
+            GeoSheetMinGap = GeoGap(opcoes),
             GeoStampModel = opcoes.GeoStampModel ?? "",
             GeoStampModels = GeoStampModels.FromSettings(opcoes.GeoStampModels),
             // The leader distance is kept between 0 and UiGapLogMs.
@@ -308,7 +308,7 @@ public partial class MainWindow : Window, ICadHost
             AssistantVoiceShortcut = opcoes.AssistantVoiceShortcut,
             AssistantMaxEntities = opcoes.AssistantMaxEntities,
             AssistantTimeoutSeconds = opcoes.AssistantTimeoutSeconds,
-            AssistantConfirmSeconds = A(opcoes.AssistantConfirmSeconds),
+            AssistantConfirmSeconds = ConfirmTimeoutChoice(opcoes.AssistantConfirmSeconds),
             AssistantAllowances = pn.AssistantEngine.Session.Allowances,
             // When no folders are stored, the list holds the single default assistant folder.
             AssistantFolders = [.. (opcoes.AssistantFolders ?? new List<string> { DefaultAssistantFolder })],

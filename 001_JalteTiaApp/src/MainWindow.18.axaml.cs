@@ -54,7 +54,7 @@ public partial class MainWindow
     }
 
     internal UpdateInfo PendingUpdateInfo()
-        => Dk();
+        => BuildUpdateInfo();
 
     private void RegisterUrban()
     {
@@ -64,10 +64,10 @@ public partial class MainWindow
 
     private UrbanPanel NewUrbanPanel()
     {
-        var urban = new UrbanPanel(fJ)
+        var urban = new UrbanPanel(CurrentDocument)
         {
-            Run = BB,
-            Chosen = Bb,
+            Run = RunCommand,
+            Chosen = OnUrbanProcessChosen,
         };
         return urban;
     }
@@ -126,7 +126,7 @@ public partial class MainWindow
         // just switches to the model panel.
         if (urban?.Outline != null)
         {
-            using (var tx = doc.StartTransaction(Eng("Urban rectangle")))
+            using (var tx = doc.StartTransaction(Locs.Str("Urban rectangle")))
             {
                 var f = JalteTia.Assistant.Engineering.Urban.UrbanStore.Create(doc, tx);
                 // Novo cadastro no mesmo projeto: herdando os dados do
@@ -251,7 +251,7 @@ public partial class MainWindow
             return;
         // fzL must be updated before SetTabs so the rebuilt tab reflects the new state.
         fzL = cqe;
-        GAd.SetTabs(CX());
+        GAd.SetTabs(RibbonTabs());
     }
 
     // Gera o documento do projeto ativo e abre a pasta no fim.
@@ -269,7 +269,7 @@ public partial class MainWindow
         try
         {
             var paths = UrbanExport.Write(doc,
-                UrbanExport.Folder(doc), writePdf: true, sectionId: geo.Id);
+                UrbanExport.Folder(doc), true, onlyId: geo.Id);
             // An empty result means nothing was exported, so the folder is not opened.
             if (paths.Count == 0)
             {

@@ -268,7 +268,7 @@ public partial class MainWindow : Window, ICadHost
                 RibbonButton(Strings.TextRibbon_P2Item10Label, Strings.TextRibbon_P2Item10Command, Strings.TextRibbon_P2Item10Icon, Strings.TextRibbon_P2Item10Tip),
             }, Array.Empty<RibbonItem>())
             {
-                Extra = FormattingExtra,
+                Extra = BuildStyleFontAndHeightCombos,
                 OverflowExtra = FormattingOverflowExtra,
                 SmallIconsOnly = true,
             },
@@ -276,7 +276,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 EditingItem(RibbonButton(Strings.TextRibbon_P3Item1Label, Strings.TextRibbon_P3Item1Command, Strings.TextRibbon_P3Item1Icon, Strings.TextRibbon_P3Item1Tip) with
                 {
-                    Variants = fZY.Select(entry => AttachmentVariant(entry)).ToArray(),
+                    Variants = AttachmentLabels.Select(entry => AttachmentVariant(entry)).ToArray(),
                     SplitKey = Strings.TextRibbon_P3Item1SplitKey,
                 }),
             }, new RibbonItem[]
@@ -294,7 +294,7 @@ public partial class MainWindow : Window, ICadHost
                 }),
                 EditingItem(RibbonButton(Strings.TextRibbon_P3Item3Label, Strings.TextRibbon_P3Item3Command, Strings.TextRibbon_P3Item3Icon, Strings.TextRibbon_P3Item3Tip) with
                 {
-                    Variants = fZy.Select(value => FactorVariant(value)).ToArray(),
+                    Variants = LineSpacingFactors.Select(value => FactorVariant(value)).ToArray(),
                     SplitKey = Strings.TextRibbon_P3Item3SplitKey,
                 }),
                 EditingItem(RibbonButton(Strings.TextRibbon_P3Item4Label, Strings.TextRibbon_P3Item4Command, Strings.TextRibbon_P3Item4Icon, Strings.TextRibbon_P3Item4Tip)),
@@ -311,7 +311,7 @@ public partial class MainWindow : Window, ICadHost
                 RibbonButton(Strings.TextRibbon_P4Item1Label, Strings.TextRibbon_P4Item1Command, Strings.TextRibbon_P4Item1Icon, Strings.TextRibbon_P4Item1Tip),
                 RibbonButton(Strings.TextRibbon_P4Item2Label, Strings.TextRibbon_P4Item2Command, Strings.TextRibbon_P4Item2Icon, Strings.TextRibbon_P4Item2Tip) with
                 {
-                    Variants = fZx.Select((entry, index) => IndexedVariant(entry, index)).ToArray(),
+                    Variants = LabelPairs.Select((entry, index) => IndexedVariant(entry, index)).ToArray(),
                     SplitKey = Strings.TextRibbon_P4Item2SplitKey,
                 },
                 RibbonButton(Strings.TextRibbon_P4Item3Label, Strings.TextRibbon_P4Item3Command, Strings.TextRibbon_P4Item3Icon, Strings.TextRibbon_P4Item3Tip) with
@@ -344,7 +344,7 @@ public partial class MainWindow : Window, ICadHost
                 RibbonButton(Strings.TextRibbon_P7Item3Label, Strings.TextRibbon_P7Item3Command, Strings.TextRibbon_P7Item3Icon, Strings.TextRibbon_P7Item3Tip),
                 RibbonButton(Strings.TextRibbon_P7Item4Label, Strings.TextRibbon_P7Item4Command, Strings.TextRibbon_P7Item4Icon, Strings.TextRibbon_P7Item4Tip),
             }, Array.Empty<RibbonItem>()),
-            RibbonPanel(Strings.TextRibbon_Panel8, new RibbonItem[]
+            Panel(Strings.TextRibbon_Panel8, new RibbonItem[]
             {
                 RibbonButton(Strings.TextRibbon_P8Item1Label, Strings.TextRibbon_P8Item1Command, Strings.TextRibbon_P8Item1Icon, Strings.TextRibbon_P8Item1Tip),
             }, Array.Empty<RibbonItem>(), null),

@@ -34,15 +34,15 @@ public partial class MainWindow : Window, ICadHost
         string chosen = GeoSheet.StampModelOf(document)?.Id ?? current?.Id
             ?? GeoStampModels.UserDefault;
         var win = new JalteTia.App.Dialogs.GeoStampWindow(
-            AvailableStampModels(document, current), chosen, GeoImageLibrary(document),
+            AvailableStampModels(document, current), chosen, PreviewRenderer(document),
             JalteTia.App.Dialogs.GeoStampWindow.Purpose.Change)
         { StartSection = startSection };
         var sheet = GeoSheet.ChosenSheet(document);
         if (sheet is { } s)
             win.Sheet = s;
-        win.ImagePath = n => GeoStampModels.ResolvePath(n, ProjectDir(document));
-        win.LayoutPreview = GeoLayoutPreview(document);
-        win.CompanyBrand = CompanyBrandAsync;
+        win.ImagePath = n => GeoSheetBlocks.ResolveImage(document, n);
+        win.LayoutPreview = PreviewGeoStamp;
+        win.CompanyBrand = _ => CompanyBrandAsync();
         StyleDialog(win);
 
         // A dismissed dialog still runs its follow-up command, if any, and ends here without
@@ -61,7 +61,7 @@ public partial class MainWindow : Window, ICadHost
 
         GaW.Focus();
 
-        ApplyStampOverride(win);
+        RecordStampModels(win);
 
         // The header image changes are project data.
         if (win.ImageChanges.Count > 0 && Editor is { } imgEd)
@@ -103,7 +103,7 @@ public partial class MainWindow : Window, ICadHost
         // dialog can still preselect it.
         if (models.All(m => m.Id != table.Model.Id))
             models.Add(table.Model);
-        var win = new AnalyticTableWindow(models, table.Model.Id, AnalyticTableLibrary(gleba),
+        var win = new AnalyticTableWindow(models, table.Model.Id, ModelPreview(gleba!),
             AnalyticTableWindow.Purpose.Change, null);
         StyleDialog(win);
 
@@ -115,7 +115,7 @@ public partial class MainWindow : Window, ICadHost
         if (!accepted)
             return null;
 
-        ApplyTableOverride(win);
+        SaveEditedModels(win);
         var model = win.Selected;
         // A non-null result is an error message and is returned without logging the change.
         var error = GeoAnalyticTable.SetModel(editor, model, new[] { insert },

@@ -38,7 +38,7 @@ public partial class MainWindow : Window, ICadHost
         internal void OnClick(object? sender, RoutedEventArgs e)
         {
             // The delegate is created on the first click and reused on every later one.
-            Owner.a(CachedApply ??= Apply);
+            Owner.ChangeDraftingSettings(CachedApply ??= Apply);
         }
 
         internal void Apply()
@@ -57,7 +57,7 @@ public partial class MainWindow : Window, ICadHost
             // user's locale. Host.ck() runs even when the variable is not found.
             if (Host.Variables.TryGet(cpk.iqh.aum(), out var variable))
                 variable.TrySet(Value.ToString(CultureInfo.InvariantCulture));
-            Host.ck();
+            Host.RefreshStatusBarToggles();
         }
     }
     private sealed class WindowEventClosure
@@ -65,7 +65,7 @@ public partial class MainWindow : Window, ICadHost
         public MainWindow Host;
         public string[] PendingPaths;
         internal DocCompareColors GetCompareColors() => DocumentsPanel.CompareColors(Host, Host.ActualThemeVariant);
-        internal void OnInvoked(object? sender, EventArgs e) => Host.aT();
+        internal void OnInvoked(object? sender, EventArgs e) => Host.RefreshPrompt();
         internal void OnHistoryPointerPressed(object? sender, PointerPressedEventArgs e) => Host.SetHistoryExpanded(false);
         internal bool IsCommandActive() => Host.fVW.IsCommandActive;
         internal List<Entity> ExpandPick(List<Entity> picked)
@@ -87,7 +87,7 @@ public partial class MainWindow : Window, ICadHost
             if (gripEdit.Session != null)
             {
                 var midpoint = new MidpointGripClosure { Grip = gripEdit };
-                midpoint.Polyline = MainWindow.A(e.Selection, e.Grip, e.Tolerance);
+                midpoint.Polyline = MainWindow.MidpointGripPolyline(e.Selection, e.Grip, e.Tolerance);
                 // A midpoint grip on a polyline takes priority. The return keeps the generic grip
                 // edit from also running.
                 if (midpoint.Polyline != null)
@@ -107,9 +107,9 @@ public partial class MainWindow : Window, ICadHost
         internal bool IsPanelVisible() => Host.GAd.IsVisible;
         internal async Task<MatchProperties?> ShowMatchPropertiesAsync(Entity source, MatchProperties current) =>
             await new MatchPropWindow(source, current).ShowDialog<MatchProperties?>(Host);
-        internal void OnCursorWorld(object? sender, CursorWorldEventArgs e) => Host.A(e.X, e.Y);
+        internal void OnCursorWorld(object? sender, CursorWorldEventArgs e) => Host.ShowCursorCoordinates(e.X, e.Y);
         internal void OnWriteMessage(object? sender, EventArgs e) => Host.WriteLine(cpk.iqh.cDE());
-        internal void OnViewEvent(object? sender, EventArgs e) => Host.v();
+        internal void OnViewEvent(object? sender, EventArgs e) => Host.RefreshStatusBarToggles();
         internal void OnKeyDown(object? sender, KeyEventArgs e)
         {
             switch (e.Key)
@@ -143,17 +143,17 @@ public partial class MainWindow : Window, ICadHost
 
             if (MainWindow.OfferRecoveryOnStart)
             {
-                SingleInstance.Listen(Host.w);
+                SingleInstance.Listen(path => Avalonia.Threading.Dispatcher.UIThread.Post(() => _ = Host.OpenExternalFileAsync(path)));
                 await Host.CheckRecoveryAsync(null);
                 Host.aE();
-                Host.ae();
+                Host.CheckForUpdates();
             }
         }
         internal void OnClosed(object? sender, EventArgs e)
         {
-            Host.BG();
+            Host.StopTimersAndHooks();
             Host.GaW.SetDisplayList(null, false, null);
-            Host.co();
+            Host.DisposeParkedLists();
             Host.fVX.Dispose();
         }
     }
@@ -179,7 +179,7 @@ public partial class MainWindow : Window, ICadHost
     {
         public Polyline Polyline;
         public GripEditClosure Grip;
-        internal Task Run() => Grip.Events.Host.A(Polyline, Grip.Args.Grip);
+        internal Task Run() => Grip.Events.Host.StretchPolylineSegmentAsync(Polyline, Grip.Args.Grip);
     }
     private sealed class DocumentPathClosure
     {
@@ -188,7 +188,7 @@ public partial class MainWindow : Window, ICadHost
         {
             var path = tab.Document.FilePath;
             // A document with no file path (unsaved) never matches.
-            return path != null && MainWindow.b(path, FullPath);
+            return path != null && MainWindow.SamePath(path, FullPath);
         }
     }
     private sealed class DrawingTabClosure
@@ -222,7 +222,7 @@ public partial class MainWindow : Window, ICadHost
     private sealed class OtherPathClosure
     {
         public string FullPath;
-        internal bool IsOtherPath(string path) => !MainWindow.b(path, FullPath);
+        internal bool IsOtherPath(string path) => !MainWindow.SamePath(path, FullPath);
     }
     private sealed class TerrainViewerClosure
     {
@@ -243,7 +243,7 @@ public partial class MainWindow : Window, ICadHost
             var scale = 4096d / Math.Max(width, depth);
             var pixelWidth = Math.Max(64, (int)(width * scale));
             var pixelHeight = Math.Max(64, (int)(depth * scale));
-            var bytes = Host.A(pixelWidth, pixelHeight, bounds, (MapUnderlay?)null);
+            var bytes = Host.TraceRender(pixelWidth, pixelHeight, bounds, (MapUnderlay?)null);
             if (bytes == null) return Task.FromResult<DrapeImage?>(null);
             // The image is copied to Rgba8888 so DrapeImage always receives RGBA bytes, whatever
             // format was decoded.
@@ -296,7 +296,7 @@ public partial class MainWindow : Window, ICadHost
                 waited += fZq;
             }
             run.Completion = new TaskCompletionSource();
-            Host.fVW.RunInternal(run.CommandName, run.A);
+            Host.fVW.RunInternal(run.CommandName, run.Run);
             // The 30-second timeout only writes a message. The queued command is not withdrawn and
             // may still run later.
             var finishedTask = await Task.WhenAny(run.Completion.Task, Task.Delay(30000));
@@ -346,7 +346,7 @@ public partial class MainWindow : Window, ICadHost
         }
         internal void ForgetViewer(object? sender, EventArgs e)
         {
-            Host.fZv.Remove(Viewer);
+            Host.ForgetTerrainWindow(Viewer);
         }
     }
     private sealed class WaterDrawingClosure

@@ -28,7 +28,7 @@ namespace JalteTia.App
         /// the user picks.</summary>
         private async Task ExportChangesReportAsync()
         {
-            Document document = ActiveDocument;
+            Document document = ActiveDocument();
             if (document == null) return;
 
             // The same state is passed to both the builder and the change list, so the report
@@ -80,7 +80,7 @@ namespace JalteTia.App
             if (!CheckLicense(LicenseArea.Plotting, "Plotting"))
                 return;
 
-            Document document = ActiveDocument;
+            Document document = ActiveDocument();
             if (document == null) { WriteLine("Open a drawing first."); return; }
 
             var layout = GaW.Layout?.Layout;
@@ -100,7 +100,7 @@ namespace JalteTia.App
                 return;
             }
 
-            await PlotAsync(document, layout, new PlotRequest(settings, 1, false, false, false, 200d, monochrome), outputPath);
+            await PlotAsync(new PlotRequest(settings, 1, false, false, false, 200d, monochrome), document, layout, outputPath);
         }
 
         /// <summary>Exports the selected point blocks, or every survey point of the drawing, with the default point profile.</summary>
@@ -109,7 +109,7 @@ namespace JalteTia.App
             if (!CheckLicense(LicenseArea.DataIo, "Point export"))
                 return;
 
-            Document document = ActiveDocument;
+            Document document = ActiveDocument();
             if (document == null) { WriteLine("Open a drawing first."); return; }
 
             // An empty selection passes null, which asks for every survey point rather than none.
@@ -223,7 +223,7 @@ namespace JalteTia.App
                 string key;
                 // The key prompt appears only after a path was picked; cancelling either step
                 // returns "Cancelled." without writing.
-                if (path == null || (key = await PromptExportKeyAsync(true, owner)) == null)
+                if (path == null || (key = await AskCadastroPassword(owner, true)) == null)
                     return "Cancelled.";
 
                 CadastroTechnicians.ExportFile(technicians, path, key);

@@ -22,7 +22,7 @@ public partial class MainWindow : Window, ICadHost
     {
         var included = new List<string>();
         var excluded = new List<string>();
-        GeoProposal proposal;
+        GeoAutoProposal proposal;
         // AutoProposal reports an unusable drawing by throwing InvalidOperationException; the
         // message is shown and the panel reloaded so it drops any stale proposal.
         try
@@ -54,7 +54,7 @@ public partial class MainWindow : Window, ICadHost
 
                 // The preview is rebuilt on every pass because toggling a vertex replaces the
                 // proposal.
-                var (solidPreview, dottedPreview) = BuildProposalPreview(document, proposal, annotationScale);
+                var (solidPreview, dottedPreview) = GeoElectionMarkers(document, proposal, annotationScale);
 
                 PromptResult result = await session.GetPointAsync(new PointPrompt
                 {
@@ -103,7 +103,7 @@ public partial class MainWindow : Window, ICadHost
                 if (result.Status != PromptStatus.None && !result.IsKeyword(cpk.iqh.cGD()))
                     continue;
 
-                ApplyGeoProposal(document, session, proposal.Positions, proposal.How, included, excluded);
+                MakeGeoPerimeter(document, session, proposal.Positions, proposal.How, included, excluded);
                 return;
             }
         }
@@ -124,11 +124,11 @@ public partial class MainWindow : Window, ICadHost
         // This action needs no picked card, so it is handled before asking for one.
         if (action == cpk.iqh.aXP())
         {
-            await EditGeoCardsAsync(document, session);
+            await GeoStyleDialog(document, session);
             return;
         }
 
-        Insert insert = await PickConfrontanteCardAsync(document, session);
+        Insert insert = await PickCardBlockAsync(document, session);
         if (insert == null)
             return;
 
@@ -153,11 +153,11 @@ public partial class MainWindow : Window, ICadHost
 
         if (action == cpk.iqh.awM())
         {
-            await RunGeoPanelActionAsync(new GeoPanelAction(GeoPanelActionKind.Edit, group.Name, null, null, null));
+            await GeoAction(new GeoPanelAction(GeoPanelActionKind.Edit, group.Name, null, null, null));
         }
         else if (action == cpk.iqh.aXJ())
         {
-            await RunGeoPanelActionAsync(new GeoPanelAction(GeoPanelActionKind.Remove, group.Name, null, null, null));
+            await GeoAction(new GeoPanelAction(GeoPanelActionKind.Remove, group.Name, null, null, null));
         }
         else if (action == cpk.iqh.aXh())
         {
@@ -165,11 +165,11 @@ public partial class MainWindow : Window, ICadHost
         }
         else if (action == cpk.iqh.aXG())
         {
-            await RepositionGeoGroupAsync(session, state, group, insert);
+            await GeoSeleçãoManual(session, state, group, insert);
         }
         else if (action == cpk.iqh.aXM())
         {
-            await EditGeoCardAsync(session, insert, card);
+            await GeoCardTextAsync(insert);
         }
         else if (action == cpk.iqh.aXk())
         {

@@ -99,7 +99,7 @@ public partial class MainWindow : Window, ICadHost
             // An empty list, not null, comes back when nothing is traced. The final flag turns on
             // when the localized message contains the localized word for vertex.
             List<Vector3d> points = await ObjectSelector.GetPolylinePointsAsync(session, message, 0,
-                message.Contains(Localization.Text("vertex"), StringComparison.Ordinal));
+                message.Contains(LocalizationManager.Text("vertex"), StringComparison.Ordinal));
             completion.TrySetResult(points);
         });
         return completion.Task;

@@ -50,7 +50,7 @@ namespace JalteTia.App
                 string? nvl = files.FirstOrDefault(f => f.EndsWith(cpk.iqh.aRi(), StringComparison.OrdinalIgnoreCase));
                 // A terrain surface file takes priority over every other dropped file; the rest of
                 // the drop is ignored.
-                if (nvl != null) { SurfaceFromDemCommand.UseFile(nvl); ExecuteAssistantCommandAsync(cpk.iqh.Bqt()); return; }
+                if (nvl != null) { SurfaceFromDemCommand.UseFile(nvl); RunCommand(cpk.iqh.Bqt()); return; }
                 var ortho = files.Where(f => f.EndsWith(cpk.iqh.Bqu(), StringComparison.OrdinalIgnoreCase)
                                           || f.EndsWith(cpk.iqh.Bqv(), StringComparison.OrdinalIgnoreCase)
                                           || f.EndsWith(cpk.iqh.Bqw(), StringComparison.OrdinalIgnoreCase)).ToList();
@@ -73,7 +73,7 @@ namespace JalteTia.App
                                         || f.EndsWith(cpk.iqh.aRp(), StringComparison.OrdinalIgnoreCase)).ToList();
                 // Text overlays need an existing terrain; all matching files are handed over
                 // together as one command.
-                if (txt.Count > 0) fVW.RunInternal(cpk.iqh.Jd(), () => OverlayTerrainFromTextCommand.UseFiles(txt));
+                if (txt.Count > 0) fVW.RunInternal(cpk.iqh.Jd(), () => OverlayTerrainFromTextAsync(txt));
             }
         }
 

@@ -33,7 +33,7 @@ public partial class MainWindow : Window, ICadHost
         // The display list handed back by the viewport is disposed here, since no tab keeps it any
         // more.
         GaW.SwapDisplayList(null, null)?.Dispose();
-        RefreshTabStrip();
+        RebuildDrawingTabs();
         // Cleared after teardown so the restore below starts from no active tab.
         _activeDrawing = null;
 
@@ -42,7 +42,7 @@ public partial class MainWindow : Window, ICadHost
             // The tab that slid into the removed index takes over; when the last tab was closed,
             // the index is clamped to the new last one, e.g. closing index 3 of 4 selects index 2.
             DrawingTab next = _drawings[Math.Min(index, _drawings.Count - 1)];
-            RestoreTab(next, next.ParkedList, next.ParkedView);
+            ShowDrawing(next, next.ParkedList, next.ParkedView);
             // The parked display list now belongs to the restored view, so the tab stops holding
             // it.
             next.ParkedList = null;
@@ -50,10 +50,10 @@ public partial class MainWindow : Window, ICadHost
         else
         {
             ShowStartPage(true);
-            ResetLayerPanel();
+            RefreshLayerControls();
             ResetPropertyPanel();
             UpdateTitle();
-            UpdateStatusBar();
+            RefreshStatusBarToggles();
         }
         return true;
     }
@@ -112,7 +112,7 @@ public partial class MainWindow : Window, ICadHost
         if (project is not null)
             projectBrand = CompanyProfile.Tags.Where(tag => HasProjectBrand(project, tag)).ToDictionary(tag => tag, tag => ProjectBrand(project, tag), StringComparer.Ordinal);
 
-        var brandWindow = new CompanyBrandWindow(company, projectBrand, BrandSlots.UsedTags(StampModels(project)))
+        var brandWindow = new CompanyBrandWindow(company, projectBrand, BrandSlots.UsedTags(DrawingStampModels(project)))
         {
             // The dialog opens in project mode only when the project already carries some brand
             // tags.
@@ -131,7 +131,7 @@ public partial class MainWindow : Window, ICadHost
         // applying tag by tag.
         if (brandWindow.RestoreAll && changes.All(change => change.Item2.Length == 0))
         {
-            ResetCompanyBrand();
+            RestoreCompanyDefaults();
             return;
         }
         if (changes.Count == 0)
@@ -161,7 +161,7 @@ public partial class MainWindow : Window, ICadHost
             }
         }
 
-        ApplyBrandChanges(adopted, brandWindow.Project);
+        ApplyCompanyTags(adopted, brandWindow.Project);
         WriteLine(cpk.iqh.ceG() + (brandWindow.Project ? cpk.iqh.ceH() : cpk.iqh.ceg()) + cpk.iqh.eR());
     }
 }

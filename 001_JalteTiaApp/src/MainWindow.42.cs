@@ -72,7 +72,7 @@ public partial class MainWindow
             sheetOptions => GeoSheet.Plan(document, sheetOptions),
             GeoSheet.Scales,
             glebas.Select(gleba => (IReadOnlyList<Core.Geometry.Vector3d>)gleba.State.Vertices.Select(v => v.Position).ToList()).ToList(),
-            StampModels(document, settings),
+            AvailableStampModels(document, settings),
             GeoTableModels.Available(GeoPerimeter.Read(document)));
         window.EditTexts = EditSheetTexts;
         // An injected dialog delegate replaces the modal window when present, so the flow can run

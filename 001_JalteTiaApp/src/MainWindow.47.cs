@@ -42,7 +42,7 @@ public partial class MainWindow : Window, ICadHost
             WriteLine(cpk.iqh.UJ());
             return;
         }
-        Layout layout = _layoutTabs.Layout?.Layout;
+        Layout layout = GaW.Layout?.Layout;
         // Works on a clone so cancelling the dialog leaves the stored page setup untouched.
         PageSetup page = EffectivePageSetup(document, layout).Clone();
         string layoutName = layout?.Name ?? cpk.iqh.Cr();
@@ -51,7 +51,7 @@ public partial class MainWindow : Window, ICadHost
         // dialog is cancelled or confirmed without a pick request.
         while (true)
         {
-            PlotRequest request = await PlotDialog(layoutName, page, GetPlotExtents(document, layout, true));
+            PlotRequest request = await PlotDialog(layoutName, page, CreatePlotDialogContext(document, layout, true));
             if (request == null)
             {
                 return;
@@ -93,13 +93,13 @@ public partial class MainWindow : Window, ICadHost
         }
         if (_lastPlotRequest.SaveToLayout)
         {
-            StorePageSetup(document, layout, page);
+            ApplyPageSetup(document, layout, page);
         }
         // Plots with the last request but the page that may hold the window picked after it.
-        await PlotAsync(document, layout, _lastPlotRequest with
+        await PlotAsync(_lastPlotRequest with
         {
             Page = page
-        }, null);
+        }, document, layout, null);
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ public partial class MainWindow : Window, ICadHost
         CadSaveFormat format = (document.FilePath == null) ? SaveFormatFor(document) : CadFileWriter.DefaultFormat(document);
         // A Save As of a document carrying project data is forced to the Dalrodor format so that data
         // is kept.
-        if (mode == SaveMode.SaveAs && !format.IsProject && Project.DalrodorPackage.HasProjectData(document))
+        if (mode == SaveMode.SaveAs && !format.IsProject && JalteTia.IO.Project.DalrodorPackage.HasProjectData(document))
         {
             format = CadSaveFormat.Dalrodor;
         }

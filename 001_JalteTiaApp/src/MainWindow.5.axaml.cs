@@ -35,8 +35,8 @@ public partial class MainWindow : Window, ICadHost
     private void OnGripColorClick(object? sender, RoutedEventArgs e)
     {
         var menu = new ContextMenu();
-        menu.Items.Add(MenuItem(Strings.Old_Not_Selected, () => SetGripColor(ColorIndex.ByBlock)));
-        menu.Items.Add(MenuItem(Strings.Old_Selected, () => SetGripColor(ColorIndex.BySelection)));
+        menu.Items.Add(MenuItem(Strings.Old_Not_Selected, () => UpdateOptions(SetGripColor(ColorIndex.ByBlock))));
+        menu.Items.Add(MenuItem(Strings.Old_Selected, () => UpdateOptions(SetGripColor(ColorIndex.BySelection))));
         menu.Items.Add(new Separator());
         menu.Items.Add(new MenuItem { Header = Strings.Old_HotGrip, IsEnabled = false });
         menu.Open(GripColorButton);
@@ -321,7 +321,7 @@ public partial class MainWindow : Window, ICadHost
         if (WindowState == WindowState.Minimized)
             WindowState = WindowState.Normal;
         Activate();
-        companionWindow?.Activate();
+        _assistantWindow?.Activate();
     }
 
     /// <summary>Opens the browser connection window.</summary>
@@ -422,7 +422,7 @@ public partial class MainWindow : Window, ICadHost
 
         // Default to the floating history overlay; restore the docked layout
         // only when the layout was explicitly saved as docked.
-        SetCommandLineDocked(fVw.Display?.CommandLineDocked ?? false, persist: false);
+        SetCommandLineDocked(fVw.Display?.CommandLineDocked ?? false, save: false);
         RefreshPrompt();
     }
 
@@ -631,7 +631,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // With no active command, a hot grip is cleared.
             GaW.ClearHotGrip();
-            RefreshToolbarState();
+            RefreshStatusBarToggles();
             NoteWaitingForCommand();
             return;
         }

@@ -37,13 +37,13 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
             var applied = apply();
             // The preview must be cleared before Close. Otherwise CanHideDivisionPanel still sees
             // a pending division, refuses to hide and schedules CloseDivision.
-            _divisionPreview = null;
+            fWX = null;
             _divisionPanel?.Close();
             _divisionHandleEdit = null;
             _divisionPanel?.ShowResult(
-                cpk.iqh.Bba() + applied.Parts.Count + cpk.iqh.BbD() + applied.Parts.FirstOrDefault()?.Layer.Name + cpk.iqh.Bbd() + cpk.iqh.BaZ() + cpk.iqh.BbE());
+                cpk.iqh.Bba() + applied.Parts.Count + cpk.iqh.BbD() + applied.Parts.FirstOrDefault()?.Layer.Name + cpk.iqh.Bbd() + cpk.iqh.BaZ() + cpk.iqh.BbE(), null, 0, false);
             _divisionPanel?.SetHint(cpk.iqh.Bbe());
-            WriteLine(cpk.iqh.BbF() + string.Join(cpk.iqh.lQ(), applied.Rows.Select(row => row.Nome)) + cpk.iqh.BBR());
+            WriteLine(cpk.iqh.BbF() + string.Join(cpk.iqh.lQ(), applied.Rows.Select(row => row.Label)) + cpk.iqh.BBR());
             RefreshCanvas();
             return true;
         }
@@ -61,7 +61,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     /// </summary>
     private bool CanHideDivisionPanel()
     {
-        if (_divisionPreview == null || _divisionCloseRequested)
+        if (fWX == null || _divisionCloseRequested)
         {
             return true;
         }
@@ -80,7 +80,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     /// </summary>
     private void BeginDivisionHandleEdit(int index)
     {
-        if (_divisionPreview == null)
+        if (fWX == null)
         {
             var session = fvB;
             // _divisionHandles holds the handles of saved divisions. An index outside it falls
@@ -103,15 +103,15 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         // Handle indices list the preview's adjust handles first, so subtracting their count maps
         // the index into preview.Handles. With no preview the offset is 0 and nothing below runs,
         // because preview is null.
-        index -= _divisionPreview?.AdjustHandles.Count ?? 0;
+        index -= fWX?.AdjustHandles.Count ?? 0;
         // Read the field once so the check and the lambda below use the same preview, even if the
         // field is cleared while the internal run is pending.
-        var preview = _divisionPreview;
+        var preview = fWX;
         if (preview != null && fvB != null && index >= 0 && index < preview.Handles.Count)
         {
             // Copy the area now. The async body runs later, when the preview handle list may
             // already be different.
-            double area = preview.Handles[index].Item4;
+            var area = preview.Handles[index].Item4;
             fVW.RunInternal(cpk.iqh.BBv(),
                 async () =>
                 {
@@ -211,16 +211,16 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private void AddDivisionMenuItems(
         ItemCollection items, Document document, Polyline? polyline)
     {
-        var divideItem = CreateMenuItem(cpk.iqh.Bbf(), () => StartDivision(document, polyline), null, cpk.iqh.BbG());
+        var divideItem = MenuItem(cpk.iqh.Bbf(), () => StartDivision(document, polyline), null, cpk.iqh.BbG());
         divideItem.Name = cpk.iqh.Bbg();
         items.Add(divideItem);
 
         string? perimeterId = GeoPerimeter.Read(document, polyline)?.Settings.Id;
         // Perimeter pelrimex are compared ordinally. The redivide item appears only if at least one
         // saved division has this perimeter as its source.
-        if (perimeterId != null && GeoDivision.All(document).Any(record => string.Equals(record.Settings.SourceId, perimeterId, StringComparison.Ordinal)))
+        if (perimeterId != null && GeoDivision.All(document).Any(record => string.Equals(record.MatrixId, perimeterId, StringComparison.Ordinal)))
         {
-            var redivideItem = CreateMenuItem(cpk.iqh.BbH(), () => StartRedivision(document, polyline), null, cpk.iqh.tO());
+            var redivideItem = MenuItem(cpk.iqh.BbH(), () => StartRedivision(document, polyline), null, cpk.iqh.tO());
             redivideItem.Name = cpk.iqh.Bbh();
             items.Add(redivideItem);
         }
@@ -282,49 +282,49 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         // The workspace rectangle starts below the tabs. When the layout is not restored it also
         // starts right of the navigation strip, or 4 px when the strip is hidden, and loses 8 px
         // of width, with width and height clamped at 0.
-        _dockManager = new JalteTia.App.Docking.DockManager(this, zones, DockOverlay, guides,
+        _dockManager = new JalteTia.App.Docking.DockManager(this, zones, CanvasArea, guides,
             () => RestoreInterfaceLayout
-                ? new Avalonia.Rect(new Avalonia.Point(0, _documentTabs.TabHeight), _workspaceGrid.Bounds.Size)
+                ? new Avalonia.Rect(new Avalonia.Point(0, _documentTabs.TabHeight), CanvasArea.Bounds.Size)
                 : new Avalonia.Rect(
                     new Avalonia.Point(
                         _documentTabs.NavigationStrip.IsVisible ? _documentTabs.NavigationStrip.Bounds.Width : 4, _documentTabs.TabHeight),
                     new Avalonia.Size(
-                        Math.Max(0, _workspaceGrid.Bounds.Width - (_documentTabs.NavigationStrip.IsVisible ? _documentTabs.NavigationStrip.Bounds.Width : 4) - 8),
-                        Math.Max(0, _workspaceGrid.Bounds.Height - _documentTabs.TabHeight))),
+                        Math.Max(0, CanvasArea.Bounds.Width - (_documentTabs.NavigationStrip.IsVisible ? _documentTabs.NavigationStrip.Bounds.Width : 4) - 8),
+                        Math.Max(0, CanvasArea.Bounds.Height - _documentTabs.TabHeight))),
             CreateDefaultLayout)
         {
             GuideOuterArea = () => _documentTabs.PagePlaneScreenRect(),
         };
         GaW.PointerEntered += OnCanvasPointerEntered;
 
-        _surveyPanel = CreateSurveyPanel();
+        fYD = CreatePointsPanel();
         _geoPanel = CreateGeoPanel();
-        _guidesPanel = CreateGuidesPanel();
+        fZc = CreateGuidesPanel();
         _blocksPanel = new BlocksPanel(() => fvB?.Document)
                     { Insert = InsertBlock };
-        _engineeringPanel = CreateEngineeringPanel();
+        fwg = CreateDocumentsPanel();
         _divisionPanel = CreateDivisionPanel();
 
         _dockManager.Register(new DockablePanel(cpk.iqh.ap(), cpk.iqh.BaA(), PropertiesPanel));
-        _dockManager.Register(new DockablePanel(cpk.iqh.aQ(), cpk.iqh.ov(), LayersPanel));
-        _dockManager.Register(new DockablePanel(cpk.iqh.aq(), cpk.iqh.YD(), _surveyPanel) { Shown = OnSurveyPanelShown });
+        _dockManager.Register(new DockablePanel(cpk.iqh.aQ(), cpk.iqh.ov(), Gar));
+        _dockManager.Register(new DockablePanel(cpk.iqh.aq(), cpk.iqh.YD(), fYD) { Shown = OnSurveyPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.aR(), cpk.iqh.UH(), _geoPanel) { Shown = OnGeoPanelShown });
-        _dockManager.Register(new DockablePanel(cpk.iqh.ar(), cpk.iqh.VW(), _guidesPanel) { Shown = OnGuidesPanelShown });
+        _dockManager.Register(new DockablePanel(cpk.iqh.ar(), cpk.iqh.VW(), fZc) { Shown = OnGuidesPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.@as(), cpk.iqh.BAZ(), _blocksPanel) { Shown = OnBlocksPanelShown });
-        _dockManager.Register(new DockablePanel(cpk.iqh.aS(), cpk.iqh.uW(), _engineeringPanel) { Shown = LoadEngineeringPanel });
+        _dockManager.Register(new DockablePanel(cpk.iqh.aS(), cpk.iqh.uW(), fwg) { Shown = LoadEngineeringPanel });
         // The division panel is the only one with a Hiding guard, so it can refuse to close while
         // a division is pending.
         _dockManager.Register(new DockablePanel(cpk.iqh.aT(), cpk.iqh.Bbi(), _divisionPanel) { Hiding = CanHideDivisionPanel });
         _reportPanel = CreateExternalReferencesPanel();
         _dockManager.Register(new DockablePanel(cpk.iqh.at(), cpk.iqh.BbJ(), _reportPanel) { Shown = OnReportPanelShown });
-        _memorialPanel = CreateMemorialPanel();
-        _dockManager.Register(new DockablePanel(cpk.iqh.aU(), cpk.iqh.Bbj(), _memorialPanel) { Shown = OnMemorialPanelShown });
-        _cutsPanel = CreateCutsPanel();
-        _dockManager.Register(new DockablePanel(cpk.iqh.au(), cpk.iqh.anF(), _cutsPanel) { Shown = OnCutsPanelShown });
-        _topoPanel = CreateTopoPanel();
-        _dockManager.Register(new DockablePanel(cpk.iqh.aV(), cpk.iqh.arU(), _topoPanel) { Shown = OnTopoPanelShown });
-        _notesPanel = CreateNotesPanel();
-        _dockManager.Register(new DockablePanel(cpk.iqh.av(), cpk.iqh.BbK(), _notesPanel) { Shown = OnNotesPanelShown });
+        _urbanPanel = NewUrbanPanel();
+        _dockManager.Register(new DockablePanel(cpk.iqh.aU(), cpk.iqh.Bbj(), _urbanPanel) { Shown = OnMemorialPanelShown });
+        _loteamentoPanel = CreateLoteamentoPanel();
+        _dockManager.Register(new DockablePanel(cpk.iqh.au(), cpk.iqh.anF(), _loteamentoPanel) { Shown = OnCutsPanelShown });
+        _surfacesPanel = CreateSurfacesPanel();
+        _dockManager.Register(new DockablePanel(cpk.iqh.aV(), cpk.iqh.arU(), _surfacesPanel) { Shown = OnTopoPanelShown });
+        _reurbPanel = CreateReurbPanel();
+        _dockManager.Register(new DockablePanel(cpk.iqh.av(), cpk.iqh.BbK(), _reurbPanel) { Shown = OnNotesPanelShown });
         JalteTia.App.Docking.InterfaceLayout layout;
         // A stored layout is used only when restoring is enabled and one loads. Otherwise the
         // default layout is used.
@@ -461,7 +461,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
 
         if (_dockManager.IsVisible(cpk.iqh.aq()))
         {
-            _surveyPanel?.Reload();
+            fYD?.Reload();
         }
 
         if (_dockManager.IsVisible(cpk.iqh.@as()))
@@ -482,7 +482,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
 
         if (_dockManager.IsVisible(cpk.iqh.ar()))
         {
-            _guidesPanel?.Reload();
+            fZc?.Reload();
         }
 
         // Mark the engineering panel stale first. Only a visible load or a preload below clears
@@ -492,7 +492,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         {
             LoadEngineeringPanel();
         }
-        else if (_engineeringPanel is { } engineeringPanel)
+        else if (fwg is { } engineeringPanel)
         {
             var document = fva;
             if (document is not null

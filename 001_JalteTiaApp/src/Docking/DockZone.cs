@@ -280,4 +280,7 @@ public sealed class DockZone : Border
         }
         GroupsHost.Children.Add(Child);
     }
+
+    /// <summary>True while the user drags the zone's splitter.</summary>
+    public bool IsResizing => DragStart is not null;
 }

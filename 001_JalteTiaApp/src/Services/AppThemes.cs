@@ -71,4 +71,7 @@ public static class AppThemes
         }
         return false;
     }
+
+    /// <summary>The resource key of the root panel's surface color (the window chrome).</summary>
+    public const string TkSurfaceKey = "Uc.Chrome";
 }

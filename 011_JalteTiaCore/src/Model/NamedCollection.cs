@@ -97,4 +97,7 @@ public sealed class NamedCollection<T> : IReadOnlyList<T> where T : class
 
     IEnumerator IEnumerable.GetEnumerator() =>
         GetEnumerator();
+
+    /// <summary>Whether entities on <paramref name="layer"/> may be edited: the layer is not locked.</summary>
+    public bool CanEdit(Layer layer) => !layer.IsLocked;
 }

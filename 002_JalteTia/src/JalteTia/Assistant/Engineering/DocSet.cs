@@ -25,6 +25,9 @@ public sealed record GeoDoc(string Id, DocKind Kind, string Title, string FileNa
 
     /// <summary>Handle of the lot (parcel) the document was built for; null when none.</summary>
     public ulong? ParcelHandle { get; init; }
+
+    /// <summary>The set's main document: the memorial.</summary>
+    public bool IsPrimary => Kind == DocKind.Memorial;
 }
 
 /// <summary>A problem found while building the documents: the text, what it points at, and the document (null: the whole set).</summary>

@@ -272,4 +272,7 @@ public static class GeoStampModels
 
     /// <summary>Signature fields, dropped from a design's rows when a signature row is added to it.</summary>
     static readonly string[] s_opOnly = [GeoField.Data, GeoField.Owner, GeoField.TitleSignature, GeoField.System];
+
+    /// <summary>The standard design: the first factory one.</summary>
+    public static GeoStampModel Standard => Factory[0];
 }
