@@ -118,7 +118,7 @@ public partial class MainWindow : Window, ICadHost
     private void UpdateOptions(Action<JalteTiaSettings.OptionsSection> change)
     {
         change(fYI);
-        CD();
+        ApplyPreferences();
         SaveOptions();
     }
     /// <summary>

@@ -159,7 +159,7 @@ public partial class MainWindow
         var t = Locs.Str("RibbonTabUrbanTitle");
         var panels = new System.Collections.Generic.List<RibbonPanelDef>();
 
-        panels.Add(A(Locs.Str("RibbonFichaPanel"), new[]
+        panels.Add(Panel(Locs.Str("RibbonFichaPanel"), new[]
         {
             a(Locs.Str("Btn Cadastro Megaminas"), CmdUrban,
               Locs.Str("RibbonUrbanPanelTip"),
@@ -172,7 +172,7 @@ public partial class MainWindow
         }, null) with
         { KeepLabels = true });
 
-        panels.Add(A(Locs.Str("RibbonModelPanel"), new[]
+        panels.Add(Panel(Locs.Str("RibbonModelPanel"), new[]
         {
             a(Locs.Str("TipModelTitle"), CmdModelPanel,
               Locs.Str("RibbonUrbanModelTip"),
@@ -185,7 +185,7 @@ public partial class MainWindow
         }, null) with
         { KeepLabels = true });
 
-        panels.Add(A(Locs.Str("RibbonUrbanToolsPanel"), new[]
+        panels.Add(Panel(Locs.Str("RibbonUrbanToolsPanel"), new[]
         {
             a(Locs.Str("RibbonUrbanToolsLabel"), CmdUrbanTools,
               Locs.Str("RibbonUrbanToolsTip"),
@@ -198,7 +198,7 @@ public partial class MainWindow
         }, null) with
         { KeepLabels = true });
 
-        panels.Add(A(Locs.Str("RibbonUrbanExtraPanel"), new[]
+        panels.Add(Panel(Locs.Str("RibbonUrbanExtraPanel"), new[]
         {
             a(Locs.Str("RibbonUrbanExtraLabel"), CmdUrbanExtra,
               Locs.Str("RibbonUrbanExtraTip"),
@@ -208,7 +208,7 @@ public partial class MainWindow
 
         // Normas da Firma: só no serviço CQE.
         if (fzL)
-            panels.Add(A(Locs.Str("RibbonFirmaPanel"), new[]
+            panels.Add(Panel(Locs.Str("RibbonFirmaPanel"), new[]
             {
                 a(Locs.Str("Btn Company Norms"), CmdNormsCompany,
                   Locs.Str("RibbonNormsTip"),
@@ -216,7 +216,7 @@ public partial class MainWindow
             }, Array.Empty<RibbonItem>(), null) with
             { KeepLabels = true });
 
-        panels.Add(A(Locs.Str("RibbonHistoryPanel"),
+        panels.Add(Panel(Locs.Str("RibbonHistoryPanel"),
             new[]
             {
                 a(Locs.Str("Btn History"), CmdHistory,

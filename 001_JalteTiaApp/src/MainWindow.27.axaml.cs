@@ -94,7 +94,7 @@ namespace JalteTia.App
             // A given output path skips the preview entirely; only interactive plots need
             // confirmation.
             if (outputPath == null
-                && !await ShowPlotPreviewAsync([new PlotPreviewPage(title, () => RenderPlotPreview(document, layout, settings, monochrome))], title, "Plot"))
+                && !await ConfirmPlotPreviewAsync([new PlotPreviewPage(title, () => RenderPlotPreview(document, layout, settings, monochrome))], title, "Plot"))
             {
                 WriteLine("Cancelled.");
                 return;

@@ -79,8 +79,8 @@ public partial class MainWindow : Window, ICadHost
                 UsePickFirst = false,
                 AllowLockedLayers = true,
                 Pick = PickFilters.Objects(
-                    entity => entity is not Viewport,
-                    entity => Document!.Layers.CanEdit(entity.Layer),
+                    message,
+                    entity => entity is not PaperViewport && Document!.Layers.CanEdit(entity.Layer),
                     null,
                     null),
             });
@@ -98,7 +98,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // An empty list, not null, comes back when nothing is traced. The final flag turns on
             // when the localized message contains the localized word for vertex.
-            List<Vector3d> points = await ObjectSelector.GetPolylinePointsAsync(session, message, 0,
+            List<Vector3d> points = await ObjectSelector.GetPolylinePointsAsync(session, message, message,
                 message.Contains(LocalizationManager.Text("vertex"), StringComparison.Ordinal));
             completion.TrySetResult(points);
         });

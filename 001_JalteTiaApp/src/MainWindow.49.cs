@@ -88,7 +88,7 @@ public partial class MainWindow : Window, ICadHost
         // Settings are applied only when the dialog reports a save; a cancel leaves the current
         // drafting settings untouched.
         if (saved)
-            ApplyDraftingSettings();
+            SaveDraftingSettings();
         GBO.Focus();
         // Returns true whether or not the settings were saved; callers cannot use the result to
         // tell a cancel from a save.
@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ICadHost
         }
 
         var window = new FindReplaceWindow(
-            (text, options) => FindText(document, text, options),
+            (text, options) => TextSearch.Find(document, text, options),
             (matches, find, replace, options) => ReplaceText(document, matches, find, replace, options),
             entities => SelectEntities(entities),
             entity => ZoomToEntities(entity));
@@ -178,15 +178,15 @@ public partial class MainWindow : Window, ICadHost
 
     public async Task<string> EditLotLabelStyleAsync(string styleJson, int lotNumber)
     {
-        if (_lotAnnotator == null)
+        if (fvB == null)
             return null;
 
         // Unparseable or empty style JSON falls back to the default style instead of failing.
         LoteamentoStyle style = LoteamentoStyle.Parse(styleJson) ?? LoteamentoStyle.Default;
         var window = new ReurbLabelStyleWindow(
             style.ToLook(),
-            _lotAnnotator.TextMeasurer,
-            _lotAnnotator.AnnotationHeights,
+            fvB.TextMeasurer,
+            fvB.AnnotationHeights,
             lotNumber,
             new LotStyleExtras(style.QuadraNames, style.Color, style.ColorIndex));
 

@@ -58,12 +58,12 @@ public partial class MainWindow
         // World sizes are turned into pixels with the current scale, e.g. a height of 2.5 at scale
         // 4 gives a 10-pixel font.
         JalteTia.Rendering.Viewport viewport = GaW.Viewport;
-        Vector3d anchor = C(request.Target);
+        Vector3d anchor = TextFrameTopLeft(request.Target);
         (double screenX, double screenY) = viewport.WorldToScreen(anchor.X, anchor.Y);
-        EditorFont? font = style is null ? null : A(style);
+        EditorFont? font = style is null ? null : FontOf(style);
         // Plain text has no rectangle width, so its pixel width is zero; unknown targets use a
         // height of one world unit.
-        InPlaceEditOptions options = new InPlaceEditOptions(new Point(screenX, screenY), height * viewport.Scale, font, cX())
+        InPlaceEditOptions options = new InPlaceEditOptions(new Point(screenX, screenY), height * viewport.Scale, font, EditorFonts())
         {
             PixelWidth = width * viewport.Scale,
             PixelBoxHeight = request.BoxHeight * viewport.Scale,
@@ -77,7 +77,7 @@ public partial class MainWindow
         Task<string> edit = GaZ.EditAsync(request, options);
         GAd.SetContextual(cpk.iqh.gA(), true, true);
         GAd.Refresh();
-        cx();
+        RefreshPreview();
 
         // The cleanup runs even when the edit fails or is cancelled, restoring visibility, preview
         // and focus.
@@ -87,7 +87,7 @@ public partial class MainWindow
         }
         finally
         {
-            fza?.Close();
+            textFindWindow?.Close();
             GAd.SetContextual(cpk.iqh.gA(), false, true);
             // The host is hidden again only if it was hidden before the edit.
             if (wasHidden) { GAd.IsVisible = false; }

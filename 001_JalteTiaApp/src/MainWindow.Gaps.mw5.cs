@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using JalteTia.App.Controls;
 using JalteTia.App.Dialogs;
@@ -12,6 +13,7 @@ using JalteTia.Core.Geometry;
 using JalteTia.Core.Model;
 using JalteTia.Editor;
 using JalteTia.Editor.Input;
+using JalteTia.Editor.Sheets;
 
 namespace JalteTia.App;
 
@@ -636,6 +638,149 @@ public partial class MainWindow
         await DismissableMessageBox.ShowYesNoCancel(owner, Title ?? string.Empty, message) == MessageBoxResult.Yes;
 
     private Task<bool> ConfirmCadastroAsync(string message, Window? owner) => ConfirmCadastroAsync(owner ?? this, message);
+
+
+    // --- saving and plotting (MainWindow.47.cs) ---
+
+    /// <summary>A file that exists read-only can't be written: said on the command line.</summary>
+    private bool CanWriteTo(Document document, string path, bool samePath)
+    {
+        if (!System.IO.File.Exists(path) || !new System.IO.FileInfo(path).IsReadOnly) return true;
+        WriteLine(path + ": read-only.");
+        return false;
+    }
+
+    /// <summary>After a save: the file joins the recent list and the title shows the saved drawing.</summary>
+    private Task CompleteSaveAsync(Document document, string path, JalteTia.IO.CadSaveFormat format)
+    {
+        AddRecentFile(path);
+        UpdateTitle();
+        return Task.CompletedTask;
+    }
+
+    // --- dialogs (MainWindow.49.cs) ---
+
+    /// <summary>A block of the block editor's list: its name, description and a thumbnail made on demand.</summary>
+    private BlockEditItem ToBlockEditItem(Document document, BlockDefinition block) => new(block.Name, block.Description, () =>
+    {
+        using var list = DisplayListBuilderFor(false).Build(document, block);
+        return RenderThumbnailBytes(list, ThumbnailWidth, ThumbnailHeight, null, null, 0.06);
+    });
+
+    /// <summary>Replaces the matches in one undo step; the number replaced.</summary>
+    private static int ReplaceText(Document document, IReadOnlyList<TextMatch> matches, string find, string replace, TextSearchOptions options)
+    {
+        using var transaction = document.StartTransaction("Replace");
+        int count = TextSearch.Replace(transaction, matches, find, replace, options);
+        transaction.Commit();
+        return count;
+    }
+
+    /// <summary>The geographic location dialog over the map tiles; address search is left to typed coordinates.</summary>
+    private Window GeographicLocationDialog(GeoLocationDialogInput input) =>
+        new GeographicLocationWindow(input, null, new JalteTia.Geo.MapTileService(CreateGoogleMapsClient));
+
+    /// <summary>Keeps the dialog's lat/long format and favorites as the user's preferences.</summary>
+    private static void StoreGeoPreferences(JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options, GeoLocationDialogResult result)
+    {
+        options.GeoLatLongFormat = result.LatLongFormat;
+        options.GeoFavorites = [.. result.UserFavorites];
+    }
+
+    /// <summary>Gives the open drawing its geographic location (one undo step named after the source).</summary>
+    private void ApplyGeoLocation(GeoLocation location, string source)
+    {
+        if (fva?.SetGeoLocation(location, source) == true)
+            WriteLine(source + ": " + location);
+    }
+
+    /// <summary>The swatch segments of a hatch pattern; none for an unknown name.</summary>
+    private static List<(Vector3d Start, Vector3d End)> GetHatchPatternSegments(string name) =>
+        JalteTia.Core.Hatching.HatchPatternLibrary.Default.Find(name) is { } pattern
+            ? JalteTia.Core.Hatching.HatchSwatch.Segments(pattern)
+            : [];
+
+
+    // --- geo sheets, vertices (MainWindow.Geo.2.cs) ---
+
+    /// <summary>The open drawing and its session; with <paramref name="requireNoSelection"/> a selection
+    /// must be cleared first (said on the command line).</summary>
+    private bool TryGetEditor([System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out Document? document,
+        [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out EditorSession? session, bool requireNoSelection = false)
+    {
+        if (!TryGetActiveSession(out document, out session)) return false;
+        if (!requireNoSelection || GaW.Selection.Count == 0) return true;
+        WriteLine("Clear the selection first.");
+        return false;
+    }
+
+    /// <summary>Replaces the renumber dialog (a test hook); null shows the window.</summary>
+    internal Func<RenumberVerticesWindow, Task<bool>>? RenumberVerticesDialog { get; set; }
+
+
+    // --- stamp previews (MainWindow.Geo.cs) ---
+
+    /// <summary>Settings values the geo profile keeps: any text (a null value is no value).</summary>
+    private static class GeoSettingsSection
+    {
+        public static bool IsValue(string? value) => value is not null;
+    }
+
+    /// <summary>A world rectangle as pixels of the view it was rendered through.</summary>
+    private static Avalonia.Rect GeoSheetRect(double minX, double minY, double maxX, double maxY, JalteTia.Rendering.Viewport view, BoundingBox3d box)
+    {
+        var (x1, y1) = view.WorldToScreen(minX, minY);
+        var (x2, y2) = view.WorldToScreen(maxX, maxY);
+        return new Avalonia.Rect(new Avalonia.Point(Math.Min(x1, x2), Math.Min(y1, y2)), new Avalonia.Point(Math.Max(x1, x2), Math.Max(y1, y2)));
+    }
+
+
+    // --- geo actions (MainWindow.GeoActions.cs) ---
+
+    /// <summary>The confrontante merge's state: the name merged away, the user's reply, and the tests on the other names.</summary>
+    private sealed class dfa
+    {
+        public string gzk = string.Empty;
+        public PromptResult gzL;
+
+        /// <summary>Another confrontante than the one merged away.</summary>
+        public bool A(string candidate) => !string.Equals(candidate, gzk, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>The name the user typed, exactly (case aside).</summary>
+        public bool a(string candidate) => string.Equals(candidate, gzL.Text.Trim(), StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>A name holding what the user typed.</summary>
+        public bool B(string candidate) => candidate.Contains(gzL.Text.Trim(), StringComparison.OrdinalIgnoreCase);
+    }
+
+
+    /// <summary>Lays the glebas out on the sheets of the drawing's sheet options, then clears the masks left
+    /// over from earlier layouts; the result, its notes and the masks cleared.</summary>
+    private static (GeoSheetResult Result, List<string> Notes, int MasksCleaned) ArrangeGeoSheets(EditorSession session)
+    {
+        var options = GeoSheet.Current(session.Document) ?? throw new InvalidOperationException("The drawing has no sheet options.");
+        var result = GeoSheet.Make(session, options);
+        int masks;
+        using (var transaction = session.StartTransaction("gel.sheet.masks"))
+        {
+            masks = GeoSheetMasks.Clean(transaction, session.Document);
+            transaction.Commit();
+        }
+        return (result, [], masks);
+    }
+
+    /// <summary>Cleans the sheet stack: the left-over masks and the repeated label leaders; what was cleaned.</summary>
+    private static string CleanGeoSheetStack(EditorSession session)
+    {
+        int masks, leaders;
+        using (var transaction = session.StartTransaction("gel.sheet.clean"))
+        {
+            masks = GeoSheetMasks.Clean(transaction, session.Document);
+            leaders = LabelLeaders.CleanRepeated(transaction, session.Document);
+            transaction.Commit();
+        }
+        return GeoSheetMasks.CleanedText(masks) + " " + LabelLeaders.CleanedText(leaders);
+    }
 
 }
 

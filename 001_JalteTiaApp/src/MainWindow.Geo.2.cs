@@ -32,14 +32,14 @@ public partial class MainWindow
             // not written.
             if (cleanStack)
             {
-                var message = await RunBusyAsync(busy, new WorkProgress(Strings.CleaningStack, 0, 0), BusyCancellation(),
+                var message = await RunBusyStepAsync(busy, new WorkProgress(Strings.CleaningStack, 0, 0), true,
                     () => CleanGeoSheetStack(session));
                 WriteLine(message);
-                fViewCube?.Reload();
+                _geoPanel?.Reload();
                 return;
             }
-            (result, notes, masksCleaned) = await RunBusyAsync(busy, new WorkProgress(Strings.ArrangingSheets, 0, 0),
-                BusyCancellation(), () => ArrangeGeoSheets(session));
+            (result, notes, masksCleaned) = await RunBusyStepAsync(busy, new WorkProgress(Strings.ArrangingSheets, 0, 0),
+                true, () => ArrangeGeoSheets(session));
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {
@@ -62,7 +62,7 @@ public partial class MainWindow
                       : Strings.NoGeoSheetNotes));
         if (masksCleaned > 0) WriteLine(GeoSheetMasks.CleanedText(masksCleaned));
         if (result.LeadersRemoved > 0) WriteLine(LabelLeaders.CleanedText(result.LeadersRemoved));
-        fViewCube?.Reload();
+        _geoPanel?.Reload();
     }
 
     /// <summary>Runs the division session, reporting any failure other than a cancellation.</summary>
@@ -71,7 +71,7 @@ public partial class MainWindow
         if (fWX is not { } division) return;
         try
         {
-            await division.RunAsync(OnDivisionApplied);
+            await division.Calculate(RefreshDivisionView);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -86,14 +86,14 @@ public partial class MainWindow
     /// </summary>
     public async Task<string> RefreshAssistant()
     {
-        var setup = Assistant().Setup;
+        var setup = _assistantChat.Setup;
         await setup.RefreshAsync();
 
         // Only connect when the executable was found and the link is neither ready nor at its
         // limit; connecting in those stages would be pointless.
         if (setup.GallebexPath != null && setup.Stage is not (SetupStage.Ready or SetupStage.LimitReached))
             await setup.ConnectAsync();
-        return SetupSummary(setup);
+        return DescribeAssistantSetup(setup);
     }
 
     /// <summary>Fetches the situation map image and places it as the sheet's situation block.</summary>
@@ -105,7 +105,7 @@ public partial class MainWindow
         if (options.SituationSource != Strings.SettingsSituationSource)
             options = options.WithSituationDefaults(fYI.GeoSituation, true) with { SituationSource = Strings.SettingsSituationSource };
 
-        var (image, error) = await FetchSituationImageAsync(document, options);
+        var (image, error) = await DownloadGeoSituationMapAsync(document, options);
         if (image == null)
         {
             // The fetch may return no image without an error message, hence the generic fallback
@@ -202,7 +202,7 @@ public partial class MainWindow
                     // which space it was built from.
                     GaW.ReplaceLayoutList(isModel ? second : null, isModel ? null : second);
                 }
-                RefreshView();
+                GaW.Refresh();
             }
             while (fDisplayRebuildPending && document == fva);
         }
@@ -228,7 +228,7 @@ public partial class MainWindow
 
         var glebaCount = GeoGlebas.All(document).Count;
         var dialog = new RenumberVerticesWindow(
-            VertexRenumber.For(document, state), options => VertexRenumber.Build(document, state, options), glebaCount);
+            VertexRenumber.For(document, state), options => VertexRenumber.Plan(document, state, options), glebaCount);
         // A dialog hook, when set, replaces the modal window.
         var saved = RenumberVerticesDialog is { } renumberVertices
             ? await renumberVertices(dialog)
@@ -245,9 +245,9 @@ public partial class MainWindow
         // one undo step.
         transaction.Commit();
 
-        fViewCube?.Reload();
-        fHierarchyEditor?.Reload();
-        fWorkspaceJobs?.Reload();
+        _geoPanel?.Reload();
+        fYD?.Reload();
+        fZc?.Reload();
         WriteLine($"{updated} rename(s) applied." +
                   (plan.Renames.FirstOrDefault() is { } first ? $" First: {VertexRenumber.Preview(first)}." : " No forward renames.") +
                   (plan.Notes.Count > 0 ? " " + string.Join(" ", plan.Notes) : string.Empty));

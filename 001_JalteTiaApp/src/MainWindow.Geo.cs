@@ -130,7 +130,7 @@ public partial class MainWindow : Window, ICadHost
         Func<string, System.Threading.Tasks.Task<string>> question = GeoSheetQuestion;
         if (question is null)
         {
-            return A(request);
+            return ShowMessageAsync(request)!;
         }
         // The replacement gets only the request's heading, not the whole request.
         return question(request.Heading);
@@ -210,7 +210,7 @@ public partial class MainWindow : Window, ICadHost
         // The page is the sheet page matching the active layout by tab number or name; with no
         // active layout or no match it is page 1.
         int page = doc.ActiveLayout is { } layout
-            ? GeoSheet.Pages(doc).FirstOrDefault(p => p.Number == layout.Tab || p.Layout == layout.Name)?.Number ?? 1
+            ? GeoSheet.Pages(doc).FirstOrDefault(p => p.Number == layout.TabOrder || p.Layout.Name == layout.Name)?.Number ?? 1
             : 1;
         // The page count is at least 1, so a drawing with glebas but no pages still gives a valid
         // "page 1 of 1".
@@ -244,11 +244,11 @@ public partial class MainWindow : Window, ICadHost
             Plotting = true,
             PlotTransparency = true
         };
-        using (DisplayList list = D(false).Build(doc, null))
+        using (DisplayList list = DisplayListBuilderFor(false).Build(doc, null))
         {
             // Here page and names are passed as the image's pixel width and height; 0.04 is the
             // margin used for the zoom below.
-            byte[] png = A(list, page, names, options, box, 0.04);
+            byte[] png = RenderThumbnailBytes(list, page, names, options, box, 0.04);
             if (png is null)
             {
                 return null;
@@ -264,12 +264,12 @@ public partial class MainWindow : Window, ICadHost
                 // Boxes whose cell isn't one of the model's cells (row -1) get no preview box.
                 if (row >= 0)
                 {
-                    boxes.Add(new GeoStampPreviewBox(row, cell, GeoSheet.Rect(
+                    boxes.Add(new GeoStampPreviewBox(row, cell, GeoSheetRect(
                         stampBox.Box.MinX, stampBox.Box.MinY, stampBox.Box.MaxX, stampBox.Box.MaxY, view, box), stampBox.Content));
                 }
             }
             // Image pixels per layout unit: image height over the stamp's height.
-            Avalonia.Rect source = GeoSheet.Rect(0, 0, layout.Width, layout.Height, view, box);
+            Avalonia.Rect source = GeoSheetRect(0, 0, layout.Width, layout.Height, view, box);
             // For example, a stamp 50 units high that fills 400 pixels gives 8 pixels per unit.
             double scale = source.Height / layout.Height;
             return new GeoStampPreview(new Avalonia.Media.Imaging.Bitmap(new MemoryStream(png)), boxes, source, scale);
@@ -306,7 +306,7 @@ public partial class MainWindow : Window, ICadHost
                 ?? System.Threading.Tasks.Task.FromResult<(Avalonia.Platform.Storage.IStorageFile, string)>((null, null)));
             // The chosen path is given the model file's extension when it lacks it.
             return file is null ? null : GeoStampWindow.Dialogs.SaveStampModel(
-                file.Path.LocalPath.EnsureExtension(Words.Str(11200)), name);
+                EnsureExtension(file.Path.LocalPath, Words.Str(11200)), name);
         };
         window.PickImport = async () =>
         {
@@ -380,12 +380,12 @@ public partial class MainWindow : Window, ICadHost
     {
         JalteTia.Core.Model.Document doc = fva;
         // The entries appear only when at least one placed sheet block passes A.
-        if (doc is null || !GeoSheetBlocks.Placed(doc).Any(A))
+        if (doc is null || !GeoSheetBlocks.Placed(doc).Any(IsSelectedMarker))
         {
             return;
         }
-        items.Add(B(Words.Str(11209), Words.Str(11210), Words.Str(11211), Words.Str(11212)));
-        items.Add(B(Words.Str(11213), Words.Str(11214), Words.Str(11215), Words.Str(11216)));
+        items.Add(CreateCommandMenuItem(Words.Str(11209), Words.Str(11210), Words.Str(11211), Words.Str(11212)));
+        items.Add(CreateCommandMenuItem(Words.Str(11213), Words.Str(11214), Words.Str(11215), Words.Str(11216)));
         // The separator parts these entries from the rest of the menu.
         items.Add(new Separator());
     }

@@ -45,12 +45,12 @@ namespace JalteTia.App
                 return;
             }
 
-            await A(new GeoPanelAction(GeoPanelActionKind.MergeConfrontante, match.gzk, null, chosen, null));
+            await GeoAction(new GeoPanelAction(GeoPanelActionKind.MergeConfrontante, match.gzk, null, chosen, null));
         }
 
         private async Task MoveOrCopyLayoutsAsync(IReadOnlyList<Layout> layouts)
         {
-            List<string> names = fva?.OrderedLayouts.Select(csb.gQD.a).ToList() ?? new List<string>();
+            List<string> names = fva?.OrderedLayouts.Select(layout => layout.Name).ToList() ?? new List<string>();
             MoveCopyChoice choice = await new MoveCopyLayoutWindow(names).ShowDialog<MoveCopyChoice>(this);
             if (choice == null)
                 return;
@@ -71,7 +71,7 @@ namespace JalteTia.App
             List<VertexRename> pending = CadastroTechnicians.CredentialRenames(doc, credential, null);
             // Nothing is renamed when no vertex matches the credential or the user declines the
             // confirmation.
-            if (pending.Count == 0 || !await A(pending, credential))
+            if (pending.Count == 0 || !await ConfirmVertexRenameAsync(pending, credential))
                 return;
 
             var notes = new List<string>();
@@ -119,7 +119,7 @@ namespace JalteTia.App
                 ]
             };
 
-            string answer = await a(request);
+            string answer = await ShowMessageAsync(request);
             if (answer != cpk.iqh.chV())
                 return false;
 
@@ -155,7 +155,7 @@ namespace JalteTia.App
             string backup = DalrodorPackage.BackupPath(path);
             if (!File.Exists(backup))
             {
-                await a(cpk.iqh.chw(), message);
+                await ShowInfo(cpk.iqh.chw(), message);
                 return null;
             }
 
@@ -163,7 +163,7 @@ namespace JalteTia.App
             // can copy it manually.
             if (fvM != null)
             {
-                await a(cpk.iqh.chw(), message + cpk.iqh.chX() + backup + cpk.iqh.atY());
+                await ShowInfo(cpk.iqh.chw(), message + cpk.iqh.chX() + backup + cpk.iqh.atY());
                 return null;
             }
 
