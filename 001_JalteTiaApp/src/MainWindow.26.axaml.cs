@@ -42,7 +42,7 @@ public partial class MainWindow : Window, ICadHost
             win.Sheet = s;
         win.ImagePath = n => GeoSheetBlocks.ResolveImage(document, n);
         win.LayoutPreview = PreviewGeoStamp;
-        win.CompanyBrand = _ => CompanyBrandAsync();
+        win.CompanyBrand = owner => EditCompanyBrandAsync(owner);
         StyleDialog(win);
 
         // A dismissed dialog still runs its follow-up command, if any, and ends here without
