@@ -28,7 +28,7 @@ namespace JalteTia.App
         /// the user picks.</summary>
         private async Task ExportChangesReportAsync()
         {
-            Document document = ActiveDocument();
+            Document document = ActiveDocument;
             if (document == null) return;
 
             // The same state is passed to both the builder and the change list, so the report
@@ -80,7 +80,7 @@ namespace JalteTia.App
             if (!CheckLicense(LicenseArea.Plotting, "Plotting"))
                 return;
 
-            Document document = ActiveDocument();
+            Document document = ActiveDocument;
             if (document == null) { WriteLine("Open a drawing first."); return; }
 
             var layout = GaW.Layout?.Layout;
@@ -109,7 +109,7 @@ namespace JalteTia.App
             if (!CheckLicense(LicenseArea.DataIo, "Point export"))
                 return;
 
-            Document document = ActiveDocument();
+            Document document = ActiveDocument;
             if (document == null) { WriteLine("Open a drawing first."); return; }
 
             // An empty selection passes null, which asks for every survey point rather than none.
