@@ -94,13 +94,13 @@ namespace JalteTia.App
             // A given output path skips the preview entirely; only interactive plots need
             // confirmation.
             if (outputPath == null
-                && !await ShowPlotPreviewAsync([new PlotPreviewPage(title, () => RenderPlotPreview(document, layout, settings, monochrome))], title, "Plot"))
+                && !await ConfirmPlotPreviewAsync([new PlotPreviewPage(title, () => RenderPlotPreview(document, layout, settings, monochrome))], title, "Plot"))
             {
                 WriteLine("Cancelled.");
                 return;
             }
 
-            await PlotAsync(document, layout, new PlotRequest(settings, 1, false, false, false, 200d, monochrome), outputPath);
+            await PlotAsync(new PlotRequest(settings, 1, false, false, false, 200d, monochrome), document, layout, outputPath);
         }
 
         /// <summary>Exports the selected point blocks, or every survey point of the drawing, with the default point profile.</summary>
@@ -223,7 +223,7 @@ namespace JalteTia.App
                 string key;
                 // The key prompt appears only after a path was picked; cancelling either step
                 // returns "Cancelled." without writing.
-                if (path == null || (key = await PromptExportKeyAsync(true, owner)) == null)
+                if (path == null || (key = await AskCadastroPassword(owner, true)) == null)
                     return "Cancelled.";
 
                 CadastroTechnicians.ExportFile(technicians, path, key);
