@@ -30,11 +30,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             // When no valid size is given, the default width is twice the plan view's scaled width
             // because the composite splits it into two panels. The plan view counts as at least
             // 320 by 240 units.
-            width = (int)(Math.Max(_planView.Bounds.Width, 320d) * RenderScaling * 2d);
-            height = (int)(Math.Max(_planView.Bounds.Height, 240d) * RenderScaling);
+            width = (int)(Math.Max(view.Bounds.Width, 320d) * RenderScaling * 2d);
+            height = (int)(Math.Max(view.Bounds.Height, 240d) * RenderScaling);
         }
         var (raw, w, h) = await CompositeRawAsync(width, height);
-        StampRaw(raw, w, h, CaptureOverlay());
+        StampRaw(raw, w, h, CaptureCaptionLines());
         using var bitmap = new SKBitmap(new SKImageInfo(w, h, SKColorType.Rgba8888, SKAlphaType.Opaque));
         // The raw buffer must hold exactly width times height times 4 bytes to fill the RGBA
         // bitmap.
@@ -48,8 +48,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // Each panel gets half the requested width, at least 32 pixels, rounded down to an even
         // number. For example, a width of 1001 gives 500 per panel, and a width of 40 gives 32.
         int W = Math.Max(32, width / 2) & ~1;
-        var (plan, planWidth, h) = await this._planView.CaptureRawAsync(W, height).ConfigureAwait(true);
-        var (t3d, w3d, h3d) = await this._terrainView.CaptureRawAsync(W, height).ConfigureAwait(true);
+        var (plan, planWidth, h) = await view.CaptureRawAsync(W, height).ConfigureAwait(true);
+        var (t3d, w3d, h3d) = await afterView.CaptureRawAsync(W, height).ConfigureAwait(true);
         int total = planWidth + w3d;
         // The composite uses the shorter of the two captures, so every copied row exists in both
         // source buffers.
@@ -63,19 +63,19 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             Buffer.BlockCopy(t3d, row * w3d * 4, out_, (row * total + planWidth) * 4, w3d * 4);
         }
         // Panel divider.
-        StampDivider(out_, total, rows, planWidth);
+        DrawCompareLabels(out_, total, rows, planWidth);
         return (out_, total, rows);
     }
 
     private async Task<byte[]> CaptureSizedAsync(int width, int height)
     {
-        byte[] raw = await this._planView.CaptureAsync(width, height).ConfigureAwait(true);
-        return this.SeedRaster(this.ToRaster(raw));
+        byte[] raw = await view.CaptureAsync(width, height).ConfigureAwait(true);
+        return Captioned(A(raw));
     }
 
     public async Task DecideAsync(int id, AccumulationClass cls, bool drain)
     {
-        if (_isClosed)
+        if (!IsVisible)
             return;
         var study = this.study;
         if (study is null)
@@ -89,45 +89,45 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
         var decisions = study.With(id, cls, drain).Decisions();
         await ApplyEditAsync(drainage, (session, tx) => ApplyDecisions(session, tx, drainage, decisions), UiText.DecisionUndo());
-        RefreshScene(scene);
+        ShowStudy(scene);
         // The study is read again after the edit, because applying decisions can replace it.
         var item = study?.Find(id);
         if (item is not null)
         {
-            _dropList.Select(id);
-            ShowDropDetails(item);
+            drainageOverlay.Select(id);
+            OnAccumulationSelected(item);
         }
     }
 
     private async Task ApplyEditAsync(DrainageLink drainage, Action<EditorSession, Transaction> edit, string label)
     {
         // The flag stays set for the whole edit and is cleared even if the edit throws.
-        _applyingEdit = true;
+        studyBusy = true;
         try
         {
             await drainage.Edit(label, edit);
         }
         finally
         {
-            _applyingEdit = false;
+            studyBusy = false;
         }
     }
 
     private async Task ApplyRouteEditAsync(RouteEdit edit)
     {
         var drainage = Drainage;
-        if (drainage is null || _project is null)
+        if (drainage is null || drainageContext is null)
             return;
         var scene = waterScene;
         if (scene is null)
             return;
 
-        _routeDraft = null;
+        routeEdit = null;
         await ApplyEditAsync(drainage, (session, tx) => ApplyRoute(session, tx, drainage, edit), UiText.RouteUndo());
-        RefreshScene(scene);
-        _dropList.SelectRoute(edit.Number);
-        RefreshRouteUi();
-        ShowWarnings(null);
+        ShowStudy(scene);
+        drainageOverlay.SelectRoute(edit.Number);
+        RefreshDitchTab();
+        showSituation(null);
         await AfterReady;
     }
 
@@ -137,7 +137,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return waterScene;
         // Concurrent callers share one load task, so the scene is loaded only once.
         if (waterTask == null)
-            waterTask = LoadWaterSceneAsync();
+            waterTask = BuildWaterAsync();
         return await waterTask;
     }
 
@@ -149,14 +149,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         var drainage = Drainage;
         if (drainage is null)
             return;
-        var project = _project;
+        var project = drainageContext;
         if (project is null)
             return;
         var scene = waterScene;
         if (scene is null)
             return;
 
-        var selected = study.Find(_dropList.Selected);
+        var selected = study.Find(drainageOverlay.Selected);
         // A selected pond that is not yet marked for drainage is marked first, so route generation
         // includes it.
         if (selected is not null && selected.Class == AccumulationClass.Pond && !selected.Drain)
@@ -169,15 +169,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
         // Any earlier generation is cancelled before a new token source takes its place, so only
         // one run is live.
-        _generateCts?.Cancel();
-        _generateCts = new CancellationTokenSource();
-        var token = _generateCts.Token;
+        studyCancel?.Cancel();
+        studyCancel = new CancellationTokenSource();
+        var token = studyCancel.Token;
         generateButton.IsEnabled = false;
         _cancelButton.IsVisible = _cancelButton.IsEnabled = true;
-        _statusText.Text = UiText.GeneratingStatus();
-        ShowNotice(UiText.GeneratingNotice());
+        noteLabel.Text = UiText.GeneratingStatus();
+        showNote(UiText.GeneratingNotice());
         var ditch = project.Settings.Ditch;
-        var progress = new Progress<string>(message => SetProgress(message));
+        var progress = new Progress<string>(message => showBusy(message));
 
         DrainageNetwork network;
         try
@@ -190,8 +190,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             }
             catch (OperationCanceledException)
             {
-                ShowNotice(UiText.CancelledNotice());
-                _statusText.Text = UiText.CancelledStatus();
+                showNote(UiText.CancelledNotice());
+                noteLabel.Text = UiText.CancelledStatus();
                 return;
             }
         }
@@ -201,25 +201,25 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             // cancellation and faults.
             _cancelButton.IsVisible = _cancelButton.IsEnabled = false;
             generateButton.IsEnabled = true;
-            _generateCts = null;
+            studyCancel = null;
         }
 
         LastNetwork = network;
         // With no routes, nothing is applied, and the warnings explain why.
         if (network.Routes.Count == 0)
         {
-            ShowNotice(string.Join(UiText.WarningSeparator(), network.Warnings));
-            _noticePanel.BringIntoView();
-            _statusText.Text = UiText.NoRoutesStatus()
+            showNote(string.Join(UiText.WarningSeparator(), network.Warnings));
+            routeBar.BringIntoView();
+            noteLabel.Text = UiText.NoRoutesStatus()
                 + (network.Warnings.Count > 0 ? UiText.WarningSeparator() + network.Warnings[0] : string.Empty);
             return;
         }
 
         await ApplyEditAsync(drainage, (session, tx) => ApplyNetwork(session, tx, drainage, network), UiText.RouteUndo());
-        _selectedRoute = network.Routes[0].Route;
-        RefreshScene(scene);
-        ShowWarnings(string.Join(UiText.WarningSeparator(), network.Warnings));
-        _statusText.Text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
+        liveRoute = network.Routes[0].Route;
+        ShowStudy(scene);
+        showSituation(string.Join(UiText.WarningSeparator(), network.Warnings));
+        noteLabel.Text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{UiText.RoutesPrefix()}{network.Routes.Count}{UiText.OutletsInfix()}{network.Outlets.Count}{UiText.RoutesSuffix()}");
     }
 }

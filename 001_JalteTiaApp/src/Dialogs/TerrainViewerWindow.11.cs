@@ -23,27 +23,27 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 {
     private async Task<WaterScene?> BuildWaterAsync()
     {
-        StatusText.Text = "…";
+        noteLabel.Text = "…";
         try
         {
             WaterScene water = await WaterScene.CreateAsync(surface, default);
             water.Speed = RainSpeeds[Math.Max(0, rainPresetCombo.SelectedIndex)].Item2;
-            water.Changed += OnWaterChanged;
+            water.Changed += o;
             waterScene = water;
             view.SetWater(water.Layer);
             ToDrawingButton.IsEnabled = WaterToDrawing != null;
             // Video recording is offered only on Windows.
             VideoButton.IsEnabled = OperatingSystem.IsWindows();
-            StatusText.Text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            noteLabel.Text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{water.Grid.Columns} × {water.Grid.Rows} · {water.Grid.Cell} · {water.Analysis.Depressions.Count}");
-            RefreshView();
+            p();
             return water;
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or OutOfMemoryException)
         {
-            StatusText.Text = ex.Message;
+            noteLabel.Text = ex.Message;
             // A failed build clears the pending build so the next request tries again.
-            _waterBuild = null;
+            waterTask = null;
             return null;
         }
     }
@@ -53,7 +53,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // Starting a comparison cancels any earlier one still running.
         compareCancel?.Cancel();
         CancellationTokenSource cts = compareCancel = new CancellationTokenSource();
-        var surface = _drainageSurface;
+        var surface = this.surface;
         if (surface == null)
         {
             return;
@@ -65,9 +65,9 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return;
         }
 
-        List<int> outlets = _routes
-            .Select(r => r.DitchIndex)
-            .Where(i => i >= 0)
+        List<int> outlets = networkRoutes
+            .Select(r => r.AccumulationId)
+            .Where(i => i > 0)
             .Distinct()
             .ToList();
         RainSettings rain = RainSettings;
@@ -75,8 +75,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         double afterSeconds = drainage.Settings.AfterHours * 3600d;
         var budget = ComparisonBudget;
         Stopwatch watch = Stopwatch.StartNew();
-        ShowProgress("…", 0d);
-        var progress = new Progress<double>(p => ShowProgress("…", p));
+        showBusy("…", 0d);
+        var progress = new Progress<double>(p => showBusy("…", p));
 
         try
         {
@@ -92,7 +92,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                     return;
                 }
 
-                _cutVolume = volume.Cut;
+                exactExcavation = volume.Cut;
                 ditchText = key;
                 Comparison = comparison;
                 NumbersSeconds = watch.Elapsed.TotalSeconds;
@@ -108,12 +108,12 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             // superseded run cannot hide the progress of its replacement.
             if (compareCancel == cts)
             {
-                ShowProgress(null, null);
+                showBusy(null, null);
             }
         }
 
         // Reached only when the results were stored; cancelled or stale runs return earlier.
-        UpdateNumbers();
+        RefreshAccumulation();
     }
 
     private async Task<int> RecordRainVideoAsync(
@@ -163,7 +163,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         compare.StartRain(settings);
         water.Pause();
         compare.Pause();
-        RefreshView();
+        p();
 
         const int frames = 600;
         // Each scene covers twice the rain duration over 600 frames; e.g. a 300 second storm gives
@@ -188,8 +188,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                     token.ThrowIfCancellationRequested();
                     await Task.Run(() =>
                     {
-                        water.Advance(step);
-                        compare.Advance(step);
+                        water.AdvanceRain(step);
+                        compare.AdvanceRain(step);
                     }, token);
                     RenderNow();
                     await Frame(() => view.CaptureRawAsync(w, h), string.Empty);
@@ -206,7 +206,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                     bool first = i < frames;
                     WaterScene scene = first ? water : compare;
                     var view = first ? this.view : afterView;
-                    await Task.Run(() => scene.Advance(step), token);
+                    await Task.Run(() => scene.AdvanceRain(step), token);
                     RenderNow();
                     await Frame(() => view.CaptureRawAsync(w, h), first ? string.Empty : string.Empty);
                     progress?.Invoke((i + 1) / (double)(frames * 2));
@@ -220,7 +220,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
         finally
         {
-            RefreshView();
+            p();
         }
     }
 
@@ -262,7 +262,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         rainSnap.Pause();
         rainSnap.StartRain(settings);
         rainSnap.Pause();
-        RefreshView();
+        p();
 
         const int frames = 600;
         double step = settings.DurationSeconds * 2 / frames;
@@ -273,19 +273,19 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             for (int i = 0; i < frames; i += 1)
             {
                 token.ThrowIfCancellationRequested();
-                await Task.Run(() => rainSnap.Advance(step), token);
+                await Task.Run(() => rainSnap.AdvanceRain(step), token);
                 RenderNow();
                 // The water animation clock follows the frame index rather than wall time, running
                 // at 1/1.4 of real speed for a 30 fps video.
                 view.WaterClockOverride = i / 30d / 1.4;
                 recording = true;
-                if (SpinBox.IsChecked == true)
+                if (spinToggle.IsChecked == true)
                 {
                     SpinStep(1 / 30d);
                 }
 
                 (byte[] bgra, int fw, int fh) = await view.CaptureRawAsync(w, h);
-                StampFrame(bgra, fw, fh);
+                A(bgra, fw, fh);
                 var lines = WaterCaptionLines();
                 await Task.Run(() => writer.Write(bgra, fw, fh, lines), token);
                 // Progress is reported and the UI pumped only every fifth frame to limit overhead.
@@ -304,8 +304,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             // Recording state and the clock override are reset even after cancellation or failure.
             recording = false;
             view.WaterClockOverride = null;
-            RainResultButton.IsEnabled = rainSnap.Rain != null;
-            RefreshView();
+            clearRainButton.IsEnabled = rainSnap.Rain != null;
+            p();
         }
     }
 }

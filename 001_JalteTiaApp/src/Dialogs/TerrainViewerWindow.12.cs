@@ -30,8 +30,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         var png = await view.CaptureAsync(width, height);
         // Overlays, then legend, then attribution are layered in this order onto the captured
         // image.
-        await File.WriteAllBytesAsync(path, AddAttribution(AddLegend(AddOverlays(png)), _attributionText.Text));
-        _status.Text = string.Concat(Strings.ImageSavedPrefix(), path);
+        await File.WriteAllBytesAsync(path, AddAttribution(Captioned(A(png)), basemapLabel.Text));
+        noteLabel.Text = string.Concat(Strings.ImageSavedPrefix(), path);
     }
 
     private async Task ToggleVideoRecordingAsync() {
@@ -56,20 +56,20 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         // Set before the first await of the recording so a second press during it sees a token to
         // cancel.
         _videoCts = new CancellationTokenSource();
-        _recordButton.Content = IconLabel(Strings.RecordIcon(), Strings.StopRecordingLabel());
+        VideoButton.Content = IconLabel(Strings.RecordIcon(), Strings.StopRecordingLabel());
         try {
-            var frames = await RecordVideoAsync(path, width, height, _videoCts.Token, OnVideoProgress);
-            _status.Text = string.Concat(Strings.VideoSavedPrefix(), path, Strings.VideoFramesSeparator(), frames.ToString(System.Globalization.CultureInfo.InvariantCulture), Strings.VideoFramesSuffix());
+            var frames = await RecordWaterVideoAsync(path, _videoCts.Token, width, height, OnVideoProgress);
+            noteLabel.Text = string.Concat(Strings.VideoSavedPrefix(), path, Strings.VideoFramesSeparator(), frames.ToString(System.Globalization.CultureInfo.InvariantCulture), Strings.VideoFramesSuffix());
         } catch (OperationCanceledException) {
-            _status.Text = Strings.VideoCancelled();
+            noteLabel.Text = Strings.VideoCancelled();
         } catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException) {
-            _status.Text = ex.Message;
+            noteLabel.Text = ex.Message;
         } finally {
             // Disposed and cleared in every outcome so the next press starts a new recording
             // instead of cancelling a dead token.
             _videoCts.Dispose();
             _videoCts = null;
-            _recordButton.Content = IconLabel(Strings.RecordIcon(), Strings.RecordVideoLabel());
+            VideoButton.Content = IconLabel(Strings.RecordIcon(), Strings.RecordVideoLabel());
             UpdateCommandStates();
         }
     }
@@ -96,10 +96,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
                 Strings.RainLabelDuration(),
                 (rain.Settings.DurationSeconds / 60d).ToString(Strings.RainNumberFormat(), System.Globalization.CultureInfo.InvariantCulture),
                 Strings.RainLabelTime(),
-                FormatDuration(rain.Time),
+                A(rain.Time),
                 Strings.RainLabelSuffix());
-        } else if (_fillLevelToggle.IsChecked == true) {
-            var level = _fillLevelSlider.Value;
+        } else if (waterLevelToggle.IsChecked == true) {
+            var level = waterLevelSlider.Value;
             // Fill-level depth is the water surface minus ground, floored at zero, so dry cells
             // stay 0 and invalid cells never get a depth. With level 12.5 and Z 10.0 the depth is
             // 2.5; with Z 14.0 it is 0.
@@ -109,13 +109,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             label = string.Concat(Strings.FillLabelPrefix(), level.ToString(Strings.FillLevelFormat(), System.Globalization.CultureInfo.InvariantCulture), Strings.FillLabelSuffix());
         }
         await send(water.Analysis, depths, label);
-        _status.Text = string.Concat(Strings.WaterSentPrefix(), depths == null ? string.Empty : Strings.WaterSentDepths(), Strings.WaterSentSuffix());
+        noteLabel.Text = string.Concat(Strings.WaterSentPrefix(), depths == null ? string.Empty : Strings.WaterSentDepths(), Strings.WaterSentSuffix());
     }
 
     private async Task SetGpuViewAsync(bool on) {
         _gpuViewToggle.IsChecked = on;
-        _gpuPlayButton.IsEnabled = _gpuResetButton.IsEnabled = on;
-        _gpuRecordButton.IsEnabled = on && OperatingSystem.IsWindows();
+        rainButton.IsEnabled = clearRainButton.IsEnabled = on;
+        VideoButton.IsEnabled = on && OperatingSystem.IsWindows();
         // Turning off undoes GPU rain mode before hiding the view, then restores the single-column
         // layout before the panels refresh.
         if (!on) {
@@ -123,21 +123,21 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
                 _gpuRainActive = false;
                 ClearRain();
             }
-            view.IsVisible = _glBorder.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = false;
+            view.IsVisible = _glBorder.IsVisible = statsLabel.IsVisible = legendHost.IsVisible = false;
             view.Clip = null;
             Grid.SetColumnSpan(view, 1);
-            UpdateViewLayout();
+            ApplyCompareLayout();
             UpdateLegend();
             UpdateStudyControls();
-            RefreshOverlays();
-            UpdateInfoPanel();
+            ApplyLook();
+            q();
             return;
         }
         // The GPU view needs water data and a drainage study; if water cannot be built the toggle
         // stays checked but nothing else is shown.
         if (waterScene == null && await EnsureWaterSceneAsync() == null)
             return;
-        if (_studyResult == null || studyToggle.IsChecked != true)
+        if (study == null || studyToggle.IsChecked != true)
             await SetStudyAsync(true);
         // Waits for any scene rebuild started by the study toggle before the field is handed to
         // the GPU view.
@@ -151,28 +151,28 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         if (!ReferenceEquals(view.Field, field))
             view.SetField(field);
         view.AnimateViews = view.AnimateViews;
-        view.IsVisible = _glLabel.IsVisible = _glLegend.IsVisible = true;
+        view.IsVisible = statsLabel.IsVisible = legendHost.IsVisible = true;
         view.SetCamera(view.Camera, false);
-        UpdateViewLayout();
+        ApplyCompareLayout();
         UpdateLegend();
         UpdateStudyControls();
-        RefreshOverlays();
-        UpdateInfoPanel();
-        _status.Text = string.Concat(Strings.GpuViewPrefix(), _gpuSources.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), Strings.GpuViewSuffix());
+        ApplyLook();
+        q();
+        noteLabel.Text = string.Concat(Strings.GpuViewPrefix(), layersOn.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), Strings.GpuViewSuffix());
     }
 
     private async Task SetStudyAsync(bool on) {
         studyToggle.IsChecked = on;
         if (!on) {
             studyPanel.IsVisible = false;
-            _studyStill = null;
+            studyDepths = null;
             waterScene?.ShowStill(null);
             _studyExportButton.IsEnabled = _studyDrawButton.IsEnabled = _gpuViewToggle.IsEnabled = false;
             UpdateStudyControls();
             // The rebuild task is kept so a later GPU switch can await it.
             AfterReady = RebuildDitchWaterAsync();
-            RefreshOverlays();
-            UpdateInfoPanel();
+            ApplyLook();
+            q();
             return;
         }
         // Without drainage data the study stays checked but its panel stays hidden.
@@ -181,32 +181,32 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         var water = await EnsureWaterSceneAsync();
         if (water == null)
             return;
-        ShowDrainage(water);
+        ShowStudy(water);
         studyPanel.IsVisible = true;
         _studyDrawButton.IsEnabled = true;
         _studyExportButton.IsEnabled = true;
-        RefreshOverlays();
-        UpdateInfoPanel();
+        ApplyLook();
+        q();
     }
 
     private async Task RestoreWaterAsync(double? fillLevel, bool showFlow, bool showPonding) {
         if (fillLevel is { } level) {
-            _fillLevelToggle.IsChecked = true;
+            waterLevelToggle.IsChecked = true;
             // Saved levels are clamped because the slider range can differ from when they were
             // saved.
-            _fillLevelSlider.Value = Math.Clamp(level, _fillLevelSlider.Minimum, _fillLevelSlider.Maximum);
+            waterLevelSlider.Value = Math.Clamp(level, waterLevelSlider.Minimum, waterLevelSlider.Maximum);
         } else {
-            _fillLevelToggle.IsChecked = false;
+            waterLevelToggle.IsChecked = false;
         }
-        _flowToggle.IsChecked = showFlow;
-        _pondingToggle.IsChecked = showPonding;
+        waterPathsToggle.IsChecked = showFlow;
+        pitsCheck.IsChecked = showPonding;
         // Water is built only if some saved setting needs it; non-short-circuit | is fine since
         // all are plain values.
         if (!(fillLevel.HasValue | showFlow | showPonding))
             return;
         await EnsureWaterSceneAsync();
-        RefreshOverlays();
-        ApplyWaterLevels();
-        UpdateInfoPanel();
+        ApplyLook();
+        P();
+        q();
     }
 }

@@ -117,7 +117,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             scene.Drop = drop;
             scene.Speed = baseScene.Speed;
-            scene.Changed += OnDitchWaterChanged;
+            scene.Changed += o;
             if (view != null) AttachToView(scene);
         }
         showWater();

@@ -47,20 +47,19 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         double? overridden = whole && compareMode ? exactExcavation : null;
         var overrideNote = overridden.HasValue ? string.Empty : whole ? cpk.iqh.Cul() : cpk.iqh.CuL();
         beforeGrid.IsVisible = true;
-        beforeCells[0, 0].Text = routes.Sum(r => r.Incoming).ToString(cpk.iqh.aJa(), ViewCulture) + cpk.iqh.RX();
-        // Outgoing takes the maximum rather than the sum, since routes in a chain carry the same
-        // water onward and adding them would count it more than once.
-        beforeCells[1, 0].Text = routes.Max(r => r.Outgoing).ToString(cpk.iqh.Re(), ViewCulture) + cpk.iqh.RX();
-        beforeCells[2, 0].Text = (overridden ?? routes.Sum(r => r.Storage)).ToString(cpk.iqh.aJa(), ViewCulture) + cpk.iqh.Cuj();
+        beforeCells[0, 0].Text = routes.Sum(r => r.Route.Length).ToString(cpk.iqh.aJa(), ViewCulture) + cpk.iqh.RX();
+        // The depth takes the maximum rather than the sum: the deepest cut of the routes shown.
+        beforeCells[1, 0].Text = routes.Max(r => r.Route.MaxDepth).ToString(cpk.iqh.Re(), ViewCulture) + cpk.iqh.RX();
+        beforeCells[2, 0].Text = (overridden ?? routes.Sum(r => r.Route.Excavation)).ToString(cpk.iqh.aJa(), ViewCulture) + cpk.iqh.Cuj();
         beforeCells[2, 1].Text = overrideNote;
         ToolTip.SetTip(beforeCells[2, 0], overridden.HasValue ? cpk.iqh.CuN() : whole ? cpk.iqh.Cum() : cpk.iqh.CuM());
         var header = subject + cpk.iqh.Cun() + beforeCells[0, 0].Text + cpk.iqh.CuO() + beforeCells[1, 0].Text
                      + cpk.iqh.Cuo() + beforeCells[2, 0].Text + cpk.iqh.BM()
                      + (overridden.HasValue ? cpk.iqh.CuQ() : whole ? cpk.iqh.Cup() : cpk.iqh.CuP());
 
-        // Route number 0 is skipped and duplicates are dropped, so a route is never counted twice
-        // when matching comparison items.
-        var numbers = routes.Select(r => r.Number).Where(n => n != 0).Distinct().ToList();
+        // The comparison items are the drained accumulations: a route that drains none (id 0) is
+        // skipped and duplicates are dropped, so an accumulation is never counted twice.
+        var numbers = routes.Select(r => r.AccumulationId).Where(n => n != 0).Distinct().ToList();
         var rain = comparison?.Settings ?? RainSettings;
         beforeLabel.IsVisible = afterGrid.IsVisible = numbers.Count > 0;
         afterLabel.IsVisible = numbers.Count == 0;
@@ -74,7 +73,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         beforeLabel.Text = cpk.iqh.Cur() + rain.RainMm.ToString(cpk.iqh.Fq(), ViewCulture) + cpk.iqh.CuS()
                    + (rain.DurationSeconds / 60d).ToString(cpk.iqh.Fq(), ViewCulture) + cpk.iqh.Cus();
         var items = comparison != null
-            ? comparison.Items.Where(i => numbers.Contains(i.RouteNumber)).ToList()
+            ? comparison.Items.Where(i => numbers.Contains(i.Id)).ToList()
             : null;
         // A missing comparison, or one lacking any route being shown, blanks every cell instead of
         // summing a partial set that would understate the totals.
@@ -86,23 +85,23 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             return;
         }
 
-        // Arrival times that never came fall back to how long the simulation ran past the end of
+        // Emptying times that never came fall back to how long the simulation ran past the end of
         // the rain, so an unreached route shows that span rather than a blank.
         var unreached = comparison.Simulated - comparison.Settings.DurationSeconds;
         string Time(double? seconds) => TimeSpan.FromSeconds(seconds ?? unreached).ToString(@"h\:mm\:ss", ViewCulture);
 
-        var volumeBefore = items.Sum(i => i.Volume);
-        var volumeAfter = items.Sum(i => i.PlannedVolume);
-        var areaBefore = items.Sum(i => i.Area);
-        var areaAfter = items.Sum(i => i.PlannedArea);
-        var timeBefore = A(items.Select(i => i.ArrivalSeconds));
-        var timeAfter = A(items.Select(i => i.PlannedArrivalSeconds));
+        var volumeBefore = items.Sum(i => i.VolumeBefore);
+        var volumeAfter = items.Sum(i => i.VolumeAfter);
+        var areaBefore = items.Sum(i => i.AreaBefore);
+        var areaAfter = items.Sum(i => i.AreaAfter);
+        var timeBefore = MaxOrNull(items.Select(i => i.EmptyBefore));
+        var timeAfter = MaxOrNull(items.Select(i => i.EmptyAfter));
         afterCells[0, 0].Text = TableVolume(volumeBefore);
         afterCells[0, 1].Text = TableVolume(volumeAfter);
-        afterCells[0, 2].Text = A(volumeAfter - volumeBefore, TableVolume);
+        afterCells[0, 2].Text = Signed(volumeAfter - volumeBefore, TableVolume);
         afterCells[1, 0].Text = TableArea(areaBefore);
         afterCells[1, 1].Text = TableArea(areaAfter);
-        afterCells[1, 2].Text = A(areaAfter - areaBefore, TableArea);
+        afterCells[1, 2].Text = Signed(areaAfter - areaBefore, TableArea);
         afterCells[2, 0].Text = Time(timeBefore);
         afterCells[2, 1].Text = Time(timeAfter);
         // Differences under 30 seconds count as unchanged; a real change is shown as at least one
@@ -203,7 +202,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     /// <summary>Refills the ditch meshes of both 3D views.</summary>
     private void RefreshDitches()
     {
-        var mesh = A(networkRoutes.Where(IsUnplannedRoute), 1200);
+        var mesh = DitchMeshes(networkRoutes.Where(IsUnplannedRoute), 1200);
         // Only the active view gets the mesh; the other is cleared so the ditches are never drawn
         // in both.
         view.SetDitches(comparingViews ? null : mesh);

@@ -230,7 +230,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     public void BeginRetarget()
     {
-        if (networkRoutes.All(CannotRetarget))
+        if (networkRoutes.All(IsOtherRoute))
         {
             pickLabel.Text = "";
             return;

@@ -172,15 +172,15 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         rainButton.Click += RainToggled;
         clearRainButton.Click += OnClearRainClick;
         rainPresetCombo.SelectionChanged += OnRainSpeedChanged;
-        gCh.Click += L;
-        gCI.Click += l;
+        ToDrawingButton.Click += OnToDrawingClick;
+        VideoButton.Click += OnExportVideoClick;
         ToolTip.SetTip(waterLevelToggle, "");
         ToolTip.SetTip(pitsCheck, "");
         ToolTip.SetTip(waterPathsToggle, "");
         ToolTip.SetTip(rainButton, "");
         ToolTip.SetTip(clearRainButton, "");
-        ToolTip.SetTip(gCh, "");
-        ToolTip.SetTip(gCI, "");
+        ToolTip.SetTip(ToDrawingButton, "");
+        ToolTip.SetTip(VideoButton, "");
         FieldGrid y = new(2, false, 0d);
         y.AddFull(waterLevelToggle);
         y.Add("", waterLevelField, null, "", false);
@@ -196,7 +196,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         y.AddFull(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6d, Children = { rainButton, clearRainButton } });
         y.AddFull(rainProgress);
         y.AddFull(rainStatus);
-        y.AddFull(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6d, Children = { gCh, gCI } });
+        y.AddFull(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6d, Children = { ToDrawingButton, VideoButton } });
         return y;
     }
 
@@ -326,8 +326,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             string XSigned = LevelNumbers is { } xl ? string.Create(ViewCulture, $"  -  {TerrainWaterDrawing.Area(xl.Area)} m², {TerrainWaterDrawing.Volume(xl.Volume)}") : string.Empty;
             x.Add(aa + XSigned);
         }
-        // Operator precedence makes this (toggle on and study set) or gBX checked.
-        if (studyToggle.IsChecked.GetValueOrDefault() && study is not null || gBX.IsChecked.GetValueOrDefault())
+        // Operator precedence makes this (toggle on and study set) or ditchCheck checked.
+        if (studyToggle.IsChecked.GetValueOrDefault() && study is not null || ditchCheck.IsChecked.GetValueOrDefault())
         {
             x.Add("");
         }

@@ -19,13 +19,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         var (raw, width, height) = await step();
         // The label is put first so it heads the stamped lines, and the list is built on the UI
         // thread before the work moves off it.
-        List<string> overlay = ExportOverlayLines().Prepend(label).ToList();
+        List<string> overlay = CaptureCaptionLines().Prepend(label).ToList();
         // Stamping and appending run off the UI thread and stop when the recording is cancelled
         // through the token; the cursor only advances after the frame has been added.
         await Task.Run(() =>
         {
             StampRaw(raw, width, height, overlay);
-            _recordSession!.AddFrame(raw, width, height);
+            _recordSession!.Write(raw, width, height, string.Empty);
         }, _recordToken);
         _recordCursor++;
     }
@@ -54,17 +54,17 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private async void OnExportClick(object? sender, RoutedEventArgs e)
     {
-        await ExportAsync();
+        await ExportImageAsync();
     }
 
     private async void OnExportVideoClick(object? sender, RoutedEventArgs e)
     {
-        await ExportVideoAsync();
+        await ToggleVideoRecordingAsync();
     }
 
     private void OnLegendToggleClick(object? sender, RoutedEventArgs e)
     {
-        _legendPanel.IsVisible = (sender as ToggleButton)?.IsChecked == true;
+        legendHost.IsVisible = (sender as ToggleButton)?.IsChecked == true;
     }
 
     /// <summary>

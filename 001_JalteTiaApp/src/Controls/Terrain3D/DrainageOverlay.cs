@@ -39,6 +39,16 @@ public sealed class DrainageOverlay : Control
         InvalidateVisual();
     }
 
+    /// <summary>The selected accumulation item's id, 0 for none.</summary>
+    public int Selected { get; private set; }
+
+    /// <summary>Selects an accumulation item by its id and redraws.</summary>
+    public void Select(int id)
+    {
+        Selected = id;
+        InvalidateVisual();
+    }
+
     IReadOnlyList<OverlayRoute> routes = Array.Empty<OverlayRoute>();
 
     /// <summary>The routes drawn; replacing them redraws.</summary>
