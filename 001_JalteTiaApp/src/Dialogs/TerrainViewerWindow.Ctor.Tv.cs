@@ -276,6 +276,8 @@ public sealed partial class TerrainViewerWindow
         studyToggle.IsCheckedChanged += async (_, _) => await SetStudyAsync(studyToggle.IsChecked == true);
         compareToggle.IsCheckedChanged += (_, _) => OnCompareToggled();
         ditchCheck.IsCheckedChanged += DitchSettingChanged;
+        waterPathsToggle.IsCheckedChanged += (_, _) => PersistSettings();
+        pitsCheck.IsCheckedChanged += (_, _) => PersistSettings();
         generateButton.Click += async (_, _) => await GenerateRoutesAsync();
         _cancelButton.Click += OnCancelClick;
         sketchButton.Click += OnSketchClick;
@@ -293,6 +295,7 @@ public sealed partial class TerrainViewerWindow
             ApplyLook();
             view.Focus();
             await LoadDrapeAsync();
+            if (savedWater is { } saved) await RestoreWaterAsync(saved.Level, saved.Flow, saved.Ponding);
         };
     }
 

@@ -192,9 +192,12 @@ public sealed partial class TerrainViewerWindow
     /// <summary>Draws the ditch water again from the current routes.</summary>
     Task RedrawAsync() => AfterReady = RebuildDitchWaterAsync();
 
-    /// <summary>Keeps the water switches for the next window.</summary>
+    /// <summary>The water switches the last window left (kept for this session).</summary>
+    static (double? Level, bool Flow, bool Ponding)? savedWater;
+
+    /// <summary>Keeps the water switches for the next window, which restores them when it opens.</summary>
     void PersistSettings()
-        => SectionMemory.Set(UiStrings.TerrainViewerSection, nameof(waterLevelToggle), waterLevelToggle.IsChecked == true);
+        => savedWater = (waterLevelToggle.IsChecked == true ? waterLevelSlider.Value : null, waterPathsToggle.IsChecked == true, pitsCheck.IsChecked == true);
 
     /// <summary>A posted window operation: the tool it names.</summary>
     void ApplyUiOp(string op) => SetTool(op);

@@ -181,7 +181,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     public ViewCube Cube => cube;
 
-    public TerrainHeightfield Field => field;
+    public TerrainHeightfield Field => this.field;
 
     public int MajorEvery => majorEvery;
 
