@@ -286,7 +286,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         bool curtain = compareToggle.IsChecked == true && compareLayoutCombo.SelectedIndex == 1;
         // The layout sets the compare view's column, visibility and clip from scratch on every
         // call. Because of that it can run repeatedly.
-        grid.ColumnDefinitions = sideBySide ? new ColumnDefinitions("") : new ColumnDefinitions("");
+        grid.ColumnDefinitions = sideBySide ? new ColumnDefinitions("*,*") : new ColumnDefinitions("*");
         Grid.SetColumn(afterView, sideBySide ? 1 : 0);
         curtainHandle.IsVisible = curtain;
         afterView.Clip = null;

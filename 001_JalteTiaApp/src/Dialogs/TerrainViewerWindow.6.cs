@@ -326,8 +326,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             string XSigned = LevelNumbers is { } xl ? string.Create(ViewCulture, $"  -  {TerrainWaterDrawing.Area(xl.Area)} m², {TerrainWaterDrawing.Volume(xl.Volume)}") : string.Empty;
             x.Add(aa + XSigned);
         }
-        // Operator precedence makes this (toggle on and study set) or ditchCheck checked.
-        if (studyToggle.IsChecked.GetValueOrDefault() && study is not null || ditchCheck.IsChecked.GetValueOrDefault())
+        // Operator precedence makes this (toggle on and study set) or the before-after switch is on.
+        if (studyToggle.IsChecked.GetValueOrDefault() && study is not null || compareToggle.IsChecked.GetValueOrDefault())
         {
             x.Add("");
         }
