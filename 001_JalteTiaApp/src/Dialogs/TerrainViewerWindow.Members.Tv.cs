@@ -269,9 +269,11 @@ public sealed partial class TerrainViewerWindow
 
     private async void OnToDrawingClick(object? sender, RoutedEventArgs e) => await SendWaterToDrawingAsync();
 
-    /// <summary>Switches the before-after comparison on or off, and waits for its water.</summary>
+    /// <summary>Switches the before-after comparison on or off (on needs the study, which is
+    /// switched on first), and waits for its water.</summary>
     public async Task SetCompareAsync(bool on)
     {
+        if (on && (study == null || studyToggle.IsChecked != true)) await SetStudyAsync(true);
         compareToggle.IsChecked = on;
         await AfterReady;
     }
