@@ -197,8 +197,6 @@ namespace JalteTia.App
         private bool IsPanelVisible(DockablePanel panel) => Docking.IsVisible(panel.Id);
         private void OnStartPageClick(object sender, RoutedEventArgs e) => ShowStartPage(true);
 
-        private void OnInputChanged(object sender, EventArgs e) => cs();
-        private void OnInputCommitted(object sender, EventArgs e) { cs(); if (!fVW.IsCommandActive) cr(); }
         private void OnInputChanged(object sender, EventArgs e) => RefreshDynamicUi();
         private void OnInputCommitted(object sender, EventArgs e) { RefreshDynamicUi(); if (!fVW.IsCommandActive) RefreshStatusBarToggles(); }
         private JalteTia.Core.Model.Document ActiveDocument => fva;
