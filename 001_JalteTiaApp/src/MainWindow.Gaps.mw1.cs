@@ -66,8 +66,13 @@ public partial class MainWindow
     private async Task ExportLayoutJpegAsync(Layout layout)
     {
         if (fva is not { } document) return;
-        string? path = await PickSaveExportFileAsync(layout.Name + ".jpg");
-        if (path is null) return;
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            SuggestedFileName = layout.Name + ".jpg",
+            DefaultExtension = "jpg",
+            FileTypeChoices = [FilePickerFileTypes.ImageJpg],
+        });
+        if (file?.TryGetLocalPath() is not { } path) return;
         using var bitmap = SKBitmap.Decode(RenderPlotPng(document, layout, layout.Page, false));
         using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
         await File.WriteAllBytesAsync(path, data.ToArray());
