@@ -30,7 +30,7 @@ public partial class MainWindow : Window, ICadHost
         GAd.Run = Execute;
         GAd.GetVariant = GetRibbonVariant;
         GAd.SetVariant = SetRibbonVariant;
-        GAd.SetTabs(CX());
+        GAd.SetTabs(RibbonTabs());
         GAd.SetState(ParseRibbonState(fYI.RibbonState));
         GAd.StateChanged += OnRibbonStateChanged;
         fVW.ActiveCommandChanged += OnActiveCommandChanged;
@@ -72,7 +72,7 @@ public partial class MainWindow : Window, ICadHost
             case Command.Assistant:     ShowAssistantPanel(true); break;
             case Command.Import_Points:       ImportPointsAsync(); break;
 
-            case Command.ATTACH: ApplyToSelectedImages("ATTACH", h => AttachAsync(h)); break;
+            case Command.ATTACH: RunCommand("ATTACH"); break;
             case Command.Attach_KeepScale: {
                 // If any image lacks the flag, all are turned on; only when every image has it are
                 // all turned off. With no images, All is true, so the flag is turned off.

@@ -92,7 +92,7 @@ public partial class MainWindow
             result = await RunBusyAsync(progressWindow,
                 new WorkProgress(UiText.Shared.ArrangeLabelsProgress(), 0, 0),
                 CurrentCancellationToken(),
-                () => PointLabel.ArrangeSelection(document, arrangeFrom: amount));
+                () => ArrangeLabels(editorSession, amount));
         }
         finally
         {

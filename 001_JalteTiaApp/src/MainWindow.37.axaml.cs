@@ -220,7 +220,7 @@ public partial class MainWindow : Window, ICadHost
             var change = await RunBusyAsync(busy,
                 new WorkProgress($"{cpk.iqh.cjG()}{denominator}", 0, 0),
                 BusyCancellation(),
-                () => ComputeProjectScaleChange(project, model, denominator));
+                () => ApplyProjectScale(project, model, denominator));
             ReportProjectScaleChange(change);
         }
         finally

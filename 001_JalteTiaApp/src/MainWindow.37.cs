@@ -140,11 +140,11 @@ public partial class MainWindow : Window, ICadHost
                             var path = GeoPerimeter.SidesAlong(perimeter, found.Item1, minRun);
                             // The wall shares no run of at least minRun (0.5) with the perimeter,
                             // so no step is added.
-                            if (path.Count == 0) WriteLine(Strings.RegGeoRunShort + minRun.ToString(Fmt, CI) + Strings.RegGeoRunShortUnit);
+                            if (path.Count == 0) WriteLine(Strings.RegGeoRunShort + minRun.ToString("0.##", FormatCulture) + Strings.RegGeoRunShortUnit);
                             else
                             {
                                 edges.Add(new ConfrontanteStep(-1, path));
-                                WriteLine(Len(path.Count, path.Sum(perimeter.SideLength)) + Strings.RegGeoRunOk);
+                                WriteLine(FormatStretchSummary(path.Count, path.Sum(perimeter.SideLength)) + Strings.RegGeoRunOk);
                             }
                         }
                         catch (InvalidOperationException ex) { WriteLine(ex.Message); }

@@ -142,7 +142,7 @@ public partial class MainWindow : Window, ICadHost
                     // The warnings list is filled during the build and printed only after the busy
                     // indicator has closed.
                     result = await RunBusyAsync(busy, new WorkProgress(GeoSheetMessages.GeneratingStep, 0, 0), BusyCancellation(),
-                        () => BuildSheet(doc, view, plan, option, warnings));
+                        () => BuildGeoSheet(view, plan, warnings, option));
                 }
                 catch (InvalidOperationException e) { WriteLine(e.Message); return; }
                 finally { CloseBusy(busy); }

@@ -100,7 +100,7 @@ public partial class MainWindow : Window, ICadHost
             var bytes = await RunBusyAsync<byte[]>(busy, (progress, cancellationToken) => File.ReadAllBytes(path));
             // Only files over 60000 bytes pass true for the progress flag, so small imports skip
             // that path.
-            result = await RunBusyAsync<SigefImportResult>(busy, new WorkProgress("Importing SIGEF / INCRA geodetic data...", 0, 0), bytes.Length > 60000, () => SigefImport.Import(dw, bytes, editorSession, CadastroService.Db));
+            result = await RunBusyAsync<SigefImportResult>(busy, new WorkProgress("Importing SIGEF / INCRA geodetic data...", 0, 0), bytes.Length > 60000, () => ImportSigefOds(editorSession, bytes));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException)
         {

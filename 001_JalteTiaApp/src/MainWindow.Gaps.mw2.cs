@@ -342,17 +342,17 @@ public partial class MainWindow
         GaW.InvalidateScene();
     }
 
-    /// <summary>Whether the sheet build rearranges the labels; null when the prompt is cancelled.</summary>
+    /// <summary>Whether the sheet build keeps the stamps beyond the sheet's own; null when the prompt is cancelled.</summary>
     private async Task<bool?> PromptSheetOptionAsync(Document doc)
     {
         if (fvB is not { } session) return null;
         var answer = await session.GetKeywordAsync(new KeywordPrompt
         {
-            Message = "Rearranjar os rótulos na folha? [Sim/Nao]",
+            Message = "Manter os carimbos extras? [Sim/Nao]",
             Keywords = KeywordList.Parse("Sim/Nao"),
-            Default = "Sim",
+            Default = "Nao",
         });
-        return answer.IsCancel ? null : answer.Keyword != "Nao";
+        return answer.IsCancel ? null : answer.Keyword == "Sim";
     }
 
     // --- assistant panel (docked / floating) ---
@@ -477,4 +477,22 @@ public partial class MainWindow
     private bool SetRibbonLineWeight(string tag) => SetCurrentLineWeight(tag[Command.RibbonLine_Weight.Length..]) is null;
 
     private bool SetRibbonColor(string tag) => SetCurrentColor(tag[Command.RibbonColor.Length..]) is null;
+
+    /// <summary>Arranges the point labels in one undo step, from the given scale when it is positive.</summary>
+    private static LabelArrangeResult ArrangeLabels(EditorSession session, int arrangeFrom)
+    {
+        using var transaction = session.StartTransaction("Rótulos");
+        var result = PointLabels.Arrange(session, transaction, new LabelArrangeOptions { Scale = arrangeFrom > 0 ? arrangeFrom : null });
+        transaction.Commit();
+        return result;
+    }
+
+    /// <summary>Reads a SIGEF / INCRA spreadsheet into the drawing in one undo step.</summary>
+    private static SigefImportResult ImportSigefOds(EditorSession session, byte[] bytes)
+    {
+        using var transaction = session.StartTransaction("SIGEF / INCRA");
+        var result = SigefOds.Import(session, transaction, bytes);
+        transaction.Commit();
+        return result;
+    }
 }

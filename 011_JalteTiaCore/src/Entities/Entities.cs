@@ -323,4 +323,10 @@ public sealed class RasterImage : Entity
         yield return new EntityProperty(Strings.CatImage, Strings.PropClipping, ClippingOn ? Strings.Yes : Strings.No);
         yield return new EntityProperty(Strings.CatImage, Strings.PropTransparent, Transparent ? Strings.Yes : Strings.No);
     }
+
+    /// <summary>The image keeps its size on screen when the view zooms.</summary>
+    public bool KeepScaleOnView { get; set; }
+
+    /// <summary>The image is drawn with its brightness, contrast and fade applied.</summary>
+    public bool ShowAdjusted { get; set; }
 }
