@@ -155,7 +155,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 // The key is asked for only after a file was chosen, so cancelling the file picker
                 // never opens the key prompt.
-                key = await A(false, owner);
+                key = await AskCadastroPassword(owner, false);
             }
             if (filePath == null || key == null)
             {

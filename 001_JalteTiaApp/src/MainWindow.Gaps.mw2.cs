@@ -495,4 +495,8 @@ public partial class MainWindow
         transaction.Commit();
         return result;
     }
+
+    /// <summary>Any object picked on the active session, with where it was hit; null when the pick ends.</summary>
+    private async Task<(JalteTia.Core.Entities.Entity PickedEntity, JalteTia.Core.Geometry.Vector3d At)?> PickPointAsync() =>
+        fvB is { } session ? await ObjectSelector.PickOneAsync(session, PickFilters.Any) : null;
 }

@@ -30,7 +30,7 @@ internal static partial class Strings
     public static string CustomizeRibbon => nameof(CustomizeRibbon);
     public static string CyclingOff => nameof(CyclingOff);
     public static string CyclingOn => nameof(CyclingOn);
-    public static string Describes => nameof(Describes);
+    public static KeyLookup Describes { get; } = new();
     public static string DisplayListRebuildFailed => nameof(DisplayListRebuildFailed);
     public static string DivisionFailed => nameof(DivisionFailed);
     public static string DivisionFailedLog => nameof(DivisionFailedLog);
