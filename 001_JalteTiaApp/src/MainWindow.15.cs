@@ -64,7 +64,7 @@ public partial class MainWindow : Window, ICadHost
             case Command.Properties:    ShowPropertiesPanel(); break;
             case Command.Layers:        ShowLayersPalette(); break;
             case Command.Theme_Toggle:  ToggleTheme(); break;
-            case Command.Tools_More:    al(); break;
+            case Command.Tools_More:    ToggleToolKitPanel(); break;
             case Command.Theme_Light:   SetTheme(Services.AppThemes.Light); break;
             case Command.Theme_Dark:    SetTheme(Services.AppThemes.Dark); break;
             case Command.Options_LineWeight: SetShowLineWeights(GaW.Options.ShowLineWeights ? 0 : 1); break;

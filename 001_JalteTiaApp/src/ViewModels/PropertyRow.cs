@@ -73,4 +73,10 @@ public sealed class PropertyRow : INotifyPropertyChanged
     public static JalteTia.Core.Model.Layer? CommonLayer(IReadOnlyList<JalteTia.Core.Entities.Entity> entities, JalteTia.Core.Model.Document? document) =>
         entities.Count == 0 ? document?.CurrentLayer
         : entities.All(e => ReferenceEquals(e.Layer, entities[0].Layer)) ? entities[0].Layer : null;
+
+    /// <summary>The row's colour for a colour picker: its true colour, its index colour, or white (7).</summary>
+    public JalteTia.Rendering.WindowColor WindowColor =>
+        JalteTia.Editor.PropertyPalette.TryParseColor(OriginalValue, out var color) && color.Method == JalteTia.Core.Colors.ColorMethod.TrueColor
+            ? JalteTia.Rendering.WindowColor.FromRgb(color.Rgb.R, color.Rgb.G, color.Rgb.B)
+            : JalteTia.Rendering.WindowColor.FromAci(color.Method == JalteTia.Core.Colors.ColorMethod.Index && color.Index is >= 1 and <= 255 ? color.Index : 7);
 }
