@@ -51,9 +51,9 @@ namespace JalteTia.App
         // CurrentDocument: one copy, in MainWindow.20.axaml.cs.
 
         private void SubmitCommandText(string text) {
-            // Text starting with this prefix is passed to aa first. Only when aa returns false is
+            // Text starting with this prefix is passed to TryRunSurfaceCommand first. Only when it returns false is
             // it submitted as a normal command.
-            if (text.StartsWith(cpk.iqh.BiO(), StringComparison.Ordinal) && aa(text)) return;
+            if (text.StartsWith(cpk.iqh.BiO(), StringComparison.Ordinal) && TryRunSurfaceCommand(text)) return;
             D(text);
         }
 
