@@ -34,7 +34,7 @@ public partial class MainWindow
         if (_assistantChat is not { } chat || string.IsNullOrWhiteSpace(fYI.AssistantVoiceShortcut)) return;
         KeyGesture gesture;
         try { gesture = KeyGesture.Parse(fYI.AssistantVoiceShortcut); }
-        catch (ArgumentException) { return; }
+        catch (Exception ex) when (ex is ArgumentException or FormatException) { return; }
         if (!gesture.Matches(e)) return;
         e.Handled = true;
         _ = chat.ToggleDictationAsync();
