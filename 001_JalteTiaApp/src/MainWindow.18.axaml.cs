@@ -54,7 +54,7 @@ public partial class MainWindow
     }
 
     internal UpdateInfo PendingUpdateInfo()
-        => Dk();
+        => BuildUpdateInfo();
 
     private void RegisterUrban()
     {
@@ -64,10 +64,10 @@ public partial class MainWindow
 
     private UrbanPanel NewUrbanPanel()
     {
-        var urban = new UrbanPanel(fJ)
+        var urban = new UrbanPanel(CurrentDocument)
         {
-            Run = BB,
-            Chosen = Bb,
+            Run = RunCommand,
+            Chosen = OnUrbanProcessChosen,
         };
         return urban;
     }
@@ -126,7 +126,7 @@ public partial class MainWindow
         // just switches to the model panel.
         if (urban?.Outline != null)
         {
-            using (var tx = doc.StartTransaction(Eng("Urban rectangle")))
+            using (var tx = doc.StartTransaction(Locs.Str("Urban rectangle")))
             {
                 var f = JalteTia.Assistant.Engineering.Urban.UrbanStore.Create(doc, tx);
                 // Novo cadastro no mesmo projeto: herdando os dados do
@@ -159,7 +159,7 @@ public partial class MainWindow
         var t = Locs.Str("RibbonTabUrbanTitle");
         var panels = new System.Collections.Generic.List<RibbonPanelDef>();
 
-        panels.Add(A(Locs.Str("RibbonFichaPanel"), new[]
+        panels.Add(Panel(Locs.Str("RibbonFichaPanel"), new[]
         {
             a(Locs.Str("Btn Cadastro Megaminas"), CmdUrban,
               Locs.Str("RibbonUrbanPanelTip"),
@@ -172,7 +172,7 @@ public partial class MainWindow
         }, null) with
         { KeepLabels = true });
 
-        panels.Add(A(Locs.Str("RibbonModelPanel"), new[]
+        panels.Add(Panel(Locs.Str("RibbonModelPanel"), new[]
         {
             a(Locs.Str("TipModelTitle"), CmdModelPanel,
               Locs.Str("RibbonUrbanModelTip"),
@@ -185,7 +185,7 @@ public partial class MainWindow
         }, null) with
         { KeepLabels = true });
 
-        panels.Add(A(Locs.Str("RibbonUrbanToolsPanel"), new[]
+        panels.Add(Panel(Locs.Str("RibbonUrbanToolsPanel"), new[]
         {
             a(Locs.Str("RibbonUrbanToolsLabel"), CmdUrbanTools,
               Locs.Str("RibbonUrbanToolsTip"),
@@ -198,7 +198,7 @@ public partial class MainWindow
         }, null) with
         { KeepLabels = true });
 
-        panels.Add(A(Locs.Str("RibbonUrbanExtraPanel"), new[]
+        panels.Add(Panel(Locs.Str("RibbonUrbanExtraPanel"), new[]
         {
             a(Locs.Str("RibbonUrbanExtraLabel"), CmdUrbanExtra,
               Locs.Str("RibbonUrbanExtraTip"),
@@ -208,7 +208,7 @@ public partial class MainWindow
 
         // Normas da Firma: só no serviço CQE.
         if (fzL)
-            panels.Add(A(Locs.Str("RibbonFirmaPanel"), new[]
+            panels.Add(Panel(Locs.Str("RibbonFirmaPanel"), new[]
             {
                 a(Locs.Str("Btn Company Norms"), CmdNormsCompany,
                   Locs.Str("RibbonNormsTip"),
@@ -216,7 +216,7 @@ public partial class MainWindow
             }, Array.Empty<RibbonItem>(), null) with
             { KeepLabels = true });
 
-        panels.Add(A(Locs.Str("RibbonHistoryPanel"),
+        panels.Add(Panel(Locs.Str("RibbonHistoryPanel"),
             new[]
             {
                 a(Locs.Str("Btn History"), CmdHistory,
@@ -251,7 +251,7 @@ public partial class MainWindow
             return;
         // fzL must be updated before SetTabs so the rebuilt tab reflects the new state.
         fzL = cqe;
-        GAd.SetTabs(CX());
+        GAd.SetTabs(RibbonTabs());
     }
 
     // Gera o documento do projeto ativo e abre a pasta no fim.
@@ -269,7 +269,7 @@ public partial class MainWindow
         try
         {
             var paths = UrbanExport.Write(doc,
-                UrbanExport.Folder(doc), writePdf: true, sectionId: geo.Id);
+                UrbanExport.Folder(doc), true, onlyId: geo.Id);
             // An empty result means nothing was exported, so the folder is not opened.
             if (paths.Count == 0)
             {

@@ -29,7 +29,7 @@ public partial class MainWindow : Window, ICadHost
         Document? document = fva;
         if (document == null || _divisionPanel == null)
             return;
-        f(true);
+        ShowDivisionPanel(true);
         GeoGleba? eY = fwC?.Leaf;
         // The active leaf is matched back to a parcel by its polyline, so a stale leaf whose
         // polyline is no longer in the document yields no parcel.
@@ -53,7 +53,7 @@ public partial class MainWindow : Window, ICadHost
         if (eV == null && fA == null)
         {
             _divisionPanel.SetHint(DivisionCatDialogText.Ui.bM());
-            Vector3d? picked = await a(DivisionCatDialogText.Ui.Prompt(), GeoPickFilters.Parcels(document), false);
+            Vector3d? picked = await PickDivisionPointAsync(DivisionCatDialogText.Ui.Prompt(), GeoPickFilters.Parcels(document), false);
             if (!picked.HasValue)
             {
                 _divisionPanel.SetHint(DivisionCatDialogText.Ui.NothingPicked());
@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost
             Vector3d point = picked.Value;
             // Closed parcels take precedence over a plain polyline at the same point; PlainAt is
             // tried only when no parcel contains the point.
-            eV = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.IsClosed).FirstOrDefault((GeoGleba b) => GeoGlebaRecords.Locate(point.XY, b.Polyline));
+            eV = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.IsClosed).FirstOrDefault((GeoGleba b) => GeoGlebaRecords.Locate(point, b.Polyline));
             fA = eV == null ? GeoDivision.PlainAt(document, point) : null;
             if (eV == null && fA == null)
             {
@@ -125,14 +125,14 @@ public partial class MainWindow : Window, ICadHost
         // unchanged.
         if (fA == null)
             GeoGlebas.SetActive(document, eV.Polyline);
-        await BC();
+        await ResolveDivisionAsync();
     }
 
     /// <summary>Shows the analytic-table chooser for a document; a confirmed choice is applied, recorded as the user default and persisted.</summary>
     private async Task ChooseAnalyticTableAsync(Document document)
     {
         GeoGleba? eV = GeoGlebas.All(document).FirstOrDefault();
-        AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), GeoTableModels.UserDefault, A(eV), AnalyticTableWindow.Purpose.Options, null);
+        AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), GeoTableModels.UserDefault, ModelPreview(eV), AnalyticTableWindow.Purpose.Options, null);
         A(geoTableWindow);
         // A test or host hook can replace the modal dialog; without it the window is shown modally
         // over this window.
@@ -140,7 +140,7 @@ public partial class MainWindow : Window, ICadHost
         GBO.Focus();
         if (!confirmed)
             return;
-        a(geoTableWindow);
+        SaveEditedModels(geoTableWindow);
         GeoTableModels.UserDefault = geoTableWindow.Selected.Id;
         // Choosing the built-in table stores null, so the setting holds only non-built-in pelrimex.
         fYI.GeoTableModel = geoTableWindow.Selected.Id == MainWindowText.Ui.BuiltInTableId() ? null : geoTableWindow.Selected.Id;
@@ -158,11 +158,11 @@ public partial class MainWindow : Window, ICadHost
         try
         {
             GeoGleba? eV = fva == null ? null : GeoGlebas.All(fva).FirstOrDefault();
-            AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), selectedId, A(eV), AnalyticTableWindow.Purpose.Options, null);
+            AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), selectedId, ModelPreview(eV), AnalyticTableWindow.Purpose.Options, null);
             A(geoTableWindow);
             if (!await (AnalyticTableDialog?.Invoke(geoTableWindow) ?? geoTableWindow.ShowDialog<bool>(owner)))
                 return null;
-            return (geoTableWindow.Selected.Id, A(userModels, geoTableWindow));
+            return (geoTableWindow.Selected.Id, MergeEditedModels(userModels, geoTableWindow));
         }
         finally
         {
@@ -176,7 +176,7 @@ public partial class MainWindow : Window, ICadHost
         // Each condition returns before any prompt: project formats, the suggestion turned off,
         // fvM set, or no project data. The set add runs last, so a document is only marked as
         // offered once it truly qualifies, and any later save of it is skipped.
-        if (format.IsProject || !fYI.SuggestDalrodor || fvM != null || !DalrodorPackage.HasProjectData(document) || !fYt.Add(document))
+        if (format.IsProject || !fYI.SuggestDalrodor || fvM != null || !DalrodorPackage.HasProjectData(document) || !_dalrodorSuggested.Add(document))
             return;
         string dalrodorPath = Path.ChangeExtension(path, MainWindowText.Ui.DalrodorExtension());
         if (!await ConfirmSuggestDalrodor.Invoke(dalrodorPath))
@@ -216,13 +216,13 @@ public partial class MainWindow : Window, ICadHost
                 GallebexBrowserConnector?.Invoke());
             // Bridge events may arrive off the UI thread, so status refresh is posted to the
             // dispatcher.
-            bridge.StatusChanged += status => Dispatcher.UIThread.Post(aO);
-            bridge.Calls.Changed += () => Dispatcher.UIThread.Post(aO);
+            bridge.StatusChanged += status => Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
+            bridge.Calls.Changed += () => Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
             bridge.Failed += e => AppLog.Error(MainWindowText.Ui.iNt(), e);
             fWF = bridge;
         }
         fWF.Start();
-        Dispatcher.UIThread.Post(aO);
+        Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
     }
 
     /// <summary>Stops the remote bridge, if there is one, and refreshes its status.</summary>
@@ -231,6 +231,6 @@ public partial class MainWindow : Window, ICadHost
         if (fWF != null)
             await fWF.StopAsync();
         // Status is refreshed even when no bridge exists.
-        Dispatcher.UIThread.Post(aO);
+        Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
     }
 }

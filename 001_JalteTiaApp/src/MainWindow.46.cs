@@ -29,7 +29,7 @@ public partial class MainWindow : Window, ICadHost
         // otherwise fall through to selection and picking.
         if (pending is not null && picked.Any(p => p.Insert == pending))
             return pending;      // "Select in drawing" picked it: one table, no click needed
-        var inSel = _session.Selection.Where(e => e is Insert ins && GeoAnalyticTable.IsGeoTable(ins))
+        var inSel = GaW.Selection.Where(e => e is Insert ins && GeoAnalyticTable.IsGeoTable(ins))
             .Cast<Insert>().ToList();
         // A selection counts only when every selected GEO insert resolves to the same table data
         // id, so several inserts of one table still need no click.
@@ -70,7 +70,7 @@ public partial class MainWindow : Window, ICadHost
                 PlotFiles.SafeName(jobName) + (pdf ? CommandStrings.PlotPdfExtension : CommandStrings.PlotImageExtension), pdf);
             if (outputPath is null) return;
         }
-        var batch = new PlotBatch(CreatePlotRenderer(false));
+        var batch = new PlotBatch(DisplayListBuilderFor(false));
         batch.Add(doc, layout, page, PlotBatch.Options(page, LoadPlotStyleTable(page), request.Transparency,
             PlotWindowExtents(), request.Review ? ReviewLayerNames : null));
         WriteLine(page.IsFileDevice
@@ -106,7 +106,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task EditGeoPropertyDataAsync(string? focusKey)
     {
         var doc = fva;
-        if (doc is null || _session is not { } session)
+        if (doc is null || fvB is not { } session)
         {
             WriteLine(CommandStrings.NoDrawingOpen);
             return;
@@ -138,7 +138,7 @@ public partial class MainWindow : Window, ICadHost
         }
         foreach (var message in messages)
             WriteLine(message);
-        ApplyGeoProfile(GeoPropertyData.ProfileOf(doc));
+        RememberProfile(GeoPropertyData.ProfileOf(doc));
         // Takes the first followed change; a null or empty value skips the follow step.
         var changed = dialog.Changes.FirstOrDefault(IsFollowedGeoChange).Item2;
         if (changed is { Length: > 0 })
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         // Documents are cached by path ignoring case, so sheets from one file share a single
         // opened document.
         var docs = new Dictionary<string, Document>(StringComparer.OrdinalIgnoreCase);
-        var batch = new PlotBatch(CreatePlotRenderer(false));
+        var batch = new PlotBatch(DisplayListBuilderFor(false));
         var names = new List<string>();
         foreach (var entry in list.Sheets)
         {

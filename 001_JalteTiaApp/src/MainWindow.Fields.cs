@@ -111,7 +111,7 @@ public partial class MainWindow
     Avalonia.Input.Cursor _waitCursor;
     int _waitCursorRequests;
     bool _waitingForAssistant;
-    List<Layer> _watchedLayers = [];
+    HashSet<Layer> _watchedLayers = [];
     object _workLock = new();
     DispatcherTimer? _workTimer;
     Control captionButtons;
@@ -170,7 +170,7 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.GeoPropertyDataWindow, System.Threading.Tasks.Task<bool>> fXR;
     bool fXS;
     string fXT;
-    (JalteTia.Core.Entities.Polyline Host, int Vertex) fXU;
+    (JalteTia.Core.Entities.Polyline Host, int Vertex)? fXU;
     double fXW;
     int fXX;
     Func<JalteTia.App.Dialogs.GeoImageGeorefWindow, System.Threading.Tasks.Task<bool>> fXq;
@@ -318,7 +318,7 @@ public partial class MainWindow
     ContentControl fzQ;
     Popup fzT;
     Avalonia.Controls.Control fzU;
-    Control fzV;
+    AccountAvatar fzV;
     Control fzW;
     static double fzd;
     int fze;
@@ -381,7 +381,7 @@ public partial class MainWindow
     Func<int>? _assistantClientCount;
     Window? _assistantWindow;
     Func<Task<string>> fWZ;
-    bool fWz;
+    bool? fWz;
     TextBlock fvO;
     Func<IReadOnlyList<BlockEditItem>, string, Window> fvP;
     Action<BusyWindow>? fvQ;
@@ -401,6 +401,6 @@ public partial class MainWindow
     Func<CadastroTechniciansWindow, Task> fvv;
     Func<string?> fvw;
     int fwa;
-    (int handle, JalteTia.Core.Geometry.Vector3d point) fwb;
+    (int handle, JalteTia.Core.Geometry.Vector3d point)? fwb;
     System.Runtime.CompilerServices.ConditionalWeakTable<Layout, LayoutVisit> _layoutVisits = new();
 }

@@ -347,4 +347,36 @@ public static class HatchEditing
     /// Wraps an angle into one turn, as the model stores them.
     /// </summary>
     private static double Wrap(double a) => a - Math.Floor(a / (2 * Math.PI)) * 2 * Math.PI;
+
+    /// <summary>Whether the entity is a solid-filled hatch.</summary>
+    public static bool IsSolidFill(Entity e) => e is Hatch { IsSolid: true };
+
+    /// <summary>
+    /// Rebuilds each hatch's loops from its closed polyline boundary objects, in one transaction;
+    /// a hatch without such objects keeps its loops.
+    /// </summary>
+    public static Task Boundaries(EditorSession s, IReadOnlyList<Hatch> hatches)
+    {
+        using (Transaction t = s.StartTransaction("HATCHEDIT"))
+        {
+            foreach (Hatch h in hatches)
+            {
+                var loops = h.BoundaryObjects.OfType<Polyline>()
+                    .Select(p => CurvePath.FromPoints([.. p.Vertices.Select(v => v.Location)], true)).ToList();
+                if (loops.Count == 0) continue;
+                t.Modify(h);
+                h.SetLoops(loops);
+            }
+            t.Commit();
+        }
+        return Task.CompletedTask;
+    }
+    /// <summary>A transparency typed as text, as a change.</summary>
+    public static HatchChange TransparencyChange(string text) => new() { Transparency = text.Trim() };
+
+    /// <summary>An angle typed in degrees (a comma reads as the decimal point), as a change; unreadable text changes nothing.</summary>
+    public static HatchChange AngleChange(string text) =>
+        double.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double degrees)
+            ? new HatchChange { AngleDegrees = degrees }
+            : new HatchChange();
 }

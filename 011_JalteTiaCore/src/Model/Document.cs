@@ -705,6 +705,8 @@ public sealed class Document
         return sink.Extents;
     }
 
+    /// <summary>The drawing's reference underlay clipping (its settings').</summary>
+    public XClipSettings XClip => Settings.XClip;
     /// <summary>Opens an undo group: the steps until <see cref="FlushUndoGroup"/> undo as one.</summary>
     public void StartUndoGroup() => Undo.BeginGroup();
 

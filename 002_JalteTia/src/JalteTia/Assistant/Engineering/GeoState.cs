@@ -146,4 +146,17 @@ public sealed class GeoState
     /// </summary>
     public string SideName(int Side) => Vertices[Side].Name + "-"
         + Vertices[(Side + 1) % Vertices.Count].Name;
+
+    /// <summary>The length along the perimeter from vertex <paramref name="from"/> forward to vertex
+    /// <paramref name="to"/>; null without two vertices.</summary>
+    public double? ComprimentoCaminho(int from, int to) => Vertices.Count < 2 ? null
+        : GeoPerimeter.Path(Vertices.Count, from, to, true).Sum(i => Vector3d.Distance(Vertices[i].Position, Vertices[(i + 1) % Vertices.Count].Position));
+    /// <summary>The entities that mark vertex <paramref name="Vertex"/>: its point block, when it has one.</summary>
+    public IEnumerable<Entity> Vertex(int Vertex) => Vertices[Vertex].Insert is { } insert ? [insert] : [];
+
+    /// <summary>Side <paramref name="Side"/> as its two end points.</summary>
+    public (Vector3d First, Vector3d Second) Line(int Side) =>
+        (Vertices[Side].Position, Vertices[(Side + 1) % Vertices.Count].Position);
+    /// <summary>The parcel's name, as its property data holds it.</summary>
+    public string Name => Settings.Property?.Parcela ?? string.Empty;
 }
