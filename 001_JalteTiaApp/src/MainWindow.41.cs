@@ -84,11 +84,11 @@ public partial class MainWindow : Window, ICadHost
             });
             if (answer == "Preview")
             {
-                await ad(path);
+                await PreviewSigefExchangeAsync(path);
             }
             else if (answer == "Analyze")
             {
-                C(dw, editorSession, path);
+                AnalyzeSigefExchange(dw, path);
             }
             return;
         }

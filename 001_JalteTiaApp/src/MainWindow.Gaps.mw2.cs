@@ -499,4 +499,31 @@ public partial class MainWindow
     /// <summary>Any object picked on the active session, with where it was hit; null when the pick ends.</summary>
     private async Task<(JalteTia.Core.Entities.Entity PickedEntity, JalteTia.Core.Geometry.Vector3d At)?> PickPointAsync() =>
         fvB is { } session ? await ObjectSelector.PickOneAsync(session, PickFilters.Any) : null;
+
+    // --- SIGEF memorial exchange spreadsheet: read only ---
+
+    /// <summary>Reads the exchange spreadsheet and lists its sheets; the drawing is not touched. False when it cannot be read.</summary>
+    private async Task<bool> PreviewSigefExchangeAsync(string path)
+    {
+        try
+        {
+            var ods = JalteTia.Geo.Sigef.OdsDocument.Load(await File.ReadAllBytesAsync(path));
+            WriteLine($"{Path.GetFileName(path)}: {ods.Sheets.Count} planilha(s): {string.Join(", ", ods.Sheets.Select(sheet => sheet.Name))}.");
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Xml.XmlException)
+        {
+            WriteLine("Não foi possível ler o arquivo de intercâmbio SIGEF: " + ex.Message);
+            return false;
+        }
+    }
+
+    /// <summary>Sets the exchange spreadsheet beside the drawing's GEO.PERIMETER (its vertex count); nothing is written.</summary>
+    private async void AnalyzeSigefExchange(Document document, string path)
+    {
+        if (!await PreviewSigefExchangeAsync(path)) return;
+        WriteLine(GeoPerimeter.Read(document, null) is { } perimeter
+            ? $"GEO.PERIMETER: {perimeter.Vertices.Count} vértice(s), {perimeter.Sides.Count} lado(s)."
+            : "O desenho não tem GEO.PERIMETER para comparar.");
+    }
 }
