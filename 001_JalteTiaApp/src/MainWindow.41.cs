@@ -84,11 +84,11 @@ public partial class MainWindow : Window, ICadHost
             });
             if (answer == "Preview")
             {
-                await ad(path);
+                await PreviewSigefExchangeAsync(path);
             }
             else if (answer == "Analyze")
             {
-                C(dw, editorSession, path);
+                AnalyzeSigefExchange(dw, path);
             }
             return;
         }
@@ -100,7 +100,7 @@ public partial class MainWindow : Window, ICadHost
             var bytes = await RunBusyAsync<byte[]>(busy, (progress, cancellationToken) => File.ReadAllBytes(path));
             // Only files over 60000 bytes pass true for the progress flag, so small imports skip
             // that path.
-            result = await RunBusyAsync<SigefImportResult>(busy, new WorkProgress("Importing SIGEF / INCRA geodetic data...", 0, 0), bytes.Length > 60000, () => SigefImport.Import(dw, bytes, editorSession, CadastroService.Db));
+            result = await RunBusyAsync<SigefImportResult>(busy, new WorkProgress("Importing SIGEF / INCRA geodetic data...", 0, 0), bytes.Length > 60000, () => ImportSigefOds(editorSession, bytes));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException)
         {
@@ -155,7 +155,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 // The key is asked for only after a file was chosen, so cancelling the file picker
                 // never opens the key prompt.
-                key = await A(false, owner);
+                key = await AskCadastroPassword(owner, false);
             }
             if (filePath == null || key == null)
             {

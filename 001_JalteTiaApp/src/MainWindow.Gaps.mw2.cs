@@ -34,7 +34,7 @@ public partial class MainWindow
         if (_assistantChat is not { } chat || string.IsNullOrWhiteSpace(fYI.AssistantVoiceShortcut)) return;
         KeyGesture gesture;
         try { gesture = KeyGesture.Parse(fYI.AssistantVoiceShortcut); }
-        catch (ArgumentException) { return; }
+        catch (Exception ex) when (ex is ArgumentException or FormatException) { return; }
         if (!gesture.Matches(e)) return;
         e.Handled = true;
         _ = chat.ToggleDictationAsync();
@@ -342,17 +342,17 @@ public partial class MainWindow
         GaW.InvalidateScene();
     }
 
-    /// <summary>Whether the sheet build rearranges the labels; null when the prompt is cancelled.</summary>
+    /// <summary>Whether the sheet build keeps the stamps beyond the sheet's own; null when the prompt is cancelled.</summary>
     private async Task<bool?> PromptSheetOptionAsync(Document doc)
     {
         if (fvB is not { } session) return null;
         var answer = await session.GetKeywordAsync(new KeywordPrompt
         {
-            Message = "Rearranjar os rótulos na folha? [Sim/Nao]",
+            Message = "Manter os carimbos extras? [Sim/Nao]",
             Keywords = KeywordList.Parse("Sim/Nao"),
-            Default = "Sim",
+            Default = "Nao",
         });
-        return answer.IsCancel ? null : answer.Keyword != "Nao";
+        return answer.IsCancel ? null : answer.Keyword == "Sim";
     }
 
     // --- assistant panel (docked / floating) ---
@@ -477,4 +477,53 @@ public partial class MainWindow
     private bool SetRibbonLineWeight(string tag) => SetCurrentLineWeight(tag[Command.RibbonLine_Weight.Length..]) is null;
 
     private bool SetRibbonColor(string tag) => SetCurrentColor(tag[Command.RibbonColor.Length..]) is null;
+
+    /// <summary>Arranges the point labels in one undo step, from the given scale when it is positive.</summary>
+    private static LabelArrangeResult ArrangeLabels(EditorSession session, int arrangeFrom)
+    {
+        using var transaction = session.StartTransaction("Rótulos");
+        var result = PointLabels.Arrange(session, transaction, new LabelArrangeOptions { Scale = arrangeFrom > 0 ? arrangeFrom : null });
+        transaction.Commit();
+        return result;
+    }
+
+    /// <summary>Reads a SIGEF / INCRA spreadsheet into the drawing in one undo step.</summary>
+    private static SigefImportResult ImportSigefOds(EditorSession session, byte[] bytes)
+    {
+        using var transaction = session.StartTransaction("SIGEF / INCRA");
+        var result = SigefOds.Import(session, transaction, bytes);
+        transaction.Commit();
+        return result;
+    }
+
+    /// <summary>Any object picked on the active session, with where it was hit; null when the pick ends.</summary>
+    private async Task<(JalteTia.Core.Entities.Entity PickedEntity, JalteTia.Core.Geometry.Vector3d At)?> PickPointAsync() =>
+        fvB is { } session ? await ObjectSelector.PickOneAsync(session, PickFilters.Any) : null;
+
+    // --- SIGEF memorial exchange spreadsheet: read only ---
+
+    /// <summary>Reads the exchange spreadsheet and lists its sheets; the drawing is not touched. False when it cannot be read.</summary>
+    private async Task<bool> PreviewSigefExchangeAsync(string path)
+    {
+        try
+        {
+            var ods = JalteTia.Geo.Sigef.OdsDocument.Load(await File.ReadAllBytesAsync(path));
+            WriteLine($"{Path.GetFileName(path)}: {ods.Sheets.Count} planilha(s): {string.Join(", ", ods.Sheets.Select(sheet => sheet.Name))}.");
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Xml.XmlException)
+        {
+            WriteLine("Não foi possível ler o arquivo de intercâmbio SIGEF: " + ex.Message);
+            return false;
+        }
+    }
+
+    /// <summary>Sets the exchange spreadsheet beside the drawing's GEO.PERIMETER (its vertex count); nothing is written.</summary>
+    private async void AnalyzeSigefExchange(Document document, string path)
+    {
+        if (!await PreviewSigefExchangeAsync(path)) return;
+        WriteLine(GeoPerimeter.Read(document, null) is { } perimeter
+            ? $"GEO.PERIMETER: {perimeter.Vertices.Count} vértice(s), {perimeter.Sides.Count} lado(s)."
+            : "O desenho não tem GEO.PERIMETER para comparar.");
+    }
 }
