@@ -182,11 +182,11 @@ public partial class MainWindow
             Edit = new Func<string, Action<EditorSession, Transaction>, Task>(scope.RunTransactionAsync),
             Undo = new Func<bool, Task>(scope.SubmitAnswerAsync)
         };
-        // The viewer is hooked to document changes and registered in fZv before Show, so events
+        // The viewer is hooked to document changes and registered in the window's terrain list before Show, so events
         // raised while it opens are not missed. The Closed handlers are attached for its teardown.
         scope.Document.Changed += new EventHandler<DocumentChange>(scope.OnDocumentChanged);
         scope.Viewer.Closed += new EventHandler(scope.Unsubscribe);
-        this.fZv.Add(scope.Viewer);
+        this._terrainWindows = [.. this._terrainWindows ?? [], scope.Viewer];
         scope.Viewer.Closed += new EventHandler(scope.ForgetViewer);
         scope.Viewer.Show();
         // Compare mode is switched on only after the window is shown.
