@@ -21,15 +21,15 @@ namespace JalteTia.App
     /// <summary>Main editor window: ribbon + command line + canvas.</summary>
     public partial class MainWindow : Window, ICadHost
     {
-        private Task PublishAsync(PublishList list) => A(A(list), cpk.iqh.Bmd(), null, null);
+        private Task PublishAsync(PublishList list) => PublishList(list);
 
-        private Task<bool> ConfirmPublishAsync(PublishList list) => A(A(list), cpk.iqh.Bmd(), cpk.iqh.Bmd());
+        private Task<bool> ConfirmPublishAsync(PublishList list) => ConfirmPlotPreviewAsync(PreviewPages(list), cpk.iqh.Bmd(), cpk.iqh.Bmd());
 
-        private Task<bool> RunAsync(ulong? handle, bool flag) => A(handle, flag, null, null);
+        private Task<bool> RunAsync(ulong? handle, bool flag) => EditConfrontantsAsync(handle, flag, null, null!);
 
-        private Task<bool> RunAsync(ulong? handle, bool flag, int index) => A(handle, flag, index, null);
+        private Task<bool> RunAsync(ulong? handle, bool flag, int index) => EditConfrontantsAsync(handle, flag, index, null!);
 
-        private Task<bool> RunAllAsync() => A((IEnumerable<int>)null);
+        private Task<bool> RunAllAsync() => EditReurbContourAsync((IEnumerable<int>)null!);
 
         private (string, IReadOnlyList<(string, string)>)? DescribeRollover(JalteTia.Core.Entities.Entity entity, Vector3d? point) {
             if (fva is not { } doc) return null;
@@ -38,14 +38,14 @@ namespace JalteTia.App
 
         private void OnEditorIdle(object sender, EventArgs e) {
             // When Cs() returns true, the idle refresh is skipped entirely.
-            if (Cs()) return;
-            CS();
-            A((ulong?)null);
+            if (GaZ.IsEditing) return;
+            RefreshStatusBarToggles();
+            FollowSelectedLot(null);
         }
 
         private void OnCommandFinished(object sender, EventArgs e) {
-            CS();
-            if (!fVW.IsCommandActive) Cv();
+            RefreshStatusBarToggles();
+            if (!fVW.IsCommandActive) ScheduleReurbRefresh();
         }
 
         // CurrentDocument: one copy, in MainWindow.20.axaml.cs.
@@ -84,16 +84,16 @@ namespace JalteTia.App
         private void OnActiveCommandChanged(object sender, EventArgs e) {
             string command = fVW.ActiveCommand;
             GAd.SetContextual(cpk.iqh.Fe(), command == cpk.iqh.IH() || command == cpk.iqh.Byp() || command == cpk.iqh.IJ(), true);
-            be();
+            RefreshContextualTabs();
         }
 
-        private void OnRibbonContextChanged(object sender, EventArgs e) => be();
+        private void OnRibbonContextChanged(object sender, EventArgs e) => RefreshContextualTabs();
 
-        private JalteTia.App.ViewModels.PropertyRowContext BuildPropertyContext() => A(GaW.Selection, false);
+        private JalteTia.App.ViewModels.PropertyRowContext BuildPropertyContext() => CreatePropertyRowContext(GaW.Selection, false);
 
-        private void OnPropertiesClick(object sender, RoutedEventArgs e) => G(cpk.iqh.axs());
+        private void OnPropertiesClick(object sender, RoutedEventArgs e) => RunCommand(cpk.iqh.axs());
 
-        private string WorkspaceKey() => aB(Workspace);
+        private string WorkspaceKey() => WorkspaceName(Workspace);
 
         private string SetWorkspaceFromInput(string input) {
             // Input is trimmed and upper-cased before matching, so the comparisons below are
@@ -111,7 +111,7 @@ namespace JalteTia.App
             return cpk.iqh.ByT();
         }
 
-        private void OnSelectionCycle(object sender, SelectionCycleEventArgs e) => A(e);
+        private void OnSelectionCycle(object sender, SelectionCycleEventArgs e) => CanvasCycleRequested(sender, e);
 
         // OnLayoutChanged: one copy, in MainWindow.20.axaml.cs.
 
@@ -120,9 +120,9 @@ namespace JalteTia.App
         private void OnBackgroundFailed(string context, Exception error) {
             // A(context, error) always runs on the UI thread. It runs inline when already there;
             // calls from worker threads are posted and run later.
-            if (Dispatcher.UIThread.CheckAccess()) { A(context, error); }
+            if (Dispatcher.UIThread.CheckAccess()) { BackgroundWorkFailed(context, error); }
             else {
-                Dispatcher.UIThread.Post(() => A(context, error));
+                Dispatcher.UIThread.Post(() => BackgroundWorkFailed(context, error));
             }
         }
 
@@ -141,7 +141,7 @@ namespace JalteTia.App
 
         private void OnRecoveryDialogClosed(object sender, EventArgs e) => RecoveryDialog = null;
 
-        private static void AddRecoveryItem(string path, string label, bool flag, List<RecoveryItem> items) {
+        private static void AddRecoveryItem(List<RecoveryItem> items, string path, string label, bool flag) {
             // Paths are compared case-insensitively, so the same file found under two spellings is
             // listed once. A path that no longer exists is skipped.
             if (File.Exists(path) && !items.Any(x => string.Equals(x.Path, path, StringComparison.OrdinalIgnoreCase))) {
@@ -160,26 +160,26 @@ namespace JalteTia.App
         private int GetPrecisionStep() => fZM;
         /// <summary>
         /// The precision step is stored without passing through A, unlike the line-weight,
-        /// font-size and zoom setters, and only ck() runs afterwards.
+        /// font-size and zoom setters, and only RefreshStatusBarToggles() runs afterwards.
         /// </summary>
-        private void SetPrecisionStep(int value) { fZM = value; ck(); }
+        private void SetPrecisionStep(int value) { fZM = value; RefreshStatusBarToggles(); }
         private int GetLineWeightStep() => fZL;
         /// <summary>
         /// Clamps the requested step through A(value, 4, -4) before storing it, then refreshes with
-        /// ck() and bb(); the getter returns the stored value.
+        /// RefreshStatusBarToggles() and PersistDisplay(); the getter returns the stored value.
         /// </summary>
-        private void SetLineWeightStep(int value) { fZL = A(value, 4, -4); ck(); bb(); }
+        private void SetLineWeightStep(int value) { fZL = Math.Clamp(value, -4, 4); RefreshStatusBarToggles(); PersistDisplay(); }
         private int GetFontSizeStep() => fZl;
         /// <summary>
-        /// The font-size step goes through A(value, 2, -2) before ck() and bb() run.
+        /// The font-size step goes through A(value, 2, -2) before RefreshStatusBarToggles() and PersistDisplay() run.
         /// </summary>
-        private void SetFontSizeStep(int value) { fZl = A(value, 2, -2); ck(); bb(); }
+        private void SetFontSizeStep(int value) { fZl = Math.Clamp(value, -2, 2); RefreshStatusBarToggles(); PersistDisplay(); }
         private int GetZoomStep() => fZk;
         /// <summary>
         /// The zoom step goes through A(value, 2, -1), so its bounds are not symmetric like the
         /// other steps. It also calls v(), which the line-weight and font-size setters do not.
         /// </summary>
-        private void SetZoomStep(int value) { fZk = A(value, 2, -1); ck(); bb(); v(); }
+        private void SetZoomStep(int value) { fZk = Math.Clamp(value, -1, 2); RefreshStatusBarToggles(); PersistDisplay(); GaW.InvalidateScene(); }
         private string GetAnnotationScaleLabel() => AnnotationScaleLabel;
 
         private string TrySetAnnotationScale(string text) {
@@ -193,15 +193,15 @@ namespace JalteTia.App
             return null;
         }
 
-        private void OnPresentClick(object sender, RoutedEventArgs e) => cl();
+        private void OnPresentClick(object sender, RoutedEventArgs e) => SetCleanScreen(!IsCleanScreen);
         private bool IsPanelVisible(DockablePanel panel) => Docking.IsVisible(panel.Id);
         private void OnStartPageClick(object sender, RoutedEventArgs e) => ShowStartPage(true);
 
-        private void OnInputChanged(object sender, EventArgs e) => cs();
-        private void OnInputCommitted(object sender, EventArgs e) { cs(); if (!fVW.IsCommandActive) cr(); }
-        private JalteTia.Core.Model.Document ActiveDocument() => fva;
+        private void OnInputChanged(object sender, EventArgs e) => RefreshDynamicUi();
+        private void OnInputCommitted(object sender, EventArgs e) { RefreshDynamicUi(); if (!fVW.IsCommandActive) RefreshStatusBarToggles(); }
+        private JalteTia.Core.Model.Document ActiveDocument => fva;
         private void SubmitText(string text) => D(text);
-        private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => A(row.Surface, rest);
+        private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => ActOnSurface(row.Surface, rest);
 
         private void RunCommandSequence(IReadOnlyList<string> sequence) {
             // A running command is cancelled before the sequence is submitted, so the sequence
@@ -227,17 +227,17 @@ namespace JalteTia.App
         };
         private bool IsSpellCheckOn() => GaZ.SpellCheck;
         private bool IsRulerShown() => GaZ.ShowRuler;
-        private void OnFindWindowClosed(object sender, EventArgs e) => fza = null;
-        private void OnWindowStateChanged(WindowState state) => DF();
-        private void OnMarginChanged(Thickness margin) => Df();
-        private void OnCommandTextChanged(object sender, TextChangedEventArgs e) => Dh();
-        private void OnCommandGotFocus(object sender, GotFocusEventArgs e) => Dh();
-        private void OnAppearanceChanged(object sender, EventArgs e) => DE();
-        private void RefreshDisplay() => DL();
-        private void RefreshDisplayFromMenu() => DL();
+        private void OnFindWindowClosed(object sender, EventArgs e) => textFindWindow = null;
+        private void OnWindowStateChanged(WindowState state) => UpdateMaximizeButton();
+        private void OnMarginChanged(Thickness margin) => UpdateMaximizedPadding();
+        private void OnCommandTextChanged(object sender, TextChangedEventArgs e) => UpdateDynamicCommandHints();
+        private void OnCommandGotFocus(object sender, GotFocusEventArgs e) => UpdateDynamicCommandHints();
+        private void OnAppearanceChanged(object sender, EventArgs e) => ApplyCommandLineAppearance();
+        private void RefreshDisplay() => GaW.InvalidateScene();
+        private void RefreshDisplayFromMenu() => GaW.InvalidateScene();
         private void CheckForUpdates() => UpdatesAsync(false);
         private void CheckForUpdatesFromMenu() => UpdatesAsync(false);
-        private void MarkPendingAndApply() { fzJ = true; DJ(); }
+        private void MarkPendingAndApply() { fzJ = true; ApplyPendingUpdate(); }
         private void CheckForUpdatesFromStatus() => UpdatesAsync(false);
 
         private void AddStatusButton(string text, string name, Action onClick, bool mini = false) {
@@ -253,7 +253,7 @@ namespace JalteTia.App
 
         private JalteTia.Core.Model.Document GetDocument() => fva;
 
-        private void SubmitUnlessHandled(string text) { if (!aO(text)) D(text); }
+        private void SubmitUnlessHandled(string text) { if (!HandleTextEditorCommand(text)) D(text); }
 
         private void SelectUrbanItem(string id) {
             // Selection is not changed while a command is active. Nothing happens when no document

@@ -49,15 +49,15 @@ public partial class MainWindow : Window, ICadHost
         InitializeComponent();                 // generated from MainWindow.axaml: loads it and fills the x:Name fields
         Icon = Controls.BrandIcon.WindowIcon;
         UmbrellaWindow.Placements = fVw.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
-        BP();
-        Ck();
-        CN();
-        L();
+        WireTitleBar();
+        InitializeCrashGuard();
+        InitializeCrashRecovery();
+        WireDefaultDialogs();
 
         // The registry and system variables are created before CommandProcessor, which receives
         // this window as its host.
         fvf = BuiltInCommands.CreateRegistry();
-        fvF = T();                    // system variables: defaults + user registrations
+        fvF = CreateSystemVariables();                    // system variables: defaults + user registrations
         fVW = new CommandProcessor(this);
         fVW.PromptChanged += FVW_PromptChanged;
         fVz = new AppEditorUi(fVW, GaW, WriteLine) { TextScreen = ShowListing };
@@ -65,13 +65,13 @@ public partial class MainWindow : Window, ICadHost
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
         LoadPreferences();                    // options
-        bB();                                 // search
-        aH();                                 // documents
-        aQ();                                 // isometric
-        bU();                                 // weaver
-        bG();                                 // store
-        Be();                                 // tips
-        Cx();                                 // profiles
+        InitializeProjectHooks();                                 // search
+        InitializeAutoSave();                                 // documents
+        InstallDefaultPublishDialog();                                 // isometric
+        WirePlotDialogs();                                 // weaver
+        WireEditorUi();                                 // store
+        WireEditor();                                 // tips
+        LoadStatusBarVisibility();                                 // profiles
         RefreshRecentFiles();                 // recent files
         GaW.Drafting = fVZ;
         GaW.PreviewBuilder = new PreviewBuilder(fVX);
@@ -80,7 +80,7 @@ public partial class MainWindow : Window, ICadHost
         GaW.PointPicked += events.OnPointPicked;
         GaW.EnterRequested += events.OnSubmitEmpty;
         GaW.GripClicked += events.OnGripClicked;
-        GaW.GripPoints = B;
+        GaW.GripPoints = GripPointsOf;
         GaW.FormatLength = events.FormatDistance;
         GaW.EntityDoubleClicked += events.OnEntityDoubleClicked;
         fVz.HatchDialog = ShowHatchDialogAsync;                     // BHATCH's inline dialog
@@ -89,28 +89,28 @@ public partial class MainWindow : Window, ICadHost
         fVz.AttributeDialog = EditAttributes;             // ATTDIA: INSERT prompts in a dialog
         fVz.LineTypeDialog = ShowLineTypeDialogAsync;               // CELTYPE/LINETYPE with no name
         fVz.TextEditor = EditTextInPlaceAsync;                      // MTEXT: edit on the canvas, no popup
-        cW();                               // checkerboard backdrop
-        bv();                               // map basemaps (compass + Home)
-        Ch();                               // coordinates
-        cq();                               // contents frames
-        CR();                               // villages list
-        DN();                               // sheets list
-        bo();                               // cloud settings
+        InitializeLayerPalette();                               // checkerboard backdrop
+        WireCompass();                               // map basemaps (compass + Home)
+        InitializeInteraction();                               // coordinates
+        WireSelectionCycling();                               // contents frames
+        RegisterLoteamentoCommands();                               // villages list
+        RegisterProjectSetupCommand();                               // sheets list
+        RegisterUrban();                               // cloud settings
 
-        this.A(AppEventBus.WindowHideRequested, (window, _) => window.Hide());
-        this.A(AppEventBus.WindowShowRequested, (window, _) => window.Show());
+        this.SubscribeTopic(AppEventBus.WindowHideRequested, (window, _) => window.Hide());
+        this.SubscribeTopic(AppEventBus.WindowShowRequested, (window, _) => window.Show());
         GaW.CursorWorldMoved += events.OnCursorWorld;
         GaW.ZoomInLimitReached += (_, _) => WriteLine(Strings.Get("Prompt.MinZoom"));
         GaW.SelectionChanged += (_, _) => this.PublishTopics(AppEventBus.SelectionChanged);
-        bH();       // inspector
-        br();       // sheets
+        BindCommandLine();       // inspector
+        WireSurveyEdits();       // sheets
         ab();       // visibility
-        Br();       // terrain
+        WireSurfaces();       // terrain
         SetupDocking(); // docking
-        cB();       // block editor
-        by();       // network
-        E();       // hub
-        ch();       // licence
+        BuildMainMenu();       // block editor
+        WireReurb();       // network
+        WireDrawingAssistant();       // hub
+        WireRibbon();       // licence
         GaE.IsChecked = GaW.ShowDebugOverlay;
         AddHandler(KeyDownEvent, KeyDown_Tips, RoutingStrategies.Tunnel);
         AddHandler(KeyDownEvent, (_, _) => HideToolTip(), RoutingStrategies.Tunnel, true);
@@ -126,8 +126,8 @@ public partial class MainWindow : Window, ICadHost
         var doc = new Document();
         LayoutEdits.AddInitial(doc, [LayoutNames.Model, LayoutNames.Layout1]);
         AddDrawing(doc, DisplayListBuilderFor().Build(doc));
-        W();
-        t();
+        WireWorkProgress();
+        HookActiveCommandChanged();
         Opened += events.OnOpened;
         Closed += events.OnClosed;
     }
@@ -165,12 +165,12 @@ public partial class MainWindow : Window, ICadHost
             fVx.RemoveRange(0, fVx.Count - 500);                    // keep the rolling history bounded
 
         GBj.Text = string.Join(Environment.NewLine, fVx);          // the scrollback block above the line
-        aR();                                                       // ribbon close readout (visible while collapsed)
-        aS();                                                       // popped-out history window, if open
+        UpdateHistoryLines();                                       // ribbon close readout (visible while collapsed)
+        ShowRecentHistory();                                        // popped-out history window, if open
         HistoryWindow?.Refresh(fVx);
         // Scrolling is posted at Background priority so it runs after the text change above has
         // been laid out.
-        Dispatcher.UIThread.Post(Dt, DispatcherPriority.Background);  // while command input is live, keep the line box below the scrollback
+        Dispatcher.UIThread.Post(ScrollCommandHistoryToEnd, DispatcherPriority.Background);  // while command input is live, keep the line box below the scrollback
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ public partial class MainWindow : Window, ICadHost
         fwe = true;
         // The body runs only when BeginBusy hands back a token. Without one, nothing opens and fwe
         // stays set.
-        if (BeginBusy(Strings.Get("Busy.OpeningFile"), Strings.Get("Busy.OpeningFileFile", Path.GetFileName(path ?? Strings.Get("Busy.Untitled")))) is BusyToken token)
+        if (BeginBusy(Strings.Get("Busy.OpeningFile"), string.Format(Strings.Get("Busy.OpeningFileFile"), Path.GetFileName(path ?? Strings.Get("Busy.Untitled")))) is BusyToken token)
         {
             try
             {
@@ -233,8 +233,8 @@ public partial class MainWindow : Window, ICadHost
                 {
                     string? requestedPath = path;
                     FileDialogFilters filters = FileDialogFilters.Cad;
-                    string[] extensions = FileTypeCatalog.SupportedExtensions(false);
-                    List<FilePickerFileType> list = filters.a(extensions);
+                    string[] extensions = JalteTia.IO.CadFileImporter.SupportedExtensions.ToArray();
+                    List<FilePickerFileType> list = filters.For(extensions);
                     // An explicit path skips the picker. A null result means the picker was
                     // cancelled, and the finally block still runs.
                     string? selectedFilePath = requestedPath ?? await this.PickFileAsync(list, Strings.Get("Picker.OpenCad"));
@@ -242,11 +242,11 @@ public partial class MainWindow : Window, ICadHost
                     {
                         return;
                     }
-                    if (string.Equals(Path.GetExtension(selectedFilePath), AppPackager.PackageExtension, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Path.GetExtension(selectedFilePath), JalteTia.IO.CadSaveFormat.ProjectExtension, StringComparison.OrdinalIgnoreCase))
                     {
                         // A package resolves to a path here. A null result ends the open without
                         // loading anything.
-                        path = Fo(selectedFilePath);
+                        path = ExtractPackagedDrawing(selectedFilePath);
                         if (path is null)
                             return;
                         continue;
@@ -285,14 +285,14 @@ public partial class MainWindow : Window, ICadHost
                             // warnings and no reference underlays.
                             if (readResult.Report.Warnings.Count == 0 && underlays.Count == 0)
                             {
-                                A(document, null);
+                                OpenLoaded(document);
                             }
                             else
                             {
                                 UnresolvedReferences unresolved = ReferenceResolver.FindUnresolved(underlays.Build().Add(readResult.Document.Blocks).Add(document.Blocks));
                                 // The block count given to the dialog adds the document's blocks
                                 // to the blocks returned by the read.
-                                JalteTia.App.Dialogs.FileLoadOutcome outcome = await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(filePath), document.Settings.Units, readResult.Report.Warnings, document.Blocks.Blocks.Count + readResult.Document.Blocks.Blocks.Count, underlays.Layers.Count(), new string[2] { Strings.Get("Prompt.ChooseReference"), Strings.Get("Prompt.IgnoreCo") }, document.Settings.XClip.Enabled, underlays.Layers.Count() > 0, unresolved.RevitCheckable, ReferenceResolver.HasKnownAlias(unresolved.Requested))).ShowAsync(this);
+                                JalteTia.App.Dialogs.FileLoadOutcome outcome = await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(filePath), document.Settings.InsertionUnits, readResult.Report.Warnings, document.Blocks.Count + readResult.Document.Blocks.Count, underlays.Layers.Count(), new string[2] { Strings.Get("Prompt.ChooseReference"), Strings.Get("Prompt.IgnoreCo") }, document.Settings.XClip.Enabled, underlays.Layers.Count() > 0, unresolved.RevitCheckable, ReferenceResolver.HasKnownAlias(unresolved.Requested))).ShowAsync(this);
                                 // When the dialog is cancelled, the loaded document is dropped and
                                 // the current one stays active.
                                 if (outcome.Kind != JalteTia.App.Dialogs.FileLoadKind.Cancel)
@@ -302,21 +302,21 @@ public partial class MainWindow : Window, ICadHost
                                     {
                                         await OfferConsolidationAsync(document);
                                     }
-                                    A(document, null);
+                                    OpenLoaded(document);
                                 }
                             }
                         }
                         catch (Exception ex)
                         {
                             string failedPath = filePath;
-                            await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(failedPath), null, Array.Empty<JalteTia.Core.Model.FileTranslationWarning>(), 0, 0, new string[1] { Strings.Get("Prompt.TryAnother") }, false, false, Array.Empty<string>())
+                            await new JalteTia.App.Dialogs.FileLoadDialog(new JalteTia.App.Dialogs.FileLoadViewModel(Path.GetFileName(failedPath), null, Array.Empty<string>(), 0, 0, new string[1] { Strings.Get("Prompt.TryAnother") }, false, false, Array.Empty<string>())
                             {
                                 Failed = true,
                                 FailureMessage = ex.Message
                             }).ShowAsync(this);
                             // After a read failure, a blank document is attached, preserving
                             // history, so the window never shows a half-loaded drawing.
-                            A(new Document(), preserveHistory: true);
+                            OpenLoaded(new Document());
                         }
                     }
                     // These steps run after both the snapshot path and the load path. They run
@@ -362,12 +362,12 @@ public partial class MainWindow : Window, ICadHost
             Center();
             // The choice between building a fresh snapshot and reusing an existing one depends on
             // CacheLog.IncludeImageSizes.
-            DisplayList value = CacheLog.IncludeImageSizes ? fva.Snapshot(fvB.TextMeasurer) : fva.EnsureSnapshot(fvB.TextMeasurer);
-            ConcurrentDictionary<string, PaneRender> panes = GBN.Panes;
+            DisplayList value = CacheLog.IncludeImageSizes ? DisplayListBuilderFor(true).Build(fva, GaW.DisplayList?.Space ?? fva.ModelSpace) : DisplayListBuilderFor().Build(fva, GaW.DisplayList?.Space ?? fva.ModelSpace);
+            ConcurrentDictionary<string, PaneRender> panes = _paneRenders;
             using CancellationTokenSource cancellation = new CancellationTokenSource();
             // Bh runs on a worker thread so the UI stays responsive while the backdrop is built.
-            var behind = await Task.Run(Bh);
-            await Preview.Shared.WarmAsync(ref fukS, ref fukT, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fvB.TextMeasurer), panes, fVZ, value.Settings, fvB.TextMeasurer);
+            var behind = await Task.Run(MapBehindCanvas);
+            await Preview.Shared.WarmAsync(ref _warmList, ref _warmGeneration, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fvB.TextMeasurer), panes, fVZ, value.Settings, fvB.TextMeasurer);
         }
         catch (Exception exception)
         {
@@ -399,13 +399,13 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        I(fva);
-        fva.Changed -= A;
-        fva.SpaceChanged -= d;
-        fva.LayoutsChanged -= E;
-        fva.ModifiedChanged -= B;
-        fva.GeoLocationChanged -= b;
-        fva.UnitsChanged -= e;
+        DetachDocumentEvents(fva);
+        fva.Changed -= OnDocumentChanged;
+        fva.SpaceChanged -= OnDocumentSpaceChanged;
+        fva.LayoutsChanged -= OnLayoutsChanged;
+        fva.ModifiedChanged -= OnDocumentModifiedChanged;
+        fva.GeoLocationChanged -= OnDocumentGeoLocationChanged;
+        fva.UnitsChanged -= OnDocumentUnitsChanged;
         EditorSession session = fvB;
         if (session != null)
         {
@@ -417,7 +417,7 @@ public partial class MainWindow : Window, ICadHost
         fva = null;
         fvB = null;
         fYy = null;
-        Dp();
+        UpdateTitle();
     }
 
     /// <summary>
@@ -428,7 +428,7 @@ public partial class MainWindow : Window, ICadHost
     {
         fva = doc;
         fYy = null;
-        e(doc);
+        LoadDocumentGridSnap(doc);
         // Zero or a negative value leaves the document's own undo depth unchanged.
         if (fVw.Editing.UndoLevels > 0)
         {
@@ -438,10 +438,10 @@ public partial class MainWindow : Window, ICadHost
         TerrainSurfaces.EnsureReactor();
         // The writer is set only once, so a writer that was assigned earlier is never replaced.
         if (PlanDwgFiles.Writer is null)
-            PlanDwgFiles.Writer = A;
+            PlanDwgFiles.Writer = SaveDwg;
         // The preview callback reads fvB when it is called, not when it is created. This means it
         // always sees the session assigned here.
-        fvB = new EditorSession(doc, fVz, () => fvB.PreviewList(), fVZ)
+        fvB = new EditorSession(doc, fVz, () => GaW.DisplayList!, fVZ)
         {
             TextMeasurer = fVX,
             Defaults = fvb,
@@ -455,30 +455,30 @@ public partial class MainWindow : Window, ICadHost
             AnnotationHeights = AnnotationHeights.From(fYI.AnnotationHeights)
         };
         fVz.Session = fvB;
-        Cv();               // settings changes now regen the open editor
-        bp();               // font picker tracks the open document
+        ApplyModelViewBackgroundColor(); // settings changes now regen the open editor
+        RefreshLayerViews();            // font picker tracks the open document
         Dispatcher.UIThread.Post(RefreshColorMenus);
-        doc.Changed += A;
-        doc.SpaceChanged += d;
-        doc.LayoutsChanged += E;
-        doc.ModifiedChanged += B;
-        doc.GeoLocationChanged += b;
-        doc.UnitsChanged += e;
-        BS();           // sync menu, ruler and messages
+        doc.Changed += OnDocumentChanged;
+        doc.SpaceChanged += OnDocumentSpaceChanged;
+        doc.LayoutsChanged += OnLayoutsChanged;
+        doc.ModifiedChanged += OnDocumentModifiedChanged;
+        doc.GeoLocationChanged += OnDocumentGeoLocationChanged;
+        doc.UnitsChanged += OnDocumentUnitsChanged;
+        UpdateNotPreservedBadge(); // sync menu, ruler and messages
         // The precision is held to 0–8 digits. For example, a stored value of 12 is used as 8, and
         // -1 is used as 0.
         fvA = Math.Clamp(doc.Settings.LinearUnitPrecision, 0, 8);
-        h(doc);
-        Bp();
-        v();
-        CO();
-        Bg();
-        Dp();
+        AttachDocumentEvents(doc);
+        UpdateGeoSystemButton();
+        RefreshUrbanTab();
+        UpdateReurbContextualTab();
+        UpdateSurfaceContext();
+        UpdateTitle();
         // Subscribed through RunOrDefer, so during a deferred batch the layer hook is added only
         // when the batch is flushed.
-        RunOrDefer(() => doc.LayerTable.LayerChanged += delegate
+        RunOrDefer(() => doc.LayersChanged += delegate
         {
-            ERF();
+            RefreshLayerControls();
         });
     }
 
@@ -494,7 +494,7 @@ public partial class MainWindow : Window, ICadHost
         }
         if (fvH == null)
         {
-            fvH = new DispatcherTimer(TimeSpan.FromSeconds(2.0), DispatcherPriority.Background, I);
+            fvH = new DispatcherTimer(TimeSpan.FromSeconds(2.0), DispatcherPriority.Background, (_, _) => FlushDeferredActions());
         }
         fvH.Stop();
         fvH.Start();
@@ -536,7 +536,7 @@ public partial class MainWindow : Window, ICadHost
         EditorSession session = fvB;
         // TryAdd records each document once, so geo areals are closed at most once per document.
         // Nothing happens without a session.
-        if (session == null || !fvh.TryAdd(doc, new object()))
+        if (session == null || !_geoArealsClosed.TryAdd(doc, new object()))
         {
             return;
         }
@@ -545,7 +545,7 @@ public partial class MainWindow : Window, ICadHost
             int closed = GeoPerimeter.CloseAll(session);
             if (closed > 0)
             {
-                WriteLine(Strings.Get("Prompt.ClosedCadGeoAreals", closed));
+                WriteLine(string.Format(Strings.Get("Prompt.ClosedCadGeoAreals"), closed));
             }
         }
         catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException)

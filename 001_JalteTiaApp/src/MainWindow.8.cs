@@ -175,7 +175,7 @@ public partial class MainWindow
         {
             try
             {
-                var image = await Geo.Imagery.TileDownloader.GetAsync(source, key.Z, key.X, key.Y);
+                var image = await source.GetTileAsync(key) is { } bytes ? SKImage.FromEncodedData(bytes) : null;
                 Dispatcher.UIThread.Post(() => SetGeoTileResult(key, image, false, null));
             }
             catch (OperationCanceledException)
@@ -228,7 +228,7 @@ public partial class MainWindow
         if (key == geoLabelKey) return;
         geoLabelKey = key;
 
-        if (selectedTileSource is { } source)
+        if (_geoTileSource is { } source)
         {
             GaW.MapAttribution = source.Attribution;
             return;
@@ -274,14 +274,14 @@ public partial class MainWindow
         };
 
     public void ShowGeoPanel(bool? visible = null) =>
-        Docking.SetVisible(Lang.Cad.DockGeoTitle, visible ?? NextDockVisibility(Lang.Cad.DockGeoTitle));
+        Docking.SetVisible(Lang.Cad.DockGeoTitle, visible ?? ShouldShowPanel(Lang.Cad.DockGeoTitle));
 
     /// <summary>True when both limit sets agree on every limit group.</summary>
     private static bool SameLimits(
         IReadOnlyDictionary<string, string> a,
         IReadOnlyDictionary<string, string> b) =>
         Assistant.Engineering.GeoPerimeter.LimitGroups
-            .All(group => Assistant.Engineering.GeoLimitsClip.Get(a, group) == Assistant.Engineering.GeoLimitsClip.Get(b, group));
+            .All(group => a.GetValueOrDefault(group) == b.GetValueOrDefault(group));
 
     /// <summary>
     /// Redraws the confrontante lines of the active drawing's perimeter in one undoable step.
@@ -306,7 +306,7 @@ public partial class MainWindow
         var value = on ?? !fYI.GeoConfrontanteColors;
         fYI.GeoConfrontanteColors = value;
         GaW.Options.ViewColors = value;
-        Refresh();
+        GaW.Refresh();
         GaW.InvalidateScene();
         _geoPanel?.Reload();
         Gar.Reload();
@@ -317,7 +317,7 @@ public partial class MainWindow
     {
         if (!CheckGeoPerimeter(out var document, out var session)) return;
 
-        await DrawGeoPerimeterAsync(document, session, session.Drag.Z, session.Drag.W);
+        await DrawGeoPerimeterAsync(document, session, session.Ui.PickTolerance, session.Ui.PickTolerance);
     }
 
     private async Task DrawGeoPerimeterAsync(
@@ -331,7 +331,7 @@ public partial class MainWindow
         {
             proposal = await Assistant.Engineering.GeoPerimeter.AutoProposeAsync(
                 document,
-                Documents.Settings,
+                document.Settings,
                 ReportGeoProgress);
         }
         catch (Assistant.Engineering.OfflineProviderException)
@@ -346,7 +346,7 @@ public partial class MainWindow
         {
             _geoPanel?.Reload();
             var rough = _geoPanel?.IsDrawing == true
-                ? Assistant.Engineering.GeoPerimeter.Rough(session.SnapPoints(session.CurrentLayout))
+                ? Assistant.Engineering.GeoPerimeter.Rough(document.ModelSpace.Entities.SelectMany(entity => entity.GetGripPoints()).ToList())
                 : null;
             if (rough is null)
             {
@@ -354,8 +354,8 @@ public partial class MainWindow
                 return;
             }
 
-            _geoPanel?.LoadLimits(null);
-            _geoPanel?.LoadProposal(Assistant.Engineering.GeoProposalMap.Build(rough));
+            _geoPanel?.ShowProposal(null);
+            _geoPanel?.ShowDrawing(rough.Positions, PaperUnits.MetersPerUnit(document));
             if (!KeExtentMode.Items.Contains(Assistant.Engineering.GeoPerimeter.ExtentRough))
                 KeExtentMode.Items.Add(Assistant.Engineering.GeoPerimeter.ExtentRough);
             await KeChooseExtentAsync(Assistant.Engineering.GeoPerimeter.ExtentRough);
@@ -382,13 +382,13 @@ public partial class MainWindow
             foreach (var marker in electionMarkers)
                 entities.Add(marker);
             entities.AddRange(plate);
-            session.BufferedWrite(entities);
+            AddToModelSpace(session, entities);
         }
 
         WriteMarkers();
 
-        _geoPanel?.LoadLimits(proposal.AlignmentLimits, proposal.AlignmentLimitDiagnostic);
-        _geoPanel?.LoadProposal(Assistant.Engineering.GeoProposalMap.Build(proposal));
+        _geoPanel?.ShowProposal(proposal.InsideText);
+        _geoPanel?.ShowDrawing(proposal.Positions, PaperUnits.MetersPerUnit(document));
         _geoPanel?.Reload();
         WriteLine($"{(_geoPanel?.IsDrawing == true
                ? Lang.Cad.GeoInsidesAuto
@@ -532,15 +532,15 @@ public partial class MainWindow
 
     private static Polyline? FindBoundaryHighlight(Document document, Entity entity)
     {
-        if (entity is Polyline polyline && polyline.GetAppData(GeoPlateAppDataKey) is not null)
+        if (entity is Polyline polyline && polyline.GetAppData(Assistant.Engineering.GeoPerimeter.RecordName) is not null)
             return polyline;
 
         // Older drawings carry the link under the legacy key, which is read when the current key
         // is absent.
-        var link = entity.GetAppData(GeoLinkAppDataKey) ?? entity.GetAppData(GeoLegacyLinkAppDataKey);
+        var link = entity.GetAppData(Assistant.Engineering.GeoPerimeter.ConfrontanteRecordName) ?? entity.GetAppData(GeoLegacyLinkAppDataKey);
         if (link is not null)
             return Assistant.Engineering.GeoGlebas.Polylines(document)
-                .FirstOrDefault(candidate => Equals(candidate.GetAppData(GeoPlateAppDataKey), link));
+                .FirstOrDefault(candidate => Equals(candidate.GetAppData(Assistant.Engineering.GeoPerimeter.RecordName), link));
 
         return null;
     }

@@ -108,13 +108,13 @@ public partial class MainWindow
         {
             editing.HatchPatternFiles = s.PatternFiles.ToList();
             // Clearing the loaded library makes the next use reload it from the new file list.
-            _patternLibrary = null;
+            fvC = null;
         }
         if (linesChanged)
         {
             editing.LineTypeFiles = s.LineTypeFiles.ToList();
             // Clearing the loaded linetypes makes the next use reload them from the new file list.
-            _runtimeLines = null;
+            fvc = null;
         }
         editing.AutoSaveFolder = autoSave;
         editing.AutoSaveMinutes = s.AutoSaveMinutes;
@@ -197,32 +197,32 @@ public partial class MainWindow
             SigefSessionClear = ClearSigefProfileAsync,
 
             // the update check: status text for the Updates page, and a manual check
-            UpdateStatus = JalteTia.App.Services.UpdateCheck.StatusText,
-            CheckUpdates = async () => await JalteTia.App.Services.UpdateCheck.CheckAsync(force: true),
+            UpdateStatus = UpdateStatusText,
+            CheckUpdates = async () => await CheckUpdatesNowAsync(),
             // The device name is appended only when the renderer name doesn't already contain it, so
             // it never appears twice.
-            GraphicsSummary = string.Create(CultureInfo.InvariantCulture, $"Using \"{RenderView.ActiveRenderer}"
-                + (RenderView.RendererDevice is { Length: > 0 } device
-                    && !RenderView.ActiveRenderer.Contains(device, StringComparison.OrdinalIgnoreCase)
+            GraphicsSummary = string.Concat($"Using \"{GaW.ActiveRenderer}"
+                + (GaW.RendererDevice is { Length: > 0 } device
+                    && !GaW.ActiveRenderer.Contains(device, StringComparison.OrdinalIgnoreCase)
                     ? $" ({device})" : string.Empty)
                 + $"\" on Graphics3D. Compositional visual rendering is {JalteTia.App.Services.PresentationSetup.ChosenAdapter ?? "off"}."),
-            FileAssociation = JalteTia.App.Services.DrawingFileType.CommandLine,
+            FileAssociation = FileAssociationCommand,
 
             Help = ShowHelp,
             AssistantStatus = AssistantStatusAsync,
             AssistantReconnect = ReconnectAssistantAsync,
             AssistantDisconnect = DisconnectAssistantAsync,
             MapsKeyTail = GetUserMapsKeyTail,
-            UmbrellaMapsKeyAvailable = UmbrellaMapKey.CanGetAsync,
+            UmbrellaMapsKeyAvailable = UmbrellaMapKeyAvailable,
             SaveMapsKey = SetGoogleMapsKey,
             TestMapsKey = TestMapsKeyAsync,
             PickPath = PickPathAsync,
             PickExportPath = PickExportPathAsync,
             PickImportPath = PickImportPathAsync,
-            Database = async (name, parent) => await GeographicCatalogue.PickAsync(name, parent),
-            CardStyles = async (name, loaded, parent) => await CadastroDefs.PickCardStyleAsync(name, loaded, parent),
-            TableModels = async (name, loaded, parent) => await PetroDefs.PickTableModelAsync(name, loaded, parent),
-            StampModels = async (name, loaded, parent) => await StampsDefs.PickStampModelAsync(name, loaded, parent),
+            Database = async (name, parent) => await PickCatalogueAsync(name, parent),
+            CardStyles = async (name, loaded, parent) => await PickCardStyleAsync(name, loaded, parent),
+            TableModels = async (name, loaded, parent) => await PickTableModelAsync(name, loaded, parent),
+            StampModels = async (name, loaded, parent) => await PickStampModelAsync(name, loaded, parent),
         };
         return host;
     }
@@ -440,10 +440,10 @@ public partial class MainWindow
         var item = active.Item;
         WorkText.Text = item.IsCancellationRequested ? "Cancelling " + item.Title + "…" : item.Text + "…";
         var fraction = item.Fraction;
-        WorkProgress.IsIndeterminate = double.IsNaN(fraction);
+        WorkProgressBar.IsIndeterminate = double.IsNaN(fraction);
         if (!double.IsNaN(fraction))
         {
-            WorkProgress.Value = fraction;
+            WorkProgressBar.Value = fraction;
         }
         WorkPercent.Text = double.IsNaN(fraction)
             ? string.Empty

@@ -481,4 +481,9 @@ public sealed class CommandProcessor
         Prompt = prompt;
         PromptChanged?.Invoke(this, EventArgs.Empty);
     }
+
+    /// <summary>The commands running now: the active one and the transparent ones over it.</summary>
+    public int LiveActiveCount => IsCommandActive ? 1 + _transparentDepth : 0;
+    /// <summary>A context for the command running now; null while no command runs.</summary>
+    public CommandContext? Current => IsCommandActive ? new CommandContext(_host, this) : null;
 }

@@ -704,4 +704,21 @@ public sealed class Document
         });
         return sink.Extents;
     }
+
+    /// <summary>The drawing's reference underlay clipping (its settings').</summary>
+    public XClipSettings XClip => Settings.XClip;
+    /// <summary>Opens an undo group: the steps until <see cref="FlushUndoGroup"/> undo as one.</summary>
+    public void StartUndoGroup() => Undo.BeginGroup();
+
+    /// <summary>Closes the undo group <see cref="StartUndoGroup"/> opened.</summary>
+    public void FlushUndoGroup() => Undo.EndGroup();
+
+    /// <summary>The layer of the given name, if the drawing has one.</summary>
+    public bool TryGet(string name, out Layer? layer) => (layer = Layers[name]) is not null;
+
+    /// <summary>What keeps the drawing whole while a copy of it is taken: the document itself.</summary>
+    public Document IntegrityGuardian => this;
+
+    /// <summary>Builds every entity's geometry here, so a copy written on another thread finds it done.</summary>
+    public void ConsolidateForSnapshot() => ComputeExtents();
 }
