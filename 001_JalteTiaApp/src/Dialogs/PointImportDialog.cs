@@ -9,6 +9,37 @@ public sealed record PointImportPlan(
     public IReadOnlyList<string> DeferredFiles { get; init; } = [];
 
     public bool GenerateSurface { get; init; }
+
+    /// <summary>One file of the import and what reading it gave.</summary>
+    public sealed record FileOutcome(string File, JalteTia.Assistant.Engineering.PointImportResult? Result);
+
+    private IReadOnlyList<FileOutcome>? _files;
+
+    /// <summary>The import per file: as resolved, or else the reading's points grouped by the file they came from.</summary>
+    public IReadOnlyList<FileOutcome> Files
+    {
+        get => _files ??= [.. Reading.Points.GroupBy(p => p.Source).Select(g => new FileOutcome(g.Key,
+            JalteTia.Assistant.Engineering.PointImportResult.ForFile(g.Key, Reading.Profile,
+                new JalteTia.Geo.Points.PointParseResult([.. g], [.. Reading.Errors]))))];
+        init => _files = value;
+    }
+
+    /// <summary>A plan without the wizard: each file read with the profile <paramref name="resolve"/> gives it.</summary>
+    public static PointImportPlan Resolving(IReadOnlyList<string> files, Func<string, JalteTia.Geo.Points.PointProfile> resolve)
+    {
+        var outcomes = new List<FileOutcome>();
+        foreach (string file in files)
+        {
+            var profile = resolve(file);
+            (string text, _) = JalteTia.Geo.Points.PointText.Decode(File.ReadAllBytes(file), profile.Encoding);
+            outcomes.Add(new FileOutcome(file, JalteTia.Assistant.Engineering.PointImportResult.ForFile(file, profile,
+                JalteTia.Geo.Points.PointParser.Parse(text, profile, file))));
+        }
+        var first = outcomes.FirstOrDefault()?.Result?.ProfileUsed ?? JalteTia.Geo.Points.PointProfile.Templates[0];
+        var reading = new JalteTia.Assistant.Engineering.PointReading(first,
+            [.. outcomes.SelectMany(o => o.Result?.Points ?? [])], [], default!, [], []);
+        return new PointImportPlan(reading, new JalteTia.Assistant.Engineering.PointImportOptions(), false) { Files = outcomes };
+    }
 }
 
 public sealed class PointImportRow

@@ -50,4 +50,29 @@ public sealed record PointImportResult(
         $"{Types.GetValueOrDefault(SigefVertexType.Virtual)} vertices, " +
         $"{Types.GetValueOrDefault(SigefVertexType.Monument)}{StringTable.BzO()}" +
         $"{Types.GetValueOrDefault(SigefVertexType.Unknown)}{StringTable.GetString165()}";
+
+    /// <summary>For one file of a multi-file import: what became of it.</summary>
+    public ImportFileOutcome Outcome { get; init; }
+
+    /// <summary>For one file of a multi-file import: the file.</summary>
+    public string File { get; init; } = string.Empty;
+
+    /// <summary>The profile the file was read with.</summary>
+    public PointProfile? ProfileUsed { get; init; }
+
+    /// <summary>The file's points and unreadable lines as read, before they are placed.</summary>
+    public PointParseResult? Coordinates { get; init; }
+
+    /// <summary>The points read from the file.</summary>
+    public IReadOnlyList<SurveyPoint> Points => Coordinates?.Points ?? [];
+
+    /// <summary>One file's reading, not yet in the drawing: <see cref="ImportFileOutcome.NotPointData"/> when it holds no points.</summary>
+    public static PointImportResult ForFile(string file, PointProfile profile, PointParseResult coordinates) =>
+        new([], [], null, [], 0, new Dictionary<SigefVertexType, int>(), new Dictionary<string, int>(), 0, 0, 0, string.Empty)
+        {
+            File = file,
+            ProfileUsed = profile,
+            Coordinates = coordinates,
+            Outcome = coordinates.Points.Count > 0 ? ImportFileOutcome.Imported : ImportFileOutcome.NotPointData,
+        };
 }
