@@ -75,7 +75,7 @@ public partial class MainWindow
     /// <summary>Applies the preferences that act on the window itself (tooltips, UI scale).</summary>
     private void ApplyPreferences()
     {
-        ApplyToolTips(fYI.ExtendedTooltips, (int)(fYI.ExtendedTooltipDelay * 1000));
+        ApplyToolTips(fYI.ShowTooltips, fYI.TooltipDelay);
         ApplyUiScale();
     }
 
