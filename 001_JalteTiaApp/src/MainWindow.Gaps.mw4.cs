@@ -75,7 +75,7 @@ public partial class MainWindow
     /// <summary>Applies the preferences that act on the window itself (tooltips, UI scale).</summary>
     private void ApplyPreferences()
     {
-        ApplyToolTips(fYI.ExtendedTooltips, (int)(fYI.ExtendedTooltipDelay * 1000));
+        ApplyToolTips(fYI.ShowTooltips, fYI.TooltipDelay);
         ApplyUiScale();
     }
 
@@ -371,13 +371,6 @@ public partial class MainWindow
         ShowQuickProperties(types[index].Members, [.. types.Select(t => t.DisplayName)], index);
     }
 
-    /// <summary>The canvas's frame-statistics overlay.</summary>
-    private void SetDebugOverlayShown(bool on)
-    {
-        GaW.ShowDebugOverlay = on;
-        GaW.InvalidateOverlay();
-    }
-
     /// <summary>The formatting bar's text heights: the style's own first, then common heights.</summary>
     private static readonly (string Label, double? Height)[] StyleHeightChoices =
     [
@@ -554,5 +547,16 @@ public partial class MainWindow
             menu.Items.Add(item);
         }
         menu.Open(this);
+    }
+
+    /// <summary>One imported file's points go into the drawing as survey points (blocks, lines, labels)
+    /// in the profile's style, in one transaction.</summary>
+    private void AddPointCloud(EditorSession editor, IReadOnlyList<JalteTia.Geo.Points.SurveyPoint> points, JalteTia.Geo.Points.PointProfile profile)
+    {
+        Document document = editor.Document;
+        PointReading reading = PointSurvey.Check(document, profile, points, [], []);
+        using var transaction = document.StartTransaction(Loc.S("points.import_title"));
+        PointSurvey.Import(editor, transaction, reading, new PointImportOptions(), PointProfiles);
+        transaction.Commit();
     }
 }
