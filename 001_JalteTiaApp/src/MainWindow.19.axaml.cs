@@ -519,7 +519,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetDebugOverlay(int value)
     {
-        SetDebugOverlay(value == 1);
+        SetDebugOverlayShown(value == 1);
     }
 
     private int GetCliPromptLines()

@@ -371,6 +371,20 @@ public partial class MainWindow
         ShowQuickProperties(types[index].Members, [.. types.Select(t => t.DisplayName)], index);
     }
 
+    /// <summary>LWDISPLAY: whether lines are drawn with their weights.</summary>
+    private void SetLineWeightDisplay(bool on)
+    {
+        GaW.Options.ShowLineWeights = on;
+        GaW.Refresh();
+    }
+
+    /// <summary>The canvas's frame-statistics overlay.</summary>
+    private void SetDebugOverlayShown(bool on)
+    {
+        GaW.ShowDebugOverlay = on;
+        GaW.InvalidateOverlay();
+    }
+
     /// <summary>The formatting bar's text heights: the style's own first, then common heights.</summary>
     private static readonly (string Label, double? Height)[] StyleHeightChoices =
     [
