@@ -253,8 +253,8 @@ public sealed class SplashWindow : UmbrellaWindow
         // RunAsync only through released, which Present sets on Ok and a cancel sets to null.
         _ = BeginAsync(false);
         // Waiting for preload first lets the step text move on to "preparing" while validation may
-        // still be pending.
-        await work;
+        // still be pending; a faulted preload surfaces only at the second await below.
+        await Task.WhenAny(work);
 
         // The text moves to 60% only if no result has arrived yet and no decision screen has
         // replaced the loading view. Otherwise the user would see the wrong step.
