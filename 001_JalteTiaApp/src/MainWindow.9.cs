@@ -327,11 +327,10 @@ public partial class MainWindow : Window, ICadHost
             // entry.
             EditorSession?[] combat = fVW.Current is null ? Array.Empty<EditorSession?>()
                 : [fVW.Current.ExplicitSession];
-            // When preparation fails, no command is submitted and the run finishes as completed.
+            // When preparation fails, the action does not run and the run finishes as completed.
             if (!GripEdit.PrepareCommand(session.Document, target.Host, target.Vertex, GaW.Selection, mode, tol, combat))
                 return System.Threading.Tasks.Task.CompletedTask;
-            fVW.Submit("_" + PolylineGrips.CommandFor(mode));
-            return System.Threading.Tasks.Task.CompletedTask;
+            return PolylineGrips.RunAsync(session, target.Host, target.Vertex, mode, tol);
         });
         // Focus goes back to the canvas, so keyboard input reaches the grip command.
         GBO.Focus();

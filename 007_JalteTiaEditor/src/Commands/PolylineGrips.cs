@@ -193,7 +193,4 @@ public static class PolylineGrips
         // above. The example point gives cross = −2, so the bulge is +1.
         return cross < 0 ? bulge : -bulge;
     }
-
-    /// <summary>The command name a grip-menu action is submitted under.</summary>
-    public static string CommandFor(PolylineGripAction action) => "GRIP" + action.ToString().ToUpperInvariant();
 }
