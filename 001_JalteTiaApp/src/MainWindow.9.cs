@@ -356,11 +356,11 @@ public partial class MainWindow : Window, ICadHost
                 Array.Empty<RibbonItem>()) { OverflowExtra = drawing ? null : RetainBoundaryCheck },
             new RibbonPanelDef("Diagram", Array.Empty<RibbonItem>(), Array.Empty<RibbonItem>(), Array.Empty<RibbonItem>())
             {
-                Extra = BlockTrayExtra,
+                Extra = () => HatchGallery(drawing),
             },
             new RibbonPanelDef("Blocks", Array.Empty<RibbonItem>(), Array.Empty<RibbonItem>(), Array.Empty<RibbonItem>())
             {
-                Extra = BlocksSubpanelChoice,
+                Extra = () => HatchProperties(drawing),
                 OverflowExtra = PropertiesPanelOverflow,
             },
             new RibbonPanelDef("Annotation",

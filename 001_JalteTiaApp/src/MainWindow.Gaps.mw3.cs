@@ -292,12 +292,6 @@ public partial class MainWindow
 
     // ---- ribbon extras ---------------------------------------------------------------------
 
-    /// <summary>The diagram panel has no extra control.</summary>
-    private Control? BlockTrayExtra() => null;
-
-    /// <summary>The blocks panel shows the blocks palette's choice as its extra.</summary>
-    private Control? BlocksSubpanelChoice() => null;
-
     /// <summary>The blocks panel's overflow holds the layer combo.</summary>
     private Control? PropertiesPanelOverflow() => BuildLayerCombo();
 
