@@ -426,8 +426,9 @@ public partial class MainWindow
         return files.FirstOrDefault()?.TryGetLocalPath() ?? string.Empty;
     }
 
-    /// <summary>The signature image is taken as it is.</summary>
-    private static Task<string> CropSignatureImageAsync(Window owner, string path) => Task.FromResult(path);
+    /// <summary>The signature image cropped to the signature slot's proportion; empty when the crop is cancelled.</summary>
+    private static async Task<string> CropSignatureImageAsync(Window owner, string path) =>
+        await new ImageCropWindow(BrandSlots.Of(GeoStamp.AssinaturaTag), path).ShowDialog<string?>(owner) ?? string.Empty;
 
     // ---- geo perimeter ---------------------------------------------------------------------
 
