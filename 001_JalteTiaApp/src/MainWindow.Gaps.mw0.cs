@@ -178,8 +178,22 @@ public partial class MainWindow
     /// <summary>Flushes the drawing tabs' pending autosave work.</summary>
     private void FlushPending() => CheckAutoSave();
 
-    /// <summary>A parked tab holds no pending work of its own: the autosave writes the active drawing.</summary>
-    private void FlushTab(DrawingTab tab) { }
+    /// <summary>A modified background tab gets its autosave copy too (the active drawing is written by the autosave).</summary>
+    private void FlushTab(DrawingTab tab)
+    {
+        if (ReferenceEquals(tab.Document, fva) || !tab.IsModified) return;
+        string path = AutoSavePath(tab.Document);
+        try
+        {
+            Directory.CreateDirectory(AutoSaveFolder);
+            JalteTia.IO.CadFileWriter.SaveCopy(tab.Document, path, JalteTia.IO.CadFileWriter.DefaultFormat(tab.Document));
+            tab.AutoSaveFile = path;
+        }
+        catch (Exception e) when (e is JalteTia.IO.CadSaveException or IOException or UnauthorizedAccessException)
+        {
+            AppLog.Error($"automatic save failed: {path}", e);
+        }
+    }
 
     /// <summary>Loads a drawing for publishing, through the cache when one is given; null when it can't be read.</summary>
     private static Document? LoadPublishDrawing(string path, Dictionary<string, Document>? cache)
@@ -203,7 +217,7 @@ public partial class MainWindow
         => (model, fields, sheet) =>
         {
             var (sample, layout) = GeoStamp.SampleWithLayout(model, document is null ? null : PreviewContext(document));
-            return RenderStampPreview(model, sample, layout, 1, 0);
+            return RenderStampPreview(model, sample, layout, 800, Math.Max(1, (int)Math.Round(800 * layout.Height / Math.Max(layout.Width, 1e-9))));
         };
 
     // --- division door, templates, models (MainWindow.35*.cs) ---
@@ -213,10 +227,11 @@ public partial class MainWindow
 
     private sealed record PickedSide(int Index);
 
-    /// <summary>Asks for a point with the prompt's text; null when cancelled. The side is left to the caller
-    /// (the nearest one to the point).</summary>
+    /// <summary>Asks for a pick through <paramref name="filter"/> with the prompt's text; the side hit comes with it; null when cancelled.</summary>
     private async Task<PickedEntity?> PickAnEntityAsync(string promptKey, PickFilter filter, bool allowNone)
-        => await RequestPointAsync(Language.Noun(promptKey)) is { } point ? new PickedEntity(point, null) : null;
+        => await RequestPromptAsync(Language.Noun(promptKey), filter, allowNone) is { Status: PromptStatus.Ok } result
+            ? new PickedEntity(result.Point, result.Hit is { Index: >= 0 } hit ? new PickedSide(hit.Index) : null)
+            : null;
 
     private Task MarkGeometryDirtyAsync()
     {
@@ -242,7 +257,8 @@ public partial class MainWindow
     private static string? Mention(string? listing, string name)
         => listing?.Split('\n').FirstOrDefault(line => line.Contains(name, StringComparison.OrdinalIgnoreCase));
 
-    private void RefreshUpdateStatus() => UpdateTitle();
+    /// <summary>The status bar follows the update service's state.</summary>
+    private void RefreshUpdateStatus() => AtualizarBarra();
 
     /// <summary>Asks before the restart that installs the downloaded update.</summary>
     private async Task<bool> ConfirmUpdateRestartAsync()
@@ -461,11 +477,17 @@ public partial class MainWindow
     private const string Assoc = GeoPerimeter.ConfrontanteRecordName;
     private const string Side = "name";
 
-    /// <summary>A text-style change that makes the sheet plan call for a larger sheet says so on the command line.</summary>
-    private Task OfferLargerSheetAsync(Document document, EditorSession session, string larger)
+    /// <summary>A text-style change that makes the sheet plan call for a larger sheet offers it; a yes rebuilds the sheets on it.</summary>
+    private async Task OfferLargerSheetAsync(Document document, EditorSession session, string larger)
     {
-        WriteLine(larger);
-        return Task.CompletedTask;
+        var answer = await session.GetKeywordAsync(new KeywordPrompt
+        {
+            Message = $"Passar para a folha {larger}? [Sim/Nao]",
+            Keywords = KeywordList.Parse("Sim/Nao"),
+            Default = "Sim",
+        });
+        if (answer.IsCancel || answer.Keyword != "Sim") return;
+        WriteLine(GeoSheet.ChangeOptions(session, options => options with { Format = larger }, "Folha").Plan.Summary);
     }
 
     // --- document models (MainWindow.35.cs) ---
