@@ -95,7 +95,7 @@ public partial class MainWindow
     private string SetGoogleMapsKey(string key)
     {
         UserMapsKey = string.IsNullOrWhiteSpace(key) ? null : key.Trim();
-        return UserMapsKey is null ? string.Empty : UserMapsKey[^Math.Min(4, UserMapsKey.Length)..];
+        return UserMapsKey is null ? string.Empty : JalteTia.Geo.ApiKeyProtector.Tail(UserMapsKey);
     }
 
     // --- layouts (MainWindow.8.axaml.cs) ---
@@ -266,7 +266,7 @@ public partial class MainWindow
         {
             Title = Title ?? string.Empty,
             Heading = Title ?? string.Empty,
-            Text = Title ?? string.Empty,
+            Text = AtualizacaoTexto(),
             Icon = MessageIcon.Question,
             Choices = [MessageChoice.Ok, MessageChoice.Cancel],
         }) == MessageChoice.Ok.Id;
