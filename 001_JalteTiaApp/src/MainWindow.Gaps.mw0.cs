@@ -421,8 +421,8 @@ public partial class MainWindow
     /// <summary>A picked registry certificate goes into the project folder.</summary>
     private static string ResolveGeoLabel(Document document, string path) => ProjectStamp.AdoptCertificate(path, document.FilePath);
 
-    /// <summary>A new registry certificate is followed by reading it into the property data.</summary>
-    private static bool IsFollowedGeoChange((string Key, string Value) change) => change.Key == GeoPropertyData.CertificateTag;
+    /// <summary>A new registry certificate file (the dialog hands changes by field key) is the change followed up after the write.</summary>
+    private static bool IsFollowedGeoChange((string Key, string Value) change) => change.Key == JalteTia.Geo.Sigef.SigefModel.KeyCertificateFile;
 
     private Task FollowGeoChangeAsync(Document document, EditorSession session, string certificate)
     {
