@@ -294,7 +294,7 @@ public partial class MainWindow
     bool fyE;
     Avalonia.Controls.ComboBox fyN;
     Dictionary<string, JalteTia.App.ViewModels.PropertyRow> fyP = [];
-    Func<JalteTia.Core.Model.ProjectData, Avalonia.Controls.Window>? fyQ;
+    Func<JalteTia.Core.Model.ProjectData, Avalonia.Controls.Window>? fyQ = project => new JalteTia.App.Dialogs.ProjectDataWindow(project);
     Func<System.Collections.Generic.IReadOnlyList<JalteTia.App.Dialogs.SheetThumbnail>, string, Avalonia.Controls.Window>? fyR;
     JalteTia.App.Dialogs.SigefBrowserWindow fyU;
     Func<string, System.Threading.Tasks.Task<string>>? fyX;
