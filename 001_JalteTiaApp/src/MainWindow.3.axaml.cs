@@ -164,7 +164,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void L(object? sender, RoutedEventArgs eventArgs)
     {
-        this.SetDebugOverlay(!this.GaW.ShowDebugOverlay);
+        this.SetDebugOverlayShown(!this.GaW.ShowDebugOverlay);
     }
 
     private void l(object? sender, RoutedEventArgs eventArgs)

@@ -496,20 +496,6 @@ public partial class MainWindow
     /// <summary>A double-clicked geo card opens its texts.</summary>
     private void EditGeoCard(Insert card, string trail) => _ = GeoCardTextAsync(card);
 
-    /// <summary>LWDISPLAY: whether lines are drawn with their weights.</summary>
-    private void SetLineWeightDisplay(bool on)
-    {
-        GaW.Options.ShowLineWeights = on;
-        GaW.InvalidateScene();
-    }
-
-    /// <summary>The canvas's frame-statistics overlay, with its toggle.</summary>
-    private void SetDebugOverlay(bool on)
-    {
-        GaW.ShowDebugOverlay = on;
-        GaE.IsChecked = on;
-    }
-
     /// <summary>The BEDIT dialog: the drawing's editable blocks with their previews; the chosen name, or null when cancelled.</summary>
     private async Task<string?> PickBlockToEditAsync(string suggested)
     {
