@@ -60,9 +60,19 @@ public partial class MainWindow
     /// <summary>The viewport scale button follows the view once the zoom has settled.</summary>
     private void ScheduleZoomRefresh() => Dispatcher.UIThread.Post(SyncViewportScaleButton, DispatcherPriority.Background);
 
-    /// <summary>The drawing's settings object stays the same for its whole life, so a switch never
-    /// brings settings of its own to reload.</summary>
-    private bool ReloadDocumentSettings(Document document) => false;
+    /// <summary>Reloads the drawing's grid and snap when they no longer match the drafting settings
+    /// (an undo or a command changed them); whether they were reloaded.</summary>
+    private bool ReloadDocumentSettings(Document document)
+    {
+        var shown = new GridSnapSettings();
+        shown.CopyFrom(document.Settings.GridSnap);
+        fVZ.StoreGridSnap(shown);
+        static object Key(GridSnapSettings g) => (g.GridMode, g.SnapMode, g.GridX, g.GridY, g.SnapX, g.SnapY, g.GridMajor,
+            g.GridDisplay & 15, g.SnapBaseX, g.SnapBaseY, g.SnapAngle, g.IsometricSnap, g.IsoPlane);
+        if (Key(shown).Equals(Key(document.Settings.GridSnap))) return false;
+        LoadDocumentGridSnap(document);
+        return true;
+    }
 
     /// <summary>Everything that shows the drawing's settings is shown again.</summary>
     private void RefreshAfterSettingsReload()
@@ -133,11 +143,15 @@ public partial class MainWindow
         GBO.Focus();
     }
 
-    /// <summary>The drop-down beside undo or redo: it repeats the step.</summary>
+    /// <summary>The drop-down beside undo or redo: it repeats the step; its menu lists the steps to undo or redo.</summary>
     private Control HistoryDropDown(bool redo)
     {
-        var button = new Avalonia.Controls.Button { Content = "▾" };
-        button.Click += (_, _) => RunCommand(redo ? "REDO" : "UNDO");
+        var button = Bar(!redo);
+        button.ContextRequested += (_, e) =>
+        {
+            e.Handled = true;
+            UndoHistoryMenu(!redo).Open(button);
+        };
         return button;
     }
 
@@ -465,16 +479,9 @@ public partial class MainWindow
         _geoPanel?.Reload();
     }
 
-    /// <summary>Makes the map from the survey points, in their order.</summary>
-    private Task GeoAddFromSurvey(Document document, EditorSession session, double metersPerUnit, double magnify)
-    {
-        var corners = PointSurvey.Points(document).Select(p => p.Insert.InsertPoint).ToList();
-        if (corners.Count < 3)
-            WriteLine("A map needs at least 3 points.");
-        else
-            CreateGeoMap(document, session, corners, "Map from the survey points.", null, null);
-        return Task.CompletedTask;
-    }
+    /// <summary>Proposes the map's envelope from the survey points, to accept, adjust and apply.</summary>
+    private Task GeoAddFromSurvey(Document document, EditorSession session, double metersPerUnit, double magnify) =>
+        ProposeGeoPerimeterAsync(document, magnify, metersPerUnit, session);
 
     /// <summary>The precheck's target side opened in the confrontante editor.</summary>
     private Task ResizeGeoVertex(string target, int last) =>

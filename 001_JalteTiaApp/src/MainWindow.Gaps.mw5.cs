@@ -344,13 +344,9 @@ public partial class MainWindow
     /// <summary>Set while a run goes on with nobody to answer (a script or the assistant driving the window); null otherwise.</summary>
     private object? _unattendedRun;
 
-    /// <summary>A stale session's marker is already forgotten; nothing else of it is kept, so the clean-up only records it.</summary>
-    private static Task CleanUpStaleSessionAsync(SessionInfo session, DateTime forgottenUtc)
-    {
-        AppLog.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture,
-            $"Stale session {session.ProcessId} ({session.Version}) forgotten at {forgottenUtc:O}."));
-        return Task.CompletedTask;
-    }
+    /// <summary>A stale session's clean-up: the report of its unexpected end is written.</summary>
+    private static Task CleanUpStaleSessionAsync(SessionInfo session, DateTime forgottenUtc) =>
+        new UnexpectedExitReport { Session = session, Started = forgottenUtc }.WriteAsync();
 
     /// <summary>Opens a recovered drawing; true once a drawing is open.</summary>
     private async Task<bool> OpenRecoveryItemAsync(RecoveryItem item)
