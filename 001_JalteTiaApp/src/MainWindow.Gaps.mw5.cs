@@ -543,11 +543,13 @@ public partial class MainWindow
         fyP.Clear();
     }
 
-    /// <summary>A warning of the close checklist: the documents panel opens and the warning is written out.</summary>
+    /// <summary>A warning of the close checklist or the documents panel: the panel opens at the warning's document
+    /// and the warning is written out.</summary>
     private void GoToWarning(DocWarning warning)
     {
         ShowDocuments(true);
-        WriteLine(warning.Text);
+        if (warning.DocumentId is { } id) fwg?.ShowDocument(id);
+        if (warning.Text.Length > 0) WriteLine(warning.Text);
     }
 
     /// <summary>Writes the close plan's pieces off the UI thread, records the close in the documents' history and reports it.</summary>
@@ -672,9 +674,11 @@ public partial class MainWindow
         return count;
     }
 
-    /// <summary>The geographic location dialog over the map tiles; address search is left to typed coordinates.</summary>
+    /// <summary>The geographic location dialog over the map tiles; addresses are searched through the user's
+    /// maps key (without one, only typed coordinates).</summary>
     private Window GeographicLocationDialog(GeoLocationDialogInput input) =>
-        new GeographicLocationWindow(input, null, new JalteTia.Geo.MapTileService(CreateGoogleMapsClient));
+        new GeographicLocationWindow(input, CreateGoogleMapsClient() is { } client ? address => client.GeocodeAsync(address) : null,
+            new JalteTia.Geo.MapTileService(CreateGoogleMapsClient));
 
     /// <summary>Keeps the dialog's lat/long format and favorites as the user's preferences.</summary>
     private static void StoreGeoPreferences(JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options, GeoLocationDialogResult result)
