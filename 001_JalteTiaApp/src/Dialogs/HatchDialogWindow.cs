@@ -1,6 +1,7 @@
 using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.Media;
 using JalteTia.App.Controls;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
@@ -16,6 +17,7 @@ public sealed class HatchDialogWindow : Window
     private readonly ComboBox pattern = new() { Name = "HatchPattern", Width = 180 };
     private readonly TextBox scale = new() { Name = "HatchScale", Width = 90 };
     private readonly TextBox angle = new() { Name = "HatchAngle", Width = 90 };
+    private readonly Canvas swatch = new() { Name = "HatchSwatch", Width = 64, Height = 64, ClipToBounds = true, Background = Brushes.White };
 
     /// <summary>Shows entities on the canvas for a moment (the preview).</summary>
     public Action<IReadOnlyList<Entity>>? ShowPreview { get; init; }
@@ -36,6 +38,8 @@ public sealed class HatchDialogWindow : Window
 
         pattern.ItemsSource = state.PatternNames;
         pattern.SelectedItem = state.PatternName;
+        pattern.SelectionChanged += (_, _) => DrawSwatch();
+        Opened += (_, _) => DrawSwatch();
         scale.Text = state.Scale.ToString(CultureInfo.InvariantCulture);
         angle.Text = state.AngleDegrees.ToString(CultureInfo.InvariantCulture);
 
@@ -56,7 +60,7 @@ public sealed class HatchDialogWindow : Window
                     Margin = new Avalonia.Thickness(12, 10), Spacing = 6,
                     Children =
                     {
-                        Row("Pattern", pattern), Row("Scale", scale), Row("Angle", angle),
+                        Row("Pattern", pattern), Row(string.Empty, swatch), Row("Scale", scale), Row("Angle", angle),
                         new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { pick, select } },
                     },
                 },
@@ -70,6 +74,20 @@ public sealed class HatchDialogWindow : Window
         Orientation = Orientation.Horizontal, Spacing = 8,
         Children = { new TextBlock { Text = label, Width = 70, VerticalAlignment = VerticalAlignment.Center }, field },
     };
+
+    /// <summary>Draws the chosen pattern's swatch (its unit-square segments, y up).</summary>
+    private void DrawSwatch()
+    {
+        swatch.Children.Clear();
+        if (pattern.SelectedItem is not string name || PatternSegments is null) return;
+        foreach (var (start, end) in PatternSegments(name))
+            swatch.Children.Add(new Avalonia.Controls.Shapes.Line
+            {
+                StartPoint = new Avalonia.Point(start.X * swatch.Width, (1 - start.Y) * swatch.Height),
+                EndPoint = new Avalonia.Point(end.X * swatch.Width, (1 - end.Y) * swatch.Height),
+                Stroke = Brushes.Black, StrokeThickness = 1,
+            });
+    }
 
     /// <summary>The state as edited; unreadable numbers keep their old values.</summary>
     private HatchDialogResult Result(HatchDialogAction action) => new(action, state with
