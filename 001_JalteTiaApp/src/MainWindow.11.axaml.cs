@@ -288,7 +288,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>The visible REURB panel, or null.</summary>
-    internal ReurbPanel? ReurbPanel => this.Docking.IsVisible(Rry.aU) ? _reurbPanel : null;
+    internal ReurbPanel? ReurbPanel => this.Docking.IsVisible(cpk.iqh.av()) ? _reurbPanel : null;
 
     /// <summary>Wire the REURB seams: its input dialogs (confrontants, notices, contour,
     /// label style, lot style), the canvas rollover, and the selection and command
@@ -345,7 +345,7 @@ public partial class MainWindow : Window, ICadHost
         JalteTia.App.Controls.DocumentsPanel? panel = this.fwg;
         // Returns early before reading the selection, so nothing is computed while the panel can't
         // show it.
-        if (panel == null || !panel.IsReurbMode || !this.Docking.IsVisible(Rry.aS))
+        if (panel == null || !panel.IsReurbMode || !this.Docking.IsVisible(cpk.iqh.aS()))
         {
             return;
         }

@@ -278,7 +278,7 @@ public partial class MainWindow
 
     public void ShowReurb(bool show)
     {
-        this.Docking.SetVisible("Reurb", show);
+        this.Docking.SetVisible(cpk.iqh.av(), show);
         if (show)
         {
             _reurbPanel?.Refresh();
@@ -400,7 +400,7 @@ public partial class MainWindow
     {
         if (action == "reurb.painel")
         {
-            ShowReurb(!this.Docking.IsVisible("Reurb"));
+            ShowReurb(!this.Docking.IsVisible(cpk.iqh.av()));
             return true;
         }
         if (action == "reurb.frentes")

@@ -462,7 +462,7 @@ public partial class MainWindow
     /// Null is returned while the surfaces panel is hidden, so refreshes and actions skip a panel
     /// that is not shown.
     /// </summary>
-    internal SurfacesPanel? SurfacesPanel => Docking.IsVisible(UiText.SurfacesPanelId) ? _surfacesPanel : null;
+    internal SurfacesPanel? SurfacesPanel => Docking.IsVisible(cpk.iqh.aV()) ? _surfacesPanel : null;
 
     private void WireSurfaces()
     {
@@ -488,7 +488,7 @@ public partial class MainWindow
 
     public void ShowSurfaces(bool show)
     {
-        Docking.SetVisible(UiText.SurfacesPanelId, show);
+        Docking.SetVisible(cpk.iqh.aV(), show);
         if (show)
             _surfacesPanel?.Refresh();
     }
@@ -548,7 +548,7 @@ public partial class MainWindow
     {
         if (command == UiText.ToggleSurfacesCommand)
         {
-            ShowSurfaces(!Docking.IsVisible(UiText.SurfacesPanelId));
+            ShowSurfaces(!Docking.IsVisible(cpk.iqh.aV()));
             return true;
         }
         if (command == UiText.SurfaceEditAction)

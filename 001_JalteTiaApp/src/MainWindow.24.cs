@@ -107,7 +107,7 @@ public partial class MainWindow : Window, ICadHost
             if (answer is "label" or "style-only")
             {
                 CancelDivision(false);
-                Docking.SetVisible("division", false);
+                Docking.SetVisible(cpk.iqh.aT(), false);
             }
         }
         finally

@@ -379,7 +379,7 @@ public partial class MainWindow : Window, ICadHost
 
     public void ShowPropertiesPanel(bool? visible = null)
     {
-        Docking.SetVisible(Strings.Get("Panel.Properties"), visible ?? ShouldShowPanel(Strings.Get("Panel.Properties")));
+        Docking.SetVisible(cpk.iqh.ap(), visible ?? ShouldShowPanel(cpk.iqh.ap()));
     }
 
     private bool ShouldShowPanel(string panelName)

@@ -274,7 +274,7 @@ public partial class MainWindow
         };
 
     public void ShowGeoPanel(bool? visible = null) =>
-        Docking.SetVisible(Lang.Cad.DockGeoTitle, visible ?? ShouldShowPanel(Lang.Cad.DockGeoTitle));
+        Docking.SetVisible(cpk.iqh.aR(), visible ?? ShouldShowPanel(cpk.iqh.aR()));
 
     /// <summary>True when both limit sets agree on every limit group.</summary>
     private static bool SameLimits(
@@ -449,8 +449,8 @@ public partial class MainWindow
     /// </summary>
     private void ScheduleGeoPanelRefresh()
     {
-        var geoOpen = _geoPanel is { IsDrawing: false } && (_dockManager?.IsVisible(Lang.Cad.DockGeoTitle) ?? false);
-        var tableOpen = fZc is { IsEditing: false } && (_dockManager?.IsVisible(Lang.Cad.DockSigefTableTitle) ?? false);
+        var geoOpen = _geoPanel is { IsDrawing: false } && (_dockManager?.IsVisible(cpk.iqh.aR()) ?? false);
+        var tableOpen = fZc is { IsEditing: false } && (_dockManager?.IsVisible(cpk.iqh.ar()) ?? false);
         // The queued flag keeps a single pending refresh however often this is called. Nothing is
         // queued while both panels are hidden or being edited.
         if (geoPanelRefreshQueued || !geoOpen && !tableOpen) return;

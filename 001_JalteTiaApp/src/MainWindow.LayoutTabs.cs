@@ -392,7 +392,7 @@ public partial class MainWindow
 
     /// <summary>The docked subdivision panel while its dock is visible.</summary>
     internal LoteamentoPanel? LoteamentoPanel =>
-        Docking.IsVisible(LayoutTabTexts.Panel_Loteamento_Id) ? _loteamentoPanel : null;
+        Docking.IsVisible(cpk.iqh.au()) ? _loteamentoPanel : null;
 
     private void RegisterLoteamentoCommands() => LoteamentoCommands.EnsureRegistered();
 
@@ -403,7 +403,7 @@ public partial class MainWindow
 
     public void ShowLoteamento(bool show)
     {
-        Docking.SetVisible(LayoutTabTexts.Panel_Loteamento_Id, show);
+        Docking.SetVisible(cpk.iqh.au(), show);
         if (show)
         {
             _loteamentoPanel?.Refresh();
@@ -414,7 +414,7 @@ public partial class MainWindow
     {
         // Only one refresh may be pending at a time. Further requests before it runs are dropped,
         // and requests are ignored while the panel is hidden or not yet created.
-        if (_loteRefreshQueued || _loteamentoPanel is null || !Docking.IsVisible(LayoutTabTexts.Panel_Loteamento_Id))
+        if (_loteRefreshQueued || _loteamentoPanel is null || !Docking.IsVisible(cpk.iqh.au()))
         {
             return;
         }
@@ -432,7 +432,7 @@ public partial class MainWindow
     {
         if (id == LayoutTabTexts.Command_ToggleLoteamento)
         {
-            ShowLoteamento(!Docking.IsVisible(LayoutTabTexts.Panel_Loteamento_Id));
+            ShowLoteamento(!Docking.IsVisible(cpk.iqh.au()));
             return true;
         }
         if (id == LayoutTabTexts.Tab_Documents_Command)

@@ -30,7 +30,7 @@ public sealed class DockManager
     public static string Layers => cpk.iqh.aQ();
 
     /// <summary>The points panel's id, as the main window registers it.</summary>
-    public static string PointsPanelId => nameof(PointsPanelId);
+    public static string PointsPanelId => cpk.iqh.aq();
 
     private const double MinSizeLength = 140;
     private const double DefaultSideLength = 300;

@@ -7,8 +7,6 @@ internal static partial class Lang
     {
         public static string CaptionClose => nameof(CaptionClose);
         public static string CaptionOpen => nameof(CaptionOpen);
-        public static string DockGeoTitle => nameof(DockGeoTitle);
-        public static string DockSigefTableTitle => nameof(DockSigefTableTitle);
         public static string GeoAutoOfflinePerimeter => nameof(GeoAutoOfflinePerimeter);
         public static string GeoInsidesAuto => nameof(GeoInsidesAuto);
         public static string GeoInsidesFound => nameof(GeoInsidesFound);

@@ -40,8 +40,6 @@ internal static partial class Rry
 {
     public static string ag => nameof(ag);
     public static string APG => nameof(APG);
-    public static string aS => nameof(aS);
-    public static string aU => nameof(aU);
     public static string aYb => nameof(aYb);
     public static string bgO => nameof(bgO);
     public static string Bi => nameof(Bi);

@@ -69,7 +69,6 @@ internal static partial class UiText
     public static string SurfaceContextTab => nameof(SurfaceContextTab);
     public static string SurfaceEditAction => nameof(SurfaceEditAction);
     public static string SurfaceSelectAction => nameof(SurfaceSelectAction);
-    public static string SurfacesPanelId => nameof(SurfacesPanelId);
     public static string TabClass => nameof(TabClass);
     public static string TabCloseClass => nameof(TabCloseClass);
     public static string ToggleSurfacesCommand => nameof(ToggleSurfacesCommand);
