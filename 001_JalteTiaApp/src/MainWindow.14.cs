@@ -544,8 +544,9 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         // A blank or whitespace-only folder setting falls back to a fixed subfolder of the system
         // temp directory.
         AutoSaveFolder = string.IsNullOrWhiteSpace(fVw.Editing.AutoSaveFolder) ? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jaltetia-autosave") : fVw.Editing.AutoSaveFolder!;
+        fYY = new DispatcherTimer { Interval = TimeSpan.FromMinutes(fYZ) };
         fYY.Tick += OnAutoSaveTick;
-        fYY.Start();
+        if (fYZ > 0) fYY.Start();
         Closed += OnSessionClosed;
     }
 
