@@ -395,7 +395,7 @@ public partial class MainWindow
 
             // Each imported file becomes its own point cloud on the editor's active layout, styled
             // by the profile that resolved it.
-            AddPointCloud(editor, result.Points, result.ProfileUsed!);
+            AddPointCloud(editor, result.Points, result.ProfileUsed!, plan.Options);
         }
 
         EditorSession.RecordSourceFiles(document, plan.Files.Select(f => f.File));

@@ -564,13 +564,14 @@ public partial class MainWindow
     }
 
     /// <summary>One imported file's points go into the drawing as survey points (blocks, lines, labels)
-    /// in the profile's style, in one transaction.</summary>
-    private void AddPointCloud(EditorSession editor, IReadOnlyList<JalteTia.Geo.Points.SurveyPoint> points, JalteTia.Geo.Points.PointProfile profile)
+    /// in the profile's style with the plan's options, in one transaction.</summary>
+    private void AddPointCloud(EditorSession editor, IReadOnlyList<JalteTia.Geo.Points.SurveyPoint> points, JalteTia.Geo.Points.PointProfile profile,
+        PointImportOptions options)
     {
         Document document = editor.Document;
         PointReading reading = PointSurvey.Check(document, profile, points, [], []);
         using var transaction = document.StartTransaction(Loc.S("points.import_title"));
-        PointSurvey.Import(editor, transaction, reading, new PointImportOptions(), PointProfiles);
+        PointSurvey.Import(editor, transaction, reading, options, PointProfiles);
         transaction.Commit();
     }
 }

@@ -221,6 +221,9 @@ public partial class MainWindow : Window, ICadHost
     internal System.Func<GeoStampModel, Avalonia.Media.Imaging.Bitmap> PreviewRenderer(JalteTia.Core.Model.Document doc)
     {
         GeoStampContext context = PreviewContext(doc);
+        // The picker's rasterizer: the model's sample stamp in this context, drawn like the other samples.
+        GeoStampWindow.DefaultPreview = model => new Avalonia.Media.Imaging.Bitmap(new MemoryStream(RenderDocument(
+            GeoStamp.Sample(model, context), (int)GeoStampWindow.PreviewWidth, (int)GeoStampWindow.PreviewHeight)));
         return model => GeoStampWindow.StampImage(model, context);
     }
 

@@ -10,7 +10,7 @@ public static partial class GeoPerimeter
     /// <summary>
     /// Hooks the perimeter's followers into every commit, once per process: the gleba layers, the
     /// text styles, the tables, the property blocks, the label leaders and the sheet's masks, blocks,
-    /// details and views.
+    /// details and views, and the survey-edit notice.
     /// </summary>
     public static void EnsureReactor()
     {
@@ -26,5 +26,6 @@ public static partial class GeoPerimeter
         EditorSession.Committing += GeoSheetBlocks.Follow;
         EditorSession.Committing += GeoSheetDetails.Follow;
         EditorSession.Committing += GeoSheet.Follow;
+        EditorSession.Committing += FollowSurvey;
     }
 }
