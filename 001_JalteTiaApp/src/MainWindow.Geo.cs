@@ -221,9 +221,10 @@ public partial class MainWindow : Window, ICadHost
     internal System.Func<GeoStampModel, Avalonia.Media.Imaging.Bitmap> PreviewRenderer(JalteTia.Core.Model.Document doc)
     {
         GeoStampContext context = PreviewContext(doc);
-        // The picker's rasterizer: the model's sample stamp in this context, drawn like the other samples.
+        // The picker's rasterizer: the model's sample stamp in this context, drawn like the other
+        // samples at twice the list's 180 x 96 thumbnail.
         GeoStampWindow.DefaultPreview = model => new Avalonia.Media.Imaging.Bitmap(new MemoryStream(RenderDocument(
-            GeoStamp.Sample(model, context), (int)GeoStampWindow.PreviewWidth, (int)GeoStampWindow.PreviewHeight)));
+            GeoStamp.Sample(model, context), 360, 192)));
         return model => GeoStampWindow.StampImage(model, context);
     }
 
