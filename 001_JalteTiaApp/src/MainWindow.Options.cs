@@ -293,7 +293,7 @@ public partial class MainWindow
         {
             EditorSession.SlowReactor = ReportSlowReaction;
         }
-        GaW.WorkInline = IsWorkInline;
+        fVz.WorkInline = IsWorkInline;
         fVW.Blocked = BlockedWorkTitle;
     }
 

@@ -7,7 +7,4 @@ public sealed partial class CadCanvas
 {
     /// <summary>Completes once the canvas has drawn what it holds now.</summary>
     internal Task SyncAsync(DisplayList list) => Dispatcher.UIThread.InvokeAsync(InvalidateScene, DispatcherPriority.Render).GetTask();
-
-    /// <summary>Asks whether long work runs inline (the window decides).</summary>
-    internal Func<bool>? WorkInline { get; set; }
 }
