@@ -10,7 +10,8 @@ public static partial class GeoPerimeter
     /// <summary>
     /// Hooks the perimeter's followers into every commit, once per process: the gleba layers, the
     /// text styles, the tables, the property blocks, the label leaders and the sheet's masks, blocks,
-    /// details and views, and the survey-edit notice.
+    /// details and views, the texts linked to the glebas (vertex ids, card neighbours), and the
+    /// survey-edit notice.
     /// </summary>
     public static void EnsureReactor()
     {
@@ -26,6 +27,7 @@ public static partial class GeoPerimeter
         EditorSession.Committing += GeoSheetBlocks.Follow;
         EditorSession.Committing += GeoSheetDetails.Follow;
         EditorSession.Committing += GeoSheet.Follow;
+        EditorSession.Committing += LinkedTexts.Follow;
         EditorSession.Committing += FollowSurvey;
     }
 }
