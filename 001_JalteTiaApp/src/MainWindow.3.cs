@@ -128,6 +128,7 @@ public partial class MainWindow : Window, ICadHost
         AddDrawing(doc, DisplayListBuilderFor().Build(doc));
         WireWorkProgress();
         HookActiveCommandChanged();
+        HookGripEvents();
         Opened += events.OnOpened;
         Closed += events.OnClosed;
     }
@@ -402,6 +403,7 @@ public partial class MainWindow : Window, ICadHost
         DetachDocumentEvents(fva);
         fva.Changed -= OnDocumentChanged;
         fva.SpaceChanged -= OnDocumentSpaceChanged;
+        fva.SpaceChanged -= OnDocumentActiveChanged;
         fva.LayoutsChanged -= OnLayoutsChanged;
         fva.ModifiedChanged -= OnDocumentModifiedChanged;
         fva.GeoLocationChanged -= OnDocumentGeoLocationChanged;
@@ -460,6 +462,7 @@ public partial class MainWindow : Window, ICadHost
         Dispatcher.UIThread.Post(RefreshColorMenus);
         doc.Changed += OnDocumentChanged;
         doc.SpaceChanged += OnDocumentSpaceChanged;
+        doc.SpaceChanged += OnDocumentActiveChanged;
         doc.LayoutsChanged += OnLayoutsChanged;
         doc.ModifiedChanged += OnDocumentModifiedChanged;
         doc.GeoLocationChanged += OnDocumentGeoLocationChanged;

@@ -195,6 +195,7 @@ public partial class MainWindow : Window, ICadHost
         GaW.HoverGripChanged += OnHoverGripChanged;
         GaW.SelectionChanged += OnSelectionChanged;
         GaW.GripClicked += OnGripClicked;
+        fXu = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
         fXu.Tick += OnGripMenuTimerTick;
     }
 

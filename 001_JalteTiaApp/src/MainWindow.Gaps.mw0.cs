@@ -744,6 +744,7 @@ public partial class MainWindow
     private void OnDocumentChanged(object? sender, DocumentChange change)
     {
         if (!ReferenceEquals(sender, fva)) return;
+        if (fva!.IsModified) ArmAutoSave();
         OnDocumentChanging(change);
         if (QueueHeavyDisplay(change)) return;
         ApplyDisplayChange(change);
