@@ -88,6 +88,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task<bool?> AskDiscardChanges()
     {
         ((IPromptStatus)Editor).SetPromptOverride(Strings.Exec_PromptWaitingForInput);
+        RefreshPrompt();
         try
         {
             Dialogs.MessageBoxResult answer = await Dialogs.DismissableMessageBox.ShowYesNoCancel(this,
@@ -98,6 +99,7 @@ public partial class MainWindow : Window, ICadHost
         finally
         {
             ((IPromptStatus)Editor).SetPromptOverride(null);
+            RefreshPrompt();
         }
     }
 

@@ -43,6 +43,7 @@ public partial class MainWindow : Window, ICadHost
         win.ImagePath = n => GeoSheetBlocks.ResolveImage(document, n);
         win.LayoutPreview = PreviewGeoStamp;
         win.CompanyBrand = owner => EditCompanyBrandAsync(owner);
+        WireStampFilePickers(win);
         StyleDialog(win);
 
         // A dismissed dialog still runs its follow-up command, if any, and ends here without

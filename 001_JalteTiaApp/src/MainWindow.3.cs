@@ -104,6 +104,7 @@ public partial class MainWindow : Window, ICadHost
         GaW.SelectionChanged += (_, _) => this.PublishTopics(AppEventBus.SelectionChanged);
         BindCommandLine();       // inspector
         WireSurveyEdits();       // sheets
+        HookGeoEvents();
         ab();       // visibility
         WireSurfaces();       // terrain
         SetupDocking(); // docking

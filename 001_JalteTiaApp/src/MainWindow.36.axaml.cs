@@ -250,7 +250,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // Runs on every exit path, including the early return on a document change, so the
             // viewport is always unblocked and redrawn.
-            _displayListUpdating = false;
+            _heavyDisplayPending = false;
             GaW.HeavyUpdate = false;
             GaW.InvalidateScene();
             GaW.InvalidateOverlay();

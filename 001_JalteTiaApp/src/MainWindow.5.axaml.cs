@@ -617,7 +617,8 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshPrompt()
     {
-        var prompt = fVW.Prompt;
+        // While the host asks something, the editor's override stands in for the prompt.
+        var prompt = Editor?.PromptOverride ?? fVW.Prompt;
         GBO.Text = prompt;
         Indicators.Children.Clear();
 

@@ -211,6 +211,7 @@ public partial class MainWindow : Window, ICadHost
                 LayoutPreview = LayoutPreviewFor(fva)
             };
             GeoStampWindow win = geoStampWindow;
+            WireStampFilePickers(win);
             ApplyFormTransition(win);
             System.Func<GeoStampWindow, Task<bool>>? func = GeoStampDialog;
             // A dialog hook, when set, replaces the modal window, so the owner is used only on the

@@ -44,7 +44,6 @@ public partial class MainWindow
     bool _closeAborted;
     bool _closeConfirmed;
     NavigationCompass _compass;
-    bool _displayListUpdating;
     bool _divisionCloseRequested;
     JalteTia.App.Dialogs.DivisionPanel _divisionPanel;
     JalteTia.App.Docking.DockManager? _dockManager;

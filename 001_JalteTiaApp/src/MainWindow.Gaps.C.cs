@@ -192,8 +192,6 @@ public partial class MainWindow
     private readonly ConditionalWeakTable<Document, Document> _licensedDocs = new();
     /// <summary>Documents whose SIGEF zone has been asked already this session.</summary>
     private readonly ConditionalWeakTable<Document, object> _sigefZoneAsked = new();
-    /// <summary>Heavy document changes waiting for their display drain, in order.</summary>
-    private readonly Queue<JalteTia.Core.Model.Editing.DocumentChange> _heavyChanges = new();
     /// <summary>The assistant engine, made on first use.</summary>
     private JalteTia.Assistant.Mcp.AssistantEngine? _assistant;
 

@@ -151,16 +151,6 @@ public partial class MainWindow
         return null;
     }
 
-    /// <summary>Plays the heavy display changes queued while the window was busy.</summary>
-    private async Task DrainHeavyDisplayAsync()
-    {
-        await Dispatcher.UIThread.InvokeAsync(() =>
-        {
-            while (_heavyChanges.TryDequeue(out var change)) ApplyDisplayChange(change);
-            _heavyDisplayPending = false;
-        }, DispatcherPriority.Background);
-    }
-
     // --- references, stamps, busy overlay, flush, publish (MainWindow.20.cs) ---
 
     private void UnloadExternalReference(ExternalReference reference) => SetReferenceLoaded(reference, false, false);
@@ -315,6 +305,7 @@ public partial class MainWindow
     private async Task<(string Current, IReadOnlyList<GeoStampModel> Stamps)?> PickStampModelAsync(string name, IReadOnlyList<GeoStampModel> loaded, Window parent)
     {
         var dialog = new GeoStampWindow(loaded, name, PreviewRenderer(fva), GeoStampWindow.Purpose.Options);
+        WireStampFilePickers(dialog);
         return await dialog.ShowDialog<bool>(parent) ? (dialog.Selected.Id, dialog.Models) : null;
     }
 

@@ -556,12 +556,12 @@ public partial class MainWindow
         {
             return false;
         }
-        _heavyChanges.Enqueue(change);
+        _displayListQueue.Enqueue(change);
         if (!_heavyDisplayPending)
         {
             _heavyDisplayPending = true;
             // The drain is started only once per pending batch and isn't awaited here.
-            _ = DrainHeavyDisplayAsync();
+            _ = UpdateViewportAsync();
         }
         return true;
     }
