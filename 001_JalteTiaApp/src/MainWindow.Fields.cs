@@ -34,7 +34,6 @@ public partial class MainWindow
     string[] _autoGroupIcons;
     string[] _autoGroupLabels;
     string[] _autoGroupPelrimex;
-    double _autoSaveRetryMinutes;
     bool _autoSaving;
     int _autoSelected;
     CommandSuggestion[] _autoSuggestions;
@@ -75,7 +74,6 @@ public partial class MainWindow
     Control _mainFocusTarget;
     int _modeOrtho;
     (double X, double Y, double Scale) _modelViewBeforeLayout;
-    DateTime? _nextAutoSaveRetry;
     int _osmode;
     List<string> _prevInputs = [];
     JalteTia.Core.Model.Layout _previousLayout;
