@@ -286,6 +286,9 @@ public partial class MainWindow : Window, ICadHost {
     // An unknown or missing stored mode gives index -1, clamped to the first entry.
     GBU.SelectedIndex = Math.Max(0, Array.IndexOf(fZi, fVw.StartSort ?? "nearbyAndRecentFiles"));
     GBS.IsEnabled = File.Exists(SampleDrawingPath);
+    GBS.Click += OnStartOpenSampleClick;
+    GBt.TextChanged += OnStartTextChanged;
+    GBU.SelectionChanged += OnStartSortChanged;
     foreach (string item in StartNewsItems) {
       TextBlock line = new() { Text = "• " + item };
       line.Classes.Add("start-news");

@@ -72,6 +72,13 @@ public partial class MainWindow : Window, ICadHost
         WireEditorUi();                                 // store
         WireEditor();                                 // tips
         LoadStatusBarVisibility();                                 // profiles
+        // Status-bar buttons: drafting toggles, mode variables and their menus (nothing hooked their clicks).
+        GAm.Click += GridToggle; GAN.Click += SnapToggle; GAR.Click += OsnapToggle; GAO.Click += OrthoToggle; GAo.Click += PolarToggle; GAS.Click += DynToggle;
+        GAq.Click += OnObjectTrackingClick; GAp.Click += OnIsometricSnap; GAz.Click += OnCleanScreen; GAU.Click += OnProjectionClick; GAu.Click += OnFangleClick;
+        GAw.Click += OnOsmodeClick; GAY.Click += OnModeOrthoClick; GAV.Click += OnProjectScaleClick; Gae.Click += OnStatusBarMenuClick; OsnapButton.Click += OnVisibilityMenu;
+        UnitsButton.Click += OnUnitsMenu; SavingButton.Click += OnOrthoMenu; IsolateButton.Click += OnIsolateMenu; AssistantToggle.Click += OnAssistantToggleClick;
+        GripColorButton.Click += OnGripColorClick; GripToggleButton.Click += OnGripToggleClick; GripSizeButton.Click += OnGripSizeClick; DrawingsButton.Click += OnDrawingsMenu;
+        PropertiesShowAll.Click += PropertiesShowAllRows; PropertiesShowMine.Click += PropertiesShowMineRows; GBe.SelectionChanged += OnQuickPropertiesListSelectionChanged;
         RefreshRecentFiles();                 // recent files
         GaW.Drafting = fVZ;
         GaW.PreviewBuilder = new PreviewBuilder(fVX);
@@ -114,6 +121,7 @@ public partial class MainWindow : Window, ICadHost
         WireRibbon();       // licence
         GaE.IsChecked = GaW.ShowDebugOverlay;
         AddHandler(KeyDownEvent, KeyDown_Tips, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, CommandLine_KeyDown, RoutingStrategies.Tunnel);   // shortcuts, F-keys and the command line's Enter/Escape/history keys
         AddHandler(KeyDownEvent, (_, _) => HideToolTip(), RoutingStrategies.Tunnel, true);
         AddHandler(KeyUpEvent, KeyUp_Tips, RoutingStrategies.Tunnel, true);
         AddHandler(TextInputEvent, OnWindowTextInput, RoutingStrategies.Tunnel);

@@ -286,6 +286,7 @@ public partial class MainWindow
         }
         LongWork.Started += OnWorkStarted;
         LongWork.Finished += OnWorkFinished;
+        WorkCancel.Click += OnCancelWorkClick;
         Closed += OnClosedStopWorkTracking;
         Opened += OnOpenedCreateBusyOverlay;
         // An existing slow-reaction handler is kept rather than replaced.
