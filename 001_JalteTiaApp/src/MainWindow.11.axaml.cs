@@ -308,6 +308,7 @@ public partial class MainWindow : Window, ICadHost
         CadCanvas.RolloverAt = DescribeRollover;
         GaW.SelectionChanged += OnReurbSelectionChanged;
         fVW.ActiveCommandChanged += OnReurbCommandChanged;
+        fVW.ActiveCommandChanged += OnCommandStateChanged; fVW.ActiveCommandChanged += OnCommandFinished;
     }
 
     /// <summary>The REURB lots whose perimeter is in the current selection.</summary>

@@ -86,6 +86,7 @@ public partial class MainWindow : Window, ICadHost
         GaW.ExpandPick = entities => fwH ? ExpandComponents(entities) : entities;   // the nested-select / rect-include toggle
         GaW.PointPicked += events.OnPointPicked;
         GaW.EnterRequested += events.OnSubmitEmpty;
+        GaW.RepeatRequested += OnRepeatLastCommand;
         GaW.GripClicked += events.OnGripClicked;
         GaW.GripPoints = GripPointsOf;
         GaW.FormatLength = events.FormatDistance;
@@ -124,6 +125,8 @@ public partial class MainWindow : Window, ICadHost
         AddHandler(KeyDownEvent, CommandLine_KeyDown, RoutingStrategies.Tunnel);   // shortcuts, F-keys and the command line's Enter/Escape/history keys
         AddHandler(KeyDownEvent, (_, _) => HideToolTip(), RoutingStrategies.Tunnel, true);
         AddHandler(KeyUpEvent, KeyUp_Tips, RoutingStrategies.Tunnel, true);
+        AddHandler(KeyDownEvent, events.OnKeyDown, RoutingStrategies.Tunnel, true);   // Shift held/released for the canvas's ortho override
+        AddHandler(KeyUpEvent, events.OnKeyUp, RoutingStrategies.Tunnel, true);
         AddHandler(TextInputEvent, OnWindowTextInput, RoutingStrategies.Tunnel);
         AddHandler(DragDrop.DropEvent, (_, dropEvent) => Weaver.Run(this, weaver => HandleHotspot(weaver, dropEvent), deferred: true), RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
