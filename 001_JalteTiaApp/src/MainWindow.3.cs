@@ -81,6 +81,7 @@ public partial class MainWindow : Window, ICadHost
         PropertiesShowAll.Click += PropertiesShowAllRows; PropertiesShowMine.Click += PropertiesShowMineRows; GBe.SelectionChanged += OnQuickPropertiesListSelectionChanged;
         RefreshRecentFiles();                 // recent files
         GaW.Drafting = fVZ;
+        LoadDraftingSettings();               // saved drafting settings and the status-bar snap menus (nothing called it)
         GaW.PreviewBuilder = new PreviewBuilder(fVX);
         GaW.IsCommandActive = events.IsCommandActive;
         GaW.ExpandPick = entities => fwH ? ExpandComponents(entities) : entities;   // the nested-select / rect-include toggle

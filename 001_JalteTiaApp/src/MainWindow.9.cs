@@ -119,7 +119,7 @@ public partial class MainWindow : Window, ICadHost
         // With no stored section, a fresh DisplaySection supplies the defaults, and they pass
         // through the same clamps.
         ApplyDisplay(fVw.Display ?? new Rendering.Settings.JalteTiaSettings.DisplaySection());
-        GaW.RendererChanged += OnRendererChanged;
+        GaW.RendererChanged += OnRendererInitialized;
     }
 
     private void ApplyDisplay(Rendering.Settings.JalteTiaSettings.DisplaySection d)

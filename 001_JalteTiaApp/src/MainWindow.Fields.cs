@@ -42,7 +42,7 @@ public partial class MainWindow
     JalteTia.App.MainWindow.CleanScreenState _cleanScreenState;
     bool _closeAborted;
     bool _closeConfirmed;
-    NavigationCompass _compass;
+    NavigationCompass _compass = new();
     bool _divisionCloseRequested;
     JalteTia.App.Dialogs.DivisionPanel _divisionPanel;
     JalteTia.App.Docking.DockManager? _dockManager;
@@ -129,7 +129,7 @@ public partial class MainWindow
     CommandProcessor fVW;
     SkiaTextEngine fVX;
     List<string> fVY = [];
-    DraftingSettings fVZ;
+    DraftingSettings fVZ = new();
     static Func<System.DateTimeOffset> fVd;
     JalteTia.Core.Entities.Insert fVf;
     JalteTia.Geo.Areas.AreaClient? fVi;
@@ -139,7 +139,7 @@ public partial class MainWindow
     double fVs;
     bool fVt;
     IReadOnlyList<Entity> fVu;
-    JalteTiaSettings fVw;
+    JalteTiaSettings fVw = JalteTiaSettings.Load();
     List<string> fVx = [];
     int fVy;
     AppEditorUi fVz;
@@ -237,7 +237,7 @@ public partial class MainWindow
     JalteTia.App.MainWindow.QuietScope fvM;
     static bool fvR;
     Document fva;
-    CommandDefaults fvb;
+    CommandDefaults fvb = new();
     CommandRegistry fvf;
     List<Action>? fvg;
     bool fvj;

@@ -261,8 +261,6 @@ public partial class MainWindow
         CloseGripMenu();
     }
 
-    /// <summary>The status bar shows which renderer draws.</summary>
-    private void OnRendererChanged(object? sender, EventArgs e) => RefreshStatusBarToggles();
 
     // --- the floating command history's fade (InitializeRecentHistoryFade) ---
     private void OnCommandLinePointerEntered(object? sender, PointerEventArgs e) => ShowRecentHistory();
