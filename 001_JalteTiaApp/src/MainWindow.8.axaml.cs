@@ -245,11 +245,11 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshLayoutTabs()
     {
-        if (layoutStrip is null)
+        if (LayoutTabStrip is null)
         {
             return;
         }
-        layoutStrip.Children.Clear();
+        LayoutTabStrip.Children.Clear();
         Layout? current = GaW.Layout?.Layout;
         modelTab.IsChecked = current is null;
         if (fva is not { } model)
@@ -263,8 +263,8 @@ public partial class MainWindow : Window, ICadHost
             ToggleButton tab = new() { Classes = { LayoutResources.LayoutTabClass }, Content = layout.Name, IsChecked = layout == current, Tag = layout };
             tab.Click += (_, _) => ShowLayout(layout);
             WireLayoutTab(tab, layout);
-            layoutStrip.Children.Add(tab);
-            layoutStrip.Children.Add(new Avalonia.Controls.Shapes.Path { Classes = { LayoutResources.LayoutTabMarkerClass } });
+            LayoutTabStrip.Children.Add(tab);
+            LayoutTabStrip.Children.Add(new Avalonia.Controls.Shapes.Path { Classes = { LayoutResources.LayoutTabMarkerClass } });
         }
     }
 

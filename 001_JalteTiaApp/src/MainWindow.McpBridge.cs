@@ -48,7 +48,7 @@ public partial class MainWindow : Window, ICadHost
 
         // Focus returns to the main target after the dialog closes so keyboard input reaches the
         // editor again.
-        _mainFocusTarget.Focus();
+        GaW.Focus();
         // Files with no local path, such as non-local storage items, are dropped; the result is
         // null when nothing usable was picked.
         return files.Select(static file => file.TryGetLocalPath()).OfType<string>().FirstOrDefault();
@@ -130,7 +130,7 @@ public partial class MainWindow : Window, ICadHost
                 }
             });
 
-        _viewportHost.Focus();
+        ViewportHost.Focus();
 
         // Cancelling the caller's token only completes the returned task with a failed result; it
         // does not end the interactive pick already running in the viewport.
