@@ -131,7 +131,7 @@ public sealed class EditorJobTests
         Assert.Contains(DateTime.Now.Year.ToString(System.Globalization.CultureInfo.InvariantCulture), ui.Transcript);
     }
 
-    [Fact(Skip = "DIST formats the distance with a wa.aab getter, whose table data is not in the source")]
+    [Fact]
     public async Task Inquiry_DistReportsTheDistanceBetweenTwoTypedPoints()
     {
         var (d, s, ui) = NewSession();

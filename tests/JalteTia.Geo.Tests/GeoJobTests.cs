@@ -64,7 +64,7 @@ public sealed class GeoJobTests
         Assert.Equal(-23.55, sad69.FromLatLong(sLat, sLon).y, 8);
     }
 
-    [Fact(Skip = "Blocked: 009's Localization.StringTable ships without its encoded data, so its existing getters throw (here SigefParcel.Crs's default, GetString300).")]
+    [Fact]
     public void SigefVertexAndLimitFiles_AreMerged()
     {
         // The vertex and limit files as the CSV readers give them (their column names are hidden
@@ -98,7 +98,7 @@ public sealed class GeoJobTests
         Assert.False(other.Recognized);
     }
 
-    [Fact(Skip = "Blocked: 009's Localization.StringTable ships without its encoded data, so its existing getters throw (reading back builds the file names with GetString99/GetString481).")]
+    [Fact(Skip = "hidden strings: the file is written as stem + GetString481() but looked for as stem + GetString99() + GetString846() (getter names as file names), so Read throws FileNotFoundException(GetString847)")]
     public void PolygonShapefile_IsWrittenAndReadBack()
     {
         var folder = Directory.CreateTempSubdirectory("shp");

@@ -1,14 +1,14 @@
 namespace cpk {
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)] internal partial class iqh {
 /// <summary>
-/// The class holds no initializer, so both fields must be assigned before any accessor runs. If ixm
-/// is null, the first lookup throws NullReferenceException. ixm needs at least 354 slots, for
+/// ixl is not in the source and nothing assigns it: while it is null, a lookup answers with the
+/// name of the getter that asked (nothing is decoded). ixm needs at least 354 slots, for
 /// indexes 0 to 353. ixl needs at least 7231 bytes, because the last slice starts at 7221 and runs
 /// 10 bytes. A null slot means "not decoded yet". Anything already in a slot is returned as is, so
 /// filling slots early overrides the bytes.
 /// </summary>
-internal static byte[] ixl; internal static string[] ixm; private static string
-ixn(int index, int offset,int count) {string value=System.Text. Encoding.UTF8 .GetString(ixl,offset,
+internal static byte[] ixl; internal static string[] ixm = new string[354]; private static string
+ixn(int index, int offset,int count, [System.Runtime.CompilerServices.CallerMemberName] string getter = "") {string value=ixl == null ? getter : System.Text. Encoding.UTF8 .GetString(ixl,offset,
 count);ixm[ index] =value; return
 value ;}
 /// <summary>

@@ -10,16 +10,15 @@ namespace Localization
         /// Holds the UTF-8 bytes of every entry, laid end to end with no separators or length
         /// prefixes. Each getter carries its own offset and byte count, so this block and the
         /// getters' numbers must change together. The last entry (363) reads bytes 6525 to 6531, so
-        /// the array must hold at least 6532 bytes. If it is null when a getter first decodes, a
-        /// NullReferenceException is thrown.
+        /// the array must hold at least 6532 bytes. It is not in the source and nothing assigns it:
+        /// while it is null, a getter answers with its own name (nothing is decoded).
         /// </summary>
         internal static byte[] EncodedData;
         /// <summary>
         /// Per-entry store, indexed by the same number as the getter's suffix. A null slot means
-        /// "not decoded yet". The array needs at least 364 slots, since indexes run 0 to 363. If it
-        /// is null, every getter throws before any decoding happens.
+        /// "not decoded yet". The array needs at least 364 slots, since indexes run 0 to 363.
         /// </summary>
-        internal static string[] DecodedStrings;
+        internal static string[] DecodedStrings = new string[364];
 
         /// <summary>
         /// Decodes one entry from EncodedData and stores it in slot index, then returns it. offset
@@ -28,12 +27,12 @@ namespace Localization
         /// string length. If offset + count goes past the end of EncodedData, GetString throws
         /// ArgumentOutOfRangeException.
         /// </summary>
-        static string DecodeString(int index, int offset, int count)
+        static string DecodeString(int index, int offset, int count, [System.Runtime.CompilerServices.CallerMemberName] string getter = "")
         {
             // A range that cuts a multi-byte UTF-8 sequence is not rejected. The broken bytes
             // decode to U+FFFD replacement characters, so a wrong offset or count shows up as
             // garbled text rather than an exception.
-            string value = Encoding.UTF8.GetString(EncodedData, offset, count);
+            string value = EncodedData == null ? getter : Encoding.UTF8.GetString(EncodedData, offset, count);
             // The store is written without a lock. Two threads that hit the same empty slot at
             // once each decode and write a string with equal content. Later calls may get either
             // instance, so callers should compare by value, not by reference.

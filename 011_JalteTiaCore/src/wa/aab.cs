@@ -15,10 +15,10 @@ internal partial class aab
     internal static byte[] adw;
     /// <summary>
     /// Cache indexed by entry number; it must have at least 376 slots (0..375). A null slot means
-    /// "not decoded yet". Nothing here allocates it, so both arrays must be assigned before the
-    /// first accessor runs, or the accessor throws NullReferenceException.
+    /// "not decoded yet". adw is not in the source and nothing assigns it: while it is null, an
+    /// entry answers with the name of the getter that asked (nothing is decoded).
     /// </summary>
-    internal static string[] adx;
+    internal static string[] adx = new string[376];
 
     /// <summary>
     /// Decodes one entry, stores it in its slot and returns that same reference, so the first
@@ -26,13 +26,13 @@ internal partial class aab
     /// A multi-byte UTF-8 sequence therefore yields fewer chars than the length given, e.g. 3 bytes
     /// can decode to 1 char.
     /// </summary>
-    private static string ady(int index, int offset, int length)
+    private static string ady(int index, int offset, int length, [System.Runtime.CompilerServices.CallerMemberName] string getter = "")
     {
         // Encoding.UTF8 substitutes U+FFFD for malformed sequences instead of throwing. A range
         // that cuts a multi-byte character in half still returns a string, just with a replacement
         // char at the cut. A range past the end of adw throws ArgumentOutOfRangeException, and
         // nothing is cached in that case.
-        var value = Encoding.UTF8.GetString(adw, offset, length);
+        var value = adw == null ? getter : Encoding.UTF8.GetString(adw, offset, length);
         // GetString never returns null, so after this store the slot stays filled and the ?? in
         // the accessor short-circuits from then on. There is no lock. Two threads racing on the
         // same empty slot may both decode, and the later write wins. Both results hold the same
