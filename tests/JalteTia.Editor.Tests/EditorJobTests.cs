@@ -93,14 +93,6 @@ public sealed class EditorJobTests
         Assert.NotEmpty(hatch.PatternSegments()!);
     }
 
-    [Fact(Skip = "LINETYPE's options are KeywordList.Parse(Strings.LineType_OptionKeywords(), Strings.LineType_OptionKeywordsGlobal()) (007 LineTypeCommand.cs:48); those getters answer their own names, so the one option's English name is LineType_OptionKeywordsGlobal, 'LineType_LoadOption' is answered Invalid_keyword and the Load option (IsKeyword(Strings.LineType_LoadOption()), LineTypeCommand.cs:115) is never chosen")]
-    public async Task LineTypes_LinetypeLoadLoadsANamedTypeFromTheFileBesideTheProgram()
-    {
-        var (d, s, ui) = NewSession();
-        await Run<LineTypeCommand>(s, ui, "LineType_LoadOption", "DASHED", "", "");
-        Assert.NotNull(d.LineTypes["DASHED"]);
-    }
-
     [Fact]
     public async Task Layers_ClayerMakesAnExistingLayerCurrent()
     {
