@@ -350,7 +350,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void LeaveDivisionEdit() => SetDivisionEdit(false);
 
-    private void UseDivisionTool(DivisionTool tool) => TriggerDivisionTool(tool);
+    private void UseDivisionTool(DivisionTool tool) => _ = StartDivisionAsync(tool);
 
     /// <summary>
     /// Point names are sorted case-insensitively so the list order does not depend on letter case.

@@ -472,7 +472,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>Shows the technicians manager as its own window.</summary>
-    public Task OpenTechniciansAsync() => this.A((Window?)null);
+    public Task OpenTechniciansAsync() => OpenCadastroTechniciansAsync();
 
     private void aE()
     {

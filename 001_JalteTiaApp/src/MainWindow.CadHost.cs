@@ -13,7 +13,7 @@ public partial class MainWindow
     public Task ShowOptionsAsync() => OnOptionsAsync();
     public Task ShowPageSetupAsync(Layout? layout = null) => OnPageSetupManagerAsync(layout);
     public Task ShowPublishAsync() => OnPublishAsync();
-    public Task ShowProjectDataAsync() => OnProjectDataAsync();
+    public Task ShowProjectDataAsync() => EditProjectDataAsync();
     public Task MakeSheetSetAsync() => SheetSetAsync();
     public Task ShowNavigationCompassSettingsAsync() => OnNavigationCompassSettingsAsync();
     public Task ShowUnitsAsync() => ShowUnitsDialogAsync();

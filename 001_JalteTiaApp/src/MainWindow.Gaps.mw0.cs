@@ -71,8 +71,6 @@ public partial class MainWindow
         else if (fWX?.Adjust is not null) CancelDivision();
     }
 
-    private void TriggerDivisionTool(DivisionTool tool) => _divisionPanel?.ToolChosen?.Invoke(tool);
-
     private void ShowDivisionBeforeAfter(bool before)
     {
         if (_divisionPanel is { } panel) panel.ShowingBefore = before;
