@@ -351,8 +351,11 @@ public partial class MainWindow
             PointImportPlan plan = directFiles
                 ? PointImportPlan.Resolving(files, ResolveInGroup)
                 : await ImportPointsDialog!(new ImportPointsWindow(
-                    document, ResolveInGroup, files, library.DefaultProfile, state.Groups));
+                    document, library, ResolveInGroup, files, library.DefaultProfile, state.Groups) { PickFiles = PickPointFilesAsync });
 
+            // The wizard's plan (checked reading, options, deferred files, surface, credential,
+            // zoom) goes to the full import; a cancelled wizard gives no plan.
+            if (!directFiles) { if (plan is not null) await ImportPointsAsync(plan, document, editor); return; }
             await ImportPlanAsync(document, editor, plan);
 
             // Only files that actually imported are reported. Skipped and blocked files are left
@@ -454,7 +457,7 @@ public partial class MainWindow
 
         Document document = editor.Document;
         PointsCommands.CapturedSet model = document.CapturedPoints();
-        string? path = await ExportPointsPath!(System.IO.Path.ChangeExtension(document.FilePath, ".csv"));
+        string? path = await (ExportPointsPath ?? PickPointsExportPathAsync)(System.IO.Path.ChangeExtension(document.FilePath, ".csv"));
         // The path is asked for before the cloud is checked, so an empty point set ends silently
         // after the dialog.
         if (path == null || model.Cloud is not { Count: > 0 } cloud)

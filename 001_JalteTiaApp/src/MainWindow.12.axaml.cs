@@ -194,7 +194,7 @@ public partial class MainWindow
         }
     }
 
-    public Action<string>? OpenGeneratedPath { get; set; }
+    public Action<string>? OpenGeneratedPath { get; set; } = ShellOpen;
 
     internal Func<ReurbLabelStyleWindow, Task<bool>>? LabelStyleDialogOverride { get; set; }
 

@@ -492,6 +492,7 @@ public partial class MainWindow : Window, ICadHost
         SaveFilePicker = PickSaveFormatAsync;
         ConfirmSaveChanges = AskSaveChangesAsync;
         ConfirmVersionChange = AskVersionChangeAsync;
+        ImportPointsDialog = wizard => wizard.ShowDialog<Dialogs.PointImportPlan>(this);
     }
 
     /// <summary>Keeps the title on the open drawing's name.</summary>

@@ -156,7 +156,7 @@ public partial class MainWindow
                       StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The Units dialog builder</summary>
-    public Func<DrawingUnitSettings, Window>? UnitsDialog { get; set; }
+    public Func<DrawingUnitSettings, Window>? UnitsDialog { get; set; } = settings => new UnitsWindow(settings);
 
     /// <summary>The options section the options host edits in memory</summary>
     internal JalteTiaSettings.OptionsSection PreferenceOptions => fYI;
