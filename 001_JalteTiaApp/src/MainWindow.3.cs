@@ -57,6 +57,8 @@ public partial class MainWindow : Window, ICadHost
         // The registry and system variables are created before CommandProcessor, which receives
         // this window as its host.
         fvf = BuiltInCommands.CreateRegistry();
+        fvf.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(false, GetGeoLatLongFormat), []));   // mark a picked point's lat/long
+        fvf.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(true, GetGeoLatLongFormat), []));    // mark a typed lat/long
         fvF = CreateSystemVariables();                    // system variables: defaults + user registrations
         fVW = new CommandProcessor(this);
         fVW.PromptChanged += FVW_PromptChanged;
@@ -479,6 +481,7 @@ public partial class MainWindow : Window, ICadHost
         doc.LayoutsChanged += OnLayoutsChanged;
         doc.ModifiedChanged += OnDocumentModifiedChanged;
         doc.GeoLocationChanged += OnDocumentGeoLocationChanged;
+        OnDocumentGeoLocationChanged(doc, EventArgs.Empty);   // the georeference of the drawing now attached (nothing else set it on open or tab switch)
         doc.UnitsChanged += OnDocumentUnitsChanged;
         UpdateNotPreservedBadge(); // sync menu, ruler and messages
         // The precision is held to 0–8 digits. For example, a stored value of 12 is used as 8, and

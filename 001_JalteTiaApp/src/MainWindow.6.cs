@@ -144,7 +144,7 @@ public partial class MainWindow
         return new JalteTia.App.Controls.DocumentsPanel(() => Document)
         {
             GoTo = GoToWarning, CloseProject = CloseProjectAsync, GenerateReurbFiles = GenerateReurbFilesAsync, GenerateReurbCurrent = GenerateReurbSingleDocumentsAsync,
-            GenerateUrbanFiles = GenerateUrbanFilesAsync, GenerateUrbanCurrent = GenerateReurbSingleDocumentsAsync,
+            GenerateUrbanFiles = GenerateUrbanFilesAsync, GenerateUrbanCurrent = WriteActiveDoc,
             SaveDwgCurrent = SaveDwgCurrentAsync, FetchUrbanSituation = DownloadUrbanSituationMapAsync,
             EditUrbanTemplates = GeoTemplatesAsync, InsertAreaTable = InsertReurbAreaTable, EditTemplates = DocumentTemplatesAsync,
             EditCompany = CompanyBrandAsync, RestoreCompany = RestoreCompanyDefaults, EditDocxModels = kind => CircularModelsAsync(kind),

@@ -142,7 +142,16 @@ public partial class MainWindow
     private void OnNotesPanelShown() => _reurbPanel?.Refresh();
 
     /// <summary>The SIGEF table panel over the open document.</summary>
-    private SigefTablePanel CreateGuidesPanel() => new(() => fva);
+    private SigefTablePanel CreateGuidesPanel()
+    {
+        var context = new SigefTableContext { Owner = this };
+        context.Panel = new(context.GetDocument) { Edit = RunInTransaction, Run = RunCommand, Zoom = FitView, SelectInDrawing = context.SelectEntity };
+        context.Panel.LoadColumnWidths(fYI.SigefColumns);
+        context.Panel.LoadHiddenColumns(fYI.SigefHiddenColumns);
+        context.Panel.ColumnWidthsChanged += context.SaveColumnWidths;
+        context.Panel.HiddenColumnsChanged += context.SaveHiddenColumns;
+        return context.Panel;
+    }
 
     /// <summary>Loads the documents panel when it is shown (it is then no longer stale).</summary>
     private void LoadEngineeringPanel()
