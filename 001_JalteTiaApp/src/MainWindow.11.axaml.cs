@@ -54,9 +54,10 @@ public partial class MainWindow : Window, ICadHost
             hash *= 16777619u;
         }
 
-        // The x8 format always gives eight hex digits, e.g. "Site.0a1b2c3d.autosave.dwg", so names
-        // line up and sort predictably. AutoSaveFolder must be set before this is called.
-        return Path.Combine(AutoSaveFolder!, string.Create(CultureInfo.InvariantCulture, $"{baseName}.{hash:x8}.autosave.dwg"));
+        // The x8 format always gives eight hex digits, e.g. "Site_0a1b2c3d.autosave" (the name the
+        // recovery dialog lists), so names line up and sort predictably. AutoSaveFolder must be set
+        // before this is called.
+        return Path.Combine(AutoSaveFolder!, string.Create(CultureInfo.InvariantCulture, $"{baseName}_{hash:x8}.autosave"));
     }
 
     /// <summary>Drops a closed tab's autosave backup: it belonged to a session that has

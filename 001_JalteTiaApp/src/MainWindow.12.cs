@@ -271,7 +271,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Ordner der benutzereigenen Plotstiltabellen.</summary>
     public static string? PlotStyleUserFolder
     {
-        get => fxV;
+        get => fxV ?? _plotStyleFolder;
         set => fxV = value;
     }
 
@@ -363,6 +363,9 @@ public partial class MainWindow : Window, ICadHost
         PlotFileDialog = PickPlotFileAsync;
         PlotStyleEditorDialog = ShowPlotStyleTableDialog!;
         OpenPlottedFile = ShellOpen;
+        PlotPreviewDialog = (pages, title) => new PlotPreviewWindow(pages, title, null);
+        SheetSetDialog = (choice, project, lots, editProject) => new SheetSetWindow(choice, project, lots, editProject);
+        SheetSetPreviewDialog = (sheets, summary) => new SheetSetPreviewWindow(sheets, summary);
     }
 
     /// <summary>Wirksame Seiteneinrichtung eines Layouts oder des Modellbereichs.</summary>

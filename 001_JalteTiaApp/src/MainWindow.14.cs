@@ -69,6 +69,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         ConfirmSuggestDalrodor = AskAboutFileAsync;
         ExportPathPicker = PickSaveFileAsync;
         ExtractFolderPicker = PickFolderAsync;
+        fYX = new ProjectPackager();
         InstallHook<System.Func<JalteTia.Core.Model.Document, JalteTia.IO.Project.DalrodorSaveOptions>>(cpk.iqh.BIB(), BuildDalrodorSaveOptions, () => JalteTia.App.Services.FileDialogAccess.SaveAccess, hook => JalteTia.App.Services.FileDialogAccess.SaveAccess = hook, null);
         JalteTia.Assistant.Engineering.DocModels.PackagedModelChanged += OnPackagedModelChanged;
         Closed += OnClosedReleaseModels;

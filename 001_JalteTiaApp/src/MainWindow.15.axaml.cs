@@ -97,6 +97,7 @@ public partial class MainWindow : Window, ICadHost {
     CrashGuard.Context = CaptureCrashContext;
     CrashGuard.SaveRecovery = SaveRecoveryFiles;
     CrashGuard.ShowDialog = ShowCrashDialog;
+    CrashGuard.InstallDispatcherHandler();
     fZf = BackgroundWorkFailed;
     BackgroundWork.Failed += fZf;
     Closed += DetachCrashGuard;
@@ -187,12 +188,12 @@ public partial class MainWindow : Window, ICadHost {
   private List<RecoveryItem> RecoveryItems(JsonObject crash, bool crashWasTracked, bool anotherRunning) {
     List<RecoveryItem> items = new();
 
-    // A missing crash record or a missing "saved" array yields no entries rather than failing.
-    JsonArray savedEntries = crash?["saved"] as JsonArray;
+    // A missing crash record or a missing "recovery" array yields no entries rather than failing.
+    JsonArray savedEntries = crash?["recovery"] as JsonArray;
     IEnumerable<JsonObject> entries = savedEntries?.OfType<JsonObject>() ?? Array.Empty<JsonObject>();
     foreach (JsonObject entry in entries) {
       AddRecoveryItem(items, entry["path"]?.GetValue<string>() ?? string.Empty,
-          entry["title"]?.GetValue<string>() ?? "drawing", true);
+          entry["drawing"]?.GetValue<string>() ?? "drawing", true);
     }
     // Non-short-circuit OR; both operands are plain booleans, so the result is the same as with
     // ||.

@@ -21,7 +21,7 @@ namespace JalteTia.App
     /// <summary>Main editor window: ribbon + command line + canvas.</summary>
     public partial class MainWindow : Window, ICadHost
     {
-        private Task PublishAsync(PublishList list) => PublishList(list);
+        private Task PublishAsync(PublishList list) => ShowPlotPreviewAsync(PreviewPages(list), cpk.iqh.Bmd(), null!, null);
 
         private Task<bool> ConfirmPublishAsync(PublishList list) => ConfirmPlotPreviewAsync(PreviewPages(list), cpk.iqh.Bmd(), cpk.iqh.Bmd());
 
@@ -135,6 +135,7 @@ namespace JalteTia.App
             CrashGuard.Context = null;
             CrashGuard.SaveRecovery = null;
             CrashGuard.ShowDialog = null;
+            CrashGuard.UninstallDispatcherHandler();
         }
 
         private void OnCrashDialogClosed(object sender, EventArgs e) => CrashDialogOpen = null;

@@ -241,8 +241,8 @@ public partial class MainWindow : Window, ICadHost
                 FileWebSnapshot snapshot = WriteWebSnapshot();
 
                 await FlushOpenSavesAsync();
-                // Loops only when a package was picked. The package is resolved to a drawing path,
-                // and the next pass opens that path with no picker shown.
+                // Runs once; a picked package is opened whole by ImportFileAsync (lock gate,
+                // project data, backup offer).
                 while (true)
                 {
                     string? requestedPath = path;
@@ -258,12 +258,8 @@ public partial class MainWindow : Window, ICadHost
                     }
                     if (string.Equals(Path.GetExtension(selectedFilePath), JalteTia.IO.CadSaveFormat.ProjectExtension, StringComparison.OrdinalIgnoreCase))
                     {
-                        // A package resolves to a path here. A null result ends the open without
-                        // loading anything.
-                        path = ExtractPackagedDrawing(selectedFilePath);
-                        if (path is null)
-                            return;
-                        continue;
+                        await ImportFileAsync(false, selectedFilePath);
+                        return;
                     }
                     string filePath = selectedFilePath;
                     Document? previous = fva;
@@ -289,11 +285,10 @@ public partial class MainWindow : Window, ICadHost
                     {
                         try
                         {
-                            // The file is read on a worker thread. In recover mode that result is
-                            // still needed for its warnings and blocks, but the document itself
-                            // comes from Document.Load.
-                            JalteTia.IO.ImportResult readResult = await Task.Run(() => DrawingFiles.ReadResult(filePath));
-                            Document document = (recover ? JalteTia.IO.CadFileRecovery.Recover(filePath).Import.Document : readResult.Document);
+                            // The file is read on a worker thread; in recover mode only through the
+                            // recovery, which repairs what the ordinary read would throw on.
+                            JalteTia.IO.ImportResult readResult = await Task.Run(() => recover ? JalteTia.IO.CadFileRecovery.Recover(filePath).Import : DrawingFiles.ReadResult(filePath));
+                            Document document = readResult.Document;
                             ReferenceUnderlays underlays = ReferenceUnderlays.Of(document);
                             // The outcome dialog is skipped only when there are no translation
                             // warnings and no reference underlays.
@@ -359,8 +354,7 @@ public partial class MainWindow : Window, ICadHost
             finally
             {
                 fwe = false;
-                // Runs even when the open was cancelled or failed. At this point path can be null
-                // or a package-resolved path.
+                // Runs even when the open was cancelled or failed. At this point path can be null.
                 AddOpenDrawing(path);
                 EndBusy(token);
             }

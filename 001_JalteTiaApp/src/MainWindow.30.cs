@@ -31,12 +31,7 @@ public partial class MainWindow
             Title = LanguageService.T("publish.pickDrawings"),
             AllowMultiple = true,
         };
-        var lastOpenedFilter = new FilePickerFileType(
-            LanguageService.T("file.recentSearch.filter"))
-        {
-            Patterns = new[] { "*.cad", "*.asd" },
-        };
-        options.FileTypeFilter = new[] { lastOpenedFilter };
+        options.FileTypeFilter = new[] { OpenDrawingsFilter };
 
         IReadOnlyList<IStorageFile> files =
             await StorageProvider.OpenFilePickerAsync(options);

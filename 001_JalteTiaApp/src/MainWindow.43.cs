@@ -55,7 +55,7 @@ public partial class MainWindow : ICadHost
         }
         // A null result means the source could not be settled or the user backed out. This returns
         // before the guard is set, so nothing has to be undone.
-        string? sourcePath = await ResolveImportSourceAsync(path);
+        string? sourcePath = await EnsureProjectUnlockedAsync(path);
         if (sourcePath == null) return;
         _updatingImport = true;
         StatusText.Text = cpk.iqh.cIE() + Path.GetFileName(path) + cpk.iqh.anc();
@@ -72,7 +72,7 @@ public partial class MainWindow : ICadHost
             // stage times and the diagnostics are only read after the await completes.
             var (result, displayList) = await Task.Run(() => RunImportPipeline(path, ref diagnostics, ref readTime, ref convertTime, ref buildTime, ref sceneTime));
             work.Step(cpk.iqh.cIH(), 0.98);
-            ApplyOpenedDocument(result.Document, sourcePath);
+            TakeProjectLock(result.Document, sourcePath);
             // Large imports switch to simplified display before the scene is built, so the first
             // frame is drawn with the cheaper level of detail.
             if (result.Report.TotalImported >= AutoSimplifyImportedThreshold) ApplySimplifyLod();
@@ -129,7 +129,7 @@ public partial class MainWindow : ICadHost
         {
             AppLog.Error(cpk.iqh.cIp() + path, dex);
             WriteLine(dex.Message);
-            recovery = await ShowRecoveryAsync(path, dex.Message);
+            recovery = await RecoverFromBackupAsync(path, dex.Message);
         }
         catch (CadImportException ex)
         {

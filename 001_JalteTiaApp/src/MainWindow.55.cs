@@ -93,6 +93,7 @@ public partial class MainWindow : Window, ICadHost
             var backup = fYI.CreateBackup;
             SaveReport report = await RunBusyAsync<SaveReport>(cpk.iqh.cKU() + Path.GetFileName(filePath), (_, _) => CadFileWriter.Save(document, filePath, format, backup));
             AddRecentFile(report.FilePath);
+            TransferProjectLock(originalPath, report.FilePath, format);
             string text = $"{cpk.iqh.cKu()}{report.FilePath}{cpk.iqh.fe()}{format.Id}{cpk.iqh.Py()}{report.Created}{cpk.iqh.cKV()}{report.Modified}{cpk.iqh.cKv()}{report.Erased}{cpk.iqh.cKW()}{report.Elapsed.TotalSeconds.ToString(cpk.iqh.Cga())}{cpk.iqh.cKw()}" +
                        (report.Warnings.Count > 0 ? cpk.iqh.Cg() + string.Join('\n', report.Warnings) : string.Empty);
             AppLog.Info(text);

@@ -84,7 +84,7 @@ public partial class MainWindow
     bool _quickUserMoved;
     bool _restartingForUpdate;
     bool _reurbRefreshPending;
-    bool _saveInProgress;
+    bool _saveInProgress => fvD;   // the save sets fvD (SaveDocumentAsync)
     System.Runtime.GCLatencyMode _savedLatency;
     Avalonia.Controls.ContextMenu _savingMenu;
     List<Layout> _selectedLayouts = [];

@@ -667,23 +667,6 @@ public partial class MainWindow
         return files.FirstOrDefault()?.TryGetLocalPath();
     }
 
-    /// <summary>A project package's drawing, written to a temporary folder; null when the package can't be read.</summary>
-    private static string? ExtractPackagedDrawing(string packagePath)
-    {
-        try
-        {
-            string folder = Directory.CreateTempSubdirectory("jalte-package").FullName;
-            string drawing = Path.Combine(folder, Path.GetFileNameWithoutExtension(packagePath) + ".dwg");
-            JalteTia.IO.Project.DalrodorPackage.ExtractDrawing(packagePath, drawing);
-            return drawing;
-        }
-        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
-        {
-            AppLog.Error(e.Message, e);
-            return null;
-        }
-    }
-
     /// <summary>A drawing snapshot file: a whole drawing saved for quick viewing.</summary>
     private static class DrawingSnapshot
     {

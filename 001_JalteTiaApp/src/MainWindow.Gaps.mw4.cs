@@ -91,12 +91,9 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>The default save dialog: a native drawing, or DXF when the format asks for it.</summary>
-    private async Task<(string Path, CadSaveFormat Format)?> PickSaveFormatAsync(string suggestedName, CadSaveFormat format)
-    {
-        string? path = await SaveDrawingFileAsync(suggestedName, format.Kind == CadFileKind.Dxf);
-        return path is null ? null : (path, format);
-    }
+    /// <summary>The default save dialog: Save As with every format (SaveFileAs), the chosen one handed back.</summary>
+    private async Task<(string Path, CadSaveFormat Format)?> PickSaveFormatAsync(string suggestedPath, CadSaveFormat format)
+        => await SaveFileAs(format, suggestedPath) is { } choice ? (choice.Path, choice.SelectedFormat ?? format) : null;
 
     /// <summary>The history list's height, in percent of the window (the "More" menu's choice).</summary>
     private int PreferredMaxRows { get; set; } = 100;
@@ -439,10 +436,6 @@ public partial class MainWindow
         GaZ.Insert(await File.ReadAllTextAsync(path));
     }
 
-    /// <summary>The file to import: a project held by another session passes only when the user goes on.</summary>
-    private async Task<string?> ResolveImportSourceAsync(string path) =>
-        await EnsureProjectUnlockedAsync(path) is null ? null : path;
-
     /// <summary>Reads the file (repairing it when it cannot be read as it is) and builds its display list;
     /// runs off the UI thread and reports the stage times in seconds.</summary>
     private (ImportResult Result, DisplayList List) RunImportPipeline(string path, ref RecoveryResult? diagnostics,
@@ -466,9 +459,6 @@ public partial class MainWindow
         return (result, list);
     }
 
-    /// <summary>The imported document takes the file it came from.</summary>
-    private static void ApplyOpenedDocument(Document document, string sourcePath) => document.FilePath = sourcePath;
-
     /// <summary>Shows the imported document with its built display list.</summary>
     private void LoadDisplayList(Document document, DisplayList list) => OpenDrawing(document, list);
 
@@ -477,22 +467,6 @@ public partial class MainWindow
 
     /// <summary>Import warnings worth printing (blank ones are not).</summary>
     private static bool ShowsImportWarning(string warning) => !string.IsNullOrWhiteSpace(warning);
-
-    /// <summary>A damaged project: offers its backup copy; the path to open, or null.</summary>
-    private async Task<string?> ShowRecoveryAsync(string path, string message)
-    {
-        string backup = JalteTia.IO.Project.DalrodorPackage.BackupPath(path);
-        if (!File.Exists(backup)) return null;
-        string? answer = await ShowMessage(new MessageRequest
-        {
-            Title = Path.GetFileName(path),
-            Heading = message,
-            Text = backup,
-            Icon = MessageIcon.Warning,
-            Choices = [new MessageChoice("open", "_OK", IsDefault: true), MessageChoice.Cancel],
-        });
-        return answer == "open" ? backup : null;
-    }
 
     /// <summary>After an import (or its failure) the properties shown follow the current selection.</summary>
     private void UpdateProperties() => RefreshPropertiesPanel();

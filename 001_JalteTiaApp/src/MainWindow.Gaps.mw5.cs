@@ -523,17 +523,20 @@ public partial class MainWindow
 
     // --- drawing tabs, project close, company brand (MainWindow.33.cs) ---
 
-    /// <summary>A closed tab keeps no parked display list.</summary>
-    private static void ForgetTab(DrawingTab tab)
+    /// <summary>A closed tab keeps no parked display list, and its autosave copy goes.</summary>
+    private void ForgetTab(DrawingTab tab)
     {
         tab.ParkedList?.Dispose();
         tab.ParkedList = null;
+        ReleaseDrawing(tab);
     }
 
-    /// <summary>The closed drawing's document is unbound from the window when it is the one shown.</summary>
+    /// <summary>The closed drawing's document is unbound from the window when it is the one shown; its project
+    /// lock goes with the last tab showing it.</summary>
     private void ReleaseDocument(Document document)
     {
         if (fva == document) DetachDocument();
+        ReleaseProjectIfUnused(document);
     }
 
     /// <summary>The properties table shows nothing (no drawing is open).</summary>
@@ -648,12 +651,13 @@ public partial class MainWindow
         return false;
     }
 
-    /// <summary>After a save: the file joins the recent list and the title shows the saved drawing.</summary>
+    /// <summary>After a save: the file joins the recent list, the title shows the saved drawing, and a drawing
+    /// holding project data saved in another format is offered a package copy.</summary>
     private Task CompleteSaveAsync(Document document, string path, JalteTia.IO.CadSaveFormat format)
     {
         AddRecentFile(path);
         UpdateTitle();
-        return Task.CompletedTask;
+        return SuggestDalrodorCopyAsync(document, path, format);
     }
 
     // --- dialogs (MainWindow.49.cs) ---
