@@ -354,8 +354,8 @@ public partial class MainWindow
                     document, library, ResolveInGroup, files, library.DefaultProfile, state.Groups) { PickFiles = PickPointFilesAsync });
 
             // The wizard's plan (checked reading, options, deferred files, surface, credential,
-            // zoom) goes to the full import; a cancelled wizard gives no plan.
-            if (!directFiles) { if (plan is not null) await ImportPointsAsync(plan, document, editor); return; }
+            // zoom) goes to the full import.
+            if (!directFiles) { await ImportPointsAsync(plan, document, editor); return; }
             await ImportPlanAsync(document, editor, plan);
 
             // Only files that actually imported are reported. Skipped and blocked files are left
