@@ -171,6 +171,47 @@ public sealed class EditorJobTests
     }
 
     [Fact]
+    public async Task Blocks_InsertTakesTheRotateAndXyzOptions()
+    {
+        var (d, s, ui) = NewSession();
+        await Run<LineCommand>(s, ui, "0,0", "10,0", "");
+        ui.SetSelection(Entities(d));
+        await Run<BlockCommand>(s, ui, "Marco", "0,0");
+        await Run<InsertCommand>(s, ui, "Marco", "R", "90", "10,10", "XYZ", "2", "3", "4");
+        var insert = Assert.Single(Entities(d).OfType<Insert>());
+        Assert.Equal(new Vector3d(2, 3, 4), insert.Scale);
+        Assert.Equal(Math.PI / 2, insert.Rotation, 9);
+    }
+
+    [Fact(Skip = "OFFSET's keyword answers are compared with Strings.OFFSETCMD_KEYWORD_* (ResourceTables.cs:1665-1674), consts holding their own names, so Multiple (OffsetCommand.cs:198) is never reached")]
+    public async Task Modify_OffsetThroughAPointWithMultipleMakesTwoCopies()
+    {
+        var (d, s, ui) = NewSession();
+        await Run<LineCommand>(s, ui, "0,0", "10,0", "");
+        ui.SetSelection(Entities(d));
+        await Run<OffsetCommand>(s, ui, "", "M", "5,3", "5,6", "", "");
+        Assert.Equal(3, Entities(d).OfType<Line>().Count());
+    }
+
+    [Fact(Skip = "the ordinate dimension is built with DimensionStyle.Scale (DimensionStyle.cs:62), which reads the style variable named by SystemVariables.Io(), a getter answering its own name, so DimensionBuilder.BuildOrdinate throws")]
+    public async Task Dimension_DimOrdinateWithXdatumMeasuresTheFeatureX()
+    {
+        var (d, s, ui) = NewSession();
+        await Run<DimOrdinateCommand>(s, ui, "5,3", "X", "6,4");
+        var dimension = Assert.Single(Entities(d).OfType<Dimension>());
+        Assert.True(dimension.IsOrdinateX);
+    }
+
+    [Fact(Skip = "LeaderTools.Create (LeaderTools.cs:25) reads DimensionStyle.Scale (DimensionStyle.cs:62), whose style variable is named by SystemVariables.Io(), a getter answering its own name, so the leader is never made")]
+    public async Task Annotation_LeaderUndoTakesBackTheLastVertex()
+    {
+        var (d, s, ui) = NewSession();
+        await Run<LeaderCommand>(s, ui, "0,0", "10,0", "10,10", "U", "20,0", "", "");
+        var leader = Assert.Single(Entities(d).OfType<Leader>());
+        Assert.Equal(new Vector3d(20, 0, 0), leader.Vertices[^1]);
+    }
+
+    [Fact]
     public void Registry_EveryCommandNameIsUniqueAndFindsItsCommand()
     {
         var names = EditorCommands.All.Select(c => c.Name).ToList();

@@ -17,7 +17,7 @@ public sealed class AttdispCommand : EditorCommand
 	public override string LocalName => "BXATTDISP";
 	public override string Description => "Set global attribute visibility";
 
-	private static readonly KeywordList Modes = KeywordList.Parse("N,A,U", "N,A,U");
+	private static readonly KeywordList Modes = KeywordList.Parse("N/A/U", "N/A/U");
 
 	public override async Task RunAsync(EditorSession session)
 	{
@@ -53,7 +53,7 @@ public sealed class AttdispCommand : EditorCommand
 		// The setter has already run, so the redo action reapplies newMode and the undo action
 		// restores the mode read before the prompt; the final true argument is passed as the code
 		// has it.
-		tr.Record(() => settings.AttributeDisplay = newMode, () => settings.AttributeDisplay = mode, true);
+		tr.Record(() => settings.AttributeDisplay = mode, () => settings.AttributeDisplay = newMode, true);
 		tr.Commit();
 
 		session.WriteLine("Done.");

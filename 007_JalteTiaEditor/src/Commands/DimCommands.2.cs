@@ -17,7 +17,7 @@ public sealed class DimOrdinateCommand : EditorCommand
     public override string Description => "Creates an ordinate dimension";
 
     private static readonly KeywordList Keywords =
-        KeywordList.Parse("[Xdatum/Ydatum]", "Xdatum Ydatum");
+        KeywordList.Parse("[Xdatum/Ydatum]", "Xdatum/Ydatum");
 
     public override async Task RunAsync(EditorSession s)
     {

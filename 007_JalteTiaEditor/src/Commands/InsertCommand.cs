@@ -22,10 +22,10 @@ public sealed class InsertCommand : EditorCommand
     private const string InsertPrompt = "Especificar ponto de inserção ou [pontoBase/Escala/X/Y/Z/Rotacionar/expLodir/repeTir]:";
 
     private static readonly KeywordList InsertKeywords = KeywordList.Parse(
-        "pontoBase Escala X Y Z Rotacionar expLodir repeTir",
-        "Basepoint Scale X Y Z Rotate Explode Repeat");
+        "pontoBase/Escala/X/Y/Z/Rotacionar/expLodir/repeTir",
+        "Basepoint/Scale/X/Y/Z/Rotate/Explode/Repeat");
 
-    private static readonly KeywordList ScaleKeywords = KeywordList.Parse("Canto XYZ", "Corner XYZ");
+    private static readonly KeywordList ScaleKeywords = KeywordList.Parse("Canto/XYZ", "Corner/XYZ");
 
     public override string Name => "Insert";
     public override string LocalName => "Inserir";

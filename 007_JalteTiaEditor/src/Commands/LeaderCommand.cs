@@ -10,7 +10,7 @@ namespace JalteTia.Editor.Commands;
 /// is anchored at the last vertex in the classic placement.</summary>
 public sealed class LeaderCommand : EditorCommand
 {
-    static readonly KeywordList ExtraKeywords = KeywordList.Parse("Undo", "Отмена");
+    static readonly KeywordList ExtraKeywords = KeywordList.Parse("Undo", "Undo");
 
     public override string Name => "LEADER";
     public override string LocalName => "LEADER";

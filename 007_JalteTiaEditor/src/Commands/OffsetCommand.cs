@@ -16,12 +16,12 @@ namespace JalteTia.Editor.Commands;
 /// </summary>
 public sealed class OffsetCommand : EditorCommand
 {
-    private static readonly KeywordList DistanceKeywords = KeywordList.Parse("Através Múltiplo Desfazer Sair", "t ms ss sk");
+    private static readonly KeywordList DistanceKeywords = KeywordList.Parse("Através/Múltiplo/Desfazer/Sair", "t/ms/ss/sk");
     private static readonly KeywordList SelectKeywords = KeywordList.Parse("Desfazer", "ss");
-    private static readonly KeywordList SidePointInput = KeywordList.Parse("Múltiplo Desfazer Sair", "ms ss sk");
+    private static readonly KeywordList SidePointInput = KeywordList.Parse("Múltiplo/Desfazer/Sair", "ms/ss/sk");
     private static readonly KeywordList MultipleKeywords = KeywordList.Parse("Desfazer", "ss");
-    private static readonly KeywordList SourceErase = KeywordList.Parse("Apagar Sair", "pg sa");
-    private static readonly KeywordList Layer = KeywordList.Parse("Atual Origem", "co or");
+    private static readonly KeywordList SourceErase = KeywordList.Parse("Apagar/Sair", "pg/sa");
+    private static readonly KeywordList Layer = KeywordList.Parse("Atual/Origem", "co/or");
 
     public override string Name => Strings.OFFSETCMD_NAME;
     public override string LocalName => Strings.OFFSETCMD_LOCAL_NAME;

@@ -15,7 +15,7 @@ public sealed class StyleCommand : EditorCommand
     public override string Description => "Defines a text style";
 
     private static readonly KeywordList HeightKeywords = KeywordList.Parse("Paperspace");
-    private static readonly KeywordList YesNo = KeywordList.Parse("Yes No");
+    private static readonly KeywordList YesNo = KeywordList.Parse("Yes/No");
 
     // Maps a typed font family name to its font file.
     private static readonly Dictionary<string, string> FontAliases =
