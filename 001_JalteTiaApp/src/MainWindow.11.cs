@@ -141,7 +141,7 @@ public partial class MainWindow
     /// <summary>Shows or hides the docked layers palette (the ribbon's Layers button).</summary>
     public void ShowLayersPalette(bool? visible = null) =>
         // The layer list lives on the Layers tab of whichever palette floats.
-        Docking.SetVisible(DockManager.Layers, visible ?? IsPaletteVisible(DockManager.Layers));
+        Docking.SetVisible(DockManager.Layers, visible ?? GetToggledVisibility(DockManager.Layers));
 
     private void AttachDocumentEvents(Document doc)
     {

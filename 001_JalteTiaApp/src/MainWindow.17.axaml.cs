@@ -49,7 +49,7 @@ public partial class MainWindow : Window, ICadHost
                 Name = prefixo + i, Header = nomes[i],
                 [ToolTip.TipProperty] = (aco ? cpk.iqh.BUx() : cpk.iqh.BUw()) + ate + cpk.iqh.BUX(),
             };
-            item.Click += (_, _) => this.RunCommand((aco ? cpk.iqh.BVg() : "redo ") + ate);
+            item.Click += (_, _) => this.RunCommand((aco ? cpk.iqh.BVg() : "mredo ") + ate);
             menu.Items.Add(item);
         }
         if (menu.Items.Count == 0)

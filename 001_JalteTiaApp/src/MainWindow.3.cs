@@ -84,10 +84,11 @@ public partial class MainWindow : Window, ICadHost
         LoadDraftingSettings();               // saved drafting settings and the status-bar snap menus (nothing called it)
         GaW.PreviewBuilder = new PreviewBuilder(fVX);
         GaW.IsCommandActive = events.IsCommandActive;
-        GaW.ExpandPick = entities => fwH ? ExpandComponents(entities) : entities;   // the nested-select / rect-include toggle
+        GaW.ExpandPick = events.ExpandPick;   // groups and hatch boundaries join a pick as PICKSTYLE says
         GaW.PointPicked += events.OnPointPicked;
         GaW.EnterRequested += events.OnSubmitEmpty;
         GaW.RepeatRequested += OnRepeatLastCommand;
+        GaW.ContextMenuRequested += OnContextRequested;   // the right-click menu (nothing subscribed)
         GaW.GripClicked += events.OnGripClicked;
         GaW.GripPoints = GripPointsOf;
         GaW.FormatLength = events.FormatDistance;

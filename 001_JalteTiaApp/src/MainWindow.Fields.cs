@@ -277,7 +277,7 @@ public partial class MainWindow
     string fxm;
     Avalonia.Controls.ContextMenu fxp;
     int fxq;
-    Avalonia.Controls.ContextMenu fxr;
+    Avalonia.Controls.ContextMenu fxr = new();
     Func<string, string, System.Collections.Generic.IReadOnlyList<string>, System.Threading.Tasks.Task<string?>>? fxu;
     JalteTia.Rendering.Plotting.PlotStyleLibrary fxv;
     JalteTia.App.Services.IPlotPrinters fxw;

@@ -228,8 +228,6 @@ public partial class MainWindow
     /// <summary>The drawing area's background is dark (the layer dialog matches its swatches to it).</summary>
     private bool IsCanvasDark() => GaW.Options.IsDarkBackground;
 
-    private bool IsPaletteVisible(string id) => Docking.IsVisible(id);
-
     /// <summary>Toggled state of a docked panel: shown when hidden, hidden when shown.</summary>
     private bool GetToggledVisibility(string id) => !Docking.IsVisible(id);
 

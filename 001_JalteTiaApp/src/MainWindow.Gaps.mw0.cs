@@ -563,6 +563,21 @@ public partial class MainWindow
         RegisterStatusBarVariables(variables);
         RegisterViewVariables(variables);
         Register(variables);
+        // The drawing and editing variables (their pairs had no registration).
+        variables.Register(SystemVariable.Real("FILLETRAD", "Fillet radius", GetFilletRadius, SetFilletRadius));
+        variables.Register(SystemVariable.Integer("TRIMMODE", "Fillet and chamfer trim the edges", 0, 1, GetTrimMode, SetTrimMode));
+        variables.Register(SystemVariable.Real("CHAMFERA", "First chamfer distance", GetChamferA, SetChamferA));
+        variables.Register(SystemVariable.Real("CHAMFERB", "Second chamfer distance", GetChamferB, SetChamferB));
+        variables.Register(SystemVariable.Real("CHAMFERC", "Chamfer length", GetChamferLength, SetChamferLength));
+        variables.Register(SystemVariable.Real("CHAMFERD", "Chamfer angle", GetChamferAngle, SetChamferAngle));
+        variables.Register(SystemVariable.Integer("ATTREQ", "INSERT asks for attribute values", 0, 1, GetAttributeRequest, SetAttributeRequest));
+        variables.Register(SystemVariable.Integer("ATTDIA", "INSERT asks for attribute values in a dialog", 0, 1, GetAttributeDialog, SetAttributeDialog));
+        variables.Register(SystemVariable.Integer("AFLAGS", "Attribute modes of new attribute definitions", 0, 31, GetAttributeModes, SetAttributeModes));
+        variables.Register(SystemVariable.Integer("ATTMODE", "Attribute display (0 off, 1 normal, 2 on)", 0, 2, GetAttributeDisplay, SetAttributeDisplay));
+        variables.Register(SystemVariable.PositiveReal("TEXTSIZE", "Default text height", GetTextSize, SetTextSize));
+        variables.Register(SystemVariable.Integer("PICKSTYLE", "Groups and associative hatches in a pick", 0, 3, GetPickStyle, SetPickStyle));
+        variables.Register(SystemVariable.Integer("MIRRTEXT", "MIRROR reflects text", 0, 1, GetMirrorText, SetMirrorText));
+        variables.Register(SystemVariable.Integer("OSMODE", "Running object snap modes", 0, 32767, GetOsMode, SetOsMode));
         return variables;
     }
 
@@ -570,10 +585,6 @@ public partial class MainWindow
 
     /// <summary>Remembers where the canvas was pressed (before the canvas handles the press).</summary>
     private void GaW_PointerPressed(object? sender, PointerPressedEventArgs e) => _lastClickPos = e.GetPosition(GaW);
-
-    /// <summary>Nested select: the picked entities expanded as the pick style says (groups and the like).</summary>
-    private List<Entity> ExpandComponents(List<Entity> entities)
-        => fva is { } document ? PickStyle.Expand(document, entities, fvb.PickStyle) : entities;
 
     private static IEnumerable<Vector3d> GripPointsOf(Entity entity) => entity.GetGripPoints();
 

@@ -287,9 +287,9 @@ public partial class MainWindow
         {
             quickAccessPanel.Children.Add(Button(new Tool(item.Icon, item.Command, item.Tip), "", false, false));
             var key = item.Key;
-            if (key == "" || key == "")
+            if (key == cpk.iqh.aTZ() || key == cpk.iqh.atA())
             {
-                quickAccessPanel.Children.Add(HistoryDropDown(item.Key == ""));
+                quickAccessPanel.Children.Add(HistoryDropDown(item.Key == cpk.iqh.atA()));
             }
         }
 
