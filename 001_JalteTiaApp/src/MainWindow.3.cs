@@ -49,7 +49,6 @@ public partial class MainWindow : Window, ICadHost
         InitializeComponent();                 // generated from MainWindow.axaml: loads it and fills the x:Name fields
         Icon = Controls.BrandIcon.WindowIcon;
         UmbrellaWindow.Placements = fVw.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
-        WireTitleBar();
         InitializeCrashGuard();
         InitializeCrashRecovery();
         WireDefaultDialogs();
@@ -65,6 +64,7 @@ public partial class MainWindow : Window, ICadHost
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
         LoadPreferences();                    // options
+        WireTitleBar();
         InitializeProjectHooks();                                 // search
         InitializeAutoSave();                                 // documents
         InstallDefaultPublishDialog();                                 // isometric

@@ -156,7 +156,7 @@ public partial class MainWindow
     bool fWo;
     List<string> fWp = [];
     List<string> fWq = [];
-    string fWr;
+    string fWr = "";
     static byte fWs;
     bool fWx;
     bool fXD;

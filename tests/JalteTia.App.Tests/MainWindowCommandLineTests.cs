@@ -20,7 +20,7 @@ public static class HeadlessApp
 // window as App.CreateMainWindow does (no session is made to pass here).
 public class MainWindowCommandLineTests
 {
-    [AvaloniaFact(Skip = "Blocked: cpk.iqh ships without its encoded data, so its existing getters throw: MainWindow's static setup reads cpk.iqh.BF() (DefaultAssistantFolder)")]
+    [AvaloniaFact(Skip = "hidden strings: the constructor stops in SetupDocking -> CreateGeoPanel -> GeoPanel..ctor (Dialogs/GeoPanel.cs:121), new ColumnDefinitions(cpk.iqh.RS()): the getter's name is not a column list, so FormatException 'RS'")]
     public void Line_then_erase_typed_at_the_command_line()
     {
         var window = new MainWindow([]);

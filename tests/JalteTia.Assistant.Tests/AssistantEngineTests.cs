@@ -31,7 +31,7 @@ public sealed class AssistantEngineTests
         public IReadOnlyList<Entity> Selection => [];
     }
 
-    [Fact(Skip = "hidden strings: AreaTraceTools' static culture is StringTable.GetString1097(), a getter no table holds, so the tool list throws")]
+    [Fact(Skip = "hidden strings: AreaTraceTools' static culture (AreaTracing/AreaTraceTools.cs:25) is CultureInfo.GetCultureInfo(StringTable.GetString1097()); the getter answers its name, no culture, so its type initializer throws (CultureNotFoundException) and the tool list fails")]
     public async Task ToolListAndDrawLineChangeTheDocument()
     {
         var document = new Document();

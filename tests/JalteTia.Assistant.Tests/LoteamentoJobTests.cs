@@ -11,7 +11,7 @@ namespace JalteTia.Assistant.Tests;
 /// out blocks and lots on it, without forms (the layout runs with the stored defaults).</summary>
 public sealed class LoteamentoJobTests
 {
-    [Fact(Skip = "hidden strings: the tract's area is formatted in the culture StringTable.AreaCultureName(), a getter no table holds, so it is not a culture")]
+    [Fact(Skip = "hidden strings: LoteamentoCommands.PickLotPolylineAsync (Engineering/Loteamento/LoteamentoCommands.cs:116) formats the tract's area in CultureInfo.GetCultureInfo(StringTable.AreaCultureName()); the getter answers its name, no culture, so CultureNotFoundException")]
     public async Task Run_LaysOutBlocksAndLotsOnTheTract()
     {
         var document = new Document();

@@ -14,7 +14,7 @@ namespace JalteTia.Assistant.Tests;
 /// stands behind EngineeringSeal and refuses here; the memorial below it is what is built.</summary>
 public sealed class ReurbJobTests
 {
-    [Fact(Skip = "hidden strings: ReurbNucleus.Id formats a Guid with StringTable.vx(), a getter no table holds, so it is not a format")]
+    [Fact(Skip = "hidden strings: ReurbNucleus.Id (Engineering/Reurb/ReurbEngine.cs:10) formats a Guid with StringTable.vx(); the getter answers 'vx', no Guid format, so FormatException")]
     public void Nucleus_with_lots_gives_a_lot_memorial_docx()
     {
         var document = new Document();

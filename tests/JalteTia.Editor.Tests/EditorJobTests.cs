@@ -72,7 +72,7 @@ public sealed class EditorJobTests
         Assert.Equal("Quadra A", text.Value);
     }
 
-    [Fact(Skip = "the dimension style is read by a variable name from a hidden-string getter, which returns its own name here")]
+    [Fact(Skip = "hidden strings: DimensionStyle.Scale (Core Model/DimensionStyle.cs:62) reads the dimension variable named SystemVariables.Io(), a getter name and no DIMVAR, so the indexer (DimensionStyle.cs:34) throws ArgumentException 'iqIo'")]
     public async Task Dimension_DimLinearMeasuresTheTwoTypedPoints()
     {
         var (d, s, ui) = NewSession();

@@ -98,7 +98,7 @@ public sealed class GeoJobTests
         Assert.False(other.Recognized);
     }
 
-    [Fact(Skip = "hidden strings: the file is written as stem + GetString481() but looked for as stem + GetString99() + GetString846() (getter names as file names), so Read throws FileNotFoundException(GetString847)")]
+    [Fact(Skip = "hidden strings: the file is written as stem + GetString481() but looked for as stem + GetString99() + GetString846() (getter names as file names), so Read throws FileNotFoundException(GetString847) at Shapes/ShapefilePolygons.cs:49")]
     public void PolygonShapefile_IsWrittenAndReadBack()
     {
         var folder = Directory.CreateTempSubdirectory("shp");

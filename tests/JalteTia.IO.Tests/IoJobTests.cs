@@ -11,11 +11,11 @@ public sealed class IoJobTests : IDisposable
 {
     /// <summary>
     /// The part's hidden string table (Resources.StringTable) answers each getter with its own name, so
-    /// the file-extension checks (".dxf", ".dwg", ".dalrodor"), the DXF head check after a save and the
-    /// dimension-style property map of DimensionStyleBridge cannot see real files: Import and Save refuse
-    /// every path before reaching the converter. These jobs run once the table holds its strings.
+    /// the extension checks and DimensionStyleBridge's property map hold names, not extensions or
+    /// ACadSharp properties. These jobs run once the table holds its strings.
     /// </summary>
-    private const string HiddenStrings = "Resources.StringTable returns getter names: extension and format checks cannot see a real file";
+    private const string SaveHiddenStrings = "hidden strings: DimensionStyleBridge's static constructor (CadConversion/DimensionStyleBridge.cs:99) looks up ACadSharp DimensionStyle properties named by getters (StringTable.GetString215() first), which are no property names, so it throws InvalidOperationException 'GetString215' and Save fails with CadSaveException";
+    private const string ImportHiddenStrings = "hidden strings: CadFileImporter.ImportCore (JalteTia/IO/CadFileImporter.cs:72) compares '.dxf' with StringTable.GetString78()/GetString79(), getter names and no extensions, so it throws CadImportException 'GetString80.dxfGetString81'";
 
     private readonly string folder = Directory.CreateTempSubdirectory("io-tests-").FullName;
 
@@ -23,7 +23,7 @@ public sealed class IoJobTests : IDisposable
 
     private static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
 
-    [Fact(Skip = HiddenStrings)]
+    [Fact(Skip = SaveHiddenStrings)]
     public void DocumentWithEachEntityKind_SavedToDxf_ImportsBackEqual()
     {
         Document document = new();
@@ -57,7 +57,7 @@ public sealed class IoJobTests : IDisposable
         Assert.Equal("P1", ((Insert)read.ModelSpace.Entities[6]).Attributes[0].Value);
     }
 
-    [Fact(Skip = HiddenStrings)]
+    [Fact(Skip = ImportHiddenStrings)]
     public void HandWrittenDxf_Imports()
     {
         ImportResult result = CadFileImporter.Import(DataFile("handwritten.dxf"));
