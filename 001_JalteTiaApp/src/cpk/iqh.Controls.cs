@@ -522,11 +522,14 @@ public static string ass() => nameof(ass);
 public static string ast() => nameof(ast);
 public static string atD() => nameof(atD);
 public static string atE() => nameof(atE);
-public static string atF() => nameof(atF);
+// aTF()/aTf() differ from this one only in case (see ate()).
+public static string atF() => nameof(iqh) + "." + nameof(atF);
 public static string atG() => nameof(atG);
 public static string atc() => nameof(atc);
 public static string atd() => nameof(atd);
-public static string ate() => nameof(ate);
+// aTe() differs from this one only in case, and command names are looked up ignoring case: the
+// table-qualified name keeps the two commands apart.
+public static string ate() => nameof(iqh) + "." + nameof(ate);
 public static string atf() => nameof(atf);
 public static string atg() => nameof(atg);
 public static string cAI() => nameof(cAI);
