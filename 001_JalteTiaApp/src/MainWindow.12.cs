@@ -359,6 +359,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Verdrahtet die Plotdialoge.</summary>
     private void WirePlotDialogs()
     {
+        PlotPrinters = new WindowsPlotPrinters();
         PlotDialog = ShowPageSetupDialog!;
         PlotFileDialog = PickPlotFileAsync;
         PlotStyleEditorDialog = ShowPlotStyleTableDialog!;

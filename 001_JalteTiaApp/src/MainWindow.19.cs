@@ -33,12 +33,6 @@ public partial class MainWindow : Window, ICadHost
     private static bool _nativeMessageBox = true;
     private static string _whisperModelPath = System.IO.Path.Combine(DefaultAssistantFolder, cpk.iqh.BXm());
     /// <summary>
-    /// Factories are replaceable so voice input can run without a real microphone or Whisper model.
-    /// </summary>
-    private static Func<IAudioSource> CreateMicrophone = () => new MicrophoneCapture();
-    private static Func<string, ISpeechTranscriber> WhisperFactory = modelPath => new WhisperTranscriber(modelPath);
-    private static string _whisperModelDownloadFolder = SpeechModels.DefaultFolder;
-    /// <summary>
     /// Shared result returned when no point was picked: the flag is false and both arrays are
     /// empty, never null.
     /// </summary>

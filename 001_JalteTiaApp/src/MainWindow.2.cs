@@ -46,6 +46,9 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     double WindowWidthForLayout => Bounds.Width > 0 ? Bounds.Width : double.IsFinite(Width) ? Width : 1280.0;
 
+    /// <summary>
+    /// Factories are replaceable so voice input can run without a real microphone or Whisper model.
+    /// </summary>
     internal static Func<IAudioSource> DictationMicrophone
     {
         get => fVP;

@@ -118,8 +118,8 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.AnalyticTableWindow, System.Threading.Tasks.Task<bool>>? fVF;
     AreasWindow? fVI;
     static bool fVJ;
-    static Func<JalteTia.App.Services.Voice.IAudioSource> fVP;
-    static string fVQ;
+    static Func<JalteTia.App.Services.Voice.IAudioSource> fVP = () => new JalteTia.App.Services.Voice.MicrophoneCapture();
+    static string fVQ = JalteTia.App.Services.Voice.SpeechModels.DefaultFolder;
     Avalonia.Controls.Window fVR;
     double? fVS;
     double fVT;
@@ -130,7 +130,7 @@ public partial class MainWindow
     static Func<System.DateTimeOffset> fVd;
     JalteTia.Core.Entities.Insert fVf;
     JalteTia.Geo.Areas.AreaClient? fVi;
-    static Func<string, JalteTia.App.Services.Voice.ISpeechTranscriber> fVp;
+    static Func<string, JalteTia.App.Services.Voice.ISpeechTranscriber> fVp = modelPath => new JalteTia.App.Services.Voice.WhisperTranscriber(modelPath);
     AssistantFiles fVq;
     bool fVr;
     double fVs;
