@@ -32,7 +32,7 @@ public class GeoJobTests
 
 public class GeoSheetJobTests
 {
-    [Fact(Skip = "the built-in stamp designs (GeoStampModels.Factory) do not load: their rows are written as CAPTION=/NAME= pairs that GeoStampRow.ParseSpec does not read, and several rows come from hidden-string getters that return their own names")]
+    [Fact(Skip = "the built-in stamp designs (GeoStampModels.Factory) do not load: GeoStampRow.ParseSpec throws Unknown field (GeoStampRow.cs:203) on their literal rows, written as CAPTION=/NAME= pairs (GeoStampModels.cs:170, \"NAME=PREFIXO\") that nothing in the source reads, and on the signature row of every design, GeoSpec.SignatureArea (EngineeringStrings.cs:1499), a hidden-string getter that answers its own name, as do the Localization.StringTable rows (GetString41, aeZ, BUg...)")]
     public void Sheet_plan_puts_the_area_on_an_abnt_format()
     {
         var session = new JalteTia.Editor.EditorSession(new JalteTia.Core.Model.Document(), new JalteTia.Editor.Scripting.ScriptEditorUi(), () => null!);

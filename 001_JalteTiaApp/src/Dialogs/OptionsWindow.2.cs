@@ -424,7 +424,8 @@ public sealed partial class OptionsWindow : UmbrellaWindow
                 Tab(cpk.iqh.UH(), BuildBearingLabelsTab()),
                 Tab(cpk.iqh.Jo(), BuildExportTab()),
                 Tab(cpk.iqh.acX(), BuildPromptsTab()),
-                Tab(cpk.iqh.CCw(), BuildAdvancedTab())
+                Tab(cpk.iqh.CCw(), BuildAdvancedTab()),
+                Tab(Texts.CadMapsKey, Key())
             },
             SelectedIndex = 1
         };

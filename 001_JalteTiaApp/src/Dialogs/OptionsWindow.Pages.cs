@@ -8,7 +8,7 @@ using JalteTia.Geo.Points;
 
 namespace JalteTia.App.Dialogs;
 
-// Page builders for the engineering, assistant, database, maps key and interface pages.
+// Page builders for the engineering, assistant, database and interface pages (the maps key page is in OptionsWindow.Tabs.cs).
 public sealed partial class OptionsWindow
 {
     # region Engineering
@@ -280,63 +280,6 @@ public sealed partial class OptionsWindow
     /// </summary>
     bool UmbrellaKey => GSM.UmbrellaMapsKeyAvailable?.Invoke() ?? false;
 
-    /// <summary>
-    /// Builds the maps key row; the watermark and tooltips are set first so the row shows the
-    /// stored state before any input.
-    /// </summary>
-    Control Key()
-    {
-        DataSourceKey();
-        Button test = new() { Name = Texts.CadMapsKeyTest, Content = Texts.DbTest };
-        test.Click += TestMapsKeyClick;
-        KeyFolder.Click += OpenKeyFolder;
-        foreach (TextBox box in new[] { KeyBox, KeyBox2, KeyBox3, KeyBox4 })
-            ToolTip.SetTip(box, Texts.CadMapsKeyTip);
-        MapsKeyBox.Width = MapsKeyBoxWidth;
-        return Row(Texts.CadMapsKey, [MapsKeyBox, test, KeyFolder]);
-    }
-
-    /// <summary>
-    /// Refreshes the key row from stored state; only the last characters of a stored key are shown,
-    /// never the key itself.
-    /// </summary>
-    void DataSourceKey()
-    {
-        string tail = GSM.MapsKeyTail?.Invoke();
-        bool region = UmbrellaKey;
-        MapsKeyBox.Watermark = tail is not null ? Texts.DbStored + tail + Texts.LastFour
-                               : region ? Texts.DbRegional : Texts.DbEmbedded;
-        // The key folder button opens only when a key is stored.
-        KeyFolder.IsEnabled = tail is not null;
-        ToolTip.SetTip(KeyFolder, region ? Texts.CadMapsKeyFolderTip : Texts.CadNoTrialFolderTip);
-        TestStatus.Text = region ? Texts.DbChecksRegional : Texts.DbChecksEmbedded;
-        string hint = region ? Texts.CadMapsHintRegional : Texts.CadMapsHintEmbedded;
-        ToolTip.SetTip(TestStatus, hint);
-        ToolTip.SetTip(MapsKeyBox, hint);
-    }
-
-    /// <summary>
-    /// Saves a typed maps key. An empty box or a missing save callback counts as success, so
-    /// closing the dialog is never blocked.
-    /// </summary>
-    bool Save()
-    {
-        if (string.IsNullOrWhiteSpace(MapsKeyBox.Text) || GSM.SaveMapsKey is not { } save) return true;
-        // The callback returns an error text on failure and null on success.
-        string error = save(MapsKeyBox.Text.Trim());
-        if (error is not null)
-        {
-            // On failure the typed key stays in the box so the user can correct it, and false
-            // keeps the dialog open.
-            MapsKeySaveStatus.Text = error;
-            return false;
-        }
-        // The box is cleared after saving, and the refresh shows the new stored tail as the
-        // watermark.
-        MapsKeyBox.Text = string.Empty;
-        DataSourceKey();
-        return true;
-    }
     #endregion
 
     #region Personalization

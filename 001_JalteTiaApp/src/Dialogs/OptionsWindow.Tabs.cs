@@ -294,6 +294,57 @@ public sealed partial class OptionsWindow
             _bblStatus);
     }
 
+    /// <summary>
+    /// Builds the maps key page; the watermark and tooltips are set first so the row shows the
+    /// stored state before any input.
+    /// </summary>
+    Control Key()
+    {
+        DataSourceKey();
+        Button test = new() { Name = Texts.CadMapsKeyTest, Content = Texts.DbTest };
+        test.Click += GQQ;
+        return SectionPages(Section(Texts.CadMapsKey), Detail(Texts.CadMapsKey, _mapsKeyBox, test), _mapsKeyStatus);
+    }
+
+    /// <summary>
+    /// Refreshes the key row from stored state; only the last characters of a stored key are shown,
+    /// never the key itself.
+    /// </summary>
+    void DataSourceKey()
+    {
+        string tail = _host.MapsKeyTail?.Invoke();
+        bool region = UmbrellaKey;
+        _mapsKeyBox.Watermark = tail is not null ? Texts.DbStored + tail + Texts.LastFour
+                               : region ? Texts.DbRegional : Texts.DbEmbedded;
+        _mapsKeyStatus.Text = region ? Texts.DbChecksRegional : Texts.DbChecksEmbedded;
+        string hint = region ? Texts.CadMapsHintRegional : Texts.CadMapsHintEmbedded;
+        ToolTip.SetTip(_mapsKeyStatus, hint);
+        ToolTip.SetTip(_mapsKeyBox, hint);
+    }
+
+    /// <summary>
+    /// Saves a typed maps key. An empty box or a missing save callback counts as success, so
+    /// closing the dialog is never blocked.
+    /// </summary>
+    bool Save()
+    {
+        if (string.IsNullOrWhiteSpace(_mapsKeyBox.Text) || _host.SaveMapsKey is not { } save) return true;
+        // The callback returns an error text on failure and null on success.
+        string error = save(_mapsKeyBox.Text.Trim());
+        if (error is not null)
+        {
+            // On failure the typed key stays in the box so the user can correct it, and false
+            // keeps the dialog open.
+            _mapsKeyStatus.Text = error;
+            return false;
+        }
+        // The box is cleared after saving, and the refresh shows the new stored tail as the
+        // watermark.
+        _mapsKeyBox.Text = string.Empty;
+        DataSourceKey();
+        return true;
+    }
+
     private static int IndexOr0(int index) => Math.Max(0, index);
 
     private static string Number(double value) => value.ToString(CultureInfo.InvariantCulture);

@@ -306,7 +306,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         OptionsState? state = TryBuildState();
         // Validation of file associations runs only when a state was built. Either failure keeps
         // the dialog open.
-        if (state is null || !ValidateFileAssociations())
+        if (state is null || !ValidateFileAssociations() || !Save())
         {
             return;
         }

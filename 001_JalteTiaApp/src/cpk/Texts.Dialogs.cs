@@ -159,6 +159,7 @@ internal sealed partial class Texts
     public const string LandRStamp = nameof(LandRStamp);
     public const string LandRStampHint = nameof(LandRStampHint);
     public const string LandRStampPreset = nameof(LandRStampPreset);
+    public const string LastFour = nameof(LastFour);
     public const string Language = nameof(Language);
     public const string Line = nameof(Line);
     public const string LineUnit = nameof(LineUnit);
