@@ -17,6 +17,8 @@ public class DictationTests
     [Fact]
     public async Task First_press_without_a_model_ends_in_the_download_failure()
     {
+        // The model download stays on this machine: its requests go to a closed loopback port.
+        System.Net.Http.HttpClient.DefaultProxy = new System.Net.WebProxy("http://127.0.0.1:9");
         MainWindow.DictationMicrophone = () => new QuietMicrophone();
         var dictation = new Dictation(MainWindow.DictationMicrophone, MainWindow.DictationTranscriber, new SpeechModels(MainWindow.DictationFolder));
 
