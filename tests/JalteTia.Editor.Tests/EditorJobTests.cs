@@ -214,6 +214,23 @@ public sealed class EditorJobTests
     }
 
     [Fact]
+    public async Task Drafting_GridTakesATypedSpacing()
+    {
+        var (_, s, ui) = NewSession();
+        await Run<GridCommand>(s, ui, "7");
+        Assert.Equal(7, s.Drafting.GridUnit);
+    }
+
+    [Fact]
+    public async Task Drafting_SnapDesligadoTurnsSnapOff()
+    {
+        var (_, s, ui) = NewSession();
+        s.Drafting.SnapMode = true;
+        await Run<SnapCommand>(s, ui, "DE");
+        Assert.False(s.Drafting.SnapMode);
+    }
+
+    [Fact]
     public void Registry_EveryCommandNameIsUniqueAndFindsItsCommand()
     {
         var names = EditorCommands.All.Select(c => c.Name).ToList();

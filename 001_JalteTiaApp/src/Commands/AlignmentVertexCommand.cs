@@ -14,7 +14,7 @@ namespace JalteTia.App.Commands;
 public sealed class AlignmentVertexCommand : CadCommand
 {
     private static readonly KeywordList Types = KeywordList.Parse(
-        "F,Cr,T I");
+        "F/Cr/T I");
 
     public override string Name => "ALIGN";
     public override string Description =>

@@ -383,11 +383,11 @@ public sealed class WorkspaceCommand : CadCommand
     public override string Description => "Navega entre os espaços de trabalho";
 
     /// <summary>
-    /// Parse takes the display text with its bracketed default, plus the space-separated keywords
+    /// Parse takes the display text with its bracketed default, plus the slash-separated keywords
     /// that Match accepts.
     /// </summary>
     private static readonly JalteTia.Editor.Input.KeywordList Keywords =
-        JalteTia.Editor.Input.KeywordList.Parse("[Lista/Novo/Guardar/Eliminar]<Lista>: ", "Lista Novo Guardar Eliminar");
+        JalteTia.Editor.Input.KeywordList.Parse("[Lista/Novo/Guardar/Eliminar]<Lista>: ", "LISTA/NOVO/GUARDAR/ELIMINAR");
 
     public override async Task ExecuteAsync(CommandContext context)
     {

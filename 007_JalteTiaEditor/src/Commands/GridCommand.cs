@@ -8,7 +8,7 @@ public sealed class GridCommand : EditorCommand
 {
     private static readonly KeywordList SettingsKeywords = KeywordList.Parse(
         "[_LiGada/DesLigada/REadaptar/LimitaSubdivisão/EspaçoGrade/LinhasPrincipais/COmportamento/Limites/Ucs]",
-        "_On Off _Fit _Subdiv _Spacing _Major _Adaptive _Limits _Follow");
+        "_On/Off/_Fit/_Subdiv/_Spacing/_Major/_Adaptive/_Limits/_Follow");
 
     public const string MajorPrompt = "Especificar linhas da grade por linha principal";
     public const string AdaptivePrompt = "Ativar comportamento adaptável? [Sim/Não]";

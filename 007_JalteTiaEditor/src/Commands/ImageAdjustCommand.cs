@@ -15,7 +15,7 @@ public sealed class ImageAdjustCommand : EditorCommand
     public override string LocalName => _commandLine ? "-IMAGEADJUST" : "IMAGEADJUST";
     public override IReadOnlyList<string> Aliases => _commandLine ? Array.Empty<string>() : new[] { "IA" };
     public override string Description => _commandLine ? "Commandline image adjust" : "Adjust raster-image brightness, contrast and fade";
-    private static readonly KeywordList Keywords = KeywordList.Parse("Brightness Contrast Fade", "B C F");
+    private static readonly KeywordList Keywords = KeywordList.Parse("Brightness/Contrast/Fade", "Brightness/Contrast/Fade");
 
     public override async Task RunAsync(EditorSession s)
     {

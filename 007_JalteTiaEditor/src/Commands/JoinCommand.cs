@@ -27,7 +27,7 @@ public sealed class JoinCommand : EditorCommand
     public const string ArcToCircle = "Arco convertido para um círculo.";
     public const string FormsCircle = "Segmentos de arcos combinados formam um círculo. Converter para um círculo? [Sim/Não] <Sim>:";
     private static readonly KeywordList ConvertToCircleKeywords = KeywordList.Parse(FormsCircle, "Sim/Não");
-    private static readonly KeywordList CloseKeywords = KeywordList.Parse(ArcsPrompt, "Fechar");
+    private static readonly KeywordList CloseKeywords = KeywordList.Parse("Fechar", "Fechar");
     private const double JoinTolerance = 1e-8;
 #pragma warning restore CA1863
 #pragma warning restore S103, CA3076

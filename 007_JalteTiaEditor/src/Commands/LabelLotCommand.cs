@@ -18,14 +18,14 @@ namespace JalteTia.Editor.Commands;
 public sealed class LabelLotCommand : EditorCommand
 {
 	private static readonly KeywordList PickKeywords = KeywordList.Parse(
-		"Seleccionar Cuadra Numero Formato Escala Medidas Divisoria",
-		"Seleccionar Cuadra Número Formato Escala Medidas Divisoria");
+		"Seleccionar/Cuadra/Número/Formato/Escala/Medidas/Divisoria",
+		"Seleccionar/Cuadra/Numero/Formato/Escala/Medidas/Divisoria");
 
-	private static readonly KeywordList YesNo = KeywordList.Parse("Yes No", "Si No");
+	private static readonly KeywordList YesNo = KeywordList.Parse("Si/No", "Yes/No");
 
-	private static readonly KeywordList FormatMode = KeywordList.Parse("Numero Esquina", "Número Esquina");
+	private static readonly KeywordList FormatMode = KeywordList.Parse("Número/Esquina", "Numero/Esquina");
 
-	private static readonly KeywordList FrontMethod = KeywordList.Parse("Linea Polisegmentos", "Línea Polisegmentos");
+	private static readonly KeywordList FrontMethod = KeywordList.Parse("Línea/Polisegmentos", "Linea/Polisegmentos");
 
 	private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 

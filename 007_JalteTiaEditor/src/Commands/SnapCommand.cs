@@ -15,7 +15,7 @@ public sealed class SnapCommand : EditorCommand
     public override string Description => "Encaixe dos cliques: intervalo do encaixe, X e Y.";
 
     private static readonly KeywordList SnapKeywords =
-        KeywordList.Parse("ATivado/DEsligado/IGualAGrade", "AT/DE/IG");
+        KeywordList.Parse("ATivado/DEsligado/IGualAGrade", "Ativado/Desligado/IGualAGrade");
     private static readonly KeywordList TypeKeywords = KeywordList.Parse("Grade/Polar", "G/P");
     private static readonly KeywordList IsometricKeywords = KeywordList.Parse("Sim/Nao", "S/N");
 

@@ -88,7 +88,7 @@ public sealed class PointGroupDisplayCommand : EditorCommand
         PromptResult showResult = await s.GetKeywordAsync(new KeywordPrompt
         {
             Message = "Show the points and their numbers?",
-            Keywords = KeywordList.Parse("Show Hide", "Show Hide"),
+            Keywords = KeywordList.Parse("Show/Hide", "Show/Hide"),
             Default = "Show",
         });
 

@@ -49,8 +49,8 @@ public sealed class LoteamentoStyleCommand : EditorCommand
         // Shown keywords capitalise the first letter, and global keywords keep the raw preset
         // names. Every preset name must be non-empty.
         var opts = KeywordList.Parse(
-            string.Join('|', LoteamentoStyle.Presets.Select(p => char.ToUpperInvariant(p.Value[0]) + p.Value[1..])),
-            string.Join('|', LoteamentoStyle.Presets.Select(p => p.Value)));
+            string.Join('/', LoteamentoStyle.Presets.Select(p => char.ToUpperInvariant(p.Value[0]) + p.Value[1..])),
+            string.Join('/', LoteamentoStyle.Presets.Select(p => p.Value)));
         var kw = await s.GetKeywordAsync(new KeywordPrompt
         {
             Message = $"Estilo dos lotes [{opts.Display}] (atual: {current.Preset}): ",

@@ -28,14 +28,14 @@ public sealed class ReurbLotCommand : EditorCommand
     /// <summary>The popup help.</summary>
     public override string Description => ReurbForms.Help('L');
 
-    private static readonly KeywordList PickKeywords = KeywordList.Parse("Selecionar / Quadra / Lote / Uso lote",
-        "Selecionar / Quadra / Lote / Uso");
+    private static readonly KeywordList PickKeywords = KeywordList.Parse("Selecionar/Quadra/Lote/Uso lote",
+        "Selecionar/Quadra/Lote/Uso");
 
-    private static readonly KeywordList ClashKeywords = KeywordList.Parse("Renumber / NExt / Keep",
-        "Renumber / NExt / Keep");
+    private static readonly KeywordList ClashKeywords = KeywordList.Parse("Renumber/NExt/Keep",
+        "Renumber/NExt/Keep");
 
-    private static readonly KeywordList UseKeywords = KeywordList.Parse("Residential / Commercial / Institutional / MIXED",
-        "Residential / Commercial / Institutional / MIXED");
+    private static readonly KeywordList UseKeywords = KeywordList.Parse("Residential/Commercial/Institutional/MIXED",
+        "Residential/Commercial/Institutional/MIXED");
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 

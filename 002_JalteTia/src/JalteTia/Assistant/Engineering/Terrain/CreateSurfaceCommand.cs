@@ -40,7 +40,7 @@ public sealed class CreateSurfaceCommand : EditorCommand
         var k = await s.GetKeywordAsync(new KeywordPrompt
         {
             Message = "加入點來源 [點群(G)/編碼(C)/圖層(L)/選擇(S)/檔案(F)/完成(E)] <完成>: ",
-            Keywords = KeywordList.Parse("完成 編碼 圖層 點群 選擇 檔案", "End Code Layer Group Select File"),
+            Keywords = KeywordList.Parse("End/Code/Layer/Group/Select/File", "完成/編碼/圖層/點群/選擇/檔案"),
             Default = "完成",
         });
         if (k.IsCancel) return;

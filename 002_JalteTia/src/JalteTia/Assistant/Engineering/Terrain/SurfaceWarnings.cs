@@ -30,7 +30,7 @@ public static class SurfaceWarnings
         var pr = await s.GetKeywordAsync(new KeywordPrompt
         {
             Message = string.Create(Inv, $"Dense contours (≈{est:N0} labels). Auto-thin the model area? "),
-            Keywords = KeywordList.Parse("Area", "Skip"),
+            Keywords = KeywordList.Parse("Area/Skip"),
             Default = bounds is null ? "Skip" : "Area"
         });
         if (pr.IsCancel) return null;
