@@ -25,7 +25,7 @@ namespace JalteTia.Editor.Commands;
 public sealed class DimEditCommand : EditorCommand
 {
     private static readonly KeywordList type = KeywordList.Parse(
-        $"{Strings.NEW},{Strings.ROTATED},{Strings.OBLIQUE},{Strings.HOME_KEYWORD}",
+        $"{Strings.NEW}/{Strings.ROTATED}/{Strings.OBLIQUE}/{Strings.HOME_KEYWORD}",
         $"{Strings.NEW}/{Strings.ROTATED}/{Strings.OBLIQUE}/{Strings.HOME_KEYWORD}");
 
     /// <inheritdoc />
@@ -132,7 +132,7 @@ public sealed class DimEditCommand : EditorCommand
 public sealed class DimTeditCommand : EditorCommand
 {
     private static readonly KeywordList suboptions = KeywordList.Parse(
-        $"{Strings.LEFT},{Strings.RIGHT},{Strings.CENTER},{Strings.HOME_KEYWORD},{Strings.DIMEDIT_ANGLE}",
+        $"{Strings.LEFT}/{Strings.RIGHT}/{Strings.CENTER}/{Strings.HOME_KEYWORD}/{Strings.DIMEDIT_ANGLE}",
         $"{Strings.LEFT}/{Strings.RIGHT}/{Strings.CENTER}/{Strings.HOME_KEYWORD}/{Strings.DIMEDIT_ANGLE}");
 
     /// <inheritdoc />
