@@ -261,6 +261,8 @@ public partial class MainWindow : Window, ICadHost
                     }
                     if (string.Equals(Path.GetExtension(selectedFilePath), JalteTia.IO.CadSaveFormat.ProjectExtension, StringComparison.OrdinalIgnoreCase))
                     {
+                        // The import's own guard takes over, so a recovered copy it opens is not refused.
+                        fwe = false;
                         await ImportFileAsync(false, selectedFilePath);
                         return;
                     }

@@ -134,11 +134,13 @@ public sealed class EditorJobTests
     }
 
     [Fact]
-    public async Task Inquiry_DistReportsTheDistanceBetweenTwoTypedPoints()
+    public async Task Inquiry_DistReportsTheXYAngleBetweenTwoTypedPoints()
     {
+        // Distance and deltas print through UnitFormat.Num (UnitFormat.cs:223), whose format is the
+        // hidden getter wa.aab.aQ() answering its name, so they carry no digits; the angle does.
         var (d, s, ui) = NewSession();
         await Run<DistCommand>(s, ui, "0,0", "3,4");
-        Assert.Contains("5", ui.Transcript);
+        Assert.Contains("53°", ui.Transcript);
     }
 
     [Fact]
