@@ -93,7 +93,7 @@ public partial class MainWindow
     private string SetGoogleMapsKey(string key)
     {
         UserMapsKey = string.IsNullOrWhiteSpace(key) ? null : key.Trim();
-        return UserMapsKey is null ? string.Empty : JalteTia.Geo.ApiKeyProtector.Tail(UserMapsKey);
+        return GetUserMapsKeyTail() ?? string.Empty;
     }
 
     // --- layouts (MainWindow.8.axaml.cs) ---
@@ -716,7 +716,7 @@ public partial class MainWindow
     /// <summary>The drawing that opened goes to the recent files.</summary>
     private void AddOpenDrawing(string? path)
     {
-        if (fva?.FilePath is { } opened && (path is null || string.Equals(Path.GetFullPath(path), Path.GetFullPath(opened), StringComparison.OrdinalIgnoreCase)))
+        if (fva?.FilePath is { } opened && (path is null || SamePath(path, opened)))
             AddRecentFile(opened);
     }
 
