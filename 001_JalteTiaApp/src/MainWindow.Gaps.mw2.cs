@@ -285,11 +285,7 @@ public partial class MainWindow
         ConfigurarSituacaoAsync(document, path, GeoGlebas.All(document), this, owner);
 
     /// <summary>The stamp is drawn again with the drawing's model.</summary>
-    private Task RebuildStampAsync(Document doc, EditorSession view)
-    {
-        WriteLine(GeoSheet.ChangeStamp(view, GeoSheet.StampModelOf(doc)?.Id ?? GeoStampModels.UserDefault, false).Plan.Summary);
-        return Task.CompletedTask;
-    }
+    private Task RebuildStampAsync(Document doc, EditorSession view) => ReplaceStampsAsync(doc, view, false);
 
     private Task GenerateStampsAsync(Document doc, EditorSession view, IReadOnlyList<GeoGleba> glebas) => RebuildStampAsync(doc, view);
 

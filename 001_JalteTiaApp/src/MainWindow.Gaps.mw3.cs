@@ -488,17 +488,8 @@ public partial class MainWindow
         GeoAction(new GeoPanelAction(GeoPanelActionKind.Edit, target));
 
     /// <summary>Whether <paramref name="point"/> lies inside the ring (even-odd rule, plan view).</summary>
-    internal static bool PieceContains(IReadOnlyList<Vector3d> ring, Vector3d point)
-    {
-        bool inside = false;
-        for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
-        {
-            if ((ring[i].Y > point.Y) != (ring[j].Y > point.Y)
-                && point.X < (ring[j].X - ring[i].X) * (point.Y - ring[i].Y) / (ring[j].Y - ring[i].Y) + ring[i].X)
-                inside = !inside;
-        }
-        return inside;
-    }
+    internal static bool PieceContains(IReadOnlyList<Vector3d> ring, Vector3d point) =>
+        JalteTia.Editor.Lots.LotGeometry.Contains(ring, point);
 
     // ---- options and project ---------------------------------------------------------------
 
