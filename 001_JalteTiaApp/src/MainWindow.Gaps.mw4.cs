@@ -194,7 +194,7 @@ public partial class MainWindow
     /// <summary>The documents panel's "urban files": the urban property's documents.</summary>
     private Task GenerateUrbanFilesAsync()
     {
-        fVW.Submit(new JalteTia.Assistant.Engineering.Urban.UrbanExportCommand().Name);
+        fVW.Submit(CmdUrbanSubmit);
         return Task.CompletedTask;
     }
 
@@ -305,7 +305,7 @@ public partial class MainWindow
     /// <summary>A recent-file card without a cached thumbnail: the drawing is read and its thumbnail rendered.</summary>
     private void RenderAndCachePngIfMissing(string path, string pngPath)
     {
-        if (File.Exists(pngPath) || !File.Exists(path) || fVw.LoadError != null) return;
+        if (!File.Exists(path) || fVw.LoadError != null) return;
         try
         {
             if (DrawingFiles.Read(path) is not { } document) return;
@@ -363,9 +363,10 @@ public partial class MainWindow
     private void ApplyQuickPropertiesListValue()
     {
         var types = PropertyPalette.TypeList(GaW.Selection);
-        int index = types.Select(t => t.DisplayName).ToList().IndexOf(_quickPropertiesListValue ?? string.Empty);
+        var names = types.Select(t => t.DisplayName).ToList();
+        int index = names.IndexOf(_quickPropertiesListValue ?? string.Empty);
         if (index < 0) return;
-        ShowQuickProperties(types[index].Members, [.. types.Select(t => t.DisplayName)], index);
+        ShowQuickProperties(types[index].Members, names, index);
     }
 
     /// <summary>LWDISPLAY: whether lines are drawn with their weights.</summary>
@@ -430,7 +431,7 @@ public partial class MainWindow
         var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
             AllowMultiple = false,
-            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Text") { Patterns = ["*.txt"] }],
+            FileTypeFilter = [TextFilter3],
         });
         if (files.Count == 0 || files[0].TryGetLocalPath() is not { } path || !GaZ.IsEditing) return;
         GaZ.Insert(await File.ReadAllTextAsync(path));

@@ -367,7 +367,7 @@ public partial class MainWindow
     /// <summary>Copies a recovered drawing to a path the user picks; true once copied.</summary>
     private async Task<bool> SaveRecoveryItemAsAsync(RecoveryItem item)
     {
-        string? target = PickRecoverySavePath is { } pick ? await pick(item) : await PickSaveFilePathAsync(item.Drawing);
+        string? target = await (PickRecoverySavePath ?? AskRecoverySavePathAsync)(item);
         if (string.IsNullOrEmpty(target)) return false;
         System.IO.File.Copy(item.Path, target, true);
         return true;
