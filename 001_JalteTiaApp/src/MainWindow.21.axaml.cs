@@ -649,7 +649,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string GetViewTwistText()
     {
-        return (GaW.Viewport.Twist * 180 / Math.PI).ToString(cpk.iqh.rQ(), CultureInfo.InvariantCulture);
+        return RadiansToDegrees(GaW.Viewport.Twist).ToString(cpk.iqh.rQ(), CultureInfo.InvariantCulture);
     }
 
     internal static Button CreateOverlayButton(string name, string iconKind, string toolTip, Action action)

@@ -375,7 +375,7 @@ public partial class MainWindow : Window, ICadHost
             Center();
             // The choice between building a fresh snapshot and reusing an existing one depends on
             // CacheLog.IncludeImageSizes.
-            DisplayList value = CacheLog.IncludeImageSizes ? DisplayListBuilderFor(true).Build(fva, GaW.DisplayList?.Space ?? fva.ModelSpace) : DisplayListBuilderFor().Build(fva, GaW.DisplayList?.Space ?? fva.ModelSpace);
+            DisplayList value = DisplayListBuilderFor(CacheLog.IncludeImageSizes).Build(fva, GaW.DisplayList?.Space ?? fva.ModelSpace);
             ConcurrentDictionary<string, PaneRender> panes = _paneRenders;
             using CancellationTokenSource cancellation = new CancellationTokenSource();
             // Bh runs on a worker thread so the UI stays responsive while the backdrop is built.

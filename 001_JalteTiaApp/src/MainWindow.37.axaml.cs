@@ -30,22 +30,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task PickPropertyColor(PropertyRow row)
     {
-        WindowColor initial;
-        // When parsing fails, current still holds its default, and the else branch reads its
-        // Method and Index.
-        if (PropertyPalette.TryParseColor(row.OriginalValue, out var current) && current.Method == ColorMethod.TrueColor)
-        {
-            initial = WindowColor.FromRgb(current.Rgb.R, current.Rgb.G, current.Rgb.B);
-        }
-        else
-        {
-            // The index is used only for an ACI colour in 1..255; a missing or unparsed value, or
-            // any other method, starts the picker at 7.
-            int index = current.Method == ColorMethod.Index && current.Index >= 1 && current.Index <= 255
-                ? current.Index
-                : 7;
-            initial = WindowColor.FromAci(index);
-        }
+        WindowColor initial = row.WindowColor;
 
         // An assigned SelectPropertyColor replaces the built-in picker dialog.
         Func<WindowColor, Task<WindowColor?>> picker = SelectPropertyColor ?? PickWindowColorAsync;

@@ -207,9 +207,8 @@ public partial class MainWindow : Window, ICadHost
                 {
                     // A replacement outline rewrites the lot polyline's vertices in place and
                     // forces it closed before the lot data is written to it.
-                    var vertices = outline;
                     polyline.Vertices.Clear();
-                    polyline.Vertices.AddRange(vertices.Vertices.Select((vertex, i) => new PolylineVertex(vertex, vertices.Bulges[i])));
+                    polyline.Vertices.AddRange(outline.Vertices.Select((vertex, i) => new PolylineVertex(vertex, outline.Bulges[i])));
                     polyline.IsClosed = true;
                     tx.Modify(polyline, (BlockDefinition)null);
                 }
@@ -230,12 +229,11 @@ public partial class MainWindow : Window, ICadHost
             }
             else
             {
-                var vertices = outline;
                 if (perimeter && outline != null)
                 {
                     var boundary = nucleus.Value.Item1;
                     boundary.Vertices.Clear();
-                    boundary.Vertices.AddRange(vertices.Vertices.Select((vertex, i) => new PolylineVertex(vertex, vertices.Bulges[i])));
+                    boundary.Vertices.AddRange(outline.Vertices.Select((vertex, i) => new PolylineVertex(vertex, outline.Bulges[i])));
                     boundary.IsClosed = true;
                     tx.Modify(boundary, (BlockDefinition)null);
                 }

@@ -74,20 +74,19 @@ public sealed class UpdateWindow : UmbrellaWindow
     private async void OnCheckClick(object? sender, RoutedEventArgs e)
     {
         if (_check is null) return;
+        await RunCheckAsync(_check);
+    }
+
+    /// <summary>Runs the given check at once and shows its result.</summary>
+    public async void StartCheck(UpdateChecker checker) => await RunCheckAsync(checker.CheckAsync);
+
+    private async Task RunCheckAsync(Func<Task<UpdateInfo>> check)
+    {
         _checkButton.IsEnabled = false;
         _status.Text = "Checking...";
         // The button is re-enabled only after the check returns; if the check throws, it stays
         // disabled and the status keeps reading "Checking...".
-        Refresh(await _check());
-        _checkButton.IsEnabled = true;
-    }
-
-    /// <summary>Runs the given check at once and shows its result.</summary>
-    public async void StartCheck(UpdateChecker checker)
-    {
-        _checkButton.IsEnabled = false;
-        _status.Text = "Checking...";
-        Refresh(await checker.CheckAsync());
+        Refresh(await check());
         _checkButton.IsEnabled = true;
     }
 }

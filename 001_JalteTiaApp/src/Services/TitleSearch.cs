@@ -159,9 +159,7 @@ public static class TitleSearch
         // Title words must match the command exactly and case-sensitively. Unlike Search, nothing
         // is folded here.
         string? title = topics.FirstOrDefault(t =>
-            t.Title.Split(new[] { ' ', '(', ')', ',', '/', '-', '.' }, StringSplitOptions.RemoveEmptyEntries)
-                .Any(w => string.Equals(w, command, StringComparison.Ordinal)
-                       || (localName is not null && string.Equals(w, localName, StringComparison.Ordinal))))?.Title;
+            ManualTopicMatches(t, command) || (localName is not null && ManualTopicMatches(t, localName)))?.Title;
 
         title ??= topics.FirstOrDefault(t =>
                 t.Title == Strings.ApiConventionsTopic
