@@ -714,7 +714,7 @@ public sealed class Document
     public void FlushUndoGroup() => Undo.EndGroup();
 
     /// <summary>The layer of the given name, if the drawing has one.</summary>
-    public bool TryGet(string name, out Layer? layer) => (layer = Layers[name]) is not null;
+    public bool TryGet(string name, out Layer? layer) => Layers.TryGet(name, out layer);
 
     /// <summary>What keeps the drawing whole while a copy of it is taken: the document itself.</summary>
     public Document IntegrityGuardian => this;

@@ -280,5 +280,5 @@ public static class Descritivo
 
     /// <summary>The description paragraphs a confrontante group gives under the state's templates (none when its text is empty).</summary>
     public static List<string> Paragraphs(GeoState state, GeoConfrontanteGroup group) =>
-        [.. new[] { Of(group.Data, TemplatesOf(state)).Text }.Where(text => text.Length > 0)];
+        Of(group.Data, TemplatesOf(state)).Text is { Length: > 0 } text ? [text] : [];
 }

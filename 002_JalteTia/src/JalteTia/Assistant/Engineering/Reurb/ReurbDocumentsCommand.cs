@@ -33,35 +33,21 @@ public sealed class ReurbDocumentsCommand : EditorCommand
 
     public override async Task RunAsync(EditorSession s)
     {
-        var doc = s.Document;
-        // Everything in the package belongs to a nucleus.
-        if (ReurbStore.Nucleus(doc) is not { } nucleus) { s.Ui.WriteLine(Strings.reurb_no_nucleus); return; }
-
-        var request = new ReurbDocRequest { Folder = DefaultFolder(doc), OccupantList = true, Crf = true };
-        var job = ReurbDocuments.Prepare(doc, request, ReurbOccupancy.All(doc, nucleus.Nucleus));
-        ReurbDocResult result;
-        try
-        {
-            result = await s.WorkAsync(StringTable.ReurbDocsWorking(), w => ReurbDocuments.Run(job, w), true);
-        }
-        catch (OperationCanceledException) { s.Ui.WriteLine(Strings.interrupted); return; }
-
-        foreach (var p in result.Problems) s.Ui.WriteLine(p);
-        LastFiles = result.Files;
+        if (await GenerateAsync(s, folder => new ReurbDocRequest { Folder = folder, OccupantList = true, Crf = true }) is not { } result) return;
         foreach (var f in result.Files) s.Ui.WriteLine(Strings.reurb_wrote + f);
     }
 
     /// <summary>
-    /// One lot's documents (the panel's "current" button): the package limited to that lot. Null when
-    /// there is no nucleus, the run is interrupted or nothing was written; the flag says whether the
-    /// single file itself (rather than its folder) is to be opened.
+    /// Writes the package <paramref name="request"/> asks for (given the nucleus's folder) and reports its
+    /// problems; null when there is no nucleus or the run is interrupted.
     /// </summary>
-    public static async Task<(ReurbDocResult Result, bool OpenFile)?> GenerateSingleAsync(EditorSession s, ReurbSingle single)
+    private static async Task<ReurbDocResult?> GenerateAsync(EditorSession s, Func<string, ReurbDocRequest> request)
     {
         var doc = s.Document;
+        // Everything in the package belongs to a nucleus.
         if (ReurbStore.Nucleus(doc) is not { } nucleus) { s.Ui.WriteLine(Strings.reurb_no_nucleus); return null; }
-        var request = new ReurbDocRequest { Folder = DefaultFolder(doc), Lots = [single.Lot], PerimeterMemorial = false, GeneralPlan = false };
-        var job = ReurbDocuments.Prepare(doc, request, ReurbOccupancy.All(doc, nucleus.Nucleus));
+
+        var job = ReurbDocuments.Prepare(doc, request(DefaultFolder(doc)), ReurbOccupancy.All(doc, nucleus.Nucleus));
         ReurbDocResult result;
         try
         {
@@ -71,6 +57,17 @@ public sealed class ReurbDocumentsCommand : EditorCommand
 
         foreach (var p in result.Problems) s.Ui.WriteLine(p);
         LastFiles = result.Files;
-        return result.Files.Count == 0 ? null : (result, result.Files.Count == 1);
+        return result;
+    }
+
+    /// <summary>
+    /// One lot's documents (the panel's "current" button): the package limited to that lot. Null when
+    /// there is no nucleus, the run is interrupted or nothing was written; the flag says whether the
+    /// single file itself (rather than its folder) is to be opened.
+    /// </summary>
+    public static async Task<(ReurbDocResult Result, bool OpenFile)?> GenerateSingleAsync(EditorSession s, ReurbSingle single)
+    {
+        var result = await GenerateAsync(s, folder => new ReurbDocRequest { Folder = folder, Lots = [single.Lot], PerimeterMemorial = false, GeneralPlan = false });
+        return result is null || result.Files.Count == 0 ? null : (result, result.Files.Count == 1);
     }
 }
