@@ -66,6 +66,10 @@ public sealed class AlignmentVertexCommand : CadCommand
             Keywords = Types,
             Default = "T I",
         });
+        if (type.IsCancel)
+        {
+            return;
+        }
 
         var vertex = VirtualVertices.Alignment(
             document,
