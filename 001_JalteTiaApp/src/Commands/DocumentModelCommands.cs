@@ -38,9 +38,9 @@ public sealed class GeoTextStylesCommand : CadCommand
         // Leading underscores are removed before matching, so "_LIST", "LIST" and "__N" compare
         // alike. The check itself is on the upper-cased form.
         var key = t.TrimStart('_').ToUpperInvariant();
-        // An empty entry opens the list, and so do "LISTA", "N" and "S". "LIST" as shown in the
-        // prompt is not among them; it is passed on as an instance name.
-        bool list = key.Length == 0 || key == "LISTA" || key == "N" || key == "S";
+        // An empty entry opens the list, and so do "LIST" as shown in the prompt, "LISTA", "N"
+        // and "S".
+        bool list = key.Length == 0 || key == "LIST" || key == "LISTA" || key == "N" || key == "S";
         // A null argument asks the host for the list view. Otherwise the trimmed text goes on as
         // typed, underscores and case kept, so "_Foo" arrives with its underscore.
         await context.Host.GeoTextStylesAsync(list ? null : t);
@@ -394,10 +394,8 @@ public sealed class WorkspaceCommand : CadCommand
         var input = await context.GetStringAsync("ESPAÇO " + Keywords.Display + ": ");
         if (input == null) return;
         var text = input.Trim();
-        // Empty input becomes "RESERVADO", which no case below matches, so it falls to the default
-        // branch and loads a workspace by name. It never reaches the LISTA branch, even though the
-        // prompt shows <Lista> as the default.
-        var mode = text.Length == 0 ? "RESERVADO" : Keywords.Match(text);
+        // Empty input becomes "LISTA", the default the prompt shows as <Lista>.
+        var mode = text.Length == 0 ? "LISTA" : Keywords.Match(text);
         // A null from Match means the text fits none of the keywords. The options are listed and
         // the command ends without asking for a name.
         if (mode == null) { context.WriteLine("Opção: Lista | Novo | Guardar | Eliminar"); return; }
@@ -427,7 +425,7 @@ public sealed class WorkspaceCommand : CadCommand
             case "ELIMINAR":
                 context.WriteLine(context.Host.DeleteWorkspace(name) ? "Espaço '" + name + "' eliminado." : "Espaço '" + name + "' não encontrado.");
                 break;
-            // This branch covers NOVO, the empty-input mode and any other matched keyword. All of
+            // This branch covers NOVO and any other matched keyword. All of
             // them go through SetWorkspace, and a false result is reported as "not found".
             default:
                 context.WriteLine(context.Host.SetWorkspace(name) ? "Espaço '" + name + "' carregado." : "Espaço '" + name + "' não encontrado.");
