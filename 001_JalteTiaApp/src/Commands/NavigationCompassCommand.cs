@@ -7,7 +7,7 @@ public sealed class NavigationCompassCommand : CadCommand
 
     public override async Task ExecuteAsync(CommandContext context)
     {
-        string? expression = await context.GetStringAsync("NAVBAR [Voltar/Padrão/Textos/Compacto/Completo]: ");
+        string? expression = await context.GetStringAsync("NAVBAR [Ativar/Desativar/Configurações]: ");
         // A null answer means the prompt was cancelled, and nothing changes.
         if (expression == null)
         {
@@ -35,7 +35,7 @@ public sealed class NavigationCompassCommand : CadCommand
                 await context.Host.ShowNavigationCompassSettingsAsync();
                 break;
             default:
-                context.WriteLine("Opção inválida. Use: Voltar, Padrão, Textos");
+                context.WriteLine("Opção inválida. Use: Ativar, Desativar, Configurações");
                 break;
         }
     }
