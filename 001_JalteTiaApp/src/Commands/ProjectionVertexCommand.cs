@@ -95,6 +95,7 @@ public sealed class ProjectionVertexCommand : CadCommand
 			Keywords = Modes,
 			Default = cpk.iqh.coS()
 		});
+		if (keywords.IsCancel) return;
 		ProjectionResult projection = VirtualVertices.Projection(document, origin, steps,
 			ends.Text,
 			keywords.Keyword == cpk.iqh.cor());
