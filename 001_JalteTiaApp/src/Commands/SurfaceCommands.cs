@@ -8,10 +8,10 @@ public sealed class Surface3DCommand : CadCommand
     public override string Name => CadCommandNames.Surface;
     public override string LocalName => CadCommandNames.SurfaceLocalAlias;
     /// <summary>
-    /// The Drainage3D alias opens this command, which passes false. Only Drainage3DCommand turns
+    /// This command passes false. Only Drainage3DCommand, which also owns the Drainage3D alias, turns
     /// the drainage option on.
     /// </summary>
-    public override IReadOnlyList<string> Aliases => new[] { CadCommandNames.SurfaceLocalAlias, CadCommandNames.Drainage3D };
+    public override IReadOnlyList<string> Aliases => new[] { CadCommandNames.SurfaceLocalAlias };
     public override string Description => "Visualiza a superfície 3D (Terrain3D).";
     /// <summary>
     /// A null first argument and false open the Terrain3D view with drainage off. Drainage3DCommand
@@ -25,7 +25,7 @@ public sealed class Drainage3DCommand : CadCommand
 {
     public override string Name => CadCommandNames.Drainage;
     public override string LocalName => CadCommandNames.DrainageLocalAlias;
-    public override IReadOnlyList<string> Aliases => new[] { CadCommandNames.DrainageLocalAlias };
+    public override IReadOnlyList<string> Aliases => new[] { CadCommandNames.DrainageLocalAlias, CadCommandNames.Drainage3D };
     public override string Description => "Visualiza as curvas de nível/drenagem 3D (Terrain3D).";
     /// <summary>
     /// This opens the same window as Surface3DCommand. Only the second argument, true, differs.
