@@ -55,7 +55,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// <summary>
     /// The knowledge base's topics, sorted. Pure, so it's provable without an Avalonia UI
     /// session: one row per topic file, named by its "name:" line when it has one, else by
-    /// its path.
+    /// its file name.
     /// </summary>
     internal static IReadOnlyList<(string File, string Title, string Summary)> KnowledgeTopics(
         IReadOnlyDictionary<string, string> sources)
@@ -75,15 +75,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 .TakeWhile(l => !l.StartsWith('#')))
             {
                 if (line.StartsWith("name:", StringComparison.Ordinal)) title = line[5..].Trim();
-                else if (line.StartsWith("aka:", StringComparison.Ordinal)) aka = line[12..].Trim();
+                else if (line.StartsWith("aka:", StringComparison.Ordinal)) aka = line[4..].Trim();
             }
-            title ??= name.Split('/')[1];
+            title ??= Path.GetFileNameWithoutExtension(name);
             // The summary comes from the first "# " heading anywhere in the file. Without one, the
             // title with its hyphens turned into spaces is used.
             var first = text.Split('\n').Select(l => l.TrimEnd('\r'))
                 .FirstOrDefault(l => l.StartsWith("# ", StringComparison.Ordinal));
             var summary = first == null ? title.Replace('-', ' ') : first[2..].Trim();
-            rows.Add((title, summary, aka));
+            rows.Add((name, title, summary));
         }
         // Rows are sorted ordinally, so the order stays the same across machines and cultures.
         return rows.OrderBy(r => r.File, StringComparer.Ordinal).ToList();
