@@ -202,7 +202,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // A missing resource, or one that is not a Color (a brush, for example), falls back to
         // black instead of throwing.
         if (!host.TryFindResource(s, theme, out var color) || color is not Avalonia.Media.Color color2)
-            return "#000000";
+            return "000000";
         // The alpha channel is dropped; for example R=18, G=52, B=86 gives "123456".
         return $"{color2.R:X2}{color2.G:X2}{color2.B:X2}";
     }
