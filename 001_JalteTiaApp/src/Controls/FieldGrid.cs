@@ -109,7 +109,7 @@ public sealed class FieldGrid : Grid, System.Collections.IEnumerable
 		foreach (var fld in Children.OfType<Control>().Where(c => c.Classes.Contains("field")))
 		{
 			var rowHeightField = fld.DesiredSize.Height >= 44 || fld.Classes.Contains("noAlign") ? VerticalAlignment.Top : VerticalAlignment.Center;
-			foreach (var se in Children.OfType<Control>().Where(c => c != fld && Grid.GetRow(c) == Grid.GetRow(fld) && Grid.GetRowSpan(c) == 1 && !c.Classes.Contains("field")))
+			foreach (var se in Children.OfType<Control>().Where(c => c != fld && Grid.GetRow(c) == Grid.GetRow(fld) && Grid.GetColumn(c) / 4 == Grid.GetColumn(fld) / 4 && Grid.GetRowSpan(c) == 1 && !c.Classes.Contains("field")))
 			{
 				if (se.VerticalAlignment != rowHeightField) { se.VerticalAlignment = rowHeightField; fHeightChanged = true; }
 				var height = se.DesiredSize.Height - se.Margin.Top - se.Margin.Bottom;
