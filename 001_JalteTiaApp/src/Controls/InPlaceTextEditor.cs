@@ -671,7 +671,7 @@ public sealed class InPlaceTextEditor : Border
         }
         else if (ctrl && IsMultiline && e.Key == Key.U)
         {
-            Wrap("\\S");
+            Wrap("\\L");
             e.Handled = true;
         }
         else if (!ctrl && e.KeySymbol is { Length: > 0 } typed && !char.IsControl(typed[0])
