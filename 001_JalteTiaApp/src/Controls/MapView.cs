@@ -404,8 +404,17 @@ public sealed class MapView : Control
         BackgroundWork.Run( "JalteTia: Ladrilho do mapa", async () =>
         {
             // The task runs off the UI thread. The cache and the pending set are touched only in
-            // the UI-thread callback below.
-            byte[]? bytes = await src( k ).ConfigureAwait( false );
+            // the UI-thread callbacks below.
+            byte[]? bytes;
+            try
+            {
+                bytes = await src( k ).ConfigureAwait( false );
+            }
+            catch
+            {
+                await Dispatcher.UIThread.InvokeAsync( () => { this.pendingTiles.Remove( k ); } );
+                throw;
+            }
 
             await Dispatcher.UIThread.InvokeAsync( () =>
             {
