@@ -240,7 +240,11 @@ public sealed class OverflowBar : Panel
             Name = "MoreButton_" + b.Name,
             Header = Text(b.Content) ?? ToolTip.GetTip(b) as string,
             IsEnabled = b.IsEnabled,
-        }, (_, _) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent))),
+        }, (_, _) =>
+        {
+            b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            if (b.Command is { } cmd && cmd.CanExecute(b.CommandParameter)) cmd.Execute(b.CommandParameter);
+        }),
         Panel p when p.Children.OfType<ComboBox>().FirstOrDefault() is { } combo => SubmenuFor(combo, p),
         Panel p => p.Children.Select(MenuItemFor).OfType<MenuItem>().FirstOrDefault(),
         _ => null,
@@ -273,7 +277,7 @@ public sealed class OverflowBar : Panel
             var idx = i++;
             var sub = new MenuItem
             {
-                Header = item?.ToString(),
+                Header = item is ContentControl cc ? Text(cc.Content) ?? cc.Content?.ToString() : item?.ToString(),
                 ToggleType = MenuItemToggleType.Radio,
                 IsChecked = idx == combo.SelectedIndex,
             };
