@@ -358,7 +358,7 @@ public sealed class SurfacesPanel : DockPanel
         var rows = new List<(string, IReadOnlyList<string>)>
         {
             (group.Hidden ? "Put it back" : "Hide it", ToggleCommand(group, group.Hidden)),
-            ("Walk to it", new[] { "zoomroute" })
+            ("Walk to it", new[] { "zoomroute", name })
         };
         if (!all)
             rows.Add(("Leave its parcel plan out…", new[] { "frroute", "points-last", group.Name }));
