@@ -448,6 +448,8 @@ public sealed class TerrainGlView : OpenGlControlBase, ICustomHitTest
     protected override void OnOpenGlRender(GlInterface gl, int fb)
     {
         if (_renderer is null || _screen is null || _gl is null) return;
+        TaskCompletionSource<(byte[] Pixels, int Width, int Height)>? rawDone = null;
+        TaskCompletionSource<byte[]>? pngDone = null;
         try
         {
             // Hand every pending scene change to the renderer on the render thread before drawing.
@@ -504,6 +506,7 @@ public sealed class TerrainGlView : OpenGlControlBase, ICustomHitTest
                 // Clear the request before rendering, so a throw leaves no request behind to retry
                 // every frame.
                 _rawCapture = null;
+                rawDone = req.Done;
                 // Captures are clamped to 16–8192 pixels per side to keep the offscreen buffer
                 // within a sane size.
                 int w = Math.Clamp(req.Width, 16, 8192), h = Math.Clamp(req.Height, 16, 8192);
@@ -515,6 +518,7 @@ public sealed class TerrainGlView : OpenGlControlBase, ICustomHitTest
             if (_pngCapture is { } shot && _offscreen is not null)
             {
                 _pngCapture = null;
+                pngDone = shot.Done;
                 // A zero or negative requested size means the displayed backbuffer size.
                 int w = shot.Width > 0 ? Math.Clamp(shot.Width, 16, 8192) : width;
                 int h = shot.Height > 0 ? Math.Clamp(shot.Height, 16, 8192) : height;
@@ -557,6 +561,8 @@ public sealed class TerrainGlView : OpenGlControlBase, ICustomHitTest
         catch (Exception ex)
         {
             Services.AppLog.Warn("Terrain 3D: " + ex.Message);
+            rawDone?.TrySetException(ex);
+            pngDone?.TrySetException(ex);
             Failed?.Invoke(ex.Message);
         }
 
