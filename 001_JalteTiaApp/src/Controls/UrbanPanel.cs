@@ -622,7 +622,7 @@ public sealed class UrbanPanel : DockPanel
         // This branch must come before the generic blocked message. Otherwise a Parcelamento whose
         // only differences are fold notes would be sent back to "Memorial e lotes" instead of
         // offered issuing.
-        if (!documentsReady && foldReviewable)
+        if (!documentsReady && foldReviewable && documentsWorkEnabled)
         {
             UpdateActionContext("Parcelamento por fração: confira a dobra contra o lote mínimo de "
                     + ReurbMemorial.Meters(active.Data.MinArea) + " e a testada mínima de "
