@@ -463,9 +463,16 @@ public sealed class AnalyticTableWindow : UmbrellaWindow
         // When there are no user models the export is never empty; it falls back to the one in
         // focus, even a factory one.
         var send = user.Count > 0 ? user : new List<GeoTableModel> { Selected };
-        // The file is written as UTF-8 without a byte order mark.
-        File.WriteAllText(path, GeoTableModels.Export(send), new System.Text.UTF8Encoding(false));
-        Status = $"{send.Count}{cpk.iqh.bCw()}";
+        try
+        {
+            // The file is written as UTF-8 without a byte order mark.
+            File.WriteAllText(path, GeoTableModels.Export(send), new System.Text.UTF8Encoding(false));
+            Status = $"{send.Count}{cpk.iqh.bCw()}";
+        }
+        catch (Exception problem) when (problem is IOException or UnauthorizedAccessException)
+        {
+            Status = problem.Message;
+        }
     }
 
     /// <summary>Importa: os de mesmo id substituem em lugar, os demais chegam ao fim.</summary>
