@@ -219,14 +219,14 @@ public sealed class CadastroTechniciansWindow : UmbrellaWindow
     /// <summary>Campo por chave; as combos e a assinatura tem chaves proprias, as demais vao para as caixas de texto.</summary>
     public string this[string key]
     {
-        // Combos whose index 0 is the no-selection entry still return that entry's text here;
+        // Combos whose index 0 is the no-selection entry return an empty string for that entry;
         // BuildCurrent keeps only non-empty trimmed values, but ResponsibilityKind takes the raw
         // text.
         get => key switch
         {
-            "Formacao" => _formation.SelectedItem as string ?? string.Empty,
-            "Sexo" => _gender.SelectedItem as string ?? string.Empty,
-            "TipoDoc" => _rtKind.SelectedItem as string ?? string.Empty,
+            "Formacao" => _formation.SelectedIndex > 0 ? _formation.SelectedItem as string ?? string.Empty : string.Empty,
+            "Sexo" => _gender.SelectedIndex > 0 ? _gender.SelectedItem as string ?? string.Empty : string.Empty,
+            "TipoDoc" => _rtKind.SelectedIndex > 0 ? _rtKind.SelectedItem as string ?? string.Empty : string.Empty,
             "Assinatura" => _signature.Text ?? string.Empty,
             _ => _fields.TryGetValue(key, out var Field) ? Field.Text ?? string.Empty : string.Empty,
         };
@@ -341,7 +341,16 @@ public sealed class CadastroTechniciansWindow : UmbrellaWindow
     {
         if (!_populating)
         {
+            var Clicked = _list.SelectedIndex >= 0 && _list.SelectedIndex < _loaded.Count ? _loaded[_list.SelectedIndex].Id : 0L;
             AutoSave();
+            var Index = Clicked == 0 ? -1 : _loaded.FindIndex(Tech => Tech.Id == Clicked);
+            if (Index >= 0 && Index != _list.SelectedIndex)
+            {
+                _populating = true;
+                _list.SelectedIndex = Index;
+                _populating = false;
+            }
+
             ShowSelection(_list.SelectedIndex);
         }
     }
