@@ -96,11 +96,11 @@ public sealed class CardStyleWindow : UmbrellaWindow
         _blockBox = new ComboBox { Name = "CardStyleBlock", MinWidth = 200 };
         _blockFieldsPanel = new StackPanel { Name = "CardStyleBlockFields", Spacing = 2 };
         _restoreButton = new Button { Name = "CardStyleRestore", Content = "Restaurar" };
-        _selectedRadio = new RadioButton { Name = "CardStyleAllStyles", Content = "Todos os cartões", GroupName = "CardStyleScope" };
+        _selectedRadio = new RadioButton { Name = "CardStyleAllStyles", Content = "Somente o selecionado", GroupName = "CardStyleScope" };
         _allRadio = new RadioButton
         {
             Name = "CardStyleOneStyle",
-            Content = "Somente o selecionado",
+            Content = "Todos os cartões",
             GroupName = "CardStyleScope",
             Margin = new Thickness(16, 0, 0, 0),
         };
