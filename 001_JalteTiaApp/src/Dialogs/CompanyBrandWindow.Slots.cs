@@ -87,7 +87,7 @@ public sealed partial class CompanyBrandWindow
             };
             Badge.Bind(Border.BorderBrushProperty, Badge.GetResourceObservable(ThemeKeys.Accent));
             choose.Click += PickClicked;
-            change.Click += ClearClicked;
+            change.Click += ReadMeClicked;
             var fit = Action("BrandFit_" + tag, "Enquadrar inteira", BrandFit.Fit, "Mostra a imagem inteira, mesmo que sobre espaço desta caixa");
             var fill = Action("BrandFill_" + tag, "Preencher", BrandFit.Crop, "Preenche esta caixa mesmo cortando parte da imagem");
             var crest = Action("BrandCrest_" + tag, "Brasão completo", BrandFit.Center, "Mostra o brasão inteiro dentro desta caixa");
@@ -125,7 +125,7 @@ public sealed partial class CompanyBrandWindow
                 var same = new Button { Name = "BrandSameAll_" + tag, Content = "Usar em todos", Classes = { ThemeKeys.ClassCompact } };
                 ToolTip.SetTip(restore, "Voltar a usar a imagem do Umbrella neste local");
                 ToolTip.SetTip(same, "Usar esta imagem em todos os locais");
-                restore.Click += ReadMeClicked;
+                restore.Click += ClearClicked;
                 same.Click += FolderClicked;
                 text.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14, Children = { restore, same } });
             }
