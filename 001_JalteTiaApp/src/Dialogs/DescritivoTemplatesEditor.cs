@@ -134,8 +134,8 @@ public sealed class DescritivoTemplatesEditor : StackPanel
 
     public void Export(string path)
     {
-        // Errors are not caught here; OnExport reports only IOException, and any other exception
-        // propagates.
+        // Errors are not caught here; OnExport reports IOException and UnauthorizedAccessException,
+        // and any other exception propagates.
         File.WriteAllText(path, Templates.ToJson().ToJsonString());
         Show(UiText.DText13 + Path.GetFileName(path) + UiText.DText3);
     }
@@ -216,7 +216,7 @@ public sealed class DescritivoTemplatesEditor : StackPanel
             {
                 Export(local);
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 Show(UiText.DText20 + ex.Message);
             }
