@@ -847,7 +847,7 @@ public sealed partial class DivisionPanel : DockPanel
         }
         catch (InvalidOperationException)
         {
-            return DivisionText.SidePrefix + (string?)direction?[DivisionText.Side] + DivisionText.UnknownSide;
+            return DivisionText.SidePrefix + direction?[DivisionText.Side]?.ToString() + DivisionText.UnknownSide;
         }
     }
 
