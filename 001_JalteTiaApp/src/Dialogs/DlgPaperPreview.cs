@@ -42,10 +42,10 @@ namespace JalteTia.App.Dialogs
         {
             get
             {
-                var culture = System.Globalization.CultureInfo.GetCultureInfo(Strings.Get("Dialog.Plot.Unit"));
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
                 var effective = Effective;
-                var orientation = PaperWidth > PaperHeight ? Strings.Get("Dialog.Plot.Portrait") : Strings.Get("Dialog.Plot.Landscape");
-                var sheet = Rotated ? Strings.Get("Dialog.Plot.Rotated") + orientation + ")" : Strings.Get("Dialog.Plot.Rotated") + orientation;
+                var orientation = PaperWidth > PaperHeight ? Strings.Get("Dialog.Plot.Landscape") : Strings.Get("Dialog.Plot.Portrait");
+                var sheet = Rotated ? Strings.Get("Dialog.Plot.Rotated") + orientation + ")" : orientation;
                 return $"{Strings.Get("Dialog.Plot.Paper")}: {PaperWidth.ToString("0.00", culture)} × {PaperHeight.ToString("0.00", culture)} {Strings.Get("Dialog.Plot.Unit")}, {sheet}\n" +
                     $"{Strings.Get("Dialog.Plot.Printable")}: {Printable.Width.ToString("0.00", culture)} × {Printable.Height.ToString("0.00", culture)} {Strings.Get("Dialog.Plot.Unit")}\n" +
                     $"{Strings.Get("Dialog.Plot.Effective")}: {effective.Width.ToString("0.00", culture)} × {effective.Height.ToString("0.00", culture)} {Strings.Get("Dialog.Plot.Unit")}";
