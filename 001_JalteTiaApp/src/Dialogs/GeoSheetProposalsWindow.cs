@@ -233,6 +233,7 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
         GOl.IsCheckedChanged += GridReferenceChanged;
         checks.Children.Add(GOl);
         ToolTip.SetTip(GOM, "Marca os limites para remontar as folhas.");
+        GOM.IsCheckedChanged += LimitMarksChanged;
         checks.Children.Add(GOM);
 
         _proposalList.SelectionChanged += ProposalChanged;
@@ -992,6 +993,8 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
     private void FoldMarksChanged(object? sender, RoutedEventArgs e) => RefreshPlan();
 
     private void GridReferenceChanged(object? sender, RoutedEventArgs e) => RefreshPlan();
+
+    private void LimitMarksChanged(object? sender, RoutedEventArgs e) => RefreshPlan();
 
     private void ProposalChanged(object? sender, SelectionChangedEventArgs e) => ApplyProposal();
 
