@@ -8,12 +8,11 @@ namespace JalteTia.App.Dialogs
         private async void OnLoaded(object? sender, RoutedEventArgs e)
         {
             var brand = CompanyBrand;
-            if (brand == null)
+            if (brand != null)
             {
-                // Without a brand, a preselected stamp is never shown.
-                return;
+                // Without a brand, branding is skipped.
+                await brand(this);
             }
-            await brand(this);
             // Runs only after branding completes, so the stamp appears on the branded window.
             if (SelectedId != null)
             {
