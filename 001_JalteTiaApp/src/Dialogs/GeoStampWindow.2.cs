@@ -268,7 +268,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         }
         Change(model => model with { Rows = model.Rows.Where((_, i) => i != index).ToList() }, Scope.Preview);
         // The selected row is clamped back into range after the removal.
-        GPS = Math.Clamp(GPS, 0, Selected.Rows.Count - 1);
+        GPS = Selected.Rows.Count == 0 ? -1 : Math.Clamp(GPS, 0, Selected.Rows.Count - 1);
         GPs = -1;
         RefreshRows();
     }
@@ -462,7 +462,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     public void DeleteSelected()
     {
         // Stamps whose id is in Gow are never deleted. At least one stamp always remains.
-        if (Gow.Contains(Selected.Id) || GoW.Count <= 1) return;
+        if (Index < 0 || Gow.Contains(Selected.Id) || GoW.Count <= 1) return;
         // The index and id are read before the model is removed, because Selected depends on the
         // list and on the current selection.
         int index = Index;
