@@ -256,8 +256,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         bool locked = Gow.Contains(model.Id);
         GoZ.Text = model.Name;
         GoZ.IsEnabled = !locked;
-        // Restore is offered only for a locked template whose id is not a factory id.
-        GPn.IsEnabled = locked && !GeoStampModels.Factory.Any(m => m.Id == model.Id);
+        // Restore is offered only for a locked template whose id is a factory id.
+        GPn.IsEnabled = locked && GeoStampModels.Factory.Any(m => m.Id == model.Id);
         GPO.IsEnabled = !locked;
         // A width of zero or less maps to the third layout choice whatever Column says; otherwise
         // Column picks the second choice over the first.

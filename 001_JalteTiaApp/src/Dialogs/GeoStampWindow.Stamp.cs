@@ -22,6 +22,7 @@ public sealed partial class GeoStampWindow
     private readonly ToggleButton _colorToggle;
     private readonly Dictionary<string, ToggleButton> _glyphs;
     private readonly Button _create;
+    private readonly Button _restore;
     private readonly Button _deleteButton;
 
     /// <summary>The sheet formats the preview offers, in series order.</summary>
@@ -73,7 +74,7 @@ public sealed partial class GeoStampWindow
     private Border GPM => _occupancyBar;
     private Dictionary<string, ToggleButton> GPm => _glyphs;
     private TextBlock GPN => _occupancy;
-    private Button GPn => _create;
+    private Button GPn => _restore;
     private Button GPO => _deleteButton;
     private Dictionary<string, SectionHeader> GPo => _sectionHeads;
     private IDisposable? GPQ { get => _previewSubscription; set => _previewSubscription = value; }

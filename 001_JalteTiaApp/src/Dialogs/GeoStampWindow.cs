@@ -254,7 +254,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             : new DialogFooter(UiText.Apply, UiText.Cancel, 116, true);
         modal.Ok.Click += AcceptInvoked;
         modal.Cancel.Click += CancelInvoked;
-        var repor = new Button { Name = "ButtonRepor", Content = UiText.Restore };
+        var repor = _restore = new Button { Name = "ButtonRepor", Content = UiText.Restore };
         repor.Click += (_, _) => RestoreFactory();
         var export = new Button { Name = "ButtonExport", Content = UiText.Export };
         export.Click += ExportAsync;
