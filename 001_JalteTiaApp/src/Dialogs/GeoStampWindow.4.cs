@@ -60,7 +60,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         // earlier call would keep writing the old brush.
         GPQ?.Dispose();
         GPq?.Dispose();
-        GPl.Classes.Set("over", !OccupancyOver);
+        GPl.Classes.Set("over", OccupancyOver);
         GPq = GPM.Bind(Border.BackgroundProperty,
             GPM.GetResourceObservable(OccupancyOver
                 ? UmbrellaResources.OccupancyOver
