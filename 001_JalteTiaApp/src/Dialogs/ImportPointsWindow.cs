@@ -308,31 +308,33 @@ public sealed partial class ImportPointsWindow : UmbrellaWindow
     public void LoadFiles(IReadOnlyList<string> paths)
     {
         var bytes = new List<(string Name, byte[] Bytes)>();
-        Paths.Clear(); Paths.AddRange(paths);
         // If any size cannot be read, DeclaredBytes falls to 0, so the selection is treated as
         // small and every file is read whole.
-        try { DeclaredBytes = paths.Sum(p => new FileInfo(p).Length); }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { DeclaredBytes = 0; }
+        long declared;
+        try { declared = paths.Sum(p => new FileInfo(p).Length); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { declared = 0; }
         // A selection larger than 3 MB in total (3145728 bytes) is read only up to each file's
         // head; the whole files are handed to the plan through DeferredFiles.
-        Deferred = DeclaredBytes > LargeFileBytes;
-        DeferredBytes = 0;
+        var deferred = declared > LargeFileBytes;
+        long deferredBytes = 0;
         foreach (var path in paths)
         {
             try
             {
-                var raw = Deferred ? ReadHead(path) : File.ReadAllBytes(path);
-                DeferredBytes += raw.Length;
+                var raw = deferred ? ReadHead(path) : File.ReadAllBytes(path);
+                deferredBytes += raw.Length;
                 bytes.Add((Path.GetFileName(path), raw));
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
                 DetectedText.Text = $"Não foi possível ler {Path.GetFileName(path)}: {exception.Message}";
-                // One unreadable file stops the whole load: Files, the rows and the preview keep
-                // what the earlier selection showed, while Paths already holds the new list.
+                // One unreadable file stops the whole load: Files, Paths, the rows and the preview
+                // keep what the earlier selection showed.
                 return;
             }
         }
+        Paths.Clear(); Paths.AddRange(paths);
+        DeclaredBytes = declared; Deferred = deferred; DeferredBytes = deferredBytes;
         LoadFiles(bytes);
         SourceBox.Text = string.Join(FileSeparatorText, paths);
         // Simplified edges are switched on for deferred files and for readings of 20000 points or
