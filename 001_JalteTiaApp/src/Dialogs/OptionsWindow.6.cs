@@ -163,8 +163,8 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         // The stored situation settings are merged over the defaults first, so blanks fall back to
         // defaults before any control reads them.
         var block = new GeoBlockOptions().WithSituationDefaults(state.GeoSituation, true);
-        // Only a file source maps onto a map type; every other source selects entry 4.
-        situationSourceCombo.SelectedIndex = block.SituationSource == Strings.SituationSourceFile()
+        // A file source selects entry 4; every other source maps onto a map type.
+        situationSourceCombo.SelectedIndex = block.SituationSource != Strings.SituationSourceFile()
             ? Math.Max(0, Array.IndexOf(situationMapTypes, block.SituationMapType)) : 4;
         situationZoomUpDown.Value = (decimal)block.SituationZoom;
         situationColorPicker.Index = block.SituationColor;
