@@ -138,7 +138,7 @@ public sealed class PointTableWindow : UmbrellaWindow
             Margin = new Thickness(4, 0, 0, 0)
         };
         ToolTip.SetTip(copy, Strings.PointTableCopyHint);
-        copy.Click += OnReloadClick;
+        copy.Click += OnCopyClick;
 
         var controls = new Grid
         {
@@ -533,6 +533,16 @@ public sealed class PointTableWindow : UmbrellaWindow
     }
 
     private void OnReloadClick(object? sender, RoutedEventArgs e) => Reload();
+
+    /// <summary>Copies the rows on screen, with a header line, as tab-separated text.</summary>
+    private async void OnCopyClick(object? sender, RoutedEventArgs e)
+    {
+        if (_pointTable is not { } table || TopLevel.GetTopLevel(this)?.Clipboard is not { } clipboard)
+            return;
+        var lines = new List<string> { string.Join("\t", PointTable.Headers) };
+        lines.AddRange(_view.Select(r => string.Join("\t", Enumerable.Range(0, PointTable.Headers.Length).Select(c => table.Text(r, (PointTableColumn)c)))));
+        await clipboard.SetTextAsync(string.Join(Environment.NewLine, lines));
+    }
 
     /// <summary>
     /// A fixed, read-only row list. Rows are materialised lazily and memoised,
