@@ -694,6 +694,10 @@ public sealed partial class ReurbConfrontantsWindow : UmbrellaWindow
 
     string SelectedKind() => ReurbConfrontant.Kinds.ElementAtOrDefault(_kind.SelectedIndex)?.Key ?? "terceiro";
 
+    // A path side stays drawing-derived only while its registration is blank and its name is the drawing's.
+    bool PathFieldsUntouched(ReurbSide side) => (_registration.Text?.Trim().Length ?? 0) == 0
+        && string.Equals(_name.Text?.Trim() ?? string.Empty, side.Neighbor.Trim(), StringComparison.Ordinal);
+
     void SaveEditor()
     {
         // Skipped while fields are filled in code, because their change events would otherwise
@@ -705,7 +709,8 @@ public sealed partial class ReurbConfrontantsWindow : UmbrellaWindow
         // Nothing is written to the book.
         bool derived = side.ConfrontantId is null
             && side.Status is ReurbSideStatus.Auto
-            && (kind == "fmi" || kind == "cam" || kind == "mun" || kind == "caminho");
+            && (kind == "fmi" || kind == "cam" || kind == "mun"
+                || (kind == "caminho" && PathFieldsUntouched(side)));
         if (derived)
         {
             RefreshMemorial();
@@ -782,6 +787,7 @@ public sealed partial class ReurbConfrontantsWindow : UmbrellaWindow
         {
             if (_isPerimeter) ReurbConfrontantBook.LinkPerimeter(_nucleus, [side], null); else ReurbConfrontantBook.LinkLot(_lotData, [side], null);
         }
+        Rebuild();
         RefreshMemorial();
         _summary.Text = "Συμπληρώστε τα στοιχεία του νέου συνορεύοντα.";
         _name.Focus();
