@@ -77,7 +77,7 @@ public sealed class ReurbNoticesWindow : UmbrellaWindow
         var proofRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,6,Auto") };
         proofRow.Children.Add(_proof);
         proofRow.Children.Add(pick);
-        Grid.SetColumn(pick, 1);
+        Grid.SetColumn(pick, 2);
         var holder = new FieldGrid(2, false, LabelWidth) { RowSpacing = 4 };
         _status.Width = 220; _form.Width = 220;
         holder.Add("Status", _status);
