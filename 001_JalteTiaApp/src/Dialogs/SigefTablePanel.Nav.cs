@@ -336,9 +336,9 @@ public sealed partial class SigefTablePanel
         {
             // When the selection has fewer rows than the pasted text, the block grows downward
             // over the visible rows from the first selected one, taking as many as the text has
-            // lines; a larger selection keeps its rows and the text lines repeat in a cycle (k %
+            // lines; a selection at least as large keeps its rows and the text lines repeat in a cycle (k %
             // tsv.Count).
-            var rows2 = rows.Count > tsv.Count ? rows : VisibleRows(rows[0], snap.Rows.Count - 1).Take(tsv.Count).ToList();
+            var rows2 = rows.Count >= tsv.Count ? rows : VisibleRows(rows[0], snap.Rows.Count - 1).Take(tsv.Count).ToList();
             var start = ColumnIndex(columns[0]);
             for (var k = 0; k < rows2.Count; k++)
             {
