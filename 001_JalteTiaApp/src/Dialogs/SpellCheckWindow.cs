@@ -394,16 +394,15 @@ public sealed partial class SpellCheckWindow : UmbrellaWindow
         // spelling rather than with nothing.
         this.Replacement.Text = suggestions.FirstOrDefault() ?? current.Word;
 
-        // The context is cut from the text with line endings made "\n"; if a "\r\n" came before
-        // the word, Start would point past its place in this shorter string, so the window can be
-        // off by a character per such break.
-        var whole = SpellingScan.ValueOf(current.Text).ReplaceLineEndings("\n");
+        // The context is cut from the text as it is, where Start points, and only the cut piece
+        // has its line endings made "\n".
+        var whole = SpellingScan.ValueOf(current.Text);
         // Thirty characters either side of the word. A word at 50 of length 6 in a 200-character
         // text shows 20 to 86, with an ellipsis at both ends; clamping keeps the range inside the
         // string at either edge.
         var from = Math.Max(0, current.Start - 30);
         var to = Math.Min(whole.Length, current.Start + current.Length + 30);
-        this.Context.Text = (from > 0 ? "…" : string.Empty) + whole[from..to] + (to < whole.Length ? "…" : string.Empty);
+        this.Context.Text = (from > 0 ? "…" : string.Empty) + whole[from..to].ReplaceLineEndings("\n") + (to < whole.Length ? "…" : string.Empty);
         // One-based position for the user, out of the whole list including words already passed.
         this.Status.Text = $"{this.index + 1} {L.T(Lang.SpellOf)} {this.issues.Count}";
         this.zoomTo(current.Owner);
