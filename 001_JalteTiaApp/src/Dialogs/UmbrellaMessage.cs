@@ -28,9 +28,9 @@ public sealed class UmbrellaMessage : UmbrellaWindow
             ? request.Choices
             : new[] { MessageChoice.Ok };
 
-        // Result when the dialog is closed without a choice: the caller's default choice, else Cancel, else the last button.
-        var focusTarget = toDisplay.FirstOrDefault(c => c.IsDefault)
-                          ?? toDisplay.FirstOrDefault(c => c.IsCancel)
+        // Result when the dialog is closed without a choice: the caller's Cancel choice, else the default choice, else the last button.
+        var focusTarget = toDisplay.FirstOrDefault(c => c.IsCancel)
+                          ?? toDisplay.FirstOrDefault(c => c.IsDefault)
                           ?? toDisplay[^1];
         // Closing the window without clicking any button returns this Id, so Result is never null;
         // Chosen stays null in that case, which is what keeps a window close from being recorded
@@ -175,9 +175,17 @@ public sealed class UmbrellaMessage : UmbrellaWindow
         }
 
         var dialog = new UmbrellaMessage(request);
-        // ShowDialog needs an owner window; the null-forgiving operator only silences the
-        // compiler, so a null owner reaches Avalonia as is.
-        await dialog.ShowDialog(owner!);
+        // ShowDialog needs an owner window; without one the dialog is shown as a plain window
+        // and awaited until it closes.
+        if (owner is not null)
+            await dialog.ShowDialog(owner);
+        else
+        {
+            var closed = new TaskCompletionSource<bool>();
+            dialog.Closed += (_, _) => closed.TrySetResult(true);
+            dialog.Show();
+            await closed.Task;
+        }
 
         // Record a new "don't show again" rule when requested. Cancel is excluded — it reads as
         // "never ask and don't proceed", which is never what a remembered-dismissal intends.
