@@ -257,9 +257,9 @@ public sealed class UrbanConfrontantsWindow : UmbrellaWindow
         name.Text = owner?.Name ?? string.Empty;
         registration.Text = owner?.Registration ?? string.Empty;
         address.Text = owner?.Address ?? string.Empty;
-        // Load and Write share one mapping: index 1 stands for the aware text. Change both
+        // Load and Write share one mapping: index 0 stands for the aware text. Change both
         // together, or reopening a side will flip its stored awareness.
-        consent.SelectedIndex = awareness == Texts.Pick("Com ciência", "Aware") ? 1 : 0;
+        consent.SelectedIndex = awareness == Texts.Pick("Com ciência", "Aware") ? 0 : 1;
         Owner();
         loading = false;
     }
@@ -280,7 +280,7 @@ public sealed class UrbanConfrontantsWindow : UmbrellaWindow
         {
             // Max guards against an unselected combo, whose SelectedIndex is -1.
             string target = UrbanKinds.All[Math.Max(0, kind.SelectedIndex)].Key;
-            UrbanBook.SetSide(Data, selected, target, text, registration.Text ?? string.Empty, address.Text ?? string.Empty, consent.SelectedIndex == 1
+            UrbanBook.SetSide(Data, selected, target, text, registration.Text ?? string.Empty, address.Text ?? string.Empty, consent.SelectedIndex == 0
                 ? Texts.Pick("Com ciência", "Aware")
                 : Texts.Pick("Sem ciência", "Not aware"));
         }
