@@ -148,6 +148,7 @@ public partial class MainWindow : Window, ICadHost
             SigefPageBridge.State = null;
             SigefPageBridge.Download = null;
             SigefPageBridge.PendingClicks?.Clear();
+            if (ReferenceEquals(fyU, window)) fyU = null;
         }
         Closed += link;
         window.Closed += link;
