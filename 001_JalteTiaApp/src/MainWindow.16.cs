@@ -527,13 +527,13 @@ public partial class MainWindow : Window, Commands.ICadHost
     }
 
     private void OnFangleClick(object? sender, RoutedEventArgs e) =>
-        ToggleVariable(AppVariableNames.Fangle, _fangle, L10n.Tr(Part106X.s_ANGBASE_disabled), L10n.Tr(Part106X.s_ANGBASE_enabled_horizontal));
+        ToggleVariable(AppVariableNames.Fangle, _fangle, L10n.Tr(Part106X.s_ANGBASE_enabled_horizontal), L10n.Tr(Part106X.s_ANGBASE_disabled));
 
     private void OnOsmodeClick(object? sender, RoutedEventArgs e) =>
-        ToggleVariable(AppVariableNames.ModeNote, _osmode, L10n.Tr(Part106X.parenN_ANG_disabled), L10n.Tr(Part106X.parenN_ANG_enabled_horizontalConst));
+        ToggleVariable(AppVariableNames.ModeNote, _osmode, L10n.Tr(Part106X.parenN_ANG_enabled_horizontalConst), L10n.Tr(Part106X.parenN_ANG_disabled));
 
     private void OnModeOrthoClick(object? sender, RoutedEventArgs e) =>
-        ToggleVariable(AppVariableNames.ModeOrtho, _modeOrtho, L10n.Tr(Part106X.s_ORTHO_disabled), L10n.Tr(Part106X.s_ORTHO_enabled));
+        ToggleVariable(AppVariableNames.ModeOrtho, _modeOrtho, L10n.Tr(Part106X.s_ORTHO_enabled), L10n.Tr(Part106X.s_ORTHO_disabled));
 
     // ---- Quick Properties pane ----
     internal bool QuickPropertiesVisible => GBd.IsVisible;
