@@ -49,16 +49,15 @@ public partial class MainWindow : Window, ICadHost
     private async Task<string?> PickSaveFilePathAsync(string title)
     {
         // The filter offers the .umbrella, .dxf and .dwg patterns under one localized label.
-        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
         {
             Title = title,
-            AllowMultiple = false,
-            FileTypeFilter = new[]
+            FileTypeChoices = new[]
             {
                 new Avalonia.Platform.Storage.FilePickerFileType(LocalizedStrings.Dialog_DialogFilterDrawing)
                 { Patterns = new[] { "*.umbrella", "*.dxf", "*.dwg" } }
             }
         });
-        return files.FirstOrDefault()?.TryGetLocalPath();
+        return file?.TryGetLocalPath();
     }
 }
