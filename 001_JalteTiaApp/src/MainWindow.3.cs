@@ -236,7 +236,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         fwe = true;
         // The body runs only when BeginBusy hands back a token. Without one, nothing opens and fwe
-        // stays set.
+        // is cleared.
         if (BeginBusy(Strings.Get("Busy.OpeningFile"), string.Format(Strings.Get("Busy.OpeningFileFile"), Path.GetFileName(path ?? Strings.Get("Busy.Untitled")))) is BusyToken token)
         {
             try
@@ -363,6 +363,10 @@ public partial class MainWindow : Window, ICadHost
                 AddOpenDrawing(path);
                 EndBusy(token);
             }
+        }
+        else
+        {
+            fwe = false;
         }
     }
 
