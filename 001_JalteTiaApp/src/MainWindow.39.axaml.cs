@@ -81,8 +81,8 @@ public partial class MainWindow : Window, JalteTia.App.Commands.ICadHost
         valueText.Classes.Add("property-value");
         grid.Children.Add(valueText);
 
-        // Stays in column 1 only, unlike the read-only text and choice list, so column 2 is never
-        // covered by the editor.
+        // Stays in column 1 only, like the choice list and unlike the read-only text, so column 2
+        // is never covered by the editor.
         var editor = new TextBox
         {
             Margin = new Thickness(0, 1, 2, 1),
@@ -99,11 +99,11 @@ public partial class MainWindow : Window, JalteTia.App.Commands.ICadHost
         editor.LostFocus += OnPropertyEditorLostFocus;
         grid.Children.Add(editor);
 
-        // Spans into column 2, where the pick button is also placed; both show under the same
-        // HasOptions flag, so the two overlap in that column.
+        // Stays in column 1, leaving column 2 to the pick button; both show under the same
+        // HasOptions flag, so they sit side by side.
         var choices = new ComboBox();
         Grid.SetColumn(choices, 1);
-        Grid.SetColumnSpan(choices, 2);
+        Grid.SetColumnSpan(choices, 1);
         choices.Classes.Add("property-choice");
         choices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
         choices.Bind(Visual.IsVisibleProperty, new Binding("HasOptions"));
@@ -125,7 +125,7 @@ public partial class MainWindow : Window, JalteTia.App.Commands.ICadHost
             Width = 10,
             Height = 10,
         };
-        // Added last so it draws above the choice list where the two share column 2.
+        // Added last, in column 2 beside the choice list.
         grid.Children.Add(pickButton);
 
         return row;
