@@ -209,11 +209,11 @@ public partial class MainWindow : Window, ICadHost
         }
         // The taken set is built from Available(null), so both shipped and user models count when
         // choosing the next free number.
-        HashSet<string> taken = GeoTableModels.Available(null).Select(candidate => candidate.Name).ToHashSet(StringComparer.Ordinal);
+        HashSet<string> taken = GeoTableModels.Available(null).Select(candidate => candidate.Id).ToHashSet(StringComparer.Ordinal);
         int number = 1;
         // Picks the first Id whose number is not taken by any available model, so with 1 and 2
         // taken the new one gets number 3. The check uses ordinal comparison and runs against
-        // names, not pelrimex, of the available models.
+        // Ids, not names, of the available models.
         while (taken.Contains(string.Concat(cpk.iqh.bCv(), number))) { number++; }
         var created = current with {
             Id = string.Concat(cpk.iqh.bCv(), number),
