@@ -357,7 +357,8 @@ namespace JalteTia.App
 
         private void CloseSuggestionList(object? sender, RoutedEventArgs eventArgs)
         {
-            CommandLineBar.IsVisible = false;
+            _autoCompleteMode = false;
+            ClearAutoComplete();
             WriteLine("led-ok-01 Список скрыт. Вернуть панель можно в настройках автодополнения.");
         }
 
