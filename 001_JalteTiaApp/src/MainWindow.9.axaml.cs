@@ -401,7 +401,7 @@ public partial class MainWindow : Window, ICadHost
                 WithEnabled(MenuItem("canvas.clip.pasteOriginal", "modifyobject.pasteoriginal.16", "clip.pasteOriginal",
                     "canvas.clip.pasteOriginal.tooltip"), fHasClip),
                 WithEnabled(MenuItem("canvas.clip.pasteToBlock",
-                    "canvas.clip.pasteToBlock.tooltip", null, "asset.canvas-clipboard"), fHasClip && fva != null && !JalteTia.Editor.Commands.CadClipboard.CameFrom(fva)),
+                    "clip.pasteToBlock", null, "asset.canvas-clipboard"), fHasClip && fva != null && !JalteTia.Editor.Commands.CadClipboard.CameFrom(fva)),
             }
         };
         // Paste to block also needs an open document and a clipboard that did not come from this
