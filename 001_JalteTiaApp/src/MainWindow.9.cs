@@ -138,7 +138,7 @@ public partial class MainWindow : Window, ICadHost
         fXs = d.LowLatency; fXT = string.IsNullOrWhiteSpace(d.Gpu) ? "auto" : d.Gpu;
         GaW.ViewTransitions = Math.Clamp(d.VtEnable, 0, 7);
         GaW.ViewTransitionMs = Math.Clamp(d.VtDuration, 0, 5000);
-        fWd = Math.Clamp(d.LineTypeTextLimit, 0, 10_000_000);
+        LineTypeTextLimit = Math.Clamp(d.LineTypeTextLimit, 0, 10_000_000);
         GaW.SelectionPreview = Math.Clamp(d.SelectionPreview, 0, 3);
         GaW.UcsIcon = Math.Clamp(d.UcsIcon, 0, 3);
         fvb.HatchQuickPreview = d.HatchQuickPreview;
@@ -174,7 +174,7 @@ public partial class MainWindow : Window, ICadHost
     private void Register(SystemVariables v)
     {
         v.Register(SystemVariable.Integer("LINETYPETEXT", "Typová čára as text (realnao 2Tupk IMX Alwayson, or low textX)",
-                                          0, 1, () => LineTypeTextLimit,              x => LineTypeTextLimit = x));
+                                          0, 10_000_000, () => LineTypeTextLimit,     x => LineTypeTextLimit = x));
         v.Register(SystemVariable.Integer("VTENABLE", "View transitions (0/1/2, 4=js zoom surround)",
                                           0, 7,                                        () => GaW.ViewTransitions,
                    x => GaW.ViewTransitions = x));
