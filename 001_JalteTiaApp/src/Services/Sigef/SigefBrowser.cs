@@ -273,12 +273,19 @@ public sealed class SigefBrowser : IDisposable, ISigefPage
             // fetch promise resolves before the result returns, and returnByValue makes the result
             // arrive as a plain JSON string.
             var payload = JsonSerializer.Serialize(new { expression, awaitPromise = true, returnByValue = true });
-            var raw = await _core.CallDevToolsProtocolMethodAsync("UmbrellaSigefFetch", payload).ConfigureAwait(true);
+            var raw = await _core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", payload).ConfigureAwait(true);
             using var document = JsonDocument.Parse(raw);
             if (!document.RootElement.TryGetProperty("result", out var result)
-                || !result.TryGetProperty("type", out var value)
-                || value.ValueKind != JsonValueKind.Object
-                || !value.TryGetProperty("body", out var ok)
+                || !result.TryGetProperty("value", out var text)
+                || text.ValueKind != JsonValueKind.String)
+            {
+                return SigefFetched.Failed("Transferência do SIGEF NãO completada (resposta inesperada).");
+            }
+
+            using var reply = JsonDocument.Parse(text.GetString() ?? string.Empty);
+            var value = reply.RootElement;
+            if (value.ValueKind != JsonValueKind.Object
+                || !value.TryGetProperty("ok", out var ok)
                 || ok.ValueKind != JsonValueKind.True)
             {
                 return SigefFetched.Failed("Transferência do SIGEF NãO completada (resposta inesperada).");
@@ -560,7 +567,7 @@ public sealed class SigefBrowser : IDisposable, ISigefPage
                         const node = Array.from(panel.querySelectorAll('.farol:not(.farolBar) *')).find(n => t(n.textContent || n.value) === label);
                         return (() => {
                             const labelNode = Array.from(panel.querySelectorAll('.farol:not(.farolBar) *')).find(n => t(n.textContent || n.value) === label);
-                            while (labelNode?.parentElement && !labelNode.parentElement.querySelector('[id]')) from = labelNode.parentElement.closest('.farol, .cellFarol, .fieldset') ?? labelNode.parentElement;
+                            if (labelNode?.parentElement && !labelNode.parentElement.querySelector('[id]')) from = labelNode.parentElement.closest('.farol, .cellFarol, .fieldset') ?? labelNode.parentElement;
                             if (labelNode && !from.querySelector('[id]')) {
                                 from = labelNode;
                                 while (from.parentElement && !from.parentElement.querySelector('[id]')) from = from.parentElement.closest('.search div') ?? from.parentElement;
@@ -581,7 +588,7 @@ public sealed class SigefBrowser : IDisposable, ISigefPage
                     if (actions(panel).some(value => /^(Remover todas|Cancelar Tudo)$/.test(value))) return 'all';
                     const textFarol = Array.from(panel.querySelectorAll('.farol:not(.farolBar)')).find(node => /Informe o n/i.test(node.textContent ?? '') && /filtro/i.test(node.textContent ?? ''));
                     const hints = Array.from(panel.querySelectorAll('.farol:not(.farolBar) *')).filter(node => /^Ano \(ex\. 2019\):$/.test(t(node.textContent)) && t(node.closest('.farol, .cellFarol, .fieldset')?.textContent).includes('Matr'));
-                    if (out.matricula === 'suffixes' && hints.length > 0) { return JSON.stringify(hints.map(hint => { const box = exact(panel, hint); return {text: t(box.value ?? box.textContent ?? box.getAttribute('value')), id: box.id.slice(scope.length + 1)}; })); }
+                    if (suffix === 'suffixes' && hints.length > 0) { return JSON.stringify(hints.map(hint => { const box = exact(panel, hint); return {text: t(box.value ?? box.textContent ?? box.getAttribute('value')), id: box.id.slice(scope.length + 1)}; })); }
                     if (hints.length > 0) { const box = exact(panel, hints[hints.length - 1]); return box ? t(box.value ?? box.textContent ?? box.getAttribute('value')) : ''; }
                     if (textFarol) { const box = textFarol.querySelector('input[type="text"], [data-val], .Moe, .baseModal'); return box ? t(box.value ?? box.textContent ?? box.getAttribute('value')) : ''; }
                     const model = normal(panel); if (model) return model[1] + '/' + model[2];
