@@ -127,7 +127,7 @@ public static partial class SigefBrowserProfile
             }
         }
 
-        return true;
+        return false;
     }
 
     /// <summary>
