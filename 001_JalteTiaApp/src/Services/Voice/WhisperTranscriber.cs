@@ -83,7 +83,7 @@ public sealed partial class WhisperTranscriber : ISpeechTranscriber, IDisposable
     }
 
     private static bool VocabularyEcho(string text)
-        => text.Contains("gleba", StringComparison.OrdinalIgnoreCase)
+        => text.Contains("quadra, gleba, loteamento", StringComparison.OrdinalIgnoreCase)
            || (text.StartsWith("desenho técnico", StringComparison.OrdinalIgnoreCase) && text.Length < 60)
            || text.StartsWith("prompt", StringComparison.OrdinalIgnoreCase);
 
