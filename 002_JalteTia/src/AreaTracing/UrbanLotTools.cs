@@ -331,6 +331,7 @@ internal static class UrbanLotTools
         to.AreaWarnPercent = from.AreaWarnPercent;
         to.LotNumber = from.LotNumber;
         to.Street = from.Street;
+        to.PlanFormat = from.PlanFormat;
     }
 
     /// <summary>Registers a picked parcel onto the chosen or active inscription.</summary>
@@ -349,6 +350,8 @@ internal static class UrbanLotTools
         var inscription = id is { Length: > 0 }
             ? UrbanStore.ById(c.Document, id)
             : UrbanStore.Active(c.Document);
+        if (id is { Length: > 0 } && inscription == null)
+            throw new ToolArgumentException(StringTable.GetString4642());
         using (var tx = c.Document.StartTransaction(c.UndoName))
         {
             // With no chosen or active inscription a new one is created inside the same
