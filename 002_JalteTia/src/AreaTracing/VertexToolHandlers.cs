@@ -357,6 +357,7 @@ internal static class VertexToolHandlers
                     var value = args.OptionalString("metadata") ?? throw new ToolArgumentException("metadata obrigatorio.");
                     // A missing signal is stored and reported as "padrao".
                     var signal = args.OptionalString("signal") ?? "padrao";
+                    if (dry) return ToolOutcome.Json(new JsonObject { ["border"] = border.Item2 + " / " + border.Item3, ["vertices"] = string.Join(", ", border.Item4) });
                     using var tx = document.StartTransaction(context.UndoName);
                     var count = VirtualVertices.SetLimit(session, tx, border.Item1, value, signal);
                     tx.Commit();
