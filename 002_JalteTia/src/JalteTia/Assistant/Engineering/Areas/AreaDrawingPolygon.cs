@@ -13,10 +13,22 @@ public sealed record AreaDrawingPolygon(string Name, IReadOnlyList<AreaPolygon> 
     /// </summary>
     private double? areaHa;
 
+    private AreaDrawingPolygon(AreaDrawingPolygon original)
+    {
+        Name = original.Name;
+        Polygons = original.Polygons;
+    }
+
+    public bool Equals(AreaDrawingPolygon? other) =>
+        other is not null && Name == other.Name &&
+        EqualityComparer<IReadOnlyList<AreaPolygon>>.Default.Equals(Polygons, other.Polygons);
+
+    public override int GetHashCode() => HashCode.Combine(Name, Polygons);
+
     /// <summary>
     /// Only outer rings are used, since holes lie inside them and cannot widen the bounds.
     /// </summary>
-    public GeoBox Bounds { get; } = GeoBox.Of(Polygons.SelectMany(p => p.Outer));
+    public GeoBox Bounds => GeoBox.Of(Polygons.SelectMany(p => p.Outer));
 
     /// <summary>Area in hectares, computed once on first use.</summary>
     public double AreaHa => areaHa ??= AreaMath.SglHectares(Polygons);
