@@ -75,7 +75,7 @@ public static class ConfrontanteFields
         new ConfrontanteField(PhysicalSide.waterKindKey, "Natureza do curso d'água", ConfrontanteFieldType.Choice, [PhysicalSide.kindCursoDagua], [PhysicalSide.kindCursoDagua], false, WaterKinds),
         new ConfrontanteField(PhysicalSide.waterRegimeKey, "Regime", ConfrontanteFieldType.Choice, [PhysicalSide.kindCursoDagua], [PhysicalSide.kindCursoDagua], false, Regimes),
         new ConfrontanteField(PhysicalSide.bankKey, "Estado da margem do outro lado", ConfrontanteFieldType.Choice, [PhysicalSide.kindCursoDagua], [PhysicalSide.kindCursoDagua], false, Banks),
-        new ConfrontanteField(PhysicalSide.roadDirectionKey, "Mão da estrada", ConfrontanteFieldType.Choice, [PhysicalSide.kindCursoDagua], [], true, Directions),
+        new ConfrontanteField(PhysicalSide.roadDirectionKey, "Mão da estrada", ConfrontanteFieldType.Choice, [PhysicalSide.kindEstrada], [], true, Directions),
         new ConfrontanteField(PhysicalSide.pubKindKey, "Figura pública", ConfrontanteFieldType.Choice, [PhysicalSide.kindPublica], [PhysicalSide.kindPublica], false, PublicKinds),
         new ConfrontanteField(PhysicalSide.pubTitleKey, "Ato declaratório (APP/UTB/ZAP/ZUM ou ZPA)", ConfrontanteFieldType.Text, [PhysicalSide.kindEstrada, PhysicalSide.kindPublica], [PhysicalSide.kindPublica], false),
         new ConfrontanteField(PhysicalSide.descriptionKey, "O que há aqui", ConfrontanteFieldType.Text, [], [], false),
@@ -252,11 +252,11 @@ public static class ConfrontanteFields
                 string letters = System.Text.RegularExpressions.Regex.Replace(text.ToUpperInvariant(), "[^A-Z0-9-]", string.Empty);
                 if (System.Text.RegularExpressions.Regex.IsMatch(letters, "^[A-Z]{2}-P-\\d{7}-[A-Z0-9]{32}$"))
                 {
-                    // The hyphens are stripped and put back by position, so the middle "P" is kept
-                    // together with the state: a code "SP-P-1234567-<32 chars>" comes out as
-                    // "SP-P123456-7<32 chars>", split at two and nine characters.
+                    // The hyphens are stripped and put back by position: a code
+                    // "SP-P-1234567-<32 chars>" comes out as "SP-P-1234567-<32 chars>", split at
+                    // two, three and ten characters.
                     string bare = letters.Replace("-", string.Empty, StringComparison.Ordinal);
-                    return $"{bare[..2]}-{bare.Substring(2, 7)}-{bare[9..]}";
+                    return $"{bare[..2]}-{bare[2]}-{bare.Substring(3, 7)}-{bare[10..]}";
                 }
                 throw new FormatException($"O número de registro do CAR '{text}' está fora do padrão UF-P-NNNNNNN-32 hex.");
             }
@@ -288,11 +288,12 @@ public static class ConfrontanteFields
                 // Both the input and each option go through the same accent-free lowercase form,
                 // so "Temporario" and "temporário" compare equal.
                 string wanted = Ascii(text);
-                // Exact match or prefix of an option wins first, in list order, so "rio" picks
-                // "rio" before "rio-furo" only when "rio" comes first; otherwise a fallback
-                // accepts a unique option sharing at least five leading characters, and two or
-                // more such options count as no match.
-                string? choice = field.Choices.FirstOrDefault(c => Ascii(c) == wanted || Ascii(c).StartsWith(wanted, StringComparison.Ordinal))
+                // An exact match wins first, then the first option in list order that starts with
+                // the input, so "rio" picks "rio" even when "rio-furo" comes first; otherwise a
+                // fallback accepts a unique option sharing at least five leading characters, and
+                // two or more such options count as no match.
+                string? choice = field.Choices.FirstOrDefault(c => Ascii(c) == wanted)
+                    ?? field.Choices.FirstOrDefault(c => Ascii(c).StartsWith(wanted, StringComparison.Ordinal))
                     ?? (field.Choices.Where(c => CommonPrefixLength(Ascii(c), wanted) >= 5).ToList() is [var unique] ? unique : null);
                 if (choice is null)
                     throw new FormatException($"{field.Label}: '{text}' não é uma das opções: {string.Join("|", field.Choices)}.");
