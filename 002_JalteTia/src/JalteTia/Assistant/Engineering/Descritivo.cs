@@ -240,7 +240,7 @@ public static class Descritivo
         // Removes dangling connectors left when a placeholder emptied out, e.g. " de" before "
         // com" or end of text, so the sentence does not end in a preposition.
         text = Regex.Replace(text,
-            @"\s+(?:d[aeo]s?|e)(?=\s+(?:com|$|[;,:.]))", string.Empty);
+            @"\s+(?:d[aeo]s?|e)(?=\s+(?:com\b|$|[;,:.]))", string.Empty);
         text = Regex.Replace(text, @"\s+a(?=\s+com(?:$|[;,:.]))", Resources.StringTable.GetString170());
         text = Regex.Replace(text, @"(?<=\bcom)\s+[ao]\b", Resources.StringTable.GetString5128());
         text = Regex.Replace(text, Resources.StringTable.GetString5129(), Resources.StringTable.GetString898());
