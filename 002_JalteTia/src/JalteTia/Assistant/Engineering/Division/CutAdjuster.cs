@@ -239,6 +239,7 @@ public sealed class CutAdjuster
         var l = Lines[line];
         // Every line is copied before any change, so that a failed drag restores the whole set.
         var snap0 = Lines.Select(x => x.Clone()).ToList();
+        if (history.Count <= line) Rebuild();
         var ring = history[line];
 
         if (role is AdjustRole.Entry or AdjustRole.Exit)
