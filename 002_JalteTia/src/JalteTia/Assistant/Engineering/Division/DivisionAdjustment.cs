@@ -28,6 +28,11 @@ public sealed class DivisionAdjustment
     /// without unsubscribing.
     /// </summary>
     private static readonly List<WeakReference<Action<Document>>> Listeners = new();
+    /// <summary>
+    /// Keeps each listener delegate alive for as long as its target lives; static delegates are
+    /// tied to the listener list itself.
+    /// </summary>
+    private static readonly ConditionalWeakTable<object, List<Action<Document>>> ListenerOwners = new();
 
     public DivisionAdjustment(Document document, DivisionSetup setup, CutAdjuster adjuster, DivisionRecord? redo)
     {
@@ -52,6 +57,7 @@ public sealed class DivisionAdjustment
             // Dead references are pruned only when a new listener registers.
             Listeners.RemoveAll(d => !d.TryGetTarget(out _));
             Listeners.Add(new WeakReference<Action<Document>>(listener));
+            ListenerOwners.GetOrCreateValue(listener.Target ?? Listeners).Add(listener);
         }
     }
 
