@@ -252,7 +252,7 @@ public static partial class GeoDivision
         // 网格生成的文字块内嵌了名称——字符串替换跟改。
         foreach (MText t in doc.ModelSpace.Entities.OfType<MText>()
                               .Where(t => t.GetAppData(DivisionJson.KindKey) is "table" or "label"
-                                          && t.Value.Contains(old, StringComparison.Ordinal)).ToList())
+                                          && t.Value.Contains(old.ToUpper(System.Globalization.CultureInfo.GetCultureInfo("pt-BR")), StringComparison.Ordinal)).ToList())
         {
             tr.Modify(t, null);
             t.Value = t.Value.Replace(old.ToUpper(System.Globalization.CultureInfo.GetCultureInfo("pt-BR")),
