@@ -23,7 +23,7 @@ public sealed record DocDiffResult(
         Tokens.Where(t => t.Kind != DiffKind.Removed);
 
     /// <summary>The two counts as one short text.</summary>
-    public string Counts => $"−{Added} +{Removed}";
+    public string Counts => $"−{Removed} +{Added}";
 
     /// <summary>
     /// A single line of the changed tokens: at most <paramref name="max"/> of them,
