@@ -237,7 +237,9 @@ public static class DocStructure
             {
                 Inserts = [.. baseState.Inserts.Where(i => i.Id != id)],
                 Edits = edits,
-                Suggestions = [.. baseState.Suggestions.Where(i => UnitOf(i.ParagraphId) != id)],
+                Suggestions = [.. baseState.Suggestions.Where(i => UnitOf(i.ParagraphId) != id
+                    && !(i.ParagraphId.StartsWith(StringTable.GetString1654(), StringComparison.Ordinal)
+                        && UnitOf(i.ParagraphId[StringTable.GetString1654().Length..]) == id))],
             }).Log(id, origin, StringTable.GetString1663() + Describe(v), now);
         }
         // Removing an id that is already removed leaves the state untouched and writes no log
