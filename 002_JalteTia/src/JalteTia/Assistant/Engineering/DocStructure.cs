@@ -375,7 +375,7 @@ public static class DocFactory
             {linha_seca}
             """,
         [Pelrimex.PecaTexto.SecaDistPerdida] = """
-            {vertice_anterior} até o vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, daí, com a distância de {azimute} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m
+            {vertice_anterior} até o vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, daí, com a distância de {distancia} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m
             """,
         [Pelrimex.PecaTexto.SecaDistIndefinida] = """
             {vertice_anterior} até o penúltimo vertice seguindo com azimute de {azimute} e distancia de {distancia} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m
