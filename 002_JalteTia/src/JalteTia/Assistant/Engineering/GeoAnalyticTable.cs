@@ -134,10 +134,8 @@ public static class GeoAnalyticTable
             var minutesFormat = decimals == 0 ? "00" : "00." + new string('0', decimals);
             return (whole >= 360 ? whole - 360 : whole).ToString("0", Culture) + GeoTableModel.Degrees + minutes.ToString(minutesFormat, Culture) + GeoTableModel.Signature;
         }
-        var dms = SurveyAngles.Dms(direction, decimals);
-        return dms.StartsWith("025°", StringComparison.Ordinal)
-            ? "0° 0° 25\"" + dms[4..]
-            : dms;
+        var dms = SurveyAngles.Dms(Math.Round(direction * 3600, decimals, MidpointRounding.AwayFromZero) >= 360 * 3600 ? 0 : direction, decimals);
+        return dms;
     }
 
     // Rumo: o ângulo no quadrante seguido do quadrante
