@@ -123,7 +123,7 @@ public static class GeoCardStyles
     var named=same with{BackgroundColor=Math.Clamp(color,1,255),
       BackgroundTransparency=Math.Clamp(transparency,0,90)};
     // A style no factory style matches keeps its own identity.
-    return Factory.Any(g=>g.Same(named))?named with{Id=id+GeoState.WithBackgroundSuffix,
+    return Factory.Any(g=>g.Same(same))?named with{Id=id+GeoState.WithBackgroundSuffix,
       Name=name+GeoState.WithBackgroundSuffix}:named;
   }
 
