@@ -218,11 +218,11 @@ public static partial class GeoPerimeter
         string n = (name ?? string.Empty).Trim();
         for (int i = 0; i < names.Count; i++)
             if (string.Equals(names[i], n, StringComparison.OrdinalIgnoreCase)) return i;
-        // Fallback is used only when the name parses. It compares the first parsed component
-        // alone, and an ambiguous match (two or more candidates) gives null rather than guessing.
-        if (SigefCatalog.ParseId(n) is not (var kind, _, _, _)) return null;
+        // Fallback is used only when the name parses. It compares the whole parsed key, and an
+        // ambiguous match (two or more candidates) gives null rather than guessing.
+        if (SigefCatalog.ParseId(n) is not { } key) return null;
         var same = Enumerable.Range(0, names.Count)
-                             .Where(i => SigefCatalog.ParseId(names[i]) is (var k, _, _, _) && k == kind)
+                             .Where(i => Equals(SigefCatalog.ParseId(names[i]), key))
                              .ToList();
         return same.Count == 1 ? same[0] : null;
     }
