@@ -243,7 +243,9 @@ public static partial class GeoPerimeter
         if (sides.Count == 0) return 0;
         // If another side already has the new name, its data wins over the typed data, so the two
         // owners merge into one.
-        var known = state.Sides.FirstOrDefault(x => x.Name == data.Name);
+        var known = string.Equals(name, data.Name, StringComparison.Ordinal)
+            ? null
+            : state.Sides.FirstOrDefault(x => x.Name == data.Name);
         // Cards are renamed only when the target name is new and actually differs. When merging
         // into an existing name, the old cards are left alone.
         if (known is null && !string.Equals(name, data.Name, StringComparison.Ordinal))
