@@ -77,7 +77,7 @@ namespace JalteTia.Assistant.Engineering
                     JoinLimited(tiny.Select(t => $"{state.SideName(t.Item1)}\u2192{state.SideName(t.Item2)} {t.Item3:0.##} m")),
                     tiny.SelectMany(t => new[] { t.Item1, t.Item2 }).ToList())
                 : new GeoCheckItem("Comprimento", GeoCheckStatus.Ok,
-                    "sem lado abaixo de 1 cm.", Array.Empty<int>()));
+                    "sem lado abaixo de 2 m.", Array.Empty<int>()));
 
             // 5. Vértices sem ponto de campo.
             var msVertices = v.Where(x => x.Insert is null).ToList();
