@@ -35,7 +35,7 @@ public static class GeoPropertyInfo
     /// </summary>
     public const string DefaultModel =
         """
-        {titulo}
+        {imovel}
         Área (Sistema Geodésico Local): {area} ha
         Perímetro: {perimetro} m
         Sistema Geodésico: SIRGAS 2000
@@ -93,16 +93,15 @@ public static class GeoPropertyInfo
             ["id"] = gleba.Name,
             ["parcelas"] = gleba.Parcela,
             ["area"] = SglMath.RoundHectares(gleba.Area / 10000).ToString("F2", Inv),
-            ["area_ha"] = gleba.Area.ToString("F4", Inv),
+            ["area_ha"] = (gleba.Area / 10000).ToString("F4", Inv),
             ["perimetro"] = (perimeter).ToString("F4", Inv),
             ["escala"] = scale > 0 ? ProjectScale.Format(scale) : "4000",
         };
         // A null, empty or whitespace-only model falls back to the default text.
         var text = string.IsNullOrWhiteSpace(model) ? DefaultModel : model;
         // Both line breaks and '|' split the model into lines, so a one-line model such as
-        // "{titulo}|Área: {area} ha" gives two lines. An unknown placeholder, like {titulo} in the
-        // default model, is left as written, braces included, and each line is trimmed after
-        // substitution.
+        // "{titulo}|Área: {area} ha" gives two lines. An unknown placeholder, like {titulo}, is left
+        // as written, braces included, and each line is trimmed after substitution.
         return [.. text.Replace("\r", string.Empty, StringComparison.Ordinal).Split('\n', '|').Select(line => Regex.Replace(line, @"\{(\w+)\}", match => values.TryGetValue(match.Groups[1].Value, out var value) ? value : match.Value).Trim())];
     }
 
