@@ -85,18 +85,18 @@ public static class GeoSheetDensities
     {
         // Cache tylko gdy brak filtra ukrytych wierzchołków.
         if (hidden != null) return Compute(s, glebas, scale, minGapMm, hidden);
-        // Gleba part of the key uses the identity hash of each polyline's card-subject object, not
-        // its content, so an equal but newly created subject misses the cache; without a subject
-        // all glebas share the identity of the same empty string.
+        // Gleba part of the key uses the identity hash of each polyline and of its card-subject
+        // object, not its content, so an equal but newly created subject misses the cache.
         string docKey = string.Join(MrD.SA2, glebas.Select(d =>
+            RuntimeHelpers.GetHashCode(d.State.Polyline)
+                .ToString(System.Globalization.CultureInfo.InvariantCulture) + MrD.SA2 +
             RuntimeHelpers.GetHashCode(d.State.Polyline.GetAppData(AppDataKeys.CardSubject) ?? string.Empty)
                 .ToString(System.Globalization.CultureInfo.InvariantCulture)));
-        // A null minGapMm appends nothing, so a call without a threshold keys separately from one
-        // passing the same value explicitly; the cached result then reflects MinGapMm as it was on
-        // first computation.
+        // The threshold in effect (explicit, or the session MinGapMm when none is given) is part
+        // of the key, so a changed session threshold keys separately.
         string key = docKey + MrD.SA2 + s.Document.Revision + MrD.SA2
                    + RuntimeHelpers.GetHashCode(s.TextMeasurer) + MrD.SA2 + scale
-                   + MrD.SA2 + minGapMm?.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                   + MrD.SA2 + (minGapMm ?? MinGapMm).ToString(System.Globalization.CultureInfo.InvariantCulture);
         var dict = Cache.GetValue(s.Document, _ => new());
         // Lock only guards the lookup; Compute runs outside it so slow sizing does not block other
         // readers of the same document.
