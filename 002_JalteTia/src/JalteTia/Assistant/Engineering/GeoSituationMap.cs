@@ -239,10 +239,12 @@ public static class GeoSituationMap
         var map = Request(d, o, aspect) ?? throw new InvalidOperationException(
             Localization.StringTable.SituationNeedsFrame());
         var projection = GeoSheetBlocks.Frame(d)!.System;
+        var file = "situacao-" + Guid.NewGuid().ToString("N")[..8] + ".png";
         var work = d.FilePath is { } path && Path.GetDirectoryName(path) is { Length: > 0 } folder
-            ? Path.Combine(folder, Path.GetFileNameWithoutExtension(path) + ".files")
-            : Path.Combine(Path.GetTempPath(), "UMBRELLA", "situacao-" + Guid.NewGuid().ToString("N")[..8] + ".png");
-        var name = d.FilePath == null ? work : Path.GetFileName(work);
+            ? Path.Combine(folder, Path.GetFileNameWithoutExtension(path) + ".files", file)
+            : Path.Combine(Path.GetTempPath(), "UMBRELLA", file);
+        var name = d.FilePath == null ? work
+            : Path.GetRelativePath(Path.GetDirectoryName(Path.GetFullPath(d.FilePath))!, work);
         var bytes = await client.StaticMapAsync(map.Lat, map.Lon, map.Zoom, map.Width, map.Height,
             map.Scale, map.MapType, ct, map.Labels).ConfigureAwait(false);
         // The folder is created only after the download succeeds, so a failed request leaves
