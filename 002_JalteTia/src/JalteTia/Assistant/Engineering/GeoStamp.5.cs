@@ -18,7 +18,7 @@ public static partial class GeoStamp
         StampContext context = new StampContext();
         context.EntityTextStyle = style;
         context.EntityMeasurer = measurer;
-        StringBuilder key = new StringBuilder(context.EntityTextStyle.Name).Append('|').Append(layout.Width.ToString("G9", CultureInfo.InvariantCulture)).Append(CultureInfo.InvariantCulture, $"|{layout.Radius.ToString("G9", CultureInfo.InvariantCulture)}|{layout.Outline}|{layout.RoundedOutline}|{layout.Shadow.ToString("G9", CultureInfo.InvariantCulture)}");
+        StringBuilder key = new StringBuilder(context.EntityTextStyle.Name).Append('|').Append(layout.Width.ToString("G9", CultureInfo.InvariantCulture)).Append(CultureInfo.InvariantCulture, $"|H{layout.Height.ToString("G9", CultureInfo.InvariantCulture)}|{layout.Radius.ToString("G9", CultureInfo.InvariantCulture)}|{layout.Outline}|{layout.RoundedOutline}|{layout.Shadow.ToString("G9", CultureInfo.InvariantCulture)}");
         foreach ((Rect2d barRect, short barIndex) in layout.Bars ?? [])
             key.Append(CultureInfo.InvariantCulture, $"|B{barRect.MinX.ToString("G9", CultureInfo.InvariantCulture)}|{barRect.MinY.ToString("G9", CultureInfo.InvariantCulture)}|{barRect.MaxX.ToString("G9", CultureInfo.InvariantCulture)}|{barRect.MaxY.ToString("G9", CultureInfo.InvariantCulture)}|{barIndex}");
         foreach (GeoStampBox keyBox in layout.Boxes)
