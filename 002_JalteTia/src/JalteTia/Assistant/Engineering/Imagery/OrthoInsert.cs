@@ -93,11 +93,11 @@ public static class OrthoInsert
         if (!string.Equals(Path.GetPathRoot(root), Path.GetPathRoot(full),
                 StringComparison.OrdinalIgnoreCase)) return full;
         var rel = Path.GetRelativePath(root, full);
-        // A relative path that climbs out with ".." or comes back rooted is returned as is,
-        // without the "./" prefix, so only files under the drawing's folder are marked as
+        // A relative path that climbs out with ".." or comes back rooted is replaced by the
+        // absolute path, so only files under the drawing's folder are marked as
         // drawing-relative.
         return !rel.StartsWith("..", StringComparison.Ordinal) && !Path.IsPathRooted(rel)
-            ? "./" + rel : rel;
+            ? "./" + rel : full;
     }
 
     /// <summary>Creates the reference card — ALWAYS a committed plan-plane
