@@ -187,9 +187,9 @@ public static partial class DocxFill
             && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var l)
                 ? l / 240 : 1;
         double above = double.TryParse(ls?.Before?.Value,
-            NumberStyles.Float, CultureInfo.InvariantCulture, out var before) ? before / SealHeightMm : 0;
+            NumberStyles.Float, CultureInfo.InvariantCulture, out var before) ? before / 20.0 : 0;
         double below = double.TryParse(ls?.After?.Value,
-            NumberStyles.Float, CultureInfo.InvariantCulture, out var after) ? after / SealHeightMm : 0;
+            NumberStyles.Float, CultureInfo.InvariantCulture, out var after) ? after / 20.0 : 0;
         // Points become millimetres by times 25.4/72. For example, 11 pt with factor 1 and no
         // spacing gives 11 × 1.15 × 25.4/72 ≈ 4.46 mm.
         return (pt * 1.15 * factor + above + below) * 25.4 / 72;
