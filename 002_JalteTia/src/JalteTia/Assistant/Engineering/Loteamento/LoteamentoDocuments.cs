@@ -433,14 +433,15 @@ public static class LoteamentoDocuments
             return labeled.Item2.Sides.Select(s => s.Neighbor.Trim().Length > 0 ? s.Neighbor.Trim() : StringTable.NoNeighbor()).ToList();
         }
 
-        List<(LotOutline, string)> lots = LotLabeling.Labeled(d)
-            .Select(x => (LotOutline.FromPolyline(x.Item1, 0.01)?.Clockwise(), x.Item2.Number))
+        List<(LotOutline?, LotRecord)> found = LotLabeling.Labeled(d)
+            .Select(x => (LotOutline.FromPolyline(x.Item1, 0.01)?.Clockwise(), x.Item2))
             .Where(x => x.Item1 != null)
-            .Select(x => (x.Item1!, x.Item2))
             .ToList();
-        // Lots are matched by number alone, so equal numbers in different blocks resolve to the
-        // first match.
-        int index = lots.FindIndex(x => x.Item2 == labeled.Item2.Number);
+        List<(LotOutline, string)> lots = found
+            .Select(x => (x.Item1!, x.Item2.Number))
+            .ToList();
+        // Lots are matched by number and block, so equal numbers in different blocks stay apart.
+        int index = found.FindIndex(x => x.Item2.Number == labeled.Item2.Number && x.Item2.Quadra == labeled.Item2.Quadra);
         if (index < 0)
         {
             // If the lot is not found, index 0 is used, and the neighbours of the first lot are
