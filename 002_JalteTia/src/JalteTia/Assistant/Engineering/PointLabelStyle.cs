@@ -15,7 +15,7 @@ public sealed record PointLabelStyle(string Name, bool Number, bool Elevation,
     /// <summary>The common presets.</summary>
     public static IReadOnlyList<PointLabelStyle> Presets { get; } =
     [
-        new PointLabelStyle("Number and elevation", true, false, false, 2),
+        new PointLabelStyle("Number and elevation", true, true, false, 2),
         new PointLabelStyle("Number, elevation and description", true, true, false, 2),
         new PointLabelStyle("Elevation only", false, true, false, 2),
         new PointLabelStyle("Number, elevation and full description", true, true, true, 2),
