@@ -242,6 +242,6 @@ public static partial class ReurbConfrontantSuggest
     }
 
     /// <summary>Tolerates a dotted or bare "Matricula" and a missing space after the colon.</summary>
-    [GeneratedRegex(@"Mat(?:ricula|\.)?\s*n?[ºo°.]?\s*[:.]?\s*(.+)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^Mat(?:r[ií]cula\b|\.|\b)\s*n?[ºo°.]?\s*[:.]?\s*(.+)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex MatriculaRegex();
 }
