@@ -164,15 +164,15 @@ public static class ReurbConfrontantPhrases
         {
             ReurbConfrontant.KindStreet or ReurbConfrontant.KindOutside => nome,
             ReurbConfrontant.KindArea => c.AreaName.Trim().Length > 0 ? c.AreaName.Trim() : nome,
-            ReurbConfrontant.KindCorridor => "fora do perímetro — confrontante de campo" + (c.Agency.Trim().Length > 0 ? " — " + c.Agency.Trim() : string.Empty) + (nome != "(a identificar)" && !string.Equals(nome, c.Agency.Trim(), StringComparison.OrdinalIgnoreCase) ? " (" + nome + ")" : string.Empty),
-            ReurbConfrontant.KindWater => "FEIXO / " + (c.WaterName.Trim().Length > 0 ? " — " + c.WaterName.Trim() : string.Empty) + (c.Bank.Trim().Length > 0 ? " (" + c.Bank.Trim() : string.Empty),
+            ReurbConfrontant.KindCorridor => "faixa de domínio" + (c.Agency.Trim().Length > 0 ? " — " + c.Agency.Trim() : string.Empty) + (nome != "(a identificar)" && !string.Equals(nome, c.Agency.Trim(), StringComparison.OrdinalIgnoreCase) ? " (" + nome + ")" : string.Empty),
+            ReurbConfrontant.KindWater => "FEIXO / " + (c.WaterName.Trim().Length > 0 ? " — " + c.WaterName.Trim() : string.Empty) + (c.Bank.Trim().Length > 0 ? " (" + c.Bank.Trim() + ")" : string.Empty),
             ReurbConfrontant.KindRemaining => "área remanescente" + (c.Registration.Trim().Length > 0 ? " — matr. " + c.Registration.Trim() : string.Empty),
             _ => Multi(c, nome)
         };
     }
     private static string Multi(ReurbConfrontant c, string nome)
     {
-        var partes = new List<string> { "matr. " + nome };
+        var partes = new List<string> { nome };
         // The registration part is added only when Registration is not blank. The office is
         // appended only when it is present too.
         if (c.Registration.Trim().Length > 0)
