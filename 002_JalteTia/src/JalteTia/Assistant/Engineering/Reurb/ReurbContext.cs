@@ -246,7 +246,7 @@ public sealed class ReurbContext
             }
 
             // Last street fallback, with a reach of 20, used when the outward ray finds nothing.
-            if (found.Count == 0 && LotSides.StreetFacing(edge, Streets, blockers, 20d) is { } facing)
+            if (found.Count == 0 && !onPerimeter && LotSides.StreetFacing(edge, Streets, blockers, 20d) is { } facing)
             {
                 found.Add((0d, facing, null));
                 street = true;
