@@ -135,7 +135,7 @@ public static class ReurbLists
         new ReurbOption(StringTable.EquipmentKindKey5(), StringTable.GetString11243()),
         new ReurbOption(StringTable.GetString11244(), StringTable.GetString11245()),
         new ReurbOption(StringTable.EquipmentKindKey7(), StringTable.GetString11246()),
-        new ReurbOption(RightOther, "não informado")
+        new ReurbOption("não informado", "não informado")
     ];
 
     /// <summary>
