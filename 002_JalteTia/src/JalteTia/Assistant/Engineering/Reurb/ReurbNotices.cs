@@ -355,14 +355,19 @@ namespace JalteTia.Assistant.Engineering.Reurb
             // The template and brand are read once and shared by every letter in the loop.
             var template = ReurbDocModel.Bytes(ctx.Document.FilePath);
             var written = new List<string>();
+            var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var item in items)
             {
                 var piece = Letter(ctx, item, day);
                 // The file name uses the untrimmed name when it has any characters. Two
-                // confrontants whose names become the same after Safe share one file name, and the
-                // later one overwrites the earlier.
+                // confrontants whose names become the same after Safe get a numbered suffix, so
+                // each letter keeps its own file.
                 var baseName = Path.Combine(folder, "Notificação de " + Safe(item.Confrontant.Name.Length > 0 ? item.Confrontant.Name : item.Span));
+                var uniqueName = baseName;
+                for (var n = 2; !used.Add(uniqueName); n++)
+                    uniqueName = baseName + " (" + n.ToString(CultureInfo.InvariantCulture) + ")";
+                baseName = uniqueName;
                 var composed = ReurbDocModel.Compose(piece, brand, template);
                 if (docx)
                 {
