@@ -70,9 +70,9 @@ public sealed class ReurbOccupantsCommand : EditorCommand
             switch (v.Action)
             {
                 case var a when a == Txt.T("ReurbCmd.Prev"): i = System.Math.Max(0, i - 1); break;
-                // With an empty list this gives -1; the next pass sees -1 below the count of 0 and
-                // would index series[-1].
-                case var a when a == Txt.T("ReurbCmd.Next"): i = System.Math.Min(series.Count - 1, i + 1); break;
+                // With an empty list the index stays at 0, so the next pass opens a new blank
+                // occupant.
+                case var a when a == Txt.T("ReurbCmd.Next"): i = System.Math.Max(0, System.Math.Min(series.Count - 1, i + 1)); break;
                 case var a when a == Txt.T("ReurbCmd.New"):  i = series.Count; break;
                 case var a when a == Txt.T("ReurbCmd.Remove"):
                     if (i < series.Count) series.RemoveAt(i);
