@@ -199,7 +199,7 @@ public static partial class ReurbPlans
     }
 
     private static string FrontagesOf(IReadOnlyList<UrbanSignatureLine> signatures)
-        => !signatures.Any(sign => sign.Name.Length == 0) ? "ASSINATURAS DOS CONFRONTANTES" : "ASSINATURAS DOS CONFRONTANTES — não há confrontantes.";
+        => signatures.Count > 0 ? "ASSINATURAS DOS CONFRONTANTES" : "ASSINATURAS DOS CONFRONTANTES — não há confrontantes.";
 
     private static void DrawSignBlock(SKCanvas c, SKRect box, IReadOnlyList<UrbanSignatureLine> signatures, bool frenteOf)
     {
