@@ -102,7 +102,7 @@ public static partial class ReurbPlans {
     var dy = end.Y - start.Y;
     var length = Math.Max(0.001f, MathF.Sqrt(dx * dx + dy * dy));
     var normal = OutwardNormal(outline, edge);
-    var inwardPoint = transform.A(edge.Mid + normal);
+    var inwardPoint = transform.A(edge.Mid - normal);
     // Projecting the model-space normal through the transform gives its on-sheet direction, so a
     // mirrored or rotated transform still yields the true inward side; the minimum of 0.001 keeps
     // the division finite for a degenerate edge.
@@ -128,7 +128,7 @@ public static partial class ReurbPlans {
       foreach (var offset in new float[] { 2f, 4f, 6f }) {
         var width = MathF.Abs(trueInwardX) * (measureWidth / 2f + Mm(offset))
           + MathF.Abs(trueInwardY) * Mm(offset + 1f);
-        if (TryDrawLabel(canvas, measure, mid.X + trueInwardX * width, mid.Y + trueInwardY * width,
+        if (TryDrawLabel(canvas, measure, mid.X - trueInwardX * width, mid.Y - trueInwardY * width,
           0f, LabelFontSize, measureWidth + 2f, forbidden, false, null, false, false, 5.67f)) return;
       }
     }
