@@ -44,7 +44,7 @@ public sealed class ReurbRegistrationCommand : EditorCommand
                 Pick = ReurbCommands.CreateLotPickFilter(session, true),
             };
             var res = await session.GetPointAsync(point);
-            if (res.IsCancel || res.Status == PromptStatus.Cancel) return;
+            if (res.IsCancel || res.Status == PromptStatus.Cancel || res.Status == PromptStatus.None) return;
 
             (LotOutline Outline, Polyline? Source)? target = null;
             if (res.IsKeyword(StringTable.atS()))
