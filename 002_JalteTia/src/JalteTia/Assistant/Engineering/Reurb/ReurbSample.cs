@@ -443,7 +443,7 @@ public static class ReurbSample
 		};
 		ReurbOps.SetNucleus(d, tr, perimeter, nucleus);
 		ReurbOps.MarkArea(d, tr, measurer,
-			V(0, rows * pitch, width, rows * pitch + 8),
+			V(0, rows * pitch + 10, width, rows * pitch + 18),
 			null, new ReurbAreaData
 			{
 				Kind = StringTable.AreaStreet(), Name = StringTable.SampleQuadraGlebaName()
