@@ -27,7 +27,7 @@ public sealed record ReurbAxis( Entity Entity, ReurbAxisData Data, IReadOnlyList
     public bool SameLine( IReadOnlyList<Vector3d> other )
         => other.Count == this.Raw.Count
             && other.Count >= 2
-            && Distance( other[ 0 ], this.Raw[ 0 ] ) < 1e-6 && Distance( other[ ^1 ], this.Raw[ ^1 ] ) < 1e-6;
+            && Enumerable.Range( 0, other.Count ).All( i => Distance( other[ i ], this.Raw[ i ] ) < 1e-6 );
 
     /// <summary>
     /// Only X and Y are used, so Z is ignored and lengths are planar. For example, (0,0,0) to
