@@ -430,9 +430,9 @@ public static partial class SigefMemorialReader {
         double v = int.Parse(m.Groups["d"].Value, CultureInfo.InvariantCulture)
                  + int.Parse(m.Groups["m"].Value, CultureInfo.InvariantCulture) / 60.0
                  + double.Parse(m.Groups["s"].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture) / 3600.0;
-        // A leading '-' or a W/O/E hemisphere letter makes the angle negative. Both together still
+        // A leading '-' or a W/O/S hemisphere letter makes the angle negative. Both together still
         // give a negative value, not a positive one. For example, 48°30'00" W becomes -48.5.
-        bool negativo = m.Groups["sign"].Success || m.Groups["h"].Value.ToUpperInvariant() is "W" or "O" or "E";
+        bool negativo = m.Groups["sign"].Success || m.Groups["h"].Value.ToUpperInvariant() is "W" or "O" or "S";
         return negativo ? -v : v;
     }
 
