@@ -101,7 +101,7 @@ public static partial class SigefSheet
         "sncr" => p.Situacao == SigefProperty.Publico || p.Situacao == SigefProperty.Certificando,
         "cns" or "registro" or "matricula" => p.Situacao == SigefProperty.Publico,
         "meridiano" or "hemisferio" => p.TipoCoordenada.Length == 0
-            || p.TipoCoordenada.Contains(SigefProperty.Geographic, StringComparison.OrdinalIgnoreCase),
+            || !p.TipoCoordenada.Contains(SigefProperty.Geographic, StringComparison.OrdinalIgnoreCase),
         _ => false,
     };
 
@@ -190,7 +190,7 @@ public static partial class SigefSheet
                         // when it is the shown one, its rows are still listed, under no sheet.
                         if (selected)
                         {
-                            rows.AddRange(Rows(d, g.State, p.TipoCoordenada == SigefProperty.Geographic));
+                            rows.AddRange(Rows(d, g.State, !p.TipoCoordenada.Contains(SigefProperty.Geographic, StringComparison.OrdinalIgnoreCase)));
                             // An empty active sheet means the shown gleba has no sheet, so Conform
                             // attaches its issues to none.
                             active = string.Empty;
@@ -573,7 +573,7 @@ public static partial class SigefSheet
     {
         // "Goiânia (GO)" and "goiania-GO" give the same key. A name without "(UF)" is only folded.
         var semUf = Regex.Match(m.Trim(), @"^(?<n>.*?)\s*\((?<uf>\w{2})\)\s*$");
-        return !semUf.Success ? Fold(m) : Fold(semUf.Groups["n"].Value).Trim() + "-" + semUf.Groups["uf"].Value.ToUpperInvariant();
+        return !semUf.Success ? Fold(m) : Fold(semUf.Groups["n"].Value).Trim() + "-" + Fold(semUf.Groups["uf"].Value);
     }
 
     /// <summary>
