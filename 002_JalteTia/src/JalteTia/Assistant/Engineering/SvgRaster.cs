@@ -97,7 +97,7 @@ public static partial class SvgRaster
         else
         {
             // Text and embedded images can carry meaning: name them so the caller's image decision is deterministic.
-            if (tag is "text" or "tspan" or "tref" or "image")
+            if (tag is "text" or "tspan" or "tref" or "image" or "use" or "switch")
                 unsupported.Add(tag);
         }
 
