@@ -50,7 +50,7 @@ public sealed class DrainageRouteCommand : EditorCommand
         var choice = await s.GetKeywordAsync(new KeywordPrompt
         {
             Message = Title,
-            Keywords = KeywordList.Parse("Draw/Single/Network/Pick/Surface/Settings/Profile/Exit", "D/S/N/Pick/Fg/Profile/Exit"),
+            Keywords = KeywordList.Parse("D/S/N/Pick/Fg/Settings/Profile/Exit", "Draw/Single/Network/Pick/Surface/Settings/Profile/Exit"),
             Default = "Exit"
         });
 
@@ -66,9 +66,9 @@ public sealed class DrainageRouteCommand : EditorCommand
             return;
         }
         // Cancel is checked only after the keywords that end the command themselves.
-        if (choice.IsCancel) return;
+        if (choice.IsCancel || !choice.IsKeyword("Network")) return;
 
-        // Every remaining choice goes to the network router, which has nothing to route without
+        // Only Network goes to the network router, which has nothing to route without
         // culverts.
         if (culverts.Count == 0)
         {
