@@ -75,7 +75,7 @@ public sealed class SurfaceBreaklineCommand : EditorCommand
             // remove-all keyword. Every other breakline is dropped on remove-all or on a
             // case-insensitive name match. The reserved target string never matches a name.
             List<TerrainBreakline> kept = [.. before.Breaklines.Where(d => d.Kind != StringTable.GetString9179()
-                ? every || (target != StringTable.GetString2525() && !string.Equals(d.Name, target, StringComparison.OrdinalIgnoreCase))
+                ? !every && (target != StringTable.GetString2525() && !string.Equals(d.Name, target, StringComparison.OrdinalIgnoreCase))
                 : !every)];
 
             // Nothing was removed. Either the name matched no breakline or there was none to
