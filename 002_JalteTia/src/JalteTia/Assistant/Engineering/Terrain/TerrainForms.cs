@@ -621,7 +621,7 @@ public static class TerrainForms
         {
             Key = "legend", Label = "Escala de cores", Kind = JalteTia.Editor.Input.FormFieldKind.Check,
             Value = JalteTia.Editor.Input.FormField.Bool(a.Kind == JalteTia.Core.Terrain.TerrainAnalysisKind.None || a.Legend),
-            Tab = TabAnalysis, EnabledBy = "analise=off"
+            Tab = TabAnalysis, EnabledBy = "analise=" + StringTable.EV() + "|" + StringTable.blb()
         });
 
         fields.Add(new JalteTia.Editor.Input.FormField
