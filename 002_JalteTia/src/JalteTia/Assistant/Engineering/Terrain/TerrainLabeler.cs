@@ -305,7 +305,7 @@ public static class TerrainLabeler
             p.CumulativeLengths[i] = p.CumulativeLengths[i - 1] + Math.Sqrt((p.Points[i].X - p.Points[i - 1].X) * (p.Points[i].X - p.Points[i - 1].X) + (p.Points[i].Y - p.Points[i - 1].Y) * (p.Points[i].Y - p.Points[i - 1].Y));
         var total = p.CumulativeLengths[^1];
         // Lines shorter than 1.5 label lengths get no labels at all.
-        if (total < labelLength * 1.5) yield break;                // curto demais para um rótulo respirar
+        if (total < labelLength * 1.5 || !(every > 0)) yield break;                // curto demais para um rótulo respirar
         // The first label sits half a spacing in, or at mid-length when the line is shorter than
         // one spacing, so a short ring still gets a centred label.
         double start = Math.Min(every / 2, total / 2);
