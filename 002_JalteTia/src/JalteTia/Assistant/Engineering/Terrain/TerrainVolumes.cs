@@ -134,7 +134,7 @@ public static class TerrainVolumes
         for (int i = 0; i < rows.Count; i++)
         {
             var yy = y - (i + 0.5) * rowH;
-            block.Entities.Add(new MText(layer, rows[i].Label, new Vector3d(x + height * 0.5, yy, 0), height * (i == 0 ? 0.8 : 1.0))
+            block.Entities.Add(new MText(layer, i == 0 ? rows[i].Value : rows[i].Label, new Vector3d(x + height * 0.5, yy, 0), height * (i == 0 ? 0.8 : 1.0))
             { Attachment = MTextAttachment.MiddleLeft, Style = style, RectangleWidth = i == 0 ? 0 : 0 });
             // The first row ("Comparacao") carries the title text in its label cell, so its value
             // cell is left empty.
