@@ -119,22 +119,22 @@ public static partial class UrbanDeed
         return c?.Distance;
     }
 
-    /// <summary>Metros da distância "Fica confrontando pela FRENTE/FUNDOS/DIREITA/ESQUERDA ..." — a última que vem
-    /// até 32 caracteres antes do rótulo ou, na falta dela, a primeira nos 40 caracteres a partir dele.</summary>
+    /// <summary>Metros da distância "Fica confrontando pela FRENTE/FUNDOS/DIREITA/ESQUERDA ..." — a primeira nos
+    /// 40 caracteres a partir do rótulo ou, na falta dela, a última que vem até 32 caracteres antes dele.</summary>
     private static double? DirectionMeters(string text, string label)
     {
         int at = text.IndexOf(label, StringComparison.OrdinalIgnoreCase);
         if (at < 0) return null;
-        // Searches backwards first because the lengths often precede the side label; the last
-        // number within 32 characters before the label wins, and only if none is found are the 40
-        // characters from the label scanned.
+        // Searches forwards first because the length follows the side label in the documented
+        // form; the first number within the 40 characters from the label wins, and only if none
+        // is found is the last number within 32 characters before the label taken.
+        string after = text.Substring(at, Math.Min(40, text.Length - at));
+        var first = Meters().Match(after);
+        if (first.Success) return Number(first.Groups[1].Value);
         int from = Math.Max(0, at - 32);
         string before = text[from..at];
         var allBefore = Meters().Matches(before);
-        if (allBefore.Count > 0) return Number(allBefore[^1].Groups[1].Value);
-        string after = text.Substring(at, Math.Min(40, text.Length - at));
-        var first = Meters().Match(after);
-        return first.Success ? Number(first.Groups[1].Value) : null;
+        return allBefore.Count > 0 ? Number(allBefore[^1].Groups[1].Value) : null;
     }
 
     /// <summary>Convenção pt-BR: ponto milhar, vírgula decimal.</summary>
