@@ -35,7 +35,8 @@ public static class UrbanSituationMap
 
     /// <summary>O tipo guardado (vazio = desenho sem imagem; desconhecido sai como o primeiro do catálogo).</summary>
     public static string Normalize(string key) =>
-        All.FirstOrDefault(o => o.Key == (key ?? string.Empty).Trim())?.Key ?? All[0].Key;
+        string.IsNullOrWhiteSpace(key) ? Drawing
+            : All.FirstOrDefault(o => o.Key == key.Trim())?.Key ?? All[0].Key;
 
     /// <summary>
     /// Monta o pedido da imagem estática em volta do contorno do lote. Sem geolocalização,
