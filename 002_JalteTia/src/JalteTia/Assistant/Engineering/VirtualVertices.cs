@@ -460,6 +460,15 @@ public static class VirtualVertices
                 pts[2],
                 pts[3],
                 out _) ?? pts[2];
+        // The bevel at axis vertex pts[1] joins the offsets of (pts[0], pts[1]) and (pts[1], pts[2]);
+        // it is intersected with the clip edge (pts[3], pts[4]).
+        Func<Vector3d[], Vector3d> bevelIntersection = (pts) =>
+            Intersect(
+                pts[1] + LeftNormal(pts[0], pts[1]) * offset,
+                pts[1] + LeftNormal(pts[1], pts[2]) * offset,
+                pts[3],
+                pts[4],
+                out _) ?? pts[3];
         List<JalteTia.Core.Geometry.Vector3d> list = clip.Select((r) => r.Position).ToList();
         // Number of offset segments: n−1 when open, n when closed, with the closing segment
         // wrapping to index 0.
@@ -485,19 +494,17 @@ public static class VirtualVertices
                     double item = p.GetValueOrDefault();
                     int axis2 = fvm.Axis;
                     // Consecutive candidates share an axis index only for a bevel pair. In that
-                    // case the segment between them lies along the axis from Axis to the next axis
-                    // vertex.
+                    // case the segment between them is the bevel at that axis vertex, built from
+                    // the previous, current and next axis vertices.
+                    bool bevel = fvm2.Axis == fvm.Axis;
                     int num2 = ((fvm2.Axis == fvm.Axis) ? ((fvm.Axis + 1) % axis.Count) : fvm2.Axis);
-                    List<JalteTia.Assistant.Engineering.VirtualRef> list7 = new()
-                    {
-                        axis[axis2],
-                        axis[num2],
-                        r,
-                        r2
-                    };
-                    JalteTia.Core.Geometry.Vector3d v2 = offsetIntersection(list7.Select((y) => y.Position).ToArray());
-                    (double n, double o) = Propagate(offsetIntersection, list7, metersPerUnit);
-                    Intersect(list7[0].Position, list7[1].Position, r.Position, r2.Position, out double angle);
+                    List<JalteTia.Assistant.Engineering.VirtualRef> list7 = bevel
+                        ? new List<JalteTia.Assistant.Engineering.VirtualRef> { axis[(axis2 - 1 + axis.Count) % axis.Count], axis[axis2], axis[num2], r, r2 }
+                        : new List<JalteTia.Assistant.Engineering.VirtualRef> { axis[axis2], axis[num2], r, r2 };
+                    Func<Vector3d[], Vector3d> crossing = bevel ? bevelIntersection : offsetIntersection;
+                    JalteTia.Core.Geometry.Vector3d v2 = crossing(list7.Select((y) => y.Position).ToArray());
+                    (double n, double o) = Propagate(crossing, list7, metersPerUnit);
+                    Intersect(bevel ? fvm.Vertex.Position : list7[0].Position, bevel ? fvm2.Vertex.Position : list7[1].Position, r.Position, r2.Position, out double angle);
                     List<string> list8 = new();
                     list8.AddRange(list7.Select((x) => x.Name).Where((x) => x.Length > 0));
                     list6.Add((item, new JalteTia.Assistant.Engineering.VirtualVertex(v2, SigefVertexType.Virtual, "Interseção da paralela", MeanHeight(list7), n, o, MeanSigmaH(list7), new System.Collections.ObjectModel.ReadOnlyCollection<string>(list8))
