@@ -73,7 +73,7 @@ public sealed class RemoteCallGate
             // Cancelling under the lock keeps Finish from disposing a source while it is being
             // cancelled. Callbacks registered on the tokens run on this thread while the lock is
             // held.
-            foreach ((RemoteCall _, CancellationTokenSource cancel) in _running)
+            foreach ((RemoteCall _, CancellationTokenSource cancel) in _running.ToArray())
                 cancel.Cancel();
         }
     }
