@@ -82,8 +82,8 @@ public static class CommandFilter
         {
             string t = token.Trim('"');
             if (t.Contains("rm-", StringComparison.Ordinal) ||
-                t.Contains("/rm ", StringComparison.Ordinal) ||
-                t.StartsWith("rm ", StringComparison.Ordinal) ||
+                t.EndsWith("/rm", StringComparison.Ordinal) ||
+                t.Equals("rm", StringComparison.Ordinal) ||
                 t.Contains("||", StringComparison.Ordinal) ||
                 t.StartsWith('%') ||
                 t.StartsWith('~') ||
