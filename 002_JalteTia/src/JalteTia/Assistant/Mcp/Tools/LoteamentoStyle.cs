@@ -37,7 +37,7 @@ public sealed record LoteamentoStyle(
         ("area", "Só a área", "valor e unidade (m²), sem perímetro nem frentes",
             new LoteamentoStyle("area", "área", Area: true, Perimeter: false, Sides: false, QuadraNames: true, "ciano", 0)),
         ("numero", "Só o número do lote", "sem área nem perímetro",
-            new LoteamentoStyle("numero", "área + perímetro", Area: true, Perimeter: false, Sides: false, QuadraNames: true, "laranja", 0)),
+            new LoteamentoStyle("numero", "área + perímetro", Area: false, Perimeter: false, Sides: false, QuadraNames: true, "laranja", 0)),
         ("detalhado", "Mega-etiqueta", "número, área (m²), perímetro e as metragens de cada frente",
             new LoteamentoStyle("detalhado", "detalhado", Area: true, Perimeter: true, Sides: true, QuadraNames: true, NoColor, 0)),
         ("tradicional", "Só o número (tradicional)", "sem área nem perímetro: referência para o cliente escolher a decoração",
