@@ -78,6 +78,7 @@ public sealed class VtScreen
 	public void Resize(int columns, int rows)
 	{
 		columns = Math.Max(10, columns); rows = Math.Max(3, rows);
+		int shift = Math.Max(0, _rows - rows);
 		bool wasAlternate = IsAlternateScreen;
 		_primary  = Reshape(_primary, columns, rows);
 		_alternate = Reshape(_alternate, columns, rows);
@@ -86,9 +87,9 @@ public sealed class VtScreen
 		_buffer   = wasAlternate ? _alternate : _primary;
 		_columns = columns; _rows = rows;
 		_scrollTop = 0; _scrollBottom = rows - 1;
-		// The cursor and the saved cursor are clamped so they stay inside the new size. The scroll
-		// region resets to full height.
-		_cursorX = Math.Min(_cursorX, columns - 1); _cursorY = Math.Min(_cursorY, rows - 1);
+		// The cursor moves up with the kept rows, and it and the saved cursor are clamped so they
+		// stay inside the new size. The scroll region resets to full height.
+		_cursorX = Math.Min(_cursorX, columns - 1); _cursorY = Math.Clamp(_cursorY - shift, 0, rows - 1);
 		_savedX = Math.Min(_savedX, columns - 1); _savedY = Math.Min(_savedY, rows - 1);
 		_wrapPending = false;
 	}
@@ -214,7 +215,7 @@ public sealed class VtScreen
 			case ']': _state = State.Osc; break;
 			case '(' or ')' or '*' or '+': _state = State.EscapeCharset; break; // designate charset—next char swallowed
 			case '7': _savedX = _cursorX; _savedY = _cursorY; break;
-			case '8': _cursorX = _savedX; _cursorY = _savedY; break;
+			case '8': _cursorX = _savedX; _cursorY = _savedY; _wrapPending = false; break;
 			case 'D': LineFeed(); break; // IND
 			case 'E': _cursorX = 0; LineFeed(); break; // NEL
 			case 'M': ReverseIndex(); break; // RI
