@@ -102,7 +102,7 @@ internal static class SchemaHelpers
     /// <summary>Optional properties shared by several tools.</summary>
     public static (string Name, JsonObject Schema, bool Required)[] Common =>
     [
-        ("elements", ObjectProperty("up to three triples 'dxfType layer kind', e.g. [\"LWPOLYLINE A-HFIX-220 outline\"] to show just the hatch outlines. Unset for the whole view."), false),
+        ("elements", ObjectArraySchema("up to three triples 'dxfType layer kind', e.g. [\"LWPOLYLINE A-HFIX-220 outline\"] to show just the hatch outlines. Unset for the whole view."), false),
         ("color", ObjectProperty("Colour for the drawn entities: red, blue, …, ByLayer, a number 1…255, or r,g,b."), false),
         ("scale_mm_per_pixel", ObjectProperty(string.Empty), false),
     ];
