@@ -679,7 +679,9 @@ internal static class ToolCatalog3
         foreach (var template in definition.VariableAttributes)
         {
             // A value that is missing or not a string falls back to the template default.
-            string value = values?[template.Tag] is JsonValue jsonValue && jsonValue.TryGetValue<string>(out string? text)
+            string value = (values?[template.Tag] ?? values?.FirstOrDefault(item =>
+                    string.Equals(item.Key, template.Tag, StringComparison.OrdinalIgnoreCase)).Value) is JsonValue jsonValue
+                && jsonValue.TryGetValue<string>(out string? text)
                 ? text : template.DefaultValue;
             var attribute = AttributeReference.FromDefinition(template, value, blockTransform, insert.Layer, session.TextOptions);
             attribute.Handle = context.Document.AllocateHandle();
