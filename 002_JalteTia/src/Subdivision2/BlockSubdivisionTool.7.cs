@@ -194,8 +194,8 @@ internal static partial class BlockSubdivisionTool
                 var pl=new Polyline(ToolCatalog3.ResolveLayer(context,transaction,LayerNames[formattedCode]),PolylineKind.Lightweight){IsClosed=true};
                 pl.Vertices.AddRange(region.Shell.Select(static p=>new PolylineVertex(p)));
                 transaction.Add(pl);
-                // Holes are not passed on, so the label search works against the outer shell only.
-                foreach(var entity in PlaceLabelInRegion(context,session,labelLayer,style,new(region.Shell,new List<List<Vec3d>>()),LabelTexts[formattedCode],ResolveTextSize(context,StringTable.AreaLabelTextSizeKey(),null),height))transaction.Add(entity);
+                // Holes are passed on, so the label search keeps clear of them and the area matches.
+                foreach(var entity in PlaceLabelInRegion(context,session,labelLayer,style,new(region.Shell,region.Holes),LabelTexts[formattedCode],ResolveTextSize(context,StringTable.AreaLabelTextSizeKey(),null),height))transaction.Add(entity);
                 requests.Add((formattedCode,region.Area));
             }
             // One commit covers every outline and label, so the whole run undoes as one step.
