@@ -422,7 +422,13 @@ internal static class CadToolCatalog
         var result = new JsonObject
         {
             ["count"] = Math.Min(all.Count, 2000),
-            ["entities"] = new JsonArray(all.Take(2000).Select(e => (JsonNode)JsonExtensions.ToInvariantString(e.Handle)).ToArray()),
+            ["entities"] = new JsonArray(all.Take(2000).Select(e => (JsonNode)new JsonObject
+            {
+                ["handle"] = JsonExtensions.ToInvariantString(e.Handle),
+                ["type"] = e.DxfName,
+                ["layer"] = e.Layer.Name,
+                ["color"] = e.Color.ToString(),
+            }).ToArray()),
         };
         if (all.Count > 2000) result["note"] = "more than 2000 matched; narrow the filter";
         return Task.FromResult(ToolOutcome.Json(result));
