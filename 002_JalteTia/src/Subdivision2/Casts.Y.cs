@@ -100,6 +100,9 @@ internal static partial class PolylineTools {
         double area = ((parameters.GreenMinPct > 0.0) ? Math.Clamp(plot.Area * parameters.GreenMinPct / 100.0 * 0.5, 4.0 * halfWidth * halfWidth, 9000.0) : (6.0 * halfWidth * halfWidth));
         // Length is the area divided by the full width, at least 2.5 half-widths and at most
         // MaxSegmentRatio of the plaza length.
+        if (plaza.Length * MaxSegmentRatio < 2.5 * halfWidth) {
+            return null;
+        }
         double length = Math.Clamp(area / (2.0 * halfWidth), 2.5 * halfWidth, plaza.Length * MaxSegmentRatio);
         // The round buffer caps add a half-width at each end, so the axis is shortened by that
         // amount, but never below 0.5 on each side.
