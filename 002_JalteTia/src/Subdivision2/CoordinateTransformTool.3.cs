@@ -138,8 +138,8 @@ internal static partial class CoordinateTransformTool
         {
             Geometry? cut = method switch
             {
-                "rechtwinklig" => BisectCutLine(polygon, env, a, normal, target),
-                "parallel" => BisectCutLine(polygon, env, a, edge, target),
+                "rechtwinklig" => BisectCutLine(polygon, env, a, edge, target),
+                "parallel" => BisectCutLine(polygon, env, a, normal, target),
                 "radial" => SweepCutAngle(polygon, env, probe, normal, target),
                 _ => throw new ToolArgumentException($"teilungsverfahren ungültig: '{method}'"),
             };
