@@ -1004,7 +1004,8 @@ internal static partial class DocumentToolSet
                 // when every tag was cleared. Stamps are refreshed in both cases.
                 context.Host.ForgetProfile(fields.Where(f => f.Item2.Length == 0).Select(f => f.Item1).ToList());
                 context.Host.RememberProfile(fields.Where(f => f.Item2.Length > 0)
-                    .ToDictionary(f => f.Item1, f => f.Item2, StringComparer.Ordinal));
+                    .GroupBy(f => f.Item1, StringComparer.Ordinal)
+                    .ToDictionary(g => g.Key, g => g.Last().Item2, StringComparer.Ordinal));
                 if (cleared.Count == CompanyProfile.Tags.Count)
                     written += CompanyProfile.WriteProject(session, transaction, cleared.Select(tag => (tag, string.Empty)));
                 GeoSheet.RefreshStamps(session, transaction);
