@@ -243,10 +243,10 @@ internal static class DocumentTools
                     var want = type.Trim().ToUpperInvariant();
                     // Besides exact DXF names, two special names compare against the Polyline
                     // class: one matches every polyline, and the other matches only those that are
-                    // not 3D.
+                    // 3D.
                     entities = entities.Where(e => e.DxfName == want
                         || (want == StringTable.GetString13649() && e is Polyline)
-                        || (want == StringTable.GetString14459() && e is Polyline { Is3D: false }));
+                        || (want == StringTable.GetString14459() && e is Polyline { Is3D: true }));
                 }
                 var window = args.OptionalWindow("window");
                 if (window is { } w)
