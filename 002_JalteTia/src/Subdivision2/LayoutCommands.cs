@@ -69,7 +69,7 @@ internal static class LayoutCommands
                 ("action", SchemaHelpers.EnumProperty(StringTable.GetString14209(), ViewportActions), true),
                 ("layout", SchemaHelpers.ObjectProperty("list and add: which sheet. Omitted means the active one."), false),
                 ("viewport", SchemaHelpers.ObjectProperty("update/locks/freeze/thaw: the viewport's handle, as list_plot_layouts reports it."), false),
-                ("rect", new JsonObject { ["type"] = "string", [StringTable.GetString1003()] = new JsonObject { ["type"] = StringTable.GetString995() }, ["description"] = "add/update: the printed region on the sheet, [x1,y1,x2,y2] in paper inches." }, false),
+                ("rect", new JsonObject { ["type"] = "array", [StringTable.GetString1003()] = new JsonObject { ["type"] = StringTable.GetString995() }, ["description"] = "add/update: the printed region on the sheet, [x1,y1,x2,y2] in paper inches." }, false),
                 ("window", SchemaHelpers.WindowSchema(StringTable.GetString14221()), false),
                 ("view_center", SchemaHelpers.PointSchema("add/update: the drawing point in the middle of the viewport, [x,y], in drawing units."), false),
                 ("scale", SchemaHelpers.ObjectProperty("add/update: how the drawing plots, as list_plot_layouts reports it — \"1:20\" is one meter for each 20 millimeters of paper (\"1:20.0004\"), \"12:1\" enlarges twelvefold, \"1:96.06\" is nearly exactly 1/96 inch. The drawing's own units are handled for you. Anything looser than a piled \"0.652548426694394\" is an error — if a sheet set calls for that scale, say what the ratio should be."), false),
