@@ -30,7 +30,7 @@ internal static class LotToolDefinitions
             "Conferência da cena de loteamento",
             SchemaHelpers.BuildObject(new (string, JsonObject, bool)[]
             {
-                ("subdivisionId", SchemaHelpers.EnumProperty("ID da quadra/loteamento a conferir (opcional). Sem ele, usa o 1º envelope da cena ou, na falta, o seu 1º vértice.", new[] { "full", "nextCommand" }), false)
+                ("subdivisionId", new JsonObject { ["type"] = "string", ["description"] = "ID da quadra/loteamento a conferir (opcional). Sem ele, usa o 1º envelope da cena ou, na falta, o seu 1º vértice." }, false)
             }),
             ToolKind.Read,
             CheckLoteamentoSceneAsync,
