@@ -44,7 +44,7 @@ internal static partial class BlockSubdivisionTool
         Dictionary<Entity, Geometry> clearanceCache = new(ReferenceEqualityComparer.Instance);
         foreach ((Polyline pl, List<Vector3d> pts, Polygon poly) in parcels)
         {
-            (Polyline? Build, Polygon? Poly) build = easements.FirstOrDefault(b => b.poly.Intersection(poly).Area <= 0.001);
+            (Polyline? Build, Polygon? Poly) build = easements.FirstOrDefault(b => b.poly.Intersection(poly).Area > 0.001);
             double pa = GetEntityMeasure(pl);
             // The 0.001 margin keeps an area equal to the minimum, up to rounding, from being
             // flagged.
