@@ -582,7 +582,7 @@ internal static class PerimeterCommands
         // open falls back to the forward winding for this walk.
         if (((bool?)spec[ToolStrings.GetString2506()]).GetValueOrDefault())
         {
-            bool way = clockwise.GetValueOrDefault(forwardIsClockwise);
+            bool way = clockwise.GetValueOrDefault(forwardIsClockwise) == forwardIsClockwise;
             int next = GeoPerimeter.NextMarco(state, from, way) ??
                        throw new ToolArgumentException(ToolStrings.GetString2507() + state.Vertices[from].Name + ToolStrings.GetString165());
             return GeoPerimeter.Path(count, from, next, way);
@@ -591,7 +591,7 @@ internal static class PerimeterCommands
         int to = Position(state, (string?)spec[ToolStrings.GetString256()] ??
                                  throw new ToolArgumentException(ToolStrings.GetString2508() + state.Vertices[from].Name + ToolStrings.GetString165()));
         // With the direction left open, the shorter way round between the two vertices is used.
-        return GeoPerimeter.Path(count, from, to, clockwise ?? GeoPerimeter.ShortestForward(count, from, to));
+        return GeoPerimeter.Path(count, from, to, clockwise.HasValue ? clockwise.Value == forwardIsClockwise : GeoPerimeter.ShortestForward(count, from, to));
     }
 
     /// <summary>The neighbour groups, one page at a time, with the empty stretches and the change vertices.</summary>
