@@ -24,7 +24,7 @@ internal static partial class PolylineTools
 		custom.ExcludedEntities = selectedEntities;
 		Document document = context.Document;
 		HashSet<Entity> hashSet = FindPolylinesInside(document, custom.Region);
-		custom.ExistingGeometries = Enumerable.ToList(Enumerable.Select(Enumerable.Where(hashSet, new Func<Entity, bool>(custom.ExcludedEntities.Contains)), DelegateCache2.Instance.BufferEntity));
+		custom.ExistingGeometries = Enumerable.ToList(Enumerable.Select(Enumerable.Where(hashSet, new Func<Entity, bool>(custom.IsNotExcluded)), DelegateCache2.Instance.BufferEntity));
 		List<JalteTia.Core.Entities.Polyline> list = Enumerable.ToList(Enumerable.Where(BlockSubdivisionTool.PolylinesOnLayer(document, StringTable.NC()), new Func<JalteTia.Core.Entities.Polyline, bool>(custom.IsInRegionAndUnique)));
 		if (list.Count > 0)
 		{
