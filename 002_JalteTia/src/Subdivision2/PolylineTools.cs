@@ -159,8 +159,8 @@ internal static partial class PolylineTools
                 transaction.Add(plazaOutline, null);
                 reserved = area;
                 // The axis is split around the plaza, and pieces of 1 unit or less are discarded.
-                // If every piece is dropped, the label step below gets an empty list and MaxBy
-                // yields null.
+                // If every piece is dropped, no axis line is drawn and the label step below is
+                // skipped.
                 segments = [.. ExtractLineStrings(GeometryOps.Overlay(cutLine, plaza, SpatialFunction.Difference)).Where(line => line.Length > 1.0)];
                 EraseOverlappingEntities(context, transaction, plaza, Array.Empty<Entity>());
             }
@@ -180,7 +180,7 @@ internal static partial class PolylineTools
         }
 
         CreateStreetPolylines(context, transaction, site, cutLine, medianWidth, settings.StreetWidth, streets, reserved);
-        if (label.Trim().Length > 0)
+        if (label.Trim().Length > 0 && segments.Count > 0)
         {
             LineString longest = segments.MaxBy(line => line.Length)!;
             // With a median, the label sits midway across one carriageway. For example, axis 20
