@@ -33,7 +33,8 @@ internal static partial class ReurbToolHandlers
         var u = Math.Clamp(q.Int("max", 60), 1, 500);
         // The repeated-CPF summary always covers the whole nucleus, regardless of the lot or
         // quadra filter.
-        var v = ReurbOccupancy.RepeatedCpf(n, ReurbStore.Nucleus(n).Value.Item2);
+        var v = ReurbOccupancy.RepeatedCpf(n, (ReurbStore.Nucleus(n)
+            ?? throw new ToolArgumentException(StringTable.GetString3175())).Item2);
         return Task.FromResult(ToolOutcome.Json(new JsonObject
         {
             ["lotes"] = t.Count,
