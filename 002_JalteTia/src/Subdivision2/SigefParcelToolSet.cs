@@ -107,7 +107,7 @@ internal static class SigefParcelToolSet
         {
             ["code"]        = p.Code,
             ["denomination"]   = p.Denominacao,
-            ["matricula"]  = p.Sncr,
+            ["matricula"]  = p.Matricula,
             ["municipality"] = p.Municipio,
             ["area_ha"]    = Math.Round(p.AreaHa, 4),
             ["perimeter"]  = p.Vertices.Count,
