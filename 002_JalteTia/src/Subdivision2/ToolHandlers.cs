@@ -616,9 +616,13 @@ internal static class ToolHandlers
                 // The nearer end moves and the other stays fixed; on a tie the end point moves.
                 bool atEnd = (pick - line.End).Length <= (pick - line.Start).Length;
                 double length = (line.End - line.Start).Length;
+                if (!(length > 1e-12))
+                {
+                    throw new ToolArgumentException(StringTable.NotExtendable());
+                }
                 double target = ResolveNewLength(context, length);
-                // A zero-length line gives an infinite or NaN direction here; the length check in
-                // ResolveNewLength only checks the target, not the current length.
+                // A zero-length line is rejected above, since it has no direction; the length check
+                // in ResolveNewLength only checks the target, not the current length.
                 Vector3d direction = (line.End - line.Start) * (1d / length);
                 if (atEnd)
                 {
