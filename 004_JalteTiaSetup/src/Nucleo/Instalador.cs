@@ -78,10 +78,11 @@ namespace JalteTia.Setup.Nucleo
             if (Produto.PastasDados.Any(d => cheia.StartsWith(d.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)
                                               || string.Equals(cheia, d.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)))
                 return "Essa pasta guarda os dados do JalteTia. Escolha outra.";
-            // A non-empty folder is accepted only when it already holds JalteTia.exe, which
-            // lets an upgrade or repair target an existing install.
+            // A non-empty folder is accepted only when it already holds JalteTia.exe or its
+            // uninstaller, which lets an upgrade or repair target an existing install.
             if (Directory.Exists(cheia) && Directory.EnumerateFileSystemEntries(cheia).Any()
-                && !File.Exists(Path.Combine(cheia, "JalteTia.exe")))
+                && !File.Exists(Path.Combine(cheia, "JalteTia.exe"))
+                && !File.Exists(Path.Combine(cheia, "Desinstalar JalteTia.exe")))
                 return "A pasta escolhida já tem outros arquivos. Escolha uma pasta vazia ou nova.";
             return null;
         }
