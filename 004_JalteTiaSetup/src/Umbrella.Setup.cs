@@ -149,7 +149,12 @@ namespace JalteTia.Setup
             janela.Show();
         }
 
-        private static string Aspas(string a) => "\"" + a.Replace("\"", "") + "\"";
+        private static string Aspas(string a)
+        {
+            var s = a.Replace("\"", "");
+            // Barras invertidas no fim são dobradas para não escaparem a aspa de fechamento.
+            return "\"" + s + new string('\\', s.Length - s.TrimEnd('\\').Length) + "\"";
+        }
 
         /// <summary>Escopo da instalação já registrada: com pasta, o da instalação que está nela; sem pasta, o da máquina antes do do usuário.</summary>
         internal static Nucleo.Escopo? EscopoExistente(string? pasta)
@@ -274,6 +279,8 @@ namespace JalteTia.Setup
                     case "dwg": a.Dwg = true; break;
                     case "dxf": a.Dxf = true; break;
                     case "reabrir": a.Reabrir = true; break;
+                    case "capturas": a.Capturas = valor ?? ""; break;
+                    case "falharem": a.FalharEm = valor; break;
                 }
             }
             return a;
