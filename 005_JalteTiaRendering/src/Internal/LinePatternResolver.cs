@@ -29,6 +29,7 @@ internal static class LinePatternResolver
             embeds.Add((element, offset - Math.Floor(offset / period) * period));
         }
         if (embeds.Count == 0) return placements;
+        embeds.Sort((a, b) => a.Offset.CompareTo(b.Offset));
         // Flatten tolerance scales with the pattern so long patterns are not oversampled.
         var points = path.Flatten(Math.Max(patternLength * 0.001, 1e-9));
         var distances = new double[points.Count];
