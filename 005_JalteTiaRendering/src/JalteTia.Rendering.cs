@@ -48,7 +48,7 @@ public sealed class OverlayGlyphAtlas:IDisposable
  public float Measure(string text,float scale){EnsureScale(scale);float width=0;foreach(char c in text)width+=GetGlyph(c).Advance;return width;}
  public void Draw(SKCanvas canvas,string text,float x,float baseline,SKColor color,float scale)
  {EnsureScale(scale);foreach(char c in text)GetGlyph(c);image??=SKImage.FromBitmap(bitmap!);tintPaint.Color=color;float px=MathF.Round(x),py=MathF.Round(baseline);
-  foreach(char c in text){Glyph glyph=glyphs[c];if(glyph.Source.Width>0){var destination=SKRect.Create(px+glyph.OffsetX,py+glyph.OffsetY,glyph.Source.Width,glyph.Source.Height);canvas.DrawImage(image,glyph.Source,destination,tintPaint);}px+=glyph.Advance;}}
+  foreach(char c in text){if(!glyphs.TryGetValue(c,out Glyph glyph)){glyph=GetGlyph(c);image??=SKImage.FromBitmap(bitmap!);}if(glyph.Source.Width>0){var destination=SKRect.Create(px+glyph.OffsetX,py+glyph.OffsetY,glyph.Source.Width,glyph.Source.Height);canvas.DrawImage(image,glyph.Source,destination,tintPaint);}px+=glyph.Advance;}}
  private void EnsureScale(float scale)
  {scale=scale<=0?1:scale;if(font!=null&&Math.Abs(scale-currentScale)<.001)return;Reset();currentScale=scale;
   typeface??=SKTypeface.FromFamilyName(family)??SKTypeface.CreateDefault();
