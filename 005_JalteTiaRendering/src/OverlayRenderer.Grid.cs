@@ -64,7 +64,7 @@ public sealed partial class OverlayRenderer
     public const double GridMinStepPx = 7.6;
 
     /// <summary>
-    /// The spacings the grid is drawn at: the set spacings multiplied by the major-line count (or 5)
+    /// The spacings the grid is drawn at: the set spacings, on an adaptive grid multiplied by the major-line count (or 5)
     /// until a cell spans <see cref="GridMinStepPx"/> device pixels, and on an adaptive grid that
     /// subdivides, divided back while a subdivided cell still spans 24 pixels. Returns
     /// <see langword="false"/> for a grid that is not adaptive and whose cells span under 4 pixels.
@@ -92,7 +92,7 @@ public sealed partial class OverlayRenderer
         double minStep = GridMinStepPx / (pixelsPerScreenUnit > 0 ? pixelsPerScreenUnit : 1);
 
         // Both axes grow together, so the X to Y ratio is kept while thinning.
-        while (Math.Min(stepX, stepY) * scale < minStep)
+        while (grid.Adaptive && Math.Min(stepX, stepY) * scale < minStep)
         {
             stepX *= factor;
             stepY *= factor;
