@@ -541,7 +541,7 @@ public sealed partial class PathData
         }
 
         if (verbCapacity == verbs!.Length)
-            Array.Resize(ref verbs, verbCapacity * 2);
+            Array.Resize(ref verbs, Math.Max(4, verbCapacity * 2));
 
         verbs[verbCapacity++] = verb;
     }
