@@ -91,8 +91,9 @@ public sealed class ViewportLineTypeLists : IDisposable
                 if (_entries.TrueForAll(c => !ReferenceEquals(c.Document, document)))
                     document.Changed += OnChanged;
                 _entries.Add(cached);
-                // A new entry has LastUse 0 until it is stamped below, so with a full cache
-                // eviction can pick it and dispose the list before it is returned.
+                // A new entry is stamped before eviction, so with a full cache an older entry is
+                // dropped rather than the list about to be returned.
+                cached.LastUse = ++_useClock;
                 EvictDown();
                 }
             else if (cached.List.IsDisposed || Math.Abs(document.Settings.LineTypeScale - cached.List.LineTypeScaleUsed) > 1e-12)
