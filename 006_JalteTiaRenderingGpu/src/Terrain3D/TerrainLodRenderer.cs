@@ -920,9 +920,14 @@ public sealed class TerrainLodRenderer : IDisposable
                     // the task was queued.
                     if (stamp == generation)
                     {
-                        inbox.Enqueue(source.Build(key));
-                        // Raised on the builder thread, so handlers must not touch GL.
-                        TileReady?.Invoke();
+                        var built = source.Build(key);
+                        // Checked again after building, because the field may have changed during the build.
+                        if (stamp == Volatile.Read(ref generation))
+                        {
+                            inbox.Enqueue(built);
+                            // Raised on the builder thread, so handlers must not touch GL.
+                            TileReady?.Invoke();
+                        }
                     }
                 }
                 finally
