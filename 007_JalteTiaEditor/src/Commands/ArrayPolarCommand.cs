@@ -308,7 +308,7 @@ public sealed class ArrayPolarCommand : EditorCommand
                 // Keeps the gap-count rule that Step uses. A full turn has _count gaps and a
                 // partial arc has _count - 1, so the new between-item angle is what Step returns
                 // afterwards.
-                _totalAngle = System.Math.Abs(_totalAngle) >= FullTurnThreshold
+                _totalAngle = System.Math.Abs(angleBetween.Value * _count) >= FullTurnThreshold
                     ? angleBetween.Value * _count
                     : angleBetween.Value * (_count - 1);
                 return true;
