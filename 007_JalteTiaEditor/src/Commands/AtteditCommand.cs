@@ -148,7 +148,9 @@ public sealed class AtteditCommand : EditorCommand
         }
 
         // Create attribute fields from entity's attributes
-        var attributeMap = insert.Block.VariableAttributes.ToDictionary(a => a.Tag, a => a.Prompt.Length > 0 ? a.Prompt : a.Tag, StringComparer.OrdinalIgnoreCase);
+        var attributeMap = insert.Block.VariableAttributes
+            .GroupBy(a => a.Tag, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First().Prompt.Length > 0 ? g.First().Prompt : g.First().Tag, StringComparer.OrdinalIgnoreCase);
         var attributes = insert.Attributes.Select(attr => new AttributeField(attr.Tag,
                                                                              attributeMap.GetValueOrDefault(attr.Tag, attr.Tag),
                                                                              attr.Value)).ToList();
@@ -377,6 +379,8 @@ public sealed class AtteditCommand : EditorCommand
                         else s.WriteLine(Resources.InvalidColor);
                     }
                 }
+                // The only remaining offered keyword is Exit: stop editing and keep earlier changes.
+                else return true;
             }
         }
 
