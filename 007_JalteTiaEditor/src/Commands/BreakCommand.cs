@@ -145,12 +145,11 @@ namespace JalteTia.Editor.Commands
                     return;
                 }
 
-                // The closed curve is opened at ta into two pieces that together cover the whole
-                // parameter range.
+                // The closed curve is opened at ta into one piece that runs from ta around the
+                // seam back to ta and covers the whole parameter range.
                 var pieces = new List<(List<Seg>, bool)>
                 {
-                    (curve.Slice(0, ta),           false),
-                    (curve.Slice(ta, curve.Count), false),
+                    (curve.Slice(ta, ta), false),
                 };
 
                 Commit(s, curve, pieces);
