@@ -36,10 +36,10 @@ public sealed class GridCommand : EditorCommand
             var text = r.Text.Trim();
             switch (SettingsKeywords.Match(text))
             {
-                case "LigaGrade":
+                case "_On":
                     ds.GridMode = true;
                     break;
-                case "DesLigaGrade":
+                case "Off":
                     ds.GridMode = false;
                     break;
                 case "REadaptar":
