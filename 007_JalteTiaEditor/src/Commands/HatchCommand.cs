@@ -750,6 +750,8 @@ public class HatchCommand : EditorCommand
             this.session.WriteLine("Selecione objetos válidos dentro da área delimitada por objetos ABERTOS para gerar limites.");
             this.session.WriteLine("Use Remover Limites ou Desenhar Limite na palheta para outros tratamentos de vãos.");
             this.session.WriteLine("Tentando gerar o contorno delimitado para hachura pucharda no pressionamento do botão esquerdo do Mouse.");
+            if (this.Areas.Any(area => Crossings(HatchFiller.Flatten(area.Loops), p) % 2 == 1))
+                return;
             var graph = this.PrepareQuickGraph();
             // Unlike the hover preview, a click always traces, ignoring the quick-preview setting,
             // the timeout and the edge limit.
