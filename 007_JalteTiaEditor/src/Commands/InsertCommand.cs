@@ -129,8 +129,8 @@ public sealed class InsertCommand : EditorCommand
             if (scale is null)
                 return;
             sx = scale.Value.X * unit;
-            sy = scale.Value.Y * unit;
-            sz = scale.Value.Z * unit;
+            sy ??= scale.Value.Y * unit;
+            sz ??= scale.Value.Z * unit;
         }
         // Y and Z set by keyword before the point are kept; any still unset copy X.
         sy ??= sx;
