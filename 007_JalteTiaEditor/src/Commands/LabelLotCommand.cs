@@ -113,7 +113,7 @@ public sealed class LabelLotCommand : EditorCommand
 			var result = Label(s, new[] { request }, state)[0];
 			// Advance only when the number came from the counter. A lot that already carries a
 			// number leaves the sequence unchanged, matching LabelSelection.
-			if (record == null) state.Next++;
+			if (record?.Number == null) state.Next++;
 			s.Ui.WriteLine(Describe(result));
 		}
 	}
