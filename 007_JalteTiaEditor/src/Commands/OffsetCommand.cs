@@ -17,7 +17,7 @@ namespace JalteTia.Editor.Commands;
 public sealed class OffsetCommand : EditorCommand
 {
     private static readonly KeywordList DistanceKeywords = KeywordList.Parse("Através/Múltiplo/Desfazer/Sair", "t/ms/ss/sk");
-    private static readonly KeywordList SelectKeywords = KeywordList.Parse("Desfazer", "ss");
+    private static readonly KeywordList SelectKeywords = KeywordList.Parse("Desfazer/Sair", "ss/sk");
     private static readonly KeywordList SidePointInput = KeywordList.Parse("Múltiplo/Desfazer/Sair", "ms/ss/sk");
     private static readonly KeywordList MultipleKeywords = KeywordList.Parse("Desfazer", "ss");
     private static readonly KeywordList SourceErase = KeywordList.Parse("Apagar/Sair", "pg/sa");
