@@ -34,6 +34,13 @@ public sealed class OsnapCommand : EditorCommand
             // Cancel, non-text input or a blank line ends the command and leaves the snap settings
             // unchanged.
             if (result is not TextInput t || t.Text.Trim().Length == 0) break;
+            // The on keyword switches snapping back on with the modes already selected.
+            var onKeyword = t.Text.Trim().TrimStart('_').ToUpperInvariant();
+            if (onKeyword is "LIGADO" or "ON")
+            {
+                ds.OsnapOn = true;
+                break;
+            }
             if (!TryParse(t.Text, out var modes, out var toggle))
             {
                 session.WriteLine(EditorMessages.Invalid);
