@@ -105,6 +105,10 @@ public sealed class ParallelVertexCommand : CadCommand
             Keywords = ParaleloOpcoes,
             Default = iqh.cor()
         });
+        if (optionsResult.IsCancel)
+        {
+            return;
+        }
 
         // One option keyword turns off resolving axis end refs; null is then passed on to the
         // border computation.
@@ -124,6 +128,10 @@ public sealed class ParallelVertexCommand : CadCommand
                 Keywords = ParaleloOpcoes,
                 Default = iqh.coS()
             });
+            if (floatResult.IsCancel)
+            {
+                return;
+            }
             if (floatResult.Keyword == iqh.cor())
             {
                 result = VirtualVertices.Parallel(document, refs, poly.IsClosed, dRight, dLeft,
