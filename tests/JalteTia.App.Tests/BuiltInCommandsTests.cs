@@ -19,4 +19,13 @@ public class BuiltInCommandsTests
         Assert.True(registry.TryResolve("ZOOM", out var zoom));
         Assert.IsType<ZoomCommand>(zoom);
     }
+
+    [Fact]
+    public void Drainage3D_alias_resolves_to_the_drainage_command()
+    {
+        var registry = BuiltInCommands.CreateRegistry();
+
+        Assert.True(registry.TryResolve(CadCommandNames.Drainage3D, out var command));
+        Assert.IsType<Drainage3DCommand>(command);
+    }
 }
