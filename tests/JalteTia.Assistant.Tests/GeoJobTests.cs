@@ -28,6 +28,27 @@ public class GeoJobTests
         Assert.Equal(drawn.AreaHa / 2, item.OverlapHa, 0.01);
         Assert.False(item.Sliver);
     }
+
+    [Fact]
+    public void A_copy_with_other_polygons_reports_their_bounds_and_area()
+    {
+        var drawn = new AreaDrawingPolygon("Selecionado", [Square(-49, -27)]);
+        _ = drawn.AreaHa;
+
+        var moved = drawn with { Polygons = [Square(-48, -27), Square(-48, -26)] };
+
+        Assert.Equal(GeoBox.Of(moved.Polygons.SelectMany(p => p.Outer)), moved.Bounds);
+        Assert.Equal(drawn.AreaHa * 2, moved.AreaHa, 0.1);
+    }
+
+    [Fact]
+    public void A_car_number_keeps_its_parts()
+    {
+        var car = JalteTia.Assistant.Engineering.ConfrontanteFields.Find(JalteTia.Assistant.Engineering.ConfrontanteField.carKey)!;
+        var code = "SP-P-1234567-" + new string('A', 32);
+
+        Assert.Equal(code, JalteTia.Assistant.Engineering.ConfrontanteFields.Normalize(car, code.ToLowerInvariant()));
+    }
 }
 
 public class GeoSheetJobTests
