@@ -27,4 +27,10 @@ public class DictationTests
         Assert.StartsWith(Strings.VoiceModelFailed, dictation.Problem);
         Assert.Equal(DictationState.Idle, dictation.State);
     }
+
+    [Fact]
+    public void A_dictated_command_naming_a_gleba_is_kept()
+    {
+        Assert.Equal("mover gleba 2", WhisperTranscriber.Clean("mover gleba 2"));
+    }
 }
