@@ -49,6 +49,15 @@ public class GeoJobTests
 
         Assert.Equal(code, JalteTia.Assistant.Engineering.ConfrontanteFields.Normalize(car, code.ToLowerInvariant()));
     }
+
+    [Fact]
+    public void A_point_name_matches_only_a_point_with_the_same_parsed_key()
+    {
+        string[] names = ["M-0001", "Marco A"];
+
+        Assert.Equal(0, JalteTia.Assistant.Engineering.GeoPerimeter.Match(names, "m1"));
+        Assert.Null(JalteTia.Assistant.Engineering.GeoPerimeter.Match(names, "M-0005"));
+    }
 }
 
 public class GeoSheetJobTests
