@@ -52,4 +52,10 @@ public sealed class DocJobTests
         Assert.Equal("p1", Assert.Single(result.Map).Value);
         Assert.Contains(DocxRender.Pages(result.Bytes, result.Map)[0].Hits, h => h.Paragraph == "p1");
     }
+
+    [Fact]
+    public void A_compare_counts_removed_words_after_the_minus_and_added_after_the_plus()
+    {
+        Assert.Equal("−1 +3", DocDiff.Compare("a b", "a c d e").Counts);
+    }
 }
