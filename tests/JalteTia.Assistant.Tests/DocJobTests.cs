@@ -58,4 +58,15 @@ public sealed class DocJobTests
     {
         Assert.Equal("−1 +3", DocDiff.Compare("a b", "a c d e").Counts);
     }
+
+    [Fact]
+    public void Removing_an_inserted_entry_drops_its_pending_suggestion()
+    {
+        var now = new DateTime(2024, 1, 1);
+        var state = new DocState { Inserts = [new DocInsert { Id = DocStructure.NextId(new DocState()), DocumentId = "d1" }] };
+        string id = state.Inserts[0].Id;
+        state = DocStructure.Suggest(state, id, new System.Text.Json.Nodes.JsonObject(), "", "novo", "motivo", now);
+
+        Assert.Empty(DocStructure.Remove(state, id, DocOrigin.User, now).Suggestions);
+    }
 }
