@@ -376,8 +376,8 @@ public static class ReurbCommands
                 AllowNone = true,
                 Pick = PickFilters.Regions("quadras, lotes, vias ou áreas públicas", (Entity entity) => entity is Polyline polyline && LotRecord.Of(polyline) != null, (Entity entity) => Localization.StringTable.CachedString16590())
             });
-            // The keyword status ends the pick as cancel does, returning null.
-            if (point.IsCancel || point.Status == PromptStatus.Keyword)
+            // The keyword and none statuses end the pick as cancel does, returning null.
+            if (point.IsCancel || point.Status == PromptStatus.Keyword || point.Status == PromptStatus.None)
             {
                 return null;
             }
