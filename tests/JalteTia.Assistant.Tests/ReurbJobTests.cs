@@ -55,6 +55,14 @@ public sealed class ReurbJobTests
         Assert.False(Directory.Exists(folder));
     }
 
+    [Fact]
+    public void Neighbouring_lot_phrase_names_the_owner_without_the_registration_prefix()
+    {
+        var neighbour = new ReurbConfrontant { Name = "João da Silva", Registration = "1234" };
+
+        Assert.Equal("João da Silva — matr. 1234", ReurbConfrontantPhrases.Of(neighbour));
+    }
+
     private static Polyline Square(Document document, double x, double y, double w, double h)
     {
         var pl = new Polyline(document.CurrentLayer) { IsClosed = true };
