@@ -58,6 +58,13 @@ public class GeoJobTests
         Assert.Equal(0, JalteTia.Assistant.Engineering.GeoPerimeter.Match(names, "m1"));
         Assert.Null(JalteTia.Assistant.Engineering.GeoPerimeter.Match(names, "M-0005"));
     }
+
+    [Fact]
+    public void Sigef_memorial_angle_with_a_south_letter_is_negative()
+    {
+        Assert.Equal(-27.5, JalteTia.Assistant.Engineering.SigefMemorialReader.Angle("27°30'00\" S")!.Value, 9);
+        Assert.Equal(48.5, JalteTia.Assistant.Engineering.SigefMemorialReader.Angle("48°30'00\" E")!.Value, 9);
+    }
 }
 
 public class GeoSheetJobTests
