@@ -52,4 +52,46 @@ public sealed class TerrainJobTests
         Assert.Equal(400, report.Raw.Cut, 3);
         Assert.Equal(0, report.Raw.Fill, 3);
     }
+
+    [Fact]
+    public void Volume_table_shows_the_comparison_title()
+    {
+        var document = new Document();
+        var session = new EditorSession(document, new ScriptEditorUi(), () => null!);
+        var insert = new Insert(document.CurrentLayer, new BlockDefinition(TerrainSurfaces.BlockPrefix + "1"), Vector3d.Zero);
+        insert.SetAppData(TerrainSurfaces.RecordName, new TerrainDefinition { Name = "TERRENO", Kind = TerrainKind.Tin }.ToJson());
+        TerrainSurfaces.SetEmbedded(insert, TerrainSurfaces.PackedSource.Pack(
+            [new(0, 0, 10), new(20, 0, 10), new(20, 10, 10), new(0, 10, 10), new(10, 5, 10)]));
+        using var tx = document.StartTransaction("volumes");
+        tx.Add(insert, document.ModelSpace);
+        var view = new TerrainViewDefinition
+        {
+            Kind = TerrainViewDefinition.Volumes, Alignment = string.Empty, Surfaces = ["TERRENO"],
+            Method = TerrainVolumes.ByElevation, Elevation = 8,
+        };
+        var report = TerrainVolumes.Compute(document, view)!;
+
+        var block = new BlockDefinition("QUADRO");
+        TerrainVolumes.Draw(session, tx, block, view, report);
+
+        // The first row of the table carries what is compared: "TERRENO ao plano 8".
+        Assert.Contains(block.Entities.OfType<MText>(), m => m.Value == report.Title);
+    }
+
+    [Fact]
+    public void Contour_labels_with_zero_spacing_finish()
+    {
+        var document = new Document();
+        var session = new EditorSession(document, new ScriptEditorUi(), () => null!);
+        var definition = new TerrainDefinition
+        {
+            Name = "TERRENO", Kind = TerrainKind.Tin, Labels = new TerrainLabels { AutoContours = true, SpacingMm = 0 },
+        };
+        List<ContourLine> contours = [new(10, true, [(0, 0), (500, 0)], false)];
+        using var tx = document.StartTransaction("rotulos");
+
+        // A spacing of zero places no automatic labels; it must not loop forever.
+        var fill = Task.Run(() => TerrainLabeler.Fill(session, tx, new BlockDefinition("ROTULOS"), definition, null!, contours));
+        Assert.True(fill.Wait(TimeSpan.FromSeconds(30)));
+    }
 }
