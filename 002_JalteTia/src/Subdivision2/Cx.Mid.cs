@@ -138,11 +138,11 @@ internal static partial class BlockSubdivisionTool
                                 });
                         }
 
-                        // Only the shell is passed for label placement. The text is placed by
-                        // region, not by ring, so a holed region gets one set of labels.
+                        // The holes are passed too, so the label keeps clear of them. The text is
+                        // placed by region, not by ring, so a holed region gets one set of labels.
                         if (labelLayer is not null)
                             foreach (Entity label in
-                                     PlaceLabelInRegion(context, session, labelLayer, textStyle, new(region.Shell, []), LabelTexts[kind], textSize, scale))
+                                     PlaceLabelInRegion(context, session, labelLayer, textStyle, new(region.Shell, region.Holes), LabelTexts[kind], textSize, scale))
                                 transaction.Add(label);
                     }
                 }
