@@ -651,6 +651,10 @@ internal static class ToolHandlers
                 }
 
                 double length = (moving - anchor).Length;
+                if (!(length > 1e-12))
+                {
+                    throw new ToolArgumentException(StringTable.NotExtendable());
+                }
                 double target = ResolveNewLength(context, length);
                 Vector3d moved = anchor + (moving - anchor) * (target / length);
                 int index = atEnd ? vertices.Count - 1 : 0;
