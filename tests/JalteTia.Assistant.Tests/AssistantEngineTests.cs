@@ -54,4 +54,27 @@ public sealed class AssistantEngineTests
         Assert.NotNull(engine.UndoLastRequest(document));
         Assert.Empty(document.CurrentSpace.Entities);
     }
+
+    [Fact]
+    public async Task Extend_refuses_a_zero_length_line_and_leaves_it_unchanged()
+    {
+        var document = new Document();
+        var line = new Line(document.CurrentLayer, new Vector3d(5, 5, 0), new Vector3d(5, 5, 0));
+        using (var tx = document.StartTransaction("line"))
+        {
+            tx.Add(line);
+            tx.Commit();
+        }
+        var extend = Subdivision2.ToolHandlers.GetToolDefinitions().Single(t => t.Name == StringTable.ExtendToolName());
+        var args = new JsonObject
+        {
+            [StringTable.GetString1046()] = line.Handle.ToString("X"),
+            [StringTable.PointKey()] = new JsonArray(5, 5),
+            [StringTable.NewLengthKey()] = 10,
+        };
+        var context = new ToolContext(new Host(document), document, new ToolArgs(args), new AssistantLimits(), DateTime.UtcNow.AddMinutes(1), "extend");
+
+        await Assert.ThrowsAsync<ToolArgumentException>(() => extend.Run(context));
+        Assert.Equal(5, line.End.X);
+    }
 }
