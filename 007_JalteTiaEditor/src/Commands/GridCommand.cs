@@ -42,13 +42,13 @@ public sealed class GridCommand : EditorCommand
                 case "Off":
                     ds.GridMode = false;
                     break;
-                case "REadaptar":
+                case "_Fit":
                     // This copies the snap spacing into the grid X spacing and also turns the grid
                     // on.
                     ds.GridUnit = ds.SnapUnit;
                     ds.GridMode = true;
                     break;
-                case "LinhasPrincipais":
+                case "_Major":
                     var major = await s.GetIntegerAsync(new IntegerPrompt
                     {
                         Message = $"{MajorPrompt} <{ds.GridMajor}>:",
@@ -60,7 +60,7 @@ public sealed class GridCommand : EditorCommand
                     if (major.IsOk)
                         ds.GridMajor = (int)major.Value;
                     break;
-                case "COmportamento":
+                case "_Adaptive":
                     var adaptive = await HatchCommand.PromptYesNoAsync(s, AdaptivePrompt, ds.GridAdaptive);
                     if (adaptive is { } adaptiveValue)
                     {
@@ -71,15 +71,15 @@ public sealed class GridCommand : EditorCommand
                             ds.GridSubdivide = subdivide;
                     }
                     break;
-                case "Limites":
+                case "_Limits":
                     if (await HatchCommand.PromptYesNoAsync(s, LimitsPrompt, ds.GridBeyondLimits) is { } limits)
                         ds.GridBeyondLimits = limits;
                     break;
-                case "Ucs":
+                case "_Follow":
                     if (await HatchCommand.PromptYesNoAsync(s, FollowPrompt, ds.GridFollowDynamicUcs) is { } follow)
                         ds.GridFollowDynamicUcs = follow;
                     break;
-                case "EspaçoGrade":
+                case "_Spacing":
                     // Both spacings are asked for before either is stored, so cancelling at the Y
                     // prompt leaves X unchanged too.
                     var spacingX = await AskSpacingAsync(s, "Especificar espaçamento da grade no eixo X", ds.GridUnit, ds.SnapUnit);
