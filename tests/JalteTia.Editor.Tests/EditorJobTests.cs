@@ -64,6 +64,19 @@ public sealed class EditorJobTests
     }
 
     [Fact]
+    public async Task Modify_BreakAtOnePointOpensAClosedPolylineIntoOneCurve()
+    {
+        var (d, _, ui) = NewSession();
+        Square(d, 10);
+        // The object pick finds the square through a display list.
+        var s = new EditorSession(d, ui, () => new JalteTia.Rendering.DisplayListBuilder(null!).Build(d));
+        await Run<BreakCommand>(s, ui, "5,0", "5,0");
+        var open = Assert.IsType<Polyline>(Assert.Single(Entities(d)));
+        Assert.False(open.IsClosed);
+        Assert.Equal(6, open.Vertices.Count);
+    }
+
+    [Fact]
     public async Task Text_TextPlacesTheTypedValue()
     {
         var (d, s, ui) = NewSession();
@@ -91,6 +104,16 @@ public sealed class EditorJobTests
         var hatch = Assert.Single(Entities(d).OfType<Hatch>());
         Assert.Single(hatch.Loops);
         Assert.NotEmpty(hatch.PatternSegments()!);
+    }
+
+    [Fact]
+    public async Task Hatch_ASecondPickInTheSameAreaAddsNoSecondLoop()
+    {
+        var (d, s, ui) = NewSession();
+        Square(d, 10);
+        s.Defaults.HatchName = "ANSI31";
+        await Run<HatchCommand>(s, ui, "5,5", "6,6", "");
+        Assert.Single(Assert.Single(Entities(d).OfType<Hatch>()).Loops);
     }
 
     [Fact]
@@ -221,6 +244,15 @@ public sealed class EditorJobTests
         var (_, s, ui) = NewSession();
         await Run<GridCommand>(s, ui, "7");
         Assert.Equal(7, s.Drafting.GridUnit);
+    }
+
+    [Fact]
+    public async Task Drafting_GridDesligadaTurnsTheGridOff()
+    {
+        var (_, s, ui) = NewSession();
+        s.Drafting.GridMode = true;
+        await Run<GridCommand>(s, ui, "DE");
+        Assert.False(s.Drafting.GridMode);
     }
 
     [Fact]
