@@ -532,8 +532,6 @@ public sealed class PointTableWindow : UmbrellaWindow
         }
     }
 
-    private void OnReloadClick(object? sender, RoutedEventArgs e) => Reload();
-
     /// <summary>Copies the rows on screen, with a header line, as tab-separated text.</summary>
     private async void OnCopyClick(object? sender, RoutedEventArgs e)
     {

@@ -134,8 +134,7 @@ public static class GeoAnalyticTable
             var minutesFormat = decimals == 0 ? "00" : "00." + new string('0', decimals);
             return (whole >= 360 ? whole - 360 : whole).ToString("0", Culture) + GeoTableModel.Degrees + minutes.ToString(minutesFormat, Culture) + GeoTableModel.Signature;
         }
-        var dms = SurveyAngles.Dms(Math.Round(direction * 3600, decimals, MidpointRounding.AwayFromZero) >= 360 * 3600 ? 0 : direction, decimals);
-        return dms;
+        return SurveyAngles.Dms(Math.Round(direction * 3600, decimals, MidpointRounding.AwayFromZero) >= 360 * 3600 ? 0 : direction, decimals);
     }
 
     // Rumo: o ângulo no quadrante seguido do quadrante

@@ -497,7 +497,7 @@ public static class VirtualVertices
                     // case the segment between them is the bevel at that axis vertex, built from
                     // the previous, current and next axis vertices.
                     bool bevel = fvm2.Axis == fvm.Axis;
-                    int num2 = ((fvm2.Axis == fvm.Axis) ? ((fvm.Axis + 1) % axis.Count) : fvm2.Axis);
+                    int num2 = bevel ? (fvm.Axis + 1) % axis.Count : fvm2.Axis;
                     List<JalteTia.Assistant.Engineering.VirtualRef> list7 = bevel
                         ? new List<JalteTia.Assistant.Engineering.VirtualRef> { axis[(axis2 - 1 + axis.Count) % axis.Count], axis[axis2], axis[num2], r, r2 }
                         : new List<JalteTia.Assistant.Engineering.VirtualRef> { axis[axis2], axis[num2], r, r2 };
