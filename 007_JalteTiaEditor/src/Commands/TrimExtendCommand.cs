@@ -278,6 +278,7 @@ internal sealed class TrimExtendCommand
             }
 
             _quickMode = quick;
+            _boundaries = null;
             ResetCaches();
             // Switching to standard mode asks for boundaries again. A cancel there ends the
             // command.
