@@ -142,7 +142,7 @@ public sealed class PlanarCurve
             for (int j = 0; j < other.Count; j++)
             {
                 // Neighbouring segments of the same curve share a joint, which is not a crossing.
-                if (ReferenceEquals(this, other) && Math.Abs(i - j) <= 1) continue;
+                if (ReferenceEquals(this, other) && (Math.Abs(i - j) <= 1 || (Closed && Math.Abs(i - j) == Count - 1))) continue;
                 foreach (var h in SegIntersect.Points(_segs[i], other._segs[j]))
                 {
                     // A hit must lie on the other curve, or on its extension past an open end when
