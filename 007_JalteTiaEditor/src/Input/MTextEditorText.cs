@@ -72,7 +72,7 @@ public static class MTextEditorText
     /// <param name="start">Selection start index</param>
     /// <param name="length">Selection length</param>
     /// <param name="code">Escape code without the backslash</param>
-    /// <returns>The new text, with the original text selected at start + 1 + code.Length.</returns>
+    /// <returns>The new text, with the original text selected just after the group opener and the code.</returns>
     public static EditResult Wrap(string text, int start, int length, string code)
     {
         (start, length) = Clamp(text, start, length);
@@ -80,9 +80,9 @@ public static class MTextEditorText
         // The selection keeps its characters; only the group opener, the code and the closer are
         // added around it.
         var wrapped = $"{text[..start]}{Tokens.Cd}{code}{control}{Tokens.Ce}{text[(start + length)..]}";
-        // The +1 assumes the opener is one character long; for code "L" and start 4 the original
-        // text is selected from 6.
-        return new EditResult(wrapped, start + 1 + code.Length, length);
+        // The original text starts after the opener and the code; for code "L" and start 4 it is
+        // selected from 4 + opener length + 1.
+        return new EditResult(wrapped, start + Tokens.Cd.Length + code.Length, length);
     }
 
     /// <summary>Stacks a selection. Returns null when the selection has no '/', '#' or '^' after its first character
