@@ -140,7 +140,7 @@ public sealed partial record LotLabelStyle
         return rounded.ToString(
                    "N" + System.Math.Clamp(AreaDecimals, 0, 4).ToString(System.Globalization.CultureInfo.InvariantCulture),
                    LabelCulture)
-               + (SquareSign ? "²" : "m2");
+               + (SquareSign ? "m²" : "m2");
     }
 
     /// <summary>The perimeter as the lot label writes it.</summary>
@@ -186,14 +186,14 @@ public sealed partial record LotLabelStyle
         // through to the bare number.
         rows.Add((LotTextKind.Number, Kind switch
         {
-            WithQuadra when q.Length > 0 => (QuadraForm == ShortQuadraForm ? "Q. " + q + " L. " : "Lote " + q + ", L. ") + n,
+            WithQuadra when q.Length > 0 => (QuadraForm == ShortQuadraForm ? "Q. " + q + " L. " : "Quadra " + q + ", L. ") + n,
             Spelled or Complete => "Lote " + n,
             _ => n
         }, true));
         // For the spelled and complete kinds the quadra row follows the number instead.
         if (withQuadra && Kind is Spelled or Complete)
         {
-            rows.Add((LotTextKind.Quadra, "Add " + q, false));
+            rows.Add((LotTextKind.Quadra, "Q. " + q, false));
         }
         // NumberOnly stops here, so it never carries area, perimeter or occupant, even when those
         // flags are set by parsed JSON.
