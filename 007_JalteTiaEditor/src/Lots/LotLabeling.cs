@@ -438,7 +438,7 @@ public static partial class LotLabeling
                 {
                     LotTextKind.Side => layers[LotLabeling.SidesLayer],
                     LotTextKind.Area or LotTextKind.Perimeter => layers[LotLabeling.AreaLayer],
-                    LotTextKind.Occupant => LotLayer(d, tr),
+                    LotTextKind.Occupant => LotLabeling.EnsureLayer(d, tr, LotLabeling.OccupantLayer),
                     _ => layers[LotLabeling.NumberLayer],
                 };
                 var entity = new Text(layer, line.Value, line.At, line.Height)
