@@ -9,7 +9,7 @@ using JalteTia.Editor.Geometry;
 /// <summary>Modo de loteamento: logradouros públicos.</summary>
 public static partial class LotStreets
 {
-    [GeneratedRegex(@"^\s*(RUA|R\.|AVENIDA|AV\.?|TRAVESSA|TV\.?|ALAMEDA|AL\.|ESTRADA|RODOVIA|VIA|BECO|PRA[ÇC]A|VIELA)\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^\s*(RUA|R\.|AVENIDA|AV\.?|TRAVESSA|TV\.?|ALAMEDA|AL\.|ESTRADA|RODOVIA|VIA|BECO|PRA[ÇC]A|VIELA)(?:\b|(?<=\.))", RegexOptions.IgnoreCase)]
     private static partial Regex StreetNameRegex();
 
     public static bool IsStreetName(string text)
