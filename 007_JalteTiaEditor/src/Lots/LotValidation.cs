@@ -183,8 +183,10 @@ public static partial class LotValidation
         // The reading order is only judged for a complete, gap-free, duplicate-free numbering.
         if (numbered.Count < 2 || present.Count != numbered.Count || missing.Count > 0)
             return;
-        // The outline is taken as non-null here on the assumption that lots whose outline fails to
-        // build never reach this point; a null would throw inside ReadingOrder.
+        // When any lot's outline fails to build the reading order is not judged, since a null
+        // would throw inside ReadingOrder.
+        if (numbered.Exists(static x => LotOutline.FromPolyline(x.Line, BoundaryMargin) is null))
+            return;
         var order = LotLabeling.ReadingOrder(numbered, static x => LotOutline.FromPolyline(x.Line, BoundaryMargin)!).Select(static x => x.Number).ToList();
         // Reading order must step by exactly one in a single direction; e.g. [1, 2, 3] is rising,
         // [3, 2, 1] is falling, and [1, 3, 2] is neither.
