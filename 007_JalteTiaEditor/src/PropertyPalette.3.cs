@@ -50,9 +50,14 @@ public static partial class PropertyPalette
             VectorRows(Strings.Get(Str.CategoryGeometry), axis => Strings.GetFormat(Str.PropMajorAxisAxis, axis), ellipse.MajorAxis, null);
             VectorRows(Strings.Get(Str.CategoryGeometry), axis => Strings.GetFormat(Str.PropMinorAxisAxis, axis), minorAxis, null);
             // Sector share of the full ellipse area: pi*a*b scaled by the parameter sweep over
-            // 2*pi. Example: a=4, ratio 0.5, sweep pi gives pi*4*2/2 = 4*pi. The sweep uses the
-            // absolute difference, so a reversed range still gives a positive area.
-            double arcArea = Math.PI * majorRadius * majorRadius * ellipse.RadiusRatio * System.Math.Abs(ellipse.EndParameter - ellipse.StartParameter) / (Math.PI * 2.0);
+            // 2*pi. Example: a=4, ratio 0.5, sweep pi gives pi*4*2/2 = 4*pi. An end parameter below
+            // the start wraps by a full turn, so a range crossing zero gives its own sector.
+            double sweep = ellipse.EndParameter - ellipse.StartParameter;
+            if (sweep < 0.0)
+            {
+                sweep += Math.PI * 2.0;
+            }
+            double arcArea = Math.PI * majorRadius * majorRadius * ellipse.RadiusRatio * sweep / (Math.PI * 2.0);
             AddRow(Strings.Get(Str.CategoryGeometry), Strings.Get(Str.PropArea), FormatDistance(arcArea));
         }
 
