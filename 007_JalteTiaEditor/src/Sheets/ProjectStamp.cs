@@ -190,7 +190,7 @@ public static partial class ProjectStamp
     }
 
     // Extensões aceitas para a imagem do logotipo.
-    public static readonly string[] LogoExtensions = ["UMB_LOGOTIPO", "UMB_LOGOTYPE", "UMB_LOGOSUL"];
+    public static readonly string[] LogoExtensions = [".png", ".jpg", ".jpeg", ".bmp", ".tif", ".tiff", ".webp"];
 
     /// <summary>Trata e grava no perfil o arquivo escolhido pelo usuário, e devolve o caminho que o perfil
     /// passa a guardar.</summary>
