@@ -133,7 +133,7 @@ public sealed class HunspellDictionary
             if (t.Length == 0 || t[0].StartsWith('#')) continue;
             switch (t[0])
             {
-                case "SET": if (t.Length > 1) TryChars = t[1]; break;
+                case "TRY": if (t.Length > 1) TryChars = t[1]; break;
                 case "MAP": if (t.Length > 1 && !int.TryParse(t[1], out _)) maps.Add(t[1]); break;
                 case "NOSUGGEST": if (t.Length > 1) _noSuggest = t[1]; break;
                 // A header line records whether the flag's rules combine with the opposite affix
