@@ -308,6 +308,10 @@ internal static partial class SigefParcelReader
         List<(string Code, double Distance)> list2 = [];
         foreach (VertexRecord row in list)
         {
+            if (!row.MetricX.HasValue || !row.MetricY.HasValue)
+            {
+                continue;
+            }
             (double, double) tuple = coordinateSystem.FromLatLong(row.Vertex.Lat, row.Vertex.Lon);
             var (val, val2) = tuple;
             double num3 = Math.Sqrt(Math.Pow(val - row.MetricX.Value, 2.0) + Math.Pow(val2 - row.MetricY.Value, 2.0));
