@@ -191,7 +191,7 @@ public sealed class AreaClient : IDisposable
                 all.Add(feature);
 
 
-        return new AreaLayerResult(layer.Id, all, complete: false, results.Any(c => c.clipped), error, misses.Count);
+        return new AreaLayerResult(layer.Id, all, complete: error == null, results.Any(c => c.clipped), error, misses.Count);
     }
 
 
