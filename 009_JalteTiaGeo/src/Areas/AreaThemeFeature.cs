@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace JalteTia.Geo.Areas;
 
@@ -12,8 +13,8 @@ public sealed record AreaThemeFeature
     public GeoBox? Bounds { get; init; }
 
     // Derived: computed once on first read (then cached — the record is immutable).
-    private double? areaHaCache;
-    public double ComputedAreaHa => areaHaCache ??= AreaMath.SglHectares(Polygons);
+    private static readonly ConditionalWeakTable<IReadOnlyList<AreaPolygon>, StrongBox<double>> areaHaCache = new();
+    public double ComputedAreaHa => areaHaCache.GetValue(Polygons, p => new StrongBox<double>(AreaMath.SglHectares(p))).Value;
 
     /// <summary>
     /// Prefixes the code, so "123" becomes "CAR-123".
