@@ -30,7 +30,7 @@ namespace JalteTia.Geo.Areas
             "&typeName=" + System.Uri.EscapeDataString(layer.TypeNameFor(uf)) +
             "&outputFormat=" + System.Uri.EscapeDataString("application/gml+xml; version=3.2") +
             "&SRSNAME=EPSG:4326&maxFeatures=" + (max ?? layer.MaxFeatures).ToString(Inv) +
-            "&filter=" + System.Uri.EscapeDataString(cql));
+            "&CQL_FILTER=" + System.Uri.EscapeDataString(cql));
 
         /// <summary>Every area that intersects a box.</summary>
         public static System.Uri InBox(AreaLayer layer, GeoBox box, string uf = null) => GetFeature(layer, uf,
