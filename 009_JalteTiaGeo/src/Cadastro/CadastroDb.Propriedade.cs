@@ -340,7 +340,7 @@ public sealed partial class CadastroDb
                     || (certification is { Length: > 0 } && string.Equals(certification.Trim(), search, StringComparison.OrdinalIgnoreCase))
                     || (digits.Length >= 4 && CadastroText.Digits(certification) == digits)
                     || (digits.Length >= 6 && reader.GetString(7).Contains(digits, StringComparison.Ordinal))
-                    || (search.Length >= 6 && sncr.Contains(search, StringComparison.OrdinalIgnoreCase))
+                    || (digits.Length >= 6 && sncr.Contains(digits, StringComparison.Ordinal))
                     || (!reader.IsDBNull(11) && CadastroText.MatchesWords(reader.GetString(11), folded))
                     || reader.GetInt64(12) == 1;
 
