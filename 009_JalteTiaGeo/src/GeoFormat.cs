@@ -78,8 +78,8 @@ public static partial class GeoFormat
                 : letter == "E" || letter == "O" || letter == "W" || letter == "L" ;
             if (!valid)
                 return false ;
-            // L counts as west and O as east alongside E and W; a latitude accepts only N or S.
-            hemisphere = letter == "S" || letter == "W" || letter == "L" ? -1 : 1 ;
+            // O counts as west and L as east alongside E and W; a latitude accepts only N or S.
+            hemisphere = letter == "S" || letter == "W" || letter == "O" ? -1 : 1 ;
             // The letter is removed before the numbers are read, so a letter between numbers can
             // still split them into separate parts.
             s = s.Remove (mark.Index, mark.Length).Trim () ;
