@@ -87,7 +87,7 @@ public sealed partial class GoogleMapsClient
         {
             // Smallest useful request: a 64x64 picture at scale 1, enough to prove the key is
             // accepted without a full-size load.
-            await StaticMapAsync(-9.39, -40.51, 10, 64, 64, 1, "standard", ct).ConfigureAwait(false);
+            await StaticMapAsync(-9.39, -40.51, 10, 64, 64, 1, "roadmap", ct).ConfigureAwait(false);
             staticEnabled = true;
             staticDetail = "OK";
         }
@@ -237,7 +237,7 @@ public sealed partial class GoogleMapsClient
     {
         // Without labels, a style that hides them is appended.
         var styleStep = labels ? string.Empty :
-            $"&markers=style:invisible%7C{Uri.EscapeDataString(MapPage.UnlabeledMapStyle)}";
+            $"&style={Uri.EscapeDataString(MapPage.UnlabeledMapStyle)}";
 
         var url = StaticUrl +
                   $"?center={lat.ToString("R", CultureInfo.InvariantCulture)},{lon.ToString("R", CultureInfo.InvariantCulture)}" +
