@@ -205,7 +205,8 @@ public static class PointCoordinates
                     return point;
                 }
 
-                return point with { Latitude = ll.Latitude, Longitude = ll.Longitude };
+                (double SourceLon, double SourceLat) = source!.FromLatLong(ll.Latitude, ll.Longitude);
+                return point with { Latitude = SourceLat, Longitude = SourceLon };
             default:
                 if (georeference is null)
                 {
