@@ -295,12 +295,12 @@ public static partial class PointDetector
 		if (below.Count == 0)
 			return false;
 
-		var nonNumeric = words.Count(word => !IsNumber(word, decimal_));
+		var numericHere = words.Count(word => IsNumber(word, decimal_));
 		var numeric = below.Average(line => line.Count(word => IsNumber(word, decimal_)));
 		// A line is text when it has at least two fewer numeric words than the average line below
-		// it, or when it has no non-numeric words and the lines below average at least two
+		// it, or when it has no numeric words and the lines below average at least two
 		// numbers. The last line, with nothing below it, is never a header.
-		return nonNumeric + 1 < numeric || nonNumeric == 0 && numeric >= 2;
+		return numericHere + 1 < numeric || numericHere == 0 && numeric >= 2;
 	}
 
 	private static PointField? CodeForHeader(string text)
