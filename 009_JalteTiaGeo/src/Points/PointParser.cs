@@ -330,7 +330,7 @@ public static class PointParser
         }
         // A named, non-empty metadata value.
         string? Overridden(string key) =>
-            metadata.TryGetValue(key, out var value) && value.Length > 0 ? value : null;
+            metadata.TryGetValue(key.ToUpperInvariant(), out var value) && value.Length > 0 ? value : null;
         string? Plain(PointField f) =>
             RawValue(f, p, cells) is { } text && (text = text.Trim()).Length > 0 ? text : null;
     }
