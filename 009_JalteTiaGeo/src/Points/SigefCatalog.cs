@@ -101,7 +101,7 @@ public static partial class SigefCatalog
         // Leading zeros are consumed by 0*, so "SG-12345-M-0001" gives number 1 and Digits 1.
         // NumberStyles.None rejects signs, and a number too large for int makes the whole parse
         // return null.
-        Match m = Regex.Match((name ?? string.Empty).Trim(), @"^SG-(\d+)(?<sep>[-#*])(?<type>CLV|CL|M|V|P)[-_]?0*(?<num>\d+)$");
+        Match m = Regex.Match((name ?? string.Empty).Trim(), @"^(?<rt>SG-\d+)(?<sep>[-#*])(?<type>CLV|CL|M|V|P)[-_]?0*(?<num>\d+)$");
         if (!m.Success || !int.TryParse(m.Groups["num"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out int number))
         {
             return null;
