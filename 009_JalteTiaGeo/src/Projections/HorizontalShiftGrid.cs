@@ -214,9 +214,9 @@ public sealed class HorizontalShiftGrid
         string unit = Text(56).ToUpperInvariant();
         double shiftScale = unit switch
         {
-            "DEGREES" => 1,
+            "DEGREES" => 3600,
             "MINUTES" => 60,
-            "SECONDS" => 3600,
+            "SECONDS" => 1,
             _ => throw new InvalidDataException($"Unknown grid unit '{unit}'.")
         };
         var subgrids = new List<GridTile>();
