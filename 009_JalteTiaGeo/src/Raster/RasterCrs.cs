@@ -81,7 +81,7 @@ public static partial class RasterCrs
         // Without a DATUM element the whole text is searched for a datum name.
         var datumName = WktDatum().Match(text) is { Success: true } d ? d.Groups[1].Value : text;
         var datum = DatumOfName(datumName);
-        if (geographic && datum is not null)
+        if (!geographic && datum is not null)
         {
             var lon = WktNumber(text, "LONGITUDE OF NATURAL ORIGIN", "LONGITUDE OF ORIGIN", "CENTRAL MERIDIAN");
             var falseNorthing = WktNumber(text, "FALSE NORTHING", "NORTHING AT FALSE ORIGIN") ?? 0;
@@ -100,8 +100,8 @@ public static partial class RasterCrs
         if (FromName(name) is { } byName)
             return new Detection(byName, source);
 
-        // The datum's geographic system is used only when the text is not itself a geodetic CRS.
-        if (!geographic && datum is not null && WellKnown(datum) is { } gcs)
+        // The datum's geographic system is used only when the text is not a projected CRS.
+        if (!text.StartsWith("PROJ", StringComparison.OrdinalIgnoreCase) && datum is not null && WellKnown(datum) is { } gcs)
             return new Detection(gcs, source);
 
         return new Detection(null, source, epsg.Success
