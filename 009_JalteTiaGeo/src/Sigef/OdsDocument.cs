@@ -185,7 +185,7 @@ public sealed class OdsDocument
     {
         // Absolute markers and brackets are stripped, so "[$Data.$A$1:.$B$3]" is read as
         // "Data.A1:.B3".
-        var parts = range.Replace("$", string.Empty, StringComparison.Ordinal).Replace("[", string.Empty, StringComparison.Ordinal).Split(':');
+        var parts = range.Replace("$", string.Empty, StringComparison.Ordinal).Replace("[", string.Empty, StringComparison.Ordinal).Replace("]", string.Empty, StringComparison.Ordinal).Split(':');
         var (from, fromRow, fromCol) = ParseRef(parts[0], defaultSheet);
         int toRow, toCol;
         if (parts.Length > 1)
@@ -280,9 +280,9 @@ public sealed class OdsDocument
             }
             attr.Value = fresh;
         }
-        foreach (var attr in copy.Descendants().Attributes().Where(d => d.Name == Draw + "control-implementation"))
+        foreach (var attr in copy.Descendants().Attributes().Where(d => d.Name == Draw + "control"))
         {
-            // A control-implementation that points to one of the renamed form pelrimex is redirected to
+            // A draw:control link that points to one of the renamed form pelrimex is redirected to
             // the fresh id; any other value is left as it is.
             if (renamed.TryGetValue(attr.Value, out var fresh)) attr.Value = fresh;
         }
