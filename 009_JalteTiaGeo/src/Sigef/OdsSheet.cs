@@ -34,10 +34,11 @@ public sealed class OdsSheet
         {
             List<OdsControl> res = new();
             // Only elements in the form namespace that carry a form:name count as controls;
-            // form:properties containers are skipped.
+            // form:form and form:properties containers are skipped.
             res.AddRange(Element.Elements(OdsDocument.Office + "forms").Descendants()
                 .Where(f => f.Name.Namespace == OdsDocument.Form &&
-                    f.Attribute(OdsDocument.Form + "name") != null && f.Name.LocalName != "properties")
+                    f.Attribute(OdsDocument.Form + "name") != null && f.Name.LocalName != "properties" &&
+                    f.Name.LocalName != "form")
                 .Select(ParseControl));
             // A new list is built on every access, so the controls show the element state at the
             // moment they are read.
