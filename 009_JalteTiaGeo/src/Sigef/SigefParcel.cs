@@ -8,7 +8,14 @@ public sealed record SigefParcel {
     /// Holds the list references the cached area was computed from, so the cache is dropped when
     /// either list is swapped.
     /// </summary>
-    private (object VerticesRef, object HolesRef, double Value)? computedAreaCache;
+    private readonly AreaCache computedAreaCache = new();
+
+    /// <summary>Holder for the cached area; always equal to another holder so it does not affect record equality.</summary>
+    private sealed class AreaCache {
+        public (object VerticesRef, object HolesRef, double Value)? Entry;
+        public override bool Equals(object? obj) => obj is AreaCache;
+        public override int GetHashCode() => 0;
+    }
  
     public string Code { get; init; } = string.Empty;
     public string Denominacao { get; init; } = string.Empty;
@@ -37,7 +44,7 @@ public sealed record SigefParcel {
         get {
             // The cache is keyed by reference to both lists, so a copy made with `with` and new
             // Vertices or Holes recomputes instead of returning the old area.
-            if (computedAreaCache is { } cached && ReferenceEquals(cached.VerticesRef, Vertices) && ReferenceEquals(cached.HolesRef, Holes)) return cached.Value;
+            if (computedAreaCache.Entry is { } cached && ReferenceEquals(cached.VerticesRef, Vertices) && ReferenceEquals(cached.HolesRef, Holes)) return cached.Value;
             double valor;
             // Fewer than three vertices cannot enclose an area, so the result is 0 rather than a
             // call into SglMath.
@@ -49,7 +56,7 @@ public sealed record SigefParcel {
                 holesP.AddRange(Holes.Where(h => h.Count >= 3).Select(h => (IReadOnlyList<SglPoint>)ToSglPoints(h)));
                 valor = SglMath.Compute(rings, [.. holesP], false).RoundedHectares;
             } else valor = 0;
-            computedAreaCache = (Vertices, Holes, valor);
+            computedAreaCache.Entry = (Vertices, Holes, valor);
             return valor;
         }
     }
