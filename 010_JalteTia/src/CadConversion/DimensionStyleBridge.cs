@@ -254,6 +254,7 @@ namespace CadConversion
           {
             document.TextStyles.Add(new ACadSharp.Tables.TextStyle((string)variable.Default));
           }
+          WriteDimensionValue(header.DimensionstyleOverrides, variable, variable.Default, document);
           header.DimensionTextStyleName = (string)variable.Default;
         }
       }
@@ -301,7 +302,8 @@ namespace CadConversion
       // normalize is false so the header's own line type names, set below, are not pre-mapped by
       // the style path.
       CopyStyleToModel(header.DimensionstyleOverrides, target, false);
-      if (target.Text(StringTable.GetString34()).Length == 0)
+      var overrideTextStyle = ReadDimensionValue(header.DimensionstyleOverrides, DimensionVariables.All.First(v => v.Name == StringTable.GetString34())) as string;
+      if (string.IsNullOrEmpty(overrideTextStyle))
       {
         target[StringTable.GetString34()] = string.IsNullOrEmpty(header.DimensionTextStyleName) ? StringTable.GetString15() : header.DimensionTextStyleName;
       }
