@@ -569,18 +569,18 @@ namespace CadConversion
         private ACadSharp.Objects.Layout CreateLayout(Layout s)
         {
             // Handles still claimed by model layouts; a drawing layout carrying one of these is
-            // reused for this new layout. When no handle matches, any layout whose name fits the
-            // numbered pattern is taken as an orphan.
+            // never reused for this new layout. When no unclaimed layout is found, any unclaimed
+            // layout whose name fits the numbered pattern is taken as an orphan.
             var t = sourceDocument.Layouts
                 .Where(a => a.Handle != 0)
                 .Select(a => a.Handle)
                 .ToHashSet();
 
             // Check new layouts for a matching original object...
-            var u = cadDocument.Layouts.FirstOrDefault(a => t.Contains(a.Handle));
+            var u = cadDocument.Layouts.FirstOrDefault(a => !t.Contains(a.Handle) && a.AssociatedBlock != cadDocument.ModelSpace);
 
             // For new layouts whose target handle is gone, find an orphaned 'Layout#' object...
-            u ??= cadDocument.Layouts.FirstOrDefault(a => Regex.IsMatch(a.Name, @"Layout\d+"));
+            u ??= cadDocument.Layouts.FirstOrDefault(a => !t.Contains(a.Handle) && Regex.IsMatch(a.Name, @"Layout\d+"));
 
             // Assign model content to a new (or orphaned) target...
             if (u != null)
