@@ -462,7 +462,7 @@ internal sealed partial class DrawingConverter
         internal bool IsNotSplineFrame3D(Vertex3D vertex) => !vertex.Flags.HasFlag(VertexFlags.SplineFrameControlPoint);
 
         internal bool AreLineTypeElementsDifferent((JalteTia.Core.Model.LineTypeElement, JalteTia.Core.Model.LineTypeElement) pair) =>
-            LineTypeElementMatches(pair.Item1, pair.Item2);
+            !LineTypeElementMatches(pair.Item1, pair.Item2);
 
         internal bool HasLayoutHandle(JalteTia.Core.Model.Layout layout) => layout.Handle != 0ul;
 
