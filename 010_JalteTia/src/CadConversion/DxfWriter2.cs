@@ -105,7 +105,7 @@ internal sealed class DxfWriter2 : IGeometrySink
         // report.
         int layoutCount = document.Layouts.Sum(l => l.Block.Entities.Count);
         if (layoutCount > 0)
-            Add(preservedByType, "count:3dobjects", layoutCount);
+            Add(droppedByType, "count:paper_space_entity", layoutCount);
     }
 
     private List<BlockDefinition> CollectBlocks()
@@ -264,7 +264,7 @@ internal sealed class DxfWriter2 : IGeometrySink
             Code(42, style is not null && style.FixedHeight > 0 ? style.FixedHeight : 2.5);
             bool shx = style is not null && style.IsShx && !string.IsNullOrWhiteSpace(style.FontFile);
             Code(3, shx ? Ascii(style!.FontFile!) : "txt");
-            Code(4, shx ? Ascii(style!.BigFontFile!) : string.Empty);
+            Code(4, shx ? Ascii(style!.BigFontFile ?? string.Empty) : string.Empty);
         }
         Code(0, "ENDTAB");
         Code(0, "ENDSEC");
@@ -336,13 +336,13 @@ internal sealed class DxfWriter2 : IGeometrySink
                 Insert(insert, blockName);
                 break;
             case Ent.Hatch:
-                Add(preservedByType, "count:object:hatch", 1);
+                Add(droppedByType, "count:object:hatch", 1);
                 break;
             case Ent.RasterImage:
-                Add(preservedByType, "count:raster_image", 1);
+                Add(droppedByType, "count:raster_image", 1);
                 break;
             case Ent.PaperViewport:
-                Add(preservedByType, "count:viewport", 1);
+                Add(droppedByType, "count:viewport", 1);
                 break;
             default:
                 // The entity is counted as dropped even though its drawn geometry is still written
