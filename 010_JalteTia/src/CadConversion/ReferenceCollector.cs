@@ -41,7 +41,7 @@ internal static class ReferenceCollector {
         foreach (string tag in ProjectData.ImageTags)
             candidatos.Add((project[tag], tag));
 
-        if (!incluirCertidao)
+        if (incluirCertidao)
             candidatos.Add((project[StringTable.GetString659()], StringTable.GetString659()));
 
         // RasterImage dentro de blocos e layouts.
