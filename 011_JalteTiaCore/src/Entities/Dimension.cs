@@ -171,7 +171,8 @@ public sealed class Dimension : Entity
         // Lengths follow the uniform part of the scale: a scale by 2 turns a measurement of 5 into
         // 10.
         double factor = PlanarTransform.UniformScale(m);
-        Measurement *= factor;
+        if (Type is not (DimensionType.Angular or DimensionType.Angular3Point))
+            Measurement *= factor;
         LeaderLength *= factor;
         // Pre-multiplied so the new transform applies after any placement already held.
         BlockOffset = m * BlockOffset;
