@@ -41,7 +41,7 @@ namespace JalteTia.Core.Entities
             // defaults. Outside a scope those defaults remain.
             if (EntityDefaults.Active is { } defaults)
             {
-                LineTypeName = defaults.LineTypeName;
+                LineTypeName = defaults.LineTypeName ?? LineTypeName;
                 LineTypeScale = defaults.LineTypeScale;
                 Color = defaults.Color;
                 LineWeight = defaults.LineWeight;
