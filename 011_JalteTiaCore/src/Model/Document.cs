@@ -661,10 +661,11 @@ public sealed class Document
     public string? SetLayerFrozen(Layer layer, bool frozen)
     {
         // Only freezing is guarded, so thawing the current layer always succeeds. This method
-        // neither marks the document modified nor raises LayersChanged.
+        // marks the document modified and raises LayersChanged.
         if (frozen && ReferenceEquals(layer, CurrentLayer))
             return "You can't freeze the current layer.";
         layer.IsFrozen = frozen;
+        OnLayersChanged();
         return null;
     }
 
