@@ -191,7 +191,7 @@ public static class LayoutEdits
         tr.Record(Restore, Remove, false);
         // The replacement layout is recorded in the same transaction after the delete, so both
         // belong to one edit.
-        if (doc.Layouts.Count == 0) Create(tr, doc, JalteTia.Core.Strings.Layout_Model, null);
+        if (doc.Layouts.Count == 0) Create(tr, doc, NextName(doc), null);
 
         void Remove()
         {
