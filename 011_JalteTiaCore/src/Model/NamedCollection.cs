@@ -67,7 +67,8 @@ public sealed class NamedCollection<T> : IReadOnlyList<T> where T : class
         _order.RemoveAt(at);
         // The key is taken from the record's current name, so a rename must be re-keyed first or
         // the old key stays.
-        _byName.Remove(_nameOf(item));
+        if (_byName.TryGetValue(_nameOf(item), out var owner) && ReferenceEquals(owner, item))
+            _byName.Remove(_nameOf(item));
 
         return at;
     }
