@@ -321,11 +321,13 @@ public sealed class PageSetup
     public void CopyFrom(PageSetup other)
     {
         // Includes computed properties with public setters such as Centered and FitToPaper, so
-        // later ones overwrite fields already set; FitToPaper copying can reset StandardScaleType
-        // to 16.
+        // later ones overwrite fields already set; StandardScaleType and Flags are copied again
+        // afterwards so they match the source.
         foreach (var property in typeof(PageSetup).GetProperties()
             .Where(p => p.CanWrite && p.GetSetMethod() != null))
             { property.SetValue(this, property.GetValue(other)); }
+        StandardScaleType = other.StandardScaleType;
+        Flags = other.Flags;
     }
 
     /// <summary>Varsayılan sayfa kurulumu.</summary>
