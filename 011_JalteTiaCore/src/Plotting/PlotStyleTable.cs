@@ -280,7 +280,7 @@ public sealed class PlotStyleTable
                 var block = new ParseNode();
                 // Children keep file order, so styles come out in the order they are written; a
                 // duplicated block name is kept twice, but Find only returns the first.
-                stack.Peek().Children.Add((line[..^1], block));
+                stack.Peek().Children.Add((line[..^1].TrimEnd(), block));
                 stack.Push(block);
             }
             else if (equals > 0)
@@ -396,11 +396,12 @@ public sealed class PlotStyleTable
             // override" and a width not in the envelope is snapped to its closest entry.
             var weightSelector = s.LineWeightMm is { } w ? LineWeightSelector(w) + 1 : 0;
 
-            b.Append(' ').Append(i.ToString(CultureInfo.InvariantCulture)).Append("={name=").Append(s.Name).Append('\n');
+            b.Append(' ').Append(i.ToString(CultureInfo.InvariantCulture)).Append("{\n");
+            b.Append("name=").Append(s.Name).Append('\n');
             b.Append("localized_name=").Append(s.LocalizedName).Append('\n');
             b.Append("Description=").Append(s.Description).Append('\n');
             b.Append("color=").Append(truecolor.ToString(CultureInfo.InvariantCulture)).Append('\n');
-            if (IsColorDependent)
+            if (IsColorDependent || s.Color is not null)
                 b.Append("true_color=").Append(truecolor.ToString(CultureInfo.InvariantCulture)).Append('\n');
             b.Append("color_policy=").Append(flags.ToString(CultureInfo.InvariantCulture)).Append('\n');
             b.Append("physical_pen_number=").Append(s.PhysicalPen.ToString(CultureInfo.InvariantCulture)).Append('\n');
@@ -455,8 +456,8 @@ public sealed class PlotStyleTable
 
         // The preview has to contain the "pmzlibcodec" marker, since Read searches for it.
         var preview = Encoding.ASCII.GetBytes(
-            $"AutodeskPlotStyleTable_3.0 ({(IsColorDependent ? "Color" : "Named")})"
-            + "Perceptual.  Perceptual ");
+            $"AutodeskPlotStyleTable{(IsColorDependent ? "ColorDependent" : "Named")}_3.0 "
+            + "Perceptual.  Perceptual pmzlibcodec");
 
         using var file = new MemoryStream();
         file.Write(preview);
