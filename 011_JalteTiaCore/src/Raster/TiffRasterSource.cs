@@ -304,7 +304,9 @@ public sealed class TiffRasterSource : IRasterSource, IDisposable
                 {
                     var sample = (int)((g * stride + offset) * bytesPerSample);
                     var value = bytesPerSample == 2
-                        ? TiffCodecs.ReadUInt16(buffer.AsSpan(sample))
+                        ? (overview.SampleFormat == 2
+                            ? (short)TiffCodecs.ReadUInt16(buffer.AsSpan(sample))
+                            : TiffCodecs.ReadUInt16(buffer.AsSpan(sample)))
                         : TiffFile.Float(buffer.AsSpan(sample));
                     if (float.IsFinite(value) && value != overview.NoData) samples[plane].Add(value);
                 }
