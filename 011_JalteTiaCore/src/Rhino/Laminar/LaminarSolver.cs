@@ -347,7 +347,7 @@ namespace JalteTia.Core.Rhino.Laminar
                     {
                         var edge = triangle * 3 + corner;
                         var twin = Half[edge];
-                        if (Crease[edge] || twin < 0)
+                        if (Crease[edge] || Cut[edge] || twin < 0)
                             continue;
                         // An edge is flipped only when the vertex across it differs in height from
                         // this triangle, so the flip brings sloped height into the flat region.
