@@ -144,7 +144,7 @@ public sealed record DrainageNetworkRoute
         var state = Route.StateAt(station);
         //  Its last stretch is always dug, whether or not the ground is too high
         //  for the rest of it; only the head is ever too high even then.
-        if (state == DitchState.Rising || (EndFails && station >= Route.Length - EndStretch - 1.0e-6))
+        if (state == DitchState.Rising || (EndFails && station < Route.Length - EndStretch - 1.0e-6))
             return DitchState.Rising;
         //  And one that will never move is dug whatever the ground is doing: no
         //  amount of raising its level will start it.
