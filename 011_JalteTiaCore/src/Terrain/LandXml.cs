@@ -70,10 +70,10 @@ public static class LandXml
                 {
                     case "Imperial":
                         var ft = reader.GetAttribute("linearUnit") ?? string.Empty;
-                        // A linearUnit naming "Foot" (such as US survey foot) takes the longer
+                        // A linearUnit naming a survey foot (such as US survey foot) takes the longer
                         // factor; any other Imperial unit takes the international foot of 0.3048
                         // m.
-                        toMetres = ft.Contains("Foot", StringComparison.OrdinalIgnoreCase)
+                        toMetres = ft.Contains("SurveyFoot", StringComparison.OrdinalIgnoreCase)
                             ? 0.3048006096012192 : 0.3048;
                         break;
 
@@ -251,6 +251,7 @@ public static class LandXml
         w.WriteAttributeString("area3DSurf", F(stats.Area3D));
         w.WriteAttributeString("elevMax", F(stats.MaxZ));
         w.WriteAttributeString("elevMin", F(stats.MinZ));
+        w.WriteEndElement();
 
         // Re-index onto a proper shared mesh.
         var builder = new MeshBuilder
@@ -271,7 +272,6 @@ public static class LandXml
             w.WriteString($"{F(pts[i].Y)} {F(pts[i].X)} {F(pts[i].Z)}");   // N E Z
             w.WriteEndElement();
         }
-        w.WriteEndElement();
 
         w.WriteStartElement("Faces", Namespace12);
         foreach (var (a, b, c) in tris)
