@@ -174,7 +174,7 @@ public static class SurfaceRegions
             if (!mesh.Triangle(t, out long a, out long b, out long c)) return -1;
             double s = Slope(mesh.VertexAt(a), mesh.VertexAt(b), mesh.VertexAt(c));
             for (int i = 0; i < n; i++)
-                if (s >= classes[i].Min && (s < classes[i].Max || i == n - 1))
+                if (s >= classes[i].Min && (s < classes[i].Max || (i == n - 1 && s <= classes[i].Max)))
                     return i;             // topmost class closed above
             return -1;
         }
