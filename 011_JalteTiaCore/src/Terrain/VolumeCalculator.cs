@@ -14,6 +14,7 @@ public static class VolumeCalculator
         // Parallel.ForEach; ForEachTriangle is only a visitor.
         var tris = new List<(SurfacePoint a, SurfacePoint b, SurfacePoint c)>();
         baseSurface.ForEachTriangle((a, b, c) => tris.Add((a, b, c)));
+        if (tris.Count == 0) return new VolumeResult(0, 0, 0, 0, 0);
 
         object sync = new();
         double cutVol = 0, fillVol = 0, cutArea = 0, fillArea = 0, baseArea = 0;
