@@ -259,6 +259,12 @@ public sealed class ServicoAtualizacao : IDisposable
             _fase = FaseAtualizacao.Disponivel;
             return false;
         }
+        catch (Exception ex)
+        {
+            _erro = ex.Message;
+            _fase = FaseAtualizacao.Disponivel;
+            return false;
+        }
         finally
         {
             // _cts is cleared before the linked source is disposed at the end of the block, so
