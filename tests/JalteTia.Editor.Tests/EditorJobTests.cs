@@ -41,11 +41,11 @@ public sealed class EditorJobTests
         Assert.Equal(new Vector3d(10, 0, 0), line.End);
     }
 
-    private static Polyline Square(Document d, double size)
+    private static Polyline Square(Document d, double size, double x0 = 0)
     {
         var square = new Polyline(d.CurrentLayer) { IsClosed = true };
         foreach (var (x, y) in new[] { (0.0, 0.0), (size, 0.0), (size, size), (0.0, size) })
-            square.Vertices.Add(new PolylineVertex(new Vector3d(x, y, 0)));
+            square.Vertices.Add(new PolylineVertex(new Vector3d(x0 + x, y, 0)));
         using var tx = d.StartTransaction("setup");
         tx.Add(square);
         tx.Commit();
@@ -195,6 +195,43 @@ public sealed class EditorJobTests
         Square(d, 20);
         await Run<LabelLotCommand>(s, ui, "10,10", "");
         Assert.Contains(Entities(d), e => e is Text or MText);
+    }
+
+    [Fact]
+    public async Task Lots_CheckSkipsTheReadingOrderWhenALotOutlineIsBroken()
+    {
+        var (d, s, ui) = NewSession();
+        var first = Square(d, 20);
+        await Run<LabelLotCommand>(s, ui, "10,10", "");
+        Square(d, 20, 30);
+        await Run<LabelLotCommand>(s, ui, "40,10", "");
+        // An open outline whose ends lie apart builds no lot outline.
+        first.IsClosed = false;
+        var check = JalteTia.Editor.Lots.LotValidation.Check(d);
+        Assert.NotNull(check);
+    }
+
+    [Fact]
+    public void Lots_QuadraLabelNamesTheQuadraAndTheArea()
+    {
+        var rows = JalteTia.Editor.Lots.LotLabelStyle.Of(JalteTia.Editor.Lots.LotLabelStyle.WithQuadra).Lines("5", "4", 300, 70, "");
+        Assert.Equal("Quadra 4, L. 05", rows[0].Text);
+        Assert.EndsWith("m²", rows[1].Text);
+    }
+
+    [Fact]
+    public void Sheets_AdoptLogoTakesAPngImage()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+        File.WriteAllBytes(path, [0x89, 0x50, 0x4E, 0x47]);
+        try
+        {
+            Assert.Equal(path, JalteTia.Editor.Sheets.ProjectStamp.AdoptLogo(path, null));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 
     [Fact]
