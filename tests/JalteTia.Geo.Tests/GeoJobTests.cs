@@ -65,6 +65,34 @@ public sealed class GeoJobTests
     }
 
     [Fact]
+    public void GeographicPoint_MovedBackFromTheDrawing_KeepsItsOwnDatum()
+    {
+        // A SAD69 point placed on the SIRGAS 2000 UTM zone and written back from the same spot.
+        DatumGrids.Configure([]);
+        var profile = new PointProfile { System = PointSystemKind.Geographic, Epsg = 4618 };
+        var point = new SurveyPoint { Latitude = -23.55, Longitude = -46.63 };
+        var placed = PointCoordinates.Place([point], profile, null);
+        var back = PointCoordinates.FromDrawing(point, placed.Positions[0], profile, null, placed.AutoEpsg);
+        Assert.Equal(-23.55, back.Latitude!.Value, 7);
+        Assert.Equal(-46.63, back.Longitude!.Value, 7);
+    }
+
+    [Fact]
+    public void Longitude_WithPortugueseLetters_OIsWestAndLIsEast()
+    {
+        Assert.True(GeoFormat.TryParseAngle("48°30'00\" O", false, out var west));
+        Assert.Equal(-48.5, west, 9);
+        Assert.True(GeoFormat.TryParseAngle("48°30'00\" L", false, out var east));
+        Assert.Equal(48.5, east, 9);
+    }
+
+    [Fact]
+    public void IbgeStreetName_GetsItsAccents()
+    {
+        Assert.Equal("Rua São João de Itapuí", JalteTia.Geo.Ibge.IbgeStreetFaces.Name("RUA", null, "SAO JOAO DE ITAPUI"));
+    }
+
+    [Fact]
     public void SigefVertexAndLimitFiles_AreMerged()
     {
         // The vertex and limit files as the CSV readers give them (their column names are hidden
