@@ -50,7 +50,7 @@ public static partial class SigefCatalog
         // and the search moves on to the next key.
         foreach (string key in MethodKeys)
         {
-            if (point.Metadata.TryGetValue(key, out string? raw) && FindMethodCode(raw) is { } code)
+            if (point.Metadata.TryGetValue(key.ToUpperInvariant(), out string? raw) && FindMethodCode(raw) is { } code)
             {
                 return code;
             }
