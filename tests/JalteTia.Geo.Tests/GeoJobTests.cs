@@ -38,6 +38,43 @@ public sealed class GeoJobTests
     }
 
     [Fact]
+    public void PointFile_WithoutTitles_KeepsEveryLineAsData()
+    {
+        var detection = PointDetector.Detect(
+            "1,7395000.000,685000.000,812.30\n2,7395010.500,685020.250,812.90\n3,7395031.000,685005.750,813.40\n");
+        Assert.Equal(0, detection.Profile.HeaderLines);
+    }
+
+    [Fact]
+    public void ShiftGrid_InSeconds_GivesItsShiftInside()
+    {
+        // One subgrid of 2 x 2 nodes from 23 to 24 degrees south and 46 to 47 degrees west.
+        var bytes = new byte[176 + 176 + 4 * 16];
+        void Text(int at, string text) => Encoding.ASCII.GetBytes(text.PadRight(8)).CopyTo(bytes, at);
+        Text(0, "HEADER");
+        BitConverter.GetBytes(11).CopyTo(bytes, 8);
+        BitConverter.GetBytes(11).CopyTo(bytes, 24);
+        BitConverter.GetBytes(1).CopyTo(bytes, 40);
+        Text(56, "SECONDS");
+        Text(176 + 8, "SUB");
+        Text(176 + 24, "NONE");
+        double[] edges = [-86400, -82800, 165600, 169200, 3600, 3600];
+        for (var i = 0; i < edges.Length; i++)
+            BitConverter.GetBytes(edges[i]).CopyTo(bytes, 176 + 72 + 16 * i);
+        BitConverter.GetBytes(4).CopyTo(bytes, 176 + 168);
+        for (var node = 0; node < 4; node++)
+            BitConverter.GetBytes(1.5f).CopyTo(bytes, 352 + 16 * node);
+        var folder = Directory.CreateTempSubdirectory("grid");
+        var path = Path.Combine(folder.FullName, "sad69.loa");
+        File.WriteAllBytes(path, bytes);
+
+        var grid = HorizontalShiftGrid.Load(path);
+        folder.Delete(true);
+        Assert.True(grid.TryGetShift(-46.5, -23.5, out var dLat, out _));
+        Assert.Equal(1.5, dLat, 6);
+    }
+
+    [Fact]
     public void Sirgas2000_Utm_RoundTrips_And_Sad69_ShiftsByThreeParameters()
     {
         var utm = CoordinateSystems.Find(31983)!;
