@@ -87,4 +87,39 @@ public sealed class LicensingJobsTests : IDisposable
         Assert.False(updates.Instalar(_folder, porUsuario: true, reabrir: false));
         Assert.False(Directory.Exists(Path.Combine(_folder, "setups")));
     }
+
+    [Fact]
+    public async Task AutomaticUpdate_DownloadFailing_IsTriedAgainOnTheNextCheck()
+    {
+        var source = new FailingDownloadSource();
+        using var updates = new ServicoAtualizacao(source, Path.Combine(_folder, "estado.json"), () => ModoAtualizacao.Automatica);
+
+        await updates.VerificarAsync(manual: false);
+        await updates.VerificarAsync(manual: false);
+
+        Assert.Equal(2, source.Downloads);
+        Assert.Equal(FaseAtualizacao.Disponivel, updates.Fase);
+        Assert.Equal("Servidor respondeu 404.", updates.Erro);
+    }
+
+    private sealed class FailingDownloadSource : IFonteAtualizacao
+    {
+        public int Downloads;
+        public string Canal => "estavel";
+        public string VersaoAtual => "2026.1.0";
+
+        public Task<VerificacaoAtualizacao> VerificarAsync(CancellationToken ct) =>
+            Task.FromResult(new VerificacaoAtualizacao(SituacaoAtualizacao.Disponivel,
+                new VersaoDisponivel("2026.2.0", "estavel", new Uri("https://example.com/setup.exe"), "00", 10, "")));
+
+        public Task<SetupConferido> BaixarAsync(VersaoDisponivel v, IProgress<double> progresso, CancellationToken ct)
+        {
+            Downloads++;
+            return Task.FromException<SetupConferido>(new HttpRequestException("Servidor respondeu 404."));
+        }
+
+        public void Executar(SetupConferido setup, ExecucaoSetup como) { }
+
+        public void LimparBaixados() { }
+    }
 }
