@@ -61,4 +61,37 @@ public class DrawingTests
         Assert.Contains(line, doc.ModelSpace.Entities);
         Assert.Equal(new Vector3d(20, 5), line.End);
     }
+
+    [Fact]
+    public void ScalingAnAngularDimensionKeepsItsAngle()
+    {
+        var dim = new Dimension(new Layer("0")) { Type = DimensionType.Angular, Measurement = Math.PI / 2 };
+
+        dim.TransformBy(Matrix3d.Scaling(2));
+
+        Assert.Equal(Math.PI / 2, dim.Measurement, 9);
+    }
+
+    [Fact]
+    public void FreezingALayerMarksTheDocumentModified()
+    {
+        var doc = new Document();
+        var layer = doc.AddNewLayer();
+        doc.MarkSaved();
+
+        Assert.Null(doc.SetLayerFrozen(layer, true));
+
+        Assert.True(doc.IsModified);
+    }
+
+    [Fact]
+    public void PageSetupCopyKeepsTheStandardScale()
+    {
+        var source = new PageSetup { StandardScaleType = 5 };
+        var copy = new PageSetup();
+
+        copy.CopyFrom(source);
+
+        Assert.Equal(5, copy.StandardScaleType);
+    }
 }
