@@ -1,7 +1,9 @@
+using JalteTia.Core.Colors;
 using JalteTia.Core.Entities;
 using JalteTia.Core.Geometry;
 using JalteTia.Core.Hatching;
 using JalteTia.Core.Model;
+using JalteTia.Core.Plotting;
 using JalteTia.Core.Text;
 
 namespace JalteTia.Core.Tests;
@@ -93,5 +95,20 @@ public class DrawingTests
         copy.CopyFrom(source);
 
         Assert.Equal(5, copy.StandardScaleType);
+    }
+
+    [Fact]
+    public void PlotStyleTableWrittenReadsBackWithItsStyle()
+    {
+        var table = PlotStyleTable.CreateNamedTable("plan");
+        table.Styles[0].Color = new RgbColor(0xB0, 0x8C, 0x00);
+        table.Styles[0].LineWeightMm = 0.35;
+
+        var read = PlotStyleTable.Read(table.ToBytes());
+
+        var style = Assert.Single(read.Styles);
+        Assert.Equal("Normal", style.Name);
+        Assert.Equal(new RgbColor(0xB0, 0x8C, 0x00), style.Color);
+        Assert.Equal(0.35, style.LineWeightMm);
     }
 }
