@@ -66,4 +66,15 @@ public class TerrainTests
         Assert.All(mid.Points, p => Assert.Equal(1017.5, p.X, 6));
         Assert.Equal(new[] { 2000.0, 2040.0 }, new[] { mid.Points.Min(p => p.Y), mid.Points.Max(p => p.Y) });
     }
+
+    [Fact]
+    public void PrismoidalVolumeOfASurfaceWithNoTrianglesIsZero()
+    {
+        var line = TinModel.Build(Plane().Where(p => p.Y == 2000).ToList(), new TinBuildOptions { AutoTrim = false });
+        var tin = TinModel.Build(Plane(), new TinBuildOptions { AutoTrim = false });
+
+        var v = VolumeCalculator.Prismoidal(line, tin);
+
+        Assert.Equal(0, v.Cut + v.Fill + v.Area);
+    }
 }
