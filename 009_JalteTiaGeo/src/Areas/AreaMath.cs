@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using JalteTia.Geo.Sgl;
 
 namespace JalteTia.Geo.Areas;
@@ -25,6 +26,12 @@ public static class AreaMath
 
         return inside;
     }
+
+    private static readonly ConditionalWeakTable<IReadOnlyList<AreaPolygon>, StrongBox<double>> hectaresByPolygons = new();
+
+    /// <summary><see cref="SglHectares"/> de uma lista de polígonos, calculada uma vez por lista.</summary>
+    public static double CachedSglHectares(IReadOnlyList<AreaPolygon> polygons) =>
+        hectaresByPolygons.GetValue(polygons, p => new StrongBox<double>(SglHectares(p))).Value;
 
     /// <summary>Área total dos polígonos em hectares, descontados os furos.</summary>
     public static double SglHectares(IReadOnlyList<AreaPolygon> polygons)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace JalteTia.Geo.Areas;
 
@@ -13,8 +12,7 @@ public sealed record AreaThemeFeature
     public GeoBox? Bounds { get; init; }
 
     // Derived: computed once on first read (then cached — the record is immutable).
-    private static readonly ConditionalWeakTable<IReadOnlyList<AreaPolygon>, StrongBox<double>> areaHaCache = new();
-    public double ComputedAreaHa => areaHaCache.GetValue(Polygons, p => new StrongBox<double>(AreaMath.SglHectares(p))).Value;
+    public double ComputedAreaHa => AreaMath.CachedSglHectares(Polygons);
 
     /// <summary>
     /// Prefixes the code, so "123" becomes "CAR-123".

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace JalteTia.Geo.Areas {
 
@@ -129,10 +128,8 @@ namespace JalteTia.Geo.Areas {
         /// <summary>Chave única entre os conjuntos.</summary>
         public string Key => LayerId + "\u001f" + Code;
 
-        private static readonly ConditionalWeakTable<IReadOnlyList<AreaPolygon>, StrongBox<double>> _computedAreaHa = new();
-
         /// <summary>Área da geometria, em hectares (calculada uma vez, sob demanda).</summary>
-        public double ComputedAreaHa => _computedAreaHa.GetValue(Polygons, p => new StrongBox<double>(AreaMath.SglHectares(p))).Value;
+        public double ComputedAreaHa => AreaMath.CachedSglHectares(Polygons);
 
         /// <summary>Código exibido com seus oito primeiros caracteres; o código canônico segue em <see cref="Code"/>.</summary>
         public string ShortCode => LayerId == AreaLayers.Subdistrict && Code.Length > 8 ? Code[..8] : Code;
