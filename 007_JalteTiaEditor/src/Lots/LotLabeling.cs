@@ -260,22 +260,6 @@ public static partial class LotLabeling
     /// <summary>Supplies the occupant text of a lot when labels are refreshed; null leaves it out.</summary>
     public static Func<Document, Polyline, LotRecord, string?>? OccupantOf { get; set; }
 
-    private static Layer LotLayer(Document d, Transaction tr)
-    {
-        var existing = d.Layers[OutlineLayer];
-        if (existing != null)
-            return existing;
-
-        var layer = new Layer(OutlineLayer)
-        {
-            Color = CadColor.FromIndex(8),
-            IsPlottable = false
-        };
-        d.Layers.Add(layer);
-        tr.Record(() => d.Layers.Remove(layer), () => d.Layers.Add(layer));
-        return layer;
-    }
-
     /// <summary>Erases every label tagged as belonging to <paramref name="lot"/>.</summary>
     public static void RemoveLabels(Document d, Transaction tr, Polyline lot) =>
         tr.Erase(LabelsOf(d, lot));
