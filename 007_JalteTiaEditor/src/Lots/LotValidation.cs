@@ -185,9 +185,10 @@ public static partial class LotValidation
             return;
         // When any lot's outline fails to build the reading order is not judged, since a null
         // would throw inside ReadingOrder.
-        if (numbered.Exists(static x => LotOutline.FromPolyline(x.Line, BoundaryMargin) is null))
+        var outlines = numbered.ToDictionary(static x => x, static x => LotOutline.FromPolyline(x.Line, BoundaryMargin));
+        if (outlines.ContainsValue(null))
             return;
-        var order = LotLabeling.ReadingOrder(numbered, static x => LotOutline.FromPolyline(x.Line, BoundaryMargin)!).Select(static x => x.Number).ToList();
+        var order = LotLabeling.ReadingOrder(numbered, x => outlines[x]!).Select(static x => x.Number).ToList();
         // Reading order must step by exactly one in a single direction; e.g. [1, 2, 3] is rising,
         // [3, 2, 1] is falling, and [1, 3, 2] is neither.
         var rising = order.Zip(order.Skip(1)).All(static p => p.Second == p.First + 1);
