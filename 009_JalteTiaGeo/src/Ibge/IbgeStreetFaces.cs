@@ -200,8 +200,7 @@ public static class IbgeStreetFaces
         // such as "9B" stay upper case.
         if (lower.Length == 1 || HasDigit(token)) return token; // 1A, 2A, 9B
         if (Cities.TryGetValue(token.ToUpperInvariant(), out var city)) return city;
-        if (lower.EndsWith("nho", StringComparison.Ordinal)) lower = lower[..^3] + "nho";
-        else if (lower.EndsWith("guacu", StringComparison.Ordinal)) lower = lower[..^5] + "guaçú";
+        if (lower.EndsWith("guacu", StringComparison.Ordinal)) lower = lower[..^5] + "guaçú";
         else if (lower.EndsWith("gua", StringComparison.Ordinal) && lower.Length > 4) lower = lower[..^3] + "guá";
         else if (lower.EndsWith("in", StringComparison.Ordinal) && lower.Length > 3) lower = lower[..^2] + "ín";
         else if (lower.EndsWith("ui", StringComparison.Ordinal) && lower.Length > 4) lower = lower[..^2] + "uí";
