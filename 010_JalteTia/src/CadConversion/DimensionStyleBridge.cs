@@ -245,16 +245,15 @@ namespace CadConversion
           continue;
         }
 
+        // The default text style is created when absent, before it is written, because
+        // WriteDimensionValue silently skips a name the document does not contain.
+        if (variable.Name == StringTable.GetString34() && !document.TextStyles.Contains((string)variable.Default))
+        {
+          document.TextStyles.Add(new ACadSharp.Tables.TextStyle((string)variable.Default));
+        }
         WriteDimensionValue(header.DimensionstyleOverrides, variable, variable.Default, document);
         if (variable.Name == StringTable.GetString34())
         {
-          // The default text style is created when absent, because WriteDimensionValue silently
-          // skips a name the document does not contain.
-          if (!document.TextStyles.Contains((string)variable.Default))
-          {
-            document.TextStyles.Add(new ACadSharp.Tables.TextStyle((string)variable.Default));
-          }
-          WriteDimensionValue(header.DimensionstyleOverrides, variable, variable.Default, document);
           header.DimensionTextStyleName = (string)variable.Default;
         }
       }
