@@ -32,7 +32,6 @@ internal sealed class DxfWriter2 : IGeometrySink
     private readonly Dictionary<string, string> styles = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<BlockDefinition, string> blocks = new(ReferenceEqualityComparer.Instance);
     private readonly SortedDictionary<string, int> droppedByType = new(StringComparer.Ordinal);
-    private readonly SortedDictionary<string, int> preservedByType = new(StringComparer.Ordinal);
     private int colorsApproximated;
     private int namesRenamed;
     private int charactersEscaped;
@@ -850,8 +849,6 @@ internal sealed class DxfWriter2 : IGeometrySink
     {
         if (droppedByType.Count > 0)
             report.Warn("Dropped from DXF output: " + string.Join(", ", droppedByType.Select(pair => $"{pair.Value} {pair.Key}")) + ".");
-        if (preservedByType.Count > 0)
-            report.Warn("Preserved lossily in DXF output: " + string.Join(", ", preservedByType.Select(pair => $"{pair.Value} {pair.Key}")) + ".");
         if (colorsApproximated > 0)
             report.Warn($"{StringTable.GetString476()}{colorsApproximated} color(s) approximated to the nearest DXF ACI color.");
         if (namesRenamed > 0)
