@@ -248,12 +248,6 @@ public sealed class ServicoAtualizacao : IDisposable
             _fase = FaseAtualizacao.Pronta;
             return true;
         }
-        catch (AtualizacaoRecusadaException ex)
-        {
-            _erro = ex.Message;
-            _fase = FaseAtualizacao.Disponivel;
-            return false;
-        }
         catch (OperationCanceledException)
         {
             _fase = FaseAtualizacao.Disponivel;
@@ -261,6 +255,7 @@ public sealed class ServicoAtualizacao : IDisposable
         }
         catch (Exception ex)
         {
+            // A refusal (AtualizacaoRecusadaException) or a failed download.
             _erro = ex.Message;
             _fase = FaseAtualizacao.Disponivel;
             return false;
