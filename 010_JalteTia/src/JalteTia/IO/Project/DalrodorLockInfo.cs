@@ -8,34 +8,34 @@ public sealed class DalrodorLockInfo {
     [JsonPropertyName("usuario")]
     public string User
     {
-        get => awO;
-        set => awO = value;
+        get => _user;
+        set => _user = value;
     }
-    private string awO = string.Empty;
+    private string _user = string.Empty;
 
     [JsonPropertyName("maquina")]
     public string Machine
     {
-        get => awo;
-        set => awo = value;
+        get => _machine;
+        set => _machine = value;
     }
-    private string awo = string.Empty;
+    private string _machine = string.Empty;
 
     [JsonPropertyName("processo")]
     public int ProcessId
     {
-        get => awP;
-        set => awP = value;
+        get => _processId;
+        set => _processId = value;
     }
-    private int awP;
+    private int _processId;
 
     [JsonPropertyName("desde")]
     public DateTimeOffset Since
     {
-        get => awp;
-        set => awp = value;
+        get => _since;
+        set => _since = value;
     }
-    private DateTimeOffset awp;
+    private DateTimeOffset _since;
 
     /// <summary>
     /// Shows only the local hour and minute, so a lock held since an earlier day reads like one
