@@ -22,45 +22,41 @@ namespace CadConversion
         /// culture. A new style gets the first free numbered name, e.g. prefix0 when free,
         /// otherwise prefix1.
         /// </summary>
-        private TextStyle GetOrCreateTextStyle(string s)
+        private TextStyle GetOrCreateTextStyle(string fontFile)
         {
-            var t = s;
+            var existing = cadDocument.TextStyles.FirstOrDefault(a => a.Filename.Equals(fontFile, StringComparison.CurrentCultureIgnoreCase));
 
-            var u = cadDocument.TextStyles.FirstOrDefault(a => a.Filename.Equals(t, StringComparison.CurrentCultureIgnoreCase));
-
-            if (u != null)
+            if (existing != null)
             {
-                return u;
+                return existing;
             }
 
-            var v = 0;
+            var index = 0;
 
-            while (cadDocument.TextStyles.Contains($"{Resources.StringTable.GetString33()}{v}"))
+            while (cadDocument.TextStyles.Contains($"{Resources.StringTable.GetString33()}{index}"))
             {
-                v++;
+                index++;
             }
 
-            var w = new TextStyle($"{Resources.StringTable.GetString33()}{v}") { Filename = t, Flags = StyleFlags.IsShape };
+            var style = new TextStyle($"{Resources.StringTable.GetString33()}{index}") { Filename = fontFile, Flags = StyleFlags.IsShape };
 
-            cadDocument.TextStyles.Add(w);
+            cadDocument.TextStyles.Add(style);
 
-            return w;
+            return style;
         }
 
         /// <summary>
         /// Looks up by style name and adds an empty style of that name when it is missing.
         /// </summary>
-        private TextStyle GetTextStyle(string s)
+        private TextStyle GetTextStyle(string name)
         {
-            var t = s;
-
-            if (!cadDocument.TextStyles.TryGetValue(t, out TextStyle u))
+            if (!cadDocument.TextStyles.TryGetValue(name, out TextStyle style))
             {
-                u = new TextStyle(t);
-                cadDocument.TextStyles.Add(u);
+                style = new TextStyle(name);
+                cadDocument.TextStyles.Add(style);
             }
 
-            return u;
+            return style;
         }
 
         internal static XYZ ToXyz(JalteTia.Core.Geometry.Vector3d s)
@@ -255,13 +251,13 @@ namespace CadConversion
         {
             // The named style wins; the fallback default style is used only when the name is
             // unknown and no style is set yet.
-            if (cadDocument.DimensionStyles.TryGetValue(s.StyleName, out var u))
+            if (cadDocument.DimensionStyles.TryGetValue(s.StyleName, out var namedStyle))
             {
-                t.Style = u;
+                t.Style = namedStyle;
             }
-            else if (t.Style == null && cadDocument.DimensionStyles.TryGetValue(Resources.StringTable.GetString15(), out var w))
+            else if (t.Style == null && cadDocument.DimensionStyles.TryGetValue(Resources.StringTable.GetString15(), out var defaultStyle))
             {
-                t.Style = w;
+                t.Style = defaultStyle;
             }
 
             t.DefinitionPoint = ToXyz(s.DefinitionPoint);
@@ -385,76 +381,76 @@ namespace CadConversion
         /// </summary>
         private BlockRecord CreateBlockRecord()
         {
-            string t;
+            string name;
 
             do
             {
-                t = $"{Resources.StringTable.GetString23()}{++blockCounter}";
-            } while (cadDocument.BlockRecords.Contains(t));
+                name = $"{Resources.StringTable.GetString23()}{++blockCounter}";
+            } while (cadDocument.BlockRecords.Contains(name));
 
-            var u = new BlockRecord(t);
-            u.Flags |= ACadSharp.Blocks.BlockTypeFlags.Anonymous;
-            cadDocument.BlockRecords.Add(u);
+            var record = new BlockRecord(name);
+            record.Flags |= ACadSharp.Blocks.BlockTypeFlags.Anonymous;
+            cadDocument.BlockRecords.Add(record);
 
-            return u;
+            return record;
         }
 
         private void ImportDimensionStyles()
         {
-            foreach (var t in sourceDocument.DimensionStyles)
+            foreach (var style in sourceDocument.DimensionStyles)
             {
-                if (!cadDocument.DimensionStyles.TryGetValue(t.Name, out var newStyle))
+                if (!cadDocument.DimensionStyles.TryGetValue(style.Name, out var newStyle))
                 {
-                    newStyle = new ACadSharp.Tables.DimensionStyle(t.Name);
+                    newStyle = new ACadSharp.Tables.DimensionStyle(style.Name);
                     cadDocument.DimensionStyles.Add(newStyle);
                 }
                 
-                DimensionStyleBridge.CopyModelToStyle(t, newStyle, cadDocument);
+                DimensionStyleBridge.CopyModelToStyle(style, newStyle, cadDocument);
             }
         }
 
         private void ImportHeaderSettings()
         {
-            var t = cadDocument.Header;
-            var u = sourceDocument.Settings;
+            var header = cadDocument.Header;
+            var settings = sourceDocument.Settings;
 
             // The current style switches only when the names differ ignoring case and the drawing
             // has a style of that name.
-            if (!string.Equals(u.CurrentDimensionStyleName, t.CurrentDimensionStyleName,
+            if (!string.Equals(settings.CurrentDimensionStyleName, header.CurrentDimensionStyleName,
                     StringComparison.OrdinalIgnoreCase))
             {
-                if (cadDocument.DimensionStyles.TryGetValue(u.CurrentDimensionStyleName, out var dimStyle))
+                if (cadDocument.DimensionStyles.TryGetValue(settings.CurrentDimensionStyleName, out var dimStyle))
                 {
-                    t.CurrentDimensionStyleName = dimStyle.Name;
+                    header.CurrentDimensionStyleName = dimStyle.Name;
                 }
             }
 
-            AssignIfChanged(u.DimensionAssociativity, (int) t.DimensionAssociativity, () => t.DimensionAssociativity = (ACadSharp.Types.DimensionAssociation) u.DimensionAssociativity);
+            AssignIfChanged(settings.DimensionAssociativity, (int) header.DimensionAssociativity, () => header.DimensionAssociativity = (ACadSharp.Types.DimensionAssociation) settings.DimensionAssociativity);
 
-            var v = new JalteTia.Core.Model.DimensionStyle(u.CurrentDimensionStyleName);
+            var headerValues = new JalteTia.Core.Model.DimensionStyle(settings.CurrentDimensionStyleName);
 
-            DimensionStyleBridge.CopyHeaderToModel(t, v);
+            DimensionStyleBridge.CopyHeaderToModel(header, headerValues);
 
-            var w = sourceDocument.CurrentDimensionValues();
+            var currentValues = sourceDocument.CurrentDimensionValues();
 
             // Header dimension values are rewritten only when they differ from those read back
             // from the header; the text style name is set only when it is non-empty.
-            if (w.Differences(v, false).Any())
+            if (currentValues.Differences(headerValues, false).Any())
             {
-                DimensionStyleBridge.CopyModelToHeader(w, t, cadDocument);
+                DimensionStyleBridge.CopyModelToHeader(currentValues, header, cadDocument);
 
-                var x = w.Text(Resources.StringTable.GetString34());
+                var textStyleName = currentValues.Text(Resources.StringTable.GetString34());
 
-                if ((x != null) && (x.Length > 0))
+                if ((textStyleName != null) && (textStyleName.Length > 0))
                 {
-                    t.DimensionTextStyleName = x;
+                    header.DimensionTextStyleName = textStyleName;
                 }
             }
         }
 
         private List<(JalteTia.Core.Model.BlockDefinition blockDef, BlockRecord blockRec)> ImportLayouts()
         {
-            List<(JalteTia.Core.Model.BlockDefinition blockDef, BlockRecord blockRec)> s = [(sourceDocument.ModelSpace, cadDocument.ModelSpace)];
+            List<(JalteTia.Core.Model.BlockDefinition blockDef, BlockRecord blockRec)> blocks = [(sourceDocument.ModelSpace, cadDocument.ModelSpace)];
             
             // Without the layout dictionary, only model space is returned, together with a
             // warning; paper layouts are not written.
@@ -462,7 +458,7 @@ namespace CadConversion
             {
                 saveReport.Warn(Resources.StringTable.GetString36());
 
-                return s;
+                return blocks;
             }
 
             // Layouts already marked for removal but never written (handle 0) have no drawing
@@ -470,20 +466,20 @@ namespace CadConversion
             // does not act on it again.
             foreach (var layout in sourceDocument.RemovedLayouts.Where(a => a.Handle != 0))
             {
-                var xd = FindLayout(layout);
+                var target = FindLayout(layout);
 
-                if (xd != null)
+                if (target != null)
                 {
                     // A removed layout whose block carries the paper-space base name is not erased
                     // outright; its block name is swapped with the first remaining layout so that
                     // name stays in use.
-                    if (string.Equals(xd.AssociatedBlock.Name, Resources.StringTable.GetString6(), StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(target.AssociatedBlock.Name, Resources.StringTable.GetString6(), StringComparison.OrdinalIgnoreCase))
                     {
-                        SwapLayoutBlocks(layout, xd, layouts);
+                        SwapLayoutBlocks(layout, target, layouts);
                     }
                     else
                     {
-                        RemoveLayout(xd, layouts);
+                        RemoveLayout(target, layouts);
                     }
                 }
 
@@ -492,47 +488,47 @@ namespace CadConversion
 
             foreach (var layout in sourceDocument.Layouts)
             {
-                var xd = FindLayout(layout) ?? CreateLayout(layout);
+                var target = FindLayout(layout) ?? CreateLayout(layout);
 
-                if (!string.Equals(xd.Name, layout.Name, StringComparison.Ordinal))
+                if (!string.Equals(target.Name, layout.Name, StringComparison.Ordinal))
                 {
-                    xd.Name = layout.Name;
+                    target.Name = layout.Name;
                 }
 
                 // Records the saved name so a later rename can be detected against it.
                 layout.LoadedName = layout.Name;
 
-                AssignIfChanged(layout.TabOrder, xd.TabOrder, () => xd.TabOrder = layout.TabOrder);
+                AssignIfChanged(layout.TabOrder, target.TabOrder, () => target.TabOrder = layout.TabOrder);
 
-                AssignIfChanged((layout.LimitsMin.X, layout.LimitsMin.Y), (xd.MinLimits.X, xd.MinLimits.Y), () =>
+                AssignIfChanged((layout.LimitsMin.X, layout.LimitsMin.Y), (target.MinLimits.X, target.MinLimits.Y), () =>
                 {
-                    xd.MinLimits = new XY(layout.LimitsMin.X, layout.LimitsMin.Y);
+                    target.MinLimits = new XY(layout.LimitsMin.X, layout.LimitsMin.Y);
                 });
 
-                AssignIfChanged((layout.LimitsMax.X, layout.LimitsMax.Y), (xd.MaxLimits.X, xd.MaxLimits.Y), () =>
+                AssignIfChanged((layout.LimitsMax.X, layout.LimitsMax.Y), (target.MaxLimits.X, target.MaxLimits.Y), () =>
                 {
-                    xd.MaxLimits = new XY(layout.LimitsMax.X, layout.LimitsMax.Y);
+                    target.MaxLimits = new XY(layout.LimitsMax.X, layout.LimitsMax.Y);
                 });
 
                 // The model's boolean setting is compared with the drawing flag, and only that one
                 // bit is set or cleared; other layout flags stay as they are.
-                var (ltScaleValue, layFlagValue) = (layout.PaperSpaceLineTypeScale, xd.LayoutFlags.HasFlag(ACadSharp.Objects.LayoutFlags.PaperSpaceLinetypeScaling));
+                var (ltScaleValue, layFlagValue) = (layout.PaperSpaceLineTypeScale, target.LayoutFlags.HasFlag(ACadSharp.Objects.LayoutFlags.PaperSpaceLinetypeScaling));
 
                 AssignIfChanged(ltScaleValue, layFlagValue, () =>
                 {
                     if (ltScaleValue)
                     {
-                        xd.LayoutFlags |= ACadSharp.Objects.LayoutFlags.PaperSpaceLinetypeScaling;
+                        target.LayoutFlags |= ACadSharp.Objects.LayoutFlags.PaperSpaceLinetypeScaling;
                     }
                     else
                     {
-                        xd.LayoutFlags &= ~ACadSharp.Objects.LayoutFlags.PaperSpaceLinetypeScaling;
+                        target.LayoutFlags &= ~ACadSharp.Objects.LayoutFlags.PaperSpaceLinetypeScaling;
                     }
                 });
 
-                CopyPageSetup(layout.Page, xd);
+                CopyPageSetup(layout.Page, target);
 
-                s.Add((layout.Block, xd.AssociatedBlock));
+                blocks.Add((layout.Block, target.AssociatedBlock));
             }
 
             // Named page setups are not written to the drawing; the save only reports them by name
@@ -542,7 +538,7 @@ namespace CadConversion
                 saveReport.Warn(Resources.StringTable.GetString37() + String.Join(Resources.StringTable.GetString38(), sourceDocument.PageSetups.Select(p => p.Name)) + Resources.StringTable.GetString39());
             }
 
-            return s;
+            return blocks;
         }
 
         /// <summary>
@@ -571,151 +567,151 @@ namespace CadConversion
             // Handles still claimed by model layouts; a drawing layout carrying one of these is
             // never reused for this new layout. When no unclaimed layout is found, any unclaimed
             // layout whose name fits the numbered pattern is taken as an orphan.
-            var t = sourceDocument.Layouts
+            var claimedHandles = sourceDocument.Layouts
                 .Where(a => a.Handle != 0)
                 .Select(a => a.Handle)
                 .ToHashSet();
 
             // Check new layouts for a matching original object...
-            var u = cadDocument.Layouts.FirstOrDefault(a => !t.Contains(a.Handle) && a.AssociatedBlock != cadDocument.ModelSpace);
+            var reused = cadDocument.Layouts.FirstOrDefault(a => !claimedHandles.Contains(a.Handle) && a.AssociatedBlock != cadDocument.ModelSpace);
 
             // For new layouts whose target handle is gone, find an orphaned 'Layout#' object...
-            u ??= cadDocument.Layouts.FirstOrDefault(a => !t.Contains(a.Handle) && Regex.IsMatch(a.Name, @"Layout\d+"));
+            reused ??= cadDocument.Layouts.FirstOrDefault(a => !claimedHandles.Contains(a.Handle) && Regex.IsMatch(a.Name, @"Layout\d+"));
 
             // Assign model content to a new (or orphaned) target...
-            if (u != null)
+            if (reused != null)
             {
-                var v = s.PaperView;
+                var paperView = s.PaperView;
 
                 // A paper view that is already linked keeps its existing viewport; only an
                 // unlinked one is tied to the target's first viewport and given the model's view
                 // values.
-                if ((v != null) && !conversionContext.Links.ContainsKey(v))
+                if ((paperView != null) && !conversionContext.Links.ContainsKey(paperView))
                 {
                     // No link between paper view and viewport...
-                    var xd = u.AssociatedBlock.Viewports.FirstOrDefault();
+                    var viewport = reused.AssociatedBlock.Viewports.FirstOrDefault();
 
-                    if (xd != null)
+                    if (viewport != null)
                     {
-                        conversionContext.Link(v, xd);
-                        ApplyViewport(v, xd);
+                        conversionContext.Link(paperView, viewport);
+                        ApplyViewport(paperView, viewport);
                     }
                 }
 
                 // Assign model layout...
-                sourceDocument.RenameLayoutBlock(s.Block, u.AssociatedBlock.Name);
-                s.Handle = u.Handle;
+                sourceDocument.RenameLayoutBlock(s.Block, reused.AssociatedBlock.Name);
+                s.Handle = reused.Handle;
 
-                return u;
+                return reused;
             }
 
             // No originals found, append new...
             if (cadDocument.BlockRecords.Contains(s.Block.Name))
             {
                 // A paperspace block with the name exists already...
-                for (var w = 0; ; w++)
+                for (var index = 0; ; index++)
                 {
-                    var x = $"{Resources.StringTable.GetString6()}{w}";
+                    var blockName = $"{Resources.StringTable.GetString6()}{index}";
 
-                    if (!cadDocument.BlockRecords.Contains(x) && !sourceDocument.Blocks.Contains(x))
+                    if (!cadDocument.BlockRecords.Contains(blockName) && !sourceDocument.Blocks.Contains(blockName))
                     {
-                        sourceDocument.RenameLayoutBlock(s.Block, x);
+                        sourceDocument.RenameLayoutBlock(s.Block, blockName);
 
                         break;
                     }
                 }
             }
 
-            var y = new ACadSharp.Objects.Layout(s.Name, s.Block.Name) { TabOrder = s.TabOrder };
+            var created = new ACadSharp.Objects.Layout(s.Name, s.Block.Name) { TabOrder = s.TabOrder };
 
-            cadDocument.Layouts.Add(y);
+            cadDocument.Layouts.Add(created);
 
-            var z = s.PaperView;
+            var newPaperView = s.PaperView;
 
-            if ((z != null) && !conversionContext.Links.ContainsKey(z))
+            if ((newPaperView != null) && !conversionContext.Links.ContainsKey(newPaperView))
             {
                 // No link between paper view and viewport...
-                var ab = y.AssociatedBlock.Viewports.FirstOrDefault();
+                var newViewport = created.AssociatedBlock.Viewports.FirstOrDefault();
 
-                if (ab != null)
+                if (newViewport != null)
                 {
-                    conversionContext.Link(z, ab);
-                    ApplyViewport(z, ab);
+                    conversionContext.Link(newPaperView, newViewport);
+                    ApplyViewport(newPaperView, newViewport);
                 }
             }
 
             // Assign model layout...
-            s.Handle = y.Handle;
+            s.Handle = created.Handle;
             // Only brand-new layouts count as created; a reused orphan does not.
             saveReport.Created++;
 
-            return y;
+            return created;
         }
 
-        private void SwapLayoutBlocks(Layout s, ACadSharp.Objects.Layout t, CadDictionary u)
+        private void SwapLayoutBlocks(Layout s, ACadSharp.Objects.Layout t, CadDictionary layouts)
         {
             // With no layout left in the model there is nothing to swap with, so the drawing
             // layout is removed like any other.
-            var v = sourceDocument.OrderedLayouts.FirstOrDefault();
+            var first = sourceDocument.OrderedLayouts.FirstOrDefault();
 
-            if (v == null)
+            if (first == null)
             {
-                RemoveLayout(t, u);
+                RemoveLayout(t, layouts);
                 return;
             }
 
-            var w = FindLayout(v);
+            var firstTarget = FindLayout(first);
 
             // Old layout exists...
-            if (w != null)
+            if (firstTarget != null)
             {
                 // Entities of the first layout's old block are tracked before that block is
                 // removed, so they can be written again into the block they are moved to.
-                foreach (var x in v.Block.Entities)
+                foreach (var entity in first.Block.Entities)
                 {
-                    conversionContext.TrackEntity(x);
+                    conversionContext.TrackEntity(entity);
                 }
 
-                RemoveLayout(w, u);
+                RemoveLayout(firstTarget, layouts);
             }
 
             // Relink re-added model viewport...
-            var y = s.PaperView;
+            var paperView = s.PaperView;
 
             // The removed layout's paper view may already be linked to a viewport; that viewport
             // is taken over by the first layout's paper view, so the drawing keeps its view
             // settings.
-            if ((y != null) && conversionContext.Links.TryGetValue(y, out var xd))
+            if ((paperView != null) && conversionContext.Links.TryGetValue(paperView, out var viewport))
             {
-                conversionContext.TrackEntity(y);
+                conversionContext.TrackEntity(paperView);
 
-                if (v.PaperView is PaperViewport z)
+                if (first.PaperView is PaperViewport firstPaperView)
                 {
-                    conversionContext.Link(z, xd);
+                    conversionContext.Link(firstPaperView, viewport);
                 }
             }
 
             // Swap, to preserve layout view...
-            var ab = v.Block.Name;
-            sourceDocument.RenameLayoutBlock(v.Block, t.AssociatedBlock.Name);
-            sourceDocument.RenameLayoutBlock(s.Block, ab);
-            v.Handle = t.Handle;
+            var firstBlockName = first.Block.Name;
+            sourceDocument.RenameLayoutBlock(first.Block, t.AssociatedBlock.Name);
+            sourceDocument.RenameLayoutBlock(s.Block, firstBlockName);
+            first.Handle = t.Handle;
         }
 
         private void RemoveLayout(
-            ACadSharp.Objects.Layout s,
-            CadDictionary t
+            ACadSharp.Objects.Layout layout,
+            CadDictionary layouts
         )
         {
-            var u = s.AssociatedBlock;
+            var block = layout.AssociatedBlock;
 
             // The layout leaves the dictionary by name before its block record is removed; a block
             // already gone is skipped, and the erase count rises in both cases.
-            t.Remove(s.Name);
+            layouts.Remove(layout.Name);
 
-            if ((u != null) && cadDocument.BlockRecords.Contains(u.Name))
+            if ((block != null) && cadDocument.BlockRecords.Contains(block.Name))
             {
-                cadDocument.BlockRecords.Remove(u.Name);
+                cadDocument.BlockRecords.Remove(block.Name);
             }
 
             saveReport.Erased++;
@@ -728,15 +724,15 @@ namespace CadConversion
         /// </summary>
         private static void CopyPageSetup(PageSetup s, ACadSharp.Objects.PlotSettings t)
         {
-            var u = new PageSetup();
+            var current = new PageSetup();
 
-            PageSetupMapper.LoadPageSetup(t, u);
+            PageSetupMapper.LoadPageSetup(t, current);
 
-            var v = typeof(PageSetup)
+            var properties = typeof(PageSetup)
                 .GetProperties()
                 .Where(a => a.CanWrite);
 
-            if (v.Any(p => !p.GetValue(u, null).Equals(p.GetValue(s, null))))
+            if (properties.Any(p => !p.GetValue(current, null).Equals(p.GetValue(s, null))))
             {
                 PageSetupMapper.SavePageSetup(s, t);
             }
@@ -760,21 +756,21 @@ namespace CadConversion
 
             // Frozen layers are compared by name, case-insensitively; the list is rebuilt only
             // when the sets differ, and names with no layer in the drawing are dropped.
-            var u = s.FrozenLayers.Select(a => a.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var v = t.FrozenLayers.Select(a => a.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var sourceFrozen = s.FrozenLayers.Select(a => a.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var targetFrozen = t.FrozenLayers.Select(a => a.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-            if (u.SetEquals(v))
+            if (sourceFrozen.SetEquals(targetFrozen))
             {
                 return;
             }
 
             t.FrozenLayers.Clear();
 
-            foreach (var w in u)
+            foreach (var name in sourceFrozen)
             {
-                if (cadDocument.Layers.TryGetValue(w, out ACadSharp.Tables.Layer xd))
+                if (cadDocument.Layers.TryGetValue(name, out ACadSharp.Tables.Layer layer))
                 {
-                    t.FrozenLayers.Add(xd);
+                    t.FrozenLayers.Add(layer);
                 }
             }
         }
@@ -790,13 +786,13 @@ namespace CadConversion
                 return true;
             }
 
-            foreach (var ae in blockAttachments)
+            foreach (var attachment in blockAttachments)
             {
-                var af = ae.FindSlotEntity(s);
+                var entity = attachment.FindSlotEntity(s);
 
-                if (af != null)
+                if (entity != null)
                 {
-                    t = af;
+                    t = entity;
 
                     return true;
                 }
