@@ -13,7 +13,7 @@ namespace CadConversion;
 
 internal sealed partial class DrawingConverter
 {
-    private Entity ConvertEntity2(JalteTia.Core.Entities.Entity entity)
+    private Entity ConvertSlotEntity(JalteTia.Core.Entities.Entity entity)
     {
         Entity result;
         switch (entity)

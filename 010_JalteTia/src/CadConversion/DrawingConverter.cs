@@ -201,7 +201,7 @@ namespace CadConversion
                         int slot = attachment.IndexOfSlot(entity);
                         if (slot >= 0)
                         {
-                            Entity slotEntity = ConvertEntity2(entity);
+                            Entity slotEntity = ConvertSlotEntity(entity);
                             if (slotEntity != null)
                             {
                                 // Slot entities keep the source handle and are attached directly
