@@ -23,7 +23,7 @@ internal sealed class DxfWriter2 : IGeometrySink
     /// Used as the maximum length of a table name, both when names are trimmed and in the rename
     /// warning. No name written to a table is longer than 31 characters.
     /// </summary>
-    private const int DxfSymbolTableFlags = 31;
+    private const int MaxTableNameLength = 31;
     private readonly Document document;
     private readonly TextWriter writer;
     private readonly GeometryContext context;
@@ -724,8 +724,8 @@ internal sealed class DxfWriter2 : IGeometrySink
         }
 
         string stem = builder.Length == 0 ? kind : builder.ToString();
-        if (stem.Length > DxfSymbolTableFlags)
-            stem = stem[..DxfSymbolTableFlags];
+        if (stem.Length > MaxTableNameLength)
+            stem = stem[..MaxTableNameLength];
 
         string result = stem;
         int suffix = 2;
@@ -734,7 +734,7 @@ internal sealed class DxfWriter2 : IGeometrySink
         while (!used.Add(result))
         {
             string tag = StringTable.GetString466() + suffix.ToString(Invariant);
-            result = $"{stem[..Math.Min(stem.Length, DxfSymbolTableFlags - tag.Length)]}{tag}";
+            result = $"{stem[..Math.Min(stem.Length, MaxTableNameLength - tag.Length)]}{tag}";
             suffix++;
         }
         // A change of case alone also counts as a rename.
@@ -852,7 +852,7 @@ internal sealed class DxfWriter2 : IGeometrySink
         if (colorsApproximated > 0)
             report.Warn($"{StringTable.GetString476()}{colorsApproximated} color(s) approximated to the nearest DXF ACI color.");
         if (namesRenamed > 0)
-            report.Warn($"{StringTable.GetString476()}{namesRenamed}{StringTable.GetString478()}{DxfSymbolTableFlags}{StringTable.GetString479()}");
+            report.Warn($"{StringTable.GetString476()}{namesRenamed}{StringTable.GetString478()}{MaxTableNameLength}{StringTable.GetString479()}");
         if (charactersEscaped > 0)
             report.Warn($"{StringTable.GetString476()}{charactersEscaped} text character(s) degraded to ASCII \\U+XXXX escapes.");
         // This warning is always issued, even when nothing else was reported.
