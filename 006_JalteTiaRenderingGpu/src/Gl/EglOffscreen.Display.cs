@@ -15,7 +15,7 @@ public sealed unsafe partial class EglOffscreen
     /// preference asked for), creates an ES 3 pbuffer context, makes it current and loads the GL
     /// entry points through it.
     /// </summary>
-    private EglOffscreen GetPlatformDisplay(bool? highPerformance)
+    private EglOffscreen CreateContext(bool? highPerformance)
     {
         var attribs = new List<int> { Egl_PLATFORM_ANGLE_TYPE_ANGLE, Egl_PLATFORM_ANGLE_TYPE_D3D11_ANGLE };
         if (highPerformance is { } high)

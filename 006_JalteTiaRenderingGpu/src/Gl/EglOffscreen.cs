@@ -113,7 +113,7 @@ public sealed unsafe partial class EglOffscreen : IDisposable
             // it zero, so the next Create tries again.
             if (EglLibrary == 0) NativeLibrary.TryLoad(DB.bC(), typeof(EglOffscreen).Assembly, null, out EglLibrary);
             EglOffscreen a = new(null, DB.bc());
-            return a.GetPlatformDisplay(highPerformance);
+            return a.CreateContext(highPerformance);
         }
         catch (DllNotFoundException e)
         {
