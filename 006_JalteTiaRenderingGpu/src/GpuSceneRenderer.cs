@@ -18,9 +18,9 @@ namespace JalteTia.Rendering.Gpu
 {
     public sealed partial class GpuSceneRenderer : IDisposable
     {
-        private const int DatLineTexW = 1024;
-        private const int DatFillTexW = 512;
-        private const int DatOffsetTexW = 1024;
+        private const int StyleTextureWidth = 1024;
+        private const int StylesPerRow = 512;
+        private const int OffsetTextureWidth = 1024;
         private readonly GlApi _gl;
         private readonly uint _lineProgram;
         private readonly uint _maskProgram;
@@ -847,8 +847,8 @@ namespace JalteTia.Rendering.Gpu
         private void EnsureStyles(DisplayList list, GpuMesh mesh, float viewScale, float pixelsPerUnit, bool dark, int staticItems)
         {
             int items = list.Batches.Count + staticItems;
-            int rows = Math.Max(1, (items + DatFillTexW - 1) / DatFillTexW);
-            int length = rows * DatLineTexW * 4;
+            int rows = Math.Max(1, (items + StylesPerRow - 1) / StylesPerRow);
+            int length = rows * StyleTextureWidth * 4;
             if (_styleData.Length != length)
                 _styleData = new float[length];
             var data = _styleData;
@@ -884,7 +884,7 @@ namespace JalteTia.Rendering.Gpu
             // on frames where nothing moved.
             if (_styleRows != rows || !data.AsSpan().SequenceEqual(_uploadedStyles))
             {
-                UploadData(_styleTexture, DatLineTexW, rows, data, ref _styleRows, true);
+                UploadData(_styleTexture, StyleTextureWidth, rows, data, ref _styleRows, true);
                 _uploadedStyles = (float[])data.Clone();
             }
         }
@@ -892,8 +892,8 @@ namespace JalteTia.Rendering.Gpu
         /// <summary>Per-batch origins relative to the view centre, then the selection overlay's.</summary>
         private void EnsureOffsets(DisplayList list, Viewport vp, int items)
         {
-            int rows = Math.Max(1, (items + 2 * DatOffsetTexW - 1) / (2 * DatOffsetTexW));
-            int length = rows * DatOffsetTexW * 4;
+            int rows = Math.Max(1, (items + 2 * OffsetTextureWidth - 1) / (2 * OffsetTextureWidth));
+            int length = rows * OffsetTextureWidth * 4;
             if (_offsetData.Length != length)
                 _offsetData = new float[length];
             var data = _offsetData;
@@ -911,7 +911,7 @@ namespace JalteTia.Rendering.Gpu
             // Overlay origin goes into the slot after the last batch.
             data[overlay * 2] = (float)(_target.OverlayOrigin.X - vp.CenterX);
             data[overlay * 2 + 1] = (float)(_target.OverlayOrigin.Y - vp.CenterY);
-            UploadData(_offsetTexture, DatOffsetTexW, rows, data, ref _offsetRows, true);
+            UploadData(_offsetTexture, OffsetTextureWidth, rows, data, ref _offsetRows, true);
         }
 
         private static void WriteStyle(float[] data, int index, SKColor color, float width, int dashSlot, bool visible)
