@@ -131,7 +131,7 @@ public sealed class WindowColorScheme
     /// <summary>
     /// Shorthand so the tables above stay readable.
     /// </summary>
-    private static WindowColor Rgb(byte c, byte d, byte e) => WindowColor.FromRgb(c, d, e);
+    private static WindowColor Rgb(byte r, byte g, byte b) => WindowColor.FromRgb(r, g, b);
 
     public static System.Collections.Generic.IReadOnlyList<WindowColorContext> Contexts => AllContexts;
 
