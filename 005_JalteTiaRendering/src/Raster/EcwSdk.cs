@@ -187,8 +187,8 @@ public static class EcwSdk
 
         public static Native? Bind(nint h)
         {
-            NameP ptr;
-            ptr.H = h;
+            LibraryHandle ptr;
+            ptr.Handle = h;
             // Init is optional: if neither name is exported, binding continues without calling it.
             LoadDelegate<FnInit>(new[] { "NCScbmInit", "NCScbmInit_c" }, ref ptr)?.Invoke(); // inicializa o SDK antes do primeiro arquivo
             FnOpen? open = LoadDelegate<FnOpen>(new[] { "NCScbmOpenFileView", "NCScbmOpenFileView_c" }, ref ptr);
@@ -202,19 +202,19 @@ public static class EcwSdk
             return new Native { Open = open, Info = info, SetView = setView, ReadLineBil = readLineBil, Close = close };
         }
 
-        static T? LoadDelegate<T>(string[] names, ref NameP ptr) where T : Delegate
+        static T? LoadDelegate<T>(string[] names, ref LibraryHandle ptr) where T : Delegate
         {
             // Plain names are tried before the "_c" variants, so the plain export wins when both
             // exist.
             foreach (string n in names)
-                if (NativeLibrary.TryGetExport(ptr.H, n, out nint addr)) return Marshal.GetDelegateForFunctionPointer<T>(addr);
+                if (NativeLibrary.TryGetExport(ptr.Handle, n, out nint addr)) return Marshal.GetDelegateForFunctionPointer<T>(addr);
             return null;
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct NameP
+        private struct LibraryHandle
         {
-            public nint H; // handle da lib (nunca null)
+            public nint Handle; // handle da lib (nunca null)
         }
     }
 }
