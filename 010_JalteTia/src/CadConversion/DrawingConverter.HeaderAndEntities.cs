@@ -84,21 +84,21 @@ internal sealed partial class DrawingConverter
 		/// </summary>
 		private global::ACadSharp.Entities.Entity ConvertEntity(global::JalteTia.Core.Entities.Entity s)
 		{
-			global::ACadSharp.Entities.Entity entity = conversionContext.FindByHandle(s.SourceHandle);
-			global::ACadSharp.Entities.Entity entity2;
+			global::ACadSharp.Entities.Entity existing = conversionContext.FindByHandle(s.SourceHandle);
+			global::ACadSharp.Entities.Entity converted;
 			// A handle match alone is not enough. IsSameKind also checks the type, so a handle
 			// reused by a different kind of entity leads to a fresh object instead of a mismatched
 			// clone.
-			if (entity != null && IsSameKind(s, entity))
+			if (existing != null && IsSameKind(s, existing))
 			{
-				entity2 = (global::ACadSharp.Entities.Entity)entity.Clone();
+				converted = (global::ACadSharp.Entities.Entity)existing.Clone();
 				// Hatches and dimensions keep a transform in conversionContext that is tracked per
 				// object. The clone gets the original's transform so the later sync steps work
 				// from the same base.
 				if (s is global::JalteTia.Core.Entities.Hatch || s is global::JalteTia.Core.Entities.Dimension)
 				{
-					conversionContext.SetTransform(entity2, conversionContext.GetTransform(entity));
-					global::ACadSharp.Entities.Dimension clonedDimension = entity2 as global::ACadSharp.Entities.Dimension;
+					conversionContext.SetTransform(converted, conversionContext.GetTransform(existing));
+					global::ACadSharp.Entities.Dimension clonedDimension = converted as global::ACadSharp.Entities.Dimension;
 					// A cloned dimension would otherwise share its block record with the original.
 					// It gets a private, renamed copy, so changes to one dimension's geometry
 					// cannot alter another's.
@@ -107,100 +107,100 @@ internal sealed partial class DrawingConverter
 						clonedDimension.Block = CloneBlockRecord(clonedDimension.Block);
 					}
 				}
-				CopyEntityProperties(s, entity2);
-				return entity2;
+				CopyEntityProperties(s, converted);
+				return converted;
 			}
 			switch (s)
 			{
 			case global::JalteTia.Core.Entities.Line:
-				entity2 = new global::ACadSharp.Entities.Line();
+				converted = new global::ACadSharp.Entities.Line();
 				break;
 			case global::JalteTia.Core.Entities.Arc:
-				entity2 = new global::ACadSharp.Entities.Arc();
+				converted = new global::ACadSharp.Entities.Arc();
 				break;
 			case global::JalteTia.Core.Entities.Circle:
-				entity2 = new global::ACadSharp.Entities.Circle();
+				converted = new global::ACadSharp.Entities.Circle();
 				break;
 			case global::JalteTia.Core.Entities.Ellipse:
 				// RadiusRatio 1 and an end parameter of 2π start a new ellipse as a full circle.
 				// CopyEntityProperties then overwrites these through AssignIfChanged wherever the
 				// source differs.
-				entity2 = new global::ACadSharp.Entities.Ellipse
+				converted = new global::ACadSharp.Entities.Ellipse
 				{
 					RadiusRatio = 1.0,
 					EndParameter = 2.0 * global::System.Math.PI
 				};
 				break;
 			case global::JalteTia.Core.Entities.Point:
-				entity2 = new global::ACadSharp.Entities.Point();
+				converted = new global::ACadSharp.Entities.Point();
 				break;
 			case global::JalteTia.Core.Entities.Polyline polyline2:
 				switch (polyline2.Kind)
 				{
 				case global::JalteTia.Core.Entities.PolylineKind.Lightweight:
-					entity2 = new global::ACadSharp.Entities.LwPolyline();
+					converted = new global::ACadSharp.Entities.LwPolyline();
 					break;
 				case global::JalteTia.Core.Entities.PolylineKind.Polyline2D:
-					entity2 = new global::ACadSharp.Entities.Polyline2D();
+					converted = new global::ACadSharp.Entities.Polyline2D();
 					break;
 				// Any polyline kind other than Light or TwoD becomes a 3D polyline. IsSameKind
 				// uses the same fallback, so reused and new objects agree.
 				default:
-					entity2 = new global::ACadSharp.Entities.Polyline3D();
+					converted = new global::ACadSharp.Entities.Polyline3D();
 					break;
 				}
 				break;
 			case global::JalteTia.Core.Entities.Spline:
-				entity2 = new global::ACadSharp.Entities.Spline();
+				converted = new global::ACadSharp.Entities.Spline();
 				break;
 			case global::JalteTia.Core.Entities.AttributeDefinition:
-				entity2 = new global::ACadSharp.Entities.AttributeDefinition();
+				converted = new global::ACadSharp.Entities.AttributeDefinition();
 				break;
 			case global::JalteTia.Core.Entities.Text:
-				entity2 = new global::ACadSharp.Entities.TextEntity();
+				converted = new global::ACadSharp.Entities.TextEntity();
 				break;
 			case global::JalteTia.Core.Entities.MText:
-				entity2 = new global::ACadSharp.Entities.MText();
+				converted = new global::ACadSharp.Entities.MText();
 				break;
 			case global::JalteTia.Core.Entities.Solid:
-				entity2 = new global::ACadSharp.Entities.Solid();
+				converted = new global::ACadSharp.Entities.Solid();
 				break;
 			case global::JalteTia.Core.Entities.Insert insert:
 			{
 				global::ACadSharp.Tables.BlockRecord blockRecord = ConvertBlock(insert.Block);
 				// If the block cannot be converted, this stays null and falls through to the
 				// warning below.
-				entity2 = ((blockRecord != null) ? new global::ACadSharp.Entities.Insert(blockRecord) : null);
+				converted = ((blockRecord != null) ? new global::ACadSharp.Entities.Insert(blockRecord) : null);
 				break;
 			}
 			case global::JalteTia.Core.Entities.Hatch:
-				entity2 = new global::ACadSharp.Entities.Hatch();
+				converted = new global::ACadSharp.Entities.Hatch();
 				break;
 			case global::JalteTia.Core.Entities.Dimension dimension:
 				// Only dimensions marked IsBlockGenerated can be built from scratch. Any other new
 				// dimension is reported as unconvertible, although a reused one is still kept.
-				entity2 = (dimension.IsBlockGenerated ? CreateDimension(dimension) : null);
+				converted = (dimension.IsBlockGenerated ? CreateDimension(dimension) : null);
 				break;
 			case global::JalteTia.Core.Entities.Leader:
-				entity2 = new global::ACadSharp.Entities.Leader();
+				converted = new global::ACadSharp.Entities.Leader();
 				break;
 			case global::JalteTia.Core.Entities.PaperViewport:
-				entity2 = new global::ACadSharp.Entities.Viewport();
+				converted = new global::ACadSharp.Entities.Viewport();
 				break;
 			case global::JalteTia.Core.Entities.RasterImage rasterImage:
-				entity2 = ConvertRasterImage(rasterImage);
+				converted = ConvertRasterImage(rasterImage);
 				break;
 			default:
-				entity2 = null;
+				converted = null;
 				break;
 			}
-			if (entity2 == null)
+			if (converted == null)
 			{
 				saveReport.Warn(s.DisplayName + global::Resources.StringTable.GetString21() + s.HandleHex + global::Resources.StringTable.GetString22());
 				return null;
 			}
-			CopyEntityProperties(s, entity2);
-			return entity2;
+			CopyEntityProperties(s, converted);
+			return converted;
 		}
 
 		/// <summary>
@@ -242,13 +242,13 @@ internal sealed partial class DrawingConverter
 		private global::ACadSharp.Tables.BlockRecord CloneBlockRecord(global::ACadSharp.Tables.BlockRecord s)
 		{
 			global::ACadSharp.Tables.BlockRecord blockRecord = (global::ACadSharp.Tables.BlockRecord)s.Clone();
-			string item;
+			string name;
 			do
 			{
-				item = $"{(global::Resources.StringTable.GetString23())}{++blockCounter}";
+				name = $"{(global::Resources.StringTable.GetString23())}{++blockCounter}";
 			}
-			while (cadDocument.BlockRecords.Contains(item));
-			blockRecord.Name = item;
+			while (cadDocument.BlockRecords.Contains(name));
+			blockRecord.Name = name;
 			cadDocument.BlockRecords.Add(blockRecord);
 			return blockRecord;
 		}
@@ -272,13 +272,13 @@ internal sealed partial class DrawingConverter
 			cadDocument.BlockRecords.Add(blockRecord);
 			foreach (global::JalteTia.Core.Entities.Entity entity in s.Entities)
 			{
-				global::ACadSharp.Entities.Entity entity2 = ConvertEntity(entity);
-				if (entity2 != null)
+				global::ACadSharp.Entities.Entity converted = ConvertEntity(entity);
+				if (converted != null)
 				{
-					blockRecord.Entities.Add(entity2);
+					blockRecord.Entities.Add(converted);
 					// The editor entity takes the handle of the entity it became, linking it to
 					// the saved object. Entities that failed to convert keep their old handle.
-					entity.Handle = entity2.Handle;
+					entity.Handle = converted.Handle;
 				}
 			}
 			return blockRecord;
