@@ -294,8 +294,7 @@ internal sealed partial class DrawingConverter
 		{
 			SyncEntityProperties(s, t);
 			EntityBinding binding = new EntityBinding();
-			global::JalteTia.Core.Entities.Entity entity = s;
-			binding.sourceLine = entity as global::JalteTia.Core.Entities.Line;
+			binding.sourceLine = s as global::JalteTia.Core.Entities.Line;
 			if (binding.sourceLine != null)
 			{
 				binding.targetLine = t as global::ACadSharp.Entities.Line;
@@ -309,7 +308,7 @@ internal sealed partial class DrawingConverter
 			// Arc is checked before Circle. If the target is not an ACadSharp Arc, control falls
 			// through to the Circle branch; an arc paired with a plain circle target is therefore
 			// copied as a circle only.
-			binding.sourceArc = entity as global::JalteTia.Core.Entities.Arc;
+			binding.sourceArc = s as global::JalteTia.Core.Entities.Arc;
 			if (binding.sourceArc != null)
 			{
 				binding.targetArc = t as global::ACadSharp.Entities.Arc;
@@ -321,7 +320,7 @@ internal sealed partial class DrawingConverter
 					return;
 				}
 			}
-			global::JalteTia.Core.Entities.Circle circle = entity as global::JalteTia.Core.Entities.Circle;
+			global::JalteTia.Core.Entities.Circle circle = s as global::JalteTia.Core.Entities.Circle;
 			if (circle != null)
 			{
 				global::ACadSharp.Entities.Circle targetCircle = t as global::ACadSharp.Entities.Circle;
@@ -331,7 +330,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			binding.sourceEllipse = entity as global::JalteTia.Core.Entities.Ellipse;
+			binding.sourceEllipse = s as global::JalteTia.Core.Entities.Ellipse;
 			if (binding.sourceEllipse != null)
 			{
 				binding.targetEllipse = t as global::ACadSharp.Entities.Ellipse;
@@ -346,7 +345,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			binding.sourcePoint = entity as global::JalteTia.Core.Entities.Point;
+			binding.sourcePoint = s as global::JalteTia.Core.Entities.Point;
 			if (binding.sourcePoint != null)
 			{
 				binding.targetPoint = t as global::ACadSharp.Entities.Point;
@@ -356,7 +355,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.PaperViewport paperViewport = entity as global::JalteTia.Core.Entities.PaperViewport;
+			global::JalteTia.Core.Entities.PaperViewport paperViewport = s as global::JalteTia.Core.Entities.PaperViewport;
 			if (paperViewport != null)
 			{
 				global::ACadSharp.Entities.Viewport viewport = t as global::ACadSharp.Entities.Viewport;
@@ -366,7 +365,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.Polyline polyline = entity as global::JalteTia.Core.Entities.Polyline;
+			global::JalteTia.Core.Entities.Polyline polyline = s as global::JalteTia.Core.Entities.Polyline;
 			if (polyline != null)
 			{
 				global::ACadSharp.Entities.LwPolyline lwPolyline;
@@ -386,7 +385,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.Spline spline = entity as global::JalteTia.Core.Entities.Spline;
+			global::JalteTia.Core.Entities.Spline spline = s as global::JalteTia.Core.Entities.Spline;
 			if (spline != null)
 			{
 				global::ACadSharp.Entities.Spline targetSpline = t as global::ACadSharp.Entities.Spline;
@@ -396,7 +395,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.Text text = entity as global::JalteTia.Core.Entities.Text;
+			global::JalteTia.Core.Entities.Text text = s as global::JalteTia.Core.Entities.Text;
 			if (text != null)
 			{
 				global::ACadSharp.Entities.TextEntity textEntity = t as global::ACadSharp.Entities.TextEntity;
@@ -406,7 +405,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.MText mText = entity as global::JalteTia.Core.Entities.MText;
+			global::JalteTia.Core.Entities.MText mText = s as global::JalteTia.Core.Entities.MText;
 			if (mText != null)
 			{
 				global::ACadSharp.Entities.MText targetMText = t as global::ACadSharp.Entities.MText;
@@ -416,7 +415,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			binding.sourceSolid = entity as global::JalteTia.Core.Entities.Solid;
+			binding.sourceSolid = s as global::JalteTia.Core.Entities.Solid;
 			if (binding.sourceSolid != null)
 			{
 				binding.targetSolid = t as global::ACadSharp.Entities.Solid;
@@ -430,7 +429,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.Insert insert = entity as global::JalteTia.Core.Entities.Insert;
+			global::JalteTia.Core.Entities.Insert insert = s as global::JalteTia.Core.Entities.Insert;
 			if (insert != null)
 			{
 				global::ACadSharp.Entities.Insert targetInsert = t as global::ACadSharp.Entities.Insert;
@@ -440,7 +439,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.Hatch hatch = entity as global::JalteTia.Core.Entities.Hatch;
+			global::JalteTia.Core.Entities.Hatch hatch = s as global::JalteTia.Core.Entities.Hatch;
 			if (hatch != null)
 			{
 				global::ACadSharp.Entities.Hatch targetHatch = t as global::ACadSharp.Entities.Hatch;
@@ -461,7 +460,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.Dimension dimension = entity as global::JalteTia.Core.Entities.Dimension;
+			global::JalteTia.Core.Entities.Dimension dimension = s as global::JalteTia.Core.Entities.Dimension;
 			if (dimension != null)
 			{
 				global::ACadSharp.Entities.Dimension targetDimension = t as global::ACadSharp.Entities.Dimension;
@@ -477,7 +476,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.RasterImage rasterImage = entity as global::JalteTia.Core.Entities.RasterImage;
+			global::JalteTia.Core.Entities.RasterImage rasterImage = s as global::JalteTia.Core.Entities.RasterImage;
 			if (rasterImage != null)
 			{
 				global::ACadSharp.Entities.RasterImage targetImage = t as global::ACadSharp.Entities.RasterImage;
@@ -487,7 +486,7 @@ internal sealed partial class DrawingConverter
 				}
 				return;
 			}
-			global::JalteTia.Core.Entities.Leader leader = entity as global::JalteTia.Core.Entities.Leader;
+			global::JalteTia.Core.Entities.Leader leader = s as global::JalteTia.Core.Entities.Leader;
 			if (leader != null)
 			{
 				global::ACadSharp.Entities.Leader targetLeader = t as global::ACadSharp.Entities.Leader;
