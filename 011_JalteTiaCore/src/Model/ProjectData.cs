@@ -7,7 +7,7 @@ namespace JalteTia.Core.Model;
 
 /// <summary>
 /// Caixa central de carimbo + campos do symbol-block de imagem +
-/// escala do projeto (RF-UI-015, GAP-005). As chaves fixas (Tag)
+/// escala do projeto. As chaves fixas (Tag)
 /// são os atributos dos blocos M0/M1 da biblioteca oficial; os
 /// rótulos são exibidos na janela de cadastro.
 /// </summary>
@@ -15,7 +15,7 @@ public sealed record ProjectField(string Tag, string Label);
 
 public sealed class ProjectData
 {
-    /// <summary>Atributo do M0 que dirige a escala do desenho (RF-UI-006).</summary>
+    /// <summary>Atributo do M0 que dirige a escala do desenho.</summary>
     public const string ScaleTag = "ESCALA_PROJETO";
     /// <summary>
     /// Credencial do autor, injetada apenas nos blocos da empresa (atributo
@@ -93,7 +93,7 @@ public sealed class ProjectData
     /// blocos DEFSE que contêm atributo de mesmo Tag. Os blocos da
     /// empresa declaram só PARTE desses atributos (e variam de
     /// um bloco para outro), por isso a injeção é seletiva por
-    /// bloco: nunca se inventa um atributo ausente (P1.2).
+    /// bloco: nunca se inventa um atributo ausente.
     /// </summary>
     public static IReadOnlyList<string> CompanyOnlyTags { get; } =
     [

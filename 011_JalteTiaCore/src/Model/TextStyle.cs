@@ -1,7 +1,7 @@
 namespace JalteTia.Core.Model;
 
 /// <summary>
-/// v1.0.3 P2.4 — estilo de texto do DWG do usuário que todos os
+/// Estilo de texto do DWG do usuário que todos os
 /// textos injetados (DIMLDRBLKLDR, rampa, plano, descarte, BIM)
 /// passam a referenciar, para responderem ao aliança "Letra" e
 /// serem codificados como fonte Unicode em qualquer configuração
