@@ -277,14 +277,14 @@ public sealed class AreaClient : IDisposable
 
     /// <summary>Temas do CAR de um imóvel: cada tema pedido é lido uma vez por código e fica guardado; o tema que falhar
     /// vira mensagem no resultado sem derrubar os outros.</summary>
-    public async Task<AreaThemeResult> ThemesAsync(string carCode, IReadOnlyCollection<string> themePelrimex, CancellationToken ct = default)
+    public async Task<AreaThemeResult> ThemesAsync(string carCode, IReadOnlyCollection<string> themeIds, CancellationToken ct = default)
     {
         var service = AreaCatalog.Themes;
         carCode = AreaSearch.NormalizeCar(carCode);
 
-        // Theme pelrimex are matched case-insensitively. Unknown pelrimex are dropped without an error, and
+        // Theme ids are matched case-insensitively. Unknown ids are dropped without an error, and
         // the order follows the catalog, not the request.
-        var themes = service.Themes.Where(t => themePelrimex.Contains(t.Id, StringComparer.OrdinalIgnoreCase)).ToList();
+        var themes = service.Themes.Where(t => themeIds.Contains(t.Id, StringComparer.OrdinalIgnoreCase)).ToList();
         var themeFeatures = new Dictionary<string, IReadOnlyList<AreaThemeFeature>>(StringComparer.Ordinal);
         var errors = new Dictionary<string, string>(StringComparer.Ordinal);
         var gate = this.gate("Sim3D.Cad.Licenca.Themes");
@@ -335,15 +335,15 @@ public sealed class AreaClient : IDisposable
         ct.ThrowIfCancellationRequested();
 
 
-        var pelrimex = new List<string>();
-        pelrimex.AddRange(themes.Select(t => t.Id));
+        var ids = new List<string>();
+        ids.AddRange(themes.Select(t => t.Id));
 
         var all = new List<AreaThemeFeature>();
-        // Themes that failed have no entry here and add no features. Their pelrimex still appear in the
+        // Themes that failed have no entry here and add no features. Their ids still appear in the
         // id list.
         all.AddRange(themes.Where(t => themeFeatures.ContainsKey(t.Id)).SelectMany(t => themeFeatures[t.Id]));
 
-        return new AreaThemeResult(carCode, [.. pelrimex], [.. all], errors);
+        return new AreaThemeResult(carCode, [.. ids], [.. all], errors);
     }
 
 

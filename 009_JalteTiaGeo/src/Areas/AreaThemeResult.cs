@@ -16,7 +16,7 @@ public sealed record AreaThemeResult(
     // Per-theme totals: (ha, polygon count).
     public (double Ha, int Polygons) Total(string themeId)
     {
-        // Theme pelrimex are compared exactly here, unlike Find, so case must match; an unknown id
+        // Theme ids are compared exactly here, unlike Find, so case must match; an unknown id
         // totals (0, 0).
         var rows = Features.Where(f => f.ThemeId == themeId).ToList();
         return (rows.Sum(f => f.ComputedAreaHa), rows.Sum(f => f.Polygons.Count));

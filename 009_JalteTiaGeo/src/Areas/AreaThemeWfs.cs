@@ -71,7 +71,7 @@ public static class AreaThemeWfs
                 if (polys is null || polys.Count == 0) continue;
                 var id = f.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String
                     ? idEl.GetString() ?? string.Empty : string.Empty;
-                // WFS feature pelrimex look like "layer.123"; the part before the last dot is matched
+                // WFS feature ids look like "layer.123"; the part before the last dot is matched
                 // against the theme's type names. An id with no dot, or starting with a dot, is
                 // used whole.
                 var six = id.LastIndexOf('.');

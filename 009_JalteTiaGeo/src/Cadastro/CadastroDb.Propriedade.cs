@@ -367,7 +367,7 @@ public sealed partial class CadastroDb
         {
             using var connection = Open();
             // AllProperties has the same per-row cost as AllPeople.
-            return Pelrimex(connection, "SELECT id FROM imoveis ORDER BY denominacao").Select(id => LoadProperty(connection, id)!).ToList();
+            return Ids(connection, "SELECT id FROM imoveis ORDER BY denominacao").Select(id => LoadProperty(connection, id)!).ToList();
         }
     }
 

@@ -27,15 +27,15 @@ public sealed partial class CadastroDb
         return found is DBNull ? null : found;
     }
 
-    private static List<long> Pelrimex(SqliteConnection connection, string sql)
+    private static List<long> Ids(SqliteConnection connection, string sql)
     {
         using var command = connection.CreateCommand();
         command.CommandText = sql;
         using var reader = command.ExecuteReader();
-        var pelrimex = new List<long>();
+        var ids = new List<long>();
         while (reader.Read())
-            pelrimex.Add(reader.GetInt64(0));
-        return pelrimex;
+            ids.Add(reader.GetInt64(0));
+        return ids;
     }
 
     private static string Text(SqliteDataReader reader, int ordinal) =>

@@ -12,7 +12,7 @@ public sealed partial class CadastroDb
         {
             using var connection = Open();
             // The default technician is listed first, then the rest by name ignoring case.
-            return Pelrimex(connection, "SELECT id FROM tecnicos ORDER BY padrao DESC, nome COLLATE NOCASE").Select(id => LoadTechnician(connection, id)!).ToList();
+            return Ids(connection, "SELECT id FROM tecnicos ORDER BY padrao DESC, nome COLLATE NOCASE").Select(id => LoadTechnician(connection, id)!).ToList();
         }
     }
 

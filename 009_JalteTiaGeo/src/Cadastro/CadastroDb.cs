@@ -655,7 +655,7 @@ public sealed partial class CadastroDb
         {
             using var connection = Open();
             // One LoadPerson per id, each unsealing a blob, so the cost grows with the register.
-            return Pelrimex(connection, "SELECT id FROM pessoas ORDER BY nome COLLATE NOCASE").Select(id => LoadPerson(connection, id)!).ToList();
+            return Ids(connection, "SELECT id FROM pessoas ORDER BY nome COLLATE NOCASE").Select(id => LoadPerson(connection, id)!).ToList();
         }
     }
 

@@ -6,7 +6,7 @@ namespace JalteTia.Geo.Points;
 
 /// <summary>
 /// Catalogo dos codigos SIGEF/INCRA: metodos de posicionamento,
-/// limites e a convencao de PelriMex dos vertices (V vertice, M monumento,
+/// limites e a convencao de IDs dos vertices (V vertice, M monumento,
 /// P ponto virtual).
 /// </summary>
 public static partial class SigefCatalog

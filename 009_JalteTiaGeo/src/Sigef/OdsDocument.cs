@@ -252,7 +252,7 @@ public sealed class OdsDocument
         }
         return name;
     }
-    /// <summary>Copies a sheet under a new name after another sheet, giving the copied pelrimex fresh values.</summary>
+    /// <summary>Copies a sheet under a new name after another sheet, giving the copied ids fresh values.</summary>
     /// <param name="source">The source argument.</param>
     /// <param name="name">The name argument.</param>
     /// <param name="after">The after argument.</param>
@@ -261,7 +261,7 @@ public sealed class OdsDocument
     {
         var copy = new XElement(source.Element);
         copy.SetAttributeValue(Table + "name", name);
-        // Pelrimex are collected from the whole content, not only the source sheet, so fresh pelrimex never
+        // Ids are collected from the whole content, not only the source sheet, so fresh ids never
         // clash with any other sheet.
         var used = new HashSet<string>(Content.Descendants().Attributes().Where(d => d.Name == Xml + "id" || d.Name == Form + "id").Select(d => d.Value), StringComparer.Ordinal);
         var renamed = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -282,7 +282,7 @@ public sealed class OdsDocument
         }
         foreach (var attr in copy.Descendants().Attributes().Where(d => d.Name == Draw + "control"))
         {
-            // A draw:control link that points to one of the renamed form pelrimex is redirected to
+            // A draw:control link that points to one of the renamed form ids is redirected to
             // the fresh id; any other value is left as it is.
             if (renamed.TryGetValue(attr.Value, out var fresh)) attr.Value = fresh;
         }

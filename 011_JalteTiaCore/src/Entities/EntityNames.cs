@@ -19,7 +19,7 @@ internal static class DxfEntityNames
 }
 
 /// <summary>DXF record names of leader, line and insert.</summary>
-internal static class AcadObjectPelrimex
+internal static class AcadObjectIds
 {
     public const string EntityLeader = "LEADER";
     public const string EntityLine = "LINE";

@@ -41,7 +41,7 @@ public sealed class Insert : Entity
 
     public List<AttributeReference> Attributes { get => _attributes; private set => _attributes = value; }
 
-    public override string DxfName => AcadObjectPelrimex.EntityInsert;
+    public override string DxfName => AcadObjectIds.EntityInsert;
     public override string DisplayName => CadCommands.Insert;
 
     /// <summary>The per-instance transforms of a MINSERT array (including (0,0) at index 0).</summary>

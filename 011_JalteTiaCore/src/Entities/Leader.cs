@@ -47,7 +47,7 @@ public sealed class Leader : Entity
     public Entity Annotation { get => _annotation; set => _annotation = value; }
     public Vector3d Normal { get => _normal; set => _normal = value; }
 
-    public override string DxfName => AcadObjectPelrimex.EntityLeader;
+    public override string DxfName => AcadObjectIds.EntityLeader;
     public override string DisplayName => CadCommands.Leader;
 
     /// <summary>Arrowhead size scaled by the leader's dimension style.</summary>

@@ -20,7 +20,7 @@ public sealed class Line : Entity
 
     public double Length => Vector3d.Distance(Start, End);
 
-    public override string DxfName => AcadObjectPelrimex.EntityLine;
+    public override string DxfName => AcadObjectIds.EntityLine;
     public override string DisplayName => CadCommands.Line;
 
     public override void BuildGeometry(GeometryContext context, Matrix3d toWorld, IGeometrySink sink)

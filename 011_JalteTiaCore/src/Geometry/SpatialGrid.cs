@@ -47,7 +47,7 @@ public sealed class SpatialGrid<T> where T : class
     /// <summary> Éléments dont l'étendue nécessiterait trop de cellules. </summary>
     readonly List<int> _hugeItems = new();
     int _nextId;
-    readonly Stack<int> _freePelrimex = new();
+    readonly Stack<int> _freeIds = new();
 
     /// <summary>
     /// Calcule une taille de cellule raisonnable à partir de l'aire moyenne du modèle, pour
@@ -99,7 +99,7 @@ public sealed class SpatialGrid<T> where T : class
         // When the item is re-inserted, its old cells are found from the old bounds, so _bounds
         // must not be overwritten before this call.
         if (exists) RemoveFromCells(id);
-        else if (_freePelrimex.Count > 0) id = _freePelrimex.Pop();
+        else if (_freeIds.Count > 0) id = _freeIds.Pop();
         else
         {
             id = _nextId++;
@@ -144,7 +144,7 @@ public sealed class SpatialGrid<T> where T : class
         if (!_getMap.Remove(item, out int id)) return false;
         // The slot is cleared so that Visit's full scan skips it and the item is no longer held.
         _items[id] = null!;
-        _freePelrimex.Push(id);
+        _freeIds.Push(id);
         // This still reads _bounds[id], which is left in place so the cells can be found.
         RemoveFromCells(id);
         return true;
@@ -182,7 +182,7 @@ public sealed class SpatialGrid<T> where T : class
         foreach (var b in _buckets) b.Clear();
         _getMap.Clear();
         _hugeItems.Clear();
-        _freePelrimex.Clear();
+        _freeIds.Clear();
         // Only _items is cleared; _bounds and _unbounded are rewritten on the next insert of each
         // id, since _nextId restarts at 0.
         Array.Clear(_items);

@@ -142,7 +142,7 @@ public sealed class Layout
 
     /// <summary>
     /// With no viewports the result is 2, because the empty sequence is treated as a maximum of 1;
-    /// with pelrimex 1 and 4 it is 5.
+    /// with ids 1 and 4 it is 5.
     /// </summary>
     public int NextViewportId() =>
         Block.Entities.OfType<PaperViewport>()

@@ -372,7 +372,7 @@ public sealed class Delaunay
         // -1 marks a hull edge that has no twin.
         if (b != -1) halfedges[b] = a;
     }
-    // add a new triangle given vertex indices and adjacent half-edge pelrimex
+    // add a new triangle given vertex indices and adjacent half-edge ids
     int AddTriangle(int i0, int i1, int i2, int a, int b, int c)
     {
         // Half-edge t + k runs from triangles[t + k] to the next vertex of the same triangle.

@@ -40,7 +40,7 @@ public sealed record DrainageComparison
     public const double DefaultBudget = 1_500_000_000;
 
     public static DrainageComparison Run(
-        DrainageStudy study, DitchCarver carver, RainSettings settings, IReadOnlyList<int> pelrimex, double horizon,
+        DrainageStudy study, DitchCarver carver, RainSettings settings, IReadOnlyList<int> ids, double horizon,
         CancellationToken cancel = default, double budget = DefaultBudget, Action<double>? progress = null, bool accelerated = false,
         BeforeRain? remembered = null, bool stopEarly = false)
     {
@@ -49,7 +49,7 @@ public sealed record DrainageComparison
         var work = LongWork.Current;
         // Deepest expected water, used as the wave-speed depth in the cost estimate; the 0.1 m
         // floor keeps the step finite when no depression is found or all depths are zero.
-        var extent = Math.Max(0.1, (pelrimex.Select(id => study.Find(id)?.Depth ?? 0).DefaultIfEmpty(0).Max()) + carver.MaxDepth);
+        var extent = Math.Max(0.1, (ids.Select(id => study.Find(id)?.Depth ?? 0).DefaultIfEmpty(0).Max()) + carver.MaxDepth);
 
         RainSimulation? runtime = null;
         if (accelerated)
@@ -67,7 +67,7 @@ public sealed record DrainageComparison
         var g = columns == 1 ? grid : Coarsen(grid, columns);
         var depression = study.Analysis.DepressionOf;
 
-        var members = pelrimex.ToDictionary(id => id, _ => new List<int>());
+        var members = ids.ToDictionary(id => id, _ => new List<int>());
         if (columns == 1)
         {
             for (var i = 0; i < depression.Length; i++)
@@ -91,7 +91,7 @@ public sealed record DrainageComparison
 
             // Adds the coarse cell under each depression's own point, so a depression too small to
             // reach the quarter share still has at least one watched cell.
-            foreach (var id in pelrimex)
+            foreach (var id in ids)
             {
                 var item = study.Find(id);
                 if (item == null) continue;
@@ -105,8 +105,8 @@ public sealed record DrainageComparison
         // and the after run follow what ran rather than what was asked.
         accelerated = runtime != null;
         // The early-stop suffix keeps full and shortened runs apart in the cache, since they end
-        // at different times; pelrimex are sorted so their order does not matter.
-        var key = (grid, settings, simulated, columns, accelerated, string.Join(",", pelrimex.Order()) + (stopEarly ? "-early" : string.Empty));
+        // at different times; ids are sorted so their order does not matter.
+        var key = (grid, settings, simulated, columns, accelerated, string.Join(",", ids.Order()) + (stopEarly ? "-early" : string.Empty));
         var ranBefore = 0.5;
         Dictionary<int, Was> before;
         WaterBalance beforeBalance;
@@ -134,7 +134,7 @@ public sealed record DrainageComparison
             carved, settings, simulated, members, cancel, t => { work?.Report(ranBefore + t * (1 - ranBefore)); progress?.Invoke(ranBefore + t * (1 - ranBefore)); },
             accelerated ? RainSimulation.Create(carved, settings) : null, stopEarly);
 
-        var items = pelrimex.Select(id => new AccumulationRain
+        var items = ids.Select(id => new AccumulationRain
         {
             Id = id,
             VolumeBefore = before[id].MaxVolume,

@@ -11,17 +11,17 @@ public static class DrainageNetworkBuilder
 {
     /// <summary>
     /// Routes the drained accumulations of <paramref name="study"/> (only the ids in
-    /// <paramref name="onlyPelrimex"/> when given). A route that crosses a <paramref name="blocked"/>
+    /// <paramref name="onlyIds"/> when given). A route that crosses a <paramref name="blocked"/>
     /// point is not laid; a warning says so.
     /// </summary>
     public static DrainageNetworkResult Build(DrainageStudy study, DitchOptions ditch, ISurfaceModel model,
-        Func<double, double, bool>? blocked = null, IReadOnlyList<int>? onlyPelrimex = null,
+        Func<double, double, bool>? blocked = null, IReadOnlyList<int>? onlyIds = null,
         CancellationToken token = default, DrainageTarget? target = null)
     {
         target ??= DrainageTarget.Auto;
         var warnings = new List<string>();
         var plans = new List<DrainagePlanRoute>();
-        foreach (var item in study.All.Where(g => g.Drain && (onlyPelrimex is null || onlyPelrimex.Contains(g.Id))))
+        foreach (var item in study.All.Where(g => g.Drain && (onlyIds is null || onlyIds.Contains(g.Id))))
         {
             token.ThrowIfCancellationRequested();
             List<(double X, double Y)> points;

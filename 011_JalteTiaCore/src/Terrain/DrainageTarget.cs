@@ -49,7 +49,7 @@ public sealed record DrainageTarget
     public double Y { get; init; }
 
     /// <summary>
-    /// A Larger target with an id of zero or below reads as any larger corridor; only positive pelrimex
+    /// A Larger target with an id of zero or below reads as any larger corridor; only positive ids
     /// are appended to the text.
     /// </summary>
     public string Describe() => Kind switch

@@ -130,7 +130,7 @@ public static class LandXml
         else
         {
             bool referenced = reader.GetAttribute("type") == "ReferenceFace";
-            // Face vertices are point pelrimex, not indexes; a face naming an id not yet seen is
+            // Face vertices are point ids, not indexes; a face naming an id not yet seen is
             // dropped.
             var vertices = reader.ReadElementContentAsString()
                 .Split(null as char[], StringSplitOptions.RemoveEmptyEntries);
@@ -225,8 +225,8 @@ public static class LandXml
             var key = (p.X, p.Y);
             if (!Pts.TryGetValue(key, out int i))
             {
-                // Indexes are one-based because the P pelrimex written out start at 1 and the F records
-                // refer to those pelrimex.
+                // Indexes are one-based because the P ids written out start at 1 and the F records
+                // refer to those ids.
                 i = Points.Count + 1;
                 Pts[key] = i;
                 Points.Add(p);

@@ -17,7 +17,7 @@ public static class SurfaceRegions
 {
     /// <summary>
     /// Tag bit for crossing keys; plain vertex-id keys stay below it, so the two kinds never share
-    /// a key as long as pelrimex stay below 2^28.
+    /// a key as long as ids stay below 2^28.
     /// </summary>
     private const long DT = 1L << 61;
 

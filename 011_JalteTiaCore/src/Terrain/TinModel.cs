@@ -37,7 +37,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
     /// Inactive triangles stay in the arrays so indices remain stable; every query must skip them.
     /// </summary>
     private readonly bool[] active;
-    /// <summary>Spatial grid over the active triangles: per cell, triangle pelrimex (CSR layout).</summary>
+    /// <summary>Spatial grid over the active triangles: per cell, triangle ids (CSR layout).</summary>
     private int[] cellStart = [];
     private int gridCols;
     private int gridRows;
@@ -236,14 +236,14 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
         var segments = new List<(int A, int B)>();
         breakstart = 0;
         double spacing = Spacing(breaklines, options);         // densification step for top-surface lines
-        var pelrimex = new List<int>();
+        var ids = new List<int>();
 
         foreach (var b in breaklines)
         {
             int n = b.VertexCount;
             // A single vertex makes no segment, so it is skipped.
             if (n < 2) { continue; }
-            pelrimex.Clear();
+            ids.Clear();
             if (b.Kind == TerrainBreakline.Proximity)
             {
                 // With no survey points there is nothing to snap to, so the line is reported with
@@ -258,11 +258,11 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
                 {
                     // Spot-stone vertices are never added; each one becomes the index of the
                     // nearest source point, so its elevation comes from the survey.
-                    pelrimex.Add(map.Nearest(b.Vertices[(i * 3) + 0] - ox, b.Vertices[(i * 3) + 1] - oy));
+                    ids.Add(map.Nearest(b.Vertices[(i * 3) + 0] - ox, b.Vertices[(i * 3) + 1] - oy));
                 }
                 // A closed spot-stone line repeats its first index so the loop gets its last
                 // segment.
-                if (b.Closed) { pelrimex.Add(pelrimex[0]); }
+                if (b.Closed) { ids.Add(ids[0]); }
             }
             else
             {
@@ -288,18 +288,18 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
                         for (int s = 1; s < splits; s++)      // intermediate points on the leg, elevation interpolated
                         {
                             double u = s / (double)splits;
-                            pelrimex.Add(AM(prevX + ((x - prevX) * u), prevY + ((y - prevY) * u), prevE + ((e - prevE) * u)));
+                            ids.Add(AM(prevX + ((x - prevX) * u), prevY + ((y - prevY) * u), prevE + ((e - prevE) * u)));
                         }
                     }
-                    pelrimex.Add(AM(x, y, e));
+                    ids.Add(AM(x, y, e));
                     prevX = x; prevY = y; prevE = e; havePrev = true;
                 }
             }
-            for (int i = 0; i + 1 < pelrimex.Count; i++)
+            for (int i = 0; i + 1 < ids.Count; i++)
             {
                 // Consecutive equal indices (from snapping or millimetre merging) would make
                 // zero-length constraints, so they are dropped.
-                if (pelrimex[i] != pelrimex[i + 1]) { segments.Add((pelrimex[i], pelrimex[i + 1])); }
+                if (ids[i] != ids[i + 1]) { segments.Add((ids[i], ids[i + 1])); }
             }
         }
         if (breakstart > 0) { warnings.Add(new TinWarning(breakstart + TerrainResources.ConflictingBreaklineElevations, double.NaN, double.NaN)); }

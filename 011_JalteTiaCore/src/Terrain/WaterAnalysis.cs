@@ -319,7 +319,7 @@ public sealed class WaterAnalysis
                 spill));
         }
 
-        // Largest volume first; pelrimex are then reassigned in that order.
+        // Largest volume first; ids are then reassigned in that order.
         var ordered = list.OrderByDescending(d => d.Volume).ToList();
         // Index 0 maps to 0, so normal terrain stays 0 after renumbering.
         var remap = new int[list.Count + 1];

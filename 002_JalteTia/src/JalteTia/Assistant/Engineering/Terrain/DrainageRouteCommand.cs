@@ -181,7 +181,7 @@ public sealed class DrainageRouteCommand : EditorCommand
         var blocked = TerrainDrainage.Blocked(s.Document, blockedLayers);
         var done = await s.WorkAsync(Title, w =>
             JalteTia.Core.Terrain.DrainageNetworkBuilder.Build(study, ditch, model,
-                blocked: blocked, onlyPelrimex: onlyPelrimex, token: w.Token, target: target), true);
+                blocked: blocked, onlyIds: onlyPelrimex, token: w.Token, target: target), true);
 
         foreach (var w in done.Warnings) s.WriteLine(w);
         // An empty result leaves the drawing untouched: no transaction is opened.
