@@ -46,15 +46,15 @@ public static class HatchFiller
                 {
                     var v1 = polygon[i];
                     var v2 = polygon[(i + 1) % numVertices];
-                    double sblv = Vector3d.Dot(v1 - line.Origin, d), funlv = Vector3d.Dot(v1 - line.Origin, n);
-                    double sbv = Vector3d.Dot(v2 - line.Origin, d), funv = Vector3d.Dot(v2 - line.Origin, n);
-                    sMin = Math.Min(sMin, Math.Min(funlv, funv));
-                    sMax = Math.Max(sMax, Math.Max(funlv, funv));
-                    if (funlv != funv)
+                    double along1 = Vector3d.Dot(v1 - line.Origin, d), across1 = Vector3d.Dot(v1 - line.Origin, n);
+                    double along2 = Vector3d.Dot(v2 - line.Origin, d), across2 = Vector3d.Dot(v2 - line.Origin, n);
+                    sMin = Math.Min(sMin, Math.Min(across1, across2));
+                    sMax = Math.Max(sMax, Math.Max(across1, across2));
+                    if (across1 != across2)
                     {
-                        events.Add(funlv < funv
-                            ? new EdgeEvent(funlv, funv, sblv, (sbv - sblv) / (funv - funlv))
-                            : new EdgeEvent(funv, funlv, sbv, (sblv - sbv) / (funlv - funv)));
+                        events.Add(across1 < across2
+                            ? new EdgeEvent(across1, across2, along1, (along2 - along1) / (across2 - across1))
+                            : new EdgeEvent(across2, across1, along2, (along1 - along2) / (across1 - across2)));
                     }
                 }
             }
