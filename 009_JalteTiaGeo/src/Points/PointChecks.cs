@@ -305,7 +305,7 @@ public static class PointChecks
         ISet<string>? existing = null)
     {
         //// Lines excluded by source and line number are left out.
-        var teach = points.Where(
+        var kept = points.Where(
             d => Absurd(d, p) is null &&
                  excluded?.Contains((d.Source, d.Line)) != true).ToList();
 
@@ -317,7 +317,7 @@ public static class PointChecks
         {
             // Add returns false for a name already taken, so the first point under each name is
             // kept and later ones, plus any clashing with the drawing, are dropped.
-            return teach.Where(
+            return kept.Where(
                 d => taken.Add(d.Name!)).ToList();
         }
 
@@ -326,14 +326,14 @@ public static class PointChecks
             // Replace keeps the last point under each name, then restores feed order by each
             // survivor's position in the filtered list. Names already in the drawing are not
             // removed here.
-            return teach
+            return kept
                 .GroupBy(d => d.Name!, StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.Last())
-                .OrderBy(teach.IndexOf).ToList();
+                .OrderBy(kept.IndexOf).ToList();
         }
 
         var renamed = new List<SurveyPoint>();
-        foreach (var d in teach)
+        foreach (var d in kept)
         {
             var n = d.Name!;
 
