@@ -132,12 +132,12 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
     {
         var crease = creaseEdges!;
         // vertices that touch a breakline edge
-        var onc = new HashSet<int>();
+        var creased = new HashSet<int>();
         for (int i = 0; i < triangles.Length; i++)
         {
             // Both ends of a crease halfedge are marked; a crease on an inactive triangle does not
             // count.
-            if (crease[i] && active[i / 3]) { onc.Add(triangles[i]); onc.Add(triangles[Next(i)]); }
+            if (crease[i] && active[i / 3]) { creased.Add(triangles[i]); creased.Add(triangles[Next(i)]); }
         }
 
         var result = new Dictionary<int, (double Gx, double Gy)>();
@@ -146,7 +146,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
         {
             // Each halfedge i stands for the corner at triangles[i], so the result key is the same
             // 3 * t + k key the caller looks up.
-            if (!active[i / 3] || !onc.Contains(triangles[i])) { continue; }    // only triangles at a creased vertex do any work
+            if (!active[i / 3] || !creased.Contains(triangles[i])) { continue; }    // only triangles at a creased vertex do any work
 
             part.Clear();
             part.Add(i / 3);
