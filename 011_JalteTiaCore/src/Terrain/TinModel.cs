@@ -213,9 +213,9 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
         // never earlier breakline vertices.
         int where = sx.Count;                  // vertices before this index are source points
         SpatialIndex? map = null;
-        // Despite its name this counts the breakline vertices whose xy matched an existing point
+        // This counts the breakline vertices whose xy matched an existing point
         // at a different elevation; it is reported once after the loop.
-        int breakstart = 0;                    // breakline vertices whose elevation disagrees with an existing point
+        int conflicts = 0;                     // breakline vertices whose elevation disagrees with an existing point
 
         int AM(double x, double y, double e)   // an existing point at the same xy wins
         {
@@ -226,7 +226,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
             {
                 // The existing elevation is kept and only counted as a conflict when it differs by
                 // more than a millimetre.
-                if (Math.Abs(sz[i] - e) > 1e-3) { breakstart++; }
+                if (Math.Abs(sz[i] - e) > 1e-3) { conflicts++; }
                 return i;
             }
             seen[key] = sx.Count; sx.Add(x); sy.Add(y); sz.Add(e);
@@ -234,7 +234,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
         }
 
         var segments = new List<(int A, int B)>();
-        breakstart = 0;
+        conflicts = 0;
         double spacing = Spacing(breaklines, options);         // densification step for top-surface lines
         var ids = new List<int>();
 
@@ -302,7 +302,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
                 if (ids[i] != ids[i + 1]) { segments.Add((ids[i], ids[i + 1])); }
             }
         }
-        if (breakstart > 0) { warnings.Add(new TinWarning(breakstart + TerrainResources.ConflictingBreaklineElevations, double.NaN, double.NaN)); }
+        if (conflicts > 0) { warnings.Add(new TinWarning(conflicts + TerrainResources.ConflictingBreaklineElevations, double.NaN, double.NaN)); }
 
         // Crossings must be cut after all lines are in, since a constrained triangulation cannot
         // hold two crossing segments.
