@@ -217,7 +217,7 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
         // at a different elevation; it is reported once after the loop.
         int conflicts = 0;                     // breakline vertices whose elevation disagrees with an existing point
 
-        int AM(double x, double y, double e)   // an existing point at the same xy wins
+        int FindOrAdd(double x, double y, double e)  // an existing point at the same xy wins
         {
             // Millimetre key: coordinates that round to the same thousandth share one vertex, e.g.
             // (10.0004, 5) and (10.0001, 5) both give (10000, 5000).
@@ -288,10 +288,10 @@ public sealed class TinModel : ISurfaceModel, ITriangleMesh
                         for (int s = 1; s < splits; s++)      // intermediate points on the leg, elevation interpolated
                         {
                             double u = s / (double)splits;
-                            ids.Add(AM(prevX + ((x - prevX) * u), prevY + ((y - prevY) * u), prevE + ((e - prevE) * u)));
+                            ids.Add(FindOrAdd(prevX + ((x - prevX) * u), prevY + ((y - prevY) * u), prevE + ((e - prevE) * u)));
                         }
                     }
-                    ids.Add(AM(x, y, e));
+                    ids.Add(FindOrAdd(x, y, e));
                     prevX = x; prevY = y; prevE = e; havePrev = true;
                 }
             }
