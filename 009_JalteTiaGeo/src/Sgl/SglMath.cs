@@ -79,8 +79,8 @@ public static class SglMath
         LocalFrame frame = origin;
         var area = default(CompensatedSum);
         (double U, double V) prev = frame.ToLocal2(ring[0]);
-        double factualU = prev.U, factualV = prev.V;
-        double u = factualU, v = factualV;
+        double firstU = prev.U, firstV = prev.V;
+        double u = firstU, v = firstV;
         for (int p = 1; p <= n; p++)
         {
             double un, vn;
@@ -94,7 +94,7 @@ public static class SglMath
             {
                 // The last step pairs the final vertex with the first one, so the ring is closed
                 // without reading past its end.
-                un = factualU; vn = factualV;
+                un = firstU; vn = firstV;
             }
 
             // Each term is added to the compensated sum on its own, so the large cross products of
