@@ -386,7 +386,7 @@ public static partial class PointDetector
 	private static PointSystemKind Assign(PointField[] fields, List<ColumnStats> columns, List<string> messages, ref double confidence)
 	{
 		var width = fields.Length;
-		var weak = new[] { PointField.SigmaY, PointField.SigmaX, PointField.SigmaZ };
+		var sigmaFields = new[] { PointField.SigmaY, PointField.SigmaX, PointField.SigmaZ };
 
 		for (var index = 0; index < width; index++)
 		{
@@ -498,7 +498,7 @@ public static partial class PointDetector
 		}
 
 		var small = Enumerable.Range(0, width).Where(index => fields[index] == PointField.Ignore && ScaledClass(index)).ToList();
-		var sigma = weak.Where(field => !fields.Contains(field)).ToList();
+		var sigma = sigmaFields.Where(field => !fields.Contains(field)).ToList();
 		// Sigmas are assigned only when none is set yet and at least two small fractional columns
 		// exist. At most three are filled, in Y, X, Z order.
 		if (small.Count >= 2 && sigma.Count == 3)
