@@ -256,8 +256,8 @@ public sealed class RainSimulation : IDisposable
         double rain = Raining && Settings.DurationSeconds > 0
             ? Settings.RainMm / 1000.0 / Settings.DurationSeconds * dt : 0;
         double infiltration = Settings.InfiltrationMmPerHour / 1000.0 / 3600.0 * dt;
-        bool farmingOut = rain > 0 || infiltration > 0;
-        if (farmingOut)
+        bool rainOrInfiltration = rain > 0 || infiltration > 0;
+        if (rainOrInfiltration)
         {
             ParallelFor(rows, rowIndex =>
             {
