@@ -101,7 +101,7 @@ public static class DrainageRouter
             end = Math.Min(end, first.Ground - options.MinDepth);
             if (constraints is not null) end = Math.Min(end, constraints[0]);
             var minBottom = end;
-            var rash = first.Ground - minBottom;
+            var requiredDepth = first.Ground - minBottom;
             // The start bottom is lifted to the digging limit if the requested level lies deeper,
             // so the first sample never goes below ground minus the deepest allowed depth.
             var maximum = Math.Max(end, first.Ground - deepest);
@@ -114,7 +114,7 @@ public static class DrainageRouter
                 var run = sample.Station - samples[i - 1].Station;
                 var ground = sample.Ground;
                 // minBottom is the profile that ignores the digging limit. It falls at least
-                // MinSlope per metre and stays MinDepth below ground. rash records the depth that
+                // MinSlope per metre and stays MinDepth below ground. requiredDepth records the depth that
                 // profile would need.
                 minBottom = Math.Min(minBottom - options.MinSlope * run, ground - options.MinDepth);
                 // relaxed is the actual profile continued from the previous bottom. It falls by
@@ -125,7 +125,7 @@ public static class DrainageRouter
                     minBottom = Math.Min(minBottom, constraints[i]);
                     relaxed = Math.Min(relaxed, constraints[i]);
                 }
-                rash = Math.Max(rash, ground - minBottom);
+                requiredDepth = Math.Max(requiredDepth, ground - minBottom);
 
                 // The digging limit wins — without this the bottom could pass below it.
                 var limited = ground - deepest;
@@ -229,12 +229,12 @@ public static class DrainageRouter
                 var rising = stretches.Where(s => s.State == DitchState.Rising).ToList();
                 var slow = stretches.Where(s => s.State == DitchState.Slow).ToList();
                 if (rising.Count > 0)
-                    warnings.Add(Tr.DrainageBottomCheckRising(Runs(rising), minDepth >= samples[0].Bottom + 0.02 ? Tr.DrainageRisingRashBeginning : Tr.DrainageRisingAtHighEnd, rash, reason));
+                    warnings.Add(Tr.DrainageBottomCheckRising(Runs(rising), minDepth >= samples[0].Bottom + 0.02 ? Tr.DrainageRisingRashBeginning : Tr.DrainageRisingAtHighEnd, requiredDepth, reason));
                 if (slow.Count > 0)
                     warnings.Add(Tr.DrainageBottomCheckSlow(Runs(slow), reason));
             }
 
-            return new DrainageRoute { Points = pts, Bottoms = bottoms, Grounds = grounds, Samples = samples, Options = options, Length = length, MinBottomSlope = double.IsInfinity(gentlest) ? 0 : gentlest, MaxDepth = maxDepth, Excavation = volume, Rises = rises, Stretches = stretches, Crest = minDepth, RequiredDepth = rash, Warnings = warnings, WithinLimits = !coarseMeasured && stretches.Count == 0 };
+            return new DrainageRoute { Points = pts, Bottoms = bottoms, Grounds = grounds, Samples = samples, Options = options, Length = length, MinBottomSlope = double.IsInfinity(gentlest) ? 0 : gentlest, MaxDepth = maxDepth, Excavation = volume, Rises = rises, Stretches = stretches, Crest = minDepth, RequiredDepth = requiredDepth, Warnings = warnings, WithinLimits = !coarseMeasured && stretches.Count == 0 };
         }
     }
 
