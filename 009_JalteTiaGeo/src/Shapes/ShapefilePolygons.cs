@@ -485,7 +485,7 @@ public static partial class ShapefilePolygons
 
         var encodedFieldNames = new List<string>();
         var uniqueSqlNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var field in fields) encodedFieldNames.Add(MakeSqlicSafeFieldName(field, uniqueSqlNames));
+        foreach (var field in fields) encodedFieldNames.Add(MakeSafeFieldName(field, uniqueSqlNames));
         // A DBF needs at least one column, so when no polygon has attributes a single name column
         // holds each row's 1-based number.
         bool syntheticId = fields.Count == 0;
@@ -554,7 +554,7 @@ public static partial class ShapefilePolygons
     /// Builds a DBF field name: NFD diacritics removed, other characters folded to underscore,
     /// a fallback name when empty, 10-character truncation, numbered suffix for duplicates.
     /// </summary>
-    private static string MakeSqlicSafeFieldName(string original, HashSet<string> usedNames)
+    private static string MakeSafeFieldName(string original, HashSet<string> usedNames)
     {
         string normalized = original.Normalize(NormalizationForm.FormD);
         var safe = new StringBuilder();
