@@ -39,7 +39,7 @@ public sealed class SpatialGrid<T> where T : class
     /// <summary>
     /// Dictionnaire d'attribution stockée pour chaque élément de l'index.
     /// </summary>
-    readonly Dictionary<T, int> _getMap = new(ReferenceEqualityComparer.Instance);
+    readonly Dictionary<T, int> _itemIds = new(ReferenceEqualityComparer.Instance);
     readonly double _cellSize;
     T[] _items = new T[BucketCount];
     Rect2d[] _bounds = new Rect2d[BucketCount];
@@ -69,11 +69,11 @@ public sealed class SpatialGrid<T> where T : class
     public SpatialGrid(double cellSize)
         => _cellSize = cellSize is > 0 and var c && double.IsFinite(c) ? c : 1;
 
-    public int Count => _getMap.Count;
+    public int Count => _itemIds.Count;
 
     public bool TryGetBounds(T item, out Rect2d bounds)
     {
-        if (_getMap.TryGetValue(item, out int id)) { bounds = _bounds[id]; return true; }
+        if (_itemIds.TryGetValue(item, out int id)) { bounds = _bounds[id]; return true; }
         bounds = default;
         return false;
     }
@@ -85,7 +85,7 @@ public sealed class SpatialGrid<T> where T : class
     public void EnsureCapacity(int count)
     {
         if (count <= _items.Length) return;
-        _getMap.EnsureCapacity(count);
+        _itemIds.EnsureCapacity(count);
         Array.Resize(ref _items, count);
         Array.Resize(ref _bounds, count);
         Array.Resize(ref _unbounded, count);
@@ -95,7 +95,7 @@ public sealed class SpatialGrid<T> where T : class
     {
         // The ref points into the map's own storage, so setting id here stores the new id for a
         // new key without a second lookup.
-        ref int id = ref CollectionsMarshal.GetValueRefOrAddDefault(_getMap, item, out bool exists);
+        ref int id = ref CollectionsMarshal.GetValueRefOrAddDefault(_itemIds, item, out bool exists);
         // When the item is re-inserted, its old cells are found from the old bounds, so _bounds
         // must not be overwritten before this call.
         if (exists) RemoveFromCells(id);
@@ -141,7 +141,7 @@ public sealed class SpatialGrid<T> where T : class
     /// </summary>
     public bool Remove(T item)
     {
-        if (!_getMap.Remove(item, out int id)) return false;
+        if (!_itemIds.Remove(item, out int id)) return false;
         // The slot is cleared so that Visit's full scan skips it and the item is no longer held.
         _items[id] = null!;
         _freeIds.Push(id);
@@ -180,7 +180,7 @@ public sealed class SpatialGrid<T> where T : class
     public void Clear()
     {
         foreach (var b in _buckets) b.Clear();
-        _getMap.Clear();
+        _itemIds.Clear();
         _hugeItems.Clear();
         _freeIds.Clear();
         // Only _items is cleared; _bounds and _unbounded are rewritten on the next insert of each
@@ -217,7 +217,7 @@ public sealed class SpatialGrid<T> where T : class
             int id = _nextId++;
             // Add throws when an item is already indexed; this path does not handle re-insertion
             // the way Insert does.
-            _getMap.Add(item, id);
+            _itemIds.Add(item, id);
             _items[id] = item;
             _bounds[id] = bounds;
             bool huge = !RangeFor(bounds, out _, out _, out _, out _);
