@@ -233,7 +233,7 @@ public static partial class SigefParcelFiles
 			(int Zone, bool South)? utm = null;
 			if (perimeter.IsUtm)
 			{
-				double? meridiano = ValueParsing.A(perimeter.Meridiano);
+				double? meridiano = ValueParsing.Number(perimeter.Meridiano);
 				if (meridiano is { } m)
 				{
 					// Zone from the central meridian, negated first because the sheet's meridian
@@ -266,20 +266,20 @@ public static partial class SigefParcelFiles
 					// In UTM mode a row missing either coordinate is left null, and the null check
 					// below then drops it.
 					lon = lat = null;
-					if (ValueParsing.A(row.Long) is { } ux && ValueParsing.A(row.Lat) is { } uy)
+					if (ValueParsing.Number(row.Long) is { } ux && ValueParsing.Number(row.Lat) is { } uy)
 					{
 						var (la, lo) = geodetic.ToLatLong(ux, uy);
 						lat = la; lon = lo;
 					}
 				}
-				else { lon = ValueParsing.A(row.Long, false); lat = ValueParsing.A(row.Lat, true); }
+				else { lon = ValueParsing.Number(row.Long, false); lat = ValueParsing.Number(row.Lat, true); }
 				// Rows without both coordinates are skipped rather than failing the whole sheet.
 				if (lon is not { } eastingOrLon || lat is not { } northingOrLat) continue;
 				vertices.Add(new() {
 						Code = row.Name.Trim(),
 						Lon = eastingOrLon, Lat = northingOrLat,
-						Alt = ValueParsing.A(row.Height),
-						SigmaLon = ValueParsing.A(row.SigmaLong), SigmaLat = ValueParsing.A(row.SigmaLat), SigmaAlt = ValueParsing.A(row.SigmaH),
+						Alt = ValueParsing.Number(row.Height),
+						SigmaLon = ValueParsing.Number(row.SigmaLong), SigmaLat = ValueParsing.Number(row.SigmaLat), SigmaAlt = ValueParsing.Number(row.SigmaH),
 						Method = row.Method.Trim(), Limit = row.Limit.Trim(),
 						Confrontante = row.Descritivo.Trim(), Cns = row.Cns.Trim(), Matricula = row.Matricula.Trim()
 					});
@@ -597,10 +597,10 @@ public static partial class SigefParcelFiles
 				{
 					Code = vertexName,
 					Lon = lon, Lat = lat,
-					Alt = alt ?? ValueParsing.A(VertexField(SigefParcelCsv.Role.Alt)),
-					SigmaLon = ValueParsing.A(VertexField(SigefParcelCsv.Role.SigmaLon)),
-					SigmaLat = ValueParsing.A(VertexField(SigefParcelCsv.Role.SigmaLat)),
-					SigmaAlt = ValueParsing.A(VertexField(SigefParcelCsv.Role.SigmaAlt)),
+					Alt = alt ?? ValueParsing.Number(VertexField(SigefParcelCsv.Role.Alt)),
+					SigmaLon = ValueParsing.Number(VertexField(SigefParcelCsv.Role.SigmaLon)),
+					SigmaLat = ValueParsing.Number(VertexField(SigefParcelCsv.Role.SigmaLat)),
+					SigmaAlt = ValueParsing.Number(VertexField(SigefParcelCsv.Role.SigmaAlt)),
 					Method = VertexField(SigefParcelCsv.Role.Method),
 					Limit = VertexField(SigefParcelCsv.Role.Limit)
 				});
@@ -612,21 +612,21 @@ public static partial class SigefParcelFiles
 				continue;
 			}
 			string placemarkName = record.TryGetValue(StringTable.GetString167(), out string? label) ? label : "";
-			// When the parcel-code field does not pass ValueParsing.B, the first attribute value
+			// When the parcel-code field does not pass ValueParsing.IsParcelCode, the first attribute value
 			// that does is used as the code.
-			string fallbackCode = record.Values.FirstOrDefault(ValueParsing.B) ?? "";
+			string fallbackCode = record.Values.FirstOrDefault(ValueParsing.IsParcelCode) ?? "";
 
 			parcels.Add(new()
 			{
-				Code = Field(SigefParcelCsv.Role.ParcelCode) is { } coded && ValueParsing.B(coded) ? coded : fallbackCode,
-				Denominacao = Field(SigefParcelCsv.Role.Denominacao) is { Length: > 0 } d ? d : ValueParsing.B(placemarkName) ? "" : placemarkName,
+				Code = Field(SigefParcelCsv.Role.ParcelCode) is { } coded && ValueParsing.IsParcelCode(coded) ? coded : fallbackCode,
+				Denominacao = Field(SigefParcelCsv.Role.Denominacao) is { Length: > 0 } d ? d : ValueParsing.IsParcelCode(placemarkName) ? "" : placemarkName,
 				Matricula = Field(SigefParcelCsv.Role.Matricula),
 				Cns = Field(SigefParcelCsv.Role.Cns),
 				Sncr = Field(SigefParcelCsv.Role.Sncr),
 				Municipio = Field(SigefParcelCsv.Role.Municipio),
 				Detentor = Field(SigefParcelCsv.Role.Detentor),
 				Documento = SigefPrivacy.Mask(Field(SigefParcelCsv.Role.Documento)),
-				DeclaredAreaHa = ValueParsing.A(Field(SigefParcelCsv.Role.Area)),
+				DeclaredAreaHa = ValueParsing.Number(Field(SigefParcelCsv.Role.Area)),
 				Vertices = vertices,
 				Crs = crs
 			});

@@ -9,7 +9,7 @@ public static class ValueParsing
 {
     /// <summary>A number written with a decimal point or comma (thousands marks allowed); null
     /// when blank or not a number.</summary>
-    public static double? A(string? text)
+    public static double? Number(string? text)
     {
         var t = (text ?? string.Empty).Trim().Replace(" ", string.Empty).Replace('\u2212', '-');
         if (t.Length == 0) return null;
@@ -24,28 +24,19 @@ public static class ValueParsing
 
     /// <summary>An angle in degrees: a decimal number, or degrees, minutes and seconds with their
     /// hemisphere; null when it is neither or out of range.</summary>
-    public static double? A(string? text, bool latitude)
+    public static double? Number(string? text, bool latitude)
     {
         var t = (text ?? string.Empty).Trim();
         if (t.Length == 0) return null;
-        if (A(t) is { } plain) return Math.Abs(plain) <= (latitude ? 90 : 180) ? plain : null;
+        if (Number(t) is { } plain) return Math.Abs(plain) <= (latitude ? 90 : 180) ? plain : null;
         return GeoFormat.TryParseAngle(t.Replace(':', ' '), latitude, out var dms) ? dms : null;
     }
 
-    /// <summary>Same as <see cref="A(string?)"/>.</summary>
-    public static double? Number(string? text) => A(text);
-
-    /// <summary>Same as <see cref="A(string?, bool)"/>.</summary>
-    public static double? Number(string? text, bool latitude) => A(text, latitude);
-
-    /// <summary>Same as <see cref="A(string?)"/>.</summary>
-    public static double? CDbl(string? text) => A(text);
+    /// <summary>Same as <see cref="Number(string?)"/>.</summary>
+    public static double? CDbl(string? text) => Number(text);
 
     /// <summary>Whether a text is a SIGEF parcel code (a UUID).</summary>
     public static bool IsParcelCode(string? text) => Guid.TryParse((text ?? string.Empty).Trim(), out _);
-
-    /// <summary>Same as <see cref="IsParcelCode"/>.</summary>
-    public static bool B(string? text) => IsParcelCode(text);
 
     /// <summary>Lower case without accents.</summary>
     public static string a(string? text)

@@ -94,7 +94,7 @@ internal static partial class SigefParcelReader
         {
             return result;
         }
-        return ValueParsing.A(text2);
+        return ValueParsing.Number(text2);
     }
 
     /// <summary>Extrai o primeiro ponto de um WKT `POINT Z (lon lat alt)`.</summary>
@@ -206,12 +206,12 @@ internal static partial class SigefParcelReader
                 Lon = point.Value.Lon,
                 Lat = point.Value.Lat,
                 Alt = ParseDouble(Cell(cells, StringTable.GetString225())),
-                SigmaLon = ValueParsing.A(Cell(cells, StringTable.GetString226())),
-                SigmaLat = ValueParsing.A(Cell(cells, StringTable.GetString227())),
-                SigmaAlt = ValueParsing.A(Cell(cells, StringTable.GetString228())),
+                SigmaLon = ValueParsing.Number(Cell(cells, StringTable.GetString226())),
+                SigmaLat = ValueParsing.Number(Cell(cells, StringTable.GetString227())),
+                SigmaAlt = ValueParsing.Number(Cell(cells, StringTable.GetString228())),
                 Method = Cell(cells, StringTable.GetString229()),
                 Type = Cell(cells, StringTable.GetString230()).ToUpperInvariant()
-            }, IsInternalFlag(Cell(cells, StringTable.GetString231())), ParseInt(Cell(cells, StringTable.GetString232())), ValueParsing.A(Cell(cells, StringTable.GetString233())), ValueParsing.A(Cell(cells, StringTable.GetString234()))));
+            }, IsInternalFlag(Cell(cells, StringTable.GetString231())), ParseInt(Cell(cells, StringTable.GetString232())), ValueParsing.Number(Cell(cells, StringTable.GetString233())), ValueParsing.Number(Cell(cells, StringTable.GetString234()))));
         }
         List<string> notes = [];
         if (skipped.Count > 0)
@@ -338,7 +338,7 @@ internal static partial class SigefParcelReader
         foreach (var (line, cells) in DataRows(lines, index))
         {
             var (start, end) = ParseLineEnds(Cell(cells, StringTable.GetString222()));
-            rows.Add(new SigefLimitRow(Cell(cells, StringTable.GetString223()).ToLowerInvariant(), Cell(cells, StringTable.GetString249()), Cell(cells, StringTable.GetString250()), Cell(cells, StringTable.GetString251()).ToUpperInvariant(), ValueParsing.A(Cell(cells, StringTable.GetString252())), ValueParsing.A(Cell(cells, StringTable.GetString253())), Cell(cells, StringTable.GetString254()), IsInternalFlag(Cell(cells, StringTable.GetString231())), ParseInt(Cell(cells, StringTable.GetString232())), line, start?.Lon, start?.Lat, end?.Lon, end?.Lat));
+            rows.Add(new SigefLimitRow(Cell(cells, StringTable.GetString223()).ToLowerInvariant(), Cell(cells, StringTable.GetString249()), Cell(cells, StringTable.GetString250()), Cell(cells, StringTable.GetString251()).ToUpperInvariant(), ValueParsing.Number(Cell(cells, StringTable.GetString252())), ValueParsing.Number(Cell(cells, StringTable.GetString253())), Cell(cells, StringTable.GetString254()), IsInternalFlag(Cell(cells, StringTable.GetString231())), ParseInt(Cell(cells, StringTable.GetString232())), line, start?.Lon, start?.Lat, end?.Lon, end?.Lat));
         }
         List<string> notes = [];
         List<SigefParcel> parcels = [];
