@@ -43,7 +43,7 @@ public static partial class SigefParcelFiles
 		string name = Path.GetFileNameWithoutExtension(fileName);
 		// A file name containing a UUID is accepted without the keyword checks below.
 		if (UuidPattern().IsMatch(name)) return true;
-		string folded = ValueParsing.a(name);
+		string folded = ValueParsing.Fold(name);
 		return folded.Contains(StringTable.du(), StringComparison.Ordinal)
 			|| folded.Contains(StringTable.GetString362(), StringComparison.Ordinal)
 			|| folded.Contains(StringTable.GetString363(), StringComparison.Ordinal)

@@ -39,7 +39,7 @@ public static class ValueParsing
     public static bool IsParcelCode(string? text) => Guid.TryParse((text ?? string.Empty).Trim(), out _);
 
     /// <summary>Lower case without accents.</summary>
-    public static string a(string? text)
+    public static string Fold(string? text)
     {
         var decomposed = (text ?? string.Empty).ToLowerInvariant().Normalize(NormalizationForm.FormD);
         var sb = new StringBuilder(decomposed.Length);
@@ -52,7 +52,7 @@ public static class ValueParsing
     /// space, trimmed: "Código do Vértice" gives "codigo do vertice".</summary>
     public static string Sanitize(string? text)
     {
-        var folded = a(text);
+        var folded = Fold(text);
         var sb = new StringBuilder(folded.Length);
         foreach (var c in folded)
         {

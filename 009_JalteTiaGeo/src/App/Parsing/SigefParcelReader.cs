@@ -69,7 +69,7 @@ internal static partial class SigefParcelReader
 
     private static bool IsInternalFlag(string value)
     {
-        return ValueParsing.a(value).StartsWith(StringTable.GetString220(), StringComparison.Ordinal);
+        return ValueParsing.Fold(value).StartsWith(StringTable.GetString220(), StringComparison.Ordinal);
     }
 
     /// <summary>Inteiro (invariante) ou <see langword="null" />, se <paramref name="text" /> é vazio ou inválido.</summary>
