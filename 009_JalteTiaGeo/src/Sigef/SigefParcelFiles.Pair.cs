@@ -7,7 +7,7 @@ public static partial class SigefParcelFiles
 	/// CSV in the same folder of the opposite kind whose merge with it is recognised. Without a
 	/// partner the file comes back as read.
 	/// </summary>
-	private static SigefParcelFile A(SigefParcelFile file)
+	private static SigefParcelFile WithPartner(SigefParcelFile file)
 	{
 		if (file.Kind is not (SigefCsvKind.Vertices or SigefCsvKind.Limits) || !file.Recognized || file.Path.Length == 0)
 			return file;

@@ -62,7 +62,7 @@ public static partial class SigefParcelFiles
 			// memory.
 			if (info.Length > MaxNestedBytes)
 				return CreateFailedFile(fileName, path, SigefParcelFormat.Unknown, StringTable.El(), StringTable.EL());
-			return A(Read(fileName, File.ReadAllBytes(path), path));
+			return WithPartner(Read(fileName, File.ReadAllBytes(path), path));
 		}
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException)
 		{
