@@ -104,7 +104,7 @@ public static class PointChecks
                     issues.Add(new PointIssue(CheckSeverity.Error, CheckKind.Precision,
                         pt.Source, pt.Line, pt.Name,
                         Localization.StringTable.GetString1112() + h.ToString(Localization.StringTable.GetString1113(), invC) + Localization.StringTable.GetString1114() +
-                            A(limit) + Localization.StringTable.GetString1115() + m.ToString(Localization.StringTable.GetString1116(), invC) + Localization.StringTable.GetString1117()));
+                            LimitLabel(limit) + Localization.StringTable.GetString1115() + m.ToString(Localization.StringTable.GetString1116(), invC) + Localization.StringTable.GetString1117()));
                         
                     break;
             }
@@ -153,15 +153,15 @@ public static class PointChecks
             {
                 // The centre is the per-axis median, not the mean, so a single typo far away does
                 // not move it toward itself.
-                var cx = A(from i in solved select positions[i].X);
-                var cy = A(from i in solved select positions[i].Y);
+                var cx = Median(from i in solved select positions[i].X);
+                var cy = Median(from i in solved select positions[i].Y);
 
                 var resid = solved.ToDictionary(
                     i => i, i => Math.Sqrt(
                         Math.Pow(positions[i].X - cx, 2) + 
                         Math.Pow(positions[i].Y - cy, 2)));
 
-                var med = A(resid.Values);
+                var med = Median(resid.Values);
                 // The threshold is ten times the median distance but never below 200. Example:
                 // median distance 15 gives max(200, 150) = 200; median distance 40 gives 400.
                 var limit = Math.Max(OutlierMinimum, OutlierFactor * med);
@@ -188,7 +188,7 @@ public static class PointChecks
     /// Anything other than natural or inaccessible gets the artificial label, matching the default
     /// limit chosen in Run.
     /// </summary>
-    private static string A(LimitType c) =>
+    private static string LimitLabel(LimitType c) =>
         c switch
         {
             LimitType.Natural    => Localization.StringTable.GetString1127(),
@@ -196,7 +196,7 @@ public static class PointChecks
             _              => Localization.StringTable.GetString1129()
         };
     
-    private static double A(IEnumerable<double> c)
+    private static double Median(IEnumerable<double> c)
     {
         var d = c.Order().ToList();
 
