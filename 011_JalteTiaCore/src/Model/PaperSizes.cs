@@ -18,11 +18,11 @@ public sealed record PaperSize(
 public static class PaperSizes
 {
     /// <summary>
-    /// Side margin in mm, applied left and right by A() to every WithMargins entry.
+    /// Side margin in mm, applied left and right by Margined() to every WithMargins entry.
     /// </summary>
     public const double PdfSideMargin = 5.0;
     /// <summary>
-    /// Edge margin in mm, applied bottom and top by A(); a 297 x 420 sheet keeps a 287 x 386
+    /// Edge margin in mm, applied bottom and top by Margined(); a 297 x 420 sheet keeps a 287 x 386
     /// printable area.
     /// </summary>
     public const double PdfEdgeMargin = 17.0;
@@ -30,7 +30,7 @@ public static class PaperSizes
     /// <summary>
     /// Builds a paper with the fixed margins, so HasMargins is true for every entry it makes.
     /// </summary>
-    private static PaperSize A(string name, string display, double width, double height) =>
+    private static PaperSize Margined(string name, string display, double width, double height) =>
         new(name, display, width, height, MarginLeft: PdfSideMargin, MarginBottom: PdfEdgeMargin, MarginRight: PdfSideMargin, MarginTop: PdfEdgeMargin);
 
     /// <summary>
@@ -64,24 +64,24 @@ public static class PaperSizes
     /// </summary>
     public static IReadOnlyList<PaperSize> WithMargins { get; } = new[]
     {
-        A(Strings.PaperIsoA0Margin, Strings.PaperIsoA0MarginName, 841, 1189),
-        A(Strings.PaperIsoA0Landscape, Strings.PaperIsoA0LandscapeName, 841, 594),
-        A(Strings.PaperIsoA1Landscape, Strings.PaperIsoA1LandscapeName, 594, 841),
-        A(Strings.PaperIsoA1, Strings.PaperIsoA1Name1, 594, 420),
-        A(Strings.PaperIsoA2Landscape, Strings.PaperIsoA2LandscapeName, 420, 594),
-        A(Strings.PaperIsoA2, Strings.PaperIsoA2Name1, 420, 297),
-        A(Strings.PaperIsoA3Landscape, Strings.PaperIsoA3LandscapeName, 297, 420),
-        A(Strings.PaperIsoA3, Strings.PaperIsoA3Name1, 297, 210),
-        A(Strings.PaperIsoA4Landscape, Strings.PaperIsoA4LandscapeName, 210, 297),
-        A(Strings.PaperAnsiALandscape, Strings.PaperAnsiALandscapeName, 279.4, 215.9),
-        A(Strings.PaperAnsiAPortrait, Strings.PaperAnsiAPortraitName, 215.9, 279.4),
-        A(Strings.PaperAnsiBLandscape, Strings.PaperAnsiBLandscapeName, 431.8, 279.4),
-        A(Strings.PaperAnsiBPortrait, Strings.PaperAnsiBPortraitName, 279.4, 431.8),
-        A(Strings.PaperAnsiCLandscape, Strings.PaperAnsiCLandscapeName, 558.8, 431.8),
-        A(Strings.PaperAnsiCPortrait, Strings.PaperAnsiCPortraitName, 431.8, 558.8),
-        A(Strings.PaperAnsiDLandscape, Strings.PaperAnsiDLandscapeName, 863.6, 558.8),
-        A(Strings.PaperAnsiDPortrait, Strings.PaperAnsiDPortraitName, 558.8, 863.6),
-        A(Strings.PaperAnsiELandscape, Strings.PaperAnsiELandscapeName, 863.6, 1117.6),
+        Margined(Strings.PaperIsoA0Margin, Strings.PaperIsoA0MarginName, 841, 1189),
+        Margined(Strings.PaperIsoA0Landscape, Strings.PaperIsoA0LandscapeName, 841, 594),
+        Margined(Strings.PaperIsoA1Landscape, Strings.PaperIsoA1LandscapeName, 594, 841),
+        Margined(Strings.PaperIsoA1, Strings.PaperIsoA1Name1, 594, 420),
+        Margined(Strings.PaperIsoA2Landscape, Strings.PaperIsoA2LandscapeName, 420, 594),
+        Margined(Strings.PaperIsoA2, Strings.PaperIsoA2Name1, 420, 297),
+        Margined(Strings.PaperIsoA3Landscape, Strings.PaperIsoA3LandscapeName, 297, 420),
+        Margined(Strings.PaperIsoA3, Strings.PaperIsoA3Name1, 297, 210),
+        Margined(Strings.PaperIsoA4Landscape, Strings.PaperIsoA4LandscapeName, 210, 297),
+        Margined(Strings.PaperAnsiALandscape, Strings.PaperAnsiALandscapeName, 279.4, 215.9),
+        Margined(Strings.PaperAnsiAPortrait, Strings.PaperAnsiAPortraitName, 215.9, 279.4),
+        Margined(Strings.PaperAnsiBLandscape, Strings.PaperAnsiBLandscapeName, 431.8, 279.4),
+        Margined(Strings.PaperAnsiBPortrait, Strings.PaperAnsiBPortraitName, 279.4, 431.8),
+        Margined(Strings.PaperAnsiCLandscape, Strings.PaperAnsiCLandscapeName, 558.8, 431.8),
+        Margined(Strings.PaperAnsiCPortrait, Strings.PaperAnsiCPortraitName, 431.8, 558.8),
+        Margined(Strings.PaperAnsiDLandscape, Strings.PaperAnsiDLandscapeName, 863.6, 558.8),
+        Margined(Strings.PaperAnsiDPortrait, Strings.PaperAnsiDPortraitName, 558.8, 863.6),
+        Margined(Strings.PaperAnsiELandscape, Strings.PaperAnsiELandscapeName, 863.6, 1117.6),
     };
 
     /// <summary>
