@@ -137,7 +137,7 @@ public static class AreaGeoJson
         AreaFieldDef? areaDef = layer.Fields.FirstOrDefault(d => d.Field == layer.AreaField);
         // An explicit uf argument overrides the feature's own value. Any result that is not
         // exactly two characters is stored as empty.
-        string ufUpper = ufAlvo?.ToUpperInvariant() ?? Val(MuniciipioGeoJson.CampoUf).ToUpperInvariant();
+        string ufUpper = ufAlvo?.ToUpperInvariant() ?? Val(MunicipioGeoJson.CampoUf).ToUpperInvariant();
         return new AreaFeature
         {
             LayerId = layer.Id,
