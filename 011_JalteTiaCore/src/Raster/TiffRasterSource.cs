@@ -164,15 +164,15 @@ public sealed class TiffRasterSource : IRasterSource, IDisposable
             var by = y / d.BlockHeight;
             var r = y - by * d.BlockHeight;
             var row = new byte[(long)d.BlocksAcross * d.BlockWidth * spp];
-            for (var bxOf = 0; bxOf < d.BlocksAcross; bxOf++)
+            for (var bx = 0; bx < d.BlocksAcross; bx++)
             {
-                var index = TiffFile.BlockIndex(d, bxOf, by, 0);
+                var index = TiffFile.BlockIndex(d, bx, by, 0);
                 if (index < 0 || index >= d.Offsets.Length || index >= d.ByteCounts.Length) continue;
                 var pos = d.Offsets[index] + (long)r * d.BlockWidth * spp;
                 var read = (int)Math.Min(scratch.Length, Math.Max(0L, d.Offsets[index] + d.ByteCounts[index] - pos));
                 if (read <= 0) continue;                             // unwritten block: blank
                 Tiff.ReadAt(pos, scratch.AsSpan(0, read));
-                scratch.AsSpan(0, read).CopyTo(row.AsSpan(bxOf * d.BlockWidth * spp));
+                scratch.AsSpan(0, read).CopyTo(row.AsSpan(bx * d.BlockWidth * spp));
             }
             var gray = d.Photometric is 0 or 1;                      // grayscale repeats its sample
             for (var i = 0; i < width; i++)
