@@ -30,7 +30,7 @@ public sealed class AreaCommand : EditorCommand
                         return (System.Math.PI * circle.Radius * circle.Radius, aho.aqe.adG() + session.Rtos(System.Math.PI * circle.Radius * circle.Radius) + aho.aqe.adg() + session.Rtos(2.0 * System.Math.PI * circle.Radius));
                     case Polyline polyline:
                     {
-                        var (area, perimeter) = BN.A(polyline);
+                        var (area, perimeter) = PolygonMeasure.AreaAndPerimeter(polyline);
                         // The signed area depends on vertex order, so its absolute value is both
                         // reported and returned for the running total.
                         return (System.Math.Abs(area), $"{aho.aqe.adG()}{session.Rtos(System.Math.Abs(area))}{aho.aqe.S()}{(polyline.IsClosed ? aho.aqe.adH() : aho.aqe.bV())}{aho.aqe.adh()}{session.Rtos(perimeter)}");
@@ -87,7 +87,7 @@ public sealed class AreaCommand : EditorCommand
             }
             // Reached only when the prompt ends without a point, keyword or cancel, which
             // AllowNone permits only with three or more corners.
-            var (area, perimeter) = BN.A(corners);
+            var (area, perimeter) = PolygonMeasure.AreaAndPerimeter(corners);
             return (System.Math.Abs(area), $"{aho.aqe.adG()}{session.Rtos(System.Math.Abs(area))}{aho.aqe.adJ()}{session.Rtos(perimeter)}");
         }
     }
