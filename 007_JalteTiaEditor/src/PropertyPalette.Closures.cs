@@ -37,18 +37,18 @@ public static partial class PropertyPalette
         private string B(double value) => FormatDistance(value);
 
         /// <summary>The state the dimension rows share: the dimension, its effective style and the text position.</summary>
-        private sealed class s
+        private sealed class DimensionScope
         {
-            public Dimension bpO = null!;
-            public Builder bpo = null!;
-            public DimensionStyle bpP = null!;
-            public Vector3d bpp;
+            public Dimension dimension = null!;
+            public Builder builder = null!;
+            public DimensionStyle effectiveStyle = null!;
+            public Vector3d textPosition;
             public int bpq;
             public int bpQ;
 
-            private string Value(string variable) => Convert.ToString(bpP[variable], CultureInfo.InvariantCulture) ?? string.Empty;
+            private string Value(string variable) => Convert.ToString(effectiveStyle[variable], CultureInfo.InvariantCulture) ?? string.Empty;
 
-            private (string, Action) Set(string variable, object value) => (null!, () => bpO.Overrides[variable] = value);
+            private (string, Action) Set(string variable, object value) => (null!, () => dimension.Overrides[variable] = value);
 
             private Func<string, (string, Action)>? Setter(string variable, bool readOnly) =>
                 readOnly ? null : text => Set(variable, text.Trim());
@@ -57,7 +57,7 @@ public static partial class PropertyPalette
             public void A(string category, string name, string variable, bool readOnly, bool hidden)
             {
                 if (hidden) return;
-                bpo.AddRow(category, name, bpP.On(variable) ? aho.aqe.Bx() : aho.aqe.BX(),
+                builder.AddRow(category, name, effectiveStyle.On(variable) ? aho.aqe.Bx() : aho.aqe.BX(),
                     readOnly ? null : text => Set(variable, string.Equals(text.Trim(), aho.aqe.Bx(), StringComparison.OrdinalIgnoreCase) ? 1 : 0),
                     new[] { aho.aqe.Bx(), aho.aqe.BX() }, false);
             }
@@ -66,8 +66,8 @@ public static partial class PropertyPalette
             public void A(string category, string name, string variable, IReadOnlyList<string> options, bool readOnly, bool hidden)
             {
                 if (hidden) return;
-                int index = bpP.Int(variable);
-                bpo.AddRow(category, name, index >= 0 && index < options.Count ? options[index] : Value(variable),
+                int index = effectiveStyle.Int(variable);
+                builder.AddRow(category, name, index >= 0 && index < options.Count ? options[index] : Value(variable),
                     readOnly ? null : text => options.ToList().IndexOf(text.Trim()) is var i and >= 0 ? Set(variable, i) : default,
                     options, false);
             }
@@ -76,126 +76,126 @@ public static partial class PropertyPalette
             public void A(string category, string name, string variable, (int Value, string Label)[] choices, bool readOnly = false, bool hidden = false)
             {
                 if (hidden) return;
-                int current = bpP.Int(variable);
-                bpo.AddRow(category, name, choices.FirstOrDefault(c => c.Value == current).Label ?? Value(variable),
+                int current = effectiveStyle.Int(variable);
+                builder.AddRow(category, name, choices.FirstOrDefault(c => c.Value == current).Label ?? Value(variable),
                     readOnly ? null : text => choices.FirstOrDefault(c => c.Label == text.Trim()) is { Label: not null } c ? Set(variable, c.Value) : default,
                     choices.Select(c => c.Label).ToList(), false);
             }
 
             /// <summary>A distance variable.</summary>
             public void A(string category, string name, string variable) =>
-                bpo.DistanceRow(category, name, bpP.Real(variable), v => bpO.Overrides[variable] = v, false);
+                builder.DistanceRow(category, name, effectiveStyle.Real(variable), v => dimension.Overrides[variable] = v, false);
 
             /// <summary>A scale variable.</summary>
             public void a(string category, string name, string variable) =>
-                bpo.ScaleRow(category, name, bpP.Real(variable), v => bpO.Overrides[variable] = v, false);
+                builder.ScaleRow(category, name, effectiveStyle.Real(variable), v => dimension.Overrides[variable] = v, false);
 
             /// <summary>A text variable.</summary>
             public void B(string category, string name, string variable) =>
-                bpo.AddRow(category, name, Value(variable), Setter(variable, false), null, false);
+                builder.AddRow(category, name, Value(variable), Setter(variable, false), null, false);
 
             /// <summary>A text variable shown under another's name (or its own when none).</summary>
             public void b(string category, string name, string? variable) =>
-                bpo.AddRow(category, name, variable is null ? string.Empty : Value(variable), variable is null ? null : Setter(variable, false), null, false);
+                builder.AddRow(category, name, variable is null ? string.Empty : Value(variable), variable is null ? null : Setter(variable, false), null, false);
 
             /// <summary>A text variable with a fallback shown when empty.</summary>
             public void A(string category, string name, string variable, string fallback, bool readOnly) =>
-                bpo.AddRow(category, name, Value(variable) is { Length: > 0 } v ? v : fallback, Setter(variable, readOnly), null, false);
+                builder.AddRow(category, name, Value(variable) is { Length: > 0 } v ? v : fallback, Setter(variable, readOnly), null, false);
 
             /// <summary>A prefix/suffix pair of a variable.</summary>
             public void A(string category, string name, string variable, string fallback, string? prefix, string? suffix, bool readOnly) =>
-                bpo.AddRow(category, name, (prefix ?? string.Empty) + (Value(variable) is { Length: > 0 } v ? v : fallback) + (suffix ?? string.Empty), Setter(variable, readOnly), null, false);
+                builder.AddRow(category, name, (prefix ?? string.Empty) + (Value(variable) is { Length: > 0 } v ? v : fallback) + (suffix ?? string.Empty), Setter(variable, readOnly), null, false);
 
             /// <summary>An integer variable from <paramref name="min"/> to <paramref name="max"/>.</summary>
             public void A(string category, string name, string variable, int min, int max, bool readOnly, string format) =>
-                bpo.AddRow(category, name, bpP.Int(variable).ToString(CultureInfo.InvariantCulture),
+                builder.AddRow(category, name, effectiveStyle.Int(variable).ToString(CultureInfo.InvariantCulture),
                     readOnly ? null : text => int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) && v >= min && v <= max ? Set(variable, v) : default,
                     null, false);
 
             // Setters the dimension's own rows use.
             public (string, Action) A(string text) =>
-                bpo.document.DimensionStyles[text.Trim()] is { } style ? (null!, () => bpO.StyleName = style.Name) : default;
+                builder.document.DimensionStyles[text.Trim()] is { } style ? (null!, () => dimension.StyleName = style.Name) : default;
             public (string, Action) a(string text) => Set(nameof(a), text.Trim());
             public (string, Action) B(string text) => Set(nameof(B), text.Trim());
             public (string, Action) b(string text) => Set(nameof(b), text.Trim());
-            public (string, Action) C(string text) => (null!, () => bpO.TextOverride = text);
+            public (string, Action) C(string text) => (null!, () => dimension.TextOverride = text);
             public (string, Action) D(string text) => Set(nameof(D), text);
             public (string, Action) E(string text) => Set(nameof(E), text.Trim());
             public (string, Action) c(string text) => text.Trim().Length == 1 ? Set(nameof(c), (int)text.Trim()[0]) : default;
             public (string, Action) d(string text) => Set(nameof(d), text);
             /// <summary>A flag row with its own setter; read-only when <paramref name="readOnly"/>.</summary>
             public void A(string category, string name, bool value, Action<bool> set, bool readOnly) =>
-                bpo.BoolRow(category, name, value, readOnly ? null : set);
+                builder.BoolRow(category, name, value, readOnly ? null : set);
 
             // Zero-suppression bits of the tolerance values (4 and 8), of the primary and the alternate units.
-            public void A(bool on) => bpO.Overrides[nameof(bpQ)] = on ? bpQ | 4 : bpQ & ~4;
-            public void a(bool on) => bpO.Overrides[nameof(bpQ)] = on ? bpQ | 8 : bpQ & ~8;
-            public void B(bool on) => bpO.Overrides[nameof(bpq)] = on ? bpq | 4 : bpq & ~4;
-            public void b(bool on) => bpO.Overrides[nameof(bpq)] = on ? bpq | 8 : bpq & ~8;
-            public void A(double x) => bpO.TextLocation = new Vector3d(x, bpp.Y, bpp.Z);
-            public void a(double y) => bpO.TextLocation = new Vector3d(bpp.X, y, bpp.Z);
-            public void B(double rotation) => bpO.TextRotation = rotation;
+            public void A(bool on) => dimension.Overrides[nameof(bpQ)] = on ? bpQ | 4 : bpQ & ~4;
+            public void a(bool on) => dimension.Overrides[nameof(bpQ)] = on ? bpQ | 8 : bpQ & ~8;
+            public void B(bool on) => dimension.Overrides[nameof(bpq)] = on ? bpq | 4 : bpq & ~4;
+            public void b(bool on) => dimension.Overrides[nameof(bpq)] = on ? bpq | 8 : bpq & ~8;
+            public void A(double x) => dimension.TextLocation = new Vector3d(x, textPosition.Y, textPosition.Z);
+            public void a(double y) => dimension.TextLocation = new Vector3d(textPosition.X, y, textPosition.Z);
+            public void B(double rotation) => dimension.TextRotation = rotation;
         }
 
         /// <summary>The radial rows' state: the shared scope and the signed centre-mark size.</summary>
         private sealed class z
         {
-            public s bQO = null!;
-            public double bQn;
-            public (string, Action) A(string text) => (null!, () => bQO.bpO.Overrides[nameof(z)] = text.Trim());
+            public DimensionScope scope = null!;
+            public double centerMark;
+            public (string, Action) A(string text) => (null!, () => scope.dimension.Overrides[nameof(z)] = text.Trim());
             public (string, Action) a(string text) => double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
-                ? (null!, () => bQO.bpO.Overrides[nameof(z)] = Math.Sign(bQn == 0 ? 1 : bQn) * Math.Abs(v)) : default;
+                ? (null!, () => scope.dimension.Overrides[nameof(z)] = Math.Sign(centerMark == 0 ? 1 : centerMark) * Math.Abs(v)) : default;
         }
 
         /// <summary>The alternate-unit rows' state: the shared scope and the zero-suppression bits.</summary>
         private sealed class aD
         {
-            public s bQW = null!;
-            public int bQv;
-            public void A(bool on) => bQW.bpO.Overrides[nameof(aD)] = on ? bQv | 4 : bQv & ~4;
-            public void a(bool on) => bQW.bpO.Overrides[nameof(aD)] = on ? bQv | 8 : bQv & ~8;
+            public DimensionScope scope = null!;
+            public int zeroSuppression;
+            public void A(bool on) => scope.dimension.Overrides[nameof(aD)] = on ? zeroSuppression | 4 : zeroSuppression & ~4;
+            public void a(bool on) => scope.dimension.Overrides[nameof(aD)] = on ? zeroSuppression | 8 : zeroSuppression & ~8;
         }
 
         /// <summary>The raster image rows' state.</summary>
-        private sealed class ah
+        private sealed class ImageState
         {
-            public Builder bqJ = null!;
-            public RasterImage bqj = null!;
-            public double bqk, bqL, bqK;
-            public void A(string name, int value, Action<int> set) => bqJ.A(bqJ.owner is RasterImage ? aho.aqe.BW() : aho.aqe.BW(), name, value, set);
-            public void A(int brightness) => bqj.Brightness = brightness;
-            public void a(int contrast) => bqj.Contrast = contrast;
-            public void B(int fade) => bqj.Fade = fade;
-            public void A(Vector3d at) => bqj.InsertPoint = at;
+            public Builder builder = null!;
+            public RasterImage image = null!;
+            public double currentWidth, currentHeight, currentRotation;
+            public void A(string name, int value, Action<int> set) => builder.A(builder.owner is RasterImage ? aho.aqe.BW() : aho.aqe.BW(), name, value, set);
+            public void A(int brightness) => image.Brightness = brightness;
+            public void a(int contrast) => image.Contrast = contrast;
+            public void B(int fade) => image.Fade = fade;
+            public void A(Vector3d at) => image.InsertPoint = at;
             public void a(double rotation)
             {
-                double turn = rotation - bqK;
-                bqj.UVector = Rotate(bqj.UVector, turn);
-                bqj.VVector = Rotate(bqj.VVector, turn);
+                double turn = rotation - currentRotation;
+                image.UVector = Rotate(image.UVector, turn);
+                image.VVector = Rotate(image.VVector, turn);
             }
-            public void B(double width) { if (bqj.PixelWidth > 0 && bqk > 0) bqj.UVector = bqj.UVector * (width / bqk); }
-            public void b(double height) { if (bqj.PixelHeight > 0 && bqL > 0) bqj.VVector = bqj.VVector * (height / bqL); }
-            public void C(double scale) { if (bqk > 0) { bqj.UVector = bqj.UVector * (scale / bqk); bqj.VVector = bqj.VVector * (scale / bqk); } }
-            public void A(bool show) => bqj.ShowImage = show;
-            public void a(bool clip) => bqj.ClippingOn = clip;
-            public void B(bool transparent) => bqj.Transparent = transparent;
+            public void B(double width) { if (image.PixelWidth > 0 && currentWidth > 0) image.UVector = image.UVector * (width / currentWidth); }
+            public void b(double height) { if (image.PixelHeight > 0 && currentHeight > 0) image.VVector = image.VVector * (height / currentHeight); }
+            public void C(double scale) { if (currentWidth > 0) { image.UVector = image.UVector * (scale / currentWidth); image.VVector = image.VVector * (scale / currentWidth); } }
+            public void A(bool show) => image.ShowImage = show;
+            public void a(bool clip) => image.ClippingOn = clip;
+            public void B(bool transparent) => image.Transparent = transparent;
             private static Vector3d Rotate(Vector3d v, double a) => new(v.X * Math.Cos(a) - v.Y * Math.Sin(a), v.X * Math.Sin(a) + v.Y * Math.Cos(a), v.Z);
         }
 
         /// <summary>The paper viewport rows' state.</summary>
-        private sealed class aJ
+        private sealed class ViewportState
         {
-            public PaperViewport bqN = null!;
-            public void A(Vector3d center) => bqN.Center = center;
-            public void A(double height) => bqN.Height = height;
-            public void a(double width) => bqN.Width = width;
-            public void A(bool on) => bqN.IsOn = on;
-            public void a(bool locked) => bqN.DisplayLocked = locked;
-            public bool A((string DisplayName, double Value) choice) => Math.Abs(choice.Value - bqN.Scale) < 1e-9;
+            public PaperViewport viewport = null!;
+            public void A(Vector3d center) => viewport.Center = center;
+            public void A(double height) => viewport.Height = height;
+            public void a(double width) => viewport.Width = width;
+            public void A(bool on) => viewport.IsOn = on;
+            public void a(bool locked) => viewport.DisplayLocked = locked;
+            public bool A((string DisplayName, double Value) choice) => Math.Abs(choice.Value - viewport.Scale) < 1e-9;
             public (string, Action) A(string text) =>
-                ScaleChoices.FirstOrDefault(c => c.DisplayName == text.Trim()) is { DisplayName: not null } c ? (null!, () => bqN.Scale = c.Value) : default;
+                ScaleChoices.FirstOrDefault(c => c.DisplayName == text.Trim()) is { DisplayName: not null } c ? (null!, () => viewport.Scale = c.Value) : default;
             public (string, Action) a(string text) =>
-                double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) && v > 0 ? (null!, () => bqN.Scale = v) : default;
+                double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) && v > 0 ? (null!, () => viewport.Scale = v) : default;
         }
     }
 

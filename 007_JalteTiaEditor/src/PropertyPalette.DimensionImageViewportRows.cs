@@ -15,47 +15,47 @@ public static partial class PropertyPalette
     {
         private void AddDimensionRows(Dimension dimension)
         {
-            var scope = new s();
+            var scope = new DimensionScope();
 
-            scope.bpO = dimension;
-            scope.bpo = this;
+            scope.dimension = dimension;
+            scope.builder = this;
             // The effective style is resolved once against the drawing and every row below reads
             // from it, so edits to the style after this are not reflected until the rows are
             // rebuilt.
-            scope.bpP = scope.bpO.EffectiveStyle(document);
+            scope.effectiveStyle = scope.dimension.EffectiveStyle(document);
 
             // Radial and angular kinds hide or disable several rows below; both flags are computed
             // once to keep those branches consistent.
-            bool isRadial = scope.bpO.Type == DimensionType.Diameter || scope.bpO.Type == DimensionType.Radius;
-            bool isAngular = scope.bpO.Type == DimensionType.Angular || scope.bpO.Type == DimensionType.Angular3Point;
+            bool isRadial = scope.dimension.Type == DimensionType.Diameter || scope.dimension.Type == DimensionType.Radius;
+            bool isAngular = scope.dimension.Type == DimensionType.Angular || scope.dimension.Type == DimensionType.Angular3Point;
 
             int value;
             string separator, toleranceDisplay;
             bool hasTolerance, altToleranceDisabled;
-            this.A(aho.aqe.BW(), aho.aqe.BO(), scope.bpO.StyleName, new Func<string, (string, Action)>(scope.A), document.DimensionStyles.Select(static style => style.Name).ToList(), false);
+            this.A(aho.aqe.BW(), aho.aqe.BO(), scope.dimension.StyleName, new Func<string, (string, Action)>(scope.A), document.DimensionStyles.Select(static style => style.Name).ToList(), false);
             this.A(aho.aqe.BW(), aho.aqe.bZ(), aho.aqe.BX());
 
             if (isRadial)
             {
                 var radialScope = new z();
 
-                radialScope.bQO = scope;
-                radialScope.bQO.b(aho.aqe.Mv(), aho.aqe.MW(), null);
-                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.bK(), aho.aqe.Lt(), false, false);
-                radialScope.bQn = radialScope.bQO.bpP.Real(aho.aqe.Mw());
+                radialScope.scope = scope;
+                radialScope.scope.b(aho.aqe.Mv(), aho.aqe.MW(), null);
+                radialScope.scope.A(aho.aqe.bj(), aho.aqe.bK(), aho.aqe.Lt(), false, false);
+                radialScope.centerMark = radialScope.scope.effectiveStyle.Real(aho.aqe.Mw());
                 // The sign of the stored value picks the label: positive, negative or zero; the
                 // magnitude is shown in the next row.
-                this.A(aho.aqe.bj(), aho.aqe.MX(), radialScope.bQn > 0.0 ? aho.aqe.MY() : radialScope.bQn < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), new Func<string, (string, Action)>(radialScope.A), new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
-                this.A(aho.aqe.bj(), aho.aqe.My(), B(Math.Abs(radialScope.bQn)), new Func<string, (string, Action)>(radialScope.a), null, false);
-                radialScope.bQO.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
-                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), PrimaryChoices, true, false);
-                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
-                radialScope.bQO.a(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
-                radialScope.bQO.B(aho.aqe.bj(), aho.aqe.mD(), aho.aqe.md());
-                radialScope.bQO.a(aho.aqe.bj(), aho.aqe.mE(), aho.aqe.me());
-                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mF(), aho.aqe.mf(), false, false);
-                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
-                radialScope.bQO.A(aho.aqe.bj(), aho.aqe.mH(), aho.aqe.mh(), false, false);
+                this.A(aho.aqe.bj(), aho.aqe.MX(), radialScope.centerMark > 0.0 ? aho.aqe.MY() : radialScope.centerMark < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), new Func<string, (string, Action)>(radialScope.A), new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
+                this.A(aho.aqe.bj(), aho.aqe.My(), B(Math.Abs(radialScope.centerMark)), new Func<string, (string, Action)>(radialScope.a), null, false);
+                radialScope.scope.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
+                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), PrimaryChoices, true, false);
+                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
+                radialScope.scope.a(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
+                radialScope.scope.B(aho.aqe.bj(), aho.aqe.mD(), aho.aqe.md());
+                radialScope.scope.a(aho.aqe.bj(), aho.aqe.mE(), aho.aqe.me());
+                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mF(), aho.aqe.mf(), false, false);
+                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
+                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mH(), aho.aqe.mh(), false, false);
             }
             else
             {
@@ -74,13 +74,13 @@ public static partial class PropertyPalette
                 scope.A(aho.aqe.bj(), aho.aqe.mO(), aho.aqe.mo(), PrimaryChoices, true, false);
                 scope.A(aho.aqe.bj(), aho.aqe.mP(), aho.aqe.mp(), PrimaryChoices, true, false);
                 scope.A(aho.aqe.bj(), aho.aqe.mQ(), aho.aqe.mq(), SecondaryChoices, false, false);
-                scope.A(aho.aqe.bj(), aho.aqe.mR(), aho.aqe.mr(), !scope.bpP.On(aho.aqe.mq()), false);
+                scope.A(aho.aqe.bj(), aho.aqe.mR(), aho.aqe.mr(), !scope.effectiveStyle.On(aho.aqe.mq()), false);
                 scope.A(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
                 scope.A(aho.aqe.bj(), aho.aqe.mS(), aho.aqe.mf(), false, false);
                 scope.A(aho.aqe.bj(), aho.aqe.ms(), aho.aqe.mh(), false, false);
             }
 
-            value = scope.bpP.Int(aho.aqe.mT());
+            value = scope.effectiveStyle.Int(aho.aqe.mT());
             string colorSection = aho.aqe.bA(), colorName = aho.aqe.mt(), colorValue;
             // 1 and 0 are special values with their own labels; any other value is shown as an
             // indexed color.
@@ -93,7 +93,7 @@ public static partial class PropertyPalette
                     break;
                 // The index is clamped into 1 to 255 so an out-of-range stored value still maps to
                 // a valid indexed color.
-                default: colorValue = PropertyPalette.ColorText(CadColor.FromIndex(Math.Clamp(scope.bpP.Int(aho.aqe.mU()), 1, 255)));
+                default: colorValue = PropertyPalette.ColorText(CadColor.FromIndex(Math.Clamp(scope.effectiveStyle.Int(aho.aqe.mU()), 1, 255)));
                     break;
             }
             string noneLabel = aho.aqe.hu(), label = aho.aqe.mu();
@@ -103,7 +103,7 @@ public static partial class PropertyPalette
 
             if (!isAngular)
             {
-                switch (scope.bpP.Int(aho.aqe.mV()))
+                switch (scope.effectiveStyle.Int(aho.aqe.mV()))
                 {
                     case 1: label = aho.aqe.mv();
                         break;
@@ -138,22 +138,22 @@ public static partial class PropertyPalette
                 (3, aho.aqe.Nf()),
                 (4, aho.aqe.NG()),
             }, isRadial);
-            string styleSection = aho.aqe.bA(), styleName = aho.aqe.Bn(), styleValue = scope.bpP.Text(aho.aqe.Ng());
+            string styleSection = aho.aqe.bA(), styleName = aho.aqe.Bn(), styleValue = scope.effectiveStyle.Text(aho.aqe.Ng());
             Func<string, (string, Action)> styleChanged = new Func<string, (string, Action)>(scope.B);
             List<string> styleOptions = document.TextStyles.Select(static style => style.Name).ToList();
             this.A(styleSection, styleName, styleValue, styleChanged, styleOptions, false);
             scope.A(aho.aqe.bA(), aho.aqe.NH(), aho.aqe.Nh(), PrimaryChoices, false, isRadial);
             // The text location is used when set; otherwise the middle point stands in, so X and Y
             // always have a value.
-            scope.bpp = scope.bpO.TextLocation ?? scope.bpO.TextMiddlePoint;
-            this.A(aho.aqe.bA(), aho.aqe.NI(), scope.bpp.X, new Action<double>(scope.A), false);
-            this.A(aho.aqe.bA(), aho.aqe.Ni(), scope.bpp.Y, new Action<double>(scope.a), false);
-            this.A(aho.aqe.bA(), aho.aqe.NJ(), scope.bpO.TextRotation, new Action<double>(scope.B));
-            this.A(aho.aqe.bA(), aho.aqe.Nj(), scope.bpP.On(aho.aqe.NK()) ? aho.aqe.NL() : aho.aqe.Nk(), new Func<string, (string, Action)>(scope.b), new[] { aho.aqe.Nk(), aho.aqe.NL() }, false);
+            scope.textPosition = scope.dimension.TextLocation ?? scope.dimension.TextMiddlePoint;
+            this.A(aho.aqe.bA(), aho.aqe.NI(), scope.textPosition.X, new Action<double>(scope.A), false);
+            this.A(aho.aqe.bA(), aho.aqe.Ni(), scope.textPosition.Y, new Action<double>(scope.a), false);
+            this.A(aho.aqe.bA(), aho.aqe.NJ(), scope.dimension.TextRotation, new Action<double>(scope.B));
+            this.A(aho.aqe.bA(), aho.aqe.Nj(), scope.effectiveStyle.On(aho.aqe.NK()) ? aho.aqe.NL() : aho.aqe.Nk(), new Func<string, (string, Action)>(scope.b), new[] { aho.aqe.Nk(), aho.aqe.NL() }, false);
             // Angular dimensions format the measurement as an angle; all others go through the
             // linear formatter.
-            this.A(aho.aqe.bA(), aho.aqe.Cg(), isAngular ? this.aqm(scope.bpO.Measurement) : this.A(scope.bpO.Measurement));
-            this.A(aho.aqe.bA(), aho.aqe.CH(), scope.bpO.TextOverride, new Func<string, (string, Action)>(scope.C), null, false);
+            this.A(aho.aqe.bA(), aho.aqe.Cg(), isAngular ? this.aqm(scope.dimension.Measurement) : this.A(scope.dimension.Measurement));
+            this.A(aho.aqe.bA(), aho.aqe.CH(), scope.dimension.TextOverride, new Func<string, (string, Action)>(scope.C), null, false);
             scope.A(aho.aqe.jt(), aho.aqe.Nl(), aho.aqe.NM(), SecondaryChoices, false, false);
             if (!isRadial)
             {
@@ -176,7 +176,7 @@ public static partial class PropertyPalette
             }, false);
 
             // The stored integer is a character code and is shown as that single character.
-            separator = ((char)scope.bpP.Int(aho.aqe.I())).ToString();
+            separator = ((char)scope.effectiveStyle.Int(aho.aqe.I())).ToString();
             this.A(aho.aqe.NU(), aho.aqe.Nu(), separator, new Func<string, (string, Action)>(scope.c), new[] { aho.aqe.ao(), aho.aqe.hU(), aho.aqe.bn() }, false);
             scope.A(aho.aqe.NU(), aho.aqe.NV(), aho.aqe.Nv(), aho.aqe.Im(), false);
             if (isAngular)
@@ -195,7 +195,7 @@ public static partial class PropertyPalette
             {
                 if (!isRadial)
                 {
-                    this.A(aho.aqe.NU(), aho.aqe.nb(), scope.bpP.Text(aho.aqe.nC()), new Func<string, (string, Action)>(scope.D), null, false);
+                    this.A(aho.aqe.NU(), aho.aqe.nb(), scope.effectiveStyle.Text(aho.aqe.nC()), new Func<string, (string, Action)>(scope.D), null, false);
                 }
                 scope.A(aho.aqe.NU(), aho.aqe.nc(), aho.aqe.nD(), false, false);
                 scope.A(aho.aqe.NU(), aho.aqe.nd(), aho.aqe.nE(), false, true);
@@ -220,11 +220,11 @@ public static partial class PropertyPalette
             {
                 var altScope = new aD();
 
-                altScope.bQW = scope;
-                bool altEnabled = altScope.bQW.bpP.On(aho.aqe.nl());
-                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nm(), aho.aqe.nl(), SecondaryChoices, false, false);
+                altScope.scope = scope;
+                bool altEnabled = altScope.scope.effectiveStyle.On(aho.aqe.nl());
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nm(), aho.aqe.nl(), SecondaryChoices, false, false);
 
-                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nN(), aho.aqe.nn(), new[]
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nN(), aho.aqe.nn(), new[]
                 {
                     (1, aho.aqe.ng()),
                     (2, aho.aqe.nH()),
@@ -236,51 +236,51 @@ public static partial class PropertyPalette
                     (8, aho.aqe.nJ()),
                 }, !altEnabled);
 
-                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nP(), aho.aqe.np(), 0, 8, !altEnabled, aho.aqe.nL());
-                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nQ(), aho.aqe.nq(), !altEnabled, false);
-                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nR(), aho.aqe.nr(), !altEnabled, true);
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nP(), aho.aqe.np(), 0, 8, !altEnabled, aho.aqe.nL());
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nQ(), aho.aqe.nq(), !altEnabled, false);
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nR(), aho.aqe.nr(), !altEnabled, true);
 
                 if (!isRadial)
                 {
-                    altScope.bQW.A(aho.aqe.nM(), aho.aqe.nS(), aho.aqe.ns(), true, false);
+                    altScope.scope.A(aho.aqe.nM(), aho.aqe.nS(), aho.aqe.ns(), true, false);
                 }
-                altScope.bQv = altScope.bQW.bpP.Int(aho.aqe.nT());
+                altScope.zeroSuppression = altScope.scope.effectiveStyle.Int(aho.aqe.nT());
                 // Bits 4 and 8 of this integer drive two check boxes; bits 0 and 1 are read below
                 // as a two-bit code.
-                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nt(), (altScope.bQv & 4) != 0, new Action<bool>(altScope.A), !altEnabled);
-                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nU(), (altScope.bQv & 8) != 0, new Action<bool>(altScope.a), !altEnabled);
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nt(), (altScope.zeroSuppression & 4) != 0, new Action<bool>(altScope.A), !altEnabled);
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nU(), (altScope.zeroSuppression & 8) != 0, new Action<bool>(altScope.a), !altEnabled);
                 // The low two bits form a code from 0 to 3; code 0 counts as set for both rows, 2
                 // only for the first and 3 only for the second.
-                value = altScope.bQv & 3;
+                value = altScope.zeroSuppression & 3;
                 this.A(aho.aqe.nM(), aho.aqe.nu(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
-                value = altScope.bQv & 3;
+                value = altScope.zeroSuppression & 3;
                 this.A(aho.aqe.nM(), aho.aqe.nV(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
-                altScope.bQW.A(aho.aqe.nM(), aho.aqe.nv(), aho.aqe.nW(), aho.aqe.nw(), false);
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nv(), aho.aqe.nW(), aho.aqe.nw(), false);
                 if (!isRadial)
                 {
-                    this.A(aho.aqe.nM(), aho.aqe.nX(), altScope.bQW.bpP.Text(aho.aqe.nx()), new Func<string, (string, Action)>(altScope.bQW.d), null, false);
+                    this.A(aho.aqe.nM(), aho.aqe.nX(), altScope.scope.effectiveStyle.Text(aho.aqe.nx()), new Func<string, (string, Action)>(altScope.scope.d), null, false);
                 }
             }
 
             // The order of tests sets priority: the first flag wins outright; with the second flag
             // off, the sign of that real picks one of two labels; otherwise equal upper and lower
             // values, within 1e-12, pick the symmetric label.
-            toleranceDisplay = scope.bpP.On(aho.aqe.nY())
+            toleranceDisplay = scope.effectiveStyle.On(aho.aqe.nY())
                 ? aho.aqe.Ob()
-                : !scope.bpP.On(aho.aqe.ny())
-                ? scope.bpP.Real(aho.aqe.mZ()) < 0.0
+                : !scope.effectiveStyle.On(aho.aqe.ny())
+                ? scope.effectiveStyle.Real(aho.aqe.mZ()) < 0.0
                     ? aho.aqe.OB()
                     : aho.aqe.Mg()
-                : Math.Abs(scope.bpP.Real(aho.aqe.nZ()) - scope.bpP.Real(aho.aqe.nz())) < 1e-12
+                : Math.Abs(scope.effectiveStyle.Real(aho.aqe.nZ()) - scope.effectiveStyle.Real(aho.aqe.nz())) < 1e-12
                 ? aho.aqe.Oa()
                 : aho.aqe.OA();
             // Only the two labels without limits count as having no tolerance; every other choice
             // enables the limit rows.
             hasTolerance = toleranceDisplay != aho.aqe.Mg() && toleranceDisplay != aho.aqe.OB();
-            scope.bpq = scope.bpP.Int(aho.aqe.OC());
+            scope.bpq = scope.effectiveStyle.Int(aho.aqe.OC());
             // The alternate tolerance rows need alternate units on, tolerance present and a
             // non-angular dimension.
-            altToleranceDisabled = isAngular || !scope.bpP.On(aho.aqe.nl()) || !hasTolerance;
+            altToleranceDisabled = isAngular || !scope.effectiveStyle.On(aho.aqe.nl()) || !hasTolerance;
             if (!isAngular)
             {
                 // Same two-bit code as the alternate units above: 0 or 3 shows the first label.
@@ -300,7 +300,7 @@ public static partial class PropertyPalette
             scope.A(aho.aqe.Oc(), aho.aqe.OI(), aho.aqe.Oi(), 0, 8, !hasTolerance, aho.aqe.nL());
             // Bits 4 and 8 here map to the two check boxes below; the low two bits are decoded
             // only for non-angular dimensions.
-            scope.bpQ = scope.bpP.Int(aho.aqe.OJ());
+            scope.bpQ = scope.effectiveStyle.Int(aho.aqe.OJ());
             scope.A(aho.aqe.Oc(), aho.aqe.Oj(), (scope.bpQ & 4) != 0, new Action<bool>(scope.A), !hasTolerance);
             scope.A(aho.aqe.Oc(), aho.aqe.OK(), (scope.bpQ & 8) != 0, new Action<bool>(scope.a), !hasTolerance);
             if (!isAngular)
@@ -348,46 +348,46 @@ public static partial class PropertyPalette
 
         private void AddRasterImageRows(RasterImage image)
         {
-            var state = new ah();
+            var state = new ImageState();
 
-            state.bqJ = this;
-            state.bqj = image;
+            state.builder = this;
+            state.image = image;
 
-            state.A(aho.aqe.OP(), state.bqj.Brightness, new Action<int>(state.A));
-            state.A(aho.aqe.Op(), state.bqj.Contrast, new Action<int>(state.a));
-            state.A(aho.aqe.OQ(), state.bqj.Fade, new Action<int>(state.B));
+            state.A(aho.aqe.OP(), state.image.Brightness, new Action<int>(state.A));
+            state.A(aho.aqe.Op(), state.image.Contrast, new Action<int>(state.a));
+            state.A(aho.aqe.OQ(), state.image.Fade, new Action<int>(state.B));
 
             // Displayed size is vector length times pixel count, so a U vector of length 0.5 on
             // 200 pixels gives a width of 100.
-            state.bqk = state.bqj.UVector.Length * state.bqj.PixelWidth;
-            state.bqL = state.bqj.VVector.Length * state.bqj.PixelHeight;
+            state.currentWidth = state.image.UVector.Length * state.image.PixelWidth;
+            state.currentHeight = state.image.VVector.Length * state.image.PixelHeight;
             // Rotation comes from the U vector direction in the XY plane, in radians.
-            state.bqK = Math.Atan2(state.bqj.UVector.Y, state.bqj.UVector.X);
-            this.A(aho.aqe.bb(), new Func<string, string>(aif.bof.l), state.bqj.InsertPoint, new Action<Vector3d>(state.A));
-            this.A(aho.aqe.bb(), aho.aqe.bB(), state.bqK, new Action<double>(state.a));
-            this.A(aho.aqe.bb(), aho.aqe.BV(), state.bqk, new Action<double>(state.B), true);
-            this.A(aho.aqe.bb(), aho.aqe.Bv(), state.bqL, new Action<double>(state.b), true);
-            this.aqm(aho.aqe.bb(), aho.aqe.bf(), state.bqk, new Action<double>(state.C), true);
+            state.currentRotation = Math.Atan2(state.image.UVector.Y, state.image.UVector.X);
+            this.A(aho.aqe.bb(), new Func<string, string>(aif.bof.l), state.image.InsertPoint, new Action<Vector3d>(state.A));
+            this.A(aho.aqe.bb(), aho.aqe.bB(), state.currentRotation, new Action<double>(state.a));
+            this.A(aho.aqe.bb(), aho.aqe.BV(), state.currentWidth, new Action<double>(state.B), true);
+            this.A(aho.aqe.bb(), aho.aqe.Bv(), state.currentHeight, new Action<double>(state.b), true);
+            this.aqm(aho.aqe.bb(), aho.aqe.bf(), state.currentWidth, new Action<double>(state.C), true);
 
-            this.A(aho.aqe.BW(), aho.aqe.bE(), Path.GetFileNameWithoutExtension(state.bqj.FilePath));
-            this.A(aho.aqe.BW(), aho.aqe.Oq(), state.bqj.FilePath);
-            this.A(aho.aqe.BW(), aho.aqe.OR(), state.bqj.ShowImage, new Action<bool>(state.A));
-            this.A(aho.aqe.BW(), aho.aqe.Or(), state.bqj.ClippingOn, new Action<bool>(state.a));
-            this.A(aho.aqe.BW(), aho.aqe.OS(), state.bqj.Transparent, new Action<bool>(state.B));
+            this.A(aho.aqe.BW(), aho.aqe.bE(), Path.GetFileNameWithoutExtension(state.image.FilePath));
+            this.A(aho.aqe.BW(), aho.aqe.Oq(), state.image.FilePath);
+            this.A(aho.aqe.BW(), aho.aqe.OR(), state.image.ShowImage, new Action<bool>(state.A));
+            this.A(aho.aqe.BW(), aho.aqe.Or(), state.image.ClippingOn, new Action<bool>(state.a));
+            this.A(aho.aqe.BW(), aho.aqe.OS(), state.image.Transparent, new Action<bool>(state.B));
         }
 
         private void AddPaperViewportRows(PaperViewport viewport)
         {
-            var state = new aJ();
+            var state = new ViewportState();
 
-            state.bqN = viewport;
-            this.A(aho.aqe.bb(), new Func<string, string>(aif.bof.M), state.bqN.Center, new Action<Vector3d>(state.A));
-            this.A(aho.aqe.bb(), aho.aqe.Bv(), state.bqN.Height, new Action<double>(state.A), true);
-            this.A(aho.aqe.bb(), aho.aqe.BV(), state.bqN.Width, new Action<double>(state.a), true);
+            state.viewport = viewport;
+            this.A(aho.aqe.bb(), new Func<string, string>(aif.bof.M), state.viewport.Center, new Action<Vector3d>(state.A));
+            this.A(aho.aqe.bb(), aho.aqe.Bv(), state.viewport.Height, new Action<double>(state.A), true);
+            this.A(aho.aqe.bb(), aho.aqe.BV(), state.viewport.Width, new Action<double>(state.a), true);
 
-            this.A(aho.aqe.BW(), aho.aqe.Io(), state.bqN.IsOn, new Action<bool>(state.A));
+            this.A(aho.aqe.BW(), aho.aqe.Io(), state.viewport.IsOn, new Action<bool>(state.A));
             this.A(aho.aqe.BW(), aho.aqe.Os(), aho.aqe.BX());
-            this.A(aho.aqe.BW(), aho.aqe.OT(), state.bqN.DisplayLocked, new Action<bool>(state.a));
+            this.A(aho.aqe.BW(), aho.aqe.OT(), state.viewport.DisplayLocked, new Action<bool>(state.a));
             this.A(aho.aqe.BW(), aho.aqe.Ot(), document.Settings.AnnotationScale);
 
             // The current scale is looked up in the preset list; when no preset matches, the
@@ -395,10 +395,10 @@ public static partial class PropertyPalette
             string scaleText = ScaleChoices.FirstOrDefault(new Func<(string, double), bool>(state.A)).Item1;
             this.A(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), new Func<string, (string, Action)>(state.A), ScaleChoices.Select(static scale => scale.Item1).ToList(), false);
 
-            this.A(aho.aqe.BW(), aho.aqe.BZ(), state.bqN.Scale.ToString(aho.aqe.Ou(), System.Globalization.CultureInfo.InvariantCulture), new Func<string, (string, Action)>(state.a), null, false);
+            this.A(aho.aqe.BW(), aho.aqe.BZ(), state.viewport.Scale.ToString(aho.aqe.Ou(), System.Globalization.CultureInfo.InvariantCulture), new Func<string, (string, Action)>(state.a), null, false);
             this.A(aho.aqe.BW(), aho.aqe.OV(), aho.aqe.Bx());
             // Reports only whether any layer is frozen in this viewport, not which.
-            this.A(aho.aqe.BW(), aho.aqe.Ov(), state.bqN.FrozenLayers.Count > 0 ? aho.aqe.Bx() : aho.aqe.BX());
+            this.A(aho.aqe.BW(), aho.aqe.Ov(), state.viewport.FrozenLayers.Count > 0 ? aho.aqe.Bx() : aho.aqe.BX());
             this.A(aho.aqe.BW(), aho.aqe.OW(), aho.aqe.Ow());
             this.A(aho.aqe.BW(), aho.aqe.OX(), aho.aqe.Ox());
             this.A(aho.aqe.BW(), aho.aqe.OY(), aho.aqe.BX());

@@ -64,7 +64,7 @@ public static partial class PropertyPalette
         private sealed partial class HatchBackgroundEditor
         {
             /// <summary>The hatch whose background is edited.</summary>
-            public Hatch bpD = null!;
+            public Hatch hatch = null!;
         }
 
         private sealed class RealSetter

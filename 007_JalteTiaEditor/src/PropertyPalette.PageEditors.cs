@@ -42,12 +42,12 @@ namespace JalteTia.Editor
 
                     // The lambda captures the parsed colour, so the value applied is the one
                     // checked here, not one parsed again later.
-                    return valid ? Done(() => bpD.BackgroundColor = color) : Fail(Lang.BackgroundColorInvalid);
+                    return valid ? Done(() => hatch.BackgroundColor = color) : Fail(Lang.BackgroundColorInvalid);
                 }
 
                 internal void Clear()
                 {
-                    bpD.BackgroundColor = null;
+                    hatch.BackgroundColor = null;
                 }
             }
 
