@@ -9,32 +9,10 @@ public static partial class PropertyPalette
 {
     private sealed partial class Builder
     {
-        // The row forms the dimension, raster and viewport rows call by their short names.
-        private void A(string category, string name, string value) => AddRow(category, name, value);
-
-        private void A(string category, string name, string value, Func<string, (string, Action)>? parse, IReadOnlyList<string>? options, bool rebuild) =>
-            AddRow(category, name, value, parse, options, rebuild);
-
-        private void A(string category, string name, double value, Action<double>? set) => AngleRow(category, name, value, set);
-
-        private void A(string category, string name, double value, Action<double>? set, bool positive) => DistanceRow(category, name, value, set, positive);
-
-        private void aqm(string category, string name, double value, Action<double>? set, bool positive) => ScaleRow(category, name, value, set, positive);
-
-        private void A(string category, string name, bool value, Action<bool>? set) => BoolRow(category, name, value, set);
-
-        private void A(string category, Func<string, string> label, Vector3d value, Action<Vector3d>? set) => VectorRows(category, label, value, set);
-
-        private void A(string category, string name, int value, Action<int>? set) =>
+        /// <summary>An integer row; a typed whole number is applied through <paramref name="set"/>.</summary>
+        private void IntRow(string category, string name, int value, Action<int>? set) =>
             AddRow(category, name, value.ToString(CultureInfo.InvariantCulture),
                 set is null ? null : text => int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? Apply(() => set(v)) : default);
-
-        /// <summary>A measurement as the dimension shows it: distance, or angle for angular kinds.</summary>
-        private string A(double measurement) => FormatDistance(measurement);
-
-        private string aqm(double measurement) => FormatAngle(measurement);
-
-        private string B(double value) => FormatDistance(value);
 
         /// <summary>The state the dimension rows share: the dimension, its effective style and the text position.</summary>
         private sealed class DimensionScope
@@ -162,7 +140,7 @@ public static partial class PropertyPalette
             public Builder builder = null!;
             public RasterImage image = null!;
             public double currentWidth, currentHeight, currentRotation;
-            public void A(string name, int value, Action<int> set) => builder.A(builder.owner is RasterImage ? aho.aqe.BW() : aho.aqe.BW(), name, value, set);
+            public void A(string name, int value, Action<int> set) => builder.IntRow(builder.owner is RasterImage ? aho.aqe.BW() : aho.aqe.BW(), name, value, set);
             public void A(int brightness) => image.Brightness = brightness;
             public void a(int contrast) => image.Contrast = contrast;
             public void B(int fade) => image.Fade = fade;
@@ -200,12 +178,12 @@ public static partial class PropertyPalette
     }
 
     /// <summary>Axis captions of the raster and viewport position rows.</summary>
-    private static class aif
+    private static class AxisCaptions
     {
-        public static class bof
+        public static class Rows
         {
-            public static string l(string axis) => nameof(RasterImage) + " " + axis;
-            public static string M(string axis) => nameof(PaperViewport) + " " + axis;
+            public static string Image(string axis) => nameof(RasterImage) + " " + axis;
+            public static string Viewport(string axis) => nameof(PaperViewport) + " " + axis;
         }
     }
 }

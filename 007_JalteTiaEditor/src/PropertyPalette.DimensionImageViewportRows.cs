@@ -32,8 +32,8 @@ public static partial class PropertyPalette
             int value;
             string separator, toleranceDisplay;
             bool hasTolerance, altToleranceDisabled;
-            this.A(aho.aqe.BW(), aho.aqe.BO(), scope.dimension.StyleName, new Func<string, (string, Action)>(scope.A), document.DimensionStyles.Select(static style => style.Name).ToList(), false);
-            this.A(aho.aqe.BW(), aho.aqe.bZ(), aho.aqe.BX());
+            this.AddRow(aho.aqe.BW(), aho.aqe.BO(), scope.dimension.StyleName, new Func<string, (string, Action)>(scope.A), document.DimensionStyles.Select(static style => style.Name).ToList(), false);
+            this.AddRow(aho.aqe.BW(), aho.aqe.bZ(), aho.aqe.BX());
 
             if (isRadial)
             {
@@ -45,8 +45,8 @@ public static partial class PropertyPalette
                 radialScope.centerMark = radialScope.scope.effectiveStyle.Real(aho.aqe.Mw());
                 // The sign of the stored value picks the label: positive, negative or zero; the
                 // magnitude is shown in the next row.
-                this.A(aho.aqe.bj(), aho.aqe.MX(), radialScope.centerMark > 0.0 ? aho.aqe.MY() : radialScope.centerMark < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), new Func<string, (string, Action)>(radialScope.A), new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
-                this.A(aho.aqe.bj(), aho.aqe.My(), B(Math.Abs(radialScope.centerMark)), new Func<string, (string, Action)>(radialScope.a), null, false);
+                this.AddRow(aho.aqe.bj(), aho.aqe.MX(), radialScope.centerMark > 0.0 ? aho.aqe.MY() : radialScope.centerMark < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), new Func<string, (string, Action)>(radialScope.A), new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
+                this.AddRow(aho.aqe.bj(), aho.aqe.My(), FormatDistance(Math.Abs(radialScope.centerMark)), new Func<string, (string, Action)>(radialScope.a), null, false);
                 radialScope.scope.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
                 radialScope.scope.A(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), PrimaryChoices, true, false);
                 radialScope.scope.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
@@ -99,7 +99,7 @@ public static partial class PropertyPalette
             string noneLabel = aho.aqe.hu(), label = aho.aqe.mu();
             // The list starts with the two special labels, followed by the shared color names.
             string[] colorOptions = [noneLabel, label, .. ColorNames];
-            this.A(colorSection, colorName, colorValue, new Func<string, (string, Action)>(scope.a), colorOptions, false);
+            this.AddRow(colorSection, colorName, colorValue, new Func<string, (string, Action)>(scope.a), colorOptions, false);
 
             if (!isAngular)
             {
@@ -112,7 +112,7 @@ public static partial class PropertyPalette
                     default: label = aho.aqe.mw();
                         break;
                 }
-                this.A(aho.aqe.bA(), aho.aqe.mX(), label);
+                this.AddRow(aho.aqe.bA(), aho.aqe.mX(), label);
             }
 
             scope.A(aho.aqe.bA(), aho.aqe.mx(), aho.aqe.mY());
@@ -141,19 +141,19 @@ public static partial class PropertyPalette
             string styleSection = aho.aqe.bA(), styleName = aho.aqe.Bn(), styleValue = scope.effectiveStyle.Text(aho.aqe.Ng());
             Func<string, (string, Action)> styleChanged = new Func<string, (string, Action)>(scope.B);
             List<string> styleOptions = document.TextStyles.Select(static style => style.Name).ToList();
-            this.A(styleSection, styleName, styleValue, styleChanged, styleOptions, false);
+            this.AddRow(styleSection, styleName, styleValue, styleChanged, styleOptions, false);
             scope.A(aho.aqe.bA(), aho.aqe.NH(), aho.aqe.Nh(), PrimaryChoices, false, isRadial);
             // The text location is used when set; otherwise the middle point stands in, so X and Y
             // always have a value.
             scope.textPosition = scope.dimension.TextLocation ?? scope.dimension.TextMiddlePoint;
-            this.A(aho.aqe.bA(), aho.aqe.NI(), scope.textPosition.X, new Action<double>(scope.A), false);
-            this.A(aho.aqe.bA(), aho.aqe.Ni(), scope.textPosition.Y, new Action<double>(scope.a), false);
-            this.A(aho.aqe.bA(), aho.aqe.NJ(), scope.dimension.TextRotation, new Action<double>(scope.B));
-            this.A(aho.aqe.bA(), aho.aqe.Nj(), scope.effectiveStyle.On(aho.aqe.NK()) ? aho.aqe.NL() : aho.aqe.Nk(), new Func<string, (string, Action)>(scope.b), new[] { aho.aqe.Nk(), aho.aqe.NL() }, false);
+            this.DistanceRow(aho.aqe.bA(), aho.aqe.NI(), scope.textPosition.X, new Action<double>(scope.A), false);
+            this.DistanceRow(aho.aqe.bA(), aho.aqe.Ni(), scope.textPosition.Y, new Action<double>(scope.a), false);
+            this.AngleRow(aho.aqe.bA(), aho.aqe.NJ(), scope.dimension.TextRotation, new Action<double>(scope.B));
+            this.AddRow(aho.aqe.bA(), aho.aqe.Nj(), scope.effectiveStyle.On(aho.aqe.NK()) ? aho.aqe.NL() : aho.aqe.Nk(), new Func<string, (string, Action)>(scope.b), new[] { aho.aqe.Nk(), aho.aqe.NL() }, false);
             // Angular dimensions format the measurement as an angle; all others go through the
             // linear formatter.
-            this.A(aho.aqe.bA(), aho.aqe.Cg(), isAngular ? this.aqm(scope.dimension.Measurement) : this.A(scope.dimension.Measurement));
-            this.A(aho.aqe.bA(), aho.aqe.CH(), scope.dimension.TextOverride, new Func<string, (string, Action)>(scope.C), null, false);
+            this.AddRow(aho.aqe.bA(), aho.aqe.Cg(), isAngular ? this.FormatAngle(scope.dimension.Measurement) : this.FormatDistance(scope.dimension.Measurement));
+            this.AddRow(aho.aqe.bA(), aho.aqe.CH(), scope.dimension.TextOverride, new Func<string, (string, Action)>(scope.C), null, false);
             scope.A(aho.aqe.jt(), aho.aqe.Nl(), aho.aqe.NM(), SecondaryChoices, false, false);
             if (!isRadial)
             {
@@ -177,7 +177,7 @@ public static partial class PropertyPalette
 
             // The stored integer is a character code and is shown as that single character.
             separator = ((char)scope.effectiveStyle.Int(aho.aqe.I())).ToString();
-            this.A(aho.aqe.NU(), aho.aqe.Nu(), separator, new Func<string, (string, Action)>(scope.c), new[] { aho.aqe.ao(), aho.aqe.hU(), aho.aqe.bn() }, false);
+            this.AddRow(aho.aqe.NU(), aho.aqe.Nu(), separator, new Func<string, (string, Action)>(scope.c), new[] { aho.aqe.ao(), aho.aqe.hU(), aho.aqe.bn() }, false);
             scope.A(aho.aqe.NU(), aho.aqe.NV(), aho.aqe.Nv(), aho.aqe.Im(), false);
             if (isAngular)
             {
@@ -195,7 +195,7 @@ public static partial class PropertyPalette
             {
                 if (!isRadial)
                 {
-                    this.A(aho.aqe.NU(), aho.aqe.nb(), scope.effectiveStyle.Text(aho.aqe.nC()), new Func<string, (string, Action)>(scope.D), null, false);
+                    this.AddRow(aho.aqe.NU(), aho.aqe.nb(), scope.effectiveStyle.Text(aho.aqe.nC()), new Func<string, (string, Action)>(scope.D), null, false);
                 }
                 scope.A(aho.aqe.NU(), aho.aqe.nc(), aho.aqe.nD(), false, false);
                 scope.A(aho.aqe.NU(), aho.aqe.nd(), aho.aqe.nE(), false, true);
@@ -252,13 +252,13 @@ public static partial class PropertyPalette
                 // The low two bits form a code from 0 to 3; code 0 counts as set for both rows, 2
                 // only for the first and 3 only for the second.
                 value = altScope.zeroSuppression & 3;
-                this.A(aho.aqe.nM(), aho.aqe.nu(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
+                this.AddRow(aho.aqe.nM(), aho.aqe.nu(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
                 value = altScope.zeroSuppression & 3;
-                this.A(aho.aqe.nM(), aho.aqe.nV(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
+                this.AddRow(aho.aqe.nM(), aho.aqe.nV(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
                 altScope.scope.A(aho.aqe.nM(), aho.aqe.nv(), aho.aqe.nW(), aho.aqe.nw(), false);
                 if (!isRadial)
                 {
-                    this.A(aho.aqe.nM(), aho.aqe.nX(), altScope.scope.effectiveStyle.Text(aho.aqe.nx()), new Func<string, (string, Action)>(altScope.scope.d), null, false);
+                    this.AddRow(aho.aqe.nM(), aho.aqe.nX(), altScope.scope.effectiveStyle.Text(aho.aqe.nx()), new Func<string, (string, Action)>(altScope.scope.d), null, false);
                 }
             }
 
@@ -285,10 +285,10 @@ public static partial class PropertyPalette
             {
                 // Same two-bit code as the alternate units above: 0 or 3 shows the first label.
                 value = scope.bpq & 3;
-                this.A(aho.aqe.Oc(), aho.aqe.OD(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
+                this.AddRow(aho.aqe.Oc(), aho.aqe.OD(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
             }
-            this.A(aho.aqe.Oc(), aho.aqe.Od(), aho.aqe.OE());
-            this.A(aho.aqe.Oc(), aho.aqe.Oe(), toleranceDisplay, new Func<string, (string, Action)>(scope.E), new[] { aho.aqe.Mg(), aho.aqe.Oa(), aho.aqe.OA(), aho.aqe.Ob(), aho.aqe.OB() }, false);
+            this.AddRow(aho.aqe.Oc(), aho.aqe.Od(), aho.aqe.OE());
+            this.AddRow(aho.aqe.Oc(), aho.aqe.Oe(), toleranceDisplay, new Func<string, (string, Action)>(scope.E), new[] { aho.aqe.Mg(), aho.aqe.Oa(), aho.aqe.OA(), aho.aqe.Ob(), aho.aqe.OB() }, false);
             scope.A(aho.aqe.Oc(), aho.aqe.OF(), aho.aqe.nZ(), !hasTolerance, false);
             scope.A(aho.aqe.Oc(), aho.aqe.Of(), aho.aqe.nz(), !hasTolerance, false);
             scope.A(aho.aqe.Oc(), aho.aqe.OG(), aho.aqe.Og(), new[]
@@ -306,9 +306,9 @@ public static partial class PropertyPalette
             if (!isAngular)
             {
                 value = scope.bpQ & 3;
-                this.A(aho.aqe.Oc(), aho.aqe.Ok(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
+                this.AddRow(aho.aqe.Oc(), aho.aqe.Ok(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
                 value = scope.bpQ & 3;
-                this.A(aho.aqe.Oc(), aho.aqe.OL(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
+                this.AddRow(aho.aqe.Oc(), aho.aqe.OL(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
             }
             scope.A(aho.aqe.Oc(), aho.aqe.Ol(), aho.aqe.OM(), !hasTolerance, true);
             if (!isAngular)
@@ -317,7 +317,7 @@ public static partial class PropertyPalette
                 scope.A(aho.aqe.Oc(), aho.aqe.On(), (scope.bpq & 4) != 0, new Action<bool>(scope.B), altToleranceDisabled);
                 scope.A(aho.aqe.Oc(), aho.aqe.OO(), (scope.bpq & 8) != 0, new Action<bool>(scope.b), altToleranceDisabled);
                 value = scope.bpq & 3;
-                this.A(aho.aqe.Oc(), aho.aqe.Oo(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
+                this.AddRow(aho.aqe.Oc(), aho.aqe.Oo(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
             }
         }
 
@@ -363,17 +363,17 @@ public static partial class PropertyPalette
             state.currentHeight = state.image.VVector.Length * state.image.PixelHeight;
             // Rotation comes from the U vector direction in the XY plane, in radians.
             state.currentRotation = Math.Atan2(state.image.UVector.Y, state.image.UVector.X);
-            this.A(aho.aqe.bb(), new Func<string, string>(aif.bof.l), state.image.InsertPoint, new Action<Vector3d>(state.A));
-            this.A(aho.aqe.bb(), aho.aqe.bB(), state.currentRotation, new Action<double>(state.a));
-            this.A(aho.aqe.bb(), aho.aqe.BV(), state.currentWidth, new Action<double>(state.B), true);
-            this.A(aho.aqe.bb(), aho.aqe.Bv(), state.currentHeight, new Action<double>(state.b), true);
-            this.aqm(aho.aqe.bb(), aho.aqe.bf(), state.currentWidth, new Action<double>(state.C), true);
+            this.VectorRows(aho.aqe.bb(), new Func<string, string>(AxisCaptions.Rows.Image), state.image.InsertPoint, new Action<Vector3d>(state.A));
+            this.AngleRow(aho.aqe.bb(), aho.aqe.bB(), state.currentRotation, new Action<double>(state.a));
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.currentWidth, new Action<double>(state.B), true);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.currentHeight, new Action<double>(state.b), true);
+            this.ScaleRow(aho.aqe.bb(), aho.aqe.bf(), state.currentWidth, new Action<double>(state.C), true);
 
-            this.A(aho.aqe.BW(), aho.aqe.bE(), Path.GetFileNameWithoutExtension(state.image.FilePath));
-            this.A(aho.aqe.BW(), aho.aqe.Oq(), state.image.FilePath);
-            this.A(aho.aqe.BW(), aho.aqe.OR(), state.image.ShowImage, new Action<bool>(state.A));
-            this.A(aho.aqe.BW(), aho.aqe.Or(), state.image.ClippingOn, new Action<bool>(state.a));
-            this.A(aho.aqe.BW(), aho.aqe.OS(), state.image.Transparent, new Action<bool>(state.B));
+            this.AddRow(aho.aqe.BW(), aho.aqe.bE(), Path.GetFileNameWithoutExtension(state.image.FilePath));
+            this.AddRow(aho.aqe.BW(), aho.aqe.Oq(), state.image.FilePath);
+            this.BoolRow(aho.aqe.BW(), aho.aqe.OR(), state.image.ShowImage, new Action<bool>(state.A));
+            this.BoolRow(aho.aqe.BW(), aho.aqe.Or(), state.image.ClippingOn, new Action<bool>(state.a));
+            this.BoolRow(aho.aqe.BW(), aho.aqe.OS(), state.image.Transparent, new Action<bool>(state.B));
         }
 
         private void AddPaperViewportRows(PaperViewport viewport)
@@ -381,27 +381,27 @@ public static partial class PropertyPalette
             var state = new ViewportState();
 
             state.viewport = viewport;
-            this.A(aho.aqe.bb(), new Func<string, string>(aif.bof.M), state.viewport.Center, new Action<Vector3d>(state.A));
-            this.A(aho.aqe.bb(), aho.aqe.Bv(), state.viewport.Height, new Action<double>(state.A), true);
-            this.A(aho.aqe.bb(), aho.aqe.BV(), state.viewport.Width, new Action<double>(state.a), true);
+            this.VectorRows(aho.aqe.bb(), new Func<string, string>(AxisCaptions.Rows.Viewport), state.viewport.Center, new Action<Vector3d>(state.A));
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.viewport.Height, new Action<double>(state.A), true);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.viewport.Width, new Action<double>(state.a), true);
 
-            this.A(aho.aqe.BW(), aho.aqe.Io(), state.viewport.IsOn, new Action<bool>(state.A));
-            this.A(aho.aqe.BW(), aho.aqe.Os(), aho.aqe.BX());
-            this.A(aho.aqe.BW(), aho.aqe.OT(), state.viewport.DisplayLocked, new Action<bool>(state.a));
-            this.A(aho.aqe.BW(), aho.aqe.Ot(), document.Settings.AnnotationScale);
+            this.BoolRow(aho.aqe.BW(), aho.aqe.Io(), state.viewport.IsOn, new Action<bool>(state.A));
+            this.AddRow(aho.aqe.BW(), aho.aqe.Os(), aho.aqe.BX());
+            this.BoolRow(aho.aqe.BW(), aho.aqe.OT(), state.viewport.DisplayLocked, new Action<bool>(state.a));
+            this.AddRow(aho.aqe.BW(), aho.aqe.Ot(), document.Settings.AnnotationScale);
 
             // The current scale is looked up in the preset list; when no preset matches, the
             // fallback label is shown instead of null.
             string scaleText = ScaleChoices.FirstOrDefault(new Func<(string, double), bool>(state.A)).Item1;
-            this.A(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), new Func<string, (string, Action)>(state.A), ScaleChoices.Select(static scale => scale.Item1).ToList(), false);
+            this.AddRow(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), new Func<string, (string, Action)>(state.A), ScaleChoices.Select(static scale => scale.Item1).ToList(), false);
 
-            this.A(aho.aqe.BW(), aho.aqe.BZ(), state.viewport.Scale.ToString(aho.aqe.Ou(), System.Globalization.CultureInfo.InvariantCulture), new Func<string, (string, Action)>(state.a), null, false);
-            this.A(aho.aqe.BW(), aho.aqe.OV(), aho.aqe.Bx());
+            this.AddRow(aho.aqe.BW(), aho.aqe.BZ(), state.viewport.Scale.ToString(aho.aqe.Ou(), System.Globalization.CultureInfo.InvariantCulture), new Func<string, (string, Action)>(state.a), null, false);
+            this.AddRow(aho.aqe.BW(), aho.aqe.OV(), aho.aqe.Bx());
             // Reports only whether any layer is frozen in this viewport, not which.
-            this.A(aho.aqe.BW(), aho.aqe.Ov(), state.viewport.FrozenLayers.Count > 0 ? aho.aqe.Bx() : aho.aqe.BX());
-            this.A(aho.aqe.BW(), aho.aqe.OW(), aho.aqe.Ow());
-            this.A(aho.aqe.BW(), aho.aqe.OX(), aho.aqe.Ox());
-            this.A(aho.aqe.BW(), aho.aqe.OY(), aho.aqe.BX());
+            this.AddRow(aho.aqe.BW(), aho.aqe.Ov(), state.viewport.FrozenLayers.Count > 0 ? aho.aqe.Bx() : aho.aqe.BX());
+            this.AddRow(aho.aqe.BW(), aho.aqe.OW(), aho.aqe.Ow());
+            this.AddRow(aho.aqe.BW(), aho.aqe.OX(), aho.aqe.Ox());
+            this.AddRow(aho.aqe.BW(), aho.aqe.OY(), aho.aqe.BX());
         }
 
         private static bool IsWorldZ(Vector3d normal)
