@@ -45,9 +45,9 @@ public sealed partial class MviewCommand : EditorCommand
     /// <summary>
     /// MVIEW exige um layout ativo: toda cria&#231;&#227;o vai para <see cref="LayoutSpace.InPaperAsync"/>.
     /// </summary>
-    public override Task RunAsync(EditorSession s) => LayoutSpace.InPaperAsync(s, layout => Asc(s, layout));
+    public override Task RunAsync(EditorSession s) => LayoutSpace.InPaperAsync(s, layout => RunInPaperAsync(s, layout));
 
-    private async Task Asc(EditorSession s, Layout layout)
+    private async Task RunInPaperAsync(EditorSession s, Layout layout)
     {
         var r = await s.GetPointAsync(new PointPrompt
         {
