@@ -32,9 +32,9 @@ public sealed class LotLabelLayout
     private const double Focal = 0.8;   // gap between stacked lines, in paper millimetres
 
     // Width of one line at the given height, with the style's width factor.
-    private double W(string text, double height) => _measurer.MeasureWidth(text, _style, height, _width);
-    private LabelBox R(string text, Vector3d at, double angle, double height)
-        => LabelBox.At(at, angle, W(text, height), height * 1.3).Inflate(_options.ClearanceMm * _paper);
+    private double TextWidth(string text, double height) => _measurer.MeasureWidth(text, _style, height, _width);
+    private LabelBox TextBox(string text, Vector3d at, double angle, double height)
+        => LabelBox.At(at, angle, TextWidth(text, height), height * 1.3).Inflate(_options.ClearanceMm * _paper);
     private bool Clear(LabelBox box) => !_obstacles.Hits(box);
     private void Mark(LabelBox box) { _obstacles.Add(box); _placed.Add(box); }
 
@@ -276,7 +276,7 @@ public sealed class LotLabelLayout
         Vector3d inward = LotSides.Inward(edge);
         double angle = LotGeometry.Readable(Math.Atan2(direction.Y, direction.X));
         double height = _options.SideMinMm * _paper;
-        double width = W(text, height);
+        double width = TextWidth(text, height);
         // Half the larger of width and height keeps the first ring far enough from the edge's
         // middle for a text in either rotation.
         double reach = Math.Max(width, height) * 0.5;
@@ -296,7 +296,7 @@ public sealed class LotLabelLayout
                     Vector3d at = edge.Mid + new Vector3d(Math.Cos(a) * distance, Math.Sin(a) * distance, 0);
                     foreach (double rotation in new[] { angle, 0.0 })
                     {
-                        LabelBox box = R(text, at, rotation, height);
+                        LabelBox box = TextBox(text, at, rotation, height);
                         if (!Clear(box)) continue;
                         bool fits = inside
                             ? box.Inside(dense)
@@ -500,7 +500,7 @@ public sealed class LotLabelLayout
             double height = baseMm * _paper * scale;
             // The square uses 92% of the circle's radius, since a square of the same half-width
             // covers more area.
-            double radius = (Math.Max(W(text, height), height) / 2 + 0.3 * height) * (square ? 0.92 : 1);
+            double radius = (Math.Max(TextWidth(text, height), height) / 2 + 0.3 * height) * (square ? 0.92 : 1);
             foreach (double step in new[] { 0, 0.5, 1 })
             {
                 foreach (double shift in new[] { 0, 0.2, -0.2, 0.35, -0.35 })
@@ -521,7 +521,7 @@ public sealed class LotLabelLayout
     }
 
     private double CircleRadius(string text, double height)
-        => Math.Max(W(text, height), height) / 2 + 0.5 * height;
+        => Math.Max(TextWidth(text, height), height) / 2 + 0.5 * height;
 
     /// <summary>The number alone at the center, below the usual minimum
     /// size, in any of the reading directions.</summary>
@@ -534,7 +534,7 @@ public sealed class LotLabelLayout
             double height = _options.NumberMm * _paper * scale;
             foreach (double angle in directions)
             {
-                LabelBox box = R(text, visual, angle, height);
+                LabelBox box = TextBox(text, visual, angle, height);
                 if (box.Inside(dense) && Clear(box))
                     return new MeasuredCenter(
                         new List<LotPlacedText> { new(LotTextKind.Number, text, visual, angle, height, -1, 0) },
@@ -594,7 +594,7 @@ public sealed class LotLabelLayout
         => line.Radius > 0
             ? LabelBox.At(at + line.Offset, angle, 2 * line.Radius, 2 * line.Radius)
                 .Inflate(_options.ClearanceMm * _paper)
-            : R(line.Text, at + line.Offset, angle, line.Height);
+            : TextBox(line.Text, at + line.Offset, angle, line.Height);
 
     /// <summary>Each line's offset from the block's center: stacked one
     /// above the other, or in a row side by side.</summary>
@@ -622,7 +622,7 @@ public sealed class LotLabelLayout
         }
         else
         {
-            var widths = lines.Select((l, i) => W(l.Text, heights[i])).ToList();
+            var widths = lines.Select((l, i) => TextWidth(l.Text, heights[i])).ToList();
             // Lines in a row are separated by twice the stack gap.
             double left = -(widths.Sum() + gap * 2 * (lines.Count - 1)) / 2;
             for (int i = 0; i < lines.Count; i++)
@@ -682,7 +682,7 @@ public sealed class LotLabelLayout
                 {
                     double a = 2 * Math.PI * k / count;
                     Vector3d at = visual + new Vector3d(Math.Cos(a) * distance, Math.Sin(a) * distance, 0);
-                    LabelBox box = R(text, at, angle, height);
+                    LabelBox box = TextBox(text, at, angle, height);
                     if (!box.Outside(dense) || !Clear(box)
                         || _lots.Exists(l => !ReferenceEquals(l, dense) && !box.Outside(l))) continue;
                     Vector3d offset = at - visual;
@@ -708,7 +708,7 @@ public sealed class LotLabelLayout
         Vector3d direction = edge.Direction;
         double angle = LotGeometry.Readable(Math.Atan2(direction.Y, direction.X));
         Vector3d inward = LotSides.Inward(edge);
-        double unitWidth = W(text, 1);
+        double unitWidth = TextWidth(text, 1);
         // Caps the height so the text fills at most SideFill of the chord; a zero width leaves no
         // cap.
         double fillCap = unitWidth > 0 ? _options.SideFill * edge.Chord / unitWidth : double.MaxValue;
@@ -719,7 +719,7 @@ public sealed class LotLabelLayout
              height >= minimum; height *= 0.85)
         {
             double gap = _options.GapMm * _paper;
-            double slack = Math.Max(0, (edge.Chord - W(text, height)) / 2);
+            double slack = Math.Max(0, (edge.Chord - TextWidth(text, height)) / 2);
             var shifts = new[] { 0, 0.12, -0.12, 0.25, -0.25, 0.35, -0.35 }
                 .Select(f => Math.Clamp(f * edge.Chord, -slack, slack)).Distinct().ToList();
             var rows = new[] { 0, 0.6, 1.2 };
@@ -732,7 +732,7 @@ public sealed class LotLabelLayout
             foreach (var c in candidates)
             {
                 Vector3d at = edge.Mid + direction * c.Shift + inward * c.Offset;
-                LabelBox box = R(text, at, angle, height);
+                LabelBox box = TextBox(text, at, angle, height);
                 if (box.Inside(dense) && Clear(box)) return Result(at, box, height);
             }
             var nudged = Nudge(edge.Mid, direction, inward, gap + height / 2, slack, height, text, angle, dense);
@@ -760,7 +760,7 @@ public sealed class LotLabelLayout
         for (int step = 0; step < 40; step++)
         {
             Vector3d at = mid + along * shift + inward * depth;
-            LabelBox box = R(text, at, angle, height);
+            LabelBox box = TextBox(text, at, angle, height);
             var hits = _obstacles.Near(box).Where(b => box.Overlaps(b)).ToList();
             if (hits.Count == 0)
             {
