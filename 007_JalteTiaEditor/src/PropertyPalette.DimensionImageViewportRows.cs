@@ -32,7 +32,7 @@ public static partial class PropertyPalette
             int value;
             string separator, toleranceDisplay;
             bool hasTolerance, altToleranceDisabled;
-            this.AddRow(aho.aqe.BW(), aho.aqe.BO(), scope.dimension.StyleName, new Func<string, (string, Action)>(scope.A), document.DimensionStyles.Select(static style => style.Name).ToList(), false);
+            this.AddRow(aho.aqe.BW(), aho.aqe.BO(), scope.dimension.StyleName, scope.A, document.DimensionStyles.Select(static style => style.Name).ToList(), false);
             this.AddRow(aho.aqe.BW(), aho.aqe.bZ(), aho.aqe.BX());
 
             if (isRadial)
@@ -45,8 +45,8 @@ public static partial class PropertyPalette
                 radialScope.centerMark = radialScope.scope.effectiveStyle.Real(aho.aqe.Mw());
                 // The sign of the stored value picks the label: positive, negative or zero; the
                 // magnitude is shown in the next row.
-                this.AddRow(aho.aqe.bj(), aho.aqe.MX(), radialScope.centerMark > 0.0 ? aho.aqe.MY() : radialScope.centerMark < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), new Func<string, (string, Action)>(radialScope.A), new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
-                this.AddRow(aho.aqe.bj(), aho.aqe.My(), FormatDistance(Math.Abs(radialScope.centerMark)), new Func<string, (string, Action)>(radialScope.a), null, false);
+                this.AddRow(aho.aqe.bj(), aho.aqe.MX(), radialScope.centerMark > 0.0 ? aho.aqe.MY() : radialScope.centerMark < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), radialScope.A, new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
+                this.AddRow(aho.aqe.bj(), aho.aqe.My(), FormatDistance(Math.Abs(radialScope.centerMark)), radialScope.a, null, false);
                 radialScope.scope.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
                 radialScope.scope.A(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), PrimaryChoices, true, false);
                 radialScope.scope.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
@@ -99,7 +99,7 @@ public static partial class PropertyPalette
             string noneLabel = aho.aqe.hu(), label = aho.aqe.mu();
             // The list starts with the two special labels, followed by the shared color names.
             string[] colorOptions = [noneLabel, label, .. ColorNames];
-            this.AddRow(colorSection, colorName, colorValue, new Func<string, (string, Action)>(scope.a), colorOptions, false);
+            this.AddRow(colorSection, colorName, colorValue, scope.a, colorOptions, false);
 
             if (!isAngular)
             {
@@ -139,21 +139,21 @@ public static partial class PropertyPalette
                 (4, aho.aqe.NG()),
             }, isRadial);
             string styleSection = aho.aqe.bA(), styleName = aho.aqe.Bn(), styleValue = scope.effectiveStyle.Text(aho.aqe.Ng());
-            Func<string, (string, Action)> styleChanged = new Func<string, (string, Action)>(scope.B);
+            Func<string, (string, Action)> styleChanged = scope.B;
             List<string> styleOptions = document.TextStyles.Select(static style => style.Name).ToList();
             this.AddRow(styleSection, styleName, styleValue, styleChanged, styleOptions, false);
             scope.A(aho.aqe.bA(), aho.aqe.NH(), aho.aqe.Nh(), PrimaryChoices, false, isRadial);
             // The text location is used when set; otherwise the middle point stands in, so X and Y
             // always have a value.
             scope.textPosition = scope.dimension.TextLocation ?? scope.dimension.TextMiddlePoint;
-            this.DistanceRow(aho.aqe.bA(), aho.aqe.NI(), scope.textPosition.X, new Action<double>(scope.A), false);
-            this.DistanceRow(aho.aqe.bA(), aho.aqe.Ni(), scope.textPosition.Y, new Action<double>(scope.a), false);
-            this.AngleRow(aho.aqe.bA(), aho.aqe.NJ(), scope.dimension.TextRotation, new Action<double>(scope.B));
-            this.AddRow(aho.aqe.bA(), aho.aqe.Nj(), scope.effectiveStyle.On(aho.aqe.NK()) ? aho.aqe.NL() : aho.aqe.Nk(), new Func<string, (string, Action)>(scope.b), new[] { aho.aqe.Nk(), aho.aqe.NL() }, false);
+            this.DistanceRow(aho.aqe.bA(), aho.aqe.NI(), scope.textPosition.X, scope.A, false);
+            this.DistanceRow(aho.aqe.bA(), aho.aqe.Ni(), scope.textPosition.Y, scope.a, false);
+            this.AngleRow(aho.aqe.bA(), aho.aqe.NJ(), scope.dimension.TextRotation, scope.B);
+            this.AddRow(aho.aqe.bA(), aho.aqe.Nj(), scope.effectiveStyle.On(aho.aqe.NK()) ? aho.aqe.NL() : aho.aqe.Nk(), scope.b, new[] { aho.aqe.Nk(), aho.aqe.NL() }, false);
             // Angular dimensions format the measurement as an angle; all others go through the
             // linear formatter.
             this.AddRow(aho.aqe.bA(), aho.aqe.Cg(), isAngular ? this.FormatAngle(scope.dimension.Measurement) : this.FormatDistance(scope.dimension.Measurement));
-            this.AddRow(aho.aqe.bA(), aho.aqe.CH(), scope.dimension.TextOverride, new Func<string, (string, Action)>(scope.C), null, false);
+            this.AddRow(aho.aqe.bA(), aho.aqe.CH(), scope.dimension.TextOverride, scope.C, null, false);
             scope.A(aho.aqe.jt(), aho.aqe.Nl(), aho.aqe.NM(), SecondaryChoices, false, false);
             if (!isRadial)
             {
@@ -177,7 +177,7 @@ public static partial class PropertyPalette
 
             // The stored integer is a character code and is shown as that single character.
             separator = ((char)scope.effectiveStyle.Int(aho.aqe.I())).ToString();
-            this.AddRow(aho.aqe.NU(), aho.aqe.Nu(), separator, new Func<string, (string, Action)>(scope.c), new[] { aho.aqe.ao(), aho.aqe.hU(), aho.aqe.bn() }, false);
+            this.AddRow(aho.aqe.NU(), aho.aqe.Nu(), separator, scope.c, new[] { aho.aqe.ao(), aho.aqe.hU(), aho.aqe.bn() }, false);
             scope.A(aho.aqe.NU(), aho.aqe.NV(), aho.aqe.Nv(), aho.aqe.Im(), false);
             if (isAngular)
             {
@@ -195,7 +195,7 @@ public static partial class PropertyPalette
             {
                 if (!isRadial)
                 {
-                    this.AddRow(aho.aqe.NU(), aho.aqe.nb(), scope.effectiveStyle.Text(aho.aqe.nC()), new Func<string, (string, Action)>(scope.D), null, false);
+                    this.AddRow(aho.aqe.NU(), aho.aqe.nb(), scope.effectiveStyle.Text(aho.aqe.nC()), scope.D, null, false);
                 }
                 scope.A(aho.aqe.NU(), aho.aqe.nc(), aho.aqe.nD(), false, false);
                 scope.A(aho.aqe.NU(), aho.aqe.nd(), aho.aqe.nE(), false, true);
@@ -247,8 +247,8 @@ public static partial class PropertyPalette
                 altScope.zeroSuppression = altScope.scope.effectiveStyle.Int(aho.aqe.nT());
                 // Bits 4 and 8 of this integer drive two check boxes; bits 0 and 1 are read below
                 // as a two-bit code.
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nt(), (altScope.zeroSuppression & 4) != 0, new Action<bool>(altScope.A), !altEnabled);
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nU(), (altScope.zeroSuppression & 8) != 0, new Action<bool>(altScope.a), !altEnabled);
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nt(), (altScope.zeroSuppression & 4) != 0, altScope.A, !altEnabled);
+                altScope.scope.A(aho.aqe.nM(), aho.aqe.nU(), (altScope.zeroSuppression & 8) != 0, altScope.a, !altEnabled);
                 // The low two bits form a code from 0 to 3; code 0 counts as set for both rows, 2
                 // only for the first and 3 only for the second.
                 value = altScope.zeroSuppression & 3;
@@ -258,7 +258,7 @@ public static partial class PropertyPalette
                 altScope.scope.A(aho.aqe.nM(), aho.aqe.nv(), aho.aqe.nW(), aho.aqe.nw(), false);
                 if (!isRadial)
                 {
-                    this.AddRow(aho.aqe.nM(), aho.aqe.nX(), altScope.scope.effectiveStyle.Text(aho.aqe.nx()), new Func<string, (string, Action)>(altScope.scope.d), null, false);
+                    this.AddRow(aho.aqe.nM(), aho.aqe.nX(), altScope.scope.effectiveStyle.Text(aho.aqe.nx()), altScope.scope.d, null, false);
                 }
             }
 
@@ -288,7 +288,7 @@ public static partial class PropertyPalette
                 this.AddRow(aho.aqe.Oc(), aho.aqe.OD(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
             }
             this.AddRow(aho.aqe.Oc(), aho.aqe.Od(), aho.aqe.OE());
-            this.AddRow(aho.aqe.Oc(), aho.aqe.Oe(), toleranceDisplay, new Func<string, (string, Action)>(scope.E), new[] { aho.aqe.Mg(), aho.aqe.Oa(), aho.aqe.OA(), aho.aqe.Ob(), aho.aqe.OB() }, false);
+            this.AddRow(aho.aqe.Oc(), aho.aqe.Oe(), toleranceDisplay, scope.E, new[] { aho.aqe.Mg(), aho.aqe.Oa(), aho.aqe.OA(), aho.aqe.Ob(), aho.aqe.OB() }, false);
             scope.A(aho.aqe.Oc(), aho.aqe.OF(), aho.aqe.nZ(), !hasTolerance, false);
             scope.A(aho.aqe.Oc(), aho.aqe.Of(), aho.aqe.nz(), !hasTolerance, false);
             scope.A(aho.aqe.Oc(), aho.aqe.OG(), aho.aqe.Og(), new[]
@@ -301,8 +301,8 @@ public static partial class PropertyPalette
             // Bits 4 and 8 here map to the two check boxes below; the low two bits are decoded
             // only for non-angular dimensions.
             scope.bpQ = scope.effectiveStyle.Int(aho.aqe.OJ());
-            scope.A(aho.aqe.Oc(), aho.aqe.Oj(), (scope.bpQ & 4) != 0, new Action<bool>(scope.A), !hasTolerance);
-            scope.A(aho.aqe.Oc(), aho.aqe.OK(), (scope.bpQ & 8) != 0, new Action<bool>(scope.a), !hasTolerance);
+            scope.A(aho.aqe.Oc(), aho.aqe.Oj(), (scope.bpQ & 4) != 0, scope.A, !hasTolerance);
+            scope.A(aho.aqe.Oc(), aho.aqe.OK(), (scope.bpQ & 8) != 0, scope.a, !hasTolerance);
             if (!isAngular)
             {
                 value = scope.bpQ & 3;
@@ -314,8 +314,8 @@ public static partial class PropertyPalette
             if (!isAngular)
             {
                 scope.A(aho.aqe.Oc(), aho.aqe.Om(), aho.aqe.ON(), 0, 8, altToleranceDisabled, aho.aqe.nL());
-                scope.A(aho.aqe.Oc(), aho.aqe.On(), (scope.bpq & 4) != 0, new Action<bool>(scope.B), altToleranceDisabled);
-                scope.A(aho.aqe.Oc(), aho.aqe.OO(), (scope.bpq & 8) != 0, new Action<bool>(scope.b), altToleranceDisabled);
+                scope.A(aho.aqe.Oc(), aho.aqe.On(), (scope.bpq & 4) != 0, scope.B, altToleranceDisabled);
+                scope.A(aho.aqe.Oc(), aho.aqe.OO(), (scope.bpq & 8) != 0, scope.b, altToleranceDisabled);
                 value = scope.bpq & 3;
                 this.AddRow(aho.aqe.Oc(), aho.aqe.Oo(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
             }
@@ -353,9 +353,9 @@ public static partial class PropertyPalette
             state.builder = this;
             state.image = image;
 
-            state.A(aho.aqe.OP(), state.image.Brightness, new Action<int>(state.A));
-            state.A(aho.aqe.Op(), state.image.Contrast, new Action<int>(state.a));
-            state.A(aho.aqe.OQ(), state.image.Fade, new Action<int>(state.B));
+            state.A(aho.aqe.OP(), state.image.Brightness, state.A);
+            state.A(aho.aqe.Op(), state.image.Contrast, state.a);
+            state.A(aho.aqe.OQ(), state.image.Fade, state.B);
 
             // Displayed size is vector length times pixel count, so a U vector of length 0.5 on
             // 200 pixels gives a width of 100.
@@ -363,17 +363,17 @@ public static partial class PropertyPalette
             state.currentHeight = state.image.VVector.Length * state.image.PixelHeight;
             // Rotation comes from the U vector direction in the XY plane, in radians.
             state.currentRotation = Math.Atan2(state.image.UVector.Y, state.image.UVector.X);
-            this.VectorRows(aho.aqe.bb(), new Func<string, string>(AxisCaptions.Rows.Image), state.image.InsertPoint, new Action<Vector3d>(state.A));
-            this.AngleRow(aho.aqe.bb(), aho.aqe.bB(), state.currentRotation, new Action<double>(state.a));
-            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.currentWidth, new Action<double>(state.B), true);
-            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.currentHeight, new Action<double>(state.b), true);
-            this.ScaleRow(aho.aqe.bb(), aho.aqe.bf(), state.currentWidth, new Action<double>(state.C), true);
+            this.VectorRows(aho.aqe.bb(), AxisCaptions.Rows.Image, state.image.InsertPoint, state.A);
+            this.AngleRow(aho.aqe.bb(), aho.aqe.bB(), state.currentRotation, state.a);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.currentWidth, state.B, true);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.currentHeight, state.b, true);
+            this.ScaleRow(aho.aqe.bb(), aho.aqe.bf(), state.currentWidth, state.C, true);
 
             this.AddRow(aho.aqe.BW(), aho.aqe.bE(), Path.GetFileNameWithoutExtension(state.image.FilePath));
             this.AddRow(aho.aqe.BW(), aho.aqe.Oq(), state.image.FilePath);
-            this.BoolRow(aho.aqe.BW(), aho.aqe.OR(), state.image.ShowImage, new Action<bool>(state.A));
-            this.BoolRow(aho.aqe.BW(), aho.aqe.Or(), state.image.ClippingOn, new Action<bool>(state.a));
-            this.BoolRow(aho.aqe.BW(), aho.aqe.OS(), state.image.Transparent, new Action<bool>(state.B));
+            this.BoolRow(aho.aqe.BW(), aho.aqe.OR(), state.image.ShowImage, state.A);
+            this.BoolRow(aho.aqe.BW(), aho.aqe.Or(), state.image.ClippingOn, state.a);
+            this.BoolRow(aho.aqe.BW(), aho.aqe.OS(), state.image.Transparent, state.B);
         }
 
         private void AddPaperViewportRows(PaperViewport viewport)
@@ -381,21 +381,21 @@ public static partial class PropertyPalette
             var state = new ViewportState();
 
             state.viewport = viewport;
-            this.VectorRows(aho.aqe.bb(), new Func<string, string>(AxisCaptions.Rows.Viewport), state.viewport.Center, new Action<Vector3d>(state.A));
-            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.viewport.Height, new Action<double>(state.A), true);
-            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.viewport.Width, new Action<double>(state.a), true);
+            this.VectorRows(aho.aqe.bb(), AxisCaptions.Rows.Viewport, state.viewport.Center, state.A);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.viewport.Height, state.A, true);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.viewport.Width, state.a, true);
 
-            this.BoolRow(aho.aqe.BW(), aho.aqe.Io(), state.viewport.IsOn, new Action<bool>(state.A));
+            this.BoolRow(aho.aqe.BW(), aho.aqe.Io(), state.viewport.IsOn, state.A);
             this.AddRow(aho.aqe.BW(), aho.aqe.Os(), aho.aqe.BX());
-            this.BoolRow(aho.aqe.BW(), aho.aqe.OT(), state.viewport.DisplayLocked, new Action<bool>(state.a));
+            this.BoolRow(aho.aqe.BW(), aho.aqe.OT(), state.viewport.DisplayLocked, state.a);
             this.AddRow(aho.aqe.BW(), aho.aqe.Ot(), document.Settings.AnnotationScale);
 
             // The current scale is looked up in the preset list; when no preset matches, the
             // fallback label is shown instead of null.
-            string scaleText = ScaleChoices.FirstOrDefault(new Func<(string, double), bool>(state.A)).Item1;
-            this.AddRow(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), new Func<string, (string, Action)>(state.A), ScaleChoices.Select(static scale => scale.Item1).ToList(), false);
+            string scaleText = ScaleChoices.FirstOrDefault(state.A).Item1;
+            this.AddRow(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), state.A, ScaleChoices.Select(static scale => scale.Item1).ToList(), false);
 
-            this.AddRow(aho.aqe.BW(), aho.aqe.BZ(), state.viewport.Scale.ToString(aho.aqe.Ou(), System.Globalization.CultureInfo.InvariantCulture), new Func<string, (string, Action)>(state.a), null, false);
+            this.AddRow(aho.aqe.BW(), aho.aqe.BZ(), state.viewport.Scale.ToString(aho.aqe.Ou(), System.Globalization.CultureInfo.InvariantCulture), state.a, null, false);
             this.AddRow(aho.aqe.BW(), aho.aqe.OV(), aho.aqe.Bx());
             // Reports only whether any layer is frozen in this viewport, not which.
             this.AddRow(aho.aqe.BW(), aho.aqe.Ov(), state.viewport.FrozenLayers.Count > 0 ? aho.aqe.Bx() : aho.aqe.BX());
