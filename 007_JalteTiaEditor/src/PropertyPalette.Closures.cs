@@ -140,23 +140,23 @@ public static partial class PropertyPalette
             public Builder builder = null!;
             public RasterImage image = null!;
             public double currentWidth, currentHeight, currentRotation;
-            public void A(string name, int value, Action<int> set) => builder.IntRow(builder.owner is RasterImage ? aho.aqe.BW() : aho.aqe.BW(), name, value, set);
-            public void A(int brightness) => image.Brightness = brightness;
-            public void a(int contrast) => image.Contrast = contrast;
-            public void B(int fade) => image.Fade = fade;
-            public void A(Vector3d at) => image.InsertPoint = at;
-            public void a(double rotation)
+            public void IntRow(string name, int value, Action<int> set) => builder.IntRow(builder.owner is RasterImage ? aho.aqe.BW() : aho.aqe.BW(), name, value, set);
+            public void SetBrightness(int brightness) => image.Brightness = brightness;
+            public void SetContrast(int contrast) => image.Contrast = contrast;
+            public void SetFade(int fade) => image.Fade = fade;
+            public void SetInsertPoint(Vector3d at) => image.InsertPoint = at;
+            public void SetRotation(double rotation)
             {
                 double turn = rotation - currentRotation;
                 image.UVector = Rotate(image.UVector, turn);
                 image.VVector = Rotate(image.VVector, turn);
             }
-            public void B(double width) { if (image.PixelWidth > 0 && currentWidth > 0) image.UVector = image.UVector * (width / currentWidth); }
-            public void b(double height) { if (image.PixelHeight > 0 && currentHeight > 0) image.VVector = image.VVector * (height / currentHeight); }
-            public void C(double scale) { if (currentWidth > 0) { image.UVector = image.UVector * (scale / currentWidth); image.VVector = image.VVector * (scale / currentWidth); } }
-            public void A(bool show) => image.ShowImage = show;
-            public void a(bool clip) => image.ClippingOn = clip;
-            public void B(bool transparent) => image.Transparent = transparent;
+            public void SetWidth(double width) { if (image.PixelWidth > 0 && currentWidth > 0) image.UVector = image.UVector * (width / currentWidth); }
+            public void SetHeight(double height) { if (image.PixelHeight > 0 && currentHeight > 0) image.VVector = image.VVector * (height / currentHeight); }
+            public void SetScale(double scale) { if (currentWidth > 0) { image.UVector = image.UVector * (scale / currentWidth); image.VVector = image.VVector * (scale / currentWidth); } }
+            public void SetShowImage(bool show) => image.ShowImage = show;
+            public void SetClipping(bool clip) => image.ClippingOn = clip;
+            public void SetTransparent(bool transparent) => image.Transparent = transparent;
             private static Vector3d Rotate(Vector3d v, double a) => new(v.X * Math.Cos(a) - v.Y * Math.Sin(a), v.X * Math.Sin(a) + v.Y * Math.Cos(a), v.Z);
         }
 
@@ -164,15 +164,15 @@ public static partial class PropertyPalette
         private sealed class ViewportState
         {
             public PaperViewport viewport = null!;
-            public void A(Vector3d center) => viewport.Center = center;
-            public void A(double height) => viewport.Height = height;
-            public void a(double width) => viewport.Width = width;
-            public void A(bool on) => viewport.IsOn = on;
-            public void a(bool locked) => viewport.DisplayLocked = locked;
-            public bool A((string DisplayName, double Value) choice) => Math.Abs(choice.Value - viewport.Scale) < 1e-9;
-            public (string, Action) A(string text) =>
+            public void SetCenter(Vector3d center) => viewport.Center = center;
+            public void SetHeight(double height) => viewport.Height = height;
+            public void SetWidth(double width) => viewport.Width = width;
+            public void SetOn(bool on) => viewport.IsOn = on;
+            public void SetDisplayLocked(bool locked) => viewport.DisplayLocked = locked;
+            public bool IsCurrentScale((string DisplayName, double Value) choice) => Math.Abs(choice.Value - viewport.Scale) < 1e-9;
+            public (string, Action) ParseScaleChoice(string text) =>
                 ScaleChoices.FirstOrDefault(c => c.DisplayName == text.Trim()) is { DisplayName: not null } c ? (null!, () => viewport.Scale = c.Value) : default;
-            public (string, Action) a(string text) =>
+            public (string, Action) ParseScale(string text) =>
                 double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) && v > 0 ? (null!, () => viewport.Scale = v) : default;
         }
     }

@@ -353,9 +353,9 @@ public static partial class PropertyPalette
             state.builder = this;
             state.image = image;
 
-            state.A(aho.aqe.OP(), state.image.Brightness, state.A);
-            state.A(aho.aqe.Op(), state.image.Contrast, state.a);
-            state.A(aho.aqe.OQ(), state.image.Fade, state.B);
+            state.IntRow(aho.aqe.OP(), state.image.Brightness, state.SetBrightness);
+            state.IntRow(aho.aqe.Op(), state.image.Contrast, state.SetContrast);
+            state.IntRow(aho.aqe.OQ(), state.image.Fade, state.SetFade);
 
             // Displayed size is vector length times pixel count, so a U vector of length 0.5 on
             // 200 pixels gives a width of 100.
@@ -363,17 +363,17 @@ public static partial class PropertyPalette
             state.currentHeight = state.image.VVector.Length * state.image.PixelHeight;
             // Rotation comes from the U vector direction in the XY plane, in radians.
             state.currentRotation = Math.Atan2(state.image.UVector.Y, state.image.UVector.X);
-            this.VectorRows(aho.aqe.bb(), AxisCaptions.Rows.Image, state.image.InsertPoint, state.A);
-            this.AngleRow(aho.aqe.bb(), aho.aqe.bB(), state.currentRotation, state.a);
-            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.currentWidth, state.B, true);
-            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.currentHeight, state.b, true);
-            this.ScaleRow(aho.aqe.bb(), aho.aqe.bf(), state.currentWidth, state.C, true);
+            this.VectorRows(aho.aqe.bb(), AxisCaptions.Rows.Image, state.image.InsertPoint, state.SetInsertPoint);
+            this.AngleRow(aho.aqe.bb(), aho.aqe.bB(), state.currentRotation, state.SetRotation);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.currentWidth, state.SetWidth, true);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.currentHeight, state.SetHeight, true);
+            this.ScaleRow(aho.aqe.bb(), aho.aqe.bf(), state.currentWidth, state.SetScale, true);
 
             this.AddRow(aho.aqe.BW(), aho.aqe.bE(), Path.GetFileNameWithoutExtension(state.image.FilePath));
             this.AddRow(aho.aqe.BW(), aho.aqe.Oq(), state.image.FilePath);
-            this.BoolRow(aho.aqe.BW(), aho.aqe.OR(), state.image.ShowImage, state.A);
-            this.BoolRow(aho.aqe.BW(), aho.aqe.Or(), state.image.ClippingOn, state.a);
-            this.BoolRow(aho.aqe.BW(), aho.aqe.OS(), state.image.Transparent, state.B);
+            this.BoolRow(aho.aqe.BW(), aho.aqe.OR(), state.image.ShowImage, state.SetShowImage);
+            this.BoolRow(aho.aqe.BW(), aho.aqe.Or(), state.image.ClippingOn, state.SetClipping);
+            this.BoolRow(aho.aqe.BW(), aho.aqe.OS(), state.image.Transparent, state.SetTransparent);
         }
 
         private void AddPaperViewportRows(PaperViewport viewport)
@@ -381,21 +381,21 @@ public static partial class PropertyPalette
             var state = new ViewportState();
 
             state.viewport = viewport;
-            this.VectorRows(aho.aqe.bb(), AxisCaptions.Rows.Viewport, state.viewport.Center, state.A);
-            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.viewport.Height, state.A, true);
-            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.viewport.Width, state.a, true);
+            this.VectorRows(aho.aqe.bb(), AxisCaptions.Rows.Viewport, state.viewport.Center, state.SetCenter);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.Bv(), state.viewport.Height, state.SetHeight, true);
+            this.DistanceRow(aho.aqe.bb(), aho.aqe.BV(), state.viewport.Width, state.SetWidth, true);
 
-            this.BoolRow(aho.aqe.BW(), aho.aqe.Io(), state.viewport.IsOn, state.A);
+            this.BoolRow(aho.aqe.BW(), aho.aqe.Io(), state.viewport.IsOn, state.SetOn);
             this.AddRow(aho.aqe.BW(), aho.aqe.Os(), aho.aqe.BX());
-            this.BoolRow(aho.aqe.BW(), aho.aqe.OT(), state.viewport.DisplayLocked, state.a);
+            this.BoolRow(aho.aqe.BW(), aho.aqe.OT(), state.viewport.DisplayLocked, state.SetDisplayLocked);
             this.AddRow(aho.aqe.BW(), aho.aqe.Ot(), document.Settings.AnnotationScale);
 
             // The current scale is looked up in the preset list; when no preset matches, the
             // fallback label is shown instead of null.
-            string scaleText = ScaleChoices.FirstOrDefault(state.A).Item1;
-            this.AddRow(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), state.A, ScaleChoices.Select(static scale => scale.Item1).ToList(), false);
+            string scaleText = ScaleChoices.FirstOrDefault(state.IsCurrentScale).Item1;
+            this.AddRow(aho.aqe.BW(), aho.aqe.By(), scaleText ?? aho.aqe.OU(), state.ParseScaleChoice, ScaleChoices.Select(static scale => scale.Item1).ToList(), false);
 
-            this.AddRow(aho.aqe.BW(), aho.aqe.BZ(), state.viewport.Scale.ToString(aho.aqe.Ou(), System.Globalization.CultureInfo.InvariantCulture), state.a, null, false);
+            this.AddRow(aho.aqe.BW(), aho.aqe.BZ(), state.viewport.Scale.ToString(aho.aqe.Ou(), System.Globalization.CultureInfo.InvariantCulture), state.ParseScale, null, false);
             this.AddRow(aho.aqe.BW(), aho.aqe.OV(), aho.aqe.Bx());
             // Reports only whether any layer is frozen in this viewport, not which.
             this.AddRow(aho.aqe.BW(), aho.aqe.Ov(), state.viewport.FrozenLayers.Count > 0 ? aho.aqe.Bx() : aho.aqe.BX());
