@@ -32,7 +32,7 @@ public static partial class PropertyPalette
                 readOnly ? null : text => Set(variable, text.Trim());
 
             /// <summary>An on/off variable row; nothing when hidden.</summary>
-            public void A(string category, string name, string variable, bool readOnly, bool hidden)
+            public void OnOffRow(string category, string name, string variable, bool readOnly, bool hidden)
             {
                 if (hidden) return;
                 builder.AddRow(category, name, effectiveStyle.On(variable) ? aho.aqe.Bx() : aho.aqe.BX(),
@@ -41,7 +41,7 @@ public static partial class PropertyPalette
             }
 
             /// <summary>A variable chosen from <paramref name="options"/> (stored by position); nothing when hidden.</summary>
-            public void A(string category, string name, string variable, IReadOnlyList<string> options, bool readOnly, bool hidden)
+            public void ChoiceRow(string category, string name, string variable, IReadOnlyList<string> options, bool readOnly, bool hidden)
             {
                 if (hidden) return;
                 int index = effectiveStyle.Int(variable);
@@ -51,7 +51,7 @@ public static partial class PropertyPalette
             }
 
             /// <summary>A variable chosen from numbered <paramref name="choices"/>.</summary>
-            public void A(string category, string name, string variable, (int Value, string Label)[] choices, bool readOnly = false, bool hidden = false)
+            public void NumberedChoiceRow(string category, string name, string variable, (int Value, string Label)[] choices, bool readOnly = false, bool hidden = false)
             {
                 if (hidden) return;
                 int current = effectiveStyle.Int(variable);
@@ -61,48 +61,48 @@ public static partial class PropertyPalette
             }
 
             /// <summary>A distance variable.</summary>
-            public void A(string category, string name, string variable) =>
+            public void DistanceRow(string category, string name, string variable) =>
                 builder.DistanceRow(category, name, effectiveStyle.Real(variable), v => dimension.Overrides[variable] = v, false);
 
             /// <summary>A scale variable.</summary>
-            public void a(string category, string name, string variable) =>
+            public void ScaleRow(string category, string name, string variable) =>
                 builder.ScaleRow(category, name, effectiveStyle.Real(variable), v => dimension.Overrides[variable] = v, false);
 
             /// <summary>A text variable.</summary>
-            public void B(string category, string name, string variable) =>
+            public void TextRow(string category, string name, string variable) =>
                 builder.AddRow(category, name, Value(variable), Setter(variable, false), null, false);
 
             /// <summary>A text variable shown under another's name (or its own when none).</summary>
-            public void b(string category, string name, string? variable) =>
+            public void OptionalTextRow(string category, string name, string? variable) =>
                 builder.AddRow(category, name, variable is null ? string.Empty : Value(variable), variable is null ? null : Setter(variable, false), null, false);
 
             /// <summary>A text variable with a fallback shown when empty.</summary>
-            public void A(string category, string name, string variable, string fallback, bool readOnly) =>
+            public void TextRowWithFallback(string category, string name, string variable, string fallback, bool readOnly) =>
                 builder.AddRow(category, name, Value(variable) is { Length: > 0 } v ? v : fallback, Setter(variable, readOnly), null, false);
 
             /// <summary>A prefix/suffix pair of a variable.</summary>
-            public void A(string category, string name, string variable, string fallback, string? prefix, string? suffix, bool readOnly) =>
+            public void AffixedTextRow(string category, string name, string variable, string fallback, string? prefix, string? suffix, bool readOnly) =>
                 builder.AddRow(category, name, (prefix ?? string.Empty) + (Value(variable) is { Length: > 0 } v ? v : fallback) + (suffix ?? string.Empty), Setter(variable, readOnly), null, false);
 
             /// <summary>An integer variable from <paramref name="min"/> to <paramref name="max"/>.</summary>
-            public void A(string category, string name, string variable, int min, int max, bool readOnly, string format) =>
+            public void IntRow(string category, string name, string variable, int min, int max, bool readOnly, string format) =>
                 builder.AddRow(category, name, effectiveStyle.Int(variable).ToString(CultureInfo.InvariantCulture),
                     readOnly ? null : text => int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) && v >= min && v <= max ? Set(variable, v) : default,
                     null, false);
 
             // Setters the dimension's own rows use.
-            public (string, Action) A(string text) =>
+            public (string, Action) ParseStyleName(string text) =>
                 builder.document.DimensionStyles[text.Trim()] is { } style ? (null!, () => dimension.StyleName = style.Name) : default;
             public (string, Action) a(string text) => Set(nameof(a), text.Trim());
             public (string, Action) B(string text) => Set(nameof(B), text.Trim());
             public (string, Action) b(string text) => Set(nameof(b), text.Trim());
-            public (string, Action) C(string text) => (null!, () => dimension.TextOverride = text);
+            public (string, Action) ParseTextOverride(string text) => (null!, () => dimension.TextOverride = text);
             public (string, Action) D(string text) => Set(nameof(D), text);
             public (string, Action) E(string text) => Set(nameof(E), text.Trim());
             public (string, Action) c(string text) => text.Trim().Length == 1 ? Set(nameof(c), (int)text.Trim()[0]) : default;
             public (string, Action) d(string text) => Set(nameof(d), text);
             /// <summary>A flag row with its own setter; read-only when <paramref name="readOnly"/>.</summary>
-            public void A(string category, string name, bool value, Action<bool> set, bool readOnly) =>
+            public void FlagRow(string category, string name, bool value, Action<bool> set, bool readOnly) =>
                 builder.BoolRow(category, name, value, readOnly ? null : set);
 
             // Zero-suppression bits of the tolerance values (4 and 8), of the primary and the alternate units.
@@ -110,9 +110,9 @@ public static partial class PropertyPalette
             public void a(bool on) => dimension.Overrides[nameof(bpQ)] = on ? bpQ | 8 : bpQ & ~8;
             public void B(bool on) => dimension.Overrides[nameof(bpq)] = on ? bpq | 4 : bpq & ~4;
             public void b(bool on) => dimension.Overrides[nameof(bpq)] = on ? bpq | 8 : bpq & ~8;
-            public void A(double x) => dimension.TextLocation = new Vector3d(x, textPosition.Y, textPosition.Z);
-            public void a(double y) => dimension.TextLocation = new Vector3d(textPosition.X, y, textPosition.Z);
-            public void B(double rotation) => dimension.TextRotation = rotation;
+            public void SetTextX(double x) => dimension.TextLocation = new Vector3d(x, textPosition.Y, textPosition.Z);
+            public void SetTextY(double y) => dimension.TextLocation = new Vector3d(textPosition.X, y, textPosition.Z);
+            public void SetTextRotation(double rotation) => dimension.TextRotation = rotation;
         }
 
         /// <summary>The radial rows' state: the shared scope and the signed centre-mark size.</summary>

@@ -32,7 +32,7 @@ public static partial class PropertyPalette
             int value;
             string separator, toleranceDisplay;
             bool hasTolerance, altToleranceDisabled;
-            this.AddRow(aho.aqe.BW(), aho.aqe.BO(), scope.dimension.StyleName, scope.A, document.DimensionStyles.Select(static style => style.Name).ToList(), false);
+            this.AddRow(aho.aqe.BW(), aho.aqe.BO(), scope.dimension.StyleName, scope.ParseStyleName, document.DimensionStyles.Select(static style => style.Name).ToList(), false);
             this.AddRow(aho.aqe.BW(), aho.aqe.bZ(), aho.aqe.BX());
 
             if (isRadial)
@@ -40,44 +40,44 @@ public static partial class PropertyPalette
                 var radialScope = new z();
 
                 radialScope.scope = scope;
-                radialScope.scope.b(aho.aqe.Mv(), aho.aqe.MW(), null);
-                radialScope.scope.A(aho.aqe.bj(), aho.aqe.bK(), aho.aqe.Lt(), false, false);
+                radialScope.scope.OptionalTextRow(aho.aqe.Mv(), aho.aqe.MW(), null);
+                radialScope.scope.OnOffRow(aho.aqe.bj(), aho.aqe.bK(), aho.aqe.Lt(), false, false);
                 radialScope.centerMark = radialScope.scope.effectiveStyle.Real(aho.aqe.Mw());
                 // The sign of the stored value picks the label: positive, negative or zero; the
                 // magnitude is shown in the next row.
                 this.AddRow(aho.aqe.bj(), aho.aqe.MX(), radialScope.centerMark > 0.0 ? aho.aqe.MY() : radialScope.centerMark < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), radialScope.A, new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
                 this.AddRow(aho.aqe.bj(), aho.aqe.My(), FormatDistance(Math.Abs(radialScope.centerMark)), radialScope.a, null, false);
-                radialScope.scope.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
-                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), PrimaryChoices, true, false);
-                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
-                radialScope.scope.a(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
-                radialScope.scope.B(aho.aqe.bj(), aho.aqe.mD(), aho.aqe.md());
-                radialScope.scope.a(aho.aqe.bj(), aho.aqe.mE(), aho.aqe.me());
-                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mF(), aho.aqe.mf(), false, false);
-                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
-                radialScope.scope.A(aho.aqe.bj(), aho.aqe.mH(), aho.aqe.mh(), false, false);
+                radialScope.scope.TextRow(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
+                radialScope.scope.ChoiceRow(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), PrimaryChoices, true, false);
+                radialScope.scope.DistanceRow(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
+                radialScope.scope.ScaleRow(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
+                radialScope.scope.TextRow(aho.aqe.bj(), aho.aqe.mD(), aho.aqe.md());
+                radialScope.scope.ScaleRow(aho.aqe.bj(), aho.aqe.mE(), aho.aqe.me());
+                radialScope.scope.OnOffRow(aho.aqe.bj(), aho.aqe.mF(), aho.aqe.mf(), false, false);
+                radialScope.scope.DistanceRow(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
+                radialScope.scope.OnOffRow(aho.aqe.bj(), aho.aqe.mH(), aho.aqe.mh(), false, false);
             }
             else
             {
-                scope.b(aho.aqe.mI(), aho.aqe.mi(), aho.aqe.MW());
-                scope.b(aho.aqe.mJ(), aho.aqe.MW(), aho.aqe.mi());
-                scope.A(aho.aqe.bj(), aho.aqe.bK(), aho.aqe.Lt(), false, false);
-                scope.B(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
-                scope.B(aho.aqe.bj(), aho.aqe.mj(), aho.aqe.md());
-                scope.A(aho.aqe.bj(), aho.aqe.mK(), aho.aqe.mk(), PrimaryChoices, true, false);
-                scope.A(aho.aqe.bj(), aho.aqe.mL(), aho.aqe.ma(), PrimaryChoices, true, false);
-                scope.A(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
-                scope.a(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
-                scope.A(aho.aqe.bj(), aho.aqe.ml(), aho.aqe.mM(), false, false);
-                scope.a(aho.aqe.bj(), aho.aqe.mm(), aho.aqe.me());
-                scope.a(aho.aqe.bj(), aho.aqe.mN(), aho.aqe.mn());
-                scope.A(aho.aqe.bj(), aho.aqe.mO(), aho.aqe.mo(), PrimaryChoices, true, false);
-                scope.A(aho.aqe.bj(), aho.aqe.mP(), aho.aqe.mp(), PrimaryChoices, true, false);
-                scope.A(aho.aqe.bj(), aho.aqe.mQ(), aho.aqe.mq(), SecondaryChoices, false, false);
-                scope.A(aho.aqe.bj(), aho.aqe.mR(), aho.aqe.mr(), !scope.effectiveStyle.On(aho.aqe.mq()), false);
-                scope.A(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
-                scope.A(aho.aqe.bj(), aho.aqe.mS(), aho.aqe.mf(), false, false);
-                scope.A(aho.aqe.bj(), aho.aqe.ms(), aho.aqe.mh(), false, false);
+                scope.OptionalTextRow(aho.aqe.mI(), aho.aqe.mi(), aho.aqe.MW());
+                scope.OptionalTextRow(aho.aqe.mJ(), aho.aqe.MW(), aho.aqe.mi());
+                scope.OnOffRow(aho.aqe.bj(), aho.aqe.bK(), aho.aqe.Lt(), false, false);
+                scope.TextRow(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
+                scope.TextRow(aho.aqe.bj(), aho.aqe.mj(), aho.aqe.md());
+                scope.ChoiceRow(aho.aqe.bj(), aho.aqe.mK(), aho.aqe.mk(), PrimaryChoices, true, false);
+                scope.ChoiceRow(aho.aqe.bj(), aho.aqe.mL(), aho.aqe.ma(), PrimaryChoices, true, false);
+                scope.DistanceRow(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
+                scope.ScaleRow(aho.aqe.bj(), aho.aqe.mC(), aho.aqe.mc());
+                scope.OnOffRow(aho.aqe.bj(), aho.aqe.ml(), aho.aqe.mM(), false, false);
+                scope.ScaleRow(aho.aqe.bj(), aho.aqe.mm(), aho.aqe.me());
+                scope.ScaleRow(aho.aqe.bj(), aho.aqe.mN(), aho.aqe.mn());
+                scope.ChoiceRow(aho.aqe.bj(), aho.aqe.mO(), aho.aqe.mo(), PrimaryChoices, true, false);
+                scope.ChoiceRow(aho.aqe.bj(), aho.aqe.mP(), aho.aqe.mp(), PrimaryChoices, true, false);
+                scope.ChoiceRow(aho.aqe.bj(), aho.aqe.mQ(), aho.aqe.mq(), SecondaryChoices, false, false);
+                scope.OnOffRow(aho.aqe.bj(), aho.aqe.mR(), aho.aqe.mr(), !scope.effectiveStyle.On(aho.aqe.mq()), false);
+                scope.DistanceRow(aho.aqe.bj(), aho.aqe.mG(), aho.aqe.mg());
+                scope.OnOffRow(aho.aqe.bj(), aho.aqe.mS(), aho.aqe.mf(), false, false);
+                scope.OnOffRow(aho.aqe.bj(), aho.aqe.ms(), aho.aqe.mh(), false, false);
             }
 
             value = scope.effectiveStyle.Int(aho.aqe.mT());
@@ -115,13 +115,13 @@ public static partial class PropertyPalette
                 this.AddRow(aho.aqe.bA(), aho.aqe.mX(), label);
             }
 
-            scope.A(aho.aqe.bA(), aho.aqe.mx(), aho.aqe.mY());
-            scope.A(aho.aqe.bA(), aho.aqe.bk(), aho.aqe.LU(), false, true);
-            scope.A(aho.aqe.bA(), aho.aqe.my(), aho.aqe.mZ(), false, false);
-            scope.A(aho.aqe.bA(), aho.aqe.mz(), aho.aqe.NA(), PrimaryChoices, false, isRadial);
+            scope.DistanceRow(aho.aqe.bA(), aho.aqe.mx(), aho.aqe.mY());
+            scope.OnOffRow(aho.aqe.bA(), aho.aqe.bk(), aho.aqe.LU(), false, true);
+            scope.OnOffRow(aho.aqe.bA(), aho.aqe.my(), aho.aqe.mZ(), false, false);
+            scope.ChoiceRow(aho.aqe.bA(), aho.aqe.mz(), aho.aqe.NA(), PrimaryChoices, false, isRadial);
             if (!isRadial)
             {
-                scope.A(aho.aqe.bA(), aho.aqe.Na(), aho.aqe.NB(), new[]
+                scope.NumberedChoiceRow(aho.aqe.bA(), aho.aqe.Na(), aho.aqe.NB(), new[]
                 {
                     (0, aho.aqe.Nb()),
                     (1, aho.aqe.NC()),
@@ -130,7 +130,7 @@ public static partial class PropertyPalette
                     (4, aho.aqe.Nd()),
                 }, false);
             }
-            scope.A(aho.aqe.bA(), aho.aqe.NE(), aho.aqe.Ne(), new[]
+            scope.NumberedChoiceRow(aho.aqe.bA(), aho.aqe.NE(), aho.aqe.Ne(), new[]
             {
                 (0, aho.aqe.Nb()),
                 (1, aho.aqe.NF()),
@@ -142,33 +142,33 @@ public static partial class PropertyPalette
             Func<string, (string, Action)> styleChanged = scope.B;
             List<string> styleOptions = document.TextStyles.Select(static style => style.Name).ToList();
             this.AddRow(styleSection, styleName, styleValue, styleChanged, styleOptions, false);
-            scope.A(aho.aqe.bA(), aho.aqe.NH(), aho.aqe.Nh(), PrimaryChoices, false, isRadial);
+            scope.ChoiceRow(aho.aqe.bA(), aho.aqe.NH(), aho.aqe.Nh(), PrimaryChoices, false, isRadial);
             // The text location is used when set; otherwise the middle point stands in, so X and Y
             // always have a value.
             scope.textPosition = scope.dimension.TextLocation ?? scope.dimension.TextMiddlePoint;
-            this.DistanceRow(aho.aqe.bA(), aho.aqe.NI(), scope.textPosition.X, scope.A, false);
-            this.DistanceRow(aho.aqe.bA(), aho.aqe.Ni(), scope.textPosition.Y, scope.a, false);
-            this.AngleRow(aho.aqe.bA(), aho.aqe.NJ(), scope.dimension.TextRotation, scope.B);
+            this.DistanceRow(aho.aqe.bA(), aho.aqe.NI(), scope.textPosition.X, scope.SetTextX, false);
+            this.DistanceRow(aho.aqe.bA(), aho.aqe.Ni(), scope.textPosition.Y, scope.SetTextY, false);
+            this.AngleRow(aho.aqe.bA(), aho.aqe.NJ(), scope.dimension.TextRotation, scope.SetTextRotation);
             this.AddRow(aho.aqe.bA(), aho.aqe.Nj(), scope.effectiveStyle.On(aho.aqe.NK()) ? aho.aqe.NL() : aho.aqe.Nk(), scope.b, new[] { aho.aqe.Nk(), aho.aqe.NL() }, false);
             // Angular dimensions format the measurement as an angle; all others go through the
             // linear formatter.
             this.AddRow(aho.aqe.bA(), aho.aqe.Cg(), isAngular ? this.FormatAngle(scope.dimension.Measurement) : this.FormatDistance(scope.dimension.Measurement));
-            this.AddRow(aho.aqe.bA(), aho.aqe.CH(), scope.dimension.TextOverride, scope.C, null, false);
-            scope.A(aho.aqe.jt(), aho.aqe.Nl(), aho.aqe.NM(), SecondaryChoices, false, false);
+            this.AddRow(aho.aqe.bA(), aho.aqe.CH(), scope.dimension.TextOverride, scope.ParseTextOverride, null, false);
+            scope.ChoiceRow(aho.aqe.jt(), aho.aqe.Nl(), aho.aqe.NM(), SecondaryChoices, false, false);
             if (!isRadial)
             {
-                scope.A(aho.aqe.jt(), aho.aqe.Nm(), aho.aqe.NN(), PrimaryChoices, true, false);
+                scope.ChoiceRow(aho.aqe.jt(), aho.aqe.Nm(), aho.aqe.NN(), PrimaryChoices, true, false);
             }
-            scope.A(aho.aqe.jt(), aho.aqe.Nn(), aho.aqe.NO(), false, true);
-            scope.A(aho.aqe.jt(), aho.aqe.jt(), aho.aqe.No(), new[]
+            scope.OnOffRow(aho.aqe.jt(), aho.aqe.Nn(), aho.aqe.NO(), false, true);
+            scope.NumberedChoiceRow(aho.aqe.jt(), aho.aqe.jt(), aho.aqe.No(), new[]
             {
                 (3, aho.aqe.NP()),
                 (1, aho.aqe.Np()),
                 (2, aho.aqe.bA()),
                 (0, aho.aqe.NQ()),
             }, isRadial);
-            scope.A(aho.aqe.jt(), aho.aqe.Nq(), aho.aqe.NR(), SecondaryChoices, false, isRadial);
-            scope.A(aho.aqe.jt(), aho.aqe.Nr(), aho.aqe.NS(), new[]
+            scope.ChoiceRow(aho.aqe.jt(), aho.aqe.Nq(), aho.aqe.NR(), SecondaryChoices, false, isRadial);
+            scope.NumberedChoiceRow(aho.aqe.jt(), aho.aqe.Nr(), aho.aqe.NS(), new[]
             {
                 (0, aho.aqe.Ns()),
                 (1, aho.aqe.NT()),
@@ -178,12 +178,12 @@ public static partial class PropertyPalette
             // The stored integer is a character code and is shown as that single character.
             separator = ((char)scope.effectiveStyle.Int(aho.aqe.I())).ToString();
             this.AddRow(aho.aqe.NU(), aho.aqe.Nu(), separator, scope.c, new[] { aho.aqe.ao(), aho.aqe.hU(), aho.aqe.bn() }, false);
-            scope.A(aho.aqe.NU(), aho.aqe.NV(), aho.aqe.Nv(), aho.aqe.Im(), false);
+            scope.TextRowWithFallback(aho.aqe.NU(), aho.aqe.NV(), aho.aqe.Nv(), aho.aqe.Im(), false);
             if (isAngular)
             {
-                scope.A(aho.aqe.NU(), aho.aqe.NW(), aho.aqe.Nw(), aho.aqe.NX(), null, null, false);
-                scope.A(aho.aqe.NU(), aho.aqe.Nx(), aho.aqe.NY(), 0, 8, false, aho.aqe.D());
-                scope.A(aho.aqe.NU(), aho.aqe.Ny(), aho.aqe.NZ(), new[]
+                scope.AffixedTextRow(aho.aqe.NU(), aho.aqe.NW(), aho.aqe.Nw(), aho.aqe.NX(), null, null, false);
+                scope.IntRow(aho.aqe.NU(), aho.aqe.Nx(), aho.aqe.NY(), 0, 8, false, aho.aqe.D());
+                scope.NumberedChoiceRow(aho.aqe.NU(), aho.aqe.Ny(), aho.aqe.NZ(), new[]
                 {
                     (0, aho.aqe.Nz()),
                     (1, aho.aqe.nA()),
@@ -197,13 +197,13 @@ public static partial class PropertyPalette
                 {
                     this.AddRow(aho.aqe.NU(), aho.aqe.nb(), scope.effectiveStyle.Text(aho.aqe.nC()), scope.D, null, false);
                 }
-                scope.A(aho.aqe.NU(), aho.aqe.nc(), aho.aqe.nD(), false, false);
-                scope.A(aho.aqe.NU(), aho.aqe.nd(), aho.aqe.nE(), false, true);
+                scope.OnOffRow(aho.aqe.NU(), aho.aqe.nc(), aho.aqe.nD(), false, false);
+                scope.OnOffRow(aho.aqe.NU(), aho.aqe.nd(), aho.aqe.nE(), false, true);
                 if (!isRadial)
                 {
-                    scope.A(aho.aqe.NU(), aho.aqe.ne(), aho.aqe.nF(), true, false);
+                    scope.OnOffRow(aho.aqe.NU(), aho.aqe.ne(), aho.aqe.nF(), true, false);
                 }
-                scope.A(aho.aqe.NU(), aho.aqe.nf(), aho.aqe.nG(), new[]
+                scope.NumberedChoiceRow(aho.aqe.NU(), aho.aqe.nf(), aho.aqe.nG(), new[]
                 {
                     (1, aho.aqe.ng()),
                     (2, aho.aqe.nH()),
@@ -212,8 +212,8 @@ public static partial class PropertyPalette
                     (5, aho.aqe.ni()),
                     (6, aho.aqe.nJ()),
                 }, false);
-                scope.A(aho.aqe.NU(), aho.aqe.T(), aho.aqe.Nw(), aho.aqe.NX(), aho.aqe.nj(), aho.aqe.nK(), false);
-                scope.A(aho.aqe.NU(), aho.aqe.nk(), aho.aqe.h(), 0, 8, false, aho.aqe.nL());
+                scope.AffixedTextRow(aho.aqe.NU(), aho.aqe.T(), aho.aqe.Nw(), aho.aqe.NX(), aho.aqe.nj(), aho.aqe.nK(), false);
+                scope.IntRow(aho.aqe.NU(), aho.aqe.nk(), aho.aqe.h(), 0, 8, false, aho.aqe.nL());
             }
 
             if (!isAngular)
@@ -222,9 +222,9 @@ public static partial class PropertyPalette
 
                 altScope.scope = scope;
                 bool altEnabled = altScope.scope.effectiveStyle.On(aho.aqe.nl());
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nm(), aho.aqe.nl(), SecondaryChoices, false, false);
+                altScope.scope.ChoiceRow(aho.aqe.nM(), aho.aqe.nm(), aho.aqe.nl(), SecondaryChoices, false, false);
 
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nN(), aho.aqe.nn(), new[]
+                altScope.scope.NumberedChoiceRow(aho.aqe.nM(), aho.aqe.nN(), aho.aqe.nn(), new[]
                 {
                     (1, aho.aqe.ng()),
                     (2, aho.aqe.nH()),
@@ -236,26 +236,26 @@ public static partial class PropertyPalette
                     (8, aho.aqe.nJ()),
                 }, !altEnabled);
 
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nP(), aho.aqe.np(), 0, 8, !altEnabled, aho.aqe.nL());
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nQ(), aho.aqe.nq(), !altEnabled, false);
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nR(), aho.aqe.nr(), !altEnabled, true);
+                altScope.scope.IntRow(aho.aqe.nM(), aho.aqe.nP(), aho.aqe.np(), 0, 8, !altEnabled, aho.aqe.nL());
+                altScope.scope.OnOffRow(aho.aqe.nM(), aho.aqe.nQ(), aho.aqe.nq(), !altEnabled, false);
+                altScope.scope.OnOffRow(aho.aqe.nM(), aho.aqe.nR(), aho.aqe.nr(), !altEnabled, true);
 
                 if (!isRadial)
                 {
-                    altScope.scope.A(aho.aqe.nM(), aho.aqe.nS(), aho.aqe.ns(), true, false);
+                    altScope.scope.OnOffRow(aho.aqe.nM(), aho.aqe.nS(), aho.aqe.ns(), true, false);
                 }
                 altScope.zeroSuppression = altScope.scope.effectiveStyle.Int(aho.aqe.nT());
                 // Bits 4 and 8 of this integer drive two check boxes; bits 0 and 1 are read below
                 // as a two-bit code.
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nt(), (altScope.zeroSuppression & 4) != 0, altScope.A, !altEnabled);
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nU(), (altScope.zeroSuppression & 8) != 0, altScope.a, !altEnabled);
+                altScope.scope.FlagRow(aho.aqe.nM(), aho.aqe.nt(), (altScope.zeroSuppression & 4) != 0, altScope.A, !altEnabled);
+                altScope.scope.FlagRow(aho.aqe.nM(), aho.aqe.nU(), (altScope.zeroSuppression & 8) != 0, altScope.a, !altEnabled);
                 // The low two bits form a code from 0 to 3; code 0 counts as set for both rows, 2
                 // only for the first and 3 only for the second.
                 value = altScope.zeroSuppression & 3;
                 this.AddRow(aho.aqe.nM(), aho.aqe.nu(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
                 value = altScope.zeroSuppression & 3;
                 this.AddRow(aho.aqe.nM(), aho.aqe.nV(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
-                altScope.scope.A(aho.aqe.nM(), aho.aqe.nv(), aho.aqe.nW(), aho.aqe.nw(), false);
+                altScope.scope.TextRowWithFallback(aho.aqe.nM(), aho.aqe.nv(), aho.aqe.nW(), aho.aqe.nw(), false);
                 if (!isRadial)
                 {
                     this.AddRow(aho.aqe.nM(), aho.aqe.nX(), altScope.scope.effectiveStyle.Text(aho.aqe.nx()), altScope.scope.d, null, false);
@@ -289,20 +289,20 @@ public static partial class PropertyPalette
             }
             this.AddRow(aho.aqe.Oc(), aho.aqe.Od(), aho.aqe.OE());
             this.AddRow(aho.aqe.Oc(), aho.aqe.Oe(), toleranceDisplay, scope.E, new[] { aho.aqe.Mg(), aho.aqe.Oa(), aho.aqe.OA(), aho.aqe.Ob(), aho.aqe.OB() }, false);
-            scope.A(aho.aqe.Oc(), aho.aqe.OF(), aho.aqe.nZ(), !hasTolerance, false);
-            scope.A(aho.aqe.Oc(), aho.aqe.Of(), aho.aqe.nz(), !hasTolerance, false);
-            scope.A(aho.aqe.Oc(), aho.aqe.OG(), aho.aqe.Og(), new[]
+            scope.OnOffRow(aho.aqe.Oc(), aho.aqe.OF(), aho.aqe.nZ(), !hasTolerance, false);
+            scope.OnOffRow(aho.aqe.Oc(), aho.aqe.Of(), aho.aqe.nz(), !hasTolerance, false);
+            scope.NumberedChoiceRow(aho.aqe.Oc(), aho.aqe.OG(), aho.aqe.Og(), new[]
             {
                 (0, aho.aqe.OH()),
                 (1, aho.aqe.hv()),
                 (2, aho.aqe.Oh()),
             }, false);
-            scope.A(aho.aqe.Oc(), aho.aqe.OI(), aho.aqe.Oi(), 0, 8, !hasTolerance, aho.aqe.nL());
+            scope.IntRow(aho.aqe.Oc(), aho.aqe.OI(), aho.aqe.Oi(), 0, 8, !hasTolerance, aho.aqe.nL());
             // Bits 4 and 8 here map to the two check boxes below; the low two bits are decoded
             // only for non-angular dimensions.
             scope.bpQ = scope.effectiveStyle.Int(aho.aqe.OJ());
-            scope.A(aho.aqe.Oc(), aho.aqe.Oj(), (scope.bpQ & 4) != 0, scope.A, !hasTolerance);
-            scope.A(aho.aqe.Oc(), aho.aqe.OK(), (scope.bpQ & 8) != 0, scope.a, !hasTolerance);
+            scope.FlagRow(aho.aqe.Oc(), aho.aqe.Oj(), (scope.bpQ & 4) != 0, scope.A, !hasTolerance);
+            scope.FlagRow(aho.aqe.Oc(), aho.aqe.OK(), (scope.bpQ & 8) != 0, scope.a, !hasTolerance);
             if (!isAngular)
             {
                 value = scope.bpQ & 3;
@@ -310,12 +310,12 @@ public static partial class PropertyPalette
                 value = scope.bpQ & 3;
                 this.AddRow(aho.aqe.Oc(), aho.aqe.OL(), value == 0 || value == 3 ? aho.aqe.Bx() : aho.aqe.BX());
             }
-            scope.A(aho.aqe.Oc(), aho.aqe.Ol(), aho.aqe.OM(), !hasTolerance, true);
+            scope.OnOffRow(aho.aqe.Oc(), aho.aqe.Ol(), aho.aqe.OM(), !hasTolerance, true);
             if (!isAngular)
             {
-                scope.A(aho.aqe.Oc(), aho.aqe.Om(), aho.aqe.ON(), 0, 8, altToleranceDisabled, aho.aqe.nL());
-                scope.A(aho.aqe.Oc(), aho.aqe.On(), (scope.bpq & 4) != 0, scope.B, altToleranceDisabled);
-                scope.A(aho.aqe.Oc(), aho.aqe.OO(), (scope.bpq & 8) != 0, scope.b, altToleranceDisabled);
+                scope.IntRow(aho.aqe.Oc(), aho.aqe.Om(), aho.aqe.ON(), 0, 8, altToleranceDisabled, aho.aqe.nL());
+                scope.FlagRow(aho.aqe.Oc(), aho.aqe.On(), (scope.bpq & 4) != 0, scope.B, altToleranceDisabled);
+                scope.FlagRow(aho.aqe.Oc(), aho.aqe.OO(), (scope.bpq & 8) != 0, scope.b, altToleranceDisabled);
                 value = scope.bpq & 3;
                 this.AddRow(aho.aqe.Oc(), aho.aqe.Oo(), value == 0 || value == 2 ? aho.aqe.Bx() : aho.aqe.BX());
             }
