@@ -333,7 +333,7 @@ public sealed partial class EditorSession
         DisplayList.Index.Query(Rect2d.Around(point.X, point.Y, tolerance))
             .Where(e => e.IsVisible)
             .Select(e => new SnapCandidate(e.Root, e.Parts.Count > 0 ? e.Parts[0] : null))
-            .DistinctBy(c => (object)c.Entity, ReferenceEqualityComparer.Instance);
+            .DistinctBy(c => c.Entity, ReferenceEqualityComparer.Instance);
 
     /// <summary>An object-snap override the user typed mid-command ("END"), or false when it is not one.</summary>
     public static bool TryParseOsnapOverride(string text, out OsnapModes mode)

@@ -291,7 +291,7 @@ namespace JalteTia.Editor
                 /// </summary>
                 internal void Add(string title, object value)
                 {
-                    ((Dictionary<string, object>)dimension.Overrides)[title] = DimensionVariables.Normalize(DimensionVariables.Find(title), value);
+                    dimension.Overrides[title] = DimensionVariables.Normalize(DimensionVariables.Find(title), value);
                 }
 
                 internal void Real(

@@ -244,7 +244,7 @@ public sealed class PurgeCommand : EditorCommand
 
         if (entities.Count > 0)
         {
-            transaction.Erase(entities, (BlockDefinition?)null);
+            transaction.Erase(entities, null);
         }
 
         session.WriteLine($"{entities.Count}{aqe.bn()}{label}");

@@ -51,7 +51,7 @@ public sealed class ScaleCommand : EditorCommand
                     // No preview while the cursor sits on the base point, since a zero factor
                     // would collapse the selection.
                     return d <= 1e-12
-                        ? (IReadOnlyList<Entity>)Array.Empty<Entity>()
+                        ? Array.Empty<Entity>()
                         : LinearTransforms.Preview(selection!, Matrix3d.Scale(bp.Point, d), s.TextOptions);
                 }
             }).ConfigureAwait(false);

@@ -163,7 +163,7 @@ public static partial class TextStyleDialog
             Picture = (v, space) => Preview(engine, Edited(doc, v), space),
             // Trocar o estilo no campo Nome traz os valores dele para a tela.
             Refresh = (v, changed) => changed == FieldName
-                  ? (IReadOnlyList<FormUpdate>)(doc.TextStyles[v.Text(FieldName)] is { } s ? Refreshed(s) : Array.Empty<FormUpdate>())
+                  ? (doc.TextStyles[v.Text(FieldName)] is { } s ? Refreshed(s) : Array.Empty<FormUpdate>())
                   : Array.Empty<FormUpdate>(),
             Validate = valid => valid.Text(FieldName).Length != 0 ? null! : Strings.TextStyleNameRequired,
             Fields = new[]

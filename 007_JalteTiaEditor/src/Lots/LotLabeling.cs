@@ -292,7 +292,7 @@ public static partial class LotLabeling
 
         // Outlines of the lots already labelled, to tell whether a stray text still sits on its
         // own lot.
-        var carried = Labeled(d).ToDictionary(x => ((Entity)x.Lot).Handle, x => LotOutline.FromPolyline(x.Lot, 0.01));
+        var carried = Labeled(d).ToDictionary(x => x.Lot.Handle, x => LotOutline.FromPolyline(x.Lot, 0.01));
         var labelEntities = d.CurrentSpace.Entities.Select(e => (Entity: e, Label: LotRecord.Label(e)))
             .Where(x => x.Label.HasValue)
             .Select(x => (Entity: x.Entity, Lot: x.Label.Value.Owner)).ToList();
@@ -633,7 +633,7 @@ public static partial class LotLabeling
     /// <summary>Label entities whose owning lot no longer exists.</summary>
     public static List<Entity> Orphans(Document d)
     {
-        var live = new HashSet<ulong>(Labeled(d).Select(x => ((Entity)x.Lot).Handle));
+        var live = new HashSet<ulong>(Labeled(d).Select(x => x.Lot.Handle));
         return d.CurrentSpace.Entities.Where(e => LotRecord.Label(e) is { } r && !live.Contains(r.Owner)).ToList();
     }
 

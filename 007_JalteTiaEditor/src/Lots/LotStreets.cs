@@ -49,7 +49,7 @@ public static partial class LotStreets
                      && e.Layer.IsOn && !e.Layer.IsFrozen)
             .Select(e => e switch
             {
-                Line line => (List<Vector3d>)[Flat(line.Start), Flat(line.End)],
+                Line line => [Flat(line.Start), Flat(line.End)],
                 Polyline pl when pl.Vertices.Count >= 2
                     => pl.Vertices.Select(v => Flat(v.Location)).ToList(),
                 _ => null,
