@@ -197,8 +197,7 @@ public sealed class OffsetCommand : EditorCommand
             }
             if (p.IsKeyword(Strings.OFFSETCMD_KEYWORD_MULTIPLE))
             {
-                bool? kept = await MultipleSides(entity).ConfigureAwait(true);
-                return kept;
+                return await MultipleSides(entity).ConfigureAwait(true);
             }
             Offset(entity, p.Point);
             return null;
