@@ -120,8 +120,8 @@ public static partial class PropertyPalette
         {
             public DimensionScope scope = null!;
             public double centerMark;
-            public (string, Action) A(string text) => (null!, () => scope.dimension.Overrides[nameof(z)] = text.Trim());
-            public (string, Action) a(string text) => double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
+            public (string, Action) ParseMarkKind(string text) => (null!, () => scope.dimension.Overrides[nameof(z)] = text.Trim());
+            public (string, Action) ParseMarkSize(string text) => double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
                 ? (null!, () => scope.dimension.Overrides[nameof(z)] = Math.Sign(centerMark == 0 ? 1 : centerMark) * Math.Abs(v)) : default;
         }
 

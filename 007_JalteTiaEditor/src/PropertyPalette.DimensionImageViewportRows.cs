@@ -45,8 +45,8 @@ public static partial class PropertyPalette
                 radialScope.centerMark = radialScope.scope.effectiveStyle.Real(aho.aqe.Mw());
                 // The sign of the stored value picks the label: positive, negative or zero; the
                 // magnitude is shown in the next row.
-                this.AddRow(aho.aqe.bj(), aho.aqe.MX(), radialScope.centerMark > 0.0 ? aho.aqe.MY() : radialScope.centerMark < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), radialScope.A, new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
-                this.AddRow(aho.aqe.bj(), aho.aqe.My(), FormatDistance(Math.Abs(radialScope.centerMark)), radialScope.a, null, false);
+                this.AddRow(aho.aqe.bj(), aho.aqe.MX(), radialScope.centerMark > 0.0 ? aho.aqe.MY() : radialScope.centerMark < 0.0 ? aho.aqe.Mx() : aho.aqe.hu(), radialScope.ParseMarkKind, new[] { aho.aqe.MY(), aho.aqe.Mx(), aho.aqe.hu() }, false);
+                this.AddRow(aho.aqe.bj(), aho.aqe.My(), FormatDistance(Math.Abs(radialScope.centerMark)), radialScope.ParseMarkSize, null, false);
                 radialScope.scope.TextRow(aho.aqe.bj(), aho.aqe.MZ(), aho.aqe.Mz());
                 radialScope.scope.ChoiceRow(aho.aqe.bj(), aho.aqe.mA(), aho.aqe.ma(), PrimaryChoices, true, false);
                 radialScope.scope.DistanceRow(aho.aqe.bj(), aho.aqe.mB(), aho.aqe.mb());
