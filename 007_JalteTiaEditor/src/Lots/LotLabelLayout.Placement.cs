@@ -29,7 +29,7 @@ public sealed class LotLabelLayout
     private readonly List<(string Text, Vector3d At)> _markers = new();
     private readonly Dictionary<string, int> _segments = new();
     private readonly List<LabelBox> _placed = new();
-    private const double Focal = 0.8;   // gap between stacked lines, in paper millimetres
+    private const double LineGap = 0.8;   // gap between stacked lines, in paper millimetres
 
     // Width of one line at the given height, with the style's width factor.
     private double TextWidth(string text, double height) => _measurer.MeasureWidth(text, _style, height, _width);
@@ -287,7 +287,7 @@ public sealed class LotLabelLayout
             {
                 // Rings grow by 0.9 text heights past the line gap; with height 2 and reach 5,
                 // ring 1 is 5 + 1.7 × 2 = 8.4 units out.
-                double distance = reach + (Focal + ring * 0.9) * height;
+                double distance = reach + (LineGap + ring * 0.9) * height;
                 // Directions fan out from the inward normal, so points inside the lot are tried
                 // before those behind the edge.
                 foreach (int degrees in new[] { 0, 30, -30, 60, -60, 90, -90, 120, -120, 150, -150, 180 })
@@ -604,7 +604,7 @@ public sealed class LotLabelLayout
         var along = new Vector3d(Math.Cos(angle), Math.Sin(angle), 0);
         var up = new Vector3d(-along.Y, along.X, 0);
         var heights = lines.Select(l => l.Height * _paper * scale).ToList();
-        double gap = Focal * _paper;
+        double gap = LineGap * _paper;
         var result = new List<(LotTextKind Kind, string Text, Vector3d Offset, double Height, double Radius)>();
         if (stacked)
         {
