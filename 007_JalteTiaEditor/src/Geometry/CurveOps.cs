@@ -11,13 +11,13 @@ public static class CurveOps
     /// Slack on the curve parameter, whose integer values are segment boundaries; cuts within this
     /// distance of either end of an open curve are ignored.
     /// </summary>
-    private const double Btp = 1e-7; // param slack for trim parameters
+    private const double ParamSlack = 1e-7; // param slack for trim parameters
 
     public static TrimResult Trim(PlanarCurve curve, double pick, IReadOnlyList<double> cuts, bool deleteIfNoCut = false)
     {
         // An open curve keeps only cuts strictly inside its parameter range; a closed curve keeps
         // every cut, since its ends meet.
-        var cs = cuts.Where(p => curve.Closed || (p > Btp && p < curve.Count - Btp)).OrderBy(p => p).ToList();
+        var cs = cuts.Where(p => curve.Closed || (p > ParamSlack && p < curve.Count - ParamSlack)).OrderBy(p => p).ToList();
         if (cs.Count == 0)
             return deleteIfNoCut ? new TrimResult(new List<List<Seg>>()) : null; // modification must affect something - reject pass-through
         if (!curve.Closed)
@@ -46,7 +46,7 @@ public static class CurveOps
     public static List<Seg> TrimRemoved(PlanarCurve curve, double pick, IReadOnlyList<double> cuts,
         bool deleteIfNoCut = false)
     {
-        var cs = cuts.Where(p => curve.Closed || (p > Btp && p < curve.Count - Btp)).OrderBy(p => p).ToList();
+        var cs = cuts.Where(p => curve.Closed || (p > ParamSlack && p < curve.Count - ParamSlack)).OrderBy(p => p).ToList();
         // This mirrors Trim's filtering, so the removed part is exactly what Trim drops.
         if (cs.Count == 0 || curve.Closed && cs.Count < 2)
             return deleteIfNoCut ? new List<Seg>(curve.Segs) : null;
@@ -94,10 +94,10 @@ public static class CurveOps
                                 if (double.IsNaN(best) || v < best)
                                     best = v;
                             }
-                            else if (!head && v < -Btp)
+                            else if (!head && v < -ParamSlack)
                             {
                                 // This mirrors the head case: a backward extension must go beyond
-                                // -Btp, and more than one full turn back on an arc is skipped.
+                                // -ParamSlack, and more than one full turn back on an arc is skipped.
                                 if (seg is ArcSeg a1 && v <= 1 - a1.Period)
                                     continue;
                                 if (double.IsNaN(best) || v > best)
@@ -178,13 +178,13 @@ public static class CurveOps
                 double D = Math.Abs(d);
                 // The tolerance scales with |d| so that large offsets are not rejected by
                 // rounding. For example, d = 50 gives a tolerance of 5e-6.
-                double tol = Btp * Math.Max(1, D);
+                double tol = ParamSlack * Math.Max(1, D);
                 var cands = new List<List<Seg>>();
                 AcceptOffset(JoinOffset(curve, segs, src, d, gapType), cands);
                 // A candidate must be closed (its end meets its start) and must be sampled at
                 // three points per segment at distance |d| or more from the curve.
                 var ok = cands.Where(list =>
-                        list.Count >= 2 && Seg.Dist(list[0].Start, list[^1].End) < Btp &&
+                        list.Count >= 2 && Seg.Dist(list[0].Start, list[^1].End) < ParamSlack &&
                         list.TrueForAll(s => new[] { 0.25, 0.5, 0.75 }.All(t => curve.DistanceTo(s.PointAt(t)) >= D - tol)))
                     .ToList();
                 // One surviving loop is no better than the ordinary Offset, so the split result is
@@ -241,7 +241,7 @@ public static class CurveOps
     /// curve yields null and an open one the longest connected run of valid segments (null if none).</summary>
     private static List<Seg> KeepClearRun(PlanarCurve curve, List<Seg> segs, double D)
     {
-        double tol = Btp * Math.Max(1, D);
+        double tol = ParamSlack * Math.Max(1, D);
         var valid = segs.Select(s => new[] { 0.25, 0.5, 0.75 }.All(t => curve.DistanceTo(s.PointAt(t)) >= D - tol))
             .ToList();
         if (valid.TrueForAll(v => v)) return segs;
