@@ -145,7 +145,7 @@ public partial class MainWindow
         menu.Open(anchor);
     }
 
-    /// <summary>The side-walk prompt's state (the rest of the class is in MainWindow.28.cs): the walk
+    /// <summary>The side-walk prompt's state (the rest of the class is in MainWindow.PerimeterFilters.cs): the walk
     /// starts at vertex <c>HaF</c> and runs clockwise unless <c>HaC</c> says otherwise.</summary>
     private sealed partial class dgo
     {

@@ -36,7 +36,7 @@ public partial class MainWindow
     /// Both snap and save-depth menus are built once and cached. The Opening handlers then re-sync
     /// their checks from current state on every open.
     /// </summary>
-    // OsnapMenu and BuildOsnapMenu: one copy, in MainWindow.7.cs (the OSNAP modes of OsnapCatalog, kept checked by RefreshOsnapMenu).
+    // OsnapMenu and BuildOsnapMenu: one copy, in MainWindow.DraftingSettings.cs (the OSNAP modes of OsnapCatalog, kept checked by RefreshOsnapMenu).
 
     private ContextMenu SavingMenu() => _savingMenu ??= BuildSavingMenu();
 

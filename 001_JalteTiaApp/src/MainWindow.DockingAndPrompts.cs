@@ -20,7 +20,7 @@ namespace JalteTia.App;
 /// <summary>MainWindow members its parts call and no part declares (group mw5), written from their callers.</summary>
 public partial class MainWindow
 {
-    // --- division (MainWindow.5.cs) ---
+    // --- division (MainWindow.Docking.cs) ---
 
     /// <summary>The handles of the saved divisions: the record, its order, the handle's point.</summary>
     private readonly List<(DivisionRecord Record, int Order, Vector3d Point)> _divisionHandles = [];
@@ -34,7 +34,7 @@ public partial class MainWindow
     /// <summary>Redoes the selected parcel's last division.</summary>
     private void StartRedivision(Document document, Polyline? polyline) => _ = RedoDivisionAsync();
 
-    // --- prompts run inside the command runner (MainWindow.5.cs) ---
+    // --- prompts run inside the command runner (MainWindow.Docking.cs) ---
 
     private static async Task CompletePromptAsync(EditorSession session, string message, PickFilter? filter, bool allowEmpty, TaskCompletionSource<PromptResult?> completion)
     {
@@ -93,7 +93,7 @@ public partial class MainWindow
         }
     }
 
-    // --- docking (MainWindow.5.cs) ---
+    // --- docking (MainWindow.Docking.cs) ---
 
     /// <summary>A layout waiting to be applied; while set, the dock layout is not saved.</summary>
     private InterfaceLayout? _pendingLayoutRestore;
@@ -174,7 +174,7 @@ public partial class MainWindow
     /// <summary>Nothing to do when the pointer enters the canvas: its own handlers track the cursor.</summary>
     private void OnCanvasPointerEntered(object? sender, PointerEventArgs e) { }
 
-    // --- status bar, theme and command line (MainWindow.5.axaml.cs) ---
+    // --- status bar, theme and command line (MainWindow.ThemeAndCommandLine.cs) ---
 
     /// <summary>The grip colors the status bar offers, as color indexes: by block (0) and red (1).</summary>
     private static class ColorIndex
@@ -232,7 +232,7 @@ public partial class MainWindow
     private void SelectIndicator(string text) => fVW.Submit(text);
 
 
-    // --- window colors and options (MainWindow.13.cs) ---
+    // --- window colors and options (MainWindow.OptionsState.cs) ---
 
     /// <summary>VTENABLE bits: which view changes are animated.</summary>
     private static class ViewTransitionKind
@@ -254,7 +254,7 @@ public partial class MainWindow
             : ToSkColor(JalteTia.Rendering.WindowColor.FromAci(aci is >= 1 and <= 255 ? aci : fallbackAci));
 
 
-    // --- urban tab and panel (MainWindow.18.axaml.cs) ---
+    // --- urban tab and panel (MainWindow.UrbanPanel.cs) ---
 
     /// <summary>The ribbon's tabs, in their order.</summary>
     private IReadOnlyList<RibbonTabDef> RibbonTabs() =>
@@ -307,7 +307,7 @@ public partial class MainWindow
             pending, string.Empty, string.Empty, string.Empty, string.Empty);
     }
 
-    // --- text editor ribbon (MainWindow.18.cs) ---
+    // --- text editor ribbon (MainWindow.TextEditor.cs) ---
 
     private static RibbonItem AttachmentVariant((string Label, MTextAttachment Attachment) entry) =>
         RibbonButton(entry.Label, Strings.TextRibbon_P3Item1Command + ":" + (int)entry.Attachment, Strings.TextRibbon_P3Item1Icon, null);
@@ -341,7 +341,7 @@ public partial class MainWindow
     }
 
 
-    // --- stamp and table dialogs, recovery, pending work (MainWindow.26.axaml.cs) ---
+    // --- stamp and table dialogs, recovery, pending work (MainWindow.StampAndRecoveryDialogs.cs) ---
 
     /// <summary>Gives a dialog the window's theme and centres it on the window.</summary>
     private void StyleDialog(Window dialog)
@@ -394,7 +394,7 @@ public partial class MainWindow
     private static RibbonItem a(string label, string command, string tip, string body) =>
         Item(string.Empty, command, label, tip + "\n" + body);
 
-    // --- canvas and window events (MainWindow.26.cs) ---
+    // --- canvas and window events (MainWindow.Closures.cs) ---
 
     /// <summary>The polyline of the selection whose segment midpoint is the clicked grip, if any.</summary>
     private static Polyline? MidpointGripPolyline(IReadOnlyList<Entity> selection, Vector3d grip, double tolerance) =>
@@ -453,7 +453,7 @@ public partial class MainWindow
     }
 
 
-    // --- plot preview and export paths (MainWindow.27.axaml.cs) ---
+    // --- plot preview and export paths (MainWindow.Exports.cs) ---
 
     /// <summary>A plot preview page: the layout's sheet with the plot settings, in black when monochrome.</summary>
     private byte[] RenderPlotPreview(Document document, Layout? layout, PageSetup settings, bool monochrome)
@@ -484,7 +484,7 @@ public partial class MainWindow
     }
 
 
-    // --- perimeter proposal and card actions (MainWindow.29.axaml.cs) ---
+    // --- perimeter proposal and card actions (MainWindow.GeoPerimeterProposal.cs) ---
 
     /// <summary>The proposal prompt's options: accept the envelope, apply it, leave.</summary>
     private static readonly KeywordList GeoProposalKeywords = new(
@@ -530,7 +530,7 @@ public partial class MainWindow
     }
 
 
-    // --- drawing tabs, project close, company brand (MainWindow.33.cs) ---
+    // --- drawing tabs, project close, company brand (MainWindow.CloseDrawing.cs) ---
 
     /// <summary>A closed tab keeps no parked display list, and its autosave copy goes.</summary>
     private void ForgetTab(DrawingTab tab)
@@ -602,7 +602,7 @@ public partial class MainWindow
     private static Task<string?> CropBrandImageAsync(Window owner, BrandSlot slot, string path) =>
         new ImageCropWindow(slot, path).ShowDialog<string?>(owner);
 
-    // --- cadastro browser and file drops (MainWindow.33.axaml.cs) ---
+    // --- cadastro browser and file drops (MainWindow.FileDrop.cs) ---
 
     /// <summary>The drawing's first terrain surface, if it has one.</summary>
     private JalteTia.Assistant.Engineering.Terrain.TerrainSurface? Terrain =>
@@ -650,7 +650,7 @@ public partial class MainWindow
     private Task<bool> ConfirmCadastroAsync(string message, Window? owner) => ConfirmCadastroAsync(owner ?? this, message);
 
 
-    // --- saving and plotting (MainWindow.47.cs) ---
+    // --- saving and plotting (MainWindow.RunPlotAndSave.cs) ---
 
     /// <summary>A file that exists read-only can't be written: said on the command line.</summary>
     private bool CanWriteTo(Document document, string path, bool samePath)
@@ -669,7 +669,7 @@ public partial class MainWindow
         return SuggestDalrodorCopyAsync(document, path, format);
     }
 
-    // --- dialogs (MainWindow.49.cs) ---
+    // --- dialogs (MainWindow.SettingsDialogs.cs) ---
 
     /// <summary>A block of the block editor's list: its name, description and a thumbnail made on demand.</summary>
     private BlockEditItem ToBlockEditItem(Document document, BlockDefinition block) => new(block.Name, block.Description, () =>
@@ -714,7 +714,7 @@ public partial class MainWindow
             : [];
 
 
-    // --- geo sheets, vertices (MainWindow.Geo.2.cs) ---
+    // --- geo sheets, vertices (MainWindow.GeoCommands.cs) ---
 
     /// <summary>The open drawing and its session; with <paramref name="requireNoSelection"/> a selection
     /// must be cleared first (said on the command line).</summary>

@@ -286,7 +286,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void StartNewDrawing() => NewDrawingAsync(cpk.iqh.Bpp());
     private void StartFromTemplate() => NewFromTemplateAsync(null, null);
-    // OpenAccount: one copy, in MainWindow.19.cs.
+    // OpenAccount: one copy, in MainWindow.StaticTables.cs.
     private void StartOpen() => _ = OpenFileAsync();
     private void StartBrowse() => OnBrowseClick(null, new RoutedEventArgs());
     private void ReopenStartPage() => ShowStartPage(true);

@@ -169,7 +169,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    // ImportPointsAsync(paths): one copy, in MainWindow.10.axaml.cs (with this copy's licence gate).
+    // ImportPointsAsync(paths): one copy, in MainWindow.PointsPanel.cs (with this copy's licence gate).
 
     private async Task<IReadOnlyList<PageSetup>> PickPageSetupSourceAsync(Document dw)
     {

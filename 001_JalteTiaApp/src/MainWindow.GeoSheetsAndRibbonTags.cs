@@ -165,7 +165,7 @@ public partial class MainWindow
 
     private void RefreshViews() => GaW.InvalidateScene();
 
-    // RunBusyAsync(busy, first progress, token, work): one copy, in MainWindow.Gaps.mw1.cs.
+    // RunBusyAsync(busy, first progress, token, work): one copy, in MainWindow.LayoutMenuAndBridgePick.cs.
 
     // --- properties ---
 

@@ -48,7 +48,7 @@ namespace JalteTia.App
             if (!fVW.IsCommandActive) ScheduleReurbRefresh();
         }
 
-        // CurrentDocument: one copy, in MainWindow.20.axaml.cs.
+        // CurrentDocument: one copy, in MainWindow.EditVariables.cs.
 
         private void SubmitCommandText(string text) {
             // Text starting with this prefix is passed to TryRunSurfaceCommand first. Only when it returns false is
@@ -113,7 +113,7 @@ namespace JalteTia.App
 
         private void OnSelectionCycle(object sender, SelectionCycleEventArgs e) => CanvasCycleRequested(sender, e);
 
-        // OnLayoutChanged: one copy, in MainWindow.20.axaml.cs.
+        // OnLayoutChanged: one copy, in MainWindow.EditVariables.cs.
 
         private void OnReportRequested(object sender, EventArgs e) => WriteLine(cpk.iqh.Byt());
 

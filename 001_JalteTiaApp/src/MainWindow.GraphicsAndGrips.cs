@@ -184,7 +184,7 @@ public partial class MainWindow : Window, ICadHost
                                           0, 1, () => GaW.SmoothWheelZoom ? 1 : 0, x => GaW.SmoothWheelZoom = x != 0));
     }
 
-    // ShowGraphicsConfigAsync: one copy, in MainWindow.49.cs (GraphicsConfigWindow takes the state and closes with the new one).
+    // ShowGraphicsConfigAsync: one copy, in MainWindow.SettingsDialogs.cs (GraphicsConfigWindow takes the state and closes with the new one).
 
     /// <summary>Otevřené kontextové menu gripu, jinak null.</summary>
     internal Popup? GripMenu

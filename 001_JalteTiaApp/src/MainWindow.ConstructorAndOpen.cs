@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost
         fVW = new CommandProcessor(this);
         fVW.PromptChanged += FVW_PromptChanged;
         fVz = new AppEditorUi(fVW, GaW, WriteLine) { TextScreen = ShowListing };
-        var events = new WindowEventClosure { Host = this, PendingPaths = args };   // the canvas and editor handlers (MainWindow.26.cs)
+        var events = new WindowEventClosure { Host = this, PendingPaths = args };   // the canvas and editor handlers (MainWindow.Closures.cs)
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
         LoadPreferences();                    // options

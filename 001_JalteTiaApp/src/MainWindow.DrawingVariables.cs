@@ -45,7 +45,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    // AutoSaveAsync: one copy, in MainWindow.2.xaml.cs (writes the copy and records it on the tab).
+    // AutoSaveAsync: one copy, in MainWindow.AutoSaveAndRelink.cs (writes the copy and records it on the tab).
 
     private void StopAutoSaveTimer(object? sender, EventArgs e)
     {

@@ -91,7 +91,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    // StopRemoteBridgeAsync: one copy, in MainWindow.38.axaml.cs (stops the bridge and refreshes its status).
+    // StopRemoteBridgeAsync: one copy, in MainWindow.DivisionAndRemoteBridge.cs (stops the bridge and refreshes its status).
 
     /// <summary>Validates the licence behind the splash window, or opens the account flow when no session exists.</summary>
     private async Task ValidateLicenseAsync()

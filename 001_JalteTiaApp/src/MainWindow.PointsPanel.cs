@@ -318,7 +318,7 @@ public partial class MainWindow
     /// Offers to delete imported .TXT files afterwards.</summary>
     public async Task ImportPointsAsync(IReadOnlyList<string>? files)
     {
-        // The licence gate of the other copy (MainWindow.41.cs) comes first.
+        // The licence gate of the other copy (MainWindow.SigefImport.cs) comes first.
         if (!CheckLicense(LicenseArea.Professional, "Import points"))
         {
             return;

@@ -21,7 +21,7 @@ public partial class MainWindow
     private static CancellationToken BusyCancellation() => CancellationToken.None;
     private static CancellationToken CurrentCancellationToken() => BusyCancellation();
 
-    // --- hatch panel (MainWindow.10.cs) ---
+    // --- hatch panel (MainWindow.HatchPanel.cs) ---
 
     /// <summary>The hatch the panel edits: the first selected hatch when editing, else none (the defaults are shown).</summary>
     private Hatch? HatchOf(bool editHatch) => editHatch ? GaW.Selection.OfType<Hatch>().FirstOrDefault() : null;

@@ -29,13 +29,13 @@ public partial class MainWindow
     /// <summary>What one finished unit of long work left in the log.</summary>
     public sealed partial record WorkRecord(string Title, TimeSpan Elapsed, bool Shown, double MaxGapMs, bool Cancelled);
 
-    // --- hatch options (MainWindow.20.axaml.cs) ---
+    // --- hatch options (MainWindow.EditVariables.cs) ---
 
     /// <summary>The HATCH command reads the preview switch and timeout from the defaults on each pick, so a change
     /// needs only a fresh preview of what is shown now.</summary>
     private void RestartHatchLivePreview() => GaW.InvalidateOverlay();
 
-    // --- start page and small handlers (MainWindow.20.axaml.cs) ---
+    // --- start page and small handlers (MainWindow.EditVariables.cs) ---
 
     private void OnBrowseClick(object? sender, RoutedEventArgs e) => _ = OpenFileAsync();
 
@@ -49,7 +49,7 @@ public partial class MainWindow
     /// <summary>The command line's compact mode (fWL): the history block shows only while it is off.</summary>
     private void UpdateCommandLineMode() => GBj.IsVisible = !fWL;
 
-    // --- division (MainWindow.20.axaml.cs) ---
+    // --- division (MainWindow.EditVariables.cs) ---
 
     private void ShowPreviousDivision() => StepDivision(-1);
 
@@ -78,7 +78,7 @@ public partial class MainWindow
 
     private void MoveDivisionDrag(Vector3d point, bool end) => DragHandleTo(point, end);
 
-    // --- publish / plot / busy (MainWindow.20.cs) ---
+    // --- publish / plot / busy (MainWindow.OptionVariables.cs) ---
 
     private Task ShowHelpAsync(Window? owner)
     {
@@ -96,7 +96,7 @@ public partial class MainWindow
         return GetUserMapsKeyTail() ?? string.Empty;
     }
 
-    // --- layouts (MainWindow.8.axaml.cs) ---
+    // --- layouts (MainWindow.LayoutTabBar.cs) ---
 
     /// <summary>The layout knob shows the name of the sheet on screen.</summary>
     private void SyncLayoutKnob() => RefreshLayoutTabs();
@@ -149,7 +149,7 @@ public partial class MainWindow
         return null;
     }
 
-    // --- references, stamps, busy overlay, flush, publish (MainWindow.20.cs) ---
+    // --- references, stamps, busy overlay, flush, publish (MainWindow.OptionVariables.cs) ---
 
     private void UnloadExternalReference(ExternalReference reference) => SetReferenceLoaded(reference, false, false);
 
@@ -194,7 +194,7 @@ public partial class MainWindow
         return document;
     }
 
-    // --- open picker (MainWindow.23.axaml.cs) ---
+    // --- open picker (MainWindow.FilePathPickers.cs) ---
 
     /// <summary>The open picker's filter: every drawing format the readers take.</summary>
     private static Avalonia.Platform.Storage.FilePickerFileType OpenDrawingsFilter
@@ -208,7 +208,7 @@ public partial class MainWindow
             return RenderStampPreview(model, sample, layout, 800, Math.Max(1, (int)Math.Round(800 * layout.Height / Math.Max(layout.Width, 1e-9))));
         };
 
-    // --- division door, templates, models (MainWindow.35*.cs) ---
+    // --- division door, templates, models (MainWindow.FilePickers.cs, MainWindow.ModelEditors.cs) ---
 
     /// <summary>A picked point and, when the pick named one, the side under it.</summary>
     private sealed record PickedEntity(Vector3d Point, PickedSide? Hit);
@@ -235,7 +235,7 @@ public partial class MainWindow
         if (fvB is { } session) WriteLine(GeoConfrontanteCard.SetFree(session, insert, null) ?? string.Empty);
     }
 
-    // --- mentions, update, display-list queue (MainWindow.36.axaml.cs) ---
+    // --- mentions, update, display-list queue (MainWindow.MentionsAndUpdate.cs) ---
 
     /// <summary>What the assistant's read-only tool <paramref name="tool"/> reports on the open drawing; null when it fails.</summary>
     private async Task<string?> InvokeOpenAsync(string tool)
@@ -307,7 +307,7 @@ public partial class MainWindow
         return await dialog.ShowDialog<bool>(parent) ? (dialog.Selected.Id, dialog.Models) : null;
     }
 
-    // --- busy log and block-edit views (MainWindow.3.axaml.cs) ---
+    // --- busy log and block-edit views (MainWindow.DoubleClickAndBlockEditor.cs) ---
 
     private readonly List<BusyRecord> _busyLog = [];
 
@@ -319,7 +319,7 @@ public partial class MainWindow
         public (double X, double Y, double Height)? View { get; set; }
     }
 
-    // --- licence and stamp models (MainWindow.53.cs) ---
+    // --- licence and stamp models (MainWindow.AccountAndStamps.cs) ---
 
     private void UpdateLicenseState(bool validated) => UpdateTitle();
 
@@ -330,7 +330,7 @@ public partial class MainWindow
     private static IReadOnlyList<GeoStampModel> CollectStampModels(IReadOnlyList<GeoStampModel> collected, GeoStampWindow window)
         => window.Models.Where(model => !GeoStampModels.Factory.Any(factory => factory.Id == model.Id)).ToList();
 
-    // --- plots, publish, geo data (MainWindow.46.cs) ---
+    // --- plots, publish, geo data (MainWindow.PlotAndPublish.cs) ---
 
     /// <summary>A GEO table with solid zebra rows draws them transparent, which an opaque plot loses.</summary>
     private static bool NeedsTransparency(GeoAnalyticTable.Placed table)
@@ -425,7 +425,7 @@ public partial class MainWindow
         ReloadGeoPanelsIfVisible();
     }
 
-    // --- geo map and geo panel (MainWindow.8.cs) ---
+    // --- geo map and geo panel (MainWindow.GeoMap.cs) ---
 
     /// <summary>Redraws the geo map once the UI thread is free.</summary>
     private void QueueGeoMapUpdate() => Dispatcher.UIThread.Post(UpdateGeoMap, DispatcherPriority.Background);
@@ -479,7 +479,7 @@ public partial class MainWindow
         WriteLine(GeoSheet.ChangeOptions(session, options => options with { Format = larger }, "Folha").Plan.Summary);
     }
 
-    // --- document models (MainWindow.35.cs) ---
+    // --- document models (MainWindow.ModelEditors.cs) ---
 
     /// <summary>The picker patterns for a model kind's file.</summary>
     private static IReadOnlyList<string> Filters(DocKind kind) => ["*" + Path.GetExtension(DocModels.FileName(kind))];
@@ -502,7 +502,7 @@ public partial class MainWindow
         return file?.TryGetLocalPath();
     }
 
-    // --- double-click, view toggles, block editor (MainWindow.3.axaml.cs) ---
+    // --- double-click, view toggles, block editor (MainWindow.DoubleClickAndBlockEditor.cs) ---
 
     /// <summary>A double-clicked geo card opens its texts.</summary>
     private void EditGeoCard(Insert card, string trail) => _ = GeoCardTextAsync(card);
@@ -551,7 +551,7 @@ public partial class MainWindow
         public const string Applied = nameof(Applied);
     }
 
-    // --- the constructor's wiring (MainWindow.3.cs) ---
+    // --- the constructor's wiring (MainWindow.ConstructorAndOpen.cs) ---
 
     /// <summary>The system variables: the option, status-bar and view variables the window registers.</summary>
     private SystemVariables CreateSystemVariables()
@@ -631,7 +631,7 @@ public partial class MainWindow
         e.Handled = true;
     }
 
-    // --- opening a drawing (MainWindow.3.cs) ---
+    // --- opening a drawing (MainWindow.ConstructorAndOpen.cs) ---
 
     /// <summary>The documents whose open geo areals were already closed.</summary>
     private readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, object> _geoArealsClosed = new();
@@ -720,7 +720,7 @@ public partial class MainWindow
             AddRecentFile(opened);
     }
 
-    // --- the document's events (MainWindow.3.cs) ---
+    // --- the document's events (MainWindow.ConstructorAndOpen.cs) ---
 
     /// <summary>A change of the active drawing goes into its display lists: the layout's, and the canvas's in place
     /// (a heavy one is queued; one that can't be patched rebuilds the list).</summary>
@@ -767,7 +767,7 @@ public partial class MainWindow
     /// <summary>The colour choices follow the active drawing's layers.</summary>
     private void RefreshColorMenus() => RefreshLayerControls();
 
-    // --- REGEN (MainWindow.3.cs) ---
+    // --- REGEN (MainWindow.ConstructorAndOpen.cs) ---
 
     /// <summary>Whether REGEN builds with the embedded images measured afresh (the collected build) or reuses them.</summary>
     private static class CacheLog
@@ -816,7 +816,7 @@ public partial class MainWindow
         }
     }
 
-    // --- the window's topics (MainWindow.3.cs) ---
+    // --- the window's topics (MainWindow.ConstructorAndOpen.cs) ---
 
     private readonly Dictionary<string, List<Action<MainWindow, object?>>> _topicHandlers = new(StringComparer.Ordinal);
 
@@ -859,7 +859,7 @@ public partial class MainWindow
         return Task.CompletedTask;
     }
 
-    // --- the perimeter proposal (MainWindow.8.cs) ---
+    // --- the perimeter proposal (MainWindow.GeoMap.cs) ---
 
     /// <summary>Shows the chosen extent mode in the extent box.</summary>
     private Task KeChooseExtentAsync(string extent)
