@@ -17,7 +17,7 @@ using JalteTia.App.Services;
 
 namespace JalteTia.App;
 
-/// <summary>Members the partial files call that no part declared (group mw4).</summary>
+/// <summary>MainWindow members the other parts call: division picks, suggestion rows, document files, plots, file cards, quick properties, the in-place editor, imports and the hatch gallery.</summary>
 public partial class MainWindow
 {
     /// <summary>The division-adjustment listener hooked when the panel is made.</summary>

@@ -17,7 +17,7 @@ using JalteTia.Editor.Sheets;
 
 namespace JalteTia.App;
 
-/// <summary>MainWindow members its parts call and no part declares (group mw5), written from their callers.</summary>
+/// <summary>MainWindow members the other parts call: division handles, prompts run inside the command runner, docking, status bar, urban tab, dialogs and geo actions.</summary>
 public partial class MainWindow
 {
     // --- division (MainWindow.Docking.cs) ---

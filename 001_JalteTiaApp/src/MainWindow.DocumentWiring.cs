@@ -23,7 +23,7 @@ using JalteTia.Editor.Sheets;
 
 namespace JalteTia.App;
 
-/// <summary>MainWindow members its parts call and no part declares (group mw0), written from their callers.</summary>
+/// <summary>MainWindow members the other parts call: the constructor's wiring, opening a drawing, the document's events, REGEN, plots, publish and geo data.</summary>
 public partial class MainWindow
 {
     /// <summary>What one finished unit of long work left in the log.</summary>

@@ -9,7 +9,7 @@ using JalteTia.Editor.Commands;
 
 namespace JalteTia.App;
 
-/// <summary>MainWindow members its parts call and no part declares (names A–L), written from their callers.</summary>
+/// <summary>MainWindow members the other parts call: busy-window cancellation, the hatch panel, ribbon, command-line suggestions, maps, licence, focus and scheduling, the geo map and the start page's file cards.</summary>
 public partial class MainWindow
 {
     // --- joins: the same thing under the name other parts use ---

@@ -17,7 +17,7 @@ using JalteTia.Editor.Input;
 
 namespace JalteTia.App;
 
-/// <summary>MainWindow members its parts call and no part declares (group mw2), written from their callers.</summary>
+/// <summary>MainWindow members the other parts call: assistant settings, crash recovery, the command line, confrontantes and geo sheet sub-commands, ribbon presses and tags.</summary>
 public partial class MainWindow
 {
     // --- assistant ---

@@ -12,7 +12,7 @@ using SkiaSharp;
 
 namespace JalteTia.App;
 
-/// <summary>MainWindow members its parts call and no part declares (group mw1), written from their callers.</summary>
+/// <summary>MainWindow members the other parts call: the layout tab menu, live drawing, the compass, geo sheets, the MCP bridge's pick, analytic tables and updates.</summary>
 public partial class MainWindow
 {
     // --- layout tabs ---

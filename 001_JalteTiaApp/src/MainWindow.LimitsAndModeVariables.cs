@@ -15,7 +15,7 @@ using JalteTia.Editor;
 
 namespace JalteTia.App;
 
-/// <summary>MainWindow members its parts call and no part declares (names M–Z and the _ fields), written from their callers.</summary>
+/// <summary>MainWindow members the other parts call: sizes and limits, dock-panel handlers, the window's mode variables, the assistant's autosave, the command history's fade and point-file reading.</summary>
 public partial class MainWindow
 {
     // --- joins: the same thing under the name other parts use ---

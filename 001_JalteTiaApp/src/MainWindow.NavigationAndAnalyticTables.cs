@@ -20,7 +20,7 @@ using JalteTia.Rendering.Settings;
 
 namespace JalteTia.App;
 
-/// <summary>Members the window's partial files call that no part declared (helper mw3's share).</summary>
+/// <summary>MainWindow members the other parts call: layers, properties and layouts, the title bar, navigation, analytic tables, cadastro technicians and the geo perimeter.</summary>
 public partial class MainWindow
 {
     // ---- layers, properties, layouts -------------------------------------------------------
