@@ -37,7 +37,7 @@ public partial class MainWindow
             get
             {
                 // Throws rather than returning a default when no drawing is active.
-                var active = _window.fva
+                var active = _window._document
                           ?? throw new InvalidOperationException(MainWindow.NoActiveDrawingMessage);
 
                 var format = active.FilePath is null
@@ -116,7 +116,7 @@ public partial class MainWindow
         public async Task<string> ExportAsync(string kind, string path)
         {
             RequireUiGesture();
-            var document = _window.fva
+            var document = _window._document
                         ?? throw new InvalidOperationException(MainWindow.NoDrawingToExportMessage);
             try
             {
@@ -131,7 +131,7 @@ public partial class MainWindow
         // Warnings to show before saving the active drawing to the given path and format.
         public string SaveWarning(string path, string kind, int version)
         {
-            var document = _window.fva;
+            var document = _window._document;
             if (document is null)
             {
                 return null;
@@ -170,7 +170,7 @@ public partial class MainWindow
         public async Task<string> SaveAsync(string path, string kind, int version)
         {
             RequireUiGesture();
-            var document = _window.fva
+            var document = _window._document
                         ?? throw new InvalidOperationException(MainWindow.NoDrawingToSaveMessage);
             var format = ResolveFormat(kind, version);
             var error = await _window.SaveDocumentAsync(document, path, format);

@@ -24,7 +24,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Shows the drawing units dialog for the active document and applies the chosen settings.</summary>
     private async Task ShowUnitsDialogAsync()
     {
-        Document? document = fva;
+        Document? document = _document;
         if (document == null)
         {
             WriteLine(RS.UExNoActiveDrawing);
@@ -43,7 +43,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Runs the URBAN DWG confrontants dialog and saves edits to the active URBAN PlanModel.</summary>
     private async Task<bool> EditUrbanConfrontantsAsync(string itemId)
     {
-        Document? document = fva;
+        Document? document = _document;
         if (document == null)
         {
             return false;
@@ -206,9 +206,9 @@ public partial class MainWindow : Window, ICadHost
         GeoStampModels.User = collected;
         try
         {
-            GeoStampWindow geoStampWindow = new GeoStampWindow(GeoStampModels.Available(), language, PreviewRenderer(fva), GeoStampWindow.Purpose.Options)
+            GeoStampWindow geoStampWindow = new GeoStampWindow(GeoStampModels.Available(), language, PreviewRenderer(_document), GeoStampWindow.Purpose.Options)
             {
-                LayoutPreview = LayoutPreviewFor(fva)
+                LayoutPreview = LayoutPreviewFor(_document)
             };
             GeoStampWindow win = geoStampWindow;
             WireStampFilePickers(win);

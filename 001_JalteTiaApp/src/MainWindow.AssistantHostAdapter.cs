@@ -39,7 +39,7 @@ namespace JalteTia.App
             /// callers must handle null.
             /// </summary>
             public Document Document =>
-                !_window.StartPage.IsVisible ? _window.fva : null;
+                !_window.StartPage.IsVisible ? _window._document : null;
 
             public string DocumentName => _window.DrawingName;
 
@@ -58,7 +58,7 @@ namespace JalteTia.App
             }
 
             public Editor.EditorSession CreateSession(Editor.Input.IEditorUi ui) =>
-                new Editor.EditorSession(_window.fva, ui, FreshView)
+                new Editor.EditorSession(_window._document, ui, FreshView)
                 {
                     TextMeasurer = _window.fVX,
                     Defaults = _window.fvb,
@@ -317,7 +317,7 @@ namespace JalteTia.App
                     {
                         // The open drawing's own folder — ONLY for a drawing
                         // that HAS been saved.
-                        var drawingPath = _window.fva?.FilePath;
+                        var drawingPath = _window._document?.FilePath;
                         // An unsaved drawing has no file path, and a bare file name gives an empty
                         // directory; both add nothing.
                         var drawingFolder = drawingPath == null ? null : System.IO.Path.GetDirectoryName(drawingPath);

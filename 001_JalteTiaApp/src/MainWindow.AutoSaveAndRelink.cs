@@ -90,7 +90,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task<string?> AutoSaveAsync()
     {
-        var document = fva;
+        var document = _document;
         if (document == null || _autoSaving)
         {
             return null;
@@ -107,7 +107,7 @@ public partial class MainWindow : Window, ICadHost
             // is written. The lambda reads the _document field, not the local captured above, so a
             // document switched while this awaits is the one consolidated.
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
-                () => fva.IntegrityGuardian.ConsolidateForSnapshot(),
+                () => _document.IntegrityGuardian.ConsolidateForSnapshot(),
                 Avalonia.Threading.DispatcherPriority.Background);
             Directory.CreateDirectory(AutoSaveFolder);
             var format = CadFileWriter.DefaultFormat(document);
@@ -168,7 +168,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task RelinkExternalReferenceAsync(ExternalReference reference)
     {
-        var document = fva;
+        var document = _document;
         if (document is null)
         {
             return;

@@ -49,7 +49,7 @@ public partial class MainWindow
     /// <summary>Arranges the geo sheets of the active drawing.</summary>
     public Task MakeSheetAsync()
     {
-        if (fva is not { } document || fvB is not { } session)
+        if (_document is not { } document || fvB is not { } session)
         {
             WriteLine(Lang.Cad.NoActiveDrawing);
             return Task.CompletedTask;
@@ -66,11 +66,11 @@ public partial class MainWindow
     }
 
     /// <summary>The active drawing's map kind, stored in its settings.</summary>
-    public MapKind GeoMapMode => fva is { } document ? (MapKind)document.Settings.GeoMapMode : MapKind.None;
+    public MapKind GeoMapMode => _document is { } document ? (MapKind)document.Settings.GeoMapMode : MapKind.None;
 
     public void SetGeoMapMode(MapKind kind)
     {
-        if (fva is not { } document) return;
+        if (_document is not { } document) return;
         document.Settings.GeoMapMode = (int)kind;
         _failedGeoTiles.Clear();
         _geoMapLoaded = false;

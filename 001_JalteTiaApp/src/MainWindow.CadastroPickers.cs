@@ -32,7 +32,7 @@ public partial class MainWindow : Window, ICadHost
         window = new CadastroTechniciansWindow(
             new CadastroTechnicianActions
             {
-                Use = fva == null ? (Func<CadTechnician, Task<string>>?)null : ApplyCadastroTechnicianAsync,
+                Use = _document == null ? (Func<CadTechnician, Task<string>>?)null : ApplyCadastroTechnicianAsync,
                 Export = technicians => ExportCadastroTechniciansAsync(technicians, window!),
                 Import = () => ImportCadastroTechniciansAsync(window!),
                 Confirm = message => ConfirmCadastroAsync(window!, message),
@@ -53,7 +53,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task WriteUrbanDwgAsync()
     {
-        var doc = fva;
+        var doc = _document;
         if (doc == null) return;
         var written = UrbanDwgCommand.Write(doc, true, WriteLine);
         // When nothing was written, no file is opened and no message is printed.

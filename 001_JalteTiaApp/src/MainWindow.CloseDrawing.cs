@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost
     // is saved first, since the close plan works from the file on disk.
     public async Task CloseProjectAsync()
     {
-        Document? project = fva;
+        Document? project = _document;
         if (project is null)
         {
             WriteLine(cpk.iqh.UJ());
@@ -106,7 +106,7 @@ public partial class MainWindow : Window, ICadHost
     // to it. Image tags are adopted into the profile or beside the project file.
     public async Task EditCompanyBrandAsync(Window? owner = null)
     {
-        Document? project = fva;
+        Document? project = _document;
         Dictionary<string, string> company = CompanyProfile.Tags.ToDictionary(tag => tag, CompanyProfile.ProfileValue, StringComparer.Ordinal);
         Dictionary<string, string>? projectBrand = null;
         if (project is not null)

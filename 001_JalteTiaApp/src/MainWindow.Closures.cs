@@ -70,7 +70,7 @@ public partial class MainWindow : Window, ICadHost
         internal bool IsCommandActive() => Host.fVW.IsCommandActive;
         internal List<Entity> ExpandPick(List<Entity> picked)
         {
-            var document = Host.fva;
+            var document = Host._document;
             if (document == null) return picked;
             return PickStyle.Expand(document, picked, Host.fvb.PickStyle);
         }

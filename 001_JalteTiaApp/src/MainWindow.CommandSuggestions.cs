@@ -362,15 +362,15 @@ public partial class MainWindow : Window, ICadHost
                     .ToList()
                 : new List<string>();
         fWp = QueryIs("INSERT")
-            && this.fva is { } sessionBlocks
+            && this._document is { } sessionBlocks
                 ? NameChoices(sessionBlocks.Blocks.Select(block => block.Name))
                 : new List<string>();
         fWQ = QueryIs("LAYER")
-            && this.fva is { } sessionLayers
+            && this._document is { } sessionLayers
                 ? NameChoices(sessionLayers.Layers.Select(layer => layer.Name))
                 : new List<string>();
         fWq = QueryIs("STYLE")
-            && this.fva is { } sessionStyles
+            && this._document is { } sessionStyles
                 ? NameChoices(sessionStyles.TextStyles.Select(style => style.Name))
                 : new List<string>();
         // Text such as "_-X" still counts as starting with '-'. Those queries get no preselection,

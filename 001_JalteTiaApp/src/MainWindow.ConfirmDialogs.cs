@@ -26,7 +26,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task StartReurbConfrontantLinkAsync(string registration)
     {
-        Document? document = fva;
+        Document? document = _document;
         if (document is null || fvB is null) return;
 
         (Polyline Polyline, ReurbNucleus Nucleus)? found = ReurbStore.Nucleus(document);
@@ -221,7 +221,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Запрос на сохранение изменённого документа: да — сохранить, нет — отбросить, иначе отмена.</summary>
     private async Task<bool> ConfirmDiscardChangesAsync()
     {
-        Document? document = fva;
+        Document? document = _document;
         if (document is null || !document.IsModified) return true;
 
         switch (await ConfirmSaveChanges(DrawingName))

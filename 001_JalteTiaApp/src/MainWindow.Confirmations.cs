@@ -29,7 +29,7 @@ public partial class MainWindow
 {
     public async Task PointScaleCommandAsync(CommandContext context)
     {
-        if (fva is not { } document ||
+        if (_document is not { } document ||
             fvB is not { } editorSession)
         {
             WriteLine(UiText.Shared.NoActiveDrawing());

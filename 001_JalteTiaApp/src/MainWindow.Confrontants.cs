@@ -40,7 +40,7 @@ public partial class MainWindow : Window, ICadHost
     internal async Task RenumberQuadraAsync(string quadra)
     {
         // The dialog needs an open document; without one the command does nothing.
-        var document = fva;
+        var document = _document;
         if (document == null) return;
 
         var dialog = new RenumberQuadraWindow(ReurbQuadras.List(document), quadra, (name, start, reverse) => PlanRenumber(document, name, start, reverse), 1);
@@ -81,7 +81,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     internal async Task<bool> EditConfrontantsAsync(ulong? lotHandle, bool perimeter, int? side, IReadOnlyList<int> sides)
     {
-        var doc = fva;
+        var doc = _document;
         if (doc == null) return false;
 
         bool onGleba = false;

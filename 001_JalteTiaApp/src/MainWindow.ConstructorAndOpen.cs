@@ -165,7 +165,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>The drawing canvas — render into / hit-test against it from outside the class.</summary>
     public CadCanvas Canvas => GaW;
 
-    public Document Document => fva;
+    public Document Document => _document;
     internal CommandDefaults Defaults => fvb;
     public EditorSession Editor => fvB;
     public SystemVariables Variables => fvF;
@@ -267,14 +267,14 @@ public partial class MainWindow : Window, ICadHost
                         return;
                     }
                     string filePath = selectedFilePath;
-                    Document? previous = fva;
+                    Document? previous = _document;
                     if (previous != null)
                     {
                         // Pending saves are flushed again once the target is known. If the active
                         // document was replaced while they flushed, this open gives way and
                         // returns.
                         await FlushOpenSavesAsync();
-                        if (fva != previous)
+                        if (_document != previous)
                         {
                             return;
                         }
@@ -284,7 +284,7 @@ public partial class MainWindow : Window, ICadHost
                     if (!recover && Path.GetExtension(filePath).Equals(DrawingSnapshot.Extension, StringComparison.OrdinalIgnoreCase))
                     {
                         PaintSnapshot(DrawingSnapshot.Read(filePath), filePath);
-                        fva.MarkGeometryChanged();
+                        _document.MarkGeometryChanged();
                     }
                     else
                     {
@@ -375,11 +375,11 @@ public partial class MainWindow : Window, ICadHost
         try
         {
             fvB.Hide();
-            fva.MarkGeometryChanged();
+            _document.MarkGeometryChanged();
             Center();
             // The choice between building a fresh snapshot and reusing an existing one depends on
             // CacheLog.IncludeImageSizes.
-            DisplayList value = DisplayListBuilderFor(CacheLog.IncludeImageSizes).Build(fva, GaW.DisplayList?.Space ?? fva.ModelSpace);
+            DisplayList value = DisplayListBuilderFor(CacheLog.IncludeImageSizes).Build(_document, GaW.DisplayList?.Space ?? _document.ModelSpace);
             ConcurrentDictionary<string, PaneRender> panes = _paneRenders;
             using CancellationTokenSource cancellation = new CancellationTokenSource();
             // Bh runs on a worker thread so the UI stays responsive while the backdrop is built.
@@ -412,18 +412,18 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void DetachDocument()
     {
-        if (fva == null)
+        if (_document == null)
         {
             return;
         }
-        DetachDocumentEvents(fva);
-        fva.Changed -= OnDocumentChanged;
-        fva.SpaceChanged -= OnDocumentSpaceChanged;
-        fva.SpaceChanged -= OnDocumentActiveChanged;
-        fva.LayoutsChanged -= OnLayoutsChanged;
-        fva.ModifiedChanged -= OnDocumentModifiedChanged;
-        fva.GeoLocationChanged -= OnDocumentGeoLocationChanged;
-        fva.UnitsChanged -= OnDocumentUnitsChanged;
+        DetachDocumentEvents(_document);
+        _document.Changed -= OnDocumentChanged;
+        _document.SpaceChanged -= OnDocumentSpaceChanged;
+        _document.SpaceChanged -= OnDocumentActiveChanged;
+        _document.LayoutsChanged -= OnLayoutsChanged;
+        _document.ModifiedChanged -= OnDocumentModifiedChanged;
+        _document.GeoLocationChanged -= OnDocumentGeoLocationChanged;
+        _document.UnitsChanged -= OnDocumentUnitsChanged;
         EditorSession session = fvB;
         if (session != null)
         {
@@ -432,7 +432,7 @@ public partial class MainWindow : Window, ICadHost
             fxq = session.SelectSimilarMode;
             fxR = session.MatchProperties;
         }
-        fva = null;
+        _document = null;
         fvB = null;
         fYy = null;
         UpdateTitle();
@@ -444,7 +444,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void AttachDocument(Document doc)
     {
-        fva = doc;
+        _document = doc;
         fYy = null;
         LoadDocumentGridSnap(doc);
         // Zero or a negative value leaves the document's own undo depth unchanged.

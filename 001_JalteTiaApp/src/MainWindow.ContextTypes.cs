@@ -85,7 +85,7 @@ public partial class MainWindow : Window, ICadHost
             Layer layer;
             // Does nothing while fyn is set, when there is no document, when nothing string-valued
             // is selected, or when the name has no layer.
-            if (!Owner.fyn && (document = Owner.fva) != null && (layerName = Combo.SelectedItem as string) != null && (layer = document.Layers[layerName]) != null)
+            if (!Owner.fyn && (document = Owner._document) != null && (layerName = Combo.SelectedItem as string) != null && (layer = document.Layers[layerName]) != null)
             {
                 // With a selection, the chosen layer is applied to the selected entities. Without
                 // one, it becomes the current layer.
@@ -432,7 +432,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal Document GetDocument()
         {
-            return Owner.fva;
+            return Owner._document;
         }
 
         internal void SaveColumnWidths()

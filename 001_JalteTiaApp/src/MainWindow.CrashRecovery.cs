@@ -36,7 +36,7 @@ public partial class MainWindow : Window, ICadHost {
   /// body changed something and writes the body's messages to the command line.
   /// </summary>
   private (int, List<string>) RunInTransaction(Func<EditorSession, Transaction, (int, List<string>)> body) {
-    Document document = fva;
+    Document document = _document;
     EditorSession editor = document != null ? fvB : null;
     if (document == null || editor == null) {
       return (0, ["No drawing is open."]);

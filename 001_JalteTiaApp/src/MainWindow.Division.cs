@@ -102,7 +102,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal void ZoomToEntities(params Entity[] entities)
     {
-        if (this.fva is not { } document)
+        if (this._document is not { } document)
         {
             return;
         }
@@ -166,7 +166,7 @@ public partial class MainWindow : Window, ICadHost
     // "Ver matrizes" e por projeto: grava no desenho.
     internal void OnMatrixShownChanged(bool shown)
     {
-        if (this.fva is not { } document || GeoDivision.MatrixShown(document) is null)
+        if (this._document is not { } document || GeoDivision.MatrixShown(document) is null)
         {
             return;
         }
@@ -184,7 +184,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void HoldMatrixLayer(bool visible)
     {
-        var doc = this.fva;
+        var doc = this._document;
         if (doc is null || doc.Layers[cpk.iqh.BaZ()] is not { } matri)
         {
             return;
@@ -224,7 +224,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Skips the notice raised by our own Set, notices for other documents, and the case where
         // no panel exists yet.
-        if (this.fwa > 0 || fj != this.fva || this._divisionPanel is null)
+        if (this.fwa > 0 || fj != this._document || this._divisionPanel is null)
         {
             return;
         }
@@ -282,7 +282,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal bool StartAdjust()
     {
-        if (this.fWX is not { } session || this.fva is not { } document || this._divisionPanel is null)
+        if (this.fWX is not { } session || this._document is not { } document || this._divisionPanel is null)
         {
             return false;
         }
@@ -322,7 +322,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal bool OpenAdjust(DivisionRecord record)
     {
-        if (this.fva is not { } document || this._divisionPanel is null)
+        if (this._document is not { } document || this._divisionPanel is null)
         {
             return false;
         }
@@ -555,7 +555,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshDivisionTree()
     {
-        if (this.fva is not { } document || this._divisionPanel is null)
+        if (this._document is not { } document || this._divisionPanel is null)
         {
             return;
         }
@@ -581,7 +581,7 @@ public partial class MainWindow : Window, ICadHost
     // Memoria virtual: reabre a divisao sobre a matriz, sem as linhas.
     private void OpenVirtualMatrix(DivisionRecord record)
     {
-        if (this.fva is not { } document || this._divisionPanel is null
+        if (this._document is not { } document || this._divisionPanel is null
             || GeoDivision.VirtualMatrix(document, record) is not { } matrix)
         {
             return;

@@ -26,7 +26,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Opens a division session for the given tool over the active parcel, the selected plain polyline, the only candidate in the drawing, or one the user picks.</summary>
     private async Task StartDivisionAsync(DivisionTool tool)
     {
-        Document? document = fva;
+        Document? document = _document;
         if (document == null || _divisionPanel == null)
             return;
         ShowDivisionPanel(true);
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         GeoTableModels.User = userModels;
         try
         {
-            GeoGleba? eV = fva == null ? null : GeoGlebas.All(fva).FirstOrDefault();
+            GeoGleba? eV = _document == null ? null : GeoGlebas.All(_document).FirstOrDefault();
             AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), selectedId, ModelPreview(eV), AnalyticTableWindow.Purpose.Options, null);
             A(geoTableWindow);
             if (!await (AnalyticTableDialog?.Invoke(geoTableWindow) ?? geoTableWindow.ShowDialog<bool>(owner)))

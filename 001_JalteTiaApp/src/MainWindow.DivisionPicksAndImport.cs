@@ -347,7 +347,7 @@ public partial class MainWindow
     private Func<PaletteField, Func<string, string?>> CreatePropertyCommitter(IReadOnlyList<Entity> entities, bool reselect) =>
         field => text =>
         {
-            if (fva is not { } document || field.Apply is null) return null;
+            if (_document is not { } document || field.Apply is null) return null;
             string? error;
             using (var transaction = document.StartTransaction(field.Name))
             {

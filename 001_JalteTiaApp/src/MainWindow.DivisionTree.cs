@@ -22,7 +22,7 @@ public partial class MainWindow
     /// </summary>
     internal void OnDivisionNodeAction(DivisionNode matrix, DivisionNodeAction action)
     {
-        if (fva is not { } document || fvB is not { } editor)
+        if (_document is not { } document || fvB is not { } editor)
         {
             return;
         }
@@ -106,7 +106,7 @@ public partial class MainWindow
     /// </summary>
     private void RenameDivisionParcel(DivisionNode matrix, string name)
     {
-        if (fva is not { } document || fvB is not { } editor || matrix.Leaf is not { } leaf)
+        if (_document is not { } document || fvB is not { } editor || matrix.Leaf is not { } leaf)
         {
             return;
         }
@@ -143,7 +143,7 @@ public partial class MainWindow
         // from a previous selection.
         fwD.Clear();
         fwc = null;
-        if (fva is not { } document || fwC is not { } matrix)
+        if (_document is not { } document || fwC is not { } matrix)
         {
             return null;
         }
@@ -200,7 +200,7 @@ public partial class MainWindow
     /// </summary>
     internal bool MoveDivisionVertex(DivisionRecord record, int index, Vector3d point)
     {
-        if (fva is not { } document || fvB is not { } editor)
+        if (_document is not { } document || fvB is not { } editor)
         {
             return false;
         }
@@ -327,7 +327,7 @@ public partial class MainWindow
         // cases fall through and end the whole session.
         if (fWX.Adjust is { } adjust)
         {
-            if (fva is { } document)
+            if (_document is { } document)
             {
                 adjust.Reset();
                 fWX.Adjust = null;
@@ -364,7 +364,7 @@ public partial class MainWindow
     /// </summary>
     internal bool ApplyDivision()
     {
-        if (fWX is not { } session || fvB is not { } editor || fva is not { } document)
+        if (fWX is not { } session || fvB is not { } editor || _document is not { } document)
         {
             return false;
         }

@@ -494,7 +494,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         }
         else if (fwg is { } engineeringPanel)
         {
-            var document = fva;
+            var document = _document;
             if (document is not null
                 && (GeoPerimeter.Read(document, null) is not null
                     || ReurbDocBuilder.HasNucleus(document)))

@@ -161,7 +161,7 @@ public partial class MainWindow
     }
 
     /// <summary>A panel is shown while the interface is suppressed only with a drawing open.</summary>
-    private bool CanShowWhileSuppressed() => fva is not null;
+    private bool CanShowWhileSuppressed() => _document is not null;
 
     /// <summary>The panel menu has no check marks of its own: the dock layout is what shows each panel's state.</summary>
     private void UpdatePanelMenuChecks() { }
@@ -361,7 +361,7 @@ public partial class MainWindow
     private async Task<bool> OpenRecoveryItemAsync(RecoveryItem item)
     {
         await RecoverFileAsync(item.Path);
-        return fva is not null;
+        return _document is not null;
     }
 
     /// <summary>Copies a recovered drawing to a path the user picks; true once copied.</summary>
@@ -544,7 +544,7 @@ public partial class MainWindow
     /// lock goes with the last tab showing it.</summary>
     private void ReleaseDocument(Document document)
     {
-        if (fva == document) DetachDocument();
+        if (_document == document) DetachDocument();
         ReleaseProjectIfUnused(document);
     }
 
@@ -606,7 +606,7 @@ public partial class MainWindow
 
     /// <summary>The drawing's first terrain surface, if it has one.</summary>
     private JalteTia.Assistant.Engineering.Terrain.TerrainSurface? Terrain =>
-        fva is { } document ? JalteTia.Assistant.Engineering.Terrain.TerrainSurfaces.All(document).FirstOrDefault() : null;
+        _document is { } document ? JalteTia.Assistant.Engineering.Terrain.TerrainSurfaces.All(document).FirstOrDefault() : null;
 
     /// <summary>Each dropped text point file makes a surface (the DEM / point-file surface command, one file per run).</summary>
     private async Task OverlayTerrainFromTextAsync(IReadOnlyList<string> files)
@@ -703,7 +703,7 @@ public partial class MainWindow
     /// <summary>Gives the open drawing its geographic location (one undo step named after the source).</summary>
     private void ApplyGeoLocation(GeoLocation location, string source)
     {
-        if (fva?.SetGeoLocation(location, source) == true)
+        if (_document?.SetGeoLocation(location, source) == true)
             WriteLine(source + ": " + location);
     }
 

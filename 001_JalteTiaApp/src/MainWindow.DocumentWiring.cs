@@ -112,7 +112,7 @@ public partial class MainWindow
     // --- options (MainWindow.Options.cs) ---
 
     /// <summary>The drawing whose changes the window follows: the active one.</summary>
-    private Document? Server => fva;
+    private Document? Server => _document;
 
     /// <summary>The linear precision the tables show.</summary>
     private int PrecisionSensitive { get => _unitPrecision; set => _unitPrecision = value; }
@@ -169,7 +169,7 @@ public partial class MainWindow
     /// <summary>A modified background tab gets its autosave copy too (the active drawing is written by the autosave).</summary>
     private void FlushTab(DrawingTab tab)
     {
-        if (ReferenceEquals(tab.Document, fva) || !tab.IsModified) return;
+        if (ReferenceEquals(tab.Document, _document) || !tab.IsModified) return;
         string path = AutoSavePath(tab.Document);
         try
         {
@@ -223,7 +223,7 @@ public partial class MainWindow
 
     private Task MarkGeometryDirtyAsync()
     {
-        fva?.MarkGeometryChanged();
+        _document?.MarkGeometryChanged();
         return Task.CompletedTask;
     }
 
@@ -302,7 +302,7 @@ public partial class MainWindow
 
     private async Task<(string Current, IReadOnlyList<GeoStampModel> Stamps)?> PickStampModelAsync(string name, IReadOnlyList<GeoStampModel> loaded, Window parent)
     {
-        var dialog = new GeoStampWindow(loaded, name, PreviewRenderer(fva), GeoStampWindow.Purpose.Options);
+        var dialog = new GeoStampWindow(loaded, name, PreviewRenderer(_document), GeoStampWindow.Purpose.Options);
         WireStampFilePickers(dialog);
         return await dialog.ShowDialog<bool>(parent) ? (dialog.Selected.Id, dialog.Models) : null;
     }
@@ -510,7 +510,7 @@ public partial class MainWindow
     /// <summary>The BEDIT dialog: the drawing's editable blocks with their previews; the chosen name, or null when cancelled.</summary>
     private async Task<string?> PickBlockToEditAsync(string suggested)
     {
-        if (fva is not { } document) return null;
+        if (_document is not { } document) return null;
         var items = document.Blocks.Where(IsEditableBlock)
             .Select(block => new BlockEditItem(block.Name, block.Description, () => A(document, block)))
             .ToList();
@@ -520,13 +520,13 @@ public partial class MainWindow
 
     private void OnBlockEditorCloseClick(object? sender, RoutedEventArgs e)
     {
-        if (fva is { } document && BlockEditor.StateOf(document) is { } state) BlockEditor.Close(state);
+        if (_document is { } document && BlockEditor.StateOf(document) is { } state) BlockEditor.Close(state);
         GaW.InvalidateScene();
     }
 
     private void OnBlockEditorSaveClick(object? sender, RoutedEventArgs e)
     {
-        if (fva is { } document && fvB is { } session && BlockEditor.StateOf(document) is { } state)
+        if (_document is { } document && fvB is { } session && BlockEditor.StateOf(document) is { } state)
             WriteLine(BlockEditor.Save(session, state) ?? string.Empty);
     }
 
@@ -646,12 +646,12 @@ public partial class MainWindow
     /// <summary>What the open had before it started: the drawing then active.</summary>
     private sealed record FileWebSnapshot(Document? Active);
 
-    private FileWebSnapshot WriteWebSnapshot() => new(fva);
+    private FileWebSnapshot WriteWebSnapshot() => new(_document);
 
     /// <summary>Once another drawing is active, the documents panel follows it.</summary>
     private void FileWebRestore(FileWebSnapshot snapshot)
     {
-        if (!ReferenceEquals(snapshot.Active, fva)) RefreshDocumentsPanel();
+        if (!ReferenceEquals(snapshot.Active, _document)) RefreshDocumentsPanel();
     }
 
     /// <summary>Waits for a save in progress to finish.</summary>
@@ -701,7 +701,7 @@ public partial class MainWindow
     private void PushCivilDocument() => ScheduleSurfacesRefresh();
 
     /// <summary>The assistant is told which drawing file is now active.</summary>
-    private void PushActiveDrawingFile() => _assistantPublishedDrawing = fva?.FilePath ?? string.Empty;
+    private void PushActiveDrawingFile() => _assistantPublishedDrawing = _document?.FilePath ?? string.Empty;
 
     /// <summary>The geo map follows the newly active drawing.</summary>
     private void ActiveMapFile()
@@ -716,7 +716,7 @@ public partial class MainWindow
     /// <summary>The drawing that opened goes to the recent files.</summary>
     private void AddOpenDrawing(string? path)
     {
-        if (fva?.FilePath is { } opened && (path is null || SamePath(path, opened)))
+        if (_document?.FilePath is { } opened && (path is null || SamePath(path, opened)))
             AddRecentFile(opened);
     }
 
@@ -726,8 +726,8 @@ public partial class MainWindow
     /// (a heavy one is queued; one that can't be patched rebuilds the list).</summary>
     private void OnDocumentChanged(object? sender, DocumentChange change)
     {
-        if (!ReferenceEquals(sender, fva)) return;
-        if (fva!.IsModified) ArmAutoSave();
+        if (!ReferenceEquals(sender, _document)) return;
+        if (_document!.IsModified) ArmAutoSave();
         OnDocumentChanging(change);
         if (QueueHeavyDisplay(change)) return;
         ApplyDisplayChange(change);
@@ -737,20 +737,20 @@ public partial class MainWindow
     {
         bool patched = true;
         GaW.UpdateDisplayList(list => patched = DisplayListBuilderFor().Update(list, change));
-        if (!patched && fva is { } document && GaW.DisplayList is { } shown)
+        if (!patched && _document is { } document && GaW.DisplayList is { } shown)
             GaW.SetDisplayList(DisplayListBuilderFor().Build(document, shown.Space), true);
     }
 
     /// <summary>Opening or closing a block for editing switches the canvas's space.</summary>
     private void OnDocumentSpaceChanged(object? sender, EventArgs e)
     {
-        if (ReferenceEquals(sender, fva) && fva is { } document) c(document);
+        if (ReferenceEquals(sender, _document) && _document is { } document) c(document);
     }
 
     /// <summary>A new geolocation gives a new georeference for the map.</summary>
     private void OnDocumentGeoLocationChanged(object? sender, EventArgs e)
     {
-        if (!ReferenceEquals(sender, fva) || fva is not { } document) return;
+        if (!ReferenceEquals(sender, _document) || _document is not { } document) return;
         geoRef = document.Settings.Geo is { } location ? JalteTia.Geo.Projections.DrawingGeoreference.Create(location)! : null!;
         UpdateGeoSystemButton();
         UpdateGeoMap();
@@ -759,7 +759,7 @@ public partial class MainWindow
     /// <summary>The drawing's linear precision follows its units.</summary>
     private void OnDocumentUnitsChanged(object? sender, EventArgs e)
     {
-        if (!ReferenceEquals(sender, fva) || fva is not { } document) return;
+        if (!ReferenceEquals(sender, _document) || _document is not { } document) return;
         fvA = Math.Clamp(document.Settings.LinearUnitPrecision, 0, 8);
         GaW.InvalidateOverlay();
     }

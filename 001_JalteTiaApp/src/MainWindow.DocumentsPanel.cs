@@ -84,7 +84,7 @@ public partial class MainWindow
 
     internal Task SaveDwgCurrentAsync()
     {
-        var document = fva;
+        var document = _document;
         // Without an open document or a documents panel there is nothing to save, and the task
         // completes at once.
         if (document == null || fwg == null)
@@ -170,7 +170,7 @@ public partial class MainWindow
     {
         var tags = (IReadOnlyCollection<string>)CompanyProfile.Tags;
         ClearGeoSettings(tags);
-        if (fva != null)
+        if (_document != null)
         {
             var values = new List<(string, string)>();
             // Every company tag is paired with an empty value, so writing them into the project
@@ -228,14 +228,14 @@ public partial class MainWindow
     /// painel de documentos.</summary>
     private void RefreshCompanyStamps()
     {
-        if (fvB is { } session && fva != null)
+        if (fvB is { } session && _document != null)
         {
             GeoSheet.RefreshStamps(session);
             // Logo sync and stamp application share one transaction, and it is committed only if
             // either of them reported a change.
             using var transaction = session.StartTransaction(cpk.iqh.jb());
-            int changed = ProjectStamp.SyncLogos(fva, transaction);
-            changed += ProjectStamp.Apply(fva, transaction, session.TextMeasurer, fva.Settings.Project);
+            int changed = ProjectStamp.SyncLogos(_document, transaction);
+            changed += ProjectStamp.Apply(_document, transaction, session.TextMeasurer, _document.Settings.Project);
             // The counts of both steps are added, so a change from either one is enough to commit.
             if (changed > 0)
                 transaction.Commit();

@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost
             if (polyline.GetAppData(ReurbStore.LotRecord) != null)
             {
                 // The message depends on whether the document already has a nucleus.
-                WriteLine(ReurbStore.Nucleus(fva).HasValue ? Strings.Status_ReurbGleba : Strings.Status_ReurbMissing);
+                WriteLine(ReurbStore.Nucleus(_document).HasValue ? Strings.Status_ReurbGleba : Strings.Status_ReurbMissing);
                 return;
             }
         }
@@ -185,7 +185,7 @@ public partial class MainWindow : Window, ICadHost
     /// Block editing wins over layouts: a block open from a paper layout still gives the block
     /// context.
     /// </summary>
-    internal string DrawingColorContext => this.fva?.EditingBlock is not null ? Strings.Constant_Block : (this.GaW.Layout is not null ? Strings.Constant_PaperSpace : Strings.Constant_ModelSpace);
+    internal string DrawingColorContext => this._document?.EditingBlock is not null ? Strings.Constant_Block : (this.GaW.Layout is not null ? Strings.Constant_PaperSpace : Strings.Constant_ModelSpace);
 
     private string BackgroundColorContext => this.DrawingColorContext == Strings.Constant_PaperSpace ? Strings.Constant_ModelSpace : this.DrawingColorContext;
 
@@ -200,7 +200,7 @@ public partial class MainWindow : Window, ICadHost
     public Border BlockEditorBar => this.fvn ?? (this.fvn = BuildBlockEditorBar());
 
     /// <summary>Whether a block is being edited.</summary>
-    public bool IsBlockEditorOpen => this.fva?.EditingBlock is not null;
+    public bool IsBlockEditorOpen => this._document?.EditingBlock is not null;
 
     /// <summary>Wires the in-place block editor into this window: the dialog and the banner.</summary>
     private void ab()
@@ -291,7 +291,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The banner follows the block editor state, not the canvas, so it hides as soon as the
         // document has no block open.
-        BlockEditorState? state = this.fva is not null ? BlockEditor.StateOf(this.fva) : null;
+        BlockEditorState? state = this._document is not null ? BlockEditor.StateOf(this._document) : null;
         this.BlockEditorBar.IsVisible = state is not null;
         if (this.fvO is not null)
         {

@@ -498,7 +498,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Keeps the title on the open drawing's name.</summary>
     private void UpdateTitle()
     {
-        Title = Res.UI.FormatString(Res.UI.aCG, DrawingName, (fva?.IsModified ?? false) ? Res.UI.aiW : string.Empty);
+        Title = Res.UI.FormatString(Res.UI.aCG, DrawingName, (_document?.IsModified ?? false) ? Res.UI.aiW : string.Empty);
         UpdateTitleText();
     }
 
@@ -510,7 +510,7 @@ public partial class MainWindow : Window, ICadHost
         {
             Dispatcher.UIThread.Post(() =>
             {
-                if (sender == fva)
+                if (sender == _document)
                 {
                     UpdateTitle();
                 }
@@ -518,7 +518,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
 
-        if (sender == fva)
+        if (sender == _document)
         {
             UpdateTitle();
         }

@@ -58,7 +58,7 @@ public partial class MainWindow
         menu.Opening += (_, _) =>
         {
             // Without a document the check falls on depth 0.
-            int level = fva?.Settings.SaveDepth ?? 0;
+            int level = _document?.Settings.SaveDepth ?? 0;
             foreach (var item in menu.Items.OfType<MenuItem>())
                 item.IsChecked = (int)item.Tag! == level;
         };
@@ -70,7 +70,7 @@ public partial class MainWindow
     {
         var menu = new ContextMenu { Name = UiText.UnitsMenuName };
         // Without a document 2 is shown as the current units, and every unit item is disabled.
-        int current = fva?.Settings.LinearUnits ?? 2;
+        int current = _document?.Settings.LinearUnits ?? 2;
         foreach (var (units, label) in _unitOptions)
         {
             var item = new MenuItem
@@ -79,7 +79,7 @@ public partial class MainWindow
                 Header = label,
                 ToggleType = MenuItemToggleType.CheckBox,
                 IsChecked = units == current,
-                IsEnabled = fva != null
+                IsEnabled = _document != null
             };
             item.Click += (_, _) => SetLinearUnits(units);
             menu.Items.Add(item);
@@ -138,7 +138,7 @@ public partial class MainWindow
 
     private void OnIsolateMenu(object? sender, RoutedEventArgs e)
     {
-        var document = fva;
+        var document = _document;
         if (document != null)
         {
             var hidden = document.IsolationHidden;

@@ -54,7 +54,7 @@ public partial class MainWindow : Window, ICadHost
 
     private IReadOnlyList<string> GetMentionCandidates(MentionKind kind)
     {
-        var document = fva;
+        var document = _document;
         if (document == null)
         {
             // With no document there are no candidates, not an error.
@@ -71,7 +71,7 @@ public partial class MainWindow : Window, ICadHost
 
     private object? CaptureRestorePoint()
     {
-        var document = fva;
+        var document = _document;
 
         // Null means there was no document to snapshot.
         return document == null ? null : AssistantEngine.RestorePoint(document);
@@ -211,17 +211,17 @@ public partial class MainWindow : Window, ICadHost
     {
         // Marks the drawing modified only on a real change, so rewriting the current value leaves
         // the dirty flag alone. With no document this does nothing.
-        if (fva != null && getter(fva.Settings) != value)
+        if (_document != null && getter(_document.Settings) != value)
         {
-            setter(fva.Settings, value);
-            fva.MarkModified();
+            setter(_document.Settings, value);
+            _document.MarkModified();
         }
     }
 
     private int GetLinearUnits()
     {
         // Without a document this reports 2; the angular and insertion unit getters report 0.
-        return fva?.Settings.LinearUnits ?? 2;
+        return _document?.Settings.LinearUnits ?? 2;
     }
 
     private void SetLinearUnits(int value)
@@ -231,7 +231,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetAngularUnits()
     {
-        return fva?.Settings.AngularUnits ?? 0;
+        return _document?.Settings.AngularUnits ?? 0;
     }
 
     private void SetAngularUnits(int value)
@@ -241,7 +241,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetAngularUnitPrecision()
     {
-        return fva?.Settings.AngularUnitPrecision ?? 0;
+        return _document?.Settings.AngularUnitPrecision ?? 0;
     }
 
     private void SetAngularUnitPrecision(int value)
@@ -251,7 +251,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetUnitMode()
     {
-        return (fva?.Settings.UnitMode ?? false) != false
+        return (_document?.Settings.UnitMode ?? false) != false
             ? 1
             : 0;
     }
@@ -265,7 +265,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetAngleClockwise()
     {
-        return (fva?.Settings.AngleClockwise ?? false) != false
+        return (_document?.Settings.AngleClockwise ?? false) != false
             ? 1
             : 0;
     }
@@ -279,14 +279,14 @@ public partial class MainWindow : Window, ICadHost
     {
         // The drawing stores the base angle in radians and this converts to degrees, e.g. π/2
         // becomes 90. With no document the result is 0.
-        return (fva?.Settings.AngleBase ?? 0) * 180 / Math.PI;
+        return (_document?.Settings.AngleBase ?? 0) * 180 / Math.PI;
     }
 
     private void SetAngleBaseDegrees(double value)
     {
         // The change goes through SetUnits with a copied unit set and a label, rather than a
         // direct field write, so all unit fields are applied together.
-        fva?.SetUnits(DrawingUnitSettings.From(fva.Settings) with
+        _document?.SetUnits(DrawingUnitSettings.From(_document.Settings) with
         {
             AngleBase = value * Math.PI / 180
         }, Strings.Settings);
@@ -294,12 +294,12 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetInsertionUnits()
     {
-        return fva?.Settings.InsertionUnits ?? 0;
+        return _document?.Settings.InsertionUnits ?? 0;
     }
 
     private void SetInsertionUnits(int value)
     {
-        fva?.SetUnits(DrawingUnitSettings.From(fva.Settings) with { InsertionUnits = value }, Strings.Settings);
+        _document?.SetUnits(DrawingUnitSettings.From(_document.Settings) with { InsertionUnits = value }, Strings.Settings);
     }
 
     private int GetAutoSaveMinutes()
@@ -314,18 +314,18 @@ public partial class MainWindow : Window, ICadHost
 
     private double GetLineTypeScale()
     {
-        return fva?.Settings.LineTypeScale ?? 1;
+        return _document?.Settings.LineTypeScale ?? 1;
     }
 
     private void SetLineTypeScale(double value)
     {
-        if (fva == null)
+        if (_document == null)
         {
             return;
         }
 
-        fva.Settings.LineTypeScale = value;
-        fva.MarkModified();
+        _document.Settings.LineTypeScale = value;
+        _document.MarkModified();
         // Linetype scale changes the generated pattern, so a regeneration follows the write rather
         // than just a scene invalidation.
         RegenAsync();
@@ -335,48 +335,48 @@ public partial class MainWindow : Window, ICadHost
     {
         // With a document the name comes back in double quotes. Without one, the bare ByLayer is
         // returned.
-        return fva != null
-            ? "\"" + fva.Settings.CurrentLineTypeName + "\""
+        return _document != null
+            ? "\"" + _document.Settings.CurrentLineTypeName + "\""
             : "ByLayer";
     }
 
     private string? SetCurrentLineType(string value)
     {
-        if (fva == null)
+        if (_document == null)
         {
             return null;
         }
 
         var name = LineTypeTools.NormalizeName(value);
         // An unknown name yields null here, and the caller gets a message instead of an exception.
-        var lineType = fva.LineTypes[name];
+        var lineType = _document.LineTypes[name];
         if (lineType == null)
         {
             return "Unknown linetype " + name + "; load it from the .lin selector first.";
         }
 
-        fva.Settings.CurrentLineTypeName = lineType.Name;
-        fva.MarkModified();
+        _document.Settings.CurrentLineTypeName = lineType.Name;
+        _document.MarkModified();
         return null;
     }
 
     private double GetCurrentLineTypeScale()
     {
-        return fva?.Settings.CurrentLineTypeScale ?? 1;
+        return _document?.Settings.CurrentLineTypeScale ?? 1;
     }
 
     private void SetCurrentLineTypeScale(double value)
     {
-        if (fva != null)
+        if (_document != null)
         {
-            fva.Settings.CurrentLineTypeScale = value;
-            fva.MarkModified();
+            _document.Settings.CurrentLineTypeScale = value;
+            _document.MarkModified();
         }
     }
 
     private string GetCurrentColor()
     {
-        return fva?.Settings.CurrentColor.ToString() ?? "ByLayer";
+        return _document?.Settings.CurrentColor.ToString() ?? "ByLayer";
     }
 
     private string? SetCurrentColor(string value)
@@ -388,10 +388,10 @@ public partial class MainWindow : Window, ICadHost
             return "Invalid color.";
         }
 
-        if (fva != null)
+        if (_document != null)
         {
-            fva.Settings.CurrentColor = color;
-            fva.MarkModified();
+            _document.Settings.CurrentColor = color;
+            _document.MarkModified();
         }
 
         return null;
@@ -399,7 +399,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string GetCurrentLineWeight()
     {
-        return fva?.Settings.CurrentLineWeight.ToString() ?? "ByLayer";
+        return _document?.Settings.CurrentLineWeight.ToString() ?? "ByLayer";
     }
 
     private string? SetCurrentLineWeight(string value)
@@ -411,10 +411,10 @@ public partial class MainWindow : Window, ICadHost
             return "Invalid lineweight.";
         }
 
-        if (fva != null)
+        if (_document != null)
         {
-            fva.Settings.CurrentLineWeight = lineWeight;
-            fva.MarkModified();
+            _document.Settings.CurrentLineWeight = lineWeight;
+            _document.MarkModified();
         }
 
         return null;
@@ -422,7 +422,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string GetCurrentTransparency()
     {
-        return fva?.Settings.CurrentTransparency ?? "ByLayer";
+        return _document?.Settings.CurrentTransparency ?? "ByLayer";
     }
 
     private string? SetCurrentTransparency(string value)
@@ -432,9 +432,9 @@ public partial class MainWindow : Window, ICadHost
             return "Invalid transparency.";
         }
 
-        if (fva != null)
+        if (_document != null)
         {
-            fva.Settings.CurrentTransparency = transparency;
+            _document.Settings.CurrentTransparency = transparency;
         }
 
         return null;
@@ -442,15 +442,15 @@ public partial class MainWindow : Window, ICadHost
 
     private double GetThickness()
     {
-        return fva?.Settings.Thickness ?? 0;
+        return _document?.Settings.Thickness ?? 0;
     }
 
     private void SetThickness(double value)
     {
-        if (fva != null)
+        if (_document != null)
         {
-            fva.Settings.Thickness = value;
-            fva.MarkModified();
+            _document.Settings.Thickness = value;
+            _document.MarkModified();
         }
     }
 
@@ -458,24 +458,24 @@ public partial class MainWindow : Window, ICadHost
     {
         // Lookup order is the active layout's flag, then the drawing setting, then true when there
         // is no document. A layout value therefore hides the drawing-wide one.
-        return (fva?.ActiveLayout?.PaperSpaceLineTypeScale ?? fva?.Settings.PaperSpaceLineTypeScale ?? true) != false
+        return (_document?.ActiveLayout?.PaperSpaceLineTypeScale ?? _document?.Settings.PaperSpaceLineTypeScale ?? true) != false
             ? 1
             : 0;
     }
 
     private void SetPaperSpaceLineTypeScale(int value)
     {
-        if (fva != null)
+        if (_document != null)
         {
             // The drawing setting and the active layout are both written, so the getter reads the
             // same value whichever source it resolves first.
-            fva.Settings.PaperSpaceLineTypeScale = value == 1;
-            if (fva.ActiveLayout != null)
+            _document.Settings.PaperSpaceLineTypeScale = value == 1;
+            if (_document.ActiveLayout != null)
             {
-                fva.ActiveLayout.PaperSpaceLineTypeScale = value == 1;
+                _document.ActiveLayout.PaperSpaceLineTypeScale = value == 1;
             }
 
-            fva.MarkModified();
+            _document.MarkModified();
             // Point display and paper-space scale only change how the scene is drawn, so a scene
             // invalidation is enough.
             GaW.InvalidateScene();
@@ -484,17 +484,17 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetPolylineLineTypeGeneration()
     {
-        return (fva?.Settings.PolylineLineTypeGeneration ?? false) != false
+        return (_document?.Settings.PolylineLineTypeGeneration ?? false) != false
             ? 1
             : 0;
     }
 
     private void SetPolylineLineTypeGeneration(int value)
     {
-        if (fva != null)
+        if (_document != null)
         {
-            fva.Settings.PolylineLineTypeGeneration = value == 1;
-            fva.MarkModified();
+            _document.Settings.PolylineLineTypeGeneration = value == 1;
+            _document.MarkModified();
         }
     }
 
@@ -546,44 +546,44 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetPointDisplayMode()
     {
-        return fva?.Settings.PointDisplayMode ?? 0;
+        return _document?.Settings.PointDisplayMode ?? 0;
     }
 
     private void SetPointDisplayMode(int value)
     {
-        if (fva != null)
+        if (_document != null)
         {
-            fva.Settings.PointDisplayMode = value;
-            fva.MarkModified();
+            _document.Settings.PointDisplayMode = value;
+            _document.MarkModified();
             GaW.InvalidateScene();
         }
     }
 
     private double GetPointDisplaySize()
     {
-        return fva?.Settings.PointDisplaySize ?? 0;
+        return _document?.Settings.PointDisplaySize ?? 0;
     }
 
     private void SetPointDisplaySize(double value)
     {
-        if (fva != null)
+        if (_document != null)
         {
-            fva.Settings.PointDisplaySize = value;
-            fva.MarkModified();
+            _document.Settings.PointDisplaySize = value;
+            _document.MarkModified();
             GaW.InvalidateScene();
         }
     }
 
     private int GetImageFrame()
     {
-        return (fva?.Settings.ImageFrame ?? true) != false
+        return (_document?.Settings.ImageFrame ?? true) != false
             ? 1
             : 0;
     }
 
     private void SetImageFrame(int value)
     {
-        var document = fva;
+        var document = _document;
 
         // The value is compared as a bool, so a request that matches the current state opens no
         // transaction and adds no undo step.
@@ -603,17 +603,17 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetMirrorText()
     {
-        return (fva?.Settings.MirrorText ?? false) != false
+        return (_document?.Settings.MirrorText ?? false) != false
             ? 1
             : 0;
     }
 
     private void SetMirrorText(int value)
     {
-        if (fva != null && fva.Settings.MirrorText != (value == 1))
+        if (_document != null && _document.Settings.MirrorText != (value == 1))
         {
-            fva.Settings.MirrorText = value == 1;
-            fva.MarkModified();
+            _document.Settings.MirrorText = value == 1;
+            _document.MarkModified();
         }
     }
 
@@ -865,6 +865,6 @@ public partial class MainWindow : Window, ICadHost
 
     private double GetFilletRadius()
     {
-        return fva?.Settings.FilletRadius ?? 0;
+        return _document?.Settings.FilletRadius ?? 0;
     }
 }

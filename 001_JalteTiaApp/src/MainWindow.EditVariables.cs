@@ -28,13 +28,13 @@ public partial class MainWindow : Window, ICadHost
     private void SetFilletRadius(double value) => SetOption(s => s.FilletRadius, (s, v) => s.FilletRadius = v, Math.Max(0, value));
     private int GetTrimMode() => fvb.TrimMode ? 1 : 0;
     private void SetTrimMode(int value) => fvb.TrimMode = value == 1;
-    private double GetChamferA() => fva?.Settings.ChamferA ?? 0;
+    private double GetChamferA() => _document?.Settings.ChamferA ?? 0;
     private void SetChamferA(double value) => SetOption(s => s.ChamferA, (s, v) => s.ChamferA = v, Math.Max(0, value));
-    private double GetChamferB() => fva?.Settings.ChamferB ?? 0;
+    private double GetChamferB() => _document?.Settings.ChamferB ?? 0;
     private void SetChamferB(double value) => SetOption(s => s.ChamferB, (s, v) => s.ChamferB = v, Math.Max(0, value));
-    private double GetChamferLength() => fva?.Settings.ChamferLength ?? 0;
+    private double GetChamferLength() => _document?.Settings.ChamferLength ?? 0;
     private void SetChamferLength(double value) => SetOption(s => s.ChamferLength, (s, v) => s.ChamferLength = v, Math.Max(0, value));
-    private double GetChamferAngle() => fva?.Settings.ChamferAngle ?? 0;
+    private double GetChamferAngle() => _document?.Settings.ChamferAngle ?? 0;
     private void SetChamferAngle(double value) => SetOption(s => s.ChamferAngle, (s, v) => s.ChamferAngle = v, value);
 
     private int GetAttributeRequest() => fvb.AttributeRequest ? 1 : 0;
@@ -54,41 +54,41 @@ public partial class MainWindow : Window, ICadHost
         fvb.AttributeLockPosition = (value & 16) != 0;
     }
 
-    private int GetAttributeDisplay() => (int)(fva?.Settings.AttributeDisplay ?? AttributeDisplay.Normal);
+    private int GetAttributeDisplay() => (int)(_document?.Settings.AttributeDisplay ?? AttributeDisplay.Normal);
     private void SetAttributeDisplay(int value)
     {
         // This returns early when there is no document or the value is unchanged, which avoids a
         // needless modified mark and regen.
-        if (fva == null || (int)fva.Settings.AttributeDisplay == value) return;
-        fva.Settings.AttributeDisplay = (AttributeDisplay)value;
-        fva.MarkModified();
+        if (_document == null || (int)_document.Settings.AttributeDisplay == value) return;
+        _document.Settings.AttributeDisplay = (AttributeDisplay)value;
+        _document.MarkModified();
         // Attribute display changes what is drawn, so the drawing is regenerated; the text size
         // setter below does not regenerate.
         RegenAsync();
     }
 
-    private double GetTextSize() => fva?.Settings.TextSize ?? 2.5;
+    private double GetTextSize() => _document?.Settings.TextSize ?? 2.5;
     private void SetTextSize(double value)
     {
-        if (fva == null) return;
-        fva.Settings.TextSize = value;
-        fva.MarkModified();
+        if (_document == null) return;
+        _document.Settings.TextSize = value;
+        _document.MarkModified();
     }
 
     /// <summary>
     /// The current style name is wrapped on both sides by the BG() text, with Bye() shown when
     /// there is no document.
     /// </summary>
-    private string GetTextStyle() => cpk.iqh.BG() + (fva?.Settings.CurrentTextStyleName ?? cpk.iqh.Bye()) + cpk.iqh.BG();
+    private string GetTextStyle() => cpk.iqh.BG() + (_document?.Settings.CurrentTextStyleName ?? cpk.iqh.Bye()) + cpk.iqh.BG();
     private string SetTextStyle(string value)
     {
         var name = value.Trim('"');
-        var style = fva?.TextStyles[name];
+        var style = _document?.TextStyles[name];
         // An unknown style returns a message built around the name; a null return means success,
         // the same as for the other string setters.
         if (style == null) return cpk.iqh.ByF() + name + cpk.iqh.atY();
-        fva!.Settings.CurrentTextStyleName = style.Name;
-        fva.MarkModified();
+        _document!.Settings.CurrentTextStyleName = style.Name;
+        _document.MarkModified();
         return null!;
     }
 
@@ -241,7 +241,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // The layer must already exist, and the stored name is the layer's own Name, not the text
         // that was typed.
-        var layer = fva?.Layers[requested];
+        var layer = _document?.Layers[requested];
         if (layer is null) return cpk.iqh.Byi() + requested + cpk.iqh.ByJ();
         fvb.HatchLayer = layer.Name;
         return null!;
@@ -270,7 +270,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>
     /// With no document, or when the setting is not false, this reads as 1.
     /// </summary>
-    private int GetTransparencyDisplay() => fva?.Settings.TransparencyDisplay != false ? 1 : 0;
+    private int GetTransparencyDisplay() => _document?.Settings.TransparencyDisplay != false ? 1 : 0;
     private void SetTransparencyDisplayOption(int value) => SetTransparencyDisplay(value == 1);
 
     private void OnCommandLineToggle(object? sender, EventArgs e) => ToggleCommandLine();
@@ -325,7 +325,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Task<Vector3d?> PickSurveyPointAsync(string prompt)
     {
-        var doc = fva;
+        var doc = _document;
         // With a document open, picking is limited to survey vertices; with none open, any point
         // is accepted.
         return PickPointAsync(prompt, doc != null ? GeoPickFilters.SurveyVertices(doc) : PickFilters.Any, false);
@@ -355,7 +355,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>
     /// Point names are sorted case-insensitively so the list order does not depend on letter case.
     /// </summary>
-    private List<string> SurveyPointNames() => fva is { } doc
+    private List<string> SurveyPointNames() => _document is { } doc
         ? PointSurvey.Points(doc).Select(p => p.Item2.Name).Order(StringComparer.OrdinalIgnoreCase).ToList()
         : [];
 
@@ -365,7 +365,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private List<string> GlebaNames()
     {
-        if (fva is not { } doc) return [];
+        if (_document is not { } doc) return [];
         return GeoGlebas.All(doc).SelectMany(g => new[] { g.Name })
             .Concat(GeoDivision.All(doc).Select(record => GeoDivision.VirtualMatrix(doc, record)).OfType<GeoGleba>().SelectMany(g => new[] { g.Name }))
             .Where(name => !string.IsNullOrWhiteSpace(name))
@@ -409,7 +409,7 @@ public partial class MainWindow : Window, ICadHost
         CheckAutoSave();
     }
 
-    private Document? CurrentDocument() => fva;
+    private Document? CurrentDocument() => _document;
 
     private Task SubmitCommandOneAsync()
     {

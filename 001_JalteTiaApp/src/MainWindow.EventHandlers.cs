@@ -34,7 +34,7 @@ public partial class MainWindow : Window, ICadHost
     {
         SaveDialogPlacements();
         SaveDockLayout();
-        Document? document = fva;
+        Document? document = _document;
         // With no open document nothing is stored, so the previously stored grid and snap values
         // stay as they were.
         if (document != null && !fwn)
@@ -72,7 +72,7 @@ public partial class MainWindow : Window, ICadHost
     private string? GetGeoLatitudeText()
     {
         // With no document or no geo settings, the text shows 0 rather than being empty.
-        double? latitude = fva?.Settings.Geo?.Latitude;
+        double? latitude = _document?.Settings.Geo?.Latitude;
         // The invariant culture keeps a period as the decimal separator, so the text parses the
         // same way in every locale.
         return latitude.GetValueOrDefault().ToString(cpk.iqh.vY(), CultureInfo.InvariantCulture);
@@ -85,7 +85,7 @@ public partial class MainWindow : Window, ICadHost
 
     private string? GetGeoLongitudeText()
     {
-        double? longitude = fva?.Settings.Geo?.Longitude;
+        double? longitude = _document?.Settings.Geo?.Longitude;
         return longitude.GetValueOrDefault().ToString(cpk.iqh.vY(), CultureInfo.InvariantCulture);
     }
 
@@ -111,16 +111,16 @@ public partial class MainWindow : Window, ICadHost
     private int GetGeoMarkerVisible()
     {
         // A missing document reads as hidden, which is 0.
-        return ((fva?.Settings.GeoMarkerVisible ?? false) ? 1 : 0);
+        return ((_document?.Settings.GeoMarkerVisible ?? false) ? 1 : 0);
     }
 
     private void SetGeoMarkerVisible(int value)
     {
         // Without a document the value is dropped and BS is not called.
-        if (fva != null)
+        if (_document != null)
         {
             // Only 1 means visible. Any other value, such as 2, hides the marker.
-            fva.Settings.GeoMarkerVisible = value == 1;
+            _document.Settings.GeoMarkerVisible = value == 1;
             GaW.InvalidateScene();
         }
     }
@@ -174,7 +174,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Document? GetGeoDocument()
     {
-        return fva;
+        return _document;
     }
 
     private void PickObservationPoint(GeoPanelAction action)
@@ -216,7 +216,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // An unknown name only writes a message. No pick is requested and the undo stack is
             // not touched.
-            if (!fva!.TryGet(name, out _))
+            if (!_document!.TryGet(name, out _))
             {
                 WriteLine(cpk.iqh.jc() + name + cpk.iqh.jd());
             }
@@ -225,9 +225,9 @@ public partial class MainWindow : Window, ICadHost
                 // If the pick returns nothing, an OperationCanceledException ends the command, so
                 // the undo group below is never opened.
                 var (_, vertexPick) = await PickSurveyVertexAsync(cpk.iqh.je() + name + cpk.iqh.jf()) ?? throw new OperationCanceledException();
-                fva.StartUndoGroup();
-                new GoToObservationPointCommand(fva, name, vertexPick.Point).Execute();
-                fva.FlushUndoGroup();
+                _document.StartUndoGroup();
+                new GoToObservationPointCommand(_document, name, vertexPick.Point).Execute();
+                _document.FlushUndoGroup();
                 ScheduleGeoPanelRefresh();
                 // Clearing fxm here means the next command-state change will not count this
                 // command as finished.
@@ -262,7 +262,7 @@ public partial class MainWindow : Window, ICadHost
     private void OnActiveGlebaChanged(Document? document)
     {
         // Changes to any document other than the current one are ignored.
-        if (document == fva)
+        if (document == _document)
         {
             // The reload is posted rather than run directly, so it happens after the event handler
             // returns.
@@ -288,7 +288,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnSetActiveGlebaClick(object sender, EventArgs e)
     {
-        if (fva != null)
+        if (_document != null)
         {
             Entity? selected = GaW.Selection.FirstOrDefault();
             // Only the first selected entity is checked. If A yields no polyline, the active gleba
@@ -296,7 +296,7 @@ public partial class MainWindow : Window, ICadHost
             Polyline? polyline = selected as Polyline;
             if (polyline != null)
             {
-                GeoGlebas.SetActive(fva, polyline);
+                GeoGlebas.SetActive(_document, polyline);
             }
         }
     }
@@ -442,7 +442,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Document? GetLayerDocument()
     {
-        return fva;
+        return _document;
     }
 
     private bool IsDarkBackground()
@@ -496,7 +496,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Document? GetLayoutDocument()
     {
-        return fva;
+        return _document;
     }
 
     private void OpenLot(string name)
@@ -527,7 +527,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Document? GetLotsDocument()
     {
-        return fva;
+        return _document;
     }
 
     private void ApplyToEntity(Entity entity)

@@ -233,7 +233,7 @@ public partial class MainWindow
     Func<JalteTia.Rendering.WindowColor, System.Threading.Tasks.Task<JalteTia.Rendering.WindowColor?>>? fvL;
     JalteTia.App.MainWindow.QuietScope fvM;
     static bool fvR;
-    Document fva;
+    Document _document;
     CommandDefaults fvb = new();
     CommandRegistry fvf;
     List<Action>? fvg;

@@ -67,7 +67,7 @@ public partial class MainWindow
     private RibbonItem EditingItem(RibbonItem item) => item with { Enabled = () => EditingMText != null };
 
     /// <summary>The hatch drawing panels' items are usable while a drawing is open.</summary>
-    private bool DrawingPanelEnabled() => fva != null;
+    private bool DrawingPanelEnabled() => _document != null;
 
     /// <summary>The ribbon icon of a command: the first catalog item that runs it, or null.</summary>
     private string? IconFor(string command)
@@ -125,7 +125,7 @@ public partial class MainWindow
     /// <summary>Exports the open drawing in <paramref name="format"/> to a file the user picks, and reports the outcome.</summary>
     private async Task ExportAsync(string format)
     {
-        if (fva is not { } document) return;
+        if (_document is not { } document) return;
         string? path = await PickSaveExportFileAsync(document.FilePath is { } own ? Path.GetFileNameWithoutExtension(own) : null);
         if (path is null) return;
         try
@@ -164,7 +164,7 @@ public partial class MainWindow
         => Avalonia.Threading.Dispatcher.UIThread.Post(action, Avalonia.Threading.DispatcherPriority.Background);
 
     /// <summary>The open document's geometry revision: a background display-list build compares it before and after.</summary>
-    private int fDisplayListVersion => fva?.Revision ?? 0;
+    private int fDisplayListVersion => _document?.Revision ?? 0;
 
     /// <summary>Answers the geo text styles dialog in place of showing it, when set.</summary>
     public Func<GeoTextStylesWindow, Task<bool>>? GeoTextStylesDialog { get; set; }

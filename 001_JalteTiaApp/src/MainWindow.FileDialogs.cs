@@ -135,7 +135,7 @@ public partial class MainWindow : Window, ICadHost
             DefaultExtension = FCL.MainWindow_Text_Export_default_extension,
             FileTypeChoices = [ExportFileFilter]
         };
-        var currentPath = fva?.FilePath;
+        var currentPath = _document?.FilePath;
         var currentDir = currentPath is null ? null : Path.GetDirectoryName(currentPath);
         // With no active document or no directory in its path, no start location is suggested.
         saveOptions.SuggestedStartLocation = currentDir is null ? null : await sp.TryGetFolderFromPathAsync(currentDir);

@@ -56,7 +56,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     private async Task<JalteTia.Assistant.Engineering.DocInsert?> PickDocImageAsync(
             JalteTia.Assistant.Engineering.DocInsert d)
     {
-        var doc = fva;
+        var doc = _document;
         if (doc is null) return null;
         // Does this doc already own a certificate image?
         var dlg = new JalteTia.App.Dialogs.DocImageWindow(d,

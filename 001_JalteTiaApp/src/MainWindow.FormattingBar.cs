@@ -179,7 +179,7 @@ public partial class MainWindow
             }
             else if (arg == "")
             {
-                var path = fva?.FilePath;
+                var path = _document?.FilePath;
                 // An unsaved drawing has no path, so the fallback text is inserted instead.
                 text = path != null ? Path.GetFileName(path) : "";
             }

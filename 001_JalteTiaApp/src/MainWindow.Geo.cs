@@ -142,7 +142,7 @@ public partial class MainWindow : Window, ICadHost
     // Cleans the sheet masks when the drawing has pages and its masks are dirty.
     internal void CleanSheetMasks()
     {
-        JalteTia.Core.Model.Document doc = fva;
+        JalteTia.Core.Model.Document doc = _document;
         JalteTia.Editor.EditorSession eq = fvB;
         // Nothing runs without a document and session, on a drawing with no pages, or when the
         // masks are already clean.
@@ -165,7 +165,7 @@ public partial class MainWindow : Window, ICadHost
     // Cleans repeated label leaders when the drawing has glebas and repeated labels.
     internal void CleanRepeatedLabels()
     {
-        JalteTia.Core.Model.Document doc = fva;
+        JalteTia.Core.Model.Document doc = _document;
         JalteTia.Editor.EditorSession eq = fvB;
         // Nothing runs without a document and session, without glebas, or when no leader is
         // repeated.
@@ -382,7 +382,7 @@ public partial class MainWindow : Window, ICadHost
     // The placed sheet-block entries of a context menu, when any placed block applies.
     private void AddPlacedBlockItems(ItemCollection items)
     {
-        JalteTia.Core.Model.Document doc = fva;
+        JalteTia.Core.Model.Document doc = _document;
         // The entries appear only when at least one placed sheet block passes A.
         if (doc is null || !GeoSheetBlocks.Placed(doc).Any(IsSelectedMarker))
         {

@@ -50,14 +50,14 @@ namespace JalteTia.App
 
         private async Task MoveOrCopyLayoutsAsync(IReadOnlyList<Layout> layouts)
         {
-            List<string> names = fva?.OrderedLayouts.Select(layout => layout.Name).ToList() ?? new List<string>();
+            List<string> names = _document?.OrderedLayouts.Select(layout => layout.Name).ToList() ?? new List<string>();
             MoveCopyChoice choice = await new MoveCopyLayoutWindow(names).ShowDialog<MoveCopyChoice>(this);
             if (choice == null)
                 return;
 
-            // The document is read again after the dialog closes, since fva may have changed while
+            // The document is read again after the dialog closes, since _document may have changed while
             // it was open.
-            Document doc = fva;
+            Document doc = _document;
             if (doc == null)
                 return;
 

@@ -85,8 +85,8 @@ public partial class MainWindow :Window,ICadHost
         GeoCardStyles.User = userStyles;
         try
         {
-            var dlg = new CardStyleWindow(GeoCardStyles.Available((GeoState?)null), styleId, CardStylePreview(fva),
-                    BlockChoices(fva), false, false, PickCardBlockFileAsync);
+            var dlg = new CardStyleWindow(GeoCardStyles.Available((GeoState?)null), styleId, CardStylePreview(_document),
+                    BlockChoices(_document), false, false, PickCardBlockFileAsync);
             var ok = CardStyleDialog == null ? await dlg.ShowDialog<bool>(owner) : await CardStyleDialog(dlg);
             if (!ok) return null;
             // Keeps the user styles the dialog still holds and then appends the new ones after

@@ -132,7 +132,7 @@ public partial class MainWindow
     /// </summary>
     private async Task RebuildDisplayListAsync()
     {
-        var document = fva;
+        var document = _document;
         if (document == null) return;
         // A request arriving while a build is in flight only sets the pending flag; the running
         // loop picks it up after its current pass, so at most one extra build is queued however
@@ -177,7 +177,7 @@ public partial class MainWindow
 
                 // The document, layout or space changed while building, so the results belong to a
                 // view no longer shown; dispose them and stop, dropping any pending request too.
-                if (document != fva || frame != GaW.Layout ||
+                if (document != _document || frame != GaW.Layout ||
                     space != (GaW.DisplayList?.Space ?? document.ModelSpace))
                 {
                     main?.Dispose();
@@ -204,7 +204,7 @@ public partial class MainWindow
                 }
                 GaW.Refresh();
             }
-            while (fDisplayRebuildPending && document == fva);
+            while (fDisplayRebuildPending && document == _document);
         }
         finally
         {

@@ -32,9 +32,9 @@ public partial class MainWindow : Window, ICadHost
             await PropertyDataAsync(item.Target);
             return;
         }
-        if (item.Key is "geo.selection" or "geo.area" && fva != null)
+        if (item.Key is "geo.selection" or "geo.area" && _document != null)
         {
-            var geoPerimeter = GeoPerimeter.Read(fva);
+            var geoPerimeter = GeoPerimeter.Read(_document);
             if (geoPerimeter != null)
             {
                 ShowGeoPanel(true);

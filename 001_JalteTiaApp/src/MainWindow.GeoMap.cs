@@ -26,7 +26,7 @@ public partial class MainWindow
             // the last plan and the visible set are all cleared. TrimGeoCache then sees no tile as
             // on screen.
             if (GaW.Map is not null) GaW.Map = null;
-            var document = fva;
+            var document = _document;
             if (document is not null) Rendering.Plotting.PlotMaps.Set(document, null);
             GaW.MapAttribution = null;
             GeoMapLastPlan = null;
@@ -132,7 +132,7 @@ public partial class MainWindow
             };
         }
 
-        var plotted = fva;
+        var plotted = _document;
         if (plotted is not null) Rendering.Plotting.PlotMaps.Set(plotted, GaW.Map);
 
         GaW.MapOnDarkImagery = GeoMapMode != Geo.MapKind.Aerial;
@@ -264,7 +264,7 @@ public partial class MainWindow
     internal Dialogs.GeoPanel? GeoPanelControl => _geoPanel;
 
     private Dialogs.GeoPanel CreateGeoPanel() =>
-        new(() => fva)
+        new(() => _document)
         {
             Run = GeoPanelRun,
             Zoom = FitView,
@@ -288,7 +288,7 @@ public partial class MainWindow
     /// </summary>
     private void ColorConfrontantes()
     {
-        if (fva is not { } document || fvB is not { } session) return;
+        if (_document is not { } document || fvB is not { } session) return;
         if (Assistant.Engineering.GeoPerimeter.Find(document) is null) return;
 
         using var tx = document.StartTransaction(Lang.Cad.UndoConfrontanteColors);
@@ -431,7 +431,7 @@ public partial class MainWindow
 
     public void GeoCheckDrawing()
     {
-        if (fva is not { } document)
+        if (_document is not { } document)
         {
             WriteLine(Lang.Cad.NoActiveDrawing);
             return;
@@ -464,9 +464,9 @@ public partial class MainWindow
         [NotNullWhen(true)] out EditorSession? session,
         bool showPanel = true)
     {
-        document = fva;
+        document = _document;
         session = fvB;
-        if (fva is null || fvB is null)
+        if (_document is null || fvB is null)
         {
             WriteLine(Lang.Cad.NoActiveDrawing);
             return false;

@@ -330,7 +330,7 @@ public partial class MainWindow
     /// <summary>Removes the layers nothing is drawn on and nothing needs (the solitary layers), and says how many went.</summary>
     private void Dissolve(string what)
     {
-        if (fva is not { } doc) return;
+        if (_document is not { } doc) return;
         var inUse = doc.LayersInUse();
         var lone = doc.Layers.Where(layer => doc.CannotDeleteLayer(layer, inUse) is null).ToList();
         var removed = lone.Count(layer => doc.DeleteLayer(layer) is null);
@@ -374,7 +374,7 @@ public partial class MainWindow
     /// <summary>A layer picked in the combo goes to the selection, or, with none, becomes the current layer.</summary>
     private void OnLayerComboPicked()
     {
-        if (fyN.SelectedItem is not string name || fva is not { } doc) return;
+        if (fyN.SelectedItem is not string name || _document is not { } doc) return;
         if (GaW.Selection.Count > 0) ApplyPropertyPick(Property.Layer, name);
         else if (doc.Layers[name] is { } layer && doc.SetCurrentLayer(layer) is { } problem) WriteLine(problem);
     }
@@ -413,7 +413,7 @@ public partial class MainWindow
     /// <summary>A survey vertex picked on the active drawing; null when the pick is cancelled.</summary>
     private async Task<(Document, SurveyVertexPick)?> PickSurveyVertexAsync(string message)
     {
-        if (fva is not { } doc || fvB is not { } session) return null;
+        if (_document is not { } doc || fvB is not { } session) return null;
         var pick = await session.GetPointAsync(new PointPrompt { Message = message, Pick = GeoPickFilters.SurveyVertices(doc) });
         return pick.IsOk ? (doc, new SurveyVertexPick(pick.Point)) : null;
     }
@@ -421,7 +421,7 @@ public partial class MainWindow
     /// <summary>Sets the drawing's latitude (or longitude) from typed degrees; the error text, or null when set.</summary>
     private string? SetGeoCoordinateText(string text, bool latitude)
     {
-        if (fva is not { } doc) return "Nenhum desenho ativo.";
+        if (_document is not { } doc) return "Nenhum desenho ativo.";
         if (!double.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var degrees)
             || Math.Abs(degrees) > (latitude ? 90 : 180))
             return latitude ? "Latitude de -90 a 90." : "Longitude de -180 a 180.";

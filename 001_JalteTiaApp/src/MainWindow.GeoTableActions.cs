@@ -92,7 +92,7 @@ public partial class MainWindow
 
     private async Task RunGeoTableActionAsync(string action)
     {
-        JalteTia.Core.Model.Document? document = fva;
+        JalteTia.Core.Model.Document? document = _document;
         EditorSession? session = fvB;
         if (document == null
             || session == null)

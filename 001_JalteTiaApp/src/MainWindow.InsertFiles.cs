@@ -74,7 +74,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task InsertOrthoAsync(string path, Func<string, Task<string>> ask)
     {
-        var document = fva;
+        var document = _document;
         if (document == null)
         {
             WriteLine(Strings.Text.NoActiveDocument());

@@ -30,14 +30,14 @@ public partial class MainWindow
     {
         // Both the drawing's geo settings and a computed reference are needed. Either one alone is
         // not enough to place tiles.
-        if (fva?.Settings.Geo is not { } geo || geoRef is not { } reference)
+        if (_document?.Settings.Geo is not { } geo || geoRef is not { } reference)
         {
             whyNot = Language.Noun("MAP_NO_GEOREFERENCE");
             return null;
         }
 
         // Images placed in the drawing need no network.
-        var onDisk = new JalteTia.Assistant.Engineering.Imagery.OrthoImagery(fva);
+        var onDisk = new JalteTia.Assistant.Engineering.Imagery.OrthoImagery(_document);
         // Online imagery is offered when either a tile source or a maps key exists. A preferred
         // kind of None falls back to satellite tiles.
         var online = _geoTileSource is null && GoogleMapsKey is null ? null
@@ -191,9 +191,9 @@ public partial class MainWindow
     private void OnDocumentLayersChanged(object? sender, EventArgs e)
     {
         // Events from a drawing that is no longer the open one are ignored.
-        if (sender != fva)
+        if (sender != _document)
             return;
-        AttachLayerWatches(fva);
+        AttachLayerWatches(_document);
         Gar.Reload();
         _layerManager?.Reload();
         RefreshJogCommands();
@@ -216,14 +216,14 @@ public partial class MainWindow
     /// </summary>
     private void SyncCurrentLayerSelection()
     {
-        if (fva is null)
+        if (_document is null)
             return;
         // A count mismatch is the cheap sign that the layer table changed without a LayersChanged
         // event reaching this window.
-        if (fva.Layers.Count != _watchedLayers.Count)
+        if (_document.Layers.Count != _watchedLayers.Count)
         {
             // A command added or removed a layer behind the panels' back.
-            OnDocumentLayersChanged(fva, EventArgs.Empty);
+            OnDocumentLayersChanged(_document, EventArgs.Empty);
             // The full reload already refreshes the list, the manager and the jog commands, so
             // nothing more is needed here.
             return;
@@ -289,12 +289,12 @@ public partial class MainWindow
     /// <summary>Tracks layout/viewport switches made in the drawing.</summary>
     private void OnDocumentActiveChanged(object? sender, EventArgs e)
     {
-        if (sender != fva || fva is null)
+        if (sender != _document || _document is null)
             return;
         _layerManager?.RefreshItems();
         // When the drawing brought its own settings, the full rebuild replaces the layout and
         // viewport sync below.
-        if (ReloadDocumentSettings(fva))
+        if (ReloadDocumentSettings(_document))
         {
             // The drawing's own settings arrived with it: rebuild everything under them.
             RefreshAfterSettingsReload();
@@ -308,11 +308,11 @@ public partial class MainWindow
             return;
         // The layout is matched first, so the viewport check below compares against the frame of
         // the right layout.
-        if (fva.ActiveLayout != Canvas.Layout?.Layout)
-            ApplyActiveLayout(fva.ActiveLayout, raiseCommand: false, enterSavedViewport: false);
-        if (Canvas.Layout is { } lay && fva.ActiveViewport != lay.Active)
+        if (_document.ActiveLayout != Canvas.Layout?.Layout)
+            ApplyActiveLayout(_document.ActiveLayout, raiseCommand: false, enterSavedViewport: false);
+        if (Canvas.Layout is { } lay && _document.ActiveViewport != lay.Active)
         {
-            if (fva.ActiveViewport is { } vp)
+            if (_document.ActiveViewport is { } vp)
                 EnterViewport(vp, raiseCommand: false);
             else
                 LeavePaperSpace(raiseCommand: false);
@@ -328,7 +328,7 @@ public partial class MainWindow
     /// </summary>
     private void ApplyActiveLayout(Layout layout, bool raiseCommand, bool enterSavedViewport = true)
     {
-        var doc = fva;
+        var doc = _document;
         if (doc is null)
             return;
         var frame = Canvas.Layout;
@@ -435,7 +435,7 @@ public partial class MainWindow
     private bool EnterViewport(PaperViewport? viewport, bool raiseCommand)
     {
         var frame = Canvas.Layout;
-        if (frame is null || fva is null)
+        if (frame is null || _document is null)
         {
             WriteLine(Language.Noun("ERROR_NO_PAPER_SPACE_FOR_VIEWPORTS"));
             return false;
@@ -463,7 +463,7 @@ public partial class MainWindow
         try
         {
             frame.Active = viewport;
-            fva.SetActiveViewport(viewport);
+            _document.SetActiveViewport(viewport);
             // The display list is derived for this viewport from the paper viewport at the current
             // canvas size, then snapshotted before it is swapped in.
             var derived = LayoutFrame.Derive(LayoutViewport(frame), viewport).Snapshot();
@@ -484,7 +484,7 @@ public partial class MainWindow
 
     private bool LeavePaperSpace(bool raiseCommand)
     {
-        if (Canvas.Layout is not { } frame || fva is null)
+        if (Canvas.Layout is not { } frame || _document is null)
         {
             WriteLine(Language.Noun("ERROR_NO_PAPER_SPACE_FOR_VIEWPORTS"));
             return false;
@@ -500,7 +500,7 @@ public partial class MainWindow
         try
         {
             frame.Active = null;
-            fva.SetActiveViewport(null);
+            _document.SetActiveViewport(null);
             SwapDisplayLists(() => ShowPaperList(frame, frame.Paper!, frame.PaperView));
         }
         finally { _suppressActiveSync--; }

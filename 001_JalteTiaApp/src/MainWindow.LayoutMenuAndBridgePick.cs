@@ -35,7 +35,7 @@ public partial class MainWindow
     /// <summary>The tab menu's Wipe out: erases everything drawn on the layout's paper, its viewports kept.</summary>
     private void WipeOutLayout(Layout layout)
     {
-        if (fva is not { } document) return;
+        if (_document is not { } document) return;
         var entities = layout.Block.Entities.Where(entity => entity is not JalteTia.Core.Entities.PaperViewport).ToList();
         if (entities.Count == 0) return;
         using var transaction = document.StartTransaction(LayoutTabTexts.LayoutTab_WipeOut);
@@ -65,7 +65,7 @@ public partial class MainWindow
     /// <summary>The layout's plot picture, saved as a JPEG file the user names.</summary>
     private async Task ExportLayoutJpegAsync(Layout layout)
     {
-        if (fva is not { } document) return;
+        if (_document is not { } document) return;
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             SuggestedFileName = layout.Name + ".jpg",
@@ -139,7 +139,7 @@ public partial class MainWindow
     /// <summary>The proposals window's Edit texts: the text styles dialog over it; true when the styles changed.</summary>
     private async Task<bool> EditSheetTexts(Window owner)
     {
-        if (fva is not { } document) return false;
+        if (_document is not { } document) return false;
         var before = GeoTextStyles.Of(document);
         await A(owner, null);
         return !GeoTextStyles.Of(document).SequenceEqual(before);
@@ -315,7 +315,7 @@ public partial class MainWindow
     /// <summary>The REURB tree's trim of a missing side: its marks leave the drawing.</summary>
     private void TrimMarks(bool markers, ulong handle, int side)
     {
-        if (fva is not { } document) return;
+        if (_document is not { } document) return;
         var marks = JalteTia.Assistant.Engineering.Reurb.ReurbMissing.MarksOf(document, markers, handle, side);
         if (marks.Count == 0) return;
         using var transaction = document.StartTransaction("Confrontante (aparar)");
@@ -358,7 +358,7 @@ public partial class MainWindow
     /// <summary>Imports a SIGEF memorial PDF into the open drawing; with no path the user picks it.</summary>
     private async Task ImportSigefMemorialAsync(string? path)
     {
-        if (fva is not { } document || fvB is not { } session)
+        if (_document is not { } document || fvB is not { } session)
         {
             WriteLine(Strings.Text.NoActiveDocument());
             return;

@@ -99,7 +99,7 @@ public partial class MainWindow : Window, ICadHost
         SyncZoomAll();
         // syncingFrame is set while the canvas is being restored from a viewport. It stops that
         // restore from being written straight back.
-        if (!syncingFrame && GaW.Layout is null && fva is { } model)
+        if (!syncingFrame && GaW.Layout is null && _document is { } model)
         {
             // Model space: whatever zoom or pan did to the home view is what opens next time.
             Viewport home = GaW.Viewport;
@@ -107,7 +107,7 @@ public partial class MainWindow : Window, ICadHost
             // Dividing by scale stores the height in world units rather than screen units.
             model.Settings.GridSnap.ViewHeight = home.Height / home.Scale;
         }
-        if (syncingFrame || GaW.Layout is not { } layout || layout.Active is not { } active || fva is not { } target)
+        if (syncingFrame || GaW.Layout is not { } layout || layout.Active is not { } active || _document is not { } target)
         {
             return;
         }
@@ -184,7 +184,7 @@ public partial class MainWindow : Window, ICadHost
     private void OnDocumentChanging(DocumentChange change)
     {
         LayoutFrame? frame = GaW.Layout;
-        Document? model = fva;
+        Document? model = _document;
         if (frame is null || model is null)
         {
             return;
@@ -252,7 +252,7 @@ public partial class MainWindow : Window, ICadHost
         LayoutTabStrip.Children.Clear();
         Layout? current = GaW.Layout?.Layout;
         modelTab.IsChecked = current is null;
-        if (fva is not { } model)
+        if (_document is not { } model)
         {
             return;
         }
@@ -313,7 +313,7 @@ public partial class MainWindow : Window, ICadHost
         }
         string name = ViewportScales.NameOf(viewport.Scale);
         string label = name == LayoutResources.CustomScaleName ? FormatScale(viewport.Scale) : name;
-        Document? model = fva;
+        Document? model = _document;
         string suffix = model is not null && GeoSheet.MainViewport(model) == viewport
             ? viewport.DisplayLocked ? LayoutResources.LockedMainViewportSuffix : LayoutResources.UnlockedMainViewportSuffix
             : string.Empty;
@@ -342,7 +342,7 @@ public partial class MainWindow : Window, ICadHost
         LayoutFrame? frame = GaW.Layout;
         if (frame is null)
         {
-            if (fva?.OrderedLayouts.FirstOrDefault() is { } first)
+            if (_document?.OrderedLayouts.FirstOrDefault() is { } first)
             {
                 ShowLayout(first);
             }
@@ -369,7 +369,7 @@ public partial class MainWindow : Window, ICadHost
         };
         model.Click += OnModelTabClick;
         menu.Items.Add(model);
-        foreach (Layout layout in fva?.OrderedLayouts ?? Array.Empty<Layout>())
+        foreach (Layout layout in _document?.OrderedLayouts ?? Array.Empty<Layout>())
         {
             MenuItem item = new()
             {
@@ -444,7 +444,7 @@ public partial class MainWindow : Window, ICadHost
     public void SetViewportScale(PaperViewport viewport, double factor)
     {
         // A scale of zero or less is ignored.
-        if (fva is not { } model || GaW.Layout is not { } frame || factor <= 0)
+        if (_document is not { } model || GaW.Layout is not { } frame || factor <= 0)
         {
             return;
         }
@@ -495,12 +495,12 @@ public partial class MainWindow : Window, ICadHost
             return [layout];
         }
         // Targets follow sheet order, not the order in which they were selected.
-        return (fva?.OrderedLayouts.Where(layoutTabSelection.Contains) ?? Array.Empty<Layout>()).ToList();
+        return (_document?.OrderedLayouts.Where(layoutTabSelection.Contains) ?? Array.Empty<Layout>()).ToList();
     }
 
     private void OnLayoutsChanged(object? sender, EventArgs arguments)
     {
-        if (sender != fva || fva is not { } model)
+        if (sender != _document || _document is not { } model)
         {
             return;
         }
@@ -541,7 +541,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public string? RenameLayout(Layout layout, string name)
     {
-        if (fva is not { } model)
+        if (_document is not { } model)
         {
             return null;
         }
@@ -650,7 +650,7 @@ public partial class MainWindow : Window, ICadHost
     public void SelectAllLayoutTabs()
     {
         layoutTabSelection.Clear();
-        layoutTabSelection.AddRange(fva?.OrderedLayouts ?? Array.Empty<Layout>());
+        layoutTabSelection.AddRange(_document?.OrderedLayouts ?? Array.Empty<Layout>());
         RefreshLayoutTabs();
     }
 

@@ -33,7 +33,7 @@ public partial class MainWindow
     private bool RunInDocument(Action<Document> action)
     {
         fVW.Cancel();
-        var doc = fva;
+        var doc = _document;
         // A missing document and a refused transaction both come back as false, and the running
         // command is cancelled in either case.
         return doc != null && TryRun(doc, LayoutTabTexts.LayoutTab_Command, _ => action(doc));
@@ -127,7 +127,7 @@ public partial class MainWindow
     /// <summary>Right-click menu for a layout tab.</summary>
     private ContextMenu LayoutTabMenu(ToggleButton t, Layout lay)
     {
-        var active = fva;
+        var active = _document;
         Layout? layClip = _previousLayout;
         // Paste is offered only when the remembered layout still belongs to the active document
         // and is not the one currently shown. Otherwise it stays null and the menu item is
@@ -386,7 +386,7 @@ public partial class MainWindow
     }
 
     internal DisplayList BuildLiveDisplayList() =>
-        DisplayListBuilderFor(false).Build(fva, GaW.DisplayList?.Space);
+        DisplayListBuilderFor(false).Build(_document, GaW.DisplayList?.Space);
 
     internal bool FlushLive() => _liveDrawing?.FlushAll(true) ?? false;
 
@@ -396,7 +396,7 @@ public partial class MainWindow
 
     private void RegisterLoteamentoCommands() => LoteamentoCommands.EnsureRegistered();
 
-    private LoteamentoPanel CreateLoteamentoPanel() => new(() => fva)
+    private LoteamentoPanel CreateLoteamentoPanel() => new(() => _document)
     {
         Run = RunCommand,
     };
@@ -506,7 +506,7 @@ public partial class MainWindow
             panel.Activate();
             return;
         }
-        _lotsPanel = new LotsPanelWindow(() => fva, entity => ZoomToEntities(entity));
+        _lotsPanel = new LotsPanelWindow(() => _document, entity => ZoomToEntities(entity));
         _lotsPanel.Closed += (sender, _) =>
         {
             // Only the window still held here clears the field. A closing window that has already
@@ -523,7 +523,7 @@ public partial class MainWindow
     /// and reports how many were updated.</summary>
     internal void UpdateLotLabels()
     {
-        Document? doc = fva;
+        Document? doc = _document;
         var session = fvB;
         // Returning early when nothing is stale avoids opening an empty transaction and writing a
         // journal entry.

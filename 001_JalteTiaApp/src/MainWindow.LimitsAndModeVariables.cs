@@ -77,9 +77,9 @@ public partial class MainWindow
     /// <summary>Writes a drawing setting of the open document when it changes, marking the document modified.</summary>
     private void SetOption<T>(Func<DrawingSettings, T> get, Action<DrawingSettings, T> set, T value)
     {
-        if (fva is null || EqualityComparer<T>.Default.Equals(get(fva.Settings), value)) return;
-        set(fva.Settings, value);
-        fva.MarkModified();
+        if (_document is null || EqualityComparer<T>.Default.Equals(get(_document.Settings), value)) return;
+        set(_document.Settings, value);
+        _document.MarkModified();
     }
 
     /// <summary>Runs a hatch command (or a hatch option typed as a command) from the hatch panel.</summary>
@@ -95,7 +95,7 @@ public partial class MainWindow
         [NotNullWhen(true)] out EditorSession? session,
         bool report = true)
     {
-        document = fva;
+        document = _document;
         session = fvB;
         if (document is not null && session is not null) return true;
         if (report) WriteLine(Lang.Cad.NoActiveDrawing);

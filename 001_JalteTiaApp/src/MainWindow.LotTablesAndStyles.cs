@@ -96,7 +96,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Serializa o fluxo do diálogo <see cref="GeoTextStylesWindow"/>.</summary>
     private async Task A(Window owner, string? spec = null)
     {
-        Document? document = fva;
+        Document? document = _document;
         EditorSession? session = fvB;
         if (document is null || session is null) { WriteLine("Nenhum documento ativo."); return; }
 

@@ -48,7 +48,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Falls back to the layout shown in the drawing view when no layout is passed in.
         layout ??= GaW.Layout?.Layout;
-        var doc = fva;
+        var doc = _document;
         if (doc is null || layout is null) { WriteLine(Loc.NoActiveLayout); return; }
         var manager = PageSetupManager(doc, layout);
         await manager.ShowDialog(this);
@@ -82,14 +82,14 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task OnProjectDataAsync()
     {
-        if (fva is null) { WriteLine(Loc.OpenProjectFirst); return; }
+        if (_document is null) { WriteLine(Loc.OpenProjectFirst); return; }
         await ShowProjectDataAsync();
         GBO.Focus();
     }
 
     private async Task<bool> ShowProjectSetupAsync()
     {
-        var doc = fva;
+        var doc = _document;
         if (doc is null) { WriteLine(Loc.OpenProjectFirst); return false; }
         var input = new ProjectSetupInput(doc.Settings.Geo, doc.Settings.InsertionUnits, AvailableCoordinateSystems(), fYI.ProjectSystem);
         var result = await ProjectSetupDialog(input).ShowDialog<ProjectSetupResult?>(this);
@@ -123,13 +123,13 @@ public partial class MainWindow : Window, ICadHost
         // The licence check runs before the document check, so an unlicensed user gets the licence
         // message even with no project open.
         if (!CheckLicense(LicenseArea.Publishing, Loc.PublishFeature)) return;
-        if (fva is null) { WriteLine(Loc.OpenProjectFirst); return; }
+        if (_document is null) { WriteLine(Loc.OpenProjectFirst); return; }
         await PublishDialog(CreatePublishList(), CreatePublishDialogContext());
     }
 
     private async Task OnQuickSelectAsync()
     {
-        var doc = fva;
+        var doc = _document;
         if (doc is null) { WriteLine(Loc.OpenProjectFirst); return; }
         // Only selectable entities of the current space are offered; the result of Apply is drawn
         // from this list and the existing selection.

@@ -38,7 +38,7 @@ public partial class MainWindow : Window, ICadHost
 {
     public async Task DocumentTemplatesAsync()
     {
-        var document = fva;
+        var document = _document;
         if (document is null) { WriteLine(cpk.iqh.UJ()); return; }
         var state = DocState.Read(document, cpk.iqh.UF());
         var dialog = new DocTemplatesWindow(state.Templates, DocTemplates.User);
@@ -74,7 +74,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task CircularModelsAsync(DocKind? preferredKind)
     {
-        var document = fva;
+        var document = _document;
         // With no active document the dialog still opens on empty state, so import and export can
         // run; nothing is written back in that case.
         var state = document is null ? DocState.Empty : DocState.Read(document, cpk.iqh.UF());
@@ -134,7 +134,7 @@ public partial class MainWindow : Window, ICadHost
         UpdateOptions(options => StoreCustomScales(options, dialog));
         if (dialog.Added is { } added)
         {
-            var document = fva;
+            var document = _document;
             // Switching to the added scale is offered only when it differs from the current
             // project scale.
             if (document is not null && added != document.Settings.Project.ScaleDenominator)
@@ -154,7 +154,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task<ProjectData?> EditProjectDataAsync()
     {
-        var document = fva;
+        var document = _document;
         if (document is null) return null;
         var session = Editor;
         if (session is null) return null;

@@ -55,11 +55,11 @@ public partial class MainWindow : Window, ICadHost
         var fk = _compass;
         // The cube is shown only when the display option is 2 or more, a document is open, and the
         // view is not a layout with no active viewport.
-        fk.IsVisible = fYI.NavCubeDisplay >= 2 && fva != null
+        fk.IsVisible = fYI.NavCubeDisplay >= 2 && _document != null
             && !(GaW.Layout is { Active: null });
         // The cube's twist is synced to the canvas each time visibility is recomputed.
         _compass.Twist = GaW.Viewport.Twist;
-        NavigationBar.IsVisible = fYI.NavBar && fva != null;
+        NavigationBar.IsVisible = fYI.NavBar && _document != null;
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public void SetViewTwist(double radians, bool final = true)
     {
-        var fj = fva;
+        var fj = _document;
         // A layout with no active viewport stays untwisted: the call returns before the cube, grid
         // settings or canvas change.
         if (fj == null || GaW.Layout is { Active: null }) return;
@@ -165,7 +165,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public void GoHome()
     {
-        var fj = fva;
+        var fj = _document;
         if (fj == null) return;
         // The stored Home pose is used only in model space. In a layout, or with no stored pose
         // for this document, Home falls back to turning the cube north and zooming to extents.
@@ -193,7 +193,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public void SetHomeView()
     {
-        var fj = fva;
+        var fj = _document;
         if (fj == null) return;
         // Home views are stored only from model space, to match GoHome, which restores them only
         // there.
@@ -401,7 +401,7 @@ public partial class MainWindow : Window, ICadHost
                 WithEnabled(MenuItem("canvas.clip.pasteOriginal", "clip.pasteOriginal", null,
                     "modifyobject.pasteoriginal.16"), fHasClip),
                 WithEnabled(MenuItem("canvas.clip.pasteToBlock",
-                    "clip.pasteToBlock", null, "asset.canvas-clipboard"), fHasClip && fva != null && !JalteTia.Editor.Commands.CadClipboard.CameFrom(fva)),
+                    "clip.pasteToBlock", null, "asset.canvas-clipboard"), fHasClip && _document != null && !JalteTia.Editor.Commands.CadClipboard.CameFrom(_document)),
             }
         };
         // Paste to block also needs an open document and a clipboard that did not come from this
@@ -417,7 +417,7 @@ public partial class MainWindow : Window, ICadHost
                 WithEnabled(MenuItem("canvas.isolate.objects", "isolate.objects", null, "asset.canvas-isolate"), fHasSelection),
                 WithEnabled(MenuItem("canvas.isolate.others", "isolate.others", null, "asset.canvas-isolate-others"), fHasSelection),
                 WithEnabled(MenuItem("canvas.isolate.restore", "isolate.restore", null, "asset.canvas-unisolate"),
-                    (fva?.IsolationHidden?.Count ?? 0) > 0),
+                    (_document?.IsolationHidden?.Count ?? 0) > 0),
             },
         };
         fkitems.Add(fIsolate);

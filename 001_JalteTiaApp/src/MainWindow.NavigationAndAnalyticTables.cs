@@ -28,7 +28,7 @@ public partial class MainWindow
     /// <summary>The selected object's layer becomes the current layer.</summary>
     private void SetCurrentObjectLayer()
     {
-        if (fva is not { } document || GaW.Selection.Count == 0) return;
+        if (_document is not { } document || GaW.Selection.Count == 0) return;
         document.SetCurrentLayer(GaW.Selection[0].Layer);
     }
 
@@ -40,7 +40,7 @@ public partial class MainWindow
     private void RefreshPropertiesPanel()
     {
         var mine = new HashSet<string>(fYI.MyProperties, StringComparer.OrdinalIgnoreCase);
-        var rows = (fva is { } document ? PropertyPalette.Fields(document, GaW.Selection, fvB) : [])
+        var rows = (_document is { } document ? PropertyPalette.Fields(document, GaW.Selection, fvB) : [])
             .Select(f => new PropertyRow(f.Name, f.Value, mine.Contains(f.Name),
                 f.Apply is { } apply ? text => apply(text) : null) { Options = f.Options })
             .ToList();
@@ -195,7 +195,7 @@ public partial class MainWindow
     /// <summary>Copies the table, or with "toda"/"dxf-all" every table of its family, to the clipboard.</summary>
     private void CopyTable(Insert table, string kind, bool view)
     {
-        if (fva is not { } document) return;
+        if (_document is not { } document) return;
         string family = GeoAnalyticTable.Read(table)?.Id ?? string.Empty;
         IReadOnlyList<Entity> tables = kind is "toda" or "dxf-all"
             ? [.. GeoAnalyticTable.Tables(document).Select(p => p.Insert).Where(t => GeoAnalyticTable.Read(t)?.Id == family)]
@@ -208,7 +208,7 @@ public partial class MainWindow
     private void CheckGlebaMargins(Document document) => _ = ShowGeoTableOverviewAsync(document);
 
     /// <summary>Whether the sheet page is the layout now open.</summary>
-    private bool IsOpenSheet(GeoSheetPage page) => ReferenceEquals(page.Layout, fva?.ActiveLayout);
+    private bool IsOpenSheet(GeoSheetPage page) => ReferenceEquals(page.Layout, _document?.ActiveLayout);
 
     // ---- division and remote bridge ---------------------------------------------------------
 
@@ -252,14 +252,14 @@ public partial class MainWindow
     /// <summary>The division items for the selected polyline.</summary>
     private void AddDivisionItems(ItemCollection items)
     {
-        if (fva is { } document && GaW.Selection is [Polyline polyline])
+        if (_document is { } document && GaW.Selection is [Polyline polyline])
             AddDivisionMenuItems(items, document, polyline);
     }
 
     /// <summary>The confrontante form, when the selection holds the drawing's perimeter.</summary>
     private void AddGeoPerimeterItems(ItemCollection items)
     {
-        if (fva is not { } document || GeoPerimeter.Read(document) is not { } geo || !GaW.Selection.Contains(geo.Polyline)) return;
+        if (_document is not { } document || GeoPerimeter.Read(document) is not { } geo || !GaW.Selection.Contains(geo.Polyline)) return;
         items.Add(MenuAction("DoGeoConfrontante", "Confrontantes do perímetro", () => _ = GeoConfrontanteAsync(), Icons.Gleba));
     }
 
@@ -273,7 +273,7 @@ public partial class MainWindow
     /// <summary>The 3D view of the selected terrain surface.</summary>
     private void AddTerrainItems(ItemCollection items)
     {
-        if (fva is not { } document) return;
+        if (_document is not { } document) return;
         var surface = JalteTia.Assistant.Engineering.Terrain.TerrainSurfaces.All(document).FirstOrDefault(s => GaW.Selection.Contains(s.Insert));
         if (surface is null) return;
         items.Add(MenuAction("DoTerrain3D", "Ver superfície em 3D", () => _ = ShowTerrain3DAsync(surface.Name), Icons.Image));
@@ -282,7 +282,7 @@ public partial class MainWindow
     /// <summary>The point table, when survey points are selected.</summary>
     private void AddPointItems(ItemCollection items)
     {
-        if (fva is not { } document || !PointSurvey.Points(document).Any(p => GaW.Selection.Contains(p.Insert))) return;
+        if (_document is not { } document || !PointSurvey.Points(document).Any(p => GaW.Selection.Contains(p.Insert))) return;
         items.Add(MenuAction("DoPointTable", "Tabela de pontos", ShowPointTable, Icons.Table));
     }
 

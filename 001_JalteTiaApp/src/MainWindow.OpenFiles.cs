@@ -100,7 +100,7 @@ public partial class MainWindow : ICadHost
             foreach (var w in report.Warnings.Where(ShowsImportWarning)) WriteLine(w);
             AppLog.Info(cpk.iqh.cIK() + report.ToSummary() + string.Join('\n', report.Warnings));
             WriteLine(string.Create(CultureInfo.InvariantCulture,
-                $"{report.SourceFormat}{cpk.iqh.aG()}{report.TotalImported}{cpk.iqh.cIk()}{displayList.LeafCount}{cpk.iqh.cIL()}{fva.Layers.Count}{cpk.iqh.cIl()}{Invariant(stopwatch.Elapsed.TotalSeconds, cpk.iqh.Cga())}{cpk.iqh.cEK()}"));
+                $"{report.SourceFormat}{cpk.iqh.aG()}{report.TotalImported}{cpk.iqh.cIk()}{displayList.LeafCount}{cpk.iqh.cIL()}{_document.Layers.Count}{cpk.iqh.cIl()}{Invariant(stopwatch.Elapsed.TotalSeconds, cpk.iqh.Cga())}{cpk.iqh.cEK()}"));
             RefreshLayerControls();   // populates the Layers panel with this import's layers
             if (report.TotalUnsupported > 0)
             {

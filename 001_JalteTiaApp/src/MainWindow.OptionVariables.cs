@@ -66,9 +66,9 @@ public partial class MainWindow : Window, ICadHost
     private void OnPanelClosed(object? sender, EventArgs e) => ReloadVisiblePanels();
 
     /// <summary>
-    /// The reference, plot and point documents all resolve to the same active document field, fva.
+    /// The reference, plot and point documents all resolve to the same active document field, _document.
     /// </summary>
-    private Document GetReferenceDocument() => fva;
+    private Document GetReferenceDocument() => _document;
 
     /// <summary>
     /// Command text goes through the same entry point as typed commands.
@@ -103,7 +103,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void RunDefaultCommand() => RunCommand("");
 
-    private Document GetPlotDocument() => fva;
+    private Document GetPlotDocument() => _document;
 
     private EditorSession GetPlotEditor() => fvB;
 
@@ -126,7 +126,7 @@ public partial class MainWindow : Window, ICadHost
         PointCodeTable.Changed -= OnPointCodeTableChanged;
     }
 
-    private Document GetPointDocument() => fva;
+    private Document GetPointDocument() => _document;
 
     private EditorSession GetPointEditor() => fvB;
 
@@ -164,10 +164,10 @@ public partial class MainWindow : Window, ICadHost
     /// A renderer is created per call for the current document, so a document switch is picked up
     /// without caching.
     /// </summary>
-    private Bitmap RenderGeoStamp(GeoStampModel model) => PreviewRenderer(fva).Invoke(model);
+    private Bitmap RenderGeoStamp(GeoStampModel model) => PreviewRenderer(_document).Invoke(model);
 
     private GeoStampPreview PreviewGeoStamp(GeoStampModel model, IReadOnlyDictionary<string, string> fields, (AbntSheet, bool) sheet)
-        => LayoutPreviewFor(fva).Invoke(model, fields, sheet);
+        => LayoutPreviewFor(_document).Invoke(model, fields, sheet);
 
     /// <summary>
     /// Numeric settings are stored as given. No range checking happens here.

@@ -612,7 +612,7 @@ public partial class MainWindow : Window, ICadHost
         internal IReadOnlyList<Entity> LinePreview(Vector3d point)
         {
             // Preview lines go on the named layer if it exists, otherwise on the default layer.
-            return [new Line(Owner.fva.Layers[cpk.iqh.K()] ?? Owner.fva.DefaultLayer, Origin, point)];
+            return [new Line(Owner._document.Layers[cpk.iqh.K()] ?? Owner._document.DefaultLayer, Origin, point)];
         }
     }
 
@@ -644,7 +644,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal IReadOnlyList<Entity> A(Vector3d point)
         {
-            return [new Line(HBW.Owner.fva.Layers[cpk.iqh.K()] ?? HBW.Owner.fva.DefaultLayer, HBu, point)];
+            return [new Line(HBW.Owner._document.Layers[cpk.iqh.K()] ?? HBW.Owner._document.DefaultLayer, HBu, point)];
         }
     }
 }

@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task EditGeoPropertyDataAsync(string? focusKey)
     {
-        var doc = fva;
+        var doc = _document;
         if (doc is null || fvB is not { } session)
         {
             WriteLine(CommandStrings.NoDrawingOpen);

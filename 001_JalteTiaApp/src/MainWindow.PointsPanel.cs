@@ -51,7 +51,7 @@ public partial class MainWindow
     /// <summary>Preview the active layout (or the given one) as a single page.</summary>
     internal Task<bool> PreviewPlotAsync(PlotRequest? request, Action plot, Document? document = null, Layout? layout = null)
     {
-        Document? target = document ?? fva;
+        Document? target = document ?? _document;
         if (target == null)
         {
             WriteLine(cpk.iqh.UJ());
@@ -88,7 +88,7 @@ public partial class MainWindow
             // The live display lists are reused only when rebuild is off and the document and
             // layout are the exact instances on screen. Any other pair is built from scratch by
             // batch.Add.
-            bool live = !rebuild && ReferenceEquals(document, fva) && ReferenceEquals(frame?.Layout, layout);
+            bool live = !rebuild && ReferenceEquals(document, _document) && ReferenceEquals(frame?.Layout, layout);
             PageSetup effective = PlotBatch.Effective(page);
             // With sheet styles off, the table comes from A(effective). With them on, the page's
             // own style sheet is loaded only when plotting with styles is enabled and a sheet name
@@ -610,7 +610,7 @@ public partial class MainWindow
 
     private void RefreshLayerViews()
     {
-        Gar.Attach(fva, GaW.Options.IsDarkBackground);
+        Gar.Attach(_document, GaW.Options.IsDarkBackground);
         _layerManager?.Reload();
     }
 

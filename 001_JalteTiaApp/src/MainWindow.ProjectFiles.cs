@@ -232,7 +232,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         {
             // The active document uses the live display list. Any other document uses the list
             // parked on its tab.
-            JalteTia.Rendering.DisplayList? displayList = ReferenceEquals(document, fva)
+            JalteTia.Rendering.DisplayList? displayList = ReferenceEquals(document, _document)
                 ? GaW.DisplayList
                 : _drawings.FirstOrDefault(tab => tab.Document == document)?.ParkedList;
             // The render is skipped when the list shows a space other than model space, such as a
@@ -430,7 +430,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     private Vector3d ProjectCenter()
     {
-        JalteTia.Core.Model.Document? document = fva;
+        JalteTia.Core.Model.Document? document = _document;
         if (document is not null)
         {
             JalteTia.Core.Geometry.BoundingBox3d ext = document.ComputeExtents();
@@ -449,7 +449,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     private void UpdateGeoSystemButton()
     {
-        JalteTia.Core.Model.GeoLocation? geo = fva?.Settings.Geo;
+        JalteTia.Core.Model.GeoLocation? geo = _document?.Settings.Geo;
         // When the name cannot be resolved, the raw coordinate-system string from the document is
         // shown instead.
         JalteTia.Geo.Projections.CoordinateSystem? system = geo is null ? null : JalteTia.Geo.Projections.CoordinateSystems.Resolve(geo);
@@ -560,7 +560,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
             // Changing the interval re-arms the deadline only while the active document has
             // unsaved changes. A value of zero or less clears the deadline, which turns autosave
             // off.
-            fYy = value > 0 && fva?.IsModified == true ? System.DateTime.UtcNow.AddMinutes(value) : null;
+            fYy = value > 0 && _document?.IsModified == true ? System.DateTime.UtcNow.AddMinutes(value) : null;
         }
     }
 

@@ -28,7 +28,7 @@ namespace JalteTia.App
 
         internal async Task ActivatePropertyRow(PropertyRow row)
         {
-            IReadOnlyList<Entity> entities = fva is { } d ? GaW.Selection : [];
+            IReadOnlyList<Entity> entities = _document is { } d ? GaW.Selection : [];
             string heading = entities.Count == 0
                 ? "No selection"
                 : entities.Count == 1 ? entities[0].GetType().Name : $"{entities.Count} objects";
@@ -95,8 +95,8 @@ namespace JalteTia.App
 
         private PropertyRowContext CreatePropertyRowContext(IReadOnlyList<Entity> entities, bool control = false) =>
             new PropertyRowContext(
-                fva,
-                PropertyRow.CommonLayer(entities, fva),
+                _document,
+                PropertyRow.CommonLayer(entities, _document),
                 GaW.Options.IsDarkBackground,
                 control,
                 WriteLine);
@@ -191,7 +191,7 @@ namespace JalteTia.App
         private void UpdateStatusToggles()
         {
             GAR.IsChecked = fVZ.OsnapOn;
-            GAT.IsChecked = fva?.Settings.TransparencyDisplay ?? true;
+            GAT.IsChecked = _document?.Settings.TransparencyDisplay ?? true;
             GAq.IsChecked = fVZ.ObjectTrackingOn;
             GAO.IsChecked = fVZ.OrthoMode;
             GAo.IsChecked = fVZ.PolarOn;

@@ -110,7 +110,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void UpdateNotPreservedBadge()
     {
-        JalteTia.Core.Model.Document? document = this.fva;
+        JalteTia.Core.Model.Document? document = this._document;
         // No document means an empty set, which hides the badge below.
         JalteTia.IO.NotPreservedObjects lost = (document == null) ? JalteTia.IO.NotPreservedObjects.Empty : JalteTia.IO.CadFileWriter.NotPreserved(document);
         this.GaD.IsVisible = !lost.IsEmpty;
@@ -145,7 +145,7 @@ public partial class MainWindow : Window, ICadHost
     internal JalteTia.App.Services.PublishList CreatePublishList()
     {
         JalteTia.App.Services.PublishList list = new JalteTia.App.Services.PublishList();
-        JalteTia.Core.Model.Document? document = this.fva;
+        JalteTia.Core.Model.Document? document = this._document;
         if (document == null)
             return list;
 
@@ -268,7 +268,7 @@ public partial class MainWindow : Window, ICadHost
         // An empty path takes the first open document, or the active one when no tab holds a
         // document.
         if (path.Length == 0)
-            return _drawings.Select(t => t.Document).FirstOrDefault(d => d != null) ?? fva;
+            return _drawings.Select(t => t.Document).FirstOrDefault(d => d != null) ?? _document;
 
         // Open drawings win over disk so unsaved edits are what gets published.
         JalteTia.Core.Model.Document? open = _drawings.Select(t => t.Document).FirstOrDefault(d => d != null && d.FilePath != null && string.Equals(d.FilePath, path, StringComparison.OrdinalIgnoreCase));
@@ -315,7 +315,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>The REURB lots whose perimeter is in the current selection.</summary>
     internal List<ReurbLot> SelectedLots()
     {
-        JalteTia.Core.Model.Document? document = this.fva;
+        JalteTia.Core.Model.Document? document = this._document;
         if (document == null)
         {
             return new List<JalteTia.Assistant.Engineering.Reurb.ReurbLot>();

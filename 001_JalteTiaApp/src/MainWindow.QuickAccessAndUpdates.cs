@@ -36,7 +36,7 @@ public partial class MainWindow : Window, ICadHost
     {
         var menu = new ContextMenu { Name = aco ? cpk.iqh.BUV() : cpk.iqh.BUu() };
         // With no undo stack, the list is empty and only the disabled placeholder is shown.
-        IReadOnlyList<string> nomes = fva?.Undo is { } desfazer ? aco ? desfazer.UndoNames : desfazer.RedoNames : [];
+        IReadOnlyList<string> nomes = _document?.Undo is { } desfazer ? aco ? desfazer.UndoNames : desfazer.RedoNames : [];
         string prefixo = aco ? cpk.iqh.BUW() : cpk.iqh.BUv();
         // The menu lists at most 20 entries.
         for (int i = 0; i < Math.Min(nomes.Count, 20); i++)

@@ -62,7 +62,7 @@ public partial class MainWindow : Window, ICadHost
     internal Func<string, string, IReadOnlyList<string>, Task<string?>>? FileDialogOverride { get => fxu; set => fxu = value; }
 
     /// <summary>Erzeugt den Bereich der Verknüpfungen mit seinen Aktionen.</summary>
-    private ExternalReferencesPanel CreateExternalReferencesPanel() => new(() => fva)
+    private ExternalReferencesPanel CreateExternalReferencesPanel() => new(() => _document)
     {
         Run = RunCommandText,
         Reload = ReloadReference,
@@ -175,7 +175,7 @@ public partial class MainWindow : Window, ICadHost
     /// <param name="load">Laden (<c>true</c>) oder entladen.</param>
     private void SetReferenceLoaded(ExternalReference reference, bool load, bool _)
     {
-        if (fva is not { } document) return;
+        if (_document is not { } document) return;
         var unloaded = document.Settings.UnloadedImages;
         // A reference counts as loaded exactly when its saved path is missing from the document's
         // UnloadedImages set. Both the set and the image lookup below key on SavedPath, so
@@ -224,7 +224,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Switching needs the location where the file was found; a reference that was never
         // resolved cannot be converted either way.
-        if (fva is not { } document || reference.FoundAt is not { } foundAt)
+        if (_document is not { } document || reference.FoundAt is not { } foundAt)
         {
             WriteLine(cpk.iqh.BgK());
             return;
@@ -431,7 +431,7 @@ public partial class MainWindow : Window, ICadHost
         var view = GaW.Layout;
         // Only the layout now shown in the active document can use what is on screen. For any
         // other layout, the display rectangle is null.
-        bool current = ReferenceEquals(document, fva) && ReferenceEquals(view?.Layout, layout);
+        bool current = ReferenceEquals(document, _document) && ReferenceEquals(view?.Layout, layout);
         // The visible extents are captured once, when the placement function is created, so later
         // pans do not change what the dialog computes.
         Rect2d? display = current ? VisibleWorldExtents() : null;

@@ -36,7 +36,7 @@ public partial class MainWindow
                     new("Falta", mark.Kind == ReurbLabels.Front ? ReurbLabels.DataFront : ReurbLabels.Side),
                 });
         }
-        var document = fva;
+        var document = _document;
         if (document == null)
         {
             return null;
@@ -162,7 +162,7 @@ public partial class MainWindow
 
     internal void MigrateStreets()
     {
-        var document = fva;
+        var document = _document;
         // Read-only documents are not reorganized, since the migration writes to the document.
         if (document == null || document.ReadOnlyReason != null)
         {
@@ -200,7 +200,7 @@ public partial class MainWindow
 
     internal void ToggleMissing(bool? show = null)
     {
-        var document = fva;
+        var document = _document;
         if (document == null)
         {
             return;
@@ -219,7 +219,7 @@ public partial class MainWindow
 
     internal void MarkMissing(bool markers, ulong handle, int side, Vector3d from, Vector3d to)
     {
-        var document = fva;
+        var document = _document;
         if (document == null)
         {
             return;
@@ -242,7 +242,7 @@ public partial class MainWindow
         var shown = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(220) };
         shown.Tick += (_, _) =>
         {
-            var doc = fva;
+            var doc = _document;
             // Each tick advances picked, so after found.Count * 3 ticks (three passes over the
             // marks) the timer stops and every mark is highlighted again. For example, 2 marks
             // blink for 6 ticks, about 1.3 seconds at 220 ms each. The timer also stops if the
@@ -300,7 +300,7 @@ public partial class MainWindow
 
     internal void OnReurbAction(ReurbNode node, string action)
     {
-        var document = fva;
+        var document = _document;
         if (document == null)
         {
             return;
@@ -405,7 +405,7 @@ public partial class MainWindow
         }
         if (action == "reurb.frentes")
         {
-            var document = fva;
+            var document = _document;
             if (document != null)
             {
                 var visible = ReurbOps.SetFrontMarksVisible(document, null);

@@ -191,7 +191,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task ChangeProjectScale(int denominator)
     {
-        var project = fva;
+        var project = _document;
         if (project == null)
             return;
         var model = fvB;

@@ -32,7 +32,7 @@ namespace JalteTia.App
         private Task<bool> RunAllAsync() => EditReurbContourAsync((IEnumerable<int>)null!);
 
         private (string, IReadOnlyList<(string, string)>)? DescribeRollover(JalteTia.Core.Entities.Entity entity, Vector3d? point) {
-            if (fva is not { } doc) return null;
+            if (_document is not { } doc) return null;
             return TerrainRollover.Describe(doc, entity, point);
         }
 
@@ -185,7 +185,7 @@ namespace JalteTia.App
 
         private string TrySetAnnotationScale(string text) {
             // With no document open there is no project to hold the scale.
-            if (fva == null) return cpk.iqh.UJ();
+            if (_document == null) return cpk.iqh.UJ();
             int scale = JalteTia.Core.Model.ProjectData.ParseScale(text);
             // ParseScale results of zero or below are rejected with a message. A null return from
             // this method means the scale was applied.
@@ -200,7 +200,7 @@ namespace JalteTia.App
 
         private void OnInputChanged(object sender, EventArgs e) => RefreshDynamicUi();
         private void OnInputCommitted(object sender, EventArgs e) { RefreshDynamicUi(); if (!fVW.IsCommandActive) RefreshStatusBarToggles(); }
-        private JalteTia.Core.Model.Document ActiveDocument => fva;
+        private JalteTia.Core.Model.Document ActiveDocument => _document;
         private void SubmitText(string text) => D(text);
         private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => ActOnSurface(row.Surface, rest);
 
@@ -252,14 +252,14 @@ namespace JalteTia.App
             GAH.Children.Add(button);
         }
 
-        private JalteTia.Core.Model.Document GetDocument() => fva;
+        private JalteTia.Core.Model.Document GetDocument() => _document;
 
         private void SubmitUnlessHandled(string text) { if (!HandleTextEditorCommand(text)) D(text); }
 
         private void SelectUrbanItem(string id) {
             // Selection is not changed while a command is active. Nothing happens when no document
             // is open, the id is unknown or the item has no outline.
-            if (fva is { } doc && !fVW.IsCommandActive) {
+            if (_document is { } doc && !fVW.IsCommandActive) {
                 if (JalteTia.Assistant.Engineering.Urban.UrbanStore.ById(doc, id) is { Outline: { } ring }) GaW.SetSelection([ring]);
             }
         }

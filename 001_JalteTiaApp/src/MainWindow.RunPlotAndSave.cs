@@ -36,7 +36,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        Document document = fva;
+        Document document = _document;
         if (document == null)
         {
             WriteLine(cpk.iqh.UJ());
@@ -108,7 +108,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public async Task<bool> SaveAsync(SaveMode mode)
     {
-        Document document = fva;
+        Document document = _document;
         if (document == null)
         {
             return false;

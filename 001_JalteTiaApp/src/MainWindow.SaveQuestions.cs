@@ -37,7 +37,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // A drawing that was never saved has no FilePath, so the picker starts in the documents
         // folder; a path with no directory part gives null and no start location.
-        string? dir = fva?.FilePath is { } current ? Path.GetDirectoryName(current) : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        string? dir = _document?.FilePath is { } current ? Path.GetDirectoryName(current) : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         // A folder that cannot be resolved yields null, which leaves the start location to the
         // platform.
         IStorageFolder? folder = dir is null ? null : await StorageProvider.TryGetFolderFromPathAsync(dir);
@@ -127,7 +127,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private async Task ResolveSigefZoneAsync()
     {
-        Document? doc = fva;
+        Document? doc = _document;
         // The lookup key is the document itself, so reopening the same file as a new document asks
         // again.
         if (doc is null || _sigefZoneAsked.TryGetValue(doc, out _))

@@ -41,7 +41,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The document is captured once so the lambdas and checks below all refer to the same
         // drawing even if _document changes while a dialog is open.
-        var document = fva;
+        var document = _document;
         if (document == null)
             return null;
 
@@ -97,7 +97,7 @@ public partial class MainWindow : Window, ICadHost
 
     public async Task ShowFindReplaceAsync()
     {
-        var document = fva;
+        var document = _document;
         if (document == null)
         {
             WriteLine("No drawing is open.");
@@ -114,7 +114,7 @@ public partial class MainWindow : Window, ICadHost
 
     public async Task ShowGeographicLocationAsync()
     {
-        var document = fva;
+        var document = _document;
         if (document == null)
         {
             WriteLine("No drawing is open.");

@@ -164,7 +164,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Parcels need an open drawing; without one the request is dropped with a message instead
         // of being queued.
-        if (fva is null) { WriteLine("Nenhum desenho aberto — abra ou crie um desenho antes de trazer parcelas do SIGEF."); return Task.CompletedTask; }
+        if (_document is null) { WriteLine("Nenhum desenho aberto — abra ou crie um desenho antes de trazer parcelas do SIGEF."); return Task.CompletedTask; }
         // Pending parcels are stored first and the command is submitted afterwards, so the command
         // finds them when it runs.
         SigefDownloads.SetPending(parcels, sectors, startDownloads);

@@ -44,7 +44,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        var dw = this.fva;
+        var dw = this._document;
         var editorSession = this.fvB;
         if (dw == null || editorSession == null)
         {

@@ -38,7 +38,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task DownloadUrbanSituationMapAsync(string mapType)
     {
         string? refusal = null;
-        Document? document = fva;
+        Document? document = _document;
         if (document is null || UrbanStore.Active(document) is not { } item) return;
         // A situation map needs a sheet frame, or the fvM state, before it can download.
         if (fvM is null && GeoSheetBlocks.Frame(document) is null)
@@ -47,7 +47,7 @@ public partial class MainWindow : Window, ICadHost
             await ShowProjectSetupAsync();
             // The setup dialog may close without a frame, or the active document may change while
             // it is open. In either case the download is abandoned.
-            if (fva != document || GeoSheetBlocks.Frame(document) is null) { WriteLine(cpk.iqh.cfk()); return; }
+            if (_document != document || GeoSheetBlocks.Frame(document) is null) { WriteLine(cpk.iqh.cfk()); return; }
         }
         if (GoogleMapsKey is not { } key) refusal = cpk.iqh.cfL();
         else try
@@ -57,7 +57,7 @@ public partial class MainWindow : Window, ICadHost
             // The await may span a document switch or the deletion of the item. The item is
             // re-read by id and written only if the same document is still active, so a stale
             // entity is never written.
-            if (fva == document && UrbanStore.ById(document, item.Data.Id) is { } fresh)
+            if (_document == document && UrbanStore.ById(document, item.Data.Id) is { } fresh)
             {
                 fresh.Data.SituationMap = mapType;
                 fresh.Data.SituationImage = img;
@@ -123,7 +123,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Exits unless the Sigef license area check passes.
         if (!CheckLicense(LicenseArea.Sigef, cpk.iqh.cfr())) return;
-        Document? document = fva;
+        Document? document = _document;
         if (document is null)
         {
             WriteLine(cpk.iqh.UJ());

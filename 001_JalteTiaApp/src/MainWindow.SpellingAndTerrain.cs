@@ -29,12 +29,12 @@ public partial class MainWindow
     /// </summary>
     private async Task CheckSpellingAsync()
     {
-        Document? document = this.fva;
+        Document? document = this._document;
         bool hasDoc = document != null;
         EditorSession? session = null;
         if (hasDoc)
         {
-            // fvB is read only once fva is known to be non-null, so a null document never reaches
+            // fvB is read only once _document is known to be non-null, so a null document never reaches
             // the second check.
             session = this.fvB;
         }
@@ -99,7 +99,7 @@ public partial class MainWindow
         {
             return;
         }
-        scope.Document = this.fva;
+        scope.Document = this._document;
         if (scope.Document == null)
         {
             return;

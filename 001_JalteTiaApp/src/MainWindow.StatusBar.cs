@@ -356,7 +356,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         if (GAx is null) return;
         // With no document, units fall back to 2. The 3.5 is a sample distance, used only to show
         // the current unit format.
-        int units = fva?.Settings.LinearUnits ?? 2;
+        int units = _document?.Settings.LinearUnits ?? 2;
         GAx.Text = UnitFormat.Distance(3.5, units, _unitPrecision, 0, false);
         GAv.Text = AnnotationScaleLabel;
         GAU.IsChecked = _projection == 1;
@@ -408,7 +408,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     // The document's annotation scale label; the fallback text when
     // there is no document or no scale.
     internal string AnnotationScaleLabel =>
-        fva?.Settings.AnnotationScale ?? L10n.Tr(Part188X.s_Empty);
+        _document?.Settings.AnnotationScale ?? L10n.Tr(Part188X.s_Empty);
 
     // Set the project scale to the 1:N denominator and reconcile
     // every annotation to it. 0 and negatives are ignored.
@@ -416,7 +416,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         // Requires an open document and editor; without them, or for a non-positive denominator,
         // nothing changes or is reported.
-        if (fva is not { } doc || fvB is not { } ed || denominator <= 0)
+        if (_document is not { } doc || fvB is not { } ed || denominator <= 0)
             return;
         ReportProjectScaleChange(ApplyProjectScale(doc, ed, denominator));
     }
@@ -468,7 +468,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         var m = new ContextMenu { Name = AutomationPelrimex.StatusNoteMenu };
 
-        int current = fva?.Settings.Project.ScaleDenominator ?? 0;
+        int current = _document?.Settings.Project.ScaleDenominator ?? 0;
         // The current scale is appended so it still shows as checked even when it is neither
         // standard nor stored. Non-positive values, including 0 for no document, are filtered out.
         foreach (int n in ProjectScale.Standard.Concat(StoredCustomScales()).Append(current)
@@ -482,7 +482,7 @@ public partial class MainWindow : Window, Commands.ICadHost
                 Header = Part190T.ew + denominator.ToString(CultureInfo.InvariantCulture),
                 ToggleType = MenuItemToggleType.Radio,
                 IsChecked = denominator == current,
-                IsEnabled = fva is not null,
+                IsEnabled = _document is not null,
             };
             one.Click += (_, _) => SetProjectScale(denominator);
             m.Items.Add(one);
@@ -549,7 +549,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         IReadOnlyList<Entity> sel = GaW.Selection;
         // Hiding also clears the remembered selection, so the next show repositions the pane.
         if (_modeOrtho <= 0 || sel.Count == 0 || fVW.IsCommandActive
-            || fva is null)
+            || _document is null)
         {
             GBd.IsVisible = false;
             _quickEntities = null;
@@ -563,7 +563,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         // Once the user has closed or moved the pane for this selection, it is not reopened or
         // moved until the selection changes.
         if (sameSelection && _quickUserMoved) return;
-        var fields = PropertyPalette.QuickFields(fva, entities, fvB)
+        var fields = PropertyPalette.QuickFields(_document, entities, fvB)
             .Select(f => new PropertyRow(f)).ToList();
         PropertyRow.Attach(fields, CreatePropertyCommitter(entities, false));
         // The flag keeps the programmatic ItemsSource and SelectedIndex changes from firing the

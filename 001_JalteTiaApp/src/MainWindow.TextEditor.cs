@@ -109,7 +109,7 @@ public partial class MainWindow : Window, ICadHost
     private Vector3d TextFrameTopLeft(Entity entity)
     {
         BoundingBox3d extents = BoundingBox3d.Empty;
-        Document document = fva;
+        Document document = _document;
         if (document != null)
         {
             EditorSession session = fvB;
@@ -177,7 +177,7 @@ public partial class MainWindow : Window, ICadHost
     private List<EditorFont> EditorFonts()
     {
         List<EditorFont> fonts = new List<EditorFont>();
-        IEnumerable<TextStyle> styles = fva?.TextStyles;
+        IEnumerable<TextStyle> styles = _document?.TextStyles;
         foreach (TextStyle style in styles ?? Enumerable.Empty<TextStyle>())
         {
             EditorFont font = FontOf(style);
@@ -370,7 +370,7 @@ public partial class MainWindow : Window, ICadHost
     private Control BuildStylePanel()
     {
         // A missing document gives no style buttons, but the height field is still built.
-        List<TextStyle> styles = fva?.TextStyles.ToList() ?? new List<TextStyle>();
+        List<TextStyle> styles = _document?.TextStyles.ToList() ?? new List<TextStyle>();
         // The style chosen during the edit takes precedence over the entity's own style, which is
         // used for highlighting the matching button.
         string currentStyle = GaZ.Request?.Adjustments.Style?.Name

@@ -194,7 +194,7 @@ public partial class MainWindow
 
         titleText.Text = _activeDrawing == null
             ? string.Empty
-            : string.Concat(DrawingName, fva?.IsModified ?? false ? "" : string.Empty);
+            : string.Concat(DrawingName, _document?.IsModified ?? false ? "" : string.Empty);
         titleTabButton.IsEnabled = _activeDrawing != null && !StartPage.IsVisible;
         titleCloseButton.IsEnabled = _activeDrawing != null;
         UpdateTitleTabs();

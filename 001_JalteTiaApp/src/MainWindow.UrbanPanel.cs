@@ -116,7 +116,7 @@ public partial class MainWindow
 
     private void MinhaFicha()
     {
-        var doc = fva;
+        var doc = _document;
         // Skips while another command is running so the new card's transaction does not interleave
         // with it.
         if (doc == null || fVW.IsCommandActive)
@@ -240,7 +240,7 @@ public partial class MainWindow
     // Troca a aba Códigos Urbanos conforme o serviço do projeto aberto.
     private void RefreshUrbanTab()
     {
-        var doc = fva;
+        var doc = _document;
         // A project without an active card, or with no document open, counts as not CQE.
         var cqe = doc is not null
             && JalteTia.Assistant.Engineering.Urban.UrbanStore.Active(doc)
@@ -257,7 +257,7 @@ public partial class MainWindow
     // Gera o documento do projeto ativo e abre a pasta no fim.
     internal Task WriteActiveDoc()
     {
-        var doc = fva;
+        var doc = _document;
         var geo = fwg?.Current;
         // Both an open document and a current section in the documents panel are required; either
         // missing is reported as nothing to write.

@@ -126,7 +126,7 @@ public partial class MainWindow : Window, ICadHost
 
     public async Task<ImageAdjustment> AdjustImageAsync(string image, ImageAdjustment current)
     {
-        var document = fva;
+        var document = _document;
         // Without an open document the image path is not resolved and the dialog receives null.
         var path = document is not null ? GaW.Images.Resolve(image, document.FilePath) : null;
         var dialog = new ImageAdjustWindow(current, path);

@@ -89,7 +89,7 @@ public partial class MainWindow : Window, ICadHost
                 Variables.TryGet(SystemVariable.ImageFrame, out SystemVariable? imageFrame);
                 // The variable is set from the current settings: "1" only when ImageFrame is true,
                 // "0" when it is false or there is no document.
-                imageFrame?.TrySet(fva?.Settings.ImageFrame == true ? "1" : "0");
+                imageFrame?.TrySet(_document?.Settings.ImageFrame == true ? "1" : "0");
                 break;
             }
             case Command.OPTIONS:   OnOptionsAsync(); break;
@@ -131,7 +131,7 @@ public partial class MainWindow : Window, ICadHost
     void RefreshLayerCombo()
     {
         if (fyN == null) return;
-        var layers = fva?.Layers.Select(l => l.Name).ToList() ?? new List<string>();
+        var layers = _document?.Layers.Select(l => l.Name).ToList() ?? new List<string>();
         // Setting the items and the pick raises SelectionChanged; the flag keeps the combo's
         // handler from reading those as user picks.
         fyn = true;
@@ -144,7 +144,7 @@ public partial class MainWindow : Window, ICadHost
             // rather than a layer, and with nothing selected it shows the current layer.
             fyN.SelectedItem = GaW.Selection.Count > 0 && fyP.TryGetValue("Layer", out PropertyRow? row)
                 ? (row.Value == Strings.Varies ? null : row.Value)
-                : fva?.CurrentLayer.Name;
+                : _document?.CurrentLayer.Name;
         }
         finally { fyn = false; }
     }

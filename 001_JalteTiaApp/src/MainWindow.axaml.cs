@@ -254,7 +254,7 @@ public partial class MainWindow : Window, ICadHost
     // Brings the table's gleba back as the active work, with the gleba list refreshed
     private void ActivateGleba(Insert table)
     {
-        var document = fva;
+        var document = _document;
         if (document is null)
         {
             return;
@@ -338,7 +338,7 @@ public partial class MainWindow : Window, ICadHost
         // The filter guarantees Read is non-null below, which is what the null-forgiving accesses
         // rely on.
         var selected = GaW.Selection.Where(IsAnalyticTable).Cast<Insert>().ToList();
-        var document = fva;
+        var document = _document;
         // The menu appears only when every selected table belongs to the same family Id; mixed
         // selections get no table items.
         if (document is null || selected.Count == 0 || selected.Select(t => GeoAnalyticTable.Read(t)!.Id).Distinct().Count() != 1)

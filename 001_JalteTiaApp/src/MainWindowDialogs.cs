@@ -21,7 +21,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> EditReurbContourAsync(IEnumerable<int> sides)
     {
-        Document document = this.fva;
+        Document document = this._document;
         if (document == null)
         {
             return false;
@@ -65,7 +65,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> EditReurbLabelStyleAsync()
     {
-        Document document = this.fva;
+        Document document = this._document;
         if (document == null || this.fvB == null)
         {
             return false;
@@ -104,7 +104,7 @@ public partial class MainWindow
 
     private async Task<bool> EditReurbNoticesAsync()
     {
-        Document document = this.fva;
+        Document document = this._document;
         if (document == null)
         {
             return false;
