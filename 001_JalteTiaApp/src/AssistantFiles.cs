@@ -147,7 +147,7 @@ public partial class MainWindow
             {
                 var notices = new List<string>();
                 var notPreserved = MainWindow.NotPreservedNotice(document, format);
-                if (notPreserved != null && _window.fYI.WarnNotPreserved)
+                if (notPreserved != null && _window._options.WarnNotPreserved)
                 {
                     notices.Add(notPreserved);
                 }

@@ -67,7 +67,7 @@ public partial class MainWindow : Window, ICadHost
 
     void n()
     {
-        Gan.Width = ClampAssistantWidth(fYI.AssistantPanelWidth, WindowWidthForLayout);
+        Gan.Width = ClampAssistantWidth(_options.AssistantPanelWidth, WindowWidthForLayout);
         GaO.PointerPressed += A;
         GaO.PointerMoved += A;
         GaO.PointerReleased += A;
@@ -244,16 +244,16 @@ public partial class MainWindow : Window, ICadHost
         Dictation? dictation = panel.Dictation;
         if (dictation is not null)
         {
-            dictation.ModelId = fYI.AssistantVoiceModel;
-            dictation.AutoStop = fYI.AssistantVoiceAutoStop;
+            dictation.ModelId = _options.AssistantVoiceModel;
+            dictation.AutoStop = _options.AssistantVoiceAutoStop;
         }
-        panel.VoiceAutoSend = fYI.AssistantVoiceAutoSend;
-        panel.VoicePushToTalk = fYI.AssistantVoicePushToTalk;
-        panel.VoiceShortcutText = fYI.AssistantVoiceShortcut;
+        panel.VoiceAutoSend = _options.AssistantVoiceAutoSend;
+        panel.VoicePushToTalk = _options.AssistantVoicePushToTalk;
+        panel.VoiceShortcutText = _options.AssistantVoiceShortcut;
     }
     void B(JalteTia.App.Controls.AssistantPanel panel)
     {
-        panel.ChatFontSize = fYI.AssistantFontSize;
+        panel.ChatFontSize = _options.AssistantFontSize;
         panel.ChatFontSizeChanged += SaveAssistantFontSize;
         panel.UndockRequested += o;
         panel.MaximizeRequested += O;

@@ -153,7 +153,7 @@ namespace JalteTia.App
             public Assistant.Mcp.IAssistantFiles Files => _window.AssistantFileAccess;
 
             public Core.Text.AnnotationHeights AnnotationHeights =>
-                Core.Text.AnnotationHeights.From(_window.fYI.AnnotationHeights);
+                Core.Text.AnnotationHeights.From(_window._options.AnnotationHeights);
 
             public Assistant.Mcp.IAssistantDialogs Dialogs => _dialogs;
 
@@ -165,7 +165,7 @@ namespace JalteTia.App
 
             public string AttachmentsFolder => _window._assistantChat?.AttachmentsFolder;
 
-            public bool SigefOriginalColors => _window.fYI.GeoSigefOriginalColors;
+            public bool SigefOriginalColors => _window._options.GeoSigefOriginalColors;
 
             public Geo.GoogleMapsClient MapsClient
             {
@@ -177,9 +177,9 @@ namespace JalteTia.App
                 }
             }
 
-            public string SituationDefaults => _window.fYI.GeoSituation;
+            public string SituationDefaults => _window._options.GeoSituation;
 
-            public IReadOnlyDictionary<string, string> ProfileDefaults => _window.fYI.GeoProfile;
+            public IReadOnlyDictionary<string, string> ProfileDefaults => _window._options.GeoProfile;
 
             public void RememberProfile(IReadOnlyDictionary<string, string> values) =>
                 _window.RememberProfile(values);
@@ -313,7 +313,7 @@ namespace JalteTia.App
                 get
                 {
                     var folders = new System.Collections.Generic.List<string>();
-                    if (_window.fYI.AssistantDrawingFolder)
+                    if (_window._options.AssistantDrawingFolder)
                     {
                         // The open drawing's own folder — ONLY for a drawing
                         // that HAS been saved.
@@ -326,7 +326,7 @@ namespace JalteTia.App
                     }
                     // A null list falls back to the single default folder. An empty list is not
                     // null, so it yields no configured folders at all.
-                    foreach (var folder in _window.fYI.AssistantFolders
+                    foreach (var folder in _window._options.AssistantFolders
                                  ?? new List<string> { MainWindow.DefaultAssistantFolder })
                     {
                         // Environment variables are expanded after trimming, so an entry such as

@@ -324,7 +324,7 @@ namespace JalteTia.App
                     Header = "Выводить результаты в текстовое окно",
                     Name = "ListingInTextWindow",
                     ToggleType = MenuItemToggleType.CheckBox,
-                    IsChecked = fYI.ListingInTextWindow,
+                    IsChecked = _options.ListingInTextWindow,
                 };
                 listing.Click += ListingInTextWindow_Click;
                 menu.Items.Add(listing);

@@ -222,7 +222,7 @@ public partial class MainWindow : Window, ICadHost
         // The user list is replaced by a new array and written to settings before linking, so the
         // new model stays saved even when SetModel then reports an error.
         GeoTableModels.User = [.. GeoTableModels.User, created];
-        fYI.GeoTableModels = GeoTableModels.ToSettings(GeoTableModels.User);
+        _options.GeoTableModels = GeoTableModels.ToSettings(GeoTableModels.User);
         SaveOptions();
         string? linkError = GeoAnalyticTable.SetModel(session, created, [entry], drawingDefault: false, undoName: cpk.iqh.JX());
         if (linkError is not null) { return linkError; }

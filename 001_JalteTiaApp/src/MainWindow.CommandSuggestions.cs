@@ -52,7 +52,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // A one-character mid-string match would hit nearly every name, so mid-string search
         // starts at two characters.
-        var midString = fYI.InputSearchMidString && query.Length >= 2;
+        var midString = _options.InputSearchMidString && query.Length >= 2;
 
         // 0 = exact, 1 = prefix, 2 = mid-string, -1 = no match.
         int MatchRank(string name)
@@ -121,7 +121,7 @@ public partial class MainWindow : Window, ICadHost
                     variable.Description), rank == 0 ? 0 : rank + 10, 0));
             }
         }
-        var sortByUsage = fYI.InputSearchSortByUsage;
+        var sortByUsage = _options.InputSearchSortByUsage;
         var suggestions = candidates
             .OrderBy(candidate => candidate.Rank)
             .ThenByDescending(candidate => sortByUsage ? candidate.Usage : 0)
@@ -132,7 +132,7 @@ public partial class MainWindow : Window, ICadHost
             .Take(fWh)
             .ToList();
         // Autocorrect runs only when exact, prefix and mid-string matching found nothing at all.
-        if (suggestions.Count <= 0 && fYI.InputSearchAutoCorrect)
+        if (suggestions.Count <= 0 && _options.InputSearchAutoCorrect)
         {
             return AutoCorrectSuggestions(query);
         }
@@ -142,7 +142,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>How often a command was run, from the persisted usage counts.</summary>
     internal int UsageCount(string command)
     {
-        var usage = fYI.CommandUsage;
+        var usage = _options.CommandUsage;
         if (usage is null || !usage.TryGetValue(command, out var count))
         {
             return 0;
@@ -156,7 +156,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        var options = fYI;
+        var options = _options;
         var usage = options.CommandUsage ??= new Dictionary<string, int>(
             StringComparer.OrdinalIgnoreCase);
         // The cap keeps the count from overflowing int over long use.
@@ -326,8 +326,8 @@ public partial class MainWindow : Window, ICadHost
             ? this.SuggestCommands(commandQuery)
             : Array.Empty<CommandSuggestion>();
         var commandSuggestions = allSuggestions.Where(s => s.Command != null).ToList();
-        if (!fYI.InputSearchSeparateSysVars
-            && fYI.InputSearchSysVars)
+        if (!_options.InputSearchSeparateSysVars
+            && _options.InputSearchSysVars)
         {
             // SysVars are included but not separated: listed after the commands.
             var merged = new List<CommandSuggestion>();
@@ -337,13 +337,13 @@ public partial class MainWindow : Window, ICadHost
         }
         // If no command matches and sysvars are on, up to seven variables take the place of the
         // command list.
-        fWi = commandSuggestions.Count > 0 || !fYI.InputSearchSysVars
+        fWi = commandSuggestions.Count > 0 || !_options.InputSearchSysVars
             ? commandSuggestions
             : allSuggestions.Where(s => s.Command == null).Take(7).ToList();
 
         bool MatchesQuery(string name) =>
             name.StartsWith(commandQuery, StringComparison.OrdinalIgnoreCase)
-            || (fYI.InputSearchMidString
+            || (_options.InputSearchMidString
                 && name.Contains(commandQuery, StringComparison.OrdinalIgnoreCase));
         bool QueryIs(string command) =>
             commandQuery.Equals(command, StringComparison.OrdinalIgnoreCase);
@@ -354,8 +354,8 @@ public partial class MainWindow : Window, ICadHost
 
         // The separate variable list is built only while commands are also listed. Otherwise the
         // variables were already added to fWi above.
-        fWP = suggestCommands && fYI.InputSearchSysVars
-            && fYI.InputSearchSeparateSysVars && commandSuggestions.Count > 0
+        fWP = suggestCommands && _options.InputSearchSysVars
+            && _options.InputSearchSeparateSysVars && commandSuggestions.Count > 0
                 ? Variables.All.Select(variable => variable.Name)
                     .Where(MatchesQuery)
                     .Order(StringComparer.Ordinal)
@@ -393,7 +393,7 @@ public partial class MainWindow : Window, ICadHost
     /// selecting the appended part.</summary>
     private void TryAutoAppend()
     {
-        if (!fYI.InputSearchAutoAppend || fWJ < 0 || fWJ >= fWi.Count)
+        if (!_options.InputSearchAutoAppend || fWJ < 0 || fWJ >= fWi.Count)
         {
             return;
         }

@@ -245,7 +245,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task<bool> ConfirmPlotPreviewAsync(IReadOnlyList<PlotPreviewPage> pages, string title, string deviceName)
     {
         // With preview disabled or no pages, export proceeds without showing anything.
-        if (!fYI.PreviewBeforeExport || pages.Count == 0) return true;
+        if (!_options.PreviewBeforeExport || pages.Count == 0) return true;
 
         return await ShowPlotPreviewAsync(pages, title, () => { }, deviceName);
     }

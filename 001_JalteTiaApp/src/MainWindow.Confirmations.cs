@@ -189,7 +189,7 @@ public partial class MainWindow
             return NotPreservedAnswer.SaveAnyway;
         }
         // With warnings turned off, the loss is still written to the log and the save goes ahead.
-        if (!fYI.WarnNotPreserved)
+        if (!_options.WarnNotPreserved)
         {
             WriteLine(CadFileWriter.NotPreserved(document).CountLostIn(format)
                 + UiText.Shared.NotPreservedLoggedSuffix());

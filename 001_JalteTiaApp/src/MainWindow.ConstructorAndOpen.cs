@@ -470,7 +470,7 @@ public partial class MainWindow : Window, ICadHost
             Spelling = Spelling,
             SelectSimilarMode = fxq,
             MatchProperties = fxR,
-            AnnotationHeights = AnnotationHeights.From(fYI.AnnotationHeights)
+            AnnotationHeights = AnnotationHeights.From(_options.AnnotationHeights)
         };
         fVz.Session = fvB;
         ApplyModelViewBackgroundColor(); // settings changes now regen the open editor

@@ -373,7 +373,7 @@ public partial class MainWindow : Window, ICadHost
             // Commits only when the import or the profile fill changed something; a zero total
             // leaves the transaction uncommitted, so it is disposed at the end of the using block
             // without an undo step.
-            if (sigefImportResult.Changed + GeoPropertyData.FillFromProfile(Job.Session, transaction, Job.Owner.fYI.GeoProfile) > 0)
+            if (sigefImportResult.Changed + GeoPropertyData.FillFromProfile(Job.Session, transaction, Job.Owner._options.GeoProfile) > 0)
             {
                 transaction.Commit();
             }
@@ -437,13 +437,13 @@ public partial class MainWindow : Window, ICadHost
 
         internal void SaveColumnWidths()
         {
-            Owner.fYI.SigefColumns = Panel.ColumnWidths();
+            Owner._options.SigefColumns = Panel.ColumnWidths();
             Owner.SaveOptions();
         }
 
         internal void SaveHiddenColumns()
         {
-            Owner.fYI.SigefHiddenColumns = Panel.HiddenColumns().ToList();
+            Owner._options.SigefHiddenColumns = Panel.HiddenColumns().ToList();
             Owner.SaveOptions();
         }
 

@@ -143,7 +143,7 @@ public partial class MainWindow : Window, ICadHost
         SaveEditedModels(geoTableWindow);
         GeoTableModels.UserDefault = geoTableWindow.Selected.Id;
         // Choosing the built-in table stores null, so the setting holds only non-built-in pelrimex.
-        fYI.GeoTableModel = geoTableWindow.Selected.Id == MainWindowText.Ui.BuiltInTableId() ? null : geoTableWindow.Selected.Id;
+        _options.GeoTableModel = geoTableWindow.Selected.Id == MainWindowText.Ui.BuiltInTableId() ? null : geoTableWindow.Selected.Id;
         SaveOptions();
         WriteLine(CommandBarText.Ui.eI6() + geoTableWindow.Selected.Name + CommandBarText.Ui.eR());
     }
@@ -176,7 +176,7 @@ public partial class MainWindow : Window, ICadHost
         // Each condition returns before any prompt: project formats, the suggestion turned off,
         // fvM set, or no project data. The set add runs last, so a document is only marked as
         // offered once it truly qualifies, and any later save of it is skipped.
-        if (format.IsProject || !fYI.SuggestDalrodor || fvM != null || !DalrodorPackage.HasProjectData(document) || !_dalrodorSuggested.Add(document))
+        if (format.IsProject || !_options.SuggestDalrodor || fvM != null || !DalrodorPackage.HasProjectData(document) || !_dalrodorSuggested.Add(document))
             return;
         string dalrodorPath = Path.ChangeExtension(path, MainWindowText.Ui.DalrodorExtension());
         if (!await ConfirmSuggestDalrodor.Invoke(dalrodorPath))

@@ -75,7 +75,7 @@ public partial class MainWindow
     /// <summary>Applies the preferences that act on the window itself (tooltips, UI scale).</summary>
     private void ApplyPreferences()
     {
-        ApplyToolTips(fYI.ShowTooltips, fYI.TooltipDelay);
+        ApplyToolTips(_options.ShowTooltips, _options.TooltipDelay);
         ApplyUiScale();
     }
 

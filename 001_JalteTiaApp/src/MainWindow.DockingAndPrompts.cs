@@ -146,8 +146,8 @@ public partial class MainWindow
     {
         var context = new SigefTableContext { Owner = this };
         context.Panel = new(context.GetDocument) { Edit = RunInTransaction, Run = RunCommand, Zoom = FitView, SelectInDrawing = context.SelectEntity };
-        context.Panel.LoadColumnWidths(fYI.SigefColumns);
-        context.Panel.LoadHiddenColumns(fYI.SigefHiddenColumns);
+        context.Panel.LoadColumnWidths(_options.SigefColumns);
+        context.Panel.LoadHiddenColumns(_options.SigefHiddenColumns);
         context.Panel.ColumnWidthsChanged += context.SaveColumnWidths;
         context.Panel.HiddenColumnsChanged += context.SaveHiddenColumns;
         return context.Panel;
@@ -207,8 +207,8 @@ public partial class MainWindow
     {
         var account = LicenseSession?.Account?.Id;
         if (account is not { Length: > 0 }) return;
-        bool changed = on ? !fYI.GallebexBrowserAccounts.Contains(account) : fYI.GallebexBrowserAccounts.Remove(account);
-        if (on && changed) fYI.GallebexBrowserAccounts.Add(account);
+        bool changed = on ? !_options.GallebexBrowserAccounts.Contains(account) : _options.GallebexBrowserAccounts.Remove(account);
+        if (on && changed) _options.GallebexBrowserAccounts.Add(account);
         if (changed) SaveOptions();
         ReconcileGallebexBrowser();
     }
@@ -303,7 +303,7 @@ public partial class MainWindow
     {
         string installed = typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? string.Empty;
         string pending = fzH?.Versao ?? string.Empty;
-        return new UpdateInfo(installed, fYI.UpdateMode, string.Empty, pending.Length > 0 ? pending : installed,
+        return new UpdateInfo(installed, _options.UpdateMode, string.Empty, pending.Length > 0 ? pending : installed,
             pending, string.Empty, string.Empty, string.Empty, string.Empty);
     }
 

@@ -155,7 +155,7 @@ public partial class MainWindow
 
     /// <summary>FADECTL / EDGEFADECTL as stored; the fallback while unset.</summary>
     private int ReadEffectLevel(string key, int fallback)
-        => (key == VisualEffects.FadeKey ? fYI.FadeCtl : key == VisualEffects.EdgeFadeKey ? fYI.EdgeFadeCtl : null) ?? fallback;
+        => (key == VisualEffects.FadeKey ? _options.FadeCtl : key == VisualEffects.EdgeFadeKey ? _options.EdgeFadeCtl : null) ?? fallback;
 
     /// <summary>The Windows-only overlay that shows long work above native child windows.</summary>
     private BusyOverlay? _busyOverlay;

@@ -278,9 +278,9 @@ public partial class MainWindow
     /// <summary>Grava os gabaritos do usuário nas preferências e atualiza o painel.</summary>
     internal void SetDocumentTemplates(IReadOnlyDictionary<string, string> templates)
     {
-        fYI.GeoDocumentTemplates = JalteTia.Assistant.Engineering.DocTemplates.ToSettings(templates);
+        _options.GeoDocumentTemplates = JalteTia.Assistant.Engineering.DocTemplates.ToSettings(templates);
         JalteTia.Assistant.Engineering.DocTemplates.User =
-            JalteTia.Assistant.Engineering.DocTemplates.FromSettings(fYI.GeoDocumentTemplates);
+            JalteTia.Assistant.Engineering.DocTemplates.FromSettings(_options.GeoDocumentTemplates);
         SaveOptions();
         fwg?.Refresh();
     }
@@ -337,7 +337,7 @@ public partial class MainWindow
     {
         // With no saved preference the default width is 920; 360 is held back from the window
         // width before the left zone and fzd are subtracted.
-        double stored = fYI.DocumentsWidth ?? 920d,
+        double stored = _options.DocumentsWidth ?? 920d,
                roomRaw = Bounds.Width - 360d;
         var left = Docking.Zone(DockSide.Left);
         double room = roomRaw - (left != null && left.IsVisible ? left.GroupsSize : 0) - fzd;

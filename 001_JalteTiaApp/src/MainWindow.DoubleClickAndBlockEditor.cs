@@ -324,7 +324,7 @@ public partial class MainWindow : Window, ICadHost
         if (this.fvo != this.DrawingColorContext)
         {
             this.fvo = this.DrawingColorContext;
-            WindowColorScheme colors = this.fYI.GetWindowColors();
+            WindowColorScheme colors = this._options.GetWindowColors();
             this.ApplyWindowColors(colors);
             // Paper space borrows the model-space background, while block and model contexts use
             // their own.
@@ -479,7 +479,7 @@ public partial class MainWindow : Window, ICadHost
         try
         {
             // The migration message is optional; null means nothing to report.
-            string? message = CadastroTechnicians.Migrate(CadastroService.Db, this.fYI.GeoProfile);
+            string? message = CadastroTechnicians.Migrate(CadastroService.Db, this._options.GeoProfile);
             if (message is not null) WriteLine(message);
         }
         catch (Exception ex) when (ex is CadastroException or IOException or UnauthorizedAccessException or Microsoft.Data.Sqlite.SqliteException)

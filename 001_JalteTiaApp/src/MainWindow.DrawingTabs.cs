@@ -429,7 +429,7 @@ public partial class MainWindow
 
     public IReadOnlyList<string> RecentFiles => [.. (fVw.RecentFiles ?? new List<string>()).Take(RecentFilesLimit)];
 
-    private int RecentFilesLimit => Math.Clamp(fYI.RecentFiles, 1, MaxRecentFiles);
+    private int RecentFilesLimit => Math.Clamp(_options.RecentFiles, 1, MaxRecentFiles);
 
     private void AddRecentFile(string path)
     {

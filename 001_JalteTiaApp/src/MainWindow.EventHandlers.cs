@@ -96,7 +96,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetGeoLatLongFormat()
     {
-        return fYI.GeoLatLongFormat;
+        return _options.GeoLatLongFormat;
     }
 
     private void SetGeoLatLongFormat(int value)
@@ -436,7 +436,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetShowLayerList(bool value)
     {
-        fYI.ShowLayerList = value;
+        _options.ShowLayerList = value;
         SaveOptions();
     }
 
@@ -584,7 +584,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetNavCubeDisplay()
     {
-        return fYI.NavCubeDisplay;
+        return _options.NavCubeDisplay;
     }
 
     private void SetNavCubeDisplay(int value)
@@ -597,7 +597,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetNavCubeLocation()
     {
-        return fYI.NavCubeLocation;
+        return _options.NavCubeLocation;
     }
 
     private void SetNavCubeLocation(int value)
@@ -610,7 +610,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetNavCubeSize()
     {
-        return fYI.NavCubeSize;
+        return _options.NavCubeSize;
     }
 
     private void SetNavCubeSize(int value)
@@ -623,7 +623,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetNavCubeOpacity()
     {
-        return fYI.NavCubeOpacity;
+        return _options.NavCubeOpacity;
     }
 
     private void SetNavCubeOpacity(int value)
@@ -636,7 +636,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetNavCubeOrient()
     {
-        return fYI.NavCubeOrient;
+        return _options.NavCubeOrient;
     }
 
     private void SetNavCubeOrient(int value)
@@ -724,7 +724,7 @@ public partial class MainWindow : Window, ICadHost
 
     private IReadOnlyDictionary<string, string> GetGeoProfile()
     {
-        return fYI.GeoProfile;
+        return _options.GeoProfile;
     }
 
     private int GetGridMode()

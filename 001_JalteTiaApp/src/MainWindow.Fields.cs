@@ -179,7 +179,7 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.ImportPointsWindow, System.Threading.Tasks.Task<JalteTia.App.Dialogs.PointImportPlan>>? fYF;
     Func<string, System.Threading.Tasks.Task<string?>>? fYG;
     JalteTia.App.Dialogs.PointTableWindow fYH;
-    JalteTiaSettings.OptionsSection fYI;
+    JalteTiaSettings.OptionsSection _options;
     bool fYJ;
     Action? fYK;
     bool fYL;

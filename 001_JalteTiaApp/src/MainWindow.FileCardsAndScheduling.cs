@@ -260,7 +260,7 @@ public partial class MainWindow
     internal JalteTia.Geo.GeoMapPlan? GeoMapLastPlan { get; private set; }
 
     /// <summary>How long a newly loaded tile takes to fade in (the options' setting, in milliseconds).</summary>
-    private TimeSpan GeoMapFade => TimeSpan.FromMilliseconds(fYI.GeoMapFade);
+    private TimeSpan GeoMapFade => TimeSpan.FromMilliseconds(_options.GeoMapFade);
 
     /// <summary>How often a wait for the map's tiles looks again.</summary>
     private static readonly TimeSpan GeoMapPollInterval = TimeSpan.FromMilliseconds(100);

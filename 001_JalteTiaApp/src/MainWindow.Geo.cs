@@ -41,12 +41,12 @@ public partial class MainWindow : Window, ICadHost
     {
         // Each read hands out a fresh copy with ordinal keys, so callers can't change the stored
         // profile in place.
-        get => fYI.GeoProfile is null
+        get => _options.GeoProfile is null
             ? null
-            : new System.Collections.Generic.Dictionary<string, string>(fYI.GeoProfile, System.StringComparer.Ordinal);
+            : new System.Collections.Generic.Dictionary<string, string>(_options.GeoProfile, System.StringComparer.Ordinal);
         set
         {
-            System.Collections.Generic.Dictionary<string, string> profile = fYI.GeoProfile;
+            System.Collections.Generic.Dictionary<string, string> profile = _options.GeoProfile;
             // Unchanged means the same key count and every stored pair found in the new value;
             // with equal counts that covers every key, so no save happens when nothing differs.
             bool unchanged = profile is null
@@ -59,7 +59,7 @@ public partial class MainWindow : Window, ICadHost
             }
             // A copy is stored so later edits to the caller's dictionary can't reach the options
             // behind the save.
-            fYI.GeoProfile = value is null
+            _options.GeoProfile = value is null
                 ? null
                 : new System.Collections.Generic.Dictionary<string, string>(value, System.StringComparer.Ordinal);
             SaveOptions();
@@ -70,7 +70,7 @@ public partial class MainWindow : Window, ICadHost
     // into the profile; the rest stand. A change that equals what stands is no change.
     internal void ApplyGeoSettings(System.Collections.Generic.IReadOnlyDictionary<string, string> changed)
     {
-        System.Collections.Generic.Dictionary<string, string> existing = fYI.GeoProfile;
+        System.Collections.Generic.Dictionary<string, string> existing = _options.GeoProfile;
         // The merge works on a copy, so the stored profile is replaced whole and only when
         // something changed.
         var next = new System.Collections.Generic.Dictionary<string, string>(
@@ -92,7 +92,7 @@ public partial class MainWindow : Window, ICadHost
         }
         if (modified)
         {
-            fYI.GeoProfile = next;
+            _options.GeoProfile = next;
             SaveOptions();
         }
     }
@@ -100,7 +100,7 @@ public partial class MainWindow : Window, ICadHost
     // Removes the given keys from the profile — nothing else is touched.
     internal void ClearGeoSettings(System.Collections.Generic.IReadOnlyCollection<string> keys)
     {
-        System.Collections.Generic.Dictionary<string, string> existing = fYI.GeoProfile;
+        System.Collections.Generic.Dictionary<string, string> existing = _options.GeoProfile;
         // With no profile, or none of the keys present, there is nothing to remove and nothing is
         // saved.
         if (existing is null || !keys.Any(existing.ContainsKey))
@@ -114,7 +114,7 @@ public partial class MainWindow : Window, ICadHost
         {
             next.Remove(key);
         }
-        fYI.GeoProfile = next;
+        _options.GeoProfile = next;
         SaveOptions();
     }
 
@@ -375,7 +375,7 @@ public partial class MainWindow : Window, ICadHost
         }
         System.Collections.Generic.List<GeoStampModel> saved = SplitStampModels(GeoStampModels.User, window);
         GeoStampModels.User = saved;
-        fYI.GeoStampModels = GeoStampModels.ToSettings(saved);
+        _options.GeoStampModels = GeoStampModels.ToSettings(saved);
         SaveOptions();
     }
 

@@ -103,7 +103,7 @@ public partial class MainWindow
         // Options not already sourced from settings are reset to the settings' situation defaults,
         // so the map always follows the current settings.
         if (options.SituationSource != Strings.SettingsSituationSource)
-            options = options.WithSituationDefaults(fYI.GeoSituation, true) with { SituationSource = Strings.SettingsSituationSource };
+            options = options.WithSituationDefaults(_options.GeoSituation, true) with { SituationSource = Strings.SettingsSituationSource };
 
         var (image, error) = await DownloadGeoSituationMapAsync(document, options);
         if (image == null)

@@ -104,7 +104,7 @@ public partial class MainWindow
         foreach (var (key, tile, opacity) in fading)
             draws.Add(WarpTile(key, tile, opacity, geoRef));
 
-        var options = fYI;
+        var options = _options;
         var hash = new HashCode();
         hash.Add(geoRef);
         // The settings sit in the hash, so one that changes redraws what the tiles
@@ -303,8 +303,8 @@ public partial class MainWindow
     /// </summary>
     public bool SetConfrontanteColors(bool? on = null)
     {
-        var value = on ?? !fYI.GeoConfrontanteColors;
-        fYI.GeoConfrontanteColors = value;
+        var value = on ?? !_options.GeoConfrontanteColors;
+        _options.GeoConfrontanteColors = value;
         GaW.Options.ViewColors = value;
         GaW.Refresh();
         GaW.InvalidateScene();

@@ -31,9 +31,9 @@ public partial class MainWindow
     /// <summary>The voice shortcut of the options starts and stops dictation in the assistant panel.</summary>
     private void WireAssistantShortcuts() => AddHandler(KeyDownEvent, (_, e) =>
     {
-        if (_assistantChat is not { } chat || string.IsNullOrWhiteSpace(fYI.AssistantVoiceShortcut)) return;
+        if (_assistantChat is not { } chat || string.IsNullOrWhiteSpace(_options.AssistantVoiceShortcut)) return;
         KeyGesture gesture;
-        try { gesture = KeyGesture.Parse(fYI.AssistantVoiceShortcut); }
+        try { gesture = KeyGesture.Parse(_options.AssistantVoiceShortcut); }
         catch (Exception ex) when (ex is ArgumentException or FormatException) { return; }
         if (!gesture.Matches(e)) return;
         e.Handled = true;
@@ -133,7 +133,7 @@ public partial class MainWindow
     /// <summary>The assistant can be shown only while it is enabled in the options.</summary>
     private bool EnsureAssistantSetup()
     {
-        if (fYI.AssistantEnabled) return true;
+        if (_options.AssistantEnabled) return true;
         WriteLine("Assistente desativado nas Opções.");
         return false;
     }

@@ -103,7 +103,7 @@ public partial class MainWindow : Window, ICadHost
                 // blocks and limit marks are taken from settings and from the document.
                 var defaults = sheet ?? new GeoSheetOptions(GeoSheetMessages.DefaultTitle)
                 {
-                    Blocks = new GeoBlockOptions().WithSituationDefaults(fYI.GeoSituation, GoogleMapsKey is not null),
+                    Blocks = new GeoBlockOptions().WithSituationDefaults(_options.GeoSituation, GoogleMapsKey is not null),
                     LimitMarks = GeoPerimeter.LimitMarksOn(doc),
                 };
                 // Modelo vigente: o diálogo abre exatamente com ele.

@@ -114,7 +114,7 @@ public partial class MainWindow
         palette.OpenManager = () => ShowLayerPanel(true);
         palette.MakeObjectLayerCurrent = () => SetCurrentObjectLayer();
         palette.Report = WriteLine;
-        palette.ShowList = fYI.ShowLayerList;
+        palette.ShowList = _options.ShowLayerList;
         palette.ShowListChanged = SetShowLayerList;
     }
 
@@ -263,10 +263,10 @@ public partial class MainWindow
     {
         // Every case-insensitive match is removed before any add. Showing a name twice therefore
         // still leaves a single entry, and hiding it removes all its spellings.
-        fYI.MyProperties.RemoveAll(have =>
+        _options.MyProperties.RemoveAll(have =>
             string.Equals(have, name, StringComparison.OrdinalIgnoreCase));
         if (shown)
-            fYI.MyProperties.Add(name);
+            _options.MyProperties.Add(name);
         // Store the list and redraw the panel.
         SaveOptions();
         RefreshPropertiesPanel();

@@ -110,7 +110,7 @@ public partial class MainWindow
     /// <summary>A click on the compass face zooms to the drawing's extents when the option asks it.</summary>
     private void OnCompassFaceClicked()
     {
-        if (fYI.NavCubeZoomExtents) ZoomToExtents();
+        if (_options.NavCubeZoomExtents) ZoomToExtents();
     }
 
     /// <summary>The compass menu: Home and the compass settings.</summary>
@@ -122,15 +122,15 @@ public partial class MainWindow
         return menu;
     }
 
-    private int GetViewVariable1() => fYI.NavCubeDisplay;
+    private int GetViewVariable1() => _options.NavCubeDisplay;
     private void SetViewVariable1(int value) => UpdateOptions(o => o.NavCubeDisplay = value);
-    private int GetViewVariable2() => fYI.NavCubeLocation;
+    private int GetViewVariable2() => _options.NavCubeLocation;
     private void SetViewVariable2(int value) => UpdateOptions(o => o.NavCubeLocation = value);
-    private int GetViewVariable3() => fYI.NavCubeSize;
+    private int GetViewVariable3() => _options.NavCubeSize;
     private void SetViewVariable3(int value) => UpdateOptions(o => o.NavCubeSize = value);
-    private int GetViewVariable4() => fYI.NavCubeOpacity;
+    private int GetViewVariable4() => _options.NavCubeOpacity;
     private void SetViewVariable4(int value) => UpdateOptions(o => o.NavCubeOpacity = value);
-    private int GetViewVariable5() => fYI.NavCubeOrient;
+    private int GetViewVariable5() => _options.NavCubeOrient;
     private void SetViewVariable5(int value) => UpdateOptions(o => o.NavCubeOrient = value);
     private string GetViewVariable6() => RadiansToDegrees(_compass.Twist).ToString("0.###", CultureInfo.InvariantCulture);
 
@@ -211,7 +211,7 @@ public partial class MainWindow
     {
         public JalteTia.Geo.MapKind Mode => window.GeoMapMode;
 
-        public int Opacity => window.fYI.GeoMapOpacity;
+        public int Opacity => window._options.GeoMapOpacity;
 
         public Task<JalteTia.Assistant.Mcp.BasemapStatus> SetAsync(JalteTia.Geo.MapKind kind, int? opacity, TimeSpan timeout) =>
             window.SetBasemapAsync(kind, opacity, timeout);
@@ -407,11 +407,11 @@ public partial class MainWindow
     private void RememberCardStyles(CardStyleWindow dialog, string? defaultId)
     {
         GeoCardStyles.User = [.. dialog.CardStyles.Where(style => !GeoCardStyles.IsFactory(style))];
-        fYI.GeoCardStyles = GeoCardStyles.ToSettings(GeoCardStyles.User);
+        _options.GeoCardStyles = GeoCardStyles.ToSettings(GeoCardStyles.User);
         if (defaultId is not null)
         {
             GeoCardStyles.UserDefault = defaultId;
-            fYI.GeoCardStyle = defaultId;
+            _options.GeoCardStyle = defaultId;
         }
         SaveOptions();
     }

@@ -44,13 +44,13 @@ public partial class MainWindow : Window, ICadHost
 
         // Only a sheet whose handle is still zero gets the dialog. Posting it lets the dialog open
         // after the current work on the UI thread has finished.
-        if (fYI.LayoutPageSetupOnNew && layout.Handle == 0)
+        if (_options.LayoutPageSetupOnNew && layout.Handle == 0)
         {
             Dispatcher.UIThread.Post(() => _ = ShowPageSetupAsync(layout));
         }
         // No viewport is added while another transaction is open, for a sheet the assistant
         // session made, or for one that already holds a viewport.
-        if (!fYI.LayoutCreateViewport ||
+        if (!_options.LayoutCreateViewport ||
             model.ActiveTransaction is not null ||
             AssistantEngine.Session.IsCreatedLayout(layout) ||
             layout.Block.Entities.Any(entity => entity is PaperViewport))
@@ -380,7 +380,7 @@ public partial class MainWindow : Window, ICadHost
             item.Click += (_, _) => ShowLayout(layout);
             menu.Items.Add(item);
         }
-        if (!fYI.LayoutTabs)
+        if (!_options.LayoutTabs)
         {
             menu.Items.Add(new Separator());
             MenuItem tabs = new() { Header = LayoutResources.LayoutTabsMenuHeader };

@@ -59,7 +59,7 @@ public partial class MainWindow
 
     /// <summary>Creates the page setup manager for <paramref name="layout"/>.</summary>
     public PageSetupManagerWindow PageSetupManager(Document doc, Layout layout) =>
-        new PageSetupManagerWindow(doc, layout, fYI.LayoutPageSetupOnNew,
+        new PageSetupManagerWindow(doc, layout, _options.LayoutPageSetupOnNew,
             body => TryRun(doc, LayoutTabTexts.PageSetup_Command, body))
         {
             Context = CreatePlotDialogContext(doc, layout, false),
@@ -69,7 +69,7 @@ public partial class MainWindow
     /// the current view.</summary>
     private void ApplyLayoutTabsVisibility()
     {
-        var s = fYI;
+        var s = _options;
         // The tab bar controls may not exist yet, so they are updated only once they do. The
         // decoration options below still apply to the current frame.
         if (LayoutTabs != null)
@@ -91,9 +91,9 @@ public partial class MainWindow
     /// <summary>Applies the layout decoration visibility options to a frame.</summary>
     private void ApplyLayoutDecorationVisibility(LayoutFrame lay)
     {
-        lay.ShowPrintableArea = fYI.LayoutPrintableArea;
-        lay.ShowPaperBackground = fYI.LayoutPaperBackground;
-        lay.ShowPaperShadow = fYI.LayoutPaperShadow;
+        lay.ShowPrintableArea = _options.LayoutPrintableArea;
+        lay.ShowPaperBackground = _options.LayoutPaperBackground;
+        lay.ShowPaperShadow = _options.LayoutPaperShadow;
     }
 
     /// <summary>Remembers <paramref name="restore"/> as the previous layout when it
@@ -353,7 +353,7 @@ public partial class MainWindow
         set { _liveModeOverride = value; }
     }
 
-    private LiveMode CurrentLiveMode => LiveModeOverride ?? LiveSettings.Parse(fYI.AssistantLive);
+    private LiveMode CurrentLiveMode => LiveModeOverride ?? LiveSettings.Parse(_options.AssistantLive);
 
     /// <summary>Live drawing on the view, created on first use.</summary>
     internal LiveDrawing Live => _liveDrawing ??= CreateLiveDrawing();

@@ -345,13 +345,13 @@ public partial class MainWindow
 
     /// <summary>The view compass follows its size setting and the view's size.</summary>
     private void UpdateCompassScale() =>
-        _compass.Scale = CompassScale(Math.Clamp(fYI.NavCubeSize, 0, 4), GaW.Bounds.Width, GaW.Bounds.Height);
+        _compass.Scale = CompassScale(Math.Clamp(_options.NavCubeSize, 0, 4), GaW.Bounds.Width, GaW.Bounds.Height);
 
     private void OnViewSizeChanged(object? sender, SizeChangedEventArgs e) => UpdateCompassScale();
 
     /// <summary>Opens the page setup for a layout when the option to do so for new layouts is on.</summary>
     private Task ShowPageSetupOnCreateAsync(Layout layout) =>
-        fYI.LayoutPageSetupOnNew ? ShowPageSetupAsync(layout) : Task.CompletedTask;
+        _options.LayoutPageSetupOnNew ? ShowPageSetupAsync(layout) : Task.CompletedTask;
 
     /// <summary>The custom scales dialog's list becomes the stored custom scales.</summary>
     private static void StoreCustomScales(JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection options, CustomScalesWindow dialog) =>

@@ -132,7 +132,7 @@ public partial class MainWindow : Window, ICadHost
         if (asDefault || GeoGlebas.All(document).Count == 0)
         {
             GeoTextStyles.User = GeoTextStyles.Complete(specs);
-            fYI.GeoTextStyles = GeoTextStyles.ToSettings(specs);
+            _options.GeoTextStyles = GeoTextStyles.ToSettings(specs);
             SaveOptions();
         }
         // Without lots there is nothing in the drawing to update, so the method stops after saving

@@ -252,7 +252,7 @@ public partial class MainWindow : Window, ICadHost
         // before new ones are added.
         Gam.Children.Clear();
         // Hidden tools are matched without case, so entries that differ only in case count as one.
-        HashSet<string> hiddenTools = new(fYI.HiddenTools, StringComparer.OrdinalIgnoreCase);
+        HashSet<string> hiddenTools = new(_options.HiddenTools, StringComparer.OrdinalIgnoreCase);
         // fWD records the hidden set as sorted, '|'-joined text for the change check later. For
         // example, ["b", "A", "a"] becomes the set {b, A}, which is stored as "A|b".
         fWD = string.Join('|', hiddenTools.Order(StringComparer.OrdinalIgnoreCase));
@@ -359,10 +359,10 @@ public partial class MainWindow : Window, ICadHost
     {
         // Every entry that matches without case is removed before adding. Because of this, hiding
         // the same tool twice leaves only one entry, and showing it clears all of its variants.
-        fYI.HiddenTools.RemoveAll(item => string.Equals(item, command, StringComparison.OrdinalIgnoreCase));
+        _options.HiddenTools.RemoveAll(item => string.Equals(item, command, StringComparison.OrdinalIgnoreCase));
         if (!visible)
         {
-            fYI.HiddenTools.Add(command);
+            _options.HiddenTools.Add(command);
         }
 
         // Cf runs before the rebuild, after the hidden list has changed.
@@ -374,7 +374,7 @@ public partial class MainWindow : Window, ICadHost
     {
         HashSet<string> targets = new(commands, StringComparer.OrdinalIgnoreCase);
         // Removes each hidden entry that matches any target without case, including duplicates.
-        fYI.HiddenTools.RemoveAll(targets.Contains);
+        _options.HiddenTools.RemoveAll(targets.Contains);
         SaveOptions();
         BuildToolKits();
     }
@@ -383,7 +383,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Builds the text with the same Distinct, order and separator as fWD. Equal sets then give
         // equal strings, and the kits are rebuilt only when the hidden set really changed.
-        string current = string.Join('|', fYI.HiddenTools.Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase));
+        string current = string.Join('|', _options.HiddenTools.Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase));
         if (!string.Equals(current, fWD, StringComparison.OrdinalIgnoreCase))
         {
             BuildToolKits();

@@ -25,7 +25,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task OnNavigationCompassSettingsAsync()
     {
-        var o = fYI;
+        var o = _options;
         // NavCubeDisplay values of 2 or more count as shown, and orientation 1 maps to the boolean
         // flag; the dialog only sees these collapsed forms.
         var window = NavigationCompassSettingsDialog(new NavigationCompassSettings(
@@ -54,7 +54,7 @@ public partial class MainWindow : Window, ICadHost
         await manager.ShowDialog(this);
         // The "show on new layout" checkbox is written back only when it differs from the stored
         // option, avoiding a needless options update.
-        if (manager.ShowOnNew != fYI.LayoutPageSetupOnNew)
+        if (manager.ShowOnNew != _options.LayoutPageSetupOnNew)
             UpdateOptions(o => o.LayoutPageSetupOnNew = manager.ShowOnNew);
     }
 
@@ -66,7 +66,7 @@ public partial class MainWindow : Window, ICadHost
         {
             preview.PlotAction = plotAction;
             if (exportPath is not null) preview.AskBeforeExport(exportPath);
-            var rgb = fYI.GetWindowColors().Get(Loc.PlotPreviewColorContext, Loc.PlotPreviewColorElement).Rgb;
+            var rgb = _options.GetWindowColors().Get(Loc.PlotPreviewColorContext, Loc.PlotPreviewColorElement).Rgb;
             preview.PreviewBackground = new SolidColorBrush(Color.FromRgb(rgb.R, rgb.G, rgb.B));
         }
         await window.ShowDialog(this);
@@ -91,7 +91,7 @@ public partial class MainWindow : Window, ICadHost
     {
         var doc = _document;
         if (doc is null) { WriteLine(Loc.OpenProjectFirst); return false; }
-        var input = new ProjectSetupInput(doc.Settings.Geo, doc.Settings.InsertionUnits, AvailableCoordinateSystems(), fYI.ProjectSystem);
+        var input = new ProjectSetupInput(doc.Settings.Geo, doc.Settings.InsertionUnits, AvailableCoordinateSystems(), _options.ProjectSystem);
         var result = await ProjectSetupDialog(input).ShowDialog<ProjectSetupResult?>(this);
         // On cancel the result reports whether the document already has a geographic location, not
         // whether anything changed.

@@ -24,7 +24,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void ApplyNavCubeOptions()
     {
-        var fj = fYI;
+        var fj = _options;
         var fr = _compass;
         // Both the size and the location are clamped before use, so an out-of-range stored value
         // still maps to a valid size and one of the four corners.
@@ -55,11 +55,11 @@ public partial class MainWindow : Window, ICadHost
         var fk = _compass;
         // The cube is shown only when the display option is 2 or more, a document is open, and the
         // view is not a layout with no active viewport.
-        fk.IsVisible = fYI.NavCubeDisplay >= 2 && _document != null
+        fk.IsVisible = _options.NavCubeDisplay >= 2 && _document != null
             && !(GaW.Layout is { Active: null });
         // The cube's twist is synced to the canvas each time visibility is recomputed.
         _compass.Twist = GaW.Viewport.Twist;
-        NavigationBar.IsVisible = fYI.NavBar && _document != null;
+        NavigationBar.IsVisible = _options.NavBar && _document != null;
     }
 
     /// <summary>
@@ -142,7 +142,7 @@ public partial class MainWindow : Window, ICadHost
         _compass.Twist = fk;
         // The zoom extents runs only after the twist is applied, so it fits the rotated view.
         // GoHome passes final false so that a restored Home pose is not overwritten by a refit.
-        if (final && fYI.NavCubeZoomExtents) GaW.ZoomExtents(animate: true);
+        if (final && _options.NavCubeZoomExtents) GaW.ZoomExtents(animate: true);
         GaW.InvalidateOverlay();
     }
 

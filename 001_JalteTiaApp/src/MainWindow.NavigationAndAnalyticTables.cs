@@ -39,7 +39,7 @@ public partial class MainWindow
     /// with "mine" checked only the user's own names are listed.</summary>
     private void RefreshPropertiesPanel()
     {
-        var mine = new HashSet<string>(fYI.MyProperties, StringComparer.OrdinalIgnoreCase);
+        var mine = new HashSet<string>(_options.MyProperties, StringComparer.OrdinalIgnoreCase);
         var rows = (_document is { } document ? PropertyPalette.Fields(document, GaW.Selection, fvB) : [])
             .Select(f => new PropertyRow(f.Name, f.Value, mine.Contains(f.Name),
                 f.Apply is { } apply ? text => apply(text) : null) { Options = f.Options })

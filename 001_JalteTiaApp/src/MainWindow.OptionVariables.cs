@@ -143,20 +143,20 @@ public partial class MainWindow : Window, ICadHost
     /// preference.
     /// </summary>
     private bool IsPreferredSaveFormat(CadSaveFormat format)
-        => string.Equals(format.Id, fYI.SaveFormat, StringComparison.OrdinalIgnoreCase);
+        => string.Equals(format.Id, _options.SaveFormat, StringComparison.OrdinalIgnoreCase);
 
     private void StoreDialogSections(Dictionary<string, bool> sections)
     {
         // The dictionary is stored as given, not copied, and the options section is written at
         // once so the dialog layout survives a restart.
-        fYI.DialogSections = sections;
+        _options.DialogSections = sections;
         SaveOptions();
     }
 
     private void StoreDialogState(Dictionary<string, string> state)
     {
         // Same handling as the section flags: the state is kept by reference and saved right away.
-        fYI.DialogState = state;
+        _options.DialogState = state;
         SaveOptions();
     }
 
@@ -172,118 +172,118 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>
     /// Numeric settings are stored as given. No range checking happens here.
     /// </summary>
-    private int GetCursorSize() => fYI.CursorSize; private void PutCursorSize(int value) => UpdateOptions(s => s.CursorSize = value);
-    private int GetPickBox() => fYI.PickBox; private void PutPickBox(int value) => UpdateOptions(s => s.PickBox = value);
-    private int GetGripSize() => fYI.GripSize; private void PutGripSize(int value) => UpdateOptions(s => s.GripSize = value);
+    private int GetCursorSize() => _options.CursorSize; private void PutCursorSize(int value) => UpdateOptions(s => s.CursorSize = value);
+    private int GetPickBox() => _options.PickBox; private void PutPickBox(int value) => UpdateOptions(s => s.PickBox = value);
+    private int GetGripSize() => _options.GripSize; private void PutGripSize(int value) => UpdateOptions(s => s.GripSize = value);
 
     /// <summary>GRIPS On/Off (1/0).</summary>
-    private int GetGripsOn() => fYI.Grips ? 1 : 0; private void PutGripsOn(int value) => UpdateOptions(s => s.Grips = value == 1);
+    private int GetGripsOn() => _options.Grips ? 1 : 0; private void PutGripsOn(int value) => UpdateOptions(s => s.Grips = value == 1);
 
     // The grip colors (normal / hover / selected).
-    private int GetGripColor() => fYI.GripColor; private void PutGripColor(int value) => UpdateOptions(s => s.GripColor = value);
-    private int GetGripHover() => fYI.GripHover; private void PutGripHover(int value) => UpdateOptions(s => s.GripHover = value);
-    private int GetGripHot() => fYI.GripHot; private void PutGripHot(int value) => UpdateOptions(s => s.GripHot = value);
+    private int GetGripColor() => _options.GripColor; private void PutGripColor(int value) => UpdateOptions(s => s.GripColor = value);
+    private int GetGripHover() => _options.GripHover; private void PutGripHover(int value) => UpdateOptions(s => s.GripHover = value);
+    private int GetGripHot() => _options.GripHot; private void PutGripHot(int value) => UpdateOptions(s => s.GripHot = value);
 
     /// <summary>GRIPOBJLIMIT — the largest selection that still shows grips.</summary>
-    private int GetGripObjLimit() => fYI.GripObjLimit; private void PutGripObjLimit(int value) => UpdateOptions(s => s.GripObjLimit = value);
+    private int GetGripObjLimit() => _options.GripObjLimit; private void PutGripObjLimit(int value) => UpdateOptions(s => s.GripObjLimit = value);
 
     /// <summary>PICKFIRST On/Off (1/0).</summary>
-    private int GetPickFirst() => fYI.PickFirst ? 1 : 0; private void PutPickFirst(int value) => UpdateOptions(s => s.PickFirst = value == 1);
+    private int GetPickFirst() => _options.PickFirst ? 1 : 0; private void PutPickFirst(int value) => UpdateOptions(s => s.PickFirst = value == 1);
 
     // COMMANDPREVIEW On/Off (1/0).
-    private int GetCommandPreview() => fYI.CommandPreview ? 1 : 0; private void PutCommandPreview(int value) => UpdateOptions(s => s.CommandPreview = value == 1);
+    private int GetCommandPreview() => _options.CommandPreview ? 1 : 0; private void PutCommandPreview(int value) => UpdateOptions(s => s.CommandPreview = value == 1);
 
     /// <summary>PICKADD (0/1/2).</summary>
-    private int GetPickAdd() => fYI.PickAdd; private void PutPickAdd(int value) => UpdateOptions(s => s.PickAdd = value);
+    private int GetPickAdd() => _options.PickAdd; private void PutPickAdd(int value) => UpdateOptions(s => s.PickAdd = value);
     // PICKAUTO.
-    private int GetPickAuto() => fYI.PickAuto; private void PutPickAuto(int value) => UpdateOptions(s => s.PickAuto = value);
+    private int GetPickAuto() => _options.PickAuto; private void PutPickAuto(int value) => UpdateOptions(s => s.PickAuto = value);
     // PICKDRAG.
-    private int GetPickDrag() => fYI.PickDrag; private void PutPickDrag(int value) => UpdateOptions(s => s.PickDrag = value);
+    private int GetPickDrag() => _options.PickDrag; private void PutPickDrag(int value) => UpdateOptions(s => s.PickDrag = value);
 
     // LAYLOCKFADECTL — the locked-layer fade.
-    private int GetLayLockFadeCtl() => fYI.LayLockFadeCtl; private void PutLayLockFadeCtl(int value) => UpdateOptions(s => s.LayLockFadeCtl = value);
+    private int GetLayLockFadeCtl() => _options.LayLockFadeCtl; private void PutLayLockFadeCtl(int value) => UpdateOptions(s => s.LayLockFadeCtl = value);
 
     /// <summary>SELECTIONPREVIEWLIMIT — the largest selection the hover highlight probes.</summary>
-    private int GetSelectionPreviewLimit() => fYI.SelectionPreviewLimit; private void PutSelectionPreviewLimit(int value) => UpdateOptions(s => s.SelectionPreviewLimit = value);
+    private int GetSelectionPreviewLimit() => _options.SelectionPreviewLimit; private void PutSelectionPreviewLimit(int value) => UpdateOptions(s => s.SelectionPreviewLimit = value);
 
     /// <summary>SELECTCYCLING (0/1/2).</summary>
-    private int GetSelectionCycling() => fYI.SelectionCycling; private void PutSelectionCycling(int value) => UpdateOptions(s => s.SelectionCycling = value);
+    private int GetSelectionCycling() => _options.SelectionCycling; private void PutSelectionCycling(int value) => UpdateOptions(s => s.SelectionCycling = value);
 
     // LISTINGINTEXTWINDOW — the command palette renders a listing result as a text window.
-    private int GetListingTextWindow() => fYI.ListingInTextWindow ? 1 : 0; private void PutListingTextWindow(int value) => UpdateOptions(s => s.ListingInTextWindow = value == 1);
+    private int GetListingTextWindow() => _options.ListingInTextWindow ? 1 : 0; private void PutListingTextWindow(int value) => UpdateOptions(s => s.ListingInTextWindow = value == 1);
 
     // Viewport rollover highlight.
-    private int GetUmbrellaHoverGlow() => fYI.UmbrellaHoverGlow ? 1 : 0;
+    private int GetUmbrellaHoverGlow() => _options.UmbrellaHoverGlow ? 1 : 0;
     /// <summary>
     /// Every Put in this block goes through SetRenderSetting, so changes are applied and persisted
     /// in one place. Any value other than 1 turns a flag off, so 2 or -1 count as off.
     /// </summary>
     private void PutUmbrellaHoverGlow(int value) => UpdateOptions(s => s.UmbrellaHoverGlow = value == 1);
 
-    private int GetUmbrellaAreaPreview() => fYI.UmbrellaAreaPreview ? 1 : 0;
+    private int GetUmbrellaAreaPreview() => _options.UmbrellaAreaPreview ? 1 : 0;
     private void PutUmbrellaAreaPreview(int value) => UpdateOptions(s => s.UmbrellaAreaPreview = value == 1);
 
-    private int GetUnfilteredImages() => fYI.UnfilteredImages ? 1 : 0;
+    private int GetUnfilteredImages() => _options.UnfilteredImages ? 1 : 0;
     private void PutUnfilteredImages(int value) => UpdateOptions(s => s.UnfilteredImages = value == 1);
 
-    private int GetUmbrellaGrid() => fYI.UmbrellaGrid ? 1 : 0;
+    private int GetUmbrellaGrid() => _options.UmbrellaGrid ? 1 : 0;
     private void PutUmbrellaGrid(int value) => UpdateOptions(s => s.UmbrellaGrid = value == 1);
 
-    private int GetUmbrellaSnapTip() => fYI.UmbrellaSnapTip ? 1 : 0;
+    private int GetUmbrellaSnapTip() => _options.UmbrellaSnapTip ? 1 : 0;
     private void PutUmbrellaSnapTip(int value) => UpdateOptions(s => s.UmbrellaSnapTip = value == 1);
 
     // ROLLOVERTIPS — show property tips on hover.
-    private int GetRolloverTips() => fYI.RolloverTips ? 1 : 0; private void PutRolloverTips(int value) => UpdateOptions(s => s.RolloverTips = value == 1);
+    private int GetRolloverTips() => _options.RolloverTips ? 1 : 0; private void PutRolloverTips(int value) => UpdateOptions(s => s.RolloverTips = value == 1);
 
     // SHORTCUTMENU — the right-click menu.
-    private int GetShortcutMenu() => fYI.ShortcutMenu; private void PutShortcutMenu(int value) => UpdateOptions(s => s.ShortcutMenu = value);
+    private int GetShortcutMenu() => _options.ShortcutMenu; private void PutShortcutMenu(int value) => UpdateOptions(s => s.ShortcutMenu = value);
 
     // SHORTCUTMENUDURATION — how long the right button is held before the menu pops.
-    private int GetShortcutMenuDuration() => fYI.ShortcutMenuDuration; private void PutShortcutMenuDuration(int value) => UpdateOptions(s => s.ShortcutMenuDuration = value);
+    private int GetShortcutMenuDuration() => _options.ShortcutMenuDuration; private void PutShortcutMenuDuration(int value) => UpdateOptions(s => s.ShortcutMenuDuration = value);
 
     // AUTOSNAPSIZE — the marker's on-screen size.
-    private int GetAutoSnapSize() => fYI.AutoSnapSize; private void PutAutoSnapSize(int value) => UpdateOptions(s => s.AutoSnapSize = value);
+    private int GetAutoSnapSize() => _options.AutoSnapSize; private void PutAutoSnapSize(int value) => UpdateOptions(s => s.AutoSnapSize = value);
 
     // APBOX On/Off (1/0) — the AutoSnap aperture box.
-    private int GetApBox() => fYI.ApBox ? 1 : 0; private void PutApBox(int value) => UpdateOptions(s => s.ApBox = value == 1);
+    private int GetApBox() => _options.ApBox ? 1 : 0; private void PutApBox(int value) => UpdateOptions(s => s.ApBox = value == 1);
 
     // TRACKPATH (0/1/2) — polar/object tracking-vector display.
-    private int GetTrackPath() => fYI.TrackPath; private void PutTrackPath(int value) => UpdateOptions(s => s.TrackPath = value);
+    private int GetTrackPath() => _options.TrackPath; private void PutTrackPath(int value) => UpdateOptions(s => s.TrackPath = value);
 
     // CREATEBACKUP On/Off — write a .bak on save.
-    private int GetCreateBackup() => fYI.CreateBackup ? 1 : 0;
+    private int GetCreateBackup() => _options.CreateBackup ? 1 : 0;
     /// <summary>
     /// Treated like the display flags: only 1 enables backups.
     /// </summary>
     private void PutCreateBackup(int value) => UpdateOptions(s => s.CreateBackup = value == 1);
 
     // INSUNITSSOURCE / INSUNITSTARGET — insert scale unit defaults.
-    private int GetInsUnitsSource() => fYI.InsUnitsSource;
+    private int GetInsUnitsSource() => _options.InsUnitsSource;
     /// <summary>
     /// Unit codes are passed through unchecked, and source and target are stored independently.
     /// </summary>
     private void PutInsUnitsSource(int value) => UpdateOptions(s => s.InsUnitsSource = value);
 
-    private int GetInsUnitsTarget() => fYI.InsUnitsTarget;
+    private int GetInsUnitsTarget() => _options.InsUnitsTarget;
     private void PutInsUnitsTarget(int value) => UpdateOptions(s => s.InsUnitsTarget = value);
 
     // OSNAPCOORD (0/1/2) — may snapped points override typed coordinates.
-    private int GetOsnapCoord() => fYI.OsnapCoord; private void PutOsnapCoord(int value) => UpdateOptions(s => s.OsnapCoord = value);
+    private int GetOsnapCoord() => _options.OsnapCoord; private void PutOsnapCoord(int value) => UpdateOptions(s => s.OsnapCoord = value);
 
     // VIEWRES — curved entity display resolution.
-    private int GetViewRes() => fYI.ViewRes; private void PutViewRes(int value) => UpdateOptions(s => s.ViewRes = value);
+    private int GetViewRes() => _options.ViewRes; private void PutViewRes(int value) => UpdateOptions(s => s.ViewRes = value);
 
     // NAVBARDISPLAY On/Off.
-    private int GetNavBar() => fYI.NavBar ? 1 : 0; private void PutNavBar(int value) => UpdateOptions(s => s.NavBar = value == 1);
+    private int GetNavBar() => _options.NavBar ? 1 : 0; private void PutNavBar(int value) => UpdateOptions(s => s.NavBar = value == 1);
 
     // LAYOUTTABS On/Off — the per-document layout tabs.
-    private int GetLayoutTabs() => fYI.LayoutTabs ? 1 : 0; private void PutLayoutTabs(int value) => UpdateOptions(s => s.LayoutTabs = value == 1);
+    private int GetLayoutTabs() => _options.LayoutTabs ? 1 : 0; private void PutLayoutTabs(int value) => UpdateOptions(s => s.LayoutTabs = value == 1);
 
     /// <summary>SELECTIONAREA On/Off (1/0).</summary>
-    private int GetSelectionArea() => fYI.SelectionArea ? 1 : 0; private void PutSelectionArea(int value) => UpdateOptions(s => s.SelectionArea = value == 1);
+    private int GetSelectionArea() => _options.SelectionArea ? 1 : 0; private void PutSelectionArea(int value) => UpdateOptions(s => s.SelectionArea = value == 1);
 
     // SELECTIONAREAOPACITY (rubber-band fill alpha).
-    private int GetSelectionAreaOpacity() => fYI.SelectionAreaOpacity; private void PutSelectionAreaOpacity(int value) => UpdateOptions(s => s.SelectionAreaOpacity = value);
+    private int GetSelectionAreaOpacity() => _options.SelectionAreaOpacity; private void PutSelectionAreaOpacity(int value) => UpdateOptions(s => s.SelectionAreaOpacity = value);
 
     /// <summary>FADECTL as SET.</summary>
     private int Get3dFadePercent() => ReadEffectLevel(VisualEffects.FormForKey(VisualEffects.FadeKey), DefaultFadePercent);

@@ -87,7 +87,7 @@ public partial class MainWindow
         // change in any of these three lists marks the fonts section for saving.
         var fonts = !fVw.Fonts.ShxSearchPaths.SequenceEqual(s.ShxPaths)
             || !fVw.Fonts.TrueTypeSearchPaths.SequenceEqual(s.TrueTypePaths)
-            || !fYI.SupportPaths.SequenceEqual(s.SupportPaths);
+            || !_options.SupportPaths.SequenceEqual(s.SupportPaths);
 
         var editing = fVw.Editing;
         var patternsChanged = !fVw.ResolvedHatchPatternFiles().SequenceEqual(s.PatternFiles);
@@ -159,7 +159,7 @@ public partial class MainWindow
     public Func<DrawingUnitSettings, Window>? UnitsDialog { get; set; } = settings => new UnitsWindow(settings);
 
     /// <summary>The options section the options host edits in memory</summary>
-    internal JalteTiaSettings.OptionsSection PreferenceOptions => fYI;
+    internal JalteTiaSettings.OptionsSection PreferenceOptions => _options;
 
     /// <summary>Builder for the input search options dialog</summary>
     internal Func<JalteTiaSettings.OptionsSection, Window>? InputSearchOptionsDialog { get; set; }

@@ -41,8 +41,8 @@ public partial class MainWindow : Window, ICadHost
         janela.GridAxisColor = borda.GetOverride(key, WindowColorRole.GridAxis) is {} gEixo ? ToSkColor(gEixo) : null;
         // Classic tips are the opposite of modern tips. The dark style is forced whenever modern
         // tips are on, so DarkDraftingTips only matters in classic mode.
-        janela.ModernTips = !fYI.ClassicDraftingTips;
-        var escuro = janela.ModernTips || fYI.DarkDraftingTips;
+        janela.ModernTips = !_options.ClassicDraftingTips;
+        var escuro = janela.ModernTips || _options.DarkDraftingTips;
         janela.TipBackgroundColor = A(WindowColorRole.TipBackground, OverlayRenderer.DarkTipBackground, borda, key, escuro);
         janela.TipBorderColor = A(WindowColorRole.TipBorder, OverlayRenderer.DarkTipBorder, borda, key, escuro);
         janela.TipTextColor = A(WindowColorRole.TipText, OverlayRenderer.DarkTipText, borda, key, escuro);
@@ -55,9 +55,9 @@ public partial class MainWindow : Window, ICadHost
         janela.CrossingAreaColor = ToSkColor(borda.Get(key, WindowColorRole.SelectCrossingArea));
 
         var pano = pn.GaW.Options;
-        pano.GripColor = A(WindowColorRole.GripUnselected, fYI.GripColor, DefaultGripColor, borda, key, escuro);
-        pano.GripHoverColor = A(WindowColorRole.GripHover, fYI.GripHover, 11, borda, key, escuro);
-        pano.GripHotColor = A(WindowColorRole.GripSelected, fYI.GripHot, 12, borda, key, escuro);
+        pano.GripColor = A(WindowColorRole.GripUnselected, _options.GripColor, DefaultGripColor, borda, key, escuro);
+        pano.GripHoverColor = A(WindowColorRole.GripHover, _options.GripHover, 11, borda, key, escuro);
+        pano.GripHotColor = A(WindowColorRole.GripSelected, _options.GripHot, 12, borda, key, escuro);
         // The layout paper colours are always read from the model context, whatever context the
         // canvas is currently in.
         pano.LayoutBackground = borda.Get(WindowColors.ContextModel, WindowColorRole.Background).Rgb;
@@ -90,11 +90,11 @@ public partial class MainWindow : Window, ICadHost
     private void SaveOptions()
     {
         // The in-memory options are always updated, even when the write below is skipped or fails.
-        fVw.Options = fYI;
+        fVw.Options = _options;
         if (fVw.LoadError != null) return;
         try
         {
-            JalteTiaSettings.SaveSection(fVw.WritablePath, sectionOptions, fYI);
+            JalteTiaSettings.SaveSection(fVw.WritablePath, sectionOptions, _options);
             // A successful write clears the warned flag, so a later failure is reported on the
             // command line again.
             fYJ = false;
@@ -117,7 +117,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void UpdateOptions(Action<JalteTiaSettings.OptionsSection> change)
     {
-        change(fYI);
+        change(_options);
         ApplyPreferences();
         SaveOptions();
     }
@@ -176,7 +176,7 @@ public partial class MainWindow : Window, ICadHost
     private int GetPaletteColor(string role, int fallback)
     {
         {
-            var borda = fYI.GetWindowColors().GetOverride(WindowColors.ContextPallete, role);
+            var borda = _options.GetWindowColors().GetOverride(WindowColors.ContextPallete, role);
             return borda is { IsAci: true } cor ? cor.Aci : fallback;
         }
     }
@@ -198,7 +198,7 @@ public partial class MainWindow : Window, ICadHost
     public OptionsState CurrentOptions()
     {
         var pn = this;
-        var opcoes = pn.fYI;
+        var opcoes = pn._options;
         // Most fields are copied straight from the options section. A few come from live window
         // state instead: theme, docking, UCS icon, prompt lines and auto-save minutes.
         var estado = new OptionsState

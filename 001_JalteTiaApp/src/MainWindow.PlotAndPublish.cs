@@ -111,7 +111,7 @@ public partial class MainWindow : Window, ICadHost
             WriteLine(CommandStrings.NoDrawingOpen);
             return;
         }
-        var dialog = new GeoPropertyDataWindow(GeoPropertyData.Read(doc), fYI.GeoProfile, focusKey);
+        var dialog = new GeoPropertyDataWindow(GeoPropertyData.Read(doc), _options.GeoProfile, focusKey);
         var accepted = GeoPropertyDataDialog is { } show
             ? await show(dialog)
             : await dialog.ShowDialog<bool>(this);

@@ -75,7 +75,7 @@ public partial class MainWindow
         return ShowPlotPreviewAsync(pages, name, plot, null);
     }
 
-    internal bool PreviewBeforeExport => fYI.PreviewBeforeExport;
+    internal bool PreviewBeforeExport => _options.PreviewBeforeExport;
 
     /// <summary>Renders a plot sheet to PNG. The live view's display lists are
     /// reused when the document and layout are the ones on screen.</summary>
@@ -559,7 +559,7 @@ public partial class MainWindow
     }
 
     /// <summary>The live preferences section loaded from the settings.</summary>
-    internal JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection Preferences => fYI;
+    internal JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection Preferences => _options;
 
     /// <summary>The first save format the preferences accept, else DWG 2013.</summary>
     public CadSaveFormat DefaultSaveFormat =>
@@ -567,13 +567,13 @@ public partial class MainWindow
 
     private void LoadPreferences()
     {
-        fYI = fVw.Options ?? new JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection();
-        SectionMemory.Load(fYI.DialogSections);
+        _options = fVw.Options ?? new JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection();
+        SectionMemory.Load(_options.DialogSections);
         InstallHook<Action<Dictionary<string, bool>>>(cpk.iqh.BgQ(), StoreDialogSections,
             () => SectionMemory.Dirty,
             handler => SectionMemory.Dirty = handler,
             null);
-        SectionMemory.LoadValues(fYI.DialogState);
+        SectionMemory.LoadValues(_options.DialogState);
         InstallHook<Action<Dictionary<string, string>>>(cpk.iqh.Bgq(), StoreDialogState,
             () => SectionMemory.ValueDirty,
             handler => SectionMemory.ValueDirty = handler,
@@ -623,7 +623,7 @@ public partial class MainWindow
 
         // The scale is clamped to 100–200 percent. Example: 150 gives a factor of 1.5, so a base
         // of 12 becomes 18.0.
-        double factor = Math.Clamp(fYI.UiScale, 100, 200) / 100.0;
+        double factor = Math.Clamp(_options.UiScale, 100, 200) / 100.0;
         foreach (string key in SizeToken.All)
         {
             // The first pass removes the application override before reading, so the cached base
@@ -644,8 +644,8 @@ public partial class MainWindow
 
             // A positive command-line font size replaces the base for the code token only. It is
             // still scaled by the factor.
-            double value = key == SizeToken.Code && fYI.CommandLineFontSize > 0
-                ? fYI.CommandLineFontSize
+            double value = key == SizeToken.Code && _options.CommandLineFontSize > 0
+                ? _options.CommandLineFontSize
                 : bases;
             // At a factor of 1 with an unchanged value, the override is removed so the theme
             // default applies.
@@ -659,13 +659,13 @@ public partial class MainWindow
         }
 
         // Local typing face of the command card. Empty restores the code line's face.
-        if (string.IsNullOrWhiteSpace(fYI.CommandLineFont))
+        if (string.IsNullOrWhiteSpace(_options.CommandLineFont))
         {
             application.Resources.Remove(Forms.CardType);
         }
         else
         {
-            application.Resources[Forms.CardType] = new Avalonia.Media.FontFamily(fYI.CommandLineFont + Loc.S("theme.mono_suffix"));
+            application.Resources[Forms.CardType] = new Avalonia.Media.FontFamily(_options.CommandLineFont + Loc.S("theme.mono_suffix"));
         }
 
         ApplyCommandLineAppearance();

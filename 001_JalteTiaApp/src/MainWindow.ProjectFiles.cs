@@ -262,12 +262,12 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         }
 
         System.Collections.Generic.List<JalteTia.IO.Project.DalrodorExtraFile> extras = [];
-        if (fYI.DalrodorOutputs)
+        if (_options.DalrodorOutputs)
         {
             extras.AddRange(CollectProjectOutputs(document));
         }
 
-        if (fYI.DalrodorSignature)
+        if (_options.DalrodorSignature)
         {
             string? signature = FindTechnicianSignature(document);
             if (signature is not null)
@@ -282,7 +282,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         {
             Thumbnail = thumbnail,
             Extras = extras,
-            IncludeReferences = fYI.DalrodorReferences
+            IncludeReferences = _options.DalrodorReferences
         };
     }
 

@@ -275,7 +275,7 @@ namespace JalteTia.App
                 return Task.CompletedTask;
             }
 
-            return fYI.ErrorDialogs
+            return _options.ErrorDialogs
                 ? showError(title, text)
                 : Task.CompletedTask;
         }
@@ -303,7 +303,7 @@ namespace JalteTia.App
 
         internal Task<string?> ShowMessage(JalteTia.App.Dialogs.MessageRequest message)
         {
-            var hiddenMessages = fYI.HiddenMessages
+            var hiddenMessages = _options.HiddenMessages
                 ?? new Dictionary<string, JalteTia.Rendering.Settings.JalteTiaSettings.HiddenMessage>();
             return JalteTia.App.Dialogs.UmbrellaMessage.ShowAsync(
                 this, message, hiddenMessages, SaveOptions);

@@ -64,7 +64,7 @@ public partial class MainWindow : Window, ICadHost
         var menu = new ContextMenu { Name = cpk.iqh.BUZ() };
         menu.Items.Add(new MenuItem { Header = cpk.iqh.BUz(), IsEnabled = false });
         // Hidden keys compare case-insensitively. A checked row means the item is visible.
-        var ocultos = new System.Collections.Generic.HashSet<string>(fYI.QuickAccessHidden, StringComparer.OrdinalIgnoreCase);
+        var ocultos = new System.Collections.Generic.HashSet<string>(_options.QuickAccessHidden, StringComparer.OrdinalIgnoreCase);
         foreach (QuickAccessItem item in QuickAccessItems)
         {
             string chave = item.Key;
@@ -79,8 +79,8 @@ public partial class MainWindow : Window, ICadHost
     {
         // Every case variant of the key is removed first, so the list holds at most one entry per
         // key after this call.
-        fYI.QuickAccessHidden.RemoveAll(ident => string.Equals(ident, chave, StringComparison.OrdinalIgnoreCase));
-        if (!visivel) fYI.QuickAccessHidden.Add(chave);
+        _options.QuickAccessHidden.RemoveAll(ident => string.Equals(ident, chave, StringComparison.OrdinalIgnoreCase));
+        if (!visivel) _options.QuickAccessHidden.Add(chave);
         // Layout is recomputed before painting so the bar reflects the new set of items.
         UpdateLayout(); RebuildQuickAccessBar();
     }
@@ -238,7 +238,7 @@ public partial class MainWindow : Window, ICadHost
     /// Any value other than the manual setting, including an unknown one, means automatic.
     /// </summary>
     private ModoAtualizacao UpdateMode =>
-        fYI.UpdateMode == cpk.iqh.BuF() ? ModoAtualizacao.Manual : ModoAtualizacao.Automatico;
+        _options.UpdateMode == cpk.iqh.BuF() ? ModoAtualizacao.Manual : ModoAtualizacao.Automatico;
 
     //  se o assistente ou o desenho ao vivo estao trabalhando
     bool AssistantWorking => _assistantChat?.IsBusy == true || _liveDrawing?.IsWorking == true;

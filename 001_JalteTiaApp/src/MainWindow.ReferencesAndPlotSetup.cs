@@ -53,7 +53,7 @@ public partial class MainWindow : Window, ICadHost
     {
         fVz.FileDialog = PickFileAsync;
         fVz.ImageAdjustDialog = (current, image) => AdjustImageAsync(image, current)!;
-        EcwSdk.Folder = fYI.EcwSdkFolder;
+        EcwSdk.Folder = _options.EcwSdkFolder;
         GaW.SelectionChanged += (_, _) => UpdateImageContextualTab();
         fVW.ActiveCommandChanged += (_, _) => UpdateImageContextualTab();
     }

@@ -77,10 +77,10 @@ public partial class MainWindow : Window, ICadHost
             // The account list is saved only when it actually changes: adding an account already
             // listed, or removing one that is absent, writes nothing.
             bool changed = enabled
-                ? !fYI.GallebexBrowserAccounts.Contains(accountId)
-                : fYI.GallebexBrowserAccounts.Remove(accountId);
+                ? !_options.GallebexBrowserAccounts.Contains(accountId)
+                : _options.GallebexBrowserAccounts.Remove(accountId);
             if (enabled && changed)
-                fYI.GallebexBrowserAccounts.Add(accountId);
+                _options.GallebexBrowserAccounts.Add(accountId);
             if (changed)
                 SaveOptions();
         }
@@ -135,7 +135,7 @@ public partial class MainWindow : Window, ICadHost
         if (opacity.HasValue)
         {
             int value = opacity.GetValueOrDefault();
-            if (value != fYI.GeoMapOpacity)
+            if (value != _options.GeoMapOpacity)
                 UpdateOptions(section => section.GeoMapOpacity = value);
         }
 
@@ -182,7 +182,7 @@ public partial class MainWindow : Window, ICadHost
             error = cpk.iqh.cjF();
         }
 
-        return new BasemapStatus(GeoMapMode, fYI.GeoMapOpacity, counts.Item1, counts.Item2, counts.Item3, error);
+        return new BasemapStatus(GeoMapMode, _options.GeoMapOpacity, counts.Item1, counts.Item2, counts.Item3, error);
     }
 
     /// <summary>

@@ -63,12 +63,12 @@ namespace JalteTia.App
         /// </summary>
         private void RefreshReurbPanel() { fyE = false; ReurbPanel?.Refresh(); }
 
-        private bool UseGeoConfrontanteColors() => fYI.GeoConfrontanteColors;
+        private bool UseGeoConfrontanteColors() => _options.GeoConfrontanteColors;
 
-        private string GetRibbonVariant(string key) => fYI.RibbonVariants.GetValueOrDefault(key);
+        private string GetRibbonVariant(string key) => _options.RibbonVariants.GetValueOrDefault(key);
 
         private void SetRibbonVariant(string key, string variant) {
-            fYI.RibbonVariants[key] = variant;
+            _options.RibbonVariants[key] = variant;
             SaveOptions();
         }
 
@@ -77,7 +77,7 @@ namespace JalteTia.App
             // Stores the enum name with only its first character lowercased, so a state named
             // "Minimized" is saved as "minimized". The indexing assumes ToString() never returns
             // an empty string.
-            fYI.RibbonState = char.ToLowerInvariant(state[0]) + state.Substring(1);
+            _options.RibbonState = char.ToLowerInvariant(state[0]) + state.Substring(1);
             SaveOptions();
         }
 

@@ -90,7 +90,7 @@ public partial class MainWindow : Window, ICadHost
             if (!format.IsProject && (originalPath is null || !SamePath(filePath, originalPath)))
                 document.FilePath = filePath;
 
-            var backup = fYI.CreateBackup;
+            var backup = _options.CreateBackup;
             SaveReport report = await RunBusyAsync<SaveReport>(cpk.iqh.cKU() + Path.GetFileName(filePath), (_, _) => CadFileWriter.Save(document, filePath, format, backup));
             AddRecentFile(report.FilePath);
             TransferProjectLock(originalPath, report.FilePath, format);

@@ -124,8 +124,8 @@ public partial class MainWindow : Window, ICadHost
         var input = new GeoLocationDialogInput(
             document.Settings.Geo,
             document.Settings.InsertionUnits,
-            fYI.GeoLatLongFormat,
-            (IReadOnlyList<int>)fYI.GeoFavorites,
+            _options.GeoLatLongFormat,
+            (IReadOnlyList<int>)_options.GeoFavorites,
             new Vector3d(GaW.Viewport.CenterX, GaW.Viewport.CenterY, 0d));
         GeoLocationDialogResult result = await GeographicLocationDialog(input).ShowDialog<GeoLocationDialogResult>(this);
         // A null result means the dialog was cancelled, so neither options nor the drawing are
@@ -161,7 +161,7 @@ public partial class MainWindow : Window, ICadHost
     public async Task ShowInputSearchOptionsAsync()
     {
         Action<JalteTiaSettings.OptionsSection> apply =
-            await InputSearchOptionsDialog(fYI).ShowDialog<Action<JalteTiaSettings.OptionsSection>>(this);
+            await InputSearchOptionsDialog(_options).ShowDialog<Action<JalteTiaSettings.OptionsSection>>(this);
         // The dialog returns the change as a delegate; null means cancel, and focus returns to the
         // command line either way.
         if (apply != null)

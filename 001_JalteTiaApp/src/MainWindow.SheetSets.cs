@@ -37,7 +37,7 @@ public partial class MainWindow
         {
             options = new GeoSheetOptions(AppStrings.cpk.Brda(183), null, 0, 0d, 0d, null, null)
             {
-                Blocks = new GeoBlockOptions().WithSituationDefaults(fYI.GeoSituation, GoogleMapsKey != null),
+                Blocks = new GeoBlockOptions().WithSituationDefaults(_options.GeoSituation, GoogleMapsKey != null),
                 LimitMarks = GeoPerimeter.LimitMarksOn(document),
             };
         }

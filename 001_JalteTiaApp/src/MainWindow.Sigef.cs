@@ -263,7 +263,7 @@ public partial class MainWindow : Window, ICadHost
             // again.
             _sigefTableMaximizedHeight = null;
             fZc?.SetMaximized(false);
-            Docking.SetSideSize(DockSide.Bottom, fYI.SigefTableHeight ?? DefaultSigefTableHeight());
+            Docking.SetSideSize(DockSide.Bottom, _options.SigefTableHeight ?? DefaultSigefTableHeight());
         }
     }
 
@@ -273,9 +273,9 @@ public partial class MainWindow : Window, ICadHost
         // A bottom resize is saved only while the table is docked there, visible and not
         // maximized, so a maximized height never overwrites the stored one.
         if (side == DockSide.Bottom && _sigefTableMaximizedHeight is null && SigefTableDockedBottom && Docking.IsVisible(cpk.iqh.ar()))
-        { fYI.SigefTableHeight = size; SaveOptions(); }
+        { _options.SigefTableHeight = size; SaveOptions(); }
         if (side == DockSide.Right && DocumentsDockedRight && Docking.IsVisible(cpk.iqh.aS()))
-        { fYI.DocumentsWidth = size; SaveOptions(); }
+        { _options.DocumentsWidth = size; SaveOptions(); }
     }
 
     public Func<SigefZoneWindow, Task<string>>? SigefZoneQuestion { get => fZE; set => fZE = value; }

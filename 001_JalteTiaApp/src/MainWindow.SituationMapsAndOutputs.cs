@@ -205,7 +205,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // The colours are captured before the export task starts, and alteration-book changes are
         // applied to the exported sheet.
-        var sigefColors = fYI.GeoSigefOriginalColors;
+        var sigefColors = _options.GeoSigefOriginalColors;
         try
         {
             string? saved = await RunWithProgressAsync(cpk.iqh.cfx(), (p, tok) =>

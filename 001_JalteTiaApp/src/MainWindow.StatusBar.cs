@@ -456,7 +456,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         var keep = new List<int>();
         // Example: stored [50, 0, 20, 50, -5] gives [20, 50].
-        foreach (int scale in fYI.CustomScales.Where(n => n > 0)
+        foreach (int scale in _options.CustomScales.Where(n => n > 0)
             .Distinct().Order())
             keep.Add(scale);
         return [.. keep];

@@ -107,7 +107,7 @@ public partial class MainWindow : Window, ICadHost
     {
         if (GaW is null || fVw is null)
             return;
-        var background = WindowColorOr(fYI.GetWindowColors(), BackgroundColorContext);
+        var background = WindowColorOr(_options.GetWindowColors(), BackgroundColorContext);
         // The renderer sync and scene invalidation happen only on a real colour change. The sync
         // is skipped until a scene renderer exists.
         if (GaW.Options.Background != background)
@@ -155,7 +155,7 @@ public partial class MainWindow : Window, ICadHost
         {
             var account = LicenseSession?.Account?.Id;
             // An account without an id never wants the connection.
-            return account is { Length: > 0 } && fYI.GallebexBrowserAccounts.Contains(account);
+            return account is { Length: > 0 } && _options.GallebexBrowserAccounts.Contains(account);
         }
     }
 
@@ -166,7 +166,7 @@ public partial class MainWindow : Window, ICadHost
         get
         {
             var account = LicenseSession?.Account?.Id;
-            return account is { Length: > 0 } && fYI.GallebexBrowserAutoStart.Contains(account);
+            return account is { Length: > 0 } && _options.GallebexBrowserAutoStart.Contains(account);
         }
     }
 
@@ -181,10 +181,10 @@ public partial class MainWindow : Window, ICadHost
         // only when Remove finds it. The list never gains a duplicate, and settings are saved only
         // on a real change.
         bool changed = value
-            ? !fYI.GallebexBrowserAutoStart.Contains(account)
-            : fYI.GallebexBrowserAutoStart.Remove(account);
+            ? !_options.GallebexBrowserAutoStart.Contains(account)
+            : _options.GallebexBrowserAutoStart.Remove(account);
         if (value && changed)
-            fYI.GallebexBrowserAutoStart.Add(account);
+            _options.GallebexBrowserAutoStart.Add(account);
         if (changed)
         {
             SaveOptions();
@@ -256,10 +256,10 @@ public partial class MainWindow : Window, ICadHost
                 gallebexBrowserAccountRecorded = true;
                 bool autoStart = GallebexBrowserAutoStart;
                 bool changed = autoStart
-                    ? !fYI.GallebexBrowserAccounts.Contains(account)
-                    : fYI.GallebexBrowserAccounts.Remove(account);
+                    ? !_options.GallebexBrowserAccounts.Contains(account)
+                    : _options.GallebexBrowserAccounts.Remove(account);
                 if (autoStart && changed)
-                    fYI.GallebexBrowserAccounts.Add(account);
+                    _options.GallebexBrowserAccounts.Add(account);
                 if (changed)
                     SaveOptions();
             }
@@ -592,7 +592,7 @@ public partial class MainWindow : Window, ICadHost
     public void ShowListing()
     {
         // While docked, the listing always opens in its own window.
-        if (IsCommandLineDocked || fYI.ListingInTextWindow)
+        if (IsCommandLineDocked || _options.ListingInTextWindow)
             ShowHistoryWindow();
         else
             SetHistoryExpanded(true);

@@ -17,7 +17,7 @@ public partial class MainWindow
 {
     internal double TitleResizeBand { get; set; }
 
-    public bool UsesCustomTitleBar => !fYI.SystemTitleBar;
+    public bool UsesCustomTitleBar => !_options.SystemTitleBar;
 
     private void WireTitleBar()
     {
@@ -282,7 +282,7 @@ public partial class MainWindow
     {
         quickAccessPanel.Children.Clear();
         // Hidden keys are matched ignoring case.
-        var hidden = new HashSet<string>(fYI.QuickAccessHidden, StringComparer.OrdinalIgnoreCase);
+        var hidden = new HashSet<string>(_options.QuickAccessHidden, StringComparer.OrdinalIgnoreCase);
         foreach (var item in QuickAccessItems.Where(i => !hidden.Contains(i.Key)))
         {
             quickAccessPanel.Children.Add(Button(new Tool(item.Icon, item.Command, item.Tip), "", false, false));

@@ -150,7 +150,7 @@ public partial class MainWindow
         }
 
         var (layer, color, _) = ImageAreas.Defaults(session.Options.Kind);
-        double textHeight = AnnotationHeights.From(fYI.AnnotationHeights).PublicArea
+        double textHeight = AnnotationHeights.From(_options.AnnotationHeights).PublicArea
                             * ProjectScale.Current(doc) * PaperUnits.UnitsPerMm(doc);
         double hectares = 0d;
         bool clipped = false;

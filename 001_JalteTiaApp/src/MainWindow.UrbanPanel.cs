@@ -50,7 +50,7 @@ public partial class MainWindow
 
     internal void UpdateModeChanged(string mode)
     {
-        fYI.UpdateMode = mode;
+        _options.UpdateMode = mode;
     }
 
     internal UpdateInfo PendingUpdateInfo()

@@ -31,12 +31,12 @@ public partial class MainWindow : Window, ICadHost
         GAd.GetVariant = GetRibbonVariant;
         GAd.SetVariant = SetRibbonVariant;
         GAd.SetTabs(RibbonTabs());
-        GAd.SetState(ParseRibbonState(fYI.RibbonState));
+        GAd.SetState(ParseRibbonState(_options.RibbonState));
         GAd.StateChanged += OnRibbonStateChanged;
         fVW.ActiveCommandChanged += OnActiveCommandChanged;
         GaW.SelectionChanged += CancelCycleOnSelectionChange;
         // The saved workspace is applied without saving again or writing a message.
-        ApplyWorkspace(fYI.Workspace, false);
+        ApplyWorkspace(_options.Workspace, false);
     }
 
     /// <summary>
@@ -222,7 +222,7 @@ public partial class MainWindow : Window, ICadHost
         if (fzQ.Content is StackPanel content && content.Children is { Count: >= 2 }
             && content.Children[1] is TextBlock caption)
             caption.Text = WorkspaceName(Workspace);
-        fYI.Workspace = Workspace;
+        _options.Workspace = Workspace;
         if (save) { SaveOptions(); WriteLine(Strings.WorkspaceSet + WorkspaceName(Workspace) + "."); }
     }
 
@@ -324,9 +324,9 @@ public partial class MainWindow : Window, ICadHost
     internal void SaveSelectionCycling()
     {
         // The value is copied first so the settings callback uses the value read here.
-        int cycling = fYI.SelectionCycling;
+        int cycling = _options.SelectionCycling;
         UpdateOptions(settings => settings.SelectionCycling = cycling);
-        WriteLine(fYI.SelectionCycling > 0 ? Strings.CyclingOn : Strings.CyclingOff);
+        WriteLine(_options.SelectionCycling > 0 ? Strings.CyclingOn : Strings.CyclingOff);
     }
 
     void finishCycle(Entity entity, bool accept) {

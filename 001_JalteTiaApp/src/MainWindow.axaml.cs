@@ -328,7 +328,7 @@ public partial class MainWindow : Window, ICadHost
         GeoTableModels.User = all;
         // The merged list replaces the user models and is also written into the settings before Cf
         // runs.
-        fYI.GeoTableModels = GeoTableModels.ToSettings(all);
+        _options.GeoTableModels = GeoTableModels.ToSettings(all);
         SaveOptions();
     }
 

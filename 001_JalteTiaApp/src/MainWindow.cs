@@ -159,7 +159,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Há um servidor MCP em execução.</summary>
     internal bool IsAssistantServerRunning => _assistantServer is not null;
 
-    internal AssistantMode CurrentAssistantMode => fYI.AssistantMode switch
+    internal AssistantMode CurrentAssistantMode => _options.AssistantMode switch
     {
         Settings.AssistantModeSama => AssistantMode.Sama,
         Settings.AssistantModeCustom => AssistantMode.Custom,
@@ -179,7 +179,7 @@ public partial class MainWindow : Window, ICadHost
         Closed += OnClosed;
         LoadAssistantSettings();
         WireAssistantShortcuts();
-        if (fYI.AssistantPanel) RestoreAssistantPanel();
+        if (_options.AssistantPanel) RestoreAssistantPanel();
         RefreshAssistantStatus();
         PublishAssistantInstance();
     }
@@ -194,23 +194,23 @@ public partial class MainWindow : Window, ICadHost
         // Uses a with-copy so the other limits keep their current values.
         AssistantEngine.Limits = AssistantEngine.Limits with
         {
-            MaxEntitiesPerCall = fYI.AssistantMaxEntities,
-            CallTimeout = TimeSpan.FromSeconds(fYI.AssistantTimeoutSeconds),
+            MaxEntitiesPerCall = _options.AssistantMaxEntities,
+            CallTimeout = TimeSpan.FromSeconds(_options.AssistantTimeoutSeconds),
         };
-        AssistantEngine.ConfirmTimeout = TimeSpan.FromSeconds(ConfirmTimeoutChoice(fYI.AssistantConfirmSeconds));
+        AssistantEngine.ConfirmTimeout = TimeSpan.FromSeconds(ConfirmTimeoutChoice(_options.AssistantConfirmSeconds));
         ApplyAssistantProvider();
         if (_assistantChat is { } chat)
         {
             chat.Mode = CurrentAssistantMode;
-            chat.Model = fYI.AssistantModel;
-            chat.PreferTerminal = fYI.AssistantTerminal;
-            chat.AutoZoomPreview = fYI.AssistantAutoZoom;
+            chat.Model = _options.AssistantModel;
+            chat.PreferTerminal = _options.AssistantTerminal;
+            chat.AutoZoomPreview = _options.AssistantAutoZoom;
             ApplyPreviewStyle(chat);
         }
         var env = AssistantEnvironment.Current;
         // The server is started only on Windows, matching the platform attribute on
         // StartAssistantServer; in every other case any running server is stopped.
-        if (fYI.AssistantEnabled && env.StartServer && OperatingSystem.IsWindows()) StartAssistantServer();
+        if (_options.AssistantEnabled && env.StartServer && OperatingSystem.IsWindows()) StartAssistantServer();
         else StopAssistantServer(env);
         RefreshAssistantStatus();
     }
@@ -282,7 +282,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshAssistantStatus()
     {
-        var status = !fYI.AssistantEnabled
+        var status = !_options.AssistantEnabled
             ? "Assistente desativado"
             : _assistantServer is null
                 ? "Servidor MCP parado"
@@ -293,7 +293,7 @@ public partial class MainWindow : Window, ICadHost
                     var count => $"{count} clientes no servidor MCP (PID {Environment.ProcessId})",
                 };
         // The second argument is true when the assistant is disabled or the server is stopped.
-        _assistantChat?.SetStatus(status, !fYI.AssistantEnabled || _assistantServer is null);
+        _assistantChat?.SetStatus(status, !_options.AssistantEnabled || _assistantServer is null);
         ToolTip.SetTip(AssistantToggle, "Assistente — " + status);
     }
 
@@ -313,7 +313,7 @@ public partial class MainWindow : Window, ICadHost
         if (show)
         {
             var panel = EnsureAssistantPanel();
-            if (fYI.AssistantFloating)
+            if (_options.AssistantFloating)
             {
                 P();
                 // In floating mode, the window is created but hidden again while the restore tab
@@ -332,9 +332,9 @@ public partial class MainWindow : Window, ICadHost
         }
         AssistantToggle.IsChecked = show;
         // Settings are saved only when the visibility flag actually changes.
-        if (fYI.AssistantPanel != show)
+        if (_options.AssistantPanel != show)
         {
-            fYI.AssistantPanel = show;
+            _options.AssistantPanel = show;
             SaveOptions();
         }
     }
@@ -353,14 +353,14 @@ public partial class MainWindow : Window, ICadHost
         var panel = new AssistantPanel(AssistantEnvironment.Current, Environment.ProcessId)
         {
             Mode = CurrentAssistantMode,
-            Model = fYI.AssistantModel,
-            PreferTerminal = fYI.AssistantTerminal,
-            AutoZoomPreview = fYI.AssistantAutoZoom,
+            Model = _options.AssistantModel,
+            PreferTerminal = _options.AssistantTerminal,
+            AutoZoomPreview = _options.AssistantAutoZoom,
         };
         panel.CloseRequested += (_, _) => ShowAssistantPanel(false);
         panel.ModeChanged += mode =>
         {
-            fYI.AssistantMode = AssistantModeKey(mode);
+            _options.AssistantMode = AssistantModeKey(mode);
             SaveOptions();
         };
         panel.RequestStarted += request => OnAssistantRequestStarted(request);
