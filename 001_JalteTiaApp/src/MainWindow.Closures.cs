@@ -43,8 +43,8 @@ public partial class MainWindow : Window, ICadHost
 
         internal void Apply()
         {
-            Owner.fVZ.IsoPlane = IsoPlane;
-            Owner.fVZ.IsometricSnap = true;
+            Owner._drafting.IsoPlane = IsoPlane;
+            Owner._drafting.IsometricSnap = true;
         }
     }
     private sealed class OptionButtonClosure

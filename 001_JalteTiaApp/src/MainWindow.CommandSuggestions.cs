@@ -465,7 +465,7 @@ public partial class MainWindow : Window, ICadHost
     private bool RefreshDynamicTooltip()
     {
         var text = GBO.Text ?? string.Empty;
-        var show = fVZ.DynMode > 0 && fVZ.DynPrompt != 0
+        var show = _drafting.DynMode > 0 && _drafting.DynPrompt != 0
             && text.Length > 0 && !fVW.IsAwaitingInput
             && !fVW.IsCommandActive
             && GaW.IsPointerOver;

@@ -82,7 +82,7 @@ public partial class MainWindow : Window, ICadHost
         GripColorButton.Click += OnGripColorClick; GripToggleButton.Click += OnGripToggleClick; GripSizeButton.Click += OnGripSizeClick; DrawingsButton.Click += OnDrawingsMenu;
         PropertiesShowAll.Click += PropertiesShowAllRows; PropertiesShowMine.Click += PropertiesShowMineRows; GBe.SelectionChanged += OnQuickPropertiesListSelectionChanged;
         RefreshRecentFiles();                 // recent files
-        GaW.Drafting = fVZ;
+        GaW.Drafting = _drafting;
         LoadDraftingSettings();               // saved drafting settings and the status-bar snap menus (nothing called it)
         GaW.PreviewBuilder = new PreviewBuilder(fVX);
         GaW.IsCommandActive = events.IsCommandActive;
@@ -384,7 +384,7 @@ public partial class MainWindow : Window, ICadHost
             using CancellationTokenSource cancellation = new CancellationTokenSource();
             // Bh runs on a worker thread so the UI stays responsive while the backdrop is built.
             var behind = await Task.Run(MapBehindCanvas);
-            await Preview.Shared.WarmAsync(ref _warmList, ref _warmGeneration, cancellation, DisplayBehindCanvas(value, behind, panes, fVZ, value.Settings, fvB.TextMeasurer), panes, fVZ, value.Settings, fvB.TextMeasurer);
+            await Preview.Shared.WarmAsync(ref _warmList, ref _warmGeneration, cancellation, DisplayBehindCanvas(value, behind, panes, _drafting, value.Settings, fvB.TextMeasurer), panes, _drafting, value.Settings, fvB.TextMeasurer);
         }
         catch (Exception exception)
         {
@@ -459,7 +459,7 @@ public partial class MainWindow : Window, ICadHost
             PlanDwgFiles.Writer = SaveDwg;
         // The preview callback reads fvB when it is called, not when it is created. This means it
         // always sees the session assigned here.
-        fvB = new EditorSession(doc, fVz, () => GaW.DisplayList!, fVZ)
+        fvB = new EditorSession(doc, fVz, () => GaW.DisplayList!, _drafting)
         {
             TextMeasurer = fVX,
             Defaults = fvb,

@@ -786,7 +786,7 @@ public partial class MainWindow : Window, ICadHost
                 {
                     // Tag angles are compared with a 1e-9 tolerance instead of exact equality, so
                     // an angle that went through arithmetic still checks its menu item.
-                    item.IsChecked = Math.Abs(angle - Owner.fVZ.PolarAngle) < 1E-09;
+                    item.IsChecked = Math.Abs(angle - Owner._drafting.PolarAngle) < 1E-09;
                 }
             }
         }
@@ -816,9 +816,9 @@ public partial class MainWindow : Window, ICadHost
         /// </summary>
         internal void Apply()
         {
-            Menu.Owner.fVZ.PolarAngle = Angle;
-            Menu.Owner.fVZ.PolarOn = true;
-            Menu.Owner.fVZ.OrthoMode = false;
+            Menu.Owner._drafting.PolarAngle = Angle;
+            Menu.Owner._drafting.PolarOn = true;
+            Menu.Owner._drafting.OrthoMode = false;
         }
     }
 
@@ -834,7 +834,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 // An item is checked only while isometric snap is on and its Tag is an int equal
                 // to the current plane. Items without an int Tag are always unchecked.
-                item.IsChecked = Owner.fVZ.IsometricSnap && item.Tag is int plane && plane == Owner.fVZ.IsoPlane;
+                item.IsChecked = Owner._drafting.IsometricSnap && item.Tag is int plane && plane == Owner._drafting.IsoPlane;
             }
         }
     }

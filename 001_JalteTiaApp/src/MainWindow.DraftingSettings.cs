@@ -55,14 +55,14 @@ public partial class MainWindow : Window, ICadHost
 
     private void ApplyDynamicInputSettings(JalteTiaSettings.DraftingSection section)
     {
-        fVZ.DynPrompt = section.DynPrompt;
-        fVZ.DynInfoTips = section.DynInfoTips;
-        fVZ.DynPiVis = section.DynPiVis;
-        fVZ.DynDiVis = section.DynDiVis;
-        fVZ.DynDiGrip = section.DynDiGrip;
-        fVZ.DynToolTips = section.DynToolTips;
-        fVZ.TooltipSize = section.TooltipSize;
-        fVZ.TooltipTransparency = section.TooltipTransparency;
+        _drafting.DynPrompt = section.DynPrompt;
+        _drafting.DynInfoTips = section.DynInfoTips;
+        _drafting.DynPiVis = section.DynPiVis;
+        _drafting.DynDiVis = section.DynDiVis;
+        _drafting.DynDiGrip = section.DynDiGrip;
+        _drafting.DynToolTips = section.DynToolTips;
+        _drafting.TooltipSize = section.TooltipSize;
+        _drafting.TooltipTransparency = section.TooltipTransparency;
     }
 
     /// <summary>Restores the saved drafting settings and wires the status-bar snap menus.</summary>
@@ -71,37 +71,37 @@ public partial class MainWindow : Window, ICadHost
         JalteTiaSettings.DraftingSection? saved = fVw.Drafting;
         if (saved != null)
         {
-            fVZ.OsMode = saved.OsMode;
-            fVZ.AutoSnap = saved.AutoSnap;
+            _drafting.OsMode = saved.OsMode;
+            _drafting.AutoSnap = saved.AutoSnap;
             // A saved polar angle of zero or less falls back to fwT instead of being applied.
-            fVZ.PolarAngle = saved.PolarAngle > 0 ? saved.PolarAngle : fwT;
-            fVZ.PolarMode = saved.PolarMode;
-            fVZ.PolarAdditionalAngles = saved.PolarAdditionalAngles;
+            _drafting.PolarAngle = saved.PolarAngle > 0 ? saved.PolarAngle : fwT;
+            _drafting.PolarMode = saved.PolarMode;
+            _drafting.PolarAdditionalAngles = saved.PolarAdditionalAngles;
             // Aperture is kept between 1 and fZq, and DynMode between -3 and 3. A negative
             // PolarDistance becomes 0.
-            fVZ.Aperture = Math.Clamp(saved.Aperture, 1, fZq);
-            fVZ.DynMode = Math.Clamp(saved.DynMode, -3, 3);
-            fVZ.DynPiCoords = saved.DynPiCoords;
-            fVZ.DynPiFormat = saved.DynPiFormat;
+            _drafting.Aperture = Math.Clamp(saved.Aperture, 1, fZq);
+            _drafting.DynMode = Math.Clamp(saved.DynMode, -3, 3);
+            _drafting.DynPiCoords = saved.DynPiCoords;
+            _drafting.DynPiFormat = saved.DynPiFormat;
             ApplyDynamicInputSettings(saved);
-            fVZ.GridMode = saved.GridMode;
-            fVZ.SnapMode = saved.SnapMode;
-            fVZ.GridUnit = saved.GridUnit;
-            fVZ.SnapUnit = saved.SnapUnit;
-            fVZ.GridMajor = saved.GridMajor;
-            fVZ.SnapType = saved.SnapType;
-            fVZ.PolarDistance = Math.Max(0, saved.PolarDistance);
-            fVZ.SnapGridLegacy = saved.SnapGridLegacy;
+            _drafting.GridMode = saved.GridMode;
+            _drafting.SnapMode = saved.SnapMode;
+            _drafting.GridUnit = saved.GridUnit;
+            _drafting.SnapUnit = saved.SnapUnit;
+            _drafting.GridMajor = saved.GridMajor;
+            _drafting.SnapType = saved.SnapType;
+            _drafting.PolarDistance = Math.Max(0, saved.PolarDistance);
+            _drafting.SnapGridLegacy = saved.SnapGridLegacy;
         }
 
         // The baseline is taken after the saved values are applied, so only later edits count as
         // grid and snap changes.
-        fwO = GridSnapKeys(fVZ);
+        fwO = GridSnapKeys(_drafting);
         OsnapMenu = BuildOsnapMenu();
         RefreshOsnapMenu();
         // The handler is attached after the settings are restored, so restoring them does not
         // raise Changed into it.
-        fVZ.Changed += OnDraftingSettingsChanged;
+        _drafting.Changed += OnDraftingSettingsChanged;
         GAR.ContextMenu = OsnapMenu;
         GAm.ContextMenu = BuildGridMenu();
         GAN.ContextMenu = BuildSnapMenu();
@@ -140,7 +140,7 @@ public partial class MainWindow : Window, ICadHost
         fwn = true;
         try
         {
-            fVZ.LoadGridSnap(gridSnap);
+            _drafting.LoadGridSnap(gridSnap);
         }
         finally
         {
@@ -150,7 +150,7 @@ public partial class MainWindow : Window, ICadHost
 
         // The baseline becomes the document's values, so SaveDraftingSettings treats them as
         // unchanged and does not save them as preferences.
-        fwO = GridSnapKeys(fVZ);
+        fwO = GridSnapKeys(_drafting);
     }
 
     private static (bool, bool, double, double, int) GridSnapKeys(DraftingSettings d)
@@ -168,35 +168,35 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
 
-        (bool, bool, double, double, int) current = GridSnapKeys(fVZ);
+        (bool, bool, double, double, int) current = GridSnapKeys(_drafting);
         JalteTiaSettings.DraftingSection previous = fVw.Drafting ?? new JalteTiaSettings.DraftingSection();
         JalteTiaSettings.DraftingSection section = new JalteTiaSettings.DraftingSection
         {
-            OsMode = fVZ.OsMode,
-            AutoSnap = fVZ.AutoSnap,
-            PolarAngle = fVZ.PolarAngle,
-            PolarMode = fVZ.PolarMode,
-            PolarAdditionalAngles = fVZ.PolarAdditionalAngles.ToList(),
-            Aperture = fVZ.Aperture,
-            DynMode = fVZ.DynMode,
-            DynPiCoords = fVZ.DynPiCoords,
-            DynPiFormat = fVZ.DynPiFormat,
-            DynPrompt = fVZ.DynPrompt,
-            DynInfoTips = fVZ.DynInfoTips,
-            DynPiVis = fVZ.DynPiVis,
-            DynDiVis = fVZ.DynDiVis,
-            DynDiGrip = fVZ.DynDiGrip,
-            DynToolTips = fVZ.DynToolTips,
-            TooltipSize = fVZ.TooltipSize,
-            TooltipTransparency = fVZ.TooltipTransparency,
+            OsMode = _drafting.OsMode,
+            AutoSnap = _drafting.AutoSnap,
+            PolarAngle = _drafting.PolarAngle,
+            PolarMode = _drafting.PolarMode,
+            PolarAdditionalAngles = _drafting.PolarAdditionalAngles.ToList(),
+            Aperture = _drafting.Aperture,
+            DynMode = _drafting.DynMode,
+            DynPiCoords = _drafting.DynPiCoords,
+            DynPiFormat = _drafting.DynPiFormat,
+            DynPrompt = _drafting.DynPrompt,
+            DynInfoTips = _drafting.DynInfoTips,
+            DynPiVis = _drafting.DynPiVis,
+            DynDiVis = _drafting.DynDiVis,
+            DynDiGrip = _drafting.DynDiGrip,
+            DynToolTips = _drafting.DynToolTips,
+            TooltipSize = _drafting.TooltipSize,
+            TooltipTransparency = _drafting.TooltipTransparency,
             GridMode = current.Item1 != fwO.Item1 ? current.Item1 : previous.GridMode,
             SnapMode = current.Item2 != fwO.Item2 ? current.Item2 : previous.SnapMode,
             GridUnit = current.Item3 != fwO.Item3 ? current.Item3 : previous.GridUnit,
             SnapUnit = current.Item4 != fwO.Item4 ? current.Item4 : previous.SnapUnit,
             GridMajor = current.Item5 != fwO.Item5 ? current.Item5 : previous.GridMajor,
-            SnapType = fVZ.SnapType,
-            PolarDistance = fVZ.PolarDistance,
-            SnapGridLegacy = fVZ.SnapGridLegacy,
+            SnapType = _drafting.SnapType,
+            PolarDistance = _drafting.PolarDistance,
+            SnapGridLegacy = _drafting.SnapGridLegacy,
         };
         // The baseline moves before the write is tried, so a failed save still counts these values
         // as the new reference.
@@ -276,7 +276,7 @@ public partial class MainWindow : Window, ICadHost
             if (item.Tag is OsnapModes mode)
             {
                 // Any overlap of bits counts as checked.
-                item.IsChecked = (fVZ.SelectedOsnapModes & mode) != 0;
+                item.IsChecked = (_drafting.SelectedOsnapModes & mode) != 0;
             }
         }
     }
@@ -285,8 +285,8 @@ public partial class MainWindow : Window, ICadHost
     {
         // The mode turns on only when none of its bits are set. A mode that is partly set is
         // turned off.
-        bool on = (fVZ.SelectedOsnapModes & mode) == 0;
-        ChangeDraftingSettings(() => fVZ.SetOsnapMode(mode, on));
+        bool on = (_drafting.SelectedOsnapModes & mode) == 0;
+        ChangeDraftingSettings(() => _drafting.SetOsnapMode(mode, on));
     }
 
     private ContextMenu BuildGridMenu()
@@ -303,8 +303,8 @@ public partial class MainWindow : Window, ICadHost
         MenuItem polarSnap = new MenuItem { Name = "", Header = "", ToggleType = MenuItemToggleType.Radio };
         MenuItem gridSnap = new MenuItem { Name = "", Header = "", ToggleType = MenuItemToggleType.Radio };
         MenuItem settings = new MenuItem { Name = "", Header = "" };
-        polarSnap.Click += (_, _) => ChangeDraftingSettings(() => fVZ.SnapType = 1);
-        gridSnap.Click += (_, _) => ChangeDraftingSettings(() => fVZ.SnapType = 0);
+        polarSnap.Click += (_, _) => ChangeDraftingSettings(() => _drafting.SnapType = 1);
+        gridSnap.Click += (_, _) => ChangeDraftingSettings(() => _drafting.SnapType = 0);
         settings.Click += (_, _) => _ = ShowDraftingSettingsAsync(DraftingSettingsTab.SnapAndGrid);
         ContextMenu menu = new ContextMenu { Name = "" };
         menu.Items.Add(polarSnap);
@@ -315,8 +315,8 @@ public partial class MainWindow : Window, ICadHost
         // menu. 1 is polar snap and 0 is grid snap.
         menu.Opening += (_, _) =>
         {
-            polarSnap.IsChecked = fVZ.SnapType == 1;
-            gridSnap.IsChecked = fVZ.SnapType == 0;
+            polarSnap.IsChecked = _drafting.SnapType == 1;
+            gridSnap.IsChecked = _drafting.SnapType == 0;
         };
         return menu;
     }
@@ -384,8 +384,8 @@ public partial class MainWindow : Window, ICadHost
 
     private void ToggleObjectTracking()
     {
-        fVZ.ObjectTrackingOn = !fVZ.ObjectTrackingOn;
-        WriteLine(fVZ.ObjectTrackingOn ? "" : "");
+        _drafting.ObjectTrackingOn = !_drafting.ObjectTrackingOn;
+        WriteLine(_drafting.ObjectTrackingOn ? "" : "");
     }
 
     private void OnObjectTrackingClick(object? sender, RoutedEventArgs e)

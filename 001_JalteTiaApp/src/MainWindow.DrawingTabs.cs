@@ -162,8 +162,8 @@ public partial class MainWindow
 
     private void OnIsometricSnap(object? sender, RoutedEventArgs e)
     {
-        fVZ.IsometricSnap = !fVZ.IsometricSnap;
-        WriteLine(fVZ.IsometricSnap ? UiText.IsoSnapOn : UiText.IsoSnapOff);
+        _drafting.IsometricSnap = !_drafting.IsometricSnap;
+        WriteLine(_drafting.IsometricSnap ? UiText.IsoSnapOn : UiText.IsoSnapOff);
         UpdateStatusToggles();
     }
 

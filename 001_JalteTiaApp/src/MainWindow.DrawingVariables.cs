@@ -619,30 +619,30 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetOsMode()
     {
-        return fVZ.OsMode;
+        return _drafting.OsMode;
     }
 
     private void SetOsMode(int value)
     {
-        fVZ.OsMode = value;
+        _drafting.OsMode = value;
         SaveDraftingSettings();
     }
 
     private int GetOrthoMode()
     {
-        return fVZ.OrthoMode
+        return _drafting.OrthoMode
             ? 1
             : 0;
     }
 
     private void SetOrthoMode(int value)
     {
-        fVZ.OrthoMode = value == 1;
+        _drafting.OrthoMode = value == 1;
         // Turning ortho on forces polar off so the two constraints never apply together. Turning
         // ortho off leaves polar off rather than restoring it.
         if (value == 1)
         {
-            fVZ.PolarOn = false;
+            _drafting.PolarOn = false;
         }
 
         SaveDraftingSettings();
@@ -650,151 +650,151 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetAutoSnap()
     {
-        return fVZ.AutoSnap;
+        return _drafting.AutoSnap;
     }
 
     private void SetAutoSnap(int value)
     {
-        fVZ.AutoSnap = value;
+        _drafting.AutoSnap = value;
         SaveDraftingSettings();
     }
 
     private double GetPolarAngle()
     {
-        return fVZ.PolarAngle;
+        return _drafting.PolarAngle;
     }
 
     private void SetPolarAngle(double value)
     {
-        fVZ.PolarAngle = value;
+        _drafting.PolarAngle = value;
     }
 
     private int GetPolarMode()
     {
-        return fVZ.PolarMode;
+        return _drafting.PolarMode;
     }
 
     private void SetPolarMode(int value)
     {
-        fVZ.PolarMode = value;
+        _drafting.PolarMode = value;
     }
 
     private string GetPolarAdditionalAngles()
     {
         // Invariant culture keeps the decimal point a period, so the comma stays an unambiguous
         // separator; for example 15 and 22.5 become "15,22.5".
-        return "\"" + string.Join(",", fVZ.PolarAdditionalAngles.Select(angle => angle.ToString(CultureInfo.InvariantCulture))) + "\"";
+        return "\"" + string.Join(",", _drafting.PolarAdditionalAngles.Select(angle => angle.ToString(CultureInfo.InvariantCulture))) + "\"";
     }
 
     private int GetAperture()
     {
-        return fVZ.Aperture;
+        return _drafting.Aperture;
     }
 
     private void SetAperture(int value)
     {
-        fVZ.Aperture = value;
+        _drafting.Aperture = value;
     }
 
     private int GetCopyMode()
     {
-        return fVZ.CopyMode;
+        return _drafting.CopyMode;
     }
 
     private void SetCopyMode(int value)
     {
-        fVZ.CopyMode = value;
+        _drafting.CopyMode = value;
     }
 
     private int GetDynMode()
     {
-        return fVZ.DynMode;
+        return _drafting.DynMode;
     }
 
     private void SetDynMode(int value)
     {
-        fVZ.DynMode = value;
+        _drafting.DynMode = value;
         SaveDraftingSettings();
     }
 
     private int GetDynPiCoords()
     {
-        return fVZ.DynPiCoords;
+        return _drafting.DynPiCoords;
     }
 
     private void SetDynPiCoords(int value)
     {
-        fVZ.DynPiCoords = value;
+        _drafting.DynPiCoords = value;
     }
 
     private int GetDynPiFormat()
     {
-        return fVZ.DynPiFormat;
+        return _drafting.DynPiFormat;
     }
 
     private void SetDynPiFormat(int value)
     {
-        fVZ.DynPiFormat = value;
+        _drafting.DynPiFormat = value;
     }
 
     private int GetDynPrompt()
     {
-        return fVZ.DynPrompt;
+        return _drafting.DynPrompt;
     }
 
     private void SetDynPrompt(int value)
     {
-        fVZ.DynPrompt = value;
+        _drafting.DynPrompt = value;
     }
 
     private int GetDynPiVis()
     {
-        return fVZ.DynPiVis;
+        return _drafting.DynPiVis;
     }
 
     private void SetDynPiVis(int value)
     {
-        fVZ.DynPiVis = value;
+        _drafting.DynPiVis = value;
     }
 
     private int GetDynDiVis()
     {
-        return fVZ.DynDiVis;
+        return _drafting.DynDiVis;
     }
 
     private void SetDynDiVis(int value)
     {
-        fVZ.DynDiVis = value;
+        _drafting.DynDiVis = value;
     }
 
     private int GetDynDiGrip()
     {
-        return fVZ.DynDiGrip;
+        return _drafting.DynDiGrip;
     }
 
     private void SetDynDiGrip(int value)
     {
-        fVZ.DynDiGrip = value;
+        _drafting.DynDiGrip = value;
     }
 
     private int GetDynInfoTips()
     {
-        return fVZ.DynInfoTips;
+        return _drafting.DynInfoTips;
     }
 
     private void SetDynInfoTips(int value)
     {
-        fVZ.DynInfoTips = value;
+        _drafting.DynInfoTips = value;
     }
 
     private int GetDynToolTips()
     {
-        return fVZ.DynToolTips;
+        return _drafting.DynToolTips;
     }
 
     private void SetDynToolTips(int value)
     {
-        fVZ.DynToolTips = value;
+        _drafting.DynToolTips = value;
     }
 
     private int GetTrimQuickMode()

@@ -39,7 +39,7 @@ public partial class MainWindow : Window, ICadHost
         // stay as they were.
         if (document != null && !fwn)
         {
-            fVZ.StoreGridSnap(document.Settings.GridSnap);
+            _drafting.StoreGridSnap(document.Settings.GridSnap);
         }
 
         if (!fwN)
@@ -729,120 +729,120 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetGridMode()
     {
-        return fVZ.GridMode ? 1 : 0;
+        return _drafting.GridMode ? 1 : 0;
     }
 
     private void SetGridMode(int value)
     {
         // As with the other integer toggles, only 1 means on and every other value means off.
-        fVZ.GridMode = value == 1;
+        _drafting.GridMode = value == 1;
     }
 
     private int GetSnapMode()
     {
-        return fVZ.SnapMode ? 1 : 0;
+        return _drafting.SnapMode ? 1 : 0;
     }
 
     private void SetSnapMode(int value)
     {
-        fVZ.SnapMode = value == 1;
+        _drafting.SnapMode = value == 1;
     }
 
     private double GetGridUnit()
     {
-        return fVZ.GridUnit;
+        return _drafting.GridUnit;
     }
 
     private void SetGridUnit(double value)
     {
-        fVZ.GridUnit = value;
+        _drafting.GridUnit = value;
     }
 
     private double GetSnapUnit()
     {
-        return fVZ.SnapUnit;
+        return _drafting.SnapUnit;
     }
 
     private void SetSnapUnit(double value)
     {
-        fVZ.SnapUnit = value;
+        _drafting.SnapUnit = value;
     }
 
     private int GetGridMajor()
     {
-        return fVZ.GridMajor;
+        return _drafting.GridMajor;
     }
 
     private void SetGridMajor(int value)
     {
-        fVZ.GridMajor = value;
+        _drafting.GridMajor = value;
     }
 
     private int GetGridDisplay()
     {
-        return fVZ.GridDisplay;
+        return _drafting.GridDisplay;
     }
 
     private void SetGridDisplay(int value)
     {
-        fVZ.GridDisplay = value;
+        _drafting.GridDisplay = value;
     }
 
     private int GetSnapType()
     {
-        return fVZ.SnapType;
+        return _drafting.SnapType;
     }
 
     private void SetSnapType(int value)
     {
-        fVZ.SnapType = value;
+        _drafting.SnapType = value;
     }
 
     private double GetPolarDistance()
     {
-        return fVZ.PolarDistance;
+        return _drafting.PolarDistance;
     }
 
     private void SetPolarDistance(double value)
     {
         // Negative distances are clamped to 0. For example, -5 is stored as 0.
-        fVZ.PolarDistance = Math.Max(0.0, value);
+        _drafting.PolarDistance = Math.Max(0.0, value);
     }
 
     private int GetIsometricSnap()
     {
-        return fVZ.IsometricSnap ? 1 : 0;
+        return _drafting.IsometricSnap ? 1 : 0;
     }
 
     private void SetIsometricSnap(int value)
     {
-        fVZ.IsometricSnap = value == 1;
+        _drafting.IsometricSnap = value == 1;
     }
 
     private int GetIsoPlane()
     {
-        return fVZ.IsoPlane;
+        return _drafting.IsoPlane;
     }
 
     private void SetIsoPlane(int value)
     {
-        fVZ.IsoPlane = value;
+        _drafting.IsoPlane = value;
     }
 
     private double GetSnapAngleDegrees()
     {
         // Stored in radians and shown in degrees. For example, 0.7854 rad shows as about 45.
-        return fVZ.SnapAngle * 180.0 / Math.PI;
+        return _drafting.SnapAngle * 180.0 / Math.PI;
     }
 
     private void SetSnapAngleDegrees(double value)
     {
         // Degrees are converted to radians before storing. For example, 90 becomes about 1.5708.
-        fVZ.SnapAngle = value * Math.PI / 180.0;
+        _drafting.SnapAngle = value * Math.PI / 180.0;
     }
 
     private int GetSnapGridLegacy()
     {
-        return fVZ.SnapGridLegacy ? 1 : 0;
+        return _drafting.SnapGridLegacy ? 1 : 0;
     }
 }

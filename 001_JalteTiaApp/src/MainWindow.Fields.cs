@@ -126,7 +126,7 @@ public partial class MainWindow
     CommandProcessor fVW;
     SkiaTextEngine fVX;
     List<string> fVY = [];
-    DraftingSettings fVZ = new();
+    DraftingSettings _drafting = new();
     static Func<System.DateTimeOffset> fVd;
     JalteTia.Core.Entities.Insert fVf;
     JalteTia.Geo.Areas.AreaClient? fVi;

@@ -66,7 +66,7 @@ public partial class MainWindow
     {
         var shown = new GridSnapSettings();
         shown.CopyFrom(document.Settings.GridSnap);
-        fVZ.StoreGridSnap(shown);
+        _drafting.StoreGridSnap(shown);
         static object Key(GridSnapSettings g) => (g.GridMode, g.SnapMode, g.GridX, g.GridY, g.SnapX, g.SnapY, g.GridMajor,
             g.GridDisplay & 15, g.SnapBaseX, g.SnapBaseY, g.SnapAngle, g.IsometricSnap, g.IsoPlane);
         if (Key(shown).Equals(Key(document.Settings.GridSnap))) return false;

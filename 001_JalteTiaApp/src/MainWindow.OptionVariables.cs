@@ -35,7 +35,7 @@ namespace JalteTia.App;
 public partial class MainWindow : Window, ICadHost
 {
     /// <summary>ICadHost — the quiet snap, kept in the drafting state.</summary>
-    private void PutSnapLegacy(int value) => fVZ.SnapGridLegacy = value == 1;
+    private void PutSnapLegacy(int value) => _drafting.SnapGridLegacy = value == 1;
 
     /// <summary>ICadHost — the preview the canvas actually uses.</summary>
     private int GetSelectionPreview() => GaW.SelectionPreview;

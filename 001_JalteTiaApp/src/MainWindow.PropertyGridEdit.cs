@@ -190,29 +190,29 @@ namespace JalteTia.App
 
         private void UpdateStatusToggles()
         {
-            GAR.IsChecked = fVZ.OsnapOn;
+            GAR.IsChecked = _drafting.OsnapOn;
             GAT.IsChecked = _document?.Settings.TransparencyDisplay ?? true;
-            GAq.IsChecked = fVZ.ObjectTrackingOn;
-            GAO.IsChecked = fVZ.OrthoMode;
-            GAo.IsChecked = fVZ.PolarOn;
-            GAS.IsChecked = fVZ.DynMode > 0;
-            GAm.IsChecked = fVZ.GridMode;
-            GAN.IsChecked = fVZ.SnapMode;
-            GAp.IsChecked = fVZ.IsometricSnap;
+            GAq.IsChecked = _drafting.ObjectTrackingOn;
+            GAO.IsChecked = _drafting.OrthoMode;
+            GAo.IsChecked = _drafting.PolarOn;
+            GAS.IsChecked = _drafting.DynMode > 0;
+            GAm.IsChecked = _drafting.GridMode;
+            GAN.IsChecked = _drafting.SnapMode;
+            GAp.IsChecked = _drafting.IsometricSnap;
             GaW.InvalidateScene();
         }
 
         private void ToggleGrid()
         {
-            fVZ.GridMode = !fVZ.GridMode;
-            WriteLine(fVZ.GridMode ? "Grid on" : "Grid off");
+            _drafting.GridMode = !_drafting.GridMode;
+            WriteLine(_drafting.GridMode ? "Grid on" : "Grid off");
             UpdateStatusToggles();
         }
 
         private void ToggleSnap()
         {
-            fVZ.SnapMode = !fVZ.SnapMode;
-            WriteLine(fVZ.SnapMode ? "Snap on" : "Snap off");
+            _drafting.SnapMode = !_drafting.SnapMode;
+            WriteLine(_drafting.SnapMode ? "Snap on" : "Snap off");
             UpdateStatusToggles();
         }
 
@@ -222,28 +222,28 @@ namespace JalteTia.App
 
         private void ToggleOsnap()
         {
-            fVZ.OsnapOn = !fVZ.OsnapOn;
-            WriteLine(fVZ.OsnapOn ? "Object snap on" : "Object snap off");
+            _drafting.OsnapOn = !_drafting.OsnapOn;
+            WriteLine(_drafting.OsnapOn ? "Object snap on" : "Object snap off");
             UpdateStatusToggles();
         }
 
         private void ToggleOrthoMode()
         {
-            fVZ.OrthoMode = !fVZ.OrthoMode;
+            _drafting.OrthoMode = !_drafting.OrthoMode;
             // Ortho and polar exclude each other, so turning one on clears the other; turning one
             // off leaves the other as it was.
-            if (fVZ.OrthoMode)
-                fVZ.PolarOn = false;
-            WriteLine(fVZ.OrthoMode ? "Ortho on" : "Ortho off");
+            if (_drafting.OrthoMode)
+                _drafting.PolarOn = false;
+            WriteLine(_drafting.OrthoMode ? "Ortho on" : "Ortho off");
             UpdateStatusToggles();
         }
 
         private void TogglePolar()
         {
-            fVZ.PolarOn = !fVZ.PolarOn;
-            if (fVZ.PolarOn)
-                fVZ.OrthoMode = false;
-            WriteLine(fVZ.PolarOn ? "Polar on" : "Polar off");
+            _drafting.PolarOn = !_drafting.PolarOn;
+            if (_drafting.PolarOn)
+                _drafting.OrthoMode = false;
+            WriteLine(_drafting.PolarOn ? "Polar on" : "Polar off");
             UpdateStatusToggles();
         }
 
@@ -251,8 +251,8 @@ namespace JalteTia.App
         {
             // DynMode keeps its setting while off by flipping the sign: 3 turns into -3 and back
             // to 3. Zero counts as never set and switches on as 3.
-            fVZ.DynMode = fVZ.DynMode == 0 ? 3 : -fVZ.DynMode;
-            WriteLine(fVZ.DynMode > 0 ? "Dynamic input on" : "Dynamic input off");
+            _drafting.DynMode = _drafting.DynMode == 0 ? 3 : -_drafting.DynMode;
+            WriteLine(_drafting.DynMode > 0 ? "Dynamic input on" : "Dynamic input off");
             UpdateStatusToggles();
         }
 
@@ -579,7 +579,7 @@ namespace JalteTia.App
         {
             // The option menu is only offered with dynamic input on, an empty command line, and a
             // command waiting for input.
-            if (fVZ.DynMode <= 0 || !string.IsNullOrEmpty(GBO.Text) || !fVW.IsAwaitingInput)
+            if (_drafting.DynMode <= 0 || !string.IsNullOrEmpty(GBO.Text) || !fVW.IsAwaitingInput)
                 return false;
 
             var options = SplitPrompt(fVW.Prompt)

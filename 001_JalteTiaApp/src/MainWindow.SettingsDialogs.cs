@@ -71,7 +71,7 @@ public partial class MainWindow : Window, ICadHost
 
     public async Task<bool> ShowDraftingSettingsAsync(DraftingSettingsTab tab)
     {
-        var window = new DraftingSettingsWindow(fVZ, tab);
+        var window = new DraftingSettingsWindow(_drafting, tab);
         // The flag is cleared in finally so a dialog that throws does not leave the window
         // believing a modal is still open.
         _isModalDialogOpen = true;
