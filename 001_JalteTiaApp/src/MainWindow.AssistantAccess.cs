@@ -261,11 +261,11 @@ public partial class MainWindow : Window, ICadHost
     }
     /// <summary>Entities the assistant has highlighted in the drawing.</summary>
     internal IReadOnlyList<JalteTia.Core.Entities.Entity> AssistantHighlight => fVu;
-    internal CommandProcessor Processor => fVW;
+    internal CommandProcessor Processor => _processor;
     void Q()
     {
         GaW.SelectionChanged += OnCommandInterrupt;
-        fVW.ActiveCommandChanged += OnActiveCommandInterrupt;
+        _processor.ActiveCommandChanged += OnActiveCommandInterrupt;
     }
     /// <summary>Highlights the entities in the drawing.</summary>
     internal void A(IReadOnlyList<Entity> entities)

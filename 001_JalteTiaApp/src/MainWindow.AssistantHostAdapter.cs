@@ -43,7 +43,7 @@ namespace JalteTia.App
 
             public string DocumentName => _window.DrawingName;
 
-            public bool IsCommandActive => _window.fVW.IsCommandActive;
+            public bool IsCommandActive => _window._processor.IsCommandActive;
 
             public Assistant.Mcp.AssistantMode Mode => _window.CurrentAssistantMode;
 

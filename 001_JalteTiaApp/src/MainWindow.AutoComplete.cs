@@ -114,7 +114,7 @@ namespace JalteTia.App
             _prevInputs.Add(parts[0]);
             foreach (var part in parts)
             {
-                fVW.Submit(part);
+                _processor.Submit(part);
             }
             GBO.Focus();
         }

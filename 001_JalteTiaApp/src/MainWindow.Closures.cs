@@ -67,7 +67,7 @@ public partial class MainWindow : Window, ICadHost
         internal DocCompareColors GetCompareColors() => DocumentsPanel.CompareColors(Host, Host.ActualThemeVariant);
         internal void OnInvoked(object? sender, EventArgs e) => Host.RefreshPrompt();
         internal void OnHistoryPointerPressed(object? sender, PointerPressedEventArgs e) => Host.SetHistoryExpanded(false);
-        internal bool IsCommandActive() => Host.fVW.IsCommandActive;
+        internal bool IsCommandActive() => Host._processor.IsCommandActive;
         internal List<Entity> ExpandPick(List<Entity> picked)
         {
             var document = Host._document;
@@ -76,10 +76,10 @@ public partial class MainWindow : Window, ICadHost
         }
         internal void OnPointPicked(object? sender, PointPickedEventArgs e)
         {
-            Host.fVW.SubmitPoint(e.Point, e.Shift, e.Ctrl, e.Pick, e.Hit);
+            Host._processor.SubmitPoint(e.Point, e.Shift, e.Ctrl, e.Pick, e.Hit);
             Host.GBO.Focus();
         }
-        internal void OnSubmitEmpty(object? sender, EventArgs e) => Host.fVW.Submit(string.Empty);
+        internal void OnSubmitEmpty(object? sender, EventArgs e) => Host._processor.Submit(string.Empty);
         internal void OnGripClicked(object? sender, GripClickedEventArgs e)
         {
             var gripEdit = new GripEditClosure { Events = this, Args = e, Session = Host.fvB };
@@ -92,10 +92,10 @@ public partial class MainWindow : Window, ICadHost
                 // edit from also running.
                 if (midpoint.Polyline != null)
                 {
-                    Host.fVW.RunInternal(cpk.iqh.JR(), midpoint.Run);
+                    Host._processor.RunInternal(cpk.iqh.JR(), midpoint.Run);
                     return;
                 }
-                Host.fVW.RunInternal(cpk.iqh.BDC(), gripEdit.Run);
+                Host._processor.RunInternal(cpk.iqh.BDC(), gripEdit.Run);
             }
         }
         /// <summary>
@@ -269,7 +269,7 @@ public partial class MainWindow : Window, ICadHost
                 Label = label,
                 Completion = new TaskCompletionSource(),
             };
-            Host.fVW.RunInternal(cpk.iqh.cDe(), drawing.Run);
+            Host._processor.RunInternal(cpk.iqh.cDe(), drawing.Run);
             return drawing.Completion.Task;
         }
         internal DrainageContext GetDrainageContext()
@@ -289,14 +289,14 @@ public partial class MainWindow : Window, ICadHost
             const int commandWaitLimit = 15000;
             var run = new CommandRunClosure { Owner = this, CommandName = commandName, Action = action };
             var waited = 0;
-            while (Host.fVW.IsCommandActive)
+            while (Host._processor.IsCommandActive)
             {
                 if (waited > commandWaitLimit) { Host.WriteLine(cpk.iqh.cPY()); return; }
                 await Task.Delay(fZq);
                 waited += fZq;
             }
             run.Completion = new TaskCompletionSource();
-            Host.fVW.RunInternal(run.CommandName, run.Run);
+            Host._processor.RunInternal(run.CommandName, run.Run);
             // The 30-second timeout only writes a message. The queued command is not withdrawn and
             // may still run later.
             var finishedTask = await Task.WhenAny(run.Completion.Task, Task.Delay(30000));
@@ -306,7 +306,7 @@ public partial class MainWindow : Window, ICadHost
         {
             const int commandWaitLimit = 5000;
             var waited = 0;
-            while (Host.fVW.IsCommandActive)
+            while (Host._processor.IsCommandActive)
             {
                 if (waited > commandWaitLimit) { Host.WriteLine(cpk.iqh.cPx()); return; }
                 await Task.Delay(fZq);
@@ -315,11 +315,11 @@ public partial class MainWindow : Window, ICadHost
             // By now the user may have switched drawings. The answer is only submitted to the
             // session that owns this viewer's document.
             if (Host.fvB is not { } session || session.Document != Document) return;
-            Host.fVW.Submit(accept ? cpk.iqh.awC() : cpk.iqh.awc());
+            Host._processor.Submit(accept ? cpk.iqh.awC() : cpk.iqh.awc());
             waited = 0;
             // The "waited == 0" test forces at least one 20 ms delay, so the loop doesn't exit
             // before the submitted answer has started a command.
-            while (waited < 10000 && (Host.fVW.IsCommandActive || waited == 0))
+            while (waited < 10000 && (Host._processor.IsCommandActive || waited == 0))
             {
                 await Task.Delay(20);
                 waited += 20;

@@ -318,7 +318,7 @@ public partial class MainWindow : Window, ICadHost
         // Backspace can remove the completed part without it coming back.
         var appended = text.Length > fWr.Length;
         fWr = text;
-        var active = !fVW.IsAwaitingInput && !fVW.IsCommandActive;
+        var active = !_processor.IsAwaitingInput && !_processor.IsCommandActive;
         var commandQuery = JalteTia.App.Commands.CommandRegistry.Normalize(text);
         var suggestCommands = active && commandQuery.Length > 0
             && !commandQuery.Contains(' ', StringComparison.Ordinal);
@@ -466,8 +466,8 @@ public partial class MainWindow : Window, ICadHost
     {
         var text = GBO.Text ?? string.Empty;
         var show = _drafting.DynMode > 0 && _drafting.DynPrompt != 0
-            && text.Length > 0 && !fVW.IsAwaitingInput
-            && !fVW.IsCommandActive
+            && text.Length > 0 && !_processor.IsAwaitingInput
+            && !_processor.IsCommandActive
             && GaW.IsPointerOver;
         GBD.Children.Clear();
         if (!show)

@@ -59,9 +59,9 @@ public partial class MainWindow : Window, ICadHost
         fvf.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(false, GetGeoLatLongFormat), []));   // mark a picked point's lat/long
         fvf.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(true, GetGeoLatLongFormat), []));    // mark a typed lat/long
         fvF = CreateSystemVariables();                    // system variables: defaults + user registrations
-        fVW = new CommandProcessor(this);
-        fVW.PromptChanged += FVW_PromptChanged;
-        fVz = new AppEditorUi(fVW, GaW, WriteLine) { TextScreen = ShowListing };
+        _processor = new CommandProcessor(this);
+        _processor.PromptChanged += FVW_PromptChanged;
+        fVz = new AppEditorUi(_processor, GaW, WriteLine) { TextScreen = ShowListing };
         var events = new WindowEventClosure { Host = this, PendingPaths = args };   // the canvas and editor handlers (MainWindow.Closures.cs)
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);

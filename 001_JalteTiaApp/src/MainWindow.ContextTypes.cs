@@ -285,7 +285,7 @@ public partial class MainWindow : Window, ICadHost
         internal Task SubmitCommandAsync()
         {
             Owner.Activate();
-            Owner.fVW.Submit(cpk.iqh.Bmw());
+            Owner._processor.Submit(cpk.iqh.Bmw());
             return Task.CompletedTask;
         }
 
@@ -758,7 +758,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // The scale change runs as an internal command. The delegate is created once and
             // cached in applyScale.
-            Owner.fVW.RunInternal(cpk.iqh.BQl(), applyScale ?? (applyScale = ApplyAsync));
+            Owner._processor.RunInternal(cpk.iqh.BQl(), applyScale ?? (applyScale = ApplyAsync));
         }
 
         internal Task ApplyAsync()

@@ -42,7 +42,7 @@ public partial class MainWindow : Window, ICadHost {
       return (0, ["No drawing is open."]);
     }
     // Starting a transaction while a command holds the drawing would interleave two edits.
-    if (fVW.IsCommandActive) {
+    if (_processor.IsCommandActive) {
       WriteLine("Finish the current command first.");
       return (0, ["Finish the current command first."]);
     }

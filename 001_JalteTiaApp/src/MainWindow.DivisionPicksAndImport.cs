@@ -187,19 +187,19 @@ public partial class MainWindow
     /// <summary>The documents panel's "REURB files": the nucleus's whole package.</summary>
     private Task GenerateReurbFilesAsync()
     {
-        fVW.Submit(new JalteTia.Assistant.Engineering.Reurb.ReurbDocumentsCommand().Name);
+        _processor.Submit(new JalteTia.Assistant.Engineering.Reurb.ReurbDocumentsCommand().Name);
         return Task.CompletedTask;
     }
 
     /// <summary>The documents panel's "urban files": the urban property's documents.</summary>
     private Task GenerateUrbanFilesAsync()
     {
-        fVW.Submit(CmdUrbanSubmit);
+        _processor.Submit(CmdUrbanSubmit);
         return Task.CompletedTask;
     }
 
     /// <summary>The documents panel's "area table".</summary>
-    private void InsertReurbAreaTable() => fVW.Submit(new JalteTia.Assistant.Engineering.Reurb.ReurbAreaTableCommand().Name);
+    private void InsertReurbAreaTable() => _processor.Submit(new JalteTia.Assistant.Engineering.Reurb.ReurbAreaTableCommand().Name);
 
     /// <summary>The property data carried by accepted document suggestions, written in the panel's transaction.</summary>
     private void ApplyDocumentData(JalteTia.Core.Model.Editing.Transaction transaction, IReadOnlyList<(string ParagraphId, string Data)> data)

@@ -88,7 +88,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
             if (session != null && index >= 0 && index < _divisionHandles.Count)
             {
                 var (record, order, _) = _divisionHandles[index];
-                fVW.RunInternal(cpk.iqh.BBv(), async () =>
+                _processor.RunInternal(cpk.iqh.BBv(), async () =>
                 {
                     if (_divisionPanel != null)
                     {
@@ -112,7 +112,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
             // Copy the area now. The async body runs later, when the preview handle list may
             // already be different.
             var area = preview.Handles[index].Item4;
-            fVW.RunInternal(cpk.iqh.BBv(),
+            _processor.RunInternal(cpk.iqh.BBv(),
                 async () =>
                 {
                     if (_divisionPanel != null)
@@ -135,13 +135,13 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         var completion = new TaskCompletionSource<PromptResult?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Only one command may be active. A request made while one runs, or with no editor
         // session, completes at once with null instead of queueing.
-        if (fvB is not { } session || fVW.IsCommandActive)
+        if (fvB is not { } session || _processor.IsCommandActive)
         {
             completion.SetResult(null);
             return completion.Task;
         }
 
-        fVW.RunInternal(cpk.iqh.BBv(), () => CompletePromptAsync(session, message, filter, allowEmpty, completion));
+        _processor.RunInternal(cpk.iqh.BBv(), () => CompletePromptAsync(session, message, filter, allowEmpty, completion));
         GaW.Focus();
         return completion.Task;
     }
@@ -153,13 +153,13 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private Task<Vector3d?> RequestPointAsync(string message)
     {
         var completion = new TaskCompletionSource<Vector3d?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (fvB is not { } session || fVW.IsCommandActive)
+        if (fvB is not { } session || _processor.IsCommandActive)
         {
             completion.SetResult(null);
             return completion.Task;
         }
 
-        fVW.RunInternal(cpk.iqh.BBv(), () => CompletePointAsync(session, message, completion));
+        _processor.RunInternal(cpk.iqh.BBv(), () => CompletePointAsync(session, message, completion));
         GaW.Focus();
         return completion.Task;
     }
@@ -171,7 +171,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private Task<List<Vector3d>> RequestPointsAsync(string message)
     {
         var completion = new TaskCompletionSource<List<Vector3d>>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (fvB is not { } session || fVW.IsCommandActive)
+        if (fvB is not { } session || _processor.IsCommandActive)
         {
             // The result is null even though the declared type is non-nullable. Callers must check
             // for null before using the list.
@@ -179,7 +179,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
             return completion.Task;
         }
 
-        fVW.RunInternal(cpk.iqh.BBv(), () => CompletePointsAsync(session, message, completion));
+        _processor.RunInternal(cpk.iqh.BBv(), () => CompletePointsAsync(session, message, completion));
         GaW.Focus();
         return completion.Task;
     }
@@ -191,14 +191,14 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private Task<string> RequestStringAsync(string message)
     {
         var completion = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (fvB is not { } session || fVW.IsCommandActive)
+        if (fvB is not { } session || _processor.IsCommandActive)
         {
             // As with the point list, a refused request yields null, not an empty string.
             completion.SetResult(null!);
             return completion.Task;
         }
 
-        fVW.RunInternal(cpk.iqh.BBv(), () => CompleteStringAsync(session, message, completion));
+        _processor.RunInternal(cpk.iqh.BBv(), () => CompleteStringAsync(session, message, completion));
         GaW.Focus();
         return completion.Task;
     }
@@ -516,8 +516,8 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     {
         // The preparatory command is submitted before the block command, and both are queued in
         // this order.
-        fVW.Submit(cpk.iqh.ayf());
-        fVW.Submit(command);
+        _processor.Submit(cpk.iqh.ayf());
+        _processor.Submit(command);
         GaW.Focus();
     }
 

@@ -229,7 +229,7 @@ public partial class MainWindow
     private void ForgetWaitingForCommand() => WaitingForCommandSince = null;
 
     /// <summary>A prompt option clicked on the command line answers the prompt with that option.</summary>
-    private void SelectIndicator(string text) => fVW.Submit(text);
+    private void SelectIndicator(string text) => _processor.Submit(text);
 
 
     // --- window colors and options (MainWindow.OptionsState.cs) ---

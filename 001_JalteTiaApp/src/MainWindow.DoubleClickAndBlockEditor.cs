@@ -101,7 +101,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void D(string command)
     {
-        this.fVW.Submit(command);
+        this._processor.Submit(command);
         // Focus returns to the command line unless an in-canvas edit is active, so typing is not
         // taken from the editor.
         if (!this.GaZ.IsEditing) this.GBO.Focus();

@@ -371,13 +371,13 @@ public partial class MainWindow : Window, ICadHost
     private void SubmitSnapOverride(string keyword)
     {
         // With no command running, a message is shown and the keyword is not submitted.
-        if (!fVW.IsCommandActive)
+        if (!_processor.IsCommandActive)
         {
             WriteLine("");
             return;
         }
 
-        fVW.Submit(keyword);
+        _processor.Submit(keyword);
         // Focus goes back to the command line so the next pick or typed value goes to the command.
         GBO.Focus();
     }

@@ -232,7 +232,7 @@ public partial class MainWindow
         }
         // Any running command is cancelled before the switch so it does not act on the document
         // being parked.
-        fVW.Cancel();
+        _processor.Cancel();
         ParkActiveDrawing();
         var list = tab.ParkedList;
         // The list is cleared from the tab before it goes back into the view. The view then owns
@@ -469,7 +469,7 @@ public partial class MainWindow
         TerrainSurfaces.EnsureReactor();
         fVz.FormDialog = ShowFormAsync;
         GaW.SelectionChanged += OnSelectionChanged;
-        fVW.ActiveCommandChanged += OnActiveCommandChanged;
+        _processor.ActiveCommandChanged += OnActiveCommandChanged;
     }
 
     internal FormWindow? OpenForm { get; private set; }
@@ -515,7 +515,7 @@ public partial class MainWindow
 
     private void UpdateSurfaceContext()
     {
-        GAd.SetContextual(UiText.SurfaceContextTab, !fVW.IsCommandActive && SelectedSurfaces().Count > 0, true);
+        GAd.SetContextual(UiText.SurfaceContextTab, !_processor.IsCommandActive && SelectedSurfaces().Count > 0, true);
     }
 
     internal void ActOnSurface(TerrainSurface surface, IReadOnlyList<string> actions)
@@ -535,10 +535,10 @@ public partial class MainWindow
         }
         // An active command is cancelled and the surface is selected before the sequence is
         // submitted, so the sequence starts fresh with that surface as its selection.
-        if (fVW.IsCommandActive)
-            fVW.Cancel();
+        if (_processor.IsCommandActive)
+            _processor.Cancel();
         GaW.SetSelection([surface.Insert]);
-        fVW.SubmitSequence(actions);
+        _processor.SubmitSequence(actions);
         CommandLine.Focus();
     }
 

@@ -39,7 +39,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // A save is skipped while a command is running, so a half-finished edit is never written.
         // A missed tick is not made up until the next one.
-        if (!fvD && !fVW.IsCommandActive)
+        if (!fvD && !_processor.IsCommandActive)
         {
             BackgroundWork.Run(Strings.Auto, AutoSaveAsync);
         }
@@ -89,7 +89,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // A restore is refused while a command runs, and the busy message is returned instead of a
         // result.
-        if (fVW.IsCommandActive)
+        if (_processor.IsCommandActive)
         {
             return Strings.CommandBusy;
         }
@@ -170,7 +170,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnActiveCommandInterrupt(object? sender, EventArgs e)
     {
-        var activeCommand = fVW.ActiveCommand;
+        var activeCommand = _processor.ActiveCommand;
         // Every active command except "Dwg" is interrupted. When nothing is active, nothing
         // happens.
         if (activeCommand != null && activeCommand != "Dwg")

@@ -413,49 +413,49 @@ public partial class MainWindow : Window, ICadHost
 
     private Task SubmitCommandOneAsync()
     {
-        fVW.Submit(cpk.iqh.TT());
+        _processor.Submit(cpk.iqh.TT());
         return Task.CompletedTask;
     }
 
     private Task SubmitCommandTwoAsync()
     {
-        fVW.Submit(cpk.iqh.aNT());
+        _processor.Submit(cpk.iqh.aNT());
         return Task.CompletedTask;
     }
 
     private Task SubmitCommandThreeAsync()
     {
-        fVW.Submit(cpk.iqh.BVQ());
+        _processor.Submit(cpk.iqh.BVQ());
         return Task.CompletedTask;
     }
 
     private Task SubmitCommandFourAsync()
     {
-        fVW.Submit(cpk.iqh.Byk());
+        _processor.Submit(cpk.iqh.Byk());
         return Task.CompletedTask;
     }
 
-    private void SubmitCommandFive() => fVW.Submit(cpk.iqh.ByL());
+    private void SubmitCommandFive() => _processor.Submit(cpk.iqh.ByL());
 
     private Task ReopenAsync()
     {
         // With no current tab the reopen uses the drawing tab. The tab is stored before the
         // command is submitted, so the command can read it.
         fwL = fwg?.Tab ?? DocKind.Memorial;
-        fVW.Submit(cpk.iqh.BOJ());
+        _processor.Submit(cpk.iqh.BOJ());
         return Task.CompletedTask;
     }
 
     private Task SubmitCommandSixAsync()
     {
-        fVW.Submit(cpk.iqh.BOk());
+        _processor.Submit(cpk.iqh.BOk());
         return Task.CompletedTask;
     }
 
     private Task ReopenAsync(DocKind tab)
     {
         fwL = tab;
-        fVW.Submit(cpk.iqh.BOJ());
+        _processor.Submit(cpk.iqh.BOJ());
         return Task.CompletedTask;
     }
 

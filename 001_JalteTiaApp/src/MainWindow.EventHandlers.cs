@@ -181,7 +181,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The pick runs as a named command, so the await below happens inside that command's
         // lifetime.
-        fVW.RunInternal(cpk.iqh.JR(), async delegate
+        _processor.RunInternal(cpk.iqh.JR(), async delegate
         {
             (Document, SurveyVertexPick)? valueTuple = await PickSurveyVertexAsync("Defina o vértice do Ponto de Observação");
             // If the pick returns no value, the follow-up work is posted to the UI thread and
@@ -212,7 +212,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void GoToObservationPoint(string name)
     {
-        fVW.RunInternal(cpk.iqh.jb(), async delegate
+        _processor.RunInternal(cpk.iqh.jb(), async delegate
         {
             // An unknown name only writes a message. No pick is requested and the undo stack is
             // not touched.
@@ -546,7 +546,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void OnCommandStateChanged(object sender, EventArgs e)
     {
-        string activeCommand = fVW.ActiveCommand;
+        string activeCommand = _processor.ActiveCommand;
         if (activeCommand != null)
         {
             fxm = activeCommand;
@@ -714,7 +714,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnRepeatLastCommand(object sender, EventArgs e)
     {
-        string lastCommand = fVW.LastCommand;
+        string lastCommand = _processor.LastCommand;
         // With no previous command this does nothing.
         if (lastCommand != null)
         {

@@ -123,7 +123,7 @@ public partial class MainWindow
     Avalonia.Controls.Window fVR;
     double? fVS;
     double fVT;
-    CommandProcessor fVW;
+    CommandProcessor _processor;
     SkiaTextEngine fVX;
     List<string> fVY = [];
     DraftingSettings _drafting = new();

@@ -294,7 +294,7 @@ public partial class MainWindow
     private void GeoPanelRun(string command) => RunCommand(command);
 
     /// <summary>The geo panel's answer to the running command's prompt goes in as typed input.</summary>
-    private void GeoPanelAnswer(string answer) => fVW.Submit(answer);
+    private void GeoPanelAnswer(string answer) => _processor.Submit(answer);
 
     /// <summary>Puts a suggestion's words in the command line to be edited before Enter, caret at the end.</summary>
     private void InsertHistoryWords(CommandSuggestion suggestion)

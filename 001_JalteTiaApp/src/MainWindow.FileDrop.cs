@@ -73,7 +73,7 @@ namespace JalteTia.App
                                         || f.EndsWith(cpk.iqh.aRp(), StringComparison.OrdinalIgnoreCase)).ToList();
                 // Text overlays need an existing terrain; all matching files are handed over
                 // together as one command.
-                if (txt.Count > 0) fVW.RunInternal(cpk.iqh.Jd(), () => OverlayTerrainFromTextAsync(txt));
+                if (txt.Count > 0) _processor.RunInternal(cpk.iqh.Jd(), () => OverlayTerrainFromTextAsync(txt));
             }
         }
 

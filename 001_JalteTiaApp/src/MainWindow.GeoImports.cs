@@ -59,7 +59,7 @@ public partial class MainWindow : Window, ICadHost
                     {
                         // The resize runs through the command runner instead of being awaited
                         // here, and it is given the last perimeter index.
-                        fVW.RunInternal(cpk.iqh.JR(), async () => await ResizeGeoVertex(target, count - 1));
+                        _processor.RunInternal(cpk.iqh.JR(), async () => await ResizeGeoVertex(target, count - 1));
                     }
                 }
                 return;

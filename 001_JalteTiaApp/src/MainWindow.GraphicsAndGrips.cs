@@ -219,7 +219,7 @@ public partial class MainWindow : Window, ICadHost
         (Polyline Host, int Vertex)? target = null;
         // No grip menu is offered while a command runs, so hovering a grip then closes or keeps
         // closing any open menu.
-        if (hover is { } p && !fVW.IsCommandActive)
+        if (hover is { } p && !_processor.IsCommandActive)
             target = Hit(p);
 
         if (target is { } t)
@@ -322,12 +322,12 @@ public partial class MainWindow : Window, ICadHost
         // The session is captured once. Without a session, the click does nothing.
         if (session is null) return;
         double tol = GaW.Viewport.PixelsToWorld(GaW.Options.GripSize + 2);
-        fVW.RunInternal("_GRIPEDIT", () =>
+        _processor.RunInternal("_GRIPEDIT", () =>
         {
             // With no current command context, an empty array is passed instead of a single null
             // entry.
-            EditorSession?[] combat = fVW.Current is null ? Array.Empty<EditorSession?>()
-                : [fVW.Current.ExplicitSession];
+            EditorSession?[] combat = _processor.Current is null ? Array.Empty<EditorSession?>()
+                : [_processor.Current.ExplicitSession];
             // When preparation fails, the action does not run and the run finishes as completed.
             if (!GripEdit.PrepareCommand(session.Document, target.Host, target.Vertex, GaW.Selection, mode, tol, combat))
                 return System.Threading.Tasks.Task.CompletedTask;
@@ -426,7 +426,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The Hatch Editor tab appears only when no command is running and solid hatches are
         // selected.
-        GAd.SetContextual("Hatch Editor", !fVW.IsCommandActive && SolidHatches().Count > 0, true);
+        GAd.SetContextual("Hatch Editor", !_processor.IsCommandActive && SolidHatches().Count > 0, true);
     }
 
     /// <summary>Změna vlastnosti šrafy: při úpravě se použije na vybrané šrafy, jinak se
@@ -455,15 +455,15 @@ public partial class MainWindow : Window, ICadHost
     {
         // Idle here means editing existing hatches. Otherwise the buttons act as options of the
         // running hatch command.
-        bool idle = !fVW.IsCommandActive && SolidHatches().Count > 0;
+        bool idle = !_processor.IsCommandActive && SolidHatches().Count > 0;
         switch (action)
         {
             case "CLOSE_CREATE":
-                fVW.Submit(string.Empty);
+                _processor.Submit(string.Empty);
                 GBO.Focus();
                 return true;
             case "CANCEL":
-                fVW.Cancel();
+                _processor.Cancel();
                 GBO.Focus();
                 return true;
             case "PICK":
@@ -532,7 +532,7 @@ public partial class MainWindow : Window, ICadHost
         var hatches = SolidHatches();
         // With no session or no solid hatches selected, no boundary edit starts.
         if (hatches is null || hatches.Count <= 0) return;
-        fVW.RunInternal("Hatch Edit", () => HatchEditing.Boundaries(session, hatches));
+        _processor.RunInternal("Hatch Edit", () => HatchEditing.Boundaries(session, hatches));
         GBO.Focus();
     }
 }

@@ -351,7 +351,7 @@ public partial class MainWindow
 
         if (raiseCommand)
             // Anything mid-drag belongs to the layout it was started on.
-            fVW.Cancel();
+            _processor.Cancel();
         TryRestorePreferred(frame?.Layout, layout);
 
         // try/finally keeps the suppression counter balanced even if building the layout throws.
@@ -458,7 +458,7 @@ public partial class MainWindow
         if (frame.Active is null)
             frame.PaperView = Canvas.Viewport.Snapshot();
         if (raiseCommand)
-            fVW.Cancel();
+            _processor.Cancel();
         _suppressActiveSync++;
         try
         {
@@ -495,7 +495,7 @@ public partial class MainWindow
             return false;
         }
         if (raiseCommand)
-            fVW.Cancel();
+            _processor.Cancel();
         _suppressActiveSync++;
         try
         {

@@ -290,7 +290,7 @@ public partial class MainWindow
         }
         catch (OperationCanceledException)
         {
-            fVW.Cancel();
+            _processor.Cancel();
         }
     }
 

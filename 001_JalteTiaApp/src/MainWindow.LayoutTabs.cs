@@ -32,7 +32,7 @@ public partial class MainWindow
     /// active document inside one transaction.</summary>
     private bool RunInDocument(Action<Document> action)
     {
-        fVW.Cancel();
+        _processor.Cancel();
         var doc = _document;
         // A missing document and a refused transaction both come back as false, and the running
         // command is cancelled in either case.
@@ -517,7 +517,7 @@ public partial class MainWindow
         _lotsPanel.Show(this);
     }
 
-    private void HookActiveCommandChanged() => fVW.ActiveCommandChanged += OnActiveCommandChanged;
+    private void HookActiveCommandChanged() => _processor.ActiveCommandChanged += OnActiveCommandChanged;
 
     /// <summary>Regenerates the stale lot labels of the active document in one transaction
     /// and reports how many were updated.</summary>

@@ -66,7 +66,7 @@ public partial class MainWindow : Window, ICadHost
 
         // Refuse while a command is running, because RunInternal would otherwise start the pick on
         // top of that command's input.
-        if (fVW.IsCommandActive)
+        if (_processor.IsCommandActive)
         {
             return new UserPickResult(false, Array.Empty<Vector3d>(), Array.Empty<Entity>(),
                 "Another command is running. Cancel it first.");
@@ -77,7 +77,7 @@ public partial class MainWindow : Window, ICadHost
         var tcs = new TaskCompletionSource<UserPickResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         var title = "[MCP] " + request.Message.Trim().TrimEnd(':') + cpk.iqh.BCw();
-        fVW.RunInternal(
+        _processor.RunInternal(
             cpk.iqh.ByB(),
             async () =>
             {
@@ -117,7 +117,7 @@ public partial class MainWindow : Window, ICadHost
 
                 // The blocking presence is shown only when this is the only live command; nested
                 // runs show just the wait status.
-                if (fVW.LiveActiveCount <= 1)
+                if (_processor.LiveActiveCount <= 1)
                 {
                     McpBridgePresenceUi.BeginInteractiveWaitOnDispatcher(this, request.Message);
                     using var presence = McpBridgePresenceUi.BeginBlockingMcpWaitPresenceOnDispatcher();

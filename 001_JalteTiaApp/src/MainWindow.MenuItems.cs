@@ -70,20 +70,20 @@ public partial class MainWindow : Window, ICadHost
 
         // A command still running is cancelled first, so the new command's words are not read as
         // input to the old one.
-        if (fVW.IsCommandActive) fVW.Cancel();
+        if (_processor.IsCommandActive) _processor.Cancel();
 
         var ribbonParts = command.Split(' ');
         // A string of three or more words, such as a command with two options, goes to the command
         // line as one sequence. One or two words are submitted one at a time.
         if (ribbonParts.Length > 2)
-            fVW.SubmitSequence(ribbonParts);
+            _processor.SubmitSequence(ribbonParts);
         else
             foreach (var part in ribbonParts)
             {
-                fVW.Submit(part);
+                _processor.Submit(part);
                 // Once the command finishes on an earlier word, the words left over are not
                 // submitted, so they are never taken as a new command.
-                if (!fVW.IsCommandActive) break;
+                if (!_processor.IsCommandActive) break;
             }
         // Focus goes back to GBO after each run, so typed keys reach it and not the button or menu
         // entry that was clicked.

@@ -104,7 +104,7 @@ public partial class MainWindow : Window, ICadHost
                 tx.Commit();
         }
         fwg?.RefreshNow();
-        if (dialog.OpenTexts) fVW.Submit(cpk.iqh.BOI());
+        if (dialog.OpenTexts) _processor.Submit(cpk.iqh.BOI());
     }
 
     private async Task GeoCardTextAsync(Insert insert)
@@ -138,7 +138,7 @@ public partial class MainWindow : Window, ICadHost
             // Switching to the added scale is offered only when it differs from the current
             // project scale.
             if (document is not null && added != document.Settings.Project.ScaleDenominator)
-                fVW.RunInternal(cpk.iqh.BQl(), () => ChangeProjectScale(added));
+                _processor.RunInternal(cpk.iqh.BQl(), () => ChangeProjectScale(added));
         }
     }
 

@@ -356,7 +356,7 @@ public partial class MainWindow : Window, ICadHost
         // selection, clipboard and isolation.
         var fkitems = CanvasMenu.Items;
         fkitems.Clear();
-        var flast = fVW.LastCommand;
+        var flast = _processor.LastCommand;
         if (flast != null)
         {
             // The shown name has leading '_', '.' and apostrophe prefixes stripped and is
@@ -372,7 +372,7 @@ public partial class MainWindow : Window, ICadHost
             Name = "RecentCadCommands",
             Header = "canvas.recentCommands",
         };
-        foreach (var i in fVW.RecentCommands)
+        foreach (var i in _processor.RecentCommands)
         {
             // The loop value is copied to a local before it is captured by the lambda.
             var ffname = i;

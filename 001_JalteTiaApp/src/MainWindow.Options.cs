@@ -295,7 +295,7 @@ public partial class MainWindow
             EditorSession.SlowReactor = ReportSlowReaction;
         }
         fVz.WorkInline = IsWorkInline;
-        fVW.Blocked = BlockedWorkTitle;
+        _processor.Blocked = BlockedWorkTitle;
     }
 
     void OnWorkStarted(WorkItem item)
@@ -409,7 +409,7 @@ public partial class MainWindow
         UpdateWorkBar();
         // The timer stops only after 1.5 s with no work and no active command, so short pauses
         // between items don't stop and restart it.
-        if (!busy && Stopwatch.GetElapsedTime(_lastBusy, now) > TimeSpan.FromSeconds(1.5) && !fVW.IsCommandActive)
+        if (!busy && Stopwatch.GetElapsedTime(_lastBusy, now) > TimeSpan.FromSeconds(1.5) && !_processor.IsCommandActive)
         {
             _workTimer?.Stop();
         }

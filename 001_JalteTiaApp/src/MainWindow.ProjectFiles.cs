@@ -425,7 +425,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     private void ProjectButton_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        fVW.Submit("projeto");
+        _processor.Submit("projeto");
     }
 
     private Vector3d ProjectCenter()

@@ -160,7 +160,7 @@ namespace JalteTia.App
 
             // A property edit while a command is running would mix into that command's undo step,
             // so it is refused with a message instead.
-            if (fVW.IsCommandActive)
+            if (_processor.IsCommandActive)
             {
                 WriteLine("Enter or Escape the running command first — it owns the undo step.");
                 return;
@@ -328,7 +328,7 @@ namespace JalteTia.App
                 return;
             }
 
-            if (ctrl && (e.Key == Key.N || e.Key == Key.S) && !fVW.IsCommandActive)
+            if (ctrl && (e.Key == Key.N || e.Key == Key.S) && !_processor.IsCommandActive)
             {
                 e.Handled = true;
                 RunCommand(e.Key == Key.N
@@ -337,7 +337,7 @@ namespace JalteTia.App
                 return;
             }
 
-            if (ctrl && e.Key == Key.P && !fVW.IsCommandActive)
+            if (ctrl && e.Key == Key.P && !_processor.IsCommandActive)
             {
                 e.Handled = true;
                 RunCommand(cpk.iqh.awB());
@@ -389,16 +389,16 @@ namespace JalteTia.App
             // Ctrl+Z with an empty command line during input is sent to the running command as an
             // undo answer, not as a whole-drawing undo; this check has to come before the general
             // Ctrl+Z/Y case.
-            if (ctrl && e.Key == Key.Z && fVW.IsAwaitingInput && string.IsNullOrEmpty(GBO.Text)
-                && (fVW.ActiveCommand == cpk.iqh.JR()
+            if (ctrl && e.Key == Key.Z && _processor.IsAwaitingInput && string.IsNullOrEmpty(GBO.Text)
+                && (_processor.ActiveCommand == cpk.iqh.JR()
                     || (fVz.PromptAcceptsUndo && (FocusManager?.GetFocusedElement() as TextBox)?.Text is not { Length: > 0 })))
             {
                 e.Handled = true;
-                fVW.Submit(cpk.iqh.awb());
+                _processor.Submit(cpk.iqh.awb());
                 return;
             }
 
-            if (ctrl && e.Key is Key.Y or Key.Z && !fVW.IsCommandActive)
+            if (ctrl && e.Key is Key.Y or Key.Z && !_processor.IsCommandActive)
             {
                 TextBox? activeBox = FocusManager?.GetFocusedElement() as TextBox;
                 // Clipboard and undo shortcuts only go to the drawing when no text box has focus
@@ -411,7 +411,7 @@ namespace JalteTia.App
                 }
             }
 
-            if (ctrl && e.Key is Key.C or Key.V or Key.X && !fVW.IsCommandActive)
+            if (ctrl && e.Key is Key.C or Key.V or Key.X && !_processor.IsCommandActive)
             {
                 TextBox? activeBox = FocusManager?.GetFocusedElement() as TextBox;
                 if (activeBox is null || (activeBox == GBO && string.IsNullOrEmpty(activeBox.Text)))
@@ -444,7 +444,7 @@ namespace JalteTia.App
                 case Key.F1:
                     e.Handled = true;
                     string? tipCommand = CommandTip.Current?.Command;
-                    OpenCommandHelp(tipCommand is { Length: > 0 } ? tipCommand : fVW.ActiveCommand);
+                    OpenCommandHelp(tipCommand is { Length: > 0 } ? tipCommand : _processor.ActiveCommand);
                     break;
                 case Key.F2:
                     e.Handled = true;
@@ -496,7 +496,7 @@ namespace JalteTia.App
                             // Escape cancels one layer at a time, from the first item in this
                             // chain that reports it had something to cancel; the selection is
                             // cleared only when none of them did.
-                            if (!quickLeaderTyping() && !CancelCurrentWork() && !fVW.Cancel()
+                            if (!quickLeaderTyping() && !CancelCurrentWork() && !_processor.Cancel()
                                 && !GaW.CancelSelectionBox() && !ActivateDynamicInput(false))
                             {
                                 GaW.ClearSelection();
@@ -504,18 +504,18 @@ namespace JalteTia.App
                             break;
                         case Key.Back:
                             if (!otherBox && string.IsNullOrEmpty(GBO.Text)
-                                && fVW.IsAwaitingInput
-                                && fVW.ActiveCommand is var backCommand && (backCommand == cpk.iqh.Jj() || backCommand == cpk.iqh.JR()))
+                                && _processor.IsAwaitingInput
+                                && _processor.ActiveCommand is var backCommand && (backCommand == cpk.iqh.Jj() || backCommand == cpk.iqh.JR()))
                             {
                                 e.Handled = true;
-                                fVW.Submit(cpk.iqh.awb());
+                                _processor.Submit(cpk.iqh.awb());
                             }
                             break;
                         case Key.Space:
                         case Key.Enter:
                             // Space ends the command like Enter unless the current prompt takes
                             // spaces as text, such as typed strings.
-                            if (otherBox || (e.Key == Key.Space && fVW.AcceptsSpaces))
+                            if (otherBox || (e.Key == Key.Space && _processor.AcceptsSpaces))
                                 break;
                             e.Handled = true;
                             AcceptTypedCommand();
@@ -545,7 +545,7 @@ namespace JalteTia.App
         {
             if (FocusManager?.GetFocusedElement() is TextBox { } focusedBox && (focusedBox != GBO || !string.IsNullOrEmpty(focusedBox.Text)))
                 return false;
-            if (fVW.IsCommandActive || GaW.Selection.Count == 0)
+            if (_processor.IsCommandActive || GaW.Selection.Count == 0)
                 return false;
 
             RunCommand(cpk.iqh.aQl());
@@ -579,10 +579,10 @@ namespace JalteTia.App
         {
             // The option menu is only offered with dynamic input on, an empty command line, and a
             // command waiting for input.
-            if (_drafting.DynMode <= 0 || !string.IsNullOrEmpty(GBO.Text) || !fVW.IsAwaitingInput)
+            if (_drafting.DynMode <= 0 || !string.IsNullOrEmpty(GBO.Text) || !_processor.IsAwaitingInput)
                 return false;
 
-            var options = SplitPrompt(fVW.Prompt)
+            var options = SplitPrompt(_processor.Prompt)
                 .Where(part => part.Highlighted && part.Text.Length > 0)
                 .Select(part => part.Text)
                 .ToList();
@@ -606,7 +606,7 @@ namespace JalteTia.App
                 {
                     if (DynamicOptionsMenu is not null)
                         DynamicOptionsMenu.Close();
-                    fVW.Submit(option);
+                    _processor.Submit(option);
                     GBO.Focus();
                 };
                 menu.Items.Add(item);
@@ -639,7 +639,7 @@ namespace JalteTia.App
             // entry.
             fVy = -1;
 
-            fVW.Submit(text);
+            _processor.Submit(text);
             GBO.Focus();
         }
 

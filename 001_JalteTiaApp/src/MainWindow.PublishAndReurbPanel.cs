@@ -308,8 +308,8 @@ public partial class MainWindow : Window, ICadHost
         JalteTia.Rendering.Text.SystemFonts.Preload();
         CadCanvas.RolloverAt = DescribeRollover;
         GaW.SelectionChanged += OnReurbSelectionChanged;
-        fVW.ActiveCommandChanged += OnReurbCommandChanged;
-        fVW.ActiveCommandChanged += OnCommandStateChanged; fVW.ActiveCommandChanged += OnCommandFinished;
+        _processor.ActiveCommandChanged += OnReurbCommandChanged;
+        _processor.ActiveCommandChanged += OnCommandStateChanged; _processor.ActiveCommandChanged += OnCommandFinished;
     }
 
     /// <summary>The REURB lots whose perimeter is in the current selection.</summary>
@@ -337,7 +337,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Hidden whenever a command is active, even if lots are still selected, because the
         // command owns the ribbon then.
-        this.GAd.SetContextual(Rry.Bil, !this.fVW.IsCommandActive && this.SelectedLots().Count > 0, true);
+        this.GAd.SetContextual(Rry.Bil, !this._processor.IsCommandActive && this.SelectedLots().Count > 0, true);
     }
 
     /// <summary>Follow a selected lot into the REURB panel — null reads the current
@@ -364,7 +364,7 @@ public partial class MainWindow : Window, ICadHost
     private bool TryRunMissingMark()
     {
         JalteTia.Core.Entities.Entity? entity = null;
-        if (!fye && !fVW.IsCommandActive)
+        if (!fye && !_processor.IsCommandActive)
         {
             IReadOnlyList<JalteTia.Core.Entities.Entity> selection = GaW.Selection;
             if (selection != null && selection.Count == 1)

@@ -180,8 +180,8 @@ public partial class MainWindow : Window, ICadHost
                 break;
             case SearchResultKind.Variable:
                 //  variavel de sistema: envia o nome a linha de comando
-                if (fVW.IsCommandActive) fVW.Cancel();
-                fVW.Submit(resultado.Key);
+                if (_processor.IsCommandActive) _processor.Cancel();
+                _processor.Submit(resultado.Key);
                 GBO.Focus();
                 break;
             default:

@@ -55,7 +55,7 @@ public partial class MainWindow : Window, ICadHost
         fVz.ImageAdjustDialog = (current, image) => AdjustImageAsync(image, current)!;
         EcwSdk.Folder = _options.EcwSdkFolder;
         GaW.SelectionChanged += (_, _) => UpdateImageContextualTab();
-        fVW.ActiveCommandChanged += (_, _) => UpdateImageContextualTab();
+        _processor.ActiveCommandChanged += (_, _) => UpdateImageContextualTab();
     }
 
     /// <summary>Der Test legt hier einen Dateidialog unter.</summary>
@@ -132,7 +132,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Bietet die Bildregisterkarte nur an, wenn kein Befehl läuft und Bilder ausgewählt sind.</summary>
     private void UpdateImageContextualTab()
     {
-        GAd.SetContextual(cpk.iqh.BGU(), !fVW.IsCommandActive && SelectedRasterImages().Count > 0, true);
+        GAd.SetContextual(cpk.iqh.BGU(), !_processor.IsCommandActive && SelectedRasterImages().Count > 0, true);
     }
 
     /// <summary>Wendet eine Änderung als ein Bearbeitungsschritt auf alle ausgewählten Bilder an.</summary>

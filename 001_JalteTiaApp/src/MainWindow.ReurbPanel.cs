@@ -380,9 +380,9 @@ public partial class MainWindow
         }
         // Any running command is cancelled before the action is submitted, so the action is not
         // read as input to that command.
-        if (fVW.IsCommandActive)
+        if (_processor.IsCommandActive)
         {
-            fVW.Cancel();
+            _processor.Cancel();
         }
         if (entity != null)
         {
@@ -390,7 +390,7 @@ public partial class MainWindow
         }
         // Any action not handled above is sent to the command processor as a typed command, with
         // the node's entity preselected when one was found.
-        fVW.SubmitSequence(new[] { action });
+        _processor.SubmitSequence(new[] { action });
         GBO.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
     }
 

@@ -45,7 +45,7 @@ namespace JalteTia.App
 
         private void OnCommandFinished(object sender, EventArgs e) {
             RefreshStatusBarToggles();
-            if (!fVW.IsCommandActive) ScheduleReurbRefresh();
+            if (!_processor.IsCommandActive) ScheduleReurbRefresh();
         }
 
         // CurrentDocument: one copy, in MainWindow.EditVariables.cs.
@@ -82,7 +82,7 @@ namespace JalteTia.App
         }
 
         private void OnActiveCommandChanged(object sender, EventArgs e) {
-            string command = fVW.ActiveCommand;
+            string command = _processor.ActiveCommand;
             GAd.SetContextual(cpk.iqh.Fe(), command == cpk.iqh.IH() || command == cpk.iqh.Byp() || command == cpk.iqh.IJ(), true);
             RefreshContextualTabs();
         }
@@ -199,7 +199,7 @@ namespace JalteTia.App
         private void OnStartPageClick(object sender, RoutedEventArgs e) => ShowStartPage(true);
 
         private void OnInputChanged(object sender, EventArgs e) => RefreshDynamicUi();
-        private void OnInputCommitted(object sender, EventArgs e) { RefreshDynamicUi(); if (!fVW.IsCommandActive) RefreshStatusBarToggles(); }
+        private void OnInputCommitted(object sender, EventArgs e) { RefreshDynamicUi(); if (!_processor.IsCommandActive) RefreshStatusBarToggles(); }
         private JalteTia.Core.Model.Document ActiveDocument => _document;
         private void SubmitText(string text) => D(text);
         private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => ActOnSurface(row.Surface, rest);
@@ -207,8 +207,8 @@ namespace JalteTia.App
         private void RunCommandSequence(IReadOnlyList<string> sequence) {
             // A running command is cancelled before the sequence is submitted, so the sequence
             // starts from an idle prompt. Focus then returns to the command input.
-            if (fVW.IsCommandActive) fVW.Cancel();
-            fVW.SubmitSequence(sequence);
+            if (_processor.IsCommandActive) _processor.Cancel();
+            _processor.SubmitSequence(sequence);
             ((InputElement)GBO).Focus();
         }
 
@@ -259,7 +259,7 @@ namespace JalteTia.App
         private void SelectUrbanItem(string id) {
             // Selection is not changed while a command is active. Nothing happens when no document
             // is open, the id is unknown or the item has no outline.
-            if (_document is { } doc && !fVW.IsCommandActive) {
+            if (_document is { } doc && !_processor.IsCommandActive) {
                 if (JalteTia.Assistant.Engineering.Urban.UrbanStore.ById(doc, id) is { Outline: { } ring }) GaW.SetSelection([ring]);
             }
         }

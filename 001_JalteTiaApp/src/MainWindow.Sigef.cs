@@ -170,7 +170,7 @@ public partial class MainWindow : Window, ICadHost
         SigefDownloads.SetPending(parcels, sectors, startDownloads);
         Activate();
         GaW.Focus();
-        fVW.Submit("SIGEF");
+        _processor.Submit("SIGEF");
         return Task.CompletedTask;
     }
 

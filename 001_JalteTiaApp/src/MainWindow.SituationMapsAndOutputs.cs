@@ -98,7 +98,7 @@ public partial class MainWindow : Window, ICadHost
         // Only acts when a single-parcel context is current. An active command is cancelled first
         // so generation does not run alongside another interaction.
         if (fvB is null || fwg?.CurrentSingle is not { } single) return;
-        if (fVW.IsCommandActive) fVW.Cancel();
+        if (_processor.IsCommandActive) _processor.Cancel();
         try
         {
             // A null result means generation was abandoned, and then nothing is opened.

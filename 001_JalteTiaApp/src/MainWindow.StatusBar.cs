@@ -548,7 +548,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         IReadOnlyList<Entity> sel = GaW.Selection;
         // Hiding also clears the remembered selection, so the next show repositions the pane.
-        if (_modeOrtho <= 0 || sel.Count == 0 || fVW.IsCommandActive
+        if (_modeOrtho <= 0 || sel.Count == 0 || _processor.IsCommandActive
             || _document is null)
         {
             GBd.IsVisible = false;

@@ -398,15 +398,15 @@ public partial class MainWindow : Window, ICadHost
     private void BindCommandLine()
     {
         GBO.TextChanged += OnCommandTextChanged;
-        fVW.ActiveCommandChanged += OnActiveCommandChanged;
+        _processor.ActiveCommandChanged += OnActiveCommandChanged;
 
         // A transparent command captures the interrupted prompt and restores it
         // when it ends.
         var promptStack = new Stack<CanvasInput>();
         // A stack keeps nested transparent commands restoring in reverse order of interruption.
         // TryPop makes an end event with no matching start a no-op.
-        fVW.TransparentStarted += (_, _) => promptStack.Push(CanvasInput.Capture());
-        fVW.TransparentEnded += (_, _) =>
+        _processor.TransparentStarted += (_, _) => promptStack.Push(CanvasInput.Capture());
+        _processor.TransparentEnded += (_, _) =>
         {
             if (promptStack.TryPop(out var prompt))
                 prompt.Restore();
@@ -618,7 +618,7 @@ public partial class MainWindow : Window, ICadHost
     private void RefreshPrompt()
     {
         // While the host asks something, the editor's override stands in for the prompt.
-        var prompt = Editor?.PromptOverride ?? fVW.Prompt;
+        var prompt = Editor?.PromptOverride ?? _processor.Prompt;
         GBO.Text = prompt;
         Indicators.Children.Clear();
 

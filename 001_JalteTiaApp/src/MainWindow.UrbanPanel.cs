@@ -108,7 +108,7 @@ public partial class MainWindow
         }
         if (op == CmdUrbanMinhaFicha)
         {
-            fVW.Submit(CmdUrbanSubmit);
+            _processor.Submit(CmdUrbanSubmit);
             return true;
         }
         return false;
@@ -119,7 +119,7 @@ public partial class MainWindow
         var doc = _document;
         // Skips while another command is running so the new card's transaction does not interleave
         // with it.
-        if (doc == null || fVW.IsCommandActive)
+        if (doc == null || _processor.IsCommandActive)
             return;
         var urban = JalteTia.Assistant.Engineering.Urban.UrbanStore.Active(doc);
         // A new card is only created when the active card has an outline; otherwise the method

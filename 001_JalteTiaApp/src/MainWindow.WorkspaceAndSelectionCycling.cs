@@ -33,7 +33,7 @@ public partial class MainWindow : Window, ICadHost
         GAd.SetTabs(RibbonTabs());
         GAd.SetState(ParseRibbonState(_options.RibbonState));
         GAd.StateChanged += OnRibbonStateChanged;
-        fVW.ActiveCommandChanged += OnActiveCommandChanged;
+        _processor.ActiveCommandChanged += OnActiveCommandChanged;
         GaW.SelectionChanged += CancelCycleOnSelectionChange;
         // The saved workspace is applied without saving again or writing a message.
         ApplyWorkspace(_options.Workspace, false);
@@ -110,7 +110,7 @@ public partial class MainWindow : Window, ICadHost
     // Input for a command that is waiting for it; the command line keeps the focus.
     void SubmitInput(string input)
     {
-        if (fVW.IsAwaitingInput) fVW.Submit(input);
+        if (_processor.IsAwaitingInput) _processor.Submit(input);
         GBO.Focus();
     }
 

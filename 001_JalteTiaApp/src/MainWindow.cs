@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ICadHost
         }
         Activate();
         GaW.Focus();
-        fVW.Submit("_AREAS");
+        _processor.Submit("_AREAS");
     }
 
     /// <summary>Abre a janela de áreas com o polígono recebido em edição e informa a sua área.</summary>
@@ -140,7 +140,7 @@ public partial class MainWindow : Window, ICadHost
         AreaImportPending.Set(request);
         Activate();
         GaW.Focus();
-        fVW.Submit("AREA_IMPORT");
+        _processor.Submit("AREA_IMPORT");
         return Task.CompletedTask;
     }
 
@@ -391,7 +391,7 @@ public partial class MainWindow : Window, ICadHost
     internal string UndoAllAssistantChanges()
     {
         if (ActiveDocument is null) return "Nenhum desenho ativo.";
-        if (fVW.IsCommandActive) return "Conclua ou cancele o comando atual antes de desfazer.";
+        if (_processor.IsCommandActive) return "Conclua ou cancele o comando atual antes de desfazer.";
         var message = AssistantEngine.UndoAll(ActiveDocument);
         WriteLine(message);
         return message;
@@ -403,7 +403,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Returns null with no message when there is no drawing, a command is active, or there is
         // nothing to undo.
-        if (ActiveDocument is null || fVW.IsCommandActive) return null;
+        if (ActiveDocument is null || _processor.IsCommandActive) return null;
         var message = AssistantEngine.UndoLastRequest(ActiveDocument);
         if (message is null) return null;
         WriteLine("Assistente: " + message);
