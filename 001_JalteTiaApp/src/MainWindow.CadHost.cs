@@ -49,7 +49,7 @@ public partial class MainWindow
     /// <summary>Arranges the geo sheets of the active drawing.</summary>
     public Task MakeSheetAsync()
     {
-        if (_document is not { } document || fvB is not { } session)
+        if (_document is not { } document || _editor is not { } session)
         {
             WriteLine(Lang.Cad.NoActiveDrawing);
             return Task.CompletedTask;

@@ -82,7 +82,7 @@ public partial class MainWindow : Window, ICadHost
         internal void OnSubmitEmpty(object? sender, EventArgs e) => Host._processor.Submit(string.Empty);
         internal void OnGripClicked(object? sender, GripClickedEventArgs e)
         {
-            var gripEdit = new GripEditClosure { Events = this, Args = e, Session = Host.fvB };
+            var gripEdit = new GripEditClosure { Events = this, Args = e, Session = Host._editor };
             // With no session, a grip click does nothing.
             if (gripEdit.Session != null)
             {
@@ -102,7 +102,7 @@ public partial class MainWindow : Window, ICadHost
         /// With no session, the number is formatted with the invariant culture instead of session
         /// units.
         /// </summary>
-        internal string FormatDistance(double value) => Host.fvB?.Rtos(value) ?? value.ToString(cpk.iqh.BZZ(), CultureInfo.InvariantCulture);
+        internal string FormatDistance(double value) => Host._editor?.Rtos(value) ?? value.ToString(cpk.iqh.BZZ(), CultureInfo.InvariantCulture);
         internal void OnEntityDoubleClicked(object? sender, Entity entity) => Host.OnEntityDoubleClicked(entity);
         internal bool IsPanelVisible() => Host.GAd.IsVisible;
         internal async Task<MatchProperties?> ShowMatchPropertiesAsync(Entity source, MatchProperties current) =>
@@ -314,7 +314,7 @@ public partial class MainWindow : Window, ICadHost
             }
             // By now the user may have switched drawings. The answer is only submitted to the
             // session that owns this viewer's document.
-            if (Host.fvB is not { } session || session.Document != Document) return;
+            if (Host._editor is not { } session || session.Document != Document) return;
             Host._processor.Submit(accept ? cpk.iqh.awC() : cpk.iqh.awc());
             waited = 0;
             // The "waited == 0" test forces at least one 20 ms delay, so the loop doesn't exit
@@ -360,7 +360,7 @@ public partial class MainWindow : Window, ICadHost
         {
             try
             {
-                if (Owner.Host.fvB is { } session && session.Document == Owner.Document)
+                if (Owner.Host._editor is { } session && session.Document == Owner.Document)
                 {
                     using var tr = session.StartTransaction(cpk.iqh.cDG());
                     var result = TerrainWaterDrawing.Draw(session, tr, Analysis, Flood, Label);

@@ -27,7 +27,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task StartReurbConfrontantLinkAsync(string registration)
     {
         Document? document = _document;
-        if (document is null || fvB is null) return;
+        if (document is null || _editor is null) return;
 
         (Polyline Polyline, ReurbNucleus Nucleus)? found = ReurbStore.Nucleus(document);
         if (!found.HasValue) return;
@@ -74,7 +74,7 @@ public partial class MainWindow : Window, ICadHost
         // gap count.
         int lotCount = gaps.Select(g => g.Lot.Polyline.Handle).Distinct().Count();
 
-        FormValues? values = await fvB.Ui.ShowFormAsync(new FormRequest
+        FormValues? values = await _editor.Ui.ShowFormAsync(new FormRequest
         {
             Name = cpk.iqh.ceL(),
             Title = cpk.iqh.cel() + label,

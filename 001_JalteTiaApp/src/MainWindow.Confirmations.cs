@@ -30,7 +30,7 @@ public partial class MainWindow
     public async Task PointScaleCommandAsync(CommandContext context)
     {
         if (_document is not { } document ||
-            fvB is not { } editorSession)
+            _editor is not { } editorSession)
         {
             WriteLine(UiText.Shared.NoActiveDrawing());
             return;

@@ -55,7 +55,7 @@ public partial class MainWindow : Window, ICadHost
         if (plan == null || plan.Items == null || plan.Items.Count == 0) return;
 
         quadra = plan.Quadra;
-        var measurer = fvB?.TextMeasurer;
+        var measurer = _editor?.TextMeasurer;
         if (measurer == null) return;
 
         // All renumbering runs in one transaction, committed once. The console message then
@@ -161,9 +161,9 @@ public partial class MainWindow : Window, ICadHost
             WriteLine(cpk.iqh.cjN());
             // Without a viewport nothing can be picked, so the whole edit is abandoned and no
             // changes are written.
-            if (fvB == null) return false;
+            if (_editor == null) return false;
 
-            var picked = await ObjectSelector.PickOneAsync(fvB, PickFilters.Any, cpk.iqh.cjn(), false);
+            var picked = await ObjectSelector.PickOneAsync(_editor, PickFilters.Any, cpk.iqh.cjn(), false);
             if (picked.HasValue)
             {
                 var suggestion = ReurbConfrontantSuggest.FromEntity(doc, picked.GetValueOrDefault().Item1);
@@ -215,7 +215,7 @@ public partial class MainWindow : Window, ICadHost
                 ReurbStore.Write(tx, polyline, lotData);
 
                 var frontSide = dialog.SetFrontSide;
-                if (frontSide.HasValue && fvB != null)
+                if (frontSide.HasValue && _editor != null)
                 {
                     // Reads the lot back from the updated polyline. If nothing can be read, it
                     // falls back to a copy of the original lot carrying the new data.
@@ -224,7 +224,7 @@ public partial class MainWindow : Window, ICadHost
                     {
                         frontLot = lot with { Data = lotData };
                     }
-                    ReurbOps.SetFront(doc, tx, fvB.TextMeasurer, frontLot, null, FrontLine(frontLot, frontSide.GetValueOrDefault()), null, null, null);
+                    ReurbOps.SetFront(doc, tx, _editor.TextMeasurer, frontLot, null, FrontLine(frontLot, frontSide.GetValueOrDefault()), null, null, null);
                 }
             }
             else

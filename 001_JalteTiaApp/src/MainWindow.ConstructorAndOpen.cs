@@ -167,7 +167,7 @@ public partial class MainWindow : Window, ICadHost
 
     public Document Document => _document;
     internal CommandDefaults Defaults => fvb;
-    public EditorSession Editor => fvB;
+    public EditorSession Editor => _editor;
     public SystemVariables Variables => fvF;
     public CommandRegistry Commands => fvf;
 
@@ -374,7 +374,7 @@ public partial class MainWindow : Window, ICadHost
     {
         try
         {
-            fvB.Hide();
+            _editor.Hide();
             _document.MarkGeometryChanged();
             Center();
             // The choice between building a fresh snapshot and reusing an existing one depends on
@@ -384,7 +384,7 @@ public partial class MainWindow : Window, ICadHost
             using CancellationTokenSource cancellation = new CancellationTokenSource();
             // Bh runs on a worker thread so the UI stays responsive while the backdrop is built.
             var behind = await Task.Run(MapBehindCanvas);
-            await Preview.Shared.WarmAsync(ref _warmList, ref _warmGeneration, cancellation, DisplayBehindCanvas(value, behind, panes, _drafting, value.Settings, fvB.TextMeasurer), panes, _drafting, value.Settings, fvB.TextMeasurer);
+            await Preview.Shared.WarmAsync(ref _warmList, ref _warmGeneration, cancellation, DisplayBehindCanvas(value, behind, panes, _drafting, value.Settings, _editor.TextMeasurer), panes, _drafting, value.Settings, _editor.TextMeasurer);
         }
         catch (Exception exception)
         {
@@ -424,7 +424,7 @@ public partial class MainWindow : Window, ICadHost
         _document.ModifiedChanged -= OnDocumentModifiedChanged;
         _document.GeoLocationChanged -= OnDocumentGeoLocationChanged;
         _document.UnitsChanged -= OnDocumentUnitsChanged;
-        EditorSession session = fvB;
+        EditorSession session = _editor;
         if (session != null)
         {
             // The select-similar and match-properties settings are kept so the next session for a
@@ -433,7 +433,7 @@ public partial class MainWindow : Window, ICadHost
             fxR = session.MatchProperties;
         }
         _document = null;
-        fvB = null;
+        _editor = null;
         fYy = null;
         UpdateTitle();
     }
@@ -457,9 +457,9 @@ public partial class MainWindow : Window, ICadHost
         // The writer is set only once, so a writer that was assigned earlier is never replaced.
         if (PlanDwgFiles.Writer is null)
             PlanDwgFiles.Writer = SaveDwg;
-        // The preview callback reads fvB when it is called, not when it is created. This means it
+        // The preview callback reads _editor when it is called, not when it is created. This means it
         // always sees the session assigned here.
-        fvB = new EditorSession(doc, fVz, () => GaW.DisplayList!, _drafting)
+        _editor = new EditorSession(doc, fVz, () => GaW.DisplayList!, _drafting)
         {
             TextMeasurer = fVX,
             Defaults = fvb,
@@ -472,7 +472,7 @@ public partial class MainWindow : Window, ICadHost
             MatchProperties = fxR,
             AnnotationHeights = AnnotationHeights.From(_options.AnnotationHeights)
         };
-        fVz.Session = fvB;
+        fVz.Session = _editor;
         ApplyModelViewBackgroundColor(); // settings changes now regen the open editor
         RefreshLayerViews();            // font picker tracks the open document
         Dispatcher.UIThread.Post(RefreshColorMenus);
@@ -553,7 +553,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void CloseGeoAreals(Document doc)
     {
-        EditorSession session = fvB;
+        EditorSession session = _editor;
         // TryAdd records each document once, so geo areals are closed at most once per document.
         // Nothing happens without a session.
         if (session == null || !_geoArealsClosed.TryAdd(doc, new object()))

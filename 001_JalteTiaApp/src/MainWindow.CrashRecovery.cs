@@ -37,7 +37,7 @@ public partial class MainWindow : Window, ICadHost {
   /// </summary>
   private (int, List<string>) RunInTransaction(Func<EditorSession, Transaction, (int, List<string>)> body) {
     Document document = _document;
-    EditorSession editor = document != null ? fvB : null;
+    EditorSession editor = document != null ? _editor : null;
     if (document == null || editor == null) {
       return (0, ["No drawing is open."]);
     }

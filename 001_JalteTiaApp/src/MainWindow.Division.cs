@@ -133,7 +133,7 @@ public partial class MainWindow : Window, ICadHost
         var panel = new DivisionPanel
         {
             PickPoint = PickSurveyPointAsync,
-            PickPolygon = prompt => PickPolylinePointsAsync(fvB, prompt),
+            PickPolygon = prompt => PickPolylinePointsAsync(_editor, prompt),
             PickEntity = PickDivisionEntityAsync,
             AcceptRequested = () => ApplyDivision(),
             AdjustRequested = () => StartAdjust(),

@@ -32,7 +32,7 @@ public partial class MainWindow
     /// <summary>The access entity of a division: the picked object's handle.</summary>
     private async Task<string?> PickDivisionEntityAsync(string prompt)
     {
-        if (fvB is not { } session) return null;
+        if (_editor is not { } session) return null;
         PromptResult? result = await PickObjectAsync(session, prompt, PickFilters.Any, false);
         return result?.Hit?.Entity?.HandleHex;
     }
@@ -40,7 +40,7 @@ public partial class MainWindow
     /// <summary>Adds a break on the adjustment line nearest the picked point.</summary>
     private async Task AddDivisionBreakAsync()
     {
-        if (fWX?.Adjust is not { } adjust || fvB is not { } session) return;
+        if (fWX?.Adjust is not { } adjust || _editor is not { } session) return;
         if (await PickPointAsync(session, DivisionText.AddBreakHelp) is not { } point) return;
         if (!adjust.Adjuster.AddBreak(point))
         {
@@ -52,7 +52,7 @@ public partial class MainWindow
     /// <summary>Picks the base sides with a window: the matrix edges inside it.</summary>
     private async Task PickDivisionEdgesAsync()
     {
-        if (fWX is not { } division || fvB is not { } session) return;
+        if (fWX is not { } division || _editor is not { } session) return;
         if (await PickPointAsync(session, DivisionText.BaseSideLabel) is not { } first) return;
         if (await session.GetCornerAsync(DivisionText.BaseSideLabel, first) is not { } second || fWX != division) return;
         var state = division.Matrix.State;
@@ -204,7 +204,7 @@ public partial class MainWindow
     /// <summary>The property data carried by accepted document suggestions, written in the panel's transaction.</summary>
     private void ApplyDocumentData(JalteTia.Core.Model.Editing.Transaction transaction, IReadOnlyList<(string ParagraphId, string Data)> data)
     {
-        if (fvB is not { } session) return;
+        if (_editor is not { } session) return;
         var errors = GeoPropertyData.Write(session, transaction, data).Errors;
         foreach (string error in errors) WriteLine(error);
     }

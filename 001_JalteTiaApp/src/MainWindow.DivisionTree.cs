@@ -22,7 +22,7 @@ public partial class MainWindow
     /// </summary>
     internal void OnDivisionNodeAction(DivisionNode matrix, DivisionNodeAction action)
     {
-        if (_document is not { } document || fvB is not { } editor)
+        if (_document is not { } document || _editor is not { } editor)
         {
             return;
         }
@@ -106,7 +106,7 @@ public partial class MainWindow
     /// </summary>
     private void RenameDivisionParcel(DivisionNode matrix, string name)
     {
-        if (_document is not { } document || fvB is not { } editor || matrix.Leaf is not { } leaf)
+        if (_document is not { } document || _editor is not { } editor || matrix.Leaf is not { } leaf)
         {
             return;
         }
@@ -200,7 +200,7 @@ public partial class MainWindow
     /// </summary>
     internal bool MoveDivisionVertex(DivisionRecord record, int index, Vector3d point)
     {
-        if (_document is not { } document || fvB is not { } editor)
+        if (_document is not { } document || _editor is not { } editor)
         {
             return false;
         }
@@ -364,7 +364,7 @@ public partial class MainWindow
     /// </summary>
     internal bool ApplyDivision()
     {
-        if (fWX is not { } session || fvB is not { } editor || _document is not { } document)
+        if (fWX is not { } session || _editor is not { } editor || _document is not { } document)
         {
             return false;
         }

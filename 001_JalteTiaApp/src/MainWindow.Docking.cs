@@ -82,7 +82,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     {
         if (fWX == null)
         {
-            var session = fvB;
+            var session = _editor;
             // _divisionHandles holds the handles of saved divisions. An index outside it falls
             // through to the preview branch, which also rejects it while no preview exists.
             if (session != null && index >= 0 && index < _divisionHandles.Count)
@@ -107,7 +107,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         // Read the field once so the check and the lambda below use the same preview, even if the
         // field is cleared while the internal run is pending.
         var preview = fWX;
-        if (preview != null && fvB != null && index >= 0 && index < preview.Handles.Count)
+        if (preview != null && _editor != null && index >= 0 && index < preview.Handles.Count)
         {
             // Copy the area now. The async body runs later, when the preview handle list may
             // already be different.
@@ -135,7 +135,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         var completion = new TaskCompletionSource<PromptResult?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Only one command may be active. A request made while one runs, or with no editor
         // session, completes at once with null instead of queueing.
-        if (fvB is not { } session || _processor.IsCommandActive)
+        if (_editor is not { } session || _processor.IsCommandActive)
         {
             completion.SetResult(null);
             return completion.Task;
@@ -153,7 +153,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private Task<Vector3d?> RequestPointAsync(string message)
     {
         var completion = new TaskCompletionSource<Vector3d?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (fvB is not { } session || _processor.IsCommandActive)
+        if (_editor is not { } session || _processor.IsCommandActive)
         {
             completion.SetResult(null);
             return completion.Task;
@@ -171,7 +171,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private Task<List<Vector3d>> RequestPointsAsync(string message)
     {
         var completion = new TaskCompletionSource<List<Vector3d>>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (fvB is not { } session || _processor.IsCommandActive)
+        if (_editor is not { } session || _processor.IsCommandActive)
         {
             // The result is null even though the declared type is non-nullable. Callers must check
             // for null before using the list.
@@ -191,7 +191,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     private Task<string> RequestStringAsync(string message)
     {
         var completion = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (fvB is not { } session || _processor.IsCommandActive)
+        if (_editor is not { } session || _processor.IsCommandActive)
         {
             // As with the point list, a refused request yields null, not an empty string.
             completion.SetResult(null!);
@@ -300,7 +300,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         fYD = CreatePointsPanel();
         _geoPanel = CreateGeoPanel();
         fZc = CreateGuidesPanel();
-        _blocksPanel = new BlocksPanel(() => fvB?.Document)
+        _blocksPanel = new BlocksPanel(() => _editor?.Document)
                     { Insert = InsertBlock };
         fwg = CreateDocumentsPanel();
         _divisionPanel = CreateDivisionPanel();

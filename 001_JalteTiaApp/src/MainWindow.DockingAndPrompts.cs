@@ -404,7 +404,7 @@ public partial class MainWindow
     /// <summary>A segment's midpoint grip drags the whole segment: both its vertices move by the picked offset.</summary>
     private async Task StretchPolylineSegmentAsync(Polyline polyline, Vector3d grip)
     {
-        if (fvB is not { } session || polyline.SegmentCount == 0) return;
+        if (_editor is not { } session || polyline.SegmentCount == 0) return;
         var midpoints = polyline.GetMidpointsWcs().ToList();
         int segment = midpoints.IndexOf(midpoints.MinBy(midpoint => midpoint.DistanceTo(grip)));
         var result = await session.GetPointAsync(new PointPrompt { Message = "Specify stretch point", BasePoint = grip });
@@ -421,7 +421,7 @@ public partial class MainWindow
     private void ShowCursorCoordinates(double x, double y)
     {
         if (GAx is null) return;
-        GAx.Text = fvB is { } session
+        GAx.Text = _editor is { } session
             ? session.Rtos(x) + ", " + session.Rtos(y)
             : x.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture) + ", " + y.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
     }
@@ -437,7 +437,7 @@ public partial class MainWindow
         {
             try
             {
-                if (Owner.Host.fvB is { } session && session.Document == Owner.Document)
+                if (Owner.Host._editor is { } session && session.Document == Owner.Document)
                 {
                     using var transaction = session.StartTransaction(CommandName);
                     Action(session, transaction);
@@ -611,7 +611,7 @@ public partial class MainWindow
     /// <summary>Each dropped text point file makes a surface (the DEM / point-file surface command, one file per run).</summary>
     private async Task OverlayTerrainFromTextAsync(IReadOnlyList<string> files)
     {
-        if (fvB is not { } session) return;
+        if (_editor is not { } session) return;
         var command = new JalteTia.Assistant.Engineering.Terrain.SurfaceFromDemCommand();
         foreach (string file in files)
         {

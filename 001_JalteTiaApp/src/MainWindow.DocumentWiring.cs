@@ -232,7 +232,7 @@ public partial class MainWindow
     /// <summary>Clears the card's free texts, back to the generated ones.</summary>
     private void ResetGeoCardTexts(Insert insert)
     {
-        if (fvB is { } session) WriteLine(GeoConfrontanteCard.SetFree(session, insert, null) ?? string.Empty);
+        if (_editor is { } session) WriteLine(GeoConfrontanteCard.SetFree(session, insert, null) ?? string.Empty);
     }
 
     // --- mentions, update, display-list queue (MainWindow.MentionsAndUpdate.cs) ---
@@ -526,7 +526,7 @@ public partial class MainWindow
 
     private void OnBlockEditorSaveClick(object? sender, RoutedEventArgs e)
     {
-        if (_document is { } document && fvB is { } session && BlockEditor.StateOf(document) is { } state)
+        if (_document is { } document && _editor is { } session && BlockEditor.StateOf(document) is { } state)
             WriteLine(BlockEditor.Save(session, state) ?? string.Empty);
     }
 

@@ -203,7 +203,7 @@ public partial class MainWindow
         }
         // Without an open session there is nowhere to write the project values, so nothing
         // happens, not even a stamp refresh.
-        if (fvB is not { } session)
+        if (_editor is not { } session)
             return;
         using var transaction = session.StartTransaction(cpk.iqh.jb());
         var written = CompanyProfile.WriteProject(session, transaction, values);
@@ -228,7 +228,7 @@ public partial class MainWindow
     /// painel de documentos.</summary>
     private void RefreshCompanyStamps()
     {
-        if (fvB is { } session && _document != null)
+        if (_editor is { } session && _document != null)
         {
             GeoSheet.RefreshStamps(session);
             // Logo sync and stamp application share one transaction, and it is committed only if

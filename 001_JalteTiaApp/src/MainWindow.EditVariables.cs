@@ -461,7 +461,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void WriteGeoProperties(Transaction transaction, IReadOnlyList<(string, string)> values)
     {
-        if (fvB is not { } editor) return;
+        if (_editor is not { } editor) return;
         // Values are trimmed before writing, and every message that comes back is echoed to the
         // command line.
         var messages = GeoPropertyData.Write(editor, transaction, values.Select(v => (v.Item1, v.Item2.Trim())), null, null).Item2;

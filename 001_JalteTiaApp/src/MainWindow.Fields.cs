@@ -222,7 +222,7 @@ public partial class MainWindow
     JalteTia.Core.Entities.Entity fZz;
     double formatComboWidth;
     int fvA;
-    EditorSession fvB;
+    EditorSession _editor;
     bool fvD;
     int fvE;
     SystemVariables fvF;

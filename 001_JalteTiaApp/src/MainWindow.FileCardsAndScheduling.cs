@@ -32,11 +32,11 @@ public partial class MainWindow
         string? refusal;
         if (editHatch)
         {
-            refusal = HatchEditing.Edit(fvB, GaW.Selection.OfType<Hatch>().ToList(), change, "HATCHEDIT");
+            refusal = HatchEditing.Edit(_editor, GaW.Selection.OfType<Hatch>().ToList(), change, "HATCHEDIT");
         }
         else
         {
-            refusal = HatchEditing.Validate(fvB, change, creating: true);
+            refusal = HatchEditing.Validate(_editor, change, creating: true);
             if (refusal is null) HatchEditing.Remember(fvb, change);
         }
         if (refusal is not null) WriteLine(refusal);

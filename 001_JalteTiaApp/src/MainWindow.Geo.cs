@@ -143,7 +143,7 @@ public partial class MainWindow : Window, ICadHost
     internal void CleanSheetMasks()
     {
         JalteTia.Core.Model.Document doc = _document;
-        JalteTia.Editor.EditorSession eq = fvB;
+        JalteTia.Editor.EditorSession eq = _editor;
         // Nothing runs without a document and session, on a drawing with no pages, or when the
         // masks are already clean.
         if (doc is null || eq is null || GeoSheet.Pages(doc).Count == 0 || GeoSheetMasks.IsClean(doc))
@@ -166,7 +166,7 @@ public partial class MainWindow : Window, ICadHost
     internal void CleanRepeatedLabels()
     {
         JalteTia.Core.Model.Document doc = _document;
-        JalteTia.Editor.EditorSession eq = fvB;
+        JalteTia.Editor.EditorSession eq = _editor;
         // Nothing runs without a document and session, without glebas, or when no leader is
         // repeated.
         if (doc is null || eq is null || GeoGlebas.All(doc).Count == 0 || !LabelLeaders.Repeated(doc).Any())

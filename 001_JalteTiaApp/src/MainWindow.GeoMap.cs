@@ -288,7 +288,7 @@ public partial class MainWindow
     /// </summary>
     private void ColorConfrontantes()
     {
-        if (_document is not { } document || fvB is not { } session) return;
+        if (_document is not { } document || _editor is not { } session) return;
         if (Assistant.Engineering.GeoPerimeter.Find(document) is null) return;
 
         using var tx = document.StartTransaction(Lang.Cad.UndoConfrontanteColors);
@@ -465,8 +465,8 @@ public partial class MainWindow
         bool showPanel = true)
     {
         document = _document;
-        session = fvB;
-        if (_document is null || fvB is null)
+        session = _editor;
+        if (_document is null || _editor is null)
         {
             WriteLine(Lang.Cad.NoActiveDrawing);
             return false;

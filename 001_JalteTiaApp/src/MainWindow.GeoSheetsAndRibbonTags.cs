@@ -341,7 +341,7 @@ public partial class MainWindow
     /// <summary>Whether the sheet build keeps the stamps beyond the sheet's own; null when the prompt is cancelled.</summary>
     private async Task<bool?> PromptSheetOptionAsync(Document doc)
     {
-        if (fvB is not { } session) return null;
+        if (_editor is not { } session) return null;
         var answer = await session.GetKeywordAsync(new KeywordPrompt
         {
             Message = "Manter os carimbos extras? [Sim/Nao]",
@@ -413,7 +413,7 @@ public partial class MainWindow
     /// <summary>A survey vertex picked on the active drawing; null when the pick is cancelled.</summary>
     private async Task<(Document, SurveyVertexPick)?> PickSurveyVertexAsync(string message)
     {
-        if (_document is not { } doc || fvB is not { } session) return null;
+        if (_document is not { } doc || _editor is not { } session) return null;
         var pick = await session.GetPointAsync(new PointPrompt { Message = message, Pick = GeoPickFilters.SurveyVertices(doc) });
         return pick.IsOk ? (doc, new SurveyVertexPick(pick.Point)) : null;
     }
@@ -494,7 +494,7 @@ public partial class MainWindow
 
     /// <summary>Any object picked on the active session, with where it was hit; null when the pick ends.</summary>
     private async Task<(JalteTia.Core.Entities.Entity PickedEntity, JalteTia.Core.Geometry.Vector3d At)?> PickPointAsync() =>
-        fvB is { } session ? await ObjectSelector.PickOneAsync(session, PickFilters.Any) : null;
+        _editor is { } session ? await ObjectSelector.PickOneAsync(session, PickFilters.Any) : null;
 
     // --- SIGEF memorial exchange spreadsheet: read only ---
 

@@ -93,7 +93,7 @@ public partial class MainWindow
     private async Task RunGeoTableActionAsync(string action)
     {
         JalteTia.Core.Model.Document? document = _document;
-        EditorSession? session = fvB;
+        EditorSession? session = _editor;
         if (document == null
             || session == null)
         {

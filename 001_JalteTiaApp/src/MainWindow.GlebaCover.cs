@@ -18,7 +18,7 @@ public partial class MainWindow : Window, ICadHost
         // The order of the guards is part of the behaviour: licence first, then an active document
         // and view, then no block being edited, then at least one parcel.
         if (!CheckLicense(LicenseArea.GeoGlebas, "Glebas (camadas georreferenciadas)")) return;
-        if (_document is not { } doc || fvB is not { } view) { WriteLine("Nenhum documento ativo."); return; }
+        if (_document is not { } doc || _editor is not { } view) { WriteLine("Nenhum documento ativo."); return; }
         if (doc.EditingBlock is not null) { WriteLine("Conclua a edição do bloco antes de processar glebas."); return; }
         var glebas = GeoGlebas.All(doc);
         if (glebas.Count == 0) { WriteLine("Importe os dados com `capa <coords> [meta]` (ETAPA 3 da capa) antes das glebas."); return; }

@@ -318,7 +318,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The menu is closed before the command runs, so its buttons cannot fire a second time.
         CloseGripMenu();
-        var session = fvB;
+        var session = _editor;
         // The session is captured once. Without a session, the click does nothing.
         if (session is null) return;
         double tol = GaW.Viewport.PixelsToWorld(GaW.Options.GripSize + 2);
@@ -433,7 +433,7 @@ public partial class MainWindow : Window, ICadHost
     /// ověří a zapamatuje pro další kreslení.</summary>
     internal void ChangeHatch(HatchChange change, bool editing, bool refresh = true)
     {
-        var session = fvB;
+        var session = _editor;
         if (session is null) return;
         string? error = editing
             ? HatchEditing.Edit(session, SolidHatches(), change, "Hatch Edit")
@@ -527,7 +527,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Spustí úpravu hranic vybraných šraf.</summary>
     private void HatchBoundaries()
     {
-        var session = fvB;
+        var session = _editor;
         if (session is null) return;
         var hatches = SolidHatches();
         // With no session or no solid hatches selected, no boundary edit starts.

@@ -21,7 +21,7 @@ public partial class MainWindow
     private Task ShowPlotAsync(Layout layout)
     {
         ActivateLayout(layout);
-        return fvB is { } session ? RunPlotAsync(session) : Task.CompletedTask;
+        return _editor is { } session ? RunPlotAsync(session) : Task.CompletedTask;
     }
 
     /// <summary>The tab menu's Paste: a copy of the remembered layout goes before the shown one.</summary>
@@ -261,7 +261,7 @@ public partial class MainWindow
     }
 
     /// <summary>Where the MCP bridge picks points: the drawing view, through the editor session.</summary>
-    private ViewportPicker? _viewportPanel => fvB is null ? null : new ViewportPicker(this);
+    private ViewportPicker? _viewportPanel => _editor is null ? null : new ViewportPicker(this);
 
     private sealed class ViewportPicker(MainWindow window)
     {
@@ -271,7 +271,7 @@ public partial class MainWindow
             var points = new List<JalteTia.Core.Geometry.Vector3d>();
             while (points.Count < Math.Max(1, count))
             {
-                var result = await window.fvB.GetPointAsync(new JalteTia.Editor.PointPrompt { Message = window.StatusText.Text ?? string.Empty });
+                var result = await window._editor.GetPointAsync(new JalteTia.Editor.PointPrompt { Message = window.StatusText.Text ?? string.Empty });
                 if (!result.IsOk) { cancelled(); return; }
                 var point = result.Point;
                 points.Add(planarZ is { } z ? new JalteTia.Core.Geometry.Vector3d(point.X, point.Y, z) : point);
@@ -358,7 +358,7 @@ public partial class MainWindow
     /// <summary>Imports a SIGEF memorial PDF into the open drawing; with no path the user picks it.</summary>
     private async Task ImportSigefMemorialAsync(string? path)
     {
-        if (_document is not { } document || fvB is not { } session)
+        if (_document is not { } document || _editor is not { } session)
         {
             WriteLine(Strings.Text.NoActiveDocument());
             return;

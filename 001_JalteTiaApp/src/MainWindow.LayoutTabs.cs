@@ -524,7 +524,7 @@ public partial class MainWindow
     internal void UpdateLotLabels()
     {
         Document? doc = _document;
-        var session = fvB;
+        var session = _editor;
         // Returning early when nothing is stale avoids opening an empty transaction and writing a
         // journal entry.
         if (doc == null || session == null || !LotLabeling.HasStale(doc)) return;

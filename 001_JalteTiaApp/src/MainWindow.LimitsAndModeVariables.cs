@@ -96,7 +96,7 @@ public partial class MainWindow
         bool report = true)
     {
         document = _document;
-        session = fvB;
+        session = _editor;
         if (document is not null && session is not null) return true;
         if (report) WriteLine(Lang.Cad.NoActiveDrawing);
         return false;

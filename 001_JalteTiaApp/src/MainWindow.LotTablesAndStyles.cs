@@ -97,7 +97,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task A(Window owner, string? spec = null)
     {
         Document? document = _document;
-        EditorSession? session = fvB;
+        EditorSession? session = _editor;
         if (document is null || session is null) { WriteLine("Nenhum documento ativo."); return; }
 
         IReadOnlyList<GeoTextSpec> current = GeoTextStyles.Of(document);

@@ -140,7 +140,7 @@ public partial class MainWindow : Window, ICadHost
         if (request is null) return;
         var result = QuickSelectWindow.Apply(request, entities, selected);
         // The new set is remembered as the previous selection so later commands can reuse it.
-        if (fvB is not null) fvB.PreviousSelection = result;
+        if (_editor is not null) _editor.PreviousSelection = result;
         GaW.SetSelection(result);
         WriteLine($"{result.Count} object(s) selected.");
     }

@@ -109,7 +109,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task GeoCardTextAsync(Insert insert)
     {
-        var session = fvB;
+        var session = _editor;
         if (session is null) return;
         var texts = GeoConfrontanteCard.Texts(insert);
         var free = GeoConfrontanteCard.Read(insert)?.Free;

@@ -40,7 +40,7 @@ public partial class MainWindow
     private void RefreshPropertiesPanel()
     {
         var mine = new HashSet<string>(_options.MyProperties, StringComparer.OrdinalIgnoreCase);
-        var rows = (_document is { } document ? PropertyPalette.Fields(document, GaW.Selection, fvB) : [])
+        var rows = (_document is { } document ? PropertyPalette.Fields(document, GaW.Selection, _editor) : [])
             .Select(f => new PropertyRow(f.Name, f.Value, mine.Contains(f.Name),
                 f.Apply is { } apply ? text => apply(text) : null) { Options = f.Options })
             .ToList();

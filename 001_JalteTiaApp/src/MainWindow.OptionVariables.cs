@@ -50,7 +50,7 @@ public partial class MainWindow : Window, ICadHost
     private void PutUcsIcon(int value) => SetUcsIcon(value);
 
     /// <summary>ICadHost — the select-similar mode (the editor's, else the remembered one).</summary>
-    private int GetSelectSimilarMode() => fvB?.SelectSimilarMode ?? fxq;
+    private int GetSelectSimilarMode() => _editor?.SelectSimilarMode ?? fxq;
 
     /// <summary>ICadHost — set the select-similar mode now and for the next document.</summary>
     private void PutSelectSimilarMode(int value)
@@ -58,7 +58,7 @@ public partial class MainWindow : Window, ICadHost
         // Stored before the session check so a value set while no editor is open still applies
         // when the next document's editor is created.
         fxq = value;
-        if (fvB is { } session) session.SelectSimilarMode = value;
+        if (_editor is { } session) session.SelectSimilarMode = value;
     }
 
     private void OnPanelChanged(object? sender, EventArgs e) => ReloadVisiblePanels();
@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Document GetPlotDocument() => _document;
 
-    private EditorSession GetPlotEditor() => fvB;
+    private EditorSession GetPlotEditor() => _editor;
 
     /// <summary>
     /// Wraps the single entity in an array so one focus path serves both single and multiple
@@ -128,7 +128,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Document GetPointDocument() => _document;
 
-    private EditorSession GetPointEditor() => fvB;
+    private EditorSession GetPointEditor() => _editor;
 
     private void FocusPointEntity(Entity entity) => FocusEntities(new[] { entity });
 

@@ -106,7 +106,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task EditGeoPropertyDataAsync(string? focusKey)
     {
         var doc = _document;
-        if (doc is null || fvB is not { } session)
+        if (doc is null || _editor is not { } session)
         {
             WriteLine(CommandStrings.NoDrawingOpen);
             return;

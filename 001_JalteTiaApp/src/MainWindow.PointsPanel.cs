@@ -179,7 +179,7 @@ public partial class MainWindow
         // Edits are ignored unless they come from this window's editor and are real user edits.
         // Trial documents, agent transactions, and the new or opened transactions are skipped, as
         // is the case where fYE is set.
-        if (!ReferenceEquals(editor, fvB) || fYE ||
+        if (!ReferenceEquals(editor, _editor) || fYE ||
             editor.Document.Trial != null || tx.Name.StartsWith(AgentRunner.TransactionPrefix, System.StringComparison.Ordinal) ||
             tx.Name == Loc.S("tx.new") || tx.Name == Loc.S("tx.opened"))
         {

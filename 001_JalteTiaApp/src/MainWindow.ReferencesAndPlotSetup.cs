@@ -142,7 +142,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // This does nothing without a session or without an image-only selection, so no empty undo
         // step is recorded.
-        if (fvB is not { } session || SelectedRasterImages() is not { Count: > 0 } images) return;
+        if (_editor is not { } session || SelectedRasterImages() is not { Count: > 0 } images) return;
         ImageEdits.Apply(session, name, images, edit);
         GaW.InvalidateScene();
     }

@@ -168,7 +168,7 @@ public partial class MainWindow
         {
             return;
         }
-        var measurer = fvB?.TextMeasurer;
+        var measurer = _editor?.TextMeasurer;
         if (measurer == null)
         {
             return;
@@ -211,7 +211,7 @@ public partial class MainWindow
             WriteLine("Nenhum núcleo definido.");
             return;
         }
-        WriteLine(ReurbMissingCommand.Toggle(document, show, fvB?.TextMeasurer));
+        WriteLine(ReurbMissingCommand.Toggle(document, show, _editor?.TextMeasurer));
         // The selection is cleared, since toggling may add or remove mark entities.
         GaW.SetSelection(Array.Empty<Entity>());
         ScheduleReurbRefresh();
@@ -228,7 +228,7 @@ public partial class MainWindow
         // something to find and blink.
         if (!ReurbMissing.Visible(document) || !ReurbMissing.Marks(document).Any())
         {
-            ReurbMissing.SetVisible(document, true, fvB?.TextMeasurer);
+            ReurbMissing.SetVisible(document, true, _editor?.TextMeasurer);
         }
         // The zoom runs before the lookup, so the view still moves to the side even when no marks
         // match.

@@ -194,7 +194,7 @@ public partial class MainWindow : Window, ICadHost
         var project = _document;
         if (project == null)
             return;
-        var model = fvB;
+        var model = _editor;
         // A zero or negative denominator would not give a 1:n scale, so nothing is done.
         if (model == null || denominator <= 0)
             return;

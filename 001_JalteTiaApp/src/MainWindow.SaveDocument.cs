@@ -20,7 +20,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Applies one Cadastro technician to the open drawing.</summary>
     private async Task<string> ApplyCadastroTechnicianAsync(CadTechnician technician)
     {
-        if (_document is not { } d || fvB is not { } p) return cpk.iqh.cKp();
+        if (_document is not { } d || _editor is not { } p) return cpk.iqh.cKp();
 
         var names = CadastroTechnicians.CredentialRenames(d, technician.Credential, null);
         // The rename prompt appears only when there are names to change; with none, proceed is

@@ -151,7 +151,7 @@ public partial class MainWindow : Window, ICadHost
             ? await SigefZoneQuestion(window) : await window.ShowDialog<string>(this) ?? "";
         // The answer is written only when Fuso accepts it for the sheet's state and a session is
         // open; otherwise the drawing is left as it was.
-        if (SigefSheet.Fuso(value, snapshot.State) is not null && fvB is { } session)
+        if (SigefSheet.Fuso(value, snapshot.State) is not null && _editor is { } session)
         {
             int written;
             // Nothing is committed when no field was written, so the transaction is disposed

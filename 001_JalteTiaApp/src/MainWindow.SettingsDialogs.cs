@@ -178,15 +178,15 @@ public partial class MainWindow : Window, ICadHost
 
     public async Task<string> EditLotLabelStyleAsync(string styleJson, int lotNumber)
     {
-        if (fvB == null)
+        if (_editor == null)
             return null;
 
         // Unparseable or empty style JSON falls back to the default style instead of failing.
         LoteamentoStyle style = LoteamentoStyle.Parse(styleJson) ?? LoteamentoStyle.Default;
         var window = new ReurbLabelStyleWindow(
             style.ToLook(),
-            fvB.TextMeasurer,
-            fvB.AnnotationHeights,
+            _editor.TextMeasurer,
+            _editor.AnnotationHeights,
             lotNumber,
             new LotStyleExtras(style.QuadraNames, style.Color, style.ColorIndex));
 

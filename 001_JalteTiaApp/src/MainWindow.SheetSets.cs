@@ -18,7 +18,7 @@ public partial class MainWindow
         // Both the document and its editor are required: the proposal window needs the editor for
         // prechecks and the build writes into the document.
         var document = ActiveDocument;
-        var editor = fvB;
+        var editor = _editor;
         if (document == null || editor == null) { WriteLine(AppStrings.cpk.Brda(181)); return; }
         // Sheet layouts cannot be proposed while a block is open for editing, so the command stops
         // here.
@@ -161,7 +161,7 @@ public partial class MainWindow
     public async Task SheetSetAsync()
     {
         var document = ActiveDocument;
-        var editor = fvB;
+        var editor = _editor;
         if (document is null || editor is null)
         {
             WriteLine(AppStrings.cpk.Brda(181));

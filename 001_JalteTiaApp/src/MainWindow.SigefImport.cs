@@ -45,7 +45,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         var dw = this._document;
-        var editorSession = this.fvB;
+        var editorSession = this._editor;
         if (dw == null || editorSession == null)
         {
             WriteLine("This command needs an open drawing and a session.");

@@ -97,12 +97,12 @@ public partial class MainWindow : Window, ICadHost
     {
         // Only acts when a single-parcel context is current. An active command is cancelled first
         // so generation does not run alongside another interaction.
-        if (fvB is null || fwg?.CurrentSingle is not { } single) return;
+        if (_editor is null || fwg?.CurrentSingle is not { } single) return;
         if (_processor.IsCommandActive) _processor.Cancel();
         try
         {
             // A null result means generation was abandoned, and then nothing is opened.
-            if (await ReurbDocumentsCommand.GenerateSingleAsync(fvB, single) is not { } generated) return;
+            if (await ReurbDocumentsCommand.GenerateSingleAsync(_editor, single) is not { } generated) return;
             var (result, openFile) = generated;
             // Prefers the first .docx among the generated files and falls back to the first file.
             // This assumes Files is non-empty whenever a result is returned.

@@ -24,7 +24,7 @@ public partial class MainWindow
     : Window, ICadHost
 {
     /// <summary>
-    /// Runs a spell check over the drawing's text. Needs both an open document and fvB; when either
+    /// Runs a spell check over the drawing's text. Needs both an open document and _editor; when either
     /// is missing it writes a message and returns without opening the dialog.
     /// </summary>
     private async Task CheckSpellingAsync()
@@ -34,9 +34,9 @@ public partial class MainWindow
         EditorSession? session = null;
         if (hasDoc)
         {
-            // fvB is read only once _document is known to be non-null, so a null document never reaches
+            // _editor is read only once _document is known to be non-null, so a null document never reaches
             // the second check.
-            session = this.fvB;
+            session = this._editor;
         }
         if (!hasDoc || session == null)
         {

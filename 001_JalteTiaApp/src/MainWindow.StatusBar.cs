@@ -416,7 +416,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         // Requires an open document and editor; without them, or for a non-positive denominator,
         // nothing changes or is reported.
-        if (_document is not { } doc || fvB is not { } ed || denominator <= 0)
+        if (_document is not { } doc || _editor is not { } ed || denominator <= 0)
             return;
         ReportProjectScaleChange(ApplyProjectScale(doc, ed, denominator));
     }
@@ -563,7 +563,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         // Once the user has closed or moved the pane for this selection, it is not reopened or
         // moved until the selection changes.
         if (sameSelection && _quickUserMoved) return;
-        var fields = PropertyPalette.QuickFields(_document, entities, fvB)
+        var fields = PropertyPalette.QuickFields(_document, entities, _editor)
             .Select(f => new PropertyRow(f)).ToList();
         PropertyRow.Attach(fields, CreatePropertyCommitter(entities, false));
         // The flag keeps the programmatic ItemsSource and SelectedIndex changes from firing the

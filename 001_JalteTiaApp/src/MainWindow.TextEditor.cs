@@ -112,7 +112,7 @@ public partial class MainWindow : Window, ICadHost
         Document document = _document;
         if (document != null)
         {
-            EditorSession session = fvB;
+            EditorSession session = _editor;
             if (session != null)
             {
                 ExtentsSink sink = new ExtentsSink(session.TextMeasurer);
@@ -218,7 +218,7 @@ public partial class MainWindow : Window, ICadHost
         else if (preview is Text single)
         {
             single.Value = text;
-            EditorSession session = fvB;
+            EditorSession session = _editor;
             if (session != null)
                 single.UpdateInsertPointFromAlignment(session.TextMeasurer);
         }

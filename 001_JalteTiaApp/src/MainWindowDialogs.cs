@@ -60,13 +60,13 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Requires fvB, because the label style dialog and its apply step both use its text measurer
+    /// Requires _editor, because the label style dialog and its apply step both use its text measurer
     /// and annotation heights.
     /// </summary>
     private async Task<bool> EditReurbLabelStyleAsync()
     {
         Document document = this._document;
-        if (document == null || this.fvB == null)
+        if (document == null || this._editor == null)
         {
             return false;
         }
@@ -75,7 +75,7 @@ public partial class MainWindow
         {
             return false;
         }
-        ReurbLabelStyleWindow labelStyleWindow = new ReurbLabelStyleWindow(ReurbLabelStyle.Of(found.Value.Item2), this.fvB.TextMeasurer, this.fvB.AnnotationHeights, ReurbStore.Lots(document).Count, null);
+        ReurbLabelStyleWindow labelStyleWindow = new ReurbLabelStyleWindow(ReurbLabelStyle.Of(found.Value.Item2), this._editor.TextMeasurer, this._editor.AnnotationHeights, ReurbStore.Lots(document).Count, null);
         Func<ReurbLabelStyleWindow, Task<bool>> func = this.LabelStyleDialogOverride;
         bool shown = func != null
             ? await func(labelStyleWindow)
@@ -94,9 +94,9 @@ public partial class MainWindow
         }
         // The apply step runs inside a busy work item, and its result text is echoed to the
         // command line.
-        using (WorkItem workItem = await this.fvB.BusyAsync(cpk.iqh.cjS()))
+        using (WorkItem workItem = await this._editor.BusyAsync(cpk.iqh.cjS()))
         {
-            this.WriteLine(ReurbLabelStyleCommand.Apply(document, this.fvB.TextMeasurer, this.fvB.AnnotationHeights, style));
+            this.WriteLine(ReurbLabelStyleCommand.Apply(document, this._editor.TextMeasurer, this._editor.AnnotationHeights, style));
         }
         this.RefreshReurbPanel();
         return true;
