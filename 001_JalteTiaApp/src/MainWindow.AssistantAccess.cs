@@ -282,9 +282,9 @@ public partial class MainWindow : Window, ICadHost
 
     internal IReadOnlyList<string> CommandHistory => fVx;
     JalteTia.Core.Hatching.HatchPatternLibrary HatchPatterns =>
-        fvC ??= new(fVw.ResolvedHatchPatternFiles());
+        fvC ??= new(_settings.ResolvedHatchPatternFiles());
     JalteTia.Core.LineTypes.LineTypeLibrary LineTypes =>
-        fvc ??= new(fVw.ResolvedLineTypeFiles());
+        fvc ??= new(_settings.ResolvedLineTypeFiles());
 
     static void A(string path)
     {

@@ -45,10 +45,10 @@ public partial class MainWindow : Window, ICadHost
     public MainWindow(string[] args)
     {
         fwe = false;
-        fVX = TakePreparedTextEngine() ?? new SkiaTextEngine(fVw.ToFontOptions());
+        fVX = TakePreparedTextEngine() ?? new SkiaTextEngine(_settings.ToFontOptions());
         InitializeComponent();                 // generated from MainWindow.axaml: loads it and fills the x:Name fields
         Icon = Controls.BrandIcon.WindowIcon;
-        UmbrellaWindow.Placements = fVw.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
+        UmbrellaWindow.Placements = _settings.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
         InitializeCrashGuard();
         InitializeCrashRecovery();
         WireDefaultDialogs();
@@ -151,15 +151,15 @@ public partial class MainWindow : Window, ICadHost
 
     private void LogSettingsLoad()
     {
-        if (fVw.SourcePath is null) { AppLog.Info("Started with default settings."); return; }
-        if (fVw.LoadError is not null)
+        if (_settings.SourcePath is null) { AppLog.Info("Started with default settings."); return; }
+        if (_settings.LoadError is not null)
         {
-            WriteLine($"Settings — could not read \"{fVw.SourcePath}\": {fVw.LoadError}. Using defaults.");
-            AppLog.Error($"Settings — could not read \"{fVw.SourcePath}\": {fVw.LoadError}");
+            WriteLine($"Settings — could not read \"{_settings.SourcePath}\": {_settings.LoadError}. Using defaults.");
+            AppLog.Error($"Settings — could not read \"{_settings.SourcePath}\": {_settings.LoadError}");
             return;
         }
 
-        AppLog.Info($"Settings — loaded \"{fVw.SourcePath}\"; shx search paths: {string.Join(", ", fVw.Fonts.ShxSearchPaths)}");
+        AppLog.Info($"Settings — loaded \"{_settings.SourcePath}\"; shx search paths: {string.Join(", ", _settings.Fonts.ShxSearchPaths)}");
     }
 
     /// <summary>The drawing canvas — render into / hit-test against it from outside the class.</summary>
@@ -448,9 +448,9 @@ public partial class MainWindow : Window, ICadHost
         fYy = null;
         LoadDocumentGridSnap(doc);
         // Zero or a negative value leaves the document's own undo depth unchanged.
-        if (fVw.Editing.UndoLevels > 0)
+        if (_settings.Editing.UndoLevels > 0)
         {
-            doc.Undo.Levels = fVw.Editing.UndoLevels;
+            doc.Undo.Levels = _settings.Editing.UndoLevels;
         }
         GeoPerimeter.EnsureReactor();
         TerrainSurfaces.EnsureReactor();

@@ -285,7 +285,7 @@ public partial class MainWindow : Window, ICadHost {
     // Built from the same text the crash report puts under the same label.
     GBp.Text = AppVersionText;
     // An unknown or missing stored mode gives index -1, clamped to the first entry.
-    GBU.SelectedIndex = Math.Max(0, Array.IndexOf(fZi, fVw.StartSort ?? "nearbyAndRecentFiles"));
+    GBU.SelectedIndex = Math.Max(0, Array.IndexOf(fZi, _settings.StartSort ?? "nearbyAndRecentFiles"));
     GBS.IsEnabled = File.Exists(SampleDrawingPath);
     GBS.Click += OnStartOpenSampleClick;
     GBt.TextChanged += OnStartTextChanged;
@@ -312,7 +312,7 @@ public partial class MainWindow : Window, ICadHost {
   }
 
   /// <summary>The pinned recent files, newest pin first, in file-menu order.</summary>
-  public IReadOnlyList<string> PinnedFiles => fVw.PinnedFiles ?? new List<string>();
+  public IReadOnlyList<string> PinnedFiles => _settings.PinnedFiles ?? new List<string>();
 
   /// <summary>Whether a recent file is pinned to the top of the start-screen list.</summary>
   public bool IsPinned(string path) => PinnedFiles.Any(pinned => string.Equals(pinned, path, StringComparison.OrdinalIgnoreCase));
@@ -327,14 +327,14 @@ public partial class MainWindow : Window, ICadHost {
       updated.Insert(0, full);
     }
     // An empty list is stored as null so the section reads as unset.
-    fVw.PinnedFiles = updated.Count == 0 ? null : updated;
+    _settings.PinnedFiles = updated.Count == 0 ? null : updated;
     // With a settings load error nothing is written, so a damaged file is not overwritten; the
     // in-memory change still applies.
-    if (fVw.LoadError is null) {
+    if (_settings.LoadError is null) {
       try {
-        JalteTiaSettings.SaveSection(fVw.WritablePath, "pinnedFiles", fVw.PinnedFiles);
+        JalteTiaSettings.SaveSection(_settings.WritablePath, "pinnedFiles", _settings.PinnedFiles);
       } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) {
-        AppLog.Warn($"Could not save pinnedFiles to {fVw.WritablePath}: {exception.Message}");
+        AppLog.Warn($"Could not save pinnedFiles to {_settings.WritablePath}: {exception.Message}");
       }
     }
     RefreshRecentFiles();
@@ -345,7 +345,7 @@ public partial class MainWindow : Window, ICadHost {
   /// </summary>
   public IReadOnlyList<string> StartRecentFiles => [.. PinnedFiles, .. RecentFiles.Where(path => !IsPinned(path))];
 
-  public string StartSort => fZi.Contains(fVw.StartSort) ? fVw.StartSort : "nearbyAndRecentFiles";
+  public string StartSort => fZi.Contains(_settings.StartSort) ? _settings.StartSort : "nearbyAndRecentFiles";
 
   public IReadOnlyList<string> VisibleRecentFiles {
     get {
@@ -376,8 +376,8 @@ public partial class MainWindow : Window, ICadHost {
     string mode = fZi[GBU.SelectedIndex];
     if (mode != StartSort) {
       // The default mode is stored as null so it is left out of the saved settings.
-      fVw.StartSort = mode == "nearbyAndRecentFiles" ? null : mode;
-      SaveSetting("startSort", fVw.StartSort);
+      _settings.StartSort = mode == "nearbyAndRecentFiles" ? null : mode;
+      SaveSetting("startSort", _settings.StartSort);
     }
     RefreshRecentFiles();
   }
@@ -394,13 +394,13 @@ public partial class MainWindow : Window, ICadHost {
   }
 
   private void SaveSetting(string name, object value) {
-    if (fVw.LoadError is not null) {
+    if (_settings.LoadError is not null) {
       return;
     }
     try {
-      JalteTiaSettings.SaveSection(fVw.WritablePath, name, value);
+      JalteTiaSettings.SaveSection(_settings.WritablePath, name, value);
     } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) {
-      AppLog.Warn($"Could not save setting {name} to {fVw.WritablePath}: {exception.Message}");
+      AppLog.Warn($"Could not save setting {name} to {_settings.WritablePath}: {exception.Message}");
     }
   }
 
@@ -408,14 +408,14 @@ public partial class MainWindow : Window, ICadHost {
   public void RemoveRecentFile(string path) {
     string full = Path.GetFullPath(path);
     // With no stored recents there is nothing to remove or save.
-    if (fVw.RecentFiles is { } recent) {
-      fVw.RecentFiles = recent.Where(item => !string.Equals(item, full, StringComparison.OrdinalIgnoreCase)).ToList();
-      SaveSetting(nameof(fVw.RecentFiles), fVw.RecentFiles);
+    if (_settings.RecentFiles is { } recent) {
+      _settings.RecentFiles = recent.Where(item => !string.Equals(item, full, StringComparison.OrdinalIgnoreCase)).ToList();
+      SaveSetting(nameof(_settings.RecentFiles), _settings.RecentFiles);
     }
     if (IsPinned(full)) {
       List<string> pinned = PinnedFiles.Where(item => !string.Equals(item, full, StringComparison.OrdinalIgnoreCase)).ToList();
-      fVw.PinnedFiles = pinned.Count == 0 ? null : pinned;
-      SaveSetting("pinnedFiles", fVw.PinnedFiles);
+      _settings.PinnedFiles = pinned.Count == 0 ? null : pinned;
+      SaveSetting("pinnedFiles", _settings.PinnedFiles);
     }
     RefreshRecentFiles();
   }

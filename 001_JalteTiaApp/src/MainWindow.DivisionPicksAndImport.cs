@@ -305,7 +305,7 @@ public partial class MainWindow
     /// <summary>A recent-file card without a cached thumbnail: the drawing is read and its thumbnail rendered.</summary>
     private void RenderAndCachePngIfMissing(string path, string pngPath)
     {
-        if (!File.Exists(path) || fVw.LoadError != null) return;
+        if (!File.Exists(path) || _settings.LoadError != null) return;
         try
         {
             if (DrawingFiles.Read(path) is not { } document) return;
@@ -513,7 +513,7 @@ public partial class MainWindow
             FileTypeFilter = [new FilePickerFileType("PAT") { Patterns = ["*.pat"] }],
         });
         if (files.Count == 0 || files[0].TryGetLocalPath() is not { } path) return;
-        var list = fVw.Editing.HatchPatternFiles ??= [];
+        var list = _settings.Editing.HatchPatternFiles ??= [];
         if (!list.Contains(path, StringComparer.OrdinalIgnoreCase)) list.Add(path);
         SaveOptions();
     }

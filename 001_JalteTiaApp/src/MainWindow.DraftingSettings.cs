@@ -68,7 +68,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Restores the saved drafting settings and wires the status-bar snap menus.</summary>
     private void LoadDraftingSettings()
     {
-        JalteTiaSettings.DraftingSection? saved = fVw.Drafting;
+        JalteTiaSettings.DraftingSection? saved = _settings.Drafting;
         if (saved != null)
         {
             _drafting.OsMode = saved.OsMode;
@@ -119,7 +119,7 @@ public partial class MainWindow : Window, ICadHost
         if (!gridSnap.FromFile)
         {
             DraftingSettings defaults = new DraftingSettings();
-            JalteTiaSettings.DraftingSection? saved = fVw.Drafting;
+            JalteTiaSettings.DraftingSection? saved = _settings.Drafting;
             if (saved != null)
             {
                 defaults.GridMode = saved.GridMode;
@@ -163,13 +163,13 @@ public partial class MainWindow : Window, ICadHost
     {
         // If the settings file failed to load, nothing is written, so the unreadable file is not
         // replaced by defaults.
-        if (fVw.LoadError != null)
+        if (_settings.LoadError != null)
         {
             return;
         }
 
         (bool, bool, double, double, int) current = GridSnapKeys(_drafting);
-        JalteTiaSettings.DraftingSection previous = fVw.Drafting ?? new JalteTiaSettings.DraftingSection();
+        JalteTiaSettings.DraftingSection previous = _settings.Drafting ?? new JalteTiaSettings.DraftingSection();
         JalteTiaSettings.DraftingSection section = new JalteTiaSettings.DraftingSection
         {
             OsMode = _drafting.OsMode,
@@ -203,18 +203,18 @@ public partial class MainWindow : Window, ICadHost
         fwO = current;
         try
         {
-            JalteTiaSettings.SaveSection(fVw.WritablePath, "", section);
-            fVw.Drafting = section;
+            JalteTiaSettings.SaveSection(_settings.WritablePath, "", section);
+            _settings.Drafting = section;
             fwo = false;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
-            AppLog.Error("" + fVw.WritablePath, ex);
+            AppLog.Error("" + _settings.WritablePath, ex);
             // The write failure is reported on the command line once, then stays quiet until a
             // save succeeds and clears the flag.
             if (!fwo)
             {
-                WriteLine("" + fVw.WritablePath + "" + ex.Message);
+                WriteLine("" + _settings.WritablePath + "" + ex.Message);
                 fwo = true;
             }
         }

@@ -427,7 +427,7 @@ public partial class MainWindow
         menu.Open(DrawingsButton);
     }
 
-    public IReadOnlyList<string> RecentFiles => [.. (fVw.RecentFiles ?? new List<string>()).Take(RecentFilesLimit)];
+    public IReadOnlyList<string> RecentFiles => [.. (_settings.RecentFiles ?? new List<string>()).Take(RecentFilesLimit)];
 
     private int RecentFilesLimit => Math.Clamp(_options.RecentFiles, 1, MaxRecentFiles);
 
@@ -437,23 +437,23 @@ public partial class MainWindow
         // The path is made absolute and any case-insensitive duplicate is removed before it moves
         // to the front. The stored list is capped at MaxRecentFiles, while RecentFiles shows at
         // most the configured clamped limit.
-        var recent = (fVw.RecentFiles ?? new List<string>())
+        var recent = (_settings.RecentFiles ?? new List<string>())
             .Where(p => !string.Equals(p, full, StringComparison.OrdinalIgnoreCase))
             .Prepend(full)
             .Take(MaxRecentFiles)
             .ToList();
-        fVw.RecentFiles = recent;
+        _settings.RecentFiles = recent;
         // If settings failed to load, the list is updated only in memory. The settings file is not
         // written.
-        if (fVw.LoadError != null)
+        if (_settings.LoadError != null)
             return;
         try
         {
-            JalteTiaSettings.SaveSection(fVw.WritablePath, UiText.RecentFilesSection, recent);
+            JalteTiaSettings.SaveSection(_settings.WritablePath, UiText.RecentFilesSection, recent);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
-            AppLog.Warn(UiText.RecentFilesSaveFailed + fVw.WritablePath + UiText.LogSeparator + ex.Message);
+            AppLog.Warn(UiText.RecentFilesSaveFailed + _settings.WritablePath + UiText.LogSeparator + ex.Message);
         }
         Defer(RefreshRecentFiles);
     }

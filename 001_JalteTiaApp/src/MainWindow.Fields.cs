@@ -136,7 +136,7 @@ public partial class MainWindow
     double fVs;
     bool fVt;
     IReadOnlyList<Entity> fVu;
-    JalteTiaSettings fVw = JalteTiaSettings.Load();
+    JalteTiaSettings _settings = JalteTiaSettings.Load();
     List<string> fVx = [];
     int fVy;
     AppEditorUi fVz;

@@ -194,7 +194,7 @@ public partial class MainWindow
             editor.SpellCheck = !editor.SpellCheck;
             // Written to settings and saved right away so the next editor session starts with the
             // same choice.
-            fVw.Editing.SpellCheck = editor.SpellCheck;
+            _settings.Editing.SpellCheck = editor.SpellCheck;
             SaveOptions();
             // The canvas draws the editor overlay, so it must be redrawn for the toggle to show.
             GaW.Refresh();
@@ -202,7 +202,7 @@ public partial class MainWindow
         else if (verb == "")
         {
             editor.ShowRuler = !editor.ShowRuler;
-            fVw.Editing.TextRuler = editor.ShowRuler;
+            _settings.Editing.TextRuler = editor.ShowRuler;
             SaveOptions();
             GaW.Refresh();
         }

@@ -73,7 +73,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // A settings file that failed to load is never overwritten, so the defaults in memory
         // cannot replace the user's stored display settings.
-        if (fVw.LoadError != null) return;
+        if (_settings.LoadError != null) return;
         var display = new Rendering.Settings.JalteTiaSettings.DisplaySection
         {
             Renderer = NameOf(GaW.RendererPreference), LineSmoothing = GaW.LineSmoothing,
@@ -92,23 +92,23 @@ public partial class MainWindow : Window, ICadHost
         try
         {
             Rendering.Settings.JalteTiaSettings.SaveSection(
-                fVw.WritablePath, Rendering.Settings.JalteTiaSettings.DisplayKey, display);
+                _settings.WritablePath, Rendering.Settings.JalteTiaSettings.DisplayKey, display);
             // The cached section is replaced only after the write succeeds, so it always matches
             // what is on disk.
-            fVw.Display = display;
+            _settings.Display = display;
             // A successful save resets the flag, so a later failure is reported again.
             fXS = false;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                        or System.Text.Json.JsonException)
         {
-            Services.AppLog.Error("rendering settings save failed " + fVw.WritablePath, ex);
+            Services.AppLog.Error("rendering settings save failed " + _settings.WritablePath, ex);
             // The save error is printed to the command line only once until a save succeeds again.
             // The log still records every failure.
             if (!fXS)
             {
                 WriteLine(
-                    $"rendering settings NIT saving to {fVw.WritablePath}: {ex.Message}");
+                    $"rendering settings NIT saving to {_settings.WritablePath}: {ex.Message}");
                 fXS = true; // chybu hlásit jen jednou
             }
         }
@@ -118,7 +118,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // With no stored section, a fresh DisplaySection supplies the defaults, and they pass
         // through the same clamps.
-        ApplyDisplay(fVw.Display ?? new Rendering.Settings.JalteTiaSettings.DisplaySection());
+        ApplyDisplay(_settings.Display ?? new Rendering.Settings.JalteTiaSettings.DisplaySection());
         GaW.RendererChanged += OnRendererInitialized;
     }
 

@@ -85,13 +85,13 @@ public partial class MainWindow
     {
         // SequenceEqual compares in order, so reordering a search list counts as a change. A
         // change in any of these three lists marks the fonts section for saving.
-        var fonts = !fVw.Fonts.ShxSearchPaths.SequenceEqual(s.ShxPaths)
-            || !fVw.Fonts.TrueTypeSearchPaths.SequenceEqual(s.TrueTypePaths)
+        var fonts = !_settings.Fonts.ShxSearchPaths.SequenceEqual(s.ShxPaths)
+            || !_settings.Fonts.TrueTypeSearchPaths.SequenceEqual(s.TrueTypePaths)
             || !_options.SupportPaths.SequenceEqual(s.SupportPaths);
 
-        var editing = fVw.Editing;
-        var patternsChanged = !fVw.ResolvedHatchPatternFiles().SequenceEqual(s.PatternFiles);
-        var linesChanged = !fVw.ResolvedLineTypeFiles().SequenceEqual(s.LineTypeFiles);
+        var editing = _settings.Editing;
+        var patternsChanged = !_settings.ResolvedHatchPatternFiles().SequenceEqual(s.PatternFiles);
+        var linesChanged = !_settings.ResolvedLineTypeFiles().SequenceEqual(s.LineTypeFiles);
         var defaultAutoSave = Path.Combine(Path.GetTempPath(), "JalteTia-AutoSave");
         // A blank folder, or one naming the default temp folder, is stored as null. The saved
         // setting then keeps following the temp path instead of pinning one machine's path.
@@ -102,8 +102,8 @@ public partial class MainWindow
         var autoSaveChanged = patternsChanged || linesChanged || autoSave != editing.AutoSaveFolder
             || s.AutoSaveMinutes != editing.AutoSaveMinutes;
 
-        fVw.Fonts.ShxSearchPaths = s.ShxPaths.ToList();
-        fVw.Fonts.TrueTypeSearchPaths = s.TrueTypePaths.ToList();
+        _settings.Fonts.ShxSearchPaths = s.ShxPaths.ToList();
+        _settings.Fonts.TrueTypeSearchPaths = s.TrueTypePaths.ToList();
         if (patternsChanged)
         {
             editing.HatchPatternFiles = s.PatternFiles.ToList();
@@ -123,7 +123,7 @@ public partial class MainWindow
 
         // When the settings file failed to load, the new values still take effect in memory, but
         // nothing is written to that file.
-        if (fVw.LoadError != null)
+        if (_settings.LoadError != null)
         {
             return;
         }
@@ -133,18 +133,18 @@ public partial class MainWindow
         {
             if (fonts)
             {
-                JalteTiaSettings.SaveSection(fVw.WritablePath, "fonts", fVw.Fonts);
+                JalteTiaSettings.SaveSection(_settings.WritablePath, "fonts", _settings.Fonts);
                 WriteLine("Options applied and saved.");
             }
             if (autoSaveChanged)
             {
-                JalteTiaSettings.SaveSection(fVw.WritablePath, "editing", editing);
+                JalteTiaSettings.SaveSection(_settings.WritablePath, "editing", editing);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
-            AppLog.Error("Could not write " + fVw.WritablePath, ex);
-            WriteLine("Could not write " + fVw.WritablePath + ": " + ex.Message);
+            AppLog.Error("Could not write " + _settings.WritablePath, ex);
+            WriteLine("Could not write " + _settings.WritablePath + ": " + ex.Message);
         }
     }
 

@@ -75,38 +75,38 @@ public partial class MainWindow : Window, ICadHost
     {
         // Nothing is written when the settings failed to load. This keeps a file that could not be
         // read from being overwritten with partial data. A null Dialogs section is also skipped.
-        if (fVw.LoadError is not null || fVw.Dialogs == null) return;
+        if (_settings.LoadError is not null || _settings.Dialogs == null) return;
         try
         {
             // Only I/O, access and JSON errors are caught and logged. Any other exception
             // propagates to the caller.
-            JalteTiaSettings.SaveSection(fVw.WritablePath, sectionDialogs, fVw.Dialogs);
+            JalteTiaSettings.SaveSection(_settings.WritablePath, sectionDialogs, _settings.Dialogs);
         }
         catch (Exception excecao) when (excecao is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
-            AppLog.Error($"{Strings.Current.LogSaveDialogs}{fVw.WritablePath}", excecao);
+            AppLog.Error($"{Strings.Current.LogSaveDialogs}{_settings.WritablePath}", excecao);
         }
     }
     private void SaveOptions()
     {
         // The in-memory options are always updated, even when the write below is skipped or fails.
-        fVw.Options = _options;
-        if (fVw.LoadError != null) return;
+        _settings.Options = _options;
+        if (_settings.LoadError != null) return;
         try
         {
-            JalteTiaSettings.SaveSection(fVw.WritablePath, sectionOptions, _options);
+            JalteTiaSettings.SaveSection(_settings.WritablePath, sectionOptions, _options);
             // A successful write clears the warned flag, so a later failure is reported on the
             // command line again.
             fYJ = false;
         }
         catch (Exception excecao) when (excecao is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
-            AppLog.Error($"{Strings.Current.LogSaveOptions}{fVw.WritablePath}", excecao);
+            AppLog.Error($"{Strings.Current.LogSaveOptions}{_settings.WritablePath}", excecao);
             // The command-line warning is shown once per run of failures. The log still records
             // every failure.
             if (!fYJ)
             {
-                WriteLine($"{Strings.Current.LogSettingsNoSave}{fVw.WritablePath}{Strings.Current.SettingsReason}{excecao.Message}");
+                WriteLine($"{Strings.Current.LogSettingsNoSave}{_settings.WritablePath}{Strings.Current.SettingsReason}{excecao.Message}");
                 fYJ = true;
             }
         }
@@ -204,10 +204,10 @@ public partial class MainWindow : Window, ICadHost
         var estado = new OptionsState
         {
             SupportPaths = [.. opcoes.SupportPaths],
-            ShxPaths = [.. pn.fVw.Fonts.ShxSearchPaths],
-            TrueTypePaths = [.. pn.fVw.Fonts.TrueTypeSearchPaths],
-            PatternFiles = [.. pn.fVw.ResolvedHatchPatternFiles()],
-            LineTypeFiles = [.. pn.fVw.ResolvedLineTypeFiles()],
+            ShxPaths = [.. pn._settings.Fonts.ShxSearchPaths],
+            TrueTypePaths = [.. pn._settings.Fonts.TrueTypeSearchPaths],
+            PatternFiles = [.. pn._settings.ResolvedHatchPatternFiles()],
+            LineTypeFiles = [.. pn._settings.ResolvedLineTypeFiles()],
             TemplateFile = opcoes.TemplateFile,
             AutoSaveFolder = pn.AutoSaveFolder,
             LogFolder = AppLog.Directory,

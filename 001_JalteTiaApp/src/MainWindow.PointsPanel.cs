@@ -139,7 +139,7 @@ public partial class MainWindow
             // created.
             if (fYc == null)
             {
-                fYc = PointProfileLibrary.FromJson(fVw.Points);
+                fYc = PointProfileLibrary.FromJson(_settings.Points);
                 fYc.Changed += SavePointProfiles;
             }
 
@@ -274,7 +274,7 @@ public partial class MainWindow
     {
         // The code table is stored as a member inside the same points JSON as the profiles, so
         // both are saved together.
-        PointCodeTable.Current = PointCodeTable.FromJson(((JsonNode?)fVw.Points)?[cpk.iqh.BgP()]);
+        PointCodeTable.Current = PointCodeTable.FromJson(((JsonNode?)_settings.Points)?[cpk.iqh.BgP()]);
         PointCodeTable.Changed += OnPointCodeTableChanged;
         Closed += (_, _) => PointCodeTable.Changed -= OnPointCodeTableChanged;
     }
@@ -292,17 +292,17 @@ public partial class MainWindow
         JsonObject json = fYc.ToJson();
         json[cpk.iqh.BgP()] = PointCodeTable.Current.ToJson();
         // The in-memory settings are updated even when the file cannot be written.
-        fVw.Points = json;
+        _settings.Points = json;
         // After a settings load error, nothing is written to disk, so a file that failed to parse
         // is not overwritten.
-        if (fVw.LoadError != null)
+        if (_settings.LoadError != null)
         {
             return;
         }
 
         try
         {
-            JalteTiaSettings.SaveSection(fVw.WritablePath, cpk.iqh.ajQ(), json);
+            JalteTiaSettings.SaveSection(_settings.WritablePath, cpk.iqh.ajQ(), json);
         }
         catch (Exception error) when (error is System.IO.IOException
                                            or UnauthorizedAccessException
@@ -549,7 +549,7 @@ public partial class MainWindow
 
     /// <summary>Settings profiles, created on first use.</summary>
     public JalteTia.Rendering.Settings.ProfileStore Profiles =>
-        fYj ?? (fYj = new ProfileStore(fVw));
+        fYj ?? (fYj = new ProfileStore(_settings));
 
     /// <summary>Help action for the options panel, set by the host.</summary>
     public Action? OptionsHelp
@@ -567,7 +567,7 @@ public partial class MainWindow
 
     private void LoadPreferences()
     {
-        _options = fVw.Options ?? new JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection();
+        _options = _settings.Options ?? new JalteTia.Rendering.Settings.JalteTiaSettings.OptionsSection();
         SectionMemory.Load(_options.DialogSections);
         InstallHook<Action<Dictionary<string, bool>>>(cpk.iqh.BgQ(), StoreDialogSections,
             () => SectionMemory.Dirty,

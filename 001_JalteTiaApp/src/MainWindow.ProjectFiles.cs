@@ -541,10 +541,10 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         ConfirmNotPreserved = AskNotPreservedAsync;
         // The configured interval is held to the range 0 to 600 minutes. A negative setting
         // becomes 0, which disables autosave.
-        fYZ = System.Math.Clamp(fVw.Editing.AutoSaveMinutes, 0, 600);
+        fYZ = System.Math.Clamp(_settings.Editing.AutoSaveMinutes, 0, 600);
         // A blank or whitespace-only folder setting falls back to a fixed subfolder of the system
         // temp directory.
-        AutoSaveFolder = string.IsNullOrWhiteSpace(fVw.Editing.AutoSaveFolder) ? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jaltetia-autosave") : fVw.Editing.AutoSaveFolder!;
+        AutoSaveFolder = string.IsNullOrWhiteSpace(_settings.Editing.AutoSaveFolder) ? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jaltetia-autosave") : _settings.Editing.AutoSaveFolder!;
         fYY = new DispatcherTimer { Interval = TimeSpan.FromMinutes(fYZ) };
         fYY.Tick += OnAutoSaveTick;
         if (fYZ > 0) fYY.Start();

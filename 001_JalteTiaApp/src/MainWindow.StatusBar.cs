@@ -169,7 +169,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         // Thumbnails sit beside the writable profile file. Without a directory for it, they fall
         // back under the application base directory.
-        string baseDir = Path.GetDirectoryName(fVw.WritablePath) ?? AppContext.BaseDirectory;
+        string baseDir = Path.GetDirectoryName(_settings.WritablePath) ?? AppContext.BaseDirectory;
         // Upper-casing the full path before hashing makes paths that differ only in case or
         // relative form share one cache file. Only the first 16 hex characters of the SHA-1 are
         // kept, which is 64 bits, so a filename looks like "3FA2…".png.
@@ -236,7 +236,7 @@ public partial class MainWindow : Window, Commands.ICadHost
     {
         // No thumbnail is cached while the profile failed to load, because the cache directory
         // comes from that profile.
-        if (list is null || path == null || fVw.LoadError != null) return;
+        if (list is null || path == null || _settings.LoadError != null) return;
         try { RenderAndCacheThumbnail(list, ThumbnailPath(path)); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         { AppLog.Warn(L10n.Tr(Part106X.ex_Could) + path + L10n.Tr(Part106X.s__colon) + ex.Message); }
@@ -264,7 +264,7 @@ public partial class MainWindow : Window, Commands.ICadHost
         // Store values win over the profile's copy. When layouts are not restored, the defaults
         // are used instead.
         var persisted = RestoreInterfaceLayout
-            ? JalteTia.App.Docking.InterfaceLayoutStore.LoadStatusBarHidden() ?? fVw.StatusBarHidden
+            ? JalteTia.App.Docking.InterfaceLayoutStore.LoadStatusBarHidden() ?? _settings.StatusBarHidden
             : null;
         var hidden = persisted ?? DefaultStatusBarHidden.ToList();
         foreach (var s in hidden)

@@ -28,7 +28,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private SpellChecker CreateSpelling()
     {
-        string path = SpellChecker.FindDictionary(fVw.Editing.SpellDictionary);
+        string path = SpellChecker.FindDictionary(_settings.Editing.SpellDictionary);
         HunspellDictionary dictionary = null;
         if (path != null)
         {
@@ -41,7 +41,7 @@ public partial class MainWindow : Window, ICadHost
                 path = null;
             }
         }
-        SpellChecker checker = new SpellChecker(dictionary, fVw.Editing.SpellUserWords, path);
+        SpellChecker checker = new SpellChecker(dictionary, _settings.Editing.SpellUserWords, path);
         // Every change to the user words triggers a write of the whole editing section.
         checker.UserWordsChanged += SaveUserWords;
         return checker;
@@ -55,17 +55,17 @@ public partial class MainWindow : Window, ICadHost
     {
         // Nothing is written while the settings reported a load error, so the file is never
         // overwritten from settings that did not load.
-        if (fVw.LoadError != null) return;
+        if (_settings.LoadError != null) return;
         try
         {
-            JalteTiaSettings.SaveSection(fVw.WritablePath, Strings.EditingSectionName, fVw.Editing);
+            JalteTiaSettings.SaveSection(_settings.WritablePath, Strings.EditingSectionName, _settings.Editing);
         }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
-            AppLog.Error(Strings.AppMainWindowSaveUserWordsFailed + fVw.WritablePath, ex);
+            AppLog.Error(Strings.AppMainWindowSaveUserWordsFailed + _settings.WritablePath, ex);
             // The failure is shown on the command line as well as logged, because the words would
             // otherwise be lost silently at exit.
-            WriteLine(Strings.TextEdit_SpellUserWordsNotSaved + fVw.WritablePath + Strings.Generic_Dot + ex.Message);
+            WriteLine(Strings.TextEdit_SpellUserWordsNotSaved + _settings.WritablePath + Strings.Generic_Dot + ex.Message);
         }
     }
 
@@ -74,8 +74,8 @@ public partial class MainWindow : Window, ICadHost
         GaZ.PreviewRequested += PreviewInPlaceText;
         GaZ.ConfirmDiscard = AskDiscardChanges;
         // The settings choose the starting state; runtime toggles belong to the session.
-        GaZ.ShowRuler = fVw.Editing.TextRuler;
-        GaZ.SpellCheck = fVw.Editing.SpellCheck;
+        GaZ.ShowRuler = _settings.Editing.TextRuler;
+        GaZ.SpellCheck = _settings.Editing.SpellCheck;
         // The tunnel route with handledEventsToo set lets this handler see every press on the
         // canvas before its children, even presses a child has already handled.
         GaW.AddHandler(InputElement.PointerPressedEvent, Canvas_PointerPressed, RoutingStrategies.Tunnel, true);

@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Gives the model view the window colors' model-area background.</summary>
     private void ApplyModelViewBackgroundColor()
     {
-        if (GaW is null || fVw is null)
+        if (GaW is null || _settings is null)
             return;
         var background = WindowColorOr(_options.GetWindowColors(), BackgroundColorContext);
         // The renderer sync and scene invalidation happen only on a real colour change. The sync
@@ -414,15 +414,15 @@ public partial class MainWindow : Window, ICadHost
 
         // Without display settings in the profile, this defaults to 85% opacity and 3 lines.
         // Stored values are clamped like the property setters.
-        commandLineOpacity = Math.Clamp(fVw.Display?.CommandLineOpacity ?? 85, minimumCommandLineOpacity, 100);
-        cliPromptLines = Math.Clamp(fVw.Display?.CliPromptLines ?? 3, 0, MaximumCliPromptLines);
+        commandLineOpacity = Math.Clamp(_settings.Display?.CommandLineOpacity ?? 85, minimumCommandLineOpacity, 100);
+        cliPromptLines = Math.Clamp(_settings.Display?.CliPromptLines ?? 3, 0, MaximumCliPromptLines);
         ViewportHost.SizeChanged += OnSizeChanged;
         ActualThemeVariantChanged += OnWindowThemeVariantChanged;
         InitializeRecentHistoryFade();
 
         // Default to the floating history overlay; restore the docked layout
         // only when the layout was explicitly saved as docked.
-        SetCommandLineDocked(fVw.Display?.CommandLineDocked ?? false, save: false);
+        SetCommandLineDocked(_settings.Display?.CommandLineDocked ?? false, save: false);
         RefreshPrompt();
     }
 

@@ -191,7 +191,7 @@ public partial class MainWindow
     {
         // The setting is saved before the reload, so the choice persists even when the dictionary
         // turns out to be missing.
-        fVw.Editing.SpellDictionary = dictionary;
+        _settings.Editing.SpellDictionary = dictionary;
         SaveOptions();
 
         SpellChecker checker = await Spelling.ReloadAsync();
