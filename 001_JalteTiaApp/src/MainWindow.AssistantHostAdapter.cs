@@ -61,7 +61,7 @@ namespace JalteTia.App
                 new Editor.EditorSession(_window._document, ui, FreshView)
                 {
                     TextMeasurer = _window.fVX,
-                    Defaults = _window.fvb,
+                    Defaults = _window._defaults,
                     HatchPatterns = _window.HatchPatterns,
                     LineTypes = _window.LineTypes,
                     Spelling = _window.Spelling

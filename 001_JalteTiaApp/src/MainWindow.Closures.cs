@@ -72,7 +72,7 @@ public partial class MainWindow : Window, ICadHost
         {
             var document = Host._document;
             if (document == null) return picked;
-            return PickStyle.Expand(document, picked, Host.fvb.PickStyle);
+            return PickStyle.Expand(document, picked, Host._defaults.PickStyle);
         }
         internal void OnPointPicked(object? sender, PointPickedEventArgs e)
         {

@@ -166,7 +166,7 @@ public partial class MainWindow : Window, ICadHost
     public CadCanvas Canvas => GaW;
 
     public Document Document => _document;
-    internal CommandDefaults Defaults => fvb;
+    internal CommandDefaults Defaults => _defaults;
     public EditorSession Editor => _editor;
     public SystemVariables Variables => fvF;
     public CommandRegistry Commands => fvf;
@@ -462,7 +462,7 @@ public partial class MainWindow : Window, ICadHost
         _editor = new EditorSession(doc, fVz, () => GaW.DisplayList!, _drafting)
         {
             TextMeasurer = fVX,
-            Defaults = fvb,
+            Defaults = _defaults,
             WriteDrawing = JalteTia.IO.DrawingFiles.Write,
             ReadDrawing = JalteTia.IO.DrawingFiles.Read,
             HatchPatterns = HatchPatterns,

@@ -799,68 +799,68 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetTrimQuickMode()
     {
-        return fvb.TrimQuickMode != false
+        return _defaults.TrimQuickMode != false
             ? 1
             : 0;
     }
 
     private void SetTrimQuickMode(int value)
     {
-        fvb.TrimQuickMode = value == 1;
+        _defaults.TrimQuickMode = value == 1;
     }
 
     private int GetExtendEdges()
     {
-        return fvb.ExtendEdges
+        return _defaults.ExtendEdges
             ? 1
             : 0;
     }
 
     private void SetExtendEdges(int value)
     {
-        fvb.ExtendEdges = value == 1;
+        _defaults.ExtendEdges = value == 1;
     }
 
     private int GetProjectionMode()
     {
-        return fvb.ProjectionMode;
+        return _defaults.ProjectionMode;
     }
 
     private void SetProjectionMode(int value)
     {
-        fvb.ProjectionMode = value;
+        _defaults.ProjectionMode = value;
     }
 
     private int GetOffsetGapType()
     {
-        return fvb.OffsetGapType;
+        return _defaults.OffsetGapType;
     }
 
     private void SetOffsetGapType(int value)
     {
-        fvb.OffsetGapType = value;
+        _defaults.OffsetGapType = value;
     }
 
     private int GetOffsetErase()
     {
-        return fvb.OffsetErase
+        return _defaults.OffsetErase
             ? 1
             : 0;
     }
 
     private void SetOffsetErase(int value)
     {
-        fvb.OffsetErase = value == 1;
+        _defaults.OffsetErase = value == 1;
     }
 
     private double GetOffsetDistance()
     {
-        return fvb.OffsetDistance;
+        return _defaults.OffsetDistance;
     }
 
     private void SetOffsetDistance(double value)
     {
-        fvb.OffsetDistance = value;
+        _defaults.OffsetDistance = value;
     }
 
     private double GetFilletRadius()

@@ -26,8 +26,8 @@ namespace JalteTia.App;
 public partial class MainWindow : Window, ICadHost
 {
     private void SetFilletRadius(double value) => SetOption(s => s.FilletRadius, (s, v) => s.FilletRadius = v, Math.Max(0, value));
-    private int GetTrimMode() => fvb.TrimMode ? 1 : 0;
-    private void SetTrimMode(int value) => fvb.TrimMode = value == 1;
+    private int GetTrimMode() => _defaults.TrimMode ? 1 : 0;
+    private void SetTrimMode(int value) => _defaults.TrimMode = value == 1;
     private double GetChamferA() => _document?.Settings.ChamferA ?? 0;
     private void SetChamferA(double value) => SetOption(s => s.ChamferA, (s, v) => s.ChamferA = v, Math.Max(0, value));
     private double GetChamferB() => _document?.Settings.ChamferB ?? 0;
@@ -37,21 +37,21 @@ public partial class MainWindow : Window, ICadHost
     private double GetChamferAngle() => _document?.Settings.ChamferAngle ?? 0;
     private void SetChamferAngle(double value) => SetOption(s => s.ChamferAngle, (s, v) => s.ChamferAngle = v, value);
 
-    private int GetAttributeRequest() => fvb.AttributeRequest ? 1 : 0;
-    private void SetAttributeRequest(int value) => fvb.AttributeRequest = value == 1;
-    private int GetAttributeDialog() => fvb.AttributeDialog ? 1 : 0;
-    private void SetAttributeDialog(int value) => fvb.AttributeDialog = value == 1;
+    private int GetAttributeRequest() => _defaults.AttributeRequest ? 1 : 0;
+    private void SetAttributeRequest(int value) => _defaults.AttributeRequest = value == 1;
+    private int GetAttributeDialog() => _defaults.AttributeDialog ? 1 : 0;
+    private void SetAttributeDialog(int value) => _defaults.AttributeDialog = value == 1;
     /// <summary>
     /// Attribute mode flags live in the low four bits and the lock-position flag in bit 16, so a
     /// value of 9 with the lock set reads back as 25.
     /// </summary>
-    private int GetAttributeModes() => (int)fvb.AttributeModes | (fvb.AttributeLockPosition ? 16 : 0);
+    private int GetAttributeModes() => (int)_defaults.AttributeModes | (_defaults.AttributeLockPosition ? 16 : 0);
     private void SetAttributeModes(int value)
     {
         // Only the low four bits become AttributeModes; bit 16 is handled by the next line and
         // every other bit is dropped.
-        fvb.AttributeModes = (AttributeModes)(value & 0xf);
-        fvb.AttributeLockPosition = (value & 16) != 0;
+        _defaults.AttributeModes = (AttributeModes)(value & 0xf);
+        _defaults.AttributeLockPosition = (value & 16) != 0;
     }
 
     private int GetAttributeDisplay() => (int)(_document?.Settings.AttributeDisplay ?? AttributeDisplay.Normal);
@@ -92,21 +92,21 @@ public partial class MainWindow : Window, ICadHost
         return null!;
     }
 
-    private int GetTextEditMode() => fvb.TextEditMultiple ? 0 : 1;
-    private void SetTextEditMode(int value) => fvb.TextEditMultiple = value == 0;
+    private int GetTextEditMode() => _defaults.TextEditMultiple ? 0 : 1;
+    private void SetTextEditMode(int value) => _defaults.TextEditMultiple = value == 0;
     /// <summary>
     /// An empty insert name is reported as the alq() text, not as an empty string.
     /// </summary>
-    private string GetInsertName() => fvb.InsertName.Length == 0 ? cpk.iqh.alq() : fvb.InsertName;
+    private string GetInsertName() => _defaults.InsertName.Length == 0 ? cpk.iqh.alq() : _defaults.InsertName;
     private string SetInsertName(string value)
     {
         // Entering the eR() value clears the insert name, so it reads back as alq().
-        fvb.InsertName = value.Trim('"') == cpk.iqh.eR() ? string.Empty
+        _defaults.InsertName = value.Trim('"') == cpk.iqh.eR() ? string.Empty
             : value.Trim('"');
         return null!;
     }
 
-    private string GetHatchName() => fvb.HatchName;
+    private string GetHatchName() => _defaults.HatchName;
 
     private string SetHatchName(string value)
     {
@@ -117,33 +117,33 @@ public partial class MainWindow : Window, ICadHost
         bool solid = name == cpk.iqh.Byf() || name == cpk.iqh.BdT();
         // An unknown pattern leaves every hatch setting unchanged and only returns the message.
         if (!option && !solid && HatchPatterns.Find(name) == null) return cpk.iqh.ByG();
-        fvb.HatchName = name;
-        fvb.HatchType = option ? HatchPatternType.Custom : HatchPatternType.Predefined;
-        fvb.HatchSolid = solid;
+        _defaults.HatchName = name;
+        _defaults.HatchType = option ? HatchPatternType.Custom : HatchPatternType.Predefined;
+        _defaults.HatchSolid = solid;
         // Picking any pattern name turns gradient mode off, so the pattern takes effect on the
         // next hatch.
-        fvb.HatchGradientActive = false;
+        _defaults.HatchGradientActive = false;
         return null!;
     }
 
-    private double GetHatchScale() => fvb.HatchScale;
-    private void SetHatchScale(double value) => fvb.HatchScale = value;
+    private double GetHatchScale() => _defaults.HatchScale;
+    private void SetHatchScale(double value) => _defaults.HatchScale = value;
     /// <summary>
     /// The angle is stored in radians but exchanged as degrees, so a stored value of PI/2 reads as
     /// 90 and setting 45 stores about 0.785.
     /// </summary>
-    private double GetHatchAngle() => fvb.HatchAngle * 180 / Math.PI;
-    private void SetHatchAngle(double value) => fvb.HatchAngle = value * Math.PI / 180;
-    private double GetHatchSpacing() => fvb.HatchSpacing;
-    private void SetHatchSpacing(double value) => fvb.HatchSpacing = value;
-    private int GetHatchDouble() => fvb.HatchDouble ? 1 : 0;
-    private void SetHatchDouble(int value) => fvb.HatchDouble = value == 1;
-    private int GetHatchAssociative() => fvb.HatchAssociative ? 1 : 0;
-    private void SetHatchAssociative(int value) => fvb.HatchAssociative = value == 1;
+    private double GetHatchAngle() => _defaults.HatchAngle * 180 / Math.PI;
+    private void SetHatchAngle(double value) => _defaults.HatchAngle = value * Math.PI / 180;
+    private double GetHatchSpacing() => _defaults.HatchSpacing;
+    private void SetHatchSpacing(double value) => _defaults.HatchSpacing = value;
+    private int GetHatchDouble() => _defaults.HatchDouble ? 1 : 0;
+    private void SetHatchDouble(int value) => _defaults.HatchDouble = value == 1;
+    private int GetHatchAssociative() => _defaults.HatchAssociative ? 1 : 0;
+    private void SetHatchAssociative(int value) => _defaults.HatchAssociative = value == 1;
     /// <summary>
     /// The external numbering is Normal 0, Outer 1, Ignore 2. Any other stored style reads as 1.
     /// </summary>
-    private int GetHatchStyle() => fvb.HatchStyle switch
+    private int GetHatchStyle() => _defaults.HatchStyle switch
     {
         HatchStyle.Normal => 0,
         HatchStyle.Ignore => 2,
@@ -152,29 +152,29 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>
     /// Every value other than 0 or 2 falls back to Outer, so out-of-range input never fails.
     /// </summary>
-    private void SetHatchStyle(int value) => fvb.HatchStyle = value switch
+    private void SetHatchStyle(int value) => _defaults.HatchStyle = value switch
     {
         0 => HatchStyle.Normal,
         2 => HatchStyle.Ignore,
         _ => HatchStyle.Outer,
     };
-    private int GetHatchIslandDetection() => fvb.HatchIslandDetection ? 1 : 0;
-    private void SetHatchIslandDetection(int value) => fvb.HatchIslandDetection = value == 1;
-    private int GetHatchRetainBoundary() => fvb.HatchRetainBoundary ? 1 : 0;
-    private void SetHatchRetainBoundary(int value) => fvb.HatchRetainBoundary = value == 1;
-    private int GetHatchSeparate() => fvb.HatchSeparate ? 1 : 0;
-    private void SetHatchSeparate(int value) => fvb.HatchSeparate = value == 1;
-    private int GetHatchDrawOrder() => (int)fvb.HatchDrawOrder;
-    private void SetHatchDrawOrder(int value) => fvb.HatchDrawOrder = (HatchDrawOrder)value;
-    private int GetHatchInheritSourceOrigin() => fvb.HatchInheritSourceOrigin ? 1 : 0;
-    private void SetHatchInheritSourceOrigin(int value) => fvb.HatchInheritSourceOrigin = value == 1;
-    private double GetHatchGapTolerance() => fvb.HatchGapTolerance;
+    private int GetHatchIslandDetection() => _defaults.HatchIslandDetection ? 1 : 0;
+    private void SetHatchIslandDetection(int value) => _defaults.HatchIslandDetection = value == 1;
+    private int GetHatchRetainBoundary() => _defaults.HatchRetainBoundary ? 1 : 0;
+    private void SetHatchRetainBoundary(int value) => _defaults.HatchRetainBoundary = value == 1;
+    private int GetHatchSeparate() => _defaults.HatchSeparate ? 1 : 0;
+    private void SetHatchSeparate(int value) => _defaults.HatchSeparate = value == 1;
+    private int GetHatchDrawOrder() => (int)_defaults.HatchDrawOrder;
+    private void SetHatchDrawOrder(int value) => _defaults.HatchDrawOrder = (HatchDrawOrder)value;
+    private int GetHatchInheritSourceOrigin() => _defaults.HatchInheritSourceOrigin ? 1 : 0;
+    private void SetHatchInheritSourceOrigin(int value) => _defaults.HatchInheritSourceOrigin = value == 1;
+    private double GetHatchGapTolerance() => _defaults.HatchGapTolerance;
     /// <summary>
     /// The gap tolerance is kept between 0 and 5000; setting 8000 stores 5000 and setting -1 stores
     /// 0.
     /// </summary>
-    private void SetHatchGapTolerance(double value) => fvb.HatchGapTolerance = Math.Clamp(value, 0, 5000);
-    private string GetHatchTransparency() => fvb.HatchTransparency;
+    private void SetHatchGapTolerance(double value) => _defaults.HatchGapTolerance = Math.Clamp(value, 0, 5000);
+    private string GetHatchTransparency() => _defaults.HatchTransparency;
 
     private string SetHatchTransparency(string value)
     {
@@ -184,17 +184,17 @@ public partial class MainWindow : Window, ICadHost
         if (decoded is "" || decoded == cpk.iqh.eR()
             || decoded.Equals(cpk.iqh.Byg(), StringComparison.OrdinalIgnoreCase))
         {
-            fvb.HatchTransparency = cpk.iqh.eR();
+            _defaults.HatchTransparency = cpk.iqh.eR();
             return null!;
         }
 
         // A value that does not parse leaves the current transparency untouched.
         if (!PropertyEdits.TryTransparency(decoded, out var transparency)) return cpk.iqh.ByH();
-        fvb.HatchTransparency = transparency;
+        _defaults.HatchTransparency = transparency;
         return null!;
     }
 
-    private string GetHatchColor() => fvb.HatchColor;
+    private string GetHatchColor() => _defaults.HatchColor;
 
     private string SetHatchColor(string value)
     {
@@ -202,21 +202,21 @@ public partial class MainWindow : Window, ICadHost
         var number = value.Trim().Trim('"');
         if (number is "" || number == cpk.iqh.eR())
         {
-            fvb.HatchColor = cpk.iqh.eR();
+            _defaults.HatchColor = cpk.iqh.eR();
             return null!;
         }
         if (!PropertyEdits.TryParseColor(number, out colour)) return cpk.iqh.Byh();
 
         // The colour is stored as text: one of two special words for by-layer and by-block, the
         // RGB text for a true colour, or else the index as invariant-culture digits.
-        fvb.HatchColor = colour.IsByLayer ? cpk.iqh.CB()
+        _defaults.HatchColor = colour.IsByLayer ? cpk.iqh.CB()
             : colour.IsByBlock ? cpk.iqh.Cb()
             : colour.Method == ColorMethod.TrueColor ? colour.Rgb.ToString()
             : colour.Index.ToString(CultureInfo.InvariantCulture);
         return null!;
     }
 
-    private string GetHatchBackground() => fvb.HatchBackground;
+    private string GetHatchBackground() => _defaults.HatchBackground;
 
     private string SetHatchBackground(string value)
     {
@@ -225,48 +225,48 @@ public partial class MainWindow : Window, ICadHost
         // to a background before it is remembered.
         if (number is not "" && number != cpk.iqh.eR() && !HatchEditing.BackgroundOf(number).HasValue)
             return cpk.iqh.ByI();
-        HatchEditing.Remember(fvb, new HatchChange { Background = number });
+        HatchEditing.Remember(_defaults, new HatchChange { Background = number });
         return null!;
     }
 
-    private string GetHatchLayer() => fvb.HatchLayer;
+    private string GetHatchLayer() => _defaults.HatchLayer;
 
     private string SetHatchLayer(string value)
     {
         var requested = value.Trim().Trim('"');
         if (requested is "" || requested == cpk.iqh.eR())
         {
-            fvb.HatchLayer = cpk.iqh.eR();
+            _defaults.HatchLayer = cpk.iqh.eR();
             return null!;
         }
         // The layer must already exist, and the stored name is the layer's own Name, not the text
         // that was typed.
         var layer = _document?.Layers[requested];
         if (layer is null) return cpk.iqh.Byi() + requested + cpk.iqh.ByJ();
-        fvb.HatchLayer = layer.Name;
+        _defaults.HatchLayer = layer.Name;
         return null!;
     }
 
-    private int GetHatchDialogMode() => fvb.HatchDialogMode;
-    private void SetHatchDialogMode(int value) => fvb.HatchDialogMode = value;
-    private int GetHatchQuickPreview() => fvb.HatchQuickPreview ? 1 : 0;
+    private int GetHatchDialogMode() => _defaults.HatchDialogMode;
+    private void SetHatchDialogMode(int value) => _defaults.HatchDialogMode = value;
+    private int GetHatchQuickPreview() => _defaults.HatchQuickPreview ? 1 : 0;
     /// <summary>
     /// Changing the preview switch or its timeout restarts the live preview so the new setting
     /// applies at once.
     /// </summary>
     private void SetHatchQuickPreview(int value)
     {
-        fvb.HatchQuickPreview = value == 1;
+        _defaults.HatchQuickPreview = value == 1;
         RestartHatchLivePreview();
     }
-    private int GetHatchQuickPreviewTimeout() => fvb.HatchQuickPreviewTimeout;
+    private int GetHatchQuickPreviewTimeout() => _defaults.HatchQuickPreviewTimeout;
     private void SetHatchQuickPreviewTimeout(int value)
     {
-        fvb.HatchQuickPreviewTimeout = value;
+        _defaults.HatchQuickPreviewTimeout = value;
         RestartHatchLivePreview();
     }
-    private int GetPickStyle() => fvb.PickStyle;
-    private void SetPickStyle(int value) => fvb.PickStyle = value;
+    private int GetPickStyle() => _defaults.PickStyle;
+    private void SetPickStyle(int value) => _defaults.PickStyle = value;
     /// <summary>
     /// With no document, or when the setting is not false, this reads as 1.
     /// </summary>

@@ -234,7 +234,7 @@ public partial class MainWindow
     JalteTia.App.MainWindow.QuietScope fvM;
     static bool fvR;
     Document _document;
-    CommandDefaults fvb = new();
+    CommandDefaults _defaults = new();
     CommandRegistry fvf;
     List<Action>? fvg;
     bool fvj;

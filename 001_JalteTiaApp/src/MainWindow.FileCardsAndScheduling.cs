@@ -37,7 +37,7 @@ public partial class MainWindow
         else
         {
             refusal = HatchEditing.Validate(_editor, change, creating: true);
-            if (refusal is null) HatchEditing.Remember(fvb, change);
+            if (refusal is null) HatchEditing.Remember(_defaults, change);
         }
         if (refusal is not null) WriteLine(refusal);
     }

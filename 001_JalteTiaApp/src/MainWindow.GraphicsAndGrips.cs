@@ -83,8 +83,8 @@ public partial class MainWindow : Window, ICadHost
             LineTypeTextLimit = fWd, CommandLineDocked = IsCommandLineDocked,
             CommandLineOpacity = CommandLineOpacity, CliPromptLines = CliPromptLines,
             SelectionPreview = GaW.SelectionPreview, UcsIcon = GaW.UcsIcon,
-            HatchQuickPreview = fvb.HatchQuickPreview,
-            HatchQuickPreviewTimeout = fvb.HatchQuickPreviewTimeout,
+            HatchQuickPreview = _defaults.HatchQuickPreview,
+            HatchQuickPreviewTimeout = _defaults.HatchQuickPreviewTimeout,
             QpMode = fZk,
             AnnoAutoScale = fZL,
             AnnoMonitor = fZl,
@@ -141,9 +141,9 @@ public partial class MainWindow : Window, ICadHost
         LineTypeTextLimit = Math.Clamp(d.LineTypeTextLimit, 0, 10_000_000);
         GaW.SelectionPreview = Math.Clamp(d.SelectionPreview, 0, 3);
         GaW.UcsIcon = Math.Clamp(d.UcsIcon, 0, 3);
-        fvb.HatchQuickPreview = d.HatchQuickPreview;
+        _defaults.HatchQuickPreview = d.HatchQuickPreview;
         // The quick preview timeout is kept between 1 and 300. A stored 0 becomes 1.
-        fvb.HatchQuickPreviewTimeout = Math.Clamp(d.HatchQuickPreviewTimeout, 1, 300);
+        _defaults.HatchQuickPreviewTimeout = Math.Clamp(d.HatchQuickPreviewTimeout, 1, 300);
         fZk = ClampOrDefault(d.QpMode, 2, -1);
         fZL = ClampOrDefault(d.AnnoAutoScale, 4, -4);
         fZl = ClampOrDefault(d.AnnoMonitor, 2, -2);
@@ -420,7 +420,7 @@ public partial class MainWindow : Window, ICadHost
 
     /// <summary>Asociativita upravované šrafy, jinak výchozí hodnota pro nové šrafy.</summary>
     private bool HatchAssociative(bool editing)
-        => FirstEditedHatch(editing)?.IsAssociative ?? fvb.HatchAssociative;
+        => FirstEditedHatch(editing)?.IsAssociative ?? _defaults.HatchAssociative;
 
     private void UpdateHatchContextTab()
     {
@@ -442,7 +442,7 @@ public partial class MainWindow : Window, ICadHost
         // mode the change goes straight to the selected hatches.
         if (!editing && error is null)
         {
-            HatchEditing.Remember(fvb, change);
+            HatchEditing.Remember(_defaults, change);
             GaW.RefreshPreview();
         }
         // An error from either path is printed to the command line rather than thrown.
@@ -487,7 +487,7 @@ public partial class MainWindow : Window, ICadHost
                 // always switched off for the selected hatches.
                 if (!idle)
                 {
-                    change = new HatchChange { Associative = !fvb.HatchAssociative };
+                    change = new HatchChange { Associative = !_defaults.HatchAssociative };
                 }
                 else
                 {

@@ -34,7 +34,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Check box for keeping the hatch boundary, backed by the command defaults.</summary>
     private Control RetainBoundaryCheck()
     {
-        CommandDefaults d = fvb;
+        CommandDefaults d = _defaults;
         CheckBox cb = new() { Name = Str.Bdl, Content = Str.BdM, IsChecked = d.HatchRetainBoundary };
         cb.IsCheckedChanged += (_, _) => d.HatchRetainBoundary = cb.IsChecked == true;
         return cb;
@@ -45,7 +45,7 @@ public partial class MainWindow : Window, ICadHost
     private Control HatchGallery(bool editHatch)
     {
         Hatch? selHatch = HatchOf(editHatch);
-        string pattern = selHatch is not null ? HatchEditing.PatternOf(selHatch) : HatchEditing.PatternOf(fvb);
+        string pattern = selHatch is not null ? HatchEditing.PatternOf(selHatch) : HatchEditing.PatternOf(_defaults);
         // OrderBy on a bool puts false first, so the solid pattern leads the gallery; the sort is
         // stable, so the other names keep their order.
         List<string> names = HatchEditing.GalleryNames(HatchPatterns).OrderBy(n => n != JalteTia.Core.Drawing.PnpInfo.PatternSolid).ToList();
@@ -139,27 +139,27 @@ public partial class MainWindow : Window, ICadHost
     private Control HatchProperties(bool editHatch)
     {
         Hatch? selHatch = HatchOf(editHatch);
-        string pattern = selHatch is not null ? HatchEditing.PatternOf(selHatch) : HatchEditing.PatternOf(fvb);
+        string pattern = selHatch is not null ? HatchEditing.PatternOf(selHatch) : HatchEditing.PatternOf(_defaults);
         int fam = FamilyOf(pattern);
         HatchGradient? sg = selHatch is not null
             ? selHatch.Gradient
-            : fvb.HatchGradientActive ? fvb.HatchGradient : null;
+            : _defaults.HatchGradientActive ? _defaults.HatchGradient : null;
 
-        string t1 = selHatch?.Transparency.ToString() ?? fvb.HatchTransparency;
+        string t1 = selHatch?.Transparency.ToString() ?? _defaults.HatchTransparency;
         // A gradient's angle comes before the pattern angle; the stored angle is in radians and is
         // shown in degrees.
         double gangle = selHatch?.Gradient?.Angle ?? selHatch?.PatternAngle
-            ?? (fvb.HatchGradientActive ? fvb.HatchGradient.Angle : fvb.HatchAngle);
+            ?? (_defaults.HatchGradientActive ? _defaults.HatchGradient.Angle : _defaults.HatchAngle);
         double angDeg = gangle * 180.0 / Math.PI;
 
         bool custom = fam == 3;
         // Family 3 uses the spacing default instead of the scale default when no hatch is
         // selected.
-        double scale = selHatch?.PatternScale ?? (custom ? fvb.HatchSpacing : fvb.HatchScale);
+        double scale = selHatch?.PatternScale ?? (custom ? _defaults.HatchSpacing : _defaults.HatchScale);
 
-        string cg1 = selHatch is not null ? HatchEditing.ColorText(selHatch.Color) : fvb.HatchColor;
+        string cg1 = selHatch is not null ? HatchEditing.ColorText(selHatch.Color) : _defaults.HatchColor;
         string cg2 = selHatch?.BackgroundColor is { } bg ? HatchEditing.ColorText(bg)
-            : (selHatch is not null ? Str.g91a29fa8585f2f12 : fvb.HatchBackground);
+            : (selHatch is not null ? Str.g91a29fa8585f2f12 : _defaults.HatchBackground);
 
         Grid grid = new() { Name = Str.g12911f45978dd355, ColumnDefinitions = new(Str.ga19c7931b37e13aa), RowDefinitions = new(Str.g924abe5c6ebe95c5) };
         ComboBox cbGrad = new()
