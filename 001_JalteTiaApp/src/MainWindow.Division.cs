@@ -120,7 +120,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal DivisionPanel DivisionPanelControl => this._divisionPanel;
 
-    internal DivisionSession DivisionState => this.fWX;
+    internal DivisionSession DivisionState => this._divisionSession;
 
     internal Func<Task<string>> DivisionCloseAnswer
     {
@@ -233,9 +233,9 @@ public partial class MainWindow : Window, ICadHost
         {
             // The adjustment was cleared elsewhere; the panel closes only if the current session
             // was an adjustment.
-            if (this.fWX?.Adjust is not null)
+            if (this._divisionSession?.Adjust is not null)
             {
-                this.fWX = null;
+                this._divisionSession = null;
                 this._divisionPanel.Close();
                 this._divisionPanel.SetHint(cpk.iqh.Rc());
             }
@@ -245,10 +245,10 @@ public partial class MainWindow : Window, ICadHost
         }
         // Rebuilds the session only when a different adjustment is open; the same one just
         // refreshes. Params are deep-cloned so panel edits do not change the stored setup.
-        if (this.fWX?.Adjust != open)
+        if (this._divisionSession?.Adjust != open)
         {
-            this.fWX?.C();
-            this.fWX = new DivisionSession(fj, open.Setup.Matrix,
+            this._divisionSession?.C();
+            this._divisionSession = new DivisionSession(fj, open.Setup.Matrix,
                 (JsonObject)open.Setup.Params.DeepClone(), open.Redo)
             {
                 Adjust = open,
@@ -257,7 +257,7 @@ public partial class MainWindow : Window, ICadHost
             };
             this.Docking.SetVisible(cpk.iqh.aT(), true);
             this._divisionPanel.Load(ToolFor(open.Setup.Params),
-                open.Setup.Matrix, this.fWX.Params, open.Redo is not null,
+                open.Setup.Matrix, this._divisionSession.Params, open.Redo is not null,
                 open.PlainSource is not null);
             this._divisionPanel.ShowAdjust(true, open.FixedPoints.Count > 0);
             this._divisionPanel.SetHint(cpk.iqh.Baz());
@@ -282,7 +282,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal bool StartAdjust()
     {
-        if (this.fWX is not { } session || this._document is not { } document || this._divisionPanel is null)
+        if (this._divisionSession is not { } session || this._document is not { } document || this._divisionPanel is null)
         {
             return false;
         }
@@ -335,14 +335,14 @@ public partial class MainWindow : Window, ICadHost
         }
         this.CancelDivision(true);
         this.Docking.SetVisible(cpk.iqh.aT(), true);
-        this.fWX = new DivisionSession(document, adjust.Setup.Matrix,
+        this._divisionSession = new DivisionSession(document, adjust.Setup.Matrix,
             (JsonObject)adjust.Setup.Params.DeepClone(), record)
         {
             Adjust = adjust,
             AdjustOnly = true
         };
         this.SetAdjustmentQuietly(document, adjust);
-        this._divisionPanel.Load(ToolFor(adjust.Setup.Params), adjust.Setup.Matrix, this.fWX.Params, true, false);
+        this._divisionPanel.Load(ToolFor(adjust.Setup.Params), adjust.Setup.Matrix, this._divisionSession.Params, true, false);
         this._divisionPanel.ShowAdjust(true, adjust.FixedPoints.Count > 0);
         this._divisionPanel.SetHint(cpk.iqh.BBF() + record.MatrixName + cpk.iqh.BBf());
         this.RefreshDivisionView();
@@ -353,16 +353,16 @@ public partial class MainWindow : Window, ICadHost
     {
         // A press on a handle with no session open reopens the last record for adjustment first;
         // the handle index comes from the old adjuster, so it is checked against that list.
-        if (this.fWX is null && phase == DivisionDragPhase.Press && this.fwc?.Redo is { } redo)
+        if (this._divisionSession is null && phase == DivisionDragPhase.Press && this.fwc?.Redo is { } redo)
         {
             var handles = this.fwc.Adjuster.Handles().ToList();
             if (!this.OpenAdjust(redo) || handle >= handles.Count)
             {
                 return;
             }
-            this.fWX!.Dry(true);
+            this._divisionSession!.Dry(true);
         }
-        if (this.fWX is not { } session)
+        if (this._divisionSession is not { } session)
         {
             return;
         }
@@ -422,7 +422,7 @@ public partial class MainWindow : Window, ICadHost
     // Um movimento: durante o arraste so o preview; no fim grava.
     private void DragHandleTo(Vector3d point, bool end)
     {
-        if (this.fWX is not { } session || session.Adjust is not { } adjust
+        if (this._divisionSession is not { } session || session.Adjust is not { } adjust
             || session.Dragging is not { } held)
         {
             return;
@@ -464,7 +464,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal void OnDivisionHandleContext(int handle)
     {
-        if (this.fWX is not { } session || session.Adjust is not { } adjust
+        if (this._divisionSession is not { } session || session.Adjust is not { } adjust
             || handle < 0 || handle >= session.AdjustHandles.Count)
         {
             return;
@@ -485,7 +485,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnDivisionLineDoubleClicked(int handle)
     {
-        if (this.fWX is null && this.fwc?.Redo is { } redo)
+        if (this._divisionSession is null && this.fwc?.Redo is { } redo)
         {
             this.OpenAdjust(redo);
         }
@@ -493,7 +493,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal void SetBaseSide(BaseSide side)
     {
-        if (this.fWX is not { } session || this._divisionPanel is null)
+        if (this._divisionSession is not { } session || this._divisionPanel is null)
         {
             return;
         }
@@ -566,13 +566,13 @@ public partial class MainWindow : Window, ICadHost
         this._divisionPanel.ShowTree(tree, presumida, this.fwC);
         // With no session open, the matrix layer goes back to its held state and the preview shows
         // the stored divisions.
-        if (this.fWX is null)
+        if (this._divisionSession is null)
         {
             this.HoldMatrixLayer(false);
         }
         this._divisionPanel.SetMatrixShown(presumida is null
             ? null : GeoDivision.MatrixShown(document));
-        if (this.fWX is null)
+        if (this._divisionSession is null)
         {
             this.GaW.SetDivisionPreview(this.BuildDivisionPreview());
         }
@@ -596,7 +596,7 @@ public partial class MainWindow : Window, ICadHost
             : fj[cpk.iqh.am()] is not JsonArray div || div.Count <= 0
                 ? DivisionTool.Area
                 : DivisionTool.Points;
-        this.fWX = new DivisionSession(document, matrix, fj, record);
+        this._divisionSession = new DivisionSession(document, matrix, fj, record);
         this._divisionPanel.Load(tool, matrix, fj, true, false);
         this._divisionPanel.SetHint(cpk.iqh.BBk());
     }

@@ -109,7 +109,7 @@ public partial class MainWindow : Window, ICadHost
                 [DivisionCatDialogText.Ui.se()] = false
             },
         };
-        fWX = new DivisionSession(document, eV, config, null)
+        _divisionSession = new DivisionSession(document, eV, config, null)
         {
             PlainSource = fA
         };

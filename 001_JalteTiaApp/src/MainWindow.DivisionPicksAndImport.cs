@@ -40,7 +40,7 @@ public partial class MainWindow
     /// <summary>Adds a break on the adjustment line nearest the picked point.</summary>
     private async Task AddDivisionBreakAsync()
     {
-        if (fWX?.Adjust is not { } adjust || _editor is not { } session) return;
+        if (_divisionSession?.Adjust is not { } adjust || _editor is not { } session) return;
         if (await PickPointAsync(session, DivisionText.AddBreakHelp) is not { } point) return;
         if (!adjust.Adjuster.AddBreak(point))
         {
@@ -52,9 +52,9 @@ public partial class MainWindow
     /// <summary>Picks the base sides with a window: the matrix edges inside it.</summary>
     private async Task PickDivisionEdgesAsync()
     {
-        if (fWX is not { } division || _editor is not { } session) return;
+        if (_divisionSession is not { } division || _editor is not { } session) return;
         if (await PickPointAsync(session, DivisionText.BaseSideLabel) is not { } first) return;
-        if (await session.GetCornerAsync(DivisionText.BaseSideLabel, first) is not { } second || fWX != division) return;
+        if (await session.GetCornerAsync(DivisionText.BaseSideLabel, first) is not { } second || _divisionSession != division) return;
         var state = division.Matrix.State;
         // A window dragged right to left takes crossing edges too.
         var edges = EdgesInBox(state, first, second, second.X < first.X);

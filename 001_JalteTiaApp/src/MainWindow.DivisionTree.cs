@@ -284,7 +284,7 @@ public partial class MainWindow
     /// </summary>
     private void RefreshDivisionView()
     {
-        if (fWX is not { } session)
+        if (_divisionSession is not { } session)
         {
             GaW.SetDivisionPreview(null);
             return;
@@ -305,7 +305,7 @@ public partial class MainWindow
     /// </summary>
     private void ToggleDivisionBefore()
     {
-        if (fWX is { } session && _divisionPanel is { } panel)
+        if (_divisionSession is { } session && _divisionPanel is { } panel)
         {
             panel.ShowingBefore = !session.Before;
         }
@@ -317,7 +317,7 @@ public partial class MainWindow
     /// </summary>
     internal bool CancelDivision(bool clear = false)
     {
-        if (fWX == null)
+        if (_divisionSession == null)
         {
             return false;
         }
@@ -325,15 +325,15 @@ public partial class MainWindow
         // While an adjustment is in progress, only the adjustment is undone. The session survives
         // unless it exists only for the adjustment, or clear is set, or no document is open; those
         // cases fall through and end the whole session.
-        if (fWX.Adjust is { } adjust)
+        if (_divisionSession.Adjust is { } adjust)
         {
             if (_document is { } document)
             {
                 adjust.Reset();
-                fWX.Adjust = null;
-                fWX.Dragging = null;
+                _divisionSession.Adjust = null;
+                _divisionSession.Dragging = null;
                 this.A(document, null); // drop do transiente
-                if (!fWX.AdjustOnly && !clear)
+                if (!_divisionSession.AdjustOnly && !clear)
                 {
                     _divisionPanel?.ShowAdjust(false, false);
                     _divisionPanel?.SetHint("Informe os dados da divisão.");
@@ -344,8 +344,8 @@ public partial class MainWindow
             }
         }
 
-        fWX.C();
-        fWX = null;
+        _divisionSession.C();
+        _divisionSession = null;
         _divisionPanel?.Close();
         if (!clear)
         {
@@ -364,7 +364,7 @@ public partial class MainWindow
     /// </summary>
     internal bool ApplyDivision()
     {
-        if (fWX is not { } session || _editor is not { } editor || _document is not { } document)
+        if (_divisionSession is not { } session || _editor is not { } editor || _document is not { } document)
         {
             return false;
         }
@@ -435,7 +435,7 @@ public partial class MainWindow
             // The session is dropped only after the commit succeeds. If an
             // InvalidOperationException is thrown, the session stays open so the data can be
             // corrected and applied again.
-            fWX = null;
+            _divisionSession = null;
             _divisionPanel?.Close();
             fwC = null;
             _divisionPanel?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "
@@ -503,7 +503,7 @@ public partial class MainWindow
             // The transient is dropped only after a successful commit. On failure it remains, so
             // the adjustment can still be corrected.
             this.A(document, null); // o transiente da editagem
-            fWX = null;
+            _divisionSession = null;
             _divisionPanel?.Close();
             fwC = null;
             _divisionPanel?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "

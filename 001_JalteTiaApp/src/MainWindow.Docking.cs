@@ -37,7 +37,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
             var applied = apply();
             // The preview must be cleared before Close. Otherwise CanHideDivisionPanel still sees
             // a pending division, refuses to hide and schedules CloseDivision.
-            fWX = null;
+            _divisionSession = null;
             _divisionPanel?.Close();
             _divisionHandleEdit = null;
             _divisionPanel?.ShowResult(
@@ -61,7 +61,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     /// </summary>
     private bool CanHideDivisionPanel()
     {
-        if (fWX == null || _divisionCloseRequested)
+        if (_divisionSession == null || _divisionCloseRequested)
         {
             return true;
         }
@@ -80,7 +80,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     /// </summary>
     private void BeginDivisionHandleEdit(int index)
     {
-        if (fWX == null)
+        if (_divisionSession == null)
         {
             var session = _editor;
             // _divisionHandles holds the handles of saved divisions. An index outside it falls
@@ -103,10 +103,10 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         // Handle indices list the preview's adjust handles first, so subtracting their count maps
         // the index into preview.Handles. With no preview the offset is 0 and nothing below runs,
         // because preview is null.
-        index -= fWX?.AdjustHandles.Count ?? 0;
+        index -= _divisionSession?.AdjustHandles.Count ?? 0;
         // Read the field once so the check and the lambda below use the same preview, even if the
         // field is cleared while the internal run is pending.
-        var preview = fWX;
+        var preview = _divisionSession;
         if (preview != null && _editor != null && index >= 0 && index < preview.Handles.Count)
         {
             // Copy the area now. The async body runs later, when the preview handle list may

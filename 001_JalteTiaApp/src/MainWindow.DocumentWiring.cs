@@ -57,7 +57,7 @@ public partial class MainWindow
 
     private void StepDivision(int step)
     {
-        if (fWX is not { Plan: { } plan } session) return;
+        if (_divisionSession is not { Plan: { } plan } session) return;
         int count = plan.Solutions.Count;
         if (count == 0) return;
         session.Selected = ((session.Selected + step) % count + count) % count;
@@ -68,7 +68,7 @@ public partial class MainWindow
     private void SetDivisionEdit(bool editing)
     {
         if (editing) StartAdjust();
-        else if (fWX?.Adjust is not null) CancelDivision();
+        else if (_divisionSession?.Adjust is not null) CancelDivision();
     }
 
     private void ShowDivisionBeforeAfter(bool before)

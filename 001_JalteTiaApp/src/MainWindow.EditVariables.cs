@@ -336,14 +336,14 @@ public partial class MainWindow : Window, ICadHost
 
     private void SetDivisionLabelsHidden(bool hidden)
     {
-        if (fWX is not { } session) return;
+        if (_divisionSession is not { } session) return;
         session.HideLabels = hidden;
         RefreshDivisionView();
     }
 
     private void LockDivisionVertices(bool locked)
     {
-        if (fWX?.Adjust is not { } adjust) return;
+        if (_divisionSession?.Adjust is not { } adjust) return;
         adjust.Adjuster.LockAll(locked, adjust.FixedPoints);
         RefreshDivisionView();
     }
@@ -376,7 +376,7 @@ public partial class MainWindow : Window, ICadHost
     private void SetDivisionBefore(bool before)
     {
         // Nothing is redrawn when there is no session or the before/after state is already set.
-        if (fWX is not { } session || session.Before == before) return;
+        if (_divisionSession is not { } session || session.Before == before) return;
         session.Before = before;
         ShowDivisionBeforeAfter(before);
         RefreshDivisionView();
@@ -384,7 +384,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SelectDivisionCriterion(int index)
     {
-        if (fWX is not { } session) return;
+        if (_divisionSession is not { } session) return;
         session.Selected = index;
         RefreshDivisionView();
     }
@@ -396,7 +396,7 @@ public partial class MainWindow : Window, ICadHost
     private void OnDragTimerTick(object? sender, EventArgs e)
     {
         fwB.Stop();
-        if (fwb is { } b && fWX?.Dragging is not null)
+        if (fwb is { } b && _divisionSession?.Dragging is not null)
         {
             fwb = null;
             MoveDivisionDrag(b.Item2, false);

@@ -148,7 +148,7 @@ public partial class MainWindow
     List<string> fWQ = [];
     Avalonia.Controls.ContextMenu? fWR;
     double fWT;
-    JalteTia.App.DivisionSession fWX;
+    JalteTia.App.DivisionSession _divisionSession;
     DispatcherTimer? fWY;
     int fWd;
     int fWh;

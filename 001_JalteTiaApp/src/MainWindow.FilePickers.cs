@@ -25,14 +25,14 @@ public partial class MainWindow : Window, Commands.ICadHost
 {
     private async Task DivisionMoveDoorAsync()
     {
-        var handle = fWX;
+        var handle = _divisionSession;
         if (handle is null || GaW is null) return;
         var state = handle.Matrix.State;
         var clicked = await PickAnEntityAsync("PROMPT_SELECT_DIV_OPENING",
             JalteTia.Assistant.Engineering.GeoPickFilters.Sides(state), false);
         // The pick is awaited, so the user may have switched division meanwhile; writing to a
         // different handle than the one whose state was captured would mix two divisions.
-        if (clicked is not { } click || !ReferenceEquals(fWX, handle)) return;
+        if (clicked is not { } click || !ReferenceEquals(_divisionSession, handle)) return;
         // A pick without a side index falls back to the side nearest the clicked point.
         int idx = click.Hit is { Index: >= 0 } h ? h.Index
             : DivisionPanel.NearestSide(state, click.Point);

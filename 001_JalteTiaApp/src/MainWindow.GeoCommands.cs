@@ -68,7 +68,7 @@ public partial class MainWindow
     /// <summary>Runs the division session, reporting any failure other than a cancellation.</summary>
     private async Task RunDivisionAsync()
     {
-        if (fWX is not { } division) return;
+        if (_divisionSession is not { } division) return;
         try
         {
             await division.Calculate(RefreshDivisionView);

@@ -213,7 +213,7 @@ public partial class MainWindow
     // ---- division and remote bridge ---------------------------------------------------------
 
     /// <summary>Re-divides the open division session, showing each stage on the canvas and in the panel.</summary>
-    private Task ResolveDivisionAsync() => fWX is { } session ? session.Calculate(RefreshDivisionView) : Task.CompletedTask;
+    private Task ResolveDivisionAsync() => _divisionSession is { } session ? session.Calculate(RefreshDivisionView) : Task.CompletedTask;
 
     /// <summary>Shows or hides the division panel.</summary>
     private void ShowDivisionPanel(bool show) => Docking.SetVisible(cpk.iqh.aT(), show);

@@ -598,7 +598,7 @@ public partial class MainWindow : Window, ICadHost
             PromptResult result = await PromptSession.GetPointAsync(promptObj);
             // The split session may have been replaced or ended while the prompt was open. In that
             // case the picked point is dropped so a stale session is not edited.
-            if (!result.IsOk || Owner.fWX != Split)
+            if (!result.IsOk || Owner._divisionSession != Split)
             {
                 return;
             }

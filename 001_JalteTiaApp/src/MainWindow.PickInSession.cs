@@ -79,7 +79,7 @@ public partial class MainWindow : Window, ICadHost
     }
 private async Task FlipDivisionAsync()
 {
-var division = fWX;
+var division = _divisionSession;
 if (division == null || GaW == null)
 {
 return;
@@ -93,7 +93,7 @@ var point = clicked.Value;
 // Bail out if another division became active during the await, or if the click lands inside a
 // piece of the first parcel of the current solution; flipping only happens for clicks outside
 // those pieces.
-if (fWX != division || (division.Solution?.Parcels.FirstOrDefault()?.Pieces.Any(piece => PieceContains(piece, point))) == true)
+if (_divisionSession != division || (division.Solution?.Parcels.FirstOrDefault()?.Pieces.Any(piece => PieceContains(piece, point))) == true)
 {
 return;
 }
@@ -117,7 +117,7 @@ await ResolveDivisionAsync();
 }
 private async Task PickDivisionSidesAsync()
 {
-var division = fWX;
+var division = _divisionSession;
 if (division == null || GaW == null)
 {
 return;
@@ -128,7 +128,7 @@ var picked = new List<int>();
 division.PickedSides.Clear();
 var filter = GeoPickFilters.Sides(state);
 // The loop ends when the pick is cancelled or another division replaces this one.
-while (fWX == division)
+while (_divisionSession == division)
 {
 PromptResult? result = await RequestPromptAsync(UiText.DivisionSidePrompt, filter, false);
 if (!result.HasValue)
@@ -153,7 +153,7 @@ division.PickedSides.AddRange(
 RefreshDivisionView();
 }
 division.PickedSides.Clear();
-if (fWX != division || picked.Count == 0)
+if (_divisionSession != division || picked.Count == 0)
 {
 RefreshDivisionView();
 return;

@@ -344,7 +344,7 @@ namespace JalteTia.App
                 return;
             }
 
-            if (ctrl && e.KeyModifiers.HasFlag(KeyModifiers.Shift) && e.Key == Key.A && fWX is not null)
+            if (ctrl && e.KeyModifiers.HasFlag(KeyModifiers.Shift) && e.Key == Key.A && _divisionSession is not null)
             {
                 e.Handled = true;
                 CancelDivision();
