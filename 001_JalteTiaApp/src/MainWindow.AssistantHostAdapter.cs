@@ -187,7 +187,7 @@ namespace JalteTia.App
             public void ForgetProfile(IReadOnlyCollection<string> tags) =>
                 _window.ForgetProfile(tags);
 
-            public void RefreshDocuments() => _window.fwg?.Refresh();
+            public void RefreshDocuments() => _window._documentsPanel?.Refresh();
 
             public void SaveDocumentTemplates(IReadOnlyDictionary<string, string> texts) =>
                 _window.SetDocumentTemplates(texts);
@@ -234,7 +234,7 @@ namespace JalteTia.App
                 Dispatcher.UIThread.Post(() =>
                 {
                     _window._assistantChat?.AddActivity(activity);
-                    _window.fwg?.Refresh();
+                    _window._documentsPanel?.Refresh();
                     // Only work-level activity from a tool that edits or modifies the drawing is
                     // echoed to the command line; unknown tool names are skipped.
                     if (activity.Level == Assistant.Mcp.ToolLevel.Work

@@ -302,7 +302,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         fZc = CreateGuidesPanel();
         _blocksPanel = new BlocksPanel(() => _editor?.Document)
                     { Insert = InsertBlock };
-        fwg = CreateDocumentsPanel();
+        _documentsPanel = CreateDocumentsPanel();
         _divisionPanel = CreateDivisionPanel();
 
         _dockManager.Register(new DockablePanel(cpk.iqh.ap(), cpk.iqh.BaA(), PropertiesPanel));
@@ -311,7 +311,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         _dockManager.Register(new DockablePanel(cpk.iqh.aR(), cpk.iqh.UH(), _geoPanel) { Shown = OnGeoPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.ar(), cpk.iqh.VW(), fZc) { Shown = OnGuidesPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.@as(), cpk.iqh.BAZ(), _blocksPanel) { Shown = OnBlocksPanelShown });
-        _dockManager.Register(new DockablePanel(cpk.iqh.aS(), cpk.iqh.uW(), fwg) { Shown = LoadEngineeringPanel });
+        _dockManager.Register(new DockablePanel(cpk.iqh.aS(), cpk.iqh.uW(), _documentsPanel) { Shown = LoadEngineeringPanel });
         // The division panel is the only one with a Hiding guard, so it can refuse to close while
         // a division is pending.
         _dockManager.Register(new DockablePanel(cpk.iqh.aT(), cpk.iqh.Bbi(), _divisionPanel) { Hiding = CanHideDivisionPanel });
@@ -492,7 +492,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         {
             LoadEngineeringPanel();
         }
-        else if (fwg is { } engineeringPanel)
+        else if (_documentsPanel is { } engineeringPanel)
         {
             var document = _document;
             if (document is not null

@@ -157,7 +157,7 @@ public partial class MainWindow
     private void LoadEngineeringPanel()
     {
         _engineeringPanelStale = false;
-        fwg?.RefreshNow();
+        _documentsPanel?.RefreshNow();
     }
 
     /// <summary>A panel is shown while the interface is suppressed only with a drawing open.</summary>
@@ -295,7 +295,7 @@ public partial class MainWindow
     private void OnUrbanProcessChosen(string id)
     {
         RefreshUrbanTab();
-        fwg?.Refresh();
+        _documentsPanel?.Refresh();
     }
 
     /// <summary>The update window's texts: the installed version, the update mode and the pending update, if any.</summary>
@@ -560,7 +560,7 @@ public partial class MainWindow
     private void GoToWarning(DocWarning warning)
     {
         ShowDocuments(true);
-        if (warning.DocumentId is { } id) fwg?.ShowDocument(id);
+        if (warning.DocumentId is { } id) _documentsPanel?.ShowDocument(id);
         if (warning.Text.Length > 0) WriteLine(warning.Text);
     }
 

@@ -65,7 +65,7 @@ public partial class MainWindow
         InterfaceLayoutStore.DeleteWorkspace(name);
 
     /// <summary>O painel de documentos.</summary>
-    internal JalteTia.App.Controls.DocumentsPanel? DocumentsPanelControl => fwg;
+    internal JalteTia.App.Controls.DocumentsPanel? DocumentsPanelControl => _documentsPanel;
 
     private static string? SaveDwg(Document document, string path, string version)
     {
@@ -87,18 +87,18 @@ public partial class MainWindow
         var document = _document;
         // Without an open document or a documents panel there is nothing to save, and the task
         // completes at once.
-        if (document == null || fwg == null)
+        if (document == null || _documentsPanel == null)
             return Task.CompletedTask;
         try
         {
             IReadOnlyList<string> written = Array.Empty<string>();
-            if (fwg.IsUrbanMode)
+            if (_documentsPanel.IsUrbanMode)
             {
                 written = JalteTia.Assistant.Engineering.Reurb.UrbanDwgCommand.Write(document, true, WriteLine);
             }
             else
             {
-                var current = fwg.CurrentSingle;
+                var current = _documentsPanel.CurrentSingle;
                 // Lot numbers of zero or below mean no lot is selected, and nothing is written.
                 if (current != null && current.Lot > 0)
                 {
@@ -241,7 +241,7 @@ public partial class MainWindow
                 transaction.Commit();
         }
         _geoPanel?.Reload();
-        fwg?.RefreshNow();
+        _documentsPanel?.RefreshNow();
     }
 
     /// <summary>O diálogo dos modelos .DOCX.</summary>
@@ -282,7 +282,7 @@ public partial class MainWindow
         JalteTia.Assistant.Engineering.DocTemplates.User =
             JalteTia.Assistant.Engineering.DocTemplates.FromSettings(_options.GeoDocumentTemplates);
         SaveOptions();
-        fwg?.Refresh();
+        _documentsPanel?.Refresh();
     }
 
     private static bool SameTemplates(IReadOnlyDictionary<string, string> first,
@@ -362,10 +362,10 @@ public partial class MainWindow
         // A pending reload flag or an empty document set both force a full Load; the flag is
         // cleared before loading so a reload asked for during Load is not lost by clearing it
         // afterwards.
-        if (fwH || fwg?.Set.Documents.Count == 0)
+        if (fwH || _documentsPanel?.Set.Documents.Count == 0)
         {
             fwH = false;
-            fwg?.Load();
+            _documentsPanel?.Load();
         }
     }
 
@@ -373,7 +373,7 @@ public partial class MainWindow
     /// para quando ela abrir.</summary>
     private void RefreshDocumentsPanel()
     {
-        if (fwg is not { } panel)
+        if (_documentsPanel is not { } panel)
             return;
         if (_dockManager != null && _dockManager.IsVisible(cpk.iqh.aS()))
         {

@@ -441,7 +441,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // With no current tab the reopen uses the drawing tab. The tab is stored before the
         // command is submitted, so the command can read it.
-        fwL = fwg?.Tab ?? DocKind.Memorial;
+        fwL = _documentsPanel?.Tab ?? DocKind.Memorial;
         _processor.Submit(cpk.iqh.BOJ());
         return Task.CompletedTask;
     }

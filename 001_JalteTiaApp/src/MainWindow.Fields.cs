@@ -253,7 +253,7 @@ public partial class MainWindow
     Func<string, System.Threading.Tasks.Task<SaveChangesAnswer>>? fwR;
     double fwT;
     bool fwe;
-    JalteTia.App.Controls.DocumentsPanel? fwg;
+    JalteTia.App.Controls.DocumentsPanel? _documentsPanel;
     Func<string, System.Threading.Tasks.Task<string?>>? fwi;
     Func<JalteTia.App.Dialogs.CompanyBrandWindow, System.Threading.Tasks.Task<bool>>? fwj;
     Func<JalteTia.App.Dialogs.DocModelsWindow, System.Threading.Tasks.Task<bool>>? fwk;

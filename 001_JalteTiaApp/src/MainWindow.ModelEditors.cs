@@ -69,7 +69,7 @@ public partial class MainWindow : Window, ICadHost
         WriteLine(applied || updated ? string.Concat(cpk.iqh.cFh(),
             updated ? cpk.iqh.cFI() : string.Empty,
             applied ? cpk.iqh.cFi() : string.Empty, cpk.iqh.eR()) : cpk.iqh.cFH());
-        fwg?.RefreshNow();
+        _documentsPanel?.RefreshNow();
     }
 
     private async Task CircularModelsAsync(DocKind? preferredKind)
@@ -103,7 +103,7 @@ public partial class MainWindow : Window, ICadHost
             }, cpk.iqh.UF()))
                 tx.Commit();
         }
-        fwg?.RefreshNow();
+        _documentsPanel?.RefreshNow();
         if (dialog.OpenTexts) _processor.Submit(cpk.iqh.BOI());
     }
 

@@ -344,7 +344,7 @@ public partial class MainWindow : Window, ICadHost
     /// selection. No-op off the REURB mode or with the panel hidden.</summary>
     private void FollowSelectedLot(ulong? handle = default)
     {
-        JalteTia.App.Controls.DocumentsPanel? panel = this.fwg;
+        JalteTia.App.Controls.DocumentsPanel? panel = this._documentsPanel;
         // Returns early before reading the selection, so nothing is computed while the panel can't
         // show it.
         if (panel == null || !panel.IsReurbMode || !this.Docking.IsVisible(cpk.iqh.aS()))

@@ -316,7 +316,7 @@ public partial class MainWindow
                 GaW.SetSelection(new[] { entity });
             }
             // This runs even when no entity was found, passing a null handle.
-            fwg?.FollowLot(entity?.Handle);
+            _documentsPanel?.FollowLot(entity?.Handle);
             return;
         }
         if (action == "reurb:confrontantes")
@@ -426,7 +426,7 @@ public partial class MainWindow
         }
         if (action == "reurb.documentos")
         {
-            var panel = fwg;
+            var panel = _documentsPanel;
             if (panel != null)
             {
                 // This opens the documents panel in its non-urban mode.

@@ -97,7 +97,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Only acts when a single-parcel context is current. An active command is cancelled first
         // so generation does not run alongside another interaction.
-        if (_editor is null || fwg?.CurrentSingle is not { } single) return;
+        if (_editor is null || _documentsPanel?.CurrentSingle is not { } single) return;
         if (_processor.IsCommandActive) _processor.Cancel();
         try
         {

@@ -91,7 +91,7 @@ public partial class MainWindow
         if (op == CmdHistory)
         {
             // Set before ShowDocuments so the documents panel opens on the urban view.
-            if (fwg is { } docs)
+            if (_documentsPanel is { } docs)
                 docs.PreferUrban = true;
             ShowDocuments(true);
             return true;
@@ -258,7 +258,7 @@ public partial class MainWindow
     internal Task WriteActiveDoc()
     {
         var doc = _document;
-        var geo = fwg?.Current;
+        var geo = _documentsPanel?.Current;
         // Both an open document and a current section in the documents panel are required; either
         // missing is reported as nothing to write.
         if (doc is null || geo is null)
