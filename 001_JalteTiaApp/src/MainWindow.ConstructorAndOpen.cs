@@ -61,7 +61,7 @@ public partial class MainWindow : Window, ICadHost
         fvF = CreateSystemVariables();                    // system variables: defaults + user registrations
         _processor = new CommandProcessor(this);
         _processor.PromptChanged += FVW_PromptChanged;
-        fVz = new AppEditorUi(_processor, GaW, WriteLine) { TextScreen = ShowListing };
+        _editorUi = new AppEditorUi(_processor, GaW, WriteLine) { TextScreen = ShowListing };
         var events = new WindowEventClosure { Host = this, PendingPaths = args };   // the canvas and editor handlers (MainWindow.Closures.cs)
         // Tunnel routing lets the window see canvas presses before the canvas's own handlers do.
         GaW.AddHandler(PointerPressedEvent, GaW_PointerPressed, RoutingStrategies.Tunnel);
@@ -95,12 +95,12 @@ public partial class MainWindow : Window, ICadHost
         GaW.GripPoints = GripPointsOf;
         GaW.FormatLength = events.FormatDistance;
         GaW.EntityDoubleClicked += events.OnEntityDoubleClicked;
-        fVz.HatchDialog = ShowHatchDialogAsync;                     // BHATCH's inline dialog
-        fVz.IsRibbonVisible = events.IsPanelVisible;
-        fVz.MatchPropDialog = events.ShowMatchPropertiesAsync;      // auto-opens the MATCHPROP dialog
-        fVz.AttributeDialog = EditAttributes;             // ATTDIA: INSERT prompts in a dialog
-        fVz.LineTypeDialog = ShowLineTypeDialogAsync;               // CELTYPE/LINETYPE with no name
-        fVz.TextEditor = EditTextInPlaceAsync;                      // MTEXT: edit on the canvas, no popup
+        _editorUi.HatchDialog = ShowHatchDialogAsync;                     // BHATCH's inline dialog
+        _editorUi.IsRibbonVisible = events.IsPanelVisible;
+        _editorUi.MatchPropDialog = events.ShowMatchPropertiesAsync;      // auto-opens the MATCHPROP dialog
+        _editorUi.AttributeDialog = EditAttributes;             // ATTDIA: INSERT prompts in a dialog
+        _editorUi.LineTypeDialog = ShowLineTypeDialogAsync;               // CELTYPE/LINETYPE with no name
+        _editorUi.TextEditor = EditTextInPlaceAsync;                      // MTEXT: edit on the canvas, no popup
         InitializeLayerPalette();                               // checkerboard backdrop
         WireCompass();                               // map basemaps (compass + Home)
         InitializeInteraction();                               // coordinates
@@ -459,7 +459,7 @@ public partial class MainWindow : Window, ICadHost
             PlanDwgFiles.Writer = SaveDwg;
         // The preview callback reads _editor when it is called, not when it is created. This means it
         // always sees the session assigned here.
-        _editor = new EditorSession(doc, fVz, () => GaW.DisplayList!, _drafting)
+        _editor = new EditorSession(doc, _editorUi, () => GaW.DisplayList!, _drafting)
         {
             TextMeasurer = fVX,
             Defaults = _defaults,
@@ -472,7 +472,7 @@ public partial class MainWindow : Window, ICadHost
             MatchProperties = fxR,
             AnnotationHeights = AnnotationHeights.From(_options.AnnotationHeights)
         };
-        fVz.Session = _editor;
+        _editorUi.Session = _editor;
         ApplyModelViewBackgroundColor(); // settings changes now regen the open editor
         RefreshLayerViews();            // font picker tracks the open document
         Dispatcher.UIThread.Post(RefreshColorMenus);

@@ -205,7 +205,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Wires the in-place block editor into this window: the dialog and the banner.</summary>
     private void ab()
     {
-        this.fVz.BlockEditDialog = this.PickBlockToEditAsync;
+        this._editorUi.BlockEditDialog = this.PickBlockToEditAsync;
         // The banner goes right after the canvas in the panel's children so it is layered above
         // the canvas.
         this.Gav.Children.Insert(this.Gav.Children.IndexOf(this.GaW) + 1, this.BlockEditorBar);

@@ -109,7 +109,7 @@ public partial class MainWindow : Window, ICadHost
         SyncViewToggles();
         TemporarySnapMenu = BuildTemporarySnapMenu();
         GaW.TemporarySnapMenuRequested += OnSnapMenuRequested;
-        fVz.DraftingSettingsDialog = ShowDraftingSettingsAsync;
+        _editorUi.DraftingSettingsDialog = ShowDraftingSettingsAsync;
     }
 
     /// <summary>Loads a document's grid and snap into the drafting settings without writing them back.</summary>

@@ -467,7 +467,7 @@ public partial class MainWindow
     private void WireSurfaces()
     {
         TerrainSurfaces.EnsureReactor();
-        fVz.FormDialog = ShowFormAsync;
+        _editorUi.FormDialog = ShowFormAsync;
         GaW.SelectionChanged += OnSelectionChanged;
         _processor.ActiveCommandChanged += OnActiveCommandChanged;
     }

@@ -139,7 +139,7 @@ public partial class MainWindow
     JalteTiaSettings _settings = JalteTiaSettings.Load();
     List<string> fVx = [];
     int fVy;
-    AppEditorUi fVz;
+    AppEditorUi _editorUi;
     string fWD;
     string? fWG;
     int fWJ;

@@ -294,7 +294,7 @@ public partial class MainWindow
         {
             EditorSession.SlowReactor = ReportSlowReaction;
         }
-        fVz.WorkInline = IsWorkInline;
+        _editorUi.WorkInline = IsWorkInline;
         _processor.Blocked = BlockedWorkTitle;
     }
 

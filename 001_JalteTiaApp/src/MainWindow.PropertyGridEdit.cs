@@ -391,7 +391,7 @@ namespace JalteTia.App
             // Ctrl+Z/Y case.
             if (ctrl && e.Key == Key.Z && _processor.IsAwaitingInput && string.IsNullOrEmpty(GBO.Text)
                 && (_processor.ActiveCommand == cpk.iqh.JR()
-                    || (fVz.PromptAcceptsUndo && (FocusManager?.GetFocusedElement() as TextBox)?.Text is not { Length: > 0 })))
+                    || (_editorUi.PromptAcceptsUndo && (FocusManager?.GetFocusedElement() as TextBox)?.Text is not { Length: > 0 })))
             {
                 e.Handled = true;
                 _processor.Submit(cpk.iqh.awb());

@@ -297,12 +297,12 @@ public partial class MainWindow : Window, ICadHost
     private void WireReurb()
     {
         JalteTia.Assistant.Engineering.Reurb.ReurbCommands.EnsureRegistered();
-        fVz.ReurbConfrontantsDialog = RunAsync;
-        fVz.ReurbConfrontantsAtDialog = RunAsync;
-        fVz.ReurbNoticesDialog = EditReurbNoticesAsync;
-        fVz.ReurbContourDialog = RunAllAsync;
-        fVz.ReurbLabelStyleDialog = EditReurbLabelStyleAsync;
-        fVz.LotStyleDialog = EditLotLabelStyleAsync;
+        _editorUi.ReurbConfrontantsDialog = RunAsync;
+        _editorUi.ReurbConfrontantsAtDialog = RunAsync;
+        _editorUi.ReurbNoticesDialog = EditReurbNoticesAsync;
+        _editorUi.ReurbContourDialog = RunAllAsync;
+        _editorUi.ReurbLabelStyleDialog = EditReurbLabelStyleAsync;
+        _editorUi.LotStyleDialog = EditLotLabelStyleAsync;
         CadCanvas.RolloverOverride = TipOf;
         // Resolve the system fonts once now, not under the first hover.
         JalteTia.Rendering.Text.SystemFonts.Preload();
@@ -402,7 +402,7 @@ public partial class MainWindow : Window, ICadHost
             // Only a perimeter marker with a nonzero side follows into the panel; the same flag is
             // passed on to the command.
             bool follow = perimeter && side != 0;
-            await fVz.RunAppAsync(Rry.BF + handle + Rry.Ro + side + Rry.OU + follow);
+            await _editorUi.RunAppAsync(Rry.BF + handle + Rry.Ro + side + Rry.OU + follow);
             if (follow)
             {
                 // Called with no handle, so it follows whatever lot is selected once the command

@@ -51,8 +51,8 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Verdrahtet die Dialoge des Editors und die Ereignisse der Zeichenfläche.</summary>
     private void WireEditorUi()
     {
-        fVz.FileDialog = PickFileAsync;
-        fVz.ImageAdjustDialog = (current, image) => AdjustImageAsync(image, current)!;
+        _editorUi.FileDialog = PickFileAsync;
+        _editorUi.ImageAdjustDialog = (current, image) => AdjustImageAsync(image, current)!;
         EcwSdk.Folder = _options.EcwSdkFolder;
         GaW.SelectionChanged += (_, _) => UpdateImageContextualTab();
         _processor.ActiveCommandChanged += (_, _) => UpdateImageContextualTab();

@@ -59,7 +59,7 @@ public partial class MainWindow
     private void RegisterUrban()
     {
         UrbanCommands.EnsureRegistered();
-        fVz.UrbanConfrontantsDialog = EditUrbanConfrontantsAsync;
+        _editorUi.UrbanConfrontantsDialog = EditUrbanConfrontantsAsync;
     }
 
     private UrbanPanel NewUrbanPanel()
