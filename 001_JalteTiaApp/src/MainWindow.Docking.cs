@@ -299,7 +299,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
 
         fYD = CreatePointsPanel();
         _geoPanel = CreateGeoPanel();
-        fZc = CreateGuidesPanel();
+        _sigefTablePanel = CreateGuidesPanel();
         _blocksPanel = new BlocksPanel(() => _editor?.Document)
                     { Insert = InsertBlock };
         _documentsPanel = CreateDocumentsPanel();
@@ -309,7 +309,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         _dockManager.Register(new DockablePanel(cpk.iqh.aQ(), cpk.iqh.ov(), Gar));
         _dockManager.Register(new DockablePanel(cpk.iqh.aq(), cpk.iqh.YD(), fYD) { Shown = OnSurveyPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.aR(), cpk.iqh.UH(), _geoPanel) { Shown = OnGeoPanelShown });
-        _dockManager.Register(new DockablePanel(cpk.iqh.ar(), cpk.iqh.VW(), fZc) { Shown = OnGuidesPanelShown });
+        _dockManager.Register(new DockablePanel(cpk.iqh.ar(), cpk.iqh.VW(), _sigefTablePanel) { Shown = OnGuidesPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.@as(), cpk.iqh.BAZ(), _blocksPanel) { Shown = OnBlocksPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.aS(), cpk.iqh.uW(), _documentsPanel) { Shown = LoadEngineeringPanel });
         // The division panel is the only one with a Hiding guard, so it can refuse to close while
@@ -482,7 +482,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
 
         if (_dockManager.IsVisible(cpk.iqh.ar()))
         {
-            fZc?.Reload();
+            _sigefTablePanel?.Reload();
         }
 
         // Mark the engineering panel stale first. Only a visible load or a preload below clears

@@ -135,7 +135,7 @@ public partial class MainWindow
     }
 
     private void OnSurveyPanelShown() => fYD?.Reload();
-    private void OnGuidesPanelShown() => fZc?.Reload();
+    private void OnGuidesPanelShown() => _sigefTablePanel?.Reload();
     private void OnMemorialPanelShown() => _urbanPanel?.Refresh();
     private void OnCutsPanelShown() => _loteamentoPanel?.Refresh();
     private void OnTopoPanelShown() => _surfacesPanel?.Refresh();

@@ -252,10 +252,10 @@ public partial class MainWindow : Window, ICadHost
             _geoPanel.Reload();
         }
 
-        SigefTablePanel? sigefTablePanel = fZc;
+        SigefTablePanel? sigefTablePanel = _sigefTablePanel;
         if (sigefTablePanel != null && !sigefTablePanel.IsEditing && (_dockManager?.IsVisible(cpk.iqh.ar()) ?? false))
         {
-            fZc.Reload();
+            _sigefTablePanel.Reload();
         }
     }
 
@@ -273,7 +273,7 @@ public partial class MainWindow : Window, ICadHost
     private void ReloadGlebaPanels()
     {
         _geoPanel?.Reload();
-        var panel = fZc;
+        var panel = _sigefTablePanel;
         // The Sigef table is skipped while it is being edited. The geo panel always reloads.
         if (panel != null && !panel.IsEditing)
         {

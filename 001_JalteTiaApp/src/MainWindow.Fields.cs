@@ -209,7 +209,7 @@ public partial class MainWindow
     int fZL;
     int fZM;
     bool fZU;
-    JalteTia.App.Dialogs.SigefTablePanel fZc;
+    JalteTia.App.Dialogs.SigefTablePanel _sigefTablePanel;
     bool fZd;
     Func<JalteTia.App.Dialogs.RecoveryItem, System.Threading.Tasks.Task<string>> fZg;
     JalteTia.App.Dialogs.CrashDialog fZh;

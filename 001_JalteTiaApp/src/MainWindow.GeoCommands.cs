@@ -247,7 +247,7 @@ public partial class MainWindow
 
         _geoPanel?.Reload();
         fYD?.Reload();
-        fZc?.Reload();
+        _sigefTablePanel?.Reload();
         WriteLine($"{updated} rename(s) applied." +
                   (plan.Renames.FirstOrDefault() is { } first ? $" First: {VertexRenumber.Preview(first)}." : " No forward renames.") +
                   (plan.Notes.Count > 0 ? " " + string.Join(" ", plan.Notes) : string.Empty));

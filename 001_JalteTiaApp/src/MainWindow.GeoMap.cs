@@ -450,7 +450,7 @@ public partial class MainWindow
     private void ScheduleGeoPanelRefresh()
     {
         var geoOpen = _geoPanel is { IsDrawing: false } && (_dockManager?.IsVisible(cpk.iqh.aR()) ?? false);
-        var tableOpen = fZc is { IsEditing: false } && (_dockManager?.IsVisible(cpk.iqh.ar()) ?? false);
+        var tableOpen = _sigefTablePanel is { IsEditing: false } && (_dockManager?.IsVisible(cpk.iqh.ar()) ?? false);
         // The queued flag keeps a single pending refresh however often this is called. Nothing is
         // queued while both panels are hidden or being edited.
         if (geoPanelRefreshQueued || !geoOpen && !tableOpen) return;
@@ -520,7 +520,7 @@ public partial class MainWindow
             : string.Empty));
         _geoPanel?.Reload();
         glebasPanel?.Reload();
-        fZc?.Reload();
+        _sigefTablePanel?.Reload();
     }
 
     private void HookGeoEvents()

@@ -174,7 +174,7 @@ public partial class MainWindow : Window, ICadHost
         else if (action == cpk.iqh.aXk())
         {
             ShowSigefTable(true);
-            fZc?.SelectTab(cpk.iqh.FQ());
+            _sigefTablePanel?.SelectTab(cpk.iqh.FQ());
             WriteLine(cpk.iqh.BG() + group.Name + cpk.iqh.Bpo()
                 + GeoPerimeter.StretchCount(group.Stretches.Count) + cpk.iqh.Bj()
                 + GeoPerimeter.SideCount(group.SideCount) + cpk.iqh.eR());

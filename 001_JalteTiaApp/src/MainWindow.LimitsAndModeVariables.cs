@@ -239,7 +239,7 @@ public partial class MainWindow
     {
         geoPanelRefreshQueued = false;
         _geoPanel?.Reload();
-        fZc?.Reload();
+        _sigefTablePanel?.Reload();
     }
 
     private void OnCanvasSelectionChanged(object? sender, EventArgs e) => ScheduleGeoPanelRefresh();

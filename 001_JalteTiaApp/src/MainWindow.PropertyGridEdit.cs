@@ -316,7 +316,7 @@ namespace JalteTia.App
             if (GaZ.IsEditing && GaZ.IsKeyboardFocusWithin)
                 return;
 
-            if (fZc?.HandlesKey(e) == true)
+            if (_sigefTablePanel?.HandlesKey(e) == true)
                 return;
 
             bool ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);

@@ -171,7 +171,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 WriteLine(Loc.Pick($"Meridiano central do Sigef definido: {value} (fuso geodésico).",
                     $"SIGEF central meridian set to {value} (geodetic zone)."));
-                fZc?.Reload();
+                _sigefTablePanel?.Reload();
             }
         }
     }

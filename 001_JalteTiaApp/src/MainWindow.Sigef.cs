@@ -210,12 +210,12 @@ public partial class MainWindow : Window, ICadHost
 
     public Task ImportSigefMemorialAsync() => ImportSigefMemorialAsync(null);
 
-    internal SigefTablePanel? SigefTableControl => fZc;
+    internal SigefTablePanel? SigefTableControl => _sigefTablePanel;
 
     public void ShowSigefTable(bool? visible = null)
     {
         Docking.SetVisible(cpk.iqh.ar(), visible ?? !Docking.IsVisible(cpk.iqh.ar()));
-        if (Docking.IsVisible(cpk.iqh.ar())) fZc?.Reload();
+        if (Docking.IsVisible(cpk.iqh.ar())) _sigefTablePanel?.Reload();
     }
 
     private void RefreshSigefTable()
@@ -227,7 +227,7 @@ public partial class MainWindow : Window, ICadHost
             fZd = true;
             ResetSigefTableHeight();
         }
-        fZc?.Reload();
+        _sigefTablePanel?.Reload();
     }
 
     private void ForgetSigefTableSizing()
@@ -262,7 +262,7 @@ public partial class MainWindow : Window, ICadHost
             // Clearing the maximized height lets the resize handler store the new bottom size
             // again.
             _sigefTableMaximizedHeight = null;
-            fZc?.SetMaximized(false);
+            _sigefTablePanel?.SetMaximized(false);
             Docking.SetSideSize(DockSide.Bottom, _options.SigefTableHeight ?? DefaultSigefTableHeight());
         }
     }

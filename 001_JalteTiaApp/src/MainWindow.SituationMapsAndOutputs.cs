@@ -163,7 +163,7 @@ public partial class MainWindow : Window, ICadHost
             if (choice == cpk.iqh.aUa())
             {
                 ShowSigefTable(true);
-                fZc?.NextProblem();
+                _sigefTablePanel?.NextProblem();
                 return;
             }
             // Any answer other than the export choice, including cancel, aborts.
