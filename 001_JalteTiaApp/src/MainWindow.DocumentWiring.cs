@@ -886,12 +886,12 @@ public partial class MainWindow
     // --- the options host's update and file-association hooks (MainWindow.Options.cs) ---
 
     /// <summary>The update service's state for the Updates page.</summary>
-    private string UpdateStatusText() => fzg is { } updates ? updates.Situacao : string.Empty;
+    private string UpdateStatusText() => _updateService is { } updates ? updates.Situacao : string.Empty;
 
     /// <summary>Checks for an update now and answers with the service's state (or its error).</summary>
     private async Task<string?> CheckUpdatesNowAsync()
     {
-        if (fzg is not { } updates) return null;
+        if (_updateService is not { } updates) return null;
         await updates.VerificarAsync(true);
         return updates.Erro.Length > 0 ? updates.Erro : updates.Situacao;
     }

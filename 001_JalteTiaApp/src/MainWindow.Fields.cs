@@ -312,7 +312,7 @@ public partial class MainWindow
     Avalonia.Controls.Control fzU;
     static double fzd;
     int fze;
-    JalteTia.Licensing.Atualizacao.ServicoAtualizacao fzg;
+    JalteTia.Licensing.Atualizacao.ServicoAtualizacao _updateService;
     bool fzh;
     bool gallebexBrowserAccountRecorded;
     JalteTia.App.Dialogs.GallebexBrowserWindow gallebexBrowserWindow;

@@ -206,7 +206,7 @@ public partial class MainWindow
     // --- updates ---
 
     /// <summary>The update check the dialog runs; null without an update service.</summary>
-    private UpdateChecker? _updateChecker => fzg is { } service
+    private UpdateChecker? _updateChecker => _updateService is { } service
         ? new UpdateChecker(async () =>
         {
             await service.VerificarAsync(true);

@@ -440,14 +440,14 @@ public partial class MainWindow
     /// <summary>The update service changed: the required-update lock follows it, and so does the bar.</summary>
     private void UpdateTrava() => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
     {
-        if (fzg is { } updates) Atualizacao(updates);
+        if (_updateService is { } updates) Atualizacao(updates);
         AtualizarBarra();
     });
 
     /// <summary>The status bar shows the update's text while the service asks for a notice.</summary>
     private void AtualizarBarra()
     {
-        if (fzg is { AvisoVisivel: true }) UpdateStatus(AtualizacaoTexto());
+        if (_updateService is { AvisoVisivel: true }) UpdateStatus(AtualizacaoTexto());
     }
 
     // --- geo sheet build ---

@@ -73,7 +73,7 @@ public partial class MainWindow : Window, ICadHost
 
     private async Task InstallUpdateAsync()
     {
-        var updater = fzg;
+        var updater = _updateService;
         if (updater is null || !fzH.HasValue)
             return;
 

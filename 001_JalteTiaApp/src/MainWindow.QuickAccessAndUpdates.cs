@@ -232,7 +232,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     //  o servico de atualizacoes, quando ativo
-    internal ServicoAtualizacao? Updates => fzg;
+    internal ServicoAtualizacao? Updates => _updateService;
 
     /// <summary>
     /// Any value other than the manual setting, including an unknown one, means automatic.
@@ -250,25 +250,25 @@ public partial class MainWindow : Window, ICadHost
         fonte ??= VeiculoAtualizacao();
         // A second call, or a call with no source, returns here, so only one service is ever armed
         // and fzH keeps its first value.
-        if (fonte is null || fzg is not null) return;    // sem fonte ou ja ativas
+        if (fonte is null || _updateService is not null) return;    // sem fonte ou ja ativas
         // The registry is read only when no source was passed in. Otherwise the caller's
         // installation tuple is used as given.
         fzH = auto ? InstalledVersion() : installed;     // instalacao real; nos testes, a informada
-        fzg = new ServicoAtualizacao(fonte,
+        _updateService = new ServicoAtualizacao(fonte,
             Path.Combine(pasta ?? ConfiguracaoAtualizacao.PastaPadrao, cpk.iqh.Buf()),
             () => UpdateMode, null, AppLog.Warn);
         // Subscribing before ArmarAsync starts means changes raised while arming still reach
         // UpdateTrava.
-        fzg.Changed += UpdateTrava;
+        _updateService.Changed += UpdateTrava;
         string instalacao = fzH is { } inst
             ? $"{cpk.iqh.BuI()}{(inst.Item2 ? cpk.iqh.BuJ() : cpk.iqh.Bui())}{cpk.iqh.Mv()}{inst.Item1}{cpk.iqh.eR()}"
             : cpk.iqh.Buh();
         AppLog.Info($"{cpk.iqh.BuG()}{fonte.Canal}{cpk.iqh.Bug()}{fonte.VersaoAtual}{cpk.iqh.BuH()}{UpdateMode}{cpk.iqh.Bj()}" + instalacao);
-        if (fzg.Atualizado is { } aplicada) AppLog.Info(cpk.iqh.Buj() + aplicada.Item1 + cpk.iqh.eR());
+        if (_updateService.Atualizado is { } aplicada) AppLog.Info(cpk.iqh.Buj() + aplicada.Item1 + cpk.iqh.eR());
         var cancelamento = new CancellationTokenSource();
         // Closing the window cancels the token and stops the background arming.
         Closed += (_, _) => cancelamento.Cancel();
-        BackgroundWork.Run("Update", () => fzg.RunAsync(cancelamento.Token));
+        BackgroundWork.Run("Update", () => _updateService.RunAsync(cancelamento.Token));
         AtualizarBarra();
     }
 
@@ -333,7 +333,7 @@ public partial class MainWindow : Window, ICadHost
 
     string AtualizacaoTexto()
     {
-        ServicoAtualizacao? updates = fzg;
+        ServicoAtualizacao? updates = _updateService;
         // With no update service, the text uses the build's own version.
         if (updates is null) return cpk.iqh.BVd() + LicenseTexts.Version + cpk.iqh.BVE();
         string linha = $"{cpk.iqh.BVd()}{updates.VersaoAtual}{cpk.iqh.BVe()}{updates.UltimaVerificacaoTexto()}{cpk.iqh.eR()}";

@@ -25,7 +25,7 @@ public partial class MainWindow
     // Aplica o update pendente.
     private void ApplyPendingUpdate()
     {
-        var svc = fzg;
+        var svc = _updateService;
         if (svc is null)
             return;
         try
