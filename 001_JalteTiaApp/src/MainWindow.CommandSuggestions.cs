@@ -337,7 +337,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // If no command matches and sysvars are on, up to seven variables take the place of the
         // command list.
-        fWi = commandSuggestions.Count > 0 || !_options.InputSearchSysVars
+        _commandSuggestions = commandSuggestions.Count > 0 || !_options.InputSearchSysVars
             ? commandSuggestions
             : allSuggestions.Where(s => s.Command == null).Take(7).ToList();
 
@@ -353,7 +353,7 @@ public partial class MainWindow : Window, ICadHost
                 .ToList();
 
         // The separate variable list is built only while commands are also listed. Otherwise the
-        // variables were already added to fWi above.
+        // variables were already added to _commandSuggestions above.
         fWP = suggestCommands && _options.InputSearchSysVars
             && _options.InputSearchSeparateSysVars && commandSuggestions.Count > 0
                 ? Variables.All.Select(variable => variable.Name)
@@ -377,8 +377,8 @@ public partial class MainWindow : Window, ICadHost
         // so auto-append stays off.
         var isSysVarQuery = text.TrimStart().TrimStart('_', '.', '\'').StartsWith('-');
         // -1 means nothing is selected. TryAutoAppend and RefreshDynamicUi both check for it.
-        fWJ = fWi.Count > 0
-            && !fWi[0].IsCorrection
+        fWJ = _commandSuggestions.Count > 0
+            && !_commandSuggestions[0].IsCorrection
             && !isSysVarQuery
                 ? 0
                 : -1;
@@ -393,12 +393,12 @@ public partial class MainWindow : Window, ICadHost
     /// selecting the appended part.</summary>
     private void TryAutoAppend()
     {
-        if (!_options.InputSearchAutoAppend || fWJ < 0 || fWJ >= fWi.Count)
+        if (!_options.InputSearchAutoAppend || fWJ < 0 || fWJ >= _commandSuggestions.Count)
         {
             return;
         }
         var typed = fWr;
-        var input = fWi[fWJ].Input;
+        var input = _commandSuggestions[fWJ].Input;
         // If the suggestion does not extend the typed text, the field is reset to the plain typed
         // text. This clears an earlier selection that was appended.
         if (input.Length <= typed.Length
@@ -430,10 +430,10 @@ public partial class MainWindow : Window, ICadHost
             GBg.IsVisible = false;
             return;
         }
-        GBg.IsVisible = fWi.Count + fWP.Count + fWp.Count + fWQ.Count + fWq.Count > 0;
-        for (var i = 0; i < fWi.Count; i++)
+        GBg.IsVisible = _commandSuggestions.Count + fWP.Count + fWp.Count + fWQ.Count + fWq.Count > 0;
+        for (var i = 0; i < _commandSuggestions.Count; i++)
         {
-            GBI.Children.Add(CreateSuggestionRow(fWi[i], i));
+            GBI.Children.Add(CreateSuggestionRow(_commandSuggestions[i], i));
         }
         if (fWP.Count > 0)
         {
@@ -451,7 +451,7 @@ public partial class MainWindow : Window, ICadHost
         {
             GBH.Children.Add(CreateChoiceGroup("", "", "", fWq, name => name));
         }
-        // The index is checked against the rows that were built, not against fWi.
+        // The index is checked against the rows that were built, not against _commandSuggestions.
         if (fWJ >= 0 && fWJ < GBI.Children.Count)
         {
             GBI.Children[fWJ].BringIntoView();
@@ -476,9 +476,9 @@ public partial class MainWindow : Window, ICadHost
             return false;
         }
         GBC.Text = text;
-        for (var i = 0; i < Math.Min(fWi.Count, fWs); i++)
+        for (var i = 0; i < Math.Min(_commandSuggestions.Count, fWs); i++)
         {
-            var suggestion = fWi[i];
+            var suggestion = _commandSuggestions[i];
             var icon = new JalteTia.App.Controls.Icon
             {
                 Kind = suggestion.Command is null

@@ -152,7 +152,7 @@ public partial class MainWindow
     DispatcherTimer? fWY;
     int fWd;
     int fWh;
-    List<CommandSuggestion> fWi = [];
+    List<CommandSuggestion> _commandSuggestions = [];
     bool fWo;
     List<string> fWp = [];
     List<string> fWq = [];
