@@ -170,7 +170,7 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.GeoImageGeorefWindow, System.Threading.Tasks.Task<bool>> fXq;
     Func<string, System.Threading.Tasks.Task<string>> fXr;
     bool fXs;
-    Avalonia.Controls.Primitives.Popup fXt;
+    Avalonia.Controls.Primitives.Popup _gripMenu;
     DispatcherTimer? fXu;
     double fXw;
     System.Collections.IEnumerable fXy;

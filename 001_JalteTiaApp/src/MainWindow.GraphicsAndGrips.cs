@@ -188,7 +188,7 @@ public partial class MainWindow : Window, ICadHost
 
     /// <summary>Otevřené kontextové menu gripu, jinak null.</summary>
     internal Popup? GripMenu
-        => fXt is { IsOpen: true } ? fXt : null;
+        => _gripMenu is { IsOpen: true } ? _gripMenu : null;
 
     private void HookGripEvents()
     {
@@ -209,7 +209,7 @@ public partial class MainWindow : Window, ICadHost
         // pointer is over neither a grip nor the menu.
         fXu.Stop();
         if (GaW.HoverGrip is null
-            && fXt?.Child?.IsPointerOver != true)
+            && _gripMenu?.Child?.IsPointerOver != true)
             CloseGripMenu();
     }
 
@@ -226,13 +226,13 @@ public partial class MainWindow : Window, ICadHost
         {
             fXu.Stop();
             // Nové menu jen při změně gripu nebo když menu není otevřené.
-            if (fXU != t || fXt is not { IsOpen: true })
+            if (fXU != t || _gripMenu is not { IsOpen: true })
                 GripContextMenu(t, hover!.Value);
             return;
         }
 
         // Kurzor opustil grip: zavření se odloží přes časovač.
-        if (fXt is { IsOpen: true }) fXu.Start();
+        if (_gripMenu is { IsOpen: true }) fXu.Start();
     }
 
     /// <summary>Editovatelná vybraná polyline s gripem pod kurzorem, který má nabídku akcí.</summary>
@@ -279,7 +279,7 @@ public partial class MainWindow : Window, ICadHost
         // The popup is offset by the grip size plus 6 pixels down and to the right, so it does not
         // cover the grip it belongs to.
         float offset = GaW.Options.GripSize + 6f;
-        fXt = new Popup
+        _gripMenu = new Popup
         {
             Name = "GripContextMenu",
             PlacementTarget = GaW,
@@ -291,25 +291,25 @@ public partial class MainWindow : Window, ICadHost
             Child = new Border { Classes = { "GripMenu" }, Padding = new Thickness(2), BorderThickness = new Thickness(1), Child = stack },
         };
         // Light dismiss is off, so closing relies on this handler and on the hover timer.
-        fXt.Child.PointerExited += (_, _) => this.CloseGripMenu();
-        Gav.Children.Add(fXt);
+        _gripMenu.Child.PointerExited += (_, _) => this.CloseGripMenu();
+        Gav.Children.Add(_gripMenu);
         // The target is recorded before the popup opens. UpdateGripHover compares against it to
         // decide whether to rebuild the menu.
         fXU = target;
-        fXt.IsOpen = true;
+        _gripMenu.IsOpen = true;
     }
 
     private void CloseGripMenu()
     {
         fXu.Stop();
-        if (fXt is not null)
+        if (_gripMenu is not null)
         {
-            fXt.IsOpen = false;
-            Gav.Children.Remove(fXt);
+            _gripMenu.IsOpen = false;
+            Gav.Children.Remove(_gripMenu);
         }
         // Both fields are cleared even when no popup existed, so GripMenu and the target check
         // always see a consistent state.
-        fXt = null;
+        _gripMenu = null;
         fXU = null;
     }
 
