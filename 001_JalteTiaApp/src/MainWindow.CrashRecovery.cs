@@ -83,7 +83,7 @@ public partial class MainWindow : Window, ICadHost {
     set => fZg = value;
   }
 
-  internal bool IsAutoSaveTimerRunning => fYY.IsEnabled;
+  internal bool IsAutoSaveTimerRunning => _autoSaveTimer.IsEnabled;
 
   /// <summary>The recovery dialog on screen, or <c>null</c>.</summary>
   public RecoveryWindow RecoveryDialog {
@@ -132,7 +132,7 @@ public partial class MainWindow : Window, ICadHost {
         SetGeoMapMode(MapKind.None);
       }
     } else if (service == "Auto-save") {
-      fYY.Stop();
+      _autoSaveTimer.Stop();
     }
     // Each service is listed once, so a repeated failure only refreshes the text and tooltip.
     if (!fZF.Contains(service)) {

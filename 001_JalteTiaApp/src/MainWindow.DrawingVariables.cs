@@ -49,7 +49,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void StopAutoSaveTimer(object? sender, EventArgs e)
     {
-        fYY?.Stop();
+        _autoSaveTimer?.Stop();
     }
 
     private IReadOnlyList<string> GetMentionCandidates(MentionKind kind)

@@ -405,7 +405,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnAutosaveTimerTick(object? sender, EventArgs e)
     {
-        fYY?.Stop();
+        _autoSaveTimer?.Stop();
         CheckAutoSave();
     }
 

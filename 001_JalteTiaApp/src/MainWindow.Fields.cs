@@ -187,7 +187,7 @@ public partial class MainWindow
     Func<string, string, System.Threading.Tasks.Task<bool>> fYV;
     Func<string, string, string, System.Threading.Tasks.Task<string?>> fYW;
     JalteTia.Assistant.Mcp.IProjectPackager fYX;
-    DispatcherTimer? fYY;
+    DispatcherTimer? _autoSaveTimer;
     int fYZ;
     Func<System.Collections.Generic.IReadOnlyList<JalteTia.App.Dialogs.PlotPreviewPage>, string, Avalonia.Controls.Window>? fYb;
     JalteTia.Geo.Points.PointProfileLibrary fYc;

@@ -228,9 +228,9 @@ public partial class MainWindow
     /// <summary>The window closed: the autosave timer stops.</summary>
     private void OnSessionClosed(object? sender, EventArgs e)
     {
-        if (fYY is null) return;
-        fYY.Stop();
-        fYY.Tick -= OnAutoSaveTick;
+        if (_autoSaveTimer is null) return;
+        _autoSaveTimer.Stop();
+        _autoSaveTimer.Tick -= OnAutoSaveTick;
     }
 
     // --- the geo panels follow the canvas ---

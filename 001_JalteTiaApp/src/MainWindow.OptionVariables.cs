@@ -368,7 +368,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The timer is stopped before flushing, so each tick does one flush. Pending work is
         // flushed before the open tabs are.
-        fYY.Stop();
+        _autoSaveTimer.Stop();
         FlushPending();
         foreach (var tab in _drawings)
             FlushTab(tab);

@@ -545,9 +545,9 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         // A blank or whitespace-only folder setting falls back to a fixed subfolder of the system
         // temp directory.
         AutoSaveFolder = string.IsNullOrWhiteSpace(_settings.Editing.AutoSaveFolder) ? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jaltetia-autosave") : _settings.Editing.AutoSaveFolder!;
-        fYY = new DispatcherTimer { Interval = TimeSpan.FromMinutes(fYZ) };
-        fYY.Tick += OnAutoSaveTick;
-        if (fYZ > 0) fYY.Start();
+        _autoSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(fYZ) };
+        _autoSaveTimer.Tick += OnAutoSaveTick;
+        if (fYZ > 0) _autoSaveTimer.Start();
         Closed += OnSessionClosed;
     }
 
