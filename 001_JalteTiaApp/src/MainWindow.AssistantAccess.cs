@@ -280,7 +280,7 @@ public partial class MainWindow : Window, ICadHost
         if (fVu.Count > 0) A(System.Array.Empty<Entity>());
     }
 
-    internal IReadOnlyList<string> CommandHistory => fVx;
+    internal IReadOnlyList<string> CommandHistory => _commandHistory;
     JalteTia.Core.Hatching.HatchPatternLibrary HatchPatterns =>
         fvC ??= new(_settings.ResolvedHatchPatternFiles());
     JalteTia.Core.LineTypes.LineTypeLibrary LineTypes =>

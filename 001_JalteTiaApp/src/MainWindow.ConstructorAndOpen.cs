@@ -175,16 +175,16 @@ public partial class MainWindow : Window, ICadHost
     {
         // Carriage returns are stripped first, so CRLF text splits into lines without trailing \r.
         foreach (string line in text.Replace("\r", string.Empty, StringComparison.Ordinal).Split('\n'))
-            fVx.Add(line);
+            _commandHistory.Add(line);
 
         // Only the newest 500 lines are kept. For example, 520 lines drop the oldest 20.
-        if (fVx.Count > 500)
-            fVx.RemoveRange(0, fVx.Count - 500);                    // keep the rolling history bounded
+        if (_commandHistory.Count > 500)
+            _commandHistory.RemoveRange(0, _commandHistory.Count - 500);                    // keep the rolling history bounded
 
-        GBj.Text = string.Join(Environment.NewLine, fVx);          // the scrollback block above the line
+        GBj.Text = string.Join(Environment.NewLine, _commandHistory);          // the scrollback block above the line
         UpdateHistoryLines();                                       // ribbon close readout (visible while collapsed)
         ShowRecentHistory();                                        // popped-out history window, if open
-        HistoryWindow?.Refresh(fVx);
+        HistoryWindow?.Refresh(_commandHistory);
         // Scrolling is posted at Background priority so it runs after the text change above has
         // been laid out.
         Dispatcher.UIThread.Post(ScrollCommandHistoryToEnd, DispatcherPriority.Background);  // while command input is live, keep the line box below the scrollback

@@ -137,7 +137,7 @@ public partial class MainWindow
     bool fVt;
     IReadOnlyList<Entity> fVu;
     JalteTiaSettings _settings = JalteTiaSettings.Load();
-    List<string> fVx = [];
+    List<string> _commandHistory = [];
     int fVy;
     AppEditorUi _editorUi;
     string fWD;

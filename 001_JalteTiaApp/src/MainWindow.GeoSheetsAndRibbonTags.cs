@@ -63,7 +63,7 @@ public partial class MainWindow
 
     /// <summary>What a crash report tells of the session: the active drawing, the open ones and the last commands.</summary>
     private CrashContext CaptureCrashContext() =>
-        new(DrawingName, [.. _drawings.Select(t => t.Name)], [.. fVx.TakeLast(10)]);
+        new(DrawingName, [.. _drawings.Select(t => t.Name)], [.. _commandHistory.TakeLast(10)]);
 
     /// <summary>A copy the crash guard saved ("plan.recovered-1200.dwg"), not the crash record or a report.</summary>
     private static bool IsRestorableRecoveryFile(string path) =>

@@ -509,11 +509,11 @@ public partial class MainWindow : Window, ICadHost
             return;
         // Only the newest cliPromptLines entries are shown. For example, with 10 history lines and
         // 3 prompt lines, 7 are skipped. With fewer lines than that, nothing is skipped.
-        int skip = Math.Max(0, fVx.Count - cliPromptLines);
-        DockedHistoryViewer.Text = string.Join(Environment.NewLine, fVx.Skip(skip));
+        int skip = Math.Max(0, _commandHistory.Count - cliPromptLines);
+        DockedHistoryViewer.Text = string.Join(Environment.NewLine, _commandHistory.Skip(skip));
         // The fade needs at least two visible lines. A single line stays fully opaque, so the
         // prompt's newest line is never dimmed.
-        DockedHistoryViewer.OpacityMask = fVx.Count - skip > 1
+        DockedHistoryViewer.OpacityMask = _commandHistory.Count - skip > 1
             ? new LinearGradientBrush
             {
                 StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
@@ -609,7 +609,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         var window = new CommandHistoryWindow();
-        window.Refresh(fVx);
+        window.Refresh(_commandHistory);
         window.Closed += OnHistoryWindowClosed;
         HistoryWindow = window;
         window.Show(this);
