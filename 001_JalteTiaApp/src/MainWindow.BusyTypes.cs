@@ -25,9 +25,9 @@ public partial class MainWindow
         {
             // Only the current scope unwinds; if a nested scope was begun after this one and is
             // still open, disposing this one leaves it in place.
-            if (window.fvM == this)
+            if (window._quietScope == this)
             {
-                window.fvM = outer;
+                window._quietScope = outer;
             }
         }
     }

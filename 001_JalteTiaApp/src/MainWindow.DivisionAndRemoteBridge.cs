@@ -174,9 +174,9 @@ public partial class MainWindow : Window, ICadHost
     private async Task SuggestDalrodorCopyAsync(Document document, string path, CadSaveFormat format)
     {
         // Each condition returns before any prompt: project formats, the suggestion turned off,
-        // fvM set, or no project data. The set add runs last, so a document is only marked as
+        // _quietScope set, or no project data. The set add runs last, so a document is only marked as
         // offered once it truly qualifies, and any later save of it is skipped.
-        if (format.IsProject || !_options.SuggestDalrodor || fvM != null || !DalrodorPackage.HasProjectData(document) || !_dalrodorSuggested.Add(document))
+        if (format.IsProject || !_options.SuggestDalrodor || _quietScope != null || !DalrodorPackage.HasProjectData(document) || !_dalrodorSuggested.Add(document))
             return;
         string dalrodorPath = Path.ChangeExtension(path, MainWindowText.Ui.DalrodorExtension());
         if (!await ConfirmSuggestDalrodor.Invoke(dalrodorPath))

@@ -231,7 +231,7 @@ public partial class MainWindow
     string? fvJ;
     System.DateTime fvK;
     Func<JalteTia.Rendering.WindowColor, System.Threading.Tasks.Task<JalteTia.Rendering.WindowColor?>>? fvL;
-    JalteTia.App.MainWindow.QuietScope fvM;
+    JalteTia.App.MainWindow.QuietScope _quietScope;
     static bool fvR;
     Document _document;
     CommandDefaults _defaults = new();

@@ -159,9 +159,9 @@ namespace JalteTia.App
                 return null;
             }
 
-            // Recovery is refused while fvM is set; the message names the backup path so the user
+            // Recovery is refused while _quietScope is set; the message names the backup path so the user
             // can copy it manually.
-            if (fvM != null)
+            if (_quietScope != null)
             {
                 await ShowInfo(cpk.iqh.chw(), message + cpk.iqh.chX() + backup + cpk.iqh.atY());
                 return null;

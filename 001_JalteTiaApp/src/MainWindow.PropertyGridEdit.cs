@@ -268,7 +268,7 @@ namespace JalteTia.App
         {
             // Inside a quiet scope no dialog is shown; only the first error is kept, so later
             // errors in the same scope never overwrite it.
-            var quietScope = fvM;
+            var quietScope = _quietScope;
             if (quietScope is not null)
             {
                 quietScope.Error ??= text;
@@ -284,7 +284,7 @@ namespace JalteTia.App
         /// Scopes nest: each new scope stores the one it replaces, so ending it can restore the
         /// outer scope.
         /// </summary>
-        internal QuietScope BeginQuietScope() => fvM = new QuietScope(this, fvM);
+        internal QuietScope BeginQuietScope() => _quietScope = new QuietScope(this, _quietScope);
 
         private Task showError(string title, string text)
         {

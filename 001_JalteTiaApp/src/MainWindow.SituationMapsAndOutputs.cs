@@ -40,8 +40,8 @@ public partial class MainWindow : Window, ICadHost
         string? refusal = null;
         Document? document = _document;
         if (document is null || UrbanStore.Active(document) is not { } item) return;
-        // A situation map needs a sheet frame, or the fvM state, before it can download.
-        if (fvM is null && GeoSheetBlocks.Frame(document) is null)
+        // A situation map needs a sheet frame, or the _quietScope state, before it can download.
+        if (_quietScope is null && GeoSheetBlocks.Frame(document) is null)
         {
             WriteLine(cpk.iqh.cfK());
             await ShowProjectSetupAsync();
