@@ -85,7 +85,7 @@ public partial class MainWindow : Window, ICadHost
         }
 
         WriteLine($"{created} ponto(s) acrescentados ao limite cadastral fechado.{(fields.Count > 0 ? Environment.NewLine + "  " + string.Join(Environment.NewLine + "  ", fields) : string.Empty)}");
-        fYD?.Reload();
+        _pointsPanel?.Reload();
     }
 
     private async Task<string?> AutoSaveAsync()

@@ -63,7 +63,7 @@ public partial class MainWindow : Window, ICadHost {
     }
     if (result.Item1 > 0) {
       _geoPanel?.Reload();
-      fYD?.Reload();
+      _pointsPanel?.Reload();
     }
     return result;
   }

@@ -297,7 +297,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         };
         GaW.PointerEntered += OnCanvasPointerEntered;
 
-        fYD = CreatePointsPanel();
+        _pointsPanel = CreatePointsPanel();
         _geoPanel = CreateGeoPanel();
         _sigefTablePanel = CreateGuidesPanel();
         _blocksPanel = new BlocksPanel(() => _editor?.Document)
@@ -307,7 +307,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
 
         _dockManager.Register(new DockablePanel(cpk.iqh.ap(), cpk.iqh.BaA(), PropertiesPanel));
         _dockManager.Register(new DockablePanel(cpk.iqh.aQ(), cpk.iqh.ov(), Gar));
-        _dockManager.Register(new DockablePanel(cpk.iqh.aq(), cpk.iqh.YD(), fYD) { Shown = OnSurveyPanelShown });
+        _dockManager.Register(new DockablePanel(cpk.iqh.aq(), cpk.iqh.YD(), _pointsPanel) { Shown = OnSurveyPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.aR(), cpk.iqh.UH(), _geoPanel) { Shown = OnGeoPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.ar(), cpk.iqh.VW(), _sigefTablePanel) { Shown = OnGuidesPanelShown });
         _dockManager.Register(new DockablePanel(cpk.iqh.@as(), cpk.iqh.BAZ(), _blocksPanel) { Shown = OnBlocksPanelShown });
@@ -461,7 +461,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
 
         if (_dockManager.IsVisible(cpk.iqh.aq()))
         {
-            fYD?.Reload();
+            _pointsPanel?.Reload();
         }
 
         if (_dockManager.IsVisible(cpk.iqh.@as()))

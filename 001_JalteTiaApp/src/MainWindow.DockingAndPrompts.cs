@@ -134,7 +134,7 @@ public partial class MainWindow
         opened.Show(this);
     }
 
-    private void OnSurveyPanelShown() => fYD?.Reload();
+    private void OnSurveyPanelShown() => _pointsPanel?.Reload();
     private void OnGuidesPanelShown() => _sigefTablePanel?.Reload();
     private void OnMemorialPanelShown() => _urbanPanel?.Refresh();
     private void OnCutsPanelShown() => _loteamentoPanel?.Refresh();

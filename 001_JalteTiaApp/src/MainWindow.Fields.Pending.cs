@@ -25,7 +25,7 @@ public partial class MainWindow
     Func<PublishList, JalteTia.App.Dialogs.PublishDialogContext, System.Threading.Tasks.Task>? fyC;
     Func<SigefMemorialWindow, System.Threading.Tasks.Task<string>>? fyy;
     JalteTia.Assistant.Mcp.Remote.RemoteBridge? gallebexBrowserBridge;
-    JalteTia.App.Dialogs.PointsPanel? fYD;
+    JalteTia.App.Dialogs.PointsPanel? _pointsPanel;
     LoteamentoPanel? _loteamentoPanel;
     ReurbPanel? _reurbPanel;
     SurfacesPanel? _surfacesPanel;

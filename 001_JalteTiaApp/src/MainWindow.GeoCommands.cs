@@ -246,7 +246,7 @@ public partial class MainWindow
         transaction.Commit();
 
         _geoPanel?.Reload();
-        fYD?.Reload();
+        _pointsPanel?.Reload();
         _sigefTablePanel?.Reload();
         WriteLine($"{updated} rename(s) applied." +
                   (plan.Renames.FirstOrDefault() is { } first ? $" First: {VertexRenumber.Preview(first)}." : " No forward renames.") +

@@ -251,6 +251,6 @@ public partial class MainWindow : Window, ICadHost
             double num = Math.Max(10.0, Math.Max(valueOrDefault.Max.X - valueOrDefault.Min.X, valueOrDefault.Max.Y - valueOrDefault.Min.Y) * 0.1);
             GaW.ZoomWindow(valueOrDefault.Min.X - num, valueOrDefault.Min.Y - num, valueOrDefault.Max.X + num, valueOrDefault.Max.Y + num);
         }
-        fYD?.Reload();
+        _pointsPanel?.Reload();
     }
 }

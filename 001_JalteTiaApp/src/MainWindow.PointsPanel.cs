@@ -149,7 +149,7 @@ public partial class MainWindow
 
     /// <summary>The survey-points palette while it is docked and visible, or <c>null</c>.</summary>
     internal PointsPanel? PointsPanel =>
-        Docking.IsVisible(DockManager.PointsPanelId) ? fYD : null;
+        Docking.IsVisible(DockManager.PointsPanelId) ? _pointsPanel : null;
 
     /// <summary>Create the palette's content wired to the open document and
     /// result console.</summary>

@@ -138,7 +138,7 @@ public partial class MainWindow : Window, ICadHost
         }
         ShowSigefTable(true);
         _geoPanel?.Reload();
-        fYD?.Reload();
+        _pointsPanel?.Reload();
     }
 
     /// <summary>
