@@ -305,7 +305,7 @@ public partial class MainWindow
     Func<System.Threading.Tasks.Task<string>>? fyx;
     JalteTia.Editor.Spelling.SpellService fzA;
     Func<System.Threading.Tasks.Task<bool?>> fzB;
-    IReadOnlyList<JalteTia.App.Services.SearchResult> fzE;
+    IReadOnlyList<JalteTia.App.Services.SearchResult> _searchResults;
     (string Versao, bool Admin)? fzH;
     bool fzJ;
     bool fzL;

@@ -85,15 +85,15 @@ public partial class MainWindow : Window, ICadHost
         UpdateLayout(); RebuildQuickAccessBar();
     }
 
-    internal IReadOnlyList<SearchResult> SearchResults => fzE;
+    internal IReadOnlyList<SearchResult> SearchResults => _searchResults;
 
     //  a barra de busca da linha de comando
     void Suggest()
     {
         string texto = fzs.Text ?? "";
-        fzE = TitleSearch.Search(texto, Commands.All, Variables.All, TitleSearch.ManualTopics);
+        _searchResults = TitleSearch.Search(texto, Commands.All, Variables.All, TitleSearch.ManualTopics);
         // -1 means no row is selected, and Enter is ignored while it stays there.
-        fze = fzE.Count > 0 ? 0 : -1;
+        fze = _searchResults.Count > 0 ? 0 : -1;
         SeedSuggestions();
         // The popup opens only for non-blank text while the box has focus.
         fzT.IsOpen = texto.Trim().Length > 0 && fzs.IsFocused;
@@ -102,15 +102,15 @@ public partial class MainWindow : Window, ICadHost
     void SeedSuggestions()
     {
         fzt.Children.Clear();
-        if (fzE.Count == 0)
+        if (_searchResults.Count == 0)
         {
             fzt.Children.Add(new TextBlock { Name = "SuggestEmpty", Classes = { "suggest-empty" }, Text = "Nothing found." });
             return;
         }
         SearchResultKind? grupo = null;
-        for (int i = 0; i < fzE.Count; i++)
+        for (int i = 0; i < _searchResults.Count; i++)
         {
-            SearchResult resultado = fzE[i];
+            SearchResult resultado = _searchResults[i];
             // A header is added each time the kind differs from the previous row, so a kind only
             // stays under one header if its results are adjacent.
             if (resultado.Kind != grupo)
@@ -147,16 +147,16 @@ public partial class MainWindow : Window, ICadHost
     {
         switch (e.Key)
         {
-            case Key.Down or Key.Up when fzE.Count > 0:
+            case Key.Down or Key.Up when _searchResults.Count > 0:
                 // Up adds Count-1 instead of subtracting 1 so the modulo never sees a negative
                 // value. With 5 results, Up from 0 gives (0+4)%5 = 4 and Down from 4 gives 0, so
                 // the selection wraps both ways.
-                fze = (fze + (e.Key == Key.Down ? 1 : fzE.Count - 1)) % fzE.Count;
+                fze = (fze + (e.Key == Key.Down ? 1 : _searchResults.Count - 1)) % _searchResults.Count;
                 SeedSuggestions();
                 e.Handled = true;
                 break;
             case Key.Enter when fze >= 0:
-                RunSuggestion(fzE[fze]);
+                RunSuggestion(_searchResults[fze]);
                 e.Handled = true;
                 break;
             case Key.Escape:
