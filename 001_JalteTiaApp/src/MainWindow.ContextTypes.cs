@@ -83,9 +83,9 @@ public partial class MainWindow : Window, ICadHost
             Document document;
             string layerName;
             Layer layer;
-            // Does nothing while fyn is set, when there is no document, when nothing string-valued
+            // Does nothing while _refreshingRibbonCombos is set, when there is no document, when nothing string-valued
             // is selected, or when the name has no layer.
-            if (!Owner.fyn && (document = Owner._document) != null && (layerName = Combo.SelectedItem as string) != null && (layer = document.Layers[layerName]) != null)
+            if (!Owner._refreshingRibbonCombos && (document = Owner._document) != null && (layerName = Combo.SelectedItem as string) != null && (layer = document.Layers[layerName]) != null)
             {
                 // With a selection, the chosen layer is applied to the selected entities. Without
                 // one, it becomes the current layer.
@@ -117,7 +117,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (!Owner.fyn)
+            if (!Owner._refreshingRibbonCombos)
             {
                 string value = Combo.SelectedItem as string;
                 if (value != null)

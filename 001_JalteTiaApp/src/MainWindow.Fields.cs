@@ -297,7 +297,7 @@ public partial class MainWindow
     string? fya;
     bool fye;
     string fym;
-    bool fyn;
+    bool _refreshingRibbonCombos;
     Avalonia.Controls.Primitives.Popup fyp;
     Func<JalteTia.App.Dialogs.SheetSetChoice, JalteTia.Core.Model.ProjectData, int, System.Func<System.Threading.Tasks.Task<JalteTia.Core.Model.ProjectData>>, Avalonia.Controls.Window>? fyq;
     static bool fyu;

@@ -121,7 +121,7 @@ public partial class MainWindow : Window, ICadHost
         ToolTip.SetTip(combo, Ui.Tip_Layer);
         // Picks made while a refresh is under way are ignored, so only the user's own choices
         // reach the handler.
-        combo.SelectionChanged += (_, _) => { if (!fyn) OnLayerComboPicked(); };
+        combo.SelectionChanged += (_, _) => { if (!_refreshingRibbonCombos) OnLayerComboPicked(); };
         fyN = combo;
         RefreshLayerCombo();
         return combo;
@@ -134,7 +134,7 @@ public partial class MainWindow : Window, ICadHost
         var layers = _document?.Layers.Select(l => l.Name).ToList() ?? new List<string>();
         // Setting the items and the pick raises SelectionChanged; the flag keeps the combo's
         // handler from reading those as user picks.
-        fyn = true;
+        _refreshingRibbonCombos = true;
         try
         {
             // The list is replaced only when the names differ, so a refresh with the same layers
@@ -146,7 +146,7 @@ public partial class MainWindow : Window, ICadHost
                 ? (row.Value == Strings.Varies ? null : row.Value)
                 : _document?.CurrentLayer.Name;
         }
-        finally { fyn = false; }
+        finally { _refreshingRibbonCombos = false; }
     }
 
     Control BuildCompactProperties()
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, ICadHost
         {
             var combo = new ComboBox { Name = name, Classes = { Strings.CompactCombo }, Width = 150, ItemTemplate = PropertyOptionItems.Template(PropertySamples.KindOf(key), BuildPropertyContext, 36) };
             ToolTip.SetTip(combo, tip);
-            combo.SelectionChanged += (_, _) => { if (!fyn && combo.SelectedItem is string value) ApplyPropertyPick(key, value); };
+            combo.SelectionChanged += (_, _) => { if (!_refreshingRibbonCombos && combo.SelectedItem is string value) ApplyPropertyPick(key, value); };
             fyo[key] = combo;
             strip.Children.Add(combo);
         }
@@ -181,7 +181,7 @@ public partial class MainWindow : Window, ICadHost
         // Only editable rows are kept, and a name that appears more than once keeps its first row.
         fyP = rows.Where(r => r.Apply != null)
                  .GroupBy(r => r.Name).ToDictionary(g => g.Key, g => g.First());
-        fyn = true;
+        _refreshingRibbonCombos = true;
         try
         {
             foreach ((string key, ComboBox combo) in fyo)
@@ -202,7 +202,7 @@ public partial class MainWindow : Window, ICadHost
                 combo.IsEnabled = !row.IsReadOnly;
             }
         }
-        finally { fyn = false; }
+        finally { _refreshingRibbonCombos = false; }
         // The layer combo reads the "Layer" row just rebuilt, so it is refreshed after the rows
         // are in place.
         RefreshLayerCombo();
