@@ -120,7 +120,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 tab.AutoSaveFile = path;
             }
-            fYy = null;
+            _nextAutoSaveUtc = null;
             AppLog.Info($"auto-save of {path} ({format.Id}) in {report.Elapsed.TotalSeconds:F2}s");
             WriteLine($"  Saved to {path}.");
             return path;
@@ -131,7 +131,7 @@ public partial class MainWindow : Window, ICadHost
             AppLog.Error($"automatic save failed: {path}", exception);
             WriteLine($"  {exception.Message}");
             // Sem base onde gravar: o documento segue inteiro em memória; a próxima tentativa espera o período devido.
-            fYy = fYZ <= 0 ? null : DateTime.UtcNow.AddMinutes(fYZ);
+            _nextAutoSaveUtc = fYZ <= 0 ? null : DateTime.UtcNow.AddMinutes(fYZ);
             return null;
         }
         finally

@@ -434,7 +434,7 @@ public partial class MainWindow : Window, ICadHost
         }
         _document = null;
         _editor = null;
-        fYy = null;
+        _nextAutoSaveUtc = null;
         UpdateTitle();
     }
 
@@ -445,7 +445,7 @@ public partial class MainWindow : Window, ICadHost
     private void AttachDocument(Document doc)
     {
         _document = doc;
-        fYy = null;
+        _nextAutoSaveUtc = null;
         LoadDocumentGridSnap(doc);
         // Zero or a negative value leaves the document's own undo depth unchanged.
         if (_settings.Editing.UndoLevels > 0)

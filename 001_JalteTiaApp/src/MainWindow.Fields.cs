@@ -199,7 +199,7 @@ public partial class MainWindow
     Func<string, System.Threading.Tasks.Task<bool>> fYv;
     Func<string, System.Threading.Tasks.Task<string?>> fYw;
     Func<JalteTia.App.Dialogs.ProjectSetupInput, Avalonia.Controls.Window> fYx = input => new JalteTia.App.Dialogs.ProjectSetupWindow(input);
-    DateTime? fYy;
+    DateTime? _nextAutoSaveUtc;
     Func<string, System.Threading.Tasks.Task<NotPreservedAnswer>> fYz;
     Func<JalteTia.App.Dialogs.SigefZoneWindow, System.Threading.Tasks.Task<string>>? fZE;
     List<string> fZF = [];

@@ -560,7 +560,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
             // Changing the interval re-arms the deadline only while the active document has
             // unsaved changes. A value of zero or less clears the deadline, which turns autosave
             // off.
-            fYy = value > 0 && _document?.IsModified == true ? System.DateTime.UtcNow.AddMinutes(value) : null;
+            _nextAutoSaveUtc = value > 0 && _document?.IsModified == true ? System.DateTime.UtcNow.AddMinutes(value) : null;
         }
     }
 
@@ -568,9 +568,9 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     {
         // An existing deadline is never pushed back, so repeated edits cannot keep postponing the
         // autosave.
-        if (fYZ > 0 && fYy is not { })
+        if (fYZ > 0 && _nextAutoSaveUtc is not { })
         {
-            fYy = System.DateTime.UtcNow.AddMinutes(fYZ);
+            _nextAutoSaveUtc = System.DateTime.UtcNow.AddMinutes(fYZ);
         }
     }
     #endregion

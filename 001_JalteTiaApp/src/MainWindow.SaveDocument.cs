@@ -112,7 +112,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 WriteLine($"{cpk.iqh.cKy()}{notPreserved}{cpk.iqh.cKZ()}{Path.GetFileName(originalPath)}{cpk.iqh.cKz()}");
             }
-            fYy = null;
+            _nextAutoSaveUtc = null;
             UpdateTitle();
 
             UpdateNotPreservedBadge();

@@ -140,7 +140,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Auto-save runs only once the due time has passed, fvD is false and no command is active,
         // so it never starts in the middle of a command.
-        if (fYy is { } due && DateTime.UtcNow >= due && !fvD && !_processor.IsCommandActive)
+        if (_nextAutoSaveUtc is { } due && DateTime.UtcNow >= due && !fvD && !_processor.IsCommandActive)
             await BackgroundWork.GuardAsync("auto-save", AutoSaveAsync);
     }
 
