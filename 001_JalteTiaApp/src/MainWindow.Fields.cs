@@ -171,7 +171,7 @@ public partial class MainWindow
     Func<string, System.Threading.Tasks.Task<string>> fXr;
     bool fXs;
     Avalonia.Controls.Primitives.Popup _gripMenu;
-    DispatcherTimer? fXu;
+    DispatcherTimer? _gripMenuCloseTimer;
     double fXw;
     System.Collections.IEnumerable fXy;
     Action<JalteTia.App.Dialogs.PlotProgressWindow>? fYA;

@@ -195,19 +195,19 @@ public partial class MainWindow : Window, ICadHost
         GaW.HoverGripChanged += OnHoverGripChanged;
         GaW.SelectionChanged += OnSelectionChanged;
         GaW.GripClicked += OnGripClicked;
-        fXu = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
-        fXu.Tick += OnGripMenuTimerTick;
+        _gripMenuCloseTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        _gripMenuCloseTimer.Tick += OnGripMenuTimerTick;
     }
 
     /// <summary>True, dokud běží odložené zavření menu gripu.</summary>
-    internal bool GripMenuClosing => fXu.IsEnabled;
+    internal bool GripMenuClosing => _gripMenuCloseTimer.IsEnabled;
 
     /// <summary>Zavře menu gripu, pokud kurzor není ani nad gripem, ani nad menu.</summary>
     internal void CheckGripHover()
     {
         // Any pending delayed close is cancelled first. The menu then closes at once only if the
         // pointer is over neither a grip nor the menu.
-        fXu.Stop();
+        _gripMenuCloseTimer.Stop();
         if (GaW.HoverGrip is null
             && _gripMenu?.Child?.IsPointerOver != true)
             CloseGripMenu();
@@ -224,7 +224,7 @@ public partial class MainWindow : Window, ICadHost
 
         if (target is { } t)
         {
-            fXu.Stop();
+            _gripMenuCloseTimer.Stop();
             // Nové menu jen při změně gripu nebo když menu není otevřené.
             if (fXU != t || _gripMenu is not { IsOpen: true })
                 GripContextMenu(t, hover!.Value);
@@ -232,7 +232,7 @@ public partial class MainWindow : Window, ICadHost
         }
 
         // Kurzor opustil grip: zavření se odloží přes časovač.
-        if (_gripMenu is { IsOpen: true }) fXu.Start();
+        if (_gripMenu is { IsOpen: true }) _gripMenuCloseTimer.Start();
     }
 
     /// <summary>Editovatelná vybraná polyline s gripem pod kurzorem, který má nabídku akcí.</summary>
@@ -301,7 +301,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void CloseGripMenu()
     {
-        fXu.Stop();
+        _gripMenuCloseTimer.Stop();
         if (_gripMenu is not null)
         {
             _gripMenu.IsOpen = false;

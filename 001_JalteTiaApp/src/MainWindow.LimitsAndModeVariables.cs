@@ -257,7 +257,7 @@ public partial class MainWindow
     /// <summary>The delayed close of the grip menu is due.</summary>
     private void OnGripMenuTimerTick(object? sender, EventArgs e)
     {
-        fXu?.Stop();
+        _gripMenuCloseTimer?.Stop();
         CloseGripMenu();
     }
 

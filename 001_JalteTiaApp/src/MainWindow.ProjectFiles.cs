@@ -522,7 +522,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     private void StopTimersAndHooks()
     {
         _aiAutosaveTimer?.Stop();
-        fXu.Stop();
+        _gripMenuCloseTimer.Stop();
         fwB?.Stop();
         fWY?.Stop();
         // Each stored cleanup puts back its hook's fallback. The dictionary is cleared afterwards
