@@ -193,7 +193,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task<bool> ConfirmRemoteSessionCloseAsync()
     {
         IReadOnlyList<string> autosaves = PendingAiAutosaves();
-        RemoteBridgeStatus? status = fWF?.Status;
+        RemoteBridgeStatus? status = _remoteBridge?.Status;
         // Without a connected bridge no warning is needed and closing goes on.
         if (status is null || status.State != RemoteBridgeState.Connected)
             return true;

@@ -196,14 +196,14 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Starts the remote bridge, creating it on first use with this workstation's identity.</summary>
     private async Task StartRemoteBridgeAsync()
     {
-        if (fWF != null && fWF.IsRunning)
+        if (_remoteBridge != null && _remoteBridge.IsRunning)
             return;
         var licenseSession = LicenseSession;
         // The workstation id is computed once off the UI thread and reused by later starts.
         fWG = fWG ?? await Task.Run(ComputerIdentity.CurrentId);
         // The bridge is built once and kept, so event handlers are attached only once across
         // stop/start cycles.
-        if (fWF == null)
+        if (_remoteBridge == null)
         {
             RemoteBridge bridge = new RemoteBridge(AssistantEngine,
                 new RemoteBridgeOptions
@@ -219,17 +219,17 @@ public partial class MainWindow : Window, ICadHost
             bridge.StatusChanged += status => Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
             bridge.Calls.Changed += () => Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
             bridge.Failed += e => AppLog.Error(MainWindowText.Ui.iNt(), e);
-            fWF = bridge;
+            _remoteBridge = bridge;
         }
-        fWF.Start();
+        _remoteBridge.Start();
         Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
     }
 
     /// <summary>Stops the remote bridge, if there is one, and refreshes its status.</summary>
     private async Task StopRemoteBridgeAsync()
     {
-        if (fWF != null)
-            await fWF.StopAsync();
+        if (_remoteBridge != null)
+            await _remoteBridge.StopAsync();
         // Status is refreshed even when no bridge exists.
         Dispatcher.UIThread.Post(RefreshGallebexBrowserIndicator);
     }

@@ -564,7 +564,7 @@ public partial class MainWindow : Window, ICadHost
     {
         base.OnClosing(e);
         AppLog.Info(Res.UI.FormatString(Res.UI.aCJ, e.CloseReason, e.IsProgrammatic ? Res.UI.aCj : string.Empty));
-        bool remoteConnected = fWF?.Status is { State: RemoteBridgeState.Connected };
+        bool remoteConnected = _remoteBridge?.Status is { State: RemoteBridgeState.Connected };
         // Closing goes ahead at once when the prompt has been bypassed, or when no tab is modified
         // and no remote bridge is connected.
         if (fwQ || !_drawings.Any(static tab => tab.IsModified) && !remoteConnected)

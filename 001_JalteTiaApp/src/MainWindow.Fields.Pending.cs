@@ -29,5 +29,5 @@ public partial class MainWindow
     LoteamentoPanel? _loteamentoPanel;
     ReurbPanel? _reurbPanel;
     SurfacesPanel? _surfacesPanel;
-    JalteTia.Assistant.Mcp.Remote.RemoteBridge? fWF;
+    JalteTia.Assistant.Mcp.Remote.RemoteBridge? _remoteBridge;
 }

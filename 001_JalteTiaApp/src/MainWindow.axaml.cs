@@ -134,7 +134,7 @@ public partial class MainWindow : Window, ICadHost
         menu.Items.Add(MenuAction("DoCadSignOut", "Sair da conta", SignOut, Icons.SignOut));
         // The header says "stop" only when the browser helper is both wanted and running;
         // otherwise it offers to start it.
-        var gallebexHeader = GallebexBrowserWanted && fWF is { IsRunning: true } ? "Parar Gallebex no Navegador" : "Iniciar Gallebex no Navegador";
+        var gallebexHeader = GallebexBrowserWanted && _remoteBridge is { IsRunning: true } ? "Parar Gallebex no Navegador" : "Iniciar Gallebex no Navegador";
         menu.Items.Add(MenuAction("DoCadGallebex", gallebexHeader, OpenGallebexBrowser, Icons.Gallebex));
         menu.Items.Add(MenuAction("DoCadEditAccount", "Editar conta (em breve)", static () => { }));
         menu.Items.Add(MenuAction("DoCadCheck", "Checar licenca (em breve)", static () => { }));
