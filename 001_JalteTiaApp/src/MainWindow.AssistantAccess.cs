@@ -31,7 +31,7 @@ public partial class MainWindow : Window, ICadHost
 
     public static string DefaultAssistantFolder => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), cpk.iqh.BF());
     internal IAssistantFiles AssistantFileAccess => fVq ??= new AssistantFiles(this);
-    internal Window? AssistantFloatingWindow => fVR;
+    internal Window? AssistantFloatingWindow => _assistantFloatingWindow;
     internal double AssistantPanelWidth => Gan.Width;
     /// <summary>
     /// A non-finite width falls back to 480, and the result is kept between 360 and the window
@@ -124,7 +124,7 @@ public partial class MainWindow : Window, ICadHost
     /// the command line. Restores the remembered width on the second press.</summary>
     internal void O()
     {
-        if (fVR is not null)
+        if (_assistantFloatingWindow is not null)
         {
             return; // a floating panel fills its own window
         }
@@ -151,7 +151,7 @@ public partial class MainWindow : Window, ICadHost
     /// window; a second press docks it back. The chat stays bound throughout.</summary>
     internal void o()
     {
-        if (fVR is null)
+        if (_assistantFloatingWindow is null)
         {
             P();
             UpdateOptions(options => options.AssistantFloating = true);
@@ -167,9 +167,9 @@ public partial class MainWindow : Window, ICadHost
         JalteTia.App.Controls.AssistantPanel panel = EnsureAssistantPanel();
         // P() calls I() before this check, so the panel is obtained even when the window is
         // already out.
-        if (fVR is not null)
+        if (_assistantFloatingWindow is not null)
         {
-            fVR.Activate(); // already out — bring it forward instead
+            _assistantFloatingWindow.Activate(); // already out — bring it forward instead
             return;
         }
         if (IsAssistantMaximized)
@@ -196,7 +196,7 @@ public partial class MainWindow : Window, ICadHost
         // is cleared here rather than in o().
         floating.Closed += (_, _) =>
         {
-            fVR = null;
+            _assistantFloatingWindow = null;
             panel.IsFloating = false; // re-show the expander, size the panel back
             try
             {
@@ -211,7 +211,7 @@ public partial class MainWindow : Window, ICadHost
                 if (!fVr) B(true);
             }
         };
-        fVR = floating;
+        _assistantFloatingWindow = floating;
         panel.IsFloating = true;
         floating.Show(this);
     }
@@ -222,7 +222,7 @@ public partial class MainWindow : Window, ICadHost
     }
     void p()
     {
-        Window? floating = fVR;
+        Window? floating = _assistantFloatingWindow;
         if (floating is null) return;
         // The flag is reset in finally so that a throwing Close cannot leave the Closed handler
         // suppressing the re-dock for good.

@@ -22,7 +22,7 @@ public partial class MainWindow
     public void RestoreDefaultInterfaceLayout()
     {
         Docking.ResetToDefault();
-        if (fVR != null)
+        if (_assistantFloatingWindow != null)
         {
             B(true);
             UpdateOptions(options => options.DocumentsWidth = null);

@@ -120,7 +120,7 @@ public partial class MainWindow
     static bool fVJ;
     static Func<JalteTia.App.Services.Voice.IAudioSource> fVP = () => new JalteTia.App.Services.Voice.MicrophoneCapture();
     static string fVQ = JalteTia.App.Services.Voice.SpeechModels.DefaultFolder;
-    Avalonia.Controls.Window fVR;
+    Avalonia.Controls.Window _assistantFloatingWindow;
     double? fVS;
     double fVT;
     CommandProcessor _processor;
