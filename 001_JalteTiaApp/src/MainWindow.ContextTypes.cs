@@ -139,7 +139,7 @@ public partial class MainWindow : Window, ICadHost
         internal void Commit()
         {
             // One property name goes through a separate overload. Every other name is set by name,
-            // and afterwards the values from fyP are applied in both cases.
+            // and afterwards the values from _ribbonPropertyRows are applied in both cases.
             if (Name == cpk.iqh.Cj())
             {
                 _ = Owner.PickPropertyColor(Row);
@@ -148,7 +148,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 _ = Owner.ActivatePropertyRow(Row);
             }
-            Owner.ShowPropertyRows(Owner.fyP.Values);
+            Owner.ShowPropertyRows(Owner._ribbonPropertyRows.Values);
         }
     }
 

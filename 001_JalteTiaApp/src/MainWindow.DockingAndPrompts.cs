@@ -552,7 +552,7 @@ public partial class MainWindow
     private void ResetPropertyPanel()
     {
         PropertiesTable.ItemsSource = null;
-        fyP.Clear();
+        _ribbonPropertyRows.Clear();
     }
 
     /// <summary>A warning of the close checklist or the documents panel: the panel opens at the warning's document

@@ -287,7 +287,7 @@ public partial class MainWindow
     string fyA;
     bool fyE;
     Avalonia.Controls.ComboBox fyN;
-    Dictionary<string, JalteTia.App.ViewModels.PropertyRow> fyP = [];
+    Dictionary<string, JalteTia.App.ViewModels.PropertyRow> _ribbonPropertyRows = [];
     Func<JalteTia.Core.Model.ProjectData, Avalonia.Controls.Window>? fyQ = project => new JalteTia.App.Dialogs.ProjectDataWindow(project);
     Func<System.Collections.Generic.IReadOnlyList<JalteTia.App.Dialogs.SheetThumbnail>, string, Avalonia.Controls.Window>? fyR;
     JalteTia.App.Dialogs.SigefBrowserWindow fyU;

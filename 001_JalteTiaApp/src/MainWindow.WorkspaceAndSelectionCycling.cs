@@ -142,7 +142,7 @@ public partial class MainWindow : Window, ICadHost
             if (fyN.ItemsSource is not List<string> current || !current.SequenceEqual(layers)) fyN.ItemsSource = layers;
             // With a selection, the combo shows the selection's layer; "varies" shows no pick
             // rather than a layer, and with nothing selected it shows the current layer.
-            fyN.SelectedItem = GaW.Selection.Count > 0 && fyP.TryGetValue("Layer", out PropertyRow? row)
+            fyN.SelectedItem = GaW.Selection.Count > 0 && _ribbonPropertyRows.TryGetValue("Layer", out PropertyRow? row)
                 ? (row.Value == Strings.Varies ? null : row.Value)
                 : _document?.CurrentLayer.Name;
         }
@@ -161,7 +161,7 @@ public partial class MainWindow : Window, ICadHost
             fyo[key] = combo;
             strip.Children.Add(combo);
         }
-        ShowPropertyRows(fyP.Values);
+        ShowPropertyRows(_ribbonPropertyRows.Values);
         return strip;
     }
 
@@ -170,7 +170,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Nothing is written when the row is gone, cannot apply, or the pick equals the original
         // value, so re-showing the current value does not write to the selection.
-        if (!fyP.TryGetValue(key, out PropertyRow? row) || row.Apply == null || value == row.OriginalValue) return;
+        if (!_ribbonPropertyRows.TryGetValue(key, out PropertyRow? row) || row.Apply == null || value == row.OriginalValue) return;
         // Posted, so the combo finishes its own pick first.
         Dispatcher.UIThread.Post(() => row.Apply(value));
     }
@@ -179,14 +179,14 @@ public partial class MainWindow : Window, ICadHost
     void ShowPropertyRows(IEnumerable<PropertyRow> rows)
     {
         // Only editable rows are kept, and a name that appears more than once keeps its first row.
-        fyP = rows.Where(r => r.Apply != null)
+        _ribbonPropertyRows = rows.Where(r => r.Apply != null)
                  .GroupBy(r => r.Name).ToDictionary(g => g.Key, g => g.First());
         _refreshingRibbonCombos = true;
         try
         {
             foreach ((string key, ComboBox combo) in fyo)
             {
-                if (!fyP.TryGetValue(key, out PropertyRow? row))
+                if (!_ribbonPropertyRows.TryGetValue(key, out PropertyRow? row))
                 {
                     combo.ItemsSource = null;
                     combo.IsEnabled = false;
