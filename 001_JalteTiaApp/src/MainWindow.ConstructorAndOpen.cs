@@ -44,7 +44,7 @@ public partial class MainWindow : Window, ICadHost
     /// <param name="args">Optional command-line path to a UDWG/DXF to open on startup.</param>
     public MainWindow(string[] args)
     {
-        fwe = false;
+        _opening = false;
         fVX = TakePreparedTextEngine() ?? new SkiaTextEngine(_settings.ToFontOptions());
         InitializeComponent();                 // generated from MainWindow.axaml: loads it and fills the x:Name fields
         Icon = Controls.BrandIcon.WindowIcon;
@@ -225,17 +225,17 @@ public partial class MainWindow : Window, ICadHost
 
     /// <summary>
     /// Opens a drawing, or recovers it when recover is true. A second call that arrives while one
-    /// is in progress returns at once, because fwe is set before the first await. The flag is
+    /// is in progress returns at once, because _opening is set before the first await. The flag is
     /// always cleared in the finally block.
     /// </summary>
     private async Task OpenAsync(string? path, bool recover)
     {
         // This check and the assignment below run before any await, so two overlapping calls
         // cannot both get past them.
-        if (fwe)
+        if (_opening)
             return;
-        fwe = true;
-        // The body runs only when BeginBusy hands back a token. Without one, nothing opens and fwe
+        _opening = true;
+        // The body runs only when BeginBusy hands back a token. Without one, nothing opens and _opening
         // is cleared.
         if (BeginBusy(Strings.Get("Busy.OpeningFile"), string.Format(Strings.Get("Busy.OpeningFileFile"), Path.GetFileName(path ?? Strings.Get("Busy.Untitled")))) is BusyToken token)
         {
@@ -262,7 +262,7 @@ public partial class MainWindow : Window, ICadHost
                     if (string.Equals(Path.GetExtension(selectedFilePath), JalteTia.IO.CadSaveFormat.ProjectExtension, StringComparison.OrdinalIgnoreCase))
                     {
                         // The import's own guard takes over, so a recovered copy it opens is not refused.
-                        fwe = false;
+                        _opening = false;
                         await ImportFileAsync(false, selectedFilePath);
                         return;
                     }
@@ -358,7 +358,7 @@ public partial class MainWindow : Window, ICadHost
             }
             finally
             {
-                fwe = false;
+                _opening = false;
                 // Runs even when the open was cancelled or failed. At this point path can be null.
                 AddOpenDrawing(path);
                 EndBusy(token);
@@ -366,7 +366,7 @@ public partial class MainWindow : Window, ICadHost
         }
         else
         {
-            fwe = false;
+            _opening = false;
         }
     }
 

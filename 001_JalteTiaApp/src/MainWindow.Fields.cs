@@ -252,7 +252,7 @@ public partial class MainWindow
     bool fwQ;
     Func<string, System.Threading.Tasks.Task<SaveChangesAnswer>>? fwR;
     double fwT;
-    bool fwe;
+    bool _opening;
     JalteTia.App.Controls.DocumentsPanel? _documentsPanel;
     Func<string, System.Threading.Tasks.Task<string?>>? fwi;
     Func<JalteTia.App.Dialogs.CompanyBrandWindow, System.Threading.Tasks.Task<bool>>? fwj;
