@@ -96,7 +96,7 @@ public partial class MainWindow : Window, ICadHost
 
         // The baseline is taken after the saved values are applied, so only later edits count as
         // grid and snap changes.
-        fwO = GridSnapKeys(_drafting);
+        _gridSnapKeys = GridSnapKeys(_drafting);
         OsnapMenu = BuildOsnapMenu();
         RefreshOsnapMenu();
         // The handler is attached after the settings are restored, so restoring them does not
@@ -150,7 +150,7 @@ public partial class MainWindow : Window, ICadHost
 
         // The baseline becomes the document's values, so SaveDraftingSettings treats them as
         // unchanged and does not save them as preferences.
-        fwO = GridSnapKeys(_drafting);
+        _gridSnapKeys = GridSnapKeys(_drafting);
     }
 
     private static (bool, bool, double, double, int) GridSnapKeys(DraftingSettings d)
@@ -189,18 +189,18 @@ public partial class MainWindow : Window, ICadHost
             DynToolTips = _drafting.DynToolTips,
             TooltipSize = _drafting.TooltipSize,
             TooltipTransparency = _drafting.TooltipTransparency,
-            GridMode = current.Item1 != fwO.Item1 ? current.Item1 : previous.GridMode,
-            SnapMode = current.Item2 != fwO.Item2 ? current.Item2 : previous.SnapMode,
-            GridUnit = current.Item3 != fwO.Item3 ? current.Item3 : previous.GridUnit,
-            SnapUnit = current.Item4 != fwO.Item4 ? current.Item4 : previous.SnapUnit,
-            GridMajor = current.Item5 != fwO.Item5 ? current.Item5 : previous.GridMajor,
+            GridMode = current.Item1 != _gridSnapKeys.Item1 ? current.Item1 : previous.GridMode,
+            SnapMode = current.Item2 != _gridSnapKeys.Item2 ? current.Item2 : previous.SnapMode,
+            GridUnit = current.Item3 != _gridSnapKeys.Item3 ? current.Item3 : previous.GridUnit,
+            SnapUnit = current.Item4 != _gridSnapKeys.Item4 ? current.Item4 : previous.SnapUnit,
+            GridMajor = current.Item5 != _gridSnapKeys.Item5 ? current.Item5 : previous.GridMajor,
             SnapType = _drafting.SnapType,
             PolarDistance = _drafting.PolarDistance,
             SnapGridLegacy = _drafting.SnapGridLegacy,
         };
         // The baseline moves before the write is tried, so a failed save still counts these values
         // as the new reference.
-        fwO = current;
+        _gridSnapKeys = current;
         try
         {
             JalteTiaSettings.SaveSection(_settings.WritablePath, "", section);

@@ -247,7 +247,7 @@ public partial class MainWindow
     JalteTia.Assistant.Engineering.DocKind fwL;
     Func<JalteTia.App.Dialogs.DocTemplatesWindow, System.Threading.Tasks.Task<bool>>? fwM;
     bool fwN;
-    (bool, bool, double, double, int) fwO;
+    (bool, bool, double, double, int) _gridSnapKeys;
     Avalonia.Controls.ContextMenu? fwP;
     bool fwQ;
     Func<string, System.Threading.Tasks.Task<SaveChangesAnswer>>? fwR;
