@@ -85,7 +85,7 @@ public partial class MainWindow
     {
         RefreshOsnapMenu();
         UpdateStatusToggles();
-        if (!fwN)
+        if (!_draftingSaveSuppressed)
         {
             SaveDraftingSettings();
         }

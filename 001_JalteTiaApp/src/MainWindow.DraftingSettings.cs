@@ -135,8 +135,8 @@ public partial class MainWindow : Window, ICadHost
 
         // The earlier value of the suppression flag is restored rather than cleared, so a load
         // nested inside ChangeDraftingSettings does not end that caller's suppression early.
-        bool wasSuppressed = fwN;
-        fwN = true;
+        bool wasSuppressed = _draftingSaveSuppressed;
+        _draftingSaveSuppressed = true;
         fwn = true;
         try
         {
@@ -144,7 +144,7 @@ public partial class MainWindow : Window, ICadHost
         }
         finally
         {
-            fwN = wasSuppressed;
+            _draftingSaveSuppressed = wasSuppressed;
             fwn = false;
         }
 
@@ -223,14 +223,14 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Applies a drafting change without write-back in between, then saves once.</summary>
     private void ChangeDraftingSettings(Action change)
     {
-        fwN = true;
+        _draftingSaveSuppressed = true;
         try
         {
             change();
         }
         finally
         {
-            fwN = false;
+            _draftingSaveSuppressed = false;
         }
 
         SaveDraftingSettings();

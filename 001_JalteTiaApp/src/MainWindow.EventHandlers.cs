@@ -28,7 +28,7 @@ public partial class MainWindow : Window, ICadHost
 {
     /// <summary>
     /// Order matters on close: the grid and snap state is stored only while a document is still
-    /// open and the fwn flag is clear, and the drafting settings are saved only when fwN is clear.
+    /// open and the fwn flag is clear, and the drafting settings are saved only when _draftingSaveSuppressed is clear.
     /// </summary>
     private void OnWindowClosed(object sender, EventArgs e)
     {
@@ -42,7 +42,7 @@ public partial class MainWindow : Window, ICadHost
             _drafting.StoreGridSnap(document.Settings.GridSnap);
         }
 
-        if (!fwN)
+        if (!_draftingSaveSuppressed)
         {
             SaveDraftingSettings();
         }

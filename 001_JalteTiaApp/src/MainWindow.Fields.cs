@@ -246,7 +246,7 @@ public partial class MainWindow
     bool fwH;
     JalteTia.Assistant.Engineering.DocKind fwL;
     Func<JalteTia.App.Dialogs.DocTemplatesWindow, System.Threading.Tasks.Task<bool>>? fwM;
-    bool fwN;
+    bool _draftingSaveSuppressed;
     (bool, bool, double, double, int) _gridSnapKeys;
     Avalonia.Controls.ContextMenu? fwP;
     bool fwQ;
