@@ -137,7 +137,7 @@ public partial class MainWindow : Window, ICadHost
         // nested inside ChangeDraftingSettings does not end that caller's suppression early.
         bool wasSuppressed = _draftingSaveSuppressed;
         _draftingSaveSuppressed = true;
-        fwn = true;
+        _loadingDrafting = true;
         try
         {
             _drafting.LoadGridSnap(gridSnap);
@@ -145,7 +145,7 @@ public partial class MainWindow : Window, ICadHost
         finally
         {
             _draftingSaveSuppressed = wasSuppressed;
-            fwn = false;
+            _loadingDrafting = false;
         }
 
         // The baseline becomes the document's values, so SaveDraftingSettings treats them as

@@ -28,7 +28,7 @@ public partial class MainWindow : Window, ICadHost
 {
     /// <summary>
     /// Order matters on close: the grid and snap state is stored only while a document is still
-    /// open and the fwn flag is clear, and the drafting settings are saved only when _draftingSaveSuppressed is clear.
+    /// open and the _loadingDrafting flag is clear, and the drafting settings are saved only when _draftingSaveSuppressed is clear.
     /// </summary>
     private void OnWindowClosed(object sender, EventArgs e)
     {
@@ -37,7 +37,7 @@ public partial class MainWindow : Window, ICadHost
         Document? document = _document;
         // With no open document nothing is stored, so the previously stored grid and snap values
         // stay as they were.
-        if (document != null && !fwn)
+        if (document != null && !_loadingDrafting)
         {
             _drafting.StoreGridSnap(document.Settings.GridSnap);
         }

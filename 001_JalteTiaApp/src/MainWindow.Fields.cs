@@ -258,7 +258,7 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.CompanyBrandWindow, System.Threading.Tasks.Task<bool>>? fwj;
     Func<JalteTia.App.Dialogs.DocModelsWindow, System.Threading.Tasks.Task<bool>>? fwk;
     Func<JalteTia.App.Dialogs.CloseProjectWindow, System.Threading.Tasks.Task>? fwm;
-    bool fwn;
+    bool _loadingDrafting;
     bool fwo;
     Avalonia.Controls.ContextMenu? fwp;
     Func<string, JalteTia.IO.CadSaveFormat, System.Threading.Tasks.Task<(string Path, JalteTia.IO.CadSaveFormat Format)?>>? fwq;
