@@ -131,7 +131,7 @@ public partial class MainWindow : Window, ICadHost
             AppLog.Error($"automatic save failed: {path}", exception);
             WriteLine($"  {exception.Message}");
             // Sem base onde gravar: o documento segue inteiro em memória; a próxima tentativa espera o período devido.
-            _nextAutoSaveUtc = fYZ <= 0 ? null : DateTime.UtcNow.AddMinutes(fYZ);
+            _nextAutoSaveUtc = _autoSaveMinutes <= 0 ? null : DateTime.UtcNow.AddMinutes(_autoSaveMinutes);
             return null;
         }
         finally

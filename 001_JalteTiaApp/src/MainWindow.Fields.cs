@@ -188,7 +188,7 @@ public partial class MainWindow
     Func<string, string, string, System.Threading.Tasks.Task<string?>> fYW;
     JalteTia.Assistant.Mcp.IProjectPackager fYX;
     DispatcherTimer? _autoSaveTimer;
-    int fYZ;
+    int _autoSaveMinutes;
     Func<System.Collections.Generic.IReadOnlyList<JalteTia.App.Dialogs.PlotPreviewPage>, string, Avalonia.Controls.Window>? fYb;
     JalteTia.Geo.Points.PointProfileLibrary fYc;
     Func<JalteTia.App.Dialogs.MessageRequest, System.Threading.Tasks.Task<string?>>? fYe;

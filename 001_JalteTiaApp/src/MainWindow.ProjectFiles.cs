@@ -541,22 +541,22 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         ConfirmNotPreserved = AskNotPreservedAsync;
         // The configured interval is held to the range 0 to 600 minutes. A negative setting
         // becomes 0, which disables autosave.
-        fYZ = System.Math.Clamp(_settings.Editing.AutoSaveMinutes, 0, 600);
+        _autoSaveMinutes = System.Math.Clamp(_settings.Editing.AutoSaveMinutes, 0, 600);
         // A blank or whitespace-only folder setting falls back to a fixed subfolder of the system
         // temp directory.
         AutoSaveFolder = string.IsNullOrWhiteSpace(_settings.Editing.AutoSaveFolder) ? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jaltetia-autosave") : _settings.Editing.AutoSaveFolder!;
-        _autoSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(fYZ) };
+        _autoSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(_autoSaveMinutes) };
         _autoSaveTimer.Tick += OnAutoSaveTick;
-        if (fYZ > 0) _autoSaveTimer.Start();
+        if (_autoSaveMinutes > 0) _autoSaveTimer.Start();
         Closed += OnSessionClosed;
     }
 
     private int AutoSaveMinutes
     {
-        get => fYZ;
+        get => _autoSaveMinutes;
         set
         {
-            fYZ = value;
+            _autoSaveMinutes = value;
             // Changing the interval re-arms the deadline only while the active document has
             // unsaved changes. A value of zero or less clears the deadline, which turns autosave
             // off.
@@ -568,9 +568,9 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     {
         // An existing deadline is never pushed back, so repeated edits cannot keep postponing the
         // autosave.
-        if (fYZ > 0 && _nextAutoSaveUtc is not { })
+        if (_autoSaveMinutes > 0 && _nextAutoSaveUtc is not { })
         {
-            _nextAutoSaveUtc = System.DateTime.UtcNow.AddMinutes(fYZ);
+            _nextAutoSaveUtc = System.DateTime.UtcNow.AddMinutes(_autoSaveMinutes);
         }
     }
     #endregion
