@@ -377,7 +377,7 @@ public partial class MainWindow : Window, ICadHost
         // so auto-append stays off.
         var isSysVarQuery = text.TrimStart().TrimStart('_', '.', '\'').StartsWith('-');
         // -1 means nothing is selected. TryAutoAppend and RefreshDynamicUi both check for it.
-        fWJ = _commandSuggestions.Count > 0
+        _selectedSuggestion = _commandSuggestions.Count > 0
             && !_commandSuggestions[0].IsCorrection
             && !isSysVarQuery
                 ? 0
@@ -393,12 +393,12 @@ public partial class MainWindow : Window, ICadHost
     /// selecting the appended part.</summary>
     private void TryAutoAppend()
     {
-        if (!_options.InputSearchAutoAppend || fWJ < 0 || fWJ >= _commandSuggestions.Count)
+        if (!_options.InputSearchAutoAppend || _selectedSuggestion < 0 || _selectedSuggestion >= _commandSuggestions.Count)
         {
             return;
         }
         var typed = fWr;
-        var input = _commandSuggestions[fWJ].Input;
+        var input = _commandSuggestions[_selectedSuggestion].Input;
         // If the suggestion does not extend the typed text, the field is reset to the plain typed
         // text. This clears an earlier selection that was appended.
         if (input.Length <= typed.Length
@@ -452,9 +452,9 @@ public partial class MainWindow : Window, ICadHost
             GBH.Children.Add(CreateChoiceGroup("", "", "", fWq, name => name));
         }
         // The index is checked against the rows that were built, not against _commandSuggestions.
-        if (fWJ >= 0 && fWJ < GBI.Children.Count)
+        if (_selectedSuggestion >= 0 && _selectedSuggestion < GBI.Children.Count)
         {
-            GBI.Children[fWJ].BringIntoView();
+            GBI.Children[_selectedSuggestion].BringIntoView();
         }
     }
 
@@ -500,7 +500,7 @@ public partial class MainWindow : Window, ICadHost
             var row = new Border();
             row.Classes.Add("dynamic-suggestion");
             row.Child = content;
-            row.Classes.Set("selected", i == fWJ);
+            row.Classes.Set("selected", i == _selectedSuggestion);
             var input = suggestion.Input;
             row.PointerPressed += (_, _) => SetInputText(input, false);
             GBD.Children.Add(row);

@@ -142,7 +142,7 @@ public partial class MainWindow
     AppEditorUi _editorUi;
     string fWD;
     string? fWG;
-    int fWJ;
+    int _selectedSuggestion;
     bool fWL;
     List<string> fWP = [];
     List<string> fWQ = [];

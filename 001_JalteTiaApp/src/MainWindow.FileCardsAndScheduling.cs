@@ -363,7 +363,7 @@ public partial class MainWindow
     }
 
     /// <summary>No dynamic-input suggestion is selected any more (the typed text was submitted or cleared).</summary>
-    private void ClearDynamicSelection() => fWJ = -1;
+    private void ClearDynamicSelection() => _selectedSuggestion = -1;
 
     /// <summary>Scrolls the expanded command history to its latest line.</summary>
     private void CenterViewerOnLatest() => GBJ.ScrollToEnd();

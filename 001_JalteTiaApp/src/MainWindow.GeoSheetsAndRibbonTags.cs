@@ -108,7 +108,7 @@ public partial class MainWindow
     }
 
     /// <summary>The highlighted auto-complete row's input, submitted instead of the typed text.</summary>
-    private string? TypedSubmission() => fWJ >= 0 && fWJ < _commandSuggestions.Count ? _commandSuggestions[fWJ].Input : null;
+    private string? TypedSubmission() => _selectedSuggestion >= 0 && _selectedSuggestion < _commandSuggestions.Count ? _commandSuggestions[_selectedSuggestion].Input : null;
 
     /// <summary>Makes the assistant's data folders exist, so its services can write there.</summary>
     private void ApplyAssistantEnvironment(AssistantEnvironment env)
