@@ -60,7 +60,7 @@ namespace JalteTia.App
             public Editor.EditorSession CreateSession(Editor.Input.IEditorUi ui) =>
                 new Editor.EditorSession(_window._document, ui, FreshView)
                 {
-                    TextMeasurer = _window.fVX,
+                    TextMeasurer = _window._textEngine,
                     Defaults = _window._defaults,
                     HatchPatterns = _window.HatchPatterns,
                     LineTypes = _window.LineTypes,

@@ -154,7 +154,7 @@ public partial class MainWindow : Window, ICadHost
             Host.StopTimersAndHooks();
             Host.GaW.SetDisplayList(null, false, null);
             Host.DisposeParkedLists();
-            Host.fVX.Dispose();
+            Host._textEngine.Dispose();
         }
     }
     private sealed class PlacementsClosure

@@ -45,7 +45,7 @@ public partial class MainWindow : Window, ICadHost
     public MainWindow(string[] args)
     {
         _opening = false;
-        fVX = TakePreparedTextEngine() ?? new SkiaTextEngine(_settings.ToFontOptions());
+        _textEngine = TakePreparedTextEngine() ?? new SkiaTextEngine(_settings.ToFontOptions());
         InitializeComponent();                 // generated from MainWindow.axaml: loads it and fills the x:Name fields
         Icon = Controls.BrandIcon.WindowIcon;
         UmbrellaWindow.Placements = _settings.Dialogs ??= new Dictionary<string, JalteTiaSettings.DialogPlacement>();
@@ -84,7 +84,7 @@ public partial class MainWindow : Window, ICadHost
         RefreshRecentFiles();                 // recent files
         GaW.Drafting = _drafting;
         LoadDraftingSettings();               // saved drafting settings and the status-bar snap menus (nothing called it)
-        GaW.PreviewBuilder = new PreviewBuilder(fVX);
+        GaW.PreviewBuilder = new PreviewBuilder(_textEngine);
         GaW.IsCommandActive = events.IsCommandActive;
         GaW.ExpandPick = events.ExpandPick;   // groups and hatch boundaries join a pick as PICKSTYLE says
         GaW.PointPicked += events.OnPointPicked;
@@ -461,7 +461,7 @@ public partial class MainWindow : Window, ICadHost
         // always sees the session assigned here.
         _editor = new EditorSession(doc, _editorUi, () => GaW.DisplayList!, _drafting)
         {
-            TextMeasurer = fVX,
+            TextMeasurer = _textEngine,
             Defaults = _defaults,
             WriteDrawing = JalteTia.IO.DrawingFiles.Write,
             ReadDrawing = JalteTia.IO.DrawingFiles.Read,

@@ -181,7 +181,7 @@ public partial class MainWindow : Window, ICadHost
 
     private int? FindShapeNumber(string fontName, string shapeName)
     {
-        return fVX.ShapeLibrary.Find(fontName)?.ShapeNumberByName(shapeName);
+        return _textEngine.ShapeLibrary.Find(fontName)?.ShapeNumberByName(shapeName);
     }
 
     private void ScrollCommandHistoryToEnd()

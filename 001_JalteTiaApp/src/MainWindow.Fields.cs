@@ -124,7 +124,7 @@ public partial class MainWindow
     double? fVS;
     double fVT;
     CommandProcessor _processor;
-    SkiaTextEngine fVX;
+    SkiaTextEngine _textEngine;
     List<string> fVY = [];
     DraftingSettings _drafting = new();
     static Func<System.DateTimeOffset> fVd;

@@ -402,7 +402,7 @@ public partial class MainWindow
         rebuilt.Paper = DisplayListBuilderFor(false).Build(doc, layout.Block);
         // The viewport line-type lists are created once and shared by every layout. They render
         // under the canvas's lock.
-        rebuilt.LineTypeLists = _viewLineTypeLists ??= new JalteTia.Rendering.ViewportLineTypeLists(fVX, JalteTia.Assistant.Engineering.GeoPerimeter.ViewColor)
+        rebuilt.LineTypeLists = _viewLineTypeLists ??= new JalteTia.Rendering.ViewportLineTypeLists(_textEngine, JalteTia.Assistant.Engineering.GeoPerimeter.ViewColor)
         {
             SyncRoot = Canvas.RenderLock,
         };

@@ -13,7 +13,7 @@ public partial class MainWindow : Window, ICadHost
     // The display-list builder for the active tab, fitted to this window's
     // text engine.
     private DisplayListBuilder DisplayListBuilderFor(bool withoutGc = false)
-        => new(fVX)
+        => new(_textEngine)
         {
             EmbedsPerBuild = fWd,
             ViewColor = JalteTia.Assistant.Engineering.GeoPerimeter.ViewColor,
