@@ -298,7 +298,7 @@ public partial class MainWindow
     bool fye;
     string fym;
     bool _refreshingRibbonCombos;
-    Avalonia.Controls.Primitives.Popup fyp;
+    Avalonia.Controls.Primitives.Popup _selectionCyclePopup;
     Func<JalteTia.App.Dialogs.SheetSetChoice, JalteTia.Core.Model.ProjectData, int, System.Func<System.Threading.Tasks.Task<JalteTia.Core.Model.ProjectData>>, Avalonia.Controls.Window>? fyq;
     static bool fyu;
     Func<JalteTia.App.Dialogs.MessageRequest, System.Threading.Tasks.Task<string>>? fyw;

@@ -274,7 +274,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     // The list of candidates a stacked cursor can cycle through, while it is open.
-    internal Popup? SelectionCycleList => fyp is { IsOpen: true } ? fyp : null;
+    internal Popup? SelectionCycleList => _selectionCyclePopup is { IsOpen: true } ? _selectionCyclePopup : null;
 
     private void WireSelectionCycling()
     {
@@ -302,7 +302,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // Clear of the pick box.
         float offset = GaW.Overlay.PickBoxHalfSize + 8f;
-        fyp = new Popup
+        _selectionCyclePopup = new Popup
         {
             Name = Ui.Popup_Cycle,
             PlacementTarget = GaW,
@@ -314,9 +314,9 @@ public partial class MainWindow : Window, ICadHost
             Child = new Avalonia.Controls.Border { Classes = { Strings.ReviewBadge }, Padding = new Avalonia.Thickness(2), BorderThickness = new Avalonia.Thickness(1), Child = list }
         };
         // Closing by a click outside also clears the field and removes the popup from the panel.
-        fyp.Closed += (_, _) => DismissSelectionCycle();
-        Gav.Children.Add(fyp);
-        fyp.IsOpen = true;
+        _selectionCyclePopup.Closed += (_, _) => DismissSelectionCycle();
+        Gav.Children.Add(_selectionCyclePopup);
+        _selectionCyclePopup.IsOpen = true;
         // The event is taken to hold at least one candidate; an empty list would fail here.
         GaW.PreviewFromCycle(e.Candidates[0]);   // the first candidate, previewed before any movement
     }
@@ -339,9 +339,9 @@ public partial class MainWindow : Window, ICadHost
     {
         // The field is cleared before closing, so the Closed handler calling back in finds null
         // and returns at once.
-        var popup = fyp;
+        var popup = _selectionCyclePopup;
         if (popup == null) return false;
-        fyp = null;
+        _selectionCyclePopup = null;
         popup.IsOpen = false;
         Gav.Children.Remove(popup);
         return true;
