@@ -290,7 +290,7 @@ public partial class MainWindow
     Dictionary<string, JalteTia.App.ViewModels.PropertyRow> _ribbonPropertyRows = [];
     Func<JalteTia.Core.Model.ProjectData, Avalonia.Controls.Window>? fyQ = project => new JalteTia.App.Dialogs.ProjectDataWindow(project);
     Func<System.Collections.Generic.IReadOnlyList<JalteTia.App.Dialogs.SheetThumbnail>, string, Avalonia.Controls.Window>? fyR;
-    JalteTia.App.Dialogs.SigefBrowserWindow fyU;
+    JalteTia.App.Dialogs.SigefBrowserWindow _sigefBrowser;
     Func<string, System.Threading.Tasks.Task<string>>? fyX;
     Func<System.Threading.Tasks.Task<string>>? fyY;
     Func<JalteTia.App.Dialogs.MessageRequest, System.Threading.Tasks.Task<string>>? fyZ;

@@ -113,7 +113,7 @@ public partial class MainWindow : Window, ICadHost
         return label + cpk.iqh.ah() + name + (sheet.Quadras.Count > 0 ? cpk.iqh.ah() + string.Join(cpk.iqh.Bj(), sheet.Quadras) : string.Empty);
     }
 
-    internal SigefBrowserWindow? SigefWindow => fyU;
+    internal SigefBrowserWindow? SigefWindow => _sigefBrowser;
     public static bool SigefCreateBrowser { get => fyu; set => fyu = value; }
 
     /// <summary>Opens or focuses the SIGEF portal browser.</summary>
@@ -125,12 +125,12 @@ public partial class MainWindow : Window, ICadHost
         if (show && !CheckLicense(LicenseArea.NonLiteralDrawing, "O navegador SIGEF abre uma janela não literal: acompanha o portal no paralelo e pode puxar parcelas nele.")) return;
         if (!show)
         {
-            fyU?.Close();
+            _sigefBrowser?.Close();
             return;
         }
 
         // Only one portal window exists at a time; a second request focuses the open one.
-        if (fyU is { } open) { open.Activate(); return; }
+        if (_sigefBrowser is { } open) { open.Activate(); return; }
         var window = new SigefBrowserWindow(
             SigefSite.Current,
             new SigefBrowserActions
@@ -148,11 +148,11 @@ public partial class MainWindow : Window, ICadHost
             SigefPageBridge.State = null;
             SigefPageBridge.Download = null;
             SigefPageBridge.PendingClicks?.Clear();
-            if (ReferenceEquals(fyU, window)) fyU = null;
+            if (ReferenceEquals(_sigefBrowser, window)) _sigefBrowser = null;
         }
         Closed += link;
         window.Closed += link;
-        fyU = window;
+        _sigefBrowser = window;
         // The bridge is wired after the window field is set, so bridge callers and the field refer
         // to the same window.
         SigefPageBridge.State = () => window.PageState;

@@ -226,7 +226,7 @@ public partial class MainWindow : Window, ICadHost
     // closes, hence the short wait.
     private async Task<string> ClearSigefProfileAsync()
     {
-        if (fyU is { } browser)
+        if (_sigefBrowser is { } browser)
         {
             browser.Close();
             // A fixed 300 ms wait gives the closed browser time to release its profile files

@@ -147,7 +147,7 @@ public partial class MainWindow : Window, ICadHost
     private void ShowSigefUrl(Uri uri)
     {
         ShowSigefBrowser();
-        fyU?.Navigate(uri);
+        _sigefBrowser?.Navigate(uri);
     }
 
     /// <summary>Motor do assistente, criado sob demanda; servido pelo servidor MCP e pelo painel.</summary>
