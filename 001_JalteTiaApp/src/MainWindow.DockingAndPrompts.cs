@@ -302,7 +302,7 @@ public partial class MainWindow
     private UpdateInfo BuildUpdateInfo()
     {
         string installed = typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? string.Empty;
-        string pending = fzH?.Versao ?? string.Empty;
+        string pending = _pendingUpdate?.Versao ?? string.Empty;
         return new UpdateInfo(installed, _options.UpdateMode, string.Empty, pending.Length > 0 ? pending : installed,
             pending, string.Empty, string.Empty, string.Empty, string.Empty);
     }

@@ -306,7 +306,7 @@ public partial class MainWindow
     JalteTia.Editor.Spelling.SpellService fzA;
     Func<System.Threading.Tasks.Task<bool?>> fzB;
     IReadOnlyList<JalteTia.App.Services.SearchResult> _searchResults;
-    (string Versao, bool Admin)? fzH;
+    (string Versao, bool Admin)? _pendingUpdate;
     bool fzJ;
     bool fzL;
     Avalonia.Controls.Control fzU;

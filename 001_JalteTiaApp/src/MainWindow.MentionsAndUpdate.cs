@@ -74,7 +74,7 @@ public partial class MainWindow : Window, ICadHost
     private async Task InstallUpdateAsync()
     {
         var updater = _updateService;
-        if (updater is null || !fzH.HasValue)
+        if (updater is null || !_pendingUpdate.HasValue)
             return;
 
         // A null Pronto means the update is not yet downloaded; the flag is cleared in finally so

@@ -249,18 +249,18 @@ public partial class MainWindow : Window, ICadHost
         bool auto = fonte is null;
         fonte ??= VeiculoAtualizacao();
         // A second call, or a call with no source, returns here, so only one service is ever armed
-        // and fzH keeps its first value.
+        // and _pendingUpdate keeps its first value.
         if (fonte is null || _updateService is not null) return;    // sem fonte ou ja ativas
         // The registry is read only when no source was passed in. Otherwise the caller's
         // installation tuple is used as given.
-        fzH = auto ? InstalledVersion() : installed;     // instalacao real; nos testes, a informada
+        _pendingUpdate = auto ? InstalledVersion() : installed;     // instalacao real; nos testes, a informada
         _updateService = new ServicoAtualizacao(fonte,
             Path.Combine(pasta ?? ConfiguracaoAtualizacao.PastaPadrao, cpk.iqh.Buf()),
             () => UpdateMode, null, AppLog.Warn);
         // Subscribing before ArmarAsync starts means changes raised while arming still reach
         // UpdateTrava.
         _updateService.Changed += UpdateTrava;
-        string instalacao = fzH is { } inst
+        string instalacao = _pendingUpdate is { } inst
             ? $"{cpk.iqh.BuI()}{(inst.Item2 ? cpk.iqh.BuJ() : cpk.iqh.Bui())}{cpk.iqh.Mv()}{inst.Item1}{cpk.iqh.eR()}"
             : cpk.iqh.Buh();
         AppLog.Info($"{cpk.iqh.BuG()}{fonte.Canal}{cpk.iqh.Bug()}{fonte.VersaoAtual}{cpk.iqh.BuH()}{UpdateMode}{cpk.iqh.Bj()}" + instalacao);

@@ -32,7 +32,7 @@ public partial class MainWindow
         {
             // The update installs when the forced flag fzh is set or the service is configured to
             // install on close; with no pending update nothing runs.
-            if (fzH is { } u && (fzh || svc.InstalaAoFechar))
+            if (_pendingUpdate is { } u && (fzh || svc.InstalaAoFechar))
                 svc.Instalar(u.Item1, u.Item2, fzh);
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception
