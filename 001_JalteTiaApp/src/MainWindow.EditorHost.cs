@@ -71,7 +71,7 @@ public partial class MainWindow
         };
         // The target is marked as being edited before the edit starts, and is cleared in the
         // finally block.
-        fZz = request.Target;
+        _textEditTarget = request.Target;
         // The edit task is started before the contextual state and refresh, so they apply while
         // the editor is open.
         Task<string> edit = GaZ.EditAsync(request, options);
@@ -91,7 +91,7 @@ public partial class MainWindow
             GAd.SetContextual(cpk.iqh.gA(), false, true);
             // The host is hidden again only if it was hidden before the edit.
             if (wasHidden) { GAd.IsVisible = false; }
-            fZz = null;
+            _textEditTarget = null;
             GaW.ShowPreview(Array.Empty<Entity>());
             GBO.Focus();
         }

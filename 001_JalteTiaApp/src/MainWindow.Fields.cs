@@ -219,7 +219,7 @@ public partial class MainWindow
     Avalonia.Point fZo;
     static byte fZq;
     IReadOnlyList<string>? fZw;
-    JalteTia.Core.Entities.Entity fZz;
+    JalteTia.Core.Entities.Entity _textEditTarget;
     double formatComboWidth;
     int fvA;
     EditorSession _editor;

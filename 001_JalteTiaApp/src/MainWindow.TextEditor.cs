@@ -205,7 +205,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The preview works on a clone, so typing never changes the entity being edited until the
         // edit is committed. If there is no edited entity, no preview is shown.
-        Entity preview = fZz?.Clone();
+        Entity preview = _textEditTarget?.Clone();
         if (preview == null) return;
 
         if (preview is MText mtext)
@@ -232,7 +232,7 @@ public partial class MainWindow : Window, ICadHost
             // This returns null for single-line text or when no edit is active. The multiline-only
             // controls use it to disable themselves.
             if (!GaZ.IsEditing || !GaZ.IsMultiline) return null;
-            return fZz as MText;
+            return _textEditTarget as MText;
         }
     }
 
@@ -374,7 +374,7 @@ public partial class MainWindow : Window, ICadHost
         // The style chosen during the edit takes precedence over the entity's own style, which is
         // used for highlighting the matching button.
         string currentStyle = GaZ.Request?.Adjustments.Style?.Name
-            ?? (fZz as MText)?.Style?.Name ?? (fZz as Text)?.Style?.Name;
+            ?? (_textEditTarget as MText)?.Style?.Name ?? (_textEditTarget as Text)?.Style?.Name;
 
         StackPanel styleButtons = new StackPanel
         {
@@ -415,7 +415,7 @@ public partial class MainWindow : Window, ICadHost
 
         // A height set during this edit wins over the entity's height. The value 2.5 is used only
         // when there is no edited entity.
-        double height = GaZ.Request?.Adjustments.Height ?? fZz switch
+        double height = GaZ.Request?.Adjustments.Height ?? _textEditTarget switch
         {
             MText mtext => mtext.Height,
             Text text => text.Height,
