@@ -69,7 +69,7 @@ public partial class MainWindow : Window, ICadHost {
   }
 
   /// <summary>The features some failure turned off — for the status tooltip and the one-time notice.</summary>
-  public IReadOnlyList<string> DisabledServices => fZF;
+  public IReadOnlyList<string> DisabledServices => _disabledServices;
 
   /// <summary>Whether startup may offer to restore a leftover recovery folder.</summary>
   public static bool OfferRecoveryOnStart {
@@ -135,17 +135,17 @@ public partial class MainWindow : Window, ICadHost {
       _autoSaveTimer.Stop();
     }
     // Each service is listed once, so a repeated failure only refreshes the text and tooltip.
-    if (!fZF.Contains(service)) {
-      fZF.Add(service);
+    if (!_disabledServices.Contains(service)) {
+      _disabledServices.Add(service);
     }
 
     // One failure names the service; two or more show a count, such as "2 features unavailable".
-    Gad.Text = "⚠ " + (fZF.Count != 1
-        ? $"{fZF.Count} features unavailable"
+    Gad.Text = "⚠ " + (_disabledServices.Count != 1
+        ? $"{_disabledServices.Count} features unavailable"
         : service + " unavailable");
     Gad.IsVisible = true;
     ToolTip.SetTip(Gad,
-        string.Join(", ", fZF.Select(s => s.ToLowerInvariant())) +
+        string.Join(", ", _disabledServices.Select(s => s.ToLowerInvariant())) +
         $" {exception.Message}\nLog: {AppLog.CurrentFile}\nRestart the program to try again.");
     WriteLine(service + " failed: " + exception.Message);
   }

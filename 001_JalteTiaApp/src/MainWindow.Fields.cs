@@ -202,7 +202,7 @@ public partial class MainWindow
     DateTime? _nextAutoSaveUtc;
     Func<string, System.Threading.Tasks.Task<NotPreservedAnswer>> fYz;
     Func<JalteTia.App.Dialogs.SigefZoneWindow, System.Threading.Tasks.Task<string>>? fZE;
-    List<string> fZF = [];
+    List<string> _disabledServices = [];
     static bool fZG;
     JalteTia.App.Dialogs.RecoveryWindow fZH;
     bool fZI;
