@@ -190,7 +190,7 @@ public partial class MainWindow
     DispatcherTimer? _autoSaveTimer;
     int _autoSaveMinutes;
     Func<System.Collections.Generic.IReadOnlyList<JalteTia.App.Dialogs.PlotPreviewPage>, string, Avalonia.Controls.Window>? fYb;
-    JalteTia.Geo.Points.PointProfileLibrary fYc;
+    JalteTia.Geo.Points.PointProfileLibrary _pointProfiles;
     Func<JalteTia.App.Dialogs.MessageRequest, System.Threading.Tasks.Task<string?>>? fYe;
     int fYg;
     JalteTia.Rendering.Settings.ProfileStore fYj;

@@ -137,13 +137,13 @@ public partial class MainWindow
         {
             // Lazy load: the Changed handler is hooked exactly once, when the library is first
             // created.
-            if (fYc == null)
+            if (_pointProfiles == null)
             {
-                fYc = PointProfileLibrary.FromJson(_settings.Points);
-                fYc.Changed += SavePointProfiles;
+                _pointProfiles = PointProfileLibrary.FromJson(_settings.Points);
+                _pointProfiles.Changed += SavePointProfiles;
             }
 
-            return fYc;
+            return _pointProfiles;
         }
     }
 
@@ -281,7 +281,7 @@ public partial class MainWindow
 
     private void OnPointCodeTableChanged()
     {
-        // Touching PointProfiles makes sure fYc exists before SavePointProfiles dereferences it.
+        // Touching PointProfiles makes sure _pointProfiles exists before SavePointProfiles dereferences it.
         _ = PointProfiles;
         SavePointProfiles();
     }
@@ -289,7 +289,7 @@ public partial class MainWindow
     /// <summary>Write the profiles and the code table back to the settings.</summary>
     private void SavePointProfiles()
     {
-        JsonObject json = fYc.ToJson();
+        JsonObject json = _pointProfiles.ToJson();
         json[cpk.iqh.BgP()] = PointCodeTable.Current.ToJson();
         // The in-memory settings are updated even when the file cannot be written.
         _settings.Points = json;
