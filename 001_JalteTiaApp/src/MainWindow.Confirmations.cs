@@ -108,7 +108,7 @@ public partial class MainWindow
         RefreshViews();
         // The points view is reloaded because arranging labels changes the survey point data it
         // shows.
-        fYH?.Reload();
+        _pointTable?.Reload();
     }
 
     private async Task<bool> ConfirmVertexRenameAsync(IReadOnlyList<VertexRename> renames, string code)

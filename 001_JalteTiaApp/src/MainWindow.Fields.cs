@@ -178,7 +178,7 @@ public partial class MainWindow
     bool fYE;
     Func<JalteTia.App.Dialogs.ImportPointsWindow, System.Threading.Tasks.Task<JalteTia.App.Dialogs.PointImportPlan>>? fYF;
     Func<string, System.Threading.Tasks.Task<string?>>? fYG;
-    JalteTia.App.Dialogs.PointTableWindow fYH;
+    JalteTia.App.Dialogs.PointTableWindow _pointTable;
     JalteTiaSettings.OptionsSection _options;
     bool fYJ;
     Action? fYK;

@@ -136,7 +136,7 @@ public partial class MainWindow : Window, ICadHost
     /// Clearing the field lets the next request open a new point table instead of reusing the
     /// closed one.
     /// </summary>
-    private void OnPointTableClosed(object? sender, EventArgs e) => fYH = null;
+    private void OnPointTableClosed(object? sender, EventArgs e) => _pointTable = null;
 
     /// <summary>
     /// Format pelrimex are compared without regard to case, so "DWG" and "dwg" match the stored

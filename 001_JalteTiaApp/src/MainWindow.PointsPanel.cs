@@ -497,13 +497,13 @@ public partial class MainWindow
     }
 
     /// <summary>The open point table window, or <c>null</c>.</summary>
-    internal PointTableWindow? PointTable => fYH;
+    internal PointTableWindow? PointTable => _pointTable;
 
     /// <summary>Results ▸ Point Table: open (or focus) the COGO point table.</summary>
     public void ShowPointTable()
     {
         // Already open: refresh it, or its cached model lies about the document.
-        if (fYH is { } open)
+        if (_pointTable is { } open)
         {
             open.Reload();
             open.Activate();
@@ -512,8 +512,8 @@ public partial class MainWindow
 
         var window = new PointTableWindow(() => Document, () => Editor, FocusPointEntity);
         // Clearing the field on close lets the next call build a fresh window.
-        window.Closed += (_, _) => fYH = null;
-        fYH = window;
+        window.Closed += (_, _) => _pointTable = null;
+        _pointTable = window;
         window.Show(this);
     }
 
