@@ -150,7 +150,7 @@ public partial class MainWindow
     double fWT;
     JalteTia.App.DivisionSession _divisionSession;
     DispatcherTimer? fWY;
-    int fWd;
+    int _lineTypeTextLimit;
     int fWh;
     List<CommandSuggestion> _commandSuggestions = [];
     bool fWo;

@@ -25,14 +25,14 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Limit pro kreslení textu v typových čarách (0 = vypnuto).</summary>
     public int LineTypeTextLimit
     {
-        get => fWd;
+        get => _lineTypeTextLimit;
         set
         {
             // The setter clamps as well, so the system variable and direct assignment share the
             // limit of 0 to 10,000,000. For example, -5 becomes 0. The value is also passed on to
             // the canvas.
-            fWd = Math.Clamp(value, 0, 10_000_000);
-            GaW.LineTypeTextLimit = fWd;
+            _lineTypeTextLimit = Math.Clamp(value, 0, 10_000_000);
+            GaW.LineTypeTextLimit = _lineTypeTextLimit;
         }
     }
 
@@ -80,7 +80,7 @@ public partial class MainWindow : Window, ICadHost
             VtEnable = GaW.ViewTransitions, VtDuration = GaW.ViewTransitionMs,
             SmoothWheel = GaW.SmoothWheelZoom, ZoomFactor = GaW.ZoomFactor,
             LowLatency = fXs, Gpu = fXT, Theme = ThemeSetting,
-            LineTypeTextLimit = fWd, CommandLineDocked = IsCommandLineDocked,
+            LineTypeTextLimit = _lineTypeTextLimit, CommandLineDocked = IsCommandLineDocked,
             CommandLineOpacity = CommandLineOpacity, CliPromptLines = CliPromptLines,
             SelectionPreview = GaW.SelectionPreview, UcsIcon = GaW.UcsIcon,
             HatchQuickPreview = _defaults.HatchQuickPreview,

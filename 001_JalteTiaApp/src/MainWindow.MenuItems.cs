@@ -15,7 +15,7 @@ public partial class MainWindow : Window, ICadHost
     private DisplayListBuilder DisplayListBuilderFor(bool withoutGc = false)
         => new(_textEngine)
         {
-            EmbedsPerBuild = fWd,
+            EmbedsPerBuild = _lineTypeTextLimit,
             ViewColor = JalteTia.Assistant.Engineering.GeoPerimeter.ViewColor,
             WithoutGc = withoutGc,
         };

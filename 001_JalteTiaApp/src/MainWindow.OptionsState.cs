@@ -214,7 +214,7 @@ public partial class MainWindow : Window, ICadHost
             EcwSdkFolder = opcoes.EcwSdkFolder,
             Theme = pn.ThemeSetting,
             CommandLineDocked = pn.IsCommandLineDocked,
-            LineTypeTextLimit = pn.fWd,
+            LineTypeTextLimit = pn._lineTypeTextLimit,
             CursorSize = opcoes.CursorSize,
             UcsIcon = pn.GaW.UcsIcon,
             UiScale = opcoes.UiScale,
