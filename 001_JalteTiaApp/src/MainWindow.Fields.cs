@@ -125,7 +125,7 @@ public partial class MainWindow
     double fVT;
     CommandProcessor _processor;
     SkiaTextEngine _textEngine;
-    List<string> fVY = [];
+    List<string> _inputHistory = [];
     DraftingSettings _drafting = new();
     static Func<System.DateTimeOffset> fVd;
     JalteTia.Core.Entities.Insert fVf;

@@ -634,7 +634,7 @@ namespace JalteTia.App
             // Only non-blank text goes into history, trimmed; a blank Enter is still submitted,
             // usually to repeat or end the command.
             if (text.Trim().Length > 0)
-                fVY.Add(text.Trim());
+                _inputHistory.Add(text.Trim());
             // Any submission resets the history cursor, so the next Up starts from the newest
             // entry.
             fVy = -1;
@@ -645,24 +645,24 @@ namespace JalteTia.App
 
         private void recallHistory(int delta)
         {
-            if (fVY.Count == 0)
+            if (_inputHistory.Count == 0)
                 return;
 
             // -1 means "not browsing". Up from there jumps to the newest entry and Down stays out;
             // stepping past either end returns to -1 with an empty line. With 3 entries: Up, Up
             // gives index 2 then 1.
             fVy = fVy < 0
-                ? (delta < 0 ? fVY.Count - 1 : -1)
+                ? (delta < 0 ? _inputHistory.Count - 1 : -1)
                 : fVy + delta;
 
-            if (fVy < 0 || fVy >= fVY.Count)
+            if (fVy < 0 || fVy >= _inputHistory.Count)
             {
                 fVy = -1;
                 GBO.Text = string.Empty;
                 return;
             }
 
-            GBO.Text = fVY[fVy];
+            GBO.Text = _inputHistory[fVy];
             GBO.CaretIndex = GBO.Text.Length;
         }
 
