@@ -138,7 +138,7 @@ public partial class MainWindow
     IReadOnlyList<Entity> fVu;
     JalteTiaSettings _settings = JalteTiaSettings.Load();
     List<string> _commandHistory = [];
-    int fVy;
+    int _inputHistoryIndex;
     AppEditorUi _editorUi;
     string fWD;
     string? fWG;

@@ -637,7 +637,7 @@ namespace JalteTia.App
                 _inputHistory.Add(text.Trim());
             // Any submission resets the history cursor, so the next Up starts from the newest
             // entry.
-            fVy = -1;
+            _inputHistoryIndex = -1;
 
             _processor.Submit(text);
             GBO.Focus();
@@ -651,18 +651,18 @@ namespace JalteTia.App
             // -1 means "not browsing". Up from there jumps to the newest entry and Down stays out;
             // stepping past either end returns to -1 with an empty line. With 3 entries: Up, Up
             // gives index 2 then 1.
-            fVy = fVy < 0
+            _inputHistoryIndex = _inputHistoryIndex < 0
                 ? (delta < 0 ? _inputHistory.Count - 1 : -1)
-                : fVy + delta;
+                : _inputHistoryIndex + delta;
 
-            if (fVy < 0 || fVy >= _inputHistory.Count)
+            if (_inputHistoryIndex < 0 || _inputHistoryIndex >= _inputHistory.Count)
             {
-                fVy = -1;
+                _inputHistoryIndex = -1;
                 GBO.Text = string.Empty;
                 return;
             }
 
-            GBO.Text = _inputHistory[fVy];
+            GBO.Text = _inputHistory[_inputHistoryIndex];
             GBO.CaretIndex = GBO.Text.Length;
         }
 
