@@ -311,7 +311,7 @@ public partial class MainWindow
     bool fzL;
     Avalonia.Controls.Control fzU;
     static double fzd;
-    int fze;
+    int _searchSelection;
     JalteTia.Licensing.Atualizacao.ServicoAtualizacao _updateService;
     bool fzh;
     bool gallebexBrowserAccountRecorded;

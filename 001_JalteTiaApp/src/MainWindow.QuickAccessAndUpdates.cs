@@ -93,7 +93,7 @@ public partial class MainWindow : Window, ICadHost
         string texto = fzs.Text ?? "";
         _searchResults = TitleSearch.Search(texto, Commands.All, Variables.All, TitleSearch.ManualTopics);
         // -1 means no row is selected, and Enter is ignored while it stays there.
-        fze = _searchResults.Count > 0 ? 0 : -1;
+        _searchSelection = _searchResults.Count > 0 ? 0 : -1;
         SeedSuggestions();
         // The popup opens only for non-blank text while the box has focus.
         fzT.IsOpen = texto.Trim().Length > 0 && fzs.IsFocused;
@@ -137,7 +137,7 @@ public partial class MainWindow : Window, ICadHost
                     new TextBlock { Classes = { "suggest-detail" }, Text = resultado.Detail, TextTrimming = TextTrimming.CharacterEllipsis },
                 },
             };
-            linha.Classes.Set(cpk.iqh.aEs(), i == fze);
+            linha.Classes.Set(cpk.iqh.aEs(), i == _searchSelection);
             linha.Click += (_, _) => RunSuggestion(resultado);
             fzt.Children.Add(linha);
         }
@@ -151,12 +151,12 @@ public partial class MainWindow : Window, ICadHost
                 // Up adds Count-1 instead of subtracting 1 so the modulo never sees a negative
                 // value. With 5 results, Up from 0 gives (0+4)%5 = 4 and Down from 4 gives 0, so
                 // the selection wraps both ways.
-                fze = (fze + (e.Key == Key.Down ? 1 : _searchResults.Count - 1)) % _searchResults.Count;
+                _searchSelection = (_searchSelection + (e.Key == Key.Down ? 1 : _searchResults.Count - 1)) % _searchResults.Count;
                 SeedSuggestions();
                 e.Handled = true;
                 break;
-            case Key.Enter when fze >= 0:
-                RunSuggestion(_searchResults[fze]);
+            case Key.Enter when _searchSelection >= 0:
+                RunSuggestion(_searchResults[_searchSelection]);
                 e.Handled = true;
                 break;
             case Key.Escape:
