@@ -309,7 +309,7 @@ public partial class MainWindow
     (string Versao, bool Admin)? _pendingUpdate;
     bool fzJ;
     bool fzL;
-    Avalonia.Controls.Control fzU;
+    Avalonia.Controls.Control _accountButton;
     static double fzd;
     int _searchSelection;
     JalteTia.Licensing.Atualizacao.ServicoAtualizacao _updateService;

@@ -74,8 +74,8 @@ public partial class MainWindow : Window, ICadHost
 
     internal void RefreshAccountButton()
     {
-        // Does nothing until fzU exists.
-        if (fzU is null)
+        // Does nothing until _accountButton exists.
+        if (_accountButton is null)
         {
             return;
         }
@@ -90,7 +90,7 @@ public partial class MainWindow : Window, ICadHost
             fzV.Photo = null;
             fzV.Warning = false;
             fzv.Text = "Entrar";
-            ToolTip.SetTip(fzU, "Entrar no JalteTia");
+            ToolTip.SetTip(_accountButton, "Entrar no JalteTia");
             return;
         }
         var name = AccountDisplayName();
@@ -100,7 +100,7 @@ public partial class MainWindow : Window, ICadHost
         fzV.Warning = warning is not null;
         fzv.Text = AccountTexts.PrimeiroNome(name);
         // The tooltip appends the warning only when there is one.
-        ToolTip.SetTip(fzU, warning is null ? "Entrar no JalteTia: " + name : "Entrar no JalteTia: " + name + " — " + warning);
+        ToolTip.SetTip(_accountButton, warning is null ? "Entrar no JalteTia: " + name : "Entrar no JalteTia: " + name + " — " + warning);
     }
 
     // A menu for a signed-in account, sign-in otherwise
@@ -110,7 +110,7 @@ public partial class MainWindow : Window, ICadHost
         // current state.
         if (IsSignedIn)
         {
-            BuildAccountMenu().Open(fzU);
+            BuildAccountMenu().Open(_accountButton);
         }
         else
         {
