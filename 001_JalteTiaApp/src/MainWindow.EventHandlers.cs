@@ -229,9 +229,9 @@ public partial class MainWindow : Window, ICadHost
                 new GoToObservationPointCommand(_document, name, vertexPick.Point).Execute();
                 _document.FlushUndoGroup();
                 ScheduleGeoPanelRefresh();
-                // Clearing fxm here means the next command-state change will not count this
+                // Clearing _runningCommand here means the next command-state change will not count this
                 // command as finished.
-                fxm = null;
+                _runningCommand = null;
                 // Coordinates are formatted with the invariant culture, so the decimal separator
                 // is always a period whatever the user's locale.
                 WriteLine(cpk.iqh.jh() + vertexPick.Point.X.ToString(cpk.iqh.jg(), CultureInfo.InvariantCulture) + cpk.iqh.ji() + vertexPick.Point.Y.ToString(cpk.iqh.jg(), CultureInfo.InvariantCulture) + cpk.iqh.jj());
@@ -549,14 +549,14 @@ public partial class MainWindow : Window, ICadHost
         string activeCommand = _processor.ActiveCommand;
         if (activeCommand != null)
         {
-            fxm = activeCommand;
+            _runningCommand = activeCommand;
             return;
         }
 
         // The recorded name is read and cleared in one step, so each finished command is handled
         // at most once.
-        string finishedCommand = fxm;
-        fxm = null;
+        string finishedCommand = _runningCommand;
+        _runningCommand = null;
         // bR runs only for a finished command whose name is not in fxl.
         if (finishedCommand != null && !fxl.Contains(finishedCommand))
         {

@@ -274,7 +274,7 @@ public partial class MainWindow
     Func<JalteTia.Core.Plotting.PlotStyleTable, string, System.Threading.Tasks.Task<string?>>? fxY;
     IReadOnlyList<string>? fxZ;
     bool fxc;
-    string fxm;
+    string _runningCommand;
     Avalonia.Controls.ContextMenu fxp;
     int fxq;
     Avalonia.Controls.ContextMenu fxr = new();
