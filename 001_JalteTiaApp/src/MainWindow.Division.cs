@@ -404,9 +404,9 @@ public partial class MainWindow : Window, ICadHost
         {
             // Recalculo lento: adia o movimento para o temporizador.
             this.fwb = (handle, point);
-            this.fwB ??= new DispatcherTimer(TimeSpan.FromMilliseconds(60d), DispatcherPriority.Input, OnDragTimerTick);
-            this.fwB.Stop();
-            this.fwB.Start();
+            this._divisionDragTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(60d), DispatcherPriority.Input, OnDragTimerTick);
+            this._divisionDragTimer.Stop();
+            this._divisionDragTimer.Start();
             return;
         }
         // A direct move or the end of a drag drops any pending delayed move so it cannot replay an

@@ -395,7 +395,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void OnDragTimerTick(object? sender, EventArgs e)
     {
-        fwB.Stop();
+        _divisionDragTimer.Stop();
         if (fwb is { } b && _divisionSession?.Dragging is not null)
         {
             fwb = null;

@@ -241,7 +241,7 @@ public partial class MainWindow
     Avalonia.Controls.ComboBox? fvk;
     bool fvl;
     Avalonia.Controls.ContextMenu? fvm;
-    DispatcherTimer? fwB;
+    DispatcherTimer? _divisionDragTimer;
     byte fwG;
     bool fwH;
     JalteTia.Assistant.Engineering.DocKind fwL;
