@@ -508,9 +508,9 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     internal void BeginDeferredActions()
     {
-        if (fvg == null)
+        if (_deferredActions == null)
         {
-            fvg = new List<Action>();
+            _deferredActions = new List<Action>();
         }
         if (fvH == null)
         {
@@ -525,7 +525,7 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     internal void RunOrDefer(Action action)
     {
-        List<Action> pending = fvg;
+        List<Action> pending = _deferredActions;
         if (pending != null)
         {
             pending.Add(action);
@@ -537,14 +537,14 @@ public partial class MainWindow : Window, ICadHost
     internal void FlushDeferredActions()
     {
         fvH?.Stop();
-        List<Action> pending = fvg;
+        List<Action> pending = _deferredActions;
         if (pending == null)
         {
             return;
         }
         // The list is cleared before the actions run, so any RunOrDefer call made inside an action
         // runs immediately instead of being queued into the list being enumerated.
-        fvg = null;
+        _deferredActions = null;
         foreach (Action item in pending)
         {
             item();

@@ -236,7 +236,7 @@ public partial class MainWindow
     Document _document;
     CommandDefaults _defaults = new();
     CommandRegistry fvf;
-    List<Action>? fvg;
+    List<Action>? _deferredActions;
     bool fvj;
     Avalonia.Controls.ComboBox? fvk;
     bool fvl;
