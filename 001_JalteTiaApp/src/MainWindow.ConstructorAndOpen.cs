@@ -512,12 +512,12 @@ public partial class MainWindow : Window, ICadHost
         {
             _deferredActions = new List<Action>();
         }
-        if (fvH == null)
+        if (_deferredActionsTimer == null)
         {
-            fvH = new DispatcherTimer(TimeSpan.FromSeconds(2.0), DispatcherPriority.Background, (_, _) => FlushDeferredActions());
+            _deferredActionsTimer = new DispatcherTimer(TimeSpan.FromSeconds(2.0), DispatcherPriority.Background, (_, _) => FlushDeferredActions());
         }
-        fvH.Stop();
-        fvH.Start();
+        _deferredActionsTimer.Stop();
+        _deferredActionsTimer.Start();
     }
 
     /// <summary>
@@ -536,7 +536,7 @@ public partial class MainWindow : Window, ICadHost
 
     internal void FlushDeferredActions()
     {
-        fvH?.Stop();
+        _deferredActionsTimer?.Stop();
         List<Action> pending = _deferredActions;
         if (pending == null)
         {

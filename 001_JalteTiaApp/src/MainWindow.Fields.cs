@@ -227,7 +227,7 @@ public partial class MainWindow
     int fvE;
     SystemVariables fvF;
     static int fvG;
-    DispatcherTimer? fvH;
+    DispatcherTimer? _deferredActionsTimer;
     string? fvJ;
     System.DateTime fvK;
     Func<JalteTia.Rendering.WindowColor, System.Threading.Tasks.Task<JalteTia.Rendering.WindowColor?>>? fvL;
