@@ -169,7 +169,7 @@ public partial class MainWindow
     int fXX;
     Func<JalteTia.App.Dialogs.GeoImageGeorefWindow, System.Threading.Tasks.Task<bool>> fXq;
     Func<string, System.Threading.Tasks.Task<string>> fXr;
-    bool fXs;
+    bool _lowLatency;
     Avalonia.Controls.Primitives.Popup _gripMenu;
     DispatcherTimer? _gripMenuCloseTimer;
     double fXw;
