@@ -163,7 +163,7 @@ public partial class MainWindow
     bool fXM;
     Func<JalteTia.App.Dialogs.GeoPropertyDataWindow, System.Threading.Tasks.Task<bool>> fXR;
     bool fXS;
-    string fXT;
+    string _gpuName;
     (JalteTia.Core.Entities.Polyline Host, int Vertex)? fXU;
     double fXW;
     int fXX;

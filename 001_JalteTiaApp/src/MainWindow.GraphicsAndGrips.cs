@@ -47,9 +47,9 @@ public partial class MainWindow : Window, ICadHost
         GaW.ViewTransitions = state.VtEnable;
         GaW.ViewTransitionMs = state.VtDuration;
         // Low latency and GPU choice take effect only once the view is created again.
-        bool latencyChanged = state.LowLatency != _lowLatency || !string.Equals(state.Gpu, fXT, StringComparison.OrdinalIgnoreCase);
+        bool latencyChanged = state.LowLatency != _lowLatency || !string.Equals(state.Gpu, _gpuName, StringComparison.OrdinalIgnoreCase);
         _lowLatency = state.LowLatency;
-        fXT = state.Gpu;
+        _gpuName = state.Gpu;
         this.PersistDisplay();
 
         if (latencyChanged)
@@ -65,7 +65,7 @@ public partial class MainWindow : Window, ICadHost
             GaW.RendererPreference, GaW.LineSmoothing, GaW.SmoothWheelZoom,
             GaW.ViewTransitions, GaW.ViewTransitionMs,
             GaW.ActiveRenderer, GaW.RendererDevice, GaW.GpuUnavailableReason)
-        { LowLatency = _lowLatency, Gpu = fXT,
+        { LowLatency = _lowLatency, Gpu = _gpuName,
           Adapters = Services.PresentationSetup.Adapters,
           ChosenAdapter = Services.PresentationSetup.ChosenAdapter };
 
@@ -79,7 +79,7 @@ public partial class MainWindow : Window, ICadHost
             Renderer = NameOf(GaW.RendererPreference), LineSmoothing = GaW.LineSmoothing,
             VtEnable = GaW.ViewTransitions, VtDuration = GaW.ViewTransitionMs,
             SmoothWheel = GaW.SmoothWheelZoom, ZoomFactor = GaW.ZoomFactor,
-            LowLatency = _lowLatency, Gpu = fXT, Theme = ThemeSetting,
+            LowLatency = _lowLatency, Gpu = _gpuName, Theme = ThemeSetting,
             LineTypeTextLimit = _lineTypeTextLimit, CommandLineDocked = IsCommandLineDocked,
             CommandLineOpacity = CommandLineOpacity, CliPromptLines = CliPromptLines,
             SelectionPreview = GaW.SelectionPreview, UcsIcon = GaW.UcsIcon,
@@ -135,7 +135,7 @@ public partial class MainWindow : Window, ICadHost
         GaW.ZoomFactor = Math.Clamp(d.ZoomFactor, 3, 100);
         // A blank GPU name is stored as "auto", so the comparison in ApplyGraphics always has a
         // value to check.
-        _lowLatency = d.LowLatency; fXT = string.IsNullOrWhiteSpace(d.Gpu) ? "auto" : d.Gpu;
+        _lowLatency = d.LowLatency; _gpuName = string.IsNullOrWhiteSpace(d.Gpu) ? "auto" : d.Gpu;
         GaW.ViewTransitions = Math.Clamp(d.VtEnable, 0, 7);
         GaW.ViewTransitionMs = Math.Clamp(d.VtDuration, 0, 5000);
         LineTypeTextLimit = Math.Clamp(d.LineTypeTextLimit, 0, 10_000_000);
