@@ -298,7 +298,7 @@ public partial class MainWindow : Window, ICadHost
 
     public IReadOnlyList<string> VariableSuggestions => fWP;
 
-    public IReadOnlyList<string> BlockSuggestions => fWp;
+    public IReadOnlyList<string> BlockSuggestions => _blockSuggestions;
 
     internal ContextMenu? AutoCompleteSubmenu
     {
@@ -361,7 +361,7 @@ public partial class MainWindow : Window, ICadHost
                     .Order(StringComparer.Ordinal)
                     .ToList()
                 : new List<string>();
-        fWp = QueryIs("INSERT")
+        _blockSuggestions = QueryIs("INSERT")
             && this._document is { } sessionBlocks
                 ? NameChoices(sessionBlocks.Blocks.Select(block => block.Name))
                 : new List<string>();
@@ -430,7 +430,7 @@ public partial class MainWindow : Window, ICadHost
             GBg.IsVisible = false;
             return;
         }
-        GBg.IsVisible = _commandSuggestions.Count + fWP.Count + fWp.Count + fWQ.Count + fWq.Count > 0;
+        GBg.IsVisible = _commandSuggestions.Count + fWP.Count + _blockSuggestions.Count + fWQ.Count + fWq.Count > 0;
         for (var i = 0; i < _commandSuggestions.Count; i++)
         {
             GBI.Children.Add(CreateSuggestionRow(_commandSuggestions[i], i));
@@ -439,9 +439,9 @@ public partial class MainWindow : Window, ICadHost
         {
             GBH.Children.Add(CreateChoiceGroup("", "", "", fWP, name => name));
         }
-        if (fWp.Count > 0)
+        if (_blockSuggestions.Count > 0)
         {
-            GBH.Children.Add(CreateChoiceGroup("", "", "", fWp, name => name));
+            GBH.Children.Add(CreateChoiceGroup("", "", "", _blockSuggestions, name => name));
         }
         if (fWQ.Count > 0)
         {

@@ -154,7 +154,7 @@ public partial class MainWindow
     int fWh;
     List<CommandSuggestion> _commandSuggestions = [];
     bool fWo;
-    List<string> fWp = [];
+    List<string> _blockSuggestions = [];
     List<string> fWq = [];
     string fWr = "";
     static byte fWs;
