@@ -296,7 +296,7 @@ public partial class MainWindow : Window, ICadHost
         return previous[n];
     }
 
-    public IReadOnlyList<string> VariableSuggestions => fWP;
+    public IReadOnlyList<string> VariableSuggestions => _variableSuggestions;
 
     public IReadOnlyList<string> BlockSuggestions => _blockSuggestions;
 
@@ -354,7 +354,7 @@ public partial class MainWindow : Window, ICadHost
 
         // The separate variable list is built only while commands are also listed. Otherwise the
         // variables were already added to _commandSuggestions above.
-        fWP = suggestCommands && _options.InputSearchSysVars
+        _variableSuggestions = suggestCommands && _options.InputSearchSysVars
             && _options.InputSearchSeparateSysVars && commandSuggestions.Count > 0
                 ? Variables.All.Select(variable => variable.Name)
                     .Where(MatchesQuery)
@@ -430,14 +430,14 @@ public partial class MainWindow : Window, ICadHost
             GBg.IsVisible = false;
             return;
         }
-        GBg.IsVisible = _commandSuggestions.Count + fWP.Count + _blockSuggestions.Count + fWQ.Count + fWq.Count > 0;
+        GBg.IsVisible = _commandSuggestions.Count + _variableSuggestions.Count + _blockSuggestions.Count + fWQ.Count + fWq.Count > 0;
         for (var i = 0; i < _commandSuggestions.Count; i++)
         {
             GBI.Children.Add(CreateSuggestionRow(_commandSuggestions[i], i));
         }
-        if (fWP.Count > 0)
+        if (_variableSuggestions.Count > 0)
         {
-            GBH.Children.Add(CreateChoiceGroup("", "", "", fWP, name => name));
+            GBH.Children.Add(CreateChoiceGroup("", "", "", _variableSuggestions, name => name));
         }
         if (_blockSuggestions.Count > 0)
         {

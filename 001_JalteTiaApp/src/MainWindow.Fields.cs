@@ -144,7 +144,7 @@ public partial class MainWindow
     string? fWG;
     int _selectedSuggestion;
     bool fWL;
-    List<string> fWP = [];
+    List<string> _variableSuggestions = [];
     List<string> fWQ = [];
     Avalonia.Controls.ContextMenu? fWR;
     double fWT;
