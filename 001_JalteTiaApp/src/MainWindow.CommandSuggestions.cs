@@ -365,7 +365,7 @@ public partial class MainWindow : Window, ICadHost
             && this._document is { } sessionBlocks
                 ? NameChoices(sessionBlocks.Blocks.Select(block => block.Name))
                 : new List<string>();
-        fWQ = QueryIs("LAYER")
+        _layerSuggestions = QueryIs("LAYER")
             && this._document is { } sessionLayers
                 ? NameChoices(sessionLayers.Layers.Select(layer => layer.Name))
                 : new List<string>();
@@ -430,7 +430,7 @@ public partial class MainWindow : Window, ICadHost
             GBg.IsVisible = false;
             return;
         }
-        GBg.IsVisible = _commandSuggestions.Count + _variableSuggestions.Count + _blockSuggestions.Count + fWQ.Count + fWq.Count > 0;
+        GBg.IsVisible = _commandSuggestions.Count + _variableSuggestions.Count + _blockSuggestions.Count + _layerSuggestions.Count + fWq.Count > 0;
         for (var i = 0; i < _commandSuggestions.Count; i++)
         {
             GBI.Children.Add(CreateSuggestionRow(_commandSuggestions[i], i));
@@ -443,9 +443,9 @@ public partial class MainWindow : Window, ICadHost
         {
             GBH.Children.Add(CreateChoiceGroup("", "", "", _blockSuggestions, name => name));
         }
-        if (fWQ.Count > 0)
+        if (_layerSuggestions.Count > 0)
         {
-            GBH.Children.Add(CreateChoiceGroup("", "", "", fWQ, name => name));
+            GBH.Children.Add(CreateChoiceGroup("", "", "", _layerSuggestions, name => name));
         }
         if (fWq.Count > 0)
         {

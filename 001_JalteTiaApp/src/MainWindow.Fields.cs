@@ -145,7 +145,7 @@ public partial class MainWindow
     int _selectedSuggestion;
     bool fWL;
     List<string> _variableSuggestions = [];
-    List<string> fWQ = [];
+    List<string> _layerSuggestions = [];
     Avalonia.Controls.ContextMenu? fWR;
     double fWT;
     JalteTia.App.DivisionSession _divisionSession;
