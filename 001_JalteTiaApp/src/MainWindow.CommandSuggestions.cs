@@ -369,7 +369,7 @@ public partial class MainWindow : Window, ICadHost
             && this._document is { } sessionLayers
                 ? NameChoices(sessionLayers.Layers.Select(layer => layer.Name))
                 : new List<string>();
-        fWq = QueryIs("STYLE")
+        _styleSuggestions = QueryIs("STYLE")
             && this._document is { } sessionStyles
                 ? NameChoices(sessionStyles.TextStyles.Select(style => style.Name))
                 : new List<string>();
@@ -430,7 +430,7 @@ public partial class MainWindow : Window, ICadHost
             GBg.IsVisible = false;
             return;
         }
-        GBg.IsVisible = _commandSuggestions.Count + _variableSuggestions.Count + _blockSuggestions.Count + _layerSuggestions.Count + fWq.Count > 0;
+        GBg.IsVisible = _commandSuggestions.Count + _variableSuggestions.Count + _blockSuggestions.Count + _layerSuggestions.Count + _styleSuggestions.Count > 0;
         for (var i = 0; i < _commandSuggestions.Count; i++)
         {
             GBI.Children.Add(CreateSuggestionRow(_commandSuggestions[i], i));
@@ -447,9 +447,9 @@ public partial class MainWindow : Window, ICadHost
         {
             GBH.Children.Add(CreateChoiceGroup("", "", "", _layerSuggestions, name => name));
         }
-        if (fWq.Count > 0)
+        if (_styleSuggestions.Count > 0)
         {
-            GBH.Children.Add(CreateChoiceGroup("", "", "", fWq, name => name));
+            GBH.Children.Add(CreateChoiceGroup("", "", "", _styleSuggestions, name => name));
         }
         // The index is checked against the rows that were built, not against _commandSuggestions.
         if (_selectedSuggestion >= 0 && _selectedSuggestion < GBI.Children.Count)

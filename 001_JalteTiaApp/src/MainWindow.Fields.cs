@@ -155,7 +155,7 @@ public partial class MainWindow
     List<CommandSuggestion> _commandSuggestions = [];
     bool fWo;
     List<string> _blockSuggestions = [];
-    List<string> fWq = [];
+    List<string> _styleSuggestions = [];
     string fWr = "";
     static byte fWs;
     bool fWx;
