@@ -65,7 +65,7 @@ public partial class MainWindow
 
     private void OnDivisionRefitTick(object? sender, EventArgs e)
     {
-        fWY!.Stop();
+        _divisionRefitTimer!.Stop();
         _ = ResolveDivisionAsync();
     }
 

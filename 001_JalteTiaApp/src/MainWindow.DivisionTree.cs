@@ -273,9 +273,9 @@ public partial class MainWindow
     {
         // The timer is created once and then reused. Stop followed by Start restarts the 200 ms
         // countdown, so a burst of changes leads to a single refit after the last one.
-        fWY ??= new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, OnDivisionRefitTick);
-        fWY.Stop();
-        fWY.Start();
+        _divisionRefitTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, OnDivisionRefitTick);
+        _divisionRefitTimer.Stop();
+        _divisionRefitTimer.Start();
     }
 
     /// <summary>

@@ -149,7 +149,7 @@ public partial class MainWindow
     Avalonia.Controls.ContextMenu? fWR;
     double fWT;
     JalteTia.App.DivisionSession _divisionSession;
-    DispatcherTimer? fWY;
+    DispatcherTimer? _divisionRefitTimer;
     int _lineTypeTextLimit;
     int fWh;
     List<CommandSuggestion> _commandSuggestions = [];

@@ -524,7 +524,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         _aiAutosaveTimer?.Stop();
         _gripMenuCloseTimer.Stop();
         _divisionDragTimer?.Stop();
-        fWY?.Stop();
+        _divisionRefitTimer?.Stop();
         // Each stored cleanup puts back its hook's fallback. The dictionary is cleared afterwards
         // so a second call does nothing.
         foreach (var off in fyB.Values)
