@@ -92,7 +92,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return; // only the primary button starts a drag
         }
-        fVt = true;
+        _assistantSplitterDragging = true;
         fVs = e.GetPosition(this).X;
         fVT = Gan.Width;
         e.Pointer.Capture(GaO);
@@ -100,7 +100,7 @@ public partial class MainWindow : Window, ICadHost
     }
     void A(object? sender, PointerEventArgs e)
     {
-        if (fVt)
+        if (_assistantSplitterDragging)
         {
             // The pointer's X is subtracted from the start X because the panel sits on the right:
             // dragging left by 40 widens a 480 panel to 520.
@@ -111,11 +111,11 @@ public partial class MainWindow : Window, ICadHost
     {
         // Capture loss can arrive after release has already ended the drag, so a second call does
         // nothing.
-        if (!fVt)
+        if (!_assistantSplitterDragging)
         {
             return;
         }
-        fVt = false;
+        _assistantSplitterDragging = false;
         pointer.Capture(null);
         // The final width is persisted only on release, not on every move.
         A(Gan.Width);

@@ -129,7 +129,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnAssistantSplitterCaptureLost(object? sender, PointerCaptureLostEventArgs e)
     {
-        fVt = false;
+        _assistantSplitterDragging = false;
     }
 
     private void OnWindowSizeChanged(object? sender, SizeChangedEventArgs e)

@@ -134,7 +134,7 @@ public partial class MainWindow
     AssistantFiles fVq;
     bool fVr;
     double fVs;
-    bool fVt;
+    bool _assistantSplitterDragging;
     IReadOnlyList<Entity> fVu;
     JalteTiaSettings _settings = JalteTiaSettings.Load();
     List<string> _commandHistory = [];
