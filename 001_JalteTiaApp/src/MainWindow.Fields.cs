@@ -133,7 +133,7 @@ public partial class MainWindow
     static Func<string, JalteTia.App.Services.Voice.ISpeechTranscriber> fVp = modelPath => new JalteTia.App.Services.Voice.WhisperTranscriber(modelPath);
     AssistantFiles fVq;
     bool fVr;
-    double fVs;
+    double _assistantSplitterStartX;
     bool _assistantSplitterDragging;
     IReadOnlyList<Entity> fVu;
     JalteTiaSettings _settings = JalteTiaSettings.Load();
