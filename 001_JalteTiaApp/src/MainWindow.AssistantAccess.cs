@@ -94,7 +94,7 @@ public partial class MainWindow : Window, ICadHost
         }
         _assistantSplitterDragging = true;
         _assistantSplitterStartX = e.GetPosition(this).X;
-        fVT = Gan.Width;
+        _assistantSplitterStartWidth = Gan.Width;
         e.Pointer.Capture(GaO);
         e.Handled = true;
     }
@@ -104,7 +104,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // The pointer's X is subtracted from the start X because the panel sits on the right:
             // dragging left by 40 widens a 480 panel to 520.
-            Gan.Width = ClampAssistantWidth(fVT + (_assistantSplitterStartX - e.GetPosition(this).X), WindowWidthForLayout);
+            Gan.Width = ClampAssistantWidth(_assistantSplitterStartWidth + (_assistantSplitterStartX - e.GetPosition(this).X), WindowWidthForLayout);
         }
     }
     void A(IPointer pointer)

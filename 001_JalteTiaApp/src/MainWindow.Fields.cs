@@ -122,7 +122,7 @@ public partial class MainWindow
     static string fVQ = JalteTia.App.Services.Voice.SpeechModels.DefaultFolder;
     Avalonia.Controls.Window _assistantFloatingWindow;
     double? fVS;
-    double fVT;
+    double _assistantSplitterStartWidth;
     CommandProcessor _processor;
     SkiaTextEngine _textEngine;
     List<string> _inputHistory = [];
