@@ -79,7 +79,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // A width set here replaces any widened state, so the remembered width is dropped and a
         // later O() widens again rather than restoring.
-        fVS = null;
+        _assistantWidthBeforeMaximize = null;
         JalteTia.App.Controls.AssistantPanel? panel = _assistantChat;
         if (panel is not null) panel.IsMaximized = false;
         Gan.Width = ClampAssistantWidth(width, WindowWidthForLayout);
@@ -130,14 +130,14 @@ public partial class MainWindow : Window, ICadHost
         }
         // A remembered width means the panel is currently widened, so this press restores it.
         // Clamping applies because the window may have shrunk since then.
-        if (fVS is { } remembered)
+        if (_assistantWidthBeforeMaximize is { } remembered)
         {
-            fVS = null;
+            _assistantWidthBeforeMaximize = null;
             Gan.Width = ClampAssistantWidth(remembered, WindowWidthForLayout);
         }
         else
         {
-            fVS = Gan.Width;
+            _assistantWidthBeforeMaximize = Gan.Width;
             var sideWidth = GaS.IsVisible ? GaS.Bounds.Width : 0;
             // The 120 is kept back for the drawing near the command line, along with GaS's width
             // when it is visible. For example, 1600 - 300 - 120 gives 1180, and the result is

@@ -121,7 +121,7 @@ public partial class MainWindow
     static Func<JalteTia.App.Services.Voice.IAudioSource> fVP = () => new JalteTia.App.Services.Voice.MicrophoneCapture();
     static string fVQ = JalteTia.App.Services.Voice.SpeechModels.DefaultFolder;
     Avalonia.Controls.Window _assistantFloatingWindow;
-    double? fVS;
+    double? _assistantWidthBeforeMaximize;
     double _assistantSplitterStartWidth;
     CommandProcessor _processor;
     SkiaTextEngine _textEngine;

@@ -103,7 +103,7 @@ public partial class MainWindow
     public Func<CardStyleWindow, Task<bool>>? CardStyleDialog { get; set; }
 
     /// <summary>The assistant panel is widened over the window (its width before is remembered).</summary>
-    private bool IsAssistantMaximized => fVS is not null;
+    private bool IsAssistantMaximized => _assistantWidthBeforeMaximize is not null;
 
     /// <summary>Colour index of the geo preview outlines (3 = green, apart from the red point markers).</summary>
     private const int GeoOutlineColorIndex = 3;
