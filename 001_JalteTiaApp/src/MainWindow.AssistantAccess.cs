@@ -206,9 +206,9 @@ public partial class MainWindow : Window, ICadHost
             }
             finally
             {
-                // fVr is true only while p() is closing the window. B then sets visibility itself,
+                // _closingAssistantWindow is true only while p() is closing the window. B then sets visibility itself,
                 // so the handler must not re-show the docked panel a second time.
-                if (!fVr) B(true);
+                if (!_closingAssistantWindow) B(true);
             }
         };
         _assistantFloatingWindow = floating;
@@ -226,8 +226,8 @@ public partial class MainWindow : Window, ICadHost
         if (floating is null) return;
         // The flag is reset in finally so that a throwing Close cannot leave the Closed handler
         // suppressing the re-dock for good.
-        fVr = true;
-        try { floating.Close(); } finally { fVr = false; }
+        _closingAssistantWindow = true;
+        try { floating.Close(); } finally { _closingAssistantWindow = false; }
     }
     void A(JalteTia.App.Controls.AssistantPanel panel)
     {

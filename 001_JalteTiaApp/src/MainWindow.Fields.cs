@@ -132,7 +132,7 @@ public partial class MainWindow
     JalteTia.Geo.Areas.AreaClient? fVi;
     static Func<string, JalteTia.App.Services.Voice.ISpeechTranscriber> fVp = modelPath => new JalteTia.App.Services.Voice.WhisperTranscriber(modelPath);
     AssistantFiles fVq;
-    bool fVr;
+    bool _closingAssistantWindow;
     double _assistantSplitterStartX;
     bool _assistantSplitterDragging;
     IReadOnlyList<Entity> fVu;
