@@ -429,7 +429,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // The select-similar and match-properties settings are kept so the next session for a
             // new document starts with them.
-            fxq = session.SelectSimilarMode;
+            _selectSimilarMode = session.SelectSimilarMode;
             fxR = session.MatchProperties;
         }
         _document = null;
@@ -468,7 +468,7 @@ public partial class MainWindow : Window, ICadHost
             HatchPatterns = HatchPatterns,
             LineTypes = LineTypes,
             Spelling = Spelling,
-            SelectSimilarMode = fxq,
+            SelectSimilarMode = _selectSimilarMode,
             MatchProperties = fxR,
             AnnotationHeights = AnnotationHeights.From(_options.AnnotationHeights)
         };

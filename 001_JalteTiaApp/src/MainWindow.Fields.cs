@@ -276,7 +276,7 @@ public partial class MainWindow
     bool fxc;
     string _runningCommand;
     Avalonia.Controls.ContextMenu fxp;
-    int fxq;
+    int _selectSimilarMode;
     Avalonia.Controls.ContextMenu fxr = new();
     Func<string, string, System.Collections.Generic.IReadOnlyList<string>, System.Threading.Tasks.Task<string?>>? fxu;
     JalteTia.Rendering.Plotting.PlotStyleLibrary fxv;

@@ -50,14 +50,14 @@ public partial class MainWindow : Window, ICadHost
     private void PutUcsIcon(int value) => SetUcsIcon(value);
 
     /// <summary>ICadHost — the select-similar mode (the editor's, else the remembered one).</summary>
-    private int GetSelectSimilarMode() => _editor?.SelectSimilarMode ?? fxq;
+    private int GetSelectSimilarMode() => _editor?.SelectSimilarMode ?? _selectSimilarMode;
 
     /// <summary>ICadHost — set the select-similar mode now and for the next document.</summary>
     private void PutSelectSimilarMode(int value)
     {
         // Stored before the session check so a value set while no editor is open still applies
         // when the next document's editor is created.
-        fxq = value;
+        _selectSimilarMode = value;
         if (_editor is { } session) session.SelectSimilarMode = value;
     }
 
