@@ -403,7 +403,7 @@ public partial class MainWindow : Window, ICadHost
         if (phase == DivisionDragPhase.Move && batch)
         {
             // Recalculo lento: adia o movimento para o temporizador.
-            this.fwb = (handle, point);
+            this._pendingDivisionDrag = (handle, point);
             this._divisionDragTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(60d), DispatcherPriority.Input, OnDragTimerTick);
             this._divisionDragTimer.Stop();
             this._divisionDragTimer.Start();
@@ -411,7 +411,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // A direct move or the end of a drag drops any pending delayed move so it cannot replay an
         // older point afterwards.
-        this.fwb = null;
+        this._pendingDivisionDrag = null;
         this.DragHandleTo(point, phase == DivisionDragPhase.End);
         if (phase == DivisionDragPhase.End)
         {

@@ -396,9 +396,9 @@ public partial class MainWindow : Window, ICadHost
     private void OnDragTimerTick(object? sender, EventArgs e)
     {
         _divisionDragTimer.Stop();
-        if (fwb is { } b && _divisionSession?.Dragging is not null)
+        if (_pendingDivisionDrag is { } b && _divisionSession?.Dragging is not null)
         {
-            fwb = null;
+            _pendingDivisionDrag = null;
             MoveDivisionDrag(b.Item2, false);
         }
     }

@@ -369,6 +369,6 @@ public partial class MainWindow
     Func<CadastroTechniciansWindow, Task> fvv;
     Func<string?> fvw;
     int fwa;
-    (int handle, JalteTia.Core.Geometry.Vector3d point)? fwb;
+    (int handle, JalteTia.Core.Geometry.Vector3d point)? _pendingDivisionDrag;
     System.Runtime.CompilerServices.ConditionalWeakTable<Layout, LayoutVisit> _layoutVisits = new();
 }
