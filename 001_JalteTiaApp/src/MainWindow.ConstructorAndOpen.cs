@@ -55,9 +55,9 @@ public partial class MainWindow : Window, ICadHost
 
         // The registry and system variables are created before CommandProcessor, which receives
         // this window as its host.
-        fvf = BuiltInCommands.CreateRegistry();
-        fvf.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(false, GetGeoLatLongFormat), []));   // mark a picked point's lat/long
-        fvf.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(true, GetGeoLatLongFormat), []));    // mark a typed lat/long
+        _commandRegistry = BuiltInCommands.CreateRegistry();
+        _commandRegistry.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(false, GetGeoLatLongFormat), []));   // mark a picked point's lat/long
+        _commandRegistry.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(true, GetGeoLatLongFormat), []));    // mark a typed lat/long
         fvF = CreateSystemVariables();                    // system variables: defaults + user registrations
         _processor = new CommandProcessor(this);
         _processor.PromptChanged += FVW_PromptChanged;
@@ -169,7 +169,7 @@ public partial class MainWindow : Window, ICadHost
     internal CommandDefaults Defaults => _defaults;
     public EditorSession Editor => _editor;
     public SystemVariables Variables => fvF;
-    public CommandRegistry Commands => fvf;
+    public CommandRegistry Commands => _commandRegistry;
 
     public void WriteLine(string text)
     {

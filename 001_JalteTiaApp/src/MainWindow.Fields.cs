@@ -235,7 +235,7 @@ public partial class MainWindow
     static bool fvR;
     Document _document;
     CommandDefaults _defaults = new();
-    CommandRegistry fvf;
+    CommandRegistry _commandRegistry;
     List<Action>? _deferredActions;
     bool fvj;
     Avalonia.Controls.ComboBox? fvk;
