@@ -213,7 +213,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Border BuildBlockEditorBar()
     {
-        this.fvO = new TextBlock
+        this._blockEditorTitle = new TextBlock
         {
             Name = Strings.Block_Name,
             VerticalAlignment = VerticalAlignment.Center,
@@ -233,7 +233,7 @@ public partial class MainWindow : Window, ICadHost
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 8, 0, 0),
             IsVisible = false,
-            Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { this.fvO, closeButton, saveButton } },
+            Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { this._blockEditorTitle, closeButton, saveButton } },
         };
     }
 
@@ -293,9 +293,9 @@ public partial class MainWindow : Window, ICadHost
         // document has no block open.
         BlockEditorState? state = this._document is not null ? BlockEditor.StateOf(this._document) : null;
         this.BlockEditorBar.IsVisible = state is not null;
-        if (this.fvO is not null)
+        if (this._blockEditorTitle is not null)
         {
-            this.fvO.Text = state is null ? string.Empty : Strings.Block_EditingPrefix + state.Name;
+            this._blockEditorTitle.Text = state is null ? string.Empty : Strings.Block_EditingPrefix + state.Name;
         }
 
         // Entering or leaving a block changes the colour context, so colours are rechecked after

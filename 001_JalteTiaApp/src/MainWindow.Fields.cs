@@ -350,7 +350,7 @@ public partial class MainWindow
     Window? _assistantWindow;
     Func<Task<string>> fWZ;
     bool? fWz;
-    TextBlock fvO;
+    TextBlock _blockEditorTitle;
     Func<IReadOnlyList<BlockEditItem>, string, Window> fvP;
     Action<BusyWindow>? fvQ;
     Func<bool, string> fvT;
