@@ -487,7 +487,7 @@ public partial class MainWindow : Window, ICadHost
         UpdateNotPreservedBadge(); // sync menu, ruler and messages
         // The precision is held to 0–8 digits. For example, a stored value of 12 is used as 8, and
         // -1 is used as 0.
-        fvA = Math.Clamp(doc.Settings.LinearUnitPrecision, 0, 8);
+        _linearUnitPrecision = Math.Clamp(doc.Settings.LinearUnitPrecision, 0, 8);
         AttachDocumentEvents(doc);
         UpdateGeoSystemButton();
         RefreshUrbanTab();

@@ -760,7 +760,7 @@ public partial class MainWindow
     private void OnDocumentUnitsChanged(object? sender, EventArgs e)
     {
         if (!ReferenceEquals(sender, _document) || _document is not { } document) return;
-        fvA = Math.Clamp(document.Settings.LinearUnitPrecision, 0, 8);
+        _linearUnitPrecision = Math.Clamp(document.Settings.LinearUnitPrecision, 0, 8);
         GaW.InvalidateOverlay();
     }
 

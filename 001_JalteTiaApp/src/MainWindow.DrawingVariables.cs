@@ -196,14 +196,14 @@ public partial class MainWindow : Window, ICadHost
 
     private int GetGridSize()
     {
-        return fvA;
+        return _linearUnitPrecision;
     }
 
     private void SetGridSize(int value)
     {
         // The local copy is updated even with no document open, so the grid size survives until a
         // drawing exists.
-        fvA = value;
+        _linearUnitPrecision = value;
         SetDrawingSetting(settings => settings.GridSize, (settings, setting) => settings.GridSize = setting, value);
     }
 

@@ -221,7 +221,7 @@ public partial class MainWindow
     IReadOnlyList<string>? fZw;
     JalteTia.Core.Entities.Entity _textEditTarget;
     double formatComboWidth;
-    int fvA;
+    int _linearUnitPrecision;
     EditorSession _editor;
     bool fvD;
     int fvE;
