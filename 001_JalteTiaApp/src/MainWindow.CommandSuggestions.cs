@@ -507,12 +507,12 @@ public partial class MainWindow : Window, ICadHost
         }
         GBc.IsVisible = GBD.Children.Count > 0;
         // The cursor is mapped into the popup's parent, so the margin below is in that parent's
-        // coordinates. fZo is used when there is no pointer position.
+        // coordinates. _lastPointerPosition is used when there is no pointer position.
         Visual dynamicParent = GBB.GetVisualParent() ?? Gav;
         var cursor = GaW.CursorPosition is { } position
             && GaW.TranslatePoint(position, dynamicParent) is { } translated
                 ? translated
-                : fZo;
+                : _lastPointerPosition;
         var bounds = dynamicParent.Bounds;
         // The clamp keeps the popup inside its parent. The bottom limit reserves 60 plus 22 for
         // each row, up to seven rows. With 3 rows, for example, the top is at most height minus

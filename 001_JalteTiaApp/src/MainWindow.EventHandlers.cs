@@ -467,12 +467,12 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnOverlayPointerMoved(object sender, PointerEventArgs e)
     {
-        fZo = e.GetPosition(Gav);
+        _lastPointerPosition = e.GetPosition(Gav);
     }
 
     private void OnOverlayPointerPressed(object sender, PointerPressedEventArgs e)
     {
-        fZo = e.GetPosition(Gav);
+        _lastPointerPosition = e.GetPosition(Gav);
     }
 
     private void OnShowModelClick(object sender, RoutedEventArgs e)

@@ -216,7 +216,7 @@ public partial class MainWindow
     string[] fZi = ["nearbyAndRecentFiles", "Name", "Activity"];
     int fZk;
     int fZl;
-    Avalonia.Point fZo;
+    Avalonia.Point _lastPointerPosition;
     static byte fZq;
     IReadOnlyList<string>? fZw;
     JalteTia.Core.Entities.Entity _textEditTarget;
