@@ -215,7 +215,7 @@ public partial class MainWindow
     JalteTia.App.Dialogs.CrashDialog fZh;
     string[] fZi = ["nearbyAndRecentFiles", "Name", "Activity"];
     int fZk;
-    int fZl;
+    int _annoMonitor;
     Avalonia.Point _lastPointerPosition;
     static byte fZq;
     IReadOnlyList<string>? fZw;

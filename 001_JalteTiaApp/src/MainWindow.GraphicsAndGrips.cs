@@ -87,7 +87,7 @@ public partial class MainWindow : Window, ICadHost
             HatchQuickPreviewTimeout = _defaults.HatchQuickPreviewTimeout,
             QpMode = fZk,
             AnnoAutoScale = fZL,
-            AnnoMonitor = fZl,
+            AnnoMonitor = _annoMonitor,
         };
         try
         {
@@ -146,7 +146,7 @@ public partial class MainWindow : Window, ICadHost
         _defaults.HatchQuickPreviewTimeout = Math.Clamp(d.HatchQuickPreviewTimeout, 1, 300);
         fZk = ClampOrDefault(d.QpMode, 2, -1);
         fZL = ClampOrDefault(d.AnnoAutoScale, 4, -4);
-        fZl = ClampOrDefault(d.AnnoMonitor, 2, -2);
+        _annoMonitor = ClampOrDefault(d.AnnoMonitor, 2, -2);
     }
 
     /// <summary>Převede textový režim z nastavení na volbu rendereru; neznámý → automaticky.</summary>

@@ -170,11 +170,11 @@ namespace JalteTia.App
         /// RefreshStatusBarToggles() and PersistDisplay(); the getter returns the stored value.
         /// </summary>
         private void SetLineWeightStep(int value) { fZL = Math.Clamp(value, -4, 4); RefreshStatusBarToggles(); PersistDisplay(); }
-        private int GetFontSizeStep() => fZl;
+        private int GetFontSizeStep() => _annoMonitor;
         /// <summary>
         /// The font-size step goes through A(value, 2, -2) before RefreshStatusBarToggles() and PersistDisplay() run.
         /// </summary>
-        private void SetFontSizeStep(int value) { fZl = Math.Clamp(value, -2, 2); RefreshStatusBarToggles(); PersistDisplay(); }
+        private void SetFontSizeStep(int value) { _annoMonitor = Math.Clamp(value, -2, 2); RefreshStatusBarToggles(); PersistDisplay(); }
         private int GetZoomStep() => fZk;
         /// <summary>
         /// The zoom step goes through A(value, 2, -1), so its bounds are not symmetric like the
