@@ -214,7 +214,7 @@ public partial class MainWindow
     Func<JalteTia.App.Dialogs.RecoveryItem, System.Threading.Tasks.Task<string>> fZg;
     JalteTia.App.Dialogs.CrashDialog fZh;
     string[] fZi = ["nearbyAndRecentFiles", "Name", "Activity"];
-    int fZk;
+    int _qpMode;
     int _annoMonitor;
     Avalonia.Point _lastPointerPosition;
     static byte fZq;

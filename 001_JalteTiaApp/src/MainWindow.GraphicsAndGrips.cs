@@ -85,7 +85,7 @@ public partial class MainWindow : Window, ICadHost
             SelectionPreview = GaW.SelectionPreview, UcsIcon = GaW.UcsIcon,
             HatchQuickPreview = _defaults.HatchQuickPreview,
             HatchQuickPreviewTimeout = _defaults.HatchQuickPreviewTimeout,
-            QpMode = fZk,
+            QpMode = _qpMode,
             AnnoAutoScale = fZL,
             AnnoMonitor = _annoMonitor,
         };
@@ -144,7 +144,7 @@ public partial class MainWindow : Window, ICadHost
         _defaults.HatchQuickPreview = d.HatchQuickPreview;
         // The quick preview timeout is kept between 1 and 300. A stored 0 becomes 1.
         _defaults.HatchQuickPreviewTimeout = Math.Clamp(d.HatchQuickPreviewTimeout, 1, 300);
-        fZk = ClampOrDefault(d.QpMode, 2, -1);
+        _qpMode = ClampOrDefault(d.QpMode, 2, -1);
         fZL = ClampOrDefault(d.AnnoAutoScale, 4, -4);
         _annoMonitor = ClampOrDefault(d.AnnoMonitor, 2, -2);
     }

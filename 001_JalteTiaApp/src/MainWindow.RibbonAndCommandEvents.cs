@@ -175,12 +175,12 @@ namespace JalteTia.App
         /// The font-size step goes through A(value, 2, -2) before RefreshStatusBarToggles() and PersistDisplay() run.
         /// </summary>
         private void SetFontSizeStep(int value) { _annoMonitor = Math.Clamp(value, -2, 2); RefreshStatusBarToggles(); PersistDisplay(); }
-        private int GetZoomStep() => fZk;
+        private int GetZoomStep() => _qpMode;
         /// <summary>
         /// The zoom step goes through A(value, 2, -1), so its bounds are not symmetric like the
         /// other steps. It also calls v(), which the line-weight and font-size setters do not.
         /// </summary>
-        private void SetZoomStep(int value) { fZk = Math.Clamp(value, -1, 2); RefreshStatusBarToggles(); PersistDisplay(); GaW.InvalidateScene(); }
+        private void SetZoomStep(int value) { _qpMode = Math.Clamp(value, -1, 2); RefreshStatusBarToggles(); PersistDisplay(); GaW.InvalidateScene(); }
         private string GetAnnotationScaleLabel() => AnnotationScaleLabel;
 
         private string TrySetAnnotationScale(string text) {
