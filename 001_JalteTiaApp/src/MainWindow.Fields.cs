@@ -206,7 +206,7 @@ public partial class MainWindow
     static bool fZG;
     JalteTia.App.Dialogs.RecoveryWindow fZH;
     bool fZI;
-    int fZL;
+    int _annoAutoScale;
     int fZM;
     bool fZU;
     JalteTia.App.Dialogs.SigefTablePanel _sigefTablePanel;

@@ -86,7 +86,7 @@ public partial class MainWindow : Window, ICadHost
             HatchQuickPreview = _defaults.HatchQuickPreview,
             HatchQuickPreviewTimeout = _defaults.HatchQuickPreviewTimeout,
             QpMode = _qpMode,
-            AnnoAutoScale = fZL,
+            AnnoAutoScale = _annoAutoScale,
             AnnoMonitor = _annoMonitor,
         };
         try
@@ -145,7 +145,7 @@ public partial class MainWindow : Window, ICadHost
         // The quick preview timeout is kept between 1 and 300. A stored 0 becomes 1.
         _defaults.HatchQuickPreviewTimeout = Math.Clamp(d.HatchQuickPreviewTimeout, 1, 300);
         _qpMode = ClampOrDefault(d.QpMode, 2, -1);
-        fZL = ClampOrDefault(d.AnnoAutoScale, 4, -4);
+        _annoAutoScale = ClampOrDefault(d.AnnoAutoScale, 4, -4);
         _annoMonitor = ClampOrDefault(d.AnnoMonitor, 2, -2);
     }
 

@@ -164,12 +164,12 @@ namespace JalteTia.App
         /// font-size and zoom setters, and only RefreshStatusBarToggles() runs afterwards.
         /// </summary>
         private void SetPrecisionStep(int value) { fZM = value; RefreshStatusBarToggles(); }
-        private int GetLineWeightStep() => fZL;
+        private int GetLineWeightStep() => _annoAutoScale;
         /// <summary>
         /// Clamps the requested step through A(value, 4, -4) before storing it, then refreshes with
         /// RefreshStatusBarToggles() and PersistDisplay(); the getter returns the stored value.
         /// </summary>
-        private void SetLineWeightStep(int value) { fZL = Math.Clamp(value, -4, 4); RefreshStatusBarToggles(); PersistDisplay(); }
+        private void SetLineWeightStep(int value) { _annoAutoScale = Math.Clamp(value, -4, 4); RefreshStatusBarToggles(); PersistDisplay(); }
         private int GetFontSizeStep() => _annoMonitor;
         /// <summary>
         /// The font-size step goes through A(value, 2, -2) before RefreshStatusBarToggles() and PersistDisplay() run.
