@@ -285,7 +285,7 @@ public partial class MainWindow : Window, ICadHost {
     // Built from the same text the crash report puts under the same label.
     GBp.Text = AppVersionText;
     // An unknown or missing stored mode gives index -1, clamped to the first entry.
-    GBU.SelectedIndex = Math.Max(0, Array.IndexOf(fZi, _settings.StartSort ?? "nearbyAndRecentFiles"));
+    GBU.SelectedIndex = Math.Max(0, Array.IndexOf(_startSortModes, _settings.StartSort ?? "nearbyAndRecentFiles"));
     GBS.IsEnabled = File.Exists(SampleDrawingPath);
     GBS.Click += OnStartOpenSampleClick;
     GBt.TextChanged += OnStartTextChanged;
@@ -345,7 +345,7 @@ public partial class MainWindow : Window, ICadHost {
   /// </summary>
   public IReadOnlyList<string> StartRecentFiles => [.. PinnedFiles, .. RecentFiles.Where(path => !IsPinned(path))];
 
-  public string StartSort => fZi.Contains(_settings.StartSort) ? _settings.StartSort : "nearbyAndRecentFiles";
+  public string StartSort => _startSortModes.Contains(_settings.StartSort) ? _settings.StartSort : "nearbyAndRecentFiles";
 
   public IReadOnlyList<string> VisibleRecentFiles {
     get {
@@ -373,7 +373,7 @@ public partial class MainWindow : Window, ICadHost {
     if (!fZI || GBU.SelectedIndex < 0) {
       return;
     }
-    string mode = fZi[GBU.SelectedIndex];
+    string mode = _startSortModes[GBU.SelectedIndex];
     if (mode != StartSort) {
       // The default mode is stored as null so it is left out of the saved settings.
       _settings.StartSort = mode == "nearbyAndRecentFiles" ? null : mode;
@@ -390,7 +390,7 @@ public partial class MainWindow : Window, ICadHost {
       InitializeStartScreen();
     }
     // An unknown mode falls back to the first entry, as at startup.
-    GBU.SelectedIndex = Math.Max(0, Array.IndexOf(fZi, mode));
+    GBU.SelectedIndex = Math.Max(0, Array.IndexOf(_startSortModes, mode));
   }
 
   private void SaveSetting(string name, object value) {

@@ -213,7 +213,7 @@ public partial class MainWindow
     bool fZd;
     Func<JalteTia.App.Dialogs.RecoveryItem, System.Threading.Tasks.Task<string>> fZg;
     JalteTia.App.Dialogs.CrashDialog fZh;
-    string[] fZi = ["nearbyAndRecentFiles", "Name", "Activity"];
+    string[] _startSortModes = ["nearbyAndRecentFiles", "Name", "Activity"];
     int _qpMode;
     int _annoMonitor;
     Avalonia.Point _lastPointerPosition;
