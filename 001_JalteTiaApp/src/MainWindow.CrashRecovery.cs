@@ -281,7 +281,7 @@ public partial class MainWindow : Window, ICadHost {
   private void InitializeStartScreen() {
     // Set first so the sort handler, fired by the SelectedIndex change below, is still ignored
     // until the screen is built.
-    fZI = true;
+    _startScreenBuilt = true;
     // Built from the same text the crash report puts under the same label.
     GBp.Text = AppVersionText;
     // An unknown or missing stored mode gives index -1, clamped to the first entry.
@@ -370,7 +370,7 @@ public partial class MainWindow : Window, ICadHost {
   private void OnStartSortChanged(object sender, SelectionChangedEventArgs e) {
     // Ignores the change raised while the start screen is still being set up, and a cleared
     // selection.
-    if (!fZI || GBU.SelectedIndex < 0) {
+    if (!_startScreenBuilt || GBU.SelectedIndex < 0) {
       return;
     }
     string mode = _startSortModes[GBU.SelectedIndex];
@@ -386,7 +386,7 @@ public partial class MainWindow : Window, ICadHost {
   /// Initializes start screen list from stored preference when the handler may not yet run.
   /// </summary>
   public void SetStartSort(string mode) {
-    if (!fZI) {
+    if (!_startScreenBuilt) {
       InitializeStartScreen();
     }
     // An unknown mode falls back to the first entry, as at startup.
@@ -421,7 +421,7 @@ public partial class MainWindow : Window, ICadHost {
   }
 
   private void RefreshRecentFiles() {
-    if (!fZI) {
+    if (!_startScreenBuilt) {
       InitializeStartScreen();
     }
     GBu.Children.Clear();

@@ -205,7 +205,7 @@ public partial class MainWindow
     List<string> _disabledServices = [];
     static bool fZG;
     JalteTia.App.Dialogs.RecoveryWindow fZH;
-    bool fZI;
+    bool _startScreenBuilt;
     int _annoAutoScale;
     int fZM;
     bool fZU;
