@@ -177,7 +177,7 @@ public partial class MainWindow : Window, ICadHost
         }
         // Clears the saved layer state so a later HoldMatrixLayer(false) does not undo the choice
         // just written to the drawing.
-        this.fWz = null;
+        this._matrixWasOn = null;
         WriteLine(shown ? cpk.iqh.Bay() : cpk.iqh.BaY());
         this._divisionPanel?.SetMatrixShown(GeoDivision.MatrixShown(document));
     }
@@ -193,13 +193,13 @@ public partial class MainWindow : Window, ICadHost
         {
             // ??= keeps the layer state from before the first forced show, so repeated calls with
             // visible=true do not overwrite it with the forced "on".
-            this.fWz ??= matri.IsOn;
+            this._matrixWasOn ??= matri.IsOn;
             matri.IsOn = true;
         }
-        else if (this.fWz is { } was)
+        else if (this._matrixWasOn is { } was)
         {
             matri.IsOn = was;
-            this.fWz = null;
+            this._matrixWasOn = null;
         }
         this._divisionPanel?.SetMatrixShown(matri.IsOn);
     }

@@ -349,7 +349,7 @@ public partial class MainWindow
     Func<int>? _assistantClientCount;
     Window? _assistantWindow;
     Func<Task<string>> fWZ;
-    bool? fWz;
+    bool? _matrixWasOn;
     TextBlock _blockEditorTitle;
     Func<IReadOnlyList<BlockEditItem>, string, Window> fvP;
     Action<BusyWindow>? fvQ;
