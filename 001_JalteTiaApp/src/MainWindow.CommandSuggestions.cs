@@ -307,7 +307,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>The raw text currently typed.</summary>
-    public string TypedCommandText => fWr;
+    public string TypedCommandText => _typedCommandText;
 
     /// <summary>Re-builds the dynamic suggestion lists for the current typed
     /// text: commands, system variables, blocks, layers and text styles.</summary>
@@ -316,8 +316,8 @@ public partial class MainWindow : Window, ICadHost
         var text = GBO.Text ?? string.Empty;
         // The text only gets longer when the user typed or pasted. Auto-append runs only then, so
         // Backspace can remove the completed part without it coming back.
-        var appended = text.Length > fWr.Length;
-        fWr = text;
+        var appended = text.Length > _typedCommandText.Length;
+        _typedCommandText = text;
         var active = !_processor.IsAwaitingInput && !_processor.IsCommandActive;
         var commandQuery = JalteTia.App.Commands.CommandRegistry.Normalize(text);
         var suggestCommands = active && commandQuery.Length > 0
@@ -397,7 +397,7 @@ public partial class MainWindow : Window, ICadHost
         {
             return;
         }
-        var typed = fWr;
+        var typed = _typedCommandText;
         var input = _commandSuggestions[_selectedSuggestion].Input;
         // If the suggestion does not extend the typed text, the field is reset to the plain typed
         // text. This clears an earlier selection that was appended.

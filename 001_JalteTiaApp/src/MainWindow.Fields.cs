@@ -156,7 +156,7 @@ public partial class MainWindow
     bool fWo;
     List<string> _blockSuggestions = [];
     List<string> _styleSuggestions = [];
-    string fWr = "";
+    string _typedCommandText = "";
     static byte fWs;
     bool fWx;
     bool fXD;
