@@ -140,7 +140,7 @@ public partial class MainWindow
     List<string> _commandHistory = [];
     int _inputHistoryIndex;
     AppEditorUi _editorUi;
-    string fWD;
+    string _hiddenToolsKey;
     string? fWG;
     int _selectedSuggestion;
     bool fWL;

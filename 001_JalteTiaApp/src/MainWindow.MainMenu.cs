@@ -253,9 +253,9 @@ public partial class MainWindow : Window, ICadHost
         Gam.Children.Clear();
         // Hidden tools are matched without case, so entries that differ only in case count as one.
         HashSet<string> hiddenTools = new(_options.HiddenTools, StringComparer.OrdinalIgnoreCase);
-        // fWD records the hidden set as sorted, '|'-joined text for the change check later. For
+        // _hiddenToolsKey records the hidden set as sorted, '|'-joined text for the change check later. For
         // example, ["b", "A", "a"] becomes the set {b, A}, which is stored as "A|b".
-        fWD = string.Join('|', hiddenTools.Order(StringComparer.OrdinalIgnoreCase));
+        _hiddenToolsKey = string.Join('|', hiddenTools.Order(StringComparer.OrdinalIgnoreCase));
 
         // 3.【工具包】
         foreach (var (name, editTools, drawTools) in RibbonToolGroups)
@@ -381,10 +381,10 @@ public partial class MainWindow : Window, ICadHost
 
     private void RefreshToolKitsIfChanged()
     {
-        // Builds the text with the same Distinct, order and separator as fWD. Equal sets then give
+        // Builds the text with the same Distinct, order and separator as _hiddenToolsKey. Equal sets then give
         // equal strings, and the kits are rebuilt only when the hidden set really changed.
         string current = string.Join('|', _options.HiddenTools.Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase));
-        if (!string.Equals(current, fWD, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(current, _hiddenToolsKey, StringComparison.OrdinalIgnoreCase))
         {
             BuildToolKits();
         }
