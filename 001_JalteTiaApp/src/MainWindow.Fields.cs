@@ -286,7 +286,7 @@ public partial class MainWindow
     Action<string>? fxz;
     string fyA;
     bool fyE;
-    Avalonia.Controls.ComboBox fyN;
+    Avalonia.Controls.ComboBox _ribbonLayerCombo;
     Dictionary<string, JalteTia.App.ViewModels.PropertyRow> _ribbonPropertyRows = [];
     Func<JalteTia.Core.Model.ProjectData, Avalonia.Controls.Window>? fyQ = project => new JalteTia.App.Dialogs.ProjectDataWindow(project);
     Func<System.Collections.Generic.IReadOnlyList<JalteTia.App.Dialogs.SheetThumbnail>, string, Avalonia.Controls.Window>? fyR;

@@ -374,7 +374,7 @@ public partial class MainWindow
     /// <summary>A layer picked in the combo goes to the selection, or, with none, becomes the current layer.</summary>
     private void OnLayerComboPicked()
     {
-        if (fyN.SelectedItem is not string name || _document is not { } doc) return;
+        if (_ribbonLayerCombo.SelectedItem is not string name || _document is not { } doc) return;
         if (GaW.Selection.Count > 0) ApplyPropertyPick(Property.Layer, name);
         else if (doc.Layers[name] is { } layer && doc.SetCurrentLayer(layer) is { } problem) WriteLine(problem);
     }

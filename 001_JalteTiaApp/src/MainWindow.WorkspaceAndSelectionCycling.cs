@@ -122,7 +122,7 @@ public partial class MainWindow : Window, ICadHost
         // Picks made while a refresh is under way are ignored, so only the user's own choices
         // reach the handler.
         combo.SelectionChanged += (_, _) => { if (!_refreshingRibbonCombos) OnLayerComboPicked(); };
-        fyN = combo;
+        _ribbonLayerCombo = combo;
         RefreshLayerCombo();
         return combo;
     }
@@ -130,7 +130,7 @@ public partial class MainWindow : Window, ICadHost
     // The layer list and the pick; the combo's own notices are silenced meanwhile.
     void RefreshLayerCombo()
     {
-        if (fyN == null) return;
+        if (_ribbonLayerCombo == null) return;
         var layers = _document?.Layers.Select(l => l.Name).ToList() ?? new List<string>();
         // Setting the items and the pick raises SelectionChanged; the flag keeps the combo's
         // handler from reading those as user picks.
@@ -139,10 +139,10 @@ public partial class MainWindow : Window, ICadHost
         {
             // The list is replaced only when the names differ, so a refresh with the same layers
             // keeps the combo's items in place.
-            if (fyN.ItemsSource is not List<string> current || !current.SequenceEqual(layers)) fyN.ItemsSource = layers;
+            if (_ribbonLayerCombo.ItemsSource is not List<string> current || !current.SequenceEqual(layers)) _ribbonLayerCombo.ItemsSource = layers;
             // With a selection, the combo shows the selection's layer; "varies" shows no pick
             // rather than a layer, and with nothing selected it shows the current layer.
-            fyN.SelectedItem = GaW.Selection.Count > 0 && _ribbonPropertyRows.TryGetValue("Layer", out PropertyRow? row)
+            _ribbonLayerCombo.SelectedItem = GaW.Selection.Count > 0 && _ribbonPropertyRows.TryGetValue("Layer", out PropertyRow? row)
                 ? (row.Value == Strings.Varies ? null : row.Value)
                 : _document?.CurrentLayer.Name;
         }
