@@ -39,7 +39,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // A save is skipped while a command is running, so a half-finished edit is never written.
         // A missed tick is not made up until the next one.
-        if (!fvD && !_processor.IsCommandActive)
+        if (!_saveInProgress && !_processor.IsCommandActive)
         {
             BackgroundWork.Run(Strings.Auto, AutoSaveAsync);
         }

@@ -84,7 +84,6 @@ public partial class MainWindow
     bool _quickUserMoved;
     bool _restartingForUpdate;
     bool _reurbRefreshPending;
-    bool _saveInProgress => fvD;   // the save sets fvD (SaveDocumentAsync)
     System.Runtime.GCLatencyMode _savedLatency;
     Avalonia.Controls.ContextMenu _savingMenu;
     List<Layout> _selectedLayouts = [];
@@ -223,7 +222,7 @@ public partial class MainWindow
     double formatComboWidth;
     int _linearUnitPrecision;
     EditorSession _editor;
-    bool fvD;
+    bool _saveInProgress;
     int fvE;
     SystemVariables fvF;
     static int fvG;

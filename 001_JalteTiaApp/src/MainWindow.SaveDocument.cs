@@ -81,7 +81,7 @@ public partial class MainWindow : Window, ICadHost
         // path; a new or same-path save reports zero items lost.
         int notPreserved = originalPath is not null && !SamePath(filePath, originalPath)
             ? CadFileWriter.NotPreserved(document).CountLostIn(format) : 0;
-        fvD = true;
+        _saveInProgress = true;
         GaI.Text = cpk.iqh.cKU() + Path.GetFileName(filePath) + cpk.iqh.anc();
         try
         {
@@ -134,7 +134,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // Runs on success and on CadSaveException alike, so the busy flag and status text are
             // always reset; other exceptions still reach the caller after this cleanup.
-            fvD = false;
+            _saveInProgress = false;
             GaI.Text = string.Empty;
         }
     }

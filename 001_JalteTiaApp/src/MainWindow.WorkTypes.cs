@@ -138,9 +138,9 @@ public partial class MainWindow : Window, ICadHost
 
     private async void CheckAutoSave()
     {
-        // Auto-save runs only once the due time has passed, fvD is false and no command is active,
+        // Auto-save runs only once the due time has passed, _saveInProgress is false and no command is active,
         // so it never starts in the middle of a command.
-        if (_nextAutoSaveUtc is { } due && DateTime.UtcNow >= due && !fvD && !_processor.IsCommandActive)
+        if (_nextAutoSaveUtc is { } due && DateTime.UtcNow >= due && !_saveInProgress && !_processor.IsCommandActive)
             await BackgroundWork.GuardAsync("auto-save", AutoSaveAsync);
     }
 
