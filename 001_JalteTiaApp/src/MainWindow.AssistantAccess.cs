@@ -30,7 +30,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     public static string DefaultAssistantFolder => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), cpk.iqh.BF());
-    internal IAssistantFiles AssistantFileAccess => fVq ??= new AssistantFiles(this);
+    internal IAssistantFiles AssistantFileAccess => _assistantFileAccess ??= new AssistantFiles(this);
     internal Window? AssistantFloatingWindow => _assistantFloatingWindow;
     internal double AssistantPanelWidth => Gan.Width;
     /// <summary>
@@ -51,18 +51,18 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     internal static Func<IAudioSource> DictationMicrophone
     {
-        get => fVP;
-        set => fVP = value;
+        get => _dictationMicrophone;
+        set => _dictationMicrophone = value;
     }
     internal static Func<string, ISpeechTranscriber> DictationTranscriber
     {
-        get => fVp;
-        set => fVp = value;
+        get => _dictationTranscriber;
+        set => _dictationTranscriber = value;
     }
     internal static string DictationFolder
     {
-        get => fVQ;
-        set => fVQ = value;
+        get => _dictationFolder;
+        set => _dictationFolder = value;
     }
 
     void n()
@@ -260,7 +260,7 @@ public partial class MainWindow : Window, ICadHost
         panel.GallebexBrowserRequested += OpenAssistantBrowser;
     }
     /// <summary>Entities the assistant has highlighted in the drawing.</summary>
-    internal IReadOnlyList<JalteTia.Core.Entities.Entity> AssistantHighlight => fVu;
+    internal IReadOnlyList<JalteTia.Core.Entities.Entity> AssistantHighlight => _assistantHighlight;
     internal CommandProcessor Processor => _processor;
     void Q()
     {
@@ -270,21 +270,21 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Highlights the entities in the drawing.</summary>
     internal void A(IReadOnlyList<Entity> entities)
     {
-        fVu = entities;
+        _assistantHighlight = entities;
         GaW.SetHighlight([.. entities]);
     }
     void q()
     {
         // The highlight is cleared only when something is highlighted, which avoids a needless
         // SetHighlight.
-        if (fVu.Count > 0) A(System.Array.Empty<Entity>());
+        if (_assistantHighlight.Count > 0) A(System.Array.Empty<Entity>());
     }
 
     internal IReadOnlyList<string> CommandHistory => _commandHistory;
     JalteTia.Core.Hatching.HatchPatternLibrary HatchPatterns =>
-        fvC ??= new(_settings.ResolvedHatchPatternFiles());
+        _hatchPatterns ??= new(_settings.ResolvedHatchPatternFiles());
     JalteTia.Core.LineTypes.LineTypeLibrary LineTypes =>
-        fvc ??= new(_settings.ResolvedLineTypeFiles());
+        _lineTypes ??= new(_settings.ResolvedLineTypeFiles());
 
     static void A(string path)
     {

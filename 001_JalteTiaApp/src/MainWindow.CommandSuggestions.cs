@@ -302,8 +302,8 @@ public partial class MainWindow : Window, ICadHost
 
     internal ContextMenu? AutoCompleteSubmenu
     {
-        get => fWR;
-        private set => fWR = value;
+        get => _autoCompleteSubmenu;
+        private set => _autoCompleteSubmenu = value;
     }
 
     /// <summary>The raw text currently typed.</summary>

@@ -58,7 +58,7 @@ public partial class MainWindow : Window, ICadHost
         _commandRegistry = BuiltInCommands.CreateRegistry();
         _commandRegistry.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(false, GetGeoLatLongFormat), []));   // mark a picked point's lat/long
         _commandRegistry.Register(new EditorCommandAdapter(new GeoMarkPositionCommand(true, GetGeoLatLongFormat), []));    // mark a typed lat/long
-        fvF = CreateSystemVariables();                    // system variables: defaults + user registrations
+        _variables = CreateSystemVariables();                    // system variables: defaults + user registrations
         _processor = new CommandProcessor(this);
         _processor.PromptChanged += FVW_PromptChanged;
         _editorUi = new AppEditorUi(_processor, GaW, WriteLine) { TextScreen = ShowListing };
@@ -168,7 +168,7 @@ public partial class MainWindow : Window, ICadHost
     public Document Document => _document;
     internal CommandDefaults Defaults => _defaults;
     public EditorSession Editor => _editor;
-    public SystemVariables Variables => fvF;
+    public SystemVariables Variables => _variables;
     public CommandRegistry Commands => _commandRegistry;
 
     public void WriteLine(string text)

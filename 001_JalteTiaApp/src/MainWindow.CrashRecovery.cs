@@ -73,22 +73,22 @@ public partial class MainWindow : Window, ICadHost {
 
   /// <summary>Whether startup may offer to restore a leftover recovery folder.</summary>
   public static bool OfferRecoveryOnStart {
-    get => fZG;
-    set => fZG = value;
+    get => _offerRecoveryOnStart;
+    set => _offerRecoveryOnStart = value;
   }
 
   /// <summary>Asks where a recovered file is to be saved.</summary>
   public Func<RecoveryItem, Task<string>> PickRecoverySavePath {
-    get => fZg;
-    set => fZg = value;
+    get => _pickRecoverySavePath;
+    set => _pickRecoverySavePath = value;
   }
 
   internal bool IsAutoSaveTimerRunning => _autoSaveTimer.IsEnabled;
 
   /// <summary>The recovery dialog on screen, or <c>null</c>.</summary>
   public RecoveryWindow RecoveryDialog {
-    get => fZH;
-    private set => fZH = value;
+    get => _recoveryDialog;
+    private set => _recoveryDialog = value;
   }
 
   /// <summary>Wire the crash and recovery paths into the running window.</summary>
@@ -105,8 +105,8 @@ public partial class MainWindow : Window, ICadHost {
 
   /// <summary>The crash dialog currently on screen, or <c>null</c>.</summary>
   public CrashDialog CrashDialogOpen {
-    get => fZh;
-    private set => fZh = value;
+    get => _crashDialogOpen;
+    private set => _crashDialogOpen = value;
   }
 
   /// <summary>Show the crash dialog once the window is on screen, so it centers over it.</summary>

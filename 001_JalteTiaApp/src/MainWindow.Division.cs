@@ -124,8 +124,8 @@ public partial class MainWindow : Window, ICadHost
 
     internal Func<Task<string>> DivisionCloseAnswer
     {
-        get => this.fWZ;
-        set => this.fWZ = value;
+        get => this._divisionCloseAnswer;
+        set => this._divisionCloseAnswer = value;
     }
 
     private DivisionPanel CreateDivisionPanel()

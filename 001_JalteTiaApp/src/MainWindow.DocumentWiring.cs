@@ -352,7 +352,7 @@ public partial class MainWindow
         {
             if (outputPath is null)
             {
-                string message = await fxw.PrintAsync(request.Page.Device, batch.Sheets, request.Copies, jobName);
+                string message = await _plotPrinters.PrintAsync(request.Page.Device, batch.Sheets, request.Copies, jobName);
                 Dispatcher.UIThread.Post(() => WriteLine(message));
             }
             else

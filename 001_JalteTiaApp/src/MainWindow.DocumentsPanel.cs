@@ -155,15 +155,15 @@ public partial class MainWindow
     /// <summary>A janela que escolhe a imagem de um documento.</summary>
     public Func<JalteTia.App.Dialogs.DocImageWindow, Task<JalteTia.Assistant.Engineering.DocInsert>>? DocImageDialog
     {
-        get => fwI;
-        set => fwI = value;
+        get => _docImageDialog;
+        set => _docImageDialog = value;
     }
 
     /// <summary>Pede o caminho do relatório de alterações; null quando não há caminho.</summary>
     public Func<string, Task<string?>>? ChangesReportPath
     {
-        get => fwi;
-        set => fwi = value;
+        get => _changesReportPath;
+        set => _changesReportPath = value;
     }
 
     internal void RestoreCompanyDefaults()
@@ -217,8 +217,8 @@ public partial class MainWindow
     /// <summary>O diálogo da marca da empresa.</summary>
     public Func<JalteTia.App.Dialogs.CompanyBrandWindow, Task<bool>>? CompanyBrandQuestion
     {
-        get => fwj;
-        set => fwj = value;
+        get => _companyBrandQuestion;
+        set => _companyBrandQuestion = value;
     }
 
     /// <summary>O comando <c>EMPRESA CARIMBO</c>.</summary>
@@ -247,8 +247,8 @@ public partial class MainWindow
     /// <summary>O diálogo dos modelos .DOCX.</summary>
     public Func<JalteTia.App.Dialogs.DocModelsWindow, Task<bool>>? DocxModelsQuestion
     {
-        get => fwk;
-        set => fwk = value;
+        get => _docxModelsQuestion;
+        set => _docxModelsQuestion = value;
     }
 
     public Task DocxModelsAsync() => CircularModelsAsync((DocKind?)null);
@@ -271,8 +271,8 @@ public partial class MainWindow
     /// <summary>O diálogo dos gabaritos de documento.</summary>
     public Func<JalteTia.App.Dialogs.DocTemplatesWindow, Task<bool>>? DocumentTemplatesQuestion
     {
-        get => fwM;
-        set => fwM = value;
+        get => _documentTemplatesQuestion;
+        set => _documentTemplatesQuestion = value;
     }
 
     /// <summary>Grava os gabaritos do usuário nas preferências e atualiza o painel.</summary>
@@ -297,8 +297,8 @@ public partial class MainWindow
     /// <summary>O diálogo de fechamento do projeto.</summary>
     public Func<JalteTia.App.Dialogs.CloseProjectWindow, Task>? CloseProjectQuestion
     {
-        get => fwm;
-        set => fwm = value;
+        get => _closeProjectQuestion;
+        set => _closeProjectQuestion = value;
     }
 
     /// <summary>Marca o projeto como fechado, com a origem dada e a data de agora.</summary>

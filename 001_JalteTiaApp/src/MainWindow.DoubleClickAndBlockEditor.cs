@@ -192,8 +192,8 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Builds the block-edit dialog.</summary>
     public Func<IReadOnlyList<BlockEditItem>, string, Window> BlockEditDialog
     {
-        get => this.fvP;
-        set => this.fvP = value;
+        get => this._blockEditDialog;
+        set => this._blockEditDialog = value;
     }
 
     /// <summary>The in-place block editor bar (built on first access; hidden while not editing).</summary>
@@ -336,32 +336,32 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>The delay before a busy spinner is shown.</summary>
     public TimeSpan BusyDelay
     {
-        get => this.fvp;
-        set => this.fvp = value;
+        get => this._busyDelay;
+        set => this._busyDelay = value;
     }
 
     /// <summary>Fires each time a busy spinner appears, with the opened window.</summary>
     public Action<BusyWindow>? BusyOpened
     {
-        get => this.fvQ;
-        set => this.fvQ = value;
+        get => this._busyOpened;
+        set => this._busyOpened = value;
     }
 
     /// <summary>The text of every busy spinner this window has shown, in order.</summary>
-    public List<string> BusyShown => this.fvq;
+    public List<string> BusyShown => this._busyShown;
 
     /// <summary>The default for <see cref="BusyInline"/>.</summary>
     public static bool DefaultBusyInline
     {
-        get => fvR;
-        set => fvR = value;
+        get => _defaultBusyInline;
+        set => _defaultBusyInline = value;
     }
 
     /// <summary>When true, the busy spinner shows as a panel over the editor, not a separate window.</summary>
     public bool BusyInline
     {
-        get => this.fvr;
-        set => this.fvr = value;
+        get => this._busyInline;
+        set => this._busyInline = value;
     }
 
     /// <summary>Every busy spinner ever opened, oldest first.</summary>
@@ -394,43 +394,43 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Asks the user a question; null when unset.</summary>
     public Func<MessageRequest, Task<string>> CadastroQuestion
     {
-        get => this.fvs;
-        set => this.fvs = value;
+        get => this._cadastroQuestion;
+        set => this._cadastroQuestion = value;
     }
 
     /// <summary>Prompts for a password; null when unset.</summary>
     public Func<bool, string> CadastroPasswordPrompt
     {
-        get => this.fvT;
-        set => this.fvT = value;
+        get => this._cadastroPasswordPrompt;
+        set => this._cadastroPasswordPrompt = value;
     }
 
     /// <summary>Opens a file picker for one cadastral plan; null means no picker.</summary>
     public Func<string, string> CadastroFilePrompt
     {
-        get => this.fvt;
-        set => this.fvt = value;
+        get => this._cadastroFilePrompt;
+        set => this._cadastroFilePrompt = value;
     }
 
     /// <summary>Builds the editor for one plan update; null means no editor.</summary>
     public Func<CadastroPlan, IReadOnlySet<int>> CadastroUpdatePrompt
     {
-        get => this.fvU;
-        set => this.fvU = value;
+        get => this._cadastroUpdatePrompt;
+        set => this._cadastroUpdatePrompt = value;
     }
 
     /// <summary>Opens the configured boundary dialog; null means no dialog is available.</summary>
     public Func<CadastroBoundaryWindow, Task<bool>> CadastroBoundaryDialog
     {
-        get => this.fvu;
-        set => this.fvu = value;
+        get => this._cadastroBoundaryDialog;
+        set => this._cadastroBoundaryDialog = value;
     }
 
     /// <summary>Shows the cadastral browser; null means no browser is configured.</summary>
     public Func<CadastroBrowserWindow, Task> CadastroBrowserDialog
     {
-        get => this.fvV;
-        set => this.fvV = value;
+        get => this._cadastroBrowserDialog;
+        set => this._cadastroBrowserDialog = value;
     }
 
     private void A(Document document, Transaction transaction, CadProperty? linked)
@@ -446,29 +446,29 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Builds the technicians dialog.</summary>
     public Func<CadastroTechniciansWindow, Task> TechniciansDialog
     {
-        get => this.fvv;
-        set => this.fvv = value;
+        get => this._techniciansDialog;
+        set => this._techniciansDialog = value;
     }
 
     /// <summary>Opens the vertex rename preview; returns whether the renames are confirmed.</summary>
     public Func<IReadOnlyList<VertexRename>, bool> CredentialRenamePrompt
     {
-        get => this.fvW;
-        set => this.fvW = value;
+        get => this._credentialRenamePrompt;
+        set => this._credentialRenamePrompt = value;
     }
 
     /// <summary>Opens the saved-signature selector; null means no dialog is available.</summary>
     public Func<string?> SignaturePrompt
     {
-        get => this.fvw;
-        set => this.fvw = value;
+        get => this._signaturePrompt;
+        set => this._signaturePrompt = value;
     }
 
     /// <summary>Opens the signature crop editor; null means no editor is available.</summary>
     public Func<string, string?> SignatureCrop
     {
-        get => this.fvX;
-        set => this.fvX = value;
+        get => this._signatureCrop;
+        set => this._signatureCrop = value;
     }
 
     /// <summary>Shows the technicians manager as its own window.</summary>

@@ -42,15 +42,15 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Object snap menu.</summary>
     public ContextMenu? OsnapMenu
     {
-        get => fwP;
-        private set => fwP = value;
+        get => _osnapMenu;
+        private set => _osnapMenu = value;
     }
 
     /// <summary>Temporary-override snap menu.</summary>
     public ContextMenu? TemporarySnapMenu
     {
-        get => fwp;
-        private set => fwp = value;
+        get => _temporarySnapMenu;
+        private set => _temporarySnapMenu = value;
     }
 
     private void ApplyDynamicInputSettings(JalteTiaSettings.DraftingSection section)
@@ -465,20 +465,20 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>The host's save dialog.</summary>
     public Func<string, CadSaveFormat, Task<(string Path, CadSaveFormat Format)?>>? SaveFilePicker
     {
-        get => fwq;
-        set => fwq = value;
+        get => _saveFilePicker;
+        set => _saveFilePicker = value;
     }
 
     public Func<string, Task<SaveChangesAnswer>>? ConfirmSaveChanges
     {
-        get => fwR;
-        set => fwR = value;
+        get => _confirmSaveChanges;
+        set => _confirmSaveChanges = value;
     }
 
     public Func<string, Task<VersionChangeAnswer>>? ConfirmVersionChange
     {
-        get => fwr;
-        set => fwr = value;
+        get => _confirmVersionChange;
+        set => _confirmVersionChange = value;
     }
 
     private string DrawingName => _activeDrawing?.Name ?? Res.UIPicker.aCl;

@@ -21,9 +21,9 @@ namespace JalteTia.App;
 public partial class MainWindow
 {
     JalteTia.App.Controls.BlocksPanel _blocksPanel;
-    Func<JalteTia.App.Dialogs.DocImageWindow, System.Threading.Tasks.Task<JalteTia.Assistant.Engineering.DocInsert>>? fwI;
-    Func<PublishList, JalteTia.App.Dialogs.PublishDialogContext, System.Threading.Tasks.Task>? fyC;
-    Func<SigefMemorialWindow, System.Threading.Tasks.Task<string>>? fyy;
+    Func<JalteTia.App.Dialogs.DocImageWindow, System.Threading.Tasks.Task<JalteTia.Assistant.Engineering.DocInsert>>? _docImageDialog;
+    Func<PublishList, JalteTia.App.Dialogs.PublishDialogContext, System.Threading.Tasks.Task>? _publishDialog;
+    Func<SigefMemorialWindow, System.Threading.Tasks.Task<string>>? _sigefMemorialPreview;
     JalteTia.Assistant.Mcp.Remote.RemoteBridge? gallebexBrowserBridge;
     JalteTia.App.Dialogs.PointsPanel? _pointsPanel;
     LoteamentoPanel? _loteamentoPanel;

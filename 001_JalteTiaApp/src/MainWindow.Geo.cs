@@ -24,15 +24,15 @@ public partial class MainWindow : Window, ICadHost
     // GEOGEOREFIMAGE's per-reference dialog.
     public Func<GeoImageGeorefWindow, System.Threading.Tasks.Task<bool>> GeoImageGeorefDialog
     {
-        get => fXq;
-        set => fXq = value;
+        get => _geoImageGeorefDialog;
+        set => _geoImageGeorefDialog = value;
     }
 
     // The property Data window's dialog.
     public Func<GeoPropertyDataWindow, System.Threading.Tasks.Task<bool>> GeoPropertyDataDialog
     {
-        get => fXR;
-        set => fXR = value;
+        get => _geoPropertyDataDialog;
+        set => _geoPropertyDataDialog = value;
     }
 
     // The GEO settings profile held in the options, as a copy; null when there is none.
@@ -121,8 +121,8 @@ public partial class MainWindow : Window, ICadHost
     // Answers GEOSHEET's questions in place of the message dialog when set.
     public Func<string, System.Threading.Tasks.Task<string>> GeoSheetQuestion
     {
-        get => fXr;
-        set => fXr = value;
+        get => _geoSheetQuestion;
+        set => _geoSheetQuestion = value;
     }
 
     private System.Threading.Tasks.Task<string> Ask(MessageRequest request)

@@ -354,8 +354,8 @@ public partial class MainWindow
     // --- assistant panel (docked / floating) ---
 
     /// <summary>The hatch pattern and line type libraries, read on first use.</summary>
-    private JalteTia.Core.Hatching.HatchPatternLibrary? fvC;
-    private JalteTia.Core.LineTypes.LineTypeLibrary? fvc;
+    private JalteTia.Core.Hatching.HatchPatternLibrary? _hatchPatterns;
+    private JalteTia.Core.LineTypes.LineTypeLibrary? _lineTypes;
 
     private void SaveAssistantFontSize(double size) => UpdateOptions(options => options.AssistantFontSize = size);
 

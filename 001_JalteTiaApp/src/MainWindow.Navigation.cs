@@ -65,7 +65,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>
     /// The bar is built the first time it is asked for and reused after that.
     /// </summary>
-    public Border NavigationBar => fxP ??= BuildNavigationBar();
+    public Border NavigationBar => _navigationBar ??= BuildNavigationBar();
 
     private Border BuildNavigationBar()
     {
@@ -254,25 +254,25 @@ public partial class MainWindow : Window, ICadHost
         fq.Items.Add(ft);
         // The menu is kept so CoordinateMenu returns the last one opened. It is replaced each time
         // the menu is shown.
-        fxp = fq;
+        _coordinateMenu = fq;
         fq.Open(fj);
     }
 
     /// <summary>The context menu last opened for the coordinate readout.</summary>
-    public Avalonia.Controls.ContextMenu CoordinateMenu => fxp;
+    public Avalonia.Controls.ContextMenu CoordinateMenu => _coordinateMenu;
 
     /// <summary>Provides the Navigation Compass settings dialog.</summary>
     public System.Func<JalteTia.App.Dialogs.NavigationCompassSettings, Avalonia.Controls.Window>? NavigationCompassSettingsDialog
     {
-        get => fxQ;
-        set => fxQ = value;
+        get => _navigationCompassSettingsDialog;
+        set => _navigationCompassSettingsDialog = value;
     }
 
     /// <summary>The centre of the current view.</summary>
     public Vector3d ViewCenter => new Vector3d(GaW.Viewport.CenterX, GaW.Viewport.CenterY, 0);
 
     /// <summary>The canvas right-click menu, filled by BuildCanvasMenu.</summary>
-    public Avalonia.Controls.ContextMenu CanvasMenu => fxr;
+    public Avalonia.Controls.ContextMenu CanvasMenu => _canvasMenu;
 
     /// <summary>
     /// Provides the Options dialog: receives the current settings, returns
@@ -280,8 +280,8 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public System.Func<JalteTia.App.Dialogs.OptionsState, System.Threading.Tasks.Task<JalteTia.App.Dialogs.OptionsState>>? OptionsDialog
     {
-        get => fxS;
-        set => fxS = value;
+        get => _optionsDialog;
+        set => _optionsDialog = value;
     }
 
     private void SyncViewToggles()

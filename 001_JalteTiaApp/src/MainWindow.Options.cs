@@ -108,13 +108,13 @@ public partial class MainWindow
         {
             editing.HatchPatternFiles = s.PatternFiles.ToList();
             // Clearing the loaded library makes the next use reload it from the new file list.
-            fvC = null;
+            _hatchPatterns = null;
         }
         if (linesChanged)
         {
             editing.LineTypeFiles = s.LineTypeFiles.ToList();
             // Clearing the loaded linetypes makes the next use reload them from the new file list.
-            fvc = null;
+            _lineTypes = null;
         }
         editing.AutoSaveFolder = autoSave;
         editing.AutoSaveMinutes = s.AutoSaveMinutes;

@@ -39,8 +39,8 @@ public partial class MainWindow
     /// <summary>Shows the plot pages; the host returns the preview window.</summary>
     public Func<IReadOnlyList<PlotPreviewPage>, string, Window>? PlotPreviewDialog
     {
-        get => fYb;
-        set => fYb = value;
+        get => _plotPreviewDialog;
+        set => _plotPreviewDialog = value;
     }
 
     public Task ShowPlotPreviewAsync()
@@ -161,8 +161,8 @@ public partial class MainWindow
     /// Null (the default) declines, so Copilot edits stay in the drawing.</summary>
     public Func<MessageRequest, Task<string?>>? SurveyEditQuestion
     {
-        get => fYe;
-        set => fYe = value;
+        get => _surveyEditQuestion;
+        set => _surveyEditQuestion = value;
     }
 
     /// <summary>Wire the survey edit companions to the window: they act in the
@@ -257,16 +257,16 @@ public partial class MainWindow
     /// <summary>Shows the import wizard and returns its plan.</summary>
     public Func<ImportPointsWindow, Task<PointImportPlan>>? ImportPointsDialog
     {
-        get => fYF;
-        set => fYF = value;
+        get => _importPointsDialog;
+        set => _importPointsDialog = value;
     }
 
     /// <summary>Where "Export…" saves; <c>null</c> cancels. The caller chooses
     /// the codec from the chosen file's extension.</summary>
     public Func<string, Task<string?>>? ExportPointsPath
     {
-        get => fYG;
-        set => fYG = value;
+        get => _exportPointsPath;
+        set => _exportPointsPath = value;
     }
 
     /// <summary>Load the point code table from the settings and keep it saved.</summary>
@@ -554,8 +554,8 @@ public partial class MainWindow
     /// <summary>Help action for the options panel, set by the host.</summary>
     public Action? OptionsHelp
     {
-        get => fYK;
-        set => fYK = value;
+        get => _optionsHelp;
+        set => _optionsHelp = value;
     }
 
     /// <summary>The live preferences section loaded from the settings.</summary>

@@ -26,9 +26,9 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 {
     public System.Func<string, JalteTia.IO.Project.DalrodorLockInfo, System.Threading.Tasks.Task<string?>> ConfirmProjectLocked
     {
-        get => fYu;
+        get => _confirmProjectLocked;
 
-        set => fYu = value;
+        set => _confirmProjectLocked = value;
     }
 
     public System.Func<string, string, System.Threading.Tasks.Task<bool>> ConfirmOpenBackup
@@ -40,12 +40,12 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     public System.Func<string, System.Threading.Tasks.Task<bool>> ConfirmSuggestDalrodor
     {
-        get => fYv;
+        get => _confirmSuggestDalrodor;
 
-        set => fYv = value;
+        set => _confirmSuggestDalrodor = value;
     }
 
-    internal JalteTia.Assistant.Mcp.IProjectPackager Packager => fYX;
+    internal JalteTia.Assistant.Mcp.IProjectPackager Packager => _packager;
 
     public System.Func<string, string, string, System.Threading.Tasks.Task<string?>> ExportPathPicker
     {
@@ -69,7 +69,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         ConfirmSuggestDalrodor = AskAboutFileAsync;
         ExportPathPicker = PickSaveFileAsync;
         ExtractFolderPicker = PickFolderAsync;
-        fYX = new ProjectPackager();
+        _packager = new ProjectPackager();
         InstallHook<System.Func<JalteTia.Core.Model.Document, JalteTia.IO.Project.DalrodorSaveOptions>>(cpk.iqh.BIB(), BuildDalrodorSaveOptions, () => JalteTia.App.Services.FileDialogAccess.SaveAccess, hook => JalteTia.App.Services.FileDialogAccess.SaveAccess = hook, null);
         JalteTia.Assistant.Engineering.DocModels.PackagedModelChanged += OnPackagedModelChanged;
         Closed += OnClosedReleaseModels;
@@ -409,12 +409,12 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
     {
         get
         {
-            return fYx;
+            return _projectSetupDialog;
         }
 
         set
         {
-            fYx = value;
+            _projectSetupDialog = value;
         }
     }
 
@@ -493,9 +493,9 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     public string? LastAutoSavePath
     {
-        get => fya;
+        get => _lastAutoSavePath;
 
-        private set => fya = value;
+        private set => _lastAutoSavePath = value;
     }
 
     /// <summary>

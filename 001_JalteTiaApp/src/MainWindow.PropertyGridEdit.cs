@@ -22,8 +22,8 @@ namespace JalteTia.App
     {
         internal Func<WindowColor, Task<WindowColor?>>? SelectPropertyColor
         {
-            get => fvL;
-            set => fvL = value;
+            get => _selectPropertyColor;
+            set => _selectPropertyColor = value;
         }
 
         internal async Task ActivatePropertyRow(PropertyRow row)
@@ -34,7 +34,7 @@ namespace JalteTia.App
                 : entities.Count == 1 ? entities[0].GetType().Name : $"{entities.Count} objects";
             var context = CreatePropertyRowContext(entities);
             var inline = await JalteTia.App.Dialogs.PropertyRowDialog.ShowAsync(
-                this, row, context, heading, () => fvL?.Invoke(row.WindowColor) ?? Task.FromResult<WindowColor?>(null));
+                this, row, context, heading, () => _selectPropertyColor?.Invoke(row.WindowColor) ?? Task.FromResult<WindowColor?>(null));
             // The dialog may hand back another row to edit inline; each one is handled by a
             // recursive call, which rebuilds the context from the selection at that moment.
             if (inline is { })
@@ -571,8 +571,8 @@ namespace JalteTia.App
 
         internal ContextMenu? DynamicOptionsMenu
         {
-            get => fvm;
-            private set => fvm = value;
+            get => _dynamicOptionsMenu;
+            private set => _dynamicOptionsMenu = value;
         }
 
         private bool ToggleDynamicOptions()

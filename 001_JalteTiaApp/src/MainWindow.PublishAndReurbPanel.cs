@@ -130,8 +130,8 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>The Publish dialog, bound at wiring; a host may assign its own.</summary>
     public Func<PublishList, PublishDialogContext, Task>? PublishDialog
     {
-        get => fyC;
-        set => fyC = value;
+        get => _publishDialog;
+        set => _publishDialog = value;
     }
 
     /// <summary>Default the dialog binding so the app always has one; a host

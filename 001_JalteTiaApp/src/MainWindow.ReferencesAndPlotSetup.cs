@@ -46,7 +46,7 @@ public partial class MainWindow : Window, ICadHost
     internal ExternalReferencesPanel? ExternalReferencesPanel => Docking.IsVisible(cpk.iqh.at()) ? _reportPanel : null;
 
     /// <summary>Der Test legt hier eine Antwort für die Auswahl der Orthofoto-Datei unter.</summary>
-    internal Func<Task<string?>>? PickOrthoFileOverride { get => fxU; set => fxU = value; }
+    internal Func<Task<string?>>? PickOrthoFileOverride { get => _pickOrthoFileOverride; set => _pickOrthoFileOverride = value; }
 
     /// <summary>Verdrahtet die Dialoge des Editors und die Ereignisse der Zeichenfläche.</summary>
     private void WireEditorUi()
@@ -59,7 +59,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>Der Test legt hier einen Dateidialog unter.</summary>
-    internal Func<string, string, IReadOnlyList<string>, Task<string?>>? FileDialogOverride { get => fxu; set => fxu = value; }
+    internal Func<string, string, IReadOnlyList<string>, Task<string?>>? FileDialogOverride { get => _fileDialogOverride; set => _fileDialogOverride = value; }
 
     /// <summary>Erzeugt den Bereich der Verknüpfungen mit seinen Aktionen.</summary>
     private ExternalReferencesPanel CreateExternalReferencesPanel() => new(() => _document)
@@ -278,8 +278,8 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Installierte Drucker und Plotter.</summary>
     public IPlotPrinters PlotPrinters
     {
-        get => fxw;
-        set => fxw = value;
+        get => _plotPrinters;
+        set => _plotPrinters = value;
     }
 
     /// <summary>Bibliothek der Plotstiltabellen; wird beim ersten Zugriff angelegt.</summary>
@@ -287,57 +287,57 @@ public partial class MainWindow : Window, ICadHost
     {
         // The library is created lazily from the user folder at first access. Setting
         // PlotStyleUserFolder afterwards does not rebuild an instance that already exists.
-        get => fxv ??= new PlotStyleLibrary(PlotStyleUserFolder, null);
-        set => fxv = value;
+        get => _plotStyles ??= new PlotStyleLibrary(PlotStyleUserFolder, null);
+        set => _plotStyles = value;
     }
 
     /// <summary>Plotdialog.</summary>
     public Func<string, PageSetup, PlotDialogContext, Task<PlotRequest?>>? PlotDialog
     {
-        get => fxX;
-        set => fxX = value;
+        get => _plotDialog;
+        set => _plotDialog = value;
     }
 
     /// <summary>Dialog für die Ausgabedatei eines Plots.</summary>
     public Func<string, bool, Task<string?>>? PlotFileDialog
     {
-        get => fxx;
-        set => fxx = value;
+        get => _plotFileDialog;
+        set => _plotFileDialog = value;
     }
 
     /// <summary>Editor für Plotstiltabellen.</summary>
     public Func<PlotStyleTable, string, Task<string?>>? PlotStyleEditorDialog
     {
-        get => fxY;
-        set => fxY = value;
+        get => _plotStyleEditorDialog;
+        set => _plotStyleEditorDialog = value;
     }
 
     /// <summary>Zuletzt gestarteter Plotauftrag.</summary>
     public Task? LastPlotJob
     {
-        get => fxy;
-        private set => fxy = value;
+        get => _lastPlotJob;
+        private set => _lastPlotJob = value;
     }
 
     /// <summary>Dateien des zuletzt gestarteten Plotauftrags.</summary>
     public IReadOnlyList<string>? LastPlotFiles
     {
-        get => fxZ;
-        private set => fxZ = value;
+        get => _lastPlotFiles;
+        private set => _lastPlotFiles = value;
     }
 
     /// <summary>Öffnet eine geplottete Datei.</summary>
     public Action<string>? OpenPlottedFile
     {
-        get => fxz;
-        set => fxz = value;
+        get => _openPlottedFile;
+        set => _openPlottedFile = value;
     }
 
     /// <summary>Wird gerufen, wenn das Fortschrittsfenster eines Plots geöffnet wurde.</summary>
     public Action<PlotProgressWindow>? PlotProgressOpened
     {
-        get => fYA;
-        set => fYA = value;
+        get => _plotProgressOpened;
+        set => _plotProgressOpened = value;
     }
 
     /// <summary>Öffnet eine Adresse oder Datei mit dem Standardprogramm des Systems.</summary>

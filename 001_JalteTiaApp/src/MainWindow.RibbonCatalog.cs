@@ -88,8 +88,8 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public string Workspace
     {
-        get => fym;
-        private set => fym = value;
+        get => _workspace;
+        private set => _workspace = value;
     }
 
     /// <summary>

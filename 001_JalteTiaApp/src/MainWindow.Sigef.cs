@@ -114,7 +114,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     internal SigefBrowserWindow? SigefWindow => _sigefBrowser;
-    public static bool SigefCreateBrowser { get => fyu; set => fyu = value; }
+    public static bool SigefCreateBrowser { get => _sigefCreateBrowser; set => _sigefCreateBrowser = value; }
 
     /// <summary>Opens or focuses the SIGEF portal browser.</summary>
     public void ShowSigefBrowser() => SigefBrowser(true);
@@ -176,12 +176,12 @@ public partial class MainWindow : Window, ICadHost
 
     private static string SigefProfileStatus() => SigefBrowserProfile.Status(SigefSite.Current.ProfileFolder);
 
-    public Func<MessageRequest, Task<string>>? SigefOdsQuestion { get => fyw; set => fyw = value; }
-    public Func<string, Task<string>>? SigefOdsPath { get => fyX; set => fyX = value; }
-    public Func<Task<string>>? SigefOdsImportPath { get => fyx; set => fyx = value; }
-    public Func<Task<string>>? SigefMemorialImportPath { get => fyY; set => fyY = value; }
-    public Func<SigefMemorialWindow, Task<string>>? SigefMemorialPreview { get => fyy; set => fyy = value; }
-    public Func<MessageRequest, Task<string>>? SigefMemorialQuestion { get => fyZ; set => fyZ = value; }
+    public Func<MessageRequest, Task<string>>? SigefOdsQuestion { get => _sigefOdsQuestion; set => _sigefOdsQuestion = value; }
+    public Func<string, Task<string>>? SigefOdsPath { get => _sigefOdsPath; set => _sigefOdsPath = value; }
+    public Func<Task<string>>? SigefOdsImportPath { get => _sigefOdsImportPath; set => _sigefOdsImportPath = value; }
+    public Func<Task<string>>? SigefMemorialImportPath { get => _sigefMemorialImportPath; set => _sigefMemorialImportPath = value; }
+    public Func<SigefMemorialWindow, Task<string>>? SigefMemorialPreview { get => _sigefMemorialPreview; set => _sigefMemorialPreview = value; }
+    public Func<MessageRequest, Task<string>>? SigefMemorialQuestion { get => _sigefMemorialQuestion; set => _sigefMemorialQuestion = value; }
 
     /// <summary>Imports the official SIGEF memorial PDF into the drawing and saves the memorial next to it.</summary>
     private void ImportSigefMemorialPdf(JalteTia.Core.Model.Document document, EditorSession session, string path)
@@ -278,7 +278,7 @@ public partial class MainWindow : Window, ICadHost
         { _options.DocumentsWidth = size; SaveOptions(); }
     }
 
-    public Func<SigefZoneWindow, Task<string>>? SigefZoneQuestion { get => fZE; set => fZE = value; }
+    public Func<SigefZoneWindow, Task<string>>? SigefZoneQuestion { get => _sigefZoneQuestion; set => _sigefZoneQuestion = value; }
 
     public static SigefZoneWindow SigefZoneDialog(SigefSnapshot s)
     {

@@ -296,8 +296,8 @@ namespace JalteTia.App
         {
             // The spell service is created on first read. Assigning null makes the next read build
             // a fresh one.
-            get => fzA ??= new SpellService(CreateSpelling);
-            set => fzA = value;
+            get => _spelling ??= new SpellService(CreateSpelling);
+            set => _spelling = value;
         }
 
         /// <summary>
@@ -306,8 +306,8 @@ namespace JalteTia.App
         /// </summary>
         internal Func<Task<bool?>> TextDiscardQuestion
         {
-            get => fzB;
-            set => fzB = value;
+            get => _textDiscardQuestion;
+            set => _textDiscardQuestion = value;
         }
     }
 }

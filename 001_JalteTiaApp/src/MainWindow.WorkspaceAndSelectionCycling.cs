@@ -347,8 +347,8 @@ public partial class MainWindow : Window, ICadHost
         return true;
     }
 
-    public System.Func<ProjectData, Window>? ProjectDataDialog { get => fyQ; set => fyQ = value; }
+    public System.Func<ProjectData, Window>? ProjectDataDialog { get => _projectDataDialog; set => _projectDataDialog = value; }
     // Sheet-set dialog: takes (choice, sheet set, frame variant, regenerate) and returns a Window.
-    public System.Func<SheetSetChoice, ProjectData, int, System.Func<System.Threading.Tasks.Task<ProjectData>>, Window>? SheetSetDialog { get => fyq; set => fyq = value; }
-    public System.Func<IReadOnlyList<SheetThumbnail>, string, Window>? SheetSetPreviewDialog { get => fyR; set => fyR = value; }
+    public System.Func<SheetSetChoice, ProjectData, int, System.Func<System.Threading.Tasks.Task<ProjectData>>, Window>? SheetSetDialog { get => _sheetSetDialog; set => _sheetSetDialog = value; }
+    public System.Func<IReadOnlyList<SheetThumbnail>, string, Window>? SheetSetPreviewDialog { get => _sheetSetPreviewDialog; set => _sheetSetPreviewDialog = value; }
 }

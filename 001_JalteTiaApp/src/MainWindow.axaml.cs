@@ -30,8 +30,8 @@ public partial class MainWindow : Window, ICadHost
     // Clock for the account expiry wording; replaceable for tests.
     internal static Func<DateTimeOffset> AccountClock
     {
-        get => fVd;
-        set => fVd = value;
+        get => _accountClock;
+        set => _accountClock = value;
     }
 
     internal bool IsSignedIn
@@ -230,8 +230,8 @@ public partial class MainWindow : Window, ICadHost
 
     public Func<AnalyticTableWindow, Task<bool>>? AnalyticTableDialog
     {
-        get => fVF;
-        set => fVF = value;
+        get => _analyticTableDialog;
+        set => _analyticTableDialog = value;
     }
 
     private static bool IsAnalyticTable(Entity? entity) =>
@@ -370,14 +370,14 @@ public partial class MainWindow : Window, ICadHost
 
     internal AreaClient? AreasClientOverride
     {
-        get => fVi;
-        set => fVi = value;
+        get => _areasClientOverride;
+        set => _areasClientOverride = value;
     }
 
     public static bool AreasWebMap
     {
-        get => fVJ;
-        set => fVJ = value;
+        get => _areasWebMap;
+        set => _areasWebMap = value;
     }
 
     public void ShowAreasWindow() => ToggleAreas(true);
