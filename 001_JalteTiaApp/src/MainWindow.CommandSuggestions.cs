@@ -163,16 +163,16 @@ public partial class MainWindow : Window, ICadHost
         usage[command] = Math.Min(usage.GetValueOrDefault(command) + 1, 1000000);
         // This only marks the counts as changed. FlushCommandUsage writes the settings once,
         // instead of on every command.
-        fWo = true;
+        _commandUsageChanged = true;
     }
 
     private void FlushCommandUsage()
     {
-        if (fWo)
+        if (_commandUsageChanged)
         {
             // The flag is cleared before saving, so a call made while SaveSettings is running does
             // not save a second time.
-            fWo = false;
+            _commandUsageChanged = false;
             SaveOptions();
         }
     }

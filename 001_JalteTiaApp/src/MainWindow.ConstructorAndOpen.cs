@@ -430,7 +430,7 @@ public partial class MainWindow : Window, ICadHost
             // The select-similar and match-properties settings are kept so the next session for a
             // new document starts with them.
             _selectSimilarMode = session.SelectSimilarMode;
-            fxR = session.MatchProperties;
+            _matchProperties = session.MatchProperties;
         }
         _document = null;
         _editor = null;
@@ -469,7 +469,7 @@ public partial class MainWindow : Window, ICadHost
             LineTypes = LineTypes,
             Spelling = Spelling,
             SelectSimilarMode = _selectSimilarMode,
-            MatchProperties = fxR,
+            MatchProperties = _matchProperties,
             AnnotationHeights = AnnotationHeights.From(_options.AnnotationHeights)
         };
         _editorUi.Session = _editor;

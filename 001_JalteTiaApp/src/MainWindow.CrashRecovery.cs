@@ -98,8 +98,8 @@ public partial class MainWindow : Window, ICadHost {
     CrashGuard.SaveRecovery = SaveRecoveryFiles;
     CrashGuard.ShowDialog = ShowCrashDialog;
     CrashGuard.InstallDispatcherHandler();
-    fZf = BackgroundWorkFailed;
-    BackgroundWork.Failed += fZf;
+    _backgroundFailedHandler = BackgroundWorkFailed;
+    BackgroundWork.Failed += _backgroundFailedHandler;
     Closed += DetachCrashGuard;
   }
 

@@ -158,8 +158,8 @@ public partial class MainWindow : Window, ICadHost
         GaW.DivisionHandleDragged += this.OnDivisionHandleDragged;
         GaW.DivisionHandleContext += this.OnDivisionHandleContext;
         GaW.DivisionLineDoubleClicked += this.OnDivisionLineDoubleClicked;
-        this.fwA = this.OnDivisionAdjustmentChanged;
-        DivisionAdjustment.Listen(this.fwA);
+        this._divisionAdjustmentListener = this.OnDivisionAdjustmentChanged;
+        DivisionAdjustment.Listen(this._divisionAdjustmentListener);
         return panel;
     }
 
@@ -209,14 +209,14 @@ public partial class MainWindow : Window, ICadHost
     {
         // A counter rather than a flag, so nested quiet writes stay muted until the outermost one
         // ends; the finally keeps it balanced if Set throws.
-        this.fwa++;
+        this._quietAdjustmentDepth++;
         try
         {
             DivisionAdjustment.Set(document, open);
         }
         finally
         {
-            this.fwa--;
+            this._quietAdjustmentDepth--;
         }
     }
 
@@ -224,7 +224,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // Skips the notice raised by our own Set, notices for other documents, and the case where
         // no panel exists yet.
-        if (this.fwa > 0 || fj != this._document || this._divisionPanel is null)
+        if (this._quietAdjustmentDepth > 0 || fj != this._document || this._divisionPanel is null)
         {
             return;
         }
@@ -353,9 +353,9 @@ public partial class MainWindow : Window, ICadHost
     {
         // A press on a handle with no session open reopens the last record for adjustment first;
         // the handle index comes from the old adjuster, so it is checked against that list.
-        if (this._divisionSession is null && phase == DivisionDragPhase.Press && this.fwc?.Redo is { } redo)
+        if (this._divisionSession is null && phase == DivisionDragPhase.Press && this._selectedDivisionAdjustment?.Redo is { } redo)
         {
-            var handles = this.fwc.Adjuster.Handles().ToList();
+            var handles = this._selectedDivisionAdjustment.Adjuster.Handles().ToList();
             if (!this.OpenAdjust(redo) || handle >= handles.Count)
             {
                 return;
@@ -485,7 +485,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnDivisionLineDoubleClicked(int handle)
     {
-        if (this._divisionSession is null && this.fwc?.Redo is { } redo)
+        if (this._divisionSession is null && this._selectedDivisionAdjustment?.Redo is { } redo)
         {
             this.OpenAdjust(redo);
         }
@@ -526,7 +526,7 @@ public partial class MainWindow : Window, ICadHost
             return Task.CompletedTask;
         }
         this.Docking.SetVisible(cpk.iqh.aT(), true);
-        this.fwC = null;
+        this._selectedDivisionNode = null;
         this.RefreshDivisionTree();
         this._divisionPanel.SetHint(cpk.iqh.BBi());
         this.WriteLine(cpk.iqh.BBJ());
@@ -563,7 +563,7 @@ public partial class MainWindow : Window, ICadHost
         var first = GeoDivision.All(document).FirstOrDefault();
         ParcelTable? presumida = first is null ? null
             : GeoDivision.Root(document, first);
-        this._divisionPanel.ShowTree(tree, presumida, this.fwC);
+        this._divisionPanel.ShowTree(tree, presumida, this._selectedDivisionNode);
         // With no session open, the matrix layer goes back to its held state and the preview shows
         // the stored divisions.
         if (this._divisionSession is null)

@@ -30,7 +30,7 @@ public partial class MainWindow : Window, ICadHost
         if (document == null || _divisionPanel == null)
             return;
         ShowDivisionPanel(true);
-        GeoGleba? eY = fwC?.Leaf;
+        GeoGleba? eY = _selectedDivisionNode?.Leaf;
         // The active leaf is matched back to a parcel by its polyline, so a stale leaf whose
         // polyline is no longer in the document yields no parcel.
         GeoGleba? eV = eY == null ? null : GeoGlebas.All(document).FirstOrDefault((GeoGleba b) => b.Polyline == eY.Polyline);
@@ -200,7 +200,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         var licenseSession = LicenseSession;
         // The workstation id is computed once off the UI thread and reused by later starts.
-        fWG = fWG ?? await Task.Run(ComputerIdentity.CurrentId);
+        _computerId = _computerId ?? await Task.Run(ComputerIdentity.CurrentId);
         // The bridge is built once and kept, so event handlers are attached only once across
         // stop/start cycles.
         if (_remoteBridge == null)
@@ -209,7 +209,7 @@ public partial class MainWindow : Window, ICadHost
                 new RemoteBridgeOptions
                 {
                     Endpoint = new Uri(MainWindowText.Ui.iNs()),
-                    ComputerId = fWG,
+                    ComputerId = _computerId,
                     ComputerName = ComputerIdentity.CurrentName
                 },
                 (refresh, ct) => licenseSession.AccessTokenAsync(refresh, ct),

@@ -21,13 +21,13 @@ namespace JalteTia.App;
 public partial class MainWindow
 {
     /// <summary>The division-adjustment listener hooked when the panel is made.</summary>
-    Action<Document>? fwA;
+    Action<Document>? _divisionAdjustmentListener;
     /// <summary>The adjustment of the division chosen in the tree (its handles are on screen).</summary>
-    DivisionAdjustment? fwc;
+    DivisionAdjustment? _selectedDivisionAdjustment;
     /// <summary>The node chosen in the division tree.</summary>
-    DivisionNode? fwC;
+    DivisionNode? _selectedDivisionNode;
     /// <summary>The handles of the tree preview.</summary>
-    readonly List<DivisionPreviewHandle> fwD = [];
+    readonly List<DivisionPreviewHandle> _divisionPreviewHandles = [];
 
     /// <summary>The access entity of a division: the picked object's handle.</summary>
     private async Task<string?> PickDivisionEntityAsync(string prompt)
@@ -473,7 +473,7 @@ public partial class MainWindow
     private void UpdateProperties() => RefreshPropertiesPanel();
 
     /// <summary>The hatch gallery's swatch segments, by pattern name.</summary>
-    private readonly Dictionary<string, List<(Vector3d A, Vector3d B)>> fXY = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, List<(Vector3d A, Vector3d B)>> _hatchSwatchSegments = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The hatch colour lists' standard entries (artifact, label): by layer, then ACI 1-7.</summary>
     private static readonly (string, string)[] fXZ =

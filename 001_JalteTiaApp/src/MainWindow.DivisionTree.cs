@@ -44,7 +44,7 @@ public partial class MainWindow
         switch (action)
         {
             case DivisionNodeAction.Select:
-                fwC = matrix;
+                _selectedDivisionNode = matrix;
                 if (matrix.Leaf is { } selected)
                 {
                     // Parcela escolhida na árvore: vira a ativa e fica
@@ -128,7 +128,7 @@ public partial class MainWindow
 
         // This runs after success and after failure alike, so the tree never keeps pointing at a
         // node whose parcel was renamed or replaced.
-        fwC = null; // selecionado pode ter sumido/mudado de identidade
+        _selectedDivisionNode = null; // selecionado pode ter sumido/mudado de identidade
         RefreshDivisionTree();
     }
 
@@ -141,9 +141,9 @@ public partial class MainWindow
     {
         // Clear the old preview state first, so that every early return below leaves nothing stale
         // from a previous selection.
-        fwD.Clear();
-        fwc = null;
-        if (_document is not { } document || fwC is not { } matrix)
+        _divisionPreviewHandles.Clear();
+        _selectedDivisionAdjustment = null;
+        if (_document is not { } document || _selectedDivisionNode is not { } matrix)
         {
             return null;
         }
@@ -173,9 +173,9 @@ public partial class MainWindow
         };
         // The adjustment is computed even for a locked cut. Locking only hides the drag handles;
         // the adjustment lines are still drawn.
-        fwc = GeoDivision.Adjust(document, record, out var problem);
+        _selectedDivisionAdjustment = GeoDivision.Adjust(document, record, out var problem);
         var handles = new List<DivisionPreviewHandle>();
-        if (!record.Locked && fwc is { } adjustment)
+        if (!record.Locked && _selectedDivisionAdjustment is { } adjustment)
         {
             handles.AddRange(
                 adjustment.Adjuster.Handles()
@@ -185,7 +185,7 @@ public partial class MainWindow
         return preview with
         {
             Handles = handles,
-            Lines = fwc is { } adj
+            Lines = _selectedDivisionAdjustment is { } adj
                 ? adj.Adjuster.Lines
                     .Select(l => (IReadOnlyList<Vector3d>)new[] { l.Entry, l.Exit }).ToArray()
                 : Array.Empty<IReadOnlyList<Vector3d>>(),
@@ -437,7 +437,7 @@ public partial class MainWindow
             // corrected and applied again.
             _divisionSession = null;
             _divisionPanel?.Close();
-            fwC = null;
+            _selectedDivisionNode = null;
             _divisionPanel?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "
                             + $"{applied.NewVertices.Count} vértices novos.", null, 0, false);
             // Pending targets are reported, but they don't undo the applied division.
@@ -505,7 +505,7 @@ public partial class MainWindow
             this.A(document, null); // o transiente da editagem
             _divisionSession = null;
             _divisionPanel?.Close();
-            fwC = null;
+            _selectedDivisionNode = null;
             _divisionPanel?.ShowResult($"Aplicado: {applied.Parcels.Count} peças, "
                             + $"{applied.NewVertices.Count} vértices novos.", null, 0, false);
             _divisionPanel?.SetHint(notes.Count > 0

@@ -46,8 +46,8 @@ public partial class MainWindow
 
     private void RefreshLayout() => RefreshLayoutTabs();
 
-    /// <summary>The command line's compact mode (fWL): the history block shows only while it is off.</summary>
-    private void UpdateCommandLineMode() => GBj.IsVisible = !fWL;
+    /// <summary>The command line's compact mode (_commandLineCompact): the history block shows only while it is off.</summary>
+    private void UpdateCommandLineMode() => GBj.IsVisible = !_commandLineCompact;
 
     // --- division (MainWindow.EditVariables.cs) ---
 

@@ -362,9 +362,9 @@ public partial class MainWindow
         // A pending reload flag or an empty document set both force a full Load; the flag is
         // cleared before loading so a reload asked for during Load is not lost by clearing it
         // afterwards.
-        if (fwH || _documentsPanel?.Set.Documents.Count == 0)
+        if (_documentsReloadPending || _documentsPanel?.Set.Documents.Count == 0)
         {
-            fwH = false;
+            _documentsReloadPending = false;
             _documentsPanel?.Load();
         }
     }
@@ -382,7 +382,7 @@ public partial class MainWindow
         }
         // The aba is hidden, so the refresh is deferred: UpdateDocumentsWidth loads the panel when
         // the aba is shown again.
-        fwH = true;
+        _documentsReloadPending = true;
     }
 
     /// <summary>A gleba pelo índice.</summary>

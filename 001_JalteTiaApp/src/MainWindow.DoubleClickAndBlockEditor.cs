@@ -321,9 +321,9 @@ public partial class MainWindow : Window, ICadHost
     {
         // Colours are reapplied only when the context string changes, which avoids rebuilding the
         // scheme and redrawing the scene on each call.
-        if (this.fvo != this.DrawingColorContext)
+        if (this._lastDrawingColorContext != this.DrawingColorContext)
         {
-            this.fvo = this.DrawingColorContext;
+            this._lastDrawingColorContext = this.DrawingColorContext;
             WindowColorScheme colors = this._options.GetWindowColors();
             this.ApplyWindowColors(colors);
             // Paper space borrows the model-space background, while block and model contexts use

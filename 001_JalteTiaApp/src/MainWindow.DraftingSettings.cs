@@ -205,17 +205,17 @@ public partial class MainWindow : Window, ICadHost
         {
             JalteTiaSettings.SaveSection(_settings.WritablePath, "", section);
             _settings.Drafting = section;
-            fwo = false;
+            _draftingSaveErrorReported = false;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             AppLog.Error("" + _settings.WritablePath, ex);
             // The write failure is reported on the command line once, then stays quiet until a
             // save succeeds and clears the flag.
-            if (!fwo)
+            if (!_draftingSaveErrorReported)
             {
                 WriteLine("" + _settings.WritablePath + "" + ex.Message);
-                fwo = true;
+                _draftingSaveErrorReported = true;
             }
         }
     }
@@ -556,7 +556,7 @@ public partial class MainWindow : Window, ICadHost
             ReleaseDrawing(tab);
         }
         // The flag is set before Close so OnClosing skips the unsaved-changes prompt.
-        fwQ = true;
+        _closeWithoutPrompt = true;
         Close();
     }
 
@@ -567,7 +567,7 @@ public partial class MainWindow : Window, ICadHost
         bool remoteConnected = _remoteBridge?.Status is { State: RemoteBridgeState.Connected };
         // Closing goes ahead at once when the prompt has been bypassed, or when no tab is modified
         // and no remote bridge is connected.
-        if (fwQ || !_drawings.Any(static tab => tab.IsModified) && !remoteConnected)
+        if (_closeWithoutPrompt || !_drawings.Any(static tab => tab.IsModified) && !remoteConnected)
         {
             StopTimersAndHooks();
             return;

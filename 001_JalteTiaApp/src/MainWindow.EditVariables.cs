@@ -317,7 +317,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void ToggleCommandLineMode()
     {
-        fWL = !fWL;
+        _commandLineCompact = !_commandLineCompact;
         UpdateCommandLineMode();
     }
 
@@ -441,7 +441,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // With no current tab the reopen uses the drawing tab. The tab is stored before the
         // command is submitted, so the command can read it.
-        fwL = _documentsPanel?.Tab ?? DocKind.Memorial;
+        _documentsTab = _documentsPanel?.Tab ?? DocKind.Memorial;
         _processor.Submit(cpk.iqh.BOJ());
         return Task.CompletedTask;
     }
@@ -454,7 +454,7 @@ public partial class MainWindow : Window, ICadHost
 
     private Task ReopenAsync(DocKind tab)
     {
-        fwL = tab;
+        _documentsTab = tab;
         _processor.Submit(cpk.iqh.BOJ());
         return Task.CompletedTask;
     }

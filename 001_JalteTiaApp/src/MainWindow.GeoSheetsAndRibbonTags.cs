@@ -23,7 +23,7 @@ public partial class MainWindow
     // --- assistant ---
 
     /// <summary>Handler of BackgroundWork.Failed, kept so the window can unhook it on close.</summary>
-    private Action<string, Exception>? fZf;
+    private Action<string, Exception>? _backgroundFailedHandler;
 
     /// <summary>Reads the assistant preferences into the engine and the panel at startup.</summary>
     private void LoadAssistantSettings() => ApplyAssistantSettings();

@@ -97,7 +97,7 @@ public partial class MainWindow : Window, ICadHost
             // what is on disk.
             _settings.Display = display;
             // A successful save resets the flag, so a later failure is reported again.
-            fXS = false;
+            _graphicsSaveErrorReported = false;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                        or System.Text.Json.JsonException)
@@ -105,11 +105,11 @@ public partial class MainWindow : Window, ICadHost
             Services.AppLog.Error("rendering settings save failed " + _settings.WritablePath, ex);
             // The save error is printed to the command line only once until a save succeeds again.
             // The log still records every failure.
-            if (!fXS)
+            if (!_graphicsSaveErrorReported)
             {
                 WriteLine(
                     $"rendering settings NIT saving to {_settings.WritablePath}: {ex.Message}");
-                fXS = true; // chybu hlásit jen jednou
+                _graphicsSaveErrorReported = true; // chybu hlásit jen jednou
             }
         }
     }
@@ -226,7 +226,7 @@ public partial class MainWindow : Window, ICadHost
         {
             _gripMenuCloseTimer.Stop();
             // Nové menu jen při změně gripu nebo když menu není otevřené.
-            if (fXU != t || _gripMenu is not { IsOpen: true })
+            if (_gripMenuTarget != t || _gripMenu is not { IsOpen: true })
                 GripContextMenu(t, hover!.Value);
             return;
         }
@@ -295,7 +295,7 @@ public partial class MainWindow : Window, ICadHost
         Gav.Children.Add(_gripMenu);
         // The target is recorded before the popup opens. UpdateGripHover compares against it to
         // decide whether to rebuild the menu.
-        fXU = target;
+        _gripMenuTarget = target;
         _gripMenu.IsOpen = true;
     }
 
@@ -310,7 +310,7 @@ public partial class MainWindow : Window, ICadHost
         // Both fields are cleared even when no popup existed, so GripMenu and the target check
         // always see a consistent state.
         _gripMenu = null;
-        fXU = null;
+        _gripMenuTarget = null;
     }
 
     /// <summary>Spustí akci vybranou v menu gripu.</summary>

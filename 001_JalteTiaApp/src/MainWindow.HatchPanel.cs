@@ -21,11 +21,11 @@ public partial class MainWindow : Window, ICadHost
     // Per-pattern line segments, cached by pattern name.
     private List<(Vector3d A, Vector3d B)> Segments(string p)
     {
-        if (fXY.TryGetValue(p, out var list)) return list;
+        if (_hatchSwatchSegments.TryGetValue(p, out var list)) return list;
         HatchPatternDefinition? def = HatchPatterns.Find(p);
         // Solid and unknown patterns cache an empty segment list, so later lookups of them skip
         // the pattern search.
-        fXY[p] = list = def is null || p == JalteTia.Core.Drawing.PnpInfo.PatternSolid
+        _hatchSwatchSegments[p] = list = def is null || p == JalteTia.Core.Drawing.PnpInfo.PatternSolid
             ? new()
             : HatchSwatch.Segments(def);
         return list;

@@ -119,7 +119,7 @@ public partial class MainWindow : Window, ICadHost
             fj.TouchEntity(factive);
             // This flag stays set only while the viewport is derived and restored, and the finally
             // block clears it even if that step throws, so it never stays stuck on.
-            fxc = true;
+            _derivingViewport = true;
             try
             {
                 var fderived = LayoutFrame.Derive(LayoutViewport(fframe), factive);
@@ -130,7 +130,7 @@ public partial class MainWindow : Window, ICadHost
             }
             finally
             {
-                fxc = false;
+                _derivingViewport = false;
             }
         }
         else

@@ -97,17 +97,17 @@ public partial class MainWindow : Window, ICadHost
             JalteTiaSettings.SaveSection(_settings.WritablePath, sectionOptions, _options);
             // A successful write clears the warned flag, so a later failure is reported on the
             // command line again.
-            fYJ = false;
+            _optionsSaveErrorReported = false;
         }
         catch (Exception excecao) when (excecao is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
             AppLog.Error($"{Strings.Current.LogSaveOptions}{_settings.WritablePath}", excecao);
             // The command-line warning is shown once per run of failures. The log still records
             // every failure.
-            if (!fYJ)
+            if (!_optionsSaveErrorReported)
             {
                 WriteLine($"{Strings.Current.LogSettingsNoSave}{_settings.WritablePath}{Strings.Current.SettingsReason}{excecao.Message}");
-                fYJ = true;
+                _optionsSaveErrorReported = true;
             }
         }
     }

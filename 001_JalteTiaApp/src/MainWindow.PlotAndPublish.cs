@@ -22,8 +22,8 @@ public partial class MainWindow : Window, ICadHost
     {
         // The pending pick is cleared before use so it applies to this call only; a stale value
         // never carries into a later pick.
-        var pending = fVf;
-        fVf = null;
+        var pending = _pendingGeoTable;
+        _pendingGeoTable = null;
         var picked = GeoAnalyticTable.Tables(doc);
         // The pending table is used only if it is still among the tables in the document;
         // otherwise fall through to selection and picking.

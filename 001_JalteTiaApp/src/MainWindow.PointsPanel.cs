@@ -586,16 +586,16 @@ public partial class MainWindow
     /// tooltips.</summary>
     private void ApplyToolTips(bool enabled, int delay)
     {
-        fYk = delay;
-        // The class handler is global and registered once. It reads fYk at the time it fires, so
+        _toolTipDelay = delay;
+        // The class handler is global and registered once. It reads _toolTipDelay at the time it fires, so
         // later delay changes reach new controls too.
-        if (!fYL)
+        if (!_toolTipHandlerAdded)
         {
-            fYL = true;
+            _toolTipHandlerAdded = true;
 
             // Every tooltipped control in the app, including ones created
             // after this hook.
-            ToolTip.TipProperty.Changed.AddClassHandler<Control>((control, _) => ToolTip.SetShowDelay(control, fYk));
+            ToolTip.TipProperty.Changed.AddClassHandler<Control>((control, _) => ToolTip.SetShowDelay(control, _toolTipDelay));
         }
 
         foreach (Control control in this.GetVisualDescendants().OfType<Control>().Where(c => ToolTip.GetTip(c) != null))

@@ -33,9 +33,9 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     public System.Func<string, string, System.Threading.Tasks.Task<bool>> ConfirmOpenBackup
     {
-        get => fYV!;
+        get => _confirmOpenBackup!;
 
-        set => fYV = value;
+        set => _confirmOpenBackup = value;
     }
 
     public System.Func<string, System.Threading.Tasks.Task<bool>> ConfirmSuggestDalrodor
@@ -49,16 +49,16 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     public System.Func<string, string, string, System.Threading.Tasks.Task<string?>> ExportPathPicker
     {
-        get => fYW!;
+        get => _exportPathPicker!;
 
-        set => fYW = value;
+        set => _exportPathPicker = value;
     }
 
     public System.Func<string, System.Threading.Tasks.Task<string?>> ExtractFolderPicker
     {
-        get => fYw!;
+        get => _extractFolderPicker!;
 
-        set => fYw = value;
+        set => _extractFolderPicker = value;
     }
 
     [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(ConfirmProjectLocked), nameof(ConfirmOpenBackup), nameof(ConfirmSuggestDalrodor), nameof(ExportPathPicker), nameof(ExtractFolderPicker))]
@@ -479,16 +479,16 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
 
     public System.Func<string, System.Threading.Tasks.Task<NotPreservedAnswer>> ConfirmNotPreserved
     {
-        get => fYz!;
+        get => _confirmNotPreserved!;
 
-        set => fYz = value;
+        set => _confirmNotPreserved = value;
     }
 
     public string AutoSaveFolder
     {
-        get => fyA!;
+        get => _autoSaveFolder!;
 
-        set => fyA = value;
+        set => _autoSaveFolder = value;
     }
 
     public string? LastAutoSavePath
@@ -508,7 +508,7 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         @set(hook);
         // The cleanup only restores the fallback while the slot still holds this hook, so a hook
         // installed later by someone else is left in place.
-        fyB[key] = () =>
+        _hookCleanups[key] = () =>
         {
             // Delegate equality compares target and method, so a new delegate for the same method
             // on the same instance also counts as this hook.
@@ -527,12 +527,12 @@ public partial class MainWindow : Avalonia.Controls.Window, JalteTia.App.Command
         _divisionRefitTimer?.Stop();
         // Each stored cleanup puts back its hook's fallback. The dictionary is cleared afterwards
         // so a second call does nothing.
-        foreach (var off in fyB.Values)
+        foreach (var off in _hookCleanups.Values)
         {
             off.Invoke();
         }
 
-        fyB.Clear();
+        _hookCleanups.Clear();
     }
 
     [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(ConfirmNotPreserved), nameof(AutoSaveFolder))]

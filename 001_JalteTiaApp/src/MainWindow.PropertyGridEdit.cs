@@ -86,10 +86,10 @@ namespace JalteTia.App
             if (LayerPopupOwner(control) is not { } combo)
                 return;
             // Clicking the drop-down button while the popup is open first closes it
-            // (DropDownOpened stamped fvK), and the click then lands here; skipping a re-drop
+            // (DropDownOpened stamped _layerPopupOpenedUtc), and the click then lands here; skipping a re-drop
             // within 250 ms of the last open on the same combo stops that click from reopening the
             // list it just dismissed.
-            if (combo != fvk || (DateTime.UtcNow - fvK).TotalMilliseconds >= 250)
+            if (combo != _layerPopupCombo || (DateTime.UtcNow - _layerPopupOpenedUtc).TotalMilliseconds >= 250)
                 DropLayerPopup(combo, row);
         }
 
@@ -125,8 +125,8 @@ namespace JalteTia.App
         {
             // Records when and on which combo the popup last opened, for the 250 ms re-drop guard
             // in CmbInPlace_DropDownClick.
-            fvK = DateTime.UtcNow;
-            fvk = sender as ComboBox;
+            _layerPopupOpenedUtc = DateTime.UtcNow;
+            _layerPopupCombo = sender as ComboBox;
             // DropLayerPopup focuses the combo before opening it; once the popup is up, focus goes
             // back to the command line so typed keys keep reaching it.
             if (sender is ComboBox { IsFocused: true })
@@ -167,10 +167,10 @@ namespace JalteTia.App
             }
             // Re-entrancy guard: ApplyRow moves focus and rebuilds the grid, which can fire commit
             // events from the same cells while the first apply is still running.
-            if (fvl)
+            if (_applyingRow)
                 return;
 
-            fvl = true;
+            _applyingRow = true;
             try
             {
                 // Focus leaves the cell before applying so a LostFocus commit from the same box
@@ -184,7 +184,7 @@ namespace JalteTia.App
             }
             finally
             {
-                fvl = false;
+                _applyingRow = false;
             }
         }
 

@@ -364,7 +364,7 @@ public partial class MainWindow : Window, ICadHost
     private bool TryRunMissingMark()
     {
         JalteTia.Core.Entities.Entity? entity = null;
-        if (!fye && !_processor.IsCommandActive)
+        if (!_runningMissingMark && !_processor.IsCommandActive)
         {
             IReadOnlyList<JalteTia.Core.Entities.Entity> selection = GaW.Selection;
             if (selection != null && selection.Count == 1)
@@ -379,7 +379,7 @@ public partial class MainWindow : Window, ICadHost
 
         // This flag is set around the selection clear so the selection-changed handlers that check
         // it don't react to it; this guard's own check at the top rejects re-entry.
-        fye = true;
+        _runningMissingMark = true;
         try
         {
             // The selection is cleared before the command starts so the marker isn't still
@@ -388,7 +388,7 @@ public partial class MainWindow : Window, ICadHost
         }
         finally
         {
-            fye = false;
+            _runningMissingMark = false;
         }
         RunMissingMark(mark.Perimeter, mark.Handle, mark.Side);
         return true;

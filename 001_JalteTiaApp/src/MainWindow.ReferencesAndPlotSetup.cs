@@ -271,8 +271,8 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Ordner der benutzereigenen Plotstiltabellen.</summary>
     public static string? PlotStyleUserFolder
     {
-        get => fxV ?? _plotStyleFolder;
-        set => fxV = value;
+        get => _plotStyleUserFolder ?? _plotStyleFolder;
+        set => _plotStyleUserFolder = value;
     }
 
     /// <summary>Installierte Drucker und Plotter.</summary>

@@ -131,7 +131,7 @@ namespace JalteTia.App
         /// after this point reaches no window state.
         /// </summary>
         private void DetachCrashGuard(object sender, EventArgs e) {
-            BackgroundWork.Failed -= fZf;
+            BackgroundWork.Failed -= _backgroundFailedHandler;
             CrashGuard.Context = null;
             CrashGuard.SaveRecovery = null;
             CrashGuard.ShowDialog = null;
@@ -158,12 +158,12 @@ namespace JalteTia.App
             }
         }
 
-        private int GetPrecisionStep() => fZM;
+        private int GetPrecisionStep() => _precisionStep;
         /// <summary>
         /// The precision step is stored without passing through A, unlike the line-weight,
         /// font-size and zoom setters, and only RefreshStatusBarToggles() runs afterwards.
         /// </summary>
-        private void SetPrecisionStep(int value) { fZM = value; RefreshStatusBarToggles(); }
+        private void SetPrecisionStep(int value) { _precisionStep = value; RefreshStatusBarToggles(); }
         private int GetLineWeightStep() => _annoAutoScale;
         /// <summary>
         /// Clamps the requested step through A(value, 4, -4) before storing it, then refreshes with

@@ -222,9 +222,9 @@ public partial class MainWindow : Window, ICadHost
     {
         // The default height is applied only the first time the table is shown, so later reloads
         // keep the size the user dragged.
-        if (!fZd)
+        if (!_sigefTableSized)
         {
-            fZd = true;
+            _sigefTableSized = true;
             ResetSigefTableHeight();
         }
         _sigefTablePanel?.Reload();
@@ -233,7 +233,7 @@ public partial class MainWindow : Window, ICadHost
     private void ForgetSigefTableSizing()
     {
         // Hiding the table resets the flag, so the next showing sizes it again.
-        if (_dockManager is not null && !_dockManager.IsVisible(cpk.iqh.ar())) fZd = false;
+        if (_dockManager is not null && !_dockManager.IsVisible(cpk.iqh.ar())) _sigefTableSized = false;
     }
 
     private bool SigefTableDockedBottom => Docking.Layout[cpk.iqh.ar()] is { State: PanelState.Docked, Side: DockSide.Bottom };

@@ -30,10 +30,10 @@ public partial class MainWindow
             return;
         try
         {
-            // The update installs when the forced flag fzh is set or the service is configured to
+            // The update installs when the forced flag _forceUpdateInstall is set or the service is configured to
             // install on close; with no pending update nothing runs.
-            if (_pendingUpdate is { } u && (fzh || svc.InstalaAoFechar))
-                svc.Instalar(u.Item1, u.Item2, fzh);
+            if (_pendingUpdate is { } u && (_forceUpdateInstall || svc.InstalaAoFechar))
+                svc.Instalar(u.Item1, u.Item2, _forceUpdateInstall);
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception
             or InvalidOperationException or IOException)

@@ -152,13 +152,13 @@ public partial class MainWindow : Window, ICadHost
     Control BuildCompactProperties()
     {
         var strip = new StackPanel { Name = Ui.Compact_Strip, Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-        fyo.Clear();
+        _ribbonPropertyCombos.Clear();
         foreach ((string key, string name, string tip) in CompactPropertyCombos)
         {
             var combo = new ComboBox { Name = name, Classes = { Strings.CompactCombo }, Width = 150, ItemTemplate = PropertyOptionItems.Template(PropertySamples.KindOf(key), BuildPropertyContext, 36) };
             ToolTip.SetTip(combo, tip);
             combo.SelectionChanged += (_, _) => { if (!_refreshingRibbonCombos && combo.SelectedItem is string value) ApplyPropertyPick(key, value); };
-            fyo[key] = combo;
+            _ribbonPropertyCombos[key] = combo;
             strip.Children.Add(combo);
         }
         ShowPropertyRows(_ribbonPropertyRows.Values);
@@ -184,7 +184,7 @@ public partial class MainWindow : Window, ICadHost
         _refreshingRibbonCombos = true;
         try
         {
-            foreach ((string key, ComboBox combo) in fyo)
+            foreach ((string key, ComboBox combo) in _ribbonPropertyCombos)
             {
                 if (!_ribbonPropertyRows.TryGetValue(key, out PropertyRow? row))
                 {

@@ -247,7 +247,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void SelectTable(Insert table, string source)
     {
-        fVf = table;
+        _pendingGeoTable = table;
         WriteLine("Tabela selecionada: " + source);
     }
 
