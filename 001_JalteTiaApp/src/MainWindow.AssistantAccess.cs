@@ -65,20 +65,20 @@ public partial class MainWindow : Window, ICadHost
         set => _dictationFolder = value;
     }
 
-    void n()
+    void WireAssistantSplitter()
     {
         Gan.Width = ClampAssistantWidth(_options.AssistantPanelWidth, WindowWidthForLayout);
-        GaO.PointerPressed += A;
-        GaO.PointerMoved += A;
-        GaO.PointerReleased += A;
+        GaO.PointerPressed += OnAssistantSplitterPressed;
+        GaO.PointerMoved += ResizeAssistantToPointer;
+        GaO.PointerReleased += ResizeAssistantToPointer;
         GaO.PointerCaptureLost += OnAssistantSplitterCaptureLost;
         SizeChanged += OnWindowSizeChanged;
         Closed += OnRefreshPending;
     }
-    internal void A(double width, bool persist = true)
+    internal void SetAssistantPanelWidth(double width, bool persist = true)
     {
         // A width set here replaces any widened state, so the remembered width is dropped and a
-        // later O() widens again rather than restoring.
+        // later ToggleAssistantMaximized() widens again rather than restoring.
         _assistantWidthBeforeMaximize = null;
         JalteTia.App.Controls.AssistantPanel? panel = _assistantChat;
         if (panel is not null) panel.IsMaximized = false;
@@ -86,7 +86,7 @@ public partial class MainWindow : Window, ICadHost
         if (persist) UpdateOptions(StoreAssistantPanelWidth);
     }
     /// <summary>Splitter drag — the panel edge keeps pace with the pointer.</summary>
-    void A(object? sender, PointerPressedEventArgs e)
+    void OnAssistantSplitterPressed(object? sender, PointerPressedEventArgs e)
     {
         if (!e.GetCurrentPoint(GaO).Properties.IsLeftButtonPressed)
         {
@@ -98,7 +98,7 @@ public partial class MainWindow : Window, ICadHost
         e.Pointer.Capture(GaO);
         e.Handled = true;
     }
-    void A(object? sender, PointerEventArgs e)
+    void ResizeAssistantToPointer(object? sender, PointerEventArgs e)
     {
         if (_assistantSplitterDragging)
         {
@@ -107,7 +107,7 @@ public partial class MainWindow : Window, ICadHost
             Gan.Width = ClampAssistantWidth(_assistantSplitterStartWidth + (_assistantSplitterStartX - e.GetPosition(this).X), WindowWidthForLayout);
         }
     }
-    void A(IPointer pointer)
+    void EndAssistantSplitterDrag(IPointer pointer)
     {
         // Capture loss can arrive after release has already ended the drag, so a second call does
         // nothing.
@@ -118,11 +118,11 @@ public partial class MainWindow : Window, ICadHost
         _assistantSplitterDragging = false;
         pointer.Capture(null);
         // The final width is persisted only on release, not on every move.
-        A(Gan.Width);
+        SetAssistantPanelWidth(Gan.Width);
     }
     /// <summary>Widens the panel so it overlays everything but the drawing around
     /// the command line. Restores the remembered width on the second press.</summary>
-    internal void O()
+    internal void ToggleAssistantMaximized()
     {
         if (_assistantFloatingWindow is not null)
         {
@@ -149,23 +149,23 @@ public partial class MainWindow : Window, ICadHost
     }
     /// <summary>Takes the panel out of the main window into its own resizable
     /// window; a second press docks it back. The chat stays bound throughout.</summary>
-    internal void o()
+    internal void ToggleAssistantFloating()
     {
         if (_assistantFloatingWindow is null)
         {
-            P();
+            FloatAssistantPanel();
             UpdateOptions(options => options.AssistantFloating = true);
         }
         else
         {
-            B(true);
+            DockAssistantPanel(true);
             UpdateOptions(options => options.AssistantFloating = false);
         }
     }
-    void P()
+    void FloatAssistantPanel()
     {
         JalteTia.App.Controls.AssistantPanel panel = EnsureAssistantPanel();
-        // P() calls I() before this check, so the panel is obtained even when the window is
+        // EnsureAssistantPanel() runs before this check, so the panel is obtained even when the window is
         // already out.
         if (_assistantFloatingWindow is not null)
         {
@@ -174,7 +174,7 @@ public partial class MainWindow : Window, ICadHost
         }
         if (IsAssistantMaximized)
         {
-            O(); // drop the overlay first
+            ToggleAssistantMaximized(); // drop the overlay first
         }
         // The panel has to leave Gan before it becomes the content of the floating window.
         Gan.Child = null; // a control has a single visual parent
@@ -193,7 +193,7 @@ public partial class MainWindow : Window, ICadHost
             Content = panel,
         };
         // Closing the window by its own close button runs this handler too, so the floating state
-        // is cleared here rather than in o().
+        // is cleared here rather than in ToggleAssistantFloating().
         floating.Closed += (_, _) =>
         {
             _assistantFloatingWindow = null;
@@ -202,25 +202,25 @@ public partial class MainWindow : Window, ICadHost
             {
                 // This runs in try so the panel is docked back even if re-applying the width
                 // throws.
-                A(Gan.Width);
+                SetAssistantPanelWidth(Gan.Width);
             }
             finally
             {
-                // _closingAssistantWindow is true only while p() is closing the window. B then sets visibility itself,
+                // _closingAssistantWindow is true only while CloseAssistantWindow() is closing the window. DockAssistantPanel then sets visibility itself,
                 // so the handler must not re-show the docked panel a second time.
-                if (!_closingAssistantWindow) B(true);
+                if (!_closingAssistantWindow) DockAssistantPanel(true);
             }
         };
         _assistantFloatingWindow = floating;
         panel.IsFloating = true;
         floating.Show(this);
     }
-    void B(bool visible)
+    void DockAssistantPanel(bool visible)
     {
-        p(); // close the floating window first
+        CloseAssistantWindow(); // close the floating window first
         Gan.IsVisible = visible;
     }
-    void p()
+    void CloseAssistantWindow()
     {
         Window? floating = _assistantFloatingWindow;
         if (floating is null) return;
@@ -229,7 +229,7 @@ public partial class MainWindow : Window, ICadHost
         _closingAssistantWindow = true;
         try { floating.Close(); } finally { _closingAssistantWindow = false; }
     }
-    void A(JalteTia.App.Controls.AssistantPanel panel)
+    void WireAssistantPanel(JalteTia.App.Controls.AssistantPanel panel)
     {
         panel.ResolveMention = ResolveMentionContextAsync;
         panel.MentionNames = GetMentionCandidates;
@@ -237,9 +237,9 @@ public partial class MainWindow : Window, ICadHost
         panel.CheckRestorePoint = CheckRestorePoint;
         panel.RestoreToPoint = RestoreToPoint;
         panel.Dictation = new Dictation(DictationMicrophone, DictationTranscriber, new SpeechModels(DictationFolder));
-        a(panel);
+        ApplyAssistantVoiceSettings(panel);
     }
-    void a(JalteTia.App.Controls.AssistantPanel panel)
+    void ApplyAssistantVoiceSettings(JalteTia.App.Controls.AssistantPanel panel)
     {
         Dictation? dictation = panel.Dictation;
         if (dictation is not null)
@@ -251,33 +251,33 @@ public partial class MainWindow : Window, ICadHost
         panel.VoicePushToTalk = _options.AssistantVoicePushToTalk;
         panel.VoiceShortcutText = _options.AssistantVoiceShortcut;
     }
-    void B(JalteTia.App.Controls.AssistantPanel panel)
+    void WireAssistantPanelEvents(JalteTia.App.Controls.AssistantPanel panel)
     {
         panel.ChatFontSize = _options.AssistantFontSize;
         panel.ChatFontSizeChanged += SaveAssistantFontSize;
-        panel.UndockRequested += o;
-        panel.MaximizeRequested += O;
+        panel.UndockRequested += ToggleAssistantFloating;
+        panel.MaximizeRequested += ToggleAssistantMaximized;
         panel.GallebexBrowserRequested += OpenAssistantBrowser;
     }
     /// <summary>Entities the assistant has highlighted in the drawing.</summary>
     internal IReadOnlyList<JalteTia.Core.Entities.Entity> AssistantHighlight => _assistantHighlight;
     internal CommandProcessor Processor => _processor;
-    void Q()
+    void HookCommandInterrupts()
     {
         GaW.SelectionChanged += OnCommandInterrupt;
         _processor.ActiveCommandChanged += OnActiveCommandInterrupt;
     }
     /// <summary>Highlights the entities in the drawing.</summary>
-    internal void A(IReadOnlyList<Entity> entities)
+    internal void HighlightAssistantEntities(IReadOnlyList<Entity> entities)
     {
         _assistantHighlight = entities;
         GaW.SetHighlight([.. entities]);
     }
-    void q()
+    void ClearAssistantHighlight()
     {
         // The highlight is cleared only when something is highlighted, which avoids a needless
         // SetHighlight.
-        if (_assistantHighlight.Count > 0) A(System.Array.Empty<Entity>());
+        if (_assistantHighlight.Count > 0) HighlightAssistantEntities(System.Array.Empty<Entity>());
     }
 
     internal IReadOnlyList<string> CommandHistory => _commandHistory;
@@ -286,7 +286,7 @@ public partial class MainWindow : Window, ICadHost
     JalteTia.Core.LineTypes.LineTypeLibrary LineTypes =>
         _lineTypes ??= new(_settings.ResolvedLineTypeFiles());
 
-    static void A(string path)
+    static void DeleteFileQuietly(string path)
     {
         try
         {
@@ -300,7 +300,7 @@ public partial class MainWindow : Window, ICadHost
             AppLog.Warn(cpk.iqh.Nu() + path + cpk.iqh.aG() + ex.Message);
         }
     }
-    internal static string? A(string json, string key)
+    internal static string? FindNamedObjectJson(string json, string key)
     {
         System.Text.Json.Nodes.JsonNode? node;
         try

@@ -29,7 +29,7 @@ public partial class MainWindow
     public Task GenerateSigefOdsAsync() => ExportSigefOdsAsync();
     public Task AnalyticTableAsync(string option) => RunGeoTableActionAsync(option);
     public Task BoundaryVerticesAsync(long? propertyId = null) => CadastroBoundaryAsync(propertyId);
-    public Task GeoTextStylesAsync(string? changes = null) => A(this, changes);
+    public Task GeoTextStylesAsync(string? changes = null) => EditGeoTextStylesAsync(this, changes);
     public Task GeoTemplatesAsync() => DescritivoTemplatesAsync();
     public Task ImportSigefOdsAsync() => HandleSigefImport();
     public Task ArrangeLabelsAsync() => PointScaleCommandAsync(null!);

@@ -98,7 +98,7 @@ public partial class MainWindow : Window, ICadHost
         using (var tx = db.StartTransaction(cpk.iqh.JR()))
         {
             changed = GeoPerimeter.SetSides(session, tx, geo, targets, typed);
-            A(db, tx, form.LinkedProperty);
+            DrawCadastroReference(db, tx, form.LinkedProperty);
             tx.Commit();
         }
         WriteLine(string.Concat(

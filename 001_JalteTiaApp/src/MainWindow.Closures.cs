@@ -145,7 +145,7 @@ public partial class MainWindow : Window, ICadHost
             {
                 SingleInstance.Listen(path => Avalonia.Threading.Dispatcher.UIThread.Post(() => _ = Host.OpenExternalFileAsync(path)));
                 await Host.CheckRecoveryAsync(null);
-                Host.aE();
+                Host.MigrateCadastroTechnicians();
                 Host.CheckForUpdates();
             }
         }

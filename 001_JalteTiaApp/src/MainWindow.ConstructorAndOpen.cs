@@ -117,7 +117,7 @@ public partial class MainWindow : Window, ICadHost
         BindCommandLine();       // inspector
         WireSurveyEdits();       // sheets
         HookGeoEvents();
-        ab();       // visibility
+        WireBlockEditor();       // visibility
         WireSurfaces();       // terrain
         SetupDocking(); // docking
         BuildMainMenu();       // block editor

@@ -133,7 +133,7 @@ public partial class MainWindow : Window, ICadHost
     {
         GeoGleba? eV = GeoGlebas.All(document).FirstOrDefault();
         AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), GeoTableModels.UserDefault, ModelPreview(eV), AnalyticTableWindow.Purpose.Options, null);
-        A(geoTableWindow);
+        ExportCadastroAsync(geoTableWindow);
         // A test or host hook can replace the modal dialog; without it the window is shown modally
         // over this window.
         bool confirmed = await (AnalyticTableDialog?.Invoke(geoTableWindow) ?? geoTableWindow.ShowDialog<bool>(this));
@@ -159,7 +159,7 @@ public partial class MainWindow : Window, ICadHost
         {
             GeoGleba? eV = _document == null ? null : GeoGlebas.All(_document).FirstOrDefault();
             AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), selectedId, ModelPreview(eV), AnalyticTableWindow.Purpose.Options, null);
-            A(geoTableWindow);
+            ExportCadastroAsync(geoTableWindow);
             if (!await (AnalyticTableDialog?.Invoke(geoTableWindow) ?? geoTableWindow.ShowDialog<bool>(owner)))
                 return null;
             return (geoTableWindow.Selected.Id, MergeEditedModels(userModels, geoTableWindow));

@@ -332,7 +332,7 @@ public partial class MainWindow
                 adjust.Reset();
                 _divisionSession.Adjust = null;
                 _divisionSession.Dragging = null;
-                this.A(document, null); // drop do transiente
+                this.RenderBlockThumbnail(document, null); // drop do transiente
                 if (!_divisionSession.AdjustOnly && !clear)
                 {
                     _divisionPanel?.ShowAdjust(false, false);
@@ -502,7 +502,7 @@ public partial class MainWindow
 
             // The transient is dropped only after a successful commit. On failure it remains, so
             // the adjustment can still be corrected.
-            this.A(document, null); // o transiente da editagem
+            this.RenderBlockThumbnail(document, null); // o transiente da editagem
             _divisionSession = null;
             _divisionPanel?.Close();
             _selectedDivisionNode = null;

@@ -244,11 +244,11 @@ public partial class MainWindow
     private const int DefaultGripColor = 150;
 
     /// <summary>A tip color: the scheme's override, else the dark style's color, else the scheme's own.</summary>
-    private static SkiaSharp.SKColor A(string role, SkiaSharp.SKColor dark, JalteTia.Rendering.WindowColorScheme scheme, string context, bool isDark)
+    private static SkiaSharp.SKColor TipColor(string role, SkiaSharp.SKColor dark, JalteTia.Rendering.WindowColorScheme scheme, string context, bool isDark)
         => scheme.GetOverride(context, role) is { } color ? ToSkColor(color) : isDark ? dark : ToSkColor(scheme.Get(context, role));
 
     /// <summary>A grip color: the scheme's override, else the options' color index (or the fallback index when that is not one).</summary>
-    private static SkiaSharp.SKColor A(string role, int aci, int fallbackAci, JalteTia.Rendering.WindowColorScheme scheme, string context, bool isDark)
+    private static SkiaSharp.SKColor GripColor(string role, int aci, int fallbackAci, JalteTia.Rendering.WindowColorScheme scheme, string context, bool isDark)
         => scheme.GetOverride(context, role) is { } color
             ? ToSkColor(color)
             : ToSkColor(JalteTia.Rendering.WindowColor.FromAci(aci is >= 1 and <= 255 ? aci : fallbackAci));
@@ -391,7 +391,7 @@ public partial class MainWindow
 
 
     /// <summary>A ribbon button of the urban tab: its label, command, and its tip and body as the description.</summary>
-    private static RibbonItem a(string label, string command, string tip, string body) =>
+    private static RibbonItem UrbanRibbonItem(string label, string command, string tip, string body) =>
         Item(string.Empty, command, label, tip + "\n" + body);
 
     // --- canvas and window events (MainWindow.Closures.cs) ---

@@ -512,7 +512,7 @@ public partial class MainWindow
     {
         if (_document is not { } document) return null;
         var items = document.Blocks.Where(IsEditableBlock)
-            .Select(block => new BlockEditItem(block.Name, block.Description, () => A(document, block)))
+            .Select(block => new BlockEditItem(block.Name, block.Description, () => RenderBlockThumbnail(document, block)))
             .ToList();
         Window window = BlockEditDialog is { } build ? build(items, suggested) : new BlockEditWindow(items, suggested);
         return await window.ShowDialog<string?>(this);
@@ -744,7 +744,7 @@ public partial class MainWindow
     /// <summary>Opening or closing a block for editing switches the canvas's space.</summary>
     private void OnDocumentSpaceChanged(object? sender, EventArgs e)
     {
-        if (ReferenceEquals(sender, _document) && _document is { } document) c(document);
+        if (ReferenceEquals(sender, _document) && _document is { } document) SyncBlockEditingSpace(document);
     }
 
     /// <summary>A new geolocation gives a new georeference for the map.</summary>

@@ -24,7 +24,7 @@ public partial class MainWindow
         Docking.ResetToDefault();
         if (_assistantFloatingWindow != null)
         {
-            B(true);
+            DockAssistantPanel(true);
             UpdateOptions(options => options.DocumentsWidth = null);
         }
         if (Gan is var pane)

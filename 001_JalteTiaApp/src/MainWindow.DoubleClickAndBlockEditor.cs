@@ -68,12 +68,12 @@ public partial class MainWindow : Window, ICadHost
         }
         else if (entity is Hatch)
         {
-            D(Strings.Status_HatchFill);
+            SubmitCommandAndFocus(Strings.Status_HatchFill);
             return;
         }
         else if (entity is MText || entity is AttributeDefinition || (entity is Text && entity is not AttributeReference))
         {
-            D(Strings.Status_ShapeText);
+            SubmitCommandAndFocus(Strings.Status_ShapeText);
             return;
         }
         else if (entity is Insert insert)
@@ -92,14 +92,14 @@ public partial class MainWindow : Window, ICadHost
             // through to the properties panel.
             if (insert.Attributes is List<AttributeReference> attributes && attributes.Count > 0)
             {
-                D(Strings.Status_AttributeBlock);
+                SubmitCommandAndFocus(Strings.Status_AttributeBlock);
                 return;
             }
         }
         ShowPropertiesPanel(true);
     }
 
-    private void D(string command)
+    private void SubmitCommandAndFocus(string command)
     {
         this._processor.Submit(command);
         // Focus returns to the command line unless an in-canvas edit is active, so typing is not
@@ -107,72 +107,72 @@ public partial class MainWindow : Window, ICadHost
         if (!this.GaZ.IsEditing) this.GBO.Focus();
     }
 
-    private void f(object? sender, RoutedEventArgs eventArgs)
+    private void OnOpenClick(object? sender, RoutedEventArgs eventArgs)
     {
         OpenFileAsync(null);
     }
 
-    private void G(object? sender, RoutedEventArgs eventArgs)
+    private void OnMTextClick(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Command.MText);
+        SubmitCommandAndFocus(Command.MText);
     }
 
-    private void g(object? sender, RoutedEventArgs eventArgs)
+    private void OnLeaderClick(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Command.Leader);
+        SubmitCommandAndFocus(Command.Leader);
     }
 
-    private void H(object? sender, RoutedEventArgs eventArgs)
+    private void OnTrimClick(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Command.TrimCommand);
+        SubmitCommandAndFocus(Command.TrimCommand);
     }
 
-    private void h(object? sender, RoutedEventArgs eventArgs)
+    private void OnExitClick(object? sender, RoutedEventArgs eventArgs)
     {
         this.Close();
     }
 
-    private void I(object? sender, RoutedEventArgs eventArgs)
+    private void OnZoomExtentsClick(object? sender, RoutedEventArgs eventArgs)
     {
         this.GaW.ZoomExtents(true);
     }
 
-    private void i(object? sender, RoutedEventArgs eventArgs)
+    private void OnZoomPreviousClick(object? sender, RoutedEventArgs eventArgs)
     {
         this.GaW.ZoomPrevious();
     }
 
-    private void J(object? sender, RoutedEventArgs eventArgs)
+    private void OnPlotClick(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Command.Plot);
+        SubmitCommandAndFocus(Command.Plot);
     }
 
-    private void j(object? sender, RoutedEventArgs eventArgs)
+    private void OnBlockEditClick(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Command.BlockEdit);
+        SubmitCommandAndFocus(Command.BlockEdit);
     }
 
-    private void K(object? sender, RoutedEventArgs eventArgs)
+    private void OnPropertiesPanelClick(object? sender, RoutedEventArgs eventArgs)
     {
         ShowPropertiesPanel(null);
     }
 
-    private void k(object? sender, RoutedEventArgs eventArgs)
+    private void OnLineWeightToggleClick(object? sender, RoutedEventArgs eventArgs)
     {
         this.SetLineWeightDisplay(!this.GaW.Options.ShowLineWeights);
     }
 
-    private void L(object? sender, RoutedEventArgs eventArgs)
+    private void OnDebugOverlayToggleClick(object? sender, RoutedEventArgs eventArgs)
     {
         this.SetDebugOverlayShown(!this.GaW.ShowDebugOverlay);
     }
 
-    private void l(object? sender, RoutedEventArgs eventArgs)
+    private void OnLayersClick(object? sender, RoutedEventArgs eventArgs)
     {
-        D(Command.Layers);
+        SubmitCommandAndFocus(Command.Layers);
     }
 
-    private void M(object? sender, RoutedEventArgs eventArgs)
+    private void OnOpenLogFolderClick(object? sender, RoutedEventArgs eventArgs)
     {
         // The folder is created first so the shell open does not fail before any log has been
         // written.
@@ -203,7 +203,7 @@ public partial class MainWindow : Window, ICadHost
     public bool IsBlockEditorOpen => this._document?.EditingBlock is not null;
 
     /// <summary>Wires the in-place block editor into this window: the dialog and the banner.</summary>
-    private void ab()
+    private void WireBlockEditor()
     {
         this._editorUi.BlockEditDialog = this.PickBlockToEditAsync;
         // The banner goes right after the canvas in the panel's children so it is layered above
@@ -237,7 +237,7 @@ public partial class MainWindow : Window, ICadHost
         };
     }
 
-    private byte[] A(Document document, BlockDefinition block)
+    private byte[] RenderBlockThumbnail(Document document, BlockDefinition block)
     {
         using (DisplayList displayList = this.DisplayListBuilderFor(false).Build(document, block))
         {
@@ -247,7 +247,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    private bool c(Document document)
+    private bool SyncBlockEditingSpace(Document document)
     {
         // When editing a block, the canvas is switched to the block's space and the current view
         // is saved per document so leaving the block can restore it. Returns true whenever the
@@ -266,7 +266,7 @@ public partial class MainWindow : Window, ICadHost
                 this.GaW.SetSpace(this.DisplayListBuilderFor(false).Build(document, editing), null, null)?.Dispose();
             }
 
-            this.ac();
+            this.RefreshBlockEditorBar();
             return true;
         }
 
@@ -280,14 +280,14 @@ public partial class MainWindow : Window, ICadHost
             ? returnView.View
             : null)
             ?.Dispose();
-            this.ac();
+            this.RefreshBlockEditorBar();
             return true;
         }
 
         return false;
     }
 
-    private void ac()
+    private void RefreshBlockEditorBar()
     {
         // The banner follows the block editor state, not the canvas, so it hides as soon as the
         // document has no block open.
@@ -300,10 +300,10 @@ public partial class MainWindow : Window, ICadHost
 
         // Entering or leaving a block changes the colour context, so colours are rechecked after
         // every banner update.
-        this.aD();
+        this.RefreshColorContext();
     }
 
-    internal string? A(Layout? layout)
+    internal string? LayoutCrosshairColor(Layout? layout)
     {
         // Switches to the given layout just long enough to read its crosshair colour, then
         // restores the previous layout. Returns "R,G,B" joined by the separator, or null when no
@@ -317,7 +317,7 @@ public partial class MainWindow : Window, ICadHost
         return $"{color.Red}{Strings.Constant_RgbSeparator}{color.Green}{Strings.Constant_RgbSeparator}{color.Blue}";
     }
 
-    private void aD()
+    private void RefreshColorContext()
     {
         // Colours are reapplied only when the context string changes, which avoids rebuilding the
         // scheme and redrawing the scene on each call.
@@ -367,17 +367,17 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Every busy spinner ever opened, oldest first.</summary>
     public List<BusyRecord> BusyLog => this._busyLog;
 
-    internal static BusyWindow a(string text, bool cancellable = true)
+    internal static BusyWindow CreateBusyWindow(string text, bool cancellable = true)
     {
         return new BusyWindow(text, cancellable);
     }
 
-    internal static void A(BusyWindow busy)
+    internal static void FinishBusyWindow(BusyWindow busy)
     {
         busy.Finish();
     }
 
-    private bool a(BusyWindow busy)
+    private bool ShowBusyOnce(BusyWindow busy)
     {
         // The Tag flag marks a spinner already handled, so it is recorded and shown at most once
         // even if called again after closing.
@@ -433,7 +433,7 @@ public partial class MainWindow : Window, ICadHost
         set => this._cadastroBrowserDialog = value;
     }
 
-    private void A(Document document, Transaction transaction, CadProperty? linked)
+    private void DrawCadastroReference(Document document, Transaction transaction, CadProperty? linked)
     {
         // A message is written only when a property is linked and no reference was drawn; no link
         // means silence.
@@ -474,7 +474,7 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Shows the technicians manager as its own window.</summary>
     public Task OpenTechniciansAsync() => OpenCadastroTechniciansAsync();
 
-    private void aE()
+    private void MigrateCadastroTechnicians()
     {
         try
         {

@@ -124,7 +124,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnAssistantSplitterPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
-        A(e.Pointer);
+        EndAssistantSplitterDrag(e.Pointer);
     }
 
     private void OnAssistantSplitterCaptureLost(object? sender, PointerCaptureLostEventArgs e)
@@ -144,7 +144,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnRefreshPending(object? sender, EventArgs e)
     {
-        p();
+        CloseAssistantWindow();
     }
 
     private void StoreAssistantPanelWidth(JalteTiaSettings.OptionsSection options)
@@ -165,7 +165,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void OnCommandInterrupt(object? sender, EventArgs e)
     {
-        q();
+        ClearAssistantHighlight();
     }
 
     private void OnActiveCommandInterrupt(object? sender, EventArgs e)
@@ -175,7 +175,7 @@ public partial class MainWindow : Window, ICadHost
         // happens.
         if (activeCommand != null && activeCommand != "Dwg")
         {
-            q();
+            ClearAssistantHighlight();
         }
     }
 

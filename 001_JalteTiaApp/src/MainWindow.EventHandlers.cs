@@ -504,7 +504,7 @@ public partial class MainWindow : Window, ICadHost
         // D is called only when TryLoteamentoCommand returns false for this name.
         if (!TryLoteamentoCommand(name))
         {
-            D(name);
+            SubmitCommandAndFocus(name);
         }
 
         // Background priority places the panel refresh after pending work of higher priority,
@@ -532,7 +532,7 @@ public partial class MainWindow : Window, ICadHost
 
     private void ApplyToEntity(Entity entity)
     {
-        A(new Entity[] { entity });
+        HighlightAssistantEntities(new Entity[] { entity });
     }
 
     private void OnLotsPanelClosed(object sender, EventArgs e)

@@ -13,8 +13,8 @@ namespace JalteTia.App;
 public partial class MainWindow
 {
     // --- joins: the same thing under the name other parts use ---
-    private static void CloseBusy(BusyWindow busy) => A(busy);
-    private static void CloseBusyWindow(BusyWindow busy) => A(busy);
+    private static void CloseBusy(BusyWindow busy) => FinishBusyWindow(busy);
+    private static void CloseBusyWindow(BusyWindow busy) => FinishBusyWindow(busy);
     private TextBox CommandLine => GBO;
 
     /// <summary>No shared cancellation of its own: the busy window's Cancel button is what stops the work.</summary>
@@ -172,7 +172,7 @@ public partial class MainWindow
     /// <summary>A confrontante card (an insert of a card block).</summary>
     private static bool IsGeoCard(Entity entity) => IsCardBlockEntity(entity);
 
-    private static BusyWindow BusyEx(string text, bool cancellable) => a(text, cancellable);
+    private static BusyWindow BusyEx(string text, bool cancellable) => CreateBusyWindow(text, cancellable);
 
     /// <summary>Width (px) the assistant panel always leaves to the drawing beside it.</summary>
     private const double AssistantKeepDrawing = 120;

@@ -162,7 +162,7 @@ namespace JalteTia.App
             {
                 GeoPerimeter.SetSides(sTh, hBC, hAy, (IEnumerable<int>)hBz, hBB);
             }
-            A(gTm, hBC, linkedProperty);
+            DrawCadastroReference(gTm, hBC, linkedProperty);
             hBC.Commit();
             WriteLine(whande);
             _geoPanel?.Reload();

@@ -50,7 +50,7 @@ public partial class MainWindow : Window, ICadHost
                     // never empty here.
                     List<int> onTarget = ((entity == null) ? selected : selected.Where((int index) => index < item.Target.VertexCount).ToList());
                     var values = onTarget.Count > 0 ? onTarget : selected;
-                    A(values.SelectMany(geoPerimeter.Vertex).ToList());
+                    HighlightAssistantEntities(values.SelectMany(geoPerimeter.Vertex).ToList());
                 }
                 if (item.Key == "geo.selection")
                 {
@@ -65,7 +65,7 @@ public partial class MainWindow : Window, ICadHost
                 return;
             }
         }
-        D(item.Command);
+        SubmitCommandAndFocus(item.Command);
     }
 
     private async Task<string> ImportCadastroAsync(Window owner)

@@ -141,7 +141,7 @@ public partial class MainWindow
     {
         if (_document is not { } document) return false;
         var before = GeoTextStyles.Of(document);
-        await A(owner, null);
+        await EditGeoTextStylesAsync(owner, null);
         return !GeoTextStyles.Of(document).SequenceEqual(before);
     }
 

@@ -20,10 +20,10 @@ public partial class MainWindow
 {
     // --- joins: the same thing under the name other parts use ---
     private static RibbonItem RibbonButton(string label, string command, string icon, string? tip) => Item(icon, command, label, tip);
-    private bool ShowBusy(BusyWindow busy) => a(busy);
-    private static BusyWindow ShowBusy(string text, bool cancellable) => a(text, cancellable);
-    private static BusyWindow ShowBusyWindow(string text, bool cancellable) => a(text, cancellable);
-    private static BusyWindow OpenBusyWindow(string text, bool cancellable) => a(text, cancellable);
+    private bool ShowBusy(BusyWindow busy) => ShowBusyOnce(busy);
+    private static BusyWindow ShowBusy(string text, bool cancellable) => CreateBusyWindow(text, cancellable);
+    private static BusyWindow ShowBusyWindow(string text, bool cancellable) => CreateBusyWindow(text, cancellable);
+    private static BusyWindow OpenBusyWindow(string text, bool cancellable) => CreateBusyWindow(text, cancellable);
     internal Task<T> RunBusy<T>(BusyWindow busy, Func<IProgress<WorkProgress>, CancellationToken, T> work) => RunBusyAsync(busy, work);
 
     /// <summary>The option values and theme keys the assistant settings are read under.</summary>

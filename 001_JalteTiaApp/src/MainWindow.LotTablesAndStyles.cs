@@ -40,7 +40,7 @@ public partial class MainWindow : Window, ICadHost
 {
     /// <summary>Mostra a tabela analítica do desenho de um lote e aplica a escolha (salvar como modelo,
     /// aplicar a todos, reverter ou tabela própria); devolve a mensagem de erro, ou <c>null</c>.</summary>
-    private async Task<string?> A(EditorSession session, Insert insert, Document document)
+    private async Task<string?> ChooseLotAnalyticTableAsync(EditorSession session, Insert insert, Document document)
     {
         // The drawing's current table is read first so the default branch can compare the dialog's
         // choice against it.
@@ -94,7 +94,7 @@ public partial class MainWindow : Window, ICadHost
     // ── Texto no desenho — estilos de texto do lote ───────────────────────────────
 
     /// <summary>Serializa o fluxo do diálogo <see cref="GeoTextStylesWindow"/>.</summary>
-    private async Task A(Window owner, string? spec = null)
+    private async Task EditGeoTextStylesAsync(Window owner, string? spec = null)
     {
         Document? document = _document;
         EditorSession? session = _editor;
@@ -152,7 +152,7 @@ public partial class MainWindow : Window, ICadHost
     // ── Cadastro ────────────────────────────────────────────
 
     /// <summary>Exporta o cadastro para os arquivos escolhidos; cancelada a escolha, só o descreve.</summary>
-    private async Task<string> A(Window owner)
+    private async Task<string> ExportCadastroAsync(Window owner)
     {
         string? target = await PickCadastroFileAsync(cpk.iqh.axK(), owner);
         // Cancelling either file choice leaves the registry untouched and returns its description

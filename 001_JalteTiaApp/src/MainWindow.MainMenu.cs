@@ -390,7 +390,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    private void N(object sender, RoutedEventArgs fj)
+    private void OnToolKitPanelClose(object sender, RoutedEventArgs fj)
     {
         GaM.IsVisible = false;
     }

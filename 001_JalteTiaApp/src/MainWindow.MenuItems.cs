@@ -92,7 +92,7 @@ public partial class MainWindow : Window, ICadHost
 
     // -- Menu bar ------------------------------------------------------------
 
-    private void m(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnMenuBarAppMenuClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         var menu = new ContextMenu { Name = "appMenu" };
 

@@ -327,21 +327,21 @@ public partial class MainWindow : Window, ICadHost
         PersistDisplay();
     }
 
-    private void Y(object sender, RoutedEventArgs e)
+    private void OnSelectionPreviewToggle(object sender, RoutedEventArgs e)
     {
         // The toggle sets the preview to 3 when turning it on, not 1.
         SetSelectionPreview(GaW.SelectionPreview != 0 ? 0 : 3);
         WriteLine(GaW.SelectionPreview != 0 ? "Selection preview: on" : "Selection preview: off");
     }
 
-    private void y(object sender, RoutedEventArgs e)
+    private void OnUcsIconToggle(object sender, RoutedEventArgs e)
     {
         // Flipping bit 0 leaves the other UCS icon bits unchanged. SyncViewToggles reads only bit
         // 0.
         SetUcsIcon(GaW.UcsIcon ^ 1);
     }
 
-    private void Z(object sender, RoutedEventArgs e)
+    private void OnTextFontClick(object sender, RoutedEventArgs e)
     {
         RunCommand("text.font");
     }

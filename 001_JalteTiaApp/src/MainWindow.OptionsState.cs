@@ -43,9 +43,9 @@ public partial class MainWindow : Window, ICadHost
         // tips are on, so DarkDraftingTips only matters in classic mode.
         janela.ModernTips = !_options.ClassicDraftingTips;
         var escuro = janela.ModernTips || _options.DarkDraftingTips;
-        janela.TipBackgroundColor = A(WindowColorRole.TipBackground, OverlayRenderer.DarkTipBackground, borda, key, escuro);
-        janela.TipBorderColor = A(WindowColorRole.TipBorder, OverlayRenderer.DarkTipBorder, borda, key, escuro);
-        janela.TipTextColor = A(WindowColorRole.TipText, OverlayRenderer.DarkTipText, borda, key, escuro);
+        janela.TipBackgroundColor = TipColor(WindowColorRole.TipBackground, OverlayRenderer.DarkTipBackground, borda, key, escuro);
+        janela.TipBorderColor = TipColor(WindowColorRole.TipBorder, OverlayRenderer.DarkTipBorder, borda, key, escuro);
+        janela.TipTextColor = TipColor(WindowColorRole.TipText, OverlayRenderer.DarkTipText, borda, key, escuro);
         // The accent, accent text and field colours follow only the dark or light choice. The
         // colour scheme never changes them.
         janela.TipAccentColor = escuro ? new SKColor(63, 169, 245) : new SKColor(0, 120, 215);
@@ -55,9 +55,9 @@ public partial class MainWindow : Window, ICadHost
         janela.CrossingAreaColor = ToSkColor(borda.Get(key, WindowColorRole.SelectCrossingArea));
 
         var pano = pn.GaW.Options;
-        pano.GripColor = A(WindowColorRole.GripUnselected, _options.GripColor, DefaultGripColor, borda, key, escuro);
-        pano.GripHoverColor = A(WindowColorRole.GripHover, _options.GripHover, 11, borda, key, escuro);
-        pano.GripHotColor = A(WindowColorRole.GripSelected, _options.GripHot, 12, borda, key, escuro);
+        pano.GripColor = GripColor(WindowColorRole.GripUnselected, _options.GripColor, DefaultGripColor, borda, key, escuro);
+        pano.GripHoverColor = GripColor(WindowColorRole.GripHover, _options.GripHover, 11, borda, key, escuro);
+        pano.GripHotColor = GripColor(WindowColorRole.GripSelected, _options.GripHot, 12, borda, key, escuro);
         // The layout paper colours are always read from the model context, whatever context the
         // canvas is currently in.
         pano.LayoutBackground = borda.Get(WindowColors.ContextModel, WindowColorRole.Background).Rgb;

@@ -348,7 +348,7 @@ public partial class MainWindow : Window, ICadHost
 
         internal void ShowEntity(Entity entity)
         {
-            Owner.A(new Entity[1] { entity });
+            Owner.HighlightAssistantEntities(new Entity[1] { entity });
         }
     }
 

@@ -45,7 +45,7 @@ public partial class MainWindow
 
     public Task ShowPlotPreviewAsync()
     {
-        return PreviewPlotAsync(null, () => D(Command.Plot));
+        return PreviewPlotAsync(null, () => SubmitCommandAndFocus(Command.Plot));
     }
 
     /// <summary>Preview the active layout (or the given one) as a single page.</summary>

@@ -54,7 +54,7 @@ namespace JalteTia.App
             // Text starting with this prefix is passed to TryRunSurfaceCommand first. Only when it returns false is
             // it submitted as a normal command.
             if (text.StartsWith(cpk.iqh.BiO(), StringComparison.Ordinal) && TryRunSurfaceCommand(text)) return;
-            D(text);
+            SubmitCommandAndFocus(text);
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace JalteTia.App
         private void OnInputChanged(object sender, EventArgs e) => RefreshDynamicUi();
         private void OnInputCommitted(object sender, EventArgs e) { RefreshDynamicUi(); if (!_processor.IsCommandActive) RefreshStatusBarToggles(); }
         private JalteTia.Core.Model.Document ActiveDocument => _document;
-        private void SubmitText(string text) => D(text);
+        private void SubmitText(string text) => SubmitCommandAndFocus(text);
         private void OnSurfaceRowStation(SurfaceRow row, IReadOnlyList<string> rest) => ActOnSurface(row.Surface, rest);
 
         private void RunCommandSequence(IReadOnlyList<string> sequence) {
@@ -254,7 +254,7 @@ namespace JalteTia.App
 
         private JalteTia.Core.Model.Document GetDocument() => _document;
 
-        private void SubmitUnlessHandled(string text) { if (!HandleTextEditorCommand(text)) D(text); }
+        private void SubmitUnlessHandled(string text) { if (!HandleTextEditorCommand(text)) SubmitCommandAndFocus(text); }
 
         private void SelectUrbanItem(string id) {
             // Selection is not changed while a command is active. Nothing happens when no document

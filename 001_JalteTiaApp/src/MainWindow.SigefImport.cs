@@ -93,7 +93,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
 
-        var busy = a("Writing SIGEF / INCRA geodetic data...", false);
+        var busy = CreateBusyWindow("Writing SIGEF / INCRA geodetic data...", false);
         SigefImportResult result;
         try
         {
@@ -111,7 +111,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // The busy indicator is released on success, on the caught failures and on propagated
             // exceptions alike.
-            A(busy);
+            FinishBusyWindow(busy);
         }
 
         // Errors are printed before the summary so the summary stays the last line of the report.

@@ -149,7 +149,7 @@ public partial class MainWindow
             }
         }
         // Runs whether or not a card was created.
-        D(CmdModelPanel);
+        SubmitCommandAndFocus(CmdModelPanel);
     }
 
     // Aba Códigos Urbanos.
@@ -161,12 +161,12 @@ public partial class MainWindow
 
         panels.Add(Panel(Locs.Str("RibbonFichaPanel"), new[]
         {
-            a(Locs.Str("Btn Cadastro Megaminas"), CmdUrban,
+            UrbanRibbonItem(Locs.Str("Btn Cadastro Megaminas"), CmdUrban,
               Locs.Str("RibbonUrbanPanelTip"),
               Locs.Str("RibbonUrbanPanelBody")),
         }, new[]
         {
-            a(Locs.Str("Sheet Urban Card Title"), CmdCardPanel,
+            UrbanRibbonItem(Locs.Str("Sheet Urban Card Title"), CmdCardPanel,
               Locs.Str("RibbonUrbanCardTip"),
               Locs.Str("RibbonUrbanCardBody")),
         }, null) with
@@ -174,12 +174,12 @@ public partial class MainWindow
 
         panels.Add(Panel(Locs.Str("RibbonModelPanel"), new[]
         {
-            a(Locs.Str("TipModelTitle"), CmdModelPanel,
+            UrbanRibbonItem(Locs.Str("TipModelTitle"), CmdModelPanel,
               Locs.Str("RibbonUrbanModelTip"),
               Locs.Str("RibbonUrbanModelBody")),
         }, new[]
         {
-            a(Locs.Str("RibbonUrbanViewLabel"), CmdCardView,
+            UrbanRibbonItem(Locs.Str("RibbonUrbanViewLabel"), CmdCardView,
               Locs.Str("RibbonUrbanViewTip"),
               Locs.Str("RibbonUrbanViewBody")),
         }, null) with
@@ -187,12 +187,12 @@ public partial class MainWindow
 
         panels.Add(Panel(Locs.Str("RibbonUrbanToolsPanel"), new[]
         {
-            a(Locs.Str("RibbonUrbanToolsLabel"), CmdUrbanTools,
+            UrbanRibbonItem(Locs.Str("RibbonUrbanToolsLabel"), CmdUrbanTools,
               Locs.Str("RibbonUrbanToolsTip"),
               Locs.Str("RibbonUrbanToolsBody")),
         }, new[]
         {
-            a(Locs.Str("RibbonUrbanToolsLabel"), CmdUrbanToolsMore,
+            UrbanRibbonItem(Locs.Str("RibbonUrbanToolsLabel"), CmdUrbanToolsMore,
               Locs.Str("RibbonUrbanToolsMoreTip"),
               Locs.Str("RibbonUrbanToolsMoreBody")),
         }, null) with
@@ -200,7 +200,7 @@ public partial class MainWindow
 
         panels.Add(Panel(Locs.Str("RibbonUrbanExtraPanel"), new[]
         {
-            a(Locs.Str("RibbonUrbanExtraLabel"), CmdUrbanExtra,
+            UrbanRibbonItem(Locs.Str("RibbonUrbanExtraLabel"), CmdUrbanExtra,
               Locs.Str("RibbonUrbanExtraTip"),
               Locs.Str("RibbonUrbanExtraBody")),
         }, Array.Empty<RibbonItem>(), null) with
@@ -210,7 +210,7 @@ public partial class MainWindow
         if (fzL)
             panels.Add(Panel(Locs.Str("RibbonFirmaPanel"), new[]
             {
-                a(Locs.Str("Btn Company Norms"), CmdNormsCompany,
+                UrbanRibbonItem(Locs.Str("Btn Company Norms"), CmdNormsCompany,
                   Locs.Str("RibbonNormsTip"),
                   Locs.Str("RibbonNormsBody")),
             }, Array.Empty<RibbonItem>(), null) with
@@ -219,16 +219,16 @@ public partial class MainWindow
         panels.Add(Panel(Locs.Str("RibbonHistoryPanel"),
             new[]
             {
-                a(Locs.Str("Btn History"), CmdHistory,
+                UrbanRibbonItem(Locs.Str("Btn History"), CmdHistory,
                   Locs.Str("RibbonUrbanHistoryTip"),
                   Locs.Str("RibbonUrbanHistoryBody")),
             },
             new[]
             {
-                a(Locs.Str("Btn History"), CmdUrbanPanel,
+                UrbanRibbonItem(Locs.Str("Btn History"), CmdUrbanPanel,
                   Locs.Str("RibbonHistoryPanelTip"),
                   Locs.Str("RibbonHistoryPanelBody")),
-                a(Locs.Str("Btn History"), CmdUrbanMinhaFicha,
+                UrbanRibbonItem(Locs.Str("Btn History"), CmdUrbanMinhaFicha,
                   Locs.Str("RibbonHistoryEntryTip"),
                   Locs.Str("RibbonHistoryEntryBody")),
             }, null) with

@@ -279,7 +279,7 @@ public partial class MainWindow : Window, ICadHost
         }
         GeoGlebas.SetActive(document, gleba.Polyline);
         GaW.SetSelection([gleba.Polyline]);
-        A(new Entity[] { gleba.Polyline });
+        HighlightAssistantEntities(new Entity[] { gleba.Polyline });
         _geoPanel?.Reload();
         WriteLine("Gleba " + gleba.Name + " ativa.");
     }

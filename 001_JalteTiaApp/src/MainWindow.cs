@@ -315,7 +315,7 @@ public partial class MainWindow : Window, ICadHost
             var panel = EnsureAssistantPanel();
             if (_options.AssistantFloating)
             {
-                P();
+                FloatAssistantPanel();
                 // In floating mode, the window is created but hidden again while the restore tab
                 // stands in for it.
                 if (AssistantRestoreTab.IsVisible) _assistantWindow?.Hide();
@@ -373,8 +373,8 @@ public partial class MainWindow : Window, ICadHost
         panel.SetDrawing(AssistantDrawingKey, DrawingName);
         panel.ShowGhost = changes => ShowAssistantGhost(changes);
         panel.ZoomToGhost = () => ZoomToAssistantGhost();
-        A(panel);
-        B(panel);
+        WireAssistantPanel(panel);
+        WireAssistantPanelEvents(panel);
         _assistantChat = panel;
         AssistantHost.Child = panel;
         RefreshAssistantStatus();
