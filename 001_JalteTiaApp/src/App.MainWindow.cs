@@ -6,8 +6,7 @@ using JalteTia.Rendering.Text;
 namespace JalteTia.App;
 
 /// <summary>The App's side of the main window: what it prepares while the splash runs, and
-/// <c>new MainWindow(args)</c>. Kept apart so the start builds while MainWindow's partial files
-/// are still left out of the build.</summary>
+/// <c>new MainWindow(args)</c>.</summary>
 public partial class App
 {
     static partial void PrepareMainWindow(ILicenseSession session, LicensingEnvironment environment)

@@ -17,7 +17,7 @@ using JalteTia.Rendering.Text;
 
 namespace JalteTia.App;
 
-/// <summary>The rest of MainWindow.Fields.cs: the fields whose types land with the panels and dialogs still left out.</summary>
+/// <summary>The rest of the window's state fields: its dock panels, some dialog hooks and the remote bridges.</summary>
 public partial class MainWindow
 {
     JalteTia.App.Controls.BlocksPanel _blocksPanel;

@@ -17,7 +17,7 @@ using JalteTia.Rendering.Text;
 
 namespace JalteTia.App;
 
-/// <summary>The window's state fields, each under one name; their types follow from the partial files' uses.</summary>
+/// <summary>The window's state fields.</summary>
 public partial class MainWindow
 {
     bool _accountDialogOpen;

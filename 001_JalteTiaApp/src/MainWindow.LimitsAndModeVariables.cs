@@ -187,7 +187,7 @@ public partial class MainWindow
         GaW.InvalidateVisual();
     }
 
-    // --- fields no part declares ---
+    // --- licensed documents, asked SIGEF zones, the assistant engine ---
     /// <summary>Documents opened while export was allowed: they may be saved without asking the gate again.</summary>
     private readonly ConditionalWeakTable<Document, Document> _licensedDocs = new();
     /// <summary>Documents whose SIGEF zone has been asked already this session.</summary>
