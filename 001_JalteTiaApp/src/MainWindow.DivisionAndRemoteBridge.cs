@@ -30,27 +30,27 @@ public partial class MainWindow : Window, ICadHost
         if (document == null || _divisionPanel == null)
             return;
         ShowDivisionPanel(true);
-        GeoGleba? eY = _selectedDivisionNode?.Leaf;
+        GeoGleba? activeLeaf = _selectedDivisionNode?.Leaf;
         // The active leaf is matched back to a parcel by its polyline, so a stale leaf whose
         // polyline is no longer in the document yields no parcel.
-        GeoGleba? eV = eY == null ? null : GeoGlebas.All(document).FirstOrDefault((GeoGleba b) => b.Polyline == eY.Polyline);
+        GeoGleba? parcel = activeLeaf == null ? null : GeoGlebas.All(document).FirstOrDefault((GeoGleba b) => b.Polyline == activeLeaf.Polyline);
         // A selection is used only when no parcel came from the leaf and exactly one
         // plain-candidate polyline is selected.
-        Polyline? fA = eV == null && GaW.Selection is { Count: 1 } selection && selection[0] is Polyline gd && GeoDivision.IsPlainCandidate(document, gd) ? gd : null;
-        if (eV == null && fA == null)
+        Polyline? plainPolyline = parcel == null && GaW.Selection is { Count: 1 } selection && selection[0] is Polyline gd && GeoDivision.IsPlainCandidate(document, gd) ? gd : null;
+        if (parcel == null && plainPolyline == null)
         {
             List<GeoGleba> list = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.IsClosed).ToList();
             // Take(2) is enough to tell zero, one or many candidates apart without scanning the
             // whole model space.
-            List<Entity> list2 = document.ModelSpace.Entities.Where((Entity e) => GeoDivision.IsPlainCandidate(document, e)).Take(2).ToList();
+            List<Entity> plainCandidates = document.ModelSpace.Entities.Where((Entity e) => GeoDivision.IsPlainCandidate(document, e)).Take(2).ToList();
             // The drawing is used without a pick only when it holds exactly one candidate of
             // either kind; any mix or multiple candidates fall through to asking the user.
-            if (list.Count == 1 && list2.Count == 0)
-                eV = list[0];
-            else if (list.Count == 0 && list2.Count == 1)
-                fA = (Polyline)list2[0];
+            if (list.Count == 1 && plainCandidates.Count == 0)
+                parcel = list[0];
+            else if (list.Count == 0 && plainCandidates.Count == 1)
+                plainPolyline = (Polyline)plainCandidates[0];
         }
-        if (eV == null && fA == null)
+        if (parcel == null && plainPolyline == null)
         {
             _divisionPanel.SetHint(DivisionCatDialogText.Ui.bM());
             Vector3d? picked = await PickDivisionPointAsync(DivisionCatDialogText.Ui.Prompt(), GeoPickFilters.Parcels(document), false);
@@ -62,20 +62,20 @@ public partial class MainWindow : Window, ICadHost
             Vector3d point = picked.Value;
             // Closed parcels take precedence over a plain polyline at the same point; PlainAt is
             // tried only when no parcel contains the point.
-            eV = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.IsClosed).FirstOrDefault((GeoGleba b) => GeoGlebaRecords.Locate(point, b.Polyline));
-            fA = eV == null ? GeoDivision.PlainAt(document, point) : null;
-            if (eV == null && fA == null)
+            parcel = GeoGlebas.All(document).Where((GeoGleba b) => b.Polyline.IsClosed).FirstOrDefault((GeoGleba b) => GeoGlebaRecords.Locate(point, b.Polyline));
+            plainPolyline = parcel == null ? GeoDivision.PlainAt(document, point) : null;
+            if (parcel == null && plainPolyline == null)
             {
                 _divisionPanel.SetHint(DivisionCatDialogText.Ui.a());
                 return;
             }
         }
-        if (fA != null)
+        if (plainPolyline != null)
         {
             // A plain polyline is wrapped in a parcel so the session always has one; if that fails
             // the session is not opened.
-            eV = GeoDivision.PlainGleba(document, fA, DivisionCatDialogText.Ui.N6());
-            if (eV == null)
+            parcel = GeoDivision.PlainGleba(document, plainPolyline, DivisionCatDialogText.Ui.N6());
+            if (parcel == null)
             {
                 _divisionPanel.SetHint(DivisionCatDialogText.Ui.aO());
                 return;
@@ -109,11 +109,11 @@ public partial class MainWindow : Window, ICadHost
                 [DivisionCatDialogText.Ui.se()] = false
             },
         };
-        _divisionSession = new DivisionSession(document, eV, config, null)
+        _divisionSession = new DivisionSession(document, parcel, config, null)
         {
-            PlainSource = fA
+            PlainSource = plainPolyline
         };
-        _divisionPanel.Load(tool, eV, config, false, fA != null);
+        _divisionPanel.Load(tool, parcel, config, false, plainPolyline != null);
         _divisionPanel.ShowingBefore = false;
         _divisionPanel.SetHint(tool switch
         {
@@ -123,8 +123,8 @@ public partial class MainWindow : Window, ICadHost
         });
         // Only a real parcel becomes active; a wrapped plain polyline leaves the active parcel
         // unchanged.
-        if (fA == null)
-            GeoGlebas.SetActive(document, eV.Polyline);
+        if (plainPolyline == null)
+            GeoGlebas.SetActive(document, parcel.Polyline);
         await ResolveDivisionAsync();
     }
 

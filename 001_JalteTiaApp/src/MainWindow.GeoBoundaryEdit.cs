@@ -36,23 +36,23 @@ namespace JalteTia.App
         /// </summary>
         public async Task GeoAction(GeoPanelAction a)
         {
-            if (!TryGetSession(out Document gTm, out EditorSession sTh, false)) return;
-            GeoState hAy = GeoPerimeter.Read(gTm);
-            if (hAy == null) return;
-            int hAz = hAy.Vertices.Count;
+            if (!TryGetSession(out Document document, out EditorSession session, false)) return;
+            GeoState state = GeoPerimeter.Read(document);
+            if (state == null) return;
+            int vertexCount = state.Vertices.Count;
             // Fill is handled before side matching, so it works even when no side carries the
             // action's name.
             if (a != null && a.Kind == GeoPanelActionKind.Fill && a.Stretch != null)
             {
                 GeoStretch val = a.Stretch!.Value;
-                List<int> list7 = new List<int>();
-                list7.AddRange(val.Sides(hAz));
-                await GeoConfrontante(gTm, sTh, hAy, (IReadOnlyList<int>)list7, false);
+                List<int> sides = new List<int>();
+                sides.AddRange(val.Sides(vertexCount));
+                await GeoConfrontante(document, session, state, (IReadOnlyList<int>)sides, false);
                 return;
             }
             // The indices of every side matching the action, in ascending order from 0 to the
             // vertex count. An empty match stops every kind except Fill.
-            List<int> list = Enumerable.ToList<int>(Enumerable.Where<int>(Enumerable.Range(0, hAz), (int i) => SideMatches(hAy, i, a)));
+            List<int> list = Enumerable.ToList<int>(Enumerable.Where<int>(Enumerable.Range(0, vertexCount), (int i) => SideMatches(state, i, a)));
             if (list.Count == 0)
             {
                 // This dereferences a.Name, so a null action reaching here would throw. Only the
@@ -60,10 +60,10 @@ namespace JalteTia.App
                 WriteLine("Map '" + a.Name + "' isn't found.");
                 return;
             }
-            GeoSide hBB = null;
+            GeoSide newSide = null;
             CadProperty linkedProperty = null;
             // Defaults to all matched sides. Only RemoveStretch narrows it.
-            List<int> hBz = list;
+            List<int> targetSides = list;
             string whande;
             switch (a.Kind)
             {
@@ -73,64 +73,64 @@ namespace JalteTia.App
                         {
                             return;
                         }
-                        GeoStretch iKh = a.Stretch!.Value;
+                        GeoStretch stretch = a.Stretch!.Value;
                         // Only sides that are both in the stretch and carry this label are
                         // cleared. If the intersection is empty, the check below aborts without a
                         // message.
-                        hBz = Enumerable.ToList<int>(Enumerable.Intersect<int>(iKh.Sides(hAz), (IEnumerable<int>)list));
+                        targetSides = Enumerable.ToList<int>(Enumerable.Intersect<int>(stretch.Sides(vertexCount), (IEnumerable<int>)list));
                         // An empty GeoSide written over sides acts as the "no label" value for
                         // Remove and RemoveStretch.
-                        hBB = new GeoSide();
-                        whande = "Removed stretch " + GeoPerimeter.StretchText(hAy, iKh) + " of label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(hBz.Count, Enumerable.Sum<int>((IEnumerable<int>)hBz, iKh4 => hAy.SideLength(iKh4))) + ".";
+                        newSide = new GeoSide();
+                        whande = "Removed stretch " + GeoPerimeter.StretchText(state, stretch) + " of label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(targetSides.Count, Enumerable.Sum<int>((IEnumerable<int>)targetSides, iKh4 => state.SideLength(iKh4))) + ".";
                         break;
                     }
                 case GeoPanelActionKind.Remove:
-                    hBB = new GeoSide();
-                    whande = "Removed label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(list.Count, Enumerable.Sum<int>((IEnumerable<int>)list, iKh3 => hAy.SideLength(iKh3))) + ".";
+                    newSide = new GeoSide();
+                    whande = "Removed label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(list.Count, Enumerable.Sum<int>((IEnumerable<int>)list, iKh3 => state.SideLength(iKh3))) + ".";
                     break;
                 case GeoPanelActionKind.Merge:
                     {
-                        string tCf = a.Target;
-                        if (tCf == null)
+                        string target = a.Target;
+                        if (target == null)
                         {
                             return;
                         }
                         // The target must differ from the source name, ignoring case. If no side
-                        // has the target name, hBB stays null and the merge is dropped silently.
-                        hBB = Enumerable.FirstOrDefault<GeoSide>((IEnumerable<GeoSide>)hAy.Sides, (GeoSide side) => !string.Equals(side.Name, a.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(side.Name, tCf, StringComparison.OrdinalIgnoreCase));
-                        whande = "Merged label '" + a.Name + "' into '" + tCf + "'.";
+                        // has the target name, newSide stays null and the merge is dropped silently.
+                        newSide = Enumerable.FirstOrDefault<GeoSide>((IEnumerable<GeoSide>)state.Sides, (GeoSide side) => !string.Equals(side.Name, a.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(side.Name, target, StringComparison.OrdinalIgnoreCase));
+                        whande = "Merged label '" + a.Name + "' into '" + target + "'.";
                         break;
                     }
                 case GeoPanelActionKind.Edit:
                     {
-                        List<GeoStretch> nLQ = GeoPerimeter.Stretches(hAz, (IEnumerable<int>)list);
+                        List<GeoStretch> stretches = GeoPerimeter.Stretches(vertexCount, (IEnumerable<int>)list);
                         // A list is never empty here, so list[0] is safe. The dialog starts from
                         // the first matched side's data.
-                        GeoConfrontanteWindow hBA = new GeoConfrontanteWindow(MainWindow.GeoArea(list.Count, Enumerable.Sum<int>((IEnumerable<int>)list, iKh2 => hAy.SideLength(iKh2))) + " — contíguos: " + GeoPerimeter.StretchCount(nLQ.Count), GeoPerimeter.Names(gTm), hAy.Sides[list[0]], Descritivo.TemplatesOf(hAy), Descritivo.CustomFields((IEnumerable<GeoSide>)hAy.Sides))
+                        GeoConfrontanteWindow dialog = new GeoConfrontanteWindow(MainWindow.GeoArea(list.Count, Enumerable.Sum<int>((IEnumerable<int>)list, iKh2 => state.SideLength(iKh2))) + " — contíguos: " + GeoPerimeter.StretchCount(stretches.Count), GeoPerimeter.Names(document), state.Sides[list[0]], Descritivo.TemplatesOf(state), Descritivo.CustomFields((IEnumerable<GeoSide>)state.Sides))
                         {
-                            CardStyle = GeoCardStyles.Resolve(hAy, null),
+                            CardStyle = GeoCardStyles.Resolve(state, null),
                             FocusField = a.Focus
                         };
                         // A test or host hook can replace the modal dialog. When it is null, the
                         // real window is shown owned by this one.
-                        Func<GeoConfrontanteWindow, Task<GeoSide>> nLO = GeoConfrontanteDialog;
-                        if (nLO != null)
+                        Func<GeoConfrontanteWindow, Task<GeoSide>> dialogHook = GeoConfrontanteDialog;
+                        if (dialogHook != null)
                         {
-                            hBB = await nLO(hBA);
+                            newSide = await dialogHook(dialog);
                         }
                         else
                         {
-                            hBB = await hBA.ShowDialog<GeoSide>((Window)this);
+                            newSide = await dialog.ShowDialog<GeoSide>((Window)this);
                         }
                         // Read even when the dialog is cancelled. It only takes effect if the
                         // transaction below runs.
-                        linkedProperty = hBA.LinkedProperty;
+                        linkedProperty = dialog.LinkedProperty;
                         GBO.Focus();
-                        if (hBB != null)
+                        if (newSide != null)
                         {
                             // If the name is unchanged (case-insensitive), the edit touched only
                             // remarks and the card.
-                            whande = ((!string.Equals(hBB.Name, a.Name, StringComparison.OrdinalIgnoreCase)) ? ("Edited label '" + a.Name + "' to '" + hBB.Name + "'.") : ("Edited label '" + hBB.Name + "' (remarks + ID card)."));
+                            whande = ((!string.Equals(newSide.Name, a.Name, StringComparison.OrdinalIgnoreCase)) ? ("Edited label '" + a.Name + "' to '" + newSide.Name + "'.") : ("Edited label '" + newSide.Name + "' (remarks + ID card)."));
                         }
                         else
                         {
@@ -141,29 +141,29 @@ namespace JalteTia.App
                 default:
                     return;
             }
-            if (hBB == null || hBz.Count == 0)
+            if (newSide == null || targetSides.Count == 0)
             {
                 return;
             }
             // An empty side from Edit means nothing to apply. Remove uses an empty side on
             // purpose, so only Edit is filtered.
-            if (a.Kind == GeoPanelActionKind.Edit && hBB.IsEmpty)
+            if (a.Kind == GeoPanelActionKind.Edit && newSide.IsEmpty)
             {
                 return;
             }
-            using Transaction hBC = gTm.StartTransaction("GEO");
+            using Transaction transaction = document.StartTransaction("GEO");
             if (a.Kind == GeoPanelActionKind.Edit)
             {
                 // Edit renames by label, not by index, so every side with that name changes
                 // together.
-                GeoPerimeter.Rename(sTh, hBC, hAy, a.Name, hBB);
+                GeoPerimeter.Rename(session, transaction, state, a.Name, newSide);
             }
             else
             {
-                GeoPerimeter.SetSides(sTh, hBC, hAy, (IEnumerable<int>)hBz, hBB);
+                GeoPerimeter.SetSides(session, transaction, state, (IEnumerable<int>)targetSides, newSide);
             }
-            DrawCadastroReference(gTm, hBC, linkedProperty);
-            hBC.Commit();
+            DrawCadastroReference(document, transaction, linkedProperty);
+            transaction.Commit();
             WriteLine(whande);
             _geoPanel?.Reload();
         }
@@ -194,27 +194,27 @@ namespace JalteTia.App
             while (true)
             {
                 bool isFirst = draft.Count == 0;
-                PromptResult ghk = await session.GetPointAsync(new PointPrompt
+                PromptResult pick = await session.GetPointAsync(new PointPrompt
                 {
                     Message = (isFirst ? "Map boundary: select the first corner (it orients the label text)" : "Next corner of the map"),
                     Keywords = (isFirst ? MainWindow.GeoFirstKeywords : MainWindow.GeoNextKeywords),
                     AllowNone = true,
                     Pick = snap,
-                    Preview = ((Vector3d lJB) => draft.Append(lJB).Select((Vector3d p) => (Entity)new Arc(val.CurrentLayer, p, 0.12 * magnifyingGlass, 0.0, 360.0)).ToList())
+                    Preview = ((Vector3d cursor) => draft.Append(cursor).Select((Vector3d p) => (Entity)new Arc(val.CurrentLayer, p, 0.12 * magnifyingGlass, 0.0, 360.0)).ToList())
                 });
-                if (ghk.IsCancel)
+                if (pick.IsCancel)
                 {
                     _geoPanel?.Reload();
                     break;
                 }
                 // Both branches apply only to the first prompt. Once corners exist, None means
                 // "finish" instead.
-                if (isFirst && (ghk.Status == PromptStatus.None || ghk.IsKeyword("Nothing")))
+                if (isFirst && (pick.Status == PromptStatus.None || pick.IsKeyword("Nothing")))
                 {
                     await GeoAddFromSurvey(val, session, glasses, magnifyingGlass);
                     break;
                 }
-                if (isFirst && ghk.IsKeyword("POLYLINE"))
+                if (isFirst && pick.IsKeyword("POLYLINE"))
                 {
                     (Entity, Vector3d)? geoShare = await ObjectSelector.PickOneAsync(session, PickFilters.Of<Polyline>("Select the polyline of the new map:", null, null, "No polyline in the drawing."), "Polyline of the new map", false);
                     if (geoShare.HasValue && geoShare.Value.Item1 is Polyline polyline)
@@ -230,7 +230,7 @@ namespace JalteTia.App
                     }
                     break;
                 }
-                if (ghk.IsKeyword("UNDO"))
+                if (pick.IsKeyword("UNDO"))
                 {
                     // Undo on an empty draft does nothing but still refreshes the panel.
                     if (draft.Count > 0)
@@ -240,7 +240,7 @@ namespace JalteTia.App
                     _geoPanel?.ShowDrawing(draft, glasses);
                     continue;
                 }
-                if (ghk.Status == PromptStatus.None || ghk.IsKeyword("Done"))
+                if (pick.Status == PromptStatus.None || pick.IsKeyword("Done"))
                 {
                     // Fewer than 3 corners cannot enclose an area, so the loop keeps prompting.
                     if (draft.Count >= 3)
@@ -251,11 +251,11 @@ namespace JalteTia.App
                     WriteLine("A map needs at least 3 points.");
                     continue;
                 }
-                if (!ghk.IsOk)
+                if (!pick.IsOk)
                 {
                     continue;
                 }
-                Vector3d oop3poit = Anchors(ghk.Point);
+                Vector3d oop3poit = Anchors(pick.Point);
                 // Picking the first corner again with at least 3 corners closes the map. The first
                 // corner is not appended a second time.
                 if (draft.Count >= 3 && MainWindow.Distance(oop3poit, draft[0]) < 1E-06)

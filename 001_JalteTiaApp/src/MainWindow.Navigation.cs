@@ -24,22 +24,22 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private void ApplyNavCubeOptions()
     {
-        var fj = _options;
-        var fr = _compass;
+        var options = _options;
+        var compass = _compass;
         // Both the size and the location are clamped before use, so an out-of-range stored value
         // still maps to a valid size and one of the four corners.
-        var fs = Math.Clamp(fj.NavCubeSize, 0, 4);
-        fr.Scale = CompassScale(fs, GaW.Bounds.Width, GaW.Bounds.Height);
+        var size = Math.Clamp(options.NavCubeSize, 0, 4);
+        compass.Scale = CompassScale(size, GaW.Bounds.Width, GaW.Bounds.Height);
         // The stored opacity is a percentage from 0 to 100. For example, 40 becomes 0.4.
-        _compass.InactiveOpacity = Math.Clamp(fj.NavCubeOpacity, 0, 100) / 100.0;
-        _compass.ShowCompass = fj.NavCubeCompass;
-        _compass.SnapOnDrag = fj.NavCubeSnapDrag;
+        _compass.InactiveOpacity = Math.Clamp(options.NavCubeOpacity, 0, 100) / 100.0;
+        _compass.ShowCompass = options.NavCubeCompass;
+        _compass.SnapOnDrag = options.NavCubeSnapDrag;
         // Location codes: 0 top-right, 1 top-left, 2 bottom-left, 3 bottom-right. Codes 0 and 3
         // align right, and codes 0 and 1 align top.
-        var fk = Math.Clamp(fj.NavCubeLocation, 0, 3);
-        _compass.HorizontalAlignment = (fk == 0 || fk == 3) ? HorizontalAlignment.Right : HorizontalAlignment.Left;
-        _compass.VerticalAlignment = (fk <= 1) ? VerticalAlignment.Top : VerticalAlignment.Bottom;
-        _compass.Margin = fk switch
+        var location = Math.Clamp(options.NavCubeLocation, 0, 3);
+        _compass.HorizontalAlignment = (location == 0 || location == 3) ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+        _compass.VerticalAlignment = (location <= 1) ? VerticalAlignment.Top : VerticalAlignment.Bottom;
+        _compass.Margin = location switch
         {
             1 => new Thickness(8, fXX, 0, 0),    // Top-Left
             2 => new Thickness(8, 0, 0, fwT),    // Bottom-Left
@@ -52,10 +52,10 @@ public partial class MainWindow : Window, ICadHost
 
     private void UpdateNavCubeVisibility()
     {
-        var fk = _compass;
+        var compass = _compass;
         // The cube is shown only when the display option is 2 or more, a document is open, and the
         // view is not a layout with no active viewport.
-        fk.IsVisible = _options.NavCubeDisplay >= 2 && _document != null
+        compass.IsVisible = _options.NavCubeDisplay >= 2 && _document != null
             && !(GaW.Layout is { Active: null });
         // The cube's twist is synced to the canvas each time visibility is recomputed.
         _compass.Twist = GaW.Viewport.Twist;
@@ -69,12 +69,12 @@ public partial class MainWindow : Window, ICadHost
 
     private Border BuildNavigationBar()
     {
-        var fj = CreateOverlayButton("nav.back", "FT", "nav.back.hint", NavigateBack);
-        fj.Padding = new Thickness(3);
-        ((JalteTia.App.Controls.Icon)fj.Content!).Width = ((JalteTia.App.Controls.Icon)fj.Content!).Height = 10;
+        var backButton = CreateOverlayButton("nav.back", "FT", "nav.back.hint", NavigateBack);
+        backButton.Padding = new Thickness(3);
+        ((JalteTia.App.Controls.Icon)backButton.Content!).Width = ((JalteTia.App.Controls.Icon)backButton.Content!).Height = 10;
         // The bar starts hidden. UpdateNavCubeVisibility shows it once the option is on and a
         // document is open.
-        var fo = new Border
+        var bar = new Border
         {
             Name = "NavigationBar",
             Classes = { "canvas-band" },
@@ -83,15 +83,15 @@ public partial class MainWindow : Window, ICadHost
             Margin = new Thickness(0, 0, 8, 0),
             IsVisible = false,
         };
-        var fp = fo;
-        var fq = new StackPanel { Spacing = 2 };
-        fq.Children.Add(fj);
-        fq.Children.Add(CreateOverlayButton("nav.forward", "FV", "nav.forward.hint", NavigateForward));
-        fq.Children.Add(CreateOverlayButton("nav.pan", "FP", "nav.pan.hint", RunPan));
-        fq.Children.Add(CreateOverlayButton("nav.zoom", "FQ", "nav.zoom.hint", RunZoom));
-        fq.Children.Add(CreateOverlayButton("nav.extents", "FR", "nav.extents.hint", ZoomToExtents));
-        fp.Child = fq;
-        return fo;
+        var border = bar;
+        var buttons = new StackPanel { Spacing = 2 };
+        buttons.Children.Add(backButton);
+        buttons.Children.Add(CreateOverlayButton("nav.forward", "FV", "nav.forward.hint", NavigateForward));
+        buttons.Children.Add(CreateOverlayButton("nav.pan", "FP", "nav.pan.hint", RunPan));
+        buttons.Children.Add(CreateOverlayButton("nav.zoom", "FQ", "nav.zoom.hint", RunZoom));
+        buttons.Children.Add(CreateOverlayButton("nav.extents", "FR", "nav.extents.hint", ZoomToExtents));
+        border.Child = buttons;
+        return bar;
     }
 
     /// <summary>
@@ -102,11 +102,11 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public void SetViewTwist(double radians, bool final = true)
     {
-        var fj = _document;
+        var document = _document;
         // A layout with no active viewport stays untwisted: the call returns before the cube, grid
         // settings or canvas change.
-        if (fj == null || GaW.Layout is { Active: null }) return;
-        var fk = Normalize(radians);
+        if (document == null || GaW.Layout is { Active: null }) return;
+        var twist = Normalize(radians);
         var fframe = GaW.Layout;
         if (fframe != null && fframe.Active is { } factive)
         {
@@ -114,9 +114,9 @@ public partial class MainWindow : Window, ICadHost
             var fcenter = factive.ModelCenter;
             // Writing the twist can move the viewport's model centre, so the centre read before
             // the write is put back after it, and the viewport turns about the same model point.
-            factive.TwistAngle = fk;
+            factive.TwistAngle = twist;
             factive.ModelCenter = fcenter;
-            fj.TouchEntity(factive);
+            document.TouchEntity(factive);
             // This flag stays set only while the viewport is derived and restored, and the finally
             // block clears it even if that step throws, so it never stays stuck on.
             _derivingViewport = true;
@@ -125,7 +125,7 @@ public partial class MainWindow : Window, ICadHost
                 var fderived = LayoutFrame.Derive(LayoutViewport(fframe), factive);
                 // The canvas twist is set before the derived snapshot is restored, so the restore
                 // works in the rotated frame.
-                GaW.Viewport.Twist = fk;
+                GaW.Viewport.Twist = twist;
                 GaW.Viewport.Restore(fderived.Snapshot());
             }
             finally
@@ -135,11 +135,11 @@ public partial class MainWindow : Window, ICadHost
         }
         else
         {
-            fj.Settings.GridSnap.ViewTwist = fk;
-            GaW.ModelTwist = fk;
-            GaW.Viewport.SetTwist(fk);
+            document.Settings.GridSnap.ViewTwist = twist;
+            GaW.ModelTwist = twist;
+            GaW.Viewport.SetTwist(twist);
         }
-        _compass.Twist = fk;
+        _compass.Twist = twist;
         // The zoom extents runs only after the twist is applied, so it fits the rotated view.
         // GoHome passes final false so that a restored Home pose is not overwritten by a refit.
         if (final && _options.NavCubeZoomExtents) GaW.ZoomExtents(animate: true);
@@ -151,12 +151,12 @@ public partial class MainWindow : Window, ICadHost
         const double full = Math.Tau;
         // The C# remainder keeps the sign of the dividend, so negative angles come out in (-Tau,
         // 0] and need the correction below to land in [0, Tau).
-        var fk = radians % full;
-        if (fk < 0) fk += full;
+        var angle = radians % full;
+        if (angle < 0) angle += full;
         // Snap results within 1e-12 of 0 or of a full turn to exactly 0, so a twist that has gone
         // round once and lands at 2π minus rounding noise still counts as untwisted. Example:
         // Normalize(-0.5) gives Tau - 0.5, about 5.783; Normalize(Tau * 3) gives 0.
-        return (fk < 1e-12 || full - fk < 1e-12) ? 0 : fk;
+        return (angle < 1e-12 || full - angle < 1e-12) ? 0 : angle;
     }
 
     /// <summary>
@@ -165,18 +165,18 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public void GoHome()
     {
-        var fj = _document;
-        if (fj == null) return;
+        var document = _document;
+        if (document == null) return;
         // The stored Home pose is used only in model space. In a layout, or with no stored pose
         // for this document, Home falls back to turning the cube north and zooming to extents.
-        if (_homeViews.TryGetValue(fj, out var fk)
-            && fk.View is { } fl
+        if (_homeViews.TryGetValue(document, out var home)
+            && home.View is { } view
             && GaW.Layout == null)
         {
             // The twist goes in first because SetViewTwist changes the viewport. Restoring the
             // centre and scale after it keeps them from being moved by the twist.
-            SetViewTwist(fl.Twist, final: false);
-            GaW.Viewport.Restore((fl.Cx, fl.Cy, fl.Scale));
+            SetViewTwist(view.Twist, final: false);
+            GaW.Viewport.Restore((view.Cx, view.Cy, view.Scale));
         }
         else
         {
@@ -193,25 +193,25 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     public void SetHomeView()
     {
-        var fj = _document;
-        if (fj == null) return;
+        var document = _document;
+        if (document == null) return;
         // Home views are stored only from model space, to match GoHome, which restores them only
         // there.
         if (GaW.Layout != null) return;
-        var (fk, fl, fm) = GaW.Viewport.Snapshot();
+        var (centerX, centerY, scale) = GaW.Viewport.Snapshot();
         // The Home view is kept per document. GetOrCreateValue adds an entry the first time and
         // replaces its view on later calls.
-        _homeViews.GetOrCreateValue(fj).View =
-            new HomeView(fk, fl, fm, GaW.Viewport.Twist);
+        _homeViews.GetOrCreateValue(document).View =
+            new HomeView(centerX, centerY, scale, GaW.Viewport.Twist);
     }
 
     /// <summary>Right-click menu for the nav cube.</summary>
     private Avalonia.Controls.ContextMenu BuildNavCubeMenu()
     {
-        var fk = new Avalonia.Controls.MenuItem { Name = "CubeZoomIn", Header = "nav.zoomIn" };
-        fk.Click += OnCubeZoomIn;
-        var fl = new Avalonia.Controls.MenuItem { Name = "CubeZoomOut", Header = "nav.zoomOut" };
-        fl.Click += OnCubeZoomOut;
+        var zoomIn = new Avalonia.Controls.MenuItem { Name = "CubeZoomIn", Header = "nav.zoomIn" };
+        zoomIn.Click += OnCubeZoomIn;
+        var zoomOut = new Avalonia.Controls.MenuItem { Name = "CubeZoomOut", Header = "nav.zoomOut" };
+        zoomOut.Click += OnCubeZoomOut;
 
         var fFovToggle = new Avalonia.Controls.MenuItem
         {
@@ -223,39 +223,39 @@ public partial class MainWindow : Window, ICadHost
         var fElevation = new Avalonia.Controls.MenuItem { Header = "nav.elevation", IsEnabled = false };
         Avalonia.Controls.ToolTip.SetTip(fElevation, "nav.elevation.hint");
 
-        var fn = new Avalonia.Controls.MenuItem { Name = "CubeAzimuth", Header = "nav.azimuth" };
-        fn.Click += OnCubeAzimuth;
+        var azimuth = new Avalonia.Controls.MenuItem { Name = "CubeAzimuth", Header = "nav.azimuth" };
+        azimuth.Click += OnCubeAzimuth;
         return new Avalonia.Controls.ContextMenu
         {
             Items =
             {
-                fk,
-                fl,
+                zoomIn,
+                zoomOut,
                 new Avalonia.Controls.Separator(),
                 fFovToggle,
                 fElevation,
                 new Avalonia.Controls.Separator(),
-                fn,
+                azimuth,
             },
         };
     }
 
     /// <summary>Shows the coordinate history context menu at the clicked coordinate field.</summary>
-    private void ShowCoordinateMenu(Control fj)
+    private void ShowCoordinateMenu(Control anchor)
     {
-        var fr = new Avalonia.Controls.MenuItem { Name = "CoordZoomOut", Header = "coord.history.prev", Icon = new Avalonia.Controls.TextBlock { Text = "▲" } };
-        var fs = new Avalonia.Controls.MenuItem { Header = "coord.history.empty", IsEnabled = false };
-        var ft = new Avalonia.Controls.MenuItem { Name = "CoordZoomIn", Header = "coord.history.next", IsEnabled = false };
-        Avalonia.Controls.ToolTip.SetTip(ft, "coord.history.next.hint");
-        var fq = new Avalonia.Controls.ContextMenu { Name = "CoordHistoryMenu" };
-        fq.Items.Add(fr);
-        fq.Items.Add(new Avalonia.Controls.Separator());
-        fq.Items.Add(fs);
-        fq.Items.Add(ft);
+        var previous = new Avalonia.Controls.MenuItem { Name = "CoordZoomOut", Header = "coord.history.prev", Icon = new Avalonia.Controls.TextBlock { Text = "▲" } };
+        var empty = new Avalonia.Controls.MenuItem { Header = "coord.history.empty", IsEnabled = false };
+        var next = new Avalonia.Controls.MenuItem { Name = "CoordZoomIn", Header = "coord.history.next", IsEnabled = false };
+        Avalonia.Controls.ToolTip.SetTip(next, "coord.history.next.hint");
+        var menu = new Avalonia.Controls.ContextMenu { Name = "CoordHistoryMenu" };
+        menu.Items.Add(previous);
+        menu.Items.Add(new Avalonia.Controls.Separator());
+        menu.Items.Add(empty);
+        menu.Items.Add(next);
         // The menu is kept so CoordinateMenu returns the last one opened. It is replaced each time
         // the menu is shown.
-        _coordinateMenu = fq;
-        fq.Open(fj);
+        _coordinateMenu = menu;
+        menu.Open(anchor);
     }
 
     /// <summary>The context menu last opened for the coordinate readout.</summary>
@@ -290,27 +290,27 @@ public partial class MainWindow : Window, ICadHost
         GaA.IsChecked = (GaW.UcsIcon & 1) != 0;
     }
 
-    private void RegisterViewVariables(SystemVariables fj)
+    private void RegisterViewVariables(SystemVariables variables)
     {
-        Register(fj);
-        RegisterOptionVariables(fj);
-        fj.Register(SystemVariable.Integer("VIEWVAR01", "View variable 1", 0, 1, GetNavBar, PutNavBar));
-        fj.Register(SystemVariable.Integer("VIEWVAR02", "View variable 2", 0, 1, GetRolloverTips, PutRolloverTips));
-        fj.Register(SystemVariable.PositiveReal("VIEWVAR03", "View variable 3", GetGridUnit, SetGridUnit));
-        fj.Register(SystemVariable.PositiveReal("VIEWVAR04", "View variable 4", GetSnapUnit, SetSnapUnit));
+        Register(variables);
+        RegisterOptionVariables(variables);
+        variables.Register(SystemVariable.Integer("VIEWVAR01", "View variable 1", 0, 1, GetNavBar, PutNavBar));
+        variables.Register(SystemVariable.Integer("VIEWVAR02", "View variable 2", 0, 1, GetRolloverTips, PutRolloverTips));
+        variables.Register(SystemVariable.PositiveReal("VIEWVAR03", "View variable 3", GetGridUnit, SetGridUnit));
+        variables.Register(SystemVariable.PositiveReal("VIEWVAR04", "View variable 4", GetSnapUnit, SetSnapUnit));
         // Each registration gives the allowed range and then the getter and setter pair.
-        fj.Register(SystemVariable.Integer("VIEWVAR05", "View variable 5", 1, 100, GetZoomFactor, SetZoomFactor));
-        fj.Register(SystemVariable.Integer("VIEWVAR06", "View variable 6", 0, 15, GetUcsIcon, PutUcsIcon));
-        fj.Register(SystemVariable.Integer("VIEWVAR07", "View variable 7", 0, 1, GetLineSmoothing, SetLineSmoothing));
-        fj.Register(SystemVariable.Real("VIEWVAR08", "View variable 8", GetPointDisplaySize, SetPointDisplaySize));
-        fj.Register(SystemVariable.Integer("VIEWVAR09", "View variable 9", 0, 1, GetShowLineWeights, SetShowLineWeights));
-        fj.Register(SystemVariable.Integer("VIEWVAR10", "View variable 10", 0, 2, GetImageFrame, SetImageFrame));
-        fj.Register(SystemVariable.Real("VIEWVAR11", "View variable 11", GetThickness, SetThickness));
-        fj.Register(SystemVariable.Integer("VIEWVAR12", "View variable 12", 0, 1, GetSelectionArea, PutSelectionArea));
-        fj.Register(SystemVariable.Integer("VIEWVAR13", "View variable 13", 0, 3, GetSelectionPreview, PutSelectionPreview));
-        fj.Register(SystemVariable.Integer("VIEWVAR14", "View variable 14", 0, 3, GetTrackPath, PutTrackPath));
-        fj.Register(SystemVariable.Integer("VIEWVAR15", "View variable 15", 0, 255, GetGripColor, PutGripColor));
-        RegisterCompassViewVariables(fj);
+        variables.Register(SystemVariable.Integer("VIEWVAR05", "View variable 5", 1, 100, GetZoomFactor, SetZoomFactor));
+        variables.Register(SystemVariable.Integer("VIEWVAR06", "View variable 6", 0, 15, GetUcsIcon, PutUcsIcon));
+        variables.Register(SystemVariable.Integer("VIEWVAR07", "View variable 7", 0, 1, GetLineSmoothing, SetLineSmoothing));
+        variables.Register(SystemVariable.Real("VIEWVAR08", "View variable 8", GetPointDisplaySize, SetPointDisplaySize));
+        variables.Register(SystemVariable.Integer("VIEWVAR09", "View variable 9", 0, 1, GetShowLineWeights, SetShowLineWeights));
+        variables.Register(SystemVariable.Integer("VIEWVAR10", "View variable 10", 0, 2, GetImageFrame, SetImageFrame));
+        variables.Register(SystemVariable.Real("VIEWVAR11", "View variable 11", GetThickness, SetThickness));
+        variables.Register(SystemVariable.Integer("VIEWVAR12", "View variable 12", 0, 1, GetSelectionArea, PutSelectionArea));
+        variables.Register(SystemVariable.Integer("VIEWVAR13", "View variable 13", 0, 3, GetSelectionPreview, PutSelectionPreview));
+        variables.Register(SystemVariable.Integer("VIEWVAR14", "View variable 14", 0, 3, GetTrackPath, PutTrackPath));
+        variables.Register(SystemVariable.Integer("VIEWVAR15", "View variable 15", 0, 255, GetGripColor, PutGripColor));
+        RegisterCompassViewVariables(variables);
     }
 
     private void SetSelectionPreview(int value)
