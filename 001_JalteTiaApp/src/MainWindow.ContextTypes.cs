@@ -32,7 +32,7 @@ namespace JalteTia.App;
 
 public partial class MainWindow : Window, ICadHost
 {
-    private sealed partial class dam
+    private sealed partial class UserPickClosure
     {
         internal async Task RunPickAsync()
         {

@@ -147,7 +147,7 @@ public partial class MainWindow
 
     /// <summary>The side-walk prompt's state (the rest of the class is in MainWindow.PerimeterFilters.cs): the walk
     /// starts at vertex <c>HaF</c> and runs clockwise unless <c>HaC</c> says otherwise.</summary>
-    private sealed partial class dgo
+    private sealed partial class SideWalkPrompt
     {
         public MainWindow Haj = null!;
         public Document Hai = null!;

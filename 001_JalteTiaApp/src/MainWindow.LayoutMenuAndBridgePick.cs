@@ -496,7 +496,7 @@ public partial class MainWindow
     }
 
     /// <summary>A user pick run in the editor session: the request, the session and where its result goes.</summary>
-    private sealed partial class dam
+    private sealed partial class UserPickClosure
     {
         public MainWindow Owner = null!;
 

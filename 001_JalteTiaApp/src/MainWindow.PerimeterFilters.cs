@@ -20,7 +20,7 @@ namespace JalteTia.App;
 
 public partial class MainWindow : Window, ICadHost
 {
-    private sealed partial class dgo
+    private sealed partial class SideWalkPrompt
     {
         /// <summary>
         /// Builds the preview for the side-walk prompt. A result is rebuilt only when the tuple of
@@ -81,7 +81,7 @@ public partial class MainWindow : Window, ICadHost
     {
         public double Radius;
 
-        public dgo Owner;
+        public SideWalkPrompt Owner;
 
         internal Entity CreateMarker(int index)
         {
@@ -98,7 +98,7 @@ public partial class MainWindow : Window, ICadHost
     {
         public HashSet<int> Excluded;
 
-        public dgo Owner;
+        public SideWalkPrompt Owner;
 
         internal bool IsOpen(int index)
         {
@@ -616,7 +616,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    private sealed partial class dhs
+    private sealed partial class DivisionVertexMoveClosure
     {
         public Vector3d HBu;
 
