@@ -476,7 +476,7 @@ public partial class MainWindow
     private readonly Dictionary<string, List<(Vector3d A, Vector3d B)>> _hatchSwatchSegments = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The hatch colour lists' standard entries (artifact, label): by layer, then ACI 1-7.</summary>
-    private static readonly (string, string)[] fXZ =
+    private static readonly (string, string)[] _hatchColorEntries =
     [
         (Str.be00d29f38c6e419, "ByLayer"), ("1", "Red"), ("2", "Yellow"), ("3", "Green"), ("4", "Cyan"), ("5", "Blue"), ("6", "Magenta"), ("7", "White"),
     ];

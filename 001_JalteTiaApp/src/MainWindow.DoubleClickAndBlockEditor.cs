@@ -197,7 +197,7 @@ public partial class MainWindow : Window, ICadHost
     }
 
     /// <summary>The in-place block editor bar (built on first access; hidden while not editing).</summary>
-    public Border BlockEditorBar => this.fvn ?? (this.fvn = BuildBlockEditorBar());
+    public Border BlockEditorBar => this._blockEditorBar ?? (this._blockEditorBar = BuildBlockEditorBar());
 
     /// <summary>Whether a block is being edited.</summary>
     public bool IsBlockEditorOpen => this._document?.EditingBlock is not null;

@@ -192,7 +192,7 @@ public partial class MainWindow
     JalteTia.Geo.Points.PointProfileLibrary _pointProfiles;
     Func<JalteTia.App.Dialogs.MessageRequest, System.Threading.Tasks.Task<string?>>? _surveyEditQuestion;
     int fYg;
-    JalteTia.Rendering.Settings.ProfileStore fYj;
+    JalteTia.Rendering.Settings.ProfileStore _profiles;
     int _toolTipDelay;
     Func<string, JalteTia.IO.Project.DalrodorLockInfo, System.Threading.Tasks.Task<string?>> _confirmProjectLocked;
     Func<string, System.Threading.Tasks.Task<bool>> _confirmSuggestDalrodor;
@@ -357,7 +357,7 @@ public partial class MainWindow
     Func<CadastroBrowserWindow, Task> _cadastroBrowserDialog;
     Func<IReadOnlyList<JalteTia.Assistant.Engineering.VertexRename>, bool> _credentialRenamePrompt;
     Func<string, string?> _signatureCrop;
-    Border fvn;
+    Border _blockEditorBar;
     string _lastDrawingColorContext;
     TimeSpan _busyDelay;
     List<string> _busyShown = [];

@@ -286,7 +286,7 @@ public partial class MainWindow : Window, ICadHost
         var items = new List<ColorItem>();
         if (includeNone) items.Add(new ColorItem(Str.g3063f92fd6f1eb78, Str.g91a29fa8585f2f12));
         // The entry matched by Str.be00d29f38c6e419 appears only when byLayer is true.
-        items.AddRange(fXZ.Where(c => byLayer || c.Item1 != Str.be00d29f38c6e419).Select(c => new ColorItem(c.Item2, c.Item1)));
+        items.AddRange(_hatchColorEntries.Where(c => byLayer || c.Item1 != Str.be00d29f38c6e419).Select(c => new ColorItem(c.Item2, c.Item1)));
         int found = items.FindIndex(i => i.Artifact.Equals(current, StringComparison.OrdinalIgnoreCase));
         // A current value missing from the palette is appended as an extra item, so the box can
         // still show it as selected.

@@ -549,7 +549,7 @@ public partial class MainWindow
 
     /// <summary>Settings profiles, created on first use.</summary>
     public JalteTia.Rendering.Settings.ProfileStore Profiles =>
-        fYj ?? (fYj = new ProfileStore(_settings));
+        _profiles ?? (_profiles = new ProfileStore(_settings));
 
     /// <summary>Help action for the options panel, set by the host.</summary>
     public Action? OptionsHelp
