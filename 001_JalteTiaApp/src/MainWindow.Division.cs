@@ -220,15 +220,15 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    private void OnDivisionAdjustmentChanged(Document fj)
+    private void OnDivisionAdjustmentChanged(Document document)
     {
         // Skips the notice raised by our own Set, notices for other documents, and the case where
         // no panel exists yet.
-        if (this._quietAdjustmentDepth > 0 || fj != this._document || this._divisionPanel is null)
+        if (this._quietAdjustmentDepth > 0 || document != this._document || this._divisionPanel is null)
         {
             return;
         }
-        var open = DivisionAdjustment.Of(fj);
+        var open = DivisionAdjustment.Of(document);
         if (open is null)
         {
             // The adjustment was cleared elsewhere; the panel closes only if the current session
@@ -248,7 +248,7 @@ public partial class MainWindow : Window, ICadHost
         if (this._divisionSession?.Adjust != open)
         {
             this._divisionSession?.C();
-            this._divisionSession = new DivisionSession(fj, open.Setup.Matrix,
+            this._divisionSession = new DivisionSession(document, open.Setup.Matrix,
                 (JsonObject)open.Setup.Params.DeepClone(), open.Redo)
             {
                 Adjust = open,
@@ -587,17 +587,17 @@ public partial class MainWindow : Window, ICadHost
             return;
         }
         this.CancelDivision(true);
-        var fj = GeoDivision.WithoutLines(record.Params);
+        var parameters = GeoDivision.WithoutLines(record.Params);
         // This flag is turned off in the copy without lines before the tool is chosen from the
         // same keys used by ToolFor.
-        fj[cpk.iqh.BBK()] = false;
-        DivisionTool tool = fj[cpk.iqh.aP()] is not null
+        parameters[cpk.iqh.BBK()] = false;
+        DivisionTool tool = parameters[cpk.iqh.aP()] is not null
             ? DivisionTool.Parts
-            : fj[cpk.iqh.am()] is not JsonArray div || div.Count <= 0
+            : parameters[cpk.iqh.am()] is not JsonArray div || div.Count <= 0
                 ? DivisionTool.Area
                 : DivisionTool.Points;
-        this._divisionSession = new DivisionSession(document, matrix, fj, record);
-        this._divisionPanel.Load(tool, matrix, fj, true, false);
+        this._divisionSession = new DivisionSession(document, matrix, parameters, record);
+        this._divisionPanel.Load(tool, matrix, parameters, true, false);
         this._divisionPanel.SetHint(cpk.iqh.BBk());
     }
 }

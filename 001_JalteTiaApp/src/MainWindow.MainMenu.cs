@@ -233,16 +233,16 @@ public partial class MainWindow : Window, ICadHost
             // tab.
             var tab = _drawings[i];
 
-            var fm = new MenuItem();
+            var item = new MenuItem();
             // Numbering is 1-based. The first tab, at i = 0, is shown with 1 between the two fixed
             // strings and its name.
-            fm.Header = $"{cpk.iqh.Hq()}{i + 1}{cpk.iqh.BM()}{tab.Name}";
-            fm.ToggleType = MenuItemToggleType.Radio;
+            item.Header = $"{cpk.iqh.Hq()}{i + 1}{cpk.iqh.BM()}{tab.Name}";
+            item.ToggleType = MenuItemToggleType.Radio;
             // A tab is checked only when it is the current one and StartPage is hidden. While StartPage shows,
             // no tab entry is checked.
-            fm.IsChecked = tab == _activeDrawing && !StartPage.IsVisible;
-            fm.Click += (_, _) => ActivateDrawing(tab);
-            windowMenu.Items.Add(fm);
+            item.IsChecked = tab == _activeDrawing && !StartPage.IsVisible;
+            item.Click += (_, _) => ActivateDrawing(tab);
+            windowMenu.Items.Add(item);
         }
     }
 
@@ -390,7 +390,7 @@ public partial class MainWindow : Window, ICadHost
         }
     }
 
-    private void OnToolKitPanelClose(object sender, RoutedEventArgs fj)
+    private void OnToolKitPanelClose(object sender, RoutedEventArgs e)
     {
         GaM.IsVisible = false;
     }
