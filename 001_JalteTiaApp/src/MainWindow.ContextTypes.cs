@@ -38,8 +38,8 @@ public partial class MainWindow : Window, ICadHost
         {
             try
             {
-                // The pick result goes to gXr. A failure is also put into gXr and then rethrown,
-                // so both the awaiter of gXr and the caller of this method see the exception.
+                // The pick result goes to Result. A failure is also put into Result and then rethrown,
+                // so both the awaiter of Result and the caller of this method see the exception.
                 Result.TrySetResult(await Owner.PickInSessionAsync(Request.Kind, Session, Request.Message));
             }
             catch (Exception ex)

@@ -146,42 +146,42 @@ public partial class MainWindow
     }
 
     /// <summary>The side-walk prompt's state (the rest of the class is in MainWindow.PerimeterFilters.cs): the walk
-    /// starts at vertex <c>HaF</c> and runs clockwise unless <c>HaC</c> says otherwise.</summary>
+    /// starts at vertex <c>StartVertex</c> and runs clockwise unless <c>Clockwise</c> says otherwise.</summary>
     private sealed partial class SideWalkPrompt
     {
-        public MainWindow Haj = null!;
-        public Document Hai = null!;
-        public GeoState HaH = null!;
-        public Vector3d? HaD;
-        public bool Had;
-        public int HaF = -1;
-        public bool? HaC;
-        public (int, int, int, bool?) HaK = (-1, -1, -1, null);
-        public IReadOnlyList<Entity> Hak = [];
-        public List<int> Hag = [];
+        public MainWindow Host = null!;
+        public Document Drawing = null!;
+        public GeoState State = null!;
+        public Vector3d? FirstPoint;
+        public bool Moved;
+        public int StartVertex = -1;
+        public bool? Clockwise;
+        public (int, int, int, bool?) LastKey = (-1, -1, -1, null);
+        public IReadOnlyList<Entity> LastPreview = [];
+        public List<int> Sides = [];
 
         /// <summary>The first vertex snapped after the cursor moved starts the walk.</summary>
-        internal void A(int vertex)
+        internal void StartAt(int vertex)
         {
-            if (HaF < 0) HaF = vertex;
+            if (StartVertex < 0) StartVertex = vertex;
         }
 
         /// <summary>The walk's start vertex, or -1.</summary>
-        internal int A() => HaF;
+        internal int GetStartVertex() => StartVertex;
 
         /// <summary>Whether the walk runs clockwise.</summary>
-        internal bool a() => HaC != false;
+        internal bool IsClockwise() => Clockwise != false;
 
         /// <summary>The sides from the start vertex to <paramref name="vertex"/>.</summary>
-        internal List<int> a(int vertex) => HaF < 0 || vertex == HaF
+        internal List<int> SidesTo(int vertex) => StartVertex < 0 || vertex == StartVertex
             ? []
-            : GeoPerimeter.Path(HaH.Vertices.Count, HaF, vertex, a());
+            : GeoPerimeter.Path(State.Vertices.Count, StartVertex, vertex, IsClockwise());
 
         /// <summary>The pick tolerance: ten pixels in drawing units.</summary>
-        internal double c() => Haj.GaW.Viewport.PixelsToWorld(10d);
+        internal double PickTolerance() => Host.GaW.Viewport.PixelsToWorld(10d);
 
         /// <summary>The readout of the sides walked so far.</summary>
-        internal string D() => FormatStretchSummary(Hag.Count, Hag.Sum(HaH.SideLength));
+        internal string Readout() => FormatStretchSummary(Sides.Count, Sides.Sum(State.SideLength));
     }
 
     /// <summary>The documents panel's "REURB files": the nucleus's whole package.</summary>

@@ -751,19 +751,19 @@ public partial class MainWindow
     // --- geo actions (MainWindow.GeoActions.cs) ---
 
     /// <summary>The confrontante merge's state: the name merged away, the user's reply, and the tests on the other names.</summary>
-    private sealed class dfa
+    private sealed class ConfrontanteMatch
     {
-        public string gzk = string.Empty;
-        public PromptResult gzL;
+        public string MergedName = string.Empty;
+        public PromptResult Reply;
 
         /// <summary>Another confrontante than the one merged away.</summary>
-        public bool A(string candidate) => !string.Equals(candidate, gzk, StringComparison.OrdinalIgnoreCase);
+        public bool IsOther(string candidate) => !string.Equals(candidate, MergedName, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>The name the user typed, exactly (case aside).</summary>
-        public bool a(string candidate) => string.Equals(candidate, gzL.Text.Trim(), StringComparison.OrdinalIgnoreCase);
+        public bool IsExact(string candidate) => string.Equals(candidate, Reply.Text.Trim(), StringComparison.OrdinalIgnoreCase);
 
         /// <summary>A name holding what the user typed.</summary>
-        public bool B(string candidate) => candidate.Contains(gzL.Text.Trim(), StringComparison.OrdinalIgnoreCase);
+        public bool ContainsReply(string candidate) => candidate.Contains(Reply.Text.Trim(), StringComparison.OrdinalIgnoreCase);
     }
 
 

@@ -17,35 +17,35 @@ namespace JalteTia.App
     {
         private async Task MergeConfrontanteAsync(string name, Document doc, EditorSession session)
         {
-            var match = new dfa();
-            match.gzk = name;
+            var match = new ConfrontanteMatch();
+            match.MergedName = name;
             GeoState state = GeoPerimeter.Read(doc, null);
             // A null perimeter state yields an empty candidate list, so it takes the same "no
             // match" path as a name with no candidates.
-            List<string> candidates = state?.Confrontantes.Where(match.A).ToList() ?? new List<string>();
+            List<string> candidates = state?.Confrontantes.Where(match.IsOther).ToList() ?? new List<string>();
             if (candidates.Count == 0)
             {
-                WriteLine(cpk.iqh.chm() + match.gzk + cpk.iqh.atY());
+                WriteLine(cpk.iqh.chm() + match.MergedName + cpk.iqh.atY());
                 return;
             }
 
-            match.gzL = await session.GetStringAsync(
-                $"{cpk.iqh.chN()}{match.gzk}{cpk.iqh.chn()}{string.Join(cpk.iqh.Bj(), candidates)}{cpk.iqh.chO()}",
+            match.Reply = await session.GetStringAsync(
+                $"{cpk.iqh.chN()}{match.MergedName}{cpk.iqh.chn()}{string.Join(cpk.iqh.Bj(), candidates)}{cpk.iqh.chO()}",
                 true);
             // A cancelled prompt or an empty reply ends the merge without a message.
-            if (match.gzL.IsCancel || match.gzL.Text.Length == 0)
+            if (match.Reply.IsCancel || match.Reply.Text.Length == 0)
                 return;
 
-            // Tries the match.a predicate first and falls back to match.B only when no candidate
+            // Tries the match.IsExact predicate first and falls back to match.ContainsReply only when no candidate
             // satisfies it.
-            string chosen = candidates.FirstOrDefault(match.a) ?? candidates.FirstOrDefault(match.B);
+            string chosen = candidates.FirstOrDefault(match.IsExact) ?? candidates.FirstOrDefault(match.ContainsReply);
             if (chosen == null)
             {
-                WriteLine(cpk.iqh.BG() + match.gzL.Text + cpk.iqh.cGq());
+                WriteLine(cpk.iqh.BG() + match.Reply.Text + cpk.iqh.cGq());
                 return;
             }
 
-            await GeoAction(new GeoPanelAction(GeoPanelActionKind.MergeConfrontante, match.gzk, null, chosen, null));
+            await GeoAction(new GeoPanelAction(GeoPanelActionKind.MergeConfrontante, match.MergedName, null, chosen, null));
         }
 
         private async Task MoveOrCopyLayoutsAsync(IReadOnlyList<Layout> layouts)

@@ -29,50 +29,50 @@ public partial class MainWindow : Window, ICadHost
         /// </summary>
         internal System.Collections.Generic.IReadOnlyList<JalteTia.Core.Entities.Entity> Preview(Vector3d point)
         {
-            int value = Haj.GaW.CurrentVertex ?? (-1);
+            int value = Host.GaW.CurrentVertex ?? (-1);
             // The first point seen becomes the reference. Movement is then latched: once any later
-            // point differs from it, Had stays true for the rest of the prompt.
-            HaD ??= point;
-            Had |= point != HaD;
-            if (Had && value >= 0)
+            // point differs from it, Moved stays true for the rest of the prompt.
+            FirstPoint ??= point;
+            Moved |= point != FirstPoint;
+            if (Moved && value >= 0)
             {
                 // Only called after the cursor has actually moved, so the vertex the prompt
                 // started on is not acted on before the user moves.
-                A(value);
+                StartAt(value);
             }
             // A nearest-vertex lookup runs only when no vertex is snapped. Both indices use -1 for
             // "none", so at most one of value and value2 is ever non-negative.
-            int value2 = value >= 0 ? -1 : (MainWindow.NearestVertex(HaH, point, c()) ?? (-1));
-            (int, int, int, bool?) key = (HaF, value, value2, HaC);
+            int value2 = value >= 0 ? -1 : (MainWindow.NearestVertex(State, point, PickTolerance()) ?? (-1));
+            (int, int, int, bool?) key = (StartVertex, value, value2, Clockwise);
             // The toggle state is part of the key, so flipping it with Toggle forces a rebuild
             // even if the cursor has not moved.
-            if (key == HaK)
+            if (key == LastKey)
             {
-                return Hak;
+                return LastPreview;
             }
-            HaK = key;
+            LastKey = key;
             // A snapped vertex yields its computed side list. A nearest vertex alone is
             // highlighted as a single index, and with neither the list is empty.
-            Hag = (value >= 0) ? a(value) : ((value2 < 0) ? new List<int>() : new List<int> { value2 });
-            Haj._geoPanel?.ShowLive(cpk.iqh.cDt() + D());
-            return Hak = MainWindow.BuildStretchPolylines(Hai, HaH, Hag, CadColor.FromIndex(fWs), LineWeight.ByLayer);
+            Sides = (value >= 0) ? SidesTo(value) : ((value2 < 0) ? new List<int>() : new List<int> { value2 });
+            Host._geoPanel?.ShowLive(cpk.iqh.cDt() + Readout());
+            return LastPreview = MainWindow.BuildStretchPolylines(Drawing, State, Sides, CadColor.FromIndex(fWs), LineWeight.ByLayer);
         }
 
         /// <summary>
-        /// Returns false and changes nothing when A() reports no valid index. Otherwise it flips
+        /// Returns false and changes nothing when GetStartVertex() reports no valid index. Otherwise it flips
         /// the flag and resets the cache key to a value no real key can equal, since it holds -1 in
         /// every index and a null toggle.
         /// </summary>
         internal bool Toggle()
         {
-            if (A() < 0)
+            if (GetStartVertex() < 0)
             {
                 return false;
             }
-            HaC = !a();
-            // A null toggle component never matches a real key, because HaC is assigned here
+            Clockwise = !IsClockwise();
+            // A null toggle component never matches a real key, because Clockwise is assigned here
             // before the next Preview builds its key.
-            HaK = new(-1, -1, -1, null);
+            LastKey = new(-1, -1, -1, null);
             return true;
         }
     }
@@ -87,7 +87,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // The marker radius is 0.8 of the given radius, so markers stay slightly smaller than
             // the pick tolerance they represent.
-            return new Circle(Owner.Hai.CurrentLayer, Owner.HaH.Vertices[index].Position, Radius * 0.8)
+            return new Circle(Owner.Drawing.CurrentLayer, Owner.State.Vertices[index].Position, Radius * 0.8)
             {
                 Color = CadColor.FromIndex(fWs)
             };
@@ -104,7 +104,7 @@ public partial class MainWindow : Window, ICadHost
         {
             // A side counts as open only when it is empty and not already excluded, so sides
             // handled earlier are not offered again.
-            return Owner.HaH.Sides[index].IsEmpty && !Excluded.Contains(index);
+            return Owner.State.Sides[index].IsEmpty && !Excluded.Contains(index);
         }
     }
 
@@ -618,33 +618,33 @@ public partial class MainWindow : Window, ICadHost
 
     private sealed partial class DivisionVertexMoveClosure
     {
-        public Vector3d HBu;
+        public Vector3d BasePoint;
 
-        public DivisionRecord HBV;
+        public DivisionRecord Record;
 
-        public int HBv;
+        public int Vertex;
 
-        public MainWindow.VertexPickClosure HBW;
+        public MainWindow.VertexPickClosure Pick;
 
-        public Func<Vector3d, IReadOnlyList<Entity>> HBw;
+        public Func<Vector3d, IReadOnlyList<Entity>> PreviewCache;
 
         /// <summary>Asks for the vertex's new point (rubber line from its old one) and moves the
         /// division vertex there.</summary>
-        internal async System.Threading.Tasks.Task A()
+        internal async System.Threading.Tasks.Task MoveVertexAsync()
         {
-            PromptResult result = await HBW.PromptSession.GetPointAsync(new PointPrompt
+            PromptResult result = await Pick.PromptSession.GetPointAsync(new PointPrompt
             {
                 Message = cpk.iqh.cpC(),
-                BasePoint = HBu,
-                Preview = HBw ??= A
+                BasePoint = BasePoint,
+                Preview = PreviewCache ??= RubberLine
             });
             if (!result.IsOk) return;
-            if (HBW.Owner.MoveDivisionVertex(HBV, HBv, result.Point)) HBW.Owner._divisionPanel?.Refresh();
+            if (Pick.Owner.MoveDivisionVertex(Record, Vertex, result.Point)) Pick.Owner._divisionPanel?.Refresh();
         }
 
-        internal IReadOnlyList<Entity> A(Vector3d point)
+        internal IReadOnlyList<Entity> RubberLine(Vector3d point)
         {
-            return [new Line(HBW.Owner._document.Layers[cpk.iqh.K()] ?? HBW.Owner._document.DefaultLayer, HBu, point)];
+            return [new Line(Pick.Owner._document.Layers[cpk.iqh.K()] ?? Pick.Owner._document.DefaultLayer, BasePoint, point)];
         }
     }
 }
