@@ -159,7 +159,7 @@ public partial class MainWindow : Window, ICadHost
     private void OnGeoRedrawDue()
     {
         // The flag is cleared first, so a redraw requested while BX runs is not lost.
-        fXD = false;
+        _geoRedrawPending = false;
         UpdateGeoMap();
     }
 
@@ -243,7 +243,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The pending flag is cleared before the reload, so a request raised during the reload
         // schedules another one.
-        fXM = false;
+        _geoPanelsReloadPending = false;
         GeoPanel? geoPanel = _geoPanel;
         // Each panel is reloaded only when it exists, is visible and is not mid-draw or mid-edit,
         // so an edit in progress is not discarded.
@@ -521,7 +521,7 @@ public partial class MainWindow : Window, ICadHost
     {
         // The flag is cleared before the refresh, so a change during the refresh can request a new
         // one.
-        fxL = false;
+        _loteamentoRefreshPending = false;
         _loteamentoPanel?.Refresh();
     }
 

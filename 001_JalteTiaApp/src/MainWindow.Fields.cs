@@ -158,8 +158,8 @@ public partial class MainWindow
     string _typedCommandText = "";
     static byte fWs;
     bool fWx;
-    bool fXD;
-    bool fXM;
+    bool _geoRedrawPending;
+    bool _geoPanelsReloadPending;
     Func<JalteTia.App.Dialogs.GeoPropertyDataWindow, System.Threading.Tasks.Task<bool>> _geoPropertyDataDialog;
     bool _graphicsSaveErrorReported;
     string _gpuName;
@@ -262,7 +262,7 @@ public partial class MainWindow
     Avalonia.Controls.ContextMenu? _temporarySnapMenu;
     Func<string, JalteTia.IO.CadSaveFormat, System.Threading.Tasks.Task<(string Path, JalteTia.IO.CadSaveFormat Format)?>>? _saveFilePicker;
     Func<string, System.Threading.Tasks.Task<VersionChangeAnswer>>? _confirmVersionChange;
-    bool fxL;
+    bool _loteamentoRefreshPending;
     Avalonia.Controls.Border _navigationBar;
     Func<JalteTia.App.Dialogs.NavigationCompassSettings, Avalonia.Controls.Window>? _navigationCompassSettingsDialog;
     JalteTia.Editor.Commands.MatchProperties _matchProperties;
@@ -307,7 +307,7 @@ public partial class MainWindow
     IReadOnlyList<JalteTia.App.Services.SearchResult> _searchResults;
     (string Versao, bool Admin)? _pendingUpdate;
     bool fzJ;
-    bool fzL;
+    bool _isCqeService;
     Avalonia.Controls.Control _accountButton;
     static double fzd;
     int _searchSelection;

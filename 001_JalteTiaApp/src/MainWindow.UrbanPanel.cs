@@ -207,7 +207,7 @@ public partial class MainWindow
         { KeepLabels = true });
 
         // Normas da Firma: só no serviço CQE.
-        if (fzL)
+        if (_isCqeService)
             panels.Add(Panel(Locs.Str("RibbonFirmaPanel"), new[]
             {
                 UrbanRibbonItem(Locs.Str("Btn Company Norms"), CmdNormsCompany,
@@ -245,12 +245,12 @@ public partial class MainWindow
         var cqe = doc is not null
             && JalteTia.Assistant.Engineering.Urban.UrbanStore.Active(doc)
                    ?.Data.Service == Locs.Str("ServiceCQE");
-        // The tabs are rebuilt only when the CQE state flips, since BuildUrbanTab reads fzL to
+        // The tabs are rebuilt only when the CQE state flips, since BuildUrbanTab reads _isCqeService to
         // decide on the firm norms panel.
-        if (cqe == fzL)
+        if (cqe == _isCqeService)
             return;
-        // fzL must be updated before SetTabs so the rebuilt tab reflects the new state.
-        fzL = cqe;
+        // _isCqeService must be updated before SetTabs so the rebuilt tab reflects the new state.
+        _isCqeService = cqe;
         GAd.SetTabs(RibbonTabs());
     }
 
