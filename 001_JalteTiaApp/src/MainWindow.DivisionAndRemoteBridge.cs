@@ -131,8 +131,8 @@ public partial class MainWindow : Window, ICadHost
     /// <summary>Shows the analytic-table chooser for a document; a confirmed choice is applied, recorded as the user default and persisted.</summary>
     private async Task ChooseAnalyticTableAsync(Document document)
     {
-        GeoGleba? eV = GeoGlebas.All(document).FirstOrDefault();
-        AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), GeoTableModels.UserDefault, ModelPreview(eV), AnalyticTableWindow.Purpose.Options, null);
+        GeoGleba? firstParcel = GeoGlebas.All(document).FirstOrDefault();
+        AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), GeoTableModels.UserDefault, ModelPreview(firstParcel), AnalyticTableWindow.Purpose.Options, null);
         ExportCadastroAsync(geoTableWindow);
         // A test or host hook can replace the modal dialog; without it the window is shown modally
         // over this window.
@@ -153,12 +153,12 @@ public partial class MainWindow : Window, ICadHost
     {
         // GeoTableModels.User is shared state; it is swapped for the caller's list only while the
         // dialog is open and restored in the finally block, even on cancel or exception.
-        IReadOnlyList<GeoTableModel> eJ = GeoTableModels.User;
+        IReadOnlyList<GeoTableModel> savedModels = GeoTableModels.User;
         GeoTableModels.User = userModels;
         try
         {
-            GeoGleba? eV = _document == null ? null : GeoGlebas.All(_document).FirstOrDefault();
-            AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), selectedId, ModelPreview(eV), AnalyticTableWindow.Purpose.Options, null);
+            GeoGleba? firstParcel = _document == null ? null : GeoGlebas.All(_document).FirstOrDefault();
+            AnalyticTableWindow geoTableWindow = new AnalyticTableWindow(GeoTableModels.Available(null), selectedId, ModelPreview(firstParcel), AnalyticTableWindow.Purpose.Options, null);
             ExportCadastroAsync(geoTableWindow);
             if (!await (AnalyticTableDialog?.Invoke(geoTableWindow) ?? geoTableWindow.ShowDialog<bool>(owner)))
                 return null;
@@ -166,7 +166,7 @@ public partial class MainWindow : Window, ICadHost
         }
         finally
         {
-            GeoTableModels.User = eJ;
+            GeoTableModels.User = savedModels;
         }
     }
 

@@ -44,9 +44,9 @@ namespace JalteTia.App
             // action's name.
             if (a != null && a.Kind == GeoPanelActionKind.Fill && a.Stretch != null)
             {
-                GeoStretch val = a.Stretch!.Value;
+                GeoStretch fillStretch = a.Stretch!.Value;
                 List<int> sides = new List<int>();
-                sides.AddRange(val.Sides(vertexCount));
+                sides.AddRange(fillStretch.Sides(vertexCount));
                 await GeoConfrontante(document, session, state, (IReadOnlyList<int>)sides, false);
                 return;
             }
@@ -179,18 +179,18 @@ namespace JalteTia.App
             {
                 return;
             }
-            if (!TryGetSession(out Document val, out var session, true))
+            if (!TryGetSession(out Document document, out var session, true))
             {
                 return;
             }
             // Converts the project scale into drawing units. With a scale of 1000 and 1 m per
             // unit, magnifyingGlass = 1000/1000*1.5/1 = 1.5, giving preview circles of radius
             // 0.18.
-            double glasses = PaperUnits.MetersPerUnit(val);
-            List<Vector3d> pts = Enumerable.ToList<Vector3d>(Enumerable.Select<(Insert, SurveyPoint), Vector3d>(PointSurvey.Points(val), ((Insert Pt, SurveyPoint Pp) hlLM8) => hlLM8.Pt.InsertPoint));
-            double magnifyingGlass = PointSurvey.ProjectScale(val) / 1000.0 * 1.5 / glasses;
+            double glasses = PaperUnits.MetersPerUnit(document);
+            List<Vector3d> pts = Enumerable.ToList<Vector3d>(Enumerable.Select<(Insert, SurveyPoint), Vector3d>(PointSurvey.Points(document), ((Insert Pt, SurveyPoint Pp) hlLM8) => hlLM8.Pt.InsertPoint));
+            double magnifyingGlass = PointSurvey.ProjectScale(document) / 1000.0 * 1.5 / glasses;
             List<Vector3d> draft = new List<Vector3d>();
-            PickFilter snap = GeoPickFilters.SurveyVertices(val);
+            PickFilter snap = GeoPickFilters.SurveyVertices(document);
             while (true)
             {
                 bool isFirst = draft.Count == 0;
@@ -200,7 +200,7 @@ namespace JalteTia.App
                     Keywords = (isFirst ? MainWindow.GeoFirstKeywords : MainWindow.GeoNextKeywords),
                     AllowNone = true,
                     Pick = snap,
-                    Preview = ((Vector3d cursor) => draft.Append(cursor).Select((Vector3d p) => (Entity)new Arc(val.CurrentLayer, p, 0.12 * magnifyingGlass, 0.0, 360.0)).ToList())
+                    Preview = ((Vector3d cursor) => draft.Append(cursor).Select((Vector3d p) => (Entity)new Arc(document.CurrentLayer, p, 0.12 * magnifyingGlass, 0.0, 360.0)).ToList())
                 });
                 if (pick.IsCancel)
                 {
@@ -211,7 +211,7 @@ namespace JalteTia.App
                 // "finish" instead.
                 if (isFirst && (pick.Status == PromptStatus.None || pick.IsKeyword("Nothing")))
                 {
-                    await GeoAddFromSurvey(val, session, glasses, magnifyingGlass);
+                    await GeoAddFromSurvey(document, session, glasses, magnifyingGlass);
                     break;
                 }
                 if (isFirst && pick.IsKeyword("POLYLINE"))
@@ -221,7 +221,7 @@ namespace JalteTia.App
                     {
                         // Arc segments are flattened to their vertices, and the message notes the
                         // approximation.
-                        CreateGeoMap(val, session, polyline.Vertices.Select((PolylineVertex v) => v.Location).ToList(), "Map from the polyline." + (polyline.Vertices.Any((PolylineVertex v) => v.Bulge != 0) ? " (straight approximation)" : string.Empty), null, null);
+                        CreateGeoMap(document, session, polyline.Vertices.Select((PolylineVertex v) => v.Location).ToList(), "Map from the polyline." + (polyline.Vertices.Any((PolylineVertex v) => v.Bulge != 0) ? " (straight approximation)" : string.Empty), null, null);
                     }
                     else
                     {
@@ -245,7 +245,7 @@ namespace JalteTia.App
                     // Fewer than 3 corners cannot enclose an area, so the loop keeps prompting.
                     if (draft.Count >= 3)
                     {
-                        CreateGeoMap(val, session, draft, "Map created.", null, null);
+                        CreateGeoMap(document, session, draft, "Map created.", null, null);
                         break;
                     }
                     WriteLine("A map needs at least 3 points.");
@@ -260,7 +260,7 @@ namespace JalteTia.App
                 // corner is not appended a second time.
                 if (draft.Count >= 3 && MainWindow.Distance(oop3poit, draft[0]) < 1E-06)
                 {
-                    CreateGeoMap(val, session, draft, "Map closed.", null, null);
+                    CreateGeoMap(document, session, draft, "Map closed.", null, null);
                     break;
                 }
                 // Duplicate corners within 1e-6 are refused. With fewer than 3 corners, this also

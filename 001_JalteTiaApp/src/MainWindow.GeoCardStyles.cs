@@ -22,15 +22,15 @@ public partial class MainWindow :Window,ICadHost
     }
     private async Task GeoLancamento(EditorSession ed, GeoConfrontanteCard.CardData gc, Insert ins)
     {
-        var fS = gc.Factor.ToString("F2", FormatCulture);
+        var currentFactor = gc.Factor.ToString("F2", FormatCulture);
         var factor = await ed.GetStringAsync(
-            $"Lançamento do fator de ajuste ({0.25.ToString("F2", FormatCulture)}..{4d.ToString("F2", FormatCulture)}) <{fS}>: ", false);
+            $"Lançamento do fator de ajuste ({0.25.ToString("F2", FormatCulture)}..{4d.ToString("F2", FormatCulture)}) <{currentFactor}>: ", false);
         if (factor.IsCancel || factor.Text.Length == 0) return;
         // Commas become dots so both decimal separators parse, e.g. "1,50" reads as 1.50.
-        if (!InputParser.TryParseNumber(factor.Text.Replace(',', '.'), out var fNv))
+        if (!InputParser.TryParseNumber(factor.Text.Replace(',', '.'), out var newFactor))
         { WriteLine(Cmd.GeoEditBad); return; }
-        if (GeoConfrontanteCard.SetFactor(ed, ins, fNv, Cmd.Undo) is { } err) { WriteLine(err); return; }
-        WriteLine($"✓ {gc.Name} — fator {fNv.ToString("F2", FormatCulture)}");
+        if (GeoConfrontanteCard.SetFactor(ed, ins, newFactor, Cmd.Undo) is { } err) { WriteLine(err); return; }
+        WriteLine($"✓ {gc.Name} — fator {newFactor.ToString("F2", FormatCulture)}");
     }
     private async Task GeoSeleçãoManual(EditorSession ed, GeoState state, GeoConfrontanteGroup group, Insert ins)
     {
