@@ -197,9 +197,9 @@ public partial class MainWindow : Window, ICadHost
     /// </summary>
     private static void ReclaimAfterLoad(int thresholdBytes)
     {
-        // The early return compares the argument with the configured minimum fvG. With
-        // thresholdBytes below fvG, nothing is collected and nothing is logged.
-        if (thresholdBytes < fvG)
+        // The early return compares the argument with the configured minimum _reclaimMinimumBytes. With
+        // thresholdBytes below _reclaimMinimumBytes, nothing is collected and nothing is logged.
+        if (thresholdBytes < _reclaimMinimumBytes)
             return;
 
         using Process process = Process.GetCurrentProcess();
@@ -348,7 +348,7 @@ public partial class MainWindow : Window, ICadHost
                     }, DispatcherPriority.Background);
                     // This is the last step, so compaction happens once the previous document's
                     // references have been released.
-                    ReclaimAfterLoad(fvE);
+                    ReclaimAfterLoad(_reclaimThresholdBytes);
                     break;
                 }
             }

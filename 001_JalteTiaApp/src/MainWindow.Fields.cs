@@ -172,7 +172,7 @@ public partial class MainWindow
     Avalonia.Controls.Primitives.Popup _gripMenu;
     DispatcherTimer? _gripMenuCloseTimer;
     double fXw;
-    System.Collections.IEnumerable fXy;
+    System.Collections.IEnumerable _fillFamilies;
     Action<JalteTia.App.Dialogs.PlotProgressWindow>? _plotProgressOpened;
     bool fYE;
     Func<JalteTia.App.Dialogs.ImportPointsWindow, System.Threading.Tasks.Task<JalteTia.App.Dialogs.PointImportPlan>>? _importPointsDialog;
@@ -223,9 +223,9 @@ public partial class MainWindow
     int _linearUnitPrecision;
     EditorSession _editor;
     bool _saveInProgress;
-    int fvE;
+    int _reclaimThresholdBytes;
     SystemVariables _variables;
-    static int fvG;
+    static int _reclaimMinimumBytes;
     DispatcherTimer? _deferredActionsTimer;
     string? fvJ;
     System.DateTime _layerPopupOpenedUtc;
@@ -343,7 +343,7 @@ public partial class MainWindow
     JalteTia.App.Dialogs.TextFindWindow textFindWindow;
     List<ActiveWork> _activeWork = [];
     Dictionary<string, Action> _hookCleanups = [];
-    Dictionary<string, double> fYi = [];
+    Dictionary<string, double> _unscaledSizes = [];
     Dictionary<string, ComboBox> _ribbonPropertyCombos = [];
     Func<int>? _assistantClientCount;
     Window? _assistantWindow;

@@ -126,7 +126,7 @@ public partial class MainWindow : Window, ICadHost
 
     /// <summary>
     /// These family numbers are also the fill-family combo box's SelectedIndex, so this mapping and
-    /// the item order in fXy must agree.
+    /// the item order in _fillFamilies must agree.
     /// </summary>
     private static int FamilyOf(string p) => p switch
     {
@@ -164,7 +164,7 @@ public partial class MainWindow : Window, ICadHost
         Grid grid = new() { Name = Str.g12911f45978dd355, ColumnDefinitions = new(Str.ga19c7931b37e13aa), RowDefinitions = new(Str.g924abe5c6ebe95c5) };
         ComboBox cbGrad = new()
         {
-            Name = Str.g5585ec963a743da4, Classes = { Str.gd82fd28ceb143c99 }, ItemsSource = fXy, SelectedIndex = fam,
+            Name = Str.g5585ec963a743da4, Classes = { Str.gd82fd28ceb143c99 }, ItemsSource = _fillFamilies, SelectedIndex = fam,
         };
         ToolTip.SetTip(cbGrad, Str.gc3216dc42d54d09c);
         cbGrad.SelectionChanged += (_, _) =>

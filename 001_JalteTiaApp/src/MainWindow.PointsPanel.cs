@@ -628,16 +628,16 @@ public partial class MainWindow
         {
             // The first pass removes the application override before reading, so the cached base
             // is the unscaled theme value. Keys with no double resource are skipped from then on.
-            if (!fYi.ContainsKey(key))
+            if (!_unscaledSizes.ContainsKey(key))
             {
                 application.Resources.Remove(key);
-                if (this.TryFindResource(key, out object? found) && found is double fk)
+                if (this.TryFindResource(key, out object? found) && found is double size)
                 {
-                    fYi[key] = fk;
+                    _unscaledSizes[key] = size;
                 }
             }
 
-            if (!fYi.TryGetValue(key, out double bases))
+            if (!_unscaledSizes.TryGetValue(key, out double bases))
             {
                 continue;
             }
