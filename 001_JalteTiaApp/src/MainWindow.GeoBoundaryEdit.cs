@@ -64,7 +64,7 @@ namespace JalteTia.App
             CadProperty linkedProperty = null;
             // Defaults to all matched sides. Only RemoveStretch narrows it.
             List<int> targetSides = list;
-            string whande;
+            string message;
             switch (a.Kind)
             {
                 case GeoPanelActionKind.RemoveStretch:
@@ -81,12 +81,12 @@ namespace JalteTia.App
                         // An empty GeoSide written over sides acts as the "no label" value for
                         // Remove and RemoveStretch.
                         newSide = new GeoSide();
-                        whande = "Removed stretch " + GeoPerimeter.StretchText(state, stretch) + " of label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(targetSides.Count, Enumerable.Sum<int>((IEnumerable<int>)targetSides, iKh4 => state.SideLength(iKh4))) + ".";
+                        message = "Removed stretch " + GeoPerimeter.StretchText(state, stretch) + " of label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(targetSides.Count, Enumerable.Sum<int>((IEnumerable<int>)targetSides, iKh4 => state.SideLength(iKh4))) + ".";
                         break;
                     }
                 case GeoPanelActionKind.Remove:
                     newSide = new GeoSide();
-                    whande = "Removed label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(list.Count, Enumerable.Sum<int>((IEnumerable<int>)list, iKh3 => state.SideLength(iKh3))) + ".";
+                    message = "Removed label '" + a.Name + "', " + $"merged with its " + MainWindow.GeoArea(list.Count, Enumerable.Sum<int>((IEnumerable<int>)list, iKh3 => state.SideLength(iKh3))) + ".";
                     break;
                 case GeoPanelActionKind.Merge:
                     {
@@ -98,7 +98,7 @@ namespace JalteTia.App
                         // The target must differ from the source name, ignoring case. If no side
                         // has the target name, newSide stays null and the merge is dropped silently.
                         newSide = Enumerable.FirstOrDefault<GeoSide>((IEnumerable<GeoSide>)state.Sides, (GeoSide side) => !string.Equals(side.Name, a.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(side.Name, target, StringComparison.OrdinalIgnoreCase));
-                        whande = "Merged label '" + a.Name + "' into '" + target + "'.";
+                        message = "Merged label '" + a.Name + "' into '" + target + "'.";
                         break;
                     }
                 case GeoPanelActionKind.Edit:
@@ -130,11 +130,11 @@ namespace JalteTia.App
                         {
                             // If the name is unchanged (case-insensitive), the edit touched only
                             // remarks and the card.
-                            whande = ((!string.Equals(newSide.Name, a.Name, StringComparison.OrdinalIgnoreCase)) ? ("Edited label '" + a.Name + "' to '" + newSide.Name + "'.") : ("Edited label '" + newSide.Name + "' (remarks + ID card)."));
+                            message = ((!string.Equals(newSide.Name, a.Name, StringComparison.OrdinalIgnoreCase)) ? ("Edited label '" + a.Name + "' to '" + newSide.Name + "'.") : ("Edited label '" + newSide.Name + "' (remarks + ID card)."));
                         }
                         else
                         {
-                            whande = string.Empty;
+                            message = string.Empty;
                         }
                         break;
                     }
@@ -164,7 +164,7 @@ namespace JalteTia.App
             }
             DrawCadastroReference(document, transaction, linkedProperty);
             transaction.Commit();
-            WriteLine(whande);
+            WriteLine(message);
             _geoPanel?.Reload();
         }
 
@@ -255,22 +255,22 @@ namespace JalteTia.App
                 {
                     continue;
                 }
-                Vector3d oop3poit = Anchors(pick.Point);
+                Vector3d point = Anchors(pick.Point);
                 // Picking the first corner again with at least 3 corners closes the map. The first
                 // corner is not appended a second time.
-                if (draft.Count >= 3 && MainWindow.Distance(oop3poit, draft[0]) < 1E-06)
+                if (draft.Count >= 3 && MainWindow.Distance(point, draft[0]) < 1E-06)
                 {
                     CreateGeoMap(document, session, draft, "Map closed.", null, null);
                     break;
                 }
                 // Duplicate corners within 1e-6 are refused. With fewer than 3 corners, this also
                 // catches a click back on the first corner.
-                if (draft.Any((Vector3d p) => MainWindow.Distance(p, oop3poit) < 1E-06))
+                if (draft.Any((Vector3d p) => MainWindow.Distance(p, point) < 1E-06))
                 {
                     WriteLine("Too close to a vertex — keep clear of the points so the text stays legible.");
                     continue;
                 }
-                draft.Add(oop3poit);
+                draft.Add(point);
                 _geoPanel?.ShowDrawing(draft, glasses);
             }
         }
