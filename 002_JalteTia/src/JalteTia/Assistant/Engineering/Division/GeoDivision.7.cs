@@ -1,5 +1,0 @@
-namespace JalteTia.Assistant.Engineering.Division;
-
-public static partial class GeoDivision
-{
-}
