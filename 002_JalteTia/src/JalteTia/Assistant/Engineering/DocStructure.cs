@@ -1,443 +1,508 @@
 using System.Globalization;
-using System.Text.Json;
 using System.Text.Json.Nodes;
+using Localization;
 
 namespace JalteTia.Assistant.Engineering;
 
 /// <summary>
-/// Edições, retornos e sugestões dos parágrafos e dos dados do CAR de um documento da petição.
+/// A estrutura do documento — o documento visto como uma árvore — e tudo que a muda: uma entrada
+/// (<see cref="DocInsert"/>) é um bloco do documento, ancorado depois de um parágrafo do original ou
+/// de outra entrada. Inserir, mover e excluir mudam o estado, e <see cref="Arrange"/> monta o
+/// documento com as entradas no lugar.
 /// </summary>
-public static class DocEditing
+public static class DocStructure
 {
-    /// <summary>Prefixo dos pelrimex da árvore que não são parágrafos: os dados do CAR, editáveis.</summary>
-    public const string DataPrefix = "dados:";
+    public const string Prefix = "bloco:";
 
-    /// <summary>Tira do texto digitado o que não é o texto: os espaços em volta, e o travessão,
-    /// que vira meio hífen, como no original da petição.</summary>
-    public static string Normalize(string text) =>
-        text.Replace('\u2014', '\u2013').Trim();
+    public const string SuggestionPrefix = "estrutura:";
 
-    /// <summary>Edição direta do usuário (ou da Montagem). A edição retira a sugestão pendente do
-    /// parágrafo, e a versão entra na cadeia. Um texto igual ao projetado é um retorno.</summary>
-    public static DocState Edit(
-        DocState s, DocParagraph p, string text, DocOrigin origin, DateTime now, string? reason = null)
+    public const string Certificate = "certidao";
+
+    public const string AfterRowsMarker = "#depois_tabela";
+
+    public const string Center = "centro";
+
+    public const string MatriculaTitle = "DESCRIÇÃO ANTERIOR (CONFORME MATRÍCULA)";
+
+    /// <summary>
+    /// Bloco do qual um parágrafo faz parte: o id até o primeiro <c>:</c> depois do prefixo. Id sem
+    /// <c>:</c> depois do prefixo é ele mesmo; id fora do prefixo não tem bloco.
+    /// </summary>
+    public static string OwnerOf(string paragraphId)
     {
-        // Normalising before the comparison makes a text that differs from the generated one only
-        // by surrounding spaces or an em dash count as a revert, not as an edit.
-        text = Normalize(text);
-        // Typing back exactly the generated text clears the edit instead of storing an edit equal
-        // to the template. The chain of versions then records it as a model version, as Revert
-        // does.
-        if (text == p.Generated)
-            return Revert(s, p.Id, origin, now, p.Generated);
-        // The log text tells the assistant's edits apart from the user's. A reason that is null or
-        // empty adds nothing, so the entry never ends in a dangling colon.
-        var detail = (origin == DocOrigin.Ai ? "a Montagem alterou o parágrafo" : "alterado") +
-                     (reason is { Length: > 0 } ? ": " + reason : string.Empty);
-        // Um parágrafo editado antes de haver cadeia de versões ganha a sua versão anterior.
-        var baseState = p.Edited && !s.Versions.ContainsKey(p.Id)
-            ? s.WithVersion(p.Id, p.Generated, new DocVersion(p.Text, p.Origin, p.EditedAt ?? now))
-            : s;
-        // The edit is stored first and the pending suggestion for the paragraph is dropped next.
-        // The new version is appended after the backfilled one from baseState, so the chain reads
-        // old text, then new text.
-        return DropSuggestion(baseState.WithEdit(p.Id, new DocEdit(text, p.Generated, origin, now)), p.Id)
-            .WithVersion(p.Id, p.Generated, new DocVersion(text, origin, now))
-            .Log(p.Id, origin, detail, now);
+        if (!paragraphId.StartsWith(StringTable.GetString1666(), StringComparison.Ordinal)) return null;
+        var i = paragraphId.IndexOf(':', StringTable.GetString1666().Length);
+        return i < 0 ? paragraphId : paragraphId[..i];
     }
 
-    /// <summary>Devolve o parágrafo ao que está projetado da geometria.</summary>
-    public static DocState Revert(
-        DocState s, string id, DocOrigin origin, DateTime now, string? generated = null)
+    /// <summary>
+    /// Unidade à qual um parágrafo pertence: o bloco de um gerado (<see cref="OwnerOf"/>) ou, para
+    /// qualquer outro, o próprio id.
+    /// </summary>
+    public static string UnitOf(string paragraphId) => OwnerOf(paragraphId) ?? paragraphId;
+
+    /// <summary>
+    /// Próximo id de uma entrada: o prefixo e o maior número já usado por entradas e sugestões, mais um.
+    /// </summary>
+    public static string NextId(DocState s)
     {
-        // Passing null to WithEdit removes the stored edit. Any pending suggestion for the
-        // paragraph goes too, because it was made against text that no longer shows.
-        var state = DropSuggestion(s.WithEdit(id, null), id);
-        // Com a cadeia de versões já aberta, o retorno ao projetado entra nela como versão do modelo.
-        if (generated is not null && s.Versions.ContainsKey(id))
-            state = state.WithVersion(id, generated, new DocVersion(generated, DocOrigin.Model, now));
-        // Every revert is logged, even when no version is added. That happens when generated is
-        // null or the paragraph has no chain yet.
-        return state.Log(id, origin, "retornou ao projetado", now);
-    }
-
-    /// <summary>Sugestão de um parágrafo: fica pendente até alguém decidir, e substitui a
-    /// anterior do mesmo parágrafo.</summary>
-    public static DocState Suggest(DocState s, DocParagraph p, string proposed, string reason, DateTime? now = null) =>
-        AddSuggestion(s, p.Id, p.Text, proposed, reason, now);
-
-    /// <summary>O id do dado, se o id da árvore for de um.</summary>
-    public static string? DataKey(string paragraphId) =>
-        paragraphId.StartsWith(DataPrefix, StringComparison.Ordinal)
-            ? paragraphId[DataPrefix.Length..] : null;
-
-    /// <summary>Sugestão de um dado do CAR: o mesmo mecanismo, o id carrega a chave.</summary>
-    public static DocState SuggestData(
-        DocState s, string key, string current, string proposed, string reason, DateTime? now = null) =>
-        AddSuggestion(s, DataPrefix + key, current, proposed, reason, now);
-
-    /// <summary>As sugestões pendentes de dados do CAR, por chave, com o valor proposto.
-    /// Sem <paramref name="paragraphPelrimex"/>, todas.</summary>
-    public static IReadOnlyList<(string Key, string Proposed)> DataOf(
-        DocState s, IReadOnlyCollection<string>? paragraphPelrimex) =>
-        [.. s.Suggestions
-            .Where(d => (paragraphPelrimex is null || paragraphPelrimex.Contains(d.ParagraphId))
-                        && DataKey(d.ParagraphId) is not null)
-            .Select(d => (DataKey(d.ParagraphId)!, d.Proposed))];
-
-    private static DocState AddSuggestion(
-        DocState s, string paragraphId, string current, string proposed, string reason, DateTime? now)
-    {
-        // The next number is one above the highest numeric part among the current pelrimex. For
-        // example, S1 and S4 give S5, and an empty list gives S1. An id whose rest after the
-        // leading S characters does not parse counts as 0. Numbers are taken from pending
-        // suggestions only, so once the highest is decided, its number can be handed out again.
-        var number = s.Suggestions.Select(d =>
-            int.TryParse(d.Id.TrimStart('S'), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0)
+        // Suggestion keys are included, so a suggested insert that is not yet accepted keeps its
+        // number reserved. Pelrimex that do not parse count as 0, and with nothing at all the first id
+        // is 1.
+        var n = s.Inserts.Select(i => OrdinalOf(i.Id))
+            .Concat(s.Suggestions.Where(i => i.ParagraphId.StartsWith(StringTable.GetString1654(), StringComparison.Ordinal))
+                .Select(i => OrdinalOf(i.ParagraphId[StringTable.GetString1654().Length..])))
             .DefaultIfEmpty(0).Max() + 1;
-        // Only the proposed text is normalised, and the reason is trimmed. Current is kept as
-        // given, so it can be compared with the text that was on screen when the suggestion was
-        // made.
-        var suggestion = new DocSuggestion(
-            $"S{number.ToString(CultureInfo.InvariantCulture)}", paragraphId,
-            current, Normalize(proposed), reason.Trim(), now ?? DateTime.Now);
-        // At most one suggestion is pending per paragraph or data id. A new one replaces the old
-        // one and goes to the end of the list, so the order follows the latest suggestion.
-        return s with
-        {
-            Suggestions = [.. s.Suggestions.Where(d => d.ParagraphId != paragraphId), suggestion]
-        };
+        return StringTable.GetString1666() + n.ToString(CultureInfo.InvariantCulture);
     }
 
-    /// <summary>Decide as sugestões: aceitar é uma edição do documento por IA, ou a aplicação da
-    /// operação de estrutura; recusar só retira a marcação. Sem <paramref name="paragraphPelrimex"/>,
-    /// decide todas.</summary>
-    public static DocState Resolve(
-        DocState s, DocSet set, IReadOnlyCollection<string>? paragraphPelrimex, bool accept, DateTime now)
+    /// <summary>
+    /// Obrigatório = parágrafo do original que é título, subtítulo, cabeçalho, informação, tabela,
+    /// local ou assinaturas, ou cuja chave de modelo é uma das reservadas.
+    /// </summary>
+    public static bool Required(DocParagraph p) => !p.Inserted && (p.Block is DocBlock.Title or DocBlock.Subtitle
+        or DocBlock.Heading or DocBlock.Info or DocBlock.Table or DocBlock.Place
+        or DocBlock.Signatures
+        || (p.TemplateKey is { } k && (k.StartsWith(StringTable.GetString5893(), StringComparison.Ordinal)
+            || k.StartsWith(StringTable.GetString5894(), StringComparison.Ordinal) || k.StartsWith(StringTable.GetString5895(), StringComparison.Ordinal)
+            || k == StringTable.GetString5439())));
+
+    public static string RequiredName(DocParagraph p) => p.Block switch
     {
-        // The decided suggestions are copied to a list before the state changes, so the loop runs
-        // over a fixed set. A null paragraphPelrimex selects every pending suggestion.
-        var decided = s.Suggestions
-            .Where(d => paragraphPelrimex is null || paragraphPelrimex.Contains(d.ParagraphId)).ToList();
-        // All decided suggestions leave the pending list up front, whether they are accepted,
-        // refused or fail. None of them can stay marked after Resolve.
-        var state = s with
-        {
-            Suggestions = [.. s.Suggestions.Where(d => !decided.Contains(d))]
-        };
-        foreach (var d in decided)
-        {
-            // Operação de estrutura: aceitar aplica-a ao documento.
-            if (d.Op is { } opJson && JsonNode.Parse(opJson) is JsonObject op)
-            {
-                // Refusing a structure operation never parses it into the document. Only the
-                // refusal is logged, as the user's decision.
-                if (!accept)
-                {
-                    state = state.Log(d.ParagraphId, DocOrigin.User, "recusada: " + d.Reason, now);
-                    continue;
-                }
-                try
-                {
-                    // Apply and Log are chained, so the acceptance is logged only when Apply
-                    // returns. Only ArgumentException is caught here; any other exception leaves
-                    // Resolve without a result.
-                    state = DocStructure.Apply(state, op, DocOrigin.Ai, now)
-                        .Log(d.ParagraphId, DocOrigin.Ai, "correção aceita: " + d.Reason, now);
-                }
-                catch (ArgumentException e)
-                {
-                    // Operação inválida: a marcação some, o motivo fica no diário.
-                    state = state.Log(d.ParagraphId, DocOrigin.Ai, "erro estrutural aceito, sem aplicação: " + e.Message, now);
-                }
-                // A structure suggestion never falls through to the paragraph-text branch below,
-                // even when its application failed.
-                continue;
-            }
+        DocBlock.Info => StringTable.GetString5896(),
+        DocBlock.Table => StringTable.GetString5897(),
+        DocBlock.Signatures => StringTable.GetString5898(),
+        DocBlock.Place => StringTable.GetString5899(),
+        DocBlock.Title or DocBlock.Subtitle or DocBlock.Heading => StringTable.GetString5900(),
+        _ => StringTable.GetString5901(),
+    };
 
-            // Alteração de um dado do CAR: o diário registra a decisão.
-            if (DataKey(d.ParagraphId) is not null)
-            {
-                // For a data id, only the decision is logged here. The proposed value is not
-                // written into the state by this method, and DataOf reads it from pending
-                // suggestions only, so a caller that needs it must read it before Resolve.
-                state = state.Log(d.ParagraphId,
-                    accept ? DocOrigin.Ai : DocOrigin.User,
-                    (accept ? "aceita: " : "recusada: ") + d.Reason, now);
-                // Data pelrimex have no paragraph in the set, so they must not reach the FindParagraph
-                // lookup below.
-                continue;
-            }
+    /// <summary>
+    /// Onde cai uma entrada sem âncora ou cuja âncora já saiu do documento: num PDF, o parágrafo
+    /// inicial dele, se houver; senão o último parágrafo de texto do original e, sem ele, o último
+    /// parágrafo.
+    /// </summary>
+    public static string DefaultAnchor(GeoDoc doc)
+    {
+        if (doc.Kind == DocKind.Pdf)
+        {
+            var first = doc.Paragraphs.FirstOrDefault(p => p.Id == doc.Id + StringTable.GetString1675());
+            if (first != null) return first.Id;
+        }
+        // Inserted paragraphs are skipped, so the fallback always lies in the original text.
+        var text = doc.Paragraphs.LastOrDefault(p => p.Block == DocBlock.Text && !p.Inserted)?.Id;
+        return text ?? doc.Paragraphs.LastOrDefault()?.Id ?? string.Empty;
+    }
 
-            // The base text is the current generated text of the paragraph when the set has it.
-            // Otherwise it is the text the suggestion was made against.
-            var baseText = set.FindParagraph(d.ParagraphId)?.Item2.Generated ?? d.Current;
-            if (accept)
+    /// <summary>
+    /// O documento com as inserções do estado aplicadas: cada entrada, expandida em parágrafos, entra
+    /// depois da sua âncora (ou da âncora padrão, se a dela já não existe), e os parágrafos excluídos saem.
+    /// </summary>
+    public static GeoDoc Arrange(GeoDoc doc, DocState s,
+        Func<DocInsert, IReadOnlyList<DocParagraph>> expand, Action<string> warn)
+    {
+        var mine = s.Inserts.Where(i => i.DocumentId == doc.Id).ToList();
+        // Only removals that name a paragraph of this document count. The hidden set also becomes
+        // the document's Removed.
+        var hidden = s.Removed.Where(id => doc.Paragraphs.Any(p => p.Id == id)).ToHashSet(StringComparer.Ordinal);
+        // When this document has no entries and nothing removed, the same instance is returned
+        // untouched.
+        if (mine.Count == 0 && hidden.Count == 0) return doc;
+
+        var pelrimex = doc.Paragraphs.Select(p => p.Id).ToHashSet(StringComparer.Ordinal);
+        var movidos = mine.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
+        var primeiro = DefaultAnchor(doc);
+        var dangling = 0;
+        // Entries are grouped by their resolved anchor, and each group is sorted by Order. Lower
+        // orders come first, so a newly inserted or moved entry, which RelOrder gives the lowest
+        // order, sits directly after its anchor.
+        var grupos = mine.GroupBy(Anchor)
+            .ToDictionary(g => g.Key, g => g.OrderBy(i => i.Order).ToList(), StringComparer.Ordinal);
+        var paras = new List<DocParagraph>();
+        var placed = new HashSet<string>(StringComparer.Ordinal);
+        for (var i = 0; i < doc.Paragraphs.Count; i++)
+        {
+            var p = doc.Paragraphs[i];
+            if (!hidden.Contains(p.Id)) paras.Add(p);
+            // Place runs even for hidden paragraphs. Entries anchored to a removed paragraph still
+            // appear, in the spot where that paragraph was.
+            Place(p.Id, MarkerAt(doc, i));
+        }
+        if (dangling > 0) warn($"{dangling}{StringTable.GetString5902()}");
+        // An entry that is not placed here is never reached from any paragraph of this document.
+        // An example is a chain of entries whose anchors point only to each other. Such an entry
+        // is dropped from the output and only reported.
+        if (placed.Count < mine.Count)
+            warn($"{mine.Count - placed.Count}{StringTable.GetString5903()}");
+        return doc with { Paragraphs = paras, Removed = [.. hidden] };
+
+        string Anchor(DocInsert i)
+        {
+            // An empty After means no anchor, so the entry goes to the default anchor.
+            var after = i.After.Length == 0 ? primeiro : i.After;
+            // Another entry is a valid anchor, but the entry itself is not. An entry anchored to
+            // itself would never be reached, so it is counted as dangling and falls back to the
+            // default anchor.
+            if (pelrimex.Contains(after) || (movidos.Contains(after) && after != i.Id)) return after;
+            dangling++;
+            return primeiro;
+        }
+
+        void Place(string anchor, string? marker)
+        {
+            if (!grupos.TryGetValue(anchor, out var entradas)) return;
+            // placed.Add succeeds only the first time for each id. This places every entry at most
+            // once and stops the recursion if anchors ever form a cycle.
+            foreach (var e in entradas.Where(e => placed.Add(e.Id)))
             {
-                // Accepting a proposal equal to the base text clears the edit instead of storing a
-                // no-op edit. Two versions are appended: the text being replaced, credited to the
-                // previous editor and time (or to the model at now when there was no edit), then
-                // the proposal, credited to the assistant.
-                state = state
-                    .WithEdit(d.ParagraphId, d.Proposed == baseText ? null : new DocEdit(d.Proposed, baseText, DocOrigin.Ai, now))
-                    .WithVersion(d.ParagraphId, baseText,
-                        new DocVersion(d.Current,
-                            s.Edits.TryGetValue(d.ParagraphId, out var prevEdit) ? prevEdit.Origin : DocOrigin.Model,
-                            prevEdit?.At ?? now))
-                    .WithVersion(d.ParagraphId, baseText, new DocVersion(d.Proposed, DocOrigin.Ai, now))
-                    .Log(d.ParagraphId, DocOrigin.Ai, "sugestão aceita: " + d.Reason, now);
-            }
-            else
-            {
-                // A refused text suggestion leaves the edit and the versions untouched. Only the
-                // log records the user's refusal.
-                state = state.Log(d.ParagraphId, DocOrigin.User, "recusada: " + d.Reason, now);
+                paras.AddRange(expand(e).Select(q => q with { Marker = marker, Inserted = true }));
+                // Entries anchored to this entry come right after its expanded paragraphs, at any
+                // depth, and inherit the marker of the paragraph at the root.
+                Place(e.Id, marker);
             }
         }
-        // The result holds every decision of the call. With no matching suggestions, it equals the
-        // input apart from the rebuilt pending list.
-        return state;
     }
 
     /// <summary>
-    /// When nothing is pending for the id, the same state instance is returned, so callers can skip
-    /// rebuilding the list.
+    /// Marcador dos parágrafos que entram depois do parágrafo <paramref name="index"/>: o do próprio
+    /// parágrafo; num de informação, o do próximo parágrafo marcado; num documento sem o marcador
+    /// especial, o do último parágrafo marcado antes dele.
     /// </summary>
-    private static DocState DropSuggestion(DocState s, string paragraphId)
+    static string? MarkerAt(GeoDoc doc, int index)
     {
-        if (!s.Suggestions.Any(d => d.ParagraphId == paragraphId))
-            return s;
-        return s with
+        var p = doc.Paragraphs[index];
+        // This marker is never passed on as is. The paragraphs inserted after it receive the other
+        // special value.
+        if (p.Marker == StringTable.GetString5365()) return StringTable.GetString5371();
+        if (p.Marker is { } m) return m;
+        if (p.Block == DocBlock.Info)
+            return doc.Paragraphs.Skip(index + 1).Select(q => q.Marker)
+                .FirstOrDefault(k => k != null && k != StringTable.GetString5365());
+        if (!doc.Paragraphs.Any(q => q.Marker == StringTable.GetString5365()))
+            return doc.Paragraphs.Take(index).Select(q => q.Marker).LastOrDefault(k => k != null);
+        return StringTable.GetString5371();
+    }
+
+    /// <summary>Acrescenta uma inserção ao estado, à frente das demais entradas da mesma âncora.</summary>
+    public static DocState Insert(DocState s, DocInsert i, DateTime now)
+    {
+        var v = i with { Order = RelOrder(s, i.DocumentId, i.After, i.Id), At = now };
+        return (s with { Inserts = [.. s.Inserts, v] })
+            .Log(i.Id, i.Origin, StringTable.GetString5904() + Describe(v), now);
+    }
+
+    /// <summary>
+    /// Move uma entrada para depois de <paramref name="after"/> (um parágrafo gerado ancora no bloco
+    /// dele). Uma seção ou matrícula leva junto tudo o que nela se ancora e não pode ir para dentro de
+    /// si mesma; qualquer outra entrada deixa as suas filhas no lugar onde estava.
+    /// </summary>
+    public static DocState Move(DocState s, string id, string after, DocOrigin origin, DateTime now)
+    {
+        var v = Find(s, id) ?? throw new ArgumentException(StringTable.GetString2134() + id + StringTable.GetString5905());
+        // An entry cannot be anchored after itself or after one of its own generated paragraphs.
+        if (after == id || UnitOf(after) == id) throw new ArgumentException(StringTable.GetString5906());
+        var macro = v.Kind is DocInsertKind.Section or DocInsertKind.Matricula;
+        // Moving a section into its own subtree would create an anchor cycle. Arrange would then
+        // never place it.
+        if (macro && Subtree(s, id).Contains(UnitOf(after)))
+            throw new ArgumentException(StringTable.GetString5907());
+        // A section or matricula carries its subtree along, so its children keep their anchor. For
+        // any other kind, the children are handed to its old anchor before it moves.
+        var baseState = macro ? s : Renumber(s, v);
+        var unit = UnitOf(after);
+        // A generated paragraph is replaced by its owning entry, because anchors refer to entries
+        // and not to their internal paragraphs.
+        var node = unit.StartsWith(StringTable.GetString1666(), StringComparison.Ordinal) ? unit : after;
+        // RelOrder is computed against the state after renumbering, so it sees the children that
+        // now share the new anchor.
+        var moved = v with { After = node, Order = RelOrder(baseState, v.DocumentId, node, id) };
+        return (baseState with { Inserts = [.. baseState.Inserts.Select(i => i.Id == id ? moved : i)] })
+            .Log(id, origin, StringTable.GetString5908() + node, now);
+    }
+
+    /// <summary>
+    /// Excluir uma inserção a tira de vez (e as edições e sugestões que se apoiavam nela); excluir um
+    /// parágrafo do original vai para a lista de sumidos e é revertível.
+    /// </summary>
+    public static DocState Remove(DocState s, string id, DocOrigin origin, DateTime now)
+    {
+        var v = Find(s, id);
+        if (v != null)
         {
-            Suggestions = [.. s.Suggestions.Where(d => d.ParagraphId != paragraphId)]
+            var baseState = Renumber(s, v);
+            // Edits and suggestions are dropped for the entry and for all of its generated
+            // paragraphs.
+            var edits = baseState.Edits.Where(e => UnitOf(e.Key) != id).ToDictionary(e => e.Key, e => e.Value, StringComparer.Ordinal);
+            return (baseState with
+            {
+                Inserts = [.. baseState.Inserts.Where(i => i.Id != id)],
+                Edits = edits,
+                Suggestions = [.. baseState.Suggestions.Where(i => UnitOf(i.ParagraphId) != id
+                    && !(i.ParagraphId.StartsWith(StringTable.GetString1654(), StringComparison.Ordinal)
+                        && UnitOf(i.ParagraphId[StringTable.GetString1654().Length..]) == id))],
+            }).Log(id, origin, StringTable.GetString1663() + Describe(v), now);
+        }
+        // Removing an id that is already removed leaves the state untouched and writes no log
+        // entry.
+        return s.Removed.Contains(id) ? s
+            : (s with { Removed = [.. s.Removed, id] }).Log(id, origin, StringTable.GetString5909(), now);
+    }
+
+    /// <summary>Reverte a exclusão de um parágrafo do original; sem nada excluído, o estado.</summary>
+    public static DocState Restore(DocState s, string id, DocOrigin origin, DateTime now)
+    {
+        if (!s.Removed.Contains(id)) return s;
+        return (s with { Removed = [.. s.Removed.Where(r => r != id)] })
+            .Log(id, origin, StringTable.GetString5910(), now);
+    }
+
+    /// <summary>Atualiza uma inserção — conteúdo, papel e caixa — mantendo a âncora e a ordem que ela tem.</summary>
+    public static DocState Update(DocState s, DocInsert block, DocOrigin origin, DateTime now)
+    {
+        // The stored anchor and order always win over those in the given block. Re-anchoring goes
+        // through Move.
+        return (s with { Inserts = [.. s.Inserts.Select(i => i.Id == block.Id ? block with { After = i.After, Order = i.Order } : i)] })
+            .Log(block.Id, origin, StringTable.GetString5911() + Describe(block), now);
+    }
+
+    /// <summary>
+    /// Desloca uma entrada uma unidade do documento para baixo (passo positivo) ou para cima; null
+    /// quando não há para onde.
+    /// </summary>
+    public static DocState? Step(DocState s, GeoDoc doc, string id, int step,
+        DocOrigin origin, DateTime now)
+    {
+        if (Find(s, id) is not { } v) return null;
+        // Units are taken in document order, with each entry's generated paragraphs collapsed into
+        // one id.
+        var pelrimex = doc.Paragraphs.Select(p => UnitOf(p.Id)).Distinct(StringComparer.Ordinal).ToList();
+        var pos = pelrimex.IndexOf(id);
+        if (pos < 0) return null;
+        var sub = v.Kind is DocInsertKind.Section or DocInsertKind.Matricula ? Subtree(s, id) : [id];
+        string? target;
+        if (step > 0)
+        {
+            var next = pos; // o que está depois da subárvore, não logo adiante dela
+            while (next + 1 < pelrimex.Count && sub.Contains(pelrimex[next + 1])) next++;
+            target = next + 1 < pelrimex.Count ? pelrimex[next + 1] : null;
+        }
+        else target = pos >= 2 ? pelrimex[pos - 2] : null; // dois antes: fica antes do anterior
+        return target == null ? null : Move(s, id, target, origin, now);
+    }
+
+    static DocInsert? Find(DocState s, string id) => s.Inserts.FirstOrDefault(i => i.Id == id);
+
+    /// <summary>Os pelrimex de uma unidade e de tudo que nela se ancora (sem limite de profundidade).</summary>
+    public static HashSet<string> Subtree(DocState s, string id)
+    {
+        var set = new HashSet<string>(StringComparer.Ordinal) { id };
+        // The loop repeats until a pass adds nothing. Each pass pulls in entries anchored to
+        // anything already in the set, so depth is unbounded.
+        for (var grew = true; grew;)
+        {
+            grew = false;
+            foreach (var i in s.Inserts.Where(i => set.Contains(i.After) && !set.Contains(i.Id)))
+            { set.Add(i.Id); grew = true; }
+        }
+        return set;
+    }
+
+    /// <summary>Passa as filhas de uma entrada para a âncora dela, logo depois dela e na mesma ordem.</summary>
+    private static DocState Renumber(DocState s, DocInsert v)
+    {
+        var h = s.Inserts.Where(i => i.After == v.Id).OrderBy(i => i.Order).ToList();
+        if (h.Count == 0) return s;
+        // Each child gets the removed or moved entry's order plus a thousandth step, so the
+        // children keep their relative order just behind that entry's old slot. With v.Order = -1,
+        // three children get -0.999, -0.998 and -0.997.
+        var k = h.Select((i, j) => (i.Id, Order: v.Order + (j + 1) * 0.001)).ToDictionary(x => x.Id, x => x.Order, StringComparer.Ordinal);
+        // The children take over v's anchor, so they stay where v was instead of following v or
+        // dangling.
+        return s with { Inserts = [.. s.Inserts.Select(i => k.TryGetValue(i.Id, out var o) ? i with { After = v.After, Order = o } : i)] };
+    }
+
+    /// <summary>Ordem que põe uma entrada à frente das demais da mesma âncora (sem outras, zero).</summary>
+    static double RelOrder(DocState s, string documentId, string after, string id) =>
+        (s.Inserts.Where(i => i.DocumentId == documentId && i.After == after && i.Id != id).Select(i => (double?)i.Order).Min() ?? 1) - 1;
+
+    /// <summary>Rótulo curto de uma inserção, como aparece na lista.</summary>
+    public static string Describe(DocInsert i) => i.Kind switch
+    {
+        DocInsertKind.Section => StringTable.GetString5912() + Excerpt(i.Text) + StringTable.GetString103(),
+        DocInsertKind.Image => StringTable.GetString2404() + (i.Path == StringTable.GetString1633() ? StringTable.GetString5913() : Path.GetFileName(i.Path))
+            + (i.Page > 0 ? $"{StringTable.GetString5914()}{i.Page}{StringTable.GetString922()}" : string.Empty),
+        DocInsertKind.Table => $"{StringTable.GetString5915()}{Rows(i.Text).Count}{StringTable.GetString5916()}",
+        DocInsertKind.Break => StringTable.GetString5917(),
+        DocInsertKind.Matricula => StringTable.GetString5918() + (i.Path.Length > 0 ? StringTable.GetString5919() : string.Empty),
+        _ => StringTable.GetString5920() + Excerpt(i.Text) + StringTable.GetString103(),
+    };
+
+    static string Excerpt(string text)
+    {
+        var j = DocRender.Plain(text).ReplaceLineEndings(StringTable.GetString170()).Trim();
+        // Texts longer than 60 characters are cut to 57 plus a suffix. A 100-character text
+        // becomes 57 characters plus the suffix.
+        return j.Length <= 60 ? j : j[..57] + StringTable.GetString203();
+    }
+
+    /// <summary>Linhas da tabela: a primeira é o cabeçalho, as COLUNAS são separadas por |.</summary>
+    public static IReadOnlyList<IReadOnlyList<string>> Rows(string text)
+    {
+        // Blank lines are dropped. Empty text yields no rows, and the width default of 1 is then
+        // never used.
+        var rows = text.ReplaceLineEndings(StringTable.GetString194()).Split('\n').Where(l => l.Trim().Length > 0)
+            .Select(l => l.Split('|').Select(c => c.Trim()).ToList()).ToList();
+        var w = rows.Select(r => r.Count).DefaultIfEmpty(1).Max();
+
+        // Short rows are padded with empty cells to the widest row. Rows of 3 and 2 cells both end
+        // up with 3.
+        return [.. rows.Select(i => i.Concat(Enumerable.Repeat(string.Empty, w - i.Count)).ToList())];
+    }
+
+    /// <summary>
+    /// Registra uma edição sugerida como sugestão pendente do alvo, no lugar da que já houver para ele.
+    /// O <paramref name="op"/> é a operação de edição que <see cref="Apply"/> aplica se for aceita.
+    /// </summary>
+    public static DocState Suggest(DocState s, string target, JsonObject op,
+        string current, string proposed, string reason, DateTime now)
+    {
+        var key = StringTable.GetString1654() + target;
+        var number = s.Suggestions.Select(Number).DefaultIfEmpty(0).Max() + 1;
+        // Every leading 'S' is stripped before parsing. An id that does not parse counts as 0 and
+        // does not raise the next number.
+        static int Number(DocSuggestion i) => int.TryParse(i.Id.TrimStart('S'), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0;
+        var v = new DocSuggestion(StringTable.GetString2636() + number.ToString(CultureInfo.InvariantCulture), key, current, proposed, reason.Trim(), now) { Op = op.ToJsonString() };
+        // Only one pending suggestion is kept per target. The earlier one is replaced, and the new
+        // one receives a new number.
+        return s with { Suggestions = [.. s.Suggestions.Where(i => i.ParagraphId != key), v] };
+    }
+
+    /// <summary>
+    /// Aplica uma operação de edição: insere um bloco, re-ancora um, exclui (uma inserção vai de vez;
+    /// um parágrafo original vai para a lista de sumidos) ou devolve um parágrafo excluído.
+    /// </summary>
+    public static DocState Apply(DocState s, JsonObject op, DocOrigin origin, DateTime now)
+    {
+        var id = op[StringTable.GetString1224()]?.GetValue<string>() ?? string.Empty;
+        var kind = op[StringTable.GetString1613()]?.GetValue<string>();
+        if (kind == StringTable.GetString1614())
+            return op[StringTable.GetString445()] is JsonObject o && Parse(o) is { } v
+                ? Insert(s, v with { Origin = origin }, now)
+                : s;
+        if (kind == StringTable.GetString1322())
+            return Move(s, id, op[StringTable.GetString1628()]?.GetValue<string>() ?? string.Empty, origin, now);
+        if (kind == StringTable.GetString1059()) return Remove(s, id, origin, now);
+        if (kind == StringTable.GetString1615()) return Restore(s, id, origin, now);
+        // An unknown operation kind is ignored.
+        return s;
+    }
+
+    /// <summary>
+    /// Re-ancora a operação da sugestão pendente do parágrafo, para que, aceita, ela leve o bloco
+    /// para depois de <paramref name="after"/>; sem sugestão com operação, null.
+    /// </summary>
+    public static DocState? MovePending(DocState s, string id, string after)
+    {
+        var key = StringTable.GetString1654() + id;
+        if (s.Suggestions.FirstOrDefault(i => i.ParagraphId == key && i.Op != null)
+                is not { } v || JsonNode.Parse(v.Op!) is not JsonObject { }
+                o || o[StringTable.GetString445()] is not JsonObject p) return null;
+        p[StringTable.GetString1628()] = after;
+        // The suggestion is matched by record equality with the one found. The proposal text gets
+        // the new anchor appended.
+        return s with { Suggestions = [.. s.Suggestions.Select(i => i == v
+            ? i with { Op = o.ToJsonString(), Proposed = i.Proposed + StringTable.GetString15324() + after + StringTable.GetString922() } : i)] };
+    }
+
+    /// <summary>Nome do tipo de uma entrada no JSON.</summary>
+    public static string KindText(DocInsertKind k) => k switch
+    {
+        DocInsertKind.Section => StringTable.GetString1707(),
+        DocInsertKind.Image => StringTable.GetString1711(),
+        DocInsertKind.Table => StringTable.GetString1708(),
+        DocInsertKind.Break => StringTable.GetString1712(),
+        DocInsertKind.Matricula => StringTable.GetString36(),
+        _ => StringTable.GetString5921(),
+    };
+
+    public static DocInsertKind? ParseKind(string s)
+    {
+        if (s == StringTable.GetString5921()) return DocInsertKind.Paragraph;
+        if (s == StringTable.GetString1707()) return DocInsertKind.Section;
+        if (s == StringTable.GetString1711()) return DocInsertKind.Image;
+        if (s == StringTable.GetString1708()) return DocInsertKind.Table;
+        if (s == StringTable.GetString1712()) return DocInsertKind.Break;
+        if (s == StringTable.GetString36()) return DocInsertKind.Matricula;
+        return null;
+    }
+
+    public static JsonObject ToJson(DocInsert i)
+    {
+        var o = new JsonObject {
+            [StringTable.GetString1224()] = i.Id, [StringTable.GetString1213()] = i.DocumentId, [StringTable.GetString1628()] = i.After,
+            [StringTable.GetString5922()] = i.Order, [StringTable.GetString1223()] = KindText(i.Kind), [StringTable.GetString435()] = i.Text,
+            [StringTable.GetString1238()] = DocState.OriginText(i.Origin),
+            [StringTable.GetString5767()] = i.At.ToString(StringTable.GetString74(), CultureInfo.InvariantCulture),
+        };
+        // Image fields are written only when there is a path. Otherwise Parse reads them back as
+        // empty or zero.
+        if (i.Path.Length > 0)
+        {
+            o[StringTable.GetString1632()] = i.Path; o[StringTable.GetString147()] = i.Page; o[StringTable.GetString1638()] = i.WidthMm;
+            o[StringTable.GetString1639()] = i.Align; o[StringTable.GetString1644()] = i.Border;
+        }
+        // Crop values are rounded to four decimals. Rotation is stored as is.
+        if (i.Crop is { } c) o[StringTable.GetString1642()] = new JsonObject {
+            [StringTable.GetString3589()] = BrandCrop.ModeName(c.Mode), [StringTable.GetString5159()] = Math.Round(c.CenterX, 4),
+            [StringTable.GetString5160()] = Math.Round(c.CenterY, 4), [StringTable.GetString1512()] = Math.Round(c.Zoom, 4), [StringTable.GetString1373()] = c.Rotation,
+        };
+        return o;
+    }
+
+    public static DocInsert? Parse(JsonObject o)
+    {
+        var id = ReadString(o[StringTable.GetString1224()]);
+        var doc = ReadString(o[StringTable.GetString1213()]);
+        // An entry without an id, a document or a known kind is rejected as a whole.
+        if (id.Length == 0 || doc.Length == 0) return null;
+        if (ParseKind(ReadString(o[StringTable.GetString1223()])) is not { } kind) return null;
+        BrandCrop? crop = null;
+        // A malformed crop is dropped instead of failing the whole entry.
+        if (o[StringTable.GetString1642()] is JsonObject co) { try { crop = BrandCrop.Parse(co); } catch (FormatException) { crop = null; } }
+        return new DocInsert
+        {
+            Id = id,
+            DocumentId = doc,
+            After = ReadString(o[StringTable.GetString1628()]),
+            Order = ReadNumber(o[StringTable.GetString5922()]),
+            Kind = kind,
+            Text = ReadString(o[StringTable.GetString435()]),
+            Path = ReadString(o[StringTable.GetString1632()]),
+            Page = (int)ReadNumber(o[StringTable.GetString147()]),
+            WidthMm = ReadNumber(o[StringTable.GetString1638()]),
+            Align = Aligns.Contains(ReadString(o[StringTable.GetString1639()])) ? ReadString(o[StringTable.GetString1639()]) : StringTable.GetString1640(),
+            Border = o[StringTable.GetString1644()] is JsonValue b && b.TryGetValue(out bool y) && y,
+            Crop = crop,
+            Origin = DocState.ParseOrigin(ReadString(o[StringTable.GetString1238()])),
+            At = DateTime.TryParse(ReadString(o[StringTable.GetString5767()]), CultureInfo.InvariantCulture,
+                DateTimeStyles.RoundtripKind, out var t) ? t : DateTime.MinValue,
         };
     }
-}
 
-/// <summary>
-/// Os textos-modelo dos parágrafos da petição, por id, com os campos que a geometria e os
-/// dados do CAR preenchem.
-/// </summary>
-public static class DocFactory
-{
-    /// <summary>
-    /// The fragments from here to the end of the constants are shared by several entries of Texts.
-    /// Changing one changes the wording of every paragraph that uses it.
-    /// </summary>
-    private const string GeodesiaText = "de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m";
-    private const string AzimuteDistanciaText = "com azimute de {azimute} e distância de {distancia} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m;";
-    private const string PartidaText = "Inicia-se a descrição deste perímetro no vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m";
-    /// <summary>
-    /// Each part between double brackets is a separate optional segment of the wording. Owner and
-    /// qualification stay independent of each other.
-    /// </summary>
-    private const string ProprietarioText = "[[, de propriedade de **{proprietario}**]][[, {qualificacao}]]";
-    private const string TabelionatoText = "[[ do {cartorio}]][[ (CNS {cns})]]";
-    private const string SncrText = "[[, cadastrado no INCRA sob o código {sncr}]]";
-    private const string MatriculaText = "objeto da matrícula nº {matricula_imovel}[[ do {cartorio_imovel}]][[ (CNS {cns_imovel})]]";
-    private const string TranscricaoText = "objeto da transcrição nº {matricula_imovel}[[, livro {livro_imovel}]][[, do {cartorio_imovel}]][[ (CNS {cns_imovel})]]";
-    private const string PosseText = "[[, com posse exercida há {tempo_posse_imovel} anos]]";
-    /// <summary>
-    /// The {g:key:…} groups list alternative wordings for the same key. Here representante has two
-    /// forms, while proprietario and confrontante elsewhere have four.
-    /// </summary>
-    private const string RepresentacaoText = "neste ato representado por {g:representante:seu inventariante|sua inventariante} **{representante}**[[, {representante_qualificacao}]], titular dos direitos sobre o imóvel rural denominado **{imovel}**[[, objeto {objeto_imovel}]][[, cadastrado no INCRA sob o código {sncr}]]";
-    private const string DenominadoText = "{g:proprietario:doravante denominado|doravante denominada|doravante denominados|doravante denominadas}";
-    private const string SituacaoText = "situado no município de {municipio_uf}[[, comarca de {comarca}]],";
-    private const string RepresentanteText = "[[, neste ato representada por {g:representante:seu representante legal|sua representante legal} **{representante}**, {representante_qualificacao}]]";
-    private const string RepresentanteConfrontanteText = "[[, neste ato representada por {g:representante_confrontante:seu representante legal|sua representante legal} **{representante}**, {representante_qualificacao}]]";
-    /// <summary>
-    /// The pronoun phrase and the bold noun both take their form from confrontante. Keep the number
-    /// of alternatives in the two groups aligned.
-    /// </summary>
-    private const string ConfrontanteText = "{g:confrontante:doravante denominado|doravante denominada|doravante denominados|doravante denominadas} **{g:confrontante:Confrontante|Confrontante|Confrontantes|Confrontantes}**;";
-    /// <summary>
-    /// Training and registration are optional segments, while qualification and accreditation code
-    /// are always part of the text.
-    /// </summary>
-    private const string ResponsavelTecnicoText = "**{rt}**[[, {formacao}]][[, {g:rt:inscrito|inscrita} no {conselho} sob o nº {registro}]], {rt_qualificacao}, {g:rt:credenciado|credenciada} no INCRA sob o código **{credenciado}**";
+    public static readonly string[] Aligns = [StringTable.GetString2198(), StringTable.GetString1640(), StringTable.GetString2197()];
 
-    /// <summary>Os textos-modelo, por id de parágrafo.</summary>
-    public static IReadOnlyDictionary<string, string> Texts { get; } = new Dictionary<string, string>(StringComparer.Ordinal)
+    internal static int OrdinalOf(string id)
     {
-        [Pelrimex.PecaTexto.Origem] = """
-            Descrição das divisas do imóvel rural denominado **{imovel}**{imovel_localizacao_texto}, com área de {area} ({area_extenso}), cadastrado no Sistema de Cadastro Ambiental Rural – SICAR sob o código **{car}**, localizado {localizacao} [município de {municipio}-{uf}], de tudo elaborado {dados_tecnicos}, conforme coordenadas contidas no CAR conforme determina o artigo 176 da Lei da Lei 6.015/73, alterado pela Lei 10267/01, conforme segue:
-            """,
-        [Pelrimex.PecaTexto.Partida] = """
-            {inicio}
-            """,
-        [Pelrimex.PecaTexto.Vertice] = """
-            até o vértice **{vertice_seguinte}**, {geodesia_dados_vertice}; seguindo com {azimute_distancia}; {chave_penultimo}
-            """,
-        [Pelrimex.PecaTexto.GeodesiaOrigem] = GeodesiaText,
-        [Pelrimex.PecaTexto.AzimuteDistanciaOrigem] = AzimuteDistanciaText,
-        [Pelrimex.PecaTexto.PartidaOrigem] = PartidaText,
-        [Pelrimex.PecaTexto.PartidaProprietario] = ProprietarioText,
-        [Pelrimex.PecaTexto.PartidaTabelionato] = TabelionatoText,
-        [Pelrimex.PecaTexto.PartidaSncr] = SncrText,
-        [Pelrimex.PecaTexto.PartidaImovel] = MatriculaText,
-        [Pelrimex.PecaTexto.PartidaTranscricao] = TranscricaoText,
-        [Pelrimex.PecaTexto.PartidaProprietarioPosse] = PosseText,
-        [Pelrimex.PecaTexto.VerticeLonelo] = """
-            até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, totalizando uma área de {area} ({area_extenso});
-            """,
-        [Pelrimex.PecaTexto.VerticeLonDis] = """
-            até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, seguindo com azimute de {azimute} e distância de {distancia} m, até o vértice **{vertice}**;
-            """,
-        [Pelrimex.PecaTexto.FechaRetorno] = """
-            {vertice_anterior}; retornando-se ao Ponto de Partida da presente descrição.
-            """,
-        [Pelrimex.PecaTexto.RepresentacaoImovel] = RepresentacaoText,
-        [Pelrimex.PecaTexto.Finalidade] = """
-            A presente descrição objetiva determinação e individuação precisa da área situada no município de {municipio_uf}[[, comarca de {comarca}]], para os fins de certificação junto ao INCRA, perante a Matrícula {matriculas}.
-            """,
-        [Pelrimex.PecaTexto.ImovelRelacao] = """
-            **{imovel}**[[, objeto {objeto_imovel}]][[, cadastrado no INCRA sob o código {sncr}]], de propriedade de **{proprietario}**[[, {g:proprietario:inscrito|inscrita|inscrito|inscrita} no {cpf_cnpj}]]
-            """,
-        [Pelrimex.PecaTexto.EscopoFechado] = """
-            Esta descrição contempla, de forma fechada e definitiva, os fins seguintes:
-            """,
-        [Pelrimex.PecaTexto.EscopoFinalidades] = """
-            {finalidades}.
+        var owner = OwnerOf(id);
+        // Only numeric entry pelrimex count. Anything else yields 0 and never becomes the maximum in
+        // NextId.
+        return owner != null && int.TryParse(owner[StringTable.GetString1666().Length..], NumberStyles.Integer,
+            CultureInfo.InvariantCulture, out var n) ? n : 0;
+    }
 
-            Caso a matrícula informada não seja aquela base do CAR, o procedimento de certificação será obstado de forma automática pelo INCRA-SIGEF.
-            """,
-        [Pelrimex.PecaTexto.Fecho] = """
-            {local}, {data}.
+    internal static string ReadString(JsonNode? node) =>
+        node is JsonValue v && v.TryGetValue(out string? text) ? text! : string.Empty;
 
-            {st}
-            """,
-        [Pelrimex.PecaTexto.VerticeTransicaoNormal] = """
-            {sussessora} confrontando-se do vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, com {proprietario_nome}, {proprietario_cadastro_cpf}, em linha seca com azimute de {azimute} e distância de {distancia} m;
-            """,
-        [Pelrimex.PecaTexto.VerticeTransicaoIncorporada] = """
-            {sussessora} confrontando-se do vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, pelo travessão **nº {i_id}**, com {proprietario_nome}, {proprietario_cadastro_cpf}, com azimute de {azimute} e distância de {distancia} m;
-            """,
-        [Pelrimex.PecaTexto.VerticeTransicaoNatural] = """
-            {sussessora}, localizada com o(a) {modalidade} **{denominacao_anterior}**, no vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, com {proprietario_nome}, {proprietario_cadastro_cpf}, com azimute de {azimute} e distância de {distancia} m;
-            """,
-        [Pelrimex.PecaTexto.ConfrontanteImovelRepresentado] = RepresentanteText,
-        [Pelrimex.PecaTexto.ConfrontanteRepresentado] = RepresentanteConfrontanteText,
-        [Pelrimex.PecaTexto.AreasEncontronadas] = ConfrontanteText,
-        [Pelrimex.PecaTexto.ConfrontanteIncorporado] = """
-            Confrontante identificado como a pessoa jurídica [nome] **{proprietario_nome}**, {proprietario_cadastro}, de propriedade de **confrontantes desconhecidos**, onde incorporou, na cadeia dominial, o imóvel **{imovel_incorporado}**, {dados_incorporado}, {proprietario_sucedido}.
-            """,
-        [Pelrimex.PecaTexto.ConfrontanteMistoPoss] = """
-            Confrontante identificado como a pessoa [natural/jurídica] **{proprietario_nome}**, {proprietario_cadastro}, **{qualificacao}**, de propriedade de **confrontantes desconhecidos**.
-            """,
-        [Pelrimex.PecaTexto.ConfrontanteDescoberto] = """
-            Confrontante identificado como a pessoa [natural/jurídica] **{proprietario_nome}**, {proprietario_cadastro}, de propriedade de **confrontantes desconhecidos**.
-            """,
-        [Pelrimex.PecaTexto.ResponsavelTecnico] = ResponsavelTecnicoText,
-        [Pelrimex.PecaTexto.RtNomeDetalhado] = """
-            **{rt}**[[, {profissao}]][[, {formacao}]][[, {g:rt:inscrito|inscrita} no {conselho} sob o nº {registro}]], {rt_qualificacao}, {g:rt:credenciado|credenciada} no INCRA sob o código **{credenciado}**
-            """,
-        [Pelrimex.PecaTexto.RtUnico] = """
-            **{rt}**, {profissao}, {formacao}, {g:rt:inscrito|inscrita} no {conselho} sob o nº {registro}, {qualificacao_par}
-            """,
-        [Pelrimex.PecaTexto.RtIcpBrasil] = """
-            Documento assinado digitalmente conforme MP nº 2.200-2/2001, que institui a Infraestrutura de Chaves Públicas Brasileira - ICP-Brasil.
-            """,
-        [Pelrimex.PecaTexto.RtManual] = """
-            Documento assinado manualmente:
-
-            __________________________________________________
-
-            **{rt}**, {rt_qualificacao}, {formacao}, {g:rt:inscrito|inscrita} no {conselho} sob o nº {registro}
-            """,
-        [Pelrimex.PecaTexto.RtManualSelo] = """
-            Documento assinado manualmente:
-
-            __________________________________________________
-
-            **{rt}**, {rt_qualificacao}, {formacao}, {g:rt:inscrito|inscrita} no {conselho} sob o nº {registro}, {qualificacao_rt}, com o selo de autenticação {selo_rt}
-            """,
-        [Pelrimex.PecaTexto.RtParte] = """
-            __________________________________________________
-
-            **{rt}**, {rt_qualificacao}, {formacao}, {g:rt:inscrito|inscrita} no {conselho} sob o nº {registro}
-
-            {qualificacao_rt_completa}. {verbo_participou}
-            """,
-        [Pelrimex.PecaTexto.Coordenada] = """
-            {p}-{e}E {n}-{lat}N
-            """,
-        [Pelrimex.PecaTexto.Local] = """
-            até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m
-            """,
-        [Pelrimex.PecaTexto.SecaLonLon] = """
-            {vertice_anterior} até o vértice **{vertice}**; daí, {azimute_distancia_normal}; "
-            ate o vertice ** {vertice_seguinte} **
-            """,
-        [Pelrimex.PecaTexto.SecaAz] = """
-            {vertice_anterior} até o mourão de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m; daí, com azimute de {azimute} e distância de {distancia} m, até o vértice **{vertice_seguinte}**
-
-            {linha_seca}
-            """,
-        [Pelrimex.PecaTexto.SecaDistPerdida] = """
-            {vertice_anterior} até o vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, daí, com a distância de {distancia} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m
-            """,
-        [Pelrimex.PecaTexto.SecaDistIndefinida] = """
-            {vertice_anterior} até o penúltimo vertice seguindo com azimute de {azimute} e distancia de {distancia} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m
-            """,
-        [Pelrimex.PecaTexto.LinhaSecaCon] = """
-            {sussessora} confrontando-se do vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, com {proprietario_nome}, {cadastro_cpf}, com azimute de {azimute} e distância de {distancia} m
-            """,
-        [Pelrimex.PecaTexto.LinhaLimpaMur] = """
-            {vertice_anterior} até o vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m
-            """,
-        [Pelrimex.PecaTexto.LinhaLimpaCon] = """
-            {sussessora}; confrontando-se do vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, com {proprietario_nome}, {proprietario_cadastro_cpf}, em linha limpa;
-            """,
-        [Pelrimex.PecaTexto.LogradouroLeito] = """
-            {vertice_anterior}; confrontando-se do vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, seguindo o leito da estrada logradouro público, com azimute de {azimute} e distância de {distancia} m,
-            """,
-        [Pelrimex.PecaTexto.ModalidadeGeneralizada] = """
-            {sussessora}; confrontando-se do vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, seguindo a {modalidade} {denominacao_anterior}, com azimute de {azimute} e distância de {distancia} m
-            """,
-        [Pelrimex.PecaTexto.SecaArgum] = """
-            {vertice_anterior} até o vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, daí, {azimute_distancia_normal}, até o vértice **{vertice_seguinte}**
-            """,
-        [Pelrimex.PecaTexto.Sna] = """
-            {sussessora}; confrontando-se do vértice **{vertice}**, de coordenadas Longitude {longitude}, Latitude {latitude} e Altitude {altitude} m, até o vértice **{vertice_seguinte}**, de coordenadas Longitude {longitude_seguinte}, Latitude {latitude_seguinte} e Altitude {altitude_seguinte} m, com azimute de {azimute} e distância de {distancia} m, caindo em seguida até a estrada do posto
-            """,
-        [Pelrimex.PecaTexto.ObjetoIncorporado] = """
-            de propriedade de **{proprietario}**, [sucedido a **{sucedido}**]; {i_id_desc}
-            """,
-        [Pelrimex.PecaTexto.NdConfrontanteReal] = """
-            [localmente conhecido como **{nome_localmente}**,] de propriedade de **{proprietario}**, #{cpf}#, [sucedido a **{sucedido}**] o que pode ser confirmado nos autos da matrícula {matricula_confrontante} do Ofício {oficio_matr_confrontante}, no CAR #{mcar}#.
-            """,
-        [Pelrimex.PecaTexto.NdInvasao] = """
-            [localmente, vizinho de direito da posse incompatível com o título do imóvel no trecho, conhecido como **{nome_localmente}**, de propriedade de **{proprietario}**, #{cpf}#, [sucedido a **{sucedido}**] o que pode ser confirmado nos autos da matrícula {matricula_confrontante} do Ofício {oficio_matr_confrontante}, no CAR #{mcar}#]. O trecho exige diligência administrativa de investigação, a ser realizada pelos técnicos de levantamento, para a consecução da certificação, vez que o vizinho de direito da posse incompatível não é lindeiro do imóvel em questão]
-            """,
-        [Pelrimex.PecaTexto.ByVert] = """
-            [#Vértices:#
-            {vertices_lonlat}
-            [#Correção gleba comum:#
-            {gleba_comum_lonlat}#Áreas sobrepostas localizadas:#
-            {sobreposicoes_lonlat}#Pertences sobrepostos localizados:#
-            {pertences_lonlat}#Área de escala irrisória:#
-            {escala_lonlat}]]
-            """,
-        [Pelrimex.PecaTexto.ByLin] = """
-            [#Segmentos:#
-            {segmentos_az}
-            [#Correção gleba comum:#
-            {correcao_gleba_az}#Trechos de leito logradouro só perímetro comum:#
-            {trechos_leito_az}#Áreas sobrepostas localizadas:#
-            {sobreposicoes_az}#Pertences sobrepostos localizados:#
-            {pertences_az}#Área de escala irrisória:#
-            {escala_az}#Alerta:#
-            {alerta}
-            ]]
-            """,
-        [Pelrimex.PecaTexto.SobreFrase] = """
-            {sobr_n}. **{par} deste {imovel}, {sobr_sig}**, {sobr_ext} metros quadrados, {mae_sig} como a área **{sobr_aen}**, em relação ao imóvel **{ipar} de propriedade de {sobr_ten} #{sobr_cpf}#,** com área SICAR declarada de {sobr_ext} metros quadrados, na forma do §3°, Art. 3º, Inc. V, da IN 77/2019.
-            """
-    };
+    internal static double ReadNumber(JsonNode? node) =>
+        node is JsonValue v && v.TryGetValue(out double number) ? number : 0d;
 }
-
-/// <summary>
-/// Uma imagem PNG do documento, com a sua largura e altura.
-/// </summary>
-public sealed record DocImage(byte[] Png, int Width, int Height);
