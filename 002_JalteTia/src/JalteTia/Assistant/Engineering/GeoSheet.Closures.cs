@@ -8,8 +8,8 @@ using Localization;
 
 namespace JalteTia.Assistant.Engineering;
 
-// The decompiler's closures of GeoSheet.4 (sheet extras, sheet setup, grid reference, situation
-// text), written out as plain C#.
+// The small predicates and helpers the sheet extras, sheet setup, grid reference and situation
+// text use.
 public static partial class GeoSheet
 {
     /// <summary>Whether the sheet code placed the entity (it carries the sheet tag).</summary>
