@@ -1,5 +1,0 @@
-namespace JalteTia.Assistant.Engineering;
-
-public static partial class GeoStamp
-{
-}
