@@ -22,7 +22,7 @@ public static partial class GeoPerimeter
         IReadOnlyCollection<string>? include = null,
         IReadOnlyCollection<string>? exclude = null)
     {
-        // The decompiler's closure classes are written out as plain locals and lambdas.
+        // The names left out and kept as boundary, the gleba rings and the points the proposal reads.
         var filter = (ExcludedNames: exclude, BoundaryNames: include, RingGroups: GeoGlebas.Polylines(d)
             .Select(p => p.Vertices.Select(v => Flat(v.Location)).ToList())
             .ToList(), MinArea: 0.0, Points: new List<Vector3d>());

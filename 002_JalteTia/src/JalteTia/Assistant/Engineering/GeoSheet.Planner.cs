@@ -4,7 +4,7 @@ using JalteTia.Core.Model;
 
 namespace JalteTia.Assistant.Engineering;
 
-// The decompiler's closure classes of the sheet planner (GeoSheet.cs), written out as plain C#.
+// The helper classes of the sheet planner (GeoSheet.cs).
 public static partial class GeoSheet
 {
     /// <summary>The planner's lambdas, held once.</summary>

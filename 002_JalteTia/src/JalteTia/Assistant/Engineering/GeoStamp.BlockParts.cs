@@ -7,7 +7,7 @@ using JalteTia.Rendering.Text;
 
 namespace JalteTia.Assistant.Engineering;
 
-// The decompiler's closure classes of the stamp block builder, written out as plain C#.
+// The helper classes and predicates of the stamp block builder.
 public static partial class GeoStamp
 {
     /// <summary>The entity-data key that marks what belongs to a sheet's stamp, and its value.</summary>
