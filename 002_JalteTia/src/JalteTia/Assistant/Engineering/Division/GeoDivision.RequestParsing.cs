@@ -15,89 +15,89 @@ namespace JalteTia.Assistant.Engineering.Division;
 /// </summary>
 public static partial class GeoDivision
 {
-    private static DivisionSetup BuildSetup(Document ag, GeoGleba ah, JsonObject ai, ISet<string> ignore)
+    private static DivisionSetup BuildSetup(Document d, GeoGleba gleba, JsonObject parameters, ISet<string> ignore)
     {
         // Cuts work only on a simple outer boundary, so internal parcels and parcels with holes
         // are rejected before any parsing.
-        if (ah.Internal || ah.Holes.Count > 0)
+        if (gleba.Internal || gleba.Holes.Count > 0)
         {
-            throw new InvalidOperationException(ah.Name + "é interna/tem furos — cortes sobre contorno externo simples");
+            throw new InvalidOperationException(gleba.Name + "é interna/tem furos — cortes sobre contorno externo simples");
         }
 
-        GeoState aj = ah.State;
-        List<string> ak = [];
-        double metersPerUnit = aj.MetersPerUnit;
-        List<Vector3d> am = aj.Vertices.Select(v => v.Position).ToList();
-        GeoToLatLong? geoToLatLong = aj.ToGeo;
+        GeoState state = gleba.State;
+        List<string> warnings = [];
+        double metersPerUnit = state.MetersPerUnit;
+        List<Vector3d> boundary = state.Vertices.Select(v => v.Position).ToList();
+        GeoToLatLong? geoToLatLong = state.ToGeo;
         // Planar areas apply only when the scale flag is true and the second flag is not also
         // true; missing flags count as false.
-        bool allowScale = (ai[StringTable.GetCachedString12520()]?.GetValue<bool>() ?? false) && !(ai[StringTable.GetCachedString12521()]?.GetValue<bool>() ?? false);
+        bool allowScale = (parameters[StringTable.GetCachedString12520()]?.GetValue<bool>() ?? false) && !(parameters[StringTable.GetCachedString12521()]?.GetValue<bool>() ?? false);
         // The geocentric measure is used only when the state has a geo transform and scaling is
         // off; a null measure means flat areas in drawing units.
-        Func<IReadOnlyList<Vector3d>, double>? measure = geoToLatLong == null || allowScale ? null : new Func<IReadOnlyList<Vector3d>, double>(new AreaMeasure(aj).ComputeGeocentricArea);
+        Func<IReadOnlyList<Vector3d>, double>? measure = geoToLatLong == null || allowScale ? null : new Func<IReadOnlyList<Vector3d>, double>(new AreaMeasure(state).ComputeGeocentricArea);
         if (allowScale)
         {
-            ak.Add("área sem geo (escala opcional ativa) — áreas planas");
+            warnings.Add("área sem geo (escala opcional ativa) — áreas planas");
         }
         else if (geoToLatLong == null)
         {
-            ak.Add("área sem geo — áreas planas");
+            warnings.Add("área sem geo — áreas planas");
         }
 
         // 64 defaults are produced so that any realistic parcel list has a name for each index;
         // the single-parcel path below relies on at least two.
-        List<string> aq = DefaultNames(ag, ah, 64, ignore);
-        if (ai[StringTable.GetString275()] is JsonArray jsonArray)
+        List<string> names = DefaultNames(d, gleba, 64, ignore);
+        if (parameters[StringTable.GetString275()] is JsonArray jsonArray)
         {
             int num = 0;
-            while (num < jsonArray.Count && num < aq.Count)
+            while (num < jsonArray.Count && num < names.Count)
             {
                 string? text = (string?)jsonArray[num];
                 if (text != null && text.Length > 0)
                 {
-                    aq[num] = text;
+                    names[num] = text;
                 }
                 num++;
             }
         }
 
-        List<ParcelSpec> @as = BuildParcels(ag, aj, ai, aq);
+        List<ParcelSpec> parcels = BuildParcels(d, state, parameters, names);
         DivisionRequest value = new DivisionRequest
         {
-            Boundary = am,
-            Parcels = @as,
-            Direction = ReadDirection(ag, aj, ai[StringTable.DirectionKey()]),
-            Zones = ParseProtectedZones(ag, ai[StringTable.ZonesKey()], metersPerUnit),
-            Access = ParseAccessRule(aj, ai[StringTable.GetCachedString12524()]),
-            MinAreaM2 = ReadAreaHectares(ai[StringTable.GetCachedString12525()]),
-            FmpM2 = ReadAreaHectares(ai[StringTable.GetCachedString12526()]),
-            AllowPieces = ai[StringTable.GetCachedString12527()]?.GetValue<bool>() ?? false,
-            RoundStepM2 = ReadAreaHectares(ai[StringTable.GetCachedString12528()]),
-            ToleranceM2 = Number(ai[StringTable.GetCachedString12529()]) is > 0.0 ? Number(ai[StringTable.GetCachedString12529()]) ?? 1.0 : 1.0,
-            Alternatives = ai[StringTable.AlternativesKey()]?.GetValue<bool>() ?? true,
-            MaxAlternatives = ReadRoundedInt(ai[StringTable.GetCachedString12530()]) ?? 4,
+            Boundary = boundary,
+            Parcels = parcels,
+            Direction = ReadDirection(d, state, parameters[StringTable.DirectionKey()]),
+            Zones = ParseProtectedZones(d, parameters[StringTable.ZonesKey()], metersPerUnit),
+            Access = ParseAccessRule(state, parameters[StringTable.GetCachedString12524()]),
+            MinAreaM2 = ReadAreaHectares(parameters[StringTable.GetCachedString12525()]),
+            FmpM2 = ReadAreaHectares(parameters[StringTable.GetCachedString12526()]),
+            AllowPieces = parameters[StringTable.GetCachedString12527()]?.GetValue<bool>() ?? false,
+            RoundStepM2 = ReadAreaHectares(parameters[StringTable.GetCachedString12528()]),
+            ToleranceM2 = Number(parameters[StringTable.GetCachedString12529()]) is > 0.0 ? Number(parameters[StringTable.GetCachedString12529()]) ?? 1.0 : 1.0,
+            Alternatives = parameters[StringTable.AlternativesKey()]?.GetValue<bool>() ?? true,
+            MaxAlternatives = ReadRoundedInt(parameters[StringTable.GetCachedString12530()]) ?? 4,
             MetersPerUnit = metersPerUnit,
             Measure = measure
         };
         List<string> list = [];
-        list.AddRange(Enumerable.Select(Enumerable.Range(0, aj.Vertices.Count), aj.SideName));
+        list.AddRange(Enumerable.Select(Enumerable.Range(0, state.Vertices.Count), state.SideName));
         DivisionRequest divisionRequest = value with { SideNames = new System.Collections.ObjectModel.ReadOnlyCollection<string>(list) };
         // The request keeps a deep copy of the input, so later edits to the caller's object do not
         // reach the setup.
-        JsonObject jsonObject = (ai.DeepClone() as JsonObject)!;
-        return new DivisionSetup(ah, divisionRequest, jsonObject, ak);
+        JsonObject jsonObject = (parameters.DeepClone() as JsonObject)!;
+        return new DivisionSetup(gleba, divisionRequest, jsonObject, warnings);
     }
-    private static double? ReadAreaHectares(JsonNode? ag)
+    private static double? ReadAreaHectares(JsonNode? node)
     {
         // Missing, non-numeric, zero and negative values all become null, which leaves the limit
         // unset.
-        if (Number(ag) is not > 0.0)
+        if (Number(node) is not > 0.0)
         {
             return null;
         }
 
         // Input is in hectares and the request holds square metres: 1.5 ha becomes 15000 m².
-        return Number(ag) * 10000.0;
+        return Number(node) * 10000.0;
     }
 
     public static double? Number(JsonNode? node)
@@ -119,7 +119,7 @@ public static partial class GeoDivision
 
         return null;
     }
-    private static int? ReadRoundedInt(JsonNode? ag) => Number(ag) is double num ? (int?)Math.Round(num) : null;
+    private static int? ReadRoundedInt(JsonNode? node) => Number(node) is double num ? (int?)Math.Round(num) : null;
     public static double? Parse(string? text)
     {
         string text2 = (text ?? string.Empty).Trim().Replace(StringTable.GetString170(), string.Empty, StringComparison.Ordinal).Replace(StringTable.AreaUnitSuffix(), string.Empty, StringComparison.OrdinalIgnoreCase);
@@ -163,23 +163,23 @@ public static partial class GeoDivision
         }
         return list;
     }
-    private static List<ParcelSpec> BuildParcels(Document ag, GeoState ah, JsonObject ai, List<string> aj)
+    private static List<ParcelSpec> BuildParcels(Document d, GeoState state, JsonObject parameters, List<string> names)
     {
         List<ParcelSpec> list = [];
-        List<Vector3d> am = ai["fixedPoints"] is JsonArray jsonArray ? ReadPoints(ag, jsonArray) : [];
-        if (ai["parcels"] is JsonArray { Count: > 0 } jsonArray2)
+        List<Vector3d> fixedPoints = parameters["fixedPoints"] is JsonArray jsonArray ? ReadPoints(d, jsonArray) : [];
+        if (parameters["parcels"] is JsonArray { Count: > 0 } jsonArray2)
         {
             foreach (var (jsonNode, num) in Enumerable.Select(jsonArray2, (n, i) => (n, i)))
             {
                 JsonObject jsonObject = jsonNode as JsonObject ?? throw new InvalidOperationException($"parcels[{num}] deve ser objeto");
                 // An unnamed parcel past the end of the default list reuses the last default name
                 // instead of failing on the index.
-                string item = jsonObject[StringTable.GetString246()]?.GetValue<string>() is string { Length: > 0 } text ? text.Trim() : aj[Math.Min(num, aj.Count - 1)];
+                string item = jsonObject[StringTable.GetString246()]?.GetValue<string>() is string { Length: > 0 } text ? text.Trim() : names[Math.Min(num, names.Count - 1)];
                 ParcelSpec item2 = new ParcelSpec(item, ReadAreaHectares(jsonObject[StringTable.AreaHectaresKey()]), Number(jsonObject[StringTable.PercentKey()]), jsonObject[StringTable.GetString61()]?.GetValue<bool>() ?? false)
                 {
                     // Top-level fixed points go only to the first parcel, and only when it has no
                     // list of its own. Later parcels without points get an empty list.
-                    FixedPoints = (jsonObject["fixedPoints"] is JsonArray jsonArray3) ? ReadPoints(ag, jsonArray3) : (num == 0 ? am : []),
+                    FixedPoints = (jsonObject["fixedPoints"] is JsonArray jsonArray3) ? ReadPoints(d, jsonArray3) : (num == 0 ? fixedPoints : []),
                     // FixedSide is rounded and clamped to 0 or 1; any other number is pulled to the
                     // nearer end.
                     FixedSide = ReadRoundedInt(jsonObject[StringTable.FixedSideKey()]) is int value ? Math.Clamp(value, 0, 1) : null
@@ -205,35 +205,35 @@ public static partial class GeoDivision
             }
             return list;
         }
-        if (ReadRoundedInt(ai[StringTable.GetString176()]) is int ap)
+        if (ReadRoundedInt(parameters[StringTable.GetString176()]) is int count)
         {
-            if (ap < 2)
+            if (count < 2)
             {
                 throw new InvalidOperationException("count deve ser >= 2");
             }
             // Equal parts are named from the default list, and only the first part receives the
             // top-level fixed points.
-            List<ParcelSpec> list2 = Enumerable.ToList(Enumerable.Select(AreaDivider.EqualParts(ap, StringTable.EqualPartsPrefix(), 1), (spec, i) => spec with { Name = aj[Math.Min(i, aj.Count - 1)] }));
-            list2[0] = list2[0] with { FixedPoints = am };
+            List<ParcelSpec> list2 = Enumerable.ToList(Enumerable.Select(AreaDivider.EqualParts(count, StringTable.EqualPartsPrefix(), 1), (spec, i) => spec with { Name = names[Math.Min(i, names.Count - 1)] }));
+            list2[0] = list2[0] with { FixedPoints = fixedPoints };
             return list2;
         }
         ParcelSpec parcelSpec2;
-        if (ReadAreaHectares(ai[StringTable.AreaHectaresKey()]) is double num2)
+        if (ReadAreaHectares(parameters[StringTable.AreaHectaresKey()]) is double num2)
         {
-            parcelSpec2 = new ParcelSpec(aj[0], num2, null, false);
+            parcelSpec2 = new ParcelSpec(names[0], num2, null, false);
         }
-        else if (Number(ai[StringTable.PercentKey()]) is double num3)
+        else if (Number(parameters[StringTable.PercentKey()]) is double num3)
         {
-            parcelSpec2 = new ParcelSpec(aj[0], null, num3, false);
+            parcelSpec2 = new ParcelSpec(names[0], null, num3, false);
         }
         else
         {
             // Any non-empty point list passes this check; the point count is not tested here.
-            if (am.Count <= 0)
+            if (fixedPoints.Count <= 0)
             {
                 throw new InvalidOperationException("parcel_area_m2 ou percent é obrigatório (ou fixedPoints com 3+ pontos)");
             }
-            parcelSpec2 = new ParcelSpec(aj[0], null, null, false)
+            parcelSpec2 = new ParcelSpec(names[0], null, null, false)
             {
                 ByPoints = true
             };
@@ -242,9 +242,9 @@ public static partial class GeoDivision
         // named by the second default.
         ParcelSpec[] obj = [parcelSpec2 with
         {
-            FixedPoints = am,
-            FixedSide = ReadRoundedInt(ai[StringTable.FixedSideKey()]) is int value2 ? Math.Clamp(value2, 0, 1) : null
-        }, new ParcelSpec(aj[1], null, null, true)];
+            FixedPoints = fixedPoints,
+            FixedSide = ReadRoundedInt(parameters[StringTable.FixedSideKey()]) is int value2 ? Math.Clamp(value2, 0, 1) : null
+        }, new ParcelSpec(names[1], null, null, true)];
         return [.. obj];
     }
     public static Vector3d Point(Document d, JsonNode node)
@@ -275,24 +275,24 @@ public static partial class GeoDivision
 
         throw new InvalidOperationException("Ponto de corte inválido: " + node?.ToJsonString() + " — esperado [x, y], nome do ponto ou { \"name\", \"gps\" } | { \"x\", \"y\" }");
     }
-    private static List<Vector3d> ReadPoints(Document ag, JsonArray ah)
+    private static List<Vector3d> ReadPoints(Document d, JsonArray points)
     {
-        return Enumerable.ToList(Enumerable.Select(ah, n => Point(ag, n!)));
+        return Enumerable.ToList(Enumerable.Select(points, n => Point(d, n!)));
     }
-    private static Vector3d ResolvePointName(Document ag, string ah)
+    private static Vector3d ResolvePointName(Document d, string name)
     {
-        var list = Enumerable.ToList(PointSurvey.Points(ag));
+        var list = Enumerable.ToList(PointSurvey.Points(d));
         List<string> list2 = [];
         list2.AddRange(Enumerable.Select(list, p => p.Item2.Name));
-        int? num = GeoPerimeter.Match(new System.Collections.ObjectModel.ReadOnlyCollection<string>(list2), ah);
+        int? num = GeoPerimeter.Match(new System.Collections.ObjectModel.ReadOnlyCollection<string>(list2), name);
         if (num is not int num2)
         {
             // A name not found among the survey points in the document falls back to the known
             // points of the job. A miss in both throws.
-            IReadOnlyDictionary<string, Vector3d>? ao = knownPoints;
-            if (ao == null || !ao.TryGetValue(ah, out Vector3d value))
+            IReadOnlyDictionary<string, Vector3d>? known = knownPoints;
+            if (known == null || !known.TryGetValue(name, out Vector3d value))
             {
-                throw new InvalidOperationException("ponto topográfico '" + ah + "' não encontrado no documento nem no trabalho — use o número ou o GPS em ponto_corte (🔸 divisão) ou em vertice_a/vertice_b");
+                throw new InvalidOperationException("ponto topográfico '" + name + "' não encontrado no documento nem no trabalho — use o número ou o GPS em ponto_corte (🔸 divisão) ou em vertice_a/vertice_b");
             }
 
             return value;
