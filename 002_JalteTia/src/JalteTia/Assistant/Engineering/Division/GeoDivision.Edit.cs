@@ -280,7 +280,7 @@ public static partial class GeoDivision
     public static List<DivisionNode> Tree(Document d)
     {
         var all  = All(d);
-        var byI  = GeoGlebas.All(d);
+        var glebas = GeoGlebas.All(d);
         var roots = new List<DivisionNode>();
         // The result is a flat list built depth-first. Each node carries its depth and its record,
         // and roots are the records whose parent is Host.RootId.
@@ -290,9 +290,9 @@ public static partial class GeoDivision
         void Add(DivisionRecord r, int depth)
         {
             // The display name falls back from the matching plot's name, to Label, to the method.
-            var name = byI.FirstOrDefault(g => g.Name == r.MatrixName)?.Name ?? Label(r) ?? r.Method;
+            var name = glebas.FirstOrDefault(g => g.Name == r.MatrixName)?.Name ?? Label(r) ?? r.Method;
             roots.Add(new DivisionNode(name, r.MatrixAreaM2, depth, r,
-                byI.FirstOrDefault(g => g.Name == r.MatrixName)));
+                glebas.FirstOrDefault(g => g.Name == r.MatrixName)));
             foreach (var child in all.Where(x => x.Parent == r.Id))
                 Add(child, depth + 1);
         }
