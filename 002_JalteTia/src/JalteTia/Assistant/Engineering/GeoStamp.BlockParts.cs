@@ -24,8 +24,8 @@ public static partial class GeoStamp
 
     private const string SolidPattern = "SOLID";
 
-    /// <summary>Margin between a cell's border and its text, and round a caption on a border (mm).</summary>
-    private const double cgC = 0.8, cgb = 0.6;
+    /// <summary>Margin round a caption on a border (mm).</summary>
+    private const double CaptionMargin = 0.6;
     private const string UserPattern = "_USER";
 
     // Whether a cell's field is shown for the context (the layout, the fill and the check ask the same).

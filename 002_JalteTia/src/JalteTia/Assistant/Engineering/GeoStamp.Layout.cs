@@ -216,8 +216,8 @@ public static partial class GeoStamp
         var top = captioned && caption.Length > 0 && field != GeoStampKind.Image ? Math.Max(insetTop, model.CaptionHeight * 0.6) : insetTop;
         var body = new JalteTia.Core.Geometry.Rect2d(rect.MinX + insetLeft, rect.MinY + insetBottom, rect.MaxX - insetRight, rect.MaxY - top);
         (double, double)? edge = null;
-        var margin = manner == GeoStampBoxStyle.Rule ? 1.6 : open ? cgC * 1.5 : cgC;
-        var text = new JalteTia.Core.Geometry.Rect2d(body.MinX + margin, body.MinY + cgC, body.MaxX - cgC, body.MaxY - cgC);
+        var margin = manner == GeoStampBoxStyle.Rule ? 1.6 : open ? CellInset * 1.5 : CellInset;
+        var text = new JalteTia.Core.Geometry.Rect2d(body.MinX + margin, body.MinY + CellInset, body.MaxX - CellInset, body.MaxY - CellInset);
         // A box too small for any text still returns, with only its frame.
         if (text.Width <= 0 || text.Height <= 0) return BuildBox(null);
         if (field == GeoStampKind.Image)
@@ -237,8 +237,8 @@ public static partial class GeoStamp
         var caps = Math.Min(model.CaptionHeight, text.Height * 0.4);
         if (caption.Length > 0 && captioned)
         {
-            var left = body.MinX + Math.Max(model.Radius, 0.5) + cgb;
-            var right = body.MaxX - Math.Max(model.Radius, 0.5) - cgb - left;
+            var left = body.MinX + Math.Max(model.Radius, 0.5) + CaptionMargin;
+            var right = body.MaxX - Math.Max(model.Radius, 0.5) - CaptionMargin - left;
             var (captionHeight, captionLines) = right > 1 ? FitTextToWidth(new[] { caption }, right, model.CaptionHeight, model.CaptionHeight, MeasureTextSpan, 1) : (0, new List<string>());
             if (captionLines.Count > 0)
             {
@@ -256,7 +256,7 @@ public static partial class GeoStamp
             if (lines2.Count > 0) spans.Add(CreateTextItem(lines2[0], text.MinX, text.MaxY - fit, fit));
             // The caption is fitted on a single line, at most 0.4 of the text height, and the body
             // text starts below it with a gap scaled from the fitted caption height.
-            area = new JalteTia.Core.Geometry.Rect2d(text.MinX, text.MinY, text.MaxX, text.MaxY - fit - fit * (open ? cgC : 0.6));
+            area = new JalteTia.Core.Geometry.Rect2d(text.MinX, text.MinY, text.MaxX, text.MaxY - fit - fit * (open ? CellInset : 0.6));
         }
         if (field == GeoStampKind.Signatures)
         {
@@ -286,7 +286,7 @@ public static partial class GeoStamp
         }
         if (manner == GeoStampBoxStyle.Highlight && field == GeoStampKind.Value)
         {
-            LayoutStackedLines(area, lines, cell.TextHeight > 0 ? cell.TextHeight : model.TextHeight * 2.4, model.TextHeight * cgC, MeasureTextWidth, spans);
+            LayoutStackedLines(area, lines, cell.TextHeight > 0 ? cell.TextHeight : model.TextHeight * 2.4, model.TextHeight * CellInset, MeasureTextWidth, spans);
             return BuildBox(null);
         }
         var height = cell.TextHeight > 0 ? cell.TextHeight : field == GeoStampKind.Title ? model.TextHeight * 1.6 : field == GeoStampKind.GovBr || field == GeoStampKind.Areas ? model.TextHeight * 0.85 : cell.Field == Resources.StringTable.GetString2937() && !open ? model.TextHeight * 1.4 : model.TextHeight;
