@@ -40,7 +40,7 @@ public sealed record LoteamentoLayoutRules(
         var shape = root["avenida"] as JsonObject;
         // Avenue width fallback: 25 when the diagonal is at least 200000, else 20; used only when
         // largura is missing or not positive.
-        int minAreaK = diagonal >= 200_000 ? 25 : 20;
+        int defaultAvenueWidth = diagonal >= 200_000 ? 25 : 20;
         double sw = R("faixaViaria", d.StreetWidth);
         double sdw = R("calcada", d.Sidewalk);
         // A radius of zero or less forces the first corner style whatever esquinaEstilo says; any
@@ -51,7 +51,7 @@ public sealed record LoteamentoLayoutRules(
         double dp = R("profundidade", d.Depth);
         // An avenue exists exactly when the document holds an avenida object.
         bool av = shape is not null;
-        double aw = shape is not null && PolylineTools.ReadNumber(shape["largura"]) is var lw && lw > 0 ? lw : minAreaK;
+        double aw = shape is not null && PolylineTools.ReadNumber(shape["largura"]) is var lw && lw > 0 ? lw : defaultAvenueWidth;
         // Without an avenida object the median defaults to 4.
         double md = shape is not null ? PolylineTools.ReadNumber(shape["canteiro"]) : 4;
         string gr = (string?)root["verde"] ?? ((string?)root["loteType"] == StringTable.alI() ? StringTable.alM() : StringTable.pO());
