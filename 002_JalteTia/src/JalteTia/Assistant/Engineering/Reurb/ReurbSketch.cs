@@ -20,7 +20,7 @@ public static class ReurbSketch
     /// Passos com que um arco se desenha no croqui: uma corda por baixo apagaria a curva.
     /// Valor de apresentação: só o desenho olha para ele; a leitura do lado usa o arco exato.
     /// </summary>
-    private const int cUn = 12;
+    private const int ArcSteps = 12;
 
     /// <summary>
     /// O lote com os seus lados e confrontantes, e os vizinhos imediatos ao fundo.
@@ -248,11 +248,11 @@ public static class ReurbSketch
             // O arco é desenhado por pontos intermediários, sem rótulo.
             if (edge.IsArc)
             {
-                for (int step = 1; step < cUn; step++)
+                for (int step = 1; step < ArcSteps; step++)
                 {
-                    // Each arc gets cUn - 1 unlabeled interior points at t = 1/12 through 11/12.
+                    // Each arc gets ArcSteps - 1 unlabeled interior points at t = 1/12 through 11/12.
                     // The arc's end is the next edge's start, so it is never added twice.
-                    Vector3d p = edge.PointAt(step / (double)cUn);
+                    Vector3d p = edge.PointAt(step / (double)ArcSteps);
                     vertices.Add(new SketchVertex(string.Empty, e.Meters(p.X), e.Meters(p.Y)));
                 }
             }
