@@ -8,27 +8,27 @@ namespace JalteTia.Assistant.Engineering;
 
 public static partial class DocxFill
 {
-    private static void ForceContinuousSection(SectionProperties l)
+    private static void ForceContinuousSection(SectionProperties section)
     {
-        var m = l.GetFirstChild<SectionType>();
+        var m = section.GetFirstChild<SectionType>();
         // A section that is already continuous is left as it is.
         if (m?.Val?.Value == SectionMarkValues.Continuous) return;
         m?.Remove();
         // SectionType goes before PageSize, or before PageMargin if there is no PageSize, to keep
         // the schema's element order. It is appended only when neither exists.
-        var n = (OpenXmlElement?)l.GetFirstChild<PageSize>() ?? l.GetFirstChild<PageMargin>();
+        var n = (OpenXmlElement?)section.GetFirstChild<PageSize>() ?? section.GetFirstChild<PageMargin>();
         var o = new SectionType { Val = SectionMarkValues.Continuous };
-        if (n is null) l.Append(o);
+        if (n is null) section.Append(o);
         else n.InsertBeforeSelf(o);
     }
 
-    private static void ApplySectionBreak(Body l)
+    private static void ApplySectionBreak(Body body)
     {
         var m = new
         {
-            TargetSectionProperties = l.Elements<SectionProperties>().LastOrDefault()
+            TargetSectionProperties = body.Elements<SectionProperties>().LastOrDefault()
         };
-        var n = l.Elements<Paragraph>().LastOrDefault(p => p.ParagraphProperties?.GetFirstChild<SectionProperties>() != null);
+        var n = body.Elements<Paragraph>().LastOrDefault(p => p.ParagraphProperties?.GetFirstChild<SectionProperties>() != null);
         if (m.TargetSectionProperties is null
             || n?.ParagraphProperties?.GetFirstChild<SectionProperties>() is not { } o) return;
 
@@ -62,15 +62,15 @@ public static partial class DocxFill
         }
     }
 
-    private static (float W, float H) GetSectionSizeFor(Body l, OpenXmlElement m)
+    private static (float W, float H) GetSectionSizeFor(Body body, OpenXmlElement element)
     {
         // Section properties apply to the content before them. The first one found at or after the
-        // body-level ancestor therefore governs m.
-        var h = m.Ancestors().FirstOrDefault(a => a.Parent is Body) ?? m;
+        // body-level ancestor therefore governs element.
+        var h = element.Ancestors().FirstOrDefault(a => a.Parent is Body) ?? element;
         var g = h.Parent is Body
             ? new[] { h }.Concat(h.ElementsAfter()).Select(e => e as SectionProperties ?? e.Descendants<SectionProperties>().FirstOrDefault()).FirstOrDefault(y => y is not null)
             : null;
-        return GetUsableArea(l, g);
+        return GetUsableArea(body, g);
     }
 
     private static (float W, float H) GetUsableArea(Body body, SectionProperties? section = null)
@@ -89,21 +89,21 @@ public static partial class DocxFill
         return (l, u);
     }
 
-    private static void InsertSketch(DocumentContext l, Body m, DocxSketch n)
+    private static void InsertSketch(DocumentContext ctx, Body body, DocxSketch sketch)
     {
         var o = new SketchContext
         {
-            Sketch = n
+            Sketch = sketch
         };
-        var al = FindParagraphs(m);
-        var am = al.SelectMany(DelegateCache.Instance.RunsOfParagraph)
+        var paragraphs = FindParagraphs(body);
+        var runs = paragraphs.SelectMany(DelegateCache.Instance.RunsOfParagraph)
             ;
-        var an = am.Where(DelegateCache.Instance.RunTextEqualsSentinel);
-        var p = an.FirstOrDefault()
+        var sentinelRuns = runs.Where(DelegateCache.Instance.RunTextEqualsSentinel);
+        var p = sentinelRuns.FirstOrDefault()
             ;
-        var av = GetUsableArea(m);
-        var q = av.W;
-        var r = av.H;
+        var area = GetUsableArea(body);
+        var q = area.W;
+        var r = area.H;
         var s = q;
         // An inline sketch is the width times the ratio, capped at the height minus 60. For
         // example, 450 wide at a 0.6 ratio gives 270. A full-page sketch gets the height minus 48,
@@ -113,18 +113,18 @@ public static partial class DocxFill
             : Math.Max(120f, r - 48f);
         if (o.Sketch.Aspect > 0)
         {
-            var ac = (float)o.Sketch.Aspect;
+            var aspect = (float)o.Sketch.Aspect;
             // Shrinks one side to keep the aspect ratio. For example, 450 by 600 at an aspect of
             // 1.5 gives 450 / 600 = 0.75, so the height becomes 450 / 1.5 = 300.
-            if (s / t > ac) s = t * ac;
-            else t = s / ac;
+            if (s / t > aspect) s = t * aspect;
+            else t = s / aspect;
         }
 
         var u = SketchPng(o.Sketch, s, t)
             ;
         // 25.4 * 36000 is 914400 units per inch, so dividing by 72 first treats s and t as points:
         // 72 points become 914400 units, one inch.
-        var v = CreateInlineImage(l, l.Main, u, (long)(s / 72f * 25.4 * 36000), (long)(t / 72f * 25.4 * 36000),
+        var v = CreateInlineImage(ctx, ctx.Main, u, (long)(s / 72f * 25.4 * 36000), (long)(t / 72f * 25.4 * 36000),
                 Localization.StringTable.GetSketchImageName())
             ;
         // If a sentinel run exists, only the first one found is replaced and no title is added.
@@ -136,8 +136,8 @@ public static partial class DocxFill
             return;
         }
 
-        var w = m.Elements<SectionProperties>().LastOrDefault();
-        var x = FindParagraphs(m).FirstOrDefault(o.MatchesTitle);
+        var w = body.Elements<SectionProperties>().LastOrDefault();
+        var x = FindParagraphs(body).FirstOrDefault(o.MatchesTitle);
         Paragraph y;
         if (x is not null)
         {
@@ -145,13 +145,13 @@ public static partial class DocxFill
             // The clone would otherwise duplicate bookmarks and carry a section break along with
             // it.
             StripBookmarksAndSections(y);
-            var aa = y.Elements<Run>().Where(r => r.Elements<Text>().Any())
+            var textRuns = y.Elements<Run>().Where(r => r.Elements<Text>().Any())
                 .ToList();
-            var ab = aa.FirstOrDefault()
+            var titleProperties = textRuns.FirstOrDefault()
                 ?.RunProperties;
             // The first text run's formatting is kept before all runs are removed.
-            foreach (var ad in y.Elements<Run>().ToList()) ad.Remove();
-            y.Append(MakeRuns(ab, o.Sketch.Title));
+            foreach (var run in y.Elements<Run>().ToList()) run.Remove();
+            y.Append(MakeRuns(titleProperties, o.Sketch.Title));
         }
         else
         {
@@ -181,7 +181,7 @@ public static partial class DocxFill
                 new Justification
                 { Val = JustificationValues.Center }),
             new Run(v));
-        if (o.Sketch.Inline && FindSketchAnchor(m, o.Sketch) is { } anchor)
+        if (o.Sketch.Inline && FindSketchAnchor(body, o.Sketch) is { } anchor)
         {
             // Both inserts go directly after the anchor, so the image is inserted first. The
             // result is anchor, then title, then image.
@@ -193,16 +193,16 @@ public static partial class DocxFill
             // Without an anchor, the title and image are placed before the final section
             // properties, or appended if there are none.
             var j = w;
-            InsertBeforeOrAppend(m, j, y);
-            InsertBeforeOrAppend(m, j, z2);
+            InsertBeforeOrAppend(body, j, y);
+            InsertBeforeOrAppend(body, j, z2);
         }
     }
 
-    private static OpenXmlElement? FindSketchAnchor(Body l, DocxSketch m)
+    private static OpenXmlElement? FindSketchAnchor(Body body, DocxSketch sketch)
     {
         var n = new AnchorTableMatcher
         {
-            Sketch = m
+            Sketch = sketch
         };
         if (n.Sketch.AfterText is { Length: > 0 } o)
         {
@@ -213,18 +213,18 @@ public static partial class DocxFill
             // The last matching paragraph wins. The match ignores case, and both sides are
             // normalized first. If no paragraph matches, the last table with the anchor text is
             // used.
-            if (l.Elements<Paragraph>().LastOrDefault(
+            if (body.Elements<Paragraph>().LastOrDefault(
                     p => NormalizeText(p.InnerText).Contains(k.ExpectedText, StringComparison.OrdinalIgnoreCase))
                 is { } p) return p;
         }
 
-        return l.Elements<Table>().LastOrDefault(n.ContainsAnchorText);
+        return body.Elements<Table>().LastOrDefault(n.ContainsAnchorText);
     }
 
-    private static void InsertBeforeOrAppend(Body l, OpenXmlElement? before, OpenXmlElement m)
+    private static void InsertBeforeOrAppend(Body body, OpenXmlElement? before, OpenXmlElement element)
     {
-        if (before is not null) before.InsertBeforeSelf(m);
-        else l.Append(m);
+        if (before is not null) before.InsertBeforeSelf(element);
+        else body.Append(element);
     }
 
     public static byte[] SketchPng(DocxSketch sketch, float w, float h)

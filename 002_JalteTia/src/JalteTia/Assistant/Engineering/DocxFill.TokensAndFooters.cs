@@ -9,16 +9,16 @@ namespace JalteTia.Assistant.Engineering;
 public static partial class DocxFill
 {
     // Drops the paragraph's bookmarks and the section properties held in its paragraph properties.
-    private static void StripBookmarksAndSections(W.Paragraph l)
+    private static void StripBookmarksAndSections(W.Paragraph paragraph)
     {
-        foreach (OpenXmlElement item in l.Descendants<W.BookmarkStart>().Cast<OpenXmlElement>().Concat(l.Descendants<BookmarkEnd>()).ToList()) item.Remove();
-        ((W.ParagraphProperties?)l.ParagraphProperties)?.GetFirstChild<W.SectionProperties>()?.Remove();
+        foreach (OpenXmlElement item in paragraph.Descendants<W.BookmarkStart>().Cast<OpenXmlElement>().Concat(paragraph.Descendants<BookmarkEnd>()).ToList()) item.Remove();
+        ((W.ParagraphProperties?)paragraph.ParagraphProperties)?.GetFirstChild<W.SectionProperties>()?.Remove();
     }
 
-    private static W.Paragraph CopyParagraphProperties(W.Paragraph l)
+    private static W.Paragraph CopyParagraphProperties(W.Paragraph paragraph)
     {
         W.Paragraph result = new W.Paragraph();
-        W.ParagraphProperties? pPr = l.ParagraphProperties;
+        W.ParagraphProperties? pPr = paragraph.ParagraphProperties;
         if (pPr != null)
         {
             result.Append(pPr.CloneNode(true));
@@ -30,33 +30,33 @@ public static partial class DocxFill
     }
 
     /// <summary>Sets <c>w:jc val="both"</c>, overriding any other alignment the paragraph had.</summary>
-    private static void JustifyBoth(W.ParagraphProperties l)
+    private static void JustifyBoth(W.ParagraphProperties properties)
     {
-        W.Justification? justification = l.Justification;
+        W.Justification? justification = properties.Justification;
         if (justification != null) justification.Val = W.JustificationValues.Both;
-        else l.Justification = new W.Justification { Val = W.JustificationValues.Both };
+        else properties.Justification = new W.Justification { Val = W.JustificationValues.Both };
     }
 
     /// <summary>Places the built runs before the original run: wrapped in a fresh bookmark pair when
     /// the content asks for marks and an id is given (the bookmark name is recorded in the map against
     /// that id), else inserted bare.</summary>
-    private static void InsertBookmarkedRuns(DocumentContext l, W.Run m, List<W.Run> n, string? id)
+    private static void InsertBookmarkedRuns(DocumentContext ctx, W.Run run, List<W.Run> runs, string? id)
     {
         BookmarkStart? bookmark = null;
-        if (id != null && l.Content.Marks)
+        if (id != null && ctx.Content.Marks)
         {
             // Bookmark names and pelrimex come from separate counters kept on the context, so both stay
             // unique across all parts of the document.
-            string name = "C_" + (++l.NextMark).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            l.Map[name] = id;
-            string num = (++l.NextBookmark).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string name = "C_" + (++ctx.NextMark).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            ctx.Map[name] = id;
+            string num = (++ctx.NextBookmark).ToString(System.Globalization.CultureInfo.InvariantCulture);
             bookmark = new BookmarkStart { Name = name, Id = num };
-            m.InsertBeforeSelf(bookmark);
-            foreach (W.Run r in n) m.InsertBeforeSelf(r);
-            m.InsertBeforeSelf(new BookmarkEnd { Id = num });
+            run.InsertBeforeSelf(bookmark);
+            foreach (W.Run r in runs) run.InsertBeforeSelf(r);
+            run.InsertBeforeSelf(new BookmarkEnd { Id = num });
             return;
         }
-        foreach (W.Run r in n) m.InsertBeforeSelf(r);
+        foreach (W.Run r in runs) run.InsertBeforeSelf(r);
     }
 
     /// <summary>Builds runs from the rendered text pieces: bold and italic pieces turn Bold/Italic on
@@ -103,12 +103,12 @@ public static partial class DocxFill
 
     /// <summary>Replaces every marker whose key has a running value with runs built from that value,
     /// keeping the marker run's properties.</summary>
-    private static void ReplaceRunTokens(DocumentContext l, OpenXmlElement m)
+    private static void ReplaceRunTokens(DocumentContext ctx, OpenXmlElement root)
     {
-        var known = l.Content.Running;
+        var known = ctx.Content.Running;
         if (known.Count == 0) return;
 
-        foreach (W.Paragraph item in m.Descendants<W.Paragraph>().ToList())
+        foreach (W.Paragraph item in root.Descendants<W.Paragraph>().ToList())
         {
             // Matches are taken from the paragraph's whole text, so a marker split across several
             // runs is still found; only keys with a running value pass the filter.
@@ -130,25 +130,25 @@ public static partial class DocxFill
         }
     }
 
-    private static void ReplaceTextTokens(DocumentContext l, OpenXmlElement m)
+    private static void ReplaceTextTokens(DocumentContext ctx, OpenXmlElement root)
     {
         // The data-protection text comes from the served value when there is one, else from the brand.
         // Brand markers are then replaced; paragraphs left empty or ending in a colon are dropped.
-        var brand = l.Content.Brand;
+        var brand = ctx.Content.Brand;
         // The text and id are resolved once per document context and reused for every part
         // processed afterwards.
-        if (l.LgpdText == null)
+        if (ctx.LgpdText == null)
         {
-            DocxBlock? docxBlock = l.Content.Value(new DocxMarker(DocxFile.LgpdKind, true, false))?.Blocks?.FirstOrDefault();
+            DocxBlock? docxBlock = ctx.Content.Value(new DocxMarker(DocxFile.LgpdKind, true, false))?.Blocks?.FirstOrDefault();
             // Without a served block the brand's text is used with no id, so no bookmark is added
             // for it.
             DocxBlock docxBlock2 = docxBlock ?? new DocxBlock(brand.LgpdText, null);
-            l.LgpdText = docxBlock2.Text;
-            l.LgpdId = docxBlock2.Id;
+            ctx.LgpdText = docxBlock2.Text;
+            ctx.LgpdId = docxBlock2.Id;
         }
-        AddLgpdNotices(l, m, brand.Lgpd != null);
-        IEnumerable<W.Paragraph> first = FindParagraphs(m);
-        IEnumerable<W.Paragraph> second = m.Descendants<W.TextBoxContent>().SelectMany<W.TextBoxContent, W.Paragraph>(FindParagraphs);
+        AddLgpdNotices(ctx, root, brand.Lgpd != null);
+        IEnumerable<W.Paragraph> first = FindParagraphs(root);
+        IEnumerable<W.Paragraph> second = root.Descendants<W.TextBoxContent>().SelectMany<W.TextBoxContent, W.Paragraph>(FindParagraphs);
         List<W.Paragraph> source = first.Concat(second)
             .ToList();
         foreach (W.Paragraph item in source.ToList())
@@ -173,7 +173,7 @@ public static partial class DocxFill
             {
                 // Removing the last paragraph of a header would leave the part without the
                 // paragraph it needs.
-                if (m is W.Header)
+                if (root is W.Header)
                 {
                     // In a header the paragraph stays; only its content goes.
                     foreach (OpenXmlElement item3 in item.Elements().Where(e => e is not ParagraphProperties).ToList()) item3.Remove();
@@ -186,7 +186,7 @@ public static partial class DocxFill
         }
         // A second pass catches markers outside paragraph text; a plain Text element is updated in
         // place, other elements get their content rewritten as escaped XML.
-        foreach (OpenXmlElement item4 in m.Descendants().Where(DelegateCache.ElementNamespaceFilter ?? (DelegateCache.ElementNamespaceFilter = DelegateCache.Instance.IsNamedElementInNamespace)).ToList())
+        foreach (OpenXmlElement item4 in root.Descendants().Where(DelegateCache.ElementNamespaceFilter ?? (DelegateCache.ElementNamespaceFilter = DelegateCache.Instance.IsNamedElementInNamespace)).ToList())
         {
             string text2 = BracePlaceholderRegex().Replace(item4.InnerText, x => brand.Marker(x.Groups[1].Value) ?? x.Value);
             if (!(text2 == item4.InnerText))
@@ -206,14 +206,14 @@ public static partial class DocxFill
     /// <summary>Every paragraph holding the data-protection clause (or, when <paramref name="n"/> is set,
     /// one of its translations) loses its runs and receives the data-protection text, built on the
     /// first run properties found with bold removed. Footers touched this way are recorded.</summary>
-    private static void AddLgpdNotices(DocumentContext l, OpenXmlElement m, bool n)
+    private static void AddLgpdNotices(DocumentContext ctx, OpenXmlElement root, bool brandLgpd)
     {
-        foreach (W.Paragraph item in FindParagraphs(m).Concat(m.Descendants<W.TextBoxContent>().SelectMany<W.TextBoxContent, W.Paragraph>(FindParagraphs)).ToList())
+        foreach (W.Paragraph item in FindParagraphs(root).Concat(root.Descendants<W.TextBoxContent>().SelectMany<W.TextBoxContent, W.Paragraph>(FindParagraphs)).ToList())
         {
             string text = TextOf(item);
             // The translated clauses count only when the brand has a data-protection setting of
             // its own.
-            if (!text.Contains(DocxFile.LgpdClause, StringComparison.Ordinal) && (!n || (!text.Contains(DocxFile.LgpdClauseFrench, StringComparison.Ordinal) && !text.Contains(DocxFile.LgpdClauseSpanish, StringComparison.Ordinal)))) continue;
+            if (!text.Contains(DocxFile.LgpdClause, StringComparison.Ordinal) && (!brandLgpd || (!text.Contains(DocxFile.LgpdClauseFrench, StringComparison.Ordinal) && !text.Contains(DocxFile.LgpdClauseSpanish, StringComparison.Ordinal)))) continue;
             RunProperties? runProperties = (RunProperties?)GetTextSegments(item).Select(x => x.run.RunProperties).FirstOrDefault(x => x != null)?.CloneNode(true);
             if (runProperties != null)
             {
@@ -224,9 +224,9 @@ public static partial class DocxFill
             // A single placeholder run takes the place of all the paragraph's runs and serves as
             // the insertion point; it is removed once the notice runs sit before it.
             ReplaceRuns(item, new SingleItemList<W.Run>(run));
-            InsertBookmarkedRuns(l, run, MakeRuns(runProperties, l.LgpdText!), l.LgpdId);
+            InsertBookmarkedRuns(ctx, run, MakeRuns(runProperties, ctx.LgpdText!), ctx.LgpdId);
             run.Remove();
-            if (m is Footer item2) l.LgpdFooters.Add(item2);
+            if (root is Footer item2) ctx.LgpdFooters.Add(item2);
         }
     }
 
@@ -234,17 +234,17 @@ public static partial class DocxFill
     /// Gives a title page its own copy of the footer that received the data-protection notice, with
     /// indents shifted so the text keeps its position under the title page's margins.
     /// </summary>
-    private static void CloneFooterForTitlePage(DocumentContext l, Body m)
+    private static void CloneFooterForTitlePage(DocumentContext ctx, Body body)
     {
         FooterCloner cloner = new FooterCloner();
-        cloner.HolderContent = l;
-        SectionProperties? sectionProperties = m.Descendants<SectionProperties>().FirstOrDefault();
+        cloner.HolderContent = ctx;
+        SectionProperties? sectionProperties = body.Descendants<SectionProperties>().FirstOrDefault();
         // Nothing is done unless the first section asks for a distinct title page and has no
         // first-page footer of its own; an existing first footer is never replaced.
         if (sectionProperties?.GetFirstChild<W.TitlePage>() == null || sectionProperties.Elements<FooterReference>().Any(r => r.Type?.Value == HeaderFooterValues.First)) return;
         cloner.CurrentFooter = cloner.HolderContent.Main.FooterParts.FirstOrDefault(cloner.HasLgpdFooter);
         if (cloner.CurrentFooter == null) return;
-        SectionProperties? footerSection = m.Descendants<SectionProperties>().FirstOrDefault(cloner.HasLgpdFooterReference);
+        SectionProperties? footerSection = body.Descendants<SectionProperties>().FirstOrDefault(cloner.HasLgpdFooterReference);
         // The footer DOM is saved first so the stream copied below holds the notice text already
         // written into it, not the part's earlier bytes.
         cloner.CurrentFooter.Footer.Save();
@@ -292,24 +292,24 @@ public static partial class DocxFill
         else sectionProperties.PrependChild(footerReference);
     }
 
-    private static int ParseIntOrZero(string? l)
+    private static int ParseIntOrZero(string? text)
     {
         // Any null, empty or non-integer text gives zero.
-        if (!int.TryParse(l, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int result)) return 0;
+        if (!int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int result)) return 0;
         return result;
     }
 
-    private static byte[] ReadPartBytes(OpenXmlPart l)
+    private static byte[] ReadPartBytes(OpenXmlPart part)
     {
-        using Stream stream = l.GetStream(FileMode.Open, FileAccess.Read);
+        using Stream stream = part.GetStream(FileMode.Open, FileAccess.Read);
         using MemoryStream memoryStream = new MemoryStream();
         // The part is buffered whole in memory before hashing.
         stream.CopyTo(memoryStream);
         return memoryStream.ToArray();
     }
 
-    private static string ComputeSha256Hex(byte[] l)
+    private static string ComputeSha256Hex(byte[] bytes)
     {
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(l));
+        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
     }
 }

@@ -45,9 +45,9 @@ public static partial class DocxFill
     [GeneratedRegex("^\\s*_{8,}\\s*$")]
     private static partial Regex BlankRuleRegex();
 
-    private static string NormalizeText(string l)
+    private static string NormalizeText(string text)
     {
-        return Regex.Replace(l, StringTable.GetString29(), StringTable.GetString170()).Trim();
+        return Regex.Replace(text, StringTable.GetString29(), StringTable.GetString170()).Trim();
     }
 
     public static byte[] Upgrade(byte[] template)
