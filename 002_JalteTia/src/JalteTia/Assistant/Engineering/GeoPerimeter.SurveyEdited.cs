@@ -10,8 +10,8 @@ public static partial class GeoPerimeter
     /// how many survey points it touched. The window offers to fold it back into the import script.</summary>
     public static event Action<Transaction, EditorSession, int>? SurveyEdited
     {
-        add => redrawHandler += value;
-        remove => redrawHandler -= value;
+        add => surveyEdited += value;
+        remove => surveyEdited -= value;
     }
 
     /// <summary>Raises <see cref="SurveyEdited"/> from a commit that rewrote survey-point records.</summary>
@@ -19,6 +19,6 @@ public static partial class GeoPerimeter
     {
         int n = tr.TouchedEntities.OfType<Insert>().Count(i => i.GetAppData(PointSurvey.RecordName) is { } r
             && tr.Before(i)?.GetAppData(PointSurvey.RecordName) != r);
-        if (n > 0) redrawHandler?.Invoke(tr, s, n);
+        if (n > 0) surveyEdited?.Invoke(tr, s, n);
     }
 }

@@ -40,7 +40,7 @@ public static partial class GeoPerimeter
     public const double ReferenceTolerance = 0.5;
 
     private static int pendingRedraws;
-    private static Action<Transaction, EditorSession, int>? redrawHandler;
+    private static Action<Transaction, EditorSession, int>? surveyEdited;
 
     /// <summary>
     /// Valor usado quando a gleba não registra se as marcas estão ligadas.
