@@ -13,7 +13,7 @@ public static partial class ReurbPlans
 {
     private sealed partial class LotSheetBuilderState
     {
-        internal void Draw2(SKCanvas canvas)
+        internal void Draw(SKCanvas canvas)
         {
             // The frame is drawn in two passes, before and after the lot drawing, so the first
             // pass sits under the drawing and the second pass goes over anything that spills out.
@@ -47,7 +47,7 @@ public static partial class ReurbPlans
         public List<(SKRect,DrawBlock)> Entries;
         public string StampLabel;
         public LotSheetBuilderState Plan;
-        internal void Draw8(SKCanvas canvas)
+        internal void Draw(SKCanvas canvas)
         {
             ReurbPlans.DrawFrameLines(canvas,Plan.Sheet,true,true);
             foreach(var (rect,block) in Entries)block.Draw(canvas,rect);
@@ -72,7 +72,7 @@ public static partial class ReurbPlans
     {
         public ReurbContext Context;
         public ReurbLot Lot;
-        internal void Draw3(SKCanvas canvas,SKRect rect)
+        internal void Draw(SKCanvas canvas,SKRect rect)
         {
             ReurbPlans.DrawQuadraSheet(canvas,Context,Lot,rect);
         }
@@ -100,7 +100,7 @@ public static partial class ReurbPlans
             // length and radius, and straight courses show the distance.
             return new[]{Memorial.Vertices[course.From].Name,ReurbMemorial.Coord(Memorial.Vertices[course.From].Easting),ReurbMemorial.Coord(Memorial.Vertices[course.From].Northing),ReurbMemorial.Azimuth(course.Azimuth),course.IsArc?ReurbMemorial.Meters(course.Development)+StringTable.GetString16960()+ReurbMemorial.Meters(course.Radius)+StringTable.GetString922():ReurbMemorial.Meters(course.Distance)};
         }
-        internal void Draw4(SKCanvas canvas,SKRect rect)
+        internal void Draw(SKCanvas canvas,SKRect rect)
         {
             ReurbPlans.DrawTable(canvas,rect,Headers,ColumnWidths,Rows,7f,Mm(4.2f));
         }
@@ -177,7 +177,7 @@ public static partial class ReurbPlans
         public ReurbContext Context;
         public ReurbMemorialData Memorial;
         public ReurbSheetInfo SheetInfo;
-        internal void Draw9(SKCanvas canvas)
+        internal void Draw(SKCanvas canvas)
         {
             ReurbPlans.DrawGeneral(canvas,Context,Memorial,SheetInfo);
         }
@@ -186,7 +186,7 @@ public static partial class ReurbPlans
     {
         public ReurbContext Context;
         public ReurbSheetInfo SheetInfo;
-        internal void Draw5(SKCanvas canvas)
+        internal void Draw(SKCanvas canvas)
         {
             ReurbPlans.DrawRegistrations(canvas,Context,SheetInfo);
         }
@@ -277,7 +277,7 @@ public static partial class ReurbPlans
         public List<DrawItem> Items;
         public string Title;
         public SheetContext Page2;
-        internal void Draw6(SKCanvas canvas)
+        internal void Draw(SKCanvas canvas)
         {
             ReurbPlans.DrawSheetContent(canvas,Page2.Scene,Page2.Layout,Page2.SheetInfo,Page2.ShowLabels,Items,Title);
         }
@@ -440,7 +440,7 @@ public static partial class ReurbPlans
         public List<(SKRect,DrawBlock)> Pieces;
         public string Label;
         public PlanPageComposer Parent;
-        internal void Draw7(SKCanvas canvas)
+        internal void Draw(SKCanvas canvas)
         {
             ReurbPlans.DrawFrameLines(canvas,Parent.Sheet,true,true);
             foreach(var (rect,block) in Pieces)block.Draw(canvas,rect);

@@ -74,7 +74,7 @@ public static partial class ReurbPlans
             page.Pieces = columns[i];
             page.Label = FormatSheetRange(i + 2, page.Parent.StampIndex);
             sheets.Add((page.Parent.Sheet.Page,
-                new Action<SKCanvas>(page.Draw7)));
+                new Action<SKCanvas>(page.Draw)));
         }
         return sheets;
     }

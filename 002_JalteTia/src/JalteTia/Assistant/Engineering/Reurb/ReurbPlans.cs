@@ -263,13 +263,13 @@ namespace JalteTia.Assistant.Engineering.Reurb
 
             var sheets = new List<(SKSize Page, Action<SKCanvas> Draw)>
             {
-                (state.Sheet.Page, new Action<SKCanvas>(state.Draw2)),
+                (state.Sheet.Page, new Action<SKCanvas>(state.Draw)),
             };
             for (int i = 0; i < groups.Count; i++)
             {
                 var overlay = new PlanOverlayRenderer { Plan = state, Entries = groups[i] };
                 overlay.StampLabel = FormatSheetRange(i + 2, overlay.Plan.StampIndex);
-                sheets.Add((overlay.Plan.Sheet.Page, new Action<SKCanvas>(overlay.Draw8)));
+                sheets.Add((overlay.Plan.Sheet.Page, new Action<SKCanvas>(overlay.Draw)));
             }
             return sheets;
         }
@@ -277,7 +277,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
         static DrawBlock CreateLotSummaryBlock(ReurbContext ctx, ReurbLot lot, float height)
         {
             var drawer = new LotDrawer { Context = ctx, Lot = lot };
-            return CreateTextBlock(Strings.CFz(), height, drawer.Draw3);
+            return CreateTextBlock(Strings.CFz(), height, drawer.Draw);
         }
 
         static DrawBlock CreateCoursesTableBlock(ReurbMemorialData m, float width)
@@ -288,7 +288,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
             table.ColumnWidths = new[] { 0.15f, 0.22f, 0.22f, 0.2f, 0.21f };
             table.Rows = table.Memorial.Courses.Select(table.BuildRow).ToList();
             float height = TableHeight(table.Headers, table.ColumnWidths, table.Rows, width, Mm(4.2f), 7f);
-            return CreateTextBlock(Strings.bgK(), height, table.Draw4);
+            return CreateTextBlock(Strings.bgK(), height, table.Draw);
         }
 
         static DrawBlock CreateCoursesListBlock(ReurbMemorialData m, float width)
@@ -314,7 +314,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
                 }
                 notes?.Add(Strings.CfB());
             }
-            return [(GeneralPage, new Action<SKCanvas>(renderer.Draw9))];
+            return [(GeneralPage, new Action<SKCanvas>(renderer.Draw))];
         }
 
         public static IReadOnlyList<(SKSize Page, Action<SKCanvas> Draw)> RegistrationSheets(ReurbContext ctx,
@@ -338,7 +338,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
                 }
             }
             var page = RegistrationLayout(renderer.Context).Item1;
-            return [(page, new Action<SKCanvas>(renderer.Draw5))];
+            return [(page, new Action<SKCanvas>(renderer.Draw))];
         }
 
         static (PageLayout Layout, int Scale)? FindBestFitSheet(ReurbContext ctx, List<Vector3d> points, StampSpec stamp)
