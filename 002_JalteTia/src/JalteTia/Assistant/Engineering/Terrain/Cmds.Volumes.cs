@@ -20,15 +20,15 @@ public sealed partial class SurfaceVolumesCommand
     /// Builds the view definition from the dialog, then asks for any polyline and the insertion
     /// point; returns null on any cancel.
     /// </summary>
-    private static async Task<TerrainViewDefinition?> ShowDialogAsync(EditorSession e, List<string> f)
+    private static async Task<TerrainViewDefinition?> ShowDialogAsync(EditorSession e, List<string> surfaces)
     {
         var doc = e.Document;
         // The first surface's mean Z seeds the dialog's elevation; a missing model gives 0.
-        var meanZ = TerrainSurfaces.Model(doc, TerrainSurfaces.Find(doc, f[0])!.Insert).Model?.Statistics.MeanZ ?? 0;
+        var meanZ = TerrainSurfaces.Model(doc, TerrainSurfaces.Find(doc, surfaces[0])!.Insert).Model?.Statistics.MeanZ ?? 0;
 
         // A non-finite mean such as NaN from an empty surface is replaced by 0 so the form gets a
         // usable number.
-        var values = await e.Ui.ShowFormAsync(TerrainForms.Volumes(f, double.IsFinite(meanZ) ? meanZ : 0));
+        var values = await e.Ui.ShowFormAsync(TerrainForms.Volumes(surfaces, double.IsFinite(meanZ) ? meanZ : 0));
         if (values is null)
         {
             return null;
@@ -113,16 +113,16 @@ public sealed partial class SurfaceVolumesCommand
     }
 
     /// <summary>Prompts for a surface by name; Enter takes the default.</summary>
-    private static async Task<string?> PromptSurfaceAsync(EditorSession e, string f, string g)
+    private static async Task<string?> PromptSurfaceAsync(EditorSession e, string prompt, string defaultName)
     {
-        var picked = await e.GetStringAsync(f + StringTable.DefaultOpen() + g + StringTable.DefaultClose(), true);
+        var picked = await e.GetStringAsync(prompt + StringTable.DefaultOpen() + defaultName + StringTable.DefaultClose(), true);
         if (picked.IsCancel)
         {
             return null;
         }
 
         // Blank input takes the default; other input is trimmed before lookup.
-        var asked = string.IsNullOrWhiteSpace(picked.Text) ? g : picked.Text.Trim();
+        var asked = string.IsNullOrWhiteSpace(picked.Text) ? defaultName : picked.Text.Trim();
         var surface = TerrainSurfaces.Find(e.Document, asked);
         if (surface is null)
         {
