@@ -124,7 +124,7 @@ public static partial class DocxFill
             ;
         // 25.4 * 36000 is 914400 units per inch, so dividing by 72 first treats s and t as points:
         // 72 points become 914400 units, one inch.
-        var v = CreateInlineImage(ctx, ctx.Main, u, (long)(s / 72f * 25.4 * 36000), (long)(t / 72f * 25.4 * 36000),
+        var v = CreateInlineImage(ctx, ctx.Main, u, (long)(s / 72f * 25.4 * EmuPerMm), (long)(t / 72f * 25.4 * EmuPerMm),
                 Localization.StringTable.GetSketchImageName())
             ;
         // If a sentinel run exists, only the first one found is replaced and no title is added.

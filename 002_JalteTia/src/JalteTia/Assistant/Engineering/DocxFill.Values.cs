@@ -56,7 +56,7 @@ public static partial class DocxFill
         if (v.Image is { } png)
         {
             // 36000 EMU per mm gives a square image, so 40 mm becomes 1,440,000 EMU on each side.
-            var drawing = CreateInlineImage(c, c.Main, png, (long)(v.ImageMm * 36000), (long)(v.ImageMm * 36000),
+            var drawing = CreateInlineImage(c, c.Main, png, (long)(v.ImageMm * EmuPerMm), (long)(v.ImageMm * EmuPerMm),
                 StringTable.BDT());
             run.RemoveAllChildren<Wordprocessing.Text>();
             run.Append(drawing);
@@ -179,8 +179,8 @@ public static partial class DocxFill
             // pt available and a 900 pt height, the width scales by 660/900.
             if (imgHeight > availH - 40) { var s = imgWidth * (availH - 40) / imgHeight; imgHeight = availH - 40; imgWidth = s; }
             // Converts points to EMU, 12700 per point.
-            var drawing = CreateInlineImage(c, c.Main, png, (long)(imgWidth / 72f * 25.4 * 36000),
-                (long)(imgHeight / 72f * 25.4 * 36000), StringTable.Bff());
+            var drawing = CreateInlineImage(c, c.Main, png, (long)(imgWidth / 72f * 25.4 * EmuPerMm),
+                (long)(imgHeight / 72f * 25.4 * EmuPerMm), StringTable.Bff());
             InsertBookmarkedRuns(c, run, [new Wordprocessing.Run(drawing)], b.Id);
             return [];
         }
