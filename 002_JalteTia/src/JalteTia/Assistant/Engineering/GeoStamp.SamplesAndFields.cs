@@ -144,7 +144,7 @@ public static partial class GeoStamp
         return paths;
     }
 
-    internal static Vector3d ToVector3d(SkiaSharp.SKPoint p) => new((double)p.X, (double)p.Y, 0);
+    internal static Vector3d ToVector3d(SkiaSharp.SKPoint p) => new(p.X, p.Y, 0);
 
     /// <summary>
     /// Removes blocks whose names start with the ordinal, case-sensitive prefix "St", unless an
