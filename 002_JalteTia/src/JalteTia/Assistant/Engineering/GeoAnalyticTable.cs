@@ -189,7 +189,7 @@ public static class GeoAnalyticTable
     }
 
     // Larguras das colunas pelo texto mais largo; com grupos, o título do grupo alarga as colunas dele
-    private static TableLayout2 Measure(ITextMeasurer measurer, TextStyle text, Content content, GeoTableModel model)
+    private static TableLayout Measure(ITextMeasurer measurer, TextStyle text, Content content, GeoTableModel model)
     {
         var pad = model.TextHeight * 0.7;
         var widthFactor = GeoTextStyles.WidthOf(text);
@@ -216,7 +216,7 @@ public static class GeoAnalyticTable
                 if (gw > ws)
                     for (int i = from; i < to; i++) w[i] += (gw - ws) / (to - from); // distribui entre as colunas do título
             }
-        return new TableLayout2(w, model.TextHeight * 2, model.HeaderHeight * 2.2, headRows, pad);
+        return new TableLayout(w, model.TextHeight * 2, model.HeaderHeight * 2.2, headRows, pad);
     }
 
     // Fatias consecutivas de colunas com o mesmo grupo
@@ -270,7 +270,7 @@ public static class GeoAnalyticTable
         return new Look(block, dims.width, dims.Item2, dims.Item3);
     }
 
-    private static void Draw(BlockDrawer p, Content content, GeoTableModel model, TableLayout2 l, Part part, double dx)
+    private static void Draw(BlockDrawer p, Content content, GeoTableModel model, TableLayout l, Part part, double dx)
     {
         // Y runs downward from 0: the header spans 0 to y1, the body spans y1 to y2, and the title
         // is drawn above 0.
@@ -353,7 +353,7 @@ public static class GeoAnalyticTable
     }
 
     // Caixas em torno dos textos de uma linha, usadas como ilhas do tracejado
-    private static IEnumerable<(double, double, double, double)> Dashed(BlockDrawer drawer, Content content, TableLayout2 look, int row, double dx, double y, double height)
+    private static IEnumerable<(double, double, double, double)> Dashed(BlockDrawer drawer, Content content, TableLayout look, int row, double dx, double y, double height)
     {
         double x = dx;
         for (int i = 0; i < content.Columns.Count; i++)
@@ -839,7 +839,7 @@ public static class GeoAnalyticTable
 
     public sealed record Look(BlockDefinition Block, double Width, double Height, double Top);
 
-    private sealed record TableLayout2(double[] Widths, double RowH, double HeadRowH, int HeadRows, double Pad);
+    private sealed record TableLayout(double[] Widths, double RowH, double HeadRowH, int HeadRows, double Pad);
 
     public sealed record Dimensions(double Width, double Title, double Fixed, double Row, int Rows)
     {
