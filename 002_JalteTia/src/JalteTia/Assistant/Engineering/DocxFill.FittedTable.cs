@@ -11,7 +11,7 @@ namespace JalteTia.Assistant.Engineering;
 
 public static partial class DocxFill
 {
-    // The fitted table's font (as BuildTable2's tables), its size in half-points (FitTableSize, 8.5 pt)
+    // The fitted table's font (as BuildFittedTable's tables), its size in half-points (FitTableSize, 8.5 pt)
     // and the prefix of the anchor bookmarks.
     private const string Font = "Arial", Hp = "17", Mark = "anchor";
 

@@ -11,7 +11,7 @@ namespace JalteTia.Assistant.Engineering;
 
 public static partial class DocxFill
 {
-    private static Table BuildTable2(DocumentContext context, IReadOnlyList<IReadOnlyList<string>> rows, string? id, float width, float indent)
+    private static Table BuildFittedTable(DocumentContext context, IReadOnlyList<IReadOnlyList<string>> rows, string? id, float width, float indent)
     {
         float available = System.Math.Max(72f, width);
         // Enumerable.Max throws on an empty sequence, so rows must hold at least one row. The

@@ -196,7 +196,7 @@ public static partial class DocxFill
                 return [];
             if (!b.Fit)
                 return [BuildTable(c, rows, b.Id, availWidth - indentLeft - indentRight, indentLeft)];
-            return [BuildTable2(c, rows, b.Id, availWidth - indentLeft - indentRight, indentLeft)];
+            return [BuildFittedTable(c, rows, b.Id, availWidth - indentLeft - indentRight, indentLeft)];
         }
 
         return RenderSpans(c, run, proto, b);
