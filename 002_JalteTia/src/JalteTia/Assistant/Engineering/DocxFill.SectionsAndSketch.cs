@@ -10,55 +10,55 @@ public static partial class DocxFill
 {
     private static void ForceContinuousSection(SectionProperties section)
     {
-        var m = section.GetFirstChild<SectionType>();
+        var sectionType = section.GetFirstChild<SectionType>();
         // A section that is already continuous is left as it is.
-        if (m?.Val?.Value == SectionMarkValues.Continuous) return;
-        m?.Remove();
+        if (sectionType?.Val?.Value == SectionMarkValues.Continuous) return;
+        sectionType?.Remove();
         // SectionType goes before PageSize, or before PageMargin if there is no PageSize, to keep
         // the schema's element order. It is appended only when neither exists.
-        var n = (OpenXmlElement?)section.GetFirstChild<PageSize>() ?? section.GetFirstChild<PageMargin>();
-        var o = new SectionType { Val = SectionMarkValues.Continuous };
-        if (n is null) section.Append(o);
-        else n.InsertBeforeSelf(o);
+        var next = (OpenXmlElement?)section.GetFirstChild<PageSize>() ?? section.GetFirstChild<PageMargin>();
+        var continuous = new SectionType { Val = SectionMarkValues.Continuous };
+        if (next is null) section.Append(continuous);
+        else next.InsertBeforeSelf(continuous);
     }
 
     private static void ApplySectionBreak(Body body)
     {
-        var m = new
+        var last = new
         {
             TargetSectionProperties = body.Elements<SectionProperties>().LastOrDefault()
         };
-        var n = body.Elements<Paragraph>().LastOrDefault(p => p.ParagraphProperties?.GetFirstChild<SectionProperties>() != null);
-        if (m.TargetSectionProperties is null
-            || n?.ParagraphProperties?.GetFirstChild<SectionProperties>() is not { } o) return;
+        var breakParagraph = body.Elements<Paragraph>().LastOrDefault(p => p.ParagraphProperties?.GetFirstChild<SectionProperties>() != null);
+        if (last.TargetSectionProperties is null
+            || breakParagraph?.ParagraphProperties?.GetFirstChild<SectionProperties>() is not { } breakSection) return;
 
-        var p = m.TargetSectionProperties.GetFirstChild<PageSize>();
-        var q = o.GetFirstChild<PageSize>();
+        var lastSize = last.TargetSectionProperties.GetFirstChild<PageSize>();
+        var breakSize = breakSection.GetFirstChild<PageSize>();
         // Sections are joined only when width, height and orientation all match. A continuous
         // break between different page setups would change the page layout.
-        if (p?.Width?.Value != q?.Width?.Value
-            || p?.Height?.Value != q?.Height?.Value
-            || p?.Orient?.Value != q?.Orient?.Value)
+        if (lastSize?.Width?.Value != breakSize?.Width?.Value
+            || lastSize?.Height?.Value != breakSize?.Height?.Value
+            || lastSize?.Orient?.Value != breakSize?.Orient?.Value)
             return;
         // These are the body elements between the last paragraph-level section break and the
         // body's final SectionProperties.
-        var r = n.ElementsAfter().TakeWhile(c => c != m.TargetSectionProperties).ToList();
+        var tail = breakParagraph.ElementsAfter().TakeWhile(c => c != last.TargetSectionProperties).ToList();
         // Nothing is joined unless that tail holds a placeholder paragraph.
-        if (!r
+        if (!tail
             .SelectMany(e => e is Paragraph q ? Enumerable.Repeat(q, 1) : e.Descendants<Paragraph>()).Any(DelegateCache.Instance.ParagraphIsPlaceholder))
         {
             return;
         }
 
-        ForceContinuousSection(m.TargetSectionProperties);
-        var s = r
+        ForceContinuousSection(last.TargetSectionProperties);
+        var paragraphs = tail
             .SelectMany(e => e is Paragraph q ? Enumerable.Repeat(q, 1) : e.Descendants<Paragraph>()).ToList();
         // KeepNext goes on every paragraph but the last. This chains the block together without
         // tying it to whatever follows.
-        foreach (var t in s.SkipLast(1))
+        foreach (var paragraph in paragraphs.SkipLast(1))
         {
-            t.ParagraphProperties ??= new ParagraphProperties();
-            t.ParagraphProperties.KeepNext ??= new();
+            paragraph.ParagraphProperties ??= new ParagraphProperties();
+            paragraph.ParagraphProperties.KeepNext ??= new();
         }
     }
 
@@ -66,32 +66,32 @@ public static partial class DocxFill
     {
         // Section properties apply to the content before them. The first one found at or after the
         // body-level ancestor therefore governs element.
-        var h = element.Ancestors().FirstOrDefault(a => a.Parent is Body) ?? element;
-        var g = h.Parent is Body
-            ? new[] { h }.Concat(h.ElementsAfter()).Select(e => e as SectionProperties ?? e.Descendants<SectionProperties>().FirstOrDefault()).FirstOrDefault(y => y is not null)
+        var topLevel = element.Ancestors().FirstOrDefault(a => a.Parent is Body) ?? element;
+        var governing = topLevel.Parent is Body
+            ? new[] { topLevel }.Concat(topLevel.ElementsAfter()).Select(e => e as SectionProperties ?? e.Descendants<SectionProperties>().FirstOrDefault()).FirstOrDefault(y => y is not null)
             : null;
-        return GetUsableArea(body, g);
+        return GetUsableArea(body, governing);
     }
 
     private static (float W, float H) GetUsableArea(Body body, SectionProperties? section = null)
     {
-        var q = section ?? body.Elements<SectionProperties>().LastOrDefault()
+        var properties = section ?? body.Elements<SectionProperties>().LastOrDefault()
             ?? body.Descendants<SectionProperties>().LastOrDefault();
-        var p = q?.GetFirstChild<PageSize>();
-        var m = q?.GetFirstChild<PageMargin>();
-        var w = MmToSealUnits((double?)p?.Width?.Value ?? 11906);
-        var l = w - MmToSealUnits((double?)m?.Left?.Value ?? 1134) - MmToSealUnits((double?)m?.Right?.Value ?? 1134);
-        var h = MmToSealUnits((double?)p?.Height?.Value ?? 16838);
+        var pageSize = properties?.GetFirstChild<PageSize>();
+        var margin = properties?.GetFirstChild<PageMargin>();
+        var width = MmToSealUnits((double?)pageSize?.Width?.Value ?? 11906);
+        var usableWidth = width - MmToSealUnits((double?)margin?.Left?.Value ?? 1134) - MmToSealUnits((double?)margin?.Right?.Value ?? 1134);
+        var height = MmToSealUnits((double?)pageSize?.Height?.Value ?? 16838);
         // Top and bottom margins are treated as no smaller than FitTableWideSize and
         // FitTableNarrowSize.
-        var u = h - Math.Max(FitTableWideSize, MmToSealUnits((double?)m?.Top?.Value ?? 1134))
-            - Math.Max(FitTableNarrowSize, MmToSealUnits((double?)m?.Bottom?.Value ?? 1134));
-        return (l, u);
+        var usableHeight = height - Math.Max(FitTableWideSize, MmToSealUnits((double?)margin?.Top?.Value ?? 1134))
+            - Math.Max(FitTableNarrowSize, MmToSealUnits((double?)margin?.Bottom?.Value ?? 1134));
+        return (usableWidth, usableHeight);
     }
 
     private static void InsertSketch(DocumentContext ctx, Body body, DocxSketch sketch)
     {
-        var o = new SketchContext
+        var context = new SketchContext
         {
             Sketch = sketch
         };
@@ -99,126 +99,125 @@ public static partial class DocxFill
         var runs = paragraphs.SelectMany(DelegateCache.Instance.RunsOfParagraph)
             ;
         var sentinelRuns = runs.Where(DelegateCache.Instance.RunTextEqualsSentinel);
-        var p = sentinelRuns.FirstOrDefault()
+        var sentinel = sentinelRuns.FirstOrDefault()
             ;
         var area = GetUsableArea(body);
-        var q = area.W;
-        var r = area.H;
-        var s = q;
+        var usableWidth = area.W;
+        var usableHeight = area.H;
+        var width = usableWidth;
         // An inline sketch is the width times the ratio, capped at the height minus 60. For
         // example, 450 wide at a 0.6 ratio gives 270. A full-page sketch gets the height minus 48,
         // but never less than 120.
-        var t = o.Sketch.Inline
-            ? Math.Min(r - 60f, q * (o.Sketch.HeightRatio > 0 ? (float)o.Sketch.HeightRatio : DefaultHeightRatio))
-            : Math.Max(120f, r - 48f);
-        if (o.Sketch.Aspect > 0)
+        var height = context.Sketch.Inline
+            ? Math.Min(usableHeight - 60f, usableWidth * (context.Sketch.HeightRatio > 0 ? (float)context.Sketch.HeightRatio : DefaultHeightRatio))
+            : Math.Max(120f, usableHeight - 48f);
+        if (context.Sketch.Aspect > 0)
         {
-            var aspect = (float)o.Sketch.Aspect;
+            var aspect = (float)context.Sketch.Aspect;
             // Shrinks one side to keep the aspect ratio. For example, 450 by 600 at an aspect of
             // 1.5 gives 450 / 600 = 0.75, so the height becomes 450 / 1.5 = 300.
-            if (s / t > aspect) s = t * aspect;
-            else t = s / aspect;
+            if (width / height > aspect) width = height * aspect;
+            else height = width / aspect;
         }
 
-        var u = SketchPng(o.Sketch, s, t)
+        var png = SketchPng(context.Sketch, width, height)
             ;
-        // 25.4 * 36000 is 914400 units per inch, so dividing by 72 first treats s and t as points:
+        // 25.4 * 36000 is 914400 units per inch, so dividing by 72 first treats width and height as points:
         // 72 points become 914400 units, one inch.
-        var v = CreateInlineImage(ctx, ctx.Main, u, (long)(s / 72f * 25.4 * EmuPerMm), (long)(t / 72f * 25.4 * EmuPerMm),
+        var drawing = CreateInlineImage(ctx, ctx.Main, png, (long)(width / 72f * 25.4 * EmuPerMm), (long)(height / 72f * 25.4 * EmuPerMm),
                 Localization.StringTable.GetSketchImageName())
             ;
         // If a sentinel run exists, only the first one found is replaced and no title is added.
-        if (p is not null)
+        if (sentinel is not null)
         {
             // Only the Text children are removed, so the run keeps its formatting.
-            p.RemoveAllChildren<Text>();
-            p.Append(v);
+            sentinel.RemoveAllChildren<Text>();
+            sentinel.Append(drawing);
             return;
         }
 
-        var w = body.Elements<SectionProperties>().LastOrDefault();
-        var x = FindParagraphs(body).FirstOrDefault(o.MatchesTitle);
-        Paragraph y;
-        if (x is not null)
+        var finalSection = body.Elements<SectionProperties>().LastOrDefault();
+        var titleSource = FindParagraphs(body).FirstOrDefault(context.MatchesTitle);
+        Paragraph title;
+        if (titleSource is not null)
         {
-            y = (Paragraph)x.CloneNode(true);
+            title = (Paragraph)titleSource.CloneNode(true);
             // The clone would otherwise duplicate bookmarks and carry a section break along with
             // it.
-            StripBookmarksAndSections(y);
-            var textRuns = y.Elements<Run>().Where(r => r.Elements<Text>().Any())
+            StripBookmarksAndSections(title);
+            var textRuns = title.Elements<Run>().Where(r => r.Elements<Text>().Any())
                 .ToList();
             var titleProperties = textRuns.FirstOrDefault()
                 ?.RunProperties;
             // The first text run's formatting is kept before all runs are removed.
-            foreach (var run in y.Elements<Run>().ToList()) run.Remove();
-            y.Append(MakeRuns(titleProperties, o.Sketch.Title));
+            foreach (var run in title.Elements<Run>().ToList()) run.Remove();
+            title.Append(MakeRuns(titleProperties, context.Sketch.Title));
         }
         else
         {
-            y = new Paragraph(
+            title = new Paragraph(
                 new ParagraphProperties(new Justification
                 { Val = JustificationValues.Center }));
-            y.Append(MakeRuns(new RunProperties(new RunFonts
+            title.Append(MakeRuns(new RunProperties(new RunFonts
                     { Ascii = Localization.StringTable.GetTitleFontName(), HighAnsi = Localization.StringTable.GetTitleFontName(), ComplexScript = Localization.StringTable.GetTitleFontName()
                     },
                     new Bold(), new FontSize{Val=Localization.StringTable.GetTitleFontSize()}),
-                o.Sketch.Title));
+                context.Sketch.Title));
         }
-        if (y.ParagraphProperties is null) y.ParagraphProperties = new ParagraphProperties();
-        if (o.Sketch.Inline)
+        if (title.ParagraphProperties is null) title.ParagraphProperties = new ParagraphProperties();
+        if (context.Sketch.Inline)
         {
             // KeepNext holds the title on the same page as the image below it.
-            y.ParagraphProperties.KeepNext = new KeepNext();
-            y.ParagraphProperties.PageBreakBefore = null;
-            y.ParagraphProperties.SpacingBetweenLines ??= new SpacingBetweenLines();
-            y.ParagraphProperties.SpacingBetweenLines.Before = Localization.StringTable.GetTitleSpacingBefore();
+            title.ParagraphProperties.KeepNext = new KeepNext();
+            title.ParagraphProperties.PageBreakBefore = null;
+            title.ParagraphProperties.SpacingBetweenLines ??= new SpacingBetweenLines();
+            title.ParagraphProperties.SpacingBetweenLines.Before = Localization.StringTable.GetTitleSpacingBefore();
         }
         else
-            y.ParagraphProperties.PageBreakBefore = new PageBreakBefore();
-        var z2 = new Paragraph(
+            title.ParagraphProperties.PageBreakBefore = new PageBreakBefore();
+        var image = new Paragraph(
             new ParagraphProperties(
                 new SpacingBetweenLines { Before = Localization.StringTable.GetSketchSpacing(), After = Localization.StringTable.GetSketchSpacing() },
                 new Justification
                 { Val = JustificationValues.Center }),
-            new Run(v));
-        if (o.Sketch.Inline && FindSketchAnchor(body, o.Sketch) is { } anchor)
+            new Run(drawing));
+        if (context.Sketch.Inline && FindSketchAnchor(body, context.Sketch) is { } anchor)
         {
             // Both inserts go directly after the anchor, so the image is inserted first. The
             // result is anchor, then title, then image.
-            anchor.InsertAfterSelf(z2);
-            anchor.InsertAfterSelf(y);
+            anchor.InsertAfterSelf(image);
+            anchor.InsertAfterSelf(title);
         }
         else
         {
             // Without an anchor, the title and image are placed before the final section
             // properties, or appended if there are none.
-            var j = w;
-            InsertBeforeOrAppend(body, j, y);
-            InsertBeforeOrAppend(body, j, z2);
+            InsertBeforeOrAppend(body, finalSection, title);
+            InsertBeforeOrAppend(body, finalSection, image);
         }
     }
 
     private static OpenXmlElement? FindSketchAnchor(Body body, DocxSketch sketch)
     {
-        var n = new AnchorTableMatcher
+        var matcher = new AnchorTableMatcher
         {
             Sketch = sketch
         };
-        if (n.Sketch.AfterText is { Length: > 0 } o)
+        if (matcher.Sketch.AfterText is { Length: > 0 } afterText)
         {
-            var k = new
+            var expected = new
             {
-                ExpectedText = NormalizeText(o)
+                ExpectedText = NormalizeText(afterText)
             };
             // The last matching paragraph wins. The match ignores case, and both sides are
             // normalized first. If no paragraph matches, the last table with the anchor text is
             // used.
             if (body.Elements<Paragraph>().LastOrDefault(
-                    p => NormalizeText(p.InnerText).Contains(k.ExpectedText, StringComparison.OrdinalIgnoreCase))
+                    p => NormalizeText(p.InnerText).Contains(expected.ExpectedText, StringComparison.OrdinalIgnoreCase))
                 is { } p) return p;
         }
 
-        return body.Elements<Table>().LastOrDefault(n.ContainsAnchorText);
+        return body.Elements<Table>().LastOrDefault(matcher.ContainsAnchorText);
     }
 
     private static void InsertBeforeOrAppend(Body body, OpenXmlElement? before, OpenXmlElement element)
@@ -231,17 +230,17 @@ public static partial class DocxFill
     {
         // 150/36 pixels per unit means 72 units become 300 pixels. The canvas is scaled by the
         // same factor so Draw works in the caller's w and h.
-        const float s = 150 / 36f;
+        const float scale = 150 / 36f;
         // Ceiling keeps the bitmap from cutting off the last partial pixel row or column.
-        using var l = new SKBitmap((int)Math.Ceiling(w * s), (int)Math.Ceiling(h * s));
-        using (var m = new SKCanvas(l))
+        using var bitmap = new SKBitmap((int)Math.Ceiling(w * scale), (int)Math.Ceiling(h * scale));
+        using (var canvas = new SKCanvas(bitmap))
         {
-            m.Clear(SKColors.White);
-            m.Scale(s);
-            sketch.Draw(m, new SKRect(0, 0, w, h));
+            canvas.Clear(SKColors.White);
+            canvas.Scale(scale);
+            sketch.Draw(canvas, new SKRect(0, 0, w, h));
         }
 
-        using var n = l.Encode(SKEncodedImageFormat.Png, 100);
-        return n.ToArray();
+        using var encoded = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        return encoded.ToArray();
     }
 }
