@@ -305,7 +305,7 @@ public static partial class GeoStamp
         }
         return BuildBox(null);
 
-        // The decompiler's closures of this method, written out as local functions.
+        // The method's helpers: captions, pads, text measures and the finished box.
         static string GridCaption(string s) => s.ToUpperInvariant();
         // Boxes touching the outer frame keep the whole pad on that side; between two boxes each
         // keeps half, so the gap between neighbours is one pad.
