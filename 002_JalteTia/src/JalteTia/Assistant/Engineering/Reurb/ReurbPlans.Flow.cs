@@ -40,7 +40,7 @@ public static partial class ReurbPlans
         public UrbanScene Scene = null!;
         public LotOutline Outline = null!;
         public List<int> EdgeIndexes = [];
-        public PlanTransform Frame2 = null!;
+        public PlanTransform Frame = null!;
         public List<SKRect> ExcludedAreas = [];
         public bool ShowDimensions;
 
@@ -62,7 +62,7 @@ public static partial class ReurbPlans
                         : ReurbMemorial.Meters(course.Distance) + Localization.StringTable.kA();
                 }
                 else measure = ReurbMemorial.Meters(Outline.Edge(id).Length * Scene.MetersPerUnit) + Localization.StringTable.kA();
-                DrawEdgeLabel(Canvas, Outline.Edge(id), Outline, Frame2, measure, ExcludedAreas);
+                DrawEdgeLabel(Canvas, Outline.Edge(id), Outline, Frame, measure, ExcludedAreas);
             }
         }
     }

@@ -426,7 +426,7 @@ public static partial class ReurbPlans
     /// <summary>The lot page scaled down to fit one sheet of another size.</summary>
     private sealed class OneSheetPlan
     {
-        public LotPagePainter LotPage2 = null!;
+        public LotPagePainter Painter = null!;
         public SKSize PageSize;
 
         internal void DrawScaled(SKCanvas canvas)
@@ -436,7 +436,7 @@ public static partial class ReurbPlans
             // Centred on the sheet.
             canvas.Translate((PageSize.Width - LotPage.Width * k) / 2, (PageSize.Height - LotPage.Height * k) / 2);
             canvas.Scale(k);
-            LotPage2.DrawLotPage(canvas);
+            Painter.DrawLotPage(canvas);
             canvas.Restore();
         }
     }

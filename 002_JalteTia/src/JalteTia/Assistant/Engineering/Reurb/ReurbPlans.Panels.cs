@@ -24,12 +24,12 @@ public static partial class ReurbPlans
         Band(canvas, new SKRect(area.Left + Mm(1), area.Top + Mm(1), area.Right - Mm(1), area.Top + Mm(6)), title, 7f, StringTable.CGr() + ScaleText(scale));
         var plot = new SKRect(area.Left + Mm(1), area.Top + Mm(7), area.Right - Mm(1), area.Bottom - Mm(1));
         // Centres the plot on the midpoint of the tile region, given as (minX, minY, maxX, maxY).
-        dims.Frame2 = new PlanTransform(plot, (region.Item1 + region.Item3) / 2, (region.Item2 + region.Item4) / 2, scale, dims.Scene.MetersPerUnit);
-        PlanTrace.AddWindow(plot, dims.Frame2.CenterX, dims.Frame2.CenterY, dims.Frame2.Zoom, StringTable.CGt());
+        dims.Frame = new PlanTransform(plot, (region.Item1 + region.Item3) / 2, (region.Item2 + region.Item4) / 2, scale, dims.Scene.MetersPerUnit);
+        PlanTrace.AddWindow(plot, dims.Frame.CenterX, dims.Frame.CenterY, dims.Frame.Zoom, StringTable.CGt());
         // Clipping keeps hatch, dimensions and labels from spilling past the plot frame onto the
         // title band. The Restore at the end must match this Save.
         canvas.Save(); canvas.ClipRect(plot);
-        using (var outline = BuildLotPath(dims.Outline, dims.Frame2)) { Hatch(canvas, outline, PropertyFill, PropertyHatch, Mm(1.6f), 45f, Thin); StrokePath(canvas, outline, SKColors.Black, Bold, false); }
+        using (var outline = BuildLotPath(dims.Outline, dims.Frame)) { Hatch(canvas, outline, PropertyFill, PropertyHatch, Mm(1.6f), 45f, Thin); StrokePath(canvas, outline, SKColors.Black, Bold, false); }
         dims.ExcludedAreas = new List<SKRect>();
         // Gathers the end vertices of the edges in this tile, once each, so markers and labels are
         // drawn only for vertices this sheet dimensions.
@@ -41,10 +41,10 @@ public static partial class ReurbPlans
         using (var dot = new SKPaint { IsAntialias = true, Color = SKColors.Black, Style = SKPaintStyle.Fill })
         using (var small = CreateTextPaint(7f, true, false, null))
         {
-            foreach (var id in reqIndex) canvas.DrawCircle(dims.Frame2.A(dims.Outline.Vertices[id]), 1.3f, dot);
+            foreach (var id in reqIndex) canvas.DrawCircle(dims.Frame.A(dims.Outline.Vertices[id]), 1.3f, dot);
             // Vertices past the memorial list have no stored name, so they get a generated 1-based
             // label such as prefix + 3 for index 2.
-            foreach (var id in reqIndex) DrawVertexLabel(canvas, dims.Outline, id, id < dims.Scene.Memorial.Vertices.Count ? dims.Scene.Memorial.Vertices[id].Name : StringTable.aqQ() + (id + 1), dims.Frame2, dims.ExcludedAreas, small);
+            foreach (var id in reqIndex) DrawVertexLabel(canvas, dims.Outline, id, id < dims.Scene.Memorial.Vertices.Count ? dims.Scene.Memorial.Vertices[id].Name : StringTable.aqQ() + (id + 1), dims.Frame, dims.ExcludedAreas, small);
         }
         if (!dims.ShowDimensions) dims.DrawEdges();
         canvas.Restore();

@@ -211,7 +211,7 @@ public static partial class ReurbPlans
         public int Offset;
         internal string LabelFor(string key)
         {
-            KeyGroupMatcher matcher=new(){Owner=this,Key8=key};
+            KeyGroupMatcher matcher=new(){Owner=this,Key=key};
             // Gives the group indexes that contain the key as page numbers shifted by Offset. They
             // come in ascending order, so the first and last entries are the lowest and highest
             // pages.
@@ -235,7 +235,7 @@ public static partial class ReurbPlans
     }
     private sealed class KeyGroupMatcher
     {
-        public string Key8;
+        public string Key;
         public LayoutState Owner;
         public Func<DrawItem,bool> KeyMatcher;
         internal bool GroupHasKey(int index)
@@ -245,7 +245,7 @@ public static partial class ReurbPlans
         }
         internal bool MatchesKey(DrawItem item)
         {
-            return item.Key==Key8;
+            return item.Key==Key;
         }
     }
     private sealed class ScaleProbe

@@ -179,7 +179,7 @@ namespace JalteTia.Assistant.Engineering.Reurb
                 return StampSheetInfo(BuildLotSheetSet(painter.Context, painter.Lot, painter.Memorial, painter.SheetInfo, notes), painter.SheetInfo);
             if (planFormat == Strings.BOu() || planFormat == Strings.ahY())
             {
-                var plan = new OneSheetPlan { LotPage2 = painter, PageSize = PageOf(planFormat) };
+                var plan = new OneSheetPlan { Painter = painter, PageSize = PageOf(planFormat) };
                 return [(plan.PageSize, new Action<SKCanvas>(plan.DrawScaled))];
             }
 
