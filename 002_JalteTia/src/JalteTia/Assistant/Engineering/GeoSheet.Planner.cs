@@ -77,9 +77,9 @@ public static partial class GeoSheet
     {
         public TableSpec Spec = null!;
         public int Index;
-        public List<GeoAnalyticTable.Part> Parts3 = [];
+        public List<GeoAnalyticTable.Part> Parts = [];
 
         public PartPlacement CreatePartLayout(GeoAnalyticTable.Part part) =>
-            new(Spec, part, Parts3.Count, part.Count, Spec.Size.Width, Spec.Size.Height(part.Count), Spec.Size.Title);
+            new(Spec, part, Parts.Count, part.Count, Spec.Size.Width, Spec.Size.Height(part.Count), Spec.Size.Title);
     }
 }

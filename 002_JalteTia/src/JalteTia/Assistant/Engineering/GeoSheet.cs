@@ -408,8 +408,8 @@ public static partial class GeoSheet
             int limit = factory.Spec.MaxRows > 0 ? factory.Spec.MaxRows : int.MaxValue;
             // Keeps the rows per part at least 1 and no more than the table's own limit.
             factory.Index = Math.Max(1, Math.Min(limit, maxRows));
-            factory.Parts3 = GeoAnalyticTable.Parts(factory.Spec.Size.Rows, factory.Index);
-            parts.AddRange(factory.Parts3.Select(factory.CreatePartLayout));
+            factory.Parts = GeoAnalyticTable.Parts(factory.Spec.Size.Rows, factory.Index);
+            parts.AddRange(factory.Parts.Select(factory.CreatePartLayout));
         }
         return parts;
     }
