@@ -72,11 +72,11 @@ public static partial class GeoSheet
         }
     }
 
-    /// <summary>Cuts one table into parts of at most <see cref="Index"/> rows.</summary>
+    /// <summary>Cuts one table into parts of at most <see cref="RowsPerPart"/> rows.</summary>
     private sealed class PartLayoutFactory
     {
         public TableSpec Spec = null!;
-        public int Index;
+        public int RowsPerPart;
         public List<GeoAnalyticTable.Part> Parts = [];
 
         public PartPlacement CreatePartLayout(GeoAnalyticTable.Part part) =>

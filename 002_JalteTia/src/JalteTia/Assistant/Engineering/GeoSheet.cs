@@ -407,8 +407,8 @@ public static partial class GeoSheet
             // A MaxRows of zero or less means the table has no row limit of its own.
             int limit = factory.Spec.MaxRows > 0 ? factory.Spec.MaxRows : int.MaxValue;
             // Keeps the rows per part at least 1 and no more than the table's own limit.
-            factory.Index = Math.Max(1, Math.Min(limit, maxRows));
-            factory.Parts = GeoAnalyticTable.Parts(factory.Spec.Size.Rows, factory.Index);
+            factory.RowsPerPart = Math.Max(1, Math.Min(limit, maxRows));
+            factory.Parts = GeoAnalyticTable.Parts(factory.Spec.Size.Rows, factory.RowsPerPart);
             parts.AddRange(factory.Parts.Select(factory.CreatePartLayout));
         }
         return parts;
