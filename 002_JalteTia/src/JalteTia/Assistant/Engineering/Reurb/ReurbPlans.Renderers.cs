@@ -56,15 +56,15 @@ public static partial class ReurbPlans
     }
     private sealed class HeaderBandRenderer
     {
-        public ReurbSheetInfo Info2;
-        public float Width5;
-        public float Height5;
-        public StampSpec Stamp2;
+        public ReurbSheetInfo Info;
+        public float Width;
+        public float Height;
+        public StampSpec Stamp;
         internal void Render(SKCanvas canvas)
         {
-            using (PlanStyle.Use(Info2.Style)) {
-                ReurbPlans.Band(canvas,new SKRect(Mm(3),Mm(2),Width5-Mm(3),Mm(7)),StringTable.GetString4225(),7f,null);
-                ReurbPlans.HouseStamp(canvas,new SKRect(0f,Mm(8),Width5,Height5),Info2,Stamp2,1f);
+            using (PlanStyle.Use(Info.Style)) {
+                ReurbPlans.Band(canvas,new SKRect(Mm(3),Mm(2),Width-Mm(3),Mm(7)),StringTable.GetString4225(),7f,null);
+                ReurbPlans.HouseStamp(canvas,new SKRect(0f,Mm(8),Width,Height),Info,Stamp,1f);
             }
         }
     }
@@ -80,12 +80,12 @@ public static partial class ReurbPlans
     private sealed class LineCounter
     {
         public SKPaint Paint;
-        public float Width6;
+        public float Width;
         internal int CountLines(string text)
         {
             // Takes 2 mm off the width before wrapping, to match the padding used when the text is
             // drawn.
-            return ReurbPlans.WrapText(text,Paint,Width6-Mm(2)).Count;
+            return ReurbPlans.WrapText(text,Paint,Width-Mm(2)).Count;
         }
     }
     private sealed class CoursesTableState
@@ -250,10 +250,10 @@ public static partial class ReurbPlans
     }
     private sealed class ScaleProbe
     {
-        public double MetersPerUnit2;
+        public double MetersPerUnit;
         internal double MeasureArea(UrbanPartShape part)
         {
-            return LotGeometry.MinimumRectangle(part.Outline.Densify(0.01)).Item3*MetersPerUnit2;
+            return LotGeometry.MinimumRectangle(part.Outline.Densify(0.01)).Item3*MetersPerUnit;
         }
     }
     private sealed class SheetContext
@@ -276,10 +276,10 @@ public static partial class ReurbPlans
     {
         public List<DrawItem> Items;
         public string Title;
-        public SheetContext Page2;
+        public SheetContext Page;
         internal void Draw(SKCanvas canvas)
         {
-            ReurbPlans.DrawSheetContent(canvas,Page2.Scene,Page2.Layout,Page2.SheetInfo,Page2.ShowLabels,Items,Title);
+            ReurbPlans.DrawSheetContent(canvas,Page.Scene,Page.Layout,Page.SheetInfo,Page.ShowLabels,Items,Title);
         }
     }
     private sealed class FlowLayout
@@ -590,7 +590,7 @@ public static partial class ReurbPlans
         public int Limit;
         public SKSize Available;
         public SKSize Minimum;
-        public double Scale3;
+        public double Meters;
         internal double PaperMetersAt(int scale)
         {
             // Converts ground meters per drawing unit into PostScript points on paper at scale
@@ -621,19 +621,19 @@ public static partial class ReurbPlans
             return FitsSize(scale,Minimum.Width,Minimum.Height);
         }
         /// <summary>
-        /// True when Scale3 meters on the ground span at least 10 mm of paper at this scale.
-        /// Example: Scale3 = 5 at 1:500 gives 10 mm and passes.
+        /// True when Meters on the ground span at least 10 mm of paper at this scale.
+        /// Example: Meters = 5 at 1:500 gives 10 mm and passes.
         /// </summary>
         internal bool ScaleAtLeastTen(int scale)
         {
-            return Scale3*1000d/scale>=10d;
+            return Meters*1000d/scale>=10d;
         }
         /// <summary>
         /// Same test with a 7.5 mm floor, used as a looser fallback than the 10 mm check.
         /// </summary>
         internal bool ScaleAtLeastSevenHalf(int scale)
         {
-            return Scale3*1000d/scale>=7.5;
+            return Meters*1000d/scale>=7.5;
         }
     }
 }
