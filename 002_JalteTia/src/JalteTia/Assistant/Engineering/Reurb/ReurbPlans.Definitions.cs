@@ -115,7 +115,7 @@ public static partial class ReurbPlans
         private readonly double metersPerUnit = 1d;
 
         public PlanTransform(SKRect bounds, double centerX, double centerY, int scale, double metersPerUnit)
-            : this(bounds, centerX, centerY, metersPerUnit * 1000d / scale * 2.8346457481384277)
+            : this(bounds, centerX, centerY, metersPerUnit * 1000d / scale * PointsPerMm)
         {
             this.metersPerUnit = metersPerUnit;
         }

@@ -290,7 +290,7 @@ public static partial class ReurbPlans
         List<Vector3d> extended = new(points);
         // Paper points per drawing unit: metres to millimetres at 1:scale, times 72/25.4 points
         // per mm.
-        double pointsPerUnit = scene.MetersPerUnit * 1000.0 / scale * 2.8346457481384277;
+        double pointsPerUnit = scene.MetersPerUnit * 1000.0 / scale * PointsPerMm;
         foreach (Frontage frontage in frontages)
         {
             LotEdge edge = scene.Outline.Edge(frontage.Side);

@@ -596,7 +596,7 @@ public static partial class ReurbPlans
             // Converts ground meters per drawing unit into PostScript points on paper at scale
             // 1:scale; millimeters to points is 72/25.4 = 2.8346. Example: 1 m per unit at 1:500
             // gives 2 mm, so about 5.67 points per unit.
-            return Scene.MetersPerUnit*1000d/scale*2.8346457481384277;
+            return Scene.MetersPerUnit*1000d/scale*PointsPerMm;
         }
         internal bool FitsSize(int scale,float width,float height)
         {
