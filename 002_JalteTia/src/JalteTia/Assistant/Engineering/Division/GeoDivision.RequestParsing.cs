@@ -165,21 +165,21 @@ public static partial class GeoDivision
     }
     private static List<ParcelSpec> BuildParcels(Document d, GeoState state, JsonObject parameters, List<string> names)
     {
-        List<ParcelSpec> list = [];
-        List<Vector3d> fixedPoints = parameters["fixedPoints"] is JsonArray jsonArray ? ReadPoints(d, jsonArray) : [];
-        if (parameters["parcels"] is JsonArray { Count: > 0 } jsonArray2)
+        List<ParcelSpec> parcels = [];
+        List<Vector3d> fixedPoints = parameters["fixedPoints"] is JsonArray pointArray ? ReadPoints(d, pointArray) : [];
+        if (parameters["parcels"] is JsonArray { Count: > 0 } parcelArray)
         {
-            foreach (var (jsonNode, num) in Enumerable.Select(jsonArray2, (n, i) => (n, i)))
+            foreach (var (jsonNode, index) in Enumerable.Select(parcelArray, (n, i) => (n, i)))
             {
-                JsonObject jsonObject = jsonNode as JsonObject ?? throw new InvalidOperationException($"parcels[{num}] deve ser objeto");
+                JsonObject jsonObject = jsonNode as JsonObject ?? throw new InvalidOperationException($"parcels[{index}] deve ser objeto");
                 // An unnamed parcel past the end of the default list reuses the last default name
                 // instead of failing on the index.
-                string item = jsonObject[StringTable.GetString246()]?.GetValue<string>() is string { Length: > 0 } text ? text.Trim() : names[Math.Min(num, names.Count - 1)];
-                ParcelSpec item2 = new ParcelSpec(item, ReadAreaHectares(jsonObject[StringTable.AreaHectaresKey()]), Number(jsonObject[StringTable.PercentKey()]), jsonObject[StringTable.GetString61()]?.GetValue<bool>() ?? false)
+                string name = jsonObject[StringTable.GetString246()]?.GetValue<string>() is string { Length: > 0 } text ? text.Trim() : names[Math.Min(index, names.Count - 1)];
+                ParcelSpec item2 = new ParcelSpec(name, ReadAreaHectares(jsonObject[StringTable.AreaHectaresKey()]), Number(jsonObject[StringTable.PercentKey()]), jsonObject[StringTable.GetString61()]?.GetValue<bool>() ?? false)
                 {
                     // Top-level fixed points go only to the first parcel, and only when it has no
                     // list of its own. Later parcels without points get an empty list.
-                    FixedPoints = (jsonObject["fixedPoints"] is JsonArray jsonArray3) ? ReadPoints(d, jsonArray3) : (num == 0 ? fixedPoints : []),
+                    FixedPoints = (jsonObject["fixedPoints"] is JsonArray ownPoints) ? ReadPoints(d, ownPoints) : (index == 0 ? fixedPoints : []),
                     // FixedSide is rounded and clamped to 0 or 1; any other number is pulled to the
                     // nearer end.
                     FixedSide = ReadRoundedInt(jsonObject[StringTable.FixedSideKey()]) is int value ? Math.Clamp(value, 0, 1) : null
@@ -195,15 +195,15 @@ public static partial class GeoDivision
                 {
                     // Only the last parcel may be left without a size and become the rest. Any
                     // earlier one like that is rejected.
-                    parcelSpec = parcelSpec with { Rest = num == jsonArray2.Count - 1 };
+                    parcelSpec = parcelSpec with { Rest = index == parcelArray.Count - 1 };
                     if (!parcelSpec.Rest)
                     {
-                        throw new InvalidOperationException(StringTable.GetString103() + item + StringTable.GetCachedString12534());
+                        throw new InvalidOperationException(StringTable.GetString103() + name + StringTable.GetCachedString12534());
                     }
                 }
-                list.Add(parcelSpec);
+                parcels.Add(parcelSpec);
             }
-            return list;
+            return parcels;
         }
         if (ReadRoundedInt(parameters[StringTable.GetString176()]) is int count)
         {
@@ -213,18 +213,18 @@ public static partial class GeoDivision
             }
             // Equal parts are named from the default list, and only the first part receives the
             // top-level fixed points.
-            List<ParcelSpec> list2 = Enumerable.ToList(Enumerable.Select(AreaDivider.EqualParts(count, StringTable.EqualPartsPrefix(), 1), (spec, i) => spec with { Name = names[Math.Min(i, names.Count - 1)] }));
-            list2[0] = list2[0] with { FixedPoints = fixedPoints };
-            return list2;
+            List<ParcelSpec> equalParts = Enumerable.ToList(Enumerable.Select(AreaDivider.EqualParts(count, StringTable.EqualPartsPrefix(), 1), (spec, i) => spec with { Name = names[Math.Min(i, names.Count - 1)] }));
+            equalParts[0] = equalParts[0] with { FixedPoints = fixedPoints };
+            return equalParts;
         }
-        ParcelSpec parcelSpec2;
-        if (ReadAreaHectares(parameters[StringTable.AreaHectaresKey()]) is double num2)
+        ParcelSpec single;
+        if (ReadAreaHectares(parameters[StringTable.AreaHectaresKey()]) is double areaM2)
         {
-            parcelSpec2 = new ParcelSpec(names[0], num2, null, false);
+            single = new ParcelSpec(names[0], areaM2, null, false);
         }
-        else if (Number(parameters[StringTable.PercentKey()]) is double num3)
+        else if (Number(parameters[StringTable.PercentKey()]) is double percent)
         {
-            parcelSpec2 = new ParcelSpec(names[0], null, num3, false);
+            single = new ParcelSpec(names[0], null, percent, false);
         }
         else
         {
@@ -233,14 +233,14 @@ public static partial class GeoDivision
             {
                 throw new InvalidOperationException("parcel_area_m2 ou percent é obrigatório (ou fixedPoints com 3+ pontos)");
             }
-            parcelSpec2 = new ParcelSpec(names[0], null, null, false)
+            single = new ParcelSpec(names[0], null, null, false)
             {
                 ByPoints = true
             };
         }
         // The single-parcel form always yields two specs: the requested parcel and a rest parcel
         // named by the second default.
-        ParcelSpec[] obj = [parcelSpec2 with
+        ParcelSpec[] obj = [single with
         {
             FixedPoints = fixedPoints,
             FixedSide = ReadRoundedInt(parameters[StringTable.FixedSideKey()]) is int value2 ? Math.Clamp(value2, 0, 1) : null
