@@ -175,7 +175,7 @@ public static partial class GeoDivision
                 // An unnamed parcel past the end of the default list reuses the last default name
                 // instead of failing on the index.
                 string name = jsonObject[StringTable.GetString246()]?.GetValue<string>() is string { Length: > 0 } text ? text.Trim() : names[Math.Min(index, names.Count - 1)];
-                ParcelSpec item2 = new ParcelSpec(name, ReadAreaHectares(jsonObject[StringTable.AreaHectaresKey()]), Number(jsonObject[StringTable.PercentKey()]), jsonObject[StringTable.GetString61()]?.GetValue<bool>() ?? false)
+                ParcelSpec parcelSpec = new ParcelSpec(name, ReadAreaHectares(jsonObject[StringTable.AreaHectaresKey()]), Number(jsonObject[StringTable.PercentKey()]), jsonObject[StringTable.GetString61()]?.GetValue<bool>() ?? false)
                 {
                     // Top-level fixed points go only to the first parcel, and only when it has no
                     // list of its own. Later parcels without points get an empty list.
@@ -184,7 +184,6 @@ public static partial class GeoDivision
                     // nearer end.
                     FixedSide = ReadRoundedInt(jsonObject[StringTable.FixedSideKey()]) is int value ? Math.Clamp(value, 0, 1) : null
                 };
-                ParcelSpec parcelSpec = item2;
                 // A parcel with no area, percent or rest flag but with fixed points is cut by its
                 // points.
                 if (parcelSpec.AreaM2 == null && parcelSpec.Percent == null && !parcelSpec.Rest && parcelSpec.FixedPoints.Count > 0)
@@ -240,12 +239,11 @@ public static partial class GeoDivision
         }
         // The single-parcel form always yields two specs: the requested parcel and a rest parcel
         // named by the second default.
-        ParcelSpec[] obj = [single with
+        return [single with
         {
             FixedPoints = fixedPoints,
             FixedSide = ReadRoundedInt(parameters[StringTable.FixedSideKey()]) is int value2 ? Math.Clamp(value2, 0, 1) : null
         }, new ParcelSpec(names[1], null, null, true)];
-        return [.. obj];
     }
     public static Vector3d Point(Document d, JsonNode node)
     {
