@@ -160,7 +160,7 @@ internal static partial class PolylineTools
 	}
 
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-	private partial struct LabelPlacementState // fields of the state machine the decompiler left beside ApplyToPolygonAsync (PolylineTools.11.cs), which is its plain form
+	private partial struct LabelPlacementState // fields of the state machine the decompiler left beside ApplyToPolygonAsync (PolylineTools.ApplyToPolygon.cs), which is its plain form
 	{
 		public int State;
 		public System.Runtime.CompilerServices.AsyncTaskMethodBuilder Builder;
