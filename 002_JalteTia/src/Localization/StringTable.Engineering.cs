@@ -4671,6 +4671,6 @@ internal partial class StringTable
     public static string zV() => nameof(zV);
     public static string zr() => nameof(zr);
 
-    // These stand in StringTable.cs / StringTable.2.cs too, which are out of the build (they read Cache and
+    // These stand in StringTable.cs / StringTable.StringAt.cs too, which are out of the build (they read Cache and
     // DecodeAndCache, which the table lacks); drop this block when those files come in.
 }
