@@ -19,7 +19,7 @@ namespace AreaTracing;
 internal static class VertexToolHandlers
 {
     private static readonly CultureInfo Cwt = CultureInfo.InvariantCulture;
-    private static readonly string[] CwU = ["divide_midpoint", "divide_ratio", "divide_meters", "divide_by_count", "alignment"];
+    private static readonly string[] OperationNames = ["divide_midpoint", "divide_ratio", "divide_meters", "divide_by_count", "alignment"];
 
     private static JsonObject ReferenceSchema(string description)
     {
@@ -32,7 +32,7 @@ internal static class VertexToolHandlers
             "division.virtual.point", "Ponto virtual por referencia geometrica",
             "Cria um ponto de calculo de referencia NEPSB. operation: midpoint, ratio (fraction), distance_from_start (distance_m), points_of_division (count), alignment/project (point+edge_start+edge_end; retorna erro de projecao e grava AZIMUTE_MAGNETICO no metadado do vertice projetado).",
             SchemaHelpers.BuildObject([
-                ("operation", SchemaHelpers.EnumProperty("", CwU), true),
+                ("operation", SchemaHelpers.EnumProperty("", OperationNames), true),
                 ("property", SchemaHelpers.ObjectProperty("handle | label"), false),
                 ("vertices", new JsonObject { ["type"] = "array", ["description"] = "Rotulos dos vertices de referencia.", ["items"] = new JsonObject { ["type"] = "string" } }, false),
                 ("offset", SchemaHelpers.StringProperty(""), false),
@@ -369,7 +369,7 @@ internal static class VertexToolHandlers
                 }
                 // Any unrecognised or missing operation ends here, and the error lists the
                 // accepted values.
-                default: throw new ToolArgumentException($"Operacao desconhecida: {string.Join(", ", CwU)}.");
+                default: throw new ToolArgumentException($"Operacao desconhecida: {string.Join(", ", OperationNames)}.");
             }
         }
         catch (InvalidOperationException exception) { return ToolOutcome.Error(exception.Message); }

@@ -403,10 +403,10 @@ namespace Subdivision2 {
             var h = f.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
             JalteTia.Assistant.Engineering.GeoSheetProposal? chosen = null;
             IReadOnlyList<JalteTia.Assistant.Engineering.GeoSheetProposal> proposals = Array.Empty<JalteTia.Assistant.Engineering.GeoSheetProposal>();
-            var cek = f.Args.OptionalString(Localization.ToolStrings.cek())?.Trim();
+            var proposalId = f.Args.OptionalString(Localization.ToolStrings.cek())?.Trim();
             // Proposals are built only when a proposal id is given, since building them can be
             // slow.
-            if (cek is {Length: > 0}) {
+            if (proposalId is {Length: > 0}) {
                 try {
                     proposals = await BuildProposalsAsync(f, h, g, null);
                 } catch (Exception exn) when (exn is InvalidOperationException or ArgumentException) {
@@ -415,10 +415,10 @@ namespace Subdivision2 {
             }
             JalteTia.Assistant.Engineering.GeoSheetPlan p;
             try {
-                if (cek is {Length: > 0}) {
-                    chosen = JalteTia.Assistant.Engineering.GeoSheetProposals.Find(proposals, cek)
+                if (proposalId is {Length: > 0}) {
+                    chosen = JalteTia.Assistant.Engineering.GeoSheetProposals.Find(proposals, proposalId)
                         ?? throw new JalteTia.Assistant.Mcp.ToolArgumentException(
-                            Localization.ToolStrings.cFc() + cek + Localization.ToolStrings.cFD() + string.Join(Localization.ToolStrings.by(), proposals.Select(x => x.Id)) + Localization.ToolStrings.be());
+                            Localization.ToolStrings.cFc() + proposalId + Localization.ToolStrings.cFD() + string.Join(Localization.ToolStrings.by(), proposals.Select(x => x.Id)) + Localization.ToolStrings.be());
                     // A limit-marks argument is the only override applied on top of a chosen
                     // proposal; other arguments are ignored in that case.
                     p = f.Args.Has(Localization.ToolStrings.XQ())
