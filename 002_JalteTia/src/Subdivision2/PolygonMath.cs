@@ -327,7 +327,7 @@ internal static class PolygonMath
         bool bInvert)
     {
         // Side, offset and normal are bundled so SideDistance can take them by ref.
-        var st = (Inside: bInvert, IExp: dOffset, E: ptNormal);
+        var st = (Inside: bInvert, Offset: dOffset, Normal: ptNormal);
         var ptErgebnis = new List<Vector3d>();
 
         for (var i = 0; i < ptRing.Count; i++)
@@ -565,6 +565,6 @@ internal static class PolygonMath
 
     // --- Internals ---
 
-    private static double SideDistance(Vector3d ptP, ref (bool Inside, double IExp, Vector3d E) st) =>
-        st.Inside ? st.IExp - Dot(ptP, st.E) : Dot(ptP, st.E) - st.IExp;
+    private static double SideDistance(Vector3d ptP, ref (bool Inside, double Offset, Vector3d Normal) st) =>
+        st.Inside ? st.Offset - Dot(ptP, st.Normal) : Dot(ptP, st.Normal) - st.Offset;
 }

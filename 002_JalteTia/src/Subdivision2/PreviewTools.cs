@@ -248,11 +248,11 @@ internal static partial class PreviewTools
             .Select(p => BlockSubdivisionTool.BuildValidPolygon(BlockSubdivisionTool.ReadClosedVertices(p)).InteriorPoint)
             .ToList();
 
-        // holder.A pairs each polygon with a count. Only positive counts are kept, and the highest
+        // holder.WithPointCount pairs each polygon with a count. Only positive counts are kept, and the highest
         // wins. A default tuple with a null Item1 means no match was found.
         var busiest = BlockSubdivisionTool.PolylinesOnLayer(doc, StringTable.Nc())
             .Select(p => BlockSubdivisionTool.BuildValidPolygon(BlockSubdivisionTool.ReadClosedVertices(p)))
-            .Select(holder.A)
+            .Select(holder.WithPointCount)
             .Where(x => x.Item2 > 0)
             .OrderByDescending(x => x.Item2)
             .FirstOrDefault();
@@ -371,7 +371,7 @@ internal static partial class PreviewTools
         public List<NetTopologySuite.Geometries.Point> Points = new();
 
         // Pairs a polygon with the number of the points that fall inside it.
-        public (NetTopologySuite.Geometries.Polygon, int) A(NetTopologySuite.Geometries.Polygon polygon) =>
+        public (NetTopologySuite.Geometries.Polygon, int) WithPointCount(NetTopologySuite.Geometries.Polygon polygon) =>
             (polygon, Points.Count(polygon.Contains));
     }
 }
