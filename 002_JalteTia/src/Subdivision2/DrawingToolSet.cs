@@ -10,11 +10,6 @@ using JalteTia.Core.Text;
 using JalteTia.Editor;
 using JalteTia.Editor.Commands;
 using JalteTia.Editor.Scripting;
-using MA = JalteTia.Assistant.Mcp.ToolArgs;
-using MC = JalteTia.Assistant.Mcp.ToolContext;
-using MD = JalteTia.Assistant.Mcp.ToolDefinition;
-using MK = JalteTia.Assistant.Mcp.ToolKind;
-using MO = JalteTia.Assistant.Mcp.ToolOutcome;
 
 namespace Subdivision2;
 
@@ -66,9 +61,9 @@ internal static class DrawingToolSet
         [ToolStrings.GetString3807()] = 7,
     };
 
-    public static IEnumerable<MD> GetToolDefinitions()
+    public static IEnumerable<ToolDefinition> GetToolDefinitions()
     {
-        yield return new MD(
+        yield return new ToolDefinition(
             ToolStrings.GetString14668(),
             ToolStrings.GetString14669(),
             ToolStrings.GetString14670(),
@@ -77,11 +72,11 @@ internal static class DrawingToolSet
                 (ToolStrings.GetString2607(), SchemaHelpers.ObjectProperty(ToolStrings.GetString14671()), false),
                 (ToolStrings.GetString146(), SchemaHelpers.BooleanProperty(ToolStrings.GetString14672()), false),
             ]),
-            MK.Read,
+            ToolKind.Read,
             ListLineTypes,
             null);
 
-        yield return new MD(
+        yield return new ToolDefinition(
             ToolStrings.GetString413(),
             ToolStrings.GetString14673(),
             ToolStrings.GetString14674(),
@@ -94,11 +89,11 @@ internal static class DrawingToolSet
                     [ToolStrings.GetString1000()] = ToolStrings.GetString14675(),
                 }, true),
             ]),
-            MK.Write,
+            ToolKind.Write,
             LoadLineTypes,
             a => ToolStrings.GetString14660() + string.Join(ToolStrings.GetString205(), a.Strings(ToolStrings.GetString275())));
 
-        yield return new MD(
+        yield return new ToolDefinition(
             ToolStrings.GetString407(),
             ToolStrings.GetString14676(),
             ToolStrings.GetString14677(),
@@ -112,7 +107,7 @@ internal static class DrawingToolSet
                 (ToolStrings.GetString283(), SchemaHelpers.BooleanProperty(ToolStrings.GetString14683()), false),
                 (ToolStrings.GetString307(), SchemaHelpers.BooleanProperty(ToolStrings.GetString14684()), false),
             ]),
-            MK.Write,
+            ToolKind.Write,
             UpdateTextStyle,
             a => ToolStrings.GetString3742() + a.String(ToolStrings.GetString246()))
         {
@@ -121,7 +116,7 @@ internal static class DrawingToolSet
                 : null,
         };
 
-        yield return new MD(
+        yield return new ToolDefinition(
             ToolStrings.GetString410(),
             ToolStrings.GetString14685(),
             ToolStrings.GetString14686(),
@@ -143,7 +138,7 @@ internal static class DrawingToolSet
                 (ToolStrings.GetString283(), SchemaHelpers.BooleanProperty(ToolStrings.GetString14683()), false),
                 (ToolStrings.GetString307(), SchemaHelpers.BooleanProperty(ToolStrings.GetString14684()), false),
             ]),
-            MK.Write,
+            ToolKind.Write,
             UpdateDimensionStyle,
             a => ToolStrings.GetString3767() + a.String(ToolStrings.GetString246()))
         {
@@ -152,7 +147,7 @@ internal static class DrawingToolSet
                 : null,
         };
 
-        yield return new MD(
+        yield return new ToolDefinition(
             ToolStrings.GetString14699(),
             ToolStrings.GetString14700(),
             ToolStrings.GetString14701(),
@@ -161,11 +156,11 @@ internal static class DrawingToolSet
                 (ToolStrings.GetString266(), SchemaHelpers.ObjectProperty(ToolStrings.GetString14702()), false),
                 (ToolStrings.GetString228(), SchemaHelpers.ObjectProperty(ToolStrings.GetString14703()), true),
             ]),
-            MK.Read,
+            ToolKind.Read,
             MeasureGlyphs,
             null);
 
-        yield return new MD(
+        yield return new ToolDefinition(
             ToolStrings.GetString604(),
             ToolStrings.GetString14665(),
             ToolStrings.GetString14704(),
@@ -182,14 +177,14 @@ internal static class DrawingToolSet
                 (ToolStrings.GetString3682(), SchemaHelpers.EnumProperty(ToolStrings.GetString14711(),
                     [ToolStrings.GetString3803(), ToolStrings.GetString3805(), ToolStrings.GetString3806(), ToolStrings.GetString1167(), ToolStrings.GetString3807(), ToolStrings.GetString1163(), ToolStrings.GetString3804()]), false),
             ]),
-            MK.Write,
+            ToolKind.Write,
             SetUnitSettings,
             _ => ToolStrings.GetString14665());
     }
 
-    private static Task<MO> SetUnitSettings(MC g)
+    private static Task<ToolOutcome> SetUnitSettings(ToolContext g)
     {
-        MA a = g.Args;
+        ToolArgs a = g.Args;
         Document d = g.Document;
         DrawingUnitSettings s = DrawingUnitSettings.From(d.Settings);
         if (a.OptionalString(ToolStrings.GetString3677()) is { } lu)
@@ -254,7 +249,7 @@ internal static class DrawingToolSet
                          $"{Math.Round(now.AngleBase * 180 / Math.PI, 6).ToString(CultureInfo.InvariantCulture)}{ToolStrings.GetString2126()}" +
                          $"{(now.Clockwise ? ToolStrings.GetString3689() : string.Empty)}{ToolStrings.GetString3690()}" +
                          $"{DrawingUnits.Name(now.InsertionUnits)}{ToolStrings.GetString165()}";
-        MO o = MO.Json(new JsonObject
+        ToolOutcome o = ToolOutcome.Json(new JsonObject
         {
             [ToolStrings.GetString3691()] = now.LinearUnits,
             [ToolStrings.GetString2002()] = now.LinearPrecision,
@@ -271,10 +266,10 @@ internal static class DrawingToolSet
 
     private static bool IsMetric(Document d) => d.Settings.Measurement == 1;
 
-    private static LineTypeLibrary GetLineTypeLibrary(MC g) => g.Session(new ScriptEditorUi()).LineTypes;
+    private static LineTypeLibrary GetLineTypeLibrary(ToolContext g) => g.Session(new ScriptEditorUi()).LineTypes;
 
     /// <summary>Devolve o nome do tipo de linha no documento, carregando-o da biblioteca (ou de um equivalente) se faltar.</summary>
-    internal static string EnsureLineType(MC g, Transaction tx, string name)
+    internal static string EnsureLineType(ToolContext g, Transaction tx, string name)
     {
         string wanted = LineTypeTools.NormalizeName(name);
         Document d = g.Document;
@@ -334,7 +329,7 @@ internal static class DrawingToolSet
             .Where(alias => !alias.Equals(name, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase);
 
-    private static Task<MO> ListLineTypes(MC g)
+    private static Task<ToolOutcome> ListLineTypes(ToolContext g)
     {
         Document d = g.Document;
         string? filter = g.Args.OptionalString(ToolStrings.GetString2607())?.Trim();
@@ -404,14 +399,14 @@ internal static class DrawingToolSet
             result[ToolStrings.GetString200()] = $"{ToolStrings.GetString3708()}{max}{ToolStrings.GetString3709()}";
         }
 
-        MO o = MO.Json(result) with
+        ToolOutcome o = ToolOutcome.Json(result) with
         {
             Summary = $"{loaded.Count}{ToolStrings.GetString3710()}{available.Count}{ToolStrings.GetString3711()}",
         };
         return Task.FromResult(o);
     }
 
-    private static Task<MO> LoadLineTypes(MC g)
+    private static Task<ToolOutcome> LoadLineTypes(ToolContext g)
     {
         List<string> names = g.Args.Strings(ToolStrings.GetString275());
         if (names.Count == 0)
@@ -429,7 +424,7 @@ internal static class DrawingToolSet
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         tx.Commit();
-        return Task.FromResult(MO.Json(new JsonObject
+        return Task.FromResult(ToolOutcome.Json(new JsonObject
         {
             [ToolStrings.GetString181()] = loaded.Count == 1
                 ? ToolStrings.GetString3696() + loaded[0] + ToolStrings.GetString3714()
@@ -438,7 +433,7 @@ internal static class DrawingToolSet
         }));
     }
 
-    private static string ReadStyleName(MA a)
+    private static string ReadStyleName(ToolArgs a)
     {
         string name = a.String(ToolStrings.GetString246()).Trim();
         // A name is rejected if it is empty after trimming, longer than 255 characters, or
@@ -452,16 +447,16 @@ internal static class DrawingToolSet
     }
 
     /// <summary>Aviso para estilo já existente: só é alterado com confirmação explícita.</summary>
-    private static MO StyleExistsWarning(string kind, string name)
+    private static ToolOutcome StyleExistsWarning(string kind, string name)
     {
         string message = $"{ToolStrings.GetString3209()}{kind}{ToolStrings.GetString1418()}{name}{ToolStrings.GetString3716()}" +
                          $"{ToolStrings.GetString3717()}{name}{ToolStrings.GetString3718()}{ToolStrings.GetString307()}{ToolStrings.GetString3719()}";
         // The kind text must not be empty, because its first character is capitalized here.
         string summary = $"{char.ToUpperInvariant(kind[0])}{kind.Substring(1)}{ToolStrings.GetString1418()}{name}{ToolStrings.GetString3720()}";
-        return MO.Warning(message, summary);
+        return ToolOutcome.Warning(message, summary);
     }
 
-    internal static string GetSuggestedFont(MC g) =>
+    internal static string GetSuggestedFont(ToolContext g) =>
         UmbrellaFonts.Suggested(g.Session(new ScriptEditorUi()).TextMeasurer);
 
     private static void SetFont(TextStyle style, string font)
@@ -521,7 +516,7 @@ internal static class DrawingToolSet
         return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(stem);
     }
 
-    internal static TextStyle EnsureTextStyle(MC g, Transaction tx)
+    internal static TextStyle EnsureTextStyle(ToolContext g, Transaction tx)
     {
         // The style is reused as it is when it already exists, and its font is left alone. Only a
         // new style gets the suggested font.
@@ -537,7 +532,7 @@ internal static class DrawingToolSet
         return style;
     }
 
-    internal static DimensionStyle EnsureDimensionStyle(MC g, Transaction tx, double textHeight, double scale)
+    internal static DimensionStyle EnsureDimensionStyle(ToolContext g, Transaction tx, double textHeight, double scale)
     {
         Document d = g.Document;
         // The desired style is always built from the ISO-25 preset, so its keys other than the
@@ -590,9 +585,9 @@ internal static class DrawingToolSet
         return current;
     }
 
-    private static Task<MO> UpdateTextStyle(MC g)
+    private static Task<ToolOutcome> UpdateTextStyle(ToolContext g)
     {
-        MA a = g.Args;
+        ToolArgs a = g.Args;
         Document d = g.Document;
         string name = ReadStyleName(a);
         TextStyle? existing = d.TextStyles[name];
@@ -678,7 +673,7 @@ internal static class DrawingToolSet
                 $"{ToolStrings.GetString3747()}{ToolStrings.GetString3748()}{ToolStrings.GetString3749()}{ToolStrings.GetString165()}";
         }
 
-        return Task.FromResult(MO.Json(result));
+        return Task.FromResult(ToolOutcome.Json(result));
     }
 
     /// <summary>Troca o estilo atual, registrando a troca na transação para o desfazer.</summary>
@@ -696,9 +691,9 @@ internal static class DrawingToolSet
         tx.Record(() => set(old), () => set(name), false);
     }
 
-    private static Task<MO> UpdateDimensionStyle(MC g)
+    private static Task<ToolOutcome> UpdateDimensionStyle(ToolContext g)
     {
-        MA a = g.Args;
+        ToolArgs a = g.Args;
         Document d = g.Document;
         string name = ReadStyleName(a);
         DimensionStyle? existing = d.DimensionStyles[name];
@@ -873,10 +868,10 @@ internal static class DrawingToolSet
             [ToolStrings.GetString1194()] = JsonExtensions.RoundForJson(style.Scale),
             [ToolStrings.GetString3773()] = style.TextStyleName,
         };
-        return Task.FromResult(MO.Json(result));
+        return Task.FromResult(ToolOutcome.Json(result));
     }
 
-    private static Task<MO> MeasureGlyphs(MC g)
+    private static Task<ToolOutcome> MeasureGlyphs(ToolContext g)
     {
         Document d = g.Document;
         string styleName = g.Args.OptionalString(ToolStrings.GetString266())?.Trim() ?? d.Settings.CurrentTextStyleName;
@@ -895,7 +890,7 @@ internal static class DrawingToolSet
         if (missing is null)
         {
             result[ToolStrings.GetString200()] = ToolStrings.GetString3775();
-            return Task.FromResult(MO.Json(result));
+            return Task.FromResult(ToolOutcome.Json(result));
         }
 
         result[ToolStrings.GetString3776()] = JsonExtensions.SelectToJsonArray(missing, m => m);
@@ -905,7 +900,7 @@ internal static class DrawingToolSet
             result[ToolStrings.GetString511()] = ToolStrings.GetString3777();
         }
 
-        MO o = MO.Json(result) with
+        ToolOutcome o = ToolOutcome.Json(result) with
         {
             Summary = missing.Count != 0
                 ? $"{ToolStrings.GetString3778()}{style.Name}{ToolStrings.GetString3779()}{string.Join(ToolStrings.GetString170(), missing)}{ToolStrings.GetString165()}"
