@@ -47,7 +47,7 @@ internal static partial class BlockSubdivisionTool
         internal List<Vector3d>? GetVertices(Entity entity) => PolygonMath.TessellateEntity(entity);
 
         /// <summary>A quadra's polygon.</summary>
-        internal Geometry BuildLineGeometry((Polyline, Polygon) quadra) => quadra.Item2;
+        internal Geometry QuadraPolygon((Polyline, Polygon) quadra) => quadra.Item2;
 
         /// <summary>A label whose text box can cover a dimension: not an MText with a background mask.</summary>
         internal bool IsUnmaskedLabel((Entity ln, string lbl, List<Vector3d> pts) t) => t.ln is not MText mText || mText.Background == default;

@@ -190,14 +190,14 @@ namespace Subdivision2
                 return polyline.GetAppData(StringTable.GetLotDataKey()) != null;
             }
 
-            internal string AsReadOnlyRing((string, string) entry)
+            internal string HeightFieldText((string, string) entry)
             {
                 // The height is looked up by the first tuple element, the label key. The second
                 // element plays no part in the text.
                 return entry.Item1 + StringTable.GetString170() + FormatAngle(AnnotationHeights.Default.Get(entry.Item1), 1);
             }
 
-            internal KeyValuePair<string, JsonNode> BuildLineGeometry((string, string) entry)
+            internal KeyValuePair<string, JsonNode> HeightFieldSchema((string, string) entry)
             {
                 // Every entry gets the same fixed object value; only the key changes with the
                 // input.
@@ -310,7 +310,7 @@ namespace Subdivision2
                 return definition.DefaultValue;
             }
 
-            internal string GetPolygonArea((string, string) entry)
+            internal string FieldName((string, string) entry)
             {
                 // Only the first tuple element is returned, so two entries with the same first
                 // element give the same key.
@@ -351,7 +351,7 @@ namespace Subdivision2
                 return polygon.Area;
             }
 
-            internal JsonNode CountPolylines((string, Entity, Geometry) item)
+            internal JsonNode ZoneToJson((string, Entity, Geometry) item)
             {
                 // Each entry has three fields, the label, the entity handle and the formatted
                 // area. It does not check whether the geometry is empty; an empty geometry yields
@@ -364,14 +364,14 @@ namespace Subdivision2
                 };
             }
 
-            internal bool HasLabelPrefix((string, Entity, Geometry) item)
+            internal bool IsTargetCategory((string, Entity, Geometry) item)
             {
                 // The comparison is an exact, case-sensitive string match. A null label never
                 // equals the target category.
                 return item.Item1 == StringTable.GetTargetCategory();
             }
 
-            internal double AddPolygonToPair((string, Entity, Geometry) item)
+            internal double ZoneArea((string, Entity, Geometry) item)
             {
                 // This reads the area of the stored geometry. For non-polygonal geometry the area
                 // is 0.

@@ -46,12 +46,12 @@ internal static partial class BlockSubdivisionTool
 			return (ln is Text || ln is MText) && !ln.Layer.IsFrozen && ln.Layer.IsOn;
 		}
 
-		internal bool AsReadOnlyRing((Entity Ln, string Lbl, List<Vector3d> Pts) x)
+		internal bool HasPoints((Entity Ln, string Lbl, List<Vector3d> Pts) x)
 		{
 			return x.Pts != null;
 		}
 
-		internal (Entity ln, string lbl, List<Vector3d> pts) BuildLineGeometry((Entity Ln, string Lbl, List<Vector3d> Pts) x)
+		internal (Entity ln, string lbl, List<Vector3d> pts) AsLabelTuple((Entity Ln, string Lbl, List<Vector3d> Pts) x)
 		{
 			return (x.Ln, x.Lbl, x.Pts);
 		}
@@ -71,17 +71,17 @@ internal static partial class BlockSubdivisionTool
 			return false;
 		}
 
-		internal (Entity ln, List<Vector3d> pts) CountPolylines((Entity Ln, string Lbl, List<Vector3d> Pts) t)
+		internal (Entity ln, List<Vector3d> pts) WithoutLabel((Entity Ln, string Lbl, List<Vector3d> Pts) t)
 		{
 			return (t.Ln, t.Pts);
 		}
 
-		internal bool AsReadOnlyRing((Entity ln, List<Vector3d> pts) x)
+		internal bool HasPoints((Entity ln, List<Vector3d> pts) x)
 		{
 			return x.pts != null;
 		}
 
-		internal (Entity ln, List<Vector3d> pts) BuildLineGeometry((Entity ln, List<Vector3d> pts) x)
+		internal (Entity ln, List<Vector3d> pts) AsPointTuple((Entity ln, List<Vector3d> pts) x)
 		{
 			return (x.ln, x.pts);
 		}
@@ -103,19 +103,19 @@ internal static partial class BlockSubdivisionTool
 			return t.lbl.StartsWith(StringTable.QuadraPrefix(), StringComparison.Ordinal);
 		}
 
-		internal Entity AddPolygonToPair((Entity ln, string lbl, List<Vector3d> pts) t)
+		internal Entity LabelEntity((Entity ln, string lbl, List<Vector3d> pts) t)
 		{
 			return t.ln;
 		}
 
-		internal double AsReadOnlyRing((Vector3d a, Vector3d b, bool) s)
+		internal double SegmentAngleDegrees((Vector3d a, Vector3d b, bool) s)
 		{
 			// Direction of the segment from a to b in degrees, in the range -180 to 180. Example:
 			// from (0,0) to (0,1) gives 90.
 			return Math.Atan2(s.b.Y - s.a.Y, s.b.X - s.a.X) * 180.0 / Math.PI;
 		}
 
-		internal Entity GetPolygonArea((Entity ln, List<Vector3d> pts) x)
+		internal Entity PointsEntity((Entity ln, List<Vector3d> pts) x)
 		{
 			return x.ln;
 		}
@@ -131,7 +131,7 @@ internal static partial class BlockSubdivisionTool
 			return false;
 		}
 
-		internal bool GetAreaOfItem((Entity ln, string lbl, List<Vector3d> pts) t)
+		internal bool IsUnmaskedText((Entity ln, string lbl, List<Vector3d> pts) t)
 		{
 			MText mText = t.ln as MText;
 			if (mText != null)

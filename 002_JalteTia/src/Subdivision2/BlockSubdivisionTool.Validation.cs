@@ -137,7 +137,7 @@ internal static partial class BlockSubdivisionTool
         var gleba = projector.Context.Gleba;
         if (gleba != null)
         {
-            Geometry? quadraUnion = projector.Context.Quadras.Count > 0 ? GeometryOps.Union(projector.Context.Quadras.Select(DelegateCache.Instance.BuildLineGeometry)) : null;
+            Geometry? quadraUnion = projector.Context.Quadras.Count > 0 ? GeometryOps.Union(projector.Context.Quadras.Select(DelegateCache.Instance.QuadraPolygon)) : null;
             var zoneParts = projector.Context.Zones.SelectMany(DelegateCache.Instance.ExplodeGeometry).ToList();
             Geometry? zoneUnion = zoneParts.Count > 0 ? GeometryOps.Union(zoneParts) : null;
             // A union of zone parts can come out as a mixed or collection type. It is flattened
@@ -215,14 +215,14 @@ internal static partial class BlockSubdivisionTool
         var labels = projector.Document.CurrentSpace.Entities
             .Where(DelegateCache.Instance.IsVisibleTextEntity2)
             .Select(projector.MeasureEntity)
-            .Where(DelegateCache.Instance.AsReadOnlyRing)
-            .Select(DelegateCache.Instance.BuildLineGeometry)
+            .Where(DelegateCache.Instance.HasPoints)
+            .Select(DelegateCache.Instance.AsLabelTuple)
             .ToList();
         var lotInserts = projector.Document.CurrentSpace.Entities.OfType<Insert>().Where(DelegateCache.Instance.IsLotBlockInsert).ToList();
         var outlines = lotInserts.SelectMany(projector.MeasureAttributes)
-            .Concat(labels.Where(DelegateCache.Instance.IsUnmaskedLabel).Select(DelegateCache.Instance.CountPolylines))
-            .Where(DelegateCache.Instance.AsReadOnlyRing)
-            .Select(DelegateCache.Instance.BuildLineGeometry)
+            .Concat(labels.Where(DelegateCache.Instance.IsUnmaskedLabel).Select(DelegateCache.Instance.WithoutLabel))
+            .Where(DelegateCache.Instance.HasPoints)
+            .Select(DelegateCache.Instance.AsPointTuple)
             .ToList();
         var labeledHandles = projector.Document.CurrentSpace.Entities.Select(LotRecord.Label).Where(DelegateCache.Instance.HasMatchingKey).Select(DelegateCache.Instance.GetKeyHandle).ToHashSet();
 
@@ -294,7 +294,7 @@ internal static partial class BlockSubdivisionTool
                     var duplicates = new List<Entity> { quadraFilter.Polyline };
                     // The first matching label is kept. The rest are listed after the quadra
                     // polyline as duplicates.
-                    duplicates.AddRange(matches.Skip(1).Select(DelegateCache.Instance.AddPolygonToPair));
+                    duplicates.AddRange(matches.Skip(1).Select(DelegateCache.Instance.LabelEntity));
                     issues.Add(new ReportIssue(StringTable.GetString3990(), new ReadOnlyListView<Entity>(duplicates),
                         $"{StringTable.GetString4273()}{Schemas.JsonExtensions.ToInvariantString(quadraFilter.Polyline.Handle)}{StringTable.GetString4333()}{matches.Count}{StringTable.GetString4334()}",
                         StringTable.GetString4335(), null));
@@ -307,7 +307,7 @@ internal static partial class BlockSubdivisionTool
                 {
                     frontage.Tolerance = LineAngleDegrees(label.Item3);
                     frontage.Region = GetStreetGeometry(projector.Context, quadraFilter.Polyline, quadraFilter.Boundary);
-                    var angles = EnumerateVertexSegments(quadraFilter.Polyline).Where(frontage.IsNearSegmentMidpoint).Select(DelegateCache.Instance.AsReadOnlyRing).ToList();
+                    var angles = EnumerateVertexSegments(quadraFilter.Polyline).Where(frontage.IsNearSegmentMidpoint).Select(DelegateCache.Instance.SegmentAngleDegrees).ToList();
                     bool hasRecord = QuadraRecord.Of(label.Item1) != null;
                     if (!hasRecord)
                     {
@@ -330,7 +330,7 @@ internal static partial class BlockSubdivisionTool
                     // Outlines whose points overlap it count as overlapping, and repeats are
                     // removed by Distinct.
                     frontage.ReferencePoints = OffsetQuad(label.Item3, projector.Tolerance);
-                    var overlapping = outlines.Where(frontage.IsSameFrontage).Select(DelegateCache.Instance.GetPolygonArea).Distinct().ToList();
+                    var overlapping = outlines.Where(frontage.IsSameFrontage).Select(DelegateCache.Instance.PointsEntity).Distinct().ToList();
                     if (overlapping.Count > 0)
                     {
                         var shown = new List<Entity> { label.Item1 };
@@ -379,7 +379,7 @@ internal static partial class BlockSubdivisionTool
                             text = $"{StringTable.GetString4349()}{segment.Matcher.Handle}{StringTable.GetString1043()}{FormatAngle(streetLength, 0)}{StringTable.GetString4353()}";
                         issues.Add(new ReportIssue(StringTable.GetString4348(), new SingleItemList<Entity>(streetEntity), text, StringTable.GetString4354(), null));
                     }
-                    foreach (var item in nearby.Where(DelegateCache.Instance.GetAreaOfItem))
+                    foreach (var item in nearby.Where(DelegateCache.Instance.IsUnmaskedText))
                     {
                         issues.Add(new ReportIssue(StringTable.GetString4348(), new SingleItemList<Entity>(item.Item1),
                             StringTable.GetString4355() + item.Item2 + StringTable.GetString4356(), StringTable.GetString4357(), null));

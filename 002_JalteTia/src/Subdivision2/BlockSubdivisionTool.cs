@@ -65,8 +65,8 @@ internal static partial class BlockSubdivisionTool
         {
             return new JsonObject {
                 [StringTable.GetString991()] = StringTable.GetString992(),
-                [StringTable.GetString1000()] = StringTable.GetString4048() + FormatAngle(1.5, 1) + StringTable.GetString4049() + string.Join(StringTable.GetString205(), AnnotationHeights.Fields.Select(DelegateCache.Instance.AsReadOnlyRing)) + StringTable.GetString165(),
-                [StringTable.GetString145()] = new JsonObject([.. AnnotationHeights.Fields.Select(DelegateCache.Instance.BuildLineGeometry)])
+                [StringTable.GetString1000()] = StringTable.GetString4048() + FormatAngle(1.5, 1) + StringTable.GetString4049() + string.Join(StringTable.GetString205(), AnnotationHeights.Fields.Select(DelegateCache.Instance.HeightFieldText)) + StringTable.GetString165(),
+                [StringTable.GetString145()] = new JsonObject([.. AnnotationHeights.Fields.Select(DelegateCache.Instance.HeightFieldSchema)])
             };
         }
     }
