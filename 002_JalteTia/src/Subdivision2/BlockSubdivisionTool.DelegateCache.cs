@@ -328,17 +328,17 @@ namespace Subdivision2
             /// The geometry is returned as stored, with no copy, so changes to the result affect
             /// the item.
             /// </summary>
-            internal Geometry AsReadOnlyRing((string, Entity, Geometry) item)
+            internal Geometry ZoneGeometry((string, Entity, Geometry) item)
             {
                 return item.Item3;
             }
 
-            internal Geometry BuildLineGeometry((string, Entity, Geometry) item)
+            internal Geometry ZoneGeometryB((string, Entity, Geometry) item)
             {
                 return item.Item3;
             }
 
-            internal Geometry GetPolygonArea((string, Entity, Geometry) item)
+            internal Geometry ZoneGeometryC((string, Entity, Geometry) item)
             {
                 return item.Item3;
             }
