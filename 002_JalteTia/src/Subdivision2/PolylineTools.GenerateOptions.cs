@@ -149,7 +149,7 @@ namespace Subdivision2
             // The block names are sorted ordinally, which gives the colour selector the same order
             // on every run.
             selector.QuadraNames = labeledLots
-                .Select(DelegateCache2.Instance.CreateRecord)
+                .Select(DelegateCache2.Instance.LotQuadraName)
                 .Distinct()
                 .Order(StringComparer.Ordinal)
                 .ToList();

@@ -104,9 +104,9 @@ namespace Subdivision2
                         List<(Polyline, double)> candidates = neighbours
                             .Where(candidate.IsNotSourceOrPlotted)
                             .Select(shape.IntersectionArea)
-                            .Where(DelegateCache2.Instance.BuildPolygon)
+                            .Where(DelegateCache2.Instance.HasOverlapArea)
                             .OrderByDescending(group.SortRank)
-                            .ThenByDescending(DelegateCache2.Instance.CreateRecord)
+                            .ThenByDescending(DelegateCache2.Instance.OverlapArea)
                             .ToList();
                         bool matched = false;
                         // Merging is tried when the lot has any non-special label, or, in the

@@ -104,7 +104,7 @@ internal static partial class PolylineTools
         internal bool IsNotOnLotLayer(Entity entity) => !IsOnLotLayer(entity);
 
         /// <summary>The block (quadra) name of a labelled lot.</summary>
-        internal string CreateRecord((Polyline, LotRecord) lot) => lot.Item2.Quadra ?? string.Empty;
+        internal string LotQuadraName((Polyline, LotRecord) lot) => lot.Item2.Quadra ?? string.Empty;
 
         internal JsonNode GetLotHandleJson((Polyline, LotRecord) lot) => JsonExtensions.ToInvariantString(lot.Item1.Handle);
 
@@ -123,9 +123,9 @@ internal static partial class PolylineTools
         internal (Polyline, Polygon) PolylineWithArea(Polyline polyline) => (polyline, PolylineToPolygon(polyline));
 
         /// <summary>A neighbour that shares some edge with the lot.</summary>
-        internal bool BuildPolygon((Polyline, double) neighbour) => neighbour.Item2 > 1e-06;
+        internal bool HasOverlapArea((Polyline, double) neighbour) => neighbour.Item2 > 1e-06;
 
-        internal double CreateRecord((Polyline, double) neighbour) => neighbour.Item2;
+        internal double OverlapArea((Polyline, double) neighbour) => neighbour.Item2;
 
         internal bool HasArea(PlanarRegion region) => region.Area > 1e-06;
 
