@@ -220,14 +220,13 @@ internal static partial class CoordinateTransformTool
             transaction.Commit();
         }
 
-        JsonObject jsonObject = new JsonObject
+        JsonObject result = new JsonObject
         {
             [StringTable.GetString1693()] = changes
         };
         // The summary gives the range as start to start plus changed count minus one. When items
         // were skipped, this range may not match the numbers actually written.
-        jsonObject[StringTable.GetString181()] = ordered.Count - skipped.Count + StringTable.GetString2316() + start + StringTable.GetString1070() + (start + ordered.Count - skipped.Count - 1) + StringTable.GetString165();
-        JsonObject result = jsonObject;
+        result[StringTable.GetString181()] = ordered.Count - skipped.Count + StringTable.GetString2316() + start + StringTable.GetString1070() + (start + ordered.Count - skipped.Count - 1) + StringTable.GetString165();
         if (skipped.Count > 0)
         {
             result[StringTable.GetString200()] = StringTable.GetString2317() + string.Join(StringTable.GetString205(), skipped.Take(20)) + StringTable.GetString165();

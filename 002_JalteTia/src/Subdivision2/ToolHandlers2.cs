@@ -32,10 +32,7 @@ namespace Subdivision2
         {
             JalteTia.Assistant.Mcp.ToolArgs args = context.Args;
             System.Text.Json.Nodes.JsonObject j = new System.Text.Json.Nodes.JsonObject();
-            System.Text.Json.Nodes.JsonObject jsonObject = j;
-            string cS = Localization.StringTable.GetString244();
-            System.Text.Json.Nodes.JsonNode jsonNode = args.String(Localization.StringTable.GetString1046());
-            jsonObject[cS] = new System.Text.Json.Nodes.JsonArray(jsonNode);
+            j[Localization.StringTable.GetString244()] = new System.Text.Json.Nodes.JsonArray(args.String(Localization.StringTable.GetString1046()));
             // The single handle is wrapped in a one-element array so the shared multi-entity
             // resolver does the lookup, with a limit of 1 and element 0 taken as the result.
             JalteTia.Core.Entities.Entity entity = new JalteTia.Assistant.Mcp.ToolArgs(j).Entities(context.Document, Localization.StringTable.GetString244(), 1)[0];
@@ -134,11 +131,7 @@ namespace Subdivision2
             }
 
             System.Text.Json.Nodes.JsonObject result = new System.Text.Json.Nodes.JsonObject();
-            System.Text.Json.Nodes.JsonObject jsonObject1 = result;
-            string bm = Localization.StringTable.GetString181();
-            string handle = Schemas.JsonExtensions.ToInvariantString(polyline.Handle);
-            handle = Localization.StringTable.SA() + handle + Localization.StringTable.Sa() + operation + Localization.StringTable.kR();
-            jsonObject1[bm] = handle;
+            result[Localization.StringTable.GetString181()] = Localization.StringTable.SA() + Schemas.JsonExtensions.ToInvariantString(polyline.Handle) + Localization.StringTable.Sa() + operation + Localization.StringTable.kR();
             // Only X and Y are reported, rounded, because the vertices are planar.
             result[Localization.StringTable.lX()] = Schemas.JsonExtensions.SelectToJsonArray(polyline.Vertices, (JalteTia.Core.Entities.PolylineVertex vertex) => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonArray((System.Text.Json.Nodes.JsonNode)Schemas.JsonExtensions.RoundForJson(vertex.Location.X), (System.Text.Json.Nodes.JsonNode)Schemas.JsonExtensions.RoundForJson(vertex.Location.Y)));
             return System.Threading.Tasks.Task.FromResult<JalteTia.Assistant.Mcp.ToolOutcome>(JalteTia.Assistant.Mcp.ToolOutcome.Json(result));
@@ -317,20 +310,14 @@ namespace Subdivision2
             }
 
             System.Text.Json.Nodes.JsonObject result = new System.Text.Json.Nodes.JsonObject();
-            System.Text.Json.Nodes.JsonObject jsonObject = result;
-            string bm = Localization.StringTable.GetString181();
-            string message = Localization.StringTable.SP() + list.Count + Localization.StringTable.Sp();
-            jsonObject[bm] = message;
+            result[Localization.StringTable.GetString181()] = Localization.StringTable.SP() + list.Count + Localization.StringTable.Sp();
             return System.Threading.Tasks.Task.FromResult<JalteTia.Assistant.Mcp.ToolOutcome>(JalteTia.Assistant.Mcp.ToolOutcome.Json(result));
         }
 
         private static JalteTia.Core.Entities.Entity ResolveSingleEntity(JalteTia.Assistant.Mcp.ToolContext context)
         {
             System.Text.Json.Nodes.JsonObject j = new System.Text.Json.Nodes.JsonObject();
-            System.Text.Json.Nodes.JsonObject jsonObject = j;
-            string cS = Localization.StringTable.GetString244();
-            System.Text.Json.Nodes.JsonNode jsonNode = context.Args.String(Localization.StringTable.GetString1046());
-            jsonObject[cS] = new System.Text.Json.Nodes.JsonArray(jsonNode);
+            j[Localization.StringTable.GetString244()] = new System.Text.Json.Nodes.JsonArray(context.Args.String(Localization.StringTable.GetString1046()));
             return new JalteTia.Assistant.Mcp.ToolArgs(j).Entities(context.Document, Localization.StringTable.GetString244(), 1)[0];
         }
 
