@@ -39,7 +39,7 @@ namespace Subdivision2
             JalteTia.Core.Entities.Polyline polyline;
             // Only 2D polylines that offer a grip menu at vertex 0 are editable here; 3D polylines
             // and polylines with no grip menu are rejected before any index checks.
-            if ((object)(polyline = (entity as JalteTia.Core.Entities.Polyline)) == null || polyline.Is3D || JalteTia.Editor.Commands.PolylineGrips.MenuFor(polyline, 0).Count == 0)
+            if ((polyline = entity as JalteTia.Core.Entities.Polyline) == null || polyline.Is3D || JalteTia.Editor.Commands.PolylineGrips.MenuFor(polyline, 0).Count == 0)
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.StringTable.rS());
 
             if (entity.Layer.IsLocked)
@@ -133,7 +133,7 @@ namespace Subdivision2
             System.Text.Json.Nodes.JsonObject result = new System.Text.Json.Nodes.JsonObject();
             result[Localization.StringTable.GetString181()] = Localization.StringTable.SA() + Schemas.JsonExtensions.ToInvariantString(polyline.Handle) + Localization.StringTable.Sa() + operation + Localization.StringTable.kR();
             // Only X and Y are reported, rounded, because the vertices are planar.
-            result[Localization.StringTable.lX()] = Schemas.JsonExtensions.SelectToJsonArray(polyline.Vertices, (JalteTia.Core.Entities.PolylineVertex vertex) => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonArray((System.Text.Json.Nodes.JsonNode)Schemas.JsonExtensions.RoundForJson(vertex.Location.X), (System.Text.Json.Nodes.JsonNode)Schemas.JsonExtensions.RoundForJson(vertex.Location.Y)));
+            result[Localization.StringTable.lX()] = Schemas.JsonExtensions.SelectToJsonArray(polyline.Vertices, (JalteTia.Core.Entities.PolylineVertex vertex) => new System.Text.Json.Nodes.JsonArray(Schemas.JsonExtensions.RoundForJson(vertex.Location.X), Schemas.JsonExtensions.RoundForJson(vertex.Location.Y)));
             return System.Threading.Tasks.Task.FromResult<JalteTia.Assistant.Mcp.ToolOutcome>(JalteTia.Assistant.Mcp.ToolOutcome.Json(result));
         }
 
@@ -193,7 +193,7 @@ namespace Subdivision2
             };
             if (created.Count > 0)
             {
-                jsonObject[Localization.StringTable.cBl()] = Schemas.JsonExtensions.SelectToJsonArray(created, (JalteTia.Core.Entities.Entity e) => (System.Text.Json.Nodes.JsonNode)Schemas.JsonExtensions.ToInvariantString(e.Handle));
+                jsonObject[Localization.StringTable.cBl()] = Schemas.JsonExtensions.SelectToJsonArray(created, (JalteTia.Core.Entities.Entity e) => Schemas.JsonExtensions.ToInvariantString(e.Handle));
             }
 
             return JalteTia.Assistant.Mcp.ToolOutcome.Json(jsonObject);
@@ -416,7 +416,7 @@ namespace Subdivision2
                 {
                     [Localization.StringTable.GetString1046()] = Schemas.JsonExtensions.ToInvariantString(issue.Owner.Handle),
                     [Localization.StringTable.caK()] = issue.Word,
-                    [Localization.StringTable.QN()] = new System.Text.Json.Nodes.JsonArray(spellChecker.Suggest(issue.Word, 5).Select<string, System.Text.Json.Nodes.JsonNode>((System.Func<string, System.Text.Json.Nodes.JsonNode>)(value => (System.Text.Json.Nodes.JsonNode)value)).ToArray<System.Text.Json.Nodes.JsonNode>())
+                    [Localization.StringTable.QN()] = new System.Text.Json.Nodes.JsonArray(spellChecker.Suggest(issue.Word, 5).Select(value => (System.Text.Json.Nodes.JsonNode)value).ToArray())
                 };
 
                 if (issue.Text is JalteTia.Core.Entities.AttributeReference attributeReference)
