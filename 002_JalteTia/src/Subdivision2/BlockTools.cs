@@ -123,13 +123,13 @@ static class BlockTools
             [StringTable.GetString13176()] = document.Blocks[definition.Name] is not null,
         }).ToArray());
 
-    private static Task<ToolOutcome> PreviewBlock(ToolContext g)
+    private static Task<ToolOutcome> PreviewBlock(ToolContext context)
     {
-        string name = g.Args.String(StringTable.GetString246()).Trim();
+        string name = context.Args.String(StringTable.GetString246()).Trim();
         // The size is clamped to 64..800 pixels and defaults to 400. The image is always
         // four-thirds as wide as it is tall, so 400 gives 400 by 300.
-        int size = Math.Clamp(g.Args.Int(StringTable.GetString1171(), 400), 64, MaxPreviewSize);
-        Document doc = g.Document;
+        int size = Math.Clamp(context.Args.Int(StringTable.GetString1171(), 400), 64, MaxPreviewSize);
+        Document doc = context.Document;
         BlockDefinition? bd = doc.Blocks[name];
         Document renderHost = doc;
         // A layout, an anonymous block, or a name not yet in the drawing is rendered from the
@@ -144,7 +144,7 @@ static class BlockTools
             renderHost.Blocks.Add(bd);
         }
 
-        byte[]? thumb = g.Host.RenderBlockPng(renderHost, bd, size, size * 3 / 4);
+        byte[]? thumb = context.Host.RenderBlockPng(renderHost, bd, size, size * 3 / 4);
         return Task.FromResult(thumb is not null
             ? new ToolOutcome($"{StringTable.GetString1174()}{size}{StringTable.GetString1175()}{size * 3 / 4}{StringTable.GetString1176()}{bd.Name}{StringTable.GetString165()}", false, thumb)
             : ToolOutcome.Error(StringTable.GetString1177() + bd.Name + StringTable.GetString1178()));
@@ -182,10 +182,10 @@ static class BlockTools
         _ => 0d,
     };
 
-    private static Task<ToolOutcome> InsertBlocks(ToolContext g)
+    private static Task<ToolOutcome> InsertBlocks(ToolContext context)
     {
-        ToolArgs args = g.Args;
-        Document doc = g.Document;
+        ToolArgs args = context.Args;
+        Document doc = context.Document;
         TitleBlockDefinition entry = TitleBlockCatalog.FindDefinition(args.String(StringTable.GetString246()))
             ?? throw new ToolArgumentException(
                 $"{StringTable.GetString103()}{args.String(StringTable.GetString246())}{StringTable.GetString1179()}" +
@@ -199,8 +199,8 @@ static class BlockTools
         else
             throw new ToolArgumentException(StringTable.GetString1181());
 
-        if (points.Count > g.Limits.MaxEntitiesPerCall)
-            throw new ToolArgumentException($"{StringTable.GetString1182()}{g.Limits.MaxEntitiesPerCall}{StringTable.GetString1183()}");
+        if (points.Count > context.Limits.MaxEntitiesPerCall)
+            throw new ToolArgumentException($"{StringTable.GetString1182()}{context.Limits.MaxEntitiesPerCall}{StringTable.GetString1183()}");
 
         // For this one catalog entry, every point is checked against the lot outlines before
         // anything is written. A bad point then rejects the whole call.
@@ -236,11 +236,11 @@ static class BlockTools
                 ?? throw new ToolArgumentException(StringTable.GetString1190());
         }
 
-        EditorSession session = g.Session(new ScriptEditorUi());
+        EditorSession session = context.Session(new ScriptEditorUi());
         using IDisposable entityDefaults = session.UseEntityDefaults();
-        using Transaction transaction = doc.StartTransaction(g.UndoName);
+        using Transaction transaction = doc.StartTransaction(context.UndoName);
 
-        BlockDefinition bd = EnsureBlockDefinition(g, transaction, entry, out bool created);
+        BlockDefinition bd = EnsureBlockDefinition(context, transaction, entry, out bool created);
         var unknownTags = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
         var inserted = new List<Entity>();
         for (int index = 0; index < points.Count; index++)
@@ -253,7 +253,7 @@ static class BlockTools
                 tag => ResolveAttributeValue(overrides, tag) ?? ResolveAttributeValue(defaults, tag));
             // Attributes are moved onto the insert's layer after its properties are applied, so a
             // layer override also reaches the attribute text.
-            ToolCatalog3.ApplyEntityProperties(g, transaction, insert);
+            ToolCatalog3.ApplyEntityProperties(context, transaction, insert);
             foreach (AttributeReference attribute in insert.Attributes)
                 attribute.Layer = insert.Layer;
 
@@ -417,15 +417,15 @@ static class BlockTools
         return node?.ToJsonString();
     }
 
-    private static Task<ToolOutcome> UpdateAttributes(ToolContext g)
+    private static Task<ToolOutcome> UpdateAttributes(ToolContext context)
     {
-        if (g.Args.Raw[StringTable.GetString1003()] is not JsonArray items || items.Count == 0)
+        if (context.Args.Raw[StringTable.GetString1003()] is not JsonArray items || items.Count == 0)
             throw new ToolArgumentException(StringTable.GetString1200());
 
-        if (items.Count > g.Limits.MaxEntitiesPerCall)
-            throw new ToolArgumentException($"{StringTable.GetString1182()}{g.Limits.MaxEntitiesPerCall}{StringTable.GetString1183()}");
+        if (items.Count > context.Limits.MaxEntitiesPerCall)
+            throw new ToolArgumentException($"{StringTable.GetString1182()}{context.Limits.MaxEntitiesPerCall}{StringTable.GetString1183()}");
 
-        Document doc = g.Document;
+        Document doc = context.Document;
         // Only inserts in the current space can be updated. A handle from another space is
         // reported as not found.
         Dictionary<ulong, Insert> inserts = doc.CurrentSpace.Entities.OfType<Insert>().ToDictionary(insert => insert.Handle);
@@ -448,8 +448,8 @@ static class BlockTools
             entries.Add((insert, values));
         }
 
-        ITextMeasurer measurer = g.Session(new ScriptEditorUi()).TextMeasurer;
-        using Transaction transaction = doc.StartTransaction(g.UndoName);
+        ITextMeasurer measurer = context.Session(new ScriptEditorUi()).TextMeasurer;
+        using Transaction transaction = doc.StartTransaction(context.UndoName);
 
         int updated = 0;
         var unknownTags = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -182,10 +182,10 @@ internal static class DrawingToolSet
             _ => ToolStrings.GetString14665());
     }
 
-    private static Task<ToolOutcome> SetUnitSettings(ToolContext g)
+    private static Task<ToolOutcome> SetUnitSettings(ToolContext context)
     {
-        ToolArgs a = g.Args;
-        Document d = g.Document;
+        ToolArgs a = context.Args;
+        Document d = context.Document;
         DrawingUnitSettings s = DrawingUnitSettings.From(d.Settings);
         if (a.OptionalString(ToolStrings.GetString3677()) is { } lu)
         {
@@ -237,7 +237,7 @@ internal static class DrawingToolSet
         // SetUnits receives the whole merged settings record; fields the caller did not send keep
         // the values read from the document at the start. The returned flag reports whether it
         // applied a change, and the summary text picks its wording from it.
-        bool done = d.SetUnits(s, g.UndoName);
+        bool done = d.SetUnits(s, context.UndoName);
         // Settings are read back after the write, so the summary and JSON show what the document
         // holds now and not only what was requested.
         DrawingUnitSettings now = DrawingUnitSettings.From(d.Settings);
@@ -266,13 +266,13 @@ internal static class DrawingToolSet
 
     private static bool IsMetric(Document d) => d.Settings.Measurement == 1;
 
-    private static LineTypeLibrary GetLineTypeLibrary(ToolContext g) => g.Session(new ScriptEditorUi()).LineTypes;
+    private static LineTypeLibrary GetLineTypeLibrary(ToolContext context) => context.Session(new ScriptEditorUi()).LineTypes;
 
     /// <summary>Devolve o nome do tipo de linha no documento, carregando-o da biblioteca (ou de um equivalente) se faltar.</summary>
-    internal static string EnsureLineType(ToolContext g, Transaction tx, string name)
+    internal static string EnsureLineType(ToolContext context, Transaction tx, string name)
     {
         string wanted = LineTypeTools.NormalizeName(name);
-        Document d = g.Document;
+        Document d = context.Document;
         // The document is checked first so an existing line type is never loaded a second time and
         // keeps the name it is stored under.
         LineType? existing = d.FindLineType(wanted);
@@ -281,14 +281,14 @@ internal static class DrawingToolSet
             return existing.Name;
         }
 
-        LineTypeLibrary library = GetLineTypeLibrary(g);
+        LineTypeLibrary library = GetLineTypeLibrary(context);
         // The library is asked for the metric or imperial variant according to the document's
         // measurement setting; IsMetric is true only when Measurement equals 1.
         LineType? loaded = library.Resolve(wanted, IsMetric(d));
         if (loaded is not null)
         {
             LineTypeTools.Load(d, tx, loaded);
-            g.Notes.Add(ToolStrings.GetString3696() + loaded.Name + ToolStrings.GetString3697());
+            context.Notes.Add(ToolStrings.GetString3696() + loaded.Name + ToolStrings.GetString3697());
             return loaded.Name;
         }
 
@@ -299,7 +299,7 @@ internal static class DrawingToolSet
             LineType? found = d.FindLineType(alias);
             if (found is not null)
             {
-                g.Notes.Add($"{ToolStrings.GetString103()}{wanted}{ToolStrings.GetString3698()}{found.Name}{ToolStrings.GetString3699()}");
+                context.Notes.Add($"{ToolStrings.GetString103()}{wanted}{ToolStrings.GetString3698()}{found.Name}{ToolStrings.GetString3699()}");
                 return found.Name;
             }
 
@@ -307,7 +307,7 @@ internal static class DrawingToolSet
             if (fromLibrary is not null)
             {
                 LineTypeTools.Load(d, tx, fromLibrary);
-                g.Notes.Add($"{ToolStrings.GetString103()}{wanted}{ToolStrings.GetString3700()}{fromLibrary.Name}{ToolStrings.GetString165()}");
+                context.Notes.Add($"{ToolStrings.GetString103()}{wanted}{ToolStrings.GetString3700()}{fromLibrary.Name}{ToolStrings.GetString165()}");
                 return fromLibrary.Name;
             }
         }
@@ -329,11 +329,11 @@ internal static class DrawingToolSet
             .Where(alias => !alias.Equals(name, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase);
 
-    private static Task<ToolOutcome> ListLineTypes(ToolContext g)
+    private static Task<ToolOutcome> ListLineTypes(ToolContext context)
     {
-        Document d = g.Document;
-        string? filter = g.Args.OptionalString(ToolStrings.GetString2607())?.Trim();
-        bool includeFile = g.Args.Bool(ToolStrings.GetString146(), false);
+        Document d = context.Document;
+        string? filter = context.Args.OptionalString(ToolStrings.GetString2607())?.Trim();
+        bool includeFile = context.Args.Bool(ToolStrings.GetString146(), false);
 
         // An empty or blank filter matches everything. Otherwise the filter may match the name or
         // the description, case-insensitively.
@@ -345,7 +345,7 @@ internal static class DrawingToolSet
         List<LineType> loaded = d.LineTypes
             .Where(lt => !LineType.IsByLayer(lt.Name) && !LineType.IsByBlock(lt.Name) && Matches(lt.Name, lt.Description))
             .ToList();
-        LineTypeLibrary library = GetLineTypeLibrary(g);
+        LineTypeLibrary library = GetLineTypeLibrary(context);
         bool metric = IsMetric(d);
         var available = new List<(string Name, string Description, string File)>();
         // Seeded with the loaded names so the available list only offers types not yet in the
@@ -368,7 +368,7 @@ internal static class DrawingToolSet
             }
         }
 
-        int max = g.Limits.MaxQueryResults;
+        int max = context.Limits.MaxQueryResults;
         var result = new JsonObject
         {
             [ToolStrings.GetString3704()] = JsonExtensions.SelectToJsonArray(loaded.Take(max), lt => new JsonObject
@@ -406,21 +406,21 @@ internal static class DrawingToolSet
         return Task.FromResult(o);
     }
 
-    private static Task<ToolOutcome> LoadLineTypes(ToolContext g)
+    private static Task<ToolOutcome> LoadLineTypes(ToolContext context)
     {
-        List<string> names = g.Args.Strings(ToolStrings.GetString275());
+        List<string> names = context.Args.Strings(ToolStrings.GetString275());
         if (names.Count == 0)
         {
             throw new ToolArgumentException(ToolStrings.GetString3712());
         }
 
-        using Transaction tx = g.Document.StartTransaction(g.UndoName);
+        using Transaction tx = context.Document.StartTransaction(context.UndoName);
         // All names are resolved inside one transaction, so a single undo removes every type
         // loaded by this call. If any name fails, the exception leaves before Commit and the
         // transaction is disposed without being committed. Distinct removes names that point to
         // the same loaded type, for example an alias and its own name.
         List<string> loaded = names
-            .Select(n => EnsureLineType(g, tx, n))
+            .Select(n => EnsureLineType(context, tx, n))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         tx.Commit();
@@ -456,8 +456,8 @@ internal static class DrawingToolSet
         return ToolOutcome.Warning(message, summary);
     }
 
-    internal static string GetSuggestedFont(ToolContext g) =>
-        UmbrellaFonts.Suggested(g.Session(new ScriptEditorUi()).TextMeasurer);
+    internal static string GetSuggestedFont(ToolContext context) =>
+        UmbrellaFonts.Suggested(context.Session(new ScriptEditorUi()).TextMeasurer);
 
     private static void SetFont(TextStyle style, string font)
     {
@@ -516,25 +516,25 @@ internal static class DrawingToolSet
         return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(stem);
     }
 
-    internal static TextStyle EnsureTextStyle(ToolContext g, Transaction tx)
+    internal static TextStyle EnsureTextStyle(ToolContext context, Transaction tx)
     {
         // The style is reused as it is when it already exists, and its font is left alone. Only a
         // new style gets the suggested font.
-        TextStyle? existing = g.Document.TextStyles[ToolStrings.GetString888()];
+        TextStyle? existing = context.Document.TextStyles[ToolStrings.GetString888()];
         if (existing is not null)
         {
             return existing;
         }
 
         var style = new TextStyle(ToolStrings.GetString888());
-        SetFont(style, GetSuggestedFont(g));
-        ToolCatalog3.AddNamedItem(tx, g.Document.TextStyles, style);
+        SetFont(style, GetSuggestedFont(context));
+        ToolCatalog3.AddNamedItem(tx, context.Document.TextStyles, style);
         return style;
     }
 
-    internal static DimensionStyle EnsureDimensionStyle(ToolContext g, Transaction tx, double textHeight, double scale)
+    internal static DimensionStyle EnsureDimensionStyle(ToolContext context, Transaction tx, double textHeight, double scale)
     {
-        Document d = g.Document;
+        Document d = context.Document;
         // The desired style is always built from the ISO-25 preset, so its keys other than the
         // ones set below come from that preset and not from the stored style.
         DimensionStyle desired = DimensionStyle.Iso25(ToolStrings.GetString3735());
@@ -542,7 +542,7 @@ internal static class DrawingToolSet
         desired[ToolStrings.GetString3737()] = textHeight;
         desired[ToolStrings.GetString3738()] = scale;
         desired[ToolStrings.GetString2919()] = 1;
-        desired[ToolStrings.GetString3739()] = EnsureTextStyle(g, tx).Name;
+        desired[ToolStrings.GetString3739()] = EnsureTextStyle(context, tx).Name;
         DimensionStyle? current = d.DimensionStyles[ToolStrings.GetString3735()];
         if (current is null)
         {
@@ -566,7 +566,7 @@ internal static class DrawingToolSet
         DimensionStyle backup = current.Clone(null);
         current.CopyFrom(desired);
         tx.Record(() => current.CopyFrom(backup), () => current.CopyFrom(desired), true);
-        EditorSession session = g.Session(new ScriptEditorUi());
+        EditorSession session = context.Session(new ScriptEditorUi());
         // Dimensions are gathered from model space and from every layout block. Distinct keeps a
         // dimension found in more than one place from being regenerated twice.
         foreach (Dimension dim in d.ModelSpace.Entities
@@ -585,10 +585,10 @@ internal static class DrawingToolSet
         return current;
     }
 
-    private static Task<ToolOutcome> UpdateTextStyle(ToolContext g)
+    private static Task<ToolOutcome> UpdateTextStyle(ToolContext context)
     {
-        ToolArgs a = g.Args;
-        Document d = g.Document;
+        ToolArgs a = context.Args;
+        Document d = context.Document;
         string name = ReadStyleName(a);
         TextStyle? existing = d.TextStyles[name];
         // When the style already exists, nothing changes unless the confirmation flag is true. The
@@ -616,7 +616,7 @@ internal static class DrawingToolSet
 
         // For an existing style the font changes only when one is sent. A new style with no font
         // gets the suggested one.
-        string? font = a.OptionalString(ToolStrings.GetString277()) ?? (existing is null ? GetSuggestedFont(g) : null);
+        string? font = a.OptionalString(ToolStrings.GetString277()) ?? (existing is null ? GetSuggestedFont(context) : null);
         if (font is not null)
         {
             SetFont(updated, font);
@@ -628,7 +628,7 @@ internal static class DrawingToolSet
         // the existing value is turned into degrees and the result back into radians.
         updated.ObliqueAngle = a.Double(ToolStrings.GetString281(), existing is null ? 0d : existing.ObliqueAngle * 180d / Math.PI) * Math.PI / 180d;
 
-        using Transaction tx = d.StartTransaction(g.UndoName);
+        using Transaction tx = d.StartTransaction(context.UndoName);
         TextStyle style;
         if (existing is null)
         {
@@ -654,7 +654,7 @@ internal static class DrawingToolSet
         }
 
         tx.Commit();
-        ITextMeasurer measurer = g.Session(new ScriptEditorUi()).TextMeasurer;
+        ITextMeasurer measurer = context.Session(new ScriptEditorUi()).TextMeasurer;
         // The glyph check runs after Commit and only adds a warning; missing glyphs never undo the
         // change. A null result means the check could not be done, and no warning is added.
         IReadOnlyList<string>? missing = measurer.MissingGlyphs(ToolStrings.GetString3741(), style);
@@ -691,10 +691,10 @@ internal static class DrawingToolSet
         tx.Record(() => set(old), () => set(name), false);
     }
 
-    private static Task<ToolOutcome> UpdateDimensionStyle(ToolContext g)
+    private static Task<ToolOutcome> UpdateDimensionStyle(ToolContext context)
     {
-        ToolArgs a = g.Args;
-        Document d = g.Document;
+        ToolArgs a = context.Args;
+        Document d = context.Document;
         string name = ReadStyleName(a);
         DimensionStyle? existing = d.DimensionStyles[name];
         if (existing is not null && !a.Bool(ToolStrings.GetString307(), false))
@@ -818,7 +818,7 @@ internal static class DrawingToolSet
             target[ToolStrings.GetString3766()] = a.Bool(ToolStrings.GetString305(), false) ? 1 : 0;
         }
 
-        using Transaction tx = d.StartTransaction(g.UndoName);
+        using Transaction tx = d.StartTransaction(context.UndoName);
         int regenerated = 0;
         DimensionStyle style;
         if (existing is null)
@@ -832,7 +832,7 @@ internal static class DrawingToolSet
             DimensionStyle backup = existing.Clone(null);
             existing.CopyFrom(target);
             tx.Record(() => existing.CopyFrom(backup), () => existing.CopyFrom(target), true);
-            EditorSession session = g.Session(new ScriptEditorUi());
+            EditorSession session = context.Session(new ScriptEditorUi());
             // Every dimension using this style is regenerated inside the same transaction, so one
             // undo restores both the style and the dimensions. The counter feeds the summary.
             foreach (Dimension dim in d.ModelSpace.Entities
@@ -871,14 +871,14 @@ internal static class DrawingToolSet
         return Task.FromResult(ToolOutcome.Json(result));
     }
 
-    private static Task<ToolOutcome> MeasureGlyphs(ToolContext g)
+    private static Task<ToolOutcome> MeasureGlyphs(ToolContext context)
     {
-        Document d = g.Document;
-        string styleName = g.Args.OptionalString(ToolStrings.GetString266())?.Trim() ?? d.Settings.CurrentTextStyleName;
+        Document d = context.Document;
+        string styleName = context.Args.OptionalString(ToolStrings.GetString266())?.Trim() ?? d.Settings.CurrentTextStyleName;
         TextStyle style = d.TextStyles[styleName]
                           ?? throw new ToolArgumentException(ToolStrings.GetString1445() + styleName + ToolStrings.GetString3774());
-        string text = g.Args.String(ToolStrings.GetString228());
-        ITextMeasurer measurer = g.Session(new ScriptEditorUi()).TextMeasurer;
+        string text = context.Args.String(ToolStrings.GetString228());
+        ITextMeasurer measurer = context.Session(new ScriptEditorUi()).TextMeasurer;
         IReadOnlyList<string>? missing = measurer.MissingGlyphs(text, style);
         var result = new JsonObject
         {

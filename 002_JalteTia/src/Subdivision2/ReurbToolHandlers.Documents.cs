@@ -14,16 +14,16 @@ internal static partial class ReurbToolHandlers
     /// Lists lots with occupant counts and repeated CPFs; it reads the drawing only and writes
     /// nothing.
     /// </summary>
-    static Task<ToolOutcome> ListLots2(ToolContext m)
+    static Task<ToolOutcome> ListLots2(ToolContext context)
     {
         var w = new LotListContext();
-        Document n = m.Document;
+        Document n = context.Document;
         w.OccupantsByLot = LoadOccupancies(n);
         var p = ReurbContext.Of(n);
-        var q = m.Args;
+        var q = context.Args;
         // Any of "id", "can" or "layoutId" selects a single lot and makes the "quadra" filter
         // irrelevant.
-        ReurbLot? r = q.Has("id") || q.Has("can") || q.Has("layoutId") ? ResolveTargetLot(m) : null;
+        ReurbLot? r = q.Has("id") || q.Has("can") || q.Has("layoutId") ? ResolveTargetLot(context) : null;
         w.TargetQuadra = q.OptionalString("quadra");
         List<ReurbLot> t = r is null
             ? p.Ordered().Where(w.MatchesQuadra).ToList()
@@ -44,18 +44,18 @@ internal static partial class ReurbToolHandlers
             ["sugestao"] = StringTable.GetString3294(),
         }));
     }
-    static Task<ToolOutcome> ExportFieldSheet(ToolContext m)
+    static Task<ToolOutcome> ExportFieldSheet(ToolContext context)
     {
-        Document n = m.Document;
+        Document n = context.Document;
         var o = LoadOccupancies(n);
-        IReadOnlyList<string> p = m.Host.Files?.AllowedFolders ?? [];
+        IReadOnlyList<string> p = context.Host.Files?.AllowedFolders ?? [];
         // The drawing's folder wins over the allowed folders as the base; an unsaved drawing (null
         // or empty FilePath) falls back to the first allowed folder, and with neither the call
         // fails.
         string? q = n.FilePath is { Length: > 0 } r ? Path.GetDirectoryName(Path.GetFullPath(r)) : null;
         string s = q ?? p.FirstOrDefault()
             ?? throw new ToolArgumentException(StringTable.GetString3295());
-        var t = m.Args.OptionalString("file")?.Trim();
+        var t = context.Args.OptionalString("file")?.Trim();
         if (t is not null && t.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
         {
             throw new ToolArgumentException($"Caminho inválido: {t}.");
@@ -85,7 +85,7 @@ internal static partial class ReurbToolHandlers
 
         // A dry run returns after every argument and path check, so it reports the same errors a
         // real export would, but writes nothing.
-        if (m.IsTrial)
+        if (context.IsTrial)
         {
             return Task.FromResult(ToolOutcome.Json(new JsonObject
             {
@@ -112,9 +112,9 @@ internal static partial class ReurbToolHandlers
             ["simulacao"] = StringTable.GetString3303(),
         }));
     }
-    static Task<ToolOutcome> ExportOnrPackage(ToolContext m)
+    static Task<ToolOutcome> ExportOnrPackage(ToolContext context)
     {
-        Document n = m.Document;
+        Document n = context.Document;
         var o = ReurbStore.Nucleus(n)
             ?? throw new ToolArgumentException(StringTable.GetString3175());
         if (ReurbStore.Lots(n).Count == 0)
@@ -122,11 +122,11 @@ internal static partial class ReurbToolHandlers
             throw new ToolArgumentException(StringTable.GetString3304());
         }
 
-        IReadOnlyList<string> p = m.Host.Files?.AllowedFolders ?? [];
+        IReadOnlyList<string> p = context.Host.Files?.AllowedFolders ?? [];
         string? q = n.FilePath is { Length: > 0 } r ? Path.GetDirectoryName(Path.GetFullPath(r)) : null;
         string s = q ?? p.FirstOrDefault()
             ?? throw new ToolArgumentException(StringTable.GetString3305());
-        var t = m.Args.OptionalString("file")?.Trim();
+        var t = context.Args.OptionalString("file")?.Trim();
         if (t is not null && t.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
         {
             throw new ToolArgumentException($"Caminho inválido: {t}.");
@@ -143,7 +143,7 @@ internal static partial class ReurbToolHandlers
             throw new ToolArgumentException(StringTable.GetString103() + u + StringTable.GetString3299());
         }
 
-        if (m.IsTrial)
+        if (context.IsTrial)
         {
             return Task.FromResult(ToolOutcome.Json(new JsonObject
             {
@@ -181,13 +181,13 @@ internal static partial class ReurbToolHandlers
             ["simulacao"] = $"{ReurbText.Lots(v.Lots)}{StringTable.GetString3314()}",
         }));
     }
-    static Task<ToolOutcome> GenerateDocuments(ToolContext m)
+    static Task<ToolOutcome> GenerateDocuments(ToolContext context)
     {
         var c = new DocumentRequestState();
-        Document n = m.Document;
+        Document n = context.Document;
         _ = ReurbStore.Nucleus(n)
             ?? throw new ToolArgumentException(StringTable.GetString3175());
-        c.JsonObject = m.Args.Raw["options"] as JsonObject ?? new JsonObject();
+        c.JsonObject = context.Args.Raw["options"] as JsonObject ?? new JsonObject();
         List<string> p = c.ReadStringList("docs", DefaultDocumentKinds);
         // An excluded kind is reported before unknown kinds, so a request holding both gets the
         // exclusion error.
@@ -207,9 +207,9 @@ internal static partial class ReurbToolHandlers
         IReadOnlyCollection<ulong>? u = null;
         // Explicit "pelrimex" take precedence over "quadra"; non-polyline entities and polylines that
         // are not lots are dropped silently.
-        if (m.Args.Has("pelrimex"))
+        if (context.Args.Has("pelrimex"))
         {
-            u = m.Args.Entities(n, "pelrimex", m.Limits.MaxEntitiesPerCall)
+            u = context.Args.Entities(n, "pelrimex", context.Limits.MaxEntitiesPerCall)
                 .OfType<Polyline>()
                 .Select(ReurbStore.LotOf)
                 .Where(DelegateCache.Default.LotIsPresent)
@@ -219,7 +219,7 @@ internal static partial class ReurbToolHandlers
         else
         {
             var f = new LotFilterState();
-            f.QuadraName = m.Args.OptionalString("quadra")?.Trim();
+            f.QuadraName = context.Args.OptionalString("quadra")?.Trim();
             if (!string.IsNullOrEmpty(f.QuadraName))
             {
                 u = t.Where(f.InQuadra)
@@ -234,11 +234,11 @@ internal static partial class ReurbToolHandlers
             throw new ToolArgumentException(StringTable.GetString3321());
         }
 
-        IReadOnlyList<string> w = m.Host.Files?.AllowedFolders ?? [];
+        IReadOnlyList<string> w = context.Host.Files?.AllowedFolders ?? [];
         string? x = n.FilePath is { Length: > 0 } y ? Path.GetDirectoryName(Path.GetFullPath(y)) : null;
         string z = x ?? w.FirstOrDefault()
             ?? throw new ToolArgumentException(StringTable.GetString3305());
-        var aa = m.Args.OptionalString("file")?.Trim();
+        var aa = context.Args.OptionalString("file")?.Trim();
         if (aa is not null && aa.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
         {
             throw new ToolArgumentException($"Caminho inválido: {aa}.");
@@ -278,7 +278,7 @@ internal static partial class ReurbToolHandlers
         // With no selection the target count is every lot in the drawing.
         int alvo = u?.Count ?? t.Count;
 
-        if (m.IsTrial)
+        if (context.IsTrial)
         {
             return Task.FromResult(ToolOutcome.Json(new JsonObject
             {

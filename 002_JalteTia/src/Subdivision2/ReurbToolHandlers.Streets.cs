@@ -24,14 +24,14 @@ internal static partial class ReurbToolHandlers
     /// when both are given. A polyline without REURB_CROSSING app data is rejected the same as a
     /// missing crossing.
     /// </summary>
-    private static Task<ToolOutcome> SetStreetOwner(ToolContext m)
+    private static Task<ToolOutcome> SetStreetOwner(ToolContext context)
     {
-        var document = m.Document;
-        var args = m.Args;
+        var document = context.Document;
+        var args = context.Args;
         Polyline? island = null;
         if (args.Has("entity"))
         {
-            island = FindEntityByHandle(m, "entity") as Polyline;
+            island = FindEntityByHandle(context, "entity") as Polyline;
         }
         else if (args.OptionalPoint("point") is { } point)
         {
@@ -76,9 +76,9 @@ internal static partial class ReurbToolHandlers
             }
         }
 
-        var editor = m.Session(new ScriptEditorUi());
+        var editor = context.Session(new ScriptEditorUi());
         ReurbOrganizeResult classification;
-        using (var transaction = document.StartTransaction(m.UndoName))
+        using (var transaction = document.StartTransaction(context.UndoName))
         {
             // Both paths run inside one undo step; nothing is committed if SetOwner or ClearOwner
             // throws.
@@ -99,12 +99,12 @@ internal static partial class ReurbToolHandlers
         return Task.FromResult(ToolOutcome.Json(body));
     }
 
-    private static Task<ToolOutcome> CreateAxis(ToolContext m)
+    private static Task<ToolOutcome> CreateAxis(ToolContext context)
     {
-        var document = m.Document;
+        var document = context.Document;
         // Arguments for the axis come nested under "axis"; any key outside name, kind, code, width
         // and points is rejected before anything is read.
-        var raw = m.Args.Raw["axis"] as JsonObject
+        var raw = context.Args.Raw["axis"] as JsonObject
             ?? throw new ToolArgumentException(
                 "Diga o que definir: o nome, a espécie, o código ou a largura externa.");
         var unknown = raw.Select(pair => pair.Key)
@@ -140,13 +140,13 @@ internal static partial class ReurbToolHandlers
         };
 
         Entity axisEntity;
-        using (var transaction = document.StartTransaction(m.UndoName))
+        using (var transaction = document.StartTransaction(context.UndoName))
         {
             // With "entity" the existing line is rewritten as an axis and "points" is ignored;
             // without it a new axis needs at least two points.
-            if (m.Args.Has("entity"))
+            if (context.Args.Has("entity"))
             {
-                axisEntity = FindEntityByHandle(m, "entity");
+                axisEntity = FindEntityByHandle(context, "entity");
                 if (!ReurbAxes.CanBeAxis(axisEntity))
                 {
                     throw new ToolArgumentException(
@@ -218,12 +218,12 @@ internal static partial class ReurbToolHandlers
         return Task.FromResult(ToolOutcome.Json(body));
     }
 
-    private static Task<ToolOutcome> MarkCurbs(ToolContext m)
+    private static Task<ToolOutcome> MarkCurbs(ToolContext context)
     {
-        var document = m.Document;
+        var document = context.Document;
         // Only neutral entities are kept; if none of the given ones is neutral the call fails
         // rather than marking nothing.
-        var entities = m.Args.Entities(document, "entities", 1).Where(ReurbPrint.Neutral).ToList();
+        var entities = context.Args.Entities(document, "entities", 1).Where(ReurbPrint.Neutral).ToList();
         if (entities.Count == 0)
         {
             throw new ToolArgumentException("Nenhuma das entidades indicadas é neutra.");
@@ -237,7 +237,7 @@ internal static partial class ReurbToolHandlers
                 $"{FormatHandle(axis.Handle)} é a trajetória de uma rua, construída de linhas -erigidas- sem rótulo. " +
                 "Esta tool não marca meio-fio que está além da calçada; estenda um logradouro no cruzamento: guide.extend_collinear_streets.");
         }
-        using (var transaction = document.StartTransaction(m.UndoName))
+        using (var transaction = document.StartTransaction(context.UndoName))
         {
             ReurbAxes.MarkCurbs(document, transaction, entities);
             transaction.Commit();
@@ -288,15 +288,15 @@ internal static partial class ReurbToolHandlers
         };
     }
 
-    private static Task<ToolOutcome> BuildAreaTable(ToolContext m)
+    private static Task<ToolOutcome> BuildAreaTable(ToolContext context)
     {
-        var document = m.Document;
-        var origin = m.Args.Point("point");
+        var document = context.Document;
+        var origin = context.Args.Point("point");
         // Rows are read before the transaction opens, so the table reflects the drawing as it
         // stood before drawing it.
         var rows = ReurbContext.Of(document).AreaTable(true);
-        var session = m.Session(new ScriptEditorUi());
-        using (var transaction = document.StartTransaction(m.UndoName))
+        var session = context.Session(new ScriptEditorUi());
+        using (var transaction = document.StartTransaction(context.UndoName))
         {
             ReurbTables.AreaTable(document, transaction, session.TextMeasurer, origin, ReurbTables.ModelK(document), rows, 0);
             transaction.Commit();

@@ -55,15 +55,15 @@ internal static class ToolCatalog
         Show,
         null);
 
-    private static Task<ToolOutcome> Show(ToolContext f)
+    private static Task<ToolOutcome> Show(ToolContext context)
     {
-        JsonArray? handles = f.Args.Raw["entities"] as JsonArray;
+        JsonArray? handles = context.Args.Raw["entities"] as JsonArray;
         // Entities are resolved only when the array has at least one handle; an absent, non-array
         // or empty "entities" yields an empty list.
-        IReadOnlyList<Entity> entities = handles is { Count: > 0 } ? f.Args.Entities(f.Document, "entities", f.Limits.MaxQueryResults) : new List<Entity>();
+        IReadOnlyList<Entity> entities = handles is { Count: > 0 } ? context.Args.Entities(context.Document, "entities", context.Limits.MaxQueryResults) : new List<Entity>();
         // Highlight runs before the empty check, so an empty list is still passed to the host
         // before the "nothing found" answer returns.
-        f.Host.Highlight(entities);
+        context.Host.Highlight(entities);
 
         if (entities.Count == 0)
         {
@@ -71,24 +71,24 @@ internal static class ToolCatalog
                 { Summary = "Nichts zu zeigen." });
         }
 
-        if (f.Args.Bool("zoom", true))
+        if (context.Args.Bool("zoom", true))
         {
             // Extents can still be empty for found entities; then the view keeps its frame and
             // only the highlight applies.
-            var bounds = f.Document.ComputeExtents(entities, null);
+            var bounds = context.Document.ComputeExtents(entities, null);
             if (!bounds.IsEmpty)
             {
                 // Margin is a quarter of the larger side of the extents, but at least 1.0, so a
                 // single point or zero-width extents still get a visible frame. Example: extents
                 // 40 wide by 10 high give a margin of 10 on every side.
                 double margin = Math.Max(Math.Max(bounds.Max.X - bounds.Min.X, bounds.Max.Y - bounds.Min.Y) * 0.25, 1.0);
-                f.Host.ZoomTo(new BoundingBox3d(
+                context.Host.ZoomTo(new BoundingBox3d(
                     new Vector3d(bounds.Min.X - margin, bounds.Min.Y - margin, 0),
                     new Vector3d(bounds.Max.X + margin, bounds.Max.Y + margin, 0)));
             }
         }
 
-        string? labelArg = f.Args.OptionalString("label");
+        string? labelArg = context.Args.OptionalString("label");
         // A label of only whitespace passes the length check and is trimmed to an empty status
         // line; only a null or empty label falls back to the count text.
         string label = labelArg is { Length: > 0 } ? labelArg.Trim() : $"{entities.Count} gezeigte Objekte";
@@ -114,23 +114,23 @@ internal static class ToolCatalog
             ("allow_text", SchemaHelpers.BooleanProperty("Erlaubt eine Eigeneingabe"), false),
         }),
         Ask,
-        static f => "Frage: " + AssistantEngine.CollapseAndTruncate(f.String("question"), 50));
+        static args => "Frage: " + AssistantEngine.CollapseAndTruncate(args.String("question"), 50));
 
-    private static async Task<ToolOutcome> Ask(AskToolContext f)
+    private static async Task<ToolOutcome> Ask(AskToolContext context)
     {
-        string text = f.Args.String("question").Trim();
+        string text = context.Args.String("question").Trim();
         if (text.Length == 0) throw new ToolArgumentException("Es fehlt die Frage.");
 
         // Options are trimmed, blanks dropped and duplicates removed case-insensitively before the
         // limit check, so "Ja" and "ja " count as one option.
-        var options = (f.Args.Raw["options"] as JsonArray ?? new JsonArray()).Select(NodeText).Select(static s => s.Trim()).Where(static s => s.Length > 0)
+        var options = (context.Args.Raw["options"] as JsonArray ?? new JsonArray()).Select(NodeText).Select(static s => s.Trim()).Where(static s => s.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         // The limit applies after de-duplication, so a longer raw list that collapses to at most
         // eight is accepted.
         if (options.Count > MaxAskOptions) throw new ToolArgumentException($"höchstens {MaxAskOptions} Antwortmöglichkeiten je Frage.");
 
-        bool allowText = f.Args.Bool("allow_text", true);
+        bool allowText = context.Args.Bool("allow_text", true);
         // Without free text the user must choose from the list, which takes at least two options
         // to mean a choice.
         if (!allowText && options.Count < 2)
@@ -138,7 +138,7 @@ internal static class ToolCatalog
 
         var question = new UserQuestion(text, options) { AllowText = allowText };
 
-        var answer = await f.Dialogs.AskUserAsync(question, f.CancellationToken).ConfigureAwait(false);
+        var answer = await context.Dialogs.AskUserAsync(question, context.CancellationToken).ConfigureAwait(false);
         // A null answer is reported as an error, while a dialog that returned without an answer is
         // only a warning the model can follow up on.
         if (answer is null) return ToolOutcome.Error("Die Frage ist unbeantwortet geblieben.");
@@ -161,11 +161,11 @@ internal static class ToolCatalog
             ("label", SchemaHelpers.ObjectProperty("Einzeilig in der Chat-Panel-Sprache, woran die Aktion geht."), true),
         }),
         Pick,
-        static f => "Auswahl: " + AssistantEngine.CollapseAndTruncate(f.String("label"), 50));
+        static args => "Auswahl: " + AssistantEngine.CollapseAndTruncate(args.String("label"), 50));
 
-    private static async Task<ToolOutcome> Pick(AskToolContext f)
+    private static async Task<ToolOutcome> Pick(AskToolContext context)
     {
-        string kindWord = f.Args.String("kind");
+        string kindWord = context.Args.String("kind");
         UserPickKind kind = kindWord switch
         {
             "point"   => UserPickKind.Point,
@@ -175,10 +175,10 @@ internal static class ToolCatalog
             _ => throw new ToolArgumentException($"„{kindWord}“ ist keine Auswahlart — „point/entity/window/polygon“ ist erlaubt.")
         };
 
-        string prompt = f.Args.String("label").Trim();
+        string prompt = context.Args.String("label").Trim();
         if (prompt.Length == 0) throw new ToolArgumentException("Der Auswahl-Hinweis fehlt.");
 
-        var result = await f.Dialogs.PickAsync(new UserPickRequest(kind, prompt), f.CancellationToken)
+        var result = await context.Dialogs.PickAsync(new UserPickRequest(kind, prompt), context.CancellationToken)
             .ConfigureAwait(false);
 
         if (result is null) return ToolOutcome.Error("Der Auswahl-Versuch wurde abgebrochen.");
@@ -268,19 +268,19 @@ internal static class ToolCatalog
             ("recommended", SchemaHelpers.ObjectProperty("Optional: die Kennung der Alternative, die du empfiehlst."), false),
         }),
         Plan,
-        static f => "Plan: " + AssistantEngine.CollapseAndTruncate(f.String("title"), 50));
+        static args => "Plan: " + AssistantEngine.CollapseAndTruncate(args.String("title"), 50));
 
-    private static async Task<ToolOutcome> Plan(AskToolContext f)
+    private static async Task<ToolOutcome> Plan(AskToolContext context)
     {
-        PlanProposal planProposal = ParsePlanProposal(f.Args);
+        PlanProposal planProposal = ParsePlanProposal(context.Args);
         if (planProposal.Alternatives.Count > 0)
         {
             // Page thumbnails are exported through the host's InvokeAsync and only when the plan
             // has alternatives; without a document the map is empty and no thumbnails are
             // attached.
-            var thumbnails = await f.Host.InvokeAsync(() =>
+            var thumbnails = await context.Host.InvokeAsync(() =>
             {
-                Document? document = f.Host.Document;
+                Document? document = context.Host.Document;
                 return Task.FromResult(document is not null ? PolylineTools.ExportPages(document) : new Dictionary<string, byte[]>());
             }).ConfigureAwait(false);
 
@@ -293,7 +293,7 @@ internal static class ToolCatalog
             planProposal = planProposal with { Alternatives = new ReadOnlyListView<PlanAlternative>(alternatives) };
         }
 
-        PlanDecision? decision = await f.Dialogs.ProposePlanAsync(planProposal, f.CancellationToken).ConfigureAwait(false);
+        PlanDecision? decision = await context.Dialogs.ProposePlanAsync(planProposal, context.CancellationToken).ConfigureAwait(false);
         if (decision is null) return ToolOutcome.Error("Der Plan-Vorschlag wurde abgebrochen.");
 
         var data = new JsonObject();
@@ -367,13 +367,13 @@ internal static class ToolCatalog
             ("source", SchemaHelpers.ObjectProperty("Wo die Daten herkommen, z. B. „Abfrage 3872 (u)“ — in den Abschlussbericht."), false),
         }),
         Review,
-        static f => "Tabelle prüfen: " + AssistantEngine.CollapseAndTruncate(f.String("title"), 40));
+        static args => "Tabelle prüfen: " + AssistantEngine.CollapseAndTruncate(args.String("title"), 40));
 
-    private static async Task<ToolOutcome> Review(AskToolContext f)
+    private static async Task<ToolOutcome> Review(AskToolContext context)
     {
-        TableReviewRequest request = ParseTableReviewRequest(f.Args);
+        TableReviewRequest request = ParseTableReviewRequest(context.Args);
 
-        var result = await f.Dialogs.ReviewTableAsync(request, f.CancellationToken).ConfigureAwait(false);
+        var result = await context.Dialogs.ReviewTableAsync(request, context.CancellationToken).ConfigureAwait(false);
         // A dismissed review returns before any comparison, so no rows or corrections reach the
         // model.
         if (!result.Confirmed)
@@ -430,14 +430,14 @@ internal static class ToolCatalog
     /// <see cref="MaxPlanAlternatives"/> alternatives with distinct pelrimex, and an optional recommended id
     /// that must name one of them.
     /// </summary>
-    internal static PlanProposal ParsePlanProposal(ToolArgs f)
+    internal static PlanProposal ParsePlanProposal(ToolArgs args)
     {
-        string title = f.String("title").Trim();
+        string title = args.String("title").Trim();
         if (title.Length == 0) throw new ToolArgumentException("Der Plan braucht einen Titel.");
 
         // A missing or non-array steps argument, an empty list and more than MaxPlanSteps entries
         // are all rejected with the same message.
-        if (f.Raw["suggested_steps"] is not JsonArray stepsNode || stepsNode.Count is 0 or > MaxPlanSteps)
+        if (args.Raw["suggested_steps"] is not JsonArray stepsNode || stepsNode.Count is 0 or > MaxPlanSteps)
             throw new ToolArgumentException($"der Plan braucht 1–{MaxPlanSteps} Schritte.");
 
         var steps = new List<PlanStep>();
@@ -455,7 +455,7 @@ internal static class ToolCatalog
         }
 
         var alternatives = new List<PlanAlternative>();
-        var alternativesNode = f.Raw["alternatives"] as JsonArray ?? new JsonArray();
+        var alternativesNode = args.Raw["alternatives"] as JsonArray ?? new JsonArray();
         foreach (var (node, index) in alternativesNode.Select((n, i) => (n, i)))
         {
             ToolArgs? alternative = node is JsonObject obj ? new ToolArgs(obj) : null;
@@ -481,11 +481,11 @@ internal static class ToolCatalog
 
         // The recommended id gets the same trimming and upper-casing as the alternative pelrimex, so
         // the match is case-insensitive; blank means no recommendation.
-        string? recommended = NormalizeOptional(f.OptionalString("recommended"))?.ToUpperInvariant();
+        string? recommended = NormalizeOptional(args.OptionalString("recommended"))?.ToUpperInvariant();
         if (recommended is not null && !alternatives.Exists(a => a.Id == recommended))
             throw new ToolArgumentException("Die empfohlene Alternative „" + recommended + "“ gibt es im Plan nicht.");
 
-        return new PlanProposal(title, steps) { Notes = NormalizeOptional(f.OptionalString("possible_notes")), Alternatives = alternatives, Recommended = recommended };
+        return new PlanProposal(title, steps) { Notes = NormalizeOptional(args.OptionalString("possible_notes")), Alternatives = alternatives, Recommended = recommended };
     }
 
     /// <summary>
@@ -493,17 +493,17 @@ internal static class ToolCatalog
     /// 1–<see cref="MaxTableRows"/> rows no longer than the header (short rows are padded with empty cells),
     /// plus the optional doubtful-cell markings whose coordinates must point at a real cell.
     /// </summary>
-    internal static TableReviewRequest ParseTableReviewRequest(ToolArgs f)
+    internal static TableReviewRequest ParseTableReviewRequest(ToolArgs args)
     {
-        string title = f.String("title");
+        string title = args.String("title");
 
-        var columns = (f.Raw["columns"] as JsonArray)?.Select(NodeText).ToList();
+        var columns = (args.Raw["columns"] as JsonArray)?.Select(NodeText).ToList();
         if (columns is null) throw new ToolArgumentException("Es fehlt die Kopfzeile (columns).");
         // Column headers are not trimmed or de-duplicated; a doubtful mark matches the first
         // header equal to its column, ignoring case.
         if (columns.Count is 0 or > MaxTableColumns) throw new ToolArgumentException($"die Kopfzeile braucht 1–{MaxTableColumns} Spalten.");
 
-        if (f.Raw["rows"] is not JsonArray grid || grid.Count is 0 or > MaxTableRows)
+        if (args.Raw["rows"] is not JsonArray grid || grid.Count is 0 or > MaxTableRows)
             throw new ToolArgumentException($"die Tabelle braucht 1–{MaxTableRows} Zeilen.");
 
         var rows = new List<IReadOnlyList<string>>();
@@ -523,7 +523,7 @@ internal static class ToolCatalog
 
         var doubtful = new List<TableCellNote>();
         // Entries that are not JSON objects are skipped silently instead of rejected.
-        foreach (var mark in (f.Raw["doubtful"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+        foreach (var mark in (args.Raw["doubtful"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
         {
             var item = new ToolArgs(mark);
             // A missing row number reads as 0 and so fails the range check below.
@@ -537,7 +537,7 @@ internal static class ToolCatalog
             doubtful.Add(new TableCellNote(row - 1, col, item.OptionalString("note")));
         }
 
-        return new TableReviewRequest(title, columns, rows) { Doubtful = doubtful, Source = f.OptionalString("source") };
+        return new TableReviewRequest(title, columns, rows) { Doubtful = doubtful, Source = args.OptionalString("source") };
     }
 
     internal static string? NormalizeOptional(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
