@@ -78,23 +78,23 @@ namespace Subdivision2 {
                 _ => Localization.ToolStrings.ceM());
         }
 
-        private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> ListStampModels(JalteTia.Assistant.Mcp.ToolContext f) {
-            var g = f.Document;
-            var h = JalteTia.Assistant.Engineering.GeoPerimeter.Read(g)?.Settings.StampModel;
+        private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> ListStampModels(JalteTia.Assistant.Mcp.ToolContext context) {
+            var document = context.Document;
+            var h = JalteTia.Assistant.Engineering.GeoPerimeter.Read(document)?.Settings.StampModel;
             var i = new System.Text.Json.Nodes.JsonObject
             {
                 [Localization.ToolStrings.KF()] = new System.Text.Json.Nodes.JsonArray(JalteTia.Assistant.Engineering.GeoStampModels.Available(h).Select(StampModelJson).ToArray()),
                 [Localization.ToolStrings.Ke()] = h?.Id ?? JalteTia.Assistant.Engineering.GeoStampModels.UserDefault,
-                [Localization.ToolStrings.XJ()] = JalteTia.Assistant.Engineering.GeoSheet.StampModelOf(g)?.Id,
-                [Localization.ToolStrings.Xj()] = JalteTia.Assistant.Engineering.GeoSheet.SheetStampOf(g) is {} j
+                [Localization.ToolStrings.XJ()] = JalteTia.Assistant.Engineering.GeoSheet.StampModelOf(document)?.Id,
+                [Localization.ToolStrings.Xj()] = JalteTia.Assistant.Engineering.GeoSheet.SheetStampOf(document) is {} j
                     ? JalteTia.Assistant.Engineering.GeoStampModels.Find(j, h)?.Name ?? j : null,
-                [Localization.ToolStrings.XK()] = StampMissingJson(g)
+                [Localization.ToolStrings.XK()] = StampMissingJson(document)
             };
             return Task.FromResult(JalteTia.Assistant.Mcp.ToolOutcome.Json(i));
         }
 
-        private static System.Text.Json.Nodes.JsonArray? StampMissingJson(JalteTia.Core.Model.Document f)
-            => JalteTia.Assistant.Engineering.GeoSheet.StampMissing(f) is {Count: > 0} i
+        private static System.Text.Json.Nodes.JsonArray? StampMissingJson(JalteTia.Core.Model.Document document)
+            => JalteTia.Assistant.Engineering.GeoSheet.StampMissing(document) is {Count: > 0} i
                 ? new System.Text.Json.Nodes.JsonArray(i.Select(MissingJson).ToArray())
                 : null;
 
@@ -102,81 +102,81 @@ namespace Subdivision2 {
         /// Builds sheet options by overlaying the call's arguments on g; any argument that is
         /// absent or blank keeps g's value.
         /// </summary>
-        private static JalteTia.Assistant.Engineering.GeoSheetOptions ReadOptions(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Assistant.Engineering.GeoSheetOptions g) {
-            var h = f.Args;
-            var i = h.OptionalString(Localization.ToolStrings.tr())?.Trim() is {Length: > 0} j ? j : g.Format;
+        private static JalteTia.Assistant.Engineering.GeoSheetOptions ReadOptions(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Assistant.Engineering.GeoSheetOptions options) {
+            var args = context.Args;
+            var i = args.OptionalString(Localization.ToolStrings.tr())?.Trim() is {Length: > 0} j ? j : options.Format;
             // The format must be the automatic keyword, a custom format or a known ABNT sheet
             // name; anything else is rejected before planning.
             if (!string.Equals(i, Localization.ToolStrings.Xk(), StringComparison.OrdinalIgnoreCase)
                 && !JalteTia.Assistant.Engineering.GeoSheet.IsCustom(i)
                 && JalteTia.Core.Model.AbntSheet.Named(i) == null)
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XL() + i + Localization.ToolStrings.Xl());
-            // A missing scale keeps g's; a present but unreadable value reads as 0, which passes
+            // A missing scale keeps the options' scale; a present but unreadable value reads as 0, which passes
             // the check and is later reported as an auto-chosen scale.
-            var k = h.Has(Localization.ToolStrings.CO())
-                ? h.Int(Localization.ToolStrings.CO(), 0)
-                : g.Scale;
+            var k = args.Has(Localization.ToolStrings.CO())
+                ? args.Int(Localization.ToolStrings.CO(), 0)
+                : options.Scale;
             if (k < 0)
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XM());
             // A blank list or one containing the none keyword gives null, which clears the gleba
-            // selection; omitting the argument keeps g's list.
-            var l = h.OptionalString(Localization.ToolStrings.lw()) is {} m
+            // selection; omitting the argument keeps the options' list.
+            var l = args.OptionalString(Localization.ToolStrings.lw()) is {} m
                 ? (m.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     is {Length: > 0} n && !n.Any(IsNoneKeyword)
                     ? n
                     : null)
-                : g.Glebas;
-            var o = h.OptionalString(Localization.ToolStrings.Xm())?.Trim() is {Length: > 0} p
-                ? ParseDetailSpecs(f.Document, p)
-                : g.Details;
-            // Property info is applied to g before the with-expression, so the fields set there
+                : options.Glebas;
+            var o = args.OptionalString(Localization.ToolStrings.Xm())?.Trim() is {Length: > 0} p
+                ? ParseDetailSpecs(context.Document, p)
+                : options.Details;
+            // Property info is applied to options before the with-expression, so the fields set there
             // still win over it.
-            if (h.OptionalString(Localization.ToolStrings.XN())?.Trim() is {Length: > 0} r)
-                g = JalteTia.Assistant.Engineering.GeoPropertyInfo.Apply(g, r);
-            return g with
+            if (args.OptionalString(Localization.ToolStrings.XN())?.Trim() is {Length: > 0} r)
+                options = JalteTia.Assistant.Engineering.GeoPropertyInfo.Apply(options, r);
+            return options with
             {
                 Format = i,
-                Landscape = h.Has(Localization.ToolStrings.Xn())
-                    ? h.Bool(Localization.ToolStrings.Xn(), false)
-                    : g.Landscape,
+                Landscape = args.Has(Localization.ToolStrings.Xn())
+                    ? args.Bool(Localization.ToolStrings.Xn(), false)
+                    : options.Landscape,
                 Scale = k,
-                CustomWidth = h.OptionalDouble(Localization.ToolStrings.CM()) ?? g.CustomWidth,
-                CustomHeight = h.OptionalDouble(Localization.ToolStrings.CL()) ?? g.CustomHeight,
+                CustomWidth = args.OptionalDouble(Localization.ToolStrings.CM()) ?? options.CustomWidth,
+                CustomHeight = args.OptionalDouble(Localization.ToolStrings.CL()) ?? options.CustomHeight,
                 Glebas = l,
-                StampModel = h.OptionalString(Localization.ToolStrings.XO())?.Trim() is {Length: > 0} s ? s : g.StampModel,
+                StampModel = args.OptionalString(Localization.ToolStrings.XO())?.Trim() is {Length: > 0} s ? s : options.StampModel,
                 Details = o,
-                FoldMarks = h.Has(Localization.ToolStrings.Xo())
-                    ? h.Bool(Localization.ToolStrings.Xo(), false)
-                    : g.FoldMarks,
-                GridReference = h.Has(Localization.ToolStrings.XP())
-                    ? h.Bool(Localization.ToolStrings.XP(), false)
-                    : g.GridReference,
-                Monochrome = h.Has(Localization.ToolStrings.Xp())
-                    ? h.Bool(Localization.ToolStrings.Xp(), false)
-                    : g.Monochrome,
-                LimitMarks = h.Has(Localization.ToolStrings.XQ())
-                    ? h.Bool(Localization.ToolStrings.XQ(), false)
-                    : g.LimitMarks,
+                FoldMarks = args.Has(Localization.ToolStrings.Xo())
+                    ? args.Bool(Localization.ToolStrings.Xo(), false)
+                    : options.FoldMarks,
+                GridReference = args.Has(Localization.ToolStrings.XP())
+                    ? args.Bool(Localization.ToolStrings.XP(), false)
+                    : options.GridReference,
+                Monochrome = args.Has(Localization.ToolStrings.Xp())
+                    ? args.Bool(Localization.ToolStrings.Xp(), false)
+                    : options.Monochrome,
+                LimitMarks = args.Has(Localization.ToolStrings.XQ())
+                    ? args.Bool(Localization.ToolStrings.XQ(), false)
+                    : options.LimitMarks,
                 Positions = null
             };
         }
 
-        internal static IReadOnlyList<JalteTia.Assistant.Engineering.GeoDetailSpec> ParseDetailSpecs(JalteTia.Core.Model.Document f, string g) {
+        internal static IReadOnlyList<JalteTia.Assistant.Engineering.GeoDetailSpec> ParseDetailSpecs(JalteTia.Core.Model.Document document, string specText) {
             // The keyword that means automatic format elsewhere is not accepted for detail views.
-            if (string.Equals(g, Localization.ToolStrings.Xk(), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(specText, Localization.ToolStrings.Xk(), StringComparison.OrdinalIgnoreCase))
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.Xq());
             // This keyword clears all detail views, returning an empty list rather than editing
             // the existing ones.
-            if (string.Equals(g, Localization.ToolStrings.Pm(), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(specText, Localization.ToolStrings.Pm(), StringComparison.OrdinalIgnoreCase))
                 return Array.Empty<JalteTia.Assistant.Engineering.GeoDetailSpec>();
             // Edits start from the specs on the first existing page, so a partial spec list adds
             // to or replaces letters instead of wiping the other details; with no page, or no
             // stored specs, it starts empty.
-            var i = JalteTia.Assistant.Engineering.GeoSheet.Pages(f).FirstOrDefault() is {} j
+            var i = JalteTia.Assistant.Engineering.GeoSheet.Pages(document).FirstOrDefault() is {} j
                 ? JalteTia.Assistant.Engineering.GeoSheetDetails.Specs(j.Record) ?? new List<JalteTia.Assistant.Engineering.GeoDetailSpec>()
                 : new List<JalteTia.Assistant.Engineering.GeoDetailSpec>();
             var x = System.Globalization.CultureInfo.InvariantCulture;
-            foreach (var part in g.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
+            foreach (var part in specText.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
                 if (part.StartsWith(Localization.ToolStrings.XR(), StringComparison.OrdinalIgnoreCase)) {
                     // The token is dropped by slicing past its first 8 characters, so this offset
                     // must match the length of the prefix tested above; the rest is upper-cased so
@@ -244,10 +244,10 @@ namespace Subdivision2 {
         /// Proposal building runs under the host's busy indicator; cancelling it surfaces as an
         /// argument error so the tool returns a message instead of an unhandled cancellation.
         /// </summary>
-        private static async System.Threading.Tasks.Task<IReadOnlyList<JalteTia.Assistant.Engineering.GeoSheetProposal>> BuildProposalsAsync(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g, JalteTia.Assistant.Engineering.GeoSheetOptions start, IDictionary<string, string>? absent) {
+        private static async System.Threading.Tasks.Task<IReadOnlyList<JalteTia.Assistant.Engineering.GeoSheetProposal>> BuildProposalsAsync(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Editor.EditorSession session, JalteTia.Assistant.Engineering.GeoSheetOptions start, IDictionary<string, string>? absent) {
             try {
-                return await f.Host.BusyAsync(Localization.ToolStrings.ceQ(),
-                    (progress, token) => JalteTia.Assistant.Engineering.GeoSheetProposals.Build(g, start, absent, progress, token));
+                return await context.Host.BusyAsync(Localization.ToolStrings.ceQ(),
+                    (progress, token) => JalteTia.Assistant.Engineering.GeoSheetProposals.Build(session, start, absent, progress, token));
             }
             catch (OperationCanceledException) {
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.ceq());
@@ -258,17 +258,17 @@ namespace Subdivision2 {
         /// Read-only precheck: requires at least one gleba, then reports problems for the first
         /// proposal, the recommended one and all proposals.
         /// </summary>
-        private static async System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> PrecheckAsync(JalteTia.Assistant.Mcp.ToolContext f) {
-            var g = f.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
-            if (JalteTia.Assistant.Engineering.GeoGlebas.All(f.Document).Count == 0)
+        private static async System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> PrecheckAsync(JalteTia.Assistant.Mcp.ToolContext context) {
+            var session = context.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+            if (JalteTia.Assistant.Engineering.GeoGlebas.All(context.Document).Count == 0)
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.cFa());
             // The builder fills this dictionary with entries it could not provide; it is sent back
             // only when not empty.
             var i = new Dictionary<string, string>();
-            var h = await BuildProposalsAsync(f, g, JalteTia.Assistant.Engineering.GeoSheet.Current(f.Document), i);
+            var h = await BuildProposalsAsync(context, session, JalteTia.Assistant.Engineering.GeoSheet.Current(context.Document), i);
             var j = new System.Text.Json.Nodes.JsonObject
             {
-                [Localization.ToolStrings.cFB()] = JalteTia.Assistant.Engineering.GeoSheetProposals.Precheck(g, h.FirstOrDefault()?.Plan) is {Count: > 0} k
+                [Localization.ToolStrings.cFB()] = JalteTia.Assistant.Engineering.GeoSheetProposals.Precheck(session, h.FirstOrDefault()?.Plan) is {Count: > 0} k
                     ? new System.Text.Json.Nodes.JsonArray(k.Select(l => (System.Text.Json.Nodes.JsonNode?)l).ToArray())
                     : null,
                 [Localization.ToolStrings.Pp()] = h.FirstOrDefault(m => m.Recommended)?.Id,
@@ -285,29 +285,29 @@ namespace Subdivision2 {
         /// Uses the document's current sheet options, or an automatic format at scale 0 with block
         /// and limit-mark defaults taken from the host and document.
         /// </summary>
-        private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> SetUpSheet(JalteTia.Assistant.Mcp.ToolContext f) {
-            var j = JalteTia.Assistant.Engineering.GeoSheet.Current(f.Document)
+        private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> SetUpSheet(JalteTia.Assistant.Mcp.ToolContext context) {
+            var j = JalteTia.Assistant.Engineering.GeoSheet.Current(context.Document)
                 ?? new JalteTia.Assistant.Engineering.GeoSheetOptions(Localization.ToolStrings.Xk(), null, 0, 0d, 0d, null, null)
                 {
-                    Blocks = new JalteTia.Assistant.Engineering.GeoBlockOptions().WithSituationDefaults(f.Host.SituationDefaults, f.Host.MapsClient != null),
-                    LimitMarks = JalteTia.Assistant.Engineering.GeoPerimeter.LimitMarksOn(f.Document)
+                    Blocks = new JalteTia.Assistant.Engineering.GeoBlockOptions().WithSituationDefaults(context.Host.SituationDefaults, context.Host.MapsClient != null),
+                    LimitMarks = JalteTia.Assistant.Engineering.GeoPerimeter.LimitMarksOn(context.Document)
                 };
-            return ApplySheetAsync(f, j);
+            return ApplySheetAsync(context, j);
         }
 
         private static readonly TimeSpan ToolTimeout = TimeSpan.FromSeconds(180);
 
-        private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> EditSheet(JalteTia.Assistant.Mcp.ToolContext f) {
+        private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> EditSheet(JalteTia.Assistant.Mcp.ToolContext context) {
             // A style argument takes priority and only sets text styles; format, view and rebuild
             // arguments are then ignored.
-            var style = f.Args.OptionalString(Localization.ToolStrings.XV());
+            var style = context.Args.OptionalString(Localization.ToolStrings.XV());
             if (style is {Length: > 0}) {
                 JalteTia.Assistant.Engineering.GeoPerimeter.EnsureReactor();
-                var k = f.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+                var k = context.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
                 IReadOnlyList<JalteTia.Assistant.Engineering.GeoTextSpec> m;
                 try {
                     m = JalteTia.Assistant.Engineering.GeoTextStyles.Parse(
-                        JalteTia.Assistant.Engineering.GeoTextStyles.Of(f.Document),
+                        JalteTia.Assistant.Engineering.GeoTextStyles.Of(context.Document),
                         style);
                 }
                 catch (ArgumentException exn) {
@@ -318,18 +318,18 @@ namespace Subdivision2 {
                     new System.Text.Json.Nodes.JsonObject
                     {
                         [Localization.ToolStrings.bm()] = JalteTia.Assistant.Engineering.GeoTextStyles.Set(
-                            k, m, f.UndoName)
+                            k, m, context.UndoName)
                     }));
             }
             // Every edit other than a style change needs an existing sheet.
-            var h = JalteTia.Assistant.Engineering.GeoSheet.Current(f.Document)
+            var h = JalteTia.Assistant.Engineering.GeoSheet.Current(context.Document)
                 ?? throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.wq());
-            var view = f.Args.OptionalString(Localization.ToolStrings.Xv())?.Trim().ToLowerInvariant();
+            var view = context.Args.OptionalString(Localization.ToolStrings.Xv())?.Trim().ToLowerInvariant();
             // With no view action the current options are re-applied with this call's overrides.
             if (view is not {Length: > 0})
-                return ApplySheetAsync(f, h);
+                return ApplySheetAsync(context, h);
             JalteTia.Assistant.Engineering.GeoPerimeter.EnsureReactor();
-            var e = f.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+            var e = context.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
             // Actions match the trimmed lower-cased text exactly; an unknown action is an argument
             // error.
             var result = view switch {
@@ -337,10 +337,10 @@ namespace Subdivision2 {
                 _ when view == Localization.ToolStrings.Ps() => JalteTia.Assistant.Engineering.GeoSheet.SetViewLocked(e, false),
                 _ when view == Localization.ToolStrings.XW() => JalteTia.Assistant.Engineering.GeoSheet.CenterView(e),
                 _ when view == Localization.ToolStrings.Xw() => JalteTia.Assistant.Engineering.GeoSheet.FitView(e),
-                _ when view == Localization.ToolStrings.bo() => RebuildSheet(f, e),
-                _ when view == Localization.ToolStrings.Xx() => RearrangeSheet(f, e),
-                _ when view == Localization.ToolStrings.XX() => TidySheet(f, e),
-                _ when view == Localization.ToolStrings.oQ() => DeleteSheet(f, e),
+                _ when view == Localization.ToolStrings.bo() => RebuildSheet(context, e),
+                _ when view == Localization.ToolStrings.Xx() => RearrangeSheet(context, e),
+                _ when view == Localization.ToolStrings.XX() => TidySheet(context, e),
+                _ when view == Localization.ToolStrings.oQ() => DeleteSheet(context, e),
                 _ => throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XY())
             };
             return Task.FromResult(JalteTia.Assistant.Mcp.ToolOutcome.Json(
@@ -351,10 +351,10 @@ namespace Subdivision2 {
         /// Rebuilds in one undoable transaction and reports the plan, any listed items, and counts
         /// of cleaned masks and leaders.
         /// </summary>
-        private static string RebuildSheet(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g) {
-            using var h = g.StartTransaction(f.UndoName);
-            var (k, l, m) = JalteTia.Assistant.Engineering.GeoSheet.Rebuild(g, h);
-            h.Commit();
+        private static string RebuildSheet(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Editor.EditorSession session) {
+            using var transaction = session.StartTransaction(context.UndoName);
+            var (k, l, m) = JalteTia.Assistant.Engineering.GeoSheet.Rebuild(session, transaction);
+            transaction.Commit();
             return Localization.ToolStrings.Xy() + k.Plan.Summary + Localization.ToolStrings.be()
                  + (l.Count > 0
                      ? Localization.ToolStrings.Xz() + string.Join(Localization.ToolStrings.by(), l) + Localization.ToolStrings.be()
@@ -371,26 +371,26 @@ namespace Subdivision2 {
         /// Tidy checks for pages itself since it can be reached without going through the Current
         /// check.
         /// </summary>
-        private static string TidySheet(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g) {
-            if (JalteTia.Assistant.Engineering.GeoSheet.Pages(f.Document).Count == 0)
+        private static string TidySheet(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Editor.EditorSession session) {
+            if (JalteTia.Assistant.Engineering.GeoSheet.Pages(context.Document).Count == 0)
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.wq());
-            using var h = g.StartTransaction(f.UndoName);
-            var i = JalteTia.Assistant.Engineering.GeoSheet.Tidy(g, h);
-            h.Commit();
+            using var transaction = session.StartTransaction(context.UndoName);
+            var i = JalteTia.Assistant.Engineering.GeoSheet.Tidy(session, transaction);
+            transaction.Commit();
             return i;
         }
 
-        private static string RearrangeSheet(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g) {
-            using var h = g.StartTransaction(f.UndoName);
-            var i = JalteTia.Assistant.Engineering.GeoSheet.Rearrange(g, h);
-            h.Commit();
+        private static string RearrangeSheet(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Editor.EditorSession session) {
+            using var transaction = session.StartTransaction(context.UndoName);
+            var i = JalteTia.Assistant.Engineering.GeoSheet.Rearrange(session, transaction);
+            transaction.Commit();
             return i;
         }
 
-        private static string DeleteSheet(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Editor.EditorSession g) {
-            using var h = g.StartTransaction(f.UndoName);
-            var i = JalteTia.Assistant.Engineering.GeoSheet.Delete(g, h);
-            h.Commit();
+        private static string DeleteSheet(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Editor.EditorSession session) {
+            using var transaction = session.StartTransaction(context.UndoName);
+            var i = JalteTia.Assistant.Engineering.GeoSheet.Delete(session, transaction);
+            transaction.Commit();
             return Localization.ToolStrings.xA() + string.Join(Localization.ToolStrings.by(), i) + Localization.ToolStrings.kR();
         }
 
@@ -398,17 +398,17 @@ namespace Subdivision2 {
         /// Plans from a named proposal when one is given, otherwise from the options read from the
         /// arguments, then builds the sheet unless a plan-only flag is set.
         /// </summary>
-        private static async System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> ApplySheetAsync(JalteTia.Assistant.Mcp.ToolContext f, JalteTia.Assistant.Engineering.GeoSheetOptions g) {
+        private static async System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> ApplySheetAsync(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Assistant.Engineering.GeoSheetOptions options) {
             JalteTia.Assistant.Engineering.GeoPerimeter.EnsureReactor();
-            var h = f.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+            var session = context.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
             JalteTia.Assistant.Engineering.GeoSheetProposal? chosen = null;
             IReadOnlyList<JalteTia.Assistant.Engineering.GeoSheetProposal> proposals = Array.Empty<JalteTia.Assistant.Engineering.GeoSheetProposal>();
-            var proposalId = f.Args.OptionalString(Localization.ToolStrings.cek())?.Trim();
+            var proposalId = context.Args.OptionalString(Localization.ToolStrings.cek())?.Trim();
             // Proposals are built only when a proposal id is given, since building them can be
             // slow.
             if (proposalId is {Length: > 0}) {
                 try {
-                    proposals = await BuildProposalsAsync(f, h, g, null);
+                    proposals = await BuildProposalsAsync(context, session, options, null);
                 } catch (Exception exn) when (exn is InvalidOperationException or ArgumentException) {
                     throw new JalteTia.Assistant.Mcp.ToolArgumentException(exn.Message);
                 }
@@ -421,11 +421,11 @@ namespace Subdivision2 {
                             Localization.ToolStrings.cFc() + proposalId + Localization.ToolStrings.cFD() + string.Join(Localization.ToolStrings.by(), proposals.Select(x => x.Id)) + Localization.ToolStrings.be());
                     // A limit-marks argument is the only override applied on top of a chosen
                     // proposal; other arguments are ignored in that case.
-                    p = f.Args.Has(Localization.ToolStrings.XQ())
-                        ? chosen.Plan with {Options = chosen.Plan.Options with {LimitMarks = f.Args.Bool(Localization.ToolStrings.XQ(), false)}}
+                    p = context.Args.Has(Localization.ToolStrings.XQ())
+                        ? chosen.Plan with {Options = chosen.Plan.Options with {LimitMarks = context.Args.Bool(Localization.ToolStrings.XQ(), false)}}
                         : chosen.Plan;
                 } else {
-                    p = JalteTia.Assistant.Engineering.GeoSheet.Plan(h, ReadOptions(f, g));
+                    p = JalteTia.Assistant.Engineering.GeoSheet.Plan(session, ReadOptions(context, options));
                 }
             } catch (Exception exn) when (exn is InvalidOperationException or ArgumentException) {
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(exn.Message);
@@ -436,14 +436,14 @@ namespace Subdivision2 {
             var leadersRemoved = 0;
             // When the flag is set, nothing is written: layouts stay empty and the layout and
             // missing-field entries are null.
-            if (!f.Args.Bool(Localization.ToolStrings.ceU(), false)) {
-                (p, situation) = await JalteTia.Assistant.Engineering.GeoSituationMap.PrepareAsync(f.Document, p, f.Host.MapsClient);
-                using var tr = h.StartTransaction(f.UndoName);
-                JalteTia.Assistant.Engineering.GeoPropertyData.FillFromProfile(h, tr, f.Host.ProfileDefaults);
+            if (!context.Args.Bool(Localization.ToolStrings.ceU(), false)) {
+                (p, situation) = await JalteTia.Assistant.Engineering.GeoSituationMap.PrepareAsync(context.Document, p, context.Host.MapsClient);
+                using var tr = session.StartTransaction(context.UndoName);
+                JalteTia.Assistant.Engineering.GeoPropertyData.FillFromProfile(session, tr, context.Host.ProfileDefaults);
                 // Extra title blocks are removed in the same transaction as the build, so one undo
                 // restores both.
-                removedStamps = JalteTia.Assistant.Engineering.GeoSheet.RemoveExtraStamps(f.Document, tr);
-                var built = JalteTia.Assistant.Engineering.GeoSheet.Build(h, tr, p);
+                removedStamps = JalteTia.Assistant.Engineering.GeoSheet.RemoveExtraStamps(context.Document, tr);
+                var built = JalteTia.Assistant.Engineering.GeoSheet.Build(session, tr, p);
                 i = built.Layouts;
                 leadersRemoved = built.LeadersRemoved;
                 tr.Commit();
@@ -462,12 +462,12 @@ namespace Subdivision2 {
                 [Localization.ToolStrings.BTM()] = new System.Text.Json.Nodes.JsonArray(JalteTia.Assistant.Engineering.GeoSheetProposals.Contents(p).Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray()),
                 [Localization.ToolStrings.cFE()] = p.Options.Monochrome ? Localization.ToolStrings.cFF() : Localization.ToolStrings.cFe(),
                 [Localization.ToolStrings.cFf()] = p.Options.LimitMarks
-                    ? JalteTia.Assistant.Engineering.GeoGlebas.All(f.Document).Sum(gleba => JalteTia.Assistant.Engineering.GeoPerimeter.LimitMarks(f.Document, gleba.State).Count)
+                    ? JalteTia.Assistant.Engineering.GeoGlebas.All(context.Document).Sum(gleba => JalteTia.Assistant.Engineering.GeoPerimeter.LimitMarks(context.Document, gleba.State).Count)
                     : 0,
                 [Localization.ToolStrings.cFG()] = p.Scheme is {IsColumn: true}
                     ? $"{Localization.ToolStrings.cFH()}{Localization.ToolStrings.Kb()}{180d.ToString(Localization.ToolStrings.i())}{Localization.ToolStrings.BPs()}"
                     : Localization.ToolStrings.cFg(),
-                [Localization.ToolStrings.zS()] = f.Args.Bool(Localization.ToolStrings.ceU(), false)
+                [Localization.ToolStrings.zS()] = context.Args.Bool(Localization.ToolStrings.ceU(), false)
                     ? null
                     : new System.Text.Json.Nodes.JsonArray(i.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray()),
                 [Localization.ToolStrings.Kc()] = new System.Text.Json.Nodes.JsonArray(p.Tables.Select(TableToJson).ToArray()),
@@ -489,9 +489,9 @@ namespace Subdivision2 {
                 [Localization.ToolStrings.cFi()] = leadersRemoved > 0
                     ? JalteTia.Assistant.Engineering.LabelLeaders.CleanedText(leadersRemoved)
                     : null,
-                [Localization.ToolStrings.cFJ()] = f.Args.Bool(Localization.ToolStrings.ceU(), false)
+                [Localization.ToolStrings.cFJ()] = context.Args.Bool(Localization.ToolStrings.ceU(), false)
                     ? null
-                    : StampMissingJson(f.Document),
+                    : StampMissingJson(context.Document),
                 [Localization.ToolStrings.cFj()] = chosen == null
                     ? null
                     : chosen.Id + (chosen.Recommended
@@ -506,46 +506,46 @@ namespace Subdivision2 {
             return JalteTia.Assistant.Mcp.ToolOutcome.Json(j);
         }
 
-        private static string DescribeSheetArgs(JalteTia.Assistant.Mcp.ToolArgs f)
-            => Localization.ToolStrings.ceK() + (f.OptionalString(Localization.ToolStrings.cek()) is {Length: > 0} g
+        private static string DescribeSheetArgs(JalteTia.Assistant.Mcp.ToolArgs args)
+            => Localization.ToolStrings.ceK() + (args.OptionalString(Localization.ToolStrings.cek()) is {Length: > 0} g
                 ? Localization.ToolStrings.Kb() + g + Localization.ToolStrings.iT()
-                : f.OptionalString(Localization.ToolStrings.tr()) is {Length: > 0} h
+                : args.OptionalString(Localization.ToolStrings.tr()) is {Length: > 0} h
                     ? Localization.ToolStrings.Kb() + h + Localization.ToolStrings.iT()
                     : string.Empty);
 
-        private static string DescribeStyleArgs(JalteTia.Assistant.Mcp.ToolArgs f)
+        private static string DescribeStyleArgs(JalteTia.Assistant.Mcp.ToolArgs args)
             => Localization.ToolStrings.cel()
-                + (f.OptionalString(Localization.ToolStrings.tr()) is {Length: > 0} g
+                + (args.OptionalString(Localization.ToolStrings.tr()) is {Length: > 0} g
                     ? Localization.ToolStrings.Kb() + g + Localization.ToolStrings.iT()
                     : string.Empty);
 
-        private static System.Text.Json.Nodes.JsonNode StampModelJson(JalteTia.Assistant.Engineering.GeoStampModel f)
+        private static System.Text.Json.Nodes.JsonNode StampModelJson(JalteTia.Assistant.Engineering.GeoStampModel model)
         {
-            var g = new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.lO()] = f.Id, [Localization.ToolStrings.lT()] = f.Name, [Localization.ToolStrings.cem()] = JalteTia.Assistant.Engineering.GeoSheetSchemes.IsLateral(f)
+            var g = new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.lO()] = model.Id, [Localization.ToolStrings.lT()] = model.Name, [Localization.ToolStrings.cem()] = JalteTia.Assistant.Engineering.GeoSheetSchemes.IsLateral(model)
                 ? $"{Localization.ToolStrings.cen()}{180d.ToString(Localization.ToolStrings.i())}{Localization.ToolStrings.ceO()}"
                 : Localization.ToolStrings.ceN() };
-            g[Localization.ToolStrings.ceo()] = string.Join(Localization.ToolStrings.by(), f.Rows.SelectMany(RowStyles).Distinct().Select(JalteTia.Assistant.Engineering.GeoStampBoxStyles.Label));
-            g[Localization.ToolStrings.Qr()] = f.Font.Length > 0 ? f.Font : Localization.ToolStrings.ceP();
+            g[Localization.ToolStrings.ceo()] = string.Join(Localization.ToolStrings.by(), model.Rows.SelectMany(RowStyles).Distinct().Select(JalteTia.Assistant.Engineering.GeoStampBoxStyles.Label));
+            g[Localization.ToolStrings.Qr()] = model.Font.Length > 0 ? model.Font : Localization.ToolStrings.ceP();
             return g;
         }
 
-        private static IEnumerable<JalteTia.Assistant.Engineering.GeoStampBoxStyle> RowStyles(JalteTia.Assistant.Engineering.GeoStampRow f)
-            => f.Cells.Select(f.StyleOf);
+        private static IEnumerable<JalteTia.Assistant.Engineering.GeoStampBoxStyle> RowStyles(JalteTia.Assistant.Engineering.GeoStampRow row)
+            => row.Cells.Select(row.StyleOf);
 
-        private static System.Text.Json.Nodes.JsonNode MissingJson(JalteTia.Assistant.Engineering.GeoStampMissing f)
-            => new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.aJQ()] = f.Label, [Localization.ToolStrings.BsY()] = new System.Text.Json.Nodes.JsonArray(f.Missing.Select(StampKeyJson).ToArray()) };
+        private static System.Text.Json.Nodes.JsonNode MissingJson(JalteTia.Assistant.Engineering.GeoStampMissing missing)
+            => new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.aJQ()] = missing.Label, [Localization.ToolStrings.BsY()] = new System.Text.Json.Nodes.JsonArray(missing.Missing.Select(StampKeyJson).ToArray()) };
 
-        private static System.Text.Json.Nodes.JsonNode StampKeyJson(string f)
-            => new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.BGm()] = f, [Localization.ToolStrings.Cdd()] = JalteTia.Assistant.Engineering.GeoStamp.HowToFill(f) };
+        private static System.Text.Json.Nodes.JsonNode StampKeyJson(string key)
+            => new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.BGm()] = key, [Localization.ToolStrings.Cdd()] = JalteTia.Assistant.Engineering.GeoStamp.HowToFill(key) };
 
-        private static bool IsNoneKeyword(string f)
-            => string.Equals(f, Localization.ToolStrings.jW(), StringComparison.OrdinalIgnoreCase);
+        private static bool IsNoneKeyword(string text)
+            => string.Equals(text, Localization.ToolStrings.jW(), StringComparison.OrdinalIgnoreCase);
 
-        private static System.Text.Json.Nodes.JsonNode TableToJson(JalteTia.Assistant.Engineering.GeoSheetTable f)
-            => new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.jv()] = f.Name, [Localization.ToolStrings.Kd()] = $"{f.Part + 1}{Localization.ToolStrings.iQ()}{f.Parts}", [Localization.ToolStrings.EB()] = f.Rows, [Localization.ToolStrings.aCm()] = f.Sheet };
+        private static System.Text.Json.Nodes.JsonNode TableToJson(JalteTia.Assistant.Engineering.GeoSheetTable table)
+            => new System.Text.Json.Nodes.JsonObject { [Localization.ToolStrings.jv()] = table.Name, [Localization.ToolStrings.Kd()] = $"{table.Part + 1}{Localization.ToolStrings.iQ()}{table.Parts}", [Localization.ToolStrings.EB()] = table.Rows, [Localization.ToolStrings.aCm()] = table.Sheet };
 
-        private static string ProposalSummary(JalteTia.Assistant.Engineering.GeoSheetProposal f)
-            => $"{f.Id}{Localization.ToolStrings.bf()}{f.Title}{Localization.ToolStrings.Kb()}{f.Metrics}{Localization.ToolStrings.iT()}"
-                + (f.StampProblem != null ? Localization.ToolStrings.cep() : string.Empty);
+        private static string ProposalSummary(JalteTia.Assistant.Engineering.GeoSheetProposal proposal)
+            => $"{proposal.Id}{Localization.ToolStrings.bf()}{proposal.Title}{Localization.ToolStrings.Kb()}{proposal.Metrics}{Localization.ToolStrings.iT()}"
+                + (proposal.StampProblem != null ? Localization.ToolStrings.cep() : string.Empty);
     }
 }
