@@ -4670,7 +4670,4 @@ internal partial class StringTable
     public static string xY() => nameof(xY);
     public static string zV() => nameof(zV);
     public static string zr() => nameof(zr);
-
-    // These stand in StringTable.cs / StringTable.StringAt.cs too, which are out of the build (they read Cache and
-    // DecodeAndCache, which the table lacks); drop this block when those files come in.
 }
