@@ -19,7 +19,7 @@ namespace Subdivision2;
 /// </summary>
 internal static partial class PreviewTools
 {
-    public const int SheetGap = 6;
+    public const int MaxShots = 6;
 
     private const int ScreenshotWidth = 560;
     private const int ScreenshotHeight = 420;
@@ -36,17 +36,17 @@ internal static partial class PreviewTools
                 (StringTable.GetString232(), SchemaHelpers.StringProperty(StringTable.cjw()), false),
                 (StringTable.ago(), SchemaHelpers.ObjectProperty(StringTable.cjX()), false),
             }),
-            [StringTable.GetString1000()] = StringTable.cjx() + SheetGap + StringTable.cjY(),
+            [StringTable.GetString1000()] = StringTable.cjx() + MaxShots + StringTable.cjY(),
         };
 
         yield return new ToolDefinition(
             StringTable.cjt(),
             StringTable.cjU(),
-            StringTable.cju() + SheetGap + StringTable.cjV() + StringTable.cjv(),
+            StringTable.cju() + MaxShots + StringTable.cjV() + StringTable.cjv(),
             SchemaHelpers.BuildObject(new (string, JsonObject, bool)[]
             {
                 (StringTable.agF(), viewItem, false),
-                (StringTable.GetString950(), SchemaHelpers.NumberProperty(StringTable.cjy() + SheetGap + StringTable.kR()), false),
+                (StringTable.GetString950(), SchemaHelpers.NumberProperty(StringTable.cjy() + MaxShots + StringTable.kR()), false),
                 (StringTable.agE(), SchemaHelpers.StringProperty(StringTable.cjZ()), false),
             }),
             ToolKind.Read,
@@ -58,9 +58,9 @@ internal static partial class PreviewTools
     {
         var doc = ctx.Document;
         var args = ctx.Args;
-        // The shot count defaults to 4 and is clamped to 1..SheetGap. This keeps the montage to at
+        // The shot count defaults to 4 and is clamped to 1..MaxShots. This keeps the montage to at
         // most three rows of two.
-        var max = Math.Clamp(args.Int(StringTable.GetString950(), 4), 1, SheetGap);
+        var max = Math.Clamp(args.Int(StringTable.GetString950(), 4), 1, MaxShots);
         var width = args.Double(StringTable.agE(), DefaultWidth);
         if (width <= 0) throw new ToolArgumentException(StringTable.age());
         // The requested width is in screen units and is converted to model units using the insert
@@ -84,7 +84,7 @@ internal static partial class PreviewTools
         if (candidates.Count == 0)
             candidates = SuggestBoxes(doc, modelWidth);
 
-        // Explicit views can exceed max, up to SheetGap, so the cut applies to every source.
+        // Explicit views can exceed max, up to MaxShots, so the cut applies to every source.
         candidates = candidates.Take(max).ToList();
         if (candidates.Count == 0)
             return Task.FromResult(ToolOutcome.Error(
@@ -138,9 +138,9 @@ internal static partial class PreviewTools
 
     private static List<PreviewTile> ParseViews(JsonArray array, double fallbackWidth)
     {
-        // Views are capped at SheetGap, and any excess is rejected rather than truncated. The
-        // number in the error text is a literal and does not follow SheetGap.
-        if (array.Count > SheetGap)
+        // Views are capped at MaxShots, and any excess is rejected rather than truncated. The
+        // number in the error text is a literal and does not follow MaxShots.
+        if (array.Count > MaxShots)
             throw new ToolArgumentException(
                 StringTable.ku() + 6 + StringTable.agM());
 
