@@ -194,7 +194,7 @@ namespace Subdivision2
             {
                 // The height is looked up by the first tuple element, the label key. The second
                 // element plays no part in the text.
-                return entry.Item1 + StringTable.GetString170() + FormatAngle(AnnotationHeights.Default.Get(entry.Item1), 1);
+                return entry.Item1 + StringTable.GetString170() + FormatNumber(AnnotationHeights.Default.Get(entry.Item1), 1);
             }
 
             internal KeyValuePair<string, JsonNode> HeightFieldSchema((string, string) entry)
@@ -360,7 +360,7 @@ namespace Subdivision2
                 {
                     [StringTable.GetLabelKey()] = item.Item1,
                     [StringTable.GetString1046()] = JsonExtensions.ToInvariantString(item.Item2.Handle),
-                    [StringTable.GetString32()] = FormatAngle(item.Item3.Area, 2)
+                    [StringTable.GetString32()] = FormatNumber(item.Item3.Area, 2)
                 };
             }
 

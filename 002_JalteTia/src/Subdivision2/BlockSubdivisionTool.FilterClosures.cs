@@ -734,7 +734,7 @@ internal static partial class BlockSubdivisionTool
 		internal string FormatPercent(double a)
 		{
 			// Same zero guard as ToPercentOfTotal, formatted to two decimals.
-			return FormatAngle((totalArea > 0.0) ? (100.0 * a / totalArea) : 0.0, 2);
+			return FormatNumber((totalArea > 0.0) ? (100.0 * a / totalArea) : 0.0, 2);
 		}
 
 		internal JsonNode BuildJsonRow(AllocationLine g)
@@ -742,7 +742,7 @@ internal static partial class BlockSubdivisionTool
 			return new JsonObject
 			{
 				[StringTable.DescriptionKey()] = g.Description,
-				[StringTable.GetString32()] = FormatAngle(g.Area, 2),
+				[StringTable.GetString32()] = FormatNumber(g.Area, 2),
 				[StringTable.PercentKey()] = FormatPercent(g.Area)
 			};
 		}
@@ -752,7 +752,7 @@ internal static partial class BlockSubdivisionTool
 			return new string[3]
 			{
 				g.Description.ToUpperInvariant(),
-				FormatAngle(g.Area, 2),
+				FormatNumber(g.Area, 2),
 				FormatPercent(g.Area)
 			};
 		}
@@ -778,7 +778,7 @@ internal static partial class BlockSubdivisionTool
 		{
 			// The description is lowercased here, while BuildStringRow uppercases it for table
 			// rows.
-			return g.Description.ToLowerInvariant() + StringTable.GetString170() + FormatAngle(g.Area, 2) + StringTable.AreaUnitSeparator() + FormatPercent(g.Area) + StringTable.PercentSuffix();
+			return g.Description.ToLowerInvariant() + StringTable.GetString170() + FormatNumber(g.Area, 2) + StringTable.AreaUnitSeparator() + FormatPercent(g.Area) + StringTable.PercentSuffix();
 		}
 	}
 

@@ -73,8 +73,8 @@ internal static partial class BlockSubdivisionTool
                 {
                     ["index"] = j + 1,
                     ["handle"] = JsonExtensions.ToInvariantString(item4.Handle),
-                    ["front_m"] = FormatAngle(num2, 2),
-                    ["street_frontage_m"] = FormatAngle(num, 2)
+                    ["front_m"] = FormatNumber(num2, 2),
+                    ["street_frontage_m"] = FormatNumber(num, 2)
                 });
             }
             jsonArray.Add(new global::System.Text.Json.Nodes.JsonObject

@@ -87,11 +87,11 @@ internal static partial class BlockSubdivisionTool
         var warnings = new List<string>();
         // A minimum of 0 never warns; the 1e-6 margin keeps a share equal to the minimum from warning.
         if (parameters.PublicMinPct > 0 && share + 1e-6 < parameters.PublicMinPct)
-            warnings.Add(StringTable.BreakdownPublicShort() + FormatAngle(share, 2) + StringTable.GetString916() + FormatAngle(parameters.PublicMinPct, 2));
+            warnings.Add(StringTable.BreakdownPublicShort() + FormatNumber(share, 2) + StringTable.GetString916() + FormatNumber(parameters.PublicMinPct, 2));
         if (parameters.GreenMinPct > 0 && context.ToPercentOfTotal(green) + 1e-6 < parameters.GreenMinPct)
-            warnings.Add(StringTable.BreakdownGreenShort() + FormatAngle(context.ToPercentOfTotal(green), 2) + StringTable.GetString916() + FormatAngle(parameters.GreenMinPct, 2));
+            warnings.Add(StringTable.BreakdownGreenShort() + FormatNumber(context.ToPercentOfTotal(green), 2) + StringTable.GetString916() + FormatNumber(parameters.GreenMinPct, 2));
         if (parameters.InstitutionalMinPct > 0 && context.ToPercentOfTotal(institutional) + 1e-6 < parameters.InstitutionalMinPct)
-            warnings.Add(StringTable.BreakdownInstitutionalShort() + FormatAngle(context.ToPercentOfTotal(institutional), 2) + StringTable.GetString916() + FormatAngle(parameters.InstitutionalMinPct, 2));
+            warnings.Add(StringTable.BreakdownInstitutionalShort() + FormatNumber(context.ToPercentOfTotal(institutional), 2) + StringTable.GetString916() + FormatNumber(parameters.InstitutionalMinPct, 2));
         return (lines, context.totalArea, warnings, share);
     }
 
@@ -108,8 +108,8 @@ internal static partial class BlockSubdivisionTool
         var result = new JsonObject
         {
             [StringTable.GetString418()] = new JsonArray([.. breakdown.Lines.Select(report.BuildJsonRow)]),
-            [StringTable.GetString1996()] = FormatAngle(breakdown.Total, 2),
-            [StringTable.BreakdownValueKey()] = FormatAngle(breakdown.Share, 2),
+            [StringTable.GetString1996()] = FormatNumber(breakdown.Total, 2),
+            [StringTable.BreakdownValueKey()] = FormatNumber(breakdown.Share, 2),
             [StringTable.GetString181()] = string.Join(StringTable.GetString208(), breakdown.Lines.Select(report.FormatSummaryText))
         };
         if (breakdown.Warnings.Count > 0)

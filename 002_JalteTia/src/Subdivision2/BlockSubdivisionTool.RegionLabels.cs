@@ -62,8 +62,8 @@ internal static partial class BlockSubdivisionTool
                 foreach(var parameter in new[]{.5,.35,.65,.2,.8})
                     polePoleCandidates.Add((start+direction*parameter+normal*polePole*factor,WrapToHalfPi(Math.Atan2(direction.Y,direction.X))));
         }
-        var label=labelText+StringTable.AreaLabelSeparator()+FormatAngle(outer,2)+StringTable.AreaUnitSuffix();
-        var alternateLabel=labelText+StringTable.AlternateAreaLabelSeparator()+FormatAngle(outer,2)+StringTable.AreaUnitSuffix();
+        var label=labelText+StringTable.AreaLabelSeparator()+FormatNumber(outer,2)+StringTable.AreaUnitSuffix();
+        var alternateLabel=labelText+StringTable.AlternateAreaLabelSeparator()+FormatNumber(outer,2)+StringTable.AreaUnitSuffix();
         var widthDistances=new List<double>();
         // Sizes shrink by 15% from the given height while above 1.5 times distance; with height 5
         // and distance 2 that gives 5, 4.25, 3.61, 3.07, then a last size of min(5, 3).

@@ -34,7 +34,7 @@ var next = vertices[(i + 1) % vertexCount];
 if (context.Args.Bool(StringTable.GetString146(), false) || vertexCount <= 40)
 edges.Add(new JsonObject {
 [StringTable.Ns()] = $"{i + 1}{StringTable.Pq()}{(i + 1) % vertexCount + 1}",
-[StringTable.sD()] = FormatAngle((next - current).Length, 3),
+[StringTable.sD()] = FormatNumber((next - current).Length, 3),
 [StringTable.ur()] = SurveyAngles.Dms(CoordinateTransformTool.VectorAzimuth(next - current))
 });
 
@@ -73,20 +73,20 @@ double unitArea = Math.Max(streetSettings.AreaMin, streetSettings.FrontMin * str
 int lotCount = blocks.Sum(block => (int)(block.Area / unitArea));
 double blocksArea = blocks.Sum(static block => block.Area);
 var result = new JsonObject {
-[StringTable.GetString32()] = FormatAngle(parcel.Area, 2), [StringTable.ki()] = FormatAngle(parcel.Area / 10000, 4), [StringTable.GetString39()] = FormatAngle(parcel.Length, 3),
+[StringTable.GetString32()] = FormatNumber(parcel.Area, 2), [StringTable.ki()] = FormatNumber(parcel.Area / 10000, 4), [StringTable.GetString39()] = FormatNumber(parcel.Length, 3),
 [StringTable.lX()] = vertexCount, [StringTable.aNt()] = PolygonMath.IsConvex(vertices), [StringTable.uU()] = edges,
-[StringTable.aNU()] = new JsonObject { [StringTable.sD()] = FormatAngle(rectLength, 3), [StringTable.pN()] = FormatAngle(rectWidth, 3), [StringTable.vD()] = SurveyAngles.Dms(CoordinateTransformTool.VectorAzimuth(axis) % 180), [StringTable.aNu()] = FormatAngle(100 * parcel.Area / (rectLength * rectWidth), 1) },
+[StringTable.aNU()] = new JsonObject { [StringTable.sD()] = FormatNumber(rectLength, 3), [StringTable.pN()] = FormatNumber(rectWidth, 3), [StringTable.vD()] = SurveyAngles.Dms(CoordinateTransformTool.VectorAzimuth(axis) % 180), [StringTable.aNu()] = FormatNumber(100 * parcel.Area / (rectLength * rectWidth), 1) },
 [StringTable.aNV()] = sharpCorners,
 [StringTable.aNv()] = new JsonArray([.. zones.Select(static z => (JsonNode)z.Label)]),
 [StringTable.aNW()] = Math.Round(Math.Atan2(axis.Y, axis.X) * 180 / Math.PI, 4),
 [StringTable.aNw()] = new JsonObject {
 [StringTable.ec()] = streets.Count, [StringTable.aaA()] = blocks.Count, [StringTable.aAz()] = lotCount,
-[StringTable.aNX()] = FormatAngle(blocksArea, 2),
-[StringTable.aNx()] = FormatAngle(Math.Max(0, parcel.Area - zonesArea - blocksArea), 2),
-[StringTable.aNY()] = $"{FormatAngle(streetSettings.FrontMin, 2)}{StringTable.Lx()}{FormatAngle(streetSettings.Depth, 2)}{StringTable.GetString1043()}{FormatAngle(unitArea, 2)}{StringTable.aNy()}"
+[StringTable.aNX()] = FormatNumber(blocksArea, 2),
+[StringTable.aNx()] = FormatNumber(Math.Max(0, parcel.Area - zonesArea - blocksArea), 2),
+[StringTable.aNY()] = $"{FormatNumber(streetSettings.FrontMin, 2)}{StringTable.Lx()}{FormatNumber(streetSettings.Depth, 2)}{StringTable.GetString1043()}{FormatNumber(unitArea, 2)}{StringTable.aNy()}"
 },
 [StringTable.aNs()] = ToLotJson(streetSettings, storedParameters == null ? StringTable.aNZ() : StringTable.Rj()),
-[StringTable.GetString181()] = $"{StringTable.aNz()}{FormatAngle(parcel.Area, 2)}{StringTable.aLw()}{FormatAngle(parcel.Area / 10000, 4)}{StringTable.anA()}{vertexCount}{StringTable.ana()}{streets.Count}{StringTable.anB()}{blocks.Count}{StringTable.anb()}{lotCount}{StringTable.abE()}{FormatAngle(unitArea, 2)}{StringTable.anC()}"
+[StringTable.GetString181()] = $"{StringTable.aNz()}{FormatNumber(parcel.Area, 2)}{StringTable.aLw()}{FormatNumber(parcel.Area / 10000, 4)}{StringTable.anA()}{vertexCount}{StringTable.ana()}{streets.Count}{StringTable.anB()}{blocks.Count}{StringTable.anb()}{lotCount}{StringTable.abE()}{FormatNumber(unitArea, 2)}{StringTable.anC()}"
 };
 if (sharpCorners.Count > 0)
 result[StringTable.GetString200()] = $"{sharpCorners.Count}{StringTable.anc()}";
@@ -109,8 +109,8 @@ double requiredGreenArea = parcelArea * settings.GreenMinPct / 100;
 // institutional and 1000 counted green, the shortfall is 200.
 double shortfall = Math.Max(0, requiredGreenArea - institutionalArea - countedGreenArea);
 var summary = new JsonObject {
-[StringTable.anD()] = FormatAngle(requiredGreenArea, 2), [StringTable.@and()] = FormatAngle(institutionalArea, 2), [StringTable.aMF()] = FormatAngle(greenArea, 2), [StringTable.anE()] = FormatAngle(countedGreenArea, 2),
-[StringTable.ane()] = FormatAngle(parcelArea * settings.InstitutionalMinPct / 100, 2)
+[StringTable.anD()] = FormatNumber(requiredGreenArea, 2), [StringTable.@and()] = FormatNumber(institutionalArea, 2), [StringTable.aMF()] = FormatNumber(greenArea, 2), [StringTable.anE()] = FormatNumber(countedGreenArea, 2),
+[StringTable.ane()] = FormatNumber(parcelArea * settings.InstitutionalMinPct / 100, 2)
 };
 if (shortfall <= 0) return summary;
 var boundary = parcel.Boundary;
@@ -126,11 +126,11 @@ foreach (var block in candidates) {
 // it. If the candidates run out first, the suggested total stays below the shortfall.
 if (suggestedArea >= shortfall) break;
 suggestedArea += block.Area;
-suggestions.Add(new JsonObject { [StringTable.EI()] = JsonExtensions.ToJsonArray(new JalteTia.Core.Geometry.Vector3d(block.InteriorPoint.X, block.InteriorPoint.Y, 0)), [StringTable.GetString32()] = FormatAngle(block.Area, 2) });
+suggestions.Add(new JsonObject { [StringTable.EI()] = JsonExtensions.ToJsonArray(new JalteTia.Core.Geometry.Vector3d(block.InteriorPoint.X, block.InteriorPoint.Y, 0)), [StringTable.GetString32()] = FormatNumber(block.Area, 2) });
 }
-summary[StringTable.anF()] = FormatAngle(shortfall, 2);
+summary[StringTable.anF()] = FormatNumber(shortfall, 2);
 summary[StringTable.anf()] = suggestions;
-summary[StringTable.GetString181()] = $"{StringTable.anG()}{FormatAngle(shortfall, 2)}{StringTable.ang()}{(countedGreenArea > 0 ? StringTable.anH() + FormatAngle(countedGreenArea, 2) + StringTable.ul() : string.Empty)}{StringTable.anh()}{suggestions.Count}{StringTable.anI()}{FormatAngle(suggestedArea, 2)}{StringTable.ani()}";
+summary[StringTable.GetString181()] = $"{StringTable.anG()}{FormatNumber(shortfall, 2)}{StringTable.ang()}{(countedGreenArea > 0 ? StringTable.anH() + FormatNumber(countedGreenArea, 2) + StringTable.ul() : string.Empty)}{StringTable.anh()}{suggestions.Count}{StringTable.anI()}{FormatNumber(suggestedArea, 2)}{StringTable.ani()}";
 return summary;
 }
 }

@@ -70,7 +70,7 @@ internal static partial class BlockSubdivisionTool
             : 1d;
         if (streets.Count == 0)
             return Task.FromResult(ToolOutcome.Warning(StringTable.GetString4142() +
-                FormatAngle(2 * parameters.Depth, 2) + StringTable.GetString4143(), StringTable.GetString4144()));
+                FormatNumber(2 * parameters.Depth, 2) + StringTable.GetString4143(), StringTable.GetString4144()));
         var names = args.Has(StringTable.GetString275())
             ? args.Strings(StringTable.GetString275())
             : new List<string>();
@@ -106,7 +106,7 @@ internal static partial class BlockSubdivisionTool
                 {
                     [StringTable.GetString1046()] = JsonExtensions.ToInvariantString(polyline.Handle),
                     [StringTable.GetString4149()] = streets[index].Item2,
-                    [StringTable.GetString1930()] = FormatAngle(GeometryOps.Line(streets[index].Item1).Length, 3)
+                    [StringTable.GetString1930()] = FormatNumber(GeometryOps.Line(streets[index].Item1).Length, 3)
                 };
                 // A blank or whitespace-only name gets no labels and no name or label fields in
                 // the result, but the street itself is still drawn and listed.
@@ -141,7 +141,7 @@ internal static partial class BlockSubdivisionTool
             transaction.Commit();
         }
         var result = new JsonObject();
-        result[StringTable.GetString181()] = streets.Count + StringTable.GetString4150() + FormatAngle(parameters.StreetWidth, 2) + StringTable.GetString4151() +
+        result[StringTable.GetString181()] = streets.Count + StringTable.GetString4150() + FormatNumber(parameters.StreetWidth, 2) + StringTable.GetString4151() +
             streets.Count(street => street.Item2) + StringTable.GetString4152() +
             streets.Count(street => !street.Item2) + StringTable.GetString4153();
         result[StringTable.GetString3242()] = results;
@@ -233,7 +233,7 @@ internal static partial class BlockSubdivisionTool
                 items.Add(new JsonObject
                 {
                     [StringTable.GetString1046()] = JsonExtensions.ToInvariantString(polyline.Handle),
-                    [StringTable.GetString32()] = FormatAngle(GetEntityMeasure(polyline), 2)
+                    [StringTable.GetString32()] = FormatNumber(GetEntityMeasure(polyline), 2)
                 });
             }
             transaction.Commit();
@@ -247,26 +247,26 @@ internal static partial class BlockSubdivisionTool
         var result = new JsonObject();
         // The leftover is the lot area minus blocks and obstacles. Obstacle parts that lie outside
         // the lot are subtracted as well, so this figure can come out below the true remainder.
-        result[StringTable.GetString181()] = created.Count + StringTable.GetString4162() + FormatAngle(parameters.CornerRadius, 2) + StringTable.GetString4163() +
-            FormatAngle(lotBoundary.Area - quadraArea - occupiedArea, 2) +
+        result[StringTable.GetString181()] = created.Count + StringTable.GetString4162() + FormatNumber(parameters.CornerRadius, 2) + StringTable.GetString4163() +
+            FormatNumber(lotBoundary.Area - quadraArea - occupiedArea, 2) +
             StringTable.GetString4164();
         result[StringTable.GetString2756()] = items;
         result[StringTable.GetString244()] = ToJsonArray(created);
-        result[StringTable.GetString4165()] = FormatAngle(quadraArea, 2);
-        result[StringTable.GetString4103()] = FormatAngle(lotBoundary.Area - quadraArea - occupiedArea, 2);
+        result[StringTable.GetString4165()] = FormatNumber(quadraArea, 2);
+        result[StringTable.GetString4103()] = FormatNumber(lotBoundary.Area - quadraArea - occupiedArea, 2);
         if (undersized.Count > 0)
         {
             result[StringTable.GetString200()] =
                 undersized.Count + StringTable.GetString4166() +
-                FormatAngle(minArea, 2) +
+                FormatNumber(minArea, 2) +
                 StringTable.GetString4167() +
-                FormatAngle(undersized.Sum(quadra => quadra.Area), 2) +
+                FormatNumber(undersized.Sum(quadra => quadra.Area), 2) +
                 StringTable.GetString4168();
         }
         var labels = LabelAllRegions(context, lotBoundary);
         if (labels.Count > 0)
             result[StringTable.GetString4169()] = new JsonArray(labels
-                .Select(label => (JsonNode)(label.Item1 + ":" + FormatAngle(label.Item2, 2)))
+                .Select(label => (JsonNode)(label.Item1 + ":" + FormatNumber(label.Item2, 2)))
                 .ToArray());
         return Task.FromResult(ToolOutcome.Json(result));
     }

@@ -133,7 +133,7 @@ internal static partial class BlockSubdivisionTool
                                 {
                                     [StringTable.GetString1223()] = kind,
                                     [StringTable.GetString1046()] = JsonExtensions.ToInvariantString(polyline.Handle),
-                                    [StringTable.GetString32()] = FormatAngle(PolygonMath.Area(ring), 2),
+                                    [StringTable.GetString32()] = FormatNumber(PolygonMath.Area(ring), 2),
                                     [StringTable.GetString1238()] = JsonExtensions.ToInvariantString(parentItem.Handle)
                                 });
                         }
@@ -157,11 +157,11 @@ internal static partial class BlockSubdivisionTool
 
         JsonObject result = new()
         {
-            [StringTable.GetString181()] = created.Count + StringTable.GetString4136() + FormatAngle(occupied.Area, 2) + StringTable.GetString4137() +
-                     FormatAngle(site.Area - occupied.Area, 2) + StringTable.GetString4112(),
+            [StringTable.GetString181()] = created.Count + StringTable.GetString4136() + FormatNumber(occupied.Area, 2) + StringTable.GetString4137() +
+                     FormatNumber(site.Area - occupied.Area, 2) + StringTable.GetString4112(),
             [StringTable.GetString2254()] = created,
-            [StringTable.GetString4138()] = FormatAngle(occupied.Area, 2),
-            [StringTable.GetString4139()] = FormatAngle(site.Area - occupied.Area, 2)
+            [StringTable.GetString4138()] = FormatNumber(occupied.Area, 2),
+            [StringTable.GetString4139()] = FormatNumber(site.Area - occupied.Area, 2)
         };
 
         return Task.FromResult(ToolOutcome.Json(result));

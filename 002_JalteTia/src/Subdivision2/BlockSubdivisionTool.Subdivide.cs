@@ -228,17 +228,17 @@ internal static partial class BlockSubdivisionTool {
                                     shape.Handle
                                 ),
                             [StringTable.GetString32()] =
-                                FormatAngle(
+                                FormatNumber(
                                     area,
                                     2
                                 ),
                             [StringTable.FrontKey()] =
-                                FormatAngle(
+                                FormatNumber(
                                     lot.Front,
                                     2
                                 ),
                             [StringTable.DepthKey()] =
-                                FormatAngle(
+                                FormatNumber(
                                     depthActual,
                                     2
                                 ),
@@ -280,15 +280,15 @@ internal static partial class BlockSubdivisionTool {
                                         v =>
                                             (JsonNode)
                                             new JsonArray(
-                                                FormatAngle(
+                                                FormatNumber(
                                                     v.X,
                                                     3
                                                 ),
-                                                FormatAngle(
+                                                FormatNumber(
                                                     v.Y,
                                                     3
                                                 ),
-                                                FormatAngle(
+                                                FormatNumber(
                                                     v.Z,
                                                     3
                                                 )
@@ -334,12 +334,12 @@ internal static partial class BlockSubdivisionTool {
                     : StringTable.DefaultRuleText()
             )
             + StringTable.FrontMinimumText()
-            + FormatAngle(
+            + FormatNumber(
                 standards.FrontMin,
                 2
             )
             + StringTable.AreaMinimumText()
-            + FormatAngle(
+            + FormatNumber(
                 standards.AreaMin,
                 2
             )
@@ -365,12 +365,12 @@ internal static partial class BlockSubdivisionTool {
             string warning =
                 oversized.Count
                     + StringTable.DeepLotWarning()
-                    + FormatAngle(
+                    + FormatNumber(
                         DeepLotFactor,
                         1
                     )
                     + StringTable.DeepLotFactorText()
-                    + FormatAngle(
+                    + FormatNumber(
                         standards.Depth,
                         2
                     )

@@ -50,7 +50,7 @@ internal static partial class BlockSubdivisionTool
             // flagged.
             if (pa < vp.AreaMin - 0.001)
             {
-                AddLotJson("UNDERSIZE", new SingleItemSequence<Entity>(pl), $"{StringTable.ParcelPrefix()}{JsonExtensions.ToInvariantString(pl.Handle)} area {FormatAngle(pa, 2)} m² < limit {FormatAngle(vp.AreaMin, 2)} m².", StringTable.UndersizeHint());
+                AddLotJson("UNDERSIZE", new SingleItemSequence<Entity>(pl), $"{StringTable.ParcelPrefix()}{JsonExtensions.ToInvariantString(pl.Handle)} area {FormatNumber(pa, 2)} m² < limit {FormatNumber(vp.AreaMin, 2)} m².", StringTable.UndersizeHint());
             }
 
             if (easements.Count > 0)
@@ -77,7 +77,7 @@ internal static partial class BlockSubdivisionTool
                     }
                     else if (fr < vp.FrontMin - 0.001)
                     {
-                        AddLotJson("BAD_FRONT", new SingleItemSequence<Entity>(pl), $"{StringTable.ParcelPrefix()}{JsonExtensions.ToInvariantString(pl.Handle)} access / front {FormatAngle(fr, 2)} m < {FormatAngle(vp.FrontMin, 2)} m.", StringTable.BadFrontHint());
+                        AddLotJson("BAD_FRONT", new SingleItemSequence<Entity>(pl), $"{StringTable.ParcelPrefix()}{JsonExtensions.ToInvariantString(pl.Handle)} access / front {FormatNumber(fr, 2)} m < {FormatNumber(vp.FrontMin, 2)} m.", StringTable.BadFrontHint());
                     }
 
                     // Depth is checked only for parcels that have access, do not touch the site
@@ -92,7 +92,7 @@ internal static partial class BlockSubdivisionTool
                         // and a depth of 30, anything from 27 to 33 passes.
                         if (Math.Abs(eDepth - vp.Depth) > SnapTolerance * vp.Depth)
                         {
-                            AddLotJson("DEPTH", new SingleItemSequence<Entity>(pl), $"{StringTable.ParcelPrefix()}{JsonExtensions.ToInvariantString(pl.Handle)} depth {FormatAngle(eDepth, 2)} m vs required {FormatAngle(vp.Depth, 2)} m ±10% (staircase {FormatAngle(10d, 0)} m).", StringTable.DepthHintPrefix() + FormatAngle(vp.Depth, 2) + StringTable.DepthHintSuffix());
+                            AddLotJson("DEPTH", new SingleItemSequence<Entity>(pl), $"{StringTable.ParcelPrefix()}{JsonExtensions.ToInvariantString(pl.Handle)} depth {FormatNumber(eDepth, 2)} m vs required {FormatNumber(vp.Depth, 2)} m ±10% (staircase {FormatNumber(10d, 0)} m).", StringTable.DepthHintPrefix() + FormatNumber(vp.Depth, 2) + StringTable.DepthHintSuffix());
                         }
                     }
 
@@ -100,7 +100,7 @@ internal static partial class BlockSubdivisionTool
                     {
                         if (g.Intersection(poly).Area > 0.01)
                         {
-                            AddLotJson("CLEARANCE_HIT", new ReadOnlyArray<Entity>(new Entity[] { pl, ex }), $"{StringTable.ParcelPrefix()}{JsonExtensions.ToInvariantString(pl.Handle)} overlaps {categoryLabels[excH]} by {FormatAngle(g.Intersection(poly).Area, 2)} m².", StringTable.ClearanceHitHint());
+                            AddLotJson("CLEARANCE_HIT", new ReadOnlyArray<Entity>(new Entity[] { pl, ex }), $"{StringTable.ParcelPrefix()}{JsonExtensions.ToInvariantString(pl.Handle)} overlaps {categoryLabels[excH]} by {FormatNumber(g.Intersection(poly).Area, 2)} m².", StringTable.ClearanceHitHint());
                         }
                     }
                 }
@@ -132,7 +132,7 @@ internal static partial class BlockSubdivisionTool
                 (Polyline? Build, List<Vector3d>? PA, Polygon? Poly) host = parcels.FirstOrDefault(p => p.poly.Covers(insP));
                 if (host.Build != null && !AttributesFitWithin(doc, tm, ins, host.PA!, h))
                 {
-                    AddLotJson("FLOOR_OVERFLOW", new ReadOnlyArray<Entity>(new Entity[] { ins, host.Build }), $"DEBUG_FLOOR_{JsonExtensions.ToInvariantString(host.Build.Handle)} overflows surface / step height {FormatAngle(0.5, 1)} m at/after the host parcel edge.", StringTable.FloorOverflowHint());
+                    AddLotJson("FLOOR_OVERFLOW", new ReadOnlyArray<Entity>(new Entity[] { ins, host.Build }), $"DEBUG_FLOOR_{JsonExtensions.ToInvariantString(host.Build.Handle)} overflows surface / step height {FormatNumber(0.5, 1)} m at/after the host parcel edge.", StringTable.FloorOverflowHint());
                 }
             }
         }
@@ -146,7 +146,7 @@ internal static partial class BlockSubdivisionTool
             double di = GetEntityMeasure(blt) - hl.Sum(pp => pp.poly.Area);
             if (hl.Count > 0 && di > 1.0)
             {
-                AddLotJson("PIETRO_PRZERWANE", new SingleItemSequence<Entity>(blt), $"{StringTable.EasementSplitPrefix()}{JsonExtensions.ToInvariantString(blt.Handle)}{StringTable.EasementSplitMiddle()}{FormatAngle(di, 2)}{StringTable.EasementSplitSuffix()}", StringTable.EasementSplitHint());
+                AddLotJson("PIETRO_PRZERWANE", new SingleItemSequence<Entity>(blt), $"{StringTable.EasementSplitPrefix()}{JsonExtensions.ToInvariantString(blt.Handle)}{StringTable.EasementSplitMiddle()}{FormatNumber(di, 2)}{StringTable.EasementSplitSuffix()}", StringTable.EasementSplitHint());
             }
         }
 
@@ -171,7 +171,7 @@ internal static partial class BlockSubdivisionTool
         if (site != null)
         {
             (List<AllocationLine> Lines, double Total, List<string> Warnings, double Share) breakdown = CalculateBreakdown(doc, site, vp);
-            res[StringTable.BreakdownValueKey()] = FormatAngle(breakdown.Share, 2);
+            res[StringTable.BreakdownValueKey()] = FormatNumber(breakdown.Share, 2);
             foreach (string warning in breakdown.Warnings)
             {
                 findings.Add(new JsonObject { ["type"] = StringTable.BreakdownWarningType(), ["handles"] = new JsonArray(), [StringTable.GetString181()] = warning, [StringTable.HintKey()] = StringTable.BreakdownWarningHint() });
@@ -237,13 +237,13 @@ internal static partial class BlockSubdivisionTool
         res["findingsCount"] = findings.Count;
         res[StringTable.CountsByTypeKey()] = byType;
         res["findings"] = listed;
-        res[StringTable.DepthKey()] = FormatAngle(vp.Depth, 2);
+        res[StringTable.DepthKey()] = FormatNumber(vp.Depth, 2);
         // The clean summary names easements only when any exist. Otherwise it lists the issue
         // total and the count per type.
         res[StringTable.GetString181()] = findings.Count <= 0
             ? easements.Count != 0
-                ? $"No errors detected via {parcels.Count} parcels / {easements.Count}{StringTable.CleanSummaryTail()}{FormatAngle(vp.AreaMin, 2)}{StringTable.CleanSummaryFront()}{FormatAngle(vp.FrontMin, 2)}{StringTable.CleanSummaryEnd()}"
-                : $"No errors detected via {parcels.Count}{StringTable.NoEasementsSummary()}{FormatAngle(vp.AreaMin, 2)}{StringTable.NoEasementsSummaryEnd()}"
+                ? $"No errors detected via {parcels.Count} parcels / {easements.Count}{StringTable.CleanSummaryTail()}{FormatNumber(vp.AreaMin, 2)}{StringTable.CleanSummaryFront()}{FormatNumber(vp.FrontMin, 2)}{StringTable.CleanSummaryEnd()}"
+                : $"No errors detected via {parcels.Count}{StringTable.NoEasementsSummary()}{FormatNumber(vp.AreaMin, 2)}{StringTable.NoEasementsSummaryEnd()}"
             : $"{findings.Count}{StringTable.IssuesSummaryMiddle()}{string.Join(StringTable.GetString205(), byType.Select(kv => $"{kv.Key}: {kv.Value}"))}{StringTable.IssuesSummaryEnd()}";
 
         return res;

@@ -38,7 +38,7 @@ internal static partial class BlockSubdivisionTool
                 issues.Add(new ReportIssue(
                     StringTable.GetString4294(),
                     new SingleItemList<Entity>(quadraLine),
-                    $"{StringTable.GetString4273()}{Schemas.JsonExtensions.ToInvariantString(quadraLine.Handle)}{StringTable.GetString1390()}{FormatAngle(length, 2)}{StringTable.GetString4295()}{FormatAngle(parameters.BlockLength, 2)}{StringTable.GetString2175()}",
+                    $"{StringTable.GetString4273()}{Schemas.JsonExtensions.ToInvariantString(quadraLine.Handle)}{StringTable.GetString1390()}{FormatNumber(length, 2)}{StringTable.GetString4295()}{FormatNumber(parameters.BlockLength, 2)}{StringTable.GetString2175()}",
                     StringTable.GetString4296(),
                     null));
             }
@@ -90,7 +90,7 @@ internal static partial class BlockSubdivisionTool
                                 // ends so values that round to the limit are not flagged.
                                 if (angle < 60 - 0.01 || angle > 120 + 0.01)
                                 {
-                                    angleIssue = $"{StringTable.GetString2775()}{Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString4297()}{FormatAngle(angle, 1)}{StringTable.GetString4298()}{DefaultAreaMin.ToString(StringTable.GetString17())}{StringTable.GetString4299()}{DefaultDepth.ToString(StringTable.GetString17())}{StringTable.GetString4300()}";
+                                    angleIssue = $"{StringTable.GetString2775()}{Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString4297()}{FormatNumber(angle, 1)}{StringTable.GetString4298()}{DefaultAreaMin.ToString(StringTable.GetString17())}{StringTable.GetString4299()}{DefaultDepth.ToString(StringTable.GetString17())}{StringTable.GetString4300()}";
                                     break;
                                 }
                             }
@@ -112,7 +112,7 @@ internal static partial class BlockSubdivisionTool
                 // a depth of 60.0 passes and 60.01 is flagged.
                 if (frontage > 1e-3 && depth > 6.0 * frontage + 1e-3)
                     issues.Add(new ReportIssue(StringTable.GetString3883(), new SingleItemList<Entity>(lotLine),
-                        $"{StringTable.GetString2775()}{Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString4302()}{FormatAngle(depth, 2)}{StringTable.GetString4303()}{FormatAngle(frontage, 2)}{StringTable.GetString4304()}{6.0.ToString(StringTable.GetString17())}{StringTable.GetString1126()}",
+                        $"{StringTable.GetString2775()}{Schemas.JsonExtensions.ToInvariantString(lotLine.Handle)}{StringTable.GetString4302()}{FormatNumber(depth, 2)}{StringTable.GetString4303()}{FormatNumber(frontage, 2)}{StringTable.GetString4304()}{6.0.ToString(StringTable.GetString17())}{StringTable.GetString1126()}",
                         StringTable.GetString4305(), null));
 
                 int corners = 0;
@@ -171,7 +171,7 @@ internal static partial class BlockSubdivisionTool
                     {
                         var point = new Vector3d(parcel.Polygon.InteriorPoint.X, parcel.Polygon.InteriorPoint.Y, 0);
                         issues.Add(new ReportIssue(StringTable.GetString4308(), Array.Empty<Entity>(),
-                            $"{StringTable.GetString4309()}{FormatAngle(region.Area, 2)}{StringTable.GetString4310()}{FormatAngle(point.X, 2)}{StringTable.GetString205()}{FormatAngle(point.Y, 2)}{StringTable.GetString1126()}",
+                            $"{StringTable.GetString4309()}{FormatNumber(region.Area, 2)}{StringTable.GetString4310()}{FormatNumber(point.X, 2)}{StringTable.GetString205()}{FormatNumber(point.Y, 2)}{StringTable.GetString1126()}",
                             StringTable.GetString4311(), point));
                     }
                 }
@@ -182,33 +182,33 @@ internal static partial class BlockSubdivisionTool
             double quadraRemainder = projector.Context.Quadras.Sum(DelegateCache.Instance.GetPolygonArea) - lotArea;
             var areas = new JsonObject
             {
-                [StringTable.GetString2755()] = FormatAngle(lotArea, 2),
-                [StringTable.GetString4312()] = FormatAngle(Math.Max(0, quadraRemainder), 2),
-                [StringTable.GetString4313()] = FormatAngle(matchedArea, 2),
+                [StringTable.GetString2755()] = FormatNumber(lotArea, 2),
+                [StringTable.GetString4312()] = FormatNumber(Math.Max(0, quadraRemainder), 2),
+                [StringTable.GetString4313()] = FormatNumber(matchedArea, 2),
             };
             double zoneTotal = 0;
             foreach (var group in projector.Context.Zones.GroupBy(DelegateCache.Instance.GetLabelText))
             {
                 double groupArea = GeometryOps.Union(group.Select(DelegateCache.Instance.GetLabelGeometry)).Area;
                 zoneTotal += groupArea;
-                areas[group.Key] = FormatAngle(groupArea, 2);
+                areas[group.Key] = FormatNumber(groupArea, 2);
             }
             // Overlap is the sum of per-label zone areas minus the area of the single zone union.
             // For example, labels of 100 and 50 with a union of 140 give an overlap of 10.
             double overlap = zoneUnion == null ? 0 : zoneTotal - zoneUnion.Area;
-            areas[StringTable.GetString4169()] = FormatAngle(gapArea, 2);
+            areas[StringTable.GetString4169()] = FormatNumber(gapArea, 2);
             // The total adds lots, quadra remainder, matched leftovers, zones and gaps. When
             // nothing overlaps, it should equal the tract area.
             double total = lotArea + quadraRemainder + matchedArea + (zoneUnion != null ? zoneUnion.Area : 0) + gapArea;
-            areas[StringTable.GetString4314()] = FormatAngle(total, 2);
-            areas[StringTable.GetString1031()] = FormatAngle(gleba.Area, 2);
+            areas[StringTable.GetString4314()] = FormatNumber(total, 2);
+            areas[StringTable.GetString1031()] = FormatNumber(gleba.Area, 2);
             summary[StringTable.GetString4315()] = areas;
             // A mismatch of more than 1 square unit, or an overlap above 1, produces a single
             // issue. The overlap text is appended only when the overlap itself exceeds 1.
             if (Math.Abs(total - gleba.Area) > 1 || overlap > 1)
                 issues.Add(new ReportIssue(StringTable.GetString4316(), Array.Empty<Entity>(),
-                    $"{StringTable.GetString4317()}{FormatAngle(total, 2)}{StringTable.GetString4318()}{FormatAngle(gleba.Area, 2)}{StringTable.GetString2155()}" +
-                        (overlap > 1 ? StringTable.GetString208() + FormatAngle(overlap, 2) + StringTable.GetString4319() : StringTable.GetString165()),
+                    $"{StringTable.GetString4317()}{FormatNumber(total, 2)}{StringTable.GetString4318()}{FormatNumber(gleba.Area, 2)}{StringTable.GetString2155()}" +
+                        (overlap > 1 ? StringTable.GetString208() + FormatNumber(overlap, 2) + StringTable.GetString4319() : StringTable.GetString165()),
                     StringTable.GetString4320(), null));
         }
 
@@ -319,7 +319,7 @@ internal static partial class BlockSubdivisionTool
                         && !AreAnglesParallel(frontage.Tolerance, LotGeometry.MinimumRectangle(new ReadOnlyArray<Vector3d>(quadraVertices.ToArray())).Item1 * 180 / Math.PI, 1))
                     {
                         issues.Add(new ReportIssue(StringTable.GetString3990(), new SingleItemList<Entity>(label.Item1),
-                            $"{StringTable.GetString4336()}{label.Item2}{StringTable.GetString4339()}{FormatAngle(frontage.Tolerance, 1)}{StringTable.GetString4340()}", StringTable.GetString4341(), null));
+                            $"{StringTable.GetString4336()}{label.Item2}{StringTable.GetString4339()}{FormatNumber(frontage.Tolerance, 1)}{StringTable.GetString4340()}", StringTable.GetString4341(), null));
                     }
                     if (!PolygonMath.AreDisjoint(quadraVertices, label.Item3))
                     {
@@ -337,7 +337,7 @@ internal static partial class BlockSubdivisionTool
                         // Only the label and up to four overlapping outlines are attached.
                         shown.AddRange(overlapping.Take(4));
                         issues.Add(new ReportIssue(StringTable.GetString3990(), new ReadOnlyListView<Entity>(shown),
-                            $"{StringTable.GetString4336()}{label.Item2}{StringTable.GetString4344()}{overlapping.Count}{StringTable.GetString4345()}{FormatAngle(0.5, 1)}{StringTable.GetString4346()}",
+                            $"{StringTable.GetString4336()}{label.Item2}{StringTable.GetString4344()}{overlapping.Count}{StringTable.GetString4345()}{FormatNumber(0.5, 1)}{StringTable.GetString4346()}",
                             StringTable.GetString4347(), null));
                     }
                 }
@@ -374,9 +374,9 @@ internal static partial class BlockSubdivisionTool
                     {
                         string text;
                         if (nearby.Count != 0)
-                            text = $"{StringTable.GetString4349()}{segment.Matcher.Handle}{StringTable.GetString1043()}{FormatAngle(streetLength, 0)}{StringTable.GetString4350()}{nearby.Count}{StringTable.GetString4351()}{required}{StringTable.GetString4352()}{DefaultBlockLength.ToString(StringTable.GetString17())}{StringTable.GetString3283()}";
+                            text = $"{StringTable.GetString4349()}{segment.Matcher.Handle}{StringTable.GetString1043()}{FormatNumber(streetLength, 0)}{StringTable.GetString4350()}{nearby.Count}{StringTable.GetString4351()}{required}{StringTable.GetString4352()}{DefaultBlockLength.ToString(StringTable.GetString17())}{StringTable.GetString3283()}";
                         else
-                            text = $"{StringTable.GetString4349()}{segment.Matcher.Handle}{StringTable.GetString1043()}{FormatAngle(streetLength, 0)}{StringTable.GetString4353()}";
+                            text = $"{StringTable.GetString4349()}{segment.Matcher.Handle}{StringTable.GetString1043()}{FormatNumber(streetLength, 0)}{StringTable.GetString4353()}";
                         issues.Add(new ReportIssue(StringTable.GetString4348(), new SingleItemList<Entity>(streetEntity), text, StringTable.GetString4354(), null));
                     }
                     foreach (var item in nearby.Where(DelegateCache.Instance.IsUnmaskedText))
@@ -399,7 +399,7 @@ internal static partial class BlockSubdivisionTool
             match.Lookup = zone;
             match.Vertices = ReadClosedVertices(zoneEntity);
             double zoneArea = PolygonMath.Area(match.Vertices);
-            match.Prefix = FormatAngle(zoneArea, 2);
+            match.Prefix = FormatNumber(zoneArea, 2);
             // The zone's label is the matching label whose centre lies nearest the zone.
             match.Tuple = labels.Where(match.MatchesLabel).OrderBy(match.Lookup.CentreDistance).FirstOrDefault();
             if (match.Tuple.Item1 == null)
@@ -417,7 +417,7 @@ internal static partial class BlockSubdivisionTool
                 if (!inside && !touching)
                 {
                     issues.Add(new ReportIssue(StringTable.GetString4358(), new ReadOnlyArray<Entity>(new Entity[] { match.Tuple.Item1, zoneEntity }),
-                        $"{StringTable.GetString4361()}{match.Tuple.Item2.Replace('\n', ' ')}{StringTable.GetString4362()}{FormatAngle(0.5, 1)}{StringTable.GetString4346()}",
+                        $"{StringTable.GetString4361()}{match.Tuple.Item2.Replace('\n', ' ')}{StringTable.GetString4362()}{FormatNumber(0.5, 1)}{StringTable.GetString4346()}",
                         StringTable.GetString4363(), null));
                 }
             }
@@ -439,7 +439,7 @@ internal static partial class BlockSubdivisionTool
                 // after it are attached.
                 repeated.AddRange(group.Skip(1).Take(6));
                 issues.Add(new ReportIssue(StringTable.GetString4364(), new ReadOnlyListView<Entity>(repeated),
-                    $"{StringTable.GetString4365()}{FormatAngle(group.Key.Item1, 2)}{StringTable.GetString4366()}{group.Count()}{StringTable.GetString4367()}{Schemas.JsonExtensions.ToInvariantString(quadraLine.Handle)}{StringTable.GetString165()}",
+                    $"{StringTable.GetString4365()}{FormatNumber(group.Key.Item1, 2)}{StringTable.GetString4366()}{group.Count()}{StringTable.GetString4367()}{Schemas.JsonExtensions.ToInvariantString(quadraLine.Handle)}{StringTable.GetString165()}",
                     StringTable.GetString4368(), null));
             }
         }

@@ -65,7 +65,7 @@ internal static partial class BlockSubdivisionTool
         {
             return new JsonObject {
                 [StringTable.GetString991()] = StringTable.GetString992(),
-                [StringTable.GetString1000()] = StringTable.GetString4048() + FormatAngle(1.5, 1) + StringTable.GetString4049() + string.Join(StringTable.GetString205(), AnnotationHeights.Fields.Select(DelegateCache.Instance.HeightFieldText)) + StringTable.GetString165(),
+                [StringTable.GetString1000()] = StringTable.GetString4048() + FormatNumber(1.5, 1) + StringTable.GetString4049() + string.Join(StringTable.GetString205(), AnnotationHeights.Fields.Select(DelegateCache.Instance.HeightFieldText)) + StringTable.GetString165(),
                 [StringTable.GetString145()] = new JsonObject([.. AnnotationHeights.Fields.Select(DelegateCache.Instance.HeightFieldSchema)])
             };
         }
@@ -83,7 +83,7 @@ internal static partial class BlockSubdivisionTool
         }
     }
 
-    internal static string FormatAngle(double value, int decimals = 2)
+    internal static string FormatNumber(double value, int decimals = 2)
     {
         return global::JalteTia.Assistant.Engineering.SurveyAngles.Number(value, decimals);
     }

@@ -133,7 +133,7 @@ internal static class LotToolRegistry
             null);
     }
 
-    static string Rounded(double value) => BlockSubdivisionTool.FormatAngle(value, 2);
+    static string Rounded(double value) => BlockSubdivisionTool.FormatNumber(value, 2);
 
     static Entity SingleEntity(ToolContext c)
     {

@@ -152,7 +152,7 @@ internal static partial class PolylineTools
                 ResultLog.Add(new JsonObject
                 {
                     [StringTable.ln()] = label,
-                    [StringTable.GetString32()] = BlockSubdivisionTool.FormatAngle(BlockSubdivisionTool.GetEntityMeasure(entity), 2),
+                    [StringTable.GetString32()] = BlockSubdivisionTool.FormatNumber(BlockSubdivisionTool.GetEntityMeasure(entity), 2),
                 });
             }
         }

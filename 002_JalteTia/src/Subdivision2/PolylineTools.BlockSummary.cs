@@ -159,15 +159,15 @@ internal static partial class PolylineTools
             var largest = lots.MaxBy(l => l.Item3);
             summary[StringTable.alB()] =
                 $"{smallest.Item1}{StringTable.Pq()}{smallest.Item2}{StringTable.GetString167()}" +
-                $"{BlockSubdivisionTool.FormatAngle(smallest.Item3, 2)}{StringTable.alb()}{BlockSubdivisionTool.FormatAngle(smallest.Item4, 2)}";
+                $"{BlockSubdivisionTool.FormatNumber(smallest.Item3, 2)}{StringTable.alb()}{BlockSubdivisionTool.FormatNumber(smallest.Item4, 2)}";
             summary[StringTable.alC()] =
                 $"{largest.Item1}{StringTable.Pq()}{largest.Item2}{StringTable.GetString167()}" +
-                $"{BlockSubdivisionTool.FormatAngle(largest.Item3, 2)}{StringTable.alb()}{BlockSubdivisionTool.FormatAngle(largest.Item4, 2)}";
+                $"{BlockSubdivisionTool.FormatNumber(largest.Item3, 2)}{StringTable.alb()}{BlockSubdivisionTool.FormatNumber(largest.Item4, 2)}";
             // The range spans the fourth item of all lots, independent of which lots are smallest
             // or largest.
             summary[StringTable.alc()] =
-                BlockSubdivisionTool.FormatAngle(lots.Min(l => l.Item4), 2) + StringTable.KP() +
-                BlockSubdivisionTool.FormatAngle(lots.Max(l => l.Item4), 2);
+                BlockSubdivisionTool.FormatNumber(lots.Min(l => l.Item4), 2) + StringTable.KP() +
+                BlockSubdivisionTool.FormatNumber(lots.Max(l => l.Item4), 2);
         }
         if (adjustments.Count > 0)
         {

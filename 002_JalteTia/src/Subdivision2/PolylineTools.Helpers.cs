@@ -110,7 +110,7 @@ internal static partial class PolylineTools
     }
 
     private static string FormatTwoDecimals(double value)
-        => BlockSubdivisionTool.FormatAngle(value, 2);
+        => BlockSubdivisionTool.FormatNumber(value, 2);
 
     private static void EraseUnmatchedLots(Document document, string undoName)
     {

@@ -198,7 +198,7 @@ namespace Subdivision2
                         result.Add(new JsonObject
                         {
                             [StringTable.ln()] = label + StringTable.cMF(),
-                            [StringTable.GetString32()] = BlockSubdivisionTool.FormatAngle(measure, 2)
+                            [StringTable.GetString32()] = BlockSubdivisionTool.FormatNumber(measure, 2)
                         });
                         // After one cut, the rest of this parcel's lots are skipped for the pass,
                         // since the parcel entity was just erased and its polygon is stale.
@@ -216,7 +216,7 @@ namespace Subdivision2
                 result.Add(new JsonObject
                 {
                     [StringTable.ln()] = name + StringTable.cMf(),
-                    [StringTable.GetString32()] = BlockSubdivisionTool.FormatAngle(area, 2)
+                    [StringTable.GetString32()] = BlockSubdivisionTool.FormatNumber(area, 2)
                 });
             }
             MergeOverlappingParcels(context, boundary);

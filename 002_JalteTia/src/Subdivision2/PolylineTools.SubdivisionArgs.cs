@@ -162,7 +162,7 @@ internal static partial class PolylineTools
         {
             var outlined = DrawLotOutlines(context, boundaryPolygon, sourceSetCopy);
             if (outlined > 0)
-                rows.Add($"{StringTable.SidewalkNotePrefix()}{BlockSubdivisionTool.FormatAngle(sourceSetCopy.Sidewalk, 2)}{StringTable.SidewalkNoteInfix()}{BlockSubdivisionTool.FormatAngle(outlined, 0)}{StringTable.SidewalkNoteSuffix()}{StringTable.AreaUnitLabel()}{StringTable.GetString165()}");
+                rows.Add($"{StringTable.SidewalkNotePrefix()}{BlockSubdivisionTool.FormatNumber(sourceSetCopy.Sidewalk, 2)}{StringTable.SidewalkNoteInfix()}{BlockSubdivisionTool.FormatNumber(outlined, 0)}{StringTable.SidewalkNoteSuffix()}{StringTable.AreaUnitLabel()}{StringTable.GetString165()}");
         }
 
         // 7. Hatches.

@@ -184,7 +184,7 @@ internal static partial class PolylineTools
                 output.Add(new JsonObject
                 {
                     [StringTable.ln()] = kind + StringTable.cln(),
-                    [StringTable.GetString32()] = BlockSubdivisionTool.FormatAngle(region.Area, 2)
+                    [StringTable.GetString32()] = BlockSubdivisionTool.FormatNumber(region.Area, 2)
                 });
             }
         }
