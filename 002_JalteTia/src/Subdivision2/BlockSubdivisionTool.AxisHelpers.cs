@@ -19,11 +19,8 @@ internal static partial class BlockSubdivisionTool
     ];
 
     /// <summary>A curve on the street-axis layer: what the street tools take as an axis.</summary>
-    private static bool IsOnTargetLayerCurve(Entity entity) =>
+    private static bool IsStreetAxis(Entity entity) =>
         entity.Layer.Name.Equals(StringTable.AxisLayer(), StringComparison.OrdinalIgnoreCase) && PlanarCurve.From(entity) is not null;
-
-    /// <summary>A street axis that the checks name by its handle.</summary>
-    private static bool IsOnAuxLayerCurve(Entity entity) => IsOnTargetLayerCurve(entity);
 
     /// <summary>An axis as its handle and its line.</summary>
     private static (string Label, Geometry Geometry) ToHandleGeometryPair(Entity entity) =>

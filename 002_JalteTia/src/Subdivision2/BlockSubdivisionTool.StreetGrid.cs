@@ -162,7 +162,7 @@ internal static partial class BlockSubdivisionTool
         var axisEntities = args.Has(StringTable.GetString4155())
             ? args.Entities(document, StringTable.GetString4155(), context.Limits.MaxEntitiesPerCall)
             : document.CurrentSpace.Entities
-                .Where(entity => IsOnTargetLayerCurve(entity) &&
+                .Where(entity => IsStreetAxis(entity) &&
                                  SafeIntersects(CoordinateTransformTool.ToLineGeometry(entity), lotBoundary))
                 .ToList();
         var widths = new Dictionary<ulong, double>();
@@ -296,11 +296,11 @@ internal static partial class BlockSubdivisionTool
     }
     internal static IEnumerable<(string Label, NtsGeo.Geometry Geometry)> GetNamedGeometries(Document document) =>
         document.CurrentSpace.Entities
-            .Where(IsOnAuxLayerCurve)
+            .Where(IsStreetAxis)
             .Select(ToHandleGeometryPair);
     internal static List<NtsGeo.Geometry> GetGeometries(Document document) =>
         document.CurrentSpace.Entities
-            .Where(IsOnTargetLayerCurve)
+            .Where(IsStreetAxis)
             .Select(CoordinateTransformTool.ToLineGeometry)
             .ToList();
 }
