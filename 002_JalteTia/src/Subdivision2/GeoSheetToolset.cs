@@ -80,17 +80,17 @@ namespace Subdivision2 {
 
         private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> ListStampModels(JalteTia.Assistant.Mcp.ToolContext context) {
             var document = context.Document;
-            var h = JalteTia.Assistant.Engineering.GeoPerimeter.Read(document)?.Settings.StampModel;
-            var i = new System.Text.Json.Nodes.JsonObject
+            var stampModel = JalteTia.Assistant.Engineering.GeoPerimeter.Read(document)?.Settings.StampModel;
+            var result = new System.Text.Json.Nodes.JsonObject
             {
-                [Localization.ToolStrings.KF()] = new System.Text.Json.Nodes.JsonArray(JalteTia.Assistant.Engineering.GeoStampModels.Available(h).Select(StampModelJson).ToArray()),
-                [Localization.ToolStrings.Ke()] = h?.Id ?? JalteTia.Assistant.Engineering.GeoStampModels.UserDefault,
+                [Localization.ToolStrings.KF()] = new System.Text.Json.Nodes.JsonArray(JalteTia.Assistant.Engineering.GeoStampModels.Available(stampModel).Select(StampModelJson).ToArray()),
+                [Localization.ToolStrings.Ke()] = stampModel?.Id ?? JalteTia.Assistant.Engineering.GeoStampModels.UserDefault,
                 [Localization.ToolStrings.XJ()] = JalteTia.Assistant.Engineering.GeoSheet.StampModelOf(document)?.Id,
-                [Localization.ToolStrings.Xj()] = JalteTia.Assistant.Engineering.GeoSheet.SheetStampOf(document) is {} j
-                    ? JalteTia.Assistant.Engineering.GeoStampModels.Find(j, h)?.Name ?? j : null,
+                [Localization.ToolStrings.Xj()] = JalteTia.Assistant.Engineering.GeoSheet.SheetStampOf(document) is {} sheetStamp
+                    ? JalteTia.Assistant.Engineering.GeoStampModels.Find(sheetStamp, stampModel)?.Name ?? sheetStamp : null,
                 [Localization.ToolStrings.XK()] = StampMissingJson(document)
             };
-            return Task.FromResult(JalteTia.Assistant.Mcp.ToolOutcome.Json(i));
+            return Task.FromResult(JalteTia.Assistant.Mcp.ToolOutcome.Json(result));
         }
 
         private static System.Text.Json.Nodes.JsonArray? StampMissingJson(JalteTia.Core.Model.Document document)
@@ -99,52 +99,52 @@ namespace Subdivision2 {
                 : null;
 
         /// <summary>
-        /// Builds sheet options by overlaying the call's arguments on g; any argument that is
-        /// absent or blank keeps g's value.
+        /// Builds sheet options by overlaying the call's arguments on options; any argument that is
+        /// absent or blank keeps the value in options.
         /// </summary>
         private static JalteTia.Assistant.Engineering.GeoSheetOptions ReadOptions(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Assistant.Engineering.GeoSheetOptions options) {
             var args = context.Args;
-            var i = args.OptionalString(Localization.ToolStrings.tr())?.Trim() is {Length: > 0} j ? j : options.Format;
+            var format = args.OptionalString(Localization.ToolStrings.tr())?.Trim() is {Length: > 0} formatArg ? formatArg : options.Format;
             // The format must be the automatic keyword, a custom format or a known ABNT sheet
             // name; anything else is rejected before planning.
-            if (!string.Equals(i, Localization.ToolStrings.Xk(), StringComparison.OrdinalIgnoreCase)
-                && !JalteTia.Assistant.Engineering.GeoSheet.IsCustom(i)
-                && JalteTia.Core.Model.AbntSheet.Named(i) == null)
-                throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XL() + i + Localization.ToolStrings.Xl());
+            if (!string.Equals(format, Localization.ToolStrings.Xk(), StringComparison.OrdinalIgnoreCase)
+                && !JalteTia.Assistant.Engineering.GeoSheet.IsCustom(format)
+                && JalteTia.Core.Model.AbntSheet.Named(format) == null)
+                throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XL() + format + Localization.ToolStrings.Xl());
             // A missing scale keeps the options' scale; a present but unreadable value reads as 0, which passes
             // the check and is later reported as an auto-chosen scale.
-            var k = args.Has(Localization.ToolStrings.CO())
+            var scale = args.Has(Localization.ToolStrings.CO())
                 ? args.Int(Localization.ToolStrings.CO(), 0)
                 : options.Scale;
-            if (k < 0)
+            if (scale < 0)
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XM());
             // A blank list or one containing the none keyword gives null, which clears the gleba
             // selection; omitting the argument keeps the options' list.
-            var l = args.OptionalString(Localization.ToolStrings.lw()) is {} m
-                ? (m.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                    is {Length: > 0} n && !n.Any(IsNoneKeyword)
-                    ? n
+            var glebas = args.OptionalString(Localization.ToolStrings.lw()) is {} glebaText
+                ? (glebaText.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                    is {Length: > 0} names && !names.Any(IsNoneKeyword)
+                    ? names
                     : null)
                 : options.Glebas;
-            var o = args.OptionalString(Localization.ToolStrings.Xm())?.Trim() is {Length: > 0} p
-                ? ParseDetailSpecs(context.Document, p)
+            var details = args.OptionalString(Localization.ToolStrings.Xm())?.Trim() is {Length: > 0} detailText
+                ? ParseDetailSpecs(context.Document, detailText)
                 : options.Details;
             // Property info is applied to options before the with-expression, so the fields set there
             // still win over it.
-            if (args.OptionalString(Localization.ToolStrings.XN())?.Trim() is {Length: > 0} r)
-                options = JalteTia.Assistant.Engineering.GeoPropertyInfo.Apply(options, r);
+            if (args.OptionalString(Localization.ToolStrings.XN())?.Trim() is {Length: > 0} propertyInfo)
+                options = JalteTia.Assistant.Engineering.GeoPropertyInfo.Apply(options, propertyInfo);
             return options with
             {
-                Format = i,
+                Format = format,
                 Landscape = args.Has(Localization.ToolStrings.Xn())
                     ? args.Bool(Localization.ToolStrings.Xn(), false)
                     : options.Landscape,
-                Scale = k,
+                Scale = scale,
                 CustomWidth = args.OptionalDouble(Localization.ToolStrings.CM()) ?? options.CustomWidth,
                 CustomHeight = args.OptionalDouble(Localization.ToolStrings.CL()) ?? options.CustomHeight,
-                Glebas = l,
-                StampModel = args.OptionalString(Localization.ToolStrings.XO())?.Trim() is {Length: > 0} s ? s : options.StampModel,
-                Details = o,
+                Glebas = glebas,
+                StampModel = args.OptionalString(Localization.ToolStrings.XO())?.Trim() is {Length: > 0} stampModel ? stampModel : options.StampModel,
+                Details = details,
                 FoldMarks = args.Has(Localization.ToolStrings.Xo())
                     ? args.Bool(Localization.ToolStrings.Xo(), false)
                     : options.FoldMarks,
@@ -264,21 +264,21 @@ namespace Subdivision2 {
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.cFa());
             // The builder fills this dictionary with entries it could not provide; it is sent back
             // only when not empty.
-            var i = new Dictionary<string, string>();
-            var h = await BuildProposalsAsync(context, session, JalteTia.Assistant.Engineering.GeoSheet.Current(context.Document), i);
-            var j = new System.Text.Json.Nodes.JsonObject
+            var absent = new Dictionary<string, string>();
+            var proposals = await BuildProposalsAsync(context, session, JalteTia.Assistant.Engineering.GeoSheet.Current(context.Document), absent);
+            var result = new System.Text.Json.Nodes.JsonObject
             {
-                [Localization.ToolStrings.cFB()] = JalteTia.Assistant.Engineering.GeoSheetProposals.Precheck(session, h.FirstOrDefault()?.Plan) is {Count: > 0} k
-                    ? new System.Text.Json.Nodes.JsonArray(k.Select(l => (System.Text.Json.Nodes.JsonNode?)l).ToArray())
+                [Localization.ToolStrings.cFB()] = JalteTia.Assistant.Engineering.GeoSheetProposals.Precheck(session, proposals.FirstOrDefault()?.Plan) is {Count: > 0} problems
+                    ? new System.Text.Json.Nodes.JsonArray(problems.Select(l => (System.Text.Json.Nodes.JsonNode?)l).ToArray())
                     : null,
-                [Localization.ToolStrings.Pp()] = h.FirstOrDefault(m => m.Recommended)?.Id,
-                [Localization.ToolStrings.nG()] = h.FirstOrDefault(m => m.Recommended)?.Reason,
-                [Localization.ToolStrings.cFb()] = new System.Text.Json.Nodes.JsonArray(h.Select(m => JalteTia.Assistant.Engineering.GeoSheetProposals.ToJson(m)).ToArray()),
-                [Localization.ToolStrings.cFC()] = i.Count == 0
+                [Localization.ToolStrings.Pp()] = proposals.FirstOrDefault(m => m.Recommended)?.Id,
+                [Localization.ToolStrings.nG()] = proposals.FirstOrDefault(m => m.Recommended)?.Reason,
+                [Localization.ToolStrings.cFb()] = new System.Text.Json.Nodes.JsonArray(proposals.Select(m => JalteTia.Assistant.Engineering.GeoSheetProposals.ToJson(m)).ToArray()),
+                [Localization.ToolStrings.cFC()] = absent.Count == 0
                     ? null
-                    : new System.Text.Json.Nodes.JsonObject(new System.Collections.Generic.List<KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>>(i.Select(pair => KeyValuePair.Create<string, System.Text.Json.Nodes.JsonNode?>(pair.Key, pair.Value))))
+                    : new System.Text.Json.Nodes.JsonObject(new System.Collections.Generic.List<KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>>(absent.Select(pair => KeyValuePair.Create<string, System.Text.Json.Nodes.JsonNode?>(pair.Key, pair.Value))))
             };
-            return JalteTia.Assistant.Mcp.ToolOutcome.Json(j);
+            return JalteTia.Assistant.Mcp.ToolOutcome.Json(result);
         }
 
         /// <summary>
@@ -286,13 +286,13 @@ namespace Subdivision2 {
         /// and limit-mark defaults taken from the host and document.
         /// </summary>
         private static System.Threading.Tasks.Task<JalteTia.Assistant.Mcp.ToolOutcome> SetUpSheet(JalteTia.Assistant.Mcp.ToolContext context) {
-            var j = JalteTia.Assistant.Engineering.GeoSheet.Current(context.Document)
+            var options = JalteTia.Assistant.Engineering.GeoSheet.Current(context.Document)
                 ?? new JalteTia.Assistant.Engineering.GeoSheetOptions(Localization.ToolStrings.Xk(), null, 0, 0d, 0d, null, null)
                 {
                     Blocks = new JalteTia.Assistant.Engineering.GeoBlockOptions().WithSituationDefaults(context.Host.SituationDefaults, context.Host.MapsClient != null),
                     LimitMarks = JalteTia.Assistant.Engineering.GeoPerimeter.LimitMarksOn(context.Document)
                 };
-            return ApplySheetAsync(context, j);
+            return ApplySheetAsync(context, options);
         }
 
         private static readonly TimeSpan ToolTimeout = TimeSpan.FromSeconds(180);
@@ -303,10 +303,10 @@ namespace Subdivision2 {
             var style = context.Args.OptionalString(Localization.ToolStrings.XV());
             if (style is {Length: > 0}) {
                 JalteTia.Assistant.Engineering.GeoPerimeter.EnsureReactor();
-                var k = context.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
-                IReadOnlyList<JalteTia.Assistant.Engineering.GeoTextSpec> m;
+                var styleSession = context.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+                IReadOnlyList<JalteTia.Assistant.Engineering.GeoTextSpec> specs;
                 try {
-                    m = JalteTia.Assistant.Engineering.GeoTextStyles.Parse(
+                    specs = JalteTia.Assistant.Engineering.GeoTextStyles.Parse(
                         JalteTia.Assistant.Engineering.GeoTextStyles.Of(context.Document),
                         style);
                 }
@@ -318,29 +318,29 @@ namespace Subdivision2 {
                     new System.Text.Json.Nodes.JsonObject
                     {
                         [Localization.ToolStrings.bm()] = JalteTia.Assistant.Engineering.GeoTextStyles.Set(
-                            k, m, context.UndoName)
+                            styleSession, specs, context.UndoName)
                     }));
             }
             // Every edit other than a style change needs an existing sheet.
-            var h = JalteTia.Assistant.Engineering.GeoSheet.Current(context.Document)
+            var current = JalteTia.Assistant.Engineering.GeoSheet.Current(context.Document)
                 ?? throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.wq());
             var view = context.Args.OptionalString(Localization.ToolStrings.Xv())?.Trim().ToLowerInvariant();
             // With no view action the current options are re-applied with this call's overrides.
             if (view is not {Length: > 0})
-                return ApplySheetAsync(context, h);
+                return ApplySheetAsync(context, current);
             JalteTia.Assistant.Engineering.GeoPerimeter.EnsureReactor();
-            var e = context.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
+            var session = context.Session(new JalteTia.Editor.Scripting.ScriptEditorUi());
             // Actions match the trimmed lower-cased text exactly; an unknown action is an argument
             // error.
             var result = view switch {
-                _ when view == Localization.ToolStrings.PS() => JalteTia.Assistant.Engineering.GeoSheet.SetViewLocked(e, true),
-                _ when view == Localization.ToolStrings.Ps() => JalteTia.Assistant.Engineering.GeoSheet.SetViewLocked(e, false),
-                _ when view == Localization.ToolStrings.XW() => JalteTia.Assistant.Engineering.GeoSheet.CenterView(e),
-                _ when view == Localization.ToolStrings.Xw() => JalteTia.Assistant.Engineering.GeoSheet.FitView(e),
-                _ when view == Localization.ToolStrings.bo() => RebuildSheet(context, e),
-                _ when view == Localization.ToolStrings.Xx() => RearrangeSheet(context, e),
-                _ when view == Localization.ToolStrings.XX() => TidySheet(context, e),
-                _ when view == Localization.ToolStrings.oQ() => DeleteSheet(context, e),
+                _ when view == Localization.ToolStrings.PS() => JalteTia.Assistant.Engineering.GeoSheet.SetViewLocked(session, true),
+                _ when view == Localization.ToolStrings.Ps() => JalteTia.Assistant.Engineering.GeoSheet.SetViewLocked(session, false),
+                _ when view == Localization.ToolStrings.XW() => JalteTia.Assistant.Engineering.GeoSheet.CenterView(session),
+                _ when view == Localization.ToolStrings.Xw() => JalteTia.Assistant.Engineering.GeoSheet.FitView(session),
+                _ when view == Localization.ToolStrings.bo() => RebuildSheet(context, session),
+                _ when view == Localization.ToolStrings.Xx() => RearrangeSheet(context, session),
+                _ when view == Localization.ToolStrings.XX() => TidySheet(context, session),
+                _ when view == Localization.ToolStrings.oQ() => DeleteSheet(context, session),
                 _ => throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XY())
             };
             return Task.FromResult(JalteTia.Assistant.Mcp.ToolOutcome.Json(
@@ -353,17 +353,17 @@ namespace Subdivision2 {
         /// </summary>
         private static string RebuildSheet(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Editor.EditorSession session) {
             using var transaction = session.StartTransaction(context.UndoName);
-            var (k, l, m) = JalteTia.Assistant.Engineering.GeoSheet.Rebuild(session, transaction);
+            var (rebuilt, listed, cleanedMasks) = JalteTia.Assistant.Engineering.GeoSheet.Rebuild(session, transaction);
             transaction.Commit();
-            return Localization.ToolStrings.Xy() + k.Plan.Summary + Localization.ToolStrings.be()
-                 + (l.Count > 0
-                     ? Localization.ToolStrings.Xz() + string.Join(Localization.ToolStrings.by(), l) + Localization.ToolStrings.be()
+            return Localization.ToolStrings.Xy() + rebuilt.Plan.Summary + Localization.ToolStrings.be()
+                 + (listed.Count > 0
+                     ? Localization.ToolStrings.Xz() + string.Join(Localization.ToolStrings.by(), listed) + Localization.ToolStrings.be()
                      : Localization.ToolStrings.XZ())
-                 + (m > 0
-                     ? Localization.ToolStrings.bH() + JalteTia.Assistant.Engineering.GeoSheetMasks.CleanedText(m)
+                 + (cleanedMasks > 0
+                     ? Localization.ToolStrings.bH() + JalteTia.Assistant.Engineering.GeoSheetMasks.CleanedText(cleanedMasks)
                      : string.Empty)
-                 + (k.LeadersRemoved > 0
-                     ? Localization.ToolStrings.bH() + JalteTia.Assistant.Engineering.LabelLeaders.CleanedText(k.LeadersRemoved)
+                 + (rebuilt.LeadersRemoved > 0
+                     ? Localization.ToolStrings.bH() + JalteTia.Assistant.Engineering.LabelLeaders.CleanedText(rebuilt.LeadersRemoved)
                      : string.Empty);
         }
 
@@ -375,23 +375,23 @@ namespace Subdivision2 {
             if (JalteTia.Assistant.Engineering.GeoSheet.Pages(context.Document).Count == 0)
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.wq());
             using var transaction = session.StartTransaction(context.UndoName);
-            var i = JalteTia.Assistant.Engineering.GeoSheet.Tidy(session, transaction);
+            var summary = JalteTia.Assistant.Engineering.GeoSheet.Tidy(session, transaction);
             transaction.Commit();
-            return i;
+            return summary;
         }
 
         private static string RearrangeSheet(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Editor.EditorSession session) {
             using var transaction = session.StartTransaction(context.UndoName);
-            var i = JalteTia.Assistant.Engineering.GeoSheet.Rearrange(session, transaction);
+            var summary = JalteTia.Assistant.Engineering.GeoSheet.Rearrange(session, transaction);
             transaction.Commit();
-            return i;
+            return summary;
         }
 
         private static string DeleteSheet(JalteTia.Assistant.Mcp.ToolContext context, JalteTia.Editor.EditorSession session) {
             using var transaction = session.StartTransaction(context.UndoName);
-            var i = JalteTia.Assistant.Engineering.GeoSheet.Delete(session, transaction);
+            var deleted = JalteTia.Assistant.Engineering.GeoSheet.Delete(session, transaction);
             transaction.Commit();
-            return Localization.ToolStrings.xA() + string.Join(Localization.ToolStrings.by(), i) + Localization.ToolStrings.kR();
+            return Localization.ToolStrings.xA() + string.Join(Localization.ToolStrings.by(), deleted) + Localization.ToolStrings.kR();
         }
 
         /// <summary>
@@ -413,7 +413,7 @@ namespace Subdivision2 {
                     throw new JalteTia.Assistant.Mcp.ToolArgumentException(exn.Message);
                 }
             }
-            JalteTia.Assistant.Engineering.GeoSheetPlan p;
+            JalteTia.Assistant.Engineering.GeoSheetPlan plan;
             try {
                 if (proposalId is {Length: > 0}) {
                     chosen = JalteTia.Assistant.Engineering.GeoSheetProposals.Find(proposals, proposalId)
@@ -421,68 +421,68 @@ namespace Subdivision2 {
                             Localization.ToolStrings.cFc() + proposalId + Localization.ToolStrings.cFD() + string.Join(Localization.ToolStrings.by(), proposals.Select(x => x.Id)) + Localization.ToolStrings.be());
                     // A limit-marks argument is the only override applied on top of a chosen
                     // proposal; other arguments are ignored in that case.
-                    p = context.Args.Has(Localization.ToolStrings.XQ())
+                    plan = context.Args.Has(Localization.ToolStrings.XQ())
                         ? chosen.Plan with {Options = chosen.Plan.Options with {LimitMarks = context.Args.Bool(Localization.ToolStrings.XQ(), false)}}
                         : chosen.Plan;
                 } else {
-                    p = JalteTia.Assistant.Engineering.GeoSheet.Plan(session, ReadOptions(context, options));
+                    plan = JalteTia.Assistant.Engineering.GeoSheet.Plan(session, ReadOptions(context, options));
                 }
             } catch (Exception exn) when (exn is InvalidOperationException or ArgumentException) {
                 throw new JalteTia.Assistant.Mcp.ToolArgumentException(exn.Message);
             }
-            var i = Array.Empty<string>() as IReadOnlyList<string>;
+            var layouts = Array.Empty<string>() as IReadOnlyList<string>;
             string? situation = null;
             var removedStamps = new List<string>();
             var leadersRemoved = 0;
             // When the flag is set, nothing is written: layouts stay empty and the layout and
             // missing-field entries are null.
             if (!context.Args.Bool(Localization.ToolStrings.ceU(), false)) {
-                (p, situation) = await JalteTia.Assistant.Engineering.GeoSituationMap.PrepareAsync(context.Document, p, context.Host.MapsClient);
-                using var tr = session.StartTransaction(context.UndoName);
-                JalteTia.Assistant.Engineering.GeoPropertyData.FillFromProfile(session, tr, context.Host.ProfileDefaults);
+                (plan, situation) = await JalteTia.Assistant.Engineering.GeoSituationMap.PrepareAsync(context.Document, plan, context.Host.MapsClient);
+                using var transaction = session.StartTransaction(context.UndoName);
+                JalteTia.Assistant.Engineering.GeoPropertyData.FillFromProfile(session, transaction, context.Host.ProfileDefaults);
                 // Extra title blocks are removed in the same transaction as the build, so one undo
                 // restores both.
-                removedStamps = JalteTia.Assistant.Engineering.GeoSheet.RemoveExtraStamps(context.Document, tr);
-                var built = JalteTia.Assistant.Engineering.GeoSheet.Build(session, tr, p);
-                i = built.Layouts;
+                removedStamps = JalteTia.Assistant.Engineering.GeoSheet.RemoveExtraStamps(context.Document, transaction);
+                var built = JalteTia.Assistant.Engineering.GeoSheet.Build(session, transaction, plan);
+                layouts = built.Layouts;
                 leadersRemoved = built.LeadersRemoved;
-                tr.Commit();
+                transaction.Commit();
             }
-            var j = new System.Text.Json.Nodes.JsonObject
+            var result = new System.Text.Json.Nodes.JsonObject
             {
-                [Localization.ToolStrings.aBN()] = p.Format.Describe(p.Landscape),
-                [Localization.ToolStrings.LZ()] = Localization.ToolStrings.lA() + JalteTia.Assistant.Engineering.ProjectScale.Format(p.Scale),
+                [Localization.ToolStrings.aBN()] = plan.Format.Describe(plan.Landscape),
+                [Localization.ToolStrings.LZ()] = Localization.ToolStrings.lA() + JalteTia.Assistant.Engineering.ProjectScale.Format(plan.Scale),
                 [Localization.ToolStrings.cFd()] = string.Join(Localization.ToolStrings.Df(),
-                        new[] {p.Options.AutoFormat ? Localization.ToolStrings.aBN() : null,
-                            p.Options.Scale == 0 ? Localization.ToolStrings.LZ() : null}.OfType<string>()) is {Length: > 0} adj
+                        new[] {plan.Options.AutoFormat ? Localization.ToolStrings.aBN() : null,
+                            plan.Options.Scale == 0 ? Localization.ToolStrings.LZ() : null}.OfType<string>()) is {Length: > 0} adj
                     ? adj
                     : null,
-                [Localization.ToolStrings.aCN()] = p.Sheets,
-                [Localization.ToolStrings.BTL()] = JalteTia.Assistant.Engineering.GeoSheetProposals.FitText(p),
-                [Localization.ToolStrings.BTM()] = new System.Text.Json.Nodes.JsonArray(JalteTia.Assistant.Engineering.GeoSheetProposals.Contents(p).Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray()),
-                [Localization.ToolStrings.cFE()] = p.Options.Monochrome ? Localization.ToolStrings.cFF() : Localization.ToolStrings.cFe(),
-                [Localization.ToolStrings.cFf()] = p.Options.LimitMarks
+                [Localization.ToolStrings.aCN()] = plan.Sheets,
+                [Localization.ToolStrings.BTL()] = JalteTia.Assistant.Engineering.GeoSheetProposals.FitText(plan),
+                [Localization.ToolStrings.BTM()] = new System.Text.Json.Nodes.JsonArray(JalteTia.Assistant.Engineering.GeoSheetProposals.Contents(plan).Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray()),
+                [Localization.ToolStrings.cFE()] = plan.Options.Monochrome ? Localization.ToolStrings.cFF() : Localization.ToolStrings.cFe(),
+                [Localization.ToolStrings.cFf()] = plan.Options.LimitMarks
                     ? JalteTia.Assistant.Engineering.GeoGlebas.All(context.Document).Sum(gleba => JalteTia.Assistant.Engineering.GeoPerimeter.LimitMarks(context.Document, gleba.State).Count)
                     : 0,
-                [Localization.ToolStrings.cFG()] = p.Scheme is {IsColumn: true}
+                [Localization.ToolStrings.cFG()] = plan.Scheme is {IsColumn: true}
                     ? $"{Localization.ToolStrings.cFH()}{Localization.ToolStrings.Kb()}{180d.ToString(Localization.ToolStrings.i())}{Localization.ToolStrings.BPs()}"
                     : Localization.ToolStrings.cFg(),
                 [Localization.ToolStrings.zS()] = context.Args.Bool(Localization.ToolStrings.ceU(), false)
                     ? null
-                    : new System.Text.Json.Nodes.JsonArray(i.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray()),
-                [Localization.ToolStrings.Kc()] = new System.Text.Json.Nodes.JsonArray(p.Tables.Select(TableToJson).ToArray()),
-                [Localization.ToolStrings.MN()] = p.Warnings.Count > 0
-                    ? new System.Text.Json.Nodes.JsonArray(p.Warnings.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray())
+                    : new System.Text.Json.Nodes.JsonArray(layouts.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray()),
+                [Localization.ToolStrings.Kc()] = new System.Text.Json.Nodes.JsonArray(plan.Tables.Select(TableToJson).ToArray()),
+                [Localization.ToolStrings.MN()] = plan.Warnings.Count > 0
+                    ? new System.Text.Json.Nodes.JsonArray(plan.Warnings.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray())
                     : null,
-                [Localization.ToolStrings.BTo()] = p.Notes.Count > 0
-                    ? new System.Text.Json.Nodes.JsonArray(p.Notes.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray())
+                [Localization.ToolStrings.BTo()] = plan.Notes.Count > 0
+                    ? new System.Text.Json.Nodes.JsonArray(plan.Notes.Select(k => (System.Text.Json.Nodes.JsonNode?)k).ToArray())
                     : null,
                 [Localization.ToolStrings.ceJ()] = situation,
-                [Localization.ToolStrings.cFh()] = p.Density?.Summary,
-                [Localization.ToolStrings.mW()] = p.Details.Count > 0
-                    ? JalteTia.Assistant.Engineering.GeoSheetDetails.Describe(p.Details)
+                [Localization.ToolStrings.cFh()] = plan.Density?.Summary,
+                [Localization.ToolStrings.mW()] = plan.Details.Count > 0
+                    ? JalteTia.Assistant.Engineering.GeoSheetDetails.Describe(plan.Details)
                     : null,
-                [Localization.ToolStrings.Blr()] = p.SheetStamp.Name,
+                [Localization.ToolStrings.Blr()] = plan.SheetStamp.Name,
                 [Localization.ToolStrings.cFI()] = removedStamps.Count > 0
                     ? string.Join(Localization.ToolStrings.by(), removedStamps)
                     : null,
@@ -503,7 +503,7 @@ namespace Subdivision2 {
                         proposals.Where(x => x.Id != chosen.Id).Select(ProposalSummary)
                             .Select(summary => (System.Text.Json.Nodes.JsonNode?)summary).ToArray())
             };
-            return JalteTia.Assistant.Mcp.ToolOutcome.Json(j);
+            return JalteTia.Assistant.Mcp.ToolOutcome.Json(result);
         }
 
         private static string DescribeSheetArgs(JalteTia.Assistant.Mcp.ToolArgs args)
