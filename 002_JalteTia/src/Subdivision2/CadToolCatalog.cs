@@ -80,23 +80,23 @@ internal static class CadToolCatalog
             ToolKind.Read, drawing_summary, null);
     }
 
-    private static Task<ToolOutcome> create_shape(ToolContext k)
+    private static Task<ToolOutcome> create_shape(ToolContext context)
     {
-        Document document = k.Document;
+        Document document = context.Document;
         Layer layer = document.CurrentLayer;
         var entities = new List<Entity>();
-        switch (k.Args.String("type"))
+        switch (context.Args.String("type"))
         {
             case "polygon":
             {
-                int sides = k.Args.Int("sides", 0);
+                int sides = context.Args.Int("sides", 0);
                 if (sides < 3 || sides > 1024) throw new ToolArgumentException("sides must be 3..1024");
-                Vector3d center = k.Args.Point("center");
-                double radius = k.Args.Double("radius", 0);
+                Vector3d center = context.Args.Point("center");
+                double radius = context.Args.Double("radius", 0);
                 // A circumscribed polygon has the given radius as its apothem, so vertices sit at
                 // radius / cos(π/sides). For a hexagon of radius 10 that is 10 / cos(30°) ≈
                 // 11.547.
-                double vertexRadius = k.Args.Bool("inscribed", true) ? radius : radius / Math.Cos(Math.PI / sides);
+                double vertexRadius = context.Args.Bool("inscribed", true) ? radius : radius / Math.Cos(Math.PI / sides);
                 var polygon = new Polyline(layer, PolylineKind.Lightweight) { IsClosed = true };
                 // Starting at π/2 puts the first vertex straight above the center, so odd-sided
                 // polygons stand on a flat base.
@@ -108,9 +108,9 @@ internal static class CadToolCatalog
             }
             case "ellipse":
             {
-                Vector3d center = k.Args.Point("center");
-                Vector3d majorAxis = k.Args.Point("major_axis_end") - center;
-                double ratio = k.Args.Double("ratio", 0.5);
+                Vector3d center = context.Args.Point("center");
+                Vector3d majorAxis = context.Args.Point("major_axis_end") - center;
+                double ratio = context.Args.Double("ratio", 0.5);
                 if (majorAxis.Length < 1e-12 || ratio <= 0 || ratio > 1)
                     throw new ToolArgumentException("major_axis_end must differ from center and ratio must be in (0, 1]");
                 entities.Add(new Ellipse(layer, center, new Vector3d(majorAxis.X, majorAxis.Y, 0), ratio));
@@ -118,15 +118,15 @@ internal static class CadToolCatalog
             }
             case "spline":
             {
-                var spline = new Spline(layer) { IsClosed = k.Args.Bool("closed", false) };
-                spline.FitPoints.AddRange(k.Args.Points("points", 2));
+                var spline = new Spline(layer) { IsClosed = context.Args.Bool("closed", false) };
+                spline.FitPoints.AddRange(context.Args.Points("points", 2));
                 entities.Add(spline);
                 break;
             }
             case "revcloud":
             {
-                List<Vector3d> points = k.Args.Points("points", 3);
-                double arcLength = k.Args.Double("arc_length", 0);
+                List<Vector3d> points = context.Args.Points("points", 3);
+                double arcLength = context.Args.Double("arc_length", 0);
                 // The perimeter includes the closing edge from the last point back to the first,
                 // because the index wraps with % Count.
                 double perimeter = points.Select((p, i) => (points[(i + 1) % points.Count] - p).Length).Sum();
@@ -145,16 +145,16 @@ internal static class CadToolCatalog
                 }
                 // The vertex count equals the arc count, so this caps one cloud at the per-call
                 // entity limit.
-                if (cloud.Vertices.Count > k.Limits.MaxEntitiesPerCall)
+                if (cloud.Vertices.Count > context.Limits.MaxEntitiesPerCall)
                     throw new ToolArgumentException("the revision cloud needs too many arcs; use a larger arc_length");
                 entities.Add(cloud);
                 break;
             }
             case "donut":
             {
-                Vector3d center = k.Args.Point("center");
-                double outer = k.Args.Double("outer_diameter", 0);
-                double inner = k.Args.Double("inner_diameter", 0);
+                Vector3d center = context.Args.Point("center");
+                double outer = context.Args.Double("outer_diameter", 0);
+                double inner = context.Args.Double("inner_diameter", 0);
                 // An inner diameter of 0 is accepted and gives a filled disc, since the width then
                 // equals the full radius.
                 if (outer <= inner || outer <= 0 || inner < 0)
@@ -172,7 +172,7 @@ internal static class CadToolCatalog
             }
             case "solid":
             {
-                List<Vector3d> corners = k.Args.Points("points", 3);
+                List<Vector3d> corners = context.Args.Points("points", 3);
                 // With three corners the fourth repeats the third, giving a triangular solid.
                 entities.Add(new Solid(layer, corners[0], corners[1], corners[2], corners.Count > 3 ? corners[3] : corners[2]));
                 break;
@@ -180,14 +180,14 @@ internal static class CadToolCatalog
             default:
                 throw new ToolArgumentException("type is required (" + string.Join(", ", ShapeKinds) + ")");
         }
-        using Transaction t = document.StartTransaction(k.UndoName);
+        using Transaction t = document.StartTransaction(context.UndoName);
         foreach (Entity entity in entities)
         {
-            ToolCatalog3.ApplyEntityProperties(k, t, entity);
+            ToolCatalog3.ApplyEntityProperties(context, t, entity);
             t.Add(entity, null);
         }
         t.Commit();
-        return Task.FromResult(ToolCatalog3.BuildEntityResult(entities, k.Args.String("type") + " created"));
+        return Task.FromResult(ToolCatalog3.BuildEntityResult(entities, context.Args.String("type") + " created"));
     }
 
     private static readonly string[] ShapeKinds = ["polygon", "ellipse", "spline", "revcloud", "donut", "solid"];
@@ -200,56 +200,56 @@ internal static class CadToolCatalog
     /// Which layers a layer action operates on: the <c>layers</c> list, or
     /// the single <c>name</c> when no list was given.
     /// </summary>
-    private static List<Layer> Layers(ToolContext k)
+    private static List<Layer> Layers(ToolContext context)
     {
-        if (!k.Args.Has("layers"))
+        if (!context.Args.Has("layers"))
         {
-            string? single = k.Args.OptionalString("name");
+            string? single = context.Args.OptionalString("name");
             if (single == null) throw new ToolArgumentException("Only isolate may target a whole set; other actions need a single named layer");
-            return [k.Document.Layers[single] ?? throw new ToolArgumentException($"unknown layer {single}")];
+            return [context.Document.Layers[single] ?? throw new ToolArgumentException($"unknown layer {single}")];
         }
-        return k.Args.Strings("layers").Select(n => k.Document.Layers[n] ?? throw new ToolArgumentException($"unknown layer {n}")).ToList();
+        return context.Args.Strings("layers").Select(n => context.Document.Layers[n] ?? throw new ToolArgumentException($"unknown layer {n}")).ToList();
     }
 
-    private static Task<ToolOutcome> modify_layer(ToolContext k)
+    private static Task<ToolOutcome> modify_layer(ToolContext context)
     {
-        using Transaction t = k.Document.StartTransaction(k.UndoName);
+        using Transaction t = context.Document.StartTransaction(context.UndoName);
         string message;
-        switch (k.Args.String("action"))
+        switch (context.Args.String("action"))
         {
             // Both directions capture the old and the new name.
             case "rename":
-                Layer former = Layer(k.Document, k.Args.String("name"));
-                string oldName = former.Name, newName = k.Args.String("new_name").Trim();
-                string? clash = k.Document.RenameLayer(former, newName);
+                Layer former = Layer(context.Document, context.Args.String("name"));
+                string oldName = former.Name, newName = context.Args.String("new_name").Trim();
+                string? clash = context.Document.RenameLayer(former, newName);
                 if (clash is not null) throw new ToolArgumentException(clash);
                 // Renaming has already been applied, so only the undo and redo actions are
                 // recorded here. A name clash throws before anything is recorded.
-                t.Record(() => k.Document.RenameLayer(former, oldName), () => k.Document.RenameLayer(former, newName), regenerate: true);
+                t.Record(() => context.Document.RenameLayer(former, oldName), () => context.Document.RenameLayer(former, newName), regenerate: true);
                 message = $"Renamed layer {oldName} to {newName}";
                 break;
             // Delete captures the layer itself; undo re-adds it.
             case "delete":
-                Layer doomed = Layer(k.Document, k.Args.String("name"));
-                string? blocker = k.Document.CannotDeleteLayer(doomed, null);
+                Layer doomed = Layer(context.Document, context.Args.String("name"));
+                string? blocker = context.Document.CannotDeleteLayer(doomed, null);
                 if (blocker is not null) throw new ToolArgumentException(blocker + "; clear or reassign those entities first");
-                k.Document.DeleteLayer(doomed);
+                context.Document.DeleteLayer(doomed);
                 // Undo re-adds the same Layer instance, so entities and other references to it
                 // stay valid.
-                t.Record(() => k.Document.Layers.Add(doomed), () => k.Document.DeleteLayer(doomed), regenerate: true);
+                t.Record(() => context.Document.Layers.Add(doomed), () => context.Document.DeleteLayer(doomed), regenerate: true);
                 message = $"Deleted layer {doomed.Name}";
                 break;
             case "merge":
             {
-                Layer target = Layer(k.Document, k.Args.String("target"));
+                Layer target = Layer(context.Document, context.Args.String("target"));
                 // The target is dropped from the source list, so it is never emptied or deleted
                 // even when it also appears in layers.
-                List<Layer> merged = Layers(k).Where(L => !ReferenceEquals(L, target)).ToList();
+                List<Layer> merged = Layers(context).Where(L => !ReferenceEquals(L, target)).ToList();
                 var mergedSet = new HashSet<Layer>(merged);
                 int moved = 0;
                 // Every block definition is scanned, not just the current layout, so that no
                 // entity is left on a source layer. Otherwise that layer would stay undeletable.
-                foreach (BlockDefinition block in k.Document.Blocks)
+                foreach (BlockDefinition block in context.Document.Blocks)
                 {
                     // ToList takes a snapshot before layers are reassigned, because changing a
                     // layer could otherwise disturb the block's entity enumeration.
@@ -266,9 +266,9 @@ internal static class CadToolCatalog
                     // Layers that still cannot be deleted, such as the current layer or one
                     // referenced elsewhere, are kept silently and reported only by their absence
                     // from the deleted list.
-                    if (k.Document.CannotDeleteLayer(L, null) == null && k.Document.DeleteLayer(L) == null)
+                    if (context.Document.CannotDeleteLayer(L, null) == null && context.Document.DeleteLayer(L) == null)
                     {
-                        t.Record(() => k.Document.Layers.Add(L), () => k.Document.DeleteLayer(L), regenerate: true);
+                        t.Record(() => context.Document.Layers.Add(L), () => context.Document.DeleteLayer(L), regenerate: true);
                         deleted.Add(L.Name);
                     }
                 }
@@ -281,9 +281,9 @@ internal static class CadToolCatalog
                 // For isolate, Layers throws when neither layers nor name is given. This means
                 // keep is never empty unless an empty layers array was passed, in which case First
                 // below throws.
-                HashSet<Layer>? keep = k.Args.String("action") == "isolate" ? new HashSet<Layer>(Layers(k)) : null;
+                HashSet<Layer>? keep = context.Args.String("action") == "isolate" ? new HashSet<Layer>(Layers(context)) : null;
                 int changed = 0;
-                foreach (Layer L in k.Document.Layers)
+                foreach (Layer L in context.Document.Layers)
                 {
                     bool on = keep == null || keep.Contains(L);
                     // Only layers that actually change are recorded, so the count and the undo
@@ -296,8 +296,8 @@ internal static class CadToolCatalog
                 }
                 // The current layer must stay visible, so it moves to the first kept layer. This
                 // switch is not recorded in the transaction.
-                if (keep != null && !keep.Contains(k.Document.CurrentLayer))
-                    k.Document.SetCurrentLayer(keep.First());
+                if (keep != null && !keep.Contains(context.Document.CurrentLayer))
+                    context.Document.SetCurrentLayer(keep.First());
                 message = keep != null
                     ? $"Isolated {string.Join(", ", keep.Select(x => x.Name))} — turned off {changed} other layer(s)"
                     : $"Turned {changed} layer(s) back on";
@@ -305,7 +305,7 @@ internal static class CadToolCatalog
             }
             case "set_line_weight":
             {
-                double weight = k.Args.Double("line_weight_mm", -1);
+                double weight = context.Args.Double("line_weight_mm", -1);
                 // Line weight is stored in hundredths of a millimetre, so 0.25 mm becomes 25 and
                 // the 2.11 mm ceiling becomes 211. Weights with a third decimal are rounded to the
                 // nearest hundredth.
@@ -313,7 +313,7 @@ internal static class CadToolCatalog
                 // The range check runs after the LineWeight is built from the raw input, so the
                 // conversion must tolerate out-of-range values that are rejected on the next line.
                 if (weight < 0 || weight > 2.11) throw new ToolArgumentException("line_weight_mm must be 0..2.11");
-                foreach (Layer L in Layers(k))
+                foreach (Layer L in Layers(context))
                 {
                     var was = L.LineWeight; L.LineWeight = lw;
                     t.Record(() => L.LineWeight = was, () => L.LineWeight = lw, regenerate: true);
@@ -323,8 +323,8 @@ internal static class CadToolCatalog
             }
             case "set_plot":
             {
-                bool on = k.Args.Bool("value", fallback: true);
-                foreach (Layer L in Layers(k))
+                bool on = context.Args.Bool("value", fallback: true);
+                foreach (Layer L in Layers(context))
                 {
                     bool was = L.IsPlottable;
                     L.IsPlottable = on;
@@ -340,13 +340,13 @@ internal static class CadToolCatalog
         return Task.FromResult(ToolOutcome.Json(new JsonObject { ["message"] = message }));
     }
 
-    private static Task<ToolOutcome> set_drawing_settings(ToolContext k)
+    private static Task<ToolOutcome> set_drawing_settings(ToolContext context)
     {
-        string setting = k.Args.String("name").ToUpperInvariant();
+        string setting = context.Args.String("name").ToUpperInvariant();
         // NaN marks a missing value, because no real setting value can be NaN.
-        double value = k.Args.Double("value", double.NaN);
+        double value = context.Args.Double("value", double.NaN);
         if (double.IsNaN(value)) throw new ToolArgumentException("value is required");
-        DrawingSettings drawingSettings = k.Document.Settings;
+        DrawingSettings drawingSettings = context.Document.Settings;
         // The writer is chosen before the transaction starts, so an unknown name throws without
         // opening an edit.
         Action<double> write = setting switch
@@ -363,7 +363,7 @@ internal static class CadToolCatalog
         // Both old and new values are read back through Read, so clamping and boolean coercion
         // show in the message. For example, LUPREC 12 reports 8, and MIRRTEXT 5 reports 1.
         double old = Read(drawingSettings, setting);
-        using Transaction t = k.Document.StartTransaction(k.UndoName);
+        using Transaction t = context.Document.StartTransaction(context.UndoName);
         write(value);
         double newValue = Read(drawingSettings, setting);
         // Undo replays the writer with the old value. Because the old value was valid, Positive
@@ -387,31 +387,31 @@ internal static class CadToolCatalog
 
     private static double Positive(double value) => value > 0 ? value : throw new ToolArgumentException("must be greater than zero");
 
-    private static Task<ToolOutcome> query_entities(ToolContext k)
+    private static Task<ToolOutcome> query_entities(ToolContext context)
     {
-        IEnumerable<Entity> q = k.Document.CurrentSpace.Entities;
-        string? like = k.Args.OptionalString("like");
+        IEnumerable<Entity> q = context.Document.CurrentSpace.Entities;
+        string? like = context.Args.OptionalString("like");
         if (like != null)
         {
             // Resolving the handle through ToolArgs reuses its lookup and errors for an unknown
             // handle, and limits the result to a single entity.
-            Entity reference = new ToolArgs(new JsonObject { ["handles"] = new JsonArray(like) }).Entities(k.Document, "handles", max: 1)[0];
+            Entity reference = new ToolArgs(new JsonObject { ["handles"] = new JsonArray(like) }).Entities(context.Document, "handles", max: 1)[0];
             // Layers are compared by reference, not by name, matching the identity used elsewhere
             // in this class.
             q = q.Where(e => e.DxfName == reference.DxfName && (object?)e.Layer == reference.Layer);
         }
-        string? type = k.Args.OptionalString("type");
+        string? type = context.Args.OptionalString("type");
         // Asking for POLYLINE also matches every Polyline subtype whose DXF name differs, such as
         // lightweight polylines.
         if (type != null) q = q.Where(e => string.Equals(e.DxfName, type, StringComparison.OrdinalIgnoreCase) ||
                                            type.Equals("POLYLINE", StringComparison.OrdinalIgnoreCase) && e is Polyline);
-        string? layer = k.Args.OptionalString("layer");
+        string? layer = context.Args.OptionalString("layer");
         if (layer != null) q = q.Where(e => string.Equals(e.Layer.Name, layer, StringComparison.OrdinalIgnoreCase));
-        string? color = k.Args.OptionalString("color");
+        string? color = context.Args.OptionalString("color");
         if (color != null) { CadColor wanted = ToolArgs.ParseColor(color); q = q.Where(e => e.Color == wanted); }
-        string? line = k.Args.OptionalString("line_type");
+        string? line = context.Args.OptionalString("line_type");
         if (line != null) q = q.Where(e => string.Equals(e.LineTypeName, line, StringComparison.OrdinalIgnoreCase));
-        string? text = k.Args.OptionalString("contains");
+        string? text = context.Args.OptionalString("contains");
         if (text != null) q = q.Where(e => e is Text t && t.Value.Contains(text, StringComparison.OrdinalIgnoreCase) ||
                                       e is MText m && m.PlainText.Contains(text, StringComparison.OrdinalIgnoreCase) ||
                                       e is Insert i && i.Attributes.Any(a => a.Value.Contains(text, StringComparison.OrdinalIgnoreCase)));
@@ -436,14 +436,14 @@ internal static class CadToolCatalog
 
     /// <summary>Entities of the current layout counted by layer and DXF
     /// type, optionally only those inside a window.</summary>
-    private static Task<ToolOutcome> drawing_summary(ToolContext k)
+    private static Task<ToolOutcome> drawing_summary(ToolContext context)
     {
-        IEnumerable<Entity> entities = k.Document.CurrentSpace.Entities;
-        BoundingBox3d? window = k.Args.OptionalWindow("window");
+        IEnumerable<Entity> entities = context.Document.CurrentSpace.Entities;
+        BoundingBox3d? window = context.Args.OptionalWindow("window");
         // The window test is an overlap test on each entity's extents, not a containment test.
         // Entities with empty extents are always excluded.
         if (window is { } w)
-            entities = entities.Where(e => { BoundingBox3d b = k.Document.ComputeExtents([e]); return !b.IsEmpty && b.Min.X <= w.Max.X && b.Max.X >= w.Min.X && b.Min.Y <= w.Max.Y && b.Max.Y >= w.Min.Y; });
+            entities = entities.Where(e => { BoundingBox3d b = context.Document.ComputeExtents([e]); return !b.IsEmpty && b.Min.X <= w.Max.X && b.Max.X >= w.Min.X && b.Min.Y <= w.Max.Y && b.Max.Y >= w.Min.Y; });
         var byLayer = new JsonObject();
         int total = 0;
         // Layer names are grouped without regard to case, so names differing only in case are
