@@ -172,72 +172,72 @@ namespace Subdivision2 {
             // Edits start from the specs on the first existing page, so a partial spec list adds
             // to or replaces letters instead of wiping the other details; with no page, or no
             // stored specs, it starts empty.
-            var i = JalteTia.Assistant.Engineering.GeoSheet.Pages(document).FirstOrDefault() is {} j
-                ? JalteTia.Assistant.Engineering.GeoSheetDetails.Specs(j.Record) ?? new List<JalteTia.Assistant.Engineering.GeoDetailSpec>()
+            var specs = JalteTia.Assistant.Engineering.GeoSheet.Pages(document).FirstOrDefault() is {} page
+                ? JalteTia.Assistant.Engineering.GeoSheetDetails.Specs(page.Record) ?? new List<JalteTia.Assistant.Engineering.GeoDetailSpec>()
                 : new List<JalteTia.Assistant.Engineering.GeoDetailSpec>();
-            var x = System.Globalization.CultureInfo.InvariantCulture;
+            var invariant = System.Globalization.CultureInfo.InvariantCulture;
             foreach (var part in specText.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
                 if (part.StartsWith(Localization.ToolStrings.XR(), StringComparison.OrdinalIgnoreCase)) {
                     // The token is dropped by slicing past its first 8 characters, so this offset
                     // must match the length of the prefix tested above; the rest is upper-cased so
                     // letters compare the same as new specs.
-                    var y = part[8..].Trim().ToUpperInvariant();
+                    var removedLetter = part[8..].Trim().ToUpperInvariant();
                     // Removing a letter that has no current spec is an error rather than a silent
                     // no-op, so a mistyped letter is reported to the caller.
-                    if (i.RemoveAll(spec => spec.Letter == y) == 0)
-                        throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.Xr() + y + Localization.ToolStrings.be());
+                    if (specs.RemoveAll(spec => spec.Letter == removedLetter) == 0)
+                        throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.Xr() + removedLetter + Localization.ToolStrings.be());
                     continue;
                 }
-                // A spec needs text before '=', so z must be above zero; z of zero (leading '=')
-                // or -1 (none) leaves aa empty and fails the four-number check below.
-                var z = part.IndexOf('=');
-                var aa = z > 0 ? part[(z + 1)..] : string.Empty;
-                var ab = aa.IndexOf('@');
-                var ac = 0;
+                // A spec needs text before '=', so equalsIndex must be above zero; zero (leading '=')
+                // or -1 (none) leaves value empty and fails the four-number check below.
+                var equalsIndex = part.IndexOf('=');
+                var value = equalsIndex > 0 ? part[(equalsIndex + 1)..] : string.Empty;
+                var atIndex = value.IndexOf('@');
+                var scale = 0;
                 // The text after '@' is a scale denominator: two tokens are stripped before
-                // parsing and it must be a positive integer. With no '@', ac stays 0, meaning no
+                // parsing and it must be a positive integer. With no '@', scale stays 0, meaning no
                 // scale was given.
-                if (ab >= 0
-                    && (!int.TryParse(aa[(ab + 1)..].Replace(Localization.ToolStrings.lA(), string.Empty).Replace(Localization.ToolStrings.be(), string.Empty),
+                if (atIndex >= 0
+                    && (!int.TryParse(value[(atIndex + 1)..].Replace(Localization.ToolStrings.lA(), string.Empty).Replace(Localization.ToolStrings.be(), string.Empty),
                             System.Globalization.NumberStyles.Integer,
-                            x,
-                            out ac)
-                        || ac <= 0))
+                            invariant,
+                            out scale)
+                        || scale <= 0))
                     throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XS() + part + Localization.ToolStrings.Xs());
-                var ad = ab >= 0 ? aa[..ab] : aa;
-                var ae = ad.Split(',', StringSplitOptions.TrimEntries);
-                // TryParse writes straight into c by index, and Any forces the whole sequence, so
-                // c holds all four values only when every entry parsed.
-                var c = new double[4];
-                string v;
+                var coords = atIndex >= 0 ? value[..atIndex] : value;
+                var numbers = coords.Split(',', StringSplitOptions.TrimEntries);
+                // TryParse writes straight into corners by index, and Any forces the whole sequence, so
+                // corners holds all four values only when every entry parsed.
+                var corners = new double[4];
+                string letter;
                 // Exactly four comma-separated invariant-culture numbers are required; "10,20,30"
                 // or "10;20" style input is rejected with the part echoed back.
-                if (z <= 0
-                    || ae.Length != 4
-                    || ae.Select((af, ag) => double.TryParse(af,
+                if (equalsIndex <= 0
+                    || numbers.Length != 4
+                    || numbers.Select((text, index) => double.TryParse(text,
                             System.Globalization.NumberStyles.Float,
-                            x,
-                            out c[ag]))
-                        .Any(ah => !ah))
+                            invariant,
+                            out corners[index]))
+                        .Any(parsed => !parsed))
                     throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XT() + part + Localization.ToolStrings.Xt());
-                v = part[..z].Trim().ToUpperInvariant();
+                letter = part[..equalsIndex].Trim().ToUpperInvariant();
                 // Corners may come in either order: "30,40,10,20" and "10,20,30,40" both give the
                 // rectangle from (10,20) to (30,40).
-                var w = new JalteTia.Core.Geometry.Rect2d(
-                    Math.Min(c[0], c[2]),
-                    Math.Min(c[1], c[3]),
-                    Math.Max(c[0], c[2]),
-                    Math.Max(c[1], c[3]));
+                var box = new JalteTia.Core.Geometry.Rect2d(
+                    Math.Min(corners[0], corners[2]),
+                    Math.Min(corners[1], corners[3]),
+                    Math.Max(corners[0], corners[2]),
+                    Math.Max(corners[1], corners[3]));
                 // Equal x or equal y values give a zero-width or zero-height box, which is
                 // rejected.
-                if (w.Width <= 0 || w.Height <= 0)
+                if (box.Width <= 0 || box.Height <= 0)
                     throw new JalteTia.Assistant.Mcp.ToolArgumentException(Localization.ToolStrings.XU() + part + Localization.ToolStrings.Xu());
                 // A letter given again replaces its earlier spec, so each letter appears at most
                 // once and the last occurrence wins.
-                i.RemoveAll(ai => ai.Letter == v);
-                i.Add(new JalteTia.Assistant.Engineering.GeoDetailSpec(v, w, ac));
+                specs.RemoveAll(existing => existing.Letter == letter);
+                specs.Add(new JalteTia.Assistant.Engineering.GeoDetailSpec(letter, box, scale));
             }
-            return i;
+            return specs;
         }
 
         /// <summary>
