@@ -18,11 +18,11 @@ using System.Text;
 namespace JalteTia.App.Controls;
 
 /// <summary>
-/// The members the panel's parts call and no part declares, written from their callers.
+/// Fields, small handlers and helper types the panel's other parts share.
 /// </summary>
 public sealed partial class AssistantPanel
 {
-    // ---- fields of the constructor's build (AssistantPanel.4.cs) ----
+    // ---- fields of the constructor's build (AssistantPanel.Constructor.cs) ----
     private IReadOnlyList<string> _pickedPaths;
     private List<AssistantAttachment> _scriptAttachments;
     private WrapPanel _scriptAttachmentPanel;
