@@ -5,7 +5,7 @@ using JalteTia.Assistant.Engineering;
 namespace JalteTia.App.Controls;
 
 /// <summary>
-/// The fields the constructor (DocumentsPanel.2.cs) sets and the other parts use that
+/// The fields the constructor (DocumentsPanel.Constructor.cs) sets and the other parts use that
 /// DocumentsPanel.cs leaves out of its list.
 /// </summary>
 public sealed partial class DocumentsPanel

@@ -10,7 +10,7 @@ using JalteTia.Core.Model;
 namespace JalteTia.App.Controls;
 
 /// <summary>
-/// The members the other DocumentsPanel parts call that no part holds, written from their callers.
+/// Small helpers, records and state the other DocumentsPanel parts share.
 /// </summary>
 public sealed partial class DocumentsPanel
 {
