@@ -2,8 +2,7 @@ using System.Globalization;
 
 namespace JalteTia.App.Controls;
 
-// One row of the external-references panel (moved here from DocumentsPanel.InsertRows.cs, whose other
-// parts do not compile yet, so the panel and its listing build without it).
+// One row of the external-references panel.
 public sealed record ExternalReference(string Name, string Kind, string Status, string SavedPath, string FoundAt, long? Size, DateTime? Date, int Count, bool IsImage, string System)
 {
     /// <summary>
