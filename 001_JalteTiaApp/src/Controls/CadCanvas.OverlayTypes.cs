@@ -267,7 +267,7 @@ public sealed partial class CadCanvas : Control
         (Point First, Point Second)? box,
         InputOverlay? input) : ICustomDrawOperation
     {
-        // Render (CadCanvas.8.cs) reads the snapshot through these fields.
+        // Render (CadCanvas.OverlayRender.cs) reads the snapshot through these fields.
         private readonly CadCanvas host = host;
         private readonly Viewport _view = view;
         private readonly Entity[] _tinted = tinted;
