@@ -16,8 +16,8 @@ using JalteTia.Geo.Points;
 namespace JalteTia.App.Dialogs;
 
 /// <summary>
-/// The members the other parts of the panel use and none of them declares: the sheet keys, the
-/// table's columns and groups, and the toolbar's handlers.
+/// Shared members of the panel: the sheet keys, the table's columns and groups, and the toolbar's
+/// handlers.
 /// </summary>
 public sealed partial class SigefTablePanel
 {

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace JalteTia.App.Dialogs;
-
-public sealed partial class SigefTablePanel : DockPanel
-{
-}
