@@ -14,7 +14,7 @@ using JalteTia.Editor;
 
 namespace JalteTia.App.Dialogs;
 
-/// <summary>The window's switches and the other members its parts read that no part declares.</summary>
+/// <summary>The window's switches and the other members its parts share.</summary>
 public sealed partial class TerrainViewerWindow
 {
     readonly ToggleButton studyToggle = new();
