@@ -6,7 +6,7 @@ using JalteTia.Geo.Points;
 namespace JalteTia.App.Dialogs;
 
 /// <summary>
-/// The window's texts, control names, theme keys and formats that no part declares, and the
+/// The window's texts, control names, theme keys and formats, and the
 /// profile's display in the format controls. The texts are hidden strings no table holds, so
 /// each reads as its own name.
 /// </summary>
