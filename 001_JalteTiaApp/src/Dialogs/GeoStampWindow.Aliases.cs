@@ -11,9 +11,8 @@ using JalteTia.Rendering;
 namespace JalteTia.App.Dialogs;
 
 /// <summary>
-/// The stamp designer's parts use its fields and methods under decompiled names; GeoStampWindow.cs
-/// declares the same fields under plain names (same type, same place in the declaration order).
-/// Each line here joins one name to the other; the few members no part declares follow.
+/// Fields and helpers of the stamp designer that its parts share, and the other names some of its
+/// parts call a few members by.
 /// </summary>
 public sealed partial class GeoStampWindow
 {
@@ -26,80 +25,17 @@ public sealed partial class GeoStampWindow
     private readonly Button _deleteButton;
 
     /// <summary>The sheet formats the preview offers, in series order.</summary>
-    private static readonly string[] GoU = AbntSheet.Series.Select(s => s.Name).ToArray();
+    private static readonly string[] SheetFormats = AbntSheet.Series.Select(s => s.Name).ToArray();
 
     /// <summary>Default height in mm of a row added to the layout.</summary>
     private const double RowHeight = 8;
 
-    private Func<GeoStampModel, IReadOnlyDictionary<string, string>, (AbntSheet Sheet, bool Portrait), GeoStampPreview>? GPp;
+    private Func<GeoStampModel, IReadOnlyDictionary<string, string>, (AbntSheet Sheet, bool Portrait), GeoStampPreview>? _layoutPreview;
 
-    private static CultureInfo Got => Inv;
-    private static GeoStampBoxStyle[] Gou => StyleOrder;
-    private static (string, string)[] Gov => Presets;
-    private static GeoStampOutline[] GoV => OutlineOrder;
-    private HashSet<string> Gow => _styleMakers;
-    private List<GeoStampModel> GoW => _models;
-    private Dictionary<string, Image> Gox => _cardImages;
-    private Func<GeoStampModel, Bitmap> GoX => _preview;
-    private PreviewPane Goy => _previewPane;
-    private ListBox GoY => _list;
-    private ComboBox Goz => _style;
-    private TextBox GoZ => _title;
-    private NumberField GPA => _gap;
-    private TextBlock GPa => _gapUnit;
-    private NumberField GPB => _length;
-    private ComboBox GPb => _scale;
-    private CheckBox GPC => _drawBox;
     private CheckBox DefaultBox => _drawBox;
-    private TextBox GPc => _block;
-    private ComboBox GPD => _lineType;
-    private NumberField GPd => _lineWeight;
-    private NumberField GPE => _arrowScale;
-    private NumberField GPe => _textHeight;
-    private NumberField GPF => _textScale;
-    private NumberField GPf => _textAngle;
-    private NumberField GPG => _gridFactor;
-    private CheckBox GPg => _gridRound;
-    private PictogramChoice GPH => _gridIcon;
-    private NumberField GPh => _textWeight;
-    private WindowColorBox GPI => _color;
-    private StackPanel GPi => _colorPanel;
-    private ToggleButton GPj => _colorToggle;
     private ToggleButton TextView => _colorToggle;
-    private ContentControl GPJ => _colorSlot;
-    private PropertyList GPK => _attributes;
-    private TextBlock GPk => _attributeError;
-    private StackPanel GPL => _valuesPanel;
-    private TextBlock GPl => _preview3d;
-    private Border GPM => _occupancyBar;
-    private Dictionary<string, ToggleButton> GPm => _glyphs;
-    private TextBlock GPN => _occupancy;
-    private Button GPn => _restore;
-    private Button GPO => _deleteButton;
-    private Dictionary<string, SectionHeader> GPo => _sectionHeads;
-    private IDisposable? GPQ { get => _previewSubscription; set => _previewSubscription = value; }
-    private IDisposable? GPq { get => _catalogueSubscription; set => _catalogueSubscription = value; }
-    private (AbntSheet Item1, bool Item2) GPR { get => _sheet; set => _sheet = value; }
-    private bool GPr { get => _syncingStyle; set => _syncingStyle = value; }
-    private int GPS { get => _ready; set => _ready = value; }
-    private int GPs { get => _scaleReady; set => _scaleReady = value; }
-    private (int Row, int Column, Point At)? GPT { get => _columnDrag; set => _columnDrag = value; }
-    private (int Row, double WasWidth, double Delta)? GPt { get => _columnDragPending; set => _columnDragPending = value; }
-    private Func<WindowColor, Task<WindowColor?>>? GPZ { get => _pickColor; set => _pickColor = value; }
-    private Func<string, Task<string?>>? GPz { get => _promptText!; set => _promptText = value!; }
-    private Func<BrandSlot, string, Task<string?>>? GpA { get => _pickBrandAsset!; set => _pickBrandAsset = value!; }
-    private Func<Window, Task>? Gpa { get => _showDialog; set => _showDialog = value; }
-    private Func<string, string>? GpB { get => _resolveVariable; set => _resolveVariable = value; }
-    private Dictionary<string, string> Gpb => _fieldValues;
-    private string? GpC { get => _renderedKey; set => _renderedKey = value; }
-    private string? Gpc { get => _pendingKey; set => _pendingKey = value; }
-    private string? GpD { get => _lastError; set => _lastError = value; }
-    private GeoStampPreview? Gpd { get => _lastPreview; set => _lastPreview = value; }
-    private HashSet<string> GpE => _editedFields;
-    private HashSet<string> Gpe => _collapsedSections;
     private string? GpF { get => _filter; set => _filter = value ?? string.Empty; }
     private IReadOnlyList<GeoStampFieldRow>? Gpf { get => _fieldRows; set => _fieldRows = value ?? Array.Empty<GeoStampFieldRow>(); }
-    private IReadOnlyList<string> GpG { get => _signers; set => _signers = value; }
 
     // Methods the parts call under another name or form.
     private void Change(Func<GeoStampModel, GeoStampModel> change, Scope scope) => Apply(change, scope);
@@ -110,7 +46,7 @@ public sealed partial class GeoStampWindow
     private void RefreshRows() => Refresh();
     private void RefreshRows(GeoStampModel model) => RefreshPreview(model);
     private void Refresh(string selectId) => RefreshList(selectId);
-    private void RefreshList() => RefreshList(SelectedId ?? GoW[0].Id);
+    private void RefreshList() => RefreshList(SelectedId ?? _models[0].Id);
     private void ShowStamp(GeoStampModel model) => RefreshPreview(model);
     private string PaintCell(GeoStampCell cell, bool withWeight) => CellLabel(cell, withWeight);
     private static string AccentKey(GeoStampAccent accent) => SideKey(accent.Side);
@@ -136,12 +72,12 @@ public sealed partial class GeoStampWindow
     {
         Apply(m => m with
         {
-            CaptionHeight = GPd.Value,
-            TextHeight = GPE.Value,
-            Radius = GPe.Value,
-            Gap = GPF.Value,
-            Shadow = GPf.Value,
-            CaptionSpacing = GPG.Value,
+            CaptionHeight = _lineWeight.Value,
+            TextHeight = _arrowScale.Value,
+            Radius = _textHeight.Value,
+            Gap = _textScale.Value,
+            Shadow = _textAngle.Value,
+            CaptionSpacing = _gridFactor.Value,
         }, Scope.Preview);
         ApplyAccents();
     }
@@ -150,19 +86,19 @@ public sealed partial class GeoStampWindow
     private void CreateNew()
     {
         GeoStampModel seed = GeoStampModels.Factory[0];
-        AddModel(seed with { Id = GeoStampModels.FreeId(seed.Id, GoW) });
+        AddModel(seed with { Id = GeoStampModels.FreeId(seed.Id, _models) });
     }
 
     /// <summary>Loads the selected stamp into the editors again.</summary>
     private void Open() => LoadSelected();
 
     /// <summary>The boxes of the selected row, or only the selected cell when one is selected.</summary>
-    private bool IsSelected(GeoStampPreviewBox box) => box.Row == GPS && (GPs < 0 || box.Cell == GPs);
+    private bool IsSelected(GeoStampPreviewBox box) => box.Row == _ready && (_scaleReady < 0 || box.Cell == _scaleReady);
 
     /// <summary>Draws a frame around an area of the preview (in image fractions) on the overlay.</summary>
     private void AddFrame(Canvas overlay, Rect area, string brush, double thickness, string name)
     {
-        Point a = Goy.FromImage(area.TopLeft), b = Goy.FromImage(area.BottomRight);
+        Point a = _previewPane.FromImage(area.TopLeft), b = _previewPane.FromImage(area.BottomRight);
         var frame = new Avalonia.Controls.Shapes.Rectangle
         {
             Name = name,
@@ -181,7 +117,7 @@ public sealed partial class GeoStampWindow
     private IEnumerable<double> RowEdges() => TextRows().Select(r => r.Bottom);
 
     /// <summary>Within 4 pixels of a row edge.</summary>
-    private bool IsOverRowEdge(double edge, Point point) => Math.Abs(point.Y - edge) * Goy.ImageRect.Height <= 4;
+    private bool IsOverRowEdge(double edge, Point point) => Math.Abs(point.Y - edge) * _previewPane.ImageRect.Height <= 4;
 
     /// <summary>The row's fields as chips; clicking one selects it.</summary>
     private Control BuildCellList(int row, GeoStampRow r)
@@ -200,7 +136,7 @@ public sealed partial class GeoStampWindow
                 Child = new TextBlock { Text = PaintCell(r.Cells[c], true), Classes = { "micro" } },
             };
             chip.Bind(Border.BorderBrushProperty, chip.GetResourceObservable(
-                cell == GPs ? UmbrellaResources.AccentBrushKey : UmbrellaResources.RaisedBackground));
+                cell == _scaleReady ? UmbrellaResources.AccentBrushKey : UmbrellaResources.RaisedBackground));
             chip.PointerPressed += (_, _) => SelectCell(row, cell);
             list.Children.Add(chip);
         }

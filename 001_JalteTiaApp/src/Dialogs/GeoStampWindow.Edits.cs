@@ -21,40 +21,40 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// <summary>Picks a colour, starting from the given one.</summary>
     public Func<WindowColor, Task<WindowColor?>>? PickColor
     {
-        get => GPZ;
-        set => GPZ = value;
+        get => _pickColor;
+        set => _pickColor = value;
     }
 
     /// <summary>Chooses an image file for the selected stamp.</summary>
     public Func<string, Task<string?>>? PickImage
     {
-        get => GPz;
-        set => GPz = value;
+        get => _promptText;
+        set => _promptText = value;
     }
 
     /// <summary>Crops an image for one stamp slot.</summary>
     public Func<BrandSlot, string, Task<string?>>? CropImage
     {
-        get => GpA;
-        set => GpA = value;
+        get => _pickBrandAsset;
+        set => _pickBrandAsset = value;
     }
 
     /// <summary>Opens the company-wide brand settings over a window.</summary>
     public Func<Window, Task>? CompanyBrand
     {
-        get => Gpa;
-        set => Gpa = value;
+        get => _showDialog;
+        set => _showDialog = value;
     }
 
     /// <summary>Resolves a saved image name to a file path.</summary>
     public Func<string, string>? ImagePath
     {
-        get => GpB;
-        set => GpB = value;
+        get => _resolveVariable;
+        set => _resolveVariable = value;
     }
 
     /// <summary>The image a model now uses, for images picked or cropped here.</summary>
-    public Dictionary<string, string> ImageChanges => Gpb;
+    public Dictionary<string, string> ImageChanges => _fieldValues;
 
     /// <summary>
     /// Measures the active drawing with a stamp, for the layout preview.
@@ -62,10 +62,10 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     public Func<GeoStampModel, IReadOnlyDictionary<string, string>,
         (AbntSheet Sheet, bool Portrait), GeoStampPreview>? LayoutPreview
     {
-        get => GPp;
+        get => _layoutPreview;
         set
         {
-            GPp = value;
+            _layoutPreview = value;
             // The preview is already open — redraw it now, not only when the
             // selection next changes.
             if (SelectedId is not null) RefreshRows(Selected);
@@ -75,41 +75,41 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// <summary>The section the dialog should open on.</summary>
     public string? StartSection
     {
-        get => GpC;
-        set => GpC = value;
+        get => _renderedKey;
+        set => _renderedKey = value;
     }
 
     /// <summary>The command and field for the script editor to show.</summary>
     public string? GoCommand
     {
-        get => Gpc;
-        private set => Gpc = value;
+        get => _pendingKey;
+        private set => _pendingKey = value;
     }
 
     public string? GoField
     {
-        get => GpD;
-        private set => GpD = value;
+        get => _lastError;
+        private set => _lastError = value;
     }
 
     /// <summary>The drawing the preview is showing.</summary>
     public GeoStampPreview? CurrentPreview
     {
-        get => Gpd;
-        private set => Gpd = value;
+        get => _lastPreview;
+        private set => _lastPreview = value;
     }
 
     /// <summary>Every model the dialog is working on.</summary>
-    public IReadOnlyList<GeoStampModel> Models => GoW;
+    public IReadOnlyList<GeoStampModel> Models => _models;
 
     /// <summary>The stamps edited here, in whichever shape.</summary>
-    public HashSet<string> Edited => GpE;
+    public HashSet<string> Edited => _editedFields;
 
     /// <summary>The customised built-in stamps that were put back to default.</summary>
-    public HashSet<string> Restored => Gpe;
+    public HashSet<string> Restored => _collapsedSections;
 
     /// <summary>The model being edited.</summary>
-    public GeoStampModel Selected => GoW[Math.Max(0, Index)];
+    public GeoStampModel Selected => _models[Math.Max(0, Index)];
 
     /// <summary>Sets or reads the default-stamp option.</summary>
     public bool DrawingDefault
@@ -126,8 +126,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     }
 
     /// <summary>The layout-editor row and cell the commands refer to.</summary>
-    public int SelectedRow => GPS;
-    public int SelectedCell => GPs;
+    public int SelectedRow => _ready;
+    public int SelectedCell => _scaleReady;
 
     /// <summary>Whether the layout editor is in its text view.</summary>
     public bool TextMode
@@ -144,30 +144,30 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     }
 
     private string? SelectedId =>
-        (GoY.SelectedItem as ListBoxItem)?.Tag as string;
+        (_list.SelectedItem as ListBoxItem)?.Tag as string;
 
     /// <summary>
     /// Returns -1 when nothing is selected or the id is no longer in the list. Selected treats -1
     /// as the first model.
     /// </summary>
     private int Index => SelectedId is { } id
-        ? GoW.FindIndex(model => model.Id == id)
+        ? _models.FindIndex(model => model.Id == id)
         : -1;
 
     /// <summary>
     /// Returns null when the selected row index is out of range, including -1.
     /// </summary>
     private GeoStampRow? CurrentRow =>
-        GPS < 0 || GPS >= Selected.Rows.Count ? null : Selected.Rows[GPS];
+        _ready < 0 || _ready >= Selected.Rows.Count ? null : Selected.Rows[_ready];
 
     // ── Editing ──────────────────────────────────────────────────────────────
 
     /// <summary>Selects a stamp by its id.</summary>
     public void Select(string id)
     {
-        if (GoY.Items.OfType<ListBoxItem>()
+        if (_list.Items.OfType<ListBoxItem>()
             .FirstOrDefault(item => (string?)item.Tag == id) is { } item)
-            GoY.SelectedItem = item;
+            _list.SelectedItem = item;
     }
 
     /// <summary>Changes the selected stamp and redraws it.</summary>
@@ -194,7 +194,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         Report(null);
         // The selected cell is pulled back within the new cell count. A value of -1, meaning no
         // cell is selected, stays -1.
-        GPs = Math.Min(GPs, cells.Count - 1);
+        _scaleReady = Math.Min(_scaleReady, cells.Count - 1);
         Change(index, row => row with { Height = height, Cells = cells, Style = style ?? row.Style },
             Scope.Rows);
         return true;
@@ -225,7 +225,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// <summary>Re-reads accents typed into the shared accents box.</summary>
     public bool SetAccents(string text)
     {
-        if (GPr) return false;
+        if (_syncingStyle) return false;
         try
         {
             List<GeoStampAccent> accents = GeoStampAccent.ParseList(text);
@@ -250,8 +250,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         }, Scope.Preview);
         // The row is appended before this line runs, so the last index is the new row. No cell is
         // selected in it yet.
-        GPS = Selected.Rows.Count - 1;
-        GPs = -1;
+        _ready = Selected.Rows.Count - 1;
+        _scaleReady = -1;
         RefreshRows();
     }
 
@@ -268,8 +268,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         }
         Change(model => model with { Rows = model.Rows.Where((_, i) => i != index).ToList() }, Scope.Preview);
         // The selected row is clamped back into range after the removal.
-        GPS = Selected.Rows.Count == 0 ? -1 : Math.Clamp(GPS, 0, Selected.Rows.Count - 1);
-        GPs = -1;
+        _ready = Selected.Rows.Count == 0 ? -1 : Math.Clamp(_ready, 0, Selected.Rows.Count - 1);
+        _scaleReady = -1;
         RefreshRows();
     }
 
@@ -291,7 +291,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             return model with { Rows = moved };
         }, Scope.Preview);
         // The selection follows the moved row to its new position.
-        GPS = to;
+        _ready = to;
         RefreshRows();
     }
 
@@ -299,8 +299,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     public void SelectRow(int index)
     {
         if (index < 0 || index >= Selected.Rows.Count) return;
-        GPS = index;
-        GPs = -1;
+        _ready = index;
+        _scaleReady = -1;
         RefreshRows();
     }
 
@@ -308,9 +308,9 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     public void SelectCell(int row, int cell)
     {
         if (row < 0 || row >= Selected.Rows.Count) return;
-        GPS = row;
+        _ready = row;
         // A cell index out of range selects only the row, with -1 for the cell.
-        GPs = cell >= 0 && cell < Selected.Rows[row].Cells.Count ? cell : -1;
+        _scaleReady = cell >= 0 && cell < Selected.Rows[row].Cells.Count ? cell : -1;
         RefreshRows();
     }
 
@@ -350,8 +350,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             selectedRow = toRow > row ? toRow - 1 : toRow;
         }
         Change(model => model with { Rows = updated }, Scope.Preview);
-        GPS = selectedRow;
-        GPs = toIndex;
+        _ready = selectedRow;
+        _scaleReady = toIndex;
         RefreshRows();
         return true;
     }
@@ -393,8 +393,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             : new GeoStampCell(field.Key);
         // The current cell count is the index the appended field will take, so the selection lands
         // on the new field.
-        GPs = Selected.Rows[row].Cells.Count;
-        GPS = row;
+        _scaleReady = Selected.Rows[row].Cells.Count;
+        _ready = row;
         Change(row, r => r with { Cells = [.. r.Cells, cell] }, Scope.Rows);
         return true;
     }
@@ -411,7 +411,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             RemoveRow(row);
             return;
         }
-        GPs = -1;
+        _scaleReady = -1;
         Change(row, r => r with { Cells = r.Cells.Where((_, i) => i != cell).ToList() }, Scope.Rows);
     }
 
@@ -444,13 +444,13 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     {
         // Only the sheet changes. The second part of the current value is kept, and an unknown
         // format name is ignored.
-        if (AbntSheet.Named(format) is { } sheet) Sheet = (sheet, GPR.Item2);
+        if (AbntSheet.Named(format) is { } sheet) Sheet = (sheet, _sheet.Item2);
     }
 
     /// <summary>Copies the selected stamp under a new id and name.</summary>
     public void Duplicate()
     {
-        string id = GeoStampModels.FreeId(Selected.Id, GoW);
+        string id = GeoStampModels.FreeId(Selected.Id, _models);
         // FreeId is given the current list, so the copy's id does not clash with any existing
         // stamp.
         AddModel(Selected with { Id = id, Name = Selected.Name + Strings.bgb() });
@@ -461,19 +461,19 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// </summary>
     public void DeleteSelected()
     {
-        // Stamps whose id is in Gow are never deleted. At least one stamp always remains.
-        if (Index < 0 || Gow.Contains(Selected.Id) || GoW.Count <= 1) return;
+        // Stamps whose id is in _styleMakers are never deleted. At least one stamp always remains.
+        if (Index < 0 || _styleMakers.Contains(Selected.Id) || _models.Count <= 1) return;
         // The index and id are read before the model is removed, because Selected depends on the
         // list and on the current selection.
         int index = Index;
         string id = Selected.Id;
         Edited.Remove(id);
         Restored.Add(id);
-        GoW.RemoveAt(index);
-        Gox.Remove(id);
+        _models.RemoveAt(index);
+        _cardImages.Remove(id);
         // The stamp now at the same position is selected, or the last one if the deleted stamp was
         // at the end.
-        Refresh(GoW[Math.Min(index, GoW.Count - 1)].Id);
+        Refresh(_models[Math.Min(index, _models.Count - 1)].Id);
     }
 
     /// <summary>
@@ -482,8 +482,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// </summary>
     public void Export(string path)
     {
-        // Custom stamps are those whose id is not in Gow.
-        IEnumerable<GeoStampModel> out_ = GoW.Where(m => !Gow.Contains(m.Id));
+        // Custom stamps are those whose id is not in _styleMakers.
+        IEnumerable<GeoStampModel> out_ = _models.Where(m => !_styleMakers.Contains(m.Id));
         // A built-in selection exports itself, since there is nothing else kept.
         List<GeoStampModel> list = out_.Any() ? [.. out_] : [Selected];
         // The file is written as UTF-8 with no byte order mark.
@@ -503,12 +503,12 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             // Pelrimex that are not in the list are added as new stamps through AddModel.
             foreach (GeoStampModel model in read)
             {
-                int at = GoW.FindIndex(m => m.Id == model.Id);
+                int at = _models.FindIndex(m => m.Id == model.Id);
                 if (at >= 0)
                 {
                     // A stamp with a matching id is replaced in place, so it keeps its position in
                     // the list. It is also marked as edited and no longer restored.
-                    GoW[at] = model;
+                    _models[at] = model;
                     Edited.Add(model.Id);
                     Restored.Remove(model.Id);
                     RefreshRows(model);
@@ -543,14 +543,14 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         SectionHeader header = new(Strings.Bnr(), title, subtitle, description, content, true)
         { HelpTopic = topic };
         // Headers are keyed by their title, so StartSection must name a section by the same title.
-        GPo[title] = header;
+        _sectionHeads[title] = header;
         return header;
     }
 
     private void ShowSection()
     {
         if (StartSection is not { } section
-            || !GPo.TryGetValue(section, out SectionHeader? header)) return;
+            || !_sectionHeads.TryGetValue(section, out SectionHeader? header)) return;
         header.IsExpanded = true;
         HelpSection = header.HelpTopic;
 
@@ -567,7 +567,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         below.Children.Add(insert);
         below.Children.Add(ExamplesList);
 
-        Border border = new() { BorderThickness = new Thickness(1), Child = new ScrollViewer { Content = GoY } };
+        Border border = new() { BorderThickness = new Thickness(1), Child = new ScrollViewer { Content = _list } };
         border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("Umbrella.Border"));
         border.Bind(Border.BackgroundProperty, border.GetResourceObservable("Umbrella.Surface"));
         DockPanel layout = new() { Margin = new Thickness(8, 8, 0, 8) };

@@ -98,21 +98,21 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     public IReadOnlyList<string> ImageTags
     {
-        get => GpG;
-        private set => GpG = value;
+        get => _signers;
+        private set => _signers = value;
     }
 
     private void RebuildImages()
     {
-        GPL.Children.Clear();
+        _valuesPanel.Children.Clear();
         var i = BrandSlots.UsedBy(Selected);
         // ImageTags is refreshed before the rows are built so it always matches what is listed.
         ImageTags = i;
         var j = new FieldGrid(2);
         foreach (var k in i)
         {
-            // First throws if a tag from UsedBy has no entry in Gov.
-            var l = Gov.First(e => e.Item1 == k).Item2;
+            // First throws if a tag from UsedBy has no entry in Presets.
+            var l = Presets.First(e => e.Item1 == k).Item2;
             var m = ImageFor(k);
             // When nothing is set for the tag the company default is shown, but m stays null so
             // clearing and cropping stay off.
@@ -150,9 +150,9 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             j.Add(l, r);
         }
         // The empty-state note is added, but the empty grid is still added after it.
-        if (i.Count == 0) GPL.Children.Add(new TextBlock { Name = cpk.iqh.bTD(), Text = cpk.iqh.bTd(), Classes = { cpk.iqh.Qq(), cpk.iqh.Pc() }, TextWrapping = TextWrapping.Wrap });
-        GPL.Children.Add(j);
-        if (Mode == Purpose.Options) GPL.Children.Add(new TextBlock { Text = cpk.iqh.bTE(), Classes = { cpk.iqh.Qq(), cpk.iqh.Pc() }, TextWrapping = TextWrapping.Wrap });
+        if (i.Count == 0) _valuesPanel.Children.Add(new TextBlock { Name = cpk.iqh.bTD(), Text = cpk.iqh.bTd(), Classes = { cpk.iqh.Qq(), cpk.iqh.Pc() }, TextWrapping = TextWrapping.Wrap });
+        _valuesPanel.Children.Add(j);
+        if (Mode == Purpose.Options) _valuesPanel.Children.Add(new TextBlock { Text = cpk.iqh.bTE(), Classes = { cpk.iqh.Qq(), cpk.iqh.Pc() }, TextWrapping = TextWrapping.Wrap });
     }
 
     /// <summary>
@@ -177,8 +177,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void RebuildFields()
     {
-        GPK.Clear();
-        GPK.Header(cpk.iqh.BLt(), cpk.iqh.brR(), cpk.iqh.BDj());
+        _attributes.Clear();
+        _attributes.Header(cpk.iqh.BLt(), cpk.iqh.brR(), cpk.iqh.BDj());
         var i = new List<GeoStampFieldRow>();
         // Fields are gathered in preview box order; a field shown in several boxes is listed once,
         // from its first box, and the excluded field value is skipped.
@@ -228,12 +228,12 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
                 Close(true);
             };
             o.Children.Add(q);
-            GPK.AddRow(k.Field, k.Label, m, o);
+            _attributes.AddRow(k.Field, k.Label, m, o);
         }
         // Counts fields with no gaps; the summary reads one message when no fields exist, another
         // when none are complete, else the complete count.
         var c = i.Count(k => k.Missing.Count == 0);
-        GPk.Text = i.Count == 0 ? cpk.iqh.bTi() : c == 0 ? cpk.iqh.bTI() : $"{c}{cpk.iqh.bTh()}";
+        _attributeError.Text = i.Count == 0 ? cpk.iqh.bTi() : c == 0 ? cpk.iqh.bTI() : $"{c}{cpk.iqh.bTh()}";
     }
 
     /// <summary>
@@ -249,21 +249,21 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void OnOverlayPointerPressed(object sender, PointerPressedEventArgs i)
     {
-        if (CurrentPreview == null || !i.GetCurrentPoint(Goy.Overlay).Properties.IsLeftButtonPressed || Goy.ToImage(i.GetPosition(Goy.Overlay)) is not { } c) return;
+        if (CurrentPreview == null || !i.GetCurrentPoint(_previewPane.Overlay).Properties.IsLeftButtonPressed || _previewPane.ToImage(i.GetPosition(_previewPane.Overlay)) is not { } c) return;
         // A 4-pixel grab margin turned into image units by dividing by the image's on-screen
         // height; Math.Max keeps the divisor at least 1 so a zero-height image cannot divide by
         // zero.
-        var d = 4d / Math.Max(1, Goy.ImageRect.Height);
+        var d = 4d / Math.Max(1, _previewPane.ImageRect.Height);
         // Only text rows (see TextRows) can be resized by dragging; a click within
         // the margin above a row's top or below its bottom grabs that row.
         var k = TextRows().FirstOrDefault(m => m.Top - d <= c.Y && c.Y <= m.Bottom + d);
         // The tuple defaults to all zeros when no row matches, so a Top of zero or less is read as
         // no hit and the click falls through to cell picking.
         if (k.Top > 0)
-        { GPt = (k.Row, c.Y, Selected.Rows[k.Row].Height); i.Handled = true; return; }
+        { _columnDragPending = (k.Row, c.Y, Selected.Rows[k.Row].Height); i.Handled = true; return; }
         if (BoxAt(c) is {} l)
         {
-            GPT = (l.Row, l.Cell, i.GetPosition(Goy.Overlay));
+            _columnDrag = (l.Row, l.Cell, i.GetPosition(_previewPane.Overlay));
             SelectCell(l.Row, l.Cell);
             i.Handled = true;
         }

@@ -22,24 +22,24 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 {
     private void RefreshList(string selectId)
     {
-        GoY.Items.Clear();
-        GoY.Items.Add(Header(cpk.iqh.brh()));
+        _list.Items.Clear();
+        _list.Items.Add(Header(cpk.iqh.brh()));
         // Templates not matched by GeoSheetSchemes.IsLateral are listed under the first header and the
         // rest under the second, so every template appears exactly once.
-        foreach (GeoStampModel model in GoW.Where(i => !JalteTia.Assistant.Engineering.GeoSheetSchemes.IsLateral(i)))
+        foreach (GeoStampModel model in _models.Where(i => !JalteTia.Assistant.Engineering.GeoSheetSchemes.IsLateral(i)))
         {
-            GoY.Items.Add(Item(model));
+            _list.Items.Add(Item(model));
         }
 
-        GoY.Items.Add(Header(cpk.iqh.brI()));
-        foreach (GeoStampModel model in GoW.Where(i => JalteTia.Assistant.Engineering.GeoSheetSchemes.IsLateral(i)))
+        _list.Items.Add(Header(cpk.iqh.brI()));
+        foreach (GeoStampModel model in _models.Where(i => JalteTia.Assistant.Engineering.GeoSheetSchemes.IsLateral(i)))
         {
-            GoY.Items.Add(Item(model));
+            _list.Items.Add(Item(model));
         }
 
         // If the requested id is gone, for example after a refresh without it, the first template
-        // is selected; this assumes GoW is never empty.
-        Select(GoW.Any(i => string.Equals(i.Id, selectId, StringComparison.Ordinal)) ? selectId : GoW[0].Id);
+        // is selected; this assumes _models is never empty.
+        Select(_models.Any(i => string.Equals(i.Id, selectId, StringComparison.Ordinal)) ? selectId : _models[0].Id);
     }
 
     private static ListBoxItem Header(string text) => new()
@@ -49,7 +49,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         Padding = new Thickness(6d, 6d, 6d, 2d),
         Content = new TextBlock
         {
-            Text = text.ToUpper(Got),
+            Text = text.ToUpper(Inv),
             Classes = { cpk.iqh.Qq(), cpk.iqh.Pc() },
             FontWeight = FontWeight.SemiBold,
         },
@@ -57,10 +57,10 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private ListBoxItem Item(GeoStampModel model)
     {
-        Image image = new() { Width = 180d, Height = 96d, Stretch = Stretch.Uniform, Source = GoX(model) };
+        Image image = new() { Width = 180d, Height = 96d, Stretch = Stretch.Uniform, Source = _preview(model) };
         // The image is kept by id so RefreshPreview can swap its bitmap without rebuilding the
         // list.
-        Gox[model.Id] = image;
+        _cardImages[model.Id] = image;
         return new ListBoxItem
         {
             Name = cpk.iqh.bri() + model.Id,
@@ -81,29 +81,29 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     private Control BuildPreviewColumn()
     {
         StackPanel sheets = new() { Orientation = Orientation.Horizontal, Spacing = 1d };
-        foreach (string sheet in GoU)
+        foreach (string sheet in SheetFormats)
         {
             ToggleButton toggle = new()
             {
                 Name = cpk.iqh.brJ() + sheet,
                 Content = sheet,
                 Classes = { cpk.iqh.Bzk() },
-                IsChecked = sheet == GPR.Item1.Name,
+                IsChecked = sheet == _sheet.Item1.Name,
             };
             toggle.Click += (_, _) =>
             {
                 // The sheet toggles act as a radio group: each click checks only its own sheet,
                 // keeping exactly one checked.
-                foreach ((string name, ToggleButton other) in GPm)
+                foreach ((string name, ToggleButton other) in _glyphs)
                 {
                     other.IsChecked = name == sheet;
                 }
 
-                // Only the sheet part of GPR changes; the second part is kept.
-                GPR = (AbntSheet.Named(sheet)!, GPR.Item2);
+                // Only the sheet part of _sheet changes; the second part is kept.
+                _sheet = (AbntSheet.Named(sheet)!, _sheet.Item2);
                 RefreshPreview(Selected);
             };
-            GPm[sheet] = toggle;
+            _glyphs[sheet] = toggle;
             sheets.Children.Add(toggle);
         }
 
@@ -112,7 +112,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             Name = cpk.iqh.brj(),
             Height = 6d,
             Width = PreviewWidth,
-            Child = GPM,
+            Child = _occupancyBar,
         };
         strip.Bind(Border.BackgroundProperty, strip.GetResourceObservable(cpk.iqh.aAH()), BindingPriority.LocalValue);
 
@@ -126,27 +126,27 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         StackPanel column = new() { Width = PreviewWidth, Margin = new Thickness(8d), Spacing = 4d };
         column.Children.Add(header);
         column.Children.Add(strip);
-        column.Children.Add(GPl);
-        column.Children.Add(Goy);
+        column.Children.Add(_preview3d);
+        column.Children.Add(_previewPane);
         return column;
     }
 
     private Control BuildGeneralFields()
     {
         FieldGrid grid = new(4, true, 0d);
-        grid.Add(cpk.iqh.ED(), GoZ, null, null, true);
-        grid.Add(cpk.iqh.brk(), Goz, null, null, false);
+        grid.Add(cpk.iqh.ED(), _title, null, null, true);
+        grid.Add(cpk.iqh.brk(), _style, null, null, false);
         string rotationLabel = cpk.iqh.CX();
         StackPanel rotation = new() { Orientation = Orientation.Horizontal };
-        rotation.Children.Add(GPA);
-        rotation.Children.Add(GPa);
+        rotation.Children.Add(_gap);
+        rotation.Children.Add(_gapUnit);
         grid.Add(rotationLabel, rotation, cpk.iqh.bPd(), cpk.iqh.brL(), false);
-        grid.Add(cpk.iqh.brl(), GPB, cpk.iqh.brM(), cpk.iqh.brm(), false);
-        grid.Add(cpk.iqh.brN(), GPb, null, null, false);
+        grid.Add(cpk.iqh.brl(), _length, cpk.iqh.brM(), cpk.iqh.brm(), false);
+        grid.Add(cpk.iqh.brN(), _scale, null, null, false);
         // The last field is added only in the default mode.
         if (Mode == default)
         {
-            grid.Add(cpk.iqh.BD(), GPC, null, null, true);
+            grid.Add(cpk.iqh.BD(), _drawBox, null, null, true);
         }
 
         return grid;
@@ -154,71 +154,71 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void WireGeneralFields()
     {
-        GoZ.TextChanged += NameChanged;
-        Goz.ItemsSource = new[] { cpk.iqh.brn(), cpk.iqh.brO(), cpk.iqh.bro() };
-        Goz.SelectionChanged += LayoutChanged;
-        GPA.ValueChanged += WidthChanged;
-        GPB.ValueChanged += BlockSizeChanged;
-        GPb.SelectionChanged += CompactChanged;
+        _title.TextChanged += NameChanged;
+        _style.ItemsSource = new[] { cpk.iqh.brn(), cpk.iqh.brO(), cpk.iqh.bro() };
+        _style.SelectionChanged += LayoutChanged;
+        _gap.ValueChanged += WidthChanged;
+        _length.ValueChanged += BlockSizeChanged;
+        _scale.SelectionChanged += CompactChanged;
     }
 
     private Control BuildStyleFields()
     {
         FieldGrid grid = new(4, true, 0d);
-        grid.Add(cpk.iqh.ve(), GPc, cpk.iqh.brP(), cpk.iqh.brp(), false);
-        grid.Add(cpk.iqh.BjS(), GPD, cpk.iqh.bCE(), null, false);
-        grid.Add(cpk.iqh.brQ(), GPd, cpk.iqh.bCF(), cpk.iqh.brq(), false);
-        grid.Add(cpk.iqh.brR(), GPE, cpk.iqh.bCD(), cpk.iqh.brr(), false);
-        grid.Add(cpk.iqh.Dj(), GPe, cpk.iqh.brS(), cpk.iqh.brs(), false);
-        grid.Add(cpk.iqh.OQ(), GPF, cpk.iqh.bPb(), cpk.iqh.brT(), false);
-        grid.Add(cpk.iqh.brt(), GPf, cpk.iqh.brU(), cpk.iqh.bru(), false);
-        grid.Add(cpk.iqh.brV(), GPG, cpk.iqh.brv(), cpk.iqh.brW(), false);
-        grid.Add(cpk.iqh.bPf(), GPg, null, null, true);
-        grid.Add(cpk.iqh.brw(), GPH, cpk.iqh.bPc(), cpk.iqh.brX(), false);
-        grid.Add(cpk.iqh.Cn(), GPh, cpk.iqh.bCg(), cpk.iqh.brx(), false);
-        grid.Add(cpk.iqh.brY(), GPI, cpk.iqh.bCi(), null, false);
+        grid.Add(cpk.iqh.ve(), _block, cpk.iqh.brP(), cpk.iqh.brp(), false);
+        grid.Add(cpk.iqh.BjS(), _lineType, cpk.iqh.bCE(), null, false);
+        grid.Add(cpk.iqh.brQ(), _lineWeight, cpk.iqh.bCF(), cpk.iqh.brq(), false);
+        grid.Add(cpk.iqh.brR(), _arrowScale, cpk.iqh.bCD(), cpk.iqh.brr(), false);
+        grid.Add(cpk.iqh.Dj(), _textHeight, cpk.iqh.brS(), cpk.iqh.brs(), false);
+        grid.Add(cpk.iqh.OQ(), _textScale, cpk.iqh.bPb(), cpk.iqh.brT(), false);
+        grid.Add(cpk.iqh.brt(), _textAngle, cpk.iqh.brU(), cpk.iqh.bru(), false);
+        grid.Add(cpk.iqh.brV(), _gridFactor, cpk.iqh.brv(), cpk.iqh.brW(), false);
+        grid.Add(cpk.iqh.bPf(), _gridRound, null, null, true);
+        grid.Add(cpk.iqh.brw(), _gridIcon, cpk.iqh.bPc(), cpk.iqh.brX(), false);
+        grid.Add(cpk.iqh.Cn(), _textWeight, cpk.iqh.bCg(), cpk.iqh.brx(), false);
+        grid.Add(cpk.iqh.brY(), _color, cpk.iqh.bCi(), null, false);
         return grid;
     }
 
     private void WireStyleFields()
     {
-        GPc.LostFocus += FontChanged;
-        GPD.ItemsSource = GoV.Select(GeoStampOutlines.Label).ToList();
-        GPD.SelectionChanged += OutlineChanged;
-        GPd.ValueChanged += NumberChanged;
-        GPE.ValueChanged += NumberChanged;
-        GPe.ValueChanged += NumberChanged;
-        GPF.ValueChanged += NumberChanged;
-        GPf.ValueChanged += NumberChanged;
-        GPG.ValueChanged += NumberChanged;
-        GPg.IsCheckedChanged += CaptionUpperChanged;
-        GPH.Changed += WeightChanged;
-        GPh.ValueChanged += NumberChanged;
-        GPI.SelectColor = c => PickColorAsync(c, true);
-        GPI.ColorChanged += WeightChanged;
+        _block.LostFocus += FontChanged;
+        _lineType.ItemsSource = OutlineOrder.Select(GeoStampOutlines.Label).ToList();
+        _lineType.SelectionChanged += OutlineChanged;
+        _lineWeight.ValueChanged += NumberChanged;
+        _arrowScale.ValueChanged += NumberChanged;
+        _textHeight.ValueChanged += NumberChanged;
+        _textScale.ValueChanged += NumberChanged;
+        _textAngle.ValueChanged += NumberChanged;
+        _gridFactor.ValueChanged += NumberChanged;
+        _gridRound.IsCheckedChanged += CaptionUpperChanged;
+        _gridIcon.Changed += WeightChanged;
+        _textWeight.ValueChanged += NumberChanged;
+        _color.SelectColor = c => PickColorAsync(c, true);
+        _color.ColorChanged += WeightChanged;
     }
 
     private void ApplyAccents()
     {
         // Skipped while LoadSelected is filling the editors, since selecting the sides would
         // otherwise rebuild the accents from a partial selection.
-        if (GPr)
+        if (_syncingStyle)
         {
             return;
         }
 
-        int color = GPI.Index;
-        List<GeoStampSide> sides = GPH.Selected.Select(name => ParseSide(name)).ToList();
+        int color = _color.Index;
+        List<GeoStampSide> sides = _gridIcon.Selected.Select(name => ParseSide(name)).ToList();
         // All selected sides get the same thickness and colour, and the accent list is replaced as
         // a whole rather than merged.
-        Apply(model => model with { Accents = sides.Select(side => new GeoStampAccent(side, GPh.Value, color)).ToList() }, Scope.Preview);
+        Apply(model => model with { Accents = sides.Select(side => new GeoStampAccent(side, _textWeight.Value, color)).ToList() }, Scope.Preview);
     }
 
     private Control BuildRowsEditor()
     {
         Button upButton = new() { Name = cpk.iqh.bry(), Content = cpk.iqh.rR(), Padding = new Thickness(6d, 1d) };
         Button downButton = new() { Name = cpk.iqh.brZ(), Content = cpk.iqh.ZO(), Padding = new Thickness(6d, 1d) };
-        GPj.VerticalAlignment = VerticalAlignment.Stretch;
+        _colorToggle.VerticalAlignment = VerticalAlignment.Stretch;
         Button addButton = new() { Name = cpk.iqh.brz(), Content = cpk.iqh.bSA() };
         Button removeButton = new() { Name = cpk.iqh.bSa(), Content = cpk.iqh.aii() };
         upButton.Click += MoveRowUp;
@@ -227,18 +227,18 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         addButton.Click += AddRowInvoked;
         copyButton.Click += AddSignatureRowInvoked;
         removeButton.Click += DeleteRowInvoked;
-        ToolTip.SetTip(GPj, cpk.iqh.bSC());
+        ToolTip.SetTip(_colorToggle, cpk.iqh.bSC());
         ToolTip.SetTip(copyButton, cpk.iqh.bSc());
 
         StackPanel buttons = new() { Orientation = Orientation.Horizontal, Spacing = 4d };
-        buttons.Children.Add(GPj);
+        buttons.Children.Add(_colorToggle);
         buttons.Children.Add(upButton);
         buttons.Children.Add(downButton);
         buttons.Children.Add(addButton);
         buttons.Children.Add(copyButton);
         buttons.Children.Add(removeButton);
 
-        return new ListWithDetail(new ScrollViewer { Content = GPi }, buttons, GPJ, 150d);
+        return new ListWithDetail(new ScrollViewer { Content = _colorPanel }, buttons, _colorSlot, 150d);
     }
 
     private void LoadSelected()
@@ -248,54 +248,54 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             return;
         }
 
-        GPr = true;
-        // GPr is raised while the editors are filled from the model so that their change handlers,
+        _syncingStyle = true;
+        // _syncingStyle is raised while the editors are filled from the model so that their change handlers,
         // which reach Apply and ApplyAccents, return at once instead of writing each half-loaded
         // value back as an edit. It must be cleared before f, g and RefreshPreview run below.
         GeoStampModel model = Selected;
-        bool locked = Gow.Contains(model.Id);
-        GoZ.Text = model.Name;
-        GoZ.IsEnabled = !locked;
+        bool locked = _styleMakers.Contains(model.Id);
+        _title.Text = model.Name;
+        _title.IsEnabled = !locked;
         // Restore is offered only for a locked template whose id is a factory id.
-        GPn.IsEnabled = locked && GeoStampModels.Factory.Any(m => m.Id == model.Id);
-        GPO.IsEnabled = !locked;
+        _restore.IsEnabled = locked && GeoStampModels.Factory.Any(m => m.Id == model.Id);
+        _deleteButton.IsEnabled = !locked;
         // A width of zero or less maps to the third layout choice whatever Column says; otherwise
         // Column picks the second choice over the first.
-        Goz.SelectedIndex = model.Width <= 0d ? 2 : model.Column ? 1 : 0;
+        _style.SelectedIndex = model.Width <= 0d ? 2 : model.Column ? 1 : 0;
 
         bool lateral = GeoSheetSchemes.IsLateral(model);
-        GPA.Value = lateral ? 180d : 0d;
-        GPa.Text = lateral ? cpk.iqh.bSd() : cpk.iqh.bSD();
+        _gap.Value = lateral ? 180d : 0d;
+        _gapUnit.Text = lateral ? cpk.iqh.bSd() : cpk.iqh.bSD();
         string tip = lateral
             ? cpk.iqh.bSe() + 180d.ToString(cpk.iqh.K()) + cpk.iqh.bSF()
             : cpk.iqh.bSE();
-        ToolTip.SetTip(GPa, tip);
+        ToolTip.SetTip(_gapUnit, tip);
 
-        GPB.Value = model.StripWidth;
-        GPb.ItemsSource = new[] { cpk.iqh.bSf() }.Concat(GoW.Select(m => m.Name)).ToList();
+        _length.Value = model.StripWidth;
+        _scale.ItemsSource = new[] { cpk.iqh.bSf() }.Concat(_models.Select(m => m.Name)).ToList();
         // Index 0 is the leading "none" entry, so each template's position is shifted by one. An
         // unknown Compact id gives FindIndex -1, which becomes 0 and shows as none; for example a
         // match at position 2 selects entry 3.
-        GPb.SelectedIndex = model.Compact.Length == 0 ? 0 : Math.Max(0, GoW.FindIndex(m => m.Id == model.Compact) + 1);
-        GPc.Text = model.Font;
-        GPD.SelectedIndex = Array.IndexOf(GoV, model.Outline);
-        GPd.Value = model.CaptionHeight;
-        GPE.Value = model.TextHeight;
-        GPe.Value = model.Radius;
-        GPF.Value = model.Gap;
-        GPf.Value = model.Shadow;
-        GPG.Value = model.CaptionSpacing;
-        GPg.IsChecked = model.CaptionUpper;
-        GPH.SetSelected(model.Accents.Select(AccentKey));
+        _scale.SelectedIndex = model.Compact.Length == 0 ? 0 : Math.Max(0, _models.FindIndex(m => m.Id == model.Compact) + 1);
+        _block.Text = model.Font;
+        _lineType.SelectedIndex = Array.IndexOf(OutlineOrder, model.Outline);
+        _lineWeight.Value = model.CaptionHeight;
+        _arrowScale.Value = model.TextHeight;
+        _textHeight.Value = model.Radius;
+        _textScale.Value = model.Gap;
+        _textAngle.Value = model.Shadow;
+        _gridFactor.Value = model.CaptionSpacing;
+        _gridRound.IsChecked = model.CaptionUpper;
+        _gridIcon.SetSelected(model.Accents.Select(AccentKey));
         // With no accents the thickness editor falls back to 0.5 and the colour to ACI 250; every
         // accent is later rewritten with one shared thickness and colour, so only the first is
         // read.
-        GPh.Value = model.Accents.FirstOrDefault()?.Thickness ?? 0.5;
-        GPI.Color = WindowColor.FromAci(model.Accents.FirstOrDefault()?.Color ?? 250);
+        _textWeight.Value = model.Accents.FirstOrDefault()?.Thickness ?? 0.5;
+        _color.Color = WindowColor.FromAci(model.Accents.FirstOrDefault()?.Color ?? 250);
         // The remembered row index is clamped to the new model's rows; with no rows it becomes 0,
         // so it can still point past the end and row handlers must check bounds, as ApplyRow does.
-        GPS = Math.Clamp(GPS, 0, Math.Max(0, model.Rows.Count - 1));
-        GPr = false;
+        _ready = Math.Clamp(_ready, 0, Math.Max(0, model.Rows.Count - 1));
+        _syncingStyle = false;
         Refresh();
         RebuildImages();
         RefreshPreview(model);
@@ -303,21 +303,21 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void Apply(Func<GeoStampModel, GeoStampModel> edit, Scope scope)
     {
-        if (GPr || Index < 0)
+        if (_syncingStyle || Index < 0)
         {
             return;
         }
 
         int index = Index;
-        GeoStampModel model = edit(GoW[index]);
+        GeoStampModel model = edit(_models[index]);
         // An edit that leaves the model the same returns here, so the template is not marked as
         // edited and a factory restore is not undone by a no-op change.
-        if (model.Same(GoW[index]))
+        if (model.Same(_models[index]))
         {
             return;
         }
 
-        GoW[index] = model;
+        _models[index] = model;
         // Adding to Edited and removing from Restored keeps the two sets disjoint for a given id;
         // RestoreFactory and AddModel keep the same rule.
         Edited.Add(model.Id);
@@ -351,10 +351,10 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void RefreshPreview(GeoStampModel model)
     {
-        Bitmap bitmap = GoX(model);
+        Bitmap bitmap = _preview(model);
         // Each thumbnail is updated in place through the image recorded when its list item was
         // built; the caption is found by the fixed layout of image then name in that item.
-        if (Gox.TryGetValue(model.Id, out Image? image))
+        if (_cardImages.TryGetValue(model.Id, out Image? image))
         {
             image.Source = bitmap;
             if (image.Parent is StackPanel panel && panel.Children.Count == 2 && panel.Children[1] is TextBlock caption)
@@ -370,10 +370,10 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             return;
         }
 
-        CurrentPreview = GPp?.Invoke(model, ImageChanges, GPR);
+        CurrentPreview = _layoutPreview?.Invoke(model, ImageChanges, _sheet);
         // If no preview builder is set, or it returns no result, the thumbnail bitmap is shown
         // instead.
-        Goy.Source = CurrentPreview?.Image ?? bitmap;
+        _previewPane.Source = CurrentPreview?.Image ?? bitmap;
         // The image list is rebuilt only when the set of brand slots the model uses has changed,
         // so it is not rebuilt on every edit.
         if (!BrandSlots.UsedBy(model).SequenceEqual(ImageTags))
@@ -388,7 +388,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void AddModel(GeoStampModel model)
     {
-        GoW.Add(model);
+        _models.Add(model);
         Edited.Add(model.Id);
         Restored.Remove(model.Id);
         RefreshList(model.Id);
@@ -407,7 +407,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         Restored.Add(id);
         // The factory model replaces the entry directly rather than through Apply, so it is not
         // marked as edited again.
-        GoW[Index] = factory;
+        _models[Index] = factory;
         RefreshPreview(factory);
         LoadSelected();
     }
@@ -415,8 +415,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     private void SetStatus(string? text)
     {
         Status = text ?? string.Empty;
-        GPN.Text = text ?? string.Empty;
+        _occupancy.Text = text ?? string.Empty;
         // The status line hides on null but still shows when given an empty string.
-        GPN.IsVisible = text != null;
+        _occupancy.IsVisible = text != null;
     }
 }

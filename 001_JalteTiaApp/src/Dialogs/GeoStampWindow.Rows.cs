@@ -21,18 +21,18 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void UpdateOccupancy(GeoStampModel model)
     {
-        var d = GeoSheet.StampFit(model, GPR.Item1, GPR.Item2);
-        // Formatting uses the culture in Got, so percentages and decimals follow that culture
+        var d = GeoSheet.StampFit(model, _sheet.Item1, _sheet.Item2);
+        // Formatting uses the culture in Inv, so percentages and decimals follow that culture
         // rather than the machine's.
-        var text = string.Create(Got,
+        var text = string.Create(Inv,
             $"Carimbo: {d.Occupancy:P0} da horizontal listada para o {d.Format}");
         // The text size is only reported when the fit had to shrink it. The tolerance keeps a
         // factor of exactly 1 with floating-point noise from counting as reduced.
         if (d.Factor < 0.999999999)
         {
             text += d.Fits
-                       ? string.Create(Got, $", {d.TextMm:0.#} mm de texto (reduzido, mínimo 1,8 mm)")
-                       : string.Create(Got, $", {d.TextMm:0.#} mm de texto (mínimo {1.8:0.#} mm, excede)");
+                       ? string.Create(Inv, $", {d.TextMm:0.#} mm de texto (reduzido, mínimo 1,8 mm)")
+                       : string.Create(Inv, $", {d.TextMm:0.#} mm de texto (mínimo {1.8:0.#} mm, excede)");
         }
         else
         {
@@ -43,39 +43,39 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             // Signature heights are not stored. They are derived from the stamp width of the
             // current sheet format and frame, so they are recomputed here.
             var drawn = GeoStamp.WithSignatureAreas(
-                model, GeoSheetSchemes.StampWidth(model, GPR.Item1.Frame(GPR.Item2)));
+                model, GeoSheetSchemes.StampWidth(model, _sheet.Item1.Frame(_sheet.Item2)));
             var signatures = drawn.Rows.Where(GeoStamp.IsSignatureRow).Sum(row => row.Height);
-            text += string.Create(Got, $" · assinaturas {signatures:0.#} mm (assumida)")
+            text += string.Create(Inv, $" · assinaturas {signatures:0.#} mm (assumida)")
                   + (d.Fits ? "." : " — não cabe como área de assinatura");
         }
-        GPl.Text = text;
+        _preview3d.Text = text;
         OccupancyFraction = d.Occupancy;
         // Over means strictly above 100 %, with a small tolerance so that a block that fits
         // exactly is not flagged.
         OccupancyOver = d.Occupancy > 1.000000001;
         // The bar is clamped to the preview width. An overfull block shows a full bar, and the
         // over state carries the rest of the message.
-        GPM.Width = PreviewWidth * Math.Clamp(d.Occupancy, 0, 1);
+        _occupancyBar.Width = PreviewWidth * Math.Clamp(d.Occupancy, 0, 1);
         // Both resource bindings are disposed before they are rebound. Otherwise a binding from an
         // earlier call would keep writing the old brush.
-        GPQ?.Dispose();
-        GPq?.Dispose();
-        GPl.Classes.Set("over", OccupancyOver);
-        GPq = GPM.Bind(Border.BackgroundProperty,
-            GPM.GetResourceObservable(OccupancyOver
+        _previewSubscription?.Dispose();
+        _catalogueSubscription?.Dispose();
+        _preview3d.Classes.Set("over", OccupancyOver);
+        _catalogueSubscription = _occupancyBar.Bind(Border.BackgroundProperty,
+            _occupancyBar.GetResourceObservable(OccupancyOver
                 ? UmbrellaResources.OccupancyOver
                 : UmbrellaResources.OccupancyOk));
         if (OccupancyOver)
         {
-            GPQ = GPl.Bind(TextBlock.ForegroundProperty,
-                GPl.GetResourceObservable(UmbrellaResources.OccupancyOver));
+            _previewSubscription = _preview3d.Bind(TextBlock.ForegroundProperty,
+                _preview3d.GetResourceObservable(UmbrellaResources.OccupancyOver));
         }
         else
         {
             // Not over: the label's foreground binding is dropped and the local value cleared, so
             // the theme's default colour applies again.
-            GPQ = null;
-            GPl.ClearValue(TextBlock.ForegroundProperty);
+            _previewSubscription = null;
+            _preview3d.ClearValue(TextBlock.ForegroundProperty);
         }
     }
 
@@ -83,15 +83,15 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     {
         RebuildRows();
         // With no current row, the editor area is emptied.
-        GPJ.Content = (CurrentRow is { } row ? BuildRowEditor(GPS, row) : null);
+        _colorSlot.Content = (CurrentRow is { } row ? BuildRowEditor(_ready, row) : null);
         RedrawOverlay(null);
     }
 
     private void RebuildRows()
     {
-        GPi.Children.Clear();
+        _colorPanel.Children.Clear();
         var rows = Selected.Rows;
-        for (var r = 0; r < rows.Count; r++) GPi.Children.Add(BuildRow(r, rows[r]));
+        for (var r = 0; r < rows.Count; r++) _colorPanel.Children.Add(BuildRow(r, rows[r]));
     }
 
     private Border BuildRow(int r, GeoStampRow row)
@@ -108,7 +108,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         }
         var width = new TextBlock
         {
-            Text = (GeoStamp.IsSignatureRow(row) ? SignatureHeight(r) : row.Height).ToString("0.#", Got) + "\u2550",
+            Text = (GeoStamp.IsSignatureRow(row) ? SignatureHeight(r) : row.Height).ToString("0.#", Inv) + "\u2550",
             Classes = { "mono" }, VerticalAlignment = VerticalAlignment.Center
         };
         var style = new TextBlock { Text = GeoStampBoxStyles.Label(row.Style),
@@ -135,7 +135,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(2, 0, 0, 0)
         };
-        if (r == GPS)
+        if (r == _ready)
         {
             border.Classes.Add("selected");
             border.Bind(Border.BackgroundProperty,
@@ -178,7 +178,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     private double SignatureHeight(int i)
     {
         var drawn = GeoStamp.WithSignatureAreas(
-            Selected, GeoSheetSchemes.StampWidth(Selected, GPR.Item1.Frame(GPR.Item2)));
+            Selected, GeoSheetSchemes.StampWidth(Selected, _sheet.Item1.Frame(_sheet.Item2)));
         // An index outside the derived rows gives 0 instead of throwing.
         return i is >= 0 && i < drawn.Rows.Count ? drawn.Rows[i].Height : 0;
     }
@@ -242,8 +242,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         // Appends a signature row with 4 signers, selects it, and clears the cell selection,
         // because the old cell index belonged to the previous row.
         Map(m => m with { Rows = m.Rows.Append(new GeoStampRow(GeoStamp.SealRowHeight, [new GeoStampCell(SignatureTokens[0], Span: 4)])).ToList() }, Scope.Preview);
-        GPS = Selected.Rows.Count - 1;
-        GPs = -1;
+        _ready = Selected.Rows.Count - 1;
+        _scaleReady = -1;
         Refresh();
     }
 
@@ -261,16 +261,16 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
                 Scope.List);
         };
         var sty = new ComboBox { Name = "geoStampRowStyle", Classes = { "ctl" }, Width = 170,
-            ItemsSource = Gou.Select(GeoStampBoxStyles.Label).ToList(),
-            SelectedIndex = Array.IndexOf(Gou, row.Style) };
+            ItemsSource = StyleOrder.Select(GeoStampBoxStyles.Label).ToList(),
+            SelectedIndex = Array.IndexOf(StyleOrder, row.Style) };
         sty.SelectionChanged += (_, _) =>
         {
             var index = sty.SelectedIndex;
             // SelectedIndex is -1 when nothing is selected, so this guard also skips cleared
             // selections.
-            if (index >= 0 && index < Gou.Length)
+            if (index >= 0 && index < StyleOrder.Length)
             {
-                Map(i, r => r with { Style = Gou[index] }, Scope.List);
+                Map(i, r => r with { Style = StyleOrder[index] }, Scope.List);
             }
         };
         var box = new FieldGrid(4);
@@ -281,8 +281,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         panel.Children.Add(BuildRowActions(i, row));
         // Only a cell index that is valid for this row opens the cell editor. A value of -1 means
         // no cell is selected.
-        if (GPs >= 0 && GPs < row.Cells.Count)
-            panel.Children.Add(BuildCellEditor(i, GPs, row.Cells[GPs]));
+        if (_scaleReady >= 0 && _scaleReady < row.Cells.Count)
+            panel.Children.Add(BuildCellEditor(i, _scaleReady, row.Cells[_scaleReady]));
         panel.Children.Add(BuildCellList(i, row));
         if (TextMode)
         {

@@ -37,25 +37,25 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     //Hovering a row edge (or dragging one) shows the resize cursor; a drag also draws the guide line.
     private void OverlayPointerMoved(object? sender, PointerEventArgs e)
     {
-        var at = e.GetPosition(Goy.Overlay);
-        var overlay = Goy.Overlay;
+        var at = e.GetPosition(_previewPane.Overlay);
+        var overlay = _previewPane.Overlay;
         // While a drag is active, the resize cursor stays even when the pointer leaves the edge.
-        overlay.Cursor = GPt.HasValue || (Goy.ToImage(at) is { } point && RowEdges().Any(edge => IsOverRowEdge(edge, point)))
+        overlay.Cursor = _columnDragPending.HasValue || (_previewPane.ToImage(at) is { } point && RowEdges().Any(edge => IsOverRowEdge(edge, point)))
             ? new Cursor(StandardCursorType.SizeNorthSouth)
             : Cursor.Default;
-        if (GPt.HasValue) RedrawOverlay(at.Y);
+        if (_columnDragPending.HasValue) RedrawOverlay(at.Y);
     }
 
     //Ends a row-height drag, or moves the clicked cell before/after the cell it was released on.
     private void OverlayPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
-        var at = e.GetPosition(Goy.Overlay);
-        if (GPt is { } drag)
+        var at = e.GetPosition(_previewPane.Overlay);
+        if (_columnDragPending is { } drag)
         {
             // The drag state is cleared first, so the row-height change and reselection run as a
             // finished drag.
-            GPt = null;
-            var image = Goy.ImageRect;
+            _columnDragPending = null;
+            var image = _previewPane.ImageRect;
             var preview = CurrentPreview;
             // Both divisors must be positive. A zero image height or scale would otherwise give an
             // infinite or NaN height.
@@ -71,12 +71,12 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             return;
         }
 
-        if (GPT is not { } click) return;
-        GPT = null;
+        if (_columnDrag is not { } click) return;
+        _columnDrag = null;
         // A release within 4 pixels of the press counts as a plain click, so the cell is not
         // moved.
         if (Point.Distance(at, click.Item3) < 4) return;
-        if (Goy.ToImage(at) is not { } point) return;
+        if (_previewPane.ToImage(at) is not { } point) return;
         var target = BoxAt(point);
         // Dropping outside any box, or back on the same cell, changes nothing.
         if (target == null || (target.Row == click.Item1 && target.Cell == click.Item2)) return;
@@ -87,7 +87,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
     private void RedrawOverlay(double? guideY = null)
     {
-        var overlay = Goy.Overlay;
+        var overlay = _previewPane.Overlay;
         overlay.Children.Clear();
         var preview = CurrentPreview;
         if (preview == null) return;
@@ -101,14 +101,14 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             AddFrame(overlay, bounds, cpk.iqh.rd(), 1, cpk.iqh.bTJ());
         }
 
-        // GPS and GPs are matched against each box's row and cell. With GPs at -1, no box matches
+        // _ready and _scaleReady are matched against each box's row and cell. With _scaleReady at -1, no box matches
         // and no focus frame is drawn.
-        var focus = preview.Boxes.FirstOrDefault(b => b.Row == GPS && b.Cell == GPs);
+        var focus = preview.Boxes.FirstOrDefault(b => b.Row == _ready && b.Cell == _scaleReady);
         if (focus != null) AddFrame(overlay, focus.Area, cpk.iqh.rd(), 2, cpk.iqh.bTj());
 
         if (guideY is { } y)
         {
-            var image = Goy.ImageRect;
+            var image = _previewPane.ImageRect;
             var line = new Line
             {
                 StartPoint = new Point(image.X, y),
@@ -214,8 +214,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         {
             // Switching stamps resets the selection to the first row with no cell focused, before
             // the new stamp loads.
-            GPS = 0;
-            GPs = -1;
+            _ready = 0;
+            _scaleReady = -1;
             LoadSelected();
         }
     }
@@ -243,15 +243,15 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     private void DuplicateInvoked(object? s, Avalonia.Interactivity.RoutedEventArgs e) => Duplicate();
 
     private void NameChanged(object? s, Avalonia.Controls.TextChangedEventArgs e)
-        => Change(m => m with { Name = GoZ.Text?.Trim() is { Length: > 0 } t ? t : m.Name }, Scope.Preview);
+        => Change(m => m with { Name = _title.Text?.Trim() is { Length: > 0 } t ? t : m.Name }, Scope.Preview);
 
     private void LayoutChanged(object? s, Avalonia.Controls.SelectionChangedEventArgs e)
     {
         // A negative index means nothing is selected, so the model is left as it is.
-        if (Goz.SelectedIndex < 0) return;
+        if (_style.SelectedIndex < 0) return;
         // Index 1 is a column layout and index 2 is a free block width. Any other index gives the
         // default row layout. Both fixed layouts use 180 mm.
-        Change(m => Goz.SelectedIndex switch
+        Change(m => _style.SelectedIndex switch
         {
             1 => m with { Column = true, Width = 180 },
             2 => m with { Column = false, Width = 0 },
@@ -272,31 +272,31 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     //Index 0 is the custom entry; the others follow the compact candidates.
     private void CompactChanged(object? s, Avalonia.Controls.SelectionChangedEventArgs e)
     {
-        // Index 0 means no compact variant and stores an empty id. Index n maps to GoW[n - 1].
-        if (GPb.SelectedIndex >= 0) Change(m => m with { Compact = GPb.SelectedIndex == 0 ? string.Empty : GoW[GPb.SelectedIndex - 1].Id }, Scope.Preview);
+        // Index 0 means no compact variant and stores an empty id. Index n maps to _models[n - 1].
+        if (_scale.SelectedIndex >= 0) Change(m => m with { Compact = _scale.SelectedIndex == 0 ? string.Empty : _models[_scale.SelectedIndex - 1].Id }, Scope.Preview);
     }
 
-    private void FontChanged(object? s, Avalonia.Interactivity.RoutedEventArgs e) => Change(m => m with { Font = GPc.Text?.Trim() ?? string.Empty }, Scope.Preview);
+    private void FontChanged(object? s, Avalonia.Interactivity.RoutedEventArgs e) => Change(m => m with { Font = _block.Text?.Trim() ?? string.Empty }, Scope.Preview);
 
     private void OutlineChanged(object? s, Avalonia.Controls.SelectionChangedEventArgs e)
     {
         // The combo items must follow the enum's declaration order, because OutlineOrder is
         // indexed by position.
-        if (GPD.SelectedIndex >= 0) Change(m => m with { Outline = OutlineOrder[GPD.SelectedIndex] }, Scope.Preview);
+        if (_lineType.SelectedIndex >= 0) Change(m => m with { Outline = OutlineOrder[_lineType.SelectedIndex] }, Scope.Preview);
     }
 
     private void CaptionUpperChanged(object? s, Avalonia.Interactivity.RoutedEventArgs e)
-        => Change(m => m with { CaptionUpper = GPg.IsChecked.GetValueOrDefault() }, Scope.Preview);
+        => Change(m => m with { CaptionUpper = _gridRound.IsChecked.GetValueOrDefault() }, Scope.Preview);
 
     private void HeightChanged(object? sender, EventArgs e) => Recompute();
     private void NumberChanged(object? sender, double value) => Recompute();
     private void WeightChanged(object? sender, EventArgs e) => Recompute();
 
-    private void MoveRowUp(object? s, Avalonia.Interactivity.RoutedEventArgs e) => MoveRow(GPS, -1);
-    private void MoveRowDown(object? s, Avalonia.Interactivity.RoutedEventArgs e) => MoveRow(GPS, +1);
+    private void MoveRowUp(object? s, Avalonia.Interactivity.RoutedEventArgs e) => MoveRow(_ready, -1);
+    private void MoveRowDown(object? s, Avalonia.Interactivity.RoutedEventArgs e) => MoveRow(_ready, +1);
     private void AddRowInvoked(object? s, Avalonia.Interactivity.RoutedEventArgs e) => AddRow();
     private void AddSignatureRowInvoked(object? s, Avalonia.Interactivity.RoutedEventArgs e) => AddSignatureRow();
-    private void DeleteRowInvoked(object? s, Avalonia.Interactivity.RoutedEventArgs e) => RemoveRow(GPS);
+    private void DeleteRowInvoked(object? s, Avalonia.Interactivity.RoutedEventArgs e) => RemoveRow(_ready);
 
     //A box that maps to an existing cell spanning a single column.
     private bool IsFree(GeoStampPreviewBox b) => b.Row < Selected.Rows.Count && b.Cell < Selected.Rows[b.Row].Cells.Count
