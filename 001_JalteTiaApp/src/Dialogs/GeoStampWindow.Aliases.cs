@@ -93,7 +93,7 @@ public sealed partial class GeoStampWindow
     private void Open() => LoadSelected();
 
     /// <summary>The boxes of the selected row, or only the selected cell when one is selected.</summary>
-    private bool IsSelected(GeoStampPreviewBox box) => box.Row == _ready && (_scaleReady < 0 || box.Cell == _scaleReady);
+    private bool IsSelected(GeoStampPreviewBox box) => box.Row == _selectedRow && (_selectedCell < 0 || box.Cell == _selectedCell);
 
     /// <summary>Draws a frame around an area of the preview (in image fractions) on the overlay.</summary>
     private void AddFrame(Canvas overlay, Rect area, string brush, double thickness, string name)
@@ -136,7 +136,7 @@ public sealed partial class GeoStampWindow
                 Child = new TextBlock { Text = PaintCell(r.Cells[c], true), Classes = { "micro" } },
             };
             chip.Bind(Border.BorderBrushProperty, chip.GetResourceObservable(
-                cell == _scaleReady ? UmbrellaResources.AccentBrushKey : UmbrellaResources.RaisedBackground));
+                cell == _selectedCell ? UmbrellaResources.AccentBrushKey : UmbrellaResources.RaisedBackground));
             chip.PointerPressed += (_, _) => SelectCell(row, cell);
             list.Children.Add(chip);
         }

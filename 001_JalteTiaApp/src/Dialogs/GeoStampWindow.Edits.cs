@@ -126,8 +126,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     }
 
     /// <summary>The layout-editor row and cell the commands refer to.</summary>
-    public int SelectedRow => _ready;
-    public int SelectedCell => _scaleReady;
+    public int SelectedRow => _selectedRow;
+    public int SelectedCell => _selectedCell;
 
     /// <summary>Whether the layout editor is in its text view.</summary>
     public bool TextMode
@@ -158,7 +158,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// Returns null when the selected row index is out of range, including -1.
     /// </summary>
     private GeoStampRow? CurrentRow =>
-        _ready < 0 || _ready >= Selected.Rows.Count ? null : Selected.Rows[_ready];
+        _selectedRow < 0 || _selectedRow >= Selected.Rows.Count ? null : Selected.Rows[_selectedRow];
 
     // ── Editing ──────────────────────────────────────────────────────────────
 
@@ -194,7 +194,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         Report(null);
         // The selected cell is pulled back within the new cell count. A value of -1, meaning no
         // cell is selected, stays -1.
-        _scaleReady = Math.Min(_scaleReady, cells.Count - 1);
+        _selectedCell = Math.Min(_selectedCell, cells.Count - 1);
         Change(index, row => row with { Height = height, Cells = cells, Style = style ?? row.Style },
             Scope.Rows);
         return true;
@@ -250,8 +250,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         }, Scope.Preview);
         // The row is appended before this line runs, so the last index is the new row. No cell is
         // selected in it yet.
-        _ready = Selected.Rows.Count - 1;
-        _scaleReady = -1;
+        _selectedRow = Selected.Rows.Count - 1;
+        _selectedCell = -1;
         RefreshRows();
     }
 
@@ -268,8 +268,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         }
         Change(model => model with { Rows = model.Rows.Where((_, i) => i != index).ToList() }, Scope.Preview);
         // The selected row is clamped back into range after the removal.
-        _ready = Selected.Rows.Count == 0 ? -1 : Math.Clamp(_ready, 0, Selected.Rows.Count - 1);
-        _scaleReady = -1;
+        _selectedRow = Selected.Rows.Count == 0 ? -1 : Math.Clamp(_selectedRow, 0, Selected.Rows.Count - 1);
+        _selectedCell = -1;
         RefreshRows();
     }
 
@@ -291,7 +291,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             return model with { Rows = moved };
         }, Scope.Preview);
         // The selection follows the moved row to its new position.
-        _ready = to;
+        _selectedRow = to;
         RefreshRows();
     }
 
@@ -299,8 +299,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     public void SelectRow(int index)
     {
         if (index < 0 || index >= Selected.Rows.Count) return;
-        _ready = index;
-        _scaleReady = -1;
+        _selectedRow = index;
+        _selectedCell = -1;
         RefreshRows();
     }
 
@@ -308,9 +308,9 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     public void SelectCell(int row, int cell)
     {
         if (row < 0 || row >= Selected.Rows.Count) return;
-        _ready = row;
+        _selectedRow = row;
         // A cell index out of range selects only the row, with -1 for the cell.
-        _scaleReady = cell >= 0 && cell < Selected.Rows[row].Cells.Count ? cell : -1;
+        _selectedCell = cell >= 0 && cell < Selected.Rows[row].Cells.Count ? cell : -1;
         RefreshRows();
     }
 
@@ -350,8 +350,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             selectedRow = toRow > row ? toRow - 1 : toRow;
         }
         Change(model => model with { Rows = updated }, Scope.Preview);
-        _ready = selectedRow;
-        _scaleReady = toIndex;
+        _selectedRow = selectedRow;
+        _selectedCell = toIndex;
         RefreshRows();
         return true;
     }
@@ -393,8 +393,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             : new GeoStampCell(field.Key);
         // The current cell count is the index the appended field will take, so the selection lands
         // on the new field.
-        _scaleReady = Selected.Rows[row].Cells.Count;
-        _ready = row;
+        _selectedCell = Selected.Rows[row].Cells.Count;
+        _selectedRow = row;
         Change(row, r => r with { Cells = [.. r.Cells, cell] }, Scope.Rows);
         return true;
     }
@@ -411,7 +411,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             RemoveRow(row);
             return;
         }
-        _scaleReady = -1;
+        _selectedCell = -1;
         Change(row, r => r with { Cells = r.Cells.Where((_, i) => i != cell).ToList() }, Scope.Rows);
     }
 

@@ -294,7 +294,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         _color.Color = WindowColor.FromAci(model.Accents.FirstOrDefault()?.Color ?? 250);
         // The remembered row index is clamped to the new model's rows; with no rows it becomes 0,
         // so it can still point past the end and row handlers must check bounds, as ApplyRow does.
-        _ready = Math.Clamp(_ready, 0, Math.Max(0, model.Rows.Count - 1));
+        _selectedRow = Math.Clamp(_selectedRow, 0, Math.Max(0, model.Rows.Count - 1));
         _syncingStyle = false;
         Refresh();
         RebuildImages();

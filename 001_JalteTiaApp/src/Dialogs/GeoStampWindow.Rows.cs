@@ -83,7 +83,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     {
         RebuildRows();
         // With no current row, the editor area is emptied.
-        _colorSlot.Content = (CurrentRow is { } row ? BuildRowEditor(_ready, row) : null);
+        _colorSlot.Content = (CurrentRow is { } row ? BuildRowEditor(_selectedRow, row) : null);
         RedrawOverlay(null);
     }
 
@@ -135,7 +135,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(2, 0, 0, 0)
         };
-        if (r == _ready)
+        if (r == _selectedRow)
         {
             border.Classes.Add("selected");
             border.Bind(Border.BackgroundProperty,
@@ -242,8 +242,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         // Appends a signature row with 4 signers, selects it, and clears the cell selection,
         // because the old cell index belonged to the previous row.
         Map(m => m with { Rows = m.Rows.Append(new GeoStampRow(GeoStamp.SealRowHeight, [new GeoStampCell(SignatureTokens[0], Span: 4)])).ToList() }, Scope.Preview);
-        _ready = Selected.Rows.Count - 1;
-        _scaleReady = -1;
+        _selectedRow = Selected.Rows.Count - 1;
+        _selectedCell = -1;
         Refresh();
     }
 
@@ -281,8 +281,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         panel.Children.Add(BuildRowActions(i, row));
         // Only a cell index that is valid for this row opens the cell editor. A value of -1 means
         // no cell is selected.
-        if (_scaleReady >= 0 && _scaleReady < row.Cells.Count)
-            panel.Children.Add(BuildCellEditor(i, _scaleReady, row.Cells[_scaleReady]));
+        if (_selectedCell >= 0 && _selectedCell < row.Cells.Count)
+            panel.Children.Add(BuildCellEditor(i, _selectedCell, row.Cells[_selectedCell]));
         panel.Children.Add(BuildCellList(i, row));
         if (TextMode)
         {

@@ -101,9 +101,9 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             AddFrame(overlay, bounds, cpk.iqh.rd(), 1, cpk.iqh.bTJ());
         }
 
-        // _ready and _scaleReady are matched against each box's row and cell. With _scaleReady at -1, no box matches
+        // _selectedRow and _selectedCell are matched against each box's row and cell. With _selectedCell at -1, no box matches
         // and no focus frame is drawn.
-        var focus = preview.Boxes.FirstOrDefault(b => b.Row == _ready && b.Cell == _scaleReady);
+        var focus = preview.Boxes.FirstOrDefault(b => b.Row == _selectedRow && b.Cell == _selectedCell);
         if (focus != null) AddFrame(overlay, focus.Area, cpk.iqh.rd(), 2, cpk.iqh.bTj());
 
         if (guideY is { } y)
@@ -214,8 +214,8 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         {
             // Switching stamps resets the selection to the first row with no cell focused, before
             // the new stamp loads.
-            _ready = 0;
-            _scaleReady = -1;
+            _selectedRow = 0;
+            _selectedCell = -1;
             LoadSelected();
         }
     }
@@ -292,11 +292,11 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     private void NumberChanged(object? sender, double value) => Recompute();
     private void WeightChanged(object? sender, EventArgs e) => Recompute();
 
-    private void MoveRowUp(object? s, Avalonia.Interactivity.RoutedEventArgs e) => MoveRow(_ready, -1);
-    private void MoveRowDown(object? s, Avalonia.Interactivity.RoutedEventArgs e) => MoveRow(_ready, +1);
+    private void MoveRowUp(object? s, Avalonia.Interactivity.RoutedEventArgs e) => MoveRow(_selectedRow, -1);
+    private void MoveRowDown(object? s, Avalonia.Interactivity.RoutedEventArgs e) => MoveRow(_selectedRow, +1);
     private void AddRowInvoked(object? s, Avalonia.Interactivity.RoutedEventArgs e) => AddRow();
     private void AddSignatureRowInvoked(object? s, Avalonia.Interactivity.RoutedEventArgs e) => AddSignatureRow();
-    private void DeleteRowInvoked(object? s, Avalonia.Interactivity.RoutedEventArgs e) => RemoveRow(_ready);
+    private void DeleteRowInvoked(object? s, Avalonia.Interactivity.RoutedEventArgs e) => RemoveRow(_selectedRow);
 
     //A box that maps to an existing cell spanning a single column.
     private bool IsFree(GeoStampPreviewBox b) => b.Row < Selected.Rows.Count && b.Cell < Selected.Rows[b.Row].Cells.Count

@@ -77,12 +77,11 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// handlers can tell a programmatic update from a user edit.
     /// </summary>
     private bool _syncingStyle;
-    private int _ready;
+    private int _selectedRow;
     /// <summary>
-    /// Starts at -1, a value no count or index reaches, so the first scale state is never taken as
-    /// already applied.
+    /// The selected cell of the selected row; -1 while no cell is selected.
     /// </summary>
-    private int _scaleReady = -1;
+    private int _selectedCell = -1;
     /// <summary>
     /// Column-drag state on the preview overlay: the row and column grabbed and the pointer
     /// position at press; null when no drag is in progress.
