@@ -15,7 +15,7 @@ namespace JalteTia.App.Dialogs;
 
 public sealed partial class OptionsWindow : UmbrellaWindow
 {
-    private async void GRU(object sender, RoutedEventArgs e)
+    private async void CompanyBrand_Click(object sender, RoutedEventArgs e)
     {
         // The delegate is copied to a local first, so it is null-checked and called as one value.
         var companyBrand = _host.CompanyBrand;
@@ -23,12 +23,12 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             await companyBrand();
     }
 
-    private async void GQQ(object sender, RoutedEventArgs e)
+    private async void TestMapsKey_Click(object sender, RoutedEventArgs e)
     {
         await TestMapsKeyAsync();
     }
 
-    private async void GQm()
+    private async void EditTableModels()
     {
         var tableModels = _host.TableModels;
         if (tableModels != null)
@@ -47,7 +47,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
         }
     }
 
-    private async void GQn()
+    private async void EditStampModels()
     {
         var stampModels = _host.StampModels;
         if (stampModels != null)

@@ -302,7 +302,7 @@ public sealed partial class OptionsWindow
     {
         DataSourceKey();
         Button test = new() { Name = Texts.CadMapsKeyTest, Content = Texts.DbTest };
-        test.Click += GQQ;
+        test.Click += TestMapsKey_Click;
         return SectionPages(Section(Texts.CadMapsKey), Detail(Texts.CadMapsKey, _mapsKeyBox, test), _mapsKeyStatus);
     }
 
