@@ -30,10 +30,10 @@ public sealed partial class AreasWindow : UmbrellaWindow
         // The saved list follows catalog order, not toggle order, so the stored value is stable
         // for the same set of layers.
         SectionMemory.SetValue(Sb.L("[Bastidores]"), Sb.L("[layers]"), string.Join(',', AreaCatalog.Layers.Where(l => _enabledLayers.Contains(l.Id)).Select(l => l.Id)));
-        n();
+        SyncLayerToggles();
         // Turning a layer on needs a query; turning one off only needs the cached results redrawn.
         if (on) { StartLoad(); return; }
-        Refresh(); M();
+        Refresh(); Redraw();
     }
 
     public Task ReloadAsync()
@@ -70,7 +70,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
             pending.Add(layer.Id);
         }
         Refresh();
-        M();
+        Redraw();
         Pending = BackgroundWork.GuardAsync(Sb.L("[區 線繪]"), async () =>
         {
             // Layers are queried one after another, and each result is published as soon as it
@@ -87,7 +87,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
                     _layerResults[layer.Id] = result;
                     pending.Remove(layer.Id);
                     Refresh();
-                    M();
+                    Redraw();
                 });
             }
         });
@@ -111,11 +111,11 @@ public sealed partial class AreasWindow : UmbrellaWindow
                         : (result.Error is null ? "" : Sb.L("[不全] ")) + result.Features.Count(f => boxFor.Intersects(f.Bounds)).ToString("N0", Culture);
         }
         _status.Text = StatusFor(boxFor);
-        o();
+        RefreshLayerCounts();
         BuildFeatureList();
         BuildData();
-        I();
-        D();
+        UpdateThemeCounts();
+        RefreshZoneReport();
     }
 
     private string StatusFor(GeoBox view)
@@ -202,8 +202,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
         }
         var layer = AreaCatalog.Get(feature.LayerId);
         var code = AreaImport.ShortCode(feature.LayerId, feature.Code);
-        _panelTitle.Text = a(feature.LayerId);
-        _brandIcon.Kind = B(feature.LayerId);
+        _panelTitle.Text = LayerCaption(feature.LayerId);
+        _brandIcon.Kind = LayerIcon(feature.LayerId);
         _serviceCaption.Text = layer.Name.ToUpper(Culture) + (feature == _dataFeature ? Sb.L("[ （慣看）]") : string.Empty);
         _address.Text = feature.Name.Length > 0 ? feature.Name : code;
         _serviceFooter.Text = string.Join(Sb.L("[ · ]"), new[] { feature.Name.Length > 0 ? code : string.Empty, (feature.ServiceAreaHa ?? feature.ComputedAreaHa).ToString("0.00", Culture) + Sb.L("[ ha]") }.Where(s => s.Length > 0));
@@ -251,7 +251,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
         if (_layerChecks.TryGetValue(id, out var box)) { if (box.IsChecked != on) { box.IsChecked = on; return; } }
         if (AreaCatalog.Theme(id) is null || (on ? !_enabledThemes.Add(id) : !_enabledThemes.Remove(id))) { return; }
         SectionMemory.SetValue(Sb.L("[Bastidores]"), Sb.L("[dretService]"), string.Join(',', AreaCatalog.Themes.Themes.Where(t => _enabledThemes.Contains(t.Id)).Select(t => t.Id)));
-        SyncThemes(); I(); M();
+        SyncThemes(); UpdateThemeCounts(); Redraw();
     }
 
     private void SyncThemes()
@@ -260,8 +260,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
         if (_enabledThemes.Count is 0 || cars.Count is 0 or > 10) return;
         IReadOnlyList<string> themes = _enabledThemes.ToList();
         // The chosen themes of the kept CAR areas load through the area client.
-        h();
+        LoadSelectedThemes();
         // Runs right away too, so the pending state shows before drawing ends.
-        I();
+        UpdateThemeCounts();
     }
 }

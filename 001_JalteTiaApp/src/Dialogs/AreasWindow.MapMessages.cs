@@ -41,7 +41,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
                     // size.
                     _frame.Item4 = Math.Max(Num("w", _frame.Item4), 50.0);
                     _frame.Item5 = Math.Max(Num("h", _frame.Item5), 50.0);
-                    var (centerLat, centerLon, centerZoom) = E();
+                    var (centerLat, centerLon, centerZoom) = WebMapStart();
                     _frame.Item1 = centerLat;
                     _frame.Item2 = centerLon;
                     _frame.Item3 = centerZoom;
@@ -63,7 +63,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
                         Post(new { type = "search", text = _searchBox.Text ?? string.Empty, message = _searchMessage });
                     _searching = true;
                     _ringCache.Clear();
-                    f();
+                    OnWebMapReady();
                     break;
                 }
 
@@ -95,7 +95,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
                 }
 
             case "edge":
-                a();
+                OnWebMapLeft();
                 break;
 
             case "box":
@@ -204,7 +204,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
     {
         if (_mapChannel is not { } ch || !_searching) return;
         var already = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var (key, fill, items) in l())
+        foreach (var (key, fill, items) in SceneGroups())
         {
             already.Add(key);
             var sig = new HashCode();

@@ -14,8 +14,8 @@ using JalteTia.Geo.Areas;
 
 namespace JalteTia.App.Dialogs;
 
-// Members of AreasWindow that its other parts call and that no part holds, written from their callers
-// (the one-letter names are the ones the callers use).
+// Members of AreasWindow its other parts share: the view box, fitting, the web map's start, the scene
+// groups, the side panel's refreshes, the window's and the map's handlers, and the layout.
 public sealed partial class AreasWindow
 {
     /// <summary>How long the view must rest before the layers are queried again.</summary>
@@ -67,7 +67,7 @@ public sealed partial class AreasWindow
     }
 
     /// <summary>Where the web map starts: the project's zone, else the drawing, else the initial frame.</summary>
-    private (double Lat, double Lon, double Zoom) E()
+    private (double Lat, double Lon, double Zoom) WebMapStart()
     {
         GeoBox? box = _polygon is { } polygon ? PolygonFitBox(polygon) : _start.Drawing;
         if (box is { IsEmpty: false } b)
@@ -100,7 +100,7 @@ public sealed partial class AreasWindow
         => _tiles is { } tiles ? await tiles.GetTileAsync(key) ?? [] : [];
 
     /// <summary>The scene the map draws: one group per switched-on layer, then the zone's overlaps.</summary>
-    private IEnumerable<(string Key, int Fill, List<SceneItem> Items)> l()
+    private IEnumerable<(string Key, int Fill, List<SceneItem> Items)> SceneGroups()
     {
         foreach (var layer in AreaCatalog.Layers.Where(layer => _enabledLayers.Contains(layer.Id)))
         {
@@ -126,22 +126,22 @@ public sealed partial class AreasWindow
                 if (token.IsCancellationRequested || _polygon != polygon) return;
                 _overlapResults[layer.Id] = result;
                 ComputeOverlaps();
-                G();
-                M();
+                RefreshSidePanel();
+                Redraw();
             });
         }
     }
 
     /// <summary>With the zone too large to load, the overlaps come from the switched-on layers.</summary>
-    private bool B(AreaLayer layer) => _enabledLayers.Contains(layer.Id);
+    private bool IsLayerOn(AreaLayer layer) => _enabledLayers.Contains(layer.Id);
 
-    private IEnumerable<AreaFeature> b(AreaLayer layer) => Features(layer.Id);
+    private IEnumerable<AreaFeature> LayerFeatures(AreaLayer layer) => Features(layer.Id);
 
     /// <summary>Only the layers of the zone's current load count.</summary>
-    private bool A(KeyValuePair<string, AreaLayerResult> entry) => _overlapLayers.Contains(entry.Key);
+    private bool IsCurrentOverlapLayer(KeyValuePair<string, AreaLayerResult> entry) => _overlapLayers.Contains(entry.Key);
 
     /// <summary>A theme the user switched on.</summary>
-    private bool a(AreaTheme theme) => _enabledThemes.Contains(theme.Id);
+    private bool IsThemeOn(AreaTheme theme) => _enabledThemes.Contains(theme.Id);
 
     /// <summary>Show or hide the side panel with its divider.</summary>
     private void SetSideVisible(bool value)
@@ -152,7 +152,7 @@ public sealed partial class AreasWindow
     }
 
     /// <summary>Load the chosen themes of the kept CAR areas not loaded yet, and show the totals.</summary>
-    private void h()
+    private void LoadSelectedThemes()
     {
         var cars = SelectedCars;
         if (_enabledThemes.Count > 0 && cars.Count is > 0 and <= 10)
@@ -169,7 +169,7 @@ public sealed partial class AreasWindow
                     AreaThemeResult result;
                     try { result = await _client.ThemesAsync(code, themes); }
                     finally { await Dispatcher.UIThread.InvokeAsync(() => _loadedThemes.Remove(code)); }
-                    await Dispatcher.UIThread.InvokeAsync(() => { _themeResults[code] = result; UpdateThemeCounts(); M(); });
+                    await Dispatcher.UIThread.InvokeAsync(() => { _themeResults[code] = result; UpdateThemeCounts(); Redraw(); });
                 });
             }
         }
@@ -178,40 +178,28 @@ public sealed partial class AreasWindow
     }
 
     /// <summary>The side panel after a change: kept features, data, theme totals, zone.</summary>
-    private void G()
+    private void RefreshSidePanel()
     {
         BuildFeatureList();
         BuildData();
-        I();
-        D();
+        UpdateThemeCounts();
+        RefreshZoneReport();
     }
 
-    /// <summary>Redraw the map.</summary>
-    private void M() => Redraw();
-
-    /// <summary>The data of the feature under the cursor.</summary>
-    private void H() => BuildData();
-
-    /// <summary>Ring the feature under the cursor.</summary>
-    private void m() => SyncHeart();
-
-    /// <summary>The theme totals.</summary>
-    private void I() => UpdateThemeCounts();
-
     /// <summary>The layer switches follow the switched-on set.</summary>
-    private void n()
+    private void SyncLayerToggles()
     {
         foreach (var (id, check) in _layerToggles) check.IsChecked = _enabledLayers.Contains(id);
     }
 
     /// <summary>The per-layer counts.</summary>
-    private void o()
+    private void RefreshLayerCounts()
     {
         foreach (var (id, label) in _layerCountLabels) label.Text = _countTexts.GetValueOrDefault(id, string.Empty);
     }
 
     /// <summary>The project's zone: its overlaps, their total and one row each.</summary>
-    private void D()
+    private void RefreshZoneReport()
     {
         var polygon = _polygon;
         _report.IsVisible = polygon is not null;
@@ -231,7 +219,7 @@ public sealed partial class AreasWindow
     }
 
     /// <summary>The web map is back to the bare view: query the layers for it.</summary>
-    private void d()
+    private void OnBareViewRestored()
     {
         _searching = true;
         StartLoad();
@@ -239,38 +227,38 @@ public sealed partial class AreasWindow
     }
 
     /// <summary>The web map page is up: query the layers and draw.</summary>
-    private void f()
+    private void OnWebMapReady()
     {
         StartLoad();
         Redraw();
     }
 
     /// <summary>The cursor left the web map.</summary>
-    private void a() => HoverAt(null);
+    private void OnWebMapLeft() => HoverAt(null);
 
     /// <summary>The browser of the web map could not be made: the bare view is used.</summary>
-    private void c(string reason)
+    private void OnWebMapFailed(string reason)
     {
         AppLog.Warn("areas map: " + reason);
         NativeMap();
     }
 
     /// <summary>The view rested: query the layers again.</summary>
-    private void A(object? sender, EventArgs e)
+    private void OnRefreshTick(object? sender, EventArgs e)
     {
         _refreshTimer.Stop();
         StartLoad();
     }
 
     /// <summary>The bare view moved: query once it rests.</summary>
-    private void P()
+    private void OnViewChanged()
     {
         _refreshTimer.Stop();
         _refreshTimer.Start();
     }
 
     /// <summary>A resized bare view is queried again once it rests.</summary>
-    private void A(object? sender, AvaloniaPropertyChangedEventArgs e)
+    private void OnMapPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
         if (e.Property != BoundsProperty) return;
         _refreshTimer.Stop();
@@ -278,13 +266,13 @@ public sealed partial class AreasWindow
     }
 
     /// <summary>A click on the bare view.</summary>
-    private void a(Point p, KeyModifiers modifiers) => _ = BackgroundWork.GuardAsync(ServiceName, () => ClickAt(p, modifiers));
+    private void OnMapClicked(Point p, KeyModifiers modifiers) => _ = BackgroundWork.GuardAsync(ServiceName, () => ClickAt(p, modifiers));
 
     /// <summary>
     /// The window is shown: the bare view goes to the zone or the drawing and is queried; the web map
     /// does so once its page reports that it is up.
     /// </summary>
-    private void a(object? sender, EventArgs e)
+    private void OnWindowOpened(object? sender, EventArgs e)
     {
         if (_polygon is not null) StartPolygonLoad();
         if (WebHost is not null) return;
@@ -295,7 +283,7 @@ public sealed partial class AreasWindow
     }
 
     /// <summary>The window closed: stop the loads, and let go of the client when it is the window's own.</summary>
-    private void B(object? sender, EventArgs e)
+    private void OnWindowClosed(object? sender, EventArgs e)
     {
         _refreshTimer.Stop();
         _queryCts?.Cancel();
@@ -304,7 +292,7 @@ public sealed partial class AreasWindow
     }
 
     /// <summary>The window's content: the side panel, its divider and the map.</summary>
-    private Control B()
+    private Control BuildLayout()
     {
         var searchRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 4 };
         searchRow.Children.Add(_searchBox);
@@ -441,10 +429,10 @@ internal static class MapTileServiceCoverage
 public sealed partial class AreasWindow
 {
     /// <summary>The title of a layer's data.</summary>
-    private static string a(string layerId) => AreaImport.Caption(AreaCatalog.Get(layerId));
+    private static string LayerCaption(string layerId) => AreaImport.Caption(AreaCatalog.Get(layerId));
 
     /// <summary>The icon of a layer's data.</summary>
-    private static string B(string layerId) => JalteTia.App.Controls.Icon.Boundary;
+    private static string LayerIcon(string layerId) => JalteTia.App.Controls.Icon.Boundary;
 
     /// <summary>How a switched-on layer's last load went: <see cref="StatusReceiver.Gone"/> when nothing
     /// came back, <see cref="StatusReceiver.Stale"/> when part failed, else empty.</summary>

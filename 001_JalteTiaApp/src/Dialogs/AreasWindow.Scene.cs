@@ -41,7 +41,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
             _markerCache.Clear();
         }
         HashSet<string> selectedKeys = _selected.Select(feature => feature.Key).ToHashSet(StringComparer.Ordinal);
-        List<(string Key, int Tab, List<SceneItem> Items)> groups = l().ToList();
+        List<(string Key, int Tab, List<SceneItem> Items)> groups = SceneGroups().ToList();
         List<Rect> placedLabels;
         // Everything inside this block draws in world pixel coordinates at the current zoom. The
         // translation moves the view origin to the control's top-left corner.
@@ -323,8 +323,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
             }
         }
         StartPolygonLoad();
-        G();
-        M();
+        RefreshSidePanel();
+        Redraw();
     }
 
     /// <summary>Ставит карту на охват зоны с запасом.</summary>
@@ -409,8 +409,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
             return;
         }
         IEnumerable<AreaFeature> features = _overlapBusy
-            ? AreaCatalog.Layers.Where(B).SelectMany(b)
-            : _overlapResults.Where(A).SelectMany(entry => entry.Value.Features);
+            ? AreaCatalog.Layers.Where(IsLayerOn).SelectMany(LayerFeatures)
+            : _overlapResults.Where(IsCurrentOverlapLayer).SelectMany(entry => entry.Value.Features);
         _overlaps = AreaOverlap.Compute(polygon, features);
         _overlapArea = AreaOverlap.CoveredHa(polygon, _overlaps);
     }

@@ -218,9 +218,9 @@ public sealed partial class AreasWindow : UmbrellaWindow
 
     private void SelectionChanged()
     {
-        h();
-        G();
-        M();
+        LoadSelectedThemes();
+        RefreshSidePanel();
+        Redraw();
     }
 
     /// <summary>Keep a feature -- alone, or on top of the kept ones.</summary>
@@ -303,8 +303,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
         if (hovered?.Key != _dataFeature?.Key)
         {
             _dataFeature = hovered;
-            H();
-            m();
+            BuildData();
+            SyncHeart();
         }
     }
 
@@ -349,7 +349,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
             // Themes are requested only when areas of the "car" kind are selected; otherwise an
             // empty list is sent.
             if (SelectedCars.Count > 0)
-                request = request with { Themes = [.. AreaCatalog.Themes.Themes.Where(a).Select(t => t.Id)] };
+                request = request with { Themes = [.. AreaCatalog.Themes.Themes.Where(IsThemeOn).Select(t => t.Id)] };
             else
                 request = request with { Themes = Array.Empty<string>() };
             request = request with { LoadThemes = _client.ThemesAsync };
@@ -463,7 +463,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 
         WebHost = null;
         _mapPresenter.Content = _mapHost;
-        Dispatcher.UIThread.Post(d, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(OnBareViewRestored, DispatcherPriority.Background);
     }
 
     /// <summary>Wire a browser's tiles and messages, and drive it as the web map.</summary>

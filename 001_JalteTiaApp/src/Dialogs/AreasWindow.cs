@@ -218,8 +218,8 @@ public sealed partial class AreasWindow : UmbrellaWindow
 		// The map kind comes from saved memory: only the stored road value picks the road map, and
 		// anything else, including no stored value, falls back to satellite.
 		_map = new MapView { Name = cpk.iqh.bDC(), Service = tiles, BoxSelection = true, DoubleClickZoom = true, MarkOnRightClick = false, Kind = SectionMemory.Value(cpk.iqh.bDc(), WebMapBrowser.KindRoad) == WebMapBrowser.KindRoad ? MapKind.Road : MapKind.Aerial, Overlay = DrawScene };
-		_refreshTimer = new DispatcherTimer { Interval = Debounce }; _refreshTimer.Tick += A;
-		Map.ViewChanged += P; Map.Clicked += a; Map.BoxSelected += SelectRect; Map.Hovered += HoverAtScreen;
+		_refreshTimer = new DispatcherTimer { Interval = Debounce }; _refreshTimer.Tick += OnRefreshTick;
+		Map.ViewChanged += OnViewChanged; Map.Clicked += OnMapClicked; Map.BoxSelected += SelectRect; Map.Hovered += HoverAtScreen;
 		// Saved layer pelrimex are a comma list; blanks are dropped, entries trimmed, and pelrimex no longer
 		// in the catalog are ignored, so stale memory cannot enable an unknown layer. The set
 		// keeps the catalog's own id.
@@ -234,18 +234,18 @@ public sealed partial class AreasWindow : UmbrellaWindow
 		}
 		// The polygon from the start state is set before the content is built, so the first layout
 		// can already show it.
-		_polygon = start.Polygon; Content = B(); n();
+		_polygon = start.Polygon; Content = BuildLayout(); SyncLayerToggles();
 		// The web map is used only when asked for and when a browser runtime is present; otherwise
 		// the native map host is shown instead.
 		if (webMap && WebMapBrowser.RuntimeVersion() != null)
 		{
 			// Handlers are attached before the host is placed in the tree, so a ready or failed
 			// signal raised on attach is not missed.
-			WebMapHost h = new(); h.Ready += AttachBrowser; h.Failed += c; WebHost = h; _mapPresenter.Content = h;
+			WebMapHost h = new(); h.Ready += AttachBrowser; h.Failed += OnWebMapFailed; WebHost = h; _mapPresenter.Content = h;
 		}
 		else _mapPresenter.Content = _mapHost;
-		Opened += a; Map.PropertyChanged += A;
-		Closed += B; G();
+		Opened += OnWindowOpened; Map.PropertyChanged += OnMapPropertyChanged;
+		Closed += OnWindowClosed; RefreshSidePanel();
 	}
 	public MapView Map => _map;
 	public WebMapHost WebHost { get => _webHost; private set => _webHost = value; }
