@@ -371,7 +371,7 @@ public sealed partial class DocumentsPanel : DockPanel
         this._rEditCard.IsVisible = false;
         this._versionCard.IsVisible = true;
         this._versionText.Text = cpk.iqh.aHY() + suggestion.Reason + cpk.iqh.aHy() + suggestion.Current + cpk.iqh.aHZ() + suggestion.Proposed;
-        this.a(false);
+        this.Rebuild(false);
         return true;
     }
 }

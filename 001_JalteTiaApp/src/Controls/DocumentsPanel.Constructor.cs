@@ -289,10 +289,10 @@ public sealed partial class DocumentsPanel : DockPanel
         Children.Add(_insExp);
         // Refreshed only after _fieldsHost is placed inside the expander's scroll viewer, which
         // caps it at 110 px.
-        J();
+        RefreshWarnings();
         // The change board and the paragraph tools are built once here; nothing else builds them.
         BuildChangeBoard();
-        j();
+        BuildPageTools();
 
         SetDock(_profileCard, Dock.Bottom);
         Children.Add(_profileCard);

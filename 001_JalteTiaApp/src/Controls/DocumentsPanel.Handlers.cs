@@ -53,7 +53,7 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         _saveTimer.Stop();
         _dirtyFields = new();
-        a(false);
+        Rebuild(false);
     }
     private void OnZoomOutClick(object? s, RoutedEventArgs t) => SetZoom(_zoom / 1.2);
     private void OnZoomInClick(object? s, RoutedEventArgs t) => SetZoom(_zoom * 1.2);
@@ -80,7 +80,7 @@ public sealed partial class DocumentsPanel : DockPanel
     private void OnReloadClick(object? s, RoutedEventArgs t) => RefreshSelector();
     private void OnTogglePersonalClick(object? s, RoutedEventArgs t) => ShowPersonal = !this._showPersonal;
     private void OnInsertAreaTableClick(object? s, RoutedEventArgs t) => InsertAreaTable?.Invoke();
-    private void OnFilterTextChanged(object? s, TextChangedEventArgs t) => a(true);
+    private void OnFilterTextChanged(object? s, TextChangedEventArgs t) => Rebuild(true);
     private void OnToolbarSizeChanged(object? s, SizeChangedEventArgs t)
     {
         // The 0.5 tolerance drops sub-pixel jitter from layout rounding, so d() does not rerun
@@ -118,7 +118,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // An index past the end of that list yields a null id rather than an exception.
         _curTemplate = Documents(docKind).ElementAtOrDefault(_kind.SelectedIndex)?.Id;
         Select(null);
-        a(false);
+        Rebuild(false);
     }
     private void OnSketchSelectionChanged(object? s, SelectionChangedEventArgs t)
     {
@@ -132,7 +132,7 @@ public sealed partial class DocumentsPanel : DockPanel
             : DocKind.Census;
         _curTemplate = Documents(docKind).ElementAtOrDefault(_docList.SelectedIndex)?.Id;
         Select(null);
-        a(false);
+        Rebuild(false);
     }
     private void OnNoticePropertyChanged(object? s, AvaloniaPropertyChangedEventArgs t)
     {
@@ -142,7 +142,7 @@ public sealed partial class DocumentsPanel : DockPanel
     private void OnAttachedToTree(object? s, VisualTreeAttachmentEventArgs t)
     {
         if (_panning)
-            a(false);
+            Rebuild(false);
     }
     private bool IsCurrentKind((DocKind Kind, string Loc) t) => t.Kind == _curKind;
     private static ulong ParseHandle(string prefix, string id)
@@ -186,7 +186,7 @@ public sealed partial class DocumentsPanel : DockPanel
         // of reusing stored ones.
         _pageCache.Clear();
         _renderedPages = null;
-        a(false);
+        Rebuild(false);
     }
     private void OnChangeSelectionChanged(object? s, SelectionChangedEventArgs t)
     {
@@ -234,8 +234,8 @@ public sealed partial class DocumentsPanel : DockPanel
         }
     }
     private void OnRestoreVersionClick(object? s, RoutedEventArgs t) => RestoreVersion(_tpl.SelectedIndex);
-    private void OnInsertKindSelectionChanged(object? s, SelectionChangedEventArgs t) => a(false);
-    private void OnInsertTargetSelectionChanged(object? s, SelectionChangedEventArgs t) => a(false);
+    private void OnInsertKindSelectionChanged(object? s, SelectionChangedEventArgs t) => Rebuild(false);
+    private void OnInsertTargetSelectionChanged(object? s, SelectionChangedEventArgs t) => Rebuild(false);
     private void LoadOptions()
     {
         Document? document = _doc();

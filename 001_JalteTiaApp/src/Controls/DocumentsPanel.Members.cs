@@ -24,9 +24,6 @@ public sealed partial class DocumentsPanel
     /// <summary>A toolbar button: text, tooltip and name (the order <see cref="CreateButton"/> takes differs).</summary>
     private static Button ToolButton(string content, string tip, string name) => CreateButton(name, content, tip);
 
-    /// <summary>Re-renders the current document's pages (<paramref name="scrollToFind"/>: bring the first find hit into view).</summary>
-    private void Rebuild(bool scrollToFind) => a(scrollToFind);
-
     /// <summary>The pages area with nothing in it; with <paramref name="empty"/> a placeholder line shows.</summary>
     private void SetEmpty(bool empty)
     {
@@ -68,7 +65,7 @@ public sealed partial class DocumentsPanel
         HideProgress();
         _pageCount = generation - 1;
         Complete(set, brand, pages);
-        J();
+        RefreshWarnings();
         LastBuild = watch.Elapsed;
     }
 

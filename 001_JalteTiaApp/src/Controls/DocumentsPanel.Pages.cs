@@ -17,7 +17,7 @@ namespace JalteTia.App.Controls;
 /// and the warnings with the drawings they point at.</summary>
 public sealed partial class DocumentsPanel : DockPanel
 {
-    private void J()
+    private void RefreshWarnings()
     {
         _fieldsHost.Children.Clear();
 
@@ -46,14 +46,15 @@ public sealed partial class DocumentsPanel : DockPanel
     }
 
     /// <summary>A theme colour with the given alpha; grey when the resource is missing.</summary>
-    private SKColor A(string s, byte t)
+    private SKColor ThemeColor(string s, byte t)
     {
         // A missing resource, or one that is not a Color (a brush, say), falls back to grey and
         // keeps the given alpha.
         if (!this.TryFindResource(s, ActualThemeVariant, out var v) || v is not Avalonia.Media.Color c) c = Avalonia.Media.Colors.Gray;
         return new SKColor(c.R, c.G, c.B, t);
     }
-    private void a(bool s = false)
+    /// <summary>Re-renders the current document's pages (<paramref name="s"/>: bring the first find hit into view).</summary>
+    private void Rebuild(bool s = false)
     {
         if (Current is not { } doc)
         {
@@ -73,7 +74,7 @@ public sealed partial class DocumentsPanel : DockPanel
             return;
         }
 
-        Pages = this.A(doc);
+        Pages = this.CachedPages(doc);
         // Before the panel is in a window there is nothing to lay out against. _panning records the
         // skipped render so it can be done later.
         if (VisualRoot is null) { _panning = true; return; }
@@ -93,12 +94,12 @@ public sealed partial class DocumentsPanel : DockPanel
         var suggest = new HashSet<string>(GetSuggestions().Select(x => x.ParagraphId), StringComparer.Ordinal);
         var marks = new DocMarks
         {
-            Edited = this.A(cpk.iqh.ahq(), 0xFF),
-            Stale = this.A(cpk.iqh.ahR(), 0xFF),
-            Suggested = this.A(cpk.iqh.ahq(), 0x3C),
-            Highlight = this.A(cpk.iqh.ahR(), 0x6E),
-            Selected = this.A(cpk.iqh.ahr(), 0x2D),
-            Found = this.A(cpk.iqh.ahR(), 0x96),
+            Edited = this.ThemeColor(cpk.iqh.ahq(), 0xFF),
+            Stale = this.ThemeColor(cpk.iqh.ahR(), 0xFF),
+            Suggested = this.ThemeColor(cpk.iqh.ahq(), 0x3C),
+            Highlight = this.ThemeColor(cpk.iqh.ahR(), 0x6E),
+            Selected = this.ThemeColor(cpk.iqh.ahr(), 0x2D),
+            Found = this.ThemeColor(cpk.iqh.ahR(), 0x96),
             EditedPelrimex = edited, StalePelrimex = stale, SuggestedPelrimex = suggest,
             HighlightPelrimex = _dirtyFields,
             SelectedId = _lastExportPath,
@@ -111,7 +112,7 @@ public sealed partial class DocumentsPanel : DockPanel
         for (var ix = 0; ix < Pages.Count; ix++)
         {
             var page = Pages[ix];
-            var mine = this.A(page, marks);
+            var mine = this.PageFrameKey(page, marks);
             Border frame;
             // The view is reused only while the laid-out page is the very same object. A fresh
             // layout gives new page objects, so every view is rebuilt.
@@ -166,7 +167,7 @@ public sealed partial class DocumentsPanel : DockPanel
     }
 
     /// <summary>Lays out a document's pages once and keeps them by the document's id.</summary>
-    private IReadOnlyList<DocPage> A(GeoDoc s)
+    private IReadOnlyList<DocPage> CachedPages(GeoDoc s)
     {
         // The cache is keyed only by the document id, so a cached layout stays in use until the
         // entry is removed.
@@ -178,7 +179,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     /// <summary>A page's drawn surface depends on the theme, the find text and the marks, so those join
     /// in it; when they are unchanged, the page's previous frame is still right and is reused as it is.</summary>
-    private string A(DocPage s, DocMarks t)
+    private string PageFrameKey(DocPage s, DocMarks t)
     {
         var h = new StringBuilder();
         // The theme and the find text go first because a change to either repaints every page,
@@ -195,7 +196,7 @@ public sealed partial class DocumentsPanel : DockPanel
         return h.ToString();
     }
 
-    private void j()
+    private void BuildPageTools()
     {
         // Page tools.
         _profileCard.Bind(Border.BorderBrushProperty, _profileCard.GetResourceObservable(cpk.iqh.rD()));

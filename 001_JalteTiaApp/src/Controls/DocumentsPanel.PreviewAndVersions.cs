@@ -38,7 +38,7 @@ public sealed partial class DocumentsPanel : DockPanel
         if (solids.Count == 0)
         {
             Complete(docSet, brand, new Dictionary<string, IReadOnlyList<DocPage>>(StringComparer.Ordinal));
-            J();
+            RefreshWarnings();
             return;
         }
         _pageCount = generation;
@@ -171,7 +171,7 @@ public sealed partial class DocumentsPanel : DockPanel
         Complete(doc is null ? DocSet.Empty : BuildSet(doc),
             doc is null ? DocBrand.Factory : DocBrand.Of(doc),
             new Dictionary<string, IReadOnlyList<DocPage>>(StringComparer.Ordinal));
-        J();
+        RefreshWarnings();
     }
 
     private void Complete(DocSet docSet, DocBrand brand, Dictionary<string, IReadOnlyList<DocPage>> pages)

@@ -370,7 +370,7 @@ public sealed partial class DocumentsPanel : DockPanel
     public void FitPage()
     {
         _zoomFit = ZoomFit.Page;
-        a(false);
+        Rebuild(false);
     }
 
     /// <summary>Botões do rodapé que não cabem na largura disponível passam para o popup de excesso,
