@@ -212,7 +212,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             view.SetMovingDitches(null);
             afterView.SetMovingDitches(null);
         }
-        Q();
+        PushDitchWater();
     }
 
     /// <summary>The route itself, every route flowing into it (transitively)

@@ -249,7 +249,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
     private void OnViewSelectionChanged(object? s, SelectionChangedEventArgs e) => ApplyLook();
 
-    private void OnLayerSelectionChanged(object? s, SelectionChangedEventArgs e) => N();
+    private void OnLayerSelectionChanged(object? s, SelectionChangedEventArgs e) => RebuildSceneLayers();
 
     internal static Control ColorNote(Color color, string text)
         => withDot(color, (Control)new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 11 });

@@ -70,7 +70,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private async Task<byte[]> CaptureSizedAsync(int width, int height)
     {
         byte[] raw = await view.CaptureAsync(width, height).ConfigureAwait(true);
-        return Captioned(A(raw));
+        return Captioned(StampMarkers(raw));
     }
 
     public async Task DecideAsync(int id, AccumulationClass cls, bool drain)

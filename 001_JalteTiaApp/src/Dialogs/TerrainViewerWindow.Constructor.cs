@@ -135,7 +135,7 @@ public sealed partial class TerrainViewerWindow
         scene.Children.Add(curtainHandle);
         scene.Children.Add(beforeTitle);
         scene.Children.Add(afterTitle);
-        scene.Children.Add(L());
+        scene.Children.Add(BuildViewToolbar());
         scene.Children.Add(cube);
         scene.Children.Add(waterBorder);
         scene.Children.Add(profileChart);
@@ -146,7 +146,7 @@ public sealed partial class TerrainViewerWindow
         look.Add(UiStrings.StyleLabel, styleCombo);
         look.Add(UiStrings.BasemapLabel, basemapCombo);
         look.AddFull(basemapLabel);
-        look.Add(UiStrings.ExaggerationLabel, A(exaggerationSlider, new NumberField(nameof(exaggerationSlider), 1, 10, 0.5, 1, string.Empty, 70)), null, null, true);
+        look.Add(UiStrings.ExaggerationLabel, SliderWithField(exaggerationSlider, new NumberField(nameof(exaggerationSlider), 1, 10, 0.5, 1, string.Empty, 70)), null, null, true);
         look.Add(UiStrings.SunAzimuthLabel, sunAzimuthSlider, null, null, true);
         look.Add(UiStrings.SunAltitudeLabel, sunAltitudeSlider, null, null, true);
         contoursToggle.Content = UiStrings.ContoursLabel;
@@ -209,7 +209,7 @@ public sealed partial class TerrainViewerWindow
         waterLevelToggle.Content = UiStrings.WaterLevelLabel;
         pitsCheck.Content = UiStrings.PitsLabel;
         waterPathsToggle.Content = UiStrings.WaterPathsLabel;
-        Control water = n();
+        Control water = BuildWaterPanel();
 
         Button exportButton = new() { Content = UiStrings.ExportImageLabel };
         exportButton.Click += OnExportClick;
@@ -255,7 +255,7 @@ public sealed partial class TerrainViewerWindow
         view.FrameDrawn += UpdateStats;
         view.CameraChanged += OnMainCameraChanged;
         view.CameraChanged += SyncViewCube;
-        view.CameraChanged += m;
+        view.CameraChanged += SyncSceneOverlay;
         afterView.CameraChanged += OnSecondCameraChanged;
         cube.ViewChosen += view.GoTo;
         cube.HomeChosen += GoHome;

@@ -30,8 +30,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         else scene.StartRain(RainSettings);
 
         clearRainButton.IsEnabled = scene.Rain != null;
-        p();
-        q();
+        RefreshRain();
+        RefreshWaterCaption();
         ApplyLook();
     }
 
@@ -117,7 +117,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             scene.Drop = drop;
             scene.Speed = baseScene.Speed;
-            scene.Changed += o;
+            scene.Changed += QueueWaterRefresh;
             if (view != null) AttachToView(scene);
         }
         showWater();
@@ -141,7 +141,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 
         clearRainButton.IsEnabled = RainScene?.Rain != null;
         showBusy(null, null);
-        q();
+        RefreshWaterCaption();
         ApplyLook();
         AfterSeconds = watch.Elapsed.TotalSeconds;
 

@@ -30,7 +30,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         var png = await view.CaptureAsync(width, height);
         // Overlays, then legend, then attribution are layered in this order onto the captured
         // image.
-        await File.WriteAllBytesAsync(path, AddAttribution(Captioned(A(png)), basemapLabel.Text));
+        await File.WriteAllBytesAsync(path, AddAttribution(Captioned(StampMarkers(png)), basemapLabel.Text));
         noteLabel.Text = string.Concat(Strings.ImageSavedPrefix(), path);
     }
 
@@ -96,7 +96,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
                 Strings.RainLabelDuration(),
                 (rain.Settings.DurationSeconds / 60d).ToString(Strings.RainNumberFormat(), System.Globalization.CultureInfo.InvariantCulture),
                 Strings.RainLabelTime(),
-                A(rain.Time),
+                FormatClock(rain.Time),
                 Strings.RainLabelSuffix());
         } else if (waterLevelToggle.IsChecked == true) {
             var level = waterLevelSlider.Value;
@@ -130,7 +130,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             UpdateLegend();
             UpdateStudyControls();
             ApplyLook();
-            q();
+            RefreshWaterCaption();
             return;
         }
         // The GPU view needs water data and a drainage study; if water cannot be built the toggle
@@ -157,7 +157,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         UpdateLegend();
         UpdateStudyControls();
         ApplyLook();
-        q();
+        RefreshWaterCaption();
         noteLabel.Text = string.Concat(Strings.GpuViewPrefix(), layersOn.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), Strings.GpuViewSuffix());
     }
 
@@ -172,7 +172,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             // The rebuild task is kept so a later GPU switch can await it.
             AfterReady = RebuildDitchWaterAsync();
             ApplyLook();
-            q();
+            RefreshWaterCaption();
             return;
         }
         // Without drainage data the study stays checked but its panel stays hidden.
@@ -186,7 +186,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
         _studyDrawButton.IsEnabled = true;
         _studyExportButton.IsEnabled = true;
         ApplyLook();
-        q();
+        RefreshWaterCaption();
     }
 
     private async Task RestoreWaterAsync(double? fillLevel, bool showFlow, bool showPonding) {
@@ -206,7 +206,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow {
             return;
         await EnsureWaterSceneAsync();
         ApplyLook();
-        P();
-        q();
+        RefreshWaterLevelLabel();
+        RefreshWaterCaption();
     }
 }

@@ -21,7 +21,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
 {
     /// <summary>Stamp the pit circles and scene labels onto the RGBA capture
     /// buffer for export.</summary>
-    private unsafe void A(byte[] x, int y, int z)
+    private unsafe void StampMarkers(byte[] x, int y, int z)
     {
         // Nothing to stamp when there are no scene labels and the pit markers are hidden or empty,
         // so the capture buffer is left untouched.
@@ -32,25 +32,25 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         fixed (byte* aa = x)
         {
             using SkiaSharp.SKSurface ab = SkiaSharp.SKSurface.Create(new SkiaSharp.SKImageInfo(y, z, SkiaSharp.SKColorType.Rgba8888, SkiaSharp.SKAlphaType.Opaque), (nint)aa, y * 4);
-            A(ab.Canvas, y, z);
+            DrawMarkers(ab.Canvas, y, z);
         }
     }
 
     /// <summary>Stamp the markers over an encoded PNG (the window-capture path).</summary>
-    internal byte[] A(byte[] x)
+    internal byte[] StampMarkers(byte[] x)
     {
         // Same early exit as the raw-buffer path; the input PNG is returned as is, without a
         // decode and re-encode.
         if (sceneOverlay.Labels.Count == 0) { if (!waterMarkers.IsVisible || waterMarkers.Pits.Count <= 0) { return x; } }
         using SkiaSharp.SKBitmap y = SkiaSharp.SKBitmap.Decode(x);
         using SkiaSharp.SKCanvas z = new(y);
-        A(z, y.Width, y.Height);
+        DrawMarkers(z, y.Width, y.Height);
         using SkiaSharp.SKData aa = y.Encode(SkiaSharp.SKEncodedImageFormat.Png, 95);
         return aa.ToArray();
     }
 
     /// <summary>Pit circles and scene labels - shared by both export paths.</summary>
-    private void A(SkiaSharp.SKCanvas x, int y, int z)
+    private void DrawMarkers(SkiaSharp.SKCanvas x, int y, int z)
     {
         // Text size scales with image height but never drops below 13 px, e.g. a 1240 px tall
         // capture gives 20 px, a 600 px one stays at 13.
@@ -145,7 +145,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         rainPresetCombo.SelectedIndex = System.Array.IndexOf(RainSpeeds, RainSpeeds.MinBy(s => System.Math.Abs(System.Math.Log2(s.Item2 / System.Math.Max(speed, 1e-9)))));
     }
 
-    private Control n()
+    private Control BuildWaterPanel()
     {
         SurfaceStatistics x = surface.Statistics;
         waterLevelSlider.Minimum = x.MinZ;
@@ -200,7 +200,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         return y;
     }
 
-    private void o()
+    private void QueueWaterRefresh()
     {
         // Coalesces repeated requests into one background-priority callback; the flag stays set
         // until that callback runs.
@@ -211,7 +211,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
     }
 
-    private void P()
+    private void RefreshWaterLevelLabel()
     {
         if (!waterLevelToggle.IsChecked.GetValueOrDefault())
         {
@@ -246,10 +246,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // The toolbar is refreshed after both scenes are cleared, so the button text, inputs and
         // caption all reflect the empty state.
         ApplyLook();
-        p();
+        RefreshRain();
     }
 
-    private static string A(double x)
+    private static string FormatClock(double x)
     {
         // Negative times are clamped to zero. Total hours are used rather than the hour component,
         // so runs longer than a day show, for example, 26:00:00.
@@ -257,11 +257,11 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{(int)y.TotalHours:00}:{y.Minutes:00}:{y.Seconds:00}");
     }
 
-    private void p()
+    private void RefreshRain()
     {
         WaterScene x = RainScene;
         RainSimulation y = x?.Rain;
-        Q();
+        PushDitchWater();
         rainButton.Content = IconLabel("", x?.Running == true ? "" : y is not null ? "" : "");
         // The rain inputs can only be edited while no simulation exists; once rain has started
         // they are locked until the rain is cleared.
@@ -278,10 +278,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             // stops and the rest covers the runoff. A zero duration is floored to one second to
             // avoid division by zero.
             rainProgress.Value = System.Math.Clamp(y.Time / System.Math.Max(y.Settings.DurationSeconds * 2, 1), 0, 1);
-            rainStatus.Text = string.Create(ViewCulture, $"t {A(y.Time)} · {(y.Raining ? "" : "")}\nVolume added {TerrainWaterDrawing.Volume(aa.Rain)} · stored {TerrainWaterDrawing.Volume(aa.Stored)} · left the area {TerrainWaterDrawing.Volume(aa.Outflow)}{(aa.Infiltrated > 0 ? string.Create(ViewCulture, $" · soaked in {TerrainWaterDrawing.Volume(aa.Infiltrated)}") : string.Empty)} · deepest {y.DeepestNow}");
+            rainStatus.Text = string.Create(ViewCulture, $"t {FormatClock(y.Time)} · {(y.Raining ? "" : "")}\nVolume added {TerrainWaterDrawing.Volume(aa.Rain)} · stored {TerrainWaterDrawing.Volume(aa.Stored)} · left the area {TerrainWaterDrawing.Volume(aa.Outflow)}{(aa.Infiltrated > 0 ? string.Create(ViewCulture, $" · soaked in {TerrainWaterDrawing.Volume(aa.Infiltrated)}") : string.Empty)} · deepest {y.DeepestNow}");
         }
         // The caption is rebuilt after the toolbar readout so it shows the same simulation time.
-        q();
+        RefreshWaterCaption();
         view.Redraw();
         if (afterView.IsVisible)
         {
@@ -289,7 +289,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
     }
 
-    private void Q()
+    private void PushDitchWater()
     {
         // Ditch water goes to whichever view currently shows the ditches.
         TerrainGlView x = comparingViews ? afterView : view;
@@ -318,7 +318,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         List<string> x = new();
         if (RainScene?.Rain is { } y)
         {
-            x.Add(string.Create(ViewCulture, $"Rainfall: {y.Settings.RainMm:0.#} mm over {y.Settings.DurationSeconds / 60d:0.#} min{(y.Settings.InfiltrationMmPerHour > 0 ? string.Create(ViewCulture, $" · infiltrating {y.Settings.InfiltrationMmPerHour} mm/h") : string.Empty)} · t {A(y.Time)}"));
+            x.Add(string.Create(ViewCulture, $"Rainfall: {y.Settings.RainMm:0.#} mm over {y.Settings.DurationSeconds / 60d:0.#} min{(y.Settings.InfiltrationMmPerHour > 0 ? string.Create(ViewCulture, $" · infiltrating {y.Settings.InfiltrationMmPerHour} mm/h") : string.Empty)} · t {FormatClock(y.Time)}"));
         }
         if (waterLevelToggle.IsChecked.GetValueOrDefault())
         {
@@ -338,7 +338,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         return x;
     }
 
-    private void q()
+    private void RefreshWaterCaption()
     {
         // Rain numbers, water-surface gauges and the pits/paths caption share
         // one overlay.

@@ -18,9 +18,9 @@ namespace JalteTia.App.Dialogs;
 
 public sealed partial class TerrainViewerWindow : UmbrellaWindow
 {
-    private Control L()
+    private Control BuildViewToolbar()
     {
-        Button resetButton = a(D.CVO(), D.aok(), D.CVo());
+        Button resetButton = IconButton(D.CVO(), D.aok(), D.CVo());
         resetButton.Click += (_, _) => view.Home();
         topViewToggle.Classes.Add(D.PC());
         topViewToggle.Padding = new Thickness(5);
@@ -51,12 +51,12 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             }
         };
         spinToggle.IsCheckedChanged += (_, _) => SetSpin(spinToggle.IsChecked == true);
-        Button zoomOutButton = a(D.CVQ(), D.Ctl(), D.CVq());
+        Button zoomOutButton = IconButton(D.CVQ(), D.Ctl(), D.CVq());
         // Each zoom step is a factor of 1.25 about the view's target.
         zoomOutButton.Click += (_, _) => view.Navigate(Avalonia.Input.Key.Subtract);
-        Button zoomInButton = a(D.CVR(), D.CtG(), D.CVr());
+        Button zoomInButton = IconButton(D.CVR(), D.CtG(), D.CVr());
         zoomInButton.Click += (_, _) => view.Navigate(Avalonia.Input.Key.Add);
-        ToggleButton exaggerationToggle = A(D.CVS(), D.CVs(), D.CVT());
+        ToggleButton exaggerationToggle = IconToggle(D.CVS(), D.CVs(), D.CVT());
         exaggerationToggle.IsChecked = true;
         exaggerationToggle.IsCheckedChanged += (_, _) => ApplyLook();
         perspectiveToolToggle.IsChecked = perspectiveToggle.IsChecked == true;
@@ -67,7 +67,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         inertiaToolToggle.IsChecked = inertiaToggle.IsChecked == true;
         inertiaToolToggle.IsCheckedChanged += (_, _) => inertiaToggle.IsChecked = inertiaToolToggle.IsChecked;
         inertiaToggle.IsCheckedChanged += (_, _) => inertiaToolToggle.IsChecked = inertiaToggle.IsChecked;
-        Button fitButton = a(D.CVt(), D.azV(), D.CVU());
+        Button fitButton = IconButton(D.CVt(), D.azV(), D.CVU());
         fitButton.Click += (_, _) => view.Fit();
         StackPanel panel = new StackPanel
         {
@@ -92,7 +92,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         border.Bind(Border.BackgroundProperty, border.GetResourceObservable(D.aAp()));
         return border;
     }
-    private static ToggleButton A(string name, string kind, string tip)
+    private static ToggleButton IconToggle(string name, string kind, string tip)
     {
         ToggleButton button = new ToggleButton
         {
@@ -102,7 +102,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         ToolTip.SetTip(button, tip);
         return button;
     }
-    private static Button a(string name, string kind, string tip)
+    private static Button IconButton(string name, string kind, string tip)
     {
         Button button = new Button
         {
@@ -131,7 +131,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     public JalteTia.App.Controls.Terrain3D.SceneOverlay Scene => sceneOverlay;
 
 
-    private static Control A(Slider slider, JalteTia.App.Controls.NumberField field)
+    private static Control SliderWithField(Slider slider, JalteTia.App.Controls.NumberField field)
     {
         bool syncing = false; // break the loop
         field.Value = slider.Value;
@@ -178,7 +178,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 // case where it has not been created yet.
                 layerHeader.IsVisible = value.Count > 0;
             }
-            N();
+            RebuildSceneLayers();
         }
     }
 
@@ -195,13 +195,13 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             {
                 box.IsChecked = on;
             }
-            N();
+            RebuildSceneLayers();
         }
     }
 
 
     // === RENDER + DRAW =======================================================
-    private double M()
+    private double GroundPerPixel()
     {
         Point center = new Point(view.Bounds.Width / 2, view.Bounds.Height / 2);
         // This estimates ground distance per screen pixel by picking the terrain at the centre and
@@ -214,14 +214,14 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         double distance = Math.Sqrt((second.East - first.East) * (second.East - first.East) + (second.North - first.North) * (second.North - first.North));
         return distance > 0 ? distance / 40 : 0;
     }
-    private void m()
+    private void SyncSceneOverlay()
     {
         sceneOverlay.Exaggeration = exaggerationSlider.Value;
-        sceneOverlay.SetView(view.Camera.Azimuth, M());
+        sceneOverlay.SetView(view.Camera.Azimuth, GroundPerPixel());
     }
-    private void N()
+    private void RebuildSceneLayers()
     {
-        // Only layers that pass A are drawn. Labels and geometry are rebuilt from scratch on every
+        // Only layers that pass IsLayerShown are drawn. Labels and geometry are rebuilt from scratch on every
         // call.
         List<JalteTia.App.Controls.Terrain3D.SceneLayer> layers = this.layers.Where(x => IsLayerShown(x)).ToList();
         sceneOverlay.Labels = [.. layers.SelectMany(x => x.Labels)];
@@ -241,25 +241,25 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 // segment, which the segment builder drops.
                 for (int i = 0; i + 1 < count + (line.Closed ? 1 : 0); i++)
                 {
-                    A(line.Points[i % count], line.Points[(i + 1) % count], layer.Color, width, lift, vertices, indices);
+                    AddLineStrip(line.Points[i % count], line.Points[(i + 1) % count], layer.Color, width, lift, vertices, indices);
                 }
             }
             foreach ((double, double) dot in layer.Dots)
             {
-                A(dot, layer.Color, width * 1.8f, lift, vertices, indices);
+                AddDotMarker(dot, layer.Color, width * 1.8f, lift, vertices, indices);
             }
         }
         SceneTriangles = indices.Count / 3;
         // With no triangles the overlay is cleared rather than given empty buffers.
         view.SetOverlay(indices.Count == 0 ? null : new TerrainOverlay3D { Frames = [vertices.ToArray()], Indices = indices.ToArray() });
-        m();
+        SyncSceneOverlay();
     }
     public int SceneTriangles
     {
         get => sceneTriangles;
         private set => sceneTriangles = value;
     }
-    private void A(double east, double north, double elevation, (float R, float G, float B) color, float alpha, List<float> into)
+    private void AddVertex(double east, double north, double elevation, (float R, float G, float B) color, float alpha, List<float> into)
     {
         // Positions are stored relative to the scene centre and base height, so float precision is
         // spent on small offsets rather than on large world coordinates.
@@ -272,7 +272,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         into.Add(alpha);
     }
 
-    private void A((double East, double North) start, (double East, double North) end, (float R, float G, float B) color, float width, float lift, List<float> vertices, List<uint> indices)
+    private void AddLineStrip((double East, double North) start, (double East, double North) end, (float R, float G, float B) color, float width, float lift, List<float> vertices, List<uint> indices)
     {
         double dx = end.East - start.East;
         double dy = end.North - start.North;
@@ -304,10 +304,10 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             // Each vertex is 7 floats (position xyz, colour rgb, alpha), so the float count
             // divided by 7 is the index of the next vertex.
             uint first = (uint)(vertices.Count / 7);
-            A(east - sideEast, north - sideNorth, elevation + lift, color, 0.95f, vertices);
-            A(east + sideEast, north + sideNorth, elevation + lift, color, 0.95f, vertices);
-            A(east, north, elevation + lift, color, 0.95f, vertices);
-            A(east, north, elevation + lift + width * 2f, color, 0.95f, vertices);
+            AddVertex(east - sideEast, north - sideNorth, elevation + lift, color, 0.95f, vertices);
+            AddVertex(east + sideEast, north + sideNorth, elevation + lift, color, 0.95f, vertices);
+            AddVertex(east, north, elevation + lift, color, 0.95f, vertices);
+            AddVertex(east, north, elevation + lift + width * 2f, color, 0.95f, vertices);
             if (previous >= 0)
             {
                 // Every sample adds 4 vertices, so the previous sample starts 4 back. The first
@@ -325,19 +325,19 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
     }
 
-    private void A((double East, double North) point, (float R, float G, float B) color, float size, float lift, List<float> vertices, List<uint> indices)
+    private void AddDotMarker((double East, double North) point, (float R, float G, float B) color, float size, float lift, List<float> vertices, List<uint> indices)
     {
         double elevation = surface.ElevationAt(point.East, point.North);
         if (!double.IsNaN(elevation))
         {
             uint first = (uint)(vertices.Count / 7);
-            A(point.East - size, point.North, elevation + lift, color, 1f, vertices);
-            A(point.East, point.North - size, elevation + lift, color, 1f, vertices);
-            A(point.East + size, point.North, elevation + lift, color, 1f, vertices);
-            A(point.East, point.North + size, elevation + lift, color, 1f, vertices);
-            A(point.East - size * 0.25, point.North, elevation + lift, color, 1f, vertices);
-            A(point.East + size * 0.25, point.North, elevation + lift, color, 1f, vertices);
-            A(point.East, point.North, elevation + lift + size * 2.5, color, 1f, vertices);
+            AddVertex(point.East - size, point.North, elevation + lift, color, 1f, vertices);
+            AddVertex(point.East, point.North - size, elevation + lift, color, 1f, vertices);
+            AddVertex(point.East + size, point.North, elevation + lift, color, 1f, vertices);
+            AddVertex(point.East, point.North + size, elevation + lift, color, 1f, vertices);
+            AddVertex(point.East - size * 0.25, point.North, elevation + lift, color, 1f, vertices);
+            AddVertex(point.East + size * 0.25, point.North, elevation + lift, color, 1f, vertices);
+            AddVertex(point.East, point.North, elevation + lift + size * 2.5, color, 1f, vertices);
             // The first two triangles form a diamond on the ground. The third is a thin upright
             // spike that rises 2.5 × size above it.
             indices.AddRange(new uint[] { first, first + 1, first + 2, first, first + 2, first + 3, first + 4, first + 5, first + 6 });

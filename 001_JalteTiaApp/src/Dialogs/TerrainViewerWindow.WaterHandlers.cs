@@ -35,7 +35,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     {
         waterLevelSlider.IsEnabled = waterLevelField.IsEnabled = waterLevelToggle.IsChecked == true;
         showWater();
-        q();
+        RefreshWaterCaption();
         if (waterLevelToggle.IsChecked == true)
         {
             // The layer and status are refreshed before the await, so the box and its controls
@@ -70,7 +70,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         // Checks the shared water field rather than the local scene, so the markers also stay
         // hidden when the pits box is off or no water result exists.
         waterMarkers.IsVisible = pitsCheck.IsChecked == true && waterScene != null;
-        q();
+        RefreshWaterCaption();
     }
 
     private async void WaterFlowToggled(object? sender, RoutedEventArgs e)
@@ -80,7 +80,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             await EnsureWaterSceneAsync();
         }
         showWater();
-        q();
+        RefreshWaterCaption();
     }
 
     private async void RainToggled(object? sender, RoutedEventArgs e) => await ButchaRainAsync();

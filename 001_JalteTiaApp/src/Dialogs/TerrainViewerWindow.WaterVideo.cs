@@ -28,7 +28,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         {
             WaterScene water = await WaterScene.CreateAsync(surface, default);
             water.Speed = RainSpeeds[Math.Max(0, rainPresetCombo.SelectedIndex)].Item2;
-            water.Changed += o;
+            water.Changed += QueueWaterRefresh;
             waterScene = water;
             view.SetWater(water.Layer);
             ToDrawingButton.IsEnabled = WaterToDrawing != null;
@@ -36,7 +36,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             VideoButton.IsEnabled = OperatingSystem.IsWindows();
             noteLabel.Text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{water.Grid.Columns} × {water.Grid.Rows} · {water.Grid.Cell} · {water.Analysis.Depressions.Count}");
-            p();
+            RefreshRain();
             return water;
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or OutOfMemoryException)
@@ -163,7 +163,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         compare.StartRain(settings);
         water.Pause();
         compare.Pause();
-        p();
+        RefreshRain();
 
         const int frames = 600;
         // Each scene covers twice the rain duration over 600 frames; e.g. a 300 second storm gives
@@ -220,7 +220,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         }
         finally
         {
-            p();
+            RefreshRain();
         }
     }
 
@@ -262,7 +262,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         rainSnap.Pause();
         rainSnap.StartRain(settings);
         rainSnap.Pause();
-        p();
+        RefreshRain();
 
         const int frames = 600;
         double step = settings.DurationSeconds * 2 / frames;
@@ -285,7 +285,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
                 }
 
                 (byte[] bgra, int fw, int fh) = await view.CaptureRawAsync(w, h);
-                A(bgra, fw, fh);
+                StampMarkers(bgra, fw, fh);
                 var lines = WaterCaptionLines();
                 await Task.Run(() => writer.Write(bgra, fw, fh, lines), token);
                 // Progress is reported and the UI pumped only every fifth frame to limit overhead.
@@ -305,7 +305,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             recording = false;
             view.WaterClockOverride = null;
             clearRainButton.IsEnabled = rainSnap.Rain != null;
-            p();
+            RefreshRain();
         }
     }
 }

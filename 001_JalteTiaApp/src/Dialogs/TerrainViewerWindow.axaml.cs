@@ -51,8 +51,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         waterLevelField.Value = Math.Round(waterLevelSlider.Value, 2);
         levelSyncing = false;
         ApplyLook();
-        P();
-        q();
+        RefreshWaterLevelLabel();
+        RefreshWaterCaption();
     }
 
     private void OnLevelFieldChanged(object? sender, double value)
@@ -67,8 +67,8 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         waterLevelSlider.Value = Math.Clamp(value, waterLevelSlider.Minimum, waterLevelSlider.Maximum);
         levelSyncing = false;
         ApplyLook();
-        P();
-        q();
+        RefreshWaterLevelLabel();
+        RefreshWaterCaption();
     }
 
     private void OnClearRainClick(object? sender, RoutedEventArgs e)
@@ -96,7 +96,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     private void ResetAndRefresh()
     {
         waterDirty = false;
-        p();
+        RefreshRain();
     }
 
     private void ShowReading(double value)
