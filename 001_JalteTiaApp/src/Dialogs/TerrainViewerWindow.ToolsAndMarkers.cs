@@ -296,7 +296,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
             double elevation = surface.ElevationAt(east, north);
             if (double.IsNaN(elevation))
             {
-                // Where there is no elevation, the strip is broken so that no quad bridges the exaggerationSlider
+                // Where there is no elevation, the strip is broken so that no quad bridges the gap
                 // to the next valid sample.
                 previous = -1;
                 continue;
