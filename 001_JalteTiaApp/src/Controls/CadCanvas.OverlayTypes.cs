@@ -45,14 +45,14 @@ public sealed partial class CadCanvas : Control
         /// </summary>
         private InputOverlay(InputOverlay original)
         {
-            gGO = original.gGO;
-            gGo = original.gGo;
-            gGP = original.gGP;
-            gGp = original.gGp;
-            gGQ = original.gGQ;
-            gGq = original.gGq;
-            gGR = original.gGR;
-            gGr = original.gGr;
+            _cursorStyle = original._cursorStyle;
+            _snapMarker = original._snapMarker;
+            _rubberLine = original._rubberLine;
+            _cornerGuide = original._cornerGuide;
+            _tips = original._tips;
+            _trackingVectors = original._trackingVectors;
+            _trackedPoint = original._trackedPoint;
+            _acquiredMarkers = original._acquiredMarkers;
         }
 
         /// <summary>
