@@ -70,15 +70,15 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
 
     private bool loading;
 
-    // Declared by no part under a plain name: the block toggles by kind, the fold-mark, grid
-    // reference, signature-guide, limit-mark and info toggles, and the Ok button.
-    private readonly Dictionary<GeoBlockKind, CheckBox> GoM;
-    private readonly CheckBox Gom;
-    private readonly CheckBox GoN;
-    private readonly CheckBox Gon;
-    private readonly CheckBox GoO;
-    private readonly CheckBox GoP;
-    private readonly Button GoL;
+    // The block toggles by kind, the fold-mark, grid reference, signature-guide, limit-mark and info
+    // toggles, and the Ok button.
+    private readonly Dictionary<GeoBlockKind, CheckBox> blockBoxes;
+    private readonly CheckBox foldMarksBox;
+    private readonly CheckBox gridReferenceBox;
+    private readonly CheckBox signatureGuidesBox;
+    private readonly CheckBox limitMarksBox;
+    private readonly CheckBox infoBox;
+    private readonly Button okButton;
 
 
     /// <summary>Reference-grid toggle tooltip.</summary>
@@ -123,19 +123,19 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
         TextBlock notes = new() { Name = AppStrings.Kk, TextWrapping = TextWrapping.Wrap };
         notes.Classes.Add(AppStrings.PO);
         this.notesBlock = notes;
-        this.GoM = new Dictionary<GeoBlockKind, CheckBox>();
+        this.blockBoxes = new Dictionary<GeoBlockKind, CheckBox>();
         CheckBox foldMarks = new() { Name = AppStrings.Mo, Content = AppStrings.Rg, Margin = new Thickness(0, 0, 14, 0) };
-        this.Gom = foldMarks;
+        this.foldMarksBox = foldMarks;
         CheckBox gridReference = new() { Name = AppStrings.Ul, Content = AppStrings.KK, Margin = new Thickness(0, 0, 14, 0) };
-        this.GoN = gridReference;
+        this.gridReferenceBox = gridReference;
         CheckBox signatureGuides = new() { Name = AppStrings.Gs, Content = AppStrings.Cl, Margin = new Thickness(0, 0, 14, 0) };
-        this.Gon = signatureGuides;
+        this.signatureGuidesBox = signatureGuides;
         CheckBox limitMarks = new() { Name = AppStrings.SJ, Content = AppStrings.Kj, Margin = new Thickness(0, 0, 14, 0) };
-        this.GoO = limitMarks;
+        this.limitMarksBox = limitMarks;
         ComboBox printMode = new() { Name = AppStrings.PrintModeName, ItemsSource = PrintModes, MinWidth = 180 };
         this.printModeBox = printMode;
         CheckBox info = new() { Name = AppStrings.InfoName, Content = AppStrings.Fo, Margin = new Thickness(0, 0, 14, 0) };
-        this.GoP = info;
+        this.infoBox = info;
         this.infoColorBox = new WindowColorBox(AppStrings.InfoColorName) { Default = WindowColor.FromAci(1), DefaultLabel = AppStrings.InfoColorDefault, Width = 200 };
         TextBox infoModel = new() { Name = AppStrings.InfoModelName, AcceptsReturn = true, TextWrapping = TextWrapping.NoWrap, MinHeight = 96, Width = 420 };
         this.infoModelBox = infoModel;
@@ -210,34 +210,34 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
                 Margin = new Thickness(0, 0, 14, 0)
             };
             box.IsCheckedChanged += (_, _) => this.UpdatePreview();
-            this.GoM[kind] = box;
+            this.blockBoxes[kind] = box;
             toggles.Children.Add(box);
         }
-        this.Gom.IsChecked = initial.FoldMarks;
-        ToolTip.SetTip(this.Gom, AppStrings.oW);
-        this.Gom.IsCheckedChanged += (_, _) => this.UpdatePreview();
-        toggles.Children.Add(this.Gom);
-        this.GoN.IsChecked = initial.GridReference;
-        ToolTip.SetTip(this.GoN, AppStrings.PM);
-        this.GoN.IsCheckedChanged += (_, _) => this.UpdatePreview();
-        toggles.Children.Add(this.GoN);
+        this.foldMarksBox.IsChecked = initial.FoldMarks;
+        ToolTip.SetTip(this.foldMarksBox, AppStrings.oW);
+        this.foldMarksBox.IsCheckedChanged += (_, _) => this.UpdatePreview();
+        toggles.Children.Add(this.foldMarksBox);
+        this.gridReferenceBox.IsChecked = initial.GridReference;
+        ToolTip.SetTip(this.gridReferenceBox, AppStrings.PM);
+        this.gridReferenceBox.IsCheckedChanged += (_, _) => this.UpdatePreview();
+        toggles.Children.Add(this.gridReferenceBox);
         // Signature guides and limit marks do not refresh the preview when toggled; their values
         // are still read through Options at the next refresh or on accept.
-        this.Gon.IsChecked = initial.SignatureGuides;
-        ToolTip.SetTip(this.Gon, AppStrings.RQ);
-        toggles.Children.Add(this.Gon);
-        this.GoO.IsChecked = initial.LimitMarks;
-        ToolTip.SetTip(this.GoO, AppStrings.oV);
-        toggles.Children.Add(this.GoO);
+        this.signatureGuidesBox.IsChecked = initial.SignatureGuides;
+        ToolTip.SetTip(this.signatureGuidesBox, AppStrings.RQ);
+        toggles.Children.Add(this.signatureGuidesBox);
+        this.limitMarksBox.IsChecked = initial.LimitMarks;
+        ToolTip.SetTip(this.limitMarksBox, AppStrings.oV);
+        toggles.Children.Add(this.limitMarksBox);
 
         // Info toggle goes first in the row.
-        this.GoP.IsChecked = initial.Info;
-        ToolTip.SetTip(this.GoP, AppStrings.Pf);
+        this.infoBox.IsChecked = initial.Info;
+        ToolTip.SetTip(this.infoBox, AppStrings.Pf);
         // Inserted at index 0 after the other toggles were added, so info comes first in the row.
-        toggles.Children.Insert(0, this.GoP);
+        toggles.Children.Insert(0, this.infoBox);
         this.SetInfoColor(initial.InfoColor);
         this.infoModelBox.Text = initial.InfoModel ?? AppStrings.Q;
-        this.GoP.IsCheckedChanged += (_, _) => this.UpdatePreview();
+        this.infoBox.IsCheckedChanged += (_, _) => this.UpdatePreview();
         this.infoColorBox.ColorChanged += (_, _) => this.UpdatePreview();
         this.infoModelBox.TextChanged += (_, _) => this.UpdatePreview();
 
@@ -251,9 +251,9 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
             Classes = { AppStrings.N }
         });
         DialogFooter footer = new(edit ? AppStrings.Applies : AppStrings.Criar);
-        this.GoL = footer.Ok;
-        this.GoL.Name = AppStrings.OkName;
-        this.GoL.Click += (_, _) => this.Close(true);
+        this.okButton = footer.Ok;
+        this.okButton.Name = AppStrings.OkName;
+        this.okButton.Click += (_, _) => this.Close(true);
         footer.Cancel.Name = AppStrings.AC;
         footer.Cancel.Click += (_, _) => this.Close(false);
 
@@ -306,7 +306,7 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
     /// <summary>
     /// Ok is enabled only after planning succeeds.
     /// </summary>
-    public bool CanApply => this.GoL.IsEnabled;
+    public bool CanApply => this.okButton.IsEnabled;
 
     /// <summary>How many sheet thumbnails the preview shows (one per computed sheet).</summary>
     public int Thumbnails => this.thumbnailPanel.Children.Count;
@@ -343,12 +343,12 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
         Glebas = this.glebaBox.SelectedIndex > 0 && this.glebaBox.SelectedIndex <= this.glebaNames.Count ? [this.glebaNames[this.glebaBox.SelectedIndex - 1]] : null,
         StampModel = this.StampModel,
         Blocks = this.blockOptions with { Enabled = [.. GeoSheetBlocks.Kinds.Where(this.IsBlockChecked)] },
-        FoldMarks = this.Gom.IsChecked == true,
-        GridReference = this.GoN.IsChecked == true,
-        SignatureGuides = this.Gon.IsChecked == true,
+        FoldMarks = this.foldMarksBox.IsChecked == true,
+        GridReference = this.gridReferenceBox.IsChecked == true,
+        SignatureGuides = this.signatureGuidesBox.IsChecked == true,
         Monochrome = this.printModeBox.SelectedIndex == 1,
-        LimitMarks = this.GoO.IsChecked == true,
-        Info = this.GoP.IsChecked == true,
+        LimitMarks = this.limitMarksBox.IsChecked == true,
+        Info = this.infoBox.IsChecked == true,
         InfoColor = GeoTextStylesEditor.ColorText(this.infoColorBox),
         InfoModel = this.InfoModelText,
         Positions = null
@@ -372,7 +372,7 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
 
     /// <summary>Turns info on or off; optionally sets its colour and model.</summary>
     public void SetInfo(bool on, string? color = null, string? model = null) {
-        this.GoP.IsChecked = on;
+        this.infoBox.IsChecked = on;
         // Only a colour change refreshes explicitly; the checkbox and text box raise their own
         // change events, which already call UpdatePreview.
         if (color is not null) { this.SetInfoColor(color); this.UpdatePreview(); }
@@ -391,22 +391,22 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
     }
 
     /// <summary>Fold marks on or off (toggle).</summary>
-    public void SetFoldMarks(bool on) => this.Gom.IsChecked = on;
+    public void SetFoldMarks(bool on) => this.foldMarksBox.IsChecked = on;
 
     /// <summary>Reference grid on or off (toggle).</summary>
-    public void SetGridReference(bool on) => this.GoN.IsChecked = on;
+    public void SetGridReference(bool on) => this.gridReferenceBox.IsChecked = on;
 
     /// <summary>Gov.br-signature guides on or off (toggle).</summary>
-    public void SetSignatureGuides(bool on) => this.Gon.IsChecked = on;
+    public void SetSignatureGuides(bool on) => this.signatureGuidesBox.IsChecked = on;
 
     /// <summary>Confrontant-change marks on or off (toggle).</summary>
-    public void SetLimitMarks(bool on) => this.GoO.IsChecked = on;
+    public void SetLimitMarks(bool on) => this.limitMarksBox.IsChecked = on;
 
     /// <summary>Monochrome print (no colours) or coloured.</summary>
     public bool Monochrome { get => this.printModeBox.SelectedIndex == 1; set => this.printModeBox.SelectedIndex = value ? 1 : 0; }
 
     /// <summary>Turn one panel on or off.</summary>
-    public void SetBlock(GeoBlockKind kind, bool on) => this.GoM[kind].IsChecked = on;
+    public void SetBlock(GeoBlockKind kind, bool on) => this.blockBoxes[kind].IsChecked = on;
 
     public string? StampModel {
         // Returns null when nothing is selected, for example with an empty model list.
@@ -433,7 +433,7 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
             this.Plan = null;
             this.summaryBlock.Text = string.Empty;
             this.notesBlock.Text = e.Message;
-            this.GoL.IsEnabled = false;
+            this.okButton.IsEnabled = false;
             return;
         }
 
@@ -445,7 +445,7 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
         // are followed by a fixed closing line.
         this.notesBlock.Text = plan.Warnings.Count > 0 ? string.Join(AppStrings.BM, plan.Warnings.Concat(plan.Notes))
             : (plan.Notes.Count > 0 ? string.Join(AppStrings.BM, plan.Notes) + AppStrings.BM : string.Empty) + AppStrings.NJ;
-        this.GoL.IsEnabled = true;
+        this.okButton.IsEnabled = true;
 
         // Sheets are numbered from 1; the caption marks sheet 1 specially and points out sheets
         // that carry tables.
@@ -485,5 +485,5 @@ public sealed partial class GeoSheetWindow : UmbrellaWindow
     /// <summary>
     /// A kind with no checkbox counts as enabled, so it is never dropped from Enabled.
     /// </summary>
-    private bool IsBlockChecked(GeoBlockKind kind) => this.GoM.TryGetValue(kind, out CheckBox? box) ? box.IsChecked == true : true;
+    private bool IsBlockChecked(GeoBlockKind kind) => this.blockBoxes.TryGetValue(kind, out CheckBox? box) ? box.IsChecked == true : true;
 }
