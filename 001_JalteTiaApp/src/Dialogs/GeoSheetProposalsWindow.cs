@@ -51,16 +51,16 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
     private readonly TextBlock _contents;
     private readonly Dictionary<(int Sheet, string Key), Vector3d> _positions = new();
     private GeoSheetThumb? _thumb;
-    // Declared by no part under a plain name: the tables, fold-mark, grid-reference, limit-mark,
-    // info and palette toggles, the block toggles by kind, and the Ok button.
-    private readonly CheckBox GOK;
-    private readonly CheckBox GOk;
-    private readonly CheckBox GOL;
-    private readonly CheckBox GOl;
-    private readonly CheckBox GOm;
-    private readonly CheckBox GOM;
-    private readonly Dictionary<GeoBlockKind, CheckBox> GOn;
-    private readonly Button GOq;
+    // The tables, fold-mark, matrícula-text, grid-reference, info and limit-mark toggles, the block
+    // toggles by kind, and the Ok button.
+    private readonly CheckBox _tablesCheck;
+    private readonly CheckBox _foldMarksCheck;
+    private readonly CheckBox _matriculaCheck;
+    private readonly CheckBox _gridReferenceCheck;
+    private readonly CheckBox _infoCheck;
+    private readonly CheckBox _limitMarksCheck;
+    private readonly Dictionary<GeoBlockKind, CheckBox> _blockChecks;
+    private readonly Button _okButton;
     /// <summary>
     /// This starts as true so that the SelectionChanged and IsCheckedChanged events raised while
     /// the controls are filled in the constructor do not run RefreshPlan before any proposal is
@@ -102,17 +102,17 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
         _tableCombo = Combo("TableCombo");
         _northCombo = Combo("NorthCombo");
         _situationCombo = Combo("SituationCombo");
-        GOK = new CheckBox { Name = "TablesCheck", Content = "Incluir tabelas / quadros",
+        _tablesCheck = new CheckBox { Name = "TablesCheck", Content = "Incluir tabelas / quadros",
             Margin = new Thickness(0, 0, 14, 0) };
-        GOk = new CheckBox { Name = "FoldMarksCheck", Content = "Incluir quadro de dobra",
+        _foldMarksCheck = new CheckBox { Name = "FoldMarksCheck", Content = "Incluir quadro de dobra",
             Margin = new Thickness(0, 0, 14, 0) };
-        GOL = new CheckBox { Name = "GridReferenceCheck", Content = "Indicar os limites da folha",
+        _matriculaCheck = new CheckBox { Name = "GridReferenceCheck", Content = "Indicar os limites da folha",
             Margin = new Thickness(0, 0, 14, 0) };
-        GOl = new CheckBox { Name = "LimitMarksCheck", Content = "Marcas dos cortes para remontar",
+        _gridReferenceCheck = new CheckBox { Name = "LimitMarksCheck", Content = "Marcas dos cortes para remontar",
             Margin = new Thickness(0, 0, 14, 0) };
-        GOm = new CheckBox { Name = "InfoCheck", Content = "Incluir o rodapé (consultor e limites)",
+        _infoCheck = new CheckBox { Name = "InfoCheck", Content = "Incluir o rodapé (consultor e limites)",
             IsChecked = true, Margin = new Thickness(0, 0, 14, 0) };
-        GOM = new CheckBox { Name = "PaletteCheck", Content = "Cores próprias do CAD",
+        _limitMarksCheck = new CheckBox { Name = "PaletteCheck", Content = "Cores próprias do CAD",
             IsChecked = true, Margin = new Thickness(0, 0, 14, 0) };
         _printModeCombo = new ComboBox
         {
@@ -121,7 +121,7 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
             MinWidth = 160,
             SelectedIndex = 0
         };
-        GOn = new Dictionary<GeoBlockKind, CheckBox>();
+        _blockChecks = new Dictionary<GeoBlockKind, CheckBox>();
         _preview = new Border { Name = "Preview", MinHeight = 120 };
         _summary = new TextBlock
         {
@@ -202,13 +202,13 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
             Margin = new Thickness(0, 0, 14, 0)
         };
         ToolTip.SetTip(stampCheck, "O carimbo vai sempre na folha; o modelo se escolhe abaixo.");
-        GOK.IsCheckedChanged += TablesChanged;
-        ToolTip.SetTip(GOm, "Mostra o rodapé na folha.");
-        GOm.IsCheckedChanged += InfoChanged;
+        _tablesCheck.IsCheckedChanged += TablesChanged;
+        ToolTip.SetTip(_infoCheck, "Mostra o rodapé na folha.");
+        _infoCheck.IsCheckedChanged += InfoChanged;
         WrapPanel checks = new()
         {
             Orientation = Orientation.Horizontal,
-            Children = { stampCheck, GOK, GOm }
+            Children = { stampCheck, _tablesCheck, _infoCheck }
         };
         foreach (GeoBlockKind kind in GeoSheetBlocks.Kinds)
         {
@@ -219,29 +219,29 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
                 Margin = new Thickness(0, 0, 14, 0)
             };
             blockCheck.IsCheckedChanged += BlockChanged;
-            GOn[kind] = blockCheck;
+            _blockChecks[kind] = blockCheck;
             checks.Children.Add(blockCheck);
         }
 
-        ToolTip.SetTip(GOL, "Escreve o texto da matrícula na folha.");
-        GOL.IsCheckedChanged += MatriculaChanged;
-        checks.Children.Add(GOL);
-        ToolTip.SetTip(GOk, "Desenha as marcas de dobra da folha.");
-        GOk.IsCheckedChanged += FoldMarksChanged;
-        checks.Children.Add(GOk);
-        ToolTip.SetTip(GOl, "Desenha a referência das margens da folha.");
-        GOl.IsCheckedChanged += GridReferenceChanged;
-        checks.Children.Add(GOl);
-        ToolTip.SetTip(GOM, "Marca os limites para remontar as folhas.");
-        GOM.IsCheckedChanged += LimitMarksChanged;
-        checks.Children.Add(GOM);
+        ToolTip.SetTip(_matriculaCheck, "Escreve o texto da matrícula na folha.");
+        _matriculaCheck.IsCheckedChanged += MatriculaChanged;
+        checks.Children.Add(_matriculaCheck);
+        ToolTip.SetTip(_foldMarksCheck, "Desenha as marcas de dobra da folha.");
+        _foldMarksCheck.IsCheckedChanged += FoldMarksChanged;
+        checks.Children.Add(_foldMarksCheck);
+        ToolTip.SetTip(_gridReferenceCheck, "Desenha a referência das margens da folha.");
+        _gridReferenceCheck.IsCheckedChanged += GridReferenceChanged;
+        checks.Children.Add(_gridReferenceCheck);
+        ToolTip.SetTip(_limitMarksCheck, "Marca os limites para remontar as folhas.");
+        _limitMarksCheck.IsCheckedChanged += LimitMarksChanged;
+        checks.Children.Add(_limitMarksCheck);
 
         _proposalList.SelectionChanged += ProposalChanged;
 
         DialogFooter footer = new("Montar a planta", "Cancelar", 88, true);
-        GOq = footer.Ok;
-        GOq.Name = "OkButton";
-        GOq.Click += OkClicked;
+        _okButton = footer.Ok;
+        _okButton.Name = "OkButton";
+        _okButton.Click += OkClicked;
         Button manual = new() { Name = "ManualButton", Content = "Editar à mão…" };
         ToolTip.SetTip(manual, "Fecha e segue para a montagem à mão.");
         manual.Click += ManualClicked;
@@ -405,7 +405,7 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
         // With no proposals nothing can be built, and ShowPlan never runs to enable the button.
         if (proposals.Count == 0)
         {
-            GOq.IsEnabled = false;
+            _okButton.IsEnabled = false;
         }
     }
 
@@ -463,7 +463,7 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
     /// <summary>
     /// This mirrors the OK button, which is disabled while there is no valid plan.
     /// </summary>
-    public bool CanCreate => GOq.IsEnabled;
+    public bool CanCreate => _okButton.IsEnabled;
 
     public string SummaryText => _summary.Text ?? string.Empty;
 
@@ -602,19 +602,19 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
     /// <summary>Marca ou desmarca um bloco da folha.</summary>
     public void SetBlock(GeoBlockKind kind, bool on)
     {
-        GOn[kind].IsChecked = on;
+        _blockChecks[kind].IsChecked = on;
     }
 
     /// <summary>Marca ou desmarca as tabelas.</summary>
     public void SetTables(bool on)
     {
-        GOK.IsChecked = on;
+        _tablesCheck.IsChecked = on;
     }
 
     /// <summary>Marca ou desmarca o rodapé interno.</summary>
     public void SetInfo(bool on)
     {
-        GOm.IsChecked = on;
+        _infoCheck.IsChecked = on;
     }
 
     /// <summary>Move um bloco da primeira folha, sem sair do quadro; a posição
@@ -676,19 +676,19 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
         TableModel = proposal.Options.TableModel;
         NorthModel = proposal.Plan.BlockOptions.NorthModel;
         Situation = SituationOf(proposal.Plan.BlockOptions);
-        GOK.IsChecked = proposal.Options.Tables;
-        GOk.IsChecked = proposal.Options.FoldMarks;
-        GOl.IsChecked = proposal.Options.GridReference;
-        GOM.IsChecked = proposal.Options.LimitMarks;
-        GOm.IsChecked = proposal.Options.Info;
+        _tablesCheck.IsChecked = proposal.Options.Tables;
+        _foldMarksCheck.IsChecked = proposal.Options.FoldMarks;
+        _gridReferenceCheck.IsChecked = proposal.Options.GridReference;
+        _limitMarksCheck.IsChecked = proposal.Options.LimitMarks;
+        _infoCheck.IsChecked = proposal.Options.Info;
         // Index 1 of the print modes is monochrome, and index 0 is colour.
         _printModeCombo.SelectedIndex = proposal.Options.Monochrome ? 1 : 0;
-        foreach ((GeoBlockKind kind, CheckBox check) in GOn)
+        foreach ((GeoBlockKind kind, CheckBox check) in _blockChecks)
         {
             check.IsChecked = proposal.Plan.BlockOptions.Has(kind);
         }
 
-        GOL.IsChecked = proposal.Plan.BlockOptions.MatriculaText;
+        _matriculaCheck.IsChecked = proposal.Plan.BlockOptions.MatriculaText;
 
         _updating = false;
         // The options take the proposal's block options so that Options matches the plan on screen
@@ -740,17 +740,17 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
         {
             StampModel = StampModel,
             TableModel = TableModel,
-            Tables = GOK.IsChecked ?? false,
-            FoldMarks = GOk.IsChecked ?? false,
-            GridReference = GOl.IsChecked ?? false,
-            LimitMarks = GOM.IsChecked ?? false,
-            Info = GOm.IsChecked ?? false,
+            Tables = _tablesCheck.IsChecked ?? false,
+            FoldMarks = _foldMarksCheck.IsChecked ?? false,
+            GridReference = _gridReferenceCheck.IsChecked ?? false,
+            LimitMarks = _limitMarksCheck.IsChecked ?? false,
+            Info = _infoCheck.IsChecked ?? false,
             Monochrome = _printModeCombo.SelectedIndex == 1,
             Blocks = WithSituation(proposal.Plan.BlockOptions, Situation) with
             {
                 Enabled = GeoSheetBlocks.Kinds.Where(IsChecked).ToList(),
                 NorthModel = NorthModel,
-                MatriculaText = GOL.IsChecked ?? false
+                MatriculaText = _matriculaCheck.IsChecked ?? false
             },
             Positions = _positions.Count > 0 ? new Dictionary<(int Sheet, string Key), Vector3d>(_positions) : null
         };
@@ -770,7 +770,7 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
             _fitLine.Text = string.Empty;
             _contents.Text = string.Empty;
             _notes.Text = ex.Message;
-            GOq.IsEnabled = false;
+            _okButton.IsEnabled = false;
             _preview.Child = null;
         }
     }
@@ -797,7 +797,7 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
             + ".";
         // A successful plan re-enables OK, which undoes the disabling from a previous planner
         // error.
-        GOq.IsEnabled = true;
+        _okButton.IsEnabled = true;
         RefreshThumbnail();
     }
 
@@ -1010,5 +1010,5 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
 
     private async void EditTextsClicked(object? sender, RoutedEventArgs e) => await EditTextsAsync();
 
-    private bool IsChecked(GeoBlockKind kind) => GOn[kind].IsChecked ?? false;
+    private bool IsChecked(GeoBlockKind kind) => _blockChecks[kind].IsChecked ?? false;
 }
