@@ -17,9 +17,9 @@ public sealed partial class PageSetupManagerWindow : UmbrellaWindow
     private readonly Layout _layout;
     private readonly Func<Action<Transaction>, bool> _edit;
     private readonly ListBox _list;
-    private readonly Button Guu;
-    private readonly Button GuV;
-    private readonly CheckBox Guy;
+    private readonly Button _setCurrentButton;
+    private readonly Button _importButton;
+    private readonly CheckBox _showOnNewCheck;
     private readonly TextBlock _currentName;
     private readonly TextBlock _device;
     private readonly TextBlock _type;
@@ -51,9 +51,9 @@ public sealed partial class PageSetupManagerWindow : UmbrellaWindow
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         _list = new ListBox { Name = "PageSetupList", Height = 150 };
-        Guu = new Button { Name = "PageSetupSet", Content = "S&et Current",
+        _setCurrentButton = new Button { Name = "PageSetupSet", Content = "S&et Current",
             HorizontalAlignment = HorizontalAlignment.Stretch };
-        GuV = new Button { Name = "PageSetupImport", Content = "&Import...",
+        _importButton = new Button { Name = "PageSetupImport", Content = "&Import...",
             HorizontalAlignment = HorizontalAlignment.Stretch };
         _currentName = new TextBlock { Name = "PageSetupCurrentLayout" };
         _device = new TextBlock { Name = "PageSetupDevice" };
@@ -61,9 +61,9 @@ public sealed partial class PageSetupManagerWindow : UmbrellaWindow
         _size = new TextBlock { Name = "PageSetupSize" };
         _source = new TextBlock { Name = "PageSetupSource" };
         _where = new TextBlock { Name = "PageSetupWhere", TextWrapping = TextWrapping.Wrap };
-        Guy = new CheckBox { Name = "PageSetupShowOnNew", Content = "&Show when creating a new layout" };
+        _showOnNewCheck = new CheckBox { Name = "PageSetupShowOnNew", Content = "&Show when creating a new layout" };
 
-        Guy.IsChecked = showOnNew;
+        _showOnNewCheck.IsChecked = showOnNew;
         // Default dialogs; the public properties allow them to be replaced, so callers always go
         // through ModifyDialog and NewDialog.
         ModifyDialog = ShowModifyDialog;
@@ -76,9 +76,9 @@ public sealed partial class PageSetupManagerWindow : UmbrellaWindow
         var close = new Button { Name = "PageSetupClose", Content = "Close", MinWidth = 88, IsCancel = true };
         @new.Click += (_, _) => NewAsync();
         modify.Click += (_, _) => ModifyAsync();
-        GuV.Click += (_, _) => ImportAsync();
+        _importButton.Click += (_, _) => ImportAsync();
         close.Click += (_, _) => Close();
-        Guu.Click += (_, _) => SetCurrent();
+        _setCurrentButton.Click += (_, _) => SetCurrent();
         _list.SelectionChanged += (_, _) => UpdateDetails();
 
         var selectionRow = new Grid
@@ -89,10 +89,10 @@ public sealed partial class PageSetupManagerWindow : UmbrellaWindow
         selectionRow.ColumnDefinitions[1].MinWidth = 88;
         selectionRow.Children.Add(_list);
         var buttons = new StackPanel { Spacing = 14 };
-        buttons.Children.Add(Guu);
+        buttons.Children.Add(_setCurrentButton);
         buttons.Children.Add(@new);
         buttons.Children.Add(modify);
-        buttons.Children.Add(GuV);
+        buttons.Children.Add(_importButton);
         Grid.SetColumn(buttons, 1);
         selectionRow.Children.Add(buttons);
 
@@ -113,7 +113,7 @@ public sealed partial class PageSetupManagerWindow : UmbrellaWindow
             grid.Children.Add(fields[i].Value);
         }
         var show = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new(0, 4, 0, 0) };
-        show.Children.Add(Guy);
+        show.Children.Add(_showOnNewCheck);
         Grid.SetColumn(close, 1);
         show.Children.Add(close);
 
@@ -145,7 +145,7 @@ public sealed partial class PageSetupManagerWindow : UmbrellaWindow
     public PlotDialogContext? Context { get => _context; set => _context = value; }
     public Func<string, PageSetup, Task<PageSetup?>>? ModifyDialog { get => _modifyDialog; set => _modifyDialog = value; }
     public Func<string, IReadOnlyList<string>, Task<(string Name, int Source)?>>? NewDialog { get => _newDialog; set => _newDialog = value; }
-    public bool ShowOnNew => Guy.IsChecked.GetValueOrDefault();
+    public bool ShowOnNew => _showOnNewCheck.IsChecked.GetValueOrDefault();
     public IReadOnlyList<string> Items => (_list.ItemsSource as System.Collections.IEnumerable)?.OfType<string>().ToList() ?? [];
     public string Details => string.Join(Environment.NewLine,
         $"Device:  {this._device.Text}", $"Type:  {this._type.Text}",
@@ -261,10 +261,10 @@ public sealed partial class PageSetupManagerWindow : UmbrellaWindow
     {
         var value = this.SelectedNamed ?? _layout.Page;
         // Set Current only applies to named setups; the layout's own entry is already current.
-        Guu.IsEnabled = SelectedNamed is not null;
+        _setCurrentButton.IsEnabled = SelectedNamed is not null;
         // Import is available only when the context supplies an import source, which may be
         // assigned after construction.
-        GuV.IsEnabled = Context?.ImportSetups is not null;
+        _importButton.IsEnabled = Context?.ImportSetups is not null;
         // An empty page name means the layout uses its own unnamed settings.
         _currentName.Text = _layout.Page.Name.Length > 0 ? $"{_layout.Page.Name}" : "not a named page setup";
         var device = value.Device;
