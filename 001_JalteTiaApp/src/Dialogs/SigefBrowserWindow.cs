@@ -103,34 +103,34 @@ namespace JalteTia.App.Dialogs
         VerticalAlignment = VerticalAlignment.Center,
         Margin = new Thickness(8, 0)
       };
-      GYX = new Button
+      _backButton = new Button
       {
         Name = "sigef-back",
         Content = cpk.iqh.CNh(),
         IsEnabled = false
       };
-      GYx = new Button
+      _forwardButton = new Button
       {
         Name = "sigef-forward",
         Content = cpk.iqh.CQi(),
         IsEnabled = false
       };
-      GYY = new Button
+      _reloadButton = new Button
       {
         Name = "sigef-reload",
         Content = cpk.iqh.aJl()
       };
-      GYy = new Button
+      _homeButton = new Button
       {
         Name = "sigef-home",
         Content = cpk.iqh.CQK()
       };
-      GYZ = new Button
+      _signOutButton = new Button
       {
         Name = "sigef-sign-out",
         Content = cpk.iqh.CQL()
       };
-      GYz = new Button
+      _importPageButton = new Button
       {
         Name = "sigef-import",
         IsEnabled = false
@@ -181,18 +181,18 @@ namespace JalteTia.App.Dialogs
         IsEnabled = false,
         MinWidth = 150
       };
-      GyE = new Button
+      _memorialButton = new Button
       {
         Name = "sigef-memorial",
         Content = cpk.iqh.CQR(),
         IsVisible = false
       };
-      Gye = new Button
+      _importFileButton = new Button
       {
         Name = "sigef-forget-all",
         Content = cpk.iqh.BmX()
       };
-      GyF = new Button
+      _systemBrowserButton = new Button
       {
         Name = "sigef-system-browser",
         Content = cpk.iqh.CQs()
@@ -224,10 +224,10 @@ namespace JalteTia.App.Dialogs
       WindowStartupLocation = WindowStartupLocation.CenterScreen;
       foreach (Button button in new Button[]
       {
-        GYX, GYx, GYY, GYy, GYZ, _takeButton, GyE, Gye, GyF, GYz
+        _backButton, _forwardButton, _reloadButton, _homeButton, _signOutButton, _takeButton, _memorialButton, _importFileButton, _systemBrowserButton, _importPageButton
       })
         button.VerticalAlignment = VerticalAlignment.Center;
-      GYz.Content = new StackPanel
+      _importPageButton.Content = new StackPanel
       {
         Orientation = Orientation.Horizontal,
         Spacing = 6,
@@ -242,23 +242,23 @@ namespace JalteTia.App.Dialogs
           _importText
         }
       };
-      ToolTip.SetShowOnDisabled(GYz, true);
-      ToolTip.SetTip(GYz, cpk.iqh.CQv());
-      GYz.Click += ImportPage_Click;
+      ToolTip.SetShowOnDisabled(_importPageButton, true);
+      ToolTip.SetTip(_importPageButton, cpk.iqh.CQv());
+      _importPageButton.Click += ImportPage_Click;
       _pageBanner.Bind(TextBlock.ForegroundProperty, _pageBanner.GetResourceObservable(cpk.iqh.RG()));
-      ToolTip.SetTip(GYy, cpk.iqh.CQW());
-      ToolTip.SetTip(GYZ, cpk.iqh.CQw());
-      ToolTip.SetTip(GyF, cpk.iqh.CQX());
+      ToolTip.SetTip(_homeButton, cpk.iqh.CQW());
+      ToolTip.SetTip(_signOutButton, cpk.iqh.CQw());
+      ToolTip.SetTip(_systemBrowserButton, cpk.iqh.CQX());
       ToolTip.SetTip(_takeButton, cpk.iqh.CQx());
-      GYX.Click += Back_Click;
-      GYx.Click += Forward_Click;
-      GYY.Click += Reload_Click;
-      GYy.Click += Home_Click;
-      GYZ.Click += SignOut_Click;
+      _backButton.Click += Back_Click;
+      _forwardButton.Click += Forward_Click;
+      _reloadButton.Click += Reload_Click;
+      _homeButton.Click += Home_Click;
+      _signOutButton.Click += SignOut_Click;
       _takeButton.Click += Take_Click;
-      GyE.Click += Memorial_Click;
-      Gye.Click += ImportFile_Click;
-      GyF.Click += SystemBrowser_Click;
+      _memorialButton.Click += Memorial_Click;
+      _importFileButton.Click += ImportFile_Click;
+      _systemBrowserButton.Click += SystemBrowser_Click;
       _downloadList.SelectionChanged += Selection_Changed;
       _addressBox.Bind(TemplatedControl.BackgroundProperty, _addressBox.GetResourceObservable(cpk.iqh.aKE()));
       _sessionText.Text = cpk.iqh.CQY();
@@ -286,11 +286,11 @@ namespace JalteTia.App.Dialogs
         Orientation = Orientation.Horizontal,
         Spacing = 4,
         Children = {
-          GYX,
-          GYx,
-          GYY,
-          GYy,
-          GYz,
+          _backButton,
+          _forwardButton,
+          _reloadButton,
+          _homeButton,
+          _importPageButton,
           _parcelText
         }
       };
@@ -301,7 +301,7 @@ namespace JalteTia.App.Dialogs
         HorizontalAlignment = HorizontalAlignment.Right,
         Children = {
           _sessionText,
-          GYZ
+          _signOutButton
         }
       };
       Grid.SetColumn(navigation, 0);
@@ -362,9 +362,9 @@ namespace JalteTia.App.Dialogs
         Orientation = Orientation.Horizontal,
         Spacing = 6,
         Children = {
-          Gye,
-          GyF,
-          GyE
+          _importFileButton,
+          _systemBrowserButton,
+          _memorialButton
         }
       };
       DockPanel.SetDock(leftButtons, Dock.Left);
@@ -550,8 +550,8 @@ namespace JalteTia.App.Dialogs
       if (sigefBrowser != null)
       {
         _addressBox.Text = sigefBrowser.Source?.AbsoluteUri ?? string.Empty;
-        GYX.IsEnabled = sigefBrowser.CanGoBack;
-        GYx.IsEnabled = sigefBrowser.CanGoForward;
+        _backButton.IsEnabled = sigefBrowser.CanGoBack;
+        _forwardButton.IsEnabled = sigefBrowser.CanGoForward;
         _sessionText.Text = sigefBrowser.SignedIn && !sigefBrowser.OnLogin ? cpk.iqh.Cqc() : cpk.iqh.CQY();
       }
       else
@@ -584,8 +584,8 @@ namespace JalteTia.App.Dialogs
       // and keeps its tooltip until the finally block in DownloadPageAsync calls this again.
       if (_importing)
         return;
-      GYz.IsEnabled = flag && _actions.ImportPage != null;
-      ToolTip.SetTip(GYz, !flag ? cpk.iqh.CQv() : cpk.iqh.Cqd());
+      _importPageButton.IsEnabled = flag && _actions.ImportPage != null;
+      ToolTip.SetTip(_importPageButton, !flag ? cpk.iqh.CQv() : cpk.iqh.Cqd());
     }
 
     private void ShowPageMessage(string reason)
@@ -606,7 +606,7 @@ namespace JalteTia.App.Dialogs
       if (sigefPage == null)
         return new SigefPageDownload((SigefParcelFile?)null, cpk.iqh.bay(), false);
       _importing = true;
-      GYz.IsEnabled = false;
+      _importPageButton.IsEnabled = false;
       _importText.Text = cpk.iqh.cNE();
       // The previous cursor is saved so the finally block can restore it even if the import
       // throws.
@@ -704,7 +704,7 @@ namespace JalteTia.App.Dialogs
       };
       foreach (Button button in new Button[]
       {
-        GYX, GYx, GYY, GYy
+        _backButton, _forwardButton, _reloadButton, _homeButton
       })
         button.IsEnabled = false;
     }
@@ -740,7 +740,7 @@ namespace JalteTia.App.Dialogs
       _sessionText.Text = cpk.iqh.Cqg();
       foreach (Button button in new Button[]
       {
-        GYX, GYx, GYY, GYy
+        _backButton, _forwardButton, _reloadButton, _homeButton
       })
         button.IsEnabled = false;
       StartWatchingDownloads();
@@ -906,10 +906,10 @@ namespace JalteTia.App.Dialogs
       // Rows with an empty Key cannot be taken into the drawing. The button needs at least one
       // keyed row and a take action.
       _takeButton.IsEnabled = rows.Any(row => row.Key.Length > 0) && _actions.TakeToDrawing != null;
-      GyE.IsVisible = rows.Any(row => row.IsMemorial);
+      _memorialButton.IsVisible = rows.Any(row => row.IsMemorial);
       // With nothing selected, the memorial button works only when exactly one memorial is listed.
       // With two or more, one of them must be selected.
-      GyE.IsEnabled = _actions.ImportMemorial != null && (selected.Any(row => row.IsMemorial) || rows.Count(row => row.IsMemorial) == 1);
+      _memorialButton.IsEnabled = _actions.ImportMemorial != null && (selected.Any(row => row.IsMemorial) || rows.Count(row => row.IsMemorial) == 1);
     }
 
     /// <summary>Takes the listed parcel files into the drawing, limited to the selected rows when there are any.</summary>
