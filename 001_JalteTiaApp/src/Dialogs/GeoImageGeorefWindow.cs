@@ -45,7 +45,7 @@ public sealed partial class GeoImageGeorefWindow : UmbrellaWindow
         // markers drawn on it never swallow a click.
         _overlay = new Canvas { Width = CanvasWidth, Height = CanvasHeight, IsHitTestVisible = false };
         _resultText = new TextBlock { Name = "GeoGeorefResult", TextWrapping = Avalonia.Media.TextWrapping.Wrap, Classes = { "hint" } };
-        GmR = new Button
+        _confirmButton = new Button
         {
             Name = "GeoGeorefConfirm",
             Content = "Použít",
@@ -120,7 +120,7 @@ public sealed partial class GeoImageGeorefWindow : UmbrellaWindow
             // stays null until the user changes one.
             _vertexBoxes[1].SelectedIndex = known.Count > 1 ? FarthestPoint(0) : 0;
         }
-        GmR.Click += OnConfirm;
+        _confirmButton.Click += OnConfirm;
         var cancel = new Button
         {
             Name = "GeoGeorefCancel",
@@ -149,7 +149,7 @@ public sealed partial class GeoImageGeorefWindow : UmbrellaWindow
                 Orientation = Avalonia.Layout.Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Right,
                 Spacing = 6,
-                Children = { cancel, GmR }
+                Children = { cancel, _confirmButton }
             }
         };
         orientation.Bind(Border.BorderBrushProperty, orientation.GetResourceObservable("UI.Brush.OverlayBorder"));
