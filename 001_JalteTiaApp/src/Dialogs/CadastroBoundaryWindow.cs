@@ -26,7 +26,7 @@ namespace JalteTia.App.Dialogs
         public IReadOnlyList<BoundaryMatch> Accepted { get; private set; } = Array.Empty<BoundaryMatch>();
 
         /// <summary>Each row's candidate with its checkbox, in row order.</summary>
-        private readonly List<(BoundaryMatch, CheckBox)> Gif = new();
+        private readonly List<(BoundaryMatch, CheckBox)> _candidateChecks = new();
 
         /// <summary>
         /// With no candidates and no warning, the table shows only its header row.
@@ -59,9 +59,9 @@ namespace JalteTia.App.Dialogs
                 // Every row starts ticked, so confirming without touching anything accepts all
                 // candidates; the index suffix gives each checkbox its own name.
                 var check = new CheckBox { Name = cpk.iqh.bFf() + i, IsChecked = true };
-                // Gif is the only link between a row's checkbox and its candidate, so it must stay
+                // _candidateChecks is the only link between a row's checkbox and its candidate, so it must stay
                 // in the same order as the rows; OnOkClicked reads it back to build Accepted.
-                Gif.Add((match, check));        // candidatos alinhados aos checks (mesma ordem)
+                _candidateChecks.Add((match, check));        // candidatos alinhados aos checks (mesma ordem)
                 grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
                 // Row 0 holds the header, so candidate i goes in grid row i + 1.
                 AddCell(check, i + 1, 0, grid);
@@ -139,7 +139,7 @@ namespace JalteTia.App.Dialogs
         {
             var picked = new List<BoundaryMatch>();
             // Apenas os candidatos marcados; fica vazio se o usuario nao marcar nenhum.
-            picked.AddRange((from p in Gif
+            picked.AddRange((from p in _candidateChecks
                              where p.Item2.IsChecked == true
                              select p.Item1).ToArray());
             // Accepted is only replaced here; after a cancel it keeps its previous value, which is
