@@ -25,8 +25,8 @@ public sealed partial class SigefTablePanel : DockPanel
     /// <summary>Atalhos só com foco na folha, fora de campos de edição.</summary>
     public void OnTableKey(object? sender, KeyEventArgs e)
     {
-        if (fhh is not null || Snapshot is not { Rows.Count: > 0 } snapshot) return;
-        var (row, column) = fhH ?? (selectedRows.Count > 0 ? selectedRows.Min : 0, SigefColumn.Vertice);
+        if (editingCell is not null || Snapshot is not { Rows.Count: > 0 } snapshot) return;
+        var (row, column) = activeCell ?? (selectedRows.Count > 0 ? selectedRows.Min : 0, SigefColumn.Vertice);
         var columnIndex = Columns.ToList().FindIndex(item => item.Item1 == column);
         switch (e.Key)
         {
@@ -70,8 +70,8 @@ public sealed partial class SigefTablePanel : DockPanel
                 // Moving past either edge keeps the current column rather than wrapping around.
                 nextColumn = nextColumn >= Columns.Count || nextColumn < 0 ? columnIndex : nextColumn;
                 // O ponto da seleção fica na coluna pedida; o Shift expande a área mantendo o ponto de partida.
-                if (!e.KeyModifiers.HasFlag(KeyModifiers.Shift) || fHS is null)
-                    fHS = e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? column : Columns[nextColumn].Item1;
+                if (!e.KeyModifiers.HasFlag(KeyModifiers.Shift) || blockStartColumn is null)
+                    blockStartColumn = e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? column : Columns[nextColumn].Item1;
                 SetCell(row, Columns[nextColumn].Item1);
                 ShowCell(row, Columns[nextColumn].Item1);
                 break;
@@ -144,18 +144,18 @@ public sealed partial class SigefTablePanel : DockPanel
     {
         // Only one feedback overlay exists at a time. The earlier timer is stopped and its border
         // removed before a new one is started.
-        fhI?.Stop();
-        if (fhi?.Parent is Panel oldPanel) oldPanel.Children.Remove(fhi);
+        copiedFlashTimer?.Stop();
+        if (copiedFlash?.Parent is Panel oldPanel) oldPanel.Children.Remove(copiedFlash);
         if (Cell(row, column)?.Child is not Panel panel) return;
         var feedback = new Border { Name = "ColumnCopiedFeedback", IsHitTestVisible = false, Opacity = .6 };
-        fhi = feedback;
+        copiedFlash = feedback;
         feedback.Bind(Border.BackgroundProperty, feedback.GetResourceObservable("DockPanelBrush"));
         // The overlay is inserted at index 0 so it draws behind the cell content. It is also not
         // hit-testable, so it never takes clicks.
         panel.Children.Insert(0, feedback);
         var step = 0;
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(140) };
-        fhI = timer;
+        copiedFlashTimer = timer;
         // The counter increases on each tick, every 140 ms, and the fade routine uses it to decide
         // when to end.
         timer.Tick += (_, _) => FadeColumnCopiedFeedback(panel, feedback, timer, ++step);
@@ -173,7 +173,7 @@ public sealed partial class SigefTablePanel : DockPanel
         if (Cell(row, column) is not { Parent: Grid grid } cell) return null;
         // The current cell moves even when editing is refused below, so the locked cell stays
         // focused.
-        fhH = (row, column);
+        activeCell = (row, column);
         if ((column is SigefColumn.N or SigefColumn.E) && !CoordinatesUnlocked)
         {
             statusBar.Text = "Coordenadas bloqueadas para evitar alterações acidentais.";
@@ -181,7 +181,7 @@ public sealed partial class SigefTablePanel : DockPanel
         }
         ShowCell(row, column);
         // Setting this marks an edit as open. While it is set, OnTableKey ignores table shortcuts.
-        fhh = (row, column);
+        editingCell = (row, column);
         var original = source.Value(column);
         Control editor;
         if (column is SigefColumn.Tipo or SigefColumn.Metodo or SigefColumn.Limite)
@@ -190,7 +190,7 @@ public sealed partial class SigefTablePanel : DockPanel
             {
                 SigefColumn.Tipo => new[] { "TYPE_OPTION_1", "TYPE_OPTION_2", "TYPE_OPTION_3" },
                 SigefColumn.Metodo => SigefCatalog.Methods.Select(item => item.Code).ToList(),
-                _ => fHX
+                _ => LimitOptions
             };
             var combo = new ComboBox
             {
@@ -257,11 +257,11 @@ public sealed partial class SigefTablePanel : DockPanel
 
     public void EndEdit(string? value)
     {
-        if (fhh is not { } editing) return;
+        if (editingCell is not { } editing) return;
         var (row, column) = editing;
         // The editing state is cleared first, so a later LostFocus or DropDownClosed call becomes
         // a no-op.
-        fhh = null;
+        editingCell = null;
         if (value is not null && Snapshot is { } snapshot)
         {
             var targets = EditTargetRows(row, column)

@@ -21,11 +21,11 @@ public sealed partial class SigefTablePanel : DockPanel
   {
     // Re-entrancy guard: setting an Offset below raises scroll-changed events that call back here,
     // so a nested call returns at once instead of bouncing offsets between the views.
-    if (fhl)
+    if (syncingScroll)
     {
       return;
     }
-    fhl = true;
+    syncingScroll = true;
     try
     {
       if (fromKeyView)
@@ -54,7 +54,7 @@ public sealed partial class SigefTablePanel : DockPanel
     {
       // Cleared in finally so that an exception while setting an offset cannot leave syncing
       // switched off for good.
-      fhl = false;
+      syncingScroll = false;
     }
   }
 
@@ -88,7 +88,7 @@ public sealed partial class SigefTablePanel : DockPanel
     double rowTop = rowMarks.Count(e => e.Key < row && e.Value.Item2.IsVisible) * RowHeight;
     // When a horizontal scrollbar is present it covers the bottom of the viewport, so that height
     // is kept free when bringing a row up from below.
-    double scrollbarAllowance = bodyScroller.Extent.Width > viewport.Width + 0.5 ? fhL : 0;
+    double scrollbarAllowance = bodyScroller.Extent.Width > viewport.Width + 0.5 ? HorizontalScrollbarRoom : 0;
     double offsetY = bodyScroller.Offset.Y;
     if (rowTop < offsetY)
     {
@@ -162,19 +162,19 @@ public sealed partial class SigefTablePanel : DockPanel
   /// <summary>Rebuilds both header grids: the group band above, the column titles below, and a resize thumb per column.</summary>
   private void BuildHeader()
   {
-    fHz.Children.Clear();
+    keyHeader.Children.Clear();
     headerRowGrid.Children.Clear();
 
-    fHz.ColumnDefinitions = KeyColumnDefinitions();
+    keyHeader.ColumnDefinitions = KeyColumnDefinitions();
     // Two header rows of RowHeight: the group band on top and the column titles below.
-    fHz.RowDefinitions = new RowDefinitions($"{RowHeight}{cpk.iqh.vH()}{RowHeight}");
+    keyHeader.RowDefinitions = new RowDefinitions($"{RowHeight}{cpk.iqh.vH()}{RowHeight}");
     Border keyCell = HeaderCell(Groups[0].Item1, TextAlignment.Left);
     // The first group's title spans both rows and the gutter, standing as the key column's whole
     // header.
     Grid.SetRowSpan(keyCell, 2);
     Grid.SetColumnSpan(keyCell, 2);
-    fHz.Children.Add(keyCell);
-    AddResizeThumb(fHz, 0, 1);
+    keyHeader.Children.Add(keyCell);
+    AddResizeThumb(keyHeader, 0, 1);
 
     headerRowGrid.ColumnDefinitions = MainColumnDefinitions();
     headerRowGrid.RowDefinitions = new RowDefinitions($"{RowHeight}{cpk.iqh.vH()}{RowHeight}");
@@ -192,7 +192,7 @@ public sealed partial class SigefTablePanel : DockPanel
 
     for (int index = 1; index < Columns.Count; index++)
     {
-      Border titleCell = HeaderCell(Columns[index].Item2, fHW.Contains(Columns[index].Item1) ? TextAlignment.Right : TextAlignment.Left);
+      Border titleCell = HeaderCell(Columns[index].Item2, NumericColumns.Contains(Columns[index].Item1) ? TextAlignment.Right : TextAlignment.Left);
       Grid.SetRow(titleCell, 1);
       Grid.SetColumn(titleCell, 2 * (index - 1));
       Grid.SetColumnSpan(titleCell, 2);
@@ -238,7 +238,7 @@ public sealed partial class SigefTablePanel : DockPanel
     // from changing.
     thumb.DragDelta += (_, e) => SetColumnWidth(Columns[index].Item1, columnWidths[index] + e.Vector.X);
     // The change callback fires once when the drag ends, not on every delta.
-    thumb.DragCompleted += (_, _) => fhJ?.Invoke();
+    thumb.DragCompleted += (_, _) => columnWidthsChanged?.Invoke();
     thumb.AddHandler(InputElement.PointerPressedEvent, (object? _, PointerPressedEventArgs e) =>
     {
       if (e.ClickCount == 2)
@@ -272,7 +272,7 @@ public sealed partial class SigefTablePanel : DockPanel
       }
     }
     SetColumnWidth(column, Math.Ceiling(width));
-    fhJ?.Invoke();
+    columnWidthsChanged?.Invoke();
 
     static double MeasureText(string text, FontWeight weight)
     {
@@ -350,7 +350,7 @@ public sealed partial class SigefTablePanel : DockPanel
     if (snapshot != null) { Rebuild(snapshot); }
     if (notify)
     {
-      fhj?.Invoke();
+      hiddenColumnsChanged?.Invoke();
     }
   }
 
@@ -401,7 +401,7 @@ public sealed partial class SigefTablePanel : DockPanel
     GridLength length = new GridLength(ColumnWidth(index));
     if (index == 0)
     {
-      fHz.ColumnDefinitions[0].Width = length;
+      keyHeader.ColumnDefinitions[0].Width = length;
     }
     else
     {
@@ -420,12 +420,12 @@ public sealed partial class SigefTablePanel : DockPanel
   public static string Display(SigefRow row, SigefColumn column)
   {
     string value = row.Value(column);
-    // Parsing and formatting both use fgw, so the result does not depend on the user's culture.
+    // Parsing and formatting both use SheetCulture, so the result does not depend on the user's culture.
     // Values that fail to parse are shown unchanged.
-    if (!fHW.Contains(column) || !double.TryParse(value, System.Globalization.NumberStyles.Float, fgw, out double number))
+    if (!NumericColumns.Contains(column) || !double.TryParse(value, System.Globalization.NumberStyles.Float, SheetCulture, out double number))
     {
       return value;
     }
-    return number.ToString(cpk.iqh.Yn(), fgw);
+    return number.ToString(cpk.iqh.Yn(), SheetCulture);
   }
 }

@@ -22,7 +22,7 @@ public sealed partial class SigefTablePanel : DockPanel
     /// </summary>
     public void Reload()
     {
-        fhh = null;
+        editingCell = null;
         var document = documentProvider();
         if (document is null) return;
         var polygon = Snapshot?.State?.Polyline;
@@ -31,13 +31,13 @@ public sealed partial class SigefTablePanel : DockPanel
             CancelGeodesicDraw();
         // Raised while the fields and rows are filled so their change handlers can tell a
         // programmatic fill from a user edit; the finally clears it even if a fill throws.
-        fHk = true;
+        filling = true;
         try
         {
             FillFields(Snapshot);
             Rebuild(Snapshot);
         }
-        finally { fHk = false; }
+        finally { filling = false; }
         // Each tab's mark turns the danger colour on any error, the warn colour on warnings only,
         // and dim when the tab has no issues.
         foreach (var (key, label) in SigefSheet.Tabs)
@@ -51,7 +51,7 @@ public sealed partial class SigefTablePanel : DockPanel
             dot.Bind(TextBlock.ForegroundProperty, dot.GetResourceObservable(
                 errors > 0 ? Tokens.Danger : issues.Count > 0 ? Tokens.Warn : Tokens.Dim));
             // The count stays blank at zero, so only tabs with issues show a number.
-            count.Text = issues.Count > 0 ? issues.Count.ToString(fgw) : string.Empty;
+            count.Text = issues.Count > 0 ? issues.Count.ToString(SheetCulture) : string.Empty;
             ToolTip.SetTip(tabButtons[key], issues.Count == 0
                 ? label
                 : $"{errors} error(s), {issues.Count - errors} warning(s)");
@@ -64,7 +64,7 @@ public sealed partial class SigefTablePanel : DockPanel
         statusBar.Text = report.Issues.Count == 0 ? "Sem problemas em nenhuma das quatro seções." : string.Empty;
         // Keeps the remembered issue index inside the new list; with no issues it becomes -1. For
         // example, index 5 against 3 issues becomes 2.
-        fHK = Math.Min(fHK, report.Issues.Count - 1);
+        lastIssue = Math.Min(lastIssue, report.Issues.Count - 1);
     }
 
 
@@ -87,7 +87,7 @@ public sealed partial class SigefTablePanel : DockPanel
         // Municípios comes through here too; InputFor gives that key (the sheet's "municipios")
         // its tag control instead of a text box or list.
         foreach (var field in SigefSheet.PropertyFields)
-            AddField(idMemGrid, fgW.Contains(field.Key) ? 1 : 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
+            AddField(idMemGrid, RightLaneFields.Contains(field.Key) ? 1 : 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
         AddField(paGrid, 0, Label("ConfrontanteNome", "Nome do confrontante"), InputFor("ConfrontanteNome", null));
         foreach (var field in SigefSheet.PropertyFields.Where(f => f.Key.StartsWith("Confrontante", StringComparison.OrdinalIgnoreCase)))
             AddField(paGrid, 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
@@ -99,10 +99,10 @@ public sealed partial class SigefTablePanel : DockPanel
         AddSpan(paGrid, new TextBlock { Name = "BoundaryHint", Classes = { "Caption" }, TextWrapping = TextWrapping.Wrap, MaxWidth = 720,
             HorizontalAlignment = HorizontalAlignment.Left, Text = ConfrontantePullBuilder.HintLine });
         foreach (var field in SigefSheet.PropertyFields.Where(f => f.Key.StartsWith("Desenho", StringComparison.OrdinalIgnoreCase)))
-            AddField(reportGrid, fgW.Contains(field.Key) ? 1 : 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
-        summaryPanel.Children.Add(fHJ);
+            AddField(reportGrid, RightLaneFields.Contains(field.Key) ? 1 : 0, Label(field.Key, field.Label), InputFor(field.Key, field.Options?.Invoke(SigefModel.Default)));
+        summaryPanel.Children.Add(glebaTable);
         summaryPanel.Children.Add(reportGrid);
-        summaryPanel.Children.Add(fHh);
+        summaryPanel.Children.Add(perimeterLine);
     }
 
     private void AddField(Grid target, int lane, Control? label, Control input)

@@ -96,7 +96,7 @@ public sealed partial class SigefTablePanel : DockPanel
       }
     }
 
-    fHh.Text = j.State is { } m
+    perimeterLine.Text = j.State is { } m
       ? $"{cpk.iqh.zd()}{m.Vertices.Count}{cpk.iqh.zE()}{GeoPerimeter.FormatArea(m.Area)}{cpk.iqh.ze()}" + cpk.iqh.zF()
       : cpk.iqh.zD();
     this.a(j);
@@ -119,18 +119,18 @@ public sealed partial class SigefTablePanel : DockPanel
       : glebas.ToList().FindIndex(g => ReferenceEquals(g.Polyline, j.State.Polyline));
     // The picker and its companion control are shown only when there is at least one gleba.
     glebaLabel.IsVisible = (glebaPicker.IsVisible = count > 0);
-    fHJ.Children.Clear();
-    fHJ.RowDefinitions.Clear();
+    glebaTable.Children.Clear();
+    glebaTable.RowDefinitions.Clear();
     // The table uses only the snapshot's own glebas. When the picker is filled by the fallback,
     // the table stays empty and hidden.
-    fHJ.IsVisible = j.Glebas.Count > 0;
+    glebaTable.IsVisible = j.Glebas.Count > 0;
     if (j.Glebas.Count == 0)
     {
       return;
     }
 
     string[] m = [cpk.iqh.zf(), cpk.iqh.FG(), cpk.iqh.zG(), cpk.iqh.Rd(), cpk.iqh.zg(), cpk.iqh.zH(), cpk.iqh.zh(), cpk.iqh.Fp(), cpk.iqh.FL()];
-    fHJ.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+    glebaTable.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
     for (int n = 0; n < m.Length; n++)
     {
       // Columns 5 to 7 hold numbers, so their headers are right-aligned to match the cells.
@@ -141,8 +141,8 @@ public sealed partial class SigefTablePanel : DockPanel
     foreach (GeoGleba t in j.Glebas)
     {
       GeoGleba gleba = t;
-      int v = fHJ.RowDefinitions.Count;
-      fHJ.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+      int v = glebaTable.RowDefinitions.Count;
+      glebaTable.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
       // The active row is found by comparing references between the row's polyline and the active
       // state's polyline.
       bool w = ((object)t.Polyline==j.State?.Polyline);
@@ -179,12 +179,12 @@ public sealed partial class SigefTablePanel : DockPanel
       // The area is divided by 10000 and rounded to four places, so 12345.6 becomes 1.2346. The
       // tooltip below shows the plane area divided the same way but not rounded.
       double ak=Math.Round(t.Area/10000d,4);
-      TextBlock aa=A(ak.ToString(cpk.iqh.bH(),fgw),true);
+      TextBlock aa=A(ak.ToString(cpk.iqh.bH(),SheetCulture),true);
       ak=t.State.PlaneArea/10000d;
-      ToolTip.SetTip(aa,$"{cpk.iqh.Ut()}{cpk.iqh.aG()}{ak.ToString(cpk.iqh.bH(),fgw)}{cpk.iqh.zM()}{(t.Holes.Count > 0? cpk.iqh.zm() : string.Empty)}");
+      ToolTip.SetTip(aa,$"{cpk.iqh.Ut()}{cpk.iqh.aG()}{ak.ToString(cpk.iqh.bH(),SheetCulture)}{cpk.iqh.zM()}{(t.Holes.Count > 0? cpk.iqh.zm() : string.Empty)}");
       AddGlebaCell(aa,v,5);
-      AddGlebaCell(A(t.State.Length.ToString(cpk.iqh.Re(),fgw),true),v,6);
-      AddGlebaCell(A(t.State.Vertices.Count.ToString(fgw),true),v,7);
+      AddGlebaCell(A(t.State.Length.ToString(cpk.iqh.Re(),SheetCulture),true),v,6);
+      AddGlebaCell(A(t.State.Vertices.Count.ToString(SheetCulture),true),v,7);
       string ab=j.SheetOf(t);
       // A gleba with no sheet name has no sheet issues.
       List<SigefIssue> ac=ab.Length == 0? [] : [..j.IssuesOfSheet(ab)];
@@ -236,8 +236,8 @@ public sealed partial class SigefTablePanel : DockPanel
   /// <summary>Commits a field for one gleba, making it the active area first.</summary>
   public bool CommitGleba(GeoGleba g, string key, string value)
   {
-    // Both commit paths return false while fHk is set.
-    if (fHk || documentProvider() is not {} j){return false;}
+    // Both commit paths return false while filling is set.
+    if (filling || documentProvider() is not {} j){return false;}
     // The gleba must be made active before committing, because CommitField writes to the active
     // area.
     GeoGlebas.SetActive(j,g.Polyline);
@@ -283,7 +283,7 @@ public sealed partial class SigefTablePanel : DockPanel
   /// True when at least one change was applied.</summary>
   public bool CommitField(string key, string value)
   {
-    if (fHk == true){return false;}
+    if (filling == true){return false;}
     // Returns true only when the edit reports at least one applied change. Returns false when
     // there is no Edit handler.
     return RunEdit((session, tr) => SigefSheet.SetFields(session, tr, [(key, value)])).Item1 > 0;

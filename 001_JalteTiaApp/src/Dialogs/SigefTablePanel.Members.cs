@@ -80,12 +80,12 @@ public sealed partial class SigefTablePanel
     Control BuildReportTab()
     {
         _issueList.Click += (_, _) => NextProblem();
-        fHB.IsCheckedChanged += (_, _) =>
+        onlyProblems.IsCheckedChanged += (_, _) =>
         {
             filterNotice.IsVisible = OnlyProblems;
             UpdateIssueFilter();
         };
-        var report = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { _summary, _issueList, fHB } };
+        var report = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { _summary, _issueList, onlyProblems } };
         var body = new DockPanel();
         DockPanel.SetDock(report, Dock.Top);
         body.Children.Add(report);
@@ -116,7 +116,7 @@ public sealed partial class SigefTablePanel
     {
         var index = glebaPicker.SelectedIndex;
         // A selection made while the picker is filled from the snapshot is not the user's.
-        if (!fHk && index >= 0 && index < glebas.Count && !ReferenceEquals(glebas[index].Polyline, Snapshot?.State?.Polyline))
+        if (!filling && index >= 0 && index < glebas.Count && !ReferenceEquals(glebas[index].Polyline, Snapshot?.State?.Polyline))
             SelectGleba(glebas[index].Number);
     }
 
@@ -133,28 +133,28 @@ public sealed partial class SigefTablePanel
     }
 
     /// <summary>Numbers on the sheet are read and written in the invariant culture.</summary>
-    static readonly CultureInfo fgw = CultureInfo.InvariantCulture;
+    static readonly CultureInfo SheetCulture = CultureInfo.InvariantCulture;
 
     /// <summary>The property fields placed in the right-hand lane of their grid.</summary>
-    static readonly HashSet<string> fgW = new(StringComparer.Ordinal) { "nome_imovel", "natureza_area", "cns", "matricula", "cpf_cnpj", "par", "tipo_coordenada", "hemisferio" };
+    static readonly HashSet<string> RightLaneFields = new(StringComparer.Ordinal) { "nome_imovel", "natureza_area", "cns", "matricula", "cpf_cnpj", "par", "tipo_coordenada", "hemisferio" };
 
     /// <summary>Raised while the fields and rows are filled from a snapshot, so their handlers skip committing.</summary>
-    bool fHk;
+    bool filling;
 
     /// <summary>The issue <see cref="NextProblem"/> last showed; -1 before the first.</summary>
-    int fHK = -1;
+    int lastIssue = -1;
 
     /// <summary>The cell being edited in place, or null.</summary>
-    (int Row, SigefColumn Column)? fhh;
+    (int Row, SigefColumn Column)? editingCell;
 
     /// <summary>True while a cell is open for editing in place; the host skips reloading then.</summary>
-    public bool IsEditing => fhh is not null;
+    public bool IsEditing => editingCell is not null;
 
     /// <summary>The glebas table below the property fields.</summary>
-    readonly Grid fHJ = new() { Name = "SigefGlebaTable", Margin = new Thickness(10, 6), HorizontalAlignment = HorizontalAlignment.Left };
+    readonly Grid glebaTable = new() { Name = "SigefGlebaTable", Margin = new Thickness(10, 6), HorizontalAlignment = HorizontalAlignment.Left };
 
     /// <summary>The active perimeter's one-line summary.</summary>
-    readonly TextBlock fHh = new() { Name = "SigefPerimeterLine", Margin = new Thickness(10, 2), TextWrapping = TextWrapping.Wrap };
+    readonly TextBlock perimeterLine = new() { Name = "SigefPerimeterLine", Margin = new Thickness(10, 2), TextWrapping = TextWrapping.Wrap };
 
     /// <summary>The report's summary line.</summary>
     readonly Label _summary = new() { Name = "SigefReportSummary", Margin = new Thickness(8, 4) };
@@ -163,34 +163,34 @@ public sealed partial class SigefTablePanel
     readonly Button _issueList = new() { Name = "SigefNextIssue", Content = "Próximo problema", Margin = new Thickness(8, 0) };
 
     /// <summary>The numeric columns: right-aligned and shown in a fixed format.</summary>
-    static readonly HashSet<SigefColumn> fHW = [SigefColumn.E, SigefColumn.N, SigefColumn.H, SigefColumn.SigmaE, SigefColumn.SigmaN, SigefColumn.SigmaH];
+    static readonly HashSet<SigefColumn> NumericColumns = [SigefColumn.E, SigefColumn.N, SigefColumn.H, SigefColumn.SigmaE, SigefColumn.SigmaN, SigefColumn.SigmaH];
 
     /// <summary>Room kept below the rows for the horizontal scrollbar.</summary>
-    const double fhL = 18;
+    const double HorizontalScrollbarRoom = 18;
 
     /// <summary>Set while the scroll views are being brought in line (see SyncScroll).</summary>
-    bool fhl;
+    bool syncingScroll;
 
     /// <summary>The key column's header cell, left of the column headers.</summary>
-    readonly Grid fHz = new() { Name = "SigefKeyHeader" };
+    readonly Grid keyHeader = new() { Name = "SigefKeyHeader" };
 
     /// <summary>The active cell, or null.</summary>
-    (int Row, SigefColumn Column)? fhH;
+    (int Row, SigefColumn Column)? activeCell;
 
     /// <summary>The column a block selection starts from, or null for the active cell's own.</summary>
-    SigefColumn? fHS;
+    SigefColumn? blockStartColumn;
 
     /// <summary>The lock that keeps the coordinate columns from being edited.</summary>
-    readonly CheckBox fhc = new() { Name = "SigefCoordinateLock", Content = "Editar coordenadas", VerticalAlignment = VerticalAlignment.Center };
+    readonly CheckBox coordinateLock = new() { Name = "SigefCoordinateLock", Content = "Editar coordenadas", VerticalAlignment = VerticalAlignment.Center };
 
     /// <summary>Shows only the rows that have issues.</summary>
-    readonly CheckBox fHB = new() { Name = "SigefOnlyProblems", Content = "Só pendências", VerticalAlignment = VerticalAlignment.Center };
+    readonly CheckBox onlyProblems = new() { Name = "SigefOnlyProblems", Content = "Só pendências", VerticalAlignment = VerticalAlignment.Center };
 
     /// <summary>One tab per gleba over the table, when there are several.</summary>
-    readonly StackPanel fhk = new() { Name = "SigefSheetTabs", Orientation = Orientation.Horizontal, Margin = new Thickness(6, 0) };
+    readonly StackPanel glebaTabs = new() { Name = "SigefSheetTabs", Orientation = Orientation.Horizontal, Margin = new Thickness(6, 0) };
 
     /// <summary>The active cell's frame.</summary>
-    Border fHR = new();
+    Border activeCellFrame = new();
 
     /// <summary>Accepts every suggested vertex type at once (the batch "+" button).</summary>
     int ConfirmarTudo() => AcceptSuggestedTypes();
@@ -202,20 +202,20 @@ public sealed partial class SigefTablePanel
     void MouseApply() => ResetFillHandle();
 
     /// <summary>The fill handle at the active cell's corner.</summary>
-    Border fhC = new();
+    Border fillHandle = new();
 
     /// <summary>The rows that have any issue (read by the issue filter).</summary>
-    readonly HashSet<int> fhf = [];
+    readonly HashSet<int> rowsWithIssues = [];
 
     /// <summary>The columns whose cells open for editing on a single click: the option lists.</summary>
-    static readonly HashSet<SigefColumn> fHw = [SigefColumn.Tipo, SigefColumn.Metodo, SigefColumn.Limite];
+    static readonly HashSet<SigefColumn> SingleClickColumns = [SigefColumn.Tipo, SigefColumn.Metodo, SigefColumn.Limite];
 
     /// <summary>The copied-column flash over a cell, and the timer fading it.</summary>
-    Border? fhi;
-    DispatcherTimer? fhI;
+    Border? copiedFlash;
+    DispatcherTimer? copiedFlashTimer;
 
     /// <summary>The options of the limit column: automatic, then the catalogue's limits.</summary>
-    static readonly IReadOnlyList<string> fHX = ["Automática", .. SigefCatalog.Limits.Select(l => l.Code)];
+    static readonly IReadOnlyList<string> LimitOptions = ["Automática", .. SigefCatalog.Limits.Select(l => l.Code)];
 
     /// <summary>Fades the copied-column flash over six ticks, then removes it.</summary>
     static void FadeColumnCopiedFeedback(Panel panel, Border feedback, DispatcherTimer timer, int step)
@@ -255,23 +255,23 @@ public sealed partial class SigefTablePanel
         if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard && await clipboard.GetTextAsync() is { Length: > 0 } text) PasteBlock(text);
     }
 
-    /// <summary>Set while the fill handle is dragged; fHt is the row it points at (-1 none).</summary>
-    bool fHT;
-    int fHt = -1;
+    /// <summary>Set while the fill handle is dragged; fillTargetRow is the row it points at (-1 none).</summary>
+    bool fillDragging;
+    int fillTargetRow = -1;
 
     /// <summary>Columns whose several values are copied rather than continued as a series by default.</summary>
-    static readonly HashSet<SigefColumn> fHq = [SigefColumn.Tipo, SigefColumn.Metodo, SigefColumn.Limite, SigefColumn.Confrontante];
+    static readonly HashSet<SigefColumn> CopiedByDefaultColumns = [SigefColumn.Tipo, SigefColumn.Metodo, SigefColumn.Limite, SigefColumn.Confrontante];
 
     /// <summary>Columns a fill always copies.</summary>
-    static readonly HashSet<SigefColumn> fHQ = [SigefColumn.Tipo, SigefColumn.Metodo, SigefColumn.Limite];
+    static readonly HashSet<SigefColumn> AlwaysCopiedColumns = [SigefColumn.Tipo, SigefColumn.Metodo, SigefColumn.Limite];
 
     /// <summary>The shades of the fill preview now drawn.</summary>
-    readonly List<Border> fHr = [];
+    readonly List<Border> fillPreviewShades = [];
 
     /// <summary>The last block copied.</summary>
-    string fHs = string.Empty;
+    string lastCopiedBlock = string.Empty;
 
-    string fHu = string.Empty;
+    string fillPreview = string.Empty;
 
     /// <summary>Whether a cell of the column can be written on the row: the marker's columns need the
     /// vertex's marker, the side's curation columns need the side's data (as SigefSheet.SetCells does).</summary>
@@ -286,33 +286,33 @@ public sealed partial class SigefTablePanel
     void OnFillHandlePressed(object? sender, PointerPressedEventArgs e)
     {
         if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
-        fHT = true;
-        fHt = -1;
+        fillDragging = true;
+        fillTargetRow = -1;
         e.Pointer.Capture(sender as IInputElement);
         e.Handled = true;
     }
 
     void OnFillHandleMoved(object? sender, PointerEventArgs e)
     {
-        if (!fHT) return;
+        if (!fillDragging) return;
         var row = RowAt(e.GetPosition(rightColumn).Y);
-        if (row < 0 || row == fHt) return;
-        fHt = row;
+        if (row < 0 || row == fillTargetRow) return;
+        fillTargetRow = row;
         PreviewFill(row, e.KeyModifiers.HasFlag(KeyModifiers.Shift));
     }
 
     void OnFillHandleReleased(object? sender, PointerReleasedEventArgs e)
     {
-        if (!fHT) return;
-        var row = fHt;
+        if (!fillDragging) return;
+        var row = fillTargetRow;
         e.Pointer.Capture(null);
         ResetFillHandle();
         if (row >= 0) FillTo(row, e.KeyModifiers.HasFlag(KeyModifiers.Shift));
         e.Handled = true;
     }
 
-    Action? fhJ;
-    Action? fhj;
+    Action? columnWidthsChanged;
+    Action? hiddenColumnsChanged;
 
     /// <summary>The columns after a key column and its resize gutter: the column's width and a 4-pixel gutter, none while hidden.</summary>
     IEnumerable<ColumnDefinition> ColumnPair(int index) =>
@@ -350,8 +350,8 @@ public sealed partial class SigefTablePanel
     {
         Grid.SetRow(control, row);
         Grid.SetColumn(control, column);
-        while (fHJ.ColumnDefinitions.Count <= column) fHJ.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
-        fHJ.Children.Add(control);
+        while (glebaTable.ColumnDefinitions.Count <= column) glebaTable.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+        glebaTable.Children.Add(control);
     }
 
     /// <summary>A read-only cell of the glebas table; numbers align right.</summary>
@@ -377,7 +377,7 @@ public sealed partial class SigefTablePanel
 
     void OnValueChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (fHk || sender is not ComboBox combo || KeyOf(combo) is not { } key || combo.SelectedIndex < 0) return;
+        if (filling || sender is not ComboBox combo || KeyOf(combo) is not { } key || combo.SelectedIndex < 0) return;
         // The clear entry stands for the empty value (see InputFor).
         var options = fieldOptions[key];
         var value = options[combo.SelectedIndex];
@@ -386,7 +386,7 @@ public sealed partial class SigefTablePanel
 
     void OnMunicipioPicked(object? sender, SelectionChangedEventArgs e)
     {
-        if (!fHk && municipioBox.SelectedItem is string name) AddMunicipio(name.Trim());
+        if (!filling && municipioBox.SelectedItem is string name) AddMunicipio(name.Trim());
     }
 
     void OnMunicipioAdd(object? sender, KeyEventArgs e)

@@ -25,8 +25,8 @@ public sealed partial class SigefTablePanel
         if (snap?.Report is not { Issues.Count: > 0 }) return null;
         // The index advances before reading, so the first call after a reset shows issue 0; the
         // modulo wraps the last back to the first, e.g. with 3 issues 2 goes to 0.
-        fHK = (fHK + 1) % snap.Report.Issues.Count;
-        var issue = snap.Report.Issues[fHK];
+        lastIssue = (lastIssue + 1) % snap.Report.Issues.Count;
+        var issue = snap.Report.Issues[lastIssue];
         if (!snap.OfActive(issue))                                                // envolve outra gleba: traz ela
         {
             var gleba = snap.Glebas.FirstOrDefault(g => snap.SheetOf(g) == issue.Sheet);
@@ -35,15 +35,15 @@ public sealed partial class SigefTablePanel
                 // SelectGleba resets the problem cursor, so the index is kept and put back to
                 // continue the cycle from the same issue; the snapshot is re-read because the
                 // selection replaced it.
-                var keep = fHK;
+                var keep = lastIssue;
                 SelectGleba(gleba.Number);
-                fHK  = keep;
+                lastIssue  = keep;
                 snap = Snapshot;
             }
         }
         var tab = SigefSheet.TabOf(issue);
         SelectTab(tab);
-        statusBar.Text = $"{fHK + 1}/{snap.Report.Issues.Count}  {A(issue)}";
+        statusBar.Text = $"{lastIssue + 1}/{snap.Report.Issues.Count}  {A(issue)}";
 
         if (tab == SigefSheet.TabVertices && issue.VertexIndex is int i
                                  && snap.Rows.ElementAtOrDefault(i) is { } rowOk)
@@ -67,8 +67,8 @@ public sealed partial class SigefTablePanel
     /// <summary>Texto de status da última prévia de preenchimento.</summary>
     public string FillPreview
     {
-        get => fHu;
-        private set => fHu = value;
+        get => fillPreview;
+        private set => fillPreview = value;
     }
 
     // ---- A tabela em colunas -------------------------------------------------
@@ -89,7 +89,7 @@ public sealed partial class SigefTablePanel
         handle.PointerPressed  += OnFillHandlePressed;
         handle.PointerMoved    += OnFillHandleMoved;
         handle.PointerReleased += OnFillHandleReleased;
-        handle.PointerCaptureLost += (_, _) => fHT = false;
+        handle.PointerCaptureLost += (_, _) => fillDragging = false;
         return handle;
     }
     /// <summary>Dá o foco à célula <c>row</c>/<c>column</c>. <c>blockFrom</c> fixa a coluna-âncora do bloco
@@ -97,7 +97,7 @@ public sealed partial class SigefTablePanel
     public void FocusCell(int row, SigefColumn column, SigefColumn? blockFrom = null)
     {
         // Without an explicit anchor the block collapses to the focused column.
-        fHS = blockFrom ?? column;
+        blockStartColumn = blockFrom ?? column;
         SetCell(row, column);
     }
 
@@ -105,11 +105,11 @@ public sealed partial class SigefTablePanel
     {
         // Resetting clears the drag state and restores the handle's default tooltip after a
         // preview replaced it.
-        fHT = false;
-        fHt = -1;
+        fillDragging = false;
+        fillTargetRow = -1;
         ClearFillPreview();
-        ToolTip.SetIsOpen(fHR, false);
-        ToolTip.SetTip(fHR, "Preenche o intervalo em série: repete, cresce ou completa conforme o que está escrito");
+        ToolTip.SetIsOpen(activeCellFrame, false);
+        ToolTip.SetTip(activeCellFrame, "Preenche o intervalo em série: repete, cresce ou completa conforme o que está escrito");
     }
     int RowAt(double y)
     {
@@ -154,7 +154,7 @@ public sealed partial class SigefTablePanel
     /// <summary>Intervalo e coluna atuais (seleção, depois célula ativa); null sem célula ativa.</summary>
     (int Row1, int Row2, SigefColumn Column)? CurrentRange()
     {
-        if (fhH is not { } active) return null;
+        if (activeCell is not { } active) return null;
         // A multi-row selection counts only if the active cell is inside it; otherwise the range
         // is just the active cell.
         if (selectedRows.Count > 1 && selectedRows.Contains(active.Row))
@@ -196,11 +196,11 @@ public sealed partial class SigefTablePanel
         if (targets.Count == 0) return null;
         var values = sources.Select(r => CellText(snap.Rows[r], column)).ToList();
         // The vertex column is a series by default even from a single value; other columns need
-        // two or more values and must not be in fHq. Shift flips this default.
-        var seriesByDefault = column == SigefColumn.Vertice || !fHq.Contains(column) && values.Count > 1;
-        // Columns in fHQ are always copied, whatever Shift says, and a series is used only when
+        // two or more values and must not be in CopiedByDefaultColumns. Shift flips this default.
+        var seriesByDefault = column == SigefColumn.Vertice || !CopiedByDefaultColumns.Contains(column) && values.Count > 1;
+        // Columns in AlwaysCopiedColumns are always copied, whatever Shift says, and a series is used only when
         // the values actually form one.
-        var series = !fHQ.Contains(column) && seriesByDefault != invert && FillSeries.HasSeries(values);
+        var series = !AlwaysCopiedColumns.Contains(column) && seriesByDefault != invert && FillSeries.HasSeries(values);
         var cells = targets.Zip(FillSeries.Extend(values, targets.Count, series)).ToList();
         // The whole batch is checked before anything is written; any error cancels the plan.
         error = ValidarEdicoes(snap, [.. cells.Select(cell => (cell.First, column, cell.Second))]);
@@ -225,23 +225,23 @@ public sealed partial class SigefTablePanel
                 // The shade goes in at index 0 so it sits under the cell content, and it ignores
                 // hit testing so the cell stays clickable.
                 panel.Children.Insert(0, shade);
-                fHr.Add(shade);
+                fillPreviewShades.Add(shade);
             }
             FillPreview = $"{plan.Cells[^1].Item2}  —  {plan.Cells.Count} células" + (plan.Series ? ", em série" : ", cópia");
         }
         // The tooltip opens only while the handle is being dragged and there is some text to show.
-        if (fHT && FillPreview.Length > 0)
+        if (fillDragging && FillPreview.Length > 0)
         {
-            ToolTip.SetTip(fHR, FillPreview);
-            ToolTip.SetIsOpen(fHR, true);
+            ToolTip.SetTip(activeCellFrame, FillPreview);
+            ToolTip.SetIsOpen(activeCellFrame, true);
         }
         return FillPreview;
     }
     void ClearFillPreview()
     {
-        foreach (var shade in fHr)
+        foreach (var shade in fillPreviewShades)
             (shade.Parent as Panel)?.Children.Remove(shade);
-        fHr.Clear();
+        fillPreviewShades.Clear();
     }
     /// <summary>Preenche da seleção até <c>toRow</c>; sem plano, mostra o motivo e devolve 0.</summary>
     public int FillTo(int toRow, bool invert = false)
@@ -272,7 +272,7 @@ public sealed partial class SigefTablePanel
     public int FillSelectionDown()
     {
         var snap = Snapshot;
-        if (snap is not { Rows.Count: > 0 } || fhH is not { } active) return 0;
+        if (snap is not { Rows.Count: > 0 } || activeCell is not { } active) return 0;
         List<int> rows = selectedRows.Count > 1 && selectedRows.Contains(active.Row) ? selectedRows.Where(IsRowVisible).ToList() : [active.Row];
         // With a single row the source is the nearest visible row above it; for row 0 there is
         // none and -1 stops the copy.
@@ -291,8 +291,8 @@ public sealed partial class SigefTablePanel
     /// <summary>Colunas do bloco: da coluna-âncora à coluna da célula ativa, na ordem das <c>Columns</c>.</summary>
     List<SigefColumn> BlockColumns()
     {
-        if (fhH is not { } active) return new();
-        var anchor = fHS ?? active.Column;
+        if (activeCell is not { } active) return new();
+        var anchor = blockStartColumn ?? active.Column;
         var from = ColumnIndex(anchor);
         var to = ColumnIndex(active.Column);
         // The block spans anchor to active column in either direction, e.g. indices 5 and 2 give
@@ -301,7 +301,7 @@ public sealed partial class SigefTablePanel
     }
     List<int> BlockRows()
     {
-        return fhH is { } active
+        return activeCell is { } active
             ? (selectedRows.Count > 1 && selectedRows.Contains(active.Row) ? selectedRows.Where(IsRowVisible).ToList() : new(1) { active.Row })
             : new();
     }
@@ -312,14 +312,14 @@ public sealed partial class SigefTablePanel
             return string.Empty;
         var columns = BlockColumns();
         var text = string.Join("\r\n", BlockRows().Select(i => string.Join("\t", columns.Select(column => CellText(snap.Rows[i], column)))));
-        fHs = text;
+        lastCopiedBlock = text;
         return text;
     }
     /// <summary>Cola um bloco TAB/nova-linha a partir da primeira coluna do bloco: um valor único vai a cada célula
     /// do bloco; senão as linhas da seleção (ou as visíveis a partir dela) recebem as do texto, repetidas em ciclo.</summary>
     public int PasteBlock(string text)
     {
-        if (Snapshot is not { Rows.Count: > 0 } snap || fhH is null) return 0;
+        if (Snapshot is not { Rows.Count: > 0 } snap || activeCell is null) return 0;
         var lines = text.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n').ToList();
         // A trailing newline would leave an empty last line, so it is dropped; a text made only of
         // an empty line keeps it.

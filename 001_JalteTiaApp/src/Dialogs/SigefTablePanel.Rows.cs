@@ -24,13 +24,13 @@ public sealed partial class SigefTablePanel : DockPanel
         cellBorders.Clear();
         cellTexts.Clear();
         rowMarks.Clear();
-        fhf.Clear();
+        rowsWithIssues.Clear();
 
         // seleções de linhas (e a célula ativa) que sumiram com alguma operação
         selectedRows.RemoveWhere(i => i >= snap.Rows.Count);
         // The active cell is dropped when its row no longer exists. Column changes are not checked
         // here.
-        if (fhH is { } a && a.Item1 >= snap.Rows.Count) fhH = null;
+        if (activeCell is { } a && a.Item1 >= snap.Rows.Count) activeCell = null;
 
         hintText.IsVisible = snap.State is null;
         hintText.Text = Phrases.ImportForData;
@@ -40,8 +40,8 @@ public sealed partial class SigefTablePanel : DockPanel
         foreach (var row in snap.Rows)
         {
             var rowIssues = byRow[row.Index].ToList();
-            // fhf holds the rows that have any issue, and the issue filter reads it.
-            if (rowIssues.Count > 0) fhf.Add(row.Index);
+            // rowsWithIssues holds the rows that have any issue, and the issue filter reads it.
+            if (rowIssues.Count > 0) rowsWithIssues.Add(row.Index);
 
             var left = new Grid { ColumnDefinitions = KeyColumnDefinitions(), Height = RowHeight };
             var right = new Grid { ColumnDefinitions = MainColumnDefinitions(), Height = RowHeight };
@@ -82,7 +82,7 @@ public sealed partial class SigefTablePanel : DockPanel
             rightColumn.Children.Add(r);
         }
 
-        rightColumn.Children.Add(new Border { Height = fhL, IsHitTestVisible = false }); // folga da barra de rolagem
+        rightColumn.Children.Add(new Border { Height = HorizontalScrollbarRoom, IsHitTestVisible = false }); // folga da barra de rolagem
         leftColumn.Children.Add(new Border { Height = 38, IsHitTestVisible = false });
         UpdateRowSelection();
         UpdateIssueFilter();
@@ -94,7 +94,7 @@ public sealed partial class SigefTablePanel : DockPanel
     private Border Cell(SigefRow row, int column, List<SigefIssue> issues)
     {
         var key = Columns[column].Item1;
-        var txt = new TextBlock { Text = Display(row, key), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(column == 0 ? 9 : 5, 0, 5, 0), TextAlignment = fHW.Contains(key) ? TextAlignment.Right : TextAlignment.Left, FontStyle = key == SigefColumn.Limite && row.LimitAutomatic || key == SigefColumn.Descritivo && !row.DescritivoManual ? FontStyle.Italic : FontStyle.Normal };
+        var txt = new TextBlock { Text = Display(row, key), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(column == 0 ? 9 : 5, 0, 5, 0), TextAlignment = NumericColumns.Contains(key) ? TextAlignment.Right : TextAlignment.Left, FontStyle = key == SigefColumn.Limite && row.LimitAutomatic || key == SigefColumn.Descritivo && !row.DescritivoManual ? FontStyle.Italic : FontStyle.Normal };
         var markCanvas = new Panel();
         markCanvas.Children.Add(txt);
 
@@ -151,29 +151,29 @@ public sealed partial class SigefTablePanel : DockPanel
             }
         }
 
-        Panel? active = fhH is { } cell ? Cell(cell.Item1, cell.Item2)?.Child as Panel : null;
+        Panel? active = activeCell is { } cell ? Cell(cell.Item1, cell.Item2)?.Child as Panel : null;
         // When both overlays already sit in the active cell, nothing is rebuilt. Otherwise they
         // are detached from the old cell before new ones are made.
-        if (active != null && fhC.Parent == active && fHR.Parent == active) return;
-        (fhC.Parent as Panel)?.Children.Remove(fhC);
-        (fHR.Parent as Panel)?.Children.Remove(fHR);
+        if (active != null && fillHandle.Parent == active && activeCellFrame.Parent == active) return;
+        (fillHandle.Parent as Panel)?.Children.Remove(fillHandle);
+        (activeCellFrame.Parent as Panel)?.Children.Remove(activeCellFrame);
         if (active != null)
         {
-            fhC = CreateFillHandle();
-            fHR = Moldura();
-            active.Children.Add(fhC);
-            active.Children.Add(fHR);
+            fillHandle = CreateFillHandle();
+            activeCellFrame = Moldura();
+            active.Children.Add(fillHandle);
+            active.Children.Add(activeCellFrame);
         }
     }
 
     /// <summary>Com o filtro de pendências ligado, mostra só as linhas que têm pendências.</summary>
     private void UpdateIssueFilter()
     {
-        bool onlyIssues = fHB.IsChecked.GetValueOrDefault();
+        bool onlyIssues = onlyProblems.IsChecked.GetValueOrDefault();
         foreach (var (index, (left, right)) in rowMarks)
         {
-            // With the filter off, every row is shown. With it on, only rows in fhf are shown.
-            left.IsVisible = right.IsVisible = !onlyIssues || fhf.Contains(index);
+            // With the filter off, every row is shown. With it on, only rows in rowsWithIssues are shown.
+            left.IsVisible = right.IsVisible = !onlyIssues || rowsWithIssues.Contains(index);
         }
     }
 
@@ -191,7 +191,7 @@ public sealed partial class SigefTablePanel : DockPanel
     /// <summary>Define a célula ativa.</summary>
     private void SetCell(int row, SigefColumn column)
     {
-        fhH = (row, column);
+        activeCell = (row, column);
         UpdateRowSelection();
     }
 
@@ -212,7 +212,7 @@ public sealed partial class SigefTablePanel : DockPanel
         var mod = e.KeyModifiers;
         // The column anchor is kept during a Shift click and reset by any other click, or when it
         // has not been set yet.
-        if (!mod.HasFlag(KeyModifiers.Shift) || fHS is null) fHS = column;
+        if (!mod.HasFlag(KeyModifiers.Shift) || blockStartColumn is null) blockStartColumn = column;
 
         if (mod.HasFlag(KeyModifiers.Shift) && anchorRow >= 0)
         {
@@ -233,18 +233,18 @@ public sealed partial class SigefTablePanel : DockPanel
         }
         else
         {
-            // A plain click on an already selected row in a column listed in fHw keeps the
+            // A plain click on an already selected row in a column listed in SingleClickColumns keeps the
             // selection, so a multi-row selection survives starting an edit.
-            if (!selectedRows.Contains(row) || !fHw.Contains(column)) SelectRows([row]);
+            if (!selectedRows.Contains(row) || !SingleClickColumns.Contains(column)) SelectRows([row]);
             anchorRow = row;
         }
 
         SetCell(row, column);
         // An index past the end of the rows gives null, and then no zoom happens.
         if (Snapshot?.Rows.ElementAtOrDefault(row) is { } picked) Zoom?.Invoke([picked.Vertex.Position]);
-        // Editing starts only on a click with no modifiers, and only in an fHw column or on a
+        // Editing starts only on a click with no modifiers, and only in an SingleClickColumns column or on a
         // double click.
-        if (mod == KeyModifiers.None && (fHw.Contains(column) || e.ClickCount >= 2)) BeginEdit(row, column);
+        if (mod == KeyModifiers.None && (SingleClickColumns.Contains(column) || e.ClickCount >= 2)) BeginEdit(row, column);
         e.Handled = true;
     }
 

@@ -119,28 +119,28 @@ public sealed partial class SigefTablePanel : DockPanel
 
     public event Action? ColumnWidthsChanged
     {
-        add => fhJ += value;
-        remove => fhJ -= value;
+        add => columnWidthsChanged += value;
+        remove => columnWidthsChanged -= value;
     }
 
     public event Action? HiddenColumnsChanged
     {
-        add => fhj += value;
-        remove => fhj -= value;
+        add => hiddenColumnsChanged += value;
+        remove => hiddenColumnsChanged -= value;
     }
 
     public bool CoordinatesUnlocked
     {
-        get => fhc.IsChecked == true;
-        set => fhc.IsChecked = value;
+        get => coordinateLock.IsChecked == true;
+        set => coordinateLock.IsChecked = value;
     }
 
     public IReadOnlyCollection<int> SelectedRows => selectedRows;
-    public (int row, SigefColumn column)? FocusedCell => fhH;
+    public (int row, SigefColumn column)? FocusedCell => activeCell;
     public bool OnlyProblems
     {
-        get => fHB.IsChecked == true;
-        set => fHB.IsChecked = value;
+        get => onlyProblems.IsChecked == true;
+        set => onlyProblems.IsChecked = value;
     }
 
     public Border? Cell(int row, SigefColumn column) => cellBorders.GetValueOrDefault((row, column));
@@ -184,11 +184,11 @@ public sealed partial class SigefTablePanel : DockPanel
     {
         // Pending pointer input is applied first; then a coordinate typed while the lock was on is
         // committed now that the lock is off.
-        fhc.IsCheckedChanged += (_, _) =>
+        coordinateLock.IsCheckedChanged += (_, _) =>
         {
             MouseApply();
             // O valor informado antes do desbloqueio é validado e aplicado agora.
-            if (CoordinatesUnlocked && fHS is SigefColumn column && fhH is { } cell)
+            if (CoordinatesUnlocked && blockStartColumn is SigefColumn column && activeCell is { } cell)
             {
                 BeginEdit(cell.Row, column);
             }
@@ -198,13 +198,13 @@ public sealed partial class SigefTablePanel : DockPanel
         ToolTip.SetTip(adicionarLote, "Adiciona um ponto às linhas selecionadas.");
         adicionarLote.Click += (_, _) => _ = ConfirmarTudo();
         var separadorAtributos = new TextBlock { Classes = { "meta" }, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0), Text = "·" };
-        fHR = Moldura();
+        activeCellFrame = Moldura();
         var spAtributos = new MenuFlyout();
         spAtributos.Opening += (_, _) =>
         {
             // Cleared so a batch attribute never goes to the column of an earlier, unfinished
             // edit.
-            fHS = null;    // o atributo não herda coluna de uma edição antiga
+            blockStartColumn = null;    // o atributo não herda coluna de uma edição antiga
             // Rebuilt on every opening so the menu follows the current CampoCOD list.
             spAtributos.Items.Clear();
             foreach (var atributo in SigefWorkspace.CampoCOD)
@@ -227,7 +227,7 @@ public sealed partial class SigefTablePanel : DockPanel
             Orientation = Orientation.Horizontal,
             Spacing = 6,
             Margin = new Thickness(6, 2),
-            Children = { fhc, adicionarLote, lote, filterNotice, separadorAtributos }
+            Children = { coordinateLock, adicionarLote, lote, filterNotice, separadorAtributos }
         };
         BuildHeader();
         headerScroller.Content = headerRowGrid;
@@ -250,7 +250,7 @@ public sealed partial class SigefTablePanel : DockPanel
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
             RowDefinitions = new RowDefinitions("Auto,*")
         };
-        grade.Children.Add(fHz); Grid.SetRow(fHz, 0); Grid.SetColumn(fHz, 0);
+        grade.Children.Add(keyHeader); Grid.SetRow(keyHeader, 0); Grid.SetColumn(keyHeader, 0);
         grade.Children.Add(headerScroller); Grid.SetRow(headerScroller, 0); Grid.SetColumn(headerScroller, 1);
         grade.Children.Add(sideScroller); Grid.SetRow(sideScroller, 1); Grid.SetColumn(sideScroller, 0);
         grade.Children.Add(bodyScroller); Grid.SetRow(bodyScroller, 1); Grid.SetColumn(bodyScroller, 1);
@@ -263,30 +263,30 @@ public sealed partial class SigefTablePanel : DockPanel
         var tabela = new DockPanel();
         DockPanel.SetDock(barra, Dock.Top);
         DockPanel.SetDock(hintText, Dock.Top);
-        DockPanel.SetDock(fhk, Dock.Bottom);
+        DockPanel.SetDock(glebaTabs, Dock.Bottom);
         tabela.Children.Add(barra);
         tabela.Children.Add(hintText);
-        tabela.Children.Add(fhk);
+        tabela.Children.Add(glebaTabs);
         tabela.Children.Add(copyTarget);
         return tabela;
     }
 
     /// <summary>Texto das abas visíveis; vazio quando ocultas.</summary>
     public IReadOnlyList<string> SheetTabs =>
-        fhk.IsVisible ? fhk.Children.OfType<ToggleButton>().Select(t => (string)t.Tag!).ToList() : [];
+        glebaTabs.IsVisible ? glebaTabs.Children.OfType<ToggleButton>().Select(t => (string)t.Tag!).ToList() : [];
 
     private void MontarAbas(SigefSnapshot snap)
     {
-        fhk.Children.Clear();
+        glebaTabs.Children.Clear();
         // With one parcel or none, the tabs are hidden and the table shows that parcel alone.
-        fhk.IsVisible = snap.Glebas.Count > 1;
-        if (!fhk.IsVisible) return;
+        glebaTabs.IsVisible = snap.Glebas.Count > 1;
+        if (!glebaTabs.IsVisible) return;
         foreach (var gleba in snap.Glebas)
         {
             // Separators go only between tabs, never before the first one.
-            if (fhk.Children.Count > 0)
+            if (glebaTabs.Children.Count > 0)
             {
-                fhk.Children.Add(new Avalonia.Controls.Shapes.Path { Classes = { "sep" } });
+                glebaTabs.Children.Add(new Avalonia.Controls.Shapes.Path { Classes = { "sep" } });
             }
 
             var sheet = snap.SheetOf(gleba);
@@ -302,7 +302,7 @@ public sealed partial class SigefTablePanel : DockPanel
             marca.Bind(TextBlock.ForegroundProperty, marca.GetResourceObservable(total > 0 ? "Danger" : issues.Count > 0 ? "WarningBrush" : "SuccessBrush"));
             var badge = new TextBlock
             {
-                Text = issues.Count == 0 ? string.Empty : issues.Count.ToString(fgw),
+                Text = issues.Count == 0 ? string.Empty : issues.Count.ToString(SheetCulture),
                 Classes = { "meta" },
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(3, 0, 0, 0)
@@ -326,13 +326,13 @@ public sealed partial class SigefTablePanel : DockPanel
             // The number is copied into a local so each click handler activates its own parcel.
             var numero = gleba.Number;
             aba.Click += (_, _) => SelectGleba(numero);
-            fhk.Children.Add(aba);
+            glebaTabs.Children.Add(aba);
         }
     }
 
     private void Limpar()
     {
-        selectedRows.Clear(); anchorRow = -1; fhH = null; fHS = null; bodyScroller.Offset = default;
+        selectedRows.Clear(); anchorRow = -1; activeCell = null; blockStartColumn = null; bodyScroller.Offset = default;
         UpdateRowSelection();
     }
 
