@@ -13,7 +13,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     /// sections, the right column option groups, colours and the cursor and marker previews. Layout
     /// only; the handlers are attached elsewhere.
     /// </summary>
-    private Control b()
+    private Control BuildGeneralPage()
     {
         Button applyLanguage = new Button
         {
@@ -168,7 +168,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     /// Builds the file and association page; the association controls work only when the host
     /// supplies a FileAssociation delegate.
     /// </summary>
-    private Control C()
+    private Control BuildFilesPage()
     {
         Button associate = new Button
         {
@@ -248,15 +248,15 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             Group(cpk.iqh.CDS(), new Control[]
             {
                 Caption(cpk.iqh.CDs()),
-                c(cpk.iqh.CDT()),
+                FixedCombo(cpk.iqh.CDT()),
                 Option(cpk.iqh.CDt(), true)
             }),
             Group(cpk.iqh.CDU(), new Control[]
             {
                 Caption(cpk.iqh.CDu()),
-                c(cpk.iqh.CDV()),
+                FixedCombo(cpk.iqh.CDV()),
                 Caption(cpk.iqh.CDv()),
-                c(cpk.iqh.CDW()),
+                FixedCombo(cpk.iqh.CDW()),
                 Option(cpk.iqh.CDw(), true)
             })
         };
@@ -268,7 +268,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     /// Read-only combo box holding its one text, selected and stretched, so a fixed value is shown
     /// in the same style as the live choices.
     /// </summary>
-    private static ComboBox c(string text)
+    private static ComboBox FixedCombo(string text)
     {
         return new ComboBox
         {
@@ -283,7 +283,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     /// Builds a page made mostly of fixed, disabled controls; the model list has one item and the
     /// path box cannot be edited.
     /// </summary>
-    private Control c()
+    private Control BuildFixedPage()
     {
         ComboBox model = Combo(cpk.iqh.CDX(), new string[] { cpk.iqh.Cq() });
         // Selecting index 0 makes the single item appear while the box is disabled.
@@ -362,9 +362,9 @@ public sealed partial class OptionsWindow : UmbrellaWindow
                 Nested(BuildCoverageRadio(cpk.iqh.CdI(), cpk.iqh.Cdi(), true)),
                 Nested(BuildCoverageRadio(cpk.iqh.CdJ(), cpk.iqh.Cdi(), false)),
                 Caption(cpk.iqh.Cdj()),
-                c(cpk.iqh.CdK()),
+                FixedCombo(cpk.iqh.CdK()),
                 Caption(cpk.iqh.Cdk()),
-                c(cpk.iqh.CdL()),
+                FixedCombo(cpk.iqh.CdL()),
                 Option(cpk.iqh.Cdl(), false),
                 Option(cpk.iqh.CdM(), false)
             }),
@@ -382,7 +382,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
     /// layout restore and the login session. Each action depends on an optional host delegate and
     /// stays disabled when that delegate is missing.
     /// </summary>
-    private Control D()
+    private Control BuildDiagnosticsPage()
     {
         // Page handlers are instance methods on this state object; it keeps a reference back to
         // the window and to the controls the handlers later update.
@@ -461,7 +461,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             }),
             Group(cpk.iqh.Cdy(), new Control[]
             {
-                c(cpk.iqh.CdZ()),
+                FixedCombo(cpk.iqh.CdZ()),
                 Caption(cpk.iqh.Cdz()),
                 Nested(BuildReturnsRadio(cpk.iqh.CEA(), cpk.iqh.CEa(), false)),
                 Nested(BuildReturnsRadio(cpk.iqh.CEB(), cpk.iqh.CEa(), true))
