@@ -86,24 +86,24 @@ public sealed partial class SigefTablePanel : DockPanel
       List<SigefIssue> ac = j.Report.Issues.Where(i => SigefSheet.FieldKeyOf(i) == key).ToList();
       // A filled field shows its issues on the input's border. An empty field gets an empty list
       // here, so its border resets and its issues go to the badge below.
-      A(p, y ? [] : ac);
+      MarkIssues(p, y ? [] : ac);
       if (requiredMarks.TryGetValue(key, out Control? ad))
       {
         // The badge stays visible for required fields even when they have no issues. For optional
         // fields it shows only when the field is empty and has issues.
         ad.IsVisible = SigefSheet.IsRequired(key, k) || (y && ac.Count > 0);
-        a(ad, y ? ac : []);
+        SetIssueTooltip(ad, y ? ac : []);
       }
     }
 
     perimeterLine.Text = j.State is { } m
       ? $"{cpk.iqh.zd()}{m.Vertices.Count}{cpk.iqh.zE()}{GeoPerimeter.FormatArea(m.Area)}{cpk.iqh.ze()}" + cpk.iqh.zF()
       : cpk.iqh.zD();
-    this.a(j);
+    this.BuildGlebaTable(j);
   }
 
   /// <summary>The perimeter picker + per-perimeter table below the attributes.</summary>
-  private void a(SigefSnapshot j)
+  private void BuildGlebaTable(SigefSnapshot j)
   {
     // If the snapshot has no glebas, the picker falls back to computing them from the document.
     // That only happens when an active state exists; otherwise the list is empty.
@@ -166,25 +166,25 @@ public sealed partial class SigefTablePanel : DockPanel
       };
       ToolTip.SetTip(included, cpk.iqh.zK());
       included.IsCheckedChanged+=(_, _) => CommitGleba(gleba, SigefSheet.IncludedKey, included.IsChecked == true ? "sim" : "nao");AddGlebaCell(included,v,0);
-      AddGlebaCell(this.A($"{cpk.iqh.zk()}{t.Number}",t.Name,text => CommitGleba(gleba, "gleba", text)),v,1);
+      AddGlebaCell(this.GlebaEditBox($"{cpk.iqh.zk()}{t.Number}",t.Name,text => CommitGleba(gleba, "gleba", text)),v,1);
       Polyline? container=t.Container;
       GeoGleba? y=container is null ? null : j.Glebas.FirstOrDefault(g => ReferenceEquals(g.Polyline, container));
-      TextBlock z=A(y?.Name ?? cpk.iqh.Gk(),false);
+      TextBlock z=TextCell(y?.Name ?? cpk.iqh.Gk(),false);
       z.Name=$"{cpk.iqh.zL()}{t.Number}";
       AddGlebaCell(z,v,2);
       // Internal glebas show the parcel as read-only text; other glebas get an editable box.
-      if(t.Internal) {AddGlebaCell(A(t.Parcela,false),v,3);}
-      else {AddGlebaCell(this.A($"{cpk.iqh.zl()}{t.Number}",t.Parcela,text => CommitGleba(gleba, "par", text)),v,3);}
-      AddGlebaCell(A(t.Lado,false),v,4);
+      if(t.Internal) {AddGlebaCell(TextCell(t.Parcela,false),v,3);}
+      else {AddGlebaCell(this.GlebaEditBox($"{cpk.iqh.zl()}{t.Number}",t.Parcela,text => CommitGleba(gleba, "par", text)),v,3);}
+      AddGlebaCell(TextCell(t.Lado,false),v,4);
       // The area is divided by 10000 and rounded to four places, so 12345.6 becomes 1.2346. The
       // tooltip below shows the plane area divided the same way but not rounded.
       double ak=Math.Round(t.Area/10000d,4);
-      TextBlock aa=A(ak.ToString(cpk.iqh.bH(),SheetCulture),true);
+      TextBlock aa=TextCell(ak.ToString(cpk.iqh.bH(),SheetCulture),true);
       ak=t.State.PlaneArea/10000d;
       ToolTip.SetTip(aa,$"{cpk.iqh.Ut()}{cpk.iqh.aG()}{ak.ToString(cpk.iqh.bH(),SheetCulture)}{cpk.iqh.zM()}{(t.Holes.Count > 0? cpk.iqh.zm() : string.Empty)}");
       AddGlebaCell(aa,v,5);
-      AddGlebaCell(A(t.State.Length.ToString(cpk.iqh.Re(),SheetCulture),true),v,6);
-      AddGlebaCell(A(t.State.Vertices.Count.ToString(SheetCulture),true),v,7);
+      AddGlebaCell(TextCell(t.State.Length.ToString(cpk.iqh.Re(),SheetCulture),true),v,6);
+      AddGlebaCell(TextCell(t.State.Vertices.Count.ToString(SheetCulture),true),v,7);
       string ab=j.SheetOf(t);
       // A gleba with no sheet name has no sheet issues.
       List<SigefIssue> ac=ab.Length == 0? [] : [..j.IssuesOfSheet(ab)];
@@ -203,7 +203,7 @@ public sealed partial class SigefTablePanel : DockPanel
     }
   }
 
-  private TextBox A(string j, string k, Action<string> l)
+  private TextBox GlebaEditBox(string j, string k, Action<string> l)
   {
     TextBox box = new TextBox{Name=j,Text=k,Tag=k,Margin=new(2),VerticalAlignment=VerticalAlignment.Center};
     // The text commits on Enter or on leaving the box, and only when it differs from the value loaded.
@@ -245,7 +245,7 @@ public sealed partial class SigefTablePanel : DockPanel
   }
 
   // Issue-coloured borders: blocking issues and warnings use different brushes; none resets it.
-  private static void A(Control j, IReadOnlyList<SigefIssue> k)
+  private static void MarkIssues(Control j, IReadOnlyList<SigefIssue> k)
   {
     // An empty list clears the tooltip. A Border has its brush rebound to a resource; other
     // controls drop their local brush.
@@ -260,12 +260,12 @@ public sealed partial class SigefTablePanel : DockPanel
       j.ClearValue(TemplatedControl.BorderBrushProperty);
       return;
     }
-    ToolTip.SetTip(j,string.Join(cpk.iqh.Cg(),k.Select<SigefIssue, string>(A)));j.Bind(TemplatedControl.BorderBrushProperty,j.GetResourceObservable(k.Any(i => i.Severity == SigefSeverity.Error)? cpk.iqh.rf() : cpk.iqh.RG()));
+    ToolTip.SetTip(j,string.Join(cpk.iqh.Cg(),k.Select<SigefIssue, string>(IssueText)));j.Bind(TemplatedControl.BorderBrushProperty,j.GetResourceObservable(k.Any(i => i.Severity == SigefSeverity.Error)? cpk.iqh.rf() : cpk.iqh.RG()));
   }
 
-  private static void a(Control j, IReadOnlyList<SigefIssue> k)
+  private static void SetIssueTooltip(Control j, IReadOnlyList<SigefIssue> k)
   {
-    ToolTip.SetTip(j, k.Count == 0 ? cpk.iqh.ZW() : cpk.iqh.zR()+ string.Join(cpk.iqh.Cg(),k.Select<SigefIssue, string>(A)));
+    ToolTip.SetTip(j, k.Count == 0 ? cpk.iqh.ZW() : cpk.iqh.zR()+ string.Join(cpk.iqh.Cg(),k.Select<SigefIssue, string>(IssueText)));
   }
 
   /// <summary>True while the field's editor carries an issue border and tooltip.</summary>
@@ -277,7 +277,7 @@ public sealed partial class SigefTablePanel : DockPanel
       && ToolTip.GetTip(j) is not null;
   }
 
-  private static string A(SigefIssue j) => $"{(j.Severity == SigefSeverity.Error? cpk.iqh.zS() : cpk.iqh.zr())}{cpk.iqh.BM()}{j.Message}{cpk.iqh.BM()}{j.Fix}";
+  private static string IssueText(SigefIssue j) => $"{(j.Severity == SigefSeverity.Error? cpk.iqh.zS() : cpk.iqh.zr())}{cpk.iqh.BM()}{j.Message}{cpk.iqh.BM()}{j.Fix}";
 
   /// <summary>Commits one Document field (a hand-entered SIGEF key).
   /// True when at least one change was applied.</summary>

@@ -355,7 +355,7 @@ public sealed partial class SigefTablePanel
     }
 
     /// <summary>A read-only cell of the glebas table; numbers align right.</summary>
-    static TextBlock A(string text, bool right) => new()
+    static TextBlock TextCell(string text, bool right) => new()
     {
         Text = text,
         Margin = new Thickness(4, 0),

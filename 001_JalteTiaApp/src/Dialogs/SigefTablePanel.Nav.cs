@@ -43,7 +43,7 @@ public sealed partial class SigefTablePanel
         }
         var tab = SigefSheet.TabOf(issue);
         SelectTab(tab);
-        statusBar.Text = $"{lastIssue + 1}/{snap.Report.Issues.Count}  {A(issue)}";
+        statusBar.Text = $"{lastIssue + 1}/{snap.Report.Issues.Count}  {IssueText(issue)}";
 
         if (tab == SigefSheet.TabVertices && issue.VertexIndex is int i
                                  && snap.Rows.ElementAtOrDefault(i) is { } rowOk)

@@ -45,7 +45,7 @@ public sealed partial class SigefTablePanel : DockPanel
         }
 
         DropUnwritable(Snapshot, cells);
-        // A(Snapshot, cells) may remove further cells, so the count is checked again before
+        // DropUnwritable(Snapshot, cells) may remove further cells, so the count is checked again before
         // validation and the transaction.
         if (cells.Count == 0) return 0;
         // Validation runs over the whole batch before any write, so a single bad name rejects
