@@ -13,30 +13,30 @@ namespace JalteTia.App.Controls;
 
 public sealed partial class DocumentsPanel : DockPanel
 {
-    private sealed partial class igv
+    private sealed partial class StructureRow
     {
         internal void MoveUp(object? s, RoutedEventArgs e)
         {
-            giG.MoveBlock(gif, -1);
+            Panel.MoveBlock(UnitId, -1);
         }
         internal void MoveDown(object? s, RoutedEventArgs e)
         {
-            giG.MoveBlock(gif, 1);
+            Panel.MoveBlock(UnitId, 1);
         }
         internal async void EditBlock(object? s, RoutedEventArgs e)
         {
-            await giG.EditBlockAsync(giH);
+            await Panel.EditBlockAsync(Insert);
         }
         internal void RemoveBlock(object? s, RoutedEventArgs e)
         {
-            // A row with an insert removes by gif, otherwise by gig.
-            giG.RemoveUnit(giH != null ? gif : gig);
+            // A row with an insert removes by UnitId, otherwise by ParagraphId.
+            Panel.RemoveUnit(Insert != null ? UnitId : ParagraphId);
         }
     }
     private sealed class InsertPlacement
     {
         public bool After;
-        public igv Row;
+        public StructureRow Row;
     }
     private sealed class InsertOption
     {
@@ -44,7 +44,7 @@ public sealed partial class DocumentsPanel : DockPanel
         public InsertPlacement Placement;
         internal async void Click(object? s, RoutedEventArgs e)
         {
-            await Placement.Row.giG.InsertAsync(Kind, Placement.Row.gig, Placement.After);
+            await Placement.Row.Panel.InsertAsync(Kind, Placement.Row.ParagraphId, Placement.After);
         }
     }
     private sealed class InsertStep

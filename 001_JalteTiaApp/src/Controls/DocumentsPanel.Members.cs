@@ -146,11 +146,11 @@ public sealed partial class DocumentsPanel
 
     /// <summary>A row of the structure list: the panel, the row's unit id, its insert (null: a
     /// generated paragraph) and the paragraph id.</summary>
-    private sealed partial class igv
+    private sealed partial class StructureRow
     {
-        internal DocumentsPanel giG = null!;
-        internal string gif = string.Empty;
-        internal DocInsert? giH;
-        internal string gig = string.Empty;
+        internal DocumentsPanel Panel = null!;
+        internal string UnitId = string.Empty;
+        internal DocInsert? Insert;
+        internal string ParagraphId = string.Empty;
     }
 }
