@@ -24,8 +24,7 @@ public sealed partial class OptionsWindow
     private const double HelpListHeight = 370;
     private const double BblListHeight = 370;
 
-    // The choices of the sampling, render scale, product mode and precision combos: no part holds
-    // these lists, so they are written here in their plainest form.
+    // The choices of the sampling, render scale, product mode and precision combos.
     private static readonly string[] SamplingOptions = ["1×", "2×", "4×", "8×"];
     private static readonly double[] RenderScaleOptions = [0.5, 0.75, 1.0, 1.5, 2.0];
     private static readonly (string Value, string Label)[] ProductModes =
