@@ -29,15 +29,15 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     /// Runs a filesystem action, logging an I/O or access failure instead of
     /// letting it escape.
     /// </summary>
-    private static void Guarded(Action ae)
+    private static void Guarded(Action action)
     {
         try
         {
-            ae.Invoke();
+            action.Invoke();
         }
-        catch (Exception af) when (af is IOException || af is UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
-            AppLog.Warn("storage write failed: " + af.Message);
+            AppLog.Warn("storage write failed: " + ex.Message);
         }
     }
 
@@ -356,13 +356,13 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
     }
 
     /// <summary>Up on an empty composer, while idle, recalls the last request for editing.</summary>
-    private void OnComposerUpKey(object sender, KeyEventArgs ae)
+    private void OnComposerUpKey(object sender, KeyEventArgs e)
     {
         // The shortcut fires only with no modifiers, an empty composer, an earlier request on hand
         // and no turn running, so normal caret movement in typed text is untouched.
-        if (ae.Key == Key.Up && ae.KeyModifiers == KeyModifiers.None && string.IsNullOrEmpty(promptBox.Text) && turnPrompt != null && !IsBusy)
+        if (e.Key == Key.Up && e.KeyModifiers == KeyModifiers.None && string.IsNullOrEmpty(promptBox.Text) && turnPrompt != null && !IsBusy)
         {
-            ae.Handled = true;
+            e.Handled = true;
             EditLastRequest();
         }
     }
