@@ -68,13 +68,13 @@ namespace JalteTia.App.Dialogs
         readonly TextBox credentialBox;
         readonly NumericUpDown paddingBox;
         readonly ComboBox glebaCombo;
-        // Declared by no part under a plain name: the next-step button, the step buttons, the
-        // "change vertices" button, the renumber box and the document buttons.
-        readonly Button fDc;
-        readonly Button[] fDH;
-        readonly Button fDM;
-        readonly CheckBox fDP;
-        readonly List<Button> fDr;
+        // The next-step button, the step buttons, the "change vertices" button, the renumber box and
+        // the document buttons.
+        readonly Button nextButton;
+        readonly Button[] stepButtons;
+        readonly Button changeVerticesButton;
+        readonly CheckBox renumberBox;
+        readonly List<Button> documentButtons;
         List<GeoGleba> glebas = new();
         List<(string, string)> summary = new();
         GeoCheck? check;
@@ -107,7 +107,7 @@ namespace JalteTia.App.Dialogs
             headerText = new TextBlock { Name = cpk.iqh.Sh(), FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
             subheaderText = new TextBlock { Name = cpk.iqh.SI(), Classes = { cpk.iqh.Qq(), cpk.iqh.Pc() }, TextTrimming = TextTrimming.CharacterEllipsis };
             nextText = new TextBlock { Name = cpk.iqh.Si(), TextWrapping = TextWrapping.Wrap };
-            fDc = new Button { Name = cpk.iqh.SJ(), Content = cpk.iqh.Sj(), Margin = new Thickness(0, 6, 0, 0), Classes = { cpk.iqh.qd() }, HorizontalAlignment = HorizontalAlignment.Left };
+            nextButton = new Button { Name = cpk.iqh.SJ(), Content = cpk.iqh.Sj(), Margin = new Thickness(0, 6, 0, 0), Classes = { cpk.iqh.qd() }, HorizontalAlignment = HorizontalAlignment.Left };
             statsText = new TextBlock { Name = cpk.iqh.SK(), TextWrapping = TextWrapping.Wrap, Classes = { cpk.iqh.Qq() }, IsVisible = false };
 
             stepIcons = new Icon[StepTitles.Length];
@@ -115,7 +115,7 @@ namespace JalteTia.App.Dialogs
             stepBadges = new TextBlock[StepTitles.Length];
             stepBadgeBorders = new Border[StepTitles.Length];
             stepMarkers = new Border[StepTitles.Length];
-            fDH = new Button[StepTitles.Length];
+            stepButtons = new Button[StepTitles.Length];
             badges = new string[StepTitles.Length];
             cards = new StackPanel[StepTitles.Length];
             summaryGrid = new Grid { Name = cpk.iqh.Sk(), ColumnDefinitions = new ColumnDefinitions(cpk.iqh.RS()), Margin = new Thickness(8, 6, 8, 8) };
@@ -125,7 +125,7 @@ namespace JalteTia.App.Dialogs
             missingStretchesPanel = new StackPanel { Name = cpk.iqh.Sm(), Spacing = 0 };
             neighborsPanel = new StackPanel { Name = cpk.iqh.SN(), Spacing = 2 };
             liveText = new TextBlock { Name = cpk.iqh.Sn(), TextWrapping = TextWrapping.Wrap, IsVisible = false };
-            fDM = new Button { Name = cpk.iqh.SO(), Classes = { cpk.iqh.rb() }, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, IsVisible = false };
+            changeVerticesButton = new Button { Name = cpk.iqh.SO(), Classes = { cpk.iqh.rb() }, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, IsVisible = false };
             checksPanel = new StackPanel { Name = cpk.iqh.So(), Spacing = 2 };
             proposalText = new TextBlock { Name = cpk.iqh.SP(), TextWrapping = TextWrapping.Wrap };
             proposalBorder = new Border { Name = cpk.iqh.Sp(), Padding = new Thickness(8, 6), Margin = new Thickness(0, 6, 0, 0), CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(1), IsVisible = false };
@@ -143,11 +143,11 @@ namespace JalteTia.App.Dialogs
                 SelectedIndex = 0,
                 HorizontalAlignment = HorizontalAlignment.Stretch
             };
-            fDP = new CheckBox { Name = cpk.iqh.ST(), Content = cpk.iqh.St(), IsChecked = true };
+            renumberBox = new CheckBox { Name = cpk.iqh.ST(), Content = cpk.iqh.St(), IsChecked = true };
             credentialBox = new TextBox { Name = cpk.iqh.SU(), Watermark = cpk.iqh.Su() };
             paddingBox = new NumericUpDown { Name = cpk.iqh.SV(), Minimum = 1, Maximum = 8, Value = null, Increment = 1, FormatString = cpk.iqh.K(), Watermark = cpk.iqh.Sv() };
             glebaCombo = new ComboBox { Name = cpk.iqh.SW(), HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(8, 2, 8, 2), IsVisible = false };
-            fDr = new List<Button>();
+            documentButtons = new List<Button>();
 
             documentSource = document;
             Name = cpk.iqh.Sw();
@@ -209,7 +209,7 @@ namespace JalteTia.App.Dialogs
             ToolTip.SetTip(documentsZ, cpk.iqh.Tn());
             Button documentsAa = CommandButton(cpk.iqh.TO(), cpk.iqh.To(), cpk.iqh.TP());
             ToolTip.SetTip(documentsAa, cpk.iqh.Tp());
-            fDr.AddRange([documentsR, documentsS, documentsT, documentsU, documentsV, documentsW, documentsZ, documentsAa, documentsX, documentsY]);
+            documentButtons.AddRange([documentsR, documentsS, documentsT, documentsU, documentsV, documentsW, documentsZ, documentsAa, documentsX, documentsY]);
 
             Button finish = CommandButton(cpk.iqh.TQ(), cpk.iqh.Tq(), cpk.iqh.TR(), primary: true);
             ToolTip.SetTip(finish, cpk.iqh.Tr());
@@ -240,7 +240,7 @@ namespace JalteTia.App.Dialogs
                     {
                         Field(cpk.iqh.tg(), startCombo),
                         Field(cpk.iqh.tH(), directionCombo),
-                        Field(string.Empty, fDP),
+                        Field(string.Empty, renumberBox),
                         Field(cpk.iqh.th(), credentialBox),
                         Field(cpk.iqh.tI(), paddingBox)
                     }
@@ -311,7 +311,7 @@ namespace JalteTia.App.Dialogs
             };
             Grid.SetColumn(tools, 1);
 
-            fDc.Click += OnNext;
+            nextButton.Click += OnNext;
 
             Button accept = AnswerButton(cpk.iqh.tQ(), cpk.iqh.tq(), cpk.iqh.tq(), primary: true);
             ToolTip.SetTip(accept, cpk.iqh.tR());
@@ -345,7 +345,7 @@ namespace JalteTia.App.Dialogs
                 Child = new StackPanel
                 {
                     Spacing = 3,
-                    Children = { nextTitle, nextText, fDc, proposalBorder }
+                    Children = { nextTitle, nextText, nextButton, proposalBorder }
                 }
             };
             nextCard.Bind(Border.BackgroundProperty, nextCard.GetResourceObservable(cpk.iqh.rT()));
@@ -392,9 +392,9 @@ namespace JalteTia.App.Dialogs
                 Grid.SetColumn(stepLabels[i], 4);
                 Grid.SetColumn(stepBadgeBorders[i], 5);
 
-                fDH[i] = new Button { Name = cpk.iqh.tY() + (i + 1), Classes = { cpk.iqh.rb() }, Content = body, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(2, 1, 4, 1), Cursor = new Cursor(StandardCursorType.Hand) };
-                fDH[i].Click += (_, _) => ClickStep(index + 1);
-                steps.Children.Add(fDH[i]);
+                stepButtons[i] = new Button { Name = cpk.iqh.tY() + (i + 1), Classes = { cpk.iqh.rb() }, Content = body, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(2, 1, 4, 1), Cursor = new Cursor(StandardCursorType.Hand) };
+                stepButtons[i].Click += (_, _) => ClickStep(index + 1);
+                steps.Children.Add(stepButtons[i]);
             }
 
             StackPanel top = new()
@@ -412,7 +412,7 @@ namespace JalteTia.App.Dialogs
             missingStretchesPanel.Margin = new Thickness(0, 2, 0, 2);
 
             cards[0] = Card(1, defineBoundary, new WrapPanel { Children = { boundaryFromTable, Indent(boundaryOther), Indent(boundaryExtra) } }, statsText, settings);
-            cards[1] = Card(2, fillSides, liveText, missingStretchesPanel, neighborsPanel, fDM, Buttons(sidesFirst, sidesSecond, sidesThird, sidesFourth));
+            cards[1] = Card(2, fillSides, liveText, missingStretchesPanel, neighborsPanel, changeVerticesButton, Buttons(sidesFirst, sidesSecond, sidesThird, sidesFourth));
             cards[2] = Card(3, runCheck, checksPanel);
             cards[3] = Card(4, fillData, missingDataPanel, allDataExpander, Buttons(dataExtra));
             cards[4] = Card(5, prepareSheet, Buttons(sheetFirst, sheetSecond));
@@ -495,7 +495,7 @@ namespace JalteTia.App.Dialogs
             return badges[step - 1];
         }
 
-        public string NextActionText => fDc.Content as string ?? string.Empty;
+        public string NextActionText => nextButton.Content as string ?? string.Empty;
 
         public void ClickNext()
         {
@@ -603,7 +603,7 @@ namespace JalteTia.App.Dialogs
                 {
                     Start = startCombo.SelectedIndex == 1 ? PerimeterStart.First : PerimeterStart.North,
                     Clockwise = directionCombo.SelectedIndex != 1,
-                    Renumber = fDP.IsChecked ?? false
+                    Renumber = renumberBox.IsChecked ?? false
                 };
                 string text = (credentialBox.Text ?? string.Empty).Trim();
                 // Blank or whitespace-only input is stored as null rather than as an empty
@@ -620,7 +620,7 @@ namespace JalteTia.App.Dialogs
             {
                 startCombo.SelectedIndex = value.Start == PerimeterStart.First ? 1 : 0;
                 directionCombo.SelectedIndex = value.Clockwise ? 0 : 1;
-                fDP.IsChecked = value.Renumber;
+                renumberBox.IsChecked = value.Renumber;
                 credentialBox.Text = value.Credential ?? string.Empty;
                 // A null padding clears the box so its watermark shows again.
                 paddingBox.Value = value.Padding is int padding ? padding : (decimal?)null;
@@ -734,7 +734,7 @@ namespace JalteTia.App.Dialogs
             SetStep(6, finished, edits <= 0 ? null : $"{edits}{cpk.iqh.Uf()}");
             // These document buttons only work once sheet pages exist, so they follow hasPages on
             // every reload.
-            foreach (Button button in fDr)
+            foreach (Button button in documentButtons)
             {
                 button.IsEnabled = hasPages;
             }
@@ -923,12 +923,12 @@ namespace JalteTia.App.Dialogs
             // Change vertices only exist once there are neighbour groups. Without them the button
             // hides.
             ChangeVertices = state is null || Confrontantes.Count == 0 ? new List<int>() : GeoPerimeter.ChangeVertices(state);
-            fDM.IsVisible = ChangeVertices.Count > 0;
+            changeVerticesButton.IsVisible = ChangeVertices.Count > 0;
             if (state is not null && ChangeVertices.Count > 0)
             {
                 // Each change vertex index must be valid for state.Vertices, or the lookup throws.
                 List<string> names = ChangeVertices.Select(index => state.Vertices[index].Name).ToList();
-                fDM.Content = new TextBlock
+                changeVerticesButton.Content = new TextBlock
                 {
                     Text = $"{cpk.iqh.Uw()}{names.Count}{cpk.iqh.Py()}{string.Join(cpk.iqh.Bj(), names.Take(8))}{(names.Count > 8 ? cpk.iqh.Fw() : string.Empty)}",
                     TextWrapping = TextWrapping.Wrap
@@ -937,9 +937,9 @@ namespace JalteTia.App.Dialogs
                 // The handler is removed before it is added, so repeated reloads never stack
                 // handlers and one click zooms once. The positions travel in Tag, so the handler
                 // always reads the latest set.
-                fDM.Click -= OnChangeVerticesClick;
-                fDM.Tag = positions;
-                fDM.Click += OnChangeVerticesClick;
+                changeVerticesButton.Click -= OnChangeVerticesClick;
+                changeVerticesButton.Tag = positions;
+                changeVerticesButton.Click += OnChangeVerticesClick;
             }
 
             checksPanel.Children.Clear();
@@ -1041,16 +1041,16 @@ namespace JalteTia.App.Dialogs
             string tip = badge == null || badge.Length <= 0
                 ? cpk.iqh.uD() + StepTitles[index]
                 : $"{StepTitles[index]}{cpk.iqh.aG()}{char.ToLowerInvariant(badge[0])}{badge.Substring(1)}{cpk.iqh.ud()}";
-            ToolTip.SetTip(fDH[index], tip);
+            ToolTip.SetTip(stepButtons[index], tip);
         }
 
         void SetNext(int index, string message, string action, Action? run)
         {
             nextText.Text = message;
-            fDc.Content = action;
+            nextButton.Content = action;
             // A null action disables the button, as when no document is open. ClickNext then does
             // nothing either.
-            fDc.IsEnabled = run != null;
+            nextButton.IsEnabled = run != null;
             nextAction = run;
         }
 
@@ -1229,7 +1229,7 @@ namespace JalteTia.App.Dialogs
 
         void OnChangeVerticesClick(object? sender, RoutedEventArgs args)
         {
-            if (fDM.Tag is IReadOnlyList<Vector3d> readOnlyList)
+            if (changeVerticesButton.Tag is IReadOnlyList<Vector3d> readOnlyList)
             {
                 Zoom?.Invoke(readOnlyList);
             }
