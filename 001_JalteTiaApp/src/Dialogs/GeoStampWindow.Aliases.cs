@@ -40,19 +40,14 @@ public sealed partial class GeoStampWindow
     // Methods the parts call under another name or form.
     private void Change(Func<GeoStampModel, GeoStampModel> change, Scope scope) => Apply(change, scope);
     private void Change(int row, Func<GeoStampRow, GeoStampRow> change, Scope scope) => ApplyRow(row, change, scope);
-    private void Map(Func<GeoStampModel, GeoStampModel> change, Scope scope) => Apply(change, scope);
-    private void Map(int row, Func<GeoStampRow, GeoStampRow> change, Scope scope) => ApplyRow(row, change, scope);
     private void Report(string? text) => SetStatus(text);
     private void RefreshRows() => Refresh();
     private void RefreshRows(GeoStampModel model) => RefreshPreview(model);
     private void Refresh(string selectId) => RefreshList(selectId);
     private void RefreshList() => RefreshList(SelectedId ?? _models[0].Id);
     private void ShowStamp(GeoStampModel model) => RefreshPreview(model);
-    private string PaintCell(GeoStampCell cell, bool withWeight) => CellLabel(cell, withWeight);
     private static string AccentKey(GeoStampAccent accent) => SideKey(accent.Side);
     private void InsertClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => CreateNew();
-    /// <summary>The control beside the insert button under the stamp list.</summary>
-    private Control ExamplesList => _deleteButton;
 
     /// <summary>A blank card for when the host gives no rasterizer.</summary>
     private static Bitmap BlankPreview(GeoStampModel model)
@@ -133,7 +128,7 @@ public sealed partial class GeoStampWindow
                 Margin = new Thickness(0, 0, 3, 3),
                 CornerRadius = new CornerRadius(2),
                 BorderThickness = new Thickness(1),
-                Child = new TextBlock { Text = PaintCell(r.Cells[c], true), Classes = { "micro" } },
+                Child = new TextBlock { Text = CellLabel(r.Cells[c], true), Classes = { "micro" } },
             };
             chip.Bind(Border.BorderBrushProperty, chip.GetResourceObservable(
                 cell == _selectedCell ? UmbrellaResources.AccentBrushKey : UmbrellaResources.RaisedBackground));

@@ -565,7 +565,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
 
         StackPanel below = new() { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 6, 0, 0) };
         below.Children.Add(insert);
-        below.Children.Add(ExamplesList);
+        below.Children.Add(_deleteButton);
 
         Border border = new() { BorderThickness = new Thickness(1), Child = new ScrollViewer { Content = _list } };
         border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("Umbrella.Border"));

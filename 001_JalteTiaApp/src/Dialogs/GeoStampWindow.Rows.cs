@@ -101,7 +101,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         foreach (var cell in row.Cells)
         {
             var label = new Border { Padding = new Thickness(4, 0), CornerRadius = new CornerRadius(2),
-                Child = new TextBlock { Text = PaintCell(cell, true), Classes = { "micro" } } };
+                Child = new TextBlock { Text = CellLabel(cell, true), Classes = { "micro" } } };
             label.Bind(Border.BackgroundProperty,
                 label.GetResourceObservable(UmbrellaResources.RaisedBackground));
             inner.Children.Add(label);
@@ -233,7 +233,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         // change.
         if (row >= 0 && row < Selected.Rows.Count && GeoStamp.IsSignatureRow(Selected.Rows[row]))
         {
-            Map(row, r => r with { Cells = r.Cells.Select(c => IsSignatureCell(c) ? c with { Span = n } : c).ToList() }, Scope.List);
+            ApplyRow(row, r => r with { Cells = r.Cells.Select(c => IsSignatureCell(c) ? c with { Span = n } : c).ToList() }, Scope.List);
         }
     }
 
@@ -241,7 +241,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     {
         // Appends a signature row with 4 signers, selects it, and clears the cell selection,
         // because the old cell index belonged to the previous row.
-        Map(m => m with { Rows = m.Rows.Append(new GeoStampRow(GeoStamp.SealRowHeight, [new GeoStampCell(SignatureTokens[0], Span: 4)])).ToList() }, Scope.Preview);
+        Apply(m => m with { Rows = m.Rows.Append(new GeoStampRow(GeoStamp.SealRowHeight, [new GeoStampCell(SignatureTokens[0], Span: 4)])).ToList() }, Scope.Preview);
         _selectedRow = Selected.Rows.Count - 1;
         _selectedCell = -1;
         Refresh();
@@ -257,7 +257,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         {
             // The typed height is snapped to the nearest multiple of GridUnit. A
             // value exactly halfway between two multiples goes to the larger one.
-            Map(i, r => r with { Height = Math.Round(e / GridUnit, MidpointRounding.AwayFromZero) * GridUnit },
+            ApplyRow(i, r => r with { Height = Math.Round(e / GridUnit, MidpointRounding.AwayFromZero) * GridUnit },
                 Scope.List);
         };
         var sty = new ComboBox { Name = "geoStampRowStyle", Classes = { "ctl" }, Width = 170,
@@ -270,7 +270,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
             // selections.
             if (index >= 0 && index < StyleOrder.Length)
             {
-                Map(i, r => r with { Style = StyleOrder[index] }, Scope.List);
+                ApplyRow(i, r => r with { Style = StyleOrder[index] }, Scope.List);
             }
         };
         var box = new FieldGrid(4);
