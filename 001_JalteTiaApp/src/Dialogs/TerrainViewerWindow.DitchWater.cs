@@ -18,7 +18,7 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
     #region 비 — 뿌려서 지리로 물길을 다시 판다
 
     /// <summary>비를 뿌리거나, 내리는 비를 멈추거나, 멈춘 비를 다시 이어 간다.</summary>
-    private async Task ButchaRainAsync()
+    private async Task ToggleRainAsync()
     {
         if (await EnsureWaterSceneAsync() == null) return;
         WaterScene? scene = RainScene;

@@ -83,5 +83,5 @@ public sealed partial class TerrainViewerWindow : UmbrellaWindow
         RefreshWaterCaption();
     }
 
-    private async void RainToggled(object? sender, RoutedEventArgs e) => await ButchaRainAsync();
+    private async void RainToggled(object? sender, RoutedEventArgs e) => await ToggleRainAsync();
 }
