@@ -213,7 +213,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             scheme.Set(theme, key, color);
         }
 
-        scheme.TintXyz = ((ToggleButton)(object)_tintXyz).IsChecked.GetValueOrDefault();
+        scheme.TintXyz = _tintXyz.IsChecked.GetValueOrDefault();
         return scheme;
     }
 
@@ -226,7 +226,7 @@ public sealed partial class OptionsWindow : UmbrellaWindow
             field.SetValue(color?.ToString());
         }
 
-        ((ToggleButton)(object)_tintXyz).IsChecked = scheme.TintXyz;
+        _tintXyz.IsChecked = scheme.TintXyz;
         // The swatches show the resolved colour from Get, while the fields above show only
         // overrides. An empty field still shows its effective colour here.
         _selectionWindowColor.Color = scheme.Get(cpk.iqh.awP(), cpk.iqh.BgZ());
