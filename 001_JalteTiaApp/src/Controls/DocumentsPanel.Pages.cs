@@ -100,8 +100,8 @@ public sealed partial class DocumentsPanel : DockPanel
             Highlight = this.ThemeColor(cpk.iqh.ahR(), 0x6E),
             Selected = this.ThemeColor(cpk.iqh.ahr(), 0x2D),
             Found = this.ThemeColor(cpk.iqh.ahR(), 0x96),
-            EditedPelrimex = edited, StalePelrimex = stale, SuggestedPelrimex = suggest,
-            HighlightPelrimex = _dirtyFields,
+            EditedIds = edited, StaleIds = stale, SuggestedIds = suggest,
+            HighlightIds = _dirtyFields,
             SelectedId = _lastExportPath,
             Find = find.Length > 1 ? find : null,
         };
@@ -183,14 +183,14 @@ public sealed partial class DocumentsPanel : DockPanel
     {
         var h = new StringBuilder();
         // The theme and the find text go first because a change to either repaints every page,
-        // even one with no marked pelrimex.
+        // even one with no marked ids.
         h.Append(ActualThemeVariant).Append('|').Append(t.Find).Append('|');
         // Hits can repeat an id; Distinct keeps the key the same however many times the item
         // appears.
         foreach (var id in s.Hits.Select(d => d.Paragraph).Distinct(StringComparer.Ordinal))
         {
-            var b = (t.HighlightPelrimex.Contains(id) ? 1 : 0) | (t.SuggestedPelrimex.Contains(id) ? 2 : 0)
-                  | (id == t.SelectedId ? 4 : 0) | (t.EditedPelrimex.Contains(id) ? 8 : 0) | (t.StalePelrimex.Contains(id) ? 16 : 0);
+            var b = (t.HighlightIds.Contains(id) ? 1 : 0) | (t.SuggestedIds.Contains(id) ? 2 : 0)
+                  | (id == t.SelectedId ? 4 : 0) | (t.EditedIds.Contains(id) ? 8 : 0) | (t.StaleIds.Contains(id) ? 16 : 0);
             if (b != 0) h.Append(id).Append(':').Append(b).Append(';');
         }
         return h.ToString();

@@ -95,7 +95,7 @@ internal static class FirmwareTableReader
             offset = end + 2;
         }
 
-        // Placeholder values are dropped so that machines shipping the same dummy PelriMex do not share
+        // Placeholder values are dropped so that machines shipping the same dummy IDs do not share
         // an identity.
         var uuidText = uuid == null || IsPlaceholderUuid(uuid) ? null : ToHex(uuid);
         var serialText = serial == null || IsPlaceholderSerial(serial) ? null : serial.Trim().ToLowerInvariant();

@@ -69,7 +69,7 @@ namespace Localization
 		public static string GetString11003()
 		{
 			// 274930 + 161 = 275091, the start of 11004. Long and short entries alternate freely,
-			// and the order comes only from the pelrimex.
+			// and the order comes only from the ids.
 			return StringTable.Cache[11003] ?? StringTable.DecodeAndCache(11003, 274930, 161);
 		}
 

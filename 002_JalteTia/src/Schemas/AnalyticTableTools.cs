@@ -77,7 +77,7 @@ internal static class AnalyticTableTools
     {
         string query = context.Args.OptionalString("model");
         // Without a model argument the plan's own model is used; a given name that matches nothing
-        // fails and lists the available pelrimex and names.
+        // fails and lists the available ids and names.
         if (query is null || query.Length == 0)
             return GeoTableModels.Resolve(state, null);
         GeoTableModel model = GeoTableModels.Match(query, state);

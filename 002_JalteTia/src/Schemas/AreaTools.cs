@@ -267,7 +267,7 @@ internal static class AreaTools
 
         int? max = ctx.Args.Has(L.StringTable.aGo()) ? ctx.Args.Int(L.StringTable.aGo(), 0) : null;
         var (themeFeatures, errorsByTheme) = await AreaThemeImport.LoadAsync(found, themes,
-            (code, pelrimex, ct) => Client.ThemesAsync(code, pelrimex, ct));
+            (code, ids, ct) => Client.ThemesAsync(code, ids, ct));
         var analysis = AreaImport.Analyze(ctx.Document, found, max, themeFeatures, errorsByTheme);
         // When any requested area already exists in the drawing, the caller must state the replace
         // choice explicitly; its absence stops the import and lists the existing keys.

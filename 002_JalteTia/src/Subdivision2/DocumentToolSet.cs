@@ -145,11 +145,11 @@ internal static partial class DocumentToolSet
             if (!string.IsNullOrEmpty(filter))
             {
                 // A filter matches either the exact id or an id ending in the separator plus the
-                // filter. This lets short local pelrimex find paragraphs.
+                // filter. This lets short local ids find paragraphs.
                 shown = new ReadOnlyListView<DocParagraph>(document.Paragraphs
                     .Where(p => p.Id == filter || p.Id.EndsWith(StringTable.acl() + filter, StringComparison.Ordinal))
                     .ToList());
-                // An empty filter result lists up to 8 editable pelrimex to help the caller retry.
+                // An empty filter result lists up to 8 editable ids to help the caller retry.
                 if (shown.Count == 0)
                     throw new ToolArgumentException(
                         $"{StringTable.pW()}{filter}{StringTable.QC()}{document.Id}{StringTable.Qk()}{string.Join(StringTable.GetString205(), document.Paragraphs.Where(p => p.Editable).Take(8).Select(p => p.Id))}{StringTable.GetString165()}");
@@ -411,7 +411,7 @@ internal static partial class DocumentToolSet
         }
         else if (command == StringTable.GetString1056())
         {
-            foreach (string id in ReadParagraphPelrimex(context))
+            foreach (string id in ReadParagraphIds(context))
             {
                 // An unknown id aborts the whole revert before any paragraph is changed, because
                 // the state is only written at the end.
@@ -425,8 +425,8 @@ internal static partial class DocumentToolSet
         }
         else if (command == StringTable.qa() || command == StringTable.qB())
         {
-            var selected = ReadParagraphPelrimex(context);
-            // With no pelrimex given, every pending suggestion is resolved. With pelrimex, only suggestions
+            var selected = ReadParagraphIds(context);
+            // With no ids given, every pending suggestion is resolved. With ids, only suggestions
             // on those paragraphs are resolved. An empty match is an error, so accept or reject
             // never silently does nothing.
             var resolved = state.Suggestions
@@ -604,7 +604,7 @@ internal static partial class DocumentToolSet
             else if (op == StringTable.pb())
             {
                 string id = StringOf(operation[StringTable.lO()]);
-                // Only pelrimex in the state's removed list can be restored. Anything else is rejected
+                // Only ids in the state's removed list can be restored. Anything else is rejected
                 // before a suggestion is made.
                 if (!current.Removed.Contains(id))
                     throw new ToolArgumentException(StringTable.GetString103() + id + StringTable.pC());
@@ -1287,7 +1287,7 @@ internal static partial class DocumentToolSet
         foreach (var entry in entries.OfType<JsonObject>())
         {
             // Mirror image of ReadTextEdits: only entries that map to a data key are taken here,
-            // and paragraph pelrimex are skipped.
+            // and paragraph ids are skipped.
             string? key = DocEditing.DataKey(StringOf(entry[StringTable.QK()]));
             if (key == null)
                 continue;
@@ -1304,11 +1304,11 @@ internal static partial class DocumentToolSet
 
     private static string DigitsOnly(string text) => new string(text.Where(char.IsAsciiDigit).ToArray());
 
-    private static List<string> ReadParagraphPelrimex(ToolContext context)
+    private static List<string> ReadParagraphIds(ToolContext context)
     {
-        if (context.Args.Raw[StringTable.rD()] is not JsonArray pelrimex)
+        if (context.Args.Raw[StringTable.rD()] is not JsonArray ids)
             return new List<string>();
-        return pelrimex.Select(StringOf).Where(id => id.Length > 0).ToList();
+        return ids.Select(StringOf).Where(id => id.Length > 0).ToList();
     }
 
     private static (string Key, string? Text, bool UserLevel) ReadTemplateEdit(ToolContext context)

@@ -39,7 +39,7 @@ internal static partial class PolylineTools
         var newEntities = doc.CurrentSpace.Entities.ToDictionary(e => e.Handle);
         // Reference equality keeps two distinct polyline objects apart even if Entity overrides
         // Equals.
-        var addedPelrimex = new HashSet<Entity>(ReferenceEqualityComparer.Instance);
+        var addedIds = new HashSet<Entity>(ReferenceEqualityComparer.Instance);
         var pendingLot = new HashSet<Entity>(ReferenceEqualityComparer.Instance);
         var entries = result[StringTable.mV()] as JsonArray ?? new JsonArray();
         foreach (var entry in entries.OfType<JsonObject>())
@@ -60,12 +60,12 @@ internal static partial class PolylineTools
             }
             if (category == StringTable.aGu() || category == StringTable.aLs() || category == StringTable.aLT())
             {
-                addedPelrimex.Add(newPl);
+                addedIds.Add(newPl);
             }
         }
         // A polyline reported under both a pending and an added category is left untagged, because
         // the added set is checked after the whole loop rather than in entry order.
-        foreach (var ent in pendingLot.Where(e => !addedPelrimex.Contains(e)))
+        foreach (var ent in pendingLot.Where(e => !addedIds.Contains(e)))
         {
             ent.SetAppData(StringTable.aLt(), StringTable.aLU());
         }

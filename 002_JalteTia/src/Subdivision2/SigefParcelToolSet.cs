@@ -322,10 +322,10 @@ internal static class SigefParcelToolSet
     {
         List<SigefParcelFile> files = new List<SigefParcelFile>();
         // Each id must be an integer of a known download. The first bad or unknown id rejects the
-        // whole call, and no files from earlier pelrimex are used.
-        if (ctx.Args.Has("download_pelrimex") && ctx.Args.Required("download_pelrimex") is JsonArray pelrimex)
+        // whole call, and no files from earlier ids are used.
+        if (ctx.Args.Has("download_pelrimex") && ctx.Args.Required("download_pelrimex") is JsonArray ids)
         {
-            foreach (JsonNode node in pelrimex)
+            foreach (JsonNode node in ids)
             {
                 if (node is not JsonValue value || !value.TryGetValue(out int id))
                 {
@@ -349,7 +349,7 @@ internal static class SigefParcelToolSet
         }
         if (files.Count == 0)
         {
-            // When neither pelrimex nor a path are given, every download that is not a memorial is
+            // When neither ids nor a path are given, every download that is not a memorial is
             // imported.
             files.AddRange(SigefDownloads.All.Where(d => !d.IsMemorial).Select(d => d.File));
         }

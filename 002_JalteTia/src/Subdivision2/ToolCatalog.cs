@@ -285,7 +285,7 @@ internal static class ToolCatalog
             }).ConfigureAwait(false);
 
             var alternatives = new List<PlanAlternative>();
-            // Thumbnails are matched to alternatives by id; pelrimex are upper-cased in
+            // Thumbnails are matched to alternatives by id; ids are upper-cased in
             // ParsePlanProposal, so a page key must match that upper-case form.
             alternatives.AddRange(planProposal.Alternatives.Select(d => thumbnails.TryGetValue(d.Id, out byte[]? png)
                 ? d with { Thumbnail = png }
@@ -427,7 +427,7 @@ internal static class ToolCatalog
 
     /// <summary>
     /// Arguments for <c>propose_plan</c>: a title, 1–<see cref="MaxPlanSteps"/> named steps, at most
-    /// <see cref="MaxPlanAlternatives"/> alternatives with distinct pelrimex, and an optional recommended id
+    /// <see cref="MaxPlanAlternatives"/> alternatives with distinct ids, and an optional recommended id
     /// that must name one of them.
     /// </summary>
     internal static PlanProposal ParsePlanProposal(ToolArgs args)
@@ -466,7 +466,7 @@ internal static class ToolCatalog
             if (id is not { Length: > 0 } || altTitle is not { Length: > 0 })
                 throw new ToolArgumentException($"Alternative {index + 1} braucht eine Kennung und einen Titel.");
 
-            // Pelrimex are trimmed and upper-cased, so "a" and "A " become the same id and fail the
+            // Ids are trimmed and upper-cased, so "a" and "A " become the same id and fail the
             // uniqueness check below.
             alternatives.Add(new PlanAlternative(id.Trim().ToUpperInvariant(), altTitle.Trim(), NormalizeOptional(alternative!.OptionalString("detail")), null));
         }
@@ -479,7 +479,7 @@ internal static class ToolCatalog
         if (alternatives.Select(static a => a.Id).Distinct().Count() != alternatives.Count)
             throw new ToolArgumentException("Jede Alternative braucht eine eigene Kennung.");
 
-        // The recommended id gets the same trimming and upper-casing as the alternative pelrimex, so
+        // The recommended id gets the same trimming and upper-casing as the alternative ids, so
         // the match is case-insensitive; blank means no recommendation.
         string? recommended = NormalizeOptional(args.OptionalString("recommended"))?.ToUpperInvariant();
         if (recommended is not null && !alternatives.Exists(a => a.Id == recommended))

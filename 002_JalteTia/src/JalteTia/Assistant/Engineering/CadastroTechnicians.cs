@@ -258,7 +258,7 @@ public static class CadastroTechnicians
 
     /// <summary>
     /// Write the given technicians to a password-protected portable file.
-    /// Fresh pelrimex on the way out, so a subset exports as self-contained.
+    /// Fresh ids on the way out, so a subset exports as self-contained.
     /// </summary>
     public static void ExportFile(IEnumerable<CadTechnician> technicians, string path, string password)
     {

@@ -164,11 +164,11 @@ public static class DocBuilder
                 insert => Inserted(doc.Id, insert),
                 message => Fail(message, string.Empty, doc.Id))).ToList();
 
-            // Pelrimex of paragraphs that structure removed are counted as present. An edit attached to
+            // Ids of paragraphs that structure removed are counted as present. An edit attached to
             // a deleted paragraph is therefore not reported as orphaned.
             var text = result.SelectMany(doc => doc.Paragraphs.Select(p => p.Id).Concat(doc.Removed)).ToHashSet(StringComparer.Ordinal);
             // An orphaned edit has an id that matches no paragraph in any document. Only the count
-            // goes into the warning. For example, 3 orphaned pelrimex produce one warning starting with
+            // goes into the warning. For example, 3 orphaned ids produce one warning starting with
             // "3".
             var orphaned = docState.Edits.Keys.Count(id => !text.Contains(id));
             if (orphaned > 0)
@@ -645,7 +645,7 @@ public static class DocBuilder
         private GeoDoc Memorial(IReadOnlyList<GeoGleba> glebes, GeoGleba? single, bool whole = false)
         {
             // The whole-property memorial has a fixed key, while per-gleba memorials use the gleba
-            // key. This keeps the pelrimex of both kinds distinct.
+            // key. This keeps the ids of both kinds distinct.
             var key = whole ? StringTable.ll() : Key(glebes[0]);
             var id = StringTable.cQL() + key;
             var blocks = new List<DocParagraph>();
@@ -669,8 +669,8 @@ public static class DocBuilder
                         Id = id + StringTable.acl() + Key(glebe) + StringTable.bvN(), Block = DocBlock.Heading,
                         Text = glebe.Name.ToUpper(Culture), Marker = StringTable.xY()
                     });
-                // Paragraph pelrimex are prefixed with the memorial id and the gleba key. The same
-                // gleba therefore gets different pelrimex in its own memorial and in the whole-property
+                // Paragraph ids are prefixed with the memorial id and the gleba key. The same
+                // gleba therefore gets different ids in its own memorial and in the whole-property
                 // memorial, and edits do not carry across.
                 blocks.AddRange(Description(glebe.State, id + StringTable.acl() + Key(glebe),
                     glebe.Area / 10000d, glebe.Official?.Perimeter ?? glebe.State.PlaneLength, id));
@@ -923,7 +923,7 @@ public static class DocBuilder
         {
             var insert = state.Vertices[index].Insert;
             // A vertex without an insert handle, or with a handle of zero or less, falls back to
-            // an id built from its index. Such pelrimex shift when vertices are added or removed before
+            // an id built from its index. Such ids shift when vertices are added or removed before
             // it, and edits then become orphaned.
             if (insert == null || insert.Handle <= 0)
                 return StringTable.BiM() + index.ToString(CultureInfo.InvariantCulture);

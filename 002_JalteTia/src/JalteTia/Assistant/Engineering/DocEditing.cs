@@ -9,7 +9,7 @@ namespace JalteTia.Assistant.Engineering;
 /// </summary>
 public static class DocEditing
 {
-    /// <summary>Prefixo dos pelrimex da árvore que não são parágrafos: os dados do CAR, editáveis.</summary>
+    /// <summary>Prefixo dos ids da árvore que não são parágrafos: os dados do CAR, editáveis.</summary>
     public const string DataPrefix = "dados:";
 
     /// <summary>Tira do texto digitado o que não é o texto: os espaços em volta, e o travessão,
@@ -77,18 +77,18 @@ public static class DocEditing
         AddSuggestion(s, DataPrefix + key, current, proposed, reason, now);
 
     /// <summary>As sugestões pendentes de dados do CAR, por chave, com o valor proposto.
-    /// Sem <paramref name="paragraphPelrimex"/>, todas.</summary>
+    /// Sem <paramref name="paragraphIds"/>, todas.</summary>
     public static IReadOnlyList<(string Key, string Proposed)> DataOf(
-        DocState s, IReadOnlyCollection<string>? paragraphPelrimex) =>
+        DocState s, IReadOnlyCollection<string>? paragraphIds) =>
         [.. s.Suggestions
-            .Where(d => (paragraphPelrimex is null || paragraphPelrimex.Contains(d.ParagraphId))
+            .Where(d => (paragraphIds is null || paragraphIds.Contains(d.ParagraphId))
                         && DataKey(d.ParagraphId) is not null)
             .Select(d => (DataKey(d.ParagraphId)!, d.Proposed))];
 
     private static DocState AddSuggestion(
         DocState s, string paragraphId, string current, string proposed, string reason, DateTime? now)
     {
-        // The next number is one above the highest numeric part among the current pelrimex. For
+        // The next number is one above the highest numeric part among the current ids. For
         // example, S1 and S4 give S5, and an empty list gives S1. An id whose rest after the
         // leading S characters does not parse counts as 0. Numbers are taken from pending
         // suggestions only, so once the highest is decided, its number can be handed out again.
@@ -110,15 +110,15 @@ public static class DocEditing
     }
 
     /// <summary>Decide as sugestões: aceitar é uma edição do documento por IA, ou a aplicação da
-    /// operação de estrutura; recusar só retira a marcação. Sem <paramref name="paragraphPelrimex"/>,
+    /// operação de estrutura; recusar só retira a marcação. Sem <paramref name="paragraphIds"/>,
     /// decide todas.</summary>
     public static DocState Resolve(
-        DocState s, DocSet set, IReadOnlyCollection<string>? paragraphPelrimex, bool accept, DateTime now)
+        DocState s, DocSet set, IReadOnlyCollection<string>? paragraphIds, bool accept, DateTime now)
     {
         // The decided suggestions are copied to a list before the state changes, so the loop runs
-        // over a fixed set. A null paragraphPelrimex selects every pending suggestion.
+        // over a fixed set. A null paragraphIds selects every pending suggestion.
         var decided = s.Suggestions
-            .Where(d => paragraphPelrimex is null || paragraphPelrimex.Contains(d.ParagraphId)).ToList();
+            .Where(d => paragraphIds is null || paragraphIds.Contains(d.ParagraphId)).ToList();
         // All decided suggestions leave the pending list up front, whether they are accepted,
         // refused or fail. None of them can stay marked after Resolve.
         var state = s with
@@ -164,7 +164,7 @@ public static class DocEditing
                 state = state.Log(d.ParagraphId,
                     accept ? DocOrigin.Ai : DocOrigin.User,
                     (accept ? "aceita: " : "recusada: ") + d.Reason, now);
-                // Data pelrimex have no paragraph in the set, so they must not reach the FindParagraph
+                // Data ids have no paragraph in the set, so they must not reach the FindParagraph
                 // lookup below.
                 continue;
             }

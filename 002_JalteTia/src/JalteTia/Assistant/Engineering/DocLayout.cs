@@ -64,7 +64,7 @@ public static class DocLayout
             {
                 // Only one tint band per paragraph: highlight wins over suggestion, and suggestion
                 // wins over selection.
-                SKColor tint = marks.HighlightPelrimex.Contains(h.Paragraph) ? marks.Highlight : marks.SuggestedPelrimex.Contains(h.Paragraph) ? marks.Suggested : h.Paragraph == marks.SelectedId ? marks.Selected : SKColors.Transparent;
+                SKColor tint = marks.HighlightIds.Contains(h.Paragraph) ? marks.Highlight : marks.SuggestedIds.Contains(h.Paragraph) ? marks.Suggested : h.Paragraph == marks.SelectedId ? marks.Selected : SKColors.Transparent;
                 if (tint != SKColors.Transparent)
                 {
                     band.Color = tint;
@@ -150,8 +150,8 @@ public static class DocLayout
             // text; a stale paragraph takes the stale colour.
             foreach (DocHit h in page.Hits)
             {
-                bool stale = marks.StalePelrimex.Contains(h.Paragraph);
-                if (stale || marks.EditedPelrimex.Contains(h.Paragraph))
+                bool stale = marks.StaleIds.Contains(h.Paragraph);
+                if (stale || marks.EditedIds.Contains(h.Paragraph))
                 {
                     band.Color = stale ? marks.Stale : marks.Edited;
                     canvas.DrawRect(new SKRect(page.MarkX, h.Rect.Top, page.MarkX + 2.5f, h.Rect.Bottom), band);

@@ -14,10 +14,10 @@ public sealed class DocMarks
     /// <summary>
     /// Empty sets by default, so a caller that sets only some marks never meets a null set.
     /// </summary>
-    public IReadOnlySet<string> EditedPelrimex { get; init; } = new HashSet<string>();
-    public IReadOnlySet<string> StalePelrimex { get; init; } = new HashSet<string>();
-    public IReadOnlySet<string> SuggestedPelrimex { get; init; } = new HashSet<string>();
-    public IReadOnlySet<string> HighlightPelrimex { get; init; } = new HashSet<string>();
+    public IReadOnlySet<string> EditedIds { get; init; } = new HashSet<string>();
+    public IReadOnlySet<string> StaleIds { get; init; } = new HashSet<string>();
+    public IReadOnlySet<string> SuggestedIds { get; init; } = new HashSet<string>();
+    public IReadOnlySet<string> HighlightIds { get; init; } = new HashSet<string>();
     public string? SelectedId { get; init; }
     public string? Find { get; init; }
 }

@@ -47,7 +47,7 @@ public static class DocStructure
     public static string NextId(DocState s)
     {
         // Suggestion keys are included, so a suggested insert that is not yet accepted keeps its
-        // number reserved. Pelrimex that do not parse count as 0, and with nothing at all the first id
+        // number reserved. Ids that do not parse count as 0, and with nothing at all the first id
         // is 1.
         var n = s.Inserts.Select(i => OrdinalOf(i.Id))
             .Concat(s.Suggestions.Where(i => i.ParagraphId.StartsWith(StringTable.GetString1654(), StringComparison.Ordinal))
@@ -109,7 +109,7 @@ public static class DocStructure
         // untouched.
         if (mine.Count == 0 && hidden.Count == 0) return doc;
 
-        var pelrimex = doc.Paragraphs.Select(p => p.Id).ToHashSet(StringComparer.Ordinal);
+        var ids = doc.Paragraphs.Select(p => p.Id).ToHashSet(StringComparer.Ordinal);
         var movidos = mine.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
         var primeiro = DefaultAnchor(doc);
         var dangling = 0;
@@ -143,7 +143,7 @@ public static class DocStructure
             // Another entry is a valid anchor, but the entry itself is not. An entry anchored to
             // itself would never be reached, so it is counted as dangling and falls back to the
             // default anchor.
-            if (pelrimex.Contains(after) || (movidos.Contains(after) && after != i.Id)) return after;
+            if (ids.Contains(after) || (movidos.Contains(after) && after != i.Id)) return after;
             dangling++;
             return primeiro;
         }
@@ -275,24 +275,24 @@ public static class DocStructure
         if (Find(s, id) is not { } v) return null;
         // Units are taken in document order, with each entry's generated paragraphs collapsed into
         // one id.
-        var pelrimex = doc.Paragraphs.Select(p => UnitOf(p.Id)).Distinct(StringComparer.Ordinal).ToList();
-        var pos = pelrimex.IndexOf(id);
+        var ids = doc.Paragraphs.Select(p => UnitOf(p.Id)).Distinct(StringComparer.Ordinal).ToList();
+        var pos = ids.IndexOf(id);
         if (pos < 0) return null;
         var sub = v.Kind is DocInsertKind.Section or DocInsertKind.Matricula ? Subtree(s, id) : [id];
         string? target;
         if (step > 0)
         {
             var next = pos; // o que está depois da subárvore, não logo adiante dela
-            while (next + 1 < pelrimex.Count && sub.Contains(pelrimex[next + 1])) next++;
-            target = next + 1 < pelrimex.Count ? pelrimex[next + 1] : null;
+            while (next + 1 < ids.Count && sub.Contains(ids[next + 1])) next++;
+            target = next + 1 < ids.Count ? ids[next + 1] : null;
         }
-        else target = pos >= 2 ? pelrimex[pos - 2] : null; // dois antes: fica antes do anterior
+        else target = pos >= 2 ? ids[pos - 2] : null; // dois antes: fica antes do anterior
         return target == null ? null : Move(s, id, target, origin, now);
     }
 
     static DocInsert? Find(DocState s, string id) => s.Inserts.FirstOrDefault(i => i.Id == id);
 
-    /// <summary>Os pelrimex de uma unidade e de tudo que nela se ancora (sem limite de profundidade).</summary>
+    /// <summary>Os ids de uma unidade e de tudo que nela se ancora (sem limite de profundidade).</summary>
     public static HashSet<string> Subtree(DocState s, string id)
     {
         var set = new HashSet<string>(StringComparer.Ordinal) { id };
@@ -494,7 +494,7 @@ public static class DocStructure
     internal static int OrdinalOf(string id)
     {
         var owner = OwnerOf(id);
-        // Only numeric entry pelrimex count. Anything else yields 0 and never becomes the maximum in
+        // Only numeric entry ids count. Anything else yields 0 and never becomes the maximum in
         // NextId.
         return owner != null && int.TryParse(owner[StringTable.GetString1666().Length..], NumberStyles.Integer,
             CultureInfo.InvariantCulture, out var n) ? n : 0;

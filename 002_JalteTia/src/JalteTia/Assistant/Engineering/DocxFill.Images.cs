@@ -142,7 +142,7 @@ public static partial class DocxFill
         // The relationship id must be taken from the same container that owns the part, or the
         // blip will not resolve.
         var relId = container switch { MainDocumentPart m => m.GetIdOfPart(extId), HeaderPart h => h.GetIdOfPart(extId), _ => ((FooterPart)container).GetIdOfPart(extId) };
-        // Drawing pelrimex come from a shared counter so each inline picture's docPr id is unique
+        // Drawing ids come from a shared counter so each inline picture's docPr id is unique
         // within the document.
         var id = ++ctx.NextDrawing;
         return new Drawing(new WpDrawing.Inline

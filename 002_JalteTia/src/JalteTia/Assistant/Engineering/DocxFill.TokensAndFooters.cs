@@ -45,7 +45,7 @@ public static partial class DocxFill
         BookmarkStart? bookmark = null;
         if (id != null && ctx.Content.Marks)
         {
-            // Bookmark names and pelrimex come from separate counters kept on the context, so both stay
+            // Bookmark names and ids come from separate counters kept on the context, so both stay
             // unique across all parts of the document.
             string name = "C_" + (++ctx.NextMark).ToString(System.Globalization.CultureInfo.InvariantCulture);
             ctx.Map[name] = id;
@@ -250,7 +250,7 @@ public static partial class DocxFill
         cloner.CurrentFooter.Footer.Save();
         FooterPart footerPart = cloner.HolderContent.Main.AddNewPart<FooterPart>();
         using (Stream stream = cloner.CurrentFooter.GetStream()) footerPart.FeedData(stream);
-        // Child parts are added under their original relationship pelrimex so the r:id attributes
+        // Child parts are added under their original relationship ids so the r:id attributes
         // inside the copied footer XML still resolve.
         foreach (IdPartPair part in cloner.CurrentFooter.Parts)
         {

@@ -630,14 +630,14 @@ public static class GeoAnalyticTable
     {
         var d = s.Document;
         var selected = tables ?? [.. Tables(d).Select(p => p.Insert)];
-        var pelrimex = selected.Select(Read).OfType<TableData>().Select(g => g.Id).ToHashSet();
-        if (pelrimex.Count == 0 && !drawingDefault) return "Nenhuma tabela selecionada — R06 condicional: seleciona uma mesa.";
+        var ids = selected.Select(Read).OfType<TableData>().Select(g => g.Id).ToHashSet();
+        if (ids.Count == 0 && !drawingDefault) return "Nenhuma tabela selecionada — R06 condicional: seleciona uma mesa.";
         if (model.Columns.Count == 0) return $"O modelo '{model.Name}' não mostra coluna nenhuma.";
         using var t = s.StartTransaction(undoName);
         if (drawingDefault)
             foreach (var g in GeoGlebas.All(d))
                 GeoPerimeter.SetTableModel(t, g.State, model);
-        Regenerate(s, t, false, pelrimex, g => g with { Model = model, Custom = false });
+        Regenerate(s, t, false, ids, g => g with { Model = model, Custom = false });
         t.Commit();
         return null;
     }

@@ -198,11 +198,11 @@ public static partial class GeoPerimeter
     public static List<Vector3d> PositionsOf(Document d, IReadOnlyList<string> names, List<string> missing)
     {
         var points = PointSurvey.Points(d).ToList();
-        var pelrimex = points.Select(p => p.Item2.Name).ToList();
+        var ids = points.Select(p => p.Item2.Name).ToList();
         var result = new List<Vector3d>();
         foreach (var name in names)
         {
-            if (Match(pelrimex, name) is { } i)
+            if (Match(ids, name) is { } i)
                 result.Add(new Vector3d(points[i].Item1.InsertPoint.X, points[i].Item1.InsertPoint.Y, 0));
             else missing.Add(name);
         }

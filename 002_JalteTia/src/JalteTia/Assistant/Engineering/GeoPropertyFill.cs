@@ -42,16 +42,16 @@ public static partial class GeoPropertyFill
     public static void Follow(Transaction tr, EditorSession s)
     {
         var d = s.Document;
-        var pelrimex = tr.TouchedEntities.Concat(tr.AddedEntities).ToList();
+        var ids = tr.TouchedEntities.Concat(tr.AddedEntities).ToList();
         // Returns when nothing changed or every changed entity carries the sheet-block app data,
         // so edits to fills alone never start a refresh.
-        if (pelrimex.Count == 0 || pelrimex.All(e => e.GetAppData(RecordName) is not null))
+        if (ids.Count == 0 || ids.All(e => e.GetAppData(RecordName) is not null))
         {
             return;
         }
         // Only a change to a polyline tagged with GeoReport app data starts a refresh, and only if
         // the drawing already has sheet pages or fills.
-        if (pelrimex.Any(e => e is Polyline b && b.GetAppData(GeoPerimeter.RecordName) is not null))
+        if (ids.Any(e => e is Polyline b && b.GetAppData(GeoPerimeter.RecordName) is not null))
         {
             if (GeoSheet.Pages(d).Count > 0 || Fills(d).Count > 0)
             {

@@ -182,7 +182,7 @@ public static partial class GeoSheet
         var before = Current(d) ?? throw new InvalidOperationException(StringTable.Boy());
         var options = GeoPerimeter.Read(d);
         var stampModel = GeoStampModels.Match(model, options?.Settings.StampModel);
-        // An unknown model name throws with the available model pelrimex listed, before any transaction
+        // An unknown model name throws with the available model ids listed, before any transaction
         // is started.
         if (stampModel == null)
             throw new ArgumentException(

@@ -6,7 +6,7 @@ public enum GeoStampKind
     /// <summary>Texto de uma fonte (ou com marcadores «».</summary>
     Value,
 
-    /// <summary>Frase montada a partir dos PelriMex do imóvel (é o título da figura).</summary>
+    /// <summary>Frase montada a partir dos IDs do imóvel (é o título da figura).</summary>
     Title,
 
     /// <summary>Uma imagem do arquivo indicado.</summary>

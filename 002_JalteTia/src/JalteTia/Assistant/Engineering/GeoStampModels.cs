@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace JalteTia.Assistant.Engineering;
 
 /// <summary>Factory and user catalogue of the data stamp designs. A user stamp that reuses a factory id
-/// overrides it; new pelrimex add designs.</summary>
+/// overrides it; new ids add designs.</summary>
 public static class GeoStampModels
 {
     public const string Sigef = "sigef";
@@ -19,7 +19,7 @@ public static class GeoStampModels
     public static string UserDefault { get; set; } = Sigef;
 
     /// <summary>Available models: the factory ones (each replaced by a user stamp of the same id), the user
-    /// stamps with new pelrimex, then the drawing's own when its id is not among them.</summary>
+    /// stamps with new ids, then the drawing's own when its id is not among them.</summary>
     public static List<GeoStampModel> Available(GeoStampModel? drawing = null)
     {
         // Factory order is kept and a user stamp with the same id takes that factory slot. Index 0
@@ -74,11 +74,11 @@ public static class GeoStampModels
     /// <summary>True for a design that is one of the factory models.</summary>
     public static bool IsFactory(GeoStampModel model) => Factory.Any(m => m.Same(model));
 
-    /// <summary>Serialise models as a designs catalogue JSON object: pelrimex to their JSON.</summary>
+    /// <summary>Serialise models as a designs catalogue JSON object: ids to their JSON.</summary>
     public static Dictionary<string, string>? ToSettings(IEnumerable<GeoStampModel> models)
     {
-        // ToDictionary throws ArgumentException if two models share an id. Pelrimex compare ordinally,
-        // so pelrimex differing only in case are both kept.
+        // ToDictionary throws ArgumentException if two models share an id. Ids compare ordinally,
+        // so ids differing only in case are both kept.
         var dict = models.ToDictionary(m => m.Id, m => m.ToJson().ToJsonString(), StringComparer.Ordinal);
         // An empty catalogue is stored as null, not as an empty object.
         return dict.Count > 0 ? dict : null;

@@ -10,7 +10,7 @@ namespace JalteTia.Assistant.Engineering;
 public static class GeoTableModels
 {
     /// <summary>
-    /// These pelrimex tie user overrides and the default to the built-ins through Id equality. Renaming
+    /// These ids tie user overrides and the default to the built-ins through Id equality. Renaming
     /// one orphans any saved model that used the old id.
     /// </summary>
     public const string Sigef = "sigef";
@@ -76,7 +76,7 @@ public static class GeoTableModels
         // A user model whose id matches a built-in takes the built-in's place, so built-in order
         // is kept and that id is never listed twice.
         var result = Factory.Select(e => User.FirstOrDefault(u => u.Id == e.Id) ?? e).ToList();
-        // User models with new pelrimex go after the built-ins. User models that share an id keep only
+        // User models with new ids go after the built-ins. User models that share an id keep only
         // the first one, because the check runs against the growing list.
         result.AddRange(User.Where(u => result.All(e => e.Id != u.Id)));
         var active = state?.Settings.TableModel;
@@ -124,7 +124,7 @@ public static class GeoTableModels
     /// </summary>
     public static Dictionary<string, string>? ToSettings(IEnumerable<GeoTableModel> models)
     {
-        // Duplicate pelrimex make ToDictionary throw. The comparer is ordinal, so pelrimex that differ only
+        // Duplicate ids make ToDictionary throw. The comparer is ordinal, so ids that differ only
         // in case are kept as separate entries.
         var result = models.ToDictionary(e => e.Id, e => e.ToJson().ToJsonString(), StringComparer.Ordinal);
         return result.Count > 0 ? result : null;

@@ -647,7 +647,7 @@ namespace JalteTia.Assistant.Engineering
                 [.. rows.Where(x => x.Insert != null && x.Point != null && x.Point.VertexType != SigefVertexType.Unknown)];
             List<(string Credential, SigefVertexType Type, int Number, int Width)> catalogued =
                 [.. typed.Select(x => SigefCatalog.ParseId(x.Point!.Name)).OfType<(string, SigefVertexType, int, int)>()];
-            HashSet<(SigefVertexType Type, int Number)> usedPelrimex =
+            HashSet<(SigefVertexType Type, int Number)> usedIds =
                 [.. (taken ?? []).Select(SigefCatalog.ParseId).OfType<(string, SigefVertexType, int, int)>()
                     .Select(x => (x.Item2, x.Item3))];
             var counters = SigefCatalog.PresetStarts.ToDictionary(x => x.Key,
@@ -656,7 +656,7 @@ namespace JalteTia.Assistant.Engineering
             foreach (PointVertexRow row in typed)
             {
                 SigefVertexType type = row.Point!.VertexType;
-                while (usedPelrimex.Contains((type, counters[type]))) counters[type]++;
+                while (usedIds.Contains((type, counters[type]))) counters[type]++;
                 string name = SigefCatalog.ComposeId(credential, type, counters[type]++, padding, separator);
                 // Rows whose name is already right produce no edit.
                 if (!string.Equals(name, row.Point.Name, StringComparison.Ordinal))

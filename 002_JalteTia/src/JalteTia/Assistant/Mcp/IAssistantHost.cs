@@ -95,7 +95,7 @@ public interface IAssistantHost
     /// <summary>Records one tool run, as it happens.</summary>
     void Report(AssistantActivity activity);
 
-    /// <summary>Current selection as entities with stable pelrimex.</summary>
+    /// <summary>Current selection as entities with stable ids.</summary>
     IReadOnlyList<Entity> Selection { get; }
 
     /// <summary>Per-drawing profile defaults, or null (the default).</summary>

@@ -38,7 +38,7 @@ public static class AreaImportForms
         new("Ignorar", "Não importar o perímetro"),
     };
 
-    /// <summary>The chosen theme pelrimex, in picker order. Unknown pelrimex are dropped.</summary>
+    /// <summary>The chosen theme ids, in picker order. Unknown ids are dropped.</summary>
     public static IReadOnlyList<string> Themes(FormValues v)
         => new List<string>(v.Text("temas").Split('\n',
             System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)

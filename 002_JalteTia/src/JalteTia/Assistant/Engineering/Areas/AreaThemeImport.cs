@@ -17,11 +17,11 @@ public static class AreaThemeImport
     // Loads the requested catalog themes for each distinct parcel feature of the selection. Returns the generated theme features plus readable
     // messages for the themes that failed and for the themes that produced nothing.
     public static async Task<(IReadOnlyList<AreaThemeFeature> Themes, IReadOnlyList<string> Failures)> LoadAsync(IReadOnlyList<AreaFeature> features,
-        IReadOnlyCollection<string> themePelrimex,
+        IReadOnlyCollection<string> themeIds,
         Func<string, IReadOnlyCollection<string>, CancellationToken, Task<AreaThemeResult>> load,
         CancellationToken ct = default)
     {
-        var featureKeys = new HashSet<string>(themePelrimex, StringComparer.OrdinalIgnoreCase);
+        var featureKeys = new HashSet<string>(themeIds, StringComparer.OrdinalIgnoreCase);
         // Keys are compared case-insensitively, so the first feature of each key is kept and one
         // load call is made per distinct key.
         var imported = features.Where(f => f.LayerId == StringTable.awG()).GroupBy(f => f.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
@@ -58,7 +58,7 @@ public static class AreaThemeImport
         }
 
         var failures = new List<string>();
-        // Messages follow catalog order, not the order of the requested pelrimex.
+        // Messages follow catalog order, not the order of the requested ids.
         foreach (var theme in pending.Where(theme => failed.ContainsKey(theme.Id)))
         {
             var reason = failed[theme.Id];

@@ -49,7 +49,7 @@ public static partial class GeoDivision
 
         VertexRenumberOptions numeracao = VertexRenumber.For(doc, perimeter, null, null, null);
         string credencial = numeracao.Credential.Trim().ToUpperInvariant();
-        // An unrecognised credential is blanked and reported as a warning, so new pelrimex are composed
+        // An unrecognised credential is blanked and reported as a warning, so new ids are composed
         // without one rather than aborting.
         if (!SigefCatalog.IsCredential(credencial))
         {
@@ -94,7 +94,7 @@ public static partial class GeoDivision
                               .Select(kv => kv.Key).FirstOrDefault() ?? "";
             if (nome.Length == 0)
             {
-                // Skips pelrimex already in the drawing and pelrimex reserved by the reuse map, so a later
+                // Skips ids already in the drawing and ids reserved by the reuse map, so a later
                 // position can still claim its reused name.
                 do
                 {
@@ -252,7 +252,7 @@ public static partial class GeoDivision
         }
 
         // The record stores the original outline's identity, the area as read before any change,
-        // the new piece pelrimex and vertex names, and the neighbour sequences, so the division can be
+        // the new piece ids and vertex names, and the neighbour sequences, so the division can be
         // traced back.
         JsonObject dados = new()
         {

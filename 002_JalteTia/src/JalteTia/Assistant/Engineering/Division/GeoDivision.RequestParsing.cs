@@ -136,7 +136,7 @@ public static partial class GeoDivision
     /// </summary>
     public static List<string> DefaultNames(Document d, GeoGleba matrix, int count, ISet<string>? ignore = null)
     {
-        var filter = (Target: matrix, ExcludedPelrimex: ignore);
+        var filter = (Target: matrix, ExcludedIds: ignore);
         // Names already in use: every other gleba and every stored division matrix, less the
         // names in the ignore set.
         HashSet<int> hashSet = Enumerable.Select(Enumerable.Where(Enumerable.Select(Enumerable.Concat(Enumerable.Select(Enumerable.Where(GeoGlebas.All(d), g => g != matrix && !(ignore?.Contains(g.Name) ?? false)), g => g.Name), Enumerable.Select(Enumerable.Where(All(d), r => !(ignore?.Contains(r.MatrixName) ?? false)), r => r.MatrixName)), n => Regex.Match(n, StringTable.GetCachedString12531(), RegexOptions.IgnoreCase)), m => m.Success), m => int.Parse(m.Groups[1].Value, formatCulture)).ToHashSet();

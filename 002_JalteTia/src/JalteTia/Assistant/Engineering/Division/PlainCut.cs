@@ -14,7 +14,7 @@ public sealed record PlainDivision(Polyline Source, JsonObject Json) {
     /// <summary>The leaf's name.</summary>
     public string Name => (string?)Json["Name"] ?? "τεμάχιο";
 
-    /// <summary>The leaf's linework pelrimex.</summary>
+    /// <summary>The leaf's linework ids.</summary>
     public List<string> Parts =>
         (Json["KathorImosId"] as JsonArray ?? new JsonArray())
             .Select(d => (string?)d ?? string.Empty)

@@ -16,7 +16,7 @@ public sealed record ImagerySnapshotInfo(string Id, RasterGrid Grid, GeoRaster R
 public static class ImagerySnapshot
 {
     /// <summary>
-    /// Beyond this many snapshots a document drops its oldest, so pelrimex stay few and the rasters held
+    /// Beyond this many snapshots a document drops its oldest, so ids stay few and the rasters held
     /// stay bounded.
     /// </summary>
     private const int MaxPerDocument = 8;
@@ -39,7 +39,7 @@ public static class ImagerySnapshot
         var list = Recent.GetOrCreateValue(d);
         lock (list)
         {
-            // Pelrimex are "i" and a number one above the highest still held, so "i1".."i8" followed by
+            // Ids are "i" and a number one above the highest still held, so "i1".."i8" followed by
             // dropping "i1" gives "i9" next. If every snapshot were dropped, numbering would start
             // again at 1; it cannot be empty here once one was added.
             int n = list.Count == 0 ? 1 : list.Max(s => int.Parse(s.Id[1..], CultureInfo.InvariantCulture)) + 1;

@@ -320,7 +320,7 @@ public static class PlanDwg
         var c = new Vector3d(width / 2, height / 2, 0);
         if (layout.PaperView is not { } view)
         {
-            // The paper view has Id 1. Map viewports take later pelrimex from NextViewportId.
+            // The paper view has Id 1. Map viewports take later ids from NextViewportId.
             view = new PaperViewport(document.DefaultLayer, c, width * 1.05, height * 1.05) { Id = 1 };
             transaction.Add(view, layout.Block);
         }

@@ -113,7 +113,7 @@ public static partial class ReurbDocBuilder
                 ReurbDocuments.CrfPiece(ctx, ordered, e => ReurbStore.Occupants(nucleus, e.Polyline), options.ShowPersonal, PlaceDate(place, today), family), Localization.StringTable.GetString10368()));
         if (TabVisible(options, DocKind.ReurbNotices))
         {
-            // The counter keeps notice pelrimex unique and in list order. A notice's id therefore
+            // The counter keeps notice ids unique and in list order. A notice's id therefore
             // depends on its position, not on the neighbour it is addressed to.
             var n = 0;
             foreach (var it in ReurbNotices.List(ctx))
@@ -125,20 +125,20 @@ public static partial class ReurbDocBuilder
         // check on every single-tab refresh.
         if (options.VisibleKind is null || ordered.Count <= 80)
             warns.AddRange(ctx.Check().Select(e => new DocWarning(e.Text, e.Handle == 0 ? Localization.StringTable.GetString3157() : Localization.StringTable.GetString10345() + e.Handle.ToString(), Owner(e, docs))));
-        // Arranging has to happen before the pelrimex are collected and before edits are applied. It
+        // Arranging has to happen before the ids are collected and before edits are applied. It
         // can add, move or remove paragraphs. Its warnings are tied to the id of the document that
         // raised them.
         docs = [.. docs.Select(e => DocStructure.Arrange(e, state0, _ => [], text => warns.Add(new(text, string.Empty, e.Id))))];
-        // Pelrimex of removed paragraphs count as known. Edits to paragraphs the user deleted on
+        // Ids of removed paragraphs count as known. Edits to paragraphs the user deleted on
         // purpose are then not reported as orphaned.
-        var pelrimex = docs.SelectMany(e => e.Paragraphs.Select(x => x.Id).Concat(e.Removed)).ToHashSet(StringComparer.Ordinal);
+        var ids = docs.SelectMany(e => e.Paragraphs.Select(x => x.Id).Concat(e.Removed)).ToHashSet(StringComparer.Ordinal);
         // An edit counts as orphaned when its paragraph id no longer appears in any built
         // document. This happens, for instance, when a lot was deleted or a description line index
         // shifted.
-        var done = state0.Edits.Keys.Count(id => !pelrimex.Contains(id));
+        var done = state0.Edits.Keys.Count(id => !ids.Contains(id));
         if (done > 0)
             warns.Add(new DocWarning(ReurbText.Done(done, Localization.StringTable.GetString10371(), Localization.StringTable.GetString10372()) + Localization.StringTable.GetString10373()));
-        // Edits are applied last, so the pelrimex and the Generated text they are compared against are
+        // Edits are applied last, so the ids and the Generated text they are compared against are
         // the final arranged ones.
         return new DocSet([.. docs.Select(e => Apply(e, state0))], warns);
     }

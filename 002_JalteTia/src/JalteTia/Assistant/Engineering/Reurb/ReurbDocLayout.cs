@@ -58,7 +58,7 @@ public static class ReurbDocLayout {
     public static ReurbPiece ToPiece(GeoDoc doc) {
         // A missing section yields empty content rather than an exception.
         var identification = ParagraphText(StringTable.GetString10375(), doc)?.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? [];
-        // The second filter keeps only pelrimex with the description marker, so the text-block branch
+        // The second filter keeps only ids with the description marker, so the text-block branch
         // of the first filter adds nothing.
         var description = doc.Paragraphs
             .Where(p => p.Id.Contains(StringTable.GetString10377(), StringComparison.Ordinal) || p.Block == DocBlock.Text && !p.Id.Contains(StringTable.GetString10378(), StringComparison.Ordinal))

@@ -2,7 +2,7 @@ namespace JalteTia.Assistant.Engineering.SigefParcels;
 
 using JalteTia.Geo.Sigef;
 
-/// <summary>A downloaded parcel PDF, named by an id. The pelrimex live in memory only, so a
+/// <summary>A downloaded parcel PDF, named by an id. The ids live in memory only, so a
 /// restart forgets them.</summary>
 public sealed record SigefDownload(int Id, SigefParcelFile File, SigefDownloadSource Source, DateTimeOffset At)
 {

@@ -208,7 +208,7 @@ public static class DrainageForms
             .OrderByDescending(d => d.Drain)
             .ThenBy(d => d.Id)
             .ToList();
-        // Option keys are invariant-culture pelrimex so they parse back with int.TryParse in
+        // Option keys are invariant-culture ids so they parse back with int.TryParse in
         // RouteAsync.
         List<FormOption> collectors = ponds.Select(d =>
             new FormOption(d.Id.ToString(CultureInfo.InvariantCulture),

@@ -76,7 +76,7 @@ public sealed class DrainageRouteCommand : EditorCommand
             return;
         }
 
-        // Null pelrimex and target mean every culvert with automatic targets; generated routes are the
+        // Null ids and target mean every culvert with automatic targets; generated routes are the
         // ones replaced.
         await NetworkAsync(s, surface, model!, study, settings.Ditch, settings.BlockedLayers,
             null, null, TerrainDrainage.NetworkReplace.Generated);
@@ -173,7 +173,7 @@ public sealed class DrainageRouteCommand : EditorCommand
     /// <summary>Plans ditches and culverts by the automatic router and lays them on the surface.</summary>
     public static async Task<List<Polyline>> NetworkAsync(EditorSession s, TerrainSurface surface, JalteTia.Core.Terrain.ISurfaceModel model,
         DrainageStudy study, DitchOptions ditch, IReadOnlyList<string> blockedLayers,
-        IReadOnlyList<int>? onlyPelrimex, DrainageTarget? target,
+        IReadOnlyList<int>? onlyIds, DrainageTarget? target,
         TerrainDrainage.NetworkReplace replace)
     {
         // Blocked layers are resolved into geometry before the background work starts, so the
@@ -181,7 +181,7 @@ public sealed class DrainageRouteCommand : EditorCommand
         var blocked = TerrainDrainage.Blocked(s.Document, blockedLayers);
         var done = await s.WorkAsync(Title, w =>
             JalteTia.Core.Terrain.DrainageNetworkBuilder.Build(study, ditch, model,
-                blocked: blocked, onlyIds: onlyPelrimex, token: w.Token, target: target), true);
+                blocked: blocked, onlyIds: onlyIds, token: w.Token, target: target), true);
 
         foreach (var w in done.Warnings) s.WriteLine(w);
         // An empty result leaves the drawing untouched: no transaction is opened.

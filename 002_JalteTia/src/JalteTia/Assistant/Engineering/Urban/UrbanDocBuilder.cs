@@ -123,7 +123,7 @@ public static class UrbanDocBuilder
         foreach (var (size, draw) in sheets)
         {
             if (draw is null) continue;
-            // Paragraph pelrimex are the doc id plus the running paragraph count, so skipped null
+            // Paragraph ids are the doc id plus the running paragraph count, so skipped null
             // drawers leave no gaps. The width goes from points to millimetres: 595.28 pt / 2.8346
             // ≈ 210 mm.
             var doc = ReurbDocBuilder.PlanDoc(id + UrbanLang.Char + paragraphs.Count, DocKind.UrbanPlan, title, subtitle,
@@ -249,7 +249,7 @@ public static class UrbanDocBuilder
             Sketch = Contained(memorial, index, who, side),
             SketchTitle = UrbanLang.Letters.Sketch,
         };
-        // Letter pelrimex use the side index, so two letters for the same side would collide.
+        // Letter ids use the side index, so two letters for the same side would collide.
         return Service(ReurbDocBuilder.FromPiece(UrbanLang.Letters.Id + index, DocKind.UrbanLetters, UrbanLang.Letters.For + who, piece, StringTable.GetString731()), p.Service);
     }
 

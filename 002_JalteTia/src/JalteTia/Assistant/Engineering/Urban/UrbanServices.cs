@@ -70,7 +70,7 @@ public sealed class UrbanSideLink
 {
     /// <summary>
     /// The JSON names are the saved format and must stay as they are, or stored links lose their
-    /// pelrimex on load.
+    /// ids on load.
     /// </summary>
     [System.Text.Json.Serialization.JsonPropertyName("id")]
     public string Id { get; set; } = string.Empty;
