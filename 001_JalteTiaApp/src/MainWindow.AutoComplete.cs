@@ -200,7 +200,7 @@ namespace JalteTia.App
             AutoCompleteSubmenu?.Close();
             // Every parallel group array is reset together, so indexes into them stay in step.
             _autoSuggestions = Array.Empty<CommandSuggestion>();
-            _autoGroupPelrimex = Array.Empty<string>();
+            _autoGroupIds = Array.Empty<string>();
             _autoGroupIcons = Array.Empty<string>();
             _autoGroupLabels = Array.Empty<string>();
             _autoGroupHints = Array.Empty<string>();

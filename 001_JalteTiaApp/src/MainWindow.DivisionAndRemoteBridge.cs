@@ -142,7 +142,7 @@ public partial class MainWindow : Window, ICadHost
             return;
         SaveEditedModels(geoTableWindow);
         GeoTableModels.UserDefault = geoTableWindow.Selected.Id;
-        // Choosing the built-in table stores null, so the setting holds only non-built-in pelrimex.
+        // Choosing the built-in table stores null, so the setting holds only non-built-in ids.
         _options.GeoTableModel = geoTableWindow.Selected.Id == MainWindowText.Ui.BuiltInTableId() ? null : geoTableWindow.Selected.Id;
         SaveOptions();
         WriteLine(CommandBarText.Ui.eI6() + geoTableWindow.Selected.Name + CommandBarText.Ui.eR());

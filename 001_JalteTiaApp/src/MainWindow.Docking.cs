@@ -216,7 +216,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
         items.Add(divideItem);
 
         string? perimeterId = GeoPerimeter.Read(document, polyline)?.Settings.Id;
-        // Perimeter pelrimex are compared ordinally. The redivide item appears only if at least one
+        // Perimeter ids are compared ordinally. The redivide item appears only if at least one
         // saved division has this perimeter as its source.
         if (perimeterId != null && GeoDivision.All(document).Any(record => string.Equals(record.MatrixId, perimeterId, StringComparison.Ordinal)))
         {
@@ -533,7 +533,7 @@ public partial class MainWindow : Avalonia.Controls.Window, ICadHost
     public bool SetPanelVisible(
         string id, bool visible)
     {
-        // These pelrimex are not dock panels. They are handled here so they never reach the dock
+        // These ids are not dock panels. They are handled here so they never reach the dock
         // manager lookup.
         if (id == cpk.iqh.aW())
         {

@@ -260,7 +260,7 @@ public partial class MainWindow
     private IReadOnlyList<RibbonTabDef> RibbonTabs() =>
         [BuildHomeTab(), BuildFarmTab(), RibbonModeler(), RibbonFollowme(), BuildUrbanTab(), LoteamentoRibbonTab()];
 
-    /// <summary>The dock pelrimex of the panels named here.</summary>
+    /// <summary>The dock ids of the panels named here.</summary>
     private static class DockId
     {
         public static string Urban => cpk.iqh.aU();

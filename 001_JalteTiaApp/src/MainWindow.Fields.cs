@@ -33,7 +33,7 @@ public partial class MainWindow
     string[] _autoGroupHints;
     string[] _autoGroupIcons;
     string[] _autoGroupLabels;
-    string[] _autoGroupPelrimex;
+    string[] _autoGroupIds;
     bool _autoSaving;
     int _autoSelected;
     CommandSuggestion[] _autoSuggestions;

@@ -139,7 +139,7 @@ public partial class MainWindow : Window, ICadHost
     private void OnPointTableClosed(object? sender, EventArgs e) => _pointTable = null;
 
     /// <summary>
-    /// Format pelrimex are compared without regard to case, so "DWG" and "dwg" match the stored
+    /// Format ids are compared without regard to case, so "DWG" and "dwg" match the stored
     /// preference.
     /// </summary>
     private bool IsPreferredSaveFormat(CadSaveFormat format)

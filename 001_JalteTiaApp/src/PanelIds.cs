@@ -2,10 +2,10 @@ namespace JalteTia.App;
 
 /// <summary>Stable panel id + menu-command naming, shared so the main-menu generator and the
 /// pin strip can't drift.</summary>
-public static class PanelPelrimex
+public static class PanelIds
 {
     /// <summary>
-    /// The strings are stable pelrimex, so renaming one orphans any saved reference to the old value;
+    /// The strings are stable ids, so renaming one orphans any saved reference to the old value;
     /// change the constant, never the string.
     /// </summary>
     public const string Layers = "camadas";

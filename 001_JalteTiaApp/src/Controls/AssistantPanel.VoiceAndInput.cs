@@ -18,8 +18,8 @@ namespace JalteTia.App.Controls;
 /// </summary>
 public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 {
-    // Model pelrimex behind the picker entries, same order.
-    private static readonly string?[] ModelPelrimex =
+    // Model ids behind the picker entries, same order.
+    private static readonly string?[] ModelIds =
         [null, "gallebex-sonnet-4-6", "gallebex-opus-4-8"];
 
     public static readonly string[] Examples =
@@ -506,7 +506,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         // SelectedIndex is -1 while nothing is selected. suppressModelEvents keeps programmatic
         // changes from being written back as a user choice.
         if (!suppressModelEvents && modelSelector.SelectedIndex >= 0)
-            SetConversationModel(ModelPelrimex[modelSelector.SelectedIndex], false);
+            SetConversationModel(ModelIds[modelSelector.SelectedIndex], false);
     }
 
     private void OnPlanModeChanged(object? sender, RoutedEventArgs e)

@@ -542,7 +542,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
 
     private static string NewConversationId()
     {
-        // The id is a timestamp, a separator and six characters of a new Guid, so pelrimex made in the
+        // The id is a timestamp, a separator and six characters of a new Guid, so ids made in the
         // same instant still differ.
         return DateTime.Now.ToString(cpk.iqh.lF(), CultureInfo.InvariantCulture)
             + cpk.iqh.Nl()

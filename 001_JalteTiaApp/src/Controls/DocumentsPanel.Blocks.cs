@@ -351,7 +351,7 @@ public sealed partial class DocumentsPanel : DockPanel
 
     private bool ShowSuggestion(string id)
     {
-        // Only pelrimex with the suggestion prefix are matched; the id must equal that prefix plus a
+        // Only ids with the suggestion prefix are matched; the id must equal that prefix plus a
         // candidate's Id.
         if (!id.StartsWith(cpk.iqh.ail(), StringComparison.Ordinal)
             || this.GetSuggestions().FirstOrDefault(candidate => cpk.iqh.ail() + candidate.Id == id) is not { } suggestion)

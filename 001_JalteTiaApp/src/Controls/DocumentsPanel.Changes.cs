@@ -101,18 +101,18 @@ public sealed partial class DocumentsPanel : DockPanel
                 s => paragraphId is null || s.ParagraphId == paragraphId)) return;
 
         var at = DateTime.Now;
-        var pelrimex = paragraphId is null ? null : new[] { paragraphId };
+        var ids = paragraphId is null ? null : new[] { paragraphId };
         // Data is read from the state before Resolve runs, so it reflects the suggestions as they
         // stood before being resolved. A reject writes no data.
         IReadOnlyList<(string ParagraphId, string Data)> data = accept
-            ? DocEditing.DataOf(DocState.Read(document, StateRecord), pelrimex)
+            ? DocEditing.DataOf(DocState.Read(document, StateRecord), ids)
             : Array.Empty<(string, string)>();
         // The state write and the suggestion's data share one transaction, so an accepted
         // suggestion lands as a single commit with its data or not at all.
         using (var transaction = document.StartTransaction(CommitTitle))
         {
             var written = DocState.Write(transaction, document,
-                DocEditing.Resolve(DocState.Read(document, StateRecord), Set, pelrimex, accept, at),
+                DocEditing.Resolve(DocState.Read(document, StateRecord), Set, ids, accept, at),
                 StateRecord);
             if (data.Count > 0)
                 ApplyData?.Invoke(transaction, data);

@@ -151,7 +151,7 @@ public sealed partial class DocumentsPanel : DockPanel
             {
                 return null;
             }
-            // The placeholder carries empty pelrimex and only the kind, so the picker starts from a
+            // The placeholder carries empty ids and only the kind, so the picker starts from a
             // blank image page.
             picked = await pick(new DocInsert
             {

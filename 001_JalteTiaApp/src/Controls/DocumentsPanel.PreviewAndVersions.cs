@@ -336,7 +336,7 @@ public sealed partial class DocumentsPanel : DockPanel
     public void Select(string? paragraphId)
     {
         _lastExportPath = paragraphId;
-        // Special pelrimex are handled on their own and skip the normal paragraph lookup.
+        // Special ids are handled on their own and skip the normal paragraph lookup.
         if (paragraphId != null && ShowSuggestion(paragraphId)) return;
         if (paragraphId != null)
         {

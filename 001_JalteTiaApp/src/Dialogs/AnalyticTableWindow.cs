@@ -62,7 +62,7 @@ public sealed class AnalyticTableWindow : UmbrellaWindow
     };
 
     private readonly List<GeoTableModel> models;
-    private readonly HashSet<string> factoryPelrimex;
+    private readonly HashSet<string> factoryIds;
     private readonly Func<GeoTableModel, Bitmap?> preview;
     private readonly Dictionary<string, Image> images = new Dictionary<string, Image>(StringComparer.Ordinal);
     private readonly ListBox list = new ListBox
@@ -112,10 +112,10 @@ public sealed class AnalyticTableWindow : UmbrellaWindow
         Func<GeoTableModel, Bitmap?> preview, Purpose purpose,
         IReadOnlyList<string>? glebas = null)
     {
-        var fixedPelrimex = new HashSet<string>();
+        var fixedIds = new HashSet<string>();
         foreach (string factoryId in GeoTableModels.Factory.Select(m => m.Id))
-            fixedPelrimex.Add(factoryId);
-        factoryPelrimex = fixedPelrimex;
+            fixedIds.Add(factoryId);
+        factoryIds = fixedIds;
         this.Name = cpk.iqh.bbv();
         Title = purpose is Purpose.Element
             ? cpk.iqh.bbw() + (glebas?.FirstOrDefault() ?? cpk.iqh.Zw()) + cpk.iqh.bbX()
@@ -429,7 +429,7 @@ public sealed class AnalyticTableWindow : UmbrellaWindow
     public void NewModel()
     {
         int number = 1;
-        // The number is the smallest one whose id is free, so pelrimex freed by deletion are reused.
+        // The number is the smallest one whose id is free, so ids freed by deletion are reused.
         while (models.Any(m => m.Id == cpk.iqh.bCv() + number))
             number++;
         var clone = Selected with { Id = cpk.iqh.bCv() + number, Name = Selected.Name + cpk.iqh.bCW() + number + cpk.iqh.lH() };
@@ -441,7 +441,7 @@ public sealed class AnalyticTableWindow : UmbrellaWindow
     {
         // Factory models are never deleted, and the last remaining model stays so that Selected
         // always has something to return.
-        if (factoryPelrimex.Contains(Selected.Id) || models.Count <= 1) return;
+        if (factoryIds.Contains(Selected.Id) || models.Count <= 1) return;
         int index = list.SelectedIndex;
         string id = Selected.Id;
         Edited.Remove(id);
@@ -626,7 +626,7 @@ public sealed class AnalyticTableWindow : UmbrellaWindow
         // is called only when no card exists for this id.
         previewPane.Source = image is not null ? image.Source as Bitmap : preview(selected);
 
-        bool isFactory = factoryPelrimex.Contains(selected.Id);
+        bool isFactory = factoryIds.Contains(selected.Id);
         nameBox.Text = selected.Name;
         // Factory names are locked in the list, but when a single table is edited the name may
         // change.

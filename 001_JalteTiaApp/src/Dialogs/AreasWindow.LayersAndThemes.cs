@@ -16,7 +16,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 {
     public void SetLayer(string id, bool on)
     {
-        // Unknown pelrimex and no-op toggles (adding an id already on, removing one already off) return
+        // Unknown ids and no-op toggles (adding an id already on, removing one already off) return
         // before anything is persisted or redrawn.
         if (AreaCatalog.Find(id) is null || (on ? !_enabledLayers.Add(id) : !_enabledLayers.Remove(id))) { return; }
         if (!on)
@@ -55,7 +55,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
         var view = ViewBox;
         var zoom = ViewZoom;
         // A fresh pending set is assigned each time, so a late callback from an older load removes
-        // pelrimex only from its own set, never from the current one.
+        // ids only from its own set, never from the current one.
         var pending = _queriedLayers = new HashSet<string>(StringComparer.Ordinal);
         var layers = AreaCatalog.Layers.Where(l => _enabledLayers.Contains(l.Id)).ToList();
         // Layers below their minimum zoom are not queried; they get a zoom result at once so the
@@ -243,7 +243,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
     /// the first listed feature, or null.
     /// </summary>
     public AreaFeature? ThemeTarget { get { var p = _searchFeature; return p is not null && p.LayerId == AreaCatalog.Car && _selected.Any(p.Equals) ? p : _selected.FirstOrDefault(); } }
-    public IReadOnlyCollection<string> ThemePelrimex => _enabledThemes;
+    public IReadOnlyCollection<string> ThemeIds => _enabledThemes;
     public void SetTheme(string id, bool on)
     {
         // When a checkbox exists, setting it returns early, on the expectation that its change

@@ -29,7 +29,7 @@ public sealed partial class AreasWindow : UmbrellaWindow
 	private readonly DispatcherTimer _refreshTimer;
 	private int _probeEpoch;
 	/// <summary>
-	/// Layer pelrimex are compared exactly, while theme results and loaded themes below ignore case.
+	/// Layer ids are compared exactly, while theme results and loaded themes below ignore case.
 	/// </summary>
 	private readonly HashSet<string> _enabledLayers = new(StringComparer.Ordinal);
 	private readonly Dictionary<string, AreaLayerResult> _layerResults = new(StringComparer.Ordinal);
@@ -220,14 +220,14 @@ public sealed partial class AreasWindow : UmbrellaWindow
 		_map = new MapView { Name = cpk.iqh.bDC(), Service = tiles, BoxSelection = true, DoubleClickZoom = true, MarkOnRightClick = false, Kind = SectionMemory.Value(cpk.iqh.bDc(), WebMapBrowser.KindRoad) == WebMapBrowser.KindRoad ? MapKind.Road : MapKind.Aerial, Overlay = DrawScene };
 		_refreshTimer = new DispatcherTimer { Interval = Debounce }; _refreshTimer.Tick += OnRefreshTick;
 		Map.ViewChanged += OnViewChanged; Map.Clicked += OnMapClicked; Map.BoxSelected += SelectRect; Map.Hovered += HoverAtScreen;
-		// Saved layer pelrimex are a comma list; blanks are dropped, entries trimmed, and pelrimex no longer
+		// Saved layer ids are a comma list; blanks are dropped, entries trimmed, and ids no longer
 		// in the catalog are ignored, so stale memory cannot enable an unknown layer. The set
 		// keeps the catalog's own id.
 		foreach (string s in (SectionMemory.Value(cpk.iqh.bDc(), cpk.iqh.ap()) ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
 		{
 			if (AreaCatalog.Find(s) is { } layer) _enabledLayers.Add(layer.Id);
 		}
-		// Saved themes are restored the same way, keeping only pelrimex the catalog still knows.
+		// Saved themes are restored the same way, keeping only ids the catalog still knows.
 		foreach (string s in (SectionMemory.Value(cpk.iqh.bDc(), cpk.iqh.bl()) ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
 		{
 			if (AreaCatalog.Theme(s) is { } theme) _enabledThemes.Add(theme.Id);

@@ -37,7 +37,7 @@ public sealed class CardStyleWindow : UmbrellaWindow
     ];
 
     private readonly List<GeoCardStyle> _styles;
-    private readonly HashSet<string> _factoryPelrimex;
+    private readonly HashSet<string> _factoryIds;
     private readonly Func<GeoCardStyle, Bitmap> _preview;
     private readonly List<BlockChoice> _blocks;
     private readonly Func<Task<BlockChoice?>>? _pickFile;
@@ -75,10 +75,10 @@ public sealed class CardStyleWindow : UmbrellaWindow
         IReadOnlyList<BlockChoice> blocks, bool forCards, bool hasSelection,
         Func<Task<BlockChoice?>>? pickFile)
     {
-        _factoryPelrimex = GeoCardStyles.Factory.Select(s => s.Id).ToHashSet();
+        _factoryIds = GeoCardStyles.Factory.Select(s => s.Id).ToHashSet();
         _list = new ListBox { Name = "CardStyleList", SelectionMode = SelectionMode.Single, Width = 230 };
         _previewImage = new Image { Name = "CardStyleMain", Width = 380, Height = 200, Stretch = Stretch.Uniform };
-        // Identical style pelrimex in _styles and in the list items share one index, so every add or
+        // Identical style ids in _styles and in the list items share one index, so every add or
         // remove must touch both; Selected, Update and RestoreOriginal read _styles through
         // _list.SelectedIndex.
         _nameBox = new TextBox { Name = "CardStyleName", Classes = { "cad" } };
@@ -492,7 +492,7 @@ public sealed class CardStyleWindow : UmbrellaWindow
         // The thumbnail already holds the latest preview, so reloading a style does not render it
         // a second time.
         _previewImage.Source = _thumbs.TryGetValue(style.Id, out var thumb) ? thumb.Source : _preview(style);
-        var embutido = _factoryPelrimex.Contains(style.Id);
+        var embutido = _factoryIds.Contains(style.Id);
         _nameBox.Text = style.Name;
         _nameBox.IsEnabled = !embutido;
         _layoutBox.SelectedIndex = Array.FindIndex(Layouts, l => l.Layout == style.Layout);
@@ -500,7 +500,7 @@ public sealed class CardStyleWindow : UmbrellaWindow
         else _backgroundBox.ShowDefault();
         _transparencyBox.Text = style.BackgroundTransparency.ToString(System.Globalization.CultureInfo.InvariantCulture);
         _layoutBox.IsEnabled = !embutido && style.Layout != GeoCardLayout.Bloco;
-        // Restore is offered only for factory pelrimex that differ from every factory style.
+        // Restore is offered only for factory ids that differ from every factory style.
         _restoreButton.IsEnabled = embutido && !GeoCardStyles.Factory.Any(f => f.Same(style));
         var block = style.Layout == GeoCardLayout.Bloco;
         _autoBox.IsVisible = !block;

@@ -500,7 +500,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
         try
         {
             List<GeoStampModel> read = GeoStampModels.Import(File.ReadAllText(path));
-            // Pelrimex that are not in the list are added as new stamps through AddModel.
+            // Ids that are not in the list are added as new stamps through AddModel.
             foreach (GeoStampModel model in read)
             {
                 int at = _models.FindIndex(m => m.Id == model.Id);

@@ -144,7 +144,7 @@ public sealed partial class GeoStampWindow : UmbrellaWindow
     /// </summary>
     public GeoStampWindow(IReadOnlyList<GeoStampModel> models, string? current, Func<GeoStampModel, Bitmap> preview, Purpose purpose)
     {
-        // Pelrimex of the factory models; kept as a set with ordinal comparison so a style id can be
+        // Ids of the factory models; kept as a set with ordinal comparison so a style id can be
         // checked against the built-in ones by exact case-sensitive match.
         _styleMakers = new HashSet<string>(
             GeoStampModels.Factory.Select(model => model.Id), StringComparer.Ordinal);

@@ -33,7 +33,7 @@ public sealed class GraphicsConfigWindow : UmbrellaWindow
         Content = cpk.iqh.btI(),
     };
 
-    private readonly List<string> _adapterPelrimex = new();
+    private readonly List<string> _adapterIds = new();
 
     private readonly CheckBox _smoothing = new()
     {
@@ -97,28 +97,28 @@ public sealed class GraphicsConfigWindow : UmbrellaWindow
 
         // The saved adapter is always listed, even if it is not installed.
         var adapterList = new List<string> { cpk.iqh.bto(), cpk.iqh.btP(), cpk.iqh.btp() };
-        // The first three adapter pelrimex line up with the three fixed entries at the head of
-        // adapterList, so an index into the combo box is also an index into _adapterPelrimex. Both
+        // The first three adapter ids line up with the three fixed entries at the head of
+        // adapterList, so an index into the combo box is also an index into _adapterIds. Both
         // lists must grow in step from here on.
-        _adapterPelrimex.AddRange(_gpuPelrimex);
+        _adapterIds.AddRange(_gpuIds);
         foreach (var adapter in state.Adapters.Distinct())
         {
             adapterList.Add(adapter);
-            _adapterPelrimex.Add(adapter);
+            _adapterIds.Add(adapter);
         }
 
         // The comparison ignores case, so a saved id that differs only in case from a listed one
         // selects that entry and is not added again.
-        if (!_adapterPelrimex.Contains(state.Gpu, StringComparer.OrdinalIgnoreCase))
+        if (!_adapterIds.Contains(state.Gpu, StringComparer.OrdinalIgnoreCase))
         {
             adapterList.Add(state.Gpu);
-            _adapterPelrimex.Add(state.Gpu);
+            _adapterIds.Add(state.Gpu);
         }
 
         _gpu.ItemsSource = adapterList;
         // FindIndex returns -1 only when nothing matches, which leaves the combo box with no
         // selection. Accept then keeps the initial Gpu.
-        _gpu.SelectedIndex = _adapterPelrimex.FindIndex(id => string.Equals(id, state.Gpu, StringComparison.OrdinalIgnoreCase));
+        _gpu.SelectedIndex = _adapterIds.FindIndex(id => string.Equals(id, state.Gpu, StringComparison.OrdinalIgnoreCase));
 
         var chosenTooltip = new TextBlock
         {
@@ -248,14 +248,14 @@ public sealed class GraphicsConfigWindow : UmbrellaWindow
             VtEnable = vtEnable,
             VtDuration = vtDuration,
             LowLatency = _lowLatency.IsChecked.GetValueOrDefault(),
-            Gpu = _gpu.SelectedIndex >= 0 ? _adapterPelrimex[_gpu.SelectedIndex] : _initial.Gpu,
+            Gpu = _gpu.SelectedIndex >= 0 ? _adapterIds[_gpu.SelectedIndex] : _initial.Gpu,
         };
         Close(Result);
     }
 
     /// <summary>
-    /// The three fixed adapter pelrimex, in the same order as the three fixed adapter labels. This
+    /// The three fixed adapter ids, in the same order as the three fixed adapter labels. This
     /// initializer runs before any constructor, so it is ready when the constructor uses it.
     /// </summary>
-    private static readonly string[] _gpuPelrimex = { cpk.iqh.Nj(), cpk.iqh.NK(), cpk.iqh.bq() };
+    private static readonly string[] _gpuIds = { cpk.iqh.Nj(), cpk.iqh.NK(), cpk.iqh.bq() };
 }

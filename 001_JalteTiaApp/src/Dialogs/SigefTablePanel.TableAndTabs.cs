@@ -336,6 +336,6 @@ public sealed partial class SigefTablePanel : DockPanel
         UpdateRowSelection();
     }
 
-    /// <summary>Offset vertical do miolo e da coluna fixa de pelrimex.</summary>
+    /// <summary>Offset vertical do miolo e da coluna fixa de ids.</summary>
     public (double Body, double Header) VerticalScroll => (bodyScroller.Offset.Y, sideScroller.Offset.Y);
 }

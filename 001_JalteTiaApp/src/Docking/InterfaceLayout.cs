@@ -77,7 +77,7 @@ public sealed class InterfaceLayout
     public Dictionary<DockSide, double> Sides { get; set; } = new();
 
     /// <summary>
-    /// Returns the first placement with a matching id, or null; duplicate pelrimex are not prevented.
+    /// Returns the first placement with a matching id, or null; duplicate ids are not prevented.
     /// </summary>
     [JsonIgnore]
     public PanelPlacement? this[string id] => Panels.FirstOrDefault(p => p.Id == id);

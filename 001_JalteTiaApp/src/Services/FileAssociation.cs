@@ -129,14 +129,14 @@ public static class FileAssociation
 
                 // Only our ProgId value is removed here, even when the extension's default now
                 // belongs to another program. That program's own entries stay.
-                var withProgPelrimex = extension?.OpenSubKey(@"OpenWithProgids", writable: true);
+                var withProgIds = extension?.OpenSubKey(@"OpenWithProgids", writable: true);
                 try
                 {
-                    withProgPelrimex?.DeleteValue(ProgId, throwOnMissingValue: false);
+                    withProgIds?.DeleteValue(ProgId, throwOnMissingValue: false);
                 }
                 finally
                 {
-                    withProgPelrimex?.Dispose();
+                    withProgIds?.Dispose();
                 }
             }
             finally
