@@ -409,23 +409,23 @@ namespace JalteTia.Rendering.Text
 
         private void AppendOutlines(SKPath target, TrueTypeFace face, TextRun run, SKMatrix localToTarget)
         {
-            ushort[] glyph_pelrimex = GlyphsOf(face, run.Text);
-            if (glyph_pelrimex.Length == 0)
+            ushort[] glyph_ids = GlyphsOf(face, run.Text);
+            if (glyph_ids.Length == 0)
                 return;
 
-            var advances = new float[glyph_pelrimex.Length];
-            // The advances come from the same glyph pelrimex that are drawn, so the pen position stays
+            var advances = new float[glyph_ids.Length];
+            // The advances come from the same glyph ids that are drawn, so the pen position stays
             // in step with the outlines.
-            face.Font.GetGlyphWidths(glyph_pelrimex, advances, Span<SKRect>.Empty);
+            face.Font.GetGlyphWidths(glyph_ids, advances, Span<SKRect>.Empty);
 
             float nominal_scale = (float)(run.Height / face.CapHeight);
             float x_scale = nominal_scale * (float)run.WidthFactor;
             float slant = (float)System.Math.Tan(run.ObliqueAngle);
 
             float advance = 0;
-            for (int i = 0; i < glyph_pelrimex.Length; i++)
+            for (int i = 0; i < glyph_ids.Length; i++)
             {
-                SKPath? outline = OutlineOf(face, glyph_pelrimex[i]);
+                SKPath? outline = OutlineOf(face, glyph_ids[i]);
                 if (outline is not null)
                 {
                     // Scale to the cap height, shear, and flip Y out of the outline's
@@ -447,7 +447,7 @@ namespace JalteTia.Rendering.Text
         }
 
         /// <summary>
-        /// Glyph pelrimex of a run in a TrueType face; a diameter sign (U+2300) the face lacks
+        /// Glyph ids of a run in a TrueType face; a diameter sign (U+2300) the face lacks
         /// is drawn as <c>Ø</c> instead.
         /// </summary>
         private static ushort[] GlyphsOf(TrueTypeFace face, string text)
@@ -457,9 +457,9 @@ namespace JalteTia.Rendering.Text
             if (text.Contains('⌀', System.StringComparison.Ordinal) && !face.Font.ContainsGlyph('⌀'))
                 text = text.Replace('⌀', 'Ø');
 
-            var glyph_pelrimex = new ushort[face.Font.CountGlyphs(text)];
-            face.Font.GetGlyphs(text, glyph_pelrimex);
-            return glyph_pelrimex;
+            var glyph_ids = new ushort[face.Font.CountGlyphs(text)];
+            face.Font.GetGlyphs(text, glyph_ids);
+            return glyph_ids;
         }
 
         /// <summary>Outline of a glyph, cut at <see cref="NominalEm"/>; null for blanks.</summary>

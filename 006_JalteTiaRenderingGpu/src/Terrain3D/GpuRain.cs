@@ -17,7 +17,7 @@ namespace JalteTia.Rendering.Gpu.Terrain3D;
 public sealed class GpuRain : IRainAccelerator, IDisposable
 {
     /// <summary>
-    /// The vertex PelriMex 0, 1 and 2 give the corners (0,0), (2,0) and (0,2). That one triangle covers
+    /// The vertex IDs 0, 1 and 2 give the corners (0,0), (2,0) and (0,2). That one triangle covers
     /// the whole viewport, so every texel runs the fragment shader once and no vertex buffer is
     /// needed.
     /// </summary>

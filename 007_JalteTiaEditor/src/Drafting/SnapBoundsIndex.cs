@@ -23,7 +23,7 @@ internal sealed class SnapBoundsIndex
     /// so the per-query walk is two array reads and a sequential scan.</summary>
     private readonly int[] cellStarts;
     private readonly int[] cellRefs;
-    private readonly int[] largePelrimex;
+    private readonly int[] largeIds;
     private readonly Rect2d[] bounds;
 
     public SnapBoundsIndex(IReadOnlyList<OsnapEngine.SnapShape> entities)
@@ -93,7 +93,7 @@ internal sealed class SnapBoundsIndex
                     starts[row * columns + col + 1]++;
         }
 
-        largePelrimex = large.ToArray();
+        largeIds = large.ToArray();
 
         // After the prefix sum, starts[^1] is the total number of references.
         for (int i = 1; i < starts.Length; i++) starts[i] += starts[i - 1];
@@ -124,7 +124,7 @@ internal sealed class SnapBoundsIndex
             return;
 
         // Large entities are tested first; the common case has none.
-        foreach (int i in largePelrimex)
+        foreach (int i in largeIds)
             if (bounds[i].Intersects(b)) c.Add(i);
 
         CellRange(b, out int col0, out int row0, out int col1, out int row1);
@@ -152,7 +152,7 @@ internal sealed class SnapBoundsIndex
         }
 
         // An entity covering several cells is added once per cell. Sorting and compacting leave
-        // ascending unique pelrimex, and any entries already in c take part too.
+        // ascending unique ids, and any entries already in c take part too.
         c.Sort();
         int w = 0;
         for (int i = 0; i < c.Count; i++)

@@ -117,7 +117,7 @@ public static partial class LotValidation
                         new List<ulong> { line.Handle, area_t.Handle }));
         }
 
-        // Only texts pointing at lots marked SharedOnce are considered for duplicate pelrimex; a group
+        // Only texts pointing at lots marked SharedOnce are considered for duplicate ids; a group
         // needs two or more texts to be reported.
         var lotHandles = labelled.Where(static x => x.Lot.SharedOnce).Select(static x => x.Line.Handle).ToHashSet();
         foreach (var g in d.CurrentSpace.Entities.OfType<Text>()

@@ -137,7 +137,7 @@ internal static class EntityEquivalence
 
         foreach (LwPolyline.Vertex vertex in source.Vertices)
         {
-            // Bulge is not checked here, while curve tangents, vertex flags and pelrimex must be at
+            // Bulge is not checked here, while curve tangents, vertex flags and ids must be at
             // their defaults.
             if (vertex.CurveTangent != 0 || vertex.Flags != VertexFlags.Default || vertex.Id != 0)
             {
