@@ -276,6 +276,21 @@ public sealed class EditorJobTests
     }
 
     [Fact]
+    public async Task Grips_StretchingAViewportCornerGripResizesItsFrame()
+    {
+        var (d, s, ui) = NewSession();
+        var viewport = new PaperViewport(d.CurrentLayer, new Vector3d(5, 5, 0), 10, 10);
+        using (var tx = d.StartTransaction("setup"))
+        {
+            d.SetActiveLayout(JalteTia.Core.Model.Editing.LayoutEdits.Create(tx, d, "Folha", null, [viewport]));
+            tx.Commit();
+        }
+        ui.Enqueue(["15,15"]);
+        await GripEdit.RunAsync(s, [viewport], new Vector3d(10, 10, 0), 0.1);
+        Assert.Equal(new Rect2d(0, 0, 15, 15), viewport.Bounds);
+    }
+
+    [Fact]
     public async Task Drafting_GridTakesATypedSpacing()
     {
         var (_, s, ui) = NewSession();

@@ -569,6 +569,14 @@ public static partial class GripEdit
                 e.Vertices.AddRange(src.Vertices);
                 break;
 
+            case (PaperViewport e, PaperViewport src):
+                e.Center = src.Center;
+                e.Width = src.Width;
+                e.Height = src.Height;
+                e.ViewHeight = src.ViewHeight;
+                e.ViewCenter = src.ViewCenter;
+                break;
+
             // Attribute positions are copied index by index, so the counts must match. If they
             // differ, the insert is handled by the default translation.
             case (Insert e, Insert src) when src.Attributes.Count == e.Attributes.Count:
