@@ -42,6 +42,17 @@ public class GeoJobTests
     }
 
     [Fact]
+    public void An_area_already_drawn_is_skipped_on_keep_and_reimported_on_update()
+    {
+        var planned = new AreaPlanned(Feature("ja", Square(-49, -27)), AreaCatalog.Get(AreaCatalog.Car), []) { Existing = true };
+        var plan = new AreaImportPlan { Areas = [planned], SystemNote = string.Empty, Sigef = null! };
+        AreaImportOptions Chosen(string choice) => AreaImportForms.Options(plan, new JalteTia.Editor.Input.FormValues(new Dictionary<string, string> { ["r0"] = choice }));
+
+        Assert.Contains(planned.Feature.Key, Chosen("Manter").Skip);
+        Assert.Empty(Chosen("Atualizar").Skip);
+    }
+
+    [Fact]
     public void A_car_number_keeps_its_parts()
     {
         var car = JalteTia.Assistant.Engineering.ConfrontanteFields.Find(JalteTia.Assistant.Engineering.ConfrontanteField.carKey)!;

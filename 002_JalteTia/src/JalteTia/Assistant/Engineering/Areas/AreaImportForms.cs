@@ -143,8 +143,8 @@ public static class AreaImportForms
         }
 
         // Validate rejects Imovel unless exactly one area will be imported, counting new areas
-        // plus existing ones not set to Atualizar. Example: two new areas and one existing set to
-        // Atualizar count 2 and are rejected.
+        // plus existing ones not set to Manter. Example: two new areas and one existing set to
+        // Manter count 2 and are rejected.
         return new FormRequest
         {
             Name = FormName, Title = "Importar áreas da consulta", HelpCommand = "Ajuda.Comandos",
@@ -153,19 +153,19 @@ public static class AreaImportForms
             Fields = fields,
             Validate = v => v.Text("mode") == "Imovel"
                     && plan.Areas.Where((a, i) => !a.Existing
-                        || v.Text("r" + i.ToString(CultureInfo.InvariantCulture)) != "Atualizar").Count() != 1
+                        || v.Text("r" + i.ToString(CultureInfo.InvariantCulture)) != "Manter").Count() != 1
                 ? "A ficha do imóvel serve a uma área — marque uma só."
                 : null,
         };
     }
 
-    /// <summary>The modes and the areas to skip (those already in the drawing set to the second choice) from a saved answer.</summary>
+    /// <summary>The modes and the areas to skip (those already in the drawing set to the first choice) from a saved answer.</summary>
     public static AreaImportOptions Options(AreaImportPlan plan, FormValues v) => new()
     {
         Mode = v.Text("mode") switch { "Imovel" => AreaImportMode.Imovel, "Confrontante" => AreaImportMode.Confrontante, _ => AreaImportMode.Reference },
         Perimeter = v.Text("perimeter") == "Ignorar" ? SigefParcels.SigefPerimeterAction.Keep : SigefParcels.SigefPerimeterAction.Complete,
         Skip = plan.Areas.Where((a, i) => a.Existing
-                && v.Text("r" + i.ToString(CultureInfo.InvariantCulture)) == "Atualizar")
+                && v.Text("r" + i.ToString(CultureInfo.InvariantCulture)) == "Manter")
             .Select(a => a.Feature.Key).ToHashSet(System.StringComparer.Ordinal),
     };
 }
