@@ -89,4 +89,22 @@ public class GeoSheetJobTests
 
         Assert.False(plan.Overflow);
     }
+
+    [Fact]
+    public void The_stamp_strip_ends_on_the_trailing_signature_row_when_rows_are_stretched()
+    {
+        var c = new JalteTia.Assistant.Engineering.GeoStampContext(new JalteTia.Core.Model.ProjectData(), new JalteTia.Assistant.Engineering.SigefProperty(), [], 0, 0, false, "", "", 1000, 1, 1, "", DateTime.Now);
+        // The empty first row is dropped from the layout, so the others are stretched to fill its height.
+        var model = new JalteTia.Assistant.Engineering.GeoStampModel
+        {
+            Width = 180, StripWidth = 8,
+            Rows = [new(10, []), new(12, [new("title")]), new(20, [new("signature")])],
+        };
+
+        var layout = JalteTia.Assistant.Engineering.GeoStamp.Layout(model, 180, c, JalteTia.Core.Text.ApproximateTextMeasurer.Instance, new JalteTia.Core.Model.TextStyle("Standard"));
+
+        var strip = layout.Boxes[0].Box;
+        var signature = layout.Boxes.Single(b => b.Cell.Field == "signature").Box;
+        Assert.Equal(signature.MaxY, strip.MinY, 6);
+    }
 }

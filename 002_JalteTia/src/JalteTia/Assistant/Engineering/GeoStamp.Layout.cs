@@ -79,10 +79,15 @@ public static partial class GeoStamp
         var boxes = new List<GeoStampBox>();
         var lines = new List<(Rect2d Rect, short Color)>();
         var strip = 0d;
+        // Rows with zero weight, or with no cells shown in this context, are dropped before
+        // heights are shared out, so they take no space.
+        var rows = model.Rows.Select(row => (Row: row, Cells: row.Cells.Where(cell => IsContextCell(cell, c)).ToList())).Where(p => p.Row.Height > 0 && p.Cells.Count > 0).ToList();
+        var total = rows.Sum(p => p.Row.Height);
         // The count of rows above the trailing signature rows; the summed weight of those trailing
-        // rows becomes the inset, and the left strip and left accents start above it.
+        // rows, scaled as the rows below are (they share the model's RowsHeight), becomes the inset,
+        // and the left strip and left accents start above it.
         var band = model.Rows.Count - TrailingSignatureRows(model.Rows);
-        var inset = model.Rows.Skip(band).Sum(r => r.Height);
+        var inset = model.Rows.Skip(band).Sum(r => r.Height) * (total > 0 ? model.RowsHeight / total : 1d);
         foreach (var accent in model.Accents.Where(accent => accent.Side == GeoStampSide.Left))
         {
             lines.Add((new(strip, math + inset, strip + accent.Thickness, bottom), (short)accent.Color));
@@ -114,10 +119,6 @@ public static partial class GeoStamp
             Pilar(new(strip, math + inset, strip + model.StripWidth, bottom), spine, Content(spine, c), GeoStampBoxStyle.Grid);
             strip += model.StripWidth;
         }
-        // Rows with zero weight, or with no cells shown in this context, are dropped before
-        // heights are shared out, so they take no space.
-        var rows = model.Rows.Select(row => (Row: row, Cells: row.Cells.Where(cell => IsContextCell(cell, c)).ToList())).Where(p => p.Row.Height > 0 && p.Cells.Count > 0).ToList();
-        var total = rows.Sum(p => p.Row.Height);
         // Row weights are scaled to the height left after the top and bottom accents. For example,
         // 60 units of space and weights 1, 2, 3 give heights 10, 20 and 30. With no weighted rows,
         // scale stays 1.
