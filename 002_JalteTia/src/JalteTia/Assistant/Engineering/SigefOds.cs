@@ -240,11 +240,10 @@ public static class SigefOds
         foreach (var perim in book.Perimeters.OrderBy(p => p.IsExternal ? 0 : 1))
         {
             var rows = perim.Vertices.Where(v => !v.IsEmpty && v.Name.Trim().Length > 0).ToList();
-            // Despite the name, this is true when the coordinate type does not start with "Plana
-            // Local". SurveyPoint then reads the columns as Easting/Northing, and Profile then
-            // asks for a local system with the UTM code.
-            bool rejectedLocal = !perim.TipoCoordenada.Trim()
-                .StartsWith("Plana Local", StringComparison.OrdinalIgnoreCase);
+            // Despite the name, this is true for a UTM sheet (IsUtm, as the vertex check above and
+            // SigefSheet read it). SurveyPoint then reads the columns as Easting/Northing, and
+            // Profile asks for the projected system with the UTM code; otherwise both take degrees.
+            bool rejectedLocal = perim.IsUtm;
 
             // Os pontos da planilha: os já no desenho bastam; o que faltar é trazido.
             var known = PointSurvey.Points(doc).Select(p => p.Item2.Name)
@@ -416,7 +415,7 @@ public static class SigefOds
         return new PointProfile
         {
             Name = "SigefExpressOds",
-            System = rejected ? PointSystemKind.Local : PointSystemKind.Projected,
+            System = rejected ? PointSystemKind.Projected : PointSystemKind.Geographic,
             Epsg = epsg,
         };
     }
