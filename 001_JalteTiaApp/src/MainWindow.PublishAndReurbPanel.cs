@@ -265,10 +265,9 @@ public partial class MainWindow : Window, ICadHost
     /// names it, otherwise read from disk once per path into the cache.</summary>
     private JalteTia.Core.Model.Document? ResolveDrawing(string path, Dictionary<string, JalteTia.Core.Model.Document?>? cache)
     {
-        // An empty path takes the first open document, or the active one when no tab holds a
-        // document.
+        // An empty path takes the active document, or the first open one when none is active.
         if (path.Length == 0)
-            return _drawings.Select(t => t.Document).FirstOrDefault(d => d != null) ?? _document;
+            return _document ?? _drawings.Select(t => t.Document).FirstOrDefault(d => d != null);
 
         // Open drawings win over disk so unsaved edits are what gets published.
         JalteTia.Core.Model.Document? open = _drawings.Select(t => t.Document).FirstOrDefault(d => d != null && d.FilePath != null && string.Equals(d.FilePath, path, StringComparison.OrdinalIgnoreCase));
