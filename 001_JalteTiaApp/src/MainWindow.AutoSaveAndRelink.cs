@@ -104,10 +104,10 @@ public partial class MainWindow : Window, ICadHost
         try
         {
             // The snapshot is consolidated on the UI thread at background priority before the file
-            // is written. The lambda reads the _document field, not the local captured above, so a
-            // document switched while this awaits is the one consolidated.
+            // is written. The lambda reads the local captured above, so the document saved is the
+            // one consolidated even when another is switched in while this awaits.
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
-                () => _document.IntegrityGuardian.ConsolidateForSnapshot(),
+                () => document.IntegrityGuardian.ConsolidateForSnapshot(),
                 Avalonia.Threading.DispatcherPriority.Background);
             Directory.CreateDirectory(AutoSaveFolder);
             var format = CadFileWriter.DefaultFormat(document);
