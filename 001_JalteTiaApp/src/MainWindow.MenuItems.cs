@@ -154,10 +154,11 @@ public partial class MainWindow : Window, ICadHost
         {
             var item = new Avalonia.Controls.MenuItem { Header = Path.GetFileName(path) };
             ToolTip.SetTip(item, path);
+            item.Click += (_, _) => _ = OpenFileAsync(path);
             recent.Items.Add(item);
         }
-        // With no recent files the submenu is shown but disabled. Its entries have no Click
-        // handler, so they only show the name with the path as the tip.
+        // With no recent files the submenu is shown but disabled. Its entries show the name with
+        // the path as the tip, and a click opens that file.
         recent.IsEnabled = recent.Items.Count > 0;
         return recent;
     }
