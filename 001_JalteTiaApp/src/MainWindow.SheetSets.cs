@@ -81,11 +81,11 @@ public partial class MainWindow
             ? await dialog(window)
             : await window.ShowDialog<bool>(this);
         CommandLine.Focus();
-        // A manual request restarts the whole command with a fixed target layout, and its result
+        // A manual request opens the sheet dialog to set the sheet by hand, and its result
         // replaces this run's.
         if (window.ManualRequested)
         {
-            await GeoSheetAsync(AppStrings.cpk.Brda(497));
+            await CmCapaGlebaAsync(GeoSheetCommands.Create);
             return;
         }
         if (window.LinkItem is { } linkItem)
