@@ -77,4 +77,19 @@ public sealed class AssistantEngineTests
         await Assert.ThrowsAsync<ToolArgumentException>(() => extend.Run(context));
         Assert.Equal(5, line.End.X);
     }
+
+    [Fact]
+    public async Task A_script_run_in_a_given_session_answers_its_prompts_from_the_script()
+    {
+        var document = new Document();
+        var context = new ToolContext(new Host(document), document, new ToolArgs(new JsonObject()), new AssistantLimits(), DateTime.UtcNow.AddMinutes(1), "id");
+        var session = new EditorSession(document, new JalteTia.Editor.Scripting.ScriptEditorUi(), () => null!);
+
+        var result = await Subdivision2.ScriptTools.RunScriptAsync(context, "ID\n5,7", null, session);
+
+        // The point is the ID command's answer, not a command of its own.
+        Assert.Null(result.Refused);
+        Assert.Equal(1, result.Commands);
+        Assert.Contains("X = ", result.Transcript);
+    }
 }

@@ -27,7 +27,7 @@ internal static class ScriptTools
     public static async Task<ScriptRunResult> RunScriptAsync(ToolContext ctx, string text,
         IReadOnlyList<Entity>? pickFirst = null, EditorSession? session = null)
     {
-        var ui = new ScriptEditorUi();
+        var ui = session?.Ui as ScriptEditorUi ?? new ScriptEditorUi();
         session ??= ctx.Session(ui);
         var tokens = ScriptRunner.TokenizeLines(text).ToList();
         ui.Enqueue(tokens);
