@@ -1,3 +1,4 @@
+using JalteTia.Assistant.Engineering;
 using JalteTia.Assistant.Engineering.Division;
 using JalteTia.Core.Geometry;
 
@@ -39,5 +40,21 @@ public class EngineeringDivisionTests
 
         Assert.Null(plan.Best);
         Assert.NotEmpty(plan.Error);
+    }
+
+    [Fact]
+    public void A_parallel_to_a_closed_axis_keeps_its_closing_side()
+    {
+        var document = new JalteTia.Core.Model.Document();
+        VirtualRef[] axis = [.. Square.Select(p => new VirtualRef("", p, null, 0, 0, 0))];
+        VirtualRef[] clip = [.. new Vector3d[] { new(-50, -50), new(150, -50), new(150, 150), new(-50, 150) }.Select(p => new VirtualRef("", p, null, 0, 0, 0))];
+
+        // Left of the counter-clockwise square is its inside: a 90 m square, wholly within the clip.
+        foreach (var contour in new[] { clip, null })
+        {
+            var piece = Assert.Single(Assert.Single(VirtualVertices.Parallel(document, axis, true, 5, null, contour).Borders).Pieces);
+            Assert.Equal(5, piece.Count);
+            Assert.Equal(piece[0].Position, piece[^1].Position);
+        }
     }
 }

@@ -290,13 +290,13 @@ public static class VirtualVertices
             List<OffsetCandidate> list2 = Offset(axis, closed, num, chamfer, maxMiter, n, m);
             List<IReadOnlyList<JalteTia.Assistant.Engineering.VirtualVertex>> list3;
             // A clip contour with fewer than 3 vertices encloses no area, so the whole offset line
-            // is kept as one piece.
+            // is kept as one piece, back to its first vertex when the axis is closed.
             if (clip != null && clip.Count >= 3) {
                 list3 = Process(list2, axis, closed, num, clip, m);
             } else {
                 list3 = new List<IReadOnlyList<VirtualVertex>>
                 {
-                    list2.Select((x) => x.Vertex).ToList()
+                    list2.Select((x) => x.Vertex).Concat(closed ? [list2[0].Vertex] : []).ToList()
                 };
             }
             // Pieces of a single vertex cannot form a line and are dropped. If nothing remains,
@@ -535,9 +535,9 @@ public static class VirtualVertices
         if (list5.Count >= 2 && PolygonContains(list, (list5[list5.Count - 1].Position + list5[list5.Count - 2].Position) * 0.5)) {
             list4.Add(list5);
         }
-        // Distinct removes repeated vertices by record equality, for example a crossing equal to
-        // an adjacent candidate.
-        return list4.Select((x) => (IReadOnlyList<VirtualVertex>)x.Distinct().ToList()).ToList();
+        // A vertex equal (by record equality) to the one before it is dropped, for example a
+        // crossing equal to an adjacent candidate; the closing vertex of a closed piece stays.
+        return list4.Select((x) => (IReadOnlyList<VirtualVertex>)x.Where((v, i) => i == 0 || v != x[i - 1]).ToList()).ToList();
     }
 
     /// <summary>
