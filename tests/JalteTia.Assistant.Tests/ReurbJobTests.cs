@@ -63,6 +63,25 @@ public sealed class ReurbJobTests
         Assert.Equal("João da Silva — matr. 1234", ReurbConfrontantPhrases.Of(neighbour));
     }
 
+    [Fact]
+    public async Task Importing_a_lot_the_classifier_cannot_place_asks_for_its_front()
+    {
+        var document = new Document();
+        using (var tx = document.StartTransaction("lot"))
+        {
+            tx.Add(Square(document, 0, 0, 20, 20));
+            tx.Commit();
+        }
+        var ui = new JalteTia.Editor.Scripting.ScriptEditorUi();
+        var session = new JalteTia.Editor.EditorSession(document, ui, () => null!);
+        // The lot touches nothing, so its front is unknown: the second point picks the south side.
+        ui.Enqueue(["10,10", "10,-1"]);
+
+        await new JalteTia.Assistant.Engineering.Urban.UrbanLotCommand().RunAsync(session);
+
+        Assert.False(ui.HasTokens, ui.Transcript);
+    }
+
     private static Polyline Square(Document document, double x, double y, double w, double h)
     {
         var pl = new Polyline(document.CurrentLayer) { IsClosed = true };

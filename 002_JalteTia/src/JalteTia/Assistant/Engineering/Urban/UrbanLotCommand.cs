@@ -77,7 +77,7 @@ public sealed class UrbanLotCommand : EditorCommand
         ReurbFrontClass decision = ReurbFrontAuto.Classify(doc, lot.Outline,
             lot.Source?.Handle);
         Vector3d? uphill = decision.Hint;
-        if (decision.Decision == ReurbFrontDecision.Ask)
+        if (decision.Decision == ReurbFrontDecision.Automatic)
         {
             s.Ui.WriteLine(decision.Message);
         }
