@@ -1,4 +1,5 @@
 using JalteTia.Assistant.Engineering.Areas;
+using JalteTia.Assistant.Engineering.SigefParcels;
 using JalteTia.Geo.Areas;
 
 namespace JalteTia.Assistant.Tests;
@@ -50,6 +51,27 @@ public class GeoJobTests
 
         Assert.Contains(planned.Feature.Key, Chosen("Manter").Skip);
         Assert.Empty(Chosen("Atualizar").Skip);
+    }
+
+    [Fact]
+    public async Task A_live_sigef_parcel_already_drawn_is_replaced_when_the_user_answers_replace()
+    {
+        var document = new JalteTia.Core.Model.Document();
+        var ui = new JalteTia.Editor.Scripting.ScriptEditorUi();
+        var session = new JalteTia.Editor.EditorSession(document, ui, () => null!);
+        var file = new JalteTia.Geo.Sigef.SigefParcelFile
+        {
+            FileName = "parcela.csv",
+            Parcels = [new JalteTia.Geo.Sigef.SigefParcel { Code = "abc", DeclaredAreaHa = 1, Vertices = [new() { Lon = -49, Lat = -27 }, new() { Lon = -48.999, Lat = -27 }, new() { Lon = -48.999, Lat = -26.999 }] }],
+        };
+        var drawn = Assert.Single(SigefParcelsCommand.Run(session, SigefParcelImport.Analyze(document, [file]), new SigefParcelOptions()).Outlines);
+        SigefDownloads.SetPending([file], null, fromPage: true);
+        ui.Enqueue(["Replace existing"]);
+
+        await new SigefParcelsCommand().RunAsync(session);
+
+        // The refresh draws the parcel anew in place of the outline already there.
+        Assert.DoesNotContain(drawn, document.ModelSpace.Entities);
     }
 
     [Fact]

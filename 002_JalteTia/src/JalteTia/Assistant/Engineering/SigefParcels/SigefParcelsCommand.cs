@@ -38,6 +38,9 @@ namespace JalteTia.Assistant.Engineering.SigefParcels
             "Report,Fill attributes,Download",
             "Relatório,Preencher atributos,Baixar");
 
+        private static readonly KeywordList Refresh = KeywordList.Parse(
+            "Ignore existing/Replace existing");
+
         // With dialogs the choices go through forms; otherwise through prompts.
         public override async Task RunAsync(EditorSession s)
         {
@@ -118,8 +121,8 @@ namespace JalteTia.Assistant.Engineering.SigefParcels
                     replace = (await s.GetKeywordAsync(new KeywordPrompt
                     {
                         Message = "Refresh it from this file or ignore it "
-                                  + Filling.Display + " <Null>",
-                        Keywords = Filling,
+                                  + Refresh.Display + " <Null>",
+                        Keywords = Refresh,
                         Default = "Ignore existing"
                     })).IsKeyword("Replace existing");
                 }
