@@ -28,4 +28,20 @@ public class BuiltInCommandsTests
         Assert.True(registry.TryResolve(CadCommandNames.Drainage3D, out var command));
         Assert.IsType<Drainage3DCommand>(command);
     }
+
+    [Fact]
+    public void A_taken_alias_leaves_the_registry_unchanged_so_the_command_can_register_again()
+    {
+        var registry = BuiltInCommands.CreateRegistry();
+        var count = registry.All.Count;
+
+        Assert.Throws<InvalidOperationException>(() =>
+            registry.Register(new EditorCommandAdapter(new JalteTia.Editor.Commands.QSelectCommand(), ["QQNEW", "E"], "QQTEST")));
+
+        Assert.False(registry.Contains("QQTEST"));
+        Assert.False(registry.Contains("QQNEW"));
+        Assert.Equal(count, registry.All.Count);
+        registry.Register(new EditorCommandAdapter(new JalteTia.Editor.Commands.QSelectCommand(), ["QQNEW"], "QQTEST"));
+        Assert.True(registry.Contains("QQNEW"));
+    }
 }

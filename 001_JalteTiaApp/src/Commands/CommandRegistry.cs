@@ -16,18 +16,21 @@ public sealed class CommandRegistry
     /// a name or alias that is already taken by another command throws.</summary>
     public void Register(CadCommand command)
     {
-        // The name is checked before anything is added, so a duplicate name leaves the registry
-        // unchanged.
+        // The name and aliases are checked before anything is added, so a duplicate name or a taken
+        // alias leaves the registry unchanged.
         if (_byName.ContainsKey(command.Name))
             throw new InvalidOperationException("Command registered twice: " + command.Name);
+        foreach (var alias in command.Aliases)
+            if (_byName.TryGetValue(alias, out var taken))
+                throw new InvalidOperationException("Alias '" + alias + "' already registered to '" + taken.Name + "'.");
 
         _commands.Add(command);
         _byName[command.Name] = command;
 
         foreach (var alias in command.Aliases)
         {
-            // TryAdd makes an alias clash throw. This also applies when the alias equals another
-            // command's name; an alias that repeats the command's own name or alias is kept once.
+            // A clash with another command's name or alias was refused above; an alias that repeats
+            // the command's own name or alias is kept once.
             if (!_byName.TryAdd(alias, command) && !ReferenceEquals(_byName[alias], command))
                 throw new InvalidOperationException(
                     "Alias '" + alias + "' already registered to '" + _byName[alias].Name + "'.");
