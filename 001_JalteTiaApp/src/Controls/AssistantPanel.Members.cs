@@ -477,7 +477,7 @@ public sealed partial class AssistantPanel
     {
         queuedRequests.Add(new QueuedRequest(text, attachments));
         promptBox.Text = string.Empty;
-        ResetAttachments();
+        TakePendingAttachments();
     }
 
     private Task<(string, List<AssistantAttachment>)> ExpandFolderPromptAsync(string text) =>

@@ -266,7 +266,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
                 this.isTyping = false;
                 this.CloseBlocks();
                 this.MarkExchanges();
-                this.SetWorking(false);
+                this.SetBusy(false);
                 this.requestFinished?.Invoke();
                 if (!finished.Success && finished.Error is not null)
                 {

@@ -69,8 +69,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             // as its raw text and expanded when it is sent later.
             if (IsBusy && command != "import")
             {
-                // Busy: queue the raw `/cmd` text.
-                Send(text, []);
+                // Busy: queue the raw `/cmd` text with its attachments.
+                Send(text, [.. newAttachments ?? [], .. pendingAttachments]);
                 return;
             }
             IsPlanningRequest = false;
@@ -82,11 +82,12 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
             planRequest = true; // commands always run as a plan draft
         }
 
-        if (IsBusy && (text.Length > 0 || pendingAttachments.Count > 0))
+        List<AssistantAttachment> queued = [.. newAttachments ?? [], .. pendingAttachments];
+        if (IsBusy && (text.Length > 0 || queued.Count > 0))
         {
             // A busy send with attachments but no text still gets a generated prompt, so the
-            // queued entry is never empty.
-            Send(text.Length > 0 ? text : AttachmentOnlyPrompt(pendingAttachments.Count), [.. pendingAttachments]);
+            // queued entry is never empty. Fresh attachments are queued before the staged ones.
+            Send(text.Length > 0 ? text : AttachmentOnlyPrompt(queued.Count), queued);
             return;
         }
         // Nothing to send, still busy after queueing, or no assistant executable configured: the
@@ -149,7 +150,8 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         if (session is null)
         {
             session = new HeadlessSession(environment.Runner, gallebex, workspace);
-            session.Event += OnSessionChat;
+            // The session raises its events on its reader thread; the panel handles them on the UI thread.
+            session.Event += e => Avalonia.Threading.Dispatcher.UIThread.Post(() => OnSessionChat(e));
             if (_pendingResume is { } pendingSession)
             {
                 _pendingResume = null;
