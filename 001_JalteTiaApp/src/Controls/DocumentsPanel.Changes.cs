@@ -300,7 +300,7 @@ public sealed partial class DocumentsPanel : DockPanel
             }).ToList();
             // Resetting the list's selection raises SelectionChanged; the flag set above marks
             // that as a refresh rather than a user pick.
-            _fList.SelectedIndex = rows.FindIndex(c => c.ParagraphId == _curTemplate);
+            _fList.SelectedIndex = rows.FindIndex(c => c.ParagraphId == _lastExportPath);
         }
         finally { _isExporting = opening; }
     }
@@ -320,7 +320,7 @@ public sealed partial class DocumentsPanel : DockPanel
         var rows = FilteredRows();
         if (rows.Count == 0) return;
 
-        var at = rows.FindIndex(c => c.ParagraphId == _curTemplate);
+        var at = rows.FindIndex(c => c.ParagraphId == _lastExportPath);
         // A paragraph not on the filtered list starts the walk at the first row going forward or
         // the last row going back.
         var index = at < 0
