@@ -40,7 +40,7 @@ public sealed partial class DocumentsPanel : DockPanel
             };
             if (btn.Content is TextBlock inner) inner.Bind(TextBlock.ForegroundProperty, inner.GetResourceObservable(cpk.iqh.RG()));
             ToolTip.SetTip(btn, w.Target.Length > 0 ? cpk.iqh.ahP() : w.Text);
-            btn.Click += (_, _) => _fLbl.Focus();
+            btn.Click += (_, _) => { _fLbl.Focus(); GoTo?.Invoke(w); };
             _fieldsHost.Children.Add(btn);
         }
     }
