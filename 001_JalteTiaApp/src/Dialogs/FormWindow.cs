@@ -642,9 +642,9 @@ public sealed partial class FormWindow : UmbrellaWindow
         // EditTask is awaited first because a Drop or Click edit can start a recalculation.
         await EditTask;
         await RecalculateTask;
-        // A new edit or recalculation may have started during the awaits; that run's own Settle
-        // call finishes the close.
-        if (!RecalculateTask.IsCompleted || !EditTask.IsCompleted) return;
+        // A new edit or recalculation may have started during the awaits; settling starts over and
+        // waits for that run as well before it finishes the close.
+        if (!RecalculateTask.IsCompleted || !EditTask.IsCompleted) { await Settle(); return; }
         // Cancel wins over a pending accept or action.
         if (CancelPending)
         {
