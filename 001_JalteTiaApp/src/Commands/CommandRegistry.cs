@@ -31,9 +31,7 @@ public sealed class CommandRegistry
         {
             // A clash with another command's name or alias was refused above; an alias that repeats
             // the command's own name or alias is kept once.
-            if (!_byName.TryAdd(alias, command) && !ReferenceEquals(_byName[alias], command))
-                throw new InvalidOperationException(
-                    "Alias '" + alias + "' already registered to '" + _byName[alias].Name + "'.");
+            _byName.TryAdd(alias, command);
         }
     }
 
