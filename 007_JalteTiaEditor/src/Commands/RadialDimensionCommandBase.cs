@@ -59,17 +59,17 @@ public abstract class RadialDimensionCommandBase : EditorCommand
             // The angle is taken from the final chord point so the links match where the dimension
             // was placed, e.g. a chord point straight above the center gives π/2.
             var chordAngle = Math.Atan2(dim.ChordPoint.Y - circle.CenterWcs.Y, dim.ChordPoint.X - circle.CenterWcs.X);
-            DimensionAssociativity.Link(s, dim, 15, circle, DimensionSnap.Center, chordAngle);
+            DimensionAssociativity.Link(s, dim, 15, circle, DimensionSnap.OnCurve, chordAngle);
             if (IsDiameter)
             {
                 // The far point sits half a turn away, so it stays opposite the chord point when
                 // the circle changes.
-                DimensionAssociativity.Link(s, dim, 10, circle, DimensionSnap.Center,
+                DimensionAssociativity.Link(s, dim, 10, circle, DimensionSnap.OnCurve,
                     chordAngle + Math.PI);
             }
             else
             {
-                DimensionAssociativity.Link(s, dim, 10, circle, DimensionSnap.OnCurve, 0.0);
+                DimensionAssociativity.Link(s, dim, 10, circle, DimensionSnap.Center, 0.0);
             }
         }
     }
