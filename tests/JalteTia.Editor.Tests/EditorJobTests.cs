@@ -324,4 +324,13 @@ public sealed class EditorJobTests
         // "-IMAGEADJUST" is found as IMAGEADJUST (Find drops a leading '-'); both are ImageAdjustCommand.
         Assert.All(EditorCommands.All, c => Assert.Equal(c.GetType(), EditorCommands.Find(c.Name)?.GetType()));
     }
+
+    [Fact]
+    public async Task Drafting_SnapIntervaloTakesSeparateXAndYSteps()
+    {
+        var (_, s, ui) = NewSession();
+        await Run<SnapCommand>(s, ui, "I", "5", "8");
+        Assert.Equal(5, s.Drafting.SnapUnit);
+        Assert.Equal(8, s.Drafting.EffectiveSnapY);
+    }
 }

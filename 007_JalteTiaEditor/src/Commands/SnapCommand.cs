@@ -15,7 +15,7 @@ public sealed class SnapCommand : EditorCommand
     public override string Description => "Encaixe dos cliques: intervalo do encaixe, X e Y.";
 
     private static readonly KeywordList SnapKeywords =
-        KeywordList.Parse("ATivado/DEsligado/IGualAGrade", "Ativado/Desligado/IGualAGrade");
+        KeywordList.Parse("ATivado/DEsligado/IGualAGrade/Intervalo/Grade/Polar", "Ativado/Desligado/IGualAGrade/Intervalo/Grade/Polar");
     private static readonly KeywordList TypeKeywords = KeywordList.Parse("Grade/Polar", "G/P");
     private static readonly KeywordList IsometricKeywords = KeywordList.Parse("Sim/Nao", "S/N");
 
@@ -110,7 +110,7 @@ public sealed class SnapCommand : EditorCommand
                 d.SnapMode = true;
                 return;
             }
-            s.WriteLine("Escolha Intervalo / ATivado / DEsligado / IGualAGrade.");
+            s.WriteLine("Escolha Intervalo / ATivado / DEsligado / IGualAGrade / Grade / Polar.");
         }
     }
 }
