@@ -333,4 +333,14 @@ public sealed class EditorJobTests
         Assert.Equal(5, s.Drafting.SnapUnit);
         Assert.Equal(8, s.Drafting.EffectiveSnapY);
     }
+
+    [Fact]
+    public async Task Drafting_SnapTypedAnswersTurnOnPolarTypeAndIsometricStyle()
+    {
+        var (_, s, ui) = NewSession();
+        await Run<SnapCommand>(s, ui, "P", "P");
+        await Run<SnapCommand>(s, ui, "G", "S", "4");
+        Assert.True(s.Drafting.PolarSnap);
+        Assert.True(s.Drafting.IsometricSnap);
+    }
 }

@@ -16,8 +16,8 @@ public sealed class SnapCommand : EditorCommand
 
     private static readonly KeywordList SnapKeywords =
         KeywordList.Parse("ATivado/DEsligado/IGualAGrade/Intervalo/Grade/Polar", "Ativado/Desligado/IGualAGrade/Intervalo/Grade/Polar");
-    private static readonly KeywordList TypeKeywords = KeywordList.Parse("Grade/Polar", "G/P");
-    private static readonly KeywordList IsometricKeywords = KeywordList.Parse("Sim/Nao", "S/N");
+    private static readonly KeywordList TypeKeywords = KeywordList.Parse("Grade/Polar", "Grade/Polar");
+    private static readonly KeywordList IsometricKeywords = KeywordList.Parse("Sim/Nao", "Sim/Nao");
 
     /// <summary>Prompt asking whether the snap to the grid is kept outside point requests.</summary>
     public const string LegacyPrompt = "Manter o snap à grade também fora dos pedidos de ponto? [Sim/Não]";
