@@ -107,7 +107,8 @@ public static partial class SigefParcelFiles
 		}
 		catch (Exception e) when (e is IOException or InvalidDataException or System.Xml.XmlException
 			or System.Text.Json.JsonException or FormatException or InvalidOperationException
-			or ArgumentException or UnauthorizedAccessException or NotSupportedException or OverflowException)
+			or ArgumentException or UnauthorizedAccessException or NotSupportedException or OverflowException
+			or IndexOutOfRangeException)
 		{
 			return CreateFailedFile(fileName, path, SigefParcelFormat.Unknown, StringTable.Eq() + e.Message, Excerpt(bytes));
 		}
