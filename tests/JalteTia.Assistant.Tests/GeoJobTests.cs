@@ -75,6 +75,33 @@ public class GeoJobTests
     }
 
     [Fact]
+    public async Task The_sigef_perimeter_prompt_takes_the_replace_answer()
+    {
+        var document = new JalteTia.Core.Model.Document();
+        var ui = new JalteTia.Editor.Scripting.ScriptEditorUi();
+        var session = new JalteTia.Editor.EditorSession(document, ui, () => null!);
+        var perimeter = new JalteTia.Core.Entities.Polyline(document.CurrentLayer) { IsClosed = true };
+        perimeter.SetAppData(JalteTia.Assistant.Engineering.GeoPerimeter.RecordName, "{}");
+        using (var tx = document.StartTransaction("perimeter"))
+        {
+            tx.Add(perimeter);
+            tx.Commit();
+        }
+        var file = new JalteTia.Geo.Sigef.SigefParcelFile
+        {
+            FileName = "parcela.csv",
+            Parcels = [new JalteTia.Geo.Sigef.SigefParcel { Code = "abc", DeclaredAreaHa = 1, Vertices = [new() { Lon = -49, Lat = -27 }, new() { Lon = -48.999, Lat = -27 }, new() { Lon = -48.999, Lat = -26.999 }] }],
+        };
+        SigefDownloads.SetPending([file]);
+        // Enter keeps the existing parcels, then the perimeter prompt is answered with its replace option.
+        ui.Enqueue(["", "Substituir perímetro"]);
+
+        await new SigefParcelsCommand().RunAsync(session);
+
+        Assert.Contains(document.ModelSpace.Entities, e => !ReferenceEquals(e, perimeter));
+    }
+
+    [Fact]
     public void A_car_number_keeps_its_parts()
     {
         var car = JalteTia.Assistant.Engineering.ConfrontanteFields.Find(JalteTia.Assistant.Engineering.ConfrontanteField.carKey)!;

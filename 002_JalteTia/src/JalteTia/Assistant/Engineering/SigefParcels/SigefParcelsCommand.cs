@@ -31,8 +31,8 @@ namespace JalteTia.Assistant.Engineering.SigefParcels
             "Nenhum,Tudo,Ignorar existentes,Substituir existentes");
 
         private static readonly KeywordList Perimetro = KeywordList.Parse(
-            "Complete perimeter,Delimited parcels,Parcels,Don't touch the perimeter,Replace perimeter",
-            "Perímetro completo,Apenas parcelas,Não tocar no perímetro,Substituir perímetro");
+            "Perímetro completo/Apenas parcelas/Não tocar no perímetro/Substituir perímetro",
+            "Complete perimeter/Delimited parcels/Don't touch the perimeter/Replace perimeter");
 
         private static readonly KeywordList Filling = KeywordList.Parse(
             "Report,Fill attributes,Download",
@@ -185,9 +185,11 @@ namespace JalteTia.Assistant.Engineering.SigefParcels
                     });
                     if (decided.IsCancel)
                         return;
-                    perimeter = decided.IsKeyword("Delimited parcels")
-                        ? SigefPerimeterAction.Keep
-                        : SigefPerimeterAction.Complete;
+                    perimeter = decided.IsKeyword("Replace perimeter")
+                        ? SigefPerimeterAction.Replace
+                        : decided.IsKeyword("Delimited parcels") || decided.IsKeyword("Don't touch the perimeter")
+                            ? SigefPerimeterAction.Keep
+                            : SigefPerimeterAction.Complete;
                 }
                 // A null Selected means every parcel in the plan is imported. This is also how
                 // ShowInView and the live listing read it.
