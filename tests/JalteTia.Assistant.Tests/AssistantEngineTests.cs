@@ -79,6 +79,14 @@ public sealed class AssistantEngineTests
     }
 
     [Fact]
+    public void The_shared_scale_of_a_tool_is_declared_a_number()
+    {
+        var divide = Subdivision2.ToolHandlers.GetToolDefinitions().Single(t => t.Name == StringTable.DivideToolName());
+
+        Assert.Equal("number", (string?)divide.InputSchema["properties"]!["scale_mm_per_pixel"]!["type"]);
+    }
+
+    [Fact]
     public async Task A_script_run_in_a_given_session_answers_its_prompts_from_the_script()
     {
         var document = new Document();

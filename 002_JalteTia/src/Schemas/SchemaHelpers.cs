@@ -104,6 +104,6 @@ internal static class SchemaHelpers
     [
         ("elements", ObjectArraySchema("up to three triples 'dxfType layer kind', e.g. [\"LWPOLYLINE A-HFIX-220 outline\"] to show just the hatch outlines. Unset for the whole view."), false),
         ("color", ObjectProperty("Colour for the drawn entities: red, blue, …, ByLayer, a number 1…255, or r,g,b."), false),
-        ("scale_mm_per_pixel", ObjectProperty(string.Empty), false),
+        ("scale_mm_per_pixel", StringProperty(string.Empty), false),
     ];
 }
