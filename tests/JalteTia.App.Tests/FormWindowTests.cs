@@ -36,4 +36,31 @@ public class FormWindowTests
 
         Assert.True(closed);
     }
+
+    [AvaloniaFact]
+    public void Move_of_a_new_drag_runs_after_a_drop_chained_behind_a_slow_edit()
+    {
+        var slow = new TaskCompletionSource<IReadOnlyList<FormUpdate>>();
+        var seen = new List<FormPictureGesturePhase>();
+        var window = new FormWindow(new FormRequest
+        {
+            Name = "Lot", Title = "Lot",
+            Fields = [new FormField { Key = "name", Label = "Name", Value = "A" }],
+            Picture = (_, _) => [],
+            PictureEdit = (_, _, gesture) =>
+            {
+                seen.Add(gesture.Phase);
+                return seen.Count == 1 ? slow.Task : Task.FromResult<IReadOnlyList<FormUpdate>>([]);
+            },
+        });
+        window.Show();
+
+        _ = window.EditPictureAsync(new FormPictureGesture(0, 0, 5, 5, FormPictureGesturePhase.Move));
+        _ = window.EditPictureAsync(new FormPictureGesture(0, 0, 6, 6, FormPictureGesturePhase.Drop));
+        _ = window.EditPictureAsync(new FormPictureGesture(9, 9, 10, 10, FormPictureGesturePhase.Move));
+        slow.SetResult([]);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal([FormPictureGesturePhase.Move, FormPictureGesturePhase.Drop, FormPictureGesturePhase.Move], seen);
+    }
 }

@@ -51,6 +51,8 @@ public sealed partial class FormWindow : UmbrellaWindow
     private FormPictureGrab DragGrab;
     private Task EditTask = Task.CompletedTask;
     private FormPictureGesture? QueuedGesture;
+    /// <summary>Gestures chained behind the edit in flight that have not started yet.</summary>
+    private int ChainedGestures;
     private Task RecalculateTask = Task.CompletedTask;
     private string? QueuedKey;
     private string? PendingAction;
@@ -175,8 +177,8 @@ public sealed partial class FormWindow : UmbrellaWindow
         if (!EditTask.IsCompleted)
         {
             // Only a Move may be replaced, and only by a later Move: if a Drop, Click or Cancel is
-            // already queued, this Move must run after it rather than overwrite it.
-            if (gesture.Phase == FormPictureGesturePhase.Move
+            // already queued or chained, this Move must run after it rather than overwrite it.
+            if (gesture.Phase == FormPictureGesturePhase.Move && ChainedGestures == 0
                 && (QueuedGesture is null || QueuedGesture.Value.Phase == FormPictureGesturePhase.Move))
             {
                 QueuedGesture = gesture;
@@ -185,7 +187,8 @@ public sealed partial class FormWindow : UmbrellaWindow
                 return EditTask;
             }
             // Every other gesture is chained behind the edit in flight, so a Drop is never lost
-            // and always comes after the Moves before it.
+            // and always comes after the Moves before it, and before the Moves after it.
+            ChainedGestures++;
             return EditTask = EditAfter(EditTask, gesture);
         }
         return EditTask = EditPicture(gesture);
@@ -193,7 +196,8 @@ public sealed partial class FormWindow : UmbrellaWindow
 
     private async Task EditAfter(Task previous, FormPictureGesture gesture)
     {
-        await previous;
+        try { await previous; }
+        finally { ChainedGestures--; }
         await EditPicture(gesture);
     }
 
