@@ -63,4 +63,20 @@ public class FormWindowTests
 
         Assert.Equal([FormPictureGesturePhase.Move, FormPictureGesturePhase.Drop, FormPictureGesturePhase.Move], seen);
     }
+
+    [AvaloniaFact]
+    public void Field_on_the_row_of_an_unlabelled_caption_keeps_its_value()
+    {
+        var window = new FormWindow(new FormRequest
+        {
+            Name = "Lot", Title = "Lot",
+            Fields =
+            [
+                new FormField { Key = "hint", Label = "", Kind = FormFieldKind.Info, Value = "Lot name:" },
+                new FormField { Key = "name", Label = "Name", Value = "A", SameRow = true },
+            ],
+        });
+
+        Assert.Equal("A", window.Values.Text("name"));
+    }
 }

@@ -982,12 +982,6 @@ public sealed partial class FormWindow : UmbrellaWindow
         var first = row[0];
         var name = nameof(JalteTia) + first.Key;
         var (control, inline) = LabeledControl(first);
-        // An unlabelled caption spans the whole row as plain text.
-        if (first.Kind == FormFieldKind.Info && first.Label.Length == 0)
-        {
-            grid.AddFull(control);
-            return;
-        }
         Control column = row.Count <= 1 ? control : SideBySide(row, control);
         var notes = row.Select(NoteLabel).OfType<TextBlock>().ToList();
         if (notes.Count > 0)
@@ -995,6 +989,13 @@ public sealed partial class FormWindow : UmbrellaWindow
             var stack = new StackPanel { Spacing = 2, Classes = { "notes" }, Children = { column } };
             stack.Children.AddRange(notes);
             column = stack;
+        }
+        // An unlabelled caption spans the whole row as plain text, with the row's other fields
+        // beside it.
+        if (first.Kind == FormFieldKind.Info && first.Label.Length == 0)
+        {
+            grid.AddFull(column);
+            return;
         }
         if (first.Kind == FormFieldKind.Check)
         {
