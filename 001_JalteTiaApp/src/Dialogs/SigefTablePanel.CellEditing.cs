@@ -240,10 +240,11 @@ public sealed partial class SigefTablePanel : DockPanel
         cell.IsVisible = false;
         Grid.SetColumn(editor, Grid.GetColumn(cell));
         Grid.SetColumnSpan(editor, 2);
-        grid.Children.Add(editor);
         // Focus is deferred until the editor is attached, because an unattached control cannot
-        // take focus. The caret goes to the end of the text.
+        // take focus. The caret goes to the end of the text. The handler is subscribed before the
+        // editor is added, since adding it to a shown sheet attaches it at once.
         editor.AttachedToVisualTree += (_, _) => { editor.Focus(); if (editor is TextBox text) text.CaretIndex = text.Text?.Length ?? 0; };
+        grid.Children.Add(editor);
         return editor;
     }
 
