@@ -34,11 +34,17 @@ public partial class MainWindow : Window, ICadHost
             {
                 Message = message,
             };
-            PromptResult result = await session.GetPointAsync(pointPrompt);
-            // TrySetResult is used because each completion is settled in only one place. An
-            // exception inside the dispatched lambda is never passed to the completion, so the
-            // returned task would stay pending.
-            completion.TrySetResult(result.IsOk ? result.Point : null);
+            try
+            {
+                PromptResult result = await session.GetPointAsync(pointPrompt);
+                completion.TrySetResult(result.IsOk ? result.Point : null);
+            }
+            catch (Exception)
+            {
+                // An exception inside the dispatched lambda is lost with its task, so the prompt
+                // that failed settles the completion with null too; the caller never waits forever.
+                completion.TrySetResult(null);
+            }
         });
         return completion.Task;
     }
@@ -55,10 +61,17 @@ public partial class MainWindow : Window, ICadHost
                 Pick = pick,
                 ObjectCursor = true,
             };
-            PromptResult result = await ObjectPicker.PickAsync(session, pointPrompt, groupPicks);
-            // Only a successful pick is passed on whole. Any other outcome becomes null, so
-            // callers treat null as cancel.
-            completion.TrySetResult(result.IsOk ? result : null);
+            try
+            {
+                PromptResult result = await ObjectPicker.PickAsync(session, pointPrompt, groupPicks);
+                // Only a successful pick is passed on whole. Any other outcome becomes null, so
+                // callers treat null as cancel.
+                completion.TrySetResult(result.IsOk ? result : null);
+            }
+            catch (Exception)
+            {
+                completion.TrySetResult(null);
+            }
         });
         return completion.Task;
     }
@@ -72,21 +85,28 @@ public partial class MainWindow : Window, ICadHost
         TaskCompletionSource<string?> completion = new();
         Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            SelectionOutcome outcome = await ObjectSelector.SelectAsync(session, new SelectionOptions
+            try
             {
-                Prompt = message,
-                NextPrompt = message,
-                UsePickFirst = false,
-                AllowLockedLayers = true,
-                Pick = PickFilters.Objects(
-                    message,
-                    entity => entity is not PaperViewport && Document!.Layers.CanEdit(entity.Layer),
-                    null,
-                    null),
-            });
-            completion.TrySetResult(outcome.Entities is { Count: > 0 } entities
-                ? entities[0].Handle.ToString(CultureInfo.InvariantCulture)
-                : null);
+                SelectionOutcome outcome = await ObjectSelector.SelectAsync(session, new SelectionOptions
+                {
+                    Prompt = message,
+                    NextPrompt = message,
+                    UsePickFirst = false,
+                    AllowLockedLayers = true,
+                    Pick = PickFilters.Objects(
+                        message,
+                        entity => entity is not PaperViewport && Document!.Layers.CanEdit(entity.Layer),
+                        null,
+                        null),
+                });
+                completion.TrySetResult(outcome.Entities is { Count: > 0 } entities
+                    ? entities[0].Handle.ToString(CultureInfo.InvariantCulture)
+                    : null);
+            }
+            catch (Exception)
+            {
+                completion.TrySetResult(null);
+            }
         });
         return completion.Task;
     }
@@ -98,9 +118,16 @@ public partial class MainWindow : Window, ICadHost
         {
             // An empty list, not null, comes back when nothing is traced. The final flag turns on
             // when the localized message contains the localized word for vertex.
-            List<Vector3d> points = await ObjectSelector.GetPolylinePointsAsync(session, message, message,
-                message.Contains(LocalizationManager.Text("vertex"), StringComparison.Ordinal));
-            completion.TrySetResult(points);
+            try
+            {
+                List<Vector3d> points = await ObjectSelector.GetPolylinePointsAsync(session, message, message,
+                    message.Contains(LocalizationManager.Text("vertex"), StringComparison.Ordinal));
+                completion.TrySetResult(points);
+            }
+            catch (Exception)
+            {
+                completion.TrySetResult(null);
+            }
         });
         return completion.Task;
     }
