@@ -146,7 +146,7 @@ public sealed class DocModelsWindow : UmbrellaWindow
             },
         };
 
-        var footer = new DialogFooter("Abrir textos", "Fechar", buttonWidth: 88, showCancel: true);
+        var footer = new DialogFooter("Fechar", buttonWidth: 88, showCancel: false);
         footer.Ok.Name = "DOCS-CLOSE";
         footer.Ok.Click += (_, _) => Close(true);
         var texts = new Button

@@ -1,0 +1,25 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using JalteTia.App.Dialogs;
+using JalteTia.Assistant.Engineering;
+
+namespace JalteTia.App.Tests;
+
+// A choice made in a dialog does what its caption says.
+public class DialogChoicesTests
+{
+    [AvaloniaFact]
+    public void Open_texts_button_opens_the_texts()
+    {
+        var window = new DocModelsWindow(DocKind.Memorial, null, new Dictionary<DocKind, DocModelLevel>());
+        window.Show();
+
+        window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Abrir textos"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.True(window.OpenTexts);
+    }
+
+}
