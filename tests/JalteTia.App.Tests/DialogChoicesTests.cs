@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using JalteTia.App.Dialogs;
 using JalteTia.Assistant.Engineering;
+using JalteTia.Editor.Drafting;
 
 namespace JalteTia.App.Tests;
 
@@ -22,4 +23,17 @@ public class DialogChoicesTests
         Assert.True(window.OpenTexts);
     }
 
+    [AvaloniaFact]
+    public void Always_visibility_stores_always()
+    {
+        var settings = new DraftingSettings { DynPiVis = 0 };
+        var window = new PointerInputSettingsWindow(settings);
+        window.Show();
+
+        window.GetLogicalDescendants().OfType<RadioButton>()
+            .Single(r => r.Content is TextBlock { Text: "Always" }).IsChecked = true;
+        window.Accept();
+
+        Assert.Equal(2, settings.DynPiVis);
+    }
 }

@@ -22,7 +22,7 @@ public sealed partial class PointerInputSettingsWindow : DynamicInputDialog
         polRel                      = Radio("BTNREL",     "Absolute", "Coord",  working.DynPiCoords == 1);
         visibility = new[] { Radio("BTNAUTOM", "When typing",                 "Vis", working.DynPiVis == 0),
                              Radio("BTNNEVER", "When dragging",   "Vis", working.DynPiVis == 1),
-                             Radio("BTNALWAYS", "Never",                "Vis", working.DynPiVis == 2) };
+                             Radio("BTNALWAYS", "Always",               "Vis", working.DynPiVis == 2) };
         var content = new StackPanel
         {
             Spacing = 10,
