@@ -106,13 +106,13 @@ public sealed partial class GeoSheetProposalsWindow : UmbrellaWindow
             Margin = new Thickness(0, 0, 14, 0) };
         _foldMarksCheck = new CheckBox { Name = "FoldMarksCheck", Content = "Incluir quadro de dobra",
             Margin = new Thickness(0, 0, 14, 0) };
-        _matriculaCheck = new CheckBox { Name = "GridReferenceCheck", Content = "Indicar os limites da folha",
+        _gridReferenceCheck = new CheckBox { Name = "GridReferenceCheck", Content = "Indicar os limites da folha",
             Margin = new Thickness(0, 0, 14, 0) };
-        _gridReferenceCheck = new CheckBox { Name = "LimitMarksCheck", Content = "Marcas dos cortes para remontar",
+        _limitMarksCheck = new CheckBox { Name = "LimitMarksCheck", Content = "Marcas dos cortes para remontar",
             Margin = new Thickness(0, 0, 14, 0) };
         _infoCheck = new CheckBox { Name = "InfoCheck", Content = "Incluir o rodapé (consultor e limites)",
             IsChecked = true, Margin = new Thickness(0, 0, 14, 0) };
-        _limitMarksCheck = new CheckBox { Name = "PaletteCheck", Content = "Cores próprias do CAD",
+        _matriculaCheck = new CheckBox { Name = "MatriculaCheck", Content = "Texto da matrícula",
             IsChecked = true, Margin = new Thickness(0, 0, 14, 0) };
         _printModeCombo = new ComboBox
         {
