@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -21,6 +22,18 @@ public class DialogChoicesTests
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         Assert.True(window.OpenTexts);
+    }
+
+    [AvaloniaFact]
+    public void Choosing_a_document_shows_its_models()
+    {
+        var window = new DocModelsWindow();
+        window.Show();
+        var last = window.GetLogicalDescendants().OfType<ToggleButton>().Last();
+
+        last.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.True(last.IsChecked);
     }
 
     [AvaloniaFact]

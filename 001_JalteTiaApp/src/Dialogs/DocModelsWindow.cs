@@ -33,9 +33,9 @@ public sealed class DocModelsWindow : UmbrellaWindow
     /// <summary>Direcoes de todos os documentos, na ordem dos botoes da janela.</summary>
     private static readonly (DocKind Kind, string Name)[] s_directions =
     {
-        (DocKind.Lda, "Planilha LDA"),
-        (DocKind.Ldpa, "LDPA"),
-        (DocKind.Criterios, "Critérios de Montagem e Instalação"),
+        (DocKind.Memorial, "Memorial"),
+        (DocKind.Carta, "Carta de anuência"),
+        (DocKind.Termo, "Termo de responsabilidade"),
     };
 
     private readonly string? _drawingPath;
@@ -61,7 +61,7 @@ public sealed class DocModelsWindow : UmbrellaWindow
     private string? _lastCopied;
     private readonly List<string> _messages = new();
 
-    public DocModelsWindow() : this(DocKind.Lda, null, new Dictionary<DocKind, DocModelLevel>()) { }
+    public DocModelsWindow() : this(DocKind.Memorial, null, new Dictionary<DocKind, DocModelLevel>()) { }
 
     public DocModelsWindow(DocKind kind, string? drawingPath, IReadOnlyDictionary<DocKind, DocModelLevel> chosen)
     {
