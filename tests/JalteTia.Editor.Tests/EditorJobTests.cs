@@ -343,4 +343,17 @@ public sealed class EditorJobTests
         Assert.True(s.Drafting.PolarSnap);
         Assert.True(s.Drafting.IsometricSnap);
     }
+
+    [Fact]
+    public async Task Blocks_InsertAsksAgainForAnAttributeMarkedForVerification()
+    {
+        var (d, s, ui) = NewSession();
+        s.Defaults.AttributeModes = AttributeModes.Verify;
+        await Run<AttdefCommand>(s, ui, "", "LOTE", "Numero do lote", "12", "0,0", "2.5", "");
+        ui.SetSelection(Entities(d));
+        await Run<BlockCommand>(s, ui, "Marco", "0,0");
+        await Run<InsertCommand>(s, ui, "Marco", "10,10", "", "", "", "13", "14");
+        var insert = Assert.Single(Entities(d).OfType<Insert>());
+        Assert.Equal("14", Assert.Single(insert.Attributes).Value);
+    }
 }

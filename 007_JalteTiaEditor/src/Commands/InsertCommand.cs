@@ -446,11 +446,11 @@ public sealed class InsertCommand : EditorCommand
         }
 
         // These get one extra chance to be verified.
-        List<int> invisible = [.. promptable.Where(i => variable[i].Modes.HasFlag(AttributeModes.Invisible))];
-        if (invisible.Count > 0)
+        List<int> verify = [.. promptable.Where(i => variable[i].Modes.HasFlag(AttributeModes.Verify))];
+        if (verify.Count > 0)
         {
             s.WriteLine("Digite novos valores de atributo para verificar ou pressione ENTER para aceitar os valores existentes");
-            foreach (int i in invisible)
+            foreach (int i in verify)
             {
                 string? value = await ReadAttributeValueAsync(s, Display(variable[i]), defaults[i]);
                 if (value is null)
