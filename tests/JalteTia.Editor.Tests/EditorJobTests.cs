@@ -356,4 +356,20 @@ public sealed class EditorJobTests
         var insert = Assert.Single(Entities(d).OfType<Insert>());
         Assert.Equal("14", Assert.Single(insert.Attributes).Value);
     }
+
+    [Fact]
+    public async Task Grips_StretchingAFitPointGripOfASplineMovesItsFitPoints()
+    {
+        var (d, s, ui) = NewSession();
+        var spline = new Spline(d.CurrentLayer);
+        spline.FitPoints.AddRange([new Vector3d(0, 0, 0), new Vector3d(5, 5, 0), new Vector3d(10, 0, 0)]);
+        using (var tx = d.StartTransaction("setup"))
+        {
+            tx.Add(spline);
+            tx.Commit();
+        }
+        ui.Enqueue(["3,4"]);
+        await GripEdit.RunAsync(s, [spline], new Vector3d(0, 0, 0), 0.1);
+        Assert.Equal(new Vector3d(3, 4, 0), spline.FitPoints[0]);
+    }
 }

@@ -562,6 +562,8 @@ public static partial class GripEdit
             case (JalteTia.Core.Entities.Spline e, JalteTia.Core.Entities.Spline src):
                 e.ControlPoints.Clear();
                 e.ControlPoints.AddRange(src.ControlPoints);
+                e.FitPoints.Clear();
+                e.FitPoints.AddRange(src.FitPoints);
                 break;
 
             case (Leader e, Leader src):
