@@ -372,4 +372,28 @@ public sealed class EditorJobTests
         await GripEdit.RunAsync(s, [spline], new Vector3d(0, 0, 0), 0.1);
         Assert.Equal(new Vector3d(3, 4, 0), spline.FitPoints[0]);
     }
+
+    [Fact]
+    public async Task Grips_StretchingTheTextGripOfARadiusDimensionMovesItsText()
+    {
+        var (d, s, ui) = NewSession();
+        var dimension = new Dimension(d.CurrentLayer)
+        {
+            Type = DimensionType.Radius,
+            DefinitionPoint = new Vector3d(5, 5, 0),
+            ChordPoint = new Vector3d(10, 5, 0),
+            TextMiddlePoint = new Vector3d(12, 5, 0),
+            TextLocation = new Vector3d(12, 5, 0)
+        };
+        // On a sheet: a commit rebuilds model-space dimension blocks, which stops here at
+        // DimensionStyle.Scale (DimensionStyle.cs:62).
+        using (var tx = d.StartTransaction("setup"))
+        {
+            d.SetActiveLayout(JalteTia.Core.Model.Editing.LayoutEdits.Create(tx, d, "Folha", null, [dimension]));
+            tx.Commit();
+        }
+        ui.Enqueue(["12,8"]);
+        await GripEdit.RunAsync(s, [dimension], new Vector3d(12, 5, 0), 0.1);
+        Assert.Equal(new Vector3d(12, 8, 0), dimension.TextLocation);
+    }
 }

@@ -598,6 +598,7 @@ public static partial class GripEdit
                 e.TextMiddlePoint = src.TextMiddlePoint;
                 e.ChordPoint = src.ChordPoint;
                 e.ArcPoint = src.ArcPoint;
+                e.TextLocation = src.TextLocation;
                 e.IsTextUserPositioned = src.IsTextUserPositioned;
                 // Geometry is copied without regenerating, so the dimension's block is flagged for
                 // rebuilding.
