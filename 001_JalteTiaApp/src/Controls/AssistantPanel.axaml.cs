@@ -92,7 +92,7 @@ public sealed partial class AssistantPanel : UserControl, IAsyncDisposable
         }
         // Nothing to send, still busy after queueing, or no assistant executable configured: the
         // call ends silently with the staged attachments left in place.
-        if (text.Length == 0 && pendingAttachments.Count == 0 && (newAttachments is null || newAttachments.Count == 0)
+        if (text.Length == 0 && queued.Count == 0
             || IsBusy
             || Setup.GallebexPath is not { } gallebex)
             return;
