@@ -175,10 +175,10 @@ public static partial class GeoFormat
         // whole-hour code not already listed.
         var list = new List<GeoTimeZone>
         {
-            new (-3000, "American-Fernando De Noronha"),
-            new (-2000, "Greenwich-Azores"),
+            new (-2000, "American-Fernando De Noronha"),
+            new (-1000, "Greenwich-Azores"),
             new (-4000, "American-Santiago"),
-            new (-5000, "Western Africa US-Newfoundland"),
+            new (-3500, "Western Africa US-Newfoundland"),
         } ;
         for (int h = -12 ; h <= 14 ; h++)
             if (list.All (t => t.Code != h * 1000))

@@ -124,6 +124,14 @@ public sealed class GeoJobTests
     }
 
     [Fact]
+    public void SuggestedTimeZone_IsNamedForItsOwnOffset()
+    {
+        Assert.Equal("GMT-03:00", GeoFormat.TimeZone(GeoFormat.SuggestTimeZone(-15.8, -47.9)).Name);
+        Assert.Equal("GMT-05:00", GeoFormat.TimeZone(GeoFormat.SuggestTimeZone(-9.97, -67.8)).Name);
+        Assert.Equal("American-Fernando De Noronha", GeoFormat.TimeZone(GeoFormat.SuggestTimeZone(-3.85, -32.4)).Name);
+    }
+
+    [Fact]
     public void IbgeStreetName_GetsItsAccents()
     {
         Assert.Equal("Rua São João de Itapuí", JalteTia.Geo.Ibge.IbgeStreetFaces.Name("RUA", null, "SAO JOAO DE ITAPUI"));
