@@ -83,6 +83,19 @@ public sealed class IoJobTests : IDisposable
     }
 
     [Fact]
+    public void PackageProject_NamesAnArcLengthDimensionByItsDxfName()
+    {
+        Document document = new();
+        Dimension dimension = new(document.GetOrAddLayer("COTAS")) { Type = DimensionType.ArcLength, Handle = 0x2A };
+        dimension.SetAppData("UMB_LOTE", "12");
+        document.ModelSpace.Entities.Add(dimension);
+
+        var project = ProjectJson.BuildProjectJson(document, [], [], hasCoordinates: false);
+
+        Assert.Equal("ARC_DIMENSION", (string?)project[Resources.StringTable.GetString768()]![0]![Resources.StringTable.GetString759()]);
+    }
+
+    [Fact]
     public void Package_WithChangedContent_IsReportedDamaged()
     {
         string path = Path.Combine(folder, "damaged.dalrodor");

@@ -100,7 +100,7 @@ public sealed class Dimension : Entity
     /// <summary>
     /// Arc-length dimensions carry their own DXF name; every other type shares "DIMENSION".
     /// </summary>
-    public override string DxfName => Type == DimensionType.ArcLength ? "DIMENSION_ARCLENGTH" : "DIMENSION";
+    public override string DxfName => Type == DimensionType.ArcLength ? "ARC_DIMENSION" : "DIMENSION";
     public override string DisplayName => "Dimension";
 
     /// <summary>The block occurrence transform.</summary>
