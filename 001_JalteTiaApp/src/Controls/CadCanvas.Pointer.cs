@@ -372,7 +372,7 @@ public sealed partial class CadCanvas : Control
     {
         base.OnPointerReleased(e);
         var p = e.GetPosition(this);
-        // a gets the left release before pan and box handling.
+        // TryReleaseDivisionHandle gets the left release before pan and box handling.
         if (e.InitialPressMouseButton == MouseButton.Left && TryReleaseDivisionHandle(p, e.Pointer)) { e.Handled = true; return; }
         if (e.InitialPressMouseButton == MouseButton.Middle || (PanMode && e.InitialPressMouseButton == MouseButton.Left))
         {
